@@ -8,18 +8,19 @@ using jalnenex.workingdb;
 using zalrora.UI.Events;
 
 /// <summary>
-/// The device-insertion and address jobs of the current circuit: devices picked in the drawing
-/// join it, its devices' addresses are locked or unlocked as they stand, and its devices are
-/// numbered again without gaps.
+/// The device-insertion and address jobs of the current circuit: a device inserted joins it, its
+/// devices' addresses are locked or unlocked as they stand, and its devices are numbered again
+/// without gaps.
 /// </summary>
 internal static partial class CircuitTools2
 {
-    /// <summary>The picked devices join the current circuit after its last device: <see cref="Connect"/>.</summary>
-    internal static void CircuitInsertionManager() => Connect();
+    /// <summary>A device inserted as atinsert inserts it, joining the current circuit after its last device.</summary>
+    internal static void CircuitInsertionManager() => WithCurrentCircuit((doc, circuitId) => DeviceDataService.DeviceInsertionManager(circuitId));
 
     /// <summary>
-    /// Every device of the circuit keeps the address it has now: its locked addresses are replaced
-    /// by one per device that has an address (the address the sequencer gives it, else the stored one).
+    /// Every device of the circuit keeps the address it has now: its device locks are replaced by
+    /// one per device that has an address (the address the sequencer gives it, else the stored one),
+    /// under the type the sequencer numbers it by (none counts as the empty type).
     /// </summary>
     internal static void LockAllAddressesOfCircuit(Guid circuitId)
     {
@@ -31,7 +32,7 @@ internal static partial class CircuitTools2
     /// <summary>The job of <see cref="LockAllAddressesOfCircuit"/> on the given database and entity cache.</summary>
     internal static void LockAddresses(WorkingDbModel db, Guid circuitId, ProjectCache cache)
     {
-        db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
+        RemoveLocks(db, circuitId);
         foreach (CircuitDevice device in db.CircuitDevices.Where(cd => cd.CircuitId == circuitId && !cd.IsOrigin && !cd.IsDeleted).ToList())
         {
             int? address = cache?.AddressSequencer?.GetDeviceAddress(device.CircuitDeviceId)?.Address;
@@ -39,13 +40,13 @@ internal static partial class CircuitTools2
                 address = stored;
             if (address == null)
                 continue;
-            db.LockedAddresses.Add(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = circuitId, CircuitDeviceId = device.CircuitDeviceId, Address = address.Value, TypeId = device.TypeId });
+            db.LockedAddresses.Add(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = circuitId, CircuitDeviceId = device.CircuitDeviceId, Address = address.Value, TypeId = device.TypeId.GetValueOrDefault() });
         }
         db.SaveChanges();
         CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
     }
 
-    /// <summary>The circuit's locked addresses are removed, so the sequencer numbers its devices freely.</summary>
+    /// <summary>The circuit's device locks are removed, so the sequencer numbers its devices freely around its reserved ranges.</summary>
     internal static void UnLockAllAddressesOfCircuit(Guid circuitId)
     {
         using (WorkingDbModel db = BlockExportHelper.CreateContext())
@@ -56,10 +57,17 @@ internal static partial class CircuitTools2
     /// <summary>The job of <see cref="UnLockAllAddressesOfCircuit"/> on the given database.</summary>
     internal static void UnlockAddresses(WorkingDbModel db, Guid circuitId)
     {
-        db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId).ToList());
+        RemoveLocks(db, circuitId);
         db.SaveChanges();
         CacheInvalidationHelper.InvalidateCacheAfterLockedAddressChanges(db, new List<Guid> { circuitId });
     }
+
+    /// <summary>
+    /// The circuit's device locks go; its reserved address ranges (rows with no circuit device,
+    /// from the addresses dialog) stay.
+    /// </summary>
+    private static void RemoveLocks(WorkingDbModel db, Guid circuitId) =>
+        db.LockedAddresses.RemoveRange(db.LockedAddresses.Where(a => a.CircuitId == circuitId && a.CircuitDeviceId != null).ToList());
 
     /// <summary>
     /// The devices of the current circuit numbered again in their order, from 1 without gaps: the

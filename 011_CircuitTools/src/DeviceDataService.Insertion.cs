@@ -19,9 +19,10 @@ internal sealed partial class DeviceDataService
 {
     /// <summary>
     /// Asks for a part number and an insertion point, and inserts that device's block there as a
-    /// new device of the current drawing, its row written to the working database.
+    /// new device of the current drawing, its row written to the working database; with a circuit,
+    /// the device joins it.
     /// </summary>
-    internal static void DeviceInsertionManager()
+    internal static void DeviceInsertionManager(Guid? circuitId = null)
     {
         Document document = CoreApplication.DocumentManager.MdiActiveDocument;
         if (document == null)
@@ -43,7 +44,7 @@ internal sealed partial class DeviceDataService
             return;
         string handle;
         using (document.LockDocument())
-            handle = InsertDevice(workingDb, document.Database, device, point.Value, LayoutCache.CurrentId);
+            handle = InsertDevice(workingDb, document.Database, device, point.Value, LayoutCache.CurrentId, circuitId);
         if (handle == null)
         {
             editor.WriteMessage($"\nThe block of '{device.PartNo}' could not be made.");
@@ -56,10 +57,11 @@ internal sealed partial class DeviceDataService
 
     /// <summary>
     /// Inserts the device's block at the point in the model space of db, on the device's layer and
-    /// carrying its device id, and writes its entity row for the drawing. Returns the new
+    /// carrying its device id, and writes its entity row for the drawing; with a circuit, the device
+    /// joins it after its last device (<see cref="CircuitTools2.AppendDevices"/>). Returns the new
     /// reference's handle, or null when the device has no block.
     /// </summary>
-    internal static string InsertDevice(WorkingDbModel workingDb, Database db, DeviceTable device, Point3d point, Guid drawingId)
+    internal static string InsertDevice(WorkingDbModel workingDb, Database db, DeviceTable device, Point3d point, Guid drawingId, Guid? circuitId = null)
     {
         string handle;
         Extents3d extents;
@@ -90,6 +92,8 @@ internal sealed partial class DeviceDataService
             IsMissing = false, IsErased = false,
         });
         workingDb.SaveChanges();
+        if (circuitId.HasValue)
+            CircuitTools2.AppendDevices(workingDb, circuitId.Value, drawingId, new List<string> { handle }, null);
         return handle;
     }
 

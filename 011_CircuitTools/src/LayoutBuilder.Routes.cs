@@ -86,26 +86,12 @@ internal static partial class LayoutBuilder
         Guid drawingId = LayoutCache.CurrentId;
         foreach (var (key, line) in added)
         {
-            key.SegmentId = Guid.NewGuid();
             key.EntityHandle = line.Handle.ToString();
             key.IsNew = true;
-            workingDb.SegmentTables.Add(new SegmentTable
-            {
-                SegmentId = key.SegmentId,
-                DrawingId = drawingId,
-                EntityHandle = key.EntityHandle,
-                EntityHandle1 = key.EntityHandle1,
-                EntityHandle2 = key.EntityHandle2,
-                DrawingId1 = drawingId,
-                DrawingId2 = drawingId,
-                IsVirtual = false,
-                Length = (decimal)line.Length,
-                StartPointX = (decimal)line.StartPoint.X,
-                StartPointY = (decimal)line.StartPoint.Y,
-                EndPointX = (decimal)line.EndPoint.X,
-                EndPointY = (decimal)line.EndPoint.Y,
-                Label = key.Label,
-            });
+            SegmentTable segment = NewSegment(drawingId, line, key.EntityHandle1, key.EntityHandle2);
+            key.SegmentId = segment.SegmentId;
+            segment.Label = key.Label;
+            workingDb.SegmentTables.Add(segment);
             foreach (Guid circuitId in key.AssignedCircuitIds.Distinct())
             {
                 workingDb.PreviousSegmentsTables.Add(new PreviousSegmentsTable
@@ -120,4 +106,42 @@ internal static partial class LayoutBuilder
         }
         workingDb.SaveChanges();
     }
+
+    /// <summary>
+    /// A wire drawn by hand (atpoly, atspline and their quick forms) between two devices, kept in
+    /// the working database as auto-draw keeps its wires: a segment of the current drawing between
+    /// the two devices, and a drawn path of each circuit on which they are consecutive devices.
+    /// </summary>
+    internal static void SaveDrawnSegment(Curve path, string handle1, string handle2)
+    {
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        SaveDrawnSegment(workingDb, LayoutCache.CurrentId, path, handle1, handle2);
+    }
+
+    internal static SegmentTable SaveDrawnSegment(WorkingDbModel workingDb, Guid drawingId, Curve path, string handle1, string handle2)
+    {
+        SegmentTable segment = NewSegment(drawingId, path, handle1, handle2);
+        workingDb.SegmentTables.Add(segment);
+        workingDb.PreviousSegmentsTables.AddRange(LayoutCache.PathRows(new List<SegmentTable> { segment }, workingDb.CircuitDevices.Where(c => c.DrawingId == drawingId).ToList()));
+        workingDb.SaveChanges();
+        return segment;
+    }
+
+    /// <summary>The segment row of a wire of the drawing between two devices of the same drawing.</summary>
+    private static SegmentTable NewSegment(Guid drawingId, Curve path, string handle1, string handle2) => new SegmentTable
+    {
+        SegmentId = Guid.NewGuid(),
+        DrawingId = drawingId,
+        EntityHandle = path.Handle.ToString(),
+        EntityHandle1 = handle1,
+        EntityHandle2 = handle2,
+        DrawingId1 = drawingId,
+        DrawingId2 = drawingId,
+        IsVirtual = false,
+        Length = (decimal)path.GetDistanceAtParameter(path.EndParam),
+        StartPointX = (decimal)path.StartPoint.X,
+        StartPointY = (decimal)path.StartPoint.Y,
+        EndPointX = (decimal)path.EndPoint.X,
+        EndPointY = (decimal)path.EndPoint.Y,
+    };
 }

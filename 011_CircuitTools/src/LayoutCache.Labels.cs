@@ -26,6 +26,31 @@ internal sealed partial class LayoutCache
     /// </summary>
     internal static void RefreshLabelsTask(bool regenerate, JalnenexProgressDialog progress, bool cacheRolled, bool fullRebuild)
     {
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        RefreshDeviceLabels(workingDb, regenerate, cacheRolled, fullRebuild);
+    }
+
+    /// <summary>
+    /// The full refresh's labels and wire fill (ATREFRESH): the device-label pass, then the cached
+    /// wire fill results are dropped (unless cacheRolled) and the segment-label pass redraws every
+    /// wire of the active drawing with them.
+    /// </summary>
+    internal static void ReGenerateWireFillForAllWires(bool regenerate, JalnenexProgressDialog progress, bool cacheRolled, bool fullRebuild)
+    {
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        ReGenerateWireFillForAllWires(workingDb, regenerate, cacheRolled, fullRebuild);
+    }
+
+    internal static void ReGenerateWireFillForAllWires(WorkingDbModel workingDb, bool regenerate, bool cacheRolled, bool fullRebuild)
+    {
+        RefreshDeviceLabels(workingDb, regenerate, cacheRolled, fullRebuild);
+        if (!cacheRolled)
+            CurrentProjectCache()?.WireFillCalc?.InvalidateAll();
+        RefreshSegmentLabels(workingDb, regenerate, null, cacheRolled, null);
+    }
+
+    private static void RefreshDeviceLabels(WorkingDbModel workingDb, bool regenerate, bool cacheRolled, bool fullRebuild)
+    {
         if (!cacheRolled)
         {
             ProjectCache cache = CurrentProjectCache();
@@ -37,14 +62,10 @@ internal sealed partial class LayoutCache
                 cache?.CircuitSummary.InvalidateAll();
             }
         }
-        List<string> handles;
-        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
-        {
-            handles = workingDb.EntitiesTables.AsNoTracking()
-                .Where(e => e.DrawingId == CurrentId && e.IsErased != true && e.IsMissing != true)
-                .Select(e => e.EntityHandle)
-                .ToList();
-        }
+        List<string> handles = workingDb.EntitiesTables.AsNoTracking()
+            .Where(e => e.DrawingId == CurrentId && e.IsErased != true && e.IsMissing != true)
+            .Select(e => e.EntityHandle)
+            .ToList();
         RegenerateEntities(null, handles, null, regenerate, false);
     }
 
@@ -54,19 +75,21 @@ internal sealed partial class LayoutCache
     /// </summary>
     internal static void RefreshLabelsTask(bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, JalnenexProgressDialog progress, ISet<Guid> segmentIds)
     {
+        using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
+        RefreshSegmentLabels(workingDb, regenerate, handleMap, cacheRolled, segmentIds);
+    }
+
+    private static void RefreshSegmentLabels(WorkingDbModel workingDb, bool regenerate, Dictionary<string, ObjectId> handleMap, bool cacheRolled, ISet<Guid> segmentIds)
+    {
         if (!cacheRolled)
         {
             ProjectCache cache = CurrentProjectCache();
             cache?.SegmentLabels?.InvalidateAll();
             cache?.WirePathLabels?.InvalidateAll();
         }
-        List<SegmentTable> segments;
-        using (WorkingDbModel workingDb = BlockExportHelper.CreateContext())
-        {
-            segments = workingDb.SegmentTables.AsNoTracking()
-                .Where(s => s.DrawingId == CurrentId && s.IsErased != true && s.IsMissing != true)
-                .ToList();
-        }
+        List<SegmentTable> segments = workingDb.SegmentTables.AsNoTracking()
+            .Where(s => s.DrawingId == CurrentId && s.IsErased != true && s.IsMissing != true)
+            .ToList();
         IEnumerable<SegmentTable> selected = segmentIds == null ? segments : segments.Where(s => segmentIds.Contains(s.SegmentId));
         List<ObjectId> ids = new List<ObjectId>();
         List<string> handles = new List<string>();

@@ -84,6 +84,15 @@ internal sealed partial class LayoutCache
         List<Guid> segmentIds = segments.Select(s => s.SegmentId).ToList();
         workingDb.PreviousSegmentsTables.RemoveRange(workingDb.PreviousSegmentsTables
             .Where(p => p.IsVirtual != true && p.CircuitId != null && circuits.Contains(p.CircuitId.Value) && segmentIds.Contains(p.SegmentId)).ToList());
+        List<PreviousSegmentsTable> rows = PathRows(segments, devices);
+        workingDb.PreviousSegmentsTables.AddRange(rows);
+        workingDb.SaveChanges();
+        return rows.Count;
+    }
+
+    /// <summary>The drawn path rows of the segments: one for each circuit on which a segment's two end entities are consecutive devices, carrying it to the later one.</summary>
+    internal static List<PreviousSegmentsTable> PathRows(List<SegmentTable> segments, List<CircuitDevice> devices)
+    {
         var rows = new List<PreviousSegmentsTable>();
         foreach (var circuit in devices.GroupBy(c => c.CircuitId))
         {
@@ -95,9 +104,7 @@ internal sealed partial class LayoutCache
                     rows.Add(new PreviousSegmentsTable { Id = Guid.NewGuid(), SegmentId = segment.SegmentId, CircuitId = circuit.Key, CircuitDeviceId = ordered[i].CircuitDeviceId, IsVirtual = false });
             }
         }
-        workingDb.PreviousSegmentsTables.AddRange(rows);
-        workingDb.SaveChanges();
-        return rows.Count;
+        return rows;
     }
 
     private static bool Links(SegmentTable segment, string a, string b) =>

@@ -18,8 +18,8 @@ using CircuitTools.Graphing.Flowchart;
 /// <summary>The riser diagram of the project's circuits.</summary>
 internal static partial class ProjectCacheLookups
 {
-    /// <summary>One box of the riser: a block of the circuits, with the circuit device it stands for.</summary>
-    internal sealed record RiserBox(string Label, CircuitDevice Device, Guid? PanelId);
+    /// <summary>One box of the riser: a block of the circuits, with the circuit device it stands for and the riser column set for its block.</summary>
+    internal sealed record RiserBox(string Label, CircuitDevice Device, Guid? PanelId, decimal? Column = null);
 
     /// <summary>
     /// Draws the riser diagram of the circuits (narrowed to the picked ones when
@@ -29,15 +29,19 @@ internal static partial class ProjectCacheLookups
     /// </summary>
     internal static void CreateRiser(Dictionary<string, ObjectId> pickedCircuits, List<Guid> selectedCircuits)
     {
-        if (pickedCircuits != null)
-            SelectCircuitsForRiser(pickedCircuits, selectedCircuits);
         var document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (document == null)
             return;
-        List<RiserBox> boxes;
-        List<(int From, int To)> links;
-        using (WorkingDbModel db = BlockExportHelper.CreateContext())
-            (boxes, links) = ReadRiser(db, selectedCircuits);
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
+        CreateRiser(db, document, LayoutCache.CurrentId, pickedCircuits, selectedCircuits);
+    }
+
+    /// <summary>The job of <see cref="CreateRiser(Dictionary{string, ObjectId}, List{Guid})"/> on the given database, document and drawing.</summary>
+    internal static void CreateRiser(WorkingDbModel db, Autodesk.AutoCAD.ApplicationServices.Document document, Guid drawingId, Dictionary<string, ObjectId> pickedCircuits, List<Guid> selectedCircuits)
+    {
+        if (pickedCircuits != null)
+            SelectCircuitsForRiser(db, drawingId, pickedCircuits, selectedCircuits);
+        var (boxes, links) = ReadRiser(db, selectedCircuits);
         if (boxes.Count == 0)
             return;
         PromptPointResult point = document.Editor.GetPoint(new PromptPointOptions("\nRiser insertion point: "));
@@ -57,8 +61,8 @@ internal static partial class ProjectCacheLookups
         var ids = circuitIds.Distinct().ToList();
         var rows = db.CircuitDevices.AsNoTracking().Where(cd => ids.Contains(cd.CircuitId) && !cd.IsDeleted).ToList();
         var handles = rows.Select(r => r.EntityHandle).Distinct().ToList();
-        var labels = db.EntitiesTables.AsNoTracking().Where(e => handles.Contains(e.EntityHandle)).ToList()
-            .GroupBy(e => (e.DrawingId, e.EntityHandle)).ToDictionary(g => g.Key, g => g.First().Label);
+        var entities = db.EntitiesTables.AsNoTracking().Where(e => handles.Contains(e.EntityHandle)).ToList()
+            .GroupBy(e => (e.DrawingId, e.EntityHandle)).ToDictionary(g => g.Key, g => g.First());
         var boxes = new List<RiserBox>();
         var index = new Dictionary<(Guid, string), int>();
         var links = new List<(int From, int To)>();
@@ -72,7 +76,8 @@ internal static partial class ProjectCacheLookups
                 if (!index.TryGetValue(key, out int at))
                 {
                     index[key] = at = boxes.Count;
-                    boxes.Add(new RiserBox(labels.GetValueOrDefault(key) ?? row.Address ?? string.Empty, row, origin?.DeviceId));
+                    EntitiesTable entity = entities.GetValueOrDefault(key);
+                    boxes.Add(new RiserBox(entity?.Label ?? row.Address ?? string.Empty, row, origin?.DeviceId, entity?.RiserColumn));
                 }
                 if (previous >= 0 && previous != at && !links.Contains((previous, at)))
                     links.Add((previous, at));
@@ -84,7 +89,9 @@ internal static partial class ProjectCacheLookups
 
     /// <summary>
     /// Lays the boxes out with the riser's layouter, <see cref="DirectHierarchicalLayouter"/>, on the
-    /// project's tree layout settings (layout y grows downwards).
+    /// project's tree layout settings (layout y grows downwards). A box whose block has a riser
+    /// column (atset_riser_column) then stands in that column, counted from 0 at x = 0, one column
+    /// as wide as the widest box and two text heights; its links run straight.
     /// </summary>
     internal static Node[] LayOutRiser(List<RiserBox> boxes, List<(int From, int To)> links, double textHeight)
     {
@@ -100,6 +107,15 @@ internal static partial class ProjectCacheLookups
             graph.CreateEdge(nodes[from], nodes[to]);
         _ = new GraphDataProviderHelper(ref graph);
         new DirectHierarchicalLayouter().ApplyLayout(graph);
+        double pitch = nodes.Select(n => n.Layout.Width).DefaultIfEmpty(0).Max() + 2 * textHeight;
+        for (int i = 0; i < boxes.Count; i++)
+        {
+            if (boxes[i].Column is not decimal column)
+                continue;
+            nodes[i].Layout.X = (double)column * pitch;
+            foreach (Edge edge in nodes[i].Edges)
+                edge.ResetPath();
+        }
         return nodes;
     }
 

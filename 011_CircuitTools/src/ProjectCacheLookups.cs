@@ -14,19 +14,14 @@ internal static partial class ProjectCacheLookups
     /// The circuits of the picked drawing objects (keyed by their id's text) become the riser's
     /// circuits: when the options already name circuits, only the picked ones among them stay.
     /// </summary>
-    internal static void SelectCircuitsForRiser(Dictionary<string, ObjectId> pickedCircuits, List<Guid> selectedCircuits)
+    internal static void SelectCircuitsForRiser(WorkingDbModel workingDb, Guid drawingId, Dictionary<string, ObjectId> pickedCircuits, List<Guid> selectedCircuits)
     {
         List<string> handles = pickedCircuits.Values.Where(id => !id.IsNull).Select(id => id.Handle.ToString()).ToList();
-        List<Guid> picked;
-        using (var workingDb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
-        {
-            Guid drawingId = LayoutCache.CurrentId;
-            picked = workingDb.CircuitDevices.AsNoTracking()
-                .Where(cd => cd.DrawingId == drawingId && handles.Contains(cd.EntityHandle))
-                .Select(cd => cd.CircuitId)
-                .Distinct()
-                .ToList();
-        }
+        List<Guid> picked = workingDb.CircuitDevices.AsNoTracking()
+            .Where(cd => cd.DrawingId == drawingId && handles.Contains(cd.EntityHandle))
+            .Select(cd => cd.CircuitId)
+            .Distinct()
+            .ToList();
         List<Guid> kept = selectedCircuits.Count == 0 ? picked : selectedCircuits.Intersect(picked).ToList();
         selectedCircuits.Clear();
         selectedCircuits.AddRange(kept);

@@ -396,7 +396,7 @@ namespace CircuitTools.Initialization
                     dialog.Line1 = $"Testing cached data...";
                     dialog.Line2 = $"Reloading DWG Labels and creating wires fill cache...";
 
-                    LayoutCache.RefreshLabelsTask(false, dialog, false, false);
+                    LayoutCache.ReGenerateWireFillForAllWires(false, dialog, false, false);
                     // Value reaches Maximum only when wire fill regeneration returns normally.
                     dialog.Value += 1;
 

@@ -278,7 +278,7 @@ namespace CircuitTools.Initialization
                                 g => g.Key,
                                 StringComparer.OrdinalIgnoreCase
                             );
-                        ProjectCacheLookups.SelectCircuitsForRiser(proforma_circuits, option.SelectedCircuits);
+                        ProjectCacheLookups.CreateRiser(proforma_circuits, option.SelectedCircuits);
                     }
                 }
             }

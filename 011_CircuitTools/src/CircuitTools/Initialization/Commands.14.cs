@@ -255,6 +255,8 @@ namespace CircuitTools.Initialization
                                             BelveTix.AutocadDrawing.Helpers.XRecordHelper
                                                 .AddXRecordSetting(polytrail, db, trans, infos,
                                                     amtsdata.GlobalConstants.XREC_SEGMENTS);
+                                            if (ProjectHelper.LocalProjectFilePath != null)
+                                                LayoutBuilder.SaveDrawnSegment(polytrail, infos.EntityHandle1, infos.EntityHandle2);
                                         }
                                         // The polyline itself is always queued for processing,
                                         // whether or not it touches any device.
@@ -493,6 +495,8 @@ namespace CircuitTools.Initialization
                                     BelveTix.AutocadDrawing.Helpers.XRecordHelper.AddXRecordSetting(polytrail,
                                         db, trans, infos,
                                         amtsdata.GlobalConstants.XREC_SEGMENTS);
+                                    if (ProjectHelper.LocalProjectFilePath != null)
+                                        LayoutBuilder.SaveDrawnSegment(polytrail, infos.EntityHandle1, infos.EntityHandle2);
                                 }
 
                                 newEntityLists.Add(polytrail.ObjectId);

@@ -223,6 +223,8 @@ namespace CircuitTools.Initialization
 							setting.OriginalDrawingId = LayoutCache.CurrentId;
 
 							XRecordHelper.AddXRecordSetting<XRecordSegmentInfo>(spline, acCurDb, acTrans, setting, Constants.CanERISCustom.Constants.SplineConstants.ESplineSegmentInfo);
+							if (ProjectHelper.LocalProjectFilePath != null)
+								LayoutBuilder.SaveDrawnSegment(spline, setting.EntityHandle1, setting.EntityHandle2);
 						}
 
 						splines.Add(spline.ObjectId);
@@ -381,6 +383,8 @@ namespace CircuitTools.Initialization
 							setting.OriginalDrawingId = LayoutCache.CurrentId;
 
 							XRecordHelper.AddXRecordSetting<XRecordSegmentInfo>(spline, acCurDb, acTrans, setting, Constants.CanERISCustom.Constants.SplineConstants.ESplineSegmentInfo);
+							if (ProjectHelper.LocalProjectFilePath != null)
+								LayoutBuilder.SaveDrawnSegment(spline, setting.EntityHandle1, setting.EntityHandle2);
 						}
 
 						splines.Add(spline.ObjectId);

@@ -90,7 +90,7 @@ namespace CircuitTools.Initialization
                     Autodesk.AutoCAD.DatabaseServices.Database db = doc.Database;
                     Editor ed = doc.Editor;
 
-                    Guid chosenCircuitId = LayoutCache.CurrentId;
+                    Guid chosenCircuitId = StaticRuntimeVars.CurrentCircuitId;
                     HashSet<Guid> chosenModelIds = null;
                     PromptResult kwResult;
 

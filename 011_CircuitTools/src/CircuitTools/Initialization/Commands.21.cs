@@ -306,7 +306,7 @@ namespace CircuitTools.Initialization
 
                     // Matching runs in memory against the local cache, comparing every entity with
                     // every selected block; unselected entities of the drawing are ignored.
-                    List<EntitiesTable> entities = db.EntitiesTables.Local.Where(t => selectedBlocks.Any(b => b.Id == t.DeviceId)).ToList();
+                    List<EntitiesTable> entities = PickedEntities(db.EntitiesTables.Local, currentDrawingId, selectedBlocks);
                     // Watts is nullable, and the sum skips nulls; an empty selection prints zero
                     // for every total.
                     decimal? watts = entities.Sum(t => t.Watts);
@@ -336,6 +336,10 @@ namespace CircuitTools.Initialization
             }
         }
 
+
+        /// <summary>The entity rows of the picked blocks themselves, matched by drawing and handle.</summary>
+        internal static List<EntitiesTable> PickedEntities(IEnumerable<EntitiesTable> entities, Guid drawingId, List<LayoutCache.BlockInfo> blocks) =>
+            entities.Where(t => t.DrawingId == drawingId && blocks.Any(b => b.ObjectId.Handle.ToString() == t.EntityHandle)).ToList();
 
         [CommandMethod("atinsert")]
         [LogCommand]
