@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
+using BelveTix.AutocadDrawing.Helpers;
+using BelveTix.AutocadDrawing.Models;
 using jalnenex.Dialogs;
 using jalnenex.workingdb;
 using Microsoft.EntityFrameworkCore;
@@ -12,7 +14,9 @@ internal sealed partial class LayoutCache
     /// The validation rows of the current drawing's modified entities: for each working-database
     /// entity row of the drawing, what the active drawing shows of it (an erased row when its handle
     /// names no live entity; else its block's position and extents), given only where that
-    /// disagrees with the stored row.
+    /// disagrees with the stored row; and the drawing's objects the working database doesn't hold
+    /// yet: an "Entity" row for each device block (new or copied) and a "Route" row for each path
+    /// with a segment record, with its ends and, for a copy, the path it was copied from.
     /// </summary>
     internal static List<EntityValidationTable> LoadValidationTables(JalnenexProgressDialog progress)
     {
@@ -46,6 +50,36 @@ internal sealed partial class LayoutCache
             if (moved || row.IsErased != (entity.IsErased == true || entity.IsMissing == true))
                 modified.Add(row);
         }
+        var entityHandles = workingDb.EntitiesTables.Where(e => e.DrawingId == drawingId).Select(e => e.EntityHandle).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var segmentHandles = workingDb.SegmentTables.Where(s => s.DrawingId == drawingId).Select(s => s.EntityHandle).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (ObjectId id in (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForRead))
+        {
+            DBObject item = transaction.GetObject(id, OpenMode.ForRead);
+            string handle = item.Handle.ToString();
+            if (item is BlockReference block && !entityHandles.Contains(handle) && PatternCache.TryGetDeviceId(PatternCache.ReadDeviceData(block, transaction), out Guid deviceId))
+            {
+                Extents3d extents = block.Bounds ?? new Extents3d(block.Position, block.Position);
+                modified.Add(new EntityValidationTable
+                {
+                    DrawingId = drawingId, EntityHandle = handle, DeviceId = deviceId, EntityType = "Entity",
+                    LocX = (decimal)block.Position.X, LocY = (decimal)block.Position.Y,
+                    MinX = (decimal)extents.MinPoint.X, MinY = (decimal)extents.MinPoint.Y, MaxX = (decimal)extents.MaxPoint.X, MaxY = (decimal)extents.MaxPoint.Y,
+                });
+            }
+            else if (item is Curve path && !segmentHandles.Contains(handle)
+                && XRecordHelper.GetXRecordSetting<XRecordSegmentInfo>(path, database, transaction, amtsdata.GlobalConstants.XREC_SEGMENTS) is XRecordSegmentInfo record)
+            {
+                bool copied = record.OriginalHandle != null && record.OriginalHandle != handle;
+                modified.Add(new EntityValidationTable
+                {
+                    DrawingId = drawingId, EntityHandle = handle, EntityType = "Route", IsVirtual = false,
+                    EntityHandle1 = record.EntityHandle1, EntityHandle2 = record.EntityHandle2, DrawingId1 = drawingId, DrawingId2 = drawingId,
+                    Length = (decimal)path.GetDistanceAtParameter(path.EndParam),
+                    StartPointX = (decimal)path.StartPoint.X, StartPointY = (decimal)path.StartPoint.Y, EndPointX = (decimal)path.EndPoint.X, EndPointY = (decimal)path.EndPoint.Y,
+                    OriginalEntityHandle = copied ? record.OriginalHandle : null, OriginalDrawingId = copied ? record.OriginalDrawingId : null,
+                });
+            }
+        }
         transaction.Commit();
         return modified;
     }
@@ -53,7 +87,10 @@ internal sealed partial class LayoutCache
     /// <summary>
     /// Writes the validation rows into the working database's entity rows: an erased row marks its
     /// entity erased and missing, a live one clears both marks and stores the position and extents
-    /// the drawing shows.
+    /// the drawing shows. The rows then replace their drawings' validation rows, and the working
+    /// database's drawing validation (<see cref="WorkingDbModel.ValidateDrawing"/>) runs on each
+    /// drawing: it adds the new and copied entities and paths with what they take from their
+    /// originals, and removes the rows it has read.
     /// </summary>
     internal static void ValidateEntities(List<EntityValidationTable> validationTables, JalnenexProgressDialog progress, bool unusedFlag)
     {
@@ -77,6 +114,12 @@ internal sealed partial class LayoutCache
             if (row.LocX.HasValue)
                 (entity.LocX, entity.LocY, entity.MinX, entity.MinY, entity.MaxX, entity.MaxY) = (row.LocX.Value, row.LocY ?? 0m, row.MinX ?? 0m, row.MinY ?? 0m, row.MaxX ?? 0m, row.MaxY ?? 0m);
         }
-        return workingDb.SaveChanges();
+        int saved = workingDb.SaveChanges();
+        workingDb.EntityValidationTables.RemoveRange(workingDb.EntityValidationTables.Where(v => drawings.Contains(v.DrawingId) && (v.EntityType == "Entity" || v.EntityType == "Route")).ToList());
+        workingDb.EntityValidationTables.AddRange(rows.Values);
+        workingDb.SaveChanges();
+        foreach (Guid drawingId in drawings)
+            workingDb.ValidateDrawing(drawingId);
+        return saved;
     }
 }
