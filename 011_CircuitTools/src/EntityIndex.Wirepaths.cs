@@ -60,7 +60,11 @@ internal static partial class EntityIndex
     internal static HashSet<Guid> GetCircuitModelIds(Guid circuitId)
     {
         using WorkingDbModel workingDb = BlockExportHelper.CreateContext();
-        Guid drawingId = LayoutCache.CurrentId;
+        return GetCircuitModelIds(workingDb, LayoutCache.CurrentId, circuitId);
+    }
+
+    internal static HashSet<Guid> GetCircuitModelIds(WorkingDbModel workingDb, Guid drawingId, Guid circuitId)
+    {
         HashSet<Guid> ids = workingDb.CircuitDevices.AsNoTracking()
             .Where(cd => cd.CircuitId == circuitId && cd.DrawingId == drawingId && !cd.IsDeleted).Select(cd => cd.DeviceId).ToHashSet();
         return ids.Count == 0 ? null : ids;

@@ -45,27 +45,30 @@ public class DevicePlacementAndAddressTests
 
     /// <summary>
     /// atlock_all_circuit_addresses / atunlock_all_circuit_addresses behind the check: locking
-    /// replaces the circuit's locked rows by one per live device with an address; unlocking removes
-    /// them; another circuit's rows stay.
+    /// replaces the circuit's device locks by one per live device with an address, under the type
+    /// the address sequencer numbers it by (the empty type for a device without one); unlocking
+    /// removes them; the circuit's reserved range (no device) and another circuit's rows stay.
     /// </summary>
     [Fact]
     public void Lock_stores_each_addressed_device_and_unlock_removes_the_circuits_rows()
     {
         using var connection = Open(out var db);
         Guid other = Guid.NewGuid(), typeId = Guid.NewGuid();
-        CircuitDevice Row(string handle, string address, bool origin = false, bool deleted = false) =>
-            new() { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = handle, Address = address, IsOrigin = origin, IsDeleted = deleted, TypeId = typeId };
-        CircuitDevice addressed = Row("2A", "7");
-        db.CircuitDevices.AddRange(Row("1F", "1", origin: true), addressed, Row("2B", null), Row("2C", "9", deleted: true));
-        db.LockedAddresses.AddRange(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = Circuit, Address = 50 }, new LockedAddress { Guid = Guid.NewGuid(), CircuitId = other, Address = 3 });
+        CircuitDevice Row(string handle, string address, bool origin = false, bool deleted = false, Guid? type = null) =>
+            new() { CircuitDeviceId = Guid.NewGuid(), CircuitId = Circuit, DrawingId = Drawing, EntityHandle = handle, Address = address, IsOrigin = origin, IsDeleted = deleted, TypeId = type };
+        CircuitDevice addressed = Row("2A", "7", type: typeId), untyped = Row("2D", "8");
+        db.CircuitDevices.AddRange(Row("1F", "1", origin: true), addressed, untyped, Row("2B", null), Row("2C", "9", deleted: true));
+        db.LockedAddresses.AddRange(new LockedAddress { Guid = Guid.NewGuid(), CircuitId = Circuit, Address = 50, TypeId = typeId },
+            new LockedAddress { Guid = Guid.NewGuid(), CircuitId = Circuit, CircuitDeviceId = addressed.CircuitDeviceId, Address = 3 },
+            new LockedAddress { Guid = Guid.NewGuid(), CircuitId = other, Address = 3 });
         db.SaveChanges();
 
         CircuitTools2.LockAddresses(db, Circuit, null);
-        var locked = Assert.Single(db.LockedAddresses.Where(a => a.CircuitId == Circuit));
-        Assert.Equal(((Guid?)addressed.CircuitDeviceId, 7, (Guid?)typeId), (locked.CircuitDeviceId, locked.Address, locked.TypeId));
+        var locked = db.LockedAddresses.Where(a => a.CircuitId == Circuit && a.CircuitDeviceId != null).OrderBy(a => a.Address).ToList();
+        Assert.Equal(new[] { ((Guid?)addressed.CircuitDeviceId, 7, (Guid?)typeId), (untyped.CircuitDeviceId, 8, Guid.Empty) }, locked.Select(l => (l.CircuitDeviceId, l.Address, l.TypeId)));
 
         CircuitTools2.UnlockAddresses(db, Circuit);
-        Assert.Empty(db.LockedAddresses.Where(a => a.CircuitId == Circuit));
+        Assert.Equal(50, Assert.Single(db.LockedAddresses.Where(a => a.CircuitId == Circuit)).Address);
         Assert.Single(db.LockedAddresses.Where(a => a.CircuitId == other));
     }
 

@@ -99,10 +99,13 @@ public class ValidationCommandsTests
 
     private static SqliteConnection Open(out EntitiesModel db) => WorkingModelParts.Open(options => new EntitiesModel(options), out db);
 
-    /// <summary>The working database with drawing entities, circuit devices and what the purge preview reads.</summary>
-    private sealed class EntitiesModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    /// <summary>The working database with drawing entities, segments, validation rows, circuit devices and what the purge preview reads.</summary>
+    internal sealed class EntitiesModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
-            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(Circuit), typeof(AssemblyConfiguration), typeof(DeviceTable), typeof(Drawing));
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(SegmentTable), typeof(EntityValidationTable), typeof(CircuitDevice), typeof(Circuit), typeof(AssemblyConfiguration), typeof(DeviceTable), typeof(Drawing));
+            modelBuilder.Entity<EntityValidationTable>().HasKey(v => new { v.DrawingId, v.EntityHandle });
+        }
     }
 }
