@@ -43,7 +43,7 @@ public class ConnectDeviceTypeTests
     }
 
     /// <summary>The working database with what the connect job and its candidate resolver read, the tables standing alone.</summary>
-    private sealed class ConnectModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    internal sealed class ConnectModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder) =>
             WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));

@@ -27,7 +27,7 @@ public class InsertInCircuitAndListTests
             tr.Commit();
         }
         var device = new DeviceTable { DeviceId = Guid.NewGuid(), PartNo = "SD-1", DefaultBlockDefinition_BlockId = new DefaultBlockDefinition { BlockName = "SMOKE" } };
-        using var connection = WorkingModelParts.Open(options => new InsertModel(options), out var db);
+        using var connection = WorkingModelParts.Open(options => new ConnectDeviceTypeTests.ConnectModel(options), out var db);
         Guid circuit = Guid.NewGuid(), loop = Guid.NewGuid();
         db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = circuit, TypeId = loop });
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
@@ -67,12 +67,5 @@ public class InsertInCircuitAndListTests
         var listed = Commands.PickedEntities(rows, Drawing, new List<LayoutCache.BlockInfo> { new() { Id = part, ObjectId = picked } });
 
         Assert.Same(rows[0], Assert.Single(listed));
-    }
-
-    /// <summary>The working database with what device insertion and the connect job read, the tables standing alone.</summary>
-    private sealed class InsertModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
-            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
     }
 }

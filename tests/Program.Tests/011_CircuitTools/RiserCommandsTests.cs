@@ -53,7 +53,7 @@ public class RiserCommandsTests
     }
 
     /// <summary>The working database with drawing entities and circuit devices alone.</summary>
-    private sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    internal sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder) =>
             WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice));

@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using BelveTix.AutocadDrawing.Helpers;
 using jalnenex.workingdb;
-using Microsoft.EntityFrameworkCore;
 using Xunit;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -30,7 +29,7 @@ public class RiserSelectionTests
             tr.Commit();
         }
         Guid drawingId = Guid.NewGuid(), first = Guid.NewGuid(), second = Guid.NewGuid();
-        using var connection = WorkingModelParts.Open(options => new CircuitsModel(options), out var db);
+        using var connection = WorkingModelParts.Open(options => new RiserCommandsTests.CircuitsModel(options), out var db);
         CircuitDevice Row(Guid circuit, ObjectId id, int sequence) =>
             new() { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = drawingId, EntityHandle = id.Handle.ToString(), DeviceId = Guid.NewGuid(), Sequence = sequence, IsOrigin = sequence == 0 };
         db.CircuitDevices.AddRange(Row(first, panel, 0), Row(first, picked, 1), Row(second, panel, 0), Row(second, other, 1));
@@ -64,12 +63,5 @@ public class RiserSelectionTests
 
         Assert.Equal(3 * (8 + 4), nodes[1].Layout.X);
         Assert.Empty(nodes[1].InEdges.Single().Bends);
-    }
-
-    /// <summary>The working database with drawing entities and circuit devices alone.</summary>
-    private sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
-            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice));
     }
 }
