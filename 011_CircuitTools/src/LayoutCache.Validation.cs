@@ -114,8 +114,8 @@ internal sealed partial class LayoutCache
             if (row.LocX.HasValue)
                 (entity.LocX, entity.LocY, entity.MinX, entity.MinY, entity.MaxX, entity.MaxY) = (row.LocX.Value, row.LocY ?? 0m, row.MinX ?? 0m, row.MinY ?? 0m, row.MaxX ?? 0m, row.MaxY ?? 0m);
         }
-        int saved = workingDb.SaveChanges();
         workingDb.EntityValidationTables.RemoveRange(workingDb.EntityValidationTables.Where(v => drawings.Contains(v.DrawingId) && (v.EntityType == "Entity" || v.EntityType == "Route")).ToList());
+        int saved = workingDb.SaveChanges();
         workingDb.EntityValidationTables.AddRange(rows.Values);
         workingDb.SaveChanges();
         foreach (Guid drawingId in drawings)

@@ -46,7 +46,8 @@ public class ValidationRowsTests
         using var connection = WorkingModelParts.Open(options => new ValidationCommandsTests.EntitiesModel(options), out var db);
         db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = stored.Handle.ToString(), DeviceId = Guid.NewGuid(), MaxX = 10, MaxY = 10 });
         db.SegmentTables.Add(new SegmentTable { SegmentId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = drawn.Handle.ToString() });
-        db.EntityValidationTables.Add(new EntityValidationTable { DrawingId = Drawing, EntityHandle = "OLD", EntityType = "Entity" });
+        db.EntityValidationTables.AddRange(new EntityValidationTable { DrawingId = Drawing, EntityHandle = "OLD", EntityType = "Entity" },
+            new EntityValidationTable { DrawingId = Drawing, EntityHandle = fresh.Handle.ToString(), EntityType = "Entity" });
         db.SaveChanges();
 
         LayoutCache.ValidateEntities(db, LayoutCache.LoadValidationTables(db, drawing, Drawing));
