@@ -23,7 +23,7 @@ internal static class CacheHolders
 
     /// <summary>
     /// Builds again the report that a validation left pending, for its circuits (every circuit when
-    /// it names none), and writes and opens it. A report type without a builder here fails with a
+    /// it names none), and writes it into the drawing as the report commands do. A report type without a builder here fails with a
     /// summary that says so.
     /// </summary>
     internal static RefreshResult RefreshValidationReport(BelveTix.DesignAssistant.Validation.Models.ReportRefreshInfo refreshInfo)
@@ -61,7 +61,7 @@ internal static class CacheHolders
         }
         if (worksheets == null || worksheets.Count == 0)
             return new RefreshResult(false, $"{refreshInfo.ReportType}: no rows for {circuits.Count} circuit(s).");
-        SheetReports.GenerateExcelReportFile(worksheets, false, true);
+        SheetReports.generateReports(worksheets, false, true);
         return new RefreshResult(true, $"{refreshInfo.ReportType}: {worksheets.Count} worksheet(s) for {(circuits.Count == 0 ? "every" : circuits.Count.ToString())} circuit(s).");
     }
 }

@@ -19,8 +19,8 @@ internal sealed partial class CircuitReportBuilder
 {
   private static readonly string[] AttributeColumns = { "Handle", "Block", "Layout", "Tag", "Value" };
 
-  /// <summary>The attribute rows; blockNames, when given, keeps those blocks, blockName one block.</summary>
-  private static List<string[]> ReadAttributeRows(List<string> blockNames, string blockName)
+  /// <summary>The attribute rows; handles, when given, keeps the blocks with those handles, blockName one block.</summary>
+  private static List<string[]> ReadAttributeRows(List<string> handles, string blockName)
   {
     var rows = new List<string[]>();
     Document document = CoreApplication.DocumentManager.MdiActiveDocument;
@@ -38,7 +38,7 @@ internal sealed partial class CircuitReportBuilder
         foreach (ObjectId id in space)
         {
           if (transaction.GetObject(id, OpenMode.ForRead) is not BlockReference reference
-              || (blockNames != null && !blockNames.Contains(reference.Name))
+              || (handles != null && !handles.Contains(reference.Handle.ToString()))
               || (blockName != null && reference.Name != blockName))
             continue;
           foreach (ObjectId attributeId in reference.AttributeCollection)
@@ -53,10 +53,10 @@ internal sealed partial class CircuitReportBuilder
     return rows;
   }
 
-  internal static void ExportExcel(string path, List<string> blockNames, string blockName)
+  internal static void ExportExcel(string path, List<string> handles, string blockName)
   {
     var rows = new List<string[]> { AttributeColumns };
-    rows.AddRange(ReadAttributeRows(blockNames, blockName));
+    rows.AddRange(ReadAttributeRows(handles, blockName));
     using var workbook = new XLWorkbook();
     IXLWorksheet sheet = workbook.AddWorksheet("Attributes");
     for (int r = 0; r < rows.Count; r++)
@@ -65,11 +65,11 @@ internal sealed partial class CircuitReportBuilder
     workbook.SaveAs(path);
   }
 
-  internal static void ExportCsv(string path, List<string> blockNames, string blockName)
+  internal static void ExportCsv(string path, List<string> handles, string blockName)
   {
     var text = new StringBuilder();
     text.AppendLine(CsvLine(AttributeColumns));
-    foreach (string[] row in ReadAttributeRows(blockNames, blockName))
+    foreach (string[] row in ReadAttributeRows(handles, blockName))
       text.AppendLine(CsvLine(row));
     File.WriteAllText(path, text.ToString());
   }
@@ -156,5 +156,5 @@ internal sealed partial class CircuitReportBuilder
   internal static int ImportFromExcel(string path) => CreateModelFromExcel(path);
 
   /// <summary>The attribute rows written to an Excel file: <see cref="ExportExcel"/>.</summary>
-  internal static void ExportToSource(string path, List<string> blockNames, string blockName) => ExportExcel(path, blockNames, blockName);
+  internal static void ExportToSource(string path, List<string> handles, string blockName) => ExportExcel(path, handles, blockName);
 }

@@ -40,12 +40,15 @@ internal sealed partial class CircuitReportHelpers
             List<Guid> ids = chosen.Select(c => c.CircuitId).ToList();
             ILookup<Guid, CircuitDevice> devices = db.CircuitDevices.AsNoTracking().Include(cd => cd.DeviceTable).Include(cd => cd.EntitiesTable).ThenInclude(e => e.Drawing)
                 .Where(cd => ids.Contains(cd.CircuitId) && !cd.IsDeleted).ToList().ToLookup(cd => cd.CircuitId);
+            // The sequenced address from 016's address labels, as the report repositories take it; the
+            // override address where one is set.
+            var addressLabels = BelveTix.Reports.ReportCacheHelper.GetOrCreateReportCache(db).DeviceAddressLabels;
             foreach (Circuit circuit in chosen)
                 foreach (CircuitDevice device in devices[circuit.CircuitId].OrderBy(cd => cd.MasterSequence).ThenBy(cd => cd.Sequence))
                     rows.Add(new Dictionary<string, string>
                     {
                         ["Circuit"] = circuit.CircuitName ?? string.Empty,
-                        ["Address"] = device.Address ?? string.Empty,
+                        ["Address"] = (device.OverideAddress == true ? device.Address : addressLabels?.GenerateDeviceAddressLabel(device.CircuitDeviceId)) ?? string.Empty,
                         ["Part No"] = device.DeviceTable?.PartNo ?? string.Empty,
                         ["Description"] = device.DeviceTable?.Description ?? string.Empty,
                         ["Drawing"] = device.EntitiesTable?.Drawing?.DrawingName ?? string.Empty,

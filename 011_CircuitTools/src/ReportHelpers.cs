@@ -4,7 +4,11 @@ using System.Globalization;
 using System.Linq;
 using AlriMex.Infrastructure.Database;
 using BelveTix.Reports.Models;
-using ClosedXML.Excel;
+using System.Threading;
+using AlriMex.ReportContract.Protocol;
+using BelveTix.DependencyInjection;
+using BelveTix.Reports.Models.Grid;
+using BelveTix.Reports.OutOfProcess;
 using jalnenex.projectdb;
 using jalnenex.workingdb;
 using Microsoft.EntityFrameworkCore;
@@ -19,30 +23,33 @@ internal sealed class ReportHelpers
     /// <summary>
     /// The cable legend of the drawing <paramref name="drawingId"/>: one row per cable of the
     /// circuits that hold devices of the drawing (only the devices of <paramref name="handles"/>
-    /// when given), with how many of those circuits use it; with <paramref name="saveToFile"/> it is
-    /// saved as a workbook at <paramref name="path"/>. No cable gives no worksheet.
+    /// when given), with how many of those circuits use it, rendered by the report writer as a column
+    /// grid; with <paramref name="saveToFile"/> it is saved as a workbook at <paramref name="path"/>.
+    /// No cable gives no worksheet.
     /// </summary>
     internal static List<ReportWorksheet> ExportLegendToExcel(string path, List<string> handles, Guid drawingId, bool saveToFile)
     {
-        List<string[]> rows;
-        using (var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
-            rows = CableLegendRows(db, handles, drawingId);
+        using var db = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName));
+        return ExportLegendToExcel(db, path, handles, drawingId, saveToFile);
+    }
+
+    internal static List<ReportWorksheet> ExportLegendToExcel(WorkingDbModel db, string path, List<string> handles, Guid drawingId, bool saveToFile)
+    {
+        List<string[]> rows = CableLegendRows(db, handles, drawingId);
         if (rows.Count == 0)
             return new List<ReportWorksheet>();
-        if (saveToFile)
+        var payload = new ColumnGridRenderPayload
         {
-            using var workbook = new XLWorkbook();
-            IXLWorksheet sheet = workbook.AddWorksheet("Cable Legend");
-            for (int c = 0; c < CableLegendColumns.Length; c++)
-                sheet.Cell(1, c + 1).Value = CableLegendColumns[c];
-            sheet.Row(1).Style.Font.Bold = true;
-            for (int r = 0; r < rows.Count; r++)
-                for (int c = 0; c < rows[r].Length; c++)
-                    sheet.Cell(r + 2, c + 1).Value = rows[r][c];
-            sheet.Columns().AdjustToContents();
-            workbook.SaveAs(path);
-        }
-        return new List<ReportWorksheet> { new ReportWorksheet { DrawingId = drawingId, GeneratedAt = DateTime.UtcNow, IsAll = handles == null || handles.Count == 0 } };
+            WorksheetName = "Cable Legend",
+            Title = "Cable Legend",
+            ProjectHeader = zalrora.Runtime.Project.CurrentProjectName,
+            Columns = CableLegendColumns.Select(c => new ColumnGridColumn { ColumnName = c, ColumnWidth = 16 }).ToList(),
+            Rows = rows.Select(r => CableLegendColumns.Select((c, i) => (c, r[i])).ToDictionary(p => p.c, p => p.Item2)).ToList(),
+        };
+        var worksheets = new List<ReportWorksheet> { new ReportWorksheet { Type = ReportType.CableLegend, DrawingId = drawingId, GeneratedAt = DateTime.UtcNow, IsAll = handles == null || handles.Count == 0 } };
+        ReportWriterDispatch.Render(ServiceLocator.GetRequiredService<IReportWriterClient>(), ReportRenderKind.ColumnGrid, payload,
+            saveToFile ? path : null, new WorkbookSaveOptions(), worksheets, CancellationToken.None);
+        return worksheets;
     }
 
     internal static List<string[]> CableLegendRows(WorkingDbModel db, List<string> handles, Guid drawingId)

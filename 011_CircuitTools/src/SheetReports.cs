@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using AlriMex.ReportContract.Protocol;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using BelveTix.AutocadDrawing.Interfaces;
 using AlriMex.ReportContract.Sheets;
@@ -15,6 +16,7 @@ using BelveTix.DependencyInjection;
 using BelveTix.Reports.Models;
 using BelveTix.Reports.Models.GenericSheet;
 using BelveTix.Reports.OutOfProcess;
+using jalnenex.workingdb;
 
 /// <summary>
 /// Has no state; constructing it does nothing.
@@ -90,19 +92,7 @@ internal sealed class SheetReports
         using (document.LockDocument())
         using (Transaction transaction = database.TransactionManager.StartTransaction())
         {
-            Point3d position = Point3d.Origin;
-            if (long.TryParse(report.EntityHandle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out long value)
-                && database.TryGetObjectId(new Handle(value), out ObjectId blockId) && !blockId.IsErased
-                && transaction.GetObject(blockId, OpenMode.ForRead) is BlockReference block)
-                position = block.Position;
-            int rows = Math.Max(1, sheet.Cells.Select(c => c.RowNumber).DefaultIfEmpty(1).Max());
-            int columns = Math.Max(1, sheet.Cells.Select(c => c.ColumnNumber).DefaultIfEmpty(1).Max());
-            var table = new Table { Position = position };
-            table.SetSize(rows, columns);
-            foreach (ReportColumnWidth width in sheet.ColumnWidths.Where(w => w.ColumnNumber >= 1 && w.ColumnNumber <= columns))
-                table.Columns[width.ColumnNumber - 1].Width = width.Width;
-            foreach (ReportCell cell in sheet.Cells.Where(c => c.RowNumber >= 1 && c.ColumnNumber >= 1))
-                table.Cells[cell.RowNumber - 1, cell.ColumnNumber - 1].TextString = CellText(cell.RawValue);
+            Table table = CreateTable(sheet, BlockPosition(database, transaction, report.EntityHandle) ?? Point3d.Origin);
             var space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
             ObjectId tableId = space.AppendEntity(table);
             transaction.AddNewlyCreatedDBObject(table, true);
@@ -110,6 +100,98 @@ internal sealed class SheetReports
             transaction.Commit();
             return tableId;
         }
+    }
+
+    /// <summary>The position of the live block reference with that handle; null when there is none.</summary>
+    private static Point3d? BlockPosition(Database database, Transaction transaction, string handle)
+    {
+        if (long.TryParse(handle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out long value)
+            && database.TryGetObjectId(new Handle(value), out ObjectId blockId) && !blockId.IsErased
+            && transaction.GetObject(blockId, OpenMode.ForRead) is BlockReference block)
+            return block.Position;
+        return null;
+    }
+
+    /// <summary>A rendered sheet as a table hanging from the position: its cells' texts and column widths.</summary>
+    private static Table CreateTable(ReportSheet sheet, Point3d position)
+    {
+        int rows = Math.Max(1, sheet.Cells.Select(c => c.RowNumber).DefaultIfEmpty(1).Max());
+        int columns = Math.Max(1, sheet.Cells.Select(c => c.ColumnNumber).DefaultIfEmpty(1).Max());
+        var table = new Table { Position = position };
+        table.SetSize(rows, columns);
+        foreach (ReportColumnWidth width in sheet.ColumnWidths.Where(w => w.ColumnNumber >= 1 && w.ColumnNumber <= columns))
+            table.Columns[width.ColumnNumber - 1].Width = width.Width;
+        foreach (ReportCell cell in sheet.Cells.Where(c => c.RowNumber >= 1 && c.ColumnNumber >= 1))
+            table.Cells[cell.RowNumber - 1, cell.ColumnNumber - 1].TextString = CellText(cell.RawValue);
+        return table;
+    }
+
+    /// <summary>
+    /// Writes the rendered worksheets into the active drawing (see the overload) with the project's
+    /// working database. Returns the tables' ids.
+    /// </summary>
+    internal static List<ObjectId> WriteReportsToDrawing(List<ReportWorksheet> worksheets, bool atOwnBlock, bool replace)
+    {
+        Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        using WorkingDbModel db = BlockExportHelper.CreateContext();
+        return WriteReportsToDrawing(document, db, worksheets, atOwnBlock, replace);
+    }
+
+    /// <summary>
+    /// Puts each rendered worksheet into the drawing's model space as a table and records its report
+    /// fingerprint on it (017's <see cref="IDrawingFingerprintService"/>), where the design
+    /// assistant's report rules look for it. With <paramref name="atOwnBlock"/> a table stands at the
+    /// block its worksheet names (the panel of a battery calculation or panel summary; the origin when
+    /// there is none), else at a point the user picks (a cancelled pick writes nothing); tables at one
+    /// point stack downward. With <paramref name="replace"/> the drawing's earlier tables of the same
+    /// report (the same fingerprint report type) are erased. Returns the new tables' ids.
+    /// </summary>
+    internal static List<ObjectId> WriteReportsToDrawing(Document document, WorkingDbModel db, List<ReportWorksheet> worksheets, bool atOwnBlock, bool replace)
+    {
+        var tableIds = new List<ObjectId>();
+        List<ReportWorksheet> rendered = (worksheets ?? new List<ReportWorksheet>()).Where(w => w.Sheet != null).ToList();
+        if (document == null || rendered.Count == 0)
+            return tableIds;
+        Point3d picked = Point3d.Origin;
+        if (!atOwnBlock)
+        {
+            PromptPointResult point = document.Editor.GetPoint(new PromptPointOptions("\nReport insertion point: "));
+            if (point.Status != PromptStatus.OK)
+                return tableIds;
+            picked = point.Value;
+        }
+        var fingerprints = ServiceLocator.GetRequiredService<IDrawingFingerprintService>();
+        Database database = document.Database;
+        using (document.LockDocument())
+        using (Transaction transaction = database.TransactionManager.StartTransaction())
+        {
+            var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
+            var modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+            var nextTop = new Dictionary<Point3d, double>();
+            var reportTypes = new HashSet<string>();
+            foreach (ReportWorksheet worksheet in rendered)
+            {
+                Point3d anchor = atOwnBlock ? BlockPosition(database, transaction, worksheet.EntityHandle) ?? Point3d.Origin : picked;
+                double top = nextTop.TryGetValue(anchor, out double y) ? y : anchor.Y;
+                Table table = CreateTable(worksheet.Sheet, new Point3d(anchor.X, top, anchor.Z));
+                nextTop[anchor] = top - table.Height - 1;
+                tableIds.Add(modelSpace.AppendEntity(table));
+                transaction.AddNewlyCreatedDBObject(table, true);
+                fingerprints.SetReportFingerprint(table, db, transaction, worksheet);
+                if (fingerprints.GetReportFingerprint(table)?.ReportType is string reportType)
+                    reportTypes.Add(reportType);
+            }
+            if (replace)
+                foreach (ObjectId id in modelSpace.Cast<ObjectId>().Except(tableIds).ToList())
+                    if (!id.IsErased && transaction.GetObject(id, OpenMode.ForRead) is Table old
+                        && fingerprints.GetReportFingerprint(old)?.ReportType is string oldType && reportTypes.Contains(oldType))
+                    {
+                        old.UpgradeOpen();
+                        old.Erase();
+                    }
+            transaction.Commit();
+        }
+        return tableIds;
     }
 
     /// <summary>A report value as table text: "FIELD|Name" (with "|UPPER": in capitals) becomes a custom-property field.</summary>
@@ -123,19 +205,19 @@ internal sealed class SheetReports
             : $"%<\\AcVar CustomDP.{field.Groups[1].Value}>%";
     }
 
-    /// <summary>The worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
-    internal static string GenerateAndOpenReport(List<ReportWorksheet> worksheets, bool askForPath, bool open)
-        => GenerateExcelReportFile(worksheets, askForPath, open);
+    /// <summary>The panel report worksheets into the drawing: <see cref="WriteReportsToDrawing(List{ReportWorksheet}, bool, bool)"/>.</summary>
+    internal static List<ObjectId> GenerateAndOpenReport(List<ReportWorksheet> worksheets, bool atOwnBlock, bool replace)
+        => WriteReportsToDrawing(worksheets, atOwnBlock, replace);
 
-    /// <summary>The circuit report worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
-    internal static string ShowReports(List<ReportWorksheet> worksheets, bool askForPath, bool open)
-        => GenerateExcelReportFile(worksheets, askForPath, open);
+    /// <summary>The circuit report worksheets into the drawing: <see cref="WriteReportsToDrawing(List{ReportWorksheet}, bool, bool)"/>.</summary>
+    internal static List<ObjectId> ShowReports(List<ReportWorksheet> worksheets, bool atOwnBlock, bool replace)
+        => WriteReportsToDrawing(worksheets, atOwnBlock, replace);
 
-    /// <summary>The BOM worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
-    internal static string OpenBomReportWindow(List<ReportWorksheet> worksheets, bool askForPath, bool open)
-        => GenerateExcelReportFile(worksheets, askForPath, open);
+    /// <summary>The BOM worksheets into the drawing: <see cref="WriteReportsToDrawing(List{ReportWorksheet}, bool, bool)"/>.</summary>
+    internal static List<ObjectId> OpenBomReportWindow(List<ReportWorksheet> worksheets, bool atOwnBlock, bool replace)
+        => WriteReportsToDrawing(worksheets, atOwnBlock, replace);
 
-    /// <summary>The report worksheets written and opened: <see cref="GenerateExcelReportFile"/>.</summary>
-    internal static string generateReports(List<ReportWorksheet> worksheets, bool askForPath, bool open)
-        => GenerateExcelReportFile(worksheets, askForPath, open);
+    /// <summary>The report worksheets into the drawing: <see cref="WriteReportsToDrawing(List{ReportWorksheet}, bool, bool)"/>.</summary>
+    internal static List<ObjectId> generateReports(List<ReportWorksheet> worksheets, bool atOwnBlock, bool replace)
+        => WriteReportsToDrawing(worksheets, atOwnBlock, replace);
 }

@@ -151,6 +151,7 @@ public class CircuitDeviceDataProvider
             data.WattString = FormatWatts(deviceType.ReqWatts);
             data.CandelaString = FormatCandelas(deviceType.Candelas);
             data.DecibelString = FormatDecibels(deviceType.Decibels);
+            data.Decibel = deviceType.Decibels ?? 0m;
         }
 
         // Device properties
@@ -384,6 +385,16 @@ public class CircuitDeviceDataProvider
         }
 
         ComputeReverseVoltages(devices, startingVoltage, ignoreWattsForCurrent);
+
+        // The loss at each device once its voltage is known, as 017's circuit repository gives a
+        // circuit's: |20·log10(voltage at the device / start voltage)|, 0 when either is not positive.
+        foreach (var cdd in devices)
+        {
+            cdd.DecibelLoss = cdd.StartVoltage > 0 && cdd.VoltageAtDevice > 0
+                ? (decimal)Math.Abs(20.0 * Math.Log10((double)cdd.VoltageAtDevice / (double)cdd.StartVoltage))
+                : 0m;
+            cdd.DecibelAtDevice = cdd.Decibel - cdd.DecibelLoss;
+        }
     }
 
     /// <summary>True when this device represents a class-A return leg.</summary>

@@ -454,9 +454,8 @@ namespace CircuitTools.Initialization
                     return; // Cancelled
                 }
 
-                // The ids of the picked entities are turned into strings here, because that is the
-                // form the legend builders take.
-                var cableIdStrings = extracteddevices.Select(c => c.Id.ToString()).ToList();
+                // The handles of the picked entities, the form the legend builders filter on.
+                var cableIdStrings = extracteddevices.Select(c => c.ObjectId.Handle.ToString()).ToList();
 
                 // Create proper window using RadWindowHelper factory method
                 var window = zalrora.UI.RadWindowHelper.CreateSelectCircuitsWindow(SelectCircuits.ReportType.LegendSchedule);

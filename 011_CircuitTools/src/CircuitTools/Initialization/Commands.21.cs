@@ -67,7 +67,7 @@ namespace CircuitTools.Initialization
 
                     // When the user picks the second keyword or a circuit pick yields nothing,
                     // this list is empty and the report is built with no circuit ids.
-                    List<string> circuitIds = circuits.Select(t => t.Title).ToList();
+                    List<string> circuitIds = circuits.Select(t => t.ObjectId.Handle.ToString()).ToList();
                     var window = RadWindowHelper.CreateSelectCircuitsWindow(SelectCircuits.ReportType.BOMReport);
                     window.ShowDialog();
                     // The report is built only when the dialog was accepted and its content is the
