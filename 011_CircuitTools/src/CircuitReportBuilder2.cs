@@ -32,8 +32,8 @@ internal sealed class CircuitReportBuilder2
     /// <summary>The columns used when the dB loss settings name none (query name, heading).</summary>
     private static readonly (string Query, string Name)[] DefaultDbLossColumns =
     {
-        ("equip.dev", "Device"), ("circuit.entityhandle", "Handle"), ("circuit.partno", "Part No"),
-        ("circuit.description", "Description"), ("circuit.decibels", "Decibels"), ("circuit.wireloss", "dB Loss"),
+        ("dev", "Device"), ("entityhandle", "Handle"), ("partno", "Part No"),
+        ("description", "Description"), ("decibels", "Decibels"), ("wireloss", "dB Loss"),
     };
 
     /// <summary>
@@ -49,7 +49,7 @@ internal sealed class CircuitReportBuilder2
 
     internal static List<ReportWorksheet> DbLossWorksheets(WorkingDbModel db, List<Guid> circuitIds, string path, bool saveToFile)
     {
-        var (repository, fingerprints, query) = DbLossQuery(db);
+        var (repository, fingerprints, query, settings) = DbLossQuery(db);
         var payload = new CircuitSheetRenderPayload();
         var worksheets = new List<ReportWorksheet>();
         foreach (CircuitReportData circuit in repository.GetDecibelLossSources(db, circuitIds).SelectMany(s => s.Circuits))
@@ -62,6 +62,7 @@ internal sealed class CircuitReportBuilder2
                 Title = "dB Loss " + circuit.SourceName,
                 WorksheetName = circuit.SourceName,
                 ProjectHeader = zalrora.Runtime.Project.CurrentProjectName,
+                AllCaps = settings.AllCaps,
                 SummaryRows =
                 {
                     Pair("Start Voltage", figures.StartVoltage, "End Voltage", figures.MinVoltage),
@@ -109,7 +110,7 @@ internal sealed class CircuitReportBuilder2
 
     internal static List<ReportWorksheet> DbLossSummaryWorksheets(WorkingDbModel db, string path, bool saveToFile)
     {
-        var (repository, fingerprints, query) = DbLossQuery(db);
+        var (repository, fingerprints, query, settings) = DbLossQuery(db);
         var rows = new List<Dictionary<string, string>>();
         var circuitFingerprints = new List<int>();
         var circuitIds = new List<Guid>();
@@ -137,6 +138,7 @@ internal sealed class CircuitReportBuilder2
             ProjectHeader = zalrora.Runtime.Project.CurrentProjectName,
             Columns = rows[0].Keys.Select(k => new ColumnGridColumn { ColumnName = k, ColumnWidth = k == "Circuit" ? 30 : 14 }).ToList(),
             Rows = rows,
+            AllCaps = settings.AllCaps,
         };
         var worksheets = new List<ReportWorksheet>
         {
@@ -160,11 +162,11 @@ internal sealed class CircuitReportBuilder2
         GeneratePanelDbLossReportWorksheets(path, saveToFile, circuits);
 
     /// <summary>
-    /// The repository, the fingerprint service and the query options of the project's dB loss
-    /// settings, with the working database's circuits loaded (017's dB loss sources read the
+    /// The repository, the fingerprint service, the query options of the project's dB loss settings
+    /// and the settings, with the working database's circuits loaded (017's dB loss sources read the
     /// loaded ones, as the rules load them).
     /// </summary>
-    private static (IDecibelLossReportRepository, IDrawingFingerprintService, DecibelLossQueryOptions) DbLossQuery(WorkingDbModel db)
+    private static (IDecibelLossReportRepository, IDrawingFingerprintService, DecibelLossQueryOptions, ReportSettings) DbLossQuery(WorkingDbModel db)
     {
         db.Circuits.Load();
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.DbLossReportSettings ?? new ReportSettings();
@@ -172,7 +174,7 @@ internal sealed class CircuitReportBuilder2
         if (columns.Count == 0)
             columns = DefaultDbLossColumns.Select(c => new ReportColumn { QueryColumnName = c.Query, ColumnName = c.Name, ColumnWidth = 16 }).ToList();
         return (ServiceLocator.GetRequiredService<IDecibelLossReportRepository>(), ServiceLocator.GetRequiredService<IDrawingFingerprintService>(),
-            new DecibelLossQueryOptions { IncludeChildCircuits = settings.IncludeChildCircuits, ReportColumns = columns });
+            new DecibelLossQueryOptions { IncludeChildCircuits = settings.IncludeChildCircuits, ReportColumns = columns }, settings);
     }
 
     /// <summary>The circuit's loss from its start to its lowest voltage: |20·log10(end / start)|, 0 when either is not positive.</summary>

@@ -25,8 +25,8 @@ public class ReportCacheCollection;
 [Collection("Report cache")]
 public class InDrawingReportsTests
 {
-    private static readonly Guid Drawing = Guid.NewGuid();
-    private static readonly Guid CircuitId = Guid.NewGuid();
+    internal static readonly Guid Drawing = Guid.NewGuid();
+    internal static readonly Guid CircuitId = Guid.NewGuid();
 
     [Fact]
     public async Task Point_to_point_lists_each_device_of_the_circuit_with_its_address_in_sequence()
@@ -235,12 +235,12 @@ public class InDrawingReportsTests
     }
 
     /// <summary>The sheet the report writer rendered, one list of cell texts per row.</summary>
-    private static List<List<string>> Rows(ReportWorksheet worksheet) =>
+    internal static List<List<string>> Rows(ReportWorksheet worksheet) =>
         worksheet.Sheet!.Cells.GroupBy(c => c.RowNumber).OrderBy(g => g.Key)
             .Select(g => g.OrderBy(c => c.ColumnNumber).Select(c => c.RawValue).ToList()).ToList();
 
     /// <summary>The working database with SLC1, and the project cache over it registered as the plug-in's cache.</summary>
-    private static async Task<CircuitsModel> OpenAsync(SqliteConnection connection)
+    internal static async Task<CircuitsModel> OpenAsync(SqliteConnection connection)
     {
         global::BelveTix.DependencyInjection.ServiceLocator.Initialize(new ConfigurationBuilder().Build());
         var db = new CircuitsModel(new DbContextOptionsBuilder<WorkingDbModel>().UseSqlite(connection).Options);
@@ -275,7 +275,7 @@ public class InDrawingReportsTests
     }
 
     /// <summary>The working database with the circuit and device tables the reports load and read.</summary>
-    private sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    internal sealed class CircuitsModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

@@ -164,8 +164,8 @@ public partial class DecibelLossReportRepository : CircuitReportRepository, IDec
         
         cancellationToken.ThrowIfCancellationRequested();
         
-        // Collect the regular column names used for grouping
-        var regularColumnNames = regularColumns.Select(c => c.QueryColumnName).ToList();
+        // Collect the regular column names used for grouping: the aliases the rows are keyed by
+        var regularColumnNames = regularColumns.Select(c => ReportColumnResolver.GetColumnAlias(c.QueryColumnName)).ToList();
         
         // Group by all regular columns
         var grouped = deviceLabelData
