@@ -33,11 +33,12 @@ internal sealed partial class CircuitReportHelpers
         ReportSettings settings = SettingsHelper.CurrentProjectSettings.DeviceScheduleReportSettings ?? new ReportSettings();
         List<Guid> circuitIds = PointToPointReportBuilder.CircuitIds(circuits);
         var rows = new List<Dictionary<string, string>>();
+        List<Guid> ids;
         {
             List<Circuit> chosen = db.Circuits.AsNoTracking().AsEnumerable()
                 .Where(c => circuitIds.Count == 0 || circuitIds.Contains(c.CircuitId))
                 .OrderBy(c => c.ReportOrder).ThenBy(c => c.CircuitName).ToList();
-            List<Guid> ids = chosen.Select(c => c.CircuitId).ToList();
+            ids = chosen.Select(c => c.CircuitId).ToList();
             ILookup<Guid, CircuitDevice> devices = db.CircuitDevices.AsNoTracking().Include(cd => cd.DeviceTable).Include(cd => cd.EntitiesTable).ThenInclude(e => e.Drawing)
                 .Where(cd => ids.Contains(cd.CircuitId) && !cd.IsDeleted).ToList().ToLookup(cd => cd.CircuitId);
             // The sequenced address from 016's address labels, as the report repositories take it; the
@@ -55,7 +56,11 @@ internal sealed partial class CircuitReportHelpers
                         ["Handle"] = device.EntityHandle ?? string.Empty,
                     });
         }
-        return Render(title, DeviceScheduleColumns.Select(c => new ColumnGridColumn { ColumnName = c, ColumnWidth = 20 }).ToList(), rows, settings, path, saveToFile);
+        List<ReportWorksheet> worksheets = Render(title, DeviceScheduleColumns.Select(c => new ColumnGridColumn { ColumnName = c, ColumnWidth = 20 }).ToList(), rows, settings, path, saveToFile);
+        // The fingerprint the device schedule rule reads back: the schedule's circuits and their devices.
+        int fingerprint = BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<BelveTix.AutocadDrawing.Interfaces.IDrawingFingerprintService>().CalculateDeviceScheduleFingerprint(db, ids);
+        worksheets.ForEach(w => { w.Type = ReportType.DeviceSchedule; w.CircuitIds = ids; w.WorksheetHashCode = fingerprint; });
+        return worksheets;
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ public class ReportsIntoDrawingTests
     [Fact]
     public async Task Device_schedule_gives_each_device_its_sequenced_address_or_its_override()
     {
-        // atreport_schedule on the same rows, A2's address overridden.
+        // atreport_schedule on the same rows, A2's address overridden, then the device schedule rule over the drawing.
         using var connection = new SqliteConnection("Data Source=:memory:");
         connection.Open();
         using var source = await InDrawingReportsTests.OpenAsync(connection);
@@ -104,6 +104,11 @@ public class ReportsIntoDrawingTests
             var rows = InDrawingReportsTests.Rows(schedule);
             Assert.Contains(rows, r => r.Contains("A1") && r.Contains("SLC1-1"));
             Assert.Contains(rows, r => r.Contains("A2") && r.Contains("X9"));
+            var database = new Database(true, false);
+            Assert.Single(SheetReports.WriteReportsToDrawing(CoreApplication.DocumentManager.Adopt(database, "schedule.dwg"), db, new List<ReportWorksheet> { schedule }, true, true));
+            using var transaction = database.TransactionManager.StartTransaction();
+            var result = await new DeviceScheduleRule().ValidateAsync(new ValidationContext(db, database, transaction));
+            Assert.All(result.Results, r => Assert.True(r.IsValid, r.Message));
         }
         finally
         {
