@@ -43,7 +43,7 @@ internal sealed partial class CircuitReportHelpers
                 .Where(cd => ids.Contains(cd.CircuitId) && !cd.IsDeleted).ToList().ToLookup(cd => cd.CircuitId);
             // The sequenced address from 016's address labels, as the report repositories take it; the
             // override address where one is set.
-            var addressLabels = BelveTix.Reports.ReportCacheHelper.GetOrCreateReportCache(db).DeviceAddressLabels;
+            var addressLabels = BelveTix.Reports.ReportCacheHelper.TryGetCache()?.DeviceAddressLabels;
             foreach (Circuit circuit in chosen)
                 foreach (CircuitDevice device in devices[circuit.CircuitId].OrderBy(cd => cd.MasterSequence).ThenBy(cd => cd.Sequence))
                     rows.Add(new Dictionary<string, string>

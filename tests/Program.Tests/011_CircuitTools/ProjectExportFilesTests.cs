@@ -90,6 +90,7 @@ public class ProjectExportFilesTests
     public void Device_schedule_export_saves_the_devices_of_the_chosen_circuits_in_order()
     {
         global::BelveTix.DependencyInjection.ServiceLocator.Initialize(new ConfigurationBuilder().Build());
+        SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<AlriMex.EntityCache.Core.ICacheProvider>(null!); // no project cache: the overridden addresses stand
         using var connection = WorkingModelParts.Open(options => new ScheduleModel(options), out var db);
         Guid chosen = Guid.NewGuid(), other = Guid.NewGuid(), device = Guid.NewGuid();
         db.Drawings.Add(new global::jalnenex.workingdb.Drawing { DrawingId = Drawing, Path = "E-101.dwg" });
@@ -98,7 +99,7 @@ public class ProjectExportFilesTests
         foreach (var (handle, circuit, sequence) in new[] { ("2B", chosen, 2), ("2A", chosen, 1), ("2C", other, 1) })
         {
             db.EntitiesTables.Add(new EntitiesTable { DrawingId = Drawing, EntityHandle = handle, DeviceId = device });
-            db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = Drawing, EntityHandle = handle, DeviceId = device, Sequence = sequence, MasterSequence = sequence, Address = "00" + sequence });
+            db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = Drawing, EntityHandle = handle, DeviceId = device, Sequence = sequence, MasterSequence = sequence, OverideAddress = true, Address = "00" + sequence });
         }
         db.SaveChanges();
         var path = NewPath("schedule.xlsx");
@@ -123,7 +124,7 @@ public class ProjectExportFilesTests
     }
 
     /// <summary>The circuits with their devices, each device's part and drawing.</summary>
-    private sealed class ScheduleModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
+    internal sealed class ScheduleModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

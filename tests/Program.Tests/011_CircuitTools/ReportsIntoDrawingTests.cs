@@ -86,7 +86,7 @@ public class ReportsIntoDrawingTests
         using var connection = new SqliteConnection("Data Source=:memory:");
         connection.Open();
         using var source = await InDrawingReportsTests.OpenAsync(connection);
-        using var scheduleConnection = WorkingModelParts.Open(o => new ScheduleModel(o), out var db);
+        using var scheduleConnection = WorkingModelParts.Open(o => new ProjectExportFilesTests.ScheduleModel(o), out var db);
         try
         {
             db.Add(new Drawing { DrawingId = InDrawingReportsTests.Drawing, Path = "E-101.dwg" });
@@ -113,31 +113,6 @@ public class ReportsIntoDrawingTests
         finally
         {
             SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
-        }
-    }
-
-    /// <summary>The working database with the circuits, their devices, the device rows, the drawing's entities and the drawings.</summary>
-    private sealed class ScheduleModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            WorkingModelParts.KeepOnly(modelBuilder, typeof(Circuit), typeof(CircuitDevice), typeof(DeviceTable), typeof(EntitiesTable), typeof(Drawing));
-            modelBuilder.Entity<DeviceTable>().HasKey(d => d.DeviceId);
-            modelBuilder.Entity<EntitiesTable>(e =>
-            {
-                e.HasKey(t => new { t.DrawingId, t.EntityHandle });
-                e.Ignore(t => t.PanelName);
-                e.HasOne(t => t.DeviceTable).WithMany(d => d.EntitiesTables).HasForeignKey(t => t.DeviceId);
-                e.HasOne(t => t.Drawing).WithMany(d => d.EntitiesTables).HasForeignKey(t => t.DrawingId);
-                e.Ignore(t => t.Circuits);
-            });
-            modelBuilder.Entity<Circuit>(e => { e.Ignore(c => c.EntitiesTable); e.Ignore(c => c.Drawing); });
-            modelBuilder.Entity<CircuitDevice>(e =>
-            {
-                e.HasOne(d => d.DeviceTable).WithMany(t => t.CircuitDevices).HasForeignKey(d => d.DeviceId);
-                e.HasOne(d => d.EntitiesTable).WithMany(t => t.CircuitDevices).HasForeignKey(d => new { d.DrawingId, d.EntityHandle });
-                e.HasOne(d => d.Circuit).WithMany(c => c.CircuitDevices).HasForeignKey(d => d.CircuitId);
-            });
         }
     }
 }
