@@ -209,8 +209,9 @@ internal static partial class DrawingAreaCalculator
         /// The outline of the visible model-space construction on layers that are on (within the
         /// area where one is set), traced on a grid: the cells the entities' geometry crosses are
         /// marked (gaps up to the gap tolerance closed), a search from the grid's border finds the
-        /// cells outside, and the border of the largest group of cells left (the construction
-        /// with what it encloses) is the outline, counter-clockwise. Null when nothing is there.
+        /// cells outside (grown back over the closing), and the border of the largest group of
+        /// cells left (the construction with what it encloses) is the outline, counter-clockwise.
+        /// Null when nothing is there.
         /// </summary>
         public List<Point2d> FindOutline(out int count)
         {
@@ -288,6 +289,19 @@ internal static partial class DrawingAreaCalculator
                     visited[next] = true;
                     queue.Enqueue(next);
                 }
+            }
+            // The outside grows back by as much (across, then up and down), so the gaps stay closed
+            // and the outline returns to the walls.
+            for (int pass = 0; pass < 2 && grow > 0; pass++)
+            {
+                var grown = (bool[])visited.Clone();
+                for (int cell = 0; cell < grown.Length; cell++)
+                    for (int d = -grow; d <= grow && grown[cell]; d++)
+                    {
+                        int nx = cell % columns + (pass == 0 ? d : 0), ny = cell / columns + (pass == 1 ? d : 0);
+                        if (nx >= 0 && ny >= 0 && nx < columns && ny < rows)
+                            visited[ny * columns + nx] = true;
+                    }
             }
 
             // The largest group of inside cells, diagonal neighbours included.

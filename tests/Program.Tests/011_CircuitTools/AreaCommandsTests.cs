@@ -40,4 +40,36 @@ public class AreaCommandsTests
         var layerTable = (LayerTable)read.GetObject(db.LayerTableId, OpenMode.ForRead);
         Assert.False(((LayerTableRecord)read.GetObject(layerTable["PAGE_TITLE"], OpenMode.ForRead)).IsOff);
     }
+
+    [Fact]
+    public void Gap_tolerance_closes_a_door_and_the_outline_comes_back_to_the_walls()
+    {
+        // A 100 x 100 room, once closed and once with a 20-unit door in its bottom wall.
+        double Area(double tolerance, bool door)
+        {
+            var db = new Database(true, false);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                space.AppendEntity(new Line(new Point3d(0, 0, 0), new Point3d(door ? 40 : 100, 0, 0)));
+                if (door)
+                    space.AppendEntity(new Line(new Point3d(60, 0, 0), new Point3d(100, 0, 0)));
+                space.AppendEntity(new Line(new Point3d(100, 0, 0), new Point3d(100, 100, 0)));
+                space.AppendEntity(new Line(new Point3d(100, 100, 0), new Point3d(0, 100, 0)));
+                space.AppendEntity(new Line(new Point3d(0, 100, 0), new Point3d(0, 0, 0)));
+                tr.Commit();
+            }
+            var document = CoreApplication.DocumentManager.Adopt(db, "room.dwg");
+            InputHelpers.PerformAreaOperation(document, new zalrora.Settings.AreaSettings { GapTolerance = tolerance }, null, false, null);
+            using var read = db.TransactionManager.StartTransaction();
+            var space2 = (BlockTableRecord)read.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            return space2.Cast<ObjectId>().Select(id => read.GetObject(id, OpenMode.ForRead)).OfType<Polyline>().Single().Area;
+        }
+
+        double closed = Area(0, false);
+        Assert.InRange(closed, 9_900, 10_500);
+        // Within the 1-unit cells' border of the walls, at any tolerance.
+        Assert.InRange(Area(20, false), closed - 405, closed + 405);
+        Assert.InRange(Area(25, true), closed - 405, closed + 405);
+    }
 }
