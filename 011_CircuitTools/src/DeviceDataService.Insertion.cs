@@ -57,9 +57,12 @@ internal sealed partial class DeviceDataService
 
     /// <summary>
     /// Inserts the device's block at the point in the model space of db, on the device's layer and
-    /// carrying its device id, and writes its entity row for the drawing; with a circuit, the device
-    /// joins it after its last device (<see cref="CircuitTools2.AppendDevices"/>). Returns the new
-    /// reference's handle, or null when the device has no block.
+    /// carrying its device id, and sends it through the drawing validation as a new block (its
+    /// "Entity" validation row, <see cref="LayoutCache.ValidateEntities(WorkingDbModel, List{EntityValidationTable})"/>),
+    /// which gives it its entity row, device types and circuits; where that validation can't write
+    /// the entity row, it is written here. With a circuit, the device then joins it after its last
+    /// device (<see cref="CircuitTools2.AppendDevices"/>). Returns the new reference's handle, or
+    /// null when the device has no block.
     /// </summary>
     internal static string InsertDevice(WorkingDbModel workingDb, Database db, DeviceTable device, Point3d point, Guid drawingId, Guid? circuitId = null)
     {
@@ -84,14 +87,23 @@ internal sealed partial class DeviceDataService
             extents = reference.GeometricExtents;
             transaction.Commit();
         }
-        workingDb.EntitiesTables.Add(new EntitiesTable
+        var row = new EntityValidationTable
         {
-            DrawingId = drawingId, EntityHandle = handle, DeviceId = device.DeviceId,
+            DrawingId = drawingId, EntityHandle = handle, DeviceId = device.DeviceId, EntityType = "Entity",
             LocX = (decimal)point.X, LocY = (decimal)point.Y,
             MinX = (decimal)extents.MinPoint.X, MinY = (decimal)extents.MinPoint.Y, MaxX = (decimal)extents.MaxPoint.X, MaxY = (decimal)extents.MaxPoint.Y,
-            IsMissing = false, IsErased = false,
-        });
-        workingDb.SaveChanges();
+        };
+        LayoutCache.ValidateEntities(workingDb, new List<EntityValidationTable> { row });
+        if (!workingDb.EntitiesTables.Any(e => e.DrawingId == drawingId && e.EntityHandle == handle))
+        {
+            workingDb.EntitiesTables.Add(new EntitiesTable
+            {
+                DrawingId = drawingId, EntityHandle = handle, DeviceId = device.DeviceId,
+                LocX = row.LocX.Value, LocY = row.LocY.Value, MinX = row.MinX.Value, MinY = row.MinY.Value, MaxX = row.MaxX.Value, MaxY = row.MaxY.Value,
+                IsMissing = false, IsErased = false,
+            });
+            workingDb.SaveChanges();
+        }
         if (circuitId.HasValue)
             CircuitTools2.AppendDevices(workingDb, circuitId.Value, drawingId, new List<string> { handle }, null);
         return handle;

@@ -15,8 +15,9 @@ internal sealed partial class LayoutCache
     /// entity row of the drawing, what the active drawing shows of it (an erased row when its handle
     /// names no live entity; else its block's position and extents), given only where that
     /// disagrees with the stored row; and the drawing's objects the working database doesn't hold
-    /// yet: an "Entity" row for each device block (new or copied) and a "Route" row for each path
-    /// with a segment record, with its ends and, for a copy, the path it was copied from.
+    /// yet: an "Entity" row for each device block and a "Route" row for each path with a segment
+    /// record, with its ends; for a copy (its record names another handle or drawing), each row
+    /// carries the block or path it was copied from.
     /// </summary>
     internal static List<EntityValidationTable> LoadValidationTables(JalnenexProgressDialog progress)
     {
@@ -59,11 +60,14 @@ internal sealed partial class LayoutCache
             if (item is BlockReference block && !entityHandles.Contains(handle) && PatternCache.TryGetDeviceId(PatternCache.ReadDeviceData(block, transaction), out Guid deviceId))
             {
                 Extents3d extents = block.Bounds ?? new Extents3d(block.Position, block.Position);
+                var info = XRecordHelper.GetXRecordSetting<XRecordEntityInfo>(block, database, transaction, FireCAD_SettingsConfiguration.ShowCoverageXRecordName);
+                bool copied = info?.OriginalHandle != null && (info.OriginalHandle != handle || info.OriginalDrawingId != drawingId);
                 modified.Add(new EntityValidationTable
                 {
                     DrawingId = drawingId, EntityHandle = handle, DeviceId = deviceId, EntityType = "Entity",
                     LocX = (decimal)block.Position.X, LocY = (decimal)block.Position.Y,
                     MinX = (decimal)extents.MinPoint.X, MinY = (decimal)extents.MinPoint.Y, MaxX = (decimal)extents.MaxPoint.X, MaxY = (decimal)extents.MaxPoint.Y,
+                    OriginalEntityHandle = copied ? info.OriginalHandle : null, OriginalDrawingId = copied ? info.OriginalDrawingId : null,
                 });
             }
             else if (item is Curve path && !segmentHandles.Contains(handle)

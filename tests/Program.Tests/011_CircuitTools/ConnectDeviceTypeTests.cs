@@ -42,10 +42,10 @@ public class ConnectDeviceTypeTests
             rows.Select(r => (r.EntityHandle, r.DeviceTypeId, r.TypeId, r.LimitId)));
     }
 
-    /// <summary>The working database with what the connect job and its candidate resolver read, the tables standing alone.</summary>
+    /// <summary>The working database with what the connect job and its candidate resolver read and the validation rows of an inserted device, the tables standing alone.</summary>
     internal sealed class ConnectModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder) =>
-            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable), typeof(EntityValidationTable));
     }
 }

@@ -102,10 +102,10 @@ public class DevicePlacementAndAddressTests
 
     private static SqliteConnection Open(out PlacementModel db) => WorkingModelParts.Open(options => new PlacementModel(options), out db);
 
-    /// <summary>The working database with drawing entities, circuit devices, locked addresses and what the connect job's device types are resolved from, the tables standing alone.</summary>
+    /// <summary>The working database with drawing entities, circuit devices, locked addresses and what the connect job's device types are resolved from, and the validation rows of an inserted device, the tables standing alone.</summary>
     private sealed class PlacementModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder) =>
-            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable));
+            WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(CircuitDevice), typeof(LockedAddress), typeof(DeviceType), typeof(CircuitLimit), typeof(LimitType), typeof(DeviceTable), typeof(EntityValidationTable));
     }
 }

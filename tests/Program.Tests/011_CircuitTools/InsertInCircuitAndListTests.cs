@@ -14,8 +14,8 @@ public class InsertInCircuitAndListTests
 
     /// <summary>
     /// atinsert_in_circuit behind the check and its prompts: the device is inserted as atinsert
-    /// inserts it and joins the current circuit after its last device, with the type the circuit
-    /// allows.
+    /// inserts it, goes through the drawing validation (its "Entity" validation row), and joins the
+    /// current circuit after its last device, with the type the circuit allows.
     /// </summary>
     [Fact]
     public void Insert_in_circuit_places_the_device_and_appends_it_to_the_circuit()
@@ -32,10 +32,11 @@ public class InsertInCircuitAndListTests
         db.CircuitLimits.Add(new CircuitLimit { LimitId = Guid.NewGuid(), CircuitId = circuit, TypeId = loop });
         db.CircuitDevices.Add(new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuit, DrawingId = Drawing, EntityHandle = "1F", IsOrigin = true, MasterSequence = -1 });
         db.SaveChanges();
-        // The project gives a placed device its device types (not in this repository); stood for when its row is saved.
+        // The drawing validation's SQL-Server step gives a new block its device types from its
+        // "Entity" validation row; stood for when that row is saved.
         db.SavingChanges += (_, _) =>
         {
-            foreach (var added in db.ChangeTracker.Entries<EntitiesTable>().Where(e => e.State == EntityState.Added).ToList())
+            foreach (var added in db.ChangeTracker.Entries<EntityValidationTable>().Where(e => e.State == EntityState.Added && e.Entity.EntityType == "Entity").ToList())
                 db.DeviceTypes.Add(new DeviceType { DeviceTypeId = Guid.NewGuid(), DrawingId = Drawing, EntityHandle = added.Entity.EntityHandle, TypeId = loop });
         };
 

@@ -102,10 +102,7 @@ public class ValidationCommandsTests
     /// <summary>The working database with drawing entities, segments, validation rows, circuit devices and what the purge preview reads.</summary>
     internal sealed class EntitiesModel(DbContextOptions<WorkingDbModel> options) : WorkingDbModel(options)
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
+        protected override void OnModelCreating(ModelBuilder modelBuilder) =>
             WorkingModelParts.KeepStandalone(modelBuilder, typeof(EntitiesTable), typeof(SegmentTable), typeof(EntityValidationTable), typeof(CircuitDevice), typeof(Circuit), typeof(AssemblyConfiguration), typeof(DeviceTable), typeof(Drawing));
-            modelBuilder.Entity<EntityValidationTable>().HasKey(v => new { v.DrawingId, v.EntityHandle });
-        }
     }
 }

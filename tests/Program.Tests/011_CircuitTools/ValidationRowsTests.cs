@@ -58,6 +58,45 @@ public class ValidationRowsTests
         Assert.Equal((stored.Handle.ToString(), fresh.Handle.ToString(), "ABC", (Guid?)source, (decimal?)15m), (rows[1].EntityHandle1, rows[1].EntityHandle2, rows[1].OriginalEntityHandle, rows[1].OriginalDrawingId, rows[1].Length));
     }
 
+    /// <summary>
+    /// The validation tells a copied device block from a new one by its entity record: a block
+    /// whose record names another handle or drawing gets an "Entity" row carrying that original, so
+    /// that the drawing validation copies its label, device types and connections; a block whose
+    /// record names itself, or that has a record without an original (coverage only), is new.
+    /// </summary>
+    [Fact]
+    public void Validation_rows_of_copied_blocks_carry_their_original()
+    {
+        var drawing = new Database(true, false);
+        Guid source = Guid.NewGuid();
+        var blocks = new List<ObjectId>();
+        using (var tr = drawing.TransactionManager.StartTransaction())
+        {
+            foreach (int x in new[] { 0, 20, 40, 60 })
+            {
+                ObjectId id = PathCommandsTests.PlaceBox(drawing, tr, "B" + x, new Point3d(x, 0, 0));
+                DBObject block = tr.GetObject(id, OpenMode.ForWrite);
+                PatternCache.WriteDeviceData(block, tr, Guid.NewGuid());
+                var info = x switch
+                {
+                    0 => new XRecordEntityInfo { OriginalHandle = "2A", OriginalDrawingId = source },
+                    20 => new XRecordEntityInfo { OriginalHandle = "2A", OriginalDrawingId = Drawing },
+                    40 => new XRecordEntityInfo { OriginalHandle = id.Handle.ToString(), OriginalDrawingId = Drawing },
+                    _ => new XRecordEntityInfo { ShowCoverage = true },
+                };
+                XRecordHelper.AddXRecordSetting(block, drawing, tr, info, FireCAD_SettingsConfiguration.ShowCoverageXRecordName);
+                blocks.Add(id);
+            }
+            tr.Commit();
+        }
+        using var connection = WorkingModelParts.Open(options => new ValidationCommandsTests.EntitiesModel(options), out var db);
+
+        var rows = LayoutCache.LoadValidationTables(db, drawing, Drawing);
+
+        Assert.Equal(new[] { ("2A", (Guid?)source), ("2A", Drawing), (null, null), (null, null) },
+            blocks.Select(id => rows.Single(r => r.EntityHandle == id.Handle.ToString())).Select(r => (r.OriginalEntityHandle, r.OriginalDrawingId)));
+    }
+
     private static Polyline Path(double y)
     {
         var path = new Polyline();

@@ -17,6 +17,7 @@ internal static class WorkingModelParts
         [typeof(LockedAddress)] = new[] { nameof(LockedAddress.Guid) },
         [typeof(SegmentTable)] = new[] { nameof(SegmentTable.SegmentId) },
         [typeof(LabelTable)] = new[] { nameof(LabelTable.LabelId) },
+        [typeof(EntityValidationTable)] = new[] { nameof(EntityValidationTable.DrawingId), nameof(EntityValidationTable.EntityHandle) },
     };
 
     public static void KeepOnly(ModelBuilder modelBuilder, params Type[] kept)
