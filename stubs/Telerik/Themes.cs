@@ -41,7 +41,14 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty ThemeProperty = DependencyProperty.RegisterAttached(
             "Theme", typeof(Theme), typeof(StyleManager), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
-        public static Theme ApplicationTheme { get; set; }
+        // Kept apart from ThemeProperty, so the application's theme is set and read without WPF's
+        // property system.
+        public static Theme ApplicationTheme { get => Applied.Theme; set => Applied.Theme = value; }
+
+        private static class Applied
+        {
+            internal static Theme Theme;
+        }
 
         public static Theme GetTheme(DependencyObject element) => (Theme)element.GetValue(ThemeProperty);
 

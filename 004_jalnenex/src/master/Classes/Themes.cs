@@ -22,8 +22,8 @@ namespace jalnenex.master.Classes
 #region Fields, Properties
 
         /// <summary>
-        /// Ids 0 to 6 are the values stored for a theme choice. Changing an Id breaks mapping from
-        /// saved values.
+        /// Ids 0 to 7 are the values stored for a theme choice. Changing an Id breaks mapping from
+        /// saved values. Green (7) is the theme the applications apply at start.
         /// </summary>
         public static List<Themes> ThemesList = new List<Themes>()
         {
@@ -34,6 +34,7 @@ namespace jalnenex.master.Classes
             new Themes() { ThemeId = 4, ThemeName = "Office 2010 Silver" },
             new Themes() { ThemeId = 5, ThemeName = "Office 2010 Blue" },
             new Themes() { ThemeId = 6, ThemeName = "Office 2013 Light Gray" },
+            new Themes() { ThemeId = 7, ThemeName = "Green" },
         };
 
 
