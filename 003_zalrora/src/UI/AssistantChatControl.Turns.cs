@@ -155,6 +155,8 @@ public partial class AssistantChatControl
 	private async Task AskAsync(string question)
 	{
 		var cts = new CancellationTokenSource();
+		// The turn is saved under the project open as it begins.
+		var record = AssistantHistoryRailLogic.TurnRecorder(_hooks.History);
 		SetTurn(cts);
 		AddUserMessage(question);
 		AssistantStreamBubble bubble = AddAssistantBubble();
@@ -191,7 +193,7 @@ public partial class AssistantChatControl
 		AssistantPreviewChannel.End(previewTurn);
 		if (result != null)
 		{
-			FinishTurn(question, bubble, result, turnKey);
+			FinishTurn(question, bubble, result, turnKey, record);
 		}
 		bubble.bnc(true);
 		QueueBubbleUpdate(bubble);
@@ -199,7 +201,8 @@ public partial class AssistantChatControl
 		SetTurn(null);
 	}
 
-	private void FinishTurn(string question, AssistantStreamBubble bubble, AssistantTurnResult result, string turnKey)
+	private void FinishTurn(string question, AssistantStreamBubble bubble, AssistantTurnResult result, string turnKey,
+		Func<string, int, string, AssistantTurnResult, Task> record)
 	{
 		if (!bubble.HasText && !string.IsNullOrEmpty(result.Answer))
 		{
@@ -225,21 +228,7 @@ public partial class AssistantChatControl
 		HandleTurnAccountOutcome(result);
 		ValidateAfterTurn(result);
 		_ = AfterTurnAsync(result);
-		RecordTurn(question, result);
-	}
-
-	/// <summary>Saves the turn to a history the rail writes itself (a server-side history records its own).</summary>
-	private void RecordTurn(string question, AssistantTurnResult result)
-	{
-		if (_hooks.History?.CanWrite != true)
-		{
-			return;
-		}
-		string id = ServerIdForQuestion();
-		TurnRecord turn = ConversationHistoryLogic.FromTurn(id, bhx, question, Array.Empty<string>(),
-			Array.Empty<(string, bool)>(), result.Answer, result.StopReason.ToString(), null, result.TurnId,
-			result.Error, DateTimeOffset.UtcNow, 0);
-		_ = _hooks.History.RecordTurnAsync(id, bhx == 1 ? question : null, turn);
+		_ = record?.Invoke(ServerIdForQuestion(), bhx, question, result);
 	}
 
 	private async Task AfterTurnAsync(AssistantTurnResult result)

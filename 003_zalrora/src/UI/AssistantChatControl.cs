@@ -239,13 +239,15 @@ public partial class AssistantChatControl : UserControl
 	    _ = RevalidateAfterTurnAsync();
     }
 
-    /// <summary>Stores a new account read and re-renders the account header, the MFA banner and the gates.</summary>
+    /// <summary>Stores a new account read and re-renders the account header, the usage line, the MFA banner and the gates.</summary>
     private void ApplyAccountRead(SytaRa.Licensing.AccountView view)
     {
 	    // Taken before accountView is overwritten. The MFA history and the SignedInChanged check
 	    // both need the previous signed-in state.
 	    bool signedInBefore = accountView?.SignedIn ?? false;
 	    accountView = view;
+	    // The usage line under the input is drawn from this view.
+	    bkj();
 	    DeliverAccountRead(view);
 	    ProcessMfaHistory(view, signedInBefore);
 	    // A null view counts as signed out, so losing the view while signed in raises

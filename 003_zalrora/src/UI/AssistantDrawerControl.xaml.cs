@@ -272,20 +272,7 @@ namespace zalrora.UI
 					HistoryRail.RefreshAsync();
 				}
 			};
-			HistoryRail.NewConversationRequested += (_, _) =>
-			{
-				// While a turn runs the request is parked, yet the rail is still refreshed below.
-				if (pendingNewConversation.Request(Chat.IsBusy))
-				{
-					Chat.NewConversation();
-				}
-				else
-				{
-					Log.Information("New conversation requested while the chat is busy; waiting for idle");
-				}
-
-				HistoryRail.RefreshAsync();
-			};
+			HistoryRail.NewConversationRequested += (_, _) => RequestNewConversation();
 			Chat.ConversationRestarted += (_, _) => HistoryRail.RefreshAsync();
 			HistoryRail.OpenConversationGone += conversationId =>
 			{
@@ -315,6 +302,22 @@ namespace zalrora.UI
 					ErrorLogger.LogException(ex, "Opening the conversation failed");
 				}
 			};
+		}
+
+		/// <summary>Starts a new conversation now, or once the running turn ends.</summary>
+		public void RequestNewConversation()
+		{
+			// While a turn runs the request is parked, yet the rail is still refreshed below.
+			if (pendingNewConversation.Request(Chat.IsBusy))
+			{
+				Chat.NewConversation();
+			}
+			else
+			{
+				Log.Information("New conversation requested while the chat is busy; waiting for idle");
+			}
+
+			HistoryRail.RefreshAsync();
 		}
 
 		void ApplyWidth(double width)

@@ -1,3 +1,4 @@
+using AlriMex.Assistant.Contract;
 using SytaRa.Assistant.History;
 
 namespace zalrora.UI;
@@ -12,6 +13,20 @@ public static partial class AssistantHistoryRailLogic
     /// <summary>The number the next question takes: after the highest loaded one, from 1 as the history pages read it.</summary>
     public static int NextTurnIndex(Conversation conversation) =>
         conversation?.Turns is { Count: > 0 } turns ? turns.Where(turn => turn != null).Select(turn => turn.Seq).DefaultIfEmpty(0).Max() + 1 : 1;
+
+    /// <summary>
+    /// Takes the open project's scope as a turn begins and saves the turn under it when it ends,
+    /// whatever project is open by then; null for a history the rail does not write itself (a
+    /// server-side history records its own).
+    /// </summary>
+    public static Func<string, int, string, AssistantTurnResult, Task>? TurnRecorder(HistoryService? history)
+    {
+        if (history?.CanWrite != true) return null;
+        ProjectScope scope = history.Scope;
+        return (id, seq, question, result) => history.RecordTurnAsync(scope, id, seq == 1 ? question : null,
+            ConversationHistoryLogic.FromTurn(id, seq, question, Array.Empty<string>(), Array.Empty<(string, bool)>(), result.Answer,
+                result.StopReason.ToString(), null, result.TurnId, result.Error, DateTimeOffset.UtcNow, 0));
+    }
 
     /// <summary>The next page to render above what is shown: the newest unshown turns, at most pageSize.</summary>
     public static (int First, int Count) ReopenPage(int total, int shown, int pageSize)

@@ -1,3 +1,4 @@
+using AlriMex.Assistant.Contract;
 using SytaRa.Assistant.History;
 using zalrora.UI;
 using Xunit;
@@ -40,5 +41,30 @@ public class AssistantHistoryRailLogicTests
         Assert.False(AssistantHistoryRailLogic.OpenConversationGone(after, after, "a"));
         // A delete confirmed after the project changed does not apply.
         Assert.False(AssistantHistoryRailLogic.ConfirmApplies("p1", "p2"));
+    }
+
+    /// <summary>A turn is saved under the project open as it began, though another was opened before it ended.</summary>
+    [Fact]
+    public async Task A_turn_is_saved_under_the_project_it_began_in()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        var tower = new ProjectScope(ConversationHistoryLogic.ProjectKey(null, @"C:\Jobs\Tower")!, "Tower");
+        var annex = new ProjectScope(ConversationHistoryLogic.ProjectKey(null, @"C:\Jobs\Annex")!, "Annex");
+        ProjectScope open = tower;
+        var history = new HistoryService(new LocalConversationStore(folder), () => open);
+        try
+        {
+            var record = AssistantHistoryRailLogic.TurnRecorder(history)!;
+            open = annex;
+            await record("c1", 1, "How many strobes?", new AssistantTurnResult { Answer = "Twelve." });
+
+            Assert.Empty(await history.ListAsync(CancellationToken.None));
+            open = tower;
+            Assert.Equal("How many strobes?", Assert.Single(await history.ListAsync(CancellationToken.None)).Title);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 }

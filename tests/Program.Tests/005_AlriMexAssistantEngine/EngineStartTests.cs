@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using AlriMex.Assistant.Contract;
 using AlriMex.Assistant.Engine;
@@ -6,6 +7,10 @@ using Xunit;
 
 namespace Program.Tests.Engine;
 
+[CollectionDefinition("Engine starts", DisableParallelization = true)]
+public class EngineStartsCollection { }
+
+[Collection("Engine starts")] // the process's open handles are counted
 public class EngineStartTests
 {
     /// <summary>A host tool whose schema is a hidden string's placeholder is left out; the start goes on.</summary>
@@ -27,15 +32,42 @@ public class EngineStartTests
         Assert.Equal(31, engine.ToolCount);
     }
 
-    /// <summary>Without a key of its own the model is asked through the assistant service, with the signed-in user's token.</summary>
+    /// <summary>A start that fails while listing the tools (a host tool without a schema) stops the in-process tool server it began.</summary>
     [Fact]
-    public async Task Without_a_key_the_model_request_goes_to_the_assistant_service_with_the_session_token()
+    public async Task A_start_that_fails_while_listing_tools_leaves_no_tool_server_open()
+    {
+        var options = new AssistantEngineOptions
+        {
+            LicenseKey = "TEST-KEY",
+            McpServer = BridgeGuardTests.NoLicenceServer(),
+            HostTools = [new AssistantHostTool { Name = "drawing_info", InputSchema = null!, InvokeAsync = (_, _) => Task.FromResult("") }],
+        };
+        async Task<int> HandlesAfterAFailedStart()
+        {
+            await Assert.ThrowsAsync<ArgumentNullException>(() => new AnthropicMessageEngine(new HttpStandIn()).StartAsync(options));
+            using var process = Process.GetCurrentProcess();
+            return process.HandleCount;
+        }
+
+        // The first start loads what any start loads; the tool server's pipes would stay open after each.
+        int first = await HandlesAfterAFailedStart();
+        Assert.Equal(first, await HandlesAfterAFailedStart());
+    }
+
+    /// <summary>
+    /// Without a key of its own the model is asked through the assistant service, with the signed-in
+    /// user's token; with no service address known it goes to the model service, without the token.
+    /// </summary>
+    [Theory]
+    [InlineData("https://assistant.example.invalid/assistant", "Bearer session-token")]
+    [InlineData(null, null)]
+    public async Task Without_a_key_the_session_token_goes_only_to_the_assistant_service(string? assistant, string? authorization)
     {
         var http = new HttpStandIn();
         await using var engine = new AnthropicMessageEngine(http);
         await engine.StartAsync(new AssistantEngineOptions
         {
-            AssistantBaseUrl = "https://assistant.example.invalid/assistant",
+            AssistantBaseUrl = assistant,
             CredentialProvider = _ => ValueTask.FromResult<string?>("session-token"),
             LicenseKey = "TEST-KEY",
             McpServer = BridgeGuardTests.NoLicenceServer(),
@@ -46,8 +78,8 @@ public class EngineStartTests
 
         Assert.Equal(AssistantStopReason.Error, result.StopReason);
         var request = http.Requests[0];
-        Assert.StartsWith("https://assistant.example.invalid/assistant/v1/messages", request.Uri);
-        Assert.Equal("Bearer session-token", request.Authorization);
+        Assert.StartsWith((assistant ?? "https://api.anthropic.com") + "/v1/messages", request.Uri);
+        Assert.Equal(authorization, request.Authorization);
     }
 
     /// <summary>The model service's side: records each request and refuses it.</summary>

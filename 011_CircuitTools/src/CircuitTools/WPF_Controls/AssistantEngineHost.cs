@@ -55,7 +55,6 @@ namespace CircuitTools
 				SignIn = (cancellationToken, browserOpened) => AssistantIdentity.SignInAsync(LicenseStatusHelper.GetLicenseCode(), cancellationToken, browserOpened),
 				AcceptTerms = AssistantIdentity.AcceptTermsAsync,
 				SignOut = AssistantIdentity.SignOutAsync,
-				Balance = async () => AssistantAccountGateLogic.BalanceLine(await AssistantIdentity.RecentViewAsync(CancellationToken.None)),
 				FeedbackAvailable = () => AssistantIdentity.IsSignedIn,
 			};
 		}
@@ -88,6 +87,8 @@ namespace CircuitTools
 					HostLicenseFeature = aiReview ? LicenseStatusHelper.AiReviewFeature : null,
 					ProjectConnectionString = ProjectConnectionString(),
 					HostTools = AssistantSheetTools.EnumerateHostTools().Select(tool => OnCadThread(tool, dispatcher)).ToList(),
+					// The engine's log, the host tools it leaves out included, goes to the plug-in's; the levels share their numbers.
+					LogSink = (level, category, message, exception) => Log.Write((Serilog.Events.LogEventLevel)level, exception, "{Category}: {Message}", category, message),
 				}, cancellationToken).ConfigureAwait(false);
 				_engine = engine;
 				return engine;
@@ -156,13 +157,13 @@ namespace CircuitTools
 			RouteProjectChange();
 		}
 
-		/// <summary>Starts a new conversation when another project is open and shows its name on the drawer.</summary>
+		/// <summary>Starts a new conversation (once a running turn ends) when another project is open and shows its name on the drawer.</summary>
 		internal static void RouteProjectChange()
 		{
 			string project = zalrora.Runtime.Project.LocalProjectFilePath;
 			if (!string.Equals(Interlocked.Exchange(ref _routedProject, project), project, StringComparison.OrdinalIgnoreCase)
-				&& PalleteHelper.AssistantDrawer?.Chat is { } chat)
-				chat.Dispatcher.BeginInvoke(new Action(chat.NewConversation));
+				&& PalleteHelper.AssistantDrawer is { } drawer)
+				drawer.Dispatcher.BeginInvoke(new Action(drawer.RequestNewConversation));
 			PalleteHelper.OnAssistantProjectChanged(ReadStoredProjectName());
 			RefreshAssistantTitle();
 		}
