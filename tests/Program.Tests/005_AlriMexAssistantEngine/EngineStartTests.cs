@@ -49,9 +49,10 @@ public class EngineStartTests
             return process.HandleCount;
         }
 
-        // The first start loads what any start loads; the tool server's pipes would stay open after each.
+        // The first start loads what any start loads; the tool server's pipes would stay open after each
+        // (handles of earlier tests may still close meanwhile).
         int first = await HandlesAfterAFailedStart();
-        Assert.Equal(first, await HandlesAfterAFailedStart());
+        Assert.InRange(await HandlesAfterAFailedStart(), 0, first);
     }
 
     /// <summary>
