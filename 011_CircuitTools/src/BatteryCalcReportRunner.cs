@@ -23,9 +23,14 @@ internal static class BatteryCalcReportRunner
     /// </summary>
     internal static List<ReportWorksheet> GenerateBatteryReport(string path, bool saveToFile, List<OriginSelectionClass> panels)
     {
+        using var db = BlockExportHelper.CreateContext();
+        return GenerateBatteryReport(db, path, saveToFile, panels);
+    }
+
+    internal static List<ReportWorksheet> GenerateBatteryReport(WorkingDbModel db, string path, bool saveToFile, List<OriginSelectionClass> panels)
+    {
         ProjectSettings project = SettingsHelper.CurrentProjectSettings;
         ReportSettings settings = project.BatteryCalcSettings;
-        using var db = BlockExportHelper.CreateContext();
         BatteryCalcReport.LoadEntities(db);
         var queryOptions = new BatteryCalcQueryOptions
         {

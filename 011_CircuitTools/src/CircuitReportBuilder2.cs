@@ -11,7 +11,6 @@ using BelveTix.Reports.Circuit.Models;
 using BelveTix.Reports.Circuit.Models.DecibelLoss;
 using BelveTix.Reports.Models;
 using BelveTix.Reports.Models.CircuitSheet;
-using BelveTix.Reports.Models.Grid;
 using BelveTix.Reports.Models.SummaryGrid;
 using BelveTix.Reports.OutOfProcess;
 using jalnenex.workingdb;
@@ -57,39 +56,11 @@ internal sealed class CircuitReportBuilder2
             List<Guid> ids = query.IncludeChildCircuits ? repository.GetAllCircuitIdsRecursive(db, circuit.CircuitId) : new List<Guid> { circuit.CircuitId };
             List<DecibelLossDevice> devices = repository.GetAggregatedDeviceData(db, ids, query);
             CircuitCalculationData figures = repository.GetCircuitCalculationData(db, circuit.CircuitId);
-            payload.Items.Add(new CircuitSheetItem
-            {
-                Title = "dB Loss " + circuit.SourceName,
-                WorksheetName = circuit.SourceName,
-                ProjectHeader = zalrora.Runtime.Project.CurrentProjectName,
-                AllCaps = settings.AllCaps,
-                SummaryRows =
-                {
-                    Pair("Start Voltage", figures.StartVoltage, "End Voltage", figures.MinVoltage),
-                    Pair("Voltage Drop", figures.TotalVoltageDrop, "dB Loss", DbLoss(figures)),
-                    Pair("Length", figures.TotalLength, "Current", figures.TotalCircuitCurrent),
-                },
-                ColumnHeaders = query.ReportColumns.Select(c => c.ColumnName).ToList(),
-                ColumnWidths = query.ReportColumns.Select(c => (double)c.ColumnWidth).ToList(),
-                DeviceRows = devices.Select(d => new CircuitSheetRow
-                {
-                    Cells = query.ReportColumns.Select(c => new SummaryGridCell { Text = Text(d.GetColumnValue(c.ColumnName)) }).ToList(),
-                }).ToList(),
-            });
-            worksheets.Add(new ReportWorksheet
-            {
-                Type = ReportType.DecibelLoss,
-                GeneratedAt = DateTime.UtcNow,
-                DrawingId = circuit.DrawingId ?? Guid.Empty,
-                EntityHandle = circuit.EntityHandle,
-                CircuitId = circuit.CircuitId,
-                CircuitIds = ids,
-                CircuitName = circuit.CircuitName,
-                PanelName = circuit.PanelName,
-                NodeName = circuit.NodeName,
-                WorksheetHashCode = fingerprints.CalculateDecibelLossFingerprint(devices, figures, query),
-                Options = query,
-            });
+            payload.Items.Add(CircuitSheet("dB Loss", circuit, settings, query.ReportColumns, devices, (d, c) => d.GetColumnValue(c),
+                Pair("Start Voltage", figures.StartVoltage, "End Voltage", figures.MinVoltage),
+                Pair("Voltage Drop", figures.TotalVoltageDrop, "dB Loss", DbLoss(figures)),
+                Pair("Length", figures.TotalLength, "Current", figures.TotalCircuitCurrent)));
+            worksheets.Add(CircuitWorksheet(ReportType.DecibelLoss, circuit, ids, fingerprints.CalculateDecibelLossFingerprint(devices, figures, query), query));
         }
         if (worksheets.Count > 0)
             ReportWriterDispatch.Render(ServiceLocator.GetRequiredService<IReportWriterClient>(), ReportRenderKind.CircuitSheet, payload,
@@ -129,32 +100,8 @@ internal sealed class CircuitReportBuilder2
                 ["Devices"] = devices.Count.ToString(CultureInfo.CurrentCulture),
             });
         }
-        if (rows.Count == 0)
-            return new List<ReportWorksheet>();
-        var payload = new ColumnGridRenderPayload
-        {
-            WorksheetName = "dB Loss Summary",
-            Title = "dB Loss Summary",
-            ProjectHeader = zalrora.Runtime.Project.CurrentProjectName,
-            Columns = rows[0].Keys.Select(k => new ColumnGridColumn { ColumnName = k, ColumnWidth = k == "Circuit" ? 30 : 14 }).ToList(),
-            Rows = rows,
-            AllCaps = settings.AllCaps,
-        };
-        var worksheets = new List<ReportWorksheet>
-        {
-            new ReportWorksheet
-            {
-                Type = ReportType.DecibelLossSummary,
-                IsAll = true,
-                GeneratedAt = DateTime.UtcNow,
-                CircuitIds = circuitIds,
-                WorksheetHashCode = fingerprints.CalculateDecibelLossSummaryFingerprint(circuitFingerprints),
-                Options = query,
-            },
-        };
-        ReportWriterDispatch.Render(ServiceLocator.GetRequiredService<IReportWriterClient>(), ReportRenderKind.ColumnGrid, payload,
-            saveToFile ? path : null, new WorkbookSaveOptions(), worksheets, CancellationToken.None);
-        return worksheets;
+        return CircuitReportHelpers.SummaryWorksheets("dB Loss Summary", rows, settings, ReportType.DecibelLossSummary, circuitIds,
+            fingerprints.CalculateDecibelLossSummaryFingerprint(circuitFingerprints), query, path, saveToFile);
     }
 
     /// <summary>The dB loss export: <see cref="GeneratePanelDbLossReportWorksheets"/>.</summary>
@@ -177,11 +124,40 @@ internal sealed class CircuitReportBuilder2
             new DecibelLossQueryOptions { IncludeChildCircuits = settings.IncludeChildCircuits, ReportColumns = columns }, settings);
     }
 
+    /// <summary>A circuit's sheet ("title" and the circuit's display name): the summary pairs over a row per device with the columns' values.</summary>
+    internal static CircuitSheetItem CircuitSheet<T>(string title, CircuitReportData circuit, ReportSettings settings, List<ReportColumn> columns, List<T> devices, Func<T, string, object> value, params CircuitSummaryPair[] summary) => new CircuitSheetItem
+    {
+        Title = title + " " + circuit.SourceName,
+        WorksheetName = circuit.SourceName,
+        ProjectHeader = zalrora.Runtime.Project.CurrentProjectName,
+        AllCaps = settings.AllCaps,
+        SummaryRows = summary.ToList(),
+        ColumnHeaders = columns.Select(c => c.ColumnName).ToList(),
+        ColumnWidths = columns.Select(c => (double)c.ColumnWidth).ToList(),
+        DeviceRows = devices.Select(d => new CircuitSheetRow { Cells = columns.Select(c => new SummaryGridCell { Text = Text(value(d, c.ColumnName)) }).ToList() }).ToList(),
+    };
+
+    /// <summary>A circuit's worksheet of the report type with its fingerprint and query options, where the report's rule reads them.</summary>
+    internal static ReportWorksheet CircuitWorksheet(ReportType type, CircuitReportData circuit, List<Guid> circuitIds, int fingerprint, object options) => new ReportWorksheet
+    {
+        Type = type,
+        GeneratedAt = DateTime.UtcNow,
+        DrawingId = circuit.DrawingId ?? Guid.Empty,
+        EntityHandle = circuit.EntityHandle,
+        CircuitId = circuit.CircuitId,
+        CircuitIds = circuitIds,
+        CircuitName = circuit.CircuitName,
+        PanelName = circuit.PanelName,
+        NodeName = circuit.NodeName,
+        WorksheetHashCode = fingerprint,
+        Options = options,
+    };
+
     /// <summary>The circuit's loss from its start to its lowest voltage: |20·log10(end / start)|, 0 when either is not positive.</summary>
     private static double DbLoss(CircuitCalculationData figures) =>
         figures.StartVoltage > 0 && figures.MinVoltage > 0 ? Math.Abs(20 * Math.Log10(figures.MinVoltage / figures.StartVoltage)) : 0;
 
-    private static CircuitSummaryPair Pair(string left, double leftValue, string right, double rightValue) => new CircuitSummaryPair
+    internal static CircuitSummaryPair Pair(string left, double leftValue, string right, double rightValue) => new CircuitSummaryPair
     {
         Left = new CircuitSummaryEntry { Label = left, Value = Text(leftValue) },
         Right = new CircuitSummaryEntry { Label = right, Value = Text(rightValue) },

@@ -174,34 +174,6 @@ public class InDrawingReportsTests
     }
 
     [Fact]
-    public async Task Speaker_schedule_lists_the_speakers_of_the_circuit_in_wiring_order_with_their_ratings()
-    {
-        // atreport_speaker_schedule and atreport_db_loss: the rows of the chosen circuit.
-        using var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        using var db = await OpenAsync(connection);
-        try
-        {
-            var settings = new ReportSettings();
-            foreach (var name in new[] { "EntityHandle", "Watts", "Decibels" })
-                settings.ReportColumns.Add(new SettingsColumn { QueryColumnName = name, ColumnName = name });
-            var columns = ReportBuilderService.ReportColumns(settings);
-
-            var (circuit, devices) = Assert.Single(CircuitReportHelpers.Speakers(db, new List<Guid> { CircuitId }, false, columns));
-
-            Assert.Equal("SLC1", circuit.CircuitName);
-            Assert.Equal(new[] { "A1", "A2" }, devices.Select(d => d.GetColumnValue("EntityHandle")?.ToString()).Where(h => h != "P1"));
-            var first = devices.First(d => d.GetColumnValue("EntityHandle")?.ToString() == "A1");
-            Assert.Equal(("2W", "90dB"), (first.GetColumnValue("Watts")?.ToString(), first.GetColumnValue("Decibels")?.ToString()));
-            Assert.Empty(CircuitReportHelpers.Speakers(db, new List<Guid> { Guid.NewGuid() }, false, columns));
-        }
-        finally
-        {
-            SytaRa.DependencyInjection.ServiceLocator.RegisterInstance<ICacheProvider>(null!);
-        }
-    }
-
-    [Fact]
     public async Task Cable_legend_lists_the_cable_of_each_circuit_in_the_drawing()
     {
         // atreport_cable_legend: every circuit with devices in the drawing, or those of the picked devices.

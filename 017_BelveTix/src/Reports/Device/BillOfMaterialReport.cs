@@ -73,9 +73,12 @@ namespace BelveTix.Reports.Device
             // devices and components together, so a column with values only in components is kept.
             formattingOptions.ReportColumns = PrintableReportColumns.For(formattingOptions.ReportColumns, printableRows, formattingOptions.RemoveEmptyColumns);
             
-            // A null component list is fingerprinted as empty, so "not loaded" and "none found"
-            // hash the same.
-            var bomFingerprint = this.Fingerprint.CalculateDeviceReportFingerprint(devices, assemblyComponents ?? new List<DeviceReportRow>());
+            // The hash is taken over the rows of the fingerprint options with every device, as the
+            // bill of material rule recomputes it. A null component list is fingerprinted as
+            // empty, so "not loaded" and "none found" hash the same.
+            var fingerprintOptions = new DeviceReportQueryOptions { ReportColumns = DeviceReportQueryOptions.FingerprintQueryOptions.ReportColumns, EnforceExcludeFromLegend = false };
+            var (fingerprintDevices, fingerprintComponents, _) = GetBillOfMaterialData(db, fingerprintOptions, new DeviceReportFormattingOptions());
+            var bomFingerprint = this.Fingerprint.CalculateDeviceReportFingerprint(fingerprintDevices, fingerprintComponents ?? new List<DeviceReportRow>());
             var worksheet = new ReportWorksheet
             {
                 TableWidthUnits = formattingOptions.OverallReportWidthUnits,

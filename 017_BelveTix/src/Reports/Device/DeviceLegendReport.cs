@@ -64,8 +64,10 @@ namespace BelveTix.Reports.Device
             // Pre-filter the column set on the host (client knows which columns produce full tables)
             formattingOptions.ReportColumns = PrintableReportColumns.For(formattingOptions.ReportColumns, devices, false);
             
-            // A null component list is fingerprinted as empty.
-            var legendFingerprint = this.Fingerprint.CalculateDeviceReportFingerprint(devices, assemblyComponents ?? new List<DeviceReportRow>());
+            // The hash is taken over the rows of the fingerprint options, as the legend rule
+            // recomputes it; a null component list is fingerprinted as empty.
+            var (fingerprintDevices, fingerprintComponents, _) = GetLegendData(db, DeviceReportQueryOptions.FingerprintQueryOptions, new DeviceReportFormattingOptions());
+            var legendFingerprint = this.Fingerprint.CalculateDeviceReportFingerprint(fingerprintDevices, fingerprintComponents ?? new List<DeviceReportRow>());
             var worksheet = new ReportWorksheet
             {
                 TableWidthUnits = formattingOptions.OverallReportWidthUnits,

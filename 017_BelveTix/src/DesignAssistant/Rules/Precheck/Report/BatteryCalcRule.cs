@@ -119,7 +119,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                         // Tables without a fingerprint, or whose report type lacks the
                         // battery-calc prefix, are ignored. They count neither as matches nor as
                         // failures.
-                        if (fingerprint != null && fingerprint.ReportType.StartsWith("bat_calc_"))
+                        if (fingerprint != null && fingerprint.ReportType.StartsWith("BatteryCalc_"))
                         {
                             string panelHandle = fingerprint.ReportType.Substring(12);
                             string tableHandle;

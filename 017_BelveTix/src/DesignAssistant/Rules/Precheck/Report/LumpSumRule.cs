@@ -115,13 +115,13 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                         }
                         catch { }
 
-                        // ⭐ 只处理 lumpSum:{circuitId} 格式
-                        if (fingerprint != null && fingerprint.ReportType.StartsWith("lumpSum:"))
+                        // ⭐ 只处理 LumpSum_{circuitId} 格式
+                        if (fingerprint != null && fingerprint.ReportType.StartsWith("LumpSum_"))
                         {
-                            // The offset 8 is the length of "lumpSum:", so the rest of the report
-                            // type is parsed as the circuit GUID; for example "lumpSum:3f2a…"
-                            // yields the GUID after the colon.
-                            var idString = fingerprint.ReportType.Substring(8); // 去掉 "lumpSum:"
+                            // The offset 8 is the length of "LumpSum_", so the rest of the report
+                            // type is parsed as the circuit GUID; for example "LumpSum_3f2a…"
+                            // yields the GUID after the underscore.
+                            var idString = fingerprint.ReportType.Substring(8); // 去掉 "LumpSum_"
                             if (Guid.TryParse(idString, out var circuitId))
                             {
                                 // If two tables carry the same circuit ID, the last one found wins

@@ -107,12 +107,11 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
                     foreach (var tableObjectId in pointToPointTables)
                     {
                         var fingerprint = ReportFingerprintService.GetReportFingerprint(db, transaction, tableObjectId);
-                        if (fingerprint is not null && fingerprint.ReportType.StartsWith("PTP_"))
+                        if (fingerprint is not null && fingerprint.ReportType.StartsWith("PointToPoint_"))
                         {
-                            // The circuit id is read from a fixed offset into ReportType, not from
-                            // right after the "PTP_" prefix. Fingerprints whose remaining text is
-                            // not a GUID are ignored, so their tables count as missing for every
-                            // circuit.
+                            // The circuit id follows the "PointToPoint_" prefix. Fingerprints whose
+                            // remaining text is not a GUID are ignored, so their tables count as
+                            // missing for every circuit.
                             var circuitIdStr = fingerprint.ReportType.Substring(13);
                             if (Guid.TryParse(circuitIdStr, out var circuitId))
                             {
