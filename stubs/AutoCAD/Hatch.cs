@@ -4,28 +4,21 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+    public enum HatchPatternType { PreDefined = 1 }
 
-    public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
+    public enum HatchLoopTypes { Outermost = 16 }
 
     public class Hatch : Entity
     {
         private readonly List<(HatchLoopTypes Type, ObjectId[] Ids)> _loops = new();
 
-        public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
-        public string PatternName { get; private set; } = string.Empty;
         public bool Associative { get; set; }
         public int NumberOfLoops => _loops.Count;
 
-        public void SetHatchPattern(HatchPatternType patternType, string patternName)
-        {
-            PatternType = patternType;
-            PatternName = patternName ?? string.Empty;
-        }
+        /// <summary>The pattern only tells how the fill is drawn, and the stand-in draws nothing.</summary>
+        public void SetHatchPattern(HatchPatternType patternType, string patternName) { }
 
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds) => _loops.Add((loopType, dbObjIds.ToArray()));
-
-        public HatchLoopTypes LoopTypeAt(int loopIndex) => _loops[loopIndex].Type;
 
         /// <summary>Works the fill out from the loops; the stand-in draws nothing, so only checks the loops are closed curves.</summary>
         public void EvaluateHatch(bool underEstimateNumLines)
@@ -34,7 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>The filled area: the outer loops' areas less the inner ones'.</summary>
-        public double Area => _loops.Sum(l => (l.Type.HasFlag(HatchLoopTypes.External) || l.Type.HasFlag(HatchLoopTypes.Outermost) || _loops.Count == 1 ? 1 : -1)
+        public double Area => _loops.Sum(l => (l.Type.HasFlag(HatchLoopTypes.Outermost) || _loops.Count == 1 ? 1 : -1)
                                               * LoopCurves(l.Ids).Sum(c => c.Area));
 
         private IEnumerable<Curve> Curves() => _loops.SelectMany(l => LoopCurves(l.Ids));
