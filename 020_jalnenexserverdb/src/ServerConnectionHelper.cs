@@ -67,6 +67,7 @@ public static class ServerConnectionHelper
         sqlClientConnectionString.UserID = (!integratedSecurity) ? userId ?? string.Empty : string.Empty;
         sqlClientConnectionString.Password = (!integratedSecurity) ? password ?? string.Empty : string.Empty;
         sqlClientConnectionString.IntegratedSecurity = integratedSecurity;
+        sqlClientConnectionString.MultipleActiveResultSets = marsActive;
         if (attachDbFile)
         {
             //Database already exists. Just attach.

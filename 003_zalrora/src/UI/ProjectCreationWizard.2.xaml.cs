@@ -85,7 +85,7 @@ namespace zalrora.UI
                         ServerConnectionHelper.CreateServerConnectionOptions(
                             currentServer.ServerName,
                             currentServer.DatabaseName,
-                            currentServer.AuthConnectionType == ConnectionTypeEnum.SqlServerAuth,
+                            currentServer.AuthConnectionType == ConnectionTypeEnum.WindowsAuth,
                             currentServer.UserName,
                             currentServer.Password));
 

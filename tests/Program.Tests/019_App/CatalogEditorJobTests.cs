@@ -54,6 +54,23 @@ public partial class CatalogCopyTests
     }
 
     [Fact]
+    public void A_server_saved_with_sql_server_sign_in_opens_with_its_user_and_mars_on()
+    {
+        var options = WindowController.ServerOptions(new PreviousServer
+        {
+            ServerName = "catalog-server", DatabaseName = "catalog", AuthConnectionType = ConnectionTypeEnum.SqlServerAuth,
+            UserName = "editor", Password = "secret",
+        });
+
+        var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(
+            options.Extensions.OfType<RelationalOptionsExtension>().Single().ConnectionString);
+        Assert.False(builder.IntegratedSecurity);
+        Assert.Equal("editor", builder.UserID);
+        Assert.Equal("secret", builder.Password);
+        Assert.True(builder.MultipleActiveResultSets);
+    }
+
+    [Fact]
     public void A_manufacturer_is_kept_while_a_cable_links_it_by_guid()
     {
         using var db = NewContext();

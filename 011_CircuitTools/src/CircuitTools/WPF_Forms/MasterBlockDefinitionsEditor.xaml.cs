@@ -95,7 +95,7 @@ namespace CircuitTools.WPF_Forms
                         var x = jalnenex.master.ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
 
                         _serverDataMdfContext = new jalnenex.serverdb.Data.ServerDataMdfContext(
-                         jalnenex.serverdb.ServerConnectionHelper.CreateServerConnectionOptions(x.ServerName, x.DatabaseName, x.AuthConnectionType == jalnenex.master.Enums.ConnectionTypeEnum.SqlServerAuth, x.UserName, x.Password));
+                         jalnenex.serverdb.ServerConnectionHelper.CreateServerConnectionOptions(x.ServerName, x.DatabaseName, x.AuthConnectionType == jalnenex.master.Enums.ConnectionTypeEnum.WindowsAuth, x.UserName, x.Password));
 
                         var appliedMigrations = _serverDataMdfContext.Database.GetAppliedMigrations();
                         var pendingMigrations = _serverDataMdfContext.Database.GetPendingMigrations();

@@ -53,7 +53,7 @@ new PropertyMetadata(default(bool)));
         {
             try
             {
-                using (ServerDataMdfContext context = new ServerDataMdfContext(ServerConnectionHelper.CreateServerConnectionOptions(ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.ServerName, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.DatabaseName, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.AuthConnectionType == ConnectionTypeEnum.SqlServerAuth, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.UserName, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.Password)))
+                using (ServerDataMdfContext context = new ServerDataMdfContext(ServerConnectionHelper.CreateServerConnectionOptions(ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.ServerName, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.DatabaseName, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.AuthConnectionType == ConnectionTypeEnum.WindowsAuth, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.UserName, ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer.Password)))
                 {
                     // Both migration queries open the server database, so a missing or unreachable
                     // database throws here before anything is bound.
