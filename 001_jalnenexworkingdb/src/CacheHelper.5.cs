@@ -73,7 +73,7 @@ namespace jalnenex.workingdb
                 if (manager == null) return string.Empty;
 
                 // Get the property grid control type
-                var propertyGridType = Type.GetType("amtsdevicedatavisulizer._core.Controls.JalnenexPropertyGrid");
+                var propertyGridType = FindLoadedType("amtsdevicedatavisulizer._core.Controls.JalnenexPropertyGrid");
                 if (propertyGridType == null) return string.Empty;
 
                 // Create instance and call GetCustomPropertiesString
@@ -109,7 +109,7 @@ namespace jalnenex.workingdb
                 if (manager == null) return string.Empty;
 
                 // Same lookup as the plain variant; only the invoked method name differs.
-                var propertyGridType = Type.GetType("amtsdevicedatavisulizer._core.Controls.JalnenexPropertyGrid");
+                var propertyGridType = FindLoadedType("amtsdevicedatavisulizer._core.Controls.JalnenexPropertyGrid");
                 if (propertyGridType == null) return string.Empty;
 
                 var instance = Activator.CreateInstance(propertyGridType, manager, null);
@@ -132,6 +132,20 @@ namespace jalnenex.workingdb
         }
 
         #endregion
+
+        private static Type FindLoadedType(string typeName)
+        {
+            var type = Type.GetType(typeName);
+            if (type != null) return type;
+
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                type = assembly.GetType(typeName, false);
+                if (type != null) return type;
+            }
+
+            return null;
+        }
 
     }
 }
