@@ -41,7 +41,7 @@ namespace jalnenex.workingdb
                 if (db == null) return string.Empty;
 
                 var address = db.CircuitDevices.Find(circuitDeviceId);
-                return (string)(address ?? string.Empty);
+                return (string)(address?.Address ?? string.Empty);
             }
             catch { return string.Empty; }
         }
