@@ -464,6 +464,7 @@ namespace jalnenex.workingdb
             var preAllocatedByOldMemberId = new Dictionary<Guid, Guid>();
             foreach (var m in srcMembersOfCircuit)
             {
+                if (!group.ContainsKey((m.DrawingId, m.EntityHandle))) continue;
                 preAllocatedByOldMemberId[m.CircuitDeviceId] = Guid.NewGuid();
             }
 
@@ -501,7 +502,7 @@ namespace jalnenex.workingdb
                     CircuitId = newCircuitId,
                     DrawingId = dest.DrawingId,
                     EntityHandle = dest.EntityHandle,
-                    DeviceId = m.DeviceId,
+                    DeviceId = dest.DeviceId,
                     DeviceTypeId = mappedDeviceTypeId,
                     TypeId = m.TypeId,
                     LimitId = mappedLimitId,
