@@ -369,9 +369,13 @@ namespace jalnenex.workingdb
                 },
                 (key, existing) =>
                 {
-                    existing.Count++;
-                    existing.LastSeen = executionTime;
-                    existing.RecentExecutions.Add(executionTime);
+                    lock (existing)
+                    {
+                        existing.Count++;
+                        existing.LastSeen = executionTime;
+                        existing.RecentExecutions.Add(executionTime);
+                        existing.RecentExecutions.RemoveAll(t => (executionTime - t).TotalMilliseconds > 1000);
+                    }
                     return existing;
                 });
 
@@ -395,7 +399,11 @@ namespace jalnenex.workingdb
             }
 
             // Burst detection: 25 or more executions within the recent window
-            var recentCount = info.RecentExecutions.Count(t => (executionTime - t).TotalMilliseconds <= 1000);
+            int recentCount;
+            lock (info)
+            {
+                recentCount = info.RecentExecutions.Count(t => (executionTime - t).TotalMilliseconds <= 1000);
+            }
             var inBurst = recentCount >= 25;
             // Entering a burst only records its start. The warning is logged when the rate drops
             // below 25 per second again, using the last BurstCount seen.
@@ -527,16 +535,16 @@ namespace jalnenex.workingdb
                             // results are only read when that row is returned.
                             if (reader.Read())
                             {
-                                var spid = reader.GetInt64(0);                    // @@SPID
-                                var activeSessions = reader.GetInt64(1);         // ActiveSessions
-                                var activeRequests = reader.GetInt64(2);         // ActiveRequests
-                                var sleepingSessions = reader.GetInt64(3);        // SleepingSessions
-                                var systemProcesses = reader.GetInt64(4);        // SystemProcesses
-                                var stat5 = reader.GetInt64(5);
-                                var stat6 = reader.GetInt64(6);
-                                var stat7 = reader.GetInt64(7);
-                                var stat8 = reader.GetInt64(8);
-                                var stat9 = reader.GetInt64(9);
+                                var spid = Convert.ToInt64(reader.GetValue(0));                    // @@SPID
+                                var activeSessions = Convert.ToInt64(reader.GetValue(1));         // ActiveSessions
+                                var activeRequests = Convert.ToInt64(reader.GetValue(2));         // ActiveRequests
+                                var sleepingSessions = Convert.ToInt64(reader.GetValue(3));        // SleepingSessions
+                                var systemProcesses = Convert.ToInt64(reader.GetValue(4));        // SystemProcesses
+                                var stat5 = reader.FieldCount > 5 ? Convert.ToInt64(reader.GetValue(5)) : 0L;
+                                var stat6 = reader.FieldCount > 6 ? Convert.ToInt64(reader.GetValue(6)) : 0L;
+                                var stat7 = reader.FieldCount > 7 ? Convert.ToInt64(reader.GetValue(7)) : 0L;
+                                var stat8 = reader.FieldCount > 8 ? Convert.ToInt64(reader.GetValue(8)) : 0L;
+                                var stat9 = reader.FieldCount > 9 ? Convert.ToInt64(reader.GetValue(9)) : 0L;
 
                                 Log.Warning("[DB_CONNECTION_STATS] SPID:{Spid}, " +
                                     "ActiveSessions:{ActiveSessions}, " +
