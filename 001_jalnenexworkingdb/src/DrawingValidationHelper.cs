@@ -696,6 +696,9 @@ namespace jalnenex.workingdb
 		private static BulkCacheImpact DeleteOrphanedCircuitData(WorkingDbModel dc)
 		{
 			int orphanedLimitsDeleted = dc.CircuitLimits.Where((CircuitLimit cl) => cl.LimitTemplateId != null && !dc.CircuitLimitTemplates.Any((CircuitLimitTemplate t) => t.LimitTemplateId == cl.LimitTemplateId.Value)).ExecuteDelete();
+			// Devices and limits of circuits removed by the next two statements are deleted first.
+			int templateCircuitDevicesDeleted = dc.CircuitDevices.Where((CircuitDevice cd) => dc.Circuits.Any((Circuit c) => c.CircuitId == cd.CircuitId && ((c.CircuitTemplateId != null && !dc.CircuitTemplates.Any((CircuitTemplate t) => t.CircuitTemplateId == c.CircuitTemplateId.Value)) || dc.CircuitTemplates.Any((CircuitTemplate t) => (Guid?)t.CircuitTemplateId == c.CircuitTemplateId && !dc.CircuitTemplateDevices.Any((CircuitTemplateDevice d) => d.CircuitTemplateGroupId == t.CircuitTemplateGroupId))))).ExecuteDelete();
+			int templateCircuitLimitsDeleted = dc.CircuitLimits.Where((CircuitLimit cl) => dc.Circuits.Any((Circuit c) => c.CircuitId == cl.CircuitId && ((c.CircuitTemplateId != null && !dc.CircuitTemplates.Any((CircuitTemplate t) => t.CircuitTemplateId == c.CircuitTemplateId.Value)) || dc.CircuitTemplates.Any((CircuitTemplate t) => (Guid?)t.CircuitTemplateId == c.CircuitTemplateId && !dc.CircuitTemplateDevices.Any((CircuitTemplateDevice d) => d.CircuitTemplateGroupId == t.CircuitTemplateGroupId))))).ExecuteDelete();
 			int orphanedCircuitsDeleted = dc.Circuits.Where((Circuit c) => c.CircuitTemplateId != null && !dc.CircuitTemplates.Any((CircuitTemplate t) => t.CircuitTemplateId == c.CircuitTemplateId.Value)).ExecuteDelete();
 			// Also removes circuits whose template's group has no template devices.
 			int unusedTemplateCircuitsDeleted = dc.Circuits.Where((Circuit c) => dc.CircuitTemplates.Any((CircuitTemplate t) => (Guid?)t.CircuitTemplateId == c.CircuitTemplateId && !dc.CircuitTemplateDevices.Any((CircuitTemplateDevice d) => d.CircuitTemplateGroupId == t.CircuitTemplateGroupId))).ExecuteDelete();
@@ -719,8 +722,8 @@ namespace jalnenex.workingdb
 			return new BulkCacheImpact
 			{
 				CircuitsDeleted = orphanedCircuitsDeleted + unusedTemplateCircuitsDeleted + assemblyCircuitsDeleted,
-				CircuitLimitsDeleted = orphanedLimitsDeleted + assemblyCircuitLimitsDeleted,
-				CircuitDevicesDeleted = assemblyCircuitDevicesDeleted + orphanedCircuitDevicesDeleted + entitylessCircuitDevicesDeleted,
+				CircuitLimitsDeleted = orphanedLimitsDeleted + templateCircuitLimitsDeleted + assemblyCircuitLimitsDeleted,
+				CircuitDevicesDeleted = templateCircuitDevicesDeleted + assemblyCircuitDevicesDeleted + orphanedCircuitDevicesDeleted + entitylessCircuitDevicesDeleted,
 				DeviceTypesDeleted = deviceTypesDeleted
 			};
 		}
