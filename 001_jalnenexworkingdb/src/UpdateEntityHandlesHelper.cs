@@ -98,11 +98,12 @@ public static class UpdateEntityHandlesHelper
             // 4. DevicesEntity - Update BOTH AssemblyId AND DeviceId
             sql = @"
                 UPDATE dbo.tblDevicesEntity
-                SET AssemblyId = t.EntityHandle, DeviceId = t.EntityHandle
+                SET AssemblyId = COALESCE(t.EntityHandle, d.AssemblyId), DeviceId = COALESCE(t2.EntityHandle, d.DeviceId)
                 FROM dbo.tblDevicesEntity d
-                INNER JOIN dbo.tmp_entity_list t ON d.AssemblyId = t.PreviousEntityHandle";
-            // The match is on AssemblyId only, and DeviceId is overwritten with the same new
-            // handle whatever it held before.
+                LEFT JOIN dbo.tmp_entity_list t ON d.AssemblyId = t.PreviousEntityHandle
+                LEFT JOIN dbo.tmp_entity_list t2 ON d.DeviceId = t2.PreviousEntityHandle
+                WHERE t.PreviousEntityHandle IS NOT NULL OR t2.PreviousEntityHandle IS NOT NULL";
+            // AssemblyId and DeviceId are each matched and remapped on their own old handle.
             rowsAffected = dc.Database.ExecuteSqlRaw(sql);
             updatedCount += rowsAffected;
             Serilog.Log.Information("[UpdateEntityHandles] Updated tblDevicesEntity (AssemblyId & DeviceId): {Count} rows", rowsAffected);
@@ -120,10 +121,12 @@ public static class UpdateEntityHandlesHelper
             // 6. RiserDevicesEntity - Update BOTH RiserId AND DeviceId
             sql = @"
                 UPDATE dbo.tblRiserDevicesEntity
-                SET RiserId = t.EntityHandle, DeviceId = t.EntityHandle
+                SET RiserId = COALESCE(t.EntityHandle, d.RiserId), DeviceId = COALESCE(t2.EntityHandle, d.DeviceId)
                 FROM dbo.tblRiserDevicesEntity d
-                INNER JOIN dbo.tmp_entity_list t ON d.RiserId = t.PreviousEntityHandle";
-            // As in step 4, both columns take the new handle, but only RiserId is matched.
+                LEFT JOIN dbo.tmp_entity_list t ON d.RiserId = t.PreviousEntityHandle
+                LEFT JOIN dbo.tmp_entity_list t2 ON d.DeviceId = t2.PreviousEntityHandle
+                WHERE t.PreviousEntityHandle IS NOT NULL OR t2.PreviousEntityHandle IS NOT NULL";
+            // As in step 4, each column is matched and remapped on its own old handle.
             rowsAffected = dc.Database.ExecuteSqlRaw(sql);
             updatedCount += rowsAffected;
             Serilog.Log.Information("[UpdateEntityHandles] Updated tblRiserDevicesEntity (RiserId & DeviceId): {Count} rows", rowsAffected);
@@ -141,9 +144,11 @@ public static class UpdateEntityHandlesHelper
             // 8. NetworkMembersEntity - Update BOTH NetworkId AND DeviceId
             sql = @"
                 UPDATE dbo.tblNetworkMembersEntity
-                SET NetworkId = t.EntityHandle, DeviceId = t.EntityHandle
+                SET NetworkId = COALESCE(t.EntityHandle, d.NetworkId), DeviceId = COALESCE(t2.EntityHandle, d.DeviceId)
                 FROM dbo.tblNetworkMembersEntity d
-                INNER JOIN dbo.tmp_entity_list t ON d.NetworkId = t.PreviousEntityHandle";
+                LEFT JOIN dbo.tmp_entity_list t ON d.NetworkId = t.PreviousEntityHandle
+                LEFT JOIN dbo.tmp_entity_list t2 ON d.DeviceId = t2.PreviousEntityHandle
+                WHERE t.PreviousEntityHandle IS NOT NULL OR t2.PreviousEntityHandle IS NOT NULL";
             rowsAffected = dc.Database.ExecuteSqlRaw(sql);
             updatedCount += rowsAffected;
             Serilog.Log.Information("[UpdateEntityHandles] Updated tblNetworkMembersEntity (NetworkId & DeviceId): {Count} rows", rowsAffected);
