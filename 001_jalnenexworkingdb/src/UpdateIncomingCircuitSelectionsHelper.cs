@@ -155,12 +155,12 @@ namespace jalnenex.workingdb
 
             foreach (var tmpDeviceTemplateOption in tmpDeviceTemplateOptions)
             {
-                // IsSelected is overwritten by whether any item shares the option's SelectionGroup
-                // and DeviceId; since every option was built from items, this is true for every
-                // option row.
+                // IsSelected is overwritten by whether any selected item shares the option's
+                // SelectionGroup and DeviceId.
                 bool isSelected = tmpDeviceTemplateItems
                     .Any(tpi => tpi.SelectionGroup == tmpDeviceTemplateOption.SelectionGroup
-                             && tpi.DeviceId == tmpDeviceTemplateOption.DeviceId);
+                             && tpi.DeviceId == tmpDeviceTemplateOption.DeviceId
+                             && tpi.IsSelected == true);
 
                 tmpDeviceTemplateOption.IsSelected = isSelected;
             }
