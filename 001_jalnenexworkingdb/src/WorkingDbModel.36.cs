@@ -88,7 +88,7 @@ namespace jalnenex.workingdb
 
                     // Rows whose CircuitId is NULL, or whose columns match neither shape, are
                     // still added with CircuitId left at its default.
-                    if (cols.Length == 1 && string.IsNullOrEmpty(cols[0]))
+                    if (cols.Length == 1 && string.IsNullOrEmpty(cols[0]) && !reader.IsDBNull(0))
                     {
                         // A single unnamed column is read by position, so a procedure that returns
                         // one unaliased value still maps to CircuitId.
