@@ -55,7 +55,7 @@ public partial class WorkingDbModel : DbContext
                 .IsRequired()
                 .ValueGeneratedNever()
                 .HasDefaultValueSql("0")
-                .HasColumnType("BOOLEAN");
+                .HasColumnType("BIT");
             entity.Property(e => e.LabelFormat)
                 .HasColumnName("LabelFormat")
                 .HasColumnType("TEXT")
@@ -137,7 +137,7 @@ public partial class WorkingDbModel : DbContext
                 .IsRequired()
                 .ValueGeneratedNever()
                 .HasPrecision(24, 8)
-                .HasColumnType("DOUBLE");
+                .HasColumnType("FLOAT");
             entity.Property(e => e.MainCircuitTypeId)
                 .HasColumnName("MainCircuitTypeId")
                 .ValueGeneratedNever()
