@@ -71,6 +71,10 @@ public sealed class HostedCatalog
         {
             return (null, $"Could not reach the FireCAD catalog server at {_server} ({e.GetType().Name}). Adding parts from the standard catalog needs an internet connection.");
         }
+        catch (JsonException)
+        {
+            return (null, "The FireCAD catalog server returned an export that could not be read. Check the server address in the bridge settings.");
+        }
     }
 
 }
