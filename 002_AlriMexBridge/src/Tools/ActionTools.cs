@@ -459,6 +459,10 @@ public static class ActionTools
             // memberships and the option rows that may be retyped.
             var b1 = session.Backup("connect-devices", "CircuitDevices", "CircuitId=@c", [new SqlParameter("@c", circuitId)]);
             var b2 = session.Backup("connect-devices", "DeviceTypes", "DeviceTypeId in (" + string.Join(",", plan.Select(p => $"'{p.Option}'")) + ")");
+            // Retype snapshots are read before the transaction opens, since these reads are not enlisted in it.
+            var snaps = plan.Where(p => p.Snap != null).Select(p => p.Snap!).Distinct().ToDictionary(s => s,
+                s => ProjectTools.Rows(cn, "select ReqdAlarmCurrent, ReqdStandbyCurrent, Description, MainCircuitTypeId from DeviceTypeTemplates where DeviceTypeTemplateId=@s",
+                    new SqlParameter("@s", Guid.Parse(s))));
             // Retypes and inserts share one transaction, so a failure on any device leaves neither
             // option changes nor memberships from this call.
             using var tx = cn.BeginTransaction();
@@ -467,8 +471,7 @@ public static class ActionTools
                 if (p.Snap != null)
                 {
                     // retype the device's option to the accepted type's snapshot (Set Device Circuits' mechanism)
-                    var snap = ProjectTools.Rows(cn, "select ReqdAlarmCurrent, ReqdStandbyCurrent, Description, MainCircuitTypeId from DeviceTypeTemplates where DeviceTypeTemplateId=@s",
-                        new SqlParameter("@s", Guid.Parse(p.Snap)));
+                    var snap = snaps[p.Snap];
                     using var u = cn.CreateCommand();
                     u.Transaction = tx;
                     u.CommandText = "update DeviceTypes set TypeId=@t, DeviceTypeTemplateId=@s, ReqdAlarmCurrent=@a, ReqdStandbyCurrent=@b, "
