@@ -34,10 +34,11 @@ public static class ExecuteTools
     /// <summary>Strips comments so a keyword hidden in one cannot smuggle a statement past.</summary>
     static string StripComments(string sql)
     {
-        // Block comments go first, so "--" inside one cannot hide the rest of its line from the
-        // line-comment pass; Singleline lets a block span lines.
-        sql = Regex.Replace(sql, @"/\*.*?\*/", " ", RegexOptions.Singleline);
-        sql = Regex.Replace(sql, @"--[^\n]*", " ");
+        // One left-to-right pass over string literals and comments, so "--" or "/*" inside a literal
+        // stays text and "--" inside a block comment cannot hide the rest of its line; Singleline
+        // lets a block span lines.
+        sql = Regex.Replace(sql, @"'(?:[^']|'')*'|/\*.*?\*/|--[^\n]*",
+            m => m.Value.StartsWith('\'') ? m.Value : " ", RegexOptions.Singleline);
         return sql;
     }
 
