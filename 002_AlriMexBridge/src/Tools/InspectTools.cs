@@ -106,9 +106,9 @@ public static class InspectTools
         // Duplicate DeviceIds keep the first row, so the dictionary build cannot throw.
         var devById = pf.DeviceTable.GroupBy(d => d.DeviceId).ToDictionary(g => g.Key, g => g.First());
         // Null handles key as "" here and in the lookups below, so they still meet each other.
-        var cfgByHandle = pf.AssemblyConfiguration.GroupBy(c => c.EntityHandle ?? "").ToDictionary(g => g.Key, g => g.ToList());
+        var cfgByHandle = pf.AssemblyConfiguration.GroupBy(c => (c.DrawingId, c.EntityHandle ?? "")).ToDictionary(g => g.Key, g => g.ToList());
         var rows = ents.Where(e => devById.ContainsKey(e.DeviceId)).GroupBy(e => e.DeviceId)
-            .Select(gr => (Dev: devById[gr.Key], Count: gr.Count(), Handles: gr.Select(x => x.EntityHandle).ToList()))
+            .Select(gr => (Dev: devById[gr.Key], Count: gr.Count(), Handles: gr.Select(x => (x.DrawingId, x.EntityHandle)).ToList()))
             .OrderBy(x => x.Dev.PartNo).ToList();
 
         var sb = new StringBuilder($"Placed (live): {ents.Count} entities / {rows.Count} distinct parts\n\n");
@@ -116,14 +116,14 @@ public static class InspectTools
         {
             // Either flag is enough to list the part; an empty size list counts as absent.
             bool hasBattFlag = d.GenerateBatteryCalculation == true || !string.IsNullOrEmpty(d.AssemblyBatterySizeList);
-            bool hasCards = handles.Any(h => cfgByHandle.ContainsKey(h ?? ""));
+            bool hasCards = handles.Any(h => cfgByHandle.ContainsKey((h.DrawingId, h.EntityHandle ?? "")));
             // Unless all is set, a part is listed only if it is an assembly, is battery-flagged,
             // or has cards on some placed handle.
             if (!all && d.PartTypeId != 1 && !hasBattFlag && !hasCards) continue;
             sb.AppendLine($"- {d.PartNo} (type {d.PartTypeId}, placed {count}): GenerateBatteryCalculation={d.GenerateBatteryCalculation?.ToString() ?? "NULL"}, sizes='{d.AssemblyBatterySizeList ?? "NULL"}', qty={d.AssemblyBatteryQuantity?.ToString() ?? "NULL"}, includeInBattCalc={d.IncludeInBatteryCalc?.ToString() ?? "NULL"}, stdby={d.BatteryCalcCurrentStdby}, alarm={d.BatteryCalcCurrentAlarm}");
-            foreach (var h in handles)
+            foreach (var (dw, h) in handles)
             {
-                if (!cfgByHandle.TryGetValue(h ?? "", out var cards)) continue;
+                if (!cfgByHandle.TryGetValue((dw, h ?? ""), out var cards)) continue;
                 sb.AppendLine($"    handle {h}: {cards.Count} cards [{string.Join(", ", cards.Select(c => devById.TryGetValue(c.SubPartDeviceId, out var cd) ? cd.PartNo : "?"))}]");
             }
         }
