@@ -273,7 +273,7 @@ group by dt.PartNo, d.Path order by count(*) desc"),
 select isnull(p.EntityPropertyValue,'?') + ' / ' + isnull(c.CircuitName,'?'), sum(dt.ReqdAlarmCurrent), c.CurrentLimit, sum(dt.ReqWatts), c.Watts, count(*), c.CircuitLimit
 from Circuits c join CircuitDevices cd on cd.CircuitId=c.CircuitId and cd.IsOrigin=0 left join DeviceTypes dt on dt.DeviceTypeId=cd.DeviceTypeId
 left join EntityPropertiesTable p on p.DrawingId=c.DrawingId and p.EntityHandle=c.EntityHandle and p.EntityPropertyName='PNL'
-group by p.EntityPropertyValue, c.CircuitName, c.CurrentLimit, c.Watts, c.CircuitLimit
+group by c.CircuitId, p.EntityPropertyValue, c.CircuitName, c.CurrentLimit, c.Watts, c.CircuitLimit
 having (c.CurrentLimit>0 and sum(dt.ReqdAlarmCurrent)>c.CurrentLimit) or (c.Watts>0 and sum(dt.ReqWatts)>c.Watts) or (c.CircuitLimit>0 and count(*)>c.CircuitLimit)"),
                 r => $"{r[0]}: {r[1]} A of {r[2]} A, {r[3]} W of {r[4]} W, {r[5]} devices of {r[6]}");
 
