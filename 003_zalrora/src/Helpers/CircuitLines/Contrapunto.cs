@@ -119,10 +119,6 @@ public static class WireEndFollow
         if (Math.Sqrt(sq(tx, ty, x, y)) <= tolerance)
             return null;
 
-        // If the device has moved toward the point, the end is also left alone.
-        if (sq(x, y, now.X, now.Y) < sq(x, y, was.X, was.Y))
-            return null;
-
         return (tx, ty);
     }
 
