@@ -255,6 +255,8 @@ namespace zalrora.Runtime
             if (addedEdges.ContainsKey(circuit.CircuitId))
             {
                 var childIds = addedEdges[circuit.CircuitId];
+                // 递归期间暂时移除当前电路的边，环路回到当前电路时即终止
+                addedEdges.Remove(circuit.CircuitId);
 
                 // 按源分组子电路（避免同一源的重复子电路）
                 var groupedChildCircuits = new Dictionary<string, List<jalnenex.workingdb.Circuit>>();
@@ -340,6 +342,7 @@ namespace zalrora.Runtime
 
                     node.ChildCircuits.Add(childNode);
                 }
+                addedEdges[circuit.CircuitId] = childIds;
             }
 
             return node;
