@@ -599,16 +599,16 @@ namespace zalrora.Runtime
                     //calc ohms per m
                     if (units2 == (int)CircuitUnits2.Metric)
                     {
-                        // ResistanceMft is divided by 1000 to get resistance per length unit. For
-                        // example, 10 gives 0.01 in metric.
-                        ohmsPerMTmp = (double)cable.ResistanceMft / 1000;
+                        // In metric, the per-1000 value is scaled by 3.28084. For example, 10
+                        // gives about 0.0328.
+                        ohmsPerMTmp = ((double)cable.ResistanceMft / 1000) * 3.28084;
                     }
                     //calc ohms per ft
                     else
                     {
-                        // In imperial, the per-1000 value is scaled by 3.28084. For example, 10
-                        // gives about 0.0328.
-                        ohmsPerMTmp = ((double)cable.ResistanceMft / 1000) * 3.28084;
+                        // ResistanceMft is divided by 1000 to get resistance per length unit. For
+                        // example, 10 gives 0.01 in imperial.
+                        ohmsPerMTmp = (double)cable.ResistanceMft / 1000;
                     }
                 }
             }
@@ -650,14 +650,14 @@ namespace zalrora.Runtime
                 // 0.125.
                 var perc = ((startVoltage - endVoltage) / startVoltage);
 
-                builder.AppendLine($"Wire Info: {perc?.ToString("0.".PadRight(2 + 2, '0'))}%% @ 100%% Lifetime using {cable.AWG} AWG cable wire (resistance {ohmsPerMTmp.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.CurrentPrecision, '0'))}");
+                builder.AppendLine($"Wire Info: {(perc * 100)?.ToString("0.".PadRight(2 + 2, '0'))}% @ 100% Lifetime using {cable.AWG} AWG cable wire (resistance {ohmsPerMTmp.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.CurrentPrecision, '0'))}");
             }
 
             if (dropPercent > decimal.Zero)
             {
-                // The overage setting is divided by 100 before printing. For example, 15 prints as
-                // 0.15.
-                builder.AppendLine($"With, added ~{(dropPercent / 100).ToString("0.".PadRight(2 + 2, '0'))}%% to cover 10%% @ Lifetime volt drop for Amps and Ohms not factored");
+                // The overage setting is printed as a percentage. For example, 15 prints as
+                // 15.00.
+                builder.AppendLine($"With, added ~{dropPercent.ToString("0.".PadRight(2 + 2, '0'))}% to cover 10% @ Lifetime volt drop for Amps and Ohms not factored");
             };
 
             string result = builder.ToString();
@@ -734,7 +734,7 @@ namespace zalrora.Runtime
 
             if (dropPercent > decimal.Zero)
             {
-                builder.AppendLine($"With, added ~{(dropPercent / 100).ToString("0.".PadRight(2 + 2, '0'))}%% to cover 10%% @ Lifetime volt drop for Amps and Ohms not factored");
+                builder.AppendLine($"With, added ~{dropPercent.ToString("0.".PadRight(2 + 2, '0'))}% to cover 10% @ Lifetime volt drop for Amps and Ohms not factored");
             };
 
             string result = builder.ToString();
