@@ -225,7 +225,7 @@ public class DbLossColumns : INotifyPropertyChanged
             ColumnWidth = 20
         });
 
-        // The format is N followed by CurrentPrecision zeros, so a precision of 2 gives "N00".
+        // The format is N followed by CurrentPrecision, so a precision of 2 gives "N2".
         // This reads the current project settings when the object is built, so a later change of
         // precision does not affect columns already created, and the constructor depends on
         // SettingsHelper.CurrentProjectSettings being set by then.
@@ -235,7 +235,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "min_between_ij_Pk",
             DefaultListDisplayColumnOrder = 240,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.CurrentPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.CurrentPrecision
         });
 
         AvailableColumns.Add(new()
@@ -264,7 +264,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "PsiTotalSocaBondedDXProject",
             DefaultListDisplayColumnOrder = 257,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.CurrentPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.CurrentPrecision
         });
 
         AvailableColumns.Add(new()
@@ -273,7 +273,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "FieldLocation",
             DefaultListDisplayColumnOrder = 260,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.CurrentPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.CurrentPrecision
         });
 
         AvailableColumns.Add(new()
@@ -316,7 +316,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "ArcSpacings",
             DefaultListDisplayColumnOrder = 320,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.WattsPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.WattsPrecision
         });
 
         // Digit count comes from LengthPrecision.
@@ -327,7 +327,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "E3projekte2018_MaxTotalDistance",
             DefaultListDisplayColumnOrder = 350,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.LengthPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.LengthPrecision
         });
 
         AvailableColumns.Add(new()
@@ -337,7 +337,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "E3projekte2018_TemperatureCorrectionFactor",
             DefaultListDisplayColumnOrder = 360,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.CurrentPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.CurrentPrecision
         });
 
         // The three trip-time columns here take their digit count from VoltagePrecision.
@@ -348,7 +348,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "E3projekte2018_OvercurrentProtSetting",
             DefaultListDisplayColumnOrder = 370,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.VoltagePrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.VoltagePrecision
         });
 
         AvailableColumns.Add(new()
@@ -358,7 +358,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "E3projekte2018_OC_OperatingTime",
             DefaultListDisplayColumnOrder = 380,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.VoltagePrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.VoltagePrecision
         });
 
         AvailableColumns.Add(new()
@@ -368,7 +368,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "E3projekte2018_TotalTripTime",
             DefaultListDisplayColumnOrder = 390,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.VoltagePrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.VoltagePrecision
         });
 
         // "P0" shows the value as a percentage with no decimals, so 0.25 is shown as 25 %.
@@ -388,7 +388,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "B_MediyumVoltageConductorMaterial",
             DefaultListDisplayColumnOrder = 402,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.CurrentPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.CurrentPrecision
         });
 
         AvailableColumns.Add(new()
@@ -398,7 +398,7 @@ public class DbLossColumns : INotifyPropertyChanged
             QueryColumnName = "B_MediyumVoltageCableInsulationMaterial",
             DefaultListDisplayColumnOrder = 404,
             ColumnWidth = 15,
-            FormatString = "N" + string.Concat(Enumerable.Repeat("0", SettingsHelper.CurrentProjectSettings.CurrentPrecision))
+            FormatString = "N" + SettingsHelper.CurrentProjectSettings.CurrentPrecision
         });
 
         AvailableColumns.Add(new()
