@@ -40,11 +40,12 @@ namespace zalrora.Settings
 
         /// <summary>
         /// The copy gets separate string instances for the two names, though all other fields are
-        /// copied by value.
+        /// copied by value; the copy starts with no PropertyChanged subscribers.
         /// </summary>
         public ReportColumn DeepCopy()
         {
             var result = (ReportColumn)this.MemberwiseClone();
+            result.PropertyChanged = null;
 
             if (this.ColumnName != null)
             {
