@@ -240,6 +240,7 @@ namespace zalrora.Settings
         {
             // Scalar options are copied by MemberwiseClone; only the column list needs rebuilding.
             var result = (ReportSettings)this.MemberwiseClone();
+            result.PropertyChanged = null;
 
             var newCollection = new ObservableCollection<ReportColumn>();
             // Throws when ReportColumns is null, since it is enumerated without a check.
