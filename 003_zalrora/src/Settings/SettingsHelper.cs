@@ -361,7 +361,7 @@ public class SettingsHelper : INotifyPropertyChanged
             {
                 XmlSerializer xs = new XmlSerializer(typeof(ProjectSettings),
                     new Type[] { typeof(EstimateSettings), typeof(TreeLayoutSettings), typeof(ComponentLayoutSettings) });
-                using (FileStream fs = new FileStream(Settingsfile, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(Settingsfile, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     if (xs.Deserialize(fs) is ProjectSettings settings)
                     {
