@@ -206,6 +206,7 @@ namespace zalrora.Settings
             // Each item is copied through TitleBlockProperty.DeepCopy, so edits to the copy's
             // entries stay out of this instance. AllCaps is copied by value.
             var copy = (TitleBlockSettings)MemberwiseClone();
+            copy.PropertyChanged = null;
             var newCollection = new ObservableCollection<TitleBlockProperty>();
             foreach (var prop in AvailableProperties)
             {
