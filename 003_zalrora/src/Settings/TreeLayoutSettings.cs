@@ -1579,6 +1579,7 @@ namespace zalrora.Settings
             // instances, including CircuitRiserSettings and the property-name lists. A change to a
             // list through either instance shows in both.
             var copy = (TreeLayoutSettings)MemberwiseClone();
+            copy.PropertyChanged = null;
             return copy;
         }
 
@@ -1591,6 +1592,7 @@ namespace zalrora.Settings
             // Start from a field-by-field clone, then swap in new lists below. Any reference field
             // not replaced here is still shared with the original.
             var copy = (TreeLayoutSettings)MemberwiseClone();
+            copy.PropertyChanged = null;
 
             // A null list stays null on the copy, because the clone already carries the null
             // reference. Each item must be non-null, since DeepCopy is called on it.
@@ -1624,6 +1626,8 @@ namespace zalrora.Settings
                 ? new List<string>(_riserSeenEntityPropertyNames) : new List<string>();
             copy._riserPinnedEntityPropertyNames = _riserPinnedEntityPropertyNames != null
                 ? new List<string>(_riserPinnedEntityPropertyNames) : new List<string>();
+            copy.RiserElevationNames = RiserElevationNames != null
+                ? RiserElevationNames.Select(e => new RiserElevationName { Elevation = e.Elevation, Name = e.Name }).ToList() : null;
 
             // The lists created above are private to the copy. The copy is returned without any
             // further notification.
