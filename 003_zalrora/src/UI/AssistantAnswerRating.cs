@@ -209,7 +209,7 @@ public sealed class AssistantAnswerRating
                 ? string.Empty
                 : " + \"" + comment.Replace("\"", "\\\"")
                     .Replace('\r', ' ')
-                    .Replace('\n', ' '));
+                    .Replace('\n', ' ') + "\"");
 
         return line;
     }
