@@ -188,6 +188,7 @@ public partial class AssistantChatControl
                 else
                     _toolRows.Add(_plainToolRow = new ToolEntry(displayName, isErrorResult));
 
+                message.ToolRows = _toolRows.ToList();
                 message.ToolsContent = FormatToolRows(_toolRows);
             });
         }
