@@ -123,6 +123,7 @@ namespace zalrora.UI
             // This bumps the generation so an in-flight refresh against the previous store is
             // discarded when it completes.
             refreshGeneration++;
+            listLoading = false;
             CloseConfirmation();
             SearchBox.Text = "";
             HistoryHeader.Visibility = history is null ? Visibility.Collapsed : Visibility.Visible;
