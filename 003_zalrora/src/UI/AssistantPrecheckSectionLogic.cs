@@ -63,8 +63,8 @@ public static class AssistantPrecheckSectionLogic
             return null;
 
         // Negative counts are treated as 0 so one bad input cannot cancel out the others. For
-        // example, 3 passed, 2 issues and 5 remaining gives 10.
-        var accumulated = Math.Max(0, passed) + Math.Max(0, issues) + Math.Max(0, remaining);
+        // example, 3 passed and 2 issues gives 5; remaining rules are not yet reported.
+        var accumulated = Math.Max(0, passed) + Math.Max(0, issues);
         // At the total, the final summary takes over; no intermediate running summary is produced.
         if (accumulated == 0 || accumulated == current.TotalRules)
             return null;
