@@ -37,9 +37,9 @@ public static class BranchNumbering
         var roots_list = roots?.ToList() ?? new List<CircuitDeviceNode>();
         if (roots_list.Count == 0) return result;
 
-        // Shared across all parents, so a number taken under one parent is also skipped under
-        // every other parent.
-        var usedNumbers = new HashSet<int>();
+        // Kept per parent, so a number taken under one parent is only skipped under that same
+        // parent.
+        var usedByParent = new Dictionary<Guid, HashSet<int>>();
         var allNodes = CircuitDeviceTreeBuilder.Flatten(roots_list).ToList();
 
         // First, collect locked branch numbers
@@ -47,6 +47,7 @@ public static class BranchNumbering
         {
             if (parent.Children.Count == 0) continue;
             var parentId = parent.Device.CircuitDeviceId;
+            if (!usedByParent.TryGetValue(parentId, out var usedNumbers)) usedByParent[parentId] = usedNumbers = new HashSet<int>();
 
             // Locked children sharing a number are grouped so the whole branch keeps that number
             // and counts as used before any unlocked branch is placed.
@@ -67,6 +68,7 @@ public static class BranchNumbering
         {
             if (parent.Children.Count == 0) continue;
             var parentId = parent.Device.CircuitDeviceId;
+            if (!usedByParent.TryGetValue(parentId, out var usedNumbers)) usedByParent[parentId] = usedNumbers = new HashSet<int>();
 
             // Only direct children of this parent that take part in numbering, kept in child
             // order, which the neighbour search below depends on.
