@@ -344,8 +344,14 @@ namespace zalrora.UI
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                WindowHelper.ShowMessageBox($"Ошибка загрузки данных. Обратитесь к разработчикам приложения в связи с ошибкой:\n\n{exc.Message}", "Внимание!", MessageBoxButton.OK, MessageBoxImage.Error);
+                if (Host != null)
+                {
+                    Host.DialogResult = false;
+                    Host.Close();
+                }
             }
         }
 
