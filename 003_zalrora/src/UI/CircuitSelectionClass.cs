@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Collections.Specialized;
 using System.Collections.ObjectModel;
 
 namespace zalrora.UI
@@ -26,7 +27,10 @@ namespace zalrora.UI
         private string _panelName;
         private string _partNo;
 
-        public CircuitSelectionClass() { }
+        public CircuitSelectionClass()
+        {
+            _childCircuits.CollectionChanged += ChildCircuits_CollectionChanged;
+        }
         public Guid CircuitId
         {
             get => _circuitId;
@@ -71,7 +75,17 @@ namespace zalrora.UI
                 // Equals here compares references, so assigning a different collection holding the
                 // same items still raises the change.
                 if (Equals(value, _childCircuits)) return;
+                if (_childCircuits != null)
+                {
+                    _childCircuits.CollectionChanged -= ChildCircuits_CollectionChanged;
+                    foreach (var child in _childCircuits) child.PropertyChanged -= Child_PropertyChanged;
+                }
                 _childCircuits = value;
+                if (_childCircuits != null)
+                {
+                    _childCircuits.CollectionChanged += ChildCircuits_CollectionChanged;
+                    foreach (var child in _childCircuits) child.PropertyChanged += Child_PropertyChanged;
+                }
                 OnPropertyChanged();
             }
         }
@@ -158,13 +172,13 @@ namespace zalrora.UI
                         ChildCircuits.Any(c => c.IsChecked == false))
                         return null; // Mixed state
                     // A child whose own state is null matches none of the checks above, so a mix
-                    // of true and null children falls through to false.
+                    // involving null children falls through to the mixed state.
                     if (ChildCircuits.All(c => c.IsChecked == true))
                         return true;
                     if (ChildCircuits.All(c => c.IsChecked == false))
                         return false;
 
-                    return false; // Defaults to unchecked
+                    return null; // Any other combination is mixed
                 }
 
                 // Return manually set state for nodes without children
@@ -172,10 +186,9 @@ namespace zalrora.UI
             }
             set
             {
-                // The guard compares against the stored field, not the computed getter, so a
-                // parent whose children were changed one by one may skip propagation when set to a
-                // value it last stored.
-                if (value == _isChecked) return;
+                // The guard compares against the computed getter, so a parent whose children
+                // were changed one by one still propagates when set to a value it last stored.
+                if (value == IsChecked) return;
 
                 // Propagate downward: Update all children if state is explicitly set
                 if (value == true)
@@ -196,8 +209,8 @@ namespace zalrora.UI
                 }
 
                 _isChecked = value;
-                // Only this node raises a change; ancestors whose getter depends on this node are
-                // not notified from here.
+                // Only this node raises a change here; each parent relays it through its
+                // subscription to its children.
                 OnPropertyChanged();
             }
         }
@@ -207,6 +220,20 @@ namespace zalrora.UI
         protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        private void ChildCircuits_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.OldItems != null)
+                foreach (CircuitSelectionClass child in e.OldItems) child.PropertyChanged -= Child_PropertyChanged;
+            if (e.NewItems != null)
+                foreach (CircuitSelectionClass child in e.NewItems) child.PropertyChanged += Child_PropertyChanged;
+            OnPropertyChanged(nameof(IsChecked));
+        }
+
+        private void Child_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(IsChecked)) OnPropertyChanged(nameof(IsChecked));
         }
     }
 }
