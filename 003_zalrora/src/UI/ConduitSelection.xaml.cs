@@ -176,8 +176,9 @@ namespace zalrora.UI
                                     .ThenBy(ct => ct.CapacityFraction);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WindowHelper.ShowMessageBox(ex.ToString(), LocalizationKeys.λt(-2141146640), MessageBoxButton.OK, MessageBoxImage.Information);
             }            
         }
 
