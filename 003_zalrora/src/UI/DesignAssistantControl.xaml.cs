@@ -217,6 +217,12 @@ namespace zalrora.UI
                 return;
             }
 
+            if (!Dispatcher.CheckAccess())
+            {
+                await Dispatcher.InvokeAsync<Task>(RefreshValidationAsync).Task.Unwrap();
+                return;
+            }
+
             // AI results and scores are cleared before the precheck so a stale AI contribution
             // does not mix into the new total.
             ViewModel.LoadAIValidationResults(Enumerable.Empty<ValidationRuleResult>());
@@ -247,6 +253,11 @@ namespace zalrora.UI
             if (isValidating)
             {
                 return false;
+            }
+
+            if (!Dispatcher.CheckAccess())
+            {
+                return Dispatcher.Invoke<bool>(RequestRecheck);
             }
 
             var doc = AcadApplication.DocumentManager.MdiActiveDocument;
