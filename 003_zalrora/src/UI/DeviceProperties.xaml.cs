@@ -391,12 +391,12 @@ namespace zalrora.UI
 
                         foreach (string devicehandle in SelectedDevices)
                         {
-                            // The rows that exist for this handle are checked across all drawings,
-                            // because the local set was loaded without a drawing filter. New rows,
-                            // however, are tagged with DwgGuid.
-                            if (WorkingDb.EntityPropertiesTables.Local.Any(x => x.EntityHandle == devicehandle))
+                            // The local set was loaded without a drawing filter, so the rows for
+                            // this handle and property are matched on DwgGuid too, the drawing id
+                            // that new rows are tagged with.
+                            if (WorkingDb.EntityPropertiesTables.Local.Any(x => x.EntityHandle == devicehandle && x.DrawingId == DwgGuid && x.EntityPropertyName == item.PropertyName))
                             {
-                                foreach (EntityPropertiesTable cell in WorkingDb.EntityPropertiesTables.Local.Where(x => x.EntityHandle == devicehandle && x.EntityPropertyName == item.PropertyName))
+                                foreach (EntityPropertiesTable cell in WorkingDb.EntityPropertiesTables.Local.Where(x => x.EntityHandle == devicehandle && x.DrawingId == DwgGuid && x.EntityPropertyName == item.PropertyName))
                                 {
                                     // Auto-numbering and the label refresh happen only for the
                                     // "Device Name" property, and only when its value or
@@ -406,10 +406,11 @@ namespace zalrora.UI
                                         if (IncrementDeviceNames)
                                         {
                                             List<string> TempList = NewAll_EntityPropertiesTableRecords.Where(x => string.Equals(x.EntityPropertyName, "Device Name", StringComparison.OrdinalIgnoreCase)).Select(y => y.EntityPropertyValue).ToList();
-                                            List<string> AppendList = WorkingDb.EntityPropertiesTables.Local.Where(x => string.Equals(x.EntityPropertyName, "Device Name", StringComparison.OrdinalIgnoreCase)).Select(y => y.EntityPropertyValue).ToList();
+                                            List<string> AppendList = WorkingDb.EntityPropertiesTables.Local.Where(x => !ReferenceEquals(x, cell) && string.Equals(x.EntityPropertyName, "Device Name", StringComparison.OrdinalIgnoreCase)).Select(y => y.EntityPropertyValue).ToList();
                                             TempList.AddRange(AppendList);
                                             // The candidate list holds every "Device Name" value
-                                            // already in the tracked rows plus those queued this
+                                            // already in the tracked rows, except this device's own
+                                            // row, plus those queued this
                                             // save, compared case-insensitively, so the loop runs
                                             // until the name is unused. A name that is already
                                             // taken before the change gets renamed too.
