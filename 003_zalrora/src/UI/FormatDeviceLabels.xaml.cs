@@ -195,8 +195,9 @@ namespace zalrora.UI
 					this.OtherFriendlySettings.IsChecked = ShowPropertiesOnSingleLine;
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				WindowHelper.ShowMessageBox(ex.ToString(), nameof(FormatDeviceLabels), MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 
 
