@@ -136,9 +136,8 @@ public partial class FormatWirepathLabels : UserControl
 
     private void OnLoad(object sender, RoutedEventArgs e)
     {
-        // Any failure here, including a database open or settings lookup at runtime, is swallowed
-        // by the catch below, so the dialog can show with CircuitSettings still null and the
-        // format box empty.
+        // Any failure here is swallowed at design time; at runtime a database open or settings
+        // lookup failure is reported to the user by the catch below.
         try
         {
             // Guard for Designer: skip runtime lookups during design-time instantiation
@@ -168,9 +167,13 @@ public partial class FormatWirepathLabels : UserControl
 
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Silently swallow to avoid breaking Designer preview
+            // Silently swallow at design time to avoid breaking Designer preview
+            if (!DesignerProperties.GetIsInDesignMode(this))
+            {
+                MessageBox.Show(ex.Message, "Format Wirepath Labels", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
