@@ -182,9 +182,9 @@ namespace zalrora.UI
                         {
                             AssemblyConfigurationId = item1.Key.AssemblyConfigurationId ?? Guid.Empty
                         };
-                        if (groupResult.Any(o => o.AssemblyConfigurationId == item1.Key.AssemblyConfigurationId))
+                        if (groupResult.Any(o => o.AssemblyConfigurationId == (item1.Key.AssemblyConfigurationId ?? Guid.Empty)))
                         {
-                            group = groupResult.First(o => o.AssemblyConfigurationId == item1.Key.AssemblyConfigurationId);
+                            group = groupResult.First(o => o.AssemblyConfigurationId == (item1.Key.AssemblyConfigurationId ?? Guid.Empty));
                         }
                         else
                         {
