@@ -83,7 +83,7 @@ public partial class ManageAddressesDialog
         // A circuit with no limits of its own offers every type.
         if (circuitTypes.Count == 0)
             circuitTypes = limitTypes.OrderBy(l => l.TypeName).ToList();
-        List<LimitType> columnTypes = limitTypes.Where(l => usedTypeIds.Contains(l.TypeId)).OrderBy(l => l.TypeName).ToList();
+        List<LimitType> columnTypes = limitTypes.Where(l => usedTypeIds.Contains(l.TypeId) || circuitTypes.Contains(l)).OrderBy(l => l.TypeName).ToList();
         // When no loaded row has a type, the column falls back to the circuit's types so the combo
         // box still has choices.
         if (columnTypes.Count == 0)
