@@ -204,7 +204,7 @@ namespace zalrora.UI
 
         private void RebuildSuggestions()
         {
-            _suggestionsPanel.ItemsSource = _codeRows.Where(row => row.IsAutoAdded).Select(row => new CodeRowEntry(row)).ToList();
+            _suggestionsPanel.ItemsSource = _codeRows.Where(row => !row.IsRemovedByUser).Select(row => new CodeRowEntry(row)).ToList();
             _referencesPanel.ItemsSource = ProjectCodeCatalog.ReferenceDocuments.Select(MakeReferenceEntry).ToList();
         }
 
