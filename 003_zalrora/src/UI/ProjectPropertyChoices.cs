@@ -156,7 +156,7 @@ public static class ProjectPropertyChoices
                 // null at once, so the later rules are never tried for occupancy.
                 return choices.FirstOrDefault(c =>
                     c.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-                    || prefix.StartsWith(Strip(c), StringComparison.OrdinalIgnoreCase));
+                    || prefix.StartsWith(Regex.Match(c, @"^[^(]+").Value.Trim(), StringComparison.OrdinalIgnoreCase));
             }
         }
 
