@@ -224,7 +224,8 @@ namespace zalrora.UI
                         //Update the Project Tree control.
                         var wrappedSource = context.Drawings
                             .Local
-                            .Select(x => new ProjectTreeDrawingItem(x));
+                            .Select(x => new ProjectTreeDrawingItem(x))
+                            .ToList();
 
                         // FindResource throws if the key is missing rather than returning null.
                         // Such an exception is caught by the inner handler.
@@ -235,9 +236,8 @@ namespace zalrora.UI
                             // this continuation resumes elsewhere.
                             Dispatcher.Invoke(() =>
                             {
-                                // The source is a deferred Select over Local. The items are built
-                                // when the view enumerates it, which can happen after the context
-                                // is disposed. This works only because Local is already in memory.
+                                // The source is a materialised list built from Local before the
+                                // context is disposed, so the view can enumerate it at any time.
                                 collectionViewSource.Source = wrappedSource;
                             });
                         }
