@@ -55,7 +55,7 @@ namespace zalrora.UI
             List<PurgeCandidateGroup> recados = groups.Where(g => g.IsJalnenexGroup).ToList();
             int recadoCount = recados.Sum(g => g.Count);
 
-            HeaderText.Text = totalDeleted == 1
+            HeaderText.Text = totalDeleted == 0
                 ? "Nothing will be deleted."
                 : $"{totalDeleted} entities will be deleted.";
 
