@@ -1289,7 +1289,7 @@ namespace zalrora.UI
 			}
 			catch (Exception ex)
 			{
-
+				System.Windows.MessageBox.Show(ex.Message, "Get circuits list", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
@@ -1476,7 +1476,8 @@ namespace zalrora.UI
 			}
 			catch (Exception ex)
 			{
-
+				System.Windows.MessageBox.Show(ex.Message, "Save project settings", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
 			}
 			// Close the dialog with success result
 			Host.DialogResult = true;
