@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -21,6 +22,11 @@ namespace zalrora.UI
         private string _entityHandle;
         private bool? _isIncluded;
         private ObservableCollection<CircuitRiserSettings> _circuits = new ObservableCollection<CircuitRiserSettings>();
+
+        public RiserPanelGroup()
+        {
+            _circuits.CollectionChanged += OnCircuitsCollectionChanged;
+        }
 
         public string PanelName
         {
@@ -135,12 +141,13 @@ namespace zalrora.UI
         {
             get => _circuits;
             // Handlers move from the old collection to the new one so that toggling a circuit
-            // refreshes the group checkbox. Only circuits present at assignment time are hooked,
-            // and circuits added to the collection later are not.
+            // refreshes the group checkbox. Circuits added to the collection later are hooked
+            // as well.
             set
             {
                 if (_circuits != null)
                 {
+                    _circuits.CollectionChanged -= OnCircuitsCollectionChanged;
                     foreach (CircuitRiserSettings c in _circuits)
                         c.PropertyChanged -= OnCircuitPropertyChanged;
                 }
@@ -149,6 +156,7 @@ namespace zalrora.UI
 
                 if (_circuits != null)
                 {
+                    _circuits.CollectionChanged += OnCircuitsCollectionChanged;
                     foreach (CircuitRiserSettings c in _circuits)
                         c.PropertyChanged += OnCircuitPropertyChanged;
                 }
@@ -165,6 +173,17 @@ namespace zalrora.UI
             // Only GenerateCircuit feeds IsIncluded, so other circuit changes are ignored.
             if (e.PropertyName == nameof(CircuitRiserSettings.GenerateCircuit))
                 OnPropertyChanged(nameof(IsIncluded));
+        }
+
+        private void OnCircuitsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.OldItems != null)
+                foreach (CircuitRiserSettings c in e.OldItems)
+                    c.PropertyChanged -= OnCircuitPropertyChanged;
+            if (e.NewItems != null)
+                foreach (CircuitRiserSettings c in e.NewItems)
+                    c.PropertyChanged += OnCircuitPropertyChanged;
+            OnPropertyChanged(nameof(IsIncluded));
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -185,6 +204,11 @@ namespace zalrora.UI
         private byte[] _blockImage;
         private bool? _isIncluded;
         private ObservableCollection<CircuitRiserSettings> _circuits = new ObservableCollection<CircuitRiserSettings>();
+
+        public RiserPartGroup()
+        {
+            _circuits.CollectionChanged += OnCircuitsCollectionChanged;
+        }
 
         public string PartNo
         {
@@ -247,6 +271,7 @@ namespace zalrora.UI
             {
                 if (_circuits != null)
                 {
+                    _circuits.CollectionChanged -= OnCircuitsCollectionChanged;
                     foreach (CircuitRiserSettings c in _circuits)
                         c.PropertyChanged -= OnCircuitPropertyChanged;
                 }
@@ -255,6 +280,7 @@ namespace zalrora.UI
 
                 if (_circuits != null)
                 {
+                    _circuits.CollectionChanged += OnCircuitsCollectionChanged;
                     foreach (CircuitRiserSettings c in _circuits)
                         c.PropertyChanged += OnCircuitPropertyChanged;
                 }
@@ -268,6 +294,17 @@ namespace zalrora.UI
         {
             if (e.PropertyName == nameof(CircuitRiserSettings.GenerateCircuit))
                 OnPropertyChanged(nameof(IsIncluded));
+        }
+
+        private void OnCircuitsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.OldItems != null)
+                foreach (CircuitRiserSettings c in e.OldItems)
+                    c.PropertyChanged -= OnCircuitPropertyChanged;
+            if (e.NewItems != null)
+                foreach (CircuitRiserSettings c in e.NewItems)
+                    c.PropertyChanged += OnCircuitPropertyChanged;
+            OnPropertyChanged(nameof(IsIncluded));
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
