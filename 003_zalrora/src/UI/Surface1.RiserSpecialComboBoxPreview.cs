@@ -57,7 +57,7 @@ namespace zalrora.UI
                             // resources are skipped.
                             if (!key.StartsWith("riser_preview_assets/", StringComparison.OrdinalIgnoreCase) ||
                                 !key.EndsWith(".png", StringComparison.OrdinalIgnoreCase)) continue;
-                            map[key.Substring(24, key.Length - 24 - 4)] = key;
+                            map[key.Substring(21, key.Length - 21 - 4)] = key;
                         }
             }
             catch
