@@ -251,15 +251,21 @@ public partial class WirepathCircuitFilter
 
                 foreach (Circuit circuit in circuits)
                 {
-                    // This counts the groups whose key equals this circuit's id. The result
+                    // This counts the distinct selected segments linked to this circuit. The result
                     // decides the tri-state value of the circuit's check box below.
-                    int count = segmentCircuitGroup.Count(g => g.Key == circuit.CircuitId);
+                    int count = segmentCircuitGroup
+                        .Where(g => g.Key == circuit.CircuitId)
+                        .SelectMany(g => g)
+                        .Select(sc => sc.SegmentId.GetValueOrDefault())
+                        .Distinct()
+                        .Count();
+                    int selectedCount = SelectedSegmentIds.Distinct().Count();
 
-                    if (count == 1)
+                    if (count > 0 && count == selectedCount)
                     {
                         circuit.IsChecked = true;
                     }
-                    else if (count > 1)
+                    else if (count > 0)
                     {
                         // A null IsChecked shows the bound check box as indeterminate, because the
                         // template binds IsChecked two-way.
@@ -276,8 +282,12 @@ public partial class WirepathCircuitFilter
                 cb_SelectAll.IsChecked = !circuits.Any(c => c.IsChecked == true);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error(ex, "Error loading wirepath circuit filter data");
+            MessageBox.Show("Error loading wirepath circuit filter data :" +
+                Environment.NewLine + Environment.NewLine + ex.Message,
+                "FireCAD", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
