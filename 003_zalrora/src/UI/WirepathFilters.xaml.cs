@@ -170,7 +170,7 @@ namespace zalrora.UI
 
         /// <summary>
         /// Skipped in the designer because it reads project settings and opens the working
-        /// database. Any failure leaves the list as loaded so far with no message shown.
+        /// database. Any failure is logged and reported to the user.
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -215,15 +215,14 @@ namespace zalrora.UI
                     {
                         var countTypes = listSegmentTypesGroped
                                                         .Count(x => x.Any(t => t.AllowedTypeId == rt.TypeId));
-                        // Counts how many selected segments allow this type: exactly one gives
-                        // checked, more than one gives the indeterminate state, none gives
-                        // unchecked. With three segments all allowing a type, the count is 3, so
-                        // the box shows indeterminate rather than checked.
-                        if (countTypes == 1)
+                        // Counts how many selected segments allow this type: all of them gives
+                        // checked, some but not all gives the indeterminate state, none gives
+                        // unchecked.
+                        if (countTypes > 0 && countTypes >= SelectedSegmentIds.Distinct().Count())
                         {
                             rt.IsChecked = true;
                         }
-                        else if (countTypes > 1)
+                        else if (countTypes > 0)
                         {
                             rt.IsChecked = null;
                         }
@@ -238,8 +237,11 @@ namespace zalrora.UI
                     CheckBoxSolo.IsChecked = !limitTypes.Any(x => x.IsChecked == true);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Serilog.Log.Error(ex, "WirepathFilters load error: {Message}", ex.Message);
+                MessageBox.Show("Error al cargar configuración:" + Environment.NewLine + Environment.NewLine + ex.Message, "Error",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
