@@ -130,7 +130,7 @@ internal static class ServerEscalation
                     ? EventVerdict.NotEscalation : EventVerdict.Go;
 
             case "ping":
-                return EventVerdict.NotEscalation;
+                return EventVerdict.Go;
 
             case "content_block_start":
                 // Any block other than text, such as tool use, ends the read as not escalated.
