@@ -221,7 +221,7 @@ internal static class CacheEconomics
     /// <summary>
     /// Cache read, relative to the base input price.
     /// </summary>
-    public const double Read = 0.05;
+    public const double Read = 0.1;
 
     /// <summary>Rounds after which clearing pays off; infinite when nothing
     /// was cleared.</summary>
