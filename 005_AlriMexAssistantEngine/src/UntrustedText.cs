@@ -65,16 +65,16 @@ internal static class UntrustedText
 
         // For example, "<tool_result>\nabc\n</tool_result>" gives back "abc", and an empty body
         // gives back "".
-        const string open = ToolResultTag + "\n";
+        const string open = "<" + ToolResultTag + ">\n";
         const string close = "\n</" + ToolResultTag + ">";
-        if (!text.StartsWith("<" + open, StringComparison.Ordinal))
+        if (!text.StartsWith(open, StringComparison.Ordinal))
             return text;
         // The last closing tag is used, and the end may not come before the start of the body; if
         // it does, the text is returned whole. Neutralised text is not turned back.
         int end = text.LastIndexOf(close, StringComparison.Ordinal);
-        return end < open.Length + 1
+        return end < open.Length
             ? text
-            : text[(open.Length + 1)..end];
+            : text[open.Length..end];
     }
 
     /// <summary>
