@@ -132,7 +132,15 @@ public static partial class MsgPackFileHandler
 
         // A copy of the file is taken before anything reads or backs up the original.
         var stagedSnapshotPath = Path.GetTempPath() + Path.GetRandomFileName();
-        File.Copy(filePath, stagedSnapshotPath, true);
+        try
+        {
+            File.Copy(filePath, stagedSnapshotPath, true);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Error loading project: {Message}", ex.Message);
+            return false;
+        }
 
         using var progressDialog = ProgressDialogFactory.CreateOpeningProjectDialog(filePath);
         // Twice the table count: one step per table for reading and one for importing.
