@@ -169,10 +169,9 @@ namespace jalnenex.SQL
                 using var conn = new SqlConnection(connStr);
                 conn.Open();
 
-                // The query returns the instance's default data directory and ignores the
-                // @fileName parameter, so the value returned is a folder rather than the file path
-                // itself.
-                using var cmd = new SqlCommand("SELECT SERVERPROPERTY('InstanceDefaultDataPath')", conn);
+                // The query returns the physical path of the database file whose name matches
+                // the @fileName parameter, as registered with the instance.
+                using var cmd = new SqlCommand("SELECT TOP 1 physical_name FROM sys.master_files WHERE RIGHT(physical_name, LEN(@fileName) + 1) = '\\' + @fileName", conn);
                 cmd.Parameters.AddWithValue("@fileName", dataFileName);
                 cmd.CommandTimeout = 5;
                 string path = cmd.ExecuteScalar() as string;
