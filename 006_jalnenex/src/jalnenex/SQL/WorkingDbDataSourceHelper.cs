@@ -411,10 +411,10 @@ namespace jalnenex.SQL
 
             try
             {
-                using var walConnection = new SqlConnection(DataSourceHelper.CreateSqlClientConnectionStringInitialCatalog("master")); // System DB accepts WAL mode change already
+                using var walConnection = new SqlConnection(DataSourceHelper.CreateSqlClientConnectionStringInitialCatalog(PathHelper.DefaultWorkingDatabaseName)); // Working DB receives the isolation settings
                 walConnection.Open();
 
-                // CURRENT refers to the database of the connection, here master.
+                // CURRENT refers to the database of the connection, here the working database.
                 using var walIsolationCmd = new SqlCommand(
                     $"ALTER DATABASE CURRENT SET READ_COMMITTED_SNAPSHOT ON; ALTER DATABASE CURRENT SET ALLOW_SNAPSHOT_ISOLATION ON;", walConnection);
                 walIsolationCmd.CommandTimeout = 15;
