@@ -22,9 +22,9 @@ public partial class ReportDataProvider
             .ToList();
 
         // Entries with a device share its DeviceId key; entries without one fall back to their own
-        // entity handle, so each forms a single-entry group.
-        var groups = contexts.GroupBy(c => c.Device?.DeviceId.ToString()
-            ?? c.Entity.Handle.ToString());
+        // context, so each forms a single-entry group.
+        var groups = contexts.GroupBy(c => (object?)c.Device?.DeviceId.ToString()
+            ?? c);
 
         foreach (var group in groups)
         {
