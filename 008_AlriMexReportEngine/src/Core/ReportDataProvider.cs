@@ -13,7 +13,7 @@ namespace AlriMex.ReportEngine.Core;
 /// <summary>
 /// Provides report data by querying the database and applying filters, computations, and sorting.
 /// </summary>
-public class ReportDataProvider
+public partial class ReportDataProvider
 {
     private readonly WorkingDbModel workingDb;
     private readonly ProjectCache cache;
@@ -186,8 +186,14 @@ public class ReportDataProvider
 
     private IEnumerable<ReportRow> EnumerateRows(List<ReportRowContext> rows, ReportOptions options)
     {
-        return rows.Select(rowContext =>
+        var groupColumns = options.Columns.Where(c => !c.Computation.HasValue).ToList();
+        var groups = rows.GroupBy(context => string.Join("\u0001",
+            groupColumns.Select(c => columnResolver.ResolveValue(c, context)?.ToString() ?? string.Empty)));
+
+        return groups.Select(group =>
         {
+            var groupRows = group.ToList();
+            var rowContext = groupRows[0];
             var row = new ReportRow();
 
             foreach (var column in options.Columns)
@@ -198,9 +204,8 @@ public class ReportDataProvider
                 if (column.Computation.HasValue)
                 {
                     // When a computation is set, the resolved value is replaced by one figure for
-                    // the whole list, so every row carries the same value; for Count that is the
-                    // number of rows loaded, such as 12 on each of 12 rows.
-                    value = ComputeAggregate(column, rows);
+                    // the group; for Count that is the number of entities in the group.
+                    value = ComputeAggregate(column, groupRows);
                 }
 
                 var columnName = GetColumnName(column);
