@@ -199,19 +199,19 @@ namespace AlriMex.ReportEngine.Generators
                 ac.DeviceTable_SubPartDeviceId.ExcludeFromReport != true
             );
 
+            // Restrict to the given drawing if specified
+            if (options.DrawingId.HasValue)
+            {
+                var drawingId = options.DrawingId.Value;
+                query = query.Where(ac => ac.DrawingId == drawingId);
+            }
+
             // Apply handle filter if specified
             if (options.HandleFilter != null && options.HandleFilter.Any())
             {
-                // Restrict to the given drawing and entity handles
-                if (options.DrawingId.HasValue)
-                {
-                    // The handle list narrows the query only when a drawing ID is also given; a
-                    // handle filter without DrawingId leaves the result unfiltered by handle.
-                    query = query.Where(ac =>
-                        ac.DrawingId == options.DrawingId.Value &&
-                        options.HandleFilter.Contains(ac.EntityHandle)
-                    );
-                }
+                // The drawing and handle filters each narrow the query independently.
+                var handles = options.HandleFilter;
+                query = query.Where(ac => handles.Contains(ac.EntityHandle));
             }
 
             // The filters run in the database; parentDeviceIds and HandleFilter are sent as IN
