@@ -133,10 +133,10 @@ namespace AlriMex.ReportEngine.Generators
                 throw new InvalidOperationException(
                     "ProjectCache ist nicht verfügbar. Der Spannungsabfall-Bericht kann ohne ProjectCache nicht generiert werden.");
 
-            // Only devices flagged IsOrigin are kept. Rows follow Sequence, so each row's drop
+            // Devices flagged IsOrigin are left out. Rows follow Sequence, so each row's drop
             // builds on the row before it.
             var circuitDevices = _cache.CircuitDeviceData.GetCircuitDevices(circuitId)
-                .Where(d => d.IsOrigin) // Nur lokale Geräte für Spannungsabfall-Berechnung
+                .Where(d => !d.IsOrigin) // Nur lokale Geräte für Spannungsabfall-Berechnung
                 .OrderBy(d => d.Sequence)
                 .ToList();
 
