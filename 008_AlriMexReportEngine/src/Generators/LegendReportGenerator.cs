@@ -96,7 +96,7 @@ namespace AlriMex.ReportEngine.Generators
             List<Guid>? parentDeviceIds)
         {
             // In this mode handles are not checked against a drawing, so the result covers every
-            // drawing unless both a handle filter and a drawing id are given.
+            // drawing unless a drawing id is given.
             var assemblyParts = GetAssemblyConfigurations(options, parentDeviceIds);
             // Labels are resolved once per (drawing, handle) pair and reused by every row built
             // from that part.
@@ -195,6 +195,10 @@ namespace AlriMex.ReportEngine.Generators
                         ac.DrawingId == options.DrawingId &&
                         options.HandleFilter.Contains(ac.EntityHandle));
                 }
+            }
+            else if (options.DrawingId.HasValue)
+            {
+                query = query.Where(ac => ac.DrawingId == options.DrawingId);
             }
 
             // The query runs here; AsNoTracking keeps the loaded entities out of the context's
