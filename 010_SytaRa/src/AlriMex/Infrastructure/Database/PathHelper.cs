@@ -40,7 +40,7 @@ namespace AlriMex.Infrastructure.Database
         /// "FireCAD_1234.mdf", log "FireCAD_1234_log.ldf".
         /// </summary>
         public static string LocalInstanceName => $"(localdb)\\FireCAD_{GetDynamicPath()}";
-        public static string LocalServerName => @".\" + LocalInstanceName;
+        public static string LocalServerName => LocalInstanceName;
         public static string DefaultWorkingDatabaseName => $@"FireCAD_{GetDynamicPath()}.mdf";
         public static string DefaultWorkingDatabaseLogName => $@"FireCAD_{GetDynamicPath()}_log.ldf";
         private static bool _useUserInstances = false;
