@@ -37,13 +37,13 @@ public static class ServiceEndpoint
     }
 
     /// <summary>
-    /// Clears only the machine-wide value, and any failure is ignored.
+    /// Clears the value in the scope that Publish wrote, and any failure is ignored.
     /// </summary>
     public static void Clear()
     {
         try
         {
-            Environment.SetEnvironmentVariable(_getEnvVariableName(), string.Empty, EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable(_getEnvVariableName(), string.Empty, (_getIsUser() ? EnvironmentVariableTarget.User : EnvironmentVariableTarget.Machine));
         }
         catch
         {
@@ -52,8 +52,10 @@ public static class ServiceEndpoint
 
     public static string? GetEndpointUrl()
     {
-        // Before any Publish in this process the flag is false, so the machine scope is read.
+        // Before any Publish in this process the flag is false, so the machine scope is read first, then the user scope.
         string? endpoint = Environment.GetEnvironmentVariable(_getEnvVariableName(), (_getIsUser() ? EnvironmentVariableTarget.User : EnvironmentVariableTarget.Machine));
+        if (string.IsNullOrEmpty(endpoint) && !_getIsUser())
+            endpoint = Environment.GetEnvironmentVariable(_getEnvVariableName(), EnvironmentVariableTarget.User);
 
         return endpoint;
     }
