@@ -132,7 +132,7 @@ namespace SytaRa.DependencyInjection
                 services.AddClientCredentialsTokenManagement();
                 services.AddLogging(config =>
                 {
-                    config.AddSerilog(dispose: true);
+                    config.AddSerilog(dispose: false);
                 });
 
                 // Register auth options and HTTP clients
@@ -211,7 +211,7 @@ namespace SytaRa.DependencyInjection
                 services.AddClientCredentialsTokenManagement();
                 services.AddLogging(config =>
                 {
-                    config.AddSerilog(dispose: true);
+                    config.AddSerilog(dispose: false);
                 });
 
                 // ApiUrl is read again here, so a host changed since startup is picked up by the
