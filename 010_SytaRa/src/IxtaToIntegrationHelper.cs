@@ -104,7 +104,10 @@ Phase1 AS (
 Phase2 AS (
     -- concat circuit device  
     SELECT
+        pc.panel_id,
+        pc.panel_name,
         pc.circuit_id,
+        pc.circuit_name,
         cd.device_id,
         cd.quantity -- if circuit have multiple device
     FROM infra.circuit_devices cd
