@@ -59,10 +59,11 @@ namespace SytaRa.Search
         {
             _terms = terms;
             _rawTokens = rawTokens;
-            _any = terms.Where(t => t.Field == DeviceSearchField.Any).ToArray();
-            // Field-scoped terms are grouped once per parse, not once per device. Each group keeps
-            // its values in typed order, and only the values are carried into Matches.
-            _fields = terms.Where(t => t.Field != DeviceSearchField.Any)
+            _any = terms.Where(t => t.Field == DeviceSearchField.Any || t.Negated).ToArray();
+            // Positive field-scoped terms are grouped once per parse, not once per device. Each
+            // group keeps its values in typed order, and only the values are carried into Matches.
+            // Negated field-scoped terms go with the conjunctive terms above.
+            _fields = terms.Where(t => t.Field != DeviceSearchField.Any && !t.Negated)
                            .GroupBy(t => t.Field)
                            .Select(g => (g.Key, g.Select(t => t.Value).ToArray()))
                            .ToArray();
