@@ -218,6 +218,7 @@ public static class CacheInvalidationHelper
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
@@ -677,6 +678,7 @@ public static class CacheInvalidationHelper
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
@@ -901,6 +903,13 @@ public static class CacheInvalidationHelper
 
             // Address sequencer addresses depend on locked addresses
             cache.AddressSequencer.InvalidateAllAddresses();
+
+            // Address locks invalidate cached addresses for dependent circuits.
+            foreach (var circuitEntity in cache.Circuits.GetAll()
+                .Where(c => affectedCircuitIds.Contains(c.Entity.CircuitId)))
+            {
+                circuitEntity.InvalidateCache(Constants.MagicStrings.AddressSourceLabel);
+            }
 
             // Secondary indexes must be dropped after any cache mutation.
             cache.InvalidateSecondaryIndexes();
