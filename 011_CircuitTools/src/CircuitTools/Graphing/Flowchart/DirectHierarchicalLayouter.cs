@@ -250,6 +250,8 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
       if (minX != 0)
       {
         foreach (var n in nodes) n.Layout.X -= minX;
+        foreach (var bend in nodes.SelectMany(n => n.OutEdges).SelectMany(e => e.Bends))
+          bend.X -= minX;
       }
     }
   }
@@ -804,13 +806,13 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
     switch (side)
     {
       case PortSides.Top:
-        return new PointD((-width / 2.0), spacingAlongWidth);
-      case PortSides.Right:
-        return new PointD(spacingAlongWidth, (height / 2.0));
-      case PortSides.Bottom:
-        return new PointD((width / 2.0), spacingAlongWidth);
-      case PortSides.Left:
         return new PointD(spacingAlongWidth, (-height / 2.0));
+      case PortSides.Right:
+        return new PointD((width / 2.0), spacingAlongWidth);
+      case PortSides.Bottom:
+        return new PointD(spacingAlongWidth, (height / 2.0));
+      case PortSides.Left:
+        return new PointD((-width / 2.0), spacingAlongWidth);
       default:
         return new PointD(0.0, 0.0);
     }
