@@ -31,7 +31,8 @@ namespace CircuitTools.Graphing.Flowchart
             _baseSelector = baseSelector;
         }
 
-        private static readonly HashSet<Node> _dynamicOverrideNodes = new HashSet<Node>();
+        [ThreadStatic]
+        private static HashSet<Node> _dynamicOverrideNodes;
 
         public void SelectAfterLayering(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
         {
@@ -48,8 +49,9 @@ namespace CircuitTools.Graphing.Flowchart
             // Run base selector first to set up default policy-selected candidates
             _baseSelector.SelectAfterSequencing(graph, layoutContext);
 
-            // This set is static and is shared by every instance and thread. It is rebuilt on
+            // This set is ThreadStatic, so each thread sees only the nodes of its own layout run. It is rebuilt on
             // every pass, so nodes from a previous graph never suppress smart routing in this one.
+            if (_dynamicOverrideNodes == null) _dynamicOverrideNodes = new HashSet<Node>();
             _dynamicOverrideNodes.Clear();
 
             ApplyEdgePriorities(graph);
