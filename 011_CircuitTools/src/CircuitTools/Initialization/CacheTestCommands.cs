@@ -178,11 +178,11 @@ namespace CircuitTools.Initialization
                     double speedup = results.Scenario1_ViewOnly.TotalTimeMs / results.Scenario3_CacheOnly.TotalTimeMs;
                     ed.WriteMessage($"\n• Cache provides {speedup:F1}x speedup for normal operations (no reload needed)");
                 }
-                if (results.Scenario2_UpdatePlusView.Success && results.Scenario3_CacheOnly.Success)
+                if (results.Scenario2_UpdatePlusView.Success && results.Scenario4_CacheReload.Success)
                 {
-                    // This uses the same divisor as the speedup line above, so the same zero-total
-                    // rule applies.
-                    double speedup = results.Scenario2_UpdatePlusView.TotalTimeMs / results.Scenario3_CacheOnly.TotalTimeMs;
+                    // This divides by the cache reload total, and the same zero-total rule as the
+                    // speedup line above applies.
+                    double speedup = results.Scenario2_UpdatePlusView.TotalTimeMs / results.Scenario4_CacheReload.TotalTimeMs;
                     ed.WriteMessage($"\n• Cache provides {speedup:F1}x speedup even with database update + cache reload");
                 }
                 ed.WriteMessage($"\n");
