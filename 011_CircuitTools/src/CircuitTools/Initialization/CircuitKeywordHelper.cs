@@ -10,14 +10,16 @@ public static class CircuitKeywordHelper
 {
     public static string Normalize(string name, string delimiter)
     {
-        var cleaned = (name ?? string.Empty)
+        var cleaned = name ?? string.Empty;
+
+        if (!string.IsNullOrEmpty(delimiter))
+            cleaned = cleaned.Replace(delimiter, "-");
+
+        cleaned = cleaned
             .Replace(" ", "-")
             .Replace(":", "-")
             .Replace("&", string.Empty)
             .Replace("#", string.Empty);
-
-        if (!string.IsNullOrEmpty(delimiter))
-            cleaned = cleaned.Replace(delimiter, "-");
 
         // Bullets are replaced after the delimiter, so a delimiter containing a bullet matches
         // first; with no delimiter, "A • B" becomes "A-B" via dashes.
