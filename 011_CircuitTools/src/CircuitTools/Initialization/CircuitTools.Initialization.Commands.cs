@@ -13,6 +13,7 @@ using System.Diagnostics;
 using System.Linq;
 using Microsoft.Win32;
 using System.Windows;
+using System.Windows.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -356,7 +357,8 @@ namespace CircuitTools.Initialization
             // Exited is only raised when EnableRaisingEvents is true, so this must be set before
             // the handler can fire.
             process.EnableRaisingEvents = true;
-            process.Exited += OnDeviceEditorExited;
+            Dispatcher mainDispatcher = Dispatcher.CurrentDispatcher;
+            process.Exited += (s, args) => mainDispatcher.BeginInvoke(new Action(() => OnDeviceEditorExited(s, args)));
         }
         [CommandMethod("atreset_circuit_templates", CommandFlags.Session)]
         [LogCommand]
@@ -430,7 +432,7 @@ namespace CircuitTools.Initialization
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager?.MdiActiveDocument?.Editor?.Regen();
         }
         /// <summary>
-        /// Runs when the external editor process ends, on a thread that is not AutoCAD's command
+        /// Runs on the main thread after the external editor process ends, outside AutoCAD's command
         /// context. Queuing the reset through SendStringToExecute lets it run as a normal command
         /// in the active document. If no document is open, the exit is ignored and templates are
         /// not reset.
