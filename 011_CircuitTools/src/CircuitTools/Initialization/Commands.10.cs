@@ -323,7 +323,14 @@ namespace CircuitTools.Initialization
                             //switch the current layout to the found one
                             LayoutManager.Current.SetCurrentLayoutId(layout.Id);
                             //set the annotation scale value
-                            Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("CANNOSCALEVALUE", 0);
+                            try
+                            {
+                                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("CANNOSCALEVALUE", 0);
+                            }
+                            catch (System.Exception)
+                            {
+                                // CANNOSCALEVALUE is read-only; the remaining layouts are still processed.
+                            }
                             doc.Editor.Regen();
                         }
                     }
