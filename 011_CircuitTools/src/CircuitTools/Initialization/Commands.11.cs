@@ -393,9 +393,9 @@ namespace CircuitTools.Initialization
                 Polyline? polyline = tr.GetObject(plineId, OpenMode.ForRead, false) as Polyline;
                 if (polyline != null)
                 {
-                    // Segment i runs from vertex i to vertex i+1, so a polyline with 4 vertices
-                    // gives 3 segments.
-                    int vn = polyline.NumberOfVertices - 1;
+                    // Segment i runs from vertex i to vertex i+1, so an open polyline with 4
+                    // vertices gives 3 segments. A closed one adds the segment back to vertex 0.
+                    int vn = polyline.Closed ? polyline.NumberOfVertices : polyline.NumberOfVertices - 1;
                     // For each segment
                     for (int i = 0; i < vn; i++)
                     {
