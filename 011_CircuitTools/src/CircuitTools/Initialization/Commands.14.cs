@@ -67,11 +67,11 @@ namespace CircuitTools.Initialization
                     // whatever colour it already has.
                     if (deviceTableEntry.DefaultColor.HasValue)
                     {
-                        // DefaultColor is turned into hex text with a leading '#' and parsed by
-                        // the WPF ColorConverter. If the result is not a colour, GetValueOrDefault
-                        // below falls back to black.
-                        var mediaColor = ColorConverter.ConvertFromString("#" + deviceTableEntry.DefaultColor.ToString()) as
-                            System.Windows.Media.Color?;
+                        // DefaultColor holds the RGB value as a number (0xRRGGBB); its red, green
+                        // and blue bytes are taken from it directly.
+                        long rgbValue = deviceTableEntry.DefaultColor.Value;
+                        System.Windows.Media.Color? mediaColor = System.Windows.Media.Color.FromRgb((byte)(rgbValue >> 16),
+                            (byte)(rgbValue >> 8), (byte)rgbValue);
                         // The project setting decides the colour form. Without true colour, the
                         // RGB value is reduced to the nearest AutoCAD colour index. With true
                         // colour, the RGB value is stored as is.
