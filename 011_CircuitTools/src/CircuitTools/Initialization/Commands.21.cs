@@ -64,9 +64,13 @@ namespace CircuitTools.Initialization
                     {
                         ProjectScopes.SelectCircuits(out circuits, null, true, true, true);
                     }
+                    else
+                    {
+                        ProjectScopes.SelectCircuits(out circuits, null, false, true, false);
+                    }
 
-                    // When the user picks the second keyword or a circuit pick yields nothing,
-                    // this list is empty and the report is built with no circuit ids.
+                    // When a circuit pick yields nothing, this list is empty and the report is
+                    // built with no circuit ids.
                     List<string> circuitIds = circuits.Select(t => t.ObjectId.Handle.ToString()).ToList();
                     var window = RadWindowHelper.CreateSelectCircuitsWindow(SelectCircuits.ReportType.BOMReport);
                     window.ShowDialog();
