@@ -192,10 +192,10 @@ namespace CircuitTools.Initialization
                                 }
                                 newBlockRef.Rotation = (double) (item.BlockRotation??0);
 
-                                // Whatever the device-scale or DefaultScale branches above set,
-                                // this line runs afterwards and replaces ScaleFactors with the
-                                // stored block scale, using 1 when none is stored.
-                                newBlockRef.ScaleFactors = new Scale3d((double) (item.BlockScale??1));
+                                // When a block scale is stored, it replaces whatever the
+                                // device-scale or DefaultScale branches above set.
+                                if (item.BlockScale.HasValue)
+                                    newBlockRef.ScaleFactors = new Scale3d((double) item.BlockScale.Value);
 
                                 var layerTable = tr.GetObject(db.LayerTableId, OpenMode.ForRead) as LayerTable;
 
