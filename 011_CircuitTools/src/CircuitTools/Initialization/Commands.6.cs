@@ -140,10 +140,9 @@ public partial class Commands
                         tr,
                         out _);
 
-                    // A resolved layer equal to the current layer is treated the same as no layer,
-                    // so the circuit is skipped, gets no segment updates and is not counted in the
-                    // valid-layer or processed totals.
-                    if (desiredLayerId.IsNull || desiredLayerId == db.Clayer)
+                    // A circuit without a resolved layer is skipped, gets no segment updates and is
+                    // not counted in the valid-layer or processed totals.
+                    if (desiredLayerId.IsNull)
                     {
                         ed.WriteMessage($"      atupdlc: No layer for circuit {circuit.CircuitId}\n");
                         continue;
