@@ -125,7 +125,7 @@ namespace CircuitTools.Initialization
             catch (System.Exception ex)
             {
                 ErrorLogger.LogException(ex, StringLookup.LookupString(735522889), StringLookup.LookupString(735523139));
-                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(StringLookup.LookupString(735523744));
+                Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(StringLookup.LookupString(735523744));
             }
         }
 
