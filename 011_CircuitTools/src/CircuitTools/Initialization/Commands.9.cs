@@ -294,9 +294,9 @@ namespace CircuitTools.Initialization
                     while (File.Exists(pathFinal))
                     {
                         // create another path
-                        if (Regex.IsMatch(pathFinal, @"_\d*$", RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(pathFinal, @"_\d*\.dwg$", RegexOptions.IgnoreCase))
                         {
-                            pathFinal = Regex.Replace(pathFinal, @"_\d*$", $"_{count}", RegexOptions.IgnoreCase);
+                            pathFinal = Regex.Replace(pathFinal, @"_\d*\.dwg$", $"_{count}.dwg", RegexOptions.IgnoreCase);
                         }
                         else
                         {
