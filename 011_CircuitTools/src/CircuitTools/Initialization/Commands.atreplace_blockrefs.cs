@@ -183,7 +183,7 @@ public partial class Commands
                             if (selectedEntity is BlockReference)
                             {
                                 BlockReference blockReference = txn.GetObject(selectedId, OpenMode.ForWrite, true, true) as BlockReference;
-                                BlockTableRecord modelSpace = txn.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite, true, true) as BlockTableRecord;
+                                BlockTableRecord modelSpace = txn.GetObject(blockReference.OwnerId, OpenMode.ForWrite, true, true) as BlockTableRecord;
                                 // The block-table lookup is repeated for every item. If the chosen
                                 // name is not in the table, the exception goes to the outer catch,
                                 // which prints the message and aborts the whole batch.
@@ -196,6 +196,7 @@ public partial class Commands
                                 // SetDatabaseDefaults put it on the current layer.
                                 newBlockReference.LayerId = selectedEntity.LayerId;
 
+                                Point3d? alignCenter = null;
                                 if (zalrora.Settings.SettingsHelper.CurrentProjectSettings.Alignment == zalrora.Enums.AlignmentMode.EntityCenterToEntityCenter)
                                 {
                                     Extents3d oldExtents = new Extents3d();
@@ -219,6 +220,7 @@ public partial class Commands
                                     double oldCenterX = oldExtents.MinPoint.X + Math.Abs(oldExtents.MaxPoint.X - oldExtents.MinPoint.X) / 2.0;
                                     double oldCenterY = oldExtents.MinPoint.Y + Math.Abs(oldExtents.MaxPoint.Y - oldExtents.MinPoint.Y) / 2.0;
                                     Point3d oldCenter = new Point3d(oldCenterX, oldCenterY, 0.0);
+                                    alignCenter = oldCenter;
                                     Extents3d newExtents = new Extents3d();
                                     try 
                                     { 
@@ -250,10 +252,23 @@ public partial class Commands
                                 // to the transaction, so a dynamic-block property collection can
                                 // be reached on the new reference.
                                 CopyBlockProperties(ref blockReference, ref newBlockReference);
+                                if (alignCenter.HasValue)
+                                {
+                                    try
+                                    {
+                                        Extents3d placedExtents = newBlockReference.GeometryExtentsBestFit();
+                                        GeometryHelpers2.AdjustExtents(ref newBlockReference, txn, ref placedExtents, false, false, false);
+                                        Point3d placedCenter = new Point3d(placedExtents.MinPoint.X + Math.Abs(placedExtents.MaxPoint.X - placedExtents.MinPoint.X) / 2.0, placedExtents.MinPoint.Y + Math.Abs(placedExtents.MaxPoint.Y - placedExtents.MinPoint.Y) / 2.0, 0.0);
+                                        newBlockReference.Position = newBlockReference.Position.Add(placedCenter.GetVectorTo(alignCenter.Value));
+                                    }
+                                    catch (System.Exception)
+                                    {
+                                    }
+                                }
                                 EmptyMarker2.ApplyBlockAttributes(ref blockDefinition, txn, ref newBlockReference);
                                 newBlockIds.Add(newBlockReference.ObjectId);
-                                // The old reference is erased only after the new one is in model
-                                // space and its ID has been recorded.
+                                // The old reference is erased only after the new one is in the
+                                // original's space and its ID has been recorded.
                                 blockReference.Erase(true);
                             }
                             else
