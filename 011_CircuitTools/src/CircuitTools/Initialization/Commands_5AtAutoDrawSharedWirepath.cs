@@ -59,6 +59,9 @@ public partial class Commands
 							};
 
 							pKeyOpts.Keywords.Add("Run");
+							pKeyOpts.Keywords.Add("MaxDur");
+							pKeyOpts.Keywords.Add("REroute");
+							pKeyOpts.Keywords.Add("SPline");
 							pKeyOpts.Keywords.Add("Settings");
 							pKeyOpts.Keywords.Add("Default");
 							pKeyOpts.Keywords.Add("Exit");
@@ -144,8 +147,13 @@ public partial class Commands
 							}
 						}
 
-						// Existing virtual routes are removed only for Run. Other keywords go
-						// straight on to generation without this step.
+						if (string.Equals(pKeyRes.StringResult, "Exit", StringComparison.OrdinalIgnoreCase))
+						{
+							return;
+						}
+
+						// Existing virtual routes are removed only for Run. Other keywords except
+						// Exit go straight on to generation without this step.
 						if (string.Equals(pKeyRes.StringResult, "Run", StringComparison.OrdinalIgnoreCase))
 						{
 							using (var wdb = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
