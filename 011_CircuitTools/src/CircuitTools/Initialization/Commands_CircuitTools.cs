@@ -57,6 +57,7 @@ public partial class Commands
         List<Guid> additionalTemplateIds, string sourceFilePath,
         IEnumerable<string> drawingFiles, PreviousServer server,
         IEnumerable<ProjectCodeRow>? codeRows, bool openDrawings) {
+        var createdFiles = new List<string>();
         try {
             var projectName = projectInfo.ProjectName;
             var copiedFiles = new List<string>();
@@ -66,8 +67,11 @@ public partial class Commands
             // project is never overwritten; the catch below then closes whatever project is open.
             if (File.Exists(projectFilePath)) throw new Exception(StringLookup.LookupString(735372125));
             File.Create(projectFilePath).Dispose();
-            if (File.Exists(sourceFilePath))
+            createdFiles.Add(projectFilePath);
+            if (File.Exists(sourceFilePath)) {
                 File.Copy(sourceFilePath, Path.Combine(projectDirectory, StringLookup.LookupString(735371837)), false);
+                createdFiles.Add(Path.Combine(projectDirectory, StringLookup.LookupString(735371837)));
+            }
             var drawingFileList = drawingFiles.ToList();
             foreach (var drawingFile in drawingFileList)
                 if (File.Exists(drawingFile)) {
@@ -76,8 +80,10 @@ public partial class Commands
                     );
                     // Don't copy if source and destination resolve to the same file - otherwise
                     // File.Copy would throw IOException ("can't overwrite file").
-                    if (Path.GetFullPath(drawingFile) != Path.GetFullPath(destinationPath))
+                    if (Path.GetFullPath(drawingFile) != Path.GetFullPath(destinationPath)) {
                         File.Copy(drawingFile, destinationPath, false);
+                        createdFiles.Add(destinationPath);
+                    }
                     copiedFiles.Add(destinationPath);
                 }
 
@@ -126,6 +132,12 @@ public partial class Commands
                 , System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.OK
             );
             ProjectHelper.CloseProject(false, false);
+            foreach (var createdFile in createdFiles)
+                try {
+                    File.Delete(createdFile);
+                } catch (Exception deleteEx) {
+                    deleteEx.LogException();
+                }
             EventsHelper.RaiseControlUpdateRequiredEvent();
             return false;
         }
