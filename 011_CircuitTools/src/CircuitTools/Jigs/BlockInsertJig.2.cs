@@ -78,9 +78,9 @@ namespace CircuitTools.Jigs
 
                     var ex = geometryExtIs;
 
-                    // Rotates about the block's insertion point by the full current angle, not by
-                    // the change since the last frame, because the stored extents are unrotated.
-                    var rotationMatrix = Matrix3d.Rotation(blockRef.Rotation, blockRef.Normal, blockRef.Position);
+                    // Rotates about the block's insertion point by the angle added to the original
+                    // rotation, because the stored extents are already at the original rotation.
+                    var rotationMatrix = Matrix3d.Rotation(blockRef.Rotation - OriginalRotation, blockRef.Normal, blockRef.Position);
                     ex.TransformBy(rotationMatrix);
 
                     var generalSettings = zalrora.Settings.SettingsHelper.CurrentProjectSettings;
