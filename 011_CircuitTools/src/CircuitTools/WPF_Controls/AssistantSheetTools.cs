@@ -1144,9 +1144,19 @@ namespace CircuitTools.WPF_Controls
                         (existing ? reusedSheets : createdSheets).Add(nextSheet.Name);
                         currentSheet = nextSheet.Name;
                         sheetExtents = nextExtents.GetValueOrDefault();
-                        // The next sheet starts with no obstacles, so anything already drawn
-                        // inside its region is not avoided.
+                        // A new sheet starts with no obstacles; a reused sheet takes what is
+                        // already drawn inside its region as obstacles.
                         obstacles = new List<BoundingBox>();
+                        if (existing)
+                        {
+                            using (OpenCloseTransaction transaction = database.TransactionManager.StartOpenCloseTransaction())
+                            {
+                                obstacles = CollectEntitiesInRegion(database, transaction, sheetExtents, null).Item2
+                                    .Where(obstacle => !entities.Any(item => item.Item2.Equals(obstacle)))
+                                    .ToList();
+                                transaction.Commit();
+                            }
+                        }
                         placement = LabelPlacer.roy(sheetExtents, footprint, obstacles, spacing, false, out error, 0.5, null);
                     }
                 }
