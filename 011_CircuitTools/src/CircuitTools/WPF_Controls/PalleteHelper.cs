@@ -470,7 +470,7 @@ namespace CircuitTools.WPF_Controls
             // Docked-left format "version;side;width". With a 1600 px frame the bound is 720, so
             // 700 stays; with a 1200 px frame it becomes 540.
             string placement = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                "2;0;{0}", ClampWidthToFrame(DefaultPaletteWidth));
+                "2;2;{0}", ClampWidthToFrame(DefaultPaletteWidth));
             // Only a placement that actually took effect is proposed for storage.
             if (ApplyPlacement(placement) != PlacementResult.Applied)
                 return;
