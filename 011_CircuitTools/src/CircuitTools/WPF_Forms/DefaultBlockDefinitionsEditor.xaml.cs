@@ -308,14 +308,16 @@ namespace CircuitTools.WPF_Forms
         {
             try
             {
-                // Saving happens only when the context has changes. A save error is logged, and
-                // the dialog still closes with true.
+                // Saving happens only when the context has changes. A save error is logged and
+                // reported, and the dialog stays open.
                 if (db.ChangeTracker.HasChanges())
                     db.SaveChanges();
             }
             catch (Exception ex)
             {
                 SytaRa.Logging.ErrorLogger.LogException(ex, string.Empty);
+                WindowHelper.ShowMessageBox("Changes could not be saved.", "Save", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             this.DialogResult = true;
         }
