@@ -61,6 +61,7 @@ namespace CircuitTools.WPF_Forms
                         catch (Exception e)
                         {
                             WindowHelper.ShowMessageBox("Exception Fails to save: " + e.Message, "Drawings Editor", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            b.Cancel = true;
                         }
                         break;
                     case MessageBoxResult.OK:
@@ -125,6 +126,7 @@ namespace CircuitTools.WPF_Forms
             catch (Exception e)
             {
                 WindowHelper.ShowMessageBox("Exception Fails to save: " + e.Message, "Drawings Editor", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
             }
             DialogResult = true;
         }
