@@ -213,7 +213,8 @@ namespace CircuitTools.WPF_Forms
                             // read back as bytes, then deleted, so no file is left behind once the
                             // read succeeds.
                             var tempFile = System.IO.Path.GetTempPath() + System.IO.Path.GetRandomFileName() + ".dwg";
-                            db.Wblock(bt[blockName]).SaveAs(tempFile, DwgVersion.AC1027);
+                            using (var blockDb = db.Wblock(bt[blockName]))
+                                blockDb.SaveAs(tempFile, DwgVersion.AC1027);
 
                             blockBytes = System.IO.File.ReadAllBytes(tempFile);
 
@@ -342,14 +343,16 @@ namespace CircuitTools.WPF_Forms
         {
             try
             {
-                // SaveChanges runs only if something is tracked as changed. A failure is logged,
-                // but the dialog still closes with a true result.
+                // SaveChanges runs only if something is tracked as changed. A failure is logged
+                // and reported, and the dialog stays open.
                 if (_serverDataMdfContext.ChangeTracker.HasChanges())
                     _serverDataMdfContext.SaveChanges();
             }
             catch (Exception ex)
             {
                 ErrorLogger.LogException(ex);
+                zalrora.Helpers.WindowHelper.ShowMessageBox("The changes could not be saved:\n" + ex.Message, "Master Block Defs Editor", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             this.DialogResult = true;
