@@ -304,6 +304,6 @@ internal sealed class ConnectionStatusOverrule : DrawableOverrule
             }
         }
 
-        return true;
+        return result;
     }
 }
