@@ -24,8 +24,8 @@ internal sealed class DataTableMapper<T>
 
     internal DataTable ToDataTable(IEnumerable<T> source, DataTable table, LoadOption? options)
     {
-        // Primitive types have no members to map, so they fill one column instead.
-        if (typeof(T).IsPrimitive)
+        // Primitive types and strings have no members to map, so they fill one column instead.
+        if (typeof(T).IsPrimitive || typeof(T) == typeof(string))
         {
             return ToSingleColumnDataTable(source, table, options);
         }
@@ -90,7 +90,7 @@ internal sealed class DataTableMapper<T>
 
             var column = table.Columns.Contains(field.Name)
                 ? table.Columns[field.Name]
-                : table.Columns.Add(field.Name, field.FieldType);
+                : table.Columns.Add(field.Name, Nullable.GetUnderlyingType(field.FieldType) ?? field.FieldType);
             ordinals.Add(field.Name, column.Ordinal);
         }
 
