@@ -88,7 +88,7 @@ internal static partial class DrawingSyncService
             // unsaved, so a preview or a change set that yields no changed names never touches the
             // drawing or needs it to be active.
             var preview = ApplyEntityChanges(previewDb, drawingId, changes, false);
-            if (commit || preview.Names.Count == 0)
+            if (!commit || preview.Names.Count == 0)
                 return SerializeResult(preview, commit);
         }
 
