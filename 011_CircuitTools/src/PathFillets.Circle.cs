@@ -83,8 +83,8 @@ internal static partial class PathFillets
     {
         Bounds box = candidate.Box;
         double score = candidate.Score;
-        double centerX = (box.MinX() + box.MaxX()) / 2d;
-        double centerY = (box.MinY() + box.MaxY()) / 2d;
+        double centerX = (box.MinX + box.MaxX) / 2d;
+        double centerY = (box.MinY + box.MaxY) / 2d;
         double margin = 2d * spacing * maxScale;
         for (int index = LowerBound(network.SegmentKeys, score * minScale - margin);
              index < network.SegmentKeys.Length && network.SegmentKeys[index] <= score * maxScale + margin + 1e-12;
@@ -92,13 +92,13 @@ internal static partial class PathFillets
         {
             Bounds cluster = network.Clusters[network.SegmentOrder[index]];
             double scale = Math.Clamp(network.SegmentKeys[index] / score, minScale, maxScale);
-            double targetX = (cluster.MinX() + cluster.MaxX()) / 2d;
-            double targetY = (cluster.MinY() + cluster.MaxY()) / 2d;
-            double targetAngle = Math.Atan2(cluster.MaxY() - cluster.MinY(), cluster.MaxX() - cluster.MinX());
+            double targetX = (cluster.MinX + cluster.MaxX) / 2d;
+            double targetY = (cluster.MinY + cluster.MaxY) / 2d;
+            double targetAngle = Math.Atan2(cluster.MaxY - cluster.MinY, cluster.MaxX - cluster.MinX);
             foreach (bool mirrored in new[] { false, true })
             {
-                double dx = box.MaxX() - box.MinX();
-                double dy = box.MaxY() - box.MinY();
+                double dx = box.MaxX - box.MinX;
+                double dy = box.MaxY - box.MinY;
                 if (mirrored)
                 {
                     dx = -dx;
