@@ -137,13 +137,14 @@ internal sealed partial class RouteJig : DrawJig
             else if (string.Equals(promptPointResult.StringResult, StringLookup.LookupString(735359832), StringComparison.OrdinalIgnoreCase))
             {
                 PromptDoubleOptions promptDoubleOptions = new PromptDoubleOptions(StringLookup.LookupString(735359659));
-                // The prompt offers the scaled radius as default, while the confirmed value is
+                // The prompt offers the scaled radius as default, while a newly typed value is
                 // stored unscaled in FilletRadius.
-                promptDoubleOptions.DefaultValue = SettingsHelper.CurrentProjectSettings.GetScaledFilletRadius();
+                double scaledDefault = SettingsHelper.CurrentProjectSettings.GetScaledFilletRadius();
+                promptDoubleOptions.DefaultValue = scaledDefault;
                 PromptDoubleResult @double = editor.GetDouble(promptDoubleOptions);
-                // The radius setting is only overwritten when the user confirms a value; a cancel
-                // or empty reply leaves it as it was.
-                if (@double.Status == PromptStatus.OK)
+                // The radius setting is only overwritten when the user confirms a new value; a
+                // cancel, empty reply or accepted default leaves it as it was.
+                if (@double.Status == PromptStatus.OK && @double.Value != scaledDefault)
                 {
                     SettingsHelper.CurrentProjectSettings.FilletRadius = @double.Value;
                 }
