@@ -38,6 +38,10 @@ internal sealed class PointSequenceJig : DrawJig
         // the end of the run.
         options.BasePoint = points[points.Count - 1];
         PromptPointResult result = prompts.AcquirePoint(options);
+        if (result.Status != PromptStatus.OK)
+        {
+            return SamplerStatus.Cancel;
+        }
         Point3d point = result.Value;
         // Returning NoChange when the cursor has not moved spares a redraw of the spline on every
         // sample.
