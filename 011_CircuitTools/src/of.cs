@@ -170,6 +170,17 @@ internal static class SheetLayout
             get { return manufacturer; }
             init { manufacturer = value; }
         }
+
+        public bool Equals(TagSet other)
+        {
+            return other is not null && text == other.text && family == other.family && model == other.model
+                && description == other.description && manufacturer == other.manufacturer && words.SequenceEqual(other.words);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(text, family, model, description, manufacturer);
+        }
     }
 }
 
