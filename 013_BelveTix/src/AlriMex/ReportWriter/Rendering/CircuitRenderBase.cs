@@ -198,19 +198,24 @@ internal abstract class CircuitRenderBase
                 XLBorderStyleValues.Thin);
         }
 
-        // Every non-formula cell is upper-cased before the true/false check. "true"/"false" become
-        // "TRUE"/"FALSE", which bool.TryParse still reads case-insensitively as X or blank. This
-        // happens whatever allCaps is.
+        // Every non-formula, non-number, non-date cell is upper-cased before the true/false check
+        // when allCaps is set. "true"/"false" become "TRUE"/"FALSE", which bool.TryParse still
+        // reads case-insensitively as X or blank.
         foreach (var row in ws.RowsUsed())
         {
             foreach (var cell in row.Cells())
             {
-                if (cell.HasFormula)
+                if (cell.HasFormula
+                    || cell.DataType == XLDataType.Number
+                    || cell.DataType == XLDataType.DateTime)
                 {
                     continue;
                 }
 
-                cell.Value = cell.Value.ToString().ToUpper();
+                if (allCaps)
+                {
+                    cell.Value = cell.Value.ToString().ToUpper();
+                }
 
                 if (bool.TryParse(
                         cell.Value.ToString(),
@@ -226,7 +231,7 @@ internal abstract class CircuitRenderBase
     }
 
     /// <summary>
-    /// Replaces \ / ? * : and comma with "_" and cuts the result to 24 characters. That leaves room
+    /// Replaces \ / ? * : [ ] and comma with "_" and cuts the result to 24 characters. That leaves room
     /// for a " (n)" suffix inside the 31-character sheet-name limit.
     /// </summary>
     protected static string UniqueSheetName(
@@ -235,7 +240,7 @@ internal abstract class CircuitRenderBase
     {
         var sanitized = Regex.Replace(
             desiredName,
-            "([\\\\/?*:,])",
+            "([\\\\/?*:,\\[\\]])",
             "_",
             RegexOptions.IgnoreCase);
 
