@@ -15,7 +15,7 @@ internal sealed class ColumnGridRenderer : CircuitRenderBase
     {
         var sanitized = Regex.Replace(
             payload.WorksheetName,
-            "([\\\\/?*:,])",
+            "([\\\\/?*:,\\[\\]])",
             "_",
             RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
 
