@@ -185,6 +185,7 @@ internal abstract class DeviceRenderBase
         {
             if (col.ColumnName.StartsWith("hidden", StringComparison.OrdinalIgnoreCase))
             {
+                colIndex++;
                 continue;
             }
 
