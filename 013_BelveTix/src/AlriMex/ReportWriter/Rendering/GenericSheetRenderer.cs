@@ -39,8 +39,12 @@ internal sealed class GenericSheetRenderer : CircuitRenderBase
                 dt.Rows.Add(dr);
             }
             // With table data, ClosedXML builds the sheet from the DataTable, and the page setup
-            // is never applied on this path.
+            // is applied afterwards when requested.
             ws = workbook.AddWorksheet(dt, UniqueSheetName(workbook, item.WorksheetName));
+            if (item.ApplyPageSetup)
+            {
+                ConfigurePageSetup(ws);
+            }
         }
         else
         {
