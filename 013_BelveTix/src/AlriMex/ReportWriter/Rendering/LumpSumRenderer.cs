@@ -240,10 +240,10 @@ internal sealed class LumpSumRenderer : LumpSumRenderBase
         }
 
         ws.Cell(row, summaryStartCol + 2).SetValue(string.Format(Labels.WireResistance, options.Units == 0 ? "Ft" : "M"));
-        // Feet output uses ResistanceMft as stored. Metres output multiplies by 0.328084 (feet per
-        // metre divided by 1000), giving ohms per 1000 ft... scaled to the metre label. For
-        // example, 10 becomes 3.28084. A missing cable leaves the cell null.
-        ws.Cell(row, summaryStartCol + 3).SetValue(options.Units != 1 ? data.Cable?.ResistanceMft : data.Cable?.ResistanceMft * 0.328084m);
+        // Feet output uses ResistanceMft as stored. Metres output multiplies by 3.28084 (thousands of
+        // feet per kilometre), giving ohms per kilometre to match the metre label. For
+        // example, 10 becomes 32.8084. A missing cable leaves the cell null.
+        ws.Cell(row, summaryStartCol + 3).SetValue(options.Units != 1 ? data.Cable?.ResistanceMft : data.Cable?.ResistanceMft * 3.28084m);
         ws.Cell(row, summaryStartCol + 3).Style = inputStyle;
 
         row++;
