@@ -16,7 +16,7 @@ public class LumpSumQueryOptions
         new() { QueryColumnName = "dt.Description", ColumnName = "Description" },
         new() { QueryColumnName = "c.CategoryName", ColumnName = "Category" },
         new() { QueryColumnName = "pl.ProductLineName", ColumnName = "Product Line" },
-        new() { QueryColumnName = "COUNT(*) AS Quantity,", ColumnName = "Quantity" },
+        new() { QueryColumnName = "COUNT(*) AS Quantity", ColumnName = "Quantity" },
     ];
 
     public List<Guid> SelectedCircuitIds { get; set; } = new();
