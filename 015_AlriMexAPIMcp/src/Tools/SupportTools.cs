@@ -243,7 +243,7 @@ public static class SupportTools
 
         // Search hits are kept only if they survived the date filter, so since_date also applies
         // to the query path.
-        List<Bm25Index.Hit> hits = index.Search(query, Math.Min(6, budget.MaxHitsPerSearch), new HashSet<string> { "release_note" }, audience.Sees)
+        List<Bm25Index.Hit> hits = index.Search(query, Math.Min(6, budget.MaxHitsPerSearch), new HashSet<string> { "release_note" }, d => audience.Sees(d) && releases.Contains(d))
             .Where(h => releases.Contains(h.Document)).ToList();
 
         // The budget is charged only when there is something to read; the full listing above is
