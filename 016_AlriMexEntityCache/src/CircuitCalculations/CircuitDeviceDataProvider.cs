@@ -12,6 +12,7 @@ public class CircuitDeviceDataProvider
     private readonly Dictionary<Guid, CircuitDeviceData> deviceDataById = new();
     private readonly Dictionary<Guid, List<CircuitDeviceData>> circuitDevicesById = new();
     private bool isLoaded;
+    private readonly HashSet<Guid> sourceVoltageInProgress = new();
 
     /// <summary>
     /// Pseudo-device name of the return row on a class-A circuit. Surfaced as
@@ -77,6 +78,8 @@ public class CircuitDeviceDataProvider
 
     public void Invalidate(Guid circuitDeviceId)
     {
+        if (deviceDataById.TryGetValue(circuitDeviceId, out var existing))
+            circuitDevicesById.Remove(existing.CircuitId);
         deviceDataById.Remove(circuitDeviceId);
     }
 
@@ -266,9 +269,11 @@ public class CircuitDeviceDataProvider
         }
         else
         {
-            // The trunk seed is every other row, including rows earlier in the sequence. Only
-            // branches off trunk rows are filtered by MasterSequence below.
-            branchPoints = otherDevices.Where(d => true);
+            // The trunk seed is the trunk rows after the device plus the rows branching off the
+            // device itself. Branches off trunk rows are filtered by MasterSequence below.
+            branchPoints = otherDevices.Where(d =>
+                (!d.BranchCircuitDeviceId.HasValue && d.MasterSequence > cd.MasterSequence)
+                || d.BranchCircuitDeviceId == cd.CircuitDeviceId);
         }
 
         // Maps each branch point id to the rows that hang off it. The walk below uses it to reach
@@ -512,8 +517,19 @@ public class CircuitDeviceDataProvider
             return circuit.Voltage;
 
         // This computes and caches the feeding circuit's drops first, which can recurse back into
-        // GetSourceVoltage for that circuit's own feeder.
-        var devicesInPanel = GetCircuitDevices(panelId.Value);
+        // GetSourceVoltage for that circuit's own feeder. A circuit already being evaluated in
+        // this chain uses its nominal voltage.
+        if (!sourceVoltageInProgress.Add(circuit.CircuitId))
+            return circuit.Voltage;
+        List<CircuitDeviceData> devicesInPanel;
+        try
+        {
+            devicesInPanel = GetCircuitDevices(panelId.Value);
+        }
+        finally
+        {
+            sourceVoltageInProgress.Remove(circuit.CircuitId);
+        }
         if (!devicesInPanel.Any())
             return circuit.Voltage;
 
