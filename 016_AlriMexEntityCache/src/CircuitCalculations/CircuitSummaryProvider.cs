@@ -251,9 +251,12 @@ namespace AlriMex.EntityCache.CircuitCalculations
             if (device?.PnlAllowCrossTypePassthrough != true)
                 return;
 
-            // Find other master devices assigned to this circuit and determine what parent circuit IDs they'll accept
+            // Find the origin device's assignments on other circuits and determine what parent circuit IDs they'll accept
             var circuitDevices = cache.CircuitDevices.GetAll()
-                .Where(cd => cd.Entity?.CircuitId == circuit.CircuitId)
+                .Where(cd => cd.Entity != null &&
+                             cd.Entity.CircuitId != circuit.CircuitId &&
+                             cd.Entity.DrawingId == originDevice.DrawingId &&
+                             cd.Entity.EntityHandle == originDevice.EntityHandle)
                 .ToList();
 
             // Build limit type mappings from master devices' limits
@@ -368,7 +371,12 @@ namespace AlriMex.EntityCache.CircuitCalculations
                     // circuit's routed limits are considered.
                     foreach (var limitDeviceTypeId in passthroughDeviceTypes.Intersect(masterLimits))
                     {
-                        var limitType = cache.LimitTypes.Get(limitDeviceTypeId)?.Entity;
+                        var limitTypeId = cache.CircuitLimits.GetAll()
+                            .FirstOrDefault(cl => cl.Entity?.CircuitId == circuit.CircuitId &&
+                                                  cl.Entity.DeviceTypeId == limitDeviceTypeId)?.Entity?.TypeId;
+                        var limitType = limitTypeId != null
+                            ? cache.LimitTypes.Get(limitTypeId.Value)?.Entity
+                            : null;
                         if (limitType?.PassthroughAddressing == true)
                         {
                             // Found a matching device type with addressing passthrough
@@ -435,14 +443,15 @@ namespace AlriMex.EntityCache.CircuitCalculations
         }
 
         /// <summary>
-        /// Returns the first circuit device on the same drawing as the circuit, or null when the
+        /// Returns the origin row of this circuit on the same drawing as the circuit, or null when the
         /// drawing has none.
         /// </summary>
         private CircuitDevice? FindCircuitDevice(Circuit circuit)
         {
             // Find device that has this circuit assigned (typically the origin device)
             var circuitDeviceResult = cache.CircuitDevices.GetAll()
-                .FirstOrDefault(cd => cd.Entity?.DrawingId == circuit.DrawingId);
+                .FirstOrDefault(cd => cd.Entity?.CircuitId == circuit.CircuitId && cd.Entity.IsOrigin &&
+                                      cd.Entity.DrawingId == circuit.DrawingId);
             
             return circuitDeviceResult?.Entity;
         }
