@@ -165,7 +165,7 @@ namespace AlriMex.EntityCache.Core
 
                 // Invalidate all devices in the circuit
                 var devicesToInvalidate = projectCache.CircuitDevices.GetAll()
-                    .Where(kvp => kvp.Entity.CircuitDeviceId == circuitId);
+                    .Where(kvp => kvp.Entity.CircuitId == circuitId);
 
                 foreach (var device in devicesToInvalidate)
                 {
@@ -209,7 +209,7 @@ namespace AlriMex.EntityCache.Core
 
                             // Also refresh any previously cached devices for this circuit
                             var cachedDevices = projectCache.CircuitDevices.GetAll()
-                                .Where(kvp => kvp.Entity.CircuitDeviceId == circuitId)
+                                .Where(kvp => kvp.Entity.CircuitId == circuitId)
                                 .ToList();
 
                             // Only these four named computed values are dropped, and the devices
