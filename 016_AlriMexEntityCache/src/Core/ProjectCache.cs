@@ -648,6 +648,7 @@ namespace AlriMex.EntityCache.Core
                     // Change events start to arrive only from this point, after loading and
                     // address computation. Changes made on the context before this line never
                     // reach the cache.
+                    _changeTracker?.Dispose();
                     _changeTracker = new ChangeTracker(dbContext, OnChangeDatabaseChanged, _logger);
                 }
 
@@ -1354,7 +1355,12 @@ namespace AlriMex.EntityCache.Core
                     }
                     else if (state != EntityState.Deleted)
                     {
+                        CustomProperties.Add(customProp.CustomPropertyId, customProp);
                         CustomProperties.MarkDirty(customProp.CustomPropertyId, "Cache.CustomProperty.OnChangeDatabaseChanged.Modified");
+                    }
+                    else
+                    {
+                        CustomProperties.Remove(customProp.CustomPropertyId);
                     }
 
                     // Invalidate affected devices
@@ -2432,8 +2438,7 @@ namespace AlriMex.EntityCache.Core
 
             // Clear all caches
             CircuitDevices.Clear();
-            // The segment caches and the dependency tracker are not cleared here and keep their
-            // contents across a reset.
+            // The dependency tracker is not cleared here and keeps its contents across a reset.
             Circuits.Clear();
             Devices.Clear();
             Entities.Clear();
@@ -2450,6 +2455,11 @@ namespace AlriMex.EntityCache.Core
             Categories.Clear();
             ProductLines.Clear();
             BlockDefinitions.Clear();
+            Conduits.Clear();
+            Segments.Clear();
+            PreviousSegments.Clear();
+            SegmentCircuits.Clear();
+            SegmentTypes.Clear();
 
             // Re-initialize label generators
             SetDeviceAddressLabels(new LabelGenerators.DeviceAddressLabelGenerator(this));
