@@ -369,7 +369,7 @@ namespace AlriMex.EntityCache.LabelGenerators
 
         /// <summary>
         /// Adds perDeviceValue for every non-origin device on each circuit that starts at the
-        /// target, for each non-isolated limit of that circuit whose limit type passes the filter.
+        /// target, once per circuit that has a non-isolated limit whose limit type passes the filter.
         /// The same name serves watts and length as well as current.
         /// </summary>
         private decimal ComputePassthroughCurrent(
@@ -409,8 +409,8 @@ namespace AlriMex.EntityCache.LabelGenerators
                              .ToList();
                 if (!cls.Any()) continue;
 
-                // The device loop is inside the limit loop, so a circuit with two matching limits
-                // adds each of its devices twice.
+                // The device loop runs for the first matching limit only, so each device is added
+                // once per circuit.
                 foreach (var cl in cls)
                 {
                     var limitType = cl.TypeId is { } t
@@ -444,6 +444,8 @@ namespace AlriMex.EntityCache.LabelGenerators
                         // directly, bypassing that device's cached value.
                         sum += perDeviceValue(cd.CircuitDeviceId);
                     }
+
+                    break;
                 }
             }
 
