@@ -28,7 +28,7 @@ namespace AlriMex.EntityCache.LabelGenerators
             _logger = logger;
         }
 
-        private Dictionary<Guid, CircuitDevice> _representativeIndex;
+        private volatile Dictionary<Guid, CircuitDevice> _representativeIndex;
         private static readonly object IndexLock = new object();
 
         private Dictionary<Guid, CircuitDevice> GetCircuitRepresentatives()
@@ -41,11 +41,11 @@ namespace AlriMex.EntityCache.LabelGenerators
             {
                 if (_representativeIndex != null)
                     return _representativeIndex;
-                _representativeIndex = new Dictionary<Guid, CircuitDevice>();
+                var index = new Dictionary<Guid, CircuitDevice>();
                 // Builds one representative per circuit: the device whose entity row exists and
                 // has the highest Elevation. Circuits with no such device get no entry, so no
                 // device on them shows EOL.
-                foreach (var group in _cache.CircuitDevices.GetAll().GroupBy(e => e.Entity.CircuitId))
+                foreach (var group in _cache.CircuitDevices.GetAll().Where(e => e.Entity != null).GroupBy(e => e.Entity.CircuitId))
                 {
                     var best = group
                         .Where(e => e.Entity != null)
@@ -54,10 +54,11 @@ namespace AlriMex.EntityCache.LabelGenerators
                         .OrderByDescending(x => x.Second().Elevation)
                         .FirstOrDefault();
                     if (best != null)
-                        _representativeIndex[group.Key] = best.First();
+                        index[group.Key] = best.First();
                 }
-                _logger?.LogDebug(StringCache.hn(352894237), _representativeIndex.Count);
-                return _representativeIndex;
+                _logger?.LogDebug(StringCache.hn(352894237), index.Count);
+                _representativeIndex = index;
+                return index;
             }
         }
 
