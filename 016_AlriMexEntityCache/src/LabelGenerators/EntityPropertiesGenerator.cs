@@ -92,7 +92,7 @@ public class EntityPropertiesGenerator
             if (!propertyStrings.Any())
                 return string.Empty;
 
-            return string.Join(showOnSingleLine ? " " : " ", propertyStrings);
+            return string.Join(showOnSingleLine ? " " : "\n", propertyStrings);
         }
         catch (Exception ex)
         {
@@ -133,7 +133,7 @@ public class EntityPropertiesGenerator
             if (!propertyStrings.Any())
                 return string.Empty;
 
-            return string.Join(showOnSingleLine ? " " : " ", propertyStrings);
+            return string.Join(showOnSingleLine ? " " : "\n", propertyStrings);
         }
         catch (Exception ex)
         {
@@ -181,7 +181,7 @@ public class EntityPropertiesGenerator
             if (!propertyStrings.Any())
                 return string.Empty;
 
-            return string.Join(showOnSingleLine ? " " : " ", propertyStrings);
+            return string.Join(showOnSingleLine ? " " : "\n", propertyStrings);
         }
         catch (Exception ex)
         {
