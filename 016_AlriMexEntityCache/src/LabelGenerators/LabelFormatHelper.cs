@@ -89,17 +89,17 @@ public static class LabelFormatHelper
             if (min == max && minSub == maxSub)
             {
                 // Same main and sub → show "28.03"
-                return $"{min}.{minSub}";
+                return $"{min}.{minSub.Value:D2}";
             }
             else if (min == max)
             {
                 // Same main, different sub → show "28.03 to 28.04"
-                return $"{min}.{minSub} to {min}.{maxSub}";
+                return $"{min}.{minSub.Value:D2} to {min}.{maxSub.Value:D2}";
             }
             else
             {
                 // Different main → show "28.01 to 32.03"
-                return $"{min}.{minSub} to {max}.{maxSub}";
+                return $"{min}.{minSub.Value:D2} to {max}.{maxSub.Value:D2}";
             }
         }
         else
