@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
 {
@@ -11,6 +12,8 @@ namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
         /// field fails fast instead of allocating a huge buffer.
         /// </summary>
         private const int MaxArrayElements = 200000;
+
+        private static readonly ConditionalWeakTable<object?[], object> ResolvedArrays = new();
 
         /// <summary>
         /// Primitive type codes as stored in the stream; a code missing here makes ReadPrimitive
@@ -138,8 +141,8 @@ namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
         /// </summary>
         private static void ReadRecord(BinaryReader reader, RecordType record, Context context)
         {
-            // The depth counter only goes up, so it limits the total number of records in the
-            // stream, not only how deeply they nest.
+            // The depth counter goes back down when the record is done, so it limits how deeply
+            // records nest, not the total number of records in the stream.
             context.EnterRecord();
             switch (record)
             {
@@ -273,6 +276,7 @@ namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
                 default:
                     throw new InvalidDataException($"Unsupported legacy BinaryFormatter record: {record}.");
             }
+            context.ExitRecord();
         }
 
         /// <summary>
@@ -491,9 +495,12 @@ namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
                     foreach (var key in nrbfClass.Members.Keys.ToArray())
                         nrbfClass.Members[key] = Resolve(nrbfClass.Members[key], objects, depth + 1);
                     return nrbfClass;
-                // Arrays carry no visited flag, so an array that is reached by several paths is
-                // walked each time, within the depth limit.
+                // Arrays are recorded before their elements are visited, so an array that is
+                // reached by several paths is walked only once.
                 case object?[] array:
+                    if (ResolvedArrays.TryGetValue(array, out _))
+                        return array;
+                    ResolvedArrays.Add(array, array);
                     for (var i = 0; i < array.Length; i++)
                         array[i] = Resolve(array[i], objects, depth + 1);
                     return array;
@@ -518,6 +525,8 @@ namespace BelveTix.AutocadDrawing.Helpers.LegacyBinary
                 if (++recordDepth > MaxRecordDepth)
                     throw new InvalidDataException("BinaryFormatter object graph has excessive nesting.");
             }
+
+            public void ExitRecord() => recordDepth--;
 
             public void PushMemberScope()
             {
