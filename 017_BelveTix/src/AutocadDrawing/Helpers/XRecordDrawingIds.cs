@@ -68,7 +68,7 @@ namespace BelveTix.AutocadDrawing.Helpers
                         {
                             // Only extension dictionary entries with this prefix are read as
                             // component JSON; all other entries are left untouched.
-                            if (!entry.Key.StartsWith("af_XRecord", StringComparison.Ordinal)) continue;
+                            if (!entry.Key.StartsWith(KeyPrefix, StringComparison.Ordinal)) continue;
                             if (tr.GetObject(entry.Value, OpenMode.ForRead) is not Xrecord xrecord) continue;
                             try
                             {
