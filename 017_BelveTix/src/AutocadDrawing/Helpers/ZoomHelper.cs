@@ -97,8 +97,8 @@ namespace BelveTix.AutocadDrawing.Helpers
             try
             {
                 var cmBounds = RectangleF.FromLTRB((float)transformedEntityExtents.MinPoint.X,
-                (float)transformedEntityExtents.MaxPoint.Y, (float)transformedEntityExtents.MaxPoint.X,
-                (float)transformedEntityExtents.MinPoint.Y);
+                (float)transformedEntityExtents.MinPoint.Y, (float)transformedEntityExtents.MaxPoint.X,
+                (float)transformedEntityExtents.MaxPoint.Y);
 
                 foreach (ObjectId oId in oIds)
                 {
@@ -123,8 +123,8 @@ namespace BelveTix.AutocadDrawing.Helpers
                         Extents3d xExtents = ent.GeometricExtents;
                         ApplyOwnerTransform(tr, ref ent, ref xExtents);
                         var xBounds = RectangleF.FromLTRB((float)xExtents.MinPoint.X,
-                     (float)xExtents.MaxPoint.Y, (float)xExtents.MaxPoint.X,
-                    (float)xExtents.MinPoint.Y);
+                     (float)xExtents.MinPoint.Y, (float)xExtents.MaxPoint.X,
+                    (float)xExtents.MaxPoint.Y);
 
                         //. If the Entity being Iterated contains the CommandMessage Entity.
                         if (xBounds.Contains(cmBounds))
