@@ -104,8 +104,8 @@ namespace BelveTix.AutocadDrawing.Services
 					try
 					{
 						// Panel summaries also carry the handle suffix, for example
-						// "PanelSummary_1A2B", so an exact comparison against the bare type name
-						// will not equal this string.
+						// "PanelSummary_1A2B", so FindReportTablesByType matches it by prefix, as it does
+						// the battery calculation's "BatteryCalc_<handle>".
 						var circuitIdentifier = $"{reportWorksheet.Type}_{reportWorksheet.EntityHandle}";
 						string optionsJson = null;
 						
@@ -633,6 +633,7 @@ namespace BelveTix.AutocadDrawing.Services
 
 			// 对于有回路ID后缀的报告类型（如BatteryCalc_7ECF），需要支持前缀匹配
 			if (targetReportType == ReportType.BatteryCalc ||
+				targetReportType == ReportType.PanelSummary ||
 				targetReportType == ReportType.LumpSum ||
 				targetReportType == ReportType.PointToPoint ||
 				targetReportType == ReportType.DecibelLoss ||
