@@ -3,6 +3,7 @@ using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Interfaces;
 using Serilog;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -31,7 +32,7 @@ namespace BelveTix.AutocadDrawing.Services
             DatabaseSummaryInfo info = db.SummaryInfo;
             // Custom properties come from the summary info's custom property table. A duplicate
             // key would make ToDictionary throw, so names are assumed unique there.
-            Dictionary<string, string> allProperties = new DatabaseSummaryInfoBuilder(info).CustomPropertyTable.Cast<KeyValuePair<string, string>>().ToDictionary(entry => entry.Key, entry => entry.Value);
+            Dictionary<string, string> allProperties = new DatabaseSummaryInfoBuilder(info).CustomPropertyTable.Cast<DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => (string)entry.Value);
             return allProperties;
         }
 
