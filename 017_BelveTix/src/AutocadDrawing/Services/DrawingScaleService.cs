@@ -46,11 +46,10 @@ namespace BelveTix.AutocadDrawing.Services
                 case DBText dbText:
                     sb.Append(FireCADConstants.SHA256.DBText);
                     sb.Append($"{FireCADConstants.SHA256.ContentPrefix}{dbText.TextString}{FireCADConstants.SHA256.ContentSuffix}");
-                    // Numbers go in through default interpolation, which uses the current culture.
-                    // The same drawing can therefore hash differently under a culture with another
-                    // decimal separator.
-                    sb.Append($"{FireCADConstants.SHA256.HeightPrefix}{dbText.Height}{FireCADConstants.SHA256.ContentSuffix}");
-                    sb.Append($"{FireCADConstants.SHA256.PositionPrefix}{dbText.Position.X}{FireCADConstants.SHA256.PositionSeparator}{dbText.Position.Y}{FireCADConstants.SHA256.PositionSeparator}{dbText.Position.Z}{FireCADConstants.SHA256.ContentSuffix}");
+                    // Numbers are formatted with the invariant culture, so the same drawing hashes
+                    // the same under any culture.
+                    sb.Append(FormattableString.Invariant($"{FireCADConstants.SHA256.HeightPrefix}{dbText.Height}{FireCADConstants.SHA256.ContentSuffix}"));
+                    sb.Append(FormattableString.Invariant($"{FireCADConstants.SHA256.PositionPrefix}{dbText.Position.X}{FireCADConstants.SHA256.PositionSeparator}{dbText.Position.Y}{FireCADConstants.SHA256.PositionSeparator}{dbText.Position.Z}{FireCADConstants.SHA256.ContentSuffix}"));
                     break;
 
                 case MText mText:
@@ -58,8 +57,8 @@ namespace BelveTix.AutocadDrawing.Services
                     // MText uses the plain Text without formatting codes, so a change made only to
                     // formatting does not change the fingerprint.
                     sb.Append($"{FireCADConstants.SHA256.ContentPrefix}{mText.Text}{FireCADConstants.SHA256.ContentSuffix}");
-                    sb.Append($"{FireCADConstants.SHA256.HeightPrefix}{mText.TextHeight}{FireCADConstants.SHA256.ContentSuffix}");
-                    sb.Append($"{FireCADConstants.SHA256.LocationPrefix}{mText.Location.X}{FireCADConstants.SHA256.PositionSeparator}{mText.Location.Y}{FireCADConstants.SHA256.PositionSeparator}{mText.Location.Z}{FireCADConstants.SHA256.ContentSuffix}");
+                    sb.Append(FormattableString.Invariant($"{FireCADConstants.SHA256.HeightPrefix}{mText.TextHeight}{FireCADConstants.SHA256.ContentSuffix}"));
+                    sb.Append(FormattableString.Invariant($"{FireCADConstants.SHA256.LocationPrefix}{mText.Location.X}{FireCADConstants.SHA256.PositionSeparator}{mText.Location.Y}{FireCADConstants.SHA256.PositionSeparator}{mText.Location.Z}{FireCADConstants.SHA256.ContentSuffix}"));
                     break;
 
                 default:
