@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Helpers;
 using BelveTix.AutocadDrawing.Interfaces;
