@@ -257,7 +257,7 @@ public partial class CircuitRepository : ICircuitRepository
         {
             var summary = cache.CircuitSummary.GetCircuitSummary(circuit.CircuitId);
             bool hasDeviceData = deviceDataByCircuit.ContainsKey(circuit.CircuitId)
-                && deviceDataByCircuit[circuit.CircuitId].Any();
+                && deviceDataByCircuit[circuit.CircuitId].Any(d => d.Config != null && d.Config.Contains("FireCAD.V.Edge="));
 
             bool hasCalcData = summary != null && summary.StartVoltage > 0;
 
@@ -298,7 +298,7 @@ public partial class CircuitRepository : ICircuitRepository
                     CircuitId = circuit.CircuitId,
                     CircuitName = circuit.CircuitName ?? string.Empty,
                     PanelName = circuit.DynPanel ?? string.Empty,
-                    MaxDecibelLoss = 1.5m,
+                    MaxDecibelLoss = (decimal)circuit.MaxCircuitDecibelLoss!.Value,
                     CalculatedDecibelLoss = finalPtp,
                     IsPointToPoint = true,
                     StartVoltage = ptpStartVolt,
@@ -333,7 +333,7 @@ public partial class CircuitRepository : ICircuitRepository
                     CircuitId = circuit.CircuitId,
                     CircuitName = circuit.CircuitName ?? string.Empty,
                     PanelName = circuit.DynPanel ?? string.Empty,
-                    MaxDecibelLoss = 1.5m,
+                    MaxDecibelLoss = (decimal)circuit.MaxCircuitDecibelLoss!.Value,
                     CalculatedDecibelLoss = finalNormal,
                     IsPointToPoint = false,
                     StartVoltage = startVolt,
