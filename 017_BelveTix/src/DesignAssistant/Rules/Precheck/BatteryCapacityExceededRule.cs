@@ -101,9 +101,9 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                                 acc.missing.Add(r);
                             return acc;
                         });
-                // Whenever any panel produced a pass or a fail, a summary result is appended. It
-                // is always a Fail entry: High if any panel failed, otherwise Medium.
-                if (failed.Any() || passed.Any())
+                // Whenever any panel failed, a summary result is appended. It is a Fail entry
+                // with severity High.
+                if (failed.Any())
                 {
                     var summaryCondition = new List<string>();
                     if (failed.Any()) summaryCondition.Add(failed.Count == 1 ? FireCadkeys.BatteryCapacityExceededSummaryOnePanel : $"{failed.Count} سقف باتری به حد کافی نیاز زندگی نبوده است.");
