@@ -87,7 +87,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck
                 var overThresholdDevices = allLimitDevices
                     .Where(device =>
                         device.ActualDeviceCount <= device.MaxDevices &&
-                        device.PercentageUsed > (device.ThresholdPercentage ?? 100))
+                        device.PercentageUsed > (device.ThresholdPercentage * 100 ?? 100))
                     .ToList();
 
                 if (overLimitDevices.Any())
