@@ -123,9 +123,8 @@ public abstract class CompositeReportValidationRule : IValidationRule
             var hasLlmJudge = expiredResults.Any();
             if (!hasLlmJudge)
             {
-                // Only failed children flagged "计量_没有原始文档" are reported here. Failures without
-                // that flag show up only through the outdated names in the message.
-                var remainingFailed = allFailed.Where(r => r.IsSuccess == false && HasFlag(r, "计量_没有原始文档")).ToList();
+                // All failed children are reported here, with their details merged into one warning.
+                var remainingFailed = allFailed.Where(r => r.IsSuccess == false).ToList();
                 if (remainingFailed.Any())
                 {
                     var failResult = ValidationResult.Fail(
