@@ -133,7 +133,7 @@ namespace BelveTix.DesignAssistant.Rules.Precheck.Report
             // rather than outdated.
             List<ValidationRuleResult> notReadyResults = childResults.Where(r => !r.IsSuccess && !CompositeReportValidationRule.HasFlag(r, "Refresh.Precheck.Drawing.IsModified")).ToList();
 
-            int validInvalidCount = invalidResults.Count + ignoredResults.Count;
+            int validInvalidCount = invalidResults.Count(r => CompositeReportValidationRule.HasFlag(r, "Refresh.IsIgnored"));
 
             // With four children this branch covers the all-current case. Each later branch is
             // reached only when at least one child failed.
