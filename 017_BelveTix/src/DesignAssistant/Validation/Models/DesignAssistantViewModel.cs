@@ -256,6 +256,7 @@ public class DesignAssistantViewModel : INotifyPropertyChanged
             _precheckCategories = value;
             OnPropertyChanged();
             UpdateSummaryLabels();
+            OnPropertyChanged(nameof(PrecheckIssueSummary));
         }
     }
 
@@ -528,6 +529,10 @@ public class DesignAssistantViewModel : INotifyPropertyChanged
 
         AgentsPassedCount = realAgents.Count(a => a.IsSuccess);
         AgentsIssuesCount = realAgents.Count(a => a.HasIssues);
+        OnPropertyChanged(nameof(ComplianceScore));
+        OnPropertyChanged(nameof(DesignQualityScore));
+        OnPropertyChanged(nameof(AIReviewIssueSummary));
+        OnPropertyChanged(nameof(HasAIResults));
     }
 
     /// <summary>
