@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -751,10 +752,10 @@ public partial class BatteryCalcReport(
         }
 
         // Entries that are blank, cannot be parsed or are not positive are dropped; for example
-        // "7, x,0,12" gives [7, 12]. Parsing uses the current culture.
+        // "7, x,0,12" gives [7, 12]. Parsing uses the invariant culture.
         return batterySizes
             .Split(',', StringSplitOptions.None)
-            .Select(s => double.TryParse(s.Trim(), out var size) ? size : 0)
+            .Select(s => double.TryParse(s.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var size) ? size : 0)
             .Where(size => size > 0)
             .ToList();
     }
