@@ -36,7 +36,9 @@ public static class CsfmSheetResolver
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Match m in TokenRe.Matches(csfmCell))
         {
-            var header = m.Groups["code"].Value + "-" + m.Groups["divCompact"].Value;
+            var header = m.Groups["div"].Success
+                ? m.Groups["code"].Value + "." + m.Groups["div"].Value
+                : m.Groups["code"].Value + "-" + m.Groups["prefix"].Value + m.Groups["divCompact"].Value;
             var ids = m.Groups["tail"].Value.Split(TailSplit);
             foreach (var id in ids)
             {
