@@ -46,7 +46,7 @@ namespace BelveTix.RequestQuote.Services
             try
             {
                 var client = _httpClientFactory.CreateClient("BackendApi");
-                var bytes = await client.GetByteArrayAsync("api/v2/quote/provider-logo/light", cancellationToken);
+                var bytes = await client.GetByteArrayAsync($"api/v2/quote/provider-logo/{providerCode}/light", cancellationToken);
 
                 // Created only once there are bytes to write, so a failed request leaves no empty
                 // folder behind.
