@@ -313,6 +313,10 @@ namespace App
             {
                 // A current item that is not a Themes instance is treated as an error rather than
                 // left unapplied.
+                if (collectionViewSource.View.CurrentItem == null)
+                {
+                    return;
+                }
                 Themes themes2 = (collectionViewSource.View.CurrentItem as Themes) ?? throw new Exception(ResourceLookup.bd(-2065899937));
                 ThemeManager.Theme = themes2.ThemeValue;
             };
