@@ -25,7 +25,7 @@ namespace jalnenex.serverdb.Migrations
             // values are never checked.
             migrationBuilder.Sql(
                             @"ALTER TABLE [DbDevices] ADD CONSTRAINT [FK_DbDevices_DbWifiProfiles_DbWifiProfileId] 
-                FOREIGN KEY ([DbWifiProfileId]) REFERENCES [DbWifiProfiles]([Id]);");
+                FOREIGN KEY ([DbWifiProfileId]) REFERENCES [DbWifiProfiles]([DbWifiProfileId]);");
 
             // Same rule as above for TLS profiles. Any device row whose DbTlsProfileId has no
             // matching row makes this statement fail. NULL means the device has no TLS profile and
@@ -38,19 +38,36 @@ namespace jalnenex.serverdb.Migrations
             // still references it, unless the device column is first set to NULL.
             migrationBuilder.Sql(
                 @"ALTER TABLE [DbDevices] ADD CONSTRAINT [FK_DbDevices_DbUserConsents_DbUserConsentId] 
-                FOREIGN KEY ([DbUserConsentId]) REFERENCES [DbUserConsents]([Id]);");
+                FOREIGN KEY ([DbUserConsentId]) REFERENCES [DbUserConsents]([DbUserConsentId]);");
 
             // Same rule for Kerberos profiles. These four statements are independent of each
             // other, so their order does not matter. Each one needs its target table to exist
             // before it runs.
             migrationBuilder.Sql(
                 @"ALTER TABLE [DbDevices] ADD CONSTRAINT [FK_DbDevices_DbKerberosProfiles_DbKerberosProfileId] 
-                FOREIGN KEY ([DbKerberosProfileId]) REFERENCES [DbKerberosProfiles]([Id]);");
+                FOREIGN KEY ([DbKerberosProfileId]) REFERENCES [DbKerberosProfiles]([DbKerberosProfileId]);");
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            // Remove the four constraints that Up adds.
+            migrationBuilder.DropForeignKey(
+                name: "FK_DbDevices_DbWifiProfiles_DbWifiProfileId",
+                table: "DbDevices");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_DbDevices_DbTlsProfiles_DbTlsProfileId",
+                table: "DbDevices");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_DbDevices_DbUserConsents_DbUserConsentId",
+                table: "DbDevices");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_DbDevices_DbKerberosProfiles_DbKerberosProfileId",
+                table: "DbDevices");
+
             // Only the column default changes, from true to false. Rows already stored keep their
             // values. Only later inserts that omit DbWifiPeap get false. The column stays nullable
             // in both directions.
