@@ -754,7 +754,7 @@ namespace InteractiveOrganicCore
         {
             // Sleeps 50 ms at a time to keep processor use near the work ratio; any exception
             // during sleep goes to the abort check, which can end the layout.
-            if (workTime * (1 - GetWorkRatio()) > sleepTime + workTime)
+            if (workTime * (1 - GetWorkRatio()) > sleepTime * GetWorkRatio())
             {
                 DateTime a = Clock.Now();
                 try
@@ -787,8 +787,11 @@ namespace InteractiveOrganicCore
             {
                 cancelRequested = false;
                 zaldaNia.Layout.Graph.AlgorithmAbortedException a = new zaldaNia.Layout.Graph.AlgorithmAbortedException();
-                CompleteStop(a);
-                CompleteCancel();
+                lock (stateLock)
+                {
+                    CompleteStop(a);
+                    CompleteCancel();
+                }
                 throw a;
             }
 
@@ -976,6 +979,7 @@ namespace InteractiveOrganicCore
         [zaldaNia.Annotations.NotNull]
         public System.Threading.Tasks.Task Stop()
         {
+            System.Threading.Tasks.Task a;
             lock (stateLock)
             {
                 stopRequested = true;
@@ -986,6 +990,7 @@ namespace InteractiveOrganicCore
                 {
                     stopPromise = new Promise<object>();
                 }
+                a = stopPromise.GetTask();
             }
 
             if (IsPaused())
@@ -994,7 +999,7 @@ namespace InteractiveOrganicCore
             }
 
             // Calls to Stop while a stop is pending share one task.
-            return stopPromise.GetTask();
+            return a;
         }
 
         public void StopAndWait()
@@ -1015,13 +1020,19 @@ namespace InteractiveOrganicCore
         /// </summary>
         public System.Threading.Tasks.Task Cancel()
         {
-            if (cancelPromise == null)
+            System.Threading.Tasks.Task a;
+            lock (stateLock)
             {
-                cancelPromise = new Promise<object>();
+                if (cancelPromise == null)
+                {
+                    cancelPromise = new Promise<object>();
+                }
+
+                a = cancelPromise.GetTask();
             }
 
             RequestCancel();
-            return cancelPromise.GetTask();
+            return a;
         }
 
         private void RequestCancel()
