@@ -260,7 +260,7 @@ namespace OBNOTO
 					assigned[node] = true;
 				}
 			}
-			if (!fgDb)
+			if (!fgDb && EgDG().Count > 0)
 			{
 				foreach (Node graphNode in graph.Nodes)
 				{
@@ -276,17 +276,17 @@ namespace OBNOTO
 				Node firstNode = EgDG().First;
 				YList<Node> sortedNodes = EgDG();
 				// Start angle comes from the first sorted node's position measured from the
-				// origin, not from the center.
-				double startAngle = Math.Atan2(firstNode.Layout.Y, firstNode.Layout.X);
+				// center.
+				double startAngle = Math.Atan2(firstNode.Layout.Y - sortContext.CenterY, firstNode.Layout.X - centerX);
 				// Equal spacing over the full circle; with 4 nodes each step is 90 degrees.
 				double angleStep = GeometryUtilities.ToRadians(360.0 / sortedNodes.Count);
 				double angle = startAngle;
 				foreach (Node sortedNode in sortedNodes)
 				{
-					// Final positions are on a circle of radius vgDq around the origin; the fgD9
+					// Final positions are on a circle of radius vgDq around the center; the fgD9
 					// offset only widened the sampling circle.
-					double x = Math.Cos(angle) * vgDq;
-					double y = Math.Sin(angle) * vgDq;
+					double x = centerX + Math.Cos(angle) * vgDq;
+					double y = sortContext.CenterY + Math.Sin(angle) * vgDq;
 					sortedNode.Layout.SetCenter(x, y);
 					angle += angleStep;
 				}
