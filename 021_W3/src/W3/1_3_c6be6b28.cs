@@ -62,8 +62,9 @@ namespace W3 {
                     outerForce = new WeightedCalculator(new GroupNodeForceHandler.GroupBoundaryForce(node.Layout.X - margin, node.Layout.Y - margin, node.Layout.Width + 2d * margin, node.Layout.Height + 2d * margin, margin), WeightedCalculator.Linear, 0d, 1d);
                     outerForce.SetTimeModel(WeightedCalculator.Constant);
                     outerForce.SetFactor(10d);
-                    // Only top-level groups go into the root list. Outer forces of nested groups
-                    // are attached to their nearest filtered ancestor in the next loop.
+                    // Top-level groups go into the root list here. Outer forces of nested groups
+                    // are attached to their nearest filtered ancestor, or to the root list when
+                    // there is none, in the next loop.
                     if (grouping.GetParent(node) == grouping.Root) {
                         rootForces.Add(outerForce);
                     }
@@ -90,6 +91,8 @@ namespace W3 {
                             // every node that shares that list. This includes the nested group's
                             // own members.
                             innerForces[parent].Add(outerForces[group]);
+                        } else if (grouping.GetParent(group) != grouping.Root) {
+                            rootForces.Add(outerForces[group]);
                         }
                     }
                 }
