@@ -108,9 +108,9 @@ namespace W3
 
     private static double ComputeSpacing(double intervalSize, double chunkSize, double boxCount, bool stretch)
     {
-      // The fit tolerance of 0.001 matches the one the caller uses, so both decide the same way
-      // when sizes are equal.
-      return ((stretch || intervalSize >= chunkSize - 0.001) ? intervalSize - chunkSize : intervalSize) / boxCount;
+      // The chunk size is subtracted only when stretching, since only then do the edge boxes
+      // take up space.
+      return (stretch ? intervalSize - chunkSize : intervalSize) / boxCount;
     }
 
     private double GetEdgeThickness([NotNull] Edge edge)
