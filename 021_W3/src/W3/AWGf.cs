@@ -230,6 +230,7 @@ namespace W3
 			}
 			this.sourceLayout = this.context.CurrentRequest.GetSourceNode().Layout;
 			
+			bool edgeDistanceSetting = this.considerEdgeDistance;
 			PathSearchResult pathSearchResult = this.SearchPath(direction);
 			// Retries loosen the rules in a fixed order: distance rules first, then crossings,
 			// then port candidates and group entrances. Each retry keeps the earlier relaxations,
@@ -253,6 +254,7 @@ namespace W3
 				this.useGroupEntrance = false;
 				pathSearchResult = this.SearchPath(direction);
 			}
+			this.considerEdgeDistance = edgeDistanceSetting;
 			this.Cleanup();
 			return pathSearchResult;
 		}
