@@ -108,7 +108,7 @@ namespace W3
                             result.Add(new Substructure(clique));
                             SetToVisited(clique, visited);
                         }
-                        else if (foundNodes > Cardinality)
+                        else if (foundNodes >= Cardinality)
                         {
                             // one node is not contained in one required clique
                             int possibleCliqueSize = (foundNodes - 1) * (foundNodes - 1 - 1) / 2;
