@@ -2522,7 +2522,7 @@ namespace W3
 						for (int k = gridCell.u5z6; k < gridCell.v5zB; k++)
 						{
 							LydL nearInfo = nodeInfos[grid.wg5R[k]];
-							if (constraintsApplied && closeNodes[k])
+							if (constraintsApplied && closeNodes[grid.wg5R[k]])
 							{
 								continue;
 							}
