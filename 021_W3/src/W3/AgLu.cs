@@ -55,6 +55,7 @@ namespace W3
 
                 VyWU[ayW9] = samplePoint.@AydM;
                 dyWH[ayW9] = samplePoint.@bydx;
+                EyWK[ayW9] = samplePoint.@Hyde;
                 // TyWa counts the stored samples and stops at the span.
                 if (TyWa < VyWU.Length) ++TyWa;
             }
