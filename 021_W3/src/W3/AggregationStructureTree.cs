@@ -42,7 +42,7 @@ namespace W3
 			foreach (Node node in graph.Nodes)
 			{
 				NodeAggregationInfo aggregation = aggregations[node];
-				if (visited.Add(aggregation))
+				if (aggregation == null || visited.Add(aggregation))
 				{
 					Node child = this.nodeToTreeNode[node];
 					if (aggregation == null)
