@@ -261,7 +261,7 @@ namespace W3
 			int maxCount = iterationsPerLabel*labelCount;
 			// The first minIterations moves always run; after that the round stops at the move
 			// budget or when time runs out.
-			while ((count < minIterations) || ((count < maxCount) && ((checkCountdown-- != 0) || HasTimeLeft()))) {
+			while ((count < minIterations) || ((count < maxCount) && ((--checkCountdown != 0) || HasTimeLeft()))) {
 				if (checkCountdown == 0) {
 					checkCountdown = 50;
 				}
