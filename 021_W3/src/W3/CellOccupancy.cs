@@ -427,11 +427,11 @@ namespace W3
 					SegmentEntry entry = listCell.Info;
 					if (minSide)
 					{
-						extreme = Math.Min(extreme, entry.Range.Minimum);
+						extreme = Math.Min(extreme, entry.Range.Maximum);
 					}
 					else
 					{
-						extreme = Math.Max(extreme, entry.Range.Maximum);
+						extreme = Math.Max(extreme, entry.Range.Minimum);
 					}
 				}
 			}
@@ -670,7 +670,7 @@ namespace W3
 		/// </summary>
 		internal sealed class SegmentEntry
 		{
-			internal aWFJ Group;
+			internal object Group;
 			internal int Count;
 			internal readonly zaldaNia.Layout.Router.Interval Range;
 			internal double Low;
@@ -781,6 +781,7 @@ namespace W3
 					}
 				}
 				var newEntry = new SegmentEntry(segment, owner.grid);
+				newEntry.Group = group;
 				ListCell<SegmentEntry> inserted = owner.InsertSorted(newEntry, list);
 				segmentCells.K3x(inserted);
 			}
