@@ -218,9 +218,9 @@ namespace W3
 		/// </summary>
 		public ConflictResult CalculateConflicts(EdgeCellInfo other, SideEdge pending, zaldaNia.Layout.Router.Interval enterRange, zaldaNia.Layout.Router.Interval exitRange)
 		{
-			// A missing enter direction on the other edge makes it an end cell, which cannot be
-			// judged.
-			if (this.unconstrained || !other.EnterDirection.HasValue)
+			// A missing enter or exit direction on the other edge makes it an end cell, which
+			// cannot be judged.
+			if (this.unconstrained || !other.EnterDirection.HasValue || !other.ExitDirection.HasValue)
 			{
 				return new ConflictResult(0);
 			}
