@@ -397,11 +397,11 @@ namespace W3
 					int rowIndex = cell.Row.Index;
 					double rowY = gridNodes[0][rowIndex].Layout.CenterY;
 					minY = System.Math.Min(minY, rowY);
-					maxY = System.Math.Max(maxY, gridNodes[0][rowIndex + 1].Layout.CenterY - rowY);
+					maxY = System.Math.Max(maxY, gridNodes[0][rowIndex + 1].Layout.CenterY);
 					int columnIndex = cell.Column.Index;
-					double columnX = gridNodes[columnIndex][0].Layout.CenterY;
+					double columnX = gridNodes[columnIndex][0].Layout.CenterX;
 					minX = System.Math.Min(minX, columnX);
-					maxX = System.Math.Max(maxX, gridNodes[columnIndex + 1][0].Layout.CenterY - columnX);
+					maxX = System.Math.Max(maxX, gridNodes[columnIndex + 1][0].Layout.CenterX);
 				}
 				return minX - 0.1d <= areaBounds.X && maxX + 0.1d >= areaBounds.X + areaBounds.Width && minY - 0.1d <= areaBounds.Y && maxY + 0.1d >= areaBounds.Y + areaBounds.Height;
 			}
