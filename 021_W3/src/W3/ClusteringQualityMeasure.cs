@@ -114,9 +114,9 @@ namespace W3
                 {
                     modularity += counts[0][cluster] / edges.Length;
                     // Internal edges contribute two endpoints and crossing edges one, so this is
-                    // half the cluster's degree sum; squaring and dividing by 4m² gives
+                    // the cluster's degree sum; squaring and dividing by 4m² gives
                     // (degree/2m)².
-                    double degreeSum = counts[0][cluster] + counts[1][cluster];
+                    double degreeSum = 2d * counts[0][cluster] + counts[1][cluster];
                     modularity -= degreeSum * degreeSum / (4d * edges.Length * edges.Length);
                 }
                 return modularity;
