@@ -203,35 +203,35 @@ public partial class WorkingDbModel : DbContext
             entity.Property(e => e.UseDeviceBatteryCurrentValues)
                 .HasColumnName("UseDeviceBatteryCurrentValues")
                 .ValueGeneratedNever()
-                .HasColumnType("BOOLEAN");
+                .HasColumnType("BIT");
             entity.Property(e => e.UseSubPointAddressing)
                 .HasColumnName("UseSubPointAddressing")
                 .ValueGeneratedNever()
                 .HasDefaultValueSql("0")
-                .HasColumnType("BOOLEAN");
+                .HasColumnType("BIT");
             entity.Property(e => e.AdditionalCurrentAlarm)
                 .HasColumnName("AdditionalCurrentAlarm")
                 .ValueGeneratedNever()
                 .HasPrecision(24, 8)
-                .HasColumnType("DOUBLE");
+                .HasColumnType("FLOAT");
             entity.Property(e => e.AdditionalCurrentStandby)
                 .HasColumnName("AdditionalCurrentStandby")
                 .ValueGeneratedNever()
                 .HasPrecision(24, 8)
-                .HasColumnType("DOUBLE");
+                .HasColumnType("FLOAT");
             entity.Property(e => e.AdditionalWatts)
                 .HasColumnName("AdditionalWatts")
                 .ValueGeneratedNever()
                 .HasPrecision(24, 8)
-                .HasColumnType("DOUBLE");
+                .HasColumnType("FLOAT");
             entity.Property(e => e.ResetCircuitVoltage)
                 .HasColumnName("ResetCircuitVoltage")
                 .ValueGeneratedNever()
-                .HasColumnType("BOOLEAN");
+                .HasColumnType("BIT");
             entity.Property(e => e.UseStandbyCurrentForVoltageCalcs)
                 .HasColumnName("UseStandbyCurrentForVoltageCalcs")
                 .ValueGeneratedNever()
-                .HasColumnType("BOOLEAN");
+                .HasColumnType("BIT");
 
             entity.HasKey(e => e.DeviceTypeTemplateId);
         });
