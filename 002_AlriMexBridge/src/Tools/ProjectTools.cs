@@ -281,7 +281,7 @@ having (c.CurrentLimit>0 and sum(dt.ReqdAlarmCurrent)>c.CurrentLimit) or (c.Watt
 select isnull(p.EntityPropertyValue,'?') + ' / ' + isnull(c.CircuitName,'?'), sum(dt.ReqdAlarmCurrent), c.CurrentLimit
 from Circuits c join CircuitDevices cd on cd.CircuitId=c.CircuitId and cd.IsOrigin=0 left join DeviceTypes dt on dt.DeviceTypeId=cd.DeviceTypeId
 left join EntityPropertiesTable p on p.DrawingId=c.DrawingId and p.EntityHandle=c.EntityHandle and p.EntityPropertyName='PNL'
-group by p.EntityPropertyValue, c.CircuitName, c.CurrentLimit having c.CurrentLimit>0 and sum(dt.ReqdAlarmCurrent)>0.8*c.CurrentLimit and sum(dt.ReqdAlarmCurrent)<=c.CurrentLimit"),
+group by c.CircuitId, p.EntityPropertyValue, c.CircuitName, c.CurrentLimit having c.CurrentLimit>0 and sum(dt.ReqdAlarmCurrent)>0.8*c.CurrentLimit and sum(dt.ReqdAlarmCurrent)<=c.CurrentLimit"),
                 r => $"{r[0]}: {r[1]} A of {r[2]} A");
 
             Section(sb, "Orphaned CircuitLimits (circuit no longer exists; harmless until a re-insert collides)", Rows(cn,
