@@ -986,6 +986,16 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
                 .Where(cl => cl.LimitTemplateId != null && !dc.CircuitLimitTemplates.Any(t => t.LimitTemplateId == cl.LimitTemplateId.Value))
                 .ExecuteDelete();
 
+            // Devices and limits of the circuits removed by the next two deletes go first
+            var templateCircuitIds = dc.Circuits
+                .Where(c => (c.CircuitTemplateId != null && !dc.CircuitTemplates.Any(ct => ct.CircuitTemplateId == c.CircuitTemplateId.Value))
+                    || dc.CircuitTemplates.Any(ct => ct.CircuitTemplateId == c.CircuitTemplateId
+                        && !dc.CircuitTemplateDevices.Any(ctd => ctd.CircuitTemplateGroupId == ct.CircuitTemplateGroupId)))
+                .Select(c => c.CircuitId)
+                .ToList();
+            int templateDevDelCount = dc.CircuitDevices.Where(cd => templateCircuitIds.Contains(cd.CircuitId)).ExecuteDelete();
+            int templateLimDelCount = dc.CircuitLimits.Where(cl => templateCircuitIds.Contains(cl.CircuitId)).ExecuteDelete();
+
             // Circuits whose circuit template no longer exists
             int circuitDelCount = dc.Circuits
                 .Where(c => c.CircuitTemplateId != null && !dc.CircuitTemplates.Any(ct => ct.CircuitTemplateId == c.CircuitTemplateId.Value))
@@ -1033,8 +1043,8 @@ WHERE (to1.OriginalEntityHandle IS NULL OR to1.OriginalDrawingID IS NULL)
             return new BulkCacheImpact
             {
                 CircuitsDeleted = circuitDelCount + circuitDelCountB + unmatchedAssemblyCircuitDelCount,
-                CircuitLimitsDeleted = limitTemplateDelCount + limDelCount,
-                CircuitDevicesDeleted = devDelCount + circuitDevicesUnmappedCircuitDelCount + circuitDevicesUnmappedEntityDelCount1,
+                CircuitLimitsDeleted = limitTemplateDelCount + templateLimDelCount + limDelCount,
+                CircuitDevicesDeleted = templateDevDelCount + devDelCount + circuitDevicesUnmappedCircuitDelCount + circuitDevicesUnmappedEntityDelCount1,
                 DeviceTypesDeleted = deviceTypesDelCount
             };
         }
