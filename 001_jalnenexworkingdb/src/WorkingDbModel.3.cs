@@ -966,9 +966,9 @@ public partial class WorkingDbModel : DbContext
 			{
 				GetCompatibleCircuitIdResult item = new GetCompatibleCircuitIdResult();
 				// When the procedure returns a single unnamed column, it is read by position as
-				// the circuit id. Unlike the named-column branch, this path does not check for
-				// DBNull, so a null value throws instead of leaving CircuitId at its default.
-				if (fieldNames.Length == 1 && string.IsNullOrEmpty(fieldNames[0]))
+				// the circuit id; a null value leaves CircuitId at its default, as in the
+				// named-column branch.
+				if (fieldNames.Length == 1 && string.IsNullOrEmpty(fieldNames[0]) && !reader.IsDBNull(0))
 				{
 					item.CircuitId = (Guid)Convert.ChangeType(reader.GetValue(0), typeof(Guid));
 				}
