@@ -27,6 +27,28 @@ public class BridgeGuardTests
     }
 
     [Fact]
+    public void HostedCatalogReportsAnUnreadableExportAsAnError()
+    {
+        var port = new Uri(NoLicenceServer()).Port;
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var answer = Task.Run(() =>
+        {
+            var context = server.GetContext();
+            var page = System.Text.Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>");
+            context.Response.OutputStream.Write(page);
+            context.Response.Close();
+        });
+
+        var (export, error) = new HostedCatalog(new LicenseGate("", $"http://127.0.0.1:{port}")).FetchParts(["P-100"], null);
+
+        answer.Wait();
+        Assert.Null(export);
+        Assert.Contains("could not be read", error);
+    }
+
+    [Fact]
     public void SqlGuardLetsOnlyOneReadOnlySelectThrough()
     {
         Assert.Equal("select PartNo from DeviceTable where PartNo = 'a;b'", SqlGuard.Validate(" select PartNo from DeviceTable where PartNo = 'a;b'; ").Statement);
