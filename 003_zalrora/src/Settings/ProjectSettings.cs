@@ -160,14 +160,15 @@ namespace zalrora.Settings
         }
         /// <summary>
         /// Starts from a memberwise clone and then assigns fresh nested objects through the public
-        /// setters. Each of those assignments can raise PropertyChanged on the copy, which reaches
-        /// the subscribers cloned from this instance, with the copy as sender.
+        /// setters. The copy starts with no PropertyChanged subscribers, so those assignments reach
+        /// none of this instance's listeners.
         /// </summary>
         public ProjectSettings DeepCopy()
         {
             // After this clone the copy still shares all references with the original. The steps
             // below replace them one by one.
             ProjectSettings newCopy = (ProjectSettings)MemberwiseClone();
+            newCopy.PropertyChanged = null;
 
             if (Delimiter != null)
             {
