@@ -49,9 +49,10 @@ namespace zalrora.Settings
         /// <returns>New instance with property values from this instance.</returns>
         public AreaSettings DeepCopy()
         {
-            // MemberwiseClone also copies the PropertyChanged delegate, so the copy initially
-            // notifies the original's subscribers.
+            // MemberwiseClone also copies the PropertyChanged delegate, so it is cleared to keep
+            // the original's subscribers off the copy.
             var areaSettings = (AreaSettings)MemberwiseClone();
+            areaSettings.PropertyChanged = null;
             // Only the array needs its own copy. Every other field is a value type or an immutable
             // string.
             areaSettings._ignoreLayers = _ignoreLayers?.ToArray();
