@@ -296,11 +296,12 @@ public class CircuitRiserSettings : INotifyPropertyChanged
 
     /// <summary>
     /// Only the four strings are re-copied; BlockImage still shares the same byte array with the
-    /// source and the event handlers are carried over as in ShallowCopy. Null strings stay null.
+    /// source. The copy starts with no event handlers. Null strings stay null.
     /// </summary>
     public CircuitRiserSettings DeepCopy()
     {
         var instance = (CircuitRiserSettings)MemberwiseClone();
+        instance.PropertyChanged = null;
         if (DisplayName != null)
             instance.DisplayName = string.Copy(DisplayName);
         if (LimitTypes != null)
