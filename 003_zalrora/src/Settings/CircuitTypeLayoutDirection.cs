@@ -28,11 +28,12 @@ public class CircuitTypeLayoutDirection : INotifyPropertyChanged
 
     /// <summary>
     /// Copies the type name; the Guid and flags are value types and are already duplicated by
-    /// MemberwiseClone. Subscribed PropertyChanged handlers carry over to the copy.
+    /// MemberwiseClone. The copy starts with no PropertyChanged handlers.
     /// </summary>
     public CircuitTypeLayoutDirection DeepCopy()
     {
         var instance = (CircuitTypeLayoutDirection)MemberwiseClone();
+        instance.PropertyChanged = null;
         if (TypeName != null)
             instance.TypeName = string.Copy(TypeName);
         return instance;
