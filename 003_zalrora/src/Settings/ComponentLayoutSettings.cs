@@ -33,12 +33,13 @@ public class ComponentLayoutSettings : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// All fields are value types, so MemberwiseClone already gives an independent copy; DeepCopy
-    /// and ShallowCopy return the same result, including the copied event handlers.
+    /// All fields are value types, so MemberwiseClone already gives an independent copy; unlike
+    /// ShallowCopy, DeepCopy leaves the event handlers behind.
     /// </summary>
     public ComponentLayoutSettings DeepCopy()
     {
         var instance = (ComponentLayoutSettings)MemberwiseClone();
+        instance.PropertyChanged = null;
         return instance;
     }
 
