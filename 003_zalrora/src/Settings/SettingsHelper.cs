@@ -399,7 +399,7 @@ public class SettingsHelper : INotifyPropertyChanged
             {
                 XmlSerializer xs = new XmlSerializer(typeof(ProjectSettings),
                     new Type[] { typeof(EstimateSettings), typeof(TreeLayoutSettings), typeof(ComponentLayoutSettings) });
-                using (FileStream fs = new FileStream(Settingsfile, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(Settingsfile, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     if (xs.Deserialize(fs) is ProjectSettings settings)
                     {
@@ -437,7 +437,7 @@ public class SettingsHelper : INotifyPropertyChanged
             {
                 XmlSerializer xs = new XmlSerializer(typeof(ProjectSettings),
                     new Type[] { typeof(EstimateSettings), typeof(TreeLayoutSettings), typeof(ComponentLayoutSettings) });
-                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     if (xs.Deserialize(fs) is ProjectSettings settings)
                     {
