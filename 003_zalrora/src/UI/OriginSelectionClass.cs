@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
@@ -20,7 +21,7 @@ public class OriginSelectionClass : INotifyPropertyChanged
 
     public OriginSelectionClass()
     {
-
+        _circuitSelectionClasses.CollectionChanged += CircuitSelectionClasses_CollectionChanged;
     }
 
     public Guid DrawingId
@@ -102,9 +103,9 @@ public class OriginSelectionClass : INotifyPropertyChanged
         }
         set
         {
-            // Compares against the stored value, not the derived getter, so setting a value that
-            // matches only the children still pushes it down and raises the event.
-            if (value == _isChecked) return;
+            // Compares against the derived getter, so an origin whose circuits were changed one by
+            // one still pushes a value it last stored down to them.
+            if (value == IsChecked) return;
             if (value == true)
             {
                 foreach (var circuit in _circuitSelectionClasses)
@@ -122,8 +123,7 @@ public class OriginSelectionClass : INotifyPropertyChanged
             }
 
             _isChecked = value;
-            // Children changing their own IsChecked raise nothing here, so the derived state is
-            // refreshed only when this setter or another notifier runs.
+            // A circuit changing its own IsChecked is relayed through the subscription below.
             OnPropertyChanged();
         }
     }
@@ -138,7 +138,11 @@ public class OriginSelectionClass : INotifyPropertyChanged
             // Reference comparison only: assigning a new collection holding the same items still
             // raises the event.
             if (Equals(value, _circuitSelectionClasses)) return;
+            _circuitSelectionClasses.CollectionChanged -= CircuitSelectionClasses_CollectionChanged;
+            foreach (var circuit in _circuitSelectionClasses) circuit.PropertyChanged -= Circuit_PropertyChanged;
             _circuitSelectionClasses = value;
+            _circuitSelectionClasses.CollectionChanged += CircuitSelectionClasses_CollectionChanged;
+            foreach (var circuit in _circuitSelectionClasses) circuit.PropertyChanged += Circuit_PropertyChanged;
             OnPropertyChanged();
         }
     }
@@ -159,5 +163,19 @@ public class OriginSelectionClass : INotifyPropertyChanged
     protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    private void CircuitSelectionClasses_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        if (e.OldItems != null)
+            foreach (CircuitSelectionClass circuit in e.OldItems) circuit.PropertyChanged -= Circuit_PropertyChanged;
+        if (e.NewItems != null)
+            foreach (CircuitSelectionClass circuit in e.NewItems) circuit.PropertyChanged += Circuit_PropertyChanged;
+        OnPropertyChanged(nameof(IsChecked));
+    }
+
+    private void Circuit_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(IsChecked)) OnPropertyChanged(nameof(IsChecked));
     }
 }
