@@ -38,4 +38,21 @@ public class CircuitDeviceTreeTests
         Assert.True(dev.IsBranchNoLocked);
         Assert.Equal(7, dev.LockedBranchNo);
     }
+
+    [Fact]
+    public void Branches_under_different_parents_keep_the_same_stored_number()
+    {
+        Guid o = Guid.NewGuid(), p = Guid.NewGuid(), q = Guid.NewGuid(), a = Guid.NewGuid(), b = Guid.NewGuid();
+        var roots = CircuitDeviceTreeBuilder.Build(new[]
+        {
+            Row(o, origin: true), Row(p, o), Row(q, o),
+            new CircuitDevice { CircuitDeviceId = a, BranchCircuitDeviceId = p, BranchNo = 1 },
+            new CircuitDevice { CircuitDeviceId = b, BranchCircuitDeviceId = q, BranchNo = 1 },
+        });
+
+        var assigned = BranchNumbering.Assign(roots);
+
+        Assert.Equal(1, assigned[a]);
+        Assert.Equal(1, assigned[b]);
+    }
 }
