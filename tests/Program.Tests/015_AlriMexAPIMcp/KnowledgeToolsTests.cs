@@ -63,6 +63,19 @@ public class KnowledgeToolsTests
     }
 
     [Fact]
+    public void WhatsNewFindsANewerReleaseBehindBetterMatchesBeforeTheDate()
+    {
+        var lines = Enumerable.Range(1, 6)
+            .Select(i => $$"""{"id":"old{{i}}","type":"release_note","title":"2024.{{i}}","release_date":"2024-0{{i}}-01","body":"### Riser\nRiser riser riser."}""")
+            .Append("""{"id":"new1","type":"release_note","title":"2025.615","release_date":"2025-06-15","body":"### Riser\nThe riser now shows branch numbers beside each device on the sheet."}""");
+        var store = CorpusStore.FromLines(lines);
+
+        var news = SupportTools.WhatsNew(store, Bm25Index.Build(store), KnowledgeBudget.Unlimited, "riser", "2025-01-01");
+
+        Assert.Contains("## 2025.615 (2025-06-15)", news);
+    }
+
+    [Fact]
     public void AdoptionWithoutARecordSaysSoAndNamesNoEdition()
     {
         Assert.Contains(CodeTools.NoRecordAdvice, CodeTools.CodeAdoption("Texas", "nfpa72"));
