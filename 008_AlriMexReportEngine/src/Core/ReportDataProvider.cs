@@ -175,10 +175,14 @@ public partial class ReportDataProvider
         // Apply drawing filter
         if (options.HandleFilter != null && options.HandleFilter.Any())
         {
-            // The handle filter also restricts results to the single DrawingId in the options; an
-            // empty or null handle list leaves every drawing included.
+            // The handle filter also restricts results to the single DrawingId in the options;
+            // without a handle list, a DrawingId alone restricts them to that drawing.
             query = query.Where(e => e.DrawingId == options.DrawingId &&
                                     options.HandleFilter.Contains(e.EntityHandle));
+        }
+        else if (options.DrawingId.HasValue)
+        {
+            query = query.Where(e => e.DrawingId == options.DrawingId);
         }
 
         return query;
