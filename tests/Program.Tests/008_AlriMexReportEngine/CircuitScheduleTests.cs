@@ -41,4 +41,25 @@ public class CircuitScheduleTests
         Assert.Equal(0.05m, table.Rows[0]["StandbyCurrent"]);
         Assert.Equal(0.1m, table.Rows[1]["StandbyCurrent"]);
     }
+
+    [Fact]
+    public void VoltageDrop_ListsTheFieldDevicesAlongTheCircuit_NotTheOrigin()
+    {
+        var cache = new ProjectCache(Microsoft.Extensions.Options.Options.Create(new CacheConfiguration()));
+        var circuitId = Guid.NewGuid();
+        var drawingId = Guid.NewGuid();
+        cache.Circuits.Add(circuitId, new Circuit { CircuitId = circuitId, CircuitName = "NAC1", Voltage = 24m });
+        foreach (var (handle, sequence, partNo) in new[] { ("P0", 0, "PANEL"), ("B1", 1, "HS-1"), ("B2", 2, "HS-2") })
+        {
+            var device = new DeviceTable { DeviceId = Guid.NewGuid(), PartNo = partNo };
+            cache.Devices.Add(device.DeviceId, device);
+            cache.Entities.Add((drawingId, handle), new EntitiesTable { DrawingId = drawingId, EntityHandle = handle, DeviceId = device.DeviceId });
+            var cd = new CircuitDevice { CircuitDeviceId = Guid.NewGuid(), CircuitId = circuitId, DrawingId = drawingId, EntityHandle = handle, Sequence = sequence, MasterSequence = sequence, IsOrigin = sequence == 0 };
+            cache.CircuitDevices.Add(cd.CircuitDeviceId, cd);
+        }
+
+        var table = new CircuitScheduleReportGenerator(null!, cache).GenerateVoltageDropReport(circuitId);
+
+        Assert.Equal(new[] { "HS-1", "HS-2" }, table.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["PartNo"]));
+    }
 }
