@@ -43,4 +43,13 @@ public class DeviceFilterTests
         Assert.Equal("foo:bar", unknown.Terms.Single().Value);
         Assert.True(DeviceFilter.Prefixes.ContainsKey("RANGE"));
     }
+
+    [Fact]
+    public void A_negated_field_term_excludes_the_devices_it_names()
+    {
+        var filter = DeviceFilter.Parse("-make:fike");
+
+        Assert.True(filter.Matches(Smoke));
+        Assert.False(filter.Matches(Beam));
+    }
 }
