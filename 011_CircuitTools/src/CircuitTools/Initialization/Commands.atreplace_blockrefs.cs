@@ -288,7 +288,7 @@ public partial class Commands
                                     }
                                 }
 
-                                BlockTableRecord modelSpace = txn.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite, true, true) as BlockTableRecord;
+                                BlockTableRecord modelSpace = txn.GetObject(selectedEntity.OwnerId, OpenMode.ForWrite, true, true) as BlockTableRecord;
                                 ObjectId blockDefinitionId = blockTable[blockName];
                                 BlockTableRecord blockDefinition = txn.GetObject(blockDefinitionId, OpenMode.ForRead) as BlockTableRecord;
 
