@@ -91,4 +91,35 @@ public class PathCommandsTests
             settings.FilletRadius = radius;
         }
     }
+
+    [Fact]
+    public void Splitting_a_closed_polyline_gives_its_closing_side_too()
+    {
+        // atpline_to_lines on a closed square: four lines, the last from the fourth corner back to the first.
+        var db = new Database(true, false);
+        ObjectId square;
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+            var polyline = new Polyline { Closed = true };
+            polyline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+            polyline.AddVertexAt(1, new Point2d(10, 0), 0, 0, 0);
+            polyline.AddVertexAt(2, new Point2d(10, 10), 0, 0, 0);
+            polyline.AddVertexAt(3, new Point2d(0, 10), 0, 0, 0);
+            square = space.AppendEntity(polyline);
+            tr.AddNewlyCreatedDBObject(polyline, true);
+            tr.Commit();
+        }
+        CoreApplication.DocumentManager.Adopt(db, "square.dwg");
+        Editor.Answers.Clear();
+        Editor.Answers.Enqueue(square.Handle.ToString());
+
+        new CircuitTools.Initialization.Commands().atpline_to_lines();
+
+        using var read = db.TransactionManager.StartTransaction();
+        var lines = ((BlockTableRecord)read.GetObject(db.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
+            .Select(id => read.GetObject(id, OpenMode.ForRead)).OfType<Line>().ToList();
+        Assert.Equal(4, lines.Count);
+        Assert.Contains(lines, line => line.StartPoint.IsEqualTo(new Point3d(0, 10, 0)) && line.EndPoint.IsEqualTo(Point3d.Origin));
+    }
 }
