@@ -1,3 +1,4 @@
+using System.Reflection;
 using CircuitTools.Graphing;
 using CircuitTools.Graphing.Flowchart;
 using Xunit;
@@ -41,5 +42,23 @@ public class RiserLayoutTests
             foreach (var device in devices)
                 Assert.True(device.Layout.Y >= panel.Layout.Y + panel.Layout.Height,
                     $"device {device.Index} at {device.Layout.Y}, panel {panel.Index} ends at {panel.Layout.Y + panel.Layout.Height}");
+    }
+
+    /// <summary>Diagram-only placement moves a component to X = 0 and its edges' bends with it.</summary>
+    [Fact]
+    public void Moving_a_component_to_the_left_edge_takes_its_edge_bends_along()
+    {
+        var graph = new LayoutGraph();
+        var panel = graph.CreateNode();
+        var device = graph.CreateNode();
+        panel.Layout.X = 100;
+        device.Layout.X = 200;
+        var edge = graph.CreateEdge(panel, device);
+        graph.AddBend(edge, 150, 30);
+
+        typeof(DirectHierarchicalLayouter).GetMethod("ApplyComponentGridPlacement", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { graph });
+
+        Assert.Equal((0d, 100d), (panel.Layout.X, device.Layout.X));
+        Assert.Equal((50d, 30d), (edge.Bends.First.X, edge.Bends.First.Y));
     }
 }
