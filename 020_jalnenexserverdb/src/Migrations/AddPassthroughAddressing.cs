@@ -32,7 +32,7 @@ namespace jalnenex.serverdb.Migrations
             // passes the check.
             migrationBuilder.Sql(
                 @"ALTER TABLE [DbDevices] ADD CONSTRAINT [FK_DbDevices_DbTlsProfiles_DbTlsProfileId] 
-                FOREIGN KEY ([DbTlsProfileId]) REFERENCES [DbTlsProfiles]([Id]);");
+                FOREIGN KEY ([DbTlsProfileId]) REFERENCES [DbTlsProfiles]([DbTlsProfileId]);");
 
             // Same rule for user-consent records. A consent row cannot be deleted while a device
             // still references it, unless the device column is first set to NULL.
