@@ -265,8 +265,8 @@ internal sealed class CoverageOverrule : Gi.DrawableOverrule
             }
         }
 
-        // True is returned even when coverage drawing failed, because the errors are logged
-        // instead of stopping the draw.
-        return true;
+        // The base result is returned even when coverage drawing failed, because the errors are
+        // logged instead of stopping the draw.
+        return baseResult;
     }
 }
