@@ -23,7 +23,7 @@ internal sealed partial class WirePathStatusOverrule : DrawableOverrule
 
 	/// <summary>
 	/// Draws the base entity, then a marker block and an arrow label on wire path segments. Returns
-	/// the base result on early exits, otherwise true.
+	/// the base result.
 	/// </summary>
 	public override bool WorldDraw(Drawable drawable, WorldDraw worldDraw)
 	{
@@ -83,12 +83,12 @@ internal sealed partial class WirePathStatusOverrule : DrawableOverrule
 			if (segInfo == null ||
 				segInfo.EntityHandle1 == "0" || segInfo.EntityHandle2 == "0" ||
 				ProjectDocumentHandler.GetMarkerBlockObjectId() == ObjectId.Null)
-				return true;
+				return result;
 			// A copied entity keeps the record of its source, so a handle or drawing mismatch
 			// means it is not the traced segment.
 			if (segInfo.OriginalHandle != dbObj.Handle.ToString() ||
 				segInfo.OriginalDrawingId != LayoutCache.CurrentId)
-				return true;
+				return result;
 
 			Point3d mid, endMid;
 			mid = endMid = Point3d.Origin;
@@ -216,7 +216,7 @@ internal sealed partial class WirePathStatusOverrule : DrawableOverrule
 			ErrorLogger.LogException(ex);
 		}
 
-		return true;
+		return result;
 	}
 
 	/// <summary>Name of the layer the status markers are drawn on.</summary>
