@@ -8,8 +8,8 @@ internal sealed class BillOfMaterialRenderer : DeviceRenderBase
 {
     /// <summary>
     /// Writes one cell per visible report column, left to right from column 1. Columns whose name
-    /// starts with "hidden" (any case) are skipped without using up a sheet column, so later values
-    /// shift left.
+    /// starts with "hidden" (any case) are left empty but keep their sheet column, so later values
+    /// stay under their own headers.
     /// </summary>
     protected override void AddDataRow(
         IXLWorksheet ws,
@@ -26,6 +26,7 @@ internal sealed class BillOfMaterialRenderer : DeviceRenderBase
                     "hidden",
                     StringComparison.OrdinalIgnoreCase))
             {
+                column++;
                 continue;
             }
 
