@@ -47,6 +47,26 @@ public class ReportWriterProgramTests
     }
 
     [Fact]
+    public void SheetNamedWithSquareBracketsIsSavedUnderUnderscores()
+    {
+        var dir = Directory.CreateTempSubdirectory("writer").FullName;
+        var request = new RenderRequest
+        {
+            Kind = ReportRenderKind.GenericSheet,
+            Mode = RenderMode.SaveToFile,
+            OutputPath = Path.Combine(dir, "out.xlsx"),
+            PayloadJson = """{"Items":[{"WorksheetName":"FACP [1]","Cells":[{"Row":1,"Column":1,"Text":"Panel FACP-1"}]}]}""",
+        };
+        File.WriteAllText(Path.Combine(dir, "req.json"), ReportJson.Serialize(request));
+
+        var (code, err) = RunWriter("--request", Path.Combine(dir, "req.json"), "--response", Path.Combine(dir, "resp.json"));
+
+        Assert.True(code == 0, err);
+        using var workbook = new XLWorkbook(request.OutputPath);
+        Assert.Equal("Panel FACP-1", workbook.Worksheet("FACP _1_").Cell(1, 1).GetString());
+    }
+
+    [Fact]
     public void BadArgumentsExitTwoAndAFailedRenderExitsOneWithItsError()
     {
         Assert.Equal(2, RunWriter("--request", "/nonexistent/req.json", "--response", "x.json").exitCode);
