@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Microsoft.EntityFrameworkCore;
 using AlriMex.EntityCache.Core;
 using SytaRa.DependencyInjection;

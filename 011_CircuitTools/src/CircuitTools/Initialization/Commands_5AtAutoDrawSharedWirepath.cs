@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using SytaRa.Logging;
 using CircuitTools.Data;
 using jalnenex.Dialogs;

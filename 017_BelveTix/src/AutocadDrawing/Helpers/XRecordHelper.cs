@@ -9,6 +9,7 @@ using jalnenex.workingdb;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using AlriMex.Infrastructure.Database;
 using SytaRa.Logging;
 using BelveTix.AutocadDrawing.Helpers.LegacyBinary;

@@ -1,6 +1,7 @@
 using BelveTix.DependencyInjection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using System;
 using System.Collections.Generic;
 using System.Linq;
