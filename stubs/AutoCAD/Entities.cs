@@ -448,7 +448,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Keywords { get; set; } = string.Empty;
         public string Comments { get; set; } = string.Empty;
         public string RevisionNumber { get; set; } = string.Empty;
-        public IDictionary CustomPropertyTable { get; } = new Dictionary<string, string>();
+        public IDictionary CustomPropertyTable { get; } = new Hashtable();
         public DatabaseSummaryInfo ToDatabaseSummaryInfo() => new(this);
     }
 }
