@@ -96,6 +96,20 @@ public class ReportsIntoDrawingTests
     }
 
     [Fact]
+    public async Task Voltage_drop_reports_not_yet_in_the_drawing_fail_their_check()
+    {
+        // Neither atreport_point_to_point nor atreport_lump_sum has run on this drawing.
+        using var project = await ReportProject.OpenAsync();
+        var database = new Database(true, false);
+        CoreApplication.DocumentManager.Adopt(database, "reports.dwg");
+        using var transaction = database.TransactionManager.StartTransaction();
+
+        var result = await new VoltageDropReportsRule().ValidateAsync(new ValidationContext(project.Db, database, transaction));
+
+        Assert.Contains(result.Results, r => !r.IsValid);
+    }
+
+    [Fact]
     public async Task Legend_and_bill_of_materials_go_into_the_drawing_where_their_rules_find_them_current()
     {
         // atreport_legend (Panel) and atreport_bom with the project's columns: their hashes are the rules' own.
