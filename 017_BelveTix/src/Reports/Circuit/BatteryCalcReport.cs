@@ -253,14 +253,15 @@ public partial class BatteryCalcReport(
             }
             else
             {
-                // For regular circuits, sum the device groups that include standby and alarm
+                // For regular circuits, sum the device groups that include standby and alarm;
+                // currents are per device, and child-circuit devices are shown only
                 data.TotalStandbyCurrent += circuit.DeviceGroups
-                    .Where(g => g.IncludesStandby)
-                    .Sum(g => g.StandbyCurrent);
+                    .Where(g => g.IncludesStandby && !g.IsChildCircuitDevice)
+                    .Sum(g => g.Quantity * g.StandbyCurrent);
 
                 data.TotalAlarmCurrent += circuit.DeviceGroups
-                    .Where(g => g.IncludesAlarm)
-                    .Sum(g => g.AlarmCurrent);
+                    .Where(g => g.IncludesAlarm && !g.IsChildCircuitDevice)
+                    .Sum(g => g.Quantity * g.AlarmCurrent);
             }
         }
 
@@ -537,9 +538,9 @@ public partial class BatteryCalcReport(
                 continue;
             }
 
-            // Groups with zero or negative quantity are dropped from the sums, so their currents
-            // do not appear in the collapsed row.
-            var countedGroups = circuit.DeviceGroups.Where(g => g.Quantity > 0).ToList();
+            // Groups with zero or negative quantity, and child-circuit devices (shown only), are
+            // dropped from the sums, so their currents do not appear in the collapsed row.
+            var countedGroups = circuit.DeviceGroups.Where(g => g.Quantity > 0 && !g.IsChildCircuitDevice).ToList();
 
             // Show totals in a single device group
             circuit.DeviceGroups = new List<BatteryCalcDeviceGroup>
@@ -547,8 +548,8 @@ public partial class BatteryCalcReport(
                 new()
                 {
                     Quantity = countedGroups.Sum(g => g.Quantity),
-                    StandbyCurrent = countedGroups.Sum(g => g.StandbyCurrent),
-                    AlarmCurrent = countedGroups.Sum(g => g.AlarmCurrent)
+                    StandbyCurrent = countedGroups.Sum(g => g.Quantity * g.StandbyCurrent),
+                    AlarmCurrent = countedGroups.Sum(g => g.Quantity * g.AlarmCurrent)
                 }
             };
         }
@@ -584,7 +585,7 @@ public partial class BatteryCalcReport(
                 }
                 else
                 {
-                    usedCurrent += circuit.DeviceGroups.Where(g => g.IncludesAlarm).Sum(g => g.AlarmCurrent);
+                    usedCurrent += circuit.DeviceGroups.Where(g => g.IncludesAlarm && !g.IsChildCircuitDevice).Sum(g => g.Quantity * g.AlarmCurrent);
                 }
             }
 
