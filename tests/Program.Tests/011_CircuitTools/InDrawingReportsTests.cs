@@ -147,6 +147,31 @@ public class InDrawingReportsTests
     }
 
     [Fact]
+    public void Battery_totals_count_each_device_group_quantity_and_leave_child_circuit_devices_out()
+    {
+        // The totals of atreport_battery_calcs and the panel summary: three devices of 10 mA standby and 100 mA alarm,
+        // and two child-circuit devices that the sheet shows but leaves out of the parent's totals.
+        var apply = typeof(IBatteryCalcReport).GetMethod(nameof(IBatteryCalcReport.ApplyBatteryCalcDerivedData))!;
+        var types = apply.GetParameters().Select(p => p.ParameterType).ToArray();
+        dynamic row = Activator.CreateInstance(types[0])!;
+        dynamic circuit = Activator.CreateInstance(types[0].GetProperty("Circuits")!.PropertyType.GetGenericArguments()[0])!;
+        var groupType = circuit.GetType().GetProperty("DeviceGroups").PropertyType.GetGenericArguments()[0];
+        dynamic devices = Activator.CreateInstance(groupType)!, childDevices = Activator.CreateInstance(groupType)!;
+        devices.Quantity = 3; devices.StandbyCurrent = 0.01m; devices.AlarmCurrent = 0.1m;
+        childDevices.Quantity = 2; childDevices.StandbyCurrent = 0.5m; childDevices.AlarmCurrent = 1m; childDevices.IsChildCircuitDevice = true;
+        circuit.DeviceGroups.Add(devices);
+        circuit.DeviceGroups.Add(childDevices);
+        row.Circuits.Add(circuit);
+        global::BelveTix.DependencyInjection.ServiceLocator.Initialize(new ConfigurationBuilder().Build());
+
+        apply.Invoke(global::BelveTix.DependencyInjection.ServiceLocator.GetRequiredService<IBatteryCalcReport>(),
+            new object?[] { row, Activator.CreateInstance(types[1]), Activator.CreateInstance(types[2]) });
+
+        Assert.Equal(0.03m, (decimal)row.TotalStandbyCurrent);
+        Assert.Equal(0.3m, (decimal)row.TotalAlarmCurrent);
+    }
+
+    [Fact]
     public async Task Legend_counts_the_devices_of_the_drawing_by_part()
     {
         // atreport_legend with the Panel keyword: every device of the current drawing.
