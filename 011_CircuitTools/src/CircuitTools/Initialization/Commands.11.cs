@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using SytaRa.Purge;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -393,9 +394,9 @@ namespace CircuitTools.Initialization
                 Polyline? polyline = tr.GetObject(plineId, OpenMode.ForRead, false) as Polyline;
                 if (polyline != null)
                 {
-                    // Segment i runs from vertex i to vertex i+1, so a polyline with 4 vertices
-                    // gives 3 segments.
-                    int vn = polyline.NumberOfVertices - 1;
+                    // Segment i runs from vertex i to vertex i+1, so an open polyline with 4
+                    // vertices gives 3 segments. A closed one adds the segment back to vertex 0.
+                    int vn = polyline.Closed ? polyline.NumberOfVertices : polyline.NumberOfVertices - 1;
                     // For each segment
                     for (int i = 0; i < vn; i++)
                     {
