@@ -43,8 +43,8 @@ namespace W3
 			}
 			else if (rect.UpX == -1 && rect.UpY == 0)
 			{
-				tmpRect.x = rect.AnchorX - rect.Width;
-				tmpRect.y = rect.AnchorY - rect.Height;
+				tmpRect.x = rect.AnchorX - rect.Height;
+				tmpRect.y = rect.AnchorY - rect.Width;
 				tmpRect.height = rect.Width;
 				tmpRect.width = rect.Height;
 			}
