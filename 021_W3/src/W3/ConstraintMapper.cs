@@ -129,7 +129,7 @@ namespace W3
       this.AddConstraints(new TItem[1]
       {
         subject
-      }, predicate, new TItem[1]
+      }, predicate, obj == null ? null : new TItem[1]
       {
         obj
       });
