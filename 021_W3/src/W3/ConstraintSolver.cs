@@ -340,6 +340,7 @@ namespace W3
 		internal void InitializeQueue()
 		{
 			queue = new ConstraintQueues.PriorityConstraintQueue();
+			unsatisfiableConstraints.k3i();
 			for (int i = 0; i < constraints.Length; i++)
 			{
 				Constraint constraint = constraints[i];
