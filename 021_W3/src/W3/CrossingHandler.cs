@@ -78,8 +78,15 @@ namespace W3
 			}
 			// Each crossing adds 10, so crossings outweigh the length penalty.
 			weights[lower][upper] += 10.0;
-			// Each chord keeps only the latest edge registered for it.
-			edgeLists[lower][upper] = new YList<Edge>(edge);
+			// Each chord keeps every distinct edge registered for it.
+			if (edgeLists[lower][upper] == null)
+			{
+				edgeLists[lower][upper] = new YList<Edge>(edge);
+			}
+			else if (!edgeLists[lower][upper].Contains(edge))
+			{
+				edgeLists[lower][upper].Add(edge);
+			}
 		}
 	}
 }
