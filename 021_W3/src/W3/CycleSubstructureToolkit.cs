@@ -172,7 +172,7 @@ namespace W3
         {
             Edge connection = null;
             FourItemModelDirection direction;
-            if (isWholeGraphCycle)
+            if (isWholeGraphCycle || part.Connector == null)
             {
                 direction = FourItemModelDirection.Right;
             }
@@ -224,7 +224,7 @@ namespace W3
 
             bool bendsAtCorners = cycleStyle == zaldaNia.Layout.Orthogonal.CycleSubstructureStyle.CircularWithBendsAtCorners;
             Node currentNode;
-            if (isWholeGraphCycle)
+            if (isWholeGraphCycle || part.Connector == null)
             {
                 Edge edge = cycleEdges.First;
                 Edge other = cycleEdges[1];
