@@ -29,6 +29,7 @@ namespace W3 {
             YList<Edge> edgesToRestore = null;
             YList<Edge>[] components = null;
             YList<Node> isolatedNodes = new YList<Node>();
+            removedEdges.Clear();
             planarization = graphPlanarization;
             graph = graphPlanarization.GetGraph();
             IMapper<Node, YList<Edge>> edgeOrder = (graph.CreateNodeDataMap<YList<Edge>>());
