@@ -53,7 +53,7 @@ namespace W3 {
                         // side 0. The fallbacks given to g77K differ the same way: 3 for the
                         // source, 0 for the target.
                         info.wycL = sourceCandidates == null ? 3 : M7gq.g77K(sourceCandidates[edge], 3);
-                        info.Hycm = targetCandidates == null ? 3 : M7gq.g77K(targetCandidates[edge], 0);
+                        info.Hycm = targetCandidates == null ? 0 : M7gq.g77K(targetCandidates[edge], 0);
                         info.jycA = H7ao.R7aZ(edge, useSketch, hints);
                         // The loop type must be computed after the sides and the flag are set,
                         // because ComputeLoopType reads them from info.
@@ -720,7 +720,7 @@ namespace W3 {
                             last = placers[targetSide].R7QU(key, thickness, edgeDistance, targetEnd, true, targetPosition, true, octilinear, minLength);
                             // The label must fit between the turns, so any label width beyond the
                             // node width pushes the first segment out.
-                            firstDistance = firstLength + cornerShift + (Math.Max(cornerLength, labelSize.Width) - layout.Width);
+                            firstDistance = firstLength + cornerShift + Math.Max(0d, Math.Max(cornerLength, labelSize.Width) - layout.Width);
                             middleDistance = Math.Max(cornerShift, 2d * cornerShift + cornerLength - OuterDistanceToSide(layout, sourceOffset, targetOffset, middleSide));
                             lastDistance = lastLength + cornerShift;
                         }
