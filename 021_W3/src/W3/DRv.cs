@@ -747,8 +747,6 @@ namespace W3 {
         Edge verticalEdge = originalEdges[1];
         BoundaryEdges data = source2SharedBoundary[e];
 
-
-        edge2WayWidth[verticalEdge.Index] += data.VerticalEdges.Count;
         if (data.HorizontalEdges.tRP != 0) { // if is not empty
           if (horizontalEdge != null) {
             edge2WayWidth[horizontalEdge.Index] += data.HorizontalEdges.Count;
