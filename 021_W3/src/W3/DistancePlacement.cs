@@ -135,7 +135,7 @@ namespace W3
             {
                 // GetSegment always assigns both points with a value, so reading .Value below does
                 // not throw.
-                GetSegment(segment, edge, out var source, out var target);
+                GetSegment(segment < 0 ? Math.Max(0, edge.PathPoints.Count + segment - 1) : segment, edge, out var source, out var target);
                 FXwh rotation = GetSegmentRotation(source.Value.X, source.Value.Y, target.Value.X, target.Value.Y, angle, ratio);
                 return new DistancePlacement(segment, distance, distanceToCenter, position, rotation.oXJ2(), rotation.TXJX(), true);
             }
