@@ -427,7 +427,7 @@ namespace W3
                     for (int k = i + 1; k < size; k++)
                     {
                         var second = cluster.G39(k);
-                        sum += first.Layout.Center.DistanceTo(second.Layout.Center);
+                        sum += GetNodeInfo(first).GetOriginal().Layout.Center.DistanceTo(GetNodeInfo(second).GetOriginal().Layout.Center);
                     }
                 }
                 if (size > 1)
