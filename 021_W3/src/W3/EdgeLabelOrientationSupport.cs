@@ -217,10 +217,10 @@ namespace W3
             if (b.AllowsRightOfEdge())
             {
                 // Right-side rules only apply when the source allows the right side.
-                // Counter-clockwise becomes π - angle, and a half turn adds π. The angle is
+                // Counter-clockwise negates the angle, and a half turn adds π. The angle is
                 // wrapped again when it is stored.
                 if (labelPreferredPlacement1.AngleRotationOnRightSide == LabelAngleOnRightSideRotations.CounterClockwise)
-                    num = Math.PI - num;
+                    num = -num;
                 if (labelPreferredPlacement1.AddHalfRotationOnRightSide)
                     num += Math.PI;
             }
