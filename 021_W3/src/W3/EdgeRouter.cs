@@ -628,9 +628,10 @@ namespace W3 {
 							} else {
 								// When both ports share an x, a one-unit step left avoids a
 								// zero-length segment, which would be dropped and break the shape.
-								LineLeft(path, p1.X-x1-1, false);
+								LineLeft(path, 1, false);
 							}
 							LineDown(path, p2.Y-GetRelevantYValue(path), false);
+							LineRight(path, p2.X-GetRelevantXValue(path), false);
 							break;
 						}
 						case PortSides.Right:
