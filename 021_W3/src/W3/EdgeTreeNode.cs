@@ -45,15 +45,16 @@ namespace W3
             {
                 // Moves down through siblings or children until a node with a non-zero sector is
                 // found. This fails if neither list exists.
-                firstChild = firstChild.Siblings != null ? firstChild.Siblings.First : firstChild.Children.First;
+                firstChild = firstChild == this && firstChild.Siblings != null ? firstChild.Siblings.First : firstChild.Children.First;
             } while (firstChild.SectorSize == 0);
 
             double aMax = firstChild.GetCenterAngle();
             double lastChildAng = nodeLayout[firstChild.Index].GetRadius();
             bool a1v2 = zaldaNia.Layout.Radial.RadialLayout.X5c3.t5cl(aMin, aMax);
             double a1v = zaldaNia.Layout.Radial.RadialLayout.X5c3.K5cY(aMin, aMax, a1v2);
-            // Divides by zero when both layout values are equal.
-            double et = (wedgeMin - firstChildAng) / (lastChildAng - firstChildAng);
+            // Uses zero when both layout values are equal.
+            double etRange = lastChildAng - firstChildAng;
+            double et = etRange != 0 ? (wedgeMin - firstChildAng) / etRange : 0;
             angle = zaldaNia.Layout.Radial.RadialLayout.X5c3.m5cM(aMin + et * a1v);
 
         }
