@@ -28,6 +28,7 @@ namespace W3
 			// All per-run state is rebuilt here, so one instance can be applied to several graphs
 			// in turn.
 			_constraints = new W3e<AreaConstraint>();
+			isSpreadComponents = true;
 			_componentIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 			int componentCount = FindGraphComponents(graph, _componentIndices);
 			// With fewer than two components there is nothing to move relative to another, so the
@@ -195,7 +196,7 @@ namespace W3
 					}
 				}
 				// An order is posted only when both sides are non-empty.
-				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.kXuZ<TXuR, TXuR>(left, right, orientation, 0);
+				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.kXuZ<TXuR, TXuR>(left, right, orientation, distance);
 			}
 			/// <summary>
 			/// The remaining constraint kinds concern single nodes and are ignored when whole
