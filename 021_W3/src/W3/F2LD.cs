@@ -38,9 +38,9 @@ namespace W3
 				}
 				else if (AllowPartialFit && nodeBounds.Width <= area.Width)
 				{
-					// Only the width fits, so the node's centers lie on a line at the area's lower
-					// edge.
-					RectD bottomLine = new RectD(area.X + halfWidth, area.Y + area.Height, area.Width - nodeBounds.Width, 0.0);
+					// Only the width fits, so the node's centers lie on the area's horizontal
+					// center line.
+					RectD bottomLine = new RectD(area.X + halfWidth, area.Y + area.Height / 2.0, area.Width - nodeBounds.Width, 0.0);
 					gridArea = ToGridRectangle(bottomLine, gridSpacing, inclusive: false);
 				}
 				else if (AllowPartialFit && nodeBounds.Height <= area.Height)
