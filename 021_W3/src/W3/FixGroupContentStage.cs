@@ -202,7 +202,7 @@ namespace W3
 
                 foreach (Edge edge5 in this.originalTargets.Keys)
                 {
-                    LayoutPortCandidate candidate2 = portCandidates.IUZ(edge5, true);
+                    LayoutPortCandidate candidate2 = portCandidates.IUZ(edge5, false);
                     if ((candidate2 == null) || !candidate2.IsConcrete)
                     {
                         edge5.TargetPortOffset = PointD.Origin;
