@@ -228,20 +228,40 @@ namespace W3
         if (System.Math.Abs(startY - endY) > 0.0001)
         {
           // straight diagonal or oriented rectangle side
-          extends[(int) Side.Top].MergeWithMin(new BorderLine(tmpX, tmpX2, tmpY, tmpY2));
-          extends[(int) Side.Bottom].MergeWithMax(new BorderLine(tmpX, tmpX2, tmpY, tmpY2));
-          extends[(int) Side.Right].MergeWithMax(new BorderLine(tmpXy, tmpXy2, tmpYx, tmpYx2));
-          extends[(int) Side.Left].MergeWithMin(new BorderLine(tmpXy, tmpXy2, tmpYx, tmpYx2));
+          if (extendsInitialized)
+          {
+            extends[(int) Side.Top].MergeWithMin(new BorderLine(tmpX, tmpX2, tmpY, tmpY2));
+            extends[(int) Side.Bottom].MergeWithMax(new BorderLine(tmpX, tmpX2, tmpY, tmpY2));
+            extends[(int) Side.Right].MergeWithMax(new BorderLine(tmpXy, tmpXy2, tmpYx, tmpYx2));
+            extends[(int) Side.Left].MergeWithMin(new BorderLine(tmpXy, tmpXy2, tmpYx, tmpYx2));
+          }
+          else
+          {
+            extends[(int) Side.Top] = new BorderLine(tmpX, tmpX2, tmpY, tmpY2);
+            extends[(int) Side.Bottom] = new BorderLine(tmpX, tmpX2, tmpY, tmpY2);
+            extends[(int) Side.Right] = new BorderLine(tmpXy, tmpXy2, tmpYx, tmpYx2);
+            extends[(int) Side.Left] = new BorderLine(tmpXy, tmpXy2, tmpYx, tmpYx2);
+          }
         }
         else
         {
           // (almost) horizontal
-          extends[(int) Side.Top].SetMinValue(tmpX, tmpX2, tmpXy);
-          // A horizontal line has no extent in y, so the span is widened by 0.5 on each side; a
-          // line at y = 10 covers 9.5 to 10.5 on the Right and Left borders.
-          extends[(int) Side.Right].SetMaxValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX2);
-          extends[(int) Side.Bottom].SetMaxValue(tmpX, tmpX2, tmpXy2);
-          extends[(int) Side.Left].SetMinValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX);
+          if (extendsInitialized)
+          {
+            extends[(int) Side.Top].SetMinValue(tmpX, tmpX2, tmpXy);
+            // A horizontal line has no extent in y, so the span is widened by 0.5 on each side; a
+            // line at y = 10 covers 9.5 to 10.5 on the Right and Left borders.
+            extends[(int) Side.Right].SetMaxValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX2);
+            extends[(int) Side.Bottom].SetMaxValue(tmpX, tmpX2, tmpXy2);
+            extends[(int) Side.Left].SetMinValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX);
+          }
+          else
+          {
+            extends[(int) Side.Top] = new BorderLine(tmpX, tmpX2, tmpXy);
+            extends[(int) Side.Right] = new BorderLine(tmpXy - 0.5, tmpXy2 + 0.5, tmpX2);
+            extends[(int) Side.Bottom] = new BorderLine(tmpX, tmpX2, tmpXy2);
+            extends[(int) Side.Left] = new BorderLine(tmpXy - 0.5, tmpXy2 + 0.5, tmpX);
+          }
         }
       }
       else
@@ -249,20 +269,41 @@ namespace W3
         if (System.Math.Abs(startY - endY) > 0.0001)
         {
           // (almost) vertical
-          extends[(int) Side.Top].SetMinValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy);
-          extends[(int) Side.Right].SetMaxValue(tmpXy, tmpXy2, tmpX2);
-          extends[(int) Side.Bottom].SetMaxValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy2);
-          extends[(int) Side.Left].SetMinValue(tmpXy, tmpXy2, tmpX);
+          if (extendsInitialized)
+          {
+            extends[(int) Side.Top].SetMinValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy);
+            extends[(int) Side.Right].SetMaxValue(tmpXy, tmpXy2, tmpX2);
+            extends[(int) Side.Bottom].SetMaxValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy2);
+            extends[(int) Side.Left].SetMinValue(tmpXy, tmpXy2, tmpX);
+          }
+          else
+          {
+            extends[(int) Side.Top] = new BorderLine(tmpX - 0.5, tmpX2 + 0.5, tmpXy);
+            extends[(int) Side.Right] = new BorderLine(tmpXy, tmpXy2, tmpX2);
+            extends[(int) Side.Bottom] = new BorderLine(tmpX - 0.5, tmpX2 + 0.5, tmpXy2);
+            extends[(int) Side.Left] = new BorderLine(tmpXy, tmpXy2, tmpX);
+          }
         }
         else
         {
           // one point
-          extends[(int) Side.Top].SetMinValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy);
-          extends[(int) Side.Right].SetMaxValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX2);
-          extends[(int) Side.Bottom].SetMaxValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy2);
-          extends[(int) Side.Left].SetMinValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX);
+          if (extendsInitialized)
+          {
+            extends[(int) Side.Top].SetMinValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy);
+            extends[(int) Side.Right].SetMaxValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX2);
+            extends[(int) Side.Bottom].SetMaxValue(tmpX - 0.5, tmpX2 + 0.5, tmpXy2);
+            extends[(int) Side.Left].SetMinValue(tmpXy - 0.5, tmpXy2 + 0.5, tmpX);
+          }
+          else
+          {
+            extends[(int) Side.Top] = new BorderLine(tmpX - 0.5, tmpX2 + 0.5, tmpXy);
+            extends[(int) Side.Right] = new BorderLine(tmpXy - 0.5, tmpXy2 + 0.5, tmpX2);
+            extends[(int) Side.Bottom] = new BorderLine(tmpX - 0.5, tmpX2 + 0.5, tmpXy2);
+            extends[(int) Side.Left] = new BorderLine(tmpXy - 0.5, tmpXy2 + 0.5, tmpX);
+          }
         }
       }
+      extendsInitialized = true;
     }
 
     /// <summary>
