@@ -66,9 +66,9 @@ namespace W3
         public static FourItemModelDirection FromAngle(double angleInRadian)
         {
             // The epsilon keeps values just below a whole number from dropping a step when
-            // floored. The floored value is then wrapped like FromInt, so the input counts in
-            // whole units rather than quarter turns of 2π.
-            return FromInt((int)Math.Floor(angleInRadian + AngleEpsilon));
+            // floored. The angle is counted in quarter turns of 2π, and the floored value is then
+            // wrapped like FromInt.
+            return FromInt((int)Math.Floor(angleInRadian / (Math.PI / 2) + AngleEpsilon));
         }
 
         /// <summary>
