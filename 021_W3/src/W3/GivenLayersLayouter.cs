@@ -763,7 +763,6 @@ namespace W3
             priorities.Marked = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
             foreach (var edge in sameLayerEdges)
             {
-                priorities.Marked[edge] = true;
                 //determine which incident node has less weight
                 var source = representatives[edge.Source];
                 var target = representatives[edge.Target];
@@ -804,6 +803,7 @@ namespace W3
                     separator = constraintGraph.CreateEdge(source, target, null, RelativePosition.After, null, RelativePosition.After);
                     helperEdges[separator] = true;
                 }
+                priorities.Marked[separator] = true;
                 minimumLengths[separator] = 1;
                 edgeWeights[separator] = 1;
             }
@@ -1545,7 +1545,7 @@ namespace W3
                                     // stays connected.
                                     if (position != default(s7oA))
                                     {
-                                        var iter = representative.Edges.GetEnumerator();
+                                        var iter = representative.Edges.ToList().GetEnumerator();
                                         while (iter.MoveNext())
                                         {
                                             var edge = iter.Current;
