@@ -409,9 +409,8 @@ namespace W3
 
       if (endRow < RowCount)
       {
-        // This starts from endRow's Position, not its end, so the row after endRow begins at the
-        // top of endRow. The offset follows from the code as written.
-        double position = gridRows[endRow].Position;
+        // Rows below the content are laid downward from the last content row's bottom.
+        double position = gridRows[endRow].Position + gridRows[endRow].Height;
 
         for (int i = endRow + 1; i < RowCount; i++)
         {
@@ -419,7 +418,7 @@ namespace W3
           double minDim = System.Math.Max(row.MinimumHeight, row.TopPadding + row.BottomPadding);
           double end = position + minDim;
 
-          row.Position = end;
+          row.Position = position;
           row.Height = minDim;
 
           position = end;
@@ -510,7 +509,7 @@ namespace W3
 
       if (endCol < columnCount)
       {
-        double position = gridColumns[endCol].Position;
+        double position = gridColumns[endCol].Position + gridColumns[endCol].Width;
 
         for (int i = endCol + 1; i < columnCount; i++)
         {
@@ -518,7 +517,7 @@ namespace W3
           double minDim = System.Math.Max(column.MinimumWidth, column.LeftPadding + column.RightPadding);
           double end = position + minDim;
 
-          column.Position = end;
+          column.Position = position;
           column.Width = minDim;
 
           position = end;
