@@ -81,14 +81,20 @@ namespace W3
         public void MarkEdgeModified(int index)
         {
             int item = index * 4;
-            modifiedEdges.Add(item);
+            if (!edgeModified[index])
+            {
+                modifiedEdges.Add(item);
+            }
             edgeModified[index] = true;
         }
 
         public void MarkNodeModified(int index)
         {
             int item = index * 4;
-            modifiedNodes.Add(item);
+            if (!nodeModified[index])
+            {
+                modifiedNodes.Add(item);
+            }
             nodeModified[index] = true;
         }
 
