@@ -170,7 +170,7 @@ namespace W3
     {
       if (leftRight)
       {
-        double shiftX = (System.Math.Sqrt(minL * minL - bendIncrement.TXJX() * bendIncrement.TXJX()) - bendIncrement.oXJ2()) / (right -
+        double shiftX = (System.Math.Sqrt(minL * minL - bendIncrement.TXJX() * bendIncrement.TXJX()) - Math.Abs(bendIncrement.oXJ2())) / (right -
                                                                                                        left);
         for (int i = left; i < right; i++)
         {
@@ -179,7 +179,7 @@ namespace W3
       }
       else
       {
-        double shiftY = (Math.Sqrt(minL * minL - bendIncrement.oXJ2() * bendIncrement.oXJ2()) - bendIncrement.TXJX()) / (right - left);
+        double shiftY = (Math.Sqrt(minL * minL - bendIncrement.oXJ2() * bendIncrement.oXJ2()) - Math.Abs(bendIncrement.TXJX())) / (right - left);
         for (int i = left; i < right; i++)
         {
           rowShifts[i] += shiftY;
@@ -195,11 +195,11 @@ namespace W3
       double shiftY = target.Y - source.Y;
       for (int i = left; i < right; i++)
       {
-        shiftX += columnShifts[i];
+        shiftX += target.X < source.X ? -columnShifts[i] : columnShifts[i];
       }
       for (int i = top; i < bottom; i++)
       {
-        shiftY += rowShifts[i];
+        shiftY += target.Y < source.Y ? -rowShifts[i] : rowShifts[i];
       }
       return new FXwh(shiftX, shiftY);
     }
