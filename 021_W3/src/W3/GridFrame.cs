@@ -246,6 +246,7 @@ namespace W3
         {
             Node node = originalGraph.CreateNode(w, h);
             node.Layout.SetLocation(x, y);
+            frameNodes.Add(node);
             return node;
         }
 
