@@ -105,7 +105,7 @@ namespace W3
         // can fail the test.
         foreach (Node d in b.GetChildren(a))
         {
-          LayoutGrid.CellDescriptor e = c[d];
+          LayoutGrid.CellDescriptor e = c?[d];
           // A child passes only if it is a group node and also has a spanning descriptor. A child
           // with no descriptor fails the test.
           if (!(b.IsGroupNode(d) && e != null && e.IsSpanning))
@@ -866,6 +866,7 @@ namespace W3
 
         StitchedColumnFactory factory = new StitchedColumnFactory();
         this.trailingColumns = null;
+        this.columnDataRestoreToken = null;
 
         LayoutGraphGrouping displayGrouping = LayoutGraphGrouping.CreateReadOnlyView(b);
 
