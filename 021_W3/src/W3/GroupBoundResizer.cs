@@ -566,7 +566,7 @@ namespace W3
                 {
                     double diffX = cardinalLocationCoordinates.X - X;
                     double diffY = cardinalLocationCoordinates.Y - Y;
-                    if (Math.Abs(diffX) < 1E-3 && Math.Abs(diffY) < 1E-3)
+                    if (Math.Abs(diffX) > 1E-3 || Math.Abs(diffY) > 1E-3)
                     {
                         if (diffX > 0 || diffY > 0)
                         {
