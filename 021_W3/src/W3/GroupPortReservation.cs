@@ -128,8 +128,8 @@ namespace W3
                     foreach (Edge inEdge in upFacingEdges)
                     {
                         double ratio = edgeOrientation[inEdge] ?? 1d;
-                        // The source of an outgoing edge is the group node itself.
-                        Node node = inEdge.Source;
+                        // The source of an outgoing edge is the group node itself, so the target is used.
+                        Node node = inEdge.Target;
                         if (ratio > 0)
                         {
                             // down-facing directed to target
