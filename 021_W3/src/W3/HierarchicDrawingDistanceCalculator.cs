@@ -273,10 +273,10 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                             // empty group's inner width, so an empty group never collapses to
                             // nothing.
                             var paddingWidth = padding == null ? nodeToNodeDistance : padding.Value.Left + padding.Value.Right;
-                            // Half the width difference is subtracted because spacing is measured
+                            // Half the width sum is subtracted because spacing is measured
                             // centre to centre. Example: minimum width 80, padding 10+10, left
-                            // width 20, right width 4 gives 80 - 0.5*(20-4) = 72.
-                            var emptyGroupDistance = Math.Max (minWidth, paddingWidth) - (0.5*(left.Layout.Width - right.Layout.Width));
+                            // width 20, right width 4 gives 80 - 0.5*(20+4) = 68.
+                            var emptyGroupDistance = Math.Max (minWidth, paddingWidth) - (0.5*(left.Layout.Width + right.Layout.Width));
                             // A negative result means the two borders already span the required
                             // width, so the distance is clamped to zero.
                             if (emptyGroupDistance > 0) {
