@@ -21,7 +21,7 @@ namespace W3
             // The layer distance is the larger of the two spacings, so layers are never closer
             // than the cluster distance.
             hierarchicLayout.MinimumLayerDistance = Math.Max(layout.LayerDistance, layout.ClusterDistance);
-            hierarchicLayout.NodeDistance = layout.LayerDistance;
+            hierarchicLayout.NodeDistance = layout.NodeDistance;
         }
     }
 }

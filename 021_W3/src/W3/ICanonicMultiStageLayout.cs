@@ -14,5 +14,8 @@ namespace W3
 
     /// <summary>The spacing between clusters that subscribers take over.</summary>
     public double ClusterDistance { get; set; }
+
+    /// <summary>The spacing between nodes within a layer that subscribers take over.</summary>
+    public double NodeDistance { get; set; }
   }
 }
