@@ -124,6 +124,10 @@ namespace W3 {
             if(f2R3 >= 0) {
                 return f2R3;
             }
+            if(K2Rm == Int64.MinValue) {
+                f2R3 = 0;
+                return f2R3;
+            }
             long magnitude = Math.Abs(K2Rm);
             if(magnitude == 0) {
                 f2R3 = 64;
