@@ -1204,7 +1204,8 @@ namespace W3
 			while (it.Q50K())
 			{
 				K2oY me = (K2oY) it.A50n();
-				sen.AddAll(me.N2ol());
+				if (me.N2ol() != null)
+					sen.AddAll(me.N2ol());
 			}
 			return sen;
 		}
