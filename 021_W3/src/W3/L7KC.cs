@@ -593,10 +593,10 @@ namespace W3 {
 						sourceY = secondLayout.Y + secondLayout.Height * 0.5 + sourcePortOffset.Y;
 						targetY = firstLayout.Y + firstLayout.Height * 0.5 + targetPortOffset.Y;
 					}
-					// If an edge has equal end heights and no labels, this stops the whole loop,
-					// not only this edge. Any later edges in the list get no bends.
+					// If an edge has equal end heights and no labels, only this edge is skipped
+					// and gets no bends. Later edges in the list are still handled.
 					if (sourceY == targetY && !this.HasLabels(edge, graph)) {
-						break;
+						continue;
 					}
 					double firstSegmentLength = (edge.Source == first) ? this.GetMinimumSegmentLength(layoutContext, edge, true) : this.GetMinimumSegmentLength(layoutContext, edge, false);
 					double lastSegmentLength = (edge.Source == first) ? this.GetMinimumSegmentLength(layoutContext, edge, false) : this.GetMinimumSegmentLength(layoutContext, edge, true);
