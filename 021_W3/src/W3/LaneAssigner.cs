@@ -181,8 +181,9 @@ namespace W3 {
 				return;
 			}
 			// A refusal closes the builder's current lane and opens a new one. The second TryAdd
-			// always succeeds, because TryAdd accepts any item into an empty builder.
-			if (!builder.TryAdd(item)) {
+			// succeeds unless the item's group cannot be placed as a whole. A refusal by an empty
+			// builder leaves its lane open.
+			if (!builder.TryAdd(item) && !builder.members.IsEmpty()) {
 				W3.LaneAssigner.Lane lane = builder.CreateLane();
 				lanes.K3x(lane);
 				builder.TryAdd(item);
@@ -555,8 +556,8 @@ namespace W3 {
 				return true;
 			}
 			/// <summary>
-			/// An empty builder always accepts the item and takes its coordinate, group id and
-			/// fixed lane as the lane's reference. After that, an item is accepted only if it is
+			/// An empty builder accepts the item, unless its group cannot be placed as a whole, and
+			/// takes its coordinate, group id and fixed lane as the lane's reference. After that, an item is accepted only if it is
 			/// within laneDistance in the builder's direction, has the same group id and has a
 			/// compatible fixed lane (-1 matches any lane).
 			/// </summary>
@@ -569,7 +570,9 @@ namespace W3 {
 						members.Add(item);
 						Register(item);
 					} else {
-						TryAddGroup(group);
+						if (!TryAddGroup(group)) {
+							return false;
+						}
 						RegisterGroup(group);
 					}
 					groupId = item.GetGroupId();
