@@ -350,7 +350,7 @@ namespace W3
         }
 
         /// <summary>
-        /// Removes the item that compares equal. The count is decremented on every call.
+        /// Removes the item that compares equal. The count is decremented only when an item was found.
         /// </summary>
         public override void INrO(T item)
         {
@@ -358,9 +358,8 @@ namespace W3
             if(node!=null)
             {
                 PW4(node);
+                o2s--;
             }
-
-            o2s--;
         }
 
         /// <summary>
@@ -1172,7 +1171,7 @@ namespace W3
                 var other=(X26)obj;
                 if(sgm()==other.sgm())
                 {
-                    for(var i=(sgm()-1)/BitsPerWord;i>=0;i--)
+                    for(var i=(sgm()+BitsPerWord-1)/BitsPerWord-1;i>=0;i--)
                     {
                         if(words[i]!=other.words[i])
                         {
