@@ -295,9 +295,9 @@ namespace W3 {
 
                                 double gain;
                                 if (neighbor == current) {
-                                    // The current community's total weight is compared with the
+                                    // The current community's total weight already has the
                                     // node's own degree taken out.
-                                    gain = connection - degree * (neighbor.TotalWeight - degree) / (totalEdgeWeight * 2.0);
+                                    gain = connection - degree * neighbor.TotalWeight / (totalEdgeWeight * 2.0);
                                 } else {
                                     gain = connection - neighbor.TotalWeight * degree / (totalEdgeWeight * 2.0);
                                 }
@@ -308,7 +308,7 @@ namespace W3 {
                                 }
                             }
 
-                            double weight = best != current ? best.ConnectionWeight : 0.0;
+                            double weight = best.ConnectionWeight;
                             InsertNode(node, best, weight);
                             if (best != current) {
                                 moved = true;
