@@ -152,9 +152,9 @@ namespace W3
             // initialize levelvalues
             foreach (var node in topsort)
             {
-                // The value -100 marks a node as not yet handled. A node with this value can still
-                // push -100 plus an edge length onto its targets, so only the start node and what
-                // it reaches get meaningful distances.
+                // The value -100 marks a node as not yet handled. A node with this value does not
+                // relax its out-edges, so only the start node and what it reaches get meaningful
+                // distances.
                 maxDist[node] = -100;
             }
             maxDist[startNode] = 0;
@@ -163,6 +163,10 @@ namespace W3
             foreach (var w in topsort)
             {
                 var level = maxDist[w];
+                if (level == -100)
+                {
+                    continue;
+                }
                 foreach (var edge in w.OutEdges)
                 {
                     // Edges for which the predicate returns false are ignored completely.
