@@ -181,7 +181,11 @@ namespace W3
 			{
 				buckets.Pop();
 			}
-			return buckets.First.Pop();
+			count--;
+			Node result = buckets.First.Pop();
+			bucketCells[result] = null;
+			nodeCells[result] = null;
+			return result;
 		}
 
 		public void Clear()
@@ -191,7 +195,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// The count is left unchanged here.
+		/// The count is decremented here.
 		/// </summary>
 		public void Remove(Node node)
 		{
@@ -201,6 +205,7 @@ namespace W3
 	  this.nodeCells[node] = null;
 	  this.bucketCells[node] = null;
 	  bucketCell.Info.RemoveCell(nodeCell);
+	  count--;
 		}
 
 		public Node yNre()
