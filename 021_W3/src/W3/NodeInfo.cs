@@ -99,6 +99,7 @@ namespace W3
                 SetRight(width);
                 if (centerY < width)
                 {
+                    cachedBounds = null;
                     centerY = width;
                 }
             }
