@@ -226,6 +226,7 @@ namespace W3
                 ApplyGridGeometry();
             }
             finally {
+                hider.UnhideAll();
                 if (grouping != null) {
                     grouping.Restore();
                 }
