@@ -176,13 +176,13 @@ namespace W3
                     }
                     else
                     {
-                        q = lim1 * (factorip1 / lim1.ScalarProduct(ni));
+                        q = ni * factorip1;
                     }
 
                 }
                 else if (ni.SquaredVectorLength == 0)
                 {
-                    q = li * (factori / li.ScalarProduct(nim1));
+                    q = nim1 * factori;
                 }
                 else
                 {
