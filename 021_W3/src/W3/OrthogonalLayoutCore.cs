@@ -833,13 +833,21 @@ namespace W3
 
             if (!targetGroupsDominate)
             {
-                if (integratedEdgeLabeling)
-                {
-                    // The original placements are only restored when integrated labeling is on.
-                    // Otherwise the rewritten placements stay on the labels after the layout.
-                    RestoreLabelPreferredPlacements(graph, graph.Edges, temporaryPreferredPlacementMap);
-                }
+                // The original placements are restored whether or not integrated labeling is on.
+                RestoreLabelPreferredPlacements(graph, graph.Edges, temporaryPreferredPlacementMap);
                 reversalToken.Restore();
+                if (layouterPortAssignment != null)
+                {
+                    // turn the port info back together with the edges
+                    foreach (var edge in graph.Edges)
+                    {
+                        var portInfo = layouterPortAssignment.e2pp(edge);
+                        if (portInfo != null)
+                        {
+                            portInfo.Reverse();
+                        }
+                    }
+                }
             }
 
             if (originalDirectedMap != null)
