@@ -25,7 +25,7 @@ namespace W3 {
 				if (current == null) {
 					current = segment.FirstEndPoint;
 					// horizontal/vertical first segment?
-					vertical = IsVertical(segment); //true: vertical, false : horizontal
+					vertical = IsVertical(segment, epsilon); //true: vertical, false : horizontal
 				} else if (((IsVertical(segment, epsilon) && !vertical) || (IsHorizontal(segment, epsilon) && vertical))) {
 					PointD corner;
 					if (vertical) {
@@ -55,8 +55,8 @@ namespace W3 {
 						target = vertical ? new PointD(current.Value.X, end.Y - segment.DeltaY / 2) : new PointD(end.X - segment.DeltaX / 2, current.Value.Y);
 					}
 					result.K3x(current.Value);
-					// The offset here is always measured along X, whatever the direction.
-					double offset = System.Math.Abs(segment.FirstEndPoint.X - end.X);
+					// The offset here is measured across the current run direction.
+					double offset = vertical ? System.Math.Abs(segment.FirstEndPoint.X - end.X) : System.Math.Abs(segment.FirstEndPoint.Y - end.Y);
 					if (turns == false) {
 						offset /= 2;
 					}
