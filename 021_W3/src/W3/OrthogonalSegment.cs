@@ -23,7 +23,7 @@ internal sealed class OrthogonalSegment
 		this.segment = Normalize(segment);
 		length = segment.FirstEndPoint.DistanceTo(segment.SecondEndPoint);
 		RectD? rectD = bounds;
-		this.bounds = rectD ?? new RectD(segment.FirstEndPoint.X, segment.FirstEndPoint.Y, segment.SecondEndPoint.X - segment.FirstEndPoint.X, segment.SecondEndPoint.Y - segment.FirstEndPoint.Y);
+		this.bounds = rectD ?? new RectD(this.segment.FirstEndPoint.X, this.segment.FirstEndPoint.Y, this.segment.SecondEndPoint.X - this.segment.FirstEndPoint.X, this.segment.SecondEndPoint.Y - this.segment.FirstEndPoint.Y);
 		isVirtual = virtualSegment;
 		// A zero-length segment has equal Y values, so it counts as horizontal.
 		horizontal = segment.FirstEndPoint.Y == segment.SecondEndPoint.Y;
