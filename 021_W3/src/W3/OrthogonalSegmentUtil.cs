@@ -450,6 +450,9 @@ namespace W3 {
               openCount++;
               break;
             case EventType.End:
+              if (sweepEvent.IsFixed()) {
+                fixedCount--;
+              }
               if (points.tRP == 0 || !sweepEvent.GetPoint().Equals(points.Last)) {
                 points.Add(sweepEvent.GetPoint());
                 fixedFlags.Add(fixedCount > 0);
@@ -472,9 +475,6 @@ namespace W3 {
                 fixedFlags.Clear();
               }else if(openCount < 0)
                 throw new InvalidOperationException("Event list contains too many end events.");
-              if (sweepEvent.IsFixed()) {
-                fixedCount--;
-              }
               break;
             case EventType.Point:
             default:
@@ -531,7 +531,7 @@ namespace W3 {
               if (firstEdge.Source.Equals(node)) {
                 graph.ChangeEdge(firstEdge, nodeEdges.Last.Opposite(node), firstEdge.Target, null, RelativePosition.After, null, RelativePosition.After);
               } else {
-                graph.ChangeEdge(firstEdge, firstEdge.Target, nodeEdges.Last.Opposite(node), null, RelativePosition.After, null, RelativePosition.After);
+                graph.ChangeEdge(firstEdge, firstEdge.Source, nodeEdges.Last.Opposite(node), null, RelativePosition.After, null, RelativePosition.After);
               }
               graph.Remove(lastEdge);
               graph.Remove(node);
