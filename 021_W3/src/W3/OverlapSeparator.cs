@@ -610,7 +610,7 @@ namespace W3
 			var shift2 = (int)(shift / gridSpacing);
 			var d = (shift - shift2 * gridSpacing) / gridSpacing;
 			var factor = (1 - d) * gridSpacing;
-			return factor < 0.1 ? dist : factor + dist;
+			return factor < 0.1 || d == 0 ? dist : factor + dist;
 		}
 
 		/// <summary>
