@@ -1965,6 +1965,10 @@ namespace W3
             groupSegment.fynV = lowerBound; groupSegment.Dynp = upperBound;
             // The group list object itself is the key. FindSegment maps member keys to it through
             // groupOfKey.
+            if (segmentInfos.ContainsKey(group))
+            {
+               segmentList.Remove(segmentInfos[group]);
+            }
             segmentInfos[group] = groupSegment; segmentList.Add(groupSegment);
          }
       }
@@ -2866,7 +2870,7 @@ namespace W3
             if (bendReached == false)
             {
                double bendValue = ValueAtSlope(previous, bendEnd, segment);
-               middleValue = Math.Max(firstValue + bendOffset, bendValue);
+               middleValue = Math.Max(baseValue + bendOffset, bendValue);
             }
 
             double plateau = grid.GetSmallestMultipleGreaterOrEqual(Math.Max(baseValue + bendOffset, middleValue));
