@@ -96,6 +96,7 @@ namespace W3
           {
             desc = vertical ? verticalDescriptor : horizontalDescriptor;
           }
+          fixableEdgeDescriptorMap[edge] = desc;
 
           // Example: first and last segment minimums of 10 and 10 plus 5 give 25, then the facing
           // node margins are added.
