@@ -483,6 +483,7 @@ namespace W3
 			foreach (Edge current in a.Edges)
 			{
 				a.CurrentEdge = current;
+				DateTime edgeStart = tYZ.wYB();
 				// A per-edge limit of long.MaxValue means no limit, so no time checks are made.
 				if (a.GetPrimaryMark() == 9223372036854775807L)
 				{
@@ -500,6 +501,7 @@ namespace W3
 					this.interruptionPolicy = new PathSearchEngine.TimedInterruptionPolicy(dateTime, deadTime);
 				}
 				this.FindPathsForCurrentEdge(a);
+				num2 -= tYZ.RYs(edgeStart);
 				num--;
 			}
 			for (int j = 0; j < this.GetExtensions().Count; j++)
