@@ -262,10 +262,10 @@ namespace W3 {
           mXNt.SXNh<Edge>(edgeCursor);
           next = edgeCursor.Current;
           mXNt.QXNq<Edge>(edgeCursor);
-          reverse = this.GetReverse(next);
+          reverse = this.GetReverse(current);
           // Each face step must match the successor rule: the next out edge after the reverse of
-          // the following edge gives the current one.
-          if ((object) this.GetCyclicNextOutEdge(reverse) != (object) current) {
+          // the current edge gives the following one.
+          if ((object) this.GetCyclicNextOutEdge(reverse) != (object) next) {
             return false;
           }
           edgeCursor.Next();
