@@ -211,7 +211,7 @@ namespace W3
 			TargetPortGroup=sourcePortGroup;
 
 			//switch groups
-			if (reversed && (needsNonNaturalPortAssignment && applyPortPositions || groupsWrapped))
+			if (reversed && needsNonNaturalPortAssignment && applyPortPositions || groupsWrapped)
 			{
 				if (groupsWrapped)
 				{
