@@ -1397,9 +1397,9 @@ namespace W3
 						Edge[] candidates = verticalEdges.ToArray();
 						double height = node.Layout.Height;
 						// GetVerticalSpan of an empty list returns -3 (no edges, minus one gap),
-						// so an empty side starts with height - 3. Each later edge adds 3.0 only
+						// so an empty side starts with height + 3. Each later edge adds 3.0 only
 						// when the side already holds edges.
-						double leftSpace = height + this.owner.GetVerticalSpan(this.LeftEdges, labelGroups, this.context, atSource, true);
+						double leftSpace = height - this.owner.GetVerticalSpan(this.LeftEdges, labelGroups, this.context, atSource, true);
 						int first = 0;
 						// Candidates are taken from the front toward the left side in order,
 						// stopping at the first one that doesn't fit or doesn't prefer the left.
@@ -1420,7 +1420,7 @@ namespace W3
 							this.LeftEdges.AddFirst(edge);
 							verticalEdges.Pop();
 						}
-						double rightSpace = height + this.owner.GetVerticalSpan(this.RightEdges, labelGroups, this.context, atSource, false);
+						double rightSpace = height - this.owner.GetVerticalSpan(this.RightEdges, labelGroups, this.context, atSource, false);
 						int last = candidates.Length - 1;
 						// Mirror of the left pass, taking from the back. The bound last >= first
 						// keeps one edge from being moved to both sides.
