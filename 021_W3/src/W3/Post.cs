@@ -1147,7 +1147,7 @@ namespace W3
 					var centerEdge = hareEdges[center];
 					// The port offset is scaled and truncated toward zero. For example, 7.6 * 1.0
 					// gives 7.
-					offset = (int)(GetPortOffset(centerEdge) * post.offsetScale);
+					offset = Math.Max(0, (int)(GetPortOffset(centerEdge) * post.offsetScale));
 				}
 				else
 				{
