@@ -344,7 +344,7 @@ namespace W3
             if (commonSection == null)
             {
                 path = GetPathToRoot(fromNode, ocl == oxs.bx6 ? oxs.bx6 : oxs.VxC);
-                var reversePath = GetPathToRoot(toNode, ocl == oxs.bx6 ? oxs.bx6 : oxs.VxC).ToArray();
+                var reversePath = GetPathToRoot(toNode, ocl == oxs.bx6 ? oxs.OxB : oxs.VxC).ToArray();
                 for (int ind = reversePath.Length - 1; ind >= 0; --ind)
                 {
                     path.Add(reversePath[ind]);
