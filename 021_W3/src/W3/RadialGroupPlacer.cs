@@ -60,6 +60,7 @@ namespace W3
 					double distanceSquare = GetMaximumCornerDistanceSquare(center,item.Layout);
 					maximumDistanceSquare = System.Math.Max(maximumDistanceSquare,distanceSquare);
 				}
+				return System.Math.Sqrt(maximumDistanceSquare);
 			}
 
 			zaldaNia.Layout.Grouping.RadialGroupLayout.T7B2(labels.ToList(),(label1,label2) => IEnumerableExtensions.Compare(label1.Layout.Width,label2.Layout.Width));//sort w.r.t. width
@@ -93,11 +94,11 @@ namespace W3
 			PointD anchor = rectangle.GetAnchor();
 			double dX0Y0 = (center.X-anchor.X)*(center.X-anchor.X)+(center.Y-anchor.Y)*(center.Y-anchor.Y);
 			PointD rightBottom = anchor.CXw3(rectangle.Width,0);
-			double dW0Y0 = System.Math.Max(dX0Y0,(center.X-rightBottom.X)*(center.X-rightBottom.X))+(center.Y-rightBottom.Y)*(center.Y-rightBottom.Y);
+			double dW0Y0 = System.Math.Max(dX0Y0,(center.X-rightBottom.X)*(center.X-rightBottom.X)+(center.Y-rightBottom.Y)*(center.Y-rightBottom.Y));
 			PointD rightTop = anchor.CXw3(0,-rectangle.Height);
-			double dW0H0 = System.Math.Max(dW0Y0,(center.X-rightTop.X)*(center.X-rightTop.X))+(center.Y-rightTop.Y)*(center.Y-rightTop.Y);
+			double dW0H0 = System.Math.Max(dW0Y0,(center.X-rightTop.X)*(center.X-rightTop.X)+(center.Y-rightTop.Y)*(center.Y-rightTop.Y));
 			PointD leftBottom = anchor.CXw3(-rectangle.Width,0);
-			double dH0X0 = System.Math.Max(dW0H0,(center.X-leftBottom.X)*(center.X-leftBottom.X))+(center.Y-leftBottom.Y)*(center.Y-leftBottom.Y);
+			double dH0X0 = System.Math.Max(dW0H0,(center.X-leftBottom.X)*(center.X-leftBottom.X)+(center.Y-leftBottom.Y)*(center.Y-leftBottom.Y));
 			return dH0X0;
 		}
 
