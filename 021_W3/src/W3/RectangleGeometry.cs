@@ -37,8 +37,8 @@ namespace W3
       }
       else if (thisRect.UpX == -1 && thisRect.UpY == 0)
       {
-        x = thisRect.AnchorX - thisRect.Width;
-        y = thisRect.AnchorY - thisRect.Height;
+        x = thisRect.AnchorX - thisRect.Height;
+        y = thisRect.AnchorY - thisRect.Width;
         width = thisRect.Width;
         height = thisRect.Height;
       }
@@ -87,7 +87,7 @@ namespace W3
 
     /// <summary>
     /// Once the segment misses the rectangle, the nearest point lies at a segment endpoint or a
-    /// rectangle corner. Only the corners are measured against the segment here.
+    /// rectangle corner. The corners are measured against the segment, and the endpoints against the rectangle.
     /// </summary>
     internal static double GetDistance(IOrientedRectangle thisRect, LineSegment line)
     {
@@ -96,7 +96,8 @@ namespace W3
         return 0.0;
       }
       var corners = GetCorners(thisRect);
-      return System.Math.Min(System.Math.Min(System.Math.Min(GetDistance(line, corners[0]), GetDistance(line, corners[1])), GetDistance(line, corners[2])), GetDistance(line, corners[3]));
+      return System.Math.Min(System.Math.Min(System.Math.Min(System.Math.Min(GetDistance(line, corners[0]), GetDistance(line, corners[1])), GetDistance(line, corners[2])), GetDistance(line, corners[3])),
+        System.Math.Min(GetDistance(thisRect, line.FirstEndPoint), GetDistance(thisRect, line.SecondEndPoint)));
     }
     /// <summary>
     /// Distance between two segments that do not cross is the smallest of the four
