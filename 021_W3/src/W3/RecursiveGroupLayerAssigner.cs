@@ -61,17 +61,17 @@ namespace W3
             pathDown.Clear();
             Node src = e.Source;
             Node tgt = e.Target;
-            // Collects the ancestors of the source, nearest first, up to but not including the
+            // Collects the ancestors of the source, outermost first, up to but not including the
             // root. The target's ancestors are collected the same way on the next loop.
             for (Node p = grouping.GetParent(src); p != grouping.Root; p = grouping.GetParent(p)) {
-              pathUp.Add(p);
+              pathUp.Insert(0, p);
             }
             for (Node p = grouping.GetParent(tgt); p != grouping.Root; p = grouping.GetParent(p)) {
-              pathDown.Add(p);
+              pathDown.Insert(0, p);
             }
             int depth = 0;
-            // The paths run from the node upward, so equal entries at the same index mark a common
-            // ancestor only when both nodes sit at the same depth.
+            // The paths run from below the root downward, so the common prefix holds the shared
+            // ancestors and its last entry is the nearest one.
             while (depth < pathUp.Count && depth < pathDown.Count && pathUp[depth] == pathDown[depth]) {
               depth++;
             }
@@ -370,8 +370,9 @@ namespace W3
     }
 
     /// <summary>
-    /// Only hidden nodes whose parent is root are reinserted at this level. Edges come back only
-    /// once both ends are in the graph again. The rest stays queued for deeper levels.
+    /// Only hidden nodes whose parent is root are layered at this level. Edges come back only
+    /// once both ends are in the graph again. Nested hidden nodes are reinserted after layering so
+    /// that deeper levels handle them.
     /// </summary>
     private void RestoreIncrementalNodesAndGroups(LayoutGraph graph, HierarchicalLayoutContext context,
         HierarchicalLayoutCore.IncrementalElements incrementalElements, LayoutGraphGrouping grouping, Node root) {
@@ -401,6 +402,17 @@ namespace W3
         // Runs only when there are hidden nodes, and after the edges between already placed nodes
         // are back.
         incrementalLayerAssigner.AssignLayers(graph, context);
+      }
+
+      foreach (Node node in incrementalElements.Nodes) {
+        if (grouping.GetParent(node) != root) {
+          graph.Reinsert(node);
+        }
+      }
+      foreach (Edge edge in incrementalElements.Edges) {
+        if (edge != null && !graph.Contains(edge) && graph.Contains(edge.Source) && graph.Contains(edge.Target)) {
+          graph.Reinsert(edge);
+        }
       }
 
       for (int i = 0; i < incrementalElements.RemainingEdges.Count;) {
