@@ -94,8 +94,8 @@ namespace W3
         {
             if (oldPreferredEdgeLengths != null)
             {
-                // An edge with no value in the old mapper yields 0 rather than the default b.
-                return oldPreferredEdgeLengths[a].GetValueOrDefault();
+                // An edge with no value in the old mapper yields the default b.
+                return oldPreferredEdgeLengths[a].GetValueOrDefault(b);
             }
             // Only when no preferred length mapper existed does the caller's default apply to
             // every edge.
