@@ -120,12 +120,12 @@ namespace W3
 
     public override string ToString()
     {
-      // The brackets follow this code's own rule: a closed left end prints '(' and a closed right
-      // end prints ')'.
+      // The brackets follow the standard notation: a closed left end prints '[' and a closed right
+      // end prints ']'.
       return string.Format("{0}{1}, {2}{3}",
-          r7tT() ? '(' : '[',
+          r7tT() ? '[' : '(',
           Start, End,
-          H7tH() ? ')' : ']');
+          H7tH() ? ']' : ')');
     }
 
     /// <summary>
