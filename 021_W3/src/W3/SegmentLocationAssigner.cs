@@ -623,10 +623,10 @@ namespace W3
 				}
 			}
 			// Result level ranks how many constraint tiers were enforced: 0 order only, 1 minimum
-			// spacing, 2 spacing, edge distances and grid, 3 spacing and edge distances without a
+			// spacing, 2 spacing and edge distances without a grid, 3 spacing, edge distances and
 			// grid. IsBetterThan compares level first, so a level-3 result beats a level-2 one
 			// with the same score.
-			int level = useMinimumDistance ? (!useEdgeDistances ? 1 : (grid != null ? 2 : 3)) : 0;
+			int level = useMinimumDistance ? (!useEdgeDistances ? 1 : (grid != null ? 3 : 2)) : 0;
 			return new SegmentLocationAssigner.PlacementResult(placements, level, totalScore, hasInfeasible, candidates);
 		}
 
@@ -1239,8 +1239,8 @@ namespace W3
 				return this.routingGrid.Snap(preferred, range, this.vertical);
 			}
 			double location = range.GetClosest(preferred);
-			double minimum = this.ApplyPredecessorDistances(index, location, lower, placement);
-			double maximum = this.ApplySuccessorDistances(index, location, upper, placement);
+			double minimum = this.ApplyPredecessorDistances(index, range.Minimum, lower, placement);
+			double maximum = this.ApplySuccessorDistances(index, range.Maximum, upper, placement);
 			// The neighbour distances narrow the range only when they still leave room; otherwise
 			// the plain clamped location is kept.
 			if (maximum >= minimum)
