@@ -777,8 +777,9 @@ namespace W3
           
           // link the nodes of constraints that are ordered relative to each other
           IMapper<Edge, bool> flippingEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
-          // section holds whichever constraint was seen last; it is dereferenced here without a
-          // null check.
+          // section holds whichever constraint was seen last; it stays null when no constraint was
+          // seen.
+          if (section != null)
           foreach (Tuple<m7wo, OrderingConstraint, m7wo> t in section.P7EH()) {
             if (t.Item3 == null) {
               continue;
@@ -1284,7 +1285,7 @@ namespace W3
             // Without the matrix, reachability is kept only between representatives of the same
             // layer, as sorted index lists merged across layers.
             reachableInLayer = new int[constraintGraph.Nodes.Count][];
-            for (int i = 0; i < coreLayers.Count; ++i) {
+            for (int i = 0; coreLayers != null && i < coreLayers.Count; ++i) {
               HierarchicalLayoutLayer l = coreLayers[i];
               int k = 0;
               Node[] nodes = new Node[l.Nodes.Count];
