@@ -224,7 +224,7 @@ namespace W3
 			// The border acts as a running outline that labels are stacked against. Labels grow
 			// downward from one shape edge, or upward from the other, and each label is shifted to
 			// clear the outline by the spacing.
-			bool growsTowardsMax = placement == WWXD.fWXj || placement == WWXD.qWXw;
+			bool growsTowardsMax = placement == WWXD.fWXj || placement == WWXD.qWXw || placement == WWXD.Below;
 			double minY = double.MaxValue;
 			double maxY = double.MinValue;
 			BorderLine border;
