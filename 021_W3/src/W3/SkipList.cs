@@ -41,7 +41,7 @@ namespace W3
 		  Cell cell = topHead;
 		  // The head sentinel compares as smaller and the tail as larger than any item, so this
 		  // walk always stops before the tail.
-		  for (; Compare(item, cell.next) > 0; cell = cell.next)
+		  for (; Compare(item, cell.next) >= 0; cell = cell.next)
 		  {
 		  }
 		  int currentLevel = levelCount;
@@ -82,7 +82,7 @@ namespace W3
 		  {
 			cell = cell.down;
 			currentLevel--;
-			for (; Compare(item, cell.next) > 0; cell = cell.next)
+			for (; Compare(item, cell.next) >= 0; cell = cell.next)
 			{
 			}
 		  }
@@ -108,7 +108,7 @@ namespace W3
 			  size++;
 			  return inserted;
 			}
-			for (; Compare(item, cell.next) > 0; cell = cell.next)
+			for (; Compare(item, cell.next) >= 0; cell = cell.next)
 			{
 			}
 		  }
@@ -438,7 +438,7 @@ namespace W3
 			Cell cell = topHead;
 			while (true)
 			{
-				for (; Compare(item, cell.next) > 0; cell = cell.next)
+				for (; Compare(item, cell.next) >= 0; cell = cell.next)
 				{
 				}
 				if (cell.down == null)
@@ -462,7 +462,7 @@ namespace W3
 			Cell cell = topTail;
 			while (true)
 			{
-				for (; Compare(item, cell.previous) < 0; cell = cell.previous)
+				for (; Compare(item, cell.previous) <= 0; cell = cell.previous)
 				{
 				}
 				if (cell.down == null)
