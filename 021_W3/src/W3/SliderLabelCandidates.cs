@@ -752,7 +752,7 @@ namespace W3
           this.PlaceAtPoint(rectangle12, targetSegment, secondEndPoint, num6);
         SliderLabelCandidates.CandidateParameters parameters2 = new SliderLabelCandidates.CandidateParameters(num5, 1.0, false);
         highQualityCandidates.Add((LabelCandidate) new SliderLabelCandidates.SliderCandidate(rectangle12, parameters2, this.GetCandidateWeight()));
-        this.AddIntermediateCandidates(highQualityCandidates, optimalSize, rectangle11, rectangle12, targetSegment, i, false);
+        this.AddIntermediateCandidates(highQualityCandidates, optimalSize, rectangle11, rectangle12, targetSegment, num5, false);
         // Side mode adds a mirrored set with the negated distance, flagged oppositeSide, so both
         // sides of each segment are offered.
         if (this.GetSliderMode() == EdgeLabelSliderMode.Side)
