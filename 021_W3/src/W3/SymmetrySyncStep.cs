@@ -380,7 +380,7 @@ namespace W3
                                     dummyEdges.Add(edge2);
                                     CreatedEdgeMap[edge2] = true;
                                     sourceContours[edge2] = groupContour;
-                                    foreach (Edge item3 in group2.Outgoing)
+                                    foreach (Edge item3 in yList3)
                                     {
                                         EdgeTrace trace2 = edgeTraces[item3];
                                         mapper[item3] = node3;
@@ -625,12 +625,13 @@ namespace W3
                 List<Edge> list3 = edgesByLocation[(object)item2];
                 int count = list3.Count;
                 // Only a strictly larger group replaces the current best, so ties keep the
-                // earliest location. Every new maximum appends its edges, so the stack can also
-                // hold edges from groups that were later beaten.
+                // earliest location. Every new maximum replaces the stack's contents, so it holds
+                // only the edges of the winning group.
                 if (count > num)
                 {
                     result = item2;
                     num = count;
+                    conflictingEdgesStack.Clear();
                     conflictingEdgesStack.AddAll(list3);
                 }
             }
