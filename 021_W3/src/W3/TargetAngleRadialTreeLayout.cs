@@ -173,7 +173,7 @@ namespace W3
                     }
                     previousDeviation = maximumDeviation;
                 }
-                if (currentRadius <= maximumRadius)
+                if (currentRadius < maximumRadius)
                 {
                     foreach (Node child in a.nX3k)
                     {
