@@ -395,8 +395,8 @@ namespace W3
 						this.RotateLeft(TreeMap<TKey, TValue>.ParentOf(node));
 						sibling = TreeMap<TKey, TValue>.Right(TreeMap<TKey, TValue>.ParentOf(node));
 					}
-					// IsBlack returns false for a missing node, so a null nephew does not count as
-					// black here.
+					// IsBlack returns true for a missing node, so a null nephew counts as black
+					// here.
 					if (TreeMap<TKey, TValue>.IsBlack(TreeMap<TKey, TValue>.Left(sibling)) && TreeMap<TKey, TValue>.IsBlack(TreeMap<TKey, TValue>.Right(sibling)))
 					{
 						TreeMap<TKey, TValue>.ColorRed(sibling);
@@ -489,7 +489,7 @@ namespace W3
 
 		private static bool IsBlack(Node node)
 		{
-			return node != null && node.IsBlack();
+			return node == null || node.IsBlack();
 		}
 
 		public void SetColor(Node node, bool red)
@@ -723,9 +723,9 @@ namespace W3
 		/// </summary>
 		public TKey FirstKey()
 		{
-			// Minimum dereferences its argument, unlike Maximum, so this call needs a root to be
-			// present.
-			Node node = TreeMap<TKey, TValue>.Minimum(this.root);
+			// Minimum dereferences its argument, unlike Maximum, so it is called only when a root
+			// is present.
+			Node node = (this.root == null) ? null : TreeMap<TKey, TValue>.Minimum(this.root);
 			if (node != null)
 			{
 				return node.GetKey();
@@ -803,7 +803,7 @@ namespace W3
 			{
 				if (predicate.Invoke(enumerator.Current))
 				{
-					this.RemoveNode(enumerator.CurrentNode);
+					this.RemoveNode(this.FindNode(enumerator.CurrentNode.GetKey()));
 				}
 			}
 			return before != this.count;
