@@ -403,6 +403,7 @@ internal sealed class U73X
         }
         else
         {
+          bundle.SketchElements.Add(busElement);
           sketchNodes.Add(node);
         }
       }
