@@ -315,10 +315,11 @@ namespace W3
             {
                 return;
             }
+            BusDescriptorFilter filter = new BusDescriptorFilter();
+            filter.Owner = this;
+            filter.ExcludedEdges = new HashSet<Edge>();
             foreach (BusDescriptor bus in buses)
             {
-                BusDescriptorFilter filter = new BusDescriptorFilter();
-                filter.Owner = this;
                 YList<Edge> edges = busEdges[bus];
                 PointD[] busPoints = bus.BusPoints;
                 YList<Edge> fixedEdges = new YList<Edge>();
@@ -343,7 +344,11 @@ namespace W3
                         info.pW54(true);
                     }
                 }
-                filter.ExcludedEdges = CheckBusConnectivity(fixedEdges, checkedEdges);
+                HashSet<Edge> excludedEdges = CheckBusConnectivity(fixedEdges, checkedEdges);
+                if (excludedEdges != null)
+                {
+                    filter.ExcludedEdges.UnionWith(excludedEdges);
+                }
                 // Bus edges excluded as disconnected get a null descriptor through a filter over
                 // the original descriptors. The filter is then registered as the bus data for the
                 // router.
@@ -597,13 +602,13 @@ namespace W3
             // origin 0 and spacing 10, x = 30 gives 3.0 and passes, while x = 35 gives 3.5 and
             // fails.
             double steps = Math.Abs(point.X - gridOrigin.X) / gridSpacing;
-            return Math.Abs(steps - Math.Floor(steps)) < TWNB;
+            return Math.Abs(steps - Math.Round(steps)) < TWNB;
         }
 
         private bool IsOnGridY(PointD point)
         {
             double steps = Math.Abs(point.Y - gridOrigin.Y) / gridSpacing;
-            return Math.Abs(steps - Math.Floor(steps)) < TWNB;
+            return Math.Abs(steps - Math.Round(steps)) < TWNB;
         }
 
         private void FinishLabels(Edge edge)
@@ -839,8 +844,8 @@ namespace W3
             }
             if (!AreGrouped(segment1.P5x4(), segment2.P5x4()))
             {
-                double distance1 = descriptor1.EdgeRouterCosts.MinimumNodeToEdgeDistanceCost > 0.0 ? descriptor1.MinimumEdgeDistance : 0.0;
-                double distance2 = descriptor2.EdgeRouterCosts.MinimumNodeToEdgeDistanceCost > 0.0 ? descriptor2.MinimumEdgeDistance : 0.0;
+                double distance1 = descriptor1.EdgeRouterCosts.MinimumEdgeDistanceCost > 0.0 ? descriptor1.MinimumEdgeDistance : 0.0;
+                double distance2 = descriptor2.EdgeRouterCosts.MinimumEdgeDistanceCost > 0.0 ? descriptor2.MinimumEdgeDistance : 0.0;
                 double minimumDistance = Math.Max(distance1, distance2);
                 // Segments of different edges that share a grouped end may run together at zero
                 // distance.
