@@ -147,12 +147,12 @@ namespace W3
                                         targetOffset += minDistance;
                                     }
                                     // Taking the maximum means the current value is never lowered,
-                                    // so the inner assignment never runs.
+                                    // so only a larger target offset is stored.
                                     if (hasSourceOffset)
                                     {
                                         var current = nodeOffsetDP[pred];
                                         targetOffset = Math.Max(targetOffset, current);
-                                        if (targetOffset < current)
+                                        if (targetOffset > current)
                                         {
                                             nodeOffsetDP[pred] = targetOffset;
                                         }
