@@ -806,7 +806,7 @@ namespace W3
                 Node sourceTurn;
                 if (sourceLayerIndex != topLayerIndex)
                 {
-                    sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, false, true,
+                    sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
                         a7H5.i7Hy, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
@@ -818,7 +818,7 @@ namespace W3
                 Node targetTurn;
                 if (targetLayerIndex != bottomLayerIndex)
                 {
-                    targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, true, false,
+                    targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
                         a7H5.T7HN, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
@@ -2480,8 +2480,8 @@ namespace W3
         /// <summary>
         /// Moves the end point so it meets the group's top edge on the line between the far end and
         /// the group's center. For example, bounds (0,100,40,60), a first point (10,50) and center
-        /// line y=130 give x = 10 + 10·(80/110) ≈ 17.3. Only the last cell is replaced in both
-        /// cases.
+        /// line y=130 give x = 10 + 10·(80/110) ≈ 17.3. Only the cell at the clipped end is
+        /// replaced.
         /// </summary>
         private static void ClipToGroupBounds(IRectangle bounds, YList<PointD> path, bool atSource)
         {
@@ -2492,7 +2492,7 @@ namespace W3
                 PointD groupBottom = new PointD(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height);
                 double centerY = bounds.Y + bounds.Height * 0.5;
                 double x = first.X + (groupBottom.X - first.X) * ((centerY - first.Y) / (groupBottom.Y - first.Y));
-                path.LastCell.Info = new PointD(x, bounds.Y);
+                path.FirstCell.Info = new PointD(x, bounds.Y);
             }
             else
             {
