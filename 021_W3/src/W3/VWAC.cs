@@ -381,6 +381,7 @@ namespace W3
             {
               linesegmentsToReturn.Pop();
               linesegmentsToReturn.Add(linesegment);
+              firstLength = linesegment.Length();
             }
           }
           return linesegmentsToReturn;
