@@ -2243,9 +2243,6 @@ namespace W3
             internal SequenceConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
-                Byzr(nodes);
-                gyzP(nodes.G39(0));
-                Lyzx(nodes);
                 this.nodes = nodes;
                 this.orientation = orientation;
             }
