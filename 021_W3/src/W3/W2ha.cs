@@ -527,10 +527,10 @@ namespace W3
 		private void MoveLabelNode(Node node, EQJ label, RectD newBounds, YList<IPlaneObject> obstacles, IMapper<Node, ListCell<IPlaneObject>> obstacleCells)
 		{
 			obstacleCells[node] = obstacles.AddLast(new NodeMap<RectD>(newBounds, newBounds));
-			// The center is stored from the old top left, before the node is moved, and
-			// MoveLabelNode moves the node afterwards. The final centers are recomputed again in
+			// The center is stored from the new top left, and MoveLabelNode moves the node
+			// afterwards. The final centers are recomputed again in
 			// the loop at the end of m2hF.
-			StoreLabelCenter(label, GetLocation(label, node.Layout.TopLeft, GetBendStub(node)));
+			StoreLabelCenter(label, GetLocation(label, newBounds.GetTopLeft(), GetBendStub(node)));
 			node.Layout.TopLeft = newBounds.GetTopLeft();
 		}
 
