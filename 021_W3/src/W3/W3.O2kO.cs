@@ -388,6 +388,7 @@ namespace W3
 
                 // The selected-root provider is replaced for every tree and restored by
                 // RestoreTreeData after that tree's runs.
+                originalSelectedRoots = graph.Context.GetItemData<bool>(TreeLayout.SelectedRootDataKey);
                 graph.Context.AddItemData(TreeLayout.SelectedRootDataKey,
                                           new DataGetter<Node, bool>(closureData.IsRoot),
                                           null);
