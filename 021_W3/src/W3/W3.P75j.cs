@@ -169,9 +169,9 @@ namespace W3 {
       }
 
       public override int GetHashCode() {
-        // This hash uses the whole candidate while Equals compares only a few of its properties,
-        // so keys that Equals treats as equal can still end up in different dictionary buckets.
-        return candidate.GetHashCode();
+        // This hash uses only properties that Equals compares, so keys that Equals treats as
+        // equal always end up in the same dictionary bucket.
+        return (candidate.IsConcrete ? 1 : 0) * 31 + candidate.Side.GetHashCode();
       }
     }
 
