@@ -276,7 +276,7 @@ namespace W3
                 }
                 else
                 {
-                    width = height / this.fyNq;
+                    width = height * this.fyNq;
                 }
             }
             else
@@ -298,7 +298,7 @@ namespace W3
 
                 // Half of the corner node from the next side is counted as taken space, so
                 // neighbouring sides do not crowd that corner.
-                Node node = (i == 3) ? sides[0].First : sides[i + 1].Last;
+                Node node = (i == 3) ? sides[0].First : sides[i + 1].First;
                 RectD layoutRectSide2 = this.IgP2(node).CNwD();
                 occupiedLength += (((i % 2 == 0) ? layoutRectSide2.Width : layoutRectSide2.Height) / 2.0);
                 // The gap is the remaining length of the side split evenly by its node count. It
