@@ -174,7 +174,7 @@ namespace W3
 							// Swapping only happens after a point at or above the split value has
 							// been seen. Before that, middle equals i, and the swap would exchange
 							// an entry with itself.
-							if (middle > fromPointsIndex)
+							if (middle < i)
 							{
 								int tmp = wg5R[middle];
 								wg5R[middle] = permutationIdx;
