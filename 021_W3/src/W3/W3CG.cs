@@ -209,10 +209,11 @@ internal sealed class ForceApplier {
 				}
 			}
 			// In sequential mode all forces are computed first and all moves happen afterwards.
-			// Reordering runs after each move, so it permutes the indices that this loop has not
-			// reached yet.
+			// Reordering runs after each move; the moves follow a copy of the order taken before
+			// them, so the reordering only takes effect in later iterations.
+			zaldaNia.Layout.Graph.Node[] p = (zaldaNia.Layout.Graph.Node[]) nodes.Clone();
 			for (int n = 0; n < nodes.Length; n++) {
-				ggvt.JyAo o = b.Egvf(nodes[n]);
+				ggvt.JyAo o = b.Egvf(p[n]);
 				if (o.SyEx() != 1.0d) {
 					MoveNode(o, a);
 					ReorderNodes(n, n, a);
