@@ -227,7 +227,7 @@ namespace W3
         // following entrance. With a single entrance, cellEntrance would still be null here.
         if (i == 0 && enterInterval == null)
         {
-          EdgeCellInfo info = new EdgeCellInfo(requests, cell, null, prevSpareEnterInterval, null, cellEntrance.EnterDirection, 0)
+          EdgeCellInfo info = new EdgeCellInfo(requests, cell, null, prevSpareEnterInterval, null, cellEntrance?.EnterDirection, 0)
           {
             fWMD = entrance.Reached
           };
