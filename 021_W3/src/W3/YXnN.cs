@@ -25,7 +25,7 @@ namespace W3
 		/// </summary>
 		public static void yXnA(LayoutGraph graph, IList<Node> nodes, IMapper<Edge, double> betweenness)
 		{
-			GXnE(graph, nodes, CollectOutEdges(nodes), betweenness, false);
+			GXnE(graph, nodes, CollectOutEdges(nodes), betweenness, true);
 		}
 		/// <summary>
 		/// Adds unweighted shortest-path betweenness (Brandes accumulation) into the map for every
@@ -215,8 +215,8 @@ namespace W3
 				}
 				comp.Clear();
 				// The source's neighbours are seeded straight from the edge weights. If there are
-				// parallel edges, the last one processed sets the key, even when an earlier one
-				// was lighter.
+				// parallel edges, the lightest one sets the key, and edges tied with it within the
+				// tolerance are all kept.
 				for (Edge key0 = s.aX3P; key0 != null; key0 = key0.Next)
 				{
 					Node actNode = key0.Target;
@@ -226,24 +226,12 @@ namespace W3
 					{
 						throw new ArithmeticException("Edge weight between " + s + " and " + actNode + " overflows double");
 					}
-					neighborOfSDistancePq[actNode] = weights[key0];
-					if (!comp.Contains(actNode))
+					if (comp.Contains(actNode) && System.Math.Abs(weights[key0] - neighborOfSDistancePq[actNode]) < EPSILON)
 					{
-						comp.Add(actNode, neighborOfSDistancePq[actNode]);
+						pred[actNode].Add(key0);
 					}
-					else
+					else if (!comp.Contains(actNode) || weights[key0] < neighborOfSDistancePq[actNode])
 					{
-						comp.DecreasePriority(actNode, neighborOfSDistancePq[actNode]);
-					}
-					List<object> temp_list = pred[actNode];
-					temp_list.Add(key0);
-					pred[actNode] = temp_list;
-				}
-				if (!undirected)
-				{
-					for (Edge key0 = s.YX3r; key0 != null; key0 = key0.NextLinked)
-					{
-						Node actNode = key0.Source;
 						neighborOfSDistancePq[actNode] = weights[key0];
 						if (!comp.Contains(actNode))
 						{
@@ -253,9 +241,37 @@ namespace W3
 						{
 							comp.DecreasePriority(actNode, neighborOfSDistancePq[actNode]);
 						}
-						List<object> temp_list2 = pred[actNode];
-						temp_list2.Add(key0);
-						pred[actNode] = temp_list2;
+						List<object> temp_list = pred[actNode];
+						temp_list.Clear();
+						temp_list.Add(key0);
+						pred[actNode] = temp_list;
+					}
+				}
+				if (!undirected)
+				{
+					for (Edge key0 = s.YX3r; key0 != null; key0 = key0.NextLinked)
+					{
+						Node actNode = key0.Source;
+						if (comp.Contains(actNode) && System.Math.Abs(weights[key0] - neighborOfSDistancePq[actNode]) < EPSILON)
+						{
+							pred[actNode].Add(key0);
+						}
+						else if (!comp.Contains(actNode) || weights[key0] < neighborOfSDistancePq[actNode])
+						{
+							neighborOfSDistancePq[actNode] = weights[key0];
+							if (!comp.Contains(actNode))
+							{
+								comp.Add(actNode, neighborOfSDistancePq[actNode]);
+							}
+							else
+							{
+								comp.DecreasePriority(actNode, neighborOfSDistancePq[actNode]);
+							}
+							List<object> temp_list2 = pred[actNode];
+							temp_list2.Clear();
+							temp_list2.Add(key0);
+							pred[actNode] = temp_list2;
+						}
 					}
 				}
 				// The source goes in first so that it is the last node unwound.
