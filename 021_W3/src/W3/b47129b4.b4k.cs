@@ -105,6 +105,7 @@ internal sealed class GridCellAssigner
             // further rounds run.
             if (movableNodes.Length <= 1)
             {
+                bestGrid = grid;
                 break;
             }
             double cost = Anneal(grid, movableNodes, graph, random);
