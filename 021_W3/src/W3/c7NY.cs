@@ -45,9 +45,9 @@ namespace W3
       labelSpacing = this.labelSupport == null ? 10.0 : this.labelSupport.z7LS();
       this.node = node;
       labelOffsets = new i34<EQJ, PointD>();
-      // labelSupport is dereferenced here even though the lines above allow it to be null.
-      IMapper<Node, List<EQJ>> labelsByNode = labelSupport.S7Lr();
-      labels = labelsByNode[node];
+      // Without label support there are no labels to place.
+      IMapper<Node, List<EQJ>> labelsByNode = labelSupport?.S7Lr();
+      labels = labelsByNode == null ? new List<EQJ>() : labelsByNode[node];
       var reversed = IsAssociatedEdgeReversed(node, context);
       configuration = ComputeConfiguration(reversed, first.X < second.X, edge, context);
       // The end the labels sit at flips when the associated edge is reversed, so the placement is
@@ -134,7 +134,7 @@ namespace W3
       {
         // Scanning leftwards, labelX is taken from the right end of the gap so the block still
         // ends a margin before the port it follows.
-        for (int index = startIndex; index >= 0 && portXs[index] > endX; index--)
+        for (int index = searchResult < 0 ? startIndex - 1 : startIndex; index >= 0 && portXs[index] > endX; index--)
         {
           var x = portXs[index];
           if (previous - x >= requiredWidth)
