@@ -71,8 +71,8 @@ namespace W3
                 return false;
             }
             double distance = GetMinimumDistance(node1, node2, layoutContext, core);
-            var insetsD = GetInsets(node1, layoutContext);
-            var insetsD2 = GetInsets(node2, layoutContext);
+            InsetsD? insetsD = GetInsets(node1, layoutContext) ?? default(InsetsD);
+            InsetsD? insetsD2 = GetInsets(node2, layoutContext) ?? default(InsetsD);
             double top1 = node1.Layout.Y - insetsD.Value.Top - distance;
             double top2 = node2.Layout.Y - insetsD2.Value.Top;
             double bottom1 = node1.Layout.Y + node1.Layout.Height + insetsD.Value.Bottom + distance;
