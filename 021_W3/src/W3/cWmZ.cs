@@ -69,9 +69,9 @@ namespace W3 {
         }
 
         public void Clear() {
-            // Heap slots start at 1, so index 0 reads the sentinel slot, and this loop does not
-            // reach the node at index Count. The handles are cleared before the array is wiped.
-            for (var i = 0; i < heap.Count(); i++) {
+            // Heap slots start at 1, so this loop runs from 1 to Count and skips the sentinel
+            // slot. The handles are cleared before the array is wiped.
+            for (var i = 1; i <= heap.Count(); i++) {
                 var g = heap.Get(i).Value;
                 g.Entry = null;
                 g.SetSettled(false);
@@ -127,8 +127,8 @@ namespace W3 {
 
         public W3e<TValue> ToList() {
             var list = new W3e<TValue>(Count());
-            for (var i = 0; i < Count(); i++) {
-                // Reads slots 0 to Count-1 of the 1-based array, which includes the sentinel slot
+            for (var i = 1; i <= Count(); i++) {
+                // Reads slots 1 to Count of the 1-based array, which skips the sentinel slot
                 // at index 0.
                 list.K3x(nodes[i].Value);
             }
