@@ -534,7 +534,7 @@ namespace W3
 						if (portCandidate.IsOnSide(PortSides.Top))
 						{
 							transformer.s9I(0, true);
-							transformer.E9F(1, true);
+							transformer.E9F(0, true);
 						}
 						else if (portCandidate.IsOnSide(PortSides.Left))
 						{
