@@ -378,9 +378,9 @@ namespace W3 {
             ///	True if this node is a group node.
             ///	</returns>
             public bool MyAc() {
-                // True only when both the folded and group bits are set. A group that is not
-                // folded (state 2) does not satisfy this check.
-                return state == (1 | 2);
+                // True when the group bit is set, whether or not the node is folded. Like the
+                // folded check, the whole-state markers 4 and 5 do not count.
+                return state == 2 || state == 3;
             }
 
             ///<summary>
