@@ -1581,7 +1581,7 @@ namespace W3 {
 						if(items.tRP != 0) {
 							if(items.Count > 1) {
 								bool horizontal = FHC(pt2, pt1);
-								bool ascending = horizontal ? pt2.X < pt1.X : pt2.Y < pt1.Y;
+								bool ascending = horizontal ? pt2.X > pt1.X : pt2.Y > pt1.Y;
 								items.Sort((o1, o2) => {
 									int sc = horizontal ? W3.IEnumerableExtensions.Compare(o1.X, o2.X) : W3.IEnumerableExtensions.Compare(o1.Y, o2.Y);
 									return ascending ? sc : -sc;
