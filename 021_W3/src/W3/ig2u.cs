@@ -99,7 +99,7 @@ namespace W3 {
       fgdu lv2;
       fgdu lg1 = null;
       fgdu lg2 = null;
-      foreach (Edge edge in qg2D.Edges) {
+      foreach (Edge edge in new List<Edge>(qg2D.Edges)) {
         lv1 = og2j.tgdL(edge.Source);
         lv2 = og2j.tgdL(edge.Target);
         // Each crossing edge is replaced by an edge between the representatives chosen by Vgdv.
