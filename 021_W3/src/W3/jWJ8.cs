@@ -61,8 +61,8 @@ namespace W3 {
             uTurnIntervals = new W3e<OrthogonalInterval>(15);
             calculatableSpaceIntervals = new List<OrthogonalInterval>(15);
             calculatableSpaceIntervalIndices = new int[15];
-            subIntervalInfoBuffer = new double[15];
-            sourceBorderIntervalCosts = new double[15];
+            subIntervalInfoBuffer = new double[15 + 1];
+            sourceBorderIntervalCosts = new double[15 + 1];
             bufferIntervalBuffers = new W3e<OrthogonalInterval[]>(15);
         }
 
@@ -114,8 +114,8 @@ namespace W3 {
                 straightDistanceCosts = new double[newSize];
                 calculatableSpaceIntervals = new List<OrthogonalInterval>(newSize);
                 calculatableSpaceIntervalIndices = new int[newSize];
-                subIntervalInfoBuffer = new double[newSize];
-                sourceBorderIntervalCosts = new double[newSize];
+                subIntervalInfoBuffer = new double[newSize + 1];
+                sourceBorderIntervalCosts = new double[newSize + 1];
             } else {
                 // Reused arrays must have their conflict flags reset, because
                 // IdentifyEdgeCellExceptions only sets flags and never clears them.
