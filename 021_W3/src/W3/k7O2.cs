@@ -283,8 +283,9 @@ namespace W3
 						// Only positive values are reduced, matching the widening in Prepare; a
 						// segment length Prepare forced to zero for an organic connection stays
 						// zero.
-						edgeDescriptor.MinimumFirstSegmentLength = ((edgeDescriptor.MinimumFirstSegmentLength > 0.0) ? (edgeDescriptor.MinimumFirstSegmentLength - 15.0) : 0.0);
-						edgeDescriptor.MinimumLastSegmentLength = ((edgeDescriptor.MinimumLastSegmentLength > 0.0) ? (edgeDescriptor.MinimumLastSegmentLength - 15.0) : 0.0);
+						double extra = edge.SelfLoop ? 15.0 + GetMaxInset(edge.Source) : 15.0;
+						edgeDescriptor.MinimumFirstSegmentLength = ((edgeDescriptor.MinimumFirstSegmentLength > 0.0) ? (edgeDescriptor.MinimumFirstSegmentLength - extra) : 0.0);
+						edgeDescriptor.MinimumLastSegmentLength = ((edgeDescriptor.MinimumLastSegmentLength > 0.0) ? (edgeDescriptor.MinimumLastSegmentLength - extra) : 0.0);
 						yList.Add(edge);
 					}
 				}
