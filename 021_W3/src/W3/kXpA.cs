@@ -217,7 +217,7 @@ namespace W3
                 {
                     if (nodeInSubstructure != repDataHolder)
                     {
-                        foreach (var edge in nodeInSubstructure.Edges)
+                        foreach (var edge in nodeInSubstructure.Edges.Distinct().ToList())
                         {
                             edgeStates.Add(new EdgeState(edge));
 
