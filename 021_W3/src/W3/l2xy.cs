@@ -92,13 +92,14 @@ namespace W3
         /// </summary>
         public int q2xN([NotNull] j2MV point)
         {
-            // The box test compares with XNSy against extremes found with other comparers, so it
-            // only answers 2 when that order puts the point beyond an extreme.
-            IComparer<j2MV> comparer = kernel.XNSy;
+            // The box test compares each extreme with the comparer that found it, so it only
+            // answers 2 when that order puts the point beyond an extreme.
+            IComparer<j2MV> comparer = kernel.WNSN;
+            IComparer<j2MV> secondComparer = kernel.mNSL;
             int toFirstMin = comparer.Compare(point, firstMin);
             int toFirstMax = comparer.Compare(point, firstMax);
-            int toSecondMin = comparer.Compare(point, secondMin);
-            int toSecondMax = comparer.Compare(point, secondMax);
+            int toSecondMin = secondComparer.Compare(point, secondMin);
+            int toSecondMax = secondComparer.Compare(point, secondMax);
             if (toFirstMin < 0 || toFirstMax > 0 || toSecondMin < 0 || toSecondMax > 0) {
                 return 2;
             }
