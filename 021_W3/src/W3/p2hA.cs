@@ -129,7 +129,6 @@ namespace W3
 				hider.UnhideNodes(nodes, true);
 				TreeSubstructure tree = CollectSubstructure(root);
 				substructures.Add(tree);
-				hider.HideAll();
 				// The tree's edges are turned so they point away from the root before the reversed
 				// set is read; the set keeps the original edges whose direction the tree walk must
 				// read inverted.
