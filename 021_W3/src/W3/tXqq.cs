@@ -351,7 +351,7 @@ namespace W3
                 VXkd([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node source,
                     [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node sink, bool directed = true, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> edgeCosts = null)
         {
-            double[] costs = jXk1(graph, edgeCosts, 0d);
+            double[] costs = jXk1(graph, edgeCosts, 1d);
             return YXq4(graph, source, sink, directed, costs);
         }
         /// <summary>
