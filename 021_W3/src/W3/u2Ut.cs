@@ -620,7 +620,7 @@ namespace W3
 					foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 					{
 						zaldaNia.Layout.Graph.Edge edge = K2aO.GetReverseEdge(outEdge);
-						if (bendEdges[edge])
+						if (bendEdges != null && bendEdges[edge])
 						{
 							zaldaNia.Layout.Graph.Edge firstEdge = firstStairEdges[node];
 							zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[edge];
