@@ -213,9 +213,9 @@ namespace W3
 			{
 				var child = griddedLayoutData[parentNode];
 				var parent = griddedLayoutData[childNode];
-				// With grid data, at least one of the two nodes must have a cell descriptor, and
-				// the parent's descriptor must not equal the child node.
-				return (child != null || parent != null) && (child == null || !child.Equals(childNode));
+				// With grid data, either both nodes have no cell descriptor, or both lie in the
+				// same cell.
+				return child == null ? parent == null : child.Equals(parent);
 			}
 			return true;
 		}
