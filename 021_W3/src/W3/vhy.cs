@@ -95,7 +95,7 @@ namespace W3
 			if (localRoot.OutDegree == 0)
 			{
 				this.AssignParentConnector(localRoot, a, shape);
-				return rootShape;
+				return shape;
 			}
 			// When the parent was split, this node is a dummy column; the first child on each side
 			// then uses roughly half spacing, since the dummy adds no gap of its own.
