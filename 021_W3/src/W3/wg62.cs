@@ -362,7 +362,7 @@ namespace W3
             /// </summary>
             public void zy8g()
             {
-                foreach (Node node in algorithm.bg6j.Nodes)
+                foreach (Node node in algorithm.bg6j.Nodes.ToList())
                 {
                     algorithm.bg6j.Remove(node);
                 }
@@ -402,8 +402,8 @@ namespace W3
                 if (!label.IsSolved())
                 {
                     // The cells are copied to a list first so that iterating them is unaffected by
-                    // changes to the graph. Only the conflict node is removed here; the candidate
-                    // stays in the label's list.
+                    // changes to the graph. The conflict node is removed here together with the
+                    // candidate's cell in the label's list.
                     foreach (ListCell<LabelCandidate> cell in label.GetCandidates().ListCells.ToList<ListCell<LabelCandidate>>())
                     {
                         LabelCandidate labelCandidate = cell.Info;
@@ -411,6 +411,7 @@ namespace W3
                         {
                             Node node = tg6J[labelCandidate];
                             bg6j.Remove(node);
+                            label.GetCandidates().RemoveCell(cell);
                         }
                     }
                 }
@@ -991,7 +992,7 @@ namespace W3
                 // is overwritten by each such hit, so the last reported edge decides its value.
                 if ((obj != null && edge != ownerEdge) || (obj2 != null && edge != ownerEdge))
                 {
-                    labelCandidate.IntersectsOwnEdgeGroup = obj == sourceGroup || targetGroup == obj2;
+                    labelCandidate.IntersectsOwnEdgeGroup = (obj != null && obj == sourceGroup) || (obj2 != null && targetGroup == obj2);
                 }
             }
             else
