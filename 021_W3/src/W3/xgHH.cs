@@ -1936,9 +1936,9 @@ namespace W3
                         continue;
                     }
 
-                    // Both tests hold only when each node is an ancestor group of the other. A
-                    // node is never its own ancestor, so this condition never skips anything.
-                    if (IsAncestorGroup(nodeData, otherData) && IsAncestorGroup(otherData, nodeData))
+                    // A group and any of its descendants do not repel each other, so children
+                    // can stay inside their groups.
+                    if (IsAncestorGroup(nodeData, otherData) || IsAncestorGroup(otherData, nodeData))
                     {
                         continue;
                     }
