@@ -53,7 +53,7 @@ namespace W3 {
                 bendFactor = 0;
                 }
             else if(maxBendCost < 100 && maxBendCost / minBendCost < 100) {
-                bendFactor = maxBendCost / minBendCost;
+                bendFactor = 1 / minBendCost;
                 }
             else {
                 bendFactor = 100 / maxBendCost;
@@ -63,7 +63,7 @@ namespace W3 {
                 crossingFactor = 0;
                 }
             else if(maxCrossingCost < 100 && maxCrossingCost / minCrossingCost < 100) {
-                crossingFactor = maxCrossingCost / minCrossingCost;
+                crossingFactor = 1 / minCrossingCost;
                 }
             else {
                 crossingFactor = 100 / maxCrossingCost;
