@@ -71,14 +71,17 @@ namespace zaldaNia.Analysis
         // test passes.
         if ( IsDegreeEqual( graph.Nodes, degree ) && HasTree( graph, zeroWeightsResult ) )
         {
-          result.Add( new Substructure( graph.Nodes.ToYList( ) ) );
+          if ( graph.Nodes.Count >= MinQuasiTransitiveSize )
+          {
+            result.Add( new Substructure( graph.Nodes.ToYList( ) ) );
+          }
         }
         else
         {
           YList<Node> newNodes = new YList<Node>( );
           Node a = null, b = null;
             
-          foreach ( Node node in graph.Nodes )
+          foreach ( Node node in graph.Nodes.ToYList( ) )
           {
             if ( node.Degree != degree[node] )
             {
