@@ -415,13 +415,13 @@ namespace zaldaNia.Geometry
 				// overlapping or disjoint segments return null.
 				if (s1max == s2min)
 				{
-					// only first endpoint of l2 is the node point
-					return s2.FirstEndPoint;
+					// only the lower endpoint of l2 is the node point
+					return (Math.Abs(p2x) >= Math.Abs(p2y) ? s2.FirstEndPoint.X : s2.FirstEndPoint.Y) == s2min ? s2.FirstEndPoint : s2.SecondEndPoint;
 				}
 				else if (s2max == s1min)
 				{
-					// only first endpoint of l1 is the node point
-					return s1.FirstEndPoint;
+					// only the lower endpoint of l1 is the node point
+					return (Math.Abs(p2x) >= Math.Abs(p2y) ? s1.FirstEndPoint.X : s1.FirstEndPoint.Y) == s1min ? s1.FirstEndPoint : s1.SecondEndPoint;
 				}
 				else
 				{
