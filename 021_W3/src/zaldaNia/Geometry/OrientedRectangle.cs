@@ -409,8 +409,11 @@ namespace zaldaNia.Geometry
     {
       get
       {
-        // Unlike GetBounds, this property does no empty check, so a negative width or height still
-        // yields a box spanned by the four computed corners.
+        // Like GetBounds, a negative width or height yields empty bounds.
+        if (Width < 0 || Height < 0)
+        {
+          return RectD.Empty;
+        }
         var w = Width; var h = Height;
         var px = AnchorX; var py = AnchorY;
         var ux = UpX; var uy = UpY;
@@ -548,10 +551,12 @@ namespace zaldaNia.Geometry
     /// <returns>A 32-bit signed integer hash code.</returns>
     public override int GetHashCode()
     {
-      // Uses the same six values as Equals, so equal instances hash alike. The nested immutable
-      // type hashes differently, so a mutable and an immutable rectangle can compare equal yet
-      // produce different hash codes.
-      return HashCode.Combine(UpX, UpY, Width, Height, AnchorX, AnchorY);
+      // Uses the same six values as Equals and the same formula as the nested immutable type, so
+      // a mutable and an immutable rectangle that compare equal also hash alike.
+      unchecked
+      {
+        return ((((UpX.GetHashCode() * 397 ^ UpY.GetHashCode()) * 397 ^ Width.GetHashCode()) * 397 ^ Height.GetHashCode()) * 397 ^ AnchorX.GetHashCode()) * 397 ^ AnchorY.GetHashCode();
+      }
     }
 
     /// <summary>
