@@ -757,7 +757,7 @@ namespace zaldaNia.Layout.Circular
             // the circle.
             double maxDistanceFromCircle = 0;
 
-            foreach(var node in currentGraph.Nodes)
+            foreach(var node in allNodes)
             {
                 if(!nodeInCircle[node])
                 {
@@ -1726,12 +1726,12 @@ namespace zaldaNia.Layout.Circular
                 {
                     RectD rect = CompactDiskSubLayout.GetNodeBounds(a, node,
                             IsConsiderNodeLabels() || IsRadialNodeLabelPlacement());
-                    // Its third and fourth arguments are the right and bottom coordinates, not
-                    // width and height, so the Width and Height below add the origin a second
-                    // time.
+                    // The bounds are snapped to whole units; width and height are derived from the
+                    // snapped right and bottom coordinates.
                     RectD intBbox =
                             new RectD(Math.Floor(rect.X), Math.Floor(rect.Y),
-                                    Math.Floor(rect.X + rect.Width), Math.Floor(rect.Y + rect.Height));
+                                    Math.Floor(rect.X + rect.Width) - Math.Floor(rect.X),
+                                    Math.Floor(rect.Y + rect.Height) - Math.Floor(rect.Y));
                     double curWestX = Math.Ceiling(Math.Max(Math.Abs(localCenter.X - intBbox.X),
                             Math.Abs(intBbox.X + intBbox.Width - localCenter.X)));
                     double curWestY = Math.Ceiling(Math.Max(Math.Abs(localCenter.Y - intBbox.Y),
@@ -2247,8 +2247,9 @@ namespace zaldaNia.Layout.Circular
                     outAngles[edge] = angle;
                     if(FromSketchMode)
                     {
-                        // The sketch angles are in radians, but gapCenter is in degrees.
-                        inAngles[edge] = inAngles[edge] - gapCenter;
+                        // The sketch angles are in radians, but gapCenter is in degrees, so it is
+                        // converted first.
+                        inAngles[edge] = inAngles[edge] - GeometryUtilities.ToRadians(gapCenter);
                     }
                 }
                 root.SortOutEdges(new OutEdgeComparer(this, outAngles, inAngles, root).Compare);
