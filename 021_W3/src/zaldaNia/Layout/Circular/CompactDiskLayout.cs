@@ -1589,12 +1589,12 @@ namespace zaldaNia.Layout.Circular
 					start = end;
 					end = invalidStart;
 				}
-				while (end - start < precision)
+				while (end - start > precision)
 				{
 					// Bisection on the ring radius between start and end; a candidate radius is
 					// accepted when the ring's minimal occupied length at that radius, including
 					// next, fits into its circumference 2*PI*middle.
-					var middle = start + (end - start/2);
+					var middle = start + (end - start)/2;
 					var outerLayerMin = 2*Math.PI*middle;
 					if (CalculateMinDistanceOfOuterLayer(middle, next) <= outerLayerMin)
 					{
