@@ -901,15 +901,15 @@ namespace zaldaNia.Layout
     }
 
     /// <summary>
-    /// The offset is rounded away from zero to whole grid steps. For example, d = -23 with grid 10
-    /// gives -3, a shift of -30; d = 23 gives 3, a shift of 30. The move therefore always keeps
+    /// The offset is rounded up to whole grid steps. For example, d = -23 with grid 10
+    /// gives -2, a shift of -20; d = 23 gives 3, a shift of 30. The move therefore always keeps
     /// grid alignment.
     /// </summary>
     private double GetGridOffset(double d)
     {
       if (d < 0)
       {
-        return Math.Floor(d / gridSpacing);
+        return Math.Ceiling(d / gridSpacing);
       }
       return Math.Ceiling(d / gridSpacing);
     }
