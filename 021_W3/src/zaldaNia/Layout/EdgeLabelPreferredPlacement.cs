@@ -64,8 +64,8 @@ namespace zaldaNia.Layout
             LabelAlongEdgePlacements placementAlongEdge,
             LabelEdgeSides edgeSides)
         {
-            // The along-edge flags supply the low bits, and the side flags add 50, 100 or -128.
-            // For example, OnEdge with LeftOfEdge adds 50 | 100 = 118.
+            // The along-edge flags supply the low bits, and the side flags add 32, 64 or -128.
+            // For example, OnEdge with LeftOfEdge adds 32 | 64 = 96.
             int hashCode = (sbyte)placementAlongEdge |
                            GetMajorHashCode(edgeSides);
 
@@ -466,11 +466,11 @@ namespace zaldaNia.Layout
             sbyte result = 0;
             if ((handle & LabelEdgeSides.OnEdge) != 0)
             {
-                result |= 50;
+                result |= 32;
             }
             if ((handle & LabelEdgeSides.LeftOfEdge) != 0)
             {
-                result |= 100;
+                result |= 64;
             }
             if ((handle & LabelEdgeSides.RightOfEdge) != 0)
             {
