@@ -176,12 +176,12 @@ namespace zaldaNia.Layout.Graph {
         internal void CopyPositionFrom(EdgeLabel from) {
             wX5t position = from.Position.WX5C();
             // A position copied between relative and absolute labels is converted with CXyN or
-            // LXyL against the source label's owner and this label's size.
+            // LXyL against the relative label's owner and this label's size.
             if (!from.AbsolutePlacement && AbsolutePlacement) {
                 position = position.CXyN(from.Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
             }
             else if (from.AbsolutePlacement && !AbsolutePlacement) {
-                position = position.LXyL(from.Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
+                position = position.LXyL(Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
             }
             Position = position;
         }
