@@ -62,14 +62,14 @@ namespace zaldaNia.Layout.Graph
     }
 
     /// <summary>
-    /// oldLength must not exceed any element's current array length, or Array.Copy throws.
+    /// Copies up to oldLength values; an element whose array is shorter keeps all the values it holds.
     /// </summary>
     internal void Resize(LayoutNodePairList<TItem> items, int oldLength, int newLength)
     {
       for (LayoutGraphItem item = (LayoutGraphItem) items.OutItem; item != null; item = (LayoutGraphItem) item.NextItem)
       {
         object[] objArray = new object[newLength];
-        Array.Copy((Array) item.MapValues, 0, (Array) objArray, 0, oldLength);
+        Array.Copy((Array) item.MapValues, 0, (Array) objArray, 0, Math.Min(oldLength, item.MapValues.Length));
         item.MapValues = objArray;
       }
     }
@@ -87,7 +87,10 @@ namespace zaldaNia.Layout.Graph
     internal void ClearSlot(LayoutNodePairList<TItem> items, int index)
     {
       for (LayoutGraphItem item = (LayoutGraphItem) items.OutItem; item != null; item = (LayoutGraphItem) item.NextItem)
-        item.MapValues[index] = (object) null;
+      {
+        if (index < item.MapValues.Length)
+          item.MapValues[index] = (object) null;
+      }
     }
 
     internal void DisposeMap<TValue>(IMapper<TItem, TValue> mapper, LayoutNodePairList<TItem> list)
