@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Graph
         
         /// <summary>
         /// Builds the root list and the info-to-node map on first need; afterwards it does nothing
-        /// until the instance is recreated.
+        /// until the instance is recreated; clearing the grouping rebuilds the root list.
         /// </summary>
         private void EnsureLocalGraphInformation()
         {
@@ -331,6 +331,10 @@ namespace zaldaNia.Layout.Graph
             mapper.Clear();
             _groupInfoNodeMapper.Clear();
             _graphMemberShipEdges?.Clear();
+            // With every info gone, all nodes of the graph are root members.
+            _implicitRoot.Clear();
+            _implicitRoot.AddAll(_graph.Nodes);
+            _hasLocalGraphInformation = true;
             
             return true;
         }
