@@ -794,10 +794,10 @@ namespace zaldaNia.Layout.Grouping
         }
 
         totalAngle += (double) angleArc.Second - (double) angleArc.First;
-        // Both arc ends are reduced modulo π/2 before they are stored; the total angle above is
+        // The arc start is reduced modulo 2π and the end keeps the arc length; the total angle above is
         // summed from the unreduced ends.
-        double f1 = Vector2D.PositiveRemainder((double) angleArc.First, angle);
-        double f2 = Vector2D.PositiveRemainder((double) angleArc.Second, angle);
+        double f1 = Vector2D.PositiveRemainder((double) angleArc.First, 2.0 * Math.PI);
+        double f2 = f1 + ((double) angleArc.Second - (double) angleArc.First);
         arcsByNodeMap[c1] = new Pair(f1, f2);
       }
 
