@@ -183,7 +183,7 @@ namespace zaldaNia.Layout.Hierarchical
           bc.AddCell(cellDatas[i], isCircleComponentLayout ? groupConsistentLayout : layoutContext);
         }
 
-        if (isCircleComponentLayout)
+        if (isCircleComponentLayout && count > 0)
         {
           // We now have a layering, but we must adjust it to be group consistent.
 
