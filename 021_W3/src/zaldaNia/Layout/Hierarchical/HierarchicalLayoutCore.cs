@@ -1090,6 +1090,7 @@ namespace zaldaNia.Layout.Hierarchical
       bool sequencingOnly = StopAfterSequencing;
 
       var aggregationInfos = graph.Context.GetItemData<NodeAggregationInfo>(NodeAggregationKeys.AggregationDataKey);
+      nodeAggregation = null;
       if (aggregationInfos != null)
       {
         nodeAggregation = new NodeAggregation();
@@ -3191,7 +3192,7 @@ namespace zaldaNia.Layout.Hierarchical
         for (int i = 0; i < hiddenItems.LayerIncrementalNodes.Count; i++)
         {
           var node = hiddenItems.LayerIncrementalNodes[i];
-          foreach (var edge in node.Edges)
+          foreach (var edge in node.Edges.ToList())
           {
             hiddenItems.LayerIncrementalEdges.Add(edge);
             graph.Remove(edge);
