@@ -173,7 +173,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else
       {
-        var result = context.InsertLayer(HierarchicalLayoutLayerType.Label, index);
+        var result = context.InsertLayer(HierarchicalLayoutLayerType.Label, index + 1);
         SplitAdjacentEdges(layersInternal[index+2], false, result);
         return result;
       }
@@ -1106,7 +1106,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       edge.TargetPortOffset = yx.TargetPortOffset;
       this.layoutGraph.Remove(node);
-      return yx;
+      return edge;
     }
 
     [NotNull]
@@ -1415,7 +1415,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         column = col1.Column;
       }
-      else if(nodeColumns[node] != null)
+      else if(nodeColumns?[node] != null)
       {
         column = nodeColumns[node];
       }
