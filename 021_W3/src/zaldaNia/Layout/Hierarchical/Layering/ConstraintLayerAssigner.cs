@@ -601,12 +601,12 @@ namespace zaldaNia.Layout.Hierarchical.Layering
             }
 
             // Constraint edges are the only edges created before this point, so an unchanged edge
-            // count means no constraint was read. The flag is only ever cleared, so once a call
-            // finds constraints every later call on this instance takes the constrained path.
-            _unconstrained &= beforeEdges == _graph.Edges.Count;
+            // count means no constraint was read. The flag is set anew on every call.
+            _unconstrained = beforeEdges == _graph.Edges.Count;
 
             if (_headNode != null)
             {
+                MarkSameLayerGroup(constantEdges, endsAtHead, affectedNodes);
                 foreach (Node node in _graph.Nodes)
                 {
                     // Every node that is not pinned to the first layer must lie at least one layer
@@ -623,6 +623,7 @@ namespace zaldaNia.Layout.Hierarchical.Layering
 
             if (_tailNode != null)
             {
+                MarkSameLayerGroup(constantEdges, startsAtTail, affectedNodes);
                 foreach (Node node in _graph.Nodes)
                 {
                     if (!startsAtTail[node] && !affectedNodes[node])
@@ -690,6 +691,32 @@ namespace zaldaNia.Layout.Hierarchical.Layering
             _graph.DisposeDataMap(startsAtTail);
             _graph.DisposeDataMap(affectedNodes);
             _graph.DisposeDataMap(endsAtHead);
+        }
+
+        /// <summary>
+        /// Marks every node that is joined to a pinned node through same-layer edges.
+        /// </summary>
+        private void MarkSameLayerGroup(YList<Edge> edges, IMapper<Node, bool> pinned, IMapper<Node, bool> marks)
+        {
+            foreach (Node node in _graph.Nodes)
+            {
+                marks[node] = pinned[node];
+            }
+
+            bool changed = true;
+            while (changed)
+            {
+                changed = false;
+                foreach (Edge edge in edges)
+                {
+                    if (marks[edge.Source] != marks[edge.Target])
+                    {
+                        marks[edge.Source] = true;
+                        marks[edge.Target] = true;
+                        changed = true;
+                    }
+                }
+            }
         }
 
         /// <summary>
