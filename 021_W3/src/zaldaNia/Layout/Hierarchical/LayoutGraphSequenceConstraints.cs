@@ -45,10 +45,13 @@ namespace zaldaNia.Layout.Hierarchical
             [CanBeNull] IMapper<Edge, W3.m7wo> edgeSequenceMapping,
             [NotNull] W3.V27<LayoutGraphItem, W3.m7wo> itemMapping)
         {
-            // Nodes are tried first; the edge store is used only when no node has data, as both
-            // are expected to share one store.
-            return BuildOrderConstraints(nodes, nodeSequenceMapping, itemMapping)
-                ?? BuildOrderConstraints(edges, edgeSequenceMapping, itemMapping)
+            // Nodes and edges are both scanned so every item is mapped; the node store is preferred
+            // and the edge store is used only when no node has data, as both are expected to share one store.
+            W3.i7wT<W3.m7wo> nodeConstraints = BuildOrderConstraints(nodes, nodeSequenceMapping, itemMapping);
+            // Only one of the two stores may be registered; a missing edge store maps no edge.
+            W3.i7wT<W3.m7wo> edgeConstraints = edgeSequenceMapping != null ? BuildOrderConstraints(edges, edgeSequenceMapping, itemMapping) : null;
+            return nodeConstraints
+                ?? edgeConstraints
                 ?? new W3.i7wT<W3.m7wo>();
         }
 
