@@ -15,6 +15,8 @@ namespace zaldaNia.Layout.Hierarchical
 
     readonly IMapper<Node, NodePortCandidates> nodePortCandidatesDP;
 
+    readonly Dictionary<Node, PortCandidateIterator> iterators = new Dictionary<Node, PortCandidateIterator>();
+
 
     public PortCandidateAssigner(HierarchicalLayoutContext nfLayoutContext,
         IMapper<Node, NodePortCandidates> nodePortCandidatesDP)
@@ -101,15 +103,20 @@ namespace zaldaNia.Layout.Hierarchical
       // A proxy for an edge at a group has no ports of its own, so capacities and candidates are
       // taken from the group node it stands for.
       Node owner = nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? nodeContext.GroupNode : node;
+      PortCandidateIterator cached;
+      if (iterators.TryGetValue(owner, out cached))
+      {
+        return cached;
+      }
       if (nodePortCandidatesDP != null)
       {
         NodePortCandidates nodePortCandidates = nodePortCandidatesDP[owner];
         if (nodePortCandidates != null)
         {
-          return new PortCandidateIterator(this, nodePortCandidates);
+          return iterators[owner] = new PortCandidateIterator(this, nodePortCandidates);
         }
       }
-      return new PortCandidateIterator(this);
+      return iterators[owner] = new PortCandidateIterator(this);
     }
 
     private LayoutPortCandidate SelectPortCandidate(Edge edge, PortCandidateIterator it, bool forSource)
@@ -120,8 +127,8 @@ namespace zaldaNia.Layout.Hierarchical
     class PortCandidateIterator
     {
       /// <summary>
-      /// Built once for each call of GetPortCandidateIterator, so used-up capacity is not carried
-      /// over from one edge end to the next.
+      /// Built once for each node and kept by GetPortCandidateIterator, so used-up capacity is
+      /// carried over from one edge end to the next.
       /// </summary>
       readonly YList<CapacityBoundPortCandidate> assignableCandidates = new YList<CapacityBoundPortCandidate>();
       readonly Dictionary<LayoutPortCandidate, CapacityBoundPortCandidate> candidateMapping =
@@ -184,8 +191,13 @@ namespace zaldaNia.Layout.Hierarchical
             }
           }
           // GetBestPortCandidate can return null here, for example when every compatible candidate
-          // is at zero capacity; GetAdjustedPortCandidate dereferences it without a check.
-          LayoutPortCandidate finalCandidate = GetAdjustedPortCandidate(GetBestPortCandidate(assignableCandidateCollection), forSource);
+          // is at zero capacity; then the earlier selection is kept.
+          LayoutPortCandidate bestCandidate = GetBestPortCandidate(assignableCandidateCollection);
+          if (bestCandidate == null)
+          {
+            return candidate;
+          }
+          LayoutPortCandidate finalCandidate = GetAdjustedPortCandidate(bestCandidate, forSource);
           RegisterAdjustedPortCandidates(finalCandidate, edge, forSource);
           return finalCandidate;
         }
