@@ -867,7 +867,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             return new IComparer<Edge>[]
             {
-                outEdgeComparer, inEdgeComparer
+                inEdgeComparer, outEdgeComparer
             };
         }
 
