@@ -175,6 +175,8 @@ namespace zaldaNia.Layout.Hierarchical {
         CreateControlPoints = CreateControlPoints,
         SourceCurveConnectionStyle = SourceCurveConnectionStyle,
         TargetCurveConnectionStyle = TargetCurveConnectionStyle,
+        CurveShortcuts = CurveShortcuts,
+        CurveUTurnSymmetry = CurveUTurnSymmetry,
       };
     }
   }
