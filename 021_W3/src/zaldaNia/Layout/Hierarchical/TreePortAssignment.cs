@@ -927,8 +927,8 @@ namespace zaldaNia.Layout.Hierarchical
         {
           if (leftx < lefty)
           {
-            leftx -= diagLength;
-            right += diagLength;
+            lefty += diagLength;
+            left -= diagLength;
           }
           else
           {
