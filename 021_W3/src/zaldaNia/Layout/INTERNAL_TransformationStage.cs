@@ -439,6 +439,8 @@ namespace zaldaNia.Layout
             tx.Translate(center.X, center.Y);
             tx.Rotate(GeometryUtilities.ToRadians(angle));
             tx.Translate(-center.X, -center.Y);
+            AffineTransform rot = new AffineTransform();
+            rot.Rotate(GeometryUtilities.ToRadians(angle));
 
             foreach (Node node in graph.Nodes)
             {
@@ -449,6 +451,12 @@ namespace zaldaNia.Layout
 
             foreach (Edge edge in graph.Edges)
             {
+                temp.SetLocation(edge.SourcePortOffset.X, edge.SourcePortOffset.Y);
+                rot.Transform(temp, temp);
+                edge.SourcePortOffset = new PointD(temp.X, temp.Y);
+                temp.SetLocation(edge.TargetPortOffset.X, edge.TargetPortOffset.Y);
+                rot.Transform(temp, temp);
+                edge.TargetPortOffset = new PointD(temp.X, temp.Y);
                 foreach (Bend bend in edge.Bends)
                 {
                     temp.SetLocation(bend.X, bend.Y);
