@@ -81,9 +81,9 @@ namespace zaldaNia.Layout.Internal
 				costs.CustomPreference = labelingPenalties.CustomPreferenceViolationCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.CustomPreference) / totalCosts;
 				costs.Reserved = Combine(labelingPenalties, (int) CostIndex.Reserved) / totalCosts;
 				costs.AmbiguousPlacement = labelingPenalties.AmbiguousPlacementCost == 0 ? 0 : Combine(labelingPenalties, (int) CostIndex.AmbiguousPlacement) / totalCosts;
-				// The three grid-related costs are set only when the layout-grid weight is zero.
+				// The three grid-related costs are set only when the layout-grid weight is nonzero.
 				// Otherwise they stay at the type's default of 0.
-				if (labelingPenalties.LayoutGridViolationCost == 0)
+				if (labelingPenalties.LayoutGridViolationCost != 0)
 				{
 					costs.DirectionViolation = Combine(labelingPenalties, (int) CostIndex.DirectionViolation) / totalCosts;
 					costs.LayoutGridViolation = Combine(labelingPenalties, (int) CostIndex.LayoutGridViolation) / totalCosts;
