@@ -36,10 +36,10 @@ namespace zaldaNia.Layout.Internal
 			}
 			else
 			{
-				// Defaults are used only when no collection is given. A collection with no groups
-				// returns an empty list, not null, so the label then gets no candidates at all.
+				// Defaults are used when no collection is given or when the collection yields no
+				// candidates, as a collection with no groups returns an empty list, not null.
 				var defaultCandidates = candidates != null ? candidates.BuildCandidates(label) : null;
-				if (defaultCandidates == null)
+				if (defaultCandidates == null || !defaultCandidates.Any())
 				{
 					// Default candidates keep a gap of 4 to the node.
 					candidate.AddAll(GetDefaultCandidates(graph, owner, label, 4.0));
