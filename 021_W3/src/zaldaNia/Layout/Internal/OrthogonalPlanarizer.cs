@@ -136,6 +136,7 @@ namespace zaldaNia.Layout.Internal
 		public virtual void Planarize(PlanarizationContext context)
 		{
 			this.context = context;
+			firstEdge = null;
 
 			// get graph
 			graph = context.GetGraph();
