@@ -101,11 +101,12 @@ namespace zaldaNia.Layout.Internal
 
     public override int GetHashCode()
     {
-      // The hash uses the raw x, y and w, so equal points with differently scaled components can
-      // hash differently.
-      int result = X.GetHashCode();
-      result = 31*result + Y.GetHashCode();
-      result = 31*result + W.GetHashCode();
+      // The hash uses only the signs of x and y, which w > 0 keeps the same for equal points
+      // however their components are scaled; points with a zero w all compare equal.
+      if (W.Sign() == 0)
+        return 0;
+      int result = X.Sign();
+      result = 31*result + Y.Sign();
       return result;
     }
 
