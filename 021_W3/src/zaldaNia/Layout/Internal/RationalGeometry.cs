@@ -265,9 +265,9 @@ namespace zaldaNia.Layout.Internal
 		[NotNull]
 		internal static long[] reduce([NotNull] long[] frac)
 		{
-			// A zero fraction gives gcd(0, d) = d, so 0/d reduces to 0/1. A negative numerator can
-			// make the gcd negative, which also flips the sign of the denominator.
-			long divisor = gcd(frac[0], frac[1]);
+			// A zero fraction gives gcd(0, d) = d, so 0/d reduces to 0/1. The divisor is taken as
+			// positive so that the sign of the denominator is kept.
+			long divisor = Math.Abs(gcd(frac[0], frac[1]));
 			frac[0] /= divisor;
 			frac[1] /= divisor;
 			return frac;
