@@ -201,8 +201,8 @@ namespace zaldaNia.Layout.Labeling {
                 w = orientedRectangle.Height;
             }
             else if (orientedRectangle.UpX == -1 && orientedRectangle.UpY == 0) {
-                x = orientedRectangle.AnchorX - orientedRectangle.Width;
-                y = orientedRectangle.AnchorY - orientedRectangle.Height;
+                x = orientedRectangle.AnchorX - orientedRectangle.Height;
+                y = orientedRectangle.AnchorY - orientedRectangle.Width;
                 h = orientedRectangle.Width;
                 w = orientedRectangle.Height;
             }
