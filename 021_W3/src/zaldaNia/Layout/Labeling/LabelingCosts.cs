@@ -244,8 +244,8 @@ namespace zaldaNia.Layout.Labeling
 		}
 
 		/// <summary>
-		/// The preset checks compare only the six weights in equalTo, so the ambiguous-placement
-		/// weight never affects the result.
+		/// The preset checks compare all seven weights in equalTo, including the ambiguous-placement
+		/// weight.
 		/// </summary>
 		internal bool IsBalanced() {
 			return equalTo(BALANCED);
@@ -283,8 +283,8 @@ namespace zaldaNia.Layout.Labeling
 		}
 
 		/// <summary>
-		/// Since equalTo ignores the ambiguous weight, this returns true for any instance whose six
-		/// other weights match BALANCED. That makes it return the same result as IsBalanced.
+		/// Since equalTo also compares the ambiguous weight, this returns true only for instances
+		/// whose seven weights match AMBIGUOUSPLACEMENTS, which distinguishes it from IsBalanced.
 		/// </summary>
 		internal bool IsAmbiguousPlacementsOnly() {
 			return equalTo(AMBIGUOUSPLACEMENTS);
@@ -295,7 +295,7 @@ namespace zaldaNia.Layout.Labeling
 		/// the same values, so they compare equal, but arithmetically derived weights may not.
 		/// </summary>
 		private bool equalTo(LabelingCosts cost) {
-			return cost.NodeOverlapCost == NodeOverlapCost && cost.EdgeOverlapCost == EdgeOverlapCost && cost.LabelOverlapCost == LabelOverlapCost && cost.LayoutGridViolationCost == LayoutGridViolationCost && cost.PreferredPlacementViolationCost == PreferredPlacementViolationCost && cost.CustomPreferenceViolationCost == CustomPreferenceViolationCost;
+			return cost.NodeOverlapCost == NodeOverlapCost && cost.EdgeOverlapCost == EdgeOverlapCost && cost.LabelOverlapCost == LabelOverlapCost && cost.LayoutGridViolationCost == LayoutGridViolationCost && cost.PreferredPlacementViolationCost == PreferredPlacementViolationCost && cost.CustomPreferenceViolationCost == CustomPreferenceViolationCost && cost.AmbiguousPlacementCost == AmbiguousPlacementCost;
 		}
 
 		/// <summary>
