@@ -1536,7 +1536,7 @@ namespace zaldaNia.Layout.Multipage
           if (parent != null)
           {
             // The padding mapper is read here for every parent.
-            groupPaddings[parent] = padding[p];
+            groupPaddings[parent] = padding?[p];
           }
         }
       }
@@ -2494,7 +2494,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       // remove all container nodes from the graph
-      foreach (Node node in graph.Nodes)
+      foreach (Node node in graph.Nodes.ToArray())
       {
         if (graph.IsGroupNode(node))
         {
