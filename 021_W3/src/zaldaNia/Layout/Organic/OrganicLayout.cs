@@ -167,6 +167,7 @@ namespace zaldaNia.Layout.Organic
           isGroup[clusterNodes[i]] = true;
           scope.SetIncluded(clusterNodes[i], true, true);
         }
+        graph.Context.PushLayer(null);
         graph.Context.AddItemData(egMx, clusterNodeMarks);
         foreach (Node node in affectedNodes)
         {
@@ -721,6 +722,7 @@ namespace zaldaNia.Layout.Organic
     private RestoreToken ConfigureComponentLayout([NotNull] LayoutGraph graph, W3.OrganicScopeData scope)
     {
       ComponentLayout componentLayout = LayoutStages.Get<ComponentLayout>();
+      structureInfo = null;
       if (!ComponentLayout.Enabled && UseExtendedMode(graph, scope))
       {
         componentsHandledInternally = true;
@@ -1000,7 +1002,7 @@ namespace zaldaNia.Layout.Organic
       }
       // If none of the conditions above applies, extended mode is used unless overlap avoidance is
       // on and node overlaps are forbidden, without a grid.
-      return !AvoidNodeEdgeOverlap || !AllowNodeOverlaps || hasGrid;
+      return !AvoidNodeEdgeOverlap || AllowNodeOverlaps || hasGrid;
     }
     
     private void PrepareExtendedMode(LayoutGraph graph)
@@ -1645,6 +1647,7 @@ namespace zaldaNia.Layout.Organic
       if (savedEdgeOrientations != null)
       {
         graph.Context.AddItemData(EdgeOrientationDataKey, savedEdgeOrientations);
+        savedEdgeOrientations = null;
       }
       if (extendedMode)
       {
