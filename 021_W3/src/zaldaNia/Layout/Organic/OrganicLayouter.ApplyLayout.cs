@@ -73,10 +73,10 @@ namespace zaldaNia.Layout.Organic {
                 double minX = Math.Min( horizontalSeg.FirstEndPoint.X, horizontalSeg.SecondEndPoint.X );
                 double maxX = Math.Max( horizontalSeg.FirstEndPoint.X, horizontalSeg.SecondEndPoint.X );
                 double y = horizontalSeg.FirstEndPoint.Y;
-                // Either the horizontal y lies strictly inside the vertical span, or the vertical
-                // x lies strictly inside the horizontal span. Touching at an endpoint does not
+                // The horizontal y must lie strictly inside the vertical span, and the vertical
+                // x strictly inside the horizontal span. Touching at an endpoint does not
                 // count.
-                if ( minY < y && maxY > y || minX < x && maxX > x ) {
+                if ( minY < y && maxY > y && minX < x && maxX > x ) {
                   List<PointD> newPoints = new List<PointD>();
                   // Keeps the points up to and including allPoints[idx], adds the crossing as the
                   // only bend, then resumes at allPoints[idx+3]. The points at idx+1 and idx+2 are
@@ -272,10 +272,10 @@ namespace zaldaNia.Layout.Organic {
                   {
                     var segmentCur = new Vector2D( lineSegment.SecondEndPoint, lineSegment.FirstEndPoint );
                     segmentCur.Normalize();
-                    segmentCur.Scale( minLength );
-                    // The normalized vector still points forward along the segment. Adding it to
-                    // SecondEndPoint therefore lengthens the segment past its end instead of
-                    // trimming it, unlike the first-segment case.
+                    segmentCur.Scale( -minLength );
+                    // The scaled vector points backward along the segment. Adding it to
+                    // SecondEndPoint therefore trims the segment at its end, like the
+                    // first-segment case.
                     var pointCur = Vector2D.Translate(lineSegment.SecondEndPoint, segmentCur);
                     obstacles.Add(new SegmentAlignmentConstraint( lineSegment.FirstEndPoint, pointCur, segIdx ) );
                   }
