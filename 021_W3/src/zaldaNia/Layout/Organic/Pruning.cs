@@ -32,9 +32,9 @@ internal class Pruning {
       if (node.Degree < minimumChildCount) {        // filter low-valent nodes
         continue;
       }
-      // In directed mode these node checks are skipped for the hub; leaves are still checked in
+      // These node checks apply to the hub in both modes; leaves are checked in
       // GetIncidentNodeLists.
-      if (!directed && (!IsPrunableNode(node) || grouping.IsGroupNode(node))) {
+      if (!IsPrunableNode(node) || grouping.IsGroupNode(node)) {
         continue;
       }
 
