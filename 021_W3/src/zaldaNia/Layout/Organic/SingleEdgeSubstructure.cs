@@ -136,8 +136,11 @@ internal class SingleEdgeSubstructure : EdgeBasedSubstructure {
     double x2 = p2.X;
     double y1 = p1.Y;
     double y2 = p2.Y;
-    // If both ports are at the same point, dist is zero and the division gives NaN.
+    // If both ports are at the same point, that point is the mid point.
     double dist = Math.Sqrt((x1 - x2) * (x1 - x2) + (y1 - y2) * (y1 - y2));
+    if (dist == 0) {
+      return new PointD(x1, y1);
+    }
     double offset = dist / 2;
     double offsetX = x1 + (offset * (x2 - x1) / dist);
     double offsetY = y1 + (offset * (y2 - y1) / dist);
