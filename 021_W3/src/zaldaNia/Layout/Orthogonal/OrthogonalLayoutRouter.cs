@@ -254,11 +254,12 @@ namespace zaldaNia.Layout.Orthogonal
 						Cursors.CyclicNext(cursor);
 					}
 				}
+			}
 
 				//handle graphgroups
 				foreach(Node compound in layoutGraph.Nodes)
 				{
-					SizeD? comval = layoutGraph.Context.GetItemData<SizeD?>(OrthogonalDataKeys.CompoundNodeSizeDataKey)[compound];
+					SizeD? comval = layoutGraph.Context.GetItemData<SizeD?>(OrthogonalDataKeys.CompoundNodeSizeDataKey)?[compound];
 					if(comval.HasValue)
 					{
 						SizeD comdim = comval.Value;
@@ -324,7 +325,7 @@ namespace zaldaNia.Layout.Orthogonal
 							reducedGraph.FixDirection(stub);
 							int halfWidth = (int)Math.Floor(0.5 * comdim.Width / gridPointRounding) + 1;
 							int halfHeight = (int)Math.Floor(0.5 * comdim.Height / gridPointRounding) + 1;
-							if(singleDirection.IsVertical())
+							if(singleDirection.IsHorizontal())
 							{
 								reducedGraph.SetMinimumLength(stub, halfHeight);
 								reducedGraph.SetMinimumLength(getReversedEdge(stub), halfHeight);
@@ -458,7 +459,6 @@ namespace zaldaNia.Layout.Orthogonal
 						}
 					}
 				}
-			}
 
 			foreach(Edge e in reducedGraph.OriginalGraph.Edges) 
 			{
