@@ -519,6 +519,8 @@ namespace zaldaNia.Layout.Partial
       BorderLine[] areaOutlineLines = areaOutline;
       areaGroupNode = null;
       areaCellDescriptor = null;
+      expandedNodeGroup = null;
+      reGroupPaddingNeeded = false;
       ILayoutAlgorithm strategyAlgorithm = CreateStrategy(graph);
 
       RectD? area = DetermineArea(graph, strategyAlgorithm);
