@@ -537,6 +537,7 @@ namespace zaldaNia.Layout.Partial
             var nodeScope = graph.Context.GetItemData(NodeScopeDataKey);
             foreach (var node in graph.Nodes)
             {
+                originalFixedGroupMapper[node] = false;
                 if (nodeScope != null && nodeScope[node])
                 {
                     componentNodes.Add(node);
