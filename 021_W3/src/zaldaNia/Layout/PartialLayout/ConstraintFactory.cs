@@ -256,7 +256,7 @@ namespace zaldaNia.Layout.Partial
     }
     else
     {
-      constraintInitializers.Add(new GroupConstraint(orientation, nodeArray));
+      constraintInitializers.Add(new GroupConstraint(this, orientation, nodeArray));
     }
   }
 
@@ -591,22 +591,26 @@ namespace zaldaNia.Layout.Partial
     }
 
     /// <summary>
-    /// Is passed on with its axis as given, without orientation mapping.
+    /// Only the axis is mapped to the layout frame. The order of the group does not matter.
     /// </summary>
     private sealed class GroupConstraint : ConstraintInitializer
     {
       private readonly ConstraintOrientation orientation;
       private readonly IEnumerable<Graph.Node> groupNodes;
+      private readonly ConstraintFactory constraintFactory;
 
-      internal GroupConstraint(ConstraintOrientation orientation, IEnumerable<Graph.Node> nodes)
+      internal GroupConstraint(ConstraintFactory constraintFactory, ConstraintOrientation orientation, IEnumerable<Graph.Node> nodes)
       {
+        this.constraintFactory = constraintFactory;
         this.orientation = orientation;
         groupNodes = nodes;
       }
 
       public void Create(PartialLayout algorithm)
       {
-        algorithm.AddGroupConstraint(groupNodes.ToLinkedByList(), orientation);
+        var orientationsSwapped = constraintFactory.OrientationShouldBeSwapped(orientation);
+        var generalizedOrientation = constraintFactory.GeneralizedOrientation(orientation, orientationsSwapped[0]);
+        algorithm.AddGroupConstraint(groupNodes.ToLinkedByList(), generalizedOrientation);
       }
     }
 
