@@ -1223,10 +1223,10 @@ namespace zaldaNia.Layout
         return new PointD(segmentEnd.X, point.Y);
       }
 
-      if (segmentEnd.Y != segmentStart.Y)
+      if (segmentEnd.X != segmentStart.X)
       {
-        // The divisor is Δx, and only Δy is checked against zero. A vertical segment here divides
-        // by zero and yields an infinite or NaN y.
+        // The divisor is Δx, which is checked against zero. A vertical segment keeps the y of its
+        // end point.
         var slope = (segmentEnd.Y - segmentStart.Y) / (segmentEnd.X - segmentStart.X);
         var y = segmentStart.Y + slope * point.X - slope * segmentStart.X;
         return new PointD(point.X, y);
