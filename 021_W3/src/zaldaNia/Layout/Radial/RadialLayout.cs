@@ -580,6 +580,7 @@ namespace zaldaNia.Layout.Radial
 			layerConstraints?.Restore();
 			
 			sequenceConstraints?.Restore();
+			sequenceConstraints=null;
 			if (bundlingEnabled) {
 				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, EdgeBundleDescriptor> bundleDescriptors=graph.Context.GetItemData<EdgeBundleDescriptor>(zaldaNia.Layout.EdgeBundling.EdgeBundleDescriptorDataKey);
 				
