@@ -282,6 +282,8 @@ namespace zaldaNia.Layout.Router {
                                 var newY = y0 + ratio * (e[i].Y - y0);
 
                                 pathPoints.Add(new MutablePoint(newX, newY));
+                                x0 = newX;
+                                y0 = newY;
                             }
                         }
 
