@@ -487,8 +487,8 @@ namespace zaldaNia.Layout.Router
 
             // After this step the tube holds a column at height rank over the segment's span and
             // returns to curY at End.X.
-            current.Info = new TubePoint(segment.Start.X, prevY + 1);
-            channelTube.InsertAfter(new TubePoint(segment.End.X, curY), current);
+            current.Info = new TubePoint(segment.Start.X, prevY + 1, lastCol1.IsBelowCenter);
+            channelTube.InsertAfter(new TubePoint(segment.End.X, curY, lastCol2.IsBelowCenter), current);
 
             // Y values in the tube are whole numbers stored as doubles, so rounding only turns the
             // value back into an int.
