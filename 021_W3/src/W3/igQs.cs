@@ -29,7 +29,9 @@ namespace W3
             {
                 //select the root node of the tree
                 var root = owner.bgSF(graph, this);
-                // The root selection lasts only for this call and is removed afterwards.
+                // The root selection lasts only for this call; afterwards the caller's selection
+                // is put back, or the key is removed if there was none.
+                var originalRoots = graph.Context.GetItemData<bool>(RadialTreeLayout.SelectedRootDataKey);
                 graph.Context.AddItemData(RadialTreeLayout.SelectedRootDataKey,
                     new DataGetter<Node, bool>(node => node.Equals(root)),
                     (DataSetter<Node, bool>)null);
@@ -40,7 +42,14 @@ namespace W3
                     MinimumNodeDistance = (int)owner.xgSf,
                     MinimumEdgeLength = (int)owner.AgS0
                 }.ApplyLayout(graph);
-                graph.Context.Remove(RadialTreeLayout.SelectedRootDataKey);
+                if (originalRoots != null)
+                {
+                    graph.Context.AddItemData(RadialTreeLayout.SelectedRootDataKey, originalRoots);
+                }
+                else
+                {
+                    graph.Context.Remove(RadialTreeLayout.SelectedRootDataKey);
+                }
             }
 
             internal RadialTreeStage(igQs owner)
