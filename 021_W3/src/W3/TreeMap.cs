@@ -817,7 +817,7 @@ namespace W3
 			{
 				if (predicate.Invoke(enumerator.CurrentNode.GetKey()))
 				{
-					this.RemoveNode(enumerator.CurrentNode);
+					this.RemoveNode(this.FindNode(enumerator.CurrentNode.GetKey()));
 				}
 			}
 			return before != this.count;
@@ -831,7 +831,7 @@ namespace W3
 			{
 				if (predicate.Invoke(enumerator.CurrentNode.GetValue()))
 				{
-					this.RemoveNode(enumerator.CurrentNode);
+					this.RemoveNode(this.FindNode(enumerator.CurrentNode.GetKey()));
 				}
 			}
 			return before != this.count;
