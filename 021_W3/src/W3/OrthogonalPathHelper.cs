@@ -46,7 +46,7 @@ namespace W3 {
 					LineSegment next = k + 1 < segments.Length ? segments[k + 1] : null;
 					// A diagonal followed by a turning segment keeps its full extent. Otherwise it
 					// is split at its midpoint. Example: DeltaX 10 then moves 5.
-					bool turns = next != null && IsVertical(next) != vertical;
+					bool turns = next != null && IsVertical(next, epsilon) != vertical;
 					PointD end = segment.SecondEndPoint;
 					PointD target;
 					if (turns != false) {
