@@ -6,6 +6,7 @@ using zaldaNia.Layout.Graph;
 
 namespace Program.Tests.CircuitToolsTests;
 
+[Collection("Layout graphs")]
 public class RiserLayoutTests
 {
     /// <summary>

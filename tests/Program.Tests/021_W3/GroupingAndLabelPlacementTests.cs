@@ -5,6 +5,7 @@ using zaldaNia.Layout.Graph;
 
 namespace Program.Tests.W3Layout;
 
+[Collection("Layout graphs")]
 public class GroupingAndLabelPlacementTests
 {
     [Fact]

@@ -6,6 +6,7 @@ using zaldaNia.Layout.Hierarchical;
 
 namespace Program.Tests.W3Layout;
 
+[Collection("Layout graphs")]
 public class HierarchicalLayoutTests
 {
     [Fact]

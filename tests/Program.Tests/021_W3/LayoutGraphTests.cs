@@ -4,6 +4,14 @@ using zaldaNia.Layout.Graph;
 
 namespace Program.Tests.W3Layout;
 
+// The graph library's licence check fills a per-process cache without a lock, so graphs
+// are first built by one test at a time.
+[CollectionDefinition("Layout graphs", DisableParallelization = true)]
+public class LayoutGraphsCollection
+{
+}
+
+[Collection("Layout graphs")]
 public class LayoutGraphTests
 {
     private static string[] Neighbours(Node node) =>

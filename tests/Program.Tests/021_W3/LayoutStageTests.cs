@@ -6,6 +6,7 @@ using zaldaNia.Layout.Graph;
 
 namespace Program.Tests.W3Layout;
 
+[Collection("Layout graphs")]
 public class LayoutStageTests
 {
     private static Node Box(LayoutGraph graph, double x, double y)
