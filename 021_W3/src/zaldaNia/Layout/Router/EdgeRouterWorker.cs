@@ -186,7 +186,7 @@ namespace zaldaNia.Layout.Router
             }
           }
           else if (nodeLabelCrossingCost > 0 && owner is NodeLabelObstacles.NodeLabelObstacle labelObstacle
-                   && finalPathNodeLabels.Contains(labelObstacle.GetNodeLabel()))
+                   && !finalPathNodeLabels.Contains(labelObstacle.GetNodeLabel()))
           {
             minCost = Math.Min(minCost, nodeLabelCrossingCost);
           }
@@ -345,35 +345,40 @@ namespace zaldaNia.Layout.Router
         ResetNodeLabelViolations(wrapper);
       }
 
-      // compute shortest paths
-      TraverseFinalPath(lineGraph);
-
-      // cleanup
-      for (int i = 0; i < portViolationEntries.Size(); ++i)
+      try
       {
-        portViolationEntries.Get(i).PortViolationCost = 0;
+        // compute shortest paths
+        TraverseFinalPath(lineGraph);
       }
-      for (int i = 0; i < context.SourceCellCount(); ++i)
+      finally
       {
-        GetWrapper(context.GetSourceCell(i)).IsSourceCell = false;
-      }
-      for (int i = 0; i < context.TargetCellCount(); ++i)
-      {
-        GetWrapper(context.GetTargetCell(i)).StartSides = null;
-      }
-      for (int i = 0; i < startEntries.Size(); ++i)
-      {
-        lineGraph.Graph.Remove(startEntries.Get(i).Edge);
-      }
-      for (int i = 0; i < nodeDistanceResetEntries.Size(); ++i)
-      {
-        // Restores the combined node distance cost that entries hold outside the current path.
-        nodeDistanceResetEntries.Get(i).NodeDistanceCost = minNodeToEdgeDistance;
-      }
-      for (int i = 0; i < crossingResetEntries.Size(); ++i)
-      {
-        PathSearchEntry entry = crossingResetEntries.Get(i);
-        entry.CrossingCost = entry.MaximumCrossingCost;
+        // cleanup
+        for (int i = 0; i < portViolationEntries.Size(); ++i)
+        {
+          portViolationEntries.Get(i).PortViolationCost = 0;
+        }
+        for (int i = 0; i < context.SourceCellCount(); ++i)
+        {
+          GetWrapper(context.GetSourceCell(i)).IsSourceCell = false;
+        }
+        for (int i = 0; i < context.TargetCellCount(); ++i)
+        {
+          GetWrapper(context.GetTargetCell(i)).StartSides = null;
+        }
+        for (int i = 0; i < startEntries.Size(); ++i)
+        {
+          lineGraph.Graph.Remove(startEntries.Get(i).Edge);
+        }
+        for (int i = 0; i < nodeDistanceResetEntries.Size(); ++i)
+        {
+          // Restores the combined node distance cost that entries hold outside the current path.
+          nodeDistanceResetEntries.Get(i).NodeDistanceCost = minNodeToEdgeDistance;
+        }
+        for (int i = 0; i < crossingResetEntries.Size(); ++i)
+        {
+          PathSearchEntry entry = crossingResetEntries.Get(i);
+          entry.CrossingCost = entry.MaximumCrossingCost;
+        }
       }
       // Set only after TraverseFinalPath returned, so an exception leaves the bounds disabled.
       this.canUseEdgeRouter = true;
@@ -1282,12 +1287,6 @@ namespace zaldaNia.Layout.Router
         }
       }
       cellHeap.Clear();
-      // Without a reached source cell there is no cutoff and no meaningful bound. The caller then
-      // never sets canUseEdgeRouter, because this throws first.
-      if (!path)
-      {
-        throw new InvalidOperationException("Did not reach source cell in pre-routing.");
-      }
 
       // Every wrapper in cells gets bounds, including wrappers created during this search that
       // were never settled.
@@ -1329,6 +1328,12 @@ namespace zaldaNia.Layout.Router
         // Label resets apply to one path only. OnBeginPath marks the cells again for the next
         // path.
         lcw.CrossingCostsReset = false;
+      }
+      // Without a reached source cell there is no cutoff and no meaningful bound. The caller then
+      // never sets canUseEdgeRouter, because this throws first.
+      if (!path)
+      {
+        throw new InvalidOperationException("Did not reach source cell in pre-routing.");
       }
     }
 
