@@ -63,11 +63,11 @@ namespace zaldaNia.Layout.Router
 			int num4 = GridCellReentranceExtension.GetColumnIndex(targetCell);
 			PartitionCell cell = entrance.Cell;
 			// Source above target: stepping to a lower row index than origin's goes back.
-			if (num < num3 && GridCellReentranceExtension.GetRowIndex(origin) < GridCellReentranceExtension.GetRowIndex(cell))
+			if (num < num3 && GridCellReentranceExtension.GetRowIndex(origin) > GridCellReentranceExtension.GetRowIndex(cell))
 			{
 				return true;
 			}
-			if (num > num3 && GridCellReentranceExtension.GetRowIndex(origin) > GridCellReentranceExtension.GetRowIndex(cell))
+			if (num > num3 && GridCellReentranceExtension.GetRowIndex(origin) < GridCellReentranceExtension.GetRowIndex(cell))
 			{
 				return true;
 			}
@@ -83,11 +83,11 @@ namespace zaldaNia.Layout.Router
 			}
 			// Columns follow the same four rules independently; either axis alone makes a
 			// reentrance.
-			if (num2 < num4 && GridCellReentranceExtension.GetColumnIndex(origin) < GridCellReentranceExtension.GetColumnIndex(cell))
+			if (num2 < num4 && GridCellReentranceExtension.GetColumnIndex(origin) > GridCellReentranceExtension.GetColumnIndex(cell))
 			{
 				return true;
 			}
-			if (num2 > num4 && GridCellReentranceExtension.GetColumnIndex(origin) > GridCellReentranceExtension.GetColumnIndex(cell))
+			if (num2 > num4 && GridCellReentranceExtension.GetColumnIndex(origin) < GridCellReentranceExtension.GetColumnIndex(cell))
 			{
 				return true;
 			}
