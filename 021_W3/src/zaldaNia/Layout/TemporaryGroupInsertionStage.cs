@@ -196,6 +196,7 @@ namespace zaldaNia.Layout {
             _minimumSizeBackup?.Restore();
             _marginsBackup?.Restore();
             _recursiveGroupLayouts?.Restore();
+            _recursiveGroupLayouts = null;
         }
 
         // create structure graph
