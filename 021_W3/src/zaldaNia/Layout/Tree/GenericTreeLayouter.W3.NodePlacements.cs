@@ -27,6 +27,7 @@ rowWidth = 0;
 rowWidth = ( int) ( rowWidth + size . Width );
 ++ childCount;
 }
+maxRowWidth = Math . Max ( maxRowWidth, rowWidth );
 
 
 SizeD parentSize = layouter . GetSize ( parent );
