@@ -1838,10 +1838,6 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void AlignChildrenDisk([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node)
 		{
-			if (!UsesIntegratedEdgeLabels())
-			{
-				return;
-			}
 			double[] innerOffsets = new double[node.OutDegree];
 			double maxOuter = 0d;
 			double maxInner = 0d;
