@@ -1414,8 +1414,8 @@ namespace zaldaNia.Layout.Tree
                             case ParentConnectorDirection.Right:
                                 if (parentConnectorDirection == ParentConnectorDirection.Right && localRoot.OutDegree == 0 && port.IsOnSide(PortSides.Right))
                                 {
-                                    double horizontalArcLength = Math.Max(horizontalDistanceHalf, minLastSegmentLength);
-                                    subtreeShape.AddTargetPoint(rootLayout.X - horizontalArcLength, subtreeShape.ConnectorY);
+                                    double horizontalArcLength = Math.Max(horizontalDistanceFourth, minLastSegmentLength);
+                                    subtreeShape.AddTargetPoint(rootLayoutMaxX + horizontalArcLength, subtreeShape.ConnectorY);
                                     subtreeShape.SetCustomParentConnectorCoords(true);
                                 }
                                 else
@@ -1633,7 +1633,7 @@ namespace zaldaNia.Layout.Tree
                                 if (parentConnectorDirection == ParentConnectorDirection.Up && localRoot.OutDegree == 0 && port.IsOnSide(PortSides.Top))
                                 {
                                     double verticalArcLength = Math.Max(verticalDistanceHalf, minLastSegmentLength);
-                                    subtreeShape.AddTargetPoint(subtreeShape.ConnectorX, rootLayoutMaxY + verticalArcLength);
+                                    subtreeShape.AddTargetPoint(subtreeShape.ConnectorX, rootLayout.Y - verticalArcLength);
                                     subtreeShape.SetCustomParentConnectorCoords(true);
                                 }
                                 else
