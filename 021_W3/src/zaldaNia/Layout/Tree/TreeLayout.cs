@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using zaldaNia.Analysis;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
@@ -733,7 +734,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				foreach (Node node in graph.Nodes)
 				{
-					var levelAligned = spMap[node] as LevelAlignedSubtreePlacer;
+					var levelAligned = (spMap[node] ?? m_defaultSubtreePlacer) as LevelAlignedSubtreePlacer;
 					if (levelAligned != null)
 					{
 						placer = levelAligned;
@@ -1205,7 +1206,12 @@ namespace zaldaNia.Layout.Tree
 
 		private void PostprocessSubtreePlacers([NotNull] LayoutGraph graph, [NotNull] IList<ISubtreePlacerProcessor> outIter)
 		{
-			TranslateNodeLabelProxies(graph, graph.Nodes);
+			IEnumerable<Node> nodes = graph.Nodes;
+			if (AllowMultiParent && m_multiParentSupport != null)
+			{
+				nodes = nodes.Where(n => !m_multiParentSupport.IsDummyNode(n));
+			}
+			TranslateNodeLabelProxies(graph, nodes);
 			CalculateLayoutForEdgeLabels(graph);
 			foreach (ISubtreePlacerProcessor sp in outIter)
 			{
