@@ -207,36 +207,40 @@ namespace zaldaNia.Layout.Tree
 			double width = preferredSize.Width;
 			double height = preferredSize.Height;
 			LayoutAbortController lac = graph.Context.LayoutAbortController;
-
-			// Repeats the layout with a larger root until no step had to shrink a spacing, an
-			// inset or a node below its minimum, and the mean size penalty is at most 1. The
-			// factor is the mean penalty but at least 1.1, so the size always grows; a preferred
-			// size of 600 with a mean penalty of 1.05 becomes 660. Cancellation is checked on
-			// every pass because the loop has no fixed bound.
-			while (haloRequired || spacing > 1)
+			try
 			{
-				lac.checkAbortTime();
-				double extractedThisIsntHereName = (spacing > 1.1) ? spacing : 1.1;
-				width *= extractedThisIsntHereName;
-				height *= extractedThisIsntHereName;
-				PreferredSize = new SizeD(width, height);
-				root.Layout.SetSize(width, height);
-				DoLayoutInternal(graph, root, isTree);
-				if (spacing > 1)
+				// Repeats the layout with a larger root until no step had to shrink a spacing, an
+				// inset or a node below its minimum, and the mean size penalty is at most 1. The
+				// factor is the mean penalty but at least 1.1, so the size always grows; a preferred
+				// size of 600 with a mean penalty of 1.05 becomes 660. Cancellation is checked on
+				// every pass because the loop has no fixed bound.
+				while (haloRequired || spacing > 1)
 				{
-					// Later passes measure against the bare minimum node size, without spacing, so
-					// the loop can end once every node reaches that minimum.
-					spacing = HaloRequired(graph, 0);
+					lac.checkAbortTime();
+					double extractedThisIsntHereName = (spacing > 1.1) ? spacing : 1.1;
+					width *= extractedThisIsntHereName;
+					height *= extractedThisIsntHereName;
+					PreferredSize = new SizeD(width, height);
+					root.Layout.SetSize(width, height);
+					DoLayoutInternal(graph, root, isTree);
+					if (spacing > 1)
+					{
+						// Later passes measure against the bare minimum node size, without spacing, so
+						// the loop can end once every node reaches that minimum.
+						spacing = HaloRequired(graph, 0);
+					}
 				}
+
+				AdjustParentNodes(root);
 			}
+			finally
+			{
+				// The property is rewritten on each pass, so it is restored here to keep the
+				// enlargement from leaking into the next run.
+				PreferredSize = preferredSize;
 
-			// The property is rewritten on each pass, so it is restored here to keep the
-			// enlargement from leaking into the next run.
-			PreferredSize = preferredSize;
-
-			AdjustParentNodes(root);
-
-			PerformCleanup(graph);
+				PerformCleanup(graph);
+			}
 		}
 
 		void DoLayoutInternal(LayoutGraph graph, Node root, bool isTree)
@@ -421,7 +425,9 @@ namespace zaldaNia.Layout.Tree
 
 		void CalculateSubtreeWeights(YList<Node> nodes)
 		{
-			foreach (Node node in nodes)
+			List<Node> reversed = new List<Node>(nodes);
+			reversed.Reverse();
+			foreach (Node node in reversed)
 			{
 				double subtreeWeight = weightMapper[node];
 				foreach (Edge outEdge in node.OutEdges)
