@@ -388,7 +388,7 @@ namespace zaldaNia.Layout.Tree
           {
             for (int j = 0; j < labels.Length; j++)
             {
-              layout[j].Box = new OrientedRectangle(labels[j].Layout);
+              labels[j].Layout = new OrientedRectangle(layout[j].Box);
             }
           }
         }
