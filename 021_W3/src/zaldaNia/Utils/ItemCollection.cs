@@ -127,21 +127,24 @@ namespace zaldaNia.Utils {
 			if (item != null) {
 				// A single item is decided once here: if the exclusions already contain it the
 				// mapping is constant false, otherwise it is true only for that exact reference.
-				return excludesAreSpecified && excludes.IsDominatingItem(item) ? Mappers.FromConstant<TItem, bool>(false) : Mappers.FromDelegate<TItem, bool>(IsTheItem);
+				var theItem = item;
+				return excludesAreSpecified && excludes.IsDominatingItem(theItem) ? Mappers.FromConstant<TItem, bool>(false) : Mappers.FromDelegate<TItem, bool>(o => ReferenceEquals(o, theItem));
 			}
 			if (mapper != null) {
 				if (excludesAreSpecified) {
 					// The exclusion mapping is built now and captured, so later changes to
 					// Excludes do not reach the returned mapper.
 					var excludesMapping = excludes.CreateMapping();
-					return Mappers.FromDelegate<TItem, bool>(o => mapper[o] && !excludesMapping[o]);
+					var theMapper = mapper;
+					return Mappers.FromDelegate<TItem, bool>(o => theMapper[o] && !excludesMapping[o]);
 				}
 				return mapper;
 			}
 			if (predicate != null) {
 				if (excludesAreSpecified) {
 					var excludesMapping = excludes.CreateMapping();
-					return Mappers.FromDelegate<TItem, bool>(o => predicate(o) && !excludesMapping[o]);
+					var thePredicate = predicate;
+					return Mappers.FromDelegate<TItem, bool>(o => thePredicate(o) && !excludesMapping[o]);
 				}
 				return Mappers.FromDelegate<TItem, bool>(predicate.Invoke);
 			}
