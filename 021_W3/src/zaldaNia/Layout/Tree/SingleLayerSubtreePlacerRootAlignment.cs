@@ -10,6 +10,6 @@ namespace zaldaNia.Layout.Tree
 
   public enum SingleLayerSubtreePlacerRootAlignment
   {
-    Center, Left, Right, Leading, Trailing, LeadingOnBus, TrailingOnBus, CenterOfPorts, CenterOfChildren, Median
+    Leading, Trailing, LeadingOnBus, TrailingOnBus, Center, Left, Right, CenterOfPorts, Median, CenterOfChildren
   }
 }
