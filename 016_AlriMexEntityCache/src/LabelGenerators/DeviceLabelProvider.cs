@@ -160,8 +160,7 @@ namespace AlriMex.EntityCache.LabelGenerators
                 }
 
                 // Try to get full label data from cached entity
-                var labelData = cachedEntity.GetOrCompute("DeviceLabelData", () => ComputeLabelData(cachedEntity.Entity));
-                return labelData;
+                return cachedEntity.GetOrCompute("DeviceLabelData", () => ComputeLabelData(cachedEntity.Entity));
             }
             catch (Exception ex)
             {
@@ -403,8 +402,7 @@ namespace AlriMex.EntityCache.LabelGenerators
 
             // Strips every trailing newline, space, tab and comma, so a label whose parts are all
             // empty ends up as an empty string.
-            var deviceLabel = sb.ToString().TrimEnd(' ', '\t', '\n', '\r', ',');
-            return deviceLabel;
+            return sb.ToString().TrimEnd(' ', '\t', '\n', '\r', ',');
         }
 
         /// <summary>

@@ -55,8 +55,7 @@ namespace jalnenex.Validation
         {
             Uri aUri = new Uri(anker);
             Uri zUri = new Uri(ziel);
-            var relPath2 = Uri.UnescapeDataString(aUri.MakeRelativeUri(zUri).ToString()).Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
-            return relPath2;
+            return Uri.UnescapeDataString(aUri.MakeRelativeUri(zUri).ToString()).Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
         }
 
         /// <summary>

@@ -86,8 +86,7 @@ public static class LocalHistoryPages
         // an empty page.
         var turns = JsonSerializer.Deserialize<List<TurnRecord>>(json, ConversationHistoryLogic.JsonOptions)
                  ?? throw new JsonException("A history page is empty or not an array of turns.");
-        var normalized = ConversationHistoryLogic.NormalizeTurns(turns);
-        return normalized;
+        return ConversationHistoryLogic.NormalizeTurns(turns);
     }
 
     /// <summary>A page's file text: the turns, flat.</summary>
