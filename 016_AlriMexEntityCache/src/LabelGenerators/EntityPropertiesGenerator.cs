@@ -81,7 +81,7 @@ public class EntityPropertiesGenerator
                 .GroupBy(p => (PropertyName: (p.EntityPropertyName ?? string.Empty).ToUpperInvariant(),
                                PropertyValue: (p.EntityPropertyValue ?? string.Empty).ToUpperInvariant()))
                 .Select(g => g.First())
-                .OrderBy(p => (int)p.EntityPropertyValueTypeSwapi)
+                .OrderBy(p => p.EntityPropertyValueTypeSwapi)
                 .ThenBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.EntityPropertyValue ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.DrawingId)
@@ -123,7 +123,7 @@ public class EntityPropertiesGenerator
             // "name=value" item.
             var propertyStrings = drawingEntityProperties
                 .Where(p => !string.IsNullOrWhiteSpace(p.EntityPropertyName))
-                .OrderBy(p => (int)p.EntityPropertyValueTypeSwapi)
+                .OrderBy(p => p.EntityPropertyValueTypeSwapi)
                 .ThenBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.EntityPropertyValue ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.DrawingId)
@@ -171,7 +171,7 @@ public class EntityPropertiesGenerator
                             && propertyNameSet.Contains(p.EntityPropertyName ?? string.Empty))
                 .GroupBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .SelectMany(g => g)
-                .OrderBy(p => (int)p.EntityPropertyValueTypeSwapi)
+                .OrderBy(p => p.EntityPropertyValueTypeSwapi)
                 .ThenBy(p => p.EntityPropertyName ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.EntityPropertyValue ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(p => p.DrawingId)
