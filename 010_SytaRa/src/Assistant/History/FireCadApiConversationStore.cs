@@ -68,7 +68,7 @@ public sealed partial class FireCadApiConversationStore : IConversationStore
         if (string.IsNullOrWhiteSpace(projectId)) return Array.Empty<ConversationSummary>();
         // Zero or negative means the default page of 50; larger values are clamped to MaxPage in
         // the query, but the Take below still uses the caller's value.
-        if (limit <= 0) limit = 50;
+        if (limit <= 0) limit = HistoryService.ListLimit;
         var q = new List<string>
         {
             "projectId=" + Uri.EscapeDataString(projectId),
