@@ -6,38 +6,33 @@ namespace jalnenex.workingdb
     {
         private void ConfigureDeviceType2(ModelBuilder mb)
         {
-            var sys_type_details = mb.Entity<DeviceType>();
             // This table name comes from a shared cache instead of a literal, unlike the template
             // tables below.
-            sys_type_details.ToTable(TableConfigCache.Instance.ConfigureDeviceTypeTable);
+            mb.Entity<DeviceType>().ToTable(TableConfigCache.Instance.ConfigureDeviceTypeTable);
         }
 
         private void ConfigureDeviceTypeTemplateDevice(ModelBuilder mb)
         {
-            var x = mb.Entity<DeviceTypeTemplateDevice>();
-            x.ToTable("sys_device_type_template_device", "dbo");
+            mb.Entity<DeviceTypeTemplateDevice>().ToTable("sys_device_type_template_device", "dbo");
             
-            var tgm = mb.Entity<DeviceTypeTemplateDevice>();
             // The key defaults to NEWID() in SQL Server and is generated on add, so a new row gets
             // its id from the database when none is set.
-            tgm.Property(u => u.DeviceTypeTemplateDeviceId)
+            mb.Entity<DeviceTypeTemplateDevice>().Property(u => u.DeviceTypeTemplateDeviceId)
                 .ValueGeneratedOnAdd()
                 .HasColumnName("id")
                 .HasColumnType("uniqueidentifier")
                 .HasDefaultValueSql("NEWID()")
                 .IsRequired(true);
             
-            var tgm2 = mb.Entity<DeviceTypeTemplateDevice>();
             // The device id is never generated and is mapped to the column trezor_id, so callers
             // must always set it before saving.
-            tgm2.Property(u => u.DeviceId)
+            mb.Entity<DeviceTypeTemplateDevice>().Property(u => u.DeviceId)
                 .ValueGeneratedNever()
                 .HasColumnName("trezor_id")
                 .HasColumnType("uniqueidentifier")
                 .IsRequired(true);
             
-            var tgm3 = mb.Entity<DeviceTypeTemplateDevice>();
-            tgm3.Property(u => u.DeviceTypeTemplateGroupId)
+            mb.Entity<DeviceTypeTemplateDevice>().Property(u => u.DeviceTypeTemplateGroupId)
                 .ValueGeneratedNever()
                 .HasColumnName("group_id")
                 .HasColumnType("uniqueidentifier")
@@ -51,43 +46,37 @@ namespace jalnenex.workingdb
 
         private void ConfigureDeviceTypeTemplateGroup(ModelBuilder mb)
         {
-            var x = mb.Entity<DeviceTypeTemplateGroup>();
-            x.ToTable("sys_device_type_template_group", "dbo");
+            mb.Entity<DeviceTypeTemplateGroup>().ToTable("sys_device_type_template_group", "dbo");
             
-            var tg = mb.Entity<DeviceTypeTemplateGroup>();
-            tg.Property(u => u.DeviceTypeTemplateGroupId)
+            mb.Entity<DeviceTypeTemplateGroup>().Property(u => u.DeviceTypeTemplateGroupId)
                 .ValueGeneratedOnAdd()
                 .HasColumnName("group_id")
                 .HasColumnType("uniqueidentifier")
                 .HasDefaultValueSql("NEWID()")
                 .IsRequired(true);
             
-            var tg3 = mb.Entity<DeviceTypeTemplateGroup>();
             // The name, selection group and parts list are not marked required and are limited to
             // 255 characters, so longer text fails on save.
-            tg3.Property(u => u.TemplateName)
+            mb.Entity<DeviceTypeTemplateGroup>().Property(u => u.TemplateName)
                 .ValueGeneratedNever()
                 .HasColumnName("name")
                 .HasColumnType("nvarchar(255)");
             
-            var tg4 = mb.Entity<DeviceTypeTemplateGroup>();
             // The bit column is required and defaults to 0 in the database, so rows inserted
             // outside this model are multi-select unless set otherwise.
-            tg4.Property(u => u.SingleSelectionOnly)
+            mb.Entity<DeviceTypeTemplateGroup>().Property(u => u.SingleSelectionOnly)
                 .ValueGeneratedNever()
                 .HasColumnName("is_single_only")
                 .HasColumnType("bit")
                 .HasDefaultValueSql("0")
                 .IsRequired(true);
             
-            var tg5 = mb.Entity<DeviceTypeTemplateGroup>();
-            tg5.Property(u => u.SelectionGroup)
+            mb.Entity<DeviceTypeTemplateGroup>().Property(u => u.SelectionGroup)
                 .ValueGeneratedNever()
                 .HasColumnName("selection_group")
                 .HasColumnType("nvarchar(255)");
             
-            var tg6 = mb.Entity<DeviceTypeTemplateGroup>();
-            tg6.Property(u => u.PartsList)
+            mb.Entity<DeviceTypeTemplateGroup>().Property(u => u.PartsList)
                 .ValueGeneratedNever()
                 .HasColumnName("parts_list")
                 .HasColumnType("nvarchar(255)");
