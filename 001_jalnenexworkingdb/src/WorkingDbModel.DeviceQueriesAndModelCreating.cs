@@ -255,9 +255,9 @@ namespace jalnenex.workingdb
             ConfigureDefaultBlockDefinition(modelBuilder);
             ConfigureDeviceDetail(modelBuilder);
             ConfigureDeviceTable(modelBuilder);
-            ConfigureDeviceTable2(modelBuilder);
+            ConfigureDeviceTableComment(modelBuilder);
             ConfigureDeviceType(modelBuilder);
-            ConfigureDeviceType2(modelBuilder);
+            ConfigureDeviceTypeTableMapping(modelBuilder);
             ConfigureDeviceTypeTemplateDevice(modelBuilder);
             ConfigureDeviceTypeTemplateGroup(modelBuilder);
             ConfigureDeviceTypeTemplateEntity(modelBuilder);
@@ -292,11 +292,11 @@ namespace jalnenex.workingdb
             ConfigureVersionTable(modelBuilder);
             ConfigureVoltageType(modelBuilder);
             ConfigureCircuitDataView(modelBuilder);
-            ConfigureCircuitDeviceDataModel(modelBuilder);
-            ConfigureCircuitDeviceDataView(modelBuilder);
-            ConfigureCircuitDeviceView(modelBuilder);
-            ConfigureCircuitDeviceDataView2(modelBuilder);
-            ConfigureCircuitDeviceDataView3(modelBuilder);
+            ConfigureVwCircuitDeviceData(modelBuilder);
+            ConfigureVwCircuitDeviceDataT2(modelBuilder);
+            ConfigureVwCircuitDeviceDataT3(modelBuilder);
+            ConfigureVwCircuitDeviceDataT4(modelBuilder);
+            ConfigureVwCircuitDeviceDataT5(modelBuilder);
             ConfigureTmpDeviceTemplateItem(modelBuilder);
             BuildDeviceTemplateOptionModel(modelBuilder);
             BuildEntityListModel(modelBuilder);

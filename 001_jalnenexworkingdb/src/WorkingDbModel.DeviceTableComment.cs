@@ -7,7 +7,7 @@ public partial class WorkingDbModel : DbContext
     /// <summary>
     /// Partial class piece; holds only the DeviceTable table comment.
     /// </summary>
-    private void ConfigureDeviceTable2(ModelBuilder modelBuilder)
+    private void ConfigureDeviceTableComment(ModelBuilder modelBuilder)
     {
         // HasComment stores this text as the table's database comment.
         modelBuilder.Entity<DeviceTable>().ToTable(t => t.HasComment("Individual devices within dialogue systems"));

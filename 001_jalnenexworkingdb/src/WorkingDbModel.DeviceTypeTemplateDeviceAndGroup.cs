@@ -4,7 +4,7 @@ namespace jalnenex.workingdb
 {
     public partial class WorkingDbModel : DbContext
     {
-        private void ConfigureDeviceType2(ModelBuilder mb)
+        private void ConfigureDeviceTypeTableMapping(ModelBuilder mb)
         {
             // This table name comes from a shared cache instead of a literal, unlike the template
             // tables below.

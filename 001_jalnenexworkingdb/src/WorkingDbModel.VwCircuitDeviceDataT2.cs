@@ -15,7 +15,7 @@ namespace jalnenex.workingdb
         /// Configures the keyless mapping of the circuit device data view.
         /// </summary>
         /// <param name="modelBuilder">The model builder to configure entity mappings and relationships.</param>
-        private void ConfigureCircuitDeviceDataView(ModelBuilder modelBuilder)
+        private void ConfigureVwCircuitDeviceDataT2(ModelBuilder modelBuilder)
         {
             // The view has no key, so EF Core cannot track these rows; they can be queried but not
             // updated, deleted or attached by identity.

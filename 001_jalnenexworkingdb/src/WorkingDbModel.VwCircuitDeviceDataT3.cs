@@ -11,7 +11,7 @@ namespace jalnenex.workingdb
         /// Configures the keyless reporting view of circuit devices; it is only read, and nothing
         /// here is ever inserted, updated or deleted through it.
         /// </summary>
-        private void ConfigureCircuitDeviceView(ModelBuilder modelBuilder)
+        private void ConfigureVwCircuitDeviceDataT3(ModelBuilder modelBuilder)
         {
             // Each row is one device on a circuit, with its product details and electrical figures
             // already computed by the view.

@@ -10,7 +10,7 @@ namespace jalnenex.workingdb
         /// written back, so each property says ValueGeneratedNever and carries its exact SQL type
         /// to keep EF from inferring a different one.
         /// </summary>
-        private void ConfigureCircuitDeviceDataView2(ModelBuilder modelBuilder)
+        private void ConfigureVwCircuitDeviceDataT4(ModelBuilder modelBuilder)
         {
             // The view has no primary key, so EF Core cannot track these rows; they can only be
             // queried, and SaveChanges cannot insert, update or delete them.

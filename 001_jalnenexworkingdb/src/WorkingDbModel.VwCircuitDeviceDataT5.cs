@@ -8,7 +8,7 @@ public partial class WorkingDbModel : DbContext {
 	/// type and, where set, length or precision. Must be called from model building before the
 	/// model is finalized, or these settings are lost.
 	/// </summary>
-	private void ConfigureCircuitDeviceDataView3(ModelBuilder modelBuilder) {
+	private void ConfigureVwCircuitDeviceDataT5(ModelBuilder modelBuilder) {
 		// HasNoKey means rows are not tracked by identity and cannot be updated or deleted through
 		// the context; the view can only be queried. The two ToView arguments are the view name
 		// and its schema.
