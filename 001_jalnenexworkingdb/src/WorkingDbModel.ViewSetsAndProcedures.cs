@@ -337,18 +337,18 @@ public partial class WorkingDbModel : DbContext
 	public List<DynAssignedConduitId> UpdateCableId()
 	{
 		List<DynAssignedConduitId> result = new List<DynAssignedConduitId>();
-		bool keepOpen = false;
+		bool openedHere = false;
 		System.Data.Common.DbConnection connection = Database.GetDbConnection();
 		try
 		{
-			// The connection is opened here only if EF Core has not already opened it. keepOpen
+			// The connection is opened here only if EF Core has not already opened it. openedHere
 			// records that this method owns the open, so the finally block closes only a
 			// connection this method opened and leaves a caller's open connection or transaction
 			// intact.
 			if (connection.State != System.Data.ConnectionState.Open)
 			{
 				connection.Open();
-				keepOpen = true;
+				openedHere = true;
 			}
 
 			using var command = connection.CreateCommand();
@@ -401,7 +401,7 @@ public partial class WorkingDbModel : DbContext
 		}
 		finally
 		{
-			if (keepOpen)
+			if (openedHere)
 			{
 				connection.Close();
 			}
@@ -417,18 +417,18 @@ public partial class WorkingDbModel : DbContext
 	public async Task<List<DynAssignedConduitId>> UpdateCableIdAsync()
 	{
 		List<DynAssignedConduitId> result = new List<DynAssignedConduitId>();
-		bool keepOpen = false;
-		System.Data.Common.DbConnection obj = Database.GetDbConnection();
+		bool openedHere = false;
+		System.Data.Common.DbConnection connection = Database.GetDbConnection();
 		// Unlike the synchronous version, the open happens before the try. If OpenAsync throws,
-		// the finally block never runs, and keepOpen is still false, so nothing needs closing.
-		if (obj.State != System.Data.ConnectionState.Open)
+		// the finally block never runs, and openedHere is still false, so nothing needs closing.
+		if (connection.State != System.Data.ConnectionState.Open)
 		{
-			await obj.OpenAsync();
-			keepOpen = true;
+			await connection.OpenAsync();
+			openedHere = true;
 		}
 		try
 		{
-			using var cmd = obj.CreateCommand();
+			using var cmd = connection.CreateCommand();
 			int? commandTimeout = Database.GetCommandTimeout();
 			if (commandTimeout.HasValue)
 			{
@@ -469,9 +469,9 @@ public partial class WorkingDbModel : DbContext
 		}
 		finally
 		{
-			if (keepOpen)
+			if (openedHere)
 			{
-				await obj.CloseAsync();
+				await connection.CloseAsync();
 			}
 		}
 		return result;
@@ -565,14 +565,14 @@ public partial class WorkingDbModel : DbContext
 	public List<GetAssemblyPartSummaryDrawingIdEntityHandleResult> GetAssemblyPartSummaryDrawingIdEntityHandle(Guid? AssemblyDrawingId, string AssemblyEntityHandle)
 	{
 		List<GetAssemblyPartSummaryDrawingIdEntityHandleResult> result = new List<GetAssemblyPartSummaryDrawingIdEntityHandleResult>();
-		bool keepOpen = false;
+		bool openedHere = false;
 		System.Data.Common.DbConnection connection = Database.GetDbConnection();
 		try
 		{
 			if (connection.State != System.Data.ConnectionState.Open)
 			{
 				connection.Open();
-				keepOpen = true;
+				openedHere = true;
 			}
 
 			using var command = connection.CreateCommand();
@@ -738,7 +738,7 @@ public partial class WorkingDbModel : DbContext
 		}
 		finally
 		{
-			if (keepOpen)
+			if (openedHere)
 			{
 				connection.Close();
 			}
@@ -754,16 +754,16 @@ public partial class WorkingDbModel : DbContext
 	public async Task<List<GetAssemblyPartSummaryDrawingIdEntityHandleResult>> GetAssemblyPartSummaryDrawingIdEntityHandleAsync(Guid? AssemblyDrawingId, string AssemblyEntityHandle)
 	{
 		List<GetAssemblyPartSummaryDrawingIdEntityHandleResult> result = new List<GetAssemblyPartSummaryDrawingIdEntityHandleResult>();
-		bool keepOpen = false;
-		System.Data.Common.DbConnection obj = Database.GetDbConnection();
-		if (obj.State != System.Data.ConnectionState.Open)
+		bool openedHere = false;
+		System.Data.Common.DbConnection connection = Database.GetDbConnection();
+		if (connection.State != System.Data.ConnectionState.Open)
 		{
-			await obj.OpenAsync();
-			keepOpen = true;
+			await connection.OpenAsync();
+			openedHere = true;
 		}
 		try
 		{
-			using var cmd = obj.CreateCommand();
+			using var cmd = connection.CreateCommand();
 			int? commandTimeout = Database.GetCommandTimeout();
 			if (commandTimeout.HasValue)
 			{
@@ -910,9 +910,9 @@ public partial class WorkingDbModel : DbContext
 		}
 		finally
 		{
-			if (keepOpen)
+			if (openedHere)
 			{
-				await obj.CloseAsync();
+				await connection.CloseAsync();
 			}
 		}
 		return result;
@@ -925,14 +925,14 @@ public partial class WorkingDbModel : DbContext
 	public List<GetCompatibleCircuitIdResult> GetCompatibleCircuitId(Guid? CircuitId)
 	{
 		List<GetCompatibleCircuitIdResult> result = new List<GetCompatibleCircuitIdResult>();
-		bool keepOpen = false;
+		bool openedHere = false;
 		System.Data.Common.DbConnection connection = Database.GetDbConnection();
 		try
 		{
 			if (connection.State != System.Data.ConnectionState.Open)
 			{
 				connection.Open();
-				keepOpen = true;
+				openedHere = true;
 			}
 
 			using var command = connection.CreateCommand();
@@ -982,7 +982,7 @@ public partial class WorkingDbModel : DbContext
 		}
 		finally
 		{
-			if (keepOpen)
+			if (openedHere)
 			{
 				connection.Close();
 			}
