@@ -88,8 +88,7 @@ namespace jalnenex.workingdb
                 var seg = cache.Cache.GetSegmentById(segmentId);
                 // A null segment or a value the cast rejects throws, so the caller sees 0, the
                 // same as a real empty fill.
-                decimal p = (decimal)seg.ConduitFillPercentage;
-                return p;
+                return (decimal)seg.ConduitFillPercentage;
             }
             catch { return 0m; }
         }

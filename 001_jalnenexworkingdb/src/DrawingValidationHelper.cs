@@ -46,8 +46,7 @@ namespace jalnenex.workingdb
 					{
 						transaction.Rollback();
 					}
-					ValidationResult result = deviceTypeValidation;
-					return result;
+					return deviceTypeValidation;
 				}
 				if (ValidationBehaviorSettings.CopyDeviceConnections)
 				{
@@ -85,11 +84,11 @@ namespace jalnenex.workingdb
 				{
 					transaction.Commit();
 				}
-				ValidationResult result2 = ValidationResult.Ok(0);
-				result2.BulkChanges = bulkCacheImpact;
-				return result2;
+				ValidationResult result = ValidationResult.Ok(0);
+				result.BulkChanges = bulkCacheImpact;
+				return result;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				if (currentTransaction == null)
 				{
@@ -98,9 +97,8 @@ namespace jalnenex.workingdb
 				// Any exception from any step ends up here, including duplicate-key exceptions
 				// from ToDictionary. An owned transaction is rolled back first, so a failed run
 				// leaves no partial rows.
-				Log.Error(ex2, "ValidateDrawing failed for DrawingId={DrawingId}", drawingId);
-				ValidationResult result3 = ValidationResult.Fail(ex2);
-				return result3;
+				Log.Error(ex, "ValidateDrawing failed for DrawingId={DrawingId}", drawingId);
+				return ValidationResult.Fail(ex);
 			}
 			finally
 			{
