@@ -374,7 +374,7 @@ namespace jalnenex.workingdb
                         existing.Count++;
                         existing.LastSeen = executionTime;
                         existing.RecentExecutions.Add(executionTime);
-                        existing.RecentExecutions.RemoveAll(t => (executionTime - t).TotalMilliseconds > 1000);
+                        existing.RecentExecutions.RemoveAll(t => (executionTime - t).TotalMilliseconds > ConnectionTracker.BurstWindowMs);
                     }
                     return existing;
                 });
@@ -402,7 +402,7 @@ namespace jalnenex.workingdb
             int recentCount;
             lock (info)
             {
-                recentCount = info.RecentExecutions.Count(t => (executionTime - t).TotalMilliseconds <= 1000);
+                recentCount = info.RecentExecutions.Count(t => (executionTime - t).TotalMilliseconds <= ConnectionTracker.BurstWindowMs);
             }
             var inBurst = recentCount >= 25;
             // Entering a burst only records its start. The warning is logged when the rate drops
