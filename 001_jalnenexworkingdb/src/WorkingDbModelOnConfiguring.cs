@@ -25,11 +25,11 @@ public partial class WorkingDbModel : DbContext
 	/// The settings file is optional and not reloaded on change, so a missing file or entry yields
 	/// a null connection string.
 	/// </summary>
-	private static string ReadConnectionString(string str) {
+	private static string ReadConnectionString(string connectionStringName) {
 		IConfigurationRoot config = new ConfigurationBuilder()
 		.AddJsonFile("appsettings.json", true, false)
 		.Build();
-		return config.GetConnectionString(str);
+		return config.GetConnectionString(connectionStringName);
 	}
 
 	private void ConfigureInterceptors(ref DbContextOptionsBuilder optionsBuilder) {
