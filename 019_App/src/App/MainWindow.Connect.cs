@@ -7,7 +7,7 @@ namespace App
     /// <summary>
     /// The part of the window that the XAML build writes beside MainWindow.xaml: loading the view
     /// and hooking the one event that sits inside a template. The element fields are in
-    /// MainWindow.cs and the other connections in MainWindow.2.cs, so the build's own copy of this
+    /// MainWindow.cs and the other connections in MainWindow.ElementConnections.cs, so the build's own copy of this
     /// code is left out (see App.csproj).
     /// </summary>
     public sealed partial class MainWindow
