@@ -22,9 +22,9 @@ public abstract class CircuitReportBase
             return null;
         }
 
-        double num2 = elapsed.TotalSeconds / (double)completed;
-        int num3 = total - completed;
-        return TimeSpan.FromSeconds(num2 * (double)num3);
+        double secondsPerItem = elapsed.TotalSeconds / completed;
+        int remainingItems = total - completed;
+        return TimeSpan.FromSeconds(secondsPerItem * remainingItems);
     }
 
     /// <summary>

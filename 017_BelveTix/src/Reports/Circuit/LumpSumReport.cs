@@ -52,57 +52,39 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
     {
         Stopwatch stopwatch = Stopwatch.StartNew();
         List<ReportWorksheet> list = new List<ReportWorksheet>();
-        IProgress<ReportProgress> progress2 = progress;
-        double percentComplete = 5.0;
-        int? num = null;
-        int? num2 = null;
-        ReportProgress(progress2, percentComplete, "Loading project data...", num, num2, (TimeSpan?)null);
+        ReportProgress(progress, 5.0, "Loading project data...");
         ProjectCache cache = LoadEntities(db);
-        IProgress<ReportProgress> progress3 = progress;
-        double percentComplete2 = 10.0;
-        int? num3 = null;
-        int? num4 = null;
-        ReportProgress(progress3, percentComplete2, "Finding circuits...", num3, num4, (TimeSpan?)null);
+        ReportProgress(progress, 10.0, "Finding circuits...");
         List<CircuitSource> voltageDropSources = _repository.GetVoltageDropSources(db, cache, queryOptions.SelectedCircuitIds, cancellationToken);
         // One selected source can expand into several circuits, so the count below is taken after
         // expansion, not from the selection.
-        List<CircuitReportData> list2 = voltageDropSources.SelectMany<CircuitSource, CircuitReportData>((CircuitSource cs) => cs.Circuits).ToList();
-        int count = list2.Count;
+        List<CircuitReportData> circuits = voltageDropSources.SelectMany<CircuitSource, CircuitReportData>((CircuitSource cs) => cs.Circuits).ToList();
+        int count = circuits.Count;
         // With nothing to report, the writer is never called and an empty list is returned, even
         // when saving to a file was requested.
         if (count == 0)
         {
-            IProgress<ReportProgress> progress4 = progress;
-            double percentComplete3 = 100.0;
-            num3 = null;
-            num4 = null;
-            ReportProgress(progress4, percentComplete3, "No circuits found for Lump Sum", num3, num4, (TimeSpan?)null);
+            ReportProgress(progress, 100.0, "No circuits found for Lump Sum");
             return list;
         }
 
-        IProgress<ReportProgress> progress5 = progress;
-        double percentComplete4 = 10.0;
-        int? num5 = null;
-        int? num6 = count;
-        ReportProgress(progress5, percentComplete4, $"Generating {count} Lump Sum report{((count > 1) ? "s" : string.Empty)}...", num5, num6, (TimeSpan?)null);
+        ReportProgress(progress, 10.0, $"Generating {count} Lump Sum report{((count > 1) ? "s" : string.Empty)}...", null, count);
         LumpSumRenderPayload lumpSumRenderPayload = new LumpSumRenderPayload();
-        int num7 = 0;
-        while (num7 < list2.Count)
+        int index = 0;
+        while (index < circuits.Count)
         {
             // Cancellation is checked once per circuit, so an abort loses at most the circuit in
             // progress.
             cancellationToken.ThrowIfCancellationRequested();
-            CircuitReportData circuitReportData = list2[num7];
+            CircuitReportData circuitReportData = circuits[index];
             // The loop spans 10% to 80% of progress; each circuit gets an equal share of the 70
             // points, reported at the start of its work.
-            double num8 = 70.0 / (double)count;
-            double num9 = 10.0 + (double)num7 * num8;
+            double percentPerCircuit = 70.0 / count;
+            double percentComplete = 10.0 + index * percentPerCircuit;
             // Counts the current circuit as completed before its work is done, so the estimate
             // starts on the first item and never gets a zero count.
-            TimeSpan? estimatedTimeRemaining = CalculateETA(stopwatch.Elapsed, num7 + 1, count);
-            int? num10 = num7 + 1;
-            num3 = count;
-            ReportProgress(progress, num9, "Processing " + circuitReportData.SourceName + "...", num10, num3, estimatedTimeRemaining);
+            TimeSpan? estimatedTimeRemaining = CalculateETA(stopwatch.Elapsed, index + 1, count);
+            ReportProgress(progress, percentComplete, "Processing " + circuitReportData.SourceName + "...", index + 1, count, estimatedTimeRemaining);
             LumpSumRow lumpSumData = GetLumpSumDataCore(db, circuitReportData, queryOptions, cancellationToken);
             // The fingerprint is taken before formatting, so shortened descriptions do not change
             // it.
@@ -129,14 +111,10 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
                 CircuitName = circuitReportData.CircuitName,
                 Options = queryOptions
             });
-            num7++;
+            index++;
         }
 
-        IProgress<ReportProgress> progress6 = progress;
-        double percentComplete5 = 80.0;
-        num5 = null;
-        num6 = count;
-        ReportProgress(progress6, percentComplete5, $"Writing {count} Lump Sum report{((count > 1) ? "s" : string.Empty)}...", num5, num6, (TimeSpan?)null);
+        ReportProgress(progress, 80.0, $"Writing {count} Lump Sum report{((count > 1) ? "s" : string.Empty)}...", null, count);
         // Checked only after all circuits are gathered, so a missing path fails late, after the
         // data work is done.
         if (formattingOptions.SaveToFile && string.IsNullOrWhiteSpace(formattingOptions.OutputPath))
@@ -147,11 +125,7 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
         // The payload items and the worksheet list are built in the same order, one entry per
         // circuit.
         ReportWriterDispatch.Render(_writerClient, AlriMex.ReportContract.Protocol.ReportRenderKind.LumpSum, lumpSumRenderPayload, formattingOptions.SaveToFile ? formattingOptions.OutputPath : null, ReportWriterDispatch.MultiSheetSaveOptions, list, cancellationToken);
-        IProgress<ReportProgress> progress7 = progress;
-        double percentComplete6 = 100.0;
-        num3 = null;
-        num4 = null;
-        ReportProgress(progress7, percentComplete6, "Lump Sum report generation complete", num3, num4, (TimeSpan?)null);
+        ReportProgress(progress, 100.0, "Lump Sum report generation complete");
         return list;
     }
 
