@@ -169,35 +169,35 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
         };
         // With child circuits on, the list must begin with this circuit's own id, since the first
         // entry is skipped below as the parent.
-        List<Guid> list = (result.AllCircuitIds = (queryOptions.IncludeChildCircuits ? _repository.GetAllCircuitIdsRecursive(db, circuit.CircuitId, cancellationToken) : new List<Guid> { circuit.CircuitId }));
+        List<Guid> circuitIds = (result.AllCircuitIds = (queryOptions.IncludeChildCircuits ? _repository.GetAllCircuitIdsRecursive(db, circuit.CircuitId, cancellationToken) : new List<Guid> { circuit.CircuitId }));
         cancellationToken.ThrowIfCancellationRequested();
         // Device totals are gathered across all ids at once, so a part number used by both parent
         // and child appears as one row.
-        List<LumpSumDevice> aggregatedDeviceData = _repository.GetAggregatedDeviceData(db, list, queryOptions, cancellationToken);
+        List<LumpSumDevice> aggregatedDeviceData = _repository.GetAggregatedDeviceData(db, circuitIds, queryOptions, cancellationToken);
         // Child marking is needed only when at least one child circuit exists besides the parent.
-        if (queryOptions.IncludeChildCircuits && list.Count > 1)
+        if (queryOptions.IncludeChildCircuits && circuitIds.Count > 1)
         {
-            List<Guid> idsInList = list.Skip(1).ToList();
+            List<Guid> idsInList = circuitIds.Skip(1).ToList();
             HashSet<string> childCircuitPartNumbers = new HashSet<string>();
-            foreach (Guid item in idsInList)
+            foreach (Guid childCircuitId in idsInList)
             {
                 // Blank part numbers and those starting with SUBPART, compared without regard to
                 // case, are left out of the child set.
-                List<string> list2 = (from d in DataHelper.GetCircuitDeviceDataSql(db, item)
+                List<string> partNumbers = (from d in DataHelper.GetCircuitDeviceDataSql(db, childCircuitId)
                     where !string.IsNullOrWhiteSpace(d.DynPartNo) && !d.DynPartNo.StartsWith("SUBPART", StringComparison.OrdinalIgnoreCase)
                     select d.DynPartNo).Distinct().ToList();
-                foreach (string item2 in list2)
+                foreach (string partNo in partNumbers)
                 {
-                    childCircuitPartNumbers.Add(item2);
-                    result.ChildCircuitPartNumbers.Add(item2);
+                    childCircuitPartNumbers.Add(partNo);
+                    result.ChildCircuitPartNumbers.Add(partNo);
                 }
             }
 
-            foreach (LumpSumDevice item3 in aggregatedDeviceData)
+            foreach (LumpSumDevice device in aggregatedDeviceData)
             {
                 // Matching is by part number alone, so a row is flagged as from a child circuit
                 // even when the parent also uses that part.
-                item3.IsFromChildCircuit = childCircuitPartNumbers.Contains(item3.PartNo);
+                device.IsFromChildCircuit = childCircuitPartNumbers.Contains(device.PartNo);
             }
         }
 
