@@ -37,8 +37,8 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
     /// </summary>
     public static ProjectCache LoadEntities(WorkingDbModel db)
     {
-        ((DbContext)db).ChangeTracker.AutoDetectChangesEnabled = false;
-        DatabaseTimeoutConfig.SetContextTimeout((DbContext)(object)db, TimeoutType.Long);
+        db.ChangeTracker.AutoDetectChangesEnabled = false;
+        DatabaseTimeoutConfig.SetContextTimeout(db, TimeoutType.Long);
         ProjectCache result = ReportCacheHelper.GetOrCreateReportCache(db);
         // Loading these ahead lets later per-circuit lookups read tracked entities instead of
         // querying for each circuit.
