@@ -100,8 +100,8 @@ public sealed partial class MainWindow : Window
       PartSelectionControl content = partSelectionWindow.Content as PartSelectionControl;
       if (content == null)
         return;
-      CollectionViewSource resource1 = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900326));
-      CollectionViewSource resource2 = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900493));
+      CollectionViewSource resource1 = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900326));
+      CollectionViewSource resource2 = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900493));
       // Parts attach to whichever device is current in the device view; with none current the
       // dialog result is dropped.
       DeviceTable currentItem = resource1.View.CurrentItem as DeviceTable;
@@ -125,8 +125,8 @@ public sealed partial class MainWindow : Window
       {
         this.GetDataContext().AssemblyPartsTables.AddRange((IEnumerable<AssemblyPartsTable>) assemblyPartsTableList);
         foreach (AssemblyPartsTable assemblyPartsTable in assemblyPartsTableList)
-          this.DeviceGrid.SelectedItems.Add((object) assemblyPartsTable);
-        this.DeviceGrid.ScrollIntoView((object) assemblyPartsTableList.First<AssemblyPartsTable>());
+          this.DeviceGrid.SelectedItems.Add(assemblyPartsTable);
+        this.DeviceGrid.ScrollIntoView(assemblyPartsTableList.First<AssemblyPartsTable>());
       }
       // Both views are refreshed so their filters, which depend on the current device, take in the
       // new rows.
@@ -297,8 +297,8 @@ public sealed partial class MainWindow : Window
         systemsTable1.SystemName = ResourceLookup.bd(-2065904099);
         SystemsTable systemsTable2 = systemsTable1;
         this.GetDataContext().SystemsTables.Add(systemsTable2);
-        this.GridView21.SelectedItem = (object) systemsTable2;
-        this.GridView21.ScrollIntoView((object) systemsTable2);
+        this.GridView21.SelectedItem = systemsTable2;
+        this.GridView21.ScrollIntoView(systemsTable2);
     }
 
     private void RemoveSystemClick(object sender, RoutedEventArgs e) {
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
         {
             // System rows are removed before their bits are cleared from the devices, and both
             // changes are saved together by the single TrySaveChanges below.
-            this.GetDataContext().SystemsTables.RemoveRange((IEnumerable<SystemsTable>) assemblyPartsTableList);
+            this.GetDataContext().SystemsTables.RemoveRange(assemblyPartsTableList);
             foreach (SystemsTable systemsTable in assemblyPartsTableList)
             {
                 foreach (DeviceTable deviceTable in deviceTableList)
@@ -394,8 +394,8 @@ public sealed partial class MainWindow : Window
         if (selectionWindow.DialogResult.GetValueOrDefault()) {
             PartSelectionControl selectionControl = selectionWindow.Content as PartSelectionControl;
             if (selectionControl != null) {
-                CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900523));
-                CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900435));
+                CollectionViewSource resource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
+                CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
                 SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
                 if (systemsTable != null) {
                     List<DeviceTable> deviceTableList = new List<DeviceTable>();
@@ -423,8 +423,8 @@ public sealed partial class MainWindow : Window
                     if (deviceTableList.Any<DeviceTable>()) {
   
                         foreach (DeviceTable deviceTable3 in deviceTableList)
-                            this.GridView22.SelectedItems.Add((object) deviceTable3);
-                        this.GridView22.ScrollIntoView((object) deviceTableList.First<DeviceTable>());
+                            this.GridView22.SelectedItems.Add(deviceTable3);
+                        this.GridView22.ScrollIntoView(deviceTableList.First<DeviceTable>());
                     }
                 }
                 collectionViewSource.View.Refresh();
@@ -437,8 +437,8 @@ public sealed partial class MainWindow : Window
             return;
         }
         List<DeviceTable> deviceTableList = new List<DeviceTable>();
-        CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900523));
-        CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900435));
+        CollectionViewSource resource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
+        CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
         SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
         if (systemsTable != null) {
             foreach (object selectedItem in (Collection<object>)this.GridView22.SelectedItems) {
@@ -516,7 +516,7 @@ public sealed partial class MainWindow : Window
 
     private void FilterAssemblyParts(object sender, FilterEventArgs e) {
         try {
-            CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900326));
+            CollectionViewSource resource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900326));
             if (resource.View != null) {
                 // Only parts that belong to the current device are shown; with no current device
                 // the list is empty.
@@ -535,7 +535,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900361));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900361));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is CircuitTemplate currentItem && e.Item is CircuitLimitTemplate circuitLimitTemplate && currentItem.CircuitTemplateId == circuitLimitTemplate.CircuitTemplateId)
@@ -555,7 +555,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900393));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900393));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is CircuitTemplateGroup currentItem && e.Item is CircuitTemplateDevice circuitTemplateDevice && currentItem.CircuitTemplateGroupId == circuitTemplateDevice.CircuitTemplateGroupId)
@@ -575,7 +575,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900393));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900393));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is CircuitTemplateGroup currentItem && e.Item is CircuitTemplate circuitTemplate && currentItem.CircuitTemplateGroupId == circuitTemplate.CircuitTemplateGroupId)
@@ -595,7 +595,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900190));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900190));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is DeviceTypeTemplateGroup currentItem && e.Item is DeviceTypeTemplateDevice typeTemplateDevice && typeTemplateDevice.DeviceTypeTemplateGroupId == currentItem.DeviceTypeTemplateGroupId)
@@ -615,7 +615,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900190));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900190));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is DeviceTypeTemplateGroup currentItem && e.Item is DeviceTypeTemplate deviceTypeTemplate)
@@ -641,7 +641,7 @@ public sealed partial class MainWindow : Window
     private void FilterTemplateDevices(object sender, FilterEventArgs e) {
         try {
             TemplateDevice templateDevice = e.Item as TemplateDevice;
-            Guid? id1 = (((this.FindResource((object) ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
+            Guid? id1 = (((this.FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
             Guid? id2 = (templateDevice == null ? new Guid?() : new Guid?(templateDevice.TemplateId));
             // Two missing ids count as a match, so with no current template the filter accepts
             // items that are not TemplateDevice.

@@ -79,7 +79,7 @@ namespace App
 		/// Registered with a false default, unlike FlagTwoProperty, which relies on the type
 		/// default for bool, which is also false.
 		/// </summary>
-		public static readonly DependencyProperty FlagOneProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903458), typeof(bool), typeof(MainWindow), new PropertyMetadata((object)false));
+		public static readonly DependencyProperty FlagOneProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903458), typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
 
 		public static readonly DependencyProperty FlagTwoProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903389), typeof(bool), typeof(MainWindow));
 
@@ -89,7 +89,7 @@ namespace App
 
 		public static readonly DependencyProperty ServerNameProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903393), typeof(string), typeof(MainWindow), new PropertyMetadata((object)null));
 
-		public static readonly DependencyProperty FlagThreeProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903572), typeof(bool), typeof(MainWindow), new PropertyMetadata((object)false));
+		public static readonly DependencyProperty FlagThreeProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903572), typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
 
 		/// <summary>
 		/// The brush properties default to null and are filled in by the constructor from the
