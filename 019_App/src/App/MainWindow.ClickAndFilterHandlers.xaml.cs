@@ -13,6 +13,7 @@ using jalnenex.serverdb.Models;
 using jalnenex.master;
 using Telerik.Windows.Data;
 using jalnenex.master.Classes;
+using jalnenex.master.Enums;
 using Telerik.Windows.Controls;
 
 namespace App;
@@ -338,23 +339,14 @@ public sealed partial class MainWindow : Window
                     long? compatibilityId1 = deviceTable.SystemCompatibilityId;
                     if ((compatibilityId1.GetValueOrDefault() & systemsTable.SystemId) != 0L)
                     {
-                        DeviceTable deviceTable1 = deviceTable;
-                        long? compatibilityId2 = deviceTable.SystemCompatibilityId;
-                        long systemId = systemsTable.SystemId;
                         // XOR clears the system's bit only because the AND test above proved it
                         // was set; applied to an unset bit it would set it instead.
-                        long? nullable1 = compatibilityId2.HasValue ? new long?(compatibilityId2.GetValueOrDefault() ^ systemId) : new long?();
-                        deviceTable1.SystemCompatibilityId = nullable1;
-                        long? nullable2 = deviceTable.SystemCompatibilityId;
-                        long num = 0;
+                        deviceTable.SystemCompatibilityId ^= systemsTable.SystemId;
                         // A mask left at zero is stored as null, so "no systems" has one form and
                         // the HasValue checks elsewhere treat it the same way.
-                        if (nullable2.GetValueOrDefault() == num & nullable2.HasValue)
+                        if (deviceTable.SystemCompatibilityId == 0)
                         {
-                            DeviceTable deviceTable2 = deviceTable;
-                            long? nullable3 = null;
-                            long? nullable4 = nullable3;
-                            deviceTable2.SystemCompatibilityId = nullable4;
+                            deviceTable.SystemCompatibilityId = null;
                         }
                     }
                 }
@@ -409,13 +401,10 @@ public sealed partial class MainWindow : Window
                             if ((compatibilityId.GetValueOrDefault() & systemId) != 0L)
                                 continue;
                         }
-                        DeviceTable deviceTable2 = selectedDeviceTable;
-                        compatibilityId = selectedDeviceTable.SystemCompatibilityId;
                         // OR adds the system's bit and leaves the device's other system bits in
                         // place; a null mask is read as 0, so a device with no systems ends up
                         // with just this bit.
-                        long? nullable = new long?(compatibilityId.GetValueOrDefault() | systemsTable.SystemId);
-                        deviceTable2.SystemCompatibilityId = nullable;
+                        selectedDeviceTable.SystemCompatibilityId = selectedDeviceTable.SystemCompatibilityId.GetValueOrDefault() | systemsTable.SystemId;
                         deviceTableList.Add(selectedDeviceTable);
                     }
                     // Changes are left pending here and are not saved; a later save or close
@@ -453,18 +442,9 @@ public sealed partial class MainWindow : Window
                     // Only devices that carry the bit are changed, so XOR below always clears it
                     // and never sets it.
                     if ((compatibilityId1.GetValueOrDefault() & systemId) != 0L) {
-                        DeviceTable deviceTable4 = deviceTable3;
-                        long? compatibilityId2 = deviceTable3.SystemCompatibilityId;
-                        long num = systemsTable.SystemId;
-                        long? nullable1 = compatibilityId2.HasValue ? new long?(compatibilityId2.GetValueOrDefault() ^ num) : new long?();
-                        deviceTable4.SystemCompatibilityId = nullable1;
-                        long? nullable2 = deviceTable3.SystemCompatibilityId;
-                        long num3 = 0;
-                        if (nullable2.GetValueOrDefault() == num3 & nullable2.HasValue) {
-                            DeviceTable deviceTable5 = deviceTable3;
-                            long? nullable3 = null;
-                            long? nullable4 = nullable3;
-                            deviceTable5.SystemCompatibilityId = nullable4;
+                        deviceTable3.SystemCompatibilityId ^= systemsTable.SystemId;
+                        if (deviceTable3.SystemCompatibilityId == 0) {
+                            deviceTable3.SystemCompatibilityId = null;
                         }
                     }
                 }
@@ -496,10 +476,9 @@ public sealed partial class MainWindow : Window
             else
             {
                 int? partTypeId = deviceTable.PartTypeId;
-                int num2 = 1;
                 // Only devices whose PartTypeId is exactly 1 are shown; a null part type is
                 // rejected.
-                num1 = partTypeId.GetValueOrDefault() == num2 & partTypeId.HasValue ? 1 : 0;
+                num1 = partTypeId.GetValueOrDefault() == (int)PartTypeEnum.Assembly & partTypeId.HasValue ? 1 : 0;
             }
             if (num1 != 0)
             {
