@@ -75,7 +75,7 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
                 // The local cache already holds the rows added above, so the rebuilt parts list
                 // includes them. The list is sorted by the cached sort-key delegate before the
                 // names are joined.
-                var list2 = GetDataContext().DeviceTypeTemplateDevices.Local.Where(windowData.MatchesGroup)
+                var partNumbers = GetDataContext().DeviceTypeTemplateDevices.Local.Where(windowData.MatchesGroup)
                     .OrderBy(DelegateCache.templateDeviceNameSelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey)
                     .Select(DelegateCache.templateDeviceNameSelector2 ??= DelegateCache.Instance.GetTemplateDeviceName)
                     .ToList();
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
                 DeviceTypeTemplateGroup deviceTypeTemplateGroup = GetDataContext().DeviceTypeTemplateGroups.Local.FirstOrDefault(windowData.MatchesGroup);
                 if (deviceTypeTemplateGroup != null)
                 {
-                    deviceTypeTemplateGroup.PartsList = string.Join(ResourceLookup.GetString(-2065906793), list2);
+                    deviceTypeTemplateGroup.PartsList = string.Join(ResourceLookup.GetString(-2065906793), partNumbers);
                 }
             }
 
@@ -184,10 +184,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         if (!list.Any()) return;
         // The copying is left to the configuration object. The first copy it returns becomes the
         // selection.
-        var list2 = GetConfiguration().Duplicate(list);
+        var duplicates = GetConfiguration().Duplicate(list);
         var cvs = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900066));
-        DeviceTemplateGrid.SelectedItem = list2.First();
-        DeviceTemplateGrid.ScrollIntoView(list2.First());
+        DeviceTemplateGrid.SelectedItem = duplicates.First();
+        DeviceTemplateGrid.ScrollIntoView(duplicates.First());
         cvs.View.Refresh();
     }
 
@@ -243,10 +243,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         }
 
         if (!list.Any()) return;
-        var list2 = GetConfiguration().Duplicate(list);
+        var duplicates = GetConfiguration().Duplicate(list);
         var cvs = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900393));
-        CircuitGroupGrid.SelectedItem = list2.First();
-        CircuitGroupGrid.ScrollIntoView(list2.First());
+        CircuitGroupGrid.SelectedItem = duplicates.First();
+        CircuitGroupGrid.ScrollIntoView(duplicates.First());
         cvs.View.Refresh();
     }
 
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
     {
         if (GetDataContext() == null) return;
         var list = new List<CircuitTemplateGroup>();
-        var list2 = new List<CircuitTemplate>();
+        var groupTemplates = new List<CircuitTemplate>();
         foreach (var obj in CircuitGroupGrid.SelectedItems)
         {
             var circuitTemplateGroup = obj as CircuitTemplateGroup;
@@ -265,7 +265,7 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
             {
                 // The children are copied with ToList before any removal, so the list does not
                 // change while the group is being deleted.
-                list2.AddRange(circuitTemplateGroup.CircuitTemplates.ToList());
+                groupTemplates.AddRange(circuitTemplateGroup.CircuitTemplates.ToList());
             }
 
             if (circuitTemplateGroup != null)
@@ -284,9 +284,9 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         GetDataContext().CircuitTemplateGroups.RemoveRange(list);
         try
         {
-            if (list2.Any())
+            if (groupTemplates.Any())
             {
-                GetDataContext().CircuitTemplates.RemoveRange(list2);
+                GetDataContext().CircuitTemplates.RemoveRange(groupTemplates);
             }
         }
         catch
@@ -297,10 +297,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         {
             // A second pass removes any local templates that the cached filter delegate matches,
             // in addition to the children gathered above.
-            var list4 = GetDataContext().CircuitTemplates.Local.Where(DelegateCache.circuitTemplateFilter ??= DelegateCache.Instance.FilterCircuitTemplate).ToList();
-            if (list4.Any())
+            var ungroupedTemplates = GetDataContext().CircuitTemplates.Local.Where(DelegateCache.circuitTemplateFilter ??= DelegateCache.Instance.FilterCircuitTemplate).ToList();
+            if (ungroupedTemplates.Any())
             {
-                GetDataContext().CircuitTemplates.RemoveRange(list4);
+                GetDataContext().CircuitTemplates.RemoveRange(ungroupedTemplates);
             }
         }
         catch
@@ -439,10 +439,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
 
         if (!list.Any()) return;
         // The first copy returned becomes the selected and visible row.
-        var list2 = GetConfiguration().Duplicate(list);
+        var duplicates = GetConfiguration().Duplicate(list);
         var cvs = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900361));
-        CircuitGrid.SelectedItem = list2.First();
-        CircuitGrid.ScrollIntoView(list2.First());
+        CircuitGrid.SelectedItem = duplicates.First();
+        CircuitGrid.ScrollIntoView(duplicates.First());
         cvs.View.Refresh();
     }
 
