@@ -288,18 +288,17 @@ public sealed partial class MainWindow : Window
         // so the next id doubles the highest one. Example: existing ids 1, 2 and 4 give 8.
         // long.MaxValue is left out because it is a reserved entry that is neither doubled nor
         // removable. With no other system the first id is 1.
-        long systemId = (long) 1;
+        long systemId = 1L;
         // Doubling keeps ids distinct only while each one is a single bit; once the highest id
         // reaches 2^62 the product overflows into the sign bit and later ones repeat zero.
-        if (this.GetDataContext().SystemsTables.Local.Any<SystemsTable>((Func<SystemsTable, bool>) (x => x.SystemId != long.MaxValue)))
-            systemId = this.GetDataContext().SystemsTables.Local.Where<SystemsTable>((Func<SystemsTable, bool>) (x => x.SystemId != long.MaxValue)).Max<SystemsTable>((Func<SystemsTable, long>) (x => x.SystemId)) * 2L;
-        SystemsTable systemsTable1 = new SystemsTable();
-        systemsTable1.SystemId = systemId;
-        systemsTable1.SystemName = ResourceLookup.bd(-2065904099);
-        SystemsTable systemsTable2 = systemsTable1;
-        this.GetDataContext().SystemsTables.Add(systemsTable2);
-        this.GridView21.SelectedItem = systemsTable2;
-        this.GridView21.ScrollIntoView(systemsTable2);
+        if (this.GetDataContext().SystemsTables.Local.Any<SystemsTable>(x => x.SystemId != long.MaxValue))
+            systemId = this.GetDataContext().SystemsTables.Local.Where<SystemsTable>(x => x.SystemId != long.MaxValue).Max<SystemsTable>(x => x.SystemId) * 2L;
+        SystemsTable systemsTable = new SystemsTable();
+        systemsTable.SystemId = systemId;
+        systemsTable.SystemName = ResourceLookup.bd(-2065904099);
+        this.GetDataContext().SystemsTables.Add(systemsTable);
+        this.GridView21.SelectedItem = systemsTable;
+        this.GridView21.ScrollIntoView(systemsTable);
     }
 
     private void RemoveSystemClick(object sender, RoutedEventArgs e) {

@@ -656,10 +656,7 @@ namespace App
 				}
 				else
 				{
-					// The first list is replaced straight away by the initializer below; only the
-					// second assignment reaches Source.
-					List<ManufacturerFilter> val3 = new List<ManufacturerFilter>();
-					val3 = new List<ManufacturerFilter>
+					List<ManufacturerFilter> filters = new List<ManufacturerFilter>
 					{
 						new ManufacturerFilter
 						{
@@ -686,7 +683,7 @@ namespace App
 					};
 					// Assigning Source builds a new view. Refresh makes sure it is applied at
 					// once.
-					val.Source = val3;
+					val.Source = filters;
 					val.View.Refresh();
 				}
 			}
