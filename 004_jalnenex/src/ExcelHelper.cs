@@ -144,7 +144,7 @@ FROM           device";
         /// </summary>
         public static int ImportProjectDevices(string fileName, ref ServerDataMdfContext dc)
         {
-            int ArrayCount = 0;
+            int importedRows = 0;
 
             using (JalnenexProgressDialog progDlg = new JalnenexProgressDialog())
 
@@ -213,7 +213,7 @@ FROM           device";
                         var Id = row["partNo"].ToString().Trim().ToLower();
                         DeviceTable device = null;
                         // Rows with a blank part number are skipped entirely: nothing is created
-                        // or changed and ArrayCount is not incremented. The progress bar still
+                        // or changed and importedRows is not incremented. The progress bar still
                         // advances for them on line 594.
                         if (Id != null && !string.IsNullOrEmpty(Id))
                         {
@@ -681,7 +681,7 @@ FROM           device";
                                 device.Category = null;
                             }
 
-                            ArrayCount++;
+                            importedRows++;
 
                         }
                         progDlg.Value++;
@@ -692,7 +692,7 @@ FROM           device";
 
             }
 
-            return ArrayCount;
+            return importedRows;
         }
 
         /// <summary>

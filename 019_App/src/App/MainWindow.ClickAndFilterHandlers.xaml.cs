@@ -62,9 +62,9 @@ public sealed partial class MainWindow : Window
             try {
                 // The context is passed by ref, so the import may change which context this window
                 // holds; the save afterwards targets that context.
-                int num = ExcelHelper.ImportProjectDevices(openFileDialog.FileName, ref this.dataContext);
+                int importedRows = ExcelHelper.ImportProjectDevices(openFileDialog.FileName, ref this.dataContext);
                 this.TrySaveChanges();
-                MessageBox.Show(num.ToString() + ResourceLookup.bd(-2065904136), ResourceLookup.bd(-2065904342));
+                MessageBox.Show(importedRows.ToString() + ResourceLookup.bd(-2065904136), ResourceLookup.bd(-2065904342));
             } catch (Exception ex) {
                 MessageBox.Show(ex.ToString(), ResourceLookup.bd(-2065904342));
             }
