@@ -619,11 +619,11 @@ public sealed partial class MainWindow : Window
     private void FilterTemplateDevices(object sender, FilterEventArgs e) {
         try {
             TemplateDevice templateDevice = e.Item as TemplateDevice;
-            Guid? id1 = (((this.FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
-            Guid? id2 = (templateDevice == null ? new Guid?() : new Guid?(templateDevice.TemplateId));
+            Guid? currentTemplateId = (((this.FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
+            Guid? deviceTemplateId = (templateDevice == null ? new Guid?() : new Guid?(templateDevice.TemplateId));
             // Two missing ids count as a match, so with no current template the filter accepts
             // items that are not TemplateDevice.
-            if (id1.HasValue == id2.HasValue && (!id1.HasValue || id1.GetValueOrDefault() == id2.GetValueOrDefault())) {
+            if (currentTemplateId.HasValue == deviceTemplateId.HasValue && (!currentTemplateId.HasValue || currentTemplateId.GetValueOrDefault() == deviceTemplateId.GetValueOrDefault())) {
                 e.Accepted = true;
             } else {
                 e.Accepted = false;
