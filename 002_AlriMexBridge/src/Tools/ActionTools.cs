@@ -183,15 +183,15 @@ public static class ActionTools
 
             // Both tables are backed up with the same filters the update uses, before anything is
             // written.
-            var b1 = session.Backup("set-address-qty", "DeviceTypeTemplates", $"TypeId in ({slc})");
-            var b2 = session.Backup("set-address-qty", "DeviceTypes", $"TypeId in ({slc}) and EntityHandle is not null");
+            var templatesBackup = session.Backup("set-address-qty", "DeviceTypeTemplates", $"TypeId in ({slc})");
+            var deviceTypesBackup = session.Backup("set-address-qty", "DeviceTypes", $"TypeId in ({slc}) and EntityHandle is not null");
             using var cmd = cn.CreateCommand();
             // Both updates run as one batch on one command with a single @v.
             cmd.CommandText = $"update DeviceTypeTemplates set UseSubPointAddressing=@v where TypeId in ({slc}); "
                 + $"update DeviceTypes set UseSubPointAddressing=@v where TypeId in ({slc}) and EntityHandle is not null;";
             cmd.Parameters.AddWithValue("@v", value);
             cmd.ExecuteNonQuery();
-            sb.AppendLine($"\nApplied. Backups: {b1}, {b2}\n{session.AfterWriteAdvice("connections")} Addresses recompute on Validate.");
+            sb.AppendLine($"\nApplied. Backups: {templatesBackup}, {deviceTypesBackup}\n{session.AfterWriteAdvice("connections")} Addresses recompute on Validate.");
             return sb.ToString();
         }
         catch (Exception e) { return "Failed: " + e.GetType().Name + ": " + e.Message; }
@@ -457,8 +457,8 @@ public static class ActionTools
 
             // Backups are taken before the transaction opens. They cover the circuit's current
             // memberships and the option rows that may be retyped.
-            var b1 = session.Backup("connect-devices", "CircuitDevices", "CircuitId=@c", [new SqlParameter("@c", circuitId)]);
-            var b2 = session.Backup("connect-devices", "DeviceTypes", "DeviceTypeId in (" + string.Join(",", plan.Select(p => $"'{p.Option}'")) + ")");
+            var membershipsBackup = session.Backup("connect-devices", "CircuitDevices", "CircuitId=@c", [new SqlParameter("@c", circuitId)]);
+            var optionsBackup = session.Backup("connect-devices", "DeviceTypes", "DeviceTypeId in (" + string.Join(",", plan.Select(p => $"'{p.Option}'")) + ")");
             // Retype snapshots are read before the transaction opens, since these reads are not enlisted in it.
             var snaps = plan.Where(p => p.Snap != null).Select(p => p.Snap!).Distinct().ToDictionary(s => s,
                 s => ProjectTools.Rows(cn, "select ReqdAlarmCurrent, ReqdStandbyCurrent, Description, MainCircuitTypeId from DeviceTypeTemplates where DeviceTypeTemplateId=@s",
@@ -507,7 +507,7 @@ public static class ActionTools
                 cmd.ExecuteNonQuery();
             }
             tx.Commit();
-            sb.AppendLine($"Connected {plan.Count} device(s). Backups: {b1}; {b2}\n{session.AfterWriteAdvice("connections")}");
+            sb.AppendLine($"Connected {plan.Count} device(s). Backups: {membershipsBackup}; {optionsBackup}\n{session.AfterWriteAdvice("connections")}");
             return sb.ToString();
         }
         catch (Exception e) { return "Failed: " + e.GetType().Name + ": " + e.Message; }
