@@ -259,15 +259,15 @@ namespace App
         /// field still holds that snapshot. If another thread changed it meanwhile, the loop
         /// retries with the newer value, so no subscriber is lost.
         /// </summary>
-        internal static void AddConnectionChangedHandler(ActionHandler handler)
+        internal static void AddConnectionChangedHandler(ConnectionChangedHandler handler)
         {
-            ActionHandler current = cachedActionHandler;
-            ActionHandler previous;
+            ConnectionChangedHandler current = connectionChangedHandlers;
+            ConnectionChangedHandler previous;
             do
             {
                 previous = current;
-                ActionHandler combined = (ActionHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange(ref cachedActionHandler, combined, previous);
+                ConnectionChangedHandler combined = (ConnectionChangedHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref connectionChangedHandlers, combined, previous);
             }
             while (current != previous);
         }
@@ -276,15 +276,15 @@ namespace App
         /// handler that was never added leaves the delegate unchanged, and removing the last one
         /// sets the field to null.
         /// </summary>
-        internal static void RemoveConnectionChangedHandler(ActionHandler handler)
+        internal static void RemoveConnectionChangedHandler(ConnectionChangedHandler handler)
         {
-            ActionHandler current = cachedActionHandler;
-            ActionHandler previous;
+            ConnectionChangedHandler current = connectionChangedHandlers;
+            ConnectionChangedHandler previous;
             do
             {
                 previous = current;
-                ActionHandler remaining = (ActionHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange(ref cachedActionHandler, remaining, previous);
+                ConnectionChangedHandler remaining = (ConnectionChangedHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref connectionChangedHandlers, remaining, previous);
             }
             while (current != previous);
         }
@@ -298,7 +298,7 @@ namespace App
         /// </summary>
         private static void RaiseConnectionChanged(Boolean dataConnectionSetup)
         {
-            ActionHandler handler = cachedActionHandler;
+            ConnectionChangedHandler handler = connectionChangedHandlers;
             handler?.Invoke(dataConnectionSetup);
         }
         /// <summary>

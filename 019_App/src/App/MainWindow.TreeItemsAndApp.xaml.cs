@@ -15,7 +15,7 @@ namespace App
     /// </summary>
     public sealed partial class MainWindow : Window
     {
-        internal delegate void ActionHandler(bool value);
+        internal delegate void ConnectionChangedHandler(bool value);
     }
 
     internal sealed class ManufacturerFilter : INotifyPropertyChanged

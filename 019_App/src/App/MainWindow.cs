@@ -19,7 +19,7 @@ namespace App
 		/// Held in a static field, so the same handler instance is shared by all MainWindow
 		/// instances.
 		/// </summary>
-		private static ActionHandler cachedActionHandler;
+		private static ConnectionChangedHandler connectionChangedHandlers;
 
 		/// <summary>
 		/// The data context reached through GetDataContext; it may be null while no connection is
@@ -553,7 +553,7 @@ namespace App
 			ContentRendered += new EventHandler(this.HandleContentRendered);
 			// Busy state follows the connection state: every connection change is routed through
 			// SetBusyState.
-			AddConnectionChangedHandler(new ActionHandler(this.SetBusyState));
+			AddConnectionChangedHandler(new ConnectionChangedHandler(this.SetBusyState));
 			// The closing handler is attached in the constructor, so the save prompt covers every
 			// way the window can be closed.
 			Closing += new global::System.ComponentModel.CancelEventHandler(this.HandleClosing);
