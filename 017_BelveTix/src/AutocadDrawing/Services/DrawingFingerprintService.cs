@@ -455,7 +455,7 @@ namespace BelveTix.AutocadDrawing.Services
 					SytaRa.Constants.AutoCADXDataConstants.XDATA_APP_NAME_REPORT_FINGERPRINT));
 
 				// 分割字节数组并添加为BinaryChunk
-				var chunks = XRecordHelper.SplitByteArray(data, 127);
+				var chunks = XRecordHelper.SplitByteArray(data, XRecordHelper.binary_segment_length);
 				// Each binary chunk holds at most 127 bytes, so a 300-byte payload becomes three
 				// chunks of 127, 127 and 46 bytes, stored in order; the reader concatenates them
 				// back in the same order.
@@ -1294,7 +1294,7 @@ namespace BelveTix.AutocadDrawing.Services
 
 				// 分割字节数组并添加为BinaryChunk
 				// 设备数据可能较大，使用127字节块确保兼容性
-				byte[][] chunks = XRecordHelper.SplitByteArray(data, 127);
+				byte[][] chunks = XRecordHelper.SplitByteArray(data, XRecordHelper.binary_segment_length);
 				Log.Debug($"数据被分割为 {chunks.Length} 个块");
 
 				foreach (byte[] chunk in chunks)
