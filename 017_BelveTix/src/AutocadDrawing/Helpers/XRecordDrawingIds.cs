@@ -76,15 +76,15 @@ namespace BelveTix.AutocadDrawing.Helpers
                                 if (buffer == null) continue;
                                 // The JSON is stored as a run of binary chunks with group code
                                 // 310, which are joined in order before parsing.
-                                var chunks = buffer.AsArray().Where(tv => tv.TypeCode == 310 && tv.Value is byte[]).Select(tv => (byte[])tv.Value).ToList();
+                                var chunks = buffer.AsArray().Where(tv => tv.TypeCode == (int)DxfCode.BinaryChunk && tv.Value is byte[]).Select(tv => (byte[])tv.Value).ToList();
                                 if (chunks.Count == 0) continue;
                                 var updated = Rewrite(XRecordHelper.CombineByteArray(chunks), oldIds, newId);
                                 if (updated == null) continue;
                                 using var rebuilt = new ResultBuffer();
                                 // The rewritten bytes are split into chunks of 127 bytes to fit
                                 // the size of a single 310 binary chunk.
-                                foreach (var part in XRecordHelper.SplitByteArray(updated, 127))
-                                    rebuilt.Add(new TypedValue(310, part));
+                                foreach (var part in XRecordHelper.SplitByteArray(updated, XRecordHelper.binary_segment_length))
+                                    rebuilt.Add(new TypedValue((int)DxfCode.BinaryChunk, part));
                                 // Upgraded only after a change has been found, so records that are
                                 // left as they are stay open for read.
                                 xrecord.UpgradeOpen();
