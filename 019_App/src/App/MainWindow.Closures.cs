@@ -148,10 +148,10 @@ namespace App
         {
             public static readonly DelegateCache Instance = new DelegateCache();
 
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector;
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector2;
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector3;
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector4;
+            public static Func<DeviceTypeTemplateDevice, string> addPartsSortKeySelector;
+            public static Func<DeviceTypeTemplateDevice, string> addPartsNameSelector;
+            public static Func<DeviceTypeTemplateDevice, string> removePartsSortKeySelector;
+            public static Func<DeviceTypeTemplateDevice, string> removePartsNameSelector;
             public static Func<CircuitTemplate, bool> circuitTemplateFilter;
 
             public string GetTemplateDeviceSortKey(DeviceTypeTemplateDevice device) => device.Device?.PartNo;

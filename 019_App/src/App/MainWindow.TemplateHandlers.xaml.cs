@@ -76,8 +76,8 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
                 // includes them. The list is sorted by the cached sort-key delegate before the
                 // names are joined.
                 var partNumbers = GetDataContext().DeviceTypeTemplateDevices.Local.Where(windowData.MatchesGroup)
-                    .OrderBy(DelegateCache.templateDeviceNameSelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey)
-                    .Select(DelegateCache.templateDeviceNameSelector2 ??= DelegateCache.Instance.GetTemplateDeviceName)
+                    .OrderBy(DelegateCache.addPartsSortKeySelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey)
+                    .Select(DelegateCache.addPartsNameSelector ??= DelegateCache.Instance.GetTemplateDeviceName)
                     .ToList();
                 // The group is looked up again in the local cache and not taken from the view, so
                 // the joined list is written onto the tracked entity.
@@ -126,8 +126,8 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         // The parts list is rebuilt after RemoveRange. Entities marked deleted drop out of the
         // local cache, so the removed parts no longer appear in it.
         var list = GetDataContext().DeviceTypeTemplateDevices.Local.Where(data.MatchesGroup)
-            .OrderBy(DelegateCache.templateDeviceNameSelector3 ??= DelegateCache.Instance.GetTemplateDeviceSortKey2)
-            .Select(DelegateCache.templateDeviceNameSelector4 ??= DelegateCache.Instance.GetTemplateDeviceName2)
+            .OrderBy(DelegateCache.removePartsSortKeySelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey2)
+            .Select(DelegateCache.removePartsNameSelector ??= DelegateCache.Instance.GetTemplateDeviceName2)
             .ToList();
         var deviceTypeTemplateGroup = GetDataContext().DeviceTypeTemplateGroups.Local.FirstOrDefault(data.MatchesGroup);
         if (deviceTypeTemplateGroup != null)
