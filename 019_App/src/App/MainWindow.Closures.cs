@@ -22,7 +22,7 @@ namespace App
         /// </summary>
         private sealed class DispatchState
         {
-            public bool flag;
+            public bool dataConnectionSetup;
             public MainWindow ownerWindow;
 
             public void Invoke()
@@ -31,7 +31,7 @@ namespace App
                 try
                 {
                     ServerDataMdfContext context = null;
-                    if (flag)
+                    if (dataConnectionSetup)
                     {
                         PreviousServer server = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
                         context = new ServerDataMdfContext(WindowController.ServerOptions(server));
@@ -39,7 +39,7 @@ namespace App
                     }
                     ownerWindow.GetDataContext()?.Dispose();
                     ownerWindow.SetDataContext(context);
-                    ownerWindow.IsConnected = flag;
+                    ownerWindow.IsConnected = dataConnectionSetup;
                     ownerWindow.LoadMasterData();
                     ownerWindow.LoadFilters();
                 }

@@ -552,8 +552,8 @@ namespace App
 			// busy indicator can show) before the server connection is loaded.
 			ContentRendered += new EventHandler(this.HandleContentRendered);
 			// Busy state follows the connection state: every connection change is routed through
-			// SetBusyState.
-			AddConnectionChangedHandler(new ConnectionChangedHandler(this.SetBusyState));
+			// ApplyConnectionChange.
+			AddConnectionChangedHandler(new ConnectionChangedHandler(this.ApplyConnectionChange));
 			// The closing handler is attached in the constructor, so the save prompt covers every
 			// way the window can be closed.
 			Closing += new global::System.ComponentModel.CancelEventHandler(this.HandleClosing);
@@ -581,10 +581,10 @@ namespace App
 		/// DispatchState object and applied through Dispatcher.Invoke, which blocks until the UI
 		/// thread has run it.
 		/// </summary>
-		private void SetBusyState(bool value)
+		private void ApplyConnectionChange(bool dataConnectionSetup)
 		{
 			DispatchState state = new DispatchState();
-			state.flag = value;
+			state.dataConnectionSetup = dataConnectionSetup;
 			state.ownerWindow = this;
 			Dispatcher.Invoke(new Action(state.Invoke));
 		}
