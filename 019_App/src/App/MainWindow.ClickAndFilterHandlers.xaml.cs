@@ -101,11 +101,11 @@ public sealed partial class MainWindow : Window
       PartSelectionControl content = partSelectionWindow.Content as PartSelectionControl;
       if (content == null)
         return;
-      CollectionViewSource resource1 = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900326));
-      CollectionViewSource resource2 = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900493));
+      CollectionViewSource partDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900326));
+      CollectionViewSource assemblyPartsTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900493));
       // Parts attach to whichever device is current in the device view; with none current the
       // dialog result is dropped.
-      DeviceTable currentItem = resource1.View.CurrentItem as DeviceTable;
+      DeviceTable currentItem = partDeviceTablesViewSource.View.CurrentItem as DeviceTable;
       if (currentItem == null)
         return;
       List<AssemblyPartsTable> assemblyPartsTableList = new List<AssemblyPartsTable>();
@@ -131,8 +131,8 @@ public sealed partial class MainWindow : Window
       }
       // Both views are refreshed so their filters, which depend on the current device, take in the
       // new rows.
-      resource1.View.Refresh();
-      resource2.View.Refresh();
+      partDeviceTablesViewSource.View.Refresh();
+      assemblyPartsTablesViewSource.View.Refresh();
     }
 
     private void RemoveAssemblyPartsClick(object sender, RoutedEventArgs e) {
@@ -385,9 +385,9 @@ public sealed partial class MainWindow : Window
         if (selectionWindow.DialogResult.GetValueOrDefault()) {
             PartSelectionControl selectionControl = selectionWindow.Content as PartSelectionControl;
             if (selectionControl != null) {
-                CollectionViewSource resource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
-                CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
-                SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
+                CollectionViewSource systemsTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
+                CollectionViewSource filteredDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
+                SystemsTable systemsTable = systemsTablesViewSource.View.CurrentItem as SystemsTable;
                 if (systemsTable != null) {
                     List<DeviceTable> deviceTableList = new List<DeviceTable>();
                     foreach (DeviceTable selectedDeviceTable in selectionControl.SelectedDeviceTables) {
@@ -415,7 +415,7 @@ public sealed partial class MainWindow : Window
                         this.GridView22.ScrollIntoView(deviceTableList.First<DeviceTable>());
                     }
                 }
-                collectionViewSource.View.Refresh();
+                filteredDeviceTablesViewSource.View.Refresh();
             }
         }
     }
@@ -425,9 +425,9 @@ public sealed partial class MainWindow : Window
             return;
         }
         List<DeviceTable> deviceTableList = new List<DeviceTable>();
-        CollectionViewSource resource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
-        CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
-        SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
+        CollectionViewSource systemsTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
+        CollectionViewSource filteredDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
+        SystemsTable systemsTable = systemsTablesViewSource.View.CurrentItem as SystemsTable;
         if (systemsTable != null) {
             foreach (object selectedItem in (Collection<object>)this.GridView22.SelectedItems) {
                 DeviceTable deviceTable2 = selectedItem as DeviceTable;
@@ -449,7 +449,7 @@ public sealed partial class MainWindow : Window
                 }
                 // Unlike RemoveSystemClick, nothing is saved here; the cleared bits stay pending
                 // in the context.
-                collectionViewSource.View.Refresh();
+                filteredDeviceTablesViewSource.View.Refresh();
             }
         }
     }

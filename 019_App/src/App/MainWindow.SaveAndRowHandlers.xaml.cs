@@ -47,10 +47,10 @@ namespace App
         private void RefreshTwoViews(object sender, EventArgs e)
         {
             CommitAllEdits();
-            CollectionViewSource collectionViewSource = FindResource(ResourceLookup.bd(-2065900361)) as CollectionViewSource;
-            CollectionViewSource collectionViewSource2 = FindResource(ResourceLookup.bd(-2065900304)) as CollectionViewSource;
-            collectionViewSource.View.Refresh();
-            collectionViewSource2.View.Refresh();
+            CollectionViewSource circuitTemplatesViewSource = FindResource(ResourceLookup.bd(-2065900361)) as CollectionViewSource;
+            CollectionViewSource circuitTemplateDevicesViewSource = FindResource(ResourceLookup.bd(-2065900304)) as CollectionViewSource;
+            circuitTemplatesViewSource.View.Refresh();
+            circuitTemplateDevicesViewSource.View.Refresh();
         }
         /// <summary>
         /// Saves pending changes and stamps DeviceTable rows with who changed them and when.
@@ -439,9 +439,9 @@ namespace App
             {
                 return;
             }
-            CollectionViewSource collectionViewSource = FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource;
-            CollectionViewSource collectionViewSource2 = FindResource(ResourceLookup.bd(-2065902690)) as CollectionViewSource;
-            Template template = collectionViewSource.View.CurrentItem as Template;
+            CollectionViewSource templatesViewSource = FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource;
+            CollectionViewSource templateDevicesViewSource = FindResource(ResourceLookup.bd(-2065902690)) as CollectionViewSource;
+            Template template = templatesViewSource.View.CurrentItem as Template;
             if (template != null)
             {
                 list = new List<TemplateDevice>();
@@ -475,7 +475,7 @@ namespace App
                 }
             }
             // Refreshes the second view even when no template is current or nothing was added.
-            collectionViewSource2.View.Refresh();
+            templateDevicesViewSource.View.Refresh();
         }
         private void DeleteTemplateDevices(object sender, RoutedEventArgs e)
         {

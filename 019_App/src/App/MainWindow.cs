@@ -596,10 +596,10 @@ namespace App
 		private void RefreshView(object sender, EventArgs e)
 		{
 			CommitAllEdits();
-			CollectionViewSource val = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902690));
+			CollectionViewSource templateDevicesViewSource = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902690));
 			// FindResource throws when the key is missing, but a resource whose View is null (no
 			// Source yet) is skipped without error.
-			val?.View?.Refresh();
+			templateDevicesViewSource?.View?.Refresh();
 		}
 
 		private void HandleContentRendered(object sender, EventArgs e)
@@ -622,8 +622,8 @@ namespace App
 			// prompt.
 			if (GetDataContext() != null && ((DbContext)GetDataContext()).ChangeTracker.HasChanges())
 			{
-				MessageBoxResult val = MessageBox.Show(ResourceLookup.bd(-2065902607), ResourceLookup.bd(-2065902842), MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
-				if (val == MessageBoxResult.Yes)
+				MessageBoxResult answer = MessageBox.Show(ResourceLookup.bd(-2065902607), ResourceLookup.bd(-2065902842), MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
+				if (answer == MessageBoxResult.Yes)
 				{
 					// A failed save is reported as Cancel, so the close is aborted instead of
 					// dropping the unsaved changes.
@@ -635,7 +635,7 @@ namespace App
 				}
 				// Returns No or Cancel from the dialog as it stands; No means the changes are
 				// discarded by closing.
-				return val;
+				return answer;
 			}
 			return MessageBoxResult.Yes;
 		}
@@ -649,10 +649,10 @@ namespace App
 			CommitAllEdits();
 			try
 			{
-				CollectionViewSource val = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902827));
+				CollectionViewSource filtersViewSource = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902827));
 				if (GetDataContext() == null)
 				{
-					val.Source = null;
+					filtersViewSource.Source = null;
 				}
 				else
 				{
@@ -683,8 +683,8 @@ namespace App
 					};
 					// Assigning Source builds a new view. Refresh makes sure it is applied at
 					// once.
-					val.Source = filters;
-					val.View.Refresh();
+					filtersViewSource.Source = filters;
+					filtersViewSource.View.Refresh();
 				}
 			}
 			catch (Exception)
