@@ -410,8 +410,8 @@ public sealed partial class MainWindow : Window
                     // writes them.
                     if (deviceTableList.Any<DeviceTable>()) {
   
-                        foreach (DeviceTable deviceTable3 in deviceTableList)
-                            this.GridView22.SelectedItems.Add(deviceTable3);
+                        foreach (DeviceTable assignedDevice in deviceTableList)
+                            this.GridView22.SelectedItems.Add(assignedDevice);
                         this.GridView22.ScrollIntoView(deviceTableList.First<DeviceTable>());
                     }
                 }
@@ -430,20 +430,20 @@ public sealed partial class MainWindow : Window
         SystemsTable systemsTable = systemsTablesViewSource.View.CurrentItem as SystemsTable;
         if (systemsTable != null) {
             foreach (object selectedItem in (Collection<object>)this.GridView22.SelectedItems) {
-                DeviceTable deviceTable2 = selectedItem as DeviceTable;
-                if (deviceTable2 != null)
-                    deviceTableList.Add(deviceTable2);
+                DeviceTable selectedDevice = selectedItem as DeviceTable;
+                if (selectedDevice != null)
+                    deviceTableList.Add(selectedDevice);
             }
             if (deviceTableList.Any<DeviceTable>() && MessageBox.Show(ResourceLookup.bd(-2065905179), ResourceLookup.bd(-2065905394), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
-                foreach (DeviceTable deviceTable3 in deviceTableList) {
-                    long? compatibilityId1 = deviceTable3.SystemCompatibilityId;
+                foreach (DeviceTable deviceTable in deviceTableList) {
+                    long? compatibilityId1 = deviceTable.SystemCompatibilityId;
                     long systemId = systemsTable.SystemId;
                     // Only devices that carry the bit are changed, so XOR below always clears it
                     // and never sets it.
                     if ((compatibilityId1.GetValueOrDefault() & systemId) != 0L) {
-                        deviceTable3.SystemCompatibilityId ^= systemsTable.SystemId;
-                        if (deviceTable3.SystemCompatibilityId == 0) {
-                            deviceTable3.SystemCompatibilityId = null;
+                        deviceTable.SystemCompatibilityId ^= systemsTable.SystemId;
+                        if (deviceTable.SystemCompatibilityId == 0) {
+                            deviceTable.SystemCompatibilityId = null;
                         }
                     }
                 }

@@ -317,8 +317,8 @@ namespace App
                 {
                     return;
                 }
-                Themes themes2 = (collectionViewSource.View.CurrentItem as Themes) ?? throw new Exception(ResourceLookup.bd(-2065899937));
-                ThemeManager.Theme = themes2.ThemeValue;
+                Themes selectedTheme = (collectionViewSource.View.CurrentItem as Themes) ?? throw new Exception(ResourceLookup.bd(-2065899937));
+                ThemeManager.Theme = selectedTheme.ThemeValue;
             };
             // Matching ignores case, so a stored theme name in different casing still selects its
             // entry. If none matches, null is passed and no theme is current.

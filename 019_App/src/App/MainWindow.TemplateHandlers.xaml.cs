@@ -323,27 +323,27 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         window.ShowDialog();
         if (window.DialogResult.GetValueOrDefault() && window.Content is global::jalnenex.master.PartSelectionControl selectionControl)
         {
-            var data = new CircuitGroupContext();
+            var groupContext = new CircuitGroupContext();
             var circuitTemplateDeviceViewSource = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900304));
-            var deviceTypeTemplateGroupView = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900393));
-            data.circuitTemplateGroup = deviceTypeTemplateGroupView.View.CurrentItem as CircuitTemplateGroup;
-            if (data.circuitTemplateGroup != null)
+            var circuitTemplateGroupsView = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900393));
+            groupContext.circuitTemplateGroup = circuitTemplateGroupsView.View.CurrentItem as CircuitTemplateGroup;
+            if (groupContext.circuitTemplateGroup != null)
             {
                 var circuitTemplateDevices = new List<CircuitTemplateDevice>();
                 foreach (var deviceTable in selectionControl.SelectedDeviceTables)
                 {
-                    var data2 = new CircuitPartContext();
-                    data2.templateGroupCapture = data;
-                    data2.deviceTable = deviceTable;
+                    var partContext = new CircuitPartContext();
+                    partContext.templateGroupCapture = groupContext;
+                    partContext.deviceTable = deviceTable;
                     // Parts already matching a local circuit device row are skipped, which keeps
                     // each part to one row.
-                    if (!GetDataContext().CircuitTemplateDevices.Local.Any(data2.MatchesDevice))
+                    if (!GetDataContext().CircuitTemplateDevices.Local.Any(partContext.MatchesDevice))
                     {
                         var circuitTemplateDevice = new CircuitTemplateDevice
                         {
-                            DeviceId = data2.deviceTable.DeviceId,
+                            DeviceId = partContext.deviceTable.DeviceId,
                             CircuitTemplateDeviceId = Guid.NewGuid(),
-                            CircuitTemplateGroupId = data2.templateGroupCapture.circuitTemplateGroup.CircuitTemplateGroupId
+                            CircuitTemplateGroupId = partContext.templateGroupCapture.circuitTemplateGroup.CircuitTemplateGroupId
                         };
                         circuitTemplateDevices.Add(circuitTemplateDevice);
                     }
@@ -352,11 +352,11 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
                 if (circuitTemplateDevices.Any())
                 {
                     GetDataContext().CircuitTemplateDevices.AddRange(circuitTemplateDevices);
-                    foreach (var circuitTemplateDevice2 in circuitTemplateDevices)
+                    foreach (var addedDevice in circuitTemplateDevices)
                     {
                         // The new rows are added to the current selection in the circuit device
                         // grid.
-                        CircuitDeviceGrid.SelectedItems.Add(circuitTemplateDevice2);
+                        CircuitDeviceGrid.SelectedItems.Add(addedDevice);
                     }
 
                     CircuitDeviceGrid.ScrollIntoView(circuitTemplateDevices.First());
