@@ -42,9 +42,9 @@ public class LumpSumReport : CircuitReportBase, ILumpSumReport
         ProjectCache result = ReportCacheHelper.GetOrCreateReportCache(db);
         // Loading these ahead lets later per-circuit lookups read tracked entities instead of
         // querying for each circuit.
-        EntityFrameworkQueryableExtensions.Load<jalnenex.workingdb.Circuit>(EntityFrameworkQueryableExtensions.Include<jalnenex.workingdb.Circuit, IList<CircuitDevice>>(EntityFrameworkQueryableExtensions.ThenInclude<jalnenex.workingdb.Circuit, EntitiesTable, DeviceTable>(EntityFrameworkQueryableExtensions.Include<jalnenex.workingdb.Circuit, EntitiesTable>((IQueryable<jalnenex.workingdb.Circuit>)db.Circuits, (jalnenex.workingdb.Circuit c) => c.EntitiesTable), (EntitiesTable e) => e.DeviceTable), (jalnenex.workingdb.Circuit c) => c.CircuitDevices));
-        EntityFrameworkQueryableExtensions.Load<AssemblyConfiguration>(EntityFrameworkQueryableExtensions.Include<AssemblyConfiguration, DeviceTable>((IQueryable<AssemblyConfiguration>)db.AssemblyConfigurations, (AssemblyConfiguration ac) => ac.DeviceTable_SubPartDeviceId));
-        EntityFrameworkQueryableExtensions.Load<CircuitLimit>((IQueryable<CircuitLimit>)db.CircuitLimits);
+        EntityFrameworkQueryableExtensions.Load<jalnenex.workingdb.Circuit>(EntityFrameworkQueryableExtensions.Include<jalnenex.workingdb.Circuit, IList<CircuitDevice>>(EntityFrameworkQueryableExtensions.ThenInclude<jalnenex.workingdb.Circuit, EntitiesTable, DeviceTable>(EntityFrameworkQueryableExtensions.Include<jalnenex.workingdb.Circuit, EntitiesTable>(db.Circuits, (jalnenex.workingdb.Circuit c) => c.EntitiesTable), (EntitiesTable e) => e.DeviceTable), (jalnenex.workingdb.Circuit c) => c.CircuitDevices));
+        EntityFrameworkQueryableExtensions.Load<AssemblyConfiguration>(EntityFrameworkQueryableExtensions.Include<AssemblyConfiguration, DeviceTable>(db.AssemblyConfigurations, (AssemblyConfiguration ac) => ac.DeviceTable_SubPartDeviceId));
+        EntityFrameworkQueryableExtensions.Load<CircuitLimit>(db.CircuitLimits);
         return result;
     }
 
