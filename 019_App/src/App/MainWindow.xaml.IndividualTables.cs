@@ -107,8 +107,8 @@ public sealed partial class MainWindow : Window
         {
             // After the Yes, a second prompt from ConfirmClose can still cancel. Nothing has been
             // removed at that point, so cancelling leaves the context unchanged.
-            MessageBoxResult result2 = this.ConfirmClose();
-            if (result2 == MessageBoxResult.Cancel)
+            MessageBoxResult closeAnswer = this.ConfirmClose();
+            if (closeAnswer == MessageBoxResult.Cancel)
             {
                 return;
             }
