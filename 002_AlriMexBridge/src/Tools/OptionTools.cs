@@ -221,14 +221,14 @@ where o.DrawingId=@d and o.EntityHandle=@h", new SqlParameter("@d", drw), new Sq
                 if (O[1] == T[0]) { unchangedCount++; continue; }
                 // A null type becomes Guid.Empty, so a missing type on both sides counts as no
                 // type change.
-                var o1 = O[2] == null ? Guid.Empty : Guid.Parse(O[2]); var t2 = T[1] == null ? Guid.Empty : Guid.Parse(T[1]);
+                var oldType = O[2] == null ? Guid.Empty : Guid.Parse(O[2]); var newType = T[1] == null ? Guid.Empty : Guid.Parse(T[1]);
                 // A type change is allowed only if the circuit the row feeds has a limit for the
                 // new type. A row on no circuit is not checked.
-                if (o1 != t2 && O[8] != null && ProjectTools.Rows(cn, "select LimitId from CircuitLimits where CircuitId=@c and TypeId=@t", new SqlParameter("@c", Guid.Parse(O[8])), new SqlParameter("@t", t2)).Count == 0)
+                if (oldType != newType && O[8] != null && ProjectTools.Rows(cn, "select LimitId from CircuitLimits where CircuitId=@c and TypeId=@t", new SqlParameter("@c", Guid.Parse(O[8])), new SqlParameter("@t", newType)).Count == 0)
                 { rep.AppendLine($"- SKIP {part} {h} {sc}: '{T[2]}' is type [{T[5]}], which the circuit this option feeds does not accept; disconnect first (firecad_disconnect_devices) or pick an option of the current type"); skippedCount++; continue; }
                 var from = $"'{O[3]}'{Fmt(O[4], " W")}{Fmt(O[5], " cd")}"; var to = $"'{T[2]}' [{T[5]}]{Fmt(T[3], " W")}{Fmt(T[4], " cd")}";
-                var report = $"- {part} {h} {sc}: {from} -> {to}{(o1 != t2 ? " (type changes; connection retyped)" : "")}";
-                changes.Add((Guid.Parse(O[0]), Guid.Parse(T[0]), o1, t2, h, part, drw, (report, from)));
+                var report = $"- {part} {h} {sc}: {from} -> {to}{(oldType != newType ? " (type changes; connection retyped)" : "")}";
+                changes.Add((Guid.Parse(O[0]), Guid.Parse(T[0]), oldType, newType, h, part, drw, (report, from)));
                 rep.AppendLine(report);
             }
             if (noNew)
@@ -246,7 +246,7 @@ where o.DrawingId=@d and o.EntityHandle=@h", new SqlParameter("@d", drw), new Sq
             var ids = string.Join(",", changes.Select(p => $"'{p.oldO}'"));
             // Both tables are backed up before the transaction starts, and they cover every
             // planned row, including any that are skipped later.
-            var bk1 = session.Backup("set-device-option", "DeviceTypes", $"DeviceTypeId in ({ids})"); var bk2 = session.Backup("set-device-option", "CircuitDevices", $"DeviceTypeId in ({ids})");
+            var deviceTypesBackup = session.Backup("set-device-option", "DeviceTypes", $"DeviceTypeId in ({ids})"); var connectionsBackup = session.Backup("set-device-option", "CircuitDevices", $"DeviceTypeId in ({ids})");
             using var tx = cn.BeginTransaction();
             // The column list comes from the schema, so any column shared with the templates is
             // copied without a code change.
@@ -254,34 +254,33 @@ where o.DrawingId=@d and o.EntityHandle=@h", new SqlParameter("@d", drw), new Sq
             int rows = 0, lateSkips = 0;
             foreach (var p in changes)
             {
-                var p1 = p;
                 // The lock test is repeated inside the update, since a row can become locked
                 // between the read and the write.
                 using (var up = cn.CreateCommand()) { up.Transaction = tx; up.CommandText = $"update o set {setFrag} from DeviceTypes o join DeviceTypeTemplates t on t.DeviceTypeTemplateId=@s where o.DeviceTypeId=@o and isnull(o.IsLocked,0)=0";
-                    up.Parameters.AddWithValue("@s", p1.newO); up.Parameters.AddWithValue("@o", p1.oldO); var u = up.ExecuteNonQuery(); rows += u;
+                    up.Parameters.AddWithValue("@s", p.newO); up.Parameters.AddWithValue("@o", p.oldO); var u = up.ExecuteNonQuery(); rows += u;
                     // The already-written report line is swapped for a skip line, with the reason
                     // taken from the current lock state.
                     if (u == 0) // locked or removed since it was read
                     {
-                        using var chk = cn.CreateCommand(); chk.Transaction = tx; chk.CommandText = "select IsLocked from DeviceTypes where DeviceTypeId=@o"; chk.Parameters.AddWithValue("@o", p1.oldO);
+                        using var chk = cn.CreateCommand(); chk.Transaction = tx; chk.CommandText = "select IsLocked from DeviceTypes where DeviceTypeId=@o"; chk.Parameters.AddWithValue("@o", p.oldO);
                         // A row that is gone makes ExecuteScalar return null, which counts as not
                         // locked.
                         var isLocked = chk.ExecuteScalar() is bool b && b;
-                        rep.Replace(p1.Text.Report, isLocked ? $"- SKIP {p1.part} {p1.handle} {DrawingScope.On(p1.drw, names)}: option {p1.Text.From} is locked; left as it is" : $"- SKIP {p1.part} {p1.handle} {DrawingScope.On(p1.drw, names)}: option {p1.Text.From} changed or removed since it was read; left as it is");
+                        rep.Replace(p.Text.Report, isLocked ? $"- SKIP {p.part} {p.handle} {DrawingScope.On(p.drw, names)}: option {p.Text.From} is locked; left as it is" : $"- SKIP {p.part} {p.handle} {DrawingScope.On(p.drw, names)}: option {p.Text.From} changed or removed since it was read; left as it is");
                         lateSkips++; skippedCount++; if (isLocked) lockedCount++;
                     }
                     // Retyping the connection needs the matching limit on each circuit. The
                     // earlier check covers only the first circuit the row feeds; where a circuit
                     // lacks a limit for the new type, LimitId becomes null.
-                    if (u > 0 && p1.oldT != p1.newT) { using var ct = cn.CreateCommand(); ct.Transaction = tx; ct.CommandText = "update cd set cd.TypeId=@t, cd.LimitId=(select top 1 LimitId from CircuitLimits l where l.CircuitId=cd.CircuitId and l.TypeId=@t) from CircuitDevices cd where cd.DeviceTypeId=@o and cd.IsOrigin=0";
-                        ct.Parameters.AddWithValue("@t", p1.newT); ct.Parameters.AddWithValue("@o", p1.oldO); ct.ExecuteNonQuery(); }
+                    if (u > 0 && p.oldT != p.newT) { using var ct = cn.CreateCommand(); ct.Transaction = tx; ct.CommandText = "update cd set cd.TypeId=@t, cd.LimitId=(select top 1 LimitId from CircuitLimits l where l.CircuitId=cd.CircuitId and l.TypeId=@t) from CircuitDevices cd where cd.DeviceTypeId=@o and cd.IsOrigin=0";
+                        ct.Parameters.AddWithValue("@t", p.newT); ct.Parameters.AddWithValue("@o", p.oldO); ct.ExecuteNonQuery(); }
                 }
             }
             // Every option update and retype commits together, or none does.
             tx.Commit();
             // Rows skipped at write time come out of the count to change.
             rep.AppendLine("\n" + Totals(changes.Count - lateSkips, unchangedCount, skippedCount, lockedCount, scopeTouched));
-            rep.AppendLine($"Updated {rows} option row(s) {scopeTouched}. Backups: {bk1}; {bk2}");
+            rep.AppendLine($"Updated {rows} option row(s) {scopeTouched}. Backups: {deviceTypesBackup}; {connectionsBackup}");
             rep.AppendLine(session.AfterWriteAdvice("connections"));
             return rep.ToString();
         }
