@@ -75,8 +75,7 @@ namespace BelveTix.AutocadDrawing.Helpers
                     {
                         BlockReference blockRef = dbObject as BlockReference;
 
-                        DBObject dbObject1 = tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead);
-                        BlockTableRecord blockTableRecord = dbObject1 as BlockTableRecord;
+                        BlockTableRecord blockTableRecord = tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                         if (!blockTableRecord.Name.ToLower().StartsWith(BlockTableRecord.ModelSpace.ToLower())
                             && !blockTableRecord.Name.ToLower().StartsWith(BlockTableRecord.PaperSpace.ToLower()))
                         {
@@ -183,8 +182,7 @@ namespace BelveTix.AutocadDrawing.Helpers
                 if (!blockNamePath[i].ToLower().StartsWith(BlockTableRecord.ModelSpace.ToLower()) &&
                     !blockNamePath[i].ToLower().StartsWith(BlockTableRecord.PaperSpace.ToLower()))
                 {
-                    DBObject dbObject1 = tr.GetObject(blockTable[blockNamePath[i]], OpenMode.ForRead);
-                    BlockTableRecord bltr = dbObject1 as BlockTableRecord;
+                    BlockTableRecord bltr = tr.GetObject(blockTable[blockNamePath[i]], OpenMode.ForRead) as BlockTableRecord;
 
                     ObjectIdCollection oIds = bltr.GetBlockReferenceIds(true, false);
                     ObjectId oId = GetFirstValidObjectId(oIds, tr);
