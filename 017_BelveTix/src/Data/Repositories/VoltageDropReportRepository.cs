@@ -316,7 +316,7 @@ namespace BelveTix.Data.Repositories
             {
                 // Recursively collect devices from child circuits
                 var allDevices = GetDevicesRecursively(projectCache, db, circuitId, cancellationToken, null);
-                var devicesFromPt2 = new HashSet<Guid>();
+                var processedDeviceIds = new HashSet<Guid>();
 
                 // Maps each original device id to the device that stays visible after excluded
                 // devices are folded. Only parent devices with a visible entry are added at depth
@@ -333,7 +333,7 @@ namespace BelveTix.Data.Repositories
                         devicesWithDepth.Add((visibleParent, 0, string.Empty));
                     }
                     // Mark all parent circuit devices as processed
-                    devicesFromPt2.Add(parentCircuitDevice.CircuitDeviceId);
+                    processedDeviceIds.Add(parentCircuitDevice.CircuitDeviceId);
 
                     // Find child circuits that originate from this parent circuit device
                     cancellationToken.ThrowIfCancellationRequested();
@@ -365,7 +365,7 @@ namespace BelveTix.Data.Repositories
                         // Add child circuit devices at depth 1
                         foreach (var childDevice in childDeviceData.OrderBy(d => d.Sequence))
                         {
-                            devicesFromPt2.Add(childDevice.CircuitDeviceId);
+                            processedDeviceIds.Add(childDevice.CircuitDeviceId);
                         }
 
                         // Visible CircuitDevices
