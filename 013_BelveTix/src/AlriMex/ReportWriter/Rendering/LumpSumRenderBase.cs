@@ -21,16 +21,16 @@ internal abstract class LumpSumRenderBase : CircuitRenderBase
         var lengthUnit = units == 0 ? "Ft" : "M";
         // The factor 2 counts both the outgoing and return conductors, and dividing by 1000
         // converts per-thousand-unit resistance. Example: 10 Ω/kFt x 2 x 500 Ft / 1000 = 10 Ω.
-        var calc = $"Total Resistance (Ω) = Wire Resistance (Ω/k{lengthUnit}) x 2 x Total Circuit Length ({lengthUnit}) / 1000";
-        worksheet.Cell(currentRow, 1).SetValue(allCaps ? calc.ToUpper() : calc);
+        var resistanceFormula = $"Total Resistance (Ω) = Wire Resistance (Ω/k{lengthUnit}) x 2 x Total Circuit Length ({lengthUnit}) / 1000";
+        worksheet.Cell(currentRow, 1).SetValue(allCaps ? resistanceFormula.ToUpper() : resistanceFormula);
         worksheet.Range(currentRow, 1, currentRow, endColumn).Merge();
         worksheet.Cell(currentRow, 1).Style.Font.FontColor = XLColor.BrickRed;
         worksheet.Cell(currentRow, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
         currentRow++;
 
         // Example: 10 Ω x 0.5 A = 5 V drop.
-        var calc2 = "Total Voltage Drop = Total Resistance (Ω) x Total Circuit Current (A)";
-        worksheet.Cell(currentRow, 1).SetValue(allCaps ? calc2.ToUpper() : calc2);
+        var voltageDropFormula = "Total Voltage Drop = Total Resistance (Ω) x Total Circuit Current (A)";
+        worksheet.Cell(currentRow, 1).SetValue(allCaps ? voltageDropFormula.ToUpper() : voltageDropFormula);
         worksheet.Range(currentRow, 1, currentRow, endColumn).Merge();
         worksheet.Cell(currentRow, 1).Style.Font.FontColor = XLColor.BrickRed;
         worksheet.Cell(currentRow, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
