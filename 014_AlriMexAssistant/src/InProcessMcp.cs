@@ -277,10 +277,10 @@ public sealed class InProcessMcp : IAsyncDisposable
 
             // The options come from the provider so that the instructions and tools configured
             // through AddMcpServer apply to this manually created server.
-            var options2 = provider.GetRequiredService<Microsoft.Extensions.Options.IOptions<McpServerOptions>>().Value;
+            var serverOptions = provider.GetRequiredService<Microsoft.Extensions.Options.IOptions<McpServerOptions>>().Value;
             // The server is created directly over the pipe ends instead of being hosted, so its
             // lifetime is tied to this instance.
-            var server = McpServer.Create(new StreamServerTransport(fromClient, toClient, "firecad-assistant", factory), options2, factory, provider);
+            var server = McpServer.Create(new StreamServerTransport(fromClient, toClient, "firecad-assistant", factory), serverOptions, factory, provider);
             var stop = new CancellationTokenSource();
             // The loop starts before the client connects; otherwise the client's initialize
             // request would have no reader.
