@@ -76,8 +76,8 @@ namespace App
             public bool Matches(AssemblyPartsTable row) => SameRow(assemblyPartsTable, row);
             public bool Matches(SystemsTable row) => SameRow(systemsTable, row);
             public bool MatchesDeviceTable(DeviceTable row) => SameRow(deviceTable, row);
-            public bool MatchesDeviceTableList(DeviceTable row) => SameRow(deviceTableList, row);
-            public bool MatchesDeviceTableSet(DeviceTable row) => SameRow(deviceTableSet, row);
+            public bool MatchesPartDeviceTable(DeviceTable row) => SameRow(partDeviceTable, row);
+            public bool MatchesFilteredDeviceTable(DeviceTable row) => SameRow(filteredDeviceTable, row);
 
             private bool SameRow(object saved, object row)
             {

@@ -68,10 +68,10 @@ namespace App
             selection.circuitTemplate = CircuitGrid.CurrentItem as CircuitTemplate;
             selection.circuitTemplateDevice = CircuitDeviceGrid.CurrentItem as CircuitTemplateDevice;
             selection.circuitTemplateGroup = CircuitGroupGrid.CurrentItem as CircuitTemplateGroup;
-            selection.deviceTableList = GridView19.CurrentItem as DeviceTable;
+            selection.partDeviceTable = GridView19.CurrentItem as DeviceTable;
             selection.assemblyPartsTable = GridView20.CurrentItem as AssemblyPartsTable;
             selection.systemsTable = GridView21.CurrentItem as SystemsTable;
-            selection.deviceTableSet = GridView22.CurrentItem as DeviceTable;
+            selection.filteredDeviceTable = GridView22.CurrentItem as DeviceTable;
 
             // Pending grid edits are committed before the context is reloaded, so an open edit is
             // not discarded or written into a collection that is about to be replaced.
@@ -398,7 +398,7 @@ namespace App
                     SelectAndScroll(GridView1, context.Templates.Local.FirstOrDefault(new Func<Template, bool>(selection.Matches)));
                     SelectAndScroll(GridView2, context.TemplateDevices.Local.FirstOrDefault(new Func<TemplateDevice, bool>(selection.Matches)));
                     // Three grids show DeviceTables, so each uses its own match method
-                    // (MatchesDeviceTable, MatchesDeviceTableList, MatchesDeviceTableSet) to
+                    // (MatchesDeviceTable, MatchesPartDeviceTable, MatchesFilteredDeviceTable) to
                     // restore the row that was current in that grid.
                     SelectAndScroll(DeviceTablesGrid, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesDeviceTable)));
                     SelectAndScroll(CableGrid, context.Cables.Local.FirstOrDefault(new Func<Cable, bool>(selection.Matches)));
@@ -415,10 +415,10 @@ namespace App
                     SelectAndScroll(CircuitGrid, context.CircuitTemplates.Local.FirstOrDefault(new Func<CircuitTemplate, bool>(selection.Matches)));
                     SelectAndScroll(CircuitDeviceGrid, context.CircuitTemplateDevices.Local.FirstOrDefault(new Func<CircuitTemplateDevice, bool>(selection.Matches)));
                     SelectAndScroll(CircuitGroupGrid, context.CircuitTemplateGroups.Local.FirstOrDefault(new Func<CircuitTemplateGroup, bool>(selection.Matches)));
-                    SelectAndScroll(GridView19, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesDeviceTableList)));
+                    SelectAndScroll(GridView19, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesPartDeviceTable)));
                     SelectAndScroll(GridView20, context.AssemblyPartsTables.Local.FirstOrDefault(new Func<AssemblyPartsTable, bool>(selection.Matches)));
                     SelectAndScroll(GridView21, context.SystemsTables.Local.FirstOrDefault(new Func<SystemsTable, bool>(selection.Matches)));
-                    SelectAndScroll(GridView22, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesDeviceTableSet)));
+                    SelectAndScroll(GridView22, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesFilteredDeviceTable)));
                 }
             }
             catch (Exception ex)
@@ -481,10 +481,10 @@ namespace App
             public CircuitTemplate circuitTemplate;
             public CircuitTemplateDevice circuitTemplateDevice;
             public CircuitTemplateGroup circuitTemplateGroup;
-            public DeviceTable deviceTableList;
+            public DeviceTable partDeviceTable;
             public AssemblyPartsTable assemblyPartsTable;
             public SystemsTable systemsTable;
-            public DeviceTable deviceTableSet;
+            public DeviceTable filteredDeviceTable;
         }
     }
 }
