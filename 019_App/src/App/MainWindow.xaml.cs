@@ -382,7 +382,7 @@ namespace App
                         // progress dialog is still open; after the dialog closes it is selected
                         // again by MatchesDeviceTable, which may pick a different row, and that
                         // later choice is the one that stays.
-                        DeviceTable currentDeviceTable = context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.Matches));
+                        DeviceTable currentDeviceTable = context.DeviceTables.Local.FirstOrDefault(selection.Matches);
                         if (currentDeviceTable != null)
                         {
                             DeviceTablesGrid.SelectedItem = currentDeviceTable;
@@ -395,30 +395,30 @@ namespace App
                     // Selections are restored only after the dialog closes and all views are
                     // refreshed, so filters and sort orders are already applied when each grid is
                     // asked to find and scroll to the row.
-                    SelectAndScroll(GridView1, context.Templates.Local.FirstOrDefault(new Func<Template, bool>(selection.Matches)));
-                    SelectAndScroll(GridView2, context.TemplateDevices.Local.FirstOrDefault(new Func<TemplateDevice, bool>(selection.Matches)));
+                    SelectAndScroll(GridView1, context.Templates.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView2, context.TemplateDevices.Local.FirstOrDefault(selection.Matches));
                     // Three grids show DeviceTables, so each uses its own match method
                     // (MatchesDeviceTable, MatchesPartDeviceTable, MatchesFilteredDeviceTable) to
                     // restore the row that was current in that grid.
-                    SelectAndScroll(DeviceTablesGrid, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesDeviceTable)));
-                    SelectAndScroll(CableGrid, context.Cables.Local.FirstOrDefault(new Func<Cable, bool>(selection.Matches)));
-                    SelectAndScroll(ConduitsGrid, context.ConduitTables.Local.FirstOrDefault(new Func<ConduitTable, bool>(selection.Matches)));
-                    SelectAndScroll(CategoryGrid, context.Categories.Local.FirstOrDefault(new Func<Category, bool>(selection.Matches)));
-                    SelectAndScroll(GridView10, context.LimitTypes.Local.FirstOrDefault(new Func<LimitType, bool>(selection.Matches)));
-                    SelectAndScroll(GridView7, context.Manufacturers.Local.FirstOrDefault(new Func<Manufacturer, bool>(selection.Matches)));
-                    SelectAndScroll(GridView8, context.ProductLines.Local.FirstOrDefault(new Func<ProductLine, bool>(selection.Matches)));
-                    SelectAndScroll(BlockDefinitionGrid, context.DefaultBlockDefinitions.Local.FirstOrDefault(new Func<DefaultBlockDefinition, bool>(selection.Matches)));
-                    SelectAndScroll(DeviceTemplateGrid, context.DeviceTypeTemplates.Local.FirstOrDefault(new Func<DeviceTypeTemplate, bool>(selection.Matches)));
-                    SelectAndScroll(GridView12, context.DeviceTypeTemplateGroups.Local.FirstOrDefault(new Func<DeviceTypeTemplateGroup, bool>(selection.Matches)));
-                    SelectAndScroll(DeviceGrid, context.DeviceTypeTemplateDevices.Local.FirstOrDefault(new Func<DeviceTypeTemplateDevice, bool>(selection.Matches)));
-                    SelectAndScroll(CircuitLimitGrid, context.CircuitLimitTemplates.Local.FirstOrDefault(new Func<CircuitLimitTemplate, bool>(selection.Matches)));
-                    SelectAndScroll(CircuitGrid, context.CircuitTemplates.Local.FirstOrDefault(new Func<CircuitTemplate, bool>(selection.Matches)));
-                    SelectAndScroll(CircuitDeviceGrid, context.CircuitTemplateDevices.Local.FirstOrDefault(new Func<CircuitTemplateDevice, bool>(selection.Matches)));
-                    SelectAndScroll(CircuitGroupGrid, context.CircuitTemplateGroups.Local.FirstOrDefault(new Func<CircuitTemplateGroup, bool>(selection.Matches)));
-                    SelectAndScroll(GridView19, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesPartDeviceTable)));
-                    SelectAndScroll(GridView20, context.AssemblyPartsTables.Local.FirstOrDefault(new Func<AssemblyPartsTable, bool>(selection.Matches)));
-                    SelectAndScroll(GridView21, context.SystemsTables.Local.FirstOrDefault(new Func<SystemsTable, bool>(selection.Matches)));
-                    SelectAndScroll(GridView22, context.DeviceTables.Local.FirstOrDefault(new Func<DeviceTable, bool>(selection.MatchesFilteredDeviceTable)));
+                    SelectAndScroll(DeviceTablesGrid, context.DeviceTables.Local.FirstOrDefault(selection.MatchesDeviceTable));
+                    SelectAndScroll(CableGrid, context.Cables.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(ConduitsGrid, context.ConduitTables.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(CategoryGrid, context.Categories.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView10, context.LimitTypes.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView7, context.Manufacturers.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView8, context.ProductLines.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(BlockDefinitionGrid, context.DefaultBlockDefinitions.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(DeviceTemplateGrid, context.DeviceTypeTemplates.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView12, context.DeviceTypeTemplateGroups.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(DeviceGrid, context.DeviceTypeTemplateDevices.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(CircuitLimitGrid, context.CircuitLimitTemplates.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(CircuitGrid, context.CircuitTemplates.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(CircuitDeviceGrid, context.CircuitTemplateDevices.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(CircuitGroupGrid, context.CircuitTemplateGroups.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView19, context.DeviceTables.Local.FirstOrDefault(selection.MatchesPartDeviceTable));
+                    SelectAndScroll(GridView20, context.AssemblyPartsTables.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView21, context.SystemsTables.Local.FirstOrDefault(selection.Matches));
+                    SelectAndScroll(GridView22, context.DeviceTables.Local.FirstOrDefault(selection.MatchesFilteredDeviceTable));
                 }
             }
             catch (Exception ex)
