@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
       }
       if (assemblyPartsTableList.Any<AssemblyPartsTable>())
       {
-        this.GetDataContext().AssemblyPartsTables.AddRange((IEnumerable<AssemblyPartsTable>) assemblyPartsTableList);
+        this.GetDataContext().AssemblyPartsTables.AddRange(assemblyPartsTableList);
         foreach (AssemblyPartsTable assemblyPartsTable in assemblyPartsTableList)
           this.DeviceGrid.SelectedItems.Add(assemblyPartsTable);
         this.DeviceGrid.ScrollIntoView(assemblyPartsTableList.First<AssemblyPartsTable>());
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         List<AssemblyPartsTable> selectedAssemblyPartTables = new List<AssemblyPartsTable>();
-        foreach (object selectedItem in (Collection<object>)this.GridView20.SelectedItems)
+        foreach (object selectedItem in this.GridView20.SelectedItems)
         {
             AssemblyPartsTable assemblyPartsTable = selectedItem as AssemblyPartsTable;
             if (assemblyPartsTable != null)
@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
         if (!selectedAssemblyPartTables.Any<AssemblyPartsTable>() || MessageBox.Show(ResourceLookup.bd(-2065904382), ResourceLookup.bd(-2065904319), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         // Removal is saved at once, unlike the adding of parts, which is left pending.
-        this.GetDataContext().AssemblyPartsTables.RemoveRange((IEnumerable<AssemblyPartsTable>) selectedAssemblyPartTables);
+        this.GetDataContext().AssemblyPartsTables.RemoveRange(selectedAssemblyPartTables);
         this.TrySaveChanges();
     }
 
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
         if (this.GetDataContext() == null) {
             return;
         }
-        List<Template> templateList = this.GetConfiguration().Duplicate(((Collection<object>)this.GridView1.SelectedItems).OfType<Template>().ToList());
+        List<Template> templateList = this.GetConfiguration().Duplicate(this.GridView1.SelectedItems.OfType<Template>().ToList());
 
         // An empty selection adds and saves nothing.
         if (templateList.Any<Template>()) {
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
         // Despite the name, this list holds the systems chosen for removal.
         List<SystemsTable> assemblyPartsTableList = new List<SystemsTable>();
         List<DeviceTable> deviceTableList = new List<DeviceTable>();
-        foreach (object selectedItem in (Collection<object>)this.GridView21.SelectedItems)
+        foreach (object selectedItem in this.GridView21.SelectedItems)
         {
             SystemsTable systemsTable = selectedItem as SystemsTable;
             // The long.MaxValue system is never removed, and devices keep its bits.
@@ -429,7 +429,7 @@ public sealed partial class MainWindow : Window
         CollectionViewSource filteredDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
         SystemsTable systemsTable = systemsTablesViewSource.View.CurrentItem as SystemsTable;
         if (systemsTable != null) {
-            foreach (object selectedItem in (Collection<object>)this.GridView22.SelectedItems) {
+            foreach (object selectedItem in this.GridView22.SelectedItems) {
                 DeviceTable selectedDevice = selectedItem as DeviceTable;
                 if (selectedDevice != null)
                     deviceTableList.Add(selectedDevice);
