@@ -305,8 +305,7 @@ public sealed partial class MainWindow : Window
         if (this.GetDataContext() == null) {
             return;
         }
-        // Despite the name, this list holds the systems chosen for removal.
-        List<SystemsTable> assemblyPartsTableList = new List<SystemsTable>();
+        List<SystemsTable> systemsToRemove = new List<SystemsTable>();
         List<DeviceTable> deviceTableList = new List<DeviceTable>();
         foreach (object selectedItem in this.GridView21.SelectedItems)
         {
@@ -314,7 +313,7 @@ public sealed partial class MainWindow : Window
             // The long.MaxValue system is never removed, and devices keep its bits.
             if (systemsTable != null && systemsTable.SystemId != long.MaxValue)
             {
-                assemblyPartsTableList.Add(systemsTable);
+                systemsToRemove.Add(systemsTable);
                 // This scan runs over the DeviceTables set itself rather than Local, so it queries
                 // the database once per selected system.
                 foreach (DeviceTable deviceTable in (IEnumerable<DeviceTable>)this.GetDataContext().DeviceTables)
@@ -326,12 +325,12 @@ public sealed partial class MainWindow : Window
                 }
             }
         }
-        if (assemblyPartsTableList.Any<SystemsTable>() && MessageBox.Show(ResourceLookup.bd(-2065904022), ResourceLookup.bd(-2065905234), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        if (systemsToRemove.Any<SystemsTable>() && MessageBox.Show(ResourceLookup.bd(-2065904022), ResourceLookup.bd(-2065905234), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
             // System rows are removed before their bits are cleared from the devices, and both
             // changes are saved together by the single TrySaveChanges below.
-            this.GetDataContext().SystemsTables.RemoveRange(assemblyPartsTableList);
-            foreach (SystemsTable systemsTable in assemblyPartsTableList)
+            this.GetDataContext().SystemsTables.RemoveRange(systemsToRemove);
+            foreach (SystemsTable systemsTable in systemsToRemove)
             {
                 foreach (DeviceTable deviceTable in deviceTableList)
                 {
