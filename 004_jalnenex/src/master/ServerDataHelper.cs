@@ -319,67 +319,67 @@ namespace jalnenex.master
                     {
                         TableName = "system",
                         AssociatedGuidString = "system_guid",
-                        WhereClause = "SELECT * FROM [system]"
+                        SourceQuery = "SELECT * FROM [system]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "system_block",
                         AssociatedGuidString = "system_block_guid",
-                        WhereClause = "SELECT * FROM [system_block]"
+                        SourceQuery = "SELECT * FROM [system_block]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "system_point",
                         AssociatedGuidString = "system_point_guid",
-                        WhereClause = "SELECT * FROM [system_point]"
+                        SourceQuery = "SELECT * FROM [system_point]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "point",
                         AssociatedGuidString = "point_guid",
-                        WhereClause = "SELECT * FROM [point]"
+                        SourceQuery = "SELECT * FROM [point]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "location",
                         AssociatedGuidString = "location_guid",
-                        WhereClause = "SELECT * FROM [location]"
+                        SourceQuery = "SELECT * FROM [location]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "listing",
                         AssociatedGuidString = "listing_guid",
-                        WhereClause = "SELECT * FROM [listing]"
+                        SourceQuery = "SELECT * FROM [listing]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "template_system_block_point",
                         AssociatedGuidString = "template_system_block_point_guid",
-                        WhereClause = "SELECT * FROM [template_system_block_point]"
+                        SourceQuery = "SELECT * FROM [template_system_block_point]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "AutosaveMetadata",
                         AssociatedGuidString = "AutosaveMetadataGuid",
-                        WhereClause = "SELECT * FROM [AutosaveMetadata]"
+                        SourceQuery = "SELECT * FROM [AutosaveMetadata]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "AutosaveProjectMetadata",
                         AssociatedGuidString = "AutosaveProjectMetadataGuid",
-                        WhereClause = "SELECT * FROM [AutosaveProjectMetadata]"
+                        SourceQuery = "SELECT * FROM [AutosaveProjectMetadata]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "AutosaveSettings",
                         AssociatedGuidString = "AutosaveSettingsGuid",
-                        WhereClause = "SELECT * FROM [AutosaveSettings]"
+                        SourceQuery = "SELECT * FROM [AutosaveSettings]"
                     });
                     copyStrategy.Add(new TableCopyStrategy
                     {
                         TableName = "AutosaveUserMetadata",
                         AssociatedGuidString = "AutosaveUserMetadataGuid",
-                        WhereClause = "SELECT * FROM [AutosaveUserMetadata]"
+                        SourceQuery = "SELECT * FROM [AutosaveUserMetadata]"
                     });
                     progressDialog.Value = 0;
                     progressDialog.Maximum = copyStrategy.Count;
@@ -425,19 +425,19 @@ namespace jalnenex.master
                         {
                             TableName = "template",
                             AssociatedGuidString = "template_guid",
-                            WhereClause = "SELECT * FROM [template] " + $"where template_guid = '{templateGuid}'"
+                            SourceQuery = "SELECT * FROM [template] " + $"where template_guid = '{templateGuid}'"
                         });
                         templateCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "template_system",
                             AssociatedGuidString = "template_system_guid",
-                            WhereClause = "SELECT * FROM [template_system] " + $"where template_guid = '{templateGuid}'"
+                            SourceQuery = "SELECT * FROM [template_system] " + $"where template_guid = '{templateGuid}'"
                         });
                         templateCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "template_system_block",
                             AssociatedGuidString = "template_system_block_guid",
-                            WhereClause = "SELECT * FROM [template_system_block] " + $"where template_guid = '{templateGuid}'"
+                            SourceQuery = "SELECT * FROM [template_system_block] " + $"where template_guid = '{templateGuid}'"
                         });
                     }
 
@@ -476,7 +476,7 @@ namespace jalnenex.master
                         {
                             TableName = "device_default_column",
                             AssociatedGuidString = "default_column_guid",
-                            WhereClause = "SELECT device_default_column.* " +
+                            SourceQuery = "SELECT device_default_column.* " +
                             "from device_default_column inner join device_default on device_default.device_default_guid = device_default_column.device_default_guid " +
                             $"where device_default.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))})"
                         });
@@ -489,25 +489,25 @@ namespace jalnenex.master
                         {
                             TableName = "block_definition",
                             AssociatedGuidString = "block_definition_guid",
-                            WhereClause = "SELECT * FROM [block_definition] where block_definition_guid in (select template_system_block.block_definition_guid from template_system_block inner join device_block_definition on device_block_definition.device_block_definition_guid = template_system_block.device_block_definition_guid" + deviceInClause + ")"
+                            SourceQuery = "SELECT * FROM [block_definition] where block_definition_guid in (select template_system_block.block_definition_guid from template_system_block inner join device_block_definition on device_block_definition.device_block_definition_guid = template_system_block.device_block_definition_guid" + deviceInClause + ")"
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "block_definition",
                             AssociatedGuidString = "block_definition_guid",
-                            WhereClause = "SELECT * FROM [block_definition] where block_definition_guid in (select block_definition_guid from device_block_definition" + deviceInClause + ")"
+                            SourceQuery = "SELECT * FROM [block_definition] where block_definition_guid in (select block_definition_guid from device_block_definition" + deviceInClause + ")"
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "block_definition",
                             AssociatedGuidString = "block_definition_guid",
-                            WhereClause = "SELECT * FROM [block_definition] where block_definition_guid in (select block_definition_guid from device_default" + deviceInClause + ")"
+                            SourceQuery = "SELECT * FROM [block_definition] where block_definition_guid in (select block_definition_guid from device_default" + deviceInClause + ")"
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "device_block_point",
                             AssociatedGuidString = "device_block_point_guid",
-                            WhereClause = "SELECT device_block_point.* " +
+                            SourceQuery = "SELECT device_block_point.* " +
                             "from device_block_point inner join device_block_definition on device_block_definition.device_block_definition_guid = device_block_point.device_block_definition_guid " +
                             $"where device_block_definition.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))})"
                         });
@@ -515,13 +515,13 @@ namespace jalnenex.master
                         {
                             TableName = "device",
                             AssociatedGuidString = "device_guid",
-                            WhereClause = "SELECT * FROM [device]" + deviceInClause
+                            SourceQuery = "SELECT * FROM [device]" + deviceInClause
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "device_block_point_column",
                             AssociatedGuidString = "device_block_point_column_guid",
-                            WhereClause = "SELECT device_block_point_column.* " +
+                            SourceQuery = "SELECT device_block_point_column.* " +
                             "from device_block_point_column inner join device_block_point on device_block_point.device_block_point_guid = device_block_point_column.device_block_point_guid inner join device_block_definition on device_block_definition.device_block_definition_guid = device_block_point.device_block_definition_guid " +
                             $"where device_block_definition.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))})"
                         });
@@ -529,19 +529,19 @@ namespace jalnenex.master
                         {
                             TableName = "device_default",
                             AssociatedGuidString = "device_default_guid",
-                            WhereClause = "SELECT * FROM [device_default]" + deviceInClause
+                            SourceQuery = "SELECT * FROM [device_default]" + deviceInClause
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "device_block_definition",
                             AssociatedGuidString = "device_block_definition_guid",
-                            WhereClause = "SELECT * FROM [device_block_definition]" + deviceInClause
+                            SourceQuery = "SELECT * FROM [device_block_definition]" + deviceInClause
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "device_block_point_variable",
                             AssociatedGuidString = "device_block_point_variable_guid",
-                            WhereClause = "SELECT device_block_point_variable.* " +
+                            SourceQuery = "SELECT device_block_point_variable.* " +
                             "from device_block_point_variable inner join device_block_point on device_block_point.device_block_point_guid = device_block_point_variable.device_block_point_guid inner join device_block_definition on device_block_definition.device_block_definition_guid = device_block_point.device_block_definition_guid " +
                             $"where device_block_definition.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))})"
                         });
@@ -552,19 +552,19 @@ namespace jalnenex.master
                         {
                             TableName = "block_snapshot",
                             AssociatedGuidString = "block_snapshot_guid",
-                            WhereClause = "SELECT block_snapshot.* FROM [block_snapshot] inner join device_default on device_default.device_default_guid = block_snapshot.device_default_guid" + deviceInClause
+                            SourceQuery = "SELECT block_snapshot.* FROM [block_snapshot] inner join device_default on device_default.device_default_guid = block_snapshot.device_default_guid" + deviceInClause
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "layout_snapshot",
                             AssociatedGuidString = "layout_snapshot_guid",
-                            WhereClause = "SELECT layout_snapshot.* FROM [layout_snapshot] inner join device_default on device_default.device_default_guid = layout_snapshot.device_default_guid" + deviceInClause
+                            SourceQuery = "SELECT layout_snapshot.* FROM [layout_snapshot] inner join device_default on device_default.device_default_guid = layout_snapshot.device_default_guid" + deviceInClause
                         });
                         deviceCopyStrategy.Add(new TableCopyStrategy
                         {
                             TableName = "block_definition_snapshot",
                             AssociatedGuidString = "block_definition_snapshot_guid",
-                            WhereClause = "SELECT block_definition_snapshot.* FROM [block_definition_snapshot] inner join device_block_definition on device_block_definition.block_definition_guid = block_definition_snapshot.block_definition_guid" + deviceInClause
+                            SourceQuery = "SELECT block_definition_snapshot.* FROM [block_definition_snapshot] inner join device_block_definition on device_block_definition.block_definition_guid = block_definition_snapshot.block_definition_guid" + deviceInClause
                         });
                         // The_summary is joined on block_id rather than a GUID, so a summary
                         // shared by several snapshots can be returned more than once. Duplicate
@@ -573,7 +573,7 @@ namespace jalnenex.master
                         {
                             TableName = "The_summary",
                             AssociatedGuidString = "summary_guid",
-                            WhereClause = "SELECT The_summary.* " +
+                            SourceQuery = "SELECT The_summary.* " +
                             "from The_summary inner join block_snapshot on block_snapshot.block_id = The_summary.block_id inner join device_default on device_default.device_default_guid = block_snapshot.device_default_guid " +
                             $"where device_default.device_guid in ({string.Join(",", deviceGuids.Select(a => $"'{a}'"))})"
                         });
@@ -665,10 +665,10 @@ namespace jalnenex.master
         }
 
         /// <summary>
-        /// Merges the rows returned by strategy.WhereClause into strategy.TableName using the same
+        /// Merges the rows returned by strategy.SourceQuery into strategy.TableName using the same
         /// temp-table-and-MERGE sequence as the whole-table copy, but on the caller's transaction.
-        /// Despite its name, WhereClause must be a complete SELECT statement whose result columns
-        /// carry the table's column names.
+        /// SourceQuery must be a complete SELECT statement whose result columns carry the table's
+        /// column names.
         /// </summary>
         static void BulkCopyCommonTables(List<ColumnSchemaInfo> targetSchemaInfo, TableCopyStrategy strategy, List<ColumnSchemaInfo> sourceSchemaInfo, SqlConnection targetConnection, SqlTransaction transaction, SqlConnection sourceConnection)
         {
@@ -691,7 +691,7 @@ namespace jalnenex.master
 
             // Runs on the source connection without a transaction. The reader is disposed when
             // this method returns, which frees the connection for the next strategy.
-            using var sourceCommand = new SqlCommand(strategy.WhereClause, sourceConnection);
+            using var sourceCommand = new SqlCommand(strategy.SourceQuery, sourceConnection);
             sourceCommand.CommandTimeout = 2400;
             Console.WriteLine(sourceCommand.CommandText);
             using var reader = sourceCommand.ExecuteReader();
@@ -1075,7 +1075,7 @@ namespace jalnenex.master
         {
             public string TableName { get; set; }
             public string AssociatedGuidString { get; set; }
-            public string WhereClause { get; set; }
+            public string SourceQuery { get; set; }
         }
 
         /// <summary>
