@@ -48,9 +48,9 @@ namespace App
 
         public bool IsReadOnly { get => (bool)GetValue(FlagThreeProperty); set => SetValue(FlagThreeProperty, value); }
 
-        public Guid GetSelectedId() { return instanceId; }
+        public Guid GetSelectedId() { return selectedId; }
 
-        public void SetSelectedId(Guid id) { instanceId = id; }
+        public void SetSelectedId(Guid id) { selectedId = id; }
 
         public WindowController GetConfiguration() { return configuration; }
 

@@ -34,7 +34,7 @@ namespace App
 		/// </summary>
 		private bool filterEnabled;
 
-		private Guid instanceId;
+		private Guid selectedId;
 
 		/// <summary>
 		/// These dependency properties are the binding surface for XAML. The registered name comes
