@@ -5,7 +5,7 @@ using jalnenex.workingdb;
 namespace BelveTix.Reports.Circuit
 {
     /// <summary>
-    /// Adds no members; all behaviour comes from CircuitReportBase and the marker interface.
+    /// Declares the base class and marker interface, and holds the grouping of a circuit's devices.
     /// </summary>
     public partial class BatteryCalcReport : CircuitReportBase, IBatteryCalcReport
     {
