@@ -22,7 +22,7 @@ namespace App
         /// </summary>
         private sealed class DispatchState
         {
-            public bool flag;
+            public bool dataConnectionSetup;
             public MainWindow ownerWindow;
 
             public void Invoke()
@@ -31,7 +31,7 @@ namespace App
                 try
                 {
                     ServerDataMdfContext context = null;
-                    if (flag)
+                    if (dataConnectionSetup)
                     {
                         PreviousServer server = ServerDataHelper.ConnectionWindowSettingsInstance.GetCurrentServer;
                         context = new ServerDataMdfContext(WindowController.ServerOptions(server));
@@ -39,7 +39,7 @@ namespace App
                     }
                     ownerWindow.GetDataContext()?.Dispose();
                     ownerWindow.SetDataContext(context);
-                    ownerWindow.IsConnected = flag;
+                    ownerWindow.IsConnected = dataConnectionSetup;
                     ownerWindow.LoadMasterData();
                     ownerWindow.LoadFilters();
                 }
@@ -76,8 +76,8 @@ namespace App
             public bool Matches(AssemblyPartsTable row) => SameRow(assemblyPartsTable, row);
             public bool Matches(SystemsTable row) => SameRow(systemsTable, row);
             public bool MatchesDeviceTable(DeviceTable row) => SameRow(deviceTable, row);
-            public bool MatchesDeviceTableList(DeviceTable row) => SameRow(deviceTableList, row);
-            public bool MatchesDeviceTableSet(DeviceTable row) => SameRow(deviceTableSet, row);
+            public bool MatchesPartDeviceTable(DeviceTable row) => SameRow(partDeviceTable, row);
+            public bool MatchesFilteredDeviceTable(DeviceTable row) => SameRow(filteredDeviceTable, row);
 
             private bool SameRow(object saved, object row)
             {
@@ -148,10 +148,10 @@ namespace App
         {
             public static readonly DelegateCache Instance = new DelegateCache();
 
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector;
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector2;
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector3;
-            public static Func<DeviceTypeTemplateDevice, string> templateDeviceNameSelector4;
+            public static Func<DeviceTypeTemplateDevice, string> addPartsSortKeySelector;
+            public static Func<DeviceTypeTemplateDevice, string> addPartsNameSelector;
+            public static Func<DeviceTypeTemplateDevice, string> removePartsSortKeySelector;
+            public static Func<DeviceTypeTemplateDevice, string> removePartsNameSelector;
             public static Func<CircuitTemplate, bool> circuitTemplateFilter;
 
             public string GetTemplateDeviceSortKey(DeviceTypeTemplateDevice device) => device.Device?.PartNo;

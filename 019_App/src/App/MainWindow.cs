@@ -19,7 +19,7 @@ namespace App
 		/// Held in a static field, so the same handler instance is shared by all MainWindow
 		/// instances.
 		/// </summary>
-		private static ActionHandler cachedActionHandler;
+		private static ConnectionChangedHandler connectionChangedHandlers;
 
 		/// <summary>
 		/// The data context reached through GetDataContext; it may be null while no connection is
@@ -34,7 +34,7 @@ namespace App
 		/// </summary>
 		private bool filterEnabled;
 
-		private Guid instanceId;
+		private Guid selectedId;
 
 		/// <summary>
 		/// These dependency properties are the binding surface for XAML. The registered name comes
@@ -79,7 +79,7 @@ namespace App
 		/// Registered with a false default, unlike FlagTwoProperty, which relies on the type
 		/// default for bool, which is also false.
 		/// </summary>
-		public static readonly DependencyProperty FlagOneProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903458), typeof(bool), typeof(MainWindow), new PropertyMetadata((object)false));
+		public static readonly DependencyProperty FlagOneProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903458), typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
 
 		public static readonly DependencyProperty FlagTwoProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903389), typeof(bool), typeof(MainWindow));
 
@@ -89,7 +89,7 @@ namespace App
 
 		public static readonly DependencyProperty ServerNameProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903393), typeof(string), typeof(MainWindow), new PropertyMetadata((object)null));
 
-		public static readonly DependencyProperty FlagThreeProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903572), typeof(bool), typeof(MainWindow), new PropertyMetadata((object)false));
+		public static readonly DependencyProperty FlagThreeProperty = DependencyProperty.Register(ResourceLookup.bd(-2065903572), typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
 
 		/// <summary>
 		/// The brush properties default to null and are filled in by the constructor from the
@@ -552,8 +552,8 @@ namespace App
 			// busy indicator can show) before the server connection is loaded.
 			ContentRendered += new EventHandler(this.HandleContentRendered);
 			// Busy state follows the connection state: every connection change is routed through
-			// SetBusyState.
-			AddConnectionChangedHandler(new ActionHandler(this.SetBusyState));
+			// ApplyConnectionChange.
+			AddConnectionChangedHandler(new ConnectionChangedHandler(this.ApplyConnectionChange));
 			// The closing handler is attached in the constructor, so the save prompt covers every
 			// way the window can be closed.
 			Closing += new global::System.ComponentModel.CancelEventHandler(this.HandleClosing);
@@ -581,10 +581,10 @@ namespace App
 		/// DispatchState object and applied through Dispatcher.Invoke, which blocks until the UI
 		/// thread has run it.
 		/// </summary>
-		private void SetBusyState(bool value)
+		private void ApplyConnectionChange(bool dataConnectionSetup)
 		{
 			DispatchState state = new DispatchState();
-			state.flag = value;
+			state.dataConnectionSetup = dataConnectionSetup;
 			state.ownerWindow = this;
 			Dispatcher.Invoke(new Action(state.Invoke));
 		}
@@ -596,10 +596,10 @@ namespace App
 		private void RefreshView(object sender, EventArgs e)
 		{
 			CommitAllEdits();
-			CollectionViewSource val = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902690));
+			CollectionViewSource templateDevicesViewSource = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902690));
 			// FindResource throws when the key is missing, but a resource whose View is null (no
 			// Source yet) is skipped without error.
-			val?.View?.Refresh();
+			templateDevicesViewSource?.View?.Refresh();
 		}
 
 		private void HandleContentRendered(object sender, EventArgs e)
@@ -622,8 +622,8 @@ namespace App
 			// prompt.
 			if (GetDataContext() != null && ((DbContext)GetDataContext()).ChangeTracker.HasChanges())
 			{
-				MessageBoxResult val = MessageBox.Show(ResourceLookup.bd(-2065902607), ResourceLookup.bd(-2065902842), MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
-				if (val == MessageBoxResult.Yes)
+				MessageBoxResult answer = MessageBox.Show(ResourceLookup.bd(-2065902607), ResourceLookup.bd(-2065902842), MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
+				if (answer == MessageBoxResult.Yes)
 				{
 					// A failed save is reported as Cancel, so the close is aborted instead of
 					// dropping the unsaved changes.
@@ -635,7 +635,7 @@ namespace App
 				}
 				// Returns No or Cancel from the dialog as it stands; No means the changes are
 				// discarded by closing.
-				return val;
+				return answer;
 			}
 			return MessageBoxResult.Yes;
 		}
@@ -649,17 +649,14 @@ namespace App
 			CommitAllEdits();
 			try
 			{
-				CollectionViewSource val = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902827));
+				CollectionViewSource filtersViewSource = (CollectionViewSource)FindResource(ResourceLookup.bd(-2065902827));
 				if (GetDataContext() == null)
 				{
-					val.Source = null;
+					filtersViewSource.Source = null;
 				}
 				else
 				{
-					// The first list is replaced straight away by the initializer below; only the
-					// second assignment reaches Source.
-					List<ManufacturerFilter> val3 = new List<ManufacturerFilter>();
-					val3 = new List<ManufacturerFilter>
+					List<ManufacturerFilter> filters = new List<ManufacturerFilter>
 					{
 						new ManufacturerFilter
 						{
@@ -686,8 +683,8 @@ namespace App
 					};
 					// Assigning Source builds a new view. Refresh makes sure it is applied at
 					// once.
-					val.Source = val3;
-					val.View.Refresh();
+					filtersViewSource.Source = filters;
+					filtersViewSource.View.Refresh();
 				}
 			}
 			catch (Exception)

@@ -13,6 +13,7 @@ using jalnenex.serverdb.Models;
 using jalnenex.master;
 using Telerik.Windows.Data;
 using jalnenex.master.Classes;
+using jalnenex.master.Enums;
 using Telerik.Windows.Controls;
 
 namespace App;
@@ -61,9 +62,9 @@ public sealed partial class MainWindow : Window
             try {
                 // The context is passed by ref, so the import may change which context this window
                 // holds; the save afterwards targets that context.
-                int num = ExcelHelper.ImportProjectDevices(openFileDialog.FileName, ref this.dataContext);
+                int importedRows = ExcelHelper.ImportProjectDevices(openFileDialog.FileName, ref this.dataContext);
                 this.TrySaveChanges();
-                MessageBox.Show(num.ToString() + ResourceLookup.bd(-2065904136), ResourceLookup.bd(-2065904342));
+                MessageBox.Show(importedRows.ToString() + ResourceLookup.bd(-2065904136), ResourceLookup.bd(-2065904342));
             } catch (Exception ex) {
                 MessageBox.Show(ex.ToString(), ResourceLookup.bd(-2065904342));
             }
@@ -100,11 +101,11 @@ public sealed partial class MainWindow : Window
       PartSelectionControl content = partSelectionWindow.Content as PartSelectionControl;
       if (content == null)
         return;
-      CollectionViewSource resource1 = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900326));
-      CollectionViewSource resource2 = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900493));
+      CollectionViewSource partDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900326));
+      CollectionViewSource assemblyPartsTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900493));
       // Parts attach to whichever device is current in the device view; with none current the
       // dialog result is dropped.
-      DeviceTable currentItem = resource1.View.CurrentItem as DeviceTable;
+      DeviceTable currentItem = partDeviceTablesViewSource.View.CurrentItem as DeviceTable;
       if (currentItem == null)
         return;
       List<AssemblyPartsTable> assemblyPartsTableList = new List<AssemblyPartsTable>();
@@ -123,15 +124,15 @@ public sealed partial class MainWindow : Window
       }
       if (assemblyPartsTableList.Any<AssemblyPartsTable>())
       {
-        this.GetDataContext().AssemblyPartsTables.AddRange((IEnumerable<AssemblyPartsTable>) assemblyPartsTableList);
+        this.GetDataContext().AssemblyPartsTables.AddRange(assemblyPartsTableList);
         foreach (AssemblyPartsTable assemblyPartsTable in assemblyPartsTableList)
-          this.DeviceGrid.SelectedItems.Add((object) assemblyPartsTable);
-        this.DeviceGrid.ScrollIntoView((object) assemblyPartsTableList.First<AssemblyPartsTable>());
+          this.DeviceGrid.SelectedItems.Add(assemblyPartsTable);
+        this.DeviceGrid.ScrollIntoView(assemblyPartsTableList.First<AssemblyPartsTable>());
       }
       // Both views are refreshed so their filters, which depend on the current device, take in the
       // new rows.
-      resource1.View.Refresh();
-      resource2.View.Refresh();
+      partDeviceTablesViewSource.View.Refresh();
+      assemblyPartsTablesViewSource.View.Refresh();
     }
 
     private void RemoveAssemblyPartsClick(object sender, RoutedEventArgs e) {
@@ -139,7 +140,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         List<AssemblyPartsTable> selectedAssemblyPartTables = new List<AssemblyPartsTable>();
-        foreach (object selectedItem in (Collection<object>)this.GridView20.SelectedItems)
+        foreach (object selectedItem in this.GridView20.SelectedItems)
         {
             AssemblyPartsTable assemblyPartsTable = selectedItem as AssemblyPartsTable;
             if (assemblyPartsTable != null)
@@ -150,7 +151,7 @@ public sealed partial class MainWindow : Window
         if (!selectedAssemblyPartTables.Any<AssemblyPartsTable>() || MessageBox.Show(ResourceLookup.bd(-2065904382), ResourceLookup.bd(-2065904319), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         // Removal is saved at once, unlike the adding of parts, which is left pending.
-        this.GetDataContext().AssemblyPartsTables.RemoveRange((IEnumerable<AssemblyPartsTable>) selectedAssemblyPartTables);
+        this.GetDataContext().AssemblyPartsTables.RemoveRange(selectedAssemblyPartTables);
         this.TrySaveChanges();
     }
 
@@ -271,7 +272,7 @@ public sealed partial class MainWindow : Window
         if (this.GetDataContext() == null) {
             return;
         }
-        List<Template> templateList = this.GetConfiguration().Duplicate(((Collection<object>)this.GridView1.SelectedItems).OfType<Template>().ToList());
+        List<Template> templateList = this.GetConfiguration().Duplicate(this.GridView1.SelectedItems.OfType<Template>().ToList());
 
         // An empty selection adds and saves nothing.
         if (templateList.Any<Template>()) {
@@ -287,34 +288,32 @@ public sealed partial class MainWindow : Window
         // so the next id doubles the highest one. Example: existing ids 1, 2 and 4 give 8.
         // long.MaxValue is left out because it is a reserved entry that is neither doubled nor
         // removable. With no other system the first id is 1.
-        long systemId = (long) 1;
+        long systemId = 1L;
         // Doubling keeps ids distinct only while each one is a single bit; once the highest id
         // reaches 2^62 the product overflows into the sign bit and later ones repeat zero.
-        if (this.GetDataContext().SystemsTables.Local.Any<SystemsTable>((Func<SystemsTable, bool>) (x => x.SystemId != long.MaxValue)))
-            systemId = this.GetDataContext().SystemsTables.Local.Where<SystemsTable>((Func<SystemsTable, bool>) (x => x.SystemId != long.MaxValue)).Max<SystemsTable>((Func<SystemsTable, long>) (x => x.SystemId)) * 2L;
-        SystemsTable systemsTable1 = new SystemsTable();
-        systemsTable1.SystemId = systemId;
-        systemsTable1.SystemName = ResourceLookup.bd(-2065904099);
-        SystemsTable systemsTable2 = systemsTable1;
-        this.GetDataContext().SystemsTables.Add(systemsTable2);
-        this.GridView21.SelectedItem = (object) systemsTable2;
-        this.GridView21.ScrollIntoView((object) systemsTable2);
+        if (this.GetDataContext().SystemsTables.Local.Any<SystemsTable>(x => x.SystemId != long.MaxValue))
+            systemId = this.GetDataContext().SystemsTables.Local.Where<SystemsTable>(x => x.SystemId != long.MaxValue).Max<SystemsTable>(x => x.SystemId) * 2L;
+        SystemsTable systemsTable = new SystemsTable();
+        systemsTable.SystemId = systemId;
+        systemsTable.SystemName = ResourceLookup.bd(-2065904099);
+        this.GetDataContext().SystemsTables.Add(systemsTable);
+        this.GridView21.SelectedItem = systemsTable;
+        this.GridView21.ScrollIntoView(systemsTable);
     }
 
     private void RemoveSystemClick(object sender, RoutedEventArgs e) {
         if (this.GetDataContext() == null) {
             return;
         }
-        // Despite the name, this list holds the systems chosen for removal.
-        List<SystemsTable> assemblyPartsTableList = new List<SystemsTable>();
+        List<SystemsTable> systemsToRemove = new List<SystemsTable>();
         List<DeviceTable> deviceTableList = new List<DeviceTable>();
-        foreach (object selectedItem in (Collection<object>)this.GridView21.SelectedItems)
+        foreach (object selectedItem in this.GridView21.SelectedItems)
         {
             SystemsTable systemsTable = selectedItem as SystemsTable;
             // The long.MaxValue system is never removed, and devices keep its bits.
             if (systemsTable != null && systemsTable.SystemId != long.MaxValue)
             {
-                assemblyPartsTableList.Add(systemsTable);
+                systemsToRemove.Add(systemsTable);
                 // This scan runs over the DeviceTables set itself rather than Local, so it queries
                 // the database once per selected system.
                 foreach (DeviceTable deviceTable in (IEnumerable<DeviceTable>)this.GetDataContext().DeviceTables)
@@ -326,35 +325,26 @@ public sealed partial class MainWindow : Window
                 }
             }
         }
-        if (assemblyPartsTableList.Any<SystemsTable>() && MessageBox.Show(ResourceLookup.bd(-2065904022), ResourceLookup.bd(-2065905234), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        if (systemsToRemove.Any<SystemsTable>() && MessageBox.Show(ResourceLookup.bd(-2065904022), ResourceLookup.bd(-2065905234), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
             // System rows are removed before their bits are cleared from the devices, and both
             // changes are saved together by the single TrySaveChanges below.
-            this.GetDataContext().SystemsTables.RemoveRange((IEnumerable<SystemsTable>) assemblyPartsTableList);
-            foreach (SystemsTable systemsTable in assemblyPartsTableList)
+            this.GetDataContext().SystemsTables.RemoveRange(systemsToRemove);
+            foreach (SystemsTable systemsTable in systemsToRemove)
             {
                 foreach (DeviceTable deviceTable in deviceTableList)
                 {
                     long? compatibilityId1 = deviceTable.SystemCompatibilityId;
                     if ((compatibilityId1.GetValueOrDefault() & systemsTable.SystemId) != 0L)
                     {
-                        DeviceTable deviceTable1 = deviceTable;
-                        long? compatibilityId2 = deviceTable.SystemCompatibilityId;
-                        long systemId = systemsTable.SystemId;
                         // XOR clears the system's bit only because the AND test above proved it
                         // was set; applied to an unset bit it would set it instead.
-                        long? nullable1 = compatibilityId2.HasValue ? new long?(compatibilityId2.GetValueOrDefault() ^ systemId) : new long?();
-                        deviceTable1.SystemCompatibilityId = nullable1;
-                        long? nullable2 = deviceTable.SystemCompatibilityId;
-                        long num = 0;
+                        deviceTable.SystemCompatibilityId ^= systemsTable.SystemId;
                         // A mask left at zero is stored as null, so "no systems" has one form and
                         // the HasValue checks elsewhere treat it the same way.
-                        if (nullable2.GetValueOrDefault() == num & nullable2.HasValue)
+                        if (deviceTable.SystemCompatibilityId == 0)
                         {
-                            DeviceTable deviceTable2 = deviceTable;
-                            long? nullable3 = null;
-                            long? nullable4 = nullable3;
-                            deviceTable2.SystemCompatibilityId = nullable4;
+                            deviceTable.SystemCompatibilityId = null;
                         }
                     }
                 }
@@ -394,9 +384,9 @@ public sealed partial class MainWindow : Window
         if (selectionWindow.DialogResult.GetValueOrDefault()) {
             PartSelectionControl selectionControl = selectionWindow.Content as PartSelectionControl;
             if (selectionControl != null) {
-                CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900523));
-                CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900435));
-                SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
+                CollectionViewSource systemsTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
+                CollectionViewSource filteredDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
+                SystemsTable systemsTable = systemsTablesViewSource.View.CurrentItem as SystemsTable;
                 if (systemsTable != null) {
                     List<DeviceTable> deviceTableList = new List<DeviceTable>();
                     foreach (DeviceTable selectedDeviceTable in selectionControl.SelectedDeviceTables) {
@@ -409,25 +399,22 @@ public sealed partial class MainWindow : Window
                             if ((compatibilityId.GetValueOrDefault() & systemId) != 0L)
                                 continue;
                         }
-                        DeviceTable deviceTable2 = selectedDeviceTable;
-                        compatibilityId = selectedDeviceTable.SystemCompatibilityId;
                         // OR adds the system's bit and leaves the device's other system bits in
                         // place; a null mask is read as 0, so a device with no systems ends up
                         // with just this bit.
-                        long? nullable = new long?(compatibilityId.GetValueOrDefault() | systemsTable.SystemId);
-                        deviceTable2.SystemCompatibilityId = nullable;
+                        selectedDeviceTable.SystemCompatibilityId = selectedDeviceTable.SystemCompatibilityId.GetValueOrDefault() | systemsTable.SystemId;
                         deviceTableList.Add(selectedDeviceTable);
                     }
                     // Changes are left pending here and are not saved; a later save or close
                     // writes them.
                     if (deviceTableList.Any<DeviceTable>()) {
   
-                        foreach (DeviceTable deviceTable3 in deviceTableList)
-                            this.GridView22.SelectedItems.Add((object) deviceTable3);
-                        this.GridView22.ScrollIntoView((object) deviceTableList.First<DeviceTable>());
+                        foreach (DeviceTable assignedDevice in deviceTableList)
+                            this.GridView22.SelectedItems.Add(assignedDevice);
+                        this.GridView22.ScrollIntoView(deviceTableList.First<DeviceTable>());
                     }
                 }
-                collectionViewSource.View.Refresh();
+                filteredDeviceTablesViewSource.View.Refresh();
             }
         }
     }
@@ -437,40 +424,31 @@ public sealed partial class MainWindow : Window
             return;
         }
         List<DeviceTable> deviceTableList = new List<DeviceTable>();
-        CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900523));
-        CollectionViewSource collectionViewSource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900435));
-        SystemsTable systemsTable = resource.View.CurrentItem as SystemsTable;
+        CollectionViewSource systemsTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900523));
+        CollectionViewSource filteredDeviceTablesViewSource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900435));
+        SystemsTable systemsTable = systemsTablesViewSource.View.CurrentItem as SystemsTable;
         if (systemsTable != null) {
-            foreach (object selectedItem in (Collection<object>)this.GridView22.SelectedItems) {
-                DeviceTable deviceTable2 = selectedItem as DeviceTable;
-                if (deviceTable2 != null)
-                    deviceTableList.Add(deviceTable2);
+            foreach (object selectedItem in this.GridView22.SelectedItems) {
+                DeviceTable selectedDevice = selectedItem as DeviceTable;
+                if (selectedDevice != null)
+                    deviceTableList.Add(selectedDevice);
             }
             if (deviceTableList.Any<DeviceTable>() && MessageBox.Show(ResourceLookup.bd(-2065905179), ResourceLookup.bd(-2065905394), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
-                foreach (DeviceTable deviceTable3 in deviceTableList) {
-                    long? compatibilityId1 = deviceTable3.SystemCompatibilityId;
+                foreach (DeviceTable deviceTable in deviceTableList) {
+                    long? compatibilityId1 = deviceTable.SystemCompatibilityId;
                     long systemId = systemsTable.SystemId;
                     // Only devices that carry the bit are changed, so XOR below always clears it
                     // and never sets it.
                     if ((compatibilityId1.GetValueOrDefault() & systemId) != 0L) {
-                        DeviceTable deviceTable4 = deviceTable3;
-                        long? compatibilityId2 = deviceTable3.SystemCompatibilityId;
-                        long num = systemsTable.SystemId;
-                        long? nullable1 = compatibilityId2.HasValue ? new long?(compatibilityId2.GetValueOrDefault() ^ num) : new long?();
-                        deviceTable4.SystemCompatibilityId = nullable1;
-                        long? nullable2 = deviceTable3.SystemCompatibilityId;
-                        long num3 = 0;
-                        if (nullable2.GetValueOrDefault() == num3 & nullable2.HasValue) {
-                            DeviceTable deviceTable5 = deviceTable3;
-                            long? nullable3 = null;
-                            long? nullable4 = nullable3;
-                            deviceTable5.SystemCompatibilityId = nullable4;
+                        deviceTable.SystemCompatibilityId ^= systemsTable.SystemId;
+                        if (deviceTable.SystemCompatibilityId == 0) {
+                            deviceTable.SystemCompatibilityId = null;
                         }
                     }
                 }
                 // Unlike RemoveSystemClick, nothing is saved here; the cleared bits stay pending
                 // in the context.
-                collectionViewSource.View.Refresh();
+                filteredDeviceTablesViewSource.View.Refresh();
             }
         }
     }
@@ -496,10 +474,9 @@ public sealed partial class MainWindow : Window
             else
             {
                 int? partTypeId = deviceTable.PartTypeId;
-                int num2 = 1;
                 // Only devices whose PartTypeId is exactly 1 are shown; a null part type is
                 // rejected.
-                num1 = partTypeId.GetValueOrDefault() == num2 & partTypeId.HasValue ? 1 : 0;
+                num1 = partTypeId.GetValueOrDefault() == (int)PartTypeEnum.Assembly & partTypeId.HasValue ? 1 : 0;
             }
             if (num1 != 0)
             {
@@ -516,7 +493,7 @@ public sealed partial class MainWindow : Window
 
     private void FilterAssemblyParts(object sender, FilterEventArgs e) {
         try {
-            CollectionViewSource resource = (CollectionViewSource) this.FindResource((object) ResourceLookup.bd(-2065900326));
+            CollectionViewSource resource = (CollectionViewSource) this.FindResource(ResourceLookup.bd(-2065900326));
             if (resource.View != null) {
                 // Only parts that belong to the current device are shown; with no current device
                 // the list is empty.
@@ -535,7 +512,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900361));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900361));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is CircuitTemplate currentItem && e.Item is CircuitLimitTemplate circuitLimitTemplate && currentItem.CircuitTemplateId == circuitLimitTemplate.CircuitTemplateId)
@@ -555,7 +532,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900393));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900393));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is CircuitTemplateGroup currentItem && e.Item is CircuitTemplateDevice circuitTemplateDevice && currentItem.CircuitTemplateGroupId == circuitTemplateDevice.CircuitTemplateGroupId)
@@ -575,7 +552,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900393));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900393));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is CircuitTemplateGroup currentItem && e.Item is CircuitTemplate circuitTemplate && currentItem.CircuitTemplateGroupId == circuitTemplate.CircuitTemplateGroupId)
@@ -595,7 +572,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900190));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900190));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is DeviceTypeTemplateGroup currentItem && e.Item is DeviceTypeTemplateDevice typeTemplateDevice && typeTemplateDevice.DeviceTypeTemplateGroupId == currentItem.DeviceTypeTemplateGroupId)
@@ -615,7 +592,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            CollectionViewSource resource = (CollectionViewSource)this.FindResource((object)ResourceLookup.bd(-2065900190));
+            CollectionViewSource resource = (CollectionViewSource)this.FindResource(ResourceLookup.bd(-2065900190));
             if (resource.View != null)
             {
                 if (resource.View.CurrentItem is DeviceTypeTemplateGroup currentItem && e.Item is DeviceTypeTemplate deviceTypeTemplate)
@@ -641,11 +618,11 @@ public sealed partial class MainWindow : Window
     private void FilterTemplateDevices(object sender, FilterEventArgs e) {
         try {
             TemplateDevice templateDevice = e.Item as TemplateDevice;
-            Guid? id1 = (((this.FindResource((object) ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
-            Guid? id2 = (templateDevice == null ? new Guid?() : new Guid?(templateDevice.TemplateId));
+            Guid? currentTemplateId = (((this.FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource)?.View?.CurrentItem as Template)?.TemplateId);
+            Guid? deviceTemplateId = (templateDevice == null ? new Guid?() : new Guid?(templateDevice.TemplateId));
             // Two missing ids count as a match, so with no current template the filter accepts
             // items that are not TemplateDevice.
-            if (id1.HasValue == id2.HasValue && (!id1.HasValue || id1.GetValueOrDefault() == id2.GetValueOrDefault())) {
+            if (currentTemplateId.HasValue == deviceTemplateId.HasValue && (!currentTemplateId.HasValue || currentTemplateId.GetValueOrDefault() == deviceTemplateId.GetValueOrDefault())) {
                 e.Accepted = true;
             } else {
                 e.Accepted = false;

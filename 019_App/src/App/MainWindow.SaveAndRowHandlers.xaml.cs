@@ -47,10 +47,10 @@ namespace App
         private void RefreshTwoViews(object sender, EventArgs e)
         {
             CommitAllEdits();
-            CollectionViewSource collectionViewSource = FindResource(ResourceLookup.bd(-2065900361)) as CollectionViewSource;
-            CollectionViewSource collectionViewSource2 = FindResource(ResourceLookup.bd(-2065900304)) as CollectionViewSource;
-            collectionViewSource.View.Refresh();
-            collectionViewSource2.View.Refresh();
+            CollectionViewSource circuitTemplatesViewSource = FindResource(ResourceLookup.bd(-2065900361)) as CollectionViewSource;
+            CollectionViewSource circuitTemplateDevicesViewSource = FindResource(ResourceLookup.bd(-2065900304)) as CollectionViewSource;
+            circuitTemplatesViewSource.View.Refresh();
+            circuitTemplateDevicesViewSource.View.Refresh();
         }
         /// <summary>
         /// Saves pending changes and stamps DeviceTable rows with who changed them and when.
@@ -259,15 +259,15 @@ namespace App
         /// field still holds that snapshot. If another thread changed it meanwhile, the loop
         /// retries with the newer value, so no subscriber is lost.
         /// </summary>
-        internal static void AddConnectionChangedHandler(ActionHandler handler)
+        internal static void AddConnectionChangedHandler(ConnectionChangedHandler handler)
         {
-            ActionHandler current = cachedActionHandler;
-            ActionHandler previous;
+            ConnectionChangedHandler current = connectionChangedHandlers;
+            ConnectionChangedHandler previous;
             do
             {
                 previous = current;
-                ActionHandler combined = (ActionHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange(ref cachedActionHandler, combined, previous);
+                ConnectionChangedHandler combined = (ConnectionChangedHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref connectionChangedHandlers, combined, previous);
             }
             while (current != previous);
         }
@@ -276,15 +276,15 @@ namespace App
         /// handler that was never added leaves the delegate unchanged, and removing the last one
         /// sets the field to null.
         /// </summary>
-        internal static void RemoveConnectionChangedHandler(ActionHandler handler)
+        internal static void RemoveConnectionChangedHandler(ConnectionChangedHandler handler)
         {
-            ActionHandler current = cachedActionHandler;
-            ActionHandler previous;
+            ConnectionChangedHandler current = connectionChangedHandlers;
+            ConnectionChangedHandler previous;
             do
             {
                 previous = current;
-                ActionHandler remaining = (ActionHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange(ref cachedActionHandler, remaining, previous);
+                ConnectionChangedHandler remaining = (ConnectionChangedHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref connectionChangedHandlers, remaining, previous);
             }
             while (current != previous);
         }
@@ -298,7 +298,7 @@ namespace App
         /// </summary>
         private static void RaiseConnectionChanged(Boolean dataConnectionSetup)
         {
-            ActionHandler handler = cachedActionHandler;
+            ConnectionChangedHandler handler = connectionChangedHandlers;
             handler?.Invoke(dataConnectionSetup);
         }
         /// <summary>
@@ -317,8 +317,8 @@ namespace App
                 {
                     return;
                 }
-                Themes themes2 = (collectionViewSource.View.CurrentItem as Themes) ?? throw new Exception(ResourceLookup.bd(-2065899937));
-                ThemeManager.Theme = themes2.ThemeValue;
+                Themes selectedTheme = (collectionViewSource.View.CurrentItem as Themes) ?? throw new Exception(ResourceLookup.bd(-2065899937));
+                ThemeManager.Theme = selectedTheme.ThemeValue;
             };
             // Matching ignores case, so a stored theme name in different casing still selects its
             // entry. If none matches, null is passed and no theme is current.
@@ -439,9 +439,9 @@ namespace App
             {
                 return;
             }
-            CollectionViewSource collectionViewSource = FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource;
-            CollectionViewSource collectionViewSource2 = FindResource(ResourceLookup.bd(-2065902690)) as CollectionViewSource;
-            Template template = collectionViewSource.View.CurrentItem as Template;
+            CollectionViewSource templatesViewSource = FindResource(ResourceLookup.bd(-2065902852)) as CollectionViewSource;
+            CollectionViewSource templateDevicesViewSource = FindResource(ResourceLookup.bd(-2065902690)) as CollectionViewSource;
+            Template template = templatesViewSource.View.CurrentItem as Template;
             if (template != null)
             {
                 list = new List<TemplateDevice>();
@@ -475,7 +475,7 @@ namespace App
                 }
             }
             // Refreshes the second view even when no template is current or nothing was added.
-            collectionViewSource2.View.Refresh();
+            templateDevicesViewSource.View.Refresh();
         }
         private void DeleteTemplateDevices(object sender, RoutedEventArgs e)
         {

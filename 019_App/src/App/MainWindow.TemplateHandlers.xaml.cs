@@ -75,16 +75,16 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
                 // The local cache already holds the rows added above, so the rebuilt parts list
                 // includes them. The list is sorted by the cached sort-key delegate before the
                 // names are joined.
-                var list2 = GetDataContext().DeviceTypeTemplateDevices.Local.Where(windowData.MatchesGroup)
-                    .OrderBy(DelegateCache.templateDeviceNameSelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey)
-                    .Select(DelegateCache.templateDeviceNameSelector2 ??= DelegateCache.Instance.GetTemplateDeviceName)
+                var partNumbers = GetDataContext().DeviceTypeTemplateDevices.Local.Where(windowData.MatchesGroup)
+                    .OrderBy(DelegateCache.addPartsSortKeySelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey)
+                    .Select(DelegateCache.addPartsNameSelector ??= DelegateCache.Instance.GetTemplateDeviceName)
                     .ToList();
                 // The group is looked up again in the local cache and not taken from the view, so
                 // the joined list is written onto the tracked entity.
                 DeviceTypeTemplateGroup deviceTypeTemplateGroup = GetDataContext().DeviceTypeTemplateGroups.Local.FirstOrDefault(windowData.MatchesGroup);
                 if (deviceTypeTemplateGroup != null)
                 {
-                    deviceTypeTemplateGroup.PartsList = string.Join(ResourceLookup.GetString(-2065906793), list2);
+                    deviceTypeTemplateGroup.PartsList = string.Join(ResourceLookup.GetString(-2065906793), partNumbers);
                 }
             }
 
@@ -126,8 +126,8 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         // The parts list is rebuilt after RemoveRange. Entities marked deleted drop out of the
         // local cache, so the removed parts no longer appear in it.
         var list = GetDataContext().DeviceTypeTemplateDevices.Local.Where(data.MatchesGroup)
-            .OrderBy(DelegateCache.templateDeviceNameSelector3 ??= DelegateCache.Instance.GetTemplateDeviceSortKey2)
-            .Select(DelegateCache.templateDeviceNameSelector4 ??= DelegateCache.Instance.GetTemplateDeviceName2)
+            .OrderBy(DelegateCache.removePartsSortKeySelector ??= DelegateCache.Instance.GetTemplateDeviceSortKey2)
+            .Select(DelegateCache.removePartsNameSelector ??= DelegateCache.Instance.GetTemplateDeviceName2)
             .ToList();
         var deviceTypeTemplateGroup = GetDataContext().DeviceTypeTemplateGroups.Local.FirstOrDefault(data.MatchesGroup);
         if (deviceTypeTemplateGroup != null)
@@ -184,10 +184,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         if (!list.Any()) return;
         // The copying is left to the configuration object. The first copy it returns becomes the
         // selection.
-        var list2 = GetConfiguration().Duplicate(list);
+        var duplicates = GetConfiguration().Duplicate(list);
         var cvs = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900066));
-        DeviceTemplateGrid.SelectedItem = list2.First();
-        DeviceTemplateGrid.ScrollIntoView(list2.First());
+        DeviceTemplateGrid.SelectedItem = duplicates.First();
+        DeviceTemplateGrid.ScrollIntoView(duplicates.First());
         cvs.View.Refresh();
     }
 
@@ -243,10 +243,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         }
 
         if (!list.Any()) return;
-        var list2 = GetConfiguration().Duplicate(list);
+        var duplicates = GetConfiguration().Duplicate(list);
         var cvs = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900393));
-        CircuitGroupGrid.SelectedItem = list2.First();
-        CircuitGroupGrid.ScrollIntoView(list2.First());
+        CircuitGroupGrid.SelectedItem = duplicates.First();
+        CircuitGroupGrid.ScrollIntoView(duplicates.First());
         cvs.View.Refresh();
     }
 
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
     {
         if (GetDataContext() == null) return;
         var list = new List<CircuitTemplateGroup>();
-        var list2 = new List<CircuitTemplate>();
+        var groupTemplates = new List<CircuitTemplate>();
         foreach (var obj in CircuitGroupGrid.SelectedItems)
         {
             var circuitTemplateGroup = obj as CircuitTemplateGroup;
@@ -265,7 +265,7 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
             {
                 // The children are copied with ToList before any removal, so the list does not
                 // change while the group is being deleted.
-                list2.AddRange(circuitTemplateGroup.CircuitTemplates.ToList());
+                groupTemplates.AddRange(circuitTemplateGroup.CircuitTemplates.ToList());
             }
 
             if (circuitTemplateGroup != null)
@@ -284,9 +284,9 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         GetDataContext().CircuitTemplateGroups.RemoveRange(list);
         try
         {
-            if (list2.Any())
+            if (groupTemplates.Any())
             {
-                GetDataContext().CircuitTemplates.RemoveRange(list2);
+                GetDataContext().CircuitTemplates.RemoveRange(groupTemplates);
             }
         }
         catch
@@ -297,10 +297,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         {
             // A second pass removes any local templates that the cached filter delegate matches,
             // in addition to the children gathered above.
-            var list4 = GetDataContext().CircuitTemplates.Local.Where(DelegateCache.circuitTemplateFilter ??= DelegateCache.Instance.FilterCircuitTemplate).ToList();
-            if (list4.Any())
+            var ungroupedTemplates = GetDataContext().CircuitTemplates.Local.Where(DelegateCache.circuitTemplateFilter ??= DelegateCache.Instance.FilterCircuitTemplate).ToList();
+            if (ungroupedTemplates.Any())
             {
-                GetDataContext().CircuitTemplates.RemoveRange(list4);
+                GetDataContext().CircuitTemplates.RemoveRange(ungroupedTemplates);
             }
         }
         catch
@@ -323,27 +323,27 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
         window.ShowDialog();
         if (window.DialogResult.GetValueOrDefault() && window.Content is global::jalnenex.master.PartSelectionControl selectionControl)
         {
-            var data = new CircuitGroupContext();
+            var groupContext = new CircuitGroupContext();
             var circuitTemplateDeviceViewSource = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900304));
-            var deviceTypeTemplateGroupView = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900393));
-            data.circuitTemplateGroup = deviceTypeTemplateGroupView.View.CurrentItem as CircuitTemplateGroup;
-            if (data.circuitTemplateGroup != null)
+            var circuitTemplateGroupsView = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900393));
+            groupContext.circuitTemplateGroup = circuitTemplateGroupsView.View.CurrentItem as CircuitTemplateGroup;
+            if (groupContext.circuitTemplateGroup != null)
             {
                 var circuitTemplateDevices = new List<CircuitTemplateDevice>();
                 foreach (var deviceTable in selectionControl.SelectedDeviceTables)
                 {
-                    var data2 = new CircuitPartContext();
-                    data2.templateGroupCapture = data;
-                    data2.deviceTable = deviceTable;
+                    var partContext = new CircuitPartContext();
+                    partContext.templateGroupCapture = groupContext;
+                    partContext.deviceTable = deviceTable;
                     // Parts already matching a local circuit device row are skipped, which keeps
                     // each part to one row.
-                    if (!GetDataContext().CircuitTemplateDevices.Local.Any(data2.MatchesDevice))
+                    if (!GetDataContext().CircuitTemplateDevices.Local.Any(partContext.MatchesDevice))
                     {
                         var circuitTemplateDevice = new CircuitTemplateDevice
                         {
-                            DeviceId = data2.deviceTable.DeviceId,
+                            DeviceId = partContext.deviceTable.DeviceId,
                             CircuitTemplateDeviceId = Guid.NewGuid(),
-                            CircuitTemplateGroupId = data2.templateGroupCapture.circuitTemplateGroup.CircuitTemplateGroupId
+                            CircuitTemplateGroupId = partContext.templateGroupCapture.circuitTemplateGroup.CircuitTemplateGroupId
                         };
                         circuitTemplateDevices.Add(circuitTemplateDevice);
                     }
@@ -352,11 +352,11 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
                 if (circuitTemplateDevices.Any())
                 {
                     GetDataContext().CircuitTemplateDevices.AddRange(circuitTemplateDevices);
-                    foreach (var circuitTemplateDevice2 in circuitTemplateDevices)
+                    foreach (var addedDevice in circuitTemplateDevices)
                     {
                         // The new rows are added to the current selection in the circuit device
                         // grid.
-                        CircuitDeviceGrid.SelectedItems.Add(circuitTemplateDevice2);
+                        CircuitDeviceGrid.SelectedItems.Add(addedDevice);
                     }
 
                     CircuitDeviceGrid.ScrollIntoView(circuitTemplateDevices.First());
@@ -439,10 +439,10 @@ public sealed partial class MainWindow : System.Windows.Window, System.Windows.M
 
         if (!list.Any()) return;
         // The first copy returned becomes the selected and visible row.
-        var list2 = GetConfiguration().Duplicate(list);
+        var duplicates = GetConfiguration().Duplicate(list);
         var cvs = (CollectionViewSource)FindResource(ResourceLookup.GetString(-2065900361));
-        CircuitGrid.SelectedItem = list2.First();
-        CircuitGrid.ScrollIntoView(list2.First());
+        CircuitGrid.SelectedItem = duplicates.First();
+        CircuitGrid.ScrollIntoView(duplicates.First());
         cvs.View.Refresh();
     }
 
