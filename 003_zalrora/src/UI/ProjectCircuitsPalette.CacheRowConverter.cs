@@ -121,7 +121,7 @@ namespace zalrora.UI
             return result;
         }
 
-#if REPEAT // repeat of the tree, menu and refresh members in ProjectCircuitsPalette.xaml.cs, .2, .3 and .6 (another version of them); only the cache-row converter above is built
+#if REPEAT // repeat of the tree, menu and refresh members in ProjectCircuitsPalette.xaml.cs, .DeviceTreeEditing.cs, .CircuitListAndToolbar.cs and .CircuitDeviceLoading.cs (another version of them); only the cache-row converter above is built
         /// <summary>
         /// The Delete key here never disconnects anything; it only moves the drawing highlight to
         /// the device upstream of the single selected row.

@@ -109,7 +109,7 @@ public partial class ProjectCircuitsPalette : UserControl
         }
     }
 
-#if REPEAT // other version of RefreshCircuitDevicesAsync in ProjectCircuitsPalette.6.xaml.cs (circuit segments this product lacks)
+#if REPEAT // other version of RefreshCircuitDevicesAsync in ProjectCircuitsPalette.CircuitDeviceLoading.cs (circuit segments this product lacks)
     private async Task RefreshConnectedDevicesListAsync(CancellationToken token)
     {
         #region Update Dataset
@@ -192,7 +192,7 @@ public partial class ProjectCircuitsPalette : UserControl
         }
     }
 
-#if REPEAT // repeat of RefreshAllDataSourcesAndCircuitLabels in ProjectCircuitsPalette.6.xaml.cs
+#if REPEAT // repeat of RefreshAllDataSourcesAndCircuitLabels in ProjectCircuitsPalette.CircuitDeviceLoading.cs
     private async void RefreshAllDataSourcesAndCircuitLabels()
     {
         await ExceptionService.RetryOnTimeoutAsync(async () => { RefreshAllDatasources(); });
@@ -278,7 +278,7 @@ public partial class ProjectCircuitsPalette : UserControl
         await ExceptionService.RetryOnTimeoutAsync(async () => { RefreshAllDatasources(); });
     }
 
-#if REPEAT // repeat of CancelAndRefreshConnectedDevices and GetAllCircuitDevicesRecursiveAsync in ProjectCircuitsPalette.5.xaml.cs
+#if REPEAT // repeat of CancelAndRefreshConnectedDevices and GetAllCircuitDevicesRecursiveAsync in ProjectCircuitsPalette.ConnectedDeviceRefresh.cs
     /// <summary>
     ///     Cancels and refreshes devices connected to the current circuit.
     /// </summary>
