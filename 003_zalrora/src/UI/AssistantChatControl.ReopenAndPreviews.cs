@@ -32,7 +32,7 @@ namespace zalrora.UI
         private void OnPanelKeyDown(object sender, KeyEventArgs e)
         {
             // While the drop-down is open, Escape is left to close it and is not marked handled.
-            if (e.Key != Key.Escape || bjs.IsDropDownOpen)
+            if (e.Key != Key.Escape || SuggestionsCombo.IsDropDownOpen)
                 return;
             e.Handled = true;
             CloseFeedbackForm();
@@ -45,7 +45,7 @@ namespace zalrora.UI
 
         private string ServerIdForQuestion()
         {
-            return AssistantReopenLogic.ServerIdForQuestion(conversationId, bgq, bgr, bgs);
+            return AssistantReopenLogic.ServerIdForQuestion(conversationId, reopenedTextId, reopenedTextGuid, reopenedKeepsOwnId);
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace zalrora.UI
         /// re-issued, the Guid string is reported instead.
         /// </summary>
         public string CurrentConversationId =>
-            bgq != null && conversationId == bgr ? bgq : conversationId.ToString("D");
+            reopenedTextId != null && conversationId == reopenedTextGuid ? reopenedTextId : conversationId.ToString("D");
 
         public bool CanOpenConversations => _hooks.History != null;
 
@@ -68,19 +68,19 @@ namespace zalrora.UI
             IReadOnlyList<TurnRecord> chronological = AssistantHistoryRailLogic.TurnsInOrder(opened);
             var sw = Stopwatch.StartNew();
             turnGeneration++;
-            bkq();
+            StopTurn();
             // This runs before any id changes, so CurrentConversationId is still the outgoing
             // conversation and its unreported preview lines are filed under that id.
             EndPreviews(CurrentConversationId);
             engine?.ResetConversation();
-            bhj.Clear();
+            typingBubbles.Clear();
             statusTimer.Stop();
             CloseFeedbackForm();
-            bir.Children.Clear();
+            TranscriptPanel.Children.Clear();
             // Pager state is cleared before the new transcript is stored, so a stale earlier-turns
             // button from the previous conversation is dropped along with it.
             ClearReopenState();
-            UnifiedLogViewer.Hkx();
+            UnifiedLogViewer.MarkTranscriptReplaced();
             // A null History counts as writable: readOnly is true only when a source exists and
             // says it cannot write.
             bool readOnly = _hooks.History?.CanWrite == false;
@@ -96,28 +96,28 @@ namespace zalrora.UI
                         "(no non-volatile history source and no server to restore " +
                         "the thread)."
                       : " Transcript shown, but continuing on as a new one: the model has not seen it.");
-            UnifiedLogViewer.Vr(note, fromAgent: false);
+            UnifiedLogViewer.WriteLine(note, fromAgent: false);
 
             // The plan fields are copied in this order so CurrentConversationId, which compares
-            // conversationId with bgr, resolves to the text id only after both are set together below.
+            // conversationId with reopenedTextGuid, resolves to the text id only after both are set together below.
             conversationId = plan.PaletteId;
             // Lines filed for the reopened conversation are taken under the text id when the plan
             // has one, else under the new palette id, and carried into the fresh card set.
             previewCards.Carry(previewCarry.Take(plan.TextId ?? plan.PaletteId.ToString("D")));
-            bgs = plan.KeepsOwnId;
+            reopenedKeepsOwnId = plan.KeepsOwnId;
             // selectedHistoryConversationId is set only when the server holds the history; otherwise it is cleared so a
             // question is not treated as reopened.
             selectedHistoryConversationId = plan.ServerHoldsHistory ? plan.PaletteId : null;
             if (plan.TextId is not null)
             {
-                bgq = plan.TextId;
-                bgr = plan.PaletteId;
+                reopenedTextId = plan.TextId;
+                reopenedTextGuid = plan.PaletteId;
             }
             else
             {
-                // Without a text id, bgr is left as it was, but CurrentConversationId falls back
-                // to the palette id because bgq is null.
-                bgq = null;
+                // Without a text id, reopenedTextGuid is left as it was, but CurrentConversationId falls back
+                // to the palette id because reopenedTextId is null.
+                reopenedTextId = null;
             }
             string? banner = plan.Banner;
             Log.Information("Assistant reopened conversation {SpanId} as {ServerId}: {Mode}", shownId, plan.ServerId,
@@ -125,7 +125,7 @@ namespace zalrora.UI
 
             /// The turn counter continues after the loaded ones, so a question
             /// asked now cannot collide with a reopened tool_call_id.
-            bhx = AssistantHistoryRailLogic.NextTurnIndex(opened);
+            nextTurnIndex = AssistantHistoryRailLogic.NextTurnIndex(opened);
 
             IAssistantFeedback? feedback = engine as IAssistantFeedback;
             bool feedbackAvailable = false;
@@ -135,32 +135,32 @@ namespace zalrora.UI
             catch (Exception ex) { Log.Warning(ex, "Feedback availability probe failed"); }
 
             historyTurns = chronological;
-            bgw = shownId;
+            reopenedShownId = shownId;
             // A null here makes every rendered turn skip the rating control.
             feedbackSink = feedbackAvailable ? feedback : null;
             // The page cursor starts at zero so RenderNextReopenPage treats the next render as the
             // first page and leaves scrolling to ScrollToEnd below.
             historyPage = 0;
             RenderNextReopenPage();
-            bip.Text = banner ?? string.Empty;
-            bio.Visibility = banner is null ? Visibility.Collapsed : Visibility.Visible;
-            bid.Text = A.s4406;
-            biq.ScrollToEnd();
+            ReopenBannerText.Text = banner ?? string.Empty;
+            ReopenBanner.Visibility = banner is null ? Visibility.Collapsed : Visibility.Visible;
+            StatusLine.Text = A.s4406;
+            TranscriptScroll.ScrollToEnd();
             Log.Information("Assistant reopen {SpanId}: page 1/{Total}, holding {Held} rendered from cache",
-                shownId, chronological.Count, bhx + 1);
+                shownId, chronological.Count, nextTurnIndex + 1);
             Log.Information("Assistant reopen {SpanId} transcript ready in {Elapsed} ms: {Held}/{Total} turns rendered",
                 historyPage, chronological.Count, sw.ElapsedMilliseconds);
         }
 
         private void ClearReopenState()
         {
-            // bgy is dropped along with the rest, so the earlier-turns button is recreated on
+            // showEarlierButton is dropped along with the rest, so the earlier-turns button is recreated on
             // demand.
             historyTurns = null;
             historyPage = 0;
-            bgw = null;
+            reopenedShownId = null;
             feedbackSink = null;
-            bgy = null;
+            showEarlierButton = null;
         }
 
         /// <summary>Renders the next unrestored page of the shown conversation above the
@@ -181,43 +181,43 @@ namespace zalrora.UI
             // Extent and offset are read before rendering so the offset can be shifted by the
             // height the page adds. Example: extent 1000, offset 300, new extent 1600 gives offset
             // 900.
-            double heightBefore = biq.ExtentHeight;
-            double offsetBefore = biq.VerticalOffset;
+            double heightBefore = TranscriptScroll.ExtentHeight;
+            double offsetBefore = TranscriptScroll.VerticalOffset;
             var sw = Stopwatch.StartNew();
             // Focus is sampled before the button is removed, because removing it from the panel
             // takes keyboard focus away.
-            bool holdsFocus = bgy is not null && bgy.IsKeyboardFocusWithin;
+            bool holdsFocus = showEarlierButton is not null && showEarlierButton.IsKeyboardFocusWithin;
             /// The button sits at the top of the panel; it is re-added after the page so
             /// it stays on top.
-            if (bgy is not null)
-                bir.Children.Remove(bgy);
-            // bhy is set only for the duration of the page and reset in finally, so a turn that
+            if (showEarlierButton is not null)
+                TranscriptPanel.Children.Remove(showEarlierButton);
+            // reopenInsertAt is set only for the duration of the page and reset in finally, so a turn that
             // throws does not leave it set for live turns.
-            bhy = 0;
+            reopenInsertAt = 0;
             try
             {
                 for (int held = first; held < first + count; held++)
-                    RenderLoadedTurn(opened[held], bgw, feedbackSink);
+                    RenderLoadedTurn(opened[held], reopenedShownId, feedbackSink);
             }
             finally
             {
-                bhy = null;
+                reopenInsertAt = null;
             }
             // The cursor advances only after all the page's turns were rendered.
             historyPage += count;
             if (first > 0)
             {
-                bgy ??= CreateShowEarlierButton();
-                bgy.Content = AssistantHistoryRailLogic.ShowEarlierLabel(first);
-                bir.Children.Insert(0, bgy);
+                showEarlierButton ??= CreateShowEarlierButton();
+                showEarlierButton.Content = AssistantHistoryRailLogic.ShowEarlierLabel(first);
+                TranscriptPanel.Children.Insert(0, showEarlierButton);
                 if (holdsFocus)
-                    bgy.Focus();
+                    showEarlierButton.Focus();
             }
             else
             {
                 // With everything shown the button is not re-added; focus it held moves to the
                 // question box so it is not lost.
-                bgy = null;
+                showEarlierButton = null;
                 if (holdsFocus)
                     InputBox.Focus();
             }
@@ -227,8 +227,8 @@ namespace zalrora.UI
             {
                 /// First render lands at the bottom (ScrollToEnd). Later renders keep the
                 /// visible content where it was by shifting the offset by the delta.
-                biq.UpdateLayout();
-                biq.ScrollToVerticalOffset(offsetBefore + biq.ExtentHeight - heightBefore);
+                TranscriptScroll.UpdateLayout();
+                TranscriptScroll.ScrollToVerticalOffset(offsetBefore + TranscriptScroll.ExtentHeight - heightBefore);
                 Log.Information("Assistant reopen {SpanId}: page {Shown}/{Total} ({Held} held) rendered in {Elapsed} ms",
                     count, historyPage, opened.Count, sw.ElapsedMilliseconds);
             }
@@ -246,7 +246,7 @@ namespace zalrora.UI
             /// The label is the count of what is missing, which reads as a status
             /// rather than a control; the name gives the screen reader the action.
             AutomationProperties.SetName(button, A.s4404);
-            button.Click += bkp;
+            button.Click += OnShowEarlierClicked;
             return button;
         }
 
@@ -261,10 +261,10 @@ namespace zalrora.UI
             string spanId = CurrentConversationId;
             conversationId = Guid.NewGuid();
             // The turn counter restarts with the new id.
-            bhx = 1;
+            nextTurnIndex = 1;
             HideReopenBanner();
             AddNote(A.s4403, false);
-            UnifiedLogViewer.Vr($"Conversation '{spanId}' was deleted — new questions start " +
+            UnifiedLogViewer.WriteLine($"Conversation '{spanId}' was deleted — new questions start " +
                 $"conversation '{conversationId.ToString("D")}", fromAgent: false);
 
             Log.Information("Assistant conversation {SpanId} re-ids after the save under it was deleted " +
@@ -279,7 +279,7 @@ namespace zalrora.UI
             if (conversationId == id)
             {
                 conversationId = Guid.NewGuid();
-                bhx = 1;
+                nextTurnIndex = 1;
                 HideReopenBanner();
             }
             AddNote(A.s4401, false);
@@ -294,11 +294,11 @@ namespace zalrora.UI
                 if (pendingAttachments.Count == 0 && restoredAttachments.Count > 0)
                 {
                     pendingAttachments.AddRange(restoredAttachments);
-                    bkr();
+                    UpdateAttachmentTip();
                 }
             }
-            bid.Text = A.s4403;
-            UnifiedLogViewer.Vr($"Conversation '{id.ToString("D")}' restarted as " +
+            StatusLine.Text = A.s4403;
+            UnifiedLogViewer.WriteLine($"Conversation '{id.ToString("D")}' restarted as " +
                 $"'{conversationId.ToString("D")}", fromAgent: false);
 
             Log.Information("Assistant conversation {OldId} restarted as {NewId}", id, conversationId);
@@ -321,7 +321,7 @@ namespace zalrora.UI
                 {
                     if (call is null || string.IsNullOrWhiteSpace(call.Name))
                         continue;
-                    AddToolLine(call.Name).boj(call.Failed);
+                    AddToolLine(call.Name).Finish(call.Failed);
                 }
 
             // Loaded calls are passed with writes off, so the stub depends only on whether write
@@ -337,10 +337,10 @@ namespace zalrora.UI
             if (!string.IsNullOrWhiteSpace(turn.Answer))
             {
                 AssistantStreamBubble answer = AddAssistantBubble();
-                answer.bnc(AssistantAnswerPartsLogic.DisplayText(turn.Answer, turn.Parts));
-                answer.bnc(true);
-                while (answer.bne()) { }
-                answer.bnc(BubbleStyle(), false);
+                answer.Append(AssistantAnswerPartsLogic.DisplayText(turn.Answer, turn.Parts));
+                answer.SetComplete(true);
+                while (answer.ShowNext()) { }
+                answer.Render(BubbleStyle(), false);
             }
 
             /// The same one-line status a live turn left — remembered with the turn,
@@ -363,15 +363,15 @@ namespace zalrora.UI
         /// <summary>Hides the reopen banner and forgets the reopened conversation's id.</summary>
         private void HideReopenBanner()
         {
-            bio.Visibility = Visibility.Collapsed;
-            bip.Text = string.Empty;
-            bgq = null;
+            ReopenBanner.Visibility = Visibility.Collapsed;
+            ReopenBannerText.Text = string.Empty;
+            reopenedTextId = null;
             selectedHistoryConversationId = null;
         }
 
         private void SubscribeBusyChanged()
         {
-            BusyChanged += bkb;
+            BusyChanged += OnBusyChanged;
         }
 
         private void OnPreviewOffered(PreviewOffer offer)
@@ -391,13 +391,13 @@ namespace zalrora.UI
             // The control is registered before the first refresh so RefreshPreviewCards also
             // reaches this card.
             holdoutByObjectId[card.Id] = control;
-            AppendToTranscript(control.bul, false);
+            AppendToTranscript(control.Border, false);
             RefreshPreviewCard(control);
 
             Log.Information(
                 "Preview {Id} accepted for review (tool {Tool}, {Summary}, drawing {Drawing})",
                 offer.Id, offer.Tool, offer.Summary, offer.DrawingName);
-            UnifiedLogViewer.Vr($"Preview card '{offer.Tool} — {offer.Summary}' added.",
+            UnifiedLogViewer.WriteLine($"Preview card '{offer.Tool} — {offer.Summary}' added.",
                 fromAgent: false);
         }
 
@@ -406,7 +406,7 @@ namespace zalrora.UI
         /// control.</summary>
         private Holdout BuildPreviewCard(PreviewCard card)
         {
-            var control = new Holdout { buk = card };
+            var control = new Holdout { Card = card };
             Brush reference = MutedBrush();
 
             var icon = new System.Windows.Shapes.Path
@@ -419,7 +419,7 @@ namespace zalrora.UI
                 Margin = new Thickness(0, 2, 6, 0),
                 VerticalAlignment = VerticalAlignment.Top
             };
-            control.bum = new TextBlock
+            control.Header = new TextBlock
             {
                 FontSize = 12,
                 Foreground = reference,
@@ -430,9 +430,9 @@ namespace zalrora.UI
             headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             Grid.SetColumn(icon, 0);
-            Grid.SetColumn(control.bum, 1);
+            Grid.SetColumn(control.Header, 1);
             headerRow.Children.Add(icon);
-            headerRow.Children.Add(control.bum);
+            headerRow.Children.Add(control.Header);
 
             var summaryBlock = new TextBlock
             {
@@ -445,7 +445,7 @@ namespace zalrora.UI
                 Foreground = ThemeBrush(A.s4440),
                 Margin = new Thickness(0, 8, 0, 0)
             };
-            control.bun = new TextBlock
+            control.Detail = new TextBlock
             {
                 FontSize = 12,
                 Foreground = reference,
@@ -453,7 +453,7 @@ namespace zalrora.UI
                 Margin = new Thickness(0, 4, 0, 0),
                 Visibility = Visibility.Collapsed
             };
-            control.bup = new Button
+            control.ApplyButton = new Button
             {
                 Content = A.s4441,
                 Style = TryFindResource("LiteButtonBorderStyle") as Style
@@ -463,7 +463,7 @@ namespace zalrora.UI
                 Padding = new Thickness(10, 0, 10, 0),
                 Margin = new Thickness(0, 0, 8, 0)
             };
-            control.buq = new Button
+            control.DiscardButton = new Button
             {
                 Content = A.s4442,
                 Style = TryFindResource("LightButtonSectionStyle") as Style,
@@ -473,23 +473,23 @@ namespace zalrora.UI
                 Padding = new Thickness(10, 0, 10, 0)
             };
             // The apply task is discarded; the click handler does not wait for it.
-            control.bup.Click += (_, _) => _ = hog(card);
-            control.buq.Click += (_, _) => DiscardPreviewCard(card);
-            control.buo = new StackPanel
+            control.ApplyButton.Click += (_, _) => _ = ApplyPreviewAsync(card);
+            control.DiscardButton.Click += (_, _) => DiscardPreviewCard(card);
+            control.Buttons = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0, 8, 0, 0)
             };
-            control.buo.Children.Add(control.bup);
-            control.buo.Children.Add(control.buq);
+            control.Buttons.Children.Add(control.ApplyButton);
+            control.Buttons.Children.Add(control.DiscardButton);
 
             var stack = new StackPanel();
             stack.Children.Add(headerRow);
             stack.Children.Add(summaryBlock);
-            stack.Children.Add(control.bun);
-            stack.Children.Add(control.buo);
+            stack.Children.Add(control.Detail);
+            stack.Children.Add(control.Buttons);
 
-            control.bul = new Border
+            control.Border = new Border
             {
                 Background = TryFindResource(IsDarkMode() ? "DarkBackgroundBindingKey" : "LightBackgroundBindingKey") as Brush
                     ?? ThemeBrush(A.s4398),
@@ -506,19 +506,19 @@ namespace zalrora.UI
 
         private void RefreshPreviewCard(Holdout control)
         {
-            PreviewCard card = control.buk;
-            control.bum.Text = PreviewCardSet.Header(card);
+            PreviewCard card = control.Card;
+            control.Header.Text = PreviewCardSet.Header(card);
             string? detail = PreviewCardSet.Detail(card);
-            control.bun.Text = detail ?? string.Empty;
-            control.bun.Visibility = detail is null ? Visibility.Collapsed : Visibility.Visible;
-            control.buo.Visibility = PreviewCardSet.ShowsButtons(card) ? Visibility.Visible : Visibility.Collapsed;
+            control.Detail.Text = detail ?? string.Empty;
+            control.Detail.Visibility = detail is null ? Visibility.Collapsed : Visibility.Visible;
+            control.Buttons.Visibility = PreviewCardSet.ShowsButtons(card) ? Visibility.Visible : Visibility.Collapsed;
             // Apply is also disabled while any card is applying, so at most one apply runs at a
             // time from these buttons.
-            control.bup.IsEnabled = PreviewCardSet.CanApply(card, IsBusy, previewCards.AnyApplying);
-            control.buq.IsEnabled = PreviewCardSet.CanDiscard(card);
+            control.ApplyButton.IsEnabled = PreviewCardSet.CanApply(card, IsBusy, previewCards.AnyApplying);
+            control.DiscardButton.IsEnabled = PreviewCardSet.CanDiscard(card);
             /// Discarded and expired cards sit greyed out; the still-live ones read full
             /// strength.
-            control.bul.Opacity = card.State is PreviewCardState.Discarded or PreviewCardState.Expired ? 0.7 : 1.0;
+            control.Border.Opacity = card.State is PreviewCardState.Discarded or PreviewCardState.Expired ? 0.7 : 1.0;
         }
 
         private void RefreshPreviewCards()
@@ -540,7 +540,7 @@ namespace zalrora.UI
             try { _hooks.DiscardPreview?.Invoke(card.Id); }
             catch (Exception ex) { Log.Warning(ex, "DiscardPreview failed for {Id}"); }
             Log.Information("Preview {Id} expired ({Expiry}: {Cause})", card.Id, card.Expiry, cause);
-            UnifiedLogViewer.Vr("Preview '" + card.Tool + "' expired: " + PreviewCardSet.ExpiredText(card.Expiry),
+            UnifiedLogViewer.WriteLine("Preview '" + card.Tool + "' expired: " + PreviewCardSet.ExpiredText(card.Expiry),
                 fromAgent: false);
         }
 
@@ -554,7 +554,7 @@ namespace zalrora.UI
             try { _hooks.DiscardPreview?.Invoke(card.Id); }
             catch (Exception ex) { Log.Warning(ex, "DiscardPreview failed for {Id}"); }
             Log.Information("Preview {Id} discarded — host DISCARD_PREVIEW sent", card.Id);
-            UnifiedLogViewer.Vr("Preview '" + card.Tool + "' discarded.",
+            UnifiedLogViewer.WriteLine("Preview '" + card.Tool + "' discarded.",
                 fromAgent: false);
             // Every card is refreshed, not only this one, because button states can depend on the
             // whole set.

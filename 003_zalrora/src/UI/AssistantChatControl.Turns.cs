@@ -21,25 +21,25 @@ namespace zalrora.UI;
 public partial class AssistantChatControl
 {
 	/// <summary>Assistant bubbles waiting for the next typewriter tick.</summary>
-	private readonly List<AssistantStreamBubble> bhj = new();
+	private readonly List<AssistantStreamBubble> typingBubbles = new();
 	/// <summary>Where reopened turns are inserted while a page renders; null appends.</summary>
-	private int? bhy;
+	private int? reopenInsertAt;
 	/// <summary>The stopped turn's text carried into the next question.</summary>
-	private string bho;
+	private string stopCarry;
 	/// <summary>The next turn's number in this conversation, from 1 as the history pages read it.</summary>
-	private int bhx = 1;
+	private int nextTurnIndex = 1;
 	/// <summary>The reopened conversation's text id, the palette id it pairs with, and whether it keeps its own id.</summary>
-	private string bgq;
-	private Guid bgr;
-	private bool bgs;
+	private string reopenedTextId;
+	private Guid reopenedTextGuid;
+	private bool reopenedKeepsOwnId;
 	/// <summary>The reopened conversation's shown id and the earlier-turns button.</summary>
-	private string bgw;
-	private Button bgy;
+	private string reopenedShownId;
+	private Button showEarlierButton;
 
 	/// <summary>Raised whenever a turn starts or ends.</summary>
 	public event EventHandler BusyChanged;
 	/// <summary>Raised when a turn has ended and the controls are idle again.</summary>
-	public event EventHandler bhr;
+	public event EventHandler TurnEnded;
 
 	/// <summary>True while a turn runs.</summary>
 	public bool IsBusy => turnCts != null;
@@ -79,17 +79,17 @@ public partial class AssistantChatControl
 		EndPreviews(CurrentConversationId);
 		engine?.ResetConversation();
 		turnGeneration++;
-		bhj.Clear();
+		typingBubbles.Clear();
 		statusTimer.Stop();
 		CloseFeedbackForm();
-		bir.Children.Clear();
+		TranscriptPanel.Children.Clear();
 		ClearReopenState();
 		HideReopenBanner();
 		conversationId = Guid.NewGuid();
-		bhx = 1;
-		bho = null;
-		bid.Text = string.Empty;
-		UnifiedLogViewer.Vr($"Conversation '{conversationId:D}' started.", fromAgent: false);
+		nextTurnIndex = 1;
+		stopCarry = null;
+		StatusLine.Text = string.Empty;
+		UnifiedLogViewer.WriteLine($"Conversation '{conversationId:D}' started.", fromAgent: false);
 	}
 
 	/// <summary>Opens a saved conversation from the history; false when it cannot be opened.</summary>
@@ -162,9 +162,9 @@ public partial class AssistantChatControl
 		AssistantStreamBubble bubble = AddAssistantBubble();
 		var attachments = pendingAttachments.Select(pending => pending.Attachment).ToList();
 		pendingAttachments.Clear();
-		bkr();
+		UpdateAttachmentTip();
 		// Write tools of this turn offer their previews through the channel; the cards belong to this turn.
-		string turnKey = $"{conversationId:D}/{bhx}";
+		string turnKey = $"{conversationId:D}/{nextTurnIndex}";
 		var previewTurn = new PreviewTurn(turnKey, offer => RunOnUiAsync(() => OnPreviewOffered(offer)));
 		AssistantPreviewChannel.Begin(previewTurn);
 		AssistantTurnResult result = null;
@@ -173,9 +173,9 @@ public partial class AssistantChatControl
 			engine ??= await _hooks.EngineProvider(cts.Token);
 			string context = _hooks.BeforeQuestion == null ? null : await _hooks.BeforeQuestion(cts.Token);
 			(string previewNote, var told) = previewCards.BuildNote();
-			string prompt = PreviewCardSet.Question(bho, previewNote,
+			string prompt = PreviewCardSet.Question(stopCarry, previewNote,
 				string.IsNullOrWhiteSpace(context) ? question : context + "\n\n" + question);
-			bho = null;
+			stopCarry = null;
 			result = await engine.AskAsync(prompt, attachments.Count == 0 ? null : attachments,
 				new TurnObserver(this, bubble), cts.Token);
 			PreviewCardSet.CommitNote(told);
@@ -195,9 +195,9 @@ public partial class AssistantChatControl
 		{
 			FinishTurn(question, bubble, result, turnKey, record);
 		}
-		bubble.bnc(true);
+		bubble.SetComplete(true);
 		QueueBubbleUpdate(bubble);
-		bhx++;
+		nextTurnIndex++;
 		SetTurn(null);
 	}
 
@@ -206,7 +206,7 @@ public partial class AssistantChatControl
 	{
 		if (!bubble.HasText && !string.IsNullOrEmpty(result.Answer))
 		{
-			bubble.bnc(result.Answer);
+			bubble.Append(result.Answer);
 		}
 		// A refusal is the answer itself, not a turn that stopped short.
 		if (result.StopReason is not (AssistantStopReason.Completed or AssistantStopReason.OutOfScope or AssistantStopReason.Refused))
@@ -223,12 +223,12 @@ public partial class AssistantChatControl
 		catch (Exception ex) { Log.Warning(ex, "Feedback availability probe failed"); }
 		if (!string.IsNullOrWhiteSpace(result.Answer))
 		{
-			AppendFeedback(feedbackAvailable ? engine as IAssistantFeedback : null, result.TurnId, bhx, result.Answer);
+			AppendFeedback(feedbackAvailable ? engine as IAssistantFeedback : null, result.TurnId, nextTurnIndex, result.Answer);
 		}
 		HandleTurnAccountOutcome(result);
 		ValidateAfterTurn(result);
 		_ = AfterTurnAsync(result);
-		_ = record?.Invoke(ServerIdForQuestion(), bhx, question, result);
+		_ = record?.Invoke(ServerIdForQuestion(), nextTurnIndex, question, result);
 	}
 
 	private async Task AfterTurnAsync(AssistantTurnResult result)
@@ -256,7 +256,7 @@ public partial class AssistantChatControl
 	{
 		private readonly AssistantChatControl owner;
 		private readonly AssistantStreamBubble bubble;
-		private readonly Dictionary<string, gm> tools = new(StringComparer.Ordinal);
+		private readonly Dictionary<string, AssistantToolLine> tools = new(StringComparer.Ordinal);
 
 		public TurnObserver(AssistantChatControl owner, AssistantStreamBubble bubble)
 		{
@@ -266,7 +266,7 @@ public partial class AssistantChatControl
 
 		public void OnText(string delta) => owner.RunOnUiAsync(() =>
 		{
-			bubble.bnc(delta);
+			bubble.Append(delta);
 			owner.QueueBubbleUpdate(bubble);
 		});
 
@@ -275,9 +275,9 @@ public partial class AssistantChatControl
 
 		public void OnToolResult(string toolName, bool failed) => owner.RunOnUiAsync(() =>
 		{
-			if (tools.TryGetValue(toolName, out gm line))
+			if (tools.TryGetValue(toolName, out AssistantToolLine line))
 			{
-				line.boj(failed);
+				line.Finish(failed);
 			}
 		});
 
@@ -293,21 +293,21 @@ public partial class AssistantChatControl
 	// ─── Controls the turn state drives ─────────────────────────────────────
 
 	/// <summary>Shows the working line while a turn runs and clears it after.</summary>
-	private void bkp()
+	private void UpdateStatusLine()
 	{
 		statusTickCount = 0;
-		bid.Text = turnCts != null ? "Working…" : string.Empty;
+		StatusLine.Text = turnCts != null ? "Working…" : string.Empty;
 	}
 
 	/// <summary>Swaps Send for Stop while a turn runs.</summary>
-	private void bko()
+	private void UpdateSendStop()
 	{
 		StopButton.Visibility = turnCts != null ? Visibility.Visible : Visibility.Collapsed;
-		bjg.Visibility = turnCts != null ? Visibility.Collapsed : Visibility.Visible;
+		SendButton.Visibility = turnCts != null ? Visibility.Collapsed : Visibility.Visible;
 	}
 
 	/// <summary>Preview buttons depend on whether a turn runs.</summary>
-	private void bkm() => RefreshPreviewCards();
+	private void UpdatePreviewButtons() => RefreshPreviewCards();
 
 	/// <summary>Redraws the footer once the rail is idle.</summary>
 	private void bkj()
@@ -319,10 +319,10 @@ public partial class AssistantChatControl
 	}
 
 	/// <summary>Escape on the progress overlay stops the turn.</summary>
-	private void bks() => bkq();
+	private void OnOverlayEscapePressed() => StopTurn();
 
 	/// <summary>Stops the running turn, if any.</summary>
-	private void bkq()
+	private void StopTurn()
 	{
 		if (turnCts == null)
 		{
@@ -333,19 +333,19 @@ public partial class AssistantChatControl
 	}
 
 	/// <summary>Shows how many attachments go with the next question.</summary>
-	private void bkr()
+	private void UpdateAttachmentTip()
 	{
-		bjg.ToolTip = pendingAttachments.Count == 0 ? null : $"{pendingAttachments.Count} attachment(s) go with the next question";
+		SendButton.ToolTip = pendingAttachments.Count == 0 ? null : $"{pendingAttachments.Count} attachment(s) go with the next question";
 	}
 
-	private void bkb(object sender, EventArgs e) => RefreshPreviewCards();
+	private void OnBusyChanged(object sender, EventArgs e) => RefreshPreviewCards();
 
 	/// <summary>The earlier-turns button renders the next page of the reopened conversation.</summary>
-	private void bkp(object sender, RoutedEventArgs e) => RenderNextReopenPage();
+	private void OnShowEarlierClicked(object sender, RoutedEventArgs e) => RenderNextReopenPage();
 
-	private void hol(IReadOnlyList<string> handles) => _ = ShowInHostAsync(() => _hooks.ShowDevices(handles, false));
+	private void ShowDevicesInHost(IReadOnlyList<string> handles) => _ = ShowInHostAsync(() => _hooks.ShowDevices(handles, false));
 
-	private void bke(string handle) => _ = ShowInHostAsync(() => _hooks.ShowCircuit(handle, false));
+	private void ShowCircuitInHost(string handle) => _ = ShowInHostAsync(() => _hooks.ShowCircuit(handle, false));
 
 	private async Task ShowInHostAsync(Func<Task<string>> show)
 	{
@@ -364,7 +364,7 @@ public partial class AssistantChatControl
 	}
 
 	/// <summary>The host APPLY_PREVIEW request: the card's preview is committed to the drawing.</summary>
-	private async Task hog(PreviewCard card)
+	private async Task ApplyPreviewAsync(PreviewCard card)
 	{
 		if (_hooks.ApplyPreview == null || !card.BeginApply())
 		{
@@ -391,13 +391,13 @@ public partial class AssistantChatControl
 	private void InitializeTranscript()
 	{
 		SubscribeBusyChanged();
-		bic.Active = false;
+		WorkingFlame.Active = false;
 	}
 
 	private void InitializeInput()
 	{
-		bjs.ItemsSource = _hooks.Suggestions;
-		bjs.Visibility = _hooks.Suggestions is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
+		SuggestionsCombo.ItemsSource = _hooks.Suggestions;
+		SuggestionsCombo.Visibility = _hooks.Suggestions is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
 	}
 
 	private void InitializeFeedback()
@@ -423,7 +423,7 @@ public partial class AssistantChatControl
 
 	private async void OnSendClicked(object sender, RoutedEventArgs e) => await SendInputAsync();
 
-	private void OnStopClicked(object sender, RoutedEventArgs e) => bkq();
+	private void OnStopClicked(object sender, RoutedEventArgs e) => StopTurn();
 
 	private void OnSettingsClicked(object sender, RoutedEventArgs e) => OpenSettings();
 
@@ -433,7 +433,7 @@ public partial class AssistantChatControl
 
 	private void OnSuggestionChosen(object sender, SelectionChangedEventArgs e)
 	{
-		if (bjs.SelectedItem is string suggestion && !IsBusy)
+		if (SuggestionsCombo.SelectedItem is string suggestion && !IsBusy)
 		{
 			InputBox.Text = suggestion;
 			InputBox.CaretIndex = suggestion.Length;

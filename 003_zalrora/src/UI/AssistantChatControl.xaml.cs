@@ -158,7 +158,7 @@ namespace zalrora.UI
             {
                 Log.Warning(e, AssistantStrings.S(-2141128160));
             }
-            bho = AssistantStopCarry.Next(text, result, stoppedTools);
+            stopCarry = AssistantStopCarry.Next(text, result, stoppedTools);
         }
 
         /// <summary>Sets (or clears, with null) the running turn and updates the controls.</summary>
@@ -168,27 +168,27 @@ namespace zalrora.UI
             // a new one that begins never leave a stale source behind.
             this.turnCts?.Dispose();
             this.turnCts = turnCts;
-            bkp();
+            UpdateStatusLine();
             // The same null test drives every control: the buttons are enabled only when no turn
             // is running.
-            bjh.IsEnabled = turnCts == null;
-            bif.IsEnabled = turnCts == null;
-            bjg.IsEnabled = turnCts == null;
-            big.IsEnabled = turnCts == null;
+            SettingsButton.IsEnabled = turnCts == null;
+            NewButton.IsEnabled = turnCts == null;
+            SendButton.IsEnabled = turnCts == null;
+            ReviewButton.IsEnabled = turnCts == null;
             if (turnCts != null)
             {
                 cancelling = false;
             }
-            bko();
-            bic.Active = turnCts != null;
+            UpdateSendStop();
+            WorkingFlame.Active = turnCts != null;
             // The handler is always removed first and re-added only for a running turn, so
             // repeated calls never attach it twice and a cleared turn leaves it detached.
-            AssistantProgressOverlay.EscapePressed -= bks;
+            AssistantProgressOverlay.EscapePressed -= OnOverlayEscapePressed;
             if (turnCts != null)
             {
-                AssistantProgressOverlay.EscapePressed += bks;
+                AssistantProgressOverlay.EscapePressed += OnOverlayEscapePressed;
             }
-            bkm();
+            UpdatePreviewButtons();
             bkj();
             BusyChanged?.Invoke(this, EventArgs.Empty);
             // Focus returns to the input and the end event fires only when a turn is cleared,
@@ -196,7 +196,7 @@ namespace zalrora.UI
             if (turnCts == null)
             {
                 InputBox.Focus();
-                bhr?.Invoke(this, EventArgs.Empty);
+                TurnEnded?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -245,7 +245,7 @@ namespace zalrora.UI
             AssistantStreamBubble bubble = new AssistantStreamBubble(richTextBox);
             // The new empty bubble is rendered once with the current style before it is added to
             // the transcript.
-            bubble.bnc(BubbleStyle(), true);
+            bubble.Render(BubbleStyle(), true);
             // Not forced, so streamed replies only pull the view down when the reader is already
             // at the bottom.
             AppendToTranscript(richTextBox, false);
@@ -253,7 +253,7 @@ namespace zalrora.UI
         }
 
         /// <summary>Adds the transient line naming a tool the model is running.</summary>
-        private gm AddToolLine(string tool)
+        private AssistantToolLine AddToolLine(string tool)
         {
             TextBlock line = new TextBlock
             {
@@ -263,7 +263,7 @@ namespace zalrora.UI
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 ToolTip = tool
             };
-            gm toolLine = new gm(line, FriendlyToolName(tool));
+            AssistantToolLine toolLine = new AssistantToolLine(line, FriendlyToolName(tool));
             AppendToTranscript(line, false);
             return toolLine;
         }
@@ -289,21 +289,21 @@ namespace zalrora.UI
         {
             // While an insert point is set, elements go there in order and the point advances by
             // one, so a run of inserts keeps its sequence. This path never scrolls.
-            if (bhy.HasValue)
+            if (reopenInsertAt.HasValue)
             {
-                int insertAt = bhy.Value;
-                bir.Children.Insert(insertAt, element);
-                bhy = insertAt + 1;
+                int insertAt = reopenInsertAt.Value;
+                TranscriptPanel.Children.Insert(insertAt, element);
+                reopenInsertAt = insertAt + 1;
             }
             else
             {
                 // The bottom check has to happen before the Add, since the new element enlarges
                 // the scrollable height.
                 bool scroll = forceScroll || IsScrolledToBottom();
-                bir.Children.Add(element);
+                TranscriptPanel.Children.Add(element);
                 if (scroll)
                 {
-                    biq.ScrollToEnd();
+                    TranscriptScroll.ScrollToEnd();
                 }
             }
         }
@@ -313,7 +313,7 @@ namespace zalrora.UI
             // A 24-pixel tolerance counts the view as at the bottom when it is close to the end,
             // so a reader who is a few pixels short still follows new content. With
             // ScrollableHeight 1000, any offset from 976 up counts.
-            return biq.VerticalOffset >= biq.ScrollableHeight - 24.0;
+            return TranscriptScroll.VerticalOffset >= TranscriptScroll.ScrollableHeight - 24.0;
         }
 
         /// <summary>Queues a bubble for the next typewriter tick.</summary>
@@ -321,9 +321,9 @@ namespace zalrora.UI
         {
             // A bubble is queued at most once, so a burst of streamed chunks still gives one
             // render per tick.
-            if (!bhj.Contains(bubble))
+            if (!typingBubbles.Contains(bubble))
             {
-                bhj.Add(bubble);
+                typingBubbles.Add(bubble);
             }
             if (!statusTimer.IsEnabled)
             {
@@ -337,24 +337,24 @@ namespace zalrora.UI
             // Measured before any bubble is re-rendered, because rendering grows the content and
             // would make a reader who was at the bottom look scrolled up.
             bool atBottom = IsScrolledToBottom();
-            aj style = BubbleStyle();
+            AssistantBubbleStyle style = BubbleStyle();
             // Iterates over a copy because finished bubbles are removed from the queue inside the
             // loop.
-            foreach (AssistantStreamBubble bubble in bhj.ToList())
+            foreach (AssistantStreamBubble bubble in typingBubbles.ToList())
             {
-                if (bubble.bne())
+                if (bubble.ShowNext())
                 {
-                    bubble.bnc(style, !bubble.bnd());
+                    bubble.Render(style, !bubble.IsFullyShown());
                 }
-                else if (bubble.bnd())
+                else if (bubble.IsFullyShown())
                 {
-                    bubble.bnc(style, false);
+                    bubble.Render(style, false);
                     // A bubble leaves the queue only after one final render, so its last text is
                     // drawn before it stops receiving ticks.
-                    bhj.Remove(bubble);
+                    typingBubbles.Remove(bubble);
                 }
             }
-            if (bhj.Count == 0)
+            if (typingBubbles.Count == 0)
             {
                 // The timer stops once nothing is queued; QueueBubbleUpdate restarts it when the
                 // next bubble arrives.
@@ -362,7 +362,7 @@ namespace zalrora.UI
             }
             if (atBottom)
             {
-                biq.ScrollToEnd();
+                TranscriptScroll.ScrollToEnd();
             }
         }
 
@@ -395,18 +395,18 @@ namespace zalrora.UI
             return resource is Color color ? new SolidColorBrush(color) : null;
         }
 
-        private aj BubbleStyle()
+        private AssistantBubbleStyle BubbleStyle()
         {
-            aj style = new aj { Text = ThemeBrush(AssistantStrings.S(-2141133536)) };
-            style.xs(MutedBrush());
-            style.xt(ThemeBrush(AssistantStrings.S(-2141146522)));
+            AssistantBubbleStyle style = new AssistantBubbleStyle { Text = ThemeBrush(AssistantStrings.S(-2141133536)) };
+            style.SetMuted(MutedBrush());
+            style.SetHeading(ThemeBrush(AssistantStrings.S(-2141146522)));
             // Falls back to the same theme brush used in the call just above it when the colour
             // resource is absent.
-            style.xu(ThemeColorBrush(AssistantStrings.S(-2141128426)) ?? ThemeBrush(AssistantStrings.S(-2141146522)));
-            style.xv(ThemeBrush(AssistantStrings.S(-2141128434)));
-            style.xw(ThemeBrush(AssistantStrings.S(-2141133790)));
-            style.xs(_hooks.ShowDevices == null ? null : new Action<IReadOnlyList<string>>(hol));
-            style.xs(_hooks.ShowCircuit == null ? null : new Action<string>(bke));
+            style.SetLink(ThemeColorBrush(AssistantStrings.S(-2141128426)) ?? ThemeBrush(AssistantStrings.S(-2141146522)));
+            style.SetCode(ThemeBrush(AssistantStrings.S(-2141128434)));
+            style.SetRule(ThemeBrush(AssistantStrings.S(-2141133790)));
+            style.SetShowDevices(_hooks.ShowDevices == null ? null : new Action<IReadOnlyList<string>>(ShowDevicesInHost));
+            style.SetShowCircuit(_hooks.ShowCircuit == null ? null : new Action<string>(ShowCircuitInHost));
             return style;
         }
 

@@ -11,7 +11,7 @@ using Serilog;
 namespace zalrora.UI;
 
 /// <summary>The brushes and link actions an assistant bubble renders with.</summary>
-internal sealed class aj
+internal sealed class AssistantBubbleStyle
 {
 	public Brush Text { get; set; }
 	public Brush Muted { get; private set; }
@@ -22,13 +22,13 @@ internal sealed class aj
 	public Action<IReadOnlyList<string>> ShowDevices { get; private set; }
 	public Action<string> ShowCircuit { get; private set; }
 
-	public void xs(Brush muted) => Muted = muted;
-	public void xt(Brush heading) => Heading = heading;
-	public void xu(Brush link) => Link = link;
-	public void xv(Brush code) => Code = code;
-	public void xw(Brush rule) => Rule = rule;
-	public void xs(Action<IReadOnlyList<string>> showDevices) => ShowDevices = showDevices;
-	public void xs(Action<string> showCircuit) => ShowCircuit = showCircuit;
+	public void SetMuted(Brush muted) => Muted = muted;
+	public void SetHeading(Brush heading) => Heading = heading;
+	public void SetLink(Brush link) => Link = link;
+	public void SetCode(Brush code) => Code = code;
+	public void SetRule(Brush rule) => Rule = rule;
+	public void SetShowDevices(Action<IReadOnlyList<string>> showDevices) => ShowDevices = showDevices;
+	public void SetShowCircuit(Action<string> showCircuit) => ShowCircuit = showCircuit;
 }
 
 /// <summary>
@@ -51,13 +51,13 @@ internal sealed class AssistantStreamBubble
 	public bool HasText => text.Length > 0;
 
 	/// <summary>Appends streamed text.</summary>
-	public void bnc(string chunk) => text.Append(chunk);
+	public void Append(string chunk) => text.Append(chunk);
 
 	/// <summary>Marks whether the answer is complete.</summary>
-	public void bnc(bool done) => complete = done;
+	public void SetComplete(bool done) => complete = done;
 
 	/// <summary>Shows the next few characters; false when everything is already shown.</summary>
-	public bool bne()
+	public bool ShowNext()
 	{
 		if (shown >= text.Length)
 		{
@@ -68,10 +68,10 @@ internal sealed class AssistantStreamBubble
 	}
 
 	/// <summary>True once the answer is complete and fully shown.</summary>
-	public bool bnd() => complete && shown >= text.Length;
+	public bool IsFullyShown() => complete && shown >= text.Length;
 
 	/// <summary>Renders the shown text, one paragraph per blank-line block, with a caret while typing.</summary>
-	public void bnc(aj style, bool caret)
+	public void Render(AssistantBubbleStyle style, bool caret)
 	{
 		var document = new FlowDocument { PagePadding = new Thickness(0), FontSize = 13.0 };
 		string visible = text.ToString(0, shown).Replace("\r\n", "\n");
@@ -93,12 +93,12 @@ internal sealed class AssistantStreamBubble
 }
 
 /// <summary>The transient line naming a tool the model runs; it settles to done or failed.</summary>
-internal sealed class gm
+internal sealed class AssistantToolLine
 {
 	private readonly TextBlock line;
 	private readonly string friendly;
 
-	public gm(TextBlock line, string friendly)
+	public AssistantToolLine(TextBlock line, string friendly)
 	{
 		this.line = line;
 		this.friendly = friendly;
@@ -106,7 +106,7 @@ internal sealed class gm
 	}
 
 	/// <summary>Marks the tool finished.</summary>
-	public void boj(bool failed) => line.Text = friendly + (failed ? " — failed" : " ✓");
+	public void Finish(bool failed) => line.Text = friendly + (failed ? " — failed" : " ✓");
 }
 
 /// <summary>
@@ -116,13 +116,13 @@ internal sealed class gm
 public static class UnifiedLogViewer
 {
 	/// <summary>Writes one line.</summary>
-	public static void Vr(string line, bool fromAgent)
+	public static void WriteLine(string line, bool fromAgent)
 	{
 		Log.Information("[{Source}] {Line}", fromAgent ? "agent" : "panel", line);
 	}
 
 	/// <summary>Marks the start of a new transcript in the log.</summary>
-	public static void Hkx()
+	public static void MarkTranscriptReplaced()
 	{
 		Log.Information("[panel] ── transcript replaced ──");
 	}
@@ -177,13 +177,13 @@ public partial class AssistantChatControl
 	/// <summary>A preview card's controls: the card, its border, header, detail, button row and buttons.</summary>
 	private sealed class Holdout
 	{
-		public PreviewCard buk;
-		public Border bul;
-		public TextBlock bum;
-		public TextBlock bun;
-		public StackPanel buo;
-		public Button bup;
-		public Button buq;
+		public PreviewCard Card;
+		public Border Border;
+		public TextBlock Header;
+		public TextBlock Detail;
+		public StackPanel Buttons;
+		public Button ApplyButton;
+		public Button DiscardButton;
 	}
 
 	/// <summary>One message of the conversation.</summary>
