@@ -108,8 +108,6 @@ namespace zalrora.Helpers
         /// <summary>The owner for a new modal dialog (see GetPreferredOwnerHandle).</summary>
         public static IntPtr GetOwnerHwnd() => GetPreferredOwnerHandle();
 
-        public static IntPtr awa() => GetPreferredOwnerHandle();
-
         /// <summary>
         /// True when <paramref name="windowHandle"/> is the progress dialog,
         /// which is not a valid owner for message boxes.

@@ -27,7 +27,7 @@ public partial class ManageAddressesDialog
     {
         this.InitializeComponent();
         // The owner handle is set only when one exists, so CenterOwner has a window to center on.
-        IntPtr owner = WindowHelper.awa();
+        IntPtr owner = WindowHelper.GetOwnerHwnd();
         if (owner != IntPtr.Zero)
             new System.Windows.Interop.WindowInteropHelper(this).Owner = owner;
         base.SourceInitialized += OnSourceInitialized;

@@ -429,7 +429,7 @@ public sealed partial class CircuitLineRouter
             {
                 // A crossing of an edge blocks the ray only if a point just past it is inside.
                 // Grazing a corner or leaving the polygon does not block.
-                if (!q.vx(origin, dir, verts[i], verts[(i + 1) % verts.Count], out double t) || t <= _eps || t >= best) continue;
+                if (!RayGeometry.HitsSegment(origin, dir, verts[i], verts[(i + 1) % verts.Count], out double t) || t <= _eps || t >= best) continue;
 
                 var mid = origin + dir * (t + step);
                 if (poly.ContainsStrict(mid, _eps)) best = t;
@@ -446,7 +446,7 @@ public sealed partial class CircuitLineRouter
         {
             foreach (var (from, to) in s.ZoneEdges)
             {
-                if (!q.vx(origin, dir, from, to, out double t) || t <= _eps || t >= best) continue;
+                if (!RayGeometry.HitsSegment(origin, dir, from, to, out double t) || t <= _eps || t >= best) continue;
 
                 var mid = origin + dir * (t + step);
                 if (!AnyContains(s.Zones, mid, _eps)) best = t;

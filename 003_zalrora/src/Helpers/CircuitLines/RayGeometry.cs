@@ -1,13 +1,13 @@
 namespace zalrora.Helpers.CircuitLines;
 
 /// <summary>Ray and segment geometry for the router.</summary>
-internal static class q
+internal static class RayGeometry
 {
     /// <summary>
     /// Where the ray origin + dir·t meets the segment from a to b: true with t ≥ 0 when they cross,
     /// false when they miss or run parallel.
     /// </summary>
-    public static bool vx(P origin, P dir, P a, P b, out double t)
+    public static bool HitsSegment(P origin, P dir, P a, P b, out double t)
     {
         t = 0;
         var edge = b - a;
