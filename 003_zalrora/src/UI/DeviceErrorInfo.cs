@@ -112,18 +112,15 @@ namespace zalrora.UI
                 var parts = new List<string>();
                 // Null and empty values are both skipped, so absent fields leave no stray
                 // separator.
-                bool flag = !string.IsNullOrEmpty(this.DeviceName);
-                if (flag)
+                if (!string.IsNullOrEmpty(this.DeviceName))
                 {
                     parts.Add(this.DeviceName);
                 }
-                bool flag2 = !string.IsNullOrEmpty(this.Manufacturer);
-                if (flag2)
+                if (!string.IsNullOrEmpty(this.Manufacturer))
                 {
                     parts.Add("[" + this.Manufacturer);
                 }
-                bool flag3 = !string.IsNullOrEmpty(this.Category);
-                if (flag3)
+                if (!string.IsNullOrEmpty(this.Category))
                 {
                     parts.Add("分类:" + this.Category);
                 }

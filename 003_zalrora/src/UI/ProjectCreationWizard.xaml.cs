@@ -315,86 +315,79 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     /// </summary>
     private bool ValidateCurrentStep(int step)
     {
-        bool flag1 = true;
-        FrameworkElement target = (FrameworkElement)null;
+        bool isValid = true;
+        FrameworkElement target = null;
         if (step == 1)
         {
             if (!this.ValidateProjectFileName())
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.txtProjectName;
+                    target = this.txtProjectName;
             }
             // This tests the connection state, not the text in the box. It passes only after
             // ConnectToServerAsync has succeeded.
             if (!this.ValidateFormattedSql(this.txtServerConnection, this.buttonConnectServerValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.txtServerConnection;
+                    target = this.txtServerConnection;
             }
             if (!this.ValidateSelectedResources(this.selectedResourcesValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.borderSelectedResourcesValidation;
+                    target = this.borderSelectedResourcesValidation;
             }
         }
         else if (step == 2)
         {
-            bool flag2 = this.ValidateControl(this.ProjectPropertiesCtrl.txtProjectCode, this.ProjectPropertiesCtrl.txtProjectCodeValidation);
-            if (!flag2)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtProjectCode, this.ProjectPropertiesCtrl.txtProjectCodeValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtProjectCode;
+                    target = this.ProjectPropertiesCtrl.txtProjectCode;
             }
-            bool flag3 = this.ValidateControl(this.ProjectPropertiesCtrl.txtVariant, this.ProjectPropertiesCtrl.txtVariantValidation);
-            if (!flag3)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtVariant, this.ProjectPropertiesCtrl.txtVariantValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtVariant;
+                    target = this.ProjectPropertiesCtrl.txtVariant;
             }
-            bool flag4 = this.ValidateControl(this.ProjectPropertiesCtrl.txtRevision, this.ProjectPropertiesCtrl.txtRevisionValidation);
-            if (!flag4)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtRevision, this.ProjectPropertiesCtrl.txtRevisionValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtRevision;
+                    target = this.ProjectPropertiesCtrl.txtRevision;
             }
-            bool flag5 = this.ValidateControl(this.ProjectPropertiesCtrl.txtCreator, this.ProjectPropertiesCtrl.txtCreatorValidation);
-            if (!flag5)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtCreator, this.ProjectPropertiesCtrl.txtCreatorValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtCreator;
+                    target = this.ProjectPropertiesCtrl.txtCreator;
             }
-            bool flag6 = this.ValidateControl(this.ProjectPropertiesCtrl.txtClient, this.ProjectPropertiesCtrl.txtClientValidation);
-            if (!flag6)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtClient, this.ProjectPropertiesCtrl.txtClientValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtClient;
+                    target = this.ProjectPropertiesCtrl.txtClient;
             }
-            bool flag7 = this.ValidateControl(this.ProjectPropertiesCtrl.txtProduct, this.ProjectPropertiesCtrl.txtProductValidation);
-            if (!flag7)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtProduct, this.ProjectPropertiesCtrl.txtProductValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtProduct;
+                    target = this.ProjectPropertiesCtrl.txtProduct;
             }
-            bool flag8 = this.ValidateControl(this.ProjectPropertiesCtrl.txtLocation, this.ProjectPropertiesCtrl.txtLocationValidation);
-            if (!flag8)
+            if (!this.ValidateControl(this.ProjectPropertiesCtrl.txtLocation, this.ProjectPropertiesCtrl.txtLocationValidation))
             {
-                flag1 = false;
+                isValid = false;
                 if (target == null)
-                    target = (FrameworkElement)this.ProjectPropertiesCtrl.txtLocation;
+                    target = this.ProjectPropertiesCtrl.txtLocation;
             }
         }
         if (target != null)
             target.BringIntoView();
-        return flag1;
+        return isValid;
     }
 
     private bool ValidateControl(TextBox textBox, TextBlock validationTextBlock)
