@@ -146,31 +146,31 @@ namespace zalrora.UI
 
 					List<Option> attributeOptions = db.Options.ToList();
 
-					List<bool> ss = res.Select(a => a.SplitRatingsAroundAddress).ToList();
+					List<bool> flags = res.Select(a => a.SplitRatingsAroundAddress).ToList();
 					// This folds the devices into one tri-state value. If all are true the result
 					// is true, if all are false it is false, and if they are mixed it is null,
 					// which the checkbox shows as undecided. With no matching devices, All holds
 					// on the empty list, so the result is true.
-					bool? co = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.ShowCircuitAttributes).ToList();
-					bool? xx = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.CreateMultipleDeviceAttributes).ToList();
-					bool? yy = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.ShowDeviceAttributes).ToList();
-					bool? hh = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
+					bool? splitRatings = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.ShowCircuitAttributes).ToList();
+					bool? showCircuit = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.CreateMultipleDeviceAttributes).ToList();
+					bool? createMultiple = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.ShowDeviceAttributes).ToList();
+					bool? showDevice = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
 
-					ss = res.Select(a => a.ShowRatingAttributes).ToList();
-					bool? pp = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.ShowAddressAttributes).ToList();
-					bool? vv = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.ForceShowDeviceAttributes).ToList();
-					bool? ww = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.OrderedCircuitLabel).ToList();
-					bool? zz = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.ShowRatingsInBlockAttributeForTL).ToList();
-					bool? qq = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
-					ss = res.Select(a => a.DisplayLocationInBlock).ToList();
-					bool? uu = ss.All(a => a == true) ? true : ss.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.ShowRatingAttributes).ToList();
+					bool? showRating = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.ShowAddressAttributes).ToList();
+					bool? showAddress = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.ForceShowDeviceAttributes).ToList();
+					bool? forceShowDevice = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.OrderedCircuitLabel).ToList();
+					bool? orderedLabel = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.ShowRatingsInBlockAttributeForTL).ToList();
+					bool? ratingsInBlock = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
+					flags = res.Select(a => a.DisplayLocationInBlock).ToList();
+					bool? locationInBlock = flags.All(a => a == true) ? true : flags.All(a => a == false) ? false : null;
 
 					// Only the first Options row is read. If the table is empty this is null and
 					// the checkbox shows as undecided.
@@ -180,18 +180,18 @@ namespace zalrora.UI
 					// of the stored show, create, split or in-block flag. For example, devices
 					// with ShowDeviceAttributes true give an unticked "Hide device attributes". A
 					// null value passes through unchanged, so mixed stays undecided.
-					this.hideDeviceAttributes.IsChecked = hh.HasValue ? !hh.Value : (bool?)null;
-					this.hideRatingAttributes.IsChecked = pp.HasValue ? !pp.Value : (bool?)null;
-					this.disabledMultipleDeviceAttributes.IsChecked = yy.HasValue ? !yy.Value : (bool?)null;
+					this.hideDeviceAttributes.IsChecked = showDevice.HasValue ? !showDevice.Value : (bool?)null;
+					this.hideRatingAttributes.IsChecked = showRating.HasValue ? !showRating.Value : (bool?)null;
+					this.disabledMultipleDeviceAttributes.IsChecked = createMultiple.HasValue ? !createMultiple.Value : (bool?)null;
 					// Force show, ordered label and ratings in block use the same sense as the
 					// stored flag, so they are not inverted.
-					this.ForceShowDeviceAttributes.IsChecked = ww;
-					this.hideCircuitAttributes.IsChecked = xx.HasValue ? !xx.Value : (bool?)null;
-					this.disabledSplitRating.IsChecked = co.HasValue ? !co.Value : (bool?)null;
-					this.hideAddressAttributes.IsChecked = vv.HasValue ? !vv.Value : (bool?)null;
-					this.OrderedCircuitLabel.IsChecked = zz;
-					this.DisplayLocationUn_Block.IsChecked = uu.HasValue ? !uu.Value : (bool?)null;
-					this.ShowRatingsInBlockAttributeForTL.IsChecked = qq;
+					this.ForceShowDeviceAttributes.IsChecked = forceShowDevice;
+					this.hideCircuitAttributes.IsChecked = showCircuit.HasValue ? !showCircuit.Value : (bool?)null;
+					this.disabledSplitRating.IsChecked = splitRatings.HasValue ? !splitRatings.Value : (bool?)null;
+					this.hideAddressAttributes.IsChecked = showAddress.HasValue ? !showAddress.Value : (bool?)null;
+					this.OrderedCircuitLabel.IsChecked = orderedLabel;
+					this.DisplayLocationUn_Block.IsChecked = locationInBlock.HasValue ? !locationInBlock.Value : (bool?)null;
+					this.ShowRatingsInBlockAttributeForTL.IsChecked = ratingsInBlock;
 					this.OtherFriendlySettings.IsChecked = ShowPropertiesOnSingleLine;
 				}
 			}
