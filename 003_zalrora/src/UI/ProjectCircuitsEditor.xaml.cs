@@ -202,25 +202,25 @@ namespace zalrora.UI
                     _db.EntitiesTables.Load();
                     _db.DeviceTables.Load();
                     _db.EntityPropertiesTables.Load();
-                    var view0 = this.FindResource("circuitsViewSource") as CollectionViewSource;
-                    var view1 = this.FindResource("circuitLimitsViewSource") as CollectionViewSource;
-                    var view2 = this.FindResource("limitTypesViewSource") as CollectionViewSource;
-                    var view3 = this.FindResource("cablesViewSource") as CollectionViewSource;
+                    var circuitsView = this.FindResource("circuitsViewSource") as CollectionViewSource;
+                    var circuitLimitsView = this.FindResource("circuitLimitsViewSource") as CollectionViewSource;
+                    var limitTypesView = this.FindResource("limitTypesViewSource") as CollectionViewSource;
+                    var cablesView = this.FindResource("cablesViewSource") as CollectionViewSource;
                     // The views are bound to the Local collections, so rows added or removed in a
                     // grid are tracked by the context and saved with it.
-                    view0.Source = _db.Circuits.Local.ToObservableCollection();
-                    view1.Source = _db.CircuitLimits.Local.ToObservableCollection();
-                    view3.Source = _db.Cables.Local.ToObservableCollection();
-                    view2.Source = _db.LimitTypes.Local.ToObservableCollection();
-                    view0.SortDescriptions.Add(new System.ComponentModel.SortDescription("Name", System.ComponentModel.ListSortDirection.Ascending));
-                    view3.SortDescriptions.Add(new System.ComponentModel.SortDescription("CableName", System.ComponentModel.ListSortDirection.Ascending));
-                    view2.SortDescriptions.Add(new System.ComponentModel.SortDescription("Name", System.ComponentModel.ListSortDirection.Ascending));
+                    circuitsView.Source = _db.Circuits.Local.ToObservableCollection();
+                    circuitLimitsView.Source = _db.CircuitLimits.Local.ToObservableCollection();
+                    cablesView.Source = _db.Cables.Local.ToObservableCollection();
+                    limitTypesView.Source = _db.LimitTypes.Local.ToObservableCollection();
+                    circuitsView.SortDescriptions.Add(new System.ComponentModel.SortDescription("Name", System.ComponentModel.ListSortDirection.Ascending));
+                    cablesView.SortDescriptions.Add(new System.ComponentModel.SortDescription("CableName", System.ComponentModel.ListSortDirection.Ascending));
+                    limitTypesView.SortDescriptions.Add(new System.ComponentModel.SortDescription("Name", System.ComponentModel.ListSortDirection.Ascending));
                     // Each handler is removed before it is added, so running this again never
                     // leaves a handler attached twice.
-                    view0.View.CurrentChanged -= View0_CurrentChanged;
-                    view0.View.CurrentChanged += View0_CurrentChanged;
-                    view1.Filter -= View1_Filter;
-                    view1.Filter += View1_Filter;
+                    circuitsView.View.CurrentChanged -= CircuitsView_CurrentChanged;
+                    circuitsView.View.CurrentChanged += CircuitsView_CurrentChanged;
+                    circuitLimitsView.Filter -= CircuitLimitsView_Filter;
+                    circuitLimitsView.Filter += CircuitLimitsView_Filter;
 
                 }
             }
@@ -233,15 +233,15 @@ namespace zalrora.UI
         /// This shows only the limits of the circuit that is current in the circuits view. Without
         /// a current circuit, or on any exception, nothing is shown.
         /// </summary>
-        private void View1_Filter(object sender, FilterEventArgs e)
+        private void CircuitLimitsView_Filter(object sender, FilterEventArgs e)
         {
             // Items are rejected by default. Only a limit whose CircuitId matches the current
             // circuit is accepted.
             e.Accepted = false;
             try
             {
-                var view0 = this.FindResource("circuitsViewSource") as CollectionViewSource;
-                var circuit = view0.View.CurrentItem as Circuit;
+                var circuitsView = this.FindResource("circuitsViewSource") as CollectionViewSource;
+                var circuit = circuitsView.View.CurrentItem as Circuit;
                 if (circuit != null)
                 {
                     var circuitLimit = e.Item as CircuitLimit;
@@ -265,12 +265,12 @@ namespace zalrora.UI
         /// The limits filter reads the current circuit, so it has to be rerun each time the current
         /// circuit changes.
         /// </summary>
-        private void View0_CurrentChanged(object sender, EventArgs e)
+        private void CircuitsView_CurrentChanged(object sender, EventArgs e)
         {
             try
             {
-                var view1 = this.FindResource("circuitLimitsViewSource") as CollectionViewSource;
-                view1.View.Refresh();
+                var circuitLimitsView = this.FindResource("circuitLimitsViewSource") as CollectionViewSource;
+                circuitLimitsView.View.Refresh();
             }
             catch (Exception)
             {
