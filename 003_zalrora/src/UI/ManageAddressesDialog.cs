@@ -261,9 +261,9 @@ public partial class ManageAddressesDialog
                 WindowHelper.ShowMessageBox("Kretsen har sparats i databasen, men adressfilerna (.asmkt / .mkt) kunde inte skrivas eftersom projektdatabasen inte är initierad. Filerna uppdateras vid nästa sparning.", "Krets", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
-        catch (Exception exception2)
+        catch (Exception exception)
         {
-            ErrorLogger.LogException(exception2, "Kretsen har sparats i databasen, men adressfilerna (.asmkt / .mkt) kunde inte skrivas.");
+            ErrorLogger.LogException(exception, "Kretsen har sparats i databasen, men adressfilerna (.asmkt / .mkt) kunde inte skrivas.");
             WindowHelper.ShowMessageBox("Kretsen har sparats i databasen, men adressfilerna (.asmkt / .mkt) kunde inte skrivas. Filerna uppdateras vid nästa sparning — se programlogen för mer information.", "Krets", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 

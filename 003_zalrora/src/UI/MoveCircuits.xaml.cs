@@ -232,13 +232,13 @@ namespace zalrora.UI
                             // The handles must be read before MoveCircuitDevice runs. Afterwards
                             // the source circuit no longer owns these devices, and this query
                             // would miss them.
-                            var sql1 = newCtx.CircuitDevices.Where(c => c.CircuitId == source.CircuitId)?.Select(d => d.EntityHandle).Distinct().ToList();
+                            var sourceHandles = newCtx.CircuitDevices.Where(c => c.CircuitId == source.CircuitId)?.Select(d => d.EntityHandle).Distinct().ToList();
                             // The two lists are each distinct, but a handle on both circuits is
                             // added twice. HandleList is only appended to here and keeps handles
                             // from every earlier confirm in this instance.
-                            HandleList.AddRange(sql1);
-                            var sql2 = newCtx.CircuitDevices.Where(c => c.CircuitId == destination.CircuitId)?.Select(d => d.EntityHandle).Distinct().ToList();
-                            HandleList.AddRange(sql2);
+                            HandleList.AddRange(sourceHandles);
+                            var destinationHandles = newCtx.CircuitDevices.Where(c => c.CircuitId == destination.CircuitId)?.Select(d => d.EntityHandle).Distinct().ToList();
+                            HandleList.AddRange(destinationHandles);
 
                             // The move is written to the working database by this call. The reload
                             // after it rebuilds the left tree from the updated rows.
@@ -302,34 +302,34 @@ namespace zalrora.UI
                                         .ToList();
 
                         List<CompatibleOrigin> origins = new List<CompatibleOrigin>();
-                        foreach (var e1 in entities)
+                        foreach (var entity in entities)
                         {
                             CompatibleOrigin origin = new CompatibleOrigin();
 
                             // This assumes every entity has a DeviceTable with a default block
                             // definition. A null here throws, and the right tree is left
                             // unchanged.
-                            origin.BlockImage = e1.DeviceTable.DefaultBlockDefinition_BlockId.BlockImage;
-                            origin.DrawingId = e1.DrawingId;
-                            origin.EntityHandle = e1.EntityHandle;
-                            origin.PanelName = e1.PanelName;
-                            origin.PartTypeId = e1.DeviceTable.PartTypeId;
-                            origin.PartNo = e1.DeviceTable.PartNo;
+                            origin.BlockImage = entity.DeviceTable.DefaultBlockDefinition_BlockId.BlockImage;
+                            origin.DrawingId = entity.DrawingId;
+                            origin.EntityHandle = entity.EntityHandle;
+                            origin.PanelName = entity.PanelName;
+                            origin.PartTypeId = entity.DeviceTable.PartTypeId;
+                            origin.PartNo = entity.DeviceTable.PartNo;
 
                             //CompatibleCircuitList
                             List<CompatibleCircuit> circuits = new List<CompatibleCircuit>();
                             // Only circuits attached to this entity are considered, so the right
                             // tree groups target circuits by the device they share.
-                            foreach (var c1 in e1.Circuits)
+                            foreach (var attachedCircuit in entity.Circuits)
                             {
                                 //②已经关联至冗余，且回路内的器件能够替换
-                                bool isCompatibleCircuit = sourceIdsInSpace.Contains(c1.CircuitId) && c1.CircuitDevices.All(d => d.LimitType != ReplaceLimit.CannotReplace);
+                                bool isCompatibleCircuit = sourceIdsInSpace.Contains(attachedCircuit.CircuitId) && attachedCircuit.CircuitDevices.All(d => d.LimitType != ReplaceLimit.CannotReplace);
                                 if (isCompatibleCircuit)
                                 {
                                     circuits.Add(new CompatibleCircuit
                                     {
-                                        CircuitId = c1.CircuitId,
-                                        DisplayName = c1.DisplayName
+                                        CircuitId = attachedCircuit.CircuitId,
+                                        DisplayName = attachedCircuit.DisplayName
                                     });
                                 }
                             }

@@ -413,9 +413,9 @@ namespace zalrora.UI
 											// Builds the nested circuit rows for this panel and
 											// also returns the child origins found under its
 											// circuits.
-											List<CircuitSelectionClass> list2 = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
+											List<CircuitSelectionClass> hierarchyRows = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
 
-											foreach (var x in list2)
+											foreach (var x in hierarchyRows)
 											{
 												os.CircuitSelectionClasses.Add(x);
 											}
@@ -480,9 +480,9 @@ namespace zalrora.UI
 
 											List<ChildOriginInfo> childOriginsList;
 
-											List<CircuitSelectionClass> list2 = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
+											List<CircuitSelectionClass> hierarchyRows = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
 
-											foreach (var x in list2)
+											foreach (var x in hierarchyRows)
 											{
 												os.CircuitSelectionClasses.Add(x);
 											}
@@ -619,9 +619,9 @@ namespace zalrora.UI
 
 											List<ChildOriginInfo> childOriginsList;
 
-											List<CircuitSelectionClass> list2 = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
+											List<CircuitSelectionClass> hierarchyRows = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
 
-											foreach (var x in list2)
+											foreach (var x in hierarchyRows)
 											{
 												os.CircuitSelectionClasses.Add(x);
 											}
@@ -738,9 +738,9 @@ namespace zalrora.UI
 
 											List<ChildOriginInfo> childOriginsList;
 
-											List<CircuitSelectionClass> list2 = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
+											List<CircuitSelectionClass> hierarchyRows = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
 
-											foreach (var x in list2)
+											foreach (var x in hierarchyRows)
 											{
 												os.CircuitSelectionClasses.Add(x);
 											}
@@ -851,9 +851,9 @@ namespace zalrora.UI
 
 											List<ChildOriginInfo> childOriginsList;
 
-											List<CircuitSelectionClass> list2 = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
+											List<CircuitSelectionClass> hierarchyRows = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
 
-											foreach (var x in list2)
+											foreach (var x in hierarchyRows)
 											{
 												os.CircuitSelectionClasses.Add(x);
 											}
@@ -970,9 +970,9 @@ namespace zalrora.UI
 
 											List<ChildOriginInfo> childOriginsList;
 
-											List<CircuitSelectionClass> list2 = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
+											List<CircuitSelectionClass> hierarchyRows = CircuitHierarchyHelper.BuildCircuitHierarchy(circuits, db, out childOriginsList, progress);
 
-											foreach (var x in list2)
+											foreach (var x in hierarchyRows)
 											{
 												os.CircuitSelectionClasses.Add(x);
 											}
