@@ -124,12 +124,12 @@ namespace zalrora.UI
                 {
                     // Options for this device grouped by selection group alone. The first loop
                     // collects all of them under one Guid.Empty configuration node.
-                    var group1 = DeviceTemplateOptions.Where(o => o.DeviceId == device.DeviceId).GroupBy(o => new { o.SelectionGroup });
+                    var optionsBySelectionGroup = DeviceTemplateOptions.Where(o => o.DeviceId == device.DeviceId).GroupBy(o => new { o.SelectionGroup });
                     // The same options grouped by configuration and selection group. The second
                     // loop builds one node for each configuration.
-                    var group2 = DeviceTemplateOptions.Where(o => o.DeviceId == device.DeviceId).GroupBy(o => new { o.AssemblyConfigurationId, o.SelectionGroup });
+                    var optionsByConfiguration = DeviceTemplateOptions.Where(o => o.DeviceId == device.DeviceId).GroupBy(o => new { o.AssemblyConfigurationId, o.SelectionGroup });
                     var groupResult = new List<AssemblyConfigurationClass>();
-                    foreach (var item1 in group1.OrderBy(o => o.Key.SelectionGroup))
+                    foreach (var options in optionsBySelectionGroup.OrderBy(o => o.Key.SelectionGroup))
                     {
                         var group = new AssemblyConfigurationClass()
                         {
@@ -153,38 +153,38 @@ namespace zalrora.UI
                         var rowNo = uniqueDeviceTemplateItems.Count(o => o.Key.DeviceId == device.DeviceId);
                         // This is rewritten on every pass through the loop, so the node ends up
                         // with the PartNo of the last selection group's first option.
-                        group.PartNo = $"{item1.First().PartNo}-{rowNo}";
-                        var group3 = new DeviceTemplateSelectionGroupClass()
+                        group.PartNo = $"{options.First().PartNo}-{rowNo}";
+                        var selectionGroup = new DeviceTemplateSelectionGroupClass()
                         {
-                            SelectionGroup = item1.Key.SelectionGroup
+                            SelectionGroup = options.Key.SelectionGroup
                         };
                         // An existing selection group is reused, and the assignment below replaces
                         // its option list rather than appending to it.
-                        if (group.DeviceTemplateSelectionGroups.Any(o => o.SelectionGroup == item1.Key.SelectionGroup))
+                        if (group.DeviceTemplateSelectionGroups.Any(o => o.SelectionGroup == options.Key.SelectionGroup))
                         {
-                            group3 = group.DeviceTemplateSelectionGroups.First(o => o.SelectionGroup == item1.Key.SelectionGroup);
+                            selectionGroup = group.DeviceTemplateSelectionGroups.First(o => o.SelectionGroup == options.Key.SelectionGroup);
                         }
                         else
                         {
-                            group.DeviceTemplateSelectionGroups.Add(group3);
+                            group.DeviceTemplateSelectionGroups.Add(selectionGroup);
                         }
                         // Options sort by configuration name, then Qty300A and QtyFDA ascending,
                         // then QtyOpenSlot descending so more open slots come first, and finally
                         // by template name.
-                        group3.DeviceTemplateOptions = item1.ToList().OrderBy(o => o.AssemblyConfigurationName).ThenBy(o => o.Qty300A).ThenBy(o => o.QtyFDA).ThenByDescending(o => o.QtyOpenSlot).ThenBy(o => o.TemplateName).ToList();
+                        selectionGroup.DeviceTemplateOptions = options.ToList().OrderBy(o => o.AssemblyConfigurationName).ThenBy(o => o.Qty300A).ThenBy(o => o.QtyFDA).ThenByDescending(o => o.QtyOpenSlot).ThenBy(o => o.TemplateName).ToList();
                     }
                     // Sorting by configuration id and then by selection group fixes the order of
                     // the tree nodes. Guid order here is Guid's own comparison, not the displayed
                     // name.
-                    foreach (var item1 in group2.OrderBy(o => o.Key.AssemblyConfigurationId).ThenBy(o => o.Key.SelectionGroup))
+                    foreach (var options in optionsByConfiguration.OrderBy(o => o.Key.AssemblyConfigurationId).ThenBy(o => o.Key.SelectionGroup))
                     {
                         var group = new AssemblyConfigurationClass()
                         {
-                            AssemblyConfigurationId = item1.Key.AssemblyConfigurationId ?? Guid.Empty
+                            AssemblyConfigurationId = options.Key.AssemblyConfigurationId ?? Guid.Empty
                         };
-                        if (groupResult.Any(o => o.AssemblyConfigurationId == (item1.Key.AssemblyConfigurationId ?? Guid.Empty)))
+                        if (groupResult.Any(o => o.AssemblyConfigurationId == (options.Key.AssemblyConfigurationId ?? Guid.Empty)))
                         {
-                            group = groupResult.First(o => o.AssemblyConfigurationId == (item1.Key.AssemblyConfigurationId ?? Guid.Empty));
+                            group = groupResult.First(o => o.AssemblyConfigurationId == (options.Key.AssemblyConfigurationId ?? Guid.Empty));
                         }
                         else
                         {
@@ -193,20 +193,20 @@ namespace zalrora.UI
                         // The card name is appended only when present. "P100" with card "A1" gives
                         // "P100-A1", and "P100" with no card stays "P100". The last group
                         // processed for a configuration sets its PartNo.
-                        group.PartNo = $"{item1.First().PartNo}{(string.IsNullOrEmpty(item1.First().CardName) ? string.Empty : $"-{item1.First().CardName}")}";
-                        var group4 = new DeviceTemplateSelectionGroupClass()
+                        group.PartNo = $"{options.First().PartNo}{(string.IsNullOrEmpty(options.First().CardName) ? string.Empty : $"-{options.First().CardName}")}";
+                        var selectionGroup = new DeviceTemplateSelectionGroupClass()
                         {
-                            SelectionGroup = item1.Key.SelectionGroup
+                            SelectionGroup = options.Key.SelectionGroup
                         };
-                        if (group.DeviceTemplateSelectionGroups.Any(o => o.SelectionGroup == item1.Key.SelectionGroup))
+                        if (group.DeviceTemplateSelectionGroups.Any(o => o.SelectionGroup == options.Key.SelectionGroup))
                         {
-                            group4 = group.DeviceTemplateSelectionGroups.First(o => o.SelectionGroup == item1.Key.SelectionGroup);
+                            selectionGroup = group.DeviceTemplateSelectionGroups.First(o => o.SelectionGroup == options.Key.SelectionGroup);
                         }
                         else
                         {
-                            group.DeviceTemplateSelectionGroups.Add(group4);
+                            group.DeviceTemplateSelectionGroups.Add(selectionGroup);
                         }
-                        group4.DeviceTemplateOptions = item1.ToList().OrderBy(o => o.AssemblyConfigurationName).ThenBy(o => o.Qty300A).ThenBy(o => o.QtyFDA).ThenByDescending(o => o.QtyOpenSlot).ThenBy(o => o.TemplateName).ToList();
+                        selectionGroup.DeviceTemplateOptions = options.ToList().OrderBy(o => o.AssemblyConfigurationName).ThenBy(o => o.Qty300A).ThenBy(o => o.QtyFDA).ThenByDescending(o => o.QtyOpenSlot).ThenBy(o => o.TemplateName).ToList();
                     }
                     // IsEmpty becomes true only when the device has no matching options, so the
                     // view can show an empty state.
