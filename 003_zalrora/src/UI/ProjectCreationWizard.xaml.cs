@@ -34,10 +34,10 @@ namespace zalrora.UI;
 /// </summary>
 public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
 {
-    public static readonly DependencyProperty ProjectPathProperty = DependencyProperty.Register("ProjectPath", typeof(string), typeof(ProjectCreationWizard), new PropertyMetadata((object)string.Empty));
-    public static readonly DependencyProperty SettingsTemplatePathProperty = DependencyProperty.Register("SettingsTemplatePath", typeof(string), typeof(ProjectCreationWizard), new PropertyMetadata((object)string.Empty));
-    public static readonly DependencyProperty DrawingsTemplateDirectoryProperty = DependencyProperty.Register("DrawingsTemplateDirectory", typeof(string), typeof(ProjectCreationWizard), new PropertyMetadata((object)string.Empty));
-    public static readonly DependencyProperty ServerConnectedProperty = DependencyProperty.Register("ServerConnected", typeof(bool), typeof(ProjectCreationWizard), new PropertyMetadata((object)false));
+    public static readonly DependencyProperty ProjectPathProperty = DependencyProperty.Register("ProjectPath", typeof(string), typeof(ProjectCreationWizard), new PropertyMetadata(string.Empty));
+    public static readonly DependencyProperty SettingsTemplatePathProperty = DependencyProperty.Register("SettingsTemplatePath", typeof(string), typeof(ProjectCreationWizard), new PropertyMetadata(string.Empty));
+    public static readonly DependencyProperty DrawingsTemplateDirectoryProperty = DependencyProperty.Register("DrawingsTemplateDirectory", typeof(string), typeof(ProjectCreationWizard), new PropertyMetadata(string.Empty));
+    public static readonly DependencyProperty ServerConnectedProperty = DependencyProperty.Register("ServerConnected", typeof(bool), typeof(ProjectCreationWizard), new PropertyMetadata(false));
 
     private static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars();
 
@@ -61,25 +61,25 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     public string ProjectPath
     {
         get => (string)this.GetValue(ProjectCreationWizard.ProjectPathProperty);
-        set => this.SetValue(ProjectCreationWizard.ProjectPathProperty, (object)value);
+        set => this.SetValue(ProjectCreationWizard.ProjectPathProperty, value);
     }
 
     public string SettingsTemplatePath
     {
         get => (string)this.GetValue(ProjectCreationWizard.SettingsTemplatePathProperty);
-        set => this.SetValue(ProjectCreationWizard.SettingsTemplatePathProperty, (object)value);
+        set => this.SetValue(ProjectCreationWizard.SettingsTemplatePathProperty, value);
     }
 
     public string DrawingsTemplateDirectory
     {
         get => (string)this.GetValue(ProjectCreationWizard.DrawingsTemplateDirectoryProperty);
-        set => this.SetValue(ProjectCreationWizard.DrawingsTemplateDirectoryProperty, (object)value);
+        set => this.SetValue(ProjectCreationWizard.DrawingsTemplateDirectoryProperty, value);
     }
 
     public bool ServerConnected
     {
         get => (bool)this.GetValue(ProjectCreationWizard.ServerConnectedProperty);
-        set => this.SetValue(ProjectCreationWizard.ServerConnectedProperty, (object)value);
+        set => this.SetValue(ProjectCreationWizard.ServerConnectedProperty, value);
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     public ProjectInfo ProjectInfo
     {
         get => (ProjectInfo)this.GetValue(ProjectCreationWizard.ProjectInfoProperty);
-        set => this.SetValue(ProjectCreationWizard.ProjectInfoProperty, (object)value);
+        set => this.SetValue(ProjectCreationWizard.ProjectInfoProperty, value);
     }
 
     public bool IsReadOnly { get; set; }
@@ -101,7 +101,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         this.InitializeComponent();
         this.SourceInitialized += this.OnSourceInitialized;
-        this.DataContext = (object)this;
+        this.DataContext = this;
         this.UpdateVisibility();
         this.Loaded += this.JALNENEXWizard_Loaded;
         this.Unloaded += this.JALNENEXWizard_Unloaded;
@@ -148,7 +148,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         };
         // DataContext is set again after ProjectInfo is created so bindings such as
         // ProjectInfo.ProjectName re-evaluate against the new object.
-        this.DataContext = (object)this;
+        this.DataContext = this;
     }
 
     /// <summary>
@@ -224,11 +224,11 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
                 return;
             }
             List<Guid> guidList = new List<Guid>();
-            foreach (Template collection in this.TemplatesCollection.Where<Template>((Func<Template, bool>)(x => x.IsSelected)))
+            foreach (Template collection in this.TemplatesCollection.Where<Template>(x => x.IsSelected))
                 guidList.Add(collection.TemplateId);
             // The create goes ahead when either list has a selection. It stops only when no PCB
             // format and no component is selected.
-            if (!this.TemplatesCollection.Any<Template>((Func<Template, bool>)(x => x.IsSelected)) && !this.DevicesCollection.Any<DeviceTable>((Func<DeviceTable, bool>)(x => x.IsSelected)))
+            if (!this.TemplatesCollection.Any<Template>(x => x.IsSelected) && !this.DevicesCollection.Any<DeviceTable>(x => x.IsSelected))
             {
                 WindowHelper.ShowMessageBox("Please select at least one PCB format and one component!", "Project Creation", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
@@ -394,7 +394,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         bool flag = !string.IsNullOrWhiteSpace(textBox.Text);
         validationTextBlock.Visibility = flag ? Visibility.Collapsed : Visibility.Visible;
-        textBox.BorderBrush = !flag ? (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_ErrorRed") : (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_Border");
+        textBox.BorderBrush = !flag ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
         return flag;
     }
 
@@ -417,21 +417,21 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         }
         else if (text.Length > 100)
         {
-            this.txtProjectNameValidation.Text = string.Format("Project name is too long ({0} of 100 characters allowed).", (object)text.Length);
+            this.txtProjectNameValidation.Text = string.Format("Project name is too long ({0} of 100 characters allowed).", text.Length);
             ok = false;
         }
         else
             ok = true;
         this.txtProjectNameValidation.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
-        this.txtProjectName.BorderBrush = !ok ? (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_ErrorRed") : (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_Border");
+        this.txtProjectName.BorderBrush = !ok ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
         return ok;
     }
 
     private bool ValidateSelectedResources(TextBlock validationTextBlock)
     {
-        bool flag = this.TemplatesCollection.Any<Template>((Func<Template, bool>)(x => x.IsSelected)) || this.DevicesCollection.Any<DeviceTable>((Func<DeviceTable, bool>)(x => x.IsSelected));
+        bool flag = this.TemplatesCollection.Any<Template>(x => x.IsSelected) || this.DevicesCollection.Any<DeviceTable>(x => x.IsSelected);
         validationTextBlock.Visibility = flag ? Visibility.Collapsed : Visibility.Visible;
-        this.borderSelectedResourcesValidation.BorderBrush = !flag ? (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_ErrorRed") : (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_Border");
+        this.borderSelectedResourcesValidation.BorderBrush = !flag ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
         return flag;
     }
 
@@ -439,7 +439,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         bool flag = this.ServerConnected;
         validationTextBlock.Visibility = flag ? Visibility.Collapsed : Visibility.Visible;
-        textBox.BorderBrush = !flag ? (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_ErrorRed") : (Brush)(SolidColorBrush)this.FindResource((object)"SharedBrush_Border");
+        textBox.BorderBrush = !flag ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
         return flag;
     }
 
@@ -547,14 +547,14 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             // so the background scan keeps the path it started with, even if the property changes
             // meanwhile.
             int token = this._drawingsLoadGate.Begin();
-            List<DrawingTemplateItem> availableDrawings = await Task.Run<List<DrawingTemplateItem>>((Func<List<DrawingTemplateItem>>)(() =>
+            List<DrawingTemplateItem> availableDrawings = await Task.Run<List<DrawingTemplateItem>>(() =>
             {
                 // A blank or missing folder yields an empty list rather than an exception. The
                 // status line then reports that no drawings were found.
                 if (string.IsNullOrWhiteSpace(currentFolder) || !Directory.Exists(currentFolder))
                     return new List<DrawingTemplateItem>();
                 string[] files = Directory.GetFiles(currentFolder, "*.dwg", SearchOption.TopDirectoryOnly);
-                return ((IEnumerable<string>)files != null ? ((IEnumerable<string>)files).Select<string, DrawingTemplateItem>((Func<string, DrawingTemplateItem>)(path =>
+                return (files != null ? files.Select<string, DrawingTemplateItem>(path =>
                 {
                     DrawingTemplateItem drawingTemplateItem = new DrawingTemplateItem();
                     drawingTemplateItem.Path = path;
@@ -563,8 +563,8 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
                     // does not block the window while it scans.
                     drawingTemplateItem.Thumbnail = DrawingThumbnailService.LoadThumbnail(path, 512);
                     return drawingTemplateItem;
-                })).ToList<DrawingTemplateItem>() : (List<DrawingTemplateItem>)null) ?? new List<DrawingTemplateItem>();
-            }));
+                }).ToList<DrawingTemplateItem>() : null) ?? new List<DrawingTemplateItem>();
+            });
             // Another load may have started while this one was scanning, for example after the
             // folder was changed twice quickly. Only the newest token may publish its result. An
             // older scan returns here without touching _availableDrawings or the list.
@@ -576,7 +576,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         // SelectedDrawingPaths, compared case-insensitively, so "A.DWG" and "a.dwg" count as one
         // path.
         foreach (DrawingTemplateItem availableDrawing in this._availableDrawings)
-            availableDrawing.IsSelected = this.SelectedDrawingPaths.Contains<string>(availableDrawing.Path, (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+            availableDrawing.IsSelected = this.SelectedDrawingPaths.Contains<string>(availableDrawing.Path, StringComparer.OrdinalIgnoreCase);
         // The source is set to null before it is reassigned. With the same list instance the
         // ListBox would not rebuild its items, so changed IsSelected values could stay hidden.
         this.DrawingsTemplateItemContextMenu.ItemsSource = (System.Collections.IEnumerable) null;
@@ -584,13 +584,13 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         this.ShowDrawingsStatus(this._availableDrawings.Count == 0 ? "No drawings found in the selected folder." : null);
         // The preview shows the first checked drawing, otherwise the first drawing. With an empty
         // list this passes null, which SetPreview clears.
-        this.SetPreview(this._availableDrawings.FirstOrDefault<DrawingTemplateItem>((Func<DrawingTemplateItem, bool>)(d => d.IsSelected)) ?? this._availableDrawings.FirstOrDefault<DrawingTemplateItem>());
+        this.SetPreview(this._availableDrawings.FirstOrDefault<DrawingTemplateItem>(d => d.IsSelected) ?? this._availableDrawings.FirstOrDefault<DrawingTemplateItem>());
     }
 
     private void UpdateDrawingsPath()
     {
         this.viewBoxFolderPath.Text = this.DrawingsTemplateDirectory ?? string.Empty;
-        this.viewBoxFolderPath.ToolTip = (object)this.DrawingsTemplateDirectory;
+        this.viewBoxFolderPath.ToolTip = this.DrawingsTemplateDirectory;
     }
 
     private async Task ConnectToServerAsync(bool showConnectionDialog)
@@ -687,10 +687,10 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     /// </summary>
     private void ButtonSelectDrawingsItemContextMenu_Click(object sender, RoutedEventArgs e)
     {
-        List<string> currentlyAvailable = this._availableDrawings?.Select<DrawingTemplateItem, string>((Func<DrawingTemplateItem, string>)(d => d.Path)).ToList<string>() ?? new List<string>();
+        List<string> currentlyAvailable = this._availableDrawings?.Select<DrawingTemplateItem, string>(d => d.Path).ToList<string>() ?? new List<string>();
         // Paths from other folders are kept. Paths from the current folder are replaced by
         // whatever is checked now, so unchecking removes them.
-        this.SelectedDrawingPaths = this.SelectedDrawingPaths.Where<string>((Func<string, bool>)(path => !currentlyAvailable.Contains<string>(path, (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase))).Concat<string>(this._availableDrawings?.Where<DrawingTemplateItem>((Func<DrawingTemplateItem, bool>)(d => d.IsSelected)).Select<DrawingTemplateItem, string>((Func<DrawingTemplateItem, string>)(d => d.Path)) ?? Enumerable.Empty<string>()).ToList<string>();
+        this.SelectedDrawingPaths = this.SelectedDrawingPaths.Where<string>(path => !currentlyAvailable.Contains<string>(path, StringComparer.OrdinalIgnoreCase)).Concat<string>(this._availableDrawings?.Where<DrawingTemplateItem>(d => d.IsSelected).Select<DrawingTemplateItem, string>(d => d.Path) ?? Enumerable.Empty<string>()).ToList<string>();
         this.UpdateSelectedDrawings();
         this.DrawingsSelectToolTip.Visibility = Visibility.Collapsed;
     }
@@ -806,16 +806,16 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     private void UpdateDevicesPopupSelection()
     {
         this.SelectedDevicesPopupPanel.Children.Clear();
-        foreach (DeviceTable device in this.DevicesCollection.Where<DeviceTable>((Func<DeviceTable, bool>)(x => x.IsSelected)))
-            this.SelectedDevicesPopupPanel.Children.Add((UIElement)this.NewSelectionChip(device.DeviceId.ToString(), device.PartNo, "DevicesPopup"));
+        foreach (DeviceTable device in this.DevicesCollection.Where<DeviceTable>(x => x.IsSelected))
+            this.SelectedDevicesPopupPanel.Children.Add(this.NewSelectionChip(device.DeviceId.ToString(), device.PartNo, "DevicesPopup"));
         this.ScrollViewerSelectedDevices.Visibility = this.SelectedDevicesPopupPanel.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void UpdateTemplatesPopupSelection()
     {
         this.SelectedTemplatesPopupPanel.Children.Clear();
-        foreach (Template template in this.TemplatesCollection.Where<Template>((Func<Template, bool>)(x => x.IsSelected)))
-            this.SelectedTemplatesPopupPanel.Children.Add((UIElement)this.NewSelectionChip(template.TemplateId.ToString(), template.TemplateName, "TemplatesPopup"));
+        foreach (Template template in this.TemplatesCollection.Where<Template>(x => x.IsSelected))
+            this.SelectedTemplatesPopupPanel.Children.Add(this.NewSelectionChip(template.TemplateId.ToString(), template.TemplateName, "TemplatesPopup"));
         this.ScrollViewerSelectedTemplates.Visibility = this.SelectedTemplatesPopupPanel.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -832,23 +832,23 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         {
             Orientation = Orientation.Horizontal
         };
-        stackPanel.Children.Add((UIElement)new TextBlock()
+        stackPanel.Children.Add(new TextBlock()
         {
             Text = text,
             FontSize = 12.0,
             VerticalAlignment = VerticalAlignment.Center
         });
         Button button = new Button();
-        button.Content = (object)"✕";
+        button.Content = "✕";
         button.FontSize = 12.0;
         button.FontWeight = FontWeights.Bold;
         button.Foreground = (Brush)new BrushConverter().ConvertFromString("#FF44474C");
-        button.Background = (Brush)Brushes.Transparent;
+        button.Background = Brushes.Transparent;
         button.BorderThickness = new Thickness(0.0);
         button.Cursor = Cursors.Hand;
         button.Margin = new Thickness(4.0, 0.0, 0.0, 0.0);
         // The tag carries the id as a string. The remove handlers parse it back to a Guid.
-        button.Tag = (object)itemId;
+        button.Tag = itemId;
         button.Padding = new Thickness(0.0);
         // The kind string must be "DevicesPopup" or "TemplatesPopup". Any other value gives a chip
         // whose remove button does nothing.
@@ -856,8 +856,8 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             button.Click += new RoutedEventHandler(this.RemoveDeviceChip_Click);
         else if (kind == "TemplatesPopup")
             button.Click += new RoutedEventHandler(this.RemoveTemplateChip_Click);
-        stackPanel.Children.Add((UIElement)button);
-        border.Child = (UIElement)stackPanel;
+        stackPanel.Children.Add(button);
+        border.Child = stackPanel;
         return border;
     }
 
@@ -866,9 +866,9 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         Button button = (Button)sender;
         Guid result;
         // A tag that does not parse as a Guid is ignored.
-        if (!Guid.TryParse(((object)((FrameworkElement)button).Tag).ToString(), out result))
+        if (!Guid.TryParse(button.Tag.ToString(), out result))
             return;
-        DeviceTable first = this.DevicesCollection.FirstOrDefault<DeviceTable>((Func<DeviceTable, bool>)(d => d.DeviceId == result));
+        DeviceTable first = this.DevicesCollection.FirstOrDefault<DeviceTable>(d => d.DeviceId == result);
         if (first != null)
             first.IsSelected = false;
         // The view is refreshed so the checkbox in the filtered list shows the change.
@@ -880,9 +880,9 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         Button button = (Button)sender;
         Guid result;
-        if (!Guid.TryParse(((object)((FrameworkElement)button).Tag).ToString(), out result))
+        if (!Guid.TryParse(button.Tag.ToString(), out result))
             return;
-        Template first = this.TemplatesCollection.FirstOrDefault<Template>((Func<Template, bool>)(t => t.TemplateId == result));
+        Template first = this.TemplatesCollection.FirstOrDefault<Template>(t => t.TemplateId == result);
         if (first != null)
             first.IsSelected = false;
         this.TemplatesViewSource.View?.Refresh();
@@ -892,8 +892,8 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     private void UpdateSelectedTemplateItemContextMenu()
     {
         this.SelectedTemplatesPanel.Children.Clear();
-        foreach (Template collection in this.TemplatesCollection.Where<Template>((Func<Template, bool>)(x => x.IsSelected)))
-            this.SelectedTemplatesPanel.Children.Add((UIElement)this.NewWrapPanel(collection.TemplateId.ToString(), collection.TemplateName, collection.TemplateName, "FormattedUI"));
+        foreach (Template collection in this.TemplatesCollection.Where<Template>(x => x.IsSelected))
+            this.SelectedTemplatesPanel.Children.Add(this.NewWrapPanel(collection.TemplateId.ToString(), collection.TemplateName, collection.TemplateName, "FormattedUI"));
         // Validation is refreshed so the red border clears as soon as something is selected.
         this.ValidateSelectedResources(this.selectedResourcesValidation);
     }
@@ -902,8 +902,8 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         Border border = new Border()
         {
-            Style = (Style)this.FindResource((object)"WrapPanelStyle"),
-            ToolTip = (object)toolTip
+            Style = (Style)this.FindResource("WrapPanelStyle"),
+            ToolTip = toolTip
         };
         StackPanel stackPanel = new StackPanel()
         {
@@ -915,14 +915,14 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             VerticalAlignment = VerticalAlignment.Center
         };
         Button button = new Button();
-        button.Content = (object)"✕";
+        button.Content = "✕";
         button.FontWeight = FontWeights.Bold;
-        button.Foreground = (Brush)(SolidColorBrush)new BrushConverter().ConvertFromString("#FF44474C");
-        button.Background = (Brush)Brushes.Transparent;
+        button.Foreground = (SolidColorBrush)new BrushConverter().ConvertFromString("#FF44474C");
+        button.Background = Brushes.Transparent;
         button.BorderThickness = new Thickness(0.0);
         button.Cursor = Cursors.Hand;
         button.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-        button.Tag = (object)panelId;
+        button.Tag = panelId;
         Button target = button;
         // clickEventHandler selects which clear handler is wired. "UnformattedUI" is used for
         // components, "FormattedUI" for PCB formats, and "SelectedDrawings" for drawing paths.
@@ -932,9 +932,9 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             target.Click += new RoutedEventHandler(this.ClearSelectedTemplateItemFormatted);
         if (clickEventHandler == "SelectedDrawings")
             target.Click += new RoutedEventHandler(this.ClearSelectedDrawings);
-        stackPanel.Children.Add((UIElement)textBlock);
-        stackPanel.Children.Add((UIElement)target);
-        ((System.Windows.Controls.Decorator)border).Child = (UIElement)stackPanel;
+        stackPanel.Children.Add(textBlock);
+        stackPanel.Children.Add(target);
+        border.Child = stackPanel;
         return border;
     }
 
@@ -942,9 +942,9 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         Button button = (Button)sender;
         Guid result;
-        if (!Guid.TryParse(((object)((FrameworkElement)button).Tag).ToString(), out result))
+        if (!Guid.TryParse(button.Tag.ToString(), out result))
             return;
-        Template first = ((IEnumerable<Template>)this.TemplatesCollection).FirstOrDefault<Template>((Func<Template, bool>)(t => t.TemplateId == result));
+        Template first = this.TemplatesCollection.FirstOrDefault<Template>(t => t.TemplateId == result);
         if (first != null)
             first.IsSelected = false;
         this.UpdateSelectedTemplateItemContextMenu();
@@ -954,9 +954,9 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     {
         Button button = (Button)sender;
         Guid result;
-        if (!Guid.TryParse(((object)((FrameworkElement)button).Tag).ToString(), out result))
+        if (!Guid.TryParse(button.Tag.ToString(), out result))
             return;
-        DeviceTable first = ((IEnumerable<DeviceTable>)this.DevicesCollection).FirstOrDefault<DeviceTable>((Func<DeviceTable, bool>)(d => d.DeviceId == result));
+        DeviceTable first = this.DevicesCollection.FirstOrDefault<DeviceTable>(d => d.DeviceId == result);
         if (first != null)
             first.IsSelected = false;
         this.UpdateSelectedDevices();
@@ -967,7 +967,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         Button button = (Button)sender;
         // The tag holds the full path, and removal is an exact, case-sensitive match against the
         // list.
-        this.SelectedDrawingPaths.Remove(((object)((FrameworkElement)button).Tag).ToString());
+        this.SelectedDrawingPaths.Remove(button.Tag.ToString());
         this.UpdateSelectedDrawings();
     }
 
@@ -977,15 +977,15 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         foreach (string selectedDrawingPath in this.SelectedDrawingPaths)
         {
             string fileName = Path.GetFileName(selectedDrawingPath);
-            this.SelectedDrawingsStackPanel.Children.Add((UIElement)this.NewWrapPanel(selectedDrawingPath, fileName, selectedDrawingPath, "SelectedDrawings"));
+            this.SelectedDrawingsStackPanel.Children.Add(this.NewWrapPanel(selectedDrawingPath, fileName, selectedDrawingPath, "SelectedDrawings"));
         }
     }
 
     private void UpdateSelectedDevices()
     {
         this.SelectedDevicesPanel.Children.Clear();
-        foreach (DeviceTable collection in this.DevicesCollection.Where<DeviceTable>((Func<DeviceTable, bool>)(x => x.IsSelected)))
-            this.SelectedDevicesPanel.Children.Add((UIElement)this.NewWrapPanel(collection.DeviceId.ToString(), collection.PartNo, collection.Manufacturer?.ManufacturerName + " " + collection.Description, "UnformattedUI"));
+        foreach (DeviceTable collection in this.DevicesCollection.Where<DeviceTable>(x => x.IsSelected))
+            this.SelectedDevicesPanel.Children.Add(this.NewWrapPanel(collection.DeviceId.ToString(), collection.PartNo, collection.Manufacturer?.ManufacturerName + " " + collection.Description, "UnformattedUI"));
         this.ValidateSelectedResources(this.selectedResourcesValidation);
     }
 }
