@@ -47,14 +47,14 @@ public partial class ProjectCircuitsPalette : UserControl
                 {
                     return;
                 }
-                await this.Dispatcher.InvokeAsync((Action) (() =>
+                await this.Dispatcher.InvokeAsync(() =>
                 {
                     this.ProgressBarGraphPanel.Visibility = Visibility.Visible;
                     this.ProgressBarGraph.IsEnabled = true;
-                }));
+                });
                 // Clears the previous circuit's results and collapses both expanders before
                 // loading. A cancelled or failed run then never leaves stale figures on screen.
-                await this.Dispatcher.InvokeAsync((Action) (() =>
+                await this.Dispatcher.InvokeAsync(() =>
                 {
                     this.DynCircuitDeviceDatas = new List<VwCircuitDeviceDataT5>();
                     this.CircuitLimitsSummary = new zalrora.Runtime.CircuitLimitsSummary();
@@ -62,7 +62,7 @@ public partial class ProjectCircuitsPalette : UserControl
                         this.exCalcs.IsExpanded = false;
                     if (this.exDbLoss != null)
                         this.exDbLoss.IsExpanded = false;
-                }));
+                });
                 // Cancellation is checked only here and after the context closes; the awaited
                 // loads also receive the token. Any OperationCanceledException lands in the catch
                 // below, which resets the panel.
@@ -79,32 +79,32 @@ public partial class ProjectCircuitsPalette : UserControl
 
                     if (currentCircuit != null)
                     {
-                        await this.Dispatcher.InvokeAsync((Action) (() =>
+                        await this.Dispatcher.InvokeAsync(() =>
                         {
                             this.ProgressBarGraphPanel.Visibility = Visibility.Visible;
                             this.ProgressBarGraph.IsEnabled = true;
-                        }));
+                        });
                         // These LoadAsync calls fill the context's change tracker; they return
                         // nothing. Later queries on the same context can then resolve related
                         // limits, limit types and devices without another round trip.
                         await context.CircuitLimits.Where(p => p.CircuitId == currentCircuit.CircuitId).LoadAsync(token);
-                        await this.Dispatcher.InvokeAsync((Action) (() =>
+                        await this.Dispatcher.InvokeAsync(() =>
                         {
                             this.ProgressBarGraphPanel.Visibility = Visibility.Visible;
                             this.ProgressBarGraph.IsEnabled = true;
-                        }));
+                        });
                         await context.LimitTypes.LoadAsync(token);
-                        await this.Dispatcher.InvokeAsync((Action) (() =>
+                        await this.Dispatcher.InvokeAsync(() =>
                         {
                             this.ProgressBarGraphPanel.Visibility = Visibility.Visible;
                             this.ProgressBarGraph.IsEnabled = true;
-                        }));
+                        });
                         await context.Circuits.Where(p => p.CircuitId == currentCircuit.CircuitId).LoadAsync(token);
-                        await this.Dispatcher.InvokeAsync((Action) (() =>
+                        await this.Dispatcher.InvokeAsync(() =>
                         {
                             this.ProgressBarGraphPanel.Visibility = Visibility.Visible;
                             this.ProgressBarGraph.IsEnabled = true;
-                        }));
+                        });
                         await context.CircuitDevices.Where(p => p.CircuitId == currentCircuit.CircuitId)
                             .Include<CircuitDevice, EntitiesTable>(p => p.EntitiesTable)
                             .Include(p => p.DeviceTable).LoadAsync(token);
@@ -165,11 +165,11 @@ public partial class ProjectCircuitsPalette : UserControl
                         // stays as the empty list set above.
                         if (ProjectCircuitsPalette.Instance.EnableCalculations && (currentCircuit.GenerateCircuitReport || currentCircuit.IncludeInDecibelLossReport.GetValueOrDefault()))
                         {
-                            await this.Dispatcher.InvokeAsync((Action) (() =>
+                            await this.Dispatcher.InvokeAsync(() =>
                             {
                                 ((UIElement) this.ProgressBarGraphPanel).Visibility = Visibility.Visible;
                                 ((UIElement) this.ProgressBarGraph).IsEnabled = true;
-                            }));
+                            });
                             if (projectCache != null && projectCache.IsInitialized)
                             {
                                 List<VwCircuitDeviceDataT5> cachedDevices = ConvertCircuitDeviceDataToVwT5(projectCache.CircuitDeviceData.GetCircuitDevices(currentCircuit.CircuitId));
@@ -200,31 +200,31 @@ public partial class ProjectCircuitsPalette : UserControl
                         }
                         // The summary is built locally and published in one step, so bindings
                         // never see a half-filled object.
-                        await this.Dispatcher.InvokeAsync((Action) (() => { this.CircuitLimitsSummary = circuitLimitsSummary; }));
+                        await this.Dispatcher.InvokeAsync(() => { this.CircuitLimitsSummary = circuitLimitsSummary; });
                     }
                 }
                 token.ThrowIfCancellationRequested();
-                await this.Dispatcher.InvokeAsync((Action) (() =>
+                await this.Dispatcher.InvokeAsync(() =>
                 {
-                    this.RadGridViewVoltageDrop.ItemsSource = (IEnumerable)this.DynCircuitDeviceDatas;
-                    this.RadGridViewPowerLoss.ItemsSource = (IEnumerable)this.DynCircuitDeviceDatas;
-                }));
-                await this.Dispatcher.InvokeAsync((Action) (() =>
+                    this.RadGridViewVoltageDrop.ItemsSource = this.DynCircuitDeviceDatas;
+                    this.RadGridViewPowerLoss.ItemsSource = this.DynCircuitDeviceDatas;
+                });
+                await this.Dispatcher.InvokeAsync(() =>
                 {
                     // Setting null first forces the grid to rebind even if the same summary
                     // instance is assigned again.
                     this.RadCircuitLimitsSummary.ItemsSource = null;
                     this.RadCircuitLimitsSummary.ItemsSource = new object[1]
                     {
-                        (object) this.CircuitLimitsSummary
+                        this.CircuitLimitsSummary
                     };
-                }));
+                });
             }
             catch (Exception ex)
             {
                 // Any failure, including cancellation, is swallowed here; the panel shows empty
                 // results rather than partial ones.
-                await this.Dispatcher.InvokeAsync((Action) (() =>
+                await this.Dispatcher.InvokeAsync(() =>
                 {
                     this.DynCircuitDeviceDatas = new List<VwCircuitDeviceDataT5>();
                     this.CircuitLimitsSummary = new zalrora.Runtime.CircuitLimitsSummary();
@@ -232,18 +232,18 @@ public partial class ProjectCircuitsPalette : UserControl
                         this.exCalcs.IsExpanded = false;
                     if (this.exDbLoss != null)
                         this.exDbLoss.IsExpanded = false;
-                }));
+                });
             }
         }
         finally
         {
             // Runs on every exit path, including the early return and errors, so the progress
             // panel is always hidden when the method ends.
-            await this.Dispatcher.InvokeAsync((Action) (() =>
+            await this.Dispatcher.InvokeAsync(() =>
             {
                 this.ProgressBarGraphPanel.Visibility = Visibility.Collapsed;
                 this.ProgressBarGraph.IsEnabled = false;
-            }));
+            });
         }
     }
 }

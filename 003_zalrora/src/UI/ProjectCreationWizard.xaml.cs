@@ -412,7 +412,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         }
         else if (invalid.Count > 0)
         {
-            this.txtProjectNameValidation.Text = "Project name can not contain: " + string.Join<char>(" ", (IEnumerable<char>)invalid);
+            this.txtProjectNameValidation.Text = "Project name can not contain: " + string.Join<char>(" ", invalid);
             ok = false;
         }
         else if (text.Length > 100)
