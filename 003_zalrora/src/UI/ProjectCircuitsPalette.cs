@@ -167,8 +167,8 @@ public partial class ProjectCircuitsPalette : UserControl
                         {
                             await this.Dispatcher.InvokeAsync(() =>
                             {
-                                ((UIElement) this.ProgressBarGraphPanel).Visibility = Visibility.Visible;
-                                ((UIElement) this.ProgressBarGraph).IsEnabled = true;
+                                this.ProgressBarGraphPanel.Visibility = Visibility.Visible;
+                                this.ProgressBarGraph.IsEnabled = true;
                             });
                             if (projectCache != null && projectCache.IsInitialized)
                             {
