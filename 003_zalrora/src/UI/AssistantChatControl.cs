@@ -566,7 +566,7 @@ public partial class AssistantChatControl : UserControl
 	    }
 	    FeedbackReasonCombo.SelectedIndex = 0;
 	    FeedbackDetailBox.Text = string.Empty;
-	    FeedbackDetailBox.MaxLength = 2000;
+	    FeedbackDetailBox.MaxLength = AssistantAnswerRating.MaxCommentChars;
 	    FeedbackSubmitButton.IsEnabled = true;
 	    FeedbackOverlay.Visibility = Visibility.Visible;
 	    // Focus is deferred to Input priority so the overlay has become visible and laid out

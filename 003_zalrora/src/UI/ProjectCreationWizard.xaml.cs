@@ -415,7 +415,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             this.txtProjectNameValidation.Text = "Project name can not contain: " + string.Join<char>(" ", invalid);
             ok = false;
         }
-        else if (text.Length > 100)
+        else if (text.Length > ProjectRevisionLog.MaxProjectNameLength)
         {
             this.txtProjectNameValidation.Text = string.Format("Project name is too long ({0} of 100 characters allowed).", text.Length);
             ok = false;
