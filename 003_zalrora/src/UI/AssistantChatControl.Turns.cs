@@ -310,7 +310,7 @@ public partial class AssistantChatControl
 	private void UpdatePreviewButtons() => RefreshPreviewCards();
 
 	/// <summary>Redraws the footer once the rail is idle.</summary>
-	private void bkj()
+	private void RefreshFooterWhenIdle()
 	{
 		if (turnCts == null)
 		{

@@ -247,7 +247,7 @@ public partial class AssistantChatControl : UserControl
 	    bool signedInBefore = accountView?.SignedIn ?? false;
 	    accountView = view;
 	    // The usage line under the input is drawn from this view.
-	    bkj();
+	    RefreshFooterWhenIdle();
 	    DeliverAccountRead(view);
 	    ProcessMfaHistory(view, signedInBefore);
 	    // A null view counts as signed out, so losing the view while signed in raises

@@ -189,7 +189,7 @@ namespace zalrora.UI
                 AssistantProgressOverlay.EscapePressed += OnOverlayEscapePressed;
             }
             UpdatePreviewButtons();
-            bkj();
+            RefreshFooterWhenIdle();
             BusyChanged?.Invoke(this, EventArgs.Empty);
             // Focus returns to the input and the end event fires only when a turn is cleared,
             // after the controls have already been re-enabled.
