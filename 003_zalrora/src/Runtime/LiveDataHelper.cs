@@ -558,33 +558,33 @@ namespace zalrora.Runtime
 
             // The project's unit setting is collapsed into just metric or imperial. Any value not
             // listed, including the custom imperial and customary variants, reads as imperial.
-            int units2 = 0;
+            int unitSystem = 0;
 
             switch (units)
             {
                 case (int)CircuitUnits.Metric:
-                    units2 = (int)CircuitUnits2.Metric;
+                    unitSystem = (int)CircuitUnits2.Metric;
                     break;
                 case (int)CircuitUnits.Imperial:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.Customary:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.Custom:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.MetricCustom:
-                    units2 = (int)CircuitUnits2.Metric;
+                    unitSystem = (int)CircuitUnits2.Metric;
                     break;
                 case (int)CircuitUnits.ImperialCustom:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.CustomaryCustom:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 default:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
             }
 
@@ -597,7 +597,7 @@ namespace zalrora.Runtime
                 if (cable.ResistanceMft > 0)
                 {
                     //calc ohms per m
-                    if (units2 == (int)CircuitUnits2.Metric)
+                    if (unitSystem == (int)CircuitUnits2.Metric)
                     {
                         // In metric, the per-1000 value is scaled by 3.28084. For example, 10
                         // gives about 0.0328.
@@ -635,7 +635,7 @@ namespace zalrora.Runtime
             // The format is "0." padded with zeros to two plus the precision. For example,
             // precision 2 gives "0.00".
             builder.AppendLine($"Available Voltage: {startVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V / Maximum jalnenex.workingdb.Circuit Voltage Drop: {ckt.MinVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V");
-            builder.AppendLine($"Total in-rush current: {totalCurrent.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.CurrentPrecision, '0'))}A / Total distance: {totalDist.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.LengthPrecision, '0'))}{(units2 == (int)CircuitUnits2.Metric ? Localizer.m : Localizer.ft)}");
+            builder.AppendLine($"Total in-rush current: {totalCurrent.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.CurrentPrecision, '0'))}A / Total distance: {totalDist.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.LengthPrecision, '0'))}{(unitSystem == (int)CircuitUnits2.Metric ? Localizer.m : Localizer.ft)}");
             // The end voltage is compared with MinVoltage, and a missing MinVoltage counts as 0.
             // The "exceeds" and "unacceptable" notes appear together or not at all.
             builder.AppendLine($"Voltage Drop: {((startVoltage ?? 0) - (endVoltage ?? 0)).ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V {(endVoltage < (double)ckt.MinVoltage.GetValueOrDefault() ? Localizer.exceeds_info_msg : string.Empty)} / Estimated Voltage: {(endVoltage ?? 0).ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V{(endVoltage < (double)ckt.MinVoltage.GetValueOrDefault() ? Localizer.unacceptable_info_msg : string.Empty)}");
@@ -686,35 +686,35 @@ namespace zalrora.Runtime
             var dropPercent = dbContext.Options.First().WireOveragePercent;
             var units = dbContext.Options.First().Units ?? (int)CircuitUnits.Imperial;
 
-            int units2 = 0;
+            int unitSystem = 0;
 
             // The same unit collapse as in the voltage drop summary. Keep the two switches
             // matching.
             switch (units)
             {
                 case (int)CircuitUnits.Metric:
-                    units2 = (int)CircuitUnits2.Metric;
+                    unitSystem = (int)CircuitUnits2.Metric;
                     break;
                 case (int)CircuitUnits.Imperial:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.Customary:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.Custom:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.MetricCustom:
-                    units2 = (int)CircuitUnits2.Metric;
+                    unitSystem = (int)CircuitUnits2.Metric;
                     break;
                 case (int)CircuitUnits.ImperialCustom:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 case (int)CircuitUnits.CustomaryCustom:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
                 default:
-                    units2 = (int)CircuitUnits2.Imperial;
+                    unitSystem = (int)CircuitUnits2.Imperial;
                     break;
             }
 
@@ -729,7 +729,7 @@ namespace zalrora.Runtime
                 var perc = totalPowerLoss.GetValueOrDefault() / startVoltage.GetValueOrDefault();
 
                 builder.AppendLine($"Wire Info: {startVoltage.GetValueOrDefault().ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}V for {totalWatts.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.WattsPrecision, '0'))}W ({dBLoss.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.VoltagePrecision, '0'))}dB)");
-                builder.AppendLine($"Using {perc.ToString("0.".PadRight(2 + 2, '0'))}W @ {totalDist.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.LengthPrecision, '0'))}{(units2 == (int)CircuitUnits2.Metric ? Localizer.m : Localizer.ft)} on {cable.AWG} AWG cable");
+                builder.AppendLine($"Using {perc.ToString("0.".PadRight(2 + 2, '0'))}W @ {totalDist.ToString("0.".PadRight(2 + SettingsHelper.CurrentProjectSettings.LengthPrecision, '0'))}{(unitSystem == (int)CircuitUnits2.Metric ? Localizer.m : Localizer.ft)} on {cable.AWG} AWG cable");
             }
 
             if (dropPercent > decimal.Zero)

@@ -57,9 +57,9 @@ namespace zalrora.UI
             {
                 // Null is stored as an empty string, so the getter never returns null and setting
                 // null over an empty value raises no change event.
-                string value1 = value ?? string.Empty;
-                if (value1 == _originProperties) return;
-                _originProperties = value1;
+                string newValue = value ?? string.Empty;
+                if (newValue == _originProperties) return;
+                _originProperties = newValue;
                 OnPropertyChanged();
             }
         }
