@@ -392,10 +392,10 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
 
     private bool ValidateControl(TextBox textBox, TextBlock validationTextBlock)
     {
-        bool flag = !string.IsNullOrWhiteSpace(textBox.Text);
-        validationTextBlock.Visibility = flag ? Visibility.Collapsed : Visibility.Visible;
-        textBox.BorderBrush = !flag ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
-        return flag;
+        bool ok = !string.IsNullOrWhiteSpace(textBox.Text);
+        validationTextBlock.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
+        textBox.BorderBrush = !ok ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
+        return ok;
     }
 
     private bool ValidateProjectFileName()
@@ -429,18 +429,18 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
 
     private bool ValidateSelectedResources(TextBlock validationTextBlock)
     {
-        bool flag = this.TemplatesCollection.Any<Template>(x => x.IsSelected) || this.DevicesCollection.Any<DeviceTable>(x => x.IsSelected);
-        validationTextBlock.Visibility = flag ? Visibility.Collapsed : Visibility.Visible;
-        this.borderSelectedResourcesValidation.BorderBrush = !flag ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
-        return flag;
+        bool ok = this.TemplatesCollection.Any<Template>(x => x.IsSelected) || this.DevicesCollection.Any<DeviceTable>(x => x.IsSelected);
+        validationTextBlock.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
+        this.borderSelectedResourcesValidation.BorderBrush = !ok ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
+        return ok;
     }
 
     private bool ValidateFormattedSql(TextBox textBox, TextBlock validationTextBlock)
     {
-        bool flag = this.ServerConnected;
-        validationTextBlock.Visibility = flag ? Visibility.Collapsed : Visibility.Visible;
-        textBox.BorderBrush = !flag ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
-        return flag;
+        bool ok = this.ServerConnected;
+        validationTextBlock.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
+        textBox.BorderBrush = !ok ? (SolidColorBrush)this.FindResource("SharedBrush_ErrorRed") : (SolidColorBrush)this.FindResource("SharedBrush_Border");
+        return ok;
     }
 
     private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => this.DragMove();
