@@ -1381,8 +1381,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _suspendCalcs;
-                return returnValue;
+                return _suspendCalcs;
             }
             set
             {
@@ -1493,8 +1492,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _showConduitIds;
-                return returnValue;
+                return _showConduitIds;
             }
             set
             {
@@ -1512,8 +1510,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _automaticWirepathsConjoinedDevices;
-                return returnValue;
+                return _automaticWirepathsConjoinedDevices;
             }
             set
             {
@@ -1531,8 +1528,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _deviceHighlightPadding;
-                return returnValue;
+                return _deviceHighlightPadding;
             }
             set
             {
@@ -1580,8 +1576,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _wirepathIntersectionTolerance;
-                return returnValue;
+                return _wirepathIntersectionTolerance;
             }
             set
             {
@@ -1599,8 +1594,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _connectionStatusIconSize;
-                return returnValue;
+                return _connectionStatusIconSize;
             }
             set
             {
@@ -1623,8 +1617,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _unitsValueEnum;
-                return returnValue;
+                return _unitsValueEnum;
             }
             set
             {
@@ -1642,8 +1635,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _compactBatteryCalcCircuits;    
-                return returnValue;
+                return _compactBatteryCalcCircuits;
             }
             set
             {
@@ -2295,8 +2287,7 @@ namespace zalrora.Settings
         {
             get
             {
-                var returnValue = _delimiter;
-                return returnValue;
+                return _delimiter;
             }
             set
             {

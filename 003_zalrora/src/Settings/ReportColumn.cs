@@ -34,8 +34,7 @@ namespace zalrora.Settings
         /// </summary>
         public ReportColumn ShallowCopy()
         {
-            var result = (ReportColumn)this.MemberwiseClone();
-            return result;
+            return (ReportColumn)this.MemberwiseClone();
         }
 
         /// <summary>

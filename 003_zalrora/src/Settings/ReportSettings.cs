@@ -232,8 +232,7 @@ namespace zalrora.Settings
         /// </summary>
         public ReportSettings ShallowCopy()
         {
-            var result = (ReportSettings)this.MemberwiseClone();
-            return result;
+            return (ReportSettings)this.MemberwiseClone();
         }
 
         public ReportSettings DeepCopy()

@@ -81,8 +81,7 @@ namespace zalrora.UI
         private static double ToLinear(byte channel)
         {
             var srgb = channel / 255.0;
-            var linear = srgb <= 0.04045 ? srgb / 12.92 : System.Math.Pow((srgb + 0.055) / 1.055, 2.4);
-            return linear;
+            return srgb <= 0.04045 ? srgb / 12.92 : System.Math.Pow((srgb + 0.055) / 1.055, 2.4);
         }
 
         /// <summary>
@@ -109,8 +108,7 @@ namespace zalrora.UI
 
             // Packed 0xC2410C splits into red 0xC2, green 0x41, blue 0x0C; the byte casts keep
             // only the low eight bits of each shift.
-            var result = ((byte)(packed >> 16), (byte)(packed >> 8), (byte)packed);
-            return result;
+            return ((byte)(packed >> 16), (byte)(packed >> 8), (byte)packed);
         }
     }
 }

@@ -87,8 +87,7 @@ namespace zalrora.UI
             {
                 // This is a plain GetValue wrapper; bindings and styles read and write the
                 // dependency property directly without going through this getter.
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(AlternativeBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(AlternativeBrushProperty);
             }
             set { SetValue(AlternativeBrushProperty, value); }
         }
@@ -100,8 +99,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(SelectedBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(SelectedBrushProperty);
             }
             set { SetValue(SelectedBrushProperty, value); }
         }
@@ -159,8 +157,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(AccentHighBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(AccentHighBrushProperty);
             }
             set { SetValue(AccentHighBrushProperty, value); }
         }
@@ -172,8 +169,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(AccentLowBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(AccentLowBrushProperty);
             }
             set { SetValue(AccentLowBrushProperty, value); }
         }
@@ -185,8 +181,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(MarkerBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(MarkerBrushProperty);
             }
             set { SetValue(MarkerBrushProperty, value); }
         }
@@ -198,8 +193,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(MainBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(MainBrushProperty);
             }
             set { SetValue(MainBrushProperty, value); }
         }
@@ -211,8 +205,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(PrimaryBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(PrimaryBrushProperty);
             }
             set { SetValue(PrimaryBrushProperty, value); }
         }
@@ -224,8 +217,7 @@ namespace zalrora.UI
         {
             get
             {
-                var value = (System.Windows.Media.SolidColorBrush)GetValue(StrongBrushProperty);
-                return value;
+                return (System.Windows.Media.SolidColorBrush)GetValue(StrongBrushProperty);
             }
             set { SetValue(StrongBrushProperty, value); }
         }

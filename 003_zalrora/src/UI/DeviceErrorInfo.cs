@@ -129,8 +129,7 @@ namespace zalrora.UI
                 string text = parts.Count > 0 ? string.Join("|", parts) : "未知设备";
                 // The ID suffix and the closing "]" are always appended. A null DeviceId
                 // concatenates as an empty string.
-                string result = text + " ID:" + this.DeviceId + "]";
-                return result;
+                return text + " ID:" + this.DeviceId + "]";
             }
         }
 

@@ -51,9 +51,7 @@ namespace zalrora.UI
                 // Distinct part numbers sorted and comma-joined. For example, devices with parts
                 // B, A, B give "A, B"; an empty selection gives an empty string.
                 var partNumberGroups = EntityPropertyInfoCollection.GroupBy(p => p.PartNumber).Select(p => p.Key);
-                string list = string.Join(", ", partNumberGroups.OrderBy(p => p));
-                string partNumberList = list;
-                return partNumberList;
+                return string.Join(", ", partNumberGroups.OrderBy(p => p));
             }
         }
 

@@ -72,8 +72,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.AlternativeBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.AlternativeBrushProperty);
 			}
 			set
 			{
@@ -85,8 +84,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.SelectedBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.SelectedBrushProperty);
 			}
 			set
 			{
@@ -98,8 +96,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				ProjectSettings value = (ProjectSettings)this.GetValue(FormatDeviceLabels.ProjectSettingsProperty);
-				return value;
+				return (ProjectSettings)this.GetValue(FormatDeviceLabels.ProjectSettingsProperty);
 			}
 			set
 			{
@@ -224,8 +221,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.AccentHighBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.AccentHighBrushProperty);
 			}
 			set
 			{
@@ -237,8 +233,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.AccentLowBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.AccentLowBrushProperty);
 			}
 			set
 			{
@@ -250,8 +245,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.MarkerBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.MarkerBrushProperty);
 			}
 			set
 			{
@@ -263,8 +257,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.MainBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.MainBrushProperty);
 			}
 			set
 			{
@@ -276,8 +269,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.PrimaryBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.PrimaryBrushProperty);
 			}
 			set
 			{
@@ -289,8 +281,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush value = (SolidColorBrush)this.GetValue(FormatDeviceLabels.StrongBrushProperty);
-				return value;
+				return (SolidColorBrush)this.GetValue(FormatDeviceLabels.StrongBrushProperty);
 			}
 			set
 			{

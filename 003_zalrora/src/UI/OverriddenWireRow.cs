@@ -111,8 +111,7 @@ public sealed class OverriddenWireRow : INotifyPropertyChanged
 
         // With no flag set this yields an empty string; BuildRows never creates such a row, but
         // the shorter constructor can be handed any kind.
-        var joined = string.Join(" + ", parts);
-        return joined;
+        return string.Join(" + ", parts);
     }
 
     /// The first non-empty line of the label, treating the LineBreak marker and
@@ -136,8 +135,7 @@ public sealed class OverriddenWireRow : INotifyPropertyChanged
             .FirstOrDefault(l => l.Length > 0);
         // A label that is null, empty or only whitespace falls back to the placeholder text, so
         // the grid never shows a blank label cell.
-        var first = string.IsNullOrEmpty(line) ? "(no label - cables only)" : line;
-        return first;
+        return string.IsNullOrEmpty(line) ? "(no label - cables only)" : line;
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Threading", "MA0045:Do not use blocking calls in a sync method (need to make it async)", Justification = "<Pending>")]

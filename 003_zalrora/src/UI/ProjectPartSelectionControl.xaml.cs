@@ -66,8 +66,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(AlternativeBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(AlternativeBrushProperty);
             }
             set
             {
@@ -79,8 +78,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(SelectedBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(SelectedBrushProperty);
             }
             set
             {
@@ -92,8 +90,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(AccentHighBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(AccentHighBrushProperty);
             }
             set
             {
@@ -105,8 +102,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(AccentLowBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(AccentLowBrushProperty);
             }
             set
             {
@@ -118,8 +114,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(MarkerBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(MarkerBrushProperty);
             }
             set
             {
@@ -131,8 +126,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(MainBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(MainBrushProperty);
             }
             set
             {
@@ -144,8 +138,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(PrimaryBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(PrimaryBrushProperty);
             }
             set
             {
@@ -157,8 +150,7 @@ namespace zalrora.UI
         {
             get
             {
-                var result = (System.Windows.Media.SolidColorBrush)GetValue(StrongBrushProperty);
-                return result;
+                return (System.Windows.Media.SolidColorBrush)GetValue(StrongBrushProperty);
             }
             set
             {

@@ -104,8 +104,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				ReportSettings ret = (ReportSettings)GetValue(CurrentReportSettingsProperty);
-				return ret;
+				return (ReportSettings)GetValue(CurrentReportSettingsProperty);
 			}
 			set
 			{
@@ -117,8 +116,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				ObservableCollection<ReportColumn> ret = (ObservableCollection<ReportColumn>)GetValue(AvailableColumnsProperty);
-				return ret;
+				return (ObservableCollection<ReportColumn>)GetValue(AvailableColumnsProperty);
 			}
 			set
 			{
@@ -130,8 +128,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(AlternativeBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(AlternativeBrushProperty);
 			}
 			set
 			{
@@ -143,8 +140,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(SelectedBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(SelectedBrushProperty);
 			}
 			set
 			{
@@ -156,8 +152,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				ProjectSettings ret = (ProjectSettings)GetValue(ProjectSettingsProperty);
-				return ret;
+				return (ProjectSettings)GetValue(ProjectSettingsProperty);
 			}
 			set
 			{
@@ -169,8 +164,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(AccentHighBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(AccentHighBrushProperty);
 			}
 			set
 			{
@@ -182,8 +176,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(AccentLowBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(AccentLowBrushProperty);
 			}
 			set
 			{
@@ -195,8 +188,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(MarkerBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(MarkerBrushProperty);
 			}
 			set
 			{
@@ -208,8 +200,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(MainBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(MainBrushProperty);
 			}
 			set
 			{
@@ -221,8 +212,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(PrimaryBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(PrimaryBrushProperty);
 			}
 			set
 			{
@@ -234,8 +224,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				SolidColorBrush ret = (SolidColorBrush)GetValue(StrongBrushProperty);
-				return ret;
+				return (SolidColorBrush)GetValue(StrongBrushProperty);
 			}
 			set
 			{
@@ -247,8 +236,7 @@ namespace zalrora.UI
 		{
 			get
 			{
-				ObservableItemCollection<OriginSelectionClass> ret = (ObservableItemCollection<OriginSelectionClass>)GetValue(OriginSelectionClassesProperty);
-				return ret;
+				return (ObservableItemCollection<OriginSelectionClass>)GetValue(OriginSelectionClassesProperty);
 			}
 			set
 			{
