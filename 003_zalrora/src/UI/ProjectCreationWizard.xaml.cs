@@ -459,7 +459,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         // directory.
         if (PathValidation.IsUsableDirectory(this.ProjectPath, false))
             dialog.InitialDirectory = this.ProjectPath;
-        if (!dialog.ShowDialog((Window)this).GetValueOrDefault() || string.IsNullOrEmpty(dialog.FolderName))
+        if (!dialog.ShowDialog(this).GetValueOrDefault() || string.IsNullOrEmpty(dialog.FolderName))
             return;
         this.ProjectPath = dialog.FolderName;
     }
@@ -508,7 +508,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             OpenFolderDialog dialog = openFolderDialog;
             if (PathValidation.IsUsableDirectory(this.DrawingsTemplateDirectory, false))
                 dialog.InitialDirectory = this.DrawingsTemplateDirectory;
-            if (!dialog.ShowDialog((Window)this).GetValueOrDefault() || string.IsNullOrEmpty(dialog.FolderName))
+            if (!dialog.ShowDialog(this).GetValueOrDefault() || string.IsNullOrEmpty(dialog.FolderName))
                 return;
             // A folder holding .dwgx project files is refused, so a project folder cannot become
             // the template source.
@@ -743,7 +743,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
     private void ApplyFilter(string text)
     {
         // A blank filter sets a null predicate, which removes filtering and shows every template.
-        Predicate<object> predicate = string.IsNullOrWhiteSpace(text) ? (Predicate<object>) null : new Predicate<object>(item => ((Template) item).TemplateName.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+        Predicate<object> predicate = string.IsNullOrWhiteSpace(text) ? null : new Predicate<object>(item => ((Template) item).TemplateName.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
         ICollectionView view = this.TemplatesViewSource.View;
         // The view is null until the source is given a collection. Filtering is then skipped
         // without error.
@@ -755,7 +755,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
 
     private void ApplyDeviceFilter(string text)
     {
-        Predicate<object> predicate = string.IsNullOrWhiteSpace(text) ? (Predicate<object>) null : new Predicate<object>(item => ((DeviceTable) item).PartNo.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+        Predicate<object> predicate = string.IsNullOrWhiteSpace(text) ? null : new Predicate<object>(item => ((DeviceTable) item).PartNo.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
         ICollectionView view = this.DevicesViewSource.View;
         if (view == null)
             return;
