@@ -116,7 +116,7 @@ public static class WireEndFollow
     {
         var (tx, ty) = Follow(was, now, x, y);
         // A move within tolerance returns null, meaning the end stays where it is.
-        if (Math.Sqrt(sq(tx, ty, x, y)) <= tolerance)
+        if (Math.Sqrt(SquaredDistance(tx, ty, x, y)) <= tolerance)
             return null;
 
         return (tx, ty);
@@ -137,5 +137,5 @@ public static class WireEndFollow
             .ToHashSet();
     }
 
-    static double sq(double a, double b, double c, double d) => (a - c) * (a - c) + (b - d) * (b - d);
+    static double SquaredDistance(double a, double b, double c, double d) => (a - c) * (a - c) + (b - d) * (b - d);
 }
