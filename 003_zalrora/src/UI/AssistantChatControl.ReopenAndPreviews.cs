@@ -61,9 +61,9 @@ namespace zalrora.UI
         {
             // A summary with a blank id falls back to the span id, so the note, log and render
             // state always carry a non-empty name.
-            string shownId = string.IsNullOrWhiteSpace(((ConversationSummary)opened).Id)
+            string shownId = string.IsNullOrWhiteSpace(opened.Id)
                 ? spanId
-                : ((ConversationSummary)opened).Id;
+                : opened.Id;
             /// Newest first off the server; the transcript is old to new.
             IReadOnlyList<TurnRecord> chronological = AssistantHistoryRailLogic.TurnsInOrder(opened);
             var sw = Stopwatch.StartNew();

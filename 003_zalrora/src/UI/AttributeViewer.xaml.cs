@@ -123,7 +123,7 @@ namespace zalrora.UI
                 using (var context = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(PathHelper.DefaultWorkingDatabaseName)))
                 {
                     // Change detection is turned off because this view only reads the rows.
-                    DatabaseTimeoutConfig.SetContextTimeout(context as Microsoft.EntityFrameworkCore.DbContext, TimeoutType.Default);
+                    DatabaseTimeoutConfig.SetContextTimeout(context, TimeoutType.Default);
                     context.ChangeTracker.AutoDetectChangesEnabled = false;
                     
                     // Load DeviceTables with part type 0 or 1

@@ -280,8 +280,8 @@ namespace zalrora.UI
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            (Host as RadWindow).DialogResult = false;
-            (Host as RadWindow).Close();
+            Host.DialogResult = false;
+            Host.Close();
             return;
         }
 
@@ -365,8 +365,8 @@ namespace zalrora.UI
                 // before SaveChanges.
                 _db.ChangeTracker.DetectChanges();
                 _db.SaveChanges();
-                (Host as RadWindow).DialogResult = true;
-                (Host as RadWindow).Close();
+                Host.DialogResult = true;
+                Host.Close();
                 return;
             }
             catch (Exception ex)

@@ -146,7 +146,7 @@ public partial class ProjectCircuitsPalette : UserControl
                         }
                         zalrora.Runtime.CircuitLimitsSummary circuitLimitsSummary = new zalrora.Runtime.CircuitLimitsSummary();
                         ProjectCache projectCache = ServiceLocator.GetService<ICacheProvider>() as ProjectCache;
-                        CircuitSummary cachedSummary = (CircuitSummary) null;
+                        CircuitSummary cachedSummary = null;
                         // The cached summary stays null when no initialized ProjectCache is
                         // registered, so the summary helpers must accept null.
                         if (projectCache != null && projectCache.IsInitialized)
@@ -156,7 +156,7 @@ public partial class ProjectCircuitsPalette : UserControl
                         // afterwards.
                         foreach (var group in circuitDevices.GroupBy(p => p.LimitId).ToList())
                         {
-                            string name = await context.LimitTypes.Where(p => p.TypeId == (Guid?) group.Key).Select(p => p.TypeName)
+                            string name = await context.LimitTypes.Where(p => p.TypeId == group.Key).Select(p => p.TypeName)
                                 .FirstOrDefaultAsync(token);
                         }
                         LiveDataHelper.GetBasicCircuitSummaryInfo(ref circuitLimitsSummary, currentCircuit, circuitDevices, cachedSummary, (int)u);
@@ -175,7 +175,7 @@ public partial class ProjectCircuitsPalette : UserControl
                                 List<VwCircuitDeviceDataT5> cachedDevices = ConvertCircuitDeviceDataToVwT5(projectCache.CircuitDeviceData.GetCircuitDevices(currentCircuit.CircuitId));
                                 // Prefers the project cache over SQL. Task.Run only returns the
                                 // list already fetched on the calling thread.
-                                this.DynCircuitDeviceDatas = await Task.Run<List<VwCircuitDeviceDataT5>>((Func<List<VwCircuitDeviceDataT5>>) (() => cachedDevices), token);
+                                this.DynCircuitDeviceDatas = await Task.Run<List<VwCircuitDeviceDataT5>>(() => cachedDevices, token);
                             }
                             else
                                 this.DynCircuitDeviceDatas = await DataHelper.GetCircuitDeviceDataExtSqlAsync(context, currentCircuit.CircuitId, token);

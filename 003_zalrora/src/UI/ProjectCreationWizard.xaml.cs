@@ -111,20 +111,20 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
         };
         // Each keystroke restarts this 250 ms timer, so the filter runs once after typing pauses.
         // The timer stops itself so it fires only once per pause.
-        this._filterTimer.Tick += (EventHandler)((s, e) =>
+        this._filterTimer.Tick += (s, e) =>
         {
             this._filterTimer.Stop();
             this.ApplyFilter(this.txtFilter.Text);
-        });
+        };
         this._deviceFilterTimer = new DispatcherTimer()
         {
             Interval = TimeSpan.FromMilliseconds(250.0)
         };
-        this._deviceFilterTimer.Tick += (EventHandler)((s, e) =>
+        this._deviceFilterTimer.Tick += (s, e) =>
         {
             this._deviceFilterTimer.Stop();
             this.ApplyDeviceFilter(this.txtDeviceFilter.Text);
-        });
+        };
     }
 
     private void JALNENEXWizard_Unloaded(object sender, RoutedEventArgs e)
@@ -168,7 +168,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
 
     private void OnSourceInitialized(object sender, EventArgs e)
     {
-        WindowHelper.DisableMinimize((Window)this);
+        WindowHelper.DisableMinimize(this);
     }
 
     private void LoadJALNENEXWizardSettings()
@@ -579,7 +579,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
             availableDrawing.IsSelected = this.SelectedDrawingPaths.Contains<string>(availableDrawing.Path, StringComparer.OrdinalIgnoreCase);
         // The source is set to null before it is reassigned. With the same list instance the
         // ListBox would not rebuild its items, so changed IsSelected values could stay hidden.
-        this.DrawingsTemplateItemContextMenu.ItemsSource = (System.Collections.IEnumerable) null;
+        this.DrawingsTemplateItemContextMenu.ItemsSource = null;
         this.DrawingsTemplateItemContextMenu.ItemsSource = (System.Collections.IEnumerable) this._availableDrawings;
         this.ShowDrawingsStatus(this._availableDrawings.Count == 0 ? "No drawings found in the selected folder." : null);
         // The preview shows the first checked drawing, otherwise the first drawing. With an empty
@@ -653,7 +653,7 @@ public partial class ProjectCreationWizard : Window, INotifyPropertyChanged
 
     private void SetPreview(DrawingTemplateItem item)
     {
-        this.ImagePreviewDrawing.Source = (ImageSource)item?.Thumbnail;
+        this.ImagePreviewDrawing.Source = item?.Thumbnail;
         this.TextBlockFileName.Text = item?.Name ?? string.Empty;
         // "No preview" is shown only for an item without a thumbnail. With no item at all,
         // everything is blank.
