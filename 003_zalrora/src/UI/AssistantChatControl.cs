@@ -247,7 +247,7 @@ public partial class AssistantChatControl : UserControl
 	    bool signedInBefore = accountView?.SignedIn ?? false;
 	    accountView = view;
 	    // The usage line under the input is drawn from this view.
-	    bkj();
+	    RefreshFooterWhenIdle();
 	    DeliverAccountRead(view);
 	    ProcessMfaHistory(view, signedInBefore);
 	    // A null view counts as signed out, so losing the view while signed in raises
@@ -566,7 +566,7 @@ public partial class AssistantChatControl : UserControl
 	    }
 	    FeedbackReasonCombo.SelectedIndex = 0;
 	    FeedbackDetailBox.Text = string.Empty;
-	    FeedbackDetailBox.MaxLength = 2000;
+	    FeedbackDetailBox.MaxLength = AssistantAnswerRating.MaxCommentChars;
 	    FeedbackSubmitButton.IsEnabled = true;
 	    FeedbackOverlay.Visibility = Visibility.Visible;
 	    // Focus is deferred to Input priority so the overlay has become visible and laid out
