@@ -8,7 +8,7 @@ namespace Program.Tests.CircuitToolsTests;
 public class SegmentConnectionTests
 {
     /// <summary>
-    /// The segment connection of Commands.7 (ConnectSegmentsWithPolylines): the path drawn between two device centres is cut back
+    /// The segment connection of Commands.EntityPropertiesAndPanelLayout (ConnectSegmentsWithPolylines): the path drawn between two device centres is cut back
     /// at each device's outline, whichever end lies inside it.
     /// </summary>
     [Fact]
