@@ -13,7 +13,7 @@ internal static partial class BlockExportHelper
         public double GetHeight() => MaxY - MinY;
     
         /// <summary>The box as the assistant tools write it into their JSON answers.</summary>
-        public object aakr() => new { minX = MinX, minY = MinY, maxX = MaxX, maxY = MaxY };
+        public object ToJsonObject() => new { minX = MinX, minY = MinY, maxX = MaxX, maxY = MaxY };
 }
 
     private sealed partial class Entity2

@@ -20,7 +20,7 @@ internal static partial class GridLabelCatalog
     }
 
     /// <summary>Boxes that overlap or touch are merged into their union until none do, so the model content reads as a few areas.</summary>
-    public static List<BlockExportHelper.BoundingBox> fpc(List<BlockExportHelper.BoundingBox> boxes)
+    public static List<BlockExportHelper.BoundingBox> MergeOverlappingBoxes(List<BlockExportHelper.BoundingBox> boxes)
     {
         var merged = new List<BlockExportHelper.BoundingBox>(boxes);
         bool changed = true;

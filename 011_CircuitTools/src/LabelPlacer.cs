@@ -52,7 +52,7 @@ internal static class LabelPlacer
     /// The model-space area a viewport shows: its view centre is kept relative to its view
     /// target, and its paper size is divided by its scale.
     /// </summary>
-    internal static BoundingBox roy(double targetX, double targetY, double centerX, double centerY, double width, double height, double customScale)
+    internal static BoundingBox ViewportModelExtents(double targetX, double targetY, double centerX, double centerY, double width, double height, double customScale)
     {
         double scale = customScale > 0d ? customScale : 1d;
         double x = targetX + centerX;
@@ -63,10 +63,10 @@ internal static class LabelPlacer
     }
 
     /// <summary>A sheet's drawing scale: model units per paper unit.</summary>
-    internal static double abzz(double customScale) => customScale > 0d ? Math.Round(1d / customScale, 4) : 1d;
+    internal static double SheetDrawingScale(double customScale) => customScale > 0d ? Math.Round(1d / customScale, 4) : 1d;
 
     /// <summary>The sheet name a title line carries (the primary pattern's first group), or null.</summary>
-    internal static string acab(string text)
+    internal static string SheetNameOfTitle(string text)
     {
         if (text == null)
             return null;
@@ -75,7 +75,7 @@ internal static class LabelPlacer
     }
 
     /// <summary>The date a title line carries (the secondary pattern), or null.</summary>
-    internal static string roz(string text)
+    internal static string DateOfTitle(string text)
     {
         if (text == null)
             return null;
@@ -84,7 +84,7 @@ internal static class LabelPlacer
     }
 
     /// <summary>The texts of a drawn sheet frame: the layout name in bold at the top left, then the title and the revision line below it.</summary>
-    internal static IEnumerable<(string, double, double, double, bool)> roy(BoundingBox extents, string layoutName, string title, string revisionText)
+    internal static IEnumerable<(string, double, double, double, bool)> SheetFrameTexts(BoundingBox extents, string layoutName, string title, string revisionText)
     {
         double height = Math.Max(extents.GetHeight() / 40d, 1e-6);
         double x = extents.GetMinX() + height;
@@ -99,15 +99,15 @@ internal static class LabelPlacer
     }
 
     /// <summary>The revision line of a drawn frame: the revision and the sheet's scale.</summary>
-    internal static string roy(string revision, double scale) =>
+    internal static string RevisionLine(string revision, double scale) =>
         string.Join(" ", new[] { revision, "1:" + scale.ToString("0.##", CultureInfo.InvariantCulture) }.Where(part => !string.IsNullOrWhiteSpace(part)));
 
     /// <summary>The report entry (kind, report type, title) of a report table's fingerprint; null without one.</summary>
-    internal static (string, string, string)? roy(string reportType) =>
-        string.IsNullOrEmpty(reportType) ? null : ("report", reportType, TableModel.fwr(reportType));
+    internal static (string, string, string)? ReportEntry(string reportType) =>
+        string.IsNullOrEmpty(reportType) ? null : ("report", reportType, TableModel.ReportTitle(reportType));
 
     /// <summary>A free name for a copy of a layout: its trailing number counts up (E-101, E-102), or a number is added.</summary>
-    internal static string roy(string sourceName, IEnumerable<string> existingNames)
+    internal static string FreeLayoutCopyName(string sourceName, IEnumerable<string> existingNames)
     {
         var names = new HashSet<string>(existingNames, StringComparer.OrdinalIgnoreCase);
         Match number = Regex.Match(sourceName, @"(\d+)$");
@@ -124,7 +124,7 @@ internal static class LabelPlacer
     }
 
     /// <summary>The tab a new layout takes so the tabs stay in name order: that of the first sheet named after it, else after the last.</summary>
-    internal static int roy(string newName, IEnumerable<(string Name, int TabOrder)> sheets)
+    internal static int TabOrderForNewLayout(string newName, IEnumerable<(string Name, int TabOrder)> sheets)
     {
         var ordered = sheets.OrderBy(sheet => sheet.TabOrder).ToList();
         var following = ordered.FirstOrDefault(sheet => string.Compare(sheet.Name, newName, StringComparison.OrdinalIgnoreCase) > 0);
@@ -132,7 +132,7 @@ internal static class LabelPlacer
     }
 
     /// <summary>The part of a sheet items may be placed in: the sheet less its margin on every edge.</summary>
-    internal static BoundingBox acad(BoundingBox sheet)
+    internal static BoundingBox UsableSheetArea(BoundingBox sheet)
     {
         double marginX = sheet.GetWidth() * SheetMargin;
         double marginY = sheet.GetHeight() * SheetMargin;
@@ -149,9 +149,9 @@ internal static class LabelPlacer
     /// are tried in turn, each over the usable area row by row from the top left, or outward from
     /// the centre when preferCenter is set. X and Y are the top-left corner of the placed box.
     /// </summary>
-    internal static PlacementRecord roy(BoundingBox sheet, BoundingBox item, List<BoundingBox> obstacles, double spacing, bool preferCenter, out string reason, double minimumScale, double? fixedScale)
+    internal static PlacementRecord PlaceOnSheet(BoundingBox sheet, BoundingBox item, List<BoundingBox> obstacles, double spacing, bool preferCenter, out string reason, double minimumScale, double? fixedScale)
     {
-        BoundingBox area = acad(sheet);
+        BoundingBox area = UsableSheetArea(sheet);
         IEnumerable<double> scales = fixedScale.HasValue ? new[] { fixedScale.Value } : ScaleSteps.Where(step => step >= minimumScale);
         foreach (double scale in scales)
         {
@@ -191,7 +191,7 @@ internal static class LabelPlacer
     /// An area of the source's size for a new sheet, clear of every occupied area and of the
     /// model content: the candidate spots right of the source and below it are tried in turn.
     /// </summary>
-    internal static BoundingBox roy(BoundingBox source, BoundingBox size, List<BoundingBox> occupied, List<BoundingBox> model, LabelPosition position)
+    internal static BoundingBox FreeAreaForNewSheet(BoundingBox source, BoundingBox size, List<BoundingBox> occupied, List<BoundingBox> model, LabelPosition position)
     {
         double gap = Math.Max(size.GetWidth(), size.GetHeight()) / 10d;
         List<BoundingBox> taken = occupied.Concat(model ?? new List<BoundingBox>()).ToList();

@@ -205,5 +205,5 @@ internal static class TableModel
     }
 
     /// <summary>The title a report table is listed under: its report type.</summary>
-    internal static string fwr(string reportType) => reportType;
+    internal static string ReportTitle(string reportType) => reportType;
 }

@@ -73,14 +73,14 @@ internal static partial class AssistantSheetTools
                         description = sheet.Description,
                         revision = sheet.Revision,
                         scale = sheet.Scale,
-                        extents = sheet.Extents?.aakr(),
+                        extents = sheet.Extents?.ToJsonObject(),
                         titleBlock = sheet.TitleBlock?.TitleNumber,
                         items = items.Where(item => item.Kind != StringLookup.LookupString(735270435)).Select(ToSerializableItem).ToList(),
                         groups = SummarizeItems(items),
                     };
                 }).ToList(),
                 titleBlocks = titleBlocks.Count,
-                modelExtents = model.Count == 0 ? null : model.Skip(1).Aggregate(model[0], UnionExtents).aakr(),
+                modelExtents = model.Count == 0 ? null : model.Skip(1).Aggregate(model[0], UnionExtents).ToJsonObject(),
             };
             transaction.Commit();
             return Json(result);
@@ -107,13 +107,13 @@ internal static partial class AssistantSheetTools
             return Error(error);
 
         BoundingBox sourceExtents = source.Extents.Value;
-        string newLayoutName = LabelPlacer.roy(source.Name, sheets.Select(sheet => sheet.Name));
+        string newLayoutName = LabelPlacer.FreeLayoutCopyName(source.Name, sheets.Select(sheet => sheet.Name));
         BoundingBox target = at.HasValue
             ? OffsetExtents(sourceExtents, at.Value.Item1 - sourceExtents.GetMinX(), at.Value.Item2 - sourceExtents.GetMinY())
-            : LabelPlacer.roy(sourceExtents, sourceExtents, CollectSheetExtents(sheets, titleBlocks), modelExtents, LabelPlacer.LabelPosition.Auto);
+            : LabelPlacer.FreeAreaForNewSheet(sourceExtents, sourceExtents, CollectSheetExtents(sheets, titleBlocks), modelExtents, LabelPlacer.LabelPosition.Auto);
         int sheetCount = CloneSheetLayout(document, source, sheets, newLayoutName, Text(args, "number") ?? source.Number,
             Text(args, "description") ?? source.Description, null, target, Flag(args, "copy_title_block", true));
-        return Json(new { layout = newLayoutName, extents = target.aakr(), sheets = sheetCount });
+        return Json(new { layout = newLayoutName, extents = target.ToJsonObject(), sheets = sheetCount });
     });
 
     private static Task<string> InvokeSheetExportAsync(JsonElement args, CancellationToken cancellationToken) => OnActiveDrawing(document =>
@@ -157,7 +157,7 @@ internal static partial class AssistantSheetTools
         {
             LabelPlacer.PlacementRecord placement = PlaceItemOnSheet(database, sheetName, new BoundingBox(0d, -height.Value, width.Value, 0d),
                 Flag(args, "center", false), Number(args, "spacing") ?? 0d, out string error, 0.5, null, GetDrawingEntityHandles());
-            return placement == null ? Error(error) : Json(new { x = placement.X, y = placement.Y, scale = placement.Scale, extents = placement.Bounds.aakr() });
+            return placement == null ? Error(error) : Json(new { x = placement.X, y = placement.Y, scale = placement.Scale, extents = placement.Bounds.ToJsonObject() });
         }
 
         string title = Text(args, "title");
@@ -168,13 +168,13 @@ internal static partial class AssistantSheetTools
             if (title != null)
             {
                 result = CollectLayoutBlocksByTitle(database, transaction, title)
-                    .Select(block => new { handle = block.Item1, extents = block.Item2.aakr(), sheet = block.Item3 }).ToList();
+                    .Select(block => new { handle = block.Item1, extents = block.Item2.ToJsonObject(), sheet = block.Item3 }).ToList();
             }
             else if (handles.Count > 0)
             {
                 transaction.Commit();
                 return Json(GroupLayoutsByExtents(database, GetHandleExtents(database, handles))
-                    .Select(layout => new { layout = layout.Item1, plottable = layout.Item2, viewports = layout.Item3.Select(box => box.aakr()).ToList() }).ToList());
+                    .Select(layout => new { layout = layout.Item1, plottable = layout.Item2, viewports = layout.Item3.Select(box => box.ToJsonObject()).ToList() }).ToList());
             }
             else
             {
@@ -182,7 +182,7 @@ internal static partial class AssistantSheetTools
                 List<BoundingBox> sheetAreas = ReadLayoutSheets(database, transaction).Item1
                     .Where(sheet => sheet.Extents.HasValue).Select(sheet => sheet.Extents.Value).ToList();
                 result = CollectBlockReferenceExtents(database, transaction, sheetAreas)
-                    .Select(block => new { handle = block.Item1, extents = block.Item2.aakr() }).ToList();
+                    .Select(block => new { handle = block.Item1, extents = block.Item2.ToJsonObject() }).ToList();
             }
             transaction.Commit();
             return Json(result);
@@ -257,19 +257,19 @@ internal static partial class AssistantSheetTools
     });
 }
 
-internal static class bey
+internal static class SheetLayouts
 {
     /// <summary>A paper layout that shows model space through a viewport of its own, so it plots a sheet.</summary>
-    internal static bool qhm(Layout layout) => !layout.ModelType && layout.GetViewports().Count > 1;
+    internal static bool IsPlottable(Layout layout) => !layout.ModelType && layout.GetViewports().Count > 1;
 
     /// <summary>A sheet just cloned with its title block becomes the current layout.</summary>
-    internal static void abuq(Layout layout) => LayoutManager.Current.CurrentLayout = layout.LayoutName;
+    internal static void MakeCurrent(Layout layout) => LayoutManager.Current.CurrentLayout = layout.LayoutName;
 }
 
-internal static class ez
+internal static class ArrangedEntities
 {
     /// <summary>Moves and scales an arranged entity; its linetype scale follows, so dashes keep their look.</summary>
-    internal static void eaz(Entity entity, Matrix3d transform, double scale)
+    internal static void TransformAndScaleLinetype(Entity entity, Matrix3d transform, double scale)
     {
         entity.TransformBy(transform);
         entity.LinetypeScale *= scale;

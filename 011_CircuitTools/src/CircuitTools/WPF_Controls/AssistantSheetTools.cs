@@ -171,7 +171,7 @@ namespace CircuitTools.WPF_Controls
             transaction.AddNewlyCreatedDBObject(frame, true);
 
             TextStyleTable textStyles = (TextStyleTable)transaction.GetObject(database.TextStyleTableId, OpenMode.ForRead);
-            foreach ((string text, double x, double y, double height, bool bold) in LabelPlacer.roy(extents, layoutName, title, revisionText))
+            foreach ((string text, double x, double y, double height, bool bold) in LabelPlacer.SheetFrameTexts(extents, layoutName, title, revisionText))
             {
                 DBText label = new DBText
                 {
@@ -285,8 +285,8 @@ namespace CircuitTools.WPF_Controls
                 double scale = 1d;
                 if (mainViewport != null)
                 {
-                    extents = LabelPlacer.roy(mainViewport.ViewTarget.X, mainViewport.ViewTarget.Y, mainViewport.ViewCenter.X, mainViewport.ViewCenter.Y, mainViewport.Width, mainViewport.Height, mainViewport.CustomScale);
-                    scale = LabelPlacer.abzz(mainViewport.CustomScale);
+                    extents = LabelPlacer.ViewportModelExtents(mainViewport.ViewTarget.X, mainViewport.ViewTarget.Y, mainViewport.ViewCenter.X, mainViewport.ViewCenter.Y, mainViewport.Width, mainViewport.Height, mainViewport.CustomScale);
+                    scale = LabelPlacer.SheetDrawingScale(mainViewport.CustomScale);
                     BoundingBox viewExtents = extents.Value;
                     double centerX = (viewExtents.GetMinX() + viewExtents.GetMaxX()) / 2d;
                     double centerY = (viewExtents.GetMinY() + viewExtents.GetMaxY()) / 2d;
@@ -356,7 +356,7 @@ namespace CircuitTools.WPF_Controls
                 string titleLine = inside.Select(text => text.Text).FirstOrDefault(text => text != null);
                 // When a frame holds no text, FirstOrDefault yields a default tuple and the title
                 // text is null.
-                result.Add(new TitleBlockInfo(extents, LabelPlacer.acab(titleLine), inside.FirstOrDefault().Text, LabelPlacer.roz(titleLine), frameId, inside.Select(text => text.Id).ToList()));
+                result.Add(new TitleBlockInfo(extents, LabelPlacer.SheetNameOfTitle(titleLine), inside.FirstOrDefault().Text, LabelPlacer.DateOfTitle(titleLine), frameId, inside.Select(text => text.Id).ToList()));
             }
             return result;
         }
@@ -540,14 +540,14 @@ namespace CircuitTools.WPF_Controls
                     if (current is Table)
                     {
                         string reportType = fingerprintService.GetReportFingerprint(current)?.ReportType;
-                        (string, string, string)? entry = LabelPlacer.roy(reportType);
+                        (string, string, string)? entry = LabelPlacer.ReportEntry(reportType);
                         if (entry.HasValue && !entries.Contains(entry.Value))
                         {
                             entries.Add(entry.Value);
                         }
                         if (reportTitle == null)
                         {
-                            reportTitle = TableModel.fwr(reportType);
+                            reportTitle = TableModel.ReportTitle(reportType);
                         }
                     }
                     else if (current is BlockReference blockReference && depth < 3)
@@ -590,7 +590,7 @@ namespace CircuitTools.WPF_Controls
 
         private static object ToSerializableItem(Item item)
         {
-            return new HandleReports<string, List<object>, object>(item.Handle, ToSerializableEntries(item), item.Extents.aakr());
+            return new HandleReports<string, List<object>, object>(item.Handle, ToSerializableEntries(item), item.Extents.ToJsonObject());
         }
 
         private static object SummarizeItems(IEnumerable<Item> source)
@@ -603,7 +603,7 @@ namespace CircuitTools.WPF_Controls
             // The union starts from the first item's extents, since there is no neutral empty box
             // to start from.
             BoundingBox extents = items.Skip(1).Aggregate(items[0].Extents, (total, item) => UnionExtents(total, item.Extents));
-            return new ObjectGroup<string, int, object, string>(StringLookup.LookupString(735270435), items.Count, extents.aakr(), StringLookup.LookupString(735278048));
+            return new ObjectGroup<string, int, object, string>(StringLookup.LookupString(735270435), items.Count, extents.ToJsonObject(), StringLookup.LookupString(735278048));
         }
 
         internal static BoundingBox? FindSheetExtents(Database database, string sheetName)
@@ -651,7 +651,7 @@ namespace CircuitTools.WPF_Controls
                 BoundingBox sheetExtents = sheet.Extents.Value;
                 List<BoundingBox> obstacles = CollectEntitiesInRegion(database, transaction, sheetExtents, excludedHandles).Item2;
                 transaction.Commit();
-                LabelPlacer.PlacementRecord placement = LabelPlacer.roy(sheetExtents, itemExtents, obstacles, spacing, preferCenter, out string reason, minimumScale, fixedScale);
+                LabelPlacer.PlacementRecord placement = LabelPlacer.PlaceOnSheet(sheetExtents, itemExtents, obstacles, spacing, preferCenter, out string reason, minimumScale, fixedScale);
                 if (placement == null)
                 {
                     error = $"{StringLookup.LookupString(735277678)}{sheet.Name}{StringLookup.LookupString(735454579)}{reason}{StringLookup.LookupString(735277684)}{sheet.Name}{StringLookup.LookupString(735278512)}" + StringLookup.LookupString(735278483);
@@ -769,7 +769,7 @@ namespace CircuitTools.WPF_Controls
                     List<BoundingBox> viewportExtents = GetViewportExtents(layout, transaction);
                     if (viewportExtents.Any(extents => regions.Any(region => TouchesExtents(extents, region))))
                     {
-                        result.Add((layout.LayoutName, bey.qhm(layout), viewportExtents));
+                        result.Add((layout.LayoutName, SheetLayouts.IsPlottable(layout), viewportExtents));
                     }
                 }
                 transaction.Commit();
@@ -793,7 +793,7 @@ namespace CircuitTools.WPF_Controls
                 BlockTableRecord layoutBlock = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
                 viewports = layoutBlock.Cast<ObjectId>().Select(objectId => transaction.GetObject(objectId, OpenMode.ForRead)).OfType<Viewport>().Skip(1).ToList();
             }
-            return viewports.Select(viewport => LabelPlacer.roy(viewport.ViewTarget.X, viewport.ViewTarget.Y, viewport.ViewCenter.X, viewport.ViewCenter.Y, viewport.Width, viewport.Height, viewport.CustomScale)).ToList();
+            return viewports.Select(viewport => LabelPlacer.ViewportModelExtents(viewport.ViewTarget.X, viewport.ViewTarget.Y, viewport.ViewCenter.X, viewport.ViewCenter.Y, viewport.Width, viewport.Height, viewport.CustomScale)).ToList();
         }
 
         internal static void EraseHandles(Database database, IEnumerable<string> handles)
@@ -851,7 +851,7 @@ namespace CircuitTools.WPF_Controls
                 string sourceTitle = source.Title;
                 // The clone's tab position is derived from the new name and the names and tab
                 // orders of the existing sheets.
-                LayoutManager.Current.CloneLayout(source.Name, newLayoutName, LabelPlacer.roy(newLayoutName, sheets.Select(sheet => (sheet.Name, sheet.TabOrder))));
+                LayoutManager.Current.CloneLayout(source.Name, newLayoutName, LabelPlacer.TabOrderForNewLayout(newLayoutName, sheets.Select(sheet => (sheet.Name, sheet.TabOrder))));
                 using (Transaction transaction = database.TransactionManager.StartTransaction())
                 {
                     BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForWrite);
@@ -887,7 +887,7 @@ namespace CircuitTools.WPF_Controls
                         }
                         else
                         {
-                            DrawSheetFrame(database, transaction, modelSpace, targetExtents, newLayoutName, title, LabelPlacer.roy(source.Revision, source.Scale));
+                            DrawSheetFrame(database, transaction, modelSpace, targetExtents, newLayoutName, title, LabelPlacer.RevisionLine(source.Revision, source.Scale));
                         }
                     }
 
@@ -896,7 +896,7 @@ namespace CircuitTools.WPF_Controls
                     // followed by the title.
                     foreach (DBText titleText in titleTexts)
                     {
-                        string previousName = LabelPlacer.acab(titleText.TextString);
+                        string previousName = LabelPlacer.SheetNameOfTitle(titleText.TextString);
                         if (previousName != null)
                         {
                             titleText.TextString = titleText.TextString.Replace(StringLookup.LookupString(735248856) + previousName, StringLookup.LookupString(735248856) + newLayoutName);
@@ -911,7 +911,7 @@ namespace CircuitTools.WPF_Controls
                     Layout layout = (Layout)transaction.GetObject(layouts.GetAt(newLayoutName), OpenMode.ForRead);
                     if (copyTitleBlock)
                     {
-                        bey.abuq(layout);
+                        SheetLayouts.MakeCurrent(layout);
                     }
 
                     BlockTableRecord layoutBlock = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
@@ -1044,8 +1044,8 @@ namespace CircuitTools.WPF_Controls
 
             // The new layout name is derived from the source name and all existing names, and the
             // target area is chosen clear of every sheet and title block and of the model content.
-            string newLayoutName = LabelPlacer.roy(source.Name, sheets.Select(sheet => sheet.Name));
-            BoundingBox targetExtents = LabelPlacer.roy(source.Extents.Value, source.Extents.Value, CollectSheetExtents(sheets, titleBlocks), modelExtents, LabelPlacer.LabelPosition.Auto);
+            string newLayoutName = LabelPlacer.FreeLayoutCopyName(source.Name, sheets.Select(sheet => sheet.Name));
+            BoundingBox targetExtents = LabelPlacer.FreeAreaForNewSheet(source.Extents.Value, source.Extents.Value, CollectSheetExtents(sheets, titleBlocks), modelExtents, LabelPlacer.LabelPosition.Auto);
             // The source's own title block is not passed, so the clone copies the source frame and
             // texts to the target area, or draws a fresh frame when the source has none.
             CloneSheetLayout(document, source, sheets, newLayoutName, number, description, null, targetExtents, true);
@@ -1112,7 +1112,7 @@ namespace CircuitTools.WPF_Controls
             // items are placed while the sheet is still emptiest.
             entities = entities.OrderByDescending(entity => entity.Item2.GetHeight()).ThenBy(entity => entity.Item2.GetWidth()).ToList();
 
-            BoundingBox usableExtents = LabelPlacer.acad(sheetExtents);
+            BoundingBox usableExtents = LabelPlacer.UsableSheetArea(sheetExtents);
             // The scale is the largest that fits the tallest and the widest entity into the usable
             // sheet area, capped at 1 so content is never enlarged. For example, a usable height
             // of 400 and a tallest entity of 800 give 0.5.
@@ -1131,7 +1131,7 @@ namespace CircuitTools.WPF_Controls
                 // sits at Y = 0 and its bottom at minus the scaled height, so only size matters to
                 // the placer, not the source position.
                 BoundingBox footprint = new BoundingBox((extents.GetMinX() - extents.GetMinX()) * scale, (extents.GetMinY() - extents.GetMaxY()) * scale, (extents.GetMaxX() - extents.GetMinX()) * scale, 0d);
-                LabelPlacer.PlacementRecord placement = LabelPlacer.roy(sheetExtents, footprint, obstacles, spacing, false, out error, 0.5, null);
+                LabelPlacer.PlacementRecord placement = LabelPlacer.PlaceOnSheet(sheetExtents, footprint, obstacles, spacing, false, out error, 0.5, null);
                 // A new or reused sheet is only tried when the current sheet already holds
                 // something; an item that fails on an empty sheet would fail on any copy of it too
                 // and is counted as failed.
@@ -1157,7 +1157,7 @@ namespace CircuitTools.WPF_Controls
                                 transaction.Commit();
                             }
                         }
-                        placement = LabelPlacer.roy(sheetExtents, footprint, obstacles, spacing, false, out error, 0.5, null);
+                        placement = LabelPlacer.PlaceOnSheet(sheetExtents, footprint, obstacles, spacing, false, out error, 0.5, null);
                     }
                 }
 
@@ -1175,7 +1175,7 @@ namespace CircuitTools.WPF_Controls
                         // first, or the displacement would be scaled too.
                         Matrix3d transform = Matrix3d.Displacement(new Vector3d(placement.X - extents.GetMinX(), placement.Y - extents.GetMaxY(), 0d)) *
                             Matrix3d.Scaling(scale, new Point3d(extents.GetMinX(), extents.GetMaxY(), 0d));
-                        ez.eaz(entity, transform, scale);
+                        ArrangedEntities.TransformAndScaleLinetype(entity, transform, scale);
                         transaction.Commit();
                     }
                     obstacles.Add(placement.Bounds);
@@ -1221,7 +1221,7 @@ namespace CircuitTools.WPF_Controls
             DBDictionary layouts = (DBDictionary)transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
             if (layouts.Contains(layoutName) && transaction.GetObject(layouts.GetAt(layoutName), OpenMode.ForRead) is Layout layout)
             {
-                return bey.qhm(layout);
+                return SheetLayouts.IsPlottable(layout);
             }
             return false;
         }
@@ -1289,7 +1289,7 @@ namespace CircuitTools.WPF_Controls
                 }
             }
             // The raw extents are passed through a further step before being returned.
-            return GridLabelCatalog.fpc(result);
+            return GridLabelCatalog.MergeOverlappingBoxes(result);
         }
 
         internal static bool StartsWithPrefix(string text, string prefix, string fallbackPrefix)
