@@ -34,13 +34,13 @@ internal static partial class ProjectDocumentHandler
     private static Database markerDatabase;
     private static HashSet<string> scannedProjectFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-    internal static ObjectId ConnectedBlockId() => cachedObjectId1;
+    internal static ObjectId ConnectedBlockId() => connectedIconId;
 
-    internal static ObjectId UnconnectedBlockId() => cachedObjectId2;
+    internal static ObjectId UnconnectedBlockId() => unconnectedIconId;
 
-    internal static ObjectId OtherBlockId() => cachedObjectId3;
+    internal static ObjectId OtherBlockId() => otherIconId;
 
-    internal static ObjectId GetMarkerBlockObjectId() => cachedObjectId4;
+    internal static ObjectId GetMarkerBlockObjectId() => markerIconId;
 
     /// <summary>
     /// Run once by the start: the active drawing gets the open handling, and the refresh timer
@@ -91,7 +91,7 @@ internal static partial class ProjectDocumentHandler
     /// Makes sure the drawing holds the status-icon blocks and remembers their ids for the
     /// overrules.
     /// </summary>
-    internal static void zzj(Document doc)
+    internal static void EnsureIconBlocks(Document doc)
     {
         if (doc == null)
             return;
@@ -100,10 +100,10 @@ internal static partial class ProjectDocumentHandler
         using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
         {
             var blocks = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-            cachedObjectId1 = EnsureIconBlock(tr, blocks, ConnectedIconBlockName, 1);
-            cachedObjectId2 = EnsureIconBlock(tr, blocks, UnconnectedIconBlockName, 2);
-            cachedObjectId3 = EnsureIconBlock(tr, blocks, OtherIconBlockName, 4);
-            cachedObjectId4 = EnsureIconBlock(tr, blocks, MarkerIconBlockName, 3);
+            connectedIconId = EnsureIconBlock(tr, blocks, ConnectedIconBlockName, 1);
+            unconnectedIconId = EnsureIconBlock(tr, blocks, UnconnectedIconBlockName, 2);
+            otherIconId = EnsureIconBlock(tr, blocks, OtherIconBlockName, 4);
+            markerIconId = EnsureIconBlock(tr, blocks, MarkerIconBlockName, 3);
             tr.Commit();
         }
         markerDatabase = doc.Database;
@@ -135,10 +135,10 @@ internal static partial class ProjectDocumentHandler
     }
 
     /// <summary>CommandEnded of a project drawing.</summary>
-    internal static void ebv(object sender, CommandEventArgs e)
+    internal static void OnCommandEnded(object sender, CommandEventArgs e)
     {
         if (sender is Document doc)
-            ebv(doc);
+            RefreshIconIds(doc);
     }
 
     /// <summary>
@@ -146,21 +146,21 @@ internal static partial class ProjectDocumentHandler
     /// drawing they are read again. The project folder is scanned once for drawing files and
     /// watched from then on.
     /// </summary>
-    internal static void ebv(Document doc)
+    internal static void RefreshIconIds(Document doc)
     {
         if (doc == null)
             return;
 
         bool current = markerDatabase == doc.Database
-            && new[] { cachedObjectId1, cachedObjectId2, cachedObjectId3, cachedObjectId4 }.All(id => !id.IsNull && !id.IsErased);
+            && new[] { connectedIconId, unconnectedIconId, otherIconId, markerIconId }.All(id => !id.IsNull && !id.IsErased);
         if (!current)
-            zzj(doc);
+            EnsureIconBlocks(doc);
 
         Execute("ScanAndAddLoadRiseFilesOnce", () => ScanAndAddLoadRiseFilesOnce(doc, force: false));
     }
 
     /// <summary>BeginSave of a project drawing: the project's backup goes into the drawing.</summary>
-    internal static void ebu(object sender, DatabaseIOEventArgs e)
+    internal static void OnBeginSave(object sender, DatabaseIOEventArgs e)
     {
         CircuitTools.Project.ProjectHelper.EmbedBackupBeforeSave();
     }
@@ -171,7 +171,7 @@ internal static partial class ProjectDocumentHandler
     /// </summary>
     internal static async Task ClearLocalTemporaryData(Document doc)
     {
-        cachedObjectId1 = cachedObjectId2 = cachedObjectId3 = cachedObjectId4 = ObjectId.Null;
+        connectedIconId = unconnectedIconId = otherIconId = markerIconId = ObjectId.Null;
         markerDatabase = null;
         await SetupProjectDocumentAsync(doc);
     }

@@ -38,10 +38,10 @@ internal static partial class ProjectDocumentHandler
         }
         catch { /* don’t let a timer crash the process */ }
     });
-    private static ObjectId cachedObjectId1 = ObjectId.Null;
-    private static ObjectId cachedObjectId2 = ObjectId.Null;
-    private static ObjectId cachedObjectId3 = ObjectId.Null;
-    private static ObjectId cachedObjectId4 = ObjectId.Null;
+    private static ObjectId connectedIconId = ObjectId.Null;
+    private static ObjectId unconnectedIconId = ObjectId.Null;
+    private static ObjectId otherIconId = ObjectId.Null;
+    private static ObjectId markerIconId = ObjectId.Null;
 
     /// <summary>
     /// async void: exceptions cannot reach the caller, so the whole body is wrapped and logged
@@ -177,17 +177,17 @@ internal static partial class ProjectDocumentHandler
         {
             try
             {
-                zzj(doc);
+                EnsureIconBlocks(doc);
                 RevisionQueries.SyncCoverSheets();
                 // Unsubscribing before subscribing keeps the handler attached once when setup runs
                 // repeatedly for the same document.
-                doc.CommandEnded -= ebv;
-                doc.CommandEnded += ebv;
+                doc.CommandEnded -= OnCommandEnded;
+                doc.CommandEnded += OnCommandEnded;
                 // Invoked directly once so state is current before the first command ends.
-                ebv(doc);
+                RefreshIconIds(doc);
 
-                doc.Database.BeginSave -= ebu;
-                doc.Database.BeginSave += ebu;
+                doc.Database.BeginSave -= OnBeginSave;
+                doc.Database.BeginSave += OnBeginSave;
             }
             catch (Exception ex)
             {

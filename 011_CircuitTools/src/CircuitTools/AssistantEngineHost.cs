@@ -146,13 +146,13 @@ namespace CircuitTools
 		}
 
 		/// <summary>Tells the assistant that a project switch begins.</summary>
-		internal static void abnj(string projectName)
+		internal static void BeginProjectSwitch(string projectName)
 		{
 			PalleteHelper.OnAssistantProjectLoading(projectName);
 		}
 
 		/// <summary>Ends a project switch: the assistant follows the project now open.</summary>
-		internal static void abnw()
+		internal static void EndProjectSwitch()
 		{
 			RouteProjectChange();
 		}

@@ -409,13 +409,13 @@ namespace CircuitTools.Project
                                     await ProjectHelper.SyncDocumentAsync(openDrawing, false);
                                     try
                                     {
-                                        ProjectDocumentHandler.zzj(openDrawing);
+                                        ProjectDocumentHandler.EnsureIconBlocks(openDrawing);
                                         // The handler is removed before it is added so that
                                         // repeated refreshes do not attach it to CommandEnded more
                                         // than once.
-                                        openDrawing.CommandEnded -= ProjectDocumentHandler.ebv;
-                                        openDrawing.CommandEnded += ProjectDocumentHandler.ebv;
-                                        ProjectDocumentHandler.ebv(openDrawing);
+                                        openDrawing.CommandEnded -= ProjectDocumentHandler.OnCommandEnded;
+                                        openDrawing.CommandEnded += ProjectDocumentHandler.OnCommandEnded;
+                                        ProjectDocumentHandler.RefreshIconIds(openDrawing);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -503,10 +503,10 @@ namespace CircuitTools.Project
                                     ProjectHelper.RegisterDocumentDrawing(openDrawing, false);
                                     try
                                     {
-                                        ProjectDocumentHandler.zzj(openDrawing);
-                                        openDrawing.CommandEnded -= ProjectDocumentHandler.ebv;
-                                        openDrawing.CommandEnded += ProjectDocumentHandler.ebv;
-                                        ProjectDocumentHandler.ebv(openDrawing);
+                                        ProjectDocumentHandler.EnsureIconBlocks(openDrawing);
+                                        openDrawing.CommandEnded -= ProjectDocumentHandler.OnCommandEnded;
+                                        openDrawing.CommandEnded += ProjectDocumentHandler.OnCommandEnded;
+                                        ProjectDocumentHandler.RefreshIconIds(openDrawing);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -568,10 +568,10 @@ namespace CircuitTools.Project
                             await ProjectHelper.SyncDocumentAsync(openDrawing, false);
                             try
                             {
-                                ProjectDocumentHandler.zzj(openDrawing);
-                                openDrawing.CommandEnded -= ProjectDocumentHandler.ebv;
-                                openDrawing.CommandEnded += ProjectDocumentHandler.ebv;
-                                ProjectDocumentHandler.ebv(openDrawing);
+                                ProjectDocumentHandler.EnsureIconBlocks(openDrawing);
+                                openDrawing.CommandEnded -= ProjectDocumentHandler.OnCommandEnded;
+                                openDrawing.CommandEnded += ProjectDocumentHandler.OnCommandEnded;
+                                ProjectDocumentHandler.RefreshIconIds(openDrawing);
                             }
                             catch (System.Exception ex)
                             {
@@ -619,10 +619,10 @@ namespace CircuitTools.Project
                             ProjectHelper.RegisterDocumentDrawing(openDrawing, false);
                             try
                             {
-                                ProjectDocumentHandler.zzj(openDrawing);
-                                openDrawing.CommandEnded -= ProjectDocumentHandler.ebv;
-                                openDrawing.CommandEnded += ProjectDocumentHandler.ebv;
-                                ProjectDocumentHandler.ebv(openDrawing);
+                                ProjectDocumentHandler.EnsureIconBlocks(openDrawing);
+                                openDrawing.CommandEnded -= ProjectDocumentHandler.OnCommandEnded;
+                                openDrawing.CommandEnded += ProjectDocumentHandler.OnCommandEnded;
+                                ProjectDocumentHandler.RefreshIconIds(openDrawing);
                             }
                             catch (System.Exception ex)
                             {
@@ -1082,16 +1082,16 @@ namespace CircuitTools.Project
             if (ProjectHelper.LocalProjectFilePath == path)
                 return true;
 
-            // The call after abnj is paired with abnw in finally, so abnw runs however the open
+            // The call after BeginProjectSwitch is paired with EndProjectSwitch in finally, so EndProjectSwitch runs however the open
             // ends.
-            AssistantEngineHost.abnj(projectName);
+            AssistantEngineHost.BeginProjectSwitch(projectName);
             try
             {
                 return _OpenProject(path, projectName);
             }
             finally
             {
-                AssistantEngineHost.abnw();
+                AssistantEngineHost.EndProjectSwitch();
             }
         }
         /// <summary>
