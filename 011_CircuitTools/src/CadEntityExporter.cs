@@ -221,7 +221,7 @@ internal static partial class CadEntityExporter
             // point.
             documentLock.Dispose();
             documentLock = null;
-            await DocumentSync.abjy();
+            await DocumentSync.EnsureDrawingLockAsync();
             documentLock = document.LockDocument();
 
             try

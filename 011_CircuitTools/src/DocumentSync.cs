@@ -28,7 +28,7 @@ internal static partial class DocumentSync
     {
         try
         {
-            await PolicyHost.fqq(abjz, nmz);
+            await PolicyHost.EnsureHeldAsync(HoldsActiveLock, TakeActiveLockAsync);
         }
         catch (PolicyHost.PolicyViolationException ex)
         {
@@ -39,13 +39,13 @@ internal static partial class DocumentSync
 
     private static async Task<T> InvokeWhenReadyAsync<T>(Func<T> function)
     {
-        await abjy();
+        await EnsureDrawingLockAsync();
         return function();
     }
 
     private static async Task<T> RunWhenReadyAsync<T>(Func<Task<T>> function)
     {
-        await abjy();
+        await EnsureDrawingLockAsync();
         return await function();
     }
 
@@ -58,7 +58,7 @@ internal static partial class DocumentSync
             DocumentKey = documentKey,
             IsCompleted = false
         };
-        bool completed = await PolicyHost.fqq(context.ExecuteAsync(), commandTimeout, new Action(context.abkk));
+        bool completed = await PolicyHost.CompletesWithinAsync(context.ExecuteAsync(), commandTimeout, new Action(context.GiveUp));
         if (!completed)
         {
             Serilog.Log.Warning(StringLookup.LookupString(735104761), context.DocumentKey, commandTimeout.TotalSeconds);
@@ -68,72 +68,72 @@ internal static partial class DocumentSync
 
     private static async Task<bool> IsActiveDocumentAsync(Document document)
     {
-        await abjy();
-        return PolicyHost.fqq(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, document);
+        await EnsureDrawingLockAsync();
+        return PolicyHost.IsSameDocument(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, document);
     }
 
     private static async void RefreshDocumentLocks()
     {
         try
         {
-            // Nothing is locked, so abke is called and the rest of the refresh (gate, throttle,
+            // Nothing is locked, so StopIdleWatch is called and the rest of the refresh (gate, throttle,
             // document scan) is skipped.
-            if (lockedKeys.fre() == 0)
+            if (lockedKeys.Count() == 0)
             {
-                abke();
+                StopIdleWatch();
                 return;
             }
-            // Leave locks alone while gate.ful() reports work in flight, so a running lock attempt
+            // Leave locks alone while gate.WaiterCount() reports work in flight, so a running lock attempt
             // is not raced by this release pass.
-            if (gate.ful() > 0) { return; }
-            // Throttled to one pass per second; the finally block below calls fvj() again only
+            if (gate.WaiterCount() > 0) { return; }
+            // Throttled to one pass per second; the finally block below calls Finish() again only
             // once a pass has got past this check.
-            if (!refreshThrottle.fvj(DateTime.UtcNow)) { return; }
+            if (!refreshThrottle.TryStart(DateTime.UtcNow)) { return; }
             try
             {
                 DocumentCollection documents = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
                 var openKeys = new List<string>();
                 foreach (Document document in documents)
                 {
-                    openKeys.Add(abkg(document));
+                    openKeys.Add(LockKey(document));
                 }
                 // Keys of drawings that are no longer open are dropped from lockedKeys here,
                 // before the active drawing is considered.
-                foreach (string removedKey in lockedKeys.fre(openKeys))
+                foreach (string removedKey in lockedKeys.RemoveClosed(openKeys))
                 {
                     Serilog.Log.Information(StringLookup.LookupString(735104944), removedKey);
                 }
                 // Dropping closed drawings may have emptied the registry, which ends the pass the
                 // same way as the first check.
-                if (lockedKeys.fre() == 0)
+                if (lockedKeys.Count() == 0)
                 {
-                    abke();
+                    StopIdleWatch();
                     return;
                 }
                 Document activeDocument = documents.MdiActiveDocument;
-                string activeKey = activeDocument == null ? null : abkg(activeDocument);
+                string activeKey = activeDocument == null ? null : LockKey(activeDocument);
                 // Only a locked active drawing can have its lock released; with no active drawing
                 // or an unlocked one, the pass stops.
-                if (activeKey == null || !lockedKeys.frf(activeKey)) { return; }
-                // A nonzero abkf() means the active drawing still needs its lock, so it is kept.
-                if (abkf() != 0) { return; }
+                if (activeKey == null || !lockedKeys.Contains(activeKey)) { return; }
+                // A nonzero LockWanted() means the active drawing still needs its lock, so it is kept.
+                if (LockWanted() != 0) { return; }
                 // ConfigureAwait(true) returns to the captured context, so lockedKeys and the log
                 // call resume where the pass started.
-                if (await nmy(activeKey, StringLookup.LookupString(735104781)).ConfigureAwait(true))
+                if (await ReleaseLockAsync(activeKey, StringLookup.LookupString(735104781)).ConfigureAwait(true))
                 {
-                    // The key leaves lockedKeys only when nmy reports true; if nmy returns false,
+                    // The key leaves lockedKeys only when ReleaseLockAsync reports true; if ReleaseLockAsync returns false,
                     // the key stays and a later pass tries again.
-                    lockedKeys.aaek(activeKey);
+                    lockedKeys.Remove(activeKey);
                     Serilog.Log.Information(StringLookup.LookupString(735104796), activeDocument.Name);
-                    if (lockedKeys.fre() == 0)
+                    if (lockedKeys.Count() == 0)
                     {
-                        abke();
+                        StopIdleWatch();
                     }
                 }
             }
             finally
             {
-                refreshThrottle.fvj();
+                refreshThrottle.Finish();
             }
         }
         catch (System.Exception ex)
@@ -154,11 +154,11 @@ internal static partial class DocumentSync
                 Document document = documents.MdiActiveDocument;
                 if (document == null) { return false; }
                 string activeName = document.Name;
-                string documentKey = abkg(document);
-                int sessionCount = abkc();
+                string documentKey = LockKey(document);
+                int sessionCount = OpenDocumentCount();
                 // The session count is read before the switch, so each log line reports the count
                 // the decision was made with.
-                switch (PolicyHost.fqq(sessionCount, lockedKeys, documentKey))
+                switch (PolicyHost.DecideLock(sessionCount, lockedKeys, documentKey))
                 {
                     case PolicyHost.LockResult.AlreadyHeld:
                         Serilog.Log.Information(StringLookup.LookupString(735103459), DocumentName, activeName, sessionCount);
@@ -168,13 +168,13 @@ internal static partial class DocumentSync
                         return false;
                     case PolicyHost.LockResult.Stale:
                         Serilog.Log.Warning(StringLookup.LookupString(735103129), activeName, DocumentName);
-                        // A stale lock must be released through nmy before the key is dropped; if
+                        // A stale lock must be released through ReleaseLockAsync before the key is dropped; if
                         // the release fails, the check is abandoned.
-                        if (!await nmy(documentKey, StringLookup.LookupString(735103039)))
+                        if (!await ReleaseLockAsync(documentKey, StringLookup.LookupString(735103039)))
                         {
                             return false;
                         }
-                        lockedKeys.aaek(documentKey);
+                        lockedKeys.Remove(documentKey);
                         break;
                 }
                 // Entering the command context is bounded by commandTimeout (5 s); a timeout
@@ -185,8 +185,8 @@ internal static partial class DocumentSync
                 }
                 // The count is read again because it may have changed while the command ran; the
                 // value from the start is not reused.
-                int currentCount = abkc();
-                if (!PolicyHost.SessionValidator.fvy(currentCount))
+                int currentCount = OpenDocumentCount();
+                if (!PolicyHost.SessionValidator.IsWithinLimit(currentCount))
                 {
                     Serilog.Log.Warning(StringLookup.LookupString(735102977), DocumentName, activeName, currentCount);
                     return false;
@@ -195,7 +195,7 @@ internal static partial class DocumentSync
                 // passed, so a failed attempt leaves both unchanged.
                 activeDocumentKey = documentKey;
                 releaseRequested = false;
-                abkb();
+                StartIdleWatch();
                 Serilog.Log.ForContext(StringLookup.LookupString(735403065), StringLookup.LookupString(735103873), false)
                     .Information(StringLookup.LookupString(735103888), DocumentName, activeName, currentCount);
                 return true;
@@ -217,53 +217,53 @@ internal static partial class DocumentSync
 
         internal async Task ExecuteAsync()
         {
-            // nog runs through ExecuteInCommandContextAsync on this document collection with null
+            // RegisterLock runs through ExecuteInCommandContextAsync on this document collection with null
             // as its data argument.
-            await Documents.ExecuteInCommandContextAsync(nog, null);
+            await Documents.ExecuteInCommandContextAsync(RegisterLock, null);
         }
 
         /// <summary>Runs in the command context: registers the drawing's lock unless the wait was given up.</summary>
-        private Task nog(object data)
+        private Task RegisterLock(object data)
         {
             if (!IsCompleted)
             {
-                lockedKeys.Add(abkg(Document));
+                lockedKeys.Add(LockKey(Document));
                 IsCompleted = true;
             }
             return Task.CompletedTask;
         }
 
         /// <summary>Gives the context up after a timeout, so a late run registers nothing.</summary>
-        internal void abkk() => IsCompleted = true;
+        internal void GiveUp() => IsCompleted = true;
     }
 
     /// <summary>Makes sure the assistant holds the active drawing's lock before it reads or writes the drawing.</summary>
-    internal static Task abjy() => EnsurePolicyAsync();
+    internal static Task EnsureDrawingLockAsync() => EnsurePolicyAsync();
 
-    internal static Task SyncAsync() => abjy();
+    internal static Task SyncAsync() => EnsureDrawingLockAsync();
 
-    internal static Task WaitForIdleAsync() => abjy();
+    internal static Task WaitForIdleAsync() => EnsureDrawingLockAsync();
 
-    internal static Task FlushPendingAsync() => abjy();
+    internal static Task FlushPendingAsync() => EnsureDrawingLockAsync();
 
-    internal static Task SwitchToDocumentContextAsync() => abjy();
+    internal static Task SwitchToDocumentContextAsync() => EnsureDrawingLockAsync();
 
     internal static Task<bool> EnsureDocumentActiveAsync(Document document) => IsActiveDocumentAsync(document);
 
     /// <summary>Whether the active drawing's lock is held and no release was asked for.</summary>
-    private static bool abjz()
+    private static bool HoldsActiveLock()
     {
         Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (document == null || releaseRequested) return false;
-        string key = abkg(document);
-        return key == activeDocumentKey && lockedKeys.frf(key);
+        string key = LockKey(document);
+        return key == activeDocumentKey && lockedKeys.Contains(key);
     }
 
     /// <summary>
     /// Takes the active drawing's lock: one attempt at a time through the gate, tried again every
     /// retryDelay until lockTimeout has passed.
     /// </summary>
-    private static async Task<bool> nmz()
+    private static async Task<bool> TakeActiveLockAsync()
     {
         DateTime giveUpUtc = DateTime.UtcNow + lockTimeout;
         while (true)
@@ -278,7 +278,7 @@ internal static partial class DocumentSync
     }
 
     /// <summary>Releases the lock of the drawing with the given key in the command context.</summary>
-    private static async Task<bool> nmy(string documentKey, string reason)
+    private static async Task<bool> ReleaseLockAsync(string documentKey, string reason)
     {
         var released = false;
         Task release = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInCommandContextAsync(data =>
@@ -287,7 +287,7 @@ internal static partial class DocumentSync
             released = true;
             return Task.CompletedTask;
         }, null);
-        if (!await PolicyHost.fqq(release, commandTimeout, () => { }))
+        if (!await PolicyHost.CompletesWithinAsync(release, commandTimeout, () => { }))
         {
             Serilog.Log.Warning(StringLookup.LookupString(735104761), reason, commandTimeout.TotalSeconds);
         }
@@ -295,16 +295,16 @@ internal static partial class DocumentSync
     }
 
     /// <summary>The key a drawing's lock is registered under: its name.</summary>
-    private static string abkg(Document document) => document.Name;
+    private static string LockKey(Document document) => document.Name;
 
     /// <summary>How many drawings are open.</summary>
-    private static int abkc() => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Count;
+    private static int OpenDocumentCount() => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Count;
 
     /// <summary>Nonzero while the active drawing's lock is still wanted: until a release is asked for.</summary>
-    private static int abkf() => releaseRequested ? 0 : 1;
+    private static int LockWanted() => releaseRequested ? 0 : 1;
 
     /// <summary>Lets the idle pass watch the held locks.</summary>
-    private static void abkb()
+    private static void StartIdleWatch()
     {
         if (eventsRegistered) return;
         Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += OnIdle;
@@ -312,7 +312,7 @@ internal static partial class DocumentSync
     }
 
     /// <summary>No lock is held any more: the idle pass stops and no drawing counts as locked.</summary>
-    private static void abke()
+    private static void StopIdleWatch()
     {
         activeDocumentKey = null;
         if (!eventsRegistered) return;

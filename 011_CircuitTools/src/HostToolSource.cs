@@ -115,7 +115,7 @@ internal static partial class HostToolSource
         int updatedCount = 0;
         List<ObjectId> selection = new List<ObjectId>();
         // Awaited before the lock so the document is ready when it is locked for writing.
-        await DocumentSync.abjy();
+        await DocumentSync.EnsureDrawingLockAsync();
         using (DocumentLock documentLock = document.LockDocument())
         {
             Database database = document.Database;

@@ -12,56 +12,56 @@ internal static partial class PolicyHost
     /// </summary>
     private static readonly Dictionary<string, PolicyDescriptor> _serviceDefaults = new(StringComparer.Ordinal)
     {
-        [StringLookup.LookupString(735219926)] = fqq(),
-        [StringLookup.LookupString(735415458)] = fqq(),
-        [StringLookup.LookupString(735382865)] = fqq(),
-        [StringLookup.LookupString(735384077)] = fqq(),
-        [StringLookup.LookupString(735221710)] = fqq(),
-        [StringLookup.LookupString(735214392)] = fqq(),
-        [StringLookup.LookupString(735183945)] = fqq(),
-        [StringLookup.LookupString(735255390)] = fqq(),
-        [StringLookup.LookupString(735185084)] = fqq(),
-        [StringLookup.LookupString(735278550)] = fqq(),
-        [StringLookup.LookupString(735444157)] = fqq(),
-        [StringLookup.LookupString(735412845)] = fqq(),
-        [StringLookup.LookupString(735416426)] = fqq(),
-        [StringLookup.LookupString(735379506)] = fqq(),
-        [StringLookup.LookupString(735386906)] = fqq(true),
-        [StringLookup.LookupString(735392302)] = fqr(),
-        [StringLookup.LookupString(735227477)] = fqq(true),
-        [StringLookup.LookupString(735188408)] = fqq(true),
-        [StringLookup.LookupString(735212870)] = fqq(true),
-        [StringLookup.LookupString(735276394)] = fqq(true),
-        [StringLookup.LookupString(735276618)] = fqq(true),
-        [StringLookup.LookupString(735278783)] = fqq(true),
-        [StringLookup.LookupString(735280435)] = fqq(true),
-        [StringLookup.LookupString(735248540)] = fqq(true),
-        [StringLookup.LookupString(735101171)] = fqq(true),
-        [StringLookup.LookupString(735195134)] = fqq(true),
-        [StringLookup.LookupString(735393466)] = fqq(true),
-        [StringLookup.LookupString(735394362)] = fqq(true),
-        [StringLookup.LookupString(735186533)] = fqq(true),
-        [StringLookup.LookupString(735301487)] = fqq(true),
-        [StringLookup.LookupString(735437745)] = fqq(true),
-        [StringLookup.LookupString(735439282)] = fqs(),
-        [StringLookup.LookupString(735211212)] = fqq(false),
-        [StringLookup.LookupString(735260268)] = fqq(false),
-        [StringLookup.LookupString(735400940)] = fqr(),
-        [StringLookup.LookupString(735403229)] = fqr(),
-        [StringLookup.LookupString(735433387)] = fqq(true, StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735431418), StringLookup.LookupString(735431408), StringLookup.LookupString(735431363), StringLookup.LookupString(735431388), StringLookup.LookupString(735431203) }),
-        [StringLookup.LookupString(735190015)] = fqq(true, StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735431418) }),
-        [StringLookup.LookupString(735440800)] = fqq(true, StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735404036) }),
-        [StringLookup.LookupString(735195650)] = fqq(StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735420053), StringLookup.LookupString(735420131) }),
-        [StringLookup.LookupString(735395542)] = fqq(StringLookup.LookupString(735431005), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735431418) }),
-        [StringLookup.LookupString(735233509)] = fqq(StringLookup.LookupString(735431005), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735431418) }),
-        [StringLookup.LookupString(735296465)] = fqq(),
-        [StringLookup.LookupString(735294696)] = fqq(StringLookup.LookupString(735431005), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735293821), StringLookup.LookupString(735293760) }),
-        [StringLookup.LookupString(735412216)] = fqq(StringLookup.LookupString(735426649), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735431418) }),
-        [StringLookup.LookupString(735266680)] = fqq(StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735418463), StringLookup.LookupString(735418452), StringLookup.LookupString(735419297), StringLookup.LookupString(735419319) }),
-        [StringLookup.LookupString(735224574)] = fqs(),
-        [StringLookup.LookupString(735403400)] = fqs(),
-        [StringLookup.LookupString(735423400)] = fqs(),
-        [StringLookup.LookupString(735198025)] = fqs()
+        [StringLookup.LookupString(735219926)] = WritePolicy(),
+        [StringLookup.LookupString(735415458)] = WritePolicy(),
+        [StringLookup.LookupString(735382865)] = WritePolicy(),
+        [StringLookup.LookupString(735384077)] = WritePolicy(),
+        [StringLookup.LookupString(735221710)] = WritePolicy(),
+        [StringLookup.LookupString(735214392)] = WritePolicy(),
+        [StringLookup.LookupString(735183945)] = WritePolicy(),
+        [StringLookup.LookupString(735255390)] = WritePolicy(),
+        [StringLookup.LookupString(735185084)] = WritePolicy(),
+        [StringLookup.LookupString(735278550)] = WritePolicy(),
+        [StringLookup.LookupString(735444157)] = WritePolicy(),
+        [StringLookup.LookupString(735412845)] = WritePolicy(),
+        [StringLookup.LookupString(735416426)] = WritePolicy(),
+        [StringLookup.LookupString(735379506)] = WritePolicy(),
+        [StringLookup.LookupString(735386906)] = WritePolicy(true),
+        [StringLookup.LookupString(735392302)] = ReadPolicy(),
+        [StringLookup.LookupString(735227477)] = WritePolicy(true),
+        [StringLookup.LookupString(735188408)] = WritePolicy(true),
+        [StringLookup.LookupString(735212870)] = WritePolicy(true),
+        [StringLookup.LookupString(735276394)] = WritePolicy(true),
+        [StringLookup.LookupString(735276618)] = WritePolicy(true),
+        [StringLookup.LookupString(735278783)] = WritePolicy(true),
+        [StringLookup.LookupString(735280435)] = WritePolicy(true),
+        [StringLookup.LookupString(735248540)] = WritePolicy(true),
+        [StringLookup.LookupString(735101171)] = WritePolicy(true),
+        [StringLookup.LookupString(735195134)] = WritePolicy(true),
+        [StringLookup.LookupString(735393466)] = WritePolicy(true),
+        [StringLookup.LookupString(735394362)] = WritePolicy(true),
+        [StringLookup.LookupString(735186533)] = WritePolicy(true),
+        [StringLookup.LookupString(735301487)] = WritePolicy(true),
+        [StringLookup.LookupString(735437745)] = WritePolicy(true),
+        [StringLookup.LookupString(735439282)] = DryRunPolicy(),
+        [StringLookup.LookupString(735211212)] = WritePolicy(false),
+        [StringLookup.LookupString(735260268)] = WritePolicy(false),
+        [StringLookup.LookupString(735400940)] = ReadPolicy(),
+        [StringLookup.LookupString(735403229)] = ReadPolicy(),
+        [StringLookup.LookupString(735433387)] = WritePolicy(true, StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735431418), StringLookup.LookupString(735431408), StringLookup.LookupString(735431363), StringLookup.LookupString(735431388), StringLookup.LookupString(735431203) }),
+        [StringLookup.LookupString(735190015)] = WritePolicy(true, StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735431418) }),
+        [StringLookup.LookupString(735440800)] = WritePolicy(true, StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735404036) }),
+        [StringLookup.LookupString(735195650)] = CustomPolicy(StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735420053), StringLookup.LookupString(735420131) }),
+        [StringLookup.LookupString(735395542)] = CustomPolicy(StringLookup.LookupString(735431005), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735431418) }),
+        [StringLookup.LookupString(735233509)] = CustomPolicy(StringLookup.LookupString(735431005), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735431418) }),
+        [StringLookup.LookupString(735296465)] = WritePolicy(),
+        [StringLookup.LookupString(735294696)] = CustomPolicy(StringLookup.LookupString(735431005), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735293821), StringLookup.LookupString(735293760) }),
+        [StringLookup.LookupString(735412216)] = CustomPolicy(StringLookup.LookupString(735426649), StringLookup.LookupString(735398144), new string[] { StringLookup.LookupString(735431418) }),
+        [StringLookup.LookupString(735266680)] = CustomPolicy(StringLookup.LookupString(735431005), StringLookup.LookupString(735430824), new string[] { StringLookup.LookupString(735418463), StringLookup.LookupString(735418452), StringLookup.LookupString(735419297), StringLookup.LookupString(735419319) }),
+        [StringLookup.LookupString(735224574)] = DryRunPolicy(),
+        [StringLookup.LookupString(735403400)] = DryRunPolicy(),
+        [StringLookup.LookupString(735423400)] = DryRunPolicy(),
+        [StringLookup.LookupString(735198025)] = DryRunPolicy()
     };
 
     /// <summary>
@@ -115,13 +115,13 @@ internal static partial class PolicyHost
         private readonly HashSet<string> _seenClosers = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>How many keys are held.</summary>
-        internal int fre()
+        internal int Count()
         {
             lock (_sync) return _seenClosers.Count;
         }
 
         /// <summary>Drops the keys that are not among the open ones and returns the dropped keys.</summary>
-        internal List<string> fre(IEnumerable<string> openKeys)
+        internal List<string> RemoveClosed(IEnumerable<string> openKeys)
         {
             var open = new HashSet<string>(openKeys, StringComparer.OrdinalIgnoreCase);
             lock (_sync)
@@ -136,7 +136,7 @@ internal static partial class PolicyHost
             }
         }
 
-        internal bool frf(string key)
+        internal bool Contains(string key)
         {
             lock (_sync) return key != null && _seenClosers.Contains(key);
         }
@@ -146,7 +146,7 @@ internal static partial class PolicyHost
             lock (_sync) _seenClosers.Add(key);
         }
 
-        internal void aaek(string key)
+        internal void Remove(string key)
         {
             lock (_sync) _seenClosers.Remove(key);
         }
@@ -186,7 +186,7 @@ internal static partial class PolicyHost
         }
 
         /// <summary>Starts a run when none is running and the interval since the last one has passed.</summary>
-        internal bool fvj(DateTime nowUtc)
+        internal bool TryStart(DateTime nowUtc)
         {
             lock (_sync)
             {
@@ -197,7 +197,7 @@ internal static partial class PolicyHost
         }
 
         /// <summary>Ends the running pass; the next may start one interval from now.</summary>
-        internal void fvj()
+        internal void Finish()
         {
             lock (_sync)
             {
@@ -291,7 +291,7 @@ internal static partial class PolicyHost
         private TaskCompletionSource _release;
 
         /// <summary>Callers waiting on the attempt in flight, that attempt's own caller included.</summary>
-        internal int ful()
+        internal int WaiterCount()
         {
             lock (_sync) return _waiters;
         }
@@ -363,38 +363,38 @@ internal static partial class PolicyHost
     {
         internal const int MaxSessions = 16;
 
-        internal static bool fvy(int sessionCount) => sessionCount > 0 && sessionCount <= MaxSessions;
+        internal static bool IsWithinLimit(int sessionCount) => sessionCount > 0 && sessionCount <= MaxSessions;
     }
 
     /// <summary>Most rows one validation may report and save.</summary>
     internal const int MaxRows = 10000;
 
-    private static PolicyDescriptor fqq() => new PolicyDescriptor(OperationKind.Write);
+    private static PolicyDescriptor WritePolicy() => new PolicyDescriptor(OperationKind.Write);
 
-    private static PolicyDescriptor fqq(bool redundantUpdate) => new PolicyDescriptor(OperationKind.Write, redundantUpdate);
+    private static PolicyDescriptor WritePolicy(bool redundantUpdate) => new PolicyDescriptor(OperationKind.Write, redundantUpdate);
 
-    private static PolicyDescriptor fqq(bool redundantUpdate, string closedSemantic, string openedSemantic, string[] stateSemantics)
+    private static PolicyDescriptor WritePolicy(bool redundantUpdate, string closedSemantic, string openedSemantic, string[] stateSemantics)
         => new PolicyDescriptor(OperationKind.Write, redundantUpdate, closedSemantic, openedSemantic, stateSemantics);
 
-    private static PolicyDescriptor fqq(string closedSemantic, string openedSemantic, string[] stateSemantics)
+    private static PolicyDescriptor CustomPolicy(string closedSemantic, string openedSemantic, string[] stateSemantics)
         => new PolicyDescriptor(OperationKind.Custom, false, closedSemantic, openedSemantic, stateSemantics);
 
-    private static PolicyDescriptor fqr() => new PolicyDescriptor(OperationKind.Read);
+    private static PolicyDescriptor ReadPolicy() => new PolicyDescriptor(OperationKind.Read);
 
-    private static PolicyDescriptor fqs() => new PolicyDescriptor(OperationKind.DryRun);
+    private static PolicyDescriptor DryRunPolicy() => new PolicyDescriptor(OperationKind.DryRun);
 
     /// <summary>
     /// Passes when the lock is already held; otherwise runs the acquiring attempt and throws
     /// PolicyViolationException when it fails.
     /// </summary>
-    internal static async Task fqq(Func<bool> isHeld, Func<Task<bool>> acquire)
+    internal static async Task EnsureHeldAsync(Func<bool> isHeld, Func<Task<bool>> acquire)
     {
         if (isHeld()) return;
         if (!await acquire().ConfigureAwait(true)) throw new PolicyViolationException();
     }
 
     /// <summary>True when the task ends within the timeout; otherwise onTimeout runs and the answer is false.</summary>
-    internal static async Task<bool> fqq(Task task, TimeSpan timeout, Action onTimeout)
+    internal static async Task<bool> CompletesWithinAsync(Task task, TimeSpan timeout, Action onTimeout)
     {
         if (await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(true) == task)
         {
@@ -406,18 +406,18 @@ internal static partial class PolicyHost
     }
 
     /// <summary>Whether the active document is the given one.</summary>
-    internal static bool fqq(Autodesk.AutoCAD.ApplicationServices.Document active, Autodesk.AutoCAD.ApplicationServices.Document document)
+    internal static bool IsSameDocument(Autodesk.AutoCAD.ApplicationServices.Document active, Autodesk.AutoCAD.ApplicationServices.Document document)
         => active != null && document != null && (ReferenceEquals(active, document) || string.Equals(active.Name, document.Name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Decides whether the drawing's lock may be taken: too many open drawings stop it, a key
     /// still registered is held already, or stale when more keys are held than drawings are open.
     /// </summary>
-    internal static LockResult fqq(int sessionCount, KeyRegistry registry, string key)
+    internal static LockResult DecideLock(int sessionCount, KeyRegistry registry, string key)
     {
-        if (!SessionValidator.fvy(sessionCount)) return LockResult.LimitReached;
-        if (!registry.frf(key)) return LockResult.Free;
-        return registry.fre() > sessionCount ? LockResult.Stale : LockResult.AlreadyHeld;
+        if (!SessionValidator.IsWithinLimit(sessionCount)) return LockResult.LimitReached;
+        if (!registry.Contains(key)) return LockResult.Free;
+        return registry.Count() > sessionCount ? LockResult.Stale : LockResult.AlreadyHeld;
     }
 
     /// <summary>True when the handles and rows of one validation together pass the row limit.</summary>
