@@ -242,35 +242,35 @@ namespace CircuitTools.Initialization
             Editor editor = mdiActiveDocument.Editor;
             Database database = mdiActiveDocument.Database;
 
-            string text = null;
-            string text2 = null;
-            string text3 = null;
-            byte[] array;
+            string backupTimeText = null;
+            string sourceFilePath = null;
+            string backupFileName = null;
+            byte[] backupBytes;
             // The main backup payload and three optional text records are read in one transaction.
             // Empty or missing records leave their text null.
             using (Transaction transaction = database.TransactionManager.StartTransaction())
             {
-                array = XRecordHelper.ReadSegmentedData(database, transaction, global::StringLookup.LookupString(735375671));
+                backupBytes = XRecordHelper.ReadSegmentedData(database, transaction, global::StringLookup.LookupString(735375671));
                 byte[] xRecordRawBytes = XRecordHelper.GetXRecordRawBytes(database, transaction, global::StringLookup.LookupString(735375644));
                 if (xRecordRawBytes != null && xRecordRawBytes.Length != 0)
                 {
-                    text = Encoding.UTF8.GetString(xRecordRawBytes);
+                    backupTimeText = Encoding.UTF8.GetString(xRecordRawBytes);
                 }
                 byte[] xRecordRawBytes2 = XRecordHelper.GetXRecordRawBytes(database, transaction, global::StringLookup.LookupString(735375743));
                 if (xRecordRawBytes2 != null && xRecordRawBytes2.Length != 0)
                 {
-                    text2 = Encoding.UTF8.GetString(xRecordRawBytes2);
+                    sourceFilePath = Encoding.UTF8.GetString(xRecordRawBytes2);
                 }
                 byte[] xRecordRawBytes3 = XRecordHelper.GetXRecordRawBytes(database, transaction, global::StringLookup.LookupString(735375704));
                 if (xRecordRawBytes3 != null && xRecordRawBytes3.Length != 0)
                 {
-                    text3 = Encoding.UTF8.GetString(xRecordRawBytes3);
+                    backupFileName = Encoding.UTF8.GetString(xRecordRawBytes3);
                 }
                 transaction.Commit();
             }
             // Without the main payload nothing can be restored, so the command stops before any
             // decoding.
-            if (array == null || array.Length == 0)
+            if (backupBytes == null || backupBytes.Length == 0)
             {
                 editor.WriteMessage(global::StringLookup.LookupString(735375524));
                 return;
@@ -281,7 +281,7 @@ namespace CircuitTools.Initialization
             {
                 // A failure to decode the backup ends the command with a message and is logged;
                 // nothing is written.
-                projectFile = MsgPackFileHandler.RestoreFromDrawingBackupBytes(array);
+                projectFile = MsgPackFileHandler.RestoreFromDrawingBackupBytes(backupBytes);
             }
             catch (Exception ex)
             {
@@ -291,11 +291,11 @@ namespace CircuitTools.Initialization
             }
             // The counters are: blocks restored, blocks failed, device details filled, template
             // files filled, and project images filled.
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 0;
-            int num5 = 0;
+            int restoredBlocks = 0;
+            int failedBlocks = 0;
+            int filledDeviceDetails = 0;
+            int filledTemplateFiles = 0;
+            int filledImages = 0;
             using (Transaction transaction2 = database.TransactionManager.StartTransaction())
             {
                 // A null collection in the restored file is treated as empty, so a partial backup
@@ -327,18 +327,18 @@ namespace CircuitTools.Initialization
                                 {
                                     item.BlockImage_L = imageLight;
                                 }
-                                num++;
+                                restoredBlocks++;
                             }
                             catch (Exception ex2)
                             {
                                 Log.Warning(ex2, global::StringLookup.LookupString(735375469), item.BlockId, item.BlockName);
-                                num2++;
+                                failedBlocks++;
                             }
                         }
                         else
                         {
                             Log.Warning(global::StringLookup.LookupString(735376313), item.BlockId, item.BlockName);
-                            num2++;
+                            failedBlocks++;
                         }
                     }
                 }
@@ -354,7 +354,7 @@ namespace CircuitTools.Initialization
                         if (xRecordRawBytes5 != null && xRecordRawBytes5.Length != 0)
                         {
                             deviceDetail.FileBytes = xRecordRawBytes5;
-                            num3++;
+                            filledDeviceDetails++;
                         }
                     }
                 }
@@ -368,12 +368,12 @@ namespace CircuitTools.Initialization
                         if (xRecordRawBytes6 != null && xRecordRawBytes6.Length != 0)
                         {
                             templateFile.FileBytes = xRecordRawBytes6;
-                            num4++;
+                            filledTemplateFiles++;
                         }
                     }
                 }
                 // Images are restored only into the first ProjectInfo entry, and only where that
-                // image is empty. num5 counts each image filled, from 0 to 3.
+                // image is empty. filledImages counts each image filled, from 0 to 3.
                 ProjectInfo projectInfo = projectFile.ProjectInfo?.FirstOrDefault();
                 if (projectInfo != null)
                 {
@@ -383,7 +383,7 @@ namespace CircuitTools.Initialization
                         if (projectInfo.ProjectSiteMapImage == null || projectInfo.ProjectSiteMapImage.Length == 0)
                         {
                             projectInfo.ProjectSiteMapImage = xRecordRawBytes7;
-                            num5++;
+                            filledImages++;
                         }
                     }
                     byte[] xRecordRawBytes8 = XRecordHelper.GetXRecordRawBytes(database, transaction2, global::StringLookup.LookupString(735376130));
@@ -392,7 +392,7 @@ namespace CircuitTools.Initialization
                         if (projectInfo.ContractorLogoImage == null || projectInfo.ContractorLogoImage.Length == 0)
                         {
                             projectInfo.ContractorLogoImage = xRecordRawBytes8;
-                            num5++;
+                            filledImages++;
                         }
                     }
                     byte[] xRecordRawBytes9 = XRecordHelper.GetXRecordRawBytes(database, transaction2, global::StringLookup.LookupString(735376251));
@@ -401,7 +401,7 @@ namespace CircuitTools.Initialization
                         if (projectInfo.ClientLogoImage == null || projectInfo.ClientLogoImage.Length == 0)
                         {
                             projectInfo.ClientLogoImage = xRecordRawBytes9;
-                            num5++;
+                            filledImages++;
                         }
                     }
                 }
@@ -411,76 +411,74 @@ namespace CircuitTools.Initialization
             }
             // The block summary is shown when any block was restored or failed. The other
             // summaries appear only when something was filled.
-            if (num > 0 || num2 > 0)
+            if (restoredBlocks > 0 || failedBlocks > 0)
             {
-                editor.WriteMessage(global::StringLookup.LookupString(735376216) + num + global::StringLookup.LookupString(735376037) + num2 + global::StringLookup.LookupString(735376011));
+                editor.WriteMessage(global::StringLookup.LookupString(735376216) + restoredBlocks + global::StringLookup.LookupString(735376037) + failedBlocks + global::StringLookup.LookupString(735376011));
             }
-            if (num3 > 0)
+            if (filledDeviceDetails > 0)
             {
-                editor.WriteMessage(global::StringLookup.LookupString(735376004) + num3 + global::StringLookup.LookupString(735376108));
+                editor.WriteMessage(global::StringLookup.LookupString(735376004) + filledDeviceDetails + global::StringLookup.LookupString(735376108));
             }
-            if (num4 > 0)
+            if (filledTemplateFiles > 0)
             {
-                editor.WriteMessage(global::StringLookup.LookupString(735376124) + num4 + global::StringLookup.LookupString(735376108));
+                editor.WriteMessage(global::StringLookup.LookupString(735376124) + filledTemplateFiles + global::StringLookup.LookupString(735376108));
             }
-            if (num5 > 0)
+            if (filledImages > 0)
             {
-                editor.WriteMessage(global::StringLookup.LookupString(735376068) + num5 + global::StringLookup.LookupString(735376108));
+                editor.WriteMessage(global::StringLookup.LookupString(735376068) + filledImages + global::StringLookup.LookupString(735376108));
             }
-            string text4 = string.Empty;
+            string summary = string.Empty;
             // The first text record is parsed as a round-trip timestamp and shown in local time.
             // If parsing fails, the line is left out without an error.
-            if (!string.IsNullOrEmpty(text) && DateTime.TryParse(text, null, DateTimeStyles.RoundtripKind, out var result))
+            if (!string.IsNullOrEmpty(backupTimeText) && DateTime.TryParse(backupTimeText, null, DateTimeStyles.RoundtripKind, out var result))
             {
-                text4 = text4 + global::StringLookup.LookupString(735375916) + result.ToLocalTime().ToString(global::StringLookup.LookupString(735527531)) + global::StringLookup.LookupString(735467261);
+                summary = summary + global::StringLookup.LookupString(735375916) + result.ToLocalTime().ToString(global::StringLookup.LookupString(735527531)) + global::StringLookup.LookupString(735467261);
             }
-            if (!string.IsNullOrEmpty(text2))
+            if (!string.IsNullOrEmpty(sourceFilePath))
             {
-                text4 = text4 + global::StringLookup.LookupString(735375927) + text2 + global::StringLookup.LookupString(735467261);
+                summary = summary + global::StringLookup.LookupString(735375927) + sourceFilePath + global::StringLookup.LookupString(735467261);
             }
             // The size shown is the length of the main backup payload, not the size of the rebuilt
             // file.
-            text4 = text4 + global::StringLookup.LookupString(735375902) + FormatByteSize(array.Length) + global::StringLookup.LookupString(735375970);
+            summary = summary + global::StringLookup.LookupString(735375902) + FormatByteSize(backupBytes.Length) + global::StringLookup.LookupString(735375970);
             // An unsaved drawing may have no directory in its name, so the Desktop is used
             // instead.
             string directoryName = Path.GetDirectoryName(mdiActiveDocument.Name);
-            string text5 = (string.IsNullOrEmpty(directoryName) ? Environment.GetFolderPath(Environment.SpecialFolder.Desktop) : directoryName);
-            string text6;
+            string targetFolder = (string.IsNullOrEmpty(directoryName) ? Environment.GetFolderPath(Environment.SpecialFolder.Desktop) : directoryName);
+            string baseName;
             // The base file name is chosen in this order: the third record, then the file name
             // from the second record without its extension, then the first project's name, then a
             // fixed default. Each is sanitized.
-            if (string.IsNullOrEmpty(text3))
+            if (string.IsNullOrEmpty(backupFileName))
             {
-                string text7;
-                if (string.IsNullOrEmpty(text2))
+                string firstProjectName;
+                if (string.IsNullOrEmpty(sourceFilePath))
                 {
-                    List<ProjectInfo> projectInfo2 = projectFile.ProjectInfo;
-                    text7 = ((projectInfo2 != null) ? projectInfo2.FirstOrDefault()?.ProjectName : null);
-                    text6 = (!string.IsNullOrEmpty(text7) ? SanitizeFileName(projectFile.ProjectInfo.First().ProjectName) : global::StringLookup.LookupString(735375989));
+                    firstProjectName = projectFile.ProjectInfo?.FirstOrDefault()?.ProjectName;
+                    baseName = (!string.IsNullOrEmpty(firstProjectName) ? SanitizeFileName(projectFile.ProjectInfo.First().ProjectName) : global::StringLookup.LookupString(735375989));
                 }
                 else
                 {
-                    text6 = SanitizeFileName(Path.GetFileNameWithoutExtension(text2));
+                    baseName = SanitizeFileName(Path.GetFileNameWithoutExtension(sourceFilePath));
                 }
             }
             else
             {
-                text6 = SanitizeFileName(text3);
+                baseName = SanitizeFileName(backupFileName);
             }
-            string text8 = text6;
             // Sanitizing can leave an empty string, so the default name is applied again here.
-            if (string.IsNullOrEmpty(text8))
+            if (string.IsNullOrEmpty(baseName))
             {
-                text8 = global::StringLookup.LookupString(735375989);
+                baseName = global::StringLookup.LookupString(735375989);
             }
             // A local-time timestamp in the name keeps repeated restores from colliding with
             // earlier output.
             DateTime now = DateTime.Now;
-            string text9 = now.ToString(global::StringLookup.LookupString(735472339));
-            string text10 = text8 + global::StringLookup.LookupString(735375943) + text9 + global::StringLookup.LookupString(735372097);
-            string text11 = Path.Combine(text5, text10);
+            string timestamp = now.ToString(global::StringLookup.LookupString(735472339));
+            string fileName = baseName + global::StringLookup.LookupString(735375943) + timestamp + global::StringLookup.LookupString(735372097);
+            string targetPath = Path.Combine(targetFolder, fileName);
             // The prompt defaults to No, so pressing Enter does not write the file.
-            MessageBoxResult messageBoxResult = WindowHelper.ShowMessageBox(global::StringLookup.LookupString(735375958) + text4 + global::StringLookup.LookupString(735376889) + text11 + global::StringLookup.LookupString(735376849), global::StringLookup.LookupString(735376668), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+            MessageBoxResult messageBoxResult = WindowHelper.ShowMessageBox(global::StringLookup.LookupString(735375958) + summary + global::StringLookup.LookupString(735376889) + targetPath + global::StringLookup.LookupString(735376849), global::StringLookup.LookupString(735376668), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
             if (messageBoxResult != MessageBoxResult.Yes)
             {
                 return;
@@ -490,9 +488,9 @@ namespace CircuitTools.Initialization
                 editor.WriteMessage(global::StringLookup.LookupString(735376754));
                 // A save failure is logged and reported in both the editor and a message box. Any
                 // partial file is not removed here.
-                MsgPackFileHandler.SaveProjectFileToAtpx(projectFile, text11);
-                editor.WriteMessage(global::StringLookup.LookupString(735376555) + text11);
-                WindowHelper.ShowMessageBox(global::StringLookup.LookupString(735376561) + text11, global::StringLookup.LookupString(735376635), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MsgPackFileHandler.SaveProjectFileToAtpx(projectFile, targetPath);
+                editor.WriteMessage(global::StringLookup.LookupString(735376555) + targetPath);
+                WindowHelper.ShowMessageBox(global::StringLookup.LookupString(735376561) + targetPath, global::StringLookup.LookupString(735376635), MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
             catch (Exception ex3)
             {
