@@ -264,7 +264,7 @@ public partial class Commands
         return;
       // Spline edge layout is forced off for this layout and the previous value is put back on
       // both paths. An exception thrown between here and the restore leaves it at 0.
-      int num1 = SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline;
+      int previousSplineSetting = SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline;
       SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = 0;
       // Takes every model space entity with circuit data, so the layout always covers the whole
       // drawing and ignores any selection.
@@ -278,20 +278,18 @@ public partial class Commands
       ProjectCacheLookups.BuildModelSpaceGraphAndGraphDataProvider(entities, out nodes, out edges, ref graph, ref dataProviderHelper, true, false);
       SelectionHelpers.SetupSegmentLabelsDataProvider(edges, dataProviderHelper);
       CircuitLayout.SetupCircuitPairsDataProvider(edges, dataProviderHelper);
-      Dictionary<NodeKey, zaldaNia.Layout.Graph.Node> nodes1 = nodes;
-      Dictionary<EdgeKey, zaldaNia.Layout.Graph.Edge> edges1 = edges;
       // A token that is never cancelled, so the layout runs until it finishes.
-      if (GraphLayoutHelper.PerformGraphLayout(ref graph, ref dataProviderHelper, nodes1, new CancellationToken(), (TimingOptions) null, edges1))
+      if (GraphLayoutHelper.PerformGraphLayout(ref graph, ref dataProviderHelper, nodes, new CancellationToken(), (TimingOptions) null, edges))
       {
         // When the layout fails, model space is left unchanged and labels are not refreshed.
         LayoutBuilder.ReadGraphMapCoordinatesAndUpdateAutoCADGraphModelSpace(graph, nodes, edges, false, true, false, true);
-        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = num1;
+        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = previousSplineSetting;
         // Labels are refreshed after the spline setting is restored, so the refresh sees the
         // user's own value.
         this.atrefresh_labels_full();
       }
       else
-        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = num1;
+        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = previousSplineSetting;
     }
 
     [CommandMethod("atset_elevations", CommandFlags.UsePickSet)]

@@ -106,7 +106,7 @@ namespace CircuitTools.Initialization
         try
         {
           File.Copy(workingDbFilePath, drawingPath, false);
-          bool flag1 = false;
+          bool syncedOpenDocument = false;
           // A document already open at the target path is synced from memory; otherwise the copied
           // file is synced from disk, so each drawing is synced exactly once.
           if (CoreApplication.DocumentManager.Count > 0)
@@ -116,11 +116,11 @@ namespace CircuitTools.Initialization
               if (current.Name.ToLower() == drawingPath.ToLower())
               {
                 await ProjectHelper.SyncDocumentAsync(current, false);
-                flag1 = true;
+                syncedOpenDocument = true;
               }
             }
           }
-          if (!flag1)
+          if (!syncedOpenDocument)
             await ProjectHelper.SyncDrawingFileAsync(drawingPath, false);
           // The drawing list is reloaded after the sync, so the cache below receives any drawing
           // ids added by the sync.

@@ -516,10 +516,9 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
     };
     if (config.RiserSnapToGrid && config.RiserGridSpacing > 0.0)
       hierarchicalLayout.GridSpacing = config.RiserGridSpacing;
-    var flag1 = config.RiserApplyLineWrapping;
     // Node labels are ignored when label ignoring or line wrapping is on. Otherwise the layout
     // makes room for them.
-    hierarchicalLayout.NodeLabelPlacement = !config.RiserIgnoreLabels & !flag1
+    hierarchicalLayout.NodeLabelPlacement = !config.RiserIgnoreLabels & !config.RiserApplyLineWrapping
         ? NodeLabelPlacement.Consider
         : NodeLabelPlacement.Ignore;
     hierarchicalLayout.EdgeLabelPlacement = EdgeLabelPlacement.Ignore;
@@ -766,30 +765,30 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
         // Rows of candidates on the left and right sides every 10 units from the top edge, at
         // least one row. Example: height 45 gives 5 rows at offsets -22.5, -12.5, -2.5, 7.5 and
         // 17.5.
-        int num1 = Math.Max(1, (int) (height / 10.0) + 1);
-        for (int i = 0; i < num1; ++i)
+        int rowCount = Math.Max(1, (int) (height / 10.0) + 1);
+        for (int i = 0; i < rowCount; ++i)
         {
-          double num2 = -height / 2.0 + i * 10.0;
-          if (num2 > height / 2.0)
+          double y = -height / 2.0 + i * 10.0;
+          if (y > height / 2.0)
             break;
           candidates.AddFixedCandidate(PortSides.Left,
-            new PointD(-width / 2.0, num2), 0.0, 1);
+            new PointD(-width / 2.0, y), 0.0, 1);
           candidates.AddFixedCandidate(PortSides.Right,
-            new PointD(width / 2.0, num2), 0.0, 1);
+            new PointD(width / 2.0, y), 0.0, 1);
         }
         // Columns of candidates on the top and bottom sides every 5 units from the left edge, at
         // least one column. Example: width 12 gives 3 columns at -6, -1 and 4, so the right corner
         // itself gets no candidate.
-        int num3 = Math.Max(1, (int) (width / 5.0) + 1);
-        for (int j = 0; j < num3; ++j)
+        int columnCount = Math.Max(1, (int) (width / 5.0) + 1);
+        for (int j = 0; j < columnCount; ++j)
         {
-          double num4 = -width / 2.0 + j * 5.0;
-          if (num4 > width / 2.0)
+          double x = -width / 2.0 + j * 5.0;
+          if (x > width / 2.0)
             break;
           candidates.AddFixedCandidate(PortSides.Top,
-            new PointD(num4, -height / 2.0), 0.0, 1);
+            new PointD(x, -height / 2.0), 0.0, 1);
           candidates.AddFixedCandidate(PortSides.Bottom,
-            new PointD(num4, height / 2.0), 0.0, 1);
+            new PointD(x, height / 2.0), 0.0, 1);
         }
         portCandidatesDataMapper[node2] = candidates;
         ++num;
