@@ -82,7 +82,7 @@ internal sealed partial class DeviceDataService
             if (!string.IsNullOrEmpty(layer) && ((LayerTable)transaction.GetObject(db.LayerTableId, OpenMode.ForRead)).Has(layer))
                 reference.Layer = layer;
             var definition = (BlockTableRecord)transaction.GetObject(blockId, OpenMode.ForRead);
-            CircuitTools.EmptyMarker2.SetDeviceId(ref definition, transaction, ref reference);
+            CircuitTools.BlockReferenceSetup.SetDeviceId(ref definition, transaction, ref reference);
             handle = reference.Handle.ToString();
             extents = reference.GeometricExtents;
             transaction.Commit();

@@ -84,7 +84,7 @@ public class ReplaceBlocksAndTextStyleTests
             tr.AddNewlyCreatedDBObject(replacement, true);
             var args = new object[] { original, replacement };
             typeof(Commands).GetMethod("CopyBlockProperties", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
-            EmptyMarker2.ApplyBlockAttributes(ref definition, tr, ref replacement);
+            BlockReferenceSetup.ApplyBlockAttributes(ref definition, tr, ref replacement);
             return (original, replacement, tr);
         }
         finally

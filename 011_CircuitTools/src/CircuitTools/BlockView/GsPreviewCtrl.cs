@@ -183,7 +183,7 @@ public class GsPreviewCtrl : System.Windows.Forms.Control
                             // SetDatabaseDefaults needs the database's current values.
                             br.SetDatabaseDefaults(db);
 
-                            EmptyMarker2.ApplyBlockAttributes(ref bTblR, tr, ref br);
+                            BlockReferenceSetup.ApplyBlockAttributes(ref bTblR, tr, ref br);
                             Extents3d extents = new Extents3d();
                             try
                             {

@@ -271,7 +271,7 @@ namespace CircuitTools.Initialization
 
                                 // Attribute values from the block definition are copied to the new
                                 // reference only after the block has been placed on its layer.
-                                EmptyMarker2.ApplyBlockAttributes(ref block, tr, ref newBlockRef);
+                                BlockReferenceSetup.ApplyBlockAttributes(ref block, tr, ref newBlockRef);
                                 
                             }
                         }

@@ -291,7 +291,7 @@ public partial class Commands
                                             // Layer and colour come from project settings, so they
                                             // are applied only while a project is open. Otherwise
                                             // the polyline keeps its defaults.
-                                            EmptyMarker.SetLayerAndColor(transaction, ref database, ref pline, SettingsHelper.CurrentProjectSettings.PlineComponentLayer, database.Cecolor.ColorIndex);
+                                            WirePathLayers.SetLayerAndColor(transaction, ref database, ref pline, SettingsHelper.CurrentProjectSettings.PlineComponentLayer, database.Cecolor.ColorIndex);
                                         }
                                         // Both ends are trimmed at their blocks before the
                                         // polyline is added to the database.

@@ -193,7 +193,7 @@ namespace CircuitTools.Initialization
                                             // The polyline gets the project's polyline layer
                                             // before the intersection tests and before it is
                                             // appended. This only happens inside a project.
-                                            EmptyMarker.PruefePlineLayer(trans, ref db, ref polytrail,
+                                            WirePathLayers.PruefePlineLayer(trans, ref db, ref polytrail,
                                                 SettingsHelper.CurrentProjectSettings
                                                     .PlineComponentLayer, db.Cecolor.ColorIndex);
                                         }
@@ -452,7 +452,7 @@ namespace CircuitTools.Initialization
                                 //10.4 die Layer müssen vorbereitet werden:
                                 if (ProjectHelper.LocalProjectFilePath != null)
                                 {
-                                    EmptyMarker.PruefePlineLayer(trans, ref db, ref polytrail,
+                                    WirePathLayers.PruefePlineLayer(trans, ref db, ref polytrail,
                                         SettingsHelper.CurrentProjectSettings
                                             .PlineComponentLayer, db.Cecolor.ColorIndex);
                                 }

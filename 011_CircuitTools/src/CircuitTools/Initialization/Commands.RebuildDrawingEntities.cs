@@ -328,7 +328,7 @@ namespace CircuitTools.Initialization
 
                                             // The device id is written onto the new reference so
                                             // that later runs can match it with ReadDeviceData.
-                                            EmptyMarker2.SetDeviceId(ref btrDevice, trans, ref br);
+                                            BlockReferenceSetup.SetDeviceId(ref btrDevice, trans, ref br);
                                         }
                                     }
                                     catch (System.Exception ex)
@@ -527,7 +527,7 @@ namespace CircuitTools.Initialization
                                             {
                                                 // The component layer and colour are applied only
                                                 // when a local project file is open.
-                                                EmptyMarker.SetLayerAndColor(trans, ref db, ref newPolyline,
+                                                WirePathLayers.SetLayerAndColor(trans, ref db, ref newPolyline,
                                                     SettingsHelper.CurrentProjectSettings.PlineComponentLayer, db.Cecolor.ColorIndex);
                                             }
 

@@ -288,7 +288,7 @@ namespace CircuitTools.Initialization
 
                                     // This uses the new block's definition (blockTableRecord), not
                                     // the definition of the block being replaced.
-                                    EmptyMarker2.ApplyBlockAttributes(ref blockTableRecord, tr2, ref newBlockRef);
+                                    BlockReferenceSetup.ApplyBlockAttributes(ref blockTableRecord, tr2, ref newBlockRef);
 
                                     // Move Attributes
                                     var tlAttributeCollection = br.AttributeCollection;
@@ -467,7 +467,7 @@ namespace CircuitTools.Initialization
                                     changeSpace.AppendEntity(blockRefx);
                                     tr2.AddNewlyCreatedDBObject(blockRefx, true);
 
-                                    EmptyMarker2.ApplyBlockAttributes(ref blockTable2, tr2, ref blockRefx);
+                                    BlockReferenceSetup.ApplyBlockAttributes(ref blockTable2, tr2, ref blockRefx);
 
                                     // Ensure the device layer
                                     EnsureDeviceLayer(db, tr2, deviceTable, blockRefx);

@@ -265,7 +265,7 @@ public partial class Commands
                                     {
                                     }
                                 }
-                                EmptyMarker2.ApplyBlockAttributes(ref blockDefinition, txn, ref newBlockReference);
+                                BlockReferenceSetup.ApplyBlockAttributes(ref blockDefinition, txn, ref newBlockReference);
                                 newBlockIds.Add(newBlockReference.ObjectId);
                                 // The old reference is erased only after the new one is in the
                                 // original's space and its ID has been recorded.
@@ -325,7 +325,7 @@ public partial class Commands
 
                                 modelSpace.AppendEntity(newBlockReference);
                                 txn.AddNewlyCreatedDBObject(newBlockReference, true);
-                                EmptyMarker2.ApplyBlockAttributes(ref blockDefinition, txn, ref newBlockReference);
+                                BlockReferenceSetup.ApplyBlockAttributes(ref blockDefinition, txn, ref newBlockReference);
                                 newBlockIds.Add(newBlockReference.ObjectId);
                                 selectedEntity.Erase(true);
                             }

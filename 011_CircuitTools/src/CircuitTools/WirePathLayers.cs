@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace CircuitTools
 {
 	/// <summary>Puts the wire paths a command draws on their layer.</summary>
-	internal static class EmptyMarker
+	internal static class WirePathLayers
 	{
 		/// <summary>
 		/// Puts the polyline on the named layer, made with the given colour index when the drawing

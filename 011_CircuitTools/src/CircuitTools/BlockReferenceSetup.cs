@@ -5,7 +5,7 @@ namespace CircuitTools
 	/// <summary>
 	/// Gives a newly placed block reference the attributes its block definition declares.
 	/// </summary>
-	internal static class EmptyMarker2
+	internal static class BlockReferenceSetup
 	{
 		/// <summary>
 		/// Adds one attribute reference for each non-constant attribute definition of the block,
