@@ -309,7 +309,7 @@ internal static partial class DrawingSyncService
             entities = query.Matches;
             // The 10,000 cap only applies when large sets are allowed; the cap checks the matched
             // entities, not the requested handles.
-            if (allowLarge && entities.Count > 10000)
+            if (allowLarge && entities.Count > PolicyHost.MaxRows)
                 return $"{StringLookup.LookupString(735422198)}{entities.Count}{StringLookup.LookupString(735387006)}";
 
             var missing = query.Missing;
