@@ -196,19 +196,19 @@ internal sealed class CadBlockReference<T0, T1, T2, T3, T4, T5, T6, T7, T8, T9, 
         object[] values = new object[11];
         // Each field is converted to text before formatting, so the format string cannot apply
         // format specifiers to the underlying types.
-        values[0] = (object)_handle != null ? _handle.ToString() : null;
-        values[1] = (object)_type != null ? _type.ToString() : null;
-        values[2] = (object)_layer != null ? _layer.ToString() : null;
-        values[3] = (object)_block != null ? _block.ToString() : null;
-        values[4] = (object)_fireCadDevice != null ? _fireCadDevice.ToString() : null;
-        values[5] = (object)_xref != null ? _xref.ToString() : null;
-        values[6] = (object)_position != null ? _position.ToString() : null;
-        values[7] = (object)_rotationDegrees != null ? _rotationDegrees.ToString() : null;
-        values[8] = (object)_scale != null ? _scale.ToString() : null;
-        values[9] = (object)_attributes != null ? _attributes.ToString() : null;
-        values[10] = (object)_bounds != null ? _bounds.ToString() : null;
+        values[0] = _handle != null ? _handle.ToString() : null;
+        values[1] = _type != null ? _type.ToString() : null;
+        values[2] = _layer != null ? _layer.ToString() : null;
+        values[3] = _block != null ? _block.ToString() : null;
+        values[4] = _fireCadDevice != null ? _fireCadDevice.ToString() : null;
+        values[5] = _xref != null ? _xref.ToString() : null;
+        values[6] = _position != null ? _position.ToString() : null;
+        values[7] = _rotationDegrees != null ? _rotationDegrees.ToString() : null;
+        values[8] = _scale != null ? _scale.ToString() : null;
+        values[9] = _attributes != null ? _attributes.ToString() : null;
+        values[10] = _bounds != null ? _bounds.ToString() : null;
         // A null provider makes numeric fields such as rotation and scale follow the current
         // culture's separators.
-        return string.Format((System.IFormatProvider)null, format, values);
+        return string.Format(null, format, values);
     }
 }

@@ -217,7 +217,7 @@ internal sealed partial class CircuitReportBuilder
     {
       this.SetLevels(new List<CircuitReportBuilder.ILevelNode>());
       this.levelCount = 6;
-      this.GetLevels().Add((CircuitReportBuilder.ILevelNode) new CircuitReportBuilder.LevelNodeA());
+      this.GetLevels().Add(new CircuitReportBuilder.LevelNodeA());
     }
 
     public string Name

@@ -99,10 +99,10 @@ internal sealed class ComponentRecord<T0, T1, T2, T3>
         // string.Format throws.
         string format = StringLookup.LookupString(735485609);
         object[] values = new object[4];
-        values[0] = (object)_handle != null ? _handle.ToString() : null;
-        values[1] = (object)_part != null ? _part.ToString() : null;
-        values[2] = (object)_label != null ? _label.ToString() : null;
-        values[3] = (object)_onCircuits != null ? _onCircuits.ToString() : null;
-        return string.Format((System.IFormatProvider)null, format, values);
+        values[0] = _handle != null ? _handle.ToString() : null;
+        values[1] = _part != null ? _part.ToString() : null;
+        values[2] = _label != null ? _label.ToString() : null;
+        values[3] = _onCircuits != null ? _onCircuits.ToString() : null;
+        return string.Format(null, format, values);
     }
 }

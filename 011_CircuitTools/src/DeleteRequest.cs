@@ -95,10 +95,10 @@ internal sealed class DeleteRequest<T0, T1, T2, T3>
         string format = StringLookup.LookupString(735502586);
         object[] values = new object[4];
         // Null fields become null arguments and print as empty text.
-        values[0] = (object)_dryRun != null ? _dryRun.ToString() : null;
-        values[1] = (object)_entitiesToDelete != null ? _entitiesToDelete.ToString() : null;
-        values[2] = (object)_targetsDigest != null ? _targetsDigest.ToString() : null;
-        values[3] = (object)_note != null ? _note.ToString() : null;
-        return string.Format((System.IFormatProvider)null, format, values);
+        values[0] = _dryRun != null ? _dryRun.ToString() : null;
+        values[1] = _entitiesToDelete != null ? _entitiesToDelete.ToString() : null;
+        values[2] = _targetsDigest != null ? _targetsDigest.ToString() : null;
+        values[3] = _note != null ? _note.ToString() : null;
+        return string.Format(null, format, values);
     }
 }

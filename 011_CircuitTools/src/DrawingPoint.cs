@@ -61,8 +61,8 @@ internal sealed class DrawingPoint<T0, T1>
         // The format must reference only indices 0 and 1, or formatting throws.
         string format = StringLookup.LookupString(735485231);
         object[] values = new object[2];
-        values[0] = (object)_drawing != null ? _drawing.ToString() : null;
-        values[1] = (object)_point != null ? _point.ToString() : null;
-        return string.Format((System.IFormatProvider)null, format, values);
+        values[0] = _drawing != null ? _drawing.ToString() : null;
+        values[1] = _point != null ? _point.ToString() : null;
+        return string.Format(null, format, values);
     }
 }

@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 /// </summary>
 internal static class ExcludedNames
 {
-  internal static readonly HashSet<string> ExcludedNameSet = new HashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase){ StringLookup.LookupString(735547615L).ToString(), StringLookup.LookupString(735547434L).ToString(), StringLookup.LookupString(735547428L).ToString(), StringLookup.LookupString(735547407L).ToString(), StringLookup.LookupString(735547420L).ToString(), StringLookup.LookupString(735547502L).ToString(), StringLookup.LookupString(735547519L).ToString(), StringLookup.LookupString(735547464L).ToString(), StringLookup.LookupString(735547480L).ToString() };
+  internal static readonly HashSet<string> ExcludedNameSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { StringLookup.LookupString(735547615L).ToString(), StringLookup.LookupString(735547434L).ToString(), StringLookup.LookupString(735547428L).ToString(), StringLookup.LookupString(735547407L).ToString(), StringLookup.LookupString(735547420L).ToString(), StringLookup.LookupString(735547502L).ToString(), StringLookup.LookupString(735547519L).ToString(), StringLookup.LookupString(735547464L).ToString(), StringLookup.LookupString(735547480L).ToString() };
 
   /// <summary>The sheets of the drawing's index: its paper layouts whose names are not excluded. Returns their number.</summary>
   internal static int RefreshSheetIndex(Database database)

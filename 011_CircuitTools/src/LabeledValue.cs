@@ -65,9 +65,9 @@ internal sealed class LabeledValue<T0, T1>
         object[] values = new object[2];
         // A null field is passed as a null argument, which string.Format renders as an empty
         // string instead of throwing.
-        values[0] = (object)_label != null ? _label.ToString() : null;
-        values[1] = (object)_value != null ? _value.ToString() : null;
+        values[0] = _label != null ? _label.ToString() : null;
+        values[1] = _value != null ? _value.ToString() : null;
         // A null format provider means the current culture formats the arguments.
-        return string.Format((System.IFormatProvider)null, format, values);
+        return string.Format(null, format, values);
     }
 }

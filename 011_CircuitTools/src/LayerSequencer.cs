@@ -32,7 +32,7 @@ internal sealed partial class LayerSequencer : zaldaNia.Layout.Hierarchical.ISeq
         {
             layer = layers[layerIndex];
             // Copied to a list so the layer's own node sequence is not read while being replaced.
-            nodes = System.Linq.Enumerable.ToList<zaldaNia.Layout.Graph.Node>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Node>)layer.Nodes);
+            nodes = System.Linq.Enumerable.ToList<zaldaNia.Layout.Graph.Node>(layer.Nodes);
             if (nodes.Count > 1)
             {
                 System.Collections.Generic.Dictionary<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> groups = FindGroups(layer, nodes);
@@ -47,7 +47,7 @@ internal sealed partial class LayerSequencer : zaldaNia.Layout.Hierarchical.ISeq
                 {
                     ordered = OrderGroupedNodes(nodes, groups, graph, layerOf, positionOf, layerIndex);
                 }
-                layer.SetNodeOrder(new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Node>)ordered));
+                layer.SetNodeOrder(new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(ordered));
             }
         }
     }

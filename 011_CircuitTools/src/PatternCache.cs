@@ -101,7 +101,7 @@ internal sealed class PatternCache
     /// the device data record (CORE_DATA) in its extension dictionary, or null without one.
     /// </summary>
     internal static string ReadDeviceData(ref Autodesk.AutoCAD.DatabaseServices.BlockReference blockReference, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
-        => ReadDeviceData((Autodesk.AutoCAD.DatabaseServices.DBObject)blockReference, transaction);
+        => ReadDeviceData(blockReference, transaction);
 
     /// <summary>The device data of a block reference that is one of the project's device blocks; see ReadDeviceData.</summary>
     internal static string CheckIfBlockIsFireCADBlock(ref Autodesk.AutoCAD.DatabaseServices.BlockReference blockReference, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)

@@ -280,25 +280,25 @@ internal sealed class PlacedPart<T0, T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T1
         // index throws a FormatException.
         string format = StringLookup.LookupString(735483973);
         object[] values = new object[17];
-        values[0] = (object)_handle != null ? _handle.ToString() : null;
-        values[1] = (object)_kind != null ? _kind.ToString() : null;
-        values[2] = (object)_layer != null ? _layer.ToString() : null;
-        values[3] = (object)_block != null ? _block.ToString() : null;
-        values[4] = (object)_device != null ? _device.ToString() : null;
-        values[5] = (object)_xref != null ? _xref.ToString() : null;
-        values[6] = (object)_position != null ? _position.ToString() : null;
-        values[7] = (object)_rotation != null ? _rotation.ToString() : null;
-        values[8] = (object)_scale != null ? _scale.ToString() : null;
-        values[9] = (object)_attributes != null ? _attributes.ToString() : null;
-        values[10] = (object)_bounds != null ? _bounds.ToString() : null;
-        values[11] = (object)_partNo != null ? _partNo.ToString() : null;
-        values[12] = (object)_owner != null ? _owner.ToString() : null;
-        values[13] = (object)_network != null ? _network.ToString() : null;
-        values[14] = (object)_pins != null ? _pins.ToString() : null;
-        values[15] = (object)_footprint != null ? _footprint.ToString() : null;
-        values[16] = (object)_notes != null ? _notes.ToString() : null;
+        values[0] = _handle != null ? _handle.ToString() : null;
+        values[1] = _kind != null ? _kind.ToString() : null;
+        values[2] = _layer != null ? _layer.ToString() : null;
+        values[3] = _block != null ? _block.ToString() : null;
+        values[4] = _device != null ? _device.ToString() : null;
+        values[5] = _xref != null ? _xref.ToString() : null;
+        values[6] = _position != null ? _position.ToString() : null;
+        values[7] = _rotation != null ? _rotation.ToString() : null;
+        values[8] = _scale != null ? _scale.ToString() : null;
+        values[9] = _attributes != null ? _attributes.ToString() : null;
+        values[10] = _bounds != null ? _bounds.ToString() : null;
+        values[11] = _partNo != null ? _partNo.ToString() : null;
+        values[12] = _owner != null ? _owner.ToString() : null;
+        values[13] = _network != null ? _network.ToString() : null;
+        values[14] = _pins != null ? _pins.ToString() : null;
+        values[15] = _footprint != null ? _footprint.ToString() : null;
+        values[16] = _notes != null ? _notes.ToString() : null;
         // Formatting uses the current culture, so the text output can differ between machines and
         // should not be parsed back.
-        return string.Format((System.IFormatProvider)null, format, values);
+        return string.Format(null, format, values);
     }
 }

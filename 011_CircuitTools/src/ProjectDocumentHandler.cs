@@ -106,7 +106,7 @@ internal static partial class ProjectDocumentHandler
                             if (!progressForm.HasUserCancelled)
                             {
                                 progressForm.Line1 = cl = "MigrateReferences()";
-                                LayoutCache.RefreshLabelsTask(true, (Dictionary<string, ObjectId>)null, false, progressForm, (ISet<Guid>)null);
+                                LayoutCache.RefreshLabelsTask(true, null, false, progressForm, null);
 
                                 progressForm.Value += 1;
                             }

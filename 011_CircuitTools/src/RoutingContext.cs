@@ -105,6 +105,6 @@ internal sealed partial class RoutingContext
         Assign(new System.Collections.Generic.Dictionary<string, System.Nullable<int>>());
         // The cast to short picks the Assign overload for the short field, which sets the default
         // routing mode of 7.
-        Assign((short)7);
+        Assign(7);
     }
 }

@@ -60,19 +60,19 @@ public partial class Commands
           // Loads the segment rows and the circuit's virtual pairings into the change tracker so
           // the loop below can search Local without a query for each key.
           workingDbModel.SegmentTables.Where<SegmentTable>(st => st.DrawingId == LayoutCache.CurrentId).Load<SegmentTable>();
-          workingDbModel.PreviousSegmentsTables.Where<PreviousSegmentsTable>(pst => pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == (bool?) true).Load<PreviousSegmentsTable>();
+          workingDbModel.PreviousSegmentsTables.Where<PreviousSegmentsTable>(pst => pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == true).Load<PreviousSegmentsTable>();
           List<PreviousSegmentsTable> previousSegmentsTableList = new List<PreviousSegmentsTable>();
           foreach (string key1 in entities.Keys)
           {
             // A selected key with no segment row in the current drawing is skipped.
-            SegmentTable key = workingDbModel.SegmentTables.Local.FirstOrDefault<SegmentTable>((Func<SegmentTable, bool>) (st => st.Key == key1));
+            SegmentTable key = workingDbModel.SegmentTables.Local.FirstOrDefault<SegmentTable>(st => st.Key == key1);
             if (key != null)
             {
               // A pairing matches on both ends: StartKey against the segment key and EndKey
               // against the segment's EndKey. A pairing stored with its ends reversed is not
               // found.
-              PreviousSegmentsTable segmentsTable = workingDbModel.PreviousSegmentsTables.Local.FirstOrDefault<PreviousSegmentsTable>((Func<PreviousSegmentsTable, bool>) (pst =>
-                pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == (bool?) true && pst.StartKey == key.Key && pst.EndKey == key.EndKey));
+              PreviousSegmentsTable segmentsTable = workingDbModel.PreviousSegmentsTables.Local.FirstOrDefault<PreviousSegmentsTable>(pst =>
+                pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == true && pst.StartKey == key.Key && pst.EndKey == key.EndKey);
               if (segmentsTable != null)
                 previousSegmentsTableList.Add(segmentsTable);
             }
@@ -115,13 +115,13 @@ public partial class Commands
       if (mdiActiveDocument == null)
         return;
       // Runs only when the current drawing is one of the active working drawings.
-      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>(id => id == LayoutCache.CurrentId))
         return;
       Dictionary<string, ObjectId> selectedEntities;
       // A cancelled prompt or an empty selection ends the command before any label is changed.
       if (ProjectScopes.SelectACADEntitiesWithCircuitData(false, out selectedEntities, "Select entities to override labels", true, false, false) is not {Status: PromptStatus.OK} || !selectedEntities.Any<KeyValuePair<string, ObjectId>>())
         return;
-      EntityIndex.OverrideSegmentLabelForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) selectedEntities.Keys.ToList<string>());
+      EntityIndex.OverrideSegmentLabelForEntitiesWithKeys(mdiActiveDocument, selectedEntities.Keys.ToList<string>());
       mdiActiveDocument.Editor.SetImpliedSelection(selectedEntities.Values.ToArray<ObjectId>());
     }
 
@@ -134,11 +134,11 @@ public partial class Commands
       Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
       if (mdiActiveDocument == null)
         return;
-      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>(id => id == LayoutCache.CurrentId))
         return;
       Dictionary<string, ObjectId> dictionary = EntityIndex.SelectSegmentEntities(mdiActiveDocument);
       // When SelectSegmentEntities returns null, null is passed on instead of an empty key list.
-      EntityIndex.ClearSegmentLabelOverridesForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) dictionary?.Keys.ToList<string>());
+      EntityIndex.ClearSegmentLabelOverridesForEntitiesWithKeys(mdiActiveDocument, dictionary?.Keys.ToList<string>());
     }
 
     [CommandMethod("atconvert_circuit_pairs", CommandFlags.Session | CommandFlags.Redraw | CommandFlags.UsePickSet)]
@@ -150,10 +150,10 @@ public partial class Commands
       Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
       if (mdiActiveDocument == null)
         return;
-      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>(id => id == LayoutCache.CurrentId))
         return;
       Dictionary<string, ObjectId> dictionary = EntityIndex.SelectSegmentEntities(mdiActiveDocument);
-      EntityIndex.ConvertCircuitPairsForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) dictionary?.Keys.ToList<string>());
+      EntityIndex.ConvertCircuitPairsForEntitiesWithKeys(mdiActiveDocument, dictionary?.Keys.ToList<string>());
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ public partial class Commands
         // isEnabled latches to true once the callback sees any value above 5 and never resets, so
         // it records whether any value passed 5 during the run. It only picks which ending is
         // added to the summary.
-        var (rounds, summaryEdges, summarySkipped, squaringRounds, squaringError) = SyncCache.RouteCircuitWires(mdiActiveDocument, (IReadOnlyCollection<string>)activeEntityKeys.Keys.ToList<string>(), (Func<int, bool>)((int i) => isEnabled |= i > 5));
+        var (rounds, summaryEdges, summarySkipped, squaringRounds, squaringError) = SyncCache.RouteCircuitWires(mdiActiveDocument, activeEntityKeys.Keys.ToList<string>(), (int i) => isEnabled |= i > 5);
         // Writes nothing when no routing round ran and squaring rounds ran. In that case
         // squaringError is not shown either.
         if (rounds != 0 || squaringRounds <= 0)
@@ -279,7 +279,7 @@ public partial class Commands
       SelectionHelpers.SetupSegmentLabelsDataProvider(edges, dataProviderHelper);
       CircuitLayout.SetupCircuitPairsDataProvider(edges, dataProviderHelper);
       // A token that is never cancelled, so the layout runs until it finishes.
-      if (GraphLayoutHelper.PerformGraphLayout(ref graph, ref dataProviderHelper, nodes, new CancellationToken(), (TimingOptions) null, edges))
+      if (GraphLayoutHelper.PerformGraphLayout(ref graph, ref dataProviderHelper, nodes, new CancellationToken(), null, edges))
       {
         // When the layout fails, model space is left unchanged and labels are not refreshed.
         LayoutBuilder.ReadGraphMapCoordinatesAndUpdateAutoCADGraphModelSpace(graph, nodes, edges, false, true, false, true);

@@ -236,7 +236,7 @@ namespace CircuitTools.Initialization
 
                             // Segments with no primary cable are skipped here; the
                             // undefined-segments command picks them up.
-                            foreach (var seg in segmentTables.Where(x => x.PrimaryCable != null && (x.LoadedHeadway > (x.PrimaryCable.MaximumConductivity * (decimal)40 / (decimal)100))))
+                            foreach (var seg in segmentTables.Where(x => x.PrimaryCable != null && (x.LoadedHeadway > (x.PrimaryCable.MaximumConductivity * 40 / 100))))
                             {
                                 if (!string.IsNullOrEmpty(seg.EntityHandle))
                                 {

@@ -265,7 +265,7 @@ namespace CircuitTools.Initialization
                     ProjectScopes.GetSelectedCircuitsRefreshLabels(out selectedCircuits, null, true, true, true);
 
                     // option is null when the window content is not RiserOptions.
-                    var option = ((System.Windows.Controls.ContentControl)radWindow).Content as zalrora.UI.RiserOptions;
+                    var option = radWindow.Content as zalrora.UI.RiserOptions;
 
                     if (selectedCircuits.Count > 0)
                     {
@@ -431,7 +431,7 @@ namespace CircuitTools.Initialization
                         // 3. Segment labels
                         progressDialog.Line1 = "Updating Segment Labels";
                         LayoutCache.RefreshLabelsTask(
-                            true, (Dictionary<string, ObjectId>)null, true, progressDialog, (System.Collections.Generic.ISet<System.Guid>)null);
+                            true, null, true, progressDialog, null);
                         progressDialog.Value += 1; // 3 of 3
 
                         // Cancelling during the segment step still returns false.
@@ -509,7 +509,7 @@ namespace CircuitTools.Initialization
                         // 3. Segment labels
                         progressDialog.Line1 = "Updating Segment Labels";
                         LayoutCache.RefreshLabelsTask(
-                            true, (Dictionary<string, ObjectId>)null, true, progressDialog, (System.Collections.Generic.ISet<System.Guid>)null);
+                            true, null, true, progressDialog, null);
                         progressDialog.Value += 1; // 3 of 3
 
                         // LogEnd is written only when no step was cancelled.

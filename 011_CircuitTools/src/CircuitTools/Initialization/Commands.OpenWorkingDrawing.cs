@@ -44,7 +44,7 @@ namespace CircuitTools.Initialization
       }
       using (WorkingDbModel context = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
       {
-        DatabaseTimeoutConfig.SetContextTimeout((DbContext) context, TimeoutType.Query);
+        DatabaseTimeoutConfig.SetContextTimeout(context, TimeoutType.Query);
         context.Drawings.Load<Drawing>();
         Drawing drawing1 = context.Drawings.FirstOrDefault<Drawing>(a => a.DrawingId == ProjectTree.SelectedProjectTreeDrawing);
         if (drawing1 == null)

@@ -155,7 +155,7 @@ namespace CircuitTools.Initialization
                         // being stored.
                         do
                         {
-                            var resultDrag = ed.Drag((Jig)myPolyJig);
+                            var resultDrag = ed.Drag(myPolyJig);
                             bWiederholen = resultDrag.Status == PromptStatus.OK;
                             if (bWiederholen)
                             {

@@ -284,7 +284,7 @@ namespace CircuitTools.Initialization
                                         Name = !string.IsNullOrWhiteSpace(devicePanelName) ? devicePanelName.Trim() : $"TBA {newDeviceAddress ?? circuitDevice.MasterSequence}",
 
                                         //reference from project
-                                        Address = (decimal)(newDeviceAddress ?? 0),
+                                        Address = newDeviceAddress ?? 0,
 
                                         //reference from project
                                         Type = deviceTable.PnlPointTypeId.Value,

@@ -264,20 +264,20 @@ namespace CircuitTools.Initialization
             if (ProjectHelper.LocalProjectFilePath == null)
                 return;
             SaveFileDialog saveFileDialog = new SaveFileDialog();
-            ((FileDialog)saveFileDialog).DefaultExt = StringLookup.LookupString(735564386);
-            ((FileDialog)saveFileDialog).Filter = StringLookup.LookupString(735524017);
-            ((FileDialog)saveFileDialog).AddExtension = true;
-            ((FileDialog)saveFileDialog).FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523993);
-            if (((CommonDialog)saveFileDialog).ShowDialog().GetValueOrDefault())
+            saveFileDialog.DefaultExt = StringLookup.LookupString(735564386);
+            saveFileDialog.Filter = StringLookup.LookupString(735524017);
+            saveFileDialog.AddExtension = true;
+            saveFileDialog.FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523993);
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
                 // The export runs outside the try, so only a failure to open the saved file is
                 // caught, logged and shown; an export failure reaches AutoCAD.
-                CircuitReportBuilder.ExportProjectDataTo(((FileDialog)saveFileDialog).FileName);
+                CircuitReportBuilder.ExportProjectDataTo(saveFileDialog.FileName);
                 try
                 {
                     // UseShellExecute is required to open a data file through its associated
                     // application instead of starting it as an executable.
-                    Process.Start(new ProcessStartInfo(((FileDialog)saveFileDialog).FileName)
+                    Process.Start(new ProcessStartInfo(saveFileDialog.FileName)
                     {
                         UseShellExecute = true
                     });
@@ -299,17 +299,17 @@ namespace CircuitTools.Initialization
             if (ProjectHelper.LocalProjectFilePath == null)
                 return;
             SaveFileDialog saveFileDialog = new SaveFileDialog();
-            ((FileDialog)saveFileDialog).DefaultExt = StringLookup.LookupString(735564386);
-            ((FileDialog)saveFileDialog).Filter = StringLookup.LookupString(735524017);
-            ((FileDialog)saveFileDialog).AddExtension = true;
-            ((FileDialog)saveFileDialog).FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523993);
-            if (((CommonDialog)saveFileDialog).ShowDialog().GetValueOrDefault())
+            saveFileDialog.DefaultExt = StringLookup.LookupString(735564386);
+            saveFileDialog.Filter = StringLookup.LookupString(735524017);
+            saveFileDialog.AddExtension = true;
+            saveFileDialog.FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523993);
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
                 // Same flow as the project data export: only opening the file is guarded.
-                CircuitReportBuilder.ExportProjectDataTo(((FileDialog)saveFileDialog).FileName);
+                CircuitReportBuilder.ExportProjectDataTo(saveFileDialog.FileName);
                 try
                 {
-                    Process.Start(new ProcessStartInfo(((FileDialog)saveFileDialog).FileName)
+                    Process.Start(new ProcessStartInfo(saveFileDialog.FileName)
                     {
                         UseShellExecute = true
                     });
@@ -331,17 +331,17 @@ namespace CircuitTools.Initialization
             if (ProjectHelper.LocalProjectFilePath == null)
                 return;
             SaveFileDialog saveFileDialog = new SaveFileDialog();
-            ((FileDialog)saveFileDialog).DefaultExt = StringLookup.LookupString(735564386);
-            ((FileDialog)saveFileDialog).Filter = StringLookup.LookupString(735524017);
-            ((FileDialog)saveFileDialog).AddExtension = true;
-            ((FileDialog)saveFileDialog).FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523881);
-            if (((CommonDialog)saveFileDialog).ShowDialog().GetValueOrDefault())
+            saveFileDialog.DefaultExt = StringLookup.LookupString(735564386);
+            saveFileDialog.Filter = StringLookup.LookupString(735524017);
+            saveFileDialog.AddExtension = true;
+            saveFileDialog.FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523881);
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
                 // Only opening the written file is guarded; an export failure is not caught here.
-                CircuitReportBuilder.ExportAllDeviceDataTo(((FileDialog)saveFileDialog).FileName);
+                CircuitReportBuilder.ExportAllDeviceDataTo(saveFileDialog.FileName);
                 try
                 {
-                    Process.Start(new ProcessStartInfo(((FileDialog)saveFileDialog).FileName)
+                    Process.Start(new ProcessStartInfo(saveFileDialog.FileName)
                     {
                         UseShellExecute = true
                     });
@@ -361,16 +361,16 @@ namespace CircuitTools.Initialization
             // This command checks neither the license nor an open project before showing the
             // dialog.
             OpenFileDialog openFileDialog = new OpenFileDialog();
-            ((CommonItemDialog)openFileDialog).Title = StringLookup.LookupString(735562260);
-            ((FileDialog)openFileDialog).Filter = StringLookup.LookupString(735522304);
+            openFileDialog.Title = StringLookup.LookupString(735562260);
+            openFileDialog.Filter = StringLookup.LookupString(735522304);
             openFileDialog.Multiselect = false;
-            ((CommonItemDialog)openFileDialog).ValidateNames = false;
+            openFileDialog.ValidateNames = false;
             OpenFileDialog openFileDialog2 = openFileDialog;
-            if (((CommonDialog)openFileDialog2).ShowDialog().GetValueOrDefault())
+            if (openFileDialog2.ShowDialog().GetValueOrDefault())
             {
                 // The sheet information is read from the chosen file before the progress dialog
                 // appears, and this step has no progress or cancel support.
-                CircuitReportBuilder.OptimiseSheetInfo(((FileDialog)openFileDialog2).FileName);
+                CircuitReportBuilder.OptimiseSheetInfo(openFileDialog2.FileName);
                 using (JalnenexProgressDialog jalnenexProgressDialog = new JalnenexProgressDialog())
                 {
                     jalnenexProgressDialog.Show();
@@ -403,22 +403,22 @@ namespace CircuitTools.Initialization
             if (ProjectHelper.LocalProjectFilePath == null)
                 return;
             SaveFileDialog saveFileDialog = new SaveFileDialog();
-            ((FileDialog)saveFileDialog).DefaultExt = StringLookup.LookupString(735564386);
-            ((FileDialog)saveFileDialog).Filter = StringLookup.LookupString(735524017);
-            ((FileDialog)saveFileDialog).AddExtension = true;
-            ((FileDialog)saveFileDialog).FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523947);
-            if (((CommonDialog)saveFileDialog).ShowDialog().GetValueOrDefault())
+            saveFileDialog.DefaultExt = StringLookup.LookupString(735564386);
+            saveFileDialog.Filter = StringLookup.LookupString(735524017);
+            saveFileDialog.AddExtension = true;
+            saveFileDialog.FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523947);
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
                 try
                 {
                     // The project setting picks the older legend export or the newer report
                     // builder; both write the file and return the worksheets written.
-                    List<ReportWorksheet> source = ((!SettingsHelper.CurrentProjectSettings.LegendReportSettings.GeneratePreviousVersionReport) ? DeviceReportBuilder.GenerateLegendReport(((FileDialog)saveFileDialog).FileName, (List<string>)null, LayoutCache.CurrentId, true) : AssemblyQueries.ExportLegendToExcel(((FileDialog)saveFileDialog).FileName, null, LayoutCache.CurrentId, true));
+                    List<ReportWorksheet> source = ((!SettingsHelper.CurrentProjectSettings.LegendReportSettings.GeneratePreviousVersionReport) ? DeviceReportBuilder.GenerateLegendReport(saveFileDialog.FileName, null, LayoutCache.CurrentId, true) : AssemblyQueries.ExportLegendToExcel(saveFileDialog.FileName, null, LayoutCache.CurrentId, true));
                     // The file is opened only when at least one worksheet was produced, so an
                     // empty legend leaves nothing opened.
                     if (source.Any())
                     {
-                        Process.Start(new ProcessStartInfo(((FileDialog)saveFileDialog).FileName)
+                        Process.Start(new ProcessStartInfo(saveFileDialog.FileName)
                         {
                             UseShellExecute = true
                         });
@@ -446,18 +446,18 @@ namespace CircuitTools.Initialization
             if (ProjectHelper.LocalProjectFilePath == null)
                 return;
             SaveFileDialog saveFileDialog = new SaveFileDialog();
-            ((FileDialog)saveFileDialog).DefaultExt = StringLookup.LookupString(735564386);
-            ((FileDialog)saveFileDialog).Filter = StringLookup.LookupString(735524017);
-            ((FileDialog)saveFileDialog).AddExtension = true;
-            ((FileDialog)saveFileDialog).FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523929);
-            if (((CommonDialog)saveFileDialog).ShowDialog().GetValueOrDefault())
+            saveFileDialog.DefaultExt = StringLookup.LookupString(735564386);
+            saveFileDialog.Filter = StringLookup.LookupString(735524017);
+            saveFileDialog.AddExtension = true;
+            saveFileDialog.FileName = zalrora.Runtime.Project.CurrentProjectName + StringLookup.LookupString(735523929);
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
                 try
                 {
                     // The file is opened only when the export returned at least one entry.
-                    if (ReportHelpers.ExportLegendToExcel(((FileDialog)saveFileDialog).FileName, null, LayoutCache.CurrentId, true).Any())
+                    if (ReportHelpers.ExportLegendToExcel(saveFileDialog.FileName, null, LayoutCache.CurrentId, true).Any())
                     {
-                        Process.Start(new ProcessStartInfo(((FileDialog)saveFileDialog).FileName)
+                        Process.Start(new ProcessStartInfo(saveFileDialog.FileName)
                         {
                             UseShellExecute = true
                         });

@@ -145,7 +145,7 @@ namespace CircuitTools.Jigs
                         // Apply the calculated height
                         if (scaled_height > 0)
                         {
-                            ((DBText)item.Key).Height = scaled_height;
+                            item.Key.Height = scaled_height;
                         }
 
                         // An exact match with the bare prefix is the label placed below and right
@@ -153,7 +153,7 @@ namespace CircuitTools.Jigs
                         // each axis.
                         if (item.Key.Tag.ToLower() == Consts.ContainerBlocks.FreeAttributePrefix.ToLower())
                         {
-                            ((DBText)item.Key).Justify = AttachmentPoint.TopLeft;
+                            item.Key.Justify = AttachmentPoint.TopLeft;
                             item.Key.UpdateMTextAttribute();
 
                             var maxPoint = ex.MaxPoint;
@@ -161,18 +161,18 @@ namespace CircuitTools.Jigs
                             // The corner at max X and min Y.
                             var innerMaxPoint = new Point3d(maxPoint.X, minPoint.Y, 0);
                             var innerCenterPoint = innerMaxPoint.Add(new Vector3d(scaled_height * 0.5, -scaled_height * 0.5, 0));
-                            var vector = ((DBText)item.Key).AlignmentPoint.GetVectorTo(innerCenterPoint);
+                            var vector = item.Key.AlignmentPoint.GetVectorTo(innerCenterPoint);
 
                             var matMove = Matrix3d.Displacement(vector);
-                            ((DBText)item.Key).TransformBy(matMove);
-                            ((DBText)item.Key).Rotation = 0;
+                            item.Key.TransformBy(matMove);
+                            item.Key.Rotation = 0;
                         }
 
                         // The "ur" label is anchored bottom-left, half a text height beyond the
                         // max X and max Y corner.
                         if (item.Key.Tag.ToLower() == (Consts.ContainerBlocks.FreeAttributePrefix + "ur").ToLower())
                         {
-                            ((DBText)item.Key).Justify = AttachmentPoint.BottomLeft;
+                            item.Key.Justify = AttachmentPoint.BottomLeft;
                             item.Key.UpdateMTextAttribute();
 
                             var maxPoint = ex.MaxPoint;
@@ -181,18 +181,18 @@ namespace CircuitTools.Jigs
                             var minPoint = ex.MaxPoint;
                             var innerMaxPoint = new Point3d(maxPoint.X, minPoint.Y, 0);
                             var innerCenterPoint = innerMaxPoint.Add(new Vector3d(scaled_height * 0.5, scaled_height * 0.5, 0));
-                            var vector = ((DBText)item.Key).AlignmentPoint.GetVectorTo(innerCenterPoint);
+                            var vector = item.Key.AlignmentPoint.GetVectorTo(innerCenterPoint);
 
                             var matMove = Matrix3d.Displacement(vector);
-                            ((DBText)item.Key).TransformBy(matMove);
-                            ((DBText)item.Key).Rotation = 0;
+                            item.Key.TransformBy(matMove);
+                            item.Key.Rotation = 0;
                         }
 
                         // The "dl" label is anchored bottom-right, and its corner is at min X and
                         // max Y.
                         if (item.Key.Tag.ToLower() == (Consts.ContainerBlocks.FreeAttributePrefix + "dl").ToLower())
                         {
-                            ((DBText)item.Key).Justify = AttachmentPoint.BottomRight;
+                            item.Key.Justify = AttachmentPoint.BottomRight;
                             item.Key.UpdateMTextAttribute();
 
                             var maxPoint = ex.MinPoint;
@@ -201,18 +201,18 @@ namespace CircuitTools.Jigs
 
                             // dl
                             var innerCenterPoint = innerMaxPoint.Add(new Vector3d(-scaled_height * 0.5, scaled_height * 0.5, 0));
-                            var vector = ((DBText)item.Key).AlignmentPoint.GetVectorTo(innerCenterPoint);
+                            var vector = item.Key.AlignmentPoint.GetVectorTo(innerCenterPoint);
 
                             var matMove = Matrix3d.Displacement(vector);
-                            ((DBText)item.Key).TransformBy(matMove);
-                            ((DBText)item.Key).Rotation = 0;
+                            item.Key.TransformBy(matMove);
+                            item.Key.Rotation = 0;
                         }
 
                         // The "dr" label is anchored top-right, and its corner is at min X and min
                         // Y.
                         if (item.Key.Tag.ToLower() == (Consts.ContainerBlocks.FreeAttributePrefix + "dr").ToLower())
                         {
-                            ((DBText)item.Key).Justify = AttachmentPoint.TopRight;
+                            item.Key.Justify = AttachmentPoint.TopRight;
                             item.Key.UpdateMTextAttribute();
 
                             var maxPoint = ex.MinPoint;
@@ -221,11 +221,11 @@ namespace CircuitTools.Jigs
 
                             // dr
                             var innerCenterPoint = innerMaxPoint.Add(new Vector3d(-scaled_height * 0.5, -scaled_height * 0.5, 0));
-                            var vector = ((DBText)item.Key).AlignmentPoint.GetVectorTo(innerCenterPoint);
+                            var vector = item.Key.AlignmentPoint.GetVectorTo(innerCenterPoint);
 
                             var matMove = Matrix3d.Displacement(vector);
-                            ((DBText)item.Key).TransformBy(matMove);
-                            ((DBText)item.Key).Rotation = 0;
+                            item.Key.TransformBy(matMove);
+                            item.Key.Rotation = 0;
                         }
                     }
 

@@ -1392,7 +1392,7 @@ namespace CircuitTools.Project
                 if (cacheProvider != null)
                 {
                     Log.Information("Disposing of cache provider...");
-                    ((IDisposable)cacheProvider).Dispose();
+                    cacheProvider.Dispose();
                     Log.Information("Cache provider disposed...");
                 }
             }

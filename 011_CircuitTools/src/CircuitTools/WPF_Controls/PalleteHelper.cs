@@ -119,7 +119,7 @@ namespace CircuitTools.WPF_Controls
             if (drawer.Dispatcher.CheckAccess())
                 drawer.OnProjectChanged(name);
             else
-                drawer.Dispatcher.BeginInvoke((Action)(() => drawer.OnProjectChanged(name)));
+                drawer.Dispatcher.BeginInvoke(() => drawer.OnProjectChanged(name));
             }
 
         /// <summary>Notifies the drawer that a project switch begins, on the UI thread.</summary>
@@ -131,7 +131,7 @@ namespace CircuitTools.WPF_Controls
             if (drawer.Dispatcher.CheckAccess())
                 drawer.OnProjectLoading(projectName);
             else
-                drawer.Dispatcher.BeginInvoke((Action)(() => drawer.OnProjectLoading(projectName)));
+                drawer.Dispatcher.BeginInvoke(() => drawer.OnProjectLoading(projectName));
             }
 
         /// <summary>Attaches the Design Assistant page to the drawer when the AI review feature is

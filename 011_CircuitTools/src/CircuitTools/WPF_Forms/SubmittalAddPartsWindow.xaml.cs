@@ -46,7 +46,7 @@ namespace CircuitTools.WPF_Forms
             string filter = SearchTextBox.Text.Trim();
             // An empty or blank search clears the filter; rows with no abbreviation never match,
             // and matching ignores case, so "smk" finds "SMK-2".
-            defaultView.Filter = string.IsNullOrEmpty(filter) ? null : ((Predicate<object>)((object item) => item is SubmittalSheetsWindow.SheetRow sheetRow && !string.IsNullOrEmpty(sheetRow.Abbreviation) && sheetRow.Abbreviation.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0));
+            defaultView.Filter = string.IsNullOrEmpty(filter) ? null : ((object item) => item is SubmittalSheetsWindow.SheetRow sheetRow && !string.IsNullOrEmpty(sheetRow.Abbreviation) && sheetRow.Abbreviation.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary>

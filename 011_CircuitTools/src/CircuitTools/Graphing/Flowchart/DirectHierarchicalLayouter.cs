@@ -93,7 +93,7 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
       }
       var portCandidatesDataMapper =
         new DictionaryMapper<zaldaNia.Layout.Graph.Node, NodePortCandidates>(
-          (NodePortCandidates) null);
+          null);
       ApplyNodePortCandidates(graph, portCandidatesDataMapper);
       try
       {
@@ -319,18 +319,18 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
   {
     var layoutAlgorithm = this.CreateHierarchicalLayout(tlSettings);
 
-    var recursiveGroupLayout = new RecursiveGroupLayout((ILayoutAlgorithm) null,
-      (IGroupBoundsCalculator) null)
+    var recursiveGroupLayout = new RecursiveGroupLayout(null,
+      null)
     {
         AutoAssignPortCandidates = true
     };
 
     var groupLayoutMapper =
-      new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>((ILayoutAlgorithm) null);
+      new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>(null);
     // Every component group is laid out with the same hierarchical layout. The recursive layout
     // itself gets no core algorithm.
     foreach (var node in groupNodes)
-      groupLayoutMapper[node] = (ILayoutAlgorithm) layoutAlgorithm;
+      groupLayoutMapper[node] = layoutAlgorithm;
     graph.Context.AddItemData(RecursiveGroupLayout.GroupNodeLayoutDataKey, groupLayoutMapper);
 
     ApplyLayerConstraints(graph, tlSettings);
@@ -345,9 +345,9 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
       hierarchicalLayout.FromSketchMode = true;
 
       var groupLayoutMapper2 =
-        new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>((ILayoutAlgorithm) null);
+        new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>(null);
       foreach (var node in groupNodes)
-        groupLayoutMapper2[node] = (ILayoutAlgorithm) hierarchicalLayout;
+        groupLayoutMapper2[node] = hierarchicalLayout;
       // The second pass replaces the per-group mapping with a from-sketch layout, so it refines
       // the first result instead of starting over.
       graph.Context.AddItemData(RecursiveGroupLayout.GroupNodeLayoutDataKey, groupLayoutMapper2);
