@@ -341,8 +341,8 @@ namespace CircuitTools.Initialization
             }
             // A null launch path means the editor executable was not found. The user is told, and
             // no process is started.
-            string text = RegistrySettings.TryGetLaunchPath(RegistrySettings.MasterTemplateEditorExePath, "Design_Manager.exe");
-            if (text == null)
+            string editorPath = RegistrySettings.TryGetLaunchPath(RegistrySettings.MasterTemplateEditorExePath, "Design_Manager.exe");
+            if (editorPath == null)
             {
                 WindowHelper.ShowMessageBox(UIStrings.Could_not_find_Master_Template_Design_Manager, UIStrings.Error, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK);
                 return;
@@ -350,7 +350,7 @@ namespace CircuitTools.Initialization
             // The editor receives the server instance name and the working database name as two
             // quoted arguments, so names that contain spaces stay whole. The Exited handler queues
             // atreset_circuit_templates, so circuit templates are reloaded after editing.
-            ProcessStartInfo processStartInfo = new ProcessStartInfo(text);
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(editorPath);
             processStartInfo.Arguments = "\"" + DataSourceHelper.GetServerInstanceName() + "\" \"" + AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName + "\"";
             processStartInfo.UseShellExecute = true;
             Process process = Process.Start(processStartInfo);

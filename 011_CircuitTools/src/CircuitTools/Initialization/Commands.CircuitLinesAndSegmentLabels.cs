@@ -175,9 +175,9 @@ public partial class Commands
       Editor editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
       ProjectSettings currentProjectSettings = SettingsHelper.CurrentProjectSettings;
       // The router and keep-in-sync flags are always set together to the flipped router value.
-      bool flag = !currentProjectSettings.CircuitLinesRouter;
-      currentProjectSettings.CircuitLinesRouter = flag;
-      currentProjectSettings.CircuitLinesKeepInSync = flag;
+      bool routerOn = !currentProjectSettings.CircuitLinesRouter;
+      currentProjectSettings.CircuitLinesRouter = routerOn;
+      currentProjectSettings.CircuitLinesKeepInSync = routerOn;
       string error;
       // A failed save is only reported. The new setting still applies for this session and routing
       // still runs.
@@ -185,10 +185,10 @@ public partial class Commands
         editor.WriteMessage("Failed to save project settings: " + error);
       // Only turning the router on triggers a routing pass. Turning it off leaves the existing
       // lines in place.
-      if (flag)
+      if (routerOn)
         SyncCache.RouteCircuitLines();
       ProjectCircuitsPalette.CircuitLinesSettingChanged();
-      editor.WriteMessage(flag ? "Boundary router ON (layers: " + currentProjectSettings.CircuitLinesBoundaryLayers + "). Use LAYISO on consumer circuit lines if they overlap the IZ|LZ arrow layers." : "Boundary router OFF.");
+      editor.WriteMessage(routerOn ? "Boundary router ON (layers: " + currentProjectSettings.CircuitLinesBoundaryLayers + "). Use LAYISO on consumer circuit lines if they overlap the IZ|LZ arrow layers." : "Boundary router OFF.");
     }
 
     [CommandMethod("atreroute_circuit_lines", CommandFlags.UsePickSet)]

@@ -55,8 +55,8 @@ namespace CircuitTools.Initialization
                 IReadOnlyList<string> checkedLocations;
                 // Resolve returns null when no updater is found, and fills checkedLocations with
                 // every place it tried so the warning can list them.
-                string text = UpdaterLocator.Resolve(out checkedLocations);
-                if (text == null)
+                string updaterPath = UpdaterLocator.Resolve(out checkedLocations);
+                if (updaterPath == null)
                 {
                     Log.Warning(global::StringLookup.LookupString(735374816), UpdaterLocator.RegistryKey, checkedLocations);
                     WindowHelper.ShowMessageBox(global::StringLookup.LookupString(735374604), global::StringLookup.LookupString(735374393), MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -67,7 +67,7 @@ namespace CircuitTools.Initialization
                     // than being started as a bare executable. The Process object is not awaited
                     // or disposed, and the command returns as soon as the updater starts.
                     Process process = new Process();
-                    ProcessStartInfo startInfo = new ProcessStartInfo(text)
+                    ProcessStartInfo startInfo = new ProcessStartInfo(updaterPath)
                     {
                         Arguments = global::StringLookup.LookupString(735374337),
                         UseShellExecute = true

@@ -34,10 +34,9 @@ namespace CircuitTools.Initialization
       if (ProjectHelper.LocalProjectFilePath == null || zalrora.Runtime.Project.CurrentProjectFolder == null)
         return;
       Guid? selectedProjectTreeDrawing = ProjectTree.SelectedProjectTreeDrawing;
-      Guid empty = Guid.Empty;
       // A selected id equal to Guid.Empty is rejected here, while a null selection falls through
       // and fails the lookup below, which shows the same message.
-      if (selectedProjectTreeDrawing.HasValue && selectedProjectTreeDrawing.GetValueOrDefault() == empty)
+      if (selectedProjectTreeDrawing.HasValue && selectedProjectTreeDrawing.GetValueOrDefault() == Guid.Empty)
       {
         WindowHelper.ShowMessageBox(StringLookup.LookupString(735515846), StringLookup.LookupString(735515750));
         return;
@@ -52,7 +51,7 @@ namespace CircuitTools.Initialization
           WindowHelper.ShowMessageBox(StringLookup.LookupString(735515846), StringLookup.LookupString(735515750));
           return;
         }
-        bool flag = false;
+        bool alreadyOpen = false;
         string drawingPath = drawing1.Path;
         if (!Path.IsPathRooted(drawingPath))
         {
@@ -73,11 +72,11 @@ namespace CircuitTools.Initialization
           if (document2.Name.ToLower() == drawingPath.ToLower())
           {
             CoreApplication.DocumentManager.MdiActiveDocument = document2;
-            flag = true;
+            alreadyOpen = true;
             break;
           }
         }
-        if (flag)
+        if (alreadyOpen)
         {
           WindowHelper.ShowMessageBox(StringLookup.LookupString(735515541), StringLookup.LookupString(735515750));
           return;
