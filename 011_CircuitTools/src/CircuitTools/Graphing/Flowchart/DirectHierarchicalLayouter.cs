@@ -93,7 +93,7 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
       }
       var portCandidatesDataMapper =
         new DictionaryMapper<zaldaNia.Layout.Graph.Node, NodePortCandidates>(
-          (NodePortCandidates) null);
+          null);
       ApplyNodePortCandidates(graph, portCandidatesDataMapper);
       try
       {
@@ -319,18 +319,18 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
   {
     var layoutAlgorithm = this.CreateHierarchicalLayout(tlSettings);
 
-    var recursiveGroupLayout = new RecursiveGroupLayout((ILayoutAlgorithm) null,
-      (IGroupBoundsCalculator) null)
+    var recursiveGroupLayout = new RecursiveGroupLayout(null,
+      null)
     {
         AutoAssignPortCandidates = true
     };
 
     var groupLayoutMapper =
-      new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>((ILayoutAlgorithm) null);
+      new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>(null);
     // Every component group is laid out with the same hierarchical layout. The recursive layout
     // itself gets no core algorithm.
     foreach (var node in groupNodes)
-      groupLayoutMapper[node] = (ILayoutAlgorithm) layoutAlgorithm;
+      groupLayoutMapper[node] = layoutAlgorithm;
     graph.Context.AddItemData(RecursiveGroupLayout.GroupNodeLayoutDataKey, groupLayoutMapper);
 
     ApplyLayerConstraints(graph, tlSettings);
@@ -345,9 +345,9 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
       hierarchicalLayout.FromSketchMode = true;
 
       var groupLayoutMapper2 =
-        new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>((ILayoutAlgorithm) null);
+        new DictionaryMapper<zaldaNia.Layout.Graph.Node, ILayoutAlgorithm>(null);
       foreach (var node in groupNodes)
-        groupLayoutMapper2[node] = (ILayoutAlgorithm) hierarchicalLayout;
+        groupLayoutMapper2[node] = hierarchicalLayout;
       // The second pass replaces the per-group mapping with a from-sketch layout, so it refines
       // the first result instead of starting over.
       graph.Context.AddItemData(RecursiveGroupLayout.GroupNodeLayoutDataKey, groupLayoutMapper2);
@@ -516,10 +516,9 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
     };
     if (config.RiserSnapToGrid && config.RiserGridSpacing > 0.0)
       hierarchicalLayout.GridSpacing = config.RiserGridSpacing;
-    var flag1 = config.RiserApplyLineWrapping;
     // Node labels are ignored when label ignoring or line wrapping is on. Otherwise the layout
     // makes room for them.
-    hierarchicalLayout.NodeLabelPlacement = !config.RiserIgnoreLabels & !flag1
+    hierarchicalLayout.NodeLabelPlacement = !config.RiserIgnoreLabels & !config.RiserApplyLineWrapping
         ? NodeLabelPlacement.Consider
         : NodeLabelPlacement.Ignore;
     hierarchicalLayout.EdgeLabelPlacement = EdgeLabelPlacement.Ignore;
@@ -766,30 +765,30 @@ public class DirectHierarchicalLayouter : ILayoutAlgorithm
         // Rows of candidates on the left and right sides every 10 units from the top edge, at
         // least one row. Example: height 45 gives 5 rows at offsets -22.5, -12.5, -2.5, 7.5 and
         // 17.5.
-        int num1 = Math.Max(1, (int) (height / 10.0) + 1);
-        for (int i = 0; i < num1; ++i)
+        int rowCount = Math.Max(1, (int) (height / 10.0) + 1);
+        for (int i = 0; i < rowCount; ++i)
         {
-          double num2 = -height / 2.0 + i * 10.0;
-          if (num2 > height / 2.0)
+          double y = -height / 2.0 + i * 10.0;
+          if (y > height / 2.0)
             break;
           candidates.AddFixedCandidate(PortSides.Left,
-            new PointD(-width / 2.0, num2), 0.0, 1);
+            new PointD(-width / 2.0, y), 0.0, 1);
           candidates.AddFixedCandidate(PortSides.Right,
-            new PointD(width / 2.0, num2), 0.0, 1);
+            new PointD(width / 2.0, y), 0.0, 1);
         }
         // Columns of candidates on the top and bottom sides every 5 units from the left edge, at
         // least one column. Example: width 12 gives 3 columns at -6, -1 and 4, so the right corner
         // itself gets no candidate.
-        int num3 = Math.Max(1, (int) (width / 5.0) + 1);
-        for (int j = 0; j < num3; ++j)
+        int columnCount = Math.Max(1, (int) (width / 5.0) + 1);
+        for (int j = 0; j < columnCount; ++j)
         {
-          double num4 = -width / 2.0 + j * 5.0;
-          if (num4 > width / 2.0)
+          double x = -width / 2.0 + j * 5.0;
+          if (x > width / 2.0)
             break;
           candidates.AddFixedCandidate(PortSides.Top,
-            new PointD(num4, -height / 2.0), 0.0, 1);
+            new PointD(x, -height / 2.0), 0.0, 1);
           candidates.AddFixedCandidate(PortSides.Bottom,
-            new PointD(num4, height / 2.0), 0.0, 1);
+            new PointD(x, height / 2.0), 0.0, 1);
         }
         portCandidatesDataMapper[node2] = candidates;
         ++num;

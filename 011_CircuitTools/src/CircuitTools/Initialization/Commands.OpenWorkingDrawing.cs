@@ -34,17 +34,16 @@ namespace CircuitTools.Initialization
       if (ProjectHelper.LocalProjectFilePath == null || zalrora.Runtime.Project.CurrentProjectFolder == null)
         return;
       Guid? selectedProjectTreeDrawing = ProjectTree.SelectedProjectTreeDrawing;
-      Guid empty = Guid.Empty;
       // A selected id equal to Guid.Empty is rejected here, while a null selection falls through
       // and fails the lookup below, which shows the same message.
-      if (selectedProjectTreeDrawing.HasValue && selectedProjectTreeDrawing.GetValueOrDefault() == empty)
+      if (selectedProjectTreeDrawing.HasValue && selectedProjectTreeDrawing.GetValueOrDefault() == Guid.Empty)
       {
         WindowHelper.ShowMessageBox(StringLookup.LookupString(735515846), StringLookup.LookupString(735515750));
         return;
       }
       using (WorkingDbModel context = new WorkingDbModel(WorkingDataHelper.CreateWorkingConnectionOptions(AlriMex.Infrastructure.Database.PathHelper.DefaultWorkingDatabaseName)))
       {
-        DatabaseTimeoutConfig.SetContextTimeout((DbContext) context, TimeoutType.Query);
+        DatabaseTimeoutConfig.SetContextTimeout(context, TimeoutType.Query);
         context.Drawings.Load<Drawing>();
         Drawing drawing1 = context.Drawings.FirstOrDefault<Drawing>(a => a.DrawingId == ProjectTree.SelectedProjectTreeDrawing);
         if (drawing1 == null)
@@ -52,7 +51,7 @@ namespace CircuitTools.Initialization
           WindowHelper.ShowMessageBox(StringLookup.LookupString(735515846), StringLookup.LookupString(735515750));
           return;
         }
-        bool flag = false;
+        bool alreadyOpen = false;
         string drawingPath = drawing1.Path;
         if (!Path.IsPathRooted(drawingPath))
         {
@@ -73,11 +72,11 @@ namespace CircuitTools.Initialization
           if (document2.Name.ToLower() == drawingPath.ToLower())
           {
             CoreApplication.DocumentManager.MdiActiveDocument = document2;
-            flag = true;
+            alreadyOpen = true;
             break;
           }
         }
-        if (flag)
+        if (alreadyOpen)
         {
           WindowHelper.ShowMessageBox(StringLookup.LookupString(735515541), StringLookup.LookupString(735515750));
           return;
@@ -106,7 +105,7 @@ namespace CircuitTools.Initialization
         try
         {
           File.Copy(workingDbFilePath, drawingPath, false);
-          bool flag1 = false;
+          bool syncedOpenDocument = false;
           // A document already open at the target path is synced from memory; otherwise the copied
           // file is synced from disk, so each drawing is synced exactly once.
           if (CoreApplication.DocumentManager.Count > 0)
@@ -116,11 +115,11 @@ namespace CircuitTools.Initialization
               if (current.Name.ToLower() == drawingPath.ToLower())
               {
                 await ProjectHelper.SyncDocumentAsync(current, false);
-                flag1 = true;
+                syncedOpenDocument = true;
               }
             }
           }
-          if (!flag1)
+          if (!syncedOpenDocument)
             await ProjectHelper.SyncDrawingFileAsync(drawingPath, false);
           // The drawing list is reloaded after the sync, so the cache below receives any drawing
           // ids added by the sync.

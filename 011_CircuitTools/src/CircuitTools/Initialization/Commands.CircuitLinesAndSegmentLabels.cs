@@ -60,19 +60,19 @@ public partial class Commands
           // Loads the segment rows and the circuit's virtual pairings into the change tracker so
           // the loop below can search Local without a query for each key.
           workingDbModel.SegmentTables.Where<SegmentTable>(st => st.DrawingId == LayoutCache.CurrentId).Load<SegmentTable>();
-          workingDbModel.PreviousSegmentsTables.Where<PreviousSegmentsTable>(pst => pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == (bool?) true).Load<PreviousSegmentsTable>();
+          workingDbModel.PreviousSegmentsTables.Where<PreviousSegmentsTable>(pst => pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == true).Load<PreviousSegmentsTable>();
           List<PreviousSegmentsTable> previousSegmentsTableList = new List<PreviousSegmentsTable>();
           foreach (string key1 in entities.Keys)
           {
             // A selected key with no segment row in the current drawing is skipped.
-            SegmentTable key = workingDbModel.SegmentTables.Local.FirstOrDefault<SegmentTable>((Func<SegmentTable, bool>) (st => st.Key == key1));
+            SegmentTable key = workingDbModel.SegmentTables.Local.FirstOrDefault<SegmentTable>(st => st.Key == key1);
             if (key != null)
             {
               // A pairing matches on both ends: StartKey against the segment key and EndKey
               // against the segment's EndKey. A pairing stored with its ends reversed is not
               // found.
-              PreviousSegmentsTable segmentsTable = workingDbModel.PreviousSegmentsTables.Local.FirstOrDefault<PreviousSegmentsTable>((Func<PreviousSegmentsTable, bool>) (pst =>
-                pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == (bool?) true && pst.StartKey == key.Key && pst.EndKey == key.EndKey));
+              PreviousSegmentsTable segmentsTable = workingDbModel.PreviousSegmentsTables.Local.FirstOrDefault<PreviousSegmentsTable>(pst =>
+                pst.CircuitId == StaticRuntimeVars.CurrentCircuitId && pst.IsVirtual == true && pst.StartKey == key.Key && pst.EndKey == key.EndKey);
               if (segmentsTable != null)
                 previousSegmentsTableList.Add(segmentsTable);
             }
@@ -115,13 +115,13 @@ public partial class Commands
       if (mdiActiveDocument == null)
         return;
       // Runs only when the current drawing is one of the active working drawings.
-      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>(id => id == LayoutCache.CurrentId))
         return;
       Dictionary<string, ObjectId> selectedEntities;
       // A cancelled prompt or an empty selection ends the command before any label is changed.
       if (ProjectScopes.SelectACADEntitiesWithCircuitData(false, out selectedEntities, "Select entities to override labels", true, false, false) is not {Status: PromptStatus.OK} || !selectedEntities.Any<KeyValuePair<string, ObjectId>>())
         return;
-      EntityIndex.OverrideSegmentLabelForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) selectedEntities.Keys.ToList<string>());
+      EntityIndex.OverrideSegmentLabelForEntitiesWithKeys(mdiActiveDocument, selectedEntities.Keys.ToList<string>());
       mdiActiveDocument.Editor.SetImpliedSelection(selectedEntities.Values.ToArray<ObjectId>());
     }
 
@@ -134,11 +134,11 @@ public partial class Commands
       Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
       if (mdiActiveDocument == null)
         return;
-      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>(id => id == LayoutCache.CurrentId))
         return;
       Dictionary<string, ObjectId> dictionary = EntityIndex.SelectSegmentEntities(mdiActiveDocument);
       // When SelectSegmentEntities returns null, null is passed on instead of an empty key list.
-      EntityIndex.ClearSegmentLabelOverridesForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) dictionary?.Keys.ToList<string>());
+      EntityIndex.ClearSegmentLabelOverridesForEntitiesWithKeys(mdiActiveDocument, dictionary?.Keys.ToList<string>());
     }
 
     [CommandMethod("atconvert_circuit_pairs", CommandFlags.Session | CommandFlags.Redraw | CommandFlags.UsePickSet)]
@@ -150,10 +150,10 @@ public partial class Commands
       Document mdiActiveDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
       if (mdiActiveDocument == null)
         return;
-      if (!LayoutCache.GetDrawingIds().Any<Guid>((Func<Guid, bool>) (id => id == LayoutCache.CurrentId)))
+      if (!LayoutCache.GetDrawingIds().Any<Guid>(id => id == LayoutCache.CurrentId))
         return;
       Dictionary<string, ObjectId> dictionary = EntityIndex.SelectSegmentEntities(mdiActiveDocument);
-      EntityIndex.ConvertCircuitPairsForEntitiesWithKeys(mdiActiveDocument, (ICollection<string>) dictionary?.Keys.ToList<string>());
+      EntityIndex.ConvertCircuitPairsForEntitiesWithKeys(mdiActiveDocument, dictionary?.Keys.ToList<string>());
     }
 
     /// <summary>
@@ -175,9 +175,9 @@ public partial class Commands
       Editor editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
       ProjectSettings currentProjectSettings = SettingsHelper.CurrentProjectSettings;
       // The router and keep-in-sync flags are always set together to the flipped router value.
-      bool flag = !currentProjectSettings.CircuitLinesRouter;
-      currentProjectSettings.CircuitLinesRouter = flag;
-      currentProjectSettings.CircuitLinesKeepInSync = flag;
+      bool routerOn = !currentProjectSettings.CircuitLinesRouter;
+      currentProjectSettings.CircuitLinesRouter = routerOn;
+      currentProjectSettings.CircuitLinesKeepInSync = routerOn;
       string error;
       // A failed save is only reported. The new setting still applies for this session and routing
       // still runs.
@@ -185,10 +185,10 @@ public partial class Commands
         editor.WriteMessage("Failed to save project settings: " + error);
       // Only turning the router on triggers a routing pass. Turning it off leaves the existing
       // lines in place.
-      if (flag)
+      if (routerOn)
         SyncCache.RouteCircuitLines();
       ProjectCircuitsPalette.CircuitLinesSettingChanged();
-      editor.WriteMessage(flag ? "Boundary router ON (layers: " + currentProjectSettings.CircuitLinesBoundaryLayers + "). Use LAYISO on consumer circuit lines if they overlap the IZ|LZ arrow layers." : "Boundary router OFF.");
+      editor.WriteMessage(routerOn ? "Boundary router ON (layers: " + currentProjectSettings.CircuitLinesBoundaryLayers + "). Use LAYISO on consumer circuit lines if they overlap the IZ|LZ arrow layers." : "Boundary router OFF.");
     }
 
     [CommandMethod("atreroute_circuit_lines", CommandFlags.UsePickSet)]
@@ -223,7 +223,7 @@ public partial class Commands
         // isEnabled latches to true once the callback sees any value above 5 and never resets, so
         // it records whether any value passed 5 during the run. It only picks which ending is
         // added to the summary.
-        var (rounds, summaryEdges, summarySkipped, squaringRounds, squaringError) = SyncCache.RouteCircuitWires(mdiActiveDocument, (IReadOnlyCollection<string>)activeEntityKeys.Keys.ToList<string>(), (Func<int, bool>)((int i) => isEnabled |= i > 5));
+        var (rounds, summaryEdges, summarySkipped, squaringRounds, squaringError) = SyncCache.RouteCircuitWires(mdiActiveDocument, activeEntityKeys.Keys.ToList<string>(), (int i) => isEnabled |= i > 5);
         // Writes nothing when no routing round ran and squaring rounds ran. In that case
         // squaringError is not shown either.
         if (rounds != 0 || squaringRounds <= 0)
@@ -264,7 +264,7 @@ public partial class Commands
         return;
       // Spline edge layout is forced off for this layout and the previous value is put back on
       // both paths. An exception thrown between here and the restore leaves it at 0.
-      int num1 = SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline;
+      int previousSplineSetting = SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline;
       SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = 0;
       // Takes every model space entity with circuit data, so the layout always covers the whole
       // drawing and ignores any selection.
@@ -278,20 +278,18 @@ public partial class Commands
       ProjectCacheLookups.BuildModelSpaceGraphAndGraphDataProvider(entities, out nodes, out edges, ref graph, ref dataProviderHelper, true, false);
       SelectionHelpers.SetupSegmentLabelsDataProvider(edges, dataProviderHelper);
       CircuitLayout.SetupCircuitPairsDataProvider(edges, dataProviderHelper);
-      Dictionary<NodeKey, zaldaNia.Layout.Graph.Node> nodes1 = nodes;
-      Dictionary<EdgeKey, zaldaNia.Layout.Graph.Edge> edges1 = edges;
       // A token that is never cancelled, so the layout runs until it finishes.
-      if (GraphLayoutHelper.PerformGraphLayout(ref graph, ref dataProviderHelper, nodes1, new CancellationToken(), (TimingOptions) null, edges1))
+      if (GraphLayoutHelper.PerformGraphLayout(ref graph, ref dataProviderHelper, nodes, new CancellationToken(), null, edges))
       {
         // When the layout fails, model space is left unchanged and labels are not refreshed.
         LayoutBuilder.ReadGraphMapCoordinatesAndUpdateAutoCADGraphModelSpace(graph, nodes, edges, false, true, false, true);
-        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = num1;
+        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = previousSplineSetting;
         // Labels are refreshed after the spline setting is restored, so the refresh sees the
         // user's own value.
         this.atrefresh_labels_full();
       }
       else
-        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = num1;
+        SettingsHelper.CurrentProjectSettings.EdgeLayoutSpline = previousSplineSetting;
     }
 
     [CommandMethod("atset_elevations", CommandFlags.UsePickSet)]
