@@ -7,9 +7,9 @@ namespace W3
     /// AVL tree whose nodes keep parent links. V16 is each node's balance, right subtree height
     /// minus left, and must stay in -1..1.
     /// </summary>
-    internal sealed class pWV<T>:e2i<T>where T:class
+    internal sealed class AvlTree<T>:e2i<T>where T:class
     {
-        public pWV(IComparer<T> comparer):base(comparer)
+        public AvlTree(IComparer<T> comparer):base(comparer)
         {
         }
 

@@ -22,7 +22,7 @@ namespace W3
 		/// </summary>
 		private readonly bool ownsPriorities;
 		private readonly LayoutGraph layoutGraph = null;
-		private pWV<Node> queue = null;
+		private AvlTree<Node> queue = null;
 
 		/// <summary>
 		/// Creates a new instance of <see cref="NodePriorityQueue"/>
@@ -71,7 +71,7 @@ namespace W3
 			priorities = values;
 			// Ordering is ascending by priority, and equal priorities fall back to the node index,
 			// so no two distinct nodes of one graph compare as equal.
-			queue = new pWV<Node>(W3.IEnumerableExtensions.CreateComparer<Node>(delegate(Node n1, Node n2)
+			queue = new AvlTree<Node>(W3.IEnumerableExtensions.CreateComparer<Node>(delegate(Node n1, Node n2)
 				{
 					int p1 = priorities[n1], p2 = priorities[n2];
 					if (p1 == p2)
