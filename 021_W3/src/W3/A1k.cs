@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>
-  /// A node of the balanced search tree e2i: its item, its left and right child, its parent and
+  /// A node of the balanced search tree SortedTree: its item, its left and right child, its parent and
   /// its balance (right height less left height).
   /// </summary>
   internal partial class A1k<T>

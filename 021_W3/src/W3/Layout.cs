@@ -7,7 +7,7 @@ namespace W3
     /// AVL tree whose nodes keep parent links. V16 is each node's balance, right subtree height
     /// minus left, and must stay in -1..1.
     /// </summary>
-    internal sealed class AvlTree<T>:e2i<T>where T:class
+    internal sealed class AvlTree<T>:SortedTree<T>where T:class
     {
         public AvlTree(IComparer<T> comparer):base(comparer)
         {
@@ -712,7 +712,7 @@ namespace W3
     /// Base for the sorted tree. Ordering comes only from the supplied comparer, and items that
     /// compare equal count as the same item.
     /// </summary>
-    internal abstract class e2i<T>where T:class
+    internal abstract class SortedTree<T>where T:class
     {
         private readonly IComparer<T> comparer;
         protected A1k<T> i2Z;
@@ -722,7 +722,7 @@ namespace W3
 
         public abstract void Insert(T item);
 
-        public e2i(IComparer<T> comparer)
+        public SortedTree(IComparer<T> comparer)
         {
             this.comparer=comparer;
         }
