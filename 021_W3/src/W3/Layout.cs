@@ -32,7 +32,7 @@ namespace W3
         /// Throws unless every item stored below node can be found again by a normal search from
         /// the root.
         /// </summary>
-        internal void vWf(A1k<T> node)
+        internal void vWf(SortedTreeNode<T> node)
         {
             if(node==null)
             {
@@ -48,7 +48,7 @@ namespace W3
             vWf(node.d1Z);
         }
 
-        internal void QW0(A1k<T> node)
+        internal void QW0(SortedTreeNode<T> node)
         {
             if(node==null)
             {
@@ -67,7 +67,7 @@ namespace W3
             QW0(node.d1Z);
         }
 
-        internal void MWI(A1k<T> node)
+        internal void MWI(SortedTreeNode<T> node)
         {
             if(node.p10==null)
             {
@@ -90,7 +90,7 @@ namespace W3
         /// Prints one node per line with one more space of indent per level. [l] or [r] tells which
         /// side of its parent a node hangs on.
         /// </summary>
-        internal void RWZ(A1k<T> node,string indent)
+        internal void RWZ(SortedTreeNode<T> node,string indent)
         {
             if(node!=null)
             {
@@ -113,7 +113,7 @@ namespace W3
         /// balance differs from the measured difference. A node with one child may only have a leaf
         /// there, so a one-sided height above 1 is an error.
         /// </summary>
-        internal int OWs(A1k<T> node)
+        internal int OWs(SortedTreeNode<T> node)
         {
             var leftHeight=0;
             var rightHeight=0;
@@ -165,11 +165,11 @@ namespace W3
         /// </summary>
         public override void Insert(T item)
         {
-            A1k<T> parent=null;
+            SortedTreeNode<T> parent=null;
             var current=i2Z;
             if(current==null)
             {
-                i2Z=new A1k<T>(item);
+                i2Z=new SortedTreeNode<T>(item);
             }
             else
             {
@@ -193,7 +193,7 @@ namespace W3
 
                 // The new leaf gives parent one more level on one side. If parent had been leaning
                 // the other way, its height stays the same and no rebalancing is needed.
-                current=new A1k<T>(item);
+                current=new SortedTreeNode<T>(item);
                 if(B2n(item,parent.R1s)<0)
                 {
                     parent.J1F(current);
@@ -231,7 +231,7 @@ namespace W3
         /// Called after the subtree rooted at node grew by one level. It walks up, adjusting
         /// balances until a node absorbs the growth or a rotation restores the previous height.
         /// </summary>
-        internal void oWB(A1k<T> node)
+        internal void oWB(SortedTreeNode<T> node)
         {
             int leftGrandChildBalance;
             int rightGrandChildBalance;
@@ -367,7 +367,7 @@ namespace W3
         /// node with two children swaps values with its in-order successor and then deletes the
         /// successor's node instead.
         /// </summary>
-        internal void PW4(A1k<T> node)
+        internal void PW4(SortedTreeNode<T> node)
         {
             if(node.C1I==null&&node.d1Z==null)
             {
@@ -421,7 +421,7 @@ namespace W3
         /// Called after the subtree rooted at node lost one level. The walk continues upward while
         /// the parent's height also shrinks.
         /// </summary>
-        internal void kWz(A1k<T> node)
+        internal void kWz(SortedTreeNode<T> node)
         {
             sbyte siblingBalance;
             int grandChildBalance;
@@ -554,7 +554,7 @@ namespace W3
         /// takes node's old left subtree and becomes the left child, then the values are swapped.
         /// Links from above never change, so the root field never has to be updated.
         /// </summary>
-        internal void v2d(A1k<T> node)
+        internal void v2d(SortedTreeNode<T> node)
         {
             var pivot=node.d1Z;
             node.r1f(pivot.d1Z);
@@ -568,7 +568,7 @@ namespace W3
         /// Right rotation, the mirror of v2d. It also keeps the top node object in place by
         /// swapping values.
         /// </summary>
-        internal void Y2W(A1k<T> node)
+        internal void Y2W(SortedTreeNode<T> node)
         {
             var pivot=node.C1I;
             node.J1F(pivot.C1I);
@@ -582,7 +582,7 @@ namespace W3
         /// Right-left double rotation done in one relinking. The right child's left child supplies
         /// the value that ends up on top.
         /// </summary>
-        internal void G22(A1k<T> node)
+        internal void G22(SortedTreeNode<T> node)
         {
             var child=node.d1Z;
             var pivot=child.C1I;
@@ -596,7 +596,7 @@ namespace W3
         /// <summary>
         /// Left-right double rotation, the mirror of G22.
         /// </summary>
-        internal void a2g(A1k<T> node)
+        internal void a2g(SortedTreeNode<T> node)
         {
             var child=node.C1I;
             var pivot=child.d1Z;
@@ -715,7 +715,7 @@ namespace W3
     internal abstract class SortedTree<T>where T:class
     {
         private readonly IComparer<T> comparer;
-        protected A1k<T> i2Z;
+        protected SortedTreeNode<T> i2Z;
         protected int o2s;
 
         public abstract void INrO(T item);
@@ -730,7 +730,7 @@ namespace W3
         /// <summary>
         /// Root node, or null when the tree is empty.
         /// </summary>
-        public A1k<T> D2V()
+        public SortedTreeNode<T> D2V()
         {
             return i2Z;
         }
@@ -797,7 +797,7 @@ namespace W3
         /// <summary>
         /// Binary search by comparer. Returns null when nothing compares equal.
         /// </summary>
-        protected A1k<T> X2b(T item)
+        protected SortedTreeNode<T> X2b(T item)
         {
             var node=i2Z;
             while(node!=null)
@@ -823,14 +823,14 @@ namespace W3
         /// Swaps only the stored values, never the links. The rotations and deletion rely on this
         /// to keep the node objects in place.
         /// </summary>
-        protected static void J29(A1k<T> first,A1k<T> second)
+        protected static void J29(SortedTreeNode<T> first,SortedTreeNode<T> second)
         {
             var value=first.R1s;
             first.R1s=second.R1s;
             second.R1s=value;
         }
 
-        protected A1k<T> f2c(A1k<T> node)
+        protected SortedTreeNode<T> f2c(SortedTreeNode<T> node)
         {
             while(node.C1I!=null)
             {
@@ -844,7 +844,7 @@ namespace W3
         /// In-order successor. If there is no right subtree, it climbs until it arrives from a left
         /// child. Returns null for the largest node.
         /// </summary>
-        protected A1k<T> I2t(A1k<T> node)
+        protected SortedTreeNode<T> I2t(SortedTreeNode<T> node)
         {
             if(node.d1Z!=null)
             {
@@ -881,7 +881,7 @@ namespace W3
             return list;
         }
 
-        private void AddInOrder(A1k<T> node,zaldaNia.Utils.YList<T> list)
+        private void AddInOrder(SortedTreeNode<T> node,zaldaNia.Utils.YList<T> list)
         {
             if(node.Left()!=null)
             {

@@ -11,9 +11,9 @@ namespace W3
   /// A node of the balanced search tree SortedTree: its item, its left and right child, its parent and
   /// its balance (right height less left height).
   /// </summary>
-  internal partial class A1k<T>
+  internal partial class SortedTreeNode<T>
   {
-    public A1k(T item)
+    public SortedTreeNode(T item)
     {
       R1s = item;
     }
@@ -22,30 +22,30 @@ namespace W3
     public T R1s { get; set; }
 
     /// <summary>The left child.</summary>
-    public A1k<T> C1I { get; set; }
+    public SortedTreeNode<T> C1I { get; set; }
 
     /// <summary>The right child.</summary>
-    public A1k<T> d1Z { get; set; }
+    public SortedTreeNode<T> d1Z { get; set; }
 
     /// <summary>The parent, null at the root.</summary>
-    public A1k<T> p10 { get; private set; }
+    public SortedTreeNode<T> p10 { get; private set; }
 
     /// <summary>The balance: right height less left height.</summary>
     public sbyte V16 { get; set; }
 
-    public A1k<T> Left() => C1I;
+    public SortedTreeNode<T> Left() => C1I;
 
-    public A1k<T> Right() => d1Z;
+    public SortedTreeNode<T> Right() => d1Z;
 
     /// <summary>Makes the node (which may be null) the left child.</summary>
-    public void J1F(A1k<T> child)
+    public void J1F(SortedTreeNode<T> child)
     {
       C1I = child;
       if (child != null) child.p10 = this;
     }
 
     /// <summary>Makes the node (which may be null) the right child.</summary>
-    public void r1f(A1k<T> child)
+    public void r1f(SortedTreeNode<T> child)
     {
       d1Z = child;
       if (child != null) child.p10 = this;
