@@ -14,13 +14,13 @@ namespace W3
   {
     internal delegate TBackend BackendFactory(Pov<TBackend, TPredicate> constraints);
     internal readonly Pov<TBackend, TPredicate> Constraints;
-    internal readonly V27<TItem, TBackend> Maps;
+    internal readonly TwoWayMap<TItem, TBackend> Maps;
     internal readonly BackendFactory CreateBackend;
-    internal ConstraintMapper(Pov<TBackend, TPredicate> constraints, V27<TItem, TBackend> maps, BackendFactory backendFactory)
+    internal ConstraintMapper(Pov<TBackend, TPredicate> constraints, TwoWayMap<TItem, TBackend> maps, BackendFactory backendFactory)
     {
       // Null arguments are replaced by fresh, empty stores, so the fields are never null.
       this.Constraints = constraints != null ? constraints : new Pov<TBackend, TPredicate>();
-      this.Maps = maps != null ? maps : new V27<TItem, TBackend>();
+      this.Maps = maps != null ? maps : new TwoWayMap<TItem, TBackend>();
       this.CreateBackend = backendFactory;
       return;
     }
@@ -235,7 +235,7 @@ namespace W3
     /// are skipped. The result comes from the last successful mapping, or null if there was none.
     /// </summary>
     [CanBeNull]
-    internal static TResult RegisterMappings<TSource, TResult>([CanBeNull] IEnumerable<TSource> items, [NotNull] IMapper<TSource, TBackend> mapper, V27<TItem, TBackend> maps, System.Func<TBackend, TResult> func) where TSource : class, TItem where TResult : class
+    internal static TResult RegisterMappings<TSource, TResult>([CanBeNull] IEnumerable<TSource> items, [NotNull] IMapper<TSource, TBackend> mapper, TwoWayMap<TItem, TBackend> maps, System.Func<TBackend, TResult> func) where TSource : class, TItem where TResult : class
     {
       TResult rtn = default(TResult);
       if (items != null)

@@ -612,7 +612,7 @@ namespace W3
     /// Two-way map that keeps a forward and a backward table in step. Keys and values are both
     /// reference types, so either direction can be looked up.
     /// </summary>
-    internal sealed class V27<TKey,TValue>:zaldaNia.Utils.IMapper<TKey,TValue>where TKey:class where TValue:class
+    internal sealed class TwoWayMap<TKey,TValue>:zaldaNia.Utils.IMapper<TKey,TValue>where TKey:class where TValue:class
     {
         private readonly Myk<TValue,TKey> backward=new Myk<TValue,TKey>();
         private readonly Myk<TKey,TValue> forward=new Myk<TKey,TValue>();

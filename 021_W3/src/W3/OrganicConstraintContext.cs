@@ -29,7 +29,7 @@ namespace W3 {
             }
             var ogmlMapping = parameters.Item1;
             var ogml = parameters.Item2;
-            var constraintOgmlMapping = new V27<Node, ConstraintNode>();
+            var constraintOgmlMapping = new TwoWayMap<Node, ConstraintNode>();
             // Copies each element and records which node maps to the copy; elements with no mapped
             // node are left out of the new mapping.
             var constraintOgml = ogml.CreateNested((element, constraintElement) => {
@@ -45,7 +45,7 @@ namespace W3 {
 
         [NotNull]
         public static OrganicConstraintContext CreateEmpty(LayoutGraph layoutGraph) {
-            return new OrganicConstraintContext(layoutGraph, new ConstraintCollection<ConstraintNode>(), new V27<Node, ConstraintNode>());
+            return new OrganicConstraintContext(layoutGraph, new ConstraintCollection<ConstraintNode>(), new TwoWayMap<Node, ConstraintNode>());
         }
 
         public IEnumerable<System.Tuple<ICollection<Node>, LayoutConstraint, ICollection<Node>>> GetConstraints() {
@@ -142,7 +142,7 @@ namespace W3 {
             return layoutConstraintTranslatorContext;
         }
 
-        internal OrganicConstraintContext(LayoutGraph graph, ConstraintCollection<ConstraintNode> constraintOgml, V27<Node, ConstraintNode> constraintOgmlMapping) {
+        internal OrganicConstraintContext(LayoutGraph graph, ConstraintCollection<ConstraintNode> constraintOgml, TwoWayMap<Node, ConstraintNode> constraintOgmlMapping) {
             constraints = new ConstraintMapper<Node, ConstraintNode, LayoutConstraint>(
                 constraintOgml,
                 constraintOgmlMapping,
@@ -155,19 +155,19 @@ namespace W3 {
             }
         }
 
-        private static System.Tuple<V27<Node, ConstraintNode>, ConstraintCollection<ConstraintNode>> CreateConstraintMapping(LayoutGraph layoutGraph) {
+        private static System.Tuple<TwoWayMap<Node, ConstraintNode>, ConstraintCollection<ConstraintNode>> CreateConstraintMapping(LayoutGraph layoutGraph) {
             var ogmlMapping = layoutGraph.Context.GetItemData<ConstraintNode>(OrganicLayout.Kgev);
             // Returns null rather than an empty pair so callers can tell when no mapping was
             // registered on the graph.
             if (ogmlMapping == null) {
                 return null;
             }
-            var mapping = new V27<Node, ConstraintNode>();
+            var mapping = new TwoWayMap<Node, ConstraintNode>();
             var constraintOgml = CopyConstraintElements(layoutGraph.Nodes, ogmlMapping, mapping);
-            return new System.Tuple<V27<Node, ConstraintNode>, ConstraintCollection<ConstraintNode>>(mapping, constraintOgml);
+            return new System.Tuple<TwoWayMap<Node, ConstraintNode>, ConstraintCollection<ConstraintNode>>(mapping, constraintOgml);
         }
 
-        private static ConstraintCollection<ConstraintNode> CopyConstraintElements(IEnumerable<Node> layoutGraphNodes, zaldaNia.Utils.IMapper<Node, ConstraintNode> ogmlMapping, V27<Node, ConstraintNode> mapping) {
+        private static ConstraintCollection<ConstraintNode> CopyConstraintElements(IEnumerable<Node> layoutGraphNodes, zaldaNia.Utils.IMapper<Node, ConstraintNode> ogmlMapping, TwoWayMap<Node, ConstraintNode> mapping) {
             // Falls back to an empty collection when the copy yields null, so callers never
             // receive null.
             return ConstraintMapper<Node, ConstraintNode, LayoutConstraint>.RegisterMappings<Node, ConstraintCollection<ConstraintNode>>(layoutGraphNodes, ogmlMapping, mapping, element => element.Constraints) ?? new ConstraintCollection<ConstraintNode>();

@@ -21,7 +21,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private LayoutGraphLayerConstraints(LayoutGraph graph,
             W3.i7wT<W3.m7wo> wrappedConstraints = null,
-            W3.V27<Node, W3.m7wo> mapping = null) :
+            W3.TwoWayMap<Node, W3.m7wo> mapping = null) :
             base(wrappedConstraints, mapping)
         {
             if (graph != null)
@@ -40,7 +40,7 @@ namespace zaldaNia.Layout.Hierarchical
         private static W3.i7wT<W3.m7wo> BuildLayerConstraints(
             [NotNull] IEnumerable<Node> nodes,
             [NotNull] IMapper<Node, W3.m7wo> layerConstraintMapping,
-            [NotNull] W3.V27<Node, W3.m7wo> nodeMapping)
+            [NotNull] W3.TwoWayMap<Node, W3.m7wo> nodeMapping)
         {
             // When no node in the graph carries a constraint element the builder returns null, so
             // an empty store is used instead.
@@ -62,7 +62,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // Nothing to do, the graph has no constraints
                 return CreateEmpty(null);
             }
-            W3.V27<Node, W3.m7wo> nodeMapping = new W3.V27<Node, W3.m7wo>();
+            W3.TwoWayMap<Node, W3.m7wo> nodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
             W3.i7wT<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
                 nodeMapping);
             // No graph is passed, so the view never registers itself on the context and Restore
@@ -95,10 +95,10 @@ namespace zaldaNia.Layout.Hierarchical
                 // Nothing to do, the graph has no constraints
                 return new LayoutGraphLayerConstraints(graph, new W3.i7wT<W3.m7wo>(), null);
             }
-            V27<Node, W3.m7wo> orgNodeMapping = new W3.V27<Node, W3.m7wo>();
+            TwoWayMap<Node, W3.m7wo> orgNodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
             W3.i7wT<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
                 orgNodeMapping);
-            V27<Node, W3.m7wo> newNodeMapping = new W3.V27<Node, W3.m7wo>();
+            TwoWayMap<Node, W3.m7wo> newNodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
             // The copied store gets new elements; each is mapped back to the node that owned its
             // original element, and elements without a node are dropped from the new mapping.
             i7wT<W3.m7wo> newOrderingConstraints = orderingConstraintsOrNull.v7wn((element, constraintElement) =>

@@ -15,16 +15,16 @@ namespace zaldaNia.Layout.Hierarchical
     public abstract class LayoutGraphOrderConstraintsBase<TItem> where TItem : class
     {
         internal readonly W3.i7wT<W3.m7wo> constraints;
-        internal readonly W3.V27<TItem, W3.m7wo> itemMapping;
+        internal readonly W3.TwoWayMap<TItem, W3.m7wo> itemMapping;
 
         internal LayoutGraphOrderConstraintsBase(
             W3.i7wT<W3.m7wo> orderingConstraints,
-            W3.V27<TItem, W3.m7wo> mapping)
+            W3.TwoWayMap<TItem, W3.m7wo> mapping)
         {
             // Null arguments give an empty store and mapping, so members never need null checks on
             // these fields.
             constraints = orderingConstraints ?? new W3.i7wT<W3.m7wo>();
-            itemMapping = mapping ?? new W3.V27<TItem, W3.m7wo>();
+            itemMapping = mapping ?? new W3.TwoWayMap<TItem, W3.m7wo>();
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         [CanBeNull]
         internal static W3.i7wT<W3.m7wo> BuildOrderConstraints<TElement>([CanBeNull] IEnumerable<TElement> elements,
-            [NotNull] IMapper<TElement, W3.m7wo> constraintMapping, [NotNull] W3.V27<TItem, W3.m7wo> elementMapping) where TElement : class, TItem
+            [NotNull] IMapper<TElement, W3.m7wo> constraintMapping, [NotNull] W3.TwoWayMap<TItem, W3.m7wo> elementMapping) where TElement : class, TItem
         {
             // Each element with data replaces result with the store its element belongs to, so all
             // elements are expected to share one store and the last one wins; null means no

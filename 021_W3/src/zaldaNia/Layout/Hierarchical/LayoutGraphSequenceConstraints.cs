@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private LayoutGraphSequenceConstraints(LayoutGraph graph,
             W3.i7wT<W3.m7wo> wrappedConstraints = null,
-            W3.V27<LayoutGraphItem, W3.m7wo> mapping = null) : base(wrappedConstraints, mapping)
+            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> mapping = null) : base(wrappedConstraints, mapping)
         {
             if (graph != null)
             {
@@ -43,7 +43,7 @@ namespace zaldaNia.Layout.Hierarchical
             [CanBeNull] IMapper<Node, W3.m7wo> nodeSequenceMapping,
             [CanBeNull] IEnumerable<Edge> edges,
             [CanBeNull] IMapper<Edge, W3.m7wo> edgeSequenceMapping,
-            [NotNull] W3.V27<LayoutGraphItem, W3.m7wo> itemMapping)
+            [NotNull] W3.TwoWayMap<LayoutGraphItem, W3.m7wo> itemMapping)
         {
             // Nodes and edges are both scanned so every item is mapped; the node store is preferred
             // and the edge store is used only when no node has data, as both are expected to share one store.
@@ -73,7 +73,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // Nothing to do, the graph has no constraints
                 return CreateEmpty(null);
             }
-            W3.V27<LayoutGraphItem, W3.m7wo> itemMapping = new W3.V27<LayoutGraphItem, W3.m7wo>();
+            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> itemMapping = new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
             W3.i7wT<W3.m7wo> sequenceConstraints = BuildSequenceConstraints(
                 graph.Nodes, nodeSequenceMapping,
                 graph.Edges, edgeSequenceMapping,
@@ -110,14 +110,14 @@ namespace zaldaNia.Layout.Hierarchical
                 // Nothing to do, the graph has no constraints
                 return CreateEmpty(graph);
             }
-            W3.V27<LayoutGraphItem, W3.m7wo> orgItemMapping =
-                new W3.V27<LayoutGraphItem, W3.m7wo>();
+            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> orgItemMapping =
+                new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
             W3.i7wT<W3.m7wo> constraintsOrNull = BuildSequenceConstraints(
                 graph.Nodes, nodeSequenceConstraintsMapping,
                 graph.Edges, edgeSequenceConstraintsMapping,
                 orgItemMapping);
-            W3.V27<LayoutGraphItem, W3.m7wo> newItemMapping =
-                new W3.V27<LayoutGraphItem, W3.m7wo>();
+            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> newItemMapping =
+                new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
             // Elements of the copy are matched back to their nodes or edges; items that cannot be
             // matched stay out of the new mapping.
             W3.i7wT<W3.m7wo> newOrderingConstraints = constraintsOrNull.v7wn((element, constraintElement) =>
