@@ -1107,7 +1107,7 @@ namespace W3
 
       internal int OffsetY;
 
-      X26 cells;
+      GrowableBitSet cells;
 
       int bestOverlap;
 
@@ -1126,7 +1126,7 @@ namespace W3
         OffsetX = 0;
         Y = y;
         OffsetY = 0;
-        cells = new X26(width*height);
+        cells = new GrowableBitSet(width*height);
       }
 
       internal int GetOffsetX() => OffsetX;
@@ -1606,7 +1606,7 @@ namespace W3
       internal void Resize(int minX, int minY, int maxX, int maxY)
       {
         int newWidth = maxX - minX;
-        X26 newCells = new X26(newWidth*(maxY - minY));
+        GrowableBitSet newCells = new GrowableBitSet(newWidth*(maxY - minY));
         int index = cells.PgX(0);
         while (index >= 0)
         {

@@ -900,7 +900,7 @@ namespace W3
     /// Growable bit set made of 32-bit words. sgm() is the logical length, one past the highest set
     /// bit, so it can be much smaller than the capacity qg7().
     /// </summary>
-    internal class X26:System.ICloneable
+    internal class GrowableBitSet:System.ICloneable
     {
         private const int BitsPerWord=32;
         private const string SizeParameterName="nbits";
@@ -909,14 +909,14 @@ namespace W3
         private int[] words;
         private int size;
 
-        public X26()
+        public GrowableBitSet()
         {
             // Starts with room for 64 bits, which is two words.
             words=new int[RoundUpToDoubleWords(64)/BitsPerWord];
             SetSize(0);
         }
 
-        public X26(int bitCount)
+        public GrowableBitSet(int bitCount)
         {
             if(bitCount<0)
             {
@@ -984,7 +984,7 @@ namespace W3
         /// Bitwise OR with other. This set grows when other has bits beyond its capacity, and its
         /// length becomes the larger of the two.
         /// </summary>
-        public void Q2z(X26 other)
+        public void Q2z(GrowableBitSet other)
         {
             if(this==other||other.sgm()==0)
             {
@@ -1147,7 +1147,7 @@ namespace W3
         /// </summary>
         public object Clone()
         {
-            var copy=(X26)MemberwiseClone();
+            var copy=(GrowableBitSet)MemberwiseClone();
             var wordCount=RoundUpToDoubleWords(sgm())/BitsPerWord;
             copy.words=new int[wordCount];
             Array.Copy(words,0,copy.words,0,wordCount);
@@ -1166,9 +1166,9 @@ namespace W3
                 return true;
             }
 
-            if(obj is X26)
+            if(obj is GrowableBitSet)
             {
-                var other=(X26)obj;
+                var other=(GrowableBitSet)obj;
                 if(sgm()==other.sgm())
                 {
                     for(var i=(sgm()+BitsPerWord-1)/BitsPerWord-1;i>=0;i--)

@@ -3254,7 +3254,7 @@ namespace W3
                 int openCount = 0;
                 IList<Edge> bundle = new List<Edge>(polylineEdges.Count);
                 Sh.IW5<IntervalBound>(bounds, 0, boundCount);
-                X26 openEdges = new X26(graph.Edges.Count);
+                GrowableBitSet openEdges = new GrowableBitSet(graph.Edges.Count);
                 int bundleStart = 0;
                 double bundleMinY = double.MinValue;
                 double bundleMaxY = double.MaxValue;

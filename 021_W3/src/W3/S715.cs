@@ -47,17 +47,17 @@ internal class S715
 
 	internal ListCell<object> j716;
 
-	internal X26 k71B;
+	internal GrowableBitSet k71B;
 
-	internal X26 f71C;
+	internal GrowableBitSet f71C;
 
 	internal FYu<S715> Y714;
 
 	internal FYu<S715> g71z;
 
-	internal X26 B7ld;
+	internal GrowableBitSet B7ld;
 
-	internal X26 i7lW;
+	internal GrowableBitSet i7lW;
 
 	internal FYu<S715> B7l2;
 
@@ -434,7 +434,7 @@ internal class S715
 			S715 cluster2 = nodeClusters[node2];
 			// The bit sets are sized by the node count, and they are indexed by each cluster's
 			// c7l7.
-			cluster2.k71B = new X26(layoutGraph.Nodes.Count);
+			cluster2.k71B = new GrowableBitSet(layoutGraph.Nodes.Count);
 			Edge edge = node2.aX3P;
 			while (edge != null)
 			{
@@ -443,7 +443,7 @@ internal class S715
 				cluster2.Y714.hYP(successor);
 				edge = edge.Next;
 			}
-			cluster2.f71C = new X26(layoutGraph.Nodes.Count);
+			cluster2.f71C = new GrowableBitSet(layoutGraph.Nodes.Count);
 			Edge edge2 = node2.YX3r;
 			while (edge2 != null)
 			{
@@ -549,12 +549,12 @@ internal class S715
 				{
 					if (cluster.f71C != null)
 					{
-						cluster.i7lW = (X26)cluster.f71C.Clone();
+						cluster.i7lW = (GrowableBitSet)cluster.f71C.Clone();
 						cluster.S7lg = new FYu<S715>(cluster.g71z);
 					}
 					if (cluster.k71B != null)
 					{
-						cluster.B7ld = (X26)cluster.k71B.Clone();
+						cluster.B7ld = (GrowableBitSet)cluster.k71B.Clone();
 						cluster.B7l2 = new FYu<S715>(cluster.Y714);
 					}
 				}
@@ -731,7 +731,7 @@ internal class S715
 				}
 				if (info3.i7lW == null)
 				{
-					info3.i7lW = (X26)info4.i7lW.Clone();
+					info3.i7lW = (GrowableBitSet)info4.i7lW.Clone();
 					info3.S7lg = new FYu<S715>(info4.S7lg);
 					continue;
 				}
@@ -749,7 +749,7 @@ internal class S715
 				}
 				if (info5.B7ld == null)
 				{
-					info5.B7ld = (X26)info6.B7ld.Clone();
+					info5.B7ld = (GrowableBitSet)info6.B7ld.Clone();
 					info5.B7l2 = new FYu<S715>(info6.B7l2);
 				}
 				else
