@@ -19,7 +19,7 @@ namespace W3
         private int[] minLengths = null;
         private int[] marks = null;
         private int currentMark = 0;
-        private lg1<Node> queue = null;
+        private RingQueue<Node> queue = null;
 
         public AXpq()
         {
@@ -38,7 +38,7 @@ namespace W3
             minLengths = e;
             marks = new int[graph.Nodes.Count];
             currentMark = 0;
-            queue = new lg1<Node>(nodeCells.Length);
+            queue = new RingQueue<Node>(nodeCells.Length);
             shiftLog = new List<object>(graph.Nodes.Count * 2);
             finishedCount = 0;
 

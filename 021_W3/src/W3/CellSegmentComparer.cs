@@ -29,7 +29,7 @@ namespace W3
 
     // reused by the acyclicity test.
     private int[] inDegreeCounters;
-    private lg1<Node> nodeQueue;
+    private RingQueue<Node> nodeQueue;
 
     public CellSegmentComparer(YList<Channel> cells, SWtm edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
     {
@@ -871,7 +871,7 @@ namespace W3
       if (inDegreeCounters == null || inDegreeCounters.Length < graph.Nodes.Count)
       {
         inDegreeCounters = new int[graph.Nodes.Count];
-        nodeQueue = new lg1<Node>(graph.Nodes.Count);
+        nodeQueue = new RingQueue<Node>(graph.Nodes.Count);
       }
       else
       {

@@ -1465,7 +1465,7 @@ namespace W3
     /// which means capacity n holds at most n items. Adding more than that goes unchecked and
     /// overwrites the oldest items.
     /// </summary>
-    internal sealed class lg1<T>
+    internal sealed class RingQueue<T>
     {
         private readonly T[] items;
         private readonly int first;
@@ -1473,14 +1473,14 @@ namespace W3
         private int head;
         private int tail;
 
-        public lg1(int capacity)
+        public RingQueue(int capacity)
         {
             items=new T[capacity+1];
             tail=head=first=0;
             limit=first+capacity+1;
         }
 
-        public lg1(T[] source,int capacity):this(capacity)
+        public RingQueue(T[] source,int capacity):this(capacity)
         {
             for(var i=0;i<source.Length;i++)
             {
@@ -1488,11 +1488,11 @@ namespace W3
             }
         }
 
-        public lg1(ICollection<T> source,int capacity):this(Y7L.k7u(source),capacity)
+        public RingQueue(ICollection<T> source,int capacity):this(Y7L.k7u(source),capacity)
         {
         }
 
-        internal lg1(aNN<T> source,int capacity):this(capacity)
+        internal RingQueue(aNN<T> source,int capacity):this(capacity)
         {
             while(source.HasNext)
             {
@@ -1500,7 +1500,7 @@ namespace W3
             }
         }
 
-        public lg1(zaldaNia.Utils.YList<T> source,int capacity):this(capacity)
+        public RingQueue(zaldaNia.Utils.YList<T> source,int capacity):this(capacity)
         {
             for(zaldaNia.Utils.ListCell<T> cell=source.FirstCell;cell!=null;cell=cell.Next)
             {
@@ -1508,7 +1508,7 @@ namespace W3
             }
         }
 
-        public lg1(zaldaNia.Utils.ILinkedItemEnumerable<T> source,int capacity):this(capacity)
+        public RingQueue(zaldaNia.Utils.ILinkedItemEnumerable<T> source,int capacity):this(capacity)
         {
             foreach(var item in source)
             {

@@ -281,7 +281,7 @@ namespace W3
         internal static bool IsAcyclic([NotNull] LayoutGraph graph, [NotNull] int[] order)
         {
             int[] indeg = new int[graph.Nodes.Count];
-            lg1<Node> s = new lg1<Node>(graph.Nodes.Count);
+            RingQueue<Node> s = new RingQueue<Node>(graph.Nodes.Count);
             return ComputeTopologicalOrder(graph, order, indeg, s);
         }
 
@@ -400,7 +400,7 @@ namespace W3
         /// <param name="b">receives the assigned order of each node by node index.</param>
         /// <param name="c">working array for the remaining in-degrees.</param>
         /// <param name="d">working stack of nodes.</param>
-        private static bool ComputeTopologicalOrder(zaldaNia.Layout.Graph.LayoutGraph a, int[] b, int[] c, lg1<zaldaNia.Layout.Graph.Node> d)
+        private static bool ComputeTopologicalOrder(zaldaNia.Layout.Graph.LayoutGraph a, int[] b, int[] c, RingQueue<zaldaNia.Layout.Graph.Node> d)
         {
             // Clears the working stack so an instance reused across calls starts empty.
             d.YgP();
@@ -625,7 +625,7 @@ namespace W3
         {
             private int[] order = new int[0];
             private int[] inDegrees = new int[0];
-            private lg1<Node> stack = new lg1<Node>(0);
+            private RingQueue<Node> stack = new RingQueue<Node>(0);
 
             public bool IsAcyclic(LayoutGraph graph)
             {
@@ -639,7 +639,7 @@ namespace W3
                     order = new int[n];
                     inDegrees = new int[n];
 
-                    stack = new lg1<Node>(n);
+                    stack = new RingQueue<Node>(n);
                 }
                 return ComputeTopologicalOrder(graph, order, inDegrees, stack);
             }

@@ -818,7 +818,7 @@ namespace W3
 		/// </summary>
 		private void CollectNeighborhood(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.Node[] closestNodes, int[] closestDistances)
 		{
-			lg1<zaldaNia.Layout.Graph.Node> queue = new lg1<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
+			RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
 			bool[] visited = new bool[nodeCount];
 			int[] depth = new int[nodeCount];
 			int index = node.Index;
@@ -981,8 +981,8 @@ namespace W3
 			int selectedCount = 0;
 			int[] result = new int[count + 1];
 			Sh.RWj(result, -1);
-			lg1<zaldaNia.Layout.Graph.Node> covered = new lg1<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count);
-			lg1<zaldaNia.Layout.Graph.Node> queue = new lg1<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count + radius + 1);
+			RingQueue<zaldaNia.Layout.Graph.Node> covered = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count);
+			RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count + radius + 1);
 			int[] positions = new int[layoutGraph.Nodes.Count];
 			for (int o = 0; o < ordered.Length; ++o)
 			{
@@ -1016,7 +1016,7 @@ namespace W3
 		/// Collects the nodes within radius hops of start; null entries in the queue separate the
 		/// hop layers.
 		/// </summary>
-		internal static void CollectWithinDistance(zaldaNia.Layout.Graph.Node start, int radius, int mark, lg1<zaldaNia.Layout.Graph.Node> queue, int[] marks, lg1<zaldaNia.Layout.Graph.Node> collected)
+		internal static void CollectWithinDistance(zaldaNia.Layout.Graph.Node start, int radius, int mark, RingQueue<zaldaNia.Layout.Graph.Node> queue, int[] marks, RingQueue<zaldaNia.Layout.Graph.Node> collected)
 		{
 			queue.YgP();
 			queue.Rge(start);

@@ -79,7 +79,7 @@ namespace W3
 						distancesFromSource[node] = 0;
 					}
 				}
-				lg1<Node> Q = new lg1<Node>(numNodes);
+				RingQueue<Node> Q = new RingQueue<Node>(numNodes);
 				Q.agx(s);
 				while (!Q.Empty)
 				{

@@ -97,7 +97,7 @@ namespace W3 {
     public void Xg2r() {
       fgdu lv1;
       fgdu lv2;
-      fgdu lg1 = null;
+      fgdu RingQueue = null;
       fgdu lg2 = null;
       foreach (Edge edge in new List<Edge>(qg2D.Edges)) {
         lv1 = og2j.tgdL(edge.Source);
@@ -107,10 +107,10 @@ namespace W3 {
         if (!Rgdw.AgdT(lv1, lv2)) {
 
           jgdO[] hF = Rgdw.Vgdv(lv1, lv2);
-          lg1 = (fgdu) hF[0];
+          RingQueue = (fgdu) hF[0];
           lg2 = (fgdu) hF[1];
 
-          Edge e = qg2D.CreateEdge(lg1.ggdR(), lg2.ggdR(), null, RelativePosition.After, null, RelativePosition.After);
+          Edge e = qg2D.CreateEdge(RingQueue.ggdR(), lg2.ggdR(), null, RelativePosition.After, null, RelativePosition.After);
           Mg2i().Add(e);
           originalEdges[e] = edge;
           qg2D.Remove(edge);

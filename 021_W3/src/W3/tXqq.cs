@@ -22,7 +22,7 @@ namespace W3
                 pred = new zaldaNia.Layout.Graph.Edge[graph.Nodes.Count];
             }
             int nodeCount = graph.Nodes.Count;
-            lg1<zaldaNia.Layout.Graph.Node> queue = new lg1<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
+            RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
             for (int index = 0; index < nodeCount; index++) 
             {
                 pred[index] = null;
@@ -523,7 +523,7 @@ namespace W3
                 return true;
             }
             int round = 0;
-            lg1<zaldaNia.Layout.Graph.Node> queue = new lg1<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
+            RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
             bool[] inQueue = new bool[nodeCount];
             for (int index = 0; index < nodeCount; index++) 
             {
@@ -1029,7 +1029,7 @@ namespace W3
       // Levels start at 1 so that 0 can mean unreached. The second phase stores negated levels to
       // mark nodes it has collected.
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
-      lg1<object> queue = new lg1<object>(graph.Nodes.Count + 1);
+      RingQueue<object> queue = new RingQueue<object>(graph.Nodes.Count + 1);
       // The marker object separates levels in the queue. The loop runs while anything besides the
       // marker is queued.
       object marker = new object();

@@ -61,7 +61,7 @@ namespace zaldaNia.Analysis
                 }
 
                 // Step 2: Find all shortest paths
-                lg1<Node> Q = new lg1<Node>(numOfVertices);
+                RingQueue<Node> Q = new RingQueue<Node>(numOfVertices);
                 Q.agx(s);
 
                 while (!Q.Empty)
@@ -404,7 +404,7 @@ namespace zaldaNia.Analysis
                 }
 
                 // Step 2: Find all shortest paths
-                lg1<Node> Q = new lg1<Node>(numOfVertices);
+                RingQueue<Node> Q = new RingQueue<Node>(numOfVertices);
                 Q.agx(s);
 
                 while (!Q.Empty)
@@ -771,7 +771,7 @@ namespace zaldaNia.Analysis
                 }
 
                 // Step 2: Find all shortest paths
-                lg1<Node> Q = new lg1<Node>(numOfVertices);
+                RingQueue<Node> Q = new RingQueue<Node>(numOfVertices);
                 Q.agx(s);
 
                 while (!Q.Empty)
