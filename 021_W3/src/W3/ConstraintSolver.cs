@@ -1351,10 +1351,10 @@ namespace W3
 	internal class BlockManager
 	{
 		private readonly FYu<Block> inUse = new FYu<Block>();
-		private xgj<Block> available;
+		private ArrayStack<Block> available;
 		internal BlockManager(int capacity)
 		{
-			available = new xgj<Block>(capacity);
+			available = new ArrayStack<Block>(capacity);
 		}
 
 		internal Block Acquire(Variable variable, int id = -1)
@@ -1409,7 +1409,7 @@ namespace W3
 
 		private void Grow(int capacity)
 		{
-			xgj<Block> grown = new xgj<Block>(System.Math.Max(capacity, (int)((double)available.VgH() * 1.2)));
+			ArrayStack<Block> grown = new ArrayStack<Block>(System.Math.Max(capacity, (int)((double)available.VgH() * 1.2)));
 			while (!available.Empty)
 			{
 				grown.CgT(available.hgJ());

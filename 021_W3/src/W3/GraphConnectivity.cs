@@ -22,7 +22,7 @@ namespace W3 {
       }
 
       int count = 0;
-      xgj<Node> queue = new xgj<Node>(graph.Nodes.Count);
+      ArrayStack<Node> queue = new ArrayStack<Node>(graph.Nodes.Count);
       foreach (Node node2 in graph.Nodes) {
         if (compNum![node2] == -1) {
           MarkComponent(node2, queue, compNum, count++);
@@ -75,7 +75,7 @@ namespace W3 {
       return FindConnectedComponents(graph, W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count])).Length <= 1;
     }
 
-    private static void MarkComponent([NotNull] Node startNode, [NotNull] xgj<Node> todo,
+    private static void MarkComponent([NotNull] Node startNode, [NotNull] ArrayStack<Node> todo,
       [NotNull] IMapper<Node, int> compNum, int curComponentIndex) {
       todo!.CgT(startNode);
       compNum![startNode] = curComponentIndex;
@@ -365,9 +365,9 @@ namespace W3 {
       bool[] visited = new bool[g.Nodes.Count];
       int[] dfsNumber = new int[g.Nodes.Count];
       Edge[] iter = new Edge[g.Nodes.Count];
-      xgj<Node> dfsStack = new xgj<Node>(g.Nodes.Count);
-      xgj<Node> rootStack = new xgj<Node>(g.Nodes.Count);
-      xgj<Node> componentStack = new xgj<Node>(g.Nodes.Count);
+      ArrayStack<Node> dfsStack = new ArrayStack<Node>(g.Nodes.Count);
+      ArrayStack<Node> rootStack = new ArrayStack<Node>(g.Nodes.Count);
+      ArrayStack<Node> componentStack = new ArrayStack<Node>(g.Nodes.Count);
       // DFS numbers start at 1, because 0 in dfsNumber means the node has not been discovered.
       int nextNumber = 1;
       int componentCount = 0;
@@ -459,7 +459,7 @@ namespace W3 {
 
             internal int[] num;
 
-            internal xgj<Edge> fStack;
+            internal ArrayStack<Edge> fStack;
 
             internal IMapper<Edge, int> compNum;
 
@@ -478,7 +478,7 @@ namespace W3 {
             public override void Start(LayoutGraph graph) {
                low = new int[graph.Nodes.Count]!;
                num = new int[graph.Nodes.Count]!;
-               fStack = new xgj<Edge>(graph.Edges.Count)!;
+               fStack = new ArrayStack<Edge>(graph.Edges.Count)!;
                base.Start(graph);
             }
 

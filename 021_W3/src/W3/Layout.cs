@@ -1626,12 +1626,12 @@ namespace W3
     /// Array stack with no growth. top is -1 when empty, and pushing past the capacity throws from
     /// the array.
     /// </summary>
-    internal sealed class xgj<T>
+    internal sealed class ArrayStack<T>
     {
         private readonly T[] items;
         private int top;
 
-        public xgj(int capacity)
+        public ArrayStack(int capacity)
         {
             items=new T[capacity];
             top=-1;

@@ -799,7 +799,7 @@ namespace W3
                         // Heaps are built from the target outwards along tree edges. This way a
                         // node's parent heap (the heap of its tree edge's target) always exists
                         // before the node merges its own sidetracks into it.
-                        xgj<Node> pending = new xgj<Node>(graph.Nodes.Count);
+                        ArrayStack<Node> pending = new ArrayStack<Node>(graph.Nodes.Count);
                         pending.CgT(target);
                         while (!pending.Empty)
                         {
