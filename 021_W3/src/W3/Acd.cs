@@ -52,12 +52,12 @@ namespace W3
             return this;
         }
 
-        internal Y2Qv w2G8 (w2Q7 item)
+        internal CircularListCell w2G8 (w2Q7 item)
         {
             return itemList.J2Qe (item);
         }
 
-        internal Y2Qv S2GP (w2Q7 item)
+        internal CircularListCell S2GP (w2Q7 item)
         {
             return itemList.F2Qx (item);
         }
@@ -293,7 +293,7 @@ namespace W3
     {
         private readonly p2Gx owner;
         private readonly p2Gx child;
-        private Y2Qv listCell;
+        private CircularListCell listCell;
         private bool removed;
 
         internal w2Q7 (p2Gx ownerNode, p2Gx childNode)
@@ -345,7 +345,7 @@ namespace W3
             removed = false;
         }
 
-        internal void g2QL (Y2Qv cell)
+        internal void g2QL (CircularListCell cell)
         {
             listCell = cell;
         }
@@ -377,11 +377,11 @@ namespace W3
     /// </summary>
     internal class c2Ql
     {
-        internal Y2Qv k2QT;
+        internal CircularListCell k2QT;
 
         internal c2Ql()
         {
-            k2QT = new Y2Qv (null, null, null);
+            k2QT = new CircularListCell (null, null, null);
             k2QT.B2Qn (k2QT);
             k2QT.X2QH (k2QT);
         }
@@ -396,22 +396,22 @@ namespace W3
             return new Cursor(this);
         }
 
-        internal Y2Qv J2Qe (w2Q7 item)
+        internal CircularListCell J2Qe (w2Q7 item)
         {
             return k2QT.F2Qh.d2Qt (item);
         }
 
-        internal void f2QM (Y2Qv cell)
+        internal void f2QM (CircularListCell cell)
         {
             k2QT.F2Qh.x2Q9 (cell);
         }
 
-        internal Y2Qv F2Qx (w2Q7 item)
+        internal CircularListCell F2Qx (w2Q7 item)
         {
             return k2QT.d2Qt (item);
         }
 
-        internal void Y2Q8 (Y2Qv cell)
+        internal void Y2Q8 (CircularListCell cell)
         {
             k2QT.x2Q9 (cell);
         }
@@ -445,12 +445,12 @@ namespace W3
             o2QO (other);
         }
 
-        internal Y2Qv k2QQ()
+        internal CircularListCell k2QQ()
         {
             return k2QT.g2Qk;
         }
 
-        internal Y2Qv I2Qi()
+        internal CircularListCell I2Qi()
         {
             return k2QT.F2Qh;
         }
@@ -460,7 +460,7 @@ namespace W3
         /// </summary>
         internal w2Q7 K2QS()
         {
-            Y2Qv cell = k2QT.g2Qk;
+            CircularListCell cell = k2QT.g2Qk;
             if (cell != k2QT)
             {
                 w2Q7 item = cell.Y2QU();
@@ -471,7 +471,7 @@ namespace W3
 
         internal w2Q7 O2QD()
         {
-            Y2Qv cell = k2QT.F2Qh;
+            CircularListCell cell = k2QT.F2Qh;
             if (cell != k2QT)
             {
                 w2Q7 item = cell.Y2QU();
@@ -501,8 +501,8 @@ namespace W3
         /// </summary>
         internal void y2QJ()
         {
-            Y2Qv next = null;
-            Y2Qv cell = k2QT;
+            CircularListCell next = null;
+            CircularListCell cell = k2QT;
             do
             {
                 next = cell.X2QK();
@@ -533,7 +533,7 @@ namespace W3
         /// </summary>
         private sealed class Cursor : aNN<w2Q7>
         {
-            internal Y2Qv current;
+            internal CircularListCell current;
             private readonly c2Ql list;
 
             public Cursor (c2Ql owner)
@@ -562,13 +562,13 @@ namespace W3
     /// Cell of a circular doubly linked list; g2Qk is the next cell and F2Qh the previous one. A
     /// sentinel cell holds a null item, so an empty list is one cell linked to itself.
     /// </summary>
-    internal sealed class Y2Qv
+    internal sealed class CircularListCell
     {
         internal w2Q7 C2Qq;
-        internal Y2Qv g2Qk;
-        internal Y2Qv F2Qh;
+        internal CircularListCell g2Qk;
+        internal CircularListCell F2Qh;
 
-        internal Y2Qv (w2Q7 item, Y2Qv next, Y2Qv previous)
+        internal CircularListCell (w2Q7 item, CircularListCell next, CircularListCell previous)
         {
             C2Qq = item;
             g2Qk = next;
@@ -580,22 +580,22 @@ namespace W3
             return C2Qq;
         }
 
-        internal void B2Qn (Y2Qv next)
+        internal void B2Qn (CircularListCell next)
         {
             g2Qk = next;
         }
 
-        internal void X2QH (Y2Qv previous)
+        internal void X2QH (CircularListCell previous)
         {
             F2Qh = previous;
         }
 
-        internal Y2Qv X2QK()
+        internal CircularListCell X2QK()
         {
             return g2Qk;
         }
 
-        internal Y2Qv x2Qb()
+        internal CircularListCell x2Qb()
         {
             return F2Qh;
         }
@@ -611,7 +611,7 @@ namespace W3
             F2Qh.B2Qn (g2Qk);
         }
 
-        internal void x2Q9 (Y2Qv cell)
+        internal void x2Q9 (CircularListCell cell)
         {
             cell.B2Qn (g2Qk);
             cell.X2QH (this);
@@ -636,9 +636,9 @@ namespace W3
             }
         }
 
-        internal Y2Qv d2Qt (w2Q7 item)
+        internal CircularListCell d2Qt (w2Q7 item)
         {
-            Y2Qv cell = new Y2Qv (item, g2Qk, this);
+            CircularListCell cell = new CircularListCell (item, g2Qk, this);
             g2Qk.X2QH (cell);
             B2Qn (cell);
             return cell;
