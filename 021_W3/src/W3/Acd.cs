@@ -12,7 +12,7 @@ namespace W3
     internal class p2Gx : T2r4
     {
         private readonly Node node;
-        private readonly c2Ql itemList;
+        private readonly CircularList itemList;
         private YList<w2Q7> pendingItems;
         private K2oY parentEdge;
         private readonly YList<K2oY> childEdges;
@@ -26,7 +26,7 @@ namespace W3
         {
             // This null is overwritten a few lines below with graphNode.
             node = null;
-            itemList = new c2Ql();
+            itemList = new CircularList();
             childEdges = new YList<K2oY>();
             stackedEdges = new YList<K2oY>();
             node = graphNode;
@@ -62,7 +62,7 @@ namespace W3
             return itemList.F2Qx (item);
         }
 
-        internal c2Ql v2GO()
+        internal CircularList v2GO()
         {
             return itemList;
         }
@@ -375,11 +375,11 @@ namespace W3
     /// Circular list of w2Q7 items around the sentinel k2QT; the first item follows k2QT and the
     /// last one precedes it.
     /// </summary>
-    internal class c2Ql
+    internal class CircularList
     {
         internal CircularListCell k2QT;
 
-        internal c2Ql()
+        internal CircularList()
         {
             k2QT = new CircularListCell (null, null, null);
             k2QT.B2Qn (k2QT);
@@ -416,12 +416,12 @@ namespace W3
             k2QT.x2Q9 (cell);
         }
 
-        internal void B2QP (c2Ql other)
+        internal void B2QP (CircularList other)
         {
             I2Qi().N2Qc (other);
         }
 
-        internal void o2QO (c2Ql other)
+        internal void o2QO (CircularList other)
         {
             k2QT.N2Qc (other);
         }
@@ -430,7 +430,7 @@ namespace W3
         /// The other list is reversed first and then appended at the end, so its items land in
         /// reverse order.
         /// </summary>
-        internal void u2Qr (c2Ql other)
+        internal void u2Qr (CircularList other)
         {
             other.y2QJ();
             B2QP (other);
@@ -439,7 +439,7 @@ namespace W3
         /// <summary>
         /// Same as u2Qr but the reversed items go to the front.
         /// </summary>
-        internal void x2QG (c2Ql other)
+        internal void x2QG (CircularList other)
         {
             other.y2QJ();
             o2QO (other);
@@ -534,9 +534,9 @@ namespace W3
         private sealed class Cursor : aNN<w2Q7>
         {
             internal CircularListCell current;
-            private readonly c2Ql list;
+            private readonly CircularList list;
 
-            public Cursor (c2Ql owner)
+            public Cursor (CircularList owner)
             {
                 list = owner;
                 current = list.k2QT;
@@ -624,7 +624,7 @@ namespace W3
         /// other list's sentinel still points at the moved cells afterwards, so the other list must
         /// not be used again as a separate list.
         /// </summary>
-        internal void N2Qc (c2Ql other)
+        internal void N2Qc (CircularList other)
         {
             // An empty other list would splice its own sentinel in, so it is skipped.
             if (!other.d2Qu())
