@@ -651,13 +651,13 @@ namespace W3
     /// </summary>
     internal sealed class NodeUnionFind
     {
-        internal qXt1.kN3V[] nodeElements;
-        internal qXt1 unionFind;
+        internal DisjointSets.kN3V[] nodeElements;
+        internal DisjointSets unionFind;
 
         public NodeUnionFind(LayoutGraph graph)
         {
-            nodeElements = new qXt1.kN3V[graph.Nodes.Count];
-            unionFind = new qXt1();
+            nodeElements = new DisjointSets.kN3V[graph.Nodes.Count];
+            unionFind = new DisjointSets();
             foreach (Node node in graph.Nodes)
             {
                 // Each node gets its own one-element set; elements are stored by node index, so
@@ -682,12 +682,12 @@ namespace W3
             return Find(node1) == Find(node2);
         }
 
-        private qXt1.kN3V GetElement(Node node)
+        private DisjointSets.kN3V GetElement(Node node)
         {
             return nodeElements[node.Index];
         }
 
-        private Node ToNode(qXt1.kN3V kN3V)
+        private Node ToNode(DisjointSets.kN3V kN3V)
         {
             // A missing element gives a null node.
             if (kN3V != null)

@@ -11,7 +11,7 @@ namespace W3
   /// Disjoint sets (union-find) with union by rank and path compression; each element carries
   /// the object it was made for.
   /// </summary>
-  internal partial class qXt1
+  internal partial class DisjointSets
   {
     /// <summary>Makes a one-element set for the object and returns its element.</summary>
     public kN3V FXtl(object value) => new kN3V(value);
