@@ -19,7 +19,7 @@ namespace OBNOTO
 
 		private INT graphSizeSource = null;
 
-		private readonly HRQ random;
+		private readonly RandomSource random;
 
 		protected cgjK()
 		{
@@ -65,7 +65,7 @@ namespace OBNOTO
 			round = value;
 		}
 
-		public virtual HRQ VNjW()
+		public virtual RandomSource VNjW()
 		{
 			return random;
 		}
@@ -116,11 +116,11 @@ namespace OBNOTO
 			if (deterministic)
 			{
 				// The fixed seed makes runs repeatable.
-				random = new HRQ(1337L);
+				random = new RandomSource(1337L);
 			}
 			else
 			{
-				random = new HRQ();
+				random = new RandomSource();
 			}
 			defaultSource = ModificationLogManager.IgnoreLogFactory.CreateLog();
 			// When not randomized by graph size, both sources are the same object.

@@ -43,7 +43,7 @@ namespace W3
 		private LydL[] movableInfos;
 
 		/* randomizer for small preturbations and node selection */
-		internal HRQ vgN7;
+		internal RandomSource vgN7;
 
 		private double gravityStrength;
 		private wg53<LydL> grid;
@@ -827,7 +827,7 @@ namespace W3
 			maxHeat = Math.Max(20 * preferredEdgeLength, 10);
 			// A fixed seed is used when deterministic mode is on, so repeated runs give the same
 			// shuffles and jitter.
-			vgN7 = cgyw() ? new HRQ(666) : new HRQ();
+			vgN7 = cgyw() ? new RandomSource(666) : new RandomSource();
 			double initialHeat;
 			if (hgyK() == zg5G.vg5S)
 			{
@@ -2772,7 +2772,7 @@ namespace W3
 		}
 
 		/* adds a small random movement to the node. */
-		private static void AddJitter(LydL linfo, nydW pos, HRQ random)
+		private static void AddJitter(LydL linfo, nydW pos, RandomSource random)
 		{
 			// The jitter half-width grows with heat. A heat of 0 still gives a range of ±0.0002,
 			// so stacked nodes can separate.
@@ -3081,7 +3081,7 @@ namespace W3
 
 			internal AgLu eydn;
 
-			internal LydL(Node node, double heat, bool movable, double radius, int count, HRQ random, zg5G mode)
+			internal LydL(Node node, double heat, bool movable, double radius, int count, RandomSource random, zg5G mode)
 			{
 				mydY = node;
 				// A small nonzero last-move length lets the first UpdateHeat run instead of being
@@ -3166,14 +3166,14 @@ namespace W3
 				// Each parallel job gets its own closeNodes array, because the shared one in
 				// ApplyLayoutCore is only meant for the sequential loop.
 				bool[] closeNodes = new bool[algorithm.graph.Nodes.Count];
-				Compute(closeNodes, new HRQ(seed));
+				Compute(closeNodes, new RandomSource(seed));
 			}
 
 			/// <summary>
 			/// The move vector is zeroed first because AddJitter assigns rather than adds. Jitter
 			/// must therefore stay the first contribution, or it would overwrite earlier forces.
 			/// </summary>
-			public void Compute(bool[] closeNodes, HRQ random)
+			public void Compute(bool[] closeNodes, RandomSource random)
 			{
 				GetInfo().VydT.Vyd7 = 0;
 				GetInfo().VydT.KydX = 0;
@@ -3243,7 +3243,7 @@ namespace W3
 			/// </summary>
 			public agRw[] INTg() => algorithm.edgeTypes ?? (algorithm.edgeTypes = new agRw[algorithm.graph.Edges.Count]);
 
-			public HRQ zNT7() => algorithm.vgN7;
+			public RandomSource zNT7() => algorithm.vgN7;
 
 			public double aNTX() => algorithm.heatSum;
 

@@ -35,7 +35,7 @@ namespace W3
 		private double totalCost;
 
 		// random number generator
-		private HRQ random;
+		private RandomSource random;
 		private DateTime startTime;
 		private long maxDuration;
 		private int initialNodeCount;
@@ -115,7 +115,7 @@ namespace W3
 
 			// The fixed seed 11 makes deterministic runs repeatable; otherwise a fresh generator
 			// is used.
-			random = IsDeterministic() ? new HRQ(11) : new HRQ();
+			random = IsDeterministic() ? new RandomSource(11) : new RandomSource();
 
 			// True only when no label has any candidate, in which case there is nothing to choose
 			// and an empty result is returned.

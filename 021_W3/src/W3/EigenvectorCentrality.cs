@@ -76,7 +76,7 @@ namespace W3
 
       // The fixed seed makes the starting vectors, and so the result, repeat exactly from run to
       // run.
-      HRQ random = new HRQ(42L);
+      RandomSource random = new RandomSource(42L);
 
       // At most two random starting vectors are tried before giving up.
       for (int cnt = 0; cnt < 2; ++cnt)

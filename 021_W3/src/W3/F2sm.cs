@@ -106,7 +106,7 @@ namespace W3
 			{
 				// A fixed seed makes the restarts give the same result on every run for the same
 				// input.
-				HRQ random = new HRQ(83L);
+				RandomSource random = new RandomSource(83L);
 				// The five extra candidates are computed even if time runs out partway, because
 				// each one falls back to the cheap solver.
 				for (int i = 0; i < 5; i++)
@@ -143,7 +143,7 @@ namespace W3
 			return C2sl() > tYZ.RYs(startTime);
 		}
 
-		private LayoutCandidate ComputeCandidate(HRQ random)
+		private LayoutCandidate ComputeCandidate(RandomSource random)
 		{
 			// Each candidate rebuilds segments from layoutData. Any coordinates are read before
 			// r26y releases the segments.

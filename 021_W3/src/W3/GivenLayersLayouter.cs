@@ -1724,7 +1724,7 @@ namespace W3
                 }
                 // Each node appears once per repetition in the shuffled array. The finished flags
                 // are kept per node index.
-                var random = new HRQ(list.Count);
+                var random = new RandomSource(list.Count);
                 nodes = list.ToArray();
                 random.HRJ(nodes);
                 finished = new bool[graph.Nodes.Count];

@@ -15,7 +15,7 @@ namespace W3 {
 
     private readonly TabularSwapScorer costFunction;
     private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-    private readonly HRQ random;
+    private readonly RandomSource random;
 
     /**
      * Decides whether a swap of two nodes may be kept.
@@ -39,7 +39,7 @@ namespace W3 {
     private int maxIterations = 2147483647;
     private int maxRounds = 1000;
 
-    public SwapAnnealingOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, HRQ random, TabularSwapScorer costFunction) {
+    public SwapAnnealingOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, RandomSource random, TabularSwapScorer costFunction) {
       this.graph = graph;
       this.random = random;
       this.costFunction = costFunction;
@@ -111,7 +111,7 @@ namespace W3 {
       cost.AfterSwap(first, second);
     }
 
-    private bool Accept(double delta, double temperature, HRQ random) {
+    private bool Accept(double delta, double temperature, RandomSource random) {
       if (delta < 0) {
         return true;
       }

@@ -47,7 +47,7 @@ namespace W3 {
             Node[] nodes = graph.Collect_All_Nodes();
             double[] nodeWeights = new double[nodes.Length];
             double[] directedness, edgeWeights;
-            HRQ random;
+            RandomSource random;
             LayoutAbortController abortController;
             int iteration;
 
@@ -81,7 +81,7 @@ namespace W3 {
             }
 
             // The fixed seed makes shuffling and tie breaking repeat the same way from run to run.
-            random = new HRQ(42L); // our random number generator
+            random = new RandomSource(42L); // our random number generator
             abortController = graph.Context.LayoutAbortController;
             // Convergence is checked before every pass, so a graph that is already stable needs no
             // pass at all.
@@ -235,7 +235,7 @@ namespace W3 {
             return labels == null || Y7L.E7o(labels);
         }
 
-        private static Label SelectLabel(Node node, Label[] labels, double[] nodeWeights, double[] edgeWeights, double[] directedness, HRQ random) {
+        private static Label SelectLabel(Node node, Label[] labels, double[] nodeWeights, double[] edgeWeights, double[] directedness, RandomSource random) {
             IList<Label> bestLabels = GetBestLabels(node, labels, nodeWeights, edgeWeights, directedness);
             if (!IsNullOrEmpty(bestLabels)) {
                 // A tie is broken uniformly at random among the best labels.

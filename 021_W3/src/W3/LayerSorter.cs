@@ -56,7 +56,7 @@ namespace W3
       double bestCost = Double.MaxValue;
 
       // Fixed seed makes the chosen order repeatable for the same input.
-      var random = new HRQ(7L);
+      var random = new RandomSource(7L);
       var freeNode = Mappers.FromNodeArray(new bool[structureGraph.Nodes.Count]);
       var fixedNodes = new List<Node>();
       var freeNodes = new List<Node>();
@@ -160,7 +160,7 @@ namespace W3
     /// <summary>
     /// Shuffles fixedNodes in place, so each call changes the shared array.
     /// </summary>
-    private static Node[] MergeShuffle(Node[] fixedNodes, Node[] freeNodes, HRQ random)
+    private static Node[] MergeShuffle(Node[] fixedNodes, Node[] freeNodes, RandomSource random)
     {
       random.HRJ(fixedNodes);
       Node[] output = new Node[fixedNodes.Length + freeNodes.Length];

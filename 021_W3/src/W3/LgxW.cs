@@ -95,7 +95,7 @@ namespace W3
     /// enough for its padding and largest node), and places the nodes that still need a position
     /// at a random point of their cell.
     /// </summary>
-    internal void agxX(Ag5D.LydL[] infos, HRQ random, LayoutGraphGrouping grouping)
+    internal void agxX(Ag5D.LydL[] infos, RandomSource random, LayoutGraphGrouping grouping)
     {
       rowLineInfos = rowLines.Select(node => infos[node.Index]).ToArray();
       columnLineInfos = columnLines.Select(node => infos[node.Index]).ToArray();

@@ -100,7 +100,7 @@ namespace W3
         /// <summary>
         /// A fixed seed makes swap choices repeat from run to run on the same input.
         /// </summary>
-        private readonly HRQ randomSource = new HRQ(42L);
+        private readonly RandomSource randomSource = new RandomSource(42L);
 
         private double maximumDuration = 1000;
 

@@ -19,7 +19,7 @@ namespace W3
 		protected List<Node> neighbours;
 		protected List<Node> candidates;
 
-		protected HRQ random;
+		protected RandomSource random;
 
 		/// <summary>
 		/// Initialize the sorter for the given graph. This method must be called before the SortNodes method can be used and
@@ -38,7 +38,7 @@ namespace W3
 
 			// A fixed seed makes random tie-breaking repeat from run to run. Each call to
 			// Initialize restarts the sequence.
-			random = new HRQ(randomSeed);
+			random = new RandomSource(randomSeed);
 		}
 
 		/// <summary>

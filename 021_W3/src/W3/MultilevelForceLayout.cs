@@ -34,7 +34,7 @@ namespace W3
 		private double averageNodeSize;
 		private int[] neighborhoodSizes;
 		private Neighborhood[][] neighborhoods;
-		private HRQ random;
+		private RandomSource random;
 		private double repulsionFactor;
 		private double attractionFactor;
 		private bool multiThreadingAllowed;
@@ -560,7 +560,7 @@ namespace W3
 			currentGraph = layoutGraph;
 			// The fixed seed makes repeated runs give the same layout; NodeTask seeds its own
 			// generator from this one.
-			HRQ generator = deterministic ? new HRQ(42L) : new HRQ();
+			RandomSource generator = deterministic ? new RandomSource(42L) : new RandomSource();
 			random = generator;
 			foreach (zaldaNia.Layout.Graph.Edge edge in layoutGraph.Edges)
 			{
@@ -666,7 +666,7 @@ namespace W3
 					// task generator keeps this free of shared state between threads.
 					if (l == 0f)
 					{
-						HRQ rnd = task.GetRandom();
+						RandomSource rnd = task.GetRandom();
 						x = rnd.CRj(-0.5, 0.5);
 						y = rnd.CRj(-0.5, 0.5);
 						l = 0.01;
@@ -1179,7 +1179,7 @@ namespace W3
 		}
 		private sealed class NodeTask
 		{
-			private readonly HRQ random;
+			private readonly RandomSource random;
 			private readonly zaldaNia.Layout.Graph.Node node;
 			private readonly int level;
 			private readonly MultilevelForceLayout layout;
@@ -1188,9 +1188,9 @@ namespace W3
 				this.layout = layout;
 				this.node = node;
 				this.level = level;
-				random = new HRQ((long) (this.layout.random.gE0()));
+				random = new RandomSource((long) (this.layout.random.gE0()));
 			}
-			public HRQ GetRandom()
+			public RandomSource GetRandom()
 			{
 				return random;
 			}

@@ -1935,7 +1935,7 @@ namespace W3
             void oNT5(bool updateAll);
             Ag5D.LydL[] pNT2();
             agRw[] INTg();
-            HRQ zNT7();
+            RandomSource zNT7();
             bool JNTy(Node node);
             double aNTX();
         }

@@ -16,12 +16,12 @@ namespace W3
 	  private int levelCount;
 	  private readonly IComparer<T> comparer;
 	  private int size;
-	  private readonly HRQ random;
+	  private readonly RandomSource random;
 
 		public SkipList(IComparer<T> comparer)
 		{
 			// Fixed seed, so the level towers and the structure are the same on every run.
-			random = new HRQ(42L);
+			random = new RandomSource(42L);
 			head = topHead = new Cell();
 			tail = topTail = new Cell();
 			head.next = tail;

@@ -61,7 +61,7 @@ namespace W3
         /// The fixed seed makes candidate reduction deterministic across runs of the same instance.
         /// The generator is shared by all calls, so later runs continue the sequence.
         /// </summary>
-        private readonly HRQ random = new HRQ(28082024L);
+        private readonly RandomSource random = new RandomSource(28082024L);
         private NodeLabelDataKey<bool> nodeLabelSelectionKey;
 
         /// <summary>

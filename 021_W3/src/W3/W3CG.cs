@@ -335,11 +335,11 @@ internal sealed class ForceApplier {
 	/// </summary>
 	internal sealed class TaskContext : cgjK  {
 		private readonly cgjK inner;
-		private readonly HRQ random;
+		private readonly RandomSource random;
 		
 		internal TaskContext(cgjK a) {
 			this.inner = a;
-			this.random = new HRQ(a.VNjW().gE0());
+			this.random = new RandomSource(a.VNjW().gE0());
 		}
 		
 		internal override ForceDirectedLayoutCore XNiS() {
@@ -374,7 +374,7 @@ internal sealed class ForceApplier {
 			this.inner.vNjd(a);
 		}
 		
-		public override HRQ VNjW() {
+		public override RandomSource VNjW() {
 			return this.random;
 		}
 		

@@ -583,7 +583,7 @@ namespace W3 {
             return nodeTypeCache[node.Index]; 
         } 
 
-        internal IComparer<Edge> CreateEdgeComparer(IComparer<Edge> inner, bool useSource, HRQ random) { 
+        internal IComparer<Edge> CreateEdgeComparer(IComparer<Edge> inner, bool useSource, RandomSource random) { 
             if (hasMixedTypes) { 
                 return new NodeTypeEdgeComparer(this, inner, useSource, random); 
             } 
@@ -647,7 +647,7 @@ namespace W3 {
             private int nextRank; 
             private readonly NodeTypeSequencingSupport owner; 
 
-            internal NodeTypeEdgeComparer(NodeTypeSequencingSupport owner, IComparer<Edge> inner, bool useSource, HRQ random) 
+            internal NodeTypeEdgeComparer(NodeTypeSequencingSupport owner, IComparer<Edge> inner, bool useSource, RandomSource random) 
             { 
                 this.owner = owner; 
                 this.inner = inner; 

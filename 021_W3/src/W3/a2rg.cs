@@ -104,7 +104,7 @@ namespace W3
     protected List<Node> X2rE = new List<Node>();
     protected List<Node> K2r3 = new List<Node>();
     /// <summary>Shuffles nodes and edges where ties are broken at random.</summary>
-    protected readonly HRQ e2rY = new HRQ(0);
+    protected readonly RandomSource e2rY = new RandomSource(0);
 
     /// <summary>Sets whether a tie among nodes of least degree is broken at random (C2rN).</summary>
     public virtual void E2rX(bool value)

@@ -18,19 +18,19 @@ namespace W3
 		private J267 firstConstraints;
 		private J267 secondConstraints;
 		private YList<Face> excludedNodes;
-		private HRQ randomizer;
+		private RandomSource randomizer;
 
 		public void j2bL(YList<Face> nodes)
 		{
 			excludedNodes = nodes;
 		}
 
-		public HRQ o2bA()
+		public RandomSource o2bA()
 		{
 			return randomizer;
 		}
 
-		public void J2bE(HRQ value)
+		public void J2bE(RandomSource value)
 		{
 			randomizer = value;
 		}

@@ -82,7 +82,7 @@ internal sealed class GridCellAssigner
         columnOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
         nodeCost = W3.ArrayMappers.CreateNodeMapper<double>(new double[graph.Nodes.Count]);
         // The fixed seed makes repeated runs on the same graph produce the same grid.
-        var random = new HRQ(42L);
+        var random = new RandomSource(42L);
         double bestCost = double.MaxValue;
         var bestGrid = Sh.yWq<Node>(rowCount, columnCount);
         var nodes = graph.Collect_All_Nodes();
@@ -161,7 +161,7 @@ internal sealed class GridCellAssigner
         return result.ToArray();
     }
 
-    private double Anneal(Node[][] grid, Node[] movableNodes, LayoutGraph graph, HRQ random)
+    private double Anneal(Node[][] grid, Node[] movableNodes, LayoutGraph graph, RandomSource random)
     {
         double totalCost = ComputeTotalCost(graph);
         // Each temperature step does at least 1000 swap attempts, or 20 per node for larger
@@ -214,7 +214,7 @@ internal sealed class GridCellAssigner
         SetPosition(first, secondRow, secondColumn);
     }
 
-    private bool Accept(double delta, double temperature, HRQ random)
+    private bool Accept(double delta, double temperature, RandomSource random)
     {
         if (delta <= 0)
         {
@@ -242,7 +242,7 @@ internal sealed class GridCellAssigner
         }
     }
 
-    private void FillShuffled(Node[][] grid, Node[] nodes, HRQ random)
+    private void FillShuffled(Node[][] grid, Node[] nodes, RandomSource random)
     {
         random.HRJ(nodes);
         int next = 0;

@@ -515,7 +515,7 @@ namespace W3
                 startTime = tYZ.wYB();
                 // A fixed seed keeps the restarts reproducible, so the same input always gives the
                 // same order.
-                HRQ random = new HRQ(666L);
+                RandomSource random = new RandomSource(666L);
                 h7cI.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                 groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
                 blockHandler?.PrepareOrdering(layoutData.Layers, layoutData.SequenceIndices);
@@ -816,7 +816,7 @@ namespace W3
         /// should not continue. If an earlier sweep beat the final one, the best snapshot is
         /// restored.
         /// </summary>
-        private Y7te Sweep(HRQ random)
+        private Y7te Sweep(RandomSource random)
         {
             bool improved = false;
             Y7te best = new Y7te();

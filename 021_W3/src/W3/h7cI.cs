@@ -518,7 +518,7 @@ namespace W3
     /// <summary>
     /// Performes an ordering step in the iteratively optimization loop of <see cref="EdgeOrderComparers"/>.
     /// </summary>
-    public static void k7t7(LayerSequencingData gi, HRQ random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
+    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
         U7Oa postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
     {
       var graph = gi.Graph;
@@ -603,7 +603,7 @@ namespace W3
     /// <summary>
     /// Do a pre-ordering step by shuffle in-edges and out-edges at each node.
     /// </summary>
-    private static void ShuffleEdges(LayerSequencingData gi, HRQ random)
+    private static void ShuffleEdges(LayerSequencingData gi, RandomSource random)
     {
       var graph = gi.Graph;
       foreach (var node in graph.Nodes)

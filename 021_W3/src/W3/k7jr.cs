@@ -122,7 +122,7 @@ namespace W3
     /// The out-edge order the sequencer sorts by. Same-layer edges take no extra rule here, so the
     /// given order is used as it is.
     /// </summary>
-    internal IComparer<Edge> o7jZ(IComparer<Edge> comparer, bool inEdges, HRQ random) => comparer;
+    internal IComparer<Edge> o7jZ(IComparer<Edge> comparer, bool inEdges, RandomSource random) => comparer;
 
     private IMapper<Node, bool> incrementalNodes;
 

@@ -482,7 +482,7 @@ namespace zaldaNia.Layout.Hierarchical
                 this.startLayerMode = StartLayerMode.Random;
                 // A fixed seed makes the random restarts, and so the result, the same for the same
                 // input.
-                W3.HRQ random = new W3.HRQ(666L);
+                W3.RandomSource random = new W3.RandomSource(666L);
                 W3.h7cI.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                 this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                 this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
@@ -857,7 +857,7 @@ namespace zaldaNia.Layout.Hierarchical
             return new CellMover(this, cells, layerIndices);
         }
 
-        private W3.Y7te RunSweeps(W3.HRQ random, HierarchicalLayoutContext context)
+        private W3.Y7te RunSweeps(W3.RandomSource random, HierarchicalLayoutContext context)
         {
             bool improved = false;
             W3.Y7te best = new W3.Y7te();
@@ -905,7 +905,7 @@ namespace zaldaNia.Layout.Hierarchical
             return best;
         }
 
-        private W3.Y7te Sweep(StartLayerMode mode, W3.HRQ random, HierarchicalLayoutContext context)
+        private W3.Y7te Sweep(StartLayerMode mode, W3.RandomSource random, HierarchicalLayoutContext context)
         {
             this.graph.MXLr();
             int startLayer;

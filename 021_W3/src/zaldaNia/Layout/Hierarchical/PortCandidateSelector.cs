@@ -1683,9 +1683,9 @@ namespace zaldaNia.Layout.Hierarchical
 
             // A fixed seed makes repeated layouts of the same graph yield the same port choices
             // when Deterministic is set.
-            W3.HRQ lcg = Deterministic
-                ? new W3.HRQ(4242L)
-                : new W3.HRQ();
+            W3.RandomSource lcg = Deterministic
+                ? new W3.RandomSource(4242L)
+                : new W3.RandomSource();
 
             // The starting temperature equals the number of candidate-to-edge arcs, that is all
             // local edges minus nothing, since only arcs exist in the local graph; it shrinks by
@@ -1894,7 +1894,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// Picks a random edge with real freedom, then a random arc of it, and moves one use from
         /// the old candidate to the new one so Uses stays consistent with Selection.
         /// </summary>
-        private static bool RandomMove(int[] selectedEdges, Edge[] selection, Edge[][] allEdges, int[] uses, W3.HRQ rand)
+        private static bool RandomMove(int[] selectedEdges, Edge[] selection, Edge[][] allEdges, int[] uses, W3.RandomSource rand)
         {
             // rnd multi index, rnd next var for this node,
             int rnd = selectedEdges[rand.PNoX(selectedEdges.Length)];

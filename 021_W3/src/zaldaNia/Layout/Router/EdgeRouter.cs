@@ -2114,7 +2114,7 @@ namespace zaldaNia.Layout.Router
 
         private static void Shuffle(YList<Edge> edges)
         {
-            var random = new W3.HRQ(42L);
+            var random = new W3.RandomSource(42L);
             var array = edges.ToArray();
             random.HRJ(array);
             edges.Clear();

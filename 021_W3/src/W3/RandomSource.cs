@@ -7,16 +7,16 @@ namespace W3
   /// A source of pseudo-random numbers; with a seed it gives the same sequence on every run, so a
   /// layout that uses it is repeatable.
   /// </summary>
-  internal sealed class HRQ
+  internal sealed class RandomSource
   {
     private readonly Random random;
 
-    public HRQ()
+    public RandomSource()
     {
       random = new Random();
     }
 
-    public HRQ(long seed)
+    public RandomSource(long seed)
     {
       random = new Random(unchecked((int) (seed ^ (seed >> 32))));
     }
