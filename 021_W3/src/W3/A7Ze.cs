@@ -13,7 +13,7 @@ namespace W3
     {
     }
 
-    protected override void AllocateBatch(Node node, O7DV side, List<X7TI> batch, S7tG interval, bool flag)
+    protected override void AllocateBatch(Node node, O7DV side, List<X7TI> batch, NumberLineInterval interval, bool flag)
     {
       // The number of free gaps is the chunk gap sum, plus one gap between each pair of adjacent
       // chunks, plus the interval's own gaps. For example, two chunks with 2 and 1 gaps and an
@@ -47,7 +47,7 @@ namespace W3
         double requiredInterval = (chunk.GetGapCount() + (beforeChunk ? 1 : 0) + (afterChunk ? 1 : 0)) * freeBoxSize + (doStretch ? chunk.GetThickness() : 0);
         double chunkEnd = chunkStart + requiredInterval;
 
-        S7tG ch = new S7tG(chunkStart, chunkEnd, beforeChunk, afterChunk);
+        NumberLineInterval ch = new NumberLineInterval(chunkStart, chunkEnd, beforeChunk, afterChunk);
         PlaceChunk(node, side, chunk, ch, doStretch, flag);
 
         // The next chunk starts exactly where this one ended, so the chunks never overlap.
@@ -55,7 +55,7 @@ namespace W3
       }
     }
 
-    private void PlaceChunk([NotNull] Node node, O7DV nodeSide, [NotNull] X7TI chunk, [NotNull] S7tG interval, bool stretch, bool flag)
+    private void PlaceChunk([NotNull] Node node, O7DV nodeSide, [NotNull] X7TI chunk, [NotNull] NumberLineInterval interval, bool stretch, bool flag)
     {
       // A chunk without edges places nothing, but the caller has already reserved its
       // sub-interval.

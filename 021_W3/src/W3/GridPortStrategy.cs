@@ -135,7 +135,7 @@ namespace W3
             h.SetEdges(list);
             o7v1 ret = h.Distribution;
             double maxOffset = this.CalculateMaxOffset(node, nodeSide, ret);
-            S7tG g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.GetFlag());
+            NumberLineInterval g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.GetFlag());
 
             // The distribution is recomputed against the grid, so the earlier result must be read
             // again before assigning.

@@ -6,6 +6,6 @@ namespace W3
         /// <summary>
         /// Both the port distribution and the interval are annotated as not null.
         /// </summary>
-        void AssignPorts([zaldaNia.Annotations.NotNull] o7v1 portDistribution, [zaldaNia.Annotations.NotNull] S7tG interval);
+        void AssignPorts([zaldaNia.Annotations.NotNull] o7v1 portDistribution, [zaldaNia.Annotations.NotNull] NumberLineInterval interval);
     }
 }

@@ -69,7 +69,7 @@ namespace W3
         /// <param name="edges">The edges.</param>
         /// <param name="interval">The interval.</param>
         /// <returns>The distribution of this side.</returns>
-        protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
+        protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval)
         {
             // Without a partner there is nothing to coordinate, so the single-side distribution of
             // the base class is used.
@@ -473,7 +473,7 @@ namespace W3
         /// </summary>
         /// <param name="blocks">The blocks.</param>
         /// <param name="interval">The interval.</param>
-        private static void MoveOuterFixedBlocks([NotNull] YList<Block> blocks, [NotNull] S7tG interval)
+        private static void MoveOuterFixedBlocks([NotNull] YList<Block> blocks, [NotNull] NumberLineInterval interval)
         {
             ListCell<Block> lastFrontCell = null;
             ListCell<Block> firstBackCell = null;

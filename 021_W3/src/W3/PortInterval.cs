@@ -1,3 +1,3 @@
-// PortInterval is the other version's name of the port interval S7tG (start, end and the two
+// PortInterval is the other version's name of the port interval NumberLineInterval (start, end and the two
 // excluded-end flags); GridPortSupport and GridAssigner use it under this name.
-global using PortInterval = W3.S7tG;
+global using PortInterval = W3.NumberLineInterval;

@@ -18,18 +18,18 @@ namespace W3 {
         [NotNull]
         protected readonly H7ao SelfLoopSupport;
         
-        protected abstract void AllocateBatch([NotNull] Node node, [NotNull] O7DV side, [NotNull] List<X7TI> batch, [NotNull] S7tG interval, bool p4);
+        protected abstract void AllocateBatch([NotNull] Node node, [NotNull] O7DV side, [NotNull] List<X7TI> batch, [NotNull] NumberLineInterval interval, bool p4);
 
         protected PortAllocatorBase([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] H7ao selfLoopSupport) {
             LayoutContext = layoutContext;
             SelfLoopSupport = selfLoopSupport;
         }
         
-        public virtual void AssignPorts([NotNull] o7v1 portDistribution, [NotNull] S7tG interval) {
+        public virtual void AssignPorts([NotNull] o7v1 portDistribution, [NotNull] NumberLineInterval interval) {
             DistributePorts(portDistribution, interval);
         }
         
-        protected void DistributePorts([NotNull] o7v1 portDistribution, [NotNull] S7tG interval, bool reserveWidth = true) {
+        protected void DistributePorts([NotNull] o7v1 portDistribution, [NotNull] NumberLineInterval interval, bool reserveWidth = true) {
             List<X7TI> batch = new List<X7TI>();
             double start = interval.Start;
             bool startFixed = interval.r7tT();
@@ -47,7 +47,7 @@ namespace W3 {
                             end = System.Math.Max(System.Math.Min(candidate.GetFixedWidth().Value, interval.End), start);
                         }
                         
-                        var subInterval = new S7tG(start, end, startFixed, true);
+                        var subInterval = new NumberLineInterval(start, end, startFixed, true);
                         AllocateBatch(portDistribution.OwnerNode, portDistribution.Side, batch, subInterval, portDistribution.GetFlag());
                         batch.Clear();
                     }
@@ -65,7 +65,7 @@ namespace W3 {
             }
             if (batch.Count > 0) {
                 // The last batch keeps the outer interval's end and its end-fixed flag.
-                var lastInterval = new S7tG(start, interval.End, startFixed, interval.H7tH());
+                var lastInterval = new NumberLineInterval(start, interval.End, startFixed, interval.H7tH());
                 AllocateBatch(portDistribution.OwnerNode, portDistribution.Side, batch, lastInterval, portDistribution.GetFlag());
             }
         }

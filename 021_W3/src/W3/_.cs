@@ -245,7 +245,7 @@ namespace W3
 
         protected IList<Edge> edges;
 
-        protected S7tG interval;
+        protected NumberLineInterval interval;
 
         private PortDistribution distribution;
 
@@ -262,7 +262,7 @@ namespace W3
             this.spcSupport = spcSupport;
             // The starting interval spans from zero to the value taken from the side, so a side
             // can be built without an explicit SetInterval call.
-            interval = new S7tG(0, nodeSide.NodeSize(), false, false);
+            interval = new NumberLineInterval(0, nodeSide.NodeSize(), false, false);
         }
 
         public void SetEdges([NotNull] IList<Edge> edges)
@@ -273,7 +273,7 @@ namespace W3
             this.edges = edges;
         }
 
-        public void SetInterval([NotNull] S7tG interval)
+        public void SetInterval([NotNull] NumberLineInterval interval)
         {
             intervalChanged |= !ReferenceEquals(interval, this.interval);
             this.interval = interval;
@@ -308,13 +308,13 @@ namespace W3
         /// Determines the port allocation when executed from the scratch.
         /// </summary>
         [NotNull]
-        protected abstract PortDistribution CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval);
+        protected abstract PortDistribution CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval);
 
         /// <summary>
         /// Modifies the <see cref="oldPortDistribution"/> in an efficient way to reflect the changes in <see cref="edges"/> and <see cref="interval"/>.
         /// </summary>
         [NotNull]
-        protected abstract PortDistribution UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval, [NotNull] PortDistribution oldPortDistribution);
+        protected abstract PortDistribution UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval, [NotNull] PortDistribution oldPortDistribution);
 
         /// <summary>
         /// Sets a new port distribution directly.

@@ -16,13 +16,13 @@ namespace W3
 
     /// <summary>
     /// Returns a suggested ordering of the given <see cref="IList{T}">ordered list</see> edges that exit the facing node 
-    /// <see cref="H7vU.e7v9">side</see> in relation to the given <see cref="S7tG">port availability</see>.
+    /// <see cref="H7vU.e7v9">side</see> in relation to the given <see cref="NumberLineInterval">port availability</see>.
     /// </summary>
     /// <param name="edges">the ordered array of the edges</param>
     /// <param name="interval">the available port positions for the edges</param>
     /// <returns>List of edge with their relational port distributions</returns>
     [NotNull]
-    protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
+    protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval)
     {
       var result = new o7v1(node, nodeSide, false);
       var edgesFacingNext = new List<Edge>();
@@ -80,7 +80,7 @@ namespace W3
 
     /// <summary>
     /// Calculates an alternative <see cref="o7v1">port assignment</see> to the given <see cref="IList{T}">ordered list</see> edges that leave the face node <see cref="H7vU.e7v9">side</see> 
-    /// in relation to the given <see cref="S7tG">port availability</see>.
+    /// in relation to the given <see cref="NumberLineInterval">port availability</see>.
     /// As delivered ports have not to be exactly the same ports as the given old ports,
     /// this can be used to search for a better crossing configuration.
     /// </summary>
@@ -89,7 +89,7 @@ namespace W3
     /// <param name="oldPortDistribution">the previous port to edge assignment</param>
     /// <returns>List of edges with updated port coordinates</returns>
     [NotNull]
-    protected override o7v1 UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval, [NotNull] o7v1 oldPortDistribution)
+    protected override o7v1 UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval, [NotNull] o7v1 oldPortDistribution)
     {
       // The old distribution is ignored, so this always gives the same result as CreatePortDistribution.
       return CreatePortDistribution(edges, interval);

@@ -6,7 +6,7 @@ namespace W3
   /// Represents the subset of the number line between two points.
   /// The interval can be open at both ends or at one end, or closed.
   /// </summary>
-  internal class S7tG
+  internal class NumberLineInterval
   {
     /// <summary>
     /// A property used to specify the starting point coordinate of the interval.
@@ -28,7 +28,7 @@ namespace W3
     /// <param name="end"></param>
     /// <param name="isLeftClosed">whether the start point is a closed end-point</param>
     /// <param name="isRightClosed">whether the end point is a closed end-point</param>
-    public S7tG(double start, double end, bool isLeftClosed = false, bool isRightClosed = false)
+    public NumberLineInterval(double start, double end, bool isLeftClosed = false, bool isRightClosed = false)
     {
       Start = start;
       End = end;
