@@ -8,17 +8,17 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>
-  /// A min-priority queue of items on an OXn heap; each item's heap entry is kept in the mapper
+  /// A min-priority queue of items on an PriorityHeap heap; each item's heap entry is kept in the mapper
   /// that the caller hands in, so an item can be found, re-prioritized or removed.
   /// </summary>
   internal partial class B5C<T>
   {
-    private readonly OXn<T> heap;
-    private readonly IMapper<T, OXn<T>.CXI2> entries;
+    private readonly PriorityHeap<T> heap;
+    private readonly IMapper<T, PriorityHeap<T>.CXI2> entries;
 
-    public B5C(int capacity, IMapper<T, OXn<T>.CXI2> entries)
+    public B5C(int capacity, IMapper<T, PriorityHeap<T>.CXI2> entries)
     {
-      heap = new OXn<T>(capacity);
+      heap = new PriorityHeap<T>(capacity);
       this.entries = entries;
     }
 
@@ -34,7 +34,7 @@ namespace W3
     /// <summary>Whether the item is in the queue.</summary>
     public bool jyN(T item)
     {
-      OXn<T>.CXI2 entry = entries[item];
+      PriorityHeap<T>.CXI2 entry = entries[item];
       return entry != null && entry.Position >= 0;
     }
 
@@ -57,7 +57,7 @@ namespace W3
     /// <summary>Removes the item with the smallest priority and returns it.</summary>
     public T Jyy()
     {
-      OXn<T>.CXI2 first = heap.uXp();
+      PriorityHeap<T>.CXI2 first = heap.uXp();
       ky3(first.rXIN);
       return first.rXIN;
     }

@@ -16,16 +16,16 @@ namespace W3
         /// cells and stamps are indexed by Node.Index. A node counts as contained only while its
         /// stamp equals the current stamp.
         /// </summary>
-        private OXn<Node> queue;
-        private OXn<Node>.CXI2[] cells;
+        private PriorityHeap<Node> queue;
+        private PriorityHeap<Node>.CXI2[] cells;
         private int[] stamps;
         private int stamp = 1;
 
         public SortedPriorityQueue(int capacity = 1)
         {
-            queue = new OXn<Node>(capacity);
+            queue = new PriorityHeap<Node>(capacity);
 
-            cells = new OXn<Node>.CXI2[capacity];
+            cells = new PriorityHeap<Node>.CXI2[capacity];
             stamps = new int[capacity];
         }
 
@@ -42,9 +42,9 @@ namespace W3
             else
             {
                 int newSize = Math.Max((int)(2 * cells.Length), size);
-                queue = new OXn<Node>(newSize);
+                queue = new PriorityHeap<Node>(newSize);
 
-                cells = new OXn<Node>.CXI2[newSize];
+                cells = new PriorityHeap<Node>.CXI2[newSize];
                 stamps = new int[newSize];
                 stamp = 1;
             }
@@ -52,11 +52,11 @@ namespace W3
 
         /// <summary>
         /// Adding a node that is already present overwrites its cell slot. Behaviour beyond that
-        /// depends on OXn.
+        /// depends on PriorityHeap.
         /// </summary>
         public void Add(Node node, double priority)
         {
-            OXn<Node>.CXI2 cell = queue.RXK(priority, node);
+            PriorityHeap<Node>.CXI2 cell = queue.RXK(priority, node);
             if (node.Index < cells.Length)
             {
                 cells[node.Index] = cell;
@@ -66,7 +66,7 @@ namespace W3
             {
                 // Grows to at least double, and always far enough to cover node.Index.
                 int newSize = Math.Max((int)(2 * cells.Length), node.Index + 1);
-                var newCells = new OXn<Node>.CXI2[newSize];
+                var newCells = new PriorityHeap<Node>.CXI2[newSize];
 
                 Array.Copy(cells, 0, newCells, 0, cells.Length);
                 cells = newCells;
@@ -81,18 +81,18 @@ namespace W3
         }
 
         /// <summary>
-        /// The node must be in the queue. Otherwise the cell is null or out of range and OXn
+        /// The node must be in the queue. Otherwise the cell is null or out of range and PriorityHeap
         /// receives it as is.
         /// </summary>
         public void DecreasePriority(Node node, double priority)
         {
-            OXn<Node>.CXI2 cell = cells[node.Index];
+            PriorityHeap<Node>.CXI2 cell = cells[node.Index];
             queue.LXk(cell, priority);
         }
 
         public void IncreasePriority(Node node, double priority)
         {
-            OXn<Node>.CXI2 cell = cells[node.Index];
+            PriorityHeap<Node>.CXI2 cell = cells[node.Index];
             queue.IXh(cell, priority);
         }
 
@@ -103,7 +103,7 @@ namespace W3
 
         public Node RemoveFirst()
         {
-            OXn<Node>.CXI2 cell = queue.uXp();
+            PriorityHeap<Node>.CXI2 cell = queue.uXp();
             Node node = cell.rXIN;
             if (cell.rXIN == null)
             {
@@ -147,7 +147,7 @@ namespace W3
      */
         public double GetPriority(Node node)
         {
-            OXn<Node>.CXI2 cell = cells[node.Index];
+            PriorityHeap<Node>.CXI2 cell = cells[node.Index];
             return cell.RXIy;
         }
 

@@ -351,14 +351,14 @@ namespace W3
 	/// </summary>
 	internal sealed class NodePriorityQueue
 	{
-		private readonly OXn < global :: zaldaNia . Layout . Graph . Node > heap ;
-		private OXn < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ ] entries ;
+		private readonly PriorityHeap < global :: zaldaNia . Layout . Graph . Node > heap ;
+		private PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ ] entries ;
 		private readonly LayoutGraph graph ;
 		public NodePriorityQueue ( LayoutGraph layoutGraph )
 		{
 			graph = layoutGraph ;
-			heap = new OXn < global :: zaldaNia . Layout . Graph . Node > ( layoutGraph . Nodes . Count ) ;
-			entries = new OXn < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ layoutGraph . Nodes . Count ] ;
+			heap = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > ( layoutGraph . Nodes . Count ) ;
+			entries = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ layoutGraph . Nodes . Count ] ;
 		}
 		public void Add ( global :: zaldaNia . Layout . Graph . Node node , double priority )
 		{
@@ -370,7 +370,7 @@ namespace W3
 			}
 			// The table grows the same way as in NodeTwoKeyQueue: to the larger of twice its
 			// length or index + 1.
-			var grown = new OXn < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ System . Math . Max ( 2 * entries . Length , node . Index + 1 ) ] ;
+			var grown = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ System . Math . Max ( 2 * entries . Length , node . Index + 1 ) ] ;
 			System . Array . Copy ( entries , 0 , grown , 0 , entries . Length ) ;
 			entries = grown ;
 			entries [ node . Index ] = entry ;
@@ -448,12 +448,12 @@ namespace W3
 	/// </summary>
 	internal sealed class MappedPriorityQueue < T >where T : class
 	{
-		private OXn < T > heap ;
-		private IMapper < T , OXn < T > . CXI2 > entryMap ;
-		public MappedPriorityQueue ( int initialCapacity , IMapper < T , OXn < T > . CXI2 > entryMapper )
+		private PriorityHeap < T > heap ;
+		private IMapper < T , PriorityHeap < T > . CXI2 > entryMap ;
+		public MappedPriorityQueue ( int initialCapacity , IMapper < T , PriorityHeap < T > . CXI2 > entryMapper )
 		{
 			entryMap = entryMapper ;
-			heap = new OXn < T > ( initialCapacity ) ;
+			heap = new PriorityHeap < T > ( initialCapacity ) ;
 		}
 		public void Add ( T item , double priority )
 		{

@@ -11,12 +11,12 @@ namespace W3
   /// A binary min-heap of items by double priority. Insertion hands back the item's entry, which
   /// the caller keeps to change the priority of the item or to remove it.
   /// </summary>
-  internal partial class OXn<T>
+  internal partial class PriorityHeap<T>
   {
     private CXI2[] entries;
     private int count;
 
-    public OXn(int capacity)
+    public PriorityHeap(int capacity)
     {
       entries = new CXI2[System.Math.Max(1, capacity)];
     }
