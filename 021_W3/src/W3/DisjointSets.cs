@@ -14,16 +14,16 @@ namespace W3
   internal partial class DisjointSets
   {
     /// <summary>Makes a one-element set for the object and returns its element.</summary>
-    public kN3V FXtl(object value) => new kN3V(value);
+    public DisjointSetElement FXtl(object value) => new DisjointSetElement(value);
 
     /// <summary>The representative element of the element's set.</summary>
-    public kN3V wXtu(kN3V element)
+    public DisjointSetElement wXtu(DisjointSetElement element)
     {
-      kN3V root = element;
+      DisjointSetElement root = element;
       while (root.Parent != root) root = root.Parent;
       while (element != root)
       {
-        kN3V next = element.Parent;
+        DisjointSetElement next = element.Parent;
         element.Parent = root;
         element = next;
       }
@@ -31,9 +31,9 @@ namespace W3
     }
 
     /// <summary>Joins the sets of the two elements.</summary>
-    public void qXte(kN3V first, kN3V second)
+    public void qXte(DisjointSetElement first, DisjointSetElement second)
     {
-      kN3V a = wXtu(first), b = wXtu(second);
+      DisjointSetElement a = wXtu(first), b = wXtu(second);
       if (a == b) return;
       if (a.Rank < b.Rank) (a, b) = (b, a);
       b.Parent = a;
@@ -41,19 +41,19 @@ namespace W3
     }
 
     /// <summary>The object the element was made for.</summary>
-    public object XXt8(kN3V element) => element.Value;
+    public object XXt8(DisjointSetElement element) => element.Value;
 
     /// <summary>An element of a set.</summary>
-    internal partial class kN3V
+    internal partial class DisjointSetElement
     {
-      internal kN3V(object value)
+      internal DisjointSetElement(object value)
       {
         Value = value;
         Parent = this;
       }
 
       internal readonly object Value;
-      internal kN3V Parent;
+      internal DisjointSetElement Parent;
       internal int Rank;
     }
   }

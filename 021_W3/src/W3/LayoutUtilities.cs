@@ -651,12 +651,12 @@ namespace W3
     /// </summary>
     internal sealed class NodeUnionFind
     {
-        internal DisjointSets.kN3V[] nodeElements;
+        internal DisjointSets.DisjointSetElement[] nodeElements;
         internal DisjointSets unionFind;
 
         public NodeUnionFind(LayoutGraph graph)
         {
-            nodeElements = new DisjointSets.kN3V[graph.Nodes.Count];
+            nodeElements = new DisjointSets.DisjointSetElement[graph.Nodes.Count];
             unionFind = new DisjointSets();
             foreach (Node node in graph.Nodes)
             {
@@ -682,16 +682,16 @@ namespace W3
             return Find(node1) == Find(node2);
         }
 
-        private DisjointSets.kN3V GetElement(Node node)
+        private DisjointSets.DisjointSetElement GetElement(Node node)
         {
             return nodeElements[node.Index];
         }
 
-        private Node ToNode(DisjointSets.kN3V kN3V)
+        private Node ToNode(DisjointSets.DisjointSetElement DisjointSetElement)
         {
             // A missing element gives a null node.
-            if (kN3V != null)
-                return (Node)unionFind.XXt8(kN3V);
+            if (DisjointSetElement != null)
+                return (Node)unionFind.XXt8(DisjointSetElement);
             return null;
         }
     }
