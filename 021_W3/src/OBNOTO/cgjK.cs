@@ -72,7 +72,7 @@ namespace OBNOTO
 
 		public virtual TimeSpan XNj2()
 		{
-			return tYZ.YY6(startTime);
+			return TimeLimitClock.Elapsed(startTime);
 		}
 
 		public virtual double XNjg()
@@ -112,7 +112,7 @@ namespace OBNOTO
 		{
 			this.state = state;
 			this.layouter = layouter;
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			if (deterministic)
 			{
 				// The fixed seed makes runs repeatable.

@@ -73,7 +73,7 @@ namespace W3
 		private bool HasTimeLeft() {
 			// Elapsed time is compared in milliseconds against maxDuration; a requested abort ends
 			// the search the same way as a timeout.
-			if ((tYZ.RYs(startTime) > maxDuration) || abortController.Check()) {
+			if ((TimeLimitClock.ElapsedMilliseconds(startTime) > maxDuration) || abortController.Check()) {
 				return false;
 			}
 			return true;
@@ -105,7 +105,7 @@ namespace W3
 				// effectively unbounded.
 				maxDuration = int.MaxValue;
 			}
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			abortController = rg6D.Context.LayoutAbortController;
 			this.labels = labels;
 			CollectCandidates();

@@ -96,7 +96,7 @@ namespace W3
         return true;
       }
 
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
       abortController = graph.Context.LayoutAbortController;
       if (LayoutGraphGrouping.IsGrouped(graph))
       {
@@ -233,7 +233,7 @@ namespace W3
       {
         return false;
       }
-      return tYZ.YY6(startTime) < MaximumDuration;
+      return TimeLimitClock.Elapsed(startTime) < MaximumDuration;
     }
 
     int GetMinimumGridSize(

@@ -162,7 +162,7 @@ internal class D2bK : M2Fz, k2hL
 
     public virtual void PNic()
     {
-        h2aH = tYZ.wYB();
+        h2aH = TimeLimitClock.Start();
         F2aK = f2aP.Context.LayoutAbortController;
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = f2aP.CreateEdgeDataMap<string>();
         G2bF(bends);
@@ -216,7 +216,7 @@ internal class D2bK : M2Fz, k2hL
         {
             return true;
         }
-        return q2aL() > tYZ.RYs(h2aH);
+        return q2aL() > TimeLimitClock.ElapsedMilliseconds(h2aH);
     }
 
     private static void AssignTwoBends(zaldaNia.Layout.Graph.Edge edge, bool reverse, OrthogonalRepresentation representation)

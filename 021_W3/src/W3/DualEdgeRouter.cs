@@ -62,7 +62,7 @@ namespace W3 {
       this.predecessors = new zaldaNia.Layout.Graph.Edge[capacity];
       this.heap = new DualEdgeRouter.Heap(capacity);
       this.heapElements = new DualEdgeRouter.HeapElement[capacity];
-      this.startTime = tYZ.wYB();
+      this.startTime = TimeLimitClock.Start();
       this.abortController = graphData.GetGraph().Context.LayoutAbortController;
       this.maximumDuration = maximumDuration;
     }
@@ -248,7 +248,7 @@ namespace W3 {
       if (graph.Edges.Count < 20 || this.maximumDuration == long.MaxValue) {
         return true;
       }
-      return this.maximumDuration > tYZ.RYs(this.startTime);
+      return this.maximumDuration > TimeLimitClock.ElapsedMilliseconds(this.startTime);
     }
     
     /// <summary>

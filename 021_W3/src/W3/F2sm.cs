@@ -92,7 +92,7 @@ namespace W3
 		/// </summary>
 		public void n2sA(IMapper<Node,PointD> locations)
 		{
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			// The graph's abort controller is read once and is consulted before every optional
 			// phase.
 			abortController = layoutData.GetGraph().Context.LayoutAbortController;
@@ -140,7 +140,7 @@ namespace W3
 			{
 				return true;
 			}
-			return C2sl() > tYZ.RYs(startTime);
+			return C2sl() > TimeLimitClock.ElapsedMilliseconds(startTime);
 		}
 
 		private LayoutCandidate ComputeCandidate(RandomSource random)
@@ -187,7 +187,7 @@ namespace W3
 				{
 					// The improver gets only the time left from the overall budget, not a fresh
 					// one.
-					long remaining = C2sl() - tYZ.RYs(startTime);
+					long remaining = C2sl() - TimeLimitClock.ElapsedMilliseconds(startTime);
 					improver.b2Bo(remaining);
 				}
 				improver.e2B8(y2sr());

@@ -307,7 +307,7 @@ namespace zaldaNia.Layout.Partial
             // Remaining time is the stop duration minus the time elapsed since startTime. For
             // example, with a 5 s limit and 2 s elapsed this returns 3 s. With 7 s elapsed the
             // difference is negative and is clamped to zero.
-            global::System.TimeSpan remaining = StopDuration - W3.tYZ.YY6(startTime);
+            global::System.TimeSpan remaining = StopDuration - W3.TimeLimitClock.Elapsed(startTime);
             if (global::System.TimeSpan.Zero > remaining)
             {
                 return global::System.TimeSpan.Zero;
@@ -459,7 +459,7 @@ namespace zaldaNia.Layout.Partial
             // The abort controller and start time must be captured before any work, because L2dT
             // measures the time budget from here.
             abortController = graph.Context.LayoutAbortController;
-            startTime = W3.tYZ.wYB();
+            startTime = W3.TimeLimitClock.Start();
             P2dZ = W3.rXAg.oXAo(graph);
             W3.z2L7 graphState = new W3.z2L7(graph);
             graphState.M2LX();

@@ -166,7 +166,7 @@ namespace W3
 				b[a.Nodes.First] = 0;
 				return 1;
 			}
-			GXkJ.Trace(tYZ.r1d());
+			GXkJ.Trace(TimeLimitClock.CurrentMilliseconds());
 			LayoutAbortController layoutAbortController = a.Context.LayoutAbortController;
 			graph = a;
 			Initialize(b, c, d, e, root, tree);

@@ -118,7 +118,7 @@ namespace W3
 		/// </summary>
 		public void oNiB()
 		{
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			if (planarInformation == null)
 			{
 				throw new Exception("Forgot to set PlanarInformation!");
@@ -158,7 +158,7 @@ namespace W3
 			graphHelper.r2xz();
 			// Computed once, so the second pass reuses the same budget instead of what remains
 			// after the first.
-			long remainingTime = z2Ru() - tYZ.RYs(startTime);
+			long remainingTime = z2Ru() - TimeLimitClock.ElapsedMilliseconds(startTime);
 			optimizer.InsertEdges(remainingEdges);
 			optimizer.SetMaximalDuration(remainingTime);
 			if (k2RR() && c2R1(planarInformation.GetGraph()))
@@ -198,7 +198,7 @@ namespace W3
 			{
 				return true;
 			}
-			return z2Ru() > tYZ.RYs(startTime);
+			return z2Ru() > TimeLimitClock.ElapsedMilliseconds(startTime);
 		}
 
 		/// <summary>

@@ -169,7 +169,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
 
         edgeInfo.SetEmbedding(planarInformation);
         LayoutGraph layoutGraph = planarInformation.GetGraph();
-        startTime = tYZ.wYB();
+        startTime = TimeLimitClock.Start();
         abortController = layoutGraph.Context.LayoutAbortController;
         IMapper<Edge, bool> originalEdges = layoutGraph.CreateEdgeDataMap<bool>();
         IMapper<Edge, int> edgeWeights = edgeInfo.GetDirectionMapper();
@@ -308,7 +308,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         addedEdges = postProcessor.InsertConnectingEdges(planarInformation);
         // The optimizer gets whatever remains of the overall budget. With the default
         // long.MaxValue this stays close to long.MaxValue.
-        long remainingTime = Y2w9() - tYZ.RYs(startTime);
+        long remainingTime = Y2w9() - TimeLimitClock.ElapsedMilliseconds(startTime);
         DualEdgeRouter optimizer = new DualEdgeRouter(planarInformation, remainingTime);
         // Original edges cost 1. Every other edge costs its v28D value plus 10, which makes
         // original edges the cheaper ones.
@@ -429,7 +429,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             return true;
         }
 
-        return Y2w9() > tYZ.RYs(startTime);
+        return Y2w9() > TimeLimitClock.ElapsedMilliseconds(startTime);
     }
 
     /// <summary>

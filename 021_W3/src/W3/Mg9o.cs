@@ -126,17 +126,17 @@ namespace W3
 
         private void StartTimer()
         {
-            startTime = tYZ.wYB();
+            startTime = TimeLimitClock.Start();
         }
 
         private bool IsTimeExceeded()
         {
-            return tYZ.RYs(startTime) > xg9V();
+            return TimeLimitClock.ElapsedMilliseconds(startTime) > xg9V();
         }
 
         private bool IsStepAllowed(int step, int stepCount, zaldaNia.Layout.Graph.LayoutAbortController abortController)
         {
-            long elapsedMilliseconds = tYZ.RYs(startTime);
+            long elapsedMilliseconds = TimeLimitClock.ElapsedMilliseconds(startTime);
             // The budget is shared out evenly, and step i may run until its cumulative share; for
             // example, 1000 ms and 4 groups let step 1 run until 500 ms have elapsed.
             double stepLimit = xg9V() / stepCount * (step + 1);

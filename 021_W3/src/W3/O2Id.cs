@@ -357,7 +357,7 @@ namespace W3
 		protected internal void m2IX(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
-			DateTime startTime = tYZ.wYB();
+			DateTime startTime = TimeLimitClock.Start();
 			// With no edges and no tree, chain or cycle substructures, nothing is embedded. The
 			// current layout is only moved to the origin.
 			if (graph.Edges.Count == 0 && !HasSubstructures())
@@ -540,7 +540,7 @@ namespace W3
 				bool treesIntegrated;
 				if (a2ZB is k2hL)
 				{
-					TimeSpan remaining = K2IB()-tYZ.YY6(startTime);
+					TimeSpan remaining = K2IB()-TimeLimitClock.Elapsed(startTime);
 					TimeSpan orientationTime;
 					if (!(K2IB()==TimeSpan.MaxValue))
 					{
@@ -699,7 +699,7 @@ namespace W3
 					}
 					if (z2ZC is k2hL)
 					{
-						TimeSpan remainingTime=K2IB()-tYZ.YY6(startTime);
+						TimeSpan remainingTime=K2IB()-TimeLimitClock.Elapsed(startTime);
 						TimeSpan compactionTime;
 						if (!(K2IB()==TimeSpan.MaxValue))
 						{
@@ -734,7 +734,7 @@ namespace W3
 					}
 					if (!isExtended && M2Zh() != null)
 					{
-						TimeSpan timeLeft=K2IB()-tYZ.YY6(startTime);
+						TimeSpan timeLeft=K2IB()-TimeLimitClock.Elapsed(startTime);
 						if (!abortController.Check())
 						{
 							// Group post-processing is skipped when a finite budget is already

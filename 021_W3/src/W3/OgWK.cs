@@ -115,7 +115,7 @@ namespace W3 {
     public void oNiB() {
       // The start time is taken first so that the time check in CanImproveRoutes covers every step
       // below.
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
       abortController = layout.GetGraph().Context.LayoutAbortController;
 
       // The original edges are captured before any step below replaces or splits them, so the
@@ -197,7 +197,7 @@ namespace W3 {
       if (g.Edges.Count < 20 || IgWk() == long.MaxValue) {
         return true;
       }
-      return IgWk() > tYZ.RYs(startTime);
+      return IgWk() > TimeLimitClock.ElapsedMilliseconds(startTime);
     }
 
     /// <summary>

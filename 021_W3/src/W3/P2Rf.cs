@@ -74,7 +74,7 @@ namespace W3
 				return;
 			}
 			
-			var startTime = tYZ.wYB();
+			var startTime = TimeLimitClock.Start();
 			
 			LayoutGraph graph = embedding.GetGraph();
 			YList<Node> embedNodesSorted = new YList<Node>();
@@ -191,7 +191,7 @@ namespace W3
 				EdgeInsertionRunner edgeCostProvider = new EdgeInsertionRunner(embedding);
 				// The cost provider gets only the time still left from the overall budget. If the
 				// budget is Int64.MaxValue, the subtraction stays positive.
-				long localEndTime = (k2Rs() - tYZ.RYs(startTime));
+				long localEndTime = (k2Rs() - TimeLimitClock.ElapsedMilliseconds(startTime));
 				edgeCostProvider.SetMaximalDuration(localEndTime);
 				
 				for (IEnumerator nodeIterator = embedNodesSorted.GetEnumerator(); nodeIterator.MoveNext(); )

@@ -710,7 +710,7 @@ namespace W3
          {
             return true;
          }
-         return r7is() > tYZ.YY6(startTime);
+         return r7is() > TimeLimitClock.Elapsed(startTime);
       }
 
       /// <summary>
@@ -1604,7 +1604,7 @@ namespace W3
       public void i7i5()
       {
          // The clock starts here. HasTimeLeft measures the limit from this point.
-         startTime = tYZ.wYB();
+         startTime = TimeLimitClock.Start();
 
          I7Qh();
 

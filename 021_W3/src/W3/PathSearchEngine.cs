@@ -483,7 +483,7 @@ namespace W3
 			foreach (Edge current in a.Edges)
 			{
 				a.CurrentEdge = current;
-				DateTime edgeStart = tYZ.wYB();
+				DateTime edgeStart = TimeLimitClock.Start();
 				// A per-edge limit of long.MaxValue means no limit, so no time checks are made.
 				if (a.GetPrimaryMark() == 9223372036854775807L)
 				{
@@ -491,7 +491,7 @@ namespace W3
 				}
 				else
 				{
-					DateTime dateTime = tYZ.wYB();
+					DateTime dateTime = TimeLimitClock.Start();
 					// Each edge gets an equal share of the time still left, but never less than
 					// the per-edge minimum. Example: 3000 ms left for 3 edges gives at least 1000
 					// ms each. The divisor num drops after each edge, so unused time passes to the
@@ -501,7 +501,7 @@ namespace W3
 					this.interruptionPolicy = new PathSearchEngine.TimedInterruptionPolicy(dateTime, deadTime);
 				}
 				this.FindPathsForCurrentEdge(a);
-				num2 -= tYZ.RYs(edgeStart);
+				num2 -= TimeLimitClock.ElapsedMilliseconds(edgeStart);
 				num--;
 			}
 			for (int j = 0; j < this.GetExtensions().Count; j++)
@@ -1117,8 +1117,8 @@ namespace W3
 				if (a == this.nextCheckCount)
 				{
 					this.lastCheckedCount = a;
-					DateTime dateTime = tYZ.wYB();
-					long num = tYZ.RYs(this.lastCheckTime);
+					DateTime dateTime = TimeLimitClock.Start();
+					long num = TimeLimitClock.ElapsedMilliseconds(this.lastCheckTime);
 					// Waits for half the time left before the deadline, but never less than 10 ms,
 					// so the clock is not read on every call near the end.
 					long num2 = System.Math.Max((long)this.minimumRemainingMillis, (long)(this.deadline - dateTime).TotalMilliseconds / 2L);

@@ -108,7 +108,7 @@ namespace W3
 
 
             // Remaining budget is the maximum duration minus the time elapsed since the start.
-            TimeSpan waitForStability = JgET() - tYZ.YY6(GgEH());
+            TimeSpan waitForStability = JgET() - TimeLimitClock.Elapsed(GgEH());
             // Skips when the mode is off, no stability data is present, or no time is left.
             if (IgEa() == bg8c.agf5K || lg.Context.GetItemData<bool>(pgEt) == null || waitForStability <= TimeSpan.Zero)
             {

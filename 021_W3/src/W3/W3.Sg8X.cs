@@ -66,7 +66,7 @@ namespace W3
                 this.CoreLayout.ApplyLayout(graph);
             }
 
-            this.startTime = tYZ.wYB();
+            this.startTime = TimeLimitClock.Start();
             this.stopped = false;
             this.iterationCount = 0;
             // Edges are hidden for the whole stage and are brought back only at the end, so the
@@ -215,7 +215,7 @@ namespace W3
                 if (this.iterationCount >= checkInterval)
                 {
                     this.iterationCount = 0;
-                    System.TimeSpan elapsed = tYZ.YY6(this.startTime);
+                    System.TimeSpan elapsed = TimeLimitClock.Elapsed(this.startTime);
                     if (abortController.Check() || elapsed > this.GetMaximumDuration())
                     {
                         this.stopped = true;

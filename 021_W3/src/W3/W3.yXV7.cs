@@ -32,7 +32,7 @@ namespace W3
 
 		public AggregationSettings(LayoutGraph graph)
 		{
-			this.startTime = tYZ.wYB();
+			this.startTime = TimeLimitClock.Start();
 			this.abortController = graph.Context.LayoutAbortController;
 			this.graph = graph;
 		}
@@ -61,7 +61,7 @@ namespace W3
 			{
 				return TimeSpan.MaxValue;
 			}
-			TimeSpan timeSpan = this.maximumDuration - tYZ.YY6(this.startTime);
+			TimeSpan timeSpan = this.maximumDuration - TimeLimitClock.Elapsed(this.startTime);
 			if (!(TimeSpan.Zero > timeSpan))
 			{
 				return timeSpan;

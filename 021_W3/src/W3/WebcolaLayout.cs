@@ -35,7 +35,7 @@ namespace W3 {
             // graph has at least 100 edges; in that case every later IsWithinLimits check fails
             // and the whole pass is skipped.
             timeLimit = availableTime.TotalMilliseconds > 500d || edgeCount < 100 ? maximumDuration : TimeSpan.Zero; 
-            startTime = tYZ.wYB(); 
+            startTime = TimeLimitClock.Start(); 
             this.abortController = abortController; 
             if (IsWithinLimits()) { 
                 nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey); 
@@ -171,7 +171,7 @@ namespace W3 {
         } 
 
         private bool IsWithinLimits() { 
-            return tYZ.YY6(startTime) <= timeLimit && abortController.Check() == false;
+            return TimeLimitClock.Elapsed(startTime) <= timeLimit && abortController.Check() == false;
         } 
 
         internal bool HasMixedTypes() { 

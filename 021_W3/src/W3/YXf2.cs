@@ -170,12 +170,12 @@ namespace W3
                 return true;
             }
 
-            return tYZ.YY6(startTime) < GetTimeLimit();
+            return TimeLimitClock.Elapsed(startTime) < GetTimeLimit();
         }
 
         internal void Cluster(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos)
         {
-            startTime = tYZ.wYB();
+            startTime = TimeLimitClock.Start();
             nodeTypeData = graph.Context.GetItemData<Object>(LayoutKeys.NodeTypeDataKey);
             
             AggregationStructure structure = new AggregationStructure(this, graph, nodeAggregationInfos, GetNodeTypePolicy());

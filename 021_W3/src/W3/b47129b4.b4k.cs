@@ -65,7 +65,7 @@ internal sealed class GridCellAssigner
 
     private bool CanContinue()
     {
-        if (tYZ.YY6(startTime) > maximumDuration || abortController.Check())
+        if (TimeLimitClock.Elapsed(startTime) > maximumDuration || abortController.Check())
         {
             return false;
         }
@@ -76,7 +76,7 @@ internal sealed class GridCellAssigner
     {
         var grid = Sh.yWq<Node>(rowCount, columnCount);
         maximumDuration = duration;
-        startTime = tYZ.wYB();
+        startTime = TimeLimitClock.Start();
         abortController = graph.Context.LayoutAbortController;
         rowOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
         columnOf = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);

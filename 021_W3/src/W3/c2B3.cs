@@ -48,7 +48,7 @@ namespace W3
 		private LayoutAbortController abortController;
 		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
 		{
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			abortController = layoutGraph.GetGraph().Context.LayoutAbortController;
 			K269 counter = new K269(horizontalGraph, verticalGraph);
 			counter.E26h(layoutGraph);
@@ -101,7 +101,7 @@ namespace W3
 			if ((graph.Edges.Count < 20 || t2BO() == Int64.MaxValue)) {
 				return true;
 			}
-			return t2BO() > tYZ.RYs(startTime);
+			return t2BO() > TimeLimitClock.ElapsedMilliseconds(startTime);
 		}
 		
 		public void T2B1(OrthogonalRepresentation layoutGraph, J267 graph)

@@ -512,7 +512,7 @@ namespace W3
             sameLayerCrossings.s7jo(incrementalMapper);
             try
             {
-                startTime = tYZ.wYB();
+                startTime = TimeLimitClock.Start();
                 // A fixed seed keeps the restarts reproducible, so the same input always gives the
                 // same order.
                 RandomSource random = new RandomSource(666L);
@@ -717,7 +717,7 @@ namespace W3
         /// </summary>
         private bool HasTimeLeft()
         {
-            return tYZ.YY6(startTime) <= maximumDuration && !abortController.Check();
+            return TimeLimitClock.Elapsed(startTime) <= maximumDuration && !abortController.Check();
         }
 
         /// <summary>

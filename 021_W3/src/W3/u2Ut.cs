@@ -55,7 +55,7 @@ namespace W3
 
 		public override void PNic()
 		{
-			h2aH = tYZ.wYB();
+			h2aH = TimeLimitClock.Start();
 			F2aK = f2aP.Context.LayoutAbortController;
 			// Per-node map from a special node to the first edge of its stair sequence; filled
 			// while the network is built and freed when this pass ends.

@@ -71,7 +71,7 @@ namespace W3
 
 		protected override void ApplyLayoutImpl(LayoutGraph graph)
 		{
-			t0 = tYZ.wYB();
+			t0 = TimeLimitClock.Start();
 
 			ApplyCoreLayout(graph);
 
@@ -103,7 +103,7 @@ namespace W3
 		{
 			// TimeSpan.MaxValue means no limit and is checked first, so the elapsed time is never
 			// compared against it.
-			return Timeout == TimeSpan.MaxValue || Timeout > tYZ.YY6(t0);
+			return Timeout == TimeSpan.MaxValue || Timeout > TimeLimitClock.Elapsed(t0);
 		}
 
 		private bool addTouchingLeaves(LayoutGraph graph)

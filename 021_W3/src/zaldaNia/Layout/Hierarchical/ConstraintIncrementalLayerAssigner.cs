@@ -133,7 +133,7 @@ namespace zaldaNia.Layout.Hierarchical
         ///  </param>
         public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
-            startTime = tYZ.wYB();
+            startTime = TimeLimitClock.Start();
             if (HierarchicalLayoutCore.ContainsMultipleDirectedEdges(graph))
             {
                 IMapper<Edge, double> additionalWeights = graph.Context.GetItemData(AdditionalEdgeWeightDataKey);
@@ -374,7 +374,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return stopDuration;
             }
             // The remaining time never goes below zero; an unlimited duration stays unlimited.
-            var result = stopDuration - tYZ.YY6(startTime);
+            var result = stopDuration - TimeLimitClock.Elapsed(startTime);
             return result < TimeSpan.Zero ? TimeSpan.Zero : result;
         }
 

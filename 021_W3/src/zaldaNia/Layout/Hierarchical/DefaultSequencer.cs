@@ -478,7 +478,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             try
             {
-                this.startTime = W3.tYZ.wYB();
+                this.startTime = W3.TimeLimitClock.Start();
                 this.startLayerMode = StartLayerMode.Random;
                 // A fixed seed makes the random restarts, and so the result, the same for the same
                 // input.
@@ -764,7 +764,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Measures time against StopDuration, not the combined budget, and also stops as soon
             // as the abort controller reports a check.
-            return W3.tYZ.YY6(this.startTime) <= this.stopDuration && !this.abortController.Check();
+            return W3.TimeLimitClock.Elapsed(this.startTime) <= this.stopDuration && !this.abortController.Check();
         }
 
         /// <summary>

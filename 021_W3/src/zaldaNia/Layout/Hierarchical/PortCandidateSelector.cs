@@ -895,7 +895,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             // The timer starts here, before helper insertion, so MaxDuration covers the whole
             // sequencing pass.
-            startTime = W3.tYZ.wYB();
+            startTime = W3.TimeLimitClock.Start();
             checkTime = true;
             SameLayerData sameLayerData
                 = InsertSameLayerStructures(graph, layoutContext);
@@ -1590,7 +1590,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // The elapsed time is measured from startTime, which SelectAfterSequencing sets once,
             // so the budget covers all nodes together, not each node.
-            checkTime = MaxDuration > W3.tYZ.RYs(startTime);
+            checkTime = MaxDuration > W3.TimeLimitClock.ElapsedMilliseconds(startTime);
             return checkTime;
         }
 

@@ -251,13 +251,13 @@ namespace zaldaNia.Layout.Multipage
     private void Initialize(LayoutGraph graph)
     {
       // The start time is the reference for HasTimeLeft and GetRemainingTime throughout this run.
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
       inputGraph = graph;
       layoutContext = new MultiPageLayoutContext(graph);
       modifiedGraphs = new HashSet<LayoutGraph>();
       pageGraphs = new List<LayoutGraph>();
       boundsCache = new Myk<LayoutGraph, RectD>();
-      Touch(tYZ.r1d());
+      Touch(TimeLimitClock.CurrentMilliseconds());
       // Grouping state is set up after the context exists, because it reads node ids through
       // layoutContext.
       InitializeGrouping();
@@ -663,7 +663,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private void DissolveConnectors(List<LayoutGraph> graphs, TimeSpan duration)
     {
-      DateTime start = tYZ.wYB();
+      DateTime start = TimeLimitClock.Start();
       // page index + 1 of each connector that was already visited
       IMapper<Node, int> connectorPages = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       for (int i = 0; i < graphs.Count; i++)
@@ -1559,7 +1559,7 @@ namespace zaldaNia.Layout.Multipage
         return TimeSpan.MaxValue;
       }
 
-      TimeSpan current = stopDuration - tYZ.YY6(startTime);
+      TimeSpan current = stopDuration - TimeLimitClock.Elapsed(startTime);
       if (factor != 1.0)
       {
         // Example: 2 seconds left with a factor of 0.7 gives 1.4 seconds.
@@ -1576,7 +1576,7 @@ namespace zaldaNia.Layout.Multipage
 
     private bool IsWithin(DateTime start, TimeSpan duration)
     {
-      return tYZ.YY6(start) < duration;
+      return TimeLimitClock.Elapsed(start) < duration;
     }
 
     /// <summary>
@@ -1646,7 +1646,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private void MergeSmallGraphs(int maxNodeCount, TimeSpan duration)
     {
-      DateTime start = tYZ.wYB();
+      DateTime start = TimeLimitClock.Start();
       YList<LayoutGraph> pending = new YList<LayoutGraph>();
       foreach (LayoutGraph graph in pageGraphs)
         if (graph.Nodes.Count <= maxNodeCount)
@@ -2020,7 +2020,7 @@ namespace zaldaNia.Layout.Multipage
     private void MergePages([NotNull] List<LayoutGraph> graphs, TimeSpan duration, bool pairwise, bool removeFullPages,
       int neighborhoodSize)
     {
-      DateTime start = tYZ.wYB();
+      DateTime start = TimeLimitClock.Start();
       var pages = new YList<LayoutGraph>(graphs);
       var pageCells = new Myk<LayoutGraph, ListCell<LayoutGraph>>();
       for (ListCell<LayoutGraph> cell = pages.FirstCell; cell != null; cell = cell.Next)

@@ -1210,7 +1210,7 @@ namespace zaldaNia.Layout.Organic
         PrepareExtendedMode(graph);
       }
       EnlargeNodes(graph);
-      Consume(W3.tYZ.r1d());
+      Consume(W3.TimeLimitClock.CurrentMilliseconds());
       // The time budget starts here, after the preparation steps. Elapsed time is measured from
       // startTime.
       StartTimer();
@@ -1611,7 +1611,7 @@ namespace zaldaNia.Layout.Organic
       {
         return stopDuration;
       }
-      TimeSpan elapsed = W3.tYZ.YY6(startTime);
+      TimeSpan elapsed = W3.TimeLimitClock.Elapsed(startTime);
       return stopDuration - elapsed;
     }
     
@@ -1812,12 +1812,12 @@ namespace zaldaNia.Layout.Organic
     
     private void StartTimer()
     {
-      startTime = W3.tYZ.wYB();
+      startTime = W3.TimeLimitClock.Start();
     }
     
     private bool IsTimeExceeded()
     {
-      return W3.tYZ.YY6(startTime) > stopDuration;
+      return W3.TimeLimitClock.Elapsed(startTime) > stopDuration;
     }
     
     private W3.MultilevelForceLayout CreateInitialLayout(W3.OrganicScopeData scope)

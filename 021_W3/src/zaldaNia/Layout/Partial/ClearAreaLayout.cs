@@ -534,7 +534,7 @@ namespace zaldaNia.Layout.Partial
       }
 
       // The time limit counts from here, after the area has been determined.
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
 
       YList<Edge> nodesEdges = ShouldRerouteCrossingEdges(graph) ? FindEdgesCrossingGroups(graph) : null;
 
@@ -1117,7 +1117,7 @@ namespace zaldaNia.Layout.Partial
 
       // The remaining time is clamped at zero. For example, a 5 s limit after 7 s elapsed gives
       // zero, not minus 2 s.
-      TimeSpan endTime = StopDuration - tYZ.YY6(startTime);
+      TimeSpan endTime = StopDuration - TimeLimitClock.Elapsed(startTime);
       return TimeSpan.Zero <= endTime ? endTime : TimeSpan.Zero;
     }
 

@@ -1044,10 +1044,10 @@ namespace zaldaNia.Layout.Router
         //
         private void Route(LayoutGraph graph)
         {
-            LogStart(W3.tYZ.r1d());
+            LogStart(W3.TimeLimitClock.CurrentMilliseconds());
             PartitionCell.ResetIdCounter();
             routingData = new zaldaNia.Layout.Internal.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
-            startTime = W3.tYZ.wYB();
+            startTime = W3.TimeLimitClock.Start();
             try {
                 var sortedBlocks = W3.BusRoutingExtension.CreateBuses(graph, routingData);
 
@@ -1155,7 +1155,7 @@ namespace zaldaNia.Layout.Router
                 // time.
                 if (hider.HiddenEdges.Any()) {
                     hider.UnhideAll();
-                    RouteEdges(graph, W3.tYZ.wYB());
+                    RouteEdges(graph, W3.TimeLimitClock.Start());
                 }
             }
             finally {
@@ -1176,7 +1176,7 @@ namespace zaldaNia.Layout.Router
 
             var edgeCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
 
-            RouteEdges(graph, W3.tYZ.wYB(), edgeCosts);
+            RouteEdges(graph, W3.TimeLimitClock.Start(), edgeCosts);
 
             if (partCount > 1) {
                 RerouteBackboneSegments(block, graph, routingData, edgeCosts);
@@ -1215,7 +1215,7 @@ namespace zaldaNia.Layout.Router
                 return stopDuration;
             }
 
-            var remainingTime = stopDuration - W3.tYZ.YY6(startTime);
+            var remainingTime = stopDuration - W3.TimeLimitClock.Elapsed(startTime);
             // Once the limit has passed, zero is returned instead of a negative span.
             if (TimeSpan.Zero > remainingTime) {
                 return TimeSpan.Zero;
@@ -1401,7 +1401,7 @@ namespace zaldaNia.Layout.Router
 
             if (!W3.vu.yR(singleEdgeGroups)) {
                 data.MapToExistingPorts(block);
-                RouteEdges(graph, W3.tYZ.wYB(), edgeCosts);
+                RouteEdges(graph, W3.TimeLimitClock.Start(), edgeCosts);
                 data.MapToExistingPorts(null);
                 // The segment state of the single-edge groups is switched back on after their
                 // edges are rerouted.

@@ -105,7 +105,7 @@ namespace zaldaNia.Layout.Router
 			get
 			{
 				// Elapsed time since startTime, subtracted from the router's StopDuration below.
-				TimeSpan timeSpan = tYZ.YY6 (startTime) ;
+				TimeSpan timeSpan = TimeLimitClock.Elapsed (startTime) ;
 				TimeSpan timeSpan2 = this.EdgeRouter.StopDuration - timeSpan ;
 				// Clamps an overrun to zero rather than going negative. For example, StopDuration
 				// 5 s and 7 s elapsed gives -2 s, so zero is returned; 3 s elapsed gives 2 s.

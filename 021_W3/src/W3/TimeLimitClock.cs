@@ -6,28 +6,28 @@ namespace W3
   /// Clock helpers for the layouts' time limits: a start time, the time passed since it, and the
   /// current time in milliseconds.
   /// </summary>
-  internal static class tYZ
+  internal static class TimeLimitClock
   {
     /// <summary>The moment a timed run starts.</summary>
-    internal static DateTime wYB()
+    internal static DateTime Start()
     {
       return DateTime.Now;
     }
 
     /// <summary>The time passed since <paramref name="start"/>.</summary>
-    internal static TimeSpan YY6(DateTime start)
+    internal static TimeSpan Elapsed(DateTime start)
     {
       return DateTime.Now - start;
     }
 
     /// <summary>The milliseconds passed since <paramref name="start"/>.</summary>
-    internal static long RYs(DateTime start)
+    internal static long ElapsedMilliseconds(DateTime start)
     {
       return (long) (DateTime.Now - start).TotalMilliseconds;
     }
 
     /// <summary>The current time in milliseconds.</summary>
-    internal static long r1d()
+    internal static long CurrentMilliseconds()
     {
       return DateTimeOffset.Now.ToUnixTimeMilliseconds();
     }
