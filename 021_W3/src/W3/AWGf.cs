@@ -213,7 +213,7 @@ namespace W3
 			if (currentRequest.Target.Data is Node)
 			{
 				Node targetNode = (Node) this.context.CurrentRequest.Target.Data;
-				this.targetInsets = new InsetsD?(Kwt.Iwk(this.configuration.Graph, targetNode));
+				this.targetInsets = new InsetsD?(NodeMarginSupport.GetMargins(this.configuration.Graph, targetNode));
 			}
 			else
 			{
@@ -222,7 +222,7 @@ namespace W3
 			if (currentRequest.Source.Data is Node)
 			{
 				Node sourceNode = (Node) this.context.CurrentRequest.Source.Data;
-				this.sourceInsets = new InsetsD?(Kwt.Iwk(this.configuration.Graph, sourceNode));
+				this.sourceInsets = new InsetsD?(NodeMarginSupport.GetMargins(this.configuration.Graph, sourceNode));
 			}
 			else
 			{

@@ -110,7 +110,7 @@ namespace W3
 			}
 			LayoutGraph graph = Context.Configuration.Graph;
 			RoutingObstacle target = Context.CurrentRequest.Target;
-			InsetsD insets = ((target.Data is Node) ? Kwt.Iwk(graph, (Node)target.Data) : InsetsD.Empty);
+			InsetsD insets = ((target.Data is Node) ? NodeMarginSupport.GetMargins(graph, (Node)target.Data) : InsetsD.Empty);
 			double minimumLastSegmentLength = currentEdgeDescriptor.MinimumLastSegmentLength;
 			// The last segment is only checked when a cost for short end segments is set and there
 			// is something to keep clear: a minimum length or non-empty node insets.

@@ -281,7 +281,7 @@ namespace W3
 			}
 			if (placement.AllowsSourcePort()) 
 			{
-				double sourceNodeDistance = SSU.BSH(Kwt.ywh(graph, edge.Source), layout);
+				double sourceNodeDistance = SSU.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source), layout);
 				if (sourceNodeDistance <= 10) 
 				{
 					return 1;
@@ -293,7 +293,7 @@ namespace W3
 			}
 			if (placement.AllowsTargetPort()) 
 			{
-				double targetNodeDistance = SSU.BSH(Kwt.ywh(graph, edge.Target), layout);
+				double targetNodeDistance = SSU.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target), layout);
 				if (targetNodeDistance <= 10) 
 				{
 					return 1;

@@ -1625,7 +1625,7 @@ namespace W3
 		
 		private RectD GetNodeBounds(Node node, LayoutGraph graph)
 		{
-			return Kwt.ywh(graph, node);
+			return NodeMarginSupport.GetBoundsWithMargins(graph, node);
 		}
 		
 		/// <summary>
@@ -1633,7 +1633,7 @@ namespace W3
 		/// </summary>
 		internal static RectD? GetBoundsWithLabels(Node node, LayoutGraph graph, bool includeLabels)
 		{
-			RectD? bounds = Kwt.ywh(graph, node);
+			RectD? bounds = NodeMarginSupport.GetBoundsWithMargins(graph, node);
 			if (includeLabels)
 			{
 				foreach (NodeLabel label in node.Labels)
@@ -2763,7 +2763,7 @@ namespace W3
 				if (!componentSet.Contains(node))
 				{
 					RectD bounds = node.Layout.Bounds;
-					RectD marginBounds = Kwt.ywh(graph, node);
+					RectD marginBounds = NodeMarginSupport.GetBoundsWithMargins(graph, node);
 					if (direction == Direction.Right)
 					{
 						if (bounds.X >= backBorder.GetMinValue(marginBounds.Y, marginBounds.Y + marginBounds.Height))
@@ -3171,7 +3171,7 @@ namespace W3
 				outEdges = new YList<Edge>();
 				inEdges = new YList<Edge>();
 				helperNodes = new YList<Node>();
-				margins = Kwt.Iwk(graph, groupNode);
+				margins = NodeMarginSupport.GetMargins(graph, groupNode);
 				InsetsD? groupPadding = paddings == null ? null : paddings[groupNode];
 				padding = groupPadding.HasValue ? groupPadding.GetValueOrDefault() : ClearAreaAlgorithm.ZeroInsets;
 				RectD bounds = groupNode.Layout.Bounds;

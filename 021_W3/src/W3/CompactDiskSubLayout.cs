@@ -125,7 +125,7 @@ namespace W3
 
     internal static RectD GetNodeBounds(LayoutGraph graph, Node node, bool considerLabels)
     {
-      RectD result = Kwt.ywh(graph, node);
+      RectD result = NodeMarginSupport.GetBoundsWithMargins(graph, node);
 
       // Grows the node box to the union with every label box; a node without labels keeps its own
       // bounds.

@@ -664,7 +664,7 @@ namespace W3 {
 			// hard. Its bounds and a ring of the minimum distance around them are soft, so cells
 			// near the node are discouraged but not forbidden.
 			if (!this.RoutesInsideGroup(edgeGroup, routingData, layoutGraph)) {
-				var bounds = Kwt.ywh(layoutGraph, node);
+				var bounds = NodeMarginSupport.GetBoundsWithMargins(layoutGraph, node);
 				var num2 = Math.Max(labelSpace, this.GetMinimumDistance(edgeGroup, routingData));
 				var rectD = new RectD(bounds.X - num2, bounds.Y - num2, bounds.Width + 2 * num2, bounds.Height + 2 * num2);
 				list.Add(new Area(EdgeGroupPointFinder.Enlarge(node.Layout.Bounds, num), true));
@@ -676,7 +676,7 @@ namespace W3 {
 				// Ancestor groups are skipped because the query area lies inside them and would
 				// otherwise be blocked completely.
 				if (current != node && !this.GetAncestors(node).Contains(current)) {
-					var bounds2 = Kwt.ywh(layoutGraph, current);
+					var bounds2 = NodeMarginSupport.GetBoundsWithMargins(layoutGraph, current);
 					if (EdgeGroupPointFinder.Intersects(bounds2, queryCallBounds)) {
 						list.Add(new Area(EdgeGroupPointFinder.Enlarge(current.Layout.Bounds, num), true));
 						list.Add(new Area(bounds2, false));
@@ -842,7 +842,7 @@ namespace W3 {
 				return new QueryArea(this, EdgeGroupPointFinder.GetInnerBounds(layoutGraph, node), portLocation, nodeBounds);
 			}
 			portLocation = this.CalculateCenter(edgeGroup, routingData, false);
-			var bounds = Kwt.ywh(layoutGraph, node);
+			var bounds = NodeMarginSupport.GetBoundsWithMargins(layoutGraph, node);
 			var num = Math.Max(labelSpace, this.GetMinimumDistance(edgeGroup, routingData));
 			// The query box is the node's bounds grown by the minimum distance plus 30.
 			var num2 = bounds.X - num - 30;

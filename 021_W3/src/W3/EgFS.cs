@@ -76,14 +76,14 @@ namespace W3
                 edgeSourceLayout = new NodeLayout( sourcePortLocation.X - 5E-4, sourcePortLocation.Y - 5E-4, 1E-3, 1E-3 );
                 sourceBounds = new RectD( edgeSourceLayout.X, edgeSourceLayout.Y, edgeSourceLayout.Width, edgeSourceLayout.Height );
                 edgeTargetLayout = owner.Target.Layout;
-                targetBounds = Kwt.ywh(graph, owner.Target);
+                targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Target);
                 checkEdge.sourcePortOffset = PointD.Origin;
                 edgePoints = rXAg.JXAN(owner);
             }
             else if ( IsNodeInside( targetLayout, sourceLayout ) && IsGoodIntersection( targetLayout, owner ) )
             {
                 edgeSourceLayout = owner.Source.Layout;
-                sourceBounds = Kwt.ywh(graph, owner.Source);
+                sourceBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Source);
                 PointD targetPortLocation = owner.TargetPortLocation;
                 // Mirror of the source case: the target sits inside the source and shrinks to a
                 // 0.001 box centred on its port.
@@ -95,9 +95,9 @@ namespace W3
             else
             {
                 edgeSourceLayout = owner.Source.Layout;
-                sourceBounds = Kwt.ywh(graph, owner.Source);
+                sourceBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Source);
                 edgeTargetLayout = owner.Target.Layout;
-                targetBounds = Kwt.ywh(graph, owner.Target);
+                targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Target);
                 // Neither end is nested, so the path is clipped against both full node layouts.
                 edgePoints = MDz.Hjl( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
             }

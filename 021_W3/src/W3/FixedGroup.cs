@@ -390,12 +390,12 @@ namespace W3
       if (minmax == null)
       {
         // The first node seeds the box from its own layout; later nodes are unioned using the
-        // bounds from Kwt.ywh.
+        // bounds from NodeMarginSupport.GetBoundsWithMargins.
         minmax = new MinMaxPolygon(node.Layout);
       }
       else
       {
-        RectD b = Kwt.ywh(graph, node);
+        RectD b = NodeMarginSupport.GetBoundsWithMargins(graph, node);
         minmax.AddUnion(b.X, b.X + b.Width, b.Y, b.Y + b.Height);
       }
 

@@ -256,7 +256,7 @@ namespace W3 {
 		/// 30).
 		/// </summary>
 		private RectD GetEnlargedBounds(double a, Node b) {
-			RectD rectD = Kwt.ywh(graph, b);
+			RectD rectD = NodeMarginSupport.GetBoundsWithMargins(graph, b);
 			return new RectD(rectD.X - a * 0.5, rectD.Y - a * 0.5, rectD.Width + a, rectD.Height + a);
 		}
 		private W3e<OverlapSeparator.ScanLine> CreateLines(W3e<LaneAssigner.Lane> a, bool b, i34<object, OverlapSeparator.NodeBox> c) {
@@ -444,7 +444,7 @@ namespace W3 {
 			double num2 = c.Y + c.Height;
 			double width = c.Width;
 			double height = c.Height;
-			InsetsD insetsD2 = Kwt.Iwk(graph, b);
+			InsetsD insetsD2 = NodeMarginSupport.GetMargins(graph, b);
 			if (!groupFrames.VY7(b)) {
 				groupFrames[b] = new GroupAlignmentStage.GroupFrame();
 			}

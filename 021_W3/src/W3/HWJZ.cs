@@ -55,8 +55,8 @@ namespace W3 {
             base.InitializeCurrentPathRequest();            
             LayoutGraph graph = this.Configuration.Graph;
             PathSearchRequest request = this.Context.CurrentRequest;
-            sourceNodeInsets = request.IsSourceOriginal() ? Kwt.Iwk(graph, (Node) request.Source.Data) : InsetsD.Empty;
-            targetNodeInsets = request.IsTargetOriginal() ? Kwt.Iwk(graph, (Node) request.Target.Data) : InsetsD.Empty;
+            sourceNodeInsets = request.IsSourceOriginal() ? NodeMarginSupport.GetMargins(graph, (Node) request.Source.Data) : InsetsD.Empty;
+            targetNodeInsets = request.IsTargetOriginal() ? NodeMarginSupport.GetMargins(graph, (Node) request.Target.Data) : InsetsD.Empty;
             EdgeRouterEdgeDescriptor descriptor = Context.CurrentEdgeDescriptor;
             fixSegmentCost = descriptor.EdgeRouterCosts.MinimumFirstLastSegmentLengthCost;
             minFirstSegmentLength = descriptor.MinimumFirstSegmentLength;

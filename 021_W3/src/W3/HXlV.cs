@@ -119,7 +119,7 @@ namespace W3
 		/// </summary>
 		public static RectD iXlF(LayoutGraph graph, Node node, bool includeLabels)
 		{
-			RectD rectD = Kwt.ywh(graph, node);
+			RectD rectD = NodeMarginSupport.GetBoundsWithMargins(graph, node);
 			if (includeLabels)
 			{
 				foreach (NodeLabel label in node.Labels)

@@ -373,7 +373,7 @@ namespace W3 {
     }
 
     private zaldaNia.Geometry.RectD GetNodeBounds(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node) {
-      zaldaNia.Geometry.RectD bounds = Kwt.ywh(graph, node);
+      zaldaNia.Geometry.RectD bounds = NodeMarginSupport.GetBoundsWithMargins(graph, node);
       if (IncludeLabels) {
         foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels) {
           bounds = zaldaNia.Geometry.RectD.Add(bounds, zaldaNia.Geometry.OrientedRectangleExtensions.GetBounds(label.Layout));

@@ -211,10 +211,10 @@ namespace W3
             MutableRectangle mutableRectangle = new MutableRectangle();
             // Margins are used only when asked for, a graph is given and the check on the graph
             // passes; otherwise insets stay null.
-            bool flag = e && graph != null && Kwt.Twq(graph);
+            bool flag = e && graph != null && NodeMarginSupport.HasMargins(graph);
             foreach (Node node in a)
             {
-                InsetsD? insets = (flag ? new InsetsD?(Kwt.Iwk(graph, node)) : null);
+                InsetsD? insets = (flag ? new InsetsD?(NodeMarginSupport.GetMargins(graph, node)) : null);
                 AddNode(mutableRectangle, node, insets);
                 if (c)
                 {
@@ -620,7 +620,7 @@ namespace W3
                 {
                     // With margins on, the hull uses the enlarged node box rather than the plain
                     // layout bounds.
-                    RectD rectD = (honorNodeMargins ? Kwt.ywh(graph, node) : node.Layout.Bounds);
+                    RectD rectD = (honorNodeMargins ? NodeMarginSupport.GetBoundsWithMargins(graph, node) : node.Layout.Bounds);
                     list.Add(new PointD(rectD.X, rectD.Y));
                     list.Add(new PointD(rectD.X + rectD.Width, rectD.Y));
                     list.Add(new PointD(rectD.X, rectD.Y + rectD.Height));

@@ -613,8 +613,8 @@ namespace W3
       const int sensitivity = 150;
       foreach (var edge in ownerList)
       {
-        var sourceBounds = Kwt.ywh(graph, edge.Source);
-        var targetBounds = Kwt.ywh(graph, edge.Target);
+        var sourceBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source);
+        var targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target);
         var borderDistance = SSU.WSC(sourceBounds, targetBounds);
         var edgeRouterDescriptor = edgeDataProvider.GetEdgeDescriptor(edge);
         if (edgeRouterDescriptor != null)

@@ -205,7 +205,7 @@ namespace W3
         {
             // Bounds are kept relative to the node center, which lets a node take another node's
             // position by translating only.
-            var rectD = Kwt.ywh(graph, node);
+            var rectD = NodeMarginSupport.GetBoundsWithMargins(graph, node);
             if (Mg9C())
             {
                 foreach (var label in node.Labels)

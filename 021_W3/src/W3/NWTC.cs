@@ -32,15 +32,15 @@ namespace W3
             base.PreparePartition(configuration, gridPartition);
             zaldaNia.Layout.Graph.LayoutGraph layoutGraph = configuration.Graph;
             double distance = configuration.EdgeRouter.MinimumNodeToEdgeDistance;
-            // Nothing is added when the distance is zero or less and Twq reports no node insets.
-            if (distance > 0.0 || Kwt.Twq(layoutGraph))
+            // Nothing is added when the distance is zero or less and HasMargins reports no node insets.
+            if (distance > 0.0 || NodeMarginSupport.HasMargins(layoutGraph))
             {
                 foreach (zaldaNia.Layout.Graph.Node current in layoutGraph.Nodes)
                 {
                     if (!configuration.GetLayoutDataProvider().IsFakeGroupNode(current))
                     {
                         RectD rectD = current.Layout.Bounds;
-                        InsetsD e = Kwt.Iwk(layoutGraph, current);
+                        InsetsD e = NodeMarginSupport.GetMargins(layoutGraph, current);
                         if (distance > 0.0 || !InsetsD.Empty.Equals(e))
                         {
                             // The same enlarged rectangle as IsWithinNodeDistance in the search

@@ -98,7 +98,7 @@ namespace W3
             YList<IPlaneObject> obstacles = new YList<IPlaneObject>();
             foreach (Node node in graph.Nodes)
             {
-                obstacles.Add(new zyvk(node, Kwt.ywh(graph, node)));
+                obstacles.Add(new zyvk(node, NodeMarginSupport.GetBoundsWithMargins(graph, node)));
                 foreach (NodeLabel nodeLabel in node.Labels)
                 {
                     RectD bounds = nodeLabel.Layout.GetBounds();

@@ -101,8 +101,8 @@ namespace W3
           // Example: first and last segment minimums of 10 and 10 plus 5 give 25, then the facing
           // node margins are added.
           var minSegmentLength = desc.MinimumFirstSegmentLength + desc.MinimumLastSegmentLength + 5;
-          var sourceMargin = Kwt.Iwk(graph, edge.Source);
-          var targetMargin = Kwt.Iwk(graph, edge.Target);
+          var sourceMargin = NodeMarginSupport.GetMargins(graph, edge.Source);
+          var targetMargin = NodeMarginSupport.GetMargins(graph, edge.Target);
           // Equal centre heights fall into the bottom-to-top branch.
           if (edge.Source.Layout.CenterY < edge.Target.Layout.CenterY) //if top-to-bottom
           {

@@ -380,9 +380,9 @@ namespace W3
 			double maxLength = System.Math.Max(node.Layout.Width,node.Layout.Height)/2;
 			// With a margin, the radius becomes the distance to the farthest corner of the bounds
 			// that include the margin.
-			if (nodeMargins!=null && Kwt.Iwk(graph,node)!=InsetsD.Empty)
+			if (nodeMargins!=null && NodeMarginSupport.GetMargins(graph,node)!=InsetsD.Empty)
 			{
-				RectD bounds = Kwt.ywh(graph,node);
+				RectD bounds = NodeMarginSupport.GetBoundsWithMargins(graph,node);
 				double width = bounds.Width;
 				double height = bounds.Height;
 				PointD topLeft = new PointD(bounds.X,bounds.Y);

@@ -250,7 +250,7 @@ namespace W3
         private static double GetNodeExcess(Node a, LayoutGraph b, SizeD c)
         {
             // calculate how close the nodes might be
-            var d = Kwt.Iwk(b, a);
+            var d = NodeMarginSupport.GetMargins(b, a);
 
             // The worst case is when the edge is horizontal, where we must consider
             // the width of the node plus both insets

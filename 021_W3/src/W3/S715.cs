@@ -1227,7 +1227,7 @@ internal class S715
 	{
 		HierarchicalLayoutContext context = n7l3.context;
 		LayoutGraph graph = n7l3.graph;
-		bool useInsets = Kwt.Twq(graph);
+		bool useInsets = NodeMarginSupport.HasMargins(graph);
 		ScoredList y7oI = i71j(layer.Index);
 		Node beginNode = null;
 		YList<P7Qi.KynP> childBounds = new YList<P7Qi.KynP>();

@@ -365,7 +365,7 @@ namespace W3
 		}
 		internal void AddNodeBounds(UWXT shape)
 		{
-			InsetsD insets = Kwt.Iwk(graph, node);
+			InsetsD insets = NodeMarginSupport.GetMargins(graph, node);
 			shape.hWXU(node.Layout.Bounds.GetEnlarged(insets));
 		}
 	}

@@ -98,7 +98,7 @@ cWX1 builder=new cWX1(node,graph,GetNodeData(),GetEdgeData());
 if(IsShapeOptionEnabled()){
 builder.wWXr(shape);
 }
-if(Kwt.Twq(graph)){
+if(NodeMarginSupport.HasMargins(graph)){
 builder.SWXo(shape);
 }
 return shape;

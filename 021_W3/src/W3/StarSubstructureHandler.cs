@@ -295,7 +295,7 @@ namespace W3
         PointD center = _root.Layout.Center;
         foreach (Node node in _graph.Nodes)
         {
-          PointD[] corners = GetCorners(Kwt.ywh(_graph, node));
+          PointD[] corners = GetCorners(NodeMarginSupport.GetBoundsWithMargins(_graph, node));
           radius = System.Math.Max(radius, MaxDistance(center, corners));
           if (_starLayout.ConsiderNodeLabels())
           {

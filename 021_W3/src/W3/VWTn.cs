@@ -295,7 +295,7 @@ namespace W3
         {
             double distance = Configuration.EdgeRouter.MinimumNodeToEdgeDistance;
             RectD bounds = node.Layout.Bounds;
-            InsetsD insets = Kwt.Iwk(Configuration.Graph, node);
+            InsetsD insets = NodeMarginSupport.GetMargins(Configuration.Graph, node);
             // The node bounds are grown by the distance on every side plus the node's insets. For
             // example, with a distance of 5 and zero insets, a 20x10 node at (0,0) becomes (-5,-5,
             // 30x20).

@@ -26,7 +26,7 @@ internal sealed class HWWT : oWWk
 	{
 		UWXT bounds = innerProvider.HNG5(node, direction);
 		LayoutGraph layoutGraph = direction.GetGraph();
-		InsetsD insets = Kwt.Iwk(layoutGraph, groupNode);
+		InsetsD insets = NodeMarginSupport.GetMargins(layoutGraph, groupNode);
 		InsetsD padding = GetGroupPadding(layoutGraph, groupNode);
 		// Padding widens the inner bounds on all four sides before the group's own constraints are
 		// applied.

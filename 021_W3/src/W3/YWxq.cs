@@ -1001,7 +1001,7 @@ namespace W3
     private void RestrictSegmentNearNode(EdgeSegmentCell segment, Node node, sWuI fixedGroup, double minLength)
     {
       RectD bounds = node.Layout.Bounds;
-      InsetsD insets = Kwt.Iwk(configuration.Graph, node);
+      InsetsD insets = NodeMarginSupport.GetMargins(configuration.Graph, node);
       if (
         (fixedGroup != null && node == fixedGroup.fWuZ()) == false)
       {

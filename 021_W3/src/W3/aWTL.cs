@@ -178,7 +178,7 @@ namespace W3 {
         private bool ConflictCell(RectD cellBoundaries, Node node) {
             double distance = Configuration.EdgeRouter.MinimumNodeToEdgeDistance;
             RectD nBounds = node.Layout.Bounds;
-            InsetsD insets = Kwt.Iwk(this.Configuration.Graph, node);
+            InsetsD insets = NodeMarginSupport.GetMargins(this.Configuration.Graph, node);
             // Grows the node by the minimum node-to-edge distance on each side plus its insets;
             // for example X = 10, distance 5 and left inset 2 give a left edge at 3.
             RectD nWithInsets = new RectD((nBounds.X - distance - insets.Left), (nBounds.Y - distance - insets.Top), (nBounds.Width + 2 * distance + insets.Left + insets.Right), (nBounds.Height + 2 * distance + insets.Top + insets.Bottom));

@@ -34,7 +34,7 @@ namespace W3
     internal void SWXo(UWXT shape)
     {
       RectD bounds = node.Layout.Bounds;
-      InsetsD margins = Kwt.Iwk(graph, node);
+      InsetsD margins = NodeMarginSupport.GetMargins(graph, node);
       shape.NWXn(bounds.X - margins.Left, bounds.Y - margins.Top, bounds.Width + margins.Left + margins.Right, bounds.Height + margins.Top + margins.Bottom);
     }
 

@@ -439,7 +439,7 @@ namespace W3 {
 
         // A node whose child has null bounds also gets null bounds. So a subtree that is too big
         // marks every ancestor up to the root as not fitting.
-        RectD? subtreeBounds = new RectD?(Kwt.ywh(graph, node));
+        RectD? subtreeBounds = new RectD?(NodeMarginSupport.GetBoundsWithMargins(graph, node));
         foreach (Node child in GetChildren(node, reversed)) {
           RectD? childBounds = bounds[child];
           if (!childBounds.HasValue) {

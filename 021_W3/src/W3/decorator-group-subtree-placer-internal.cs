@@ -129,7 +129,7 @@ namespace W3
 					// Nodes claimed by edgeHandler report their own bounds further down; every
 					// other node is measured directly here.
 					if (edgeHandler==null || !edgeHandler.xVZ(node)) {
-						InsetsD nodeInsets = isDetached?InsetsD.Empty:Kwt.Iwk(graph,node);
+						InsetsD nodeInsets = isDetached?InsetsD.Empty:NodeMarginSupport.GetMargins(graph,node);
 						minX = Math.Min(minX,position.X-nodeInsets.Left);
 						maxX = Math.Max(maxX,position.X+node.Layout.Width+nodeInsets.Right);
 						minY = Math.Min(minY,position.Y-nodeInsets.Top);
@@ -214,7 +214,7 @@ namespace W3
 			// Content is padded first by this placer's insets, then widened to the minimum size,
 			// and only after that padded by the group node's own insets.
 			RectD contentBounds = CalculateContentBounds(graph,localRoot,shape,isRootProvider!=null&&isRootProvider[localRoot]);
-			InsetsD groupInsets = Kwt.Iwk(graph,groupNode);
+			InsetsD groupInsets = NodeMarginSupport.GetMargins(graph,groupNode);
 			double x = contentBounds.X-insets.Left;
 			double y = contentBounds.Y-insets.Top;
 			double width = contentBounds.Width+insets.Left+insets.Right;

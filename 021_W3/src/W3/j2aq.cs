@@ -47,7 +47,7 @@ namespace W3
                     // ignore group nodes
                     if (isGroupNode[node])
                         continue;
-                    RectD enlargedBounds = Kwt.ywh(a, node);
+                    RectD enlargedBounds = NodeMarginSupport.GetBoundsWithMargins(a, node);
                     IMapper<Node, EQJ[]> ports = a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
                     if (ports != null && ports[node] != null)
                     {
@@ -104,7 +104,7 @@ namespace W3
                 PointD center = GetCenter(innerBounds);
                 // Ports are placed relative to the inner box's center, so their obstacles line up
                 // with where the node's own center sits once the inset is removed.
-                yList.Add(innerBounds.GetEnlarged(Kwt.Iwk(a, b)));
+                yList.Add(innerBounds.GetEnlarged(NodeMarginSupport.GetMargins(a, b)));
                 IMapper<Node, EQJ[]> itemData = a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
                 if (itemData != null && itemData[b] != null)
                 {
@@ -135,7 +135,7 @@ namespace W3
 
         private static bool IsActive(LayoutGraph a)
         {
-            return a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey) != null || Kwt.Twq(a);
+            return a.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey) != null || NodeMarginSupport.HasMargins(a);
         }
 
         private static PointD GetCenter(RectD a)

@@ -244,7 +244,7 @@ namespace W3
 
 		private double GetMaxInset(Node node)
 		{
-			InsetsD insetsD = Kwt.Iwk(Tb5, node);
+			InsetsD insetsD = NodeMarginSupport.GetMargins(Tb5, node);
 			return Math.Max(insetsD.Bottom, Math.Max(insetsD.Top, Math.Max(insetsD.Right, insetsD.Left)));
 		}
 

@@ -137,7 +137,7 @@ namespace W3 {
             }
 
             static RectD ComputeBounds(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph, bool labels) {
-                RectD result = Kwt.ywh(graph, node);
+                RectD result = NodeMarginSupport.GetBoundsWithMargins(graph, node);
                 if (!labels) {
                     return result;
                 }

@@ -48,7 +48,7 @@ namespace W3
             {
                 Node node = graphLayout.tabularGroups[i].GroupNode;
                 NodeLayout layout = node.Layout;
-                InsetsD? value = Kwt.Iwk(graph, node);
+                InsetsD? value = NodeMarginSupport.GetMargins(graph, node);
                 // The margin-expanded top and bottom are pushed one more unit outward, so labels
                 // moved against them keep a gap of at least one unit from the node's margin.
                 topMap[node] = layout.Y - value.Value.Top - 1;

@@ -50,9 +50,9 @@ namespace W3
 				router.StopDuration = configuration.M2dN();
 				if (configuration.p2d8())
 				{
-					if (Kwt.Twq(layoutGraph))
+					if (NodeMarginSupport.HasMargins(layoutGraph))
 					{
-						// The higher node distance cost applies only when the Kwt check passes;
+						// The higher node distance cost applies only when the NodeMarginSupport check passes;
 						// otherwise the router's current value is kept.
 						router.DefaultEdgeDescriptor.EdgeRouterCosts.MinimumNodeToEdgeDistanceCost = 50.0;
 					}

@@ -646,7 +646,7 @@ namespace W3
             {
                 RectD rectD = node.Layout.Bounds;
                 yList.Add(new Qy8m(node, rectD, FgZv.mgZU));
-                InsetsD insetsD = Kwt.Iwk(graph, node);
+                InsetsD insetsD = NodeMarginSupport.GetMargins(graph, node);
                 // The margin rectangle is the node's bounds grown by its insets on each side. For
                 // example, bounds of (10,10,20,20) with insets of 5 on every side give
                 // (5,5,30,30).

@@ -1,4 +1,4 @@
-// The node margin key, which LayoutKeys (NodeMarginDataKey) and Kwt take from the library's key registry.
+// The node margin key, which LayoutKeys (NodeMarginDataKey) and NodeMarginSupport take from the library's key registry.
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
 

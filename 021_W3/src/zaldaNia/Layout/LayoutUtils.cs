@@ -21,6 +21,6 @@ namespace zaldaNia.Layout
     }
 
     /// <summary>The node's bounds grown by its registered margins.</summary>
-    internal static RectD GetNodeBounds(LayoutGraph graph, Node node) => W3.Kwt.ywh(graph, node);
+    internal static RectD GetNodeBounds(LayoutGraph graph, Node node) => W3.NodeMarginSupport.GetBoundsWithMargins(graph, node);
   }
 }

@@ -1229,7 +1229,7 @@ namespace zaldaNia.Layout.Circular
 
 			if (optionalInsets != null)
 			{
-				var boundsOfNode = W3.Kwt.ywh(currentGraph, node);
+				var boundsOfNode = W3.NodeMarginSupport.GetBoundsWithMargins(currentGraph, node);
 				distANodeExtent = Math.Max(distANodeExtent, GetDistanceToCenterFor(center, boundsOfNode));
 			}
 

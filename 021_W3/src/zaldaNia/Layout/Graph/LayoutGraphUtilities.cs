@@ -22,7 +22,7 @@ namespace zaldaNia.Layout.Graph
         RectD nodeBounds = node.Layout.Bounds;
         if (includeMargins)
         {
-          nodeBounds = W3.Kwt.ywh(graph, node);
+          nodeBounds = W3.NodeMarginSupport.GetBoundsWithMargins(graph, node);
         }
         bounds = bounds + nodeBounds;
         if (includeNodeLabels)

@@ -383,15 +383,15 @@ namespace zaldaNia.Layout.Organic
       
       private void RemoveMargins(LayoutGraph graph)
       {
-        if (W3.Kwt.Twq(graph))
+        if (W3.NodeMarginSupport.HasMargins(graph))
         {
           originalSizes = graph.CreateNodeDataMap<SizeD?>();
           foreach (Node node in graph.Nodes)
           {
-            if (!W3.Kwt.Iwk(graph, node).Equals(InsetsD.Empty))
+            if (!W3.NodeMarginSupport.GetMargins(graph, node).Equals(InsetsD.Empty))
             {
               originalSizes[node] = new SizeD(node.Layout.Width, node.Layout.Height);
-              vgRf(node, W3.Kwt.ywh(graph, node), graph);
+              vgRf(node, W3.NodeMarginSupport.GetBoundsWithMargins(graph, node), graph);
             }
           }
           marginToken = graph.Context.MapItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey, node => InsetsD.Empty);
@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     private bool ShouldEnlargeNodes(LayoutGraph graph)
     {
-      return NodeLabelPlacement == NodeLabelPlacement.Consider || W3.Kwt.Twq(graph) || savedNodeMargins != null;
+      return NodeLabelPlacement == NodeLabelPlacement.Consider || W3.NodeMarginSupport.HasMargins(graph) || savedNodeMargins != null;
     }
     
     /// <summary>
@@ -1078,7 +1078,7 @@ namespace zaldaNia.Layout.Organic
           bool isNormalNode = !grouping.IsGroupNode(node);
           if (extendedMode | isNormalNode)
           {
-            RectD bounds = W3.Kwt.ywh(graph, node);
+            RectD bounds = W3.NodeMarginSupport.GetBoundsWithMargins(graph, node);
             if (NodeLabelPlacement == NodeLabelPlacement.Consider)
             {
               foreach (NodeLabel label in node.Labels)
@@ -1100,7 +1100,7 @@ namespace zaldaNia.Layout.Organic
         }
         // Margins are already part of the enlarged normal nodes, so here they stay only on group
         // nodes. The caller's mapper is saved, to be put back.
-        if (W3.Kwt.Twq(graph))
+        if (W3.NodeMarginSupport.HasMargins(graph))
         {
           savedNodeMargins = graph.Context.GetItemData(LayoutKeys.NodeMarginDataKey);
           graph.Context.AddItemData(LayoutKeys.NodeMarginDataKey,

@@ -332,7 +332,7 @@ namespace zaldaNia.Layout.Partial
       }
       foreach (Node node in areaNodes)
       {
-        outlineQuadTree.Add(BorderLineUtil.Blocker.FromRectangle(Kwt.ywh(graph, node)));
+        outlineQuadTree.Add(BorderLineUtil.Blocker.FromRectangle(NodeMarginSupport.GetBoundsWithMargins(graph, node)));
         if (oWCF())
         {
           foreach (NodeLabel nodeLabel in node.Labels)

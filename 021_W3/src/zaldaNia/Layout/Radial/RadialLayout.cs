@@ -862,7 +862,7 @@ namespace zaldaNia.Layout.Radial
 
 		private bool NeedsNodeEnlargement(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			return ConsidersNodeLabels() || lW6t() || W3.Kwt.Twq(graph);
+			return ConsidersNodeLabels() || lW6t() || W3.NodeMarginSupport.HasMargins(graph);
 		}
 
 		/// <summary>
@@ -874,7 +874,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			if (NeedsNodeEnlargement(graph)) {
 				foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
-					zaldaNia.Geometry.RectD bounds=W3.Kwt.ywh(graph, node);
+					zaldaNia.Geometry.RectD bounds=W3.NodeMarginSupport.GetBoundsWithMargins(graph, node);
 					if (!lW6t() && ConsidersNodeLabels())
 					{
 						foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels)

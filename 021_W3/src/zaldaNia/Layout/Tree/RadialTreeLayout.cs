@@ -504,7 +504,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private bool NeedsNodeSizeAdjustment([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
-			return IsConsiderNodeLabels() || IsIntegratedNodeLabelPlacement() || W3.Kwt.Twq(graph);
+			return IsConsiderNodeLabels() || IsIntegratedNodeLabelPlacement() || W3.NodeMarginSupport.HasMargins(graph);
 		}
 
 		private static void EnlargeNodeToBounds([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node, zaldaNia.Geometry.RectD bounds)
@@ -548,7 +548,7 @@ namespace zaldaNia.Layout.Tree
 			foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
 			{
 				originalNodeSizes[node] = new zaldaNia.Geometry.SizeD(node.Layout.Width, node.Layout.Height);
-				zaldaNia.Geometry.RectD? bounds = new zaldaNia.Geometry.RectD?(W3.Kwt.ywh(graph, node));
+				zaldaNia.Geometry.RectD? bounds = new zaldaNia.Geometry.RectD?(W3.NodeMarginSupport.GetBoundsWithMargins(graph, node));
 				if (!IsIntegratedNodeLabelPlacement() && IsConsiderNodeLabels())
 				{
 					foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels)

@@ -909,7 +909,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // source node, which is the larger of the minimum first segment length and the
                 // node distance, plus the stub inset on the side where the edge leaves.
                 if (edgeSegmentIndex == 0) {
-                    InsetsD stubStartingInset = Kwt.Iwk(pathConfiguration.Graph, GetEdge().Source);
+                    InsetsD stubStartingInset = NodeMarginSupport.GetMargins(pathConfiguration.Graph, GetEdge().Source);
                     
                     double minDist = Math.Max(
                         pathConfiguration.EdgeRouter.GetEdgeDescriptor(GetEdge()).MinimumFirstSegmentLength,
@@ -934,7 +934,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 // On the last segment the same rule applies at the target, using the inset on the
                 // side where the edge enters.
                 if (edgeSegmentIndex == segmentCount - 1) {
-                    InsetsD stubTargetInsets = Kwt.Iwk(pathConfiguration.Graph, GetEdge().Target);
+                    InsetsD stubTargetInsets = NodeMarginSupport.GetMargins(pathConfiguration.Graph, GetEdge().Target);
                     
                     double minDist = Math.Max(
                         pathConfiguration.EdgeRouter.GetEdgeDescriptor(GetEdge()).MinimumLastSegmentLength,
