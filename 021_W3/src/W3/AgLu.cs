@@ -64,6 +64,6 @@ namespace W3
         internal bool dgLx;
         internal int FgLe = -1;
         internal int zgLM = -1;
-        internal Eg8J mgLr;
+        internal ValueHistory mgLr;
     }
 }

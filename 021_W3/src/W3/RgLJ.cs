@@ -39,7 +39,7 @@ namespace W3
 
         private cgxQ gridHandler;
 
-        private readonly Eg8J progressHistory;
+        private readonly ValueHistory progressHistory;
 
         private bool hasSeveralComponents;
 
@@ -94,7 +94,7 @@ namespace W3
             groupBoxes = new W3e<DguK>();
             groupBoxByOwner = new i34<Node, DguK>();
             nodeShapes = new W3e<IyWp>();
-            progressHistory = new Eg8J(15);
+            progressHistory = new ValueHistory(15);
             alignmentConstraints = new W3e<CXlN>();
             shapeConstraints = new W3e<Vg8C>();
             chains = new List<YList<Node>>();
@@ -458,7 +458,7 @@ namespace W3
             // on, the fgLi phase begins.
             if (phase == tgLG.None && iterationCount > 0) {
                 phase = tgLG.fgLi;
-                progressHistory.Sg8H();
+                progressHistory.Clear();
                 phaseCompleted = false;
                 return;
             }
@@ -477,15 +477,15 @@ namespace W3
                 } else if (phase == tgLG.EgLD && spacingIterations > 30) {
                     phase = tgLG.mgLj;
                 }
-                progressHistory.Sg8H();
+                progressHistory.Clear();
                 phaseCompleted = false;
             } else if (phase == tgLG.AgLS && orderingIterations > 30 && orderingIterations > 300) {
                 phase = tgLG.EgLD;
                 EnterSpacingPhase();
-                progressHistory.Sg8H();
+                progressHistory.Clear();
             } else if (phase == tgLG.EgLD && spacingIterations > 30 && spacingIterations > 60) {
                 phase = tgLG.mgLj;
-                progressHistory.Sg8H();
+                progressHistory.Clear();
             }
         }
 
@@ -503,7 +503,7 @@ namespace W3
         /// factor is therefore always computed for the phase that is about to run.
         /// </summary>
         public override void dNr6() {
-            progressHistory.Vg8v(simulation.aNTX());
+            progressHistory.Add(simulation.aNTX());
             UpdatePhase();
             UpdateSpacingFactor();
             if (phase == tgLG.None) {
@@ -959,15 +959,15 @@ namespace W3
                 // The history is created lazily, so the first call records a change against the
                 // default of zgLO.
                 if (info.eydn.mgLr == null) {
-                    info.eydn.mgLr = new Eg8J(10);
+                    info.eydn.mgLr = new ValueHistory(10);
                 }
                 double change = distance - info.eydn.zgLO;
-                info.eydn.mgLr.Vg8v(change);
+                info.eydn.mgLr.Add(change);
                 info.eydn.zgLO = distance;
             }
             int stableCount = 0;
             for (int i = 0; i < infos.Length; i++) {
-                if (Math.Abs(infos[i].eydn.mgLr.rg8n()) <= 10) {
+                if (Math.Abs(infos[i].eydn.mgLr.Sum()) <= 10) {
                     stableCount++;
                 }
             }
@@ -1164,7 +1164,7 @@ namespace W3
             if (simulation.aNTX() <= threshold || iteration >= maxIterations) {
                 MarkPhaseCompleted();
             }
-            if (progressHistory.Ug8T() && progressHistory.fg8U() < 20) {
+            if (progressHistory.IsFull() && progressHistory.Average() < 20) {
                 MarkPhaseCompleted();
             }
             return phase == tgLG.FgLw;

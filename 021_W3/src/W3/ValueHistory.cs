@@ -10,26 +10,26 @@ namespace W3
   /// <summary>
   /// The last values of a measure (as many as the capacity); older values drop out.
   /// </summary>
-  internal partial class Eg8J
+  internal partial class ValueHistory
   {
     private readonly double[] values;
     private int count;
     private int next;
 
-    internal Eg8J(int capacity)
+    internal ValueHistory(int capacity)
     {
       values = new double[capacity];
     }
 
     /// <summary>Forgets all values.</summary>
-    internal void Sg8H()
+    internal void Clear()
     {
       count = 0;
       next = 0;
     }
 
     /// <summary>Adds a value, dropping the oldest one when the history is full.</summary>
-    internal void Vg8v(double value)
+    internal void Add(double value)
     {
       values[next] = value;
       next = (next + 1) % values.Length;
@@ -40,13 +40,13 @@ namespace W3
     }
 
     /// <summary>Whether the history holds as many values as its capacity.</summary>
-    internal bool Ug8T() => count == values.Length;
+    internal bool IsFull() => count == values.Length;
 
     /// <summary>The average of the values held (0 when there are none).</summary>
-    internal double fg8U() => count == 0 ? 0 : rg8n() / count;
+    internal double Average() => count == 0 ? 0 : Sum() / count;
 
     /// <summary>The sum of the values held.</summary>
-    internal double rg8n()
+    internal double Sum()
     {
       double sum = 0;
       for (int i = 0; i < count; i++)
