@@ -461,8 +461,8 @@ namespace zaldaNia.Layout.Partial
             abortController = graph.Context.LayoutAbortController;
             startTime = W3.TimeLimitClock.Start();
             P2dZ = W3.rXAg.oXAo(graph);
-            W3.z2L7 graphState = new W3.z2L7(graph);
-            graphState.M2LX();
+            W3.LayoutSnapshot graphState = new W3.LayoutSnapshot(graph);
+            graphState.Record();
             orientation = ClearAreaLayout.TWCU(graph, LayoutOrientation);
             zaldaNia.Utils.IMapper<Graph.Node, bool> fixedNodes = graph.Context.GetItemData<bool>(FixedNodeDataKey);
             zaldaNia.Utils.IMapper<Graph.Node, bool> expandedFixedNodes = graph.CreateNodeDataMap<bool>();
@@ -515,9 +515,9 @@ namespace zaldaNia.Layout.Partial
             }
             // The temporary map is disposed only after the original data is back under the key.
             graph.DisposeDataMap<bool>(expandedFixedNodes);
-            // This pairs with M2LX above. The graph state captured at the start is handed back at
+            // This pairs with Record above. The graph state captured at the start is handed back at
             // the end.
-            graphState.C2L5();
+            graphState.Restore();
         }
 
         internal LayoutOrientation j2dU()

@@ -512,8 +512,8 @@ namespace zaldaNia.Layout.Partial
     {
       layoutCanceler = graph.Context.LayoutAbortController;
 
-      z2L7 stateKeeper = new z2L7(graph);
-      stateKeeper.M2LX();
+      LayoutSnapshot stateKeeper = new LayoutSnapshot(graph);
+      stateKeeper.Record();
       // The user-set outline is saved here, because area detection overwrites it. It is restored
       // on every exit path.
       BorderLine[] areaOutlineLines = areaOutline;
@@ -529,7 +529,7 @@ namespace zaldaNia.Layout.Partial
       if (!area.HasValue || area.Value.Width <= 0.0 || area.Value.Height <= 0.0)
       {
         areaOutline = areaOutlineLines;
-        stateKeeper.C2L5();
+        stateKeeper.Restore();
         return;
       }
 
@@ -564,7 +564,7 @@ namespace zaldaNia.Layout.Partial
       // The router is dropped after every run, so EnsureRouter creates a new one the next time.
       router = null;
       areaOutline = areaOutlineLines;
-      stateKeeper.C2L5();
+      stateKeeper.Restore();
     }
 
     internal bool KWC3()

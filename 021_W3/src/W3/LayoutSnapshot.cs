@@ -6,22 +6,22 @@ namespace W3
   using zaldaNia.Layout.Graph;
 
   /// <summary>
-  /// Keeps the layout of a graph so that it can be put back: M2LX records every node's bounds and
-  /// every edge's ports and bends, C2L5 restores them.
+  /// Keeps the layout of a graph so that it can be put back: Record records every node's bounds and
+  /// every edge's ports and bends, Restore restores them.
   /// </summary>
-  internal sealed class z2L7
+  internal sealed class LayoutSnapshot
   {
     private readonly LayoutGraph graph;
     private readonly Dictionary<Node, RectD> nodeBounds = new Dictionary<Node, RectD>();
     private readonly Dictionary<Edge, (PointD source, PointD target, PointD[] bends)> edgePaths = new Dictionary<Edge, (PointD, PointD, PointD[])>();
 
-    internal z2L7(LayoutGraph graph)
+    internal LayoutSnapshot(LayoutGraph graph)
     {
       this.graph = graph;
     }
 
     /// <summary>Records the current layout.</summary>
-    internal void M2LX()
+    internal void Record()
     {
       nodeBounds.Clear();
       edgePaths.Clear();
@@ -41,7 +41,7 @@ namespace W3
     }
 
     /// <summary>Restores the recorded layout of the nodes and edges that are still in the graph.</summary>
-    internal void C2L5()
+    internal void Restore()
     {
       foreach (Node node in graph.Nodes)
       {
