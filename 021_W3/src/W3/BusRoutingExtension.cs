@@ -871,7 +871,7 @@ namespace W3
         return HashCode.Combine(node, groupId);
       }
     }
-    private sealed class IntersectionHandler : UXaO.iNAo
+    private sealed class IntersectionHandler : UXaO.IOverlapHandler
     {
       private readonly LayoutGraph graph;
 
@@ -880,7 +880,7 @@ namespace W3
         this.graph = graph;
       }
 
-      public void tNJY(object first, object second)
+      public void OnOverlap(object first, object second)
       {
         SegmentOwner firstOwner = (SegmentOwner)first;
         SegmentOwner secondOwner = (SegmentOwner)second;

@@ -880,11 +880,11 @@ namespace W3
       }
     }
 
-    internal sealed class IntersectionCollector : UXaO.iNAo
+    internal sealed class IntersectionCollector : UXaO.IOverlapHandler
     {
       private readonly YList<SnapCandidate> intersections;
 
-      public void tNJY(
+      public void OnOverlap(
         object first,
         object second)
       {

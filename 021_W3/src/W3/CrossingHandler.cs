@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	sealed class CrossingHandler : UXaO.iNAo
+	sealed class CrossingHandler : UXaO.IOverlapHandler
 	{
 		private readonly double[][] weights;
 
@@ -27,7 +27,7 @@ namespace W3
 			return hasCrossings;
 		}
 
-		public void tNJY(object first, object second)
+		public void OnOverlap(object first, object second)
 		{
 			EdgeSegment segment = (EdgeSegment)first;
 			EdgeSegment segment2 = (EdgeSegment)second;

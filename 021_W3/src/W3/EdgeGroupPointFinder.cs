@@ -12,11 +12,11 @@ namespace W3 {
 
 	internal sealed class EdgeGroupPointFinder {
 		
-		class IntersectionHandler : UXaO.iNAo {
+		class IntersectionHandler : UXaO.IOverlapHandler {
 			/// <summary>
 			/// Increments the counters of a query cell depending on the type of the object it intersects.
 			/// </summary>
-			public void tNJY(object first, object second) {
+			public void OnOverlap(object first, object second) {
 				var area = (Area) first;
 				var area2 = (Area) second;
 				// Only pairs with exactly one query cell are counted. Overlaps between two

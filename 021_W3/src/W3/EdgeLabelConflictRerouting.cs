@@ -636,10 +636,10 @@ namespace W3
             return SSU.PDL(r1, corners[0], 0) && SSU.PDL(r1, corners[1], 0) && SSU.PDL(r1, corners[2], 0) && SSU.PDL(r1, corners[3], 0);
         }
 
-        private sealed class SelfCrossingVisitor : UXaO.iNAo
+        private sealed class SelfCrossingVisitor : UXaO.IOverlapHandler
         {
             internal int CrossingCount;
-            public void tNJY(object x, object y)
+            public void OnOverlap(object x, object y)
             {
                 ThickSegment first = (ThickSegment) x;
                 ThickSegment second = (ThickSegment) y;
@@ -747,7 +747,7 @@ namespace W3
             }
         }
 
-        private sealed class ConflictVisitor : UXaO.iNAo
+        private sealed class ConflictVisitor : UXaO.IOverlapHandler
         {
             private readonly IMapper<Edge, object> sourceGroupIds;
             private readonly IMapper<Edge, object> targetGroupIds;
@@ -775,7 +775,7 @@ namespace W3
                 return this.conflicts;
             }
 
-            public void tNJY(object l, object m)
+            public void OnOverlap(object l, object m)
             {
                 PlaneItem item1 = (PlaneItem) l;
                 PlaneItem item2 = (PlaneItem) m;

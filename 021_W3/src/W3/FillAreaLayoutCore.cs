@@ -789,7 +789,7 @@ namespace W3
         /// With checkOnly false, it records every reported pair as an existing overlap. With
         /// checkOnly true, it sets the flag on the first pair not already recorded.
         /// </summary>
-        private sealed class IntersectionHandler : UXaO.iNAo
+        private sealed class IntersectionHandler : UXaO.IOverlapHandler
         {
             internal bool newIntersectionFound;
             private readonly bool checkOnly;
@@ -799,7 +799,7 @@ namespace W3
             }
 
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 NodeInfo firstInfo = (NodeInfo)first;
                 NodeInfo secondInfo = (NodeInfo)second;

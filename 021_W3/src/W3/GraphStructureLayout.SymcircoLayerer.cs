@@ -817,7 +817,7 @@ namespace W3
       return new PointD(num1, num2);
     }
 
-    internal sealed class Nyl5 : UXaO.iNAo
+    internal sealed class Nyl5 : UXaO.IOverlapHandler
     {
       private readonly YList<iylm> overlaps;
       public YList<iylm> zyly()
@@ -825,7 +825,7 @@ namespace W3
         return overlaps;
       }
 
-      public void tNJY(object first, object second)
+      public void OnOverlap(object first, object second)
       {
         DylY firstObject = (DylY) first;
         DylY secondObject = (DylY) second;

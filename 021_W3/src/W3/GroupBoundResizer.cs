@@ -595,9 +595,9 @@ namespace W3
             }
         }
 
-        private sealed class OverlapHandler : UXaO.iNAo
+        private sealed class OverlapHandler : UXaO.IOverlapHandler
         {
-            public void tNJY(object obj1, object obj2)
+            public void OnOverlap(object obj1, object obj2)
             {
                 ScaledNodeBounds nsInfo1 = (ScaledNodeBounds)obj1;
                 ScaledNodeBounds nsInfo2 = (ScaledNodeBounds)obj2;

@@ -194,7 +194,7 @@ namespace W3
         /// pairs of different edges also go into the overlap list, and every edge-edge hit is
         /// recorded for both of its edges so that duplicates can be removed later.
         /// </summary>
-        private sealed class IntersectionCollector : UXaO.iNAo
+        private sealed class IntersectionCollector : UXaO.IOverlapHandler
         {
             private readonly List<Intersection> intersections;
             private readonly List<Intersection> overlaps;
@@ -212,7 +212,7 @@ namespace W3
             /// reports only hits that involve an affected item. The kinds are 0 node, 1 segment and
             /// 2 label. Each mixed pair is dispatched in either order.
             /// </summary>
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 if (!((IIntersectionObject)first).IsCandidate() && !((IIntersectionObject)second).IsCandidate())
                 {
@@ -563,7 +563,7 @@ namespace W3
                 }
                 if (SSU.yS6(bounds, other.Bounds))
                 {
-                    collector.tNJY(candidate, other);
+                    collector.OnOverlap(candidate, other);
                 }
             }
         }

@@ -524,7 +524,7 @@ namespace W3
             public zaldaNia.Geometry.RectD Bounds => bounds;
         }
 
-        private sealed class OverlapMarker : UXaO.iNAo
+        private sealed class OverlapMarker : UXaO.IOverlapHandler
         {
             private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> overlapping;
 
@@ -536,7 +536,7 @@ namespace W3
             /// <summary>
             /// Both nodes of every reported overlapping pair are marked.
             /// </summary>
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 overlapping[((NodeBoundsObject)a).GetNode()] = true;
                 overlapping[((NodeBoundsObject)b).GetNode()] = true;

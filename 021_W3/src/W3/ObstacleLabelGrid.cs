@@ -127,7 +127,7 @@ namespace W3
             return obstacles;
         }
 
-        private sealed class CellIntersectionHandler : UXaO.iNAo
+        private sealed class CellIntersectionHandler : UXaO.IOverlapHandler
         {
             private readonly bool[][] occupied;
 
@@ -136,7 +136,7 @@ namespace W3
                 this.occupied = occupied;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 GridPlaneObject firstObject = (GridPlaneObject)first;
                 GridPlaneObject secondObject = (GridPlaneObject)second;

@@ -1271,7 +1271,7 @@ namespace W3
             }
         }
 
-        internal sealed class IntersectionDetector : UXaO.iNAo
+        internal sealed class IntersectionDetector : UXaO.IOverlapHandler
         {
             private bool found;
 
@@ -1285,7 +1285,7 @@ namespace W3
                 found = value;
             }
 
-            public void tNJY(Object first, Object second)
+            public void OnOverlap(Object first, Object second)
             {
                 CellPlaneObject x = (CellPlaneObject)first;
                 CellPlaneObject y = (CellPlaneObject)second;

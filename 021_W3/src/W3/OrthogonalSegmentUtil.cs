@@ -667,8 +667,8 @@ namespace W3 {
         return root;
       }
 
-      sealed class IntersectionCollector : UXaO.iNAo {
-          public void tNJY(object a, object b) {
+      sealed class IntersectionCollector : UXaO.IOverlapHandler {
+          public void OnOverlap(object a, object b) {
             EdgeSegment first = ((EdgeSegment) a);
             EdgeSegment second = (EdgeSegment) b;
             PointD? intersection = GetIntersection(first.GetSegment(), second.GetSegment(), true);

@@ -64,7 +64,7 @@ namespace W3
 		/// Called for each pair of intersecting boxes; it trims only widths so that a later sweep
 		/// moves nodes vertically less often.
 		/// </summary>
-		private sealed class OverlapHandler : UXaO.iNAo
+		private sealed class OverlapHandler : UXaO.IOverlapHandler
 		{
 			private readonly OverlapRemover owner;
 
@@ -73,7 +73,7 @@ namespace W3
 				owner = remover;
 			}
 
-			public void tNJY(object a, object b)
+			public void OnOverlap(object a, object b)
 			{
 				Box first = ((BoxPlaneObject)a).Box;
 				Box second = ((BoxPlaneObject)b).Box;

@@ -168,9 +168,9 @@ namespace W3
 		/// <summary>
 		/// Collects the overlaps between pairs of boxes.
 		/// </summary>
-		internal sealed class OverlapDetector:UXaO.iNAo
+		internal sealed class OverlapDetector:UXaO.IOverlapHandler
 		{
-			public void tNJY(object a, object b)
+			public void OnOverlap(object a, object b)
 			{
 				var box1 = (NodeBox)a;
 				var box2 = (NodeBox)b;

@@ -213,7 +213,7 @@ namespace W3
         
         // Marks each stable node whose enlarged bounds overlap
         // the enlarged bounds of another node
-        private sealed class stc_AssignFixedNodes : UXaO.iNAo
+        private sealed class stc_AssignFixedNodes : UXaO.IOverlapHandler
         {
             private bool markedAny;
             private readonly IMapper<Node, bool> markedNodes;
@@ -227,7 +227,7 @@ namespace W3
                 return markedAny;
             }
 
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 var node = (stc_NodeWrapper)a;
                 var test = (stc_NodeWrapper)b;

@@ -780,7 +780,7 @@ namespace W3
             }
         }
 
-        internal sealed class NodeOverlapHandler : UXaO.iNAo
+        internal sealed class NodeOverlapHandler : UXaO.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly IMapper<LabelCandidate, bool> overlappingCandidates;
@@ -795,7 +795,7 @@ namespace W3
                 abortController = graph.Context.LayoutAbortController;
             }
 
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 // The abort controller is polled every 21 reported pairs rather than on every
                 // pair.
@@ -922,7 +922,7 @@ namespace W3
             public RectD Bounds { get { return GetSegment().Bounds; } }
         }
 
-        internal sealed class EdgeOverlapHandler : UXaO.iNAo
+        internal sealed class EdgeOverlapHandler : UXaO.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly IMapper<LabelCandidate, bool> overlappingCandidates;
@@ -936,7 +936,7 @@ namespace W3
                 abortController = graph.Context.LayoutAbortController;
             }
 
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 if (checkCounter-- == 0)
                 {

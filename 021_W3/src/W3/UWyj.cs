@@ -1596,11 +1596,11 @@ namespace W3
 
         // Nested Types
 
-        private sealed class ParallelSegmentFinder : UXaO.iNAo
+        private sealed class ParallelSegmentFinder : UXaO.IOverlapHandler
         {
             private bool found;
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 PathSegment segment1 = (PathSegment)first;
                 PathSegment segment2 = (PathSegment)second;
@@ -1641,7 +1641,7 @@ namespace W3
             }
         }
 
-        private sealed class ParallelSegmentConnector : UXaO.iNAo
+        private sealed class ParallelSegmentConnector : UXaO.IOverlapHandler
         {
             private readonly LayoutGraph graph;
 
@@ -1650,7 +1650,7 @@ namespace W3
                 this.graph = graph;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 J5xs segment1 = (J5xs)first;
                 J5xs segment2 = (J5xs)second;
@@ -1675,7 +1675,7 @@ namespace W3
             }
         }
 
-        private sealed class BusSegmentConnector : UXaO.iNAo
+        private sealed class BusSegmentConnector : UXaO.IOverlapHandler
         {
             private readonly LayoutGraph graph;
 
@@ -1684,7 +1684,7 @@ namespace W3
                 this.graph = graph;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 J5xs segment1 = (J5xs)first;
                 J5xs segment2 = (J5xs)second;
@@ -1925,7 +1925,7 @@ namespace W3
             }
         }
 
-        private sealed class IntersectionHandler : UXaO.iNAo
+        private sealed class IntersectionHandler : UXaO.IOverlapHandler
         {
             private readonly List<EdgeLabelObstacle> labels;
 
@@ -1936,7 +1936,7 @@ namespace W3
                 return labels;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 J5xs segment = null;
                 J5xs otherSegment = null;

@@ -11,13 +11,13 @@ namespace W3
   internal static class UXaO
   {
     /// <summary>Receives the pairs of objects whose bounds overlap.</summary>
-    internal interface iNAo
+    internal interface IOverlapHandler
     {
-      void tNJY(object o1, object o2);
+      void OnOverlap(object o1, object o2);
     }
 
     /// <summary>Reports every pair of the objects whose bounds overlap or touch to the handler.</summary>
-    internal static void eXao<T>(IEnumerable<T> objects, iNAo handler) where T : IPlaneObject
+    internal static void eXao<T>(IEnumerable<T> objects, IOverlapHandler handler) where T : IPlaneObject
     {
       var sorted = objects.Select(o => (Item: o, Bounds: o.Bounds)).Where(e => !e.Bounds.IsEmpty()).OrderBy(e => e.Bounds.X).ToList();
       for (int i = 0; i < sorted.Count; i++)
@@ -28,7 +28,7 @@ namespace W3
           RectD b = sorted[j].Bounds;
           if (b.Y <= a.GetMaxY() && a.Y <= b.GetMaxY())
           {
-            handler.tNJY(sorted[i].Item, sorted[j].Item);
+            handler.OnOverlap(sorted[i].Item, sorted[j].Item);
           }
         }
       }

@@ -1416,7 +1416,7 @@ namespace W3
       }
     }
 
-    sealed class IntersectionCollector : UXaO.iNAo
+    sealed class IntersectionCollector : UXaO.IOverlapHandler
     {
       private readonly Myk<LineSegment, YList<PointD>> intersectionPointsMap;
       private bool intersectionFound;
@@ -1427,7 +1427,7 @@ namespace W3
         intersectionFound = false;
       }
 
-      public void tNJY(object one, object two)
+      public void OnOverlap(object one, object two)
       {
         LineSegment ls1 = (LineSegment)one;
         LineSegment ls2 = (LineSegment)two;
@@ -1581,9 +1581,9 @@ namespace W3
       }
     }
 
-    sealed class GroupIntersectionCollector : UXaO.iNAo
+    sealed class GroupIntersectionCollector : UXaO.IOverlapHandler
     {
-      public void tNJY(object one, object two)
+      public void OnOverlap(object one, object two)
       {
         GroupBounds group = null;
         SegmentWrapper wrapper = null;

@@ -2753,7 +2753,7 @@ namespace W3
             }
         }
 
-        private sealed class OverlapCollector : UXaO.iNAo
+        private sealed class OverlapCollector : UXaO.IOverlapHandler
         {
             private readonly HyBt filter;
             private readonly W3e<TXuR[]> pairs;
@@ -2764,7 +2764,7 @@ namespace W3
                 this.filter = filter;
             }
 
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 var firstBox = (NodeBox)a;
                 var secondBox = (NodeBox)b;

@@ -231,7 +231,7 @@ namespace W3
         /// Callback for the pair search. It records each overlapping pair unless both nodes are
         /// fixed, since neither node of such a pair can move.
         /// </summary>
-        private sealed class OverlapCollector : UXaO.iNAo
+        private sealed class OverlapCollector : UXaO.IOverlapHandler
         {
             private readonly OverlapRemovalGraph problem;
 
@@ -247,7 +247,7 @@ namespace W3
                 return this.foundOverlap;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 NodeInfo firstNode = (NodeInfo)first;
                 NodeInfo secondNode = (NodeInfo)second;

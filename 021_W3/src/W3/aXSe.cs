@@ -818,7 +818,7 @@ namespace W3 {
       }
     }
 
-    internal sealed class ConflictCollector : UXaO.iNAo {
+    internal sealed class ConflictCollector : UXaO.IOverlapHandler {
       private readonly bool collecting;
       private bool conflictFound;
       private readonly aXSe owner;
@@ -845,7 +845,7 @@ namespace W3 {
         return !owner.knownConflicts.ContainsKey(pair);
       }
 
-      public void tNJY(object a, object b) {
+      public void OnOverlap(object a, object b) {
         Plane first = (Plane)a;
         Plane second = (Plane)b;
         if (!SSU.yS6(first.Bounds, second.Bounds)) return;

@@ -63,7 +63,7 @@ namespace W3 {
             }
         }
 
-        class OverlapMarker : UXaO.iNAo {
+        class OverlapMarker : UXaO.IOverlapHandler {
             private readonly bool[] overlapping;
 
             internal OverlapMarker(bool[] overlapping) {
@@ -74,7 +74,7 @@ namespace W3 {
             /// Both members of a reported pair are marked; a node reported in several pairs is
             /// simply marked again.
             /// </summary>
-            public void tNJY(object a, object b) {
+            public void OnOverlap(object a, object b) {
                 NodeBox first = (NodeBox)a;
                 NodeBox second = (NodeBox)b;
                 overlapping[first.Index] = true;

@@ -786,7 +786,7 @@ namespace W3 {
 			}
 		}
 
-		private class SharedSegmentCollector : UXaO.iNAo {
+		private class SharedSegmentCollector : UXaO.IOverlapHandler {
 			private readonly Dictionary<PointD, HashSet<EdgeLine>> horizontalLines;
 			private readonly Dictionary<PointD, HashSet<EdgeLine>> verticalLines;
 			private readonly Myk<object, HashSet<Edge>> groups;
@@ -798,7 +798,7 @@ namespace W3 {
 				this.groups = groups;
 			}
 
-			public void tNJY(object p0, object p1) {
+			public void OnOverlap(object p0, object p1) {
 				EdgeLine line1 = (EdgeLine) p0;
 				EdgeLine line2 = (EdgeLine) p1;
 				LineSegment segment1 = line1.segment;
@@ -853,10 +853,10 @@ namespace W3 {
 			}
 		}
 
-		private class IntersectionCollector : UXaO.iNAo {
+		private class IntersectionCollector : UXaO.IOverlapHandler {
 			private readonly iHw router;
 
-			public void tNJY(object p0, object p1) {
+			public void OnOverlap(object p0, object p1) {
 				H5A3 head = (H5A3) p0;
 				H5A3 mid = (H5A3) p1;
 				int fStype = head.dNJr();
@@ -2934,7 +2934,7 @@ namespace W3 {
 			Myk<object, HashSet<Edge>> collections = new Myk<object, HashSet<Edge>>();
 			Dictionary<PointD, HashSet<EdgeLine>> horizontalLines = new Dictionary<PointD, HashSet<EdgeLine>>();
 			Dictionary<PointD, HashSet<EdgeLine>> verticalLines = new Dictionary<PointD, HashSet<EdgeLine>>();
-			UXaO.iNAo observer = new SharedSegmentCollector(horizontalLines, verticalLines, collections);
+			UXaO.IOverlapHandler observer = new SharedSegmentCollector(horizontalLines, verticalLines, collections);
 			UXaO.eXao(lines, observer);
 			AddGroupBends(horizontalLines, true);
 			AddGroupBends(verticalLines, false);

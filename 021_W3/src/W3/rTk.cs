@@ -48,7 +48,7 @@ namespace W3 {
             return result;
         }
 
-        class OverlapHandler : UXaO.iNAo {
+        class OverlapHandler : UXaO.IOverlapHandler {
             private readonly zaldaNia.Layout.Graph.LayoutGraphGrouping grouping;
             private readonly bool stopAtFirst;
             private readonly int[] count;
@@ -61,7 +61,7 @@ namespace W3 {
                 this.count = count;
             }
 
-            public void tNJY(object a, object b) {
+            public void OnOverlap(object a, object b) {
                 NodeBounds first = (NodeBounds)a;
                 NodeBounds second = (NodeBounds)b;
                 if (IsRelevant(first, second)) {

@@ -575,7 +575,7 @@ namespace W3
             return Math.Sqrt(gg);
         }
 
-        private sealed class OverlapVisitor : UXaO.iNAo
+        private sealed class OverlapVisitor : UXaO.IOverlapHandler
         {
             private readonly GroupingSupport accessor;
 
@@ -591,7 +591,7 @@ namespace W3
                 MovedOverlaps = new List<LabelPair>(20);
             }
 
-            public void tNJY(Object firstItem, Object secondItem)
+            public void OnOverlap(Object firstItem, Object secondItem)
             {
                 //we are only interested in overlaps where at least one of them is a moved label, and not if a label is overlapping with itself
                 bool firstIsMoved = firstItem is MovedLabel;

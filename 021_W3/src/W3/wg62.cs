@@ -1175,7 +1175,7 @@ namespace W3
         /// Handles each pair the sweep finds. Pairs without a label candidate are ignored. The
         /// abort controller is checked for every pair, so a long sweep can be cancelled.
         /// </summary>
-        internal sealed class Sy8o : UXaO.iNAo
+        internal sealed class Sy8o : UXaO.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly wg62 algorithm;
@@ -1186,7 +1186,7 @@ namespace W3
                 abortController = this.algorithm.rg6D.Context.LayoutAbortController;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 abortController.Check();
                 Qy8m firstItem = (Qy8m)first;

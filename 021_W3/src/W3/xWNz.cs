@@ -1190,9 +1190,9 @@ internal sealed class xWNz
 
     // Classes
 
-    private sealed class LineSegmentNodeCrossingComparer : UXaO.iNAo
+    private sealed class LineSegmentNodeCrossingComparer : UXaO.IOverlapHandler
     {
-        public void tNJY(object obj1, object obj2)
+        public void OnOverlap(object obj1, object obj2)
         {
             var o1 = (LineSegmentObstacle)obj1; var o2 = (LineSegmentObstacle)obj2;
             // A crossing counts only when at least one side is a plain edge segment. Two lane
@@ -1205,7 +1205,7 @@ internal sealed class xWNz
         }
     }
 
-    private sealed class IntersectingCandidateLinker : UXaO.iNAo
+    private sealed class IntersectingCandidateLinker : UXaO.IOverlapHandler
     {
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
 
@@ -1214,7 +1214,7 @@ internal sealed class xWNz
             this.graph = graph;
         }
 
-        public void tNJY(object obj1, object obj2)
+        public void OnOverlap(object obj1, object obj2)
         {
             var o1 = (LineSegmentObstacle)obj1; var o2 = (LineSegmentObstacle)obj2;
             // At most one edge is created per pair, however often the sweep reports the two
@@ -1275,7 +1275,7 @@ internal sealed class xWNz
 
     }
 
-    private sealed class PlaneLineSegmentComparer : UXaO.iNAo
+    private sealed class PlaneLineSegmentComparer : UXaO.IOverlapHandler
     {
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> edgeToLength;
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
@@ -1285,7 +1285,7 @@ internal sealed class xWNz
             this.edgeToLength = edgeToLength;
         }
 
-        public void tNJY(object obj1, object obj2)
+        public void OnOverlap(object obj1, object obj2)
         {
             var o1 = (LineSegmentPlaneLineSegment)obj1; var o2 = (LineSegmentPlaneLineSegment)obj2;
             // Only perpendicular segments are linked. The edge weight is their combined length,

@@ -2330,7 +2330,7 @@ namespace W3
 		{
 		}
 
-		private sealed class LabelOverlapHandler : UXaO.iNAo
+		private sealed class LabelOverlapHandler : UXaO.IOverlapHandler
 		{
 			private readonly Myk<EQJ, PointD> locations;
 
@@ -2339,7 +2339,7 @@ namespace W3
 				this.locations = locations;
 			}
 
-			public void tNJY(object first, object second)
+			public void OnOverlap(object first, object second)
 			{
 				EdgeSweepObject bu = (EdgeSweepObject)first;
 				EdgeSweepObject bu2 = (EdgeSweepObject)second;
@@ -2415,9 +2415,9 @@ namespace W3
 			}
 		}
 
-		private sealed class NodeOverlapHandler : UXaO.iNAo
+		private sealed class NodeOverlapHandler : UXaO.IOverlapHandler
 		{
-			public void tNJY(object first, object second)
+			public void OnOverlap(object first, object second)
 			{
 				// a bundle sweeper that overlaps a node or label object must not be moved
 

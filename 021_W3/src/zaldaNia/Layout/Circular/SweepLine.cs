@@ -25,7 +25,7 @@ namespace zaldaNia.Layout.Circular
       UXaO.eXao(objects, new HandlerAdapter(handler));
     }
 
-    private sealed class HandlerAdapter : UXaO.iNAo
+    private sealed class HandlerAdapter : UXaO.IOverlapHandler
     {
       private readonly IIntersectionHandler handler;
 
@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Circular
         this.handler = handler;
       }
 
-      public void tNJY(object o1, object o2) => handler.HandleIntersection(o1, o2);
+      public void OnOverlap(object o1, object o2) => handler.HandleIntersection(o1, o2);
     }
   }
 }

@@ -826,7 +826,7 @@ namespace zaldaNia.Layout.Internal {
 		/// Called for each overlapping pair. A group node replaces a non-group object's container
 		/// only when it is no taller and no wider, so the smallest enclosing group wins.
 		/// </summary>
-		private sealed class ClusterAreaComparer : UXaO.iNAo
+		private sealed class ClusterAreaComparer : UXaO.IOverlapHandler
 		{
 			/// <summary>
 			/// Assigns the group object as container of the non-group object
@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Internal {
 			/// </summary>
 			/// <param name="o1">first cluster object</param>
 			/// <param name="o2">second cluster object</param>
-			public void tNJY(object o1, object o2)
+			public void OnOverlap(object o1, object o2)
 			{
 				ClusterObject co1=(ClusterObject) o1;
 				ClusterObject co2=(ClusterObject) o2;

@@ -1448,7 +1448,7 @@ namespace zaldaNia.Layout.Partial
       }
     }
 
-    private sealed class IntersectionCollector : UXaO.iNAo
+    private sealed class IntersectionCollector : UXaO.IOverlapHandler
     {
       private readonly ISet<Edge> seenEdges;
       private readonly YList<Edge> result;
@@ -1459,7 +1459,7 @@ namespace zaldaNia.Layout.Partial
         this.result = result;
       }
 
-      public void tNJY(object firstItem, object secondItem)
+      public void OnOverlap(object firstItem, object secondItem)
       {
         PlaneItem first = (PlaneItem)firstItem;
         PlaneItem second = (PlaneItem)secondItem;

@@ -2430,9 +2430,9 @@ namespace zaldaNia.Layout.Router
         }
 
 
-        private sealed class SegmentIntersectionHandler : W3.UXaO.iNAo
+        private sealed class SegmentIntersectionHandler : W3.UXaO.IOverlapHandler
         {
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 var segment1 = (EdgeSegment) first;
                 var segment2 = (EdgeSegment) second;
