@@ -267,7 +267,7 @@ namespace W3
       }
       // Each crossing of segments from two different edges links their nodes in the structure
       // graph, so connected components are groups of touching edges.
-      UXaO.eXao(segments, new IntersectionHandler(structureGraph));
+      OverlapSweep.ReportOverlaps(segments, new IntersectionHandler(structureGraph));
       YList<Node>[] components;
       components = W3.GraphConnectivity.FindConnectedComponents(structureGraph, null);
       // Keeping the largest component: all other edges are reported as disconnected from the bus.
@@ -871,7 +871,7 @@ namespace W3
         return HashCode.Combine(node, groupId);
       }
     }
-    private sealed class IntersectionHandler : UXaO.IOverlapHandler
+    private sealed class IntersectionHandler : OverlapSweep.IOverlapHandler
     {
       private readonly LayoutGraph graph;
 

@@ -392,7 +392,7 @@ namespace W3
     YList<SnapCandidate> FindIntersections(YList<RoutingTrack> segments)
     {
       IntersectionCollector collector = new IntersectionCollector();
-      UXaO.eXao(segments, collector);
+      OverlapSweep.ReportOverlaps(segments, collector);
       return collector.Intersections;
     }
 
@@ -880,7 +880,7 @@ namespace W3
       }
     }
 
-    internal sealed class IntersectionCollector : UXaO.IOverlapHandler
+    internal sealed class IntersectionCollector : OverlapSweep.IOverlapHandler
     {
       private readonly YList<SnapCandidate> intersections;
 

@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	sealed class CrossingHandler : UXaO.IOverlapHandler
+	sealed class CrossingHandler : OverlapSweep.IOverlapHandler
 	{
 		private readonly double[][] weights;
 

@@ -12,7 +12,7 @@ namespace W3 {
 
 	internal sealed class EdgeGroupPointFinder {
 		
-		class IntersectionHandler : UXaO.IOverlapHandler {
+		class IntersectionHandler : OverlapSweep.IOverlapHandler {
 			/// <summary>
 			/// Increments the counters of a query cell depending on the type of the object it intersects.
 			/// </summary>
@@ -345,7 +345,7 @@ namespace W3 {
 			}
 			// The counters are filled only by this sweep, so it has to run after every area is
 			// added and before the rating.
-			UXaO.eXao(yList, new IntersectionHandler());
+			OverlapSweep.ReportOverlaps(yList, new IntersectionHandler());
 			Area val = null;
 			var num3 = double.MinValue;
 			for (var j = 0; j < array2.Length; j++) {

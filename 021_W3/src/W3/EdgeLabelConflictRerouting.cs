@@ -90,7 +90,7 @@ namespace W3
                 // The visitor is called for item pairs from the plane sweep over the collected
                 // items. It records labels that must be rerouted and weighted conflicts between
                 // different edges.
-                UXaO.eXao<IPlaneObject>(list, visitor);
+                OverlapSweep.ReportOverlaps<IPlaneObject>(list, visitor);
                 YList<Edge> finalEdgesToRoute = visitor.GetEdgesToReroute();
                 foreach (Edge edge in graph.Edges)
                 {
@@ -389,7 +389,7 @@ namespace W3
                 }
             }
             SelfCrossingVisitor visitor = new SelfCrossingVisitor();
-            UXaO.eXao<IPlaneObject>(wrappers, visitor);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(wrappers, visitor);
             return visitor.CrossingCount;
         }
 
@@ -636,7 +636,7 @@ namespace W3
             return SSU.PDL(r1, corners[0], 0) && SSU.PDL(r1, corners[1], 0) && SSU.PDL(r1, corners[2], 0) && SSU.PDL(r1, corners[3], 0);
         }
 
-        private sealed class SelfCrossingVisitor : UXaO.IOverlapHandler
+        private sealed class SelfCrossingVisitor : OverlapSweep.IOverlapHandler
         {
             internal int CrossingCount;
             public void OnOverlap(object x, object y)
@@ -747,7 +747,7 @@ namespace W3
             }
         }
 
-        private sealed class ConflictVisitor : UXaO.IOverlapHandler
+        private sealed class ConflictVisitor : OverlapSweep.IOverlapHandler
         {
             private readonly IMapper<Edge, object> sourceGroupIds;
             private readonly IMapper<Edge, object> targetGroupIds;

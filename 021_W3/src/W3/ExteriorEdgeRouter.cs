@@ -106,7 +106,7 @@ namespace W3
 				double[][] weights = Sh.yWq<double>(count, count);
 				YList<Edge>[][] edgeLists = Sh.yWq<YList<Edge>>(count, count);
 				CrossingHandler handler = new CrossingHandler(weights, edgeLists, indexMapping);
-				UXaO.eXao<IPlaneObject>(segments, handler);
+				OverlapSweep.ReportOverlaps<IPlaneObject>(segments, handler);
 				if (handler.HasCrossings())
 				{
 					// Spans grow from 2 so that every shorter interval is already final when a

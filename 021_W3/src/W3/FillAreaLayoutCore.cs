@@ -243,7 +243,7 @@ namespace W3
 
             IntersectionHandler handler;
             handler = new IntersectionHandler(true);
-            UXaO.eXao<IPlaneObject>(this.planeObjects, handler);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(this.planeObjects, handler);
             return handler.newIntersectionFound;
         }
 
@@ -284,7 +284,7 @@ namespace W3
             {
                 // The baseline of existing overlaps is recorded only once, so overlaps present
                 // from the start never block a move.
-                UXaO.eXao<IPlaneObject>(this.planeObjects, new IntersectionHandler(false));
+                OverlapSweep.ReportOverlaps<IPlaneObject>(this.planeObjects, new IntersectionHandler(false));
             }
         }
 
@@ -789,7 +789,7 @@ namespace W3
         /// With checkOnly false, it records every reported pair as an existing overlap. With
         /// checkOnly true, it sets the flag on the first pair not already recorded.
         /// </summary>
-        private sealed class IntersectionHandler : UXaO.IOverlapHandler
+        private sealed class IntersectionHandler : OverlapSweep.IOverlapHandler
         {
             internal bool newIntersectionFound;
             private readonly bool checkOnly;

@@ -417,7 +417,7 @@ namespace W3
       }
 
       Nyl5 collector = new Nyl5();
-      UXaO.eXao(planeObjects, collector);
+      OverlapSweep.ReportOverlaps(planeObjects, collector);
       return collector.zyly();
     }
 
@@ -817,7 +817,7 @@ namespace W3
       return new PointD(num1, num2);
     }
 
-    internal sealed class Nyl5 : UXaO.IOverlapHandler
+    internal sealed class Nyl5 : OverlapSweep.IOverlapHandler
     {
       private readonly YList<iylm> overlaps;
       public YList<iylm> zyly()

@@ -259,7 +259,7 @@ namespace W3
 
                 try
                 {
-                    UXaO.eXao(xlist, handler);
+                    OverlapSweep.ReportOverlaps(xlist, handler);
                 }
                 catch (OverlapException)
                 {
@@ -595,7 +595,7 @@ namespace W3
             }
         }
 
-        private sealed class OverlapHandler : UXaO.IOverlapHandler
+        private sealed class OverlapHandler : OverlapSweep.IOverlapHandler
         {
             public void OnOverlap(object obj1, object obj2)
             {

@@ -194,7 +194,7 @@ namespace W3
         /// pairs of different edges also go into the overlap list, and every edge-edge hit is
         /// recorded for both of its edges so that duplicates can be removed later.
         /// </summary>
-        private sealed class IntersectionCollector : UXaO.IOverlapHandler
+        private sealed class IntersectionCollector : OverlapSweep.IOverlapHandler
         {
             private readonly List<Intersection> intersections;
             private readonly List<Intersection> overlaps;
@@ -530,7 +530,7 @@ namespace W3
             }
             else
             {
-                UXaO.eXao(planeObjects, actionCallback);
+                OverlapSweep.ReportOverlaps(planeObjects, actionCallback);
             }
 
             // The overlap list is filled only by overlapping segments of different edges.

@@ -500,7 +500,7 @@ namespace W3
             // Group nodes are left out, so a child that lies inside its parent does not count as
             // overlapping.
             var planeObjects = new zaldaNia.Utils.YList<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));
-            UXaO.eXao<NodeBoundsObject>(planeObjects, new OverlapMarker(mapper));
+            OverlapSweep.ReportOverlaps<NodeBoundsObject>(planeObjects, new OverlapMarker(mapper));
             return mapper;
         }
 
@@ -524,7 +524,7 @@ namespace W3
             public zaldaNia.Geometry.RectD Bounds => bounds;
         }
 
-        private sealed class OverlapMarker : UXaO.IOverlapHandler
+        private sealed class OverlapMarker : OverlapSweep.IOverlapHandler
         {
             private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> overlapping;
 

@@ -41,7 +41,7 @@ namespace W3
             bool[][] occupied = Sh.yWq<bool>(columnCount, rowCount);
             // The handler only writes into occupied, indexed [column][row]; the layout of the
             // array must match GetOccupiedSpan.
-            UXaO.eXao<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));
             double rowY = origin.Y;
             List<NodeLabel> labels = new List<NodeLabel>();
             for (int row = 0; row < rowCount; row++)
@@ -127,7 +127,7 @@ namespace W3
             return obstacles;
         }
 
-        private sealed class CellIntersectionHandler : UXaO.IOverlapHandler
+        private sealed class CellIntersectionHandler : OverlapSweep.IOverlapHandler
         {
             private readonly bool[][] occupied;
 

@@ -1099,7 +1099,7 @@ namespace W3
             }
 
             IntersectionDetector detector = new IntersectionDetector();
-            UXaO.eXao(planeObjects, detector);
+            OverlapSweep.ReportOverlaps(planeObjects, detector);
             return !(Math.Abs(rootBounds.Width*rootBounds.Height - area) > 1e-06)
                    && insideBorder
                    && !detector.HasIntersection()
@@ -1271,7 +1271,7 @@ namespace W3
             }
         }
 
-        internal sealed class IntersectionDetector : UXaO.IOverlapHandler
+        internal sealed class IntersectionDetector : OverlapSweep.IOverlapHandler
         {
             private bool found;
 

@@ -499,7 +499,7 @@ namespace W3 {
         }
         // Every pair of crossing or touching segments records the shared point on both, including
         // at endpoints.
-        UXaO.eXao(segments, new IntersectionCollector());
+        OverlapSweep.ReportOverlaps(segments, new IntersectionCollector());
         foreach (EdgeSegment aB in segments) {
           YList<PointD> splitPoints = aB.GetSplitPoints();
           // Two points are just the original ends. More than two means the edge must be split.
@@ -667,7 +667,7 @@ namespace W3 {
         return root;
       }
 
-      sealed class IntersectionCollector : UXaO.IOverlapHandler {
+      sealed class IntersectionCollector : OverlapSweep.IOverlapHandler {
           public void OnOverlap(object a, object b) {
             EdgeSegment first = ((EdgeSegment) a);
             EdgeSegment second = (EdgeSegment) b;

@@ -64,7 +64,7 @@ namespace W3
 		/// Called for each pair of intersecting boxes; it trims only widths so that a later sweep
 		/// moves nodes vertically less often.
 		/// </summary>
-		private sealed class OverlapHandler : UXaO.IOverlapHandler
+		private sealed class OverlapHandler : OverlapSweep.IOverlapHandler
 		{
 			private readonly OverlapRemover owner;
 
@@ -523,7 +523,7 @@ namespace W3
 				planeObjects.Add(new BoxPlaneObject(boxes[i]));
 				i--;
 			}
-			UXaO.eXao(planeObjects, new OverlapHandler(this));
+			OverlapSweep.ReportOverlaps(planeObjects, new OverlapHandler(this));
 		}
 
 		private void Transpose()

@@ -168,7 +168,7 @@ namespace W3
 		/// <summary>
 		/// Collects the overlaps between pairs of boxes.
 		/// </summary>
-		internal sealed class OverlapDetector:UXaO.IOverlapHandler
+		internal sealed class OverlapDetector:OverlapSweep.IOverlapHandler
 		{
 			public void OnOverlap(object a, object b)
 			{
@@ -619,7 +619,7 @@ namespace W3
 		/// <param name="pl">The boxes.</param>
 		private void FindOverlaps(YList<IPlaneObject> pl)
 		{
-			UXaO.eXao<IPlaneObject>(pl, new OverlapDetector(this));
+			OverlapSweep.ReportOverlaps<IPlaneObject>(pl, new OverlapDetector(this));
 		}
 
 		/// <summary>

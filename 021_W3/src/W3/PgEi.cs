@@ -96,7 +96,7 @@ namespace W3
             }
             
             var c = new stc_AssignFixedNodes(b);
-            UXaO.eXao<IPlaneObject>(stc_nodeWrappers, c);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(stc_nodeWrappers, c);
             return c.HasMarkedNodes();
         }
 
@@ -213,7 +213,7 @@ namespace W3
         
         // Marks each stable node whose enlarged bounds overlap
         // the enlarged bounds of another node
-        private sealed class stc_AssignFixedNodes : UXaO.IOverlapHandler
+        private sealed class stc_AssignFixedNodes : OverlapSweep.IOverlapHandler
         {
             private bool markedAny;
             private readonly IMapper<Node, bool> markedNodes;

@@ -655,7 +655,7 @@ namespace W3
                     }
                 }
             }
-            UXaO.eXao<IPlaneObject>(planeObjects, new NodeOverlapHandler(graph, overlappingCandidates));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, new NodeOverlapHandler(graph, overlappingCandidates));
         }
 
         private void MarkEdgeOverlaps(LayoutGraph graph, LabelVariable[] candidateItems, IMapper<LabelCandidate, bool> fullyOverlappingCandidates)
@@ -687,7 +687,7 @@ namespace W3
                     planeObjects.Add(new EdgeSegmentObject(segment, edge));
                 }
             }
-            UXaO.eXao<IPlaneObject>(planeObjects, new EdgeOverlapHandler(graph, fullyOverlappingCandidates));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, new EdgeOverlapHandler(graph, fullyOverlappingCandidates));
         }
 
         private void Shuffle(List<ListCell<LabelCandidate>> list)
@@ -780,7 +780,7 @@ namespace W3
             }
         }
 
-        internal sealed class NodeOverlapHandler : UXaO.IOverlapHandler
+        internal sealed class NodeOverlapHandler : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly IMapper<LabelCandidate, bool> overlappingCandidates;
@@ -922,7 +922,7 @@ namespace W3
             public RectD Bounds { get { return GetSegment().Bounds; } }
         }
 
-        internal sealed class EdgeOverlapHandler : UXaO.IOverlapHandler
+        internal sealed class EdgeOverlapHandler : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly IMapper<LabelCandidate, bool> overlappingCandidates;

@@ -177,7 +177,7 @@ namespace W3
             // The sweep runs only when there is at least one obstacle and one segment to test.
             if (hasObstacles & hasSegments)
             {
-                UXaO.eXao<IPlaneObject>(planeObjects, handler);
+                OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, handler);
             }
             if (!vu.yR<EdgeLabelObstacle>(handler.GetLabels()))
             {
@@ -372,7 +372,7 @@ namespace W3
                 segments.Add(new PathSegment(segment, "p2"));
             }
             ParallelSegmentFinder finder = new ParallelSegmentFinder();
-            UXaO.eXao<IPlaneObject>(segments, finder);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(segments, finder);
             return finder.Found();
         }
 
@@ -464,7 +464,7 @@ namespace W3
                     segments.Add(new J5xs(groupedEdge.Edge, endSegment, node));
                 }
             }
-            UXaO.eXao<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
             YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
             {
@@ -1372,7 +1372,7 @@ namespace W3
                     segments.Add(pathSegments[i]);
                 }
             }
-            UXaO.eXao<IPlaneObject>(segments, new BusSegmentConnector(structure));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(segments, new BusSegmentConnector(structure));
             return invalid;
         }
 
@@ -1596,7 +1596,7 @@ namespace W3
 
         // Nested Types
 
-        private sealed class ParallelSegmentFinder : UXaO.IOverlapHandler
+        private sealed class ParallelSegmentFinder : OverlapSweep.IOverlapHandler
         {
             private bool found;
 
@@ -1641,7 +1641,7 @@ namespace W3
             }
         }
 
-        private sealed class ParallelSegmentConnector : UXaO.IOverlapHandler
+        private sealed class ParallelSegmentConnector : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutGraph graph;
 
@@ -1675,7 +1675,7 @@ namespace W3
             }
         }
 
-        private sealed class BusSegmentConnector : UXaO.IOverlapHandler
+        private sealed class BusSegmentConnector : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutGraph graph;
 
@@ -1925,7 +1925,7 @@ namespace W3
             }
         }
 
-        private sealed class IntersectionHandler : UXaO.IOverlapHandler
+        private sealed class IntersectionHandler : OverlapSweep.IOverlapHandler
         {
             private readonly List<EdgeLabelObstacle> labels;
 

@@ -359,7 +359,7 @@ namespace W3
         // to solve this problem we address it head one and pre-handle these special cases
         Myk<LineSegment, YList<PointD>> linesegmentIntersectionPointsMap = new Myk<LineSegment, YList<PointD>>();
         IntersectionCollector actionDelegate = new IntersectionCollector(linesegmentIntersectionPointsMap);
-        UXaO.eXao(linesegments, actionDelegate);
+        OverlapSweep.ReportOverlaps(linesegments, actionDelegate);
         // Without crossings and without given bus points only one segment is kept: the first one
         // popped, replaced by any later segment that is strictly longer. For lengths 0, 40 and 40
         // the first 40 is kept; zero-length pieces never win unless all are zero.
@@ -1254,7 +1254,7 @@ namespace W3
       }
 
       //get for each linesegment all intersections points
-      UXaO.eXao(objects, new GroupIntersectionCollector());
+      OverlapSweep.ReportOverlaps(objects, new GroupIntersectionCollector());
 
       YList<LineSegment> relevantBusLineSegmentList = new YList<LineSegment>();
 
@@ -1416,7 +1416,7 @@ namespace W3
       }
     }
 
-    sealed class IntersectionCollector : UXaO.IOverlapHandler
+    sealed class IntersectionCollector : OverlapSweep.IOverlapHandler
     {
       private readonly Myk<LineSegment, YList<PointD>> intersectionPointsMap;
       private bool intersectionFound;
@@ -1581,7 +1581,7 @@ namespace W3
       }
     }
 
-    sealed class GroupIntersectionCollector : UXaO.IOverlapHandler
+    sealed class GroupIntersectionCollector : OverlapSweep.IOverlapHandler
     {
       public void OnOverlap(object one, object two)
       {

@@ -198,7 +198,7 @@ namespace W3
             }
 
             var collector = new OverlapCollector(overlapFilter);
-            UXaO.eXao(boxes, collector);
+            OverlapSweep.ReportOverlaps(boxes, collector);
 
             return collector.GetPairs();
         }
@@ -573,7 +573,7 @@ namespace W3
             }
 
             var collector = new OverlapCollector(overlapFilter);
-            UXaO.eXao(boxes, collector);
+            OverlapSweep.ReportOverlaps(boxes, collector);
 
             return collector.GetPairs();
         }
@@ -2753,7 +2753,7 @@ namespace W3
             }
         }
 
-        private sealed class OverlapCollector : UXaO.IOverlapHandler
+        private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
             private readonly HyBt filter;
             private readonly W3e<TXuR[]> pairs;

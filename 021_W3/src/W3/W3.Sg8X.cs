@@ -97,7 +97,7 @@ namespace W3
             {
                 DelaunayTriangulator.Triangulate(problem);
                 OverlapCollector collector = new OverlapCollector(problem);
-                UXaO.eXao<NodeInfo>(problem.GetAllNodeBuilders(), collector);
+                OverlapSweep.ReportOverlaps<NodeInfo>(problem.GetAllNodeBuilders(), collector);
                 foundOverlaps = collector.FoundOverlap();
                 if (foundOverlaps)
                 {
@@ -231,7 +231,7 @@ namespace W3
         /// Callback for the pair search. It records each overlapping pair unless both nodes are
         /// fixed, since neither node of such a pair can move.
         /// </summary>
-        private sealed class OverlapCollector : UXaO.IOverlapHandler
+        private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
             private readonly OverlapRemovalGraph problem;
 

@@ -564,7 +564,7 @@ namespace W3 {
       // A non-collecting listener reports only conflicts that were not already present when the
       // planes were created.
       ConflictCollector listener = new ConflictCollector(this, false);
-      UXaO.eXao<IPlaneObject>(candidatePlanes, listener);
+      OverlapSweep.ReportOverlaps<IPlaneObject>(candidatePlanes, listener);
       return listener.HasConflict();
     }
 
@@ -621,7 +621,7 @@ namespace W3 {
       // This collecting pass records every conflict that exists before anything moves. Later
       // checks ignore those pairs, so overlaps already in the input never block a move.
       ConflictCollector collector = new ConflictCollector(this, true);
-      UXaO.eXao<IPlaneObject>(planes, collector);
+      OverlapSweep.ReportOverlaps<IPlaneObject>(planes, collector);
 
       return planes;
     }
@@ -818,7 +818,7 @@ namespace W3 {
       }
     }
 
-    internal sealed class ConflictCollector : UXaO.IOverlapHandler {
+    internal sealed class ConflictCollector : OverlapSweep.IOverlapHandler {
       private readonly bool collecting;
       private bool conflictFound;
       private readonly aXSe owner;

@@ -19,7 +19,7 @@ namespace W3 {
             // reports it in any pair.
             bool[] overlapping = new bool[boxes.Count];
             OverlapMarker marker = new OverlapMarker(overlapping);
-            UXaO.eXao<IPlaneObject>(boxes, marker);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(boxes, marker);
             W3e<LaneAssigner.Item> freeNodes = new W3e<LaneAssigner.Item>();
             for (int j = 0; j < nodeInfos.S3H(); j++) {
                 bool isFree = !overlapping[j];
@@ -63,7 +63,7 @@ namespace W3 {
             }
         }
 
-        class OverlapMarker : UXaO.IOverlapHandler {
+        class OverlapMarker : OverlapSweep.IOverlapHandler {
             private readonly bool[] overlapping;
 
             internal OverlapMarker(bool[] overlapping) {

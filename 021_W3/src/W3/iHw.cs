@@ -786,7 +786,7 @@ namespace W3 {
 			}
 		}
 
-		private class SharedSegmentCollector : UXaO.IOverlapHandler {
+		private class SharedSegmentCollector : OverlapSweep.IOverlapHandler {
 			private readonly Dictionary<PointD, HashSet<EdgeLine>> horizontalLines;
 			private readonly Dictionary<PointD, HashSet<EdgeLine>> verticalLines;
 			private readonly Myk<object, HashSet<Edge>> groups;
@@ -853,7 +853,7 @@ namespace W3 {
 			}
 		}
 
-		private class IntersectionCollector : UXaO.IOverlapHandler {
+		private class IntersectionCollector : OverlapSweep.IOverlapHandler {
 			private readonly iHw router;
 
 			public void OnOverlap(object p0, object p1) {
@@ -2142,7 +2142,7 @@ namespace W3 {
 					c.Add(so.obstacle);
 				}
 			}
-			UXaO.eXao(c, new IntersectionCollector(this));
+			OverlapSweep.ReportOverlaps(c, new IntersectionCollector(this));
 		}
 
 		/// <summary>
@@ -2934,8 +2934,8 @@ namespace W3 {
 			Myk<object, HashSet<Edge>> collections = new Myk<object, HashSet<Edge>>();
 			Dictionary<PointD, HashSet<EdgeLine>> horizontalLines = new Dictionary<PointD, HashSet<EdgeLine>>();
 			Dictionary<PointD, HashSet<EdgeLine>> verticalLines = new Dictionary<PointD, HashSet<EdgeLine>>();
-			UXaO.IOverlapHandler observer = new SharedSegmentCollector(horizontalLines, verticalLines, collections);
-			UXaO.eXao(lines, observer);
+			OverlapSweep.IOverlapHandler observer = new SharedSegmentCollector(horizontalLines, verticalLines, collections);
+			OverlapSweep.ReportOverlaps(lines, observer);
 			AddGroupBends(horizontalLines, true);
 			AddGroupBends(verticalLines, false);
 			foreach(object key in collections.Keys) {

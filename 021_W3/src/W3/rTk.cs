@@ -19,7 +19,7 @@ namespace W3 {
             YList<IPlaneObject> objects = CreatePlaneObjects(topologyGraphifier);
             zaldaNia.Layout.Graph.LayoutGraphGrouping graphGrouping = zaldaNia.Layout.Graph.LayoutGraphGrouping.CreateReadOnlyView(topologyGraphifier);
             try {
-                UXaO.eXao<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, true, new int[1]));
+                OverlapSweep.ReportOverlaps<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, true, new int[1]));
                 return false;
             } catch (OverlapFoundException) {
                 return true;
@@ -35,7 +35,7 @@ namespace W3 {
             zaldaNia.Layout.Graph.LayoutGraphGrouping graphGrouping = zaldaNia.Layout.Graph.LayoutGraphGrouping.CreateReadOnlyView(topologyGraphifier);
             // One slot only; the handler increments index 0.
             int[] count = new int[1];
-            UXaO.eXao<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, false, count));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, false, count));
             return count[0];
         }
 
@@ -48,7 +48,7 @@ namespace W3 {
             return result;
         }
 
-        class OverlapHandler : UXaO.IOverlapHandler {
+        class OverlapHandler : OverlapSweep.IOverlapHandler {
             private readonly zaldaNia.Layout.Graph.LayoutGraphGrouping grouping;
             private readonly bool stopAtFirst;
             private readonly int[] count;

@@ -103,7 +103,7 @@ namespace W3
             }
 
             OverlapVisitor visitor = new OverlapVisitor(graphAccessor);
-            UXaO.eXao<IPlaneObject>(objects, visitor);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(objects, visitor);
 
             // Conflicts with nodes, other edges and labels that were not moved always win. Those
             // moved labels are restored first, before label-to-label conflicts are settled.
@@ -575,7 +575,7 @@ namespace W3
             return Math.Sqrt(gg);
         }
 
-        private sealed class OverlapVisitor : UXaO.IOverlapHandler
+        private sealed class OverlapVisitor : OverlapSweep.IOverlapHandler
         {
             private readonly GroupingSupport accessor;
 

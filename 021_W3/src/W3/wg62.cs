@@ -799,7 +799,7 @@ namespace W3
                 }
             }
 
-            UXaO.eXao(yList, new Sy8o(this));
+            OverlapSweep.ReportOverlaps(yList, new Sy8o(this));
         }
 
         /// <summary>
@@ -1175,7 +1175,7 @@ namespace W3
         /// Handles each pair the sweep finds. Pairs without a label candidate are ignored. The
         /// abort controller is checked for every pair, so a long sweep can be cancelled.
         /// </summary>
-        internal sealed class Sy8o : UXaO.IOverlapHandler
+        internal sealed class Sy8o : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly wg62 algorithm;

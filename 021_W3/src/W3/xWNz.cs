@@ -196,7 +196,7 @@ internal sealed class xWNz
                     }
                 }
             }
-            UXaO.eXao(obstacleCandidates, new LineSegmentNodeCrossingComparer());
+            OverlapSweep.ReportOverlaps(obstacleCandidates, new LineSegmentNodeCrossingComparer());
 
             var cands1 = new zaldaNia.Utils.YList<zaldaNia.Geometry.LineSegment>();
             var score1 = this.CalculateBestLane(
@@ -401,7 +401,7 @@ internal sealed class xWNz
             obstacleMap[o.graphNode] = o;
         }
         // intersecting candidates are connected by an edge
-        UXaO.eXao(obstacleList, new IntersectingCandidateLinker(nodesGraph));
+        OverlapSweep.ReportOverlaps(obstacleList, new IntersectingCandidateLinker(nodesGraph));
         foreach (var edge in nodesGraph.Edges)
         {
             var cand1 = obstacleMap[edge.Source];
@@ -747,7 +747,7 @@ internal sealed class xWNz
             return result;
         }
         var t2d = graph.CreateEdgeDataMap<double>();
-        UXaO.eXao(obstacles, new PlaneLineSegmentComparer(graph, t2d));
+        OverlapSweep.ReportOverlaps(obstacles, new PlaneLineSegmentComparer(graph, t2d));
         if (graph.Edges.Count == 0)
         {
             result.Add(best);
@@ -1190,7 +1190,7 @@ internal sealed class xWNz
 
     // Classes
 
-    private sealed class LineSegmentNodeCrossingComparer : UXaO.IOverlapHandler
+    private sealed class LineSegmentNodeCrossingComparer : OverlapSweep.IOverlapHandler
     {
         public void OnOverlap(object obj1, object obj2)
         {
@@ -1205,7 +1205,7 @@ internal sealed class xWNz
         }
     }
 
-    private sealed class IntersectingCandidateLinker : UXaO.IOverlapHandler
+    private sealed class IntersectingCandidateLinker : OverlapSweep.IOverlapHandler
     {
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
 
@@ -1275,7 +1275,7 @@ internal sealed class xWNz
 
     }
 
-    private sealed class PlaneLineSegmentComparer : UXaO.IOverlapHandler
+    private sealed class PlaneLineSegmentComparer : OverlapSweep.IOverlapHandler
     {
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> edgeToLength;
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;

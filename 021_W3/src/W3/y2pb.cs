@@ -1378,7 +1378,7 @@ namespace W3
 
 			// Overlap handling fixes bus sweepers that touch nodes or labels before they are
 			// grouped by bus.
-			UXaO.eXao<IPlaneObject>(objects, new NodeOverlapHandler());
+			OverlapSweep.ReportOverlaps<IPlaneObject>(objects, new NodeOverlapHandler());
 			this.sweepersByBus = new Myk<PathSegment, System.Collections.Generic.List<BusSweeper>>();
 			// Every plane object is cast to BusSweeper, so only BusSweeper objects may be added to
 			// this list.
@@ -2240,7 +2240,7 @@ namespace W3
 			}
 			// A label that overlaps a segment of a different edge returns to its recorded
 			// location.
-			UXaO.eXao<IPlaneObject>(objects, new LabelOverlapHandler(labelLocations));
+			OverlapSweep.ReportOverlaps<IPlaneObject>(objects, new LabelOverlapHandler(labelLocations));
 		}
 
 		private static void AddSegmentObjects(YList<IPlaneObject> objects, Edge edge)
@@ -2330,7 +2330,7 @@ namespace W3
 		{
 		}
 
-		private sealed class LabelOverlapHandler : UXaO.IOverlapHandler
+		private sealed class LabelOverlapHandler : OverlapSweep.IOverlapHandler
 		{
 			private readonly Myk<EQJ, PointD> locations;
 
@@ -2415,7 +2415,7 @@ namespace W3
 			}
 		}
 
-		private sealed class NodeOverlapHandler : UXaO.IOverlapHandler
+		private sealed class NodeOverlapHandler : OverlapSweep.IOverlapHandler
 		{
 			public void OnOverlap(object first, object second)
 			{

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Circular
   using W3;
 
   /// <summary>
-  /// The other version's name of the plane sweep (UXaO): it reports every pair of intersecting
+  /// The other version's name of the plane sweep (OverlapSweep): it reports every pair of intersecting
   /// objects to a handler.
   /// </summary>
   public partial class SweepLine
@@ -22,10 +22,10 @@ namespace zaldaNia.Layout.Circular
 
     internal static void FindIntersections<T>(IEnumerable<T> objects, IIntersectionHandler handler) where T : IPlaneObject
     {
-      UXaO.eXao(objects, new HandlerAdapter(handler));
+      OverlapSweep.ReportOverlaps(objects, new HandlerAdapter(handler));
     }
 
-    private sealed class HandlerAdapter : UXaO.IOverlapHandler
+    private sealed class HandlerAdapter : OverlapSweep.IOverlapHandler
     {
       private readonly IIntersectionHandler handler;
 

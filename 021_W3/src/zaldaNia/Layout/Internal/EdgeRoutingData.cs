@@ -517,7 +517,7 @@ namespace zaldaNia.Layout.Internal {
 				foreach(zaldaNia.Layout.Graph.Node node in fakeGroupNodes) {
 					objs.Add(new ClusterObject(node, false));
 				}
-				UXaO.eXao<IPlaneObject>(objs, new ClusterAreaComparer());
+				OverlapSweep.ReportOverlaps<IPlaneObject>(objs, new ClusterAreaComparer());
 				foreach (ClusterObject cobj in objs) {
 					if ( !cobj.IsGroup ) {
 						ClusterObject dummy = cobj.Container;
@@ -826,7 +826,7 @@ namespace zaldaNia.Layout.Internal {
 		/// Called for each overlapping pair. A group node replaces a non-group object's container
 		/// only when it is no taller and no wider, so the smallest enclosing group wins.
 		/// </summary>
-		private sealed class ClusterAreaComparer : UXaO.IOverlapHandler
+		private sealed class ClusterAreaComparer : OverlapSweep.IOverlapHandler
 		{
 			/// <summary>
 			/// Assigns the group object as container of the non-group object

@@ -1203,7 +1203,7 @@ namespace zaldaNia.Layout.Partial
       }
       nodesEdges = new YList<Edge>();
       edges = new HashSet<Edge>();
-      UXaO.eXao(planeObjectsOverlappingAnyInteriorPath, new IntersectionCollector(edges, nodesEdges));
+      OverlapSweep.ReportOverlaps(planeObjectsOverlappingAnyInteriorPath, new IntersectionCollector(edges, nodesEdges));
       return nodesEdges;
     }
 
@@ -1448,7 +1448,7 @@ namespace zaldaNia.Layout.Partial
       }
     }
 
-    private sealed class IntersectionCollector : UXaO.IOverlapHandler
+    private sealed class IntersectionCollector : OverlapSweep.IOverlapHandler
     {
       private readonly ISet<Edge> seenEdges;
       private readonly YList<Edge> result;

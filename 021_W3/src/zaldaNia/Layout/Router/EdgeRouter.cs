@@ -1842,7 +1842,7 @@ namespace zaldaNia.Layout.Router
             }
 
             //compute the intersecting segments
-            W3.UXaO.eXao(segments, new SegmentIntersectionHandler(this, routingSucceeded, marked, selectedEdges, fitness));
+            W3.OverlapSweep.ReportOverlaps(segments, new SegmentIntersectionHandler(this, routingSucceeded, marked, selectedEdges, fitness));
 
             // Sort edges by decreasing fitness value
             edges.Sort(new Comparison<Edge>((edge1, edge2) =>
@@ -2430,7 +2430,7 @@ namespace zaldaNia.Layout.Router
         }
 
 
-        private sealed class SegmentIntersectionHandler : W3.UXaO.IOverlapHandler
+        private sealed class SegmentIntersectionHandler : W3.OverlapSweep.IOverlapHandler
         {
             public void OnOverlap(object first, object second)
             {

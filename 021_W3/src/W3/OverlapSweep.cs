@@ -8,7 +8,7 @@ namespace W3
   /// Finds the pairs of plane objects whose bounds overlap, by sweeping over the objects sorted by
   /// their left border.
   /// </summary>
-  internal static class UXaO
+  internal static class OverlapSweep
   {
     /// <summary>Receives the pairs of objects whose bounds overlap.</summary>
     internal interface IOverlapHandler
@@ -17,7 +17,7 @@ namespace W3
     }
 
     /// <summary>Reports every pair of the objects whose bounds overlap or touch to the handler.</summary>
-    internal static void eXao<T>(IEnumerable<T> objects, IOverlapHandler handler) where T : IPlaneObject
+    internal static void ReportOverlaps<T>(IEnumerable<T> objects, IOverlapHandler handler) where T : IPlaneObject
     {
       var sorted = objects.Select(o => (Item: o, Bounds: o.Bounds)).Where(e => !e.Bounds.IsEmpty()).OrderBy(e => e.Bounds.X).ToList();
       for (int i = 0; i < sorted.Count; i++)
