@@ -306,7 +306,7 @@ namespace W3 {
         e.ResetPath();
       }
 
-      IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
+      IEnumerable<Intersection> intersections = IntersectionFinder.FindIntersections(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
       foreach (Intersection i in intersections) {
         Edge e1 = (Edge)i.Item1;
         Edge e2 = (Edge)i.Item2;

@@ -216,7 +216,7 @@ namespace W3 {
     /// only when the edges share no endpoint, judged by source and target.
     /// </summary>
     public static int CountCrossings(zaldaNia.Layout.Graph.LayoutGraph graph) {
-      System.Collections.Generic.IEnumerable<zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection> intersections = KQm.qQA(graph, zaldaNia.Analysis.IntersectionItemTypes.Node | zaldaNia.Analysis.IntersectionItemTypes.Edge, null);
+      System.Collections.Generic.IEnumerable<zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection> intersections = IntersectionFinder.FindIntersections(graph, zaldaNia.Analysis.IntersectionItemTypes.Node | zaldaNia.Analysis.IntersectionItemTypes.Edge, null);
       int count = 0;
       foreach (zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection intersection in intersections) {
         zaldaNia.Layout.Graph.Node firstNode = intersection.Item1 as zaldaNia.Layout.Graph.Node;

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (KQm's intersection collector).
+// Missing from the first commit; written from its callers (IntersectionFinder's intersection collector).
 namespace W3
 {
   /// <summary>The kinds of drawing items that meet in a <see cref="zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection"/>.</summary>

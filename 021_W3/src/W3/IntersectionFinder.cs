@@ -14,7 +14,7 @@ namespace W3
     /// bounds and label rectangles are widened by 1e-8 on every side, so items that only touch
     /// still count as overlapping.
     /// </summary>
-    internal static class KQm
+    internal static class IntersectionFinder
     {
         #region helper classes
 
@@ -506,7 +506,7 @@ namespace W3
         /// <param name="affectedItems">If not null, only intersections including these items as one of its items are computed.</param>
         /// <returns>A collection that contains all found intersections.</returns>
         [NotNull]
-        public static IEnumerable<Intersection> qQA([NotNull] LayoutGraph graph, IntersectionItemTypes itemTypes, [CanBeNull] IEnumerable<object> affectedItems = null)
+        public static IEnumerable<Intersection> FindIntersections([NotNull] LayoutGraph graph, IntersectionItemTypes itemTypes, [CanBeNull] IEnumerable<object> affectedItems = null)
         {
             // Candidates are the items named by affectedItems, or every item when none are given.
             // When there are no candidates, nothing can be reported and no edge map is created.
