@@ -56,22 +56,22 @@ namespace W3
         }
         /// <summary>
         /// Label entry for the sweep. It holds the widened rectangle used for the tests. The
-        /// wrapped a5gp keeps the label's unwidened layout.
+        /// wrapped LabelAndLayout keeps the label's unwidened layout.
         /// </summary>
         private sealed class LabelObject : IIntersectionObject
         {
-            private readonly a5gp label;
+            private readonly LabelAndLayout label;
             private readonly OrientedRectangle rectangle;
             private readonly bool isCandidate;
 
-            internal LabelObject(a5gp label, OrientedRectangle rectangle, bool isCandidate)
+            internal LabelObject(LabelAndLayout label, OrientedRectangle rectangle, bool isCandidate)
             {
                 this.label = label;
                 this.rectangle = rectangle;
                 this.isCandidate = isCandidate;
             }
 
-            internal a5gp GetLabel()
+            internal LabelAndLayout GetLabel()
             {
                 return this.label;
             }
@@ -93,20 +93,20 @@ namespace W3
         /// Wraps a node label or an edge label with its layout. Exactly one of the two label fields
         /// is set, chosen by the constructor that was called.
         /// </summary>
-        internal sealed class a5gp
+        internal sealed class LabelAndLayout
         {
             private readonly IOrientedRectangle layout;
 
             private readonly NodeLabel nodeLabel;
             private readonly EdgeLabel edgeLabel;
 
-            internal a5gp(NodeLabel label, IOrientedRectangle layout)
+            internal LabelAndLayout(NodeLabel label, IOrientedRectangle layout)
             {
                 this.nodeLabel = label;
                 this.layout = layout;
             }
 
-            internal a5gp(EdgeLabel label, IOrientedRectangle layout)
+            internal LabelAndLayout(EdgeLabel label, IOrientedRectangle layout)
             {
                 this.edgeLabel = label;
                 this.layout = layout;
@@ -428,8 +428,8 @@ namespace W3
                 if (OrientedRectangleExtensions.Intersects(firstLabel.GetRectangle(), secondLabel.GetRectangle(), 1e-8))
                 {
 
-                    a5gp label1 = firstLabel.GetLabel();
-                    a5gp label2 = secondLabel.GetLabel();
+                    LabelAndLayout label1 = firstLabel.GetLabel();
+                    LabelAndLayout label2 = secondLabel.GetLabel();
                     return new Intersection(YXvJ.oXyO, label1, label2);
                 }
                 return null;
@@ -467,7 +467,7 @@ namespace W3
 
                 if (bounds.Intersects(rectangle, 1e-8))
                 {
-                    a5gp label = labelObject.GetLabel();
+                    LabelAndLayout label = labelObject.GetLabel();
                     return new Intersection(YXvJ.pXyQ, nodeObject.GetNode(), label);
                 }
                 return null;
@@ -486,7 +486,7 @@ namespace W3
                 if (SSU.ISq(labelObject.GetRectangle(), segment, 1e-8))
                 {
                     Edge edge = segmentObject.GetEdge();
-                    a5gp label = labelObject.GetLabel();
+                    LabelAndLayout label = labelObject.GetLabel();
 
                     return new Intersection(YXvJ.EdgeLabel, edge, label, segment);
                 }
@@ -622,7 +622,7 @@ namespace W3
                             IOrientedRectangle layout = nodeLabel.Layout;
                             OrientedRectangle enlarged = Enlarge(layout);
                             bool isCandidate = affected == null || affected.JYr(nodeLabel);
-                            LabelObject rect = new LabelObject(new a5gp(nodeLabel, layout), enlarged, isCandidate);
+                            LabelObject rect = new LabelObject(new LabelAndLayout(nodeLabel, layout), enlarged, isCandidate);
 
                             planeObjects.Add(rect);
                             if (isCandidate)
@@ -663,7 +663,7 @@ namespace W3
                             IOrientedRectangle layout = edgeLabel.Layout;
                             OrientedRectangle enlarged = Enlarge(layout);
                             bool isCandidate = affected == null || affected.JYr(edgeLabel);
-                            LabelObject rect = new LabelObject(new a5gp(edgeLabel, layout), enlarged, isCandidate);
+                            LabelObject rect = new LabelObject(new LabelAndLayout(edgeLabel, layout), enlarged, isCandidate);
 
                             planeObjects.Add(rect);
                             if (isCandidate)
