@@ -772,7 +772,7 @@ namespace W3
 			{
 				return false;
 			}
-			NWhN exemptCells = this.context.GetPreRoutingResult();
+			PreRoutingResult exemptCells = this.context.GetPreRoutingResult();
 			if (exemptCells != null && (exemptCells.MWhm(cell) || exemptCells.IWh3(cell)))
 			{
 				return false;

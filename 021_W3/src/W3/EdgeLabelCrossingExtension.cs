@@ -56,7 +56,7 @@ namespace W3
 		protected internal override double CalculateHeuristicCosts(zaldaNia.Layout.Router.CellEntrance entrance)
 		{
 			var context = this.Context;
-			NWhN helper = context.GetPreRoutingResult();
+			PreRoutingResult helper = context.GetPreRoutingResult();
 			double success = 0;
 			// The estimate stays zero inside the target cell and for cells the helper does not
 			// report, so it only adds cost where the helper counts remaining steps.

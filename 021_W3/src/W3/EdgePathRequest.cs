@@ -195,14 +195,14 @@ namespace W3
 			return subRequestSet.Contains(pathSearchRequest);
 		}
 
-		internal override NWhN GetPreRoutingResult()
+		internal override PreRoutingResult GetPreRoutingResult()
 		{
 			// Results are kept per sub-request only, so the outer request rejects reading or
 			// writing them.
 			throw new System.InvalidOperationException("Should not query pre-routing result on EdgePathRequest - query on inner PathRequest(s) instead.");
 		}
 
-		internal override void SetPreRoutingResult(NWhN value)
+		internal override void SetPreRoutingResult(PreRoutingResult value)
 		{
 			throw new System.InvalidOperationException("Should not set pre-routing result on EdgePathRequest - set on inner PathRequest(s) instead.");
 		}

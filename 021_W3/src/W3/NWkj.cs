@@ -46,7 +46,7 @@ namespace W3
         internal void qWkw(PathSearchContext context)
         {
             searchContext = context;
-            NWhN path = context.GetPreRoutingResult();
+            PreRoutingResult path = context.GetPreRoutingResult();
             EdgeRouterCosts edgeRouterCosts = context.CurrentRequest.Descriptor.EdgeRouterCosts;
             if (CostsChanged(edgeRouterCosts))
             {
@@ -864,7 +864,7 @@ namespace W3
             return item2;
         }
 
-        private void UpdateObstacles(NWhN upcomingLabels, PartitionCell partitionCell, bool add)
+        private void UpdateObstacles(PreRoutingResult upcomingLabels, PartitionCell partitionCell, bool add)
         {
             var obstacles = partition.GetObstacles(partitionCell);
             foreach (var routingObstacle in obstacles)

@@ -195,7 +195,7 @@ namespace W3
 			{
 				PathSearchRequest pathSearchRequest = list[i];
 				array[i] = pathSearchRequest.Descriptor.EdgeRouterCosts;
-				pathSearchRequest.SetPreRoutingResult(new NWhN(searchHelper));
+				pathSearchRequest.SetPreRoutingResult(new PreRoutingResult(searchHelper));
 			}
 			this.edgeExpansionCount = 0;
 			this.expansionCounts = new int[1];
@@ -402,7 +402,7 @@ namespace W3
 		{
 			foreach (PathSearchRequest current in a)
 			{
-				NWhN nWhN = current.GetPreRoutingResult();
+				PreRoutingResult nWhN = current.GetPreRoutingResult();
 				if (nWhN != null && nWhN.HWhA())
 				{
 					return true;

@@ -159,7 +159,7 @@ namespace W3
         /// </summary>
         private bool ViolatesNodeToEdgeDistance(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval enterInterval)
         {
-            NWhN costs = Context.GetPreRoutingResult();
+            PreRoutingResult costs = Context.GetPreRoutingResult();
             // Cells that the cost context marks as exempt never count as violations, so these
             // checks run before any node lookup.
             if (costs.yWhr(exitCell) && costs.IWh3(exitCell)) {

@@ -72,7 +72,7 @@ namespace W3
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)
 		{
 			PathSearchContext context = Context;
-			NWhN nWhN = context.GetPreRoutingResult();
+			PreRoutingResult nWhN = context.GetPreRoutingResult();
 			double num = 0.0;
 			if (!Context.IsTargetCell(entrance.Cell) && nWhN.yWhr(entrance.Cell))
 			{

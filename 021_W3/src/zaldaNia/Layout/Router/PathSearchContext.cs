@@ -372,7 +372,7 @@ namespace zaldaNia.Layout.Router
 		/// Goes through CurrentRequest, so this throws InvalidOperationException when no request is
 		/// set.
 		/// </summary>
-		internal NWhN GetPreRoutingResult ()
+		internal PreRoutingResult GetPreRoutingResult ()
 		{
 			return CurrentRequest.GetPreRoutingResult () ;
 		}

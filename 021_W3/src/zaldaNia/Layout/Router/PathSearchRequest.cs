@@ -17,7 +17,7 @@ namespace zaldaNia.Layout.Router
 		private readonly zaldaNia.Layout.Internal.EdgeRoutingData layoutDataProvider;
 		private cWq2 portCandidateInfo;
 		private sWuI mergeInfo;
-		private NWhN preRoutingResult;
+		private PreRoutingResult preRoutingResult;
 		private EdgeCellInfo[] edgeCellInfos;
 		private List<CellOccupancy.Registration> storedEntries;
 		private RoutingObstacle source;
@@ -321,12 +321,12 @@ namespace zaldaNia.Layout.Router
 			}
 		}
 
-		internal virtual NWhN GetPreRoutingResult()
+		internal virtual PreRoutingResult GetPreRoutingResult()
 		{
 			return preRoutingResult;
 		}
 
-		internal virtual void SetPreRoutingResult ( NWhN preRoutingResult )
+		internal virtual void SetPreRoutingResult ( PreRoutingResult preRoutingResult )
 		{
 			this.preRoutingResult = preRoutingResult;
 		}

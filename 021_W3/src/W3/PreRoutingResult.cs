@@ -13,7 +13,7 @@ namespace W3
   /// pre-route has to cross on the way (aWh1) and around the target (mWhu). The cost calculators
   /// then charge no crossing for those obstacles and estimate the crossings left.
   /// </summary>
-  internal partial class NWhN
+  internal partial class PreRoutingResult
   {
     private readonly NWkj searchHelper;
     private readonly Dictionary<object, int> crossingsByComponent = new Dictionary<object, int>();
@@ -28,7 +28,7 @@ namespace W3
     private double nodeLabelCrossingCost;
     private double edgeLabelCrossingCost;
 
-    internal NWhN(NWkj helper)
+    internal PreRoutingResult(NWkj helper)
     {
       searchHelper = helper;
     }
