@@ -7,7 +7,7 @@ namespace W3
 {
 	internal sealed class PartitionLayoutInformation
 	{
-		internal PartitionLayoutInformation(NWkj layoutToDataProviderAdapter)
+		internal PartitionLayoutInformation(PreRoutingSearch layoutToDataProviderAdapter)
 		{
 			this.adapter = layoutToDataProviderAdapter;
 		}
@@ -182,7 +182,7 @@ namespace W3
 			}
 			// Margins are stored per group, so the cell is first turned into its key through the
 			// adapter.
-			object key = this.adapter.vWkJ(partitionCell);
+			object key = this.adapter.GetCellComponent(partitionCell);
 			int? num = this.bottomMargins[key];
 			// When the mapper yields null for the key, 1 is returned rather than 0.
 			if (num == null)
@@ -212,7 +212,7 @@ namespace W3
 			return result;
 		}
 
-		private readonly NWkj adapter;
+		private readonly PreRoutingSearch adapter;
 
 		private HashSet<PartitionCell> parentCells;
 

@@ -18,7 +18,7 @@ namespace W3
 
 		internal int[] expansionCounts;
 
-		private NWkj searchHelper;
+		private PreRoutingSearch searchHelper;
 
 		private sWh4 heuristicProvider;
 
@@ -123,7 +123,7 @@ namespace W3
 			{
 				this.GetExtensions()[i].Initialize(a);
 			}
-			this.searchHelper = new W3.NWkj(a);
+			this.searchHelper = new W3.PreRoutingSearch(a);
 			this.heuristicProvider = new W3.sWh4(a);
 			this.fallbackRouter = new AWGf(a);
 		}
@@ -231,7 +231,7 @@ namespace W3
 						{
 							this.GetExtensions()[l].InitializeCurrentPathRequest();
 						}
-						this.searchHelper.qWkw(a);
+						this.searchHelper.PreRoute(a);
 						this.heuristicProvider.MWVg(a);
 						if (layoutAbortController.Check() || this.configuration.RemainingTime == System.TimeSpan.Zero)
 						{

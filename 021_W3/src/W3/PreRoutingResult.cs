@@ -6,7 +6,7 @@ namespace W3
 
   /// <summary>
   /// The pre-routing result of one path search request. The path search engine makes one per
-  /// request; NWkj's pre-search fills it: whether a crossing-free path was found (XWhJ), the
+  /// request; PreRoutingSearch's pre-search fills it: whether a crossing-free path was found (XWhJ), the
   /// first start and target cells, the cells on the cheapest pre-route (MWhE) and the crossings
   /// still ahead per cell component (JWhP), the target cells reached only by crossing (BWhL) with
   /// the highest crossing costs of each kind, and the obstacles (nodes and labels) that the
@@ -15,7 +15,7 @@ namespace W3
   /// </summary>
   internal partial class PreRoutingResult
   {
-    private readonly NWkj searchHelper;
+    private readonly PreRoutingSearch searchHelper;
     private readonly Dictionary<object, int> crossingsByComponent = new Dictionary<object, int>();
     private readonly HashSet<PartitionCell> pathCells = new HashSet<PartitionCell>();
     private readonly HashSet<PartitionCell> crossedTargetCells = new HashSet<PartitionCell>();
@@ -28,7 +28,7 @@ namespace W3
     private double nodeLabelCrossingCost;
     private double edgeLabelCrossingCost;
 
-    internal PreRoutingResult(NWkj helper)
+    internal PreRoutingResult(PreRoutingSearch helper)
     {
       searchHelper = helper;
     }
@@ -77,14 +77,14 @@ namespace W3
     // Whether the cell has a crossing count from the pre-route.
     internal bool yWhr(PartitionCell cell)
     {
-      object component = searchHelper?.vWkJ(cell);
+      object component = searchHelper?.GetCellComponent(cell);
       return component != null && crossingsByComponent.ContainsKey(component);
     }
 
     // The crossings still ahead of a path in the cell.
     internal int iWhO(PartitionCell cell)
     {
-      object component = searchHelper?.vWkJ(cell);
+      object component = searchHelper?.GetCellComponent(cell);
       return component != null && crossingsByComponent.TryGetValue(component, out int crossings) ? crossings : 0;
     }
 

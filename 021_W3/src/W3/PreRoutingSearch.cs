@@ -14,7 +14,7 @@ namespace W3
     [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "ForCanBeConvertedToForeach")]
     [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "IdentifierTypo")]
     [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "BadParensSpaces")]
-    internal sealed class NWkj
+    internal sealed class PreRoutingSearch
     {
         private int visitedCellCount;
 
@@ -35,7 +35,7 @@ namespace W3
         private IMapper<Node, YList<PartitionCell>> componentCells;
         private bool componentsDirty = true;
 
-        internal NWkj(PathSearchConfiguration configuration)
+        internal PreRoutingSearch(PathSearchConfiguration configuration)
         {
             searchConfiguration = configuration;
             partition = configuration.GetRouterPartition();
@@ -43,7 +43,7 @@ namespace W3
             cellComponents = new Myk<PartitionCell, object>();
         }
 
-        internal void qWkw(PathSearchContext context)
+        internal void PreRoute(PathSearchContext context)
         {
             searchContext = context;
             PreRoutingResult path = context.GetPreRoutingResult();
@@ -75,8 +75,8 @@ namespace W3
                 }
                 // Both end cells must already have a component from the last build; a cell outside
                 // it makes the mapper lookup return null or fail.
-                Node node = componentNodes[vWkJ(path.aWhG())];
-                Node node2 = componentNodes[vWkJ(path.WWhS())];
+                Node node = componentNodes[GetCellComponent(path.aWhG())];
+                Node node2 = componentNodes[GetCellComponent(path.WWhS())];
                 IList<IList<Edge>> list = new List<IList<Edge>>();
                 // Starts at int.MaxValue so the first path is always kept; later paths are kept
                 // only while their cost does not exceed that of the path before them, so only the
@@ -110,8 +110,8 @@ namespace W3
                     // used as the number of regions the path passes through; cells get decreasing
                     // values along the path and the target component gets 0.
                     var num3 = item2.Count / 2;
-                    path.JWhP(vWkJ(path.aWhG()), num3);
-                    path.JWhP(vWkJ(path.WWhS()), 0);
+                    path.JWhP(GetCellComponent(path.aWhG()), num3);
+                    path.JWhP(GetCellComponent(path.WWhS()), 0);
                     var num4 = num3 - 1;
                     var flag = false;
                     foreach (var item in item2)
@@ -125,7 +125,7 @@ namespace W3
                             {
                                 path.MWhE(current);
                                 UpdateObstacles(path, current, true);
-                                path.JWhP(vWkJ(current), num4);
+                                path.JWhP(GetCellComponent(current), num4);
                             }
 
                             // The counter drops only on every second edge, matching the halving
@@ -143,7 +143,7 @@ namespace W3
             }
         }
 
-        internal object vWkJ(PartitionCell partitionCell)
+        internal object GetCellComponent(PartitionCell partitionCell)
         {
             return cellComponents[partitionCell];
         }
@@ -177,7 +177,7 @@ namespace W3
             IMapper<Node, bool> imapper = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
             foreach (var item in yList)
             {
-                var obj2 = vWkJ(item);
+                var obj2 = GetCellComponent(item);
                 var node = componentNodes[obj2];
                 if (node == null)
                 {
@@ -205,11 +205,11 @@ namespace W3
                 {
                     foreach (var item3 in partition.GetNeighbors(item2))
                     {
-                        var obj3 = vWkJ(item3);
+                        var obj3 = GetCellComponent(item3);
                         // Each neighbouring component is considered once per component node; edges
                         // are made in both directions and the check on an existing edge keeps them
                         // unique.
-                        if (hashSet.Add(obj3) && !vWkJ(item2).Equals(obj3))
+                        if (hashSet.Add(obj3) && !GetCellComponent(item2).Equals(obj3))
                         {
                             var node2 = componentNodes[obj3];
                             if (node.cXEz(node2) == null)
@@ -255,7 +255,7 @@ namespace W3
                 var yObject = yList1.Pop();
                 // The source cell already has its component set, so it is let through explicitly;
                 // any other cell is only flooded once and skipped once a component was assigned.
-                if (vWkJ(yObject) == null || sourceCell.Equals(yObject))
+                if (GetCellComponent(yObject) == null || sourceCell.Equals(yObject))
                 {
                     FloodComponent(list, yList1, yObject);
                 }
@@ -272,7 +272,7 @@ namespace W3
             // component even when reached from several neighbours.
             var list2 = new HashSet<PartitionCell> {partitionCell};
             list.Add(partitionCell);
-            var obj = vWkJ(partitionCell);
+            var obj = GetCellComponent(partitionCell);
             if (obj == null)
             {
                 obj = partitionCell.Id;
@@ -291,7 +291,7 @@ namespace W3
                         continue;
                     }
 
-                    var obj2 = vWkJ(partitionCell3);
+                    var obj2 = GetCellComponent(partitionCell3);
                     if (obj.Equals(obj2))
                     {
                         list.Add(partitionCell3);
@@ -466,7 +466,7 @@ namespace W3
                 for (var i = 0; i < targetCells.S3H(); i++)
                 {
                     var partitionCell2 = targetCells.G39(i);
-                    var obj = vWkJ(partitionCell2);
+                    var obj = GetCellComponent(partitionCell2);
                     if (obj != null)
                     {
                         hashSet2.Add(obj);
@@ -528,7 +528,7 @@ namespace W3
 
                     if (hashSet2 != null)
                     {
-                        var obj2 = vWkJ(partitionCell3);
+                        var obj2 = GetCellComponent(partitionCell3);
                         // The component check applies only when the gathered set is non-empty
                         // cells-with-component wise: cells without component are skipped when
                         // components exist, and vice versa, as decided by Y7L.E7o.
