@@ -247,7 +247,7 @@ namespace W3
 		}
 
 		[Conditional("DEBUG_CANVAS")]
-		public void DebugShow(string message = "", u7cD crossingCounter = null, IEnumerable<Edge> pathsToHighlight = null)
+		public void DebugShow(string message = "", LayerCrossingCounter crossingCounter = null, IEnumerable<Edge> pathsToHighlight = null)
 		{
 		}
 
@@ -257,7 +257,7 @@ namespace W3
 		}
 
 		[Conditional("DEBUG_CANVAS")]
-		private void DebugHighlightPaths(IEnumerable<Edge> pathsToHighlight, u7cD crossingCounter = null)
+		private void DebugHighlightPaths(IEnumerable<Edge> pathsToHighlight, LayerCrossingCounter crossingCounter = null)
 		{
 		}
 

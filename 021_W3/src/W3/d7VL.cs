@@ -20,7 +20,7 @@ namespace W3
         private LayoutGraph currentGraph;
         private HierarchicalLayoutContext currentContext;
         private LayerSequencingData layoutData;
-        private u7cD crossingCounter;
+        private LayerCrossingCounter crossingCounter;
         private DateTime startTime;
         private Node[][] incrementalNodes;
         private Node[][] fixedNodes;
@@ -489,7 +489,7 @@ namespace W3
             // configured maximum.
             availableMilliseconds = ((remainingTime < maximumDuration) ? remainingTime.TotalMilliseconds : maximumDuration.TotalMilliseconds);
             layoutData = h7cI.a7cZ(graph, context, w7Vf(), false);
-            crossingCounter = new u7cD(layoutData, GetEdgePairWeight);
+            crossingCounter = new LayerCrossingCounter(layoutData, GetEdgePairWeight);
             if (sequenceConstraints != null)
             {
                 // The layers are exposed in the context only for the duration of the constraint

@@ -212,7 +212,7 @@ namespace W3
         bool useInEdges,
         bool useOutEdges,
         LayerSequencingData gi,
-        u7cD c,
+        LayerCrossingCounter c,
         Comparison<Edge> outEdgeComparison,
         Comparison<Edge> inEdgeComparison,
         k7jr random,

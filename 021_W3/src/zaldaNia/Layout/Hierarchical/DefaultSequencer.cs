@@ -228,7 +228,7 @@ namespace zaldaNia.Layout.Hierarchical
         private NeighborOrdering inNeighborOrdering;
         private NeighborOrdering outNeighborOrdering;
         private W3.LayerSequencingData data;
-        private W3.u7cD crossingCounter;
+        private W3.LayerCrossingCounter crossingCounter;
         private W3.U7Oa sequenceConstraints;
         private W3.V7Hm layerPostProcessor;
         private int[] nodeColumns;
@@ -460,7 +460,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.maxDurationMillis = remainingTime < this.stopDuration ? remainingTime.TotalMilliseconds : this.stopDuration.TotalMilliseconds;
             this.data = W3.h7cI.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
-            this.crossingCounter = new W3.u7cD(this.data, this.GetCrossingCost);
+            this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
             this.costTracker = new W3.k7jr(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
             SortByTendency(this.data);
             if (this.sequenceConstraints != null)

@@ -4,7 +4,7 @@ using YNode = zaldaNia.Layout.Graph.Node;
 
 namespace W3 {
     /// <summary>Helper class to count the edge crossings between YLists.</summary>
-    internal class u7cD {
+    internal class LayerCrossingCounter {
         /// <summary>The instance of the layerer this crossing counter belongs to.</summary>
         private readonly LayerSequencingData layerer;
 
@@ -39,7 +39,7 @@ namespace W3 {
         private readonly double[] portCosts = new double[4];
 
         /// <summary>Initialize the crossing counter.</summary>
-        public u7cD(
+        public LayerCrossingCounter(
             LayerSequencingData owner,
             System.Func<zaldaNia.Layout.Graph.Edge,
                 zaldaNia.Layout.Graph.Edge,
