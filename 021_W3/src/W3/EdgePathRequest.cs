@@ -41,7 +41,7 @@ namespace W3
 			this.subRequests = new List<PathSearchRequest>(size);
 			// A new request always holds one sub-request that covers the whole route between
 			// source and target with the edge's own port candidates.
-			this.InsertSubRequest(0, new PathSearchRequest(edge, source, target, settings, new EWoU(this.Descriptor), this.SourcePortCandidates, this.TargetPortCandidates));
+			this.InsertSubRequest(0, new PathSearchRequest(edge, source, target, settings, new OverridingEdgeDescriptor(this.Descriptor), this.SourcePortCandidates, this.TargetPortCandidates));
 		}
 
 		/// <summary>

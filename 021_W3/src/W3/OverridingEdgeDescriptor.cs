@@ -10,7 +10,7 @@ namespace W3
     /// wrapped descriptor until it is assigned here, after which the local value wins. The wrapped
     /// descriptor is never written to.
     /// </summary>
-    sealed class EWoU : EdgeRouterEdgeDescriptor
+    sealed class OverridingEdgeDescriptor : EdgeRouterEdgeDescriptor
     {
         /// <summary>
         /// The descriptor whose values are used for every setting without an override; it is kept
@@ -57,7 +57,7 @@ namespace W3
         /// descriptor never share one costs object. Any other type is passed to the EdgeRouterCostsDecorator
         /// constructor.
         /// </summary>
-        public EWoU(EdgeRouterEdgeDescriptor descriptor)
+        public OverridingEdgeDescriptor(EdgeRouterEdgeDescriptor descriptor)
         {
             original = descriptor;
             EdgeRouterCosts originalCosts = descriptor.EdgeRouterCosts;
@@ -248,7 +248,7 @@ namespace W3
         /// </summary>
         public override EdgeRouterEdgeDescriptor CreateCopy()
         {
-            EWoU copy = new EWoU(original);
+            OverridingEdgeDescriptor copy = new OverridingEdgeDescriptor(original);
             EdgeRouterEdgeDescriptor.CopyValues(this, copy);
             copy.hasMinimumFirstSegmentLength = hasMinimumFirstSegmentLength;
             copy.hasMinimumLastSegmentLength = hasMinimumLastSegmentLength;
