@@ -444,10 +444,10 @@ namespace zaldaNia.Layout.Multipage
         // The new label is linked to the source label, and the label data is copied so both labels
         // resolve to the same original id.
         newLabel.CopyPositionFrom(label);
-        VgtG labelData = context.GetEdgeLabelInfo(label);
+        MultiPageEdgeLabelInfo labelData = context.GetEdgeLabelInfo(label);
         if (labelData != null)
         {
-          context.SetEdgeLabelInfo(newLabel, new VgtG(labelData));
+          context.SetEdgeLabelInfo(newLabel, new MultiPageEdgeLabelInfo(labelData));
         }
       }
     }
@@ -3257,8 +3257,8 @@ namespace zaldaNia.Layout.Multipage
       protected override EdgeLabel CopyEdgeLabel(Edge edge, EdgeLabel original)
       {
         EdgeLabel edgeLabel = base.CopyEdgeLabel(edge, original);
-        VgtG data = layout.layoutContext.GetEdgeLabelInfo(original);
-        layout.layoutContext.SetEdgeLabelInfo(edgeLabel, new VgtG(data));
+        MultiPageEdgeLabelInfo data = layout.layoutContext.GetEdgeLabelInfo(original);
+        layout.layoutContext.SetEdgeLabelInfo(edgeLabel, new MultiPageEdgeLabelInfo(data));
         return edgeLabel;
       }
 

@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Multipage {
         readonly IMapper<Node, MultiPageNodeInfo> nodeInfos;
         readonly IMapper<Edge, W3.MultiPageEdgeInfo> edgeInfos;
         readonly W3.Myk<NodeLabel, MultiPageNodeLabelInfo> nodeLabelInfos;
-        readonly W3.Myk<EdgeLabel, W3.VgtG> edgeLabelInfos;
+        readonly W3.Myk<EdgeLabel, W3.MultiPageEdgeLabelInfo> edgeLabelInfos;
         readonly W3.Myk<object, Node> nodesById;
         readonly W3.Myk<object, NodeLabel> nodeLabelsById;
         readonly DictionaryMapper<object, Node> pageNodesById;
@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Multipage {
             // Edge tables are filled only after all nodes are known, using the same id rules as
             // the nodes.
             edgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3.MultiPageEdgeInfo>();
-            edgeLabelInfos = new W3.Myk<EdgeLabel, W3.VgtG>();
+            edgeLabelInfos = new W3.Myk<EdgeLabel, W3.MultiPageEdgeLabelInfo>();
             edgesById = new W3.Myk<object, Edge>();
             edgeLabelsById = new W3.Myk<object, EdgeLabel>();
             var edgeIds = graph.Context.GetItemData<object>(MultiPageLayout.EdgeIdDataKey);
@@ -72,7 +72,7 @@ namespace zaldaNia.Layout.Multipage {
                 foreach (var label in edge.Labels) {
                     var labelId = edgeLabelIds[label];
                     edgeLabelsById[labelId] = label;
-                    SetEdgeLabelInfo(label, new W3.VgtG(labelId));
+                    SetEdgeLabelInfo(label, new W3.MultiPageEdgeLabelInfo(labelId));
                 }
             }
         }
@@ -180,7 +180,7 @@ namespace zaldaNia.Layout.Multipage {
             return id == null ? null : edgeLabelsById[id];
         }
         [CanBeNull]
-        internal W3.VgtG GetEdgeLabelInfo([NotNull] EdgeLabel edgeLabel) {
+        internal W3.MultiPageEdgeLabelInfo GetEdgeLabelInfo([NotNull] EdgeLabel edgeLabel) {
             // Null-checks on the info tables let the getters return null instead of failing.
             return edgeLabelInfos == null ? null : edgeLabelInfos[edgeLabel];
         }
@@ -193,7 +193,7 @@ namespace zaldaNia.Layout.Multipage {
                 nodeLabelInfos[label] = info;
             }
         }
-        internal void SetEdgeLabelInfo(EdgeLabel label, W3.VgtG info) {
+        internal void SetEdgeLabelInfo(EdgeLabel label, W3.MultiPageEdgeLabelInfo info) {
             if (edgeLabelInfos != null) {
                 edgeLabelInfos[label] = info;
             }

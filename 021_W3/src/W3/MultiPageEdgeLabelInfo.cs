@@ -11,16 +11,16 @@ namespace W3
   /// What the multi-page layout keeps for an edge label: the id of the original label (the edge
   /// label counterpart of MultiPageNodeLabelInfo).
   /// </summary>
-  internal partial class VgtG
+  internal partial class MultiPageEdgeLabelInfo
   {
     private readonly object labelId;
 
-    internal VgtG(object labelId)
+    internal MultiPageEdgeLabelInfo(object labelId)
     {
       this.labelId = labelId;
     }
 
-    internal VgtG(VgtG other) : this(other.IgtQ())
+    internal MultiPageEdgeLabelInfo(MultiPageEdgeLabelInfo other) : this(other.IgtQ())
     {
     }
 
