@@ -1050,7 +1050,7 @@ namespace W3
 
 		public virtual void vNiU()
 		{
-			w2a4 obj = new w2a4(representation, mode, sizeParameter, GetSettings());
+			OrthogonalConstraintNetworkBuilder obj = new OrthogonalConstraintNetworkBuilder(representation, mode, sizeParameter, GetSettings());
 			obj.H29d(GetFirstOption());
 			obj.a298(GetSecondOption());
 			obj.b292();

@@ -10,7 +10,7 @@ namespace W3
 /// network; E29R maps the compacted grid coordinates back onto the graph f29S. E29R disposes the
 /// data maps that b292 created, so each instance handles a single run.
 /// </summary>
-internal class w2a4
+internal class OrthogonalConstraintNetworkBuilder
 {
 
 	private bool alignCentralEdge = false;
@@ -23,7 +23,7 @@ internal class w2a4
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
 	private readonly y2pb groupingData;
-	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, w2a4.A56R> S29H;
+	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, OrthogonalConstraintNetworkBuilder.A56R> S29H;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> C29K;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> S29b;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> p29a;
@@ -44,7 +44,7 @@ internal class w2a4
 	/// gridDistance must be at least 1, and nodeModel must be one of the values B29W accepts. Both
 	/// cases throw ArgumentException otherwise.
 	/// </summary>
-	public w2a4(OrthogonalRepresentation representation, short nodeModel, int gridDistance, y2pb grouping)
+	public OrthogonalConstraintNetworkBuilder(OrthogonalRepresentation representation, short nodeModel, int gridDistance, y2pb grouping)
 	{
 		f29S = representation.GetGraph();
 		s29D = representation;
@@ -127,7 +127,7 @@ internal class w2a4
 		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
 		x29J = new MarkableRepresentation(N29w);
 
-		S29H = f29S.CreateNodeDataMap<w2a4.A56R>();
+		S29H = f29S.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.A56R>();
 		CreateStructureNodes();
 
 		C29K = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
@@ -142,7 +142,7 @@ internal class w2a4
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
 			zaldaNia.Layout.Graph.Node node = current;
 			zaldaNia.Layout.Graph.Node[] corners = new zaldaNia.Layout.Graph.Node[4];
-			w2a4.A56R structure = S29H[node];
+			OrthogonalConstraintNetworkBuilder.A56R structure = S29H[node];
 			corners[0] = structure.bNJ6();
 			corners[1] = structure.PNJ4();
 			corners[2] = structure.zNJC();
@@ -280,8 +280,8 @@ internal class w2a4
 		zaldaNia.Layout.Graph.Node source = constraint.O2kN();
 		zaldaNia.Layout.Graph.Node target = constraint.V2km();
 		o2ky result;
-		w2a4.A56R sourceCorners = S29H[source];
-		w2a4.A56R targetCorners = S29H[target];
+		OrthogonalConstraintNetworkBuilder.A56R sourceCorners = S29H[source];
+		OrthogonalConstraintNetworkBuilder.A56R targetCorners = S29H[target];
 		y2qw direction = constraint.v2kl();
 		if (direction == y2qw.K2qz)
 		{
@@ -337,12 +337,12 @@ internal class w2a4
 				{
 					x29J.SetOriginal(structureNode);
 				}
-				S29H[node] = new w2a4.c56S(structureNode);
+				S29H[node] = new OrthogonalConstraintNetworkBuilder.c56S(structureNode);
 
 			}
 			else
 			{
-				w2a4.X56x corners = new w2a4.X56x();
+				OrthogonalConstraintNetworkBuilder.X56x corners = new OrthogonalConstraintNetworkBuilder.X56x();
 				zaldaNia.Layout.Graph.Node firstCorner = N29w.CreateNode();
 				x29J.SetSpecialNode(firstCorner);
 				corners.c568(firstCorner);
@@ -515,7 +515,7 @@ internal class w2a4
 		{
 			if (v29j.xNSq(node))
 			{
-				w2a4.A56R corners = S29H[node];
+				OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
 				zaldaNia.Layout.Graph.Node firstCorner = corners.bNJ6();
 				zaldaNia.Layout.Graph.Node thirdCorner = corners.zNJC();
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
@@ -605,7 +605,7 @@ internal class w2a4
 		{
 			if (v29j.xNSq(node))
 			{
-				w2a4.A56R corners = S29H[node];
+				OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
 				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
@@ -640,7 +640,7 @@ internal class w2a4
 						int lowerOffset = scaledExtent;
 						int upperOffset = scaledExtent;
 						int freeSpace;
-						w2a4.SideSlots slots;
+						OrthogonalConstraintNetworkBuilder.SideSlots slots;
 						if (insets != null && s29D.IsCrossing(node))
 						{
 							G2bG.B5Z6 inset = insets[node];
@@ -669,7 +669,7 @@ internal class w2a4
 						// allocate a too-short level array, so the offsets must not exceed
 						// sideLength.
 						freeSpace = (int)(Math.Floor((sideLength - lowerOffset - upperOffset) * 0.5));
-						slots = new w2a4.SideSlots(before, central, after, groupingData, s29D.GetPlanarInformation());
+						slots = new OrthogonalConstraintNetworkBuilder.SideSlots(before, central, after, groupingData, s29D.GetPlanarInformation());
 						DistributePorts(before, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, true, alignCentralEdge && central == null, slots.FirstSlots());
 						if (central != null)
 						{
@@ -709,7 +709,7 @@ internal class w2a4
 		}
 	}
 
-	private void DistributePorts(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, w2a4.A56R corners, int sideLength, int freeSpace, int scale, int extentSum, int offset, bool forward, bool shifted, w2a4.Slot[] slots)
+	private void DistributePorts(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, OrthogonalConstraintNetworkBuilder.A56R corners, int sideLength, int freeSpace, int scale, int extentSum, int offset, bool forward, bool shifted, OrthogonalConstraintNetworkBuilder.Slot[] slots)
 	{
 		int count = slots == null || slots.Length == 0 ? edges.Count : slots.Length;
 		if (count == 0)
@@ -819,7 +819,7 @@ internal class w2a4
 	/// Ties the port node between two corners along the side, with lowerDistance and upperDistance.
 	/// Only one of the direction tests is expected to match; the last match wins.
 	/// </summary>
-	private void AddPortPositionConstraints(zaldaNia.Layout.Graph.Edge edge, w2a4.A56R corners, int lowerDistance, int upperDistance)
+	private void AddPortPositionConstraints(zaldaNia.Layout.Graph.Edge edge, OrthogonalConstraintNetworkBuilder.A56R corners, int lowerDistance, int upperDistance)
 	{
 		o2ky first = null;
 		o2ky second = null;
@@ -964,7 +964,7 @@ internal class w2a4
 
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
-			w2a4.A56R corners = S29H[node];
+			OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
 			zaldaNia.Geometry.PointD firstCorner = coordinates[corners.bNJ6()];
 			zaldaNia.Geometry.PointD thirdCorner = coordinates[corners.zNJC()];
 			// Corner distances in grid cells are scaled to coordinates. Nodes are centred in the
@@ -1058,7 +1058,7 @@ internal class w2a4
 				target.Layout.SetCenter(targetPoint.X, targetPoint.Y);
 			}
 		}
-		f29S.DisposeDataMap<w2a4.A56R>(S29H);
+		f29S.DisposeDataMap<OrthogonalConstraintNetworkBuilder.A56R>(S29H);
 		f29S.DisposeDataMap<double>(p29a);
 		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
 		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
@@ -1177,15 +1177,15 @@ internal class w2a4
 
 	private sealed class SideSlots
 	{
-		private readonly w2a4.Slot[] firstSlots;
-		private readonly w2a4.Slot[] secondSlots;
+		private readonly OrthogonalConstraintNetworkBuilder.Slot[] firstSlots;
+		private readonly OrthogonalConstraintNetworkBuilder.Slot[] secondSlots;
 		private readonly y2pb groupData;
-		private readonly IList<w2a4.SlotGroup> groups;
+		private readonly IList<OrthogonalConstraintNetworkBuilder.SlotGroup> groups;
 
 		internal SideSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> firstEdges, zaldaNia.Layout.Graph.Edge centralEdge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> secondEdges, y2pb grouping, PlanarEmbedding structure)
 		{
 			groupData = grouping;
-			groups = new List<w2a4.SlotGroup>();
+			groups = new List<OrthogonalConstraintNetworkBuilder.SlotGroup>();
 			zaldaNia.Layout.Graph.Edge groupedEdge = centralEdge;
 			if (groupedEdge != null && structure.IsTemporary(groupedEdge))
 			{
@@ -1203,7 +1203,7 @@ internal class w2a4
 			secondSlots = CreateSlots(secondEdges, centralGrouped, structure);
 			if (centralGrouped)
 			{
-				w2a4.SlotGroup centralGroup = new w2a4.SlotGroup(grouping.e2pp(groupedEdge));
+				OrthogonalConstraintNetworkBuilder.SlotGroup centralGroup = new OrthogonalConstraintNetworkBuilder.SlotGroup(grouping.e2pp(groupedEdge));
 				groups.Add(centralGroup);
 				int total = grouping.D2pV(groupedEdge);
 				// The grouped central edge's reserved slots are split between the two halves, with
@@ -1211,8 +1211,8 @@ internal class w2a4
 				// and 3 after.
 				int firstCount = total / 2;
 				int secondCount = total - firstCount;
-				w2a4.Slot[] extendedFirst = new w2a4.Slot[firstSlots.Length + firstCount];
-				w2a4.Slot[] extendedSecond;
+				OrthogonalConstraintNetworkBuilder.Slot[] extendedFirst = new OrthogonalConstraintNetworkBuilder.Slot[firstSlots.Length + firstCount];
+				OrthogonalConstraintNetworkBuilder.Slot[] extendedSecond;
 				for (int index = 0; index < firstSlots.Length; index++)
 				{
 					extendedFirst[index] = firstSlots[index];
@@ -1221,7 +1221,7 @@ internal class w2a4
 				{
 					// Placeholders are added to the central group in order so that its slot
 					// positions span both halves around the real central slot.
-					w2a4.Slot placeholder = new w2a4.Slot(centralEdge, true);
+					OrthogonalConstraintNetworkBuilder.Slot placeholder = new OrthogonalConstraintNetworkBuilder.Slot(centralEdge, true);
 					centralGroup.Add(placeholder);
 					extendedFirst[index] = placeholder;
 				}
@@ -1229,15 +1229,15 @@ internal class w2a4
 				// The non-placeholder slot is the group's master. It takes no position in either
 				// array and so keeps position 0.0, which matches the central edge lying at the
 				// side's midpoint.
-				centralGroup.Add(new w2a4.Slot(centralEdge, false));
-				extendedSecond = new w2a4.Slot[secondSlots.Length + secondCount];
+				centralGroup.Add(new OrthogonalConstraintNetworkBuilder.Slot(centralEdge, false));
+				extendedSecond = new OrthogonalConstraintNetworkBuilder.Slot[secondSlots.Length + secondCount];
 				for (int index = 0; index < secondSlots.Length; index++)
 				{
 					extendedSecond[index] = secondSlots[index];
 				}
 				for (int index = secondSlots.Length; index < extendedSecond.Length; index++)
 				{
-					w2a4.Slot placeholder = new w2a4.Slot(centralEdge, true);
+					OrthogonalConstraintNetworkBuilder.Slot placeholder = new OrthogonalConstraintNetworkBuilder.Slot(centralEdge, true);
 					centralGroup.Add(placeholder);
 					extendedSecond[index] = placeholder;
 				}
@@ -1245,19 +1245,19 @@ internal class w2a4
 			}
 		}
 
-		internal w2a4.Slot[] FirstSlots()
+		internal OrthogonalConstraintNetworkBuilder.Slot[] FirstSlots()
 		{
 			return firstSlots;
 		}
 
-		internal w2a4.Slot[] SecondSlots()
+		internal OrthogonalConstraintNetworkBuilder.Slot[] SecondSlots()
 		{
 			return secondSlots;
 		}
 
 		internal void ApplyGroupDistances(zaldaNia.Layout.Graph.Node node, int gridSize, MarkableRepresentation network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 		{
-			foreach (w2a4.SlotGroup slotGroup in groups)
+			foreach (OrthogonalConstraintNetworkBuilder.SlotGroup slotGroup in groups)
 			{
 				double min = double.MaxValue;
 				double max = double.MinValue;
@@ -1266,7 +1266,7 @@ internal class w2a4
 				PathSegment group = slotGroup.GetGroup();
 				int lowerCount, upperCount;
 
-				foreach (w2a4.Slot slot in slotGroup.GetSlots())
+				foreach (OrthogonalConstraintNetworkBuilder.Slot slot in slotGroup.GetSlots())
 				{
 					if (!slot.IsPlaceholder())
 					{
@@ -1330,7 +1330,7 @@ internal class w2a4
 			}
 		}
 
-		private w2a4.Slot[] CreateSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, bool forceSlots, PlanarEmbedding structure)
+		private OrthogonalConstraintNetworkBuilder.Slot[] CreateSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, bool forceSlots, PlanarEmbedding structure)
 		{
 			if (groupData == null)
 			{
@@ -1352,24 +1352,24 @@ internal class w2a4
 			{
 				return null;
 			}
-			w2a4.Slot[] result = new w2a4.Slot[edges.Count + extraCount];
+			OrthogonalConstraintNetworkBuilder.Slot[] result = new OrthogonalConstraintNetworkBuilder.Slot[edges.Count + extraCount];
 			int index = 0;
 			foreach (zaldaNia.Layout.Graph.Edge edge in edges)
 			{
 				zaldaNia.Layout.Graph.Edge groupedEdge = structure.IsTemporary(edge) ? structure.GetReverse(edge) : edge;
-				w2a4.Slot slot = new w2a4.Slot(edge, false);
+				OrthogonalConstraintNetworkBuilder.Slot slot = new OrthogonalConstraintNetworkBuilder.Slot(edge, false);
 				result[index++] = slot;
 				PathSegment group = groupData.e2pp(groupedEdge);
 				if (group != null && !group.IsReversed() && group.GetEdgeCount() > 0)
 				{
-					w2a4.SlotGroup slotGroup = new w2a4.SlotGroup(group);
+					OrthogonalConstraintNetworkBuilder.SlotGroup slotGroup = new OrthogonalConstraintNetworkBuilder.SlotGroup(group);
 					slotGroup.Add(slot);
 					groups.Add(slotGroup);
 					// Each group member reserves GetEdgeCount() placeholder slots directly after its real
 					// slot.
 					for (int count = 0; count < group.GetEdgeCount(); count++)
 					{
-						w2a4.Slot placeholder = new w2a4.Slot(edge, true);
+						OrthogonalConstraintNetworkBuilder.Slot placeholder = new OrthogonalConstraintNetworkBuilder.Slot(edge, true);
 						slotGroup.Add(placeholder);
 						result[index++] = placeholder;
 					}
@@ -1381,13 +1381,13 @@ internal class w2a4
 
 	private sealed class SlotGroup
 	{
-		private readonly IList<w2a4.Slot> slots;
+		private readonly IList<OrthogonalConstraintNetworkBuilder.Slot> slots;
 		private readonly PathSegment group;
 
 		internal SlotGroup(PathSegment group)
 		{
 			this.group = group;
-			slots = new List<w2a4.Slot>();
+			slots = new List<OrthogonalConstraintNetworkBuilder.Slot>();
 		}
 
 		public PathSegment GetGroup()
@@ -1395,12 +1395,12 @@ internal class w2a4
 			return group;
 		}
 
-		internal IList<w2a4.Slot> GetSlots()
+		internal IList<OrthogonalConstraintNetworkBuilder.Slot> GetSlots()
 		{
 			return slots;
 		}
 
-		internal void Add(w2a4.Slot slot)
+		internal void Add(OrthogonalConstraintNetworkBuilder.Slot slot)
 		{
 			slots.Add(slot);
 		}
@@ -1439,7 +1439,7 @@ internal class w2a4
 		}
 	}
 
-	internal sealed class X56x : w2a4.A56R
+	internal sealed class X56x : OrthogonalConstraintNetworkBuilder.A56R
 	{
 		internal zaldaNia.Layout.Graph.Node b56o;
 		internal zaldaNia.Layout.Graph.Node p56G;
@@ -1484,7 +1484,7 @@ internal class w2a4
 		}
 	}
 
-	internal sealed class c56S : w2a4.A56R
+	internal sealed class c56S : OrthogonalConstraintNetworkBuilder.A56R
 	{
 		internal zaldaNia.Layout.Graph.Node r56D;
 
