@@ -21,7 +21,7 @@ namespace W3
 		internal zaldaNia.Layout.Graph.Node sourceNode;
 		internal zaldaNia.Layout.Graph.Node sinkNode;
 		internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costMap;
-		internal V2UK[] queueItems;
+		internal ShortestPathHeapEntry[] queueItems;
 		private zaldaNia.Layout.Graph.LayoutAbortController abortController;
 		public int XNSc(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node sink, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowResult, int flowValue, System.Collections.Generic.List<a2KJ> groups, System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> groupSets, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> successors, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> predecessors)
 		{
@@ -82,10 +82,10 @@ namespace W3
 				previousEdges[edge.Index] = predecessors[edge];
 				nextEdges[edge.Index] = successors[edge];
 			}
-			queueItems = new V2UK[nodeCount];
+			queueItems = new ShortestPathHeapEntry[nodeCount];
 			foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
 			{
-				queueItems[node.Index] = new V2UK(node, node.Index);
+				queueItems[node.Index] = new ShortestPathHeapEntry(node, node.Index);
 			}
 			do
 			{
@@ -346,7 +346,7 @@ namespace W3
 					abortController.Check();
 					checkCounter = 50;
 				}
-				V2UK item = queue.Peek();
+				ShortestPathHeapEntry item = queue.Peek();
 				queue.Remove(item);
 				node = item.Node;
 				nodeIndex = item.NodeIndex;

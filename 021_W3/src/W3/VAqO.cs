@@ -798,7 +798,7 @@ namespace W3
 	}
 	internal sealed class BinaryHeap
 	{
-		private readonly V2UK[] items;
+		private readonly ShortestPathHeapEntry[] items;
 
 		private int count;
 
@@ -808,11 +808,11 @@ namespace W3
 		{
 			// Slot 0 holds a sentinel for SiftUp and slot count+1 holds a copy for SiftDown, so
 			// the array needs two spare slots beyond capacity.
-			items = new V2UK[a + 2];
+			items = new ShortestPathHeapEntry[a + 2];
 			count = 0;
 		}
 
-		public void Insert(int a, V2UK b)
+		public void Insert(int a, ShortestPathHeapEntry b)
 		{
 			count++;
 			b.x2Ub = a;
@@ -829,13 +829,13 @@ namespace W3
 			count = 0;
 		}
 
-		public void SiftUp(int a, V2UK b)
+		public void SiftUp(int a, ShortestPathHeapEntry b)
 		{
 			// The sentinel in slot 0 has the key being sifted, so the loop stops at the root
 			// without an index check.
 			items[0] = b;
 			int num = a / 2;
-			V2UK parent = items[num];
+			ShortestPathHeapEntry parent = items[num];
 			while (parent.x2Ub > b.x2Ub)
 			{
 				items[a] = parent;
@@ -848,7 +848,7 @@ namespace W3
 			b.o2Uc = a;
 		}
 
-		public void SiftDown(int a, V2UK b)
+		public void SiftDown(int a, ShortestPathHeapEntry b)
 		{
 			int num = a << 1;
 			// Copies the last item one slot past the end, so the comparison with a right sibling
@@ -856,7 +856,7 @@ namespace W3
 			items[count + 1] = items[count];
 			while (num <= count)
 			{
-				V2UK child = items[num];
+				ShortestPathHeapEntry child = items[num];
 				if (num < count && items[num + 1].x2Ub < child.x2Ub)
 				{
 					child = items[++num];
@@ -874,9 +874,9 @@ namespace W3
 			b.o2Uc = a;
 		}
 
-		public void Remove(V2UK a)
+		public void Remove(ShortestPathHeapEntry a)
 		{
-			V2UK last = items[count];
+			ShortestPathHeapEntry last = items[count];
 			items[count] = null;
 			count--;
 			if (a != last)
@@ -894,14 +894,14 @@ namespace W3
 			}
 		}
 
-		public void UpdateKey(V2UK a, int b)
+		public void UpdateKey(ShortestPathHeapEntry a, int b)
 		{
 			a.x2Ub = b;
 			// Only sifts up, so callers may only lower a key.
 			SiftUp(a.o2Uc, a);
 		}
 
-		public V2UK Peek()
+		public ShortestPathHeapEntry Peek()
 		{
 			return items[1];
 		}
