@@ -29,8 +29,8 @@ namespace W3
     private IList<PortCandidateMatcher.CandidateMatch> targetMatchesWithSubPath;
     private IList<LayoutPortCandidate> sourceCandidates;
     private IList<LayoutPortCandidate> targetCandidates;
-    private aWvn sourceProvider;
-    private aWvn targetProvider;
+    private PortCandidateUsage sourceProvider;
+    private PortCandidateUsage targetProvider;
     private IMapper<PortCandidateMatcher.CandidateMatch, double> targetPenalties;
     private PortCandidateMatcher.CandidateMatch fixedSourceMatch;
 
@@ -55,8 +55,8 @@ namespace W3
       List<LayoutPortCandidate> targetList = (requestTargetCandidates == null) ? null : requestTargetCandidates.ToList<LayoutPortCandidate>();
       // A provider is only looked up when IsSourceOriginal() or IsTargetOriginal() hold for the request; the cast assumes
       // the node data is a Node.
-      aWvn sourceCandidateProvider = request.IsSourceOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Source.Data) : null;
-      aWvn targetCandidateProvider = request.IsTargetOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Target.Data) : null;
+      PortCandidateUsage sourceCandidateProvider = request.IsSourceOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Source.Data) : null;
+      PortCandidateUsage targetCandidateProvider = request.IsTargetOriginal() ? request.GetLayoutDataProvider().GetNodePortCandidates((Node)request.Target.Data) : null;
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
       
@@ -69,14 +69,14 @@ namespace W3
       IList<LayoutPortCandidate> sourceList = this.GetEdgeCandidates(edge, candidateData, true);
       IList<LayoutPortCandidate> targetList = this.GetEdgeCandidates(edge, candidateData, false);
       
-      aWvn sourceCandidateProvider = candidateData.GetNodePortCandidates(edge.Source);
-      aWvn targetCandidateProvider = candidateData.GetNodePortCandidates(edge.Target);
+      PortCandidateUsage sourceCandidateProvider = candidateData.GetNodePortCandidates(edge.Source);
+      PortCandidateUsage targetCandidateProvider = candidateData.GetNodePortCandidates(edge.Target);
 
       this.Setup(sourceList, targetList, sourceCandidateProvider, targetCandidateProvider);
     }
 
     //Sets up the candidates and providers of both ends and builds the matches
-    private void Setup(IList<LayoutPortCandidate> sourceCandidates, IList<LayoutPortCandidate> targetCandidates, aWvn sourceCandidateProvider, aWvn targetCandidateProvider)
+    private void Setup(IList<LayoutPortCandidate> sourceCandidates, IList<LayoutPortCandidate> targetCandidates, PortCandidateUsage sourceCandidateProvider, PortCandidateUsage targetCandidateProvider)
     {
       this.InitCandidates(sourceCandidates, sourceCandidateProvider, true);
       this.InitCandidates(targetCandidates, targetCandidateProvider, false);
@@ -96,7 +96,7 @@ namespace W3
     }
 
     //Stores the candidates and the port candidate provider of one end of the edge
-    private void InitCandidates(IList<LayoutPortCandidate> edgePortCandidates, aWvn provider, bool source)
+    private void InitCandidates(IList<LayoutPortCandidate> edgePortCandidates, PortCandidateUsage provider, bool source)
     {
       IList<LayoutPortCandidate> edgePortCandidatesResult;
       
@@ -130,7 +130,7 @@ namespace W3
     }
 
     //Builds the matches of one end from its port candidate provider, leaving out matches whose fixed target candidate the provider rejects
-    private IList<PortCandidateMatcher.CandidateMatch> CreateProviderMatches(bool source, IList<LayoutPortCandidate> candidates, aWvn provider)
+    private IList<PortCandidateMatcher.CandidateMatch> CreateProviderMatches(bool source, IList<LayoutPortCandidate> candidates, PortCandidateUsage provider)
     {
       List<LayoutPortCandidate> providerCandidates = provider.BWvH();
       if (providerCandidates.Count == 0)
@@ -362,7 +362,7 @@ namespace W3
         
     public void XWqo(PathSearchResult path, PortCandidateMatcher.CandidateMatch chosenMatch, bool source)
     {
-      aWvn provider = source ? this.sourceProvider : this.targetProvider;
+      PortCandidateUsage provider = source ? this.sourceProvider : this.targetProvider;
       // Without a provider at this end the chosen match is not passed on to anything.
       if (provider == null)
       {
@@ -373,7 +373,7 @@ namespace W3
 
     public void nWqG(PathSearchResult path, bool source)
     {
-      aWvn provider = source ? this.sourceProvider : this.targetProvider;
+      PortCandidateUsage provider = source ? this.sourceProvider : this.targetProvider;
       if (provider == null)
       {
         return;

@@ -22,7 +22,7 @@ namespace zaldaNia.Layout.Internal {
 		private IMapper<Edge, cWq2> edgeEndpoints;
 		private IMapper<Edge, IEnumerable<LayoutPortCandidate>> sourcePortMap;
 		private IMapper<Edge, IEnumerable<LayoutPortCandidate>> targetPortMap;
-		private IMapper<Node, aWvn> nodePortCandidatesMap;
+		private IMapper<Node, PortCandidateUsage> nodePortCandidatesMap;
 		private LayoutGraphGrouping grouping;
 		private IMapper<Edge, EdgeRouterEdgeDescriptor> edgeDescriptors;
 		private readonly bool descriptorsModified;
@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Internal {
 			targetPortMap = graph.CreateEdgeDataMap<IEnumerable<LayoutPortCandidate>>();
 			IMapper<Edge, EdgePortCandidates> targetPortCandidates = graph.Context.GetItemData(EdgePortCandidates.TargetPortCandidatesDataKey);
 
-			nodePortCandidatesMap = graph.CreateNodeDataMap<aWvn>();
+			nodePortCandidatesMap = graph.CreateNodeDataMap<PortCandidateUsage>();
 			IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
 
 			sourceEdgeGroupIds = graph.CreateEdgeDataMap<object>();
@@ -181,10 +181,10 @@ namespace zaldaNia.Layout.Internal {
 
 		private void RegisterNodePortCandidates(Node node, NodePortCandidates source) {
 			if(nodePortCandidatesMap == null) {
-				nodePortCandidatesMap = graph.CreateNodeDataMap<aWvn>();
+				nodePortCandidatesMap = graph.CreateNodeDataMap<PortCandidateUsage>();
 			}
 			if(nodePortCandidatesMap[node] == null) {
-				nodePortCandidatesMap[node] = new aWvn(source);
+				nodePortCandidatesMap[node] = new PortCandidateUsage(source);
 			}
 			nodePortCandidatesModified = true;
 		}
@@ -544,7 +544,7 @@ namespace zaldaNia.Layout.Internal {
 			}
 		}
 
-		internal aWvn GetNodePortCandidates(zaldaNia.Layout.Graph.Node node) {
+		internal PortCandidateUsage GetNodePortCandidates(zaldaNia.Layout.Graph.Node node) {
 			return nodePortCandidatesMap != null ? nodePortCandidatesMap[node] : null;
 		}
 

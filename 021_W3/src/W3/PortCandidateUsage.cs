@@ -10,13 +10,13 @@ namespace W3
 	/// Tracks which path results use each port candidate, so that candidates at capacity can be
 	/// filtered out.
 	/// </summary>
-	internal sealed class aWvn
+	internal sealed class PortCandidateUsage
 	{
 		private readonly Myk<LayoutPortCandidate, List<PathSearchResult>> portUsages;
 		private readonly i34<PathSearchResult, LayoutPortCandidate> sourceAssignments;
 		private readonly i34<PathSearchResult, LayoutPortCandidate> targetAssignments;
 		private readonly NodePortCandidates candidates;
-		internal aWvn(NodePortCandidates nodePortCandidates)
+		internal PortCandidateUsage(NodePortCandidates nodePortCandidates)
 		{
 			candidates = nodePortCandidates;
 			portUsages = new Myk<LayoutPortCandidate, List<PathSearchResult>>();
