@@ -50,7 +50,7 @@ namespace W3
     public int MaximumSearchDistance { get => maximumSearchDistance; set => maximumSearchDistance = value; }
     public double GridSize { get => gridSize; set => gridSize = value; }
 
-    int GetMaxSearchSteps(F2LD rectBoundRestrictions)
+    int GetMaxSearchSteps(NodeCenterGridCells rectBoundRestrictions)
     {
       int maxIter = MaximumSearchDistance == int.MaxValue
         ? int.MaxValue
@@ -88,7 +88,7 @@ namespace W3
 
     private bool IsGroupNode(Node node) => grouping != null && grouping.IsGroupNode(node);
 
-    internal bool Place(LayoutGraph graph, ISet<LayoutGraphItem> selection, NodeComponent component, F2LD restrictions, bool forceAdjust)
+    internal bool Place(LayoutGraph graph, ISet<LayoutGraphItem> selection, NodeComponent component, NodeCenterGridCells restrictions, bool forceAdjust)
     {
       // With every item kind ignored, no grid can be built, and placement is treated as a success.
       if (IgnoreEdges && IgnoreLabels && IgnoreNodes)
@@ -186,7 +186,7 @@ namespace W3
       }
     }
 
-    void MoveIntoBounds(PlacementGroup group, F2LD restrictions)
+    void MoveIntoBounds(PlacementGroup group, NodeCenterGridCells restrictions)
     {
       if (restrictions == null || !restrictions.AreaBounds.HasValue || !restrictions.RestrictToArea || restrictions.Enabled)
       {
@@ -265,7 +265,7 @@ namespace W3
     SnapCandidate PlaceOnLines(
       PlacementGroup group,
       PlacementGroup obstacles,
-      F2LD restrictions,
+      NodeCenterGridCells restrictions,
       rNj<RoutingTrack> segments,
       bool preferredOnly)
     {
@@ -396,7 +396,7 @@ namespace W3
       return collector.Intersections;
     }
 
-    bool PlaceFree(PlacementGroup group, PlacementGroup obstacles, F2LD restrictions)
+    bool PlaceFree(PlacementGroup group, PlacementGroup obstacles, NodeCenterGridCells restrictions)
     {
       double oldGridSize = GridSize;
       RectD bounds = group.Bounds;
@@ -496,7 +496,7 @@ namespace W3
     }
 
     YList<PlacementItem> CollectObstacles(
-      F2LD rectBoundRestrictions,
+      NodeCenterGridCells rectBoundRestrictions,
       PlacementGroup group)
     {
       YList<PlacementItem> result = new YList<PlacementItem>();
@@ -1201,7 +1201,7 @@ namespace W3
         int step,
         int maxSteps,
         bool useBestEffort,
-        F2LD restrictions,
+        NodeCenterGridCells restrictions,
         YList<RoutingTrack> segments,
         YList<SnapCandidate> intersections,
         bool preferredOnly)
@@ -1291,7 +1291,7 @@ namespace W3
         int centerY,
         int step,
         int maxSteps,
-        F2LD restrictions,
+        NodeCenterGridCells restrictions,
         bool useBestEffort)
       {
         bestOverlap = int.MaxValue;
@@ -1326,7 +1326,7 @@ namespace W3
       internal SnapCandidate FindLineCandidate(
         OccupancyGrid obstacles,
         int radius,
-        F2LD restrictions,
+        NodeCenterGridCells restrictions,
         YList<RoutingTrack> segments,
         bool useBestEffort,
         bool preferredOnly)
@@ -1394,7 +1394,7 @@ namespace W3
         return null;
       }
 
-      internal bool TryRing(OccupancyGrid obstacles, int dx, int dy, int radius, F2LD restrictions, bool useBestEffort)
+      internal bool TryRing(OccupancyGrid obstacles, int dx, int dy, int radius, NodeCenterGridCells restrictions, bool useBestEffort)
       {
         if (radius == 0)
         {
@@ -1455,7 +1455,7 @@ namespace W3
         return false;
       }
 
-      private bool TryOffset(OccupancyGrid obstacles, int dx, int dy, F2LD restrictions, bool useBestEffort)
+      private bool TryOffset(OccupancyGrid obstacles, int dx, int dy, NodeCenterGridCells restrictions, bool useBestEffort)
       {
         // Restrictions are tested at the grid center after the offset, in grid units.
         PointD point = new PointD(dx + X + Width*0.5, dy + Y + Height*0.5);

@@ -13,7 +13,7 @@ namespace W3
 	/// Tracks which grid cells a node's center may occupy; cells are in units of the grid spacing,
 	/// not layout coordinates.
 	/// </summary>
-	internal sealed class F2LD
+	internal sealed class NodeCenterGridCells
 	{
 		internal RectD? AreaBounds;
 		internal YList<RectD> Obstacles;
@@ -138,7 +138,7 @@ namespace W3
 		internal double MaximumDistance = double.MaxValue;
 		internal bool RestrictToArea = true;
 
-		public F2LD()
+		public NodeCenterGridCells()
 		{
 			Obstacles = new YList<RectD>();
 			gridObstacles = new YList<RectD>();
