@@ -16,7 +16,7 @@ namespace W3
 
         private double centerY;
 
-        private readonly List<ogAK> entries;
+        private readonly List<AlignmentSpring> entries;
 
         private readonly bool isCircular;
 
@@ -109,7 +109,7 @@ namespace W3
         /// Adds an entry to this node.
         /// </summary>
         /// <param name="entry">The entry.</param>
-        internal void AddEntry(ogAK entry)
+        internal void AddEntry(AlignmentSpring entry)
         {
             entries.Add(entry);
         }
@@ -136,7 +136,7 @@ namespace W3
         /// </summary>
         /// <param name="index">The index.</param>
         /// <returns>The entry.</returns>
-        public ogAK GetEntry(int index)
+        public AlignmentSpring GetEntry(int index)
         {
             return entries[index];
         }
@@ -178,7 +178,7 @@ namespace W3
 
             this.respectOccupiedRanks = respectOccupiedRanks;
 
-            this.entries = new List<ogAK>();
+            this.entries = new List<AlignmentSpring>();
 
             SetBottom(double.MaxValue);
             SetTop(double.MaxValue);

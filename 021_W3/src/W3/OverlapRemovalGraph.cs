@@ -7,7 +7,7 @@ namespace W3 {
 	/// </summary>
 	internal sealed class OverlapRemovalGraph {
 		private readonly NodeInfo[] nodeBuilders;
-		private readonly List<ogAK> edgeConstraints;
+		private readonly List<AlignmentSpring> edgeConstraints;
 		private int edgeConstraintCount;
 		private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
 		private readonly List<NodeInfo> movableNodeBuilders;
@@ -16,7 +16,7 @@ namespace W3 {
 			graph = layoutGraph;
 			edgeConstraintCount = 0;
 			// Presized for roughly four constraints per node to limit list growth.
-			edgeConstraints = new List<ogAK>(layoutGraph.Nodes.Count * 4);
+			edgeConstraints = new List<AlignmentSpring>(layoutGraph.Nodes.Count * 4);
 			nodeBuilders = new NodeInfo[layoutGraph.Nodes.Count];
 			movableNodeBuilders = new List<NodeInfo>(layoutGraph.Nodes.Count);
 			allNodeBuilders = new zaldaNia.Utils.YList<NodeInfo>();
@@ -69,7 +69,7 @@ namespace W3 {
 			// Iterates only up to edgeConstraintCount, not the list's Count; entries beyond that
 			// are pooled leftovers from earlier passes.
 			for (int i = 0; i < edgeConstraintCount; i++) {
-				ogAK edgeConstraint = edgeConstraints[i];
+				AlignmentSpring edgeConstraint = edgeConstraints[i];
 
 				NodeInfo b1 = edgeConstraint.Source;
 				NodeInfo b2 = edgeConstraint.Target;
@@ -86,7 +86,7 @@ namespace W3 {
 			return summedUpCost;
 		}
 
-		public ogAK GetEdgeConstraint(int index) {
+		public AlignmentSpring GetEdgeConstraint(int index) {
 			return edgeConstraints[index];
 		}
 
@@ -106,8 +106,8 @@ namespace W3 {
 			return allNodeBuilders;
 		}
 
-		public ogAK CreateEdgeConstraint(NodeInfo A, NodeInfo B) {
-			ogAK edgeConstraint;
+		public AlignmentSpring CreateEdgeConstraint(NodeInfo A, NodeInfo B) {
+			AlignmentSpring edgeConstraint;
 			// Reuses a pooled constraint where one exists, rebinding its endpoints, to avoid
 			// allocation across repeated passes.
 			if (edgeConstraintCount < edgeConstraints.Count) {
@@ -115,7 +115,7 @@ namespace W3 {
 				edgeConstraint.replaceSource(A);
 				edgeConstraint.replaceTarget(B);
 			} else {
-				edgeConstraint = new ogAK(A, B);
+				edgeConstraint = new AlignmentSpring(A, B);
 				edgeConstraints.Add(edgeConstraint);
 			}
 			edgeConstraintCount++;

@@ -153,7 +153,7 @@ namespace W3
                         double maxFixedY = double.MinValue;
                         for (int index = 0; index < node.GetEntryCount(); index++)
                         {
-                            ogAK constraint = node.GetEntry(index);
+                            AlignmentSpring constraint = node.GetEntry(index);
                             NodeInfo neighbor = constraint.getOpposite(node);
                             double neighborX = neighbor.GetCenterX();
                             double neighborY = neighbor.GetCenterY();
@@ -180,7 +180,7 @@ namespace W3
                         node.SetCenterY(weightedY / weightSum);
                         for (int index = 0; index < node.GetEntryCount(); index++)
                         {
-                            ogAK constraint = node.GetEntry(index);
+                            AlignmentSpring constraint = node.GetEntry(index);
                             double oldValue = constraint.K;
                             double newValue = constraint.calculateEnergy();
                             double delta = newValue - oldValue;

@@ -4,7 +4,7 @@ namespace W3
 	/// <summary>
 	/// Structure that holds the data of a potential physical-like spring aligning 2 nodes.
 	/// </summary>
-	internal sealed class ogAK
+	internal sealed class AlignmentSpring
 	{
 		// ideal length
 		public double L { get; private set; }
@@ -14,7 +14,7 @@ namespace W3
 		private NodeInfo source;
 		private NodeInfo target;
 
-		internal ogAK(NodeInfo source, NodeInfo target)
+		internal AlignmentSpring(NodeInfo source, NodeInfo target)
 		{
 			Source = source;
 			Target = target;
