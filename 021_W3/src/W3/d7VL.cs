@@ -166,7 +166,7 @@ namespace W3
                             // Neighbour lists must be refreshed for the current order before swaps
                             // are evaluated, otherwise the crossing deltas would use stale
                             // positions.
-                            h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                            HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                             H7tA layerResult = TransposeLayer(i, layer, true, true);
                             // Only the last transposed layer decides whether another pass runs. An
                             // earlier layer that changed does not by itself force a repeat.
@@ -189,7 +189,7 @@ namespace W3
                     if (incrementalNodes[j] != null)
                     {
                         YList<Node> layer2 = layoutData.Layers[j];
-                        h7cI.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                        HierarchicalLayoutUtil.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                         H7tA layerResult2 = TransposeLayer(j, layer2, true, true);
                         changed2 = (layerResult2 & H7tA.F7tu) != 0;
                         result |= layerResult2;
@@ -238,10 +238,10 @@ namespace W3
                     continue;
                 }
 
-                blocked = blockHandler != null && h7cI.p7ty(left.Index, blocked, layoutData, groupingSupport, blockHandler);
+                blocked = blockHandler != null && HierarchicalLayoutUtil.p7ty(left.Index, blocked, layoutData, groupingSupport, blockHandler);
                 if (!blocked && CanSwap(left, right))
                 {
-                    result |= h7cI.x7c4(previousCell, cell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, false);
+                    result |= HierarchicalLayoutUtil.x7c4(previousCell, cell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, false);
                 }
             }
 
@@ -269,10 +269,10 @@ namespace W3
                     continue;
                 }
 
-                blocked = blockHandler != null && h7cI.X7tN(right.Index, blocked, layoutData, groupingSupport, blockHandler);
+                blocked = blockHandler != null && HierarchicalLayoutUtil.X7tN(right.Index, blocked, layoutData, groupingSupport, blockHandler);
                 if (!blocked && CanSwap(left, right))
                 {
-                    result |= h7cI.x7c4(cell, nextCell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, true);
+                    result |= HierarchicalLayoutUtil.x7c4(cell, nextCell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, true);
                 }
             }
 
@@ -488,7 +488,7 @@ namespace W3
             // The budget is the smaller of the abort controller's remaining time and the
             // configured maximum.
             availableMilliseconds = ((remainingTime < maximumDuration) ? remainingTime.TotalMilliseconds : maximumDuration.TotalMilliseconds);
-            layoutData = h7cI.a7cZ(graph, context, w7Vf(), false);
+            layoutData = HierarchicalLayoutUtil.a7cZ(graph, context, w7Vf(), false);
             crossingCounter = new LayerCrossingCounter(layoutData, GetEdgePairWeight);
             if (sequenceConstraints != null)
             {
@@ -516,7 +516,7 @@ namespace W3
                 // A fixed seed keeps the restarts reproducible, so the same input always gives the
                 // same order.
                 RandomSource random = new RandomSource(666L);
-                h7cI.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
+                HierarchicalLayoutUtil.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                 groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
                 blockHandler?.PrepareOrdering(layoutData.Layers, layoutData.SequenceIndices);
                 swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
@@ -550,7 +550,7 @@ namespace W3
                             {
                                 case 0:
                                 case 1:
-                                    h7cI.k7t7(layoutData, random, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
+                                    HierarchicalLayoutUtil.k7t7(layoutData, random, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                                     break;
                                 default:
                                     {
@@ -968,11 +968,11 @@ namespace W3
 
             if (fromAbove)
             {
-                h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
             }
             else
             {
-                h7cI.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
             }
 
             Node[] nodes = incrementalNodes[layerIndex];
@@ -1068,19 +1068,19 @@ namespace W3
                         if (fromAbove)
                         {
                             positions[nodeIndex] = slot;
-                            h7cI.G7t2(node, layoutData.TargetPortComparison, null, true);
+                            HierarchicalLayoutUtil.G7t2(node, layoutData.TargetPortComparison, null, true);
                             change -= crossingCounter.o7cn(node, fixedNode, layoutData.SequenceIndices);
                             positions[nodeIndex] += 2;
-                            h7cI.G7t2(node, layoutData.TargetPortComparison, null, true);
+                            HierarchicalLayoutUtil.G7t2(node, layoutData.TargetPortComparison, null, true);
                             change += crossingCounter.o7cn(fixedNode, node, layoutData.SequenceIndices);
                         }
                         else
                         {
                             positions[nodeIndex] = slot;
-                            h7cI.G7t2(node, null, layoutData.SourcePortComparison, true);
+                            HierarchicalLayoutUtil.G7t2(node, null, layoutData.SourcePortComparison, true);
                             change -= crossingCounter.t7cU(node, fixedNode, layoutData.SequenceIndices);
                             positions[nodeIndex] += 2;
-                            h7cI.G7t2(node, null, layoutData.SourcePortComparison, true);
+                            HierarchicalLayoutUtil.G7t2(node, null, layoutData.SourcePortComparison, true);
                             change += crossingCounter.t7cU(fixedNode, node, layoutData.SequenceIndices);
                         }
 
@@ -1316,7 +1316,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
                 TransposeLayer(layerIndex, layer, true, false);
             }
         }
@@ -1390,7 +1390,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                h7cI.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
                 TransposeLayer(layerIndex, layer, false, true);
             }
         }
@@ -1527,7 +1527,7 @@ namespace W3
                 return (float)((targetSize - 1) * positions[node.Index]) / (float)(layerSize - 1);
             }
 
-            return h7cI.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
         }
 
         private void UpdateMemberMedians(Node node, int layerSize, bool useOutEdges, int targetSize, int[] positions)
@@ -1568,7 +1568,7 @@ namespace W3
                 }
             }
 
-            return h7cI.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
         }
 
         /// <summary>

@@ -319,7 +319,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer <= lastLayer; layer++)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -336,7 +336,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer >= lastLayer; layer--)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -367,10 +367,10 @@ namespace zaldaNia.Layout.Hierarchical
                 next = current.Next;
                 GraphNode first = current.Info;
                 GraphNode second = next.Info;
-                blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(first.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(first.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (!blocked && this.CanSwap(first, second))
                 {
-                    result |= W3.h7cI.x7c4(current, next, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
+                    result |= W3.HierarchicalLayoutUtil.x7c4(current, next, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
                 }
             }
             return result;
@@ -389,10 +389,10 @@ namespace zaldaNia.Layout.Hierarchical
                 previous = previous.Previous;
                 GraphNode first = previous.Info;
                 GraphNode second = current.Info;
-                blocked = this.fixedOrderHandler != null && W3.h7cI.X7tN(second.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.X7tN(second.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (!blocked && this.CanSwap(first, second))
                 {
-                    result |= W3.h7cI.x7c4(previous, current, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
+                    result |= W3.HierarchicalLayoutUtil.x7c4(previous, current, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
                 }
             }
             return result;
@@ -458,7 +458,7 @@ namespace zaldaNia.Layout.Hierarchical
             // The time budget is the smaller of the abort controller's remaining time and
             // StopDuration. GetRoundCount and GetPatience read it.
             this.maxDurationMillis = remainingTime < this.stopDuration ? remainingTime.TotalMilliseconds : this.stopDuration.TotalMilliseconds;
-            this.data = W3.h7cI.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
+            this.data = W3.HierarchicalLayoutUtil.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
             this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
             this.costTracker = new W3.k7jr(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
@@ -483,7 +483,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // A fixed seed makes the random restarts, and so the result, the same for the same
                 // input.
                 W3.RandomSource random = new W3.RandomSource(666L);
-                W3.h7cI.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
+                W3.HierarchicalLayoutUtil.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                 this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                 this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                 this.swapRestriction?.SortLayers(this.data.Layers, this.data.SequenceIndices);
@@ -519,7 +519,7 @@ namespace zaldaNia.Layout.Hierarchical
                         RestartKind kind = (RestartKind)System.Math.Min(attempt / 2, 2);
                         if (kind == RestartKind.Reinitialize)
                         {
-                            W3.h7cI.k7t7(this.data, random, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
+                            W3.HierarchicalLayoutUtil.k7t7(this.data, random, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                             this.startLayerMode = StartLayerMode.Random;
                             // A longer cycle leaves more attempts of 4 or more, so each
                             // reinitialization makes later cycles spend more rounds perturbing the
@@ -1027,7 +1027,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
+                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
                 this.TransposeLayer(nodes, true, false);
             }
         }
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.h7cI.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
+                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
                 this.TransposeLayer(nodes, false, true);
             }
         }
@@ -1163,7 +1163,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // = 4.
                 return (float)((fixedCount - 1) * positions[node.Index]) / (float)(count - 1);
             }
-            return W3.h7cI.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
         }
 
         private void UpdateGroupMedianWeights(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1199,7 +1199,7 @@ namespace zaldaNia.Layout.Hierarchical
                     this.data.DegreeBuffer[size++] = this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
-            return W3.h7cI.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
         }
 
         private float BarycenterWeight(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1395,7 +1395,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
-                blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (blocked)
                 {
                     // Blocked nodes end the current run, and fixed nodes are never included in a

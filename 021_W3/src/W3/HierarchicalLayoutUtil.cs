@@ -11,7 +11,7 @@ namespace W3
   /// <summary>
   ///   Utility class for hierarchical layout algorithms.
   /// </summary>
-  internal static class h7cI
+  internal static class HierarchicalLayoutUtil
   {
     /// <summary>
     /// Creates the graph information used for crossing minimization and adds helper nodes for same-layer edges.
