@@ -522,7 +522,7 @@ namespace W3
                 swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
                 int[] bestPositions = new int[layoutData.SequenceIndices.Length];
                 int[] bestGroupData = new int[layoutData.GroupInfo.OrientationIds.Length];
-                Y7te best = Sweep(random);
+                ConfigurationCost best = Sweep(random);
                 layoutData.SaveSequence(bestPositions, bestGroupData);
                 if (HasTimeLeft())
                 {
@@ -543,7 +543,7 @@ namespace W3
                                 break;
                             }
 
-                            Y7te current;
+                            ConfigurationCost current;
                             // Rounds 0 and 1 of every four reseed the order through the helper.
                             // Rounds 2 and 3 assign random weights per layer instead.
                             switch (i & 3)
@@ -816,11 +816,11 @@ namespace W3
         /// should not continue. If an earlier sweep beat the final one, the best snapshot is
         /// restored.
         /// </summary>
-        private Y7te Sweep(RandomSource random)
+        private ConfigurationCost Sweep(RandomSource random)
         {
             bool improved = false;
-            Y7te best = new Y7te();
-            Y7te candidate = null;
+            ConfigurationCost best = new ConfigurationCost();
+            ConfigurationCost candidate = null;
             if (abortController.Check())
             {
                 return best;
@@ -860,7 +860,7 @@ namespace W3
             return best;
         }
 
-        private Y7te SweepOnce(bool topDown)
+        private ConfigurationCost SweepOnce(bool topDown)
         {
             currentGraph.MXLr();
             i34<Node, LayoutGrid.Column[]> columnCache = new i34<Node, LayoutGrid.Column[]>();
@@ -933,11 +933,11 @@ namespace W3
             return GetCurrentCrossings();
         }
 
-        private Y7te GetCurrentCrossings()
+        private ConfigurationCost GetCurrentCrossings()
         {
             double crossings = crossingCounter.d7cj();
             int sameLayerCount = sameLayerCrossings?.Y7jk() ?? 0;
-            return new Y7te(crossings, sameLayerCount);
+            return new ConfigurationCost(crossings, sameLayerCount);
         }
 
         /// <summary>

@@ -491,7 +491,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int[] bestEdgeData = new int[this.data.GroupInfo.OrientationIds.Length];
                 // The first sweep set is the baseline. Its order is saved at once so that later
                 // restarts can only replace it with a better score.
-                W3.Y7te best = this.RunSweeps(random, layoutContext);
+                W3.ConfigurationCost best = this.RunSweeps(random, layoutContext);
                 this.data.SaveSequence(bestPositions, bestEdgeData);
                 if (this.IsTimeLeft() && best.n7tP())
                 {
@@ -637,7 +637,7 @@ namespace zaldaNia.Layout.Hierarchical
                         this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                         this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                         this.swapRestriction?.SortLayers(this.data.Layers, this.data.SequenceIndices);
-                        W3.Y7te score = this.RunSweeps(random, layoutContext);
+                        W3.ConfigurationCost score = this.RunSweeps(random, layoutContext);
                         if (score.P7t8(best))
                         {
                             this.data.SaveSequence(bestPositions, bestEdgeData);
@@ -857,11 +857,11 @@ namespace zaldaNia.Layout.Hierarchical
             return new CellMover(this, cells, layerIndices);
         }
 
-        private W3.Y7te RunSweeps(W3.RandomSource random, HierarchicalLayoutContext context)
+        private W3.ConfigurationCost RunSweeps(W3.RandomSource random, HierarchicalLayoutContext context)
         {
             bool improved = false;
-            W3.Y7te best = new W3.Y7te();
-            W3.Y7te current = null;
+            W3.ConfigurationCost best = new W3.ConfigurationCost();
+            W3.ConfigurationCost current = null;
             int[] positions = new int[this.data.SequenceIndices.Length];
             int[] edgeData = new int[this.data.GroupInfo.OrientationIds.Length];
             // AnyRandom draws any mode from PNoX(4). Random (-1) draws from PNoX(2). Any other
@@ -905,7 +905,7 @@ namespace zaldaNia.Layout.Hierarchical
             return best;
         }
 
-        private W3.Y7te Sweep(StartLayerMode mode, W3.RandomSource random, HierarchicalLayoutContext context)
+        private W3.ConfigurationCost Sweep(StartLayerMode mode, W3.RandomSource random, HierarchicalLayoutContext context)
         {
             this.graph.MXLr();
             int startLayer;
@@ -947,11 +947,11 @@ namespace zaldaNia.Layout.Hierarchical
             return this.CreateScore();
         }
 
-        private W3.Y7te CreateScore()
+        private W3.ConfigurationCost CreateScore()
         {
             double crossings = this.crossingCounter.d7cj();
             int secondaryCost = this.costTracker?.Y7jk() ?? 0;
-            return new W3.Y7te(crossings, secondaryCost);
+            return new W3.ConfigurationCost(crossings, secondaryCost);
         }
 
         private void OrderByUpperLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)

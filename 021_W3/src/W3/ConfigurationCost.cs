@@ -6,7 +6,7 @@ namespace W3
   /// <summary>
   ///   Stores the cost of the configuration of the current graph and compares the cost of two configurations.
   /// </summary>
-  internal sealed class Y7te
+  internal sealed class ConfigurationCost
   {
     private readonly double totalCost;
     private readonly int selfLoopCount;
@@ -14,14 +14,14 @@ namespace W3
     /// <summary>
     ///   Creates a default cost for the current configuration
     /// </summary>
-    internal Y7te() : this(Double.MaxValue, Int32.MaxValue)
+    internal ConfigurationCost() : this(Double.MaxValue, Int32.MaxValue)
     {
     }
 
     /// <summary>
     ///   Creates a configuration of the current graph with the given cost
     /// </summary>
-    internal Y7te(double cost, int numberOfSelfLoops)
+    internal ConfigurationCost(double cost, int numberOfSelfLoops)
     {
       this.totalCost = cost;
       this.selfLoopCount = numberOfSelfLoops;
@@ -48,7 +48,7 @@ namespace W3
     /// </summary>
     /// <param name="cost">the cost to compare with</param>
     /// <returns>true if the current configuration cost is strictly lower, false otherwise</returns>
-    internal bool P7t8([NotNull] Y7te cost)
+    internal bool P7t8([NotNull] ConfigurationCost cost)
     {
       // With an equal cost, the fewer selfloops, the better.
       if (totalCost < cost.totalCost)
