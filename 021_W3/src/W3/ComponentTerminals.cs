@@ -8,20 +8,20 @@ namespace W3
     /// </summary>
     internal sealed class ComponentTerminals
     {
-        private readonly jWdu component;
+        private readonly SeriesParallelNodeKind component;
 
         private readonly Node source;
 
         private readonly Node target;
 
-        public ComponentTerminals(jWdu component, Node source, Node target)
+        public ComponentTerminals(SeriesParallelNodeKind component, Node source, Node target)
         {
             this.component = component;
             this.source = source;
             this.target = target;
         }
 
-        public jWdu GetComponent()
+        public SeriesParallelNodeKind GetComponent()
         {
             return component;
         }

@@ -440,7 +440,7 @@ namespace W3
             else if (s.cXEz(t) != null)
             {
                 node2 = decomposition.CreateNode(null, null);
-                nodeInfos[node2] = new rWdy(jWdu.xWdR, s, t);
+                nodeInfos[node2] = new rWdy(SeriesParallelNodeKind.xWdR, s, t);
             }
             else
             {
@@ -448,7 +448,7 @@ namespace W3
             }
 
             Node subNode = decomposition.CreateNode(null, null);
-            nodeInfos[subNode] = new rWdy(jWdu.LWde, s, t);
+            nodeInfos[subNode] = new rWdy(SeriesParallelNodeKind.LWde, s, t);
             nodePairsThatHaveBeenAdded[pair0] = subNode;
 
             SPNodePair pair1 = new SPNodePair(s, iNode1);
@@ -456,7 +456,7 @@ namespace W3
             if (!nodePairsThatHaveBeenAdded.ContainsKey(pair1))
             {
                 iNode21 = decomposition.CreateNode(null, null);
-                nodeInfos[iNode21] = new rWdy(jWdu.xWdR, s, iNode1);
+                nodeInfos[iNode21] = new rWdy(SeriesParallelNodeKind.xWdR, s, iNode1);
             }
             else
             {
@@ -469,7 +469,7 @@ namespace W3
             if (!nodePairsThatHaveBeenAdded.ContainsKey(pair2))
             {
                 iNode22 = decomposition.CreateNode(null, null);
-                nodeInfos[iNode22] = new rWdy(jWdu.xWdR, iNode1, t);
+                nodeInfos[iNode22] = new rWdy(SeriesParallelNodeKind.xWdR, iNode1, t);
             }
             else
             {
@@ -484,10 +484,10 @@ namespace W3
                 // pair0 was always written above, so this check depends on whether node2 is
                 // already a parallel node: if it is, the new series joins it; if not, a new
                 // parallel node wraps both.
-                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != jWdu.YWdM)
+                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != SeriesParallelNodeKind.YWdM)
                 {
                     Node node1 = decomposition.CreateNode(null, null);
-                    nodeInfos[node1] = new rWdy(jWdu.YWdM, s, t);
+                    nodeInfos[node1] = new rWdy(SeriesParallelNodeKind.YWdM, s, t);
                     nodePairsThatHaveBeenAdded[pair0] = node1;
                     decomposition.CreateEdge(node1, subNode, null, RelativePosition.After, null, RelativePosition.After);
                     decomposition.CreateEdge(node1, node2, null, RelativePosition.After, null, RelativePosition.After);

@@ -772,11 +772,11 @@ namespace zaldaNia.Layout.SeriesParallel
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
             // The kind of layouter depends on the node's configuration. Any value other than the
             // two tested here falls back to the last kind.
-            if (W3.jWdu.YWdM == nodeConfig.GetComponent())
+            if (W3.SeriesParallelNodeKind.YWdM == nodeConfig.GetComponent())
             {
                 layouter = new W3.kWdP();
             }
-            else if (W3.jWdu.LWde == nodeConfig.GetComponent())
+            else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
             {
                 layouter = new W3.GWdD();
             }
@@ -1068,7 +1068,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     Node source = node.YX3r.Source;
                     W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
-                    if (nodeConfig.GetComponent() == W3.jWdu.YWdM)
+                    if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.YWdM)
                     {
                         Edge edge = nodeConfig.GetSource().VX3d(nodeConfig.GetTarget());
                         hasSketchPosition[edge] = true;

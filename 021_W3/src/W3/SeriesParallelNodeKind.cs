@@ -4,7 +4,7 @@ namespace W3
     /// The kind of a node of the series-parallel decomposition tree: xWdR a single edge between the
     /// component's terminals (the default), YWdM a parallel composition, LWde a series composition.
     /// </summary>
-    internal enum jWdu
+    internal enum SeriesParallelNodeKind
     {
         xWdR,
         YWdM,
