@@ -19,7 +19,7 @@ namespace W3
         private double dampingFactor = 0.85;
         private double precision = 1E-3;
         private int maximumIterations = 20;
-        private rXtc weightMode = rXtc.eXtt;
+        private PageRankSpreading weightMode = PageRankSpreading.eXtt;
 
         public double DampingFactor
         {
@@ -47,7 +47,7 @@ namespace W3
             }
         }
 
-        public rXtc WeightMode
+        public PageRankSpreading WeightMode
         {
             get
             {
@@ -272,7 +272,7 @@ namespace W3
                         val1 += num;
                         nodeData[target] = num;
                     }
-                    if (this.WeightMode == rXtc.cXtq)
+                    if (this.WeightMode == PageRankSpreading.cXtq)
                     {
                         double val2 = 0.0;
                         double val3 = 0.0;
