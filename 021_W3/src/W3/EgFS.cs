@@ -361,7 +361,7 @@ namespace W3
             // generate centered position
             if (bOnEdge)
             {
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgV1, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgV1, false );
             }
 
             // This is always false, so only the !bSegRightOrHoriz branches of the conditions below
@@ -376,8 +376,8 @@ namespace W3
             {
                 // Side placements are added twice. The distance rules later give the pair
                 // different distances, one on the line and one at the preferred distance.
-                result[ idx++ ] = new PositionDescriptor( hgVE.egV3, true );
-                result[ idx++ ] = new PositionDescriptor( hgVE.egV3, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, true );
             }
             else if (bRightOfEdge &&
                      ((bSegRightOrHoriz && bSegMovingUp) ||
@@ -387,8 +387,8 @@ namespace W3
                         (bSegMovingRight && bSegHoriz && bLeftInNorth) ||
                         (bSegMovingLeft && bSegHoriz && bRightInNorth)))))
             {
-                result[ idx++ ] = new PositionDescriptor( hgVE.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( hgVE.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
             }
 
             if ( bLeftOfEdge &&
@@ -399,8 +399,8 @@ namespace W3
                        ( bSegMovingRight && bSegHoriz && bLeftInNorth ) ||
                        ( bSegMovingLeft && bSegHoriz && bRightInNorth ) ) ) ) )
             {
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgVl, false );
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
             }
             else if ( bRightOfEdge &&
                       ( ( bSegRightOrHoriz && ( bSegMovingDown || bSegHoriz ) ) ||
@@ -409,19 +409,19 @@ namespace W3
                             ( bSegMovingRight && bSegHoriz && bRightInNorth ) ||
                             ( bSegMovingLeft && bSegHoriz && bLeftInNorth ) ) ) ) )
             {
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgVl, true );
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgVl, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, true );
             }
 
             // With no side or centre preference matched, all five positions are used: centre, then
             // two per side.
             if ( idx == 0 )
             {
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgV1, false );
-                result[ idx++ ] = new PositionDescriptor( hgVE.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( hgVE.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgVl, false );
-                result[ idx++ ] = new PositionDescriptor( hgVE.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgV1, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
             }
             else if ( idx < 5 )
             {
@@ -552,7 +552,7 @@ namespace W3
                 return 1;
             }
             double cVal;
-            if ( posDesc.Placement == hgVE.TgV1 && labelConstraint.AllowsOnEdge() )
+            if ( posDesc.Placement == EdgeLabelSegmentSide.TgV1 && labelConstraint.AllowsOnEdge() )
             {
                 cVal = 0;
             }
@@ -601,10 +601,10 @@ namespace W3
             FXwh edgeL = labelDir.kXwp(-Math.PI / 2);
             edgeL.mXwV();
 
-            hgVE rot = posDesc.Placement;
+            EdgeLabelSegmentSide rot = posDesc.Placement;
             // The centre placement, an unmirrored egV3 and a mirrored TgVl all use the plain
             // angle. The other sides use the right-side rotation rule.
-            if ( rot == hgVE.TgV1 || (rot == hgVE.egV3 && !posDesc.Mirrored) || (rot == hgVE.TgVl && posDesc.Mirrored))
+            if ( rot == EdgeLabelSegmentSide.TgV1 || (rot == EdgeLabelSegmentSide.egV3 && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
             {
                 // label must be aligned
                 FXwh labelDir2 = null;
@@ -666,7 +666,7 @@ namespace W3
         /// </summary>
         private static void PlaceLabel( OrientedRectangle orientedLayout, LineSegment edgeSegment, PointD pointVal, PositionDescriptor posDesc )
         {
-            if ( posDesc.Placement == hgVE.TgV1 )
+            if ( posDesc.Placement == EdgeLabelSegmentSide.TgV1 )
             {
                 orientedLayout.SetCenter( pointVal.X, pointVal.Y );
             }
@@ -675,7 +675,7 @@ namespace W3
                 // UXw4 derives the side direction from the segment direction. egV3 negates it to
                 // go to the opposite side.
                 FXwh horzDir = FXwh.UXw4(edgeSegment.GetPointVector());
-                if ( posDesc.Placement == hgVE.egV3 )
+                if ( posDesc.Placement == EdgeLabelSegmentSide.egV3 )
                 {
                     horzDir = new FXwh( -horzDir.oXJ2(), -horzDir.TXJX() );
                 }
@@ -823,7 +823,7 @@ namespace W3
             /// <summary>
             ///   The placement used by the current position.
             /// </summary>
-            internal readonly hgVE Placement;
+            internal readonly EdgeLabelSegmentSide Placement;
 
             /// <summary>
             ///   Whether the alignment of the label is mirrored for this position.
@@ -845,7 +845,7 @@ namespace W3
             /// </summary>
             internal int Distance;
 
-            internal PositionDescriptor( hgVE placement, bool mirrored )
+            internal PositionDescriptor( EdgeLabelSegmentSide placement, bool mirrored )
             {
                 this.Placement = placement;
                 this.Mirrored = mirrored;

@@ -3,7 +3,7 @@ namespace W3
   /// <summary>
   /// Where an edge label candidate lies relative to the edge segment.
   /// </summary>
-  internal enum hgVE
+  internal enum EdgeLabelSegmentSide
   {
     /// <summary>On the segment, centered.</summary>
     TgV1,
