@@ -391,7 +391,7 @@ namespace W3
             return k2QT.X2QK() == k2QT;
         }
 
-        public aNN<w2Q7> b2QR()
+        public IForwardIterator<w2Q7> b2QR()
         {
             return new Cursor(this);
         }
@@ -518,7 +518,7 @@ namespace W3
         public override string ToString()
         {
             string text = "[";
-            aNN<w2Q7> cursor = b2QR();
+            IForwardIterator<w2Q7> cursor = b2QR();
             while (cursor.HasNext)
             {
                 if (text != "[") text += ", ";
@@ -531,7 +531,7 @@ namespace W3
         /// Forward cursor that starts at the sentinel and stops when the next cell is the sentinel
         /// again, so it visits each item once.
         /// </summary>
-        private sealed class Cursor : aNN<w2Q7>
+        private sealed class Cursor : IForwardIterator<w2Q7>
         {
             internal CircularListCell current;
             private readonly CircularList list;

@@ -486,7 +486,7 @@ namespace W3
                 // without a grid.
                 double gridPenalty = (this.spine.grid == null || this.spine.grid.CoversGridLine(this.interval, this.spine.horizontal)) ? 0d : 1d;
                 double distancePenalty = 0;
-                aNN<YWxq> cursor = this.obstacles.hRY();
+                IForwardIterator<YWxq> cursor = this.obstacles.hRY();
                 while (cursor.HasNext)
                 {
                     YWxq obstacle = cursor.Next();

@@ -80,7 +80,7 @@ namespace W3
 				if (cell != null)
 				{
 					zaldaNia.Geometry.PointD end = cell.Info;
-					aNN<double> ratios = Y7L.k7u<double>(segment.Distances);
+					IForwardIterator<double> ratios = Y7L.k7u<double>(segment.Distances);
 					while (ratios.HasNext)
 					{
 						double ratio = ratios.Next();
@@ -128,7 +128,7 @@ namespace W3
 				if (length > 0d)
 				{
 					IList<double> ratios = new List<double>();
-					aNN<double> distances = Y7L.k7u<double>(Distances);
+					IForwardIterator<double> distances = Y7L.k7u<double>(Distances);
 					while (distances.HasNext)
 					{
 						double distance = distances.Next();

@@ -50,7 +50,7 @@ namespace W3
       }
     }
 
-    public static aNN<T> CreateIterator<T>(this System.Collections.Generic.ICollection<T> collection)
+    public static IForwardIterator<T> CreateIterator<T>(this System.Collections.Generic.ICollection<T> collection)
     {
       // A YList supplies its own iterator, which is checked before the general IList case.
       if (collection is zaldaNia.Utils.YList<T> list)
@@ -147,7 +147,7 @@ namespace W3
     /// Returns an Iterator over all key/value pairs of this dictionary.
     /// </summary>
     /// <returns>iterator over key/value pairs</returns>
-    public static aNN<System.Collections.Generic.KeyValuePair<TKey, TValue>> CreateEntryIterator<TKey, TValue>(this System.Collections.Generic.IDictionary<TKey, TValue> dictionary) where TKey : class where TValue : class
+    public static IForwardIterator<System.Collections.Generic.KeyValuePair<TKey, TValue>> CreateEntryIterator<TKey, TValue>(this System.Collections.Generic.IDictionary<TKey, TValue> dictionary) where TKey : class where TValue : class
     {
       return new DictionaryEntryIterator<TKey, TValue>(dictionary.GetEnumerator());
     }
@@ -180,7 +180,7 @@ namespace W3
     /// Reads the list by index on every call, so elements added at the end during iteration are
     /// still visited.
     /// </summary>
-    internal sealed class ListIterator<T> : aNN<T>
+    internal sealed class ListIterator<T> : IForwardIterator<T>
     {
       private readonly System.Collections.Generic.IList<T> list;
       private int index;
@@ -213,7 +213,7 @@ namespace W3
     /// <summary>
     /// Adapts a .NET enumerator to HasNext/Next by looking one element ahead.
     /// </summary>
-    private sealed class EnumeratorIterator<T> : aNN<T>
+    private sealed class EnumeratorIterator<T> : IForwardIterator<T>
     {
       private readonly System.Collections.Generic.IEnumerator<T> enumerator;
       private bool needsAdvance;
@@ -252,7 +252,7 @@ namespace W3
       }
     }
 
-    internal sealed class DictionaryEntryIterator<TKey, TValue> : aNN<System.Collections.Generic.KeyValuePair<TKey, TValue>> where TKey : class
+    internal sealed class DictionaryEntryIterator<TKey, TValue> : IForwardIterator<System.Collections.Generic.KeyValuePair<TKey, TValue>> where TKey : class
     {
       private bool needsAdvance;
       private bool hasNext;

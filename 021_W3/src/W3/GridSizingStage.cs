@@ -894,7 +894,7 @@ namespace W3
           if (columns != null && columns.tRP != 0)
           {
             cgB.RgC<LayoutGrid.Column>(columns);
-            aNN<LayoutGrid.Column> enumeratorColumns = columns.hRY();
+            IForwardIterator<LayoutGrid.Column> enumeratorColumns = columns.hRY();
             while (enumeratorColumns.HasNext)
             {
               YList<LayoutGrid.Column> mergedColumns = new YList<LayoutGrid.Column>();

@@ -16,15 +16,15 @@ namespace W3
 		protected override void ANSO()
 		{
 		}
-		internal override aNN<zaldaNia.Layout.Graph.Edge> cNSr(zaldaNia.Layout.Graph.Node node)
+		internal override IForwardIterator<zaldaNia.Layout.Graph.Edge> cNSr(zaldaNia.Layout.Graph.Node node)
 		{
 			return new H2ir.EdgeIterator(node);
 		}
-		internal override aNN<zaldaNia.Layout.Graph.Node> xNSo()
+		internal override IForwardIterator<zaldaNia.Layout.Graph.Node> xNSo()
 		{
 			return new H2ir.NodeIterator(this);
 		}
-		private sealed class EdgeIterator : aNN<zaldaNia.Layout.Graph.Edge>
+		private sealed class EdgeIterator : IForwardIterator<zaldaNia.Layout.Graph.Edge>
 		{
 			internal readonly zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor;
 			public EdgeIterator(zaldaNia.Layout.Graph.Node node)
@@ -49,7 +49,7 @@ namespace W3
 				return edge;
 			}
 		}
-		private sealed class NodeIterator : aNN<zaldaNia.Layout.Graph.Node>
+		private sealed class NodeIterator : IForwardIterator<zaldaNia.Layout.Graph.Node>
 		{
 			internal readonly zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Node> cursor;
 			private readonly H2ir owner;

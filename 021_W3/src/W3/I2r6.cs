@@ -28,7 +28,7 @@ namespace W3
     }
 
     protected abstract void ANSO();
-    internal abstract aNN<zaldaNia.Layout.Graph.Edge> cNSr(zaldaNia.Layout.Graph.Node node);
-    internal abstract aNN<zaldaNia.Layout.Graph.Node> xNSo();
+    internal abstract IForwardIterator<zaldaNia.Layout.Graph.Edge> cNSr(zaldaNia.Layout.Graph.Node node);
+    internal abstract IForwardIterator<zaldaNia.Layout.Graph.Node> xNSo();
   }
 }

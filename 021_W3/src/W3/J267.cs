@@ -235,7 +235,7 @@ namespace W3
 			// Segment ids are assigned 0..count-1 in creation order, so indexing by P2Bc fills the
 			// whole array.
 			segmentsById = new B2Ba[f26o()];
-			aNN<B2Ba> cursor = segments.hRY();
+			IForwardIterator<B2Ba> cursor = segments.hRY();
 			while (cursor.HasNext)
 			{
 				B2Ba entry = cursor.Next();

@@ -170,7 +170,7 @@ namespace W3
 			for (i = 0; i < conDEdges.Length; i++)
 				conDEdges[i] = new zaldaNia.Utils.YList<K2oY>();
 			
-			aNN<zaldaNia.Layout.Graph.Node> nodesInOrder = a.xNSo();
+			IForwardIterator<zaldaNia.Layout.Graph.Node> nodesInOrder = a.xNSo();
 			while (nodesInOrder.HasNext)
 			{
 				zaldaNia.Layout.Graph.Node n = nodesInOrder.Next();
@@ -210,7 +210,7 @@ namespace W3
 						newSortedNodes[newNSIndex] = m1;
 						newNSIndex++;
 						
-						aNN<zaldaNia.Layout.Graph.Edge> eIter = a.cNSr(m1.c2GD());
+						IForwardIterator<zaldaNia.Layout.Graph.Edge> eIter = a.cNSr(m1.c2GD());
 						while (eIter.HasNext)
 						{
 							zaldaNia.Layout.Graph.Edge e = eIter.Next();
@@ -327,7 +327,7 @@ namespace W3
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
 					}
 					
-					aNN<w2Q7> subnodeIter = m1.v2GO().b2QR();
+					IForwardIterator<w2Q7> subnodeIter = m1.v2GO().b2QR();
 					while (subnodeIter.HasNext)
 					{
 						collAux1.Add(subnodeIter.Next().u2QX());
@@ -1326,7 +1326,7 @@ namespace W3
 		/// Without a computed order, iteration falls back to the base order. This covers the
 		/// constructors without face data and graphs with no edges.
 		/// </summary>
-		internal override aNN<zaldaNia.Layout.Graph.Node> xNSo()
+		internal override IForwardIterator<zaldaNia.Layout.Graph.Node> xNSo()
 		{
 			if (edgeOrder == null)
 				return base.xNSo();
@@ -1335,7 +1335,7 @@ namespace W3
 		}
 		
 		
-		private sealed class  OrderedNodeIterator:aNN<zaldaNia.Layout.Graph.Node>
+		private sealed class  OrderedNodeIterator:IForwardIterator<zaldaNia.Layout.Graph.Node>
 		{
 			internal int currentIndex;
 			private readonly I2ie enclosing_instance;

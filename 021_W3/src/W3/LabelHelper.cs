@@ -13,9 +13,9 @@ namespace W3 {
 
         protected abstract void Initialize();
 
-        internal abstract aNN<zaldaNia.Layout.Graph.Edge> GetEdges(zaldaNia.Layout.Graph.Node node);
+        internal abstract IForwardIterator<zaldaNia.Layout.Graph.Edge> GetEdges(zaldaNia.Layout.Graph.Node node);
 
-        internal abstract aNN<zaldaNia.Layout.Graph.Node> GetNodes();
+        internal abstract IForwardIterator<zaldaNia.Layout.Graph.Node> GetNodes();
 
         internal GraphAdapter() {
         }

@@ -100,7 +100,7 @@ namespace W3 {
 				}
 			}
 			entries.Sort();
-			aNN<LabelEntry> cursor = entries.hRY();
+			IForwardIterator<LabelEntry> cursor = entries.hRY();
 			while (cursor.HasNext) {
 				EQJ label = cursor.Next().Label;
 				// The last label is added a second time, shifted by labelSpacing away from the
@@ -254,7 +254,7 @@ namespace W3 {
 			}
 		
 			entries.Sort();
-			aNN<LabelEntry> cursor = entries.hRY();
+			IForwardIterator<LabelEntry> cursor = entries.hRY();
 			while (cursor.HasNext) {
 				EQJ label = cursor.Next().Label;
 				bool isLast = !cursor.HasNext;

@@ -1492,7 +1492,7 @@ namespace W3
         {
         }
 
-        internal RingQueue(aNN<T> source,int capacity):this(capacity)
+        internal RingQueue(IForwardIterator<T> source,int capacity):this(capacity)
         {
             while(source.HasNext)
             {

@@ -20,7 +20,7 @@ internal class PolylineEdgeRouter : PolarEdgeRouterBase
     if (polarPoints.Count < 3)
       return YList<PointD>.EmptyList;
     YList<PointD> points = new YList<PointD>();
-    aNN<PolarPoint> cursor = polarPoints.hRY();
+    IForwardIterator<PolarPoint> cursor = polarPoints.hRY();
     // Skips the first point.
     cursor.Next();
     for (int index = 0; index < polarPoints.Count - 2; ++index)

@@ -1369,7 +1369,7 @@ namespace W3
           return treatEdges;
         }
         
-        private static void AddUnvisited(YList<Edge> target, aNN<Edge> crs, FYu<Edge> visited) {
+        private static void AddUnvisited(YList<Edge> target, IForwardIterator<Edge> crs, FYu<Edge> visited) {
           while (crs.HasNext) {
             Edge innerEdge = crs.Next();
             if (!visited.JYr(innerEdge)) {

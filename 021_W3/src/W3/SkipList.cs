@@ -401,7 +401,7 @@ namespace W3
 			return PreviousOf(tail);
 		}
 
-		internal aNN<T> Items()
+		internal IForwardIterator<T> Items()
 		{
 			return new CellEnumerator(this, head);
 		}
@@ -500,7 +500,7 @@ namespace W3
 			builder.Append("SkipList{ size: ");
 			builder.Append(Size());
 			builder.Append("; ");
-	  aNN<T> items = Items();
+	  IForwardIterator<T> items = Items();
 	  while (items.HasNext)
 	  {
 		T item = items.Next();
@@ -553,7 +553,7 @@ namespace W3
 		/// Yields the items after the start cell in order; Next must not be called when HasNext is
 		/// false.
 		/// </summary>
-		private sealed class CellEnumerator : aNN<T>
+		private sealed class CellEnumerator : IForwardIterator<T>
 		{
 			private Cell current;
 

@@ -837,17 +837,17 @@ namespace W3
 			return before != this.count;
 		}
 
-		internal aNN<KeyValuePair<TKey, TValue>> CreateEntryIterator()
+		internal IForwardIterator<KeyValuePair<TKey, TValue>> CreateEntryIterator()
 		{
 			return new TreeMap<TKey, TValue>.Enumerator(this);
 		}
 
-		internal aNN<TKey> CreateKeyIterator()
+		internal IForwardIterator<TKey> CreateKeyIterator()
 		{
 			return new TreeMap<TKey, TValue>.KeyIteratorAdapter(this.CreateEntryIterator());
 		}
 
-		internal aNN<TValue> CreateValueIterator()
+		internal IForwardIterator<TValue> CreateValueIterator()
 		{
 			return new TreeMap<TKey, TValue>.ValueIteratorAdapter(this.CreateEntryIterator());
 		}
@@ -1234,9 +1234,9 @@ namespace W3
 			private readonly TreeMap<TKey, TValue> dictionary;
 		}
 
-		private sealed class KeyIteratorAdapter : aNN<TKey>
+		private sealed class KeyIteratorAdapter : IForwardIterator<TKey>
 		{
-			public KeyIteratorAdapter(aNN<KeyValuePair<TKey, TValue>> iterator)
+			public KeyIteratorAdapter(IForwardIterator<KeyValuePair<TKey, TValue>> iterator)
 			{
 				this.iterator = iterator;
 			}
@@ -1254,12 +1254,12 @@ namespace W3
 				return this.iterator.Next().Key;
 			}
 
-			private readonly aNN<KeyValuePair<TKey, TValue>> iterator;
+			private readonly IForwardIterator<KeyValuePair<TKey, TValue>> iterator;
 		}
 
-		private sealed class ValueIteratorAdapter : aNN<TValue>
+		private sealed class ValueIteratorAdapter : IForwardIterator<TValue>
 		{
-			public ValueIteratorAdapter(aNN<KeyValuePair<TKey, TValue>> iterator)
+			public ValueIteratorAdapter(IForwardIterator<KeyValuePair<TKey, TValue>> iterator)
 			{
 				this.iterator = iterator;
 			}
@@ -1277,7 +1277,7 @@ namespace W3
 				return this.iterator.Next().Value;
 			}
 
-			private readonly aNN<KeyValuePair<TKey, TValue>> iterator;
+			private readonly IForwardIterator<KeyValuePair<TKey, TValue>> iterator;
 		}
 
 		/// <summary>
@@ -1285,7 +1285,7 @@ namespace W3
 		/// so later tree changes do not alter what it yields; this is what lets the RemoveWhere
 		/// methods delete nodes while iterating.
 		/// </summary>
-		private sealed class Enumerator : IEnumerator<KeyValuePair<TKey, TValue>>, IEnumerator, IDisposable, aNN<KeyValuePair<TKey, TValue>>
+		private sealed class Enumerator : IEnumerator<KeyValuePair<TKey, TValue>>, IEnumerator, IDisposable, IForwardIterator<KeyValuePair<TKey, TValue>>
 		{
 			internal Enumerator(TreeMap<TKey, TValue> dictionary)
 			{
@@ -1365,7 +1365,7 @@ namespace W3
 			/// HasNext calls do not skip entries; Next then returns the already loaded Current
 			/// instead of advancing again.
 			/// </summary>
-			bool aNN<KeyValuePair<TKey, TValue>>.HasNext
+			bool IForwardIterator<KeyValuePair<TKey, TValue>>.HasNext
 			{
 				get
 				{
@@ -1378,7 +1378,7 @@ namespace W3
 				}
 			}
 
-			KeyValuePair<TKey, TValue> aNN<KeyValuePair<TKey, TValue>>.Next()
+			KeyValuePair<TKey, TValue> IForwardIterator<KeyValuePair<TKey, TValue>>.Next()
 			{
 				if (this.peeked)
 				{

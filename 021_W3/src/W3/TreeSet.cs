@@ -93,7 +93,7 @@ namespace W3
 			return (map.Count == 0);
 		}
 
-		public aNN<T> GetKeys()
+		public IForwardIterator<T> GetKeys()
 		{
 			return map.CreateKeyIterator();
 		}

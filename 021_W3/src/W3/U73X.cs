@@ -683,7 +683,7 @@ internal sealed class U73X
       int lastBeforeIndex = -1;
       int firstAfterIndex = -1;
       int index = 0;
-      aNN<ListCell<Node>> cells = nodeList.hRY();
+      IForwardIterator<ListCell<Node>> cells = nodeList.hRY();
       while (cells.HasNext)
       {
         ListCell<Node> cell = cells.Next();

@@ -51,7 +51,7 @@ namespace W3
             list.RemoveAt(lastIndex);
             return last;
         }
-        public static aNN<T> CreateIterator<T>(this List<T> list)
+        public static IForwardIterator<T> CreateIterator<T>(this List<T> list)
         {
             return new ListIterator<T>(list, 0);
         }
@@ -89,7 +89,7 @@ namespace W3
             }
             return array;
         }
-        sealed class ListIterator<T> : aNN<T>
+        sealed class ListIterator<T> : IForwardIterator<T>
         {
             int index;
             readonly int count;

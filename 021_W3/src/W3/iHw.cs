@@ -2155,7 +2155,7 @@ namespace W3 {
 			YList<LayoutGrid.Row> rows = obY.GetRows();
 			double[] res = new double[rows.Count + 1];
 			int i = 0;
-			aNN<LayoutGrid.Row> enumL = rows.hRY();
+			IForwardIterator<LayoutGrid.Row> enumL = rows.hRY();
 			while(enumL.HasNext) {
 				LayoutGrid.Row row = enumL.Next();
 				res[i] = row.Position;
@@ -2177,7 +2177,7 @@ namespace W3 {
 			YList<LayoutGrid.Column> columns = obY.GetColumns();
 			double[] res = new double[columns.Count + 1];
 			int i = 0;
-			aNN<LayoutGrid.Column> enumL = columns.hRY();
+			IForwardIterator<LayoutGrid.Column> enumL = columns.hRY();
 			while(enumL.HasNext) {
 				LayoutGrid.Column column = enumL.Next();
 				res[i] = column.Position;
@@ -3041,7 +3041,7 @@ namespace W3 {
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {
-					aNN<PointD> points = W3.Y7L.k7u(me);
+					IForwardIterator<PointD> points = W3.Y7L.k7u(me);
 					while(points.HasNext) {
 						PointD cord = points.Next();
 						if(!Enumerable.Any(e.Bends, bend => bend.Location.DistanceTo(cord) < 0.001)) {

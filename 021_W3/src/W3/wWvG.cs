@@ -80,10 +80,10 @@ namespace W3
 			}
 			HashSet<object> hashSet = new HashSet<object>(labels);
 			HashSet<object> hashSet2 = new HashSet<object>(otherLabels);
-			aNN<object> aNN = W3.Y7L.k7u(hashSet);
-			while (aNN.HasNext)
+			IForwardIterator<object> IForwardIterator = W3.Y7L.k7u(hashSet);
+			while (IForwardIterator.HasNext)
 			{
-				if (!hashSet2.Contains(aNN.Next()))
+				if (!hashSet2.Contains(IForwardIterator.Next()))
 				{
 					return false;
 				}

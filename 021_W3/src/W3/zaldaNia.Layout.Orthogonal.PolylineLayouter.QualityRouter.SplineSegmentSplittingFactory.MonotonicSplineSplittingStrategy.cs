@@ -185,7 +185,7 @@ namespace W3
 			if (entries != null && entries.Count > 0)
 			{
 				CellOccupancy routeInfoMap = cell.GetAttachedData();
-				aNN<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
+				IForwardIterator<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
 				while (iter.HasNext)
 				{
 					EdgeSegmentsEntry entry = iter.Next();

@@ -660,7 +660,7 @@ namespace W3
 				set . Add ( item ) ;
 			}
 		}
-		public static aNN < T > AsCollection < T >( this HashSet < T > set )
+		public static IForwardIterator < T > AsCollection < T >( this HashSet < T > set )
 		{
 			return Y7L . k7u ( set ) ;
 		}

@@ -505,9 +505,9 @@ namespace zaldaNia.Utils
     internal void mRL(ListCell<T> cell, T item) => cell.info = item;
 
     /// <summary>A forward iterator from the first cell on.</summary>
-    internal aNN<T> hRY() => new CellIterator(firstCell);
+    internal IForwardIterator<T> hRY() => new CellIterator(firstCell);
 
-    private sealed class CellIterator : aNN<T>
+    private sealed class CellIterator : IForwardIterator<T>
     {
       private ListCell<T> cell;
 

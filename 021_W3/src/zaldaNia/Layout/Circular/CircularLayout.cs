@@ -1901,7 +1901,7 @@ namespace zaldaNia.Layout.Circular
                         double maxHeight = 0;
                         double maxWidth = 0;
                         int degreeCount = 0;
-                        W3.aNN<LabelInfo> ownerIterator = collectedLabelInfosList.hRY();
+                        W3.IForwardIterator<LabelInfo> ownerIterator = collectedLabelInfosList.hRY();
                         while(ownerIterator.HasNext)
                         {
                             LabelInfo surrogate = ownerIterator.Next();

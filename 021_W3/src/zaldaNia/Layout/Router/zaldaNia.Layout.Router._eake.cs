@@ -146,7 +146,7 @@ namespace zaldaNia.Layout.Router {
             foreach (Edge edge in graph.Edges) {
                 YWxq path = paths.WWtA(edge);
                 if (path != null) {
-                    aNN<PointD> points = path.YW8m().hRY();
+                    IForwardIterator<PointD> points = path.YW8m().hRY();
                     // The first point is skipped so that the enumerator lines up with QW8g(index),
                     // which starts at 1. The loop ends at whichever runs out first.
                     points.Next();

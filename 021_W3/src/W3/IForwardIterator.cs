@@ -4,7 +4,7 @@ namespace W3
   /// A forward iterator that tells whether an element is left before it is taken
   /// (implemented by the list, tree-map, skip-list and enumerator adapters).
   /// </summary>
-  internal interface aNN<T>
+  internal interface IForwardIterator<T>
   {
     /// <summary>Whether another element is left.</summary>
     bool HasNext { get; }
