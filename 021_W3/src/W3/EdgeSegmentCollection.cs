@@ -12,7 +12,7 @@ namespace W3
     internal sealed class EdgeSegmentCollection :
         ILinkedItemEnumerable<EdgeSegment>,
         IReadOnlyList<EdgeSegment>,
-        NN5<EdgeSegment>
+        INavigableSequence<EdgeSegment>
     {
         private readonly PathPointCollection pathPoints;
 

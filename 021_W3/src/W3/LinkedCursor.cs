@@ -8,10 +8,10 @@ namespace W3
 	/// </summary>
 	internal sealed class LinkedCursor<T> : ICursor<T> where T : class
 	{
-		private readonly NN5<T> list;
+		private readonly INavigableSequence<T> list;
 		private T current;
 
-		public LinkedCursor(NN5<T> list)
+		public LinkedCursor(INavigableSequence<T> list)
 		{
 			this.list = list;
 			current = list.First;

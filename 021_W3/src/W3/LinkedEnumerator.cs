@@ -10,11 +10,11 @@ namespace W3
 	/// </summary>
 	internal sealed class LinkedEnumerator<T> : IEnumerator<T>, IEnumerator, IDisposable where T : class
   {
-    private readonly NN5<T> list;
+    private readonly INavigableSequence<T> list;
     private bool started;
     private T current;
 
-    public LinkedEnumerator(NN5<T> list)
+    public LinkedEnumerator(INavigableSequence<T> list)
     {
       this.list = list;
     }

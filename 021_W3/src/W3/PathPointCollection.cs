@@ -14,7 +14,7 @@ namespace W3
     internal sealed class PathPointCollection :
         ILinkedItemEnumerable<zaldaNia.Layout.Graph.EdgePathPoint>,
         IReadOnlyList<zaldaNia.Layout.Graph.EdgePathPoint>,
-        NN5<zaldaNia.Layout.Graph.EdgePathPoint>
+        INavigableSequence<zaldaNia.Layout.Graph.EdgePathPoint>
     {
         private readonly zaldaNia.Layout.Graph.Edge edge;
 

@@ -63,7 +63,7 @@ namespace zaldaNia.Utils
     /// <remarks>
     /// Based on the given index, decides from which direction is the fastest to reach the item at index.
     /// </remarks>
-    internal static TCell GetAt<TCell>(this NN5<TCell> list, int index) where TCell : class
+    internal static TCell GetAt<TCell>(this INavigableSequence<TCell> list, int index) where TCell : class
     {
       int count = list.Count;
       if (index < -count || index >= count)

@@ -679,7 +679,7 @@ namespace zaldaNia.Layout.Graph {
     }
 
     private sealed class EdgesDirected : ILinkedItemEnumerable<Edge>,
-                                    IReadOnlyList<Edge>,W3.NN5<Edge> {
+                                    IReadOnlyList<Edge>,W3.INavigableSequence<Edge> {
       public EdgesDirected(Node node, bool incoming) { owner = node; isIncoming = incoming; }
 
       public Edge? this[int i] {

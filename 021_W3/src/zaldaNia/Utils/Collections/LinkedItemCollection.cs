@@ -10,7 +10,7 @@ namespace zaldaNia.Utils.Collections
   /// A collection whose items link to their neighbours: it knows its ends and steps from an item
   /// to the next or previous one.
   /// </summary>
-  internal interface LinkedItemCollection<T> : NN5<T> where T : class
+  internal interface LinkedItemCollection<T> : INavigableSequence<T> where T : class
   {
   }
 
@@ -19,11 +19,11 @@ namespace zaldaNia.Utils.Collections
   /// </summary>
   internal sealed class LinkedItemEnumerator<T> : IEnumerator<T> where T : class
   {
-    private readonly NN5<T> list;
+    private readonly INavigableSequence<T> list;
     private T current;
     private bool started;
 
-    internal LinkedItemEnumerator(NN5<T> list)
+    internal LinkedItemEnumerator(INavigableSequence<T> list)
     {
       this.list = list;
     }

@@ -4,7 +4,7 @@ namespace W3
     /// Interface that defines basic methods for navigating a sequence of items.
     /// </summary>
     /// <typeparam name="TItem">The iterated type.</typeparam>
-    internal interface NN5<TItem> where TItem: class
+    internal interface INavigableSequence<TItem> where TItem: class
     {
         /// <summary>Gets the number of items in the iterable.</summary>
         int Count { get; }
