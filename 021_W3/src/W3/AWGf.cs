@@ -18,7 +18,7 @@ namespace W3
 	internal sealed class AWGf
 	{
 		private readonly PathSearchConfiguration configuration;
-		private readonly gWS3 partition;
+		private readonly ObstacleRouterPartition partition;
 		private bool usePortCandidates;
 		private bool useGroupEntrance;
 		private bool considerCrossings;
@@ -51,7 +51,7 @@ namespace W3
 		{
 			this.candidateIntervals = new OrthogonalInterval[3];
 			this.configuration = configuration;
-			this.partition = (gWS3) configuration.Partition;
+			this.partition = (ObstacleRouterPartition) configuration.Partition;
 			this.crossingCostCache = zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, double?>();
 		}
 

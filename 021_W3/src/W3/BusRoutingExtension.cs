@@ -21,7 +21,7 @@ namespace W3
       busStructure = configuration.GetLayoutDataProvider().GetExistingPorts();
       if (busStructure != null)
       {
-        gWS3 partition = configuration.GetRouterPartition();
+        ObstacleRouterPartition partition = configuration.GetRouterPartition();
         busSourceCells = new List<PartitionCell>();
         cellToBusNode = new Myk<PartitionCell, Node>();
         System.Collections.Generic.HashSet<PartitionCell> visitedCells = new System.Collections.Generic.HashSet<PartitionCell>();

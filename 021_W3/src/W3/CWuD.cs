@@ -533,7 +533,7 @@ namespace W3
     /// routes between the obstacle and the group node, and the original request is rewired to start
     /// or end at the obstacle border.
     /// </summary>
-    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, ObstaclePartition edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
+    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, ObstacleRouterPartition edgeRouter, ObstaclePartition edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
     {
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);

@@ -20,7 +20,7 @@ namespace W3
 
 		internal bool labelCrossingEnabled;
 
-		public override void PreparePartition(zaldaNia.Layout.Router.PathSearchConfiguration configuration, gWS3 partitionGrid)
+		public override void PreparePartition(zaldaNia.Layout.Router.PathSearchConfiguration configuration, ObstacleRouterPartition partitionGrid)
 		{
 			base.PreparePartition(configuration, partitionGrid);
 

@@ -115,7 +115,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
       Edge[] edges = graph.Collect_All_Edges();
       Myk<object, RoutingObstacle> obstaclesToBeRouted = new Myk<object, RoutingObstacle>();
       ObstaclePartition pathSearchConfiguration = edgeRouter.CurrentPartition.WWSP;
-      gWS3 context = edgeRouter.CurrentPartition;
+      ObstacleRouterPartition context = edgeRouter.CurrentPartition;
       // Every intermediate point obstacle gets the same cost, read once before the loop.
       double obstacleCost = context.MWS1();
       IList<LayoutPortCandidate> intermediatePortCandidates = CreateIntermediatePortCandidates();

@@ -184,7 +184,7 @@ namespace W3
     /// </summary>
     internal interface IPartitionProcessor : IPartitionListener
     {
-        void PreparePartition(PathSearchConfiguration configuration, gWS3 partition);
+        void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition);
         void CleanUp();
     }
 

@@ -16,7 +16,7 @@ namespace W3
     /// </summary>
     class NWG9 : eWSS
     {
-        public override void PreparePartition(PathSearchConfiguration configuration, gWS3 partition)
+        public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition)
         {
             base.PreparePartition(configuration, partition);
             LayoutGraph graph = configuration.Graph;
@@ -134,7 +134,7 @@ namespace W3
         /// </summary>
         private RoutingObstacle CreatePortObstacle(LayoutGraph graph, Node node, List<LayoutPortCandidate> candidates, double cost)
         {
-            gWS3 currentPartition = CWSD();
+            ObstacleRouterPartition currentPartition = CWSD();
             RoutingObstacle obstacle = null;
             bool found = false;
             for (int i = 0; i < candidates.Count; i++)

@@ -27,7 +27,7 @@ namespace W3
             }
         }
 
-        public override void PreparePartition(PathSearchConfiguration configuration, gWS3 gridPartition)
+        public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition gridPartition)
         {
             base.PreparePartition(configuration, gridPartition);
             zaldaNia.Layout.Graph.LayoutGraph layoutGraph = configuration.Graph;

@@ -20,7 +20,7 @@ namespace W3
 
         private readonly PathSearchConfiguration searchConfiguration;
 
-        private readonly gWS3 partition;
+        private readonly ObstacleRouterPartition partition;
 
         private PathSearchContext searchContext;
 

@@ -12,7 +12,7 @@ namespace W3
 
   internal partial interface XWSz : jWS6
   {
-    void PreparePartition(PathSearchConfiguration configuration, gWS3 partition);
+    void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition);
     void CleanUp();
   }
 }

@@ -105,7 +105,7 @@ namespace W3
     {
       MW8n = new List<EdgeCellSegment>();
 
-      gWS3 cells = searchConfiguration.GetRouterPartition();
+      ObstacleRouterPartition cells = searchConfiguration.GetRouterPartition();
       int i = 0;
       foreach (LineSegment line in segments)
       {
@@ -726,7 +726,7 @@ namespace W3
     /// goes backwards, so the cell the segment starts in is found. For example, (0,0)-(10,0) probes
     /// (2e-6, 0) when continuing and (-2e-6, 0) at the start.
     /// </summary>
-    static PartitionCell FindCell(LineSegment seg, gWS3 cells, PartitionCell curCell, Direction curDirection)
+    static PartitionCell FindCell(LineSegment seg, ObstacleRouterPartition cells, PartitionCell curCell, Direction curDirection)
     {
       double x, y;
       double length = GetSegmentLength(seg);

@@ -95,7 +95,7 @@ namespace W3
 			LayoutGraph graph = configuration.Graph;
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			PathSearchEngine graphReader = edgeRouter.GetPathSearch();
-			gWS3 routingStyle = edgeRouter.CurrentPartition;
+			ObstacleRouterPartition routingStyle = edgeRouter.CurrentPartition;
 			ObstaclePartition obstacleManager = edgeRouter.CurrentPartition.WWSP;
 			zaldaNia.Layout.Internal.EdgeRoutingData he_finder = configuration.GetLayoutDataProvider();
 			IMapper<Edge, EQJ[]> labelMap = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);

@@ -9,17 +9,17 @@ namespace W3
   /// </summary>
   internal abstract class eWSS : XWSz, jWS6
   {
-    private gWS3 decomposition;
+    private ObstacleRouterPartition decomposition;
     private PathSearchConfiguration configuration;
 
     [System.Runtime.CompilerServices.SpecialName]
-    protected gWS3 CWSD()
+    protected ObstacleRouterPartition CWSD()
     {
       return decomposition;
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    private void SetDecomposition(gWS3 value)
+    private void SetDecomposition(ObstacleRouterPartition value)
     {
       decomposition = value;
     }
@@ -55,7 +55,7 @@ namespace W3
     {
     }
 
-    public virtual void PreparePartition(PathSearchConfiguration preparationContext, gWS3 decomposition)
+    public virtual void PreparePartition(PathSearchConfiguration preparationContext, ObstacleRouterPartition decomposition)
     {
       SetConfiguration(preparationContext);
       SetDecomposition(decomposition);

@@ -11,7 +11,7 @@ namespace W3
 	/// </summary>
 	internal sealed class fWvv : eWSS
 	{
-		public override void PreparePartition(PathSearchConfiguration configuration, gWS3 obstaclePartition)
+		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition obstaclePartition)
 		{
 			base.PreparePartition(configuration, obstaclePartition);
 			foreach (Node node in configuration.Graph.Nodes)

@@ -12,7 +12,7 @@ namespace W3
 	internal sealed class iWvj : eWSS
 	{
 		internal bool VWvT;
-		public override void PreparePartition(PathSearchConfiguration configuration, gWS3 obstaclePartition)
+		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition obstaclePartition)
 		{
 			base.PreparePartition(configuration, obstaclePartition);
 			VWvT = configuration.EdgeRouter.IsNodeLabelConsidered();

@@ -260,7 +260,7 @@ namespace W3
 			}
 		}
 
-		public override void PreparePartition(PathSearchConfiguration context, gWS3 grid)
+		public override void PreparePartition(PathSearchConfiguration context, ObstacleRouterPartition grid)
 		{
 			base.PreparePartition(context, grid);
 			LayoutGraph graph = context.Graph;

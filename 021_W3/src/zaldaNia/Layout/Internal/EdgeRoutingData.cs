@@ -770,7 +770,7 @@ namespace zaldaNia.Layout.Internal {
 		/// <summary>
 		/// Route processes are created lazily and cached per edge until ClearRouteProcesses.
 		/// </summary>
-		internal oWPy GetRouteProcess(zaldaNia.Layout.Graph.Edge edge, gWS3 cSource) {
+		internal oWPy GetRouteProcess(zaldaNia.Layout.Graph.Edge edge, ObstacleRouterPartition cSource) {
 			oWPy rp = routeProcesses[edge];
 			if(rp == null) {
 				RoutingObstacle src = cSource.gWSx(edge.Source);

@@ -73,7 +73,7 @@ namespace zaldaNia.Layout.Router
         /// The partition used during the current layout run.
         /// </summary>
         [CanBeNull]
-        private W3.gWS3 partition;
+        private W3.ObstacleRouterPartition partition;
 
         /// <summary>
         /// Reusable decomposition.
@@ -633,9 +633,9 @@ namespace zaldaNia.Layout.Router
         /// <param name="decomposition">a reusable instance</param>
         /// <returns>the instance to use</returns>
         [NotNull]
-        internal virtual W3.gWS3 CreatePartition([NotNull] W3.ObstaclePartition decomposition)
+        internal virtual W3.ObstacleRouterPartition CreatePartition([NotNull] W3.ObstaclePartition decomposition)
         {
-            return new W3.gWS3(decomposition);
+            return new W3.ObstacleRouterPartition(decomposition);
         }
 
         /// <summary>
@@ -2204,7 +2204,7 @@ namespace zaldaNia.Layout.Router
         }
 
         [CanBeNull]
-        internal virtual W3.gWS3 CurrentPartition
+        internal virtual W3.ObstacleRouterPartition CurrentPartition
         {
             get {
                 return partition;
@@ -2228,7 +2228,7 @@ namespace zaldaNia.Layout.Router
             }
         }
 
-        internal void SetPartition(W3.gWS3 value)
+        internal void SetPartition(W3.ObstacleRouterPartition value)
         {
             partition = value;
         }

@@ -12,7 +12,7 @@ namespace zaldaNia.Layout.Router
 	/// </summary>
 	internal sealed class GridCellPartitioner : eWSS
 	{
-		public override void PreparePartition(PathSearchConfiguration configuration, gWS3 configurationCallback)
+		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition configurationCallback)
 		{
 			base.PreparePartition(configuration, configurationCallback);
 			LayoutGrid layoutGrid = rXAg.oXAo(configuration.Graph);

@@ -22,7 +22,7 @@ namespace zaldaNia.Layout.Router
   public abstract class PartitionExtension
   {
     private ObstaclePartition partitionData;
-    private gWS3 partition;
+    private ObstacleRouterPartition partition;
     
     /// <summary>
     /// Gets the partition this extension is registered at.
@@ -50,7 +50,7 @@ namespace zaldaNia.Layout.Router
     [NotNull]
     public RoutingObstacle CreateObstacle(RectD bounds, [NotNull] object data, bool insert = false, double padding = 0d)
     {
-      RoutingObstacle obstacle = ((gWS3) Partition).kWSM(bounds, data);
+      RoutingObstacle obstacle = ((ObstacleRouterPartition) Partition).kWSM(bounds, data);
       // Insertion is skipped when there is no partition data, so the obstacle is created but not
       // inserted.
       if (insert && partitionData != null)
@@ -68,14 +68,14 @@ namespace zaldaNia.Layout.Router
     [NotNull]
     public RoutingObstacle GetObstacle([NotNull] object data)
     {
-      return ((gWS3) Partition).gWSx(data);
+      return ((ObstacleRouterPartition) Partition).gWSx(data);
     }
 
     /// <summary>
     /// Called before the extension's own PreparePartition, so the Partition property is usable
     /// inside that hook.
     /// </summary>
-    internal void Activate([NotNull] gWS3 partition)
+    internal void Activate([NotNull] ObstacleRouterPartition partition)
     {
       this.partition = partition;
       partitionData = partition.WWSP;
@@ -182,7 +182,7 @@ namespace zaldaNia.Layout.Router
         extension.OnCellUnlocked(cell);
       }
 
-      public void PreparePartition(PathSearchConfiguration configuration, gWS3 partition)
+      public void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition)
       {
         // Activation has to come first because the extension's PreparePartition may read Partition
         // or create obstacles.

@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Router
 		/// Returns the same partition as Partition, typed for internal use.
 		/// </summary>
 		[System.Runtime.CompilerServices.SpecialName]
-		internal gWS3 GetRouterPartition()
+		internal ObstacleRouterPartition GetRouterPartition()
 		{
 			return this.EdgeRouter.CurrentPartition ;
 		}

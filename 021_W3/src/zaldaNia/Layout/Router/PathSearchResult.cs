@@ -97,7 +97,7 @@ namespace zaldaNia.Layout.Router
 		/// when there are no requests or any request lacks a path. A single request's path is
 		/// returned as is, not copied.
 		/// </summary>
-		internal static PathSearchResult CombineResults ( oWPy adjacencyHandler , PathSearchContext context , gWS3 partition )
+		internal static PathSearchResult CombineResults ( oWPy adjacencyHandler , PathSearchContext context , ObstacleRouterPartition partition )
 		{
 			IList<PathSearchRequest> requests = adjacencyHandler.GetSubRequests () ;
 			if (Y7L.E7o (requests) )
@@ -286,7 +286,7 @@ namespace zaldaNia.Layout.Router
 		/// lies on. The chosen neighbor's border overlaps the target border as widely as possible,
 		/// or failing that, comes nearest to it.
 		/// </summary>
-		private static CellEntrance CreateConnectingEntrance ( PathSearchContext context , gWS3 partition , oWPy adjacencyHandler , CellEntrance previousEntrance , PartitionCell targetCell )
+		private static CellEntrance CreateConnectingEntrance ( PathSearchContext context , ObstacleRouterPartition partition , oWPy adjacencyHandler , CellEntrance previousEntrance , PartitionCell targetCell )
 		{
 			PartitionCell cell = previousEntrance.Cell;
 			Direction? enterDirection = previousEntrance.EnterDirection;

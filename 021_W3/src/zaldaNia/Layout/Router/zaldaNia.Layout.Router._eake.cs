@@ -227,16 +227,16 @@ namespace zaldaNia.Layout.Router {
             }
         }
         private sealed class OctilinearEdgeRouter : EdgeRouter {
-            private gWS3 pathSearch;
+            private ObstacleRouterPartition pathSearch;
             public OctilinearEdgeRouter() : base(null) {
             }
-            internal override gWS3 CreatePartition(ObstaclePartition context) {
+            internal override ObstacleRouterPartition CreatePartition(ObstaclePartition context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
                 search.ENGD(new fWvv());
                 search.ENGD(new NWTC());
                 return search;
             }
-            internal override gWS3 CurrentPartition {
+            internal override ObstacleRouterPartition CurrentPartition {
                 get {
                     // The base search is preferred. A new one with both extensions is built only
                     // when the base has none, and it is then cached.
@@ -251,7 +251,7 @@ namespace zaldaNia.Layout.Router {
                 }
             }
         }
-        private sealed class OctilinearPathSearch : gWS3 {
+        private sealed class OctilinearPathSearch : ObstacleRouterPartition {
             public OctilinearPathSearch (ObstaclePartition context) : base (context) {
             }
             internal override RectD nNim (LayoutGraph graph,IList<RoutingObstacle> obstacles) {

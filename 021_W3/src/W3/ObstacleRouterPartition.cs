@@ -13,7 +13,7 @@ namespace W3
     /// Implementation of the <see cref="IRouterPartition"/> interface that delegates to a dynamic obstacle decomposition
     /// and forwards cell events to registered extensions.
     /// </summary>
-    class gWS3 : IRouterPartition, HWSB, jWS6
+    class ObstacleRouterPartition : IRouterPartition, HWSB, jWS6
   {
     private PathSearchConfiguration currentConfiguration;
 
@@ -24,7 +24,7 @@ namespace W3
     private readonly Myk<object, RoutingObstacle> obstacleMap = new Myk<object, RoutingObstacle>();
     private readonly List<RoutingObstacle> allObstacles = new List<RoutingObstacle>();
 
-    public gWS3([NotNull] ObstaclePartition dynamicObstacleDecomposition)
+    public ObstacleRouterPartition([NotNull] ObstaclePartition dynamicObstacleDecomposition)
     {
       decomposition = dynamicObstacleDecomposition;
     }
