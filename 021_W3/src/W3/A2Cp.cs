@@ -97,11 +97,11 @@ namespace W3
 						// Padding is taken away from the minimum size first; nothing is reserved
 						// when no width is left.
 						if ((width > 0)) {
-							e2Kx.AddItem(new o2ky(boundary.TopLeft, boundary.BottomRight, width, 1, y2qw.R2q4));
+							e2Kx.AddItem(new CompactionConstraint(boundary.TopLeft, boundary.BottomRight, width, 1, y2qw.R2q4));
 						}
 						int height = GetInnerHeight(minimumSize.Value, padding);
 						if ((height > 0)) {
-							e2Kx.AddItem(new o2ky(boundary.TopLeft, boundary.BottomRight, height, 1, y2qw.K2qz));
+							e2Kx.AddItem(new CompactionConstraint(boundary.TopLeft, boundary.BottomRight, height, 1, y2qw.K2qz));
 						}
 					}
 				}

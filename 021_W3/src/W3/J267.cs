@@ -300,7 +300,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (o2ky constraint in data.Items())
+			foreach (CompactionConstraint constraint in data.Items())
 			{
 				// Type-2 constraints are handled only as pairs in CreatePairedConstraints. Type-1
 				// constraints are handled only as distances here.
@@ -344,7 +344,7 @@ namespace W3
 				default:
 					return;
 			}
-			foreach (o2ky constraint in data.Items())
+			foreach (CompactionConstraint constraint in data.Items())
 			{
 				if (constraint.y2k3() != 1)
 				{

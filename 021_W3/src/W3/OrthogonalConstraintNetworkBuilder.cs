@@ -265,7 +265,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private void CopyConstraints(OrthogonalRepresentation source, OrthogonalRepresentation target)
 	{
-		foreach (o2ky constraint in source.Items())
+		foreach (CompactionConstraint constraint in source.Items())
 		{
 			target.AddItem(TransformConstraint(constraint));
 		}
@@ -275,29 +275,29 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// Maps a node-to-node constraint onto the corner nodes that face each other along its
 	/// direction. The first two cases use the opposite corners eNJB and bNJ6.
 	/// </summary>
-	private o2ky TransformConstraint(o2ky constraint)
+	private CompactionConstraint TransformConstraint(CompactionConstraint constraint)
 	{
 		zaldaNia.Layout.Graph.Node source = constraint.O2kN();
 		zaldaNia.Layout.Graph.Node target = constraint.V2km();
-		o2ky result;
+		CompactionConstraint result;
 		OrthogonalConstraintNetworkBuilder.A56R sourceCorners = S29H[source];
 		OrthogonalConstraintNetworkBuilder.A56R targetCorners = S29H[target];
 		y2qw direction = constraint.v2kl();
 		if (direction == y2qw.K2qz)
 		{
-			result = new o2ky(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
 		}
 		else if (direction == y2qw.H2qC)
 		{
-			result = new o2ky(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.y2k3(), direction);
 		}
 		else if (direction == y2qw.R2q4)
 		{
-			result = new o2ky(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
 		}
 		else
 		{
-			result = new o2ky(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.y2k3(), direction);
 		}
 		return result;
 	}
@@ -520,9 +520,9 @@ internal class OrthogonalConstraintNetworkBuilder
 				zaldaNia.Layout.Graph.Node thirdCorner = corners.zNJC();
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
 				int weight = !v29j.YNSV(node) ? 1 : 0;
-				o2ky firstConstraint = new o2ky(firstCorner, thirdCorner, v29j.bNSk(node), weight, y2qw.R2q4);
+				CompactionConstraint firstConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.bNSk(node), weight, y2qw.R2q4);
 				x29J.AddItem(firstConstraint);
-				o2ky secondConstraint = new o2ky(firstCorner, thirdCorner, v29j.zNSh(node), weight, y2qw.K2qz);
+				CompactionConstraint secondConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.zNSh(node), weight, y2qw.K2qz);
 				x29J.AddItem(secondConstraint);
 			}
 		}
@@ -585,7 +585,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							{
 								zaldaNia.Layout.Graph.Node previousNode = C29K[previous];
 								zaldaNia.Layout.Graph.Node currentNode = C29K[current];
-								o2ky constraint = new o2ky(previousNode, currentNode, 1, 1, y2qw.v2qU(orientation));
+								CompactionConstraint constraint = new CompactionConstraint(previousNode, currentNode, 1, 1, y2qw.v2qU(orientation));
 								x29J.AddItem(constraint);
 							}
 						}
@@ -821,29 +821,29 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	private void AddPortPositionConstraints(zaldaNia.Layout.Graph.Edge edge, OrthogonalConstraintNetworkBuilder.A56R corners, int lowerDistance, int upperDistance)
 	{
-		o2ky first = null;
-		o2ky second = null;
+		CompactionConstraint first = null;
+		CompactionConstraint second = null;
 		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
 		y2qw direction = s29D.GetFirstDirection(edge);
 		if (direction.N2qb(y2qw.y2kd))
 		{
-			first = new o2ky(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.K2qz);
-			second = new o2ky(portNode, corners.eNJB(), upperDistance, 1, y2qw.K2qz);
+			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.K2qz);
+			second = new CompactionConstraint(portNode, corners.eNJB(), upperDistance, 1, y2qw.K2qz);
 		}
 		if (direction.N2qb(y2qw.R2q4))
 		{
-			first = new o2ky(corners.PNJ4(), portNode, lowerDistance, 1, y2qw.K2qz);
-			second = new o2ky(portNode, corners.zNJC(), upperDistance, 1, y2qw.K2qz);
+			first = new CompactionConstraint(corners.PNJ4(), portNode, lowerDistance, 1, y2qw.K2qz);
+			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, y2qw.K2qz);
 		}
 		if (direction.N2qb(y2qw.H2qC))
 		{
-			first = new o2ky(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.R2q4);
-			second = new o2ky(portNode, corners.PNJ4(), upperDistance, 1, y2qw.R2q4);
+			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.R2q4);
+			second = new CompactionConstraint(portNode, corners.PNJ4(), upperDistance, 1, y2qw.R2q4);
 		}
 		if (direction.N2qb(y2qw.K2qz))
 		{
-			first = new o2ky(corners.eNJB(), portNode, lowerDistance, 1, y2qw.R2q4);
-			second = new o2ky(portNode, corners.zNJC(), upperDistance, 1, y2qw.R2q4);
+			first = new CompactionConstraint(corners.eNJB(), portNode, lowerDistance, 1, y2qw.R2q4);
+			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, y2qw.R2q4);
 		}
 		x29J.AddItem(first);
 		x29J.AddItem(second);

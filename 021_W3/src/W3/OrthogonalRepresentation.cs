@@ -15,7 +15,7 @@ namespace W3
     /// </summary>
     internal partial class OrthogonalRepresentation
     {
-        private readonly YList<o2ky> items;
+        private readonly YList<CompactionConstraint> items;
         private readonly PlanarEmbedding planarInfo;
         private readonly PlanarizationInfo extendedPlanarInfo;
         private readonly IMapper<Edge, EdgeData> edgeDataMap;
@@ -46,7 +46,7 @@ namespace W3
                 extendedPlanarInfo = null;
                 nodeDataMap = GetGraph().CreateNodeDataMap<NodeData>();
             }
-            items = new YList<o2ky>();
+            items = new YList<CompactionConstraint>();
             // Edge data is always kept in a map owned by this object and released in Dispose.
             edgeDataMap = GetGraph().CreateEdgeDataMap<EdgeData>();
         }
@@ -453,13 +453,13 @@ namespace W3
 
         public int GetSecondValue(Edge edge) => GetEdgeData(edge).SecondValue;
 
-        public void AddItem(o2ky item)
+        public void AddItem(CompactionConstraint item)
         {
             items.Add(item);
         }
 
 
-        public ILinkedItemEnumerable<o2ky> Items()
+        public ILinkedItemEnumerable<CompactionConstraint> Items()
         {
             return items;
         }

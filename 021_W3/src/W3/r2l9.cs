@@ -73,7 +73,7 @@ namespace W3
                     if (indexToBoundary[seq])
                     {
                         // Slots are filled by M2qc on edges where o2fD is 1; a slot nobody writes
-                        // stays null and is passed on to o2ky as is.
+                        // stays null and is passed on to CompactionConstraint as is.
                         Node[] nodes = new Node[4];
                         foreach (Edge e in seq.GetEdges())
                         {
@@ -82,9 +82,9 @@ namespace W3
                                 nodes[lwg.GetFirstDirection(e).M2qc()] = e.Source;
                             }
                         }
-                        o2ky co = new o2ky(nodes[1], nodes[0], 2, 1, y2qw.R2q4);
+                        CompactionConstraint co = new CompactionConstraint(nodes[1], nodes[0], 2, 1, y2qw.R2q4);
                         lwg.AddItem(co);
-                        o2ky wl = new o2ky(nodes[2], nodes[1], 2, 1, y2qw.K2qz);
+                        CompactionConstraint wl = new CompactionConstraint(nodes[2], nodes[1], 2, 1, y2qw.K2qz);
                         lwg.AddItem(wl);
                     }
                 }

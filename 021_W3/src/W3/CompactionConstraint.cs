@@ -11,14 +11,14 @@ namespace W3
   /// A distance constraint of the orthogonal compaction: the target lies at the distance from the
   /// source in the direction, with the constraint's kind (as the compaction reads it).
   /// </summary>
-  internal partial class o2ky
+  internal partial class CompactionConstraint
   {
     private readonly Node source;
     private readonly Node target;
     private readonly int kind;
     private readonly y2qw direction;
 
-    internal o2ky(Node source, Node target, int distance, int kind, y2qw direction)
+    internal CompactionConstraint(Node source, Node target, int distance, int kind, y2qw direction)
     {
       this.source = source;
       this.target = target;
