@@ -11,7 +11,7 @@ namespace W3 {
     /// An integer kept as a long while it fits and switched to the big-number value otherwise. m2RL
     /// marks the long form.
     /// </summary>
-    class J2RX: r2xV {
+    class J2RX: IExactNumber {
         internal readonly bool      m2RL;
         internal readonly long      K2Rm;
         private readonly int        sign;
@@ -61,7 +61,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public r2xV Add( [NotNull] r2xV number) {
+        public IExactNumber Add( [NotNull] IExactNumber number) {
             J2RX num = (J2RX)number;
             if(m2RL && num.m2RL) {
                 if(sign != num.sign) {
@@ -83,7 +83,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public r2xV sNiF( [NotNull] r2xV number) {
+        public IExactNumber sNiF( [NotNull] IExactNumber number) {
             J2RX num = (J2RX)number;
             if(m2RL && num.m2RL) {
                 // Subtracting numbers of the same sign cannot overflow.
@@ -104,7 +104,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public r2xV NNif(  [NotNull] r2xV number) {
+        public IExactNumber NNif(  [NotNull] IExactNumber number) {
             J2RX num = (J2RX)number;
             if(m2RL && num.m2RL) {
                 // A total of more than 64 leading zeros means the product magnitude stays below
@@ -175,7 +175,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public r2xV VNiI() {
+        public IExactNumber VNiI() {
             if(!m2RL) {
                 return new J2RX(GetBigValue().y2rG());
             }

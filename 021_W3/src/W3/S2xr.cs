@@ -22,9 +22,9 @@ namespace W3
 
         private readonly j2MV target;
 
-        private readonly r2xV deltaFirst;
+        private readonly IExactNumber deltaFirst;
 
-        private readonly r2xV deltaSecond;
+        private readonly IExactNumber deltaSecond;
 
         public S2xr([NotNull] j2MV _source, [NotNull] j2MV _target, [NotNull] H2xZ kernel)
         {
@@ -51,10 +51,10 @@ namespace W3
         public j2MV L2xw => target;
 
         [NotNull]
-        public r2xV F2xT => deltaFirst;
+        public IExactNumber F2xT => deltaFirst;
 
         [NotNull]
-        public r2xV z2xU => deltaSecond;
+        public IExactNumber z2xU => deltaSecond;
 
         public bool L2xn()
         {
@@ -151,14 +151,14 @@ namespace W3
             j2MV otherSource = other.t2xD;
             j2MV otherTarget = other.L2xw;
             // Zero denominator means parallel lines and yields null.
-            r2xV denominator = z2xU.NNif(other.F2xT).sNiF(other.z2xU.NNif(F2xT));
+            IExactNumber denominator = z2xU.NNif(other.F2xT).sNiF(other.z2xU.NNif(F2xT));
             if (denominator.MNi0() == 0) {
                 return null;
             }
-            r2xV cross = L2xw.b2MF.NNif(t2xD.y2M0).sNiF(t2xD.b2MF.NNif(L2xw.y2M0));
-            r2xV otherCross = otherTarget.b2MF.NNif(otherSource.y2M0).sNiF(otherSource.b2MF.NNif(otherTarget.y2M0));
-            r2xV first = otherCross.NNif(F2xT).sNiF(cross.NNif(other.F2xT));
-            r2xV second = otherCross.NNif(z2xU).sNiF(cross.NNif(other.z2xU));
+            IExactNumber cross = L2xw.b2MF.NNif(t2xD.y2M0).sNiF(t2xD.b2MF.NNif(L2xw.y2M0));
+            IExactNumber otherCross = otherTarget.b2MF.NNif(otherSource.y2M0).sNiF(otherSource.b2MF.NNif(otherTarget.y2M0));
+            IExactNumber first = otherCross.NNif(F2xT).sNiF(cross.NNif(other.F2xT));
+            IExactNumber second = otherCross.NNif(z2xU).sNiF(cross.NNif(other.z2xU));
             // Result is built in homogeneous form, with the shared denominator as third component.
             return new j2MV(first, second, denominator);
         }

@@ -10,18 +10,18 @@ namespace W3
   /// <summary>A point in homogeneous coordinates with exact numbers: (b2MF / f2MZ, y2M0 / f2MZ).</summary>
   internal partial class j2MV
   {
-    internal j2MV(r2xV x, r2xV y, r2xV w)
+    internal j2MV(IExactNumber x, IExactNumber y, IExactNumber w)
     {
       b2MF = x;
       y2M0 = y;
       f2MZ = w;
     }
 
-    internal r2xV b2MF { get; }
+    internal IExactNumber b2MF { get; }
 
-    internal r2xV y2M0 { get; }
+    internal IExactNumber y2M0 { get; }
 
-    internal r2xV f2MZ { get; }
+    internal IExactNumber f2MZ { get; }
 
     /// <summary>Two points are equal when they stand for the same place, whatever their scale.</summary>
     public override bool Equals(object obj)

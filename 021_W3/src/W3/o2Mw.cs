@@ -55,9 +55,9 @@ namespace W3
     /// <summary>1 when r lies left of the line from p to q (a left turn), -1 when right, 0 when the three are collinear.</summary>
     public int gNSm(j2MV p, j2MV q, j2MV r)
     {
-      r2xV a = q.y2M0.NNif(r.f2MZ).sNiF(r.y2M0.NNif(q.f2MZ));
-      r2xV b = q.b2MF.NNif(r.f2MZ).sNiF(r.b2MF.NNif(q.f2MZ));
-      r2xV c = q.b2MF.NNif(r.y2M0).sNiF(r.b2MF.NNif(q.y2M0));
+      IExactNumber a = q.y2M0.NNif(r.f2MZ).sNiF(r.y2M0.NNif(q.f2MZ));
+      IExactNumber b = q.b2MF.NNif(r.f2MZ).sNiF(r.b2MF.NNif(q.f2MZ));
+      IExactNumber c = q.b2MF.NNif(r.y2M0).sNiF(r.b2MF.NNif(q.y2M0));
       int determinant = p.b2MF.NNif(a).sNiF(p.y2M0.NNif(b).sNiF(p.f2MZ.NNif(c))).MNi0();
       return determinant * p.f2MZ.MNi0() * q.f2MZ.MNi0() * r.f2MZ.MNi0();
     }

@@ -9,12 +9,12 @@ namespace W3
   using System;
   using zaldaNia.Layout.Orthogonal;
 
-  internal partial interface r2xV
+  internal partial interface IExactNumber
   {
     int MNi0();
-    r2xV NNif(  r2xV number);
+    IExactNumber NNif(  IExactNumber number);
     /// <summary>The difference of this number and the given one.</summary>
-    r2xV sNiF(r2xV number);
+    IExactNumber sNiF(IExactNumber number);
     /// <summary>The number as a double.</summary>
     double eNis();
   }
