@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  /// <summary>An integer of any size, the big form of J2RX.</summary>
+  /// <summary>An integer of any size, the big form of ExactInteger.</summary>
   internal partial class g2rl
   {
     private readonly System.Numerics.BigInteger value;
@@ -46,7 +46,7 @@ namespace W3
 
     public override int GetHashCode() => value.GetHashCode();
 
-    /// <summary>Hexadecimal with a leading minus sign, as J2RX writes its long form.</summary>
+    /// <summary>Hexadecimal with a leading minus sign, as ExactInteger writes its long form.</summary>
     public override string ToString()
     {
       // BigInteger's "x" format may lead with a 0 that only marks the sign.

@@ -1,7 +1,7 @@
 // Missing from the first commit; written from its callers (P2Rf, S2xr, l2xy and
 // SweepLineArrangement): the exact geometry kernel of the orthogonal drawing, on points with
 // exact homogeneous coordinates (j2MV). Doubles are put on a grid of 1/1024 units; orientation
-// and order tests use exact arithmetic (J2RX), so that the sweep line never errs by rounding.
+// and order tests use exact arithmetic (ExactInteger), so that the sweep line never errs by rounding.
 using System;
 using System.Collections.Generic;
 using zaldaNia.Geometry;
@@ -35,7 +35,7 @@ namespace W3
 
     public j2MV vNSE(double x, double y)
     {
-      return new j2MV(new J2RX((long) Math.Round(x * Scale)), new J2RX((long) Math.Round(y * Scale)), new J2RX(Scale));
+      return new j2MV(new ExactInteger((long) Math.Round(x * Scale)), new ExactInteger((long) Math.Round(y * Scale)), new ExactInteger(Scale));
     }
 
     public j2MV vNSE(PointD p) => vNSE(p.X, p.Y);

@@ -11,20 +11,20 @@ namespace W3 {
     /// An integer kept as a long while it fits and switched to the big-number value otherwise. m2RL
     /// marks the long form.
     /// </summary>
-    class J2RX: IExactNumber {
+    class ExactInteger: IExactNumber {
         internal readonly bool      m2RL;
         internal readonly long      K2Rm;
         private readonly int        sign;
         internal g2rl               y2RE             = null;
         internal int                f2R3             = -1;
 
-        internal J2RX(long v) {
+        internal ExactInteger(long v) {
             this.m2RL = true;
             K2Rm = v;
             sign = v != 0 ? ((v > 0) ? 1 : -1) : 0;
         }
 
-        internal J2RX([NotNull] g2rl initValue) {
+        internal ExactInteger([NotNull] g2rl initValue) {
             y2RE = initValue;
             if(initValue.B2rq()) {
                 this.m2RL = true;
@@ -62,58 +62,58 @@ namespace W3 {
 
         [NotNull]
         public IExactNumber Add( [NotNull] IExactNumber number) {
-            J2RX num = (J2RX)number;
+            ExactInteger num = (ExactInteger)number;
             if(m2RL && num.m2RL) {
                 if(sign != num.sign) {
-                    return new J2RX(K2Rm + num.K2Rm);
+                    return new ExactInteger(K2Rm + num.K2Rm);
                 }
                 if(sign > 0) {
                     // Same-sign sums stay in long form only when both operands are below half of
                     // Int64.MaxValue, so the sum cannot overflow; mixed signs can never overflow.
                     if(K2Rm < Int64.MaxValue / 2 && num.K2Rm < Int64.MaxValue / 2) {
-                        return new J2RX(K2Rm + num.K2Rm);
+                        return new ExactInteger(K2Rm + num.K2Rm);
                     }
                 }else if(sign < 0) {
                     if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm > -(Int64.MaxValue / 2)) {
-                        return new J2RX(K2Rm + num.K2Rm);
+                        return new ExactInteger(K2Rm + num.K2Rm);
                     }
                 }
             }
-            return new J2RX(GetBigValue().r2rR(num.GetBigValue()));
+            return new ExactInteger(GetBigValue().r2rR(num.GetBigValue()));
         }
 
         [NotNull]
         public IExactNumber sNiF( [NotNull] IExactNumber number) {
-            J2RX num = (J2RX)number;
+            ExactInteger num = (ExactInteger)number;
             if(m2RL && num.m2RL) {
                 // Subtracting numbers of the same sign cannot overflow.
                 if(sign == num.sign) {
-                    return new J2RX(K2Rm - num.K2Rm);
+                    return new ExactInteger(K2Rm - num.K2Rm);
                 }
                 if(sign > 0) {
                     if(K2Rm < Int64.MaxValue / 2 && num.K2Rm > -(Int64.MaxValue / 2)) {
-                        return new J2RX(K2Rm - num.K2Rm);
+                        return new ExactInteger(K2Rm - num.K2Rm);
                     }
                 } else if(sign < 0) {
                     if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm < Int64.MaxValue / 2) {
-                        return new J2RX(K2Rm - num.K2Rm);
+                        return new ExactInteger(K2Rm - num.K2Rm);
                     }
                 }
             }
-            return new J2RX(GetBigValue().m2re( num.GetBigValue()));
+            return new ExactInteger(GetBigValue().m2re( num.GetBigValue()));
         }
 
         [NotNull]
         public IExactNumber NNif(  [NotNull] IExactNumber number) {
-            J2RX num = (J2RX)number;
+            ExactInteger num = (ExactInteger)number;
             if(m2RL && num.m2RL) {
                 // A total of more than 64 leading zeros means the product magnitude stays below
                 // 2^63. For example, 2^30 times 2^30 has 33+33 leading zeros.
                 if (LeadingZeros() + num.LeadingZeros() > 64) {
-                    return new J2RX(K2Rm*num.K2Rm);
+                    return new ExactInteger(K2Rm*num.K2Rm);
                 }
             }
-            return new J2RX(GetBigValue().U2r8(num.GetBigValue()));
+            return new ExactInteger(GetBigValue().U2r8(num.GetBigValue()));
         }
 
         /// <summary>
@@ -177,14 +177,14 @@ namespace W3 {
         [NotNull]
         public IExactNumber VNiI() {
             if(!m2RL) {
-                return new J2RX(GetBigValue().y2rG());
+                return new ExactInteger(GetBigValue().y2rG());
             }
 
-            return new J2RX(-K2Rm);
+            return new ExactInteger(-K2Rm);
         }
 
         public int CompareTo([NotNull] object number) {
-            J2RX num = (J2RX)number;
+            ExactInteger num = (ExactInteger)number;
             if(!m2RL || !num.m2RL) {
                 return GetBigValue().E2ra(num.GetBigValue());
             }
@@ -212,11 +212,11 @@ namespace W3 {
                 return true;
             }
 
-            if(!(obj is J2RX)) {
+            if(!(obj is ExactInteger)) {
                 return false;
             }
 
-            J2RX num = (J2RX)obj;
+            ExactInteger num = (ExactInteger)obj;
             // Assumes a value has only one representation; the same number held as a long and as a
             // big value compares unequal here.
             if(m2RL != num.m2RL) {
