@@ -15,7 +15,7 @@ namespace W3 {
         internal readonly bool      m2RL;
         internal readonly long      K2Rm;
         private readonly int        sign;
-        internal g2rl               y2RE             = null;
+        internal ExactBigInteger               y2RE             = null;
         internal int                f2R3             = -1;
 
         internal ExactInteger(long v) {
@@ -24,7 +24,7 @@ namespace W3 {
             sign = v != 0 ? ((v > 0) ? 1 : -1) : 0;
         }
 
-        internal ExactInteger([NotNull] g2rl initValue) {
+        internal ExactInteger([NotNull] ExactBigInteger initValue) {
             y2RE = initValue;
             if(initValue.B2rq()) {
                 this.m2RL = true;
@@ -43,9 +43,9 @@ namespace W3 {
 
 
         [NotNull]
-        private g2rl GetBigValue() {
+        private ExactBigInteger GetBigValue() {
             if(y2RE == null) {
-                y2RE = g2rl.P2ru(K2Rm);
+                y2RE = ExactBigInteger.P2ru(K2Rm);
             }
             return y2RE;
         }

@@ -8,17 +8,17 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>An integer of any size, the big form of ExactInteger.</summary>
-  internal partial class g2rl
+  internal partial class ExactBigInteger
   {
     private readonly System.Numerics.BigInteger value;
 
-    private g2rl(System.Numerics.BigInteger value)
+    private ExactBigInteger(System.Numerics.BigInteger value)
     {
       this.value = value;
     }
 
     /// <summary>The number for a long value.</summary>
-    internal static g2rl P2ru(long value) => new g2rl(value);
+    internal static ExactBigInteger P2ru(long value) => new ExactBigInteger(value);
 
     /// <summary>Whether the number fits in a long.</summary>
     internal bool B2rq() => value >= long.MinValue && value <= long.MaxValue;
@@ -29,20 +29,20 @@ namespace W3
     /// <summary>-1, 0 or 1 by the number's sign.</summary>
     internal int t2rS() => value.Sign;
 
-    internal g2rl r2rR(g2rl other) => new g2rl(value + other.value);
+    internal ExactBigInteger r2rR(ExactBigInteger other) => new ExactBigInteger(value + other.value);
 
-    internal g2rl m2re(g2rl other) => new g2rl(value - other.value);
+    internal ExactBigInteger m2re(ExactBigInteger other) => new ExactBigInteger(value - other.value);
 
-    internal g2rl U2r8(g2rl other) => new g2rl(value * other.value);
+    internal ExactBigInteger U2r8(ExactBigInteger other) => new ExactBigInteger(value * other.value);
 
-    internal g2rl y2rG() => new g2rl(-value);
+    internal ExactBigInteger y2rG() => new ExactBigInteger(-value);
 
-    internal int E2ra(g2rl other) => value.CompareTo(other.value);
+    internal int E2ra(ExactBigInteger other) => value.CompareTo(other.value);
 
     /// <summary>The number as a double; too large a number gives an infinity.</summary>
     internal double K2rD() => (double)value;
 
-    public override bool Equals(object obj) => obj is g2rl other && value == other.value;
+    public override bool Equals(object obj) => obj is ExactBigInteger other && value == other.value;
 
     public override int GetHashCode() => value.GetHashCode();
 
