@@ -44,7 +44,7 @@ namespace W3
         /// <summary>
         /// This overload compares a segment with a point.
         /// </summary>
-        int gNSm([zaldaNia.Annotations.NotNull] S2xr s,
+        int gNSm([zaldaNia.Annotations.NotNull] ExactSegment s,
                  [zaldaNia.Annotations.NotNull] j2MV p);
 
         bool FNS3([zaldaNia.Annotations.NotNull] j2MV p,
@@ -60,14 +60,14 @@ namespace W3
                   [zaldaNia.Annotations.NotNull] j2MV r);
 
         /// <summary>
-        /// Creates an S2xr from a start point and an end point.
+        /// Creates an ExactSegment from a start point and an end point.
         /// </summary>
         [zaldaNia.Annotations.NotNull]
-        S2xr CNSA([zaldaNia.Annotations.NotNull] j2MV sp,
+        ExactSegment CNSA([zaldaNia.Annotations.NotNull] j2MV sp,
                   [zaldaNia.Annotations.NotNull] j2MV tp);
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<S2xr> wNS5 { get; }
+        IComparer<ExactSegment> wNS5 { get; }
 
         /// <summary>
         /// Tests a single point against an array of points.

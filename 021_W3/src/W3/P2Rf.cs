@@ -385,7 +385,7 @@ namespace W3
 			*/
 			var nodeToExtraNodesMap = topology.CreateNodeDataMap<j2MV[]>();
 			var nodeToLocationMap = topology.CreateNodeDataMap<j2MV>();
-			var edgeToAllBendsMap = topology.CreateEdgeDataMap<List<S2xr>>();
+			var edgeToAllBendsMap = topology.CreateEdgeDataMap<List<ExactSegment>>();
 			
 			var locationToNodeSetMap = new Myk<j2MV, List<Node>>();
 			for (IEnumerator nodesIt = topology.Nodes.GetEnumerator(); nodesIt.MoveNext(); )
@@ -481,7 +481,7 @@ namespace W3
 			extendedOrthogonalization.SeparateCornerPorts();
 			extendedOrthogonalization.DistributePorts();
 			
-			YList<S2xr> listOfBends = new YList<S2xr>();
+			YList<ExactSegment> listOfBends = new YList<ExactSegment>();
 			
 			// map from the segments to the edges they belong to
 			IDictionary<IdentityKey, Edge> extBendToOrigEdge = new Myk<IdentityKey, Edge>();
@@ -521,10 +521,10 @@ namespace W3
 				// Every route has at least the source point, so the capacity is never negative. A
 				// route whose ends snap to one point gives an empty list, and the segList[0]
 				// access further down expects a non-empty list.
-				List<S2xr> edgeList = new List<S2xr>(bendList.Count - 1);
+				List<ExactSegment> edgeList = new List<ExactSegment>(bendList.Count - 1);
 				for (int b = 1; b < bendList.Count; b++)
 				{
-					S2xr segment = orthogonalConverter.CNSA(bendList[b - 1], bendList[b]);
+					ExactSegment segment = orthogonalConverter.CNSA(bendList[b - 1], bendList[b]);
 					
 					listOfBends.Add(segment);
 					edgeList.Add(segment);
@@ -542,7 +542,7 @@ namespace W3
 			LayoutGraph extendedTopology = LayoutGraph.CreateStructureGraph();
 			var structureTopology = new PlanarEmbedding(extendedTopology);
 			var extToLocationMap = extendedTopology.CreateNodeDataMap<j2MV>();
-			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<S2xr>();
+			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<ExactSegment>();
 			new SweepLineArrangement().ComputePlanarGraph(orthogonalConverter, listOfBends, structureTopology, extToLocationMap, edgSegToStrucEdge);
 			
 			var structEdgeToOrigEdgeMap = extendedTopology.CreateEdgeDataMap<Edge>();
@@ -551,7 +551,7 @@ namespace W3
 			// set up the mapper from the structure edges to the original edges
 			foreach (Edge edge in extendedTopology.Edges)
 			{
-				S2xr fromArray = edgSegToStrucEdge[edge];
+				ExactSegment fromArray = edgSegToStrucEdge[edge];
 				
 				Edge inOrTg = extBendToOrigEdge[IdentityKey.Create(fromArray)];
 				structEdgeToOrigEdgeMap[edge] = inOrTg;
@@ -667,14 +667,14 @@ namespace W3
 						realExtNodeMap[node] = original;
 						
 						Edge structEdge = edge;
-						S2xr orthoEdge = edgSegToStrucEdge[structEdge];
+						ExactSegment orthoEdge = edgSegToStrucEdge[structEdge];
 						
 						Edge origEdge = structEdgeToOrigEdgeMap[structEdge];
 						
-						List<S2xr> segList = edgeToAllBendsMap[origEdge];
+						List<ExactSegment> segList = edgeToAllBendsMap[origEdge];
 						
-						S2xr sourceSegment = segList[0];
-						S2xr targetSegment = segList[segList.Count - 1];
+						ExactSegment sourceSegment = segList[0];
+						ExactSegment targetSegment = segList[segList.Count - 1];
 						
 						// At a real node a segment is only valid as the first segment of an edge
 						// leaving here or the last segment of an edge arriving here. Any other
@@ -992,7 +992,7 @@ namespace W3
 			
 			extendedTopology.DisposeDataMap<j2MV>(extToLocationMap);
 			extendedTopology.DisposeDataMap<Node>(realExtNodeMap);
-			extendedTopology.DisposeDataMap<S2xr>(edgSegToStrucEdge);
+			extendedTopology.DisposeDataMap<ExactSegment>(edgSegToStrucEdge);
 			extendedTopology.DisposeDataMap<Edge>(structEdgeToOrigEdgeMap);
 			extendedTopology.DisposeDataMap<int>(structEdgesOrderMap);
 			extendedTopology.DisposeDataMap<Edge>(reconnedClusterEdge);
@@ -1015,7 +1015,7 @@ namespace W3
 				topology.Reinsert(edge);
 			}
 			
-			topology.DisposeDataMap<List<S2xr>>(edgeToAllBendsMap);
+			topology.DisposeDataMap<List<ExactSegment>>(edgeToAllBendsMap);
 			topology.DisposeDataMap<int>(edgeOrder.order);
 			topology.DisposeDataMap<Edge>(reconnectedEdges);
 			

@@ -22,7 +22,7 @@ namespace W3
 			}
 		}
 		private LayoutGraph graph;
-		private IMapper<Edge, S2xr> segmentMap;
+		private IMapper<Edge, ExactSegment> segmentMap;
 		private IMapper<Edge, SegmentStruct> segmentStructMap;
 		private IMapper<Node, j2MV> pointMap;
 		private AngesorObserver angesorObserver;
@@ -35,7 +35,7 @@ namespace W3
 			this.pointMap = null;
 			this.mode = 1;
 		}
-		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<S2xr> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, S2xr> segmentMap)
+		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
 		{
 			// The graph is cleared before sweeping because node and edge maps are filled from
 			// scratch.
@@ -73,7 +73,7 @@ namespace W3
 				this.segmentMap[edge3] = segmentStruct.origSegment;
 			}
 		}
-		public void ComputeGraph([NotNull] H2xZ kernel, [NotNull] ICollection<S2xr> segments, [NotNull] LayoutGraph graph, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, S2xr> segmentMap)
+		public void ComputeGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] LayoutGraph graph, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
 		{
 			this.graph = graph;
 			graph.Clear();
@@ -93,7 +93,7 @@ namespace W3
 		/// piece between consecutive event points. In mode 1 it reports segment pairs to the
 		/// observer instead.
 		/// </summary>
-		public void Sweep([NotNull] H2xZ kernel, [NotNull] ICollection<S2xr> segments)
+		public void Sweep([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments)
 		{
 			this.kernel = kernel;
 			L1B<j2MV, PointEvent> xStruct = new L1B<j2MV, PointEvent>(kernel.XNSy);
@@ -172,12 +172,12 @@ namespace W3
 		/// point under the kernel comparer. It then inserts two horizontal guard segments at plus
 		/// and minus kernelMax around every input.
 		/// </summary>
-		private void InitStructures([NotNull] ICollection<S2xr> segments, [NotNull] L1B<j2MV, PointEvent> xStruct, [NotNull] YStructure yStruct)
+		private void InitStructures([NotNull] ICollection<ExactSegment> segments, [NotNull] L1B<j2MV, PointEvent> xStruct, [NotNull] YStructure yStruct)
 		{
 			int num = 0;
 			IComparer<j2MV> pointComp = this.kernel.XNSy;
 			double kernelMax = 1.0;
-			foreach (S2xr current in segments)
+			foreach (ExactSegment current in segments)
 			{
 				j2MV start = current.t2xD;
 				j2MV end = current.L2xw;
@@ -241,8 +241,8 @@ namespace W3
 			j2MV upperRight = kernel.vNSE(kernelMax, kernelMax);
 			j2MV lowerLeft = kernel.vNSE(-kernelMax, -kernelMax);
 			j2MV lowerRight = kernel.vNSE(kernelMax, -kernelMax);
-			S2xr upperSegment = kernel.CNSA(upperLeft, upperRight);
-			S2xr lowerSegment = kernel.CNSA(lowerLeft, lowerRight);
+			ExactSegment upperSegment = kernel.CNSA(upperLeft, upperRight);
+			ExactSegment lowerSegment = kernel.CNSA(lowerLeft, lowerRight);
 			SegmentStruct upperStruct = new SegmentStruct(this, upperLeft, upperRight, upperSegment, num++);
 			SegmentStruct segmentStruct2 = new SegmentStruct(this, lowerLeft, lowerRight, lowerSegment, num++);
 			yStruct.Insert(upperLeft, upperStruct);
@@ -307,14 +307,14 @@ namespace W3
 			[NotNull]
 			internal j2MV point2;
 			[NotNull]
-			internal S2xr origSegment;
+			internal ExactSegment origSegment;
 			internal int index;
 			[NotNull]
-			internal S2xr segment;
+			internal ExactSegment segment;
 			[CanBeNull]
 			internal SegmentStruct next;
 			private readonly SweepLineArrangement outer;
-			public SegmentStruct(SweepLineArrangement outer, [NotNull] j2MV p1, [NotNull] j2MV p2, [NotNull] S2xr origSegment, int index)
+			public SegmentStruct(SweepLineArrangement outer, [NotNull] j2MV p1, [NotNull] j2MV p2, [NotNull] ExactSegment origSegment, int index)
 			{
 				this.outer = outer;
 				this.point1 = p1;
@@ -695,7 +695,7 @@ namespace W3
 		internal sealed class SegmentOrderComparator : IComparer<SegmentStruct>
 		{
 			[NotNull]
-			internal IComparer<S2xr> segmentComparer;
+			internal IComparer<ExactSegment> segmentComparer;
 			private readonly SweepLineArrangement outer;
 			public int Compare([NotNull] SegmentStruct o1, [NotNull] SegmentStruct o2)
 			{

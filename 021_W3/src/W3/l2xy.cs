@@ -17,7 +17,7 @@ namespace W3
         private readonly j2MV[] vertices;
 
         [NotNull]
-        private readonly S2xr[] segments;
+        private readonly ExactSegment[] segments;
 
         [NotNull]
         private readonly j2MV firstMin;
@@ -52,7 +52,7 @@ namespace W3
             }
             int count = points.Length;
             vertices = new j2MV[count];
-            segments = new S2xr[count];
+            segments = new ExactSegment[count];
             IComparer<j2MV> firstComparer = this.kernel.WNSN;
             IComparer<j2MV> secondComparer = this.kernel.mNSL;
             firstMin = points[0];
@@ -113,7 +113,7 @@ namespace W3
             IComparer<j2MV> firstComparer = kernel.WNSN;
             int crossings = 0;
             for (int index = 0; index < segments.Length; index++) {
-                S2xr segment = segments[index];
+                ExactSegment segment = segments[index];
                 j2MV start = segment.t2xD;
                 j2MV end = segment.L2xw;
                 int order = firstComparer.Compare(start, end);
@@ -166,7 +166,7 @@ namespace W3
         }
 
         [NotNull]
-        public j2MV[] k2xE([NotNull] S2xr segment)
+        public j2MV[] k2xE([NotNull] ExactSegment segment)
         {
             List<j2MV> result = new List<j2MV>();
             for (int index = 0; index < segments.Length; index++) {

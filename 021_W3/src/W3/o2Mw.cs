@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (P2Rf, S2xr, l2xy and
+// Missing from the first commit; written from its callers (P2Rf, ExactSegment, l2xy and
 // SweepLineArrangement): the exact geometry kernel of the orthogonal drawing, on points with
 // exact homogeneous coordinates (j2MV). Doubles are put on a grid of 1/1024 units; orientation
 // and order tests use exact arithmetic (ExactInteger), so that the sweep line never errs by rounding.
@@ -22,7 +22,7 @@ namespace W3
       mNSL = Comparer<j2MV>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
-      wNS5 = Comparer<S2xr>.Create((s, t) => s.z2xU.NNif(t.F2xT).sNiF(t.z2xU.NNif(s.F2xT)).MNi0());
+      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.NNif(t.F2xT).sNiF(t.z2xU.NNif(s.F2xT)).MNi0());
     }
 
     /// <summary>The x coordinate.</summary>
@@ -50,7 +50,7 @@ namespace W3
     public IComparer<j2MV> mNSL { get; }
 
     /// <summary>Segments by slope.</summary>
-    public IComparer<S2xr> wNS5 { get; }
+    public IComparer<ExactSegment> wNS5 { get; }
 
     /// <summary>1 when r lies left of the line from p to q (a left turn), -1 when right, 0 when the three are collinear.</summary>
     public int gNSm(j2MV p, j2MV q, j2MV r)
@@ -62,7 +62,7 @@ namespace W3
       return determinant * p.f2MZ.MNi0() * q.f2MZ.MNi0() * r.f2MZ.MNi0();
     }
 
-    public int gNSm(S2xr s, j2MV p) => gNSm(s.t2xD, s.L2xw, p);
+    public int gNSm(ExactSegment s, j2MV p) => gNSm(s.t2xD, s.L2xw, p);
 
     /// <summary>Whether p, q, r make a left turn.</summary>
     public bool FNS3(j2MV p, j2MV q, j2MV r) => gNSm(p, q, r) > 0;
@@ -73,7 +73,7 @@ namespace W3
     /// <summary>Whether p, q, r lie on one line.</summary>
     public bool xNS1(j2MV p, j2MV q, j2MV r) => gNSm(p, q, r) == 0;
 
-    public S2xr CNSA(j2MV sp, j2MV tp) => new S2xr(sp, tp, this);
+    public ExactSegment CNSA(j2MV sp, j2MV tp) => new ExactSegment(sp, tp, this);
 
     /// <summary>Whether the point lies inside the polygon of the points or on its border.</summary>
     public bool YNSg(j2MV[] points, j2MV point) => new l2xy(points, false, this).q2xN(point) != 2;

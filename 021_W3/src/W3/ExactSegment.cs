@@ -7,7 +7,7 @@ namespace W3
     /// Line segment with exact arithmetic; lower and upper hold the ends sorted by XNSy for range
     /// tests.
     /// </summary>
-    internal class S2xr
+    internal class ExactSegment
     {
         [NotNull]
         private readonly H2xZ kernel;
@@ -26,7 +26,7 @@ namespace W3
 
         private readonly IExactNumber deltaSecond;
 
-        public S2xr([NotNull] j2MV _source, [NotNull] j2MV _target, [NotNull] H2xZ kernel)
+        public ExactSegment([NotNull] j2MV _source, [NotNull] j2MV _target, [NotNull] H2xZ kernel)
         {
             source = _source;
             target = _target;
@@ -81,7 +81,7 @@ namespace W3
         /// <summary>
         /// Tests for intersection only; I2xQ returns the point.
         /// </summary>
-        public bool s2xG([NotNull] S2xr other)
+        public bool s2xG([NotNull] ExactSegment other)
         {
             if (L2xn()) {
                 return other.b2xo(t2xD);
@@ -102,7 +102,7 @@ namespace W3
         }
 
         [CanBeNull]
-        public j2MV I2xQ([NotNull] S2xr other)
+        public j2MV I2xQ([NotNull] ExactSegment other)
         {
             j2MV otherSource = other.t2xD;
             j2MV otherTarget = other.L2xw;
@@ -146,7 +146,7 @@ namespace W3
         }
 
         [CanBeNull]
-        public j2MV O2xi([NotNull] S2xr other)
+        public j2MV O2xi([NotNull] ExactSegment other)
         {
             j2MV otherSource = other.t2xD;
             j2MV otherTarget = other.L2xw;
@@ -171,10 +171,10 @@ namespace W3
             if (o == this) {
                 return true;
             }
-            if (!(o is S2xr)) {
+            if (!(o is ExactSegment)) {
                 return false;
             }
-            S2xr other = (S2xr)o;
+            ExactSegment other = (ExactSegment)o;
             return other.t2xD.Equals(t2xD) && other.L2xw.Equals(L2xw);
         }
 
