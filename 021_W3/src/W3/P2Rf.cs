@@ -771,7 +771,7 @@ namespace W3
 					Edge edge = (Edge) edgeIter.Current;
 					listOfStrNodes.Add(extToLocationMap[edge.Source]);
 				}
-				var currentCHull = new l2xy(listOfStrNodes.ToArray(), true, orthogonalConverter);
+				var currentCHull = new ExactPolygon(listOfStrNodes.ToArray(), true, orthogonalConverter);
 				
 				// The first face whose point hull gives zero from k2x3 is taken as the outer face
 				// of the structure graph.

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (P2Rf, ExactSegment, l2xy and
+// Missing from the first commit; written from its callers (P2Rf, ExactSegment, ExactPolygon and
 // SweepLineArrangement): the exact geometry kernel of the orthogonal drawing, on points with
 // exact homogeneous coordinates (j2MV). Doubles are put on a grid of 1/1024 units; orientation
 // and order tests use exact arithmetic (ExactInteger), so that the sweep line never errs by rounding.
@@ -76,7 +76,7 @@ namespace W3
     public ExactSegment CNSA(j2MV sp, j2MV tp) => new ExactSegment(sp, tp, this);
 
     /// <summary>Whether the point lies inside the polygon of the points or on its border.</summary>
-    public bool YNSg(j2MV[] points, j2MV point) => new l2xy(points, false, this).q2xN(point) != 2;
+    public bool YNSg(j2MV[] points, j2MV point) => new ExactPolygon(points, false, this).q2xN(point) != 2;
 
     private static int CompareX(j2MV p, j2MV q)
     {

@@ -8,7 +8,7 @@ namespace W3
     /// Polygon built from a closed point list; segment i runs from vertex i to vertex i+1, the last
     /// wrapping back to vertex 0.
     /// </summary>
-    internal class l2xy
+    internal class ExactPolygon
     {
         [NotNull]
         private readonly H2xZ kernel;
@@ -37,7 +37,7 @@ namespace W3
         /// Points must be non-empty, since the extremes start from points[0]. When keepOrientation
         /// is false, an input for which N2xY returns 1 is stored reversed so that m2xO is always 0.
         /// </summary>
-        public l2xy([NotNull] j2MV[] points, bool keepOrientation, [NotNull] H2xZ kernel)
+        public ExactPolygon([NotNull] j2MV[] points, bool keepOrientation, [NotNull] H2xZ kernel)
         {
             this.kernel = kernel;
             bool reverse = false;
