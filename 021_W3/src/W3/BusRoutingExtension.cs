@@ -11,7 +11,7 @@ namespace W3
 {
   sealed class BusRoutingExtension : PathSearchExtension
   {
-    private VWAC busStructure;
+    private BusStructure busStructure;
     private List<PartitionCell> busSourceCells;
     private Myk<PartitionCell, Node> cellToBusNode;
 
@@ -180,17 +180,17 @@ namespace W3
       return result;
     }
 
-    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data)
+    static internal System.Collections.Generic.List<BusStructure> CreateBuses(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
       IList<BusDescriptor> descriptors = CollectBusDescriptors(graph, busEdges);
-      System.Collections.Generic.List<VWAC> buses = new System.Collections.Generic.List<VWAC>(descriptors.Count);
+      System.Collections.Generic.List<BusStructure> buses = new System.Collections.Generic.List<BusStructure>(descriptors.Count);
       foreach (BusDescriptor descriptor in descriptors)
       {
         YList<Edge> edges = busEdges[descriptor];
         if (HasEdgeToRoute(edges, data))
         {
-          VWAC bus;
+          BusStructure bus;
           if (descriptor.BusPoints != null)
           {
             data.UnmapBusDescriptors(descriptor);
@@ -214,7 +214,7 @@ namespace W3
               }
             }
           }
-          bus = new VWAC(edges, descriptor);
+          bus = new BusStructure(edges, descriptor);
           buses.Add(bus);
         }
       }
@@ -223,9 +223,9 @@ namespace W3
       return buses;
     }
 
-    private static IComparer<VWAC> CreateEdgeCountComparer()
+    private static IComparer<BusStructure> CreateEdgeCountComparer()
     {
-      return W3.IEnumerableExtensions.CreateComparer<VWAC>((bus1, bus2) =>
+      return W3.IEnumerableExtensions.CreateComparer<BusStructure>((bus1, bus2) =>
           {
             return W3.IEnumerableExtensions.Compare(bus2.TWAz().Count, bus1.TWAz().Count);
           });
@@ -320,7 +320,7 @@ namespace W3
       return false;
     }
 
-    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
+    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
     {
       // A fixed edge whose port already lies inside a bus node is left whole.
       if (IsInsideBusNode(bus, edge.SourcePortLocation) || IsInsideBusNode(bus, edge.TargetPortLocation))
@@ -386,7 +386,7 @@ namespace W3
       }
     }
 
-    private static bool IsInsideBusNode(VWAC bus, PointD point)
+    private static bool IsInsideBusNode(BusStructure bus, PointD point)
     {
       foreach (BusEdgeSegment busNode in bus.dWEE())
       {
@@ -398,7 +398,7 @@ namespace W3
       return false;
     }
 
-    private static Intersection FindClosestIntersection(VWAC bus, LineSegment segment)
+    private static Intersection FindClosestIntersection(BusStructure bus, LineSegment segment)
     {
       Intersection closest = null;
       PointD start = segment.FirstEndPoint;
@@ -417,7 +417,7 @@ namespace W3
       return closest;
     }
 
-    static internal bool PrepareBusRouting(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
+    static internal bool PrepareBusRouting(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, BusStructure bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
     {
       YList<LineSegment> backbone = CalculateBackbone(graph, bus, router, data, gridSpacing);
       // An identical backbone to one already tried means another round would repeat the same
@@ -515,7 +515,7 @@ namespace W3
       return false;
     }
 
-    private static void ConnectToBusNode(zaldaNia.Layout.Internal.EdgeRoutingData data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
+    private static void ConnectToBusNode(zaldaNia.Layout.Internal.EdgeRoutingData data, BusStructure bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
     {
       GroupKey key = new GroupKey(edge, data, bus.lWEU(), atSource);
       // Edges with the same end node and group id share one connector edge; the connector always
@@ -546,7 +546,7 @@ namespace W3
       }
     }
 
-    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, zaldaNia.Layout.Internal.EdgeRoutingData data, double gridSpacing)
+    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Router.EdgeRouter router, zaldaNia.Layout.Internal.EdgeRoutingData data, double gridSpacing)
     {
       YList<LineSegment> backbone;
       if (bus.kWEX())
@@ -591,7 +591,7 @@ namespace W3
       return backbone;
     }
 
-    private static YList<Edge> GetFixedEdges(VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, LayoutGraph graph)
+    private static YList<Edge> GetFixedEdges(BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data, LayoutGraph graph)
     {
       YList<Edge> result = new YList<Edge>();
       foreach (Edge edge in bus.TWAz())
@@ -638,7 +638,7 @@ namespace W3
       return new RectD(bounds.X - 1, bounds.Y - 1, bounds.Width + 2, bounds.Height + 2);
     }
 
-    private static void RestoreNodeSizes(LayoutGraph graph, VWAC bus, IMapper<Node, SizeD> originalSizes)
+    private static void RestoreNodeSizes(LayoutGraph graph, BusStructure bus, IMapper<Node, SizeD> originalSizes)
     {
       if (originalSizes != null)
       {
@@ -654,7 +654,7 @@ namespace W3
       }
     }
 
-    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, double minimumDistance)
+    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data, double minimumDistance)
     {
       double enlargement = minimumDistance;
       IMapper<Node, SizeD> originalSizes = graph.CreateNodeDataMap<SizeD>();
@@ -680,7 +680,7 @@ namespace W3
       return null;
     }
 
-    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data)
+    internal static void ApplyBusRoutes(LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       YList<Edge> busEdges = bus.TWAz();
       bus.AWEu(data);

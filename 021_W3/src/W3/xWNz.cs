@@ -41,7 +41,7 @@ internal sealed class xWNz
 
     internal List<KWLh> CreateLaneObstacles(
         zaldaNia.Layout.Graph.LayoutGraph graph,
-        VWAC @group)
+        BusStructure @group)
     {
         CollectEdgesAndLabels(@group.EWEd());
 
@@ -143,7 +143,7 @@ internal sealed class xWNz
 
     internal zaldaNia.Utils.YList<zaldaNia.Geometry.LineSegment> Calculate(
         zaldaNia.Layout.Graph.LayoutGraph graph,
-        VWAC @group,
+        BusStructure @group,
         zaldaNia.Layout.Router.EdgeRouterCosts costs,
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.SizeD> nodeSizes)
     {
@@ -238,7 +238,7 @@ internal sealed class xWNz
         return candidates;
     }
 
-    private NodeAlignment nodeAlignment(VWAC theGroup)
+    private NodeAlignment nodeAlignment(BusStructure theGroup)
     {
         zaldaNia.Layout.Graph.LayoutGraph altGraphHoriz = new(),
             altGraphVert = new();
@@ -348,7 +348,7 @@ internal sealed class xWNz
         IList<zaldaNia.Geometry.LineSegment> selected,
         zaldaNia.Utils.YList<LineSegmentObstacle> obstacleList,
         int level,
-        VWAC @group,
+        BusStructure @group,
         zaldaNia.Layout.Graph.LayoutGraph graph,
         zaldaNia.Layout.Router.EdgeRouterCosts costs,
         NodeAlignment nodeAlignment)
@@ -472,7 +472,7 @@ internal sealed class xWNz
     }
 
     private double CalculateCost(
-        VWAC group,
+        BusStructure group,
         IList<LineSegmentObstacle> obstacles,
         List<zaldaNia.Layout.Graph.Node> controlledBends,
         zaldaNia.Layout.Router.EdgeRouterCosts costs,
@@ -546,7 +546,7 @@ internal sealed class xWNz
         return cost;
     }
 
-    private double considerAvoidPortCost(VWAC grp, KWLh edgeSegmentOuterTunnelWall)
+    private double considerAvoidPortCost(BusStructure grp, KWLh edgeSegmentOuterTunnelWall)
     {
         var portCandidatePlanner = this.edgeRouter.GetRoutingData();
 

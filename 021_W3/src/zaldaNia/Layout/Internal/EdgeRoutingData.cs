@@ -36,7 +36,7 @@ namespace zaldaNia.Layout.Internal {
 		private IMapper<Edge, SWMa> secondaryBorderedNetworks;
 		private IList<SWMa> borderedNetworksList;
 		private HashSet<Edge> fixedEdges;
-		private VWAC existingPorts;
+		private BusStructure existingPorts;
 		private IList<BusDescriptor> modifiedBusDescriptors;
 		private Myk<BusDescriptor, PointD[]> originalBusPoints;
 		private readonly OrientationStage orientationStage;
@@ -699,11 +699,11 @@ namespace zaldaNia.Layout.Internal {
 			return fixedEdges != null && fixedEdges.Contains(lse);
 		}
 
-		internal void MapToExistingPorts(VWAC vo) {
+		internal void MapToExistingPorts(BusStructure vo) {
 			existingPorts = vo;
 		}
 
-		internal VWAC GetExistingPorts() {
+		internal BusStructure GetExistingPorts() {
 			return existingPorts;
 		}
 

@@ -1101,7 +1101,7 @@ namespace zaldaNia.Layout.Router
 
                         //Perform an additional routing run if time is left and if there is a chance for improving the result
                         if (!block.kWEX() && GetRemainingTime() > TimeSpan.Zero) {
-                            var singleBackboneBlock = new W3.VWAC(block, 1, true);
+                            var singleBackboneBlock = new W3.BusStructure(block, 1, true);
                             var result = RouteBlock(graph, singleBackboneBlock, maxMinEdgeDist, 1, segments);
                             if (result != null) {
                                 // On equal cost the earlier result wins.
@@ -1114,7 +1114,7 @@ namespace zaldaNia.Layout.Router
                             block.TWAz().Count / 2));
                         if (!block.kWEX() && block.lWEU().MultipleBackboneSegments &&
                             desiredPartCount > 1 && GetRemainingTime() > TimeSpan.Zero) {
-                            var splitBlock = new W3.VWAC(block, desiredPartCount, false);
+                            var splitBlock = new W3.BusStructure(block, desiredPartCount, false);
                             var result = RouteBlock(graph, splitBlock, maxMinEdgeDist, desiredPartCount, segments);
                             if (result != null) {
                                 bestResult = result.Cost < bestResult.Cost ? result : bestResult;
@@ -1123,7 +1123,7 @@ namespace zaldaNia.Layout.Router
 
                         if (!block.kWEX() && block.lWEU().MultipleBackboneSegments &&
                             desiredPartCount > 1 && GetRemainingTime() > TimeSpan.Zero) {
-                            var splitBlock = new W3.VWAC(block, desiredPartCount, true);
+                            var splitBlock = new W3.BusStructure(block, desiredPartCount, true);
                             var result = RouteBlock(graph, splitBlock, maxMinEdgeDist, desiredPartCount, segments);
                             if (result != null) {
                                 bestResult = result.Cost < bestResult.Cost ? result : bestResult;
@@ -1167,7 +1167,7 @@ namespace zaldaNia.Layout.Router
         /// <summary>
         /// Routes the edges of a block and computes the cost of the result.
         /// </summary>
-        private RoutingResult RouteBlock(LayoutGraph graph, W3.VWAC block, double minimumEdgeDist, int partCount, YList<YList<LineSegment>> segments)
+        private RoutingResult RouteBlock(LayoutGraph graph, W3.BusStructure block, double minimumEdgeDist, int partCount, YList<YList<LineSegment>> segments)
         {
             routingData.MapToExistingPorts(block);
             if (!W3.BusRoutingExtension.PrepareBusRouting(graph, routingData, this, block, minimumEdgeDist, segments)) {
@@ -1252,7 +1252,7 @@ namespace zaldaNia.Layout.Router
             computedBuses = buses;
         }
 
-        private static double ComputeBusCost(W3.VWAC block, IMapper<Edge, double> edgeCosts, zaldaNia.Layout.Internal.EdgeRoutingData data, double normalization)
+        private static double ComputeBusCost(W3.BusStructure block, IMapper<Edge, double> edgeCosts, zaldaNia.Layout.Internal.EdgeRoutingData data, double normalization)
         {
             var firstEdge = block.TWAz().First;
             var costs = data.GetEdgeDescriptor(firstEdge).EdgeRouterCosts;
@@ -1362,7 +1362,7 @@ namespace zaldaNia.Layout.Router
         }
 
         //Routes the edges of backbones with a single edge again while the other backbones stay fixed.
-        private void RerouteBackboneSegments(W3.VWAC block, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data,
+        private void RerouteBackboneSegments(W3.BusStructure block, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data,
             IMapper<Edge, double> edgeCosts)
         {
             // If any segment of the block has no backbone, nothing is rerouted.

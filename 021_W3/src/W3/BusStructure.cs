@@ -11,7 +11,7 @@ namespace W3
   /// <summary>
   /// Encapsulates the connectivity of a set bus edges and other bus nodes
   /// </summary>
-  sealed class VWAC
+  sealed class BusStructure
   {
     /// <summary>
     /// Reference to all bus relevant edges. Bus relevant edges are the edges connected to bus nodes and its incident connection edges.
@@ -72,7 +72,7 @@ namespace W3
     /// </summary>
     /// <param name="busRelevantEdges">The edges relevant for the bus.</param>
     /// <param name="busDescription">The given polyline of the potential bus.</param>
-    internal VWAC(YList<Edge> busRelevantEdges, BusDescriptor busDescription)
+    internal BusStructure(YList<Edge> busRelevantEdges, BusDescriptor busDescription)
     {
       this.busDescriptor = busDescription;
       this.busRelevantEdges = busRelevantEdges;
@@ -102,7 +102,7 @@ namespace W3
     /// <param name="busStructure">Already calculated bus structure for copy process</param>
     /// <param name="borderType">Optional param to replace <see cref="borderType"/> of <c>busStructure</c> for copy</param>
     /// <param name="isConnectionBusAllowed">Optional param to replace <see cref="connectionBusAllowed"/> of <c>busStructure</c> for copy</param>
-    internal VWAC(VWAC busStructure, int? borderType = null, bool isConnectionBusAllowed = false) : this(busStructure.TWAz(), busStructure.lWEU())
+    internal BusStructure(BusStructure busStructure, int? borderType = null, bool isConnectionBusAllowed = false) : this(busStructure.TWAz(), busStructure.lWEU())
     {
       connectionBusAllowed = isConnectionBusAllowed;
 
