@@ -186,7 +186,7 @@ namespace W3 {
 
     protected internal override void FinalizeCurrentEdge() {
       base.FinalizeCurrentEdge();
-      SWtm pathResults = this.Context.GetPathSearchResults();
+      PathSearchResults pathResults = this.Context.GetPathSearchResults();
       zaldaNia.Layout.Graph.Edge currentEdge = this.Context.CurrentEdge;
       zaldaNia.Layout.Router.PathSearchResult pathSearchResult = pathResults.nWt1(currentEdge);
       if (pathSearchResult == null)

@@ -17,7 +17,7 @@ namespace W3
   {
     private readonly YList<Channel> cells;
 
-    private readonly SWtm edgeRoutes;
+    private readonly PathSearchResults edgeRoutes;
 
     private readonly IDictionary<CellSegmentComparer.SegmentPair, int> fixedOrders;
 
@@ -31,7 +31,7 @@ namespace W3
     private int[] inDegreeCounters;
     private RingQueue<Node> nodeQueue;
 
-    public CellSegmentComparer(YList<Channel> cells, SWtm edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
+    public CellSegmentComparer(YList<Channel> cells, PathSearchResults edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
     {
       this.cells = cells;
       this.edgeRoutes = edgeRoutes;

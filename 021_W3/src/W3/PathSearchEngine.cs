@@ -508,7 +508,7 @@ namespace W3
 			{
 				this.GetExtensions()[j].FinalizeEdges();
 			}
-			SWtm edgeCellInfoStore = a.GetPathSearchResults();
+			PathSearchResults edgeCellInfoStore = a.GetPathSearchResults();
 			// Only routed edges register their cell infos in the cells. Extensions see the
 			// finished store only after every edge is done.
 			foreach (Edge current2 in a.Edges)

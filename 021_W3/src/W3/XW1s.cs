@@ -63,7 +63,7 @@ namespace W3
         /// </summary>
         /// <param name="edges">The edges.</param>
         /// <param name="channels">The channels and segments.</param>
-        public virtual void DoRouting(YList<Edge> edges, SWtm channels)
+        public virtual void DoRouting(YList<Edge> edges, PathSearchResults channels)
         {
             // set up the graph
             LayoutGraph graph = Graph;
@@ -153,7 +153,7 @@ namespace W3
         /// Splits overlapping neighbouring segments in all slots.
         /// </summary>
         /// <returns><c>true</c> if at least one segment was split.</returns>
-        private bool ResolveOverlappingSegments(YList<Channel> slots, SWtm channels)
+        private bool ResolveOverlappingSegments(YList<Channel> slots, PathSearchResults channels)
         {
             var changed = false;
             for (ListCell<Channel> cell = slots.FirstCell; cell != null; cell = cell.Next)
@@ -192,7 +192,7 @@ namespace W3
         }
 
         /// Splits neighbouring segments of one slot that lie on the same coordinate and overlap.
-        private bool ResolveOverlappingSegments(Channel slot, SWtm channels)
+        private bool ResolveOverlappingSegments(Channel slot, PathSearchResults channels)
         {
             var changed = false;
             W3e<EdgeSegmentCell> segments = slot.GetSegments();
@@ -324,7 +324,7 @@ namespace W3
         }
 
         /// Splits the moved segment by inserting a connecting segment and a shifted segment into its edge (or the edges of its group).
-        private void SplitSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, SWtm channels)
+        private void SplitSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, PathSearchResults channels)
         {
             int movedIndex = moved.GetSegmentIndex();
             int neighborIndex = neighbor.GetSegmentIndex();
@@ -436,7 +436,7 @@ namespace W3
         }
 
         /// Checks whether the segment (and all segments of its group) can be moved into the free interval.
-        private bool CanMove(EdgeSegmentCell segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, SWtm channels)
+        private bool CanMove(EdgeSegmentCell segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, PathSearchResults channels)
         {
             // No free interval means there is nowhere to move; immovable segments are rejected
             // before any group test.
@@ -478,7 +478,7 @@ namespace W3
         }
 
         /// Gets the edge structure the segment belongs to; for a group segment the one of its first member.
-        private YWxq GetEdgeRouterEdge(EdgeSegmentCell segment, SWtm channels)
+        private YWxq GetEdgeRouterEdge(EdgeSegmentCell segment, PathSearchResults channels)
         {
             // Merged group segments have no edge of their own; the first member's edge structure
             // stands in for the whole group.
@@ -573,7 +573,7 @@ namespace W3
         ///  Computes the offset assignments to all segments that will be used
         ///  during the actual bundle assignments.
         ///</summary>
-        private void AssignMinimumOffsets(SWtm rawChannels)
+        private void AssignMinimumOffsets(PathSearchResults rawChannels)
         {
             foreach (Edge e in Graph.Edges)
             {
@@ -596,7 +596,7 @@ namespace W3
         /// <summary>
         /// Creates the comparator that orders the segments of a slot.
         /// </summary>
-        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<Channel> slots, SWtm channels, PathSearchConfiguration config)
+        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<Channel> slots, PathSearchResults channels, PathSearchConfiguration config)
         {
             return new CellSegmentComparer(slots, channels, config).Compare;
         }
@@ -752,7 +752,7 @@ namespace W3
         /// </summary>
         /// <param name="channels">The channels structure.</param>
         /// <returns>The horizontal slots followed by the vertical slots.</returns>
-        private YList<Channel> CreateSlots(SWtm channels)
+        private YList<Channel> CreateSlots(PathSearchResults channels)
         {
             List<EdgeSegmentCell> horizontalSorting = new List<EdgeSegmentCell>();
             List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
@@ -786,7 +786,7 @@ namespace W3
         /// <summary>
         /// Computes the segment bends of all slots that are not occupied.
         /// </summary>
-        private void ComputeSegmentBends(YList<Channel> slots, SWtm channels)
+        private void ComputeSegmentBends(YList<Channel> slots, PathSearchResults channels)
         {
             Comparison<EdgeSegmentCell> comparator = null;
             // The comparator is built only with time left; otherwise every slot goes to the

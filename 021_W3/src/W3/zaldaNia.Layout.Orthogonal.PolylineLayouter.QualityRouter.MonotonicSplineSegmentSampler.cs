@@ -24,7 +24,7 @@ namespace W3
 		EdgeSegmentCell[] maxSortedSegments;
 		EdgeSegmentCell[] currentOrder;
 
-		internal MonotonicSplineSegmentSampler(SWtm context, fWp4 grid)
+		internal MonotonicSplineSegmentSampler(PathSearchResults context, fWp4 grid)
 		{
 			comparer = new zaldaNia.Layout.Internal.InterEdgeComparer(context);
 			this.grid = grid;

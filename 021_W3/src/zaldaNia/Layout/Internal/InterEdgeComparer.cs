@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Internal {
 /// the group lookup has no entry.
 /// </summary>
 internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
- private readonly SWtm m_routingResult;
+ private readonly PathSearchResults m_routingResult;
  private readonly IMapper<EdgeSegmentCell, int> m_groups;
 
 
@@ -24,7 +24,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
  internal IntervalOrder Order;
 
 
- internal InterEdgeComparer(SWtm routingResult) {
+ internal InterEdgeComparer(PathSearchResults routingResult) {
   m_routingResult=routingResult;
   m_groups=zaldaNia.Utils.Mappers.CreateMapper<EdgeSegmentCell, int>();
   Order=IntervalOrder.ByMinimum;

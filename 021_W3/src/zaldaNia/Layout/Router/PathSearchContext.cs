@@ -37,7 +37,7 @@ namespace zaldaNia.Layout.Router
 		private readonly PathSearchEngine pathSearch;
 		private readonly PathSearchConfiguration configuration;
 		private EdgeRouterEdgeDescriptor currentEdgeDescriptor;
-		private readonly SWtm pathSearchResults;
+		private readonly PathSearchResults pathSearchResults;
 
 		internal PathSearchContext ( PathSearchEngine pathSearch , PathSearchConfiguration configuration )
 		{
@@ -45,7 +45,7 @@ namespace zaldaNia.Layout.Router
 			this.configuration = configuration;
 			RectD bounds = configuration.Partition.Bounds ;
 			maxDistance = bounds.Width + bounds.Height;
-			pathSearchResults = new SWtm (configuration) ;
+			pathSearchResults = new PathSearchResults (configuration) ;
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
@@ -343,7 +343,7 @@ namespace zaldaNia.Layout.Router
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal SWtm GetPathSearchResults ()
+		internal PathSearchResults GetPathSearchResults ()
 		{
 			return pathSearchResults;
 		}

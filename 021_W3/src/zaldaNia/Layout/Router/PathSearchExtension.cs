@@ -220,7 +220,7 @@ namespace zaldaNia.Layout.Router
 		{
 		}
 
-		internal virtual void OnPathSearchResults ( SWtm pathSearchResults )
+		internal virtual void OnPathSearchResults ( PathSearchResults pathSearchResults )
 		{
 		}
 

@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Router {
             router.SetRoutingData(descriptorMap);
             // RWSY must run before the search, and pWSR after it, on the same cached path search.
             router.CurrentPartition.RWSY(configuration);
-            SWtm paths = CreatePaths(graph, configuration);
+            PathSearchResults paths = CreatePaths(graph, configuration);
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             abortController.Check();
             new Octilinear.OctilinearPathPostProcessingStage{maximumDuration=OWUm}.ProcessEdges(edgesToRoute, paths, configuration, qWUL);
@@ -126,8 +126,8 @@ namespace zaldaNia.Layout.Router {
         private static bool IsInScope(Edge edge, IMapper<Edge, bool> scopeDp) {
             return scopeDp == null || scopeDp[edge];
         }
-        private SWtm CreatePaths (LayoutGraph graph,PathSearchConfiguration configuration) {
-            SWtm paths = new SWtm(configuration);
+        private PathSearchResults CreatePaths (LayoutGraph graph,PathSearchConfiguration configuration) {
+            PathSearchResults paths = new PathSearchResults(configuration);
             foreach (Edge edge in graph.Edges) {
                 if (EdgeRouter.IsOctilinearEdge(edge, graph)) {
                     YWxq path = new YWxq(edge, configuration);
@@ -141,7 +141,7 @@ namespace zaldaNia.Layout.Router {
             GroupSharedPoints(graph, paths);
             return paths;
         }
-        private void GroupSharedPoints (LayoutGraph graph,SWtm paths) {
+        private void GroupSharedPoints (LayoutGraph graph,PathSearchResults paths) {
             System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell> pointOwners = new System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell>();
             foreach (Edge edge in graph.Edges) {
                 YWxq path = paths.WWtA(edge);

@@ -48,7 +48,7 @@ namespace zaldaNia.Layout.Router.Octilinear
         /// <param name="solution">The current solution.</param>
         /// <param name="configuration">the configuration used for path search</param>
         /// <param name="edge2OriginalEdgePathRequest">the original path requests of the edges</param>
-        internal void ProcessEdges(YList<Edge> edges, SWtm solution, PathSearchConfiguration configuration, IMapper<Edge, oWPy> edge2OriginalEdgePathRequest) {
+        internal void ProcessEdges(YList<Edge> edges, PathSearchResults solution, PathSearchConfiguration configuration, IMapper<Edge, oWPy> edge2OriginalEdgePathRequest) {
             pathConfiguration = configuration;
 
             LayoutGraph graph = configuration.Graph;

@@ -9,13 +9,13 @@ namespace W3
   /// The path search results of one routing run: the path of each edge, built from the result
   /// the path search found for it or given fixed.
   /// </summary>
-  internal partial class SWtm
+  internal partial class PathSearchResults
   {
     private readonly PathSearchConfiguration configuration;
     private readonly Dictionary<Edge, YWxq> paths = new Dictionary<Edge, YWxq>();
     private bool segmentsSplit;
 
-    internal SWtm(PathSearchConfiguration configuration)
+    internal PathSearchResults(PathSearchConfiguration configuration)
     {
       this.configuration = configuration;
     }
