@@ -62,7 +62,7 @@ namespace W3
                 foreach (Edge edge in graph.Edges)
                 {
                     bool alreadyRouted = edgesWithInvalidLabels.Contains(edge);
-                    nW59 edgeInfo = edgeRouter.GetBus(edge);
+                    IncrementalEdgeInfo edgeInfo = edgeRouter.GetBus(edge);
                     List<int> preferredCrossings = edgeInfo != null ? edgeInfo.LWyd() : null;
                     PointD[] path = rXAg.JXAN(edge);
                     for (int i = 0; i < rXAg.GXAl(path); i++)
@@ -240,7 +240,7 @@ namespace W3
                 {
                     return false;
                 }
-                nW59 edgeDescriptor = router.GetBus(edge);
+                IncrementalEdgeInfo edgeDescriptor = router.GetBus(edge);
                 if (IsLabelSelected(edgeDescriptor, edgeLabel))
                 {
                     return true;
@@ -281,7 +281,7 @@ namespace W3
                 {
                     continue;
                 }
-                nW59 edgeDescriptor = edgeRouter.GetBus(edge);
+                IncrementalEdgeInfo edgeDescriptor = edgeRouter.GetBus(edge);
                 // Edges without a descriptor, with a crossing list of null, or flagged by the
                 // descriptor keep their current path.
                 if (edgeDescriptor == null || edgeDescriptor.sW5C() || edgeDescriptor.LWyd() == null)
@@ -310,7 +310,7 @@ namespace W3
             }
         }
 
-        private static bool IsLabelSelected(nW59 edgeDescriptor, EdgeLabel label)
+        private static bool IsLabelSelected(IncrementalEdgeInfo edgeDescriptor, EdgeLabel label)
         {
             if (edgeDescriptor == null)
             {
@@ -455,7 +455,7 @@ namespace W3
             };
             TimeSpan rerouterTimeFactor = router.StopDuration;
             rerouter.StopDuration = rerouterTimeFactor < TimeSpan.Zero ? TimeSpan.Zero : rerouterTimeFactor;
-            rerouter.SetComputedBuses(Mappers.FromDelegate<Edge, nW59>(router.GetBus));
+            rerouter.SetComputedBuses(Mappers.FromDelegate<Edge, IncrementalEdgeInfo>(router.GetBus));
             return rerouter;
         }
 

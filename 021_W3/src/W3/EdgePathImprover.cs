@@ -405,7 +405,7 @@ namespace W3 {
 			if (!horizontalNext && !verticalNext) {
 				return false;
 			}
-			nW59 edgeData = routingData.jWyw(edge);
+			IncrementalEdgeInfo edgeData = routingData.jWyw(edge);
 			double minLength = atSource ? edgeData.qWyY.MinimumFirstSegmentLength : edgeData.qWyY.MinimumLastSegmentLength;
 			PortSides side = GetNearestSide(atSource ? edge.Source.Layout : edge.Target.Layout, port);
 			PointD?[] newBends = new PointD?[2];

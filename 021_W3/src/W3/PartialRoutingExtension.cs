@@ -172,7 +172,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				continue;
 			}
-			nW59 nW = router.GetBus(item);
+			IncrementalEdgeInfo nW = router.GetBus(item);
 			List<int> list2 = ((nW != null) ? nW.LWyd() : null);
 			if (list2 == null || vu.yR(list2))
 			{
@@ -306,7 +306,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		{
 			if (router.IsEdgeLabelConsidered())
 			{
-				nW59 nW2 = router.GetBus(item3.OriginalEdge);
+				IncrementalEdgeInfo nW2 = router.GetBus(item3.OriginalEdge);
 				if (router.pipelineMode)
 				{
 					if (existingData != null && existingData[item3.OriginalEdge] != null)
@@ -336,7 +336,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				EdgePart part = item3.Parts[j];
 				Edge partEdge = part.Edge;
-				nW59 nW3 = router.GetBus(item3.OriginalEdge);
+				IncrementalEdgeInfo nW3 = router.GetBus(item3.OriginalEdge);
 				if (previous != null)
 				{
 					if (!helper.IsHierarchicalEdge(previous.Edge) && helper.IsHierarchicalEdge(partEdge))
@@ -556,7 +556,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// entry gets a copy of the label on its part, and the entry's shape is set to the label's
 	/// current layout.
 	/// </summary>
-	private static void TransferLabelData(zaldaNia.Layout.Internal.EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData, SplitEdge splitEdge, EQJ[] entries, nW59 info)
+	private static void TransferLabelData(zaldaNia.Layout.Internal.EdgeRoutingData helper, IMapper<Edge, EQJ[]> labelData, SplitEdge splitEdge, EQJ[] entries, IncrementalEdgeInfo info)
 	{
 		Edge originalEdge = splitEdge.OriginalEdge;
 		for (int i = 0; i < entries.Length; i++)
@@ -598,7 +598,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// Labels on listed segments stay with the original edge. Each other label is copied onto its
 	/// part and recorded there, so MergeSplitEdges can write the routed layout back by index.
 	/// </summary>
-	private static void TransferLabels(zaldaNia.Layout.Internal.EdgeRoutingData helper, nW59 info, SplitEdge splitEdge, EdgeLabel[] labels)
+	private static void TransferLabels(zaldaNia.Layout.Internal.EdgeRoutingData helper, IncrementalEdgeInfo info, SplitEdge splitEdge, EdgeLabel[] labels)
 	{
 		HashSet<int> hashSet = new HashSet<int>(info.LWyd());
 		for (int i = 0; i < labels.Length; i++)

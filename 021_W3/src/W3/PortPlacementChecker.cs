@@ -28,7 +28,7 @@ namespace W3
       // Iterates over all edges.
       foreach (Edge edge in graph.Edges)
       {
-        nW59 ed = edgeData.jWyw(edge);
+        IncrementalEdgeInfo ed = edgeData.jWyw(edge);
         // A port violation cost of zero or less means violations are accepted, so those edges are
         // not checked.
         if (ed.PW56() && !(ed.qWyY.EdgeRouterCosts.PortViolationCost <= 0))

@@ -46,7 +46,7 @@ namespace W3
 
         private J5xs[][] edgeSegments;
 
-        private IMapper<Edge, nW59> edgeInfos;
+        private IMapper<Edge, IncrementalEdgeInfo> edgeInfos;
 
         private EdgePathImprover portHelper;
 
@@ -67,7 +67,7 @@ namespace W3
 
         // Methods
 
-        internal nW59 jWyw(Edge edge)
+        internal IncrementalEdgeInfo jWyw(Edge edge)
         {
             if (edgeInfos != null)
             {
@@ -91,7 +91,7 @@ namespace W3
             // 1.
             edgeSegments = new J5xs[graph.Edges.Count][];
             portHelper = new EdgePathImprover(graph, this);
-            edgeInfos = graph.CreateEdgeDataMap<nW59>();
+            edgeInfos = graph.CreateEdgeDataMap<IncrementalEdgeInfo>();
             IMapper<Edge, object[]> resultData = graph.Context.GetItemData<object[]>(yWNH);
             if (resultData != null)
             {
@@ -107,9 +107,9 @@ namespace W3
                 int edgeIndex = edge.Index;
                 if (jWyw(edge) == null)
                 {
-                    edgeInfos[edge] = new nW59(router.GetEdgeDescriptor(edge), router.GetScope(edge), affectedEdges[edge]);
+                    edgeInfos[edge] = new IncrementalEdgeInfo(router.GetEdgeDescriptor(edge), router.GetScope(edge), affectedEdges[edge]);
                 }
-                nW59 info = jWyw(edge);
+                IncrementalEdgeInfo info = jWyw(edge);
                 CreateSegments(edge);
                 if (!skipEdgeLabels)
                 {
@@ -187,7 +187,7 @@ namespace W3
                     if (intersections != null)
                     {
                         Edge labelEdge = labelObstacle.GetEdge();
-                        nW59 labelEdgeInfo = jWyw(labelEdge);
+                        IncrementalEdgeInfo labelEdgeInfo = jWyw(labelEdge);
                         int segmentIndex = labelEdgeInfo.KW5f(labelObstacle.GetIndex());
                         // Labels whose nearest segment is already invalid are skipped; that
                         // segment will be rerouted anyway.
@@ -238,7 +238,7 @@ namespace W3
             {
                 if (affectedEdges[edge])
                 {
-                    nW59 info = jWyw(edge);
+                    IncrementalEdgeInfo info = jWyw(edge);
                     // Only affected edges appear in the result, and only those marked whole or
                     // with invalid segments.
                     if (info.sW5C() || info.LWyd() != null)
@@ -326,7 +326,7 @@ namespace W3
                 YList<Edge> checkedEdges = new YList<Edge>();
                 foreach (Edge edge in edges)
                 {
-                    nW59 info = jWyw(edge);
+                    IncrementalEdgeInfo info = jWyw(edge);
                     if (info.sW5C() || info.LWyd() != null)
                     {
                         info.pW54(true);
@@ -385,7 +385,7 @@ namespace W3
         {
             if (edgeInfos != null)
             {
-                graph.DisposeDataMap<nW59>(edgeInfos);
+                graph.DisposeDataMap<IncrementalEdgeInfo>(edgeInfos);
                 edgeInfos = null;
             }
             edgeSegments = null;
@@ -399,7 +399,7 @@ namespace W3
             {
                 if (SWyJ(edge) == RoutingStyle.Curved)
                 {
-                    nW59 info = jWyw(edge);
+                    IncrementalEdgeInfo info = jWyw(edge);
                     if (info.sW5C() || info.LWyd() != null)
                     {
                         info.pW54(true);
@@ -424,7 +424,7 @@ namespace W3
                     IList<GroupedEdge> remaining = new List<GroupedEdge>();
                     foreach (GroupedEdge groupedEdge in groups[i])
                     {
-                        nW59 info = jWyw(groupedEdge.Edge);
+                        IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                         if (info.sW5C() || info.LWyd() != null)
                         {
                             info.pW54(true);
@@ -450,7 +450,7 @@ namespace W3
             foreach (GroupedEdge groupedEdge in groupedEdges)
             {
                 LineSegment endSegment = groupedEdge.AtSource ? rXAg.RXAR(groupedEdge.Edge) : rXAg.iXAe(groupedEdge.Edge);
-                nW59 info = jWyw(groupedEdge.Edge);
+                IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                 // A checked grouped edge whose end segment is neither horizontal nor vertical is
                 // invalidated outright and left out of the connectivity test.
                 if (info.PW56() && !fWNx(endSegment) && !nWNM(endSegment))
@@ -487,7 +487,7 @@ namespace W3
                     foreach (Node node in components[i])
                     {
                         GroupedEdge groupedEdge = nodeToEdge[node];
-                        nW59 info = jWyw(groupedEdge.Edge);
+                        IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                         if (info.PW56())
                         {
                             info.pW54(true);
@@ -613,7 +613,7 @@ namespace W3
 
         private void FinishLabels(Edge edge)
         {
-            nW59 info = jWyw(edge);
+            IncrementalEdgeInfo info = jWyw(edge);
             J5xs[] segments = qWNy(edge);
             List<IPlaneObject> labels = info.yW5c();
             if (labels != null && !vu.yR<IPlaneObject>(labels))
@@ -637,7 +637,7 @@ namespace W3
         {
             int edgeIndex = edge.Index;
             PointD[] path = rXAg.JXAN(edge);
-            nW59 info = jWyw(edge);
+            IncrementalEdgeInfo info = jWyw(edge);
             bool check = info.PW56();
             edgeSegments[edgeIndex] = new J5xs[rXAg.GXAl(path)];
             double distance = info.qWyY.MinimumEdgeDistance;
@@ -656,7 +656,7 @@ namespace W3
             }
             foreach (Edge edge in graph.Edges)
             {
-                nW59 info = jWyw(edge);
+                IncrementalEdgeInfo info = jWyw(edge);
                 if (info.sW5C() || info.LWyd() != null)
                 {
                     object[] data = GetResultData(edge);
@@ -948,7 +948,7 @@ namespace W3
                 J5xs[] segments = edgeSegments[edgeIndex];
                 // Reads segments[0], so every edge must have at least one segment.
                 Edge edge = segments[0].P5x4();
-                nW59 info = jWyw(edge);
+                IncrementalEdgeInfo info = jWyw(edge);
                 if (info.SW5s() && !info.sW5C())
                 {
                     int first = int.MaxValue;
@@ -1037,7 +1037,7 @@ namespace W3
             }
         }
 
-        private static void RegisterKeptSegment(J5xs segment, nW59 info)
+        private static void RegisterKeptSegment(J5xs segment, IncrementalEdgeInfo info)
         {
             // Only segments longer than 30 are registered as kept with their direction.
             if (segment.U58X.Length() > 30.0)
@@ -1242,7 +1242,7 @@ namespace W3
 
         private void UpdateLabels(Edge edge, int firstSegment, int lastSegment)
         {
-            nW59 info = jWyw(edge);
+            IncrementalEdgeInfo info = jWyw(edge);
             List<IPlaneObject> labels = info.yW5c();
             if (labels != null)
             {
@@ -1537,7 +1537,7 @@ namespace W3
 
         internal void IWND(J5xs segment)
         {
-            nW59 info = jWyw(segment.P5x4());
+            IncrementalEdgeInfo info = jWyw(segment.P5x4());
             // Outside segment scope any invalid segment marks the whole edge.
             if (!info.SW5s())
             {
@@ -1968,7 +1968,7 @@ namespace W3
                     }
                     if (segment.P5x4() == otherSegment.P5x4())
                     {
-                        nW59 info = owner.jWyw(segment.P5x4());
+                        IncrementalEdgeInfo info = owner.jWyw(segment.P5x4());
                         // A self crossing marks the whole edge.
                         if (info.qWyY.EdgeRouterCosts.SelfCrossingCost > 0.0 && SelfCrosses(segment, otherSegment))
                         {
@@ -1996,7 +1996,7 @@ namespace W3
                     {
                         return;
                     }
-                    nW59 info = owner.jWyw(segment.P5x4());
+                    IncrementalEdgeInfo info = owner.jWyw(segment.P5x4());
                     EdgeRouterCosts costs = info.qWyY.EdgeRouterCosts;
                     if (obstacle is NodeObstacle)
                     {

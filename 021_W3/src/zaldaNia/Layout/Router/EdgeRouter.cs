@@ -109,7 +109,7 @@ namespace zaldaNia.Layout.Router
         /// The buses that were computed before.
         /// </summary>
         [CanBeNull]
-        private IMapper<Edge, W3.nW59> computedBuses;
+        private IMapper<Edge, W3.IncrementalEdgeInfo> computedBuses;
 
         /// <summary>
         /// The edge descriptor used for edges without a mapped descriptor.
@@ -1229,7 +1229,7 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         /// <param name="edge">the edge to query.</param>
         /// <returns>the bus, or <c>null</c> if there is none.</returns>
-        internal W3.nW59 GetBus(Edge edge)
+        internal W3.IncrementalEdgeInfo GetBus(Edge edge)
         {
             if (computedBuses != null && computedBuses[edge] != null) {
                 return computedBuses[edge];
@@ -1242,12 +1242,12 @@ namespace zaldaNia.Layout.Router
             return busData.jWyw(edge);
         }
 
-        internal IMapper<Edge, W3.nW59> GetComputedBuses()
+        internal IMapper<Edge, W3.IncrementalEdgeInfo> GetComputedBuses()
         {
             return computedBuses;
         }
 
-        internal void SetComputedBuses(IMapper<Edge, W3.nW59> buses)
+        internal void SetComputedBuses(IMapper<Edge, W3.IncrementalEdgeInfo> buses)
         {
             computedBuses = buses;
         }

@@ -12,7 +12,7 @@ namespace W3
   /// only some segments must be routed again, which label lies nearest to which segment and which
   /// labels must move, and the segments kept with their direction.
   /// </summary>
-  internal partial class nW59
+  internal partial class IncrementalEdgeInfo
   {
     private readonly zaldaNia.Layout.Router.EdgeRouterScope scope;
     private readonly bool affected;
@@ -25,7 +25,7 @@ namespace W3
     private readonly System.Collections.Generic.Dictionary<int, Direction> keptSegments = new System.Collections.Generic.Dictionary<int, Direction>();
     private zaldaNia.Geometry.PointD[] originalPath;
 
-    internal nW59(zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor descriptor, zaldaNia.Layout.Router.EdgeRouterScope scope, bool affected)
+    internal IncrementalEdgeInfo(zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor descriptor, zaldaNia.Layout.Router.EdgeRouterScope scope, bool affected)
     {
       qWyY = descriptor;
       this.scope = scope;
