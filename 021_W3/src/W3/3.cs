@@ -112,7 +112,7 @@ namespace zaldaNia.Layout.Hierarchical
                             nodes[mapper[item]].Add(item);
                     }
                     Sort(nodes, mapper);
-                    W3.kXN1<int> componentFilter = new W3.kXN1<int>(graph, mapper);
+                    W3.PartitionNodeHider<int> componentFilter = new W3.PartitionNodeHider<int>(graph, mapper);
                     for (int j = 0; j < num; j++)
                     {
                         // The component index is read from a node, not from j, because Sort may

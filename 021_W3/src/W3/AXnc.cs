@@ -61,12 +61,12 @@ namespace W3
 
             IList<object> membershipColors = PXpw(graph);
 
-            kXN1<object> tokenSupport = null;
+            PartitionNodeHider<object> tokenSupport = null;
             // check whether memberships are used
             if (membershipColors.Count > 1)
             {
                 IMapper<Node, object> memberships = graph.Context.GetItemData<object>(FXpU.pXpt);
-                tokenSupport = new kXN1<object>(graph, memberships);
+                tokenSupport = new PartitionNodeHider<object>(graph, memberships);
             }
 
             foreach (object color in membershipColors)

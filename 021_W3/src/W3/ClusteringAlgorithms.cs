@@ -179,7 +179,7 @@ namespace W3
             // Each node gets the index of its connected component. The partition below then
             // exposes one component at a time.
             int componentCount = W3.GraphConnectivity.FindConnectedComponents(workingGraph, connectedComponentsMapper).Length;
-            kXN1<int> partition = new kXN1<int>(workingGraph, connectedComponentsMapper);
+            PartitionNodeHider<int> partition = new PartitionNodeHider<int>(workingGraph, connectedComponentsMapper);
             partition.SXN8();
             int result = 0;
             int currentComp = 0;

@@ -32,7 +32,7 @@ namespace W3
         // Hides the edges of the contracted graph that were not selected by the weighted edge selection
         LayoutGraphHider unselectedEdgeHider;
 
-        kXN1<Node> nodeMapping;
+        PartitionNodeHider<Node> nodeMapping;
 
         // Holds the hidden edges
         YList<Edge> unselectedEdges;
@@ -219,7 +219,7 @@ namespace W3
             // The steps after the contraction depend on each other: connectors need the component
             // edges, auxiliary edges change the input graph before internal edges are collected,
             // and the root is chosen last.
-            nodeMapping = new kXN1<Node>(GetInputGraph(), representatives);
+            nodeMapping = new PartitionNodeHider<Node>(GetInputGraph(), representatives);
             CollectConnectorNodes();
             AddAuxiliaryEdges(policy, partitionIds);
             CollectInternalEdges();

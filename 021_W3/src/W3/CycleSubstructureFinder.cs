@@ -37,11 +37,11 @@ namespace W3
             cXpj(graph, hider);
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<double>> edgeDirections = graph.Context.GetItemData<System.Nullable<double>>(FXpU.CXp9);
             System.Collections.Generic.IList<object> groups = PXpw(graph);
-            kXN1<object> groupFilter = null;
+            PartitionNodeHider<object> groupFilter = null;
             if (groups.Count > 1)
             {
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, object> groupIds = graph.Context.GetItemData<object>(FXpU.pXpt);
-                groupFilter = new kXN1<object>(graph, groupIds);
+                groupFilter = new PartitionNodeHider<object>(graph, groupIds);
             }
             foreach (object group in groups)
             {

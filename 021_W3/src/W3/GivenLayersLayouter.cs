@@ -380,7 +380,7 @@ namespace W3
             // Each component of the constraint graph is layered on its own. The result is the
             // largest layer count over all components.
             var componentCount = GraphConnectivity.FindConnectedComponents(constraintGraph, componentIds).Length;
-            var componentHider = new kXN1<int>(constraintGraph, componentIds);
+            var componentHider = new PartitionNodeHider<int>(constraintGraph, componentIds);
             var layerCount = 0;
             for (var component = 0; component < componentCount; component++)
             {
@@ -1075,7 +1075,7 @@ namespace W3
         {
             var componentIds = constraintGraph.CreateNodeDataMap<int>();
             var componentCount = GraphConnectivity.FindConnectedComponents(constraintGraph, componentIds).Length;
-            var componentHider = new kXN1<int>(constraintGraph, componentIds);
+            var componentHider = new PartitionNodeHider<int>(constraintGraph, componentIds);
             var layerCount = 0;
             for (var component = 0; component < componentCount; component++)
             {

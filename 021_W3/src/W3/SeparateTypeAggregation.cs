@@ -94,7 +94,7 @@ namespace W3
 			}
 			// The shared top that joins the results for all types.
 			NodeAggregationInfo commonRoot = new NodeAggregationInfo((NodeAggregationInfo)null, true);
-			kXN1<object> typeFilter = new kXN1<object>(graph, nodeTypes);
+			PartitionNodeHider<object> typeFilter = new PartitionNodeHider<object>(graph, nodeTypes);
 			IEnumerator<object> typeEnumerator = types.GetEnumerator();
 			while (typeEnumerator.MoveNext())
 			{

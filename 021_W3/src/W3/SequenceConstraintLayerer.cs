@@ -118,7 +118,7 @@ namespace W3
         // Minimal layers are computed per connected component, each hidden from the others, so
         // that an isolated component starts at layer 0 rather than following other components.
         int level = GraphConnectivity.FindConnectedComponents(internalGraph, components).Length;
-        kXN1<int> copier = new kXN1<int>(internalGraph, components);
+        PartitionNodeHider<int> copier = new PartitionNodeHider<int>(internalGraph, components);
         IMapper<Node, int> mapper = internalGraph.CreateNodeDataMap<int>();
         copier.SXN8();
         for (int i = 0; i < level; ++i) {

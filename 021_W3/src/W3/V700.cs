@@ -238,7 +238,7 @@ namespace W3
 					}
 				}
 			}
-			kXN1<int> componentLabelToConnectedGraphSkipper = new kXN1<int>(graph, nodeToComponentMapping);
+			PartitionNodeHider<int> componentLabelToConnectedGraphSkipper = new PartitionNodeHider<int>(graph, nodeToComponentMapping);
 			// Components untouched by the existing layers are layered one at a time by the
 			// separate assigner and then merged into the main layers, right and top aligned.
 			for (int i = 0; i < assignedComponentIndices.Length; ++i)

@@ -457,9 +457,9 @@ namespace W3 {
 
             IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
             IList<object> nodeTypes = GetNodeTypes(graph);
-            kXN1<object> typeFilter = null;
+            PartitionNodeHider<object> typeFilter = null;
             if (nodeTypes.Count > 1) {
-                typeFilter = new kXN1<object>(graph, this.nodeTypes);
+                typeFilter = new PartitionNodeHider<object>(graph, this.nodeTypes);
             }
 
             // Each node type is processed separately; when there are several types, the filter

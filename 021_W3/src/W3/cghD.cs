@@ -65,7 +65,7 @@ namespace W3 {
         if (componentCount == 1) {
           isTree = IsDirectedTree(graph);
         } else {
-          kXN1<int> componentHider = new kXN1<int>(graph, componentIds);
+          PartitionNodeHider<int> componentHider = new PartitionNodeHider<int>(graph, componentIds);
           componentHider.SXN8();
           // isTree is assigned in the update step, so each component is tested after the body has
           // run for it, and the loop stops at the first component that fails.
@@ -120,7 +120,7 @@ namespace W3 {
       if (componentCount == 1) {
         SplitComponent(workGraph);
       } else {
-        kXN1<int> componentHider = new kXN1<int>(workGraph, componentIds);
+        PartitionNodeHider<int> componentHider = new PartitionNodeHider<int>(workGraph, componentIds);
         componentHider.SXN8();
         for (int component = 0; component < componentCount; component++) {
           componentHider.GXNM(component);

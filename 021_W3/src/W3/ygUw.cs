@@ -65,7 +65,7 @@ namespace W3 {
                 }
             }
 
-            kXN1<Node> state = new kXN1<Node>(graph, groupMap);
+            PartitionNodeHider<Node> state = new PartitionNodeHider<Node>(graph, groupMap);
 
             foreach (Node node in groupNodesToProcess) {
                 state.GXNM(node);

@@ -1172,7 +1172,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, int> subComponentLabelMapper = layerGraph.CreateNodeDataMap<int>();
 
             int subComponentsCount = W3.GraphConnectivity.FindConnectedComponents(layerGraph, subComponentLabelMapper).Length;
-            kXN1<int> componentFilter = new kXN1<int>(layerGraph, subComponentLabelMapper);
+            PartitionNodeHider<int> componentFilter = new PartitionNodeHider<int>(layerGraph, subComponentLabelMapper);
 
             for (int subComponentNumber = 0; subComponentNumber < subComponentsCount; subComponentNumber++)
             {

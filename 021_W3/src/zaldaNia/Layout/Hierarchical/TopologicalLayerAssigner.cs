@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			IMapper<Node,int> tmpMapper = graph.CreateNodeDataMap<int>();
 			int gnodeCount = W3.GraphConnectivity.FindConnectedComponents(graph, tmpMapper).Length;
-			W3.kXN1<int> componentSkipper = new W3.kXN1<int>(graph, tmpMapper);
+			W3.PartitionNodeHider<int> componentSkipper = new W3.PartitionNodeHider<int>(graph, tmpMapper);
 			int maxLayerIndex = 0;
 			for (int componentIndex = 0; componentIndex < gnodeCount; ++componentIndex)
 			{

@@ -94,7 +94,7 @@ namespace zaldaNia.Layout.Hierarchical
       // pick one component at a time.
       int componentCount = W3.GraphConnectivity.FindConnectedComponents(graph, nodeIndex).Length;
 
-      kXN1<int> componentFilter = new kXN1<int>(graph, nodeIndex);
+      PartitionNodeHider<int> componentFilter = new PartitionNodeHider<int>(graph, nodeIndex);
 
       int ranks = 0;
 

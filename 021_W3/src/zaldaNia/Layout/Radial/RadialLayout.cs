@@ -1120,7 +1120,7 @@ namespace zaldaNia.Layout.Radial
 			}
 			componentCount=W3.GraphConnectivity.FindConnectedComponents(graph, componentIds).Length;
 			if (componentCount > 1) {
-				W3.kXN1<int> componentView=new W3.kXN1<int>(graph, componentIds);
+				W3.PartitionNodeHider<int> componentView=new W3.PartitionNodeHider<int>(graph, componentIds);
 				
 				for (int component=0; component < componentCount; component++) {
 					componentView.GXNM((object)component);

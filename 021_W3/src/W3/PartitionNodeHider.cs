@@ -11,14 +11,14 @@ namespace W3
   /// Hides and shows the nodes of a graph partition by partition; a partition is the set of nodes
   /// with the same id in the map given to the constructor.
   /// </summary>
-  internal partial class kXN1<T>
+  internal partial class PartitionNodeHider<T>
   {
     private readonly LayoutGraph graph;
     private readonly LayoutGraphHider hider;
     private readonly System.Collections.Generic.Dictionary<object, YList<Node>> partitions =
       new System.Collections.Generic.Dictionary<object, YList<Node>>();
 
-    internal kXN1(LayoutGraph graph, IMapper<Node, T> partitionIds)
+    internal PartitionNodeHider(LayoutGraph graph, IMapper<Node, T> partitionIds)
     {
       this.graph = graph;
       hider = new LayoutGraphHider(graph);
