@@ -60,7 +60,7 @@ namespace W3
             this.portDistanceHelper = new A7Du(layoutContext, gridSupport);
         }
 
-        public virtual void AssignPorts([NotNull] Node node, [NotNull] n7tI snp)
+        public virtual void AssignPorts([NotNull] Node node, [NotNull] NodeSides snp)
         {
             // Both calls must run before ports are placed, since they adjust the sides that
             // AssignPortsOnSide then reads.
@@ -81,7 +81,7 @@ namespace W3
         /// Every node side is optimized only after the port distances of all edges on both sides pointing to the given node
         /// have been considered(because the different sides of the node need to move away "in sync").
         /// </remarks>
-        private void AvoidInNodeOverlaps([NotNull] Node node, [NotNull] n7tI snp, bool first)
+        private void AvoidInNodeOverlaps([NotNull] Node node, [NotNull] NodeSides snp, bool first)
         {
             var descriptor = this.layoutContext.GetNodeContext(node)?.NodeDescriptor;
             if (descriptor == null)
@@ -101,7 +101,7 @@ namespace W3
         /// <summary>
         /// Avoids in-node overlaps for minimum port distances by possibly using distant in and/or out port coordinates.
         /// </summary>
-        private double CalculateRequiredOffset([NotNull] Node node, [NotNull] n7tI snp, [NotNull] HierarchicalLayoutNodeDescriptor nld, int side)
+        private double CalculateRequiredOffset([NotNull] Node node, [NotNull] NodeSides snp, [NotNull] HierarchicalLayoutNodeDescriptor nld, int side)
         {
             var minDistance = nld?.MinimumPortDistance ?? double.NegativeInfinity;
             // No minimum port distance configured means no offset is required.

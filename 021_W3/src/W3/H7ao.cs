@@ -181,9 +181,9 @@ namespace W3
     /// The side partition of the node's self-loops: each leaves through the top side and enters at
     /// the right side, as <see cref="Reinsert"/> routes them.
     /// </summary>
-    internal n7tI F7aw(LayoutGraph graph, Node node, HierarchicalLayoutContext context)
+    internal NodeSides F7aw(LayoutGraph graph, Node node, HierarchicalLayoutContext context)
     {
-      n7tI ports = new n7tI(node.Layout);
+      NodeSides ports = new NodeSides(node.Layout);
       foreach (Edge edge in selfLoops)
       {
         if (edge.Source == node && graph.Contains(edge))

@@ -52,7 +52,7 @@ namespace W3
         /// </summary>
         /// <param name="node">The node.</param>
         /// <param name="snp">The side node partition.</param>
-        public override void AssignPorts([NotNull] Node node, [NotNull] n7tI snp)
+        public override void AssignPorts([NotNull] Node node, [NotNull] NodeSides snp)
         {
             // Minimum port distance is applied to both side pairs before any ports are placed, so
             // that the later interval calculation sees the adjusted side lengths.
@@ -72,7 +72,7 @@ namespace W3
         /// <param name="first">
         ///   <c>True</c> if the first pair of opposite sides should be handled. <c>False</c> otherwise.
         /// </param>
-        private void ApplyMinimumPortDistance([NotNull] Node node, [NotNull] n7tI snp, bool first)
+        private void ApplyMinimumPortDistance([NotNull] Node node, [NotNull] NodeSides snp, bool first)
         {
             // The first pair uses side 0 with opposite side 2 and the second pair uses side 1 with
             // opposite side 3, matching the pairs in AssignPorts.

@@ -10,6 +10,6 @@ namespace W3
 
   internal abstract partial class cgz9
   {
-    public abstract void aNj9([NotNull] Node node, [NotNull] n7tI snp);
+    public abstract void aNj9([NotNull] Node node, [NotNull] NodeSides snp);
   }
 }

@@ -744,7 +744,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] n7tI selfLoopPorts, [NotNull] m7qW spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
+		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] NodeSides selfLoopPorts, [NotNull] m7qW spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
 		{
 			if (selfLoopPorts != null)
 			{
@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Hierarchical
 					YList<Edge> yList2 = new YList<Edge>();
 					CollectGroupedEdges(node3, layoutContext, groupedPorts, sourceSharedPorts, targetSharedPorts, yList2);
 					CollectAlignedEdges(node3, layoutContext, paSupport, alignedPorts, sourceSharedPorts, targetSharedPorts, yList2);
-					n7tI selfLoopPorts = null;
+					NodeSides selfLoopPorts = null;
 					if (selfLoopHandler.f7aT(node3))
 					{
 						selfLoopPorts = selfLoopHandler.F7aw(graph, node3, layoutContext);
@@ -846,7 +846,7 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						continue;
 					}
-					n7tI snp = new n7tI(node3.Layout);
+					NodeSides snp = new NodeSides(node3.Layout);
 					YList<Edge> yList3 = SortUnsharedEdges(node3.InEdges, targetSharedPorts, buffer, comparer2, comparer4);
 					YList<Edge> yList4 = SortUnsharedEdges(node3.OutEdges, sourceSharedPorts, buffer, comparer, comparer3);
 					// The order of these steps matters. Merging and reordering use the numbers
@@ -873,7 +873,7 @@ namespace zaldaNia.Layout.Hierarchical
 			paSupport.FixPortsOfTopDirectedEdges(graph, layoutContext);
 		}
 
-		private void DistributeOutEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, n7tI snp, sbyte[] sides)
+		private void DistributeOutEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, NodeSides snp, sbyte[] sides)
 		{
 			if (edges.Count == 0)
 			{
@@ -916,7 +916,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private void DistributeInEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, n7tI snp, sbyte[] sides)
+		private void DistributeInEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, NodeSides snp, sbyte[] sides)
 		{
 			if (edges.Count == 0)
 			{
@@ -955,7 +955,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void SortByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] m7qW spcSupport)
+		private static void SortByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] m7qW spcSupport)
 		{
 			SortSideByFixedPorts(node, layoutContext, snp.M7tZ(3), spcSupport);
 			SortSideByFixedPorts(node, layoutContext, snp.M7tZ(1), spcSupport);
@@ -1010,7 +1010,7 @@ namespace zaldaNia.Layout.Hierarchical
 			ReplaceSideEdges(side, edges, false);
 		}
 
-		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport)
+		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport)
 		{
 			if (!paSupport.HasAlignedPortsAtNode(node))
 			{

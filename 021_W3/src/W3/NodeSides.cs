@@ -6,11 +6,11 @@ namespace W3
   /// <summary>
   /// All four sides of a node.
   /// </summary>
-  internal sealed class n7tI
+  internal sealed class NodeSides
   {
     private readonly NodeSideCell[] sides;
 
-    public n7tI([NotNull] NodeLayout nodeLayout)
+    public NodeSides([NotNull] NodeLayout nodeLayout)
     {
       // Exactly four sides are created, indexed 0 to 3.
       sides = new NodeSideCell[4];
@@ -28,7 +28,7 @@ namespace W3
       return sides[(i + 4) & 3];
     }
 
-    public void P7ts([NotNull] n7tI otherPorts)
+    public void P7ts([NotNull] NodeSides otherPorts)
     {
       for (int i = 0; i < 4; i++)
       {
