@@ -307,7 +307,7 @@ namespace W3
 			{
 				// Picks the middle segment: for 5 segments floor(2.5) = 2, the third one.
 				int middleIndex = (int)System.Math.Floor(edge.SegmentCount * 0.5);
-				GXyK middleSegment = edge.Segments[middleIndex];
+				EdgePathSegment middleSegment = edge.Segments[middleIndex];
 				zaldaNia.Geometry.PointD center = zaldaNia.Geometry.PointD.MidPoint(middleSegment.WXyI().Location, middleSegment.iXy6().Location);
 				double centerDistance = SSU.QS9(layout, center);
 				if (centerDistance < preferredDistance) 

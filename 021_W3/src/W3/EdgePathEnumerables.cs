@@ -8,12 +8,12 @@ namespace W3
   /// <summary>
   /// One straight piece of an edge's path, from one path point to the next.
   /// </summary>
-  internal sealed class GXyK
+  internal sealed class EdgePathSegment
   {
     private readonly EdgePathPoint start;
     private readonly EdgePathPoint end;
 
-    internal GXyK(EdgePathPoint start, EdgePathPoint end)
+    internal EdgePathSegment(EdgePathPoint start, EdgePathPoint end)
     {
       this.start = start;
       this.end = end;
@@ -50,19 +50,19 @@ namespace W3
   /// <summary>
   /// The segments of an edge's path, one more than the edge has bends.
   /// </summary>
-  internal sealed class OXNX : SnapshotEnumerable<GXyK>
+  internal sealed class OXNX : SnapshotEnumerable<EdgePathSegment>
   {
     internal OXNX(Edge edge) : base(Collect(edge))
     {
     }
 
-    private static List<GXyK> Collect(Edge edge)
+    private static List<EdgePathSegment> Collect(Edge edge)
     {
       List<EdgePathPoint> points = tXyU.Collect(edge);
-      var segments = new List<GXyK>(points.Count - 1);
+      var segments = new List<EdgePathSegment>(points.Count - 1);
       for (int i = 1; i < points.Count; i++)
       {
-        segments.Add(new GXyK(points[i - 1], points[i]));
+        segments.Add(new EdgePathSegment(points[i - 1], points[i]));
       }
       return segments;
     }
