@@ -29,9 +29,9 @@ namespace W3
   /// <summary>
   /// The points of an edge's path: its source port, its bends and its target port, in order.
   /// </summary>
-  internal sealed class tXyU : SnapshotEnumerable<EdgePathPoint>
+  internal sealed class EdgePathPoints : SnapshotEnumerable<EdgePathPoint>
   {
-    internal tXyU(Edge edge) : base(Collect(edge))
+    internal EdgePathPoints(Edge edge) : base(Collect(edge))
     {
     }
 
@@ -58,7 +58,7 @@ namespace W3
 
     private static List<EdgePathSegment> Collect(Edge edge)
     {
-      List<EdgePathPoint> points = tXyU.Collect(edge);
+      List<EdgePathPoint> points = EdgePathPoints.Collect(edge);
       var segments = new List<EdgePathSegment>(points.Count - 1);
       for (int i = 1; i < points.Count; i++)
       {

@@ -264,7 +264,7 @@ namespace zaldaNia.Layout.Graph
         /// Gets all edge path points, including port offsets and bends, in sequential order.
         /// </summary>
         [NotNull]
-        public ILinkedItemEnumerable<EdgePathPoint> PathPoints => new tXyU(this);
+        public ILinkedItemEnumerable<EdgePathPoint> PathPoints => new EdgePathPoints(this);
 
         [NotNull]
         internal ILinkedItemEnumerable<EdgePathSegment> Segments => new OXNX(this);
