@@ -37,8 +37,8 @@ namespace W3
         private I35<Node, int>? givenLayerIndices;
         private IMapper<Node, int?>? layerIndices;
         private IMapper<Node, int[]>? layerSpans;
-        private List<jytJ>? connectingEdges;
-        private i34<jytJ, Direction>? edgeDirections;
+        private List<ComponentConnectingEdge>? connectingEdges;
+        private i34<ComponentConnectingEdge, Direction>? edgeDirections;
         private IMapper<Node, SubcomponentInfo?>? subcomponentOfNode;
         internal static NodeDataKey<int[]> s7hc = bXdP.aX2J;
         internal static NodeDataKey<a7q4> B7ht = bXdP.RX2v;
@@ -68,7 +68,7 @@ namespace W3
             if (subcomponents != null)
             {
                 ReplaceEdgeData(graph);
-                this.edgeDirections = new i34<jytJ, Direction>();
+                this.edgeDirections = new i34<ComponentConnectingEdge, Direction>();
                 if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
                 {
                     this.labelOffsets = graph.Context.GetItemMapper(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
@@ -700,7 +700,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Node source = connection.tytU();
                 Node target = connection.gytH();
                 SubcomponentInfo? sourceComponent = connection.Wyt9();
@@ -795,7 +795,7 @@ namespace W3
 
             for (int i = 0; i < this.connectingEdges.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 graph.ChangeEdge(connection.Jytb(), connection.tytU(), connection.gytH());
             }
         }
@@ -952,7 +952,7 @@ namespace W3
             bool hasTargetGroups = targetEdgeGroupIds != null || targetPortGroupIds != null;
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Edge? innerEdge = connection.jytz();
                 if (innerEdge != null && graph.Contains(innerEdge))
                 {
@@ -1015,7 +1015,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 foreach (EdgeLabel label in connection.Jytb().Labels)
                 {
                     labelLayouts[label] = label.Layout;
@@ -1035,7 +1035,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Edge edge = connection.Jytb();
                 Node? sourceDummy = connection.byt6;
                 Node? targetDummy = connection.uyt4;
@@ -1591,9 +1591,9 @@ namespace W3
         /// </summary>
         private SideConnector?[] CreateConnectors(LayoutGraph graph, SubcomponentInfo subcomponent, IMapper<Node, Edge> dummyEdges)
         {
-            List<jytJ>? outgoing = subcomponent.GetOutgoing();
-            List<jytJ>? incoming = subcomponent.GetIncoming();
-            List<jytJ> connections = new List<jytJ>();
+            List<ComponentConnectingEdge>? outgoing = subcomponent.GetOutgoing();
+            List<ComponentConnectingEdge>? incoming = subcomponent.GetIncoming();
+            List<ComponentConnectingEdge> connections = new List<ComponentConnectingEdge>();
             if (outgoing != null)
             {
                 vu.jO(connections, outgoing);
@@ -1611,9 +1611,9 @@ namespace W3
                 connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
                 connectors[2] = new SideConnector(graph.CreateNode()!, Direction.Down);
                 connectors[3] = new SideConnector(graph.CreateNode()!, Direction.Left);
-                Myk<O7ki.GroupKey, List<jytJ>?> groups = new Myk<O7ki.GroupKey, List<jytJ>?>();
-                List<List<jytJ>?> groupLists = new List<List<jytJ>?>();
-                foreach (jytJ connection in connections)
+                Myk<O7ki.GroupKey, List<ComponentConnectingEdge>?> groups = new Myk<O7ki.GroupKey, List<ComponentConnectingEdge>?>();
+                List<List<ComponentConnectingEdge>?> groupLists = new List<List<ComponentConnectingEdge>?>();
+                foreach (ComponentConnectingEdge connection in connections)
                 {
                     O7ki.GroupKey? key;
                     if (connection.Wyt9() == subcomponent)
@@ -1631,7 +1631,7 @@ namespace W3
                     {
                         if (!groups.ContainsKey(key))
                         {
-                            groups[key] = new List<jytJ>();
+                            groups[key] = new List<ComponentConnectingEdge>();
                             groupLists.Add(groups[key]);
                         }
 
@@ -1639,11 +1639,11 @@ namespace W3
                     }
                 }
 
-                i34<jytJ, O7ki.PortInfo?>? sharedInfos = null;
+                i34<ComponentConnectingEdge, O7ki.PortInfo?>? sharedInfos = null;
                 if (!vu.yR(groupLists))
                 {
-                    sharedInfos = new i34<jytJ, O7ki.PortInfo?>();
-                    foreach (List<jytJ>? group in groupLists)
+                    sharedInfos = new i34<ComponentConnectingEdge, O7ki.PortInfo?>();
+                    foreach (List<ComponentConnectingEdge>? group in groupLists)
                     {
                         // Connections in one group must share a side. The side with most votes
                         // wins. A vote is the flow direction when the edge goes to a later layer
@@ -1655,7 +1655,7 @@ namespace W3
                             int[] counts = new int[4];
                             int flow = (int) this.GetFlowDirection();
                             int reverse = (int) this.GetReverseFlowDirection();
-                            foreach (jytJ connection in group)
+                            foreach (ComponentConnectingEdge connection in group)
                             {
                                 bool isOutgoing = connection.Wyt9() == subcomponent;
                                 int
@@ -1692,7 +1692,7 @@ namespace W3
                             }
 
                             O7ki.PortInfo shared = new O7ki.PortInfo(null, null, this.GetPreferredDirection(counts));
-                            foreach (jytJ connection in group)
+                            foreach (ComponentConnectingEdge connection in group)
                             {
                                 bool isOutgoing = connection.Wyt9() == subcomponent;
                                 O7ki.PortInfo? info = this.GetPortInfo(connection.Jytb(), isOutgoing);
@@ -1711,7 +1711,7 @@ namespace W3
                                 }
                             }
 
-                            foreach (jytJ connection in group)
+                            foreach (ComponentConnectingEdge connection in group)
                             {
                                 sharedInfos[connection] = shared;
                             }
@@ -1719,7 +1719,7 @@ namespace W3
                     }
                 }
 
-                foreach (jytJ connection in connections)
+                foreach (ComponentConnectingEdge connection in connections)
                 {
                     bool isOutgoing = connection.Wyt9() == subcomponent;
                     Node dummy = isOutgoing ? connection.byt6! : connection.uyt4!;
@@ -1823,7 +1823,7 @@ namespace W3
         /// port candidate on one of the two allowed sides is used, and the default is KPz.BOW of
         /// the flow.
         /// </summary>
-        private Direction GetDirectionForSameLayer(jytJ connection, bool isOutgoing, O7ki.PortInfo? info)
+        private Direction GetDirectionForSameLayer(ComponentConnectingEdge connection, bool isOutgoing, O7ki.PortInfo? info)
         {
             Direction
                 alternative = KPz.lOd(this.GetFlowDirection()),
@@ -1892,7 +1892,7 @@ namespace W3
             }
         }
 
-        private int GetSourceLayer(jytJ connection)
+        private int GetSourceLayer(ComponentConnectingEdge connection)
         {
             if (connection.Wyt9() != null)
             {
@@ -1902,7 +1902,7 @@ namespace W3
             return this.layerIndices![connection.tytU()].GetValueOrDefault();
         }
 
-        private int GetTargetLayer(jytJ connection)
+        private int GetTargetLayer(ComponentConnectingEdge connection)
         {
             if (connection.tytq() != null)
             {
@@ -2011,7 +2011,7 @@ namespace W3
         /// candidate on the opposite side. A fixed original candidate carries its offset, or the
         /// original port location, over to the dummy edge.
         /// </summary>
-        private void SetConnectorPortCandidates(jytJ connection, bool isOutgoing, Edge dummyEdge, O7ki.PortInfo? info, SideConnector connector)
+        private void SetConnectorPortCandidates(ComponentConnectingEdge connection, bool isOutgoing, Edge dummyEdge, O7ki.PortInfo? info, SideConnector connector)
         {
             LayoutPortCandidate candidate, oppositeCandidate;
             if (Direction.Up.Equals(connector.Side))
@@ -2391,14 +2391,14 @@ namespace W3
 
         private void CollectConnectingEdges(LayoutGraph graph)
         {
-            this.connectingEdges = new List<jytJ>();
+            this.connectingEdges = new List<ComponentConnectingEdge>();
             foreach (Edge edge in graph.Edges)
             {
                 SubcomponentInfo? sourceComponent = this.q7hu(edge.Source);
                 SubcomponentInfo? targetComponent = this.q7hu(edge.Target);
                 if (sourceComponent != targetComponent)
                 {
-                    this.connectingEdges.Add(new jytJ(edge, sourceComponent, targetComponent));
+                    this.connectingEdges.Add(new ComponentConnectingEdge(edge, sourceComponent, targetComponent));
                 }
             }
         }
@@ -2412,7 +2412,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Edge edge = connection.Jytb();
                 SubcomponentInfo? sourceComponent = connection.Wyt9();
                 SubcomponentInfo? targetComponent = connection.tytq();
@@ -2469,8 +2469,8 @@ namespace W3
                 anchors = new i34<SubcomponentInfo, Node>();
             FYu<SubcomponentInfo>
                 rejected = new FYu<SubcomponentInfo>();
-            i34<SubcomponentInfo, List<jytJ>> anchorConnections = new i34<SubcomponentInfo, List<jytJ>>();
-            foreach (jytJ connection in this.connectingEdges!)
+            i34<SubcomponentInfo, List<ComponentConnectingEdge>> anchorConnections = new i34<SubcomponentInfo, List<ComponentConnectingEdge>>();
+            foreach (ComponentConnectingEdge connection in this.connectingEdges!)
             {
                 Node
                     source = connection.tytU(),
@@ -2492,7 +2492,7 @@ namespace W3
                         if (existingAnchor == null)
                         {
                             anchors[sourceComponent] = target;
-                            List<jytJ> list = new List<jytJ>();
+                            List<ComponentConnectingEdge> list = new List<ComponentConnectingEdge>();
                             list.Add(connection);
                             anchorConnections[sourceComponent] = list;
                         }
@@ -2519,7 +2519,7 @@ namespace W3
                         if (existingAnchor == null)
                         {
                             anchors[targetComponent] = source;
-                            List<jytJ> list = new List<jytJ>();
+                            List<ComponentConnectingEdge> list = new List<ComponentConnectingEdge>();
                             list.Add(connection);
                             anchorConnections[targetComponent] = list;
                         }
@@ -2591,11 +2591,11 @@ namespace W3
                     // anchored but not rejected either. In that case no integration info is
                     // created.
                     subcomponent.SetLayoutReferenceNode(anchor);
-                    List<jytJ> connectionsToAnchor = new List<jytJ>();
+                    List<ComponentConnectingEdge> connectionsToAnchor = new List<ComponentConnectingEdge>();
                     if (anchor != null)
                     {
                         subcomponent.referencePosition = anchor.Layout.TopLeft;
-                        List<jytJ> collected = anchorConnections[subcomponent];
+                        List<ComponentConnectingEdge> collected = anchorConnections[subcomponent];
                         for (int j = 0; j < collected.Count; j++)
                         {
                             connectionsToAnchor.Add(collected[j]);
@@ -2627,7 +2627,7 @@ namespace W3
         /// not, when the sequence constraints conflict, when the grouping parents differ, or when
         /// the connection shares an edge or port group with edges from outside this subcomponent.
         /// </summary>
-        private bool PreventsAnchoring(SubcomponentInfo subcomponent, Node anchor, Node node, jytJ connection, LayoutGraphSequenceConstraints constraints)
+        private bool PreventsAnchoring(SubcomponentInfo subcomponent, Node anchor, Node node, ComponentConnectingEdge connection, LayoutGraphSequenceConstraints constraints)
         {
             if (this.subcomponentOfNode![anchor] != null)
             {
@@ -3000,7 +3000,7 @@ namespace W3
         /// same outside node whose other end is not in this subcomponent. Anchoring would split
         /// such a group, so it is refused.
         /// </summary>
-        private bool SharesGroupWithOtherComponent(IMapper<Node, SubcomponentInfo?> componentOfNode, SubcomponentInfo subcomponent, jytJ connection)
+        private bool SharesGroupWithOtherComponent(IMapper<Node, SubcomponentInfo?> componentOfNode, SubcomponentInfo subcomponent, ComponentConnectingEdge connection)
         {
             Edge edge = connection.Jytb();
             bool fromComponent = componentOfNode[edge.Source] == subcomponent;
@@ -3108,7 +3108,7 @@ namespace W3
                 SubcomponentInfo subcomponent = subcomponents[i];
                 if (subcomponent.GetReferenceNode() != null)
                 {
-                    List<jytJ>
+                    List<ComponentConnectingEdge>
                         anchorConnections = subcomponent.GetOverwriteRouting();
                     for (int j = 0; j < anchorConnections.Count; j++)
                     {
@@ -3309,7 +3309,7 @@ namespace W3
         /// outside any component). It keeps the dummies and the middle edge created when the edge
         /// was split.
         /// </summary>
-        internal sealed class jytJ
+        internal sealed class ComponentConnectingEdge
         {
             private Edge? replacedEdge;
             private readonly Node source;
@@ -3318,7 +3318,7 @@ namespace W3
             private SubcomponentInfo? sourceComponent;
             private SubcomponentInfo? targetComponent;
 
-            internal jytJ(Edge edge, SubcomponentInfo? sourceComponent, SubcomponentInfo? targetComponent)
+            internal ComponentConnectingEdge(Edge edge, SubcomponentInfo? sourceComponent, SubcomponentInfo? targetComponent)
             {
                 source = edge.Source;
                 target = edge.Target;
