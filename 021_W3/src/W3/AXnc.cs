@@ -65,7 +65,7 @@ namespace W3
             // check whether memberships are used
             if (membershipColors.Count > 1)
             {
-                IMapper<Node, object> memberships = graph.Context.GetItemData<object>(FXpU.pXpt);
+                IMapper<Node, object> memberships = graph.Context.GetItemData<object>(SubstructureAnalyzer.pXpt);
                 tokenSupport = new PartitionNodeHider<object>(graph, memberships);
             }
 

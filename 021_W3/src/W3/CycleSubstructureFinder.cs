@@ -35,12 +35,12 @@ namespace W3
             HXpD(graph, degrees);
             zaldaNia.Layout.Graph.LayoutGraphHider hider = new zaldaNia.Layout.Graph.LayoutGraphHider(graph);
             cXpj(graph, hider);
-            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<double>> edgeDirections = graph.Context.GetItemData<System.Nullable<double>>(FXpU.CXp9);
+            zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<double>> edgeDirections = graph.Context.GetItemData<System.Nullable<double>>(SubstructureAnalyzer.CXp9);
             System.Collections.Generic.IList<object> groups = PXpw(graph);
             PartitionNodeHider<object> groupFilter = null;
             if (groups.Count > 1)
             {
-                zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, object> groupIds = graph.Context.GetItemData<object>(FXpU.pXpt);
+                zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, object> groupIds = graph.Context.GetItemData<object>(SubstructureAnalyzer.pXpt);
                 groupFilter = new PartitionNodeHider<object>(graph, groupIds);
             }
             foreach (object group in groups)

@@ -61,7 +61,7 @@ namespace W3
             IMapper<Edge, double?> directions = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
             IMapper<Node, object> types = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 
-            IList<Substructure> cycleSubstructures = FXpU.zXpb(graph, minimumSize, types, directions);
+            IList<Substructure> cycleSubstructures = SubstructureAnalyzer.zXpb(graph, minimumSize, types, directions);
             isWholeGraphCycle = false;
 
             foreach (Substructure sub in cycleSubstructures)

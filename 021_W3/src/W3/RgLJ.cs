@@ -321,7 +321,7 @@ namespace W3
         /// degree-two rings with at least 5 nodes.
         /// </summary>
         private W3e<YList<Node>> FindClusters() {
-            IList<Substructure> substructures = FXpU.zXpb(wXln, 5, null, null);
+            IList<Substructure> substructures = SubstructureAnalyzer.zXpb(wXln, 5, null, null);
             W3e<YList<Node>> clusters = new W3e<YList<Node>>();
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (FXpU.oXpH, whose callers take the
+// Missing from the first commit; written from its callers (SubstructureAnalyzer.oXpH, whose callers take the
 // substructures it finds as trees rooted at their first node).
 using System.Collections.Generic;
 using zaldaNia.Analysis;
@@ -11,9 +11,9 @@ namespace W3
     /// Finds tree substructures that respect node types and edge directedness: trees that hang
     /// from one node of the rest of the graph (their root, the first node of each result). Leaves
     /// are peeled off one after another; a node joins its neighbour's tree only when both have the
-    /// same node type (<see cref="FXpU.pXpt"/>) and its edges to its own children run the same way
+    /// same node type (<see cref="SubstructureAnalyzer.pXpt"/>) and its edges to its own children run the same way
     /// as its edge to that neighbour: all away from the root, all towards it, or all undirected
-    /// (<see cref="FXpU.CXp9"/>). Nodes marked as ignored take no part.
+    /// (<see cref="SubstructureAnalyzer.CXp9"/>). Nodes marked as ignored take no part.
     /// </summary>
     internal class VXFn : fXpS
     {
@@ -39,8 +39,8 @@ namespace W3
             var hider = new LayoutGraphHider(graph);
             cXpj(graph, hider);
             ClusteringCoefficient.HideSelfLoopsAndMultiEdges(graph, hider, false);
-            IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(FXpU.pXpt);
-            IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(FXpU.CXp9);
+            IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(SubstructureAnalyzer.pXpt);
+            IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(SubstructureAnalyzer.CXp9);
 
             var degrees = new Dictionary<Node, int>();
             var leaves = new Queue<Node>();

@@ -45,9 +45,9 @@ namespace W3
 		{
 			List<Substructure> list = new List<Substructure>();
 			int minimumLeafCount = Math.Max(1, GetMinimumSize() - 1);
-			IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(FXpU.CXp9);
-			IMapper<Node, object> identities = graph.Context.GetItemData<object>(FXpU.pXpt);
-			IMapper<Node, bool> excluded = graph.Context.GetItemData<bool>(FXpU.eXpc);
+			IMapper<Edge, double?> directedness = graph.Context.GetItemData<double?>(SubstructureAnalyzer.CXp9);
+			IMapper<Node, object> identities = graph.Context.GetItemData<object>(SubstructureAnalyzer.pXpt);
+			IMapper<Node, bool> excluded = graph.Context.GetItemData<bool>(SubstructureAnalyzer.eXpc);
 			foreach (Node node in graph.Nodes)
 			{
 				// A node with fewer edges than the leaf minimum cannot hold a large enough group.

@@ -181,7 +181,7 @@ namespace W3
                 nodeSubstructures = new List<YList<Node>>();
 
                 IList<Substructure> substructures =
-                    FXpU.oXpH(graph, B2cI(), nodeTypeDataMapper, edgeDirectednessMapper);
+                    SubstructureAnalyzer.oXpH(graph, B2cI(), nodeTypeDataMapper, edgeDirectednessMapper);
                 // V2t2 records whether the substructures found amount to the whole graph. D2tW
                 // reads that value back below.
                 V2t2(x2cr(graph, substructures));

@@ -35,7 +35,7 @@ namespace W3
         protected void cXpj(LayoutGraph graph, LayoutGraphHider hider)
         {
             // With no ignore data registered nothing is hidden.
-            IMapper<Node, bool> ignoredNodesMapper = graph.Context.GetItemData<bool>(FXpU.eXpc);
+            IMapper<Node, bool> ignoredNodesMapper = graph.Context.GetItemData<bool>(SubstructureAnalyzer.eXpc);
             if (ignoredNodesMapper != null)
             {
                 foreach (Node node in graph.Nodes)
@@ -54,7 +54,7 @@ namespace W3
         /// </summary>
         protected IList<object> PXpw(LayoutGraph graph)
         {
-            IMapper<Node, object> nodeType = graph.Context.GetItemData<object>(FXpU.pXpt);
+            IMapper<Node, object> nodeType = graph.Context.GetItemData<object>(SubstructureAnalyzer.pXpt);
             List<object> list = new List<object>();
             // With no type data every node counts as one type, which is represented by a single
             // null entry.

@@ -117,7 +117,7 @@ namespace W3
 
             if (RXp1())
             {
-                foreach (var substructure in FXpU.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     // AddFirst keeps the list newest first, so expansion later undoes the folds in
                     // reverse order of creation.
@@ -127,7 +127,7 @@ namespace W3
 
             if (mXpR())
             {
-                foreach (var substructure in FXpU.HXpK(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.HXpK(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.rXnk));
                 }
@@ -135,7 +135,7 @@ namespace W3
 
             if (oXpx())
             {
-                foreach (var substructure in FXpU.zXpb(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.zXpb(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.uXna));
                 }
@@ -143,7 +143,7 @@ namespace W3
 
             if (vXpE())
             {
-                foreach (var substructure in FXpU.PXpn(graph, minSize, nodeTypeMapper))
+                foreach (var substructure in SubstructureAnalyzer.PXpn(graph, minSize, nodeTypeMapper))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.tXnC));
                 }
@@ -153,7 +153,7 @@ namespace W3
             // chains, cycles or systems can turn groups into new parallels.
             if (RXp1())
             {
-                foreach (var substructure in FXpU.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.sXnB));
                 }

@@ -78,7 +78,7 @@ namespace W3
 				V2t2(false);
 			} else {
 				treeNodeLists = new System.Collections.Generic.List<YList<Node>>();
-				System.Collections.Generic.IList<Substructure> candidates = FXpU.oXpH(graph, B2cI(), nodeTypes, directedness);
+				System.Collections.Generic.IList<Substructure> candidates = SubstructureAnalyzer.oXpH(graph, B2cI(), nodeTypes, directedness);
 				V2t2(x2cr(graph, candidates));
 				foreach (Substructure substructure in candidates) {
 					if (!L2cw(substructure.Nodes, directedness, nodeTypes)) {

@@ -42,7 +42,7 @@ namespace W3
                 return result;
             }
 
-            IMapper<Node, bool> excludedFlags = graph.Context.GetItemData<bool>(FXpU.eXpc);
+            IMapper<Node, bool> excludedFlags = graph.Context.GetItemData<bool>(SubstructureAnalyzer.eXpc);
             YList<Node> hideNodes = new YList<Node>();
 
             // hide nodes with degree >2 or flagged as excluded
@@ -59,7 +59,7 @@ namespace W3
             LayoutGraphHider hider = new LayoutGraphHider(graph);
             hider.HideNodes(hideNodes);
 
-            IMapper<Node, object> memberships = graph.Context.GetItemData<object>(FXpU.pXpt);
+            IMapper<Node, object> memberships = graph.Context.GetItemData<object>(SubstructureAnalyzer.pXpt);
             if (memberships != null)
             {
                 // hide edges with different membership
@@ -72,7 +72,7 @@ namespace W3
                 }
             }
 
-            IMapper<Edge, double?> edgeDirectedness = graph.Context.GetItemData<double?>(FXpU.CXp9);
+            IMapper<Edge, double?> edgeDirectedness = graph.Context.GetItemData<double?>(SubstructureAnalyzer.CXp9);
             YList<Edge> directednessHideEdges = new YList<Edge>();
             bool[] noDirectedness = RXpT(graph, edgeDirectedness, directednessHideEdges);
             // Index 0 is true when no edge carries directedness information, in which case the

@@ -10,7 +10,7 @@ namespace W3
     /// <summary>
     /// Analyzer that finds substructures of 3 or more nodes.
     /// </summary>
-    internal static class FXpU
+    internal static class SubstructureAnalyzer
     {
 
         /// <summary>
@@ -21,11 +21,11 @@ namespace W3
         {
             // The caller's node types are hidden and a fresh layer is pushed, so the analyzer
             // reads only the mapper passed in, or no types at all when it is null.
-            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(FXpU.pXpt);
+            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(SubstructureAnalyzer.pXpt);
             graph.Context.PushLayer(null);
             if (nodeType != null)
             {
-                graph.Context.AddItemData<object>(FXpU.pXpt, nodeType);
+                graph.Context.AddItemData<object>(SubstructureAnalyzer.pXpt, nodeType);
             }
             AXnc systemAnalyzer = new AXnc();
             // The size is raised to at least 3 even if a smaller value is passed.
@@ -48,22 +48,22 @@ namespace W3
         [NotNull]
         public static IList<Substructure> oXpH([NotNull] LayoutGraph graph, int minSubstructureSize, [CanBeNull] IMapper<Node, object> nodeType = null, [CanBeNull] IMapper<Edge, double?> edgeDirectedness = null)
         {
-            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(FXpU.pXpt);
+            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(SubstructureAnalyzer.pXpt);
             // Edge directedness is hidden together with the node types, so the caller's data
             // cannot leak into this search.
-            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(FXpU.CXp9);
+            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(SubstructureAnalyzer.CXp9);
 
             graph.Context.PushLayer(null);
             // Setup node types
             if (nodeType != null)
             {
-              graph.Context.AddItemData<object>(FXpU.pXpt, nodeType);
+              graph.Context.AddItemData<object>(SubstructureAnalyzer.pXpt, nodeType);
             }
 
             // Setup edge directednesses
             if (edgeDirectedness != null)
             {
-              graph.Context.AddItemData<double?>(FXpU.CXp9, edgeDirectedness);
+              graph.Context.AddItemData<double?>(SubstructureAnalyzer.CXp9, edgeDirectedness);
             }
 
             VXFn systemAnalyzer = new VXFn();
@@ -94,19 +94,19 @@ namespace W3
         [NotNull]
         public static IList<Substructure> HXpK([NotNull] LayoutGraph graph, int minSubstructureSize, [CanBeNull] IMapper<Node, object> nodeType = null, [CanBeNull] IMapper<Edge, double?> edgeDirectedness = null)
         {
-            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(FXpU.pXpt);
-            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(FXpU.CXp9);
+            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(SubstructureAnalyzer.pXpt);
+            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(SubstructureAnalyzer.CXp9);
             graph.Context.PushLayer(null);
             // Setup node types
             if (nodeType != null)
             {
-              graph.Context.AddItemData<object>(FXpU.pXpt, nodeType);
+              graph.Context.AddItemData<object>(SubstructureAnalyzer.pXpt, nodeType);
             }
 
             // Setup edge directednesses
             if (edgeDirectedness != null)
             {
-              graph.Context.AddItemData<double?>(FXpU.CXp9, edgeDirectedness);
+              graph.Context.AddItemData<double?>(SubstructureAnalyzer.CXp9, edgeDirectedness);
             }
 
             LeafGroupAnalyzer chainAnalyzer = new LeafGroupAnalyzer();
@@ -138,20 +138,20 @@ namespace W3
         [NotNull]
         public static IList<Substructure> zXpb([NotNull] LayoutGraph graph, int minSubstructureSize, [CanBeNull] IMapper<Node, object> nodeType = null, [CanBeNull] IMapper<Edge, double?> edgeDirectedness = null)
         {
-            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(FXpU.pXpt);
-            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(FXpU.CXp9);
+            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(SubstructureAnalyzer.pXpt);
+            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(SubstructureAnalyzer.CXp9);
 
             graph.Context.PushLayer(null);
             // Setup node types
             if (nodeType != null)
             {
-              graph.Context.AddItemData<object>(FXpU.pXpt, nodeType);
+              graph.Context.AddItemData<object>(SubstructureAnalyzer.pXpt, nodeType);
             }
 
             // Setup edge directednesses
             if (edgeDirectedness != null)
             {
-              graph.Context.AddItemData<double?>(FXpU.CXp9, edgeDirectedness);
+              graph.Context.AddItemData<double?>(SubstructureAnalyzer.CXp9, edgeDirectedness);
             }
 
             CycleSubstructureFinder cycleAnalyzer = new CycleSubstructureFinder();
@@ -184,20 +184,20 @@ namespace W3
         [NotNull]
         public static IList<Substructure> SXpa([NotNull] LayoutGraph graph, int minSubstructureSize, [CanBeNull] IMapper<Node, object> nodeType = null, [CanBeNull] IMapper<Edge, double?> edgeDirectedness = null)
         {
-            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(FXpU.pXpt);
-            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(FXpU.CXp9);
+            RestoreToken nodeTypeRestore = graph.Context.HideItemData<object>(SubstructureAnalyzer.pXpt);
+            RestoreToken edgeDirectednessRestore = graph.Context.HideItemData<double?>(SubstructureAnalyzer.CXp9);
 
             graph.Context.PushLayer(null);
             // Setup node types
             if (nodeType != null)
             {
-              graph.Context.AddItemData<object>(FXpU.pXpt, nodeType);
+              graph.Context.AddItemData<object>(SubstructureAnalyzer.pXpt, nodeType);
             }
 
             // Setup edge directednesses
             if (edgeDirectedness != null)
             {
-              graph.Context.AddItemData<double?>(FXpU.CXp9, edgeDirectedness);
+              graph.Context.AddItemData<double?>(SubstructureAnalyzer.CXp9, edgeDirectedness);
             }
 
             vXnU parallelAnalyzer = new vXnU();
