@@ -297,7 +297,7 @@ namespace W3
                     var fixedLabel = !wgIu() || (!GgI5() && wg0b(node, nodeLabels[l])) || (fixedNodeLabelMap != null && !fixedNodeLabelMap[nodeLabels[l]]) || layout.Width <= 0 || layout.Height <= 0;
                     nl.setSolved(fixedLabel);
                     NodeLabelCandidates candidates = Ag0a(graph, nodeLabels[l]);
-                    var nodeCandidates = Tg6H.gg6K(graph, node, nodeLabels[l], candidates, fixedLabel);
+                    var nodeCandidates = FreeNodeLabelCandidates.gg6K(graph, node, nodeLabels[l], candidates, fixedLabel);
                     nl.SetCandidates(nodeCandidates);
                     ugIk[nl.Label] = nodeCandidates;
                     cix++;

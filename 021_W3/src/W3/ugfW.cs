@@ -47,12 +47,12 @@ namespace W3
         public override IEnumerable<LabelCandidate> BuildCandidates(NodeLabel label)
         {
             Node owner = label.Owner;
-            IList<LabelCandidate> result = Tg6H.fg6b(
+            IList<LabelCandidate> result = FreeNodeLabelCandidates.fg6b(
                 owner.Graph, owner, label, 4);
 
             foreach (LabelCandidate candidate in result)
             {
-                // The per-candidate weights from Tg6H.fg6b are all replaced with this provider's
+                // The per-candidate weights from FreeNodeLabelCandidates.fg6b are all replaced with this provider's
                 // weight.
                 candidate.Weight = Wgfg();
             }

@@ -10,7 +10,7 @@ namespace W3
   /// Free node label candidates: positions that slide along the four sides of the node, outside
   /// it, and the node's center.
   /// </summary>
-  internal static class Tg6H
+  internal static class FreeNodeLabelCandidates
   {
     /// <summary>
     /// The candidates for the label: on each side of the node, <paramref name="steps"/> + 1 boxes
