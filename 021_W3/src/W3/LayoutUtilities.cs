@@ -332,10 +332,10 @@ namespace W3
         {
             if (stEdge != null)
             {
-                fXVz a = new fXVz(graph);
+                TopologicalOrderer a = new TopologicalOrderer(graph);
                 return a.rXpd(stEdge);
             }
-            fXVz b = new fXVz(graph);
+            TopologicalOrderer b = new TopologicalOrderer(graph);
             return b.eXpg();
         }
 

@@ -8,11 +8,11 @@ namespace W3
   /// Orders the nodes of a directed acyclic graph so that every edge points forward; with a given
   /// edge, that edge's source comes before its target, which every such order gives.
   /// </summary>
-  internal sealed class fXVz
+  internal sealed class TopologicalOrderer
   {
     private readonly LayoutGraph graph;
 
-    public fXVz(LayoutGraph graph)
+    public TopologicalOrderer(LayoutGraph graph)
     {
       this.graph = graph;
     }
