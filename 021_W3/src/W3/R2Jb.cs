@@ -72,7 +72,7 @@ I2Ml=layoutData;C2Mu=layoutData.GetGraph();
 if(C2Mu.Nodes.Count==0||C2Mu.Edges.Count==0){q2MP=new YList<Edge>();S2MR=true;return;}
 directionMap=Mappers.FromDelegate<Edge,int>(GetDirection,null);g2MM.DNSe(C2Mu);((E2T1)g2MM).p2vz(directionMap);g2MM.E2rX(E2Mm());((E2T1)g2MM).e2T8(a2TW);
 int[]ranks=new int[C2Mu.Nodes.Count];
-IMapper<Edge,int>weights=Mappers.FromDelegate<Edge,int>(GetWeight,null);E28g ranking=new E28g(C2Mu,weights);YList<Node>order=E2M7(ranks,ranking);
+IMapper<Edge,int>weights=Mappers.FromDelegate<Edge,int>(GetWeight,null);HeaviestPathFinder ranking=new HeaviestPathFinder(C2Mu,weights);YList<Node>order=E2M7(ranks,ranking);
 // Ranks are filled from the computed order, so a node's rank is its position in that order.
 ranking.I287(order,ranks);q2MP=ranking.j283();
 IMapper<Node,Edge>predecessorEdges=C2Mu.CreateNodeDataMap<Edge>();IMapper<Node,Edge>successorEdges=C2Mu.CreateNodeDataMap<Edge>();

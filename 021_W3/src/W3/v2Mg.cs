@@ -14,7 +14,7 @@ namespace W3
 
   /// <summary>
   /// Planarizes a graph as a book with two pages: the node order of g2MM puts the nodes on a
-  /// line, E28g keeps the edges that fit above it (leading) and below it (trailing) without
+  /// line, HeaviestPathFinder keeps the edges that fit above it (leading) and below it (trailing) without
   /// crossings, and the rest are removed from the graph (vNiq) to be inserted later. With the
   /// extended search (d2MA) the order is computed k2MY times with ties broken at random, and the
   /// one that removes the fewest edges is kept.
@@ -37,7 +37,7 @@ namespace W3
       g2MM.DNSe(C2Mu);
       g2MM.E2rX(E2Mm());
       int[] ranks = new int[C2Mu.Nodes.Count];
-      E28g ranking = new E28g(C2Mu, Mappers.FromDelegate<Edge, int>(I2Ml.GetPrimaryWeight, null));
+      HeaviestPathFinder ranking = new HeaviestPathFinder(C2Mu, Mappers.FromDelegate<Edge, int>(I2Ml.GetPrimaryWeight, null));
       YList<Node> order = E2M7(ranks, ranking);
       ranking.I287(order, ranks);
       q2MP = ranking.j283();
@@ -153,7 +153,7 @@ namespace W3
     /// The node order, with each node's position from 1 in ranks; the extended search keeps the
     /// order of k2MY that removes the fewest edges. The graph is left as it was.
     /// </summary>
-    protected YList<Node> E2M7(int[] ranks, E28g ranking)
+    protected YList<Node> E2M7(int[] ranks, HeaviestPathFinder ranking)
     {
       int rounds = extendedSearch ? Math.Max(1, searchRounds) : 1;
       YList<Node> best = null;

@@ -9,7 +9,7 @@ namespace W3
     /// Finds a heaviest path from the first to the last node, removes it, finds a second one, and
     /// collects the remaining edges.
     /// </summary>
-    internal sealed class E28g
+    internal sealed class HeaviestPathFinder
     {
         private readonly LayoutGraph graph;
         private readonly List<Edge>[] edgePaths;
@@ -24,7 +24,7 @@ namespace W3
         private List<Edge> secondPath;
         private readonly YList<Edge> remainingEdges;
 
-        public E28g(LayoutGraph graph, IMapper<Edge, int> edgeWeights)
+        public HeaviestPathFinder(LayoutGraph graph, IMapper<Edge, int> edgeWeights)
         {
             this.graph = graph;
             this.edgeWeights = edgeWeights;
