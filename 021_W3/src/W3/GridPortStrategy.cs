@@ -43,7 +43,7 @@ namespace W3
         protected readonly GridPortSupport gridSupport;
 
         [NotNull]
-        protected readonly A7Du portDistanceHelper;
+        protected readonly PortGridNodeEnlarger portDistanceHelper;
 
         public GridPortStrategy(
             [NotNull] HierarchicalLayoutPortAssigner portAssigner,
@@ -57,7 +57,7 @@ namespace W3
             this.portAssignment = portAssignment;
             this.spcSupport = spcSupport;
             this.gridSupport = gridSupport;
-            this.portDistanceHelper = new A7Du(layoutContext, gridSupport);
+            this.portDistanceHelper = new PortGridNodeEnlarger(layoutContext, gridSupport);
         }
 
         public virtual void AssignPorts([NotNull] Node node, [NotNull] NodeSides snp)
@@ -95,7 +95,7 @@ namespace W3
             // Both opposite sides take the larger of their two offsets so they move away in sync;
             // applying each alone would let them drift apart.
             var maxOffset = Math.Max(offset, oppositeOffset);
-            A7Du.m7DR(node, snp.M7tZ(side), maxOffset);
+            PortGridNodeEnlarger.m7DR(node, snp.M7tZ(side), maxOffset);
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace W3
             // the desired position, and is then written back to the side.
             var desiredPosition = GetBorderToPortGapRatio(layoutContext, node, side.Side());
             var length = portDistanceHelper.P7Dx(node, distribution, minimumPortDistance, desiredPosition);
-            A7Du.m7DR(node, side, length);
+            PortGridNodeEnlarger.m7DR(node, side, length);
         }
 
         /// <summary>

@@ -14,14 +14,14 @@ namespace W3
     /// <summary>
     /// Widens or heightens nodes so that their ports fit on the grid.
     /// </summary>
-    internal sealed class A7Du
+    internal sealed class PortGridNodeEnlarger
     {
         [NotNull]
         private readonly HierarchicalLayoutContext context;
         [NotNull]
         private readonly GridPortSupport grid;
 
-        public A7Du([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] GridPortSupport gridSupport)
+        public PortGridNodeEnlarger([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] GridPortSupport gridSupport)
         {
             context = layoutContext;
             grid = gridSupport;
