@@ -24,7 +24,7 @@ namespace W3
          graph = data.GetGraph();
          // Clearing first keeps the list limited to the edges removed by this call.
          nND1().Clear();
-         Ig2K finder = new Ig2K(data.GetGraph(), data.GetHierarchy());
+         SuperNodeEdgeSeparator finder = new SuperNodeEdgeSeparator(data.GetGraph(), data.GetHierarchy());
          finder.sg29();
          nND1().AddAll(finder.ag2t());
          foreach (zaldaNia.Layout.Graph.Edge removedEdge in nND1())

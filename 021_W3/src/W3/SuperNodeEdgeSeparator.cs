@@ -7,14 +7,14 @@ namespace W3 {
   /// Separates the edges of a graph into inner edges and the outer edges
   /// that connect the components around the super nodes of a decomposition.
   /// </summary>
-  internal sealed class Ig2K {
+  internal sealed class SuperNodeEdgeSeparator {
     private readonly LayoutGraph graph;
     private readonly pgdW decomposition;
     private readonly ig2u nodeHelper;
     private readonly YList<Edge> innerEdges;
     private readonly YList<Edge> outerEdgeList;
 
-    public Ig2K(LayoutGraph lg, pgdW lv) {
+    public SuperNodeEdgeSeparator(LayoutGraph lg, pgdW lv) {
       graph = lg;
       decomposition = lv;
       nodeHelper = new ig2u(graph, decomposition);
@@ -41,7 +41,7 @@ namespace W3 {
     /// <param name="dp2">The decomposition of the graph.</param>
     /// <returns>A list of all edges of the graph that are not outer edges.</returns>
     public static YList<Edge> Mg2a(LayoutGraph g, pgdW dp2) {
-      var ff = new Ig2K(g, dp2);
+      var ff = new SuperNodeEdgeSeparator(g, dp2);
       ff.sg29();
       ff.Ng2b();
       return ff.ag2t();
@@ -89,7 +89,7 @@ namespace W3 {
     private sealed class OuterEdgeCollector : ygdr {
       internal RgW1 descriptor;
       internal YList<Edge> componentEdges;
-      private readonly Ig2K owner;
+      private readonly SuperNodeEdgeSeparator owner;
       public void jNDY(jgdO v) {
         descriptor = (RgW1) v;
         if (descriptor.nNDE()) {
@@ -104,7 +104,7 @@ namespace W3 {
         descriptor.PgWM(owner.graph);
       }
 
-      internal OuterEdgeCollector(Ig2K a) {
+      internal OuterEdgeCollector(SuperNodeEdgeSeparator a) {
         owner = a;
       }
     }
