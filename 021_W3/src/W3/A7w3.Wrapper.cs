@@ -9,7 +9,7 @@ namespace W3
   /// Runs a layer assigner that writes layer indices into a mapper (and reverses the edges that
   /// point upwards) as a step of the hierarchical layout: the layers it computes are created in the
   /// layout context and its reversals are undone, so the graph keeps its edges as given. The
-  /// reverse of <see cref="K7S9"/>.
+  /// reverse of <see cref="StandaloneLayerAssigner"/>.
   /// </summary>
   internal sealed class A7w3 : zaldaNia.Layout.Hierarchical.ILayerAssigner
   {

@@ -64,7 +64,7 @@ namespace W3
                     }
                 }
             }
-            K7S9 layerer = new K7S9(new ConstraintIncrementalLayerAssigner(new TopologicalLayerAssigner()));
+            StandaloneLayerAssigner layerer = new StandaloneLayerAssigner(new ConstraintIncrementalLayerAssigner(new TopologicalLayerAssigner()));
             LayoutGraphLayerConstraints userConstraints = LayoutGraphLayerConstraints.CreateReadonlyView(graph);
             LayoutGraphLayerConstraints constraints = LayoutGraphLayerConstraints.CreateEmpty(graph);
             YList<Node> groupDummies = new YList<Node>();

@@ -987,7 +987,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, int> layerIndex = layoutGraphCopy.CreateNodeDataMap<int>();
             // assign layer on layoutGraphCopy
             YList<Edge> backedges = new YList<Edge>();
-            new K7S9(assigner).d7Sc(layoutGraphCopy, layerIndex, backedges, true);
+            new StandaloneLayerAssigner(assigner).d7Sc(layoutGraphCopy, layerIndex, backedges, true);
             LayoutGraphCopyData copyRegistry = layoutGraphCopy.Context.GraphCopyData;
             IMapper<Node, int> inputIndex = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             foreach (Node n in graph.Nodes)
@@ -1133,7 +1133,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 assigner = X7dx();
             }
-            K7S9 longestPathLayerer = new K7S9(assigner);
+            StandaloneLayerAssigner longestPathLayerer = new StandaloneLayerAssigner(assigner);
             // The result is only an initial index used to choose the direction of edge
             // constraints.
             int maximalLayerIndex = longestPathLayerer.d7Sc(layerGraph, initialLayerIndex, reversedEdges, true);

@@ -12,11 +12,11 @@ namespace W3
     /// Wraps an ILayerAssigner so it can be run outside a full layout, writing layer indices into a
     /// mapper and optionally reversing backward edges.
     /// </summary>
-    internal sealed class K7S9 : d7OK
+    internal sealed class StandaloneLayerAssigner : d7OK
     {
         private ILayerAssigner assigner;
 
-        public K7S9(ILayerAssigner layerAssigner)
+        public StandaloneLayerAssigner(ILayerAssigner layerAssigner)
         {
             if (layerAssigner == null)
             {
