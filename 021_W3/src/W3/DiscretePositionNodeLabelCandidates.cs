@@ -69,7 +69,7 @@ namespace W3
 				}
 				// With several enabled positions the choice depends only on the center of the
 				// bounds, not on their size or orientation.
-				result = vQ8.gQP(w3e, bounds.GetCenter());
+				result = LabelRectangleHelpers.gQP(w3e, bounds.GetCenter());
 			}
 			return result;
 		}

@@ -160,7 +160,7 @@ namespace W3 {
 
             protected virtual NodeLabel CopyNodeLabel(Node newNode, NodeLabel originalLabel)
             {
-                return vQ8.rQG(newNode, originalLabel.Layout, originalLabel);
+                return LabelRectangleHelpers.rQG(newNode, originalLabel.Layout, originalLabel);
             }
 
             public virtual Edge CopyEdge(LayoutGraph graph, Node newSource, Node newTarget, Edge originalEdge)

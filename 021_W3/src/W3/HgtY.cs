@@ -281,7 +281,7 @@ namespace zaldaNia.Layout.Multipage
         internal static NodeLabel CopyNodeLabel(
             NodeLabel sourceLabel, Node targetNode, MultiPageLayoutContext context)
         {
-            NodeLabel result = W3.vQ8.rQG(targetNode, sourceLabel.Layout, sourceLabel);
+            NodeLabel result = W3.LabelRectangleHelpers.rQG(targetNode, sourceLabel.Layout, sourceLabel);
             // A placement model is copied only if the source label has one; a new instance is made
             // from it instead of sharing the same object.
             MultiPageNodeLabelInfo labelPlacementModel = context.GetNodeLabelInfo(sourceLabel);

@@ -145,7 +145,7 @@ namespace W3
       W3e<OrientedRectangle> rectangles = new W3e<OrientedRectangle>();
       foreach (SliderLabelCandidates.SliderCandidate candidate in highQualityCandidates)
         rectangles.K3x(this.GetRectangle(edge, (ISize) labelBounds.GetSize(), candidate.GetParameters()));
-      return W3.vQ8.gQP(rectangles, labelBounds.GetCenter());
+      return W3.LabelRectangleHelpers.gQP(rectangles, labelBounds.GetCenter());
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace W3 {
     /// <summary>
     /// Helpers for choosing label rectangles and creating labels.
     /// </summary>
-    internal sealed class vQ8 {
+    internal sealed class LabelRectangleHelpers {
         /// <summary>
         /// Returns the rectangle picked by JQO. A result that is not already an OrientedRectangle
         /// is copied into one. The list must not be empty, or the copy receives null.
