@@ -168,7 +168,7 @@ namespace zaldaNia.Layout.Tree {
         // Because vertical arrangement works on swapped boxes, the requested ratio is inverted to
         // match. Example: ratio 2 becomes 0.5.
         double ratio = isHorizontal ? AspectRatio : 1 / AspectRatio;
-        hXtp.cXtF(boundingBoxes, childrenBoundingBox, ratio, (DXqo)ChildAlignmentPolicy);
+        RectangleArrangement.cXtF(boundingBoxes, childrenBoundingBox, ratio, (DXqo)ChildAlignmentPolicy);
 
         // determine x-coordinate of hub point for centered root placement
         double centerHubX;
@@ -314,7 +314,7 @@ namespace zaldaNia.Layout.Tree {
         RectD childShapeBounds = QuerySubtreeShape(targetNode).Bounds;
         boundingBoxes[index++] = new MutableRectangle(0, 0, childShapeBounds.Width + HorizontalDistance, childShapeBounds.Height + VerticalDistance);
       }
-      hXtp.cXtF(boundingBoxes, childBoundingBox, AspectRatio, (DXqo)ChildAlignmentPolicy);
+      RectangleArrangement.cXtF(boundingBoxes, childBoundingBox, AspectRatio, (DXqo)ChildAlignmentPolicy);
 
       double horizontalArea = (localRoot.Layout.Width + HorizontalDistance + childBoundingBox.Width) * (localRoot.Layout.Height + VerticalDistance + childBoundingBox.Height);
       double verticalArea = (localRoot.Layout.Width + HorizontalDistance + childBoundingBox.Height) * (localRoot.Layout.Height + VerticalDistance + childBoundingBox.Width);
@@ -361,9 +361,9 @@ namespace zaldaNia.Layout.Tree {
       double ratio = 0.5 * aspectRatio;
       // recompute bounding boxes for disjoint leading and trailing child node sets
       MutableRectangle leadingBoundingBox = new MutableRectangle();
-      hXtp.cXtF(leadingChildNV.p3v(), leadingBoundingBox, ratio, childAlignmentPolicy);
+      RectangleArrangement.cXtF(leadingChildNV.p3v(), leadingBoundingBox, ratio, childAlignmentPolicy);
       MutableRectangle trailingBoundingBox = new MutableRectangle();
-      hXtp.cXtF(trailingChildNV.p3v(), trailingBoundingBox, ratio, childAlignmentPolicy);
+      RectangleArrangement.cXtF(trailingChildNV.p3v(), trailingBoundingBox, ratio, childAlignmentPolicy);
 
       // The leading group ends at 0 and the trailing group starts at 0, so the hub sits at x = 0;
       // the trailing group is shifted to the leading group's top.

@@ -7,7 +7,7 @@ namespace W3 {
     ///<summary>
     ///Helper methods that arrange rectangles in rows or in a grid.
     ///</summary>
-    internal sealed class hXtp {
+    internal sealed class RectangleArrangement {
 		
 		internal static int cXtF(
             [CanBeNull] MutableRectangle[] rectangles,
