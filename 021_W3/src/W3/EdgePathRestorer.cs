@@ -7,14 +7,14 @@ namespace W3
   /// Restores the paths of the given edges from their routed replacement edges
   /// and fits the group nodes to the bends of their edges.
   /// </summary>
-  internal sealed class V2zj
+  internal sealed class EdgePathRestorer
   {
     private readonly tggX routingGrid;
     private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
     private readonly pgdW groupHierarchy;
     private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges;
 
-    public V2zj(tggX grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
+    public EdgePathRestorer(tggX grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
     {
       routingGrid = grid;
       graph = routingGrid.GetGraph();
@@ -27,7 +27,7 @@ namespace W3
     /// </summary>
     public static void k2zw(tggX grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
     {
-      var stubEmbedder = new V2zj(grid, externalEdges);
+      var stubEmbedder = new EdgePathRestorer(grid, externalEdges);
       stubEmbedder.b2zJ();
     }
 
@@ -126,7 +126,7 @@ namespace W3
 
     private sealed class GroupNodeFitter : ygdr
     {
-      private readonly V2zj parent;
+      private readonly EdgePathRestorer parent;
 
       public void jNDY(jgdO part)
       {
@@ -179,7 +179,7 @@ namespace W3
         node.Layout.SetLocation(minX, minY);
       }
 
-      internal GroupNodeFitter(V2zj parent)
+      internal GroupNodeFitter(EdgePathRestorer parent)
       {
         this.parent = parent;
       }
