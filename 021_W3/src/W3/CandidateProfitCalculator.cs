@@ -200,7 +200,7 @@ namespace W3
 			{
 				// The center distance is 30 percent of the og0F value, but never less than 100;
 				// for 500 it gives 150.
-				centerDistance = System.Math.Max(Tg0U.og0F(graph, edge) * 0.3, 100);
+				centerDistance = System.Math.Max(CandidateLabelingBase.og0F(graph, edge) * 0.3, 100);
 			}
 			return System.Math.Min(System.Math.Max(endDistance, centerDistance), 800);
 		}

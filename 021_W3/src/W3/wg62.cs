@@ -16,7 +16,7 @@ namespace W3
     /// (bg6j) and let a subclass pick one node per label. Conflict edges carry a weight in [0, 1]
     /// stored in Ag6G.
     /// </summary>
-    internal abstract class wg62 : Tg0U
+    internal abstract class wg62 : CandidateLabelingBase
     {
         internal IMapper<Edge, double> Ag6G;
         private LayoutGraphGrouping grouping;
@@ -87,7 +87,7 @@ namespace W3
                 if (edgeLabelItem != null)
                 {
                     EdgeLabel edgeLabel = edgeLabelItem.label;
-                    Tg0U.Qg0c(graph, edgeLabel)?.Invoke(edgeLabelItem.GetCandidates(), edgeLabel);
+                    CandidateLabelingBase.Qg0c(graph, edgeLabel)?.Invoke(edgeLabelItem.GetCandidates(), edgeLabel);
                 }
                 else
                 {
@@ -95,7 +95,7 @@ namespace W3
                     if (nodeLabelItem != null)
                     {
                         NodeLabel nodeLabel = nodeLabelItem.Label;
-                        Tg0U.dg0q(graph, nodeLabel)?.Invoke(nodeLabelItem.GetCandidates(), nodeLabel);
+                        CandidateLabelingBase.dg0q(graph, nodeLabel)?.Invoke(nodeLabelItem.GetCandidates(), nodeLabel);
                     }
                 }
             }

@@ -13,7 +13,7 @@ namespace W3
     /// <summary>
     /// Base class for labeling algorithms that choose one of several label candidates for each node and edge label.
     /// </summary>
-    internal abstract class Tg0U : LayoutStageBase
+    internal abstract class CandidateLabelingBase : LayoutStageBase
     {
         internal YList<LabelCandidate> TgI9;
         internal bool DgIc;
@@ -67,7 +67,7 @@ namespace W3
         /// <summary>
         /// Creates a new labeling instance.
         /// </summary>
-        protected Tg0U() : base(null)
+        protected CandidateLabelingBase() : base(null)
         {
         }
 
