@@ -64,7 +64,7 @@ namespace W3
             {
                 edge = owner.GetReverseEdge(edge);
             }
-            z2uB graph = owner.GetEmbedding().GetWeightProvider();
+            EdgeCrossingBendCosts graph = owner.GetEmbedding().GetWeightProvider();
 
             // retrieve a source to target tree path
             Edge backEdge = owner.GetReverseEdge(edge);

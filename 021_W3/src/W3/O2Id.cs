@@ -370,7 +370,7 @@ namespace W3
 			// When J2Zf is set, the embedding comes from p2ZF instead of being built from the
 			// graph. In that case the handlers' setup and the planarizer are skipped below.
 			PlanarizationInfo embedding = J2Zf?p2ZF:new PlanarizationInfo(graph);
-			z2uB listener = new z2uB(graph, embedding);
+			EdgeCrossingBendCosts listener = new EdgeCrossingBendCosts(graph, embedding);
 			embedding.SetWeightProvider(listener);
 			w20c stateKeeper;
 			bool isExtended;

@@ -20,7 +20,7 @@ namespace W3
       private IMapper<Edge, ListCell<Edge>> splitEdgeCells;
       private readonly IMapper<Node, NodeInfo> nodeInfos;
       private readonly List<B2x6> listeners;
-      private z2uB weightProvider;
+      private EdgeCrossingBendCosts weightProvider;
 
       public PlanarizationInfo(LayoutGraph graph):base(graph)
       {
@@ -37,10 +37,10 @@ namespace W3
       }
 
       [SpecialName]
-      public z2uB GetWeightProvider() => this.weightProvider;
+      public EdgeCrossingBendCosts GetWeightProvider() => this.weightProvider;
 
       [SpecialName]
-      public void SetWeightProvider(z2uB provider)
+      public void SetWeightProvider(EdgeCrossingBendCosts provider)
       {
         this.weightProvider = provider;
         // A non-null provider is also registered as a listener, so it hears about every later

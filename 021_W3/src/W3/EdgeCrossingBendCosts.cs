@@ -10,13 +10,13 @@ namespace W3 {
     /// Supplies crossing and bend costs per edge, taken from the graph's data keys and scaled to a
     /// small whole-number range.
     /// </summary>
-    sealed class z2uB: B2x6 {
+    sealed class EdgeCrossingBendCosts: B2x6 {
 
         IMapper<Edge, EdgeCost> costs;
         EdgeCost defaultCost;
         PlanarizationInfo planarization;
 
-        public z2uB(LayoutGraph graph, PlanarizationInfo graphPlanarization) {
+        public EdgeCrossingBendCosts(LayoutGraph graph, PlanarizationInfo graphPlanarization) {
             defaultCost = new EdgeCost(1, 1);
             planarization = graphPlanarization;
             costs = CreateCosts(graph);
