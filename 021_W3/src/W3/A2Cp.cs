@@ -16,8 +16,8 @@ namespace W3
 		{
 			// The first and second insets of an edge are used as two separate distances, both
 			// given in grid units.
-			IMapper<Edge, InsetsD?> firstInsetsMap = h2K8.Context.GetItemData<InsetsD?>(s2z9.f2zq);
-			IMapper<Edge, InsetsD?> secondInsetsMap = h2K8.Context.GetItemData<InsetsD?>(s2z9.U2zk);
+			IMapper<Edge, InsetsD?> firstInsetsMap = h2K8.Context.GetItemData<InsetsD?>(GroupNodeRingReplacer.f2zq);
+			IMapper<Edge, InsetsD?> secondInsetsMap = h2K8.Context.GetItemData<InsetsD?>(GroupNodeRingReplacer.U2zk);
 			if ((firstInsetsMap != null || secondInsetsMap != null)) {
 				foreach (Edge edge in h2K8.Edges) {
 					if ((e2Kx.IsInsertedEdge(edge))) {
@@ -66,7 +66,7 @@ namespace W3
 				}
 			}
 			IMapper<Node, SizeD?> minimumSizes = h2K8.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
-			IMapper<Edge, Node> groupNodes = h2K8.Context.GetItemData<Node>(s2z9.V2zh);
+			IMapper<Edge, Node> groupNodes = h2K8.Context.GetItemData<Node>(GroupNodeRingReplacer.V2zh);
 			// Boundary edges are collected for each group node; groups with no boundary edges get
 			// no size constraint.
 			if ((minimumSizes != null && groupNodes != null)) {

@@ -484,7 +484,7 @@ namespace W3
 
       coreLayouter.J2Ic(false);
 
-      s2z9 stubbingEmbedder = new s2z9(grid, originalEdges);
+      GroupNodeRingReplacer stubbingEmbedder = new GroupNodeRingReplacer(grid, originalEdges);
       coreLayouter.U2ZJ(stubbingEmbedder);
 
       H2Cs edgeRouter = new H2Cs();

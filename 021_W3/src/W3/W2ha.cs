@@ -410,7 +410,7 @@ namespace W3
 		/// Adds the areas that the edge insets reserve next to the source ports as obstacles. </summary>
 		private void AddEdgeInsetAreas(YList<IPlaneObject> obstacles)
 		{
-			IMapper<Edge, InsetsD?> insets = this.graph.Context.GetItemData<InsetsD?>(s2z9.U2zk);
+			IMapper<Edge, InsetsD?> insets = this.graph.Context.GetItemData<InsetsD?>(GroupNodeRingReplacer.U2zk);
 			if (insets == null)
 			{
 				return;

@@ -6,7 +6,7 @@ namespace W3
     /// Replaces every group node that edges pass through with a ring of dummy nodes before routing,
     /// and undoes this in Merge.
     /// </summary>
-    internal sealed class s2z9 : O2hm
+    internal sealed class GroupNodeRingReplacer : O2hm
     {
         /// <summary>
         /// Context keys under which per-edge padding, per-edge margins and the owning group node of
@@ -31,7 +31,7 @@ namespace W3
         private PlanarizationInfo router;
 
         /// <param name="edges">an yList of edges to be rerouted.</param>
-        public s2z9(tggX data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
+        public GroupNodeRingReplacer(tggX data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
         {
             this.data = data;
             reroutedEdges = edges;
@@ -177,7 +177,7 @@ namespace W3
 
         private sealed class GroupNodeSplitter : ygdr
         {
-            internal GroupNodeSplitter(s2z9 owner)
+            internal GroupNodeSplitter(GroupNodeRingReplacer owner)
             {
                 this.owner = owner;
             }
@@ -310,7 +310,7 @@ namespace W3
                 owner.graph.Remove(groupNode);
             }
 
-            private readonly s2z9 owner;
+            private readonly GroupNodeRingReplacer owner;
         }
 
         /// <summary>
