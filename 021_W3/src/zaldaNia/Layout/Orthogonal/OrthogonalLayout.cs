@@ -717,7 +717,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.Relaxed)
                 {
-                    U21C relaxedDrawing = new U21C();
+                    HighDegreeNodeRingReplacer relaxedDrawing = new HighDegreeNodeRingReplacer();
                     relaxedDrawing.i2lN(2);
                     drawStageDescriptor = relaxedDrawing;
                 }

@@ -14,7 +14,7 @@ namespace W3
     /// working copy of the graph, and maps the computed positions and edge paths back onto the
     /// original graph in Merge.
     /// </summary>
-    internal sealed class U21C : O2hm
+    internal sealed class HighDegreeNodeRingReplacer : O2hm
 	{
 		[SpecialName]
 		public void eNin(PlanarizationInfo embedding)
@@ -150,8 +150,8 @@ namespace W3
 			this.modifiedGraph.Context.AddData<IMapper<Face, bool>>(s2VQ.H2Vi, starFlags);
 			IMapper<Face, int[]> starSizes = this.dNiK().CreateFaceMap<int[]>();
 			this.nodeSizeMap = this.dNiK().GetGraph().CreateNodeDataMap<SizeD?>();
-			this.modifiedGraph.Context.AddItemData<SizeD?>(U21C.x2lA, this.nodeSizeMap);
-			this.modifiedGraph.Context.AddData<IMapper<Face, int[]>>(U21C.n2lE, starSizes);
+			this.modifiedGraph.Context.AddItemData<SizeD?>(HighDegreeNodeRingReplacer.x2lA, this.nodeSizeMap);
+			this.modifiedGraph.Context.AddData<IMapper<Face, int[]>>(HighDegreeNodeRingReplacer.n2lE, starSizes);
 			// Faces of the working embedding must be computed before GetFace and GetFaces below can be
 			// used.
 			this.dNiK().CalculateFaces();
@@ -488,7 +488,7 @@ namespace W3
 							this.I2l2(edge, path);
 						}
 					}
-					U21C.EdgeComparer comparer = new U21C.EdgeComparer(this);
+					HighDegreeNodeRingReplacer.EdgeComparer comparer = new HighDegreeNodeRingReplacer.EdgeComparer(this);
 					foreach (Node original in this.originalGraph.Nodes)
 					{
 						double left = original.Layout.X;
@@ -905,7 +905,7 @@ namespace W3
 		/// </summary>
 		private int GetMedian(YList<int> values)
 		{
-			values.Sort( new U21C.IntComparer());
+			values.Sort( new HighDegreeNodeRingReplacer.IntComparer());
 			ICursor<int> cursor = values.GetCursor();
 			for (int i = 0; i < values.Count / 2; i++)
 			{
@@ -948,14 +948,14 @@ namespace W3
                 return result;
             }
 
-            internal EdgeComparer(U21C owner)
+            internal EdgeComparer(HighDegreeNodeRingReplacer owner)
             {
                 this.owner = owner;
             }
             
             internal int Region;
 
-            private readonly U21C owner;
+            private readonly HighDegreeNodeRingReplacer owner;
         }
 
 		internal sealed class IntComparer : IComparer<int>
