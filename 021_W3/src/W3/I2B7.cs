@@ -42,7 +42,7 @@ namespace W3
 			foreach (Node node in graph.Nodes)
 			{
 				B2Ba segment = segments.t26Y(node);
-				r266 pair = segments.H26l(segment);
+				SegmentPairConstraint pair = segments.H26l(segment);
 				// Each pair adds one reverse edge, created only from its first segment so it is
 				// not added twice. The edge is removed again after solving.
 				if (pair != null && pair.J26B() == segment)

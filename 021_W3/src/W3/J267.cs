@@ -17,7 +17,7 @@ namespace W3
 		private IMapper<Edge, double> minimumDistances;
 		private IMapper<Edge, int> edgeWeights;
 		private IMapper<Node, B2Ba> segmentOfStructureNode;
-		private IMapper<Node, r266> pairedConstraints;
+		private IMapper<Node, SegmentPairConstraint> pairedConstraints;
 		private IMapper<Node, B2Ba> segmentOfNode;
 		private YList<B2Ba> segments;
 		private B2Ba[] segmentsById;
@@ -150,7 +150,7 @@ namespace W3
 			return edge;
 		}
 
-		public r266 H26l(B2Ba segment)
+		public SegmentPairConstraint H26l(B2Ba segment)
 		{
 			Node node = segment.h2Bf();
 			return pairedConstraints[node];
@@ -328,7 +328,7 @@ namespace W3
 
 		private void CreatePairedConstraints(int dimension, OrthogonalRepresentation data)
 		{
-			pairedConstraints = e26i().CreateNodeDataMap<r266>();
+			pairedConstraints = e26i().CreateNodeDataMap<SegmentPairConstraint>();
 			y2qw forward;
 			y2qw backward;
 			switch (dimension)
@@ -362,7 +362,7 @@ namespace W3
 					}
 					if (first != null && second != null)
 					{
-						r266 pair = new r266(first, second, constraint.Distance);
+						SegmentPairConstraint pair = new SegmentPairConstraint(first, second, constraint.Distance);
 						// Both segments point to the same pair. A later constraint on the same
 						// segment overwrites the earlier one.
 						pairedConstraints[first.h2Bf()] = pair;

@@ -52,7 +52,7 @@ namespace W3
 			}
 			foreach (Node node in layoutGraph.Nodes) {
 				B2Ba bound = graph.t26Y(node);
-				r266 constraint = graph.H26l(bound);
+				SegmentPairConstraint constraint = graph.H26l(bound);
 				if (constraint != null && constraint.r2BW == bound) {
 					Edge edge = node.cXEz(constraint.u2B2.h2Bf());
 					// The heavy weight makes the rank assignment keep the constrained pair as

@@ -40,7 +40,7 @@ namespace W3
 					throw new Exception("Compaction did not terminate ...");
 				}
 				B2Ba bound = graph.t26Y(current);
-				r266 constraint = graph.H26l(bound);
+				SegmentPairConstraint constraint = graph.H26l(bound);
 				if ((constraint != null && constraint.e264() == bound)) {
 					Node other = constraint.J26B().h2Bf();
 					// For example, a position of 30 and a distance of 10 require the other node to

@@ -3,12 +3,12 @@ namespace W3
 	/// <summary>
 	/// Two segments linked by one pair constraint, along with its distance.
 	/// </summary>
-	internal class r266
+	internal class SegmentPairConstraint
 	{
 		protected internal B2Ba r2BW;
 		protected internal B2Ba u2B2;
 		protected double H2Bg;
-		public r266(B2Ba first, B2Ba second, double distance)
+		public SegmentPairConstraint(B2Ba first, B2Ba second, double distance)
 		{
 			r2BW = first;
 			u2B2 = second;
