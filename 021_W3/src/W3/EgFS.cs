@@ -46,7 +46,7 @@ namespace W3
         /// <summary>
         /// Returns the discrete label position model for the source or the target end of the edge.
         /// </summary>
-        private static ygVu GetDiscretePositionModel( bool forSource )
+        private static DiscreteEdgeLabelCandidates GetDiscretePositionModel( bool forSource )
         {
             return DiscretePositionModels[forSource ? 0 : 1];
         }
@@ -131,7 +131,7 @@ namespace W3
                 {
                     foreach ( PositionDescriptor positionDescriptor in GetPositionDescriptors( preferredPlacement, firstSeg ) )
                     {
-                        ygVu horizontalPlacementModel = GetDiscretePositionModel( true );
+                        DiscreteEdgeLabelCandidates horizontalPlacementModel = GetDiscretePositionModel( true );
                         horizontalPlacementModel.Distance = positionDescriptor.Distance;
                         horizontalPlacementModel.rgVS( false );
 
@@ -166,7 +166,7 @@ namespace W3
                 {
                     foreach ( PositionDescriptor positionDescriptor in GetPositionDescriptors( preferredPlacement, lastSeg ) )
                     {
-                        ygVu horizontalPlacementModel = GetDiscretePositionModel( false );
+                        DiscreteEdgeLabelCandidates horizontalPlacementModel = GetDiscretePositionModel( false );
                         horizontalPlacementModel.Distance = positionDescriptor.Distance;
                         horizontalPlacementModel.rgVS( false );
 
@@ -809,10 +809,10 @@ namespace W3
         /// <summary>
         /// Discrete label position models for the source and the target end of an edge.
         /// </summary>
-        private static readonly ygVu[] DiscretePositionModels = new[]
+        private static readonly DiscreteEdgeLabelCandidates[] DiscretePositionModels = new[]
             {
-                new ygVu (DiscreteEdgeLabelPositions.SourceHead | DiscreteEdgeLabelPositions.SourceTail | DiscreteEdgeLabelPositions.SourceCenter),
-                new ygVu (DiscreteEdgeLabelPositions.TargetHead | DiscreteEdgeLabelPositions.TargetTail | DiscreteEdgeLabelPositions.TargetCenter)
+                new DiscreteEdgeLabelCandidates (DiscreteEdgeLabelPositions.SourceHead | DiscreteEdgeLabelPositions.SourceTail | DiscreteEdgeLabelPositions.SourceCenter),
+                new DiscreteEdgeLabelCandidates (DiscreteEdgeLabelPositions.TargetHead | DiscreteEdgeLabelPositions.TargetTail | DiscreteEdgeLabelPositions.TargetCenter)
             };
 
         /// <summary>

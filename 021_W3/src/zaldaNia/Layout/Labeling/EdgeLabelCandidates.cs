@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Labeling
 		[NotNull]
 		public EdgeLabelCandidates AddDiscreteCandidates(DiscreteEdgeLabelPositions labelPositions, double angle = 0.0, double distance = 2.0, bool positionRelativeToEdge = false, bool autoRotation = true, double weight = 1.0)
 		{
-			ygVu item = new ygVu(labelPositions);
+			DiscreteEdgeLabelCandidates item = new DiscreteEdgeLabelCandidates(labelPositions);
 			item.igVK(angle);
 			item.Distance = distance;
 			item.kgVG(positionRelativeToEdge);

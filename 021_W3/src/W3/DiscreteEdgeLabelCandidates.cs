@@ -10,7 +10,7 @@ namespace W3
   /// Edge label candidates at a set of discrete positions near the source, in the middle and near
   /// the target of the edge, each on the path or on one of its sides.
   /// </summary>
-  internal class ygVu : EdgeLabelCandidates, gg0y
+  internal class DiscreteEdgeLabelCandidates : EdgeLabelCandidates, gg0y
   {
     private readonly DiscreteEdgeLabelPositions positions;
     private double angle;
@@ -18,7 +18,7 @@ namespace W3
     private bool angleRelativeToEdgeFlow = true;
     private double weight = 1.0;
 
-    internal ygVu(DiscreteEdgeLabelPositions positions)
+    internal DiscreteEdgeLabelCandidates(DiscreteEdgeLabelPositions positions)
     {
       this.positions = positions;
     }
