@@ -450,7 +450,7 @@ namespace W3
 
       // split edges between a group node and its content
       SplitGroupEdges(labelMap, clonesMap);
-      foreach (zaldaNia.Layout.Graph.Edge edge in rgWP.NgWr(grid.GetGraph(), grid.GetHierarchy()))
+      foreach (zaldaNia.Layout.Graph.Edge edge in GroupwiseBundleFinder.NgWr(grid.GetGraph(), grid.GetHierarchy()))
       {
         grid.MarkInserted(edge);
       }

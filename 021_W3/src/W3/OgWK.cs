@@ -256,7 +256,7 @@ namespace W3 {
     void ValidateSubgraphLayout() {
       // If the check passes, SortAllOutEdges undoes the ClassifyAllOutEdges call above and the current result is kept.
       orthogonalGraph.ClassifyAllOutEdges();
-      if (rgWP.lgWG(graph, decomposition)) {
+      if (GroupwiseBundleFinder.lgWG(graph, decomposition)) {
         orthogonalGraph.SortAllOutEdges();
         return;
       }

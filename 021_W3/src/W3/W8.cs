@@ -1160,7 +1160,7 @@ namespace W3
     /// Finds edge bundles group by group: each group's members are put back in the graph alone, the
     /// bundle is computed on them, and they are removed again.
     /// </summary>
-    internal sealed class rgWP
+    internal sealed class GroupwiseBundleFinder
     {
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
 
@@ -1172,7 +1172,7 @@ namespace W3
 
         private readonly YList<zaldaNia.Layout.Graph.Edge> bundleEdges;
 
-        public rgWP(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public GroupwiseBundleFinder(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
         {
             this.graph = graph;
             groupTree = tree;
@@ -1194,7 +1194,7 @@ namespace W3
         /// <param name="tree">Hierarchy to operate on.</param>
         public static YList<zaldaNia.Layout.Graph.Edge> NgWr(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
         {
-            rgWP calculator = new rgWP(graph, tree);
+            GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             calculator.CalculateArbitraryBundles();
             calculator.OgWO();
             return (calculator.ggWw());
@@ -1204,7 +1204,7 @@ namespace W3
         /// <param name="tree">Hierarchy to operate on.</param>
         public static YList<zaldaNia.Layout.Graph.Edge> dgWo(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
         {
-            rgWP calculator = new rgWP(graph, tree);
+            GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             calculator.CalculateBundles();
             calculator.OgWO();
             return (calculator.ggWw());
@@ -1213,7 +1213,7 @@ namespace W3
         /// <returns>Whether there is at least one hyperedge in the supplied graph</returns>
         public static bool lgWG(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
         {
-            rgWP calculator = new rgWP(graph, tree);
+            GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             var result = calculator.CheckGroups();
             calculator.OgWO();
             return (result);
@@ -1261,7 +1261,7 @@ namespace W3
 
         private sealed class BundleCollector : ygdr
         {
-            internal BundleCollector(rgWP owner)
+            internal BundleCollector(GroupwiseBundleFinder owner)
             {
                 this.owner = owner;
             }
@@ -1312,12 +1312,12 @@ namespace W3
 
             internal RgW1 group;
 
-            private readonly rgWP owner;
+            private readonly GroupwiseBundleFinder owner;
         }
 
         private sealed class GroupChecker : ygdr
         {
-            internal GroupChecker(rgWP owner)
+            internal GroupChecker(GroupwiseBundleFinder owner)
             {
                 this.owner = owner;
             }
@@ -1346,7 +1346,7 @@ namespace W3
 
             internal RgW1 group;
 
-            private readonly rgWP owner;
+            private readonly GroupwiseBundleFinder owner;
         }
     }
 }
