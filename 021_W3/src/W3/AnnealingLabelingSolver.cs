@@ -6,7 +6,7 @@ using Node = zaldaNia.Layout.Graph.Node;
 
 namespace W3
 {
-	internal sealed class AnnealingLabelingSolver : wg62
+	internal sealed class AnnealingLabelingSolver : ConflictGraphLabelingBase
 	{
 		/// <summary>
 		/// Cooling starts here and the temperature is quartered after every round, e.g. 2.5, 0.625,

@@ -4,7 +4,7 @@ using Layout = zaldaNia.Layout;
 
 namespace W3
 {
-	internal class DefaultLabelingSolver : wg62
+	internal class DefaultLabelingSolver : ConflictGraphLabelingBase
 	{
 		public DefaultLabelingSolver()
 			: base()
@@ -78,7 +78,7 @@ namespace W3
 		/// <param name="labels">the labels</param>
 		/// <param name="context">the current context</param>
 		/// <returns>list of nodes which are the selected candidates</returns>
-		internal static YList<Layout.Graph.Node> SelectCandidates(LabelVariable[] labels, wg62 context)
+		internal static YList<Layout.Graph.Node> SelectCandidates(LabelVariable[] labels, ConflictGraphLabelingBase context)
 		{
 			// The map is seeded with the candidate weights and lowered by SelectGreedily, so it is
 			// freed after selection.

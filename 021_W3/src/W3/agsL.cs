@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (CandidateLabelingBase and wg62, which run it after the
+// Missing from the first commit; written from its callers (CandidateLabelingBase and ConflictGraphLabelingBase, which run it after the
 // core labeling when ReduceLabelOverlaps is set): the post-processing that shifts labels still
 // overlapping nodes, edges or other labels to a nearby freer place. Its settings are the number
 // of rounds (Kgst), the farthest shift (fgsa), the step between tried shifts (Xgsj) and whether

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (the labeling core wg62 and
+// Missing from the first commit; written from its callers (the labeling core ConflictGraphLabelingBase and
 // CandidateProfitCalculator): how much a label box overlaps a rectangle, another label box or a
 // line segment.
 using System;

@@ -16,7 +16,7 @@ namespace W3
     /// (bg6j) and let a subclass pick one node per label. Conflict edges carry a weight in [0, 1]
     /// stored in Ag6G.
     /// </summary>
-    internal abstract class wg62 : CandidateLabelingBase
+    internal abstract class ConflictGraphLabelingBase : CandidateLabelingBase
     {
         internal IMapper<Edge, double> Ag6G;
         private LayoutGraphGrouping grouping;
@@ -28,7 +28,7 @@ namespace W3
         private IMapper<Edge, object> sourceGroupIds = Mappers.FromConstant<Edge, object>((object) null);
         private IMapper<Edge, object> targetGroupIds = Mappers.FromConstant<Edge, object>((object) null);
 
-        protected wg62()
+        protected ConflictGraphLabelingBase()
         {
             grouping = null;
         }
@@ -284,9 +284,9 @@ namespace W3
             private readonly YList<Node> nodes;
             private readonly YList<Edge> edges;
             private readonly YList<LabelVariable> labels;
-            private readonly wg62 algorithm;
+            private readonly ConflictGraphLabelingBase algorithm;
 
-            public Xyx4(wg62 algorithm)
+            public Xyx4(ConflictGraphLabelingBase algorithm)
             {
                 this.algorithm = algorithm;
                 nodes = new YList<Node>();
@@ -1178,9 +1178,9 @@ namespace W3
         internal sealed class Sy8o : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
-            private readonly wg62 algorithm;
+            private readonly ConflictGraphLabelingBase algorithm;
 
-            public Sy8o(wg62 algorithm)
+            public Sy8o(ConflictGraphLabelingBase algorithm)
             {
                 this.algorithm = algorithm;
                 abortController = this.algorithm.rg6D.Context.LayoutAbortController;
