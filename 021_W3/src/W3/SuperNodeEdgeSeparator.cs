@@ -10,14 +10,14 @@ namespace W3 {
   internal sealed class SuperNodeEdgeSeparator {
     private readonly LayoutGraph graph;
     private readonly pgdW decomposition;
-    private readonly ig2u nodeHelper;
+    private readonly SuperNodeEdgeConnector nodeHelper;
     private readonly YList<Edge> innerEdges;
     private readonly YList<Edge> outerEdgeList;
 
     public SuperNodeEdgeSeparator(LayoutGraph lg, pgdW lv) {
       graph = lg;
       decomposition = lv;
-      nodeHelper = new ig2u(graph, decomposition);
+      nodeHelper = new SuperNodeEdgeConnector(graph, decomposition);
       outerEdgeList = new YList<Edge>();
       innerEdges = new YList<Edge>();
     }

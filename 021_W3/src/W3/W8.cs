@@ -1166,7 +1166,7 @@ namespace W3
 
         private readonly pgdW groupTree;
 
-        private readonly ig2u hierarchy;
+        private readonly SuperNodeEdgeConnector hierarchy;
 
         private int connectionMode;
 
@@ -1176,7 +1176,7 @@ namespace W3
         {
             this.graph = graph;
             groupTree = tree;
-            hierarchy = new ig2u(this.graph, groupTree);
+            hierarchy = new SuperNodeEdgeConnector(this.graph, groupTree);
             bundleEdges = new YList<zaldaNia.Layout.Graph.Edge>();
         }
 

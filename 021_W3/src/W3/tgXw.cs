@@ -23,8 +23,8 @@ namespace W3
 
         public override void VNSM(YList<Node> nodes)
         {
-            ig2u structure =
-                new ig2u(ggXJ, ygXT);
+            SuperNodeEdgeConnector structure =
+                new SuperNodeEdgeConnector(ggXJ, ygXT);
             structure.Xg2r();
             structure.fg2M();
 

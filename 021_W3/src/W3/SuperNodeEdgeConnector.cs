@@ -9,14 +9,14 @@ namespace W3 {
   /// Connects edges whose end nodes lie in different super nodes through temporary replacement
   /// edges, and manages the adjacency hulls of the super nodes.
   /// </summary>
-  internal class ig2u : jgdd, rgdP {
+  internal class SuperNodeEdgeConnector : jgdd, rgdP {
     protected LayoutGraph qg2D;
     protected pgdW og2j;
     protected Lgdz ig2w;
     private readonly IMapper<Edge, Edge> originalEdges;
     private readonly YList<Edge> replacementEdges;
 
-    public ig2u(LayoutGraph g, pgdW lg) {
+    public SuperNodeEdgeConnector(LayoutGraph g, pgdW lg) {
       qg2D = g;
       og2j = lg;
       ig2w = og2j.Ngdi();
@@ -141,7 +141,7 @@ namespace W3 {
     }
 
     public sealed class e5z3 : ygdr {
-      private readonly ig2u owner;
+      private readonly SuperNodeEdgeConnector owner;
 
       public void jNDY(jgdO node) {
         // Nodes for which nNDE is true have no adjacency hulls and are skipped.
@@ -151,13 +151,13 @@ namespace W3 {
         ((RgW1) node).PgWM(owner.qg2D);
       }
 
-      internal e5z3(ig2u owner) {
+      internal e5z3(SuperNodeEdgeConnector owner) {
         this.owner = owner;
       }
     }
 
     public sealed class j5z1 : ygdr {
-      private readonly ig2u owner;
+      private readonly SuperNodeEdgeConnector owner;
 
       public void jNDY(jgdO node) {
         if (node.nNDE()) {
@@ -166,7 +166,7 @@ namespace W3 {
         ((RgW1) node).lgWx(owner.qg2D);
       }
 
-      internal j5z1(ig2u owner) {
+      internal j5z1(SuperNodeEdgeConnector owner) {
         this.owner = owner;
       }
     }
