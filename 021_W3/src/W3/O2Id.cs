@@ -38,7 +38,7 @@ namespace W3
 		
 		protected O2hm R2Z4;
 		
-		protected W2ha Q2Zz;
+		protected StubEdgeLabelHandler Q2Zz;
 		
 		protected bool A2Z0;
 		
@@ -69,11 +69,11 @@ namespace W3
             maximumDuration = TimeSpan.MaxValue;
             p2ZF = null;
             defaultEdgeDescriptor = new OrthogonalLayoutEdgeDescriptor();
-            // d2ZI is still false during construction, so W2ha is never created here; Q2Zz must be
+            // d2ZI is still false during construction, so StubEdgeLabelHandler is never created here; Q2Zz must be
             // set through P2ZU before it is used.
             if (d2ZI)
             {
-                Q2Zz = new W2ha();
+                Q2Zz = new StubEdgeLabelHandler();
             }
             InitializeStages();
 		}
@@ -316,12 +316,12 @@ namespace W3
 			R2Z4 = value;
 		}
 		
-		public W2ha E2Zv()
+		public StubEdgeLabelHandler E2Zv()
 		{
 			return Q2Zz;
 		}
 		
-		public void P2ZU(W2ha value)
+		public void P2ZU(StubEdgeLabelHandler value)
 		{
 			Q2Zz = value;
 		}

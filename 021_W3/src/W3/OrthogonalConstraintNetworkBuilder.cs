@@ -598,7 +598,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	private void AddPortDistributionConstraints(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 	{
 		// Either map may be absent. Label placement is applied only for the scaled grid model.
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(W2ha.z2VE);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = s29D.GetGraph().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
 		bool useLabelPlacement = v29j is ScaledGridDescriptor && nodeData != null;
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)

@@ -584,7 +584,7 @@ namespace W3
         /// straight, back into one edge. It carries over the concatenated shape, angles, outer face
         /// and port locations. The listener, if any, is told before data is rewritten.
         /// </summary>
-        public void Remove180DegreeBends(W2ha listener)
+        public void Remove180DegreeBends(StubEdgeLabelHandler listener)
         {
             LayoutGraph layoutGraph = GetGraph();
             PlanarizationInfo info = (PlanarizationInfo)GetPlanarInformation();

@@ -10,7 +10,7 @@ namespace W3
     /// Before the base step runs, moves the label list of every marked edge onto its counterpart
     /// edge so that each pair carries one combined list.
     /// </summary>
-    internal class ReversedEdgeLabelMerger : W2ha
+    internal class ReversedEdgeLabelMerger : StubEdgeLabelHandler
     {
         public override void lNSz()
         {

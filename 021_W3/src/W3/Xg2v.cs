@@ -5,7 +5,7 @@ using zaldaNia.Layout.Orthogonal;
 using zaldaNia.Utils;
 
 namespace W3 {
-  internal class Xg2v : W2ha {
+  internal class Xg2v : StubEdgeLabelHandler {
     public Xg2v(IMapper<Edge, List<EQJ>> edge2Labels) {
       U2Vl = edge2Labels;
     }
@@ -19,7 +19,7 @@ namespace W3 {
       OffsetField = subgraphLayouter;
       graph = layout.GetGraph();
       LabelPerNodeDp = graph.CreateNodeDataMap<EQJ>();
-      graph.Context.AddItemData<EQJ>(W2ha.z2VE, LabelPerNodeDp);
+      graph.Context.AddItemData<EQJ>(StubEdgeLabelHandler.z2VE, LabelPerNodeDp);
 
       // collect the labels of all edges
       foreach (Edge edge in graph.Edges) {
@@ -48,7 +48,7 @@ namespace W3 {
         this.graph.DisposeDataMap<EQJ>(LabelPerNodeDp);
       }
       LabelPerNodeDp = this.graph.CreateNodeDataMap<EQJ>();
-      this.graph.Context.AddItemData<EQJ>(W2ha.z2VE, LabelPerNodeDp);
+      this.graph.Context.AddItemData<EQJ>(StubEdgeLabelHandler.z2VE, LabelPerNodeDp);
 
       foreach (Edge edge in mergedEdges) {
         List<EQJ> labels = U2Vl[edge];

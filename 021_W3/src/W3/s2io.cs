@@ -361,7 +361,7 @@ namespace W3
 			core.e2Zr(shapeStep);
 			core.u2ZQ(routeStep);
 			core.X2ZD(compactor);
-			W2ha finisher = new W2ha();
+			StubEdgeLabelHandler finisher = new StubEdgeLabelHandler();
 			core.P2ZU(finisher);
 			if (G2SS() != null)
 			{

@@ -25,7 +25,7 @@ namespace W3
 
 		private PlanarizationInfo compoundEdges; // utilities to access the parts of the edges
 
-		private W2ha labelData;
+		private StubEdgeLabelHandler labelData;
 
 		// the relation from a bundle to its sweep line objects
 		private Myk<PathSegment, System.Collections.Generic.List<BusSweeper>> sweepersByBus;
@@ -611,7 +611,7 @@ namespace W3
 		/// such a change is detected all orders are rearranged, and consequently the local buses are
 		/// rearranged as well
 		/// </summary>
-		public void A2ps(zaldaNia.Layout.Graph.LayoutGraph graph,  OrthogonalRepresentation representation,  PlanarizationInfo compoundEdges,  W2ha labelData,  bool stampPortOrder)
+		public void A2ps(zaldaNia.Layout.Graph.LayoutGraph graph,  OrthogonalRepresentation representation,  PlanarizationInfo compoundEdges,  StubEdgeLabelHandler labelData,  bool stampPortOrder)
 		{
 			if (!hasBuses) //If no buses are present nothing needs to be done
 			{
@@ -2147,7 +2147,7 @@ namespace W3
 			}
 		}
 
-		public void t2F8(W2ha labels)
+		public void t2F8(StubEdgeLabelHandler labels)
 		{
 			foreach (PathSegment bus in buses)
 			{
@@ -2165,7 +2165,7 @@ namespace W3
 		/// <summary>
 		/// Collects the labels of all parts of the edge and assigns them to its third part.
 		/// </summary>
-		private static void MergeLabels(W2ha labels, Edge edge, PlanarizationInfo parts)
+		private static void MergeLabels(StubEdgeLabelHandler labels, Edge edge, PlanarizationInfo parts)
 		{
 			YList<Edge> edgeParts = parts.GetSegments(edge);
 			int index = 0;

@@ -1,4 +1,4 @@
-// Data keys that W3/W2ha.cs takes from the library's key registry.
+// Data keys that W3/StubEdgeLabelHandler.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System;
 using zaldaNia.Geometry;

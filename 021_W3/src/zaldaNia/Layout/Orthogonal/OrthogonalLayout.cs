@@ -580,7 +580,7 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     // The port stage is given the parallel-route data only when that stage was
                     // created; otherwise it runs without it.
-                    W2ha portStage = new W2ha();
+                    StubEdgeLabelHandler portStage = new StubEdgeLabelHandler();
                     if (parallelRoutes != null)
                     {
                         portStage.O2V5(parallelRoutes.w2Fi());

@@ -10,7 +10,7 @@ namespace W3
 	/// <summary>
 	/// Handles the labels of edges that are split into stubs during orthogonal routing.
 	/// Each label is represented by a node that sits on one of the stubs. </summary>
-	internal class W2ha : B2x6
+	internal class StubEdgeLabelHandler : B2x6
 	{
 		private static bool IsAtMarkedNode(Edge edge, IMapper<Node, SymmetrySyncStep.ContourEdges> markedNodes)
 		{
@@ -63,7 +63,7 @@ namespace W3
 
 		private IDictionary<EQJ, PointD> LabelCentersField;
 
-		public W2ha()
+		public StubEdgeLabelHandler()
 		{
 			this.Y2VO = new List<EQJ>();
 		}
