@@ -408,7 +408,7 @@ namespace W3
 
 		private void BuildFeasibleTree()
 		{
-			AXpq feasibleRanking = new AXpq();
+			TightTreeCompactor feasibleRanking = new TightTreeCompactor();
 			feasibleRanking.mXpk(graph, ranks, minLengths);
 			List<Node> path = new List<Node>();
 			path.Add(rootNode);

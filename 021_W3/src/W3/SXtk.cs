@@ -47,7 +47,7 @@ namespace W3
         /// <returns>The newly computed ranking. The minimal rank is always 0.</returns>
         internal static int IXtV([NotNull] LayoutGraph graph, [NotNull] int[] rank, [NotNull] int[] minLength, TimeSpan? stopDuration = null)
         {
-            var cg = new AXpq();
+            var cg = new TightTreeCompactor();
             var la = graph.Context.LayoutAbortController;
             Action callOnceAfterLayout = null;
             if (stopDuration != null && stopDuration.Value != TimeSpan.MaxValue)

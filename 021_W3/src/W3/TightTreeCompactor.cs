@@ -9,7 +9,7 @@ namespace W3
     /// Compacts the layer values in x by growing a tree of edges with no slack and shifting the
     /// remaining active part of it until every node is reached.
     /// </summary>
-    internal sealed class AXpq
+    internal sealed class TightTreeCompactor
     {
         private YList<Node> activeNodes = null;
         private ListCell<Node>[] nodeCells = null;
@@ -21,7 +21,7 @@ namespace W3
         private int currentMark = 0;
         private RingQueue<Node> queue = null;
 
-        public AXpq()
+        public TightTreeCompactor()
         {
         }
 
