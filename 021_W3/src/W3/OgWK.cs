@@ -145,7 +145,7 @@ namespace W3 {
 
       // These steps run in this order on the result of the subgraph layout and before compaction,
       // which works on the finished orthogonal representation.
-      DgXe.UgXM(orthogonalGraph);
+      ConnectorEdgeDecomposer.UgXM(orthogonalGraph);
       abortController.Check();
 
       qgXo.OgXG(orthogonalGraph);

@@ -10,13 +10,13 @@ namespace W3
     /// Decomposes each connector edge into a path of edges that follows the tree
     /// structure from the source node up to the common ancestor and down to the target node.
     /// </summary>
-    internal sealed class DgXe
+    internal sealed class ConnectorEdgeDecomposer
     {
         private readonly tggX owner;
         private readonly zaldaNia.Layout.Graph.LayoutGraph layoutGraph;
         private readonly pgdW treeManager;
 
-        public DgXe(tggX parent)
+        public ConnectorEdgeDecomposer(tggX parent)
         {
             owner = parent;
             layoutGraph = owner.GetGraph();
@@ -25,7 +25,7 @@ namespace W3
 
         public static YList<Edge> UgXM(tggX parent)
         {
-            DgXe prepareLocal = new DgXe(parent);
+            ConnectorEdgeDecomposer prepareLocal = new ConnectorEdgeDecomposer(parent);
             return prepareLocal.RgXx();
         }
 
