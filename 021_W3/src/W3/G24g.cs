@@ -487,7 +487,7 @@ namespace W3
       GroupNodeRingReplacer stubbingEmbedder = new GroupNodeRingReplacer(grid, originalEdges);
       coreLayouter.U2ZJ(stubbingEmbedder);
 
-      H2Cs edgeRouter = new H2Cs();
+      PenaltyOrderedEdgeRouter edgeRouter = new PenaltyOrderedEdgeRouter();
       edgeRouter.G2au(orientLayout);
       edgeRouter.INSs(fixGroupNodes);
       edgeRouter.T2Cz(groupHierarchy);

@@ -8,7 +8,7 @@ namespace W3
   /// Edge router that orders the edges by their penalties. Edges at group nodes
   /// get the highest penalty.
   /// </summary>
-  internal class H2Cs : u2Ut
+  internal class PenaltyOrderedEdgeRouter : u2Ut
   {
     private tggX routingGrid = null;
     private pgdW groupHierarchy = null;
@@ -82,7 +82,7 @@ namespace W3
     {
       internal readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> Edges;
 
-      private readonly H2Cs parent;
+      private readonly PenaltyOrderedEdgeRouter parent;
 
 
       public void jNDY(jgdO node)
@@ -105,7 +105,7 @@ namespace W3
         }
       }
 
-      public GroupEdgeCollector(H2Cs parent)
+      public GroupEdgeCollector(PenaltyOrderedEdgeRouter parent)
       {
         this.parent = parent;
         Edges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
