@@ -429,7 +429,7 @@ namespace W3
         /// </summary>
         private Vg8C CreateShapeConstraint(Containment shape) {
             if (shape.GetMode() == bg8V.Kg8F || shape.GetMode() == bg8V.lg8M) {
-                return new YgEQ((Containment.RatioContainment) shape, shapeContext);
+                return new EllipsePeripheryPlacer((Containment.RatioContainment) shape, shapeContext);
             }
             if (shape.GetMode() == bg8V.Wg8f) {
                 return new RectangularArrangement((Containment.RatioContainment) shape, shapeContext);

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers and subclasses.
-// The members that the periphery shape constraints (YgEQ on an ellipse, RectangularArrangement on a
+// The members that the periphery shape constraints (EllipsePeripheryPlacer on an ellipse, RectangularArrangement on a
 // rectangle) read from their base: the containment, its ratio, the nodes and their data.
 namespace W3
 {
