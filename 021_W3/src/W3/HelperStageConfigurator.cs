@@ -12,7 +12,7 @@ internal sealed class HelperStageConfigurator : GgS4
     {
         base.WNiG(layout);
         EgDW(layout, typeof(QgDL));
-        layout.Stages.Prepend(new ygUw());
+        layout.Stages.Prepend(new GroupContentFitter());
         GroupNodeForceHandler helper = new GroupNodeForceHandler(layout);
         layout.AddInitializer(helper);
         layout.AddFinishHandler(new HelperInvoker(helper));

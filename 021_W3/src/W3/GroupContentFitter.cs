@@ -9,16 +9,16 @@ namespace W3 {
     /// <summary>
     /// Post processor that fits the content of group nodes into the group bounds reduced by their padding.
     /// </summary>
-    internal sealed class ygUw : LayoutStageBase {
+    internal sealed class GroupContentFitter : LayoutStageBase {
         /// <summary>
         /// Creates a new instance that wraps the specified core layout algorithm.
         /// </summary>
         /// <param name="layout">The core layout algorithm to be applied.</param>
-        public ygUw(ILayoutAlgorithm layout)
+        public GroupContentFitter(ILayoutAlgorithm layout)
             : base(layout) {
         }
 
-        public ygUw()
+        public GroupContentFitter()
             : base(null) {
         }
 
