@@ -392,7 +392,7 @@ namespace W3
       foreach (var candidate in group.gWqO(fromSource))
       {
         var otherNode = fromSource ? edge.Source : edge.Target;
-        if (NWG9.SWGV(graph, otherNode, candidate))
+        if (FixedPortObstacleExtension.SWGV(graph, otherNode, candidate))
         {
           return true;
         }
@@ -727,7 +727,7 @@ namespace W3
     /// </summary>
     internal static bool jWuV(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
     {
-      return candidate.IsConcrete && !(NWG9.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
+      return candidate.IsConcrete && !(FixedPortObstacleExtension.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
     }
 
     private static PointD GetPortLocation(RoutingObstacle node, LayoutPortCandidate candidate)

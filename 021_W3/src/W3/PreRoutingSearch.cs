@@ -340,7 +340,7 @@ namespace W3
             var target = request.Target;
             var data = source.Data;
             var data2 = target.Data;
-            // Endpoints whose data is NWG9.w5i6, or whose port candidates pass NWG9.yWGh against
+            // Endpoints whose data is FixedPortObstacleExtension.w5i6, or whose port candidates pass FixedPortObstacleExtension.yWGh against
             // the endpoint bounds, always fall back to the direct search.
             if (IsSpecialObstacleData(data) || IsSpecialObstacleData(data2))
             {
@@ -350,7 +350,7 @@ namespace W3
             var candidateSet = request.GetPortCandidateInfo();
             foreach (var layoutPortCandidate in candidateSet.gWqO(true))
             {
-                if (NWG9.yWGh(source.Bounds, layoutPortCandidate))
+                if (FixedPortObstacleExtension.yWGh(source.Bounds, layoutPortCandidate))
                 {
                     return true;
                 }
@@ -358,7 +358,7 @@ namespace W3
 
             foreach (var layoutPortCandidate2 in candidateSet.gWqO(false))
             {
-                if (NWG9.yWGh(target.Bounds, layoutPortCandidate2))
+                if (FixedPortObstacleExtension.yWGh(target.Bounds, layoutPortCandidate2))
                 {
                     return true;
                 }
@@ -369,7 +369,7 @@ namespace W3
 
         private static bool IsSpecialObstacleData(object obj)
         {
-            return obj is NWG9.w5i6;
+            return obj is FixedPortObstacleExtension.w5i6;
         }
 
 

@@ -239,7 +239,7 @@ namespace zaldaNia.Layout.Router
             partitionExtensions.Add(new W3.iWvj());
             partitionExtensions.Add(new W3.EdgeLabelCellDataProvider());
             partitionExtensions.Add(new W3.MonotonicSplineSplittingStrategy());
-            partitionExtensions.Add(new W3.NWG9());
+            partitionExtensions.Add(new W3.FixedPortObstacleExtension());
         }
 
         /// <summary>
