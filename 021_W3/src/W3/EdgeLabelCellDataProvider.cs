@@ -14,7 +14,7 @@ namespace W3
 	/// edge label obstacles and stores, for each finalized cell, the labels within it together with their
 	/// cost factors.
 	/// </summary>
-	sealed class EdgeLabelCellDataProvider : eWSS
+	sealed class EdgeLabelCellDataProvider : PartitionExtensionBase
 	{
 		internal static readonly zaldaNia.Layout.Graph.EdgeLabelDataKey<bool> MixedLabelDataKey = bXdP.SX7S;
 

@@ -14,7 +14,7 @@ namespace W3
     /// paths cross it only at the port-crossing cost. The request's candidates are then replaced by
     /// one fixed candidate at offset zero.
     /// </summary>
-    class FixedPortObstacleExtension : eWSS
+    class FixedPortObstacleExtension : PartitionExtensionBase
     {
         public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition)
         {

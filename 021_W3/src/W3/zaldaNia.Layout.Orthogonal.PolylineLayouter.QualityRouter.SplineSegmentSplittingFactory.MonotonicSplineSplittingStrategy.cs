@@ -12,7 +12,7 @@ namespace W3
 	/**
 	 * Splitting strategy that assigns the parts of spline and fixed edges to the partition cells they cross.
 	 */
-	internal sealed class MonotonicSplineSplittingStrategy : eWSS
+	internal sealed class MonotonicSplineSplittingStrategy : PartitionExtensionBase
 	{
 		//partition -> edges mapping, e.g cells where the edges must be added
 		private Myk<PartitionCell, IList<EdgeSegmentsEntry>> cellEntries;

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Router
 	/// Splits the routing area into one rectangle per grid row and column pair, each tagged with
 	/// its indices.
 	/// </summary>
-	internal sealed class GridCellPartitioner : eWSS
+	internal sealed class GridCellPartitioner : PartitionExtensionBase
 	{
 		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition configurationCallback)
 		{
