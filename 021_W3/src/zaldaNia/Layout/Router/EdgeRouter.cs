@@ -236,7 +236,7 @@ namespace zaldaNia.Layout.Router
             partitionExtensions.Add(new W3.NWTC());
             partitionExtensions.Add(new W3.fWvv());
             partitionExtensions.Add(new GridCellPartitioner());
-            partitionExtensions.Add(new W3.iWvj());
+            partitionExtensions.Add(new W3.NodeLabelObstacleExtension());
             partitionExtensions.Add(new W3.EdgeLabelCellDataProvider());
             partitionExtensions.Add(new W3.MonotonicSplineSplittingStrategy());
             partitionExtensions.Add(new W3.FixedPortObstacleExtension());

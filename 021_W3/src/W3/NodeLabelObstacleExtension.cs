@@ -9,7 +9,7 @@ namespace W3
 	/// Registers node labels as obstacles enlarged by 3 per side. A label is skipped when flagged
 	/// in the zaldaNia.Layout.LayoutKeys.PlaceNodeLabelsDataKey data, and group labels are skipped when that option is set.
 	/// </summary>
-	internal sealed class iWvj : PartitionExtensionBase
+	internal sealed class NodeLabelObstacleExtension : PartitionExtensionBase
 	{
 		internal bool VWvT;
 		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition obstaclePartition)
