@@ -519,7 +519,7 @@ namespace W3
 			YList<Edge> crossings = useHorizontal ? horizontalCrossings : verticalCrossings;
 			if (crossings != null && crossings.tRP != 0)
 			{
-				t2my router = clearAreaLayout.aWCD();
+				PartialEdgeRerouter router = clearAreaLayout.aWCD();
 				List<h2Lk> routingData = new List<h2Lk>(crossings.Count);
 				foreach (Edge edge in crossings)
 				{
@@ -1242,7 +1242,7 @@ namespace W3
 			RectD area = GetAreaBounds(0.1d);
 			List<h2Lk> pending = clearAreaLayout.tWC1();
 			List<h2Lk> routingData = pending ?? new List<h2Lk>();
-			t2my router = clearAreaLayout.aWCD();
+			PartialEdgeRerouter router = clearAreaLayout.aWCD();
 			foreach (Edge edge in graph.Edges)
 			{
 				if (IntersectsArea(edge, area))
@@ -1496,7 +1496,7 @@ namespace W3
 					if (IsHelperEdge(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (t2my.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 						}
@@ -1522,7 +1522,7 @@ namespace W3
 						// Edges inside one component always count when they cross the outline.
 						// Other straight edges count only when neither end node is already an
 						// obstacle.
-						if ((IsInsideComponent(edge, componentMap) && BorderLineUtil.SegmentIntersects(segment, areaBorders)) || (t2my.IsAxisParallel(segment) && TouchesArea(GetSegmentBounds(segment, GetEdgeInsets(edge)), 0.1d) && !found.Contains(edge.Source) && !found.Contains(edge.Target)))
+						if ((IsInsideComponent(edge, componentMap) && BorderLineUtil.SegmentIntersects(segment, areaBorders)) || (PartialEdgeRerouter.IsAxisParallel(segment) && TouchesArea(GetSegmentBounds(segment, GetEdgeInsets(edge)), 0.1d) && !found.Contains(edge.Source) && !found.Contains(edge.Target)))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 							obstacles.Add(new Obstacle(edge.Target, segment));
@@ -1562,7 +1562,7 @@ namespace W3
 					if (seen.Add(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (t2my.IsAxisParallel(segment) && SegmentTouchesArea(segment, 0.1d))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && SegmentTouchesArea(segment, 0.1d))
 						{
 							overlaps++;
 						}
@@ -3350,7 +3350,7 @@ namespace W3
 						previousCenter = null;
 					}
 					PointD center = node.Layout.Center;
-					if (previousCenter.HasValue && !t2my.IsAxisParallel(previousCenter.Value, center))
+					if (previousCenter.HasValue && !PartialEdgeRerouter.IsAxisParallel(previousCenter.Value, center))
 					{
 						ClearAreaAlgorithm.MergeComponents(previous, node, components);
 					}
@@ -3365,7 +3365,7 @@ namespace W3
 					YList<Edge> edges = new YList<Edge>();
 					foreach (Edge edge in node.Edges)
 					{
-						if (!t2my.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation) && !ClearAreaAlgorithm.IsInsideComponent(edge, components))
+						if (!PartialEdgeRerouter.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation) && !ClearAreaAlgorithm.IsInsideComponent(edge, components))
 						{
 							edges.Add(edge);
 						}

@@ -590,7 +590,7 @@ namespace zaldaNia.Layout.Partial
             // setter is null.
             graph.Context.AddItemData<bool>(W3.FixGroupContentStage.AffectedNodesDataKey, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
             W3.s27M router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
-            W3.t2my partialGraph = new W3.t2my(graph, this, router);
+            W3.PartialEdgeRerouter partialGraph = new W3.PartialEdgeRerouter(graph, this, router);
             zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.x2Wg.N5qb>();
             W3.c2WN edgeRouter = new W3.c2WN(coreLayout, partialGraph, edgeData);
             // The core layout is wrapped in three layers. x2Wg sits outermost, then FixGroupContentStage, then the
@@ -786,13 +786,13 @@ namespace W3
 {
     internal class x2Wg : zaldaNia.Layout.LayoutStageBase
     {
-        private readonly t2my partialGraph;
+        private readonly PartialEdgeRerouter partialGraph;
 
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, N5qb> edgeData;
 
         private readonly c2WN edgeRouter;
 
-        internal x2Wg(zaldaNia.Layout.ILayoutAlgorithm coreLayout, t2my partialGraph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, N5qb> edgeData, c2WN edgeRouter) : base(coreLayout)
+        internal x2Wg(zaldaNia.Layout.ILayoutAlgorithm coreLayout, PartialEdgeRerouter partialGraph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, N5qb> edgeData, c2WN edgeRouter) : base(coreLayout)
         {
             this.partialGraph = partialGraph;
             this.edgeData = edgeData;

@@ -339,13 +339,13 @@ namespace W3
 
 
         /// <summary>
-        /// An edge counts as straight when it has no bends and the t2my.IsAxisParallel test on its two port
+        /// An edge counts as straight when it has no bends and the PartialEdgeRerouter.IsAxisParallel test on its two port
         /// locations fails.
         /// </summary>
         private bool IsStraightEdge(Edge edge)
         {
             // perform only for edges without bends
-            if (edge.Bends.Count == 0 && !t2my.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation))
+            if (edge.Bends.Count == 0 && !PartialEdgeRerouter.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation))
             {
                 return true;
             }

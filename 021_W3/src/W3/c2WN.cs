@@ -9,14 +9,14 @@ namespace W3
     
     internal class c2WN : LayoutStageBase
     {
-        private readonly t2my portCandidates;
+        private readonly PartialEdgeRerouter portCandidates;
         private readonly IMapper<Edge, x2Wg.N5qb> edgeInfos;
         private readonly List<I35<Edge,object>> registeredMappers = new List<I35<Edge,object>>();
 
         /// <summary>
         /// Creates a new instance of this layout stage that holds a given mapping.
         /// </summary>
-        internal c2WN(zaldaNia.Layout.ILayoutAlgorithm a, t2my b, IMapper<Edge, x2Wg.N5qb> c) : base(a)
+        internal c2WN(zaldaNia.Layout.ILayoutAlgorithm a, PartialEdgeRerouter b, IMapper<Edge, x2Wg.N5qb> c) : base(a)
         {
             portCandidates = b;
             edgeInfos = c;

@@ -70,7 +70,7 @@ namespace zaldaNia.Layout.Partial
     private bool reGroupPaddingNeeded;
     private LayoutGrid.CellDescriptor areaCellDescriptor;
     private s27M edgeRouter;
-    private t2my router;
+    private PartialEdgeRerouter router;
     private ComponentAssignmentStrategy componentAssignmentStrategy;
 
     private List<h2Lk> ownRouteEdgesDescriptors;
@@ -144,16 +144,16 @@ namespace zaldaNia.Layout.Partial
     {
       if (style == RoutingStyle.Automatic)
       {
-        return new t2my.AutomaticRoutingAlgorithm();
+        return new PartialEdgeRerouter.AutomaticRoutingAlgorithm();
       }
       // Octilinear and orthogonal styles both use the same router.
       if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
       {
-        return new t2my.EdgeRouterAlgorithm();
+        return new PartialEdgeRerouter.EdgeRouterAlgorithm();
       }
       if (style == RoutingStyle.StraightLine)
       {
-        return new t2my.StraightLineAlgorithm();
+        return new PartialEdgeRerouter.StraightLineAlgorithm();
       }
       if (style == RoutingStyle.Organic)
       {
@@ -1085,7 +1085,7 @@ namespace zaldaNia.Layout.Partial
       areaGroupNode = node;
     }
 
-    internal t2my aWCD()
+    internal PartialEdgeRerouter aWCD()
     {
       return router;
     }
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Partial
     {
       if (router == null)
       {
-        this.router = new t2my(layoutGraph, this, edgeRouter);
+        this.router = new PartialEdgeRerouter(layoutGraph, this, edgeRouter);
       }
     }
 
@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Partial
         nodeForMovingLabels = pLayoutGraph.CreateNode();
         nodeForMovingLabels.Layout.Bounds = bounds.Value;
       }
-      t2my.PlaceEdgeLabels(pLayoutGraph, edgeLabels);
+      PartialEdgeRerouter.PlaceEdgeLabels(pLayoutGraph, edgeLabels);
       if (nodeForMovingLabels != null)
       {
         pLayoutGraph.Remove(nodeForMovingLabels);

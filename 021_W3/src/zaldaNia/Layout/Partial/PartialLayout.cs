@@ -790,17 +790,17 @@ namespace zaldaNia.Layout.Partial
         {
             if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
             {
-                return new t2my.EdgeRouterAlgorithm();
+                return new PartialEdgeRerouter.EdgeRouterAlgorithm();
             }
 
             if (style == RoutingStyle.StraightLine)
             {
-                return new t2my.StraightLineAlgorithm();
+                return new PartialEdgeRerouter.StraightLineAlgorithm();
             }
 
             if (style == RoutingStyle.Automatic)
             {
-                return new t2my.AutomaticRoutingAlgorithm();
+                return new PartialEdgeRerouter.AutomaticRoutingAlgorithm();
             }
 
             if (style == RoutingStyle.Organic)

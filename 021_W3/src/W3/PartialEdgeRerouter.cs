@@ -16,7 +16,7 @@ namespace W3
 	/// Re-routes selected edges for partial layouts, hiding the graph's own port candidate data
 	/// while it lives; Release must be called to restore it.
 	/// </summary>
-	internal sealed class t2my
+	internal sealed class PartialEdgeRerouter
 	{
 		internal sealed class EdgeRouterAlgorithm : s27M
 		{
@@ -165,19 +165,19 @@ namespace W3
 		private List<IDisposable> hiddenItemData;
 
 		private double additionalModelMargin;
-		internal t2my(LayoutGraph graph, ClearAreaLayout configurator, s27M routeEdgesAlgorithm)
+		internal PartialEdgeRerouter(LayoutGraph graph, ClearAreaLayout configurator, s27M routeEdgesAlgorithm)
 			: this(graph, configurator.FixPorts, configurator.yWCo(), routeEdgesAlgorithm)
 		{
 			routingConfiguration = new EWzB(graph, configurator.EdgeRoutingStyle, configurator.oWCF(), configurator.xWCV(), configurator.ConsiderEdges);
 			routingAlgorithm.WNiG(routingConfiguration);
 		}
-		internal t2my(LayoutGraph graph, FillAreaLayout configurator, s27M routeEdgesAlgorithm)
+		internal PartialEdgeRerouter(LayoutGraph graph, FillAreaLayout configurator, s27M routeEdgesAlgorithm)
 			: this(graph, fixPorts: true, null, routeEdgesAlgorithm)
 		{
 			routingConfiguration = new EWzB(graph, PartialRoutingStyle.Automatic, configurator.c2d9(), configurator.i2dq(), true);
 			routingAlgorithm.WNiG(routingConfiguration);
 		}
-		private t2my(LayoutGraph graph, bool fixPorts, LayoutAbortController abortController, s27M routeEdgesAlgorithm)
+		private PartialEdgeRerouter(LayoutGraph graph, bool fixPorts, LayoutAbortController abortController, s27M routeEdgesAlgorithm)
 		{
 			this.graph = graph;
 			this.fixPorts = fixPorts;
