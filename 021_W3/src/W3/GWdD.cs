@@ -13,7 +13,7 @@ namespace W3
   /// </summary>
   internal sealed class GWdD : oWWk
   {
-    public UWXT HNG5(Node node, SeriesParallelLayoutContext context)
+    public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext context)
     {
       LayoutGraph graph = context.GetGraph();
       double distance = context.GetMinimumNodeDistance();
@@ -35,13 +35,13 @@ namespace W3
         start = terminals[next].GetTarget();
       }
 
-      UWXT shape = new UWXT();
-      List<UWXT> joints = new List<UWXT>();
+      SeriesParallelShape shape = new SeriesParallelShape();
+      List<SeriesParallelShape> joints = new List<SeriesParallelShape>();
       List<Node> jointNodes = new List<Node>();
       double bottom = 0;
       for (int i = 0; i < ordered.Count; i++)
       {
-        UWXT part = context.CreateDefaultSubtreeShape(ordered[i]);
+        SeriesParallelShape part = context.CreateDefaultSubtreeShape(ordered[i]);
         kWdP.CenterOn(part, 0);
         part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.bWXF());
         bottom = System.Math.Max(bottom, part.YWXZ());
@@ -49,7 +49,7 @@ namespace W3
         if (i < ordered.Count - 1)
         {
           Node joint = terminals[ordered[i]].GetTarget();
-          UWXT jointShape = context.CreateNodeShape(joint);
+          SeriesParallelShape jointShape = context.CreateNodeShape(joint);
           jointShape.PWXa(joint, graph);
           kWdP.CenterOn(jointShape, 0);
           jointShape.BWXq(0, bottom + distance - jointShape.bWXF());
@@ -79,14 +79,14 @@ namespace W3
   /// </summary>
   internal sealed class kWdP : oWWk
   {
-    public UWXT HNG5(Node node, SeriesParallelLayoutContext context)
+    public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext context)
     {
       double distance = context.GetMinimumNodeDistance();
-      UWXT shape = new UWXT();
+      SeriesParallelShape shape = new SeriesParallelShape();
       double x = 0;
       for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
       {
-        UWXT branch = context.CreateDefaultSubtreeShape(edge.Target);
+        SeriesParallelShape branch = context.CreateDefaultSubtreeShape(edge.Target);
         double width = branch.CWX0() - branch.HWXk();
         branch.BWXq(x - branch.HWXk(), -branch.bWXF());
         x += width + distance;
@@ -101,9 +101,9 @@ namespace W3
     }
 
     /// <summary>Moves the shape so that the center of its core (or of its bounds) lies at x.</summary>
-    internal static void CenterOn(UWXT shape, double x)
+    internal static void CenterOn(SeriesParallelShape shape, double x)
     {
-      UWXT.D5MG core = shape.zW5x();
+      SeriesParallelShape.D5MG core = shape.zW5x();
       double center = core != null ? core.O5Mw() : (shape.HWXk() + shape.CWX0()) / 2;
       shape.BWXq(x - center, 0);
     }
@@ -112,16 +112,16 @@ namespace W3
     /// Places the terminals of the whole graph: its source centered above the shape and its target
     /// centered below it, the minimum node distance away, and adds both to the shape.
     /// </summary>
-    internal static void PlaceTerminals(UWXT shape, Node source, Node target, SeriesParallelLayoutContext context)
+    internal static void PlaceTerminals(SeriesParallelShape shape, Node source, Node target, SeriesParallelLayoutContext context)
     {
       LayoutGraph graph = context.GetGraph();
       double distance = context.GetMinimumNodeDistance();
       double center = (shape.HWXk() + shape.CWX0()) / 2;
-      UWXT sourceShape = context.CreateNodeShape(source);
+      SeriesParallelShape sourceShape = context.CreateNodeShape(source);
       sourceShape.PWXa(source, graph);
       CenterOn(sourceShape, center);
       sourceShape.BWXq(0, shape.bWXF() - distance - sourceShape.YWXZ());
-      UWXT targetShape = context.CreateNodeShape(target);
+      SeriesParallelShape targetShape = context.CreateNodeShape(target);
       targetShape.PWXa(target, graph);
       CenterOn(targetShape, center);
       targetShape.BWXq(0, shape.YWXZ() + distance - targetShape.bWXF());

@@ -12,9 +12,9 @@ namespace W3
 
   internal partial interface PWWK
   {
-    IList<UWXT.e5Mc> xNGN();
-    PointD cNGm(LayoutGraph graph, UWXT.e5Mc port);
-    PointD uNGA(LayoutGraph graph, UWXT.e5Mc port);
+    IList<SeriesParallelShape.e5Mc> xNGN();
+    PointD cNGm(LayoutGraph graph, SeriesParallelShape.e5Mc port);
+    PointD uNGA(LayoutGraph graph, SeriesParallelShape.e5Mc port);
     double lNGy(PointD sourcePoint, PointD targetPoint, Edge edge);
     Node uNGL(Edge edge);
     bool VNG1(double sourceX, double targetX, SeriesParallelLayoutEdgeDescriptor descriptor);

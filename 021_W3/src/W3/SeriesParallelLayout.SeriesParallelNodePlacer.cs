@@ -24,7 +24,7 @@ namespace W3
 			this.dummyInfos = dummyInfos;
 			this.edgeInfos = edgeInfos;
 		}
-		internal void PlaceEdgeLabels(UWXT shape, SeriesParallelLayoutContext context, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos)
+		internal void PlaceEdgeLabels(SeriesParallelShape shape, SeriesParallelLayoutContext context, IList<SeriesParallelShape.e5Mc> incomingInfos, IList<SeriesParallelShape.e5Mc> outgoingInfos)
 		{
 			IMapper<Edge, EQJ[]> labelData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			// A node without label data or without edges leaves the shape unchanged.
@@ -52,7 +52,7 @@ namespace W3
 		{
 			return dummyInfos[node] != null;
 		}
-		private void PlaceDummyLabels(UWXT shape, IMapper<Edge, EQJ[]> labelData, SeriesParallelLayoutContext context)
+		private void PlaceDummyLabels(SeriesParallelShape shape, IMapper<Edge, EQJ[]> labelData, SeriesParallelLayoutContext context)
 		{
 			Edge edge = dummyInfos[node].a5M2();
 			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
@@ -79,11 +79,11 @@ namespace W3
 				ArrangeLabels(shape, labels, anchors, WWXD.qWXw, context);
 			}
 		}
-		private void PlaceLabelsAtNode(UWXT shape, IMapper<Edge, EQJ[]> labelData, IList<UWXT.e5Mc> incomingInfos, IList<UWXT.e5Mc> outgoingInfos, SeriesParallelLayoutContext context, bool atTarget)
+		private void PlaceLabelsAtNode(SeriesParallelShape shape, IMapper<Edge, EQJ[]> labelData, IList<SeriesParallelShape.e5Mc> incomingInfos, IList<SeriesParallelShape.e5Mc> outgoingInfos, SeriesParallelLayoutContext context, bool atTarget)
 		{
 			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
 			IList<EQJ> labels = new List<EQJ>();
-			IList<UWXT.e5Mc> edgeInfoList = ((!atTarget) ? outgoingInfos : incomingInfos);
+			IList<SeriesParallelShape.e5Mc> edgeInfoList = ((!atTarget) ? outgoingInfos : incomingInfos);
 			double degree = ((!atTarget) ? node.OutDegree : node.InDegree);
 			// When the node passes the context check and has more than one edge on this side, each
 			// label anchors at the edge's bend and not its port. The anchor is pushed at least the
@@ -92,7 +92,7 @@ namespace W3
 			if (context.RequiresPortHandling(node) && edgeInfoList != null && degree > 1.0)
 			{
 				IMapper<Node, SeriesParallelLayout.E5MW> dummies = context.GetNodeData();
-				foreach (UWXT.e5Mc current in edgeInfoList)
+				foreach (SeriesParallelShape.e5Mc current in edgeInfoList)
 				{
 					Edge edge = current.G5Mt();
 					Node opposite = (atTarget ? edge.Source : edge.Target);
@@ -197,7 +197,7 @@ namespace W3
 			}
 			return edge.TargetPortLocation;
 		}
-		private void ArrangeLabels(UWXT shape, IList<EQJ> labels, IDictionary<EQJ, PointD> anchors, WWXD placement, SeriesParallelLayoutContext context)
+		private void ArrangeLabels(SeriesParallelShape shape, IList<EQJ> labels, IDictionary<EQJ, PointD> anchors, WWXD placement, SeriesParallelLayoutContext context)
 		{
 			NodeLayout layout = node.Layout;
 			Direction nodeOrientation = Direction.Down;
@@ -340,7 +340,7 @@ namespace W3
 			}
 			return AoL.EoY;
 		}
-		internal void AddNodeLabelBounds(UWXT shape)
+		internal void AddNodeLabelBounds(SeriesParallelShape shape)
 		{
 			NodeLayout layout = node.Layout;
 			IMapper<Node, EQJ[]> nodeLabelData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
@@ -363,7 +363,7 @@ namespace W3
 				shape.NWXn(bounds.X + centerX, bounds.Y + centerY, bounds.Width, bounds.Height);
 			}
 		}
-		internal void AddNodeBounds(UWXT shape)
+		internal void AddNodeBounds(SeriesParallelShape shape)
 		{
 			InsetsD insets = NodeMarginSupport.GetMargins(graph, node);
 			shape.hWXU(node.Layout.Bounds.GetEnlarged(insets));

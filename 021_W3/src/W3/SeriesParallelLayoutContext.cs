@@ -11,7 +11,7 @@ namespace W3{
 /// each context must be cleaned up exactly once after the run.
 /// </summary>
 internal sealed class SeriesParallelLayoutContext{
-readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, UWXT> nodeShapes;
+readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, SeriesParallelShape> nodeShapes;
 readonly zaldaNia.Layout.SeriesParallel.ISeriesParallelLayoutPortAssigner defaultPortAssigner;
 readonly IComparer<Edge> defaultOutEdgeComparer;
 readonly zaldaNia.Layout.SeriesParallel.SeriesParallelLayoutEdgeDescriptor defaultEdgeDescriptor;
@@ -42,7 +42,7 @@ static readonly double Sqrt2=Math.Sqrt(2.0);
 public SeriesParallelLayoutContext(zaldaNia.Layout.Graph.LayoutGraph graph,zaldaNia.Layout.SeriesParallel.SeriesParallelLayout layout){
 layoutGraph=graph;
 edgePoints=graph.CreateEdgeDataMap<PointD>();
-nodeShapes=graph.CreateNodeDataMap<UWXT>();
+nodeShapes=graph.CreateNodeDataMap<SeriesParallelShape>();
 nodeData=graph.CreateNodeDataMap<SeriesParallelLayout.E5MW>();
 edgeData=graph.CreateEdgeDataMap<SeriesParallelLayout.G5MX>();
 scaleFactor=2.0;
@@ -90,9 +90,9 @@ return GetDecomposition().zWdk(edge);
 /// Starts from the node's layout bounds. Each optional builder step runs only when its condition
 /// holds, in the order shown.
 /// </summary>
-public UWXT CreateNodeShape(zaldaNia.Layout.Graph.Node node){
+public SeriesParallelShape CreateNodeShape(zaldaNia.Layout.Graph.Node node){
 LayoutGraph graph=GetGraph();
-UWXT shape=new UWXT();
+SeriesParallelShape shape=new SeriesParallelShape();
 shape.hWXU(node.Layout.Bounds);
 cWX1 builder=new cWX1(node,graph,GetNodeData(),GetEdgeData());
 if(IsShapeOptionEnabled()){
@@ -107,18 +107,18 @@ return shape;
 /// A shape stored with SetNodeShape is returned first. Otherwise one is derived from the item data,
 /// or an empty shape is returned.
 /// </summary>
-public UWXT CreateDefaultSubtreeShape(zaldaNia.Layout.Graph.Node node){
-UWXT shape=nodeShapes[node];
+public SeriesParallelShape CreateDefaultSubtreeShape(zaldaNia.Layout.Graph.Node node){
+SeriesParallelShape shape=nodeShapes[node];
 if(shape!=null){
 return shape;
 }
 ComponentTerminals info=node.Graph.Context.GetItemData<ComponentTerminals>(FW27.BW2Y)[node];
 if(info.GetComponent()==default){
-return new UWXT(info.GetSource().VX3d(info.GetTarget()));
+return new SeriesParallelShape(info.GetSource().VX3d(info.GetTarget()));
 }
-return new UWXT();
+return new SeriesParallelShape();
 }
-public void SetNodeShape(zaldaNia.Layout.Graph.Node node,UWXT shape){
+public void SetNodeShape(zaldaNia.Layout.Graph.Node node,SeriesParallelShape shape){
 nodeShapes[node]=shape;
 }
 /// <summary>
@@ -133,7 +133,7 @@ GetGraph().Context.AddItemData<SeriesParallelLayoutEdgeDescriptor>(zaldaNia.Layo
 }else{
 GetGraph().Context.Remove<SeriesParallelLayoutEdgeDescriptor>(zaldaNia.Layout.SeriesParallel.SeriesParallelLayout.EdgeDescriptorDataKey);
 }
-GetGraph().DisposeDataMap<UWXT>(nodeShapes);
+GetGraph().DisposeDataMap<SeriesParallelShape>(nodeShapes);
 GetGraph().DisposeDataMap<SeriesParallelLayout.E5MW>(GetNodeData());
 GetGraph().DisposeDataMap<SeriesParallelLayout.G5MX>(GetEdgeData());
 GetGraph().DisposeDataMap<PointD>(GetEdgePoints());

@@ -11,16 +11,16 @@ namespace W3
 {
     internal abstract class SeriesParallelPlacer : oWWk
     {
-        public abstract UWXT CreateShape(Node node, SeriesParallelLayoutContext context);
+        public abstract SeriesParallelShape CreateShape(Node node, SeriesParallelLayoutContext context);
 
-        UWXT oWWk.HNG5(Node node, SeriesParallelLayoutContext context) => CreateShape(node, context);
+        SeriesParallelShape oWWk.HNG5(Node node, SeriesParallelLayoutContext context) => CreateShape(node, context);
 
         /// <summary>
         /// Assigns ports for every edge of the node, sorting in-edges by the connectors of the
         /// shape above and out-edges by the connectors of the shape below so that port order
         /// follows connector order left to right.
         /// </summary>
-        public static void AssignPorts(Node node, UWXT above, UWXT below, SeriesParallelLayoutContext context)
+        public static void AssignPorts(Node node, SeriesParallelShape above, SeriesParallelShape below, SeriesParallelLayoutContext context)
         {
             LayoutGraph graph = context.GetGraph();
             var edges = context.GetEdgeData();
@@ -118,13 +118,13 @@ namespace W3
         /// then merges both into the given shape and routes the edges in between. The upper side is
         /// fully placed and merged before the lower node is handled.
         /// </summary>
-        public void PlaceAdjacent(UWXT shape, Node upperNode, Node lowerNode, SeriesParallelLayoutContext context)
+        public void PlaceAdjacent(SeriesParallelShape shape, Node upperNode, Node lowerNode, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
             bool refineRouting;
             refineRouting = context.IsAlternativeMode();
-            UWXT upperShape;
+            SeriesParallelShape upperShape;
             upperShape = context.CreateNodeShape(upperNode);
             upperShape.PWXa(upperNode, layoutGraph);
             // Centers the upper shape horizontally on the middle shape by shifting it by the
@@ -150,7 +150,7 @@ namespace W3
             upperShape.BWXq(0.0, shape.bWXF() - upperDistance - upperShape.YWXZ());
             shape.PWXa(upperNode, layoutGraph);
             shape.aWXv(upperShape, false);
-            UWXT lowerShape;
+            SeriesParallelShape lowerShape;
             lowerShape = context.CreateNodeShape(lowerNode);
             lowerShape.PWXa(lowerNode, layoutGraph);
             lowerShape.BWXq(shape.zW5x().O5Mw() - lowerShape.zW5x().O5Mw(), 0.0);
@@ -180,11 +180,11 @@ namespace W3
         /// Returns the vertical gap needed between the middle shape and the shape above it.
         /// Requires at least one connector, since connectors[0] is read without a check.
         /// </summary>
-        public double CalculateUpperDistance(UWXT shape, double routingDistance, SeriesParallelLayoutContext context)
+        public double CalculateUpperDistance(SeriesParallelShape shape, double routingDistance, SeriesParallelLayoutContext context)
         {
-            IList<UWXT.e5Mc> connectors;
+            IList<SeriesParallelShape.e5Mc> connectors;
             connectors = shape.pW5X();
-            UWXT.e5Mc firstConnector;
+            SeriesParallelShape.e5Mc firstConnector;
             firstConnector = connectors[0];
             PointD point;
             // With a single connector that lies straight below its source port, the edge is
@@ -198,7 +198,7 @@ namespace W3
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
                 firstDescriptor = context.GetEdgeDescriptor(firstEdge);
-                UWXT.D5MG bounds;
+                SeriesParallelShape.D5MG bounds;
                 bounds = shape.zW5x();
                 double offset;
                 offset = bounds != null ? bounds.F5MS() - shape.bWXF() : 0.0;
@@ -211,7 +211,7 @@ namespace W3
             maxLastSegment = 0.0;
             double maxLength;
             maxLength = 0.0;
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 zaldaNia.Layout.Graph.Edge edge;
                 edge = connector.G5Mt();
@@ -247,11 +247,11 @@ namespace W3
         /// Mirror of CalculateUpperDistance for the shape below, measuring from target ports
         /// instead of source ports; it also needs at least one connector.
         /// </summary>
-        public double CalculateLowerDistance(UWXT shape, double routingDistance, SeriesParallelLayoutContext context)
+        public double CalculateLowerDistance(SeriesParallelShape shape, double routingDistance, SeriesParallelLayoutContext context)
         {
-            IList<UWXT.e5Mc> connectors;
+            IList<SeriesParallelShape.e5Mc> connectors;
             connectors = shape.VW5y();
-            UWXT.e5Mc firstConnector;
+            SeriesParallelShape.e5Mc firstConnector;
             firstConnector = connectors[0];
             PointD point;
             if (connectors.Count <= 1
@@ -261,7 +261,7 @@ namespace W3
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
                 firstDescriptor = context.GetEdgeDescriptor(firstEdge);
-                UWXT.D5MG bounds;
+                SeriesParallelShape.D5MG bounds;
                 bounds = shape.zW5x();
                 double offset;
                 // Here the offset is the part of the shape below its connection line, which
@@ -276,7 +276,7 @@ namespace W3
             maxFirstSegment = 0.0;
             double maxLength;
             maxLength = 0.0;
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 zaldaNia.Layout.Graph.Edge edge;
                 edge = connector.G5Mt();
@@ -308,7 +308,7 @@ namespace W3
         /// Routes the edges from the middle shape's lower connectors to the child below; any style
         /// other than octilinear or polyline is routed orthogonally.
         /// </summary>
-        public static void RouteLowerEdges(UWXT childShape, UWXT shape, UWXT targetShape, SeriesParallelLayoutContext context)
+        public static void RouteLowerEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
             AWWb router = new AWWb(shape.VW5y(), childShape, context);
             switch (context.GetRoutingStyle())
@@ -329,7 +329,7 @@ namespace W3
         /// Routes the edges from the upper child to the middle shape's upper connectors, with the
         /// same choice of style as RouteLowerEdges.
         /// </summary>
-        public static void RouteUpperEdges(UWXT childShape, UWXT shape, UWXT targetShape, SeriesParallelLayoutContext context)
+        public static void RouteUpperEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
             TWW4 router = new TWW4(shape.pW5X(), childShape, context);
             switch (context.GetRoutingStyle())
@@ -346,13 +346,13 @@ namespace W3
             }
         }
 
-        private static void RouteOrthogonal(UWXT shape, UWXT targetShape, PWWK router, SeriesParallelLayoutContext context)
+        private static void RouteOrthogonal(SeriesParallelShape shape, SeriesParallelShape targetShape, PWWK router, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
             lWdJ nodeTypes;
             nodeTypes = context.GetDecomposition();
-            foreach (UWXT.e5Mc connector in router.xNGN())
+            foreach (SeriesParallelShape.e5Mc connector in router.xNGN())
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -408,17 +408,17 @@ namespace W3
             }
         }
 
-        private static void RouteOctilinear(UWXT shape, UWXT targetShape, PWWK router, SeriesParallelLayoutContext context)
+        private static void RouteOctilinear(SeriesParallelShape shape, SeriesParallelShape targetShape, PWWK router, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
-            IList<UWXT.e5Mc> connectors;
+            IList<SeriesParallelShape.e5Mc> connectors;
             connectors = router.xNGN();
             double cornerLength;
             cornerLength = context.GetOctilinearSegmentOffset();
             lWdJ nodeTypes;
             nodeTypes = context.GetDecomposition();
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -503,11 +503,11 @@ namespace W3
             }
         }
 
-        private static void RoutePolyline(UWXT shape, UWXT targetShape, PWWK router, SeriesParallelLayoutContext context)
+        private static void RoutePolyline(SeriesParallelShape shape, SeriesParallelShape targetShape, PWWK router, SeriesParallelLayoutContext context)
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
-            foreach (UWXT.e5Mc connector in router.xNGN())
+            foreach (SeriesParallelShape.e5Mc connector in router.xNGN())
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -526,7 +526,7 @@ namespace W3
         /// Adds each bend to the edge and a segment from the previous point to the shape; with no
         /// bends a single segment from start to end is added.
         /// </summary>
-        private static void AddBends(UWXT targetShape, PointD start, PointD end, Edge edge, IList<PointD> bends)
+        private static void AddBends(SeriesParallelShape targetShape, PointD start, PointD end, Edge edge, IList<PointD> bends)
         {
             PointD previous;
             previous = start;
@@ -540,11 +540,11 @@ namespace W3
             targetShape.RWXb(previous.X, previous.Y, end.X, end.Y);
         }
 
-        internal static double GetMaxFirstSegmentLength(IList<UWXT.e5Mc> connectors, SeriesParallelLayoutContext context)
+        internal static double GetMaxFirstSegmentLength(IList<SeriesParallelShape.e5Mc> connectors, SeriesParallelLayoutContext context)
         {
             double maxLength;
             maxLength = 0.0;
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -556,11 +556,11 @@ namespace W3
             return maxLength;
         }
 
-        internal static double GetMaxLastSegmentLength(IList<UWXT.e5Mc> connectors, SeriesParallelLayoutContext context)
+        internal static double GetMaxLastSegmentLength(IList<SeriesParallelShape.e5Mc> connectors, SeriesParallelLayoutContext context)
         {
             double maxLength;
             maxLength = 0.0;
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -577,11 +577,11 @@ namespace W3
         /// GetMinimumPolylineSegmentLength long, or a height proportional to its horizontal run by the GetMinimumSlope factor, whichever
         /// is larger. E.g. minimum 10 and run 6 gives a height of sqrt(100 - 36) = 8.
         /// </summary>
-        internal static double CalculatePolylineDistance(IList<UWXT.e5Mc> connectors, bool upper, SeriesParallelLayoutContext context)
+        internal static double CalculatePolylineDistance(IList<SeriesParallelShape.e5Mc> connectors, bool upper, SeriesParallelLayoutContext context)
         {
             double distance;
             distance = 0.0;
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -607,7 +607,7 @@ namespace W3
         /// Returns the extra vertical room the routing style needs between the connectors and the
         /// adjacent shape. For non-polyline styles at least one connector is required.
         /// </summary>
-        public static double CalculateRoutingDistance(IList<UWXT.e5Mc> connectors, LayoutGraph graph, bool upper, SeriesParallelLayoutContext context, UWXT shape)
+        public static double CalculateRoutingDistance(IList<SeriesParallelShape.e5Mc> connectors, LayoutGraph graph, bool upper, SeriesParallelLayoutContext context, SeriesParallelShape shape)
         {
             RoutingStyle routingStyle;
             routingStyle = context.GetRoutingStyle();
@@ -635,9 +635,9 @@ namespace W3
             rightCount = 0.0;
             double leftCount;
             leftCount = 0.0;
-            UWXT.D5MG bounds;
+            SeriesParallelShape.D5MG bounds;
             bounds = shape.zW5x();
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -750,9 +750,9 @@ namespace W3
         /// comparison by that X, so sorted edges follow the connectors left to right. Edges without
         /// a connector are looked up without a stored location.
         /// </summary>
-        private static Comparison<Edge> CreatePortComparison(IList<UWXT.e5Mc> connectors, IMapper<Edge, PointD> portLocations)
+        private static Comparison<Edge> CreatePortComparison(IList<SeriesParallelShape.e5Mc> connectors, IMapper<Edge, PointD> portLocations)
         {
-            foreach (UWXT.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.e5Mc connector in connectors)
             {
                 portLocations[connector.G5Mt()] = connector.n5Ms();
             }

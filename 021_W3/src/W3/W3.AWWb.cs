@@ -13,9 +13,9 @@ namespace W3;
 /// </summary>
 internal sealed class AWWb : PWWK
 {
-	private readonly IList<UWXT.e5Mc> ports;
+	private readonly IList<SeriesParallelShape.e5Mc> ports;
 
-	private readonly UWXT targetBounds;
+	private readonly SeriesParallelShape targetBounds;
 
 	private readonly SeriesParallelLayoutContext direction;
 
@@ -23,7 +23,7 @@ internal sealed class AWWb : PWWK
 
 	internal double rightOffset;
 
-	public AWWb(IList<UWXT.e5Mc> ports, UWXT targetBounds, SeriesParallelLayoutContext direction)
+	public AWWb(IList<SeriesParallelShape.e5Mc> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.targetBounds = targetBounds;
@@ -79,7 +79,7 @@ internal sealed class AWWb : PWWK
 		return y;
 	}
 
-	public IList<UWXT.e5Mc> xNGN()
+	public IList<SeriesParallelShape.e5Mc> xNGN()
 	{
 		return ports;
 	}
@@ -89,12 +89,12 @@ internal sealed class AWWb : PWWK
 		return edge.Target;
 	}
 
-	public PointD cNGm(LayoutGraph graph, UWXT.e5Mc port)
+	public PointD cNGm(LayoutGraph graph, SeriesParallelShape.e5Mc port)
 	{
 		return port.n5Ms();
 	}
 
-	public PointD uNGA(LayoutGraph graph, UWXT.e5Mc port)
+	public PointD uNGA(LayoutGraph graph, SeriesParallelShape.e5Mc port)
 	{
 		return port.G5Mt().TargetPortLocation;
 	}
@@ -104,7 +104,7 @@ internal sealed class AWWb : PWWK
 		List<PointD> list = new List<PointD>();
 		if (direction.IsOctilinear())
 		{
-			UWXT.D5MG range = targetBounds.zW5x();
+			SeriesParallelShape.D5MG range = targetBounds.zW5x();
 			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
@@ -123,7 +123,7 @@ internal sealed class AWWb : PWWK
 	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		List<PointD> list = new List<PointD>();
-		UWXT.D5MG range = targetBounds.zW5x();
+		SeriesParallelShape.D5MG range = targetBounds.zW5x();
 		double center = range.O5Mw();
 		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
@@ -181,7 +181,7 @@ internal sealed class AWWb : PWWK
 	{
 		double minimumSegmentLength = descriptor.MinimumLastSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
-		UWXT.D5MG range = targetBounds.zW5x();
+		SeriesParallelShape.D5MG range = targetBounds.zW5x();
 		double rangeStart = range.E5MQ();
 		double rangeEnd = range.j5Mi();
 		// Sources within 0.01 of the target X count as a straight vertical run and never need a

@@ -22,9 +22,9 @@ internal sealed class HWWT : oWWk
 		groupNode = node;
 	}
 
-	public UWXT HNG5(Node node, SeriesParallelLayoutContext direction)
+	public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
-		UWXT bounds = innerProvider.HNG5(node, direction);
+		SeriesParallelShape bounds = innerProvider.HNG5(node, direction);
 		LayoutGraph layoutGraph = direction.GetGraph();
 		InsetsD insets = NodeMarginSupport.GetMargins(layoutGraph, groupNode);
 		InsetsD padding = GetGroupPadding(layoutGraph, groupNode);

@@ -13,9 +13,9 @@ namespace W3;
 /// </summary>
 internal sealed class TWW4 : PWWK
 {
-	private readonly IList<UWXT.e5Mc> ports;
+	private readonly IList<SeriesParallelShape.e5Mc> ports;
 
-	private readonly UWXT sourceBounds;
+	private readonly SeriesParallelShape sourceBounds;
 
 	private readonly SeriesParallelLayoutContext direction;
 
@@ -23,7 +23,7 @@ internal sealed class TWW4 : PWWK
 
 	internal double rightOffset;
 
-	public TWW4(IList<UWXT.e5Mc> ports, UWXT sourceBounds, SeriesParallelLayoutContext direction)
+	public TWW4(IList<SeriesParallelShape.e5Mc> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.sourceBounds = sourceBounds;
@@ -73,7 +73,7 @@ internal sealed class TWW4 : PWWK
 		return y;
 	}
 
-	public IList<UWXT.e5Mc> xNGN()
+	public IList<SeriesParallelShape.e5Mc> xNGN()
 	{
 		return ports;
 	}
@@ -83,12 +83,12 @@ internal sealed class TWW4 : PWWK
 		return edge.Source;
 	}
 
-	public PointD cNGm(LayoutGraph graph, UWXT.e5Mc port)
+	public PointD cNGm(LayoutGraph graph, SeriesParallelShape.e5Mc port)
 	{
 		return port.G5Mt().SourcePortLocation;
 	}
 
-	public PointD uNGA(LayoutGraph graph, UWXT.e5Mc port)
+	public PointD uNGA(LayoutGraph graph, SeriesParallelShape.e5Mc port)
 	{
 		return port.n5Ms();
 	}
@@ -98,7 +98,7 @@ internal sealed class TWW4 : PWWK
 		List<PointD> list = new List<PointD>();
 		if (direction.IsOctilinear())
 		{
-			UWXT.D5MG range = sourceBounds.zW5x();
+			SeriesParallelShape.D5MG range = sourceBounds.zW5x();
 			// The distance is measured from the target X to the near range side. The radius is
 			// limited so the arc stays outside the clearance.
 			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
@@ -117,7 +117,7 @@ internal sealed class TWW4 : PWWK
 	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		List<PointD> list = new List<PointD>();
-		UWXT.D5MG range = sourceBounds.zW5x();
+		SeriesParallelShape.D5MG range = sourceBounds.zW5x();
 		double center = range.O5Mw();
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
@@ -187,7 +187,7 @@ internal sealed class TWW4 : PWWK
 	{
 		double minimumSegmentLength = descriptor.MinimumFirstSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
-		UWXT.D5MG range = sourceBounds.zW5x();
+		SeriesParallelShape.D5MG range = sourceBounds.zW5x();
 		double rangeStart = range.E5MQ();
 		double rangeEnd = range.j5Mi();
 		if (Math.Abs(targetX - sourceX) > 0.01)

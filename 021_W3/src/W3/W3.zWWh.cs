@@ -7,7 +7,7 @@ namespace W3;
 /// </summary>
 internal sealed class zWWh : oWWk
 {
-	public UWXT HNG5(Node node, SeriesParallelLayoutContext direction)
+	public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
 		return direction.CreateDefaultSubtreeShape(node);
 	}

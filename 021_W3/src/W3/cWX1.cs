@@ -22,7 +22,7 @@ namespace W3
     }
 
     /// <summary>Adds the boxes of the node's labels to the shape.</summary>
-    internal void wWXr(UWXT shape)
+    internal void wWXr(SeriesParallelShape shape)
     {
       foreach (NodeLabel label in node.Labels)
       {
@@ -31,7 +31,7 @@ namespace W3
     }
 
     /// <summary>Adds the node's bounds grown by its margins to the shape.</summary>
-    internal void SWXo(UWXT shape)
+    internal void SWXo(SeriesParallelShape shape)
     {
       RectD bounds = node.Layout.Bounds;
       InsetsD margins = NodeMarginSupport.GetMargins(graph, node);
@@ -43,19 +43,19 @@ namespace W3
     /// the shape, stacked beside the node at the edge's port (above an in-edge's target port, below an
     /// out-edge's source port), so the neighbouring shapes keep room for them.
     /// </summary>
-    internal void IWXl(UWXT shape, SeriesParallelLayoutContext context, IList<UWXT.e5Mc> inConnectors, IList<UWXT.e5Mc> outConnectors)
+    internal void IWXl(SeriesParallelShape shape, SeriesParallelLayoutContext context, IList<SeriesParallelShape.e5Mc> inConnectors, IList<SeriesParallelShape.e5Mc> outConnectors)
     {
       AddEdgeLabels(shape, inConnectors, false);
       AddEdgeLabels(shape, outConnectors, true);
     }
 
-    private void AddEdgeLabels(UWXT shape, IList<UWXT.e5Mc> connectors, bool atSource)
+    private void AddEdgeLabels(SeriesParallelShape shape, IList<SeriesParallelShape.e5Mc> connectors, bool atSource)
     {
       if (connectors == null)
       {
         return;
       }
-      foreach (UWXT.e5Mc connector in connectors)
+      foreach (SeriesParallelShape.e5Mc connector in connectors)
       {
         Edge edge = connector.G5Mt();
         if ((atSource ? edge.Source : edge.Target) != node)

@@ -12,6 +12,6 @@ namespace W3
 
   internal partial interface oWWk
   {
-    UWXT HNG5(Node node, SeriesParallelLayoutContext direction);
+    SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction);
   }
 }

@@ -528,7 +528,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 Node node = order[i];
                 PrepareChildren(node, context);
-                W3.UWXT result = LayoutNode(node, context);
+                W3.SeriesParallelShape result = LayoutNode(node, context);
                 context.SetNodeShape(node, result);
                 FinishChildren(node, context);
             }
@@ -544,11 +544,11 @@ namespace zaldaNia.Layout.SeriesParallel
                     // A non-root node is reached through a single incoming tree edge, and its
                     // source is the parent whose offset is inherited.
                     Node pre = nd.YX3r.Source;
-                    W3.UWXT parentInfo = context.CreateDefaultSubtreeShape(pre);
+                    W3.SeriesParallelShape parentInfo = context.CreateDefaultSubtreeShape(pre);
                     dx = parentInfo.dWX6();
                     dy = parentInfo.qWX4();
                 }
-                W3.UWXT result = context.CreateDefaultSubtreeShape(nd);
+                W3.SeriesParallelShape result = context.CreateDefaultSubtreeShape(nd);
 
                 result.QWXB(result.dWX6() + dx);
                 result.kWXz(result.qWX4() + dy);
@@ -654,7 +654,7 @@ namespace zaldaNia.Layout.SeriesParallel
             for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
-                W3.UWXT childInfo = context.CreateDefaultSubtreeShape(child);
+                W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
                 // Children with no recorded layout result are skipped.
                 if (childInfo != null)
                 {
@@ -669,7 +669,7 @@ namespace zaldaNia.Layout.SeriesParallel
             for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
-                W3.UWXT childInfo = context.CreateDefaultSubtreeShape(child);
+                W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
                 if (childInfo != null)
                 {
                     childInfo.QWXB(childInfo.aW5L() - childInfo.dWX6());
@@ -680,7 +680,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void ApplyOffset(Node decompositionNode, double dx, double dy, W3.SeriesParallelLayoutContext context)
         {
-            W3.UWXT layoutInfo = context.CreateDefaultSubtreeShape(decompositionNode);
+            W3.SeriesParallelShape layoutInfo = context.CreateDefaultSubtreeShape(decompositionNode);
             layoutInfo.BWXq(dx, dy);
 
             IMapper<Edge, W3.EQJ[]> mapper = context.GetGraph().Context.GetItemData(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
@@ -741,7 +741,7 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private W3.UWXT LayoutNode(Node node, W3.SeriesParallelLayoutContext context)
+        private W3.SeriesParallelShape LayoutNode(Node node, W3.SeriesParallelLayoutContext context)
         {
             // The abort controller is checked once per decomposition node, so a long layout can be
             // stopped between nodes.

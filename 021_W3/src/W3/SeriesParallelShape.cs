@@ -13,7 +13,7 @@ namespace W3
   /// its own nodes and edge bends and sums the moves (aW5L/IW5A); the offset (dWX6/qWX4) is what the
   /// layout keeps per decomposition node.
   /// </summary>
-  internal partial class UWXT
+  internal partial class SeriesParallelShape
   {
     private readonly List<Node> nodes = new List<Node>();
     private readonly List<Edge> edges = new List<Edge>();
@@ -25,12 +25,12 @@ namespace W3
     private double offsetX, offsetY;
     private double movedX, movedY;
 
-    internal UWXT()
+    internal SeriesParallelShape()
     {
     }
 
     /// <summary>The shape of a single edge: it enters and leaves the shape, which has no area.</summary>
-    internal UWXT(Edge edge)
+    internal SeriesParallelShape(Edge edge)
     {
       sourceConnectors.Add(new e5Mc(edge, true, null));
       sinkConnectors.Add(new e5Mc(edge, false, null));
@@ -155,7 +155,7 @@ namespace W3
     /// Adds the other shape's bounds and core; its connectors are added as well when asked. Its
     /// nodes and edges stay its own.
     /// </summary>
-    internal void aWXv(UWXT other, bool addConnectors)
+    internal void aWXv(SeriesParallelShape other, bool addConnectors)
     {
       if (other.hasBounds)
       {
