@@ -22,10 +22,10 @@ namespace W3
     internal interface ISeriesParallelEdgeRouter
     {
         double ComputeDistance(PointD start, PointD end, Edge edge);
-        IList<SeriesParallelShape.e5Mc> GetItems();
+        IList<SeriesParallelShape.ShapeBorderCrossing> GetItems();
         Node GetReferenceNode(Edge edge);
-        PointD GetSourcePoint(LayoutGraph graph, SeriesParallelShape.e5Mc item);
-        PointD GetTargetPoint(LayoutGraph graph, SeriesParallelShape.e5Mc item);
+        PointD GetSourcePoint(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing item);
+        PointD GetTargetPoint(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing item);
         IList<PointD> CreatePath(double start, double end, double offset);
         IList<PointD> CreateRoute(double start, double end, double offset, SeriesParallelLayoutEdgeDescriptor descriptor);
         bool CanRoute(double start, double end, SeriesParallelLayoutEdgeDescriptor descriptor);

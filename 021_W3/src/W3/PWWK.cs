@@ -12,9 +12,9 @@ namespace W3
 
   internal partial interface PWWK
   {
-    IList<SeriesParallelShape.e5Mc> xNGN();
-    PointD cNGm(LayoutGraph graph, SeriesParallelShape.e5Mc port);
-    PointD uNGA(LayoutGraph graph, SeriesParallelShape.e5Mc port);
+    IList<SeriesParallelShape.ShapeBorderCrossing> xNGN();
+    PointD cNGm(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing port);
+    PointD uNGA(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing port);
     double lNGy(PointD sourcePoint, PointD targetPoint, Edge edge);
     Node uNGL(Edge edge);
     bool VNG1(double sourceX, double targetX, SeriesParallelLayoutEdgeDescriptor descriptor);

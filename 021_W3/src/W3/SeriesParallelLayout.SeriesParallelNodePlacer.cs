@@ -24,7 +24,7 @@ namespace W3
 			this.dummyInfos = dummyInfos;
 			this.edgeInfos = edgeInfos;
 		}
-		internal void PlaceEdgeLabels(SeriesParallelShape shape, SeriesParallelLayoutContext context, IList<SeriesParallelShape.e5Mc> incomingInfos, IList<SeriesParallelShape.e5Mc> outgoingInfos)
+		internal void PlaceEdgeLabels(SeriesParallelShape shape, SeriesParallelLayoutContext context, IList<SeriesParallelShape.ShapeBorderCrossing> incomingInfos, IList<SeriesParallelShape.ShapeBorderCrossing> outgoingInfos)
 		{
 			IMapper<Edge, EQJ[]> labelData = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 			// A node without label data or without edges leaves the shape unchanged.
@@ -79,11 +79,11 @@ namespace W3
 				ArrangeLabels(shape, labels, anchors, WWXD.qWXw, context);
 			}
 		}
-		private void PlaceLabelsAtNode(SeriesParallelShape shape, IMapper<Edge, EQJ[]> labelData, IList<SeriesParallelShape.e5Mc> incomingInfos, IList<SeriesParallelShape.e5Mc> outgoingInfos, SeriesParallelLayoutContext context, bool atTarget)
+		private void PlaceLabelsAtNode(SeriesParallelShape shape, IMapper<Edge, EQJ[]> labelData, IList<SeriesParallelShape.ShapeBorderCrossing> incomingInfos, IList<SeriesParallelShape.ShapeBorderCrossing> outgoingInfos, SeriesParallelLayoutContext context, bool atTarget)
 		{
 			IDictionary<EQJ, PointD> anchors = new Myk<EQJ, PointD>();
 			IList<EQJ> labels = new List<EQJ>();
-			IList<SeriesParallelShape.e5Mc> edgeInfoList = ((!atTarget) ? outgoingInfos : incomingInfos);
+			IList<SeriesParallelShape.ShapeBorderCrossing> edgeInfoList = ((!atTarget) ? outgoingInfos : incomingInfos);
 			double degree = ((!atTarget) ? node.OutDegree : node.InDegree);
 			// When the node passes the context check and has more than one edge on this side, each
 			// label anchors at the edge's bend and not its port. The anchor is pushed at least the
@@ -92,7 +92,7 @@ namespace W3
 			if (context.RequiresPortHandling(node) && edgeInfoList != null && degree > 1.0)
 			{
 				IMapper<Node, SeriesParallelLayout.E5MW> dummies = context.GetNodeData();
-				foreach (SeriesParallelShape.e5Mc current in edgeInfoList)
+				foreach (SeriesParallelShape.ShapeBorderCrossing current in edgeInfoList)
 				{
 					Edge edge = current.G5Mt();
 					Node opposite = (atTarget ? edge.Source : edge.Target);

@@ -182,9 +182,9 @@ namespace W3
         /// </summary>
         public double CalculateUpperDistance(SeriesParallelShape shape, double routingDistance, SeriesParallelLayoutContext context)
         {
-            IList<SeriesParallelShape.e5Mc> connectors;
+            IList<SeriesParallelShape.ShapeBorderCrossing> connectors;
             connectors = shape.pW5X();
-            SeriesParallelShape.e5Mc firstConnector;
+            SeriesParallelShape.ShapeBorderCrossing firstConnector;
             firstConnector = connectors[0];
             PointD point;
             // With a single connector that lies straight below its source port, the edge is
@@ -211,7 +211,7 @@ namespace W3
             maxLastSegment = 0.0;
             double maxLength;
             maxLength = 0.0;
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 zaldaNia.Layout.Graph.Edge edge;
                 edge = connector.G5Mt();
@@ -249,9 +249,9 @@ namespace W3
         /// </summary>
         public double CalculateLowerDistance(SeriesParallelShape shape, double routingDistance, SeriesParallelLayoutContext context)
         {
-            IList<SeriesParallelShape.e5Mc> connectors;
+            IList<SeriesParallelShape.ShapeBorderCrossing> connectors;
             connectors = shape.VW5y();
-            SeriesParallelShape.e5Mc firstConnector;
+            SeriesParallelShape.ShapeBorderCrossing firstConnector;
             firstConnector = connectors[0];
             PointD point;
             if (connectors.Count <= 1
@@ -276,7 +276,7 @@ namespace W3
             maxFirstSegment = 0.0;
             double maxLength;
             maxLength = 0.0;
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 zaldaNia.Layout.Graph.Edge edge;
                 edge = connector.G5Mt();
@@ -352,7 +352,7 @@ namespace W3
             layoutGraph = context.GetGraph();
             lWdJ nodeTypes;
             nodeTypes = context.GetDecomposition();
-            foreach (SeriesParallelShape.e5Mc connector in router.xNGN())
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in router.xNGN())
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -412,13 +412,13 @@ namespace W3
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
-            IList<SeriesParallelShape.e5Mc> connectors;
+            IList<SeriesParallelShape.ShapeBorderCrossing> connectors;
             connectors = router.xNGN();
             double cornerLength;
             cornerLength = context.GetOctilinearSegmentOffset();
             lWdJ nodeTypes;
             nodeTypes = context.GetDecomposition();
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -507,7 +507,7 @@ namespace W3
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
-            foreach (SeriesParallelShape.e5Mc connector in router.xNGN())
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in router.xNGN())
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -540,11 +540,11 @@ namespace W3
             targetShape.RWXb(previous.X, previous.Y, end.X, end.Y);
         }
 
-        internal static double GetMaxFirstSegmentLength(IList<SeriesParallelShape.e5Mc> connectors, SeriesParallelLayoutContext context)
+        internal static double GetMaxFirstSegmentLength(IList<SeriesParallelShape.ShapeBorderCrossing> connectors, SeriesParallelLayoutContext context)
         {
             double maxLength;
             maxLength = 0.0;
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -556,11 +556,11 @@ namespace W3
             return maxLength;
         }
 
-        internal static double GetMaxLastSegmentLength(IList<SeriesParallelShape.e5Mc> connectors, SeriesParallelLayoutContext context)
+        internal static double GetMaxLastSegmentLength(IList<SeriesParallelShape.ShapeBorderCrossing> connectors, SeriesParallelLayoutContext context)
         {
             double maxLength;
             maxLength = 0.0;
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -577,11 +577,11 @@ namespace W3
         /// GetMinimumPolylineSegmentLength long, or a height proportional to its horizontal run by the GetMinimumSlope factor, whichever
         /// is larger. E.g. minimum 10 and run 6 gives a height of sqrt(100 - 36) = 8.
         /// </summary>
-        internal static double CalculatePolylineDistance(IList<SeriesParallelShape.e5Mc> connectors, bool upper, SeriesParallelLayoutContext context)
+        internal static double CalculatePolylineDistance(IList<SeriesParallelShape.ShapeBorderCrossing> connectors, bool upper, SeriesParallelLayoutContext context)
         {
             double distance;
             distance = 0.0;
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -607,7 +607,7 @@ namespace W3
         /// Returns the extra vertical room the routing style needs between the connectors and the
         /// adjacent shape. For non-polyline styles at least one connector is required.
         /// </summary>
-        public static double CalculateRoutingDistance(IList<SeriesParallelShape.e5Mc> connectors, LayoutGraph graph, bool upper, SeriesParallelLayoutContext context, SeriesParallelShape shape)
+        public static double CalculateRoutingDistance(IList<SeriesParallelShape.ShapeBorderCrossing> connectors, LayoutGraph graph, bool upper, SeriesParallelLayoutContext context, SeriesParallelShape shape)
         {
             RoutingStyle routingStyle;
             routingStyle = context.GetRoutingStyle();
@@ -637,7 +637,7 @@ namespace W3
             leftCount = 0.0;
             SeriesParallelShape.D5MG bounds;
             bounds = shape.zW5x();
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 Edge edge;
                 edge = connector.G5Mt();
@@ -750,9 +750,9 @@ namespace W3
         /// comparison by that X, so sorted edges follow the connectors left to right. Edges without
         /// a connector are looked up without a stored location.
         /// </summary>
-        private static Comparison<Edge> CreatePortComparison(IList<SeriesParallelShape.e5Mc> connectors, IMapper<Edge, PointD> portLocations)
+        private static Comparison<Edge> CreatePortComparison(IList<SeriesParallelShape.ShapeBorderCrossing> connectors, IMapper<Edge, PointD> portLocations)
         {
-            foreach (SeriesParallelShape.e5Mc connector in connectors)
+            foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
                 portLocations[connector.G5Mt()] = connector.n5Ms();
             }

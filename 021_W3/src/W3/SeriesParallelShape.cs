@@ -17,8 +17,8 @@ namespace W3
   {
     private readonly List<Node> nodes = new List<Node>();
     private readonly List<Edge> edges = new List<Edge>();
-    private readonly List<e5Mc> sourceConnectors = new List<e5Mc>();
-    private readonly List<e5Mc> sinkConnectors = new List<e5Mc>();
+    private readonly List<ShapeBorderCrossing> sourceConnectors = new List<ShapeBorderCrossing>();
+    private readonly List<ShapeBorderCrossing> sinkConnectors = new List<ShapeBorderCrossing>();
     private bool hasBounds;
     private double minX, minY, maxX, maxY;
     private D5MG core;
@@ -32,8 +32,8 @@ namespace W3
     /// <summary>The shape of a single edge: it enters and leaves the shape, which has no area.</summary>
     internal SeriesParallelShape(Edge edge)
     {
-      sourceConnectors.Add(new e5Mc(edge, true, null));
-      sinkConnectors.Add(new e5Mc(edge, false, null));
+      sourceConnectors.Add(new ShapeBorderCrossing(edge, true, null));
+      sinkConnectors.Add(new ShapeBorderCrossing(edge, false, null));
     }
 
     internal double dWX6() => offsetX;
@@ -64,10 +64,10 @@ namespace W3
     internal IEnumerable<Node> OW5W() => nodes;
 
     /// <summary>The connectors of the edges that enter the shape from above.</summary>
-    internal IList<e5Mc> pW5X() => sourceConnectors;
+    internal IList<ShapeBorderCrossing> pW5X() => sourceConnectors;
 
     /// <summary>The connectors of the edges that leave the shape below.</summary>
-    internal IList<e5Mc> VW5y() => sinkConnectors;
+    internal IList<ShapeBorderCrossing> VW5y() => sinkConnectors;
 
     /// <summary>Adds a core rectangle (a node's bounds).</summary>
     internal void hWXU(RectD rect)
@@ -141,12 +141,12 @@ namespace W3
         {
           if (!RemoveConnector(sinkConnectors, edge))
           {
-            sourceConnectors.Add(new e5Mc(edge, true, node));
+            sourceConnectors.Add(new ShapeBorderCrossing(edge, true, node));
           }
         }
         else if (!RemoveConnector(sourceConnectors, edge))
         {
-          sinkConnectors.Add(new e5Mc(edge, false, node));
+          sinkConnectors.Add(new ShapeBorderCrossing(edge, false, node));
         }
       }
     }
@@ -206,11 +206,11 @@ namespace W3
           bend.Y += dy;
         }
       }
-      foreach (e5Mc connector in sourceConnectors)
+      foreach (ShapeBorderCrossing connector in sourceConnectors)
       {
         connector.Move(dx, dy);
       }
-      foreach (e5Mc connector in sinkConnectors)
+      foreach (ShapeBorderCrossing connector in sinkConnectors)
       {
         connector.Move(dx, dy);
       }
@@ -231,7 +231,7 @@ namespace W3
       maxY = System.Math.Max(maxY, y);
     }
 
-    private static bool RemoveConnector(List<e5Mc> connectors, Edge edge)
+    private static bool RemoveConnector(List<ShapeBorderCrossing> connectors, Edge edge)
     {
       return connectors.RemoveAll(connector => connector.G5Mt() == edge) > 0;
     }
@@ -240,14 +240,14 @@ namespace W3
     /// Where an edge crosses the border of a shape. At a node of the shape it is the edge's port at
     /// that node; the connector of an edge that only passes through keeps its own point.
     /// </summary>
-    internal partial class e5Mc
+    internal partial class ShapeBorderCrossing
     {
       private readonly Edge edge;
       private readonly bool entering;
       private readonly Node owner;
       private PointD location;
 
-      internal e5Mc(Edge edge, bool entering, Node owner)
+      internal ShapeBorderCrossing(Edge edge, bool entering, Node owner)
       {
         this.edge = edge;
         this.entering = entering;

@@ -13,7 +13,7 @@ namespace W3;
 /// </summary>
 internal sealed class AWWb : PWWK
 {
-	private readonly IList<SeriesParallelShape.e5Mc> ports;
+	private readonly IList<SeriesParallelShape.ShapeBorderCrossing> ports;
 
 	private readonly SeriesParallelShape targetBounds;
 
@@ -23,7 +23,7 @@ internal sealed class AWWb : PWWK
 
 	internal double rightOffset;
 
-	public AWWb(IList<SeriesParallelShape.e5Mc> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
+	public AWWb(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.targetBounds = targetBounds;
@@ -79,7 +79,7 @@ internal sealed class AWWb : PWWK
 		return y;
 	}
 
-	public IList<SeriesParallelShape.e5Mc> xNGN()
+	public IList<SeriesParallelShape.ShapeBorderCrossing> xNGN()
 	{
 		return ports;
 	}
@@ -89,12 +89,12 @@ internal sealed class AWWb : PWWK
 		return edge.Target;
 	}
 
-	public PointD cNGm(LayoutGraph graph, SeriesParallelShape.e5Mc port)
+	public PointD cNGm(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing port)
 	{
 		return port.n5Ms();
 	}
 
-	public PointD uNGA(LayoutGraph graph, SeriesParallelShape.e5Mc port)
+	public PointD uNGA(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing port)
 	{
 		return port.G5Mt().TargetPortLocation;
 	}

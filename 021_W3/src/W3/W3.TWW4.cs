@@ -13,7 +13,7 @@ namespace W3;
 /// </summary>
 internal sealed class TWW4 : PWWK
 {
-	private readonly IList<SeriesParallelShape.e5Mc> ports;
+	private readonly IList<SeriesParallelShape.ShapeBorderCrossing> ports;
 
 	private readonly SeriesParallelShape sourceBounds;
 
@@ -23,7 +23,7 @@ internal sealed class TWW4 : PWWK
 
 	internal double rightOffset;
 
-	public TWW4(IList<SeriesParallelShape.e5Mc> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
+	public TWW4(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.sourceBounds = sourceBounds;
@@ -73,7 +73,7 @@ internal sealed class TWW4 : PWWK
 		return y;
 	}
 
-	public IList<SeriesParallelShape.e5Mc> xNGN()
+	public IList<SeriesParallelShape.ShapeBorderCrossing> xNGN()
 	{
 		return ports;
 	}
@@ -83,12 +83,12 @@ internal sealed class TWW4 : PWWK
 		return edge.Source;
 	}
 
-	public PointD cNGm(LayoutGraph graph, SeriesParallelShape.e5Mc port)
+	public PointD cNGm(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing port)
 	{
 		return port.G5Mt().SourcePortLocation;
 	}
 
-	public PointD uNGA(LayoutGraph graph, SeriesParallelShape.e5Mc port)
+	public PointD uNGA(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing port)
 	{
 		return port.n5Ms();
 	}

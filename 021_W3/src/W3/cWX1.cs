@@ -43,19 +43,19 @@ namespace W3
     /// the shape, stacked beside the node at the edge's port (above an in-edge's target port, below an
     /// out-edge's source port), so the neighbouring shapes keep room for them.
     /// </summary>
-    internal void IWXl(SeriesParallelShape shape, SeriesParallelLayoutContext context, IList<SeriesParallelShape.e5Mc> inConnectors, IList<SeriesParallelShape.e5Mc> outConnectors)
+    internal void IWXl(SeriesParallelShape shape, SeriesParallelLayoutContext context, IList<SeriesParallelShape.ShapeBorderCrossing> inConnectors, IList<SeriesParallelShape.ShapeBorderCrossing> outConnectors)
     {
       AddEdgeLabels(shape, inConnectors, false);
       AddEdgeLabels(shape, outConnectors, true);
     }
 
-    private void AddEdgeLabels(SeriesParallelShape shape, IList<SeriesParallelShape.e5Mc> connectors, bool atSource)
+    private void AddEdgeLabels(SeriesParallelShape shape, IList<SeriesParallelShape.ShapeBorderCrossing> connectors, bool atSource)
     {
       if (connectors == null)
       {
         return;
       }
-      foreach (SeriesParallelShape.e5Mc connector in connectors)
+      foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
       {
         Edge edge = connector.G5Mt();
         if ((atSource ? edge.Source : edge.Target) != node)

@@ -16,8 +16,8 @@ namespace zaldaNia.Layout.SeriesParallel
 	public class SeriesParallelLayoutPortAssigner : ISeriesParallelLayoutPortAssigner
 	{
 		private double borderToPortGapRatio;
-		private IList<SeriesParallelShape.e5Mc> incomingEdgeInfos;
-		private IList<SeriesParallelShape.e5Mc> outgoingEdgeInfos;
+		private IList<SeriesParallelShape.ShapeBorderCrossing> incomingEdgeInfos;
+		private IList<SeriesParallelShape.ShapeBorderCrossing> outgoingEdgeInfos;
 		private PortAssignmentMode mode;
 		public virtual void AssignPorts([NotNull] LayoutGraph graph, [NotNull] Node node)
 		{
@@ -98,13 +98,13 @@ namespace zaldaNia.Layout.SeriesParallel
 					// exactly at the centre stay on top.
 					if (topEdges.Count > 1)
 					{
-						IList<SeriesParallelShape.e5Mc> incomingInfos = GetIncomingEdgeInfos();
-						IDictionary<Edge, SeriesParallelShape.e5Mc> incomingInfoByEdge = new Myk<Edge, SeriesParallelShape.e5Mc>();
-						using (IEnumerator<SeriesParallelShape.e5Mc> enumerator = incomingInfos.GetEnumerator())
+						IList<SeriesParallelShape.ShapeBorderCrossing> incomingInfos = GetIncomingEdgeInfos();
+						IDictionary<Edge, SeriesParallelShape.ShapeBorderCrossing> incomingInfoByEdge = new Myk<Edge, SeriesParallelShape.ShapeBorderCrossing>();
+						using (IEnumerator<SeriesParallelShape.ShapeBorderCrossing> enumerator = incomingInfos.GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
-								SeriesParallelShape.e5Mc edgeInfo = enumerator.Current;
+								SeriesParallelShape.ShapeBorderCrossing edgeInfo = enumerator.Current;
 								incomingInfoByEdge[edgeInfo.G5Mt()] = edgeInfo;
 							}
 						}
@@ -116,7 +116,7 @@ namespace zaldaNia.Layout.SeriesParallel
 							Edge current = cell.Info;
 							// Every top edge must have an entry in the incoming infos. A missing
 							// entry gives a null info, and the next call on it fails.
-							SeriesParallelShape.e5Mc info = incomingInfoByEdge[current];
+							SeriesParallelShape.ShapeBorderCrossing info = incomingInfoByEdge[current];
 							if (info.p5Mh() < node.Layout.CenterX)
 							{
 								topEdges.RemoveCell(cell);
@@ -138,13 +138,13 @@ namespace zaldaNia.Layout.SeriesParallel
 					}
 					if (bottomEdges.Count > 1)
 					{
-						IList<SeriesParallelShape.e5Mc> outgoingInfos = GetOutgoingEdgeInfos();
-						IDictionary<Edge, SeriesParallelShape.e5Mc> outgoingInfoByEdge = new Myk<Edge, SeriesParallelShape.e5Mc>();
-						using (IEnumerator<SeriesParallelShape.e5Mc> enumerator = outgoingInfos.GetEnumerator())
+						IList<SeriesParallelShape.ShapeBorderCrossing> outgoingInfos = GetOutgoingEdgeInfos();
+						IDictionary<Edge, SeriesParallelShape.ShapeBorderCrossing> outgoingInfoByEdge = new Myk<Edge, SeriesParallelShape.ShapeBorderCrossing>();
+						using (IEnumerator<SeriesParallelShape.ShapeBorderCrossing> enumerator = outgoingInfos.GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
-								SeriesParallelShape.e5Mc edgeInfo = enumerator.Current;
+								SeriesParallelShape.ShapeBorderCrossing edgeInfo = enumerator.Current;
 								outgoingInfoByEdge[edgeInfo.G5Mt()] = edgeInfo;
 							}
 						}
@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.SeriesParallel
 						{
 							ListCell<Edge> next = cell.Next;
 							Edge current = cell.Info;
-							SeriesParallelShape.e5Mc info = outgoingInfoByEdge[current];
+							SeriesParallelShape.ShapeBorderCrossing info = outgoingInfoByEdge[current];
 							if (info.p5Mh() < node.Layout.CenterX)
 							{
 								bottomEdges.RemoveCell(cell);
@@ -446,19 +446,19 @@ namespace zaldaNia.Layout.SeriesParallel
 				return true;
 			}
 		}
-		internal IList<SeriesParallelShape.e5Mc> GetIncomingEdgeInfos()
+		internal IList<SeriesParallelShape.ShapeBorderCrossing> GetIncomingEdgeInfos()
 		{
 			return incomingEdgeInfos;
 		}
-		internal void SetIncomingEdgeInfos(IList<SeriesParallelShape.e5Mc> infos)
+		internal void SetIncomingEdgeInfos(IList<SeriesParallelShape.ShapeBorderCrossing> infos)
 		{
 			incomingEdgeInfos = infos;
 		}
-		internal IList<SeriesParallelShape.e5Mc> GetOutgoingEdgeInfos()
+		internal IList<SeriesParallelShape.ShapeBorderCrossing> GetOutgoingEdgeInfos()
 		{
 			return outgoingEdgeInfos;
 		}
-		internal void SetOutgoingEdgeInfos(IList<SeriesParallelShape.e5Mc> infos)
+		internal void SetOutgoingEdgeInfos(IList<SeriesParallelShape.ShapeBorderCrossing> infos)
 		{
 			outgoingEdgeInfos = infos;
 		}
