@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (z7Lu, which moves edge labels from a
+// Missing from the first commit; written from its callers (HierarchicalEdgeLabelHandler, which moves edge labels from a
 // label dummy node to the real node at the edge's end, and O7SV and k7O2, which reserve their
 // space): an edge label placed beside the port of its edge at the top or bottom side of a node.
 namespace W3

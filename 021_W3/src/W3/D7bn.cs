@@ -23,7 +23,7 @@ namespace W3 {
         /// Collects the self loops among edges, decides their sides and loop type, and routes them
         /// all around node in one pass. Non-loop edges are skipped.
         /// </summary>
-        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, z7Lu labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, vycy> edge2EdgeInfo) {
+        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, HierarchicalEdgeLabelHandler labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, vycy> edge2EdgeInfo) {
             int count = 0;
             foreach (var edge in edges) {
                 if (edge.SelfLoop) {
@@ -397,7 +397,7 @@ namespace W3 {
         /// Works in coordinates shifted by the support offset. Borders and the node are moved back
         /// at the end, so every offset added here is undone below with the opposite sign.
         /// </summary>
-        private void RouteSelfLoops(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, int count, zaldaNia.Layout.BorderLine[] borders, z7Lu labelSizer, GridPortSupport support) {
+        private void RouteSelfLoops(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, int count, zaldaNia.Layout.BorderLine[] borders, HierarchicalEdgeLabelHandler labelSizer, GridPortSupport support) {
             // The array only grows, and it is sized to the whole pool. CopyTo needs room for every
             // pool entry, not just count.
             if (infoArray.Length < infoPool.Count) {
@@ -601,7 +601,7 @@ namespace W3 {
         /// Reserves, for every loop, one segment per node side it passes. Each segment's fynV is
         /// set to the distance it needs from the node.
         /// </summary>
-        private void AssignSegments(zaldaNia.Layout.Graph.LayoutGraph graph, int count, zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, GridPortSupport support, zaldaNia.Geometry.PointD anchor, z7Lu labelSizer) {
+        private void AssignSegments(zaldaNia.Layout.Graph.LayoutGraph graph, int count, zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, GridPortSupport support, zaldaNia.Geometry.PointD anchor, HierarchicalEdgeLabelHandler labelSizer) {
             // A span well beyond the node in every direction, used as the open end of segment
             // ranges. Example: a 30×20 node gives (30 + 50) · 4 = 320.
             var reach = (Math.Max(layout.Width, layout.Height) + 50d) * 4d;
@@ -1089,7 +1089,7 @@ namespace W3 {
             }
         }
 
-        private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, p7m9 placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, z7Lu labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
+        private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, p7m9 placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, HierarchicalEdgeLabelHandler labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
             var orientation = horizontal ? t7QL.q7Qm : t7QL.c7QA;
             var result = labelSizer.E7mE(graph, edge, orientation, space, horizontal, labelFirst, placement, context);
             // Side 0 gets its two label space values swapped after sizing, so they are in that

@@ -57,7 +57,7 @@ namespace W3 {
     /// Minimum gap between neighbours, taken from node border lines when present.
     /// </summary>
     sealed class BorderLineDistanceCalculator : IDrawingDistanceCalculator {
-        private z7Lu layoutInfo;
+        private HierarchicalEdgeLabelHandler layoutInfo;
         private bool usePreciseDistances;
 
         public bool UsePreciseDistances {
@@ -219,6 +219,6 @@ namespace W3 {
 
         public void Dispose(LayoutGraph graph, HierarchicalLayoutContext layoutContext) { }
 
-        public void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext) => layoutInfo = z7Lu.l7Lo(graph);
+        public void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext) => layoutInfo = HierarchicalEdgeLabelHandler.l7Lo(graph);
     }
 }

@@ -15,7 +15,7 @@ namespace W3
             this.edge = edge;
             this.node = node;
             atSource = selfLoopSource;
-            labelSupport = z7Lu.Y7LP( graph );
+            labelSupport = HierarchicalEdgeLabelHandler.Y7LP( graph );
             zaldaNia.Layout.Hierarchical.HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext( @edge );
             direction = GetDirection( @edge, edgeContext, selfLoopSource );
             labelSet = new EdgeLabelGroup.LabelSet( this, direction == zaldaNia.Layout.Direction.Up );
@@ -582,7 +582,7 @@ namespace W3
             return offsetY;
         }
 
-        public void Register( z7Lu registry )
+        public void Register( HierarchicalEdgeLabelHandler registry )
         {
             registry.R7LU( GetNode( ), this );
             SetRegistered( true );

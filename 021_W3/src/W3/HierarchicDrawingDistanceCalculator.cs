@@ -6,7 +6,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
     private double nodeToEdgeDistance;
     private double edgeToEdgeDistance;
     private double minimumFirstSegmentLength;
-    private z7Lu edgePairInfo;
+    private HierarchicalEdgeLabelHandler edgePairInfo;
     private i7fV tabularGroupInfo;
     private bool edgePairHandling;
     public HierarchicDrawingDistanceCalculator() : base() {
@@ -546,7 +546,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
     /// distances are queried.
     /// </summary>
     public void Initialize(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
-        this.edgePairInfo = z7Lu.l7Lo(graph);
+        this.edgePairInfo = HierarchicalEdgeLabelHandler.l7Lo(graph);
         this.tabularGroupInfo = i7fV.Get(graph);
     }
     public double GetMinimumFirstSegmentLength() {

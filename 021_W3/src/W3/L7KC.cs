@@ -9,14 +9,14 @@ using zaldaNia.Utils;
 namespace W3 {
 	internal class L7KC {
 		private readonly GridPortSupport coordinateHelper;
-		private readonly z7Lu labelHelper;
+		private readonly HierarchicalEdgeLabelHandler labelHelper;
 		private readonly HierarchicalLayoutContext context;
 		private readonly V7Hm componentHelper;
 		private double defaultThickness;
 		private readonly YList<Edge> sameLayerEdges;
 		private double minimumEdgeDistance = 10;
 
-		public L7KC(HierarchicalLayoutContext layoutContext, GridPortSupport helper, z7Lu labels, V7Hm components) {
+		public L7KC(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, V7Hm components) {
 			coordinateHelper = helper;
 			labelHelper = labels;
 			sameLayerEdges = new YList<Edge>();

@@ -192,7 +192,7 @@ namespace W3
         /// </summary>
         internal static readonly EdgeDataKey<int> LayerSequencerSourcePortAlignmentPositionDataKey = new EdgeDataKey<int>("zaldaNia.Layout.Hierarchical.DefaultLayerSequencer.SourcePortAlignmentPosition", 0);
         internal static readonly EdgeDataKey<int> LayerSequencerTargetPortAlignmentPositionDataKey = new EdgeDataKey<int>("zaldaNia.Layout.Hierarchical.DefaultLayerSequencer.TargetPortAlignmentPosition", 0);
-        internal static readonly ValueDataKey<z7Lu> EdgeLabelingSupportInstanceDataKey = new ValueDataKey<z7Lu>("zaldaNia.Layout.Hierarchical.EdgeLabelingSupport.InstanceDataKey");
+        internal static readonly ValueDataKey<HierarchicalEdgeLabelHandler> EdgeLabelingSupportInstanceDataKey = new ValueDataKey<HierarchicalEdgeLabelHandler>("zaldaNia.Layout.Hierarchical.EdgeLabelingSupport.InstanceDataKey");
         /// <summary>
         /// Per-node list of EQJ. The default is null.
         /// </summary>

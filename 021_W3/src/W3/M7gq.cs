@@ -1181,7 +1181,7 @@ namespace W3
             // channel from above.
             BorderLine lowerBorder = new BorderLine(double.MinValue, double.MaxValue, double.MinValue);
             bool allGroupedPolyline = AllGroupedEdgesPolyline(graph, context);
-            z7Lu labelHelper = z7Lu.l7Lo(graph);
+            HierarchicalEdgeLabelHandler labelHelper = HierarchicalEdgeLabelHandler.l7Lo(graph);
             for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
             {
                 HierarchicalLayoutLayer layer = layers[layerIndex];
@@ -2798,7 +2798,7 @@ namespace W3
         /// segment that touches a group proxy, the channel gets an ordering link with weight 1
         /// between the group and the segment.
         /// </summary>
-        private P7Qi.KynP AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, P7Qi channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, z7Lu labelHelper)
+        private P7Qi.KynP AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, P7Qi channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, HierarchicalEdgeLabelHandler labelHelper)
         {
             double minimumDistance = Q77E(graph, context, firstEdge);
             double thickness = GetThickness(context, firstEdge);
@@ -3202,7 +3202,7 @@ namespace W3
         /// the channel's own need, the missing layer distance, the minimum extra distance and the
         /// polyline length and slope deficits.
         /// </summary>
-        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, P7Qi channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, z7Lu labelHelper)
+        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, P7Qi channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, HierarchicalEdgeLabelHandler labelHelper)
         {
             double[] xCoordinates = GetSortedXCoordinates(portLocations);
             foreach (P7Qi.KynP item in channel.t7iI())
@@ -3219,7 +3219,7 @@ namespace W3
                 {
                     item.Byn9 = labelCandidate.GetAboveHeight();
                     item.gync = labelCandidate.GetBelowHeight();
-                    z7Lu.V7L8(labelCandidate.GetNode(), graph, labelHelper);
+                    HierarchicalEdgeLabelHandler.V7L8(labelCandidate.GetNode(), graph, labelHelper);
                 }
                 else
                 {

@@ -15,11 +15,11 @@ namespace W3
     /// </summary>
     internal class O7SV
     {
-        private readonly z7Lu core;
+        private readonly HierarchicalEdgeLabelHandler core;
 
         private double minimumDistance = 1.0;
 
-        public O7SV(z7Lu core)
+        public O7SV(HierarchicalEdgeLabelHandler core)
         {
             this.core = core;
         }
@@ -97,7 +97,7 @@ namespace W3
                 layout.SetLocation(x, y);
                 return;
             }
-            List<C7Np> spots = z7Lu.d7Lv(node, graph);
+            List<C7Np> spots = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
             if (spots != null && !vu.yR<C7Np>(spots))
             {
                 // Sorting by the x coordinate of the structure part lets a border segment be

@@ -24,7 +24,7 @@ namespace W3
 		{
 			// Group collection runs between I7aj and P7aS on the helper, the same pair that
 			// BeginDistribution and EndDistribution use.
-			this.labelData = z7Lu.l7Lo(graph);
+			this.labelData = HierarchicalEdgeLabelHandler.l7Lo(graph);
 			H7ao helper = context.ItemFactory.C7Oh();
 			helper.I7aj(graph);
 			bool result = this.CollectPortLabels(graph, context);
@@ -38,7 +38,7 @@ namespace W3
 		/// </summary>
 		internal static bool HasPortLabels(LayoutGraph graph)
 		{
-			z7Lu data = z7Lu.l7Lo(graph);
+			HierarchicalEdgeLabelHandler data = HierarchicalEdgeLabelHandler.l7Lo(graph);
 			if (data == null)
 			{
 				return false;
@@ -110,7 +110,7 @@ namespace W3
 		/// </summary>
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
-			EdgeLabelOrientationSupport portLabels = z7Lu.Y7LP(graph);
+			EdgeLabelOrientationSupport portLabels = HierarchicalEdgeLabelHandler.Y7LP(graph);
 			U73X segmentData = U73X.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
@@ -1086,7 +1086,7 @@ namespace W3
 
 		private IMapper<Edge, g7U3> targetLabelGroups;
 
-		private z7Lu labelData;
+		private HierarchicalEdgeLabelHandler labelData;
 
 		private IMapper<Edge, PortLabelPlacer.SelfLoopData> selfLoopDataMap;
 

@@ -18,7 +18,7 @@ namespace W3
     private readonly LayoutGraph graph;
 
 
-    private readonly z7Lu labelSupport;
+    private readonly HierarchicalEdgeLabelHandler labelSupport;
     private readonly i34<EQJ, PointD> labelOffsets;
 
     private readonly Configuration configuration;
@@ -35,7 +35,7 @@ namespace W3
 
     private readonly Node node;
 
-    internal LongEdgeLabelConfiguration(Node node, HierarchicalLayoutContext context, PointD first, PointD second, bool startAtFirst, z7Lu labelSupport,
+    internal LongEdgeLabelConfiguration(Node node, HierarchicalLayoutContext context, PointD first, PointD second, bool startAtFirst, HierarchicalEdgeLabelHandler labelSupport,
       Edge edge)
     {
       graph = node.Graph;
@@ -205,7 +205,7 @@ namespace W3
     //Moves the labels of all incident edges to their positions relative to the computed location
     private void ApplyLabelPositions()
     {
-      var support = z7Lu.Y7LP(this.graph);
+      var support = HierarchicalEdgeLabelHandler.Y7LP(this.graph);
       foreach (var label in this.labels)
       {
         var offset = this.labelOffsets[label];
@@ -224,7 +224,7 @@ namespace W3
       // Reversal and drawing direction together decide which way the edge flows on screen; both
       // flipping cancel out.
       var direction = reversed == leftToRight ? Direction.Left : Direction.Right;
-      var support = z7Lu.Y7LP(this.graph);
+      var support = HierarchicalEdgeLabelHandler.Y7LP(this.graph);
       var above = 0.0;
       var below = 0.0;
       foreach (var label in this.labels)
@@ -232,7 +232,7 @@ namespace W3
         if (support != null)
         {
           support.MemorizeLabel(this.graph, label, direction);
-          z7Lu.y7LI(label.pQF, edge, context);
+          HierarchicalEdgeLabelHandler.y7LI(label.pQF, edge, context);
         }
 
         var preferred = label.pQF;
@@ -447,13 +447,13 @@ namespace W3
       // left extent.
       if (preferred.AllowsLeftOfEdge() ^ flipped)
       {
-        rightExtent = label.Width + z7Lu.y7mu(label);
+        rightExtent = label.Width + HierarchicalEdgeLabelHandler.y7mu(label);
         leftExtent = 0.0;
         return;
       }
 
       rightExtent = 0.0;
-      leftExtent = label.Width + z7Lu.y7mu(label);
+      leftExtent = label.Width + HierarchicalEdgeLabelHandler.y7mu(label);
     }
 
 

@@ -46,7 +46,7 @@ namespace W3
             return edgePortPosition;
         }
 
-        internal static bool q7DW(LayoutGraph graph, HierarchicalLayoutContext context, Node node1, Node node2, bool aggressiveConstraints, z7Lu core)
+        internal static bool q7DW(LayoutGraph graph, HierarchicalLayoutContext context, Node node1, Node node2, bool aggressiveConstraints, HierarchicalEdgeLabelHandler core)
         {
             if (node1 != null && node2 != null)
             {
@@ -64,7 +64,7 @@ namespace W3
         /// The vertical spans, widened by the insets and by the minimum distance around node1 only,
         /// are compared as half-open intervals, so touching spans do not overlap.
         /// </summary>
-        private static bool Overlaps(HierarchicalLayoutContext layoutContext, Node node1, Node node2, z7Lu core)
+        private static bool Overlaps(HierarchicalLayoutContext layoutContext, Node node1, Node node2, HierarchicalEdgeLabelHandler core)
         {
             if (node1 == null || node2 == null)
             {
@@ -85,7 +85,7 @@ namespace W3
             return layoutContext.GetNodeContext(node).PortConstraint;
         }
 
-        private static double GetMinimumDistance(Node node1, Node node2, HierarchicalLayoutContext layoutContext, z7Lu core)
+        private static double GetMinimumDistance(Node node1, Node node2, HierarchicalLayoutContext layoutContext, HierarchicalEdgeLabelHandler core)
         {
             HierarchicalLayoutNodeContext nodeContext = layoutContext.GetNodeContext(node1);
             HierarchicalLayoutNodeContext nodeContext2 = layoutContext.GetNodeContext(node2);

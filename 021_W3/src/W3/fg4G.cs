@@ -104,7 +104,7 @@ namespace W3 {
         /// long enough to read the edge's labels and is then hidden again, so the hidden state
         /// stays as it was.
         /// </summary>
-        private bool CanPlaceImmediately(zaldaNia.Layout.Graph.LayoutGraph graph, z7Lu bends, Node node) {
+        private bool CanPlaceImmediately(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalEdgeLabelHandler bends, Node node) {
             hider.Unhide(node, true);
             Edge edge = node.eX3H;
 
@@ -372,7 +372,7 @@ namespace W3 {
             var layers = context.Layers;
             YList<SplitScheme> ns = new YList<SplitScheme>();
             immediateSchemes = new YList<SplitScheme>();
-            z7Lu bends = z7Lu.l7Lo(graph);
+            HierarchicalEdgeLabelHandler bends = HierarchicalEdgeLabelHandler.l7Lo(graph);
             bool createdUpperLayer = false;
             bool createdLowerLayer = false;
             foreach (Node node in parents) {
@@ -481,7 +481,7 @@ namespace W3 {
         /// <param name="ncs">Process node's nodes.</param>
         private SplitScheme SelectClassifications(zaldaNia.Layout.Graph.LayoutGraph graph,
                                              zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context,
-                                             z7Lu bends,
+                                             HierarchicalEdgeLabelHandler bends,
                                              Node node,
                                              YList<Node> ncs) {
             var layers = context.Layers;

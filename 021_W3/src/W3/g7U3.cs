@@ -1,3 +1,3 @@
 // g7U3 is the other version's name of EdgeLabelGroup (the labels of one edge end arranged beside its
-// node, registered with z7Lu); its callers are joined to it here.
+// node, registered with HierarchicalEdgeLabelHandler); its callers are joined to it here.
 global using g7U3 = W3.EdgeLabelGroup;

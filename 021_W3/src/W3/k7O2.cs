@@ -17,7 +17,7 @@ namespace W3
 
 		private H7ao graphModifier;
 
-		private z7Lu nodeLabelData;
+		private HierarchicalEdgeLabelHandler nodeLabelData;
 
 		private LayoutGrid columnData;
 
@@ -35,7 +35,7 @@ namespace W3
 			graphModifier = modifier;
 		}
 
-		internal void u7O7(z7Lu labelData)
+		internal void u7O7(HierarchicalEdgeLabelHandler labelData)
 		{
 			nodeLabelData = labelData;
 		}

@@ -1,4 +1,4 @@
-// Data keys that W3/z7Lu.cs takes from the library's key registry.
+// Data keys that W3/HierarchicalEdgeLabelHandler.cs takes from the library's key registry.
 using System.Collections.Generic;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;
@@ -12,7 +12,7 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind HandlerDataKey.</summary>
-    internal static readonly ValueDataKey<z7Lu> DXWk = new ValueDataKey<z7Lu>("bXdP.DXWk");
+    internal static readonly ValueDataKey<HierarchicalEdgeLabelHandler> DXWk = new ValueDataKey<HierarchicalEdgeLabelHandler>("bXdP.DXWk");
     /// <summary>The key behind R7mP.</summary>
     internal static readonly NodeDataKey<List<EQJ>> OXWh = new NodeDataKey<List<EQJ>>("bXdP.OXWh");
   }

@@ -22,7 +22,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     /// <summary>
     /// Kept for the run; k7O2 reads the port labels from the label support of its own version
-    /// (z7Lu, set through u7O7), which this plain label support is not.
+    /// (HierarchicalEdgeLabelHandler, set through u7O7), which this plain label support is not.
     /// </summary>
     internal void SetLabelSupport(LabelLayoutSupport support) => labelSupport = support;
 

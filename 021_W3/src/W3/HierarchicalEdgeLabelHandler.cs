@@ -14,13 +14,13 @@ namespace W3
     /// moves labels to their final positions. An instance is stored in the graph context under
     /// HandlerDataKey so static helpers can reach it.
     /// </summary>
-    internal class z7Lu
+    internal class HierarchicalEdgeLabelHandler
     {
         // This data key is used to store an instance of this class as item data
         // in a layout graph in order to give access to edge label update instances
         // that have been created by this class instance
         [NotNull]
-        private static readonly ValueDataKey<z7Lu> HandlerDataKey = bXdP.DXWk;
+        private static readonly ValueDataKey<HierarchicalEdgeLabelHandler> HandlerDataKey = bXdP.DXWk;
 
         // Key for node item data that keeps track of edge labels within a node
         [NotNull] internal static readonly NodeDataKey<List<EQJ>> R7mP = bXdP.OXWh;
@@ -62,7 +62,7 @@ namespace W3
 
         private Myk<EQJ, Edge> labelToEdge;
 
-        internal z7Lu(LayoutGraph graph, EdgeLabelOrientationSupport filter, GridPortSupport raggedLineCalculator, k7O2 eventHandler, i7fV centerLabelStorage, double labelGap, double edgeGap, bool centerPlacementDeterminesBendPositions)
+        internal HierarchicalEdgeLabelHandler(LayoutGraph graph, EdgeLabelOrientationSupport filter, GridPortSupport raggedLineCalculator, k7O2 eventHandler, i7fV centerLabelStorage, double labelGap, double edgeGap, bool centerPlacementDeterminesBendPositions)
         {
             this.parentFilter = filter;
             this.raggedLineCalculator = raggedLineCalculator;
@@ -121,7 +121,7 @@ namespace W3
         /// Stores a label element handler instance as item data in a given layout graph 
         /// in order the label element filter and the edge labeling algorithm have access to it. 
         /// </summary>
-        internal static void i7LM(z7Lu eventHandler, LayoutGraph graph)
+        internal static void i7LM(HierarchicalEdgeLabelHandler eventHandler, LayoutGraph graph)
         {
             graph.Context.AddData(HandlerDataKey, eventHandler);
         }
@@ -133,14 +133,14 @@ namespace W3
         {
             if (graph != null && graph.Context.GetData(HandlerDataKey) != null)
             {
-                graph.Context.Remove<z7Lu>(HandlerDataKey);
+                graph.Context.Remove<HierarchicalEdgeLabelHandler>(HandlerDataKey);
             }
         }
 
         /// <summary>
         /// Unconditionally restores the bounds of label dummy node to their original values.
         /// </summary>
-        internal static void V7L8(Node node, LayoutGraph graph, z7Lu instance)
+        internal static void V7L8(Node node, LayoutGraph graph, HierarchicalEdgeLabelHandler instance)
         {
             if (instance == null)
             {
@@ -196,7 +196,7 @@ namespace W3
         /// Retrieves a label element handler of a given layout graph if possible.
         /// </summary>
         /// <returns><b>null</b> if there is no such handler.</returns>
-        internal static z7Lu l7Lo(LayoutGraph graph)
+        internal static HierarchicalEdgeLabelHandler l7Lo(LayoutGraph graph)
         {
             return graph.Context.GetData(HandlerDataKey);
         }
@@ -342,7 +342,7 @@ namespace W3
                     var nl = storage.XyS1(node.YX3r);
                     if (nl != null)
                     {
-                        foreach (var elj in z7Lu.FilterLabels(labels, reversed? LabelAlongEdgePlacements.AtTarget 
+                        foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed? LabelAlongEdgePlacements.AtTarget 
                                                                        : LabelAlongEdgePlacements.AtSource))
                         {
                             var side = new C7Np(elj, reversed, nl, minimumDistance, assocEdge);
@@ -366,7 +366,7 @@ namespace W3
                     var nl = storage.XyS1(node.aX3P);
                     if (nl != null)
                     {
-                        foreach (var elj in z7Lu.FilterLabels(labels, reversed
+                        foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed
                             ? LabelAlongEdgePlacements.AtSource
                             : LabelAlongEdgePlacements.AtTarget))
                         {
@@ -388,7 +388,7 @@ namespace W3
                 if (numberOfAssignedLabels == labels.Count)
                 {
                     //all labels are handled by mapping the dummy and its space to the end
-                    z7Lu.V7L8(node, graph, this);
+                    HierarchicalEdgeLabelHandler.V7L8(node, graph, this);
                 }
                 else if (numberOfAssignedLabels > 0)
                 {
@@ -448,7 +448,7 @@ namespace W3
         /// </summary>
         internal static List<C7Np> d7Lv(Node node, LayoutGraph graph)
         {
-            return z7Lu.l7Lo(graph).q7LT(node);
+            return HierarchicalEdgeLabelHandler.l7Lo(graph).q7LT(node);
         }
 
         /// <summary>
@@ -614,7 +614,7 @@ namespace W3
 
                 var sourceIsBend = sourceNodeContext.Type == HierarchicalLayoutNodeType.Bend;
                 var targetIsBend = targetNodeContext.Type == HierarchicalLayoutNodeType.Bend;
-                var isCP = sourceIsBend && z7Lu.IsInCriticalChannel(sourceNodeContext, context, sameLayerEdgeManager);
+                var isCP = sourceIsBend && HierarchicalEdgeLabelHandler.IsInCriticalChannel(sourceNodeContext, context, sameLayerEdgeManager);
 
                 // Only edges that start at a real node, start in a critical channel, or (unless
                 // center placement determines bends) run from a bend into a real node are looked
@@ -650,7 +650,7 @@ namespace W3
                             else if (!this.centerPlacementDeterminesBendPositions
                                     && !targetIsBend
                                     && layers[sourceNodeContext.Layer].Type != HierarchicalLayoutLayerType.Label
-                                    && z7Lu.HasEndLabel(ec, labels, false))
+                                    && HierarchicalEdgeLabelHandler.HasEndLabel(ec, labels, false))
                             {
                                 createNodeForLayer.Add(sourceEdgeLayer);
                             }
@@ -662,7 +662,7 @@ namespace W3
                         }
                         else if (!this.centerPlacementDeterminesBendPositions
                             && layers[targetNodeContext.Layer].Type != HierarchicalLayoutLayerType.Label
-                            && z7Lu.HasEndLabel(ec, labels, true))
+                            && HierarchicalEdgeLabelHandler.HasEndLabel(ec, labels, true))
                         {
                             createNodeForLayer.Add(sourceEdgeLayer);
                         }
@@ -790,7 +790,7 @@ namespace W3
                             {
                                 relatedLabelNode = node2labels[reversed ? 0 : sum - 1];
                             }
-                            else if (z7Lu.GetPlacementIndex(preferred) == LabelAlongEdgePlacements.Anywhere)
+                            else if (HierarchicalEdgeLabelHandler.GetPlacementIndex(preferred) == LabelAlongEdgePlacements.Anywhere)
                             {
                                 relatedLabelNode = node2labels[sum / 2];
                             }
@@ -799,7 +799,7 @@ namespace W3
                                 relatedLabelNode = node2labels[0];
                             }
 
-                            z7Lu.AddNodeLabel(relatedLabelNode, labs[i], this.nodeLabelMapping);
+                            HierarchicalEdgeLabelHandler.AddNodeLabel(relatedLabelNode, labs[i], this.nodeLabelMapping);
                         }
                     }
                 }
@@ -960,7 +960,7 @@ namespace W3
                 if (!this.thicknessAdjustedLabels.JYr(ec))
                 {
                     this.thicknessAdjustedLabels.hYP(ec);
-                    z7Lu.y7LI(elp, edge, context);
+                    HierarchicalEdgeLabelHandler.y7LI(elp, edge, context);
                 }
 
                 if (elp.AllowsOnEdge())
@@ -969,11 +969,11 @@ namespace W3
                 }
                 else if (elp.AllowsLeftOfEdge() ^ isReversed)
                 {
-                    maxWidthL = System.Math.Max(maxWidthL, ec.Width + z7Lu.y7mu(ec));
+                    maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
                 }
                 else
                 {
-                    maxWidth1 = System.Math.Max(maxWidth1, ec.Width + z7Lu.y7mu(ec));
+                    maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
                 }
             }
 
@@ -1020,7 +1020,7 @@ namespace W3
                     }
 
                     var elp = ec.pQF;
-                    if (z7Lu.GetPlacementIndex(elp) != colIndex)
+                    if (HierarchicalEdgeLabelHandler.GetPlacementIndex(elp) != colIndex)
                     {
                         continue;
                     }
@@ -1042,13 +1042,13 @@ namespace W3
                 for (var j = 0; j < labelsL1.Count; ++j)
                 {
                     var ec = labelsL1[j];
-                    ec.mQv(maxWidth1 + z7Lu.y7mu(ec), 0);
+                    ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.y7mu(ec), 0);
                     this.StackLabel(ec, borderLine);
                 }
                 for (var j = 0; j < labelsR1.Count; ++j)
                 {
                     var ec = labelsR1[j];
-                    ec.mQv(maxWidth1 - ec.Width - z7Lu.y7mu(ec), 0);
+                    ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.y7mu(ec), 0);
                     this.StackLabel(ec, borderLine);
                 }
                 for (var j = 0; j < labelsC1.Count; ++j)
@@ -1134,7 +1134,7 @@ namespace W3
                     if (!this.thicknessAdjustedLabels.JYr(ec))
                     {
                         this.thicknessAdjustedLabels.hYP(ec);
-                        z7Lu.y7LI(elp, assocEdge, context);
+                        HierarchicalEdgeLabelHandler.y7LI(elp, assocEdge, context);
                     }
 
                     if (elp.AllowsOnEdge())
@@ -1143,11 +1143,11 @@ namespace W3
                     }
                     else if (elp.AllowsLeftOfEdge() ^ isReversed)
                     {
-                        maxWidthL = System.Math.Max(maxWidthL, ec.Width + z7Lu.y7mu(ec));
+                        maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
                     }
                     else
                     {
-                        maxWidth1 = System.Math.Max(maxWidth1, ec.Width + z7Lu.y7mu(ec));
+                        maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
                     }
                 }
 
@@ -1185,7 +1185,7 @@ namespace W3
                         var ec = lablesArray[j];
                         var isReversed = this.IsOnReversedSide(ec, assocEdge, reversed, portAssignment, context);
                         var elp = ec.pQF;
-                        if (z7Lu.GetPlacementIndex(elp) != colIndex)
+                        if (HierarchicalEdgeLabelHandler.GetPlacementIndex(elp) != colIndex)
                         {
                             continue;
                         }
@@ -1207,13 +1207,13 @@ namespace W3
                     for (var j = 0; j < labelsL.Count; ++j)
                     {
                         var ec = labelsL[j];
-                        ec.mQv(maxWidth1 + z7Lu.y7mu(ec), 0);
+                        ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.y7mu(ec), 0);
                         this.StackLabel(ec, borderLine);
                     }
                     for (var j = 0; j < labelsR.Count; ++j)
                     {
                         var ec = labelsR[j];
-                        ec.mQv(maxWidth1 - ec.Width - z7Lu.y7mu(ec), 0);
+                        ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.y7mu(ec), 0);
                         this.StackLabel(ec, borderLine);
                     }
                     for (var j = 0; j < lablesC.Count; ++j)
@@ -1391,7 +1391,7 @@ namespace W3
         {
             foreach (var node in graph.Nodes)
             {
-                var arrowLabels = z7Lu.d7Lv(node, graph);
+                var arrowLabels = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
                 if (arrowLabels == null || vu.yR(arrowLabels))
                 {
                     continue;
@@ -1468,13 +1468,13 @@ namespace W3
 
             // The mapping is taken out of the context before it is disposed at the end, so nobody
             // reads a disposed map.
-            graph.Context.Remove(z7Lu.R7mP);
+            graph.Context.Remove(HierarchicalEdgeLabelHandler.R7mP);
 
             var copyLabelsToPorts = this.labelHandler.o7Oy();
 
             foreach (var node in graph.Nodes)
             {
-                var labels = z7Lu.GetNodeLabels(node, this.nodeLabelMapping);
+                var labels = HierarchicalEdgeLabelHandler.GetNodeLabels(node, this.nodeLabelMapping);
                 if (labels == null || labels.Length == 0)
                 {
                     continue;
@@ -1549,7 +1549,7 @@ namespace W3
             var first = rXAg.lXA1(pp, 0);
             var pathCount = rXAg.GXAl(pp);
 
-            var causesProblems = z7Lu.UsesNonOrthogonalSelfLoopStyle(edge, context);
+            var causesProblems = HierarchicalEdgeLabelHandler.UsesNonOrthogonalSelfLoopStyle(edge, context);
             if (edge.SelfLoop &&
                 first.IsHorizontal(1e-08)
                 && (causesProblems || pathCount == 3))
@@ -1788,13 +1788,13 @@ namespace W3
                         //LminYY will always mark the top or bottom (at a certain moment)
                         //that is not harmed by the swaps
                         var yy = posTexts ? LminYY : LminYY - lHeight;
-                        l.mQv(x - lWidth - z7Lu.y7mu(l), yy);
+                        l.mQv(x - lWidth - HierarchicalEdgeLabelHandler.y7mu(l), yy);
                         LminYY += (lHeight + this.labelGap) * (posTexts ? 1 : -1);
                     }
                     else
                     {
                         var yy = posTexts ? RminYY : RminYY - lHeight;
-                        l.mQv(x + z7Lu.y7mu(l), yy);
+                        l.mQv(x + HierarchicalEdgeLabelHandler.y7mu(l), yy);
                         RminYY += (lHeight + this.labelGap) * (posTexts ? 1 : -1);
                     }
                 }
@@ -1816,11 +1816,11 @@ namespace W3
         {
             if (horizontal)
             {
-                Sh.dI(ar, z7Lu.reverseComparer.Compare);
+                Sh.dI(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
             }
             else
             {
-                Sh.dI(ar, z7Lu.forwardComparer.Compare);
+                Sh.dI(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
             }
         }
 
@@ -1828,11 +1828,11 @@ namespace W3
         {
             if (horizontal)
             {
-                cgB.Jgz(list, z7Lu.reverseComparer);
+                cgB.Jgz(list, HierarchicalEdgeLabelHandler.reverseComparer);
             }
             else
             {
-                cgB.Jgz(list, z7Lu.forwardComparer);
+                cgB.Jgz(list, HierarchicalEdgeLabelHandler.forwardComparer);
             }
         }
 
@@ -1963,13 +1963,13 @@ namespace W3
                         //LminXX will always mark the top or bottom (at a certain moment)
                         //that is not harmed by the swaps
                         var xx = posH ? LminXX : LminXX - cWide;
-                        c.mQv(xx, varY - cHigh - z7Lu.y7mu(c));
+                        c.mQv(xx, varY - cHigh - HierarchicalEdgeLabelHandler.y7mu(c));
                         LminXX += (cWide + this.labelGap) * (posH ? 1 : -1);
                     }
                     else
                     {
                         var xx = posH ? RminXX : RminXX - cWide;
-                        c.mQv(xx, varY + z7Lu.y7mu(c));
+                        c.mQv(xx, varY + HierarchicalEdgeLabelHandler.y7mu(c));
                         RminXX += (cWide + this.labelGap) * (posH ? 1 : -1);
                     }
                 }
@@ -2073,7 +2073,7 @@ namespace W3
                         if (!this.thicknessAdjustedLabels.JYr(orderedLabels[i]))
                         {
                             this.thicknessAdjustedLabels.hYP(orderedLabels[i]);
-                            z7Lu.y7LI(preferred, edge, context);
+                            HierarchicalEdgeLabelHandler.y7LI(preferred, edge, context);
                         }
 
                         this.parentFilter.MemorizeLabel(graph, orderedLabels[i], sideOfEdge);
@@ -2117,7 +2117,7 @@ namespace W3
                             }
                             else if (!edgeBased)
                             {
-                                lrMaxValues[ab] += z7Lu.y7mu(item);
+                                lrMaxValues[ab] += HierarchicalEdgeLabelHandler.y7mu(item);
                             }
 
                             lrMaxValues[ab] += item.Width;
@@ -2125,7 +2125,7 @@ namespace W3
                             var cm = item.Height;
                             if (edgeBased)
                             {
-                                cm += z7Lu.y7mu(item);
+                                cm += HierarchicalEdgeLabelHandler.y7mu(item);
                             }
 
                             lrMaxOfWOrHValues[multiplyingIndex] =
@@ -2139,13 +2139,13 @@ namespace W3
                             }
                             else if (edgeBased)
                             {
-                                lrMaxOfWOrHValues[multiplyingIndex] += z7Lu.y7mu(item);
+                                lrMaxOfWOrHValues[multiplyingIndex] += HierarchicalEdgeLabelHandler.y7mu(item);
                             }
                             lrMaxOfWOrHValues[multiplyingIndex] += item.Height;
                             var cm = item.Width;
                             if (!edgeBased)
                             {
-                                cm += z7Lu.y7mu(item);
+                                cm += HierarchicalEdgeLabelHandler.y7mu(item);
                             }
                             lrMaxValues[ab] = System.Math.Max(lrMaxValues[ab], cm);
                         }
@@ -2262,7 +2262,7 @@ namespace W3
             if (source != null && target != null)
             {
                 var sctx = context.GetNodeContext(source);
-                var edges = z7Lu.FindParallelEdges(source, target, context);
+                var edges = HierarchicalEdgeLabelHandler.FindParallelEdges(source, target, context);
                 foreach (var e in edges)
                 {
                     var isProxySource = sctx.Type == HierarchicalLayoutNodeType.SameLayerSideProxy
@@ -2362,7 +2362,7 @@ namespace W3
         {
             var ec = context.GetEdgeContext(edge);
             return ec.EdgeDescriptor.RoutingStyleDescriptor.SameLayerEdgeRoutingStyle == RoutingStyle.Octilinear
-                 ? (HierarchicalLayoutCore.GetEdgeConnectionOffset(ec) / z7Lu.Sqrt2)
+                 ? (HierarchicalLayoutCore.GetEdgeConnectionOffset(ec) / HierarchicalEdgeLabelHandler.Sqrt2)
                  : 0;
         }
 
