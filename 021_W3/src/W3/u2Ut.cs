@@ -10,7 +10,7 @@ namespace W3
 	/// Builds the orthogonal-shape flow network for a planar embedding with stair-shaped port
 	/// bundles, solves it, and writes each edge's bend string and length back into the embedding.
 	/// </summary>
-	internal class u2Ut : D2bK
+	internal class u2Ut : OrthogonalShapeFlowSolver
 	{
 		public u2Ut()
 		{
@@ -234,7 +234,7 @@ namespace W3
 						{
 							portNodes[index] = network.CreateNode();
 							zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,portNodes[index]);
-							costs[supplyEdge] = D2bK.r2aT;
+							costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 							networkEdges.Add(new a2KJ(supplyEdge,1));
 							supply++;
 							edgeToPortNode[outEdge] = portNodes[index];
@@ -254,7 +254,7 @@ namespace W3
 							if (edge == firstEdge)
 							{
 								zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,portNodes[j]);
-								costs[supplyEdge] = D2bK.r2aT;
+								costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 								networkEdges.Add(new a2KJ(supplyEdge,2));
 								supply += 2;
 							}
@@ -294,14 +294,14 @@ namespace W3
 							if (excess > 0)
 							{
 								zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,stairNode);
-								costs[supplyEdge] = D2bK.r2aT;
+								costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 								networkEdges.Add(new a2KJ(supplyEdge,excess));
 								supply += excess;
 							}
 							else if (excess < 0)
 							{
 								zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(stairNode,sink);
-								costs[demandEdge] = D2bK.r2aT;
+								costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
 								networkEdges.Add(new a2KJ(demandEdge,-excess));
 							}
 							// The first edge of a stair sequence keeps its earlier port; the rest
@@ -322,14 +322,14 @@ namespace W3
 					if (balance > 0)
 					{
 						zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,vertexNode);
-						costs[supplyEdge] = D2bK.r2aT;
+						costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 						networkEdges.Add(new a2KJ(supplyEdge,balance));
 						supply += balance;
 					}
 					if (balance < 0)
 					{
 						zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(vertexNode,sink);
-						costs[demandEdge] = D2bK.r2aT;
+						costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
 						networkEdges.Add(new a2KJ(demandEdge,-balance));
 					}
 				}
@@ -344,20 +344,20 @@ namespace W3
 				if (face.GetEdges().Count < 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,faceNode);
-					costs[supplyEdge] = D2bK.r2aT;
+					costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new a2KJ(supplyEdge,4 - face.GetEdges().Count));
 					supply += 4 - face.GetEdges().Count;
 				}
 				if (face.GetEdges().Count > 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceNode,sink);
-					costs[demandEdge] = D2bK.r2aT;
+					costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new a2KJ(demandEdge,face.GetEdges().Count - 4));
 				}
 				if (K2aO.GetOuterFace() == face)
 				{
 					zaldaNia.Layout.Graph.Edge outerDemandEdge = network.CreateEdge(faceNode,sink);
-					costs[outerDemandEdge] = D2bK.r2aT;
+					costs[outerDemandEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new a2KJ(outerDemandEdge,face.GetEdges().Count + 4));
 				}
 				faceNodes[face] = faceNode;
@@ -377,7 +377,7 @@ namespace W3
 					networkEdges.Add(new a2KJ(dualEdge,int.MaxValue));
 					zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[faceEdge];
 					zaldaNia.Layout.Graph.Edge portEdge = network.CreateEdge(portNode,faceNode);
-					costs[portEdge] = D2bK.r2aT;
+					costs[portEdge] = OrthogonalShapeFlowSolver.r2aT;
 					// Port edges from nodes where IsOriginal holds get capacity 0, so they carry no
 					// angle flow.
 					if (K2aO.IsOriginal(faceEdge.Source))
@@ -411,7 +411,7 @@ namespace W3
 							nodeNames[helperNode] = "H(" + node.Index + "," + nodeNames[faceNodes[face]] + ")";
 							edgeToHelperNode[outEdge] = helperNode;
 							zaldaNia.Layout.Graph.Edge helperEdge = network.CreateEdge(helperNode,portNode);
-							costs[helperEdge] = D2bK.r2aT;
+							costs[helperEdge] = OrthogonalShapeFlowSolver.r2aT;
 							networkEdges.Add(new a2KJ(helperEdge,1));
 							G2aD[outEdge] = helperEdge;
 							cursor.Next();
@@ -449,11 +449,11 @@ namespace W3
 							networkEdges.Add(new a2KJ(rightFaceEdge,1));
 							B2aG[previous] = rightFaceEdge;
 							zaldaNia.Layout.Graph.Edge leftEdge = network.CreateEdge(leftNode,edgeToHelperNode[previous]);
-							costs[leftEdge] = D2bK.r2aT;
+							costs[leftEdge] = OrthogonalShapeFlowSolver.r2aT;
 							zaldaNia.Layout.Graph.Edge rightEdge = network.CreateEdge(rightNode,edgeToHelperNode[current]);
 							// The cost here is set on leftEdge again; rightEdge keeps whatever
 							// cost the map holds by default.
-							costs[leftEdge] = D2bK.r2aT;
+							costs[leftEdge] = OrthogonalShapeFlowSolver.r2aT;
 							if (lastLeft != null)
 							{
 								s2aj[leftEdge] = lastLeft;
@@ -587,18 +587,18 @@ namespace W3
 				// The shape lists this edge's corner bends, then its dual bends in each direction,
 				// then the reverse edge's corner bends; each count becomes that many copies of its
 				// direction char.
-				D2bK.k2a7(shape,rightFlow,'<');
-				D2bK.k2a7(shape,leftFlow,'>');
+				OrthogonalShapeFlowSolver.k2a7(shape,rightFlow,'<');
+				OrthogonalShapeFlowSolver.k2a7(shape,leftFlow,'>');
 				int dualFlow = flows[m2ar[edge]];
 				int reverseDualFlow = flows[m2ar[reverse]];
-				D2bK.k2a7(shape,reverseDualFlow,'>');
-				D2bK.k2a7(shape,dualFlow,'<');
+				OrthogonalShapeFlowSolver.k2a7(shape,reverseDualFlow,'>');
+				OrthogonalShapeFlowSolver.k2a7(shape,dualFlow,'<');
 				leftEdge = v2aQ[reverse];
 				rightEdge = B2aG[reverse];
 				int reverseLeftFlow = leftEdge == null ? 0 : flows[leftEdge];
 				int reverseRightFlow = rightEdge == null ? 0 : flows[rightEdge];
-				D2bK.k2a7(shape,reverseLeftFlow,'<');
-				D2bK.k2a7(shape,reverseRightFlow,'>');
+				OrthogonalShapeFlowSolver.k2a7(shape,reverseLeftFlow,'<');
+				OrthogonalShapeFlowSolver.k2a7(shape,reverseRightFlow,'>');
 				// Each bend is written once on the edge and once on its reverse, so the total is
 				// halved below.
 				c2aJ += shape.Length;

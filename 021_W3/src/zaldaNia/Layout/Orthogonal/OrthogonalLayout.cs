@@ -633,7 +633,7 @@ namespace zaldaNia.Layout.Orthogonal
                     }
                     else
                     {
-                        D2bK strictShape = new D2bK();
+                        OrthogonalShapeFlowSolver strictShape = new OrthogonalShapeFlowSolver();
                         strictShape.F2a5(parallelRoutes);
                         strictShape.f2aA(UniformPortAssignment);
                         strictShape.G2au(basicQuality);

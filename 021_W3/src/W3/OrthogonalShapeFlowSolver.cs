@@ -4,7 +4,7 @@ namespace W3;
 /// Computes the bends of the edges and the angles between adjacent edges of a planar embedding
 /// by solving a min-cost flow problem on the nodes and faces.
 /// </summary>
-internal class D2bK : M2Fz, k2hL
+internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
 {
     protected zaldaNia.Layout.Graph.LayoutGraph f2aP;
 
@@ -55,7 +55,7 @@ internal class D2bK : M2Fz, k2hL
 
     private long maximumDuration = 9223372036854775807L;
 
-    public D2bK()
+    public OrthogonalShapeFlowSolver()
     {
         T2an = new I2U7();
     }
@@ -1505,7 +1505,7 @@ internal class D2bK : M2Fz, k2hL
         }
     }
 
-    static D2bK()
+    static OrthogonalShapeFlowSolver()
     {
         // Every supply, demand and angle arc in the flow network gets this cost; the bend arcs in
         // jNSB use GetEdgeCost instead.
