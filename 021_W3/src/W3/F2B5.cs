@@ -3,8 +3,8 @@ namespace W3
     internal interface F2B5
     {
         /// <summary>
-        /// The owner-changed object is passed with both the old and the new J267 location.
+        /// The owner-changed object is passed with both the old and the new AxisSegments location.
         /// </summary>
-        void vNiU(OrthogonalRepresentation ownerChangedObject, J267 oldLocation, J267 newLocation);
+        void vNiU(OrthogonalRepresentation ownerChangedObject, AxisSegments oldLocation, AxisSegments newLocation);
     }
 }

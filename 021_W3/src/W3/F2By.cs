@@ -5,6 +5,6 @@ namespace W3
 				/// </summary>
 				internal interface F2By
     {
-        void kNDd(OrthogonalRepresentation ownerChangedObject, J267 oldLocation, J267 newLocation);
+        void kNDd(OrthogonalRepresentation ownerChangedObject, AxisSegments oldLocation, AxisSegments newLocation);
     }
 }

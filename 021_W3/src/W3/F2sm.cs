@@ -147,8 +147,8 @@ namespace W3
 		{
 			// Each candidate rebuilds segments from layoutData. Any coordinates are read before
 			// r26y releases the segments.
-			J267 horizontal = new J267(0, layoutData);
-			J267 vertical = new J267(1, layoutData);
+			AxisSegments horizontal = new AxisSegments(0, layoutData);
+			AxisSegments vertical = new AxisSegments(1, layoutData);
 			SetConstructionTime(t2sv() + (int)timer.f1l());
 			timer.F11();
 			if (preprocessor != null)
@@ -202,7 +202,7 @@ namespace W3
 			return candidate;
 		}
 
-		public static void m2s1(J267 segments, string name)
+		public static void m2s1(AxisSegments segments, string name)
 		{
 		}
 
@@ -256,7 +256,7 @@ namespace W3
 			private double squaredEdgeLengths;
 			private double area;
 
-			internal LayoutCandidate(J267 horizontal, J267 vertical, LayoutGraph graph)
+			internal LayoutCandidate(AxisSegments horizontal, AxisSegments vertical, LayoutGraph graph)
 			{
 				locations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
 				foreach (Node node in graph.Nodes)

@@ -9,13 +9,13 @@ namespace W3
 	/// </summary>
 	internal sealed  class I2B7 : F2B5
 	{
-		public void vNiU(OrthogonalRepresentation data, J267 horizontal, J267 vertical)
+		public void vNiU(OrthogonalRepresentation data, AxisSegments horizontal, AxisSegments vertical)
 		{
 			P2BX(horizontal);
 			P2BX(vertical);
 		}
 
-		public void P2BX(J267 segments)
+		public void P2BX(AxisSegments segments)
 		{
 			LayoutGraph graph = segments.e26i();
 			int[] supply = new int[graph.Nodes.Count];

@@ -8,12 +8,12 @@ namespace W3
 	internal class K269
 	{
 		protected OrthogonalRepresentation t26f;
-		protected J267 b260;
-		protected J267 O26I;
+		protected AxisSegments b260;
+		protected AxisSegments O26I;
 		protected LayoutGraph w26Z;
 		protected IMapper<Node, B2Ba> G26s;
 
-		public K269(J267 first, J267 second)
+		public K269(AxisSegments first, AxisSegments second)
 		{
 			b260 = first;
 			O26I = second;
@@ -49,7 +49,7 @@ namespace W3
 			LinkSegmentEnds(O26I, b260);
 		}
 
-		private void LinkSegmentEnds(J267 segments, J267 crossSegments)
+		private void LinkSegmentEnds(AxisSegments segments, AxisSegments crossSegments)
 		{
 			foreach (B2Ba segment in segments.c26O())
 			{
@@ -67,7 +67,7 @@ namespace W3
 		/// The sum of edge lengths along both axes is measured as target minus source. Edges
 		/// pointing in the opposite chain directions are not counted.
 		/// </summary>
-		public static int p26k(OrthogonalRepresentation data, J267 horizontal, J267 vertical)
+		public static int p26k(OrthogonalRepresentation data, AxisSegments horizontal, AxisSegments vertical)
 		{
 			int total = 0;
 			foreach (Edge edge in data.GetGraph().Edges)

@@ -15,8 +15,8 @@ namespace W3
 	internal sealed class b2K4 : F2By
 	{
 		private MarkableRepresentation graph;
-		private J267 firstConstraints;
-		private J267 secondConstraints;
+		private AxisSegments firstConstraints;
+		private AxisSegments secondConstraints;
 		private YList<Face> excludedNodes;
 		private RandomSource randomizer;
 
@@ -35,7 +35,7 @@ namespace W3
 			randomizer = value;
 		}
 
-		public void kNDd(OrthogonalRepresentation topology, J267 first, J267 second)
+		public void kNDd(OrthogonalRepresentation topology, AxisSegments first, AxisSegments second)
 		{
 			graph = (MarkableRepresentation)topology;
 			firstConstraints = first;
@@ -97,8 +97,8 @@ namespace W3
 					continue;
 				}
 
-				J267 nodeConstraints;
-				J267 edgeConstraints;
+				AxisSegments nodeConstraints;
+				AxisSegments edgeConstraints;
 				// An edge running in direction H2qC or K2qz takes its node path from the second
 				// constraint set and its edge segment from the first; every other direction takes
 				// the opposite pairing.

@@ -46,7 +46,7 @@ namespace W3
 		
 		private DateTime startTime;
 		private LayoutAbortController abortController;
-		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, AxisSegments horizontalGraph, AxisSegments verticalGraph)
 		{
 			startTime = TimeLimitClock.Start();
 			abortController = layoutGraph.GetGraph().Context.LayoutAbortController;
@@ -104,7 +104,7 @@ namespace W3
 			return t2BO() > TimeLimitClock.ElapsedMilliseconds(startTime);
 		}
 		
-		public void T2B1(OrthogonalRepresentation layoutGraph, J267 graph)
+		public void T2B1(OrthogonalRepresentation layoutGraph, AxisSegments graph)
 		{
 			// Runs before any constraint edges are added, since the sweep below inserts them all
 			// again.
@@ -321,9 +321,9 @@ namespace W3
 		#region Nested type: SweepLine
 		internal sealed class SweepLine
 		{
-			internal J267 graph;
+			internal AxisSegments graph;
 			internal YList<B2Ba> activeBounds;
-			internal SweepLine(J267 graph): base()
+			internal SweepLine(AxisSegments graph): base()
 			{
 				activeBounds = new YList<B2Ba>();
 				this.graph = graph;

@@ -9,9 +9,9 @@ namespace W3
 	internal sealed class c2Bj : F2By
 	{
 		private OrthogonalRepresentation layoutGraph;
-		private J267 horizontalGraph;
-		private J267 verticalGraph;
-		public void kNDd(OrthogonalRepresentation graph, J267 horizontal, J267 vertical)
+		private AxisSegments horizontalGraph;
+		private AxisSegments verticalGraph;
+		public void kNDd(OrthogonalRepresentation graph, AxisSegments horizontal, AxisSegments vertical)
 		{
 			layoutGraph = graph;
 			horizontalGraph = horizontal;
@@ -53,7 +53,7 @@ namespace W3
 				if ((layoutGraph.GetAngle(edge) == 2)) {
 					continue;
 				}
-				J267 sourceGraph, targetGraph;
+				AxisSegments sourceGraph, targetGraph;
 				if (layoutGraph.GetFirstDirection(edge) == y2qw.H2qC || layoutGraph.GetFirstDirection(edge) == y2qw.K2qz) {
 					sourceGraph = verticalGraph;
 					targetGraph = horizontalGraph;

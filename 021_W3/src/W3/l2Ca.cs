@@ -21,13 +21,13 @@ namespace W3
 			skipInitialCompaction = skip;
 		}
 		
-		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, AxisSegments horizontalGraph, AxisSegments verticalGraph)
 		{
 			A2C9(horizontalGraph);
 			A2C9(verticalGraph);
 		}
 		
-		public void A2C9(J267 graph)
+		public void A2C9(AxisSegments graph)
 		{
 			LayoutGraph layoutGraph = graph.e26i();
 			IMapper<Edge, int> edgeWeights = layoutGraph.CreateEdgeDataMap<int>();

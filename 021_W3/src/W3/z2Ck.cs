@@ -9,13 +9,13 @@ namespace W3
 	/// </summary>
 	internal sealed class z2Ck : F2B5
 	{
-		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, AxisSegments horizontalGraph, AxisSegments verticalGraph)
 		{
 			T2Ch(horizontalGraph);
 			T2Ch(verticalGraph);
 		}
 		
-		public void T2Ch(J267 graph)
+		public void T2Ch(AxisSegments graph)
 		{
 			LayoutGraph layoutGraph = graph.e26i();
 			IMapper<Node, double> positions = layoutGraph.CreateNodeDataMap<double>();
@@ -62,7 +62,7 @@ namespace W3
 			layoutGraph.DisposeDataMap<double>(positions);
 		}
 		
-		public void I2CV(J267 graph, IMapper<Node, double> positions, Node node, double position)
+		public void I2CV(AxisSegments graph, IMapper<Node, double> positions, Node node, double position)
 		{
 			positions[node] = position;
 			if ((position > 100000.0)) {

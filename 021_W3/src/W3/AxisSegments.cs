@@ -10,7 +10,7 @@ namespace W3
 	/// the chain direction, and it becomes one structure node. Structure edges carry minimum
 	/// separations and weights.
 	/// </summary>
-	internal sealed  class J267
+	internal sealed  class AxisSegments
 	{
 		private readonly int dimension;
 		private readonly OrthogonalRepresentation layoutData;
@@ -24,7 +24,7 @@ namespace W3
 		private int segmentCount;
 		private LayoutGraph structureGraph;
 
-		public J267(int dimension, OrthogonalRepresentation layoutData)
+		public AxisSegments(int dimension, OrthogonalRepresentation layoutData)
 		{
 			this.dimension = dimension;
 			this.layoutData = layoutData;
