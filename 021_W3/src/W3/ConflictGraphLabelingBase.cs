@@ -645,7 +645,7 @@ namespace W3
             foreach (Node node in graph.Nodes)
             {
                 RectD rectD = node.Layout.Bounds;
-                yList.Add(new Qy8m(node, rectD, FgZv.mgZU));
+                yList.Add(new OverlapCandidate(node, rectD, FgZv.mgZU));
                 InsetsD insetsD = NodeMarginSupport.GetMargins(graph, node);
                 // The margin rectangle is the node's bounds grown by its insets on each side. For
                 // example, bounds of (10,10,20,20) with insets of 5 on every side give
@@ -653,7 +653,7 @@ namespace W3
                 if (!InsetsD.Empty.Equals(insetsD))
                 {
                     RectD rectD2 = new RectD(rectD.X - insetsD.Left, rectD.Y - insetsD.Top, rectD.Width + insetsD.Left + insetsD.Right, rectD.Height + insetsD.Top + insetsD.Bottom);
-                    yList.Add(new Qy8m(node, rectD2, FgZv.qgZK));
+                    yList.Add(new OverlapCandidate(node, rectD2, FgZv.qgZK));
                 }
             }
 
@@ -661,7 +661,7 @@ namespace W3
             {
                 foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
                 {
-                    yList.Add(new Qy8m(edge, segment, FgZv.PgZn));
+                    yList.Add(new OverlapCandidate(edge, segment, FgZv.PgZn));
                 }
             }
 
@@ -700,22 +700,22 @@ namespace W3
                     double position3 = item3.Position;
                     PointD start = new PointD(position3, position2);
                     PointD end = new PointD(position3, num2);
-                    yList.Add(new Qy8m(grid, new LineSegment(start, end), FgZv.TgZb));
+                    yList.Add(new OverlapCandidate(grid, new LineSegment(start, end), FgZv.TgZb));
                     // The 0.001 threshold skips padding boxes that are empty or vanishingly thin.
                     if (item3.LeftPadding + num3 > 0.001)
                     {
                         RectD rectD3 = new RectD(start.X - num3, start.Y, num3 + item3.LeftPadding, num4);
-                        yList.Add(new Qy8m(grid, rectD3, FgZv.igZa));
+                        yList.Add(new OverlapCandidate(grid, rectD3, FgZv.igZa));
                     }
 
                     num3 = item3.RightPadding;
                 }
 
-                yList.Add(new Qy8m(grid, new LineSegment(new PointD(num, position2), new PointD(num, num2)), FgZv.TgZb));
+                yList.Add(new OverlapCandidate(grid, new LineSegment(new PointD(num, position2), new PointD(num, num2)), FgZv.TgZb));
                 if (num3 > 0.001)
                 {
                     RectD rectD4 = new RectD(num - num3, position2, num3, num4);
-                    yList.Add(new Qy8m(grid, rectD4, FgZv.igZa));
+                    yList.Add(new OverlapCandidate(grid, rectD4, FgZv.igZa));
                 }
 
                 double num5 = 0.0;
@@ -725,27 +725,27 @@ namespace W3
                     double position4 = item4.Position;
                     PointD pointD = new PointD(position, position4);
                     PointD pointD2 = new PointD(num, position4);
-                    yList.Add(new Qy8m(grid, new LineSegment(pointD, pointD2), FgZv.TgZb));
+                    yList.Add(new OverlapCandidate(grid, new LineSegment(pointD, pointD2), FgZv.TgZb));
                     if (num5 + item4.TopPadding > 0.001)
                     {
                         RectD rectD5 = new RectD(pointD.X, pointD.Y - num5, num6, num5 + item4.TopPadding);
-                        yList.Add(new Qy8m(grid, rectD5, FgZv.igZa));
+                        yList.Add(new OverlapCandidate(grid, rectD5, FgZv.igZa));
                     }
 
                     num5 = item4.BottomPadding;
                 }
 
-                yList.Add(new Qy8m(grid, new LineSegment(new PointD(position, num2), new PointD(num, num2)), FgZv.TgZb));
+                yList.Add(new OverlapCandidate(grid, new LineSegment(new PointD(position, num2), new PointD(num, num2)), FgZv.TgZb));
                 if (num5 > 0.001)
                 {
                     RectD rectD6 = new RectD(position, num2 - num5, num6, num5);
-                    yList.Add(new Qy8m(grid, rectD6, FgZv.igZa));
+                    yList.Add(new OverlapCandidate(grid, rectD6, FgZv.igZa));
                 }
 
                 // This rectangle covers the whole grid, from the leftmost column and top row to
                 // the far edges of the last column and row.
                 RectD rectD7 = new RectD(position, position2, num6, num4);
-                yList.Add(new Qy8m(grid, rectD7, FgZv.DgZ9));
+                yList.Add(new OverlapCandidate(grid, rectD7, FgZv.DgZ9));
             }
 
             foreach (Node node2 in bg6j.Nodes)
@@ -766,11 +766,11 @@ namespace W3
                         {
                             double num7 = DistanceToPath(labelCandidate, edge2);
                             OrientedRectangle enlargedBounds = EnlargeBounds(labelCandidate.Layout, num7);
-                            yList.Add(new Qy8m(edge2, labelCandidate, FgZv.rgZH, enlargedBounds));
+                            yList.Add(new OverlapCandidate(edge2, labelCandidate, FgZv.rgZH, enlargedBounds));
                         }
                         else
                         {
-                            yList.Add(new Qy8m(edge2, labelCandidate, FgZv.rgZH));
+                            yList.Add(new OverlapCandidate(edge2, labelCandidate, FgZv.rgZH));
                         }
                     }
                     else
@@ -782,18 +782,18 @@ namespace W3
                             if (nodeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                             {
                                 OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, SSU.BSH(node3.Layout.Bounds, labelCandidate.Layout));
-                                yList.Add(new Qy8m(node3, labelCandidate, FgZv.rgZH, enlargedBounds2));
+                                yList.Add(new OverlapCandidate(node3, labelCandidate, FgZv.rgZH, enlargedBounds2));
                             }
                             else
                             {
-                                yList.Add(new Qy8m(node3, labelCandidate, FgZv.rgZH));
+                                yList.Add(new OverlapCandidate(node3, labelCandidate, FgZv.rgZH));
                             }
                         }
                         else
                         {
                             // Candidates that belong neither to an edge label nor to a node label
                             // have a null owner. Sy8o then ignores their node overlaps.
-                            yList.Add(new Qy8m(null, labelCandidate, FgZv.rgZH));
+                            yList.Add(new OverlapCandidate(null, labelCandidate, FgZv.rgZH));
                         }
                     }
                 }
@@ -1097,7 +1097,7 @@ namespace W3
         /// Class used for our internal representation of overlap candidates.
         /// It contains the owning object and the kind of feature.
         /// </summary>
-        internal sealed class Qy8m : IPlaneObject
+        internal sealed class OverlapCandidate : IPlaneObject
         {
             private readonly object owner;
             private readonly IPlaneObject planeObject;
@@ -1105,12 +1105,12 @@ namespace W3
             private readonly LabelCandidate candidate;
             private readonly OrientedRectangle orientedBounds;
 
-            internal Qy8m(object owner, RectD bounds, FgZv feature)
+            internal OverlapCandidate(object owner, RectD bounds, FgZv feature)
                 : this(owner, new NodeMap<RectD>(bounds, bounds), feature)
             {
             }
 
-            internal Qy8m(object owner, IPlaneObject planeObject, FgZv feature)
+            internal OverlapCandidate(object owner, IPlaneObject planeObject, FgZv feature)
             {
                 this.owner = owner;
                 this.planeObject = planeObject;
@@ -1118,7 +1118,7 @@ namespace W3
                 candidate = null;
             }
 
-            internal Qy8m(object owner, LabelCandidate candidate, FgZv feature)
+            internal OverlapCandidate(object owner, LabelCandidate candidate, FgZv feature)
             {
                 this.owner = owner;
                 this.candidate = candidate;
@@ -1164,7 +1164,7 @@ namespace W3
             /// pairs are reported. Sy8o still tests the exact candidate layout before registering a
             /// direct overlap.
             /// </summary>
-            public Qy8m(object owner, LabelCandidate candidate, FgZv feature, OrientedRectangle orientedBounds) : this(owner, candidate, feature)
+            public OverlapCandidate(object owner, LabelCandidate candidate, FgZv feature, OrientedRectangle orientedBounds) : this(owner, candidate, feature)
             {
                 this.orientedBounds = orientedBounds;
                 planeObject = new NodeMap<RectD>(orientedBounds.Bounds, orientedBounds.Bounds);
@@ -1189,10 +1189,10 @@ namespace W3
             public void OnOverlap(object first, object second)
             {
                 abortController.Check();
-                Qy8m firstItem = (Qy8m)first;
-                Qy8m secondItem = (Qy8m)second;
-                Qy8m labelItem = null;
-                Qy8m otherItem = null;
+                OverlapCandidate firstItem = (OverlapCandidate)first;
+                OverlapCandidate secondItem = (OverlapCandidate)second;
+                OverlapCandidate labelItem = null;
+                OverlapCandidate otherItem = null;
                 if (firstItem.py81() == FgZv.rgZH)
                 {
                     labelItem = firstItem;
