@@ -238,8 +238,8 @@ namespace W3 {
     protected readonly OrganicLayout algorithm;
     protected readonly Node firstEndpoint;
     protected readonly Node secondEndpoint;
-    internal List<LgGy> firstGroups;
-    internal List<LgGy> secondGroups;
+    internal List<AdjacentEdgeGroup> firstGroups;
+    internal List<AdjacentEdgeGroup> secondGroups;
 
     internal ParallelSubstructure(Node firstEndpoint, Node secondEndpoint, YList<Node> nodes, LayoutGraph graph, OrganicLayout algorithm) : base(nodes, graph)
     {
@@ -266,12 +266,12 @@ namespace W3 {
         firstGroups = null;
         return;
       }
-      List<LgGy> groups = SelectGroups();
+      List<AdjacentEdgeGroup> groups = SelectGroups();
       if (groups != null)
       {
         for (int i = 0; i < groups.Count; i++)
         {
-          LgGy group = groups[i];
+          AdjacentEdgeGroup group = groups[i];
           NodeGroup part = new NodeGroup(group.igGN());
           agi6.Add(part);
           foreach (Edge edge in group.kgGA())
@@ -282,7 +282,7 @@ namespace W3 {
       }
     }
 
-    private List<LgGy> SelectGroups()
+    private List<AdjacentEdgeGroup> SelectGroups()
     {
       // When both endpoints have more than one group, the side with more typed groups wins, and
       // ties go to the first endpoint. For example, 2 typed groups at the second endpoint and 3 at
@@ -309,10 +309,10 @@ namespace W3 {
       return null;
     }
 
-    private int CountTypedGroups(List<LgGy> groups)
+    private int CountTypedGroups(List<AdjacentEdgeGroup> groups)
     {
       int count = 0;
-      foreach (LgGy group in groups)
+      foreach (AdjacentEdgeGroup group in groups)
       {
         // Groups of the default edge type CgiI are not counted as typed.
         if (!Bgih.CgiI.Equals(group.igGN()))
@@ -329,15 +329,15 @@ namespace W3 {
     /// </summary>
     private bool BuildGroups(bool atSecondEndpoint)
     {
-      Myk<object, LgGy> groupsByType = new Myk<object, LgGy>();
-      List<LgGy> groups;
+      Myk<object, AdjacentEdgeGroup> groupsByType = new Myk<object, AdjacentEdgeGroup>();
+      List<AdjacentEdgeGroup> groups;
       if (atSecondEndpoint)
       {
-        groups = secondGroups = new List<LgGy>();
+        groups = secondGroups = new List<AdjacentEdgeGroup>();
       }
       else
       {
-        groups = firstGroups = new List<LgGy>();
+        groups = firstGroups = new List<AdjacentEdgeGroup>();
       }
       bool merged = false;
       foreach (Node node in mgiZ)
@@ -346,7 +346,7 @@ namespace W3 {
         object type = GetEdgeType(node, atSecondEndpoint);
         if (!groupsByType.ContainsKey(type))
         {
-          LgGy group = new LgGy(type, atSecondEndpoint ? secondEndpoint : firstEndpoint);
+          AdjacentEdgeGroup group = new AdjacentEdgeGroup(type, atSecondEndpoint ? secondEndpoint : firstEndpoint);
           group.cgGL(edge);
           groupsByType[type] = group;
           groups.Add(group);

@@ -505,9 +505,9 @@ namespace W3
 	            }
 	        }
 
-	        private void RouteEdgeGroups(IList<LgGy> groups)
+	        private void RouteEdgeGroups(IList<AdjacentEdgeGroup> groups)
 	        {
-	            foreach (LgGy group in groups)
+	            foreach (AdjacentEdgeGroup group in groups)
 	            {
 	                // Groups whose key equals Bgih.CgiI are left unrouted.
 	                if (!Bgih.CgiI.Equals(group.igGN()))
@@ -890,14 +890,14 @@ namespace W3
 	    /// <summary>
 	    /// Manages a group of edges that are adjacent to the same node.
 	    /// </summary>
-	    internal sealed class LgGy
+	    internal sealed class AdjacentEdgeGroup
 	    {
 	        private readonly object groupKey;
 	        private readonly YList<Edge> edges;
 	        private readonly YList<Node> oppositeNodes;
 	        private readonly Node referenceNode;
 
-	        internal LgGy(object key, Node node)
+	        internal AdjacentEdgeGroup(object key, Node node)
 	        {
 	            groupKey = key;
 	            referenceNode = node;

@@ -22,8 +22,8 @@ namespace W3
     protected readonly Node TgrG;
 
     /// <summary>The edge groups at the first and second endpoint; null while the edges are not grouped.</summary>
-    internal List<LgGy> NgrQ;
-    internal List<LgGy> bgri;
+    internal List<AdjacentEdgeGroup> NgrQ;
+    internal List<AdjacentEdgeGroup> bgri;
 
     protected ygre(Node first, Node second, YList<Node> nodes, LayoutGraph graph, OrganicLayout layout) : base(nodes, graph)
     {
