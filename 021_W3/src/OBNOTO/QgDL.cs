@@ -8,7 +8,7 @@ namespace OBNOTO
 			public void zNDZ(cgjK context, ggvt state)
 			{
 				// Nothing to prepare when the check on the graph returns true.
-				if (rXAg.jXAr(state.YgUY()))
+				if (GraphPathHelpers.IsFlat(state.YgUY()))
 				{
 					return;
 				}

@@ -16,7 +16,7 @@ namespace W3 {
         }
         public void zNDZ(cgjK state, ggvt graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
-            if (rXAg.jXAr(graph)) {
+            if (GraphPathHelpers.IsFlat(graph)) {
                 return;
             }
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.InsetsD>> paddings = graph.Context.GetItemData<System.Nullable<zaldaNia.Geometry.InsetsD>>(zaldaNia.Layout.LayoutKeys.GroupNodePaddingDataKey);

@@ -30,7 +30,7 @@ namespace W3 {
         /// </summary>
         public static RowRange Create(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph)
         {
-            LayoutGrid grid = rXAg.oXAo(graph);
+            LayoutGrid grid = GraphPathHelpers.GetLayoutGrid(graph);
             // Without a layout grid, the node is restricted to row 0.
             if (grid == null)
             {

@@ -70,7 +70,7 @@ namespace W3 {
     /// leaves the node.
     /// </summary>
     private static zaldaNia.Layout.PortSides GetCurrentPortSide(zaldaNia.Layout.Graph.Edge edge, bool atSource) {
-      zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
+      zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = GraphPathHelpers.GetPathList(edge);
       zaldaNia.Geometry.PointD end = atSource ? path.Pop() : path.PopLast();
       zaldaNia.Geometry.PointD next = atSource ? path.Pop() : path.PopLast();
       return PortGroupCandidateFinder.GetSideFromDirection(end, next);
@@ -455,7 +455,7 @@ namespace W3 {
     private static zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> GetPortLocationsOnSide(zaldaNia.Layout.Graph.Edge edge, bool atSource, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.PortSides side) {
       zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> locations = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
       if (!data.IsHierarchicalEdge(edge)) {
-        zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
+        zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = GraphPathHelpers.GetPathList(edge);
         zaldaNia.Geometry.PointD end = atSource ? path.Pop() : path.PopLast();
         zaldaNia.Geometry.PointD start = atSource ? path.Pop() : path.PopLast();
         if (PortGroupCandidateFinder.GetSideOfSegment(end, start) == side)

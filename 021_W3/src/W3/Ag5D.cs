@@ -283,7 +283,7 @@ namespace W3
 				QgNj.Ngmx(new OrbitContext(this));
 			}
 
-			bool grouped = !rXAg.jXAr(layoutGraph);
+			bool grouped = !GraphPathHelpers.IsFlat(layoutGraph);
 			if (grouped)
 			{
 				if (!PrepareGrouping(layoutGraph))

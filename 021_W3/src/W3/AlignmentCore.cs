@@ -123,8 +123,8 @@ namespace W3
 			vertexToRow = new int[graph.Nodes.Count];
 
 			// get and cache needed items:
-			considerGrid = rXAg.oXAo(graph) != null;
-			hasGroups = !rXAg.jXAr(graph);
+			considerGrid = GraphPathHelpers.GetLayoutGrid(graph) != null;
+			hasGroups = !GraphPathHelpers.IsFlat(graph);
 
 			if (hasGroups)
 			{
@@ -137,7 +137,7 @@ namespace W3
 
 			if (considerGrid)
 			{
-				grid = rXAg.oXAo(graph);
+				grid = GraphPathHelpers.GetLayoutGrid(graph);
 
 				cellInfo = graph.Context.GetItemData<zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor>(zaldaNia.Layout.Grid.LayoutGrid.LayoutGridCellDescriptorDataKey);
 				if (gridNodesCellInfo == null)

@@ -374,9 +374,9 @@ namespace W3 {
 						// The dummy's centre is added as a bend, then the dummy edge's bends in
 						// reverse, so each restored edge follows root, dummy edge path, dummy
 						// centre, then its own bends.
-						rXAg.sXA3(outEdge, location.X, location.Y);
+						GraphPathHelpers.AddFirstBend(outEdge, location.X, location.Y);
 						foreach (var bend in Enumerable.Reverse<Bend>(dummyEdge.Bends)) {
-							rXAg.sXA3(outEdge, bend.X, bend.Y);
+							GraphPathHelpers.AddFirstBend(outEdge, bend.X, bend.Y);
 						}
 						// Every restored child takes the dummy edge's source port offset, so all
 						// comb children leave the root from one point.

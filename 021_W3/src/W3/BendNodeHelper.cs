@@ -77,7 +77,7 @@ namespace W3
 					// The last segment, which ends at a non-bend node, is added after the loop, so
 					// every segment of the chain contributes its points.
 					AddPathPoints(originalEdge, currentEdge, path, layerAssignerContext);
-					rXAg.TXAy(e, path);
+					GraphPathHelpers.SetPath(e, path);
 				}
 			}
 
@@ -96,7 +96,7 @@ namespace W3
 			IMapper<Node, double> heights = edgeInfo.o7Oy();
 			path.Add(sourcePortLocation);
 			// add all intermediate points
-			path.Splice(rXAg.oXA7(edge));
+			path.Splice(GraphPathHelpers.GetOriginalPathList(edge));
 			PointD targetPortLocation = edge.TargetPortLocation;
 			// When a segment has zero length at its end, the target point is skipped so the path
 			// gets no duplicate points.

@@ -245,7 +245,7 @@ namespace W3
           // Edges that cannot give a path are reported as disconnected right away.
           if (OrthogonalPathHelper.IsOrthogonalPath(edge, 0.000001))
           {
-            path = rXAg.JXAN(edge);
+            path = GraphPathHelpers.GetPathPoints(edge);
           }
           else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
           {
@@ -332,7 +332,7 @@ namespace W3
       Intersection sourceIntersection = null;
       // The path is walked from the source until the first bus node is hit; points are prepended,
       // so sourcePath ends up ordered from the hit point back to the source port.
-      foreach (LineSegment segment in rXAg.sXAY(edge))
+      foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
       {
         sourceIntersection = FindClosestIntersection(bus, segment);
         if (sourceIntersection == null)
@@ -350,7 +350,7 @@ namespace W3
         return;
       }
       Edge sourceEdge = data.AddFakeEdge(sourceIntersection.Node, edge.Source);
-      rXAg.TXAy(sourceEdge, sourcePath);
+      GraphPathHelpers.SetPath(sourceEdge, sourcePath);
       data.sWwd(sourceEdge);
       data.SetHierarchicalEdge(sourceEdge, false);
       originalEdges[sourceEdge] = new YList<Edge>(edge);
@@ -361,7 +361,7 @@ namespace W3
       targetPath.AddFirst(edge.TargetPortLocation);
       Intersection targetIntersection = null;
       // Reversing the path lets the same first-hit search run from the target side.
-      foreach (LineSegment segment in rXAg.eXAM(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Reverse(rXAg.JXAN(edge))))) {
+      foreach (LineSegment segment in GraphPathHelpers.GetSegments(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Reverse(GraphPathHelpers.GetPathPoints(edge))))) {
         targetIntersection = FindClosestIntersection(bus, segment);
         if (targetIntersection == null) {
           targetPath.AddFirst(segment.SecondEndPoint);
@@ -375,7 +375,7 @@ namespace W3
       if (targetIntersection != null)
       {
         Edge targetEdge = data.AddFakeEdge(targetIntersection.Node, edge.Target);
-        rXAg.TXAy(targetEdge, targetPath);
+        GraphPathHelpers.SetPath(targetEdge, targetPath);
         data.sWwd(targetEdge);
         data.SetHierarchicalEdge(targetEdge, false);
         originalEdges[targetEdge] = new YList<Edge>(edge);
@@ -552,7 +552,7 @@ namespace W3
       if (bus.kWEX())
       {
         backbone = new YList<LineSegment>();
-        foreach (LineSegment segment in rXAg.eXAM(bus.GWA4()))
+        foreach (LineSegment segment in GraphPathHelpers.GetSegments(bus.GWA4()))
         {
           backbone.Add(segment);
         }
@@ -614,7 +614,7 @@ namespace W3
         {
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
-          PointD[] clippedPath = MDz.Wju(rXAg.JXAN(edge), sourceBounds, targetBounds);
+          PointD[] clippedPath = MDz.Wju(GraphPathHelpers.GetPathPoints(edge), sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
         else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
@@ -757,7 +757,7 @@ namespace W3
     private static void CombinePaths(Edge edge, Edge sourceEdge, Edge targetEdge, YList<PointD> busPath)
     {
       YList<PointD> points = new YList<PointD>();
-      YList<PointD> sourcePoints = rXAg.rXA5(sourceEdge);
+      YList<PointD> sourcePoints = GraphPathHelpers.GetPathList(sourceEdge);
       if (!Object.ReferenceEquals(sourceEdge.Source, edge.Source))
       {
         sourcePoints.Reverse();
@@ -767,7 +767,7 @@ namespace W3
       sourcePoints.PopLast();
       points.AddAll(sourcePoints);
       points.AddAll(busPath);
-      YList<PointD> targetPoints = rXAg.rXA5(targetEdge);
+      YList<PointD> targetPoints = GraphPathHelpers.GetPathList(targetEdge);
       if (!Object.ReferenceEquals(targetEdge.Target, edge.Target))
       {
         targetPoints.Reverse();
@@ -781,7 +781,7 @@ namespace W3
         PointD middle = middleCell.Info;
         points.InsertAfter(middle, middleCell);
       }
-      rXAg.TXAy(edge, points);
+      GraphPathHelpers.SetPath(edge, points);
     }
 
     static readonly object DefaultEdgeGroupId = "DEFAULT_EDGE_GROUP_ID";

@@ -1122,7 +1122,7 @@ namespace W3
       {
         throw new InvalidOperationException("Bus node not at source side!");
       }
-      YList<PointD> localPoints = rXAg.rXA5(edge);
+      YList<PointD> localPoints = GraphPathHelpers.GetPathList(edge);
       PointD secondPoint = localPoints.FirstCell.Next.Info;
       PointD firstPoint = localPoints.First;
       bool horizontal = Math.Abs(firstPoint.Y - secondPoint.Y) < 1e-06;
@@ -1221,7 +1221,7 @@ namespace W3
     private YList<LineSegment> SplitAtGroupBorders(LayoutGraph layoutGraph, YList<LineSegment> linesegments, Myk<LineSegment, LineSegment> originalSegmentsMapping)
     {
       // the below rectangles intersection is not used for orthogonal layout graphs!
-      if (!rXAg.DXAO(layoutGraph))
+      if (!GraphPathHelpers.HasLayoutGrid(layoutGraph))
       {
         return linesegments;
       }

@@ -462,7 +462,7 @@ namespace W3
         internal static double og0F(LayoutGraph graph, Edge edge)
         {
             double edgeLength = 0d;
-            foreach (LineSegment segment in rXAg.sXAY(edge))
+            foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
             {
                 edgeLength += segment.Length();
             }
@@ -682,7 +682,7 @@ namespace W3
 
             foreach (Edge edge in graph.Edges)
             {
-                foreach (LineSegment segment in rXAg.eXAM(edge.CalculatePathPoints()))
+                foreach (LineSegment segment in GraphPathHelpers.GetSegments(edge.CalculatePathPoints()))
                 {
                     planeObjects.Add(new EdgeSegmentObject(segment, edge));
                 }

@@ -132,7 +132,7 @@ namespace W3
 			}
 			zaldaNia.Geometry.PointD[] corners = SSU.RD5(candidate.Layout);
 			double minDistance = System.Double.MaxValue;
-			foreach (zaldaNia.Geometry.LineSegment segment in rXAg.eXAM(rXAg.JXAN(edgeLabel.Edge))) 
+			foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edgeLabel.Edge))) 
 			{
 				for (int i = 0; i < corners.Length; i++) 
 				{
@@ -326,7 +326,7 @@ namespace W3
 				// A negative DistanceToEdge uses a fixed 40-unit search radius; otherwise the
 				// radius is the distance plus a small 1.02 margin.
 				double maxDistance = placement.DistanceToEdge < 0 ? 40 : placement.DistanceToEdge + 1.02d;
-				foreach (zaldaNia.Geometry.LineSegment segment in rXAg.sXAY(edge)) 
+				foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetPathSegments(edge)) 
 				{
 					if (SSU.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
 					{
@@ -345,7 +345,7 @@ namespace W3
 				return score;
 			}
 			// A single-segment edge only checks the side and ignores distance and projection.
-			if (!IsOnPreferredSide(candidate, placement, rXAg.RXAR(edge))) 
+			if (!IsOnPreferredSide(candidate, placement, GraphPathHelpers.GetFirstSegment(edge))) 
 			{
 				return 0;
 			}

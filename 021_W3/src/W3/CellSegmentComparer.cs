@@ -1054,7 +1054,7 @@ namespace W3
           {
             // The edge is reversed in place and its weight negated, so every edge left in the
             // graph points along a positive preference.
-            rXAg.sXAP(Graph, edge);
+            GraphPathHelpers.ReverseEdge(Graph, edge);
             Weights[edge] = -weight;
           }
         }

@@ -324,7 +324,7 @@ namespace W3
 		
 		internal static bool IsOctilinear(Edge edge, LayoutGraph graph)
 		{
-			foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+			foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
 			{
 				if (!IsOctilinearSegment(segment))
 				{
@@ -495,8 +495,8 @@ namespace W3
 				foreach (Edge edge in graph.Edges)
 				{
 					YList<PointD> path = edgePaths[edge];
-					edgePaths[edge] = rXAg.oXA7(edge);
-					rXAg.TXAy(edge, path);
+					edgePaths[edge] = GraphPathHelpers.GetOriginalPathList(edge);
+					GraphPathHelpers.SetPath(edge, path);
 				}
 			}
 			bool vertical = mode == w2mq.e2mp || mode == w2mq.O2mh;
@@ -513,7 +513,7 @@ namespace W3
 				}
 				foreach (Edge edge in graph.Edges)
 				{
-					rXAg.TXAy(edge, edgePaths[edge]);
+					GraphPathHelpers.SetPath(edge, edgePaths[edge]);
 				}
 			}
 			YList<Edge> crossings = useHorizontal ? horizontalCrossings : verticalCrossings;
@@ -592,7 +592,7 @@ namespace W3
 			{
 				foreach (Edge edge in graph.Edges)
 				{
-					edgePaths[edge] = rXAg.oXA7(edge);
+					edgePaths[edge] = GraphPathHelpers.GetOriginalPathList(edge);
 				}
 			}
 		}
@@ -603,7 +603,7 @@ namespace W3
 		/// </summary>
 		private bool UseComponentBounds(LayoutGraph graph, bool vertical)
 		{
-			if (rXAg.DXAO(graph))
+			if (GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				return false;
 			}
@@ -1260,7 +1260,7 @@ namespace W3
 		
 		private bool IntersectsArea(Edge edge, RectD area)
 		{
-			foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+			foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
 			{
 				// An edge counts only when a segment hits the rectangular bounds and the precise
 				// outline test also holds.
@@ -1366,7 +1366,7 @@ namespace W3
 									{
 										foreach (Edge edge in node.OutEdges)
 										{
-											rXAg.TXAy(edge, edgePaths[edge]);
+											GraphPathHelpers.SetPath(edge, edgePaths[edge]);
 										}
 									}
 								}
@@ -1388,7 +1388,7 @@ namespace W3
 								{
 									foreach (Edge edge in node.OutEdges)
 									{
-										edgePaths[edge] = rXAg.oXA7(edge);
+										edgePaths[edge] = GraphPathHelpers.GetOriginalPathList(edge);
 									}
 								}
 							}
@@ -1836,7 +1836,7 @@ namespace W3
 		/// </summary>
 		internal static GroupInfo[] CreateGroupInfos(LayoutGraph graph, IMapper<Node, GroupInfo> groupInfos, IMapper<Edge, InsetsD?> insets, double spacing)
 		{
-			if (!rXAg.DXAO(graph))
+			if (!GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				return new GroupInfo[0];
 			}
@@ -2213,7 +2213,7 @@ namespace W3
 		/// </summary>
 		private static Direction GetEndDirection(Edge edge, bool atSource)
 		{
-			YList<PointD> points = rXAg.rXA5(edge);
+			YList<PointD> points = GraphPathHelpers.GetPathList(edge);
 			PointD first = atSource ? points.Pop() : points.PopLast();
 			PointD second = atSource ? points.Pop() : points.PopLast();
 			if (System.Math.Abs(first.Y - second.Y) > System.Math.Abs(first.X - second.X))
@@ -2870,7 +2870,7 @@ namespace W3
 			foreach (Edge edge in GetInnerEdges(nodes, nodeSet))
 			{
 				InsetsD insets = GetEdgeInsets(edge);
-				foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+				foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
 				{
 					if (segment.Length() > 0.1d)
 					{
@@ -3417,7 +3417,7 @@ namespace W3
 					return;
 				}
 				graph.Reinsert(OriginalEdge);
-				rXAg.YXAm(OriginalEdge, GetPathPoints().ToArray());
+				GraphPathHelpers.SetPathPoints(OriginalEdge, GetPathPoints().ToArray());
 				foreach (Node node in bendNodes)
 				{
 					Component component = element2Component == null ? null : element2Component[node];

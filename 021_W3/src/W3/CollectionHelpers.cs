@@ -298,10 +298,10 @@ namespace W3
   }
 
   /// <summary>Sets and reads an edge's path.</summary>
-  internal static partial class rXAg
+  internal static partial class GraphPathHelpers
   {
     /// <summary>The points of the edge's path: its source port, its bends and its target port.</summary>
-    internal static PointD[] JXAN(Edge edge)
+    internal static PointD[] GetPathPoints(Edge edge)
     {
       var points = new List<PointD> { edge.SourcePortLocation };
       foreach (Bend bend in edge.Bends)
@@ -313,41 +313,41 @@ namespace W3
     }
 
     /// <summary>Adds a bend before the edge's other bends, so it becomes the first bend.</summary>
-    internal static Bend sXA3(Edge edge, double x, double y) => edge.AddBend(x, y, edge.Bends.First, zaldaNia.Layout.RelativePosition.Before);
+    internal static Bend AddFirstBend(Edge edge, double x, double y) => edge.AddBend(x, y, edge.Bends.First, zaldaNia.Layout.RelativePosition.Before);
 
     /// <summary>The first segment of the edge's path.</summary>
-    internal static LineSegment RXAR(Edge edge)
+    internal static LineSegment GetFirstSegment(Edge edge)
     {
-      PointD[] points = JXAN(edge);
+      PointD[] points = GetPathPoints(edge);
       return new LineSegment(points[0], points[1]);
     }
 
     /// <summary>The points of the edge's path as a list.</summary>
-    internal static YList<PointD> rXA5(Edge edge) => new YList<PointD>(JXAN(edge));
+    internal static YList<PointD> GetPathList(Edge edge) => new YList<PointD>(GetPathPoints(edge));
 
     /// <summary>The points of the edge's path as a list, to keep as the edge's original path.</summary>
-    internal static YList<PointD> oXA7(Edge edge) => rXA5(edge);
+    internal static YList<PointD> GetOriginalPathList(Edge edge) => GetPathList(edge);
 
     /// <summary>Gives the edge the path: ports at the first and last point, bends at the others.</summary>
-    internal static void TXAy(Edge edge, YList<PointD> path) => YXAm(edge, path.ToArray());
+    internal static void SetPath(Edge edge, YList<PointD> path) => SetPathPoints(edge, path.ToArray());
 
     /// <summary>The segments of the edge's path.</summary>
-    internal static IEnumerable<LineSegment> sXAY(Edge edge) => eXAM(JXAN(edge));
+    internal static IEnumerable<LineSegment> GetPathSegments(Edge edge) => GetSegments(GetPathPoints(edge));
 
     /// <summary>The number of points.</summary>
-    internal static int GXAl<T>(YList<T> points) => points.Count;
+    internal static int GetCount<T>(YList<T> points) => points.Count;
 
     /// <summary>The number of points.</summary>
-    internal static int GXAl<T>(T[] points) => points.Length;
+    internal static int GetCount<T>(T[] points) => points.Length;
 
     /// <summary>Reverses the edge in the graph.</summary>
-    internal static void sXAP(LayoutGraph graph, Edge edge) => graph.ReverseEdge(edge);
+    internal static void ReverseEdge(LayoutGraph graph, Edge edge) => graph.ReverseEdge(edge);
 
     /// <summary>Whether the graph has no groups.</summary>
-    internal static bool jXAr(LayoutGraph graph) => LayoutGraphGrouping.IsFlat(graph);
+    internal static bool IsFlat(LayoutGraph graph) => LayoutGraphGrouping.IsFlat(graph);
 
     /// <summary>The segments between consecutive points.</summary>
-    internal static IEnumerable<LineSegment> eXAM(PointD[] points)
+    internal static IEnumerable<LineSegment> GetSegments(PointD[] points)
     {
       for (int i = 0; i + 1 < points.Length; i++)
       {
@@ -356,13 +356,13 @@ namespace W3
     }
 
     /// <summary>The segment from the point at the index to the next one; null when there is none.</summary>
-    internal static LineSegment lXA1(PointD[] points, int index)
+    internal static LineSegment GetSegmentAt(PointD[] points, int index)
     {
       return index >= 0 && index + 1 < points.Length ? new LineSegment(points[index], points[index + 1]) : null;
     }
 
     /// <summary>Makes the first point the source port, the last the target port and the others the bends.</summary>
-    internal static void YXAm(Edge edge, PointD[] points)
+    internal static void SetPathPoints(Edge edge, PointD[] points)
     {
       edge.ClearBends();
       for (int i = 1; i < points.Length - 1; i++)
@@ -374,14 +374,14 @@ namespace W3
     }
 
     /// <summary>The last segment of the edge's path.</summary>
-    internal static LineSegment iXAe(Edge edge)
+    internal static LineSegment GetLastSegment(Edge edge)
     {
-      PointD[] points = JXAN(edge);
+      PointD[] points = GetPathPoints(edge);
       return new LineSegment(points[points.Length - 2], points[points.Length - 1]);
     }
 
     /// <summary>The length of the path: the sum of its segments' lengths.</summary>
-    internal static double iXAu(PointD[] path)
+    internal static double GetPathLength(PointD[] path)
     {
       double length = 0;
       for (int i = 1; i < path.Length; i++)

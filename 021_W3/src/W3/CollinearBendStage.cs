@@ -17,7 +17,7 @@ namespace W3
 					// Walks the bend path with start and end as the last two kept points; each
 					// following point is tested against them, so a run of collinear bends
 					// collapses into one segment.
-					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
+					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = GraphPathHelpers.GetPathList(edge);
 					zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = path.FirstCell;
 					zaldaNia.Geometry.PointD start = cell.Info;
 					cell = cell.Next;
@@ -56,7 +56,7 @@ namespace W3
 					}
 					if (path.Count < originalCount)
 					{
-						rXAg.TXAy(edge, path);
+						GraphPathHelpers.SetPath(edge, path);
 					}
 				}
 			}
@@ -65,7 +65,7 @@ namespace W3
 			CoreLayout.ApplyLayout(graph);
 			foreach (CollinearSegment segment in segments)
 			{
-				zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(segment.Edge);
+				zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = GraphPathHelpers.GetPathList(segment.Edge);
 				zaldaNia.Geometry.PointD start = path.First;
 				zaldaNia.Utils.ListCell<zaldaNia.Geometry.PointD> cell = path.FirstCell;
 				// Steps SegmentIndex cells forward; start ends on the point before the stop cell,
@@ -89,7 +89,7 @@ namespace W3
 						zaldaNia.Geometry.PointD bend = new zaldaNia.Geometry.PointD(start.X + ratio * (end.X - start.X), start.Y + ratio * (end.Y - start.Y));
 						path.InsertBefore(bend, cell);
 					}
-					rXAg.TXAy(segment.Edge, path);
+					GraphPathHelpers.SetPath(segment.Edge, path);
 				}
 			}
 		}

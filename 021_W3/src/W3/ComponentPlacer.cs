@@ -568,7 +568,7 @@ namespace W3
       {
         if (item.Kind == AGa.mGc)
         {
-          foreach (LineSegment segment in rXAg.sXAY((Edge) item.Item))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) item.Item))
           {
             minX = Math.Min(minX, (int) Math.Floor(segment.FirstEndPoint.X/GridSize));
             maxX = Math.Max(maxX, (int) Math.Floor(segment.FirstEndPoint.X/GridSize));
@@ -615,7 +615,7 @@ namespace W3
       {
         if (item.Kind == AGa.mGc)
         {
-          foreach (LineSegment segment in rXAg.sXAY((Edge) item.Item))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) item.Item))
           {
             RasterizeLine(grid, segment.FirstEndPoint.X, segment.FirstEndPoint.Y, segment.SecondEndPoint.X,
                           segment.SecondEndPoint.Y, GridSize);
@@ -1053,7 +1053,7 @@ namespace W3
             double minY = double.MaxValue;
             double maxX = double.MinValue;
             double maxY = double.MinValue;
-            foreach (PointD point in rXAg.JXAN((Edge) Item))
+            foreach (PointD point in GraphPathHelpers.GetPathPoints((Edge) Item))
             {
               minX = Math.Min(minX, point.X);
               minY = Math.Min(minY, point.Y);
@@ -1080,7 +1080,7 @@ namespace W3
       {
         if (Kind == AGa.mGc)
         {
-          foreach (LineSegment segment in rXAg.sXAY((Edge) Item))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) Item))
           {
             if (segment.Intersects(rectangle))
             {

@@ -659,13 +659,13 @@ namespace W3
 
             foreach (Edge edge in graph.Edges)
             {
-                foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+                foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
                 {
                     yList.Add(new OverlapCandidate(edge, segment, FgZv.PgZn));
                 }
             }
 
-            LayoutGrid grid = rXAg.oXAo(rg6D);
+            LayoutGrid grid = GraphPathHelpers.GetLayoutGrid(rg6D);
             if (grid != null)
             {
                 YList<LayoutGrid.Row> yList2 = new YList<LayoutGrid.Row>();
@@ -821,9 +821,9 @@ namespace W3
         /// </summary>
         private static double DistanceToPath(LabelCandidate labelCandidate, Edge edge)
         {
-            PointD[] pathPoints = rXAg.JXAN(edge);
+            PointD[] pathPoints = GraphPathHelpers.GetPathPoints(edge);
             double num = double.MaxValue;
-            foreach (LineSegment segment in rXAg.eXAM(pathPoints))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(pathPoints))
             {
                 num = Math.Min(SSU.gSK(labelCandidate.Layout, segment), num);
             }
@@ -948,7 +948,7 @@ namespace W3
 
         private static bool IntersectsPath(RectD box, Edge edge)
         {
-            foreach (LineSegment segment in rXAg.sXAY(edge))
+            foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
             {
                 if (segment.Intersects(box))
                 {

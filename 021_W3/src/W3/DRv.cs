@@ -897,7 +897,7 @@ namespace W3 {
 
       // The first point is the start of the connection and the following points are its bends up
       // to the end. At least two points are required, because index 1 is read unconditionally.
-      PointD[] exteriorBends = rXAg.JXAN(e);
+      PointD[] exteriorBends = GraphPathHelpers.GetPathPoints(e);
 
       PointD currentPoint = exteriorBends[0];
 

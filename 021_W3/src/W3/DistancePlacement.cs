@@ -719,7 +719,7 @@ namespace W3
         /// </summary>
         internal static void GetSegment(int index, Edge edge, out PointD? source, out PointD? target)
         {
-            PointD[] path = rXAg.JXAN(edge);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
             // Two points closer than 0.001 count as one point, so source and target become the
             // same point.
             if (path.Length < 2 || (path.Length == 2 && PointD.Distance(path[0].X, path[0].Y, path[1].X, path[1].Y) < 0.001))

@@ -686,7 +686,7 @@ namespace W3 {
 			}
 			foreach (var current2 in layoutGraph.Edges) {
 				if (!routingData.IsHierarchicalEdge(current2)) {
-					foreach (var current3 in rXAg.eXAM(rXAg.JXAN(current2))) {
+					foreach (var current3 in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(current2))) {
 						if (OrthogonalPathHelper.IsOrthogonal(current3, 1E-06)) {
 							var firstEndPoint = current3.FirstEndPoint;
 							var secondEndPoint = current3.SecondEndPoint;
@@ -721,7 +721,7 @@ namespace W3 {
 			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData,
 			[NotNull] LayoutGraph layoutGraph)
 		{
-			if (!rXAg.DXAO(layoutGraph)) {
+			if (!GraphPathHelpers.HasLayoutGrid(layoutGraph)) {
 				return false;
 			}
 			var node = edgeGroup.GetCommonNode();

@@ -64,10 +64,10 @@ namespace W3
                     bool alreadyRouted = edgesWithInvalidLabels.Contains(edge);
                     IncrementalEdgeInfo edgeInfo = edgeRouter.GetBus(edge);
                     List<int> preferredCrossings = edgeInfo != null ? edgeInfo.LWyd() : null;
-                    PointD[] path = rXAg.JXAN(edge);
-                    for (int i = 0; i < rXAg.GXAl(path); i++)
+                    PointD[] path = GraphPathHelpers.GetPathPoints(edge);
+                    for (int i = 0; i < GraphPathHelpers.GetCount(path); i++)
                     {
-                        LineSegment lineSegment = rXAg.lXA1(path, i);
+                        LineSegment lineSegment = GraphPathHelpers.GetSegmentAt(path, i);
                         // A segment is dynamic only if the edge is not yet fixed, has a descriptor
                         // with a non-null crossing list, and that list does not contain the
                         // segment index. Every other segment of a fixed edge is static.
@@ -297,7 +297,7 @@ namespace W3
                     IOrientedRectangle layout = label.Layout;
                     layouts[i] = layout;
                 }
-                rXAg.YXAm(edge, edgeDescriptor.VWyg());
+                GraphPathHelpers.SetPathPoints(edge, edgeDescriptor.VWyg());
                 for (int i = 0; i < labels.Length; i++)
                 {
                     EdgeLabel label = labels[i];
@@ -347,8 +347,8 @@ namespace W3
         private static double CalculateEdgeCost(Edge edge, zaldaNia.Layout.Router.EdgeRouter router, double diameter)
         {
             EdgeRouterCosts costs = router.GetEdgeDescriptor(edge).EdgeRouterCosts;
-            PointD[] path = rXAg.JXAN(edge);
-            double length = rXAg.iXAu(path);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
+            double length = GraphPathHelpers.GetPathLength(path);
             return (costs.BendCost * CountBends(path)) + (costs.SelfCrossingCost * CountSelfCrossings(path)) + (costs.EdgeLengthCost * length / diameter);
         }
 
@@ -359,7 +359,7 @@ namespace W3
         private static int CountBends(PointD[] path)
         {
             int bendCount = 0;
-            foreach (LineSegment segment in rXAg.eXAM(path))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(path))
             {
                 if (segment.IsVertical(1e-08) || segment.IsHorizontal(1e-08))
                 {
@@ -373,7 +373,7 @@ namespace W3
         {
             // Fewer than four segments cannot cross themselves on an orthogonal path, so the sweep
             // is skipped.
-            if (rXAg.GXAl(path) < 4)
+            if (GraphPathHelpers.GetCount(path) < 4)
             {
                 return 0;
             }

@@ -27,13 +27,13 @@ namespace W3 {
 			if (atSource && SSU.yDY(sourceBox, targetBox) || !atSource && SSU.yDY(targetBox, sourceBox)) {
 				return false;
 			}
-			PointD[] path = rXAg.JXAN(edge);
+			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
 			RectD nodeBox = atSource ? sourceBox : targetBox;
 			PointD port = atSource ? edge.SourcePortLocation : edge.TargetPortLocation;
 			// A port whose 1.02-wide square around it misses the node box is off the border; it is
 			// snapped along the end segment's axis instead of being clipped.
 			if (!SSU.yS6(new RectD(port.X - 0.51, port.Y - 0.51, 1.02, 1.02), nodeBox)) {
-				PointD next = atSource ? rXAg.RXAR(edge).SecondEndPoint : rXAg.iXAe(edge).FirstEndPoint;
+				PointD next = atSource ? GraphPathHelpers.GetFirstSegment(edge).SecondEndPoint : GraphPathHelpers.GetLastSegment(edge).FirstEndPoint;
 				PointD? newPort = null;
 				// For an end segment on one vertical line, the port keeps its X and moves to the
 				// nearer of the top or bottom border, but only if X lies within the node's width.
@@ -72,7 +72,7 @@ namespace W3 {
 			if (clipped.Length == 0) {
 				return false;
 			}
-			YList<PointD> points = rXAg.rXA5(edge);
+			YList<PointD> points = GraphPathHelpers.GetPathList(edge);
 			// Removes surplus + 1 points from the end being adjusted, then adds back the single
 			// clipped end point. The count then matches the clipped path.
 			int surplus = points.Count - clipped.Length;
@@ -88,7 +88,7 @@ namespace W3 {
 			} else {
 				points.AddLast(clipped[clipped.Length - 1]);
 			}
-			rXAg.TXAy(edge, points);
+			GraphPathHelpers.SetPath(edge, points);
 			return true;
 		}
 		/// <summary>
@@ -174,7 +174,7 @@ namespace W3 {
 						result.Add(point);
 					}
 				}
-				rXAg.TXAy(edge, result);
+				GraphPathHelpers.SetPath(edge, result);
 			}
 		}
 		/// <summary>
@@ -185,7 +185,7 @@ namespace W3 {
 			if (edge.Bends.Count == 0) {
 				return false;
 			}
-			PointD[] original = rXAg.JXAN(edge);
+			PointD[] original = GraphPathHelpers.GetPathPoints(edge);
 			if (AreAllPointsEqual(original)) {
 				return false;
 			}
@@ -200,11 +200,11 @@ namespace W3 {
 			if (!AlignSegments(edge, graph, true, checker)) {
 				AlignSegments(edge, graph, false, checker);
 			}
-			PointD[] path = rXAg.JXAN(edge);
-			int segmentCount = rXAg.GXAl(path);
-			AdjustEnd(edge, rXAg.lXA1(path, 0), true);
-			AdjustEnd(edge, rXAg.lXA1(path, segmentCount - 1), false);
-			return !ArePathsSimilar(original, rXAg.JXAN(edge), routingData.TWNB);
+			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
+			int segmentCount = GraphPathHelpers.GetCount(path);
+			AdjustEnd(edge, GraphPathHelpers.GetSegmentAt(path, 0), true);
+			AdjustEnd(edge, GraphPathHelpers.GetSegmentAt(path, segmentCount - 1), false);
+			return !ArePathsSimilar(original, GraphPathHelpers.GetPathPoints(edge), routingData.TWNB);
 		}
 		static bool AreAllPointsEqual (PointD[] points) {
 			for (int index = 0; index < points.Length - 1; index++) {
@@ -232,7 +232,7 @@ namespace W3 {
 		/// nearly vertical nor nearly horizontal. After that, points are copied unchanged.
 		/// </summary>
 		bool AlignSegments (Edge edge, LayoutGraph layoutGraph, bool fromSource, RWyu checker) {
-			PointD[] path = rXAg.JXAN(edge);
+			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
 			YList<PointD> points = new YList<PointD>();
 			bool aligned = true;
 			if (fromSource) {
@@ -288,7 +288,7 @@ namespace W3 {
 				}
 			}
 			RemoveCollinearPoints(points);
-			rXAg.TXAy(edge, points);
+			GraphPathHelpers.SetPath(edge, points);
 			return aligned;
 		}
 		/// <summary>
@@ -349,7 +349,7 @@ namespace W3 {
 			return style == RoutingStyle.Octilinear && ImproveOctilinearEnd(edge, atSource);
 		}
 		bool ImproveOrthogonalEnd (Edge edge, bool atSource) {
-			PointD[] path = rXAg.JXAN(edge);
+			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
 			PointD port = atSource ? path[0] : path[path.Length - 1];
 			PointD first = atSource ? path[1] : path[path.Length - 2];
 			PointD second = atSource ? path[2] : path[path.Length - 3];
@@ -369,7 +369,7 @@ namespace W3 {
 				}
 			}
 			if (newBend != null) {
-				YList<PointD> bends = rXAg.oXA7(edge);
+				YList<PointD> bends = GraphPathHelpers.GetOriginalPathList(edge);
 				if (atSource) {
 					bends.Pop();
 					bends.AddFirst(newBend.Value);
@@ -378,7 +378,7 @@ namespace W3 {
 					bends.Add(newBend.Value);
 				}
 				RemoveCollinearPoints(bends);
-				rXAg.TXAy(edge, bends);
+				GraphPathHelpers.SetPath(edge, bends);
 				AdjustEnd(edge, new LineSegment(atSource ? port : newBend.Value, atSource ? newBend.Value : port), atSource);
 				return true;
 			}
@@ -390,7 +390,7 @@ namespace W3 {
 			if (edge.Bends.Count < 2) {
 				return false;
 			}
-			PointD[] path = rXAg.JXAN(edge);
+			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
 			PointD port = atSource ? path[0] : path[path.Length - 1];
 			PointD first = atSource ? path[1] : path[path.Length - 2];
 			PointD second = atSource ? path[2] : path[path.Length - 3];
@@ -429,7 +429,7 @@ namespace W3 {
 				}
 			}
 			if (newBends[0] != null && newBends[1] != null) {
-				YList<PointD> bends = rXAg.oXA7(edge);
+				YList<PointD> bends = GraphPathHelpers.GetOriginalPathList(edge);
 				if (atSource) {
 					bends.Pop();
 					bends.Pop();
@@ -442,7 +442,7 @@ namespace W3 {
 					bends.Add(newBends[0].Value);
 				}
 				RemoveCollinearPoints(bends);
-				rXAg.TXAy(edge, bends);
+				GraphPathHelpers.SetPath(edge, bends);
 				// The segment handed on runs from the port to the nearest new bend after collinear
 				// points were dropped.
 				AdjustEnd(edge, new LineSegment(atSource ? port : bends.Last, atSource ? bends.First : port), atSource);

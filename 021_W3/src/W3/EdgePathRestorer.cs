@@ -69,7 +69,7 @@ namespace W3
           AddPathPoints(baseEdge, path);
         }
 
-        rXAg.YXAm(baseEdge, path.ToArray());
+        GraphPathHelpers.SetPathPoints(baseEdge, path.ToArray());
       }
     }
 

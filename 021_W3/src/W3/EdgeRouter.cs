@@ -286,7 +286,7 @@ namespace W3 {
 							}
 
 							// Set the path to the edge
-							rXAg.TXAy(edge1, path);
+							GraphPathHelpers.SetPath(edge1, path);
 							// Add the path to the store of used edge paths
 							AddEdgePath(path);
 						}
@@ -345,7 +345,7 @@ namespace W3 {
 						PointD? old = null;
 						// Only edges the router will not touch go in as obstacles. Edges being
 						// routed are added one by one through AddEdgePath as each is routed.
-						foreach(var point in rXAg.JXAN(edge)) {
+						foreach(var point in GraphPathHelpers.GetPathPoints(edge)) {
 							if(old.HasValue) {
 								PointD left, right, top, bottom;
 								var previous = old.Value;

@@ -99,7 +99,7 @@ namespace W3
 					++numberOfEdgesWithoutBends;
 				}
 				bool isToLine = true;
-				foreach (LineSegment lineSegment in rXAg.sXAY(edge))
+				foreach (LineSegment lineSegment in GraphPathHelpers.GetPathSegments(edge))
 				{
 					double xLen = Math.Abs(lineSegment.DeltaX);
 					double yLen = Math.Abs(lineSegment.DeltaY);

@@ -78,7 +78,7 @@ namespace W3
                 edgeTargetLayout = owner.Target.Layout;
                 targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Target);
                 checkEdge.sourcePortOffset = PointD.Origin;
-                edgePoints = rXAg.JXAN(owner);
+                edgePoints = GraphPathHelpers.GetPathPoints(owner);
             }
             else if ( IsNodeInside( targetLayout, sourceLayout ) && IsGoodIntersection( targetLayout, owner ) )
             {
@@ -90,7 +90,7 @@ namespace W3
                 edgeTargetLayout = new NodeLayout( targetPortLocation.X - 5E-4, targetPortLocation.Y - 5E-4, 1E-3, 1E-3 );
                 targetBounds = new RectD( edgeTargetLayout.X, edgeTargetLayout.Y, edgeTargetLayout.Width, edgeTargetLayout.Height );
                 checkEdge.targetPortOffset = PointD.Origin;
-                edgePoints = rXAg.JXAN(owner);
+                edgePoints = GraphPathHelpers.GetPathPoints(owner);
             }
             else
             {
@@ -124,7 +124,7 @@ namespace W3
             // count and the number of segments.
             int maxCounter = ComputeMaxCandidateCount( graph, edgePoints );
 
-            LineSegment firstSeg = rXAg.lXA1( edgePoints, 0 );
+            LineSegment firstSeg = GraphPathHelpers.GetSegmentAt( edgePoints, 0 );
             if ( firstSeg.Length() > 0 )
             {
                 if ( preferredPlacement.AllowsSource() || preferredPlacement.AllowsSourcePort() )
@@ -159,7 +159,7 @@ namespace W3
 
             // Index Length - 2 picks the last segment. It is valid because at least two points
             // were checked above.
-            LineSegment lastSeg = rXAg.lXA1( edgePoints, edgePoints.Length - 2 );
+            LineSegment lastSeg = GraphPathHelpers.GetSegmentAt( edgePoints, edgePoints.Length - 2 );
             if ( lastSeg.Length() > 0 )
             {
                 if ( preferredPlacement.AllowsTarget() || preferredPlacement.AllowsTargetPort() )
@@ -194,7 +194,7 @@ namespace W3
             // test holds for the end candidates gathered so far.
             bool bRelaxedWeights = edgePoints.Length == 2 && vu.yR( result );
 
-            foreach ( LineSegment ls in rXAg.eXAM( edgePoints ) )
+            foreach ( LineSegment ls in GraphPathHelpers.GetSegments( edgePoints ) )
             {
                 double overallSegLen = ls.Length();
                 if ( overallSegLen > 0 )
@@ -289,7 +289,7 @@ namespace W3
             // The bounds grow by 0.001 on every side so that segments lying exactly on the border
             // still count as inside.
             RectD b = new RectD(node.X-e, node.Y-e, node.Width+2*e, node.Height+2*e);
-            foreach (LineSegment ls in rXAg.eXAM(rXAg.JXAN(edge)))
+            foreach (LineSegment ls in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
             {
                 if (!SSU.yDY(b, ls.Bounds))
                 {

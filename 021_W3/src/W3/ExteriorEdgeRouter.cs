@@ -587,7 +587,7 @@ namespace W3
 			sourceDirection.mXwV();
 			sourceDirection.BXwZ(curveOffset);
 			PointD sourceCurveStart = FXwh.RXwI(sourceArcPoint, sourceDirection);
-			Bend fiddleControlPoint = rXAg.sXA3(edge, sourceCurveStart.X, sourceCurveStart.Y);
+			Bend fiddleControlPoint = GraphPathHelpers.AddFirstBend(edge, sourceCurveStart.X, sourceCurveStart.Y);
 			YList<PointD> sourceCurve = CreateCurvePoints(sourceCurveStart, sourceArcPoint, firstLocation);
 			// Points are popped from the end and inserted after the same bend, so they end up in
 			// curve order.

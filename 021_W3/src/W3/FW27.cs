@@ -35,7 +35,7 @@ namespace W3
             IDictionary<SPNodePair, Node> nodePairsThatHaveBeenAdded = new Myk<SPNodePair, Node>();
             // Ungrouped graphs, or calls without grouping data, are reduced as a whole; otherwise
             // each group is reduced on its own.
-            if (decompositionStuff == null || rXAg.jXAr(graph))
+            if (decompositionStuff == null || GraphPathHelpers.IsFlat(graph))
             {
                 return Reduce(graph, decomposition, nodePairsThatHaveBeenAdded, hasDecomposition);
             }

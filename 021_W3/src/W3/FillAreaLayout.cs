@@ -460,13 +460,13 @@ namespace zaldaNia.Layout.Partial
             // measures the time budget from here.
             abortController = graph.Context.LayoutAbortController;
             startTime = W3.TimeLimitClock.Start();
-            P2dZ = W3.rXAg.oXAo(graph);
+            P2dZ = W3.GraphPathHelpers.GetLayoutGrid(graph);
             W3.LayoutSnapshot graphState = new W3.LayoutSnapshot(graph);
             graphState.Record();
             orientation = ClearAreaLayout.TWCU(graph, LayoutOrientation);
             zaldaNia.Utils.IMapper<Graph.Node, bool> fixedNodes = graph.Context.GetItemData<bool>(FixedNodeDataKey);
             zaldaNia.Utils.IMapper<Graph.Node, bool> expandedFixedNodes = graph.CreateNodeDataMap<bool>();
-            bool grouped = W3.rXAg.DXAO(graph);
+            bool grouped = W3.GraphPathHelpers.HasLayoutGrid(graph);
             bool hasFixedNodes = false;
             if (fixedNodes != null)
             {
@@ -561,7 +561,7 @@ namespace zaldaNia.Layout.Partial
             FillAreaLayout.MarkedGroups markedGroups = new FillAreaLayout.MarkedGroups();
             // Without groups the core layout runs directly. The marked-group handling below
             // applies only to grouped graphs.
-            if (!W3.rXAg.DXAO(graph))
+            if (!W3.GraphPathHelpers.HasLayoutGrid(graph))
             {
                 coreLayout.ApplyLayout(graph);
                 return;
@@ -818,7 +818,7 @@ namespace W3
                 {
                     // When stored points exist, the edge's end segment is replaced by them. The
                     // points are offsets from the node's Layout X and Y, not from its center.
-                    zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
+                    zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = GraphPathHelpers.GetPathList(edge);
                     if (sourcePoints != null)
                     {
                         // Pop drops the current first point. Walking the list from its last cell
@@ -845,7 +845,7 @@ namespace W3
                     // Splicing in points can leave bends lying on a straight line, so those are
                     // removed before the path is written back.
                     RemoveCollinearPoints(path);
-                    rXAg.TXAy(edge, path);
+                    GraphPathHelpers.SetPath(edge, path);
                 }
                 info = partialGraph.GetExtendedEdgeInfo(edge);
                 if (info != null)

@@ -130,7 +130,7 @@ namespace W3
             {
                 this.restoreToken = LayoutGraphGrouping.HideGrouping(filter.Graph);
             }
-            else if (rXAg.DXAO(filter.Graph))
+            else if (GraphPathHelpers.HasLayoutGrid(filter.Graph))
             {
                 LayoutGraphGrouping grouping2 = LayoutGraphGrouping.ReplaceGrouping(filter.Graph, new Func<Node,bool>(filter.IsUnaffectedGroup), new Func<Node,Node>(filter.Graph.GetParent));
                 this.restoreToken = zaldaNia.Layout.Graph.RestoreToken.Create(new Action(grouping2.Restore));

@@ -53,9 +53,9 @@ namespace W3
         /// </param>
         public void Prepare(LayoutGraph graph, IMapper<Node, IncrementalNodeHint> incrementalHints)
         {
-            // Preparation is skipped without hints or when the rXAg.DXAO check fails. Unprepare is
+            // Preparation is skipped without hints or when the GraphPathHelpers.HasLayoutGrid check fails. Unprepare is
             // a no-op in that case.
-            if (incrementalHints == null || !rXAg.DXAO(graph)) {
+            if (incrementalHints == null || !GraphPathHelpers.HasLayoutGrid(graph)) {
               return;
             }
             // Only one set of temporary constraints may be active at a time. Unprepare must run

@@ -1148,7 +1148,7 @@ namespace W3
         private bool RequiresConstraintLayering(LayoutGraph graph)
         {
             // A layout grid always requires constraint layering.
-            if (rXAg.oXAo(graph) != null)
+            if (GraphPathHelpers.GetLayoutGrid(graph) != null)
             {
                 return true;
             }
@@ -1309,7 +1309,7 @@ namespace W3
             originalNodes[tailNode] = new YList<Node>();
 
             //build layer structure
-            var grid = rXAg.oXAo(graph);
+            var grid = GraphPathHelpers.GetLayoutGrid(graph);
             Node[] rowNodes = null;
             int rowCount;
             if (grid != null && grid.GetRows().Count > 1)

@@ -22,7 +22,7 @@ namespace W3
 
     internal void Expand(LayoutGraph graph, IMapper<Edge, double> expanded)
     {
-      LayoutGrid grid = rXAg.oXAo(graph);
+      LayoutGrid grid = GraphPathHelpers.GetLayoutGrid(graph);
       IMapper<Node, LayoutGrid.CellDescriptor> sourceGridMapping = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
       layoutGraph = graph;
       // Exits early when no edge is too short. In that case the grid and the nodes are left

@@ -127,7 +127,7 @@ namespace W3
       /// and should not be <see langword="null"/>.</param>
       protected override void ApplyLayoutImpl([NotNull] LayoutGraph graph)
       {
-        LayoutGrid a = rXAg.oXAo(graph);
+        LayoutGrid a = GraphPathHelpers.GetLayoutGrid(graph);
 
         if (a == null)
         {
@@ -1132,7 +1132,7 @@ namespace W3
       /// </summary>
       private LayoutGraphGrouping ReplaceSpanningGroups(LayoutGraph a, YList<Node> b)
       {
-        if (rXAg.DXAO(a))
+        if (GraphPathHelpers.HasLayoutGrid(a))
         {
           IMapper<Node, LayoutGrid.CellDescriptor> mapper = a.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
           if (mapper != null)

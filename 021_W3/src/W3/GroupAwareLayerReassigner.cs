@@ -29,7 +29,7 @@ namespace W3
             data.HideGroups();
             // UnhideGroups is called on this early exit and again before layering below, so it pairs with
             // the HideGroups call above on both paths.
-            if (!data.HasGroups || rXAg.jXAr(graph))
+            if (!data.HasGroups || GraphPathHelpers.IsFlat(graph))
             {
                 data.UnhideGroups();
                 return;

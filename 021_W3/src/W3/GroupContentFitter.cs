@@ -37,7 +37,7 @@ namespace W3 {
             // all fitting when that helper reports that it is not active.
             OrganicScopeData groupingSupport = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
-            if (rXAg.jXAr(graph) || !groupingSupport.HasFixedBoundsGroups) {
+            if (GraphPathHelpers.IsFlat(graph) || !groupingSupport.HasFixedBoundsGroups) {
                 return;
             }
 

@@ -302,7 +302,7 @@ namespace W3
 			this.originalTargetProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 			this.originalBounds = zaldaNia.Utils.Mappers.CreateMapper<Node, RectD?>();
 			this.proxySides = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
-			if (rXAg.DXAO(graph))
+			if (GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				this.replacedGrouping = LayoutGraphGrouping.ReplaceGrouping(graph, new Func<Node, bool>(this.IsGroupNode), new Func<Node, Node>(graph.GetParent));
 			}
@@ -2670,7 +2670,7 @@ namespace W3
 						S715 group = this.GetGroupData(nodeContext.GroupNode);
 						Node groupNode = group.i71c;
 						MutableRectangle bounds = group.n7ly;
-						YList<PointD> path = rXAg.rXA5(edge);
+						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						bool upward = isContentProxy && isUpward[edge];
 						// A content proxy keeps its inside route when the proxy side matches the
 						// edge direction. For an incoming edge, that means top with upward. The
@@ -2681,7 +2681,7 @@ namespace W3
 							this.ClipPathAtRectangle(path, false, true, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
 						}
 						this.graph.ChangeEdge(edge, edge.Source, groupNode, null, RelativePosition.After, null, RelativePosition.After);
-						rXAg.TXAy(edge, path);
+						GraphPathHelpers.SetPath(edge, path);
 						if (keepInside)
 						{
 							PointD last = path.Last;
@@ -2692,7 +2692,7 @@ namespace W3
 					{
 						S715 group = this.GetGroupData(nodeContext.GroupNode);
 						Node groupNode = group.i71c;
-						YList<PointD> path = rXAg.rXA5(edge);
+						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						MutableRectangle bounds = group.n7ly;
 						this.graph.ChangeEdge(edge, groupNode, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
 						bool upward = isContentProxy && isUpward[edge];
@@ -2701,7 +2701,7 @@ namespace W3
 						{
 							this.ClipPathAtRectangle(path, true, false, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
 						}
-						rXAg.TXAy(edge, path);
+						GraphPathHelpers.SetPath(edge, path);
 						if (keepInside)
 						{
 							PointD first = path.First;
@@ -2720,19 +2720,19 @@ namespace W3
 							Node groupNode = group.i71c;
 							if (edge.Target == node)
 							{
-								YList<PointD> path = rXAg.rXA5(edge);
+								YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 								MutableRectangle bounds = group.n7ly;
 								this.ClipPathAtRectangle(path, false, true, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
 								this.graph.ChangeEdge(edge, edge.Source, groupNode, null, RelativePosition.After, null, RelativePosition.After);
-								rXAg.TXAy(edge, path);
+								GraphPathHelpers.SetPath(edge, path);
 							}
 							else if (edge.Source == node)
 							{
-								YList<PointD> path = rXAg.rXA5(edge);
+								YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 								MutableRectangle bounds = group.n7ly;
 								this.graph.ChangeEdge(edge, groupNode, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
 								this.ClipPathAtRectangle(path, true, false, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
-								rXAg.TXAy(edge, path);
+								GraphPathHelpers.SetPath(edge, path);
 							}
 						}
 					}

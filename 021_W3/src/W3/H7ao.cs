@@ -327,7 +327,7 @@ namespace W3
     /// <summary>The edge's sketch path: its source port, bends and target port.</summary>
     internal static PointD[] S795(Edge edge, LayoutGraph graph)
     {
-      return rXAg.JXAN(edge);
+      return GraphPathHelpers.GetPathPoints(edge);
     }
   }
 }

@@ -1546,8 +1546,8 @@ namespace W3
         /// </summary>
         internal bool Y7mW(Edge edge, PointD[] pp, HierarchicalLayoutContext context)
         {
-            var first = rXAg.lXA1(pp, 0);
-            var pathCount = rXAg.GXAl(pp);
+            var first = GraphPathHelpers.GetSegmentAt(pp, 0);
+            var pathCount = GraphPathHelpers.GetCount(pp);
 
             var causesProblems = HierarchicalEdgeLabelHandler.UsesNonOrthogonalSelfLoopStyle(edge, context);
             if (edge.SelfLoop &&
@@ -1587,8 +1587,8 @@ namespace W3
                     continue;
                 }
 
-                var sections = rXAg.JXAN(edge);
-                var pathCount = rXAg.GXAl(sections);
+                var sections = GraphPathHelpers.GetPathPoints(edge);
+                var pathCount = GraphPathHelpers.GetCount(sections);
 
                 var nonDegraded = this.Y7mW(edge, sections, context);
 
@@ -1599,7 +1599,7 @@ namespace W3
                     //forward
                     for (var i = 1; i < pathCount - 1; i++)
                     {
-                        var current = rXAg.lXA1(sections, i);
+                        var current = GraphPathHelpers.GetSegmentAt(sections, i);
                         if (current.IsHorizontal(1e-08) && nonDegraded)
                         {
                             this.PlaceHorizontalLabels(graph, edge, context, current, assocLabels, true, true, false);
@@ -1616,7 +1616,7 @@ namespace W3
                     //backward
                     for (var i = pathCount - 2; i > 0; i--)
                     {
-                        var current = rXAg.lXA1(sections, i);
+                        var current = GraphPathHelpers.GetSegmentAt(sections, i);
                         if (current.IsHorizontal(1e-08) && nonDegraded)
                         {
                             this.PlaceHorizontalLabels(graph, edge, context, current, assocLabels, false, false, false);
@@ -1646,10 +1646,10 @@ namespace W3
         private bool IsSpecialPath(PointD[] coords, bool internCall)
         {
             var count = coords.Length - 1;
-            if (count == 3 || (internCall && count == 5 && rXAg.lXA1(coords, 2).IsVertical(1e-08)))
+            if (count == 3 || (internCall && count == 5 && GraphPathHelpers.GetSegmentAt(coords, 2).IsVertical(1e-08)))
             {
-                var first = rXAg.lXA1(coords, 0);
-                var last = rXAg.lXA1(coords, count - 1);
+                var first = GraphPathHelpers.GetSegmentAt(coords, 0);
+                var last = GraphPathHelpers.GetSegmentAt(coords, count - 1);
                 return first.IsHorizontal(1e-08) && last.IsHorizontal(1e-08);
             }
             return false;
@@ -1670,7 +1670,7 @@ namespace W3
                         continue;
                     }
 
-                    var sections = rXAg.JXAN(edge);
+                    var sections = GraphPathHelpers.GetPathPoints(edge);
 
                     var routingStyle = ec.EdgeDescriptor.RoutingStyleDescriptor.SameLayerEdgeRoutingStyle;
                     var useOctilinear = routingStyle != RoutingStyle.Orthogonal;
@@ -1681,13 +1681,13 @@ namespace W3
                     //source
                     if (special)
                     {
-                        this.PlaceHorizontalLabels(graph, edge, context, rXAg.lXA1(sections, 0), labels, true, false, ec.Reversed);
+                        this.PlaceHorizontalLabels(graph, edge, context, GraphPathHelpers.GetSegmentAt(sections, 0), labels, true, false, ec.Reversed);
                     }
                     else
                     {
-                        for (var i = 1; i < rXAg.GXAl(sections); i++)
+                        for (var i = 1; i < GraphPathHelpers.GetCount(sections); i++)
                         {
-                            var segment = rXAg.lXA1(sections, i);
+                            var segment = GraphPathHelpers.GetSegmentAt(sections, i);
                             if (segment.IsHorizontal(1e-08))
                             {
                                 this.PlaceHorizontalLabels(graph, edge, context, segment, labels, true, true, ec.Reversed);
@@ -1699,13 +1699,13 @@ namespace W3
                     //target
                     if (special)
                     {
-                        this.PlaceHorizontalLabels(graph, edge, context, rXAg.lXA1(sections, rXAg.GXAl(sections) - 1), labels, false, true, ec.Reversed);
+                        this.PlaceHorizontalLabels(graph, edge, context, GraphPathHelpers.GetSegmentAt(sections, GraphPathHelpers.GetCount(sections) - 1), labels, false, true, ec.Reversed);
                     }
                     else
                     {
-                        for (var i = rXAg.GXAl(sections) - 2; i >= 0; i--)
+                        for (var i = GraphPathHelpers.GetCount(sections) - 2; i >= 0; i--)
                         {
-                            var segment = rXAg.lXA1(sections, i);
+                            var segment = GraphPathHelpers.GetSegmentAt(sections, i);
                             if (segment.IsHorizontal(1e-08))
                             {
                                 this.PlaceHorizontalLabels(graph, edge, context, segment, labels, false, false, ec.Reversed);

@@ -481,7 +481,7 @@ namespace W3
 					{
 						// Non-marked edges take the path of their working copy; I2l2 also writes
 						// the reversed path onto the reverse edge.
-						YList<PointD> path = rXAg.rXA5(this.edgeMap[edge]);
+						YList<PointD> path = GraphPathHelpers.GetPathList(this.edgeMap[edge]);
 						bool isUnmarked = !this.originalEmbedding.IsTemporary(edge);
 						if (isUnmarked)
 						{
@@ -517,7 +517,7 @@ namespace W3
 							}
 							foreach (Edge outEdge in original.OutEdges)
 							{
-								YList<PointD> path = rXAg.rXA5(outEdge);
+								YList<PointD> path = GraphPathHelpers.GetPathList(outEdge);
 								PointD last = path.Pop();
 								PointD previous = path.Pop();
 								// A last segment whose X changes by less than 0.1 counts as
@@ -566,7 +566,7 @@ namespace W3
 								// replaced by the matching point on the node border.
 								foreach (Edge middleEdge in edgeGroups[side][1])
 								{
-									YList<PointD> points = rXAg.rXA5(middleEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(middleEdge);
 									PointD end = points.Pop();
 									bool firstSide = side == 0;
 									if (firstSide)
@@ -621,7 +621,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.Pop();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(end.X, position));
 									points.Push(new PointD(left, position));
@@ -649,7 +649,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.PopLast();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(end.X, position));
 									points.Push(new PointD(right, position));
@@ -675,7 +675,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.PopLast();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(position, end.Y));
 									points.Push(new PointD(position, top));
@@ -701,7 +701,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.Pop();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(position, end.Y));
 									points.Push(new PointD(position, bottom));
@@ -730,7 +730,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.Pop();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(position, end.Y));
 									points.Push(new PointD(position, top));
@@ -757,7 +757,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.PopLast();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(position, end.Y));
 									points.Push(new PointD(position, bottom));
@@ -784,7 +784,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.PopLast();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(end.X, position));
 									points.Push(new PointD(left, position));
@@ -811,7 +811,7 @@ namespace W3
 								while (corner.tRP != 0)
 								{
 									Edge cornerEdge = corner.Pop();
-									YList<PointD> points = rXAg.rXA5(cornerEdge);
+									YList<PointD> points = GraphPathHelpers.GetPathList(cornerEdge);
 									PointD end = points.Pop();
 									points.Push(new PointD(end.X, position));
 									points.Push(new PointD(right, position));
@@ -841,10 +841,10 @@ namespace W3
 		/// </summary>
 		internal void I2l2(Edge edge, YList<PointD> points)
 		{
-			rXAg.TXAy(edge, points);
+			GraphPathHelpers.SetPath(edge, points);
 			edge = this.originalEmbedding.GetReverse(edge);
 			points.Reverse();
-			rXAg.TXAy(edge, points);
+			GraphPathHelpers.SetPath(edge, points);
 		}
 
 		private int GetMedianPosition(YList<int> first, YList<int> second, int min, int max)

@@ -641,9 +641,9 @@ namespace W3
                     {
                         // dissect the edge into line segments and test
                         // each in isolation
-                        PointD[] points = RemoveCollinearBends(rXAg.rXA5(edge));
+                        PointD[] points = RemoveCollinearBends(GraphPathHelpers.GetPathList(edge));
                         var index = 0;
-                        foreach (LineSegment lineSegment in rXAg.eXAM(points))
+                        foreach (LineSegment lineSegment in GraphPathHelpers.GetSegments(points))
                         {
                             // All segments of an edge share that edge's candidate status.
                             bool isCandidate = affected == null || affected.JYr(edge);

@@ -160,7 +160,7 @@ static void AddPointAt(YList<PointD>points,double x,double y){var last=points.La
 /// example, a slope of 20 gives about 14.14 on each axis. Edges with fewer than two bends are left
 /// as they are.
 /// </summary>
-static void SmoothBends(Edge edge,HierarchicalLayoutContext context,GridPortSupport snapper){if(edge.Bends.Count<2)return;var path=rXAg.JXAN(edge);double slopeLength=HierarchicalLayoutCore.GetEdgeConnectionOffset(context.GetEdgeContext(edge));double offset=snapper.GetSmallestMultipleGreaterOrEqual(slopeLength/Sqrt2);var result=new YList<PointD>();var current=path[0];PointD pendingPoint;pendingPoint=default(PointD);bool hasPending=false;for(int index=1;index+2<path.Length;index++){PointD corner=hasPending?pendingPoint:path[index];PointD next=path[index+1];PointD afterNext=path[index+2];hasPending=false;bool handled=false;if(IsVertical(current,corner)&&IsVertical(corner,next)){if(IsVerticalDown(current,corner)&&IsVerticalDown(corner,next)){AddPoint(result,current);current=corner;}else if(IsVerticalDown(current,corner)&&IsVerticalUp(corner,next)){AddPoint(result,current);}
+static void SmoothBends(Edge edge,HierarchicalLayoutContext context,GridPortSupport snapper){if(edge.Bends.Count<2)return;var path=GraphPathHelpers.GetPathPoints(edge);double slopeLength=HierarchicalLayoutCore.GetEdgeConnectionOffset(context.GetEdgeContext(edge));double offset=snapper.GetSmallestMultipleGreaterOrEqual(slopeLength/Sqrt2);var result=new YList<PointD>();var current=path[0];PointD pendingPoint;pendingPoint=default(PointD);bool hasPending=false;for(int index=1;index+2<path.Length;index++){PointD corner=hasPending?pendingPoint:path[index];PointD next=path[index+1];PointD afterNext=path[index+2];hasPending=false;bool handled=false;if(IsVertical(current,corner)&&IsVertical(corner,next)){if(IsVerticalDown(current,corner)&&IsVerticalDown(corner,next)){AddPoint(result,current);current=corner;}else if(IsVerticalDown(current,corner)&&IsVerticalUp(corner,next)){AddPoint(result,current);}
 // A horizontal run that continues is carried forward as a pending corner instead of being cut. A
 // short up-and-down jog is skipped by jumping to the fourth point.
 handled=true;}else if(IsHorizontal(corner,next)&&IsHorizontal(next,afterNext)){pendingPoint=corner;hasPending=true;handled=true;}else if(IsVertical(current,corner)&&IsHorizontal(corner,next)){if(IsVerticalDown(current,corner)){PointD?fourth=index+3<path.Length?path[index+3]:(PointD?)null;if(IsVerticalUp(next,afterNext)&&fourth.HasValue&&IsVerticalDown(afterNext,fourth.Value)){afterNext=fourth.Value;index++;}
@@ -178,7 +178,7 @@ if(!handled){AddPoint(result,current);current=corner;}
 // Near the end of the path, the current point and the remaining path points are flushed, because
 // the loop never visits them as corners.
 if(index+3>=path.Length){AddPoint(result,current);AddPoint(result,path[index+1]);if(index+2<path.Length){AddPoint(result,path[index+2]);}}}
-rXAg.TXAy(edge,result);}
+GraphPathHelpers.SetPath(edge,result);}
 /// <summary>
 /// Goes from a downward vertical, diagonally onto the horizontal, then diagonally down again. The
 /// returned end point continues the path.

@@ -22,7 +22,7 @@ namespace W3
                     // Each edge has one more segment than bends; this total is the base for the
                     // share test.
                     num += edge.Bends.Count + 1;
-                    foreach (LineSegment lineSegment in rXAg.sXAY(edge))
+                    foreach (LineSegment lineSegment in GraphPathHelpers.GetPathSegments(edge))
                     {
                         CountSegmentDirection(lineSegment, array);
                     }
@@ -60,7 +60,7 @@ namespace W3
 
                     var isEdgeOrthogonal = true;
 
-                    foreach (LineSegment lineSegment in rXAg.sXAY(edge))
+                    foreach (LineSegment lineSegment in GraphPathHelpers.GetPathSegments(edge))
                     {
                         double num = Math.Abs(lineSegment.DeltaX);
                         double num2 = Math.Abs(lineSegment.DeltaY);

@@ -5,7 +5,7 @@ namespace W3
     using zaldaNia.Utils;
     using ReadOnlyGrouping = zaldaNia.Layout.Graph.LayoutGraphGrouping;
     using Grid = zaldaNia.Layout.Grid.LayoutGrid;
-    using GridInterop = W3.rXAg;
+    using GridInterop = W3.GraphPathHelpers;
 
     internal sealed class LgHQ 
     {
@@ -34,7 +34,7 @@ namespace W3
             )
         {
             // Without a grid on the graph there is nothing to align.
-            if (GridInterop.oXAo(graph) is null)
+            if (GridInterop.GetLayoutGrid(graph) is null)
             {
                 return;
             }
@@ -700,7 +700,7 @@ namespace W3
             internal GridUtils(zaldaNia.Layout.Graph.LayoutGraph graph, ReadOnlyGrouping grouping)
             {
                 this.graph = graph;
-                grid = GridInterop.oXAo(graph);
+                grid = GridInterop.GetLayoutGrid(graph);
                 this.grouping = grouping;
                 cellDescriptors = graph.Context.GetItemData<Grid.CellDescriptor>(Grid.LayoutGridCellDescriptorDataKey);
                 

@@ -63,7 +63,7 @@ namespace W3
     /// <summary>Creates the grid of the graph's layout grid, with one helper node per grid line.</summary>
     internal static LgxW jgx2(LayoutGraph graph)
     {
-      return new LgxW(graph, rXAg.oXAo(graph));
+      return new LgxW(graph, GraphPathHelpers.GetLayoutGrid(graph));
     }
 
     private Node[] CreateLines(int count)

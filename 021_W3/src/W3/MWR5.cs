@@ -1238,7 +1238,7 @@ namespace W3
         oldBends.Add((IPoint)newCommonNode.Layout.Center);
         // For transparent members the trunk takes the shared points plus the new node's center as
         // its path, so the existing route is kept.
-        rXAg.YXAm(optimizedHyperEdge, oldBends.Select(point => new PointD(point.X, point.Y)).ToArray());
+        GraphPathHelpers.SetPathPoints(optimizedHyperEdge, oldBends.Select(point => new PointD(point.X, point.Y)).ToArray());
       }
 
       hyperEdge.SetPartnerEdge(optimizedHyperEdge);
@@ -1564,14 +1564,14 @@ namespace W3
         var commonNode = edge1.GetCommonNode();
         var otherCommonNode = edge1.GetGroupNode();
         var hyperEdge = edge1.GetPartnerEdge();
-        var points = rXAg.rXA5(hyperEdge);
+        var points = GraphPathHelpers.GetPathList(hyperEdge);
         foreach (var edge in otherCommonNode.Edges.ToYList())
         {
           if (edge == hyperEdge)
           {
             continue;
           }
-          var edgePoints = rXAg.rXA5(edge);
+          var edgePoints = GraphPathHelpers.GetPathList(edge);
           if (edge.Source == otherCommonNode)
           {
             var allPoints = new YList<PointD>(points);
@@ -1579,7 +1579,7 @@ namespace W3
             graph.ChangeEdge(edge, commonNode, edge.Target, null, RelativePosition.After,
               null,
               RelativePosition.After);
-            rXAg.TXAy(edge, allPoints);
+            GraphPathHelpers.SetPath(edge, allPoints);
           }
           else
           {
@@ -1592,7 +1592,7 @@ namespace W3
               null,
               RelativePosition.After);
 
-            rXAg.TXAy(edge, edgePoints);
+            GraphPathHelpers.SetPath(edge, edgePoints);
           }
         }
 

@@ -27,7 +27,7 @@ namespace W3
       }
       else
       {
-        PointD[] points = rXAg.JXAN(edge);
+        PointD[] points = GraphPathHelpers.GetPathPoints(edge);
         for (int i = 1; i < points.Length; i++)
         {
           length += PointD.Distance(points[i - 1], points[i]);

@@ -74,7 +74,7 @@ namespace W3
         /// </summary>
         private Direction GetDirection(Edge edge, bool atSource)
         {
-            var points = rXAg.rXA5(edge);
+            var points = GraphPathHelpers.GetPathList(edge);
             if (!atSource)
             {
                 points.Reverse();

@@ -1395,14 +1395,14 @@ namespace W3
                 {
                     YList<Edge> group = mergedEdges[i]!;
                     Edge representative = group.Pop();
-                    YList<PointD> path = rXAg.rXA5(representative);
+                    YList<PointD> path = GraphPathHelpers.GetPathList(representative);
                     YList<PointD>? reversedPath = null;
                     foreach (Edge edge in group)
                     {
                         graph.Reinsert(edge);
                         if (representative.Source == edge.Source)
                         {
-                            rXAg.TXAy(edge, path);
+                            GraphPathHelpers.SetPath(edge, path);
                         }
                         else
                         {
@@ -1412,7 +1412,7 @@ namespace W3
                                 reversedPath.Reverse();
                             }
 
-                            rXAg.TXAy(edge, reversedPath);
+                            GraphPathHelpers.SetPath(edge, reversedPath);
                         }
                     }
                 }
@@ -2256,13 +2256,13 @@ namespace W3
 
             bool fromSketch = d7hF.FromSketchMode;
             YList<Node>? groupNodes = null;
-            if (rXAg.DXAO(graph))
+            if (GraphPathHelpers.HasLayoutGrid(graph))
             {
                 this.grouping = LayoutGraphGrouping.CopyGrouping(graph);
                 groupNodes = new YList<Node>();
             }
 
-            if (rXAg.oXAo(graph) != null)
+            if (GraphPathHelpers.GetLayoutGrid(graph) != null)
             {
                 this.cellDescriptors = graph.Context.GetItemMapper(LayoutGrid.LayoutGridCellDescriptorDataKey, false);
             }
@@ -2890,7 +2890,7 @@ namespace W3
                     int? anchorLayerIndex = this.layerIndices![anchor];
                     if (this.SpansLayer(edge, anchorLayerIndex.GetValueOrDefault()))
                     {
-                        foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+                        foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
                         {
                             double minX = Math.Min(segment.FirstEndPoint.X, segment.SecondEndPoint.X);
                             double maxX = Math.Max(segment.FirstEndPoint.X, segment.SecondEndPoint.X);
@@ -3403,7 +3403,7 @@ namespace W3
                 if (replacedEdge != null)
                 {
                     graph.Reinsert(replacedEdge);
-                    rXAg.TXAy(replacedEdge, rXAg.rXA5(Jytb()));
+                    GraphPathHelpers.SetPath(replacedEdge, GraphPathHelpers.GetPathList(Jytb()));
                     graph.ChangeEdge(Jytb(), this.tytU(), this.gytH());
                     graph.Remove(Jytb());
                     replacedEdge = null;

@@ -45,11 +45,11 @@ namespace W3
         {
           continue;
         }
-        PointD[] points = rXAg.JXAN(edge);
+        PointD[] points = GraphPathHelpers.GetPathPoints(edge);
         PointD[] shortened = RemoveLoops(points);
         if (shortened.Length != points.Length)
         {
-          rXAg.YXAm(edge, shortened);
+          GraphPathHelpers.SetPathPoints(edge, shortened);
         }
       }
     }

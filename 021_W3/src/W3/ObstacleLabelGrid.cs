@@ -111,7 +111,7 @@ namespace W3
             }
             foreach (Edge edge in graph.Edges)
             {
-                foreach (LineSegment segment in rXAg.sXAY(edge))
+                foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
                 {
                     obstacles.Add(new cyvp(edge, segment));
                 }

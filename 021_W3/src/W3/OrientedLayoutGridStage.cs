@@ -64,7 +64,7 @@ namespace W3
         /// </summary>
         private static void PropagateGroupCells(LayoutGraph graph, LayoutGrid layoutGrid)
         {
-            if (layoutGrid == null || rXAg.jXAr(graph)) {
+            if (layoutGrid == null || GraphPathHelpers.IsFlat(graph)) {
                 // quick exit, no grid to consider
                 return;
             }
@@ -112,7 +112,7 @@ namespace W3
         private bool ContainsFixedGroup(LayoutGraph graph)
         {
             // Without grouping there can be no fixed group, so the search is skipped.
-            if (!rXAg.DXAO(graph)) {
+            if (!GraphPathHelpers.HasLayoutGrid(graph)) {
                 // no grouping, quick exit
                 return false;
             }
@@ -138,7 +138,7 @@ namespace W3
             }
             LayoutGrid layoutGrid;
             // Without a grid, the core layout runs on the graph as it is.
-            if ((layoutGrid = rXAg.oXAo(graph)) == null) {
+            if ((layoutGrid = GraphPathHelpers.GetLayoutGrid(graph)) == null) {
                 // no grid descriptor? just invoke core layout without messing with anything
                 ApplyCoreLayout(graph);
                 return;
@@ -152,7 +152,7 @@ namespace W3
             // Take the restore token before anything changes the grid; the finally block restores
             // it even when the core layout throws.
             var restoreToken = LayoutGrid.HandleBadCellDescriptors(graph);
-            grid = rXAg.oXAo(graph);
+            grid = GraphPathHelpers.GetLayoutGrid(graph);
             var originalDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             // Order optimization runs only with an organic core and a non-empty graph. It works on
             // the unoriented grid, so the reordered indices flow into the mapping.
@@ -170,7 +170,7 @@ namespace W3
             var spanningGroups = new YList<Node>();
             var hider = new LayoutGraphHider(graph);
             LayoutGraphGrouping grouping = null;
-            if (rXAg.DXAO(graph)) {
+            if (GraphPathHelpers.HasLayoutGrid(graph)) {
                 grouping = ReplaceSpanningGroups(spanningGroups, graph);
                 // Hide the spanning groups so the wrapped layout does not place them. They are
                 // sized from their cells once the row and column positions are known.

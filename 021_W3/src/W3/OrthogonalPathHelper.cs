@@ -101,7 +101,7 @@ namespace W3 {
 			return result.p3v();
 		}
 		internal static LineSegment[] GetSegments(Edge edge, double tolerance = 0) {
-			return rXAg.eXAM(RemoveDuplicatePoints(rXAg.JXAN(edge), tolerance)).ToArray();
+			return GraphPathHelpers.GetSegments(RemoveDuplicatePoints(GraphPathHelpers.GetPathPoints(edge), tolerance)).ToArray();
 		}
 		internal static PointD[] RemoveDuplicatePoints(PointD[] points, double tolerance = 0) {
 			// Null and single-point arrays are returned as they are. The input array itself is
@@ -140,7 +140,7 @@ namespace W3 {
 			return IsHorizontal(segment, epsilon) || IsVertical(segment, epsilon);
 		}
 		internal static bool IsOrthogonalPath(Edge edge, double epsilon = 0.000001) {
-			return ArePointsOrthogonal(rXAg.JXAN(edge), epsilon);
+			return ArePointsOrthogonal(GraphPathHelpers.GetPathPoints(edge), epsilon);
 		}
 		internal static bool ArePointsOrthogonal(PointD[] points, double epsilon = 0.000001) {
 			for (int i = 1; i < points.Length; i++) {

@@ -645,7 +645,7 @@ namespace W3 {
         Node node = incoming == null ? FindRoot() : incoming.Target;
         foreach (Edge aEdge in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList(node.InEdges)) {
           if (!aEdge.Equals(incoming)) {
-            rXAg.sXAP(graph, aEdge);
+            GraphPathHelpers.ReverseEdge(graph, aEdge);
           }
         }
         foreach (Edge aEdge in node.OutEdges) {
@@ -752,7 +752,7 @@ namespace W3 {
       readonly RectD bounds;
 
       internal EdgeSegment(Edge edge) {
-        PointD[] path = RoundPoints(rXAg.JXAN(edge));
+        PointD[] path = RoundPoints(GraphPathHelpers.GetPathPoints(edge));
         if (path.Length != 2) throw new ArgumentException("Edge path length must be equal to 2.");
         Sh.D4(path);
         this.edge = edge;
@@ -785,7 +785,7 @@ namespace W3 {
       /// </summary>
       internal YList<PointD> GetSplitPoints() {
         YList<PointD> points = new YList<PointD>(intersections);
-        PointD[] path = RoundPoints(rXAg.JXAN(edge));
+        PointD[] path = RoundPoints(GraphPathHelpers.GetPathPoints(edge));
         if (!intersections.Contains(path[0])) {
           points.Add(path[0]);
         }

@@ -518,7 +518,7 @@ namespace W3
 
 		public void Run()
 		{
-			if (!rXAg.jXAr(graph))
+			if (!GraphPathHelpers.IsFlat(graph))
 			{
 				grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
 			}

@@ -498,7 +498,7 @@ namespace W3
 				bendList.Add(sourceLocation);
 				j2MV lastPoint = sourceLocation;
 				
-				foreach (PointD pathPoint in rXAg.JXAN(edge))
+				foreach (PointD pathPoint in GraphPathHelpers.GetPathPoints(edge))
 				{
 					double tmpX = pathPoint.X;
 					double tmpY = pathPoint.Y;
@@ -1212,8 +1212,8 @@ namespace W3
 				bool firstAtSource = first.SourcePortLocation.Equals(location);
 				bool secondAtSource = second.SourcePortLocation.Equals(location);
 				
-				PointD[] aArray = rXAg.JXAN(first);
-				PointD[] bArray = rXAg.JXAN(second);
+				PointD[] aArray = GraphPathHelpers.GetPathPoints(first);
+				PointD[] bArray = GraphPathHelpers.GetPathPoints(second);
 				
 				// Both paths include their port points, so index 1 or Length-2 is the point next
 				// to the port.
@@ -1511,7 +1511,7 @@ namespace W3
 				{
 					Edge edge = (Edge) it.Current;
 					bool isSource = edge.Source.Equals(node);
-					PointD[] edgeArray = rXAg.JXAN(edge);
+					PointD[] edgeArray = GraphPathHelpers.GetPathPoints(edge);
 					
 					PointD curP = isSource?edgeArray[0]:edgeArray[edgeArray.Length - 1];
 					PointD nextP = isSource?edgeArray[1]:edgeArray[edgeArray.Length - 2];

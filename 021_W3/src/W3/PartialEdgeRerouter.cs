@@ -208,7 +208,7 @@ namespace W3
 		}
 		internal void MakeGroupPortsFree(LayoutGraph layoutGraph)
 		{
-			if (!rXAg.DXAO(layoutGraph))
+			if (!GraphPathHelpers.HasLayoutGrid(layoutGraph))
 			{
 				return;
 			}
@@ -271,7 +271,7 @@ namespace W3
 				// A temporary node covering the model rectangle plus the margin on each side is
 				// added before routing and removed afterwards.
 				modelNode = graph.CreateNode();
-				if (rXAg.DXAO(graph) && parentGroup != null)
+				if (GraphPathHelpers.HasLayoutGrid(graph) && parentGroup != null)
 				{
 					// A parent group no longer in a graph is treated as no parent.
 					Node parent = ((parentGroup.Graph != null) ? parentGroup : null);
@@ -420,9 +420,9 @@ namespace W3
 			PointD[] path = edge.CalculatePathPoints();
 			if (path.Length != 0)
 			{
-				extendedEdge.SetFirstSegmentLength(rXAg.lXA1(path, 0).Length());
+				extendedEdge.SetFirstSegmentLength(GraphPathHelpers.GetSegmentAt(path, 0).Length());
 				// Index -1 selects the last segment.
-				extendedEdge.SetLastSegmentLength(rXAg.lXA1(path, -1).Length());
+				extendedEdge.SetLastSegmentLength(GraphPathHelpers.GetSegmentAt(path, -1).Length());
 			}
 		}
 		/// <summary>
@@ -431,7 +431,7 @@ namespace W3
 		/// </summary>
 		private static PortSides GetPortSide(Edge edge, bool sourceEdgeEnd)
 		{
-			YList<PointD> points = rXAg.rXA5(edge);
+			YList<PointD> points = GraphPathHelpers.GetPathList(edge);
 			PointD first;
 			PointD second;
 			if (sourceEdgeEnd)

@@ -178,14 +178,14 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			{
 				continue;
 			}
-			PointD[] array = rXAg.JXAN(item);
+			PointD[] array = GraphPathHelpers.GetPathPoints(item);
 			bool flag = true;
 			// One flag per segment of the sketch path. Indices outside the path are ignored, and
 			// if none are left the edge is not split.
-			bool[] array2 = new bool[rXAg.GXAl(array)];
+			bool[] array2 = new bool[GraphPathHelpers.GetCount(array)];
 			foreach (int item2 in list2)
 			{
-				if (item2 >= 0 && item2 < rXAg.GXAl(array))
+				if (item2 >= 0 && item2 < GraphPathHelpers.GetCount(array))
 				{
 					array2[item2] = true;
 					flag = false;
@@ -211,9 +211,9 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			list.Add(splitEdge);
 			int num = 0;
 			Node node = item.Source;
-			for (int i = 0; i < rXAg.GXAl(array); i++)
+			for (int i = 0; i < GraphPathHelpers.GetCount(array); i++)
 			{
-				LineSegment lineSegment = rXAg.lXA1(array, i);
+				LineSegment lineSegment = GraphPathHelpers.GetSegmentAt(array, i);
 				if (i == 0)
 				{
 					continue;
@@ -260,7 +260,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				// The last part runs from the latest dummy node (or the source, if the edge was
 				// never cut) to the original target. Its end segment is i + 1 because i itself
 				// belongs to it.
-				if (i == rXAg.GXAl(array) - 1)
+				if (i == GraphPathHelpers.GetCount(array) - 1)
 				{
 					Edge edge2 = helper.AddFakeEdge(node, item.Target);
 					helper.MapOriginal(edge2, item);
@@ -341,8 +341,8 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				{
 					if (!helper.IsHierarchicalEdge(previous.Edge) && helper.IsHierarchicalEdge(partEdge))
 					{
-						PointD[] array5 = rXAg.JXAN(previous.Edge);
-						LineSegment lineSegment2 = rXAg.lXA1(array5, rXAg.GXAl(array5) - 1);
+						PointD[] array5 = GraphPathHelpers.GetPathPoints(previous.Edge);
+						LineSegment lineSegment2 = GraphPathHelpers.GetSegmentAt(array5, GraphPathHelpers.GetCount(array5) - 1);
 						List<LayoutPortCandidate> candidates;
 						Direction? direction = nW3.CW5h(part.FirstSegment);
 						if (direction.HasValue)
@@ -358,7 +358,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 					}
 					else if (helper.IsHierarchicalEdge(previous.Edge) && !helper.IsHierarchicalEdge(partEdge))
 					{
-						LineSegment lineSegment3 = rXAg.RXAR(partEdge);
+						LineSegment lineSegment3 = GraphPathHelpers.GetFirstSegment(partEdge);
 						List<LayoutPortCandidate> candidates2;
 						Direction? direction2 = nW3.CW5h(previous.LastSegment);
 						if (direction2.HasValue)
@@ -626,14 +626,14 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 		YList<PointD> yList = new YList<PointD>();
 		for (int i = firstSegment; i < endSegment; i++)
 		{
-			LineSegment lineSegment = rXAg.lXA1(points, i);
+			LineSegment lineSegment = GraphPathHelpers.GetSegmentAt(points, i);
 			yList.Add(lineSegment.FirstEndPoint);
 			if (i == endSegment - 1)
 			{
 				yList.Add(lineSegment.SecondEndPoint);
 			}
 		}
-		rXAg.TXAy(edge, yList);
+		GraphPathHelpers.SetPath(edge, yList);
 	}
 
 	private static List<LayoutPortCandidate> CreateSegmentCandidates(LineSegment segment, bool reverse, EdgeRouterEdgeDescriptor descriptor)
@@ -721,7 +721,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			for (int i = 0; i < item.Parts.Count; i++)
 			{
 				Edge partEdge = item.Parts[i].Edge;
-				YList<PointD> yList2 = rXAg.rXA5(partEdge);
+				YList<PointD> yList2 = GraphPathHelpers.GetPathList(partEdge);
 				if (helper.IsHierarchicalEdge(partEdge))
 				{
 					RemoveCollinearPoints(yList2);
@@ -742,7 +742,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				}
 				yList.AddAll(yList2);
 			}
-			rXAg.TXAy(originalEdge, yList);
+			GraphPathHelpers.SetPath(originalEdge, yList);
 			for (int j = 0; j < item.Parts.Count; j++)
 			{
 				EdgePart part = item.Parts[j];

@@ -33,7 +33,7 @@ namespace W3
         // not checked.
         if (ed.PW56() && !(ed.qWyY.EdgeRouterCosts.PortViolationCost <= 0))
         {
-          PointD[] route = rXAg.JXAN(edge);
+          PointD[] route = GraphPathHelpers.GetPathPoints(edge);
           // Should the edge be rerouted?
           bool b1 = CheckOutgoingEdgeOrthogonalPlacement(edge, route, true);
           bool b2 = CheckOutgoingEdgeOrthogonalPlacement(edge, route, false);
@@ -80,7 +80,7 @@ namespace W3
       PointD portOffset = isSource ? edge.SourcePortOffset : edge.TargetPortOffset;
 
       // Get the segment of the route we are interested in.
-      LineSegment relevantSegment = isSource ? rXAg.lXA1(route, 0) : rXAg.lXA1(route, rXAg.GXAl(route) - 1);
+      LineSegment relevantSegment = isSource ? GraphPathHelpers.GetSegmentAt(route, 0) : GraphPathHelpers.GetSegmentAt(route, GraphPathHelpers.GetCount(route) - 1);
 
       // Determine the side
       PortSides portSide = isSource

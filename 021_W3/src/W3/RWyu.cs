@@ -60,7 +60,7 @@ namespace W3
         {
           continue;
         }
-        PointD[] path = rXAg.JXAN(edge);
+        PointD[] path = GraphPathHelpers.GetPathPoints(edge);
         if (!OWyP(edge.Source.Layout.Bounds, path[0]))
         {
           routingData.IWND(segments[0]);

@@ -41,7 +41,7 @@ namespace W3
 		{
 			// A graph without grouping needs no per-group passes, so the wrapped step runs once on
 			// the whole graph.
-			if (!rXAg.DXAO(graph))
+			if (!GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				return this.core.kNoy(graph, aggregations, settings);
 			}

@@ -1188,7 +1188,7 @@ namespace W3
         /// cell.
         /// </summary>
         private void InitializeGrid() {
-            if (rXAg.oXAo(wXln) == null) {
+            if (GraphPathHelpers.GetLayoutGrid(wXln) == null) {
                 return;
             }
             if (!HasFixedGridCells()) {

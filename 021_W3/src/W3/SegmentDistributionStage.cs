@@ -725,7 +725,7 @@ namespace W3 {
 
                 // The segment index n addresses path points n and n + 1. Both get the new x, while
                 // their y values stay as they were.
-                YList<PointD> path = rXAg.rXA5(edge);
+                YList<PointD> path = GraphPathHelpers.GetPathList(edge);
                 int segmentIndex = segment.GetSegmentIndex();
                 ListCell<PointD> startCell = path.GetCell(segmentIndex);
                 var start = startCell.Info;
@@ -750,7 +750,7 @@ namespace W3 {
                 endCell.Info = end;
                 // The modified path is written back to the edge. Only the x of the two endpoints
                 // of this segment changed.
-                rXAg.TXAy(edge, path);
+                GraphPathHelpers.SetPath(edge, path);
             }
             placer.Clear();
         }
@@ -884,11 +884,11 @@ namespace W3 {
             IMapper<Edge, EdgePortCandidates> targetCandidates = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
             foreach(Node node in graph.Nodes) {
                 foreach(Edge edge in node.OutEdges) {
-                    PointD[] points = rXAg.JXAN(edge);
-                    int segmentCount = rXAg.GXAl(points);
+                    PointD[] points = GraphPathHelpers.GetPathPoints(edge);
+                    int segmentCount = GraphPathHelpers.GetCount(points);
                     int last = segmentCount - 1;
                     for(int n = 0; n < segmentCount; n++) {
-                        LineSegment line = rXAg.lXA1(points, n);
+                        LineSegment line = GraphPathHelpers.GetSegmentAt(points, n);
                         bool locked = false;
                         // Segments of unrouted edges are locked. They still occupy space, but they
                         // are never moved.
@@ -2314,7 +2314,7 @@ namespace W3 {
 
             [System.Runtime.CompilerServices.SpecialName]
             public bool ConnectsLeftAtStart() {
-                YList<PointD> path = rXAg.rXA5(edge);
+                YList<PointD> path = GraphPathHelpers.GetPathList(edge);
                 if(HasPrevious()) {
                     PointD previous = path.GetCell(GetSegmentIndex() - 1).Info;
                     PointD start = path.GetCell(GetSegmentIndex()).Info;
@@ -2333,7 +2333,7 @@ namespace W3 {
             }
 
             private bool HasNext() {
-                YList<PointD> path = rXAg.rXA5(edge);
+                YList<PointD> path = GraphPathHelpers.GetPathList(edge);
                 // The path has Count − 1 segments, so a next segment exists while the index is
                 // below Count − 2.
                 return GetSegmentIndex() < path.Count - 2;
@@ -2341,7 +2341,7 @@ namespace W3 {
 
             [System.Runtime.CompilerServices.SpecialName]
             public bool ConnectsLeftAtEnd() {
-                YList<PointD> path = rXAg.rXA5(edge);
+                YList<PointD> path = GraphPathHelpers.GetPathList(edge);
                 if(HasNext()) {
                     PointD end = path.GetCell(GetSegmentIndex() + 1).Info;
                     PointD next = path.GetCell(GetSegmentIndex() + 2).Info;

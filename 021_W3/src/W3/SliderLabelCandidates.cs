@@ -208,7 +208,7 @@ namespace W3
       else
         num1 = global::System.Math.Min(allBends.Length - 2, segmentIndex);
       int index1 = num1;
-      LineSegment targetSegment1 = rXAg.lXA1(allBends, index1);
+      LineSegment targetSegment1 = GraphPathHelpers.GetSegmentAt(allBends, index1);
       if (targetSegment1 == null)
       {
         RectD rectD = result.Bounds;

@@ -23,12 +23,12 @@ namespace W3
     {
       _graph = graph;
 
-      _layoutGrid = rXAg.oXAo(graph);
+      _layoutGrid = GraphPathHelpers.GetLayoutGrid(graph);
     }
 
     internal void Prepare()
     {
-      if (_layoutGrid != null && rXAg.DXAO(_graph))
+      if (_layoutGrid != null && GraphPathHelpers.HasLayoutGrid(_graph))
       {
         if (_grouping != null)
         {
@@ -74,7 +74,7 @@ namespace W3
 
     internal void Restore()
     {
-      if (_layoutGrid != null && rXAg.DXAO(_graph))
+      if (_layoutGrid != null && GraphPathHelpers.HasLayoutGrid(_graph))
       {
         // Nodes are unhidden before their bounds are set and their edges reset, since those
         // operations act on graph elements.

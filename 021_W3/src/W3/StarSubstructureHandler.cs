@@ -43,7 +43,7 @@ namespace W3
           // directed edge pointing forward; each one is recorded so it can be flipped back.
           if (directedness != null && directedness < 0)
           {
-            rXAg.sXAP(graph, edge);
+            GraphPathHelpers.ReverseEdge(graph, edge);
             reversedEdges.Add(edge);
           }
         }
@@ -61,7 +61,7 @@ namespace W3
       {
         foreach (Edge edge in reversedEdges)
         {
-          rXAg.sXAP(graph, edge);
+          GraphPathHelpers.ReverseEdge(graph, edge);
         }
         reversedEdges.Clear();
         graph.Context.AddItemData<double?>(LayoutKeys.EdgeDirectednessDataKey, closure.Directedness);

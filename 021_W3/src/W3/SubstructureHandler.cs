@@ -106,7 +106,7 @@ namespace W3
             }
             // Copies the grouping only when the graph has one, and Restore later restores that
             // copy.
-            if (rXAg.DXAO(graph))
+            if (GraphPathHelpers.HasLayoutGrid(graph))
             {
                 grouping = LayoutGraphGrouping.CopyGrouping(graph);
             }

@@ -121,7 +121,7 @@ namespace W3
     {
       IMapper<Node, LayoutGrid.CellDescriptor> overrides = null;
       IMapper<Node, LayoutGrid.CellDescriptor> originals = null;
-      if (rXAg.oXAo(a) == null)
+      if (GraphPathHelpers.GetLayoutGrid(a) == null)
       {
         return;
       }

@@ -506,7 +506,7 @@ namespace W3 {
 
             //restore edges i.e. reverse edges that were modified
             foreach (Edge modifiedEdge in normalDirEdges) {
-                rXAg.sXAP(tree, modifiedEdge);
+                GraphPathHelpers.ReverseEdge(tree, modifiedEdge);
             }
 
             return root;
@@ -534,7 +534,7 @@ namespace W3 {
 
             //reverse the collected edges
             foreach (Edge modifiedEdge in normalDirEdges) {
-                rXAg.sXAP(tree, modifiedEdge);
+                GraphPathHelpers.ReverseEdge(tree, modifiedEdge);
             }
 
             return normalDirEdges;

@@ -2086,36 +2086,36 @@ internal sealed class U73X
           var helper = bundle.BusPathNodes[i];
           if (bundle.IsDirected)
           {
-            YList<PointD> points = rXAg.rXA5(helper.YX3r);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.YX3r);
             // The last point of the incoming bus segment is the helper itself, so it is dropped
             // before the segment is prepended.
             points.PopLast();
             foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.OutEdges))
             {
-              YList<PointD> newPoints = rXAg.rXA5(edge);
+              YList<PointD> newPoints = GraphPathHelpers.GetPathList(edge);
               for (var cell = points.LastCell; cell != null; cell = cell.Previous)
               {
                 newPoints.AddFirst(cell.Info);
               }
 
               layoutGraph_.ChangeEdge(edge, representative, edge.Target);
-              rXAg.TXAy(edge, newPoints);
+              GraphPathHelpers.SetPath(edge, newPoints);
 
               copyPortGroup(edge, busPortGroupDp);
             }
           }
           else
           {
-            YList<PointD> points = rXAg.rXA5(helper.aX3P);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.aX3P);
             points.Pop();
             foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.InEdges))
             {
-              YList<PointD> oldPoints = rXAg.rXA5(edge);
+              YList<PointD> oldPoints = GraphPathHelpers.GetPathList(edge);
               oldPoints.PopLast();
               oldPoints.AddAll(points);
 
               layoutGraph_.ChangeEdge(edge, edge.Source, representative);
-              rXAg.TXAy(edge, oldPoints);
+              GraphPathHelpers.SetPath(edge, oldPoints);
 
               copyPortGroup(edge, busPortGroupDp);
             }

@@ -335,7 +335,7 @@ namespace W3
                     {
                         fixedEdges.Add(edge);
                     }
-                    else if (busPoints == null || SharesParallelSegment(rXAg.JXAN(edge), busPoints))
+                    else if (busPoints == null || SharesParallelSegment(GraphPathHelpers.GetPathPoints(edge), busPoints))
                     {
                         checkedEdges.Add(edge);
                     }
@@ -363,11 +363,11 @@ namespace W3
         private static bool SharesParallelSegment(PointD[] path, PointD[] busPoints)
         {
             YList<IPlaneObject> segments = new YList<IPlaneObject>();
-            foreach (LineSegment segment in rXAg.eXAM(path))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(path))
             {
                 segments.Add(new PathSegment(segment, "p1"));
             }
-            foreach (LineSegment segment in rXAg.eXAM(busPoints))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(busPoints))
             {
                 segments.Add(new PathSegment(segment, "p2"));
             }
@@ -449,7 +449,7 @@ namespace W3
             IMapper<Node, GroupedEdge> nodeToEdge = structure.CreateNodeDataMap<GroupedEdge>();
             foreach (GroupedEdge groupedEdge in groupedEdges)
             {
-                LineSegment endSegment = groupedEdge.AtSource ? rXAg.RXAR(groupedEdge.Edge) : rXAg.iXAe(groupedEdge.Edge);
+                LineSegment endSegment = groupedEdge.AtSource ? GraphPathHelpers.GetFirstSegment(groupedEdge.Edge) : GraphPathHelpers.GetLastSegment(groupedEdge.Edge);
                 IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                 // A checked grouped edge whose end segment is neither horizontal nor vertical is
                 // invalidated outright and left out of the connectivity test.
@@ -577,7 +577,7 @@ namespace W3
             // Outside segment scope the first misaligned segment is enough, so the loop stops
             // there.
             bool segmentScope = jWyw(edge).SW5s();
-            PointD[] path = rXAg.JXAN(edge);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
             J5xs[] segments = qWNy(edge);
             for (int i = 0; i < segments.Length; i++)
             {
@@ -636,14 +636,14 @@ namespace W3
         private void CreateSegments(Edge edge)
         {
             int edgeIndex = edge.Index;
-            PointD[] path = rXAg.JXAN(edge);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
             IncrementalEdgeInfo info = jWyw(edge);
             bool check = info.PW56();
-            edgeSegments[edgeIndex] = new J5xs[rXAg.GXAl(path)];
+            edgeSegments[edgeIndex] = new J5xs[GraphPathHelpers.GetCount(path)];
             double distance = info.qWyY.MinimumEdgeDistance;
-            for (int i = 0; i < rXAg.GXAl(path); i++)
+            for (int i = 0; i < GraphPathHelpers.GetCount(path); i++)
             {
-                LineSegment line = rXAg.lXA1(path, i);
+                LineSegment line = GraphPathHelpers.GetSegmentAt(path, i);
                 edgeSegments[edgeIndex][i] = new J5xs(edge, line, check, i, distance);
             }
         }
@@ -1031,7 +1031,7 @@ namespace W3
                             indices.Add(invalid[i].y58d());
                         }
                         info.wWyW(indices);
-                        info.eW5q(rXAg.JXAN(edge));
+                        info.eW5q(GraphPathHelpers.GetPathPoints(edge));
                     }
                 }
             }
@@ -1332,7 +1332,7 @@ namespace W3
                 PointD[] path = null;
                 if (IsOrthogonalPath(edge))
                 {
-                    path = rXAg.JXAN(edge);
+                    path = GraphPathHelpers.GetPathPoints(edge);
                 }
                 else if (CheckOctilinearSegments(edge, true))
                 {

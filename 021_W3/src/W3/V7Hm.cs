@@ -1750,7 +1750,7 @@ namespace W3
                 // The original edge has to be unhidden before its path is set, because the path is
                 // written onto the edge itself.
                 hider.Unhide(original);
-                rXAg.TXAy(original, points);
+                GraphPathHelpers.SetPath(original, points);
             }
 
             foreach (Node bendNode in bendNodes) graph.Remove(bendNode);
@@ -2437,7 +2437,7 @@ namespace W3
                     YList<PointD> path = paths[edge];
                     if (path == null)
                     {
-                        path = rXAg.rXA5(edge);
+                        path = GraphPathHelpers.GetPathList(edge);
                         paths[edge] = path;
                     }
 

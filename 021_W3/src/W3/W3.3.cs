@@ -275,7 +275,7 @@ namespace W3 {
             foreach (Edge copyEdge in copy.Edges) {
                 // Only edges that were copied exist in the copy, so edges leaving the component
                 // keep their original paths.
-                rXAg.YXAm(GetOriginalEdge(copyEdge), rXAg.JXAN(copyEdge));
+                GraphPathHelpers.SetPathPoints(GetOriginalEdge(copyEdge), GraphPathHelpers.GetPathPoints(copyEdge));
             }
         }
 

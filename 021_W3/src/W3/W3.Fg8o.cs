@@ -21,7 +21,7 @@ namespace W3
         {
             // The edges are only added when this check succeeds. Otherwise the core layout just
             // runs on the unchanged graph.
-            if (rXAg.DXAO(graph))
+            if (GraphPathHelpers.HasLayoutGrid(graph))
             {
                 zaldaNia.Layout.ILayoutAlgorithm coreLayout = this.CoreLayout;
                 if (coreLayout != null)

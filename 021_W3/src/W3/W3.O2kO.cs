@@ -254,7 +254,7 @@ namespace W3
                 YList<Node> nodeSubstructure = nodeSubstructures[nsCount];
                 YList<Edge> localEdgeSubstructure = localEdges[nsCount];
 
-                rXAg.DXAx(graph, localEdgeSubstructure);
+                GraphPathHelpers.ReverseEdges(graph, localEdgeSubstructure);
 
                 var treeSubstructureInfo = new SubstructureInfo();
                 // Pop takes the root off the node list. From here on, Nodes and Root are kept
@@ -371,7 +371,7 @@ namespace W3
                 closureData.Root = entry.Root;
 
                 // revert local reversions induced by the core layouter
-                rXAg.DXAx(graph, entry.Edges);
+                GraphPathHelpers.ReverseEdges(graph, entry.Edges);
                 // ensure that graph is top-down
                 entry.ReversedEdges = y2cu.Q2cK(graph, closureData.Root);
 
@@ -590,13 +590,13 @@ namespace W3
 
             if (reinstantiateNodeLabels)
             {
-                // When another run follows, the reversed edges are handed back to rXAg so that the
+                // When another run follows, the reversed edges are handed back to GraphPathHelpers so that the
                 // next run starts from the same edge state.
                 if (entry.ReversedEdges != null)
                 {
                     foreach (Edge resetCandidate in entry.ReversedEdges)
                     {
-                        rXAg.sXAP(graph, resetCandidate);
+                        GraphPathHelpers.ReverseEdge(graph, resetCandidate);
                     }
                 }
             }
@@ -1096,12 +1096,12 @@ namespace W3
                     if (otherEdge.Source == entry.Root)
                     {
                         otherEdge.SourcePortLocation = portLocation;
-                        // The bends are appended after the edge's own bends, through rXAg.
+                        // The bends are appended after the edge's own bends, through GraphPathHelpers.
                         if (local.Length != 0)
                         {
                             foreach (Bend p in local)
                             {
-                                rXAg.sXA3(otherEdge, p.X, p.Y);
+                                GraphPathHelpers.AddFirstBend(otherEdge, p.X, p.Y);
                             }
                         }
                     }

@@ -267,9 +267,9 @@ namespace W3
       // they only run for graphs with fewer than 300 edges. With 300 or more edges, the first
       // selected tree is used as it is.
       bool useHeuristics = graph.Edges.Count < 300;
-      // Stays null when heuristics are off or when rXAg.jXAr(graph) holds. The final cleanup only
+      // Stays null when heuristics are off or when GraphPathHelpers.IsFlat(graph) holds. The final cleanup only
       // touches it when it is not null.
-      lWdJ bendCostFactory = useHeuristics && !rXAg.jXAr(graph) ? new lWdJ(graph, null) : null;
+      lWdJ bendCostFactory = useHeuristics && !GraphPathHelpers.IsFlat(graph) ? new lWdJ(graph, null) : null;
 
       // reverse the marked edges
       YList<Edge> reversedEdges = new YList<Edge>();
@@ -834,9 +834,9 @@ namespace W3
     {
       // hide group nodes and remember their edges
       LayoutGraphHider graphHider;
-      // No hider is created when rXAg.jXAr(graph) holds. UnhideGroupNodes accepts the resulting
+      // No hider is created when GraphPathHelpers.IsFlat(graph) holds. UnhideGroupNodes accepts the resulting
       // null.
-      if (!rXAg.jXAr(graph)) {
+      if (!GraphPathHelpers.IsFlat(graph)) {
         graphHider = new LayoutGraphHider(graph);
 
         LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);

@@ -995,7 +995,7 @@ namespace W3
 			{
 				// The constraint adds nothing unless the graph has both a layout grid and cell
 				// descriptors.
-				LayoutGrid grid = rXAg.oXAo(graph);
+				LayoutGrid grid = GraphPathHelpers.GetLayoutGrid(graph);
 				IMapper<Node, LayoutGrid.CellDescriptor> descriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 				if (grid != null && descriptors != null)
 				{

@@ -125,7 +125,7 @@ namespace W3
             foreach (Edge edge in edges)
             {
                 YWxq edgeRouterEdge = channels.WWtA(edge);
-                rXAg.TXAy(edge, edgeRouterEdge.YW8m());
+                GraphPathHelpers.SetPath(edge, edgeRouterEdge.YW8m());
             }
             // Passes whether segments were split in this call, so the channel structure can
             // account for the inserted segments.

@@ -58,12 +58,12 @@ namespace W3
       {
         DW8T = new List<double>();
         var points = OrthogonalPathHelper.Orthogonalize(edge, Epsilon, Epsilon, DW8T);
-        InitializeSegments(rXAg.eXAM(points).ToArray(), searchConfiguration);
+        InitializeSegments(GraphPathHelpers.GetSegments(points).ToArray(), searchConfiguration);
       }
       else
       {
         IList<LineSegment> list = new List<LineSegment>();
-        foreach (var segment in rXAg.eXAM(rXAg.JXAN(edge)))
+        foreach (var segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
         {
           if (OrthogonalPathHelper.IsOrthogonal(segment, Epsilon) && segment.Length() > Epsilon)
           {

@@ -130,7 +130,7 @@ namespace W3
       {
         if (edge != ownEdge)
         {
-          foreach (LineSegment segment in rXAg.sXAY(edge))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
           {
             if (bounds.IntersectsLine(segment.FirstEndPoint, segment.SecondEndPoint))
             {

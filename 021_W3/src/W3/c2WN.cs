@@ -111,11 +111,11 @@ namespace W3
 
         private static void ClipPath(Edge e, RectD b, RectD c)
         {
-            PointD[] array = LayoutGraphUtil.ClipPath(rXAg.JXAN(e), b, c);
+            PointD[] array = LayoutGraphUtil.ClipPath(GraphPathHelpers.GetPathPoints(e), b, c);
             // An empty clip result leaves the existing path untouched.
             if (array.Length != 0)
             {
-                rXAg.YXAm(e, array);
+                GraphPathHelpers.SetPathPoints(e, array);
             }
         }
 
@@ -155,7 +155,7 @@ namespace W3
         private YList<PointD> GetBendsInside(Edge edge, Node node, bool isSource)
         {
             zaldaNia.Geometry.RectD rectD = (isSource ? edge.Source.Layout.Bounds : edge.Target.Layout.Bounds);
-            YList<PointD> yList = rXAg.rXA5(edge);
+            YList<PointD> yList = GraphPathHelpers.GetPathList(edge);
             // Target-side bends are walked from the target end, so the reversed list starts at the
             // bend nearest the target.
             if (!isSource)

@@ -72,8 +72,8 @@ namespace W3
             best = candidate;
           }
         }
-        rXAg.YXAm(edge, best);
-        routedSegments.AddRange(rXAg.eXAM(best));
+        GraphPathHelpers.SetPathPoints(edge, best);
+        routedSegments.AddRange(GraphPathHelpers.GetSegments(best));
       }
     }
 
@@ -105,7 +105,7 @@ namespace W3
     private double GetCost(LayoutGraph graph, Edge edge, PointD[] path, List<LineSegment> routedSegments)
     {
       double cost = bendCost * (path.Length - 2);
-      foreach (LineSegment segment in rXAg.eXAM(path))
+      foreach (LineSegment segment in GraphPathHelpers.GetSegments(path))
       {
         foreach (Node node in graph.Nodes)
         {

@@ -320,7 +320,7 @@ namespace W3
 					{
 						continue;
 					}
-					foreach (LineSegment lineSegment in rXAg.eXAM(rXAg.JXAN(groupEdge)))
+					foreach (LineSegment lineSegment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(groupEdge)))
 					{
 						obstacleNodes.Add(CreateObstacleNode(he_finder, lineSegment.Bounds));
 					}

@@ -49,7 +49,7 @@ namespace W3
         {
           continue;
         }
-        PointD[] points = rXAg.JXAN(edge);
+        PointD[] points = GraphPathHelpers.GetPathPoints(edge);
         bool moved = false;
         for (int i = 1; i + 2 < points.Length; i++)
         {
@@ -81,7 +81,7 @@ namespace W3
         }
         if (moved)
         {
-          rXAg.YXAm(edge, points);
+          GraphPathHelpers.SetPathPoints(edge, points);
         }
       }
     }

@@ -296,9 +296,9 @@ namespace W3
         var fixPoints = new HashSet<PointD>();
         // Every pair of bus segments is tested, including a segment with itself and both orders of
         // each pair. The HashSet removes the duplicate points this produces.
-        foreach (var segment1 in rXAg.eXAM(busPoints))
+        foreach (var segment1 in GraphPathHelpers.GetSegments(busPoints))
         {
-          foreach (var segment2 in rXAg.eXAM(busPoints))
+          foreach (var segment2 in GraphPathHelpers.GetSegments(busPoints))
           {
             var intersection = LineSegment.GetIntersection(segment1, segment2, 1e-08);
             if (intersection != null)
@@ -312,11 +312,11 @@ namespace W3
         // Insert these points in all edges
         foreach (var edge in edges)
         {
-          foreach (var segment1 in rXAg.eXAM(busPoints))
+          foreach (var segment1 in GraphPathHelpers.GetSegments(busPoints))
           {
             // Reread for every bus segment. Points are only collected here; the edge itself
             // changes later, in DNop.
-            var oldPoints = rXAg.rXA5(edge);
+            var oldPoints = GraphPathHelpers.GetPathList(edge);
             PointD? previousPoint = null;
             for (var cell = oldPoints.FirstCell; cell != null; cell = cell.Next)
             {

@@ -118,7 +118,7 @@ namespace W3
                         if (directedness < 0)
                         {
                             // Reversed edge with negative directedness - reverse
-                            rXAg.sXAP(graph, edge);
+                            GraphPathHelpers.ReverseEdge(graph, edge);
                             reversedEdges.Add(edge);
                         }
                     }
@@ -147,7 +147,7 @@ namespace W3
             {
                 // Revert edge reversal that was done to undo the influence of negative directedness for the
                 // search.
-                rXAg.sXAP(graph, edge);
+                GraphPathHelpers.ReverseEdge(graph, edge);
             }
         }
     }

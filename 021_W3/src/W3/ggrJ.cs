@@ -278,8 +278,8 @@ namespace W3
 	                    return;
 
 	                RectD vBounds = MDz.Qjy(mgiZ.ToArray());
-	                SizeD firstSize = CalcOverlappingArea(rXAg.RXAR(agSg.First), vBounds);
-	                SizeD lastSize = CalcOverlappingArea(rXAg.RXAR(agSg.Last), vBounds);
+	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
+	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
 	                AgGh adjustOperation = new AgGh();
 	                // If the first and last segments together cover more than the bounds' width,
 	                // an adjustment runs with false. The height check below uses true. Both
@@ -665,7 +665,7 @@ namespace W3
 
 	            // Group nodes are hidden during detection and unhidden before returning, so they
 	            // never end up as pattern members.
-	            if (rXAg.DXAO(layoutGraph))
+	            if (GraphPathHelpers.HasLayoutGrid(layoutGraph))
 	            {
 	                foreach (Node node in layoutGraph.Nodes)
 	                {

@@ -1041,7 +1041,7 @@ namespace W3 {
 			nodeLabels = Tb5.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
 			xbA = Tb5.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 
-			obY = rXAg.oXAo(Tb5);
+			obY = GraphPathHelpers.GetLayoutGrid(Tb5);
 		}
 
 		public virtual void qNob() {
@@ -1067,7 +1067,7 @@ namespace W3 {
 
 			List<EdgeData> processDatas = new List<EdgeData>();
 			foreach(Edge c in edgeTracks) {
-				YList<PointD> edgePath = rXAg.rXA5(c);
+				YList<PointD> edgePath = GraphPathHelpers.GetPathList(c);
 				RemoveClosePoints(edgePath, 0.51d);
 
 				// Paths with fewer than two points after removing near-duplicates are left
@@ -1098,7 +1098,7 @@ namespace W3 {
 								continue;
 							}
 							zxA path = CreateLine(edgePath.First, edgePath.Last);
-							rXAg.YXAm(c, path.ix3());
+							GraphPathHelpers.SetPathPoints(c, path.ix3());
 							continue;
 						}
 					}
@@ -1120,7 +1120,7 @@ namespace W3 {
 						cx.SetTargetFixed(isAdjacentToTarget);
 
 					EdgeData newD = cx;
-					rXAg.TXAy(c, edgePath);
+					GraphPathHelpers.SetPath(c, edgePath);
 					processDatas.Add(newD);
 				}
 			}
@@ -1139,7 +1139,7 @@ namespace W3 {
 					abortController.Check();
 					EdgeData k = processDatas[i];
 					Edge edge = k.GetEdge();
-					List<CurveGroup> segments = CreateCurves(rXAg.rXA5(edge), GetForcedBends(edge), edge);
+					List<CurveGroup> segments = CreateCurves(GraphPathHelpers.GetPathList(edge), GetForcedBends(edge), edge);
 					k.SetCurves(segments);
 					k.SetBlocked(hitRoutedEdge);
 				}
@@ -1164,7 +1164,7 @@ namespace W3 {
 						result = ToPolyline(paths);
 					}
 					if(result.Count >= 2) {
-						rXAg.TXAy(edge, result);
+						GraphPathHelpers.SetPath(edge, result);
 					}
 				}
 			}
@@ -1278,7 +1278,7 @@ namespace W3 {
 		}
 
 		private void CollectPortInfo(Edge edge, Node node, bool sp, YList<Node> opartPoint, IMapper<Node, SideInfo[]> dummyMapper) {
-			PointD[] keyPoints = rXAg.JXAN(edge);
+			PointD[] keyPoints = GraphPathHelpers.GetPathPoints(edge);
 			PointD nearest = sp ? keyPoints[0] : keyPoints[keyPoints.Length - 1];
 			PointD anotherNear = sp ? keyPoints[1] : keyPoints[keyPoints.Length - 2];
 			PointD icon;
@@ -1391,9 +1391,9 @@ namespace W3 {
 			while(this.HasTimeLeft() && pos++ < minP) {
 				for(int i = 0; i < indexedTracks.Count; ++i) {
 					Edge edge = indexedTracks[i].GetEdge();
-					YList<PointD> path = rXAg.rXA5(edge);
+					YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 					if(this.RemoveObsoleteBends(edge, path, this.GetForcedBends(edge))) {
-						rXAg.TXAy(edge, path);
+						GraphPathHelpers.SetPath(edge, path);
 					}
 				}
 			}
@@ -1658,7 +1658,7 @@ namespace W3 {
 				List<CurveGroup> list = l.GetCurves();
 				Edge item1 = l.GetEdge();
 				RestoreSegments(item1, list);
-				List<CurveGroup> rep = CreateCurves(rXAg.rXA5(item1), GetForcedBends(item1), item1);
+				List<CurveGroup> rep = CreateCurves(GraphPathHelpers.GetPathList(item1), GetForcedBends(item1), item1);
 				l.SetCurves(rep);
 				l.SetBlocked(hitRoutedEdge);
 				int id = GetMaxIterations(rep);
@@ -2226,7 +2226,7 @@ namespace W3 {
 			}
 
 			foreach(Edge c in Tb5.Edges) {
-				YList<PointD> li = rXAg.rXA5(c);
+				YList<PointD> li = GraphPathHelpers.GetPathList(c);
 				int wh = 0;
 				int index = c.Index;
 				// One segment per consecutive point pair; edgeSegments[index] therefore has Count
@@ -2630,7 +2630,7 @@ namespace W3 {
 				if((dq == null) || dq.Length == 0) {
 					continue;
 				}
-				LineSegment[] cR = rXAg.sXAY(e).ToArray();
+				LineSegment[] cR = GraphPathHelpers.GetPathSegments(e).ToArray();
 				foreach(EQJ l in dq) {
 					OrientedRectangle h = l.DQa;
 					if(h.Height <= 0 || h.Width <= 0) {
@@ -2915,10 +2915,10 @@ namespace W3 {
 				object sKey = nNot(e, sourceCache, true);
 				object tKey = nNot(e, targetCache, false);
 				if(sKey != null || tKey != null) {
-					PointD[] corners = rXAg.JXAN(e);
+					PointD[] corners = GraphPathHelpers.GetPathPoints(e);
 					LineSegment last = null;
 					LineSegment current = null;
-					foreach(LineSegment next in rXAg.eXAM(corners)) {
+					foreach(LineSegment next in GraphPathHelpers.GetSegments(corners)) {
 						if(current != null) {
 							lines.Add(new EdgeLine(current, last, next, sKey, tKey, e));
 						}
@@ -3035,7 +3035,7 @@ namespace W3 {
 				if(tKY(e)) {
 					gb2(e, li);
 				}
-				YList<PointD> path = rXAg.oXA7(e);
+				YList<PointD> path = GraphPathHelpers.GetOriginalPathList(e);
 				RemoveCollinearPoints(path);
 				W3.Y7L.N73(me, path);
 			}
@@ -3243,7 +3243,7 @@ namespace W3 {
 		}
 
 		private static void ConvertToCurve(Edge e) {
-			YList<PointD> path = rXAg.rXA5(e);
+			YList<PointD> path = GraphPathHelpers.GetPathList(e);
 			YList<PointD> rP = new YList<PointD>();
 			PointD? previous = null;
 			foreach(PointD point in path) {
@@ -3257,11 +3257,11 @@ namespace W3 {
 				}
 				previous = point;
 			}
-			rXAg.TXAy(e, rP);
+			GraphPathHelpers.SetPath(e, rP);
 		}
 
 		private bool AddPortBend(Edge edge, bool flagS) {
-			YList<PointD> path = rXAg.rXA5(edge);
+			YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 			ListCell<PointD> pt1 = flagS ? path.FirstCell : path.LastCell;
 			PointD p1 = pt1.Info;
 			PointD p2 = flagS ? pt1.Next.Info : pt1.Previous.Info;

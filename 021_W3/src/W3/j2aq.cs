@@ -18,7 +18,7 @@ namespace W3
 
         private static IMapper<Node, bool> CreateGroupNodeMapper(LayoutGraph a)
         {
-            if (!rXAg.DXAO(a))
+            if (!GraphPathHelpers.HasLayoutGrid(a))
             {
                 return Mappers.FromConstant<Node, bool>(false);
             }

@@ -26,7 +26,7 @@ namespace W3
     internal lWdJ(LayoutGraph graph, SeriesParallelLayoutContext context)
     {
       this.graph = graph;
-      grouping = rXAg.jXAr(graph) ? null : LayoutGraphGrouping.CreateReadOnlyView(graph);
+      grouping = GraphPathHelpers.IsFlat(graph) ? null : LayoutGraphGrouping.CreateReadOnlyView(graph);
     }
 
     internal LayoutGraphGrouping xWW5() => grouping;

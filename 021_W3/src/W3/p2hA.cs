@@ -98,7 +98,7 @@ namespace W3
 				YList<Edge> reversed = TreeAlgorithms.GetTreeEdges(graph, whole.Root);
 				System.Collections.Generic.HashSet<Edge> reversedSet = new System.Collections.Generic.HashSet<Edge>();
 				foreach (Edge edge in reversed) {
-					rXAg.sXAP(graph, edge);
+					GraphPathHelpers.ReverseEdge(graph, edge);
 					reversedSet.Add(edge);
 				}
 				whole.ReversedEdges = reversedSet;
@@ -132,7 +132,7 @@ namespace W3
 				// The tree's edges are turned so they point away from the root before the reversed
 				// set is read; the set keeps the original edges whose direction the tree walk must
 				// read inverted.
-				rXAg.DXAx(graph, tree.Edges);
+				GraphPathHelpers.ReverseEdges(graph, tree.Edges);
 				tree.ReversedEdges = new System.Collections.Generic.HashSet<Edge>(y2cu.Q2cK(graph, tree.Root));
 				CollectSiblingEdges(tree);
 				hider.HideAll();
@@ -801,7 +801,7 @@ namespace W3
 						// The entry edge must exist. A bend node whose in-edges are all reversed
 						// would have no entry edge here.
 						Node source = inEdge.Source;
-						YList<PointD> path = rXAg.rXA5(inEdge);
+						YList<PointD> path = GraphPathHelpers.GetPathList(inEdge);
 						path.RemoveCell(path.LastCell);
 						var center = bendNode.Layout.Center;
 						bool horizontal = IsHorizontalStart(others);
@@ -818,7 +818,7 @@ namespace W3
 						foreach (Edge edge in bendNode.Edges.ToYList()) {
 							if (edge != inEdge) {
 								bool isReversed = reversed.Contains(edge);
-								YList<PointD> points = rXAg.rXA5(edge);
+								YList<PointD> points = GraphPathHelpers.GetPathList(edge);
 								if (isReversed) {
 									points.Reverse();
 								}
@@ -845,7 +845,7 @@ namespace W3
 								} else {
 									graph.ChangeEdge(edge, source, edge.Target);
 								}
-								rXAg.TXAy(edge, points);
+								GraphPathHelpers.SetPath(edge, points);
 							}
 						}
 						graph.Remove(bendNode);

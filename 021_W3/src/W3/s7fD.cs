@@ -84,7 +84,7 @@ namespace W3
                 // Edge segments and unmoved labels are gathered only after the moves, so each
                 // label is present once: as a LabelBox here, or as a MovedLabel plus its
                 // old-position box.
-                foreach (LineSegment edgePart in rXAg.sXAY(edge))
+                foreach (LineSegment edgePart in GraphPathHelpers.GetPathSegments(edge))
                 {
                     objects.Add(new EdgeSegmentObject(edge, edgePart));
                 }
@@ -185,7 +185,7 @@ namespace W3
                 EQJ[] labels = labelMapper[edge];
                 if (labels != null)
                 {
-                    PointD[] path = rXAg.JXAN(edge);
+                    PointD[] path = GraphPathHelpers.GetPathPoints(edge);
                     List<EQJ> associatedLabels = new List<EQJ>(labels.Length);
                     int segment = -1;
                     for (int i = 0; i < labels.Length; i++)

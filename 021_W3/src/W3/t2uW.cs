@@ -209,7 +209,7 @@ namespace W3
 						delta[s] -= arcCapacity[k];
 						delta[t] += arcCapacity[k];
 						arcCost[k] = -arcCost[k];
-						rXAg.sXAP(flowGraph, e);
+						GraphPathHelpers.ReverseEdge(flowGraph, e);
 					}
 				}
 			}
@@ -334,7 +334,7 @@ namespace W3
 				// the real flow is capacity minus it. The arc is turned back before the cost is
 				// summed below.
 				flow[k] = arcCapacity[k] - flow[k];
-				rXAg.sXAP(flowGraph, e); // restore back edges
+				GraphPathHelpers.ReverseEdge(flowGraph, e); // restore back edges
 			}
 			// check feasibility of solution
 			bool feasible = true;

@@ -1252,7 +1252,7 @@ namespace W3
       // these first-path edges. usage 1 marks them as used by the first path.
       foreach (zaldaNia.Layout.Graph.Edge edge in lXkY(source, target, firstPred))
       {
-                rXAg.sXAP(graph, edge);
+                GraphPathHelpers.ReverseEdge(graph, edge);
         usage[edge] = 1;
       }
 
@@ -1284,7 +1284,7 @@ namespace W3
       {
                 if (usage[edge] != 0)
         {
-                    rXAg.sXAP(graph, edge);
+                    GraphPathHelpers.ReverseEdge(graph, edge);
                 }
       }
 

@@ -24,7 +24,7 @@ namespace W3
     /// </summary>
     internal void sWiR(Edge edge)
     {
-      PointD[] points = rXAg.JXAN(edge);
+      PointD[] points = GraphPathHelpers.GetPathPoints(edge);
       if (points.Length < 3 || preferredSegmentLength <= 0)
       {
         return;
@@ -50,7 +50,7 @@ namespace W3
         path.Add(new PointD(bend.X + outX * cut / outLength, bend.Y + outY * cut / outLength));
       }
       path.Add(points[points.Length - 1]);
-      rXAg.YXAm(edge, path.ToArray());
+      GraphPathHelpers.SetPathPoints(edge, path.ToArray());
     }
   }
 }

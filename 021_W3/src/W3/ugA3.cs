@@ -135,7 +135,7 @@ namespace W3
 			var starSubstructureSize = Math.Min(5, layout.StarSubstructureSize);
 			var fixedNodes = graph.Context.GetItemData(RemoveOverlapsStage.FixedNodeDataKey);
 			LayoutGraphGrouping grouping = null;
-			if (rXAg.DXAO(graph))
+			if (GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
 			}

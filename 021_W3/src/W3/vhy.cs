@@ -542,17 +542,17 @@ namespace W3
 				foreach (Edge edge in this.root.OutEdges.ToYList<Edge>())
 				{
 					Node dummy = edge.Target;
-					YList<PointD> points = rXAg.rXA5(edge);
+					YList<PointD> points = GraphPathHelpers.GetPathList(edge);
 					foreach (Edge edge2 in dummy.OutEdges.ToYList<Edge>())
 					{
 						YList<PointD> combined = new YList<PointD>((IEnumerable<PointD>)points);
-						YList<PointD> childPoints = rXAg.rXA5(edge2);
+						YList<PointD> childPoints = GraphPathHelpers.GetPathList(edge2);
 						// The last point of the first list is removed so the joined point list
 						// holds no duplicate.
 						childPoints.Pop();
 						combined.Splice(childPoints);
 						this.graph.ChangeEdge(edge2, this.root, edge2.Target, null, RelativePosition.After, null, RelativePosition.After);
-						rXAg.TXAy(edge2, combined);
+						GraphPathHelpers.SetPath(edge2, combined);
 					}
 					this.graph.Remove(dummy);
 				}

@@ -187,7 +187,7 @@ internal sealed class xWNz
 
             foreach (var edge in graph.Edges)
             {
-                foreach (var segment in rXAg.eXAM(rXAg.JXAN(edge)))
+                foreach (var segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
                 {
                     // is horizontal or vertical (aligned with the swimlanes):
                     if (segment.IsHorizontal(1e-08) || segment.IsVertical(1e-08))
@@ -1519,7 +1519,7 @@ internal sealed class xWNz
         {
             foreach (var edge in edges)
             {
-                var points = OrthogonalSegmentUtil.RoundPoints(rXAg.JXAN(edge));
+                var points = OrthogonalSegmentUtil.RoundPoints(GraphPathHelpers.GetPathPoints(edge));
 
                 for (int j = 1; j < points.Length; ++j)
                 {

@@ -790,7 +790,7 @@ namespace W3
                 public void KNj8(zaldaNia.Layout.Graph.LayoutGraph graph)
                 {
                     // With no grid, this and every later grid stage return early.
-                    support.grid = rXAg.oXAo(graph);
+                    support.grid = GraphPathHelpers.GetLayoutGrid(graph);
                     if (support.grid == null)
                     {
                         return;
@@ -1722,7 +1722,7 @@ namespace W3
                     support.nodes = null;
 
                     var graph = data.YgUY();
-                    if (!rXAg.DXAO(graph))
+                    if (!GraphPathHelpers.HasLayoutGrid(graph))
                     {
                         return;
                     }

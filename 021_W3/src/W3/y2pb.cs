@@ -379,7 +379,7 @@ namespace W3
 							{
 								bends.Reverse();
 							}
-							rXAg.TXAy(currentEdge, bends);
+							GraphPathHelpers.SetPath(currentEdge, bends);
 
 							count++;
 						}
@@ -1989,7 +1989,7 @@ namespace W3
 			Edge edge = sweeper.OwnerEdge;
 
 			// get geometry path as points
-			var bends = rXAg.rXA5(edge);
+			var bends = GraphPathHelpers.GetPathList(edge);
 			var points = new YList<PointD>();
 
 			// reverse the path if needed
@@ -2078,7 +2078,7 @@ namespace W3
 			if (success)
 			{
 				sweeper.Applied = true;
-				rXAg.TXAy(edge, points);
+				GraphPathHelpers.SetPath(edge, points);
 			}
 
 			return success;
@@ -2093,7 +2093,7 @@ namespace W3
 			Edge edge = sweeper.OwnerEdge;
 
 			// get geometry path as points
-			var bends = rXAg.rXA5(edge);
+			var bends = GraphPathHelpers.GetPathList(edge);
 			var points = new YList<PointD>();
 
 			// reverse the path if needed
@@ -2126,7 +2126,7 @@ namespace W3
 			}
 
 			sweeper.Applied = true;
-			rXAg.TXAy(edge, points);
+			GraphPathHelpers.SetPath(edge, points);
 		}
 
 		private void MoveLabels(BusSweeper sweeper, System.Collections.Generic.IList<EQJ> labels)
@@ -2245,7 +2245,7 @@ namespace W3
 
 		private static void AddSegmentObjects(YList<IPlaneObject> objects, Edge edge)
 		{
-			foreach (LineSegment segment in rXAg.sXAY(edge))
+			foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
 			{
 				objects.Add(new EdgeSweepObject(segment.Bounds, edge));
 			}

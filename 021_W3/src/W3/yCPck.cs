@@ -755,12 +755,12 @@ namespace W3
                 {
                     // This is applied to every edge before the distance computation toward target
                     // and again after it. With both passes, the graph is left as it was.
-                    rXAg.sXAP(graph, edge);
+                    GraphPathHelpers.ReverseEdge(graph, edge);
                 }
                 tXqq.tXqB(graph, target, true, costs, distances, treeEdges);
                 foreach (Edge edge2 in graph.Edges)
                 {
-                    rXAg.sXAP(graph, edge2);
+                    GraphPathHelpers.ReverseEdge(graph, edge2);
                 }
                 YList<Edge> yList = new YList<Edge>();
                 // A source without a tree edge can still reach itself. In that case the first path

@@ -35,7 +35,7 @@ namespace W3
 		 */
 		internal void RoundCorners(zaldaNia.Layout.Graph.Edge edge)
 		{
-			PointD[] points = rXAg.JXAN(edge);
+			PointD[] points = GraphPathHelpers.GetPathPoints(edge);
 			List<PointD> result = new List<PointD>();
 			// The path is rebuilt from the port locations, so the first and last points of the
 			// returned array are not copied directly.
@@ -87,7 +87,7 @@ namespace W3
 			}
 			result.Add(edge.TargetPortLocation);
 
-			rXAg.YXAm(edge, result.ToArray());
+			GraphPathHelpers.SetPathPoints(edge, result.ToArray());
 		}
 
 		private static void AddCornerPoints(PointD previous, PointD corner, PointD next, List<PointD> result, double offset)

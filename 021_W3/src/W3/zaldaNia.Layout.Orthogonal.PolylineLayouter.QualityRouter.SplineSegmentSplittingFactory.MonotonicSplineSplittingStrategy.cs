@@ -277,17 +277,17 @@ namespace W3
 				if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(e, graph))
 				{
 					PointD[] points = OrthogonalPathHelper.Orthogonalize(e, 1e-6, 1e-6, null);
-					pendingEntries.Add(new EdgeSegmentsEntry(e, rXAg.eXAM(points).ToArray(), 0));
+					pendingEntries.Add(new EdgeSegmentsEntry(e, GraphPathHelpers.GetSegments(points).ToArray(), 0));
 				}
 				else
 				{
 					//we can safely assume the given input is orthogonal
-					PointD[] points = rXAg.JXAN(e);
+					PointD[] points = GraphPathHelpers.GetPathPoints(e);
 					// Only segments that pass the RWps check are recorded, each with its index
 					// within the path.
-					for (int m = 0; m < rXAg.GXAl(points); ++m)
+					for (int m = 0; m < GraphPathHelpers.GetCount(points); ++m)
 					{
-						LineSegment ls = rXAg.lXA1(points, m);
+						LineSegment ls = GraphPathHelpers.GetSegmentAt(points, m);
 						if (OrthogonalPathHelper.IsOrthogonal(ls, 1e-6))
 						{
 							pendingEntries.Add(new EdgeSegmentsEntry(e, new LineSegment[] { ls }, m));

@@ -178,7 +178,7 @@ namespace zaldaNia.Layout {
         /// on whether node labels are considered.
         /// </summary>
         private bool ShouldAlign(LayoutGraph a) {
-            if (rXAg.jXAr(a)) {
+            if (GraphPathHelpers.IsFlat(a)) {
                 return false;
             }
             var dTkk = new rTk(false, IsConsiderNodeLabels());
@@ -191,7 +191,7 @@ namespace zaldaNia.Layout {
         /// ends. For example, minimum widths 30 and 50 give column positions 0 and 30.
         /// </summary>
         private void ResetLayoutGrid(LayoutGraph a) {
-            var layoutGrid = rXAg.oXAo(a);
+            var layoutGrid = GraphPathHelpers.GetLayoutGrid(a);
             if (layoutGrid != null) {
                 // Columns are reset only for policies that snap on x, and rows only for policies
                 // that snap on y.

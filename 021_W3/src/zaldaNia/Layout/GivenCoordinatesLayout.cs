@@ -72,7 +72,7 @@ namespace zaldaNia.Layout
 						}
 						else
 						{
-							rXAg.YXAm(edge, path.ToArray());
+							GraphPathHelpers.SetPathPoints(edge, path.ToArray());
 						}
 					}
 				}

@@ -438,7 +438,7 @@ namespace zaldaNia.Layout
 			foreach (Edge e in graph.Edges)
 			{
 				int blockindex = 1;
-				PointD[] pts = W3.rXAg.JXAN(e);
+				PointD[] pts = W3.GraphPathHelpers.GetPathPoints(e);
 				e.ClearBends();
 				EdgeEvent[] eds = edgeEvents[e.Index];
 				PointD last = e.SourcePortLocation;
@@ -965,7 +965,7 @@ namespace zaldaNia.Layout
 				MutableRectangle newBounds;
 				foreach (EdgeEvent ce in edgesinBlock)
 				{
-					YList<PointD> points = W3.rXAg.rXA5(ce.ee);
+					YList<PointD> points = W3.GraphPathHelpers.GetPathList(ce.ee);
 					PointD source = ce.sourcepoint;
 					// A source event's segment runs to point 1. A bend event's lane is the index
 					// of the point it starts from.

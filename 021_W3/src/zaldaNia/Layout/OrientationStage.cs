@@ -242,7 +242,7 @@ namespace zaldaNia.Layout
 			// GetInstalledStage returns it.
 			graph.Context.AddData(OrientationStageKey, this);
 
-			LayoutGrid layoutGrid = W3.rXAg.oXAo(graph);
+			LayoutGrid layoutGrid = W3.GraphPathHelpers.GetLayoutGrid(graph);
 			if (layoutGrid != null)
 			{
 				layoutGrid.RevertOrientationTransformation(this);
@@ -376,7 +376,7 @@ namespace zaldaNia.Layout
 				graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 			// Group paddings are replaced only when the first check on the graph passes and a
 			// padding mapper exists.
-			if (W3.rXAg.DXAO(graph) && originalGroupMarginsMapper != null)
+			if (W3.GraphPathHelpers.HasLayoutGrid(graph) && originalGroupMarginsMapper != null)
 			{
 				changeListeners.Add(
 					() =>

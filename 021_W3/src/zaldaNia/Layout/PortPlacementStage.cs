@@ -955,7 +955,7 @@ namespace zaldaNia.Layout
               // Takes the part of the path that lies outside both the group node and the other
               // end's node. The first such point is where the edge crosses the group border. The
               // reverse edge is routed only inside the group, up to that point.
-              var points = PathUtilities.GetPointsOutside(W3.rXAg.rXA5(edge), groupLayout, edge.Target.Layout, 0);
+              var points = PathUtilities.GetPointsOutside(W3.GraphPathHelpers.GetPathList(edge), groupLayout, edge.Target.Layout, 0);
               PointD? firstPoint = points.Length == 0 ? default(PointD?) : points[0];
               // If no point lies outside, the edge is rerouted whole, and a reverse edge created
               // earlier for its other end is removed, so one route is not merged into another.
@@ -975,7 +975,7 @@ namespace zaldaNia.Layout
                    && (context.TargetPortCandidateExists(edge) || context.MapTargetPortToGroup(edge))
                    && !context.NeedsRouting(edge))
           {
-            var points = PathUtilities.GetPointsOutside(W3.rXAg.rXA5(edge), edge.Source.Layout, groupLayout, 0);
+            var points = PathUtilities.GetPointsOutside(W3.GraphPathHelpers.GetPathList(edge), edge.Source.Layout, groupLayout, 0);
             PointD? lastPoint = points.Length == 0 ? default(PointD?) : points[points.Length - 1];
             if (!lastPoint.HasValue)
             {

@@ -357,7 +357,7 @@ namespace zaldaNia.Layout.Graph
             // An empty point array leaves the current path unchanged.
             if (points.Length > 0)
             {
-                rXAg.YXAm(this, points);
+                GraphPathHelpers.SetPathPoints(this, points);
             }
         }
 

@@ -87,7 +87,7 @@ namespace zaldaNia.Layout.Grouping
 
         private void HideGroupNodes(LayoutGraph graph)
         {
-            if (!rXAg.DXAO(graph))
+            if (!GraphPathHelpers.HasLayoutGrid(graph))
             {
                 return;
             }

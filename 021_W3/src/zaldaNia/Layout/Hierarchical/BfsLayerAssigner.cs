@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (layerIds[edge.Source] > layerIds[edge.Target])
                 {
                     reversedEdges.Push(edge);
-                    W3.rXAg.sXAP(graph, edge);
+                    W3.GraphPathHelpers.ReverseEdge(graph, edge);
                 }
             }
             return layers.Length;

@@ -1009,7 +1009,7 @@ namespace zaldaNia.Layout.Hierarchical
         ///  assigner does not follow the row order of the grid. </returns>
         private static bool IsCoreLayeringCompatibleWithGrid(LayoutGraph g, ILayerAssigner currentAssigner)
         {
-            if (rXAg.oXAo(g) == null || HasNodeGridInformation(g))
+            if (GraphPathHelpers.GetLayoutGrid(g) == null || HasNodeGridInformation(g))
             {
                 return false;
             }
@@ -1220,7 +1220,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool HasGridData(LayoutGraph graph)
         {
-            if (rXAg.oXAo(graph) != null)
+            if (GraphPathHelpers.GetLayoutGrid(graph) != null)
             {
                 return true;
             }
@@ -1355,7 +1355,7 @@ namespace zaldaNia.Layout.Hierarchical
             representedNodes[bottomNode] = new YList<Node>();
             outerRowEdges = new List<Edge>();
 
-            LayoutGrid g = rXAg.oXAo(graph);
+            LayoutGrid g = GraphPathHelpers.GetLayoutGrid(graph);
             rowNodes = null;
             int rows;
             // With more than one grid row, row nodes form a chain from top to bottom; each node is

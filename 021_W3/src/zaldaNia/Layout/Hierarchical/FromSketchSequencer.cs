@@ -1136,7 +1136,7 @@ namespace zaldaNia.Layout.Hierarchical
                         LayoutPortCandidate tgtPortCandidate = layoutContext.GetEdgeContext(edge).SelectedTargetPortCandidate;
                         bool isReversedEdge = (srcPortCandidate != null && srcPortCandidate.IsOnTopSide) ||
                                               (tgtPortCandidate != null && tgtPortCandidate.IsOnBottomSide);
-                        YList<PointD> points = W3.rXAg.oXA7(edge);
+                        YList<PointD> points = W3.GraphPathHelpers.GetOriginalPathList(edge);
                         Edge upper_sl = nodeContext.FirstSameLayerEdgeCell.Info;
                         // This assumes the centre node has at least two same-layer edges. The
                         // order of its neighbours decides which port opens the polyline and which
@@ -1821,7 +1821,7 @@ namespace zaldaNia.Layout.Hierarchical
                                         || layoutContext.GetNodeContext(nToBeClipped).GroupNode != nsourceGroupNode)
                                 {
                                     W3.S715 group = groupingInfo.GetGroupData(nsourceGroupNode);
-                                    YList<PointD> path = W3.rXAg.rXA5(edge);
+                                    YList<PointD> path = W3.GraphPathHelpers.GetPathList(edge);
                                     ClipPathToGroup(path, group.f7lR, isReversed);
 
                                     if (path.Count >= 2)
@@ -2002,7 +2002,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             if (edgePaths == null || edgePaths[associatedEdge] == null)
             {
-                return W3.rXAg.rXA5(associatedEdge);
+                return W3.GraphPathHelpers.GetPathList(associatedEdge);
             }
             else
             {

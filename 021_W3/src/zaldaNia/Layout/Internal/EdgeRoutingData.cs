@@ -502,7 +502,7 @@ namespace zaldaNia.Layout.Internal {
 		internal void LinkClusters() {
 			YList<IPlaneObject> objs = new YList<IPlaneObject>();
 			YList<zaldaNia.Layout.Graph.Node> fakeGroupNodes = new YList<zaldaNia.Layout.Graph.Node>();
-			if(rXAg.DXAO(graph)) {
+			if(GraphPathHelpers.HasLayoutGrid(graph)) {
 				foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
 					if(graph.IsGroupNode(node)) {
 						objs.Add(new ClusterObject(node, true));

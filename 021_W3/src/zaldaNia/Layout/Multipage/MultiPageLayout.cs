@@ -486,7 +486,7 @@ namespace zaldaNia.Layout.Multipage
 
       // hide all group nodes if there are any
       LayoutGraphGrouping grouping = null;
-      if (rXAg.DXAO(graph))
+      if (GraphPathHelpers.HasLayoutGrid(graph))
       {
         // The input grouping is hidden while pages are built and restored at the end, after the
         // result has been detached.
@@ -617,7 +617,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     internal void bgt6(LayoutGraph graph)
     {
-      if (!graph.IsEmpty && rXAg.DXAO(graph))
+      if (!graph.IsEmpty && GraphPathHelpers.HasLayoutGrid(graph))
       {
         LayoutGraphGrouping view = LayoutGraphGrouping.CreateReadOnlyView(graph);
         YList<Node> emptyGroups = new YList<Node>();
@@ -1510,7 +1510,7 @@ namespace zaldaNia.Layout.Multipage
     private bool HasGroupNodes(LayoutGraph graph)
     {
       // A graph with grouping support and no group node counts as ungrouped.
-      return rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode);
+      return GraphPathHelpers.HasLayoutGrid(graph) && graph.Nodes.Any(graph.IsGroupNode);
     }
 
     /// <summary>
@@ -2431,7 +2431,7 @@ namespace zaldaNia.Layout.Multipage
     private void CopyGroupingFrom([NotNull] LayoutGraph source, [NotNull] LayoutGraph target)
     {
       // copy all necessary grouping information
-      if (parentIds == null || !rXAg.DXAO(source))
+      if (parentIds == null || !GraphPathHelpers.HasLayoutGrid(source))
       {
         return;
       }

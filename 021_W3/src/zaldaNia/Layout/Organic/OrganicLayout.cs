@@ -807,7 +807,7 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     public virtual void ApplyLayout([NotNull] LayoutGraph graph)
     {
-      layoutGrid = W3.rXAg.oXAo(graph);
+      layoutGrid = W3.GraphPathHelpers.GetLayoutGrid(graph);
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       // The pushed context layer keeps the data added below apart from the caller's data.
       restorer.AddToken(graph.Context.PushLayer(null));
@@ -1214,7 +1214,7 @@ namespace zaldaNia.Layout.Organic
       // The time budget starts here, after the preparation steps. Elapsed time is measured from
       // startTime.
       StartTimer();
-      bool isFlat = W3.rXAg.jXAr(graph);
+      bool isFlat = W3.GraphPathHelpers.IsFlat(graph);
       W3.SubstructureHandler substructures = new W3.SubstructureHandler(this);
       if (labelHandler != null)
       {
@@ -1277,7 +1277,7 @@ namespace zaldaNia.Layout.Organic
             }
             // Groups selected by the scope are laid out group by group. FixedBoundsCalculator
             // keeps each group's current rectangle.
-            if (scope.HasFixedGroups && !W3.rXAg.jXAr(graph))
+            if (scope.HasFixedGroups && !W3.GraphPathHelpers.IsFlat(graph))
             {
               BeginRecursiveGroupLayout(graph);
               new RecursiveGroupLayout(constraintLayout, null)
@@ -1742,14 +1742,14 @@ namespace zaldaNia.Layout.Organic
       W3.QualityConfigurator forces;
       if (layoutGrid != null)
       {
-        bool hasGroups = !W3.rXAg.jXAr(graph);
+        bool hasGroups = !W3.GraphPathHelpers.IsFlat(graph);
         forces = new W3.xgHH(hasGroups);
         if (!scope.HasFixedGroups && !scope.HasFixedBoundsGroups && hasGroups)
         {
           ((W3.igUT) forces).FgUn(groupNodeCompactness);
         }
       }
-      else if (W3.rXAg.jXAr(graph))
+      else if (W3.GraphPathHelpers.IsFlat(graph))
       {
         forces = new W3.QualityConfigurator();
       }
@@ -1849,7 +1849,7 @@ namespace zaldaNia.Layout.Organic
     protected void CalculateInitialPlacement([NotNull] LayoutGraph graph)
     {
       W3.OrganicScopeData scope = graph.Context.GetData(W3.OrganicScopeData.DataKey);
-      bool isFlat = W3.rXAg.jXAr(graph);
+      bool isFlat = W3.GraphPathHelpers.IsFlat(graph);
       bool hasGrid = layoutGrid != null;
       W3.MultilevelForceLayout initialLayout = CreateInitialLayout(scope);
       if (ShouldUseOrientationLayout(initialLayout, scope))

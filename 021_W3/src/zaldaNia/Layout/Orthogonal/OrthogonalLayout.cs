@@ -410,7 +410,7 @@ namespace zaldaNia.Layout.Orthogonal
             bool hasOrientations = orientations != null && graph.Edges.Any(e => !(GetOrientation(orientations, e) == 0));
             // The grouped path runs only when groups are present and there is more than one node;
             // a graph made of one group node falls through to the other branches.
-            if (rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode) && graph.Nodes.Count > 1)
+            if (GraphPathHelpers.HasLayoutGrid(graph) && graph.Nodes.Any(graph.IsGroupNode) && graph.Nodes.Count > 1)
             {
                 OrthogonalLayoutAlgorithm groupLayout = new OrthogonalLayoutAlgorithm();
                 groupLayout.SetAlignDegreeOneNodes(AlignDegreeOneNodes);
@@ -803,7 +803,7 @@ namespace zaldaNia.Layout.Orthogonal
             // For grouped graphs, the self-loop router is disabled for this run and an extra stage
             // is inserted right before it in the stack. The component layout is also replaced. All
             // three changes are undone after the layout.
-            bool hasGroups = rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode);
+            bool hasGroups = GraphPathHelpers.HasLayoutGrid(graph) && graph.Nodes.Any(graph.IsGroupNode);
 
             SelfLoopRouter selfLoopRouter = LayoutStages.Get<SelfLoopRouter>();
             bool selfLoopRouterEnabled = selfLoopRouter.Enabled;

@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.Partial
             outlineQuadTree.Add(BorderLineUtil.Blocker.FromOrientedRectangle(labelLayout));
           }
         }
-        foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+        foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
         {
           // Degenerate segments under 0.0001 in length are skipped and never become outline parts.
           if (segment.Length() > 0.0001)
@@ -485,7 +485,7 @@ namespace zaldaNia.Layout.Partial
 
     protected internal void ApplyLayoutCore([NotNull] LayoutGraph graph)
     {
-      grid = rXAg.oXAo(graph);
+      grid = GraphPathHelpers.GetLayoutGrid(graph);
 
       CoreLayout core = new CoreLayout(this);
 
@@ -654,7 +654,7 @@ namespace zaldaNia.Layout.Partial
     private bool MovePortToExpandedNode(Edge edge)
     {
       bool atSource = (object)expandedNode == (object)edge.Source;
-      YList<PointD> path = rXAg.rXA5(edge);
+      YList<PointD> path = GraphPathHelpers.GetPathList(edge);
       PointD portLocation = atSource ? path.First : path.Last;
       // This is the bend right next to the port. The first segment's direction decides whether the
       // port sits on a horizontal or a vertical side.
@@ -701,7 +701,7 @@ namespace zaldaNia.Layout.Partial
         {
           path.LastCell.Info = newLocation.Value;
         }
-        rXAg.TXAy(edge, path);
+        GraphPathHelpers.SetPath(edge, path);
         return true;
       }
       return false;
@@ -809,7 +809,7 @@ namespace zaldaNia.Layout.Partial
       LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
       // Grouping handling only runs when the graph has groups. For a flat graph the area group
       // stays null and the node list is used unchanged.
-      if (!rXAg.jXAr(layoutGraph))
+      if (!GraphPathHelpers.IsFlat(layoutGraph))
       {
         YList<Node> addedNodes = new YList<Node>();
         bool hasTopLevelNode = false;
@@ -924,7 +924,7 @@ namespace zaldaNia.Layout.Partial
           }
           if (originalPath != null)
           {
-            rXAg.YXAm(crossingEdge, System.Linq.Enumerable.ToArray(originalPath));
+            GraphPathHelpers.SetPathPoints(crossingEdge, System.Linq.Enumerable.ToArray(originalPath));
           }
         }
         originalGroupPadding = layoutGraph.Context.GetItemData(LayoutKeys.GroupNodePaddingDataKey);
@@ -1168,7 +1168,7 @@ namespace zaldaNia.Layout.Partial
     {
       // Crossing edges are only rerouted for grouped graphs. They are skipped for straight-line
       // and organic styles and for the local strategies.
-      return rXAg.DXAO(graph) && edgeRoutingStyle != RoutingStyle.StraightLine
+      return GraphPathHelpers.HasLayoutGrid(graph) && edgeRoutingStyle != RoutingStyle.StraightLine
           && edgeRoutingStyle != RoutingStyle.Organic
           && ClearAreaStrategy != ClearAreaStrategy.LocalIndividual
           && ClearAreaStrategy != ClearAreaStrategy.LocalUniform;
@@ -1192,7 +1192,7 @@ namespace zaldaNia.Layout.Partial
         {
           RectD sourceBounds = edge.Source.Layout.Bounds;
           RectD targetBounds = edge.Target.Layout.Bounds;
-          foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+          foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
           {
             if (ClearAreaAlgorithm.IsOrthogonal(segment))
             {
@@ -1209,7 +1209,7 @@ namespace zaldaNia.Layout.Partial
 
     private void ApplyStrategy(LayoutGraph layoutGraph, ILayoutAlgorithm strategy)
     {
-      if (!rXAg.DXAO(layoutGraph))
+      if (!GraphPathHelpers.HasLayoutGrid(layoutGraph))
       {
         strategy.ApplyLayout(layoutGraph);
         return;
@@ -1244,7 +1244,7 @@ namespace zaldaNia.Layout.Partial
         List<h2Lk> descriptors = new List<h2Lk>();
         foreach (Edge e in layoutGraph.Edges)
         {
-          foreach (LineSegment segment in rXAg.sXAY(e))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(e))
           {
             // Area is non-null here only because the local strategy always sets one. An edge is
             // rerouted as soon as one of its segments touches the area.
@@ -1338,7 +1338,7 @@ namespace zaldaNia.Layout.Partial
       {
         return;
       }
-      if (!rXAg.DXAO(layoutGraph))
+      if (!GraphPathHelpers.HasLayoutGrid(layoutGraph))
       {
         return;
       }
@@ -1540,18 +1540,18 @@ namespace zaldaNia.Layout.Partial
           {
             if (info.r5qt != null)
             {
-              LineSegment firstSegment = rXAg.RXAR(edge);
+              LineSegment firstSegment = GraphPathHelpers.GetFirstSegment(edge);
               // When the first segment runs parallel to the side its source port sits on, a bend
               // is added at the port so the edge leaves perpendicular to that side.
               if ((firstSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, true)) || (firstSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, true)))
               {
                 PointD sourcePortLocation = edge.SourcePortLocation;
-                rXAg.sXA3(edge, sourcePortLocation.X, sourcePortLocation.Y);
+                GraphPathHelpers.AddFirstBend(edge, sourcePortLocation.X, sourcePortLocation.Y);
               }
             }
             if (info.I5qq != null)
             {
-              LineSegment lastSegment = rXAg.iXAe(edge);
+              LineSegment lastSegment = GraphPathHelpers.GetLastSegment(edge);
               if ((lastSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, false)) || (lastSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, false)))
               {
                 PointD targetPortLocation = edge.TargetPortLocation;

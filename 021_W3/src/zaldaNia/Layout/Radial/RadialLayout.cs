@@ -664,7 +664,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			if (EdgeRoutingStyle==RoutingStyle.Polyline) {
 				foreach(zaldaNia.Layout.Graph.Edge edge in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Edge>(graph.Edges)) {
-					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
+					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.GraphPathHelpers.GetPathList(edge);
 					
 					if (path.Count > 2) {
 						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> newPath=new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
@@ -681,7 +681,7 @@ namespace zaldaNia.Layout.Radial
 							}
 						}
 						
-						W3.rXAg.TXAy(edge, newPath);
+						W3.GraphPathHelpers.SetPath(edge, newPath);
 					}
 				}
 			}  else if (EdgeRoutingStyle!=RoutingStyle.Curved) {
@@ -689,7 +689,7 @@ namespace zaldaNia.Layout.Radial
 					foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 						zaldaNia.Utils.ILinkedItemEnumerable<zaldaNia.Layout.Graph.Bend> bends=edge.Bends;
 						if (bends.Count > 0) {
-							W3.rXAg.YXAm(edge, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select<zaldaNia.Layout.Graph.Bend,zaldaNia.Geometry.PointD>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Bend>)bends, bend => bend.Location)));
+							W3.GraphPathHelpers.SetPathPoints(edge, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select<zaldaNia.Layout.Graph.Bend,zaldaNia.Geometry.PointD>((System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Bend>)bends, bend => bend.Location)));
 						}
 					}
 					new CurveFittingStage(null)
@@ -697,7 +697,7 @@ namespace zaldaNia.Layout.Radial
 						MaximumError=3d
 					}.ApplyLayout(graph);
 					foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
-						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
+						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.GraphPathHelpers.GetPathList(edge);
 						
 						zaldaNia.Geometry.PointD last=path.Last;
 						
@@ -717,7 +717,7 @@ namespace zaldaNia.Layout.Radial
 						path.AddLast(last.CXw3((targetCenter.X - last.X) * 0.77d,(targetCenter.Y - last.Y) * 0.77d));
 						path.AddLast(targetCenter);
 						
-						W3.rXAg.TXAy(edge, path);
+						W3.GraphPathHelpers.SetPath(edge, path);
 					}
 				}  else {
 					new CurveFittingStage(null)
@@ -732,12 +732,12 @@ namespace zaldaNia.Layout.Radial
 		{
 			if (EdgeRoutingStyle==RoutingStyle.Curved) {
 				foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
-					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.rXAg.rXA5(edge);
+					zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path=W3.GraphPathHelpers.GetPathList(edge);
 					
 					if (path.Count > 2) {
 						zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> smoothedPath=W3.iHw.EK6(path);
 						
-						W3.rXAg.TXAy(edge, smoothedPath);
+						W3.GraphPathHelpers.SetPath(edge, smoothedPath);
 					}
 				}
 			}
@@ -1249,7 +1249,7 @@ namespace zaldaNia.Layout.Radial
 				}
 			}
 			foreach(zaldaNia.Layout.Graph.Edge edge in reversedEdges) {
-				W3.rXAg.sXAP(graph, edge);
+				W3.GraphPathHelpers.ReverseEdge(graph, edge);
 			}
 			if (!hasLayerIds && LayeringStrategy==RadialLayeringStrategy.Dendrogram) {
 				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> cycleEdges=W3.ArrayMappers.CreateEdgeMapper<bool>(new bool[graph.Edges.Count]);
@@ -1264,7 +1264,7 @@ namespace zaldaNia.Layout.Radial
 						}  else {
 							reversedEdges.Remove(edge);
 						}
-						W3.rXAg.sXAP(graph, edge);
+						W3.GraphPathHelpers.ReverseEdge(graph, edge);
 					}
 				}
 			}

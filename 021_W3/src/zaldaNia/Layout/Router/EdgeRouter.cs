@@ -412,7 +412,7 @@ namespace zaldaNia.Layout.Router
         {
             var result = true;
             LineSegment previous = null;
-            foreach (var segment in W3.rXAg.eXAM(points)) {
+            foreach (var segment in W3.GraphPathHelpers.GetSegments(points)) {
                 // A zero-length segment, or one that fails the check, disqualifies the whole path.
                 if (!W3.OrthogonalPathHelper.IsOrthogonal(segment, 1e-06) || segment.DeltaX == 0.0 && segment.DeltaY == 0.0) {
                     result = false;
@@ -446,7 +446,7 @@ namespace zaldaNia.Layout.Router
             // The first segment decides the axis. Every point must then share that segment's X
             // coordinate if it is vertical, or its Y coordinate otherwise, or the path is not
             // treated as folded.
-            var vertical = W3.OrthogonalPathHelper.IsVertical(W3.rXAg.lXA1(points, 0), EPSILON);
+            var vertical = W3.OrthogonalPathHelper.IsVertical(W3.GraphPathHelpers.GetSegmentAt(points, 0), EPSILON);
             var first = points[0];
             foreach (var point in points) {
                 if (vertical && Math.Abs(point.X - first.X) > EPSILON || !vertical && Math.Abs(point.Y - first.Y) > EPSILON) {
@@ -483,7 +483,7 @@ namespace zaldaNia.Layout.Router
         internal static PointD[] GetDistinctPoints(Edge edge)
         {
             var result = new W3.W3e<PointD>();
-            var points = W3.rXAg.JXAN(edge);
+            var points = W3.GraphPathHelpers.GetPathPoints(edge);
             result.K3x(points[0]);
             for (var i = 1; i < points.Length; i++) {
                 var point = points[i];
@@ -1135,7 +1135,7 @@ namespace zaldaNia.Layout.Router
                         // RouteBlock collects the paths in the same order as the block's edges, so
                         // the index matches the edge.
                         foreach (var edge in block.TWAz()) {
-                            W3.rXAg.YXAm(edge, bestResult.Paths[pathIndex++]);
+                            W3.GraphPathHelpers.SetPathPoints(edge, bestResult.Paths[pathIndex++]);
                         }
 
                         block.lWEU().SetComputedBusPoints(bestResult.BusPoints);
@@ -1192,9 +1192,9 @@ namespace zaldaNia.Layout.Router
             var paths = new List<PointD[]>();
             foreach (var edge in block.TWAz()) {
                 var costs = routingData.GetEdgeDescriptor(edge).EdgeRouterCosts;
-                var path = W3.rXAg.JXAN(edge);
+                var path = W3.GraphPathHelpers.GetPathPoints(edge);
                 // Path length is weighted by each edge's own length cost.
-                cost += W3.rXAg.iXAu(path) * costs.EdgeLengthCost;
+                cost += W3.GraphPathHelpers.GetPathLength(path) * costs.EdgeLengthCost;
                 paths.Add(path);
             }
 
@@ -1682,7 +1682,7 @@ namespace zaldaNia.Layout.Router
             foreach (var edge in graph.Edges) {
                 var path = originalPaths[edge];
                 if (path != null) {
-                    W3.rXAg.TXAy(edge, path);
+                    W3.GraphPathHelpers.SetPath(edge, path);
                 }
             }
         }
@@ -1697,7 +1697,7 @@ namespace zaldaNia.Layout.Router
             // factor 1.000001. Their original points are saved so that RestorePaths can put them
             // back after routing.
             if (!W3.OrthogonalPathHelper.IsOrthogonalPath(edge, EPSILON) && IsRoughlyOrthogonal(edge)) {
-                var points = W3.rXAg.rXA5(edge);
+                var points = W3.GraphPathHelpers.GetPathList(edge);
                 originalPaths[edge] = new YList<PointD>(points);
 
                 for (var cell = points.FirstCell;
@@ -1713,7 +1713,7 @@ namespace zaldaNia.Layout.Router
                     }
                 }
 
-                W3.rXAg.TXAy(edge, points);
+                W3.GraphPathHelpers.SetPath(edge, points);
             }
         }
 
@@ -1738,18 +1738,18 @@ namespace zaldaNia.Layout.Router
             var hider = new LayoutGraphHider(graph);
             var edgesWithIntermediatePoints = new YList<Edge>();
             var originalPaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
-            var hasGroups = W3.rXAg.DXAO(graph);
+            var hasGroups = W3.GraphPathHelpers.HasLayoutGrid(graph);
             foreach (var edge in graph.Edges) {
                 if (!routingData.IsHierarchicalEdge(edge)) {
                     hider.Hide(edge);
                     continue;
                 }
 
-                var path = W3.rXAg.JXAN(edge);
+                var path = W3.GraphPathHelpers.GetPathPoints(edge);
                 var intermediatePoints = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
                 var hasIntermediatePoints = intermediatePoints != null && !W3.Y7L.P7O(intermediatePoints);
                 // Hidden edges are left out of the collinear-bend removal below.
-                if (edge.SelfLoop && !hasIntermediatePoints && W3.rXAg.GXAl(path) <= 3) {
+                if (edge.SelfLoop && !hasIntermediatePoints && W3.GraphPathHelpers.GetCount(path) <= 3) {
                     hider.Hide(edge);
                     continue;
                 }
@@ -1790,7 +1790,7 @@ namespace zaldaNia.Layout.Router
                     edgesWithIntermediatePoints.Add(edge);
                     // This snapshot is taken before the collinear-bend removal, so it can be
                     // restored if an intermediate point gets lost.
-                    originalPaths[edge] = W3.rXAg.oXA7(edge);
+                    originalPaths[edge] = W3.GraphPathHelpers.GetOriginalPathList(edge);
                 }
             }
 
@@ -1798,13 +1798,13 @@ namespace zaldaNia.Layout.Router
 
             foreach (var edge in edgesWithIntermediatePoints) {
                 var intermediatePoints = GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-                var segments = W3.rXAg.sXAY(edge).ToArray();
+                var segments = W3.GraphPathHelpers.GetPathSegments(edge).ToArray();
 
                 foreach (var point in intermediatePoints) {
                     // If any required intermediate point no longer lies on a segment, within 1e-8,
                     // the path from before the stage is restored.
                     if (!segments.Any(segment => segment.Contains(new PointD(point.X, point.Y), 1e-08))) {
-                        W3.rXAg.TXAy(edge, originalPaths[edge]);
+                        W3.GraphPathHelpers.SetPath(edge, originalPaths[edge]);
                         break;
                     }
                 }
@@ -1835,7 +1835,7 @@ namespace zaldaNia.Layout.Router
 
                 //add all routing segments to the sweepline
                 if (IsOctilinearEdge(edge, graph)) {
-                    foreach (var segment in W3.rXAg.eXAM(W3.rXAg.JXAN(edge))) {
+                    foreach (var segment in W3.GraphPathHelpers.GetSegments(W3.GraphPathHelpers.GetPathPoints(edge))) {
                         segments.Add(new EdgeSegment(edge, segment));
                     }
                 }

@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Router
 		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition configurationCallback)
 		{
 			base.PreparePartition(configuration, configurationCallback);
-			LayoutGrid layoutGrid = rXAg.oXAo(configuration.Graph);
+			LayoutGrid layoutGrid = GraphPathHelpers.GetLayoutGrid(configuration.Graph);
 			if (layoutGrid == null)
 			{
 				return;

@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Router
 		protected internal override void Initialize(PathSearchConfiguration configuration)
 		{
 			base.Initialize(configuration);
-			this.layoutGrid = W3.rXAg.oXAo(configuration.Graph);
+			this.layoutGrid = W3.GraphPathHelpers.GetLayoutGrid(configuration.Graph);
 		}
 
 		protected internal override void InitializeCurrentPathRequest()

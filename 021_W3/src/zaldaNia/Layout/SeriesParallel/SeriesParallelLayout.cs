@@ -300,7 +300,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 return false;
             }
-            if (!W3.rXAg.jXAr(graph))
+            if (!W3.GraphPathHelpers.IsFlat(graph))
             {
                 foreach (Node n in graph.Nodes)
                 {
@@ -1101,7 +1101,7 @@ namespace zaldaNia.Layout.SeriesParallel
                     // the line ends the search. Otherwise the key stays at the target center x.
                     foreach (Edge edge in splitNode.OutEdges)
                     {
-                        PointD[] points = W3.rXAg.JXAN(edge);
+                        PointD[] points = W3.GraphPathHelpers.GetPathPoints(edge);
                         double position = edge.Target.Layout.CenterX;
                         PointD? previous;
                         previous = null;

@@ -131,11 +131,11 @@ namespace zaldaNia.Layout.Tree
                         // bends.
                         graph.ChangeEdge(edge, root, edge.Target, root.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortOffset = sourceOffset;
-                        W3.rXAg.sXA3(edge, center.X, center.Y);
+                        W3.GraphPathHelpers.AddFirstBend(edge, center.X, center.Y);
                         // Each bend goes before the others, so the branch point comes first and
                         // the group edge's bends, walked in reverse, end up in root-to-node order.
                         foreach (zaldaNia.Layout.Graph.Bend bend in System.Linq.Enumerable.Reverse<zaldaNia.Layout.Graph.Bend>(groupEdge.Bends)) {
-                            W3.rXAg.sXA3(edge, bend.X, bend.Y);
+                            W3.GraphPathHelpers.AddFirstBend(edge, bend.X, bend.Y);
                         }
                     }
 

@@ -3,13 +3,13 @@ using zaldaNia.Layout.Grid;
 
 namespace W3
 {
-  internal static partial class rXAg
+  internal static partial class GraphPathHelpers
   {
     /// <summary>
     /// The layout grid of the graph: the grid of the first node that has a cell in one, or null
     /// when no node has.
     /// </summary>
-    internal static LayoutGrid oXAo(LayoutGraph graph)
+    internal static LayoutGrid GetLayoutGrid(LayoutGraph graph)
     {
       var cells = graph.Context.GetItemData(LayoutGrid.LayoutGridCellDescriptorDataKey);
       if (cells == null)
@@ -28,10 +28,10 @@ namespace W3
     }
 
     /// <summary>Whether the graph's nodes are placed in a layout grid.</summary>
-    internal static bool DXAO(LayoutGraph graph) => oXAo(graph) != null;
+    internal static bool HasLayoutGrid(LayoutGraph graph) => GetLayoutGrid(graph) != null;
 
     /// <summary>Reverses each of the given edges in the graph.</summary>
-    internal static void DXAx(LayoutGraph graph, System.Collections.Generic.IEnumerable<Edge> edges)
+    internal static void ReverseEdges(LayoutGraph graph, System.Collections.Generic.IEnumerable<Edge> edges)
     {
       foreach (Edge edge in new System.Collections.Generic.List<Edge>(edges))
       {
