@@ -14,22 +14,22 @@ namespace W3
         private readonly H2xZ kernel;
 
         [NotNull]
-        private readonly j2MV[] vertices;
+        private readonly ExactPoint[] vertices;
 
         [NotNull]
         private readonly ExactSegment[] segments;
 
         [NotNull]
-        private readonly j2MV firstMin;
+        private readonly ExactPoint firstMin;
 
         [NotNull]
-        private readonly j2MV firstMax;
+        private readonly ExactPoint firstMax;
 
         [NotNull]
-        private readonly j2MV secondMin;
+        private readonly ExactPoint secondMin;
 
         [NotNull]
-        private readonly j2MV secondMax;
+        private readonly ExactPoint secondMax;
 
         internal int m2xO;
 
@@ -37,7 +37,7 @@ namespace W3
         /// Points must be non-empty, since the extremes start from points[0]. When keepOrientation
         /// is false, an input for which N2xY returns 1 is stored reversed so that m2xO is always 0.
         /// </summary>
-        public ExactPolygon([NotNull] j2MV[] points, bool keepOrientation, [NotNull] H2xZ kernel)
+        public ExactPolygon([NotNull] ExactPoint[] points, bool keepOrientation, [NotNull] H2xZ kernel)
         {
             this.kernel = kernel;
             bool reverse = false;
@@ -51,16 +51,16 @@ namespace W3
                 }
             }
             int count = points.Length;
-            vertices = new j2MV[count];
+            vertices = new ExactPoint[count];
             segments = new ExactSegment[count];
-            IComparer<j2MV> firstComparer = this.kernel.WNSN;
-            IComparer<j2MV> secondComparer = this.kernel.mNSL;
+            IComparer<ExactPoint> firstComparer = this.kernel.WNSN;
+            IComparer<ExactPoint> secondComparer = this.kernel.mNSL;
             firstMin = points[0];
             firstMax = points[0];
             secondMin = points[0];
             secondMax = points[0];
             for (int index = 0; index < count; index++) {
-                j2MV point = points[index];
+                ExactPoint point = points[index];
                 if (reverse) {
                     // Reversing fills both arrays from the end, and each segment points back to
                     // the preceding input point, so after reversal segment i still runs from
@@ -90,12 +90,12 @@ namespace W3
         /// <summary>
         /// Returns 0 when the point is on the boundary, 1 when inside and 2 when outside.
         /// </summary>
-        public int q2xN([NotNull] j2MV point)
+        public int q2xN([NotNull] ExactPoint point)
         {
             // The box test compares each extreme with the comparer that found it, so it only
             // answers 2 when that order puts the point beyond an extreme.
-            IComparer<j2MV> comparer = kernel.WNSN;
-            IComparer<j2MV> secondComparer = kernel.mNSL;
+            IComparer<ExactPoint> comparer = kernel.WNSN;
+            IComparer<ExactPoint> secondComparer = kernel.mNSL;
             int toFirstMin = comparer.Compare(point, firstMin);
             int toFirstMax = comparer.Compare(point, firstMax);
             int toSecondMin = secondComparer.Compare(point, secondMin);
@@ -110,18 +110,18 @@ namespace W3
                     return 0;
                 }
             }
-            IComparer<j2MV> firstComparer = kernel.WNSN;
+            IComparer<ExactPoint> firstComparer = kernel.WNSN;
             int crossings = 0;
             for (int index = 0; index < segments.Length; index++) {
                 ExactSegment segment = segments[index];
-                j2MV start = segment.t2xD;
-                j2MV end = segment.L2xw;
+                ExactPoint start = segment.t2xD;
+                ExactPoint end = segment.L2xw;
                 int order = firstComparer.Compare(start, end);
                 // Segments with equal ends under WNSN cannot be crossed by the count and are
                 // skipped.
                 if (order != 0) {
                     if (order > 0) {
-                        j2MV swap = start;
+                        ExactPoint swap = start;
                         start = end;
                         end = swap;
                     }
@@ -144,7 +144,7 @@ namespace W3
         /// Maps the region to -1, 0 or 1 and swaps the meaning of inside and outside when m2xO is
         /// nonzero.
         /// </summary>
-        public int O2xm([NotNull] j2MV point)
+        public int O2xm([NotNull] ExactPoint point)
         {
             int region = q2xN(point);
             switch (region) {
@@ -166,11 +166,11 @@ namespace W3
         }
 
         [NotNull]
-        public j2MV[] k2xE([NotNull] ExactSegment segment)
+        public ExactPoint[] k2xE([NotNull] ExactSegment segment)
         {
-            List<j2MV> result = new List<j2MV>();
+            List<ExactPoint> result = new List<ExactPoint>();
             for (int index = 0; index < segments.Length; index++) {
-                j2MV intersection = segment.I2xQ(segments[index]);
+                ExactPoint intersection = segment.I2xQ(segments[index]);
                 if (intersection != null) {
                     result.Add(intersection);
                 }
@@ -186,23 +186,23 @@ namespace W3
         /// <summary>
         /// Returns 1 when the turn at the lowest vertex under XNSy is negative, otherwise 0.
         /// </summary>
-        protected int N2xY([NotNull] j2MV[] points)
+        protected int N2xY([NotNull] ExactPoint[] points)
         {
             int count = points.Length;
-            j2MV lowest = points[0];
+            ExactPoint lowest = points[0];
             int lowestIndex = 0;
-            IComparer<j2MV> comparer = kernel.XNSy;
+            IComparer<ExactPoint> comparer = kernel.XNSy;
             for (int index = 1; index < count; index++) {
-                j2MV candidate = points[index];
+                ExactPoint candidate = points[index];
                 if (comparer.Compare(candidate, lowest) < 0) {
                     lowest = candidate;
                     lowestIndex = index;
                 }
             }
             int previousIndex = ((lowestIndex > 0) ? (lowestIndex - 1) : (points.Length - 1));
-            j2MV previous = points[previousIndex];
+            ExactPoint previous = points[previousIndex];
             int orientation;
-            j2MV current;
+            ExactPoint current;
             // Steps forward from the lowest vertex until the turn is non-collinear, stopping if it
             // comes back to the previous vertex so that an all-collinear list ends with 0.
             do {

@@ -13,27 +13,27 @@ namespace W3
         private readonly H2xZ kernel;
 
         [NotNull]
-        private readonly j2MV lower;
+        private readonly ExactPoint lower;
 
         [NotNull]
-        private readonly j2MV upper;
+        private readonly ExactPoint upper;
 
-        private readonly j2MV source;
+        private readonly ExactPoint source;
 
-        private readonly j2MV target;
+        private readonly ExactPoint target;
 
         private readonly IExactNumber deltaFirst;
 
         private readonly IExactNumber deltaSecond;
 
-        public ExactSegment([NotNull] j2MV _source, [NotNull] j2MV _target, [NotNull] H2xZ kernel)
+        public ExactSegment([NotNull] ExactPoint _source, [NotNull] ExactPoint _target, [NotNull] H2xZ kernel)
         {
             source = _source;
             target = _target;
             // Differences of the two coordinates, each taken as a cross-multiplied fraction of the
             // end points.
-            deltaFirst = L2xw.b2MF.NNif(t2xD.f2MZ).sNiF(t2xD.b2MF.NNif(L2xw.f2MZ));
-            deltaSecond = L2xw.y2M0.NNif(t2xD.f2MZ).sNiF(t2xD.y2M0.NNif(L2xw.f2MZ));
+            deltaFirst = L2xw.X.NNif(t2xD.W).sNiF(t2xD.X.NNif(L2xw.W));
+            deltaSecond = L2xw.Y.NNif(t2xD.W).sNiF(t2xD.Y.NNif(L2xw.W));
             this.kernel = kernel;
             if (this.kernel.XNSy.Compare(t2xD, L2xw) < 0) {
                 lower = t2xD;
@@ -45,10 +45,10 @@ namespace W3
         }
 
         [NotNull]
-        public j2MV t2xD => source;
+        public ExactPoint t2xD => source;
 
         [NotNull]
-        public j2MV L2xw => target;
+        public ExactPoint L2xw => target;
 
         [NotNull]
         public IExactNumber F2xT => deltaFirst;
@@ -62,19 +62,19 @@ namespace W3
             return F2xT.MNi0() == 0 && z2xU.MNi0() == 0;
         }
 
-        public bool b2xo([NotNull] j2MV point)
+        public bool b2xo([NotNull] ExactPoint point)
         {
             if (L2xn()) {
                 return t2xD.Equals(point);
             }
-            j2MV start = t2xD;
-            j2MV end = L2xw;
+            ExactPoint start = t2xD;
+            ExactPoint end = L2xw;
             // A point lies on the segment only if it is collinear with both ends and inside their
             // XNSy range.
             if (kernel.gNSm(start, end, point) != 0) {
                 return false;
             }
-            IComparer<j2MV> comparer = kernel.XNSy;
+            IComparer<ExactPoint> comparer = kernel.XNSy;
             return comparer.Compare(lower, point) <= 0 && comparer.Compare(point, upper) <= 0;
         }
 
@@ -102,10 +102,10 @@ namespace W3
         }
 
         [CanBeNull]
-        public j2MV I2xQ([NotNull] ExactSegment other)
+        public ExactPoint I2xQ([NotNull] ExactSegment other)
         {
-            j2MV otherSource = other.t2xD;
-            j2MV otherTarget = other.L2xw;
+            ExactPoint otherSource = other.t2xD;
+            ExactPoint otherTarget = other.L2xw;
             if (L2xn()) {
                 if (!other.b2xo(t2xD)) {
                     return null;
@@ -146,21 +146,21 @@ namespace W3
         }
 
         [CanBeNull]
-        public j2MV O2xi([NotNull] ExactSegment other)
+        public ExactPoint O2xi([NotNull] ExactSegment other)
         {
-            j2MV otherSource = other.t2xD;
-            j2MV otherTarget = other.L2xw;
+            ExactPoint otherSource = other.t2xD;
+            ExactPoint otherTarget = other.L2xw;
             // Zero denominator means parallel lines and yields null.
             IExactNumber denominator = z2xU.NNif(other.F2xT).sNiF(other.z2xU.NNif(F2xT));
             if (denominator.MNi0() == 0) {
                 return null;
             }
-            IExactNumber cross = L2xw.b2MF.NNif(t2xD.y2M0).sNiF(t2xD.b2MF.NNif(L2xw.y2M0));
-            IExactNumber otherCross = otherTarget.b2MF.NNif(otherSource.y2M0).sNiF(otherSource.b2MF.NNif(otherTarget.y2M0));
+            IExactNumber cross = L2xw.X.NNif(t2xD.Y).sNiF(t2xD.X.NNif(L2xw.Y));
+            IExactNumber otherCross = otherTarget.X.NNif(otherSource.Y).sNiF(otherSource.X.NNif(otherTarget.Y));
             IExactNumber first = otherCross.NNif(F2xT).sNiF(cross.NNif(other.F2xT));
             IExactNumber second = otherCross.NNif(z2xU).sNiF(cross.NNif(other.z2xU));
             // Result is built in homogeneous form, with the shared denominator as third component.
-            return new j2MV(first, second, denominator);
+            return new ExactPoint(first, second, denominator);
         }
 
         /// <summary>

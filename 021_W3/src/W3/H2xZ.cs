@@ -8,63 +8,63 @@ namespace W3
         /// <summary>
         /// These two methods both map a point to a double.
         /// </summary>
-        double pNS7([zaldaNia.Annotations.NotNull] j2MV p);
+        double pNS7([zaldaNia.Annotations.NotNull] ExactPoint p);
 
-        double UNSX([zaldaNia.Annotations.NotNull] j2MV p);
-
-        [zaldaNia.Annotations.NotNull]
-        PointD vNSl([zaldaNia.Annotations.NotNull] j2MV p);
+        double UNSX([zaldaNia.Annotations.NotNull] ExactPoint p);
 
         [zaldaNia.Annotations.NotNull]
-        j2MV vNSE(double x, double y);
+        PointD vNSl([zaldaNia.Annotations.NotNull] ExactPoint p);
 
         [zaldaNia.Annotations.NotNull]
-        j2MV vNSE([zaldaNia.Annotations.NotNull] PointD p);
+        ExactPoint vNSE(double x, double y);
+
+        [zaldaNia.Annotations.NotNull]
+        ExactPoint vNSE([zaldaNia.Annotations.NotNull] PointD p);
 
         /// <summary>
         /// Three separate comparers are exposed for points; pick the one the caller's ordering
         /// needs.
         /// </summary>
         [zaldaNia.Annotations.NotNull]
-        IComparer<j2MV> XNSy { get; }
+        IComparer<ExactPoint> XNSy { get; }
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<j2MV> WNSN { get; }
+        IComparer<ExactPoint> WNSN { get; }
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<j2MV> mNSL { get; }
+        IComparer<ExactPoint> mNSL { get; }
 
         /// <summary>
         /// This overload takes three points and returns an int.
         /// </summary>
-        int gNSm([zaldaNia.Annotations.NotNull] j2MV p,
-                 [zaldaNia.Annotations.NotNull] j2MV q,
-                 [zaldaNia.Annotations.NotNull] j2MV r);
+        int gNSm([zaldaNia.Annotations.NotNull] ExactPoint p,
+                 [zaldaNia.Annotations.NotNull] ExactPoint q,
+                 [zaldaNia.Annotations.NotNull] ExactPoint r);
 
         /// <summary>
         /// This overload compares a segment with a point.
         /// </summary>
         int gNSm([zaldaNia.Annotations.NotNull] ExactSegment s,
-                 [zaldaNia.Annotations.NotNull] j2MV p);
+                 [zaldaNia.Annotations.NotNull] ExactPoint p);
 
-        bool FNS3([zaldaNia.Annotations.NotNull] j2MV p,
-                  [zaldaNia.Annotations.NotNull] j2MV q,
-                  [zaldaNia.Annotations.NotNull] j2MV r);
+        bool FNS3([zaldaNia.Annotations.NotNull] ExactPoint p,
+                  [zaldaNia.Annotations.NotNull] ExactPoint q,
+                  [zaldaNia.Annotations.NotNull] ExactPoint r);
 
-        bool MNSY([zaldaNia.Annotations.NotNull] j2MV p,
-                  [zaldaNia.Annotations.NotNull] j2MV q,
-                  [zaldaNia.Annotations.NotNull] j2MV r);
+        bool MNSY([zaldaNia.Annotations.NotNull] ExactPoint p,
+                  [zaldaNia.Annotations.NotNull] ExactPoint q,
+                  [zaldaNia.Annotations.NotNull] ExactPoint r);
 
-        bool xNS1([zaldaNia.Annotations.NotNull] j2MV p,
-                  [zaldaNia.Annotations.NotNull] j2MV q,
-                  [zaldaNia.Annotations.NotNull] j2MV r);
+        bool xNS1([zaldaNia.Annotations.NotNull] ExactPoint p,
+                  [zaldaNia.Annotations.NotNull] ExactPoint q,
+                  [zaldaNia.Annotations.NotNull] ExactPoint r);
 
         /// <summary>
         /// Creates an ExactSegment from a start point and an end point.
         /// </summary>
         [zaldaNia.Annotations.NotNull]
-        ExactSegment CNSA([zaldaNia.Annotations.NotNull] j2MV sp,
-                  [zaldaNia.Annotations.NotNull] j2MV tp);
+        ExactSegment CNSA([zaldaNia.Annotations.NotNull] ExactPoint sp,
+                  [zaldaNia.Annotations.NotNull] ExactPoint tp);
 
         [zaldaNia.Annotations.NotNull]
         IComparer<ExactSegment> wNS5 { get; }
@@ -72,7 +72,7 @@ namespace W3
         /// <summary>
         /// Tests a single point against an array of points.
         /// </summary>
-        bool YNSg([zaldaNia.Annotations.NotNull] j2MV[] points,
-                  [zaldaNia.Annotations.NotNull] j2MV point);
+        bool YNSg([zaldaNia.Annotations.NotNull] ExactPoint[] points,
+                  [zaldaNia.Annotations.NotNull] ExactPoint point);
     }
 }

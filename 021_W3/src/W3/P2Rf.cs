@@ -383,18 +383,18 @@ namespace W3
 			/*
 			* 1) map the nodes and the edge paths of the drawing to grid points
 			*/
-			var nodeToExtraNodesMap = topology.CreateNodeDataMap<j2MV[]>();
-			var nodeToLocationMap = topology.CreateNodeDataMap<j2MV>();
+			var nodeToExtraNodesMap = topology.CreateNodeDataMap<ExactPoint[]>();
+			var nodeToLocationMap = topology.CreateNodeDataMap<ExactPoint>();
 			var edgeToAllBendsMap = topology.CreateEdgeDataMap<List<ExactSegment>>();
 			
-			var locationToNodeSetMap = new Myk<j2MV, List<Node>>();
+			var locationToNodeSetMap = new Myk<ExactPoint, List<Node>>();
 			for (IEnumerator nodesIt = topology.Nodes.GetEnumerator(); nodesIt.MoveNext(); )
 			{
 				Node node = (Node) nodesIt.Current;
 				
 				double x = node.Layout.CenterX;
 				double y = node.Layout.CenterY;
-				j2MV location = MapNodeToGrid(x, y, orthogonalConverter);
+				ExactPoint location = MapNodeToGrid(x, y, orthogonalConverter);
 				
 				nodeToLocationMap[node] = location;
 				
@@ -421,7 +421,7 @@ namespace W3
 				double flrWidth = System.Math.Floor(node.Layout.Width);
 				double flrHeight = System.Math.Floor(node.Layout.Height);
 				
-				j2MV[] rectangle = new j2MV[4];
+				ExactPoint[] rectangle = new ExactPoint[4];
 				// The box grows by one unit on the left and top and by two on the right and
 				// bottom, after flooring. Example: X=10.7 and Width=5.9 give grid x from 9 to 17.
 				// Port adjustment later uses this box to decide which helper nodes lie at the
@@ -435,8 +435,8 @@ namespace W3
 			}
 			
 			var newSplits = topology.CreateNodeDataMap<bool>();
-			var locationToSetRepNodeMap = new Myk<j2MV, Node>(locationToNodeSetMap.Count);
-			foreach (j2MV location in locationToNodeSetMap.Keys)
+			var locationToSetRepNodeMap = new Myk<ExactPoint, Node>(locationToNodeSetMap.Count);
+			foreach (ExactPoint location in locationToNodeSetMap.Keys)
 			{
 				List<Node> dupSet = locationToNodeSetMap[location];
 				// Every node after the first on a shared grid point is set aside together with its
@@ -490,19 +490,19 @@ namespace W3
 			{
 				Edge edge = (Edge) edgeIter.Current;
 				
-				List<j2MV> bendList = new List<j2MV>();
+				List<ExactPoint> bendList = new List<ExactPoint>();
 				
-				j2MV sourceLocation = nodeToLocationMap[edge.Source];
-				j2MV targetLocation = nodeToLocationMap[edge.Target];
+				ExactPoint sourceLocation = nodeToLocationMap[edge.Source];
+				ExactPoint targetLocation = nodeToLocationMap[edge.Target];
 				
 				bendList.Add(sourceLocation);
-				j2MV lastPoint = sourceLocation;
+				ExactPoint lastPoint = sourceLocation;
 				
 				foreach (PointD pathPoint in GraphPathHelpers.GetPathPoints(edge))
 				{
 					double tmpX = pathPoint.X;
 					double tmpY = pathPoint.Y;
-					j2MV tmpJ2MV = MapNodeToGrid(tmpX, tmpY, orthogonalConverter);
+					ExactPoint tmpJ2MV = MapNodeToGrid(tmpX, tmpY, orthogonalConverter);
 					
 					// Consecutive points that snap to the same grid point are merged, so no
 					// segment has zero length.
@@ -541,7 +541,7 @@ namespace W3
 			*/
 			LayoutGraph extendedTopology = LayoutGraph.CreateStructureGraph();
 			var structureTopology = new PlanarEmbedding(extendedTopology);
-			var extToLocationMap = extendedTopology.CreateNodeDataMap<j2MV>();
+			var extToLocationMap = extendedTopology.CreateNodeDataMap<ExactPoint>();
 			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<ExactSegment>();
 			new SweepLineArrangement().ComputePlanarGraph(orthogonalConverter, listOfBends, structureTopology, extToLocationMap, edgSegToStrucEdge);
 			
@@ -578,7 +578,7 @@ namespace W3
 					structEdgesOrderMap[edge] = outEdgeIndex++;
 				}
 				
-				j2MV nodLoc = extToLocationMap[node];
+				ExactPoint nodLoc = extToLocationMap[node];
 				
 				Node original = null;
 				if ((original = locationToSetRepNodeMap[nodLoc]) == null)
@@ -765,7 +765,7 @@ namespace W3
 			structureTopology.CalculateFaces();
 			foreach (Face face in structureTopology.GetFaces())
 			{
-				YList<j2MV> listOfStrNodes = new YList<j2MV>();
+				YList<ExactPoint> listOfStrNodes = new YList<ExactPoint>();
 				for (IEnumerator edgeIter = face.GetEdges().GetEnumerator(); edgeIter.MoveNext(); )
 				{
 					Edge edge = (Edge) edgeIter.Current;
@@ -934,7 +934,7 @@ namespace W3
 							
 							PointD? lastLoc = null;
 							PointD? lastTargetLoc = null;
-							j2MV[] rectangle = nodeToExtraNodesMap[node];
+							ExactPoint[] rectangle = nodeToExtraNodesMap[node];
 							
 							// For each route the walk follows helper nodes while they lie inside
 							// the grown box of the node. The port then moves to the last helper
@@ -942,7 +942,7 @@ namespace W3
 							while (embedding.IsDummy(anotherEdge.Target))
 							{
 								Node targetNode = anotherEdge.Target;
-								j2MV targetLoc = nodeToLocationMap[targetNode];
+								ExactPoint targetLoc = nodeToLocationMap[targetNode];
 								
 								if (!orthogonalConverter.YNSg(rectangle, targetLoc))
 								{
@@ -990,15 +990,15 @@ namespace W3
 				}
 			}
 			
-			extendedTopology.DisposeDataMap<j2MV>(extToLocationMap);
+			extendedTopology.DisposeDataMap<ExactPoint>(extToLocationMap);
 			extendedTopology.DisposeDataMap<Node>(realExtNodeMap);
 			extendedTopology.DisposeDataMap<ExactSegment>(edgSegToStrucEdge);
 			extendedTopology.DisposeDataMap<Edge>(structEdgeToOrigEdgeMap);
 			extendedTopology.DisposeDataMap<int>(structEdgesOrderMap);
 			extendedTopology.DisposeDataMap<Edge>(reconnedClusterEdge);
 			
-			topology.DisposeDataMap<j2MV>(nodeToLocationMap);
-			topology.DisposeDataMap<j2MV[]>(nodeToExtraNodesMap);
+			topology.DisposeDataMap<ExactPoint>(nodeToLocationMap);
+			topology.DisposeDataMap<ExactPoint[]>(nodeToExtraNodesMap);
 			
 			// Set-aside nodes and removed edges are reinserted before the data maps are disposed,
 			// and the edges are then removed again. removedEdges goes back to the caller, which
@@ -1034,7 +1034,7 @@ namespace W3
 			embedding.Dispose();
 		}
 		
-		private static j2MV MapNodeToGrid(double x, double y, H2xZ converter)
+		private static ExactPoint MapNodeToGrid(double x, double y, H2xZ converter)
 		{
 			return converter.vNSE(x, y);
 		}
@@ -1233,8 +1233,8 @@ namespace W3
 					return result;
 				}
 
-				j2MV[] nc = GetGridPoints(firstAtSource, aArray);
-				j2MV[] oc = GetGridPoints(secondAtSource, bArray);
+				ExactPoint[] nc = GetGridPoints(firstAtSource, aArray);
+				ExactPoint[] oc = GetGridPoints(secondAtSource, bArray);
 
 				int va = CompareTurns(nc, oc);
 				// Only a result of -2 or 2 from CompareTurns, where both routes turn the same way,
@@ -1338,7 +1338,7 @@ namespace W3
 				return W3.IEnumerableExtensions.Compare(dy1 / dx1, dy2 / dx2);
 			}
 			
-			private int CompareTurns(j2MV[] first, j2MV[] second)
+			private int CompareTurns(ExactPoint[] first, ExactPoint[] second)
 			{
 				// A path with fewer than three points has no turn to compare.
 				if ((first.Length < 3) && (second.Length < 3))
@@ -1381,29 +1381,29 @@ namespace W3
 				return 2;
 			}
 			
-			private j2MV[] GetGridPoints(bool atSource, PointD[] path)
+			private ExactPoint[] GetGridPoints(bool atSource, PointD[] path)
 			{
-				j2MV[] points;
+				ExactPoint[] points;
 				if (atSource)
 				{
 					if (path.Length > 2)
 					{
-						points = new j2MV[]{converter.vNSE(path[0]), converter.vNSE(path[1]), converter.vNSE(path[2])};
+						points = new ExactPoint[]{converter.vNSE(path[0]), converter.vNSE(path[1]), converter.vNSE(path[2])};
 					}
 					else
 					{
-						points = new j2MV[]{converter.vNSE(path[0]), converter.vNSE(path[1])};
+						points = new ExactPoint[]{converter.vNSE(path[0]), converter.vNSE(path[1])};
 					}
 				}
 				else
 				{
 					if (path.Length > 2)
 					{
-						points = new j2MV[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2]), converter.vNSE(path[path.Length - 3])};
+						points = new ExactPoint[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2]), converter.vNSE(path[path.Length - 3])};
 					}
 					else
 					{
-						points = new j2MV[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2])};
+						points = new ExactPoint[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2])};
 					}
 				}
 				return points;

@@ -24,7 +24,7 @@ namespace W3
 		private LayoutGraph graph;
 		private IMapper<Edge, ExactSegment> segmentMap;
 		private IMapper<Edge, SegmentStruct> segmentStructMap;
-		private IMapper<Node, j2MV> pointMap;
+		private IMapper<Node, ExactPoint> pointMap;
 		private AngesorObserver angesorObserver;
 		public void InitNeighbourReport(H2xZ kernel, ICollection<object> segments, AngesorObserver observer)
 		{
@@ -35,7 +35,7 @@ namespace W3
 			this.pointMap = null;
 			this.mode = 1;
 		}
-		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
+		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, ExactPoint> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
 		{
 			// The graph is cleared before sweeping because node and edge maps are filled from
 			// scratch.
@@ -73,7 +73,7 @@ namespace W3
 				this.segmentMap[edge3] = segmentStruct.origSegment;
 			}
 		}
-		public void ComputeGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] LayoutGraph graph, [NotNull] IMapper<Node, j2MV> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
+		public void ComputeGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] LayoutGraph graph, [NotNull] IMapper<Node, ExactPoint> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
 		{
 			this.graph = graph;
 			graph.Clear();
@@ -96,7 +96,7 @@ namespace W3
 		public void Sweep([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments)
 		{
 			this.kernel = kernel;
-			L1B<j2MV, PointEvent> xStruct = new L1B<j2MV, PointEvent>(kernel.XNSy);
+			L1B<ExactPoint, PointEvent> xStruct = new L1B<ExactPoint, PointEvent>(kernel.XNSy);
 			YStructure yStruct = new YStructure(this);
 			this.InitStructures(segments, xStruct, yStruct);
 			SegmentStruct[] segments2 = new SegmentStruct[2];
@@ -104,9 +104,9 @@ namespace W3
 			Node v = null;
 			while (!xStruct.Gls())
 			{
-				j2MV key = xStruct.QlK();
+				ExactPoint key = xStruct.QlK();
 				PointEvent y = xStruct[key];
-				j2MV point = y.point;
+				ExactPoint point = y.point;
 				xStruct.Klq(key);
 				if (this.structureObserver != null)
 				{
@@ -172,18 +172,18 @@ namespace W3
 		/// point under the kernel comparer. It then inserts two horizontal guard segments at plus
 		/// and minus kernelMax around every input.
 		/// </summary>
-		private void InitStructures([NotNull] ICollection<ExactSegment> segments, [NotNull] L1B<j2MV, PointEvent> xStruct, [NotNull] YStructure yStruct)
+		private void InitStructures([NotNull] ICollection<ExactSegment> segments, [NotNull] L1B<ExactPoint, PointEvent> xStruct, [NotNull] YStructure yStruct)
 		{
 			int num = 0;
-			IComparer<j2MV> pointComp = this.kernel.XNSy;
+			IComparer<ExactPoint> pointComp = this.kernel.XNSy;
 			double kernelMax = 1.0;
 			foreach (ExactSegment current in segments)
 			{
-				j2MV start = current.t2xD;
-				j2MV end = current.L2xw;
+				ExactPoint start = current.t2xD;
+				ExactPoint end = current.L2xw;
 				if (pointComp.Compare(start, end) > 0)
 				{
-					j2MV point = end;
+					ExactPoint point = end;
 					end = start;
 					start = point;
 				}
@@ -237,10 +237,10 @@ namespace W3
 					y2.endingSegments.Add(segmentStruct);
 				}
 			}
-			j2MV upperLeft = kernel.vNSE(-kernelMax, kernelMax);
-			j2MV upperRight = kernel.vNSE(kernelMax, kernelMax);
-			j2MV lowerLeft = kernel.vNSE(-kernelMax, -kernelMax);
-			j2MV lowerRight = kernel.vNSE(kernelMax, -kernelMax);
+			ExactPoint upperLeft = kernel.vNSE(-kernelMax, kernelMax);
+			ExactPoint upperRight = kernel.vNSE(kernelMax, kernelMax);
+			ExactPoint lowerLeft = kernel.vNSE(-kernelMax, -kernelMax);
+			ExactPoint lowerRight = kernel.vNSE(kernelMax, -kernelMax);
 			ExactSegment upperSegment = kernel.CNSA(upperLeft, upperRight);
 			ExactSegment lowerSegment = kernel.CNSA(lowerLeft, lowerRight);
 			SegmentStruct upperStruct = new SegmentStruct(this, upperLeft, upperRight, upperSegment, num++);
@@ -252,9 +252,9 @@ namespace W3
 		/// Queues the crossing of two adjacent segments only if it lies strictly after the current
 		/// sweep point, so that past or current events are never re-added.
 		/// </summary>
-		protected void CheckIntersection([NotNull] j2MV point, [NotNull] L1B<j2MV, PointEvent> xStruct, [NotNull] SegmentStruct upper, [NotNull] SegmentStruct lower)
+		protected void CheckIntersection([NotNull] ExactPoint point, [NotNull] L1B<ExactPoint, PointEvent> xStruct, [NotNull] SegmentStruct upper, [NotNull] SegmentStruct lower)
 		{
-			j2MV intersection = upper.segment.O2xi(lower.segment);
+			ExactPoint intersection = upper.segment.O2xi(lower.segment);
 			if (intersection == null)
 			{
 				return;
@@ -303,9 +303,9 @@ namespace W3
 			internal Node lastNode;
 			internal ListCell<SegmentStruct> cell;
 			[NotNull]
-			internal j2MV point1;
+			internal ExactPoint point1;
 			[NotNull]
-			internal j2MV point2;
+			internal ExactPoint point2;
 			[NotNull]
 			internal ExactSegment origSegment;
 			internal int index;
@@ -314,7 +314,7 @@ namespace W3
 			[CanBeNull]
 			internal SegmentStruct next;
 			private readonly SweepLineArrangement outer;
-			public SegmentStruct(SweepLineArrangement outer, [NotNull] j2MV p1, [NotNull] j2MV p2, [NotNull] ExactSegment origSegment, int index)
+			public SegmentStruct(SweepLineArrangement outer, [NotNull] ExactPoint p1, [NotNull] ExactPoint p2, [NotNull] ExactSegment origSegment, int index)
 			{
 				this.outer = outer;
 				this.point1 = p1;
@@ -392,8 +392,8 @@ namespace W3
 			[NotNull]
 			public List<SegmentStruct> endingSegments; //the segments that end at this point
 			[NotNull]
-			internal j2MV point;
-			public PointEvent([NotNull] j2MV _point)
+			internal ExactPoint point;
+			public PointEvent([NotNull] ExactPoint _point)
 			{
 				this.point = _point;
 				this.startingSegments = new List<SegmentStruct>();
@@ -425,7 +425,7 @@ namespace W3
 			[NotNull]
 			private readonly SegmentComparator comparator;
 			private readonly SweepLineArrangement outer;
-			internal void GetSegmentsAt([NotNull] j2MV point, [NotNull] List<SegmentStruct> result, [NotNull] SegmentStruct[] neighbours)
+			internal void GetSegmentsAt([NotNull] ExactPoint point, [NotNull] List<SegmentStruct> result, [NotNull] SegmentStruct[] neighbours)
 			{
 				result.Clear();
 				ListCell<SegmentStruct> listCell = this.yList.FirstCell;
@@ -470,7 +470,7 @@ namespace W3
 				neighbours[0] = this.yList.uRN(listCell2);
 				neighbours[1] = this.yList.uRN(listCell3);
 			}
-			internal void Insert([NotNull] j2MV point, [NotNull] SegmentStruct seg)
+			internal void Insert([NotNull] ExactPoint point, [NotNull] SegmentStruct seg)
 			{
 				ListCell<SegmentStruct> listCell = this.yList.FirstCell;
 				comparator.SetPoint(point);
@@ -542,7 +542,7 @@ namespace W3
 				}
 				previous.next = seg.next;
 			}
-			internal void SwapAt([NotNull] j2MV pos)
+			internal void SwapAt([NotNull] ExactPoint pos)
 			{
 				List<SegmentStruct> list = new List<SegmentStruct>();
 				ListCell<SegmentStruct> listCell = this.yList.FirstCell;
@@ -632,7 +632,7 @@ namespace W3
 		internal sealed class SegmentComparator : IComparer<SegmentStruct>
 		{
 			[NotNull]
-			internal j2MV sweepPoint;
+			internal ExactPoint sweepPoint;
 			[NotNull]
 			internal IComparer<SegmentStruct> orderComparator;
 			private readonly SweepLineArrangement outer;
@@ -641,7 +641,7 @@ namespace W3
 				this.outer = outer;
 				this.orderComparator = new SegmentOrderComparator(this.outer);
 			}
-			internal void SetPoint([NotNull] j2MV _point)
+			internal void SetPoint([NotNull] ExactPoint _point)
 			{
 				this.sweepPoint = _point;
 			}

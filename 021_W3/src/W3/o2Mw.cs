@@ -1,6 +1,6 @@
 // Missing from the first commit; written from its callers (P2Rf, ExactSegment, ExactPolygon and
 // SweepLineArrangement): the exact geometry kernel of the orthogonal drawing, on points with
-// exact homogeneous coordinates (j2MV). Doubles are put on a grid of 1/1024 units; orientation
+// exact homogeneous coordinates (ExactPoint). Doubles are put on a grid of 1/1024 units; orientation
 // and order tests use exact arithmetic (ExactInteger), so that the sweep line never errs by rounding.
 using System;
 using System.Collections.Generic;
@@ -17,75 +17,75 @@ namespace W3
 
     private o2Mw()
     {
-      XNSy = Comparer<j2MV>.Create((p, q) => CompareX(p, q) != 0 ? CompareX(p, q) : CompareY(p, q));
-      WNSN = Comparer<j2MV>.Create(CompareY);
-      mNSL = Comparer<j2MV>.Create(CompareX);
+      XNSy = Comparer<ExactPoint>.Create((p, q) => CompareX(p, q) != 0 ? CompareX(p, q) : CompareY(p, q));
+      WNSN = Comparer<ExactPoint>.Create(CompareY);
+      mNSL = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
       wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.NNif(t.F2xT).sNiF(t.z2xU.NNif(s.F2xT)).MNi0());
     }
 
     /// <summary>The x coordinate.</summary>
-    public double pNS7(j2MV p) => p.b2MF.eNis() / p.f2MZ.eNis();
+    public double pNS7(ExactPoint p) => p.X.eNis() / p.W.eNis();
 
     /// <summary>The y coordinate.</summary>
-    public double UNSX(j2MV p) => p.y2M0.eNis() / p.f2MZ.eNis();
+    public double UNSX(ExactPoint p) => p.Y.eNis() / p.W.eNis();
 
-    public PointD vNSl(j2MV p) => new PointD(pNS7(p), UNSX(p));
+    public PointD vNSl(ExactPoint p) => new PointD(pNS7(p), UNSX(p));
 
-    public j2MV vNSE(double x, double y)
+    public ExactPoint vNSE(double x, double y)
     {
-      return new j2MV(new ExactInteger((long) Math.Round(x * Scale)), new ExactInteger((long) Math.Round(y * Scale)), new ExactInteger(Scale));
+      return new ExactPoint(new ExactInteger((long) Math.Round(x * Scale)), new ExactInteger((long) Math.Round(y * Scale)), new ExactInteger(Scale));
     }
 
-    public j2MV vNSE(PointD p) => vNSE(p.X, p.Y);
+    public ExactPoint vNSE(PointD p) => vNSE(p.X, p.Y);
 
     /// <summary>Points by x, then by y.</summary>
-    public IComparer<j2MV> XNSy { get; }
+    public IComparer<ExactPoint> XNSy { get; }
 
     /// <summary>Points by y alone.</summary>
-    public IComparer<j2MV> WNSN { get; }
+    public IComparer<ExactPoint> WNSN { get; }
 
     /// <summary>Points by x alone.</summary>
-    public IComparer<j2MV> mNSL { get; }
+    public IComparer<ExactPoint> mNSL { get; }
 
     /// <summary>Segments by slope.</summary>
     public IComparer<ExactSegment> wNS5 { get; }
 
     /// <summary>1 when r lies left of the line from p to q (a left turn), -1 when right, 0 when the three are collinear.</summary>
-    public int gNSm(j2MV p, j2MV q, j2MV r)
+    public int gNSm(ExactPoint p, ExactPoint q, ExactPoint r)
     {
-      IExactNumber a = q.y2M0.NNif(r.f2MZ).sNiF(r.y2M0.NNif(q.f2MZ));
-      IExactNumber b = q.b2MF.NNif(r.f2MZ).sNiF(r.b2MF.NNif(q.f2MZ));
-      IExactNumber c = q.b2MF.NNif(r.y2M0).sNiF(r.b2MF.NNif(q.y2M0));
-      int determinant = p.b2MF.NNif(a).sNiF(p.y2M0.NNif(b).sNiF(p.f2MZ.NNif(c))).MNi0();
-      return determinant * p.f2MZ.MNi0() * q.f2MZ.MNi0() * r.f2MZ.MNi0();
+      IExactNumber a = q.Y.NNif(r.W).sNiF(r.Y.NNif(q.W));
+      IExactNumber b = q.X.NNif(r.W).sNiF(r.X.NNif(q.W));
+      IExactNumber c = q.X.NNif(r.Y).sNiF(r.X.NNif(q.Y));
+      int determinant = p.X.NNif(a).sNiF(p.Y.NNif(b).sNiF(p.W.NNif(c))).MNi0();
+      return determinant * p.W.MNi0() * q.W.MNi0() * r.W.MNi0();
     }
 
-    public int gNSm(ExactSegment s, j2MV p) => gNSm(s.t2xD, s.L2xw, p);
+    public int gNSm(ExactSegment s, ExactPoint p) => gNSm(s.t2xD, s.L2xw, p);
 
     /// <summary>Whether p, q, r make a left turn.</summary>
-    public bool FNS3(j2MV p, j2MV q, j2MV r) => gNSm(p, q, r) > 0;
+    public bool FNS3(ExactPoint p, ExactPoint q, ExactPoint r) => gNSm(p, q, r) > 0;
 
     /// <summary>Whether p, q, r make a right turn.</summary>
-    public bool MNSY(j2MV p, j2MV q, j2MV r) => gNSm(p, q, r) < 0;
+    public bool MNSY(ExactPoint p, ExactPoint q, ExactPoint r) => gNSm(p, q, r) < 0;
 
     /// <summary>Whether p, q, r lie on one line.</summary>
-    public bool xNS1(j2MV p, j2MV q, j2MV r) => gNSm(p, q, r) == 0;
+    public bool xNS1(ExactPoint p, ExactPoint q, ExactPoint r) => gNSm(p, q, r) == 0;
 
-    public ExactSegment CNSA(j2MV sp, j2MV tp) => new ExactSegment(sp, tp, this);
+    public ExactSegment CNSA(ExactPoint sp, ExactPoint tp) => new ExactSegment(sp, tp, this);
 
     /// <summary>Whether the point lies inside the polygon of the points or on its border.</summary>
-    public bool YNSg(j2MV[] points, j2MV point) => new ExactPolygon(points, false, this).q2xN(point) != 2;
+    public bool YNSg(ExactPoint[] points, ExactPoint point) => new ExactPolygon(points, false, this).q2xN(point) != 2;
 
-    private static int CompareX(j2MV p, j2MV q)
+    private static int CompareX(ExactPoint p, ExactPoint q)
     {
-      return p.b2MF.NNif(q.f2MZ).sNiF(q.b2MF.NNif(p.f2MZ)).MNi0() * p.f2MZ.MNi0() * q.f2MZ.MNi0();
+      return p.X.NNif(q.W).sNiF(q.X.NNif(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
     }
 
-    private static int CompareY(j2MV p, j2MV q)
+    private static int CompareY(ExactPoint p, ExactPoint q)
     {
-      return p.y2M0.NNif(q.f2MZ).sNiF(q.y2M0.NNif(p.f2MZ)).MNi0() * p.f2MZ.MNi0() * q.f2MZ.MNi0();
+      return p.Y.NNif(q.W).sNiF(q.Y.NNif(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
     }
   }
 }

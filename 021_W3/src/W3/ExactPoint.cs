@@ -1,0 +1,40 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  /// <summary>A point in homogeneous coordinates with exact numbers: (X / W, Y / W).</summary>
+  internal partial class ExactPoint
+  {
+    internal ExactPoint(IExactNumber x, IExactNumber y, IExactNumber w)
+    {
+      X = x;
+      Y = y;
+      W = w;
+    }
+
+    internal IExactNumber X { get; }
+
+    internal IExactNumber Y { get; }
+
+    internal IExactNumber W { get; }
+
+    /// <summary>Two points are equal when they stand for the same place, whatever their scale.</summary>
+    public override bool Equals(object obj)
+    {
+      return obj is ExactPoint other
+        && X.NNif(other.W).sNiF(other.X.NNif(W)).MNi0() == 0
+        && Y.NNif(other.W).sNiF(other.Y.NNif(W)).MNi0() == 0;
+    }
+
+    public override int GetHashCode()
+    {
+      double w = W.eNis();
+      return System.HashCode.Combine(X.eNis() / w, Y.eNis() / w);
+    }
+  }
+}
