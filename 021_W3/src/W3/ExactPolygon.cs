@@ -11,7 +11,7 @@ namespace W3
     internal class ExactPolygon
     {
         [NotNull]
-        private readonly H2xZ kernel;
+        private readonly IExactGeometryKernel kernel;
 
         [NotNull]
         private readonly ExactPoint[] vertices;
@@ -37,7 +37,7 @@ namespace W3
         /// Points must be non-empty, since the extremes start from points[0]. When keepOrientation
         /// is false, an input for which N2xY returns 1 is stored reversed so that m2xO is always 0.
         /// </summary>
-        public ExactPolygon([NotNull] ExactPoint[] points, bool keepOrientation, [NotNull] H2xZ kernel)
+        public ExactPolygon([NotNull] ExactPoint[] points, bool keepOrientation, [NotNull] IExactGeometryKernel kernel)
         {
             this.kernel = kernel;
             bool reverse = false;

@@ -10,7 +10,7 @@ namespace W3
     internal class ExactSegment
     {
         [NotNull]
-        private readonly H2xZ kernel;
+        private readonly IExactGeometryKernel kernel;
 
         [NotNull]
         private readonly ExactPoint lower;
@@ -26,7 +26,7 @@ namespace W3
 
         private readonly IExactNumber deltaSecond;
 
-        public ExactSegment([NotNull] ExactPoint _source, [NotNull] ExactPoint _target, [NotNull] H2xZ kernel)
+        public ExactSegment([NotNull] ExactPoint _source, [NotNull] ExactPoint _target, [NotNull] IExactGeometryKernel kernel)
         {
             source = _source;
             target = _target;

@@ -378,7 +378,7 @@ namespace W3
 				edge.UpdatePath();
 			}
 			
-			H2xZ orthogonalConverter = o2Mw.p2Ma;
+			IExactGeometryKernel orthogonalConverter = o2Mw.p2Ma;
 			
 			/*
 			* 1) map the nodes and the edge paths of the drawing to grid points
@@ -1034,7 +1034,7 @@ namespace W3
 			embedding.Dispose();
 		}
 		
-		private static ExactPoint MapNodeToGrid(double x, double y, H2xZ converter)
+		private static ExactPoint MapNodeToGrid(double x, double y, IExactGeometryKernel converter)
 		{
 			return converter.vNSE(x, y);
 		}
@@ -1080,11 +1080,11 @@ namespace W3
 		{
 			private readonly LayoutGraph graph;
 			
-			private readonly H2xZ converter;
+			private readonly IExactGeometryKernel converter;
 			
 			private readonly double maxSpread;
 			
-			internal PortDistributor(LayoutGraph graph, H2xZ converter, double maxSpread)
+			internal PortDistributor(LayoutGraph graph, IExactGeometryKernel converter, double maxSpread)
 			{
 				this.graph = graph;
 				this.converter = converter;

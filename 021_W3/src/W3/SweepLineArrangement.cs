@@ -10,7 +10,7 @@ namespace W3
 	internal class SweepLineArrangement
 	{
 		protected int mode;
-		private H2xZ kernel;
+		private IExactGeometryKernel kernel;
 		[CanBeNull]
 		private YStructureObserver structureObserver;
 		[CanBeNull]
@@ -26,7 +26,7 @@ namespace W3
 		private IMapper<Edge, SegmentStruct> segmentStructMap;
 		private IMapper<Node, ExactPoint> pointMap;
 		private AngesorObserver angesorObserver;
-		public void InitNeighbourReport(H2xZ kernel, ICollection<object> segments, AngesorObserver observer)
+		public void InitNeighbourReport(IExactGeometryKernel kernel, ICollection<object> segments, AngesorObserver observer)
 		{
 			this.angesorObserver = observer;
 			this.graph = null;
@@ -35,7 +35,7 @@ namespace W3
 			this.pointMap = null;
 			this.mode = 1;
 		}
-		public void ComputePlanarGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, ExactPoint> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
+		public void ComputePlanarGraph([NotNull] IExactGeometryKernel kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] PlanarEmbedding planar, [NotNull] IMapper<Node, ExactPoint> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
 		{
 			// The graph is cleared before sweeping because node and edge maps are filled from
 			// scratch.
@@ -73,7 +73,7 @@ namespace W3
 				this.segmentMap[edge3] = segmentStruct.origSegment;
 			}
 		}
-		public void ComputeGraph([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] LayoutGraph graph, [NotNull] IMapper<Node, ExactPoint> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
+		public void ComputeGraph([NotNull] IExactGeometryKernel kernel, [NotNull] ICollection<ExactSegment> segments, [NotNull] LayoutGraph graph, [NotNull] IMapper<Node, ExactPoint> pointMap, [NotNull] IMapper<Edge, ExactSegment> segmentMap)
 		{
 			this.graph = graph;
 			graph.Clear();
@@ -93,7 +93,7 @@ namespace W3
 		/// piece between consecutive event points. In mode 1 it reports segment pairs to the
 		/// observer instead.
 		/// </summary>
-		public void Sweep([NotNull] H2xZ kernel, [NotNull] ICollection<ExactSegment> segments)
+		public void Sweep([NotNull] IExactGeometryKernel kernel, [NotNull] ICollection<ExactSegment> segments)
 		{
 			this.kernel = kernel;
 			L1B<ExactPoint, PointEvent> xStruct = new L1B<ExactPoint, PointEvent>(kernel.XNSy);

@@ -8,7 +8,7 @@ using zaldaNia.Geometry;
 
 namespace W3
 {
-  internal sealed class o2Mw : H2xZ
+  internal sealed class o2Mw : IExactGeometryKernel
   {
     /// <summary>The kernel instance.</summary>
     internal static readonly o2Mw p2Ma = new o2Mw();

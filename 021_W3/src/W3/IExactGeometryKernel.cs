@@ -3,7 +3,7 @@ namespace W3
     using System.Collections.Generic;
     using zaldaNia.Geometry;
 
-    internal interface H2xZ
+    internal interface IExactGeometryKernel
     {
         /// <summary>
         /// These two methods both map a point to a double.
