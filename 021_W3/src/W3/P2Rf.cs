@@ -378,7 +378,7 @@ namespace W3
 				edge.UpdatePath();
 			}
 			
-			IExactGeometryKernel orthogonalConverter = o2Mw.p2Ma;
+			IExactGeometryKernel orthogonalConverter = ExactGeometryKernel.p2Ma;
 			
 			/*
 			* 1) map the nodes and the edge paths of the drawing to grid points

@@ -8,14 +8,14 @@ using zaldaNia.Geometry;
 
 namespace W3
 {
-  internal sealed class o2Mw : IExactGeometryKernel
+  internal sealed class ExactGeometryKernel : IExactGeometryKernel
   {
     /// <summary>The kernel instance.</summary>
-    internal static readonly o2Mw p2Ma = new o2Mw();
+    internal static readonly ExactGeometryKernel p2Ma = new ExactGeometryKernel();
 
     private const long Scale = 1024;
 
-    private o2Mw()
+    private ExactGeometryKernel()
     {
       XNSy = Comparer<ExactPoint>.Create((p, q) => CompareX(p, q) != 0 ? CompareX(p, q) : CompareY(p, q));
       WNSN = Comparer<ExactPoint>.Create(CompareY);
