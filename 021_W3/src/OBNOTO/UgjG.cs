@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal class UgjG : ygUt
+	internal class UgjG : INodeForce
 	{
 		private double margin;
 

@@ -4,7 +4,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class bgD4 : ygUt, QgUc
+	internal sealed class bgD4 : INodeForce, QgUc
 	{
 		private double width;
 

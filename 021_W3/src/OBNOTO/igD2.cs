@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class igD2 : ygUt
+	internal sealed class igD2 : INodeForce
 	{
 		private double aspectRatio;
 

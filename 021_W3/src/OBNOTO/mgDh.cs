@@ -3,9 +3,9 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class mgDh : ygUt
+	internal sealed class mgDh : INodeForce
 	{
-		private ygUt activeInfluence;
+		private INodeForce activeInfluence;
 
 		private readonly igD2 aspectRatioInfluence;
 

@@ -188,7 +188,7 @@ namespace W3 {
         /// area, in the margin band along an edge, in a corner, or outside the box. The centre is
         /// kept in step with every bounds setter.
         /// </summary>
-        internal sealed class GroupBoundaryForce : ygUt {
+        internal sealed class GroupBoundaryForce : INodeForce {
             private double width;
             private double height;
             private double x;
@@ -391,7 +391,7 @@ namespace W3 {
     internal partial class ForceDirectedLayoutCore : zaldaNia.Layout.ILayoutAlgorithm {
         private readonly System.Collections.Generic.IList<SgU9> graphHandlers;
         private readonly System.Collections.Generic.IList<QgUc> initializers;
-        private readonly System.Collections.Generic.IList<ygUt> forces;
+        private readonly System.Collections.Generic.IList<INodeForce> forces;
         private readonly AdaptiveHeatController integrationStrategy;
         private readonly MomentumForce movementStrategy;
         private readonly WgKf simulator;
@@ -478,7 +478,7 @@ namespace W3 {
         public ForceDirectedLayoutCore(bool addDefaultModule) {
             graphHandlers = new System.Collections.Generic.List<SgU9>();
             initializers = new System.Collections.Generic.List<QgUc>();
-            forces = new System.Collections.Generic.List<ygUt>();
+            forces = new System.Collections.Generic.List<INodeForce>();
             integrationStrategy = new AdaptiveHeatController();
             movementStrategy = new MomentumForce();
             TerminationCriterion = new ConvergenceMonitor();
@@ -674,19 +674,19 @@ namespace W3 {
                 primaryStateOption = value;
             }
         }
-        public void AddForce(ygUt force) {
+        public void AddForce(INodeForce force) {
             forces.Add(force);
         }
-        public System.Collections.Generic.IList<ygUt> Forces {
+        public System.Collections.Generic.IList<INodeForce> Forces {
             get {
-                return cgB.K7X<ygUt>(forces);
+                return cgB.K7X<INodeForce>(forces);
             }
         }
         /// <summary>
         /// Does nothing if the force is absent, and removes only the first occurrence. The other
         /// Remove methods follow the same rule.
         /// </summary>
-        public void RemoveForce(ygUt force) {
+        public void RemoveForce(INodeForce force) {
             int index = forces.IndexOf(force);
             if (index < 0) {
                 return;

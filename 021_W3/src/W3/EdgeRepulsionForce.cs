@@ -9,7 +9,7 @@ namespace W3;
 /// Pushes a node away from every edge it does not end on, by summing the field of each edge segment
 /// in three dimensions.
 /// </summary>
-internal sealed class EdgeRepulsionForce : ygUt
+internal sealed class EdgeRepulsionForce : INodeForce
 {
     private bool boxFilterEnabled;
 

@@ -8,7 +8,7 @@ namespace W3;
 /// Pulls a node back toward the center once it passes the horizontal radius minus the margin, with
 /// y stretched by the aspect ratio.
 /// </summary>
-internal sealed class EllipticBoundaryForce : ygUt
+internal sealed class EllipticBoundaryForce : INodeForce
 {
     private double margin;
 

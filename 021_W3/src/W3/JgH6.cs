@@ -6,8 +6,8 @@ namespace W3
 	/// <summary>
 	/// Composite force calculator that sums up the forces from a given set of forces.
 	/// </summary>
-	/// <seealso cref="ygUt"/>
-	internal abstract class JgH6 : ygUt
+	/// <seealso cref="INodeForce"/>
+	internal abstract class JgH6 : INodeForce
 	{
 		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(ggvt.JyAo nodeData, cgjK context);
 
@@ -24,7 +24,7 @@ namespace W3
 
 			for (int i = 0; i < forceCalculators.Count; i++)
 			{
-				ygUt forceCalculator = forceCalculators[i];
+				INodeForce forceCalculator = forceCalculators[i];
 				// Each calculator gets a cleared buffer, because some add to the force they are
 				// given rather than resetting it.
 				forceBuffer.NgKS();

@@ -7,8 +7,8 @@ namespace W3
 	/// <summary>
 	/// Nodes repulse each other. Repulsion depends on their distance.
 	/// </summary>
-	/// <seealso cref="ygUt"/>
-	internal sealed class MgHk : ygUt
+	/// <seealso cref="INodeForce"/>
+	internal sealed class MgHk : INodeForce
 	{
 		/// <summary>
 		/// Sets/(gets) the type.

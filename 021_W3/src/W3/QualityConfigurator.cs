@@ -29,7 +29,7 @@ internal class QualityConfigurator : GgS4
         secondCountParameter = new ggbl(CreateSecondCountProvider(), ggbl.ggbJ, 0.0, 50.0);
         secondCountParameter.dgbr(ggbl.hgbv);
         secondCountParameter.ugbS(1.0);
-        spacingParameter = new ggbl((ygUt)CreateSpacingProvider(), ggbl.ggbJ, 0.0, 200.0);
+        spacingParameter = new ggbl((INodeForce)CreateSpacingProvider(), ggbl.ggbJ, 0.0, 200.0);
         spacingParameter.dgbr(ggbl.VgbH);
         spacingParameter.ugbS(0.3);
         // Effort starts at 0.0, so no extra effort is spent until a value is set.
@@ -47,17 +47,17 @@ internal class QualityConfigurator : GgS4
         return new tgbz.kyuX();
     }
 
-    internal virtual ygUt CreateFirstCountProvider()
+    internal virtual INodeForce CreateFirstCountProvider()
     {
         return new fgHf();
     }
 
-    internal virtual ygUt CreateSecondCountProvider()
+    internal virtual INodeForce CreateSecondCountProvider()
     {
         return new MgHk();
     }
 
-    internal ygUt CreateEffortProvider()
+    internal INodeForce CreateEffortProvider()
     {
         return new fgUj();
     }

@@ -145,7 +145,7 @@ internal sealed class Point3D {
 internal sealed class ForceApplier {
 	private zaldaNia.Layout.Graph.Node[] nodes;
 	private readonly bool shuffle;
-	private readonly List<ygUt> calculators = new List<ygUt>();
+	private readonly List<INodeForce> calculators = new List<INodeForce>();
 	private int blockSize;
 	private readonly Point3D tempVector;
 	private Ngwv nodeMover;
@@ -295,9 +295,9 @@ internal sealed class ForceApplier {
 		}
 	}
 	
-	public void SetCalculators(IList<ygUt> a) {
+	public void SetCalculators(IList<INodeForce> a) {
 		calculators.Clear();
-		Y7L.N73<ygUt>(this.calculators, a);
+		Y7L.N73<INodeForce>(this.calculators, a);
 	}
 	
 	public void SetNodeMover(Ngwv a) {
@@ -527,7 +527,7 @@ internal sealed class BoundsFitStage : QgUc {
 	}
 }
 
-internal sealed class RandomForceCalculator : ygUt {
+internal sealed class RandomForceCalculator : INodeForce {
 	
 	public Point3D NNDI(ggvt.JyAo a, cgjK b, Point3D c) {
 		c.Set(b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d));
@@ -535,7 +535,7 @@ internal sealed class RandomForceCalculator : ygUt {
 	}
 }
 
-internal class WeightedCalculator : ygUt {
+internal class WeightedCalculator : INodeForce {
 	public static readonly IModel Linear = new LinearModel();
 	public static readonly IModel LinearNeg = new LinearNegModel();
 	public static readonly IModel Constant = new ConstantModel();
@@ -552,7 +552,7 @@ internal class WeightedCalculator : ygUt {
 	public static readonly IModel LinearDec05 = new LinearDec05Model();
 	public static readonly IModel[] AllModels = new IModel[]{Constant, Linear, LinearNeg, Sqrt, SqrtNeg, Quad, QuadNeg, Cubic, CubicNeg, Linear05, Linear05Neg, Linear075, Linear075Neg, LinearDec05};
 	
-	protected ygUt coreCalculator;
+	protected INodeForce coreCalculator;
 	protected IModel model;
 	protected IModel timeModel = WeightedCalculator.Constant;
 	
@@ -812,13 +812,13 @@ internal class WeightedCalculator : ygUt {
 			return "Linear Dec 0.5";
 		}
 	}
-	public WeightedCalculator(ygUt a, IModel b, double c, double d) : this(a, b, c, d, 1.0d) {}
+	public WeightedCalculator(INodeForce a, IModel b, double c, double d) : this(a, b, c, d, 1.0d) {}
 	
 	/// <summary>
 	/// end == start is rejected because the length would divide GetDistanceWeight by zero. end &lt;
 	/// start is allowed and reverses the mapping.
 	/// </summary>
-	public WeightedCalculator(ygUt a, IModel b, double c, double d, double e) {
+	public WeightedCalculator(INodeForce a, IModel b, double c, double d, double e) {
 		this.coreCalculator = a;
 		this.model = b;
 		this.start = c;
@@ -916,7 +916,7 @@ internal class WeightedCalculator : ygUt {
 		return this.start;
 	}
 	
-	public ygUt GetCoreCalculator() {
+	public INodeForce GetCoreCalculator() {
 		return this.coreCalculator;
 	}
 
@@ -939,7 +939,7 @@ internal class WeightedCalculator : ygUt {
 	public double Fgbi() => GetFactor();
 	public void dgbr(IModel timeModel) => SetTimeModel(timeModel);
 	public IModel CgbO() => GetTimeModel();
-	public ygUt cgbj() => GetCoreCalculator();
+	public INodeForce cgbj() => GetCoreCalculator();
 }
 
 internal sealed class MathUtil {
@@ -1015,7 +1015,7 @@ internal sealed class MathUtil {
 	}
 }
 
-internal class FlatteningCalculator : ygUt  {
+internal class FlatteningCalculator : INodeForce  {
 	public static FlatteningCalculator Create(bool a) {
 		if (a) {
 			return new MarkedFlatteningCalculator();

@@ -9,7 +9,7 @@ namespace W3
   internal partial class WgKf
   {
     private readonly bool threeDimensional;
-    private IList<ygUt> forces = new List<ygUt>();
+    private IList<INodeForce> forces = new List<INodeForce>();
     private AdaptiveHeatController heatController;
     private MomentumForce momentum;
 
@@ -19,7 +19,7 @@ namespace W3
       this.threeDimensional = threeDimensional;
     }
 
-    internal void EgK4(IList<ygUt> forces)
+    internal void EgK4(IList<INodeForce> forces)
     {
       this.forces = forces;
     }
@@ -37,7 +37,7 @@ namespace W3
     /// <summary>Readies the simulator after the forces and strategies are set: the forces list is copied.</summary>
     internal void AgK0()
     {
-      forces = new List<ygUt>(forces);
+      forces = new List<INodeForce>(forces);
     }
 
     /// <summary>
@@ -56,7 +56,7 @@ namespace W3
           continue;
         }
         info.gyAH();
-        foreach (ygUt force in forces)
+        foreach (INodeForce force in forces)
         {
           info.JyAK(force.NNDI(info, state, new Point3D()));
         }

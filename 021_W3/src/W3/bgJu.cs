@@ -10,8 +10,8 @@ namespace W3
 	/// Nodes whose borders are closer than the set distance push each other apart; nodes farther
 	/// apart feel nothing.
 	/// </summary>
-	/// <seealso cref="ygUt"/>
-	internal sealed class bgJu : ygUt
+	/// <seealso cref="INodeForce"/>
+	internal sealed class bgJu : INodeForce
 	{
 		private double distance;
 

@@ -7,8 +7,8 @@ namespace W3
 	/// <summary>
 	/// Adjacent nodes attract each other. Attraction depends on their distance.
 	/// </summary>
-	/// <seealso cref="ygUt"/>
-	internal sealed class fgHf : ygUt
+	/// <seealso cref="INodeForce"/>
+	internal sealed class fgHf : INodeForce
 	{
 		/// <summary>
 		/// Sets/(gets) the type.

@@ -50,12 +50,12 @@ namespace W3
             }
         }
 
-        internal override ygUt CreateFirstCountProvider()
+        internal override INodeForce CreateFirstCountProvider()
         {
             return new EdgeAttractionForce(this);
         }
 
-        internal override ygUt CreateSecondCountProvider()
+        internal override INodeForce CreateSecondCountProvider()
         {
             return new NodeRepulsionForce();
         }
@@ -152,7 +152,7 @@ namespace W3
                 return setupStage;
             }
 
-            public ygUt GetLineSpacingForce()
+            public INodeForce GetLineSpacingForce()
             {
                 return lineSpacingForce;
             }
@@ -889,7 +889,7 @@ namespace W3
                 }
             }
 
-            internal sealed class LineSpacingForce : ygUt
+            internal sealed class LineSpacingForce : INodeForce
             {
                 private int exponent = 2;
                 private readonly GridSupport support;
@@ -989,7 +989,7 @@ namespace W3
                 }
             }
 
-            internal sealed class LineRepulsionForce : ygUt
+            internal sealed class LineRepulsionForce : INodeForce
             {
                 private int exponent = 3;
                 private readonly GridSupport support;
@@ -1094,7 +1094,7 @@ namespace W3
                 }
             }
 
-            internal sealed class CellForce : ygUt
+            internal sealed class CellForce : INodeForce
             {
                 private int exponent = 3;
                 private readonly GridSupport support;
@@ -1527,7 +1527,7 @@ namespace W3
 
             private readonly QgUc groupSizeStage;
             private readonly QgUc groupSetupStage;
-            private readonly ygUt childAttractionForce;
+            private readonly INodeForce childAttractionForce;
             private readonly ParentAttractionForce parentAttractionForce;
 
             public GroupSupport()
@@ -1548,7 +1548,7 @@ namespace W3
                 return groupSetupStage;
             }
 
-            public ygUt GetChildAttractionForce()
+            public INodeForce GetChildAttractionForce()
             {
                 return childAttractionForce;
             }
@@ -1580,7 +1580,7 @@ namespace W3
                 }
             }
 
-            internal sealed class ChildAttractionForce : ygUt
+            internal sealed class ChildAttractionForce : INodeForce
             {
                 private int exponent = 1;
                 private readonly GroupSupport support;
@@ -1822,7 +1822,7 @@ namespace W3
                 }
             }
 
-            internal sealed class ParentAttractionForce : ygUt
+            internal sealed class ParentAttractionForce : INodeForce
             {
                 private int exponent = 1;
                 public int GetExponent()
@@ -1894,7 +1894,7 @@ namespace W3
             }
         }
 
-        internal sealed class NodeRepulsionForce : ygUt
+        internal sealed class NodeRepulsionForce : INodeForce
         {
             private int exponent = 3;
 
@@ -1983,7 +1983,7 @@ namespace W3
             }
         }
 
-        internal sealed class EdgeAttractionForce : ygUt
+        internal sealed class EdgeAttractionForce : INodeForce
         {
             private int exponent = 2;
             private readonly xgHH algorithm;

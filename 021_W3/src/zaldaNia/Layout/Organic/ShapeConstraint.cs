@@ -35,7 +35,7 @@ namespace zaldaNia.Layout.Organic
         /// </summary>
         internal mgDh GetOrCreateRestriction(ForceDirectedLayoutCore context)
         {
-            foreach (ygUt item in context.Forces)
+            foreach (INodeForce item in context.Forces)
             {
                 if (item is mgDh)
                 {

@@ -11,7 +11,7 @@ namespace W3
   using OBNOTO;
   using System.Collections.Generic;
 
-  internal partial interface ygUt
+  internal partial interface INodeForce
   {
     Point3D NNDI(ggvt.JyAo node, cgjK context, Point3D force);
   }
