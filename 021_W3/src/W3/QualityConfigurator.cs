@@ -49,7 +49,7 @@ internal class QualityConfigurator : GgS4
 
     internal virtual INodeForce CreateFirstCountProvider()
     {
-        return new fgHf();
+        return new AttractionForce();
     }
 
     internal virtual INodeForce CreateSecondCountProvider()
@@ -198,18 +198,18 @@ internal class QualityConfigurator : GgS4
     }
 
     /// <summary>
-    /// Same cast rule as GetSecondCount, for the fgHf from CreateFirstCountProvider.
+    /// Same cast rule as GetSecondCount, for the AttractionForce from CreateFirstCountProvider.
     /// </summary>
     [SpecialName]
     public virtual int GetFirstCount()
     {
-        return ((fgHf)(object)firstCountParameter.cgbj()).Type;
+        return ((AttractionForce)(object)firstCountParameter.cgbj()).Type;
     }
 
     [SpecialName]
     public virtual void SetFirstCount(int count)
     {
-        ((fgHf)(object)firstCountParameter.cgbj()).Type = count;
+        ((AttractionForce)(object)firstCountParameter.cgbj()).Type = count;
     }
 
     /// <summary>

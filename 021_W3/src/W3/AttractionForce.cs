@@ -8,7 +8,7 @@ namespace W3
 	/// Adjacent nodes attract each other. Attraction depends on their distance.
 	/// </summary>
 	/// <seealso cref="INodeForce"/>
-	internal sealed class fgHf : INodeForce
+	internal sealed class AttractionForce : INodeForce
 	{
 		/// <summary>
 		/// Sets/(gets) the type.
