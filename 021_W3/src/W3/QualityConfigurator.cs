@@ -54,7 +54,7 @@ internal class QualityConfigurator : GgS4
 
     internal virtual INodeForce CreateSecondCountProvider()
     {
-        return new MgHk();
+        return new RepulsionForce();
     }
 
     internal INodeForce CreateEffortProvider()
@@ -182,19 +182,19 @@ internal class QualityConfigurator : GgS4
     }
 
     /// <summary>
-    /// The cast assumes the provider is still the MgHk built in the constructor; an override of
+    /// The cast assumes the provider is still the RepulsionForce built in the constructor; an override of
     /// CreateSecondCountProvider that returns another type makes this throw.
     /// </summary>
     [SpecialName]
     public virtual int GetSecondCount()
     {
-        return ((MgHk)(object)secondCountParameter.cgbj()).Type;
+        return ((RepulsionForce)(object)secondCountParameter.cgbj()).Type;
     }
 
     [SpecialName]
     public virtual void SetSecondCount(int count)
     {
-        ((MgHk)(object)secondCountParameter.cgbj()).Type = count;
+        ((RepulsionForce)(object)secondCountParameter.cgbj()).Type = count;
     }
 
     /// <summary>

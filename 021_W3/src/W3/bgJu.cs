@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller, the symmetric circle layerer
-// (GraphStructureLayout.SymcircoLayerer.cs), and the node repulsion MgHk beside it.
+// (GraphStructureLayout.SymcircoLayerer.cs), and the node repulsion RepulsionForce beside it.
 using OBNOTO;
 namespace W3
 {

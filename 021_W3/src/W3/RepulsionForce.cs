@@ -8,7 +8,7 @@ namespace W3
 	/// Nodes repulse each other. Repulsion depends on their distance.
 	/// </summary>
 	/// <seealso cref="INodeForce"/>
-	internal sealed class MgHk : INodeForce
+	internal sealed class RepulsionForce : INodeForce
 	{
 		/// <summary>
 		/// Sets/(gets) the type.
