@@ -2604,17 +2604,17 @@ namespace zaldaNia.Layout.Multipage
     /// Lets a page graph read data from the input graph: each page item is resolved to its original
     /// by id, and values set on the page are kept as overrides.
     /// </summary>
-    internal sealed class AyR0<TItem, TValue> : IMapper<TItem, TValue> where TItem : class
+    internal sealed class PageItemDataMapper<TItem, TValue> : IMapper<TItem, TValue> where TItem : class
     {
       private Myk<TItem, TValue> overrides;
       private readonly IMapper<TItem, TValue> mapper;
       private readonly MultiPageLayout layout;
 
-      internal AyR0(MultiPageLayout layout, IMapper<TItem, TValue> mapper)
+      internal PageItemDataMapper(MultiPageLayout layout, IMapper<TItem, TValue> mapper)
       {
         this.layout = layout;
         // Wrapping a wrapper again reuses the inner mapper, so lookups never go through a chain.
-        if (mapper is AyR0<TItem, TValue> wrapped)
+        if (mapper is PageItemDataMapper<TItem, TValue> wrapped)
         {
           this.mapper = wrapped.mapper;
           return;
@@ -3315,7 +3315,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<Node, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<Node, TData>(layout, data));
           }
         }
 
@@ -3324,7 +3324,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<Edge, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<Edge, TData>(layout, data));
           }
         }
 
@@ -3333,7 +3333,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<NodeLabel, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<NodeLabel, TData>(layout, data));
           }
         }
 
@@ -3343,7 +3343,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<EdgeLabel, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<EdgeLabel, TData>(layout, data));
           }
         }
       }
