@@ -58,7 +58,7 @@ namespace zaldaNia.Layout {
         internal override void Apply(zaldaNia.Layout.GraphAdapterImp246Generic<TNode, TEdge, TNodeLabel, TEdgeLabel> layoutDataGraph) {
             LoadData(layoutDataGraph, LayoutKeys.NodeMarginDataKey, nodeMargins);
             layoutGridData?.Apply(layoutDataGraph);
-            LoadData<IPoint, IPoint>(layoutDataGraph, AlignmentStage.SnapOffsetDataKey, snapOffsets, NXDj.XXDJ);
+            LoadData<IPoint, IPoint>(layoutDataGraph, AlignmentStage.SnapOffsetDataKey, snapOffsets, ImmutableLayoutValues.XXDJ);
         }
     }
 }

@@ -69,9 +69,9 @@ namespace zaldaNia.Layout
 		{
 			// Passes the fields, not the properties, so data that was never touched does not
 			// register empty mappings.
-			LoadData<IPoint, IPoint>(layoutDataGraph, GivenCoordinatesLayout.NodeLocationDataKey, nodeLocations, NXDj.XXDJ);
-			LoadData<ISize, ISize>(layoutDataGraph, GivenCoordinatesLayout.NodeSizeDataKey, nodeSizes, NXDj.FXDT);
-			LoadData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, GivenCoordinatesLayout.EdgePathDataKey, edgePaths, NXDj.SXDv);
+			LoadData<IPoint, IPoint>(layoutDataGraph, GivenCoordinatesLayout.NodeLocationDataKey, nodeLocations, ImmutableLayoutValues.XXDJ);
+			LoadData<ISize, ISize>(layoutDataGraph, GivenCoordinatesLayout.NodeSizeDataKey, nodeSizes, ImmutableLayoutValues.FXDT);
+			LoadData<IEnumerable<IPoint>, IEnumerable<PointD>>(layoutDataGraph, GivenCoordinatesLayout.EdgePathDataKey, edgePaths, ImmutableLayoutValues.SXDv);
 		}
 	}
 }

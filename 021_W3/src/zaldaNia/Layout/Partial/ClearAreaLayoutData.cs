@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Partial
 
             // Each edge path is handed over as PointD values through the conversion delegate, so
             // the layout never works with the IPoint instances that were set here.
-            LoadData(layoutDataGraph, ClearAreaLayout.ExpandedNodeOriginalEdgePathDataKey, expandedNodeOriginalEdgePaths, new Func<IEnumerable<IPoint>, IEnumerable<PointD>>(W3.NXDj.SXDv));
+            LoadData(layoutDataGraph, ClearAreaLayout.ExpandedNodeOriginalEdgePathDataKey, expandedNodeOriginalEdgePaths, new Func<IEnumerable<IPoint>, IEnumerable<PointD>>(W3.ImmutableLayoutValues.SXDv));
 
             // group node
             LoadData(layoutDataGraph, ClearAreaLayout.AreaGroupNodeDataKey, areaGroupNode);

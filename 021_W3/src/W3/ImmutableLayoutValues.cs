@@ -9,7 +9,7 @@ namespace W3
   /// Converts the values set on layout data into immutable copies, so later changes to the
   /// caller's points and sizes do not reach the layout.
   /// </summary>
-  internal static class NXDj
+  internal static class ImmutableLayoutValues
   {
     internal static IPoint XXDJ(IPoint point) => point?.ToPointD();
 
