@@ -148,7 +148,7 @@ namespace W3 {
       ConnectorEdgeDecomposer.UgXM(orthogonalGraph);
       abortController.Check();
 
-      qgXo.OgXG(orthogonalGraph);
+      AdjacencyListSorter.OgXG(orthogonalGraph);
       abortController.Check();
 
       orthogonalGraph.ClassifyAllOutEdges();

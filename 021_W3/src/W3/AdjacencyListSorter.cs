@@ -9,12 +9,12 @@ namespace W3
     /// Sorts the adjacency lists of the tree nodes according to their
     /// pre-iteration lists while visiting the tree.
     /// </summary>
-    internal sealed class qgXo
+    internal sealed class AdjacencyListSorter
     {
         private readonly tggX owner;
         private readonly pgdW treeManager;
 
-        public qgXo(tggX parent)
+        public AdjacencyListSorter(tggX parent)
         {
             owner = parent;
             treeManager = owner.GetHierarchy();
@@ -22,7 +22,7 @@ namespace W3
 
         public static void OgXG(tggX parent)
         {
-            qgXo obj = new qgXo(parent);
+            AdjacencyListSorter obj = new AdjacencyListSorter(parent);
             obj.LgXQ();
         }
 
@@ -92,7 +92,7 @@ namespace W3
 
         private sealed class TreeNodeVisitor : ygdr
         {
-            private readonly qgXo sorter;
+            private readonly AdjacencyListSorter sorter;
 
             public void jNDY(jgdO node)
             {
@@ -121,7 +121,7 @@ namespace W3
                 sorter.owner.SortOutEdges(node2);
             }
 
-            internal TreeNodeVisitor(qgXo sorter)
+            internal TreeNodeVisitor(AdjacencyListSorter sorter)
             {
                 this.sorter = sorter;
             }
