@@ -9,7 +9,7 @@ namespace W3
     /// Orders the nodes by their degree, taking only nodes whose incoming
     /// directed edges all come from nodes that were already removed.
     /// </summary>
-    internal class DirectedNodeOrdering : a2rg
+    internal class DirectedNodeOrdering : MinimumDegreeOrderer
     {
         protected IMapper<Edge, int> edgeDirections;
         protected int[] pendingInDegrees;

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers and subclasses.
-// A node ordering of least degree first (a2rg, whose members its subclass uses) that also knows
+// A node ordering of least degree first (MinimumDegreeOrderer, whose members its subclass uses) that also knows
 // which edges point upward: K2U2 is 1 for an upward edge.
 namespace W3
 {
@@ -10,7 +10,7 @@ namespace W3
   using zaldaNia.Utils;
   using System.Collections.Generic;
 
-  internal abstract partial class o2v4 : a2rg
+  internal abstract partial class o2v4 : MinimumDegreeOrderer
   {
     protected IMapper<Edge, int> K2U2;
 

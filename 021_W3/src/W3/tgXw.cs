@@ -9,7 +9,7 @@ namespace W3
     /// order they are reached; the children of each inner tree node are ordered by
     /// the base ordering on the temporarily reduced graph.
     /// </summary>
-    internal class tgXw : a2rg
+    internal class tgXw : MinimumDegreeOrderer
     {
         private readonly LayoutGraph ggXJ;
         private readonly pgdW ygXT;

@@ -123,7 +123,7 @@ namespace W3
     protected LayoutGraph C2Mu;
 
     /// <summary>The node order the book is built on (least degree first by default).</summary>
-    protected a2rg g2MM = new LeastDegreeOrder();
+    protected MinimumDegreeOrderer g2MM = new LeastDegreeOrder();
 
     /// <summary>Whether cNit has run, and the first and last node of its order.</summary>
     protected bool S2MR;
@@ -265,7 +265,7 @@ namespace W3
     }
 
     /// <summary>The default node order: least degree first.</summary>
-    private sealed class LeastDegreeOrder : a2rg
+    private sealed class LeastDegreeOrder : MinimumDegreeOrderer
     {
     }
   }

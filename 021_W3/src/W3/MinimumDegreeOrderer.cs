@@ -13,7 +13,7 @@ namespace W3
   /// Orders the nodes of a graph by taking, again and again, a node of least degree among those
   /// left, counting only the edges to nodes not yet taken.
   /// </summary>
-  internal abstract partial class a2rg
+  internal abstract partial class MinimumDegreeOrderer
   {
     /// <summary>The graph whose nodes are ordered.</summary>
     protected LayoutGraph v2ry;
