@@ -637,7 +637,7 @@ namespace W3
 
         /// <summary>
         /// Gathers every plane object that could collide with a label candidate and runs a sweep.
-        /// The sweep reports each pair it finds to Sy8o.
+        /// The sweep reports each pair it finds to LabelCandidatePairHandler.
         /// </summary>
         private void CollectOverlaps(LayoutGraph graph)
         {
@@ -760,7 +760,7 @@ namespace W3
                     {
                         Edge edge2 = edgeLabelItem.Edge;
                         // With an ambiguous-placement cost, the candidate also carries bounds
-                        // enlarged by its distance to the edge path. Sy8o uses these to register
+                        // enlarged by its distance to the edge path. LabelCandidatePairHandler uses these to register
                         // nearby nodes and segments that do not touch the real bounds.
                         if (edgeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                         {
@@ -792,14 +792,14 @@ namespace W3
                         else
                         {
                             // Candidates that belong neither to an edge label nor to a node label
-                            // have a null owner. Sy8o then ignores their node overlaps.
+                            // have a null owner. LabelCandidatePairHandler then ignores their node overlaps.
                             yList.Add(new OverlapCandidate(null, labelCandidate, FgZv.rgZH));
                         }
                     }
                 }
             }
 
-            OverlapSweep.ReportOverlaps(yList, new Sy8o(this));
+            OverlapSweep.ReportOverlaps(yList, new LabelCandidatePairHandler(this));
         }
 
         /// <summary>
@@ -1161,7 +1161,7 @@ namespace W3
 
             /// <summary>
             /// With enlarged bounds, the sweep uses the bounds of the enlarged rectangle, so more
-            /// pairs are reported. Sy8o still tests the exact candidate layout before registering a
+            /// pairs are reported. LabelCandidatePairHandler still tests the exact candidate layout before registering a
             /// direct overlap.
             /// </summary>
             public OverlapCandidate(object owner, LabelCandidate candidate, FgZv feature, OrientedRectangle orientedBounds) : this(owner, candidate, feature)
@@ -1175,12 +1175,12 @@ namespace W3
         /// Handles each pair the sweep finds. Pairs without a label candidate are ignored. The
         /// abort controller is checked for every pair, so a long sweep can be cancelled.
         /// </summary>
-        internal sealed class Sy8o : OverlapSweep.IOverlapHandler
+        internal sealed class LabelCandidatePairHandler : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutAbortController abortController;
             private readonly ConflictGraphLabelingBase algorithm;
 
-            public Sy8o(ConflictGraphLabelingBase algorithm)
+            public LabelCandidatePairHandler(ConflictGraphLabelingBase algorithm)
             {
                 this.algorithm = algorithm;
                 abortController = this.algorithm.rg6D.Context.LayoutAbortController;
