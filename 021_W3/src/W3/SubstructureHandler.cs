@@ -56,7 +56,7 @@ namespace W3
             }
             if (layout.ParallelSubstructureStyle != default)
             {
-                result.Add(new hgQP(layout, this.nodeToSubstructure));
+                result.Add(new ParallelSubstructureFinder(layout, this.nodeToSubstructure));
             }
             return result;
         }

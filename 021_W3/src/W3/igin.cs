@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller hgQP (the parallel substructures) and
+// Missing from the first commit; written from its caller ParallelSubstructureFinder (the parallel substructures) and
 // its sibling ugoa: the straight-line form of a path between two endpoint nodes.
 namespace W3
 {

@@ -8,13 +8,13 @@ namespace W3
 {
     /// Finds paths of degree-two nodes that connect the same pair of nodes
     /// and creates parallel substructures from them.
-    internal class hgQP : SubstructureManager
+    internal class ParallelSubstructureFinder : SubstructureManager
     {
         private LayoutGraph graph;
         private IMapper<Edge, double?> oldPreferredEdgeLengths;
         private IMapper<Edge, double?> edgeDirectedness;
 
-        internal hgQP(OrganicLayout layout,
+        internal ParallelSubstructureFinder(OrganicLayout layout,
             IMapper<Node, Bgih> map)
             : base(layout, map)
         {
