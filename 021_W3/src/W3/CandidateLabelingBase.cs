@@ -357,7 +357,7 @@ namespace W3
             else if (candidates == null || Y7L.P7O<LabelCandidate>(candidates.BuildCandidates(el)))
             {
                 // use generic candidates
-                edgeCandidates.AddAll((IEnumerable<LabelCandidate>)EgFS.RgFw(graph, edge, el, edgeCandidateOption, endCosts));
+                edgeCandidates.AddAll((IEnumerable<LabelCandidate>)EdgeLabelCandidateHelper.RgFw(graph, edge, el, edgeCandidateOption, endCosts));
             }
             else
             {

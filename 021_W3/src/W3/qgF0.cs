@@ -100,13 +100,13 @@ namespace W3
             Edge owner = label.Owner;
             // Passes null for the edge segments mapper and uses the straighten flag as the test
             // placement switch.
-            IList<LabelCandidate> result = EgFS.RgFw(
+            IList<LabelCandidate> result = EdgeLabelCandidateHelper.RgFw(
                 owner.Graph, owner, label, xgFZ(), null);
 
             foreach (LabelCandidate candidate in result)
             {
                 // Every candidate's weight is replaced with this provider's single weight, which
-                // discards the per-position weights computed in EgFS.
+                // discards the per-position weights computed in EdgeLabelCandidateHelper.
                 candidate.Weight = DgFB();
             }
 

@@ -12,12 +12,12 @@ namespace W3
     /// <summary>
     ///   Helper class for the edge label candidate providers.
     /// </summary>
-    internal sealed class EgFS
+    internal sealed class EdgeLabelCandidateHelper
     {
         /// <summary>
         ///   A private object to prevent accidental instantiation of this class from outside.
         /// </summary>
-        private EgFS()
+        private EdgeLabelCandidateHelper()
         {
         }
 
