@@ -146,7 +146,7 @@ namespace W3
                     // This is a 1x1 square centred on the port location. For example, a port at
                     // (10, 20) gives x 9.5..10.5 and y 19.5..20.5.
                     RectD bounds = new RectD(location.X - 0.5, location.Y - 0.5, 1.0, 1.0);
-                    RoutingObstacle candidateObstacle = currentPartition.kWSM(bounds,new w5i6());
+                    RoutingObstacle candidateObstacle = currentPartition.kWSM(bounds,new PortObstacleMarker());
                     candidateObstacle.Cost = cost;
                     if (!found)
                     {
@@ -221,7 +221,7 @@ namespace W3
         /// <summary>
         /// An empty marker type passed when the port obstacles are created.
         /// </summary>
-        internal sealed class w5i6
+        internal sealed class PortObstacleMarker
         {
         }
     }

@@ -340,7 +340,7 @@ namespace W3
             var target = request.Target;
             var data = source.Data;
             var data2 = target.Data;
-            // Endpoints whose data is FixedPortObstacleExtension.w5i6, or whose port candidates pass FixedPortObstacleExtension.yWGh against
+            // Endpoints whose data is FixedPortObstacleExtension.PortObstacleMarker, or whose port candidates pass FixedPortObstacleExtension.yWGh against
             // the endpoint bounds, always fall back to the direct search.
             if (IsSpecialObstacleData(data) || IsSpecialObstacleData(data2))
             {
@@ -369,7 +369,7 @@ namespace W3
 
         private static bool IsSpecialObstacleData(object obj)
         {
-            return obj is FixedPortObstacleExtension.w5i6;
+            return obj is FixedPortObstacleExtension.PortObstacleMarker;
         }
 
 
