@@ -12,13 +12,13 @@ namespace W3
 	/// A graph is said to be <em>bipartite</em>, if its nodes can be divided into two disjoint subsets such
 	/// that each edge connects nodes from different subsets.
 	/// </remarks>
-	internal static class jXnu
+	internal static class BipartiteGraphs
 	{
 		/// <summary>
 		///  Checks whether the given graph is bipartite or not.
 		///  The bipartition will be ignored.
 		/// </summary>
-		public static bool kXnR([NotNull] LayoutGraph graph)
+		public static bool IsBipartite([NotNull] LayoutGraph graph)
 		{
 			return SXne(graph, new List<Node>(), new List<Node>());
 		}
@@ -67,7 +67,7 @@ namespace W3
 			{
 				if (nodeMap[v] == null)
 				{
-					nodeMap[v] = jXnu.Red;
+					nodeMap[v] = BipartiteGraphs.Red;
 					colorRed.Add(v);
 				}
 			}
@@ -80,14 +80,14 @@ namespace W3
 				Node other = e.Opposite(v);
 				if (nodeMap[v] == null)
 				{
-					if (nodeMap[other] == jXnu.Red)
+					if (nodeMap[other] == BipartiteGraphs.Red)
 					{
-						nodeMap[v] = jXnu.Blue;
+						nodeMap[v] = BipartiteGraphs.Blue;
 						colorBlue.Add(v);
 					}
 					else
 					{
-						nodeMap[v] = jXnu.Red;
+						nodeMap[v] = BipartiteGraphs.Red;
 						colorRed.Add(v);
 					}
 				}
