@@ -123,7 +123,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       YList<EdgeCellInfo> crossingLanes = ended.Cell.GetAttachedData().GetEdgeCellInfos();
       if (crossingLanes != null && crossingLanes.tRP != 0)
       {
-        W3e<cWe9.T5G0> crossings = new W3e<cWe9.T5G0>(crossingLanes.Count);
+        W3e<LaneCrossingChecker.T5G0> crossings = new W3e<LaneCrossingChecker.T5G0>(crossingLanes.Count);
         HashSet<MWf2> visitedSharedLanes = [];
         var dstRequest = Context.CurrentRequest;
         for (ListCell<EdgeCellInfo> cell = crossingLanes.FirstCell; cell != null; cell = cell.Next)
@@ -132,8 +132,8 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           EdgeCellInfo crossinglane = cell.Info;
           // the edge stored as the crossingLane might have no EdgeRoute if it was found as a shared
           // edge in another partition cell of the same edge
-          cWe9.T5G0 edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
-          cWe9.q5Q7 crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
+          LaneCrossingChecker.T5G0 edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
+          LaneCrossingChecker.q5Q7 crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
           MWf2 crossingEdgeInfo = crossinglane.GetChannelPair();
           // A shared lane is counted only once per cell, however many lanes refer to it.
           if (crossingEdgeInfo is null || visitedSharedLanes.Add(crossingEdgeInfo))
@@ -262,7 +262,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       return false;
     }
 
-    private cWe9.T5G0 FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
+    private LaneCrossingChecker.T5G0 FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
     {
       var edgeCrossings = ended.Items;
       if (edgeCrossings != null && !edgeCrossings.q3k())

@@ -18,7 +18,7 @@ namespace zaldaNia.Layout.Router
 		private double costs;
 		private double heuristicCosts;
 		internal bool Reached;
-		internal W3e<cWe9.T5G0> Items;
+		internal W3e<LaneCrossingChecker.T5G0> Items;
 		internal IndexedHeap<CellEntranceQueue.Priority, CellEntrance>.HeapNode Entry;
 		private bool settled;
 		private bool restricted;

@@ -503,14 +503,14 @@ namespace zaldaNia.Layout.Router
 		internal bool fWMD;
 
 		/// <summary>The edge crossings found for this lane while it was searched (EdgeCrossingCostExtension).</summary>
-		internal W3e<cWe9.T5G0> HWMj;
+		internal W3e<LaneCrossingChecker.T5G0> HWMj;
 
-		private cWe9 crossingTester;
+		private LaneCrossingChecker crossingTester;
 
 		/// <summary>The crossing test of new lanes against this lane, made on first use.</summary>
-		internal cWe9 uWeC()
+		internal LaneCrossingChecker uWeC()
 		{
-			return crossingTester ??= new cWe9(this);
+			return crossingTester ??= new LaneCrossingChecker(this);
 		}
 	}
 }

@@ -14,13 +14,13 @@ namespace W3
   /// cell. Both lanes are chords of the cell between the borders they enter and leave by: two
   /// chords cross exactly when their ends alternate around the cell border.
   /// </summary>
-  internal partial class cWe9
+  internal partial class LaneCrossingChecker
   {
     private const double Epsilon = 1e-06;
 
     private readonly EdgeCellInfo registered;
 
-    internal cWe9(EdgeCellInfo registered)
+    internal LaneCrossingChecker(EdgeCellInfo registered)
     {
       this.registered = registered;
     }
