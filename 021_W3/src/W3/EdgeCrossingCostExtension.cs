@@ -124,7 +124,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       if (crossingLanes != null && crossingLanes.tRP != 0)
       {
         W3e<LaneCrossingChecker.T5G0> crossings = new W3e<LaneCrossingChecker.T5G0>(crossingLanes.Count);
-        HashSet<MWf2> visitedSharedLanes = [];
+        HashSet<LaneChannels> visitedSharedLanes = [];
         var dstRequest = Context.CurrentRequest;
         for (ListCell<EdgeCellInfo> cell = crossingLanes.FirstCell; cell != null; cell = cell.Next)
         {
@@ -134,7 +134,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           // edge in another partition cell of the same edge
           LaneCrossingChecker.T5G0 edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
           LaneCrossingChecker.q5Q7 crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
-          MWf2 crossingEdgeInfo = crossinglane.GetChannelPair();
+          LaneChannels crossingEdgeInfo = crossinglane.GetChannelPair();
           // A shared lane is counted only once per cell, however many lanes refer to it.
           if (crossingEdgeInfo is null || visitedSharedLanes.Add(crossingEdgeInfo))
           {

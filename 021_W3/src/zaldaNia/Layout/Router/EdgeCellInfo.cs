@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Router
 
 		private SegmentBundle enterChannel;
 		private SegmentBundle exitChannel;
-		private MWf2 channelPair;
+		private LaneChannels channelPair;
 
 		internal bool warningIssued = false;
 
@@ -346,12 +346,12 @@ namespace zaldaNia.Layout.Router
 			this.channelPair = null;
 		}
 
-		internal MWf2 GetChannelPair()
+		internal LaneChannels GetChannelPair()
 		{
 			// Stays null while neither channel is set.
 			if (this.channelPair == null && (this.enterChannel != null || this.exitChannel != null))
 			{
-				this.channelPair = new MWf2(this.enterChannel, this.exitChannel);
+				this.channelPair = new LaneChannels(this.enterChannel, this.exitChannel);
 			}
 
 			return this.channelPair;

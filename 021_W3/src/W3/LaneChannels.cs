@@ -11,18 +11,18 @@ namespace W3
   /// The enter and exit channels of a lane; two lanes with the same channels share it, so the pair
   /// compares by its channels (crossing counts take a shared lane once).
   /// </summary>
-  internal partial class MWf2
+  internal partial class LaneChannels
   {
     private readonly SegmentBundle enter;
     private readonly SegmentBundle exit;
 
-    internal MWf2(SegmentBundle enter, SegmentBundle exit)
+    internal LaneChannels(SegmentBundle enter, SegmentBundle exit)
     {
       this.enter = enter;
       this.exit = exit;
     }
 
-    public override bool Equals(object obj) => obj is MWf2 other && Equals(enter, other.enter) && Equals(exit, other.exit);
+    public override bool Equals(object obj) => obj is LaneChannels other && Equals(enter, other.enter) && Equals(exit, other.exit);
 
     public override int GetHashCode() => System.HashCode.Combine(enter, exit);
   }
