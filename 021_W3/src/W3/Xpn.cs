@@ -82,7 +82,7 @@ namespace W3
 
             // A root chosen through the node data key wins; otherwise one is computed.
             Node root = l4T.P4U(graph, YFL) ?? TreeAlgorithms.GetRoot(graph);
-            var mediator = eFy as Ns1;
+            var mediator = eFy as TargetNodeTypeEdgeComparer;
             if (mediator != null) {
                 mediator.ksM(root);
             }

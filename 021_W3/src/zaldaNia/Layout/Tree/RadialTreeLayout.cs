@@ -13,7 +13,7 @@ namespace zaldaNia.Layout.Tree
 		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> subtreeAreas;
 		private zaldaNia.Layout.Graph.LayoutAbortController abortController;
 		private RadialTreeLayout.NodeInfo[] nodeInfos;
-		private W3.Ns1 nodeTypeHandler;
+		private W3.TargetNodeTypeEdgeComparer nodeTypeHandler;
 		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Comparison<zaldaNia.Layout.Graph.Edge>> outEdgeComparisons;
 		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Geometry.SizeD> originalNodeSizes;
 		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> reversedEdges;
@@ -1343,7 +1343,7 @@ namespace zaldaNia.Layout.Tree
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, object> itemData = graph.Context.GetItemData<object>(zaldaNia.Layout.LayoutKeys.NodeTypeDataKey);
 			if (itemData != null)
 			{
-				nodeTypeHandler = new W3.Ns1(graph, itemData, RadialTreeLayout.CreateAreaComparison(this));
+				nodeTypeHandler = new W3.TargetNodeTypeEdgeComparer(graph, itemData, RadialTreeLayout.CreateAreaComparison(this));
 				// This is set up after the node infos exist and before LayoutSubtrees, so
 				// SortChildren can see the handler during sector calculation.
 				this.nodeTypeHandler.ksM(root);

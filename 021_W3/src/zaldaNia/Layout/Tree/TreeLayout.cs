@@ -83,7 +83,7 @@ namespace zaldaNia.Layout.Tree
 		private IMapper<Edge, LabelProxy[]> m_edgeLabelProxies;
 		private IMapper<Node, LabelProxy[]> m_nodeLabelProxies;
 		private IMapper<Node, InsetsD?> m_nodeMarginProvider;
-		private Ns1 m_nodeTypeComparer;
+		private TargetNodeTypeEdgeComparer m_nodeTypeComparer;
 		private bool m_fromSketchMode;
 
 		private readonly double EDGELABEL_HORIZONTAL_MARGIN = 2;
@@ -578,7 +578,7 @@ namespace zaldaNia.Layout.Tree
 					{
 						if (nodeTypes[node] != null)
 						{
-							m_nodeTypeComparer = new Ns1(graph, nodeTypes, null);
+							m_nodeTypeComparer = new TargetNodeTypeEdgeComparer(graph, nodeTypes, null);
 							break;
 						}
 					}
@@ -800,7 +800,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			if (hasNodeTypes)
 			{
-				fastLayout.eFy = new Ns1(graph, nodeTypes, comparison);
+				fastLayout.eFy = new TargetNodeTypeEdgeComparer(graph, nodeTypes, comparison);
 				return;
 			}
 			fastLayout.eFy = Comparer<Edge>.Create(comparison);

@@ -13,13 +13,13 @@ namespace W3
   /// Orders out-edges by the node type of their targets (the most frequent type first, as
   /// <see cref="NodeTypeComparer"/> ranks them); edges of one type keep the order of <see cref="rsi"/>.
   /// </summary>
-  internal partial class Ns1 : IComparer<Edge>
+  internal partial class TargetNodeTypeEdgeComparer : IComparer<Edge>
   {
     private readonly LayoutGraph graph;
     private readonly IMapper<Node, object> nodeTypes;
     private IMapper<Node, int> typeIndices;
 
-    internal Ns1([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, object> nodeTypes, [CanBeNull] Comparison<Edge> comparison)
+    internal TargetNodeTypeEdgeComparer([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, object> nodeTypes, [CanBeNull] Comparison<Edge> comparison)
     {
       this.graph = graph;
       this.nodeTypes = nodeTypes;
