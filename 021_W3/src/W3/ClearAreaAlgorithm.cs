@@ -130,7 +130,7 @@ namespace W3
 			gridNodes = CreateGridNodes(graph, grid, edgeInsets, spacing);
 			YList<Node> minimumSizeNodes = CreateMinimumSizeNodes(graph, grid, edgeInsets, gridNodes, spacing);
 			originalNodeMargins = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
-			nodeMargins = v279.t27t(graph, originalNodeMargins, Mappers.FromDelegate<Edge, bool>(new DataGetter<Edge, bool>(IsHelperEdge), null));
+			nodeMargins = LocalClearAreaStrategy.t27t(graph, originalNodeMargins, Mappers.FromDelegate<Edge, bool>(new DataGetter<Edge, bool>(IsHelperEdge), null));
 			IMapper<Node, PointD> originalCenters = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> originalPaths = graph.CreateEdgeDataMap<YList<PointD>>();
 			// Only centers are stored here. They serve both for rollback after a failed local pass
@@ -379,7 +379,7 @@ namespace W3
 			RectD areaBounds = GetAreaBounds();
 			Node areaGroup = clearAreaLayout.fWCQ();
 			// The area group must still cover the whole area after a 0.1 tolerance is applied.
-			if (areaGroup != null && !SSU.yDY(v279.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
+			if (areaGroup != null && !SSU.yDY(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
 			{
 				return false;
 			}

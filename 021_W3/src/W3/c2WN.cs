@@ -147,7 +147,7 @@ namespace W3
         private LayoutPortCandidate CreateFixedCandidate(Edge edge, bool isSource)
         {
             PointD pointD = (isSource ? edge.SourcePortLocation : edge.TargetPortLocation);
-            PortSides sides = v279.J2XE((isSource ? edge.Source : edge.Target).Layout.Bounds, pointD);
+            PortSides sides = LocalClearAreaStrategy.J2XE((isSource ? edge.Source : edge.Target).Layout.Bounds, pointD);
             PointD value = (isSource ? edge.SourcePortOffset : edge.TargetPortOffset);
             return LayoutPortCandidate.CreateFixed(sides, value, 0.0, 1, null);
         }

@@ -1065,7 +1065,7 @@ namespace zaldaNia.Layout.Partial
           return new ClearAreaAlgorithm(this, ClearAreaStrategy.PreserveShapes);
         }
 
-        return new v279(this);
+        return new LocalClearAreaStrategy(this);
       }
       throw new InvalidOperationException("Unknown strategy.");
     }
@@ -1217,7 +1217,7 @@ namespace zaldaNia.Layout.Partial
       AreaGroupMarker nodeIsGroupMapper = new AreaGroupMarker();
       nodeIsGroupMapper.areaGroups = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
       // The local strategy on a grid ignores the area group and works on the whole graph.
-      if (grid != null && areaGroupNode != null && strategy is v279)
+      if (grid != null && areaGroupNode != null && strategy is LocalClearAreaStrategy)
       {
         areaGroupNode = null;
       }
@@ -1238,7 +1238,7 @@ namespace zaldaNia.Layout.Partial
       c2WN portSideEnsurer = new c2WN(strategy, router, helperOrientationMapper);
       new x2Wg(new FixGroupContentStage(new ClearAreaLayout.o5tA(portSideEnsurer, helperOrientationMapper)), router, helperOrientationMapper, portSideEnsurer)
           .ApplyLayout(layoutGraph);
-      if (ConsiderEdges && strategy is v279)
+      if (ConsiderEdges && strategy is LocalClearAreaStrategy)
       {
         RectD? area = Area;
         List<h2Lk> descriptors = new List<h2Lk>();

@@ -13,11 +13,11 @@ namespace W3
   /// clear-area algorithm with the layout's local strategy, which shifts only what is near the
   /// area.
   /// </summary>
-  internal sealed class v279 : ILayoutAlgorithm
+  internal sealed class LocalClearAreaStrategy : ILayoutAlgorithm
   {
     private readonly ClearAreaLayout layout;
 
-    internal v279(ClearAreaLayout layout)
+    internal LocalClearAreaStrategy(ClearAreaLayout layout)
     {
       this.layout = layout;
     }
