@@ -514,8 +514,8 @@ namespace zaldaNia.Layout.Hierarchical
 				return;
 			}
 			
-			IMapper<Node, W3.Hbq.S53d> columnDescriptorMapper = graph.CreateNodeDataMap<W3.Hbq.S53d>();
-			IDictionary<LayoutGrid.Column, W3.Hbq.S53d> laneMap = new Dictionary<LayoutGrid.Column, W3.Hbq.S53d>();
+			IMapper<Node, W3.GridRowColumnOrderer.S53d> columnDescriptorMapper = graph.CreateNodeDataMap<W3.GridRowColumnOrderer.S53d>();
+			IDictionary<LayoutGrid.Column, W3.GridRowColumnOrderer.S53d> laneMap = new Dictionary<LayoutGrid.Column, W3.GridRowColumnOrderer.S53d>();
 			YList<LayoutGrid.Column> laneList = new YList<LayoutGrid.Column>();
 			bool hasFreeLane = false;
 
@@ -524,13 +524,13 @@ namespace zaldaNia.Layout.Hierarchical
 				LayoutGrid.Column lane = laneMapper[node];
 				if (lane != null)
 				{
-					W3.Hbq.S53d desc;
+					W3.GridRowColumnOrderer.S53d desc;
 					// All nodes of one lane share a single descriptor, so sorting moves the lane
 					// as a whole.
 					if (!laneMap.ContainsKey(lane))
 					{
 						laneList.Add(lane);
-						desc = new W3.Hbq.S53d(0, !lane.IndexFixed);
+						desc = new W3.GridRowColumnOrderer.S53d(0, !lane.IndexFixed);
 						columnDescriptorMapper[node] = desc;
 						laneMap[lane] = desc;
 					}
@@ -571,13 +571,13 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 				// The node sort may reorder sequence indices; the results are written back as each
 				// lane's integral grid index.
-				W3.Hbq.Hbh(graph, columnDescriptorMapper, 5, W3.jbs.wbC);
+				W3.GridRowColumnOrderer.Hbh(graph, columnDescriptorMapper, 5, W3.jbs.wbC);
 				foreach (Node node in graph.Nodes)
 				{
 					LayoutGrid.Column lane = laneMapper[node];
 					if (lane != null)
 					{
-						W3.Hbq.S53d desc = columnDescriptorMapper[node];
+						W3.GridRowColumnOrderer.S53d desc = columnDescriptorMapper[node];
 						lane.SetIndex(desc.o53W());
 					}
 				}

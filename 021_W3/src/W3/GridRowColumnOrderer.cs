@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-  /// <summary>The criterion by which <see cref="Hbq"/> orders rows or columns.</summary>
+  /// <summary>The criterion by which <see cref="GridRowColumnOrderer"/> orders rows or columns.</summary>
   internal enum jbs
   {
     /// <summary>By the barycenter of the positions of the neighbours.</summary>
@@ -17,7 +17,7 @@ namespace W3
   /// movable row or column moves towards the mean position of the rows or columns its nodes are
   /// connected to, while fixed ones keep their place.
   /// </summary>
-  internal static class Hbq
+  internal static class GridRowColumnOrderer
   {
     /// <summary>The position of one row or column, shared by all its nodes.</summary>
     internal sealed class S53d
