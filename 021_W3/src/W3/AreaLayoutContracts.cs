@@ -14,7 +14,7 @@ namespace W3
     /// Routes the edges of a fill/clear-area run: WNiG takes the run's settings, RouteEdges routes,
     /// XNiS gives the routing algorithm (or null).
     /// </summary>
-    internal interface s27M
+    internal interface IAreaEdgeRouter
     {
         void WNiG(EWzB data);
 

@@ -12,9 +12,9 @@ namespace W3
 	/// Keeps the router chosen by the last WNiG call. RouteEdges and GetRouter depend on WNiG
 	/// having run first, because router is null until then.
 	/// </summary>
-	internal class EdgeRouterSelector : s27M
+	internal class EdgeRouterSelector : IAreaEdgeRouter
 	{
-		private s27M router;
+		private IAreaEdgeRouter router;
 
 		/// <summary>
 		/// chooses an edge router for the given data and routes the edges with it.
@@ -34,13 +34,13 @@ namespace W3
 			router.RouteEdges(data);
 		}
 
-		internal s27M GetRouter()
+		internal IAreaEdgeRouter GetRouter()
 		{
 			return router;
 		}
 
 		// dispatches between routing algorithms depending on the current data
-		protected virtual s27M ChooseRouter(zaldaNia.Layout.Graph.LayoutGraph graph, EWzB data)
+		protected virtual IAreaEdgeRouter ChooseRouter(zaldaNia.Layout.Graph.LayoutGraph graph, EWzB data)
 		{
 			// The scope masks come from partial layout data. A missing key leaves the mapper null,
 			// and that counts as no restriction.

@@ -26,7 +26,7 @@ namespace W3
 
 namespace W3
 {
-    internal sealed class tWzs : s27M
+    internal sealed class tWzs : IAreaEdgeRouter
     {
         private readonly zaldaNia.Layout.ILayoutAlgorithm coreLayout;
 
@@ -589,7 +589,7 @@ namespace zaldaNia.Layout.Partial
             // The data under AffectedNodesDataKey reads true only for unmarked groups. It is read-only, since the
             // setter is null.
             graph.Context.AddItemData<bool>(W3.FixGroupContentStage.AffectedNodesDataKey, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
-            W3.s27M router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
+            W3.IAreaEdgeRouter router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
             W3.PartialEdgeRerouter partialGraph = new W3.PartialEdgeRerouter(graph, this, router);
             zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.x2Wg.N5qb>();
             W3.c2WN edgeRouter = new W3.c2WN(coreLayout, partialGraph, edgeData);

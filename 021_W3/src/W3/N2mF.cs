@@ -10,7 +10,7 @@ namespace W3
 	/// <summary>
 	/// Routes the configured graph with straight lines and needs no setup, so WNiG does nothing.
 	/// </summary>
-	internal sealed class N2mF : s27M
+	internal sealed class N2mF : IAreaEdgeRouter
 	{
 		private readonly StraightLineEdgeRouter router;
 

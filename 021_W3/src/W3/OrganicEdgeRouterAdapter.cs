@@ -4,7 +4,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Router;
 namespace W3
 {
-    internal sealed class OrganicEdgeRouterAdapter : s27M
+    internal sealed class OrganicEdgeRouterAdapter : IAreaEdgeRouter
     {
         private readonly OrganicEdgeRouter router;
         /// <summary>

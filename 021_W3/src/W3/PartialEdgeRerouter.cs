@@ -18,7 +18,7 @@ namespace W3
 	/// </summary>
 	internal sealed class PartialEdgeRerouter
 	{
-		internal sealed class EdgeRouterAlgorithm : s27M
+		internal sealed class EdgeRouterAlgorithm : IAreaEdgeRouter
 		{
 			private readonly zaldaNia.Layout.Router.EdgeRouter router;
 
@@ -97,7 +97,7 @@ namespace W3
 
 		internal class AutomaticRoutingAlgorithm : EdgeRouterSelector
 		{
-			protected override s27M ChooseRouter(LayoutGraph graph, EWzB configuration)
+			protected override IAreaEdgeRouter ChooseRouter(LayoutGraph graph, EWzB configuration)
 			{
 				// The routing style is chosen from the current drawing and written into the
 				// configuration before the algorithm is built.
@@ -125,7 +125,7 @@ namespace W3
 				return PartialRoutingStyle.StraightLine;
 			}
 		}
-		internal sealed class StraightLineAlgorithm : s27M
+		internal sealed class StraightLineAlgorithm : IAreaEdgeRouter
 		{
 			private readonly StraightLineEdgeRouter router;
 
@@ -152,7 +152,7 @@ namespace W3
 
 		private readonly bool fixPorts;
 
-		private readonly s27M routingAlgorithm;
+		private readonly IAreaEdgeRouter routingAlgorithm;
 
 		private readonly EWzB routingConfiguration;
 
@@ -165,19 +165,19 @@ namespace W3
 		private List<IDisposable> hiddenItemData;
 
 		private double additionalModelMargin;
-		internal PartialEdgeRerouter(LayoutGraph graph, ClearAreaLayout configurator, s27M routeEdgesAlgorithm)
+		internal PartialEdgeRerouter(LayoutGraph graph, ClearAreaLayout configurator, IAreaEdgeRouter routeEdgesAlgorithm)
 			: this(graph, configurator.FixPorts, configurator.yWCo(), routeEdgesAlgorithm)
 		{
 			routingConfiguration = new EWzB(graph, configurator.EdgeRoutingStyle, configurator.oWCF(), configurator.xWCV(), configurator.ConsiderEdges);
 			routingAlgorithm.WNiG(routingConfiguration);
 		}
-		internal PartialEdgeRerouter(LayoutGraph graph, FillAreaLayout configurator, s27M routeEdgesAlgorithm)
+		internal PartialEdgeRerouter(LayoutGraph graph, FillAreaLayout configurator, IAreaEdgeRouter routeEdgesAlgorithm)
 			: this(graph, fixPorts: true, null, routeEdgesAlgorithm)
 		{
 			routingConfiguration = new EWzB(graph, PartialRoutingStyle.Automatic, configurator.c2d9(), configurator.i2dq(), true);
 			routingAlgorithm.WNiG(routingConfiguration);
 		}
-		private PartialEdgeRerouter(LayoutGraph graph, bool fixPorts, LayoutAbortController abortController, s27M routeEdgesAlgorithm)
+		private PartialEdgeRerouter(LayoutGraph graph, bool fixPorts, LayoutAbortController abortController, IAreaEdgeRouter routeEdgesAlgorithm)
 		{
 			this.graph = graph;
 			this.fixPorts = fixPorts;

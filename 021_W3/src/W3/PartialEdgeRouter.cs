@@ -9,7 +9,7 @@ namespace W3
   /// Wraps an edge router for the partial layout and, when orientation is enforced, temporarily
   /// adjusts descriptors and port candidates per edge.
   /// </summary>
-  sealed class PartialEdgeRouter : s27M
+  sealed class PartialEdgeRouter : IAreaEdgeRouter
   {
     private readonly zaldaNia.Layout.Router.EdgeRouter _router;
     internal PartialEdgeRouter()

@@ -15,7 +15,7 @@ namespace W3
     /// <summary>
     /// Routes nothing, and XNiS gives callers no algorithm.
     /// </summary>
-    internal sealed class EmptyEdgeRouter : s27M
+    internal sealed class EmptyEdgeRouter : IAreaEdgeRouter
     {
         public void WNiG(EWzB data)
         {

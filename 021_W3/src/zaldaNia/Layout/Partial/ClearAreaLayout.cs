@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Partial
     private IMapper<Node, InsetsD?> originalGroupPadding;
     private bool reGroupPaddingNeeded;
     private LayoutGrid.CellDescriptor areaCellDescriptor;
-    private s27M edgeRouter;
+    private IAreaEdgeRouter edgeRouter;
     private PartialEdgeRerouter router;
     private ComponentAssignmentStrategy componentAssignmentStrategy;
 
@@ -140,7 +140,7 @@ namespace zaldaNia.Layout.Partial
       }
     }
 
-    internal static s27M bWCL(RoutingStyle style)
+    internal static IAreaEdgeRouter bWCL(RoutingStyle style)
     {
       if (style == RoutingStyle.Automatic)
       {

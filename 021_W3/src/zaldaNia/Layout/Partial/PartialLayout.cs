@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Partial
         private Node referenceNode;
         private readonly SubgraphPlacer localLayout;
         private double graphicsFuzziness;
-        private s27M edgeRouter;
+        private IAreaEdgeRouter edgeRouter;
         private EWzB routingContext;
         private PointD? originalPosition;
         private IMapper<Node, object> clearAreaComponentIds;
@@ -786,7 +786,7 @@ namespace zaldaNia.Layout.Partial
         }
 
 
-        private static s27M CreateEdgeRouter(RoutingStyle style)
+        private static IAreaEdgeRouter CreateEdgeRouter(RoutingStyle style)
         {
             if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
             {
