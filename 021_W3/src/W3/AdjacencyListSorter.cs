@@ -11,16 +11,16 @@ namespace W3
     /// </summary>
     internal sealed class AdjacencyListSorter
     {
-        private readonly tggX owner;
+        private readonly PlanarEmbeddingData owner;
         private readonly pgdW treeManager;
 
-        public AdjacencyListSorter(tggX parent)
+        public AdjacencyListSorter(PlanarEmbeddingData parent)
         {
             owner = parent;
             treeManager = owner.GetHierarchy();
         }
 
-        public static void OgXG(tggX parent)
+        public static void OgXG(PlanarEmbeddingData parent)
         {
             AdjacencyListSorter obj = new AdjacencyListSorter(parent);
             obj.LgXQ();

@@ -12,18 +12,18 @@ namespace W3
     /// </summary>
     internal sealed class ConnectorEdgeDecomposer
     {
-        private readonly tggX owner;
+        private readonly PlanarEmbeddingData owner;
         private readonly zaldaNia.Layout.Graph.LayoutGraph layoutGraph;
         private readonly pgdW treeManager;
 
-        public ConnectorEdgeDecomposer(tggX parent)
+        public ConnectorEdgeDecomposer(PlanarEmbeddingData parent)
         {
             owner = parent;
             layoutGraph = owner.GetGraph();
             treeManager = owner.GetHierarchy();
         }
 
-        public static YList<Edge> UgXM(tggX parent)
+        public static YList<Edge> UgXM(PlanarEmbeddingData parent)
         {
             ConnectorEdgeDecomposer prepareLocal = new ConnectorEdgeDecomposer(parent);
             return prepareLocal.RgXx();

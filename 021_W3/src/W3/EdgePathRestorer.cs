@@ -9,12 +9,12 @@ namespace W3
   /// </summary>
   internal sealed class EdgePathRestorer
   {
-    private readonly tggX routingGrid;
+    private readonly PlanarEmbeddingData routingGrid;
     private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
     private readonly pgdW groupHierarchy;
     private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges;
 
-    public EdgePathRestorer(tggX grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
+    public EdgePathRestorer(PlanarEmbeddingData grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
     {
       routingGrid = grid;
       graph = routingGrid.GetGraph();
@@ -25,7 +25,7 @@ namespace W3
     /// <summary>
     /// Fits the group nodes of the given grid and restores the paths of the given edges.
     /// </summary>
-    public static void k2zw(tggX grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
+    public static void k2zw(PlanarEmbeddingData grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
     {
       var stubEmbedder = new EdgePathRestorer(grid, externalEdges);
       stubEmbedder.b2zJ();

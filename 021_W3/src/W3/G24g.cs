@@ -17,7 +17,7 @@ namespace W3
     private readonly LayoutStageStack stageStack = new LayoutStageStack();
     private pgdW groupHierarchy;
     private TimeSpan maximumDuration = TimeSpan.MaxValue;
-    private tggX grid;
+    private PlanarEmbeddingData grid;
     private zaldaNia.Layout.Graph.LayoutGraph currentGraph;
     private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> originalEdges;
     private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> originalNodes;
@@ -442,7 +442,7 @@ namespace W3
         }
       }
 
-      grid = new tggX(currentGraph, groupHierarchy);
+      grid = new PlanarEmbeddingData(currentGraph, groupHierarchy);
       foreach (zaldaNia.Layout.Graph.Edge edge in grid.GetGraph().Edges)
       {
         grid.MarkFixed(edge);

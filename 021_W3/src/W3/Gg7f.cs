@@ -8,7 +8,7 @@ namespace W3
 {
     internal sealed class Gg7f
     {
-        private readonly tggX owner;
+        private readonly PlanarEmbeddingData owner;
         private readonly LayoutGraph layoutGraph;
         private readonly pgdW treeManager;
         private wgXh pathFollower;
@@ -18,7 +18,7 @@ namespace W3
         private YList<Edge> routedEdgeList;
         private bool noTreeDestruction = true;
 
-        public Gg7f(tggX parent)
+        public Gg7f(PlanarEmbeddingData parent)
         {
             owner = parent;
             layoutGraph = owner.GetGraph();
@@ -57,7 +57,7 @@ namespace W3
         /// </summary>
         /// <param name="parent">The owning layout context.</param>
         /// <param name="edge">The edge to be routed.</param>
-        public static void pg7I(tggX parent, Edge edge)
+        public static void pg7I(PlanarEmbeddingData parent, Edge edge)
         {
             Gg7f routingAlgorithm = new Gg7f(parent);
             routingAlgorithm.bgXy(false);
@@ -74,7 +74,7 @@ namespace W3
         /// The edge is not routable if the error number determined by the path follower
         /// exceeds the length of the edge's path.
         /// </remarks>
-        public static bool vg7Z(tggX parent, Edge edge)
+        public static bool vg7Z(PlanarEmbeddingData parent, Edge edge)
         {
             YList<Edge> erroneousTreeEdges = new YList<Edge>();
             YList<Edge> fullPath = parent.GetEdgeList(edge);

@@ -39,7 +39,7 @@ namespace W3
 
     internal interface IEdgeCollector
     {
-        void Initialize(tggX source);
+        void Initialize(PlanarEmbeddingData source);
         YList<Edge> Edges { get; }
     }
 

@@ -42,7 +42,7 @@ namespace W3
 		
 		protected bool A2Z0;
 		
-		private tggX auxiliaryData;
+		private PlanarEmbeddingData auxiliaryData;
 		
 		private OrthogonalLayoutEdgeDescriptor defaultEdgeDescriptor;
 		
@@ -218,7 +218,7 @@ namespace W3
 			balancePortsEnabled = value;
 		}
 		
-		public void y2Z5(tggX value)
+		public void y2Z5(PlanarEmbeddingData value)
 		{
 			auxiliaryData = value;
 		}

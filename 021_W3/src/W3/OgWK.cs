@@ -16,7 +16,7 @@ namespace W3 {
     pgdW decomposition;
 
     PlanarizationInfo layout;
-    tggX orthogonalGraph;
+    PlanarEmbeddingData orthogonalGraph;
 
     readonly YList<Edge> sortedEdges;
     YList<Edge> removedEdges;
@@ -36,7 +36,7 @@ namespace W3 {
     /// <summary>
     /// Convenience Constructor.
     /// </summary>
-    public OgWK(tggX leveledGraph, YList<Edge> sortEdgeMapping) {
+    public OgWK(PlanarEmbeddingData leveledGraph, YList<Edge> sortEdgeMapping) {
       // Goes through igWp so that graph and decomposition are derived from the same orthogonal
       // graph.
       igWp(leveledGraph);
@@ -56,11 +56,11 @@ namespace W3 {
       maximumDuration = value;
     }
 
-    public tggX ogWh() {
+    public PlanarEmbeddingData ogWh() {
       return orthogonalGraph;
     }
 
-    public void igWp(tggX value) {
+    public void igWp(PlanarEmbeddingData value) {
       orthogonalGraph = value;
       graph = orthogonalGraph.GetGraph();
       decomposition = orthogonalGraph.GetHierarchy();

@@ -10,13 +10,13 @@ namespace W3
   /// </summary>
   internal class PenaltyOrderedEdgeRouter : u2Ut
   {
-    private tggX routingGrid = null;
+    private PlanarEmbeddingData routingGrid = null;
     private pgdW groupHierarchy = null;
 
     /// <summary>
     /// Sets the grid.
     /// </summary>
-    public void g2CB(tggX grid)
+    public void g2CB(PlanarEmbeddingData grid)
     {
       routingGrid = grid;
     }

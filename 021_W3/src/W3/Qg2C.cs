@@ -17,7 +17,7 @@ namespace W3 {
       return removedEdges;
     }
 
-    public void iNDl(tggX graph) {
+    public void iNDl(PlanarEmbeddingData graph) {
       C2Mu = graph.GetGraph();
       PlanarizationInfo layout = new PlanarizationInfo(C2Mu);
       layout.SetWeightProvider(graph.GetEmbedding().GetWeightProvider());

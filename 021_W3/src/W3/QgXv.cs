@@ -10,7 +10,7 @@ namespace W3
 
   internal partial interface QgXv
   {
-    void iNDl(tggX graph);
+    void iNDl(PlanarEmbeddingData graph);
     YList<Edge> nND1();
   }
 }

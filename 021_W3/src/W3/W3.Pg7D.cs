@@ -19,7 +19,7 @@ namespace W3
       /// Removes the edges the finder selects and adds reverse edges for the ones it lists. The
       /// removed edges stay in the list so callers can reach them afterwards.
       /// </summary>
-      public void iNDl(tggX data)
+      public void iNDl(PlanarEmbeddingData data)
       {
          graph = data.GetGraph();
          // Clearing first keeps the list limited to the edges removed by this call.

@@ -12,7 +12,7 @@ namespace W3
   /// </summary>
   internal class Tg7J
   {
-    protected tggX data;
+    protected PlanarEmbeddingData data;
     protected LayoutGraph originalGraph;
     protected LayoutGraph structureGraph;
     protected pgdW hierarchy;
@@ -23,7 +23,7 @@ namespace W3
     private readonly IMapper<Node, Face> node2ClusterMap;
     private readonly IMapper<Edge, int?> structureEdgeWeights;
 
-    public Tg7J(tggX data)
+    public Tg7J(PlanarEmbeddingData data)
     {
       this.data = data;
       originalGraph = data.GetGraph();

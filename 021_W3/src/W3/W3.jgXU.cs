@@ -11,7 +11,7 @@ namespace W3
 	/// </summary>
 	internal sealed class jgXU
 	{
-		private readonly tggX context;
+		private readonly PlanarEmbeddingData context;
 		private readonly LayoutGraph graph;
 		private readonly pgdW tree;
 		private Edge currentEdge;
@@ -20,7 +20,7 @@ namespace W3
 		/// Caches the layout graph and hierarchy tree from the context, so later calls see the
 		/// graph as it was at construction.
 		/// </summary>
-		public jgXU(tggX context)
+		public jgXU(PlanarEmbeddingData context)
 		{
 			currentEdge = null;
 			this.context = context;

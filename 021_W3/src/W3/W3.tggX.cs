@@ -6,25 +6,25 @@ namespace W3
    /// Per-node and per-edge bookkeeping for one planar embedding of a layout graph; the embedding
    /// must be set before any method that reads reverse edges or clusters is called.
    /// </summary>
-   sealed internal class tggX : Object
+   sealed internal class PlanarEmbeddingData : Object
    {
 
       internal zaldaNia.Layout.Graph.LayoutGraph graph;
       internal PlanarizationInfo embedding;
-      private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, tggX.NodeData> nodeDataMap;
-      private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, tggX.EdgeData> edgeDataMap;
+      private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, PlanarEmbeddingData.NodeData> nodeDataMap;
+      private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, PlanarEmbeddingData.EdgeData> edgeDataMap;
       private readonly r2xF nextEdgeProvider;
       private readonly pgdW hierarchy;
       
-      public tggX(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW hierarchy)
+      public PlanarEmbeddingData(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW hierarchy)
       {
          // The provider only keeps a reference to this instance, so it may be created before the
          // other fields are assigned; it reads them later, when clusters are walked.
-         nextEdgeProvider = new tggX.NextEdgeProvider(this);
+         nextEdgeProvider = new PlanarEmbeddingData.NextEdgeProvider(this);
          this.graph = graph;
          this.hierarchy = hierarchy;
-         nodeDataMap = graph.CreateNodeDataMap<tggX.NodeData>();
-         edgeDataMap = graph.CreateEdgeDataMap<tggX.EdgeData>();
+         nodeDataMap = graph.CreateNodeDataMap<PlanarEmbeddingData.NodeData>();
+         edgeDataMap = graph.CreateEdgeDataMap<PlanarEmbeddingData.EdgeData>();
       }
 
       [System.Runtime.CompilerServices.SpecialName]
@@ -45,8 +45,8 @@ namespace W3
       /// </summary>
       public void DisposeDataMaps()
       {
-         graph.DisposeDataMap<tggX.NodeData>(nodeDataMap);
-         graph.DisposeDataMap<tggX.EdgeData>(edgeDataMap);
+         graph.DisposeDataMap<PlanarEmbeddingData.NodeData>(nodeDataMap);
+         graph.DisposeDataMap<PlanarEmbeddingData.EdgeData>(edgeDataMap);
       }
 
       [System.Runtime.CompilerServices.SpecialName]
@@ -424,8 +424,8 @@ namespace W3
 
       sealed class NextEdgeProvider : r2xF
       {
-         private readonly tggX owner;
-         public NextEdgeProvider(tggX owner)
+         private readonly PlanarEmbeddingData owner;
+         public NextEdgeProvider(PlanarEmbeddingData owner)
          {
             this.owner = owner;
          }
@@ -467,9 +467,9 @@ namespace W3
       /// Creates missing entries on demand, so even a read allocates data for an edge it has never
       /// seen.
       /// </summary>
-      private tggX.EdgeData GetEdgeData(zaldaNia.Layout.Graph.Edge edge)
+      private PlanarEmbeddingData.EdgeData GetEdgeData(zaldaNia.Layout.Graph.Edge edge)
       {
-         tggX.EdgeData data = edgeDataMap[edge];
+         PlanarEmbeddingData.EdgeData data = edgeDataMap[edge];
          if (data == null)
          {
             data = CreateEdgeData();
@@ -478,9 +478,9 @@ namespace W3
          return data;
       }
 
-      private tggX.EdgeData CreateEdgeData()
+      private PlanarEmbeddingData.EdgeData CreateEdgeData()
       {
-         return new tggX.EdgeData();
+         return new PlanarEmbeddingData.EdgeData();
       }
 
       sealed class NodeData : Object
@@ -603,12 +603,12 @@ namespace W3
       /// New node data starts in the initial state with empty child and non-child lists and no
       /// saved edges, so the list getters never return null for a node seen the first time.
       /// </summary>
-      private tggX.NodeData GetNodeData(zaldaNia.Layout.Graph.Node node)
+      private PlanarEmbeddingData.NodeData GetNodeData(zaldaNia.Layout.Graph.Node node)
       {
-         tggX.NodeData data = nodeDataMap[node];
+         PlanarEmbeddingData.NodeData data = nodeDataMap[node];
          if (data == null)
          {
-            data = new tggX.NodeData();
+            data = new PlanarEmbeddingData.NodeData();
             data.childEdges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
             data.nonChildEdges = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
             data.state = FggW.Tgg2;
@@ -693,7 +693,7 @@ namespace W3
       /// </summary>
       public void SortOutEdges(zaldaNia.Layout.Graph.Node node)
       {
-         tggX.EdgeOrderComparer comparer = new tggX.EdgeOrderComparer();
+         PlanarEmbeddingData.EdgeOrderComparer comparer = new PlanarEmbeddingData.EdgeOrderComparer();
          comparer.order = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
          comparer.order.AddAll(GetChildEdges(node).GetCursor());
          comparer.order.AddAll(GetNonChildEdges(node).GetCursor());

@@ -18,7 +18,7 @@ namespace W3
 		/// CreateStructureGraph is called after the edge data map exists and before the source and sink nodes are
 		/// added.
 		/// </summary>
-		public wgXh(tggX context) : base(context)
+		public wgXh(PlanarEmbeddingData context) : base(context)
 		{
 			edgeData = structureGraph.CreateEdgeDataMap<EdgeData>();
 			CreateStructureGraph();

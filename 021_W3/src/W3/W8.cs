@@ -15,7 +15,7 @@ namespace W3
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<System.Nullable<zaldaNia.Geometry.InsetsD>> f2zq = bXdP.xXgk;
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<System.Nullable<zaldaNia.Geometry.InsetsD>> U2zk = bXdP.JXgq;
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<zaldaNia.Layout.Graph.Node> V2zh = bXdP.QXgt;
-        private readonly tggX data;
+        private readonly PlanarEmbeddingData data;
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
         private readonly pgdW groupTree;
         private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reroutedEdges;
@@ -31,7 +31,7 @@ namespace W3
         private PlanarizationInfo router;
 
         /// <param name="edges">an yList of edges to be rerouted.</param>
-        public GroupNodeRingReplacer(tggX data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
+        public GroupNodeRingReplacer(PlanarEmbeddingData data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
         {
             this.data = data;
             reroutedEdges = edges;

@@ -40,7 +40,7 @@ namespace W3 {
     /// <param name="layout">the layout pipeline</param>
     /// <param name="result"></param>
     /// <param name="mergedEdges"></param>
-    public void Pg2U(tggX graph, PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, YList<Edge> mergedEdges) {
+    public void Pg2U(PlanarEmbeddingData graph, PlanarizationInfo layout, IMapper<Edge, EQJ[]> result, YList<Edge> mergedEdges) {
       OwnerField = layout;
       this.graph = layout.GetGraph();
       // prepare node labels
@@ -72,7 +72,7 @@ namespace W3 {
     /// <summary>
     /// Removes all masked parts of the edge path.
     /// </summary>
-    private void xg2n(YList<Edge> p, tggX graph) {
+    private void xg2n(YList<Edge> p, PlanarEmbeddingData graph) {
       // RemoveAt removes the item at the cursor, and the cursor then moves on with Next.
       ICursor<Edge> pathCursor = p.GetCursor();
       while (pathCursor.Ok) {

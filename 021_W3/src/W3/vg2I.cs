@@ -10,7 +10,7 @@ namespace W3 {
     /// Replaces edges whose end nodes lie inside super nodes by edges between the representatives.
     /// </summary>
     /// <param name="g">The graph instance to modify.</param>
-    public static void Ig2Z(tggX g, IMapper<Edge, List<EQJ>> edge2Labels, IMapper<Edge, OrthogonalLayoutEdgeDescriptor> edge2LayoutDescriptor) {
+    public static void Ig2Z(PlanarEmbeddingData g, IMapper<Edge, List<EQJ>> edge2Labels, IMapper<Edge, OrthogonalLayoutEdgeDescriptor> edge2LayoutDescriptor) {
       LayoutGraph lG = g.GetGraph();
       pgdW nD = g.GetHierarchy();
       bool ok;
@@ -53,14 +53,14 @@ namespace W3 {
       }
     }
 
-    public static void Fg2s(tggX g) {
+    public static void Fg2s(PlanarEmbeddingData g) {
       Ig2Z(g, null, null);
     }
 
     /// <summary>
     /// Gathers back label edge subpaths.
     /// </summary>
-    public static void gg26(tggX graph, YList<Edge> mergedEdges) {
+    public static void gg26(PlanarEmbeddingData graph, YList<Edge> mergedEdges) {
       foreach (Edge origEdge in mergedEdges) {
         YList<Edge> labelPath = graph.GetEdgeChain(origEdge);
 
@@ -89,7 +89,7 @@ namespace W3 {
     /// Edges before the first edge leaving s, and from the first edge leaving t onward, are passed
     /// to MarkDeleted. The edges between them are kept. If s never occurs, every edge is passed.
     /// </summary>
-    private static void kg2B(tggX g, YList<Edge> l, Node s, Node t) {
+    private static void kg2B(PlanarEmbeddingData g, YList<Edge> l, Node s, Node t) {
       ICursor<Edge> cur = l.GetCursor();
       while (cur.Ok && cur.Current.Source != s) {
         g.MarkDeleted(cur.Current);
