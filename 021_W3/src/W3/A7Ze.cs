@@ -9,7 +9,7 @@ namespace W3
   internal class a7Ze : tgze
   {
     /// <inheritdoc/>
-    public a7Ze([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] H7ao selfLoopSupport) : base(layoutContext, selfLoopSupport)
+    public a7Ze([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] HierarchicalSelfLoopRouter selfLoopSupport) : base(layoutContext, selfLoopSupport)
     {
     }
 

@@ -54,7 +54,7 @@ namespace W3 {
                         // source, 0 for the target.
                         info.wycL = sourceCandidates == null ? 3 : M7gq.g77K(sourceCandidates[edge], 3);
                         info.Hycm = targetCandidates == null ? 0 : M7gq.g77K(targetCandidates[edge], 0);
-                        info.jycA = H7ao.R7aZ(edge, useSketch, hints);
+                        info.jycA = HierarchicalSelfLoopRouter.R7aZ(edge, useSketch, hints);
                         // The loop type must be computed after the sides and the flag are set,
                         // because ComputeLoopType reads them from info.
                         info.uycE = ComputeLoopType(info, graph);
@@ -84,9 +84,9 @@ namespace W3 {
             if(skipGeometry) {
                 return index;
             }
-            var sourceBox = H7ao.c79y(edge.Source, graph);
-            var bounds = H7ao.F797(sourceBox);
-            var points = MDz.Wju(H7ao.S795(edge, graph), bounds, bounds);
+            var sourceBox = HierarchicalSelfLoopRouter.c79y(edge.Source, graph);
+            var bounds = HierarchicalSelfLoopRouter.F797(sourceBox);
+            var points = MDz.Wju(HierarchicalSelfLoopRouter.S795(edge, graph), bounds, bounds);
             // An empty outline means there is nothing to test against, so the plain value from the
             // side difference is kept.
             if (points.Length == 0) {

@@ -1,7 +1,7 @@
 // BasicAssigner, SelfLoopSupport and EdgeChunk, this assigner's other-version names, are the port
-// allocator base PortAllocatorBase (W3.tgze.cs), the self-loop support H7ao and PortChunk (_.cs).
+// allocator base PortAllocatorBase (W3.tgze.cs), the self-loop support HierarchicalSelfLoopRouter and PortChunk (_.cs).
 global using BasicAssigner = W3.PortAllocatorBase;
-global using SelfLoopSupport = W3.H7ao;
+global using SelfLoopSupport = W3.HierarchicalSelfLoopRouter;
 global using EdgeChunk = W3.PortChunk;
 using System;
 using System.Collections.Generic;

@@ -2298,7 +2298,7 @@ namespace W3
 		/// Proxies left without edges are dropped. The border node's side distance grows to fit
 		/// each edge.
 		/// </summary>
-		internal void RouteSideEdgesToBorders(HierarchicalLayoutContext context, H7ao router)
+		internal void RouteSideEdgesToBorders(HierarchicalLayoutContext context, HierarchicalSelfLoopRouter router)
 		{
 			if (!this.HasGroups)
 			{
@@ -3984,7 +3984,7 @@ namespace W3
 
 		internal void PrepareUniformPortAssignment(HierarchicalLayoutContext context, bool containsUniformGroups) => this.uniformPortAssignment = containsUniformGroups;
 
-		internal void RegisterSelfLoops(HierarchicalLayoutContext context, H7ao router) => this.RouteSideEdgesToBorders(context, router);
+		internal void RegisterSelfLoops(HierarchicalLayoutContext context, HierarchicalSelfLoopRouter router) => this.RouteSideEdgesToBorders(context, router);
 
 		/// <summary>Group layers and nesting are brought up to date before edge groups are formed.</summary>
 		internal void AssignEdgeGroups(HierarchicalLayoutContext context) => this.UpdateNesting(context);

@@ -25,7 +25,7 @@ namespace W3
 			// Group collection runs between I7aj and P7aS on the helper, the same pair that
 			// BeginDistribution and EndDistribution use.
 			this.labelData = HierarchicalEdgeLabelHandler.l7Lo(graph);
-			H7ao helper = context.ItemFactory.C7Oh();
+			HierarchicalSelfLoopRouter helper = context.ItemFactory.C7Oh();
 			helper.I7aj(graph);
 			bool result = this.CollectPortLabels(graph, context);
 			helper.P7aS(graph);
@@ -258,7 +258,7 @@ namespace W3
 		{
 			// Null-conditional here, but EndDistribution calls C7Oh without a check, so it expects
 			// ItemFactory to be set.
-			H7ao helper = context.ItemFactory?.C7Oh();
+			HierarchicalSelfLoopRouter helper = context.ItemFactory?.C7Oh();
 			if (helper != null)
 			{
 				helper.I7aj(graph);
@@ -311,7 +311,7 @@ namespace W3
 			return list;
 		}
 
-		private void OrderSelfLoopEdges(HierarchicalLayoutContext context, H7ao helper, List<PortLabelPlacer.SelfLoopData> selfLoops, YList<Edge> inEdges, YList<Edge> outEdges)
+		private void OrderSelfLoopEdges(HierarchicalLayoutContext context, HierarchicalSelfLoopRouter helper, List<PortLabelPlacer.SelfLoopData> selfLoops, YList<Edge> inEdges, YList<Edge> outEdges)
 		{
 			foreach (PortLabelPlacer.SelfLoopData selfLoop in selfLoops)
 			{
@@ -530,7 +530,7 @@ namespace W3
 			if (context.ItemFactory != null)
 			{
 				selfLoops = this.SplitSelfLoops(node, graph, context, this.selfLoopDataMap);
-				H7ao helper = context.ItemFactory.C7Oh();
+				HierarchicalSelfLoopRouter helper = context.ItemFactory.C7Oh();
 				this.OrderSelfLoopEdges(context, helper, selfLoops, inEdges, outEdges);
 			}
 			// Left and right are placed only after both in and out edges have been distributed,

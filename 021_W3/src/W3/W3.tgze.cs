@@ -16,11 +16,11 @@ namespace W3 {
         protected readonly HierarchicalLayoutContext LayoutContext;
 
         [NotNull]
-        protected readonly H7ao SelfLoopSupport;
+        protected readonly HierarchicalSelfLoopRouter SelfLoopSupport;
         
         protected abstract void AllocateBatch([NotNull] Node node, [NotNull] O7DV side, [NotNull] List<X7TI> batch, [NotNull] NumberLineInterval interval, bool p4);
 
-        protected PortAllocatorBase([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] H7ao selfLoopSupport) {
+        protected PortAllocatorBase([NotNull] HierarchicalLayoutContext layoutContext, [NotNull] HierarchicalSelfLoopRouter selfLoopSupport) {
             LayoutContext = layoutContext;
             SelfLoopSupport = selfLoopSupport;
         }

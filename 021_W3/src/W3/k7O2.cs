@@ -15,7 +15,7 @@ namespace W3
 
 		private DrawingDistanceCalculator distanceCalculator;
 
-		private H7ao graphModifier;
+		private HierarchicalSelfLoopRouter graphModifier;
 
 		private HierarchicalEdgeLabelHandler nodeLabelData;
 
@@ -30,7 +30,7 @@ namespace W3
 			layoutContext = context;
 		}
 
-		internal void H7Og(H7ao modifier)
+		internal void H7Og(HierarchicalSelfLoopRouter modifier)
 		{
 			graphModifier = modifier;
 		}

@@ -2581,12 +2581,12 @@ namespace zaldaNia.Layout.Hierarchical
       return false;
     }
 
-    internal H7ao CreateSelfLoopRouter(GridSpacingInfo gridSpacing, LabelLayoutSupport labelSupport)
+    internal HierarchicalSelfLoopRouter CreateSelfLoopRouter(GridSpacingInfo gridSpacing, LabelLayoutSupport labelSupport)
     {
       LayoutOrientation orientation = hierarchicalLayout.LayoutOrientation;
       MirroredOrientations mirroredOrientations = hierarchicalLayout.LayoutStages.Get<OrientationStage>()?.MirroredOrientations
                                                   ?? MirroredOrientations.BottomToTop;
-      var router = new H7ao(orientation, mirroredOrientations, gridSpacing, labelSupport, hierarchicalLayout.DefaultEdgeDescriptor);
+      var router = new HierarchicalSelfLoopRouter(orientation, mirroredOrientations, gridSpacing, labelSupport, hierarchicalLayout.DefaultEdgeDescriptor);
       bool routeNonIncrementalSelfLoopsFromScratch = true.Equals(GetAlgorithmProperty("y.layout.hierarchic.incremental.routeNonIncrementalSelfloopsFromScratch"));
       bool fromSketch = hierarchicalLayout.FromSketchMode;
       router.SetRouteFromScratch(!fromSketch || routeNonIncrementalSelfLoopsFromScratch);

@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Hierarchical
 	/// </summary>
 	public class HierarchicalLayoutPortAssigner : IHierarchicalLayoutPortAssigner
 	{
-		private H7ao selfLoopHandler;
+		private HierarchicalSelfLoopRouter selfLoopHandler;
 
 		private GridPortSupport layoutSettings;
 
@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		internal void SetSelfLoopHandler(H7ao handler)
+		internal void SetSelfLoopHandler(HierarchicalSelfLoopRouter handler)
 		{
 			selfLoopHandler = handler;
 		}

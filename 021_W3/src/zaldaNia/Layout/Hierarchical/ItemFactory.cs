@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly W3.iHw splineData;
     private W3.ICoordinateSupport coordinateSupport;
     private BusSupport busSupport;
-    private W3.H7ao selfLoopRouter;
+    private W3.HierarchicalSelfLoopRouter selfLoopRouter;
     private GridComponentSupport componentSupport;
     /// <summary>
     /// Comparers are created lazily on first use and then kept, so every later split in this
@@ -137,13 +137,13 @@ namespace zaldaNia.Layout.Hierarchical
       busSupport = support;
     }
 
-    internal void SetSelfLoopRouter(W3.H7ao router)
+    internal void SetSelfLoopRouter(W3.HierarchicalSelfLoopRouter router)
     {
       selfLoopRouter = router;
     }
 
     /// <summary>The self-loop router of the run.</summary>
-    internal W3.H7ao C7Oh() => selfLoopRouter;
+    internal W3.HierarchicalSelfLoopRouter C7Oh() => selfLoopRouter;
 
     internal void SetComponentSupport(GridComponentSupport support)
     {

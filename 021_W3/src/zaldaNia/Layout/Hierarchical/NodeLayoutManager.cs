@@ -26,7 +26,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     internal void SetLabelSupport(LabelLayoutSupport support) => labelSupport = support;
 
-    internal void SetSelfLoopRouter(H7ao router) => H7Og(router);
+    internal void SetSelfLoopRouter(HierarchicalSelfLoopRouter router) => H7Og(router);
 
     internal void RestoreNodeSizes() => P7OL();
 

@@ -636,7 +636,7 @@ namespace zaldaNia.Layout.Hierarchical
         private static bool DetectBackLoops(LayoutGraph graph, HierarchicalLayoutContext context)
         {
             ItemFactory itemFactory = context.ItemFactory;
-            W3.H7ao hider =
+            W3.HierarchicalSelfLoopRouter hider =
                 itemFactory.C7Oh();
             hider.I7aj(graph);
             bool usesBackLoops = W3.K7nR.H7nP(graph);

@@ -14,7 +14,7 @@ namespace W3
   /// coordinate assignment: they are hidden before layering and, when reinserted, each is routed
   /// as a rectangle around the upper right corner of its node.
   /// </summary>
-  internal partial class H7ao
+  internal partial class HierarchicalSelfLoopRouter
   {
     private readonly LayoutOrientation orientation;
     private readonly MirroredOrientations mirroredOrientations;
@@ -26,7 +26,7 @@ namespace W3
     private LayoutGraphHider temporaryHider;
     private bool routeFromScratch = true;
 
-    internal H7ao(LayoutOrientation orientation, MirroredOrientations mirroredOrientations, GridSpacingInfo gridSpacing,
+    internal HierarchicalSelfLoopRouter(LayoutOrientation orientation, MirroredOrientations mirroredOrientations, GridSpacingInfo gridSpacing,
       LabelLayoutSupport labelSupport, HierarchicalLayoutEdgeDescriptor defaultEdgeDescriptor)
     {
       this.orientation = orientation;
