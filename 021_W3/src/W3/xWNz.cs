@@ -39,7 +39,7 @@ internal sealed class xWNz
     }
 
 
-    internal List<KWLh> CreateLaneObstacles(
+    internal List<BusLaneCandidate> CreateLaneObstacles(
         zaldaNia.Layout.Graph.LayoutGraph graph,
         BusStructure @group)
     {
@@ -54,10 +54,10 @@ internal sealed class xWNz
         this.CollectObstacles(graph, order[0], rectList[0]);
         this.CollectObstacles(graph, order[1], rectList[1]);
 
-        IList<KWLh>[] obstacleLists =
+        IList<BusLaneCandidate>[] obstacleLists =
         [
-            new zaldaNia.Utils.YList<KWLh>(),
-            new zaldaNia.Utils.YList<KWLh>()
+            new zaldaNia.Utils.YList<BusLaneCandidate>(),
+            new zaldaNia.Utils.YList<BusLaneCandidate>()
         ];
 
         AddObstacles(rectList[0], obstacleLists[0], order[0], HasOriginalEdgeLabelDirection());
@@ -91,11 +91,11 @@ internal sealed class xWNz
     }
 
 
-    internal List<KWLh> CreateObstaclesFromSegments(
+    internal List<BusLaneCandidate> CreateObstaclesFromSegments(
         zaldaNia.Layout.Graph.LayoutGraph graph,
         IList<zaldaNia.Geometry.LineSegment>[] obstacleLists)
     {
-        List<KWLh> result = new(2 * maximumNumberOfLaneCandidates);
+        List<BusLaneCandidate> result = new(2 * maximumNumberOfLaneCandidates);
         bool[] horizontal = { true, false };
         for (int i = 0; i < horizontal.Length; ++i)
         {
@@ -115,7 +115,7 @@ internal sealed class xWNz
                     }
                     var first = os.FirstEndPoint;
                     var second = os.SecondEndPoint;
-                    var obstacle = new KWLh(
+                    var obstacle = new BusLaneCandidate(
                         new zaldaNia.Geometry.LineSegment(first.X, first.Y, second.X, second.Y), false, null
                     );
                     obstacle.uWLZ(graph);
@@ -129,7 +129,7 @@ internal sealed class xWNz
     }
 
 
-    private static void DisposeObsoleteBackboneNodes(IList<KWLh> obstacles, zaldaNia.Layout.Graph.LayoutGraph graph)
+    private static void DisposeObsoleteBackboneNodes(IList<BusLaneCandidate> obstacles, zaldaNia.Layout.Graph.LayoutGraph graph)
     {
         foreach (var item in obstacles)
         {
@@ -296,7 +296,7 @@ internal sealed class xWNz
 
 
     private static void CreatePolys(
-        IList<KWLh> obstacles,
+        IList<BusLaneCandidate> obstacles,
         zaldaNia.Layout.Graph.LayoutGraph graph)
     {
         for (var i = 0; i < obstacles.Count; ++i)
@@ -333,7 +333,7 @@ internal sealed class xWNz
                     begin = first;
                     end = new zaldaNia.Geometry.PointD(first.X + 4, first.Y);
                 }
-                var replacement = new KWLh(new zaldaNia.Geometry.LineSegment(begin, end), o.RWLI(), null);
+                var replacement = new BusLaneCandidate(new zaldaNia.Geometry.LineSegment(begin, end), o.RWLI(), null);
                 obstacles[i] = replacement;
                 if (o.tWLs() != null && graph.Contains(o.tWLs()))
                 {
@@ -460,7 +460,7 @@ internal sealed class xWNz
     }
 
     private static zaldaNia.Utils.YList<LineSegmentObstacle> CreatePlaneBackboneObjects(
-        IList<KWLh> obstacleList)
+        IList<BusLaneCandidate> obstacleList)
     {
         var planeBackBone = new zaldaNia.Utils.YList<LineSegmentObstacle>();
 
@@ -546,7 +546,7 @@ internal sealed class xWNz
         return cost;
     }
 
-    private double considerAvoidPortCost(BusStructure grp, KWLh edgeSegmentOuterTunnelWall)
+    private double considerAvoidPortCost(BusStructure grp, BusLaneCandidate edgeSegmentOuterTunnelWall)
     {
         var portCandidatePlanner = this.edgeRouter.GetRoutingData();
 
@@ -684,7 +684,7 @@ internal sealed class xWNz
     /// <returns>true, if the node lies completely beyond the wall</returns>
     private static bool IsOnTheRightSide(
       zaldaNia.Layout.Direction direction,
-      KWLh outerTunnelWall, zaldaNia.Layout.Graph.Node node)
+      BusLaneCandidate outerTunnelWall, zaldaNia.Layout.Graph.Node node)
     {
         var lineSegment = outerTunnelWall.xWLp();
         switch (direction)
@@ -845,7 +845,7 @@ internal sealed class xWNz
 
     // creates a lane obstacle for each free rectangle
     private void AddObstacles(ICollection<zaldaNia.Geometry.RectD> obstacleRectancles,
-                              IList<KWLh> obstacles,
+                              IList<BusLaneCandidate> obstacles,
                               bool horizontal,
                               bool edgeLabelFree)
     {
@@ -857,19 +857,19 @@ internal sealed class xWNz
                 // A candidate whose free rectangle does not overlap the nodes' own bounding box is
                 // flagged with the negated overlap test.
                 var considerOnlyOwnBoundingBox = !this.boundingBoxOfNodes.Value.Intersects(rect);
-                obstacles.Add(new KWLh(sourceObstacle, considerOnlyOwnBoundingBox, rect));
+                obstacles.Add(new BusLaneCandidate(sourceObstacle, considerOnlyOwnBoundingBox, rect));
             }
         }
     }
 
     // calculates 'size' cheapest existing positions for a label
-    private List<KWLh> SelectObstacles(
+    private List<BusLaneCandidate> SelectObstacles(
         zaldaNia.Layout.Graph.LayoutGraph graph,
-        IList<KWLh>[] obstacleLists,
+        IList<BusLaneCandidate>[] obstacleLists,
         List<zaldaNia.Layout.Graph.Node> controlledBends)
     {
         var nodeToPreferredDistance = graph.CreateNodeDataMap<double>();
-        var obstacles = new List<KWLh>(2 * this.maximumNumberOfLaneCandidates);
+        var obstacles = new List<BusLaneCandidate>(2 * this.maximumNumberOfLaneCandidates);
         for (int i = 0; i < obstacleLists.Length; ++i)
         {
             var sourceObstacles = obstacleLists[i];
@@ -912,11 +912,11 @@ internal sealed class xWNz
         return obstacles;
     }
 
-    private List<KWLh> virtualMinDistanceFilter(IList<KWLh> obstacles)
+    private List<BusLaneCandidate> virtualMinDistanceFilter(IList<BusLaneCandidate> obstacles)
     {
         cgB.P7W(obstacles, static (b1, b2) => -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf()));
 
-        var obsList = new List<KWLh>(obstacles.Count);
+        var obsList = new List<BusLaneCandidate>(obstacles.Count);
         foreach (var nextObstacle in obstacles)
         {
             var obstacle = nextObstacle;
@@ -934,7 +934,7 @@ internal sealed class xWNz
 
     private void CalculateDesiredDistance(
         zaldaNia.Layout.Graph.LayoutGraph graph,
-        IList<KWLh> obstacles,
+        IList<BusLaneCandidate> obstacles,
         List<zaldaNia.Layout.Graph.Node> controlledBends,
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> nodeToDistance)
     {
@@ -981,7 +981,7 @@ internal sealed class xWNz
     }
 
     // check whether there is already a better label candidate "here"
-    private bool noInviolableRegion(ICollection<KWLh> obstacles, KWLh obstacle)
+    private bool noInviolableRegion(ICollection<BusLaneCandidate> obstacles, BusLaneCandidate obstacle)
     {
 
         foreach (var o2 in obstacles)
@@ -998,11 +998,11 @@ internal sealed class xWNz
         return true;
     }
 
-    private static IComparer<KWLh> obstacleComparator(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> nodeToDistance)
+    private static IComparer<BusLaneCandidate> obstacleComparator(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> nodeToDistance)
     {
         // Candidates are ordered by preferred distance, ascending, then by RWLI with true first,
         // then by width, descending.
-        return W3.IEnumerableExtensions.CreateComparer<KWLh>((b1, b2) =>
+        return W3.IEnumerableExtensions.CreateComparer<BusLaneCandidate>((b1, b2) =>
         {
             var comp = OrthogonalSegmentUtil.Compare(nodeToDistance[b1.tWLs()], nodeToDistance[b2.tWLs()]);
             if (comp != 0)
@@ -1229,12 +1229,12 @@ internal sealed class xWNz
     private sealed class LineSegmentObstacle : zaldaNia.Geometry.IPlaneObject
     {
 
-        internal readonly KWLh obstacle;
+        internal readonly BusLaneCandidate obstacle;
         internal readonly zaldaNia.Geometry.LineSegment lineSegment;
         internal int crossingCount;
         internal zaldaNia.Layout.Graph.Node graphNode;
 
-        internal LineSegmentObstacle(KWLh obstacle)
+        internal LineSegmentObstacle(BusLaneCandidate obstacle)
         {
             this.obstacle = obstacle;
             var obs = obstacle.xWLp();

@@ -12,7 +12,7 @@ namespace W3
   /// a free rectangle of the layout. While candidates are ranked, a node in the layout graph
   /// stands for the candidate, so per-candidate values can be kept in node maps.
   /// </summary>
-  internal partial class KWLh
+  internal partial class BusLaneCandidate
   {
     private readonly LineSegment segment;
     private readonly bool outsideNodeBounds;
@@ -22,7 +22,7 @@ namespace W3
     /// <param name="segment">the wall segment</param>
     /// <param name="outsideNodeBounds">the flag that ranks candidates (read by RWLI)</param>
     /// <param name="freeRectangle">the free rectangle the wall lies in, or null</param>
-    internal KWLh(LineSegment segment, bool outsideNodeBounds, RectD? freeRectangle)
+    internal BusLaneCandidate(LineSegment segment, bool outsideNodeBounds, RectD? freeRectangle)
     {
       this.segment = segment;
       this.outsideNodeBounds = outsideNodeBounds;
