@@ -520,10 +520,10 @@ namespace W3
 			if (crossings != null && crossings.tRP != 0)
 			{
 				PartialEdgeRerouter router = clearAreaLayout.aWCD();
-				List<h2Lk> routingData = new List<h2Lk>(crossings.Count);
+				List<EdgeEndRoutingData> routingData = new List<EdgeEndRoutingData>(crossings.Count);
 				foreach (Edge edge in crossings)
 				{
-					h2Lk data = router.GetExtendedEdgeInfo(edge);
+					EdgeEndRoutingData data = router.GetExtendedEdgeInfo(edge);
 					bool sourceIsHelper = !isOriginal[edge.Source];
 					bool targetIsHelper = !isOriginal[edge.Target];
 					LayoutPortCandidate sourceCandidate = data.GetSourcePortCandidate();
@@ -533,7 +533,7 @@ namespace W3
 					// along a group side or grid line.
 					if ((sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete) || (targetIsHelper && targetCandidate != null && targetCandidate.IsConcrete))
 					{
-						h2Lk copy = data.CreateCopy();
+						EdgeEndRoutingData copy = data.CreateCopy();
 						if (sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete)
 						{
 							PointD sourceOffset = edge.SourcePortOffset;
@@ -1240,8 +1240,8 @@ namespace W3
 				return;
 			}
 			RectD area = GetAreaBounds(0.1d);
-			List<h2Lk> pending = clearAreaLayout.tWC1();
-			List<h2Lk> routingData = pending ?? new List<h2Lk>();
+			List<EdgeEndRoutingData> pending = clearAreaLayout.tWC1();
+			List<EdgeEndRoutingData> routingData = pending ?? new List<EdgeEndRoutingData>();
 			PartialEdgeRerouter router = clearAreaLayout.aWCD();
 			foreach (Edge edge in graph.Edges)
 			{
@@ -1280,7 +1280,7 @@ namespace W3
 			return false;
 		}
 		
-		private void RouteEdges(List<h2Lk> routingData)
+		private void RouteEdges(List<EdgeEndRoutingData> routingData)
 		{
 			clearAreaLayout.aWCD().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
 		}

@@ -67,7 +67,7 @@ namespace W3
 
         private zaldaNia.Layout.Partial.RoutingStyle routingStyle;
 
-        private System.Collections.Generic.List<h2Lk> edgeInfos;
+        private System.Collections.Generic.List<EdgeEndRoutingData> edgeInfos;
 
         private System.TimeSpan duration;
 
@@ -131,12 +131,12 @@ namespace W3
             routingStyle = value;
         }
 
-        public System.Collections.Generic.List<h2Lk> B2dX()
+        public System.Collections.Generic.List<EdgeEndRoutingData> B2dX()
         {
             return edgeInfos;
         }
 
-        public void V2d5(System.Collections.Generic.List<h2Lk> value)
+        public void V2d5(System.Collections.Generic.List<EdgeEndRoutingData> value)
         {
             edgeInfos = value;
         }
@@ -813,7 +813,7 @@ namespace W3
                 N5qb data = edgeData[edge];
                 zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> targetPoints = data.I5qq;
                 zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> sourcePoints = data.r5qt;
-                h2Lk info;
+                EdgeEndRoutingData info;
                 if (sourcePoints != null || targetPoints != null)
                 {
                     // When stored points exist, the edge's end segment is replaced by them. The

@@ -67,7 +67,7 @@ namespace W3
 				IMapper<Edge, EdgeRouterEdgeDescriptor> previousDescriptors = layoutGraph.Context.GetItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey);
 				layoutGraph.Context.AddItemData(zaldaNia.Layout.Router.EdgeRouter.EdgeDescriptorDataKey, edgeRouterEdgeDescriptors);
 				EdgeRouterEdgeDescriptor defaultEdgeDescriptor = router.DefaultEdgeDescriptor;
-				foreach (h2Lk item in configuration.B2dX())
+				foreach (EdgeEndRoutingData item in configuration.B2dX())
 				{
 					EdgeRouterEdgeDescriptor edgeRouterEdgeDescriptor = defaultEdgeDescriptor.CreateCopy();
 					// Minimum segment lengths never exceed the edge's current first and last
@@ -160,7 +160,7 @@ namespace W3
 
 		private readonly IMapper<Edge, EdgePortCandidates> targetPortCandidates;
 
-		private IMapper<Edge, h2Lk> extendedEdges;
+		private IMapper<Edge, EdgeEndRoutingData> extendedEdges;
 
 		private List<IDisposable> hiddenItemData;
 
@@ -200,7 +200,7 @@ namespace W3
 		}
 		private void InitializeExtendedEdges()
 		{
-			extendedEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, h2Lk>();
+			extendedEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, EdgeEndRoutingData>();
 			foreach (Edge edge in graph.Edges)
 			{
 				extendedEdges[edge] = CreateExtendedEdge(edge);
@@ -226,7 +226,7 @@ namespace W3
 				}
 				foreach (Edge edge in node.Edges)
 				{
-					h2Lk extendedEdge = GetExtendedEdgeInfo(edge);
+					EdgeEndRoutingData extendedEdge = GetExtendedEdgeInfo(edge);
 					// Both checks run separately, so a self-loop at a group frees both ends.
 					if (edge.Source == node)
 					{
@@ -240,14 +240,14 @@ namespace W3
 				queue.AddAll(layoutGraph.GetChildren(node));
 			}
 		}
-		internal void RouteEdges(List<h2Lk> edges, ClearAreaLayout configurator, RectD? modelRectangle, MonotonicPathRestrictions monotonicPathRestrictions)
+		internal void RouteEdges(List<EdgeEndRoutingData> edges, ClearAreaLayout configurator, RectD? modelRectangle, MonotonicPathRestrictions monotonicPathRestrictions)
 		{
 			RouteEdges(edges, modelRectangle, configurator.GridSpacing, configurator.fWCQ(), monotonicPathRestrictions, configurator.QWCw());
 		}
-		private void RouteEdges(List<h2Lk> edges, RectD? modelRectangle, double gridSpacing, Node parentGroup, MonotonicPathRestrictions monotonicPathRestrictions, TimeSpan stopDuration)
+		private void RouteEdges(List<EdgeEndRoutingData> edges, RectD? modelRectangle, double gridSpacing, Node parentGroup, MonotonicPathRestrictions monotonicPathRestrictions, TimeSpan stopDuration)
 		{
 			// Nothing is routed for a null or empty list, or after an abort.
-			if (edges == null || vu.yR<h2Lk>(edges) || abortController.Check())
+			if (edges == null || vu.yR<EdgeEndRoutingData>(edges) || abortController.Check())
 			{
 				return;
 			}
@@ -259,7 +259,7 @@ namespace W3
 			graph.Context.AddItemData(EdgePortCandidates.SourcePortCandidatesDataKey, sourceCandidateMap);
 			IMapper<Edge, EdgePortCandidates> targetCandidateMap = graph.CreateEdgeDataMap<EdgePortCandidates>();
 			graph.Context.AddItemData(EdgePortCandidates.TargetPortCandidatesDataKey, targetCandidateMap);
-			foreach (h2Lk extendedEdge in edges)
+			foreach (EdgeEndRoutingData extendedEdge in edges)
 			{
 				routeEdgesMap[extendedEdge.GetEdge()] = true;
 				ApplyPortCandidate(extendedEdge, sourceCandidateMap, sourceEdgeEnd: true);
@@ -292,7 +292,7 @@ namespace W3
 			if (routingConfiguration.e2dM() && !UsesEdgeRouter())
 			{
 				HashSet<EdgeLabel> labels = new HashSet<EdgeLabel>();
-				foreach (h2Lk edge in edges)
+				foreach (EdgeEndRoutingData edge in edges)
 				{
 					foreach (EdgeLabel label in edge.GetEdge().Labels)
 					{
@@ -361,7 +361,7 @@ namespace W3
 			graph = null;
 			extendedEdges = null;
 		}
-		private void ApplyPortCandidate(h2Lk extendedEdge, IMapper<Edge, EdgePortCandidates> portCandidates, bool sourceEdgeEnd)
+		private void ApplyPortCandidate(EdgeEndRoutingData extendedEdge, IMapper<Edge, EdgePortCandidates> portCandidates, bool sourceEdgeEnd)
 		{
 			LayoutPortCandidate layoutPortCandidate = (sourceEdgeEnd ? extendedEdge.GetSourcePortCandidate() : extendedEdge.GetTargetPortCandidate());
 			if (layoutPortCandidate != null)
@@ -387,9 +387,9 @@ namespace W3
 		/// <summary>
 		/// Creates the info lazily for edges added after construction.
 		/// </summary>
-		internal h2Lk GetExtendedEdgeInfo(Edge edge)
+		internal EdgeEndRoutingData GetExtendedEdgeInfo(Edge edge)
 		{
-			h2Lk extendedEdge = extendedEdges[edge];
+			EdgeEndRoutingData extendedEdge = extendedEdges[edge];
 			if (extendedEdge == null)
 			{
 				extendedEdge = CreateExtendedEdge(edge);
@@ -397,7 +397,7 @@ namespace W3
 			}
 			return extendedEdge;
 		}
-		internal h2Lk CreateExtendedEdge(Edge edge)
+		internal EdgeEndRoutingData CreateExtendedEdge(Edge edge)
 		{
 			LayoutPortCandidate sourceCandidate = null;
 			LayoutPortCandidate targetCandidate = null;
@@ -411,11 +411,11 @@ namespace W3
 				sourceCandidate = GetPortCandidate(edge, sourceEdgeEnd: true);
 				targetCandidate = GetPortCandidate(edge, sourceEdgeEnd: false);
 			}
-			h2Lk extendedEdge = new h2Lk(edge, sourceCandidate, targetCandidate);
+			EdgeEndRoutingData extendedEdge = new EdgeEndRoutingData(edge, sourceCandidate, targetCandidate);
 			InitializeSegmentLengths(extendedEdge, edge);
 			return extendedEdge;
 		}
-		private static void InitializeSegmentLengths(h2Lk extendedEdge, Edge edge)
+		private static void InitializeSegmentLengths(EdgeEndRoutingData extendedEdge, Edge edge)
 		{
 			PointD[] path = edge.CalculatePathPoints();
 			if (path.Length != 0)

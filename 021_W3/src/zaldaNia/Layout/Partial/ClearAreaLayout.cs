@@ -73,7 +73,7 @@ namespace zaldaNia.Layout.Partial
     private PartialEdgeRerouter router;
     private ComponentAssignmentStrategy componentAssignmentStrategy;
 
-    private List<h2Lk> ownRouteEdgesDescriptors;
+    private List<EdgeEndRoutingData> ownRouteEdgesDescriptors;
     private LayoutGraphHider areaHider;
     private double gridSpacing;
     private NodeLabelPlacement nodeLabelPlacement = NodeLabelPlacement.Consider;
@@ -551,7 +551,7 @@ namespace zaldaNia.Layout.Partial
       }
       if (nodesEdges != null && nodesEdges.tRP != 0)
       {
-        List<h2Lk> descriptors = new List<h2Lk>();
+        List<EdgeEndRoutingData> descriptors = new List<EdgeEndRoutingData>();
         foreach (Edge e in nodesEdges)
         {
           descriptors.Add(router.GetExtendedEdgeInfo(e));
@@ -577,7 +577,7 @@ namespace zaldaNia.Layout.Partial
       return areaHider != null;
     }
 
-    internal List<h2Lk> tWC1()
+    internal List<EdgeEndRoutingData> tWC1()
     {
       return ownRouteEdgesDescriptors;
     }
@@ -872,7 +872,7 @@ namespace zaldaNia.Layout.Partial
         }
       }
 
-      ownRouteEdgesDescriptors = new List<h2Lk>();
+      ownRouteEdgesDescriptors = new List<EdgeEndRoutingData>();
       ISet<Edge> edges = new HashSet<Edge>();
       YList<Edge> innerEdges = new YList<Edge>();
       YList<Edge> crossingEdges = new YList<Edge>();
@@ -965,7 +965,7 @@ namespace zaldaNia.Layout.Partial
       EnsureRouter(layoutGraph);
       foreach (Edge crossingEdge in crossingEdges)
       {
-        h2Lk descriptor = router.CreateExtendedEdge(crossingEdge);
+        EdgeEndRoutingData descriptor = router.CreateExtendedEdge(crossingEdge);
         if (FixPorts)
         {
           bool fixSourcePort = true;
@@ -1241,7 +1241,7 @@ namespace zaldaNia.Layout.Partial
       if (ConsiderEdges && strategy is LocalClearAreaStrategy)
       {
         RectD? area = Area;
-        List<h2Lk> descriptors = new List<h2Lk>();
+        List<EdgeEndRoutingData> descriptors = new List<EdgeEndRoutingData>();
         foreach (Edge e in layoutGraph.Edges)
         {
           foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(e))

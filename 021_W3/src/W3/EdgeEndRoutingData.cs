@@ -12,7 +12,7 @@ namespace W3
 	/// Per-edge routing data: the port candidate at each end and the lengths of the first and last
 	/// segments.
 	/// </summary>
-	internal sealed class h2Lk
+	internal sealed class EdgeEndRoutingData
 	{
 		private readonly Edge edge;
 
@@ -28,7 +28,7 @@ namespace W3
 
 		private double lastSegmentLength;
 
-		internal h2Lk(Edge inEdge, LayoutPortCandidate sourcePortCandidate, LayoutPortCandidate targetPortCandidate)
+		internal EdgeEndRoutingData(Edge inEdge, LayoutPortCandidate sourcePortCandidate, LayoutPortCandidate targetPortCandidate)
 		{
 			edge = inEdge;
 			this.sourcePortCandidate = sourcePortCandidate;
@@ -113,9 +113,9 @@ namespace W3
 		/// The copy takes the resolved candidates as its base values, so overrides are folded in
 		/// and the copy has none.
 		/// </summary>
-		internal h2Lk CreateCopy()
+		internal EdgeEndRoutingData CreateCopy()
 		{
-			h2Lk obj = new h2Lk(GetEdge(), GetSourcePortCandidate(), GetTargetPortCandidate());
+			EdgeEndRoutingData obj = new EdgeEndRoutingData(GetEdge(), GetSourcePortCandidate(), GetTargetPortCandidate());
 			obj.SetFirstSegmentLength(GetFirstSegmentLength());
 			obj.SetLastSegmentLength(GetLastSegmentLength());
 			return obj;
