@@ -12,7 +12,7 @@ namespace W3
     internal sealed class AdjacencyListSorter
     {
         private readonly PlanarEmbeddingData owner;
-        private readonly pgdW treeManager;
+        private readonly GroupVisitorTree treeManager;
 
         public AdjacencyListSorter(PlanarEmbeddingData parent)
         {

@@ -14,7 +14,7 @@ namespace W3
     {
         private readonly PlanarEmbeddingData owner;
         private readonly zaldaNia.Layout.Graph.LayoutGraph layoutGraph;
-        private readonly pgdW treeManager;
+        private readonly GroupVisitorTree treeManager;
 
         public ConnectorEdgeDecomposer(PlanarEmbeddingData parent)
         {

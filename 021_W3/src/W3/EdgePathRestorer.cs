@@ -11,7 +11,7 @@ namespace W3
   {
     private readonly PlanarEmbeddingData routingGrid;
     private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-    private readonly pgdW groupHierarchy;
+    private readonly GroupVisitorTree groupHierarchy;
     private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges;
 
     public EdgePathRestorer(PlanarEmbeddingData grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)

@@ -15,7 +15,7 @@ namespace W3
   internal class G24g : zaldaNia.Layout.ILayoutAlgorithm
   {
     private readonly LayoutStageStack stageStack = new LayoutStageStack();
-    private pgdW groupHierarchy;
+    private GroupVisitorTree groupHierarchy;
     private TimeSpan maximumDuration = TimeSpan.MaxValue;
     private PlanarEmbeddingData grid;
     private zaldaNia.Layout.Graph.LayoutGraph currentGraph;
@@ -251,7 +251,7 @@ namespace W3
     /// <summary>
     /// Sets the group hierarchy to use.
     /// </summary>
-    public void B24B(pgdW hierarchy)
+    public void B24B(GroupVisitorTree hierarchy)
     {
       groupHierarchy = hierarchy;
     }

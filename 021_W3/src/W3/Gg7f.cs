@@ -10,7 +10,7 @@ namespace W3
     {
         private readonly PlanarEmbeddingData owner;
         private readonly LayoutGraph layoutGraph;
-        private readonly pgdW treeManager;
+        private readonly GroupVisitorTree treeManager;
         private wgXh pathFollower;
         private Edge nonTreeEdge;
         private Edge routedEdge;

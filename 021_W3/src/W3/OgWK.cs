@@ -13,7 +13,7 @@ namespace W3 {
     /// whenever the orthogonal graph is replaced.
     /// </summary>
     LayoutGraph graph;
-    pgdW decomposition;
+    GroupVisitorTree decomposition;
 
     PlanarizationInfo layout;
     PlanarEmbeddingData orthogonalGraph;

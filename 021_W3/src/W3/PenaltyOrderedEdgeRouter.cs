@@ -11,7 +11,7 @@ namespace W3
   internal class PenaltyOrderedEdgeRouter : u2Ut
   {
     private PlanarEmbeddingData routingGrid = null;
-    private pgdW groupHierarchy = null;
+    private GroupVisitorTree groupHierarchy = null;
 
     /// <summary>
     /// Sets the grid.
@@ -24,7 +24,7 @@ namespace W3
     /// <summary>
     /// Sets the group nodes.
     /// </summary>
-    public void T2Cz(pgdW groupNodes)
+    public void T2Cz(GroupVisitorTree groupNodes)
     {
       groupHierarchy = groupNodes;
     }

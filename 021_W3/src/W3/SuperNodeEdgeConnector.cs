@@ -11,12 +11,12 @@ namespace W3 {
   /// </summary>
   internal class SuperNodeEdgeConnector : jgdd, rgdP {
     protected LayoutGraph qg2D;
-    protected pgdW og2j;
+    protected GroupVisitorTree og2j;
     protected Lgdz ig2w;
     private readonly IMapper<Edge, Edge> originalEdges;
     private readonly YList<Edge> replacementEdges;
 
-    public SuperNodeEdgeConnector(LayoutGraph g, pgdW lg) {
+    public SuperNodeEdgeConnector(LayoutGraph g, GroupVisitorTree lg) {
       qg2D = g;
       og2j = lg;
       ig2w = og2j.Ngdi();

@@ -9,12 +9,12 @@ namespace W3 {
   /// </summary>
   internal sealed class SuperNodeEdgeSeparator {
     private readonly LayoutGraph graph;
-    private readonly pgdW decomposition;
+    private readonly GroupVisitorTree decomposition;
     private readonly SuperNodeEdgeConnector nodeHelper;
     private readonly YList<Edge> innerEdges;
     private readonly YList<Edge> outerEdgeList;
 
-    public SuperNodeEdgeSeparator(LayoutGraph lg, pgdW lv) {
+    public SuperNodeEdgeSeparator(LayoutGraph lg, GroupVisitorTree lv) {
       graph = lg;
       decomposition = lv;
       nodeHelper = new SuperNodeEdgeConnector(graph, decomposition);
@@ -40,7 +40,7 @@ namespace W3 {
     /// <param name="g">The graph to be transformed.</param>
     /// <param name="dp2">The decomposition of the graph.</param>
     /// <returns>A list of all edges of the graph that are not outer edges.</returns>
-    public static YList<Edge> Mg2a(LayoutGraph g, pgdW dp2) {
+    public static YList<Edge> Mg2a(LayoutGraph g, GroupVisitorTree dp2) {
       var ff = new SuperNodeEdgeSeparator(g, dp2);
       ff.sg29();
       ff.Ng2b();

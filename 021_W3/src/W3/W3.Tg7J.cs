@@ -15,7 +15,7 @@ namespace W3
     protected PlanarEmbeddingData data;
     protected LayoutGraph originalGraph;
     protected LayoutGraph structureGraph;
-    protected pgdW hierarchy;
+    protected GroupVisitorTree hierarchy;
 
     private readonly IMapper<Edge, Edge> structureToOriginalEdgeMap;
     private readonly IMapper<Edge, Edge> originalToStructureEdgeMap;

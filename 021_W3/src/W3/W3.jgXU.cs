@@ -13,7 +13,7 @@ namespace W3
 	{
 		private readonly PlanarEmbeddingData context;
 		private readonly LayoutGraph graph;
-		private readonly pgdW tree;
+		private readonly GroupVisitorTree tree;
 		private Edge currentEdge;
 
 		/// <summary>

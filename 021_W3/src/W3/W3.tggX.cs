@@ -14,9 +14,9 @@ namespace W3
       private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, PlanarEmbeddingData.NodeData> nodeDataMap;
       private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, PlanarEmbeddingData.EdgeData> edgeDataMap;
       private readonly r2xF nextEdgeProvider;
-      private readonly pgdW hierarchy;
+      private readonly GroupVisitorTree hierarchy;
       
-      public PlanarEmbeddingData(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW hierarchy)
+      public PlanarEmbeddingData(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree hierarchy)
       {
          // The provider only keeps a reference to this instance, so it may be created before the
          // other fields are assigned; it reads them later, when clusters are walked.
@@ -50,7 +50,7 @@ namespace W3
       }
 
       [System.Runtime.CompilerServices.SpecialName]
-      public pgdW GetHierarchy()
+      public GroupVisitorTree GetHierarchy()
       {
          return hierarchy;
       }

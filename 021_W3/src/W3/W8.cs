@@ -17,7 +17,7 @@ namespace W3
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<zaldaNia.Layout.Graph.Node> V2zh = bXdP.QXgt;
         private readonly PlanarEmbeddingData data;
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-        private readonly pgdW groupTree;
+        private readonly GroupVisitorTree groupTree;
         private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reroutedEdges;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.InsetsD>> groupNodePadding;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.InsetsD>> nodeMargins;
@@ -383,19 +383,19 @@ namespace W3
     /// <summary>
     /// Visitor tree over the group hierarchy, with a lookup from graph node to its visitor node.
     /// </summary>
-    internal class pgdW : pgdo
+    internal class GroupVisitorTree : pgdo
     {
         protected zaldaNia.Layout.Graph.LayoutGraph Igd3;
 
         // The node to visitor mapping
         protected System.Collections.Generic.IDictionary<zaldaNia.Layout.Graph.Node, fgdu> CgdY;
 
-        public pgdW()
+        public GroupVisitorTree()
         {
             CgdY = new Myk<zaldaNia.Layout.Graph.Node, fgdu>();
         }
 
-        public pgdW(zaldaNia.Layout.Graph.LayoutGraph graph) : this()
+        public GroupVisitorTree(zaldaNia.Layout.Graph.LayoutGraph graph) : this()
         {
             ogdA(graph);
         }
@@ -489,9 +489,9 @@ namespace W3
     {
         /// <param name="g">A layout graph this visitor tree is associated with</param>
         /// <returns>a new visitor tree that mirrors the group hierarchy of the graph</returns>
-        public static pgdW Agdl(zaldaNia.Layout.Graph.LayoutGraph g)
+        public static GroupVisitorTree Agdl(zaldaNia.Layout.Graph.LayoutGraph g)
         {
-            pgdW tree = new pgdW(g);
+            GroupVisitorTree tree = new GroupVisitorTree(g);
             YList<zaldaNia.Layout.Graph.Node> graphNodes = new YList<zaldaNia.Layout.Graph.Node>();
             YList<jgdO> visitorNodes = new YList<jgdO>();
             tree.ogdy(null);
@@ -1164,7 +1164,7 @@ namespace W3
     {
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
 
-        private readonly pgdW groupTree;
+        private readonly GroupVisitorTree groupTree;
 
         private readonly SuperNodeEdgeConnector hierarchy;
 
@@ -1172,7 +1172,7 @@ namespace W3
 
         private readonly YList<zaldaNia.Layout.Graph.Edge> bundleEdges;
 
-        public GroupwiseBundleFinder(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public GroupwiseBundleFinder(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
             this.graph = graph;
             groupTree = tree;
@@ -1192,7 +1192,7 @@ namespace W3
 
         /// <param name="graph">A graph to calculate arbitrary bundles in.</param>
         /// <param name="tree">Hierarchy to operate on.</param>
-        public static YList<zaldaNia.Layout.Graph.Edge> NgWr(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public static YList<zaldaNia.Layout.Graph.Edge> NgWr(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
             GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             calculator.CalculateArbitraryBundles();
@@ -1202,7 +1202,7 @@ namespace W3
 
         /// <param name="graph">A graph to calculate bundles in.</param>
         /// <param name="tree">Hierarchy to operate on.</param>
-        public static YList<zaldaNia.Layout.Graph.Edge> dgWo(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public static YList<zaldaNia.Layout.Graph.Edge> dgWo(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
             GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             calculator.CalculateBundles();
@@ -1211,7 +1211,7 @@ namespace W3
         }
 
         /// <returns>Whether there is at least one hyperedge in the supplied graph</returns>
-        public static bool lgWG(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public static bool lgWG(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
             GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             var result = calculator.CheckGroups();

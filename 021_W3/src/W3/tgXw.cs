@@ -12,9 +12,9 @@ namespace W3
     internal class tgXw : MinimumDegreeOrderer
     {
         private readonly LayoutGraph ggXJ;
-        private readonly pgdW ygXT;
+        private readonly GroupVisitorTree ygXT;
 
-        public tgXw(LayoutGraph aGraph, pgdW aTree)
+        public tgXw(LayoutGraph aGraph, GroupVisitorTree aTree)
         {
             ggXJ = aGraph;
             ygXT = aTree;

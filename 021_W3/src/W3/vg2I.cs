@@ -12,7 +12,7 @@ namespace W3 {
     /// <param name="g">The graph instance to modify.</param>
     public static void Ig2Z(PlanarEmbeddingData g, IMapper<Edge, List<EQJ>> edge2Labels, IMapper<Edge, OrthogonalLayoutEdgeDescriptor> edge2LayoutDescriptor) {
       LayoutGraph lG = g.GetGraph();
-      pgdW nD = g.GetHierarchy();
+      GroupVisitorTree nD = g.GetHierarchy();
       bool ok;
       Edge[] edges = lG.Collect_All_Edges();
       for (int i0 = 0; i0 < edges.Length; i0++) {
