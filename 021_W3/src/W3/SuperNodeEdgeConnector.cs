@@ -12,7 +12,7 @@ namespace W3 {
   internal class SuperNodeEdgeConnector : jgdd, rgdP {
     protected LayoutGraph qg2D;
     protected GroupVisitorTree og2j;
-    protected Lgdz ig2w;
+    protected MirrorTree ig2w;
     private readonly IMapper<Edge, Edge> originalEdges;
     private readonly YList<Edge> replacementEdges;
 

@@ -576,19 +576,19 @@ namespace W3
             node.Ogdq();
         }
 
-        public Lgdz Ngdi()
+        public MirrorTree Ngdi()
         {
-            return new Lgdz(this);
+            return new MirrorTree(this);
         }
 
-        public Lgdz sgdS(jgdd creator)
+        public MirrorTree sgdS(jgdd creator)
         {
-            var tree = new Lgdz(this);
+            var tree = new MirrorTree(this);
             tree.lgWW(creator);
             return tree;
         }
 
-        public void HgdD(Lgdz tree)
+        public void HgdD(MirrorTree tree)
         {
             tree.ygWd();
         }
@@ -878,14 +878,14 @@ namespace W3
         }
     }
     /// <summary>
-    /// Tree node that wraps a visitor node; parent and children are mapped through the owning Lgdz,
+    /// Tree node that wraps a visitor node; parent and children are mapped through the owning MirrorTree,
     /// so the wrapper must be linked to both.
     /// </summary>
     internal abstract class hgdF : jgdO
     {
         protected Tgda NgdC;
 
-        protected Lgdz hgd4;
+        protected MirrorTree hgd4;
 
         public Tgda vgd0()
         {
@@ -897,12 +897,12 @@ namespace W3
             NgdC = visitorNode;
         }
 
-        public Lgdz Pgds()
+        public MirrorTree Pgds()
         {
             return hgd4;
         }
 
-        public void ngd6(Lgdz tree)
+        public void ngd6(MirrorTree tree)
         {
             hgd4 = tree;
         }
@@ -944,14 +944,14 @@ namespace W3
     /// <summary>
     /// Mirror tree that maps each visitor node to a tree node made by a creator.
     /// </summary>
-    internal class Lgdz : rgdP
+    internal class MirrorTree : rgdP
     {
         protected pgdo wgW5;
 
         // Node to visitor mapping
         private readonly System.Collections.Generic.IDictionary<Tgda, jgdO> nodeMap;
 
-        public Lgdz(pgdo visitorTree)
+        public MirrorTree(pgdo visitorTree)
         {
             wgW5 = visitorTree;
             nodeMap = new Myk<Tgda, jgdO>();
@@ -996,7 +996,7 @@ namespace W3
 
         private sealed class TreeNodeMapper : ygdr
         {
-            internal TreeNodeMapper(Lgdz tree, jgdd creator)
+            internal TreeNodeMapper(MirrorTree tree, jgdd creator)
             {
                 this.tree = tree;
                 this.creator = creator;
@@ -1016,7 +1016,7 @@ namespace W3
 
             private readonly jgdd creator;
 
-            private readonly Lgdz tree;
+            private readonly MirrorTree tree;
         }
     }
     internal sealed class bgWN
