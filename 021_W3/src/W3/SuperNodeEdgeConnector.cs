@@ -38,7 +38,7 @@ namespace W3 {
     }
 
     public jgdO oNDN() {
-      return new RgW1();
+      return new BundleGroupTreeNode();
     }
 
     public jgdO ONDL() {
@@ -62,7 +62,7 @@ namespace W3 {
           throw new Exception("Replace edges by their representatives!");
         }
 
-        ((RgW1) ig2w.xgWg((Tgda) sourceNodeDescriptors.JNDm())).igWR(e);
+        ((BundleGroupTreeNode) ig2w.xgWg((Tgda) sourceNodeDescriptors.JNDm())).igWR(e);
       }
     }
 
@@ -70,14 +70,14 @@ namespace W3 {
     /// Create adjacency hulls for a specific super node.
     /// </summary>
     public void ig2x(fgdu v) {
-      ((RgW1) ig2w.xgWg(v)).PgWM(qg2D);
+      ((BundleGroupTreeNode) ig2w.xgWg(v)).PgWM(qg2D);
     }
 
     /// <summary>
     /// Removes the adjacency hulls for a specific super node.
     /// </summary>
     public void Jg28(fgdu v) {
-      ((RgW1) ig2w.xgWg(v)).lgWx(qg2D);
+      ((BundleGroupTreeNode) ig2w.xgWg(v)).lgWx(qg2D);
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ namespace W3 {
         if (node.nNDE()) {
           return;
         }
-        ((RgW1) node).PgWM(owner.qg2D);
+        ((BundleGroupTreeNode) node).PgWM(owner.qg2D);
       }
 
       internal e5z3(SuperNodeEdgeConnector owner) {
@@ -163,7 +163,7 @@ namespace W3 {
         if (node.nNDE()) {
           return;
         }
-        ((RgW1) node).lgWx(owner.qg2D);
+        ((BundleGroupTreeNode) node).lgWx(owner.qg2D);
       }
 
       internal j5z1(SuperNodeEdgeConnector owner) {

@@ -87,11 +87,11 @@ namespace W3 {
     }
 
     private sealed class OuterEdgeCollector : ygdr {
-      internal RgW1 descriptor;
+      internal BundleGroupTreeNode descriptor;
       internal YList<Edge> componentEdges;
       private readonly SuperNodeEdgeSeparator owner;
       public void jNDY(jgdO v) {
-        descriptor = (RgW1) v;
+        descriptor = (BundleGroupTreeNode) v;
         if (descriptor.nNDE()) {
           return;
         }

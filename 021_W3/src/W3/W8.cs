@@ -1095,11 +1095,11 @@ namespace W3
     /// <summary>
     /// Group tree node that owns the bundle edges created for its group.
     /// </summary>
-    internal class RgW1 : hgdF
+    internal class BundleGroupTreeNode : hgdF
     {
         protected YList<zaldaNia.Layout.Graph.Edge> JgW8;
 
-        public RgW1()
+        public BundleGroupTreeNode()
         {
             JgW8 = new YList<zaldaNia.Layout.Graph.Edge>();
         }
@@ -1272,7 +1272,7 @@ namespace W3
             /// </summary>
             public void jNDY(jgdO node)
             {
-                group = (RgW1) (node);
+                group = (BundleGroupTreeNode) (node);
                 if (group.nNDE())
                 {
                     return;
@@ -1310,7 +1310,7 @@ namespace W3
 
             internal YList<zaldaNia.Layout.Graph.Edge> bundle;
 
-            internal RgW1 group;
+            internal BundleGroupTreeNode group;
 
             private readonly GroupwiseBundleFinder owner;
         }
@@ -1324,7 +1324,7 @@ namespace W3
 
             public void jNDY(jgdO node)
             {
-                group = (RgW1) (node);
+                group = (BundleGroupTreeNode) (node);
                 if (group.nNDE())
                 {
                     return;
@@ -1344,7 +1344,7 @@ namespace W3
             /// </summary>
             internal bool result = true;
 
-            internal RgW1 group;
+            internal BundleGroupTreeNode group;
 
             private readonly GroupwiseBundleFinder owner;
         }
