@@ -12,9 +12,9 @@ namespace W3
         OrthogonalRepresentation graphInfo;
         int spacing;
         private readonly int nodeSize;
-        private readonly y2pb portData;
+        private readonly BusComponentAssigner portData;
         int maxCount;
-        public FixedSizeNodeInfo(int nodeSize, y2pb portData)
+        public FixedSizeNodeInfo(int nodeSize, BusComponentAssigner portData)
         {
             this.nodeSize = nodeSize;
             this.portData = portData;

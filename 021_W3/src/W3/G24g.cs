@@ -457,8 +457,8 @@ namespace W3
 
       vg2I.Ig2Z(grid, labelMap, clonesMap);
 
-      y2pb edgeSlotPartitioning =
-        p24V() ? new y2pb() : null;
+      BusComponentAssigner edgeSlotPartitioning =
+        p24V() ? new BusComponentAssigner() : null;
       if (edgeSlotPartitioning != null)
       {
         edgeSlotPartitioning.x2FT(clonesMap);

@@ -26,7 +26,7 @@ namespace W3
 
     public void K2KA(int value) => SetIterationCount(value);
 
-    public void w2Kd(y2pb value) => SetSettings(value);
+    public void w2Kd(BusComponentAssigner value) => SetSettings(value);
 
     public void l2HC(bool value) => SetFirstOption(value);
 

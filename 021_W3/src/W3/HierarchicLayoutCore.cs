@@ -75,9 +75,9 @@ namespace W3
     private zaldaNia.Utils.IMapper<Node, GridPair> gridOffsets;
     private int subdivision;
     private readonly int gridSpacing;
-    private readonly y2pb edgeDataProvider;
+    private readonly BusComponentAssigner edgeDataProvider;
 
-    public ScaledGridDescriptor(int gridSpacing, y2pb edgeDataProvider)
+    public ScaledGridDescriptor(int gridSpacing, BusComponentAssigner edgeDataProvider)
     {
       this.gridSpacing = gridSpacing;
       this.edgeDataProvider = edgeDataProvider;

@@ -24,7 +24,7 @@ namespace W3
 		}
 
 		[SpecialName]
-		public void jNiH(y2pb value)
+		public void jNiH(BusComponentAssigner value)
 		{
 		}
 

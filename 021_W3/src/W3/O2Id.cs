@@ -56,7 +56,7 @@ namespace W3
 		
 		private CycleSubstructureToolkit cycleHandler;
 		
-		private y2pb groupingHandler;
+		private BusComponentAssigner groupingHandler;
 		
 		private readonly LayoutStageStack stageStack;
 		
@@ -1087,12 +1087,12 @@ namespace W3
 			cycleHandler = value;
 		}
 		
-		public y2pb M2Zh()
+		public BusComponentAssigner M2Zh()
 		{
 			return groupingHandler;
 		}
 		
-		public void V2ZV(y2pb value)
+		public void V2ZV(BusComponentAssigner value)
 		{
 			groupingHandler = value;
 		}

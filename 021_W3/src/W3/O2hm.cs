@@ -6,13 +6,13 @@ namespace W3
     internal interface O2hm
     {
         /// <summary>
-        /// Setters for a PlanarizationInfo, a y2pb and an int; dNiK returns a PlanarizationInfo.
+        /// Setters for a PlanarizationInfo, a BusComponentAssigner and an int; dNiK returns a PlanarizationInfo.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
         void eNin(PlanarizationInfo value);
 
         [System.Runtime.CompilerServices.SpecialName]
-        void jNiH(y2pb value);
+        void jNiH(BusComponentAssigner value);
 
         [System.Runtime.CompilerServices.SpecialName]
         void ENiv(int value);

@@ -24,7 +24,7 @@ namespace W3 {
     LayoutAbortController abortController;
     int subgraphAlgorithm;
     bool improveRoutes;
-    y2pb labelHandler;
+    BusComponentAssigner labelHandler;
 
     /// <summary>
     /// long.MaxValue means no time limit; CanImproveRoutes then never skips route improvement
@@ -280,11 +280,11 @@ namespace W3 {
       removedEdges = slo.nND1();
     }
 
-    public y2pb Lg2W() {
+    public BusComponentAssigner Lg2W() {
       return labelHandler;
     }
 
-    public void Ag22(y2pb value) {
+    public void Ag22(BusComponentAssigner value) {
       labelHandler = value;
     }
   }

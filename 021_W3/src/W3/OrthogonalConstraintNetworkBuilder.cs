@@ -22,7 +22,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	protected MarkableRepresentation x29J;
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
-	private readonly y2pb groupingData;
+	private readonly BusComponentAssigner groupingData;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, OrthogonalConstraintNetworkBuilder.A56R> S29H;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> C29K;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> S29b;
@@ -44,7 +44,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// gridDistance must be at least 1, and nodeModel must be one of the values B29W accepts. Both
 	/// cases throw ArgumentException otherwise.
 	/// </summary>
-	public OrthogonalConstraintNetworkBuilder(OrthogonalRepresentation representation, short nodeModel, int gridDistance, y2pb grouping)
+	public OrthogonalConstraintNetworkBuilder(OrthogonalRepresentation representation, short nodeModel, int gridDistance, BusComponentAssigner grouping)
 	{
 		f29S = representation.GetGraph();
 		s29D = representation;
@@ -1179,10 +1179,10 @@ internal class OrthogonalConstraintNetworkBuilder
 	{
 		private readonly OrthogonalConstraintNetworkBuilder.Slot[] firstSlots;
 		private readonly OrthogonalConstraintNetworkBuilder.Slot[] secondSlots;
-		private readonly y2pb groupData;
+		private readonly BusComponentAssigner groupData;
 		private readonly IList<OrthogonalConstraintNetworkBuilder.SlotGroup> groups;
 
-		internal SideSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> firstEdges, zaldaNia.Layout.Graph.Edge centralEdge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> secondEdges, y2pb grouping, PlanarEmbedding structure)
+		internal SideSlots(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> firstEdges, zaldaNia.Layout.Graph.Edge centralEdge, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> secondEdges, BusComponentAssigner grouping, PlanarEmbedding structure)
 		{
 			groupData = grouping;
 			groups = new List<OrthogonalConstraintNetworkBuilder.SlotGroup>();

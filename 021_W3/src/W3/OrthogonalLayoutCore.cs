@@ -639,8 +639,8 @@ namespace W3
             graph.Context.AddItemData(EdgeDescriptorDataKey, temporaryEdgeDescriptorMap);
 
             var originalDirectedMap = graph.Context.GetItemData(DirectedDataKey);
-            y2pb layouterPortAssignment =
-                (IsUsingExistingLayout() || !GetPortAssignmentEnabled()) ? null : new y2pb();
+            BusComponentAssigner layouterPortAssignment =
+                (IsUsingExistingLayout() || !GetPortAssignmentEnabled()) ? null : new BusComponentAssigner();
 
             if (layouterPortAssignment != null)
             {

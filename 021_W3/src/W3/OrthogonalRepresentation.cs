@@ -369,7 +369,7 @@ namespace W3
         /// target, with parallel edges added in. For straight edges, half the parallel count
         /// (rounded up) goes to both sides, so 3 parallel edges add 2 to each.
         /// </summary>
-        public int[][] GetSideEdgeCounts(Node node, y2pb parallelEdgesTool)
+        public int[][] GetSideEdgeCounts(Node node, BusComponentAssigner parallelEdgesTool)
         {
             int[][] array =
             {

@@ -45,7 +45,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     /// </summary>
     protected zaldaNia.Layout.Graph.LayoutAbortController F2aK;
 
-    private y2pb costFactorProvider;
+    private BusComponentAssigner costFactorProvider;
 
     private bool balanceSingleEdgeBends;
 
@@ -61,13 +61,13 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public y2pb b2aX()
+    public BusComponentAssigner b2aX()
     {
         return costFactorProvider;
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public void F2a5(y2pb value)
+    public void F2a5(BusComponentAssigner value)
     {
         costFactorProvider = value;
     }

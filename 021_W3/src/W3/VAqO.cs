@@ -933,7 +933,7 @@ namespace W3
 
 		private bool firstOption;
 
-		private y2pb settings;
+		private BusComponentAssigner settings;
 
 		private bool secondOption;
 
@@ -964,13 +964,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public y2pb GetSettings()
+		public BusComponentAssigner GetSettings()
 		{
 			return settings;
 		}
 
 		[SpecialName]
-		public void SetSettings(y2pb a)
+		public void SetSettings(BusComponentAssigner a)
 		{
 			settings = a;
 		}

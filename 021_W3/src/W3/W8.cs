@@ -26,7 +26,7 @@ namespace W3
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> edgeGroups;
         private B2x6 paddingListener;
         private B2x6 marginListener;
-        private y2pb listener;
+        private BusComponentAssigner listener;
 
         private PlanarizationInfo router;
 
@@ -56,7 +56,7 @@ namespace W3
             groupTree = data.GetHierarchy();
         }
 
-        public void jNiH(y2pb value)
+        public void jNiH(BusComponentAssigner value)
         {
             listener = value;
         }

@@ -41,7 +41,7 @@ namespace W3 {
         public void o2uT(short value) {
             mode = value;
         }
-        public void jNiH(y2pb value) {
+        public void jNiH(BusComponentAssigner value) {
         }
         /// <summary>
         /// Must be called before fNib, which reads both the original graph and its planarization

@@ -32,7 +32,7 @@ namespace W3
 		private y2cu preprocessor;
 		private e2tQ tracker;
 		private CycleSubstructureToolkit monitor;
-		private y2pb postprocessor;
+		private BusComponentAssigner postprocessor;
 		public s2io(zaldaNia.Layout.OrientationStage stage)
 		{
 			N2SK = new I2U7();
@@ -244,12 +244,12 @@ namespace W3
 			monitor = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public y2pb G2SS()
+		public BusComponentAssigner G2SS()
 		{
 			return postprocessor;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void H2SD(y2pb value)
+		public void H2SD(BusComponentAssigner value)
 		{
 			postprocessor = value;
 		}

@@ -567,10 +567,10 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     orthogonalLayout.c2Zq(null);
                 }
-                y2pb parallelRoutes = null;
+                BusComponentAssigner parallelRoutes = null;
                 if (strict && !FromSketchMode && PreferParallelRoutes)
                 {
-                    parallelRoutes = new y2pb();
+                    parallelRoutes = new BusComponentAssigner();
                     parallelRoutes.x2FT(descriptors);
                     parallelRoutes.E2pt(graph);
                     orthogonalLayout.V2ZV(parallelRoutes);

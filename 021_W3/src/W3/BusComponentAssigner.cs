@@ -11,7 +11,7 @@ namespace W3
 	/// <summary>
 	/// Helper class that handles assigning the graph components to the computed bus objects.
 	/// </summary>
-	internal sealed class y2pb : B2x6
+	internal sealed class BusComponentAssigner : B2x6
 	{
 		// maps edges to the bundle they belong to
 		private IMapper<Edge, PathSegment> edgeToBus;
@@ -43,7 +43,7 @@ namespace W3
 		/// <summary>
 		/// Creates a new instance of this helper class.
 		/// </summary>
-		public y2pb()
+		public BusComponentAssigner()
 		{
 			labelLocations = new Myk<EQJ, PointD>();
 		}
@@ -2525,15 +2525,15 @@ namespace W3
 			*/
 			private RectD ComputeLocalBusBounds(LineSegment[] segments)
 			{
-				y2qw orientationSegment1 = y2pb.F2FG(segments[1]);
-				y2qw orientationSegment2 = y2pb.F2FG(segments[3]);
+				y2qw orientationSegment1 = BusComponentAssigner.F2FG(segments[1]);
+				y2qw orientationSegment2 = BusComponentAssigner.F2FG(segments[3]);
 
 				// Only equal orientations of segments 1 and 3 form a local bus. Otherwise the
 				// curve bounds are used.
 				if (orientationSegment1 == orientationSegment2)
 				{
 					//local bus
-					y2qw edgeOrientation = y2pb.F2FG(segments[0]);
+					y2qw edgeOrientation = BusComponentAssigner.F2FG(segments[0]);
 
 					PointD position;
 
@@ -2599,18 +2599,18 @@ namespace W3
 
 					if (edgeOrientation.J2q6())
 					{
-						width = y2pb.z2FQ(segments[1]);
-						height = y2pb.z2FQ(segments[2]);
+						width = BusComponentAssigner.z2FQ(segments[1]);
+						height = BusComponentAssigner.z2FQ(segments[2]);
 						NewPosition = new PointD(segments[1].FirstEndPoint.X, segments[3].FirstEndPoint.Y);
 					}
 					else
 					{
-						height = y2pb.z2FQ(segments[1]);
-						width = y2pb.z2FQ(segments[2]);
+						height = BusComponentAssigner.z2FQ(segments[1]);
+						width = BusComponentAssigner.z2FQ(segments[2]);
 						NewPosition = new PointD(segments[3].FirstEndPoint.X, segments[1].FirstEndPoint.Y);
 					}
 					// Offset is the length of segment 1, which is how far the back moves.
-					Offset = y2pb.z2FQ(segments[1]);
+					Offset = BusComponentAssigner.z2FQ(segments[1]);
 					return new RectD(position, new SizeD(width, height));
 				}
 				else
@@ -2622,8 +2622,8 @@ namespace W3
 
 			private RectD ComputeCurveBounds(LineSegment[] segments)
 			{
-				double width = y2pb.z2FQ(segments[1]);
-				double height = y2pb.z2FQ(segments[3]);
+				double width = BusComponentAssigner.z2FQ(segments[1]);
+				double height = BusComponentAssigner.z2FQ(segments[3]);
 
 				// The lengths are compared exactly. With equal lengths NewPosition stays unset, so
 				// ApplySweeper drops the detour.
@@ -2632,7 +2632,7 @@ namespace W3
 				// part is taken from the far end.
 				bool reversed = width > height;
 
-				y2qw orientationSegment1 = y2pb.F2FG(segments[0]);
+				y2qw orientationSegment1 = BusComponentAssigner.F2FG(segments[0]);
 
 				PointD position;
 
@@ -2700,7 +2700,7 @@ namespace W3
 					// The smaller of the two legs bounds the area swept, and it is also the
 					// offset. For example, legs of 10 and 30 give an offset of 10.
 					fullWidth = Math.Min(width, height);
-					fullHeight = y2pb.z2FQ(segments[2]);
+					fullHeight = BusComponentAssigner.z2FQ(segments[2]);
 					if (!equalLength)
 					{
 						NewPosition = reversed ? new PointD(segments[3].SecondEndPoint.X, segments[1].SecondEndPoint.Y) : new PointD(segments[1].FirstEndPoint.X, segments[3].FirstEndPoint.Y);
@@ -2709,7 +2709,7 @@ namespace W3
 				}
 				else
 				{
-					fullWidth = y2pb.z2FQ(segments[2]);
+					fullWidth = BusComponentAssigner.z2FQ(segments[2]);
 					fullHeight = Math.Min(width, height);
 					if (!equalLength)
 					{
