@@ -310,7 +310,7 @@ namespace W3
 
   internal sealed class SimpleMinCostFlowSolver : q2HH
   {
-    public int XNSc(LayoutGraph graph, Node source, Node sink, IMapper<Edge, int>  costs, IMapper<Edge, int> flow, int supply,  List<a2KJ> groups, List<List<a2KJ>> groupCycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
+    public int XNSc(LayoutGraph graph, Node source, Node sink, IMapper<Edge, int>  costs, IMapper<Edge, int> flow, int supply,  List<SharedCapacityEdges> groups, List<List<SharedCapacityEdges>> groupCycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
     {
       var supplyProvider = new SupplyProvider();
       supplyProvider.Source = source;
@@ -322,7 +322,7 @@ namespace W3
       IMapper<Edge, int> capacities = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
       for (int index = 0; index < groups.Count; ++index)
       {
-        a2KJ group = groups[index];
+        SharedCapacityEdges group = groups[index];
         Edge[] edgeArray = group.c2Ka();
         capacities[edgeArray[0]] = group.J2KU();
         for (int i = 1; i < edgeArray.Length; ++i)
@@ -368,18 +368,18 @@ namespace W3
     private int[] distances;
     private int[] potentials;
     private int[] flows;
-    private a2KJ[] edgeGroups;
+    private SharedCapacityEdges[] edgeGroups;
     private int edgeCount;
     private int nodeCount;
     private aNm queue;
     private List<Node> settledNodes;
-    private List<List<a2KJ>> groupCycles;
+    private List<List<SharedCapacityEdges>> groupCycles;
     private Edge[] successors;
     private Edge[] predecessors;
     private Edge[][] intervalStarts;
     private Edge[][] intervalEnds;
 
-    public int XNSc(LayoutGraph layoutGraph, Node source, Node sink, IMapper<Edge, int> edgeCosts, IMapper<Edge, int> flow, int supply, List<a2KJ> groups, List<List<a2KJ>> cycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
+    public int XNSc(LayoutGraph layoutGraph, Node source, Node sink, IMapper<Edge, int> edgeCosts, IMapper<Edge, int> flow, int supply, List<SharedCapacityEdges> groups, List<List<SharedCapacityEdges>> cycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
     {
       // Any exception, including an interval overflow or a negative capacity, makes the call rerun
       // with the group-collapsing solver. Partial state from the failed attempt is discarded.
@@ -394,7 +394,7 @@ namespace W3
       }
     }
 
-    private int Solve(LayoutGraph layoutGraph, Node source, Node sink, IMapper<Edge, int> edgeCosts, IMapper<Edge, int> flow, int supply, List<a2KJ> groups, List<List<a2KJ>> cycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
+    private int Solve(LayoutGraph layoutGraph, Node source, Node sink, IMapper<Edge, int> edgeCosts, IMapper<Edge, int> flow, int supply, List<SharedCapacityEdges> groups, List<List<SharedCapacityEdges>> cycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
     {
       edgeCount = layoutGraph.Edges.Count;
       nodeCount = layoutGraph.Nodes.Count;
@@ -402,7 +402,7 @@ namespace W3
       capacities = new int[edgeCount];
       costs = new int[edgeCount];
       distances = new int[nodeCount];
-      edgeGroups = new a2KJ[edgeCount];
+      edgeGroups = new SharedCapacityEdges[edgeCount];
       potentials = new int[nodeCount];
       flows = new int[edgeCount];
       object[] pathEdges = new object[nodeCount];
@@ -419,7 +419,7 @@ namespace W3
       queue = new NodeBucketQueue(layoutGraph);
       for (int groupIndex = 0; groupIndex < groups.Count; groupIndex++)
       {
-        a2KJ group = groups[groupIndex];
+        SharedCapacityEdges group = groups[groupIndex];
         foreach (Edge edge in group.d2KK())
         {
           int index = edge.Index;
@@ -618,7 +618,7 @@ namespace W3
     {
       for (var cycleIndex = 0; cycleIndex < groupCycles.Count; cycleIndex++)
       {
-        List<a2KJ> cycle = groupCycles[cycleIndex];
+        List<SharedCapacityEdges> cycle = groupCycles[cycleIndex];
         if (cycle.Count == 0)
           continue;
 
@@ -701,7 +701,7 @@ namespace W3
     /// </summary>
     private Edge GetPartnerEdge(Edge edge)
     {
-      a2KJ group = edgeGroups[edge.Index];
+      SharedCapacityEdges group = edgeGroups[edge.Index];
       var groupEdges = group.c2Ka();
       return !ReferenceEquals(groupEdges[0], edge) ? groupEdges[0] : groupEdges[1];
     }

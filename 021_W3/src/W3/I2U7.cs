@@ -2,7 +2,7 @@ namespace W3
 {
 	internal class I2U7 : q2HH
 	{
-		protected a2KJ[] edgeGroups;
+		protected SharedCapacityEdges[] edgeGroups;
 		private zaldaNia.Layout.Graph.LayoutGraph graph;
 		private int[] capacities;
 		private int[] costValues;
@@ -23,7 +23,7 @@ namespace W3
 		internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costMap;
 		internal ShortestPathHeapEntry[] queueItems;
 		private zaldaNia.Layout.Graph.LayoutAbortController abortController;
-		public int XNSc(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node sink, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowResult, int flowValue, System.Collections.Generic.List<a2KJ> groups, System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> groupSets, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> successors, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> predecessors)
+		public int XNSc(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node sink, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowResult, int flowValue, System.Collections.Generic.List<SharedCapacityEdges> groups, System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> groupSets, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> successors, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> predecessors)
 		{
 			// A predecessor link that is not an edge aborts this solver, and the same inputs are
 			// handed to SimpleMinCostFlowSolver instead.
@@ -38,7 +38,7 @@ namespace W3
 			}
 		}
 		
-		protected int Solve(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node sink, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowResult, int flowValue, System.Collections.Generic.List<a2KJ> groups, System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> groupSets, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> successors, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> predecessors)
+		protected int Solve(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node sink, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowResult, int flowValue, System.Collections.Generic.List<SharedCapacityEdges> groups, System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> groupSets, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> successors, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> predecessors)
 		{
 			requiredFlow = flowValue;
 			sourceNode = source;
@@ -56,14 +56,14 @@ namespace W3
 			previousEdges = new zaldaNia.Layout.Graph.Edge[edgeCount];
 			nextEdges = new zaldaNia.Layout.Graph.Edge[edgeCount];
 			costMap = costs;
-			edgeGroups = new a2KJ[edgeCount];
+			edgeGroups = new SharedCapacityEdges[edgeCount];
 			settledNodes = new System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>(graph.Nodes.Count);
 			queue = new BinaryHeap(nodeCount);
 			abortController = this.graph.Context.LayoutAbortController;
 			int totalCost, conflicts;
 			for (int groupIndex = 0; groupIndex < groups.Count; groupIndex++)
 			{
-				a2KJ group = groups[groupIndex];
+				SharedCapacityEdges group = groups[groupIndex];
 				foreach (zaldaNia.Layout.Graph.Edge edge in group.d2KK())
 				{
 					int edgeIndex = edge.Index;
@@ -95,13 +95,13 @@ namespace W3
 				conflicts = 0;
 				for (int setIndex = 0; setIndex < groupSets.Count; setIndex++)
 				{
-					System.Collections.Generic.List<a2KJ> groupSet = groupSets[setIndex];
+					System.Collections.Generic.List<SharedCapacityEdges> groupSet = groupSets[setIndex];
 					bool resolved = false;
 					int firstLengthSum = 0;
 					int secondLengthSum = 0;
 					for (int groupIndex = 0; groupIndex < groupSet.Count; groupIndex++)
 					{
-						a2KJ group = groupSet[groupIndex];
+						SharedCapacityEdges group = groupSet[groupIndex];
 						// A group with flow on both of its f2Kh edges counts as a conflict that
 						// must be broken by blocking one branch.
 						if (flow[group.f2Kh[0].Index] == 1 && flow[group.f2Kh[1].Index] == 1)
@@ -150,7 +150,7 @@ namespace W3
 					{
 						for (int groupIndex = 0; groupIndex < groupSet.Count; groupIndex++)
 						{
-							a2KJ group = groupSet[groupIndex];
+							SharedCapacityEdges group = groupSet[groupIndex];
 							if (flow[group.f2Kh[0].Index] == 1 && flow[group.f2Kh[1].Index] == 1)
 							{
 								if (secondLengthSum < firstLengthSum)
@@ -179,7 +179,7 @@ namespace W3
 		/// Zeroes capacities along the flow-carrying successor chain from the first f2Kh edge and
 		/// from the successor of the second.
 		/// </summary>
-		protected void BlockBothBranches(a2KJ group)
+		protected void BlockBothBranches(SharedCapacityEdges group)
 		{
 			zaldaNia.Layout.Graph.Edge edge = group.f2Kh[0];
 			while (flow[edge.Index] == 1)
@@ -199,7 +199,7 @@ namespace W3
 		/// Zeroes capacities forward from the first f2Kh edge and backward through its predecessors
 		/// while they carry flow, so the next pass cannot reuse that branch.
 		/// </summary>
-		protected void BlockFirstBranch(a2KJ group)
+		protected void BlockFirstBranch(SharedCapacityEdges group)
 		{
 			zaldaNia.Layout.Graph.Edge edge = group.f2Kh[0];
 			while (flow[edge.Index] == 1)
@@ -215,7 +215,7 @@ namespace W3
 			}
 		}
 		
-		protected void BlockSecondBranch(a2KJ group)
+		protected void BlockSecondBranch(SharedCapacityEdges group)
 		{
 			zaldaNia.Layout.Graph.Edge edge = group.f2Kh[1];
 			while (flow[edge.Index] == 1)

@@ -534,7 +534,7 @@ namespace W3
 
     internal interface IFlowSolver
     {
-        int Solve(LayoutGraph graph, Node source, Node target, IMapper<Edge, int> capacities, IMapper<Edge, int> costs, int limit, List<a2KJ> path, List<List<a2KJ>> paths, IMapper<Edge, Edge> forwardEdges, IMapper<Edge, Edge> backwardEdges);
+        int Solve(LayoutGraph graph, Node source, Node target, IMapper<Edge, int> capacities, IMapper<Edge, int> costs, int limit, List<SharedCapacityEdges> path, List<List<SharedCapacityEdges>> paths, IMapper<Edge, Edge> forwardEdges, IMapper<Edge, Edge> backwardEdges);
     }
 
     internal interface IEdgeMapper

@@ -578,8 +578,8 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     {
         zaldaNia.Layout.Graph.LayoutGraph network = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> costs = network.CreateEdgeDataMap<int>();
-        System.Collections.Generic.List<a2KJ> constraints = new System.Collections.Generic.List<a2KJ>();
-        System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> nodeConstraints = new System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>>();
+        System.Collections.Generic.List<SharedCapacityEdges> constraints = new System.Collections.Generic.List<SharedCapacityEdges>();
+        System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> nodeConstraints = new System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>>();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> labels = network.CreateNodeDataMap<string>();
         zaldaNia.Layout.Graph.Node[] terminals = new zaldaNia.Layout.Graph.Node[2];
         int totalSupply = jNSB(network, costs, constraints, terminals, labels, nodeConstraints);
@@ -1025,7 +1025,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     /// Creates the flow network and sets capacity constraints.
     /// </summary>
     /// <returns>The total supply of the source terminal.</returns>
-    protected virtual int jNSB(zaldaNia.Layout.Graph.LayoutGraph network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeightMap, System.Collections.Generic.List<a2KJ> constraintList, zaldaNia.Layout.Graph.Node[] terminals, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> nodeLabelMap, System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> nodeConstraintList)
+    protected virtual int jNSB(zaldaNia.Layout.Graph.LayoutGraph network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeightMap, System.Collections.Generic.List<SharedCapacityEdges> constraintList, zaldaNia.Layout.Graph.Node[] terminals, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> nodeLabelMap, System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> nodeConstraintList)
     {
         N2ai = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         G2aD = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
@@ -1055,7 +1055,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             {
                 zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source, nodeVertex);
                 edgeWeightMap[supplyEdge] = r2aT;
-                constraintList.Add(new a2KJ(supplyEdge, 4 - node.InDegree));
+                constraintList.Add(new SharedCapacityEdges(supplyEdge, 4 - node.InDegree));
                 totalSupply += 4 - node.InDegree;
             }
             // A node with more than four incident edges cannot give every angle a quarter turn, so
@@ -1064,7 +1064,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             {
                 zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(nodeVertex, sink);
                 edgeWeightMap[demandEdge] = r2aT;
-                constraintList.Add(new a2KJ(demandEdge, node.InDegree - 4));
+                constraintList.Add(new SharedCapacityEdges(demandEdge, node.InDegree - 4));
             }
         }
         int faceIndex = 0;
@@ -1078,14 +1078,14 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             {
                 zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source, faceVertex);
                 edgeWeightMap[supplyEdge] = r2aT;
-                constraintList.Add(new a2KJ(supplyEdge, 4 - face.GetEdges().Count));
+                constraintList.Add(new SharedCapacityEdges(supplyEdge, 4 - face.GetEdges().Count));
                 totalSupply += 4 - face.GetEdges().Count;
             }
             if (face.GetEdges().Count > 4 && K2aO.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[demandEdge] = r2aT;
-                constraintList.Add(new a2KJ(demandEdge, face.GetEdges().Count - 4));
+                constraintList.Add(new SharedCapacityEdges(demandEdge, face.GetEdges().Count - 4));
             }
             // The outer face always drains count + 4 units to the sink, whatever its size. For
             // example, an outer face bounded by 6 edges takes 10.
@@ -1093,7 +1093,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             {
                 zaldaNia.Layout.Graph.Edge outerEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[outerEdge] = r2aT;
-                constraintList.Add(new a2KJ(outerEdge, face.GetEdges().Count + 4));
+                constraintList.Add(new SharedCapacityEdges(outerEdge, face.GetEdges().Count + 4));
             }
             faceVertices[face] = faceVertex;
         }
@@ -1113,11 +1113,11 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
                     // node gets 3, so that together with the +1 in JNSC an angle never exceeds 4.
                     if (K2aO.IsOriginal(faceEdge.Source))
                     {
-                        constraintList.Add(new a2KJ(angleEdge, 0));
+                        constraintList.Add(new SharedCapacityEdges(angleEdge, 0));
                     }
                     else
                     {
-                        constraintList.Add(new a2KJ(angleEdge, 3));
+                        constraintList.Add(new SharedCapacityEdges(angleEdge, 3));
                     }
                     N2ai[faceEdge] = angleEdge;
                 }
@@ -1128,7 +1128,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
                 m2ar[faceEdge] = bendEdge;
                 // Bend arcs are effectively unbounded. The 10000 only acts as a cap, and the cost
                 // from GetEdgeCost is what keeps the number of bends low.
-                constraintList.Add(new a2KJ(bendEdge, 10000));
+                constraintList.Add(new SharedCapacityEdges(bendEdge, 10000));
             }
         }
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> angleVertices = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
@@ -1155,7 +1155,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
                 angleVertices[cursor.Current] = angleVertex;
                 zaldaNia.Layout.Graph.Edge angleEdge = network.CreateEdge(angleVertex, nodeVertex);
                 edgeWeightMap[angleEdge] = r2aT;
-                constraintList.Add(new a2KJ(angleEdge, 1));
+                constraintList.Add(new SharedCapacityEdges(angleEdge, 1));
                 G2aD[cursor.Current] = angleEdge;
                 cursor.Next();
             }
@@ -1166,7 +1166,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             zaldaNia.Layout.Graph.Edge firstLeft = null;
             zaldaNia.Layout.Graph.Edge lastRight = null;
             zaldaNia.Layout.Graph.Edge firstRight = null;
-            System.Collections.Generic.List<a2KJ> angleConstraints = new System.Collections.Generic.List<a2KJ>();
+            System.Collections.Generic.List<SharedCapacityEdges> angleConstraints = new System.Collections.Generic.List<SharedCapacityEdges>();
             // The cursor is advanced before it is read, so each pass pairs an edge with its
             // predecessor in the cyclic order. The first pass therefore pairs the first edge with
             // the one after it.
@@ -1213,7 +1213,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
                 }
                 // The left and right arcs of the same edge pair share one constraint of value 1,
                 // which goes both into the global list and into this node's own group.
-                a2KJ constraint = new a2KJ(1);
+                SharedCapacityEdges constraint = new SharedCapacityEdges(1);
                 constraint.m2KT(rightEdge);
                 constraint.m2KT(leftEdge);
                 constraintList.Add(constraint);
@@ -1236,7 +1236,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     /// Solves the min-cost flow problem and stores the bends of each edge and the angle at its source.
     /// Returns the objective value of the solution of the min-cost flow problem.
     /// </summary>
-    protected virtual double JNSC(zaldaNia.Layout.Graph.LayoutGraph network, int totalEdgeLength, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeightMap, zaldaNia.Layout.Graph.Node[] terminals, System.Collections.Generic.List<a2KJ> constraintList, System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> nodeConstraintList, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> nodeLabels)
+    protected virtual double JNSC(zaldaNia.Layout.Graph.LayoutGraph network, int totalEdgeLength, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeightMap, zaldaNia.Layout.Graph.Node[] terminals, System.Collections.Generic.List<SharedCapacityEdges> constraintList, System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> nodeConstraintList, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> nodeLabels)
     {
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flow = network.CreateEdgeDataMap<int>();
         double result = -1.0;

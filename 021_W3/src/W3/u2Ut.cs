@@ -154,7 +154,7 @@ namespace W3
 		/// <summary>
 		/// Returns the total supply pushed from source S, which the solver must route to sink T.
 		/// </summary>
-		protected override int jNSB(zaldaNia.Layout.Graph.LayoutGraph network,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,System.Collections.Generic.List<a2KJ> networkEdges,zaldaNia.Layout.Graph.Node[] terminals,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames,System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> cycles)
+		protected override int jNSB(zaldaNia.Layout.Graph.LayoutGraph network,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,System.Collections.Generic.List<SharedCapacityEdges> networkEdges,zaldaNia.Layout.Graph.Node[] terminals,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames,System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> cycles)
 		{
 			N2ai = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			G2aD = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
@@ -235,7 +235,7 @@ namespace W3
 							portNodes[index] = network.CreateNode();
 							zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,portNodes[index]);
 							costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
-							networkEdges.Add(new a2KJ(supplyEdge,1));
+							networkEdges.Add(new SharedCapacityEdges(supplyEdge,1));
 							supply++;
 							edgeToPortNode[outEdge] = portNodes[index];
 							index++;
@@ -255,13 +255,13 @@ namespace W3
 							{
 								zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,portNodes[j]);
 								costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
-								networkEdges.Add(new a2KJ(supplyEdge,2));
+								networkEdges.Add(new SharedCapacityEdges(supplyEdge,2));
 								supply += 2;
 							}
 							edge = K2aO.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 						}
 						zaldaNia.Layout.Graph.Edge linkEdge = network.CreateEdge(portNodes[1],portNodes[0]);
-						networkEdges.Add(new a2KJ(linkEdge,1));
+						networkEdges.Add(new SharedCapacityEdges(linkEdge,1));
 						firstStairEdges[node] = firstEdge;
 					}
 				}
@@ -282,10 +282,10 @@ namespace W3
 							zaldaNia.Layout.Graph.Node stairNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Edge inEdge = network.CreateEdge(stairNode,vertexNode);
 							costs[inEdge] = stair.GetCost().GetValueOrDefault();
-							networkEdges.Add(new a2KJ(inEdge,node.InDegree));
+							networkEdges.Add(new SharedCapacityEdges(inEdge,node.InDegree));
 							zaldaNia.Layout.Graph.Edge outEdge = network.CreateEdge(vertexNode,stairNode);
 							costs[outEdge] = stair.GetCost().GetValueOrDefault();
-							networkEdges.Add(new a2KJ(outEdge,3));
+							networkEdges.Add(new SharedCapacityEdges(outEdge,3));
 							// The difference between a stair's two counts is its supply (when
 							// positive) or demand (when negative), and it is taken off the
 							// vertex's own balance to keep the totals equal.
@@ -295,14 +295,14 @@ namespace W3
 							{
 								zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,stairNode);
 								costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
-								networkEdges.Add(new a2KJ(supplyEdge,excess));
+								networkEdges.Add(new SharedCapacityEdges(supplyEdge,excess));
 								supply += excess;
 							}
 							else if (excess < 0)
 							{
 								zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(stairNode,sink);
 								costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
-								networkEdges.Add(new a2KJ(demandEdge,-excess));
+								networkEdges.Add(new SharedCapacityEdges(demandEdge,-excess));
 							}
 							// The first edge of a stair sequence keeps its earlier port; the rest
 							// share the stair node.
@@ -323,14 +323,14 @@ namespace W3
 					{
 						zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,vertexNode);
 						costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
-						networkEdges.Add(new a2KJ(supplyEdge,balance));
+						networkEdges.Add(new SharedCapacityEdges(supplyEdge,balance));
 						supply += balance;
 					}
 					if (balance < 0)
 					{
 						zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(vertexNode,sink);
 						costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
-						networkEdges.Add(new a2KJ(demandEdge,-balance));
+						networkEdges.Add(new SharedCapacityEdges(demandEdge,-balance));
 					}
 				}
 			}
@@ -345,20 +345,20 @@ namespace W3
 				{
 					zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,faceNode);
 					costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
-					networkEdges.Add(new a2KJ(supplyEdge,4 - face.GetEdges().Count));
+					networkEdges.Add(new SharedCapacityEdges(supplyEdge,4 - face.GetEdges().Count));
 					supply += 4 - face.GetEdges().Count;
 				}
 				if (face.GetEdges().Count > 4 && !(K2aO.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceNode,sink);
 					costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
-					networkEdges.Add(new a2KJ(demandEdge,face.GetEdges().Count - 4));
+					networkEdges.Add(new SharedCapacityEdges(demandEdge,face.GetEdges().Count - 4));
 				}
 				if (K2aO.GetOuterFace() == face)
 				{
 					zaldaNia.Layout.Graph.Edge outerDemandEdge = network.CreateEdge(faceNode,sink);
 					costs[outerDemandEdge] = OrthogonalShapeFlowSolver.r2aT;
-					networkEdges.Add(new a2KJ(outerDemandEdge,face.GetEdges().Count + 4));
+					networkEdges.Add(new SharedCapacityEdges(outerDemandEdge,face.GetEdges().Count + 4));
 				}
 				faceNodes[face] = faceNode;
 			}
@@ -374,7 +374,7 @@ namespace W3
 					zaldaNia.Layout.Graph.Edge dualEdge = network.CreateEdge(faceNode,oppositeFaceNode);
 					costs[dualEdge] = I2U4[faceEdge];
 					m2ar[faceEdge] = dualEdge;
-					networkEdges.Add(new a2KJ(dualEdge,int.MaxValue));
+					networkEdges.Add(new SharedCapacityEdges(dualEdge,int.MaxValue));
 					zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[faceEdge];
 					zaldaNia.Layout.Graph.Edge portEdge = network.CreateEdge(portNode,faceNode);
 					costs[portEdge] = OrthogonalShapeFlowSolver.r2aT;
@@ -382,11 +382,11 @@ namespace W3
 					// angle flow.
 					if (K2aO.IsOriginal(faceEdge.Source))
 					{
-						networkEdges.Add(new a2KJ(portEdge,0));
+						networkEdges.Add(new SharedCapacityEdges(portEdge,0));
 					}
 					else
 					{
-						networkEdges.Add(new a2KJ(portEdge,3));
+						networkEdges.Add(new SharedCapacityEdges(portEdge,3));
 					}
 					N2ai[faceEdge] = portEdge;
 				}
@@ -412,7 +412,7 @@ namespace W3
 							edgeToHelperNode[outEdge] = helperNode;
 							zaldaNia.Layout.Graph.Edge helperEdge = network.CreateEdge(helperNode,portNode);
 							costs[helperEdge] = OrthogonalShapeFlowSolver.r2aT;
-							networkEdges.Add(new a2KJ(helperEdge,1));
+							networkEdges.Add(new SharedCapacityEdges(helperEdge,1));
 							G2aD[outEdge] = helperEdge;
 							cursor.Next();
 						}
@@ -423,7 +423,7 @@ namespace W3
 						zaldaNia.Layout.Graph.Edge lastLeft = null;
 						zaldaNia.Layout.Graph.Edge lastRight = null;
 						zaldaNia.Layout.Graph.Edge firstRight = null;
-						System.Collections.Generic.List<a2KJ> nodeCycle = new System.Collections.Generic.List<a2KJ>();
+						System.Collections.Generic.List<SharedCapacityEdges> nodeCycle = new System.Collections.Generic.List<SharedCapacityEdges>();
 						for (int j = 0; j < node.OutDegree; j++)
 						{
 							// Moves the cursor to the next out-edge, so previous and current are
@@ -442,11 +442,11 @@ namespace W3
 							int bendCost = I2U4[previous];
 							zaldaNia.Layout.Graph.Edge leftFaceEdge = network.CreateEdge(faceNodes[currentFace],leftNode);
 							costs[leftFaceEdge] = bendCost;
-							networkEdges.Add(new a2KJ(leftFaceEdge,1));
+							networkEdges.Add(new SharedCapacityEdges(leftFaceEdge,1));
 							v2aQ[previous] = leftFaceEdge;
 							zaldaNia.Layout.Graph.Edge rightFaceEdge = network.CreateEdge(faceNodes[previousFace],rightNode);
 							costs[rightFaceEdge] = bendCost;
-							networkEdges.Add(new a2KJ(rightFaceEdge,1));
+							networkEdges.Add(new SharedCapacityEdges(rightFaceEdge,1));
 							B2aG[previous] = rightFaceEdge;
 							zaldaNia.Layout.Graph.Edge leftEdge = network.CreateEdge(leftNode,edgeToHelperNode[previous]);
 							costs[leftEdge] = OrthogonalShapeFlowSolver.r2aT;
@@ -477,7 +477,7 @@ namespace W3
 							// One capacity-1 bundle joins the right and left edges of each corner,
 							// and the list of these bundles for the node is handed to the solver
 							// as one cycle.
-							a2KJ cycleEdge = new a2KJ(1);
+							SharedCapacityEdges cycleEdge = new SharedCapacityEdges(1);
 							cycleEdge.m2KT(rightEdge);
 							cycleEdge.m2KT(leftEdge);
 							networkEdges.Add(cycleEdge);
@@ -508,7 +508,7 @@ namespace W3
 									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.GetPlanarInformation().GetCyclicNextOutEdge(firstStairEdges[previous.Target])];
 									zaldaNia.Layout.Graph.Edge stairEdge = network.CreateEdge(stairSource,stairTarget);
 									costs[stairEdge] = bendCost;
-									networkEdges.Add(new a2KJ(stairEdge,1));
+									networkEdges.Add(new SharedCapacityEdges(stairEdge,1));
 									stairNetworkEdges[previous] = stairEdge;
 								}
 							}
@@ -569,7 +569,7 @@ namespace W3
 			return supply;
 		}
 
-		protected override double JNSC(zaldaNia.Layout.Graph.LayoutGraph network,int supply,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,zaldaNia.Layout.Graph.Node[] terminals,System.Collections.Generic.List<a2KJ> networkEdges,System.Collections.Generic.List<System.Collections.Generic.List<a2KJ>> cycles,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames)
+		protected override double JNSC(zaldaNia.Layout.Graph.LayoutGraph network,int supply,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,zaldaNia.Layout.Graph.Node[] terminals,System.Collections.Generic.List<SharedCapacityEdges> networkEdges,System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> cycles,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames)
 		{
 			O1E measurement = new O1E();
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> flows = network.CreateEdgeDataMap<int>();

@@ -10,17 +10,17 @@ namespace W3
   /// <summary>
   /// Edges of a flow network that share one capacity (one edge, or several added one by one).
   /// </summary>
-  internal partial class a2KJ
+  internal partial class SharedCapacityEdges
   {
     private readonly YList<Edge> edges = new YList<Edge>();
     private readonly int capacity;
 
-    internal a2KJ(int capacity)
+    internal SharedCapacityEdges(int capacity)
     {
       this.capacity = capacity;
     }
 
-    internal a2KJ(Edge edge, int capacity) : this(capacity)
+    internal SharedCapacityEdges(Edge edge, int capacity) : this(capacity)
     {
       edges.AddLast(edge);
     }
