@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (aXSe, EdgeLabelConflictRerouting): a
+// Missing from the first commit; written from its callers (SubtreeCompactor, EdgeLabelConflictRerouting): a
 // plane object that carries an item and the bounds it covers.
 namespace W3
 {

@@ -1,4 +1,4 @@
-// Data keys that W3/aXSe.cs takes from the library's key registry.
+// Data keys that W3/SubtreeCompactor.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System;
 using zaldaNia.Analysis;
@@ -16,6 +16,6 @@ namespace W3
     /// <summary>The key behind JXSz.</summary>
     internal static readonly NodeDataKey<YList<object>> xXd4 = new NodeDataKey<YList<object>>("bXdP.xXd4");
     /// <summary>The key behind RXDd.</summary>
-    internal static readonly EdgeDataKey<YList<aXSe.INXF>> wXdB = new EdgeDataKey<YList<aXSe.INXF>>("bXdP.wXdB");
+    internal static readonly EdgeDataKey<YList<SubtreeCompactor.INXF>> wXdB = new EdgeDataKey<YList<SubtreeCompactor.INXF>>("bXdP.wXdB");
   }
 }

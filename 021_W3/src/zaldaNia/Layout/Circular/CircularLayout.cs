@@ -1464,11 +1464,11 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 IMapper<Node, int> node2LevelIndexHolder = pGraphSupport.GetReducedGraph().CreateNodeDataMap<int>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<int>(aXSe.DXS4, node2LevelIndexHolder);
+                pGraphSupport.GetReducedGraph().Context.AddItemData<int>(SubtreeCompactor.DXS4, node2LevelIndexHolder);
 
                 IMapper<Node, YList<object>> node2ChildLabels =
                     pGraphSupport.GetReducedGraph().CreateNodeDataMap<YList<object>>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<object>>(aXSe.JXSz,
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<object>>(SubtreeCompactor.JXSz,
                     node2ChildLabels);
 
                 foreach(var node in pGraphSupport.GetReducedNodes())
@@ -1492,9 +1492,9 @@ namespace zaldaNia.Layout.Circular
                     node2ChildLabels[node] = new YList<object>();
                 }
 
-                IMapper<Edge, YList<aXSe.INXF>> edge2Segments =
-                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<aXSe.INXF>>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<aXSe.INXF>>(aXSe.RXDd, edge2Segments);
+                IMapper<Edge, YList<SubtreeCompactor.INXF>> edge2Segments =
+                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<SubtreeCompactor.INXF>>();
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<SubtreeCompactor.INXF>>(SubtreeCompactor.RXDd, edge2Segments);
 
                 foreach(var e in pGraphSupport.GetReducedEdges())
                 {
@@ -1514,13 +1514,13 @@ namespace zaldaNia.Layout.Circular
                         e.SourcePortLocation = sourceNode.Layout.Center;
                         e.TargetPortLocation = targetNode.Layout.Center;
 
-                        YList<aXSe.INXF> points = new YList<aXSe.INXF>();
+                        YList<SubtreeCompactor.INXF> points = new YList<SubtreeCompactor.INXF>();
                         foreach(var herEdge in edges)
                         {
                             Node innerSourceNode = e.Source == pGraphSupport.GetRepresentative(herEdge.Source) ? herEdge.Source : herEdge.Target;
                             Node innerTargetNode = e.Target == pGraphSupport.GetRepresentative(herEdge.Target) ? herEdge.Target : herEdge.Source;
 
-                            points.Add(new aXSe.INXF(e, innerSourceNode.Layout.Center,
+                            points.Add(new SubtreeCompactor.INXF(e, innerSourceNode.Layout.Center,
                                     innerTargetNode.Layout.Center));
                         }
                         edge2Segments[e] = points;
@@ -1568,12 +1568,12 @@ namespace zaldaNia.Layout.Circular
                 }
 
                 pGraphSupport.GetReducedGraph().DisposeDataMap<PointD>(node2LocationCopy);
-                pGraphSupport.GetReducedGraph().Context.Remove<int>(aXSe.DXS4);
+                pGraphSupport.GetReducedGraph().Context.Remove<int>(SubtreeCompactor.DXS4);
                 pGraphSupport.GetReducedGraph().DisposeDataMap<int>(node2LevelIndexHolder);
-                pGraphSupport.GetReducedGraph().Context.Remove<YList<object>>(aXSe.JXSz);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<object>>(SubtreeCompactor.JXSz);
                 pGraphSupport.GetReducedGraph().DisposeDataMap<YList<object>>(node2ChildLabels);
-                pGraphSupport.GetReducedGraph().Context.Remove<YList<aXSe.INXF>>(aXSe.RXDd);
-                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<aXSe.INXF>>(edge2Segments);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<SubtreeCompactor.INXF>>(SubtreeCompactor.RXDd);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<SubtreeCompactor.INXF>>(edge2Segments);
             }
 
             HashSet<Edge> ignoreEdges = null;
@@ -2116,7 +2116,7 @@ namespace zaldaNia.Layout.Circular
 
         private void ConfigureColumnarRouter(LayoutGraph graph, TargetAngleRadialTreeLayout backbone)
         {
-            aXSe rz = new aXSe();
+            SubtreeCompactor rz = new SubtreeCompactor();
 
             rz.pXSf(backbone.MinimumEdgeLength);
             rz.OXSZ(backbone.MinimumNodeDistance);

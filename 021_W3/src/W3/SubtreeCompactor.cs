@@ -11,7 +11,7 @@ namespace W3 {
   /// A layout stage that moves the subtrees of a tree towards their parent nodes as far as possible
   /// while keeping a minimum edge length and avoiding overlaps of nodes, occupied areas and edges.
   /// </summary>
-  internal class aXSe : LayoutStageBase {
+  internal class SubtreeCompactor : LayoutStageBase {
     /// <summary>
     /// DataProvider key for nodes that marks whether a node may be moved (0) or has a fixed center (1).
     /// </summary>
@@ -49,7 +49,7 @@ namespace W3 {
 
     private readonly sbyte movablePlanesIndex = (sbyte)0;
 
-    public aXSe() : base(null) {
+    public SubtreeCompactor() : base(null) {
     }
 
     /// <summary>
@@ -821,9 +821,9 @@ namespace W3 {
     internal sealed class ConflictCollector : OverlapSweep.IOverlapHandler {
       private readonly bool collecting;
       private bool conflictFound;
-      private readonly aXSe owner;
+      private readonly SubtreeCompactor owner;
 
-      public ConflictCollector(aXSe owner, bool collecting) {
+      public ConflictCollector(SubtreeCompactor owner, bool collecting) {
         this.owner = owner;
         this.collecting = collecting;
         SetConflict(false);
@@ -1008,13 +1008,13 @@ namespace W3 {
       internal int Compare(Edge e1, Edge e2) {
         PointD tp1 = e1.Target.Layout.Center;
         PointD tp2 = e2.Target.Layout.Center;
-        double a1 = aXSe.GetAngle(this.Center, tp1);
+        double a1 = SubtreeCompactor.GetAngle(this.Center, tp1);
         // Angles below the start angle are shifted by 2π, so the order starts at the parent's
         // direction. Larger angles compare as smaller, so the order is descending.
         if (a1 < this.StartAngle) {
           a1 = a1 + 2 * Math.PI;
         }
-        double a2 = aXSe.GetAngle(this.Center, tp2);
+        double a2 = SubtreeCompactor.GetAngle(this.Center, tp2);
         if (a2 < this.StartAngle) {
           a2 = a2 + 2 * Math.PI;
         }
