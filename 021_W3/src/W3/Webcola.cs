@@ -5,7 +5,7 @@ using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Utils;
 
 namespace W3 { 
-    internal sealed class OrderingConstraintGraph<T> : S7E7<T, OrderingConstraint> where T : class { 
+    internal sealed class OrderingConstraintGraph<T> : ConstraintStore<T, OrderingConstraint> where T : class { 
         public IMapper<T, OrderingConstraintNode> CreateNodeMap(IEnumerable<T> items) { 
             var nodeGraph = new OrderingConstraintGraph<OrderingConstraintNode>(); 
             return this.S7Ex(items, () => new OrderingConstraintNode(nodeGraph), nodeGraph);

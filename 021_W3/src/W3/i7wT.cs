@@ -12,7 +12,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>The ordering constraints (layer or sequence) between items.</summary>
-  internal partial class i7wT<T> : S7E7<T, OrderingConstraint>
+  internal partial class i7wT<T> : ConstraintStore<T, OrderingConstraint>
   {
     /// <summary>A copy holding the same constraints.</summary>
     public i7wT<T> B7wH()

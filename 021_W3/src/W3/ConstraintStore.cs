@@ -14,7 +14,7 @@ namespace W3
   /// A store of constraints between items: each entry is (first item, constraint, second item),
   /// where the second item may be null for a constraint on one item alone (e.g. at head).
   /// </summary>
-  internal partial class S7E7<T1, T2>
+  internal partial class ConstraintStore<T1, T2>
   {
     private readonly List<Tuple<T1, T2, T1>> entries = new List<Tuple<T1, T2, T1>>();
     private readonly Dictionary<T1, List<Tuple<T1, T2, T1>>> byItem = new Dictionary<T1, List<Tuple<T1, T2, T1>>>();
@@ -125,7 +125,7 @@ namespace W3
     /// Copies the constraints into <paramref name="target"/>, each item replaced by the one
     /// <paramref name="map"/> gives for it (made once per item).
     /// </summary>
-    public Dictionary<T1, TN> s7Ee<TN>(S7E7<TN, T2> target, Func<T1, TN> map)
+    public Dictionary<T1, TN> s7Ee<TN>(ConstraintStore<TN, T2> target, Func<T1, TN> map)
     {
       var items = new Dictionary<T1, TN>();
       TN Get(T1 item)
@@ -148,7 +148,7 @@ namespace W3
     /// copies the constraints among them into <paramref name="target"/>, and returns the map from
     /// item to element.
     /// </summary>
-    public IMapper<T1, TN> S7Ex<TN>(IEnumerable<T1> items, Func<TN> create, S7E7<TN, T2> target)
+    public IMapper<T1, TN> S7Ex<TN>(IEnumerable<T1> items, Func<TN> create, ConstraintStore<TN, T2> target)
     {
       var elements = new Dictionary<T1, TN>();
       foreach (T1 item in items)
