@@ -597,7 +597,7 @@ namespace W3
           LayoutGrid.Column.ColumnSpan[] coreColumns = new LayoutGrid.Column.ColumnSpan[g.Nodes.Count];
           int maxColumn = -1;
           IMapper<Edge, YList<Edge>> cycleEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
-          i7wT<m7wo> section = null;
+          OrderingConstraintStore<m7wo> section = null;
           foreach (Node node in g.Nodes) {
             HierarchicalLayoutNodeContext dia = context.GetNodeContext(node);
             Node repr;

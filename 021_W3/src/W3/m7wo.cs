@@ -12,15 +12,15 @@ namespace W3
   /// <summary>An element of an ordering constraint store, standing for one graph item.</summary>
   internal partial class m7wo
   {
-    private readonly i7wT<m7wo> store;
+    private readonly OrderingConstraintStore<m7wo> store;
 
-    public m7wo(i7wT<m7wo> store)
+    public m7wo(OrderingConstraintStore<m7wo> store)
     {
       this.store = store;
     }
 
     /// <summary>The store this element belongs to.</summary>
-    public i7wT<m7wo> G7wG() => store;
+    public OrderingConstraintStore<m7wo> G7wG() => store;
 
     /// <summary>Whether the element takes part in a constraint.</summary>
     public bool H7wi() => store.V7E3(this);

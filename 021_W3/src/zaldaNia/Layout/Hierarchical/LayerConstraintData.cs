@@ -51,7 +51,7 @@ where TNode : class
 	/// Holds every constraint added through the public methods; ApplyTo derives a separate copy
 	/// when node comparables are set, so group ordering never writes into this store.
 	/// </summary>
-	private readonly i7wT<TNode> constraints = new i7wT<TNode>();
+	private readonly OrderingConstraintStore<TNode> constraints = new OrderingConstraintStore<TNode>();
 
 	private sealed class ComparableComparer : IComparer<TNode>
 	{
@@ -254,7 +254,7 @@ where TNode : class
 			return;
 		}
 		int nodeCount = layoutData.Nodes.Count;
-		i7wT<TNode> effectiveConstraints = constraints;
+		OrderingConstraintStore<TNode> effectiveConstraints = constraints;
 		IMapper<TNode, m7wo> constraintMapping;
 		// Grouping needs both a mapping and at least one node; otherwise the stored constraints
 		// are written unchanged.

@@ -20,7 +20,7 @@ namespace zaldaNia.Layout.Hierarchical
         private readonly Action restoreConstraints;
 
         private LayoutGraphLayerConstraints(LayoutGraph graph,
-            W3.i7wT<W3.m7wo> wrappedConstraints = null,
+            W3.OrderingConstraintStore<W3.m7wo> wrappedConstraints = null,
             W3.TwoWayMap<Node, W3.m7wo> mapping = null) :
             base(wrappedConstraints, mapping)
         {
@@ -37,14 +37,14 @@ namespace zaldaNia.Layout.Hierarchical
             }
         }
 
-        private static W3.i7wT<W3.m7wo> BuildLayerConstraints(
+        private static W3.OrderingConstraintStore<W3.m7wo> BuildLayerConstraints(
             [NotNull] IEnumerable<Node> nodes,
             [NotNull] IMapper<Node, W3.m7wo> layerConstraintMapping,
             [NotNull] W3.TwoWayMap<Node, W3.m7wo> nodeMapping)
         {
             // When no node in the graph carries a constraint element the builder returns null, so
             // an empty store is used instead.
-            return BuildOrderConstraints(nodes, layerConstraintMapping, nodeMapping) ?? new W3.i7wT<m7wo>();
+            return BuildOrderConstraints(nodes, layerConstraintMapping, nodeMapping) ?? new W3.OrderingConstraintStore<m7wo>();
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return CreateEmpty(null);
             }
             W3.TwoWayMap<Node, W3.m7wo> nodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
-            W3.i7wT<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
+            W3.OrderingConstraintStore<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
                 nodeMapping);
             // No graph is passed, so the view never registers itself on the context and Restore
             // has no effect.
@@ -93,15 +93,15 @@ namespace zaldaNia.Layout.Hierarchical
             if (layerConstraintMapping == null)
             {
                 // Nothing to do, the graph has no constraints
-                return new LayoutGraphLayerConstraints(graph, new W3.i7wT<W3.m7wo>(), null);
+                return new LayoutGraphLayerConstraints(graph, new W3.OrderingConstraintStore<W3.m7wo>(), null);
             }
             TwoWayMap<Node, W3.m7wo> orgNodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
-            W3.i7wT<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
+            W3.OrderingConstraintStore<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
                 orgNodeMapping);
             TwoWayMap<Node, W3.m7wo> newNodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
             // The copied store gets new elements; each is mapped back to the node that owned its
             // original element, and elements without a node are dropped from the new mapping.
-            i7wT<W3.m7wo> newOrderingConstraints = orderingConstraintsOrNull.v7wn((element, constraintElement) =>
+            OrderingConstraintStore<W3.m7wo> newOrderingConstraints = orderingConstraintsOrNull.v7wn((element, constraintElement) =>
             {
                 Node node = orgNodeMapping.x2x()[element];
                 if (node != null)

@@ -14,16 +14,16 @@ namespace zaldaNia.Layout.Hierarchical
     /// <typeparam name="TItem">The type of the elements the constraints are applied to.</typeparam>
     public abstract class LayoutGraphOrderConstraintsBase<TItem> where TItem : class
     {
-        internal readonly W3.i7wT<W3.m7wo> constraints;
+        internal readonly W3.OrderingConstraintStore<W3.m7wo> constraints;
         internal readonly W3.TwoWayMap<TItem, W3.m7wo> itemMapping;
 
         internal LayoutGraphOrderConstraintsBase(
-            W3.i7wT<W3.m7wo> orderingConstraints,
+            W3.OrderingConstraintStore<W3.m7wo> orderingConstraints,
             W3.TwoWayMap<TItem, W3.m7wo> mapping)
         {
             // Null arguments give an empty store and mapping, so members never need null checks on
             // these fields.
-            constraints = orderingConstraints ?? new W3.i7wT<W3.m7wo>();
+            constraints = orderingConstraints ?? new W3.OrderingConstraintStore<W3.m7wo>();
             itemMapping = mapping ?? new W3.TwoWayMap<TItem, W3.m7wo>();
         }
 
@@ -172,13 +172,13 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         [CanBeNull]
-        internal static W3.i7wT<W3.m7wo> BuildOrderConstraints<TElement>([CanBeNull] IEnumerable<TElement> elements,
+        internal static W3.OrderingConstraintStore<W3.m7wo> BuildOrderConstraints<TElement>([CanBeNull] IEnumerable<TElement> elements,
             [NotNull] IMapper<TElement, W3.m7wo> constraintMapping, [NotNull] W3.TwoWayMap<TItem, W3.m7wo> elementMapping) where TElement : class, TItem
         {
             // Each element with data replaces result with the store its element belongs to, so all
             // elements are expected to share one store and the last one wins; null means no
             // element had data.
-            W3.i7wT<W3.m7wo> result = null;
+            W3.OrderingConstraintStore<W3.m7wo> result = null;
             if (elements != null)
             {
                 foreach (TElement element in elements)

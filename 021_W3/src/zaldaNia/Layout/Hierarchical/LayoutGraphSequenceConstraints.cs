@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Hierarchical
         private readonly Action restoreConstraints;
 
         private LayoutGraphSequenceConstraints(LayoutGraph graph,
-            W3.i7wT<W3.m7wo> wrappedConstraints = null,
+            W3.OrderingConstraintStore<W3.m7wo> wrappedConstraints = null,
             W3.TwoWayMap<LayoutGraphItem, W3.m7wo> mapping = null) : base(wrappedConstraints, mapping)
         {
             if (graph != null)
@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
         }
 
-        private static W3.i7wT<W3.m7wo> BuildSequenceConstraints([CanBeNull] IEnumerable<Node> nodes,
+        private static W3.OrderingConstraintStore<W3.m7wo> BuildSequenceConstraints([CanBeNull] IEnumerable<Node> nodes,
             [CanBeNull] IMapper<Node, W3.m7wo> nodeSequenceMapping,
             [CanBeNull] IEnumerable<Edge> edges,
             [CanBeNull] IMapper<Edge, W3.m7wo> edgeSequenceMapping,
@@ -47,12 +47,12 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Nodes and edges are both scanned so every item is mapped; the node store is preferred
             // and the edge store is used only when no node has data, as both are expected to share one store.
-            W3.i7wT<W3.m7wo> nodeConstraints = BuildOrderConstraints(nodes, nodeSequenceMapping, itemMapping);
+            W3.OrderingConstraintStore<W3.m7wo> nodeConstraints = BuildOrderConstraints(nodes, nodeSequenceMapping, itemMapping);
             // Only one of the two stores may be registered; a missing edge store maps no edge.
-            W3.i7wT<W3.m7wo> edgeConstraints = edgeSequenceMapping != null ? BuildOrderConstraints(edges, edgeSequenceMapping, itemMapping) : null;
+            W3.OrderingConstraintStore<W3.m7wo> edgeConstraints = edgeSequenceMapping != null ? BuildOrderConstraints(edges, edgeSequenceMapping, itemMapping) : null;
             return nodeConstraints
                 ?? edgeConstraints
-                ?? new W3.i7wT<W3.m7wo>();
+                ?? new W3.OrderingConstraintStore<W3.m7wo>();
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return CreateEmpty(null);
             }
             W3.TwoWayMap<LayoutGraphItem, W3.m7wo> itemMapping = new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
-            W3.i7wT<W3.m7wo> sequenceConstraints = BuildSequenceConstraints(
+            W3.OrderingConstraintStore<W3.m7wo> sequenceConstraints = BuildSequenceConstraints(
                 graph.Nodes, nodeSequenceMapping,
                 graph.Edges, edgeSequenceMapping,
                 itemMapping);
@@ -112,7 +112,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             W3.TwoWayMap<LayoutGraphItem, W3.m7wo> orgItemMapping =
                 new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
-            W3.i7wT<W3.m7wo> constraintsOrNull = BuildSequenceConstraints(
+            W3.OrderingConstraintStore<W3.m7wo> constraintsOrNull = BuildSequenceConstraints(
                 graph.Nodes, nodeSequenceConstraintsMapping,
                 graph.Edges, edgeSequenceConstraintsMapping,
                 orgItemMapping);
@@ -120,7 +120,7 @@ namespace zaldaNia.Layout.Hierarchical
                 new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
             // Elements of the copy are matched back to their nodes or edges; items that cannot be
             // matched stay out of the new mapping.
-            W3.i7wT<W3.m7wo> newOrderingConstraints = constraintsOrNull.v7wn((element, constraintElement) =>
+            W3.OrderingConstraintStore<W3.m7wo> newOrderingConstraints = constraintsOrNull.v7wn((element, constraintElement) =>
             {
                 LayoutGraphItem graphItem = orgItemMapping.x2x()[element];
                 if (graphItem != null)

@@ -28,7 +28,7 @@ namespace zaldaNia.Layout.Hierarchical {
   /// </remarks>
   public sealed class SequenceConstraintData<TNode, TEdge, TItem>
     where TNode : class, TItem where TEdge : class, TItem where TItem : class {
-    private readonly i7wT<TItem> constraintStore = new i7wT<TItem>();
+    private readonly OrderingConstraintStore<TItem> constraintStore = new OrderingConstraintStore<TItem>();
 
     /// <summary>
     ///   Compares items by the comparables that an <see cref = "IMapper{K,V}" /> assigns to them.
@@ -170,7 +170,7 @@ namespace zaldaNia.Layout.Hierarchical {
 
       // The count covers both nodes and edges because constraints may relate either kind.
       int count = data.Nodes.Count + data.Edges.Count;
-      i7wT<TItem> myConstraints = constraintStore;
+      OrderingConstraintStore<TItem> myConstraints = constraintStore;
       if (itemComparableMapping != null && count > 0) {
         // The ranking constraints are added to the result of B7wH on the store rather than to the
         // store itself, so repeated calls do not pile up ranking constraints in the stored set.

@@ -12,12 +12,12 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>The ordering constraints (layer or sequence) between items.</summary>
-  internal partial class i7wT<T> : ConstraintStore<T, OrderingConstraint>
+  internal partial class OrderingConstraintStore<T> : ConstraintStore<T, OrderingConstraint>
   {
     /// <summary>A copy holding the same constraints.</summary>
-    public i7wT<T> B7wH()
+    public OrderingConstraintStore<T> B7wH()
     {
-      var copy = new i7wT<T>();
+      var copy = new OrderingConstraintStore<T>();
       s7Ee(copy, item => item);
       return copy;
     }
@@ -28,7 +28,7 @@ namespace W3
     /// </summary>
     public IMapper<T, m7wo> G7wU(IEnumerable<T> items)
     {
-      var store = new i7wT<m7wo>();
+      var store = new OrderingConstraintStore<m7wo>();
       return S7Ex(items, () => new m7wo(store), store);
     }
 
@@ -36,9 +36,9 @@ namespace W3
     /// Copies the constraints into a new store of new elements; <paramref name="mapped"/> is told
     /// each item together with its new element.
     /// </summary>
-    public i7wT<m7wo> v7wn(Action<T, m7wo> mapped)
+    public OrderingConstraintStore<m7wo> v7wn(Action<T, m7wo> mapped)
     {
-      var store = new i7wT<m7wo>();
+      var store = new OrderingConstraintStore<m7wo>();
       s7Ee(store, item =>
       {
         var element = new m7wo(store);
