@@ -220,12 +220,12 @@ namespace W3
         /// as that member.
         /// </summary>
         internal static readonly EdgeDataKey<IncrementalEdgeHint> HierarchicalIncrementalEdgeHintsDataKey = new EdgeDataKey<IncrementalEdgeHint>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.IncrementalEdgeHintsDataKey", IncrementalEdgeHint.None);
-        internal static readonly EdgeDataKey<m7wo> HierarchicalEdgeSequenceConstraintsDataKey = new EdgeDataKey<m7wo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeSequenceConstraintsDataKey", null);
+        internal static readonly EdgeDataKey<OrderingConstraintElement> HierarchicalEdgeSequenceConstraintsDataKey = new EdgeDataKey<OrderingConstraintElement>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeSequenceConstraintsDataKey", null);
         internal static readonly EdgeDataKey<double> HierarchicalEdgeThicknessDataKey = new EdgeDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeThicknessDataKey", 0d);
         internal static readonly NodeDataKey<bool> HierarchicalFolderNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.FolderNodesDataKey", false);
         internal static readonly EdgeDataKey<GridComponentDescriptor> HierarchicalGridComponentDescriptorDataKey = new EdgeDataKey<GridComponentDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.GridComponentDescriptorDataKey", null);
         internal static readonly NodeDataKey<double> HierarchicalGroupBorderCrossingCostDataKey = new NodeDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.GroupBorderCrossingCostDataKey", 0d);
-        internal static readonly NodeDataKey<m7wo> HierarchicalLayerConstraintsDataKey = new NodeDataKey<m7wo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.LayerConstraintsDataKey", null);
+        internal static readonly NodeDataKey<OrderingConstraintElement> HierarchicalLayerConstraintsDataKey = new NodeDataKey<OrderingConstraintElement>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.LayerConstraintsDataKey", null);
         /// <summary>
         /// The layer and sequence index results are nullable ints. Null stands apart from index 0,
         /// so an unassigned node is not mistaken for the first layer or position.
@@ -235,7 +235,7 @@ namespace W3
         /// The node-hint counterpart of the edge hints, defaulting to IncrementalNodeHint.None.
         /// </summary>
         internal static readonly NodeDataKey<IncrementalNodeHint> HierarchicalIncrementalNodeHintsDataKey = new NodeDataKey<IncrementalNodeHint>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.IncrementalNodeHintsDataKey", IncrementalNodeHint.None);
-        internal static readonly NodeDataKey<m7wo> HierarchicalNodeSequenceConstraintsDataKey = new NodeDataKey<m7wo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeSequenceConstraintsDataKey", null);
+        internal static readonly NodeDataKey<OrderingConstraintElement> HierarchicalNodeSequenceConstraintsDataKey = new NodeDataKey<OrderingConstraintElement>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeSequenceConstraintsDataKey", null);
         internal static readonly NodeDataKey<int?> HierarchicalSequenceIndexResultDataKey = new NodeDataKey<int?>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.SequenceIndexResultDataKey", null);
         internal static readonly NodeDataKey<SubcomponentDescriptor> HierarchicalSubcomponentDescriptorDataKey = new NodeDataKey<SubcomponentDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.SubcomponentDescriptorDataKey", null);
         internal static readonly NodeDataKey<System.Comparison<Node>> HierarchicalTabularGroupChildComparisonDataKey = new NodeDataKey<System.Comparison<Node>>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.TabularGroupChildComparisonDataKey", null);

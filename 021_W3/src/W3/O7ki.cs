@@ -732,7 +732,7 @@ namespace W3
                 }
             }
 
-            IMapper<Node, m7wo>? layerConstraintData = graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement>? layerConstraintData = graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             LayoutGraphLayerConstraints? layerConstraints = null;
             if (layerConstraintData != null)
             {
@@ -2634,13 +2634,13 @@ namespace W3
                 return true;
             }
 
-            IMapper<Node, m7wo>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             SubcomponentInfo?
                 ownComponent;
             if (layerConstraintData != null)
             {
-                m7wo? anchorData = layerConstraintData[anchor];
-                m7wo? nodeData = layerConstraintData[node];
+                OrderingConstraintElement? anchorData = layerConstraintData[anchor];
+                OrderingConstraintElement? nodeData = layerConstraintData[node];
                 if (anchorData != null && nodeData != null)
                 {
                     if (anchorData.H7wi() || nodeData.H7wi())

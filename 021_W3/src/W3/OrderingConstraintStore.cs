@@ -26,22 +26,22 @@ namespace W3
     /// Gives each of the items an element of a new store that holds the constraints among them;
     /// the returned map leads from an item to its element.
     /// </summary>
-    public IMapper<T, m7wo> G7wU(IEnumerable<T> items)
+    public IMapper<T, OrderingConstraintElement> G7wU(IEnumerable<T> items)
     {
-      var store = new OrderingConstraintStore<m7wo>();
-      return S7Ex(items, () => new m7wo(store), store);
+      var store = new OrderingConstraintStore<OrderingConstraintElement>();
+      return S7Ex(items, () => new OrderingConstraintElement(store), store);
     }
 
     /// <summary>
     /// Copies the constraints into a new store of new elements; <paramref name="mapped"/> is told
     /// each item together with its new element.
     /// </summary>
-    public OrderingConstraintStore<m7wo> v7wn(Action<T, m7wo> mapped)
+    public OrderingConstraintStore<OrderingConstraintElement> v7wn(Action<T, OrderingConstraintElement> mapped)
     {
-      var store = new OrderingConstraintStore<m7wo>();
+      var store = new OrderingConstraintStore<OrderingConstraintElement>();
       s7Ee(store, item =>
       {
-        var element = new m7wo(store);
+        var element = new OrderingConstraintElement(store);
         mapped(item, element);
         return element;
       });

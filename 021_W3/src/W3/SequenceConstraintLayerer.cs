@@ -45,8 +45,8 @@ namespace W3
       }
       
       public bool XNjI(LayoutGraph graph, Node layerNode) {
-        IMapper<Node, m7wo> nodeMap = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-        IMapper<Edge, m7wo> edgeMap = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+        IMapper<Node, OrderingConstraintElement> nodeMap = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+        IMapper<Edge, OrderingConstraintElement> edgeMap = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
         if (nodeMap != null && nodeMap[layerNode] != null) {
           return true;
         }
@@ -588,16 +588,16 @@ namespace W3
         
         internal void Build() {
           LayoutGraph g = graph;
-          IMapper<Node, m7wo> nCons = g.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-          IMapper<Edge, m7wo> eCons = g.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
-          i34<m7wo, YList<Node>> coreNodeMap = new i34<m7wo, YList<Node>>();
+          IMapper<Node, OrderingConstraintElement> nCons = g.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+          IMapper<Edge, OrderingConstraintElement> eCons = g.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+          i34<OrderingConstraintElement, YList<Node>> coreNodeMap = new i34<OrderingConstraintElement, YList<Node>>();
           FYu<Node> visited = new FYu<Node>();
           V7Hm cstr = V7Hm.s7Hp(g);
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
           LayoutGrid.Column.ColumnSpan[] coreColumns = new LayoutGrid.Column.ColumnSpan[g.Nodes.Count];
           int maxColumn = -1;
           IMapper<Edge, YList<Edge>> cycleEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
-          OrderingConstraintStore<m7wo> section = null;
+          OrderingConstraintStore<OrderingConstraintElement> section = null;
           foreach (Node node in g.Nodes) {
             HierarchicalLayoutNodeContext dia = context.GetNodeContext(node);
             Node repr;
@@ -638,7 +638,7 @@ namespace W3
             // processed only once.
             if (!visited.JYr(repr)) {
               visited.hYP(repr);
-              m7wo[] order;
+              OrderingConstraintElement[] order;
               // bend nodes take the constraints of the edges they belong to
               if (dia != null && dia.Type == HierarchicalLayoutNodeType.Bend) {
                 Edge edge = dia.AssociatedEdge;
@@ -655,18 +655,18 @@ namespace W3
                   cycleEdges[edge] = refRes;
                 }
                 
-                order = new m7wo[refRes.Count];
+                order = new OrderingConstraintElement[refRes.Count];
                 int i = 0;
                 foreach (Edge innerEdge in refRes) {
-                  m7wo cnstr = eCons != null ? eCons[innerEdge] : null;
+                  OrderingConstraintElement cnstr = eCons != null ? eCons[innerEdge] : null;
                   if (cnstr != null) {
                     section = cnstr.G7wG();
                   }
                   order[i++] = cnstr;
                 }
               } else {
-                order = new m7wo[1];
-                m7wo cnstr = nCons != null ? nCons[repr] : null;
+                order = new OrderingConstraintElement[1];
+                OrderingConstraintElement cnstr = nCons != null ? nCons[repr] : null;
                 if (cnstr != null) {
                   section = cnstr.G7wG();
                 }
@@ -677,7 +677,7 @@ namespace W3
               // constraint graph small.
               if (column == null) {
                 bool hasConstraint = false;
-                foreach (m7wo cons in order) {
+                foreach (OrderingConstraintElement cons in order) {
                   if (cons != null) {
                     hasConstraint = true;
                     break; // foreach constraint to check
@@ -694,7 +694,7 @@ namespace W3
               if (dia != null) {
                 info.layer = dia.Layer;
               }
-              foreach (m7wo cons in order) {
+              foreach (OrderingConstraintElement cons in order) {
                 if (cons == null) {
                   continue;
                 }
@@ -712,7 +712,7 @@ namespace W3
             }
           }
 
-          HashSet<m7wo> considered = new HashSet<m7wo>();
+          HashSet<OrderingConstraintElement> considered = new HashSet<OrderingConstraintElement>();
           considered.Add(null);
           foreach (Edge e in g.Edges) {
             if (IsExcluded(e, cstr)) {
@@ -721,7 +721,7 @@ namespace W3
             }
 
             Edge persistent = context.GetEdgeContext(e).AssociatedEdge ?? e; // get core constraint
-            m7wo cnstr = eCons != null ? eCons[persistent] : null;
+            OrderingConstraintElement cnstr = eCons != null ? eCons[persistent] : null;
             // considered starts with null, so Add returns false for null, and each edge constraint
             // is processed only once.
             if (cnstr != null && considered.Add(cnstr)) {
@@ -780,12 +780,12 @@ namespace W3
           // section holds whichever constraint was seen last; it stays null when no constraint was
           // seen.
           if (section != null)
-          foreach (Tuple<m7wo, OrderingConstraint, m7wo> t in section.P7EH()) {
+          foreach (Tuple<OrderingConstraintElement, OrderingConstraint, OrderingConstraintElement> t in section.P7EH()) {
             if (t.Item3 == null) {
               continue;
             }
-            m7wo section1Constraint = t.Item1;
-            m7wo section2Constraint = t.Item3;
+            OrderingConstraintElement section1Constraint = t.Item1;
+            OrderingConstraintElement section2Constraint = t.Item3;
             YList<Node> nl1 = coreNodeMap[section1Constraint];
             YList<Node> nl2 = coreNodeMap[section2Constraint];
             
@@ -1329,7 +1329,7 @@ namespace W3
         /// Returns true for a head constraint and false for a tail constraint, taking the first
         /// such item found, and null when there is neither.
         /// </summary>
-        private bool? GetExtremalPosition(m7wo oc) {
+        private bool? GetExtremalPosition(OrderingConstraintElement oc) {
           if (oc == null || !oc.H7wi()) {
             return null;
           }

@@ -369,7 +369,7 @@ namespace W3
 
     private void AddLayerConstraints()
     {
-      if (this.graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) == null)
+      if (this.graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) == null)
       {
         return;
       }

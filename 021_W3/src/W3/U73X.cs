@@ -349,8 +349,8 @@ internal sealed class U73X
 
   private bool hasSubsequentHint(BusBundle bundle)
   {
-    var nodeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-    var edgeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+    var nodeHintDp = layoutGraph_.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+    var edgeHintDp = layoutGraph_.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
     if (nodeHintDp != null || edgeHintDp != null)
     {
       foreach (BusElement busElement in bundle.Elements)

@@ -128,9 +128,9 @@ namespace W3 {
         /// constraint, ordering or sequence data exists.
         /// </summary>
         private void SetConstraintData(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Node> nc) {
-            var constraintData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
-            var orderingData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-            var sequenceData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+            var constraintData = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            var orderingData = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            var sequenceData = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (constraintData != null || orderingData != null || sequenceData != null) {
                 orderInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, OrderInfo>();
                 foreach (Node node in nc) {

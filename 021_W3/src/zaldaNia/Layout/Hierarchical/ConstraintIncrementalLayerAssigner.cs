@@ -363,7 +363,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool HasNodeGridInformation(LayoutGraph layoutGraph)
         {
-            IMapper<Node, m7wo> gridInformation = layoutGraph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement> gridInformation = layoutGraph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             return gridInformation != null && layoutGraph.Nodes.Any(node => gridInformation[node] != null);
         }
 

@@ -300,7 +300,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         ILayerAssigner assigner = FromScratchLayerAssigner;
         var containsGridRelevantConstraints = LayoutGrid.IsLayoutGridFeatureUsed(graph, grid)
-                                              || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null;
+                                              || graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null;
         var multipleDirectedEdges = ContainsMultipleDirectedEdges(graph);
         // Grid or layer constraints and mixed edge directedness can only be honoured by a
         // ConstraintIncrementalLayerAssigner. The configured assigner is therefore wrapped as its
@@ -1280,7 +1280,7 @@ namespace zaldaNia.Layout.Hierarchical
         // swimlane option does not ask to keep the layering, because compaction could violate such
         // constraints.
         if (!(LayoutGrid.IsLayoutGridFeatureUsed(graph, grid)
-              || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null)
+              || graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null)
             && !keepLayeringForGroupsWithSwimlanes)
         {
           groupingSupport.PrepareLayers(layoutContext);
@@ -2190,7 +2190,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     private static void MarkFixedLayerNodes(LayoutGraph graph, IMapper<Node, bool> fixedLayerNodes)
     {
-      var constraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+      var constraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
       if (constraints == null)
       {
         return;
@@ -2656,8 +2656,8 @@ namespace zaldaNia.Layout.Hierarchical
 
     private W3.U7Oa CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
     {
-      var nodeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-      var edgeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+      var nodeConstraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+      var edgeConstraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
       if ((nodeConstraints == null || graph.Nodes.All(node => nodeConstraints[node] == null))
           && (edgeConstraints == null || graph.Edges.All(edge => edgeConstraints[edge] == null)))
       {

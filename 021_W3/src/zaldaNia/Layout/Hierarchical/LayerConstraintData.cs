@@ -255,7 +255,7 @@ where TNode : class
 		}
 		int nodeCount = layoutData.Nodes.Count;
 		OrderingConstraintStore<TNode> effectiveConstraints = constraints;
-		IMapper<TNode, m7wo> constraintMapping;
+		IMapper<TNode, OrderingConstraintElement> constraintMapping;
 		// Grouping needs both a mapping and at least one node; otherwise the stored constraints
 		// are written unchanged.
 		if (nodeComparables != null && nodeCount > 0)

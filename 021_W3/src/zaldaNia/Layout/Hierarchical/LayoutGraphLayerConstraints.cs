@@ -20,31 +20,31 @@ namespace zaldaNia.Layout.Hierarchical
         private readonly Action restoreConstraints;
 
         private LayoutGraphLayerConstraints(LayoutGraph graph,
-            W3.OrderingConstraintStore<W3.m7wo> wrappedConstraints = null,
-            W3.TwoWayMap<Node, W3.m7wo> mapping = null) :
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> wrappedConstraints = null,
+            W3.TwoWayMap<Node, W3.OrderingConstraintElement> mapping = null) :
             base(wrappedConstraints, mapping)
         {
             if (graph != null)
             {
                 // Registers this instance as the source of the layer constraint data on the graph
                 // context; the returned handle is what Restore later calls.
-                zaldaNia.Layout.Graph.CompositeMapper<Node, W3.m7wo> nodeLayerConstraints
+                zaldaNia.Layout.Graph.CompositeMapper<Node, W3.OrderingConstraintElement> nodeLayerConstraints
                     = graph.Context.MapItemData(
                         W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey,
-                        Mappers.FromDelegate<Node, W3.m7wo>(GetNodeLayerConstraint, null));
+                        Mappers.FromDelegate<Node, W3.OrderingConstraintElement>(GetNodeLayerConstraint, null));
 
                 restoreConstraints = () => nodeLayerConstraints.Restore();
             }
         }
 
-        private static W3.OrderingConstraintStore<W3.m7wo> BuildLayerConstraints(
+        private static W3.OrderingConstraintStore<W3.OrderingConstraintElement> BuildLayerConstraints(
             [NotNull] IEnumerable<Node> nodes,
-            [NotNull] IMapper<Node, W3.m7wo> layerConstraintMapping,
-            [NotNull] W3.TwoWayMap<Node, W3.m7wo> nodeMapping)
+            [NotNull] IMapper<Node, W3.OrderingConstraintElement> layerConstraintMapping,
+            [NotNull] W3.TwoWayMap<Node, W3.OrderingConstraintElement> nodeMapping)
         {
             // When no node in the graph carries a constraint element the builder returns null, so
             // an empty store is used instead.
-            return BuildOrderConstraints(nodes, layerConstraintMapping, nodeMapping) ?? new W3.OrderingConstraintStore<m7wo>();
+            return BuildOrderConstraints(nodes, layerConstraintMapping, nodeMapping) ?? new W3.OrderingConstraintStore<OrderingConstraintElement>();
         }
 
         /// <summary>
@@ -56,14 +56,14 @@ namespace zaldaNia.Layout.Hierarchical
         [NotNull]
         public static LayoutGraphLayerConstraints CreateReadonlyView([NotNull] LayoutGraph graph)
         {
-            IMapper<Node, W3.m7wo> layerConstraintMapping = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, W3.OrderingConstraintElement> layerConstraintMapping = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             if (layerConstraintMapping == null)
             {
                 // Nothing to do, the graph has no constraints
                 return CreateEmpty(null);
             }
-            W3.TwoWayMap<Node, W3.m7wo> nodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
-            W3.OrderingConstraintStore<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
+            W3.TwoWayMap<Node, W3.OrderingConstraintElement> nodeMapping = new W3.TwoWayMap<Node, W3.OrderingConstraintElement>();
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
                 nodeMapping);
             // No graph is passed, so the view never registers itself on the context and Restore
             // has no effect.
@@ -88,20 +88,20 @@ namespace zaldaNia.Layout.Hierarchical
         [NotNull]
         public static LayoutGraphLayerConstraints CreateWritableCopy([NotNull] LayoutGraph graph)
         {
-            IMapper<Node, m7wo> layerConstraintMapping =
-                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement> layerConstraintMapping =
+                graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             if (layerConstraintMapping == null)
             {
                 // Nothing to do, the graph has no constraints
-                return new LayoutGraphLayerConstraints(graph, new W3.OrderingConstraintStore<W3.m7wo>(), null);
+                return new LayoutGraphLayerConstraints(graph, new W3.OrderingConstraintStore<W3.OrderingConstraintElement>(), null);
             }
-            TwoWayMap<Node, W3.m7wo> orgNodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
-            W3.OrderingConstraintStore<W3.m7wo> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
+            TwoWayMap<Node, W3.OrderingConstraintElement> orgNodeMapping = new W3.TwoWayMap<Node, W3.OrderingConstraintElement>();
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> orderingConstraintsOrNull = BuildLayerConstraints(graph.Nodes, layerConstraintMapping,
                 orgNodeMapping);
-            TwoWayMap<Node, W3.m7wo> newNodeMapping = new W3.TwoWayMap<Node, W3.m7wo>();
+            TwoWayMap<Node, W3.OrderingConstraintElement> newNodeMapping = new W3.TwoWayMap<Node, W3.OrderingConstraintElement>();
             // The copied store gets new elements; each is mapped back to the node that owned its
             // original element, and elements without a node are dropped from the new mapping.
-            OrderingConstraintStore<W3.m7wo> newOrderingConstraints = orderingConstraintsOrNull.v7wn((element, constraintElement) =>
+            OrderingConstraintStore<W3.OrderingConstraintElement> newOrderingConstraints = orderingConstraintsOrNull.v7wn((element, constraintElement) =>
             {
                 Node node = orgNodeMapping.x2x()[element];
                 if (node != null)
@@ -232,6 +232,6 @@ namespace zaldaNia.Layout.Hierarchical
         /// <summary>
         /// Read by the graph context after Restore; nodes without constraints yield null.
         /// </summary>
-        private W3.m7wo GetNodeLayerConstraint(Node node) => this.itemMapping[node];
+        private W3.OrderingConstraintElement GetNodeLayerConstraint(Node node) => this.itemMapping[node];
     }
 }

@@ -14,17 +14,17 @@ namespace zaldaNia.Layout.Hierarchical
     /// <typeparam name="TItem">The type of the elements the constraints are applied to.</typeparam>
     public abstract class LayoutGraphOrderConstraintsBase<TItem> where TItem : class
     {
-        internal readonly W3.OrderingConstraintStore<W3.m7wo> constraints;
-        internal readonly W3.TwoWayMap<TItem, W3.m7wo> itemMapping;
+        internal readonly W3.OrderingConstraintStore<W3.OrderingConstraintElement> constraints;
+        internal readonly W3.TwoWayMap<TItem, W3.OrderingConstraintElement> itemMapping;
 
         internal LayoutGraphOrderConstraintsBase(
-            W3.OrderingConstraintStore<W3.m7wo> orderingConstraints,
-            W3.TwoWayMap<TItem, W3.m7wo> mapping)
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> orderingConstraints,
+            W3.TwoWayMap<TItem, W3.OrderingConstraintElement> mapping)
         {
             // Null arguments give an empty store and mapping, so members never need null checks on
             // these fields.
-            constraints = orderingConstraints ?? new W3.OrderingConstraintStore<W3.m7wo>();
-            itemMapping = mapping ?? new W3.TwoWayMap<TItem, W3.m7wo>();
+            constraints = orderingConstraints ?? new W3.OrderingConstraintStore<W3.OrderingConstraintElement>();
+            itemMapping = mapping ?? new W3.TwoWayMap<TItem, W3.OrderingConstraintElement>();
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// <returns><c>true</c> if there are associated ordering constraints, <c>false</c> otherwise</returns>
         public bool HasConstraints([NotNull] TItem item)
         {
-            m7wo nodeElement = itemMapping[item] as m7wo;
+            OrderingConstraintElement nodeElement = itemMapping[item] as OrderingConstraintElement;
             return nodeElement != null && constraints.V7E3(nodeElement);
         }
 
@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Hierarchical
         public void RemoveConstraint([NotNull] TItem sourceItem, [NotNull] OrderingConstraint orderingConstraint,
             [CanBeNull] TItem targetItem)
         {
-            m7wo source = itemMapping[sourceItem];
+            OrderingConstraintElement source = itemMapping[sourceItem];
             if (source is null)
             {
                 return;
@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // If the target item was never mapped, no constraint can exist between the two, so
             // nothing is removed.
-            if (itemMapping[targetItem] is m7wo target)
+            if (itemMapping[targetItem] is OrderingConstraintElement target)
             {
                 constraints.u7EQ(source, orderingConstraint, target);
             }
@@ -93,21 +93,21 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Items get their element lazily; the first constraint involving an item creates and
             // maps it.
-            m7wo itemElement = itemMapping.g2y(item);
+            OrderingConstraintElement itemElement = itemMapping.g2y(item);
             if (itemElement == null)
             {
-                itemElement = new m7wo(constraints);
+                itemElement = new OrderingConstraintElement(constraints);
                 itemMapping.o2R(item, itemElement);
             }
 
-            W3.m7wo referenceElement = null;
+            W3.OrderingConstraintElement referenceElement = null;
             // A null reference stays null and records a constraint without a second item.
             if (reference != null)
             {
                 referenceElement = itemMapping.g2y(reference);
                 if (referenceElement == null)
                 {
-                    referenceElement = new m7wo(constraints);
+                    referenceElement = new OrderingConstraintElement(constraints);
                     itemMapping.o2R(reference, referenceElement);
                 }
             }
@@ -117,7 +117,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal IEnumerable<Tuple<OrderingConstraint, TItem>> GetConstraintsWithTargets(TItem item)
         {
-            m7wo element = itemMapping[item];
+            OrderingConstraintElement element = itemMapping[item];
             if (element == null)
             {
                 return Enumerable.Empty<Tuple<OrderingConstraint, TItem>>();
@@ -128,8 +128,8 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal IEnumerable<OrderingConstraint> GetConstraintsBetween(TItem sourceItem, TItem targetItem)
         {
-            m7wo source = itemMapping[sourceItem];
-            m7wo target = itemMapping[targetItem];
+            OrderingConstraintElement source = itemMapping[sourceItem];
+            OrderingConstraintElement target = itemMapping[targetItem];
             if (source == null || target == null)
             {
                 return Enumerable.Empty<OrderingConstraint>();
@@ -140,7 +140,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal IEnumerable<OrderingConstraint> GetConstraints(TItem item)
         {
-            m7wo element = itemMapping[item];
+            OrderingConstraintElement element = itemMapping[item];
             if (element == null)
             {
                 return Enumerable.Empty<OrderingConstraint>();
@@ -151,7 +151,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal IEnumerable<Tuple<OrderingConstraint, TItem>> GetConnectedConstraints(TItem item)
         {
-            m7wo element = itemMapping[item];
+            OrderingConstraintElement element = itemMapping[item];
             if (element == null)
             {
                 return Enumerable.Empty<Tuple<OrderingConstraint, TItem>>();
@@ -164,7 +164,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal void RemoveConstraints(TItem item)
         {
-            m7wo element = itemMapping[item];
+            OrderingConstraintElement element = itemMapping[item];
             if (element != null)
             {
                 this.constraints.g7ED(element);
@@ -172,18 +172,18 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         [CanBeNull]
-        internal static W3.OrderingConstraintStore<W3.m7wo> BuildOrderConstraints<TElement>([CanBeNull] IEnumerable<TElement> elements,
-            [NotNull] IMapper<TElement, W3.m7wo> constraintMapping, [NotNull] W3.TwoWayMap<TItem, W3.m7wo> elementMapping) where TElement : class, TItem
+        internal static W3.OrderingConstraintStore<W3.OrderingConstraintElement> BuildOrderConstraints<TElement>([CanBeNull] IEnumerable<TElement> elements,
+            [NotNull] IMapper<TElement, W3.OrderingConstraintElement> constraintMapping, [NotNull] W3.TwoWayMap<TItem, W3.OrderingConstraintElement> elementMapping) where TElement : class, TItem
         {
             // Each element with data replaces result with the store its element belongs to, so all
             // elements are expected to share one store and the last one wins; null means no
             // element had data.
-            W3.OrderingConstraintStore<W3.m7wo> result = null;
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> result = null;
             if (elements != null)
             {
                 foreach (TElement element in elements)
                 {
-                    W3.m7wo constraintElement = constraintMapping[element];
+                    W3.OrderingConstraintElement constraintElement = constraintMapping[element];
                     if (constraintElement != null)
                     {
                         result = constraintElement.G7wG();
@@ -197,7 +197,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal void RemoveConstraint(TItem item, OrderingConstraint constraint)
         {
-            m7wo element = itemMapping[item];
+            OrderingConstraintElement element = itemMapping[item];
             if (element != null)
             {
                 constraints.a7Eo(element, constraint);
@@ -208,16 +208,16 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Only an item that already has constraints moves them; otherwise the call does
             // nothing and creates no element for the new item.
-            m7wo oldElement = itemMapping.g2y(oldItem);
+            OrderingConstraintElement oldElement = itemMapping.g2y(oldItem);
             if (oldElement == null || !constraints.V7E3(oldElement))
             {
                 return;
             }
 
-            m7wo newElement = itemMapping.g2y(newItem);
+            OrderingConstraintElement newElement = itemMapping.g2y(newItem);
             if (newElement == null)
             {
-                newElement = new m7wo(constraints);
+                newElement = new OrderingConstraintElement(constraints);
                 itemMapping.o2R(newItem, newElement);
             }
 
@@ -229,7 +229,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// </summary>
         /// <param name="a">The bean part, which is an internal representation</param>
         /// <returns>a tuple of ordering constraint and two graph items</returns>
-        private Tuple<TItem, OrderingConstraint, TItem> OrderConstraintMapToTuple(Tuple<W3.m7wo, OrderingConstraint, W3.m7wo> a)
+        private Tuple<TItem, OrderingConstraint, TItem> OrderConstraintMapToTuple(Tuple<W3.OrderingConstraintElement, OrderingConstraint, W3.OrderingConstraintElement> a)
         {
             TItem tItem = itemMapping.x2x()[a.Item1];
             // Tuples whose source or non-null target cannot be mapped back to an item yield null.
@@ -252,14 +252,14 @@ namespace zaldaNia.Layout.Hierarchical
             return null;
         }
 
-        private Tuple<OrderingConstraint, TItem> GetConstraintElementTuple(Tuple<OrderingConstraint, W3.m7wo> a)
+        private Tuple<OrderingConstraint, TItem> GetConstraintElementTuple(Tuple<OrderingConstraint, W3.OrderingConstraintElement> a)
         {
             // The target may map to null when its element has no item or the constraint has no
             // second element.
             return Tuple.Create(a.Item1, itemMapping.x2x()[a.Item2]);
         }
 
-        private Tuple<OrderingConstraint, TItem> GetConnectedConstraintElementTuple(Tuple<OrderingConstraint, W3.m7wo> a)
+        private Tuple<OrderingConstraint, TItem> GetConnectedConstraintElementTuple(Tuple<OrderingConstraint, W3.OrderingConstraintElement> a)
         {
             // A missing second element is a constraint without a target and is kept with a null
             // item.

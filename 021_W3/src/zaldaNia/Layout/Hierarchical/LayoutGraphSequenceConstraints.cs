@@ -14,22 +14,22 @@ namespace zaldaNia.Layout.Hierarchical
         private readonly Action restoreConstraints;
 
         private LayoutGraphSequenceConstraints(LayoutGraph graph,
-            W3.OrderingConstraintStore<W3.m7wo> wrappedConstraints = null,
-            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> mapping = null) : base(wrappedConstraints, mapping)
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> wrappedConstraints = null,
+            W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement> mapping = null) : base(wrappedConstraints, mapping)
         {
             if (graph != null)
             {
                 // Nodes and edges are registered under separate keys; Restore publishes both so
                 // the two never drift apart.
-                zaldaNia.Layout.Graph.CompositeMapper<Node, W3.m7wo> nodeSequenceConstraints
+                zaldaNia.Layout.Graph.CompositeMapper<Node, W3.OrderingConstraintElement> nodeSequenceConstraints
                     = graph.Context.MapItemData(
                         W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey,
-                        Mappers.FromDelegate<Node, W3.m7wo>(GetNodeSequenceConstraint, null));
+                        Mappers.FromDelegate<Node, W3.OrderingConstraintElement>(GetNodeSequenceConstraint, null));
 
-                zaldaNia.Layout.Graph.CompositeMapper<Edge, W3.m7wo>
+                zaldaNia.Layout.Graph.CompositeMapper<Edge, W3.OrderingConstraintElement>
                     edgeSequenceConstraints = graph.Context.MapItemData(
                         W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey,
-                        Mappers.FromDelegate<Edge, W3.m7wo>(GetEdgeSequenceConstraint, null));
+                        Mappers.FromDelegate<Edge, W3.OrderingConstraintElement>(GetEdgeSequenceConstraint, null));
 
                 restoreConstraints = () =>
                 {
@@ -39,20 +39,20 @@ namespace zaldaNia.Layout.Hierarchical
             }
         }
 
-        private static W3.OrderingConstraintStore<W3.m7wo> BuildSequenceConstraints([CanBeNull] IEnumerable<Node> nodes,
-            [CanBeNull] IMapper<Node, W3.m7wo> nodeSequenceMapping,
+        private static W3.OrderingConstraintStore<W3.OrderingConstraintElement> BuildSequenceConstraints([CanBeNull] IEnumerable<Node> nodes,
+            [CanBeNull] IMapper<Node, W3.OrderingConstraintElement> nodeSequenceMapping,
             [CanBeNull] IEnumerable<Edge> edges,
-            [CanBeNull] IMapper<Edge, W3.m7wo> edgeSequenceMapping,
-            [NotNull] W3.TwoWayMap<LayoutGraphItem, W3.m7wo> itemMapping)
+            [CanBeNull] IMapper<Edge, W3.OrderingConstraintElement> edgeSequenceMapping,
+            [NotNull] W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement> itemMapping)
         {
             // Nodes and edges are both scanned so every item is mapped; the node store is preferred
             // and the edge store is used only when no node has data, as both are expected to share one store.
-            W3.OrderingConstraintStore<W3.m7wo> nodeConstraints = BuildOrderConstraints(nodes, nodeSequenceMapping, itemMapping);
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> nodeConstraints = BuildOrderConstraints(nodes, nodeSequenceMapping, itemMapping);
             // Only one of the two stores may be registered; a missing edge store maps no edge.
-            W3.OrderingConstraintStore<W3.m7wo> edgeConstraints = edgeSequenceMapping != null ? BuildOrderConstraints(edges, edgeSequenceMapping, itemMapping) : null;
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> edgeConstraints = edgeSequenceMapping != null ? BuildOrderConstraints(edges, edgeSequenceMapping, itemMapping) : null;
             return nodeConstraints
                 ?? edgeConstraints
-                ?? new W3.OrderingConstraintStore<W3.m7wo>();
+                ?? new W3.OrderingConstraintStore<W3.OrderingConstraintElement>();
         }
 
         /// <summary>
@@ -64,17 +64,17 @@ namespace zaldaNia.Layout.Hierarchical
         [NotNull]
         public static LayoutGraphSequenceConstraints CreateReadonlyView([NotNull] LayoutGraph graph)
         {
-            IMapper<Node, W3.m7wo> nodeSequenceMapping =
-                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-            IMapper<Edge, W3.m7wo> edgeSequenceMapping =
-                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+            IMapper<Node, W3.OrderingConstraintElement> nodeSequenceMapping =
+                graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            IMapper<Edge, W3.OrderingConstraintElement> edgeSequenceMapping =
+                graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (nodeSequenceMapping == null && edgeSequenceMapping == null)
             {
                 // Nothing to do, the graph has no constraints
                 return CreateEmpty(null);
             }
-            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> itemMapping = new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
-            W3.OrderingConstraintStore<W3.m7wo> sequenceConstraints = BuildSequenceConstraints(
+            W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement> itemMapping = new W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement>();
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> sequenceConstraints = BuildSequenceConstraints(
                 graph.Nodes, nodeSequenceMapping,
                 graph.Edges, edgeSequenceMapping,
                 itemMapping);
@@ -101,26 +101,26 @@ namespace zaldaNia.Layout.Hierarchical
         [NotNull]
         public static LayoutGraphSequenceConstraints CreateWritableCopy([NotNull] LayoutGraph graph)
         {
-            IMapper<Node, W3.m7wo> nodeSequenceConstraintsMapping =
-                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-            IMapper<Edge, W3.m7wo> edgeSequenceConstraintsMapping =
-                graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+            IMapper<Node, W3.OrderingConstraintElement> nodeSequenceConstraintsMapping =
+                graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            IMapper<Edge, W3.OrderingConstraintElement> edgeSequenceConstraintsMapping =
+                graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (nodeSequenceConstraintsMapping == null && edgeSequenceConstraintsMapping == null)
             {
                 // Nothing to do, the graph has no constraints
                 return CreateEmpty(graph);
             }
-            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> orgItemMapping =
-                new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
-            W3.OrderingConstraintStore<W3.m7wo> constraintsOrNull = BuildSequenceConstraints(
+            W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement> orgItemMapping =
+                new W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement>();
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> constraintsOrNull = BuildSequenceConstraints(
                 graph.Nodes, nodeSequenceConstraintsMapping,
                 graph.Edges, edgeSequenceConstraintsMapping,
                 orgItemMapping);
-            W3.TwoWayMap<LayoutGraphItem, W3.m7wo> newItemMapping =
-                new W3.TwoWayMap<LayoutGraphItem, W3.m7wo>();
+            W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement> newItemMapping =
+                new W3.TwoWayMap<LayoutGraphItem, W3.OrderingConstraintElement>();
             // Elements of the copy are matched back to their nodes or edges; items that cannot be
             // matched stay out of the new mapping.
-            W3.OrderingConstraintStore<W3.m7wo> newOrderingConstraints = constraintsOrNull.v7wn((element, constraintElement) =>
+            W3.OrderingConstraintStore<W3.OrderingConstraintElement> newOrderingConstraints = constraintsOrNull.v7wn((element, constraintElement) =>
             {
                 LayoutGraphItem graphItem = orgItemMapping.x2x()[element];
                 if (graphItem != null)
@@ -178,8 +178,8 @@ namespace zaldaNia.Layout.Hierarchical
 
         internal bool HasSequenceConstraints() => constraints.y7Ey();
 
-        private W3.m7wo GetNodeSequenceConstraint(Node node) => this.itemMapping[node];
+        private W3.OrderingConstraintElement GetNodeSequenceConstraint(Node node) => this.itemMapping[node];
 
-        private W3.m7wo GetEdgeSequenceConstraint(Edge edge) => this.itemMapping[edge];
+        private W3.OrderingConstraintElement GetEdgeSequenceConstraint(Edge edge) => this.itemMapping[edge];
     }
 }

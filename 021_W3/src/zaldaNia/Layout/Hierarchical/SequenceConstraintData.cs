@@ -218,8 +218,8 @@ namespace zaldaNia.Layout.Hierarchical {
       // Constraints are resolved over all nodes and edges together, then exposed as separate node
       // and edge mappers.
       var constraints = myConstraints.G7wU(data.Nodes.Concat<TItem>(data.Edges.Cast<TItem>()));
-      IMapper<TNode, m7wo> nodeMapper = Mappers.FromDelegate<TNode, m7wo>((TNode key) => constraints[key], null);
-      IMapper<TEdge, m7wo> edgeMapper = Mappers.FromDelegate<TEdge, m7wo>((TEdge key) => constraints[key], null);
+      IMapper<TNode, OrderingConstraintElement> nodeMapper = Mappers.FromDelegate<TNode, OrderingConstraintElement>((TNode key) => constraints[key], null);
+      IMapper<TEdge, OrderingConstraintElement> edgeMapper = Mappers.FromDelegate<TEdge, OrderingConstraintElement>((TEdge key) => constraints[key], null);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(data, W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey, nodeMapper);
       LayoutData<TNode, TEdge, TNodeLabel, TEdgeLabel>.LoadData(data, W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey, edgeMapper);
     }

@@ -10,17 +10,17 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>An element of an ordering constraint store, standing for one graph item.</summary>
-  internal partial class m7wo
+  internal partial class OrderingConstraintElement
   {
-    private readonly OrderingConstraintStore<m7wo> store;
+    private readonly OrderingConstraintStore<OrderingConstraintElement> store;
 
-    public m7wo(OrderingConstraintStore<m7wo> store)
+    public OrderingConstraintElement(OrderingConstraintStore<OrderingConstraintElement> store)
     {
       this.store = store;
     }
 
     /// <summary>The store this element belongs to.</summary>
-    public OrderingConstraintStore<m7wo> G7wG() => store;
+    public OrderingConstraintStore<OrderingConstraintElement> G7wG() => store;
 
     /// <summary>Whether the element takes part in a constraint.</summary>
     public bool H7wi() => store.V7E3(this);
