@@ -189,7 +189,7 @@ namespace W3
                 // The group information and column of the original node are copied so the helper
                 // node is sequenced within the same group and grid column.
                 Node groupNode = originalContext.GroupNode;
-                S715 groupInfo = groupingData.GetGroupData(groupNode);
+                GroupTreeNode groupInfo = groupingData.GetGroupData(groupNode);
 
                 if (groupInfo != null)
                 {

@@ -40,7 +40,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// This comparer orders layer items by position. A Node has one position. A group (S715)
+		/// This comparer orders layer items by position. A Node has one position. A group (GroupTreeNode)
 		/// covers the range from min to max of its members' positions in the current layer. Items
 		/// that overlap or touch return 0, so a stable sort keeps their existing relative order.
 		/// </summary>
@@ -71,7 +71,7 @@ namespace W3
 				}
 				else
 				{
-					S715 group1 = (S715)x;
+					GroupTreeNode group1 = (GroupTreeNode)x;
 					min1 = this.minPositions[group1.o7lX];
 					max1 = this.maxPositions[group1.o7lX];
 					isRange1 = (min1 != max1);
@@ -86,7 +86,7 @@ namespace W3
 				}
 				else
 				{
-					S715 group2 = (S715)y;
+					GroupTreeNode group2 = (GroupTreeNode)y;
 					min2 = this.minPositions[group2.o7lX];
 					max2 = this.maxPositions[group2.o7lX];
 					isRange2 = (min2 != max2);
@@ -329,7 +329,7 @@ namespace W3
 			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(this.graph);
 			for (int i = 0; i < this.rootGroup.W7R4.Count; i++)
 			{
-				S715 group = this.rootGroup.W7R4[i];
+				GroupTreeNode group = this.rootGroup.W7R4[i];
 				if (group.i71c != null && group.i71c.Graph != null)
 				{
 					group.u7le = grouping.GetChildren(group.i71c);
@@ -355,7 +355,7 @@ namespace W3
 				foreach (Node groupNode in hiddenNodes)
 				{
 					this.graph.SetIsGroupNode(groupNode, true);
-					S715 group = this.rootGroup.G7RC[groupNode];
+					GroupTreeNode group = this.rootGroup.G7RC[groupNode];
 					if (group != null && group.u7le != null)
 					{
 						foreach (Node child in group.u7le)
@@ -449,7 +449,7 @@ namespace W3
 							{
 								x += node.Layout.Width;
 							}
-							S715 group = this.GetGroupData(nodeContext.GroupNode);
+							GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
 							if (group.n7ly == null)
 							{
 								group.n7ly = new MutableRectangle(x, node.Layout.Y, 0.0, 0.0);
@@ -470,7 +470,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (S715 group in this.rootGroup.W7R4)
+			foreach (GroupTreeNode group in this.rootGroup.W7R4)
 			{
 				if (group != this.rootGroup)
 				{
@@ -522,7 +522,7 @@ namespace W3
 		/// </summary>
 		private void SeparateGroupByColumns(Node groupNode, HierarchicalLayoutContext context)
 		{
-			S715 group = this.GetGroupData(groupNode);
+			GroupTreeNode group = this.GetGroupData(groupNode);
 			if (group == null)
 			{
 				return;
@@ -593,7 +593,7 @@ namespace W3
 							{
 								overlappingGroups.Add(otherParent);
 								overlappingGroupSet.hYP(otherParent);
-								S715 otherGroup = this.GetGroupData(otherParent);
+								GroupTreeNode otherGroup = this.GetGroupData(otherParent);
 								if (otherGroup != null)
 								{
 									if (minLayer > otherGroup.P71q.Index)
@@ -1072,10 +1072,10 @@ namespace W3
 			{
 				return;
 			}
-			List<S715> groups = this.rootGroup.W7R4;
+			List<GroupTreeNode> groups = this.rootGroup.W7R4;
 			for (int i = groups.Count - 1; i >= 0; i--)
 			{
-				S715 group = groups[i];
+				GroupTreeNode group = groups[i];
 				if (group.P71q != null && group.u71k != null && group.P71q.Index >= firstLayer && group.u71k.Index <= lastLayer)
 				{
 					group.Q71s = -1;
@@ -1224,7 +1224,7 @@ namespace W3
 		internal void ResetGroupCaches()
 		{
 			this.rootGroup.s71E();
-			foreach (S715 group in this.rootGroup.W7R4)
+			foreach (GroupTreeNode group in this.rootGroup.W7R4)
 			{
 				group.s71E();
 			}
@@ -1457,7 +1457,7 @@ namespace W3
 					// including top padding are recorded. For its last layer, the bottom values
 					// are recorded, and the border line is raised by the distance plus the bottom
 					// insets.
-					S715 group = this.GetGroupData(nodeContext.GroupNode);
+					GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
 					if (borders.f7Qq(group))
 					{
 						double distance = borders.C7ie(group);
@@ -1561,7 +1561,7 @@ namespace W3
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 				if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
-					S715 group = this.GetGroupData(nodeContext.GroupNode);
+					GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
 					if (group.P71q != null && group.u71k != null && group.P71q.Index <= nodeContext.Layer && group.u71k.Index >= nodeContext.Layer)
 					{
 						ignoredNodes[node] = false;
@@ -1648,7 +1648,7 @@ namespace W3
 					bool toContent = false;
 					if (proxy == null)
 					{
-						S715 sourceGroup = this.GetGroupData(source);
+						GroupTreeNode sourceGroup = this.GetGroupData(source);
 						HierarchicalLayoutLayer firstLayer = sourceGroup.P71q;
 						HierarchicalLayoutLayer lastLayer = sourceGroup.u71k;
 						HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(target);
@@ -1764,7 +1764,7 @@ namespace W3
 							}
 							else
 							{
-								S715 targetGroup = this.GetGroupData(target);
+								GroupTreeNode targetGroup = this.GetGroupData(target);
 								if (this.IsDescendant(target, source))
 								{
 									bool isContentEdge = sourceContentEdges[edge];
@@ -1902,7 +1902,7 @@ namespace W3
 					bool toContent = false;
 					if (proxy == null)
 					{
-						S715 targetGroup = this.GetGroupData(target);
+						GroupTreeNode targetGroup = this.GetGroupData(target);
 						HierarchicalLayoutLayer firstLayer = targetGroup.P71q;
 						HierarchicalLayoutLayer lastLayer = targetGroup.u71k;
 						HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(source);
@@ -2031,7 +2031,7 @@ namespace W3
 							}
 							else
 							{
-								S715 sourceGroup = this.GetGroupData(source);
+								GroupTreeNode sourceGroup = this.GetGroupData(source);
 								if (this.IsDescendant(source, target))
 								{
 									bool isContentEdge = targetContentEdges[edge];
@@ -2521,7 +2521,7 @@ namespace W3
 						continue;
 					}
 					i7Z0 proxyContext = (i7Z0)nodeContext;
-					S715 group = this.GetGroupData(proxyContext.GroupNode);
+					GroupTreeNode group = this.GetGroupData(proxyContext.GroupNode);
 					Edge edge = edgeCell.Info;
 					HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
 					LayoutPortCandidate candidate = (edge.Source == node) ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
@@ -2667,7 +2667,7 @@ namespace W3
 				{
 					foreach (Edge edge in new List<Edge>(node.InEdges))
 					{
-						S715 group = this.GetGroupData(nodeContext.GroupNode);
+						GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
 						Node groupNode = group.i71c;
 						MutableRectangle bounds = group.n7ly;
 						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
@@ -2690,7 +2690,7 @@ namespace W3
 					}
 					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
 					{
-						S715 group = this.GetGroupData(nodeContext.GroupNode);
+						GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
 						Node groupNode = group.i71c;
 						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						MutableRectangle bounds = group.n7ly;
@@ -2716,7 +2716,7 @@ namespace W3
 					{
 						if (this.context.GetEdgeContext(edge).Type != HierarchicalLayoutEdgeType.BorderEdge)
 						{
-							S715 group = this.GetGroupData(nodeContext.GroupNode);
+							GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
 							Node groupNode = group.i71c;
 							if (edge.Target == node)
 							{
@@ -2940,8 +2940,8 @@ namespace W3
 				if (layer.Type == HierarchicalLayoutLayerType.Label)
 				{
 					hasLabelLayers = true;
-					S715 currentGroup = this.rootGroup;
-					YList<S715> groupStack = new YList<S715>();
+					GroupTreeNode currentGroup = this.rootGroup;
+					YList<GroupTreeNode> groupStack = new YList<GroupTreeNode>();
 					// The group stack tracks nesting across the label layer. Bends between a begin
 					// and end node join the innermost open group. The structure is rebuilt
 					// afterwards.
@@ -3016,7 +3016,7 @@ namespace W3
 			}
 			for (int j = 0; j < layers.Length; j++)
 			{
-				S715 root = this.rootGroup;
+				GroupTreeNode root = this.rootGroup;
 				this.ComputePositionRanges(root, positions, j, minPositions, maxPositions);
 				layerWidths[j] = layerWidths[j] + this.ShiftPositions(root, j, positions, minPositions, maxPositions, comparer, 0);
 			}
@@ -3027,16 +3027,16 @@ namespace W3
 		/// free slot before and after it. That leaves room for its border nodes. The accumulated
 		/// shift is returned so that sibling and parent levels continue from it.
 		/// </summary>
-		private int ShiftPositions(S715 group, int layer, int[] positions, int[] minPositions, int[] maxPositions, IComparer<object> comparer, int shift)
+		private int ShiftPositions(GroupTreeNode group, int layer, int[] positions, int[] minPositions, int[] maxPositions, IComparer<object> comparer, int shift)
 		{
 			List<object> items = new List<object>(group.i71j(layer));
 			cgB.Jgz<object>(items, comparer);
 			for (int i = 0; i < items.Count; i++)
 			{
 				object item = items[i];
-				if (item is S715)
+				if (item is GroupTreeNode)
 				{
-					S715 child = (S715)item;
+					GroupTreeNode child = (GroupTreeNode)item;
 					bool isRange = minPositions[child.o7lX] != maxPositions[child.o7lX];
 					// A slot is added before a range group when the preceding item lies on the
 					// group's first position, or when it is a group that ends where this group
@@ -3053,7 +3053,7 @@ namespace W3
 								shift++;
 							}
 						}
-						else if (minPositions[((S715)previous).o7lX] == maxPositions[child.o7lX])
+						else if (minPositions[((GroupTreeNode)previous).o7lX] == maxPositions[child.o7lX])
 						{
 							shift++;
 						}
@@ -3072,7 +3072,7 @@ namespace W3
 								shift++;
 							}
 						}
-						else if (minPositions[((S715)next).o7lX] <= maxPositions[child.o7lX])
+						else if (minPositions[((GroupTreeNode)next).o7lX] <= maxPositions[child.o7lX])
 						{
 							shift++;
 						}
@@ -3099,15 +3099,15 @@ namespace W3
 		/// one layer. A group with no placed member keeps min = int.MaxValue and max = -1. Parents
 		/// skip children in that state through the &gt;= 0 checks.
 		/// </summary>
-		private void ComputePositionRanges(S715 group, int[] positions, int layer, int[] minPositions, int[] maxPositions)
+		private void ComputePositionRanges(GroupTreeNode group, int[] positions, int layer, int[] minPositions, int[] maxPositions)
 		{
 			minPositions[group.o7lX] = int.MaxValue;
 			maxPositions[group.o7lX] = -1;
 			for (ListCell<object> cell = group.i71j(layer).FirstCell; cell != null; cell = cell.Next)
 			{
-				if (cell.Info is S715)
+				if (cell.Info is GroupTreeNode)
 				{
-					S715 child = (S715)cell.Info;
+					GroupTreeNode child = (GroupTreeNode)cell.Info;
 					this.ComputePositionRanges(child, positions, layer, minPositions, maxPositions);
 					int childMin = minPositions[child.o7lX];
 					if (childMin >= 0)
@@ -3249,7 +3249,7 @@ namespace W3
 					}
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && this.proxySides[node] != 2)
 					{
-						S715 group = this.GetGroupData(groupNode);
+						GroupTreeNode group = this.GetGroupData(groupNode);
 						if (group.P71q.Index == group.u71k.Index)
 						{
 							if (allProxies)
@@ -3298,7 +3298,7 @@ namespace W3
 									}
 									else
 									{
-										S715 oppositeGroup = this.GetGroupData(oppositeContext.GroupNode);
+										GroupTreeNode oppositeGroup = this.GetGroupData(oppositeContext.GroupNode);
 										if (oppositeGroup == group)
 										{
 											if (ownCandidate != null && otherCandidate != null && (ownCandidate.Side == PortSides.Right || ownCandidate.Side == PortSides.Left) && otherCandidate.Side == PortSides.Bottom)
@@ -3386,7 +3386,7 @@ namespace W3
 			{
 				foreach (Node groupNode in groupNodes)
 				{
-					S715 group = this.GetGroupData(groupNode);
+					GroupTreeNode group = this.GetGroupData(groupNode);
 					YList<Node> tops = topProxies[groupNode];
 					if (tops.Count != 0)
 					{
@@ -3666,7 +3666,7 @@ namespace W3
 			return this.edgesWithAlternativePath;
 		}
 
-		internal S715 GetGroupData(Node groupNode)
+		internal GroupTreeNode GetGroupData(Node groupNode)
 		{
 			if (!this.HasGroups)
 			{
@@ -3689,11 +3689,11 @@ namespace W3
 			{
 				return;
 			}
-			S715 group = this.GetGroupData(groupNode);
+			GroupTreeNode group = this.GetGroupData(groupNode);
 			this.Visit(group, visitor);
 		}
 
-		private void Visit(S715 group, GroupingSupport.INodeVisitor visitor)
+		private void Visit(GroupTreeNode group, GroupingSupport.INodeVisitor visitor)
 		{
 			if (!this.HasGroups)
 			{
@@ -3709,9 +3709,9 @@ namespace W3
 						visitor.Visit(node, group.i71c);
 					}
 				}
-				else if (item is S715)
+				else if (item is GroupTreeNode)
 				{
-					S715 child = (S715)item;
+					GroupTreeNode child = (GroupTreeNode)item;
 					this.Visit(child, visitor);
 				}
 			}
@@ -3734,7 +3734,7 @@ namespace W3
 			{
 				return null;
 			}
-			S715 group = this.GetGroupData(groupNode);
+			GroupTreeNode group = this.GetGroupData(groupNode);
 			YList<Node> result = new YList<Node>();
 			foreach (object item in group.G71b())
 			{
@@ -3745,7 +3745,7 @@ namespace W3
 				}
 				else
 				{
-					S715 child = (S715)item;
+					GroupTreeNode child = (GroupTreeNode)item;
 					result.Add(child.i71c);
 				}
 			}
@@ -3773,14 +3773,14 @@ namespace W3
 			return current == ancestor;
 		}
 
-		internal S715 GetCommonGroup(Node first, Node second)
+		internal GroupTreeNode GetCommonGroup(Node first, Node second)
 		{
 			HierarchicalLayoutNodeContext firstContext = this.context.GetNodeContext(first);
 			HierarchicalLayoutNodeContext secondContext = this.context.GetNodeContext(second);
 			Node firstNode = (firstContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) ? firstContext.GroupNode : first;
 			Node secondNode = (secondContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) ? secondContext.GroupNode : second;
-			S715 firstGroup = this.GetGroupData(this.GetOwnerGroupNode(firstNode));
-			S715 secondGroup = this.GetGroupData(this.GetOwnerGroupNode(secondNode));
+			GroupTreeNode firstGroup = this.GetGroupData(this.GetOwnerGroupNode(firstNode));
+			GroupTreeNode secondGroup = this.GetGroupData(this.GetOwnerGroupNode(secondNode));
 			if (firstGroup == null || secondGroup == null)
 			{
 				return null;
@@ -3792,14 +3792,14 @@ namespace W3
 			// Ancestors of the first group are collected, and the walk stops at once if the second
 			// group is among them. The first ancestor of the second group found in that set is the
 			// common group. A root group on either side short-circuits.
-			FYu<S715> ancestors = new FYu<S715>();
+			FYu<GroupTreeNode> ancestors = new FYu<GroupTreeNode>();
 			if (firstGroup.P719 == null)
 			{
 				ancestors.hYP(firstGroup);
 			}
 			else
 			{
-				for (S715 group = firstGroup; group != null; group = group.P719)
+				for (GroupTreeNode group = firstGroup; group != null; group = group.P719)
 				{
 					if (group == secondGroup)
 					{
@@ -3812,7 +3812,7 @@ namespace W3
 			{
 				return secondGroup;
 			}
-			for (S715 group = secondGroup; group != null; group = group.P719)
+			for (GroupTreeNode group = secondGroup; group != null; group = group.P719)
 			{
 				if (ancestors.JYr(group))
 				{
@@ -3965,7 +3965,7 @@ namespace W3
 		/// <summary>The first and last layer of a group (null for a node that is no group).</summary>
 		internal GroupLayerRange GetLayerRange(Node groupNode)
 		{
-			S715 group = this.GetGroupData(groupNode);
+			GroupTreeNode group = this.GetGroupData(groupNode);
 			return group == null ? null : new GroupLayerRange(group.P71q, group.u71k);
 		}
 	

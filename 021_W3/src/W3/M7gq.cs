@@ -2480,7 +2480,7 @@ namespace W3
             return false;
         }
 
-        private S715 GetGroupRecord(HierarchicalLayoutNodeContext nodeContext)
+        private GroupTreeNode GetGroupRecord(HierarchicalLayoutNodeContext nodeContext)
         {
             Node groupNode = nodeContext.GroupNode;
             if (groupNode == null)
@@ -2491,7 +2491,7 @@ namespace W3
             return groupHandler.GetGroupData(groupNode);
         }
 
-        private S715 GetGroupRecordOfNode(Node node, HierarchicalLayoutContext context)
+        private GroupTreeNode GetGroupRecordOfNode(Node node, HierarchicalLayoutContext context)
         {
             return GetGroupRecord(context.GetNodeContext(node));
         }
@@ -2766,7 +2766,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
+            GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
@@ -2782,7 +2782,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
+            GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             if (segment != null)
             {
@@ -3060,7 +3060,7 @@ namespace W3
             }
 
             Edge originalEdge = HierarchicalLayout.GetOriginalEdge(edge, context);
-            S715 groupRecord = GetGroupRecordOfNode(originalEdge.Source, context);
+            GroupTreeNode groupRecord = GetGroupRecordOfNode(originalEdge.Source, context);
             PointD? sourceLocation = FindSourcePortLocation(edge, originalEdge.Source);
             double sourceY;
             // The source Y is taken, in order of preference, from the group record, then from the

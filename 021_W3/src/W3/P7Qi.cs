@@ -25,7 +25,7 @@ namespace W3
       private readonly System.Collections.Generic.ISet<object> registeredKeys;
       private double minSegmentLength = 0.1;
 
-      private readonly System.Collections.Generic.ISet<S715> markedObjects;
+      private readonly System.Collections.Generic.ISet<GroupTreeNode> markedObjects;
 
       private readonly System.Collections.Generic.List<object[]> constraints;
 
@@ -66,7 +66,7 @@ namespace W3
          groupList = new System.Collections.Generic.List<zaldaNia.Utils.YList<KynP>>();
          groupOfKey = new Myk<object, zaldaNia.Utils.YList<KynP>>();
          registeredKeys = new System.Collections.Generic.HashSet<object>();
-         markedObjects = new System.Collections.Generic.HashSet<S715>();
+         markedObjects = new System.Collections.Generic.HashSet<GroupTreeNode>();
          constraints = new System.Collections.Generic.List<object[]>();
          segmentComparer = new SegmentComparer();
          this.grid = grid;
@@ -111,7 +111,7 @@ namespace W3
          T7QT(key, 0, 10, start, startFlag, end, endFlag);
       }
 
-      public void R7Qj(S715 marked) {markedObjects.Add(marked);}
+      public void R7Qj(GroupTreeNode marked) {markedObjects.Add(marked);}
 
       public void p7Qw(object key, double start, bool startFlag, double end, bool endFlag, bool bent, double radius)
       {
@@ -687,12 +687,12 @@ namespace W3
 
       private bool IsMarkerCandidate(KynP segment)
       {
-         return segment.WynT is S715;
+         return segment.WynT is GroupTreeNode;
       }
 
       private bool IsMarked(KynP segment)
       {
-         return segment.WynT is S715 marked && markedObjects.Contains(marked);
+         return segment.WynT is GroupTreeNode marked && markedObjects.Contains(marked);
       }
 
       /// <summary>
@@ -731,7 +731,7 @@ namespace W3
          }
 
          // Same type: the order follows how the port positions nest or cross. Group segments and
-         // segments keyed by S715 objects are settled first for types W7Ql and the default case.
+         // segments keyed by GroupTreeNode objects are settled first for types W7Ql and the default case.
          if (second.TynQ() == first.TynQ())
          {
             switch (second.TynQ())
@@ -3423,7 +3423,7 @@ namespace W3
             // Set only for group segments whose list is not empty. It is used as a tie-breaker in
             // CompareSegments.
             jynH = group != null && !Y7L.E7o(group);
-            BynK = key is S715;
+            BynK = key is GroupTreeNode;
 
             // jynt, the larger of the two distances, widens the sweep and overlap tests.
             jynt = Math.Max(lowerDistance, upperDistance); vynb = lowerDistance; Uyna = upperDistance; Byn9 = lowerMargin; gync = upperMargin;

@@ -259,7 +259,7 @@ namespace W3
                         groupEdges.Add(nodeEdge);
                     }
                 }
-                S715 layers = groupInfo.GetGroupData(node);
+                GroupTreeNode layers = groupInfo.GetGroupData(node);
                 foreach (YList<Edge> item in edgeLists)
                 {
                     if (item.Count <= 1)
@@ -330,7 +330,7 @@ namespace W3
         /// </summary>
         private static PortSides DetermineGroupSide(YList<Edge> edges, Node node, HierarchicalLayoutContext context, GroupingSupport groupInfo, IMapper<Edge, double?> directednessMapper)
         {
-            S715 layers = groupInfo.GetGroupData(node);
+            GroupTreeNode layers = groupInfo.GetGroupData(node);
             int topLayer = layers.P71q.Index;
             int bottomLayer = layers.u71k.Index;
             int topCount = 0;
@@ -398,7 +398,7 @@ namespace W3
         /// layer is placed relative to the span. For example, with span 2..6 and average 4, both
         /// distances are 2, and a tie gives Bottom.
         /// </summary>
-        private LayoutPortCandidate CreateGroupPortCandidate(S715 layers, Edge edge, HierarchicalLayoutContext context, PortCandidateAssigner candidateProvider, int averageLayer, PortSides side)
+        private LayoutPortCandidate CreateGroupPortCandidate(GroupTreeNode layers, Edge edge, HierarchicalLayoutContext context, PortCandidateAssigner candidateProvider, int averageLayer, PortSides side)
         {
             HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
             bool atSource = edge.Source == layers.i71c;
@@ -459,7 +459,7 @@ namespace W3
             {
                 return 0;
             }
-            S715 layers = groupInfo.GetGroupData(node);
+            GroupTreeNode layers = groupInfo.GetGroupData(node);
             int topLayer = layers.P71q.Index;
             int bottomLayer = layers.u71k.Index;
             double sum = 0.0;
@@ -500,7 +500,7 @@ namespace W3
             int layer;
             if (groupInfo.IsGroupNode(node))
             {
-                S715 layers = groupInfo.GetGroupData(node);
+                GroupTreeNode layers = groupInfo.GetGroupData(node);
                 return new int[2] { layers.P71q.Index, layers.u71k.Index };
             }
             layer = context.GetNodeContext(node).Layer;

@@ -106,7 +106,7 @@ namespace W3 {
                 // Only nodes that have no entry yet get one, so existing results are never
                 // overwritten.
                 if (mapped != null && indices[mapped] == null) {
-                    S715 info = measures.GetGroupData(mapped);
+                    GroupTreeNode info = measures.GetGroupData(mapped);
                     target[mapped] = new int[]{
                 info.P71q.Index,
                 info.u71k.Index

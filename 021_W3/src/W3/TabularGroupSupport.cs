@@ -553,7 +553,7 @@ namespace W3
         while (!Y7L.E7o<object>(yList))
         {
           object obj = yList.Pop();
-          S715 subgroup = obj as S715;
+          GroupTreeNode subgroup = obj as GroupTreeNode;
           if (subgroup != null)
           {
             YList<object> collection = TabularGroupSupport.GetSortedChildren(subgroup, itemData[subgroup.i71c], b);
@@ -611,7 +611,7 @@ namespace W3
       return node;
     }
 
-    private static YList<object> GetSortedChildren(S715 a, Comparison<Node> b, HierarchicalLayoutContext c)
+    private static YList<object> GetSortedChildren(GroupTreeNode a, Comparison<Node> b, HierarchicalLayoutContext c)
     {
       YList<object> yList = a.l71I[0].ToYList<object>();
       var comparer = new ChildComparer(c, b);
@@ -1085,7 +1085,7 @@ namespace W3
         }
         else
         {
-          S715 s = a as S715;
+          GroupTreeNode s = a as GroupTreeNode;
           if (s != null)
           {
             node = s.i71c;
@@ -1108,13 +1108,13 @@ namespace W3
         }
         else
         {
-          S715 s2 = b as S715;
+          GroupTreeNode s2 = b as GroupTreeNode;
           if (s2 != null)
           {
             node3 = s2.i71c;
           }
         }
-        // When neither argument is a Node or an S715, null reaches the comparison, which then has
+        // When neither argument is a Node or an GroupTreeNode, null reaches the comparison, which then has
         // to accept null.
         return this.comparison(node, node3);
       }

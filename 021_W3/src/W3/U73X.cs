@@ -1669,7 +1669,7 @@ internal sealed class U73X
 
   private bool isLayerExcludedByConstraints(BusBundle bundle, int layer)
   {
-    S715 descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
+    GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
     // Missing range data means no restriction.
     if (descriptor == null || descriptor.P71q == null || descriptor.u71k == null
         || isLayerInDescriptorRange(layer, descriptor))
@@ -1680,7 +1680,7 @@ internal sealed class U73X
     return true;
   }
 
-  private static bool isLayerInDescriptorRange(int layer, S715 descriptor)
+  private static bool isLayerInDescriptorRange(int layer, GroupTreeNode descriptor)
   {
     // The range is inclusive at both ends.
     return layer >= descriptor.P71q.Index && !(layer > descriptor.u71k.Index);

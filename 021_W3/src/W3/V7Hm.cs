@@ -206,8 +206,8 @@ namespace W3
                         bool targetIsGroup = grouping.IsGroupNode(target);
                         Node sourceGroup = sourceIsGroup ? source : sourceContext.GroupNode;
                         Node targetGroup = targetIsGroup ? target : targetContext.GroupNode;
-                        S715 sourceGroupLayers = sourceIsGroup ? groupLayers.GetGroupData(sourceGroup) : null;
-                        S715 targetGroupLayers = targetIsGroup ? groupLayers.GetGroupData(targetGroup) : null;
+                        GroupTreeNode sourceGroupLayers = sourceIsGroup ? groupLayers.GetGroupData(sourceGroup) : null;
+                        GroupTreeNode targetGroupLayers = targetIsGroup ? groupLayers.GetGroupData(targetGroup) : null;
                         Node ancestor = grouping.GetNearestCommonAncestor(source, target);
                         // The layer spans are measured on the ancestors that are direct children
                         // of the nearest common ancestor, so nested groups count as one block. For
@@ -1010,8 +1010,8 @@ namespace W3
         {
             Node source = edge.Source;
             Node target = edge.Target;
-            S715 sourceGroupLayers = O7HG(edge, true, context);
-            S715 targetGroupLayers = O7HG(edge, false, context);
+            GroupTreeNode sourceGroupLayers = O7HG(edge, true, context);
+            GroupTreeNode targetGroupLayers = O7HG(edge, false, context);
             HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
             LayoutPortCandidate sourceCandidate =
                 edgeContext.SelectedSourcePortCandidate;
@@ -1282,7 +1282,7 @@ namespace W3
         /// counts only when the other end lies inside that group. GetGroupData(null) stands for the root
         /// range.
         /// </summary>
-        internal S715 O7HG(Edge edge, bool atSource, HierarchicalLayoutContext context)
+        internal GroupTreeNode O7HG(Edge edge, bool atSource, HierarchicalLayoutContext context)
         {
             if (!groupLayers.HasGroups) return null;
             Node first = atSource ? edge.Source : edge.Target;
@@ -1299,13 +1299,13 @@ namespace W3
                 secondContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                 if (groupLayers.IsDescendant(first, secondContext.GroupNode))
                     return groupLayers.GetGroupData(secondContext.GroupNode);
-            S715 firstGroup = groupLayers.GetGroupData(firstContext.GroupNode);
-            S715 secondGroup = groupLayers.GetGroupData(secondContext.GroupNode);
+            GroupTreeNode firstGroup = groupLayers.GetGroupData(firstContext.GroupNode);
+            GroupTreeNode secondGroup = groupLayers.GetGroupData(secondContext.GroupNode);
             // Reached only when both ranges are null. If just one is null, the Equals call or the
             // P719 walk below would throw.
             if (firstGroup == null && secondGroup == null) return groupLayers.GetGroupData(null);
             if (firstGroup.Equals(secondGroup)) return firstGroup;
-            FYu<S715> secondAncestors = new FYu<S715>();
+            FYu<GroupTreeNode> secondAncestors = new FYu<GroupTreeNode>();
             if (secondGroup.P719 == null)
             {
                 secondAncestors.hYP(secondGroup);
@@ -1314,7 +1314,7 @@ namespace W3
             {
                 // Walks up from the second range. If it meets the first range, the child directly
                 // below it is returned, or the root range when the two are the same.
-                for (S715 previous = null, current = secondGroup; current != null; current = current.P719)
+                for (GroupTreeNode previous = null, current = secondGroup; current != null; current = current.P719)
                 {
                     if (Equals(current, firstGroup)) return previous ?? groupLayers.GetGroupData(null);
                     secondAncestors.hYP(current);
@@ -1322,8 +1322,8 @@ namespace W3
                 }
             }
 
-            S715 child = firstGroup;
-            for (S715 current = firstGroup; current != null; current = current.P719)
+            GroupTreeNode child = firstGroup;
+            for (GroupTreeNode current = firstGroup; current != null; current = current.P719)
             {
                 if (secondAncestors.JYr(current)) return child;
                 child = current;
@@ -1562,7 +1562,7 @@ namespace W3
         {
             if (nodeContext.Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                 return nodeContext.Layer;
-            S715 groupLayerRange = groupLayers.GetGroupData(nodeContext.GroupNode);
+            GroupTreeNode groupLayerRange = groupLayers.GetGroupData(nodeContext.GroupNode);
             return !top ? groupLayerRange.u71k.Index : groupLayerRange.P71q.Index;
         }
 
@@ -1573,7 +1573,7 @@ namespace W3
             Node ancestor = GetCommonAncestor(edge, context, grouping);
             for (Node group = atSource ? GetEnclosingGroup(context.GetNodeContext(source), grouping) : GetEnclosingGroup(context.GetNodeContext(target), grouping); !Equals(group, ancestor); group = grouping.GetParent(group))
             {
-                S715 groupLayerRange = groupLayers.GetGroupData(group);
+                GroupTreeNode groupLayerRange = groupLayers.GetGroupData(group);
                 // Assigns the bend node to the innermost enclosing group whose top or bottom
                 // border is the turn layer. If none matches, the node belongs to the common
                 // ancestor.
@@ -1610,7 +1610,7 @@ namespace W3
             HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(edge.Target);
             Node sourceNode = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? sourceContext.GroupNode : edge.Source;
             Node targetNode = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup ? targetContext.GroupNode : edge.Target;
-            S715 sourceChildGroup = groupLayers.GetGroupData(topLevelChildren[sourceNode]), targetChildGroup = groupLayers.GetGroupData(topLevelChildren[targetNode]);
+            GroupTreeNode sourceChildGroup = groupLayers.GetGroupData(topLevelChildren[sourceNode]), targetChildGroup = groupLayers.GetGroupData(topLevelChildren[targetNode]);
             int sourceLayer = GetLayerIndex(context.GetNodeContext(edge.Source), top);
             int targetLayer = GetLayerIndex(context.GetNodeContext(edge.Target), top);
             int result;
@@ -1636,7 +1636,7 @@ namespace W3
             foreach (Node descendant in grouping.GetDescendants(GetCommonAncestor(edge, context, grouping)))
                 if (grouping.HasChildren(descendant))
                 {
-                    S715 groupLayerRange = groupLayers.GetGroupData(descendant);
+                    GroupTreeNode groupLayerRange = groupLayers.GetGroupData(descendant);
                     if (groupLayerRange.P71q.Index < result && groupLayerRange.u71k.Index > result)
                         if (top)
                             result = System.Math.Min(result, groupLayerRange.P71q.Index);
@@ -2079,7 +2079,7 @@ namespace W3
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(original.Source), targetContext = context.GetNodeContext(original.Target);
                 bool sourceIsProxy = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup,
                     targetIsProxy = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup;
-                S715 commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
+                GroupTreeNode commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
                 bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.i71c),
                     targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.i71c);
                 if (sourceInCommon && targetInCommon)
@@ -2095,13 +2095,13 @@ namespace W3
                 if (bendType == a7H5.i7Hy && sourceSideways)
                 {
                     bool left = sourceCandidate.IsOnLeftSide;
-                    S715 group = groupLayers.GetGroupData(sourceContext.GroupNode);
+                    GroupTreeNode group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (bendType == a7H5.T7HN && targetSideways)
                 {
                     bool left = targetCandidate.IsOnLeftSide;
-                    S715 group = groupLayers.GetGroupData(targetContext.GroupNode);
+                    GroupTreeNode group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
                 else if (!((bendType == a7H5.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
@@ -2116,7 +2116,7 @@ namespace W3
                     if (crossesGroups && isChainStart)
                     {
                         YList<Node> beforeNodes = new YList<Node>(), insideNodes = new YList<Node>(), afterNodes = new YList<Node>();
-                        S715 sourceGroup = O7HG(original, true, context), targetGroup = O7HG(original, false, context);
+                        GroupTreeNode sourceGroup = O7HG(original, true, context), targetGroup = O7HG(original, false, context);
                         IMapper<Node, bool> inSourceGroup = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>(), inTargetGroup = zaldaNia.Utils.Mappers.CreateMapper<Node, bool>();
                         bool sourceFirst = false;
                         YList<Node> chain = new YList<Node>();
@@ -2291,7 +2291,7 @@ namespace W3
                         if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
                         {
                             int endLayer = (bendType == a7H5.i7Hy ? sourceContext : targetContext).Layer;
-                            S715 endGroup = O7HG(original, bendType == a7H5.T7HN, context);
+                            GroupTreeNode endGroup = O7HG(original, bendType == a7H5.T7HN, context);
                             if (endGroup.i71c != null && endLayer >= endGroup.P71q.Index && endLayer <= endGroup.u71k.Index)
                             {
                                 bool before = positions[endNode.Index] < GetGroupBorder(endGroup, endLayer, positions, true);
@@ -2316,7 +2316,7 @@ namespace W3
         /// side of the group's first node is mapped to the group. Returns true if any node was
         /// mapped.
         /// </summary>
-        private static bool AssignToGroup(HierarchicalLayoutContext context, Node start, S715 group, int[] positions,
+        private static bool AssignToGroup(HierarchicalLayoutContext context, Node start, GroupTreeNode group, int[] positions,
             IMapper<Node, Node> groupMap, bool before, bool forward)
         {
             bool changed = false;
@@ -2344,7 +2344,7 @@ namespace W3
         /// Returns the position of the group's first or last node in the given layer. It assumes
         /// the group has at least one node in that layer.
         /// </summary>
-        private static int GetGroupBorder(S715 group, int layer, int[] positions, bool first)
+        private static int GetGroupBorder(GroupTreeNode group, int layer, int[] positions, bool first)
         {
             return first ? positions[((Node) group.i71j(layer).First).Index] : positions[((Node) group.i71j(layer).Last).Index];
         }

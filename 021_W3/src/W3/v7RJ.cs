@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (GroupingSupport) and its other part
-// in S715.cs: the root of the group tree, with the steps GroupingSupport runs over all groups.
+// in GroupTreeNode.cs: the root of the group tree, with the steps GroupingSupport runs over all groups.
 namespace W3
 {
   using System.Collections.Generic;
@@ -16,7 +16,7 @@ namespace W3
     internal void Y7Rv(HierarchicalLayoutContext context, IMapper<Node, bool> ignoredNodes)
     {
       IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
-      foreach (S715 group in W7R4)
+      foreach (GroupTreeNode group in W7R4)
       {
         group.P71q = null;
         group.u71k = null;
@@ -44,7 +44,7 @@ namespace W3
     /// <summary>Allocates each group's per-layer lists for its span.</summary>
     internal void Q7RU(HierarchicalLayoutContext context)
     {
-      foreach (S715 group in W7R4)
+      foreach (GroupTreeNode group in W7R4)
       {
         if (group.P71q != null && group.u71k != null)
         {
@@ -73,7 +73,7 @@ namespace W3
     /// <summary>Each group's first layer, border nodes included, is its span's first layer.</summary>
     internal void s7Rk(HierarchicalLayoutContext context)
     {
-      foreach (S715 group in W7R4)
+      foreach (GroupTreeNode group in W7R4)
       {
         group.D7lA = group.P71q;
       }
@@ -82,7 +82,7 @@ namespace W3
     /// <summary>Each group's last layer, border nodes included, is its span's last layer.</summary>
     internal void s7Rh(HierarchicalLayoutContext context)
     {
-      foreach (S715 group in W7R4)
+      foreach (GroupTreeNode group in W7R4)
       {
         group.I7lE = group.u71k;
       }
@@ -91,7 +91,7 @@ namespace W3
     /// <summary>Records in each node's context the group node that directly holds it.</summary>
     internal void o7R0(HierarchicalLayoutContext context)
     {
-      foreach (S715 group in W7R4)
+      foreach (GroupTreeNode group in W7R4)
       {
         foreach (object member in group.G71b())
         {
@@ -108,16 +108,16 @@ namespace W3
     }
 
     /// <summary>Moves the node from the group that holds it into the given group.</summary>
-    internal void y7R9(Node node, S715 group)
+    internal void y7R9(Node node, GroupTreeNode group)
     {
       y7Rc(node).M71N(node);
       t7Rt(node, group);
     }
 
     /// <summary>Adds the node to the given group.</summary>
-    internal void t7Rt(Node node, S715 group)
+    internal void t7Rt(Node node, GroupTreeNode group)
     {
-      S715 target = group ?? this;
+      GroupTreeNode target = group ?? this;
       target.r71y(node);
       owners[node] = target;
     }
@@ -125,7 +125,7 @@ namespace W3
     /// <summary>Widens the group of the group node to the layer of the given node.</summary>
     internal void J7RH(Node groupNode, HierarchicalLayoutNodeContext nodeContext)
     {
-      S715 group = groupNode != null ? G7RC[groupNode] : null;
+      GroupTreeNode group = groupNode != null ? G7RC[groupNode] : null;
       if (group != null && nodeContext.Layer >= 0 && nodeContext.Layer < I7RB.Layers.Count)
       {
         Include(group, I7RB.Layers[nodeContext.Layer]);
@@ -144,7 +144,7 @@ namespace W3
       }
     }
 
-    private static void Include(S715 group, HierarchicalLayoutLayer layer)
+    private static void Include(GroupTreeNode group, HierarchicalLayoutLayer layer)
     {
       if (group.P71q == null || layer.Index < group.P71q.Index)
       {

@@ -567,7 +567,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             IMapper<Node, bool> unnecessary = groupingInfo.GetAlternativeNodes(graph, layoutContext, groupBoundsDp, null);
 
-            HashSet<W3.S715> groups = new HashSet<W3.S715>();
+            HashSet<W3.GroupTreeNode> groups = new HashSet<W3.GroupTreeNode>();
             if (groupBoundsDp != null)
             {
                 for (int i = 0; i < layers.Count; i++)
@@ -599,7 +599,7 @@ namespace zaldaNia.Layout.Hierarchical
             // same one group. With several groups, or none, the single pass runs.
             if (groups.Count == 1)
             {
-                W3.S715 group = W3.Y7L.k7u<W3.S715>(groups).Next();
+                W3.GroupTreeNode group = W3.Y7L.k7u<W3.GroupTreeNode>(groups).Next();
                 IMapper<HierarchicalLayoutLayer, int> layer2Index = zaldaNia.Utils.Mappers.CreateMapper<HierarchicalLayoutLayer, int>();
                 // First pass: all other nodes are hidden, so only the flagged nodes are placed,
                 // each layer of them becoming its own layer.
@@ -1462,12 +1462,12 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else if (type == HierarchicalLayoutNodeType.GroupBegin)
                     {
-                        W3.S715 group = groupingInfo.GetGroupData(nodeContext.GroupNode);
+                        W3.GroupTreeNode group = groupingInfo.GetGroupData(nodeContext.GroupNode);
                         node.Layout.SetCenter(group.Q7lm.X, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.GroupEnd)
                     {
-                        W3.S715 group = groupingInfo.GetGroupData(nodeContext.GroupNode);
+                        W3.GroupTreeNode group = groupingInfo.GetGroupData(nodeContext.GroupNode);
                         node.Layout.SetCenter(group.Q7lm.X + group.Q7lm.Width, y);
                     }
                     else if (type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
@@ -1820,7 +1820,7 @@ namespace zaldaNia.Layout.Hierarchical
                                 if (layoutContext.GetNodeContext(nToBeClipped).Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup
                                         || layoutContext.GetNodeContext(nToBeClipped).GroupNode != nsourceGroupNode)
                                 {
-                                    W3.S715 group = groupingInfo.GetGroupData(nsourceGroupNode);
+                                    W3.GroupTreeNode group = groupingInfo.GetGroupData(nsourceGroupNode);
                                     YList<PointD> path = W3.GraphPathHelpers.GetPathList(edge);
                                     ClipPathToGroup(path, group.f7lR, isReversed);
 

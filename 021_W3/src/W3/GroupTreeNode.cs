@@ -12,12 +12,12 @@ using zaldaNia.Utils;
 
 /// <summary>
 /// One group of nodes that spans the layers from P71q to u71k. l71I keeps one ordered list per
-/// spanned layer, holding nodes and nested S715 children. The members list holds each node or child
+/// spanned layer, holding nodes and nested GroupTreeNode children. The members list holds each node or child
 /// only once, across all layers.
 /// </summary>
-internal class S715
+internal class GroupTreeNode
 {
-	internal S715 P719;
+	internal GroupTreeNode P719;
 
 	internal Node i71c;
 
@@ -51,17 +51,17 @@ internal class S715
 
 	internal GrowableBitSet f71C;
 
-	internal FYu<S715> Y714;
+	internal FYu<GroupTreeNode> Y714;
 
-	internal FYu<S715> g71z;
+	internal FYu<GroupTreeNode> g71z;
 
 	internal GrowableBitSet B7ld;
 
 	internal GrowableBitSet i7lW;
 
-	internal FYu<S715> B7l2;
+	internal FYu<GroupTreeNode> B7l2;
 
-	internal FYu<S715> S7lg;
+	internal FYu<GroupTreeNode> S7lg;
 
 	internal int c7l7;
 
@@ -102,7 +102,7 @@ internal class S715
 	/// rectangle. t7lu is set and the node's real layout is kept in f7lR. ComputeWeights changes
 	/// its counting while t7lu is set.
 	/// </summary>
-	internal S715(GroupingSupport owner, Node groupNode)
+	internal GroupTreeNode(GroupingSupport owner, Node groupNode)
 	{
 		r7lx = new i34<Node, double>();
 		n7l3 = owner;
@@ -217,7 +217,7 @@ internal class S715
 					y7oI.RemoveCell(listCell);
 					continue;
 				}
-				((S715)info).s71L(layerIndex, context);
+				((GroupTreeNode)info).s71L(layerIndex, context);
 			}
 			if (!hasProxies)
 			{
@@ -256,7 +256,7 @@ internal class S715
 				y7oI.Score = Math.Max(y7oI.Score, ((Node)listCell.Info).Layout.Height);
 				continue;
 			}
-			S715 child = (S715)listCell.Info;
+			GroupTreeNode child = (GroupTreeNode)listCell.Info;
 			child.x71m(layer, graph);
 			ScoredList childLayer = child.i71j(index);
 			NodeLayout layout = ((Node)childLayer.First).Layout;
@@ -281,9 +281,9 @@ internal class S715
 			int position = 0;
 			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
-				if (listCell.Info is S715)
+				if (listCell.Info is GroupTreeNode)
 				{
-					S715 child = (S715)listCell.Info;
+					GroupTreeNode child = (GroupTreeNode)listCell.Info;
 					child.Q71s = position++;
 					child.M71A(layerIndex);
 				}
@@ -303,25 +303,25 @@ internal class S715
 	internal void s71E()
 	{
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
-		IMapper<Node, S715> nodeClusters = layoutGraph.CreateNodeDataMap<S715>();
+		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
 		if (P71q != null && u71k != null)
 		{
 			int index = P71q.Index;
 			int lastIndex = u71k.Index;
-			i34<S715, Node> clusterNodes = new i34<S715, Node>();
+			i34<GroupTreeNode, Node> clusterNodes = new i34<GroupTreeNode, Node>();
 			for (int i = index; i <= lastIndex; i++)
 			{
 				ScoredList y7oI = i71j(i);
 				Node previousNode = null;
-				S715 previousCluster = null;
+				GroupTreeNode previousCluster = null;
 				for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 				{
 					object info = listCell.Info;
-					if (!(info is S715))
+					if (!(info is GroupTreeNode))
 					{
 						continue;
 					}
-					S715 cluster = (S715)info;
+					GroupTreeNode cluster = (GroupTreeNode)info;
 					Node node = clusterNodes[cluster];
 					if (node == null)
 					{
@@ -336,10 +336,10 @@ internal class S715
 						if (node.cXEz(previousNode) != null)
 						{
 							string text = "grouping inconsistent ";
-							S715 obj2 = previousCluster;
+							GroupTreeNode obj2 = previousCluster;
 							string text2 = ((obj2 == null) ? ((string)null) : obj2.ToString());
 							string text3 = " <-- ";
-							S715 obj3 = cluster;
+							GroupTreeNode obj3 = cluster;
 							throw new InvalidOperationException(text + text2 + text3 + ((obj3 == null) ? ((string)null) : obj3.ToString()));
 						}
 						layoutGraph.CreateEdge(previousNode, node, null, RelativePosition.After, null, RelativePosition.After);
@@ -367,9 +367,9 @@ internal class S715
 		for (ListCell<object> listCell = i71j(layerIndex).FirstCell; listCell != null; listCell = listCell.Next)
 		{
 			object info = listCell.Info;
-			if (info is S715)
+			if (info is GroupTreeNode)
 			{
-				cell = ((S715)info).L713(layerIndex, cell);
+				cell = ((GroupTreeNode)info).L713(layerIndex, cell);
 			}
 			else
 			{
@@ -392,10 +392,10 @@ internal class S715
 			return;
 		}
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
-		IMapper<Node, S715> nodeClusters = layoutGraph.CreateNodeDataMap<S715>();
+		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
 		int index = P71q.Index;
 		int lastIndex = u71k.Index;
-		i34<S715, Node> clusterNodes = new i34<S715, Node>();
+		i34<GroupTreeNode, Node> clusterNodes = new i34<GroupTreeNode, Node>();
 		for (int i = index; i <= lastIndex; i++)
 		{
 			ScoredList y7oI = i71j(i);
@@ -403,11 +403,11 @@ internal class S715
 			for (ListCell<object> listCell = y7oI.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				object info = listCell.Info;
-				if (!(info is S715))
+				if (!(info is GroupTreeNode))
 				{
 					continue;
 				}
-				S715 cluster = (S715)info;
+				GroupTreeNode cluster = (GroupTreeNode)info;
 				Node node = clusterNodes[cluster];
 				if (node == null)
 				{
@@ -416,8 +416,8 @@ internal class S715
 					nodeClusters[node] = cluster;
 					// A child's predecessor and successor sets are created only once, when its
 					// node is created. Later layers add to the same sets.
-					cluster.Y714 = new FYu<S715>();
-					cluster.g71z = new FYu<S715>();
+					cluster.Y714 = new FYu<GroupTreeNode>();
+					cluster.g71z = new FYu<GroupTreeNode>();
 				}
 				// Only one edge per ordered pair is created, however many layers repeat that
 				// neighbourhood.
@@ -431,14 +431,14 @@ internal class S715
 		DirectedGraphUtils.EnsureReachability(layoutGraph, null);
 		foreach (Node node2 in layoutGraph.Nodes)
 		{
-			S715 cluster2 = nodeClusters[node2];
+			GroupTreeNode cluster2 = nodeClusters[node2];
 			// The bit sets are sized by the node count, and they are indexed by each cluster's
 			// c7l7.
 			cluster2.k71B = new GrowableBitSet(layoutGraph.Nodes.Count);
 			Edge edge = node2.aX3P;
 			while (edge != null)
 			{
-				S715 successor = nodeClusters[edge.Target];
+				GroupTreeNode successor = nodeClusters[edge.Target];
 				cluster2.k71B.Cg2(successor.c7l7);
 				cluster2.Y714.hYP(successor);
 				edge = edge.Next;
@@ -447,7 +447,7 @@ internal class S715
 			Edge edge2 = node2.YX3r;
 			while (edge2 != null)
 			{
-				S715 predecessor = nodeClusters[edge2.Source];
+				GroupTreeNode predecessor = nodeClusters[edge2.Source];
 				cluster2.f71C.Cg2(predecessor.c7l7);
 				cluster2.g71z.hYP(predecessor);
 				edge2 = edge2.Next;
@@ -461,7 +461,7 @@ internal class S715
 	/// Orders two children by first column index and then by second column index. Returns 0 when
 	/// either child has no complete column pair, which means no preference.
 	/// </summary>
-	private int CompareColumns(S715 first, S715 second, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
+	private int CompareColumns(GroupTreeNode first, GroupTreeNode second, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
 		LayoutGrid.Column[] array = GetColumns(first, columns, fallbackColumns);
 		LayoutGrid.Column[] array2 = GetColumns(second, columns, fallbackColumns);
@@ -491,7 +491,7 @@ internal class S715
 	/// Uses the primary column map first and the fallback map second. Null means neither map has a
 	/// complete pair.
 	/// </summary>
-	private static LayoutGrid.Column[] GetColumns(S715 cluster, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
+	private static LayoutGrid.Column[] GetColumns(GroupTreeNode cluster, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
 		LayoutGrid.Column[] array = columns[cluster.i71c];
 		if (HasColumns(array))
@@ -523,7 +523,7 @@ internal class S715
 	/// With fromTop set, true means the cluster starts above layerIndex. Otherwise true means it
 	/// ends below it.
 	/// </summary>
-	private static bool ExtendsBeyondLayer(S715 cluster, int layerIndex, bool fromTop)
+	private static bool ExtendsBeyondLayer(GroupTreeNode cluster, int layerIndex, bool fromTop)
 	{
 		if ((!fromTop || cluster.P71q.Index >= layerIndex) && (fromTop || cluster.u71k.Index <= layerIndex))
 		{
@@ -539,23 +539,23 @@ internal class S715
 	/// </summary>
 	internal void l718(int firstLayer, int lastLayer)
 	{
-		HashSet<S715> hashSet = new HashSet<S715>();
+		HashSet<GroupTreeNode> hashSet = new HashSet<GroupTreeNode>();
 		for (int i = firstLayer; i <= lastLayer; i++)
 		{
 			for (ListCell<object> listCell = i71j(i).FirstCell; listCell != null; listCell = listCell.Next)
 			{
-				S715 cluster = listCell.Info as S715;
+				GroupTreeNode cluster = listCell.Info as GroupTreeNode;
 				if (cluster != null && hashSet.Add(cluster))
 				{
 					if (cluster.f71C != null)
 					{
 						cluster.i7lW = (GrowableBitSet)cluster.f71C.Clone();
-						cluster.S7lg = new FYu<S715>(cluster.g71z);
+						cluster.S7lg = new FYu<GroupTreeNode>(cluster.g71z);
 					}
 					if (cluster.k71B != null)
 					{
 						cluster.B7ld = (GrowableBitSet)cluster.k71B.Clone();
-						cluster.B7l2 = new FYu<S715>(cluster.Y714);
+						cluster.B7l2 = new FYu<GroupTreeNode>(cluster.Y714);
 					}
 				}
 			}
@@ -575,9 +575,9 @@ internal class S715
 		while (listCell != null)
 		{
 			object info = listCell.Info;
-			if (info is S715)
+			if (info is GroupTreeNode)
 			{
-				S715 cluster = (S715)info;
+				GroupTreeNode cluster = (GroupTreeNode)info;
 				// Only children with at least one counted non-relevant node are fixed at first.
 				// Their current order acts as the anchor.
 				cluster.n7l5 = cluster.M71F > 0;
@@ -588,9 +588,9 @@ internal class S715
 		while (listCell != null)
 		{
 			object info2 = listCell.Info;
-			if (info2 is S715)
+			if (info2 is GroupTreeNode)
 			{
-				S715 current = (S715)info2;
+				GroupTreeNode current = (GroupTreeNode)info2;
 				if (current.n7l5)
 				{
 					listCell = listCell.Next;
@@ -603,9 +603,9 @@ internal class S715
 				ListCell<object> otherCell = listCell.Previous;
 				while (otherCell != null)
 				{
-					if (otherCell.Info is S715)
+					if (otherCell.Info is GroupTreeNode)
 					{
-						S715 other = (S715)otherCell.Info;
+						GroupTreeNode other = (GroupTreeNode)otherCell.Info;
 						// Unfixed neighbours are ignored. Column order is consulted only when the
 						// order sets give no answer.
 						int order = other.n7l5 ? current.Q71O(other, layerIndex, fromTop) : 0;
@@ -640,9 +640,9 @@ internal class S715
 				otherCell = listCell.Next;
 				while (otherCell != null)
 				{
-					if (otherCell.Info is S715)
+					if (otherCell.Info is GroupTreeNode)
 					{
-						S715 other2 = (S715)otherCell.Info;
+						GroupTreeNode other2 = (GroupTreeNode)otherCell.Info;
 						int order2 = other2.n7l5 ? current.Q71O(other2, layerIndex, fromTop) : 0;
 						if (order2 == 0)
 						{
@@ -678,13 +678,13 @@ internal class S715
 		}
 		YList<Node> pendingNodes = new YList<Node>();
 		LayoutGrid.Column[] lastColumns = null;
-		YList<S715> clusters = new YList<S715>();
+		YList<GroupTreeNode> clusters = new YList<GroupTreeNode>();
 		ListCell<object> listCell4 = yList.FirstCell;
 		while (listCell4 != null)
 		{
-			if (listCell4.Info is S715)
+			if (listCell4.Info is GroupTreeNode)
 			{
-				S715 cluster5 = (S715)listCell4.Info;
+				GroupTreeNode cluster5 = (GroupTreeNode)listCell4.Info;
 				clusters.Add(cluster5);
 				LayoutGrid.Column[] clusterColumns = GetColumns(cluster5, columns, fallbackColumns);
 				// A child without columns borrows the last columns seen to its left. Children
@@ -721,10 +721,10 @@ internal class S715
 			// Predecessor sets accumulate left to right, so each child also holds everything that
 			// must precede its left neighbour. For example, with A, B, C where A has {X} and B has
 			// {Y}, C ends up with at least {X, Y}.
-			for (ListCell<S715> listCell5 = clusters.FirstCell.Next; listCell5 != null; listCell5 = listCell5.Next)
+			for (ListCell<GroupTreeNode> listCell5 = clusters.FirstCell.Next; listCell5 != null; listCell5 = listCell5.Next)
 			{
-				S715 info3 = listCell5.Info;
-				S715 info4 = listCell5.Previous.Info;
+				GroupTreeNode info3 = listCell5.Info;
+				GroupTreeNode info4 = listCell5.Previous.Info;
 				if (info4.i7lW == null)
 				{
 					continue;
@@ -732,17 +732,17 @@ internal class S715
 				if (info3.i7lW == null)
 				{
 					info3.i7lW = (GrowableBitSet)info4.i7lW.Clone();
-					info3.S7lg = new FYu<S715>(info4.S7lg);
+					info3.S7lg = new FYu<GroupTreeNode>(info4.S7lg);
 					continue;
 				}
 				info3.i7lW.Q2z(info4.i7lW);
 				info3.S7lg.QYG(info4.S7lg);
 			}
 			// Successor sets accumulate right to left in the same way.
-			for (ListCell<S715> listCell6 = clusters.LastCell; listCell6 != null && listCell6.Previous != null; listCell6 = listCell6.Previous)
+			for (ListCell<GroupTreeNode> listCell6 = clusters.LastCell; listCell6 != null && listCell6.Previous != null; listCell6 = listCell6.Previous)
 			{
-				S715 info5 = listCell6.Previous.Info;
-				S715 info6 = listCell6.Info;
+				GroupTreeNode info5 = listCell6.Previous.Info;
+				GroupTreeNode info6 = listCell6.Info;
 				if (info6.B7ld == null)
 				{
 					continue;
@@ -750,7 +750,7 @@ internal class S715
 				if (info5.B7ld == null)
 				{
 					info5.B7ld = (GrowableBitSet)info6.B7ld.Clone();
-					info5.B7l2 = new FYu<S715>(info6.B7l2);
+					info5.B7l2 = new FYu<GroupTreeNode>(info6.B7l2);
 				}
 				else
 				{
@@ -764,9 +764,9 @@ internal class S715
 		while (listCell7 != null)
 		{
 			object info7 = listCell7.Info;
-			if (info7 is S715)
+			if (info7 is GroupTreeNode)
 			{
-				S715 child = (S715)info7;
+				GroupTreeNode child = (GroupTreeNode)info7;
 				child.Q71s = position++;
 				child.T71P(layerIndex, fromTop, columns, fallbackColumns);
 			}
@@ -778,7 +778,7 @@ internal class S715
 	/// Returns -1 when this group must come first, 1 when the other must, and 0 when there is no
 	/// constraint. Explicit successor and predecessor sets decide first, then the position bounds.
 	/// </summary>
-	internal int Q71O(S715 other, int layerIndex, bool fromTop)
+	internal int Q71O(GroupTreeNode other, int layerIndex, bool fromTop)
 	{
 		if (B7ld != null && B7ld.ogW(other.c7l7))
 		{
@@ -818,7 +818,7 @@ internal class S715
 	/// largest position among its predecessors that reach past it, or -1 when there are none, so it
 	/// never wins a comparison.
 	/// </summary>
-	private static int GetMaxPredecessorIndex(S715 cluster, int layerIndex, bool fromTop)
+	private static int GetMaxPredecessorIndex(GroupTreeNode cluster, int layerIndex, bool fromTop)
 	{
 		if (ExtendsBeyondLayer(cluster, layerIndex, fromTop))
 		{
@@ -827,10 +827,10 @@ internal class S715
 		int result = -1;
 		if (cluster.S7lg != null)
 		{
-			using HashSet<S715>.Enumerator enumerator = cluster.S7lg.CYQ();
+			using HashSet<GroupTreeNode>.Enumerator enumerator = cluster.S7lg.CYQ();
 			while (enumerator.MoveNext())
 			{
-				S715 current = enumerator.Current;
+				GroupTreeNode current = enumerator.Current;
 				if (ExtendsBeyondLayer(current, layerIndex, fromTop))
 				{
 					result = Math.Max(result, current.Q71s);
@@ -844,7 +844,7 @@ internal class S715
 	/// Mirror of the predecessor case. int.MaxValue when there are none, so it never wins a
 	/// comparison.
 	/// </summary>
-	private static int GetMinSuccessorIndex(S715 cluster, int layerIndex, bool fromTop)
+	private static int GetMinSuccessorIndex(GroupTreeNode cluster, int layerIndex, bool fromTop)
 	{
 		if (ExtendsBeyondLayer(cluster, layerIndex, fromTop))
 		{
@@ -853,10 +853,10 @@ internal class S715
 		int result = int.MaxValue;
 		if (cluster.B7l2 != null)
 		{
-			using HashSet<S715>.Enumerator enumerator = cluster.B7l2.CYQ();
+			using HashSet<GroupTreeNode>.Enumerator enumerator = cluster.B7l2.CYQ();
 			while (enumerator.MoveNext())
 			{
-				S715 current = enumerator.Current;
+				GroupTreeNode current = enumerator.Current;
 				if (ExtendsBeyondLayer(current, layerIndex, fromTop))
 				{
 					result = Math.Min(result, current.Q71s);
@@ -874,11 +874,11 @@ internal class S715
 	{
 		foreach (object item in members)
 		{
-			if (!(item is S715))
+			if (!(item is GroupTreeNode))
 			{
 				continue;
 			}
-			S715 child = (S715)item;
+			GroupTreeNode child = (GroupTreeNode)item;
 			child.M71G();
 			if (child.P71q != null && (P71q == null || child.P71q.Index < P71q.Index))
 			{
@@ -950,7 +950,7 @@ internal class S715
 				}
 				continue;
 			}
-			S715 child = (S715)item;
+			GroupTreeNode child = (GroupTreeNode)item;
 			if (child.P71q != null && child.u71k != null)
 			{
 				child.r71i(context, helper);
@@ -993,9 +993,9 @@ internal class S715
 		while (listCell != null)
 		{
 			object info = listCell.Info;
-			if (info is S715)
+			if (info is GroupTreeNode)
 			{
-				((S715)info).SortLayer(layerIndex, comparer, context);
+				((GroupTreeNode)info).SortLayer(layerIndex, comparer, context);
 			}
 			else
 			{
@@ -1044,9 +1044,9 @@ internal class S715
 		M71p = (M71F = (c710 = 0));
 		foreach (object item in i71j(layerIndex))
 		{
-			if (item is S715)
+			if (item is GroupTreeNode)
 			{
-				S715 child = (S715)item;
+				GroupTreeNode child = (GroupTreeNode)item;
 				child.ComputeWeights(layerIndex, weights, relevantNodes, downward);
 				// With alternative bounds, the children's totals are left out and only border
 				// nodes count. The group is then weighed by its borders alone.
@@ -1130,9 +1130,9 @@ internal class S715
 		while (listCell != null)
 		{
 			object info = listCell.Info;
-			if (info is S715)
+			if (info is GroupTreeNode)
 			{
-				S715 child = (S715)info;
+				GroupTreeNode child = (GroupTreeNode)info;
 				if (createBorders)
 				{
 					Node beginNode = itemFactory.CreateGroupBorderNode(child.i71c, layer, HierarchicalLayoutNodeType.GroupBegin);
@@ -1190,7 +1190,7 @@ internal class S715
 			}
 			else
 			{
-				((S715)info).H71T(context);
+				((GroupTreeNode)info).H71T(context);
 			}
 			listCell = listCell.Next;
 		}
@@ -1235,9 +1235,9 @@ internal class S715
 		while (listCell != null)
 		{
 			object info = listCell.Info;
-			if (info is S715)
+			if (info is GroupTreeNode)
 			{
-				S715 child = (S715)info;
+				GroupTreeNode child = (GroupTreeNode)info;
 				child.Q71v(constraints, layer, top, offset);
 				if (top && D7lA == layer)
 				{
@@ -1270,7 +1270,7 @@ internal class S715
 								Edge associatedEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
 								if (v7Hm.E7Ht(associatedEdge) && !InSameGroup(edge.Source, edge.Target, context))
 								{
-									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
+									GroupTreeNode cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 								edgeCell = edgeCell.Next;
@@ -1307,7 +1307,7 @@ internal class S715
 								Edge associatedEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
 								if (v7Hm.E7Ht(associatedEdge) && !InSameGroup(edge.Source, edge.Target, context))
 								{
-									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
+									GroupTreeNode cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 								edgeCell = edgeCell.Next;
@@ -1325,7 +1325,7 @@ internal class S715
 							{
 								if (!InSameGroup(edge.Source, edge.Target, context))
 								{
-									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
+									GroupTreeNode cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 							}
@@ -1353,7 +1353,7 @@ internal class S715
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
 								{
-									S715 cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
+									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 							}
@@ -1408,7 +1408,7 @@ internal class S715
 								Edge associatedEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
 								if (v7Hm.E7Ht(associatedEdge) && !InSameGroup(edge.Source, edge.Target, context))
 								{
-									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
+									GroupTreeNode cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 								edgeCell = edgeCell.Next;
@@ -1452,7 +1452,7 @@ internal class S715
 								Edge associatedEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
 								if (v7Hm.E7Ht(associatedEdge) && !InSameGroup(edge.Source, edge.Target, context))
 								{
-									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
+									GroupTreeNode cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 								edgeCell = edgeCell.Next;
@@ -1470,7 +1470,7 @@ internal class S715
 							{
 								if (!InSameGroup(edge.Source, edge.Target, context))
 								{
-									S715 cluster = v7Hm.O7HG(edge, edge.Source == node, context);
+									GroupTreeNode cluster = v7Hm.O7HG(edge, edge.Source == node, context);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 							}
@@ -1498,7 +1498,7 @@ internal class S715
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
 								{
-									S715 cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
+									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 							}
@@ -1554,8 +1554,8 @@ internal class S715
 		{
 			return;
 		}
-		S715 sourceCluster = helper.O7HG(edge, true, context);
-		S715 targetCluster = helper.O7HG(edge, false, context);
+		GroupTreeNode sourceCluster = helper.O7HG(edge, true, context);
+		GroupTreeNode targetCluster = helper.O7HG(edge, false, context);
 		if (top)
 		{
 			constraints.N7Qc(edge, sourceCluster, 1);
@@ -1568,7 +1568,7 @@ internal class S715
 		}
 		if (sourceCluster != null)
 		{
-			S715 sourceParent = sourceCluster.P719;
+			GroupTreeNode sourceParent = sourceCluster.P719;
 			if (top)
 			{
 				constraints.N7Qc(sourceParent, edge, 1);
@@ -1582,7 +1582,7 @@ internal class S715
 		{
 			return;
 		}
-		S715 targetParent = targetCluster.P719;
+		GroupTreeNode targetParent = targetCluster.P719;
 		if (top)
 		{
 			constraints.N7Qc(targetParent, edge, 1);
@@ -1607,8 +1607,8 @@ internal class S715
 		{
 			return false;
 		}
-		S715 sourceCluster = n7l3.GetGroupData(context.GetNodeContext(source).GroupNode);
-		S715 targetCluster = n7l3.GetGroupData(context.GetNodeContext(target).GroupNode);
+		GroupTreeNode sourceCluster = n7l3.GetGroupData(context.GetNodeContext(source).GroupNode);
+		GroupTreeNode targetCluster = n7l3.GetGroupData(context.GetNodeContext(target).GroupNode);
 		if (sourceCluster.Equals(targetCluster))
 		{
 			return true;
@@ -1693,8 +1693,8 @@ internal class S715
 		/// </summary>
 		internal int Compare(object first, object second)
 		{
-			float firstWeight = ((first is S715 firstCluster) ? firstCluster.averageWeight : Weights[((Node)first).iX30()]);
-			float secondWeight = ((second is S715 secondCluster) ? secondCluster.averageWeight : Weights[((Node)second).iX30()]);
+			float firstWeight = ((first is GroupTreeNode firstCluster) ? firstCluster.averageWeight : Weights[((Node)first).iX30()]);
+			float secondWeight = ((second is GroupTreeNode secondCluster) ? secondCluster.averageWeight : Weights[((Node)second).iX30()]);
 			if (!(firstWeight < secondWeight))
 			{
 				if (!(firstWeight > secondWeight))
@@ -1712,12 +1712,12 @@ internal class S715
 /// The root of the group tree: it holds every top-level node and group and indexes all groups by
 /// their group node.
 /// </summary>
-internal partial class v7RJ : S715
+internal partial class v7RJ : GroupTreeNode
 {
-	internal readonly List<S715> W7R4 = new List<S715>();
-	internal readonly IMapper<Node, S715> G7RC = Mappers.CreateMapper<Node, S715>();
+	internal readonly List<GroupTreeNode> W7R4 = new List<GroupTreeNode>();
+	internal readonly IMapper<Node, GroupTreeNode> G7RC = Mappers.CreateMapper<Node, GroupTreeNode>();
 	internal readonly HierarchicalLayoutContext I7RB;
-	private readonly Dictionary<Node, S715> owners = new Dictionary<Node, S715>();
+	private readonly Dictionary<Node, GroupTreeNode> owners = new Dictionary<Node, GroupTreeNode>();
 
 	internal v7RJ(GroupingSupport owner, LayoutGraph graph, HierarchicalLayoutContext context) : base(owner, null)
 	{
@@ -1727,7 +1727,7 @@ internal partial class v7RJ : S715
 		{
 			if (grouping.IsGroupNode(node))
 			{
-				S715 group = new S715(owner, node);
+				GroupTreeNode group = new GroupTreeNode(owner, node);
 				G7RC[node] = group;
 				W7R4.Add(group);
 			}
@@ -1735,9 +1735,9 @@ internal partial class v7RJ : S715
 		foreach (Node node in graph.Nodes)
 		{
 			Node parent = grouping.GetParent(node);
-			S715 parentGroup = (parent != null ? G7RC[parent] : null) ?? this;
+			GroupTreeNode parentGroup = (parent != null ? G7RC[parent] : null) ?? this;
 			owners[node] = parentGroup;
-			S715 group = G7RC[node];
+			GroupTreeNode group = G7RC[node];
 			if (group != null)
 			{
 				group.P719 = parentGroup;
@@ -1751,9 +1751,9 @@ internal partial class v7RJ : S715
 	}
 
 	/// <summary>The group that directly holds the node; the root for top-level nodes.</summary>
-	internal S715 y7Rc(Node node)
+	internal GroupTreeNode y7Rc(Node node)
 	{
-		return owners.TryGetValue(node, out S715 group) ? group : this;
+		return owners.TryGetValue(node, out GroupTreeNode group) ? group : this;
 	}
 
 	internal bool B7RZ()
