@@ -922,7 +922,7 @@ internal class GroupTreeNode
 	/// maps it to this group, and only if that layer is in the span. A child is listed on every
 	/// layer it spans, in members order.
 	/// </summary>
-	internal void r71i(HierarchicalLayoutContext context, v7RJ helper)
+	internal void r71i(HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
 		if (P71q == null || u71k == null)
 		{
@@ -1105,7 +1105,7 @@ internal class GroupTreeNode
 	/// list with cell, one cell per plain node, so the layer order must match this nested order. It
 	/// returns the cell after this group's range.
 	/// </summary>
-	internal ListCell<Node> o71J(HierarchicalLayoutLayer layer, ListCell<Node> cell, HierarchicalLayoutContext context, v7RJ helper)
+	internal ListCell<Node> o71J(HierarchicalLayoutLayer layer, ListCell<Node> cell, HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
 		if (P71q == null || P71q.Index > layer.Index || u71k == null || u71k.Index < layer.Index)
 		{
@@ -1712,14 +1712,14 @@ internal class GroupTreeNode
 /// The root of the group tree: it holds every top-level node and group and indexes all groups by
 /// their group node.
 /// </summary>
-internal partial class v7RJ : GroupTreeNode
+internal partial class GroupTreeRoot : GroupTreeNode
 {
 	internal readonly List<GroupTreeNode> W7R4 = new List<GroupTreeNode>();
 	internal readonly IMapper<Node, GroupTreeNode> G7RC = Mappers.CreateMapper<Node, GroupTreeNode>();
 	internal readonly HierarchicalLayoutContext I7RB;
 	private readonly Dictionary<Node, GroupTreeNode> owners = new Dictionary<Node, GroupTreeNode>();
 
-	internal v7RJ(GroupingSupport owner, LayoutGraph graph, HierarchicalLayoutContext context) : base(owner, null)
+	internal GroupTreeRoot(GroupingSupport owner, LayoutGraph graph, HierarchicalLayoutContext context) : base(owner, null)
 	{
 		I7RB = context;
 		LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);

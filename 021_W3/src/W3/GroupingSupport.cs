@@ -258,7 +258,7 @@ namespace W3
 
 		private LayoutGraphHider groupHider;
 
-		private v7RJ rootGroup;
+		private GroupTreeRoot rootGroup;
 
 		private double minimumDistance;
 
@@ -296,7 +296,7 @@ namespace W3
 			this.graph = graph;
 			this.context = context;
 			this.nodeColumns = nodeColumns;
-			this.rootGroup = new v7RJ(this, graph, context);
+			this.rootGroup = new GroupTreeRoot(this, graph, context);
 			this.groupColumnRanges = new i34<Node, LayoutGrid.Column[]>();
 			this.originalSourceProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 			this.originalTargetProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Hierarchical;
   using zaldaNia.Utils;
 
-  internal partial class v7RJ
+  internal partial class GroupTreeRoot
   {
     /// <summary>
     /// Sets each group's first and last layer to the layers of the nodes it holds, skipping the
