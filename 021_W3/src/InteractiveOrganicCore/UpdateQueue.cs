@@ -16,19 +16,19 @@ namespace InteractiveOrganicCore
   /// </summary>
   public partial class UpdateQueue
   {
-    private readonly List<Action<ggvt>> pending = new List<Action<ggvt>>();
+    private readonly List<Action<OrganicLayoutState>> pending = new List<Action<OrganicLayoutState>>();
 
     public bool HasPending() {
       lock (pending) return pending.Count > 0;
     }
 
-    private void Enqueue(Action<ggvt> update) {
+    private void Enqueue(Action<OrganicLayoutState> update) {
       lock (pending) pending.Add(update);
     }
 
     /// <summary>Writes every queued change into the given state, in the order they were made.</summary>
-    internal void Apply(ggvt state) {
-      Action<ggvt>[] updates;
+    internal void Apply(OrganicLayoutState state) {
+      Action<OrganicLayoutState>[] updates;
       lock (pending) {
         updates = pending.ToArray();
         pending.Clear();

@@ -5,7 +5,7 @@ namespace OBNOTO
 	{
 		internal sealed class cymr : QgUc
 		{
-			public void zNDZ(cgjK context, ggvt state)
+			public void zNDZ(cgjK context, OrganicLayoutState state)
 			{
 				// Nothing to prepare when the check on the graph returns true.
 				if (GraphPathHelpers.IsFlat(state.YgUY()))
@@ -14,7 +14,7 @@ namespace OBNOTO
 				}
 				foreach (zaldaNia.Layout.Graph.Node node in state.YgUY().Nodes)
 				{
-					ggvt.JyAo nodeState = state.Egvf(node);
+					OrganicLayoutState.JyAo nodeState = state.Egvf(node);
 					// Only group nodes that actually have children are flagged.
 					if (state.YgUY().IsGroupNode(node) && state.YgUY().GetChildren(node).Count > 0)
 					{

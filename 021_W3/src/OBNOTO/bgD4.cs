@@ -112,7 +112,7 @@ namespace OBNOTO
 			ogj2(newMargin);
 		}
 
-		public rgKi NNDI(ggvt.JyAo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.JyAo nodeState, cgjK context, rgKi result)
 		{
 			// An empty rectangle exerts no force.
 			if (width <= 0.0 || height <= 0.0)
@@ -225,7 +225,7 @@ namespace OBNOTO
 			result.XgK9(forceY);
 		}
 
-		public void zNDZ(cgjK context, ggvt state)
+		public void zNDZ(cgjK context, OrganicLayoutState state)
 		{
 			// Shifts every node by the same amount so the state's center lands on the rectangle's
 			// center.
@@ -233,7 +233,7 @@ namespace OBNOTO
 			double shiftY = centerY - state.agUm();
 			foreach (Node node in state.YgUY().Nodes)
 			{
-				ggvt.JyAo nodeState = state.Egvf(node);
+				OrganicLayoutState.JyAo nodeState = state.Egvf(node);
 				nodeState.LyA4(nodeState.eyE7() + shiftX);
 				nodeState.fyEd(nodeState.EyE5() + shiftY);
 			}

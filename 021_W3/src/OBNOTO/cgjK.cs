@@ -7,7 +7,7 @@ namespace OBNOTO
 	{
 		private readonly DateTime startTime;
 
-		private ggvt state;
+		private OrganicLayoutState state;
 
 		private readonly ForceDirectedLayoutCore layouter;
 
@@ -45,12 +45,12 @@ namespace OBNOTO
 			factor = value;
 		}
 
-		public virtual ggvt aNDC()
+		public virtual OrganicLayoutState aNDC()
 		{
 			return state;
 		}
 
-		internal virtual void XND4(ggvt value)
+		internal virtual void XND4(OrganicLayoutState value)
 		{
 			state = value;
 		}
@@ -103,12 +103,12 @@ namespace OBNOTO
 			graphSizeSource = null;
 		}
 
-		internal cgjK(ggvt state, ForceDirectedLayoutCore layouter)
+		internal cgjK(OrganicLayoutState state, ForceDirectedLayoutCore layouter)
 			: this(state, layouter, true, true)
 		{
 		}
 
-		internal cgjK(ggvt state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
+		internal cgjK(OrganicLayoutState state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
 		{
 			this.state = state;
 			this.layouter = layouter;

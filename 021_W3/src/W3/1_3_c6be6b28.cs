@@ -14,7 +14,7 @@ namespace W3 {
             }
             return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.IsFixedBoundsGroup(n)), null);
         }
-        public void zNDZ(cgjK state, ggvt graphData) {
+        public void zNDZ(cgjK state, OrganicLayoutState graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
             if (GraphPathHelpers.IsFlat(graph)) {
                 return;
@@ -160,7 +160,7 @@ namespace W3 {
         /// <summary>
         /// Both fields are nulled after use, so a repeated call does nothing.
         /// </summary>
-        internal void Cleanup(ggvt graphData) {
+        internal void Cleanup(OrganicLayoutState graphData) {
             if (nodeForces != null) {
                 graphData.YgUY().DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(nodeForces);
                 nodeForces = null;
@@ -262,7 +262,7 @@ namespace W3 {
                 SetBounds(x, y, width, height);
                 Margin = margin;
             }
-            public rgKi NNDI(ggvt.JyAo nodeData, cgjK state, rgKi result) {
+            public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK state, rgKi result) {
                 rgKi position = nodeData.qyA6();
                 // A degenerate box with zero or negative size has no effect. The result is
                 // returned untouched.
@@ -346,7 +346,7 @@ namespace W3 {
         internal NodeMobilityHandler(OrganicScopeData data) {
             this.data = data;
         }
-        public void zNDZ(cgjK state, ggvt graphData) {
+        public void zNDZ(cgjK state, OrganicLayoutState graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
             if (data != null) {
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> inertias = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeInertiaDataKey);
@@ -354,7 +354,7 @@ namespace W3 {
                 bool hasCustomValues = inertias != null || stresses != null;
                 int movableCount = graph.Nodes.Count;
                 foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes) {
-                    ggvt.JyAo nodeData = graphData.Egvf(node);
+                    OrganicLayoutState.JyAo nodeData = graphData.Egvf(node);
                     // Nodes rejected by agO7 are pinned: inertia is set to 1, stress to 0, and
                     // they are excluded from the movable count.
                     if (!data.IsIncluded(node)) {
@@ -402,7 +402,7 @@ namespace W3 {
         private readonly System.Collections.Generic.IList<SgUa> modules;
         private bool secondaryStateOption;
         private bool running;
-        private ggvt graphData;
+        private OrganicLayoutState graphData;
         private OgHG terminationCriterion;
         public ForceDirectedLayoutCore() : this(true) {
         }
@@ -629,8 +629,8 @@ namespace W3 {
         protected void FinishGraphData() {
             GraphData.BgvI();
         }
-        public ggvt CreateGraphData(zaldaNia.Layout.Graph.LayoutGraph graph) {
-            return new ggvt(graph);
+        public OrganicLayoutState CreateGraphData(zaldaNia.Layout.Graph.LayoutGraph graph) {
+            return new OrganicLayoutState(graph);
         }
         protected void RunInitializers() {
             for (int i = 0; i < initializers.Count; i++) {
@@ -731,7 +731,7 @@ namespace W3 {
                 running = value;
             }
         }
-        public ggvt GraphData {
+        public OrganicLayoutState GraphData {
             get {
                 return graphData;
             }

@@ -22,7 +22,7 @@ namespace W3
 
 		private int type = 1;
 
-		public rgKi NNDI(ggvt.JyAo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();
@@ -33,8 +33,8 @@ namespace W3
 				Node n = e.Opposite(node);
 				if (n != node)
 				{
-					ggvt layer = context.aNDC();
-					ggvt.JyAo otherData = layer.Egvf(n);
+					OrganicLayoutState layer = context.aNDC();
+					OrganicLayoutState.JyAo otherData = layer.Egvf(n);
 					double optimalDistance = layer.dgvZ(e).tyAx();
 					rgKi q = otherData.qyA6();
 

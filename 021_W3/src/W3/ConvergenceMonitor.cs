@@ -110,7 +110,7 @@ internal sealed class ConvergenceMonitor : OgHG
             smoothedProgress = 0.0;
         }
         double firstRange = 1.0 - GetFirstThreshold();
-        ggvt state = context.aNDC();
+        OrganicLayoutState state = context.aNDC();
         double firstRatio = (1.0 - state.EgUu()) / firstRange;
         double combinedRange = 1.0 - (GetFirstThreshold() + GetSecondThreshold());
         double combinedRatio = (1.0 - (state.EgUu() + state.Mgv4())) / combinedRange;

@@ -16,12 +16,12 @@ internal sealed class EdgeLengthInitializer : QgUc
         this.layout = layout;
     }
 
-    public void zNDZ(cgjK context, ggvt state)
+    public void zNDZ(cgjK context, OrganicLayoutState state)
     {
         IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
         foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)
         {
-            ggvt.iyAu edgeState = state.dgvZ(edge);
+            OrganicLayoutState.iyAu edgeState = state.dgvZ(edge);
             if (!(edgeState.vyAR() == 0.0) && !(edgeState.vyAR() == 50.0))
             {
                 continue;

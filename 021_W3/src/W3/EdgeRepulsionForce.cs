@@ -39,10 +39,10 @@ internal sealed class EdgeRepulsionForce : INodeForce
         edgeDistance = value;
     }
 
-    public rgKi NNDI(ggvt.JyAo node, cgjK context, rgKi force)
+    public rgKi NNDI(OrganicLayoutState.JyAo node, cgjK context, rgKi force)
     {
         zaldaNia.Layout.Graph.Node current = node.yyEe();
-        ggvt state = context.aNDC();
+        OrganicLayoutState state = context.aNDC();
         rgKi position = node.qyA6();
         double x = position.OgKH();
         double y = position.EgKa();

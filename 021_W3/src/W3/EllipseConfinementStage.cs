@@ -26,7 +26,7 @@ internal sealed class EllipseConfinementStage : QgUc
         this.radiusY = radiusY;
     }
 
-    public void zNDZ(cgjK context, ggvt state)
+    public void zNDZ(cgjK context, OrganicLayoutState state)
     {
         zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
         LayoutGraphHider layoutGraphHider = new LayoutGraphHider(layoutGraph);
@@ -49,13 +49,13 @@ internal sealed class EllipseConfinementStage : QgUc
     /// The smallest factor over all four corners of every node wins. A factor of 0 stops the
     /// search, because nothing can be smaller.
     /// </summary>
-    private void ScaleIntoEllipse(ggvt state)
+    private void ScaleIntoEllipse(OrganicLayoutState state)
     {
         double factor = 1.0;
         zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
         {
-            ggvt.JyAo nodeState = state.Egvf(node);
+            OrganicLayoutState.JyAo nodeState = state.Egvf(node);
             double halfWidth = nodeState.Width * 0.5;
             double x = nodeState.eyE7();
             double halfHeight = nodeState.Height * 0.5;
@@ -74,7 +74,7 @@ internal sealed class EllipseConfinementStage : QgUc
         {
             foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
             {
-                ggvt.JyAo nodeState = state.Egvf(node);
+                OrganicLayoutState.JyAo nodeState = state.Egvf(node);
                 double x = nodeState.eyE7();
                 double y = nodeState.EyE5();
                 double newX = centerX + (x - centerX) * factor;

@@ -884,7 +884,7 @@ namespace W3
 
     internal sealed class yylM : QgUc
     {
-      public void zNDZ(cgjK context, ggvt state)
+      public void zNDZ(cgjK context, OrganicLayoutState state)
       {
         foreach (Node node in state.YgUY().Nodes)
         {
@@ -897,7 +897,7 @@ namespace W3
     internal sealed class vylx : QgUc
     {
       private readonly SgHB layerer;
-      public void zNDZ(cgjK context, ggvt state)
+      public void zNDZ(cgjK context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
@@ -913,7 +913,7 @@ namespace W3
     internal sealed class kylP : UgjG
     {
       private readonly SgHB layerer;
-      public override rgKi NNDI(ggvt.JyAo nodeState, cgjK context, rgKi force)
+      public override rgKi NNDI(OrganicLayoutState.JyAo nodeState, cgjK context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
@@ -952,7 +952,7 @@ namespace W3
         currentRadius = value;
       }
 
-      public void zNDZ(cgjK context, ggvt state)
+      public void zNDZ(cgjK context, OrganicLayoutState state)
       {
         LayoutGraph graph = state.YgUY();
         YList<Node> circleNodes = layerer.GetNodeOrder();
@@ -988,7 +988,7 @@ namespace W3
         double num7 = TylS() / num6;
         foreach (Node node in circleNodes)
         {
-          ggvt.JyAo jyAo = state.Egvf(node);
+          OrganicLayoutState.JyAo jyAo = state.Egvf(node);
           double num8 = jyAo.eyE7() * num7;
           double num9 = jyAo.EyE5() * num7;
           jyAo.wyAU(num8, num9, 0.0);

@@ -27,7 +27,7 @@ internal sealed class HelperStageConfigurator : GgS4
             this.helper = helper;
         }
 
-        public void zNDZ(cgjK context, ggvt state)
+        public void zNDZ(cgjK context, OrganicLayoutState state)
         {
             helper.Cleanup(state);
         }

@@ -34,7 +34,7 @@ namespace W3
 
     internal interface IItemHandler
     {
-        void Handle(cgjK item, ggvt context);
+        void Handle(cgjK item, OrganicLayoutState context);
     }
 
     internal interface IEdgeCollector
@@ -718,7 +718,7 @@ namespace W3
 
     internal interface IResultCombiner
     {
-        rgKi Combine(ggvt.JyAo state, cgjK item, rgKi previous);
+        rgKi Combine(OrganicLayoutState.JyAo state, cgjK item, rgKi previous);
     }
 
     internal interface ITreeItemVisitor

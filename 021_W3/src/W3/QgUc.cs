@@ -14,6 +14,6 @@ namespace W3
 
   internal partial interface QgUc
   {
-    void zNDZ(cgjK context, ggvt state);
+    void zNDZ(cgjK context, OrganicLayoutState state);
   }
 }

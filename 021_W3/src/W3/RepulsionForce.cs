@@ -22,11 +22,11 @@ namespace W3
 
 		private int type = 2;
 
-		public rgKi NNDI(ggvt.JyAo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();
-			ggvt layer = context.aNDC();
+			OrganicLayoutState layer = context.aNDC();
 
 			double sourceNodeRadius = nodeData.lyEO();
 
@@ -34,7 +34,7 @@ namespace W3
 			{
 				if (n != node)
 				{
-					ggvt.JyAo otherData = layer.Egvf(n);
+					OrganicLayoutState.JyAo otherData = layer.Egvf(n);
 					// Repulsion only comes from nodes whose flag from MyAc is false; flagged ones
 					// are skipped.
 					if (otherData.MyAc())

@@ -164,7 +164,7 @@ internal sealed class ForceApplier {
 	/// </summary>
 	public void Execute(cgjK a)
 	{
-		ggvt b = a.aNDC();
+		OrganicLayoutState b = a.aNDC();
 		if (this.nodes == null) {
 			nodes = this.CreateNodeOrder(b);
 		}
@@ -180,7 +180,7 @@ internal sealed class ForceApplier {
 				// index.
 				int e = Math.Min(d + blockSize - 1, nodes.Length - 1);
 				for (int g = d; g <= e; g++) {
-					ggvt.JyAo h = b.Egvf(nodes[g]);
+					OrganicLayoutState.JyAo h = b.Egvf(nodes[g]);
 					if (h.SyEx() == 1.0d) {
 						h.gyAH();
 						h.AyE1(heatCalculator.ComputeHeat(h, a));
@@ -191,7 +191,7 @@ internal sealed class ForceApplier {
 				}
 				(c.Count < 10 ? a.rNjX() : a.VNj5()).WNr4<ForceApplier.ForceTask>(c);
 				foreach(ForceTask q in c) {
-					ggvt.JyAo k = q.GetNodeInfo();
+					OrganicLayoutState.JyAo k = q.GetNodeInfo();
 					MoveNode(k, a);
 				}
 				ReorderNodes(d, e, a);
@@ -199,7 +199,7 @@ internal sealed class ForceApplier {
 			}
 		}else {
 			for (int l = 0; l < nodes.Length; l++) {
-				ggvt.JyAo m = b.Egvf(nodes[l]);
+				OrganicLayoutState.JyAo m = b.Egvf(nodes[l]);
 				if (m.SyEx() == 1.0d) {
 					m.gyAH();
 					m.AyE1(heatCalculator.ComputeHeat(m, a));
@@ -213,7 +213,7 @@ internal sealed class ForceApplier {
 			// them, so the reordering only takes effect in later iterations.
 			zaldaNia.Layout.Graph.Node[] p = (zaldaNia.Layout.Graph.Node[]) nodes.Clone();
 			for (int n = 0; n < nodes.Length; n++) {
-				ggvt.JyAo o = b.Egvf(p[n]);
+				OrganicLayoutState.JyAo o = b.Egvf(p[n]);
 				if (o.SyEx() != 1.0d) {
 					MoveNode(o, a);
 					ReorderNodes(n, n, a);
@@ -228,7 +228,7 @@ internal sealed class ForceApplier {
 	/// about one half per node, two random positions in the next block are swapped.
 	/// </summary>
 	private void ReorderNodes(int a, int b, cgjK c) {
-		ggvt e = c.aNDC();
+		OrganicLayoutState e = c.aNDC();
 		double g = e.EgUu();
 		if (this.shuffle) {
 			int h = b - a + 1;
@@ -258,7 +258,7 @@ internal sealed class ForceApplier {
 	/// result is passed to JyAK. A calculator may return c itself, so the returned vector must not
 	/// be kept.
 	/// </summary>
-	private void CalculateForces(ggvt.JyAo a, cgjK b) {
+	private void CalculateForces(OrganicLayoutState.JyAo a, cgjK b) {
 		 a.gyAH();
 		Point3D c = new Point3D();
 		for (int d = 0; d < this.calculators.Count; d++) {
@@ -273,13 +273,13 @@ internal sealed class ForceApplier {
 	/// shared and reset on each call; MoveNode is only called from the calling thread, never from
 	/// tasks.
 	/// </summary>
-	private void MoveNode(ggvt.JyAo a, cgjK b) {
+	private void MoveNode(OrganicLayoutState.JyAo a, cgjK b) {
 		a.AyE1(this.heatCalculator.ComputeHeat(a, b));
 		this.tempVector.Reset();
 		this.nodeMover.Apply(a, b, this.tempVector);
 	}
 
-	private zaldaNia.Layout.Graph.Node[] CreateNodeOrder(ggvt a) {
+	private zaldaNia.Layout.Graph.Node[] CreateNodeOrder(OrganicLayoutState a) {
 		// The block size is a third of the node count plus one, so there are at most three blocks.
 		// Example: 10 nodes give blocks of 4.
 		this.blockSize = a.YgUY().Nodes.Count / 3 + 1;
@@ -309,9 +309,9 @@ internal sealed class ForceApplier {
 	}
 	internal sealed class ForceTask : OND  {
 		private readonly cgjK context;
-		private readonly ggvt.JyAo nodeInfo;
+		private readonly OrganicLayoutState.JyAo nodeInfo;
 		private readonly ForceApplier owner;
-		internal ForceTask(ForceApplier a, ggvt.JyAo b, cgjK c) {
+		internal ForceTask(ForceApplier a, OrganicLayoutState.JyAo b, cgjK c) {
 			this.owner = a;
 			this.nodeInfo = b;
 			// Every task gets its own context with its own random generator, seeded from the
@@ -320,7 +320,7 @@ internal sealed class ForceApplier {
 			this.context = new ForceApplier.TaskContext(c);
 		}
 		
-		public ggvt.JyAo GetNodeInfo() {
+		public OrganicLayoutState.JyAo GetNodeInfo() {
 			return this.nodeInfo;
 		}
 		
@@ -358,11 +358,11 @@ internal sealed class ForceApplier {
 			this.inner.tNDB(a);
 		}
 		
-		public override ggvt aNDC() {
+		public override OrganicLayoutState aNDC() {
 			return this.inner.aNDC();
 		}
 		
-		internal override void XND4(ggvt a) {
+		internal override void XND4(OrganicLayoutState a) {
 			this.inner.XND4(a);
 		}
 		
@@ -415,7 +415,7 @@ internal sealed class BoundsFitStage : QgUc {
 	/// Nodes with SyEx() == 1.0 are hidden while fitting, so they are neither measured nor moved,
 	/// and are shown again afterwards.
 	/// </summary>
-	public void zNDZ(cgjK a, ggvt b) {
+	public void zNDZ(cgjK a, OrganicLayoutState b) {
 		zaldaNia.Layout.Graph.LayoutGraph h = b.YgUY();
 		zaldaNia.Layout.Graph.LayoutGraphHider c = new zaldaNia.Layout.Graph.LayoutGraphHider(h);
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> d = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
@@ -434,13 +434,13 @@ internal sealed class BoundsFitStage : QgUc {
 	/// fits half the target size, then shifts the layout onto the target's top-left corner if it is
 	/// not contained. If any single node is larger than the target, nothing is changed.
 	/// </summary>
-	internal void FitIntoBounds(cgjK a, ggvt b) {
+	internal void FitIntoBounds(cgjK a, OrganicLayoutState b) {
 		zaldaNia.Layout.Graph.LayoutGraph c = b.YgUY();
 		if (c.Nodes.Count == 0) {
 			return;
 		}
 		foreach (zaldaNia.Layout.Graph.Node r in c.Nodes) {
-			ggvt.JyAo s = b.Egvf(r);
+			OrganicLayoutState.JyAo s = b.Egvf(r);
 			if (s.Width > this.bounds.Width || s.Height > this.bounds.Height) {
 				return;
 			}
@@ -451,7 +451,7 @@ internal sealed class BoundsFitStage : QgUc {
 		double e = 1;
 		double g = 1;
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
-			ggvt.JyAo u = b.Egvf(t);
+			OrganicLayoutState.JyAo u = b.Egvf(t);
 			double l = Math.Abs(SSU.lSp(k) - u.eyE7());
 			double o = Math.Abs(SSU.tSF(k) - u.EyE5());
 			double p = m - u.Width / 2;
@@ -470,7 +470,7 @@ internal sealed class BoundsFitStage : QgUc {
 		double j = SSU.tSF(this.bounds) - SSU.tSF(h);
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
-				ggvt.JyAo w = b.Egvf(v);
+				OrganicLayoutState.JyAo w = b.Egvf(v);
 				w.LyA4(w.eyE7() + i);
 				w.fyEd(w.EyE5() + j);
 			}
@@ -491,13 +491,13 @@ internal sealed class BoundsFitStage : QgUc {
 	/// Bounding box of the node centers only; node sizes are not included. For an empty graph this
 	/// gives MaxValue/MinValue extents.
 	/// </summary>
-	internal zaldaNia.Geometry.RectD GetBounds(cgjK a, ggvt b) {
+	internal zaldaNia.Geometry.RectD GetBounds(cgjK a, OrganicLayoutState b) {
 		double c = double.MaxValue;
 		double d = double.MaxValue;
 		double e = double.MinValue;
 		double g = double.MinValue;
 		foreach (zaldaNia.Layout.Graph.Node i in b.YgUY().Nodes) {
-			ggvt.JyAo k = b.Egvf(i);
+			OrganicLayoutState.JyAo k = b.Egvf(i);
 			c = Math.Min(c, k.eyE7());
 			d = Math.Min(d, k.EyE5());
 			e = Math.Max(e, k.eyE7());
@@ -510,7 +510,7 @@ internal sealed class BoundsFitStage : QgUc {
 	/// Scales positions by (e, g) about the point (c, d): translate by (c, d), scale, then
 	/// translate back by (-c, -d).
 	/// </summary>
-	internal void Scale(cgjK a, ggvt b, double c, double d, double e, double g) {
+	internal void Scale(cgjK a, OrganicLayoutState b, double c, double d, double e, double g) {
 		zaldaNia.Layout.Graph.LayoutGraph n = b.YgUY();
 		AffineTransform h = new AffineTransform();
 		zaldaNia.Geometry.MutablePoint i = new zaldaNia.Geometry.MutablePoint();
@@ -518,7 +518,7 @@ internal sealed class BoundsFitStage : QgUc {
 		h.Scale(e, g);
 		h.Translate(-c, -d);
 		foreach (zaldaNia.Layout.Graph.Node l in n.Nodes) {
-			ggvt.JyAo m = b.Egvf(l);
+			OrganicLayoutState.JyAo m = b.Egvf(l);
 			i.SetLocation(m.eyE7(), m.EyE5());
 			h.Transform(i, i);
 			m.LyA4(i.X);
@@ -529,7 +529,7 @@ internal sealed class BoundsFitStage : QgUc {
 
 internal sealed class RandomForceCalculator : INodeForce {
 	
-	public Point3D NNDI(ggvt.JyAo a, cgjK b, Point3D c) {
+	public Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
 		c.Set(b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d));
 		return c;
 	}
@@ -843,7 +843,7 @@ internal class WeightedCalculator : INodeForce {
 	/// the whole vector by the time model weight. When the time model is zero at the current kND6()
 	/// or the factor is 0, c is returned unchanged.
 	/// </summary>
-	public Point3D NNDI(ggvt.JyAo a, cgjK b, Point3D c) {
+	public Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
 		if (this.IsInactive(b)) {
 			return c;
 		}
@@ -1028,7 +1028,7 @@ internal class FlatteningCalculator : INodeForce  {
 	/// Pushes the node back toward z = 0 with strength kND6()^exponent. Only z is written: x and y
 	/// of c stay as the caller left them, which is zero inside CalculateForces.
 	/// </summary>
-	public virtual Point3D NNDI(ggvt.JyAo a, cgjK b, Point3D c) {
+	public virtual Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
 		Point3D d = a.qyA6();
 		c.SetZ(-d.GetZ() * MathUtil.Pow(b.kND6(), this.GetExponent()));
 		return c;
@@ -1054,7 +1054,7 @@ internal class FlatteningCalculator : INodeForce  {
 		/// <summary>
 		/// Nodes for which MyAa() is true get the flattening force multiplied by the factor.
 		/// </summary>
-		public override Point3D NNDI(ggvt.JyAo a, cgjK b, Point3D c) {
+		public override Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
 			base.NNDI(a, b, c);
 			if (a.MyAa()) {
 				c.Scale(this.GetFactor());

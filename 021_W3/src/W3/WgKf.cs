@@ -47,10 +47,10 @@ namespace W3
     /// </summary>
     internal void EgKI(cgjK state)
     {
-      ggvt data = state.aNDC();
+      OrganicLayoutState data = state.aNDC();
       foreach (Node node in data.YgUY().Nodes)
       {
-        ggvt.JyAo info = data.Egvf(node);
+        OrganicLayoutState.JyAo info = data.Egvf(node);
         if (info.SyEx() >= 1.0)
         {
           continue;
@@ -69,7 +69,7 @@ namespace W3
       }
       foreach (Node node in data.YgUY().Nodes)
       {
-        ggvt.JyAo info = data.Egvf(node);
+        OrganicLayoutState.JyAo info = data.Egvf(node);
         if (info.SyEx() >= 1.0)
         {
           continue;

@@ -21,11 +21,11 @@ namespace W3
 			this.distance = distance;
 		}
 
-		public rgKi NNDI(ggvt.JyAo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();
-			ggvt layer = context.aNDC();
+			OrganicLayoutState layer = context.aNDC();
 			double sourceNodeRadius = nodeData.lyEO();
 			foreach (Node n in layer.YgUY().Nodes)
 			{
@@ -33,7 +33,7 @@ namespace W3
 				{
 					continue;
 				}
-				ggvt.JyAo otherData = layer.Egvf(n);
+				OrganicLayoutState.JyAo otherData = layer.Egvf(n);
 				rgKi q = otherData.qyA6();
 				double xDistance = p.OgKH() - q.OgKH();
 				double yDistance = p.EgKa() - q.EgKa();

@@ -6,7 +6,7 @@ namespace W3 {
 
     /// <summary>
     ///	Abstract base class to represent algorithms that calculate forces between 
-    ///	{@link ggvt.JyAo nodes}.
+    ///	{@link OrganicLayoutState.JyAo nodes}.
     ///	</summary>
     internal abstract class igUT : QualityConfigurator {
         /// <summary>

@@ -26,7 +26,7 @@ namespace W3
 				this.handler = handler;
 			}
 
-			public void zNDZ(cgjK context, ggvt state)
+			public void zNDZ(cgjK context, OrganicLayoutState state)
 			{
 				handler.Cleanup(state);
 			}

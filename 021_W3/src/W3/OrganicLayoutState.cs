@@ -9,7 +9,7 @@ namespace W3 {
     ///	This class encapsulates some internal state during an execution of 
     ///	{@link zaldaNia.Layout.Organic.OrganicLayout OrganicLayout}.
     ///	</summary>
-    internal sealed class ggvt {
+    internal sealed class OrganicLayoutState {
         private int nodeCount;
         private int lowEnergyNodeCount;
         private readonly rgKi meanCenter;
@@ -26,7 +26,7 @@ namespace W3 {
         ///	Constructs a new instance using the graph information of the layout graph and
         ///	the initial node coordinates of the given graph.
         ///	</summary>
-        public ggvt(LayoutGraph graph) {
+        public OrganicLayoutState(LayoutGraph graph) {
             meanCenter = new rgKi();
             coordinateSums = new rgKi();
             squaredCoordinateSums = new rgKi();
@@ -300,7 +300,7 @@ namespace W3 {
             private readonly JyAo target;
             private double idealLength = 50.0;
 
-            internal iyAu(ggvt state, Edge edge) {
+            internal iyAu(OrganicLayoutState state, Edge edge) {
                 source = state.Egvf(edge.Source);
                 target = state.Egvf(edge.Target);
             }
@@ -342,7 +342,7 @@ namespace W3 {
             /// markers that replace both bits.
             /// </summary>
             private short state;
-            private ggvt.JyAo parent;
+            private OrganicLayoutState.JyAo parent;
             private double height;
             private double width;
             private readonly rgKi force;
@@ -350,10 +350,10 @@ namespace W3 {
             private double speed;
             private double radius;
             private double overlapRadius;
-            private readonly ggvt owner;
+            private readonly OrganicLayoutState owner;
             private double charge = 0.9;
 
-            internal JyAo(ggvt owner, Node node) {
+            internal JyAo(OrganicLayoutState owner, Node node) {
                 this.owner = owner;
                 center = new rgKi();
                 force = new rgKi();
@@ -400,7 +400,7 @@ namespace W3 {
             ///<returns>
             ///	The parent of this node or <code>null</code> if there is no parent defined.
             ///	</returns>
-            public ggvt.JyAo iyAk() {
+            public OrganicLayoutState.JyAo iyAk() {
                 return parent;
             }
 
@@ -408,7 +408,7 @@ namespace W3 {
             ///	Sets the parent node. Passing <code>null</code> causes this node to be at the "top level". 
             ///	This node is not set as a child of the specified parent node implicitly.
             ///	</summary>
-            public void WyAh(ggvt.JyAo newParent) {
+            public void WyAh(OrganicLayoutState.JyAo newParent) {
                 parent = newParent;
             }
 
