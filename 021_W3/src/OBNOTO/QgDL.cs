@@ -14,7 +14,7 @@ namespace OBNOTO
 				}
 				foreach (zaldaNia.Layout.Graph.Node node in state.YgUY().Nodes)
 				{
-					OrganicLayoutState.JyAo nodeState = state.Egvf(node);
+					OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 					// Only group nodes that actually have children are flagged.
 					if (state.YgUY().IsGroupNode(node) && state.YgUY().GetChildren(node).Count > 0)
 					{

@@ -112,7 +112,7 @@ namespace OBNOTO
 			ogj2(newMargin);
 		}
 
-		public rgKi NNDI(OrganicLayoutState.JyAo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
 		{
 			// An empty rectangle exerts no force.
 			if (width <= 0.0 || height <= 0.0)
@@ -233,7 +233,7 @@ namespace OBNOTO
 			double shiftY = centerY - state.agUm();
 			foreach (Node node in state.YgUY().Nodes)
 			{
-				OrganicLayoutState.JyAo nodeState = state.Egvf(node);
+				OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 				nodeState.LyA4(nodeState.eyE7() + shiftX);
 				nodeState.fyEd(nodeState.EyE5() + shiftY);
 			}

@@ -17,7 +17,7 @@ namespace OBNOTO
 		{
 		}
 
-		public rgKi NNDI(OrganicLayoutState.JyAo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
 		{
 			rgKi position = nodeState.qyA6();
 			double factor = wgDg(context);

@@ -262,7 +262,7 @@ namespace W3 {
                 SetBounds(x, y, width, height);
                 Margin = margin;
             }
-            public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK state, rgKi result) {
+            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK state, rgKi result) {
                 rgKi position = nodeData.qyA6();
                 // A degenerate box with zero or negative size has no effect. The result is
                 // returned untouched.
@@ -354,7 +354,7 @@ namespace W3 {
                 bool hasCustomValues = inertias != null || stresses != null;
                 int movableCount = graph.Nodes.Count;
                 foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes) {
-                    OrganicLayoutState.JyAo nodeData = graphData.Egvf(node);
+                    OrganicLayoutState.OrganicNodeInfo nodeData = graphData.Egvf(node);
                     // Nodes rejected by agO7 are pinned: inertia is set to 1, stress to 0, and
                     // they are excluded from the movable count.
                     if (!data.IsIncluded(node)) {

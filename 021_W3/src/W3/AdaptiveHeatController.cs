@@ -19,7 +19,7 @@ internal sealed class AdaptiveHeatController
 
     internal double alternatingDecrease;
 
-    private readonly IDictionary<OrganicLayoutState.JyAo, MovementHistory> histories;
+    private readonly IDictionary<OrganicLayoutState.OrganicNodeInfo, MovementHistory> histories;
 
     /// <summary>
     /// The alternating pair comes first in the constructor arguments, so the defaults give 0.01 and
@@ -32,7 +32,7 @@ internal sealed class AdaptiveHeatController
 
     internal AdaptiveHeatController(double alternatingIncrease, double consistentIncrease, double alternatingDecrease, double consistentDecrease)
     {
-        histories = new Myk<OrganicLayoutState.JyAo, MovementHistory>();
+        histories = new Myk<OrganicLayoutState.OrganicNodeInfo, MovementHistory>();
         this.alternatingDecrease = alternatingDecrease;
         this.consistentIncrease = consistentIncrease;
         this.alternatingIncrease = alternatingIncrease;
@@ -42,7 +42,7 @@ internal sealed class AdaptiveHeatController
     /// <summary>
     /// A fully fixed node always gets zero heat, and the result is clamped to the range 0 to 1.
     /// </summary>
-    public double ComputeHeat(OrganicLayoutState.JyAo node, cgjK context)
+    public double ComputeHeat(OrganicLayoutState.OrganicNodeInfo node, cgjK context)
     {
         if (node.SyEx() == 1.0)
         {
@@ -53,7 +53,7 @@ internal sealed class AdaptiveHeatController
         return Math.Max(0.0, Math.Min(heat, 1.0));
     }
 
-    internal double ComputeHeatChange(OrganicLayoutState.JyAo node)
+    internal double ComputeHeatChange(OrganicLayoutState.OrganicNodeInfo node)
     {
         MovementHistory history = GetHistory(node);
         history.Update(node.oyEu());
@@ -75,7 +75,7 @@ internal sealed class AdaptiveHeatController
         return alternatingDecrease * cosine;
     }
 
-    internal MovementHistory GetHistory(OrganicLayoutState.JyAo node)
+    internal MovementHistory GetHistory(OrganicLayoutState.OrganicNodeInfo node)
     {
         // The map returns null for a node it has not seen yet, instead of throwing, so a history
         // is made on first use.

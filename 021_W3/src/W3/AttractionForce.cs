@@ -22,7 +22,7 @@ namespace W3
 
 		private int type = 1;
 
-		public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();
@@ -34,7 +34,7 @@ namespace W3
 				if (n != node)
 				{
 					OrganicLayoutState layer = context.aNDC();
-					OrganicLayoutState.JyAo otherData = layer.Egvf(n);
+					OrganicLayoutState.OrganicNodeInfo otherData = layer.Egvf(n);
 					double optimalDistance = layer.dgvZ(e).tyAx();
 					rgKi q = otherData.qyA6();
 

@@ -55,7 +55,7 @@ internal sealed class EllipseConfinementStage : QgUc
         zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
         {
-            OrganicLayoutState.JyAo nodeState = state.Egvf(node);
+            OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
             double halfWidth = nodeState.Width * 0.5;
             double x = nodeState.eyE7();
             double halfHeight = nodeState.Height * 0.5;
@@ -74,7 +74,7 @@ internal sealed class EllipseConfinementStage : QgUc
         {
             foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
             {
-                OrganicLayoutState.JyAo nodeState = state.Egvf(node);
+                OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
                 double x = nodeState.eyE7();
                 double y = nodeState.EyE5();
                 double newX = centerX + (x - centerX) * factor;

@@ -913,7 +913,7 @@ namespace W3
     internal sealed class kylP : UgjG
     {
       private readonly SgHB layerer;
-      public override rgKi NNDI(OrganicLayoutState.JyAo nodeState, cgjK context, rgKi force)
+      public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
@@ -988,7 +988,7 @@ namespace W3
         double num7 = TylS() / num6;
         foreach (Node node in circleNodes)
         {
-          OrganicLayoutState.JyAo jyAo = state.Egvf(node);
+          OrganicLayoutState.OrganicNodeInfo jyAo = state.Egvf(node);
           double num8 = jyAo.eyE7() * num7;
           double num9 = jyAo.EyE5() * num7;
           jyAo.wyAU(num8, num9, 0.0);

@@ -718,7 +718,7 @@ namespace W3
 
     internal interface IResultCombiner
     {
-        rgKi Combine(OrganicLayoutState.JyAo state, cgjK item, rgKi previous);
+        rgKi Combine(OrganicLayoutState.OrganicNodeInfo state, cgjK item, rgKi previous);
     }
 
     internal interface ITreeItemVisitor

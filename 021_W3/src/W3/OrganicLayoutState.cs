@@ -17,7 +17,7 @@ namespace W3 {
         private readonly rgKi squaredCoordinateSums;
         private double totalCharge;
         private double squaredChargeSum;
-        private IMapper<Node, JyAo> nodeData;
+        private IMapper<Node, OrganicNodeInfo> nodeData;
         private IMapper<Edge, iyAu> edgeData;
         private LayoutGraph layoutGraph;
         private double balance;
@@ -31,13 +31,13 @@ namespace W3 {
             coordinateSums = new rgKi();
             squaredCoordinateSums = new rgKi();
             SetGraph(graph);
-            nodeData = graph.CreateNodeDataMap<JyAo>();
+            nodeData = graph.CreateNodeDataMap<OrganicNodeInfo>();
             edgeData = graph.CreateEdgeDataMap<iyAu>();
             Initialize();
         }
 
         /// <summary>
-        /// Each JyAo constructor calls wyAi, which adds the node's initial center to the shared
+        /// Each OrganicNodeInfo constructor calls wyAi, which adds the node's initial center to the shared
         /// coordinate sums. That is why those sums exist before any node is moved.
         /// </summary>
         private void CreateNodeData(LayoutGraph graph) {
@@ -47,7 +47,7 @@ namespace W3 {
 
             // Every node info starts with charge 0.9, so the totals are seeded to match: the sum
             // is 0.9 per node and the sum of squares 0.81 per node. Both must be changed together
-            // with the field default in JyAo.
+            // with the field default in OrganicNodeInfo.
             totalCharge = nodeCount * 0.9;
             squaredChargeSum = 0.81 * nodeCount;
             // Initialize set the low energy count to the node count before this runs, so the
@@ -98,7 +98,7 @@ namespace W3 {
             squaredChargeSum = 0.0;
 
             foreach (Node node in YgUY().Nodes) {
-                JyAo info = nodeData[node];
+                OrganicNodeInfo info = nodeData[node];
 
                 if (info == null || info.SyEx() < 1.0) {
                     lowEnergyNodeCount++;
@@ -114,8 +114,8 @@ namespace W3 {
             ogvF();
         }
 
-        private JyAo CreateNodeInfo(Node node) {
-            return new JyAo(this, node);
+        private OrganicNodeInfo CreateNodeInfo(Node node) {
+            return new OrganicNodeInfo(this, node);
         }
 
         ///<summary>
@@ -207,7 +207,7 @@ namespace W3 {
             return coordinateSums.BgKt() / nodeCount;
         }
 
-        public JyAo Egvf(Node node) {
+        public OrganicNodeInfo Egvf(Node node) {
             return nodeData[node];
         }
 
@@ -231,7 +231,7 @@ namespace W3 {
             IMapper<Node, double> zCoordinates = YgUY().Context.GetItemData<double>(OrganicLayout.ZCoordinateResultDataKey);
 
             foreach (Node node in YgUY().Nodes) {
-                JyAo info = Egvf(node);
+                OrganicNodeInfo info = Egvf(node);
                 NodeLayout layout = node.Layout;
                 layout.SetLocation(info.eyE7() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
                 layout.SetSize(info.Width, info.Height);
@@ -288,7 +288,7 @@ namespace W3 {
                 throw new InvalidOperationException();
             }
 
-            lg.DisposeDataMap<JyAo>(nodeData);
+            lg.DisposeDataMap<OrganicNodeInfo>(nodeData);
             nodeData = null;
             lg.DisposeDataMap<iyAu>(edgeData);
             edgeData = null;
@@ -296,8 +296,8 @@ namespace W3 {
         }
 
         public sealed class iyAu {
-            private readonly JyAo source;
-            private readonly JyAo target;
+            private readonly OrganicNodeInfo source;
+            private readonly OrganicNodeInfo target;
             private double idealLength = 50.0;
 
             internal iyAu(OrganicLayoutState state, Edge edge) {
@@ -335,14 +335,14 @@ namespace W3 {
             }
         }
 
-        public sealed class JyAo {
+        public sealed class OrganicNodeInfo {
             private readonly rgKi center;
             /// <summary>
             /// State uses bit 1 for folded and bit 2 for group. Values 4 and 5 are whole-state
             /// markers that replace both bits.
             /// </summary>
             private short state;
-            private OrganicLayoutState.JyAo parent;
+            private OrganicLayoutState.OrganicNodeInfo parent;
             private double height;
             private double width;
             private readonly rgKi force;
@@ -353,7 +353,7 @@ namespace W3 {
             private readonly OrganicLayoutState owner;
             private double charge = 0.9;
 
-            internal JyAo(OrganicLayoutState owner, Node node) {
+            internal OrganicNodeInfo(OrganicLayoutState owner, Node node) {
                 this.owner = owner;
                 center = new rgKi();
                 force = new rgKi();
@@ -400,7 +400,7 @@ namespace W3 {
             ///<returns>
             ///	The parent of this node or <code>null</code> if there is no parent defined.
             ///	</returns>
-            public OrganicLayoutState.JyAo iyAk() {
+            public OrganicLayoutState.OrganicNodeInfo iyAk() {
                 return parent;
             }
 
@@ -408,7 +408,7 @@ namespace W3 {
             ///	Sets the parent node. Passing <code>null</code> causes this node to be at the "top level". 
             ///	This node is not set as a child of the specified parent node implicitly.
             ///	</summary>
-            public void WyAh(OrganicLayoutState.JyAo newParent) {
+            public void WyAh(OrganicLayoutState.OrganicNodeInfo newParent) {
                 parent = newParent;
             }
 

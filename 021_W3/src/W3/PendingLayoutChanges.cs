@@ -197,7 +197,7 @@ namespace W3
                         Node node = cnodeWidth.Key;
                         // The peer is looked up once per node for each kind of change, so a node
                         // with several pending kinds is looked up several times.
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, node);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, node);
                         // A node with no peer in the layout graph is skipped, but its entry is
                         // still cleared below, so the change is dropped rather than kept for a
                         // later call.
@@ -216,7 +216,7 @@ namespace W3
                     foreach (KeyValuePair<Node, double> cnodeHeight in pendingHeights)
                     {
                         Node node = cnodeHeight.Key;
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, node);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, node);
                         if (nodePeer != null)
                         {
                             nodePeer.NyE8(cnodeHeight.Value);
@@ -229,7 +229,7 @@ namespace W3
                 {
                     foreach (KeyValuePair<Node, double> cnodeX in pendingX)
                     {
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, cnodeX.Key);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeX.Key);
                         if (nodePeer != null)
                         {
                             nodePeer.LyA4(cnodeX.Value);
@@ -244,7 +244,7 @@ namespace W3
                     foreach (KeyValuePair<Node, PointD> cnodeLoc in pendingPositions)
                     {
                         Node node = cnodeLoc.Key;
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, node);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, node);
                         if (nodePeer != null)
                         {
                             PointD point = cnodeLoc.Value;
@@ -261,7 +261,7 @@ namespace W3
                 {
                     foreach (KeyValuePair<Node, double> cnodeY in pendingY)
                     {
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, cnodeY.Key);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeY.Key);
                         if (nodePeer != null)
                         {
                             nodePeer.fyEd(cnodeY.Value);
@@ -273,7 +273,7 @@ namespace W3
                 {
                     foreach (KeyValuePair<Node, double> cnodeR in pendingR)
                     {
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, cnodeR.Key);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeR.Key);
                         if (nodePeer != null)
                         {
                             nodePeer.MyE2(cnodeR.Value);
@@ -285,7 +285,7 @@ namespace W3
                 {
                     foreach (KeyValuePair<Node, double> cnodeT in pendingT)
                     {
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, cnodeT.Key);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeT.Key);
                         if (nodePeer != null)
                         {
                             nodePeer.ryEr(cnodeT.Value);
@@ -297,7 +297,7 @@ namespace W3
                 {
                     foreach (KeyValuePair<Node, rgKi> cnodeInsets in pendingInsets)
                     {
-                        OrganicLayoutState.JyAo nodePeer = GetNodePeer(layoutStylesGraph, cnodeInsets.Key);
+                        OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeInsets.Key);
                         if (nodePeer != null)
                         {
                             nodePeer.ayAB(cnodeInsets.Value);
@@ -342,7 +342,7 @@ namespace W3
         /// Exposes the node lookup that ApplyChanges uses. A null result means the node has no
         /// peer, and callers skip it.
         /// </summary>
-        public OrganicLayoutState.JyAo GetNodePeer(OrganicLayoutState graph, Node node)
+        public OrganicLayoutState.OrganicNodeInfo GetNodePeer(OrganicLayoutState graph, Node node)
         {
             return graph.Egvf(node);
         }

@@ -180,7 +180,7 @@ internal sealed class ForceApplier {
 				// index.
 				int e = Math.Min(d + blockSize - 1, nodes.Length - 1);
 				for (int g = d; g <= e; g++) {
-					OrganicLayoutState.JyAo h = b.Egvf(nodes[g]);
+					OrganicLayoutState.OrganicNodeInfo h = b.Egvf(nodes[g]);
 					if (h.SyEx() == 1.0d) {
 						h.gyAH();
 						h.AyE1(heatCalculator.ComputeHeat(h, a));
@@ -191,7 +191,7 @@ internal sealed class ForceApplier {
 				}
 				(c.Count < 10 ? a.rNjX() : a.VNj5()).WNr4<ForceApplier.ForceTask>(c);
 				foreach(ForceTask q in c) {
-					OrganicLayoutState.JyAo k = q.GetNodeInfo();
+					OrganicLayoutState.OrganicNodeInfo k = q.GetNodeInfo();
 					MoveNode(k, a);
 				}
 				ReorderNodes(d, e, a);
@@ -199,7 +199,7 @@ internal sealed class ForceApplier {
 			}
 		}else {
 			for (int l = 0; l < nodes.Length; l++) {
-				OrganicLayoutState.JyAo m = b.Egvf(nodes[l]);
+				OrganicLayoutState.OrganicNodeInfo m = b.Egvf(nodes[l]);
 				if (m.SyEx() == 1.0d) {
 					m.gyAH();
 					m.AyE1(heatCalculator.ComputeHeat(m, a));
@@ -213,7 +213,7 @@ internal sealed class ForceApplier {
 			// them, so the reordering only takes effect in later iterations.
 			zaldaNia.Layout.Graph.Node[] p = (zaldaNia.Layout.Graph.Node[]) nodes.Clone();
 			for (int n = 0; n < nodes.Length; n++) {
-				OrganicLayoutState.JyAo o = b.Egvf(p[n]);
+				OrganicLayoutState.OrganicNodeInfo o = b.Egvf(p[n]);
 				if (o.SyEx() != 1.0d) {
 					MoveNode(o, a);
 					ReorderNodes(n, n, a);
@@ -258,7 +258,7 @@ internal sealed class ForceApplier {
 	/// result is passed to JyAK. A calculator may return c itself, so the returned vector must not
 	/// be kept.
 	/// </summary>
-	private void CalculateForces(OrganicLayoutState.JyAo a, cgjK b) {
+	private void CalculateForces(OrganicLayoutState.OrganicNodeInfo a, cgjK b) {
 		 a.gyAH();
 		Point3D c = new Point3D();
 		for (int d = 0; d < this.calculators.Count; d++) {
@@ -273,7 +273,7 @@ internal sealed class ForceApplier {
 	/// shared and reset on each call; MoveNode is only called from the calling thread, never from
 	/// tasks.
 	/// </summary>
-	private void MoveNode(OrganicLayoutState.JyAo a, cgjK b) {
+	private void MoveNode(OrganicLayoutState.OrganicNodeInfo a, cgjK b) {
 		a.AyE1(this.heatCalculator.ComputeHeat(a, b));
 		this.tempVector.Reset();
 		this.nodeMover.Apply(a, b, this.tempVector);
@@ -309,9 +309,9 @@ internal sealed class ForceApplier {
 	}
 	internal sealed class ForceTask : OND  {
 		private readonly cgjK context;
-		private readonly OrganicLayoutState.JyAo nodeInfo;
+		private readonly OrganicLayoutState.OrganicNodeInfo nodeInfo;
 		private readonly ForceApplier owner;
-		internal ForceTask(ForceApplier a, OrganicLayoutState.JyAo b, cgjK c) {
+		internal ForceTask(ForceApplier a, OrganicLayoutState.OrganicNodeInfo b, cgjK c) {
 			this.owner = a;
 			this.nodeInfo = b;
 			// Every task gets its own context with its own random generator, seeded from the
@@ -320,7 +320,7 @@ internal sealed class ForceApplier {
 			this.context = new ForceApplier.TaskContext(c);
 		}
 		
-		public OrganicLayoutState.JyAo GetNodeInfo() {
+		public OrganicLayoutState.OrganicNodeInfo GetNodeInfo() {
 			return this.nodeInfo;
 		}
 		
@@ -440,7 +440,7 @@ internal sealed class BoundsFitStage : QgUc {
 			return;
 		}
 		foreach (zaldaNia.Layout.Graph.Node r in c.Nodes) {
-			OrganicLayoutState.JyAo s = b.Egvf(r);
+			OrganicLayoutState.OrganicNodeInfo s = b.Egvf(r);
 			if (s.Width > this.bounds.Width || s.Height > this.bounds.Height) {
 				return;
 			}
@@ -451,7 +451,7 @@ internal sealed class BoundsFitStage : QgUc {
 		double e = 1;
 		double g = 1;
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
-			OrganicLayoutState.JyAo u = b.Egvf(t);
+			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
 			double l = Math.Abs(SSU.lSp(k) - u.eyE7());
 			double o = Math.Abs(SSU.tSF(k) - u.EyE5());
 			double p = m - u.Width / 2;
@@ -470,7 +470,7 @@ internal sealed class BoundsFitStage : QgUc {
 		double j = SSU.tSF(this.bounds) - SSU.tSF(h);
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
-				OrganicLayoutState.JyAo w = b.Egvf(v);
+				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
 				w.LyA4(w.eyE7() + i);
 				w.fyEd(w.EyE5() + j);
 			}
@@ -497,7 +497,7 @@ internal sealed class BoundsFitStage : QgUc {
 		double e = double.MinValue;
 		double g = double.MinValue;
 		foreach (zaldaNia.Layout.Graph.Node i in b.YgUY().Nodes) {
-			OrganicLayoutState.JyAo k = b.Egvf(i);
+			OrganicLayoutState.OrganicNodeInfo k = b.Egvf(i);
 			c = Math.Min(c, k.eyE7());
 			d = Math.Min(d, k.EyE5());
 			e = Math.Max(e, k.eyE7());
@@ -518,7 +518,7 @@ internal sealed class BoundsFitStage : QgUc {
 		h.Scale(e, g);
 		h.Translate(-c, -d);
 		foreach (zaldaNia.Layout.Graph.Node l in n.Nodes) {
-			OrganicLayoutState.JyAo m = b.Egvf(l);
+			OrganicLayoutState.OrganicNodeInfo m = b.Egvf(l);
 			i.SetLocation(m.eyE7(), m.EyE5());
 			h.Transform(i, i);
 			m.LyA4(i.X);
@@ -529,7 +529,7 @@ internal sealed class BoundsFitStage : QgUc {
 
 internal sealed class RandomForceCalculator : INodeForce {
 	
-	public Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
+	public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
 		c.Set(b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d));
 		return c;
 	}
@@ -843,7 +843,7 @@ internal class WeightedCalculator : INodeForce {
 	/// the whole vector by the time model weight. When the time model is zero at the current kND6()
 	/// or the factor is 0, c is returned unchanged.
 	/// </summary>
-	public Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
+	public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
 		if (this.IsInactive(b)) {
 			return c;
 		}
@@ -1028,7 +1028,7 @@ internal class FlatteningCalculator : INodeForce  {
 	/// Pushes the node back toward z = 0 with strength kND6()^exponent. Only z is written: x and y
 	/// of c stay as the caller left them, which is zero inside CalculateForces.
 	/// </summary>
-	public virtual Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
+	public virtual Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
 		Point3D d = a.qyA6();
 		c.SetZ(-d.GetZ() * MathUtil.Pow(b.kND6(), this.GetExponent()));
 		return c;
@@ -1054,7 +1054,7 @@ internal class FlatteningCalculator : INodeForce  {
 		/// <summary>
 		/// Nodes for which MyAa() is true get the flattening force multiplied by the factor.
 		/// </summary>
-		public override Point3D NNDI(OrganicLayoutState.JyAo a, cgjK b, Point3D c) {
+		public override Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
 			base.NNDI(a, b, c);
 			if (a.MyAa()) {
 				c.Scale(this.GetFactor());

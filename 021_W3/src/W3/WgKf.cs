@@ -50,7 +50,7 @@ namespace W3
       OrganicLayoutState data = state.aNDC();
       foreach (Node node in data.YgUY().Nodes)
       {
-        OrganicLayoutState.JyAo info = data.Egvf(node);
+        OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
         if (info.SyEx() >= 1.0)
         {
           continue;
@@ -69,7 +69,7 @@ namespace W3
       }
       foreach (Node node in data.YgUY().Nodes)
       {
-        OrganicLayoutState.JyAo info = data.Egvf(node);
+        OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
         if (info.SyEx() >= 1.0)
         {
           continue;

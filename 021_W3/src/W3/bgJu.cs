@@ -21,7 +21,7 @@ namespace W3
 			this.distance = distance;
 		}
 
-		public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();
@@ -33,7 +33,7 @@ namespace W3
 				{
 					continue;
 				}
-				OrganicLayoutState.JyAo otherData = layer.Egvf(n);
+				OrganicLayoutState.OrganicNodeInfo otherData = layer.Egvf(n);
 				rgKi q = otherData.qyA6();
 				double xDistance = p.OgKH() - q.OgKH();
 				double yDistance = p.EgKa() - q.EgKa();

@@ -6,7 +6,7 @@ namespace W3 {
 
     /// <summary>
     ///	Abstract base class to represent algorithms that calculate forces between 
-    ///	{@link OrganicLayoutState.JyAo nodes}.
+    ///	{@link OrganicLayoutState.OrganicNodeInfo nodes}.
     ///	</summary>
     internal abstract class igUT : QualityConfigurator {
         /// <summary>

@@ -82,18 +82,18 @@ namespace W3
             ((EdgeAttractionForce)firstCountParameter.cgbj()).SetExponent(nesterovEdgeForce);
         }
 
-        internal static bool IsRigid(OrganicLayoutState.JyAo rigid)
+        internal static bool IsRigid(OrganicLayoutState.OrganicNodeInfo rigid)
         {
             // A node counts as rigid only when SyEx() is exactly 1.
             return rigid.SyEx() == 1;
         }
 
-        internal static bool IsGridLine(OrganicLayoutState.JyAo node)
+        internal static bool IsGridLine(OrganicLayoutState.OrganicNodeInfo node)
         {
             return node.yyA0() || node.KyAZ();
         }
 
-        internal static bool IsAncestorGroup(OrganicLayoutState.JyAo group, OrganicLayoutState.JyAo node)
+        internal static bool IsAncestorGroup(OrganicLayoutState.OrganicNodeInfo group, OrganicLayoutState.OrganicNodeInfo node)
         {
             if (!group.PyAp())
             {
@@ -102,7 +102,7 @@ namespace W3
 
             // The walk goes up the parent chain until it reaches the group or the top. It is true
             // only for proper descendants.
-            OrganicLayoutState.JyAo ancestor = node.iyAk();
+            OrganicLayoutState.OrganicNodeInfo ancestor = node.iyAk();
             while (ancestor != null && ancestor != group)
             {
                 ancestor = ancestor.iyAk();
@@ -117,7 +117,7 @@ namespace W3
             private double maxNodeRadius;
 
             internal ColumnLine[] columnLines;
-            private Myk<OrganicLayoutState.JyAo, CellInfo> cellInfos;
+            private Myk<OrganicLayoutState.OrganicNodeInfo, CellInfo> cellInfos;
             private RowLine[] rowLines;
             private LayoutGrid.Column[] columns;
             private LayoutGrid.Row[] rows;
@@ -221,7 +221,7 @@ namespace W3
                 return Math.Max(minimumHeight, padding + 2 * maxNodeRadius);
             }
 
-            internal CellInfo GetCellInfo(OrganicLayoutState.JyAo node)
+            internal CellInfo GetCellInfo(OrganicLayoutState.OrganicNodeInfo node)
             {
                 return cellInfos[node];
             }
@@ -361,7 +361,7 @@ namespace W3
                     }
                 }
 
-                private void PlaceLines(YList<OrganicLayoutState.JyAo> rigidNodes, bool vertical)
+                private void PlaceLines(YList<OrganicLayoutState.OrganicNodeInfo> rigidNodes, bool vertical)
                 {
                     var comparer = new NodeComparer
                     {
@@ -379,12 +379,12 @@ namespace W3
                     var minLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
                     kindLookup.Data = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, ConstraintNodeData>();
 
-                    var constraintNodes = new Myk<OrganicLayoutState.JyAo, zaldaNia.Layout.Graph.Node>();
+                    var constraintNodes = new Myk<OrganicLayoutState.OrganicNodeInfo, zaldaNia.Layout.Graph.Node>();
                     // Rigid nodes are chained in coordinate order with edges of their current
                     // distance. Rounding up keeps their relative arrangement at least as wide.
                     rigidNodes.Sort(comparer.Compare);
 
-                    OrganicLayoutState.JyAo previousNode = null;
+                    OrganicLayoutState.OrganicNodeInfo previousNode = null;
                     zaldaNia.Layout.Graph.Node previousConstraintNode = null;
 
                     foreach (var node in rigidNodes)
@@ -555,9 +555,9 @@ namespace W3
                     AlignNodes(data);
                 }
 
-                private YList<OrganicLayoutState.JyAo> CollectRigidNodes(OrganicLayoutState data)
+                private YList<OrganicLayoutState.OrganicNodeInfo> CollectRigidNodes(OrganicLayoutState data)
                 {
-                    var rigids = new YList<OrganicLayoutState.JyAo>();
+                    var rigids = new YList<OrganicLayoutState.OrganicNodeInfo>();
                     foreach (var node in data.YgUY().Nodes)
                     {
                         var rigid = data.Egvf(node);
@@ -633,15 +633,15 @@ namespace W3
                 internal sealed class ConstraintNodeData
                 {
                     private readonly sbyte kind;
-                    private readonly OrganicLayoutState.JyAo node;
+                    private readonly OrganicLayoutState.OrganicNodeInfo node;
 
-                    internal ConstraintNodeData(OrganicLayoutState.JyAo node, sbyte kind)
+                    internal ConstraintNodeData(OrganicLayoutState.OrganicNodeInfo node, sbyte kind)
                     {
                         this.node = node;
                         this.kind = kind;
                     }
 
-                    public OrganicLayoutState.JyAo GetNode()
+                    public OrganicLayoutState.OrganicNodeInfo GetNode()
                     {
                         return node;
                     }
@@ -656,7 +656,7 @@ namespace W3
                 {
                     public bool Vertical;
 
-                    internal int Compare(OrganicLayoutState.JyAo o1, OrganicLayoutState.JyAo o2)
+                    internal int Compare(OrganicLayoutState.OrganicNodeInfo o1, OrganicLayoutState.OrganicNodeInfo o2)
                     {
                         var n1 = o1;
                         var n2 = o2;
@@ -833,7 +833,7 @@ namespace W3
                         return;
                     }
 
-                    support.cellInfos = new Myk<OrganicLayoutState.JyAo, CellInfo>();
+                    support.cellInfos = new Myk<OrganicLayoutState.OrganicNodeInfo, CellInfo>();
 
                     support.columnLines = new ColumnLine[columnLineNodes.Length];
                     for (var index = 0; index < columnLineNodes.Length; index++)
@@ -935,7 +935,7 @@ namespace W3
                     return factor * delta;
                 }
 
-                private double ComputeColumnForce(OrganicLayoutState.JyAo line)
+                private double ComputeColumnForce(OrganicLayoutState.OrganicNodeInfo line)
                 {
                     var force = 0.0;
                     var index = support.GetCellInfo(line).GetLeftColumn().GetIndex();
@@ -952,7 +952,7 @@ namespace W3
                     return force;
                 }
 
-                private double ComputeRowForce(OrganicLayoutState.JyAo line)
+                private double ComputeRowForce(OrganicLayoutState.OrganicNodeInfo line)
                 {
                     var force = 0.0;
                     var index = support.GetCellInfo(line).GetTopRow().GetIndex();
@@ -969,7 +969,7 @@ namespace W3
                     return force;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.JyAo node, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result)
                 {
                     if (node.yyA0())
                     {
@@ -1038,7 +1038,7 @@ namespace W3
                     return delta * factor;
                 }
 
-                private double ComputeColumnForce(OrganicLayoutState.JyAo line)
+                private double ComputeColumnForce(OrganicLayoutState.OrganicNodeInfo line)
                 {
                     var force = 0.0;
                     var index = support.GetCellInfo(line).GetLeftColumn().GetIndex();
@@ -1057,7 +1057,7 @@ namespace W3
                     return force;
                 }
 
-                private double ComputeRowForce(OrganicLayoutState.JyAo line)
+                private double ComputeRowForce(OrganicLayoutState.OrganicNodeInfo line)
                 {
                     var force = 0.0;
                     var index = support.GetCellInfo(line).GetTopRow().GetIndex();
@@ -1074,7 +1074,7 @@ namespace W3
                     return force;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.JyAo node, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result)
                 {
                     if (node.yyA0())
                     {
@@ -1145,7 +1145,7 @@ namespace W3
                     return delta * factor;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.JyAo node, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result)
                 {
                     // Group nodes are not held in cells.
                     if (support.grid == null || node.PyAp())
@@ -1220,14 +1220,14 @@ namespace W3
             internal sealed class CellInfo
             {
                 private readonly sbyte kind;
-                private readonly OrganicLayoutState.JyAo node;
+                private readonly OrganicLayoutState.OrganicNodeInfo node;
                 private readonly RowLine bottomRow;
                 private readonly ColumnLine leftColumn;
                 private readonly ColumnLine rightColumn;
                 private readonly RowLine topRow;
                 private readonly GridSupport support;
 
-                internal CellInfo(GridSupport gridSupport, OrganicLayoutState.JyAo node, ColumnLine leftColumn, ColumnLine rightColumn)
+                internal CellInfo(GridSupport gridSupport, OrganicLayoutState.OrganicNodeInfo node, ColumnLine leftColumn, ColumnLine rightColumn)
                 {
                     support = gridSupport;
                     this.leftColumn = leftColumn;
@@ -1238,7 +1238,7 @@ namespace W3
                     kind = 0;
                 }
 
-                internal CellInfo(GridSupport gridSupport, OrganicLayoutState.JyAo node, RowLine topRow, RowLine bottomRow)
+                internal CellInfo(GridSupport gridSupport, OrganicLayoutState.OrganicNodeInfo node, RowLine topRow, RowLine bottomRow)
                 {
                     support = gridSupport;
                     this.bottomRow = bottomRow;
@@ -1249,7 +1249,7 @@ namespace W3
                     kind = 1;
                 }
 
-                internal CellInfo(GridSupport gridSupport, OrganicLayoutState.JyAo node, LayoutGrid.CellDescriptor descriptor)
+                internal CellInfo(GridSupport gridSupport, OrganicLayoutState.OrganicNodeInfo node, LayoutGrid.CellDescriptor descriptor)
                 {
                     support = gridSupport;
                     this.node = node;
@@ -1317,7 +1317,7 @@ namespace W3
                     return kind == 1;
                 }
 
-                public OrganicLayoutState.JyAo GetNode()
+                public OrganicLayoutState.OrganicNodeInfo GetNode()
                 {
                     return node;
                 }
@@ -1345,24 +1345,24 @@ namespace W3
 
             internal abstract class GridLine
             {
-                protected readonly OrganicLayoutState.JyAo node;
-                protected readonly YList<OrganicLayoutState.JyAo> precedingNodes;
-                protected readonly YList<OrganicLayoutState.JyAo> followingNodes;
+                protected readonly OrganicLayoutState.OrganicNodeInfo node;
+                protected readonly YList<OrganicLayoutState.OrganicNodeInfo> precedingNodes;
+                protected readonly YList<OrganicLayoutState.OrganicNodeInfo> followingNodes;
                 protected int index;
                 protected double minimum;
 
                 protected internal double maximum;
 
-                internal GridLine(OrganicLayoutState.JyAo node, int index)
+                internal GridLine(OrganicLayoutState.OrganicNodeInfo node, int index)
                 {
                     this.node = node;
                     this.index = index;
                     // With no rigid neighbours a line is unbounded; rigid nodes added later shrink
                     // the range.
                     minimum = double.MinValue;
-                    precedingNodes = new YList<OrganicLayoutState.JyAo>();
+                    precedingNodes = new YList<OrganicLayoutState.OrganicNodeInfo>();
                     maximum = double.MaxValue;
-                    followingNodes = new YList<OrganicLayoutState.JyAo>();
+                    followingNodes = new YList<OrganicLayoutState.OrganicNodeInfo>();
                 }
 
                 public int GetIndex()
@@ -1376,7 +1376,7 @@ namespace W3
                     return position >= minimum && position <= maximum;
                 }
 
-                public OrganicLayoutState.JyAo GetNode()
+                public OrganicLayoutState.OrganicNodeInfo GetNode()
                 {
                     return node;
                 }
@@ -1392,12 +1392,12 @@ namespace W3
                     return position > maximum ? maximum : position;
                 }
 
-                public YList<OrganicLayoutState.JyAo> GetPrecedingNodes()
+                public YList<OrganicLayoutState.OrganicNodeInfo> GetPrecedingNodes()
                 {
                     return precedingNodes;
                 }
 
-                public YList<OrganicLayoutState.JyAo> GetFollowingNodes()
+                public YList<OrganicLayoutState.OrganicNodeInfo> GetFollowingNodes()
                 {
                     return followingNodes;
                 }
@@ -1407,8 +1407,8 @@ namespace W3
                 public abstract double GetLeadingPadding();
                 public abstract double GetTrailingPadding();
 
-                public abstract void AddPrecedingNode(OrganicLayoutState.JyAo precedingNode);
-                public abstract void AddFollowingNode(OrganicLayoutState.JyAo followingNode);
+                public abstract void AddPrecedingNode(OrganicLayoutState.OrganicNodeInfo precedingNode);
+                public abstract void AddFollowingNode(OrganicLayoutState.OrganicNodeInfo followingNode);
             }
 
             internal sealed class ColumnLine : GridLine
@@ -1416,7 +1416,7 @@ namespace W3
                 internal readonly LayoutGrid.Column previousColumn;
                 internal readonly LayoutGrid.Column nextColumn;
 
-                internal ColumnLine(OrganicLayoutState.JyAo node, int index, LayoutGrid.Column previousColumn, LayoutGrid.Column nextColumn) : base(node, index)
+                internal ColumnLine(OrganicLayoutState.OrganicNodeInfo node, int index, LayoutGrid.Column previousColumn, LayoutGrid.Column nextColumn) : base(node, index)
                 {
                     this.nextColumn = nextColumn;
                     this.previousColumn = previousColumn;
@@ -1442,7 +1442,7 @@ namespace W3
                     return nextColumn?.LeftPadding ?? 0;
                 }
 
-                public override void AddPrecedingNode(OrganicLayoutState.JyAo precedingNode)
+                public override void AddPrecedingNode(OrganicLayoutState.OrganicNodeInfo precedingNode)
                 {
                     if (IsRigid(precedingNode))
                     {
@@ -1454,7 +1454,7 @@ namespace W3
                     precedingNodes.Add(precedingNode);
                 }
 
-                public override void AddFollowingNode(OrganicLayoutState.JyAo followingNode)
+                public override void AddFollowingNode(OrganicLayoutState.OrganicNodeInfo followingNode)
                 {
                     if (IsRigid(followingNode))
                     {
@@ -1472,7 +1472,7 @@ namespace W3
                 private readonly LayoutGrid.Row previousRow;
                 private readonly LayoutGrid.Row nextRow;
 
-                internal RowLine(OrganicLayoutState.JyAo node, int index, LayoutGrid.Row previousRow, LayoutGrid.Row nextRow) : base(node, index)
+                internal RowLine(OrganicLayoutState.OrganicNodeInfo node, int index, LayoutGrid.Row previousRow, LayoutGrid.Row nextRow) : base(node, index)
                 {
                     this.previousRow = previousRow;
                     this.nextRow = nextRow;
@@ -1498,7 +1498,7 @@ namespace W3
                     return nextRow?.TopPadding ?? 0;
                 }
 
-                public override void AddPrecedingNode(OrganicLayoutState.JyAo precedingNode)
+                public override void AddPrecedingNode(OrganicLayoutState.OrganicNodeInfo precedingNode)
                 {
                     if (IsRigid(precedingNode))
                     {
@@ -1508,7 +1508,7 @@ namespace W3
                     precedingNodes.Add(precedingNode);
                 }
 
-                public override void AddFollowingNode(OrganicLayoutState.JyAo followingNode)
+                public override void AddFollowingNode(OrganicLayoutState.OrganicNodeInfo followingNode)
                 {
                     if (IsRigid(followingNode))
                     {
@@ -1595,7 +1595,7 @@ namespace W3
                     exponent = value;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
                 {
                     var node = nodeData.yyEe();
                     if (support.grouping != null && support.grouping.IsGroupNode(node))
@@ -1835,7 +1835,7 @@ namespace W3
                     exponent = value;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
                 {
                     var parent = nodeData.iyAk();
                     var hasMovableParent = parent != null && !parent.MyAc();
@@ -1908,7 +1908,7 @@ namespace W3
                 exponent = value;
             }
 
-            public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi result)
+            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
             {
                 // Grid line nodes neither feel nor exert node repulsion; they move only under the
                 // line and cell forces.
@@ -2036,7 +2036,7 @@ namespace W3
                 this.algorithm = algorithm;
             }
 
-            private double GetCellDistance(OrganicLayoutState.JyAo first, OrganicLayoutState.JyAo second)
+            private double GetCellDistance(OrganicLayoutState.OrganicNodeInfo first, OrganicLayoutState.OrganicNodeInfo second)
             {
                 // Column lines are null when no grid was found or after the grid setup stage has
                 // disposed of them. Without a grid, every edge counts as lying within one cell.
@@ -2109,7 +2109,7 @@ namespace W3
                 return Math.Sqrt(columnDistance * columnDistance + rowDistance * rowDistance);
             }
 
-            public rgKi NNDI(OrganicLayoutState.JyAo nodeData, cgjK context, rgKi result)
+            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
             {
                 var node = nodeData.yyEe();
                 var position = nodeData.qyA6();

@@ -31,9 +31,9 @@ namespace zaldaNia.Layout.Organic {
 		private double centerZ = Double.NaN;
 		private InteractiveOrganicCore.UpdateQueue layout;
 		private Node node;
-		private W3.OrganicLayoutState.JyAo information;
+		private W3.OrganicLayoutState.OrganicNodeInfo information;
 
-		internal void Attach(InteractiveOrganicCore.UpdateQueue layout, W3.OrganicLayoutState.JyAo information, Node node) {
+		internal void Attach(InteractiveOrganicCore.UpdateQueue layout, W3.OrganicLayoutState.OrganicNodeInfo information, Node node) {
 			this.layout = layout;
 			this.node = node;
 			this.information = information;
@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Organic {
 			if (information != null) ApplyTo(information);
 		}
 
-		private void ApplyTo([NotNull] W3.OrganicLayoutState.JyAo information) {
+		private void ApplyTo([NotNull] W3.OrganicLayoutState.OrganicNodeInfo information) {
 			if (stress >= 0) information.AyE1(stress);
 			if (inertia >= 0) information.NyE8(inertia);
 			if (radius >= 0) information.ryEr(radius);
@@ -63,7 +63,7 @@ namespace zaldaNia.Layout.Organic {
 			Attach(null, null, null);
 		}
 
-		private void ReadFrom([NotNull] W3.OrganicLayoutState.JyAo nodeInformation) {
+		private void ReadFrom([NotNull] W3.OrganicLayoutState.OrganicNodeInfo nodeInformation) {
 			centerX = nodeInformation.eyE7();
 			centerY = nodeInformation.EyE5();
 			centerZ = nodeInformation.syEN();
