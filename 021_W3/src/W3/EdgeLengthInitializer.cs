@@ -21,7 +21,7 @@ internal sealed class EdgeLengthInitializer : QgUc
         IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
         foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)
         {
-            OrganicLayoutState.iyAu edgeState = state.dgvZ(edge);
+            OrganicLayoutState.OrganicEdgeInfo edgeState = state.dgvZ(edge);
             if (!(edgeState.vyAR() == 0.0) && !(edgeState.vyAR() == 50.0))
             {
                 continue;

@@ -18,7 +18,7 @@ namespace W3 {
         private double totalCharge;
         private double squaredChargeSum;
         private IMapper<Node, OrganicNodeInfo> nodeData;
-        private IMapper<Edge, iyAu> edgeData;
+        private IMapper<Edge, OrganicEdgeInfo> edgeData;
         private LayoutGraph layoutGraph;
         private double balance;
 
@@ -32,7 +32,7 @@ namespace W3 {
             squaredCoordinateSums = new rgKi();
             SetGraph(graph);
             nodeData = graph.CreateNodeDataMap<OrganicNodeInfo>();
-            edgeData = graph.CreateEdgeDataMap<iyAu>();
+            edgeData = graph.CreateEdgeDataMap<OrganicEdgeInfo>();
             Initialize();
         }
 
@@ -82,8 +82,8 @@ namespace W3 {
             }
         }
 
-        private iyAu CreateEdgeInfo(Edge edge) {
-            return new iyAu(this, edge);
+        private OrganicEdgeInfo CreateEdgeInfo(Edge edge) {
+            return new OrganicEdgeInfo(this, edge);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace W3 {
             balance = value;
         }
 
-        public iyAu dgvZ(Edge edge) {
+        public OrganicEdgeInfo dgvZ(Edge edge) {
             return edgeData[edge];
         }
 
@@ -290,17 +290,17 @@ namespace W3 {
 
             lg.DisposeDataMap<OrganicNodeInfo>(nodeData);
             nodeData = null;
-            lg.DisposeDataMap<iyAu>(edgeData);
+            lg.DisposeDataMap<OrganicEdgeInfo>(edgeData);
             edgeData = null;
             SetGraph(null);
         }
 
-        public sealed class iyAu {
+        public sealed class OrganicEdgeInfo {
             private readonly OrganicNodeInfo source;
             private readonly OrganicNodeInfo target;
             private double idealLength = 50.0;
 
-            internal iyAu(OrganicLayoutState state, Edge edge) {
+            internal OrganicEdgeInfo(OrganicLayoutState state, Edge edge) {
                 source = state.Egvf(edge.Source);
                 target = state.Egvf(edge.Target);
             }

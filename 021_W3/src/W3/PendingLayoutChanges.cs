@@ -312,7 +312,7 @@ namespace W3
                         Edge edge = cedgehick.Key;
                         // Edge changes are applied after all node changes. A missing edge peer is
                         // skipped the same way as a missing node peer.
-                        OrganicLayoutState.iyAu edgePeer = GetEdgePeer(layoutStylesGraph, edge);
+                        OrganicLayoutState.OrganicEdgeInfo edgePeer = GetEdgePeer(layoutStylesGraph, edge);
                         if (edgePeer != null)
                         {
                             edgePeer.JyAe(cedgehick.Value);
@@ -333,7 +333,7 @@ namespace W3
         /// Exposes the edge lookup that ApplyChanges uses. It takes no lock and reads only the
         /// given graph.
         /// </summary>
-        public OrganicLayoutState.iyAu GetEdgePeer(OrganicLayoutState graph, Edge edge)
+        public OrganicLayoutState.OrganicEdgeInfo GetEdgePeer(OrganicLayoutState graph, Edge edge)
         {
             return graph.dgvZ(edge);
         }

@@ -17,9 +17,9 @@ namespace zaldaNia.Layout.Organic {
 		/// </summary>
 		private InteractiveOrganicCore.UpdateQueue layout;
 		private Edge edge;
-		private W3.OrganicLayoutState.iyAu information;
+		private W3.OrganicLayoutState.OrganicEdgeInfo information;
 
-		internal void Attach(InteractiveOrganicCore.UpdateQueue layout, W3.OrganicLayoutState.iyAu information, Edge edge) {
+		internal void Attach(InteractiveOrganicCore.UpdateQueue layout, W3.OrganicLayoutState.OrganicEdgeInfo information, Edge edge) {
 			this.layout = layout;
 			this.edge = edge; 
 			this.information = information;
@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Organic {
 		/// A negative preferredEdgeLength means it was never set, so the layout keeps its own value
 		/// for this edge.
 		/// </summary>
-		private void ApplyTo(W3.OrganicLayoutState.iyAu information) {
+		private void ApplyTo(W3.OrganicLayoutState.OrganicEdgeInfo information) {
 			if (preferredEdgeLength >= 0)
 				information.JyAe(preferredEdgeLength);
 		}
@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Organic {
 			Attach(null, null, null);
 		}
 
-		private void ReadFrom(W3.OrganicLayoutState.iyAu information) {
+		private void ReadFrom(W3.OrganicLayoutState.OrganicEdgeInfo information) {
 			preferredEdgeLength = information.vyAR();
 		}
 
