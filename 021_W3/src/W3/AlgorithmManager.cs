@@ -799,10 +799,10 @@ namespace W3 {
       }
       Node v = (Node)endpoints.First;
       Node w = (Node)endpoints.Second;
-      FXwh startVector = agS5.ogSN(os,
+      MutableVector2D startVector = agS5.ogSN(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.
-      double angle = FXwh.yXJd(agS5.ogSN(os, w.
+      double angle = MutableVector2D.AngleBetween(agS5.ogSN(os, w.
           Layout.Center), startVector);
 
       pgiy source = new pgiy();

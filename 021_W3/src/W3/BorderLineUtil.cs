@@ -177,7 +177,7 @@ namespace W3
 
 		internal static BorderLine[] GetSegmentBorderLines(LineSegment segment)
 		{
-			FXwh rot = segment.GetPointVector().kXwp(-Math.PI/2); // -90deg
+			MutableVector2D rot = segment.GetPointVector().Rotated(-Math.PI/2); // -90deg
 			// The segment is turned into a rectangle 0.001 thick, rotated to follow the segment,
 			// so it can reuse the rectangle logic.
 			return GetOrientedBorderLines(SSU.bDW(segment.FirstEndPoint, new SizeD(segment.Length(), 0.001), rot));

@@ -519,24 +519,24 @@ namespace W3
 			return result;
 		}
 
-		internal static FXwh GetBisector(FXwh first, FXwh second, double angle)
+		internal static MutableVector2D GetBisector(MutableVector2D first, MutableVector2D second, double angle)
 		{
-			FXwh start;
+			MutableVector2D start;
 			double between;
 			// The smaller turning angle is chosen so that the bisector lies inside the narrower
 			// gap.
-			if (FXwh.yXJd(first, second) <= Math.PI)
+			if (MutableVector2D.AngleBetween(first, second) <= Math.PI)
 			{
-				between = FXwh.yXJd(first, second);
+				between = MutableVector2D.AngleBetween(first, second);
 				start = first;
 			}
 			else
 			{
-				between = FXwh.yXJd(second, first);
+				between = MutableVector2D.AngleBetween(second, first);
 				start = second;
 			}
-			var bisector = start.kXwp(between / 2 + GeometryUtilities.ToRadians(angle));
-			bisector.mXwV();
+			var bisector = start.Rotated(between / 2 + GeometryUtilities.ToRadians(angle));
+			bisector.Normalize();
 			return bisector;
 		}
 
@@ -562,9 +562,9 @@ namespace W3
 				var p2 = nodes.Current.Layout.Center;
 				nodes.Next();
 				var p3 = nodes.Current.Layout.Center;
-				var firstNormal = FXwh.UXw4(new FXwh(p1, p2));
+				var firstNormal = MutableVector2D.UnitNormal(new MutableVector2D(p1, p2));
 				var secondMid = PointD.MidPoint(p2, p3);
-				var secondNormal = FXwh.UXw4(new FXwh(p2, p3));
+				var secondNormal = MutableVector2D.UnitNormal(new MutableVector2D(p2, p3));
 				return SSU.sDl(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
 			}
 		}
@@ -576,13 +576,13 @@ namespace W3
 			// Half the smaller side is used as the radius, and the returned point lies length
 			// units from the center toward the other node.
 			var radius = Math.Min(width, height) / 2;
-			var reference = new FXwh(new PointD(center.X + radius, center.Y), center);
-			var toOther = new FXwh(otherCenter, center);
-			var angle = FXwh.yXJd(reference, toOther);
-			var direction = reference.kXwp(angle);
-			direction.mXwV();
-			direction.BXwZ(length);
-			return new PointD(center.X + direction.oXJ2(), center.Y + direction.TXJX());
+			var reference = new MutableVector2D(new PointD(center.X + radius, center.Y), center);
+			var toOther = new MutableVector2D(otherCenter, center);
+			var angle = MutableVector2D.AngleBetween(reference, toOther);
+			var direction = reference.Rotated(angle);
+			direction.Normalize();
+			direction.Scale(length);
+			return new PointD(center.X + direction.GetX(), center.Y + direction.GetY());
 		}
 	}
 }

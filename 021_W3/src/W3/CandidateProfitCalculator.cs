@@ -378,7 +378,7 @@ namespace W3
 			{
 				return true;
 			}
-			double angle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(FXwh.yXJd(segment.GetPointVector(), new FXwh(-layout.UpY, layout.UpX)));
+			double angle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(MutableVector2D.AngleBetween(segment.GetPointVector(), new MutableVector2D(-layout.UpY, layout.UpX)));
 			// Angles are compared with a tolerance of 0.51 around 0, 180 and 360.
 			return angle < 0.51d || System.Math.Abs(angle - 180) < 0.51d || System.Math.Abs(angle - 360) < 0.51d;
 		}

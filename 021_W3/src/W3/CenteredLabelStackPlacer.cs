@@ -21,10 +21,10 @@ namespace W3
 			PointD center = node.Layout.Center;
 			// The up vector points straight up (0, -1), so labels stay unrotated. The flip branch
 			// never runs while auto flip is disabled.
-			FXwh up = new FXwh(0.0, -1.0);
-			if (IsAutoFlipEnabled() && up.TXJX() > 0.0)
+			MutableVector2D up = new MutableVector2D(0.0, -1.0);
+			if (IsAutoFlipEnabled() && up.GetY() > 0.0)
 			{
-				up = up.kXwp(Math.PI);
+				up = up.Rotated(Math.PI);
 			}
 			NodeLabel[] labels = node.Labels.ToArray();
 			// The offset starts at half the stack height and walks down one label plus spacing at
@@ -35,8 +35,8 @@ namespace W3
 			for (int i = 0; i < labels.Length; i++)
 			{
 				OrientedRectangle layout = new OrientedRectangle(labels[i].Layout);
-				SSU.bDg(layout, up.oXJ2(), up.TXJX());
-				FXwh shift = new FXwh(up);
+				SSU.bDg(layout, up.GetX(), up.GetY());
+				MutableVector2D shift = new MutableVector2D(up);
 				double distance = offset - layout.Height / 2.0;
 				// A zero distance means the label sits exactly on the center, which happens for a
 				// single label.
@@ -46,8 +46,8 @@ namespace W3
 				}
 				else
 				{
-					shift.BXwZ(distance);
-					layout.Center = FXwh.RXwI((IPoint)center, shift);
+					shift.Scale(distance);
+					layout.Center = MutableVector2D.MovePoint((IPoint)center, shift);
 				}
 				offset -= layout.Height;
 				offset -= GetSpacing();

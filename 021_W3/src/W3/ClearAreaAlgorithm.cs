@@ -225,10 +225,10 @@ namespace W3
 				{
 					Node source = edge.Source;
 					Node target = edge.Target;
-					FXwh sourceMove = new FXwh(originalCenters[source], source.Layout.Center);
-					FXwh targetMove = new FXwh(originalCenters[target], target.Layout.Center);
+					MutableVector2D sourceMove = new MutableVector2D(originalCenters[source], source.Layout.Center);
+					MutableVector2D targetMove = new MutableVector2D(originalCenters[target], target.Layout.Center);
 					// Counts as unchanged when both end nodes moved by less than 0.1.
-					if (sourceMove.WXws() < 0.1d && targetMove.WXws() < 0.1d)
+					if (sourceMove.Length() < 0.1d && targetMove.Length() < 0.1d)
 					{
 						unchangedEdges.Add(edge);
 					}
@@ -276,9 +276,9 @@ namespace W3
 		/// Both displacement components must differ by less than 0.1. For example, offsets (10, 0)
 		/// and (10.05, 0) count as the same offset.
 		/// </summary>
-		private static bool HaveSameOffset(FXwh first, FXwh second)
+		private static bool HaveSameOffset(MutableVector2D first, MutableVector2D second)
 		{
-			return System.Math.Abs(first.oXJ2() - second.oXJ2()) < 0.1d && System.Math.Abs(first.TXJX() - second.TXJX()) < 0.1d;
+			return System.Math.Abs(first.GetX() - second.GetX()) < 0.1d && System.Math.Abs(first.GetY() - second.GetY()) < 0.1d;
 		}
 		
 		/// <summary>

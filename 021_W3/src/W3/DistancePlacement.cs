@@ -136,8 +136,8 @@ namespace W3
                 // GetSegment always assigns both points with a value, so reading .Value below does
                 // not throw.
                 GetSegment(segment < 0 ? Math.Max(0, edge.PathPoints.Count + segment - 1) : segment, edge, out var source, out var target);
-                FXwh rotation = GetSegmentRotation(source.Value.X, source.Value.Y, target.Value.X, target.Value.Y, angle, ratio);
-                return new DistancePlacement(segment, distance, distanceToCenter, position, rotation.oXJ2(), rotation.TXJX(), true);
+                MutableVector2D rotation = GetSegmentRotation(source.Value.X, source.Value.Y, target.Value.X, target.Value.Y, angle, ratio);
+                return new DistancePlacement(segment, distance, distanceToCenter, position, rotation.GetX(), rotation.GetY(), true);
             }
 
             // Without rotationSet, angle and ratio are stored unchanged and later used as an
@@ -157,20 +157,20 @@ namespace W3
         /// <summary>
         ///   Gets the rotation for the label (angle and ratio) when it is rotated along the given segment.
         /// </summary>
-        internal FXwh GetRotation(PointD? sourcePoint, PointD? targetPoint)
+        internal MutableVector2D GetRotation(PointD? sourcePoint, PointD? targetPoint)
         {
             // A rotation that is not relative to the segment does not depend on the segment
             // points.
             if (!isRotationSet)
             {
-                return new FXwh(angle, ratio);
+                return new MutableVector2D(angle, ratio);
             }
 
             // If a point is missing, or the points are closer than 0.001, the segment has no
             // usable direction. The stored values are returned unchanged.
             if (!sourcePoint.HasValue || !targetPoint.HasValue || PointD.Distance(sourcePoint.Value, targetPoint.Value) < 0.001)
             {
-                return new FXwh(angle, ratio);
+                return new MutableVector2D(angle, ratio);
             }
 
             // AngleOf returns a value in [0, 2π), so this lies in (0, 2π]. For example, a segment
@@ -181,7 +181,7 @@ namespace W3
             double ccwAngleOfUserAngle = AngleOf(-angle, -ratio);
 
             double totalAngle = cwAngleOfSegmentUp + ccwAngleOfUserAngle;
-            return new FXwh(SinOfAngle(totalAngle), CosOfAngle(totalAngle));
+            return new MutableVector2D(SinOfAngle(totalAngle), CosOfAngle(totalAngle));
         }
 
         /// <summary>
@@ -206,20 +206,20 @@ namespace W3
         /// <summary>
         ///   Gets the rotation for the label including angle and ratio when it is positioned along a segment
         /// </summary>
-        private static FXwh GetSegmentRotation(double sourceX, double sourceY, double targetX, double targetY, double angle, double ratio)
+        private static MutableVector2D GetSegmentRotation(double sourceX, double sourceY, double targetX, double targetY, double angle, double ratio)
         {
             // A segment shorter than 0.001 on both axes has no direction, so the given values are
             // returned unchanged.
             if (Math.Abs(sourceX - targetX) < 0.001 && Math.Abs(sourceY - targetY) < 0.001)
             {
-                return new FXwh(angle, ratio);
+                return new MutableVector2D(angle, ratio);
             }
 
             double cwAngleOfSegmentUp = Math.PI * 2 - AngleOf(targetY - sourceY, targetX - sourceX);
             double ccwAngleOfUserAngle = AngleOf(-angle, -ratio);
 
             double totalAngle = ccwAngleOfUserAngle - cwAngleOfSegmentUp;
-            return new FXwh(SinOfAngle(totalAngle), CosOfAngle(totalAngle));
+            return new MutableVector2D(SinOfAngle(totalAngle), CosOfAngle(totalAngle));
         }
 
         /// <summary>
@@ -299,9 +299,9 @@ namespace W3
             {
                 throw new InvalidOperationException("Segment start/end cannot be null in continuous edge label position!");
             }
-            FXwh rotation = GetRotation(segSource, segTarget);
+            MutableVector2D rotation = GetRotation(segSource, segTarget);
             return ComputeLocation(segSource.Value.X, segSource.Value.Y, segTarget.Value.X, segTarget.Value.Y, Distance, DistanceToCenter, Position, labelWidth,
-                labelHeight, rotation.oXJ2(), rotation.TXJX());
+                labelHeight, rotation.GetX(), rotation.GetY());
         }
 
         /// <summary>
@@ -523,7 +523,7 @@ namespace W3
                 {
                     //If the current segment is closer to the dock, just use it.
 
-                    double a = FXwh.aXwz(new FXwh(corner, projOnSeg), new FXwh(targetPath.X, targetPath.Y, sourcePath.X, sourcePath.Y));
+                    double a = MutableVector2D.DotProduct(new MutableVector2D(corner, projOnSeg), new MutableVector2D(targetPath.X, targetPath.Y, sourcePath.X, sourcePath.Y));
 
                     edgeSegment = i;
                     cornerDist = dist;
@@ -534,7 +534,7 @@ namespace W3
                     //If the distance to the corner is still the same for the next segment, but the label lies directly at the
                     //line between the two points, take it. This is especially wanted when the label is placed at the position
                     //at which a second edge overlapps this edge.
-                    double a = FXwh.aXwz(new FXwh(corner, projOnSeg), new FXwh(targetPath.X, targetPath.Y, sourcePath.X, sourcePath.Y));
+                    double a = MutableVector2D.DotProduct(new MutableVector2D(corner, projOnSeg), new MutableVector2D(targetPath.X, targetPath.Y, sourcePath.X, sourcePath.Y));
 
                     // A later segment within 0.1 of the best distance takes over only when the
                     // current choice is not straight and the new segment's value a is under 0.001.
@@ -600,16 +600,16 @@ namespace W3
         {
             PointD orthVec = targetPoint - sourcePoint;
 
-            FXwh cornerVec = new FXwh(labelCorner.X, labelCorner.Y, sourcePoint.X, sourcePoint.Y);
-            FXwh segVec = new FXwh(orthVec.X, orthVec.Y);
+            MutableVector2D cornerVec = new MutableVector2D(labelCorner.X, labelCorner.Y, sourcePoint.X, sourcePoint.Y);
+            MutableVector2D segVec = new MutableVector2D(orthVec.X, orthVec.Y);
             // This is the squared segment length. The source and target must differ, otherwise the
             // division below is by zero.
-            double partLen2 = segVec.oXJ2() * segVec.oXJ2() + segVec.TXJX() * segVec.TXJX();
+            double partLen2 = segVec.GetX() * segVec.GetX() + segVec.GetY() * segVec.GetY();
 
-            double factor = FXwh.aXwz(cornerVec, segVec);
+            double factor = MutableVector2D.DotProduct(cornerVec, segVec);
 
             width = factor / partLen2;
-            PointD orthCorner = new PointD(sourcePoint.X + segVec.oXJ2() * width, sourcePoint.Y + segVec.TXJX() * width);
+            PointD orthCorner = new PointD(sourcePoint.X + segVec.GetX() * width, sourcePoint.Y + segVec.GetY() * width);
 
             height = PointD.Distance(orthCorner, labelCorner);
 
@@ -627,11 +627,11 @@ namespace W3
         internal DistancePlacement ToAbsolute(Edge edge, ISize labelSize)
         {
             GetReferenceSegment(edge, out PointD? segSource, out PointD? segTarget);
-            FXwh rot = GetRotation(segSource, segTarget);
+            MutableVector2D rot = GetRotation(segSource, segTarget);
             PointD halfSize = GetLabelLocation(edge, labelSize);
 
-            double cosa = GetRotatedOffset(labelSize.Width, labelSize.Height, rot.oXJ2(), rot.TXJX(), Position);
-            double sina = GetRotatedOffset(labelSize.Width, labelSize.Height, rot.oXJ2(), rot.TXJX(), Position, false);
+            double cosa = GetRotatedOffset(labelSize.Width, labelSize.Height, rot.GetX(), rot.GetY(), Position);
+            double sina = GetRotatedOffset(labelSize.Width, labelSize.Height, rot.GetX(), rot.GetY(), Position, false);
 
             // The label location is converted with the rotated offset components, so the new
             // values are absolute distances from the segment.
@@ -692,9 +692,9 @@ namespace W3
         internal OrientedRectangle GetLabelLayout(Edge edge, ISize size)
         {
             GetReferenceSegment(edge, out PointD? segSource, out PointD? segTarget);
-            FXwh rot = GetRotation(segSource, segTarget);
+            MutableVector2D rot = GetRotation(segSource, segTarget);
             PointD offset = GetLabelLocation(edge, size);
-            return SSU.hD2(offset.X, offset.Y, size.Width, size.Height, rot.oXJ2(), rot.TXJX());
+            return SSU.hD2(offset.X, offset.Y, size.Width, size.Height, rot.GetX(), rot.GetY());
         }
 
         /// <summary>

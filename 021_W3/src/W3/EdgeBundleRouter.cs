@@ -229,23 +229,23 @@ namespace W3
             else
                 angleOffset = 0d;
             PointD start = positions[clusterStartNode];
-            FXwh startVector = new FXwh(start.X, start.Y, center.X, center.Y);
+            MutableVector2D startVector = new MutableVector2D(start.X, start.Y, center.X, center.Y);
             if (clusterEndNode != null)
             {
-                FXwh endVector;
+                MutableVector2D endVector;
                 PointD end = positions[clusterEndNode];
-                endVector = new FXwh(end.X, end.Y, center.X, center.Y);
-                FXwh vector = GetBisector(startVector, endVector, angleOffset);
-                vector.BXwZ(distance);
-                positions[node] = new PointD(center.X + vector.oXJ2(), center.Y + vector.TXJX());
+                endVector = new MutableVector2D(end.X, end.Y, center.X, center.Y);
+                MutableVector2D vector = GetBisector(startVector, endVector, angleOffset);
+                vector.Scale(distance);
+                positions[node] = new PointD(center.X + vector.GetX(), center.Y + vector.GetY());
             }
             else
             {
                 // Here there is only one reference node, so the vector through that node and the
                 // center is rescaled to the given distance.
-                startVector.mXwV();
-                startVector.BXwZ(distance);
-                positions[node] = new PointD(center.X + startVector.oXJ2(), center.Y + startVector.TXJX());
+                startVector.Normalize();
+                startVector.Scale(distance);
+                positions[node] = new PointD(center.X + startVector.GetX(), center.Y + startVector.GetY());
             }
         }
 
@@ -517,11 +517,11 @@ namespace W3
         /// </summary>
         private static bool IsNearBend(PointD endPoint, PointD nodeCenter, PointD bend, double nodeRadius)
         {
-            var vector = new FXwh(bend, nodeCenter);
-            var rotated = vector.kXwp(Math.PI / 4d);
-            rotated.mXwV();
-            rotated.BXwZ(nodeRadius);
-            var threshold = bend.DistanceTo(nodeCenter.X + rotated.oXJ2(), nodeCenter.Y + rotated.TXJX());
+            var vector = new MutableVector2D(bend, nodeCenter);
+            var rotated = vector.Rotated(Math.PI / 4d);
+            rotated.Normalize();
+            rotated.Scale(nodeRadius);
+            var threshold = bend.DistanceTo(nodeCenter.X + rotated.GetX(), nodeCenter.Y + rotated.GetY());
             return endPoint.DistanceTo(bend) < threshold;
         }
 
@@ -669,28 +669,28 @@ namespace W3
                     PointD previousCenter = previous.Layout.Center;
                     PointD nodeCenter = node.Layout.Center;
                     PointD nextCenter = next.Layout.Center;
-                    var toPrevious = new FXwh(previousCenter, nodeCenter);
-                    var toNext = new FXwh(nextCenter, nodeCenter);
-                    FXwh baseVector;
+                    var toPrevious = new MutableVector2D(previousCenter, nodeCenter);
+                    var toNext = new MutableVector2D(nextCenter, nodeCenter);
+                    MutableVector2D baseVector;
                     double angle;
                     // The angle is measured from whichever vector gives at most π, so the bisector
                     // points into the smaller angle between the two neighbours.
-                    if (FXwh.yXJd(toPrevious, toNext) <= Math.PI)
+                    if (MutableVector2D.AngleBetween(toPrevious, toNext) <= Math.PI)
                     {
-                        angle = FXwh.yXJd(toPrevious, toNext);
+                        angle = MutableVector2D.AngleBetween(toPrevious, toNext);
                         baseVector = toPrevious;
                     }
                     else
                     {
-                        angle = FXwh.yXJd(toNext, toPrevious);
+                        angle = MutableVector2D.AngleBetween(toNext, toPrevious);
                         baseVector = toNext;
                     }
-                    var bisector = baseVector.kXwp(angle / 2d);
-                    bisector.mXwV();
+                    var bisector = baseVector.Rotated(angle / 2d);
+                    bisector.Normalize();
                     // Inner points are pushed 1.3 radii along the bisector, so the curve goes
                     // around the node instead of through its center.
-                    bisector.BXwZ(1.3 * nodeRadius);
-                    points.Add(new PointD(nodeCenter.X + bisector.oXJ2(), nodeCenter.Y + bisector.TXJX()));
+                    bisector.Scale(1.3 * nodeRadius);
+                    points.Add(new PointD(nodeCenter.X + bisector.GetX(), nodeCenter.Y + bisector.GetY()));
                 }
                 if (i != path.Count - 1)
                 {

@@ -882,10 +882,10 @@ namespace W3 {
 			}
 			var nodeCenter = node.Layout.Center;
 			var dist = PointD.Distance(nodeCenter, nodeBounds.GetTopLeft());
-			var lADestPath = new FXwh(portLocation, nodeCenter);
-			lADestPath.mXwV();
-			lADestPath.BXwZ(dist + num);
-			var lAPointInst = FXwh.RXwI(nodeCenter, lADestPath);
+			var lADestPath = new MutableVector2D(portLocation, nodeCenter);
+			lADestPath.Normalize();
+			lADestPath.Scale(dist + num);
+			var lAPointInst = MutableVector2D.MovePoint(nodeCenter, lADestPath);
 			return new QueryArea(this, num2, num4, num3 - num2, num5 - num4, lAPointInst, nodeBounds);
 		}
 

@@ -17,7 +17,7 @@ namespace W3
     private readonly double angle;
     private readonly double distance;
 
-    private static readonly FXwh XAxis = new FXwh(1.0, 0.0);
+    private static readonly MutableVector2D XAxis = new MutableVector2D(1.0, 0.0);
 
     public bool SideRelativeToEdgeFlow
     {
@@ -179,7 +179,7 @@ namespace W3
       // the configured angle and normalized, then negated for the box's angle convention.
       if (AngleRelativeToEdgeFlow)
       {
-        relativeAngle = FXwh.yXJd(new FXwh(end, start), new FXwh(1.0, 0.0)) - Angle;
+        relativeAngle = MutableVector2D.AngleBetween(new MutableVector2D(end, start), new MutableVector2D(1.0, 0.0)) - Angle;
         labelBox.Angle = 0.0 - NormalizeAngle(relativeAngle);
       }
       segment = new LineSegment(start, end);
@@ -252,7 +252,7 @@ namespace W3
     /// </summary>
     private static Side GetSide(LineSegment segment)
     {
-      double num = FXwh.yXJd(segment.GetPointVector(), XAxis);
+      double num = MutableVector2D.AngleBetween(segment.GetPointVector(), XAxis);
       Side result;
       if (num >= 0.7853981633974483 && num < 2.356194490192345)
       {
@@ -279,7 +279,7 @@ namespace W3
     /// </summary>
     private static Side GetAlternativeSide(LineSegment segment)
     {
-      double num = FXwh.yXJd(segment.GetPointVector(), XAxis);
+      double num = MutableVector2D.AngleBetween(segment.GetPointVector(), XAxis);
       Side result;
       if (num >= 0.7853981633974483 && num < 2.356194490192345)
       {
@@ -335,27 +335,27 @@ namespace W3
       // Head and Tail sit on opposite sides of the unit direction. With flow-relative sides, Tail
       // flips it. Otherwise the flip depends on the angle from the X axis, so Head and Tail keep a
       // fixed screen side whatever the edge direction.
-      FXwh direction = FXwh.UXw4(segment.GetPointVector());
+      MutableVector2D direction = MutableVector2D.UnitNormal(segment.GetPointVector());
       if (SideRelativeToEdgeFlow)
       {
         if (position == DiscreteEdgeLabelPositions.Tail || position == DiscreteEdgeLabelPositions.SourceTail || position == DiscreteEdgeLabelPositions.TargetTail)
         {
-          direction = new FXwh(0.0 - direction.oXJ2(), 0.0 - direction.TXJX());
+          direction = new MutableVector2D(0.0 - direction.GetX(), 0.0 - direction.GetY());
         }
       }
       else
       {
-        double num = FXwh.yXJd(XAxis, direction);
+        double num = MutableVector2D.AngleBetween(XAxis, direction);
         if ((num >= 3.141592653589793 && (position == DiscreteEdgeLabelPositions.Tail || position == DiscreteEdgeLabelPositions.SourceTail || position == DiscreteEdgeLabelPositions.TargetTail)) || (num < 3.141592653589793 && (position == DiscreteEdgeLabelPositions.Head || position == DiscreteEdgeLabelPositions.SourceHead || position == DiscreteEdgeLabelPositions.TargetHead)))
         {
-          direction = new FXwh(0.0 - direction.oXJ2(), 0.0 - direction.TXJX());
+          direction = new MutableVector2D(0.0 - direction.GetX(), 0.0 - direction.GetY());
         }
       }
       // The box is first pushed out far enough, by the distance plus width plus height, that no
       // corner can cross the segment. Then it is pulled back by the nearest corner's gap minus
       // Distance, so the closest corner ends up exactly Distance from the segment's line.
-      direction.BXwZ(Distance + labelBox.Width + labelBox.Height);
-      PointD pointD = FXwh.RXwI(point, direction);
+      direction.Scale(Distance + labelBox.Width + labelBox.Height);
+      PointD pointD = MutableVector2D.MovePoint(point, direction);
       labelBox.SetCenter(pointD.X, pointD.Y);
       PointD[] array = SSU.RD5(labelBox);
       double num2 = double.MaxValue;
@@ -363,10 +363,10 @@ namespace W3
       {
         num2 = Math.Min(num2, DistanceToLine(segment, array[i]));
       }
-      FXwh back = new FXwh(0.0 - direction.oXJ2(), 0.0 - direction.TXJX());
-      back.mXwV();
-      back.BXwZ(num2 - Distance);
-      pointD = FXwh.RXwI(pointD, back);
+      MutableVector2D back = new MutableVector2D(0.0 - direction.GetX(), 0.0 - direction.GetY());
+      back.Normalize();
+      back.Scale(num2 - Distance);
+      pointD = MutableVector2D.MovePoint(pointD, back);
       labelBox.SetCenter(pointD.X, pointD.Y);
     }
 
@@ -425,7 +425,7 @@ namespace W3
       OrientedRectangle candidate = new OrientedRectangle(labelBox);
       PointD first = segment.FirstEndPoint;
       PointD second = segment.SecondEndPoint;
-      double segmentAngle = FXwh.yXJd(segment.GetPointVector(), XAxis);
+      double segmentAngle = MutableVector2D.AngleBetween(segment.GetPointVector(), XAxis);
       RectD bounds = candidate.Bounds;
       if (side == Side.Top)
       {

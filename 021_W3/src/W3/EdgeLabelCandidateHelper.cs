@@ -211,12 +211,12 @@ namespace W3
                             foreach ( double referencePoint in ComputeReferencePoints( ol, ls, positionDescriptor, numberOfCandidates, maxCounter ) )
                             {
                                 OrientedRectangle newLayout = new OrientedRectangle( ol );
-                                FXwh edgeDir = ls.GetPointVector();
+                                MutableVector2D edgeDir = ls.GetPointVector();
                                 // The reference point is a fraction from 0 to 1, so scaling the
                                 // segment's direction by it gives the point that far along the
                                 // segment.
-                                edgeDir.BXwZ( referencePoint );
-                                PointD newCenter = FXwh.RXwI( ls.FirstEndPoint, edgeDir );
+                                edgeDir.Scale( referencePoint );
+                                PointD newCenter = MutableVector2D.MovePoint( ls.FirstEndPoint, edgeDir );
 
                                 PlaceLabel( newLayout, ls, newCenter, positionDescriptor );
                                 if ( testPlacement )
@@ -572,9 +572,9 @@ namespace W3
         /// <param name="vector">A vector that would be the direction of the label rotated by the angle.</param>
         /// <param name="labelSize">Size of the label layout.</param>
         /// <returns>The label layout.</returns>
-        private static OrientedRectangle CreateLabelLayout( SizeD labelSize, FXwh vector, double angle )
+        private static OrientedRectangle CreateLabelLayout( SizeD labelSize, MutableVector2D vector, double angle )
         {
-            FXwh labelDir = angle != 0 ? vector.kXwp(angle) : vector;
+            MutableVector2D labelDir = angle != 0 ? vector.Rotated(angle) : vector;
             return SSU.bDW(Origin, labelSize, labelDir);
         }
 
@@ -586,9 +586,9 @@ namespace W3
             IList<OrientedRectangle> list = new List<OrientedRectangle>();
             SizeD size = label.Size;
             // determine the direction of the edge segment
-            FXwh labelDir = edgeSegment.GetPointVector();
+            MutableVector2D labelDir = edgeSegment.GetPointVector();
             // A zero-length direction has no orientation, so page up is used instead.
-            if (labelDir.WXws() == 0)
+            if (labelDir.Length() == 0)
             {
                 labelDir = Up;
             }
@@ -598,8 +598,8 @@ namespace W3
             double angle = preferredPlacement.Angle;
 
             // create a vector in the orientation of the edge segment
-            FXwh edgeL = labelDir.kXwp(-Math.PI / 2);
-            edgeL.mXwV();
+            MutableVector2D edgeL = labelDir.Rotated(-Math.PI / 2);
+            edgeL.Normalize();
 
             EdgeLabelSegmentSide rot = posDesc.Placement;
             // The centre placement, an unmirrored egV3 and a mirrored TgVl all use the plain
@@ -607,7 +607,7 @@ namespace W3
             if ( rot == EdgeLabelSegmentSide.TgV1 || (rot == EdgeLabelSegmentSide.egV3 && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
             {
                 // label must be aligned
-                FXwh labelDir2 = null;
+                MutableVector2D labelDir2 = null;
                 switch (preferredPlacement.AngleReference)
                 {
                     case LabelAngleReferences.Absolute:
@@ -672,28 +672,28 @@ namespace W3
             }
             else
             {
-                // UXw4 derives the side direction from the segment direction. egV3 negates it to
+                // UnitNormal derives the side direction from the segment direction. egV3 negates it to
                 // go to the opposite side.
-                FXwh horzDir = FXwh.UXw4(edgeSegment.GetPointVector());
+                MutableVector2D horzDir = MutableVector2D.UnitNormal(edgeSegment.GetPointVector());
                 if ( posDesc.Placement == EdgeLabelSegmentSide.egV3 )
                 {
-                    horzDir = new FXwh( -horzDir.oXJ2(), -horzDir.TXJX() );
+                    horzDir = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );
                 }
                 // The label is first pushed out far enough (width + height + distance) that it
                 // cannot overlap the line. It is then pulled back by the measured gap.
-                horzDir.BXwZ( posDesc.Distance + orientedLayout.Width + orientedLayout.Height );
-                PointD newCenter = FXwh.RXwI(pointVal, horzDir);
+                horzDir.Scale( posDesc.Distance + orientedLayout.Width + orientedLayout.Height );
+                PointD newCenter = MutableVector2D.MovePoint(pointVal, horzDir);
 
                 orientedLayout.SetCenter( newCenter.X, newCenter.Y );
                 PointD[] cornerAndCenter = SSU.RD5(orientedLayout);
                 double distance = MinDistance(edgeSegment, cornerAndCenter);
 
-                FXwh reverseh = new FXwh( -horzDir.oXJ2(), -horzDir.TXJX() );
-                reverseh.mXwV();
+                MutableVector2D reverseh = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );
+                reverseh.Normalize();
                 // Moves back by the surplus, so the nearest corner or the centre ends up exactly
                 // |Distance| from the segment's line.
-                reverseh.BXwZ( distance - Math.Abs( posDesc.Distance ) );
-                newCenter = FXwh.RXwI(newCenter, reverseh);
+                reverseh.Scale( distance - Math.Abs( posDesc.Distance ) );
+                newCenter = MutableVector2D.MovePoint(newCenter, reverseh);
 
                 orientedLayout.SetCenter( newCenter.X, newCenter.Y );
             }
@@ -724,11 +724,11 @@ namespace W3
         {
             PointD labelCenter = newLayout.Center;
 
-            FXwh labelDir = edgeSegment.GetPointVector();
-            labelDir.mXwV();
-            labelDir.BXwZ(Math.Max(newLayout.Width, newLayout.Height));
+            MutableVector2D labelDir = edgeSegment.GetPointVector();
+            labelDir.Normalize();
+            labelDir.Scale(Math.Max(newLayout.Width, newLayout.Height));
 
-            PointD outerPoint = FXwh.RXwI(labelCenter, labelDir);
+            PointD outerPoint = MutableVector2D.MovePoint(labelCenter, labelDir);
 
             LineSegment hl = new LineSegment(labelCenter, outerPoint);
             PointD? intPt = newLayout.IntersectionPoint(
@@ -799,7 +799,7 @@ namespace W3
         /// <summary>
         /// Page orientation
         /// </summary>
-        private static readonly FXwh Up = new FXwh(0, -1);
+        private static readonly MutableVector2D Up = new MutableVector2D(0, -1);
 
         /// <summary>
         /// The origin used as anchor for newly created label layouts.

@@ -395,14 +395,14 @@ namespace W3
           [NotNull] EQJ label,
           [NotNull] Direction segmentDirection)
         {
-            FXwh rotation = TransformToSegment(label.pQF, segmentDirection);
+            MutableVector2D rotation = TransformToSegment(label.pQF, segmentDirection);
             OrientedRectangle orientedRectangle = label.DQa;
-            SSU.bDg(orientedRectangle, rotation.oXJ2(), rotation.TXJX());
+            SSU.bDg(orientedRectangle, rotation.GetX(), rotation.GetY());
             label.DQa = orientedRectangle;
         }
 
         [NotNull]
-        public static FXwh TransformToSegment(
+        public static MutableVector2D TransformToSegment(
           [NotNull] EdgeLabelPreferredPlacement descriptor,
           [NotNull] Direction segmentDirection)
         {
@@ -443,11 +443,11 @@ namespace W3
         }
 
         [NotNull]
-        public static FXwh CreateRotation(double a)
+        public static MutableVector2D CreateRotation(double a)
         {
             // The vector is (sin a, -cos a). For example, an angle of 0 gives (0, -1), and π/2
             // gives (1, 0).
-            return new FXwh(Math.Sin(a), -Math.Cos(a));
+            return new MutableVector2D(Math.Sin(a), -Math.Cos(a));
         }
 
         /// <summary>

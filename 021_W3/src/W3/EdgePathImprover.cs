@@ -312,8 +312,8 @@ namespace W3 {
 			if (UWyj.HWNP(start, end)) {
 				return true;
 			}
-			FXwh direction = new FXwh(end, start);
-			double angle = FXwh.yXJd(VerticalVector, direction);
+			MutableVector2D direction = new MutableVector2D(end, start);
+			double angle = MutableVector2D.AngleBetween(VerticalVector, direction);
 			double tolerance = GetAngleTolerance(edge);
 			// The angle is compared near 0, pi and 2pi, so the test holds in both directions along
 			// the axis.
@@ -326,8 +326,8 @@ namespace W3 {
 			if (UWyj.xWN8(start, end)) {
 				return true;
 			}
-			FXwh direction = new FXwh(end, start);
-			double angle = FXwh.yXJd(HorizontalVector, direction);
+			MutableVector2D direction = new MutableVector2D(end, start);
+			double angle = MutableVector2D.AngleBetween(HorizontalVector, direction);
 			double tolerance = GetAngleTolerance(edge);
 			if (System.Math.Abs(angle) < tolerance || System.Math.Abs(angle - System.Math.PI) < tolerance || System.Math.Abs(angle - 2 * System.Math.PI) < tolerance) {
 				return true;
@@ -516,13 +516,13 @@ namespace W3 {
 			}
 		}
 		static LineSegment CreateLongSegment (PointD from, PointD to) {
-			FXwh direction = new FXwh(to, from);
-			direction.mXwV();
+			MutableVector2D direction = new MutableVector2D(to, from);
+			direction.Normalize();
 			// Extends to 10000 units in the direction from the first argument to the second,
 			// starting at the second point, so it can stand in for an unbounded ray when
 			// intersecting.
-			direction.BXwZ(10000);
-			PointD end = FXwh.RXwI(to, direction);
+			direction.Scale(10000);
+			PointD end = MutableVector2D.MovePoint(to, direction);
 			return new LineSegment(to, end);
 		}
 		static Direction GetDirection (PointD from, PointD to) {
@@ -600,7 +600,7 @@ namespace W3 {
 			}
 			return side;
 		}
-		static readonly FXwh VerticalVector = new FXwh(0, 1);
-		static readonly FXwh HorizontalVector = new FXwh(1, 0);
+		static readonly MutableVector2D VerticalVector = new MutableVector2D(0, 1);
+		static readonly MutableVector2D HorizontalVector = new MutableVector2D(1, 0);
 	}
 }

@@ -60,10 +60,10 @@ namespace W3
                 var nodeInfo = dgPW(node);
 
                 // converting to polar coordinates
-                FXwh g = new FXwh(new PointD(nodeInfo.AydM, nodeInfo.bydx), a);
+                MutableVector2D g = new MutableVector2D(new PointD(nodeInfo.AydM, nodeInfo.bydx), a);
                 // Each node keeps its current direction from the center and only its distance
                 // changes.
-                double angle = Math.Atan2(g.TXJX(), g.oXJ2());
+                double angle = Math.Atan2(g.GetY(), g.GetX());
 
                 double cosine = Math.Cos(angle);
                 double sine = Math.Sin(angle);

@@ -504,26 +504,26 @@ namespace W3
 			double radiusOffset = bundle.GetRadiusOffset(rank);
 			PointD center = node.Layout.Center;
 			double radius = center.DistanceTo(circleCenter) + radiusOffset + GetCurveOffset(descriptor.PreferredCurveLength);
-			FXwh direction = new FXwh(center, circleCenter);
-			direction.mXwV();
-			direction.BXwZ(radius * 4.0);
+			MutableVector2D direction = new MutableVector2D(center, circleCenter);
+			direction.Normalize();
+			direction.Scale(radius * 4.0);
 			double halfSize = circleInfo.GetNodeDiameter(node) * 0.5;
-			FXwh offset = FXwh.UXw4(direction);
-			offset.BXwZ(halfSize);
+			MutableVector2D offset = MutableVector2D.UnitNormal(direction);
+			offset.Scale(halfSize);
 			PointD srcCenterExtLeft = ProjectToCircle(center, offset, radius);
-			offset.BXwZ(-1.0);
+			offset.Scale(-1.0);
 			PointD point = ProjectToCircle(center, offset, radius);
-			double angle = FXwh.yXJd(new FXwh(point, center), new FXwh(srcCenterExtLeft, center));
+			double angle = MutableVector2D.AngleBetween(new MutableVector2D(point, center), new MutableVector2D(srcCenterExtLeft, center));
 			// The result is capped at π/4, so fanned edges stay within 45 degrees of radial.
 			return Math.Min(angle * 0.5, Math.PI / 4.0);
 		}
 
-		private PointD ProjectToCircle(PointD point, FXwh offset, double radius)
+		private PointD ProjectToCircle(PointD point, MutableVector2D offset, double radius)
 		{
-			FXwh direction = new FXwh(FXwh.RXwI(point, offset), circleCenter);
-			direction.mXwV();
-			direction.BXwZ(radius);
-			return FXwh.RXwI(circleCenter, direction);
+			MutableVector2D direction = new MutableVector2D(MutableVector2D.MovePoint(point, offset), circleCenter);
+			direction.Normalize();
+			direction.Scale(radius);
+			return MutableVector2D.MovePoint(circleCenter, direction);
 		}
 
 		/// <summary>
@@ -583,10 +583,10 @@ namespace W3
 			}
 			edge.RemoveBend(edge.Bends.First);
 			PointD firstLocation = edge.Bends.First.Location;
-			FXwh sourceDirection = new FXwh(sourceCenter, sourceArcPoint);
-			sourceDirection.mXwV();
-			sourceDirection.BXwZ(curveOffset);
-			PointD sourceCurveStart = FXwh.RXwI(sourceArcPoint, sourceDirection);
+			MutableVector2D sourceDirection = new MutableVector2D(sourceCenter, sourceArcPoint);
+			sourceDirection.Normalize();
+			sourceDirection.Scale(curveOffset);
+			PointD sourceCurveStart = MutableVector2D.MovePoint(sourceArcPoint, sourceDirection);
 			Bend fiddleControlPoint = GraphPathHelpers.AddFirstBend(edge, sourceCurveStart.X, sourceCurveStart.Y);
 			YList<PointD> sourceCurve = CreateCurvePoints(sourceCurveStart, sourceArcPoint, firstLocation);
 			// Points are popped from the end and inserted after the same bend, so they end up in
@@ -598,10 +598,10 @@ namespace W3
 			}
 			edge.RemoveBend(edge.Bends.Last);
 			PointD lastLocation = edge.Bends.Last.Location;
-			FXwh targetDirection = new FXwh(targetCenter, targetArcPoint);
-			targetDirection.mXwV();
-			targetDirection.BXwZ(curveOffset);
-			PointD targetCurveEnd = FXwh.RXwI(targetArcPoint, targetDirection);
+			MutableVector2D targetDirection = new MutableVector2D(targetCenter, targetArcPoint);
+			targetDirection.Normalize();
+			targetDirection.Scale(curveOffset);
+			PointD targetCurveEnd = MutableVector2D.MovePoint(targetArcPoint, targetDirection);
 			Bend endBend = edge.AddBend(targetCurveEnd.X, targetCurveEnd.Y, null, RelativePosition.After);
 			YList<PointD> targetCurve = CreateCurvePoints(lastLocation, targetArcPoint, targetCurveEnd);
 			while (targetCurve.Count != 0)
@@ -618,16 +618,16 @@ namespace W3
 
 		private void AddArcBends(double curveOffset, PointD start, PointD end, Edge edge, bool forward)
 		{
-			FXwh startDirection = new FXwh(start, circleCenter);
-			FXwh endDirection = new FXwh(end, circleCenter);
+			MutableVector2D startDirection = new MutableVector2D(start, circleCenter);
+			MutableVector2D endDirection = new MutableVector2D(end, circleCenter);
 			double totalAngle;
 			if (forward)
 			{
-				totalAngle = FXwh.yXJd(startDirection, endDirection);
+				totalAngle = MutableVector2D.AngleBetween(startDirection, endDirection);
 			}
 			else
 			{
-				totalAngle = Math.PI * 2.0 - FXwh.yXJd(startDirection, endDirection);
+				totalAngle = Math.PI * 2.0 - MutableVector2D.AngleBetween(startDirection, endDirection);
 			}
 			double radius = circleCenter.DistanceTo(start);
 			// This is the chord angle for the step length. For example, a step of 3 on radius 100
@@ -635,7 +635,7 @@ namespace W3
 			double angleStep = Math.Asin(GetArcStepLength() / (radius * 2.0)) * 2.0;
 			for (double angle = angleStep; angle < totalAngle; angle += angleStep)
 			{
-				PointD point = FXwh.RXwI(circleCenter, startDirection.kXwp(forward ? angle : (0.0 - angle)));
+				PointD point = MutableVector2D.MovePoint(circleCenter, startDirection.Rotated(forward ? angle : (0.0 - angle)));
 				if (curveOffset > 0.0)
 				{
 					// Arc bends are skipped within curveOffset of either end to leave room for the
@@ -705,33 +705,33 @@ namespace W3
 
 		private PointD GetArcPoint(PointD nodeCenter, double radiusOffset, bool forward, double angle)
 		{
-			FXwh direction = new FXwh(nodeCenter, circleCenter);
-			double distance = direction.WXws();
+			MutableVector2D direction = new MutableVector2D(nodeCenter, circleCenter);
+			double distance = direction.Length();
 			double radius = distance + radiusOffset + GetCurveOffset(descriptor.PreferredCurveLength);
-			direction.mXwV();
+			direction.Normalize();
 			PointD result;
 			if (angle == 0.0)
 			{
-				direction.BXwZ(radius);
-				result = FXwh.RXwI(circleCenter, direction);
+				direction.Scale(radius);
+				result = MutableVector2D.MovePoint(circleCenter, direction);
 			}
 			else
 			{
-				direction.BXwZ(radiusOffset + distance);
-				FXwh toNode = new FXwh(FXwh.RXwI(circleCenter, direction), nodeCenter);
+				direction.Scale(radiusOffset + distance);
+				MutableVector2D toNode = new MutableVector2D(MutableVector2D.MovePoint(circleCenter, direction), nodeCenter);
 				// A node centred exactly on the arc radius gives a zero vector, which cannot be
 				// rotated, so a short radial vector is used instead.
-				if (toNode.oXJ2() == 0.0 && toNode.TXJX() == 0.0)
+				if (toNode.GetX() == 0.0 && toNode.GetY() == 0.0)
 				{
 					toNode = direction;
-					toNode.mXwV();
-					toNode.BXwZ(0.1);
+					toNode.Normalize();
+					toNode.Scale(0.1);
 				}
-				toNode = toNode.kXwp(forward ? angle : (0.0 - angle));
-				PointD rayStart = FXwh.RXwI(nodeCenter, toNode);
-				toNode.mXwV();
-				toNode.BXwZ(radius * 4.0);
-				PointD rayEnd = FXwh.RXwI(nodeCenter, toNode);
+				toNode = toNode.Rotated(forward ? angle : (0.0 - angle));
+				PointD rayStart = MutableVector2D.MovePoint(nodeCenter, toNode);
+				toNode.Normalize();
+				toNode.Scale(radius * 4.0);
+				PointD rayEnd = MutableVector2D.MovePoint(nodeCenter, toNode);
 				result = IntersectCircle(circleCenter, radius, rayStart, rayEnd);
 			}
 			return result;

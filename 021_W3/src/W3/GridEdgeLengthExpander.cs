@@ -121,8 +121,8 @@ namespace W3
       int bottom = Math.Max(sourceRow, targetRow);
       // The vector is the current port-to-port offset plus the shifts already queued for the grid
       // gaps the edge spans.
-      FXwh bendIncrement = GetShiftedVector(edge, top, bottom, left, right);
-      double scaleCrucial = bendIncrement.WXws() / minL;
+      MutableVector2D bendIncrement = GetShiftedVector(edge, top, bottom, left, right);
+      double scaleCrucial = bendIncrement.Length() / minL;
       if (scaleCrucial < 1)
       {
         // With both ends in one cell, no gap lies between them and no row or column can be
@@ -138,14 +138,14 @@ namespace W3
           ExpandStraight(bendIncrement, minL, top, bottom, false);
           return;
         }
-        double bx = bendIncrement.oXJ2();
-        double by = bendIncrement.TXJX();
+        double bx = bendIncrement.GetX();
+        double by = bendIncrement.GetY();
         // For diagonal edges, the vector is scaled up to the required length with a small margin.
         // The growth in x and y is then spread evenly over the spanned column and row gaps. For
         // example, a growth of 30 in x over 3 column gaps adds 10 to each gap.
-        bendIncrement.BXwZ(1 / scaleCrucial + 0.001);
-        double shiftX = Math.Abs(bx - bendIncrement.oXJ2());
-        by = Math.Abs(by - bendIncrement.TXJX());
+        bendIncrement.Scale(1 / scaleCrucial + 0.001);
+        double shiftX = Math.Abs(bx - bendIncrement.GetX());
+        by = Math.Abs(by - bendIncrement.GetY());
         double fourthVal = shiftX / (right - left);
         {
           for (int i = left; i < right; i++)
@@ -166,11 +166,11 @@ namespace W3
     /// the growing axis is sqrt(minL² - other²). For example, with minL 5 and other 3 the target
     /// extent is 4, and growing from 1 spread over 3 gaps adds 1 per gap.
     /// </summary>
-    private void ExpandStraight(FXwh bendIncrement, double minL, int left, int right, bool leftRight)
+    private void ExpandStraight(MutableVector2D bendIncrement, double minL, int left, int right, bool leftRight)
     {
       if (leftRight)
       {
-        double shiftX = (System.Math.Sqrt(minL * minL - bendIncrement.TXJX() * bendIncrement.TXJX()) - Math.Abs(bendIncrement.oXJ2())) / (right -
+        double shiftX = (System.Math.Sqrt(minL * minL - bendIncrement.GetY() * bendIncrement.GetY()) - Math.Abs(bendIncrement.GetX())) / (right -
                                                                                                        left);
         for (int i = left; i < right; i++)
         {
@@ -179,7 +179,7 @@ namespace W3
       }
       else
       {
-        double shiftY = (Math.Sqrt(minL * minL - bendIncrement.oXJ2() * bendIncrement.oXJ2()) - Math.Abs(bendIncrement.TXJX())) / (right - left);
+        double shiftY = (Math.Sqrt(minL * minL - bendIncrement.GetX() * bendIncrement.GetX()) - Math.Abs(bendIncrement.GetY())) / (right - left);
         for (int i = left; i < right; i++)
         {
           rowShifts[i] += shiftY;
@@ -187,7 +187,7 @@ namespace W3
       }
     }
 
-    private FXwh GetShiftedVector(Edge edge, int top, int bottom, int left, int right)
+    private MutableVector2D GetShiftedVector(Edge edge, int top, int bottom, int left, int right)
     {
       PointD source = edge.SourcePortLocation;
       PointD target = edge.TargetPortLocation;
@@ -201,7 +201,7 @@ namespace W3
       {
         shiftY += target.Y < source.Y ? -rowShifts[i] : rowShifts[i];
       }
-      return new FXwh(shiftX, shiftY);
+      return new MutableVector2D(shiftX, shiftY);
     }
 
     private int GetGridDistance(Edge edge, IMapper<Node, LayoutGrid.CellDescriptor> gridMapping)

@@ -179,8 +179,8 @@ namespace W3
 				foreach (Node item in nodes)
 				{
 					Ag5D.LydL position = GetNodeCenter(item);
-					FXwh direction = new FXwh(new PointD(position.AydM, position.bydx), center);
-					double angle = Math.Atan2(direction.TXJX(), direction.oXJ2());
+					MutableVector2D direction = new MutableVector2D(new PointD(position.AydM, position.bydx), center);
+					double angle = Math.Atan2(direction.GetY(), direction.GetX());
 					angle = ((!(angle < 0.0)) ? angle : (6.283185307179586 + angle));
 					result[count++] = new NodeAngle
 					{

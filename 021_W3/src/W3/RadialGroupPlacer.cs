@@ -485,7 +485,7 @@ namespace W3
 			{
 				angle = (angle%(2*System.Math.PI)+2*System.Math.PI) % (2*System.Math.PI);
 			}
-			nodeAngles[node]=FXwh.PXJW(nodeAngles[node],angle);
+			nodeAngles[node]=MutableVector2D.PXJW(nodeAngles[node],angle);
 			PointD centerPoint = center.Layout.Center;
 			PointD nodeCenter = node.Layout.Center;
 			nodeCenter = RotatePoint(centerPoint,nodeCenter,angle);
@@ -509,11 +509,11 @@ namespace W3
 					{
 						IOrientedRectangle layout = layouts[index];
 						PointD anchor = layout.GetAnchor();
-						FXwh up = new FXwh(layout.UpX,layout.UpY);
+						MutableVector2D up = new MutableVector2D(layout.UpX,layout.UpY);
 						PointD reference = new PointD(anchor.X+50,anchor.Y);
-						double upAngle = zaldaNia.Layout.Grouping.RadialGroupLayout.a7Br(anchor,reference,anchor.CXw3(up.oXJ2(),up.TXJX()));
-						upAngle = FXwh.PXJW(upAngle,angle);
-						up = new FXwh(System.Math.Cos(upAngle),System.Math.Sin(upAngle));
+						double upAngle = zaldaNia.Layout.Grouping.RadialGroupLayout.a7Br(anchor,reference,anchor.CXw3(up.GetX(),up.GetY()));
+						upAngle = MutableVector2D.PXJW(upAngle,angle);
+						up = new MutableVector2D(System.Math.Cos(upAngle),System.Math.Sin(upAngle));
 						OrientedRectangle newLayout = SSU.bDW(anchors[index],layout.GetSize(),up);
 						labels[index].Layout = newLayout;
 					}
@@ -532,11 +532,11 @@ namespace W3
 		private PointD RotatePoint(PointD center, PointD point, double angle)
 		{
 			PointD pt = new PointD(center.X-50,center.Y);
-			double newAngle = FXwh.PXJW(zaldaNia.Layout.Grouping.RadialGroupLayout.a7Br(center,pt,point),angle);
-			FXwh offset = new FXwh(point,center);
-			FXwh direction = new FXwh(-System.Math.Cos(newAngle),-System.Math.Sin(newAngle));
-			direction.BXwZ(offset.WXws());
-			return center.CXw3(direction.oXJ2(),direction.TXJX());
+			double newAngle = MutableVector2D.PXJW(zaldaNia.Layout.Grouping.RadialGroupLayout.a7Br(center,pt,point),angle);
+			MutableVector2D offset = new MutableVector2D(point,center);
+			MutableVector2D direction = new MutableVector2D(-System.Math.Cos(newAngle),-System.Math.Sin(newAngle));
+			direction.Scale(offset.Length());
+			return center.CXw3(direction.GetX(),direction.GetY());
 		}
 
 		private INode[] GetOrderedChildren(INode group)
@@ -624,11 +624,11 @@ namespace W3
 			}
 		}
 
-		internal void MoveSubtree(INode node, FXwh offset)
+		internal void MoveSubtree(INode node, MutableVector2D offset)
 		{
 			PointD center = node.Layout.Center;
-			double x = center.X+offset.oXJ2();
-			double y = center.Y+offset.TXJX();
+			double x = center.X+offset.GetX();
+			double y = center.Y+offset.GetY();
 			node.Layout.SetCenter(x,y);
 			if(grouping.IsGroupNode(node)&&grouping.HasChildren(node))
 			{

@@ -34,36 +34,36 @@ namespace W3 {
         internal override OrientedRectangle[] GetLabelLayouts(Node a) {
             PointD center = a.Layout.Center;
             double nodeSize = nodeSizes[a];
-            FXwh labelDirection = new FXwh(0, 1);
-            FXwh radialDirection;
+            MutableVector2D labelDirection = new MutableVector2D(0, 1);
+            MutableVector2D radialDirection;
             // When the node sits on the origin no radial direction exists, so the origin vector
             // itself is used.
             if (!center.Equals(origin))
             {
-                radialDirection = new FXwh(center, origin);
+                radialDirection = new MutableVector2D(center, origin);
             }
             else
             {
-                radialDirection = new FXwh(origin);
+                radialDirection = new MutableVector2D(origin);
             }
-            if (radialDirection.oXJ2() != 0)
+            if (radialDirection.GetX() != 0)
             {
-                labelDirection = FXwh.UXw4(radialDirection);
+                labelDirection = MutableVector2D.UnitNormal(radialDirection);
             }
             else
             {
-                labelDirection = radialDirection.kXwp(Math.PI / -2);
+                labelDirection = radialDirection.Rotated(Math.PI / -2);
             }
             // A node on the origin always gets labels pointing straight up, overriding the
             // direction computed above.
             if (origin.Equals(center))
             {
-                labelDirection = new FXwh(0, -1);
+                labelDirection = new MutableVector2D(0, -1);
             }
             // Turns the direction by 180° so the label text does not appear upside down.
-            if (IsAutoFlipEnabled() && labelDirection.TXJX() > 0)
+            if (IsAutoFlipEnabled() && labelDirection.GetY() > 0)
             {
-                labelDirection = labelDirection.kXwp(Math.PI);
+                labelDirection = labelDirection.Rotated(Math.PI);
             }
             double stackHeight = GetTotalLabelHeight(a);
             double labelWidth = GetMaxLabelWidth(a);
@@ -75,8 +75,8 @@ namespace W3 {
             for (int index = 0; index < labels.Length; index++)
             {
                 OrientedRectangle rectangle = new OrientedRectangle(labels[index].Layout);
-                SSU.bDg(rectangle, labelDirection.oXJ2(), labelDirection.TXJX());
-                radialDirection.mXwV();
+                SSU.bDg(rectangle, labelDirection.GetX(), labelDirection.GetY());
+                radialDirection.Normalize();
                 double halfSize = nodeSize / 2;
                 double offset;
                 if (!placeOutside)
@@ -94,10 +94,10 @@ namespace W3 {
                 offset -= (labelWidth - rectangle.Width) / 2;
                 if (offset > 0)
                 {
-                    radialDirection.BXwZ(offset);
-                    center = FXwh.RXwI(a.Layout.Center, radialDirection);
+                    radialDirection.Scale(offset);
+                    center = MutableVector2D.MovePoint(a.Layout.Center, radialDirection);
                 }
-                FXwh stackDirection = new FXwh(labelDirection);
+                MutableVector2D stackDirection = new MutableVector2D(labelDirection);
                 double shift = remaining - rectangle.Height / 2;
                 if (shift == 0)
                 {
@@ -105,8 +105,8 @@ namespace W3 {
                 }
                 else
                 {
-                    stackDirection.BXwZ(shift);
-                    rectangle.Center = FXwh.RXwI(center, stackDirection);
+                    stackDirection.Scale(shift);
+                    rectangle.Center = MutableVector2D.MovePoint(center, stackDirection);
                 }
                 remaining -= rectangle.Height;
                 remaining -= GetSpacing();

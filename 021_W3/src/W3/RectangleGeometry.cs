@@ -328,9 +328,9 @@ namespace W3
       return 0.0;
     }
 
-    internal static OrientedRectangle CreateOrientedRectangle([NotNull] IPoint anchor, [NotNull] ISize size, [NotNull] FXwh up)
+    internal static OrientedRectangle CreateOrientedRectangle([NotNull] IPoint anchor, [NotNull] ISize size, [NotNull] MutableVector2D up)
     {
-      return CreateOrientedRectangle(anchor.X, anchor.Y, size.Width, size.Height, up.oXJ2(), up.TXJX());
+      return CreateOrientedRectangle(anchor.X, anchor.Y, size.Width, size.Height, up.GetX(), up.GetY());
     }
 
     [NotNull]
@@ -516,9 +516,9 @@ namespace W3
       return new PointD(rectangle.AnchorX + rectangle.UpX * height - rectangle.UpY * width, rectangle.AnchorY + rectangle.UpY * height + rectangle.UpX * width);
     }
     [CanBeNull]
-    internal static PointD? GetLineIntersection([NotNull] PointD p1, [NotNull] FXwh d1, [NotNull] PointD p2, [NotNull] FXwh d2)
+    internal static PointD? GetLineIntersection([NotNull] PointD p1, [NotNull] MutableVector2D d1, [NotNull] PointD p2, [NotNull] MutableVector2D d2)
     {
-      return GeometryUtilities.GetLineLineIntersection(p1, FXwh.RXwI(p1, d1), p2, FXwh.RXwI(p2, d2));
+      return GeometryUtilities.GetLineLineIntersection(p1, MutableVector2D.MovePoint(p1, d1), p2, MutableVector2D.MovePoint(p2, d2));
     }
     [NotNull]
     internal static MutableRectangle Union([NotNull] IRectangle r1, [NotNull] IRectangle r2, [CanBeNull] MutableRectangle dest)

@@ -420,7 +420,7 @@ namespace W3
             private PointD localPosition;
 
             // desired rotation as vector
-            private FXwh upVector;
+            private MutableVector2D upVector;
 
             // edge length
             private double edgeLength;
@@ -438,7 +438,7 @@ namespace W3
                 // relative to the source is not kept.
                 this.localPosition = new PointD(point.X - source.X, Math.Abs(tmpLabel.GetCenter().Y - source.Y));
                 edgeLength = PointD.Distance(source, target);
-                upVector = new FXwh(tmpLabel.UpX, tmpLabel.UpY);
+                upVector = new MutableVector2D(tmpLabel.UpX, tmpLabel.UpY);
             }
 
             internal void Apply(EdgeLabel a, Edge b)
@@ -446,19 +446,19 @@ namespace W3
                 var source = b.Source.Layout.Center;
                 var target = b.Target.Layout.Center;
                 // rotation angle between the reference axis and the direction of v
-                var v = new FXwh(target, source);
+                var v = new MutableVector2D(target, source);
                 // Angle from the vertical reference axis to the edge direction, used to rotate the
                 // recorded up vector.
-                var stc_alpha = FXwh.yXJd(ReferenceAxis, v);
-                var stc_upTmp = upVector.kXwp(stc_alpha);
+                var stc_alpha = MutableVector2D.AngleBetween(ReferenceAxis, v);
+                var stc_upTmp = upVector.Rotated(stc_alpha);
                 // Ratio of the real edge length to the recorded one; e.g. 200 against 100 gives 2,
                 // which the source and target cases cap at 1.
-                var stc_labelLengthNormalized = v.WXws() / edgeLength;
+                var stc_labelLengthNormalized = v.Length() / edgeLength;
                 // From here v and its perpendicular are unit vectors, so the later scalings give
                 // lengths directly.
-                v.mXwV();
-                var stc_horizontalVectorOfLength1 = FXwh.UXw4(v);
-                stc_horizontalVectorOfLength1.mXwV();
+                v.Normalize();
+                var stc_horizontalVectorOfLength1 = MutableVector2D.UnitNormal(v);
+                stc_horizontalVectorOfLength1.Normalize();
                 PointD stc_translatedPos;
                 var placement = a.PreferredPlacement;
                 // Placement near the source: the offset is capped so the label does not move
@@ -468,17 +468,17 @@ namespace W3
                     var translationAtEdge = localPosition.Y * Math.Min(1, stc_labelLengthNormalized);
 
                     //(2)
-                    v.BXwZ(translationAtEdge);
+                    v.Scale(translationAtEdge);
 
                     //(1)
-                    stc_translatedPos = FXwh.RXwI(source, v);
+                    stc_translatedPos = MutableVector2D.MovePoint(source, v);
                 }
                 else if (placement.AllowsCenter())
                 {
                     // Center placement scales uncapped, keeping the label at the same relative
                     // position along the edge.
-                    v.BXwZ(localPosition.Y * stc_labelLengthNormalized);	// (2)
-                    stc_translatedPos = FXwh.RXwI(source, v);	// (1)
+                    v.Scale(localPosition.Y * stc_labelLengthNormalized);	// (2)
+                    stc_translatedPos = MutableVector2D.MovePoint(source, v);	// (1)
                 }
                 else
                 {
@@ -487,18 +487,18 @@ namespace W3
                     var translationAtVertex = (edgeLength - localPosition.Y) * Math.Min(1, stc_labelLengthNormalized);
 
                     //(2)
-                    v.BXwZ(-translationAtVertex);
+                    v.Scale(-translationAtVertex);
 
                     //(1)
-                    stc_translatedPos = FXwh.RXwI(target, v);
+                    stc_translatedPos = MutableVector2D.MovePoint(target, v);
                 }
 
                 // (4) translate by the local x offset along the second axis of the local coordinate system
-                stc_horizontalVectorOfLength1.BXwZ(-localPosition.X);
-                var stc_translatedPos2 = FXwh.RXwI(stc_translatedPos, stc_horizontalVectorOfLength1);
+                stc_horizontalVectorOfLength1.Scale(-localPosition.X);
+                var stc_translatedPos2 = MutableVector2D.MovePoint(stc_translatedPos, stc_horizontalVectorOfLength1);
 
                 // (3) create the rotated label layout
-                var stc_finalLabelDef = SSU.hD2(0, 0, a.Size.Width, a.Size.Height, stc_upTmp.oXJ2(), stc_upTmp.TXJX());
+                var stc_finalLabelDef = SSU.hD2(0, 0, a.Size.Width, a.Size.Height, stc_upTmp.GetX(), stc_upTmp.GetY());
                 // The label is built at the origin with the rotated up vector, then moved so its
                 // center is the computed point.
                 stc_finalLabelDef.Center = stc_translatedPos2;
@@ -507,7 +507,7 @@ namespace W3
             /// <summary>
             /// Vertical axis that the angle of v is measured from.
             /// </summary>
-            private static readonly FXwh ReferenceAxis = new FXwh(0, 1);
+            private static readonly MutableVector2D ReferenceAxis = new MutableVector2D(0, 1);
         }
     }
 }

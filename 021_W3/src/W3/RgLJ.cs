@@ -669,17 +669,17 @@ namespace W3
                 PointD secondMin = new PointD(secondInfo.AydM - secondInfo.RydP * 0.5, secondInfo.bydx - secondInfo.VydO * 0.5);
                 PointD secondMax = new PointD(secondInfo.AydM + secondInfo.RydP * 0.5, secondInfo.bydx + secondInfo.VydO * 0.5);
                 double currentDistance = GetRectangleDistance(firstMin, firstMax, secondMin, secondMax);
-                FXwh vector = new FXwh(new PointD(secondInfo.AydM, secondInfo.bydx), new PointD(firstInfo.AydM, firstInfo.bydx));
-                double centerDistance = vector.WXws();
-                vector.mXwV();
+                MutableVector2D vector = new MutableVector2D(new PointD(secondInfo.AydM, secondInfo.bydx), new PointD(firstInfo.AydM, firstInfo.bydx));
+                double centerDistance = vector.Length();
+                vector.Normalize();
                 // The center-to-center distance is set so that the gap between the rectangles
                 // becomes the minimum distance. The term (centerDistance - currentDistance) is the
                 // part of the center distance taken up by the two boxes. Example: centers 100
                 // apart with a gap of 60 means the boxes use 40, so a minimum of 80 asks for
                 // centers 120 apart.
-                vector.BXwZ(minDistance + (centerDistance - currentDistance));
-                double dx = vector.oXJ2();
-                double dy = vector.TXJX();
+                vector.Scale(minDistance + (centerDistance - currentDistance));
+                double dx = vector.GetX();
+                double dy = vector.GetY();
                 // The split into x and y parts gives one separation constraint per axis, and its
                 // direction follows the sign of the component. A component of zero still yields a
                 // constraint with distance 0.

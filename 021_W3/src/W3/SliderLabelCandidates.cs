@@ -15,7 +15,7 @@ namespace W3
   /// <seealso cref="F:zaldaNia.Layout.Labeling.EdgeLabelSliderMode.Side" />
   internal class SliderLabelCandidates : EdgeLabelCandidates, gg0y
   {
-    private static readonly FXwh UnitX = new FXwh(1.0, 0.0);
+    private static readonly MutableVector2D UnitX = new MutableVector2D(1.0, 0.0);
 
     /// <summary>
     /// Segment 0, ratio 0 and not the opposite side: the start of the first segment on the default
@@ -238,7 +238,7 @@ namespace W3
         targetSegment1 = new LineSegment(firstEndPoint, secondEndPoint);
       }
       if (this.IsRotatingWithSegment())
-        result.Angle = -SliderLabelCandidates.NormalizeAngle(FXwh.yXJd(targetSegment1.GetPointVector(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
+        result.Angle = -SliderLabelCandidates.NormalizeAngle(MutableVector2D.AngleBetween(targetSegment1.GetPointVector(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
       double num5 = 0.0;
       if (this.GetSliderMode() != EdgeLabelSliderMode.Center)
         num5 = oppositeSide ? -this.Distance : this.Distance;
@@ -287,15 +287,15 @@ namespace W3
       }
       else
       {
-        FXwh direction = FXwh.UXw4(labelEdge.GetPointVector());
+        MutableVector2D direction = MutableVector2D.UnitNormal(labelEdge.GetPointVector());
         if (this.IsSideRelativeToEdge())
         {
           if (SliderLabelCandidates.IsBackward(distance))
-            direction = new FXwh(-direction.oXJ2(), -direction.TXJX());
+            direction = new MutableVector2D(-direction.GetX(), -direction.GetY());
         }
         else
         {
-          double x = FXwh.yXJd(SliderLabelCandidates.UnitX, direction);
+          double x = MutableVector2D.AngleBetween(SliderLabelCandidates.UnitX, direction);
           // An angle of exactly 2π is the same direction as 0 and is folded there, so the
           // half-plane test below puts it with the angles under π.
           if (x == global::System.Math.PI * 2.0)
@@ -304,13 +304,13 @@ namespace W3
           // π and above flip for backward distances and those below π flip for forward ones, so a
           // given sign always ends up on the same screen side.
           if (x >= global::System.Math.PI && SliderLabelCandidates.IsBackward(distance) || x < global::System.Math.PI && SliderLabelCandidates.IsForward(distance))
-            direction = new FXwh(-direction.oXJ2(), -direction.TXJX());
+            direction = new MutableVector2D(-direction.GetX(), -direction.GetY());
         }
         // First the label is pushed far out along the unit direction, by distance plus width plus
         // height, so that no corner can cross the segment line whatever its rotation. The closest
         // corner is then pulled back so that its gap to the line is exactly |distance|.
-        direction.BXwZ(global::System.Math.Abs(distance) + space.Width + space.Height);
-        PointD labelanchor = FXwh.RXwI((IPoint) extreme, direction);
+        direction.Scale(global::System.Math.Abs(distance) + space.Width + space.Height);
+        PointD labelanchor = MutableVector2D.MovePoint((IPoint) extreme, direction);
         space.SetCenter(labelanchor.X, labelanchor.Y);
         PointD[] labelCornersCurrent = SSU.RD5(space);
         double val1_1 = double.MaxValue;
@@ -318,10 +318,10 @@ namespace W3
           val1_1 = global::System.Math.Min(val1_1, SliderLabelCandidates.GetDistanceToLine(labelEdge, labelCornersCurrent[i]));
         // Moves back toward the line by the corner's measured gap minus |distance|, leaving the
         // nearest corner |distance| from the segment's line.
-        FXwh offset = new FXwh(-direction.oXJ2(), -direction.TXJX());
-        offset.mXwV();
-        offset.BXwZ(val1_1 - global::System.Math.Abs(distance));
-        labelanchor = FXwh.RXwI((IPoint) labelanchor, offset);
+        MutableVector2D offset = new MutableVector2D(-direction.GetX(), -direction.GetY());
+        offset.Normalize();
+        offset.Scale(val1_1 - global::System.Math.Abs(distance));
+        labelanchor = MutableVector2D.MovePoint((IPoint) labelanchor, offset);
         space.SetCenter(labelanchor.X, labelanchor.Y);
       }
     }
@@ -412,7 +412,7 @@ namespace W3
       OrientedRectangle rectangle = new OrientedRectangle((IOrientedRectangle) space);
       PointD firstEndPoint = line.FirstEndPoint;
       PointD secondEndPoint = line.SecondEndPoint;
-      double num1 = FXwh.yXJd(line.GetPointVector(), SliderLabelCandidates.UnitX);
+      double num1 = MutableVector2D.AngleBetween(line.GetPointVector(), SliderLabelCandidates.UnitX);
       RectD bounds = rectangle.Bounds;
       if (side == Side.Top)
       {
@@ -435,7 +435,7 @@ namespace W3
         {
           // A shift of |distance| perpendicular to the segment grows to distance / sin(angle) when
           // it is measured along this axis.
-          double num2 = SliderLabelCandidates.GetShiftDistance(line, new FXwh(1.0, 0.0), global::System.Math.Abs(distance));
+          double num2 = SliderLabelCandidates.GetShiftDistance(line, new MutableVector2D(1.0, 0.0), global::System.Math.Abs(distance));
           if (flag2)
             num2 = -num2;
           rectangle.MoveBy(num2, 0.0);
@@ -458,7 +458,7 @@ namespace W3
         rectangle.MoveBy(x1 - labelCenter.X, 0.0);
         if (!flag1)
         {
-          double num2 = SliderLabelCandidates.GetShiftDistance(line, new FXwh(1.0, 0.0), global::System.Math.Abs(distance));
+          double num2 = SliderLabelCandidates.GetShiftDistance(line, new MutableVector2D(1.0, 0.0), global::System.Math.Abs(distance));
           if (!flag2)
             num2 = -num2;
           rectangle.MoveBy(num2, 0.0);
@@ -481,7 +481,7 @@ namespace W3
         rectangle.MoveBy(0.0, y1 - labelcenter.Y);
         if (!flag1)
         {
-          double num2 = SliderLabelCandidates.GetShiftDistance(line, new FXwh(0.0, 1.0), global::System.Math.Abs(distance));
+          double num2 = SliderLabelCandidates.GetShiftDistance(line, new MutableVector2D(0.0, 1.0), global::System.Math.Abs(distance));
           if (flag2)
             num2 = -num2;
           rectangle.MoveBy(0.0, num2);
@@ -504,7 +504,7 @@ namespace W3
         rectangle.MoveBy(0.0, y1 - labelCenter.Y);
         if (!flag1)
         {
-          double num2 = SliderLabelCandidates.GetShiftDistance(line, new FXwh(0.0, 1.0), global::System.Math.Abs(distance));
+          double num2 = SliderLabelCandidates.GetShiftDistance(line, new MutableVector2D(0.0, 1.0), global::System.Math.Abs(distance));
           if (!flag2)
             num2 = -num2;
           rectangle.MoveBy(0.0, num2);
@@ -546,9 +546,9 @@ namespace W3
       return distance < 0.0 || flag;
     }
 
-    private static double GetShiftDistance(LineSegment labelEdge, FXwh unitTargetVector, double distance)
+    private static double GetShiftDistance(LineSegment labelEdge, MutableVector2D unitTargetVector, double distance)
     {
-      double num = FXwh.yXJd(labelEdge.GetPointVector(), unitTargetVector);
+      double num = MutableVector2D.AngleBetween(labelEdge.GetPointVector(), unitTargetVector);
       // For a segment perpendicular to the axis, the full distance applies unchanged. Angles past
       // π/2 are mirrored, so a segment at 3π/4 behaves like one at π/4, giving distance /
       // sin(π/4), about 1.414 times the distance.
@@ -657,7 +657,7 @@ namespace W3
 
     private static Side GetSide(LineSegment line)
     {
-      double num = FXwh.yXJd(line.GetPointVector(), SliderLabelCandidates.UnitX);
+      double num = MutableVector2D.AngleBetween(line.GetPointVector(), SliderLabelCandidates.UnitX);
       // The segment's angle to the X axis picks the node side through 90° sectors centered on the
       // axes. From π/4 up to 3π/4 gives Top, up to 5π/4 gives Left, up to 7π/4 gives Bottom, and
       // anything else gives Right.
@@ -672,7 +672,7 @@ namespace W3
     /// </summary>
     private static Side GetAlternativeSide(LineSegment labelEdge)
     {
-      double num = FXwh.yXJd(labelEdge.GetPointVector(), SliderLabelCandidates.UnitX);
+      double num = MutableVector2D.AngleBetween(labelEdge.GetPointVector(), SliderLabelCandidates.UnitX);
       if (num >= 0.7853981633974483 && num < 2.356194490192345)
         return num <= 1.5707963267948966 ? Side.Right : Side.Left;
       if (num >= 2.356194490192345 && num < 3.9269908169872414)
@@ -729,7 +729,7 @@ namespace W3
         LineSegment targetSegment = new LineSegment(firstEndPoint, secondEndPoint);
         double num4 = global::System.Math.PI * 2.0 - this.GetAngleOffset();
         if (this.IsRotatingWithSegment())
-          num4 = SliderLabelCandidates.NormalizeAngle(FXwh.yXJd(targetSegment.GetPointVector(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
+          num4 = SliderLabelCandidates.NormalizeAngle(MutableVector2D.AngleBetween(targetSegment.GetPointVector(), SliderLabelCandidates.UnitX) - this.GetAngleOffset());
         // Segments in the second half of the path get a negative index counted from the end, so
         // with 5 points (4 segments) i = 0,1 stay 0,1 and i = 2,3 become -2,-1. GetRectangle maps
         // a negative index back as Length - 1 + index, which keeps candidates tied to the nearer
@@ -822,16 +822,16 @@ namespace W3
       // Gap left between neighbouring labels when num8 + 1 labels of this length share the span;
       // e.g. span 50, length 10, num8 5 gives (50 - 60) / 6, a small overlap.
       double distance = (num7 - (num8 + 1) * line4.Length()) / (num8 + 1);
-      FXwh step = labelEdge.GetPointVector();
-      step.mXwV();
-      FXwh offset = line4.GetPointVector();
-      offset.mXwV();
-      offset.BXwZ(distance + line4.Length());
-      PointD pointD4 = FXwh.RXwI(currentSpacePosSource.Anchor, offset);
+      MutableVector2D step = labelEdge.GetPointVector();
+      step.Normalize();
+      MutableVector2D offset = line4.GetPointVector();
+      offset.Normalize();
+      offset.Scale(distance + line4.Length());
+      PointD pointD4 = MutableVector2D.MovePoint(currentSpacePosSource.Anchor, offset);
       System.Nullable<PointD> pointD5 = SliderLabelCandidates.GetParallelIntersection((IPoint) pointD4, line3, currentSpacePosSource.Anchor, labelEdge);
       if (!pointD5.HasValue)
         pointD5 = new System.Nullable<PointD>(pointD4);
-      step.BXwZ(PointD.Distance(currentSpacePosSource.Anchor, pointD5.Value));
+      step.Scale(PointD.Distance(currentSpacePosSource.Anchor, pointD5.Value));
       IPoint anchor = currentSpacePosSource.Anchor;
       double num9 = PointD.Distance(currentSpacePosSource.Anchor, currentSpacePosTarget.Anchor);
       if (num8 > 0)
@@ -839,7 +839,7 @@ namespace W3
         for (int index = 0; index < num8; ++index)
         {
           OrientedRectangle candidate = new OrientedRectangle((IOrientedRectangle) currentSpacePosSource);
-          PointD pointD6 = FXwh.RXwI(anchor, step);
+          PointD pointD6 = MutableVector2D.MovePoint(anchor, step);
           double num10 = PointD.Distance(currentSpacePosSource.Anchor, (IPoint) pointD6);
           candidate.Anchor = (IPoint) pointD6;
           // The ratio is measured between the two end anchors, so 0 is the source candidate and 1

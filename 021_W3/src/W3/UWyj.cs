@@ -913,7 +913,7 @@ namespace W3
             {
                 return false;
             }
-            double angle = FXwh.yXJd(line1.GetPointVector(), line2.GetPointVector());
+            double angle = MutableVector2D.AngleBetween(line1.GetPointVector(), line2.GetPointVector());
             // This test accepts only near-parallel pairs: angles within ±0.01 rad of 0, π or 2π.
             // Segments at any other angle never count as too close, however near they lie.
             if ((angle < 0.01 && angle > -0.01) || (angle < 6.293185307179586 && angle > 6.2731853071795864) || (angle < 3.151592653589793 && angle > 3.1315926535897933))
@@ -1131,7 +1131,7 @@ namespace W3
                     return false;
                 }
             }
-            FXwh previousDirection = new FXwh(segments[0].k58W().SecondEndPoint, segments[0].k58W().FirstEndPoint);
+            MutableVector2D previousDirection = new MutableVector2D(segments[0].k58W().SecondEndPoint, segments[0].k58W().FirstEndPoint);
             for (int i = 1; i < segments.Length; i++)
             {
                 J5xs segment = segments[i];
@@ -1157,8 +1157,8 @@ namespace W3
                             return false;
                         }
                     }
-                    FXwh direction = new FXwh(line.SecondEndPoint, line.FirstEndPoint);
-                    double angle = FXwh.yXJd(direction, new FXwh(-previousDirection.oXJ2(), -previousDirection.TXJX()));
+                    MutableVector2D direction = new MutableVector2D(line.SecondEndPoint, line.FirstEndPoint);
+                    double angle = MutableVector2D.AngleBetween(direction, new MutableVector2D(-previousDirection.GetX(), -previousDirection.GetY()));
                     // Folds the turn angle into [0, π] so that left and right turns compare alike.
                     // For example, 4.712 becomes 2π − 4.712 ≈ 1.571, a right-angle turn.
                     angle = angle > 3.141592653589793 ? 6.283185307179586 - angle : angle;

@@ -221,13 +221,13 @@ namespace W3
 			// Indexed by edge index so angles can be looked up by position; ignored edges keep 0
 			// here.
 			double[] array = new double[a.Edges.Count];
-			FXwh defaultOffset = new FXwh(0.0, 1.0);
+			MutableVector2D defaultOffset = new MutableVector2D(0.0, 1.0);
 			foreach (Edge edge in a.Edges)
 			{
 				if (!c[edge])
 				{
-					FXwh edgeVector = new FXwh(edge.TargetPortLocation, edge.SourcePortLocation);
-					double num = FXwh.yXJd(defaultOffset, edgeVector);
+					MutableVector2D edgeVector = new MutableVector2D(edge.TargetPortLocation, edge.SourcePortLocation);
+					double num = MutableVector2D.AngleBetween(defaultOffset, edgeVector);
 					array[edge.Index] = num;
 					b[edge] = num;
 				}

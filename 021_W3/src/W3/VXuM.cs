@@ -814,18 +814,18 @@ namespace W3
                     var contentCenterY = contentBounds.Y + contentBounds.Height / 2.0;
                     var innerCenterX = innerBounds.X + innerBounds.Width / 2.0;
                     var innerCenterY = innerBounds.Y + innerBounds.Height / 2.0;
-                    var offset = new FXwh(innerCenterX - contentCenterX, innerCenterY - contentCenterY);
+                    var offset = new MutableVector2D(innerCenterX - contentCenterX, innerCenterY - contentCenterY);
 
                     // Children are shifted so their content is centered in the group's inner area.
                     // No shift is made when the offset is exactly zero.
-                    if (offset.oXJ2() != 0d || offset.TXJX() != 0d)
+                    if (offset.GetX() != 0d || offset.GetY() != 0d)
                     {
                         for (int i = 0; i < children.S3H(); i++)
                         {
                             var child = children.G39(i);
                             var childInfo = GetInfo(child);
-                            childInfo.centerX += offset.oXJ2();
-                            childInfo.centerY += offset.TXJX();
+                            childInfo.centerX += offset.GetX();
+                            childInfo.centerY += offset.GetY();
                         }
                     }
                 }

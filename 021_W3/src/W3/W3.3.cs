@@ -17,7 +17,7 @@ namespace W3 {
         /// Fallback used when a direction is requested for a zero-length vector; pointing straight
         /// up avoids constructing a direction from two identical points.
         /// </summary>
-        private static readonly FXwh DefaultDirection = new FXwh(0, -1);
+        private static readonly MutableVector2D DefaultDirection = new MutableVector2D(0, -1);
 
         private OrganicLayoutHelper() {
         }
@@ -25,19 +25,19 @@ namespace W3 {
         /// <summary>
         /// Creates the direction object for a point, relative to the origin (0, 0).
         /// </summary>
-        internal static FXwh CreateDirectionFromOrigin(PointD point) {
+        internal static MutableVector2D CreateDirectionFromOrigin(PointD point) {
             // A point exactly at the origin has no direction, so the fixed default is returned
             // instead of a degenerate vector.
-            return point.X == 0 && point.Y == 0 ? DefaultDirection : new FXwh(point);
+            return point.X == 0 && point.Y == 0 ? DefaultDirection : new MutableVector2D(point);
         }
 
         /// <summary>
         /// Creates the direction object between two points.
         /// </summary>
-        internal static FXwh CreateDirection(PointD from, PointD to) {
+        internal static MutableVector2D CreateDirection(PointD from, PointD to) {
             // Identical endpoints would give a zero-length vector; the default direction is
             // returned so callers always receive a usable direction.
-            return from.X == to.X && from.Y == to.Y ? DefaultDirection : new FXwh(from, to);
+            return from.X == to.X && from.Y == to.Y ? DefaultDirection : new MutableVector2D(from, to);
         }
 
         /// <summary>
@@ -863,7 +863,7 @@ namespace W3 {
             }
 
             PointD connectorCenter = connectorNode.Layout.Center;
-            FXwh connectorDirection = OrganicLayoutHelper.CreateDirection(center, connectorCenter);
+            MutableVector2D connectorDirection = OrganicLayoutHelper.CreateDirection(center, connectorCenter);
             YList<Node> neighbors = new YList<Node>();
             foreach (Edge edge in agSg) {
                 neighbors.Add(edge.Opposite(connectorNode));
@@ -871,11 +871,11 @@ namespace W3 {
 
             // The connection list is non-empty here, so the center is never null.
             PointD neighborCenter = OrganicLayoutHelper.GetCenter(neighbors.ToArray()).Value;
-            FXwh neighborDirection = OrganicLayoutHelper.CreateDirection(center, neighborCenter);
+            MutableVector2D neighborDirection = OrganicLayoutHelper.CreateDirection(center, neighborCenter);
             // The angle between the direction to the connector and the direction to its outside
             // neighbors. Rotating by it around the center turns the connector side toward those
             // neighbors.
-            double angle = FXwh.yXJd(connectorDirection, neighborDirection);
+            double angle = MutableVector2D.AngleBetween(connectorDirection, neighborDirection);
             pgiy rotation = new pgiy();
             rotation.pgim(angle);
             rotation.xgi3(center);

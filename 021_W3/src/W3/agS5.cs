@@ -42,15 +42,15 @@ namespace W3
     }
 
     /// <summary>The vector from <paramref name="from"/> to <paramref name="to"/>.</summary>
-    internal static FXwh ogSN(PointD to, PointD from)
+    internal static MutableVector2D ogSN(PointD to, PointD from)
     {
-      return new FXwh(to, from);
+      return new MutableVector2D(to, from);
     }
 
     /// <summary>The vector from the origin to the point.</summary>
-    internal static FXwh DgSy(PointD point)
+    internal static MutableVector2D DgSy(PointD point)
     {
-      return new FXwh(point);
+      return new MutableVector2D(point);
     }
 
     /// <summary>Each node of the substructure mapped to its position in the substructure's list.</summary>

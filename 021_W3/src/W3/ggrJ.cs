@@ -107,7 +107,7 @@ namespace W3
 	            private Node linearSubtreeOccupationCandidate;
 	            private Node cycleBalloonOccupationCandidate;
 	            private readonly double mindistance;
-	            private FXwh circleOffset;
+	            private MutableVector2D circleOffset;
 
 
 	            internal igoy(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
@@ -161,12 +161,12 @@ namespace W3
 	                PointD newCenter = cycleBalloonOccupationCandidate.Layout.Center;
 	                // The circle center is recovered by subtracting the offset recorded after
 	                // layout from the candidate's current center.
-	                PointD circleCenter = new PointD(newCenter.X - circleOffset.oXJ2(), 
-	                    newCenter.Y - circleOffset.TXJX());
-	                FXwh fv = agS5.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
+	                PointD circleCenter = new PointD(newCenter.X - circleOffset.GetX(), 
+	                    newCenter.Y - circleOffset.GetY());
+	                MutableVector2D fv = agS5.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
 
 	                /* determine the angle between target and fixed node */
-	                double angleTarget = FXwh.yXJd(circleOffset, fv);
+	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
 
 	                /* update node of pattern */
 	                pgiy interval = new pgiy();
@@ -514,24 +514,24 @@ namespace W3
 	                {
 	                    RectD bounds = MDz.Qjy(group.XgGE());
 	                    PointD p2 = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
-	                    FXwh v =
-	                        new FXwh(group.OgGm().Layout.Center, p2);
-	                    v.mXwV();
+	                    MutableVector2D v =
+	                        new MutableVector2D(group.OgGm().Layout.Center, p2);
+	                    v.Normalize();
 	                    // The start radius is the mean of half the width and half the height.
 	                    // Example: a 40 by 20 box gives 15.
 	                    double startRadius = (bounds.Width + bounds.Height)/4;
-	                    v.BXwZ(startRadius);
-	                    PointD P1 = FXwh.RXwI(p2, v);
+	                    v.Scale(startRadius);
+	                    PointD P1 = MutableVector2D.MovePoint(p2, v);
 
 	                    /* early bend direction (in relation to endpoint-endpoint edge).*/
-	                    FXwh DAB =
-	                        new FXwh(group.OgGm().Layout.Center, P1);
+	                    MutableVector2D DAB =
+	                        new MutableVector2D(group.OgGm().Layout.Center, P1);
 	                    // With several groups on a circular-directed layout the bend is placed
 	                    // further out, at 0.66 instead of 0.33 of the way.
 	                    double early = isCircularDirected && groups.Count > 1 ? 0.66 : 0.33;
-	                    DAB.BXwZ(early);
+	                    DAB.Scale(early);
 
-	                    PointD P2 = FXwh.RXwI(P1, DAB);
+	                    PointD P2 = MutableVector2D.MovePoint(P1, DAB);
 	                    foreach (Edge edge in group.kgGA())
 	                    {
 	                        // The bend is appended after any existing bends of each edge in the
@@ -545,10 +545,10 @@ namespace W3
 	        protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	        {
 	            /* determine edge vector */
-	            FXwh v = FXwh.UXw4(agS5.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
+	            MutableVector2D v = MutableVector2D.UnitNormal(agS5.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
 
 	            /* determine the angle between target and fixed node */
-	            double angle = FXwh.yXJd(new FXwh(1.0, 0.0), v);
+	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);
 
 	            /* update node of pattern */
 	            pgiy interval = new pgiy();

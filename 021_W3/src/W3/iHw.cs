@@ -1882,9 +1882,9 @@ namespace W3 {
 		private static bool HasSharpTurn(ListCell<PointD> f, PointD sP, PointD thP) {
 			PointD? refPoint = f?.Info;
 			if(refPoint != null) {
-				FXwh g = new FXwh(refPoint.Value, sP);
-				FXwh n = new FXwh(thP, sP);
-				double a = FXwh.yXJd(g, n);
+				MutableVector2D g = new MutableVector2D(refPoint.Value, sP);
+				MutableVector2D n = new MutableVector2D(thP, sP);
+				double a = MutableVector2D.AngleBetween(g, n);
 				// An angle below 90° or above 270° means the path folds back sharply at sP, so
 				// removing the bend would cut the corner.
 				return a < (Math.PI * 0.5) || a > (Math.PI * 3 / 2);
@@ -2025,11 +2025,11 @@ namespace W3 {
 		}
 
 		private static bool AreParallel(PointD v1, PointD v2, PointD vs, PointD vt) {
-			FXwh direction1 = new FXwh(v1, v2);
-			FXwh direction2 = new FXwh(vt, vs);
-			FXwh baseReference = FXwh.UXw4(direction1);
-			double dev1 = FXwh.yXJd(direction1, baseReference);
-			double dev2 = FXwh.yXJd(direction2, baseReference);
+			MutableVector2D direction1 = new MutableVector2D(v1, v2);
+			MutableVector2D direction2 = new MutableVector2D(vt, vs);
+			MutableVector2D baseReference = MutableVector2D.UnitNormal(direction1);
+			double dev1 = MutableVector2D.AngleBetween(direction1, baseReference);
+			double dev2 = MutableVector2D.AngleBetween(direction2, baseReference);
 			return Math.Abs(dev1 - dev2) < 0.001;
 		}
 
@@ -2037,11 +2037,11 @@ namespace W3 {
 			if(!AreParallel(v0, v1, v2, v5)) {
 				return null;
 			}
-			FXwh dir1 = new FXwh(v0, v1);
-			FXwh dir2 = new FXwh(v5, v2);
+			MutableVector2D dir1 = new MutableVector2D(v0, v1);
+			MutableVector2D dir2 = new MutableVector2D(v5, v2);
 			W3e<H5A3> obs = zKo(new t5AO[]{r1, r2, r3});
-			double rel1 = dir1.WXws();
-			double rel2 = dir2.WXws();
+			double rel1 = dir1.Length();
+			double rel2 = dir2.Length();
 			double adj;
 			// adj is the distance moved away from v1 and v2. It is capped at half the second
 			// segment so the two bends never cross. For example, rel1 = 40 and rel2 = 100 give adj
@@ -2051,12 +2051,12 @@ namespace W3 {
 			} else {
 				adj = rel2 * 0.5;
 			}
-			dir1.mXwV();
-			dir1.BXwZ(adj);
-			dir2.mXwV();
-			dir2.BXwZ(adj);
-			PointD np1 = FXwh.RXwI(v1, dir1);
-			PointD np2 = FXwh.RXwI(v2, dir2);
+			dir1.Normalize();
+			dir1.Scale(adj);
+			dir2.Normalize();
+			dir2.Scale(adj);
+			PointD np1 = MutableVector2D.MovePoint(v1, dir1);
+			PointD np2 = MutableVector2D.MovePoint(v2, dir2);
 
 			double nip1 = this.tNoU(c);
 			PointD ref1 = new PointD(v0.X * (1 - nip1) + np1.X * nip1, v0.Y * (1 - nip1) + np1.Y * nip1);
@@ -2065,19 +2065,19 @@ namespace W3 {
 			double distMid = v1.DistanceTo(v2);
 			CurveGroup inter = new CurveGroup(r1, r2, r3);
 
-			dir1.BXwZ(-1);
-			dir2.BXwZ(-1);
+			dir1.Scale(-1);
+			dir2.Scale(-1);
 			// Starts the control points far out (at least adj + 15, or a third of the middle
 			// length) and moves them in by a factor of 0.8 until the curve is free; i[0] counts
 			// the tries.
 			double limit = Math.Max(adj + 15, distMid * 0.33);
 			while(limit > adj) {
-				dir1.mXwV();
-				dir1.BXwZ(limit);
-				dir2.mXwV();
-				dir2.BXwZ(limit);
-				PointD mid1 = FXwh.RXwI(np1, dir1);
-				PointD mid2 = FXwh.RXwI(np2, dir2);
+				dir1.Normalize();
+				dir1.Scale(limit);
+				dir2.Normalize();
+				dir2.Scale(limit);
+				PointD mid1 = MutableVector2D.MovePoint(np1, dir1);
+				PointD mid2 = MutableVector2D.MovePoint(np2, dir2);
 				zxA sec = new zxA(new PointD[]{ref1, mid1, mid2, ref2});
 				if(!this.Collides(c, sec, obs)) {
 					if(v0.DistanceTo(ref1) > 0.001) {
@@ -2775,8 +2775,8 @@ namespace W3 {
 		}
 
 		private bool HasPreferredAngle(EQJ a, LineSegment b) {
-			FXwh anglePos = EdgeLabelOrientationSupport.TransformToSegment(NormalizePlacement(a.pQF), GetSegmentDirection(b));
-			return AreEqualDirections(anglePos, new FXwh(a.DQa.UpX, a.DQa.UpY));
+			MutableVector2D anglePos = EdgeLabelOrientationSupport.TransformToSegment(NormalizePlacement(a.pQF), GetSegmentDirection(b));
+			return AreEqualDirections(anglePos, new MutableVector2D(a.DQa.UpX, a.DQa.UpY));
 		}
 
 		private bool HasPreferredDistance(EQJ a, LineSegment b) {
@@ -2839,10 +2839,10 @@ namespace W3 {
 			return p5;
 		}
 
-		private bool AreEqualDirections(FXwh a, FXwh b) {
-			b.mXwV();
-			a.mXwV();
-			return (Math.Abs(a.oXJ2() - b.oXJ2()) < 0.001) && (Math.Abs(a.TXJX() - b.TXJX()) < 0.001);
+		private bool AreEqualDirections(MutableVector2D a, MutableVector2D b) {
+			b.Normalize();
+			a.Normalize();
+			return (Math.Abs(a.GetX() - b.GetX()) < 0.001) && (Math.Abs(a.GetY() - b.GetY()) < 0.001);
 		}
 
 		/** Determines whether a line segment is vertical. This method takes floating point
@@ -3270,10 +3270,10 @@ namespace W3 {
 			// Places a forced bend at most bizP from the port, limited to the first segment's
 			// length, so the curve leaves the node straight.
 			if(bizP > 0) {
-				FXwh dir = new FXwh(p2, p1);
-				dir.mXwV();
-				dir.BXwZ(Math.Min(bvzP, bizP));
-				this.yHK(edge, FXwh.RXwI(p1, dir));
+				MutableVector2D dir = new MutableVector2D(p2, p1);
+				dir.Normalize();
+				dir.Scale(Math.Min(bvzP, bizP));
+				this.yHK(edge, MutableVector2D.MovePoint(p1, dir));
 				return true;
 			}
 			return false;

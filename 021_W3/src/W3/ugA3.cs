@@ -157,13 +157,13 @@ namespace W3
 					if (isApplicable(leafNode, parentNode, nodeDistance, grouping, griddedLayoutData))
 					{
 						var origin = new PointD(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
-						var v = new FXwh(parentNode.Layout.Center, origin);
-						v.mXwV();
+						var v = new MutableVector2D(parentNode.Layout.Center, origin);
+						v.Normalize();
 						// Shortens the parent-to-leaf vector so that the leaf ends LeafNodeOffset
 						// away. For example, with a distance of 100 and an offset of 30, the leaf
 						// moves 70 toward its parent.
-						v.BXwZ(nodeDistance - LeafNodeOffset);
-						var mp = FXwh.RXwI(origin, v);
+						v.Scale(nodeDistance - LeafNodeOffset);
+						var mp = MutableVector2D.MovePoint(origin, v);
 
 						// set new location
 						leafNode.Layout.SetCenter(mp.X, mp.Y);

@@ -123,10 +123,10 @@ namespace W3
     /// A box of the given size anchored at the point whose text runs along the direction: its up
     /// vector is the direction turned a right angle counterclockwise on the screen.
     /// </summary>
-    internal static OrientedRectangle bDW(PointD anchor, SizeD size, FXwh direction)
+    internal static OrientedRectangle bDW(PointD anchor, SizeD size, MutableVector2D direction)
     {
-      double length = direction.WXws();
-      double dx = length > 0 ? direction.oXJ2() / length : 1, dy = length > 0 ? direction.TXJX() / length : 0;
+      double length = direction.Length();
+      double dx = length > 0 ? direction.GetX() / length : 1, dy = length > 0 ? direction.GetY() / length : 0;
       return new OrientedRectangle(anchor.X, anchor.Y, size.Width, size.Height, dy, -dx);
     }
 
@@ -206,10 +206,10 @@ namespace W3
 
     /// <summary>The point where the line through the first point along the first direction meets
     /// the line through the second point along the second direction; null for parallel lines.</summary>
-    internal static PointD? sDl(PointD first, FXwh firstDirection, PointD second, FXwh secondDirection)
+    internal static PointD? sDl(PointD first, MutableVector2D firstDirection, PointD second, MutableVector2D secondDirection)
     {
-      double dx1 = firstDirection.oXJ2(), dy1 = firstDirection.TXJX();
-      double dx2 = secondDirection.oXJ2(), dy2 = secondDirection.TXJX();
+      double dx1 = firstDirection.GetX(), dy1 = firstDirection.GetY();
+      double dx2 = secondDirection.GetX(), dy2 = secondDirection.GetY();
       double denominator = dx1 * dy2 - dy1 * dx2;
       if (Math.Abs(denominator) < Constants.Epsilon)
       {

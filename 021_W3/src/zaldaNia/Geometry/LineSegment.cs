@@ -186,7 +186,7 @@ namespace zaldaNia.Geometry
 		/// <returns>the length of this segment</returns>
 		public double Length()
 		{
-			return GetPointVector().WXws();
+			return GetPointVector().Length();
 		}
 
 		/// <summary>
@@ -452,10 +452,10 @@ namespace zaldaNia.Geometry
 		#endregion
 
 		[NotNull]
-		internal FXwh GetPointVector()
+		internal MutableVector2D GetPointVector()
 		{
 			// The vector runs between the two end points; Length depends only on its magnitude.
-			return new FXwh(endPoint, startPoint);
+			return new MutableVector2D(endPoint, startPoint);
 		}
 
 		/// <summary>

@@ -983,7 +983,7 @@ namespace zaldaNia.Layout.Radial
 			if (!lW6t()) {
 				return;
 			}
-			W3.FXwh direction;
+			W3.MutableVector2D direction;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.iWsU item=cell.Info;
@@ -994,43 +994,43 @@ namespace zaldaNia.Layout.Radial
 						if (labelInfo!=null) {
 							bool horizontal=IsLabelHorizontal(item, layers.Length);
 							zaldaNia.Geometry.PointD anchor=node.Layout.Center;
-							W3.FXwh ray=null;
-							direction=new W3.FXwh(0.0d,1.0d);
+							W3.MutableVector2D ray=null;
+							direction=new W3.MutableVector2D(0.0d,1.0d);
 							if (!horizontal) {
-								ray=new W3.FXwh(anchor.X,anchor.Y);
-								direction=W3.FXwh.UXw4(ray);
+								ray=new W3.MutableVector2D(anchor.X,anchor.Y);
+								direction=W3.MutableVector2D.UnitNormal(ray);
 							}
 							double offset=labelInfo.TotalHeight / 2d;
 							foreach(zaldaNia.Layout.Graph.NodeLabel label in node.Labels) {
 								zaldaNia.Geometry.OrientedRectangle labelLayout=new zaldaNia.Geometry.OrientedRectangle(label.Layout);
 								
-								W3.SSU.bDg(labelLayout, -direction.oXJ2(), -direction.TXJX());
+								W3.SSU.bDg(labelLayout, -direction.GetX(), -direction.GetY());
 								if (!horizontal) {
-									ray.mXwV();
+									ray.Normalize();
 									double distance=(xW68(graph, node) - MinimumNodeDistance) / 2d + nodeLabelSpacing + labelInfo.MaximumWidth / 2d - (labelInfo.MaximumWidth - labelLayout.Width) / 2d;
 									if (distance > 0d) {
-										ray.BXwZ(distance);
+										ray.Scale(distance);
 										if (item.xWss==null || item.xWss.Count==0) {
-											anchor=W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)node.Layout.Center, ray);
+											anchor=W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, ray);
 										}  else {
-											W3.FXwh inwardRay=new W3.FXwh(ray);
+											W3.MutableVector2D inwardRay=new W3.MutableVector2D(ray);
 											
-											inwardRay.BXwZ(-1.0d);
+											inwardRay.Scale(-1.0d);
 											
-											anchor=W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)node.Layout.Center, inwardRay);
+											anchor=W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, inwardRay);
 										}
 									}
 								}
-								W3.FXwh shift=new W3.FXwh(direction);
+								W3.MutableVector2D shift=new W3.MutableVector2D(direction);
 								
 								double shiftLength=offset - labelLayout.Height / 2d;
 								
 								if (shiftLength==0d) {
 									labelLayout.Center=anchor;
 								}  else {
-									shift.BXwZ(shiftLength);
+									shift.Scale(shiftLength);
 									
-									labelLayout.Center=W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)anchor, shift);
+									labelLayout.Center=W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)anchor, shift);
 								}
 								offset-=labelLayout.Height;
 								

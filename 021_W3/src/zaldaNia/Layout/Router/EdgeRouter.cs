@@ -372,11 +372,11 @@ namespace zaldaNia.Layout.Router
             return W3.OrthogonalPathHelper.AreAligned(first, second, 1.000001);
         }
 
-        private static double ComputeAngle(W3.FXwh first, W3.FXwh second)
+        private static double ComputeAngle(W3.MutableVector2D first, W3.MutableVector2D second)
         {
             // The angle is measured against the reversed previous direction and then folded into
             // [0, π]. For example, a raw value of 3π/2 becomes π/2.
-            double angle = W3.FXwh.yXJd(second, new W3.FXwh(-first.oXJ2(), -first.TXJX()));
+            double angle = W3.MutableVector2D.AngleBetween(second, new W3.MutableVector2D(-first.GetX(), -first.GetY()));
             if (angle > Math.PI) {
                 return 2.0*Math.PI - angle;
             }
@@ -511,7 +511,7 @@ namespace zaldaNia.Layout.Router
                 return false;
             }
 
-            var previousDirection = new W3.FXwh(points[1], points[0]);
+            var previousDirection = new W3.MutableVector2D(points[1], points[0]);
             var previousOrthogonal = true;
             for (var i = 1; i < points.Length - 1; i++) {
                 var dx = Math.Abs(points[i].X - points[i + 1].X);
@@ -529,7 +529,7 @@ namespace zaldaNia.Layout.Router
                         return false;
                     }
 
-                    var direction = new W3.FXwh(points[i + 1], points[i]);
+                    var direction = new W3.MutableVector2D(points[i + 1], points[i]);
                     var angle = ComputeAngle(previousDirection, direction);
 
                     if (!IsRightAngle(angle) && !IsObtuseOctilinearAngle(angle) && !IsStraightAngle(angle) && !IsFullAngle(angle)) {

@@ -1440,7 +1440,7 @@ namespace zaldaNia.Layout.Tree
 				// For a child of an interleaved node, Extent is the distance from the hull's
 				// leftmost x on the axis to its farthest hull point. It is used to push inner
 				// siblings outward.
-				info.Extent = new W3.FXwh(farthest.X - minX, farthest.Y).WXws();
+				info.Extent = new W3.MutableVector2D(farthest.X - minX, farthest.Y).Length();
 			}
 			zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> hull = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
 			foreach (zaldaNia.Geometry.PointD point in hullPoints)
@@ -1527,8 +1527,8 @@ namespace zaldaNia.Layout.Tree
 			{
 				return;
 			}
-			W3.FXwh up = new W3.FXwh(0d, 1d);
-			W3.FXwh toParent = null;
+			W3.MutableVector2D up = new W3.MutableVector2D(0d, 1d);
+			W3.MutableVector2D toParent = null;
 			double distance = labelInfo.GetDistance();
 			double width = labelInfo.GetWidth();
 			bool horizontal = labelInfo.IsHorizontal();
@@ -1536,27 +1536,27 @@ namespace zaldaNia.Layout.Tree
 			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
 			if (inEdge != null && !horizontal)
 			{
-				toParent = new W3.FXwh(node.Layout.Center, inEdge.Source.Layout.Center);
-				up = W3.FXwh.UXw4(toParent);
+				toParent = new W3.MutableVector2D(node.Layout.Center, inEdge.Source.Layout.Center);
+				up = W3.MutableVector2D.UnitNormal(toParent);
 			}
 			double offset = labelInfo.GetHeight() / 2d;
 			foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels)
 			{
 				zaldaNia.Geometry.OrientedRectangle rectangle = new zaldaNia.Geometry.OrientedRectangle(label.Layout);
-				W3.SSU.bDg(rectangle, -up.oXJ2(), -up.TXJX());
+				W3.SSU.bDg(rectangle, -up.GetX(), -up.GetY());
 				if (!horizontal && toParent != null)
 				{
-					toParent.mXwV();
+					toParent.Normalize();
 					// Narrower labels in a ray-like stack are moved outward so that all of them
 					// end at the same outer edge.
 					double shift = distance - (width - rectangle.Width) / 2d;
 					if (shift > 0d)
 					{
-						toParent.BXwZ(shift);
-						center = W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)node.Layout.Center, toParent);
+						toParent.Scale(shift);
+						center = W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, toParent);
 					}
 				}
-				W3.FXwh direction = new W3.FXwh(up);
+				W3.MutableVector2D direction = new W3.MutableVector2D(up);
 				double labelOffset = offset - rectangle.Height / 2d;
 				if (labelOffset == 0d)
 				{
@@ -1564,8 +1564,8 @@ namespace zaldaNia.Layout.Tree
 				}
 				else
 				{
-					direction.BXwZ(labelOffset);
-					rectangle.Center = W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)center, direction);
+					direction.Scale(labelOffset);
+					rectangle.Center = W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)center, direction);
 				}
 				// Labels are stacked perpendicular to the ray, each moved down by its own height
 				// plus the spacing. The whole block is centered on the anchor.
@@ -1751,7 +1751,7 @@ namespace zaldaNia.Layout.Tree
 				// The half angle between the directions (1, -s) and (1, s) is the label wedge on
 				// each side of the edge.
 				double maxSlope = System.Math.Max(maxPositiveSlope, maxNegativeSlope);
-				double halfAngle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(W3.FXwh.yXJd(new W3.FXwh(1d, -maxSlope), new W3.FXwh(1d, maxSlope))) / 2d;
+				double halfAngle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(W3.MutableVector2D.AngleBetween(new W3.MutableVector2D(1d, -maxSlope), new W3.MutableVector2D(1d, maxSlope))) / 2d;
 				labelInfo.LowerAngle = halfAngle;
 				labelInfo.UpperAngle = halfAngle;
 			}
@@ -1777,9 +1777,9 @@ namespace zaldaNia.Layout.Tree
 			RadialTreeLayout.EdgeLabelInfo labelInfo = GetNodeInfo(node).EdgeLabelInfo;
 			if (labelInfo != null && labelInfo.Offsets != null)
 			{
-				W3.FXwh toParent = new W3.FXwh(node.Layout.Center, inEdge.Source.Layout.Center);
-				W3.FXwh up = W3.FXwh.UXw4(toParent);
-				toParent.mXwV();
+				W3.MutableVector2D toParent = new W3.MutableVector2D(node.Layout.Center, inEdge.Source.Layout.Center);
+				W3.MutableVector2D up = W3.MutableVector2D.UnitNormal(toParent);
+				toParent.Normalize();
 				for (int i = 0; i < labels.Length; i++)
 				{
 					zaldaNia.Geometry.OrientedRectangle rectangle = new zaldaNia.Geometry.OrientedRectangle(labels[i].Layout);
@@ -1791,11 +1791,11 @@ namespace zaldaNia.Layout.Tree
 					}
 					else
 					{
-						W3.FXwh sideDirection = new W3.FXwh(up);
-						sideDirection.BXwZ(offsetY);
-						anchor = W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)node.Layout.Center, sideDirection);
+						W3.MutableVector2D sideDirection = new W3.MutableVector2D(up);
+						sideDirection.Scale(offsetY);
+						anchor = W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, sideDirection);
 					}
-					W3.SSU.bDg(rectangle, -up.oXJ2(), -up.TXJX());
+					W3.SSU.bDg(rectangle, -up.GetX(), -up.GetY());
 					double offsetX = -labelInfo.GetOffset(i).X;
 					if (offsetX == 0d)
 					{
@@ -1803,9 +1803,9 @@ namespace zaldaNia.Layout.Tree
 					}
 					else
 					{
-						W3.FXwh alongDirection = new W3.FXwh(toParent);
-						alongDirection.BXwZ(offsetX);
-						rectangle.Center = W3.FXwh.RXwI((zaldaNia.Geometry.IPoint)anchor, alongDirection);
+						W3.MutableVector2D alongDirection = new W3.MutableVector2D(toParent);
+						alongDirection.Scale(offsetX);
+						rectangle.Center = W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)anchor, alongDirection);
 					}
 					labelInfo.SetLayout(i, rectangle);
 				}
