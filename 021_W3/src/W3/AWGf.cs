@@ -273,9 +273,9 @@ namespace W3
 				return null;
 			}
 			Myk<string, CellEntrance> bestEntrances = new Myk<string, CellEntrance>();
-			IMapper<CellEntrance, PriorityHeap<CellEntrance>.CXI2> queueCells = Mappers.FromDelegate(
-				new DataGetter<CellEntrance, PriorityHeap<CellEntrance>.CXI2>(key => key.GetHandle()),
-				new DataSetter<CellEntrance, PriorityHeap<CellEntrance>.CXI2>((key, value) => key.SetHandle(value)));
+			IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> queueCells = Mappers.FromDelegate(
+				new DataGetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>(key => key.GetHandle()),
+				new DataSetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>((key, value) => key.SetHandle(value)));
 			B5C<CellEntrance> queue = new B5C<CellEntrance>(100, queueCells);
 			this.InitializeQueue(queue, bestEntrances, startDirection);
 			if (queue.Empty)

@@ -14,9 +14,9 @@ namespace W3
   internal partial class B5C<T>
   {
     private readonly PriorityHeap<T> heap;
-    private readonly IMapper<T, PriorityHeap<T>.CXI2> entries;
+    private readonly IMapper<T, PriorityHeap<T>.HeapEntry> entries;
 
-    public B5C(int capacity, IMapper<T, PriorityHeap<T>.CXI2> entries)
+    public B5C(int capacity, IMapper<T, PriorityHeap<T>.HeapEntry> entries)
     {
       heap = new PriorityHeap<T>(capacity);
       this.entries = entries;
@@ -28,13 +28,13 @@ namespace W3
     /// <summary>Adds the item with the priority.</summary>
     public void i5z(T item, double priority)
     {
-      entries[item] = heap.RXK(priority, item);
+      entries[item] = heap.Add(priority, item);
     }
 
     /// <summary>Whether the item is in the queue.</summary>
     public bool jyN(T item)
     {
-      PriorityHeap<T>.CXI2 entry = entries[item];
+      PriorityHeap<T>.HeapEntry entry = entries[item];
       return entry != null && entry.Position >= 0;
     }
 
@@ -43,7 +43,7 @@ namespace W3
     {
       if (jyN(item))
       {
-        heap.PXV(entries[item], priority);
+        heap.ChangePriority(entries[item], priority);
       }
       else
       {
@@ -52,20 +52,20 @@ namespace W3
     }
 
     /// <summary>The smallest priority in the queue.</summary>
-    public double nyM() => heap.uXp().RXIy;
+    public double nyM() => heap.Peek().Priority;
 
     /// <summary>Removes the item with the smallest priority and returns it.</summary>
     public T Jyy()
     {
-      PriorityHeap<T>.CXI2 first = heap.uXp();
-      ky3(first.rXIN);
-      return first.rXIN;
+      PriorityHeap<T>.HeapEntry first = heap.Peek();
+      ky3(first.Item);
+      return first.Item;
     }
 
     /// <summary>Removes the item.</summary>
     public void ky3(T item)
     {
-      heap.qXq(entries[item]);
+      heap.Remove(entries[item]);
       entries[item] = null;
     }
   }

@@ -633,7 +633,7 @@ namespace W3
             internal int componentCount;
             internal List<YList<Node>> components;
             private readonly MappedPriorityQueue<Edge> queue;
-            private readonly IMapper<Edge, PriorityHeap<Edge>.CXI2> queueCells;
+            private readonly IMapper<Edge, PriorityHeap<Edge>.HeapEntry> queueCells;
             private readonly DivisiveEdgeClustering owner;
 
             internal EdgeQueue(DivisiveEdgeClustering o, LayoutGraph graph)
@@ -641,7 +641,7 @@ namespace W3
                 owner = o;
                 this.graph = graph;
                 betweennessValues = graph.CreateEdgeDataMap<double>();
-                queueCells = graph.CreateEdgeDataMap<PriorityHeap<Edge>.CXI2>();
+                queueCells = graph.CreateEdgeDataMap<PriorityHeap<Edge>.HeapEntry>();
                 queue = new MappedPriorityQueue<Edge>(graph.Edges.Count, queueCells);
                 componentIds = W3.ArrayMappers.CreateNodeMapper<int>(new int[graph.Nodes.Count]);
                 componentCount = 0;
@@ -652,7 +652,7 @@ namespace W3
             {
                 queue.Dispose();
                 graph.DisposeDataMap<double>(betweennessValues);
-                graph.DisposeDataMap<PriorityHeap<Edge>.CXI2>(queueCells);
+                graph.DisposeDataMap<PriorityHeap<Edge>.HeapEntry>(queueCells);
                 graph = null;
             }
 

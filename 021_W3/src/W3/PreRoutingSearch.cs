@@ -454,8 +454,8 @@ namespace W3
             }
 
             var partitionCell = PartitionCell.CreateEnclosingCell(targetCells);
-            IMapper<CellEntrance, PriorityHeap<CellEntrance>.CXI2> otherMapper =
-                zaldaNia.Utils.Mappers.CreateMapper<CellEntrance, PriorityHeap<CellEntrance>.CXI2>();
+            IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> otherMapper =
+                zaldaNia.Utils.Mappers.CreateMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>();
             var priorityQueue = new B5C<CellEntrance>(100, otherMapper);
             HashSet<object> hashSet2 = null;
             // When target cells came from the crossing graph, the components of those cells are

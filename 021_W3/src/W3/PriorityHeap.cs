@@ -13,63 +13,63 @@ namespace W3
   /// </summary>
   internal partial class PriorityHeap<T>
   {
-    private CXI2[] entries;
+    private HeapEntry[] entries;
     private int count;
 
     public PriorityHeap(int capacity)
     {
-      entries = new CXI2[System.Math.Max(1, capacity)];
+      entries = new HeapEntry[System.Math.Max(1, capacity)];
     }
 
     /// <summary>Whether the heap is empty.</summary>
     public bool Empty => count == 0;
 
     /// <summary>The number of entries.</summary>
-    public int hX0() => count;
+    public int Size() => count;
 
     /// <summary>Adds the item with the priority and returns its entry.</summary>
-    public CXI2 RXK(double priority, T item)
+    public HeapEntry Add(double priority, T item)
     {
       if (count == entries.Length) System.Array.Resize(ref entries, 2 * entries.Length);
-      var entry = new CXI2(item, priority) { Position = count };
+      var entry = new HeapEntry(item, priority) { Position = count };
       entries[count++] = entry;
       Up(entry.Position);
       return entry;
     }
 
     /// <summary>The entry with the smallest priority (the heap is not changed).</summary>
-    public CXI2 uXp() => count == 0 ? null : entries[0];
+    public HeapEntry Peek() => count == 0 ? null : entries[0];
 
     /// <summary>Lowers the entry's priority.</summary>
-    public void LXk(CXI2 entry, double priority)
+    public void DecreasePriority(HeapEntry entry, double priority)
     {
-      entry.RXIy = priority;
+      entry.Priority = priority;
       Up(entry.Position);
     }
 
     /// <summary>Raises the entry's priority.</summary>
-    public void IXh(CXI2 entry, double priority)
+    public void IncreasePriority(HeapEntry entry, double priority)
     {
-      entry.RXIy = priority;
+      entry.Priority = priority;
       Down(entry.Position);
     }
 
     /// <summary>Sets the entry's priority, up or down.</summary>
-    public void PXV(CXI2 entry, double priority)
+    public void ChangePriority(HeapEntry entry, double priority)
     {
-      entry.RXIy = priority;
+      entry.Priority = priority;
       Up(entry.Position);
       Down(entry.Position);
     }
 
     /// <summary>Removes the entry.</summary>
-    public void qXq(CXI2 entry)
+    public void Remove(HeapEntry entry)
     {
       int position = entry.Position;
       count--;
       if (position != count)
       {
-        CXI2 moved = entries[count];
+        HeapEntry moved = entries[count];
         Place(moved, position);
         Up(position);
         Down(moved.Position);
@@ -79,13 +79,13 @@ namespace W3
     }
 
     /// <summary>Removes all entries.</summary>
-    public void bXa()
+    public void Clear()
     {
       System.Array.Clear(entries, 0, count);
       count = 0;
     }
 
-    private void Place(CXI2 entry, int position)
+    private void Place(HeapEntry entry, int position)
     {
       entries[position] = entry;
       entry.Position = position;
@@ -93,11 +93,11 @@ namespace W3
 
     private void Up(int position)
     {
-      CXI2 entry = entries[position];
+      HeapEntry entry = entries[position];
       while (position > 0)
       {
         int parent = (position - 1) / 2;
-        if (entries[parent].RXIy <= entry.RXIy) break;
+        if (entries[parent].Priority <= entry.Priority) break;
         Place(entries[parent], position);
         position = parent;
       }
@@ -106,13 +106,13 @@ namespace W3
 
     private void Down(int position)
     {
-      CXI2 entry = entries[position];
+      HeapEntry entry = entries[position];
       while (true)
       {
         int child = 2 * position + 1;
         if (child >= count) break;
-        if (child + 1 < count && entries[child + 1].RXIy < entries[child].RXIy) child++;
-        if (entry.RXIy <= entries[child].RXIy) break;
+        if (child + 1 < count && entries[child + 1].Priority < entries[child].Priority) child++;
+        if (entry.Priority <= entries[child].Priority) break;
         Place(entries[child], position);
         position = child;
       }
@@ -120,19 +120,19 @@ namespace W3
     }
 
     /// <summary>An item of the heap with its priority.</summary>
-    internal partial class CXI2
+    internal partial class HeapEntry
     {
-      internal CXI2(T item, double priority)
+      internal HeapEntry(T item, double priority)
       {
-        rXIN = item;
-        RXIy = priority;
+        Item = item;
+        Priority = priority;
       }
 
       /// <summary>The item.</summary>
-      public T rXIN { get; }
+      public T Item { get; }
 
       /// <summary>The priority.</summary>
-      public double RXIy { get; internal set; }
+      public double Priority { get; internal set; }
 
       internal int Position;
     }

@@ -45,11 +45,11 @@ namespace W3 {
       int eventCount = state.EventCount;
       // Queue handles are stored in a flat array indexed by Event.GetIndex, so each pair or edge
       // event has one fixed slot and can be updated or removed later.
-      PriorityHeap<RectangleGrower.Event>.CXI2[] handles = new PriorityHeap<RectangleGrower.Event>.CXI2[eventCount];
+      PriorityHeap<RectangleGrower.Event>.HeapEntry[] handles = new PriorityHeap<RectangleGrower.Event>.HeapEntry[eventCount];
       RectangleGrower.TileEdge[] collisionEdges = new RectangleGrower.TileEdge[eventCount];
-      zaldaNia.Utils.IMapper<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.CXI2> handleMapper = zaldaNia.Utils.Mappers.FromDelegate<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.CXI2>(
-          new zaldaNia.Utils.DataGetter<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.CXI2>(key => handles[key.GetIndex(state.Count)]),
-          new zaldaNia.Utils.DataSetter<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.CXI2>((key, value) => { handles[key.GetIndex(state.Count)] = value; }));
+      zaldaNia.Utils.IMapper<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry> handleMapper = zaldaNia.Utils.Mappers.FromDelegate<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry>(
+          new zaldaNia.Utils.DataGetter<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry>(key => handles[key.GetIndex(state.Count)]),
+          new zaldaNia.Utils.DataSetter<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry>((key, value) => { handles[key.GetIndex(state.Count)] = value; }));
       B5C<RectangleGrower.Event> queue = new B5C<RectangleGrower.Event>(eventCount, handleMapper);
       // Each unordered pair is queued once, keyed by the earlier moment its growing edges would
       // touch.

@@ -17,7 +17,7 @@ namespace W3
         /// stamp equals the current stamp.
         /// </summary>
         private PriorityHeap<Node> queue;
-        private PriorityHeap<Node>.CXI2[] cells;
+        private PriorityHeap<Node>.HeapEntry[] cells;
         private int[] stamps;
         private int stamp = 1;
 
@@ -25,7 +25,7 @@ namespace W3
         {
             queue = new PriorityHeap<Node>(capacity);
 
-            cells = new PriorityHeap<Node>.CXI2[capacity];
+            cells = new PriorityHeap<Node>.HeapEntry[capacity];
             stamps = new int[capacity];
         }
 
@@ -44,7 +44,7 @@ namespace W3
                 int newSize = Math.Max((int)(2 * cells.Length), size);
                 queue = new PriorityHeap<Node>(newSize);
 
-                cells = new PriorityHeap<Node>.CXI2[newSize];
+                cells = new PriorityHeap<Node>.HeapEntry[newSize];
                 stamps = new int[newSize];
                 stamp = 1;
             }
@@ -56,7 +56,7 @@ namespace W3
         /// </summary>
         public void Add(Node node, double priority)
         {
-            PriorityHeap<Node>.CXI2 cell = queue.RXK(priority, node);
+            PriorityHeap<Node>.HeapEntry cell = queue.Add(priority, node);
             if (node.Index < cells.Length)
             {
                 cells[node.Index] = cell;
@@ -66,7 +66,7 @@ namespace W3
             {
                 // Grows to at least double, and always far enough to cover node.Index.
                 int newSize = Math.Max((int)(2 * cells.Length), node.Index + 1);
-                var newCells = new PriorityHeap<Node>.CXI2[newSize];
+                var newCells = new PriorityHeap<Node>.HeapEntry[newSize];
 
                 Array.Copy(cells, 0, newCells, 0, cells.Length);
                 cells = newCells;
@@ -86,31 +86,31 @@ namespace W3
         /// </summary>
         public void DecreasePriority(Node node, double priority)
         {
-            PriorityHeap<Node>.CXI2 cell = cells[node.Index];
-            queue.LXk(cell, priority);
+            PriorityHeap<Node>.HeapEntry cell = cells[node.Index];
+            queue.DecreasePriority(cell, priority);
         }
 
         public void IncreasePriority(Node node, double priority)
         {
-            PriorityHeap<Node>.CXI2 cell = cells[node.Index];
-            queue.IXh(cell, priority);
+            PriorityHeap<Node>.HeapEntry cell = cells[node.Index];
+            queue.IncreasePriority(cell, priority);
         }
 
         public void ChangePriority(Node node, double priority)
         {
-            queue.PXV(cells[node.Index], priority);
+            queue.ChangePriority(cells[node.Index], priority);
         }
 
         public Node RemoveFirst()
         {
-            PriorityHeap<Node>.CXI2 cell = queue.uXp();
-            Node node = cell.rXIN;
-            if (cell.rXIN == null)
+            PriorityHeap<Node>.HeapEntry cell = queue.Peek();
+            Node node = cell.Item;
+            if (cell.Item == null)
             {
-                queue.PXV(cell, 1.0);
+                queue.ChangePriority(cell, 1.0);
             }
 
-            queue.qXq(cell);
+            queue.Remove(cell);
             // Setting the stamp to stamp - 1 marks the node absent without clearing the arrays.
             cells[node.Index] = null;
             stamps[node.Index] = stamp - 1;
@@ -118,9 +118,9 @@ namespace W3
             return node;
         }
 
-        public Node GetFirst() => queue.uXp().rXIN;
+        public Node GetFirst() => queue.Peek().Item;
 
-        public double GetFirstPriority() => queue.uXp().RXIy;
+        public double GetFirstPriority() => queue.Peek().Priority;
 
         /// <summary>
         /// Indexes past the arrays' end mean the node was never added.
@@ -138,7 +138,7 @@ namespace W3
      * Returns the number of elements in the queue.
      * @return the number of elements in this queue.
      */
-        public int Size() => queue.hX0();
+        public int Size() => queue.Size();
 
         /**
      * Returns the priority of the given node in this queue.
@@ -147,8 +147,8 @@ namespace W3
      */
         public double GetPriority(Node node)
         {
-            PriorityHeap<Node>.CXI2 cell = cells[node.Index];
-            return cell.RXIy;
+            PriorityHeap<Node>.HeapEntry cell = cells[node.Index];
+            return cell.Priority;
         }
 
         /**
@@ -157,7 +157,7 @@ namespace W3
     */
         public void Remove(Node node)
         {
-            queue.qXq(cells[node.Index]);
+            queue.Remove(cells[node.Index]);
             cells[node.Index] = null;
             stamps[node.Index] = stamp - 1;
         }
@@ -170,7 +170,7 @@ namespace W3
             // Bumping the stamp invalidates every entry in O(1). Old cells stay in the array but
             // no longer count.
             ++stamp;
-            queue.bXa();
+            queue.Clear();
         }
     }
 }

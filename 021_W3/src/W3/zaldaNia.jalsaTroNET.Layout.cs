@@ -352,17 +352,17 @@ namespace W3
 	internal sealed class NodePriorityQueue
 	{
 		private readonly PriorityHeap < global :: zaldaNia . Layout . Graph . Node > heap ;
-		private PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ ] entries ;
+		private PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . HeapEntry [ ] entries ;
 		private readonly LayoutGraph graph ;
 		public NodePriorityQueue ( LayoutGraph layoutGraph )
 		{
 			graph = layoutGraph ;
 			heap = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > ( layoutGraph . Nodes . Count ) ;
-			entries = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ layoutGraph . Nodes . Count ] ;
+			entries = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . HeapEntry [ layoutGraph . Nodes . Count ] ;
 		}
 		public void Add ( global :: zaldaNia . Layout . Graph . Node node , double priority )
 		{
-			var entry = heap . RXK ( priority , node ) ;
+			var entry = heap . Add ( priority , node ) ;
 			if ( node . Index < entries . Length )
 			{
 				entries [ node . Index ] = entry ;
@@ -370,7 +370,7 @@ namespace W3
 			}
 			// The table grows the same way as in NodeTwoKeyQueue: to the larger of twice its
 			// length or index + 1.
-			var grown = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . CXI2 [ System . Math . Max ( 2 * entries . Length , node . Index + 1 ) ] ;
+			var grown = new PriorityHeap < global :: zaldaNia . Layout . Graph . Node > . HeapEntry [ System . Math . Max ( 2 * entries . Length , node . Index + 1 ) ] ;
 			System . Array . Copy ( entries , 0 , grown , 0 , entries . Length ) ;
 			entries = grown ;
 			entries [ node . Index ] = entry ;
@@ -378,32 +378,32 @@ namespace W3
 		public void DecreasePriority ( global :: zaldaNia . Layout . Graph . Node node , double priority )
 		{
 			var entry = entries [ node . Index ] ;
-			heap . LXk ( entry , priority ) ;
+			heap . DecreasePriority ( entry , priority ) ;
 		}
 		public void IncreasePriority ( global :: zaldaNia . Layout . Graph . Node node , double priority )
 		{
 			var entry = entries [ node . Index ] ;
-			heap . IXh ( entry , priority ) ;
+			heap . IncreasePriority ( entry , priority ) ;
 		}
 		public void ChangePriority ( global :: zaldaNia . Layout . Graph . Node node , double priority )
 		{
-			heap . PXV ( entries [ node . Index ] , priority ) ;
+			heap . ChangePriority ( entries [ node . Index ] , priority ) ;
 		}
 		public global :: zaldaNia . Layout . Graph . Node RemoveMin ( )
 		{
-			var entry = heap . uXp ( ) ;
-			var node = entry . rXIN ;
-			heap . qXq ( entry ) ;
+			var entry = heap . Peek ( ) ;
+			var node = entry . Item ;
+			heap . Remove ( entry ) ;
 			entries [ node . Index ] = null ;
 			return node ;
 		}
 		public global :: zaldaNia . Layout . Graph . Node GetMin ( )
 		{
-			return heap . uXp ( ) . rXIN ;
+			return heap . Peek ( ) . Item ;
 		}
 		public double GetMinPriority ( )
 		{
-			return heap . uXp ( ) . RXIy ;
+			return heap . Peek ( ) . Priority ;
 		}
 		public bool Contains ( global :: zaldaNia . Layout . Graph . Node node )
 		{
@@ -418,15 +418,15 @@ namespace W3
 		}
 		public int Size ( )
 		{
-			return heap . hX0 ( ) ;
+			return heap . Size ( ) ;
 		}
 		public double GetPriority ( global :: zaldaNia . Layout . Graph . Node node )
 		{
-			return entries [ node . Index ] . RXIy ;
+			return entries [ node . Index ] . Priority ;
 		}
 		public void Remove ( global :: zaldaNia . Layout . Graph . Node node )
 		{
-			heap . qXq ( entries [ node . Index ] ) ;
+			heap . Remove ( entries [ node . Index ] ) ;
 			entries [ node . Index ] = null ;
 		}
 		public void Clear ( )
@@ -438,7 +438,7 @@ namespace W3
 					entries [ node . Index ] = null ;
 				}
 			}
-			heap . bXa ( ) ;
+			heap . Clear ( ) ;
 		}
 		public void Dispose ( ) { }
 	}
@@ -449,44 +449,44 @@ namespace W3
 	internal sealed class MappedPriorityQueue < T >where T : class
 	{
 		private PriorityHeap < T > heap ;
-		private IMapper < T , PriorityHeap < T > . CXI2 > entryMap ;
-		public MappedPriorityQueue ( int initialCapacity , IMapper < T , PriorityHeap < T > . CXI2 > entryMapper )
+		private IMapper < T , PriorityHeap < T > . HeapEntry > entryMap ;
+		public MappedPriorityQueue ( int initialCapacity , IMapper < T , PriorityHeap < T > . HeapEntry > entryMapper )
 		{
 			entryMap = entryMapper ;
 			heap = new PriorityHeap < T > ( initialCapacity ) ;
 		}
 		public void Add ( T item , double priority )
 		{
-			entryMap [ item ] = heap . RXK ( priority , item ) ;
+			entryMap [ item ] = heap . Add ( priority , item ) ;
 		}
 		public void DecreasePriority ( T item , double priority )
 		{
-			heap . LXk ( entryMap [ item ] , priority ) ;
+			heap . DecreasePriority ( entryMap [ item ] , priority ) ;
 		}
 		public void IncreasePriority ( T item , double priority )
 		{
-			heap . IXh ( entryMap [ item ] , priority ) ;
+			heap . IncreasePriority ( entryMap [ item ] , priority ) ;
 		}
 		public void ChangePriority ( T item , double priority )
 		{
-			heap . PXV ( entryMap [ item ] , priority ) ;
+			heap . ChangePriority ( entryMap [ item ] , priority ) ;
 		}
 		public T RemoveMin ( )
 		{
-			var entry = heap . uXp ( ) ;
-			var item = entry . rXIN ;
-			heap . qXq ( entry ) ;
+			var entry = heap . Peek ( ) ;
+			var item = entry . Item ;
+			heap . Remove ( entry ) ;
 			// The mapping is reset to null rather than removed, because Contains tests for null.
 			entryMap [ item ] = null ;
 			return item ;
 		}
 		public T GetMin ( )
 		{
-			return heap . uXp ( ) . rXIN ;
+			return heap . Peek ( ) . Item ;
 		}
 		public double GetMinPriority ( )
 		{
-			return heap . uXp ( ) . RXIy ;
+			return heap . Peek ( ) . Priority ;
 		}
 		public bool Contains ( T item )
 		{
@@ -503,15 +503,15 @@ namespace W3
 		}
 		public int Size ( )
 		{
-			return heap . hX0 ( ) ;
+			return heap . Size ( ) ;
 		}
 		public double GetPriority ( T item )
 		{
-			return entryMap [ item ] . RXIy ;
+			return entryMap [ item ] . Priority ;
 		}
 		public void Remove ( T item )
 		{
-			heap . qXq ( entryMap [ item ] ) ;
+			heap . Remove ( entryMap [ item ] ) ;
 			entryMap [ item ] = null ;
 		}
 		public void Clear ( )
@@ -522,7 +522,7 @@ namespace W3
 			{
 				RemoveMin ( ) ;
 			}
-			heap . bXa ( ) ;
+			heap . Clear ( ) ;
 		}
 		/// <summary>
 		/// After Dispose the queue cannot be used again.

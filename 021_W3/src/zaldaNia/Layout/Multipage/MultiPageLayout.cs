@@ -2901,7 +2901,7 @@ namespace zaldaNia.Layout.Multipage
       internal MergeQueue(MultiPageLayout layout, YList<LayoutGraph> graphs, bool removeFullPages, int neighborhoodSize)
       {
         this.layout = layout;
-        IMapper<Edge, PriorityHeap<Edge>.CXI2> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, PriorityHeap<Edge>.CXI2>();
+        IMapper<Edge, PriorityHeap<Edge>.HeapEntry> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, PriorityHeap<Edge>.HeapEntry>();
         // Edge queue capacity is the square of the page count, enough for one edge per pair.
         edgeQueue = new MappedPriorityQueue<Edge>(graphs.Count * graphs.Count, edgeCells);
         this.removeFullPages = removeFullPages;
@@ -2912,7 +2912,7 @@ namespace zaldaNia.Layout.Multipage
         if (layout.expandNeighborhoods)
         {
           // compute number of connections for greedy selection
-          IMapper<Node, PriorityHeap<Node>.CXI2> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, PriorityHeap<Node>.CXI2>();
+          IMapper<Node, PriorityHeap<Node>.HeapEntry> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, PriorityHeap<Node>.HeapEntry>();
           nodeQueue = new MappedPriorityQueue<Node>(metaGraph.Nodes.Count, nodeCells);
           foreach (Node node in metaGraph.Nodes)
           {

@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Router
 		private bool settled;
 		private bool restricted;
 		private OrthogonalInterval auxiliaryInterval;
-		private PriorityHeap<CellEntrance>.CXI2 handle;
+		private PriorityHeap<CellEntrance>.HeapEntry handle;
 		internal CellEntrance Source;
 		internal Myk<object, object> Data;
 		internal W3e<OrthogonalInterval> Intervals;
@@ -196,12 +196,12 @@ namespace zaldaNia.Layout.Router
 			restricted = value;
 		}
 
-		internal PriorityHeap<CellEntrance>.CXI2 GetHandle()
+		internal PriorityHeap<CellEntrance>.HeapEntry GetHandle()
 		{
 			return handle;
 		}
 
-		internal void SetHandle(PriorityHeap<CellEntrance>.CXI2 value)
+		internal void SetHandle(PriorityHeap<CellEntrance>.HeapEntry value)
 		{
 			handle = value;
 		}
