@@ -14,10 +14,10 @@ namespace W3
   internal partial class DisjointSets
   {
     /// <summary>Makes a one-element set for the object and returns its element.</summary>
-    public DisjointSetElement FXtl(object value) => new DisjointSetElement(value);
+    public DisjointSetElement MakeSet(object value) => new DisjointSetElement(value);
 
     /// <summary>The representative element of the element's set.</summary>
-    public DisjointSetElement wXtu(DisjointSetElement element)
+    public DisjointSetElement Find(DisjointSetElement element)
     {
       DisjointSetElement root = element;
       while (root.Parent != root) root = root.Parent;
@@ -31,9 +31,9 @@ namespace W3
     }
 
     /// <summary>Joins the sets of the two elements.</summary>
-    public void qXte(DisjointSetElement first, DisjointSetElement second)
+    public void Union(DisjointSetElement first, DisjointSetElement second)
     {
-      DisjointSetElement a = wXtu(first), b = wXtu(second);
+      DisjointSetElement a = Find(first), b = Find(second);
       if (a == b) return;
       if (a.Rank < b.Rank) (a, b) = (b, a);
       b.Parent = a;
@@ -41,7 +41,7 @@ namespace W3
     }
 
     /// <summary>The object the element was made for.</summary>
-    public object XXt8(DisjointSetElement element) => element.Value;
+    public object GetValue(DisjointSetElement element) => element.Value;
 
     /// <summary>An element of a set.</summary>
     internal partial class DisjointSetElement

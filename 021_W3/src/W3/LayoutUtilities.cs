@@ -662,18 +662,18 @@ namespace W3
             {
                 // Each node gets its own one-element set; elements are stored by node index, so
                 // the graph must not gain or renumber nodes afterwards.
-                nodeElements[node.Index] = unionFind.FXtl(node);
+                nodeElements[node.Index] = unionFind.MakeSet(node);
             }
         }
 
         public void Union(Node node1, Node node2)
         {
-            unionFind.qXte(GetElement(node1), GetElement(node2));
+            unionFind.Union(GetElement(node1), GetElement(node2));
         }
 
         public Node Find(Node node)
         {
-            return ToNode(unionFind.wXtu(GetElement(node)));
+            return ToNode(unionFind.Find(GetElement(node)));
         }
 
         public bool InSameSet(Node node1, Node node2)
@@ -691,7 +691,7 @@ namespace W3
         {
             // A missing element gives a null node.
             if (DisjointSetElement != null)
-                return (Node)unionFind.XXt8(DisjointSetElement);
+                return (Node)unionFind.GetValue(DisjointSetElement);
             return null;
         }
     }
