@@ -10,7 +10,7 @@ namespace W3
 	/// Cursor over cyclic pairs of neighbouring edges of a face: each position yields the current
 	/// edge and the one after it, wrapping from the last to the first.
 	/// </summary>
-	sealed class EdgePairCursor:F2xf, zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge[]>
+	sealed class EdgePairCursor:IEdgeArrayCursor, zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge[]>
 	{
 		
 		public EdgePairCursor(zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor)
@@ -134,7 +134,7 @@ namespace W3
 			return edges;
 		}
 		
-		public F2xf GetEdgePairCursor()
+		public IEdgeArrayCursor GetEdgePairCursor()
 		{
 			return new EdgePairCursor(edges.GetCursor());
 		}

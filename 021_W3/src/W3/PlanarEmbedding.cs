@@ -231,7 +231,7 @@ namespace W3 {
         }
       }
       Edge[] pair;
-      F2xf cursor;
+      IEdgeArrayCursor cursor;
       foreach (Face face in this.GetFaces()){
         pair = new Edge[2];
         cursor = face.GetEdgePairCursor();

@@ -6,7 +6,7 @@ namespace W3
     /// <summary>
     /// Cursor over edge arrays.
     /// </summary>
-    internal interface F2xf : ICursor<Edge[]>
+    internal interface IEdgeArrayCursor : ICursor<Edge[]>
     {
         /// <summary>
         /// This sets the edge array at the cursor's position.
