@@ -375,7 +375,7 @@ namespace W3
 			w20c stateKeeper;
 			bool isExtended;
 			zaldaNia.Utils.YList<Edge> addedEdges;
-			j2aq gridHelper;
+			PortCoveringNodeBoxes gridHelper;
 			zaldaNia.Layout.Graph.LayoutGraph workingGraph;
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors;
 			IMapper<Edge, EQJ[]> portData;
@@ -610,7 +610,7 @@ namespace W3
 				BalanceEdgeSides(graph, representation);
 			}
 			abortController.Check();
-			gridHelper = new j2aq();
+			gridHelper = new PortCoveringNodeBoxes();
 			if (IsGridHelperNeeded())
 			{
 				gridHelper.P2ah(graph, U2Zs);

@@ -243,7 +243,7 @@ namespace W3
 		/// Moves the label nodes along their stubs towards the edge ends as far as other elements
 		/// allow and assigns the resulting label centers. </summary>
 		/// <param name="boundsProvider"> provides the bounds of the elements that labels must not overlap </param>
-		public void m2hF(j2aq boundsProvider)
+		public void m2hF(PortCoveringNodeBoxes boundsProvider)
 		{
 			YList<Node> verticalNodes = new YList<Node>();
 			YList<Node> horizontalNodes = new YList<Node>();

@@ -11,7 +11,7 @@ namespace W3
     /// <summary>
     /// Widens node boxes to cover their ports and later gives routing obstacles per node.
     /// </summary>
-    internal sealed class j2aq
+    internal sealed class PortCoveringNodeBoxes
     {
         private G2bG? insets;
         private IMapper<Node, G2bG.B5Z6>? nodeInsets;
