@@ -254,7 +254,7 @@ namespace W3
             private readonly List<Edge>[] paths;
             /// Candidate paths ordered by their length.
             private readonly Heap candidates;
-            private readonly tNu5 shortestPaths;
+            private readonly RestrictableDijkstra shortestPaths;
             private readonly PathPrefixTree prefixTree;
 
             internal PathEnumerator(LayoutGraph g, IMapper<Edge, double> edgeLengths,
@@ -273,7 +273,7 @@ namespace W3
                 Current = null;
                 candidates = new Heap();
                 prefixTree = new PathPrefixTree(copiedSource);
-                shortestPaths = new tNu5(copy);
+                shortestPaths = new RestrictableDijkstra(copy);
             }
 
             public bool MoveNext()
@@ -440,7 +440,7 @@ namespace W3
         /// An implementation of the Dijkstra shortest path algorithm that allows forbidding
         /// nodes and edges for the next search.
         /// </summary>
-        public sealed class tNu5
+        public sealed class RestrictableDijkstra
         {
             /// <summary>
             /// visitIndex is a stamp: arrays are never cleared, and any entry older than the
@@ -459,7 +459,7 @@ namespace W3
             *
             * <param name="graph">The graph on which we operate</param>
             */
-            public tNu5(LayoutGraph graph)
+            public RestrictableDijkstra(LayoutGraph graph)
             {
                 visitIndex = 0;
 
