@@ -22,12 +22,12 @@ namespace W3
 		public static YList<Edge> KruskalSpanningTree([NotNull] LayoutGraph graph, [NotNull] IMapper<Edge, double> cost)
 		{
 			YList<Edge> yList = new YList<Edge>();
-			RXcH partition = new RXcH(graph);
+			NodeDisjointSets partition = new NodeDisjointSets(graph);
 			AddSpanningEdges(LinkedItemEnumerableExtensions.ToYList<Edge>(graph.Edges), cost, partition, yList);
 			return yList;
 		}
 
-		private static void AddSpanningEdges(YList<Edge> edges, IMapper<Edge, double> costs, RXcH partition, YList<Edge> result)
+		private static void AddSpanningEdges(YList<Edge> edges, IMapper<Edge, double> costs, NodeDisjointSets partition, YList<Edge> result)
 		{
 			// Kruskal: edges are taken by rising cost, and an edge is kept only when its ends lie
 			// in different parts of the partition.
@@ -101,7 +101,7 @@ namespace W3
 		public static YList<Edge> SpanningTree([NotNull] LayoutGraph graph)
 		{
 			YList<Edge> yList = new YList<Edge>();
-			RXcH partition = new RXcH(graph);
+			NodeDisjointSets partition = new NodeDisjointSets(graph);
 			foreach (Edge edge in graph.Edges)
 			{
 				Node node = edge.Source;

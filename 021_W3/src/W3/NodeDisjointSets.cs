@@ -7,12 +7,12 @@ namespace W3
     /// A partition of a graph's nodes into disjoint sets (union-find), each node starting in a set
     /// of its own. iXca tells whether two nodes lie in the same set, tXcK joins their sets.
     /// </summary>
-    internal sealed class RXcH
+    internal sealed class NodeDisjointSets
     {
         private readonly Dictionary<Node, Node> parents = new Dictionary<Node, Node>();
         private readonly Dictionary<Node, int> ranks = new Dictionary<Node, int>();
 
-        internal RXcH(LayoutGraph graph)
+        internal NodeDisjointSets(LayoutGraph graph)
         {
             foreach (Node node in graph.Nodes)
             {
