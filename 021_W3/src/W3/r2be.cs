@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (the orthogonal compaction's corner
-// rules b2K4 and c2Bj, and Corner): a path of segments (B2Ba) that corners join. Paths grow by
+// rules b2K4 and DetourShortener, and Corner): a path of segments (B2Ba) that corners join. Paths grow by
 // taking the segments of other paths, and a path's length is a corner's default weight.
 namespace W3
 {

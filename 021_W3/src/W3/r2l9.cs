@@ -96,15 +96,15 @@ namespace W3
             {
                 case 0:
                     dg.a2sx(new z2Ck());
-                    dg.j2sP(new c2Bj());
+                    dg.j2sP(new DetourShortener());
                     break;
                 case 1:
                     dg.a2sx(new I2B7());
-                    dg.j2sP(new c2Bj());
+                    dg.j2sP(new DetourShortener());
                     break;
                 case 2:
                     dg.a2sx(new l2Ca());
-                    dg.j2sP(new c2Bj());
+                    dg.j2sP(new DetourShortener());
                     break;
             }
             IMapper<Node, PointD> resultingnodeCenters = g.CreateNodeDataMap<PointD>();

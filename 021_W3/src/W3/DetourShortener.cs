@@ -6,7 +6,7 @@ namespace W3
 {
 	/// <summary> Shortens chains of segments by replacing detours with a single turn.
 	/// </summary>
-	internal sealed class c2Bj : F2By
+	internal sealed class DetourShortener : F2By
 	{
 		private OrthogonalRepresentation layoutGraph;
 		private AxisSegments horizontalGraph;
