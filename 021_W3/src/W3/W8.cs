@@ -881,7 +881,7 @@ namespace W3
     /// Tree node that wraps a visitor node; parent and children are mapped through the owning MirrorTree,
     /// so the wrapper must be linked to both.
     /// </summary>
-    internal abstract class hgdF : jgdO
+    internal abstract class VisitorTreeNode : jgdO
     {
         protected Tgda NgdC;
 
@@ -1007,10 +1007,10 @@ namespace W3
                 var visitorNode = (Tgda) (node);
                 jgdO treeNode = creator.oNDN();
                 tree.ggW2(visitorNode, treeNode);
-                if (treeNode is hgdF)
+                if (treeNode is VisitorTreeNode)
                 {
-                    ((hgdF) (treeNode)).FgdI(visitorNode);
-                    ((hgdF) (treeNode)).ngd6(tree);
+                    ((VisitorTreeNode) (treeNode)).FgdI(visitorNode);
+                    ((VisitorTreeNode) (treeNode)).ngd6(tree);
                 }
             }
 
@@ -1095,7 +1095,7 @@ namespace W3
     /// <summary>
     /// Group tree node that owns the bundle edges created for its group.
     /// </summary>
-    internal class BundleGroupTreeNode : hgdF
+    internal class BundleGroupTreeNode : VisitorTreeNode
     {
         protected YList<zaldaNia.Layout.Graph.Edge> JgW8;
 
