@@ -475,7 +475,7 @@ namespace W3
       coreLayouter.y2Z5(grid);
       coreLayouter.L2IC(S249());
 
-      OgWK sizeAligner = new OgWK(grid, originalEdges);
+      OrthogonalLayoutStepRunner sizeAligner = new OrthogonalLayoutStepRunner(grid, originalEdges);
       sizeAligner.MgW0(H2zX());
       sizeAligner.Ag22(edgeSlotPartitioning);
       sizeAligner.UgWz(allowSwappings);

@@ -1166,8 +1166,8 @@ namespace W3
 				return true;
 			}
 			// Nodes are fixed when the representation marks them, or when the planarizer of type
-			// OgWK reports them.
-			return T2ZO() is OgWK && ((OgWK) T2ZO()).ogWh().IsFinished(node);
+			// OrthogonalLayoutStepRunner reports them.
+			return T2ZO() is OrthogonalLayoutStepRunner && ((OrthogonalLayoutStepRunner) T2ZO()).ogWh().IsFinished(node);
 		}
 		
 		private int GetExtraLength(Edge edge, OrthogonalRepresentation representation)

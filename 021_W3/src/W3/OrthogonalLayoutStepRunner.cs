@@ -7,7 +7,7 @@ namespace W3 {
   /// <summary>
   /// Runs the steps of the orthogonal layout on a prepared graph.
   /// </summary>
-  internal sealed class OgWK : g2x0, k2hL {
+  internal sealed class OrthogonalLayoutStepRunner : g2x0, k2hL {
     /// <summary>
     /// Holds the graph and decomposition taken from the orthogonal graph; igWp refreshes both
     /// whenever the orthogonal graph is replaced.
@@ -36,7 +36,7 @@ namespace W3 {
     /// <summary>
     /// Convenience Constructor.
     /// </summary>
-    public OgWK(PlanarEmbeddingData leveledGraph, YList<Edge> sortEdgeMapping) {
+    public OrthogonalLayoutStepRunner(PlanarEmbeddingData leveledGraph, YList<Edge> sortEdgeMapping) {
       // Goes through igWp so that graph and decomposition are derived from the same orthogonal
       // graph.
       igWp(leveledGraph);
