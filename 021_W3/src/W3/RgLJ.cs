@@ -10,7 +10,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class RgLJ : aXlL
+    internal class RgLJ : ConstraintCollectingStageBase
     {
         private readonly IMapper<Node, SizeD?> nodeSizes;
 
@@ -1561,12 +1561,12 @@ namespace W3
                     if (!pNwK() && !MNwa()) {
                         movement.Vyd7 = centerX - vyWs.AydM;
                         movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = aXlL.IXlx(centerX, 10000.0);
-                        vyWs.bydx = aXlL.IXlx(centerY, 10000.0);
+                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 } else {
-                    double width = aXlL.IXlx(bounds.Width, 10000.0);
-                    double height = aXlL.IXlx(bounds.Height, 10000.0);
+                    double width = ConstraintCollectingStageBase.IXlx(bounds.Width, 10000.0);
+                    double height = ConstraintCollectingStageBase.IXlx(bounds.Height, 10000.0);
                     if (!MNwa()) {
                         SyWZ = new SizeD(width, height);
                         vyWs.RydP = width;
@@ -1577,8 +1577,8 @@ namespace W3
                         double centerY = bounds.Y + height / 2;
                         movement.Vyd7 = centerX - vyWs.AydM;
                         movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = aXlL.IXlx(centerX, 10000.0);
-                        vyWs.bydx = aXlL.IXlx(centerY, 10000.0);
+                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 }
             }
@@ -1610,7 +1610,7 @@ namespace W3
                 double dy1 = second.Y - first.Y;
                 double dx2 = third.X - second.X;
                 double dy2 = third.Y - second.Y;
-                double norm = aXlL.IXlx(Math.Sqrt((dx1 * dx1 + dy1 * dy1) * (dx2 * dx2 + dy2 * dy2)), 1000.0);
+                double norm = ConstraintCollectingStageBase.IXlx(Math.Sqrt((dx1 * dx1 + dy1 * dy1) * (dx2 * dx2 + dy2 * dy2)), 1000.0);
                 double direction = (dx1 * dx2 + dy1 * dy2) / norm;
                 // A norm of zero means the node stood still, so no adjustment is made. The
                 // direction is still stored.

@@ -11,7 +11,7 @@ namespace W3
 	/// <summary>
 	/// Layout stage that wraps every node of the graph and arranges them according to the collected constraints.
 	/// </summary>
-	internal class CXla : aXlL
+	internal class CXla : ConstraintCollectingStageBase
 	{
 		/// <summary>
 		/// Data key for the weights of the nodes of the <code>LayoutGraph</code>.
@@ -60,7 +60,7 @@ namespace W3
 		/// <summary>
 		/// This method has to be called after all constraint factories passed to this algorithm have modified their constraint.
 		/// </summary>
-		/// <seealso cref="aXlL.dNr6()"/>
+		/// <seealso cref="ConstraintCollectingStageBase.dNr6()"/>
 		public override void dNr6()
 		{
 			W3e<TXuR> nodeLayouts = new W3e<TXuR>();
@@ -161,12 +161,12 @@ namespace W3
 			public override void CNwj(RectD rect)
 			{
 				// Adaptations to internal fixpoint representation
-				double width = aXlL.IXlx(rect.Width, 10000);
+				double width = ConstraintCollectingStageBase.IXlx(rect.Width, 10000);
 				// The width is rounded first because the horizontal center is computed from the
 				// rounded width.
-				double height = aXlL.IXlx(rect.Height, 10000);
-				double cx = aXlL.IXlx(rect.X + width / 2, 10000);
-				double cy = aXlL.IXlx(rect.Y + rect.Height / 2, 10000);
+				double height = ConstraintCollectingStageBase.IXlx(rect.Height, 10000);
+				double cx = ConstraintCollectingStageBase.IXlx(rect.X + width / 2, 10000);
+				double cy = ConstraintCollectingStageBase.IXlx(rect.Y + rect.Height / 2, 10000);
 
 				// The size is written only when xXlz holds and MNwa does not; otherwise the node
 				// keeps its size.

@@ -15,7 +15,7 @@ namespace W3
 	/// <summary>
 	/// Base class for layout stages that collect constraints for the nodes of a graph and arrange them accordingly.
 	/// </summary>
-	internal abstract class aXlL : jXue
+	internal abstract class ConstraintCollectingStageBase : jXue
 	{
 		/// <summary>
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in
@@ -46,7 +46,7 @@ namespace W3
 		/// <param name="graph">the graph to arrange.</param>
 		/// <param name="centers">the initial center of each node.</param>
 		/// <param name="groupFlags">the flag that is passed on for each group node, may be <c>null</c>.</param>
-		protected aXlL(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
+		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
 			RXlD = new W3e<CXlN>();
 			wrappers = new i34<Node, XXu5>();
@@ -633,9 +633,9 @@ namespace W3
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			public AlignmentConstraint(aXlL owner, YList<Node> nodes, ConstraintOrientation orientation)
+			public AlignmentConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, ConstraintOrientation orientation)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -659,9 +659,9 @@ namespace W3
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
 			private readonly double offset;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			public OffsetAlignmentConstraint(aXlL owner, YList<Node> nodes, ConstraintOrientation orientation, double offset)
+			public OffsetAlignmentConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, ConstraintOrientation orientation, double offset)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -685,9 +685,9 @@ namespace W3
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal OrderConstraint(aXlL owner, YList<Node> nodes, ConstraintOrientation orientation)
+			internal OrderConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, ConstraintOrientation orientation)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -711,9 +711,9 @@ namespace W3
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
 			private readonly double minDistance;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal DistanceOrderConstraint(aXlL owner, YList<Node> nodes, ConstraintOrientation orientation, double minDistance)
+			internal DistanceOrderConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, ConstraintOrientation orientation, double minDistance)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -737,9 +737,9 @@ namespace W3
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal EqualDistanceConstraint(aXlL owner, YList<Node> nodes, ConstraintOrientation orientation)
+			internal EqualDistanceConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, ConstraintOrientation orientation)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -762,9 +762,9 @@ namespace W3
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal RelativePositionConstraint(aXlL owner, YList<Node> nodes, ConstraintOrientation orientation)
+			internal RelativePositionConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, ConstraintOrientation orientation)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -843,9 +843,9 @@ namespace W3
 		{
 			private readonly YList<Edge> edges;
 			private readonly IMapper<Edge, double?> preferredOrientations;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal EdgeDirectionConstraint(aXlL owner, YList<Edge> edges, IMapper<Edge, double?> preferredOrientations)
+			internal EdgeDirectionConstraint(ConstraintCollectingStageBase owner, YList<Edge> edges, IMapper<Edge, double?> preferredOrientations)
 			{
 				this.owner = owner;
 				this.edges = edges;
@@ -901,9 +901,9 @@ namespace W3
 			private readonly YList<Node> secondNodes;
 			private readonly ConstraintOrientation orientation;
 			private readonly double minDistance;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal SeparationConstraint(aXlL owner, YList<Node> firstNodes, YList<Node> secondNodes, ConstraintOrientation orientation, double minDistance)
+			internal SeparationConstraint(ConstraintCollectingStageBase owner, YList<Node> firstNodes, YList<Node> secondNodes, ConstraintOrientation orientation, double minDistance)
 			{
 				this.owner = owner;
 				this.firstNodes = firstNodes;
@@ -931,9 +931,9 @@ namespace W3
 			private readonly double x;
 			private readonly double width;
 			private readonly double height;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal AreaConstraint(aXlL owner, YList<Node> nodes, double y, double x, double width, double height)
+			internal AreaConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, double y, double x, double width, double height)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -960,9 +960,9 @@ namespace W3
 			private readonly YList<Node> nodes;
 			private readonly double x;
 			private readonly double y;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal PositionConstraint(aXlL owner, YList<Node> nodes, double x, double y)
+			internal PositionConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes, double x, double y)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -1015,9 +1015,9 @@ namespace W3
 		private sealed class SameLayerConstraint : CXlN
 		{
 			private readonly YList<Node> nodes;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			internal SameLayerConstraint(aXlL owner, YList<Node> nodes)
+			internal SameLayerConstraint(ConstraintCollectingStageBase owner, YList<Node> nodes)
 			{
 				this.owner = owner;
 				this.nodes = nodes;
@@ -1041,9 +1041,9 @@ namespace W3
 			private readonly Node second;
 			private readonly double minDistance;
 			private readonly ConstraintOrientation orientation;
-			private readonly aXlL owner;
+			private readonly ConstraintCollectingStageBase owner;
 
-			public SequenceConstraint(aXlL owner, Node first, Node second, double minDistance, ConstraintOrientation orientation)
+			public SequenceConstraint(ConstraintCollectingStageBase owner, Node first, Node second, double minDistance, ConstraintOrientation orientation)
 			{
 				this.owner = owner;
 				this.first = first;
