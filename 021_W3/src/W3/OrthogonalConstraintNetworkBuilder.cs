@@ -77,7 +77,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			case 3:
 				return new P2ny();
 			case 2:
-				return new z2Uw(g29U);
+				return new RoutingNodeGridPlacer(g29U);
 			case 1:
 				return new FixedSizeNodeInfo(g29U, groupingData);
 			case 4:

@@ -3,12 +3,12 @@ namespace W3
 	/// <summary>
 	/// Places each routing node in a grid cell derived from the counts on its four sides.
 	/// </summary>
-	internal sealed class z2Uw : G2HK
+	internal sealed class RoutingNodeGridPlacer : G2HK
 	{
 		private OrthogonalRepresentation routingData;
-		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, z2Uw.GridCell> cells;
+		private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, RoutingNodeGridPlacer.GridCell> cells;
 		private readonly int gridSpacing;
-		public z2Uw(int spacing)
+		public RoutingNodeGridPlacer(int spacing)
 		{
 			gridSpacing = spacing;
 		}
@@ -16,7 +16,7 @@ namespace W3
 		public void eNiT(OrthogonalRepresentation data)
 		{
 			routingData = data;
-			cells = data.GetGraph().CreateNodeDataMap<z2Uw.GridCell>();
+			cells = data.GetGraph().CreateNodeDataMap<RoutingNodeGridPlacer.GridCell>();
 			foreach (zaldaNia.Layout.Graph.Node node in data.GetGraph().Nodes)
 			{
 				if (data.IsOriginal(node))
@@ -40,7 +40,7 @@ namespace W3
 							column--;
 						}
 					}
-					cells[node] = new z2Uw.GridCell(column, row);
+					cells[node] = new RoutingNodeGridPlacer.GridCell(column, row);
 					// Centres the node in its cell; with spacing 10 the cell (2, 3) gives (25,
 					// 35).
 					node.Layout.SetSize(column * gridSpacing + gridSpacing / 2, row * gridSpacing + gridSpacing / 2);
@@ -100,7 +100,7 @@ namespace W3
 
 		public void Dispose()
 		{
-			routingData.GetGraph().DisposeDataMap<z2Uw.GridCell>(cells);
+			routingData.GetGraph().DisposeDataMap<RoutingNodeGridPlacer.GridCell>(cells);
 		}
 
 		private sealed class GridCell
