@@ -47,7 +47,7 @@ namespace W3
 
 		private double gravityStrength;
 		private wg53<LydL> grid;
-		private O1E timer;
+		private LayoutStopwatch timer;
 		private LayoutAbortController abortController;
 		private double attractionFactor;
 		private double repulsionFactor;
@@ -357,7 +357,7 @@ namespace W3
 					{
 						// Without QgNj, running out of time or being aborted ends the loop. With
 						// QgNj, TgL6 is told instead and IsFinished decides when to stop.
-						if (timer.f1l() > maximumDuration || abortController.Check())
+						if (timer.ElapsedMilliseconds() > maximumDuration || abortController.Check())
 						{
 							if (QgNj == null)
 							{
@@ -808,7 +808,7 @@ namespace W3
 			}
 
 			graph = layoutGraph;
-			timer = new O1E();
+			timer = new LayoutStopwatch();
 			nodeCount = layoutGraph.Nodes.Count;
 			nodeInfos = new LydL[nodeCount];
 			// Example: 400 nodes give 1 + 250 = 251 moves between checks, which is less than one

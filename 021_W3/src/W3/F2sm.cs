@@ -14,7 +14,7 @@ namespace W3
 		private OrthogonalRepresentation layoutData;
 		private F2By preprocessor;
 		private F2B5 solver;
-		private readonly O1E timer;
+		private readonly LayoutStopwatch timer;
 		private DateTime startTime;
 		private LayoutAbortController abortController;
 		private bool randomRestarts;
@@ -28,7 +28,7 @@ namespace W3
 
 		public F2sm()
 		{
-			timer = new O1E();
+			timer = new LayoutStopwatch();
 		}
 
 		public long C2sl()
@@ -96,7 +96,7 @@ namespace W3
 			// The graph's abort controller is read once and is consulted before every optional
 			// phase.
 			abortController = layoutData.GetGraph().Context.LayoutAbortController;
-			timer.F11();
+			timer.Restart();
 			SetConstructionTime(0);
 			SetPreprocessingTime(0);
 			SetSolvingTime(0);
@@ -149,8 +149,8 @@ namespace W3
 			// r26y releases the segments.
 			AxisSegments horizontal = new AxisSegments(0, layoutData);
 			AxisSegments vertical = new AxisSegments(1, layoutData);
-			SetConstructionTime(t2sv() + (int)timer.f1l());
-			timer.F11();
+			SetConstructionTime(t2sv() + (int)timer.ElapsedMilliseconds());
+			timer.Restart();
 			if (preprocessor != null)
 			{
 				// Only this preprocessor type is given the random source, so only it varies
@@ -160,8 +160,8 @@ namespace W3
 					(preprocessor as b2K4).J2bE(random);
 				}
 				preprocessor.kNDd(layoutData, horizontal, vertical);
-				SetPreprocessingTime(g2sH() + (int)timer.f1l());
-				timer.F11();
+				SetPreprocessingTime(g2sH() + (int)timer.ElapsedMilliseconds());
+				timer.Restart();
 			}
 			// When the budget is exhausted, z2Ck replaces the configured solver so that
 			// coordinates still get assigned.
@@ -173,8 +173,8 @@ namespace W3
 			{
 				new z2Ck().vNiU(layoutData, horizontal, vertical);
 			}
-			SetSolvingTime(P2s9() + (int)timer.f1l());
-			timer.F11();
+			SetSolvingTime(P2s9() + (int)timer.ElapsedMilliseconds());
+			timer.Restart();
 			// Mode 3 turns improvement off.
 			if (y2sr() != 3 && CanContinue(layoutData.GetGraph()))
 			{
@@ -192,7 +192,7 @@ namespace W3
 				}
 				improver.e2B8(y2sr());
 				improver.vNiU(layoutData, horizontal, vertical);
-				SetImprovementTime(S2sq() + (int)timer.f1l());
+				SetImprovementTime(S2sq() + (int)timer.ElapsedMilliseconds());
 			}
 			// The candidate copies coordinates first, because r26y drops the node-to-segment map
 			// it reads from.

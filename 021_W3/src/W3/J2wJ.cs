@@ -17,7 +17,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
     private IMapper<Edge, bool> edgeFlagsD;
     private YList<Edge> addedEdges;
     private bool postProcessingEnabled;
-    private readonly O1E timer = new O1E();
+    private readonly LayoutStopwatch timer = new LayoutStopwatch();
     private DateTime startTime;
     private LayoutAbortController abortController;
     private bool extendedSearch;
@@ -230,7 +230,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
 
         x2T7 edgeRouter = new x2T7(layoutGraph, edgeWeights, edgeFlagsB);
         edgeRouter.q2TX();
-        timer.F11();
+        timer.Restart();
         O2ww solver = new R2Jb();
         // The solver only gets the extended-search flag and search parameter while time remains.
         // Otherwise extended search is forced off.
@@ -247,7 +247,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         solver.vNSK(edgeInfo);
         solver.JNS9(edgeFlagsB);
         solver.cNit(planarInformation);
-        SetFirstPhaseTime((int)timer.f1l());
+        SetFirstPhaseTime((int)timer.ElapsedMilliseconds());
         YList<Edge> directEdges = new YList<Edge>();
         YList<Edge> remainingEdges = new YList<Edge>();
         enumerator = solver.vNiq().GetEnumerator();
@@ -281,7 +281,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         planarInformation.AddListener(component);
         Node endNode = solver.TNSd();
         Node startNode = solver.rNiz();
-        timer.F11();
+        timer.Restart();
         FacePathFinder edgeInserter = new FacePathFinder(planarInformation, edgeInfo, startNode, endNode);
         edgeInserter.ForbiddenEdges = edgeFlagsB;
         edgeInserter.RequiredEdges = originalEdges;
@@ -315,15 +315,15 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         optimizer.SetEdgeCosts(Mappers.FromDelegate(new DataGetter<Edge, int>(edge => originalEdges[edge] ? 1 : planarInformation.GetSecondaryWeight(edge) + 10), null));
         optimizer.RouteEdges(directEdges);
         SetDirectEdgeCount(directEdges.Count);
-        SetSecondPhaseTime((int)timer.f1l());
-        timer.F11();
+        SetSecondPhaseTime((int)timer.ElapsedMilliseconds());
+        timer.Restart();
         // The optional improvement runs only when it is enabled and the time check passes.
         if (HasTimeLeft(layoutGraph) && postProcessingEnabled)
         {
             optimizer.ReduceCrossings(A2wq(), freeEdges);
         }
 
-        SetThirdPhaseTime((int)timer.f1l());
+        SetThirdPhaseTime((int)timer.ElapsedMilliseconds());
         planarInformation.NormalizeFaces();
         // Marked edges are removed only after NormalizeFaces, and the component is unregistered last.
         RemoveMarkedEdges(markedEdges, originalEdges);

@@ -17,7 +17,7 @@ namespace W3 {
     /// </summary>
     internal sealed class LouvainModularityClustering {
         private double stopDurationMillis;
-        private O1E timer;
+        private LayoutStopwatch timer;
 
         internal static readonly NodeDataKey<NodeAggregationInfo> NodeAggregationInfoKey = bXdP.CXdi;
 
@@ -255,7 +255,7 @@ namespace W3 {
             }
 
             internal void Run() {
-                owner.timer = new O1E();
+                owner.timer = new LayoutStopwatch();
                 LayoutAbortController abortController = graph.Context.LayoutAbortController;
                 bool improved = true;
                 while (improved) {
@@ -314,7 +314,7 @@ namespace W3 {
                                 moved = true;
                             }
 
-                            if (owner.timer.f1l() > owner.stopDurationMillis) {
+                            if (owner.timer.ElapsedMilliseconds() > owner.stopDurationMillis) {
                                 break;
                             }
 
@@ -324,7 +324,7 @@ namespace W3 {
                         }
 
                         improved = moved | improved;
-                        if (owner.timer.f1l() > owner.stopDurationMillis || abortController.Check()) {
+                        if (owner.timer.ElapsedMilliseconds() > owner.stopDurationMillis || abortController.Check()) {
                             break;
                         }
 

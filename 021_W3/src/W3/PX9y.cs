@@ -33,7 +33,7 @@ namespace W3
         internal class Statistics
         {
             private string time;
-            private readonly O1E timer;
+            private readonly LayoutStopwatch timer;
             internal int Relabels;
             internal int Pushes;
             internal int Inspections;
@@ -41,7 +41,7 @@ namespace W3
             internal int Gaps;
             internal Statistics()
             {
-                timer = new O1E();
+                timer = new LayoutStopwatch();
             }
             public void Start()
             {
@@ -52,7 +52,7 @@ namespace W3
                 Gaps = 0;
                 time = "0";
                 timer.Start();
-                timer.F11();
+                timer.Restart();
             }
             public void Stop()
             {

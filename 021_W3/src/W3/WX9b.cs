@@ -23,13 +23,13 @@ namespace W3
         private class Statistics
         {
             private string time;
-            private readonly O1E timer;
+            private readonly LayoutStopwatch timer;
             internal int Scalings;
             internal int Augmentations;
             internal int ExtractMins;
             internal Statistics()
             {
-                timer = new O1E();
+                timer = new LayoutStopwatch();
             }
             public void Start()
             {
@@ -38,7 +38,7 @@ namespace W3
                 ExtractMins = 0;
                 time = "0";
                 timer.Start();
-                timer.F11();
+                timer.Restart();
             }
             public void Stop()
             {

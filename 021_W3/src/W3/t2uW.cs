@@ -848,7 +848,7 @@ namespace W3
 		private class FlowStatistics
 		{
 			private string time;
-			private readonly O1E timer;
+			private readonly LayoutStopwatch timer;
 
 			internal int Scalings;
 			internal int Augmentations;
@@ -856,7 +856,7 @@ namespace W3
 
 			internal FlowStatistics()
 			{
-				timer   = new O1E();
+				timer   = new LayoutStopwatch();
 			}
 
 			public void Start()
@@ -866,7 +866,7 @@ namespace W3
 				ExtractMins = 0;
 				time = "0";
 				timer.Start();
-				timer.F11();
+				timer.Restart();
 			}
 
 			public void Stop()

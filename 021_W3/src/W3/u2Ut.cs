@@ -571,11 +571,11 @@ namespace W3
 
 		protected override double JNSC(zaldaNia.Layout.Graph.LayoutGraph network,int supply,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,zaldaNia.Layout.Graph.Node[] terminals,System.Collections.Generic.List<SharedCapacityEdges> networkEdges,System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> cycles,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames)
 		{
-			O1E measurement = new O1E();
+			LayoutStopwatch measurement = new LayoutStopwatch();
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> flows = network.CreateEdgeDataMap<int>();
 			double cost = -1.0;
 			cost = T2an.XNSc(network,terminals[0],terminals[1],costs,flows,supply,networkEdges,cycles,s2aj,k2aw);
-			measurement.F11();
+			measurement.Restart();
 			foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
 			{
 				zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);

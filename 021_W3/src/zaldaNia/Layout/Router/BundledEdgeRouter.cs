@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Router {
     public class BundledEdgeRouter: LayoutStageBase {
         private const double Epsilon = 1e-06;
 
-        private O1E stopWatch;
+        private LayoutStopwatch stopWatch;
         private MutablePoint[][] StepPositions;
         private int[][] AdjacencyList;
         private readonly EdgeBundling edgeBundling;
@@ -127,7 +127,7 @@ namespace zaldaNia.Layout.Router {
                 edgeLengths[j] = GetEdgeLength(source, target);
             }
 
-            stopWatch = new O1E();
+            stopWatch = new LayoutStopwatch();
             var abortController = graph.Context.LayoutAbortController;
 
             SubdivideEdges(numberOfSubdivisionPoints, sourcePositions, targetPositions);
@@ -164,12 +164,12 @@ namespace zaldaNia.Layout.Router {
                     // The stop duration and the abort controller are checked after each iteration
                     // and again after each round. The points reached so far are kept when the run
                     // stops.
-                    if(stopWatch.f1l() > stopDurationMillis || abortController.Check()) {
+                    if(stopWatch.ElapsedMilliseconds() > stopDurationMillis || abortController.Check()) {
                         break;
                     }
                 }
 
-                if(stopWatch.f1l() > stopDurationMillis || abortController.Check()) {
+                if(stopWatch.ElapsedMilliseconds() > stopDurationMillis || abortController.Check()) {
                     break;
                 }
 
@@ -379,7 +379,7 @@ namespace zaldaNia.Layout.Router {
                 Edge edge1 = edges[i];
                 // Pairing is quadratic, so it may use only 80% of the stop duration, leaving time
                 // for the force iterations. Edges not reached keep fewer partners.
-                if(stopWatch.f1l() > stopDurationMillis * 0.8 || abortController.Check()) {
+                if(stopWatch.ElapsedMilliseconds() > stopDurationMillis * 0.8 || abortController.Check()) {
                     break;
                 }
                 for(var j = i + 1; j < edges.Length; j++) {

@@ -7,8 +7,8 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  /// <summary>A timer that runs from its creation; F11 starts it again from zero.</summary>
-  internal partial class O1E
+  /// <summary>A timer that runs from its creation; Restart starts it again from zero.</summary>
+  internal partial class LayoutStopwatch
   {
     private readonly System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
 
@@ -16,10 +16,10 @@ namespace W3
     public void Start() => watch.Start();
 
     /// <summary>Starts again from zero.</summary>
-    public void F11() => watch.Restart();
+    public void Restart() => watch.Restart();
 
-    /// <summary>The milliseconds since creation or the last F11.</summary>
-    public long f1l() => watch.ElapsedMilliseconds;
+    /// <summary>The milliseconds since creation or the last Restart.</summary>
+    public long ElapsedMilliseconds() => watch.ElapsedMilliseconds;
 
     public override string ToString() => watch.ElapsedMilliseconds + " ms";
   }
