@@ -74,7 +74,7 @@ namespace W3
 
         /// <summary>
         /// Joins the neighbours on one side of item to the neighbours on one side of this node
-        /// through e2Qf.S2QC, then removes item from its list. When itemSide equals side, item is
+        /// through PlanarEmbedder.S2QC, then removes item from its list. When itemSide equals side, item is
         /// flipped through y2Q5 first.
         /// </summary>
         internal K2oY A2Go (w2Q7 item, int itemSide, int side)
@@ -90,7 +90,7 @@ namespace W3
             // then handed back on the side where the neighbour now meets this node.
             K2oY pending = ownNeighbor.P2o5();
             int ownNeighborSide = ownNeighbor.G2oX (ownEdge, side ^ 1);
-            K2oY result = e2Qf.S2QC (itemNeighbor, ownNeighbor, itemNeighborSide, ownNeighborSide);
+            K2oY result = PlanarEmbedder.S2QC (itemNeighbor, ownNeighbor, itemNeighborSide, ownNeighborSide);
             if (pending != null)
             {
                 if (ownNeighborSide == 0) ownNeighbor.s2oL (pending);

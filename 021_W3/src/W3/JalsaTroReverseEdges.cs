@@ -13,7 +13,7 @@ namespace W3
 	/// the borders of what is already placed, fixes orientation, then puts the real edges back into
 	/// the graph in the embedded order.
 	/// </summary>
-	internal class  e2Qf:M2iR
+	internal class  PlanarEmbedder:M2iR
 	{
 		internal PlanarizationInfo data;
 		internal LayoutGraph inputGraph;
@@ -27,13 +27,13 @@ namespace W3
 		
 		
 		
-		public  e2Qf():this((I2r6) new H2ir())
+		public  PlanarEmbedder():this((I2r6) new H2ir())
 		{
 		}
 		
 		
 		
-		internal  e2Qf(I2r6 a)
+		internal  PlanarEmbedder(I2r6 a)
 		{
 			// Index 0 and 1 hold the edges collected on each of the two sides walked while an edge
 			// is being embedded.

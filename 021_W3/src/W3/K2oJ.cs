@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers: the ordered list of embedding edges
-// around a node of the planar embedder (e2Qf), with a cursor over it.
+// around a node of the planar embedder (PlanarEmbedder), with a cursor over it.
 namespace W3
 {
   using System.Collections.Generic;

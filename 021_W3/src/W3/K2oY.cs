@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers and subclasses: an edge of the planar
-// embedder (e2Qf) between two of its nodes (T2r4), carrying the real graph edges it stands for.
+// embedder (PlanarEmbedder) between two of its nodes (T2r4), carrying the real graph edges it stands for.
 namespace W3
 {
   using zaldaNia.Layout.Graph;

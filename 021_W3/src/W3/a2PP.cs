@@ -12,10 +12,10 @@ namespace W3 {
     /// <summary>
     /// The embedder that does the actual work.
     /// </summary>
-    internal e2Qf embedder;
+    internal PlanarEmbedder embedder;
     
     public PlanaritySimplifier(){
-      this.embedder = new e2Qf();
+      this.embedder = new PlanarEmbedder();
     }
     
     /// <summary>

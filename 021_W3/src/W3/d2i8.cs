@@ -2,7 +2,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 namespace W3
 {
-	internal class d2i8 : e2Qf
+	internal class d2i8 : PlanarEmbedder
 	{
 		internal int[] r2iO;
 		public d2i8()
@@ -145,12 +145,12 @@ namespace W3
 										// side 1 open.
 										if (lengths[0] >= lengths[1])
 										{
-											e2Qf.V2QB(current, separator, 0, separatorSide);
+											PlanarEmbedder.V2QB(current, separator, 0, separatorSide);
 											closed[0] = true;
 										}
 										else
 										{
-											edge = separator.x2oW(e2Qf.V2QB(anchor, separator, anchorSide, separatorSide ^ 1));
+											edge = separator.x2oW(PlanarEmbedder.V2QB(anchor, separator, anchorSide, separatorSide ^ 1));
 											closed[1] = true;
 										}
 									}
@@ -164,12 +164,12 @@ namespace W3
 									else
 									{
 										closed[1] = true;
-										edge = separator.x2oW(e2Qf.V2QB(anchor, separator, anchorSide, separatorSide ^ 1));
+										edge = separator.x2oW(PlanarEmbedder.V2QB(anchor, separator, anchorSide, separatorSide ^ 1));
 									}
 								}
 								else
 								{
-									edge = e2Qf.V2QB(anchor, found, anchorSide, found.G2oX(edge, dir ^ 1));
+									edge = PlanarEmbedder.V2QB(anchor, found, anchorSide, found.G2oX(edge, dir ^ 1));
 								}
 								separator = found;
 								separatorSide = found.G2oX(edge, dir ^ 1);
@@ -184,7 +184,7 @@ namespace W3
 									// pass without a final separator end the outer loop.
 									hits++;
 									closed[dir] = true;
-									e2Qf.V2QB(anchor, item, anchorSide, component.G2oX(edge, 1 ^ side));
+									PlanarEmbedder.V2QB(anchor, item, anchorSide, component.G2oX(edge, 1 ^ side));
 									lengths[dir] = 0;
 									touched = true;
 									// After closing this side, the inner loop keeps walking only
@@ -223,7 +223,7 @@ namespace W3
 											{
 												if (dir == 1 && !closed[0])
 												{
-													e2Qf.V2QB(current, separator, 0, separatorSide);
+													PlanarEmbedder.V2QB(current, separator, 0, separatorSide);
 												}
 												if (!closed[dir ^ 1])
 												{
