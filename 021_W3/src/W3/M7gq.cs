@@ -18,7 +18,7 @@ namespace W3
         /// </summary>
         private static readonly double Sqrt2 = Math.Sqrt(2.0);
 
-        private readonly L7KC sameLayerRouter;
+        private readonly SameLayerEdgeSupport sameLayerRouter;
 
         private readonly GroupingSupport groupHandler;
 
@@ -85,7 +85,7 @@ namespace W3
         /// </summary>
         private LayoutGrid.Row previousRow;
 
-        internal M7gq(L7KC sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, GridPortSupport snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
+        internal M7gq(SameLayerEdgeSupport sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, GridPortSupport snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
         {
             sideProxies = new List<Node>();
             sameLayerSideProxies = new List<Node>();

@@ -444,7 +444,7 @@ namespace W3 {
         /// neighbour, then inserts the nodes straight next to the neighbour in its layer and hands
         /// their edges to sles. It must run after Tg4b, which fills immediateSchemes.
         /// </summary>
-        internal void tg4a(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, L7KC sles) {
+        internal void tg4a(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, SameLayerEdgeSupport sles) {
             if (!hasCandidates || immediateSchemes.Count == 0) {
                 return;
             }
@@ -871,7 +871,7 @@ namespace W3 {
             /// incoming side. sles is used only in that case, so a null sles is fine when Immediate
             /// is false.
             /// </summary>
-            private void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, L7KC sles, bool isNextStep) {
+            private void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, SameLayerEdgeSupport sles, bool isNextStep) {
                 YList<Node> yList = isNextStep ? CommonOutgoing : CommonIncoming;
                 if (yList.Count == 0) {
                     return;
@@ -903,7 +903,7 @@ namespace W3 {
                 AssignToOpenLayer(graph, false);
             }
             
-            internal void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, L7KC sles) {
+            internal void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, SameLayerEdgeSupport sles) {
                 AssignToOwnLayer(graph, layers, sles, true);
                 AssignToOwnLayer(graph, layers, sles, false);
             }

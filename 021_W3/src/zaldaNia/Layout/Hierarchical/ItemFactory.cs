@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
     private W3.BendNodeHelper swimLaneDescriptor;
     private W3.I7OM profile;
-    private W3.L7KC crossingMinimization;
+    private W3.SameLayerEdgeSupport crossingMinimization;
     private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
     private readonly IMapper<Edge, LayoutPortCandidate> targetPortCandidateMap;
@@ -150,7 +150,7 @@ namespace zaldaNia.Layout.Hierarchical
       componentSupport = support;
     }
 
-    internal void SetCrossingMinimization(W3.L7KC stage)
+    internal void SetCrossingMinimization(W3.SameLayerEdgeSupport stage)
     {
       crossingMinimization = stage;
     }

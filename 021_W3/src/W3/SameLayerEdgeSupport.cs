@@ -7,7 +7,7 @@ using zaldaNia.Layout.Hierarchical;
 using zaldaNia.Utils;
 
 namespace W3 {
-	internal class L7KC {
+	internal class SameLayerEdgeSupport {
 		private readonly GridPortSupport coordinateHelper;
 		private readonly HierarchicalEdgeLabelHandler labelHelper;
 		private readonly HierarchicalLayoutContext context;
@@ -16,7 +16,7 @@ namespace W3 {
 		private readonly YList<Edge> sameLayerEdges;
 		private double minimumEdgeDistance = 10;
 
-		public L7KC(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, V7Hm components) {
+		public SameLayerEdgeSupport(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, V7Hm components) {
 			coordinateHelper = helper;
 			labelHelper = labels;
 			sameLayerEdges = new YList<Edge>();
