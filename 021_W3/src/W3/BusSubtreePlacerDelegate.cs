@@ -13,7 +13,7 @@ namespace W3 {
 	internal sealed class BusSubtreePlacerDelegate : Lf4 {
 		internal double spacing = 20;
 
-		public BusSubtreePlacerDelegate([CanBeNull] Lf4.B5lp modificationMatrix = null) : base(modificationMatrix ?? Lf4.B5lp.X5lC) {
+		public BusSubtreePlacerDelegate([CanBeNull] Lf4.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? Lf4.PlacerMatrix.X5lC) {
 		}
 
 		/// <summary>

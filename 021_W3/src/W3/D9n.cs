@@ -69,7 +69,7 @@ namespace W3
       private readonly Edge edge;
       private readonly PointD sourcePoint;
 
-      internal d53i(Lf4.B5lp matrix, Edge edge, D0e cursor) : base(cursor)
+      internal d53i(Lf4.PlacerMatrix matrix, Edge edge, D0e cursor) : base(cursor)
       {
         this.edge = edge;
         edge.ClearBends();

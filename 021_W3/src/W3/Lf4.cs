@@ -56,7 +56,7 @@ namespace W3
     internal partial class e5lw
     {
     }
-    internal partial class B5lp
+    internal partial class PlacerMatrix
     {
     }
     internal partial class A5um
@@ -64,7 +64,7 @@ namespace W3
     }
 
     /// <summary>The matrix that turns or mirrors the placer's own frame into the layout's.</summary>
-    internal B5lp V03;
+    internal PlacerMatrix V03;
 
     /// <summary>The graph, the shape providers and the shapes of the subtree being placed.</summary>
     internal LayoutGraph S0Y;
@@ -72,13 +72,13 @@ namespace W3
     internal IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider;
     internal IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider;
 
-    protected Lf4(B5lp modificationMatrix)
+    protected Lf4(PlacerMatrix modificationMatrix)
     {
       // No matrix means no turn or mirror.
-      V03 = modificationMatrix ?? B5lp.X5lC;
+      V03 = modificationMatrix ?? PlacerMatrix.X5lC;
     }
 
-    internal B5lp j01
+    internal PlacerMatrix j01
     {
       get { return V03; }
       set { V03 = value; }
@@ -138,7 +138,7 @@ namespace W3
     }
 
     /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
-    internal static PointD x0m(B5lp matrix, PointD point)
+    internal static PointD x0m(PlacerMatrix matrix, PointD point)
     {
       A5um transformed = A5um.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
       return new PointD(transformed.I5uE(0), transformed.I5uE(1));
@@ -147,23 +147,23 @@ namespace W3
     /// <summary>
     /// A turn or mirror as a matrix for row vectors (v * M); the inverse of each is its transpose.
     /// </summary>
-    internal partial class B5lp : MatrixMath.Matrix
+    internal partial class PlacerMatrix : MatrixMath.Matrix
     {
-      internal static readonly B5lp X5lC = new B5lp(1, 0, 0, 1);
+      internal static readonly PlacerMatrix X5lC = new PlacerMatrix(1, 0, 0, 1);
 
-      internal B5lp(double m00, double m01, double m10, double m11) : base(m00, m01, m10, m11)
+      internal PlacerMatrix(double m00, double m01, double m10, double m11) : base(m00, m01, m10, m11)
       {
       }
 
-      internal B5lp z5l6()
+      internal PlacerMatrix z5l6()
       {
-        return new B5lp(Get(0, 0), Get(1, 0), Get(0, 1), Get(1, 1));
+        return new PlacerMatrix(Get(0, 0), Get(1, 0), Get(0, 1), Get(1, 1));
       }
 
-      internal static B5lp r5lf(SubtreeTransform transform)
+      internal static PlacerMatrix r5lf(SubtreeTransform transform)
       {
         MatrixMath.Matrix m = MatrixMath.Matrix.FromTransform(transform);
-        return new B5lp(m.Get(0, 0), m.Get(0, 1), m.Get(1, 0), m.Get(1, 1));
+        return new PlacerMatrix(m.Get(0, 0), m.Get(0, 1), m.Get(1, 0), m.Get(1, 1));
       }
     }
 
@@ -305,7 +305,7 @@ namespace W3
         return index == 0 ? x : y;
       }
 
-      internal A5um C5u3(B5lp matrix)
+      internal A5um C5u3(PlacerMatrix matrix)
       {
         return new A5um(x * matrix.Get(0, 0) + y * matrix.Get(1, 0), x * matrix.Get(0, 1) + y * matrix.Get(1, 1));
       }
@@ -371,7 +371,7 @@ namespace W3
       return Turn(direction, V03);
     }
 
-    private static ParentConnectorDirection Turn(ParentConnectorDirection direction, B5lp matrix)
+    private static ParentConnectorDirection Turn(ParentConnectorDirection direction, PlacerMatrix matrix)
     {
       A5um vector;
       switch (direction)

@@ -13,11 +13,11 @@ namespace W3 {
 	internal sealed class TransformedSubtreeShape {
 		private readonly SubtreeShape originalShape;
 
-		private readonly Lf4.B5lp modificationMatrix;
+		private readonly Lf4.PlacerMatrix modificationMatrix;
 
 		private readonly SubtreeShape shape;
 
-		internal TransformedSubtreeShape(Lf4.B5lp modificationMatrix, SubtreeShape originalShape) {
+		internal TransformedSubtreeShape(Lf4.PlacerMatrix modificationMatrix, SubtreeShape originalShape) {
 			if (originalShape == null) {
 				throw new ArgumentNullException("originalShape", "originalShape was null");
 			}
@@ -344,7 +344,7 @@ namespace W3 {
 			return GetMaxY() - GetMinY();
 		}
 
-		internal Lf4.B5lp GetModificationMatrix()
+		internal Lf4.PlacerMatrix GetModificationMatrix()
 		{
 			return modificationMatrix;
 		}

@@ -283,7 +283,7 @@ namespace W3 {
       /// The edge is reset first; its source port, mapped through the transform, becomes the
       /// one-point bound that opens the route.
       /// </summary>
-      internal EdgeSourceRoute(Lf4.B5lp transform, Edge edge, D0e cursor)
+      internal EdgeSourceRoute(Lf4.PlacerMatrix transform, Edge edge, D0e cursor)
         : base(cursor) {
         this.edge = edge;
         this.edge.ClearBends();

@@ -4,7 +4,7 @@ namespace W3
 {
     internal sealed class gpy
     {
-        private readonly B5lp provider;
+        private readonly PlacerMatrix provider;
 
         private readonly zaldaNia.Layout.Graph.NodeLayout layout;
 
@@ -20,7 +20,7 @@ namespace W3
         /// Size and position are mapped through the provider first, which can flip an axis and give
         /// a negative extent.
         /// </summary>
-        internal gpy(B5lp provider, zaldaNia.Layout.Graph.NodeLayout layout)
+        internal gpy(PlacerMatrix provider, zaldaNia.Layout.Graph.NodeLayout layout)
         {
             this.provider = provider;
             this.layout = layout;
@@ -43,7 +43,7 @@ namespace W3
             }
         }
 
-        internal B5lp rpN()
+        internal PlacerMatrix rpN()
         {
             return provider;
         }

@@ -19,7 +19,7 @@ namespace W3 {
         internal double vhh = 0.5;
         internal double Vhf = 40d;
 
-        internal mhJ(Lf4.B5lp modificationMatrix = null, object id = null) : base(modificationMatrix ?? Lf4.B5lp.X5lC) {
+        internal mhJ(Lf4.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? Lf4.PlacerMatrix.X5lC) {
             RhF = id ?? "TheDefaultKey";
             ahc = Lf4.e5lw.Q5lk;
         }
@@ -307,7 +307,7 @@ namespace W3 {
             return Vhf;
         }
 
-        internal static D0e aha(Node node, LayoutGraph graph, TreeLayout treeLayout, Lf4.B5lp matrix) {
+        internal static D0e aha(Node node, LayoutGraph graph, TreeLayout treeLayout, Lf4.PlacerMatrix matrix) {
             TreeLayout.SubtreeShape nodeShape = treeLayout.ModifyNodeShape(node, treeLayout.CreateDefaultSubtreeShape(node));
             if (treeLayout.ConsiderLabels()) {
                 SubtreeShapePadding labelPlacer = new SubtreeShapePadding(node, graph);
@@ -599,12 +599,12 @@ namespace W3 {
                 this.index = index;
             }
 
-            internal void q51N(Node node, D0e shape, Lf4.B5lp matrix) {
+            internal void q51N(Node node, D0e shape, Lf4.PlacerMatrix matrix) {
                 nodes.Add(node);
                 UpdateExtents(node, shape, matrix, 0.0, 0.0);
             }
 
-            private void UpdateExtents(Node node, D0e shape, Lf4.B5lp matrix, double extraLeading, double extraTrailing) {
+            private void UpdateExtents(Node node, D0e shape, Lf4.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
                 gpy box = new gpy(matrix.z5l6(), node.Layout);
                 double anchor = box.tpO() + box.Height * s51M();
                 double leading = anchor - shape.d0T() + extraLeading;
@@ -619,7 +619,7 @@ namespace W3 {
                 }
             }
 
-            internal void z51m(Node node, TreeLayout treeLayout, Lf4.B5lp matrix, double extraLeading, double extraTrailing) {
+            internal void z51m(Node node, TreeLayout treeLayout, Lf4.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
                 LayoutGraph graph = layers.t51d();
                 var shape = mhJ.aha(node, graph, treeLayout, matrix);
                 UpdateExtents(node, shape, matrix, extraLeading, extraTrailing);

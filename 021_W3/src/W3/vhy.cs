@@ -18,7 +18,7 @@ namespace W3
 	/// </summary>
 	internal sealed class vhy : Lf4
 	{
-		public vhy() : base(Lf4.B5lp.X5lC)
+		public vhy() : base(Lf4.PlacerMatrix.X5lC)
 		{
 		}
 

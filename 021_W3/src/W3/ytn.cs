@@ -17,8 +17,8 @@ namespace W3
         internal double lta = 20.0;
 
         /// <param name="modificationMatrix">passed to the super class (maybe <code>null</code>).</param>
-        public ytn([CanBeNull] B5lp modificationMatrix = null)
-           : base(modificationMatrix ?? B5lp.X5lC)
+        public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
+           : base(modificationMatrix ?? PlacerMatrix.X5lC)
         {
             Ptb = e5lw.E5lK;
         }

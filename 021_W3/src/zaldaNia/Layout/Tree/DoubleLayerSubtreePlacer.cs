@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Tree
         {
             get { return transformation; }
             set {
-                placerCore.V03 = Lf4.B5lp.r5lf(transformation = value);
+                placerCore.V03 = Lf4.PlacerMatrix.r5lf(transformation = value);
             }
         }
 

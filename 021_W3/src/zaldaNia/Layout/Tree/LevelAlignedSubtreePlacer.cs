@@ -155,7 +155,7 @@ namespace zaldaNia.Layout.Tree
         {
             get => Phj;
             // Stores the public value and passes the converted one to ehw.
-            set => ehw.V03 = Lf4.B5lp.r5lf(Phj = value);
+            set => ehw.V03 = Lf4.PlacerMatrix.r5lf(Phj = value);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Tree
         }
 
         [NotNull]
-        internal Lf4.B5lp LhS
+        internal Lf4.PlacerMatrix LhS
         {
             get => ehw.V03;
             set => ehw.V03 = value;

@@ -914,7 +914,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 if (placer is LevelAlignedSubtreePlacer)
                 {
-                    Lf4.B5lp labelingPlacement = Lf4.B5lp.r5lf(((LevelAlignedSubtreePlacer)placer).Transformation);
+                    Lf4.PlacerMatrix labelingPlacement = Lf4.PlacerMatrix.r5lf(((LevelAlignedSubtreePlacer)placer).Transformation);
                     topsAndBottoms.z51m(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
                 }
             }

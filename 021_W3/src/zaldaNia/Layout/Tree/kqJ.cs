@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Tree
       set {
         // The field is assigned first and its converted value goes to the inner placer, so the
         // getter returns the value as it was given.
-        placer.V03 = W3.Lf4.B5lp.r5lf(transformation = value);
+        placer.V03 = W3.Lf4.PlacerMatrix.r5lf(transformation = value);
       }
     }
 
@@ -63,7 +63,7 @@ namespace W3
 {
   sealed class Dko : Lf4, Tree.ISubtreePlacer
   {
-    public Dko ( ) : base(B5lp.X5lC) { }
+    public Dko ( ) : base(PlacerMatrix.X5lC) { }
 
     [zaldaNia.Annotations.NotNull] protected override D0e gNoz ( [zaldaNia.Annotations.NotNull] Graph.Node localRoot , Tree.ParentConnectorDirection parentConnectorDirection ) {
       // The shape starts from the root node alone; each child's shape is merged in and its
