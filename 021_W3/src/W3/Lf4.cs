@@ -59,7 +59,7 @@ namespace W3
     internal partial class PlacerMatrix
     {
     }
-    internal partial class A5um
+    internal partial class RowVector
     {
     }
 
@@ -124,23 +124,23 @@ namespace W3
       {
         return candidate;
       }
-      A5um direction = candidate.IsOnSide(PortSides.Top) ? A5um.o5u8 : candidate.IsOnSide(PortSides.Right) ? A5um.z5uP : candidate.IsOnSide(PortSides.Bottom) ? A5um.C5uO : A5um.r5ur;
-      A5um side = direction.C5u3(V03.z5l6());
-      if (side.Equals(A5um.o5u8))
+      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.o5u8 : candidate.IsOnSide(PortSides.Right) ? RowVector.z5uP : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
+      RowVector side = direction.C5u3(V03.z5l6());
+      if (side.Equals(RowVector.o5u8))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Top);
       }
-      if (side.Equals(A5um.z5uP))
+      if (side.Equals(RowVector.z5uP))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Right);
       }
-      return LayoutPortCandidate.CreateFree(side.Equals(A5um.C5uO) ? PortSides.Bottom : PortSides.Left);
+      return LayoutPortCandidate.CreateFree(side.Equals(RowVector.C5uO) ? PortSides.Bottom : PortSides.Left);
     }
 
     /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
     internal static PointD x0m(PlacerMatrix matrix, PointD point)
     {
-      A5um transformed = A5um.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
+      RowVector transformed = RowVector.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
       return new PointD(transformed.I5uE(0), transformed.I5uE(1));
     }
 
@@ -279,25 +279,25 @@ namespace W3
     }
 
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>
-    internal partial class A5um
+    internal partial class RowVector
     {
-      internal static readonly A5um o5u8 = new A5um(0, -1);
-      internal static readonly A5um z5uP = new A5um(1, 0);
-      internal static readonly A5um C5uO = new A5um(0, 1);
-      internal static readonly A5um r5ur = new A5um(-1, 0);
+      internal static readonly RowVector o5u8 = new RowVector(0, -1);
+      internal static readonly RowVector z5uP = new RowVector(1, 0);
+      internal static readonly RowVector C5uO = new RowVector(0, 1);
+      internal static readonly RowVector r5ur = new RowVector(-1, 0);
 
       private readonly double x;
       private readonly double y;
 
-      private A5um(double x, double y)
+      private RowVector(double x, double y)
       {
         this.x = x;
         this.y = y;
       }
 
-      internal static A5um i5uM(double x, double y)
+      internal static RowVector i5uM(double x, double y)
       {
-        return new A5um(x, y);
+        return new RowVector(x, y);
       }
 
       internal double I5uE(int index)
@@ -305,14 +305,14 @@ namespace W3
         return index == 0 ? x : y;
       }
 
-      internal A5um C5u3(PlacerMatrix matrix)
+      internal RowVector C5u3(PlacerMatrix matrix)
       {
-        return new A5um(x * matrix.Get(0, 0) + y * matrix.Get(1, 0), x * matrix.Get(0, 1) + y * matrix.Get(1, 1));
+        return new RowVector(x * matrix.Get(0, 0) + y * matrix.Get(1, 0), x * matrix.Get(0, 1) + y * matrix.Get(1, 1));
       }
 
       public override bool Equals(object obj)
       {
-        return obj is A5um other && other.x == x && other.y == y;
+        return obj is RowVector other && other.x == x && other.y == y;
       }
 
       public override int GetHashCode()
@@ -326,12 +326,12 @@ namespace W3
       }
 
       /// <summary>The zero vector.</summary>
-      internal static readonly A5um E5uo = new A5um(0, 0);
+      internal static readonly RowVector E5uo = new RowVector(0, 0);
 
       /// <summary>This vector scaled by the factor.</summary>
-      internal A5um Q5u1(double factor)
+      internal RowVector Q5u1(double factor)
       {
-        return new A5um(x * factor, y * factor);
+        return new RowVector(x * factor, y * factor);
       }
 
       /// <summary>The sum of the components: negative for the up and left unit vectors.</summary>
@@ -341,7 +341,7 @@ namespace W3
       }
 
       /// <summary>The unit vector of a single parent connector direction.</summary>
-      internal static A5um I5uR(ParentConnectorDirection direction)
+      internal static RowVector I5uR(ParentConnectorDirection direction)
       {
         switch (direction)
         {
@@ -373,25 +373,25 @@ namespace W3
 
     private static ParentConnectorDirection Turn(ParentConnectorDirection direction, PlacerMatrix matrix)
     {
-      A5um vector;
+      RowVector vector;
       switch (direction)
       {
-        case ParentConnectorDirection.Up: vector = A5um.o5u8; break;
-        case ParentConnectorDirection.Right: vector = A5um.z5uP; break;
-        case ParentConnectorDirection.Down: vector = A5um.C5uO; break;
-        case ParentConnectorDirection.Left: vector = A5um.r5ur; break;
+        case ParentConnectorDirection.Up: vector = RowVector.o5u8; break;
+        case ParentConnectorDirection.Right: vector = RowVector.z5uP; break;
+        case ParentConnectorDirection.Down: vector = RowVector.C5uO; break;
+        case ParentConnectorDirection.Left: vector = RowVector.r5ur; break;
         default: return direction;
       }
-      A5um turned = vector.C5u3(matrix);
-      if (turned.Equals(A5um.o5u8))
+      RowVector turned = vector.C5u3(matrix);
+      if (turned.Equals(RowVector.o5u8))
       {
         return ParentConnectorDirection.Up;
       }
-      if (turned.Equals(A5um.z5uP))
+      if (turned.Equals(RowVector.z5uP))
       {
         return ParentConnectorDirection.Right;
       }
-      return turned.Equals(A5um.C5uO) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
+      return turned.Equals(RowVector.C5uO) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
     }
   }
 }

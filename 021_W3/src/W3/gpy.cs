@@ -24,10 +24,10 @@ namespace W3
         {
             this.provider = provider;
             this.layout = layout;
-            A5um size = A5um.i5uM(layout.Width, layout.Height).C5u3(provider);
+            RowVector size = RowVector.i5uM(layout.Width, layout.Height).C5u3(provider);
             width = size.I5uE(0);
             height = size.I5uE(1);
-            A5um position = A5um.i5uM(layout.X, layout.Y).C5u3(provider);
+            RowVector position = RowVector.i5uM(layout.X, layout.Y).C5u3(provider);
             x = position.I5uE(0);
             y = position.I5uE(1);
             // A negative width means the box runs to the left of x, so x moves to the smaller edge
@@ -57,15 +57,15 @@ namespace W3
         /// Returns the coordinate of the box side for one of four directions; any other value
         /// throws.
         /// </summary>
-        public double mpA(A5um d)
+        public double mpA(RowVector d)
         {
-            if (d.Equals(A5um.o5u8)) {
+            if (d.Equals(RowVector.o5u8)) {
                 return this.Rpu();
-            } else if (d.Equals(A5um.C5uO)) {
+            } else if (d.Equals(RowVector.C5uO)) {
                 return this.Rpu() + this.Height;
-            } else if (d.Equals(A5um.r5ur)) {
+            } else if (d.Equals(RowVector.r5ur)) {
                 return this.BpY();
-            } else if (d.Equals(A5um.z5uP)) {
+            } else if (d.Equals(RowVector.z5uP)) {
                 return this.BpY() + this.Width;
             } else {
                 throw new System.ArgumentException("Invalid direction " + d);
