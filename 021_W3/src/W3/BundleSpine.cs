@@ -15,7 +15,7 @@ namespace W3
     /// </summary>
     internal sealed class BundleSpine
     {
-        internal readonly IList<YWxq> obstacles;
+        internal readonly IList<EdgeCellRoute> obstacles;
         internal readonly int segmentIndex;
         internal readonly HashSet<zaldaNia.Layout.Router.Interval> intervals;
         internal readonly bool horizontal;
@@ -26,7 +26,7 @@ namespace W3
         /// <param name="obstacles">the obstacles to cover</param>
         /// <param name="segmentIndex">the segment index of all obstacles in the list.</param>
         /// <param name="grid">the optional grid the segments are snapped to</param>
-        internal BundleSpine(IList<YWxq> obstacles, int segmentIndex, RoutingGrid grid)
+        internal BundleSpine(IList<EdgeCellRoute> obstacles, int segmentIndex, RoutingGrid grid)
         {
             this.intervals = new HashSet<zaldaNia.Layout.Router.Interval>();
             this.obstacles = obstacles;
@@ -43,12 +43,12 @@ namespace W3
             YList<Candidate> candidates = this.CreateCandidates();
             // Maps each obstacle to every candidate list cell that contains it, so choosing one
             // candidate can shrink or drop all candidates that overlap it.
-            Dictionary<YWxq, IList<ListCell<Candidate>>> cellsByObstacle = new Dictionary<YWxq, IList<ListCell<Candidate>>>();
+            Dictionary<EdgeCellRoute, IList<ListCell<Candidate>>> cellsByObstacle = new Dictionary<EdgeCellRoute, IList<ListCell<Candidate>>>();
             for (ListCell<Candidate> cell = candidates.FirstCell; cell != null; cell = cell.Next)
             {
                 Candidate candidate = cell.Info;
                 candidate.UpdateCost();
-                foreach (YWxq obstacle in candidate.obstacles)
+                foreach (EdgeCellRoute obstacle in candidate.obstacles)
                 {
                     if (!cellsByObstacle.TryGetValue(obstacle, out var cells))
                     {
@@ -80,7 +80,7 @@ namespace W3
         private static bool HasParallelEdges(Candidate candidate)
         {
             HashSet<NodePair> hashSet = new HashSet<NodePair>();
-            foreach (YWxq obstacle in candidate.obstacles)
+            foreach (EdgeCellRoute obstacle in candidate.obstacles)
             {
                 NodePair item = new NodePair(obstacle.XW8u());
                 if (!hashSet.Add(item))
@@ -91,15 +91,15 @@ namespace W3
             return false;
         }
 
-        private BundleSpine CreateBundle(Candidate candidate, YList<Candidate> candidates, Dictionary<YWxq, IList<ListCell<Candidate>>> cellsByObstacle)
+        private BundleSpine CreateBundle(Candidate candidate, YList<Candidate> candidates, Dictionary<EdgeCellRoute, IList<ListCell<Candidate>>> cellsByObstacle)
         {
             HashSet<ListCell<Candidate>> visited = new HashSet<ListCell<Candidate>>();
             List<ListCell<Candidate>> affected = new List<ListCell<Candidate>>();
-            List<YWxq> nextObstacles = new List<YWxq>();
+            List<EdgeCellRoute> nextObstacles = new List<EdgeCellRoute>();
             IList<EdgeSegmentCell> members = new List<EdgeSegmentCell>(5);
             SegmentBundle bundle = new SegmentBundle(candidate.interval, members);
             bool noParallelEdges = !HasParallelEdges(candidate);
-            foreach (YWxq obstacle in candidate.obstacles)
+            foreach (EdgeCellRoute obstacle in candidate.obstacles)
             {
                 EdgeSegmentCell cell = obstacle.QW8g(this.segmentIndex);
                 // A single-obstacle candidate forms no bundle. Its obstacle is still removed from
@@ -161,9 +161,9 @@ namespace W3
         private YList<Candidate> CreateCandidates()
         {
             Direction? direction = null;
-            List<YWxq> sameDirection = new List<YWxq>(this.obstacles.Count);
-            List<YWxq> otherDirection = new List<YWxq>(this.obstacles.Count);
-            foreach (YWxq obstacle in this.obstacles)
+            List<EdgeCellRoute> sameDirection = new List<EdgeCellRoute>(this.obstacles.Count);
+            List<EdgeCellRoute> otherDirection = new List<EdgeCellRoute>(this.obstacles.Count);
+            foreach (EdgeCellRoute obstacle in this.obstacles)
             {
                 Direction? obstacleDirection = obstacle.QW8g(this.segmentIndex).GetDirection();
                 Direction? firstDirection = direction;
@@ -185,21 +185,21 @@ namespace W3
             }
             // Sorting by minimum ascending and maximum descending places covering intervals first.
             // CreateGroupCandidates relies on this order.
-            Comparison<YWxq> comparison = this.CompareObstacles;
-            cgB.P7W<YWxq>(sameDirection, comparison);
-            cgB.P7W<YWxq>(otherDirection, comparison);
+            Comparison<EdgeCellRoute> comparison = this.CompareObstacles;
+            cgB.P7W<EdgeCellRoute>(sameDirection, comparison);
+            cgB.P7W<EdgeCellRoute>(otherDirection, comparison);
             YList<Candidate> sameCandidates = this.CreateGroupCandidates(sameDirection);
             YList<Candidate> otherCandidates = this.CreateGroupCandidates(otherDirection);
             return this.MergeCandidates(sameCandidates, otherCandidates);
         }
 
-        private YList<Candidate> CreateGroupCandidates(List<YWxq> obstacles)
+        private YList<Candidate> CreateGroupCandidates(List<EdgeCellRoute> obstacles)
         {
             YList<Candidate> candidates = new YList<Candidate>();
             Candidate current = null;
             for (int i = 0; i < obstacles.Count; i++)
             {
-                YWxq obstacle = obstacles[i];
+                EdgeCellRoute obstacle = obstacles[i];
                 // Consecutive obstacles with the same interval share one candidate; sorting makes
                 // equal intervals adjacent.
                 if (current != null && current.interval.HasSameRange(obstacle.QW8g(this.segmentIndex).GetLocationRange(), 1E-06))
@@ -339,7 +339,7 @@ namespace W3
             return cheapest;
         }
 
-        private int CompareObstacles(YWxq first, YWxq second)
+        private int CompareObstacles(EdgeCellRoute first, EdgeCellRoute second)
         {
             zaldaNia.Layout.Router.Interval firstInterval = first.QW8g(this.segmentIndex).GetLocationRange();
             double firstMinimum = firstInterval.Minimum;
@@ -414,18 +414,18 @@ namespace W3
 
         internal sealed class Candidate
         {
-            internal YList<YWxq> obstacles;
-            internal ISet<YWxq> obstacleSet;
+            internal YList<EdgeCellRoute> obstacles;
+            internal ISet<EdgeCellRoute> obstacleSet;
             internal zaldaNia.Layout.Router.Interval interval;
             internal double cost;
 
             private readonly BundleSpine spine;
 
-            internal Candidate(BundleSpine spine, YWxq obstacle)
+            internal Candidate(BundleSpine spine, EdgeCellRoute obstacle)
             {
                 this.spine = spine;
-                this.obstacles = new YList<YWxq>();
-                this.obstacleSet = new HashSet<YWxq>();
+                this.obstacles = new YList<EdgeCellRoute>();
+                this.obstacleSet = new HashSet<EdgeCellRoute>();
                 this.obstacles.Add(obstacle);
                 this.obstacleSet.Add(obstacle);
                 this.interval = obstacle.QW8g(this.spine.segmentIndex).GetLocationRange();
@@ -435,26 +435,26 @@ namespace W3
             internal Candidate(BundleSpine spine, Candidate first, Candidate second, zaldaNia.Layout.Router.Interval interval)
             {
                 this.spine = spine;
-                this.obstacles = new YList<YWxq>(first.obstacles);
-                this.obstacleSet = new HashSet<YWxq>(first.obstacleSet);
+                this.obstacles = new YList<EdgeCellRoute>(first.obstacles);
+                this.obstacleSet = new HashSet<EdgeCellRoute>(first.obstacleSet);
                 AddAll(second.obstacles);
                 this.interval = interval;
                 spine.intervals.Add(this.interval);
             }
 
-            public void Add(YWxq obstacle)
+            public void Add(EdgeCellRoute obstacle)
             {
                 // Adds to the list only when the set reports a new element, so there are no
                 // duplicates.
-                if (Y7L.G7m<YWxq>(this.obstacleSet, obstacle))
+                if (Y7L.G7m<EdgeCellRoute>(this.obstacleSet, obstacle))
                 {
                     this.obstacles.Add(obstacle);
                 }
             }
 
-            public void AddAll(YList<YWxq> obstacles)
+            public void AddAll(YList<EdgeCellRoute> obstacles)
             {
-                foreach (YWxq obstacle in obstacles)
+                foreach (EdgeCellRoute obstacle in obstacles)
                 {
                     Add(obstacle);
                 }
@@ -466,7 +466,7 @@ namespace W3
             public void Merge(Candidate other)
             {
                 this.obstacles.Splice(other.obstacles);
-                Y7L.N73<YWxq>(this.obstacleSet, other.obstacleSet);
+                Y7L.N73<EdgeCellRoute>(this.obstacleSet, other.obstacleSet);
             }
 
             [global::System.Runtime.CompilerServices.SpecialName]
@@ -486,10 +486,10 @@ namespace W3
                 // without a grid.
                 double gridPenalty = (this.spine.grid == null || this.spine.grid.CoversGridLine(this.interval, this.spine.horizontal)) ? 0d : 1d;
                 double distancePenalty = 0;
-                IForwardIterator<YWxq> cursor = this.obstacles.hRY();
+                IForwardIterator<EdgeCellRoute> cursor = this.obstacles.hRY();
                 while (cursor.HasNext)
                 {
-                    YWxq obstacle = cursor.Next();
+                    EdgeCellRoute obstacle = cursor.Next();
                     EdgeSegmentCell cell = obstacle.QW8g(this.spine.segmentIndex);
                     zaldaNia.Layout.Router.Interval cellInterval = cell.GetLocationRange();
                     // Zero-size cells are skipped to avoid dividing by zero, but they still count
@@ -513,7 +513,7 @@ namespace W3
                 this.cost = sizePenalty + gridPenalty + distancePenalty;
             }
 
-            public bool RemoveObstacles(YList<YWxq> obstacles)
+            public bool RemoveObstacles(YList<EdgeCellRoute> obstacles)
             {
                 // An emptied candidate reports true so the caller removes it; its set and cost are
                 // then left stale.
@@ -522,7 +522,7 @@ namespace W3
                 {
                     return true;
                 }
-                Y7L.g71<YWxq>(this.obstacleSet, obstacles);
+                Y7L.g71<EdgeCellRoute>(this.obstacleSet, obstacles);
                 this.UpdateCost();
                 return false;
             }

@@ -529,7 +529,7 @@ namespace W3
 
     private CellSegmentComparer.NeighborInfo CreateNeighborInfo(EdgeSegmentCell segment)
     {
-      YWxq route = edgeRoutes.WWtA(segment.GetEdge());
+      EdgeCellRoute route = edgeRoutes.WWtA(segment.GetEdge());
       EdgeSegmentCell previous = route.aW87(segment);
       EdgeSegmentCell next = route.TW8X(segment);
       return new CellSegmentComparer.NeighborInfo(previous, segment, next);

@@ -271,7 +271,7 @@ namespace W3
                         {
                             continue;
                         }
-                        YWxq edgeInfo = Context.GetPathSearchResults().WWtA(edge);
+                        EdgeCellRoute edgeInfo = Context.GetPathSearchResults().WWtA(edge);
                         if (edgeInfo != null && edgeInfo.wW8D != null)
                         {
                             W3e<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
@@ -439,7 +439,7 @@ namespace W3
                 // removes them. The first path is always handled, so the loop ends.
                 while (!vu.yR(remaining)) {
                     CellEntrance firstEntrance = null;
-                    List<YWxq> edgeInfos = new List<YWxq>(remaining.Count);
+                    List<EdgeCellRoute> edgeInfos = new List<EdgeCellRoute>(remaining.Count);
                     List<EdgePath> handled = new List<EdgePath>(remaining.Count);
                     for (int i = 0; i < remaining.Count; i++) {
                         EdgePath path = remaining[i];
@@ -574,7 +574,7 @@ namespace W3
         /// </summary>
         private EdgeCellInfo FindEdgeCellInfo(Edge edge, PathSearchResult result, CellEntrance entrance)
         {
-            YWxq edgeInfo = Context.GetPathSearchResults().WWtA(edge);
+            EdgeCellRoute edgeInfo = Context.GetPathSearchResults().WWtA(edge);
             EdgeCellInfo cellInfo = edgeInfo.PW82(entrance);
             if (cellInfo != null)
             {

@@ -262,7 +262,7 @@ namespace W3
       while (!vu.yR(portOptimizationInfoList))
       {
         CellEntrance nextEntrance = null;
-        var infos = new List<YWxq>(portOptimizationInfoList.Count);
+        var infos = new List<EdgeCellRoute>(portOptimizationInfoList.Count);
         var selectedPortOptimizationInfo = new List<PortOptimizationInfo>(portOptimizationInfoList.Count);
 
         for (var i = 0; i < portOptimizationInfoList.Count; i++)

@@ -515,7 +515,7 @@ namespace W3
 			{
 				if (this.GetResult(current2) != null)
 				{
-					YWxq cellPathInfo = edgeCellInfoStore.WWtA(current2);
+					EdgeCellRoute cellPathInfo = edgeCellInfoStore.WWtA(current2);
 					if (cellPathInfo != null)
 					{
 						oWPy pathSearchRequest = a.GetAdjacencyHandler(current2);
@@ -533,7 +533,7 @@ namespace W3
 			}
 		}
 
-		private static void RegisterEdgeCellInfos(YWxq a, oWPy b)
+		private static void RegisterEdgeCellInfos(EdgeCellRoute a, oWPy b)
 		{
 			foreach (EdgeCellInfo current in a.IW8e())
 			{

@@ -12,7 +12,7 @@ namespace W3
   internal partial class PathSearchResults
   {
     private readonly PathSearchConfiguration configuration;
-    private readonly Dictionary<Edge, YWxq> paths = new Dictionary<Edge, YWxq>();
+    private readonly Dictionary<Edge, EdgeCellRoute> paths = new Dictionary<Edge, EdgeCellRoute>();
     private bool segmentsSplit;
 
     internal PathSearchResults(PathSearchConfiguration configuration)
@@ -27,13 +27,13 @@ namespace W3
     }
 
     /// <summary>The edge's path, or null when it has none.</summary>
-    internal YWxq WWtA(Edge edge)
+    internal EdgeCellRoute WWtA(Edge edge)
     {
-      return paths.TryGetValue(edge, out YWxq path) ? path : null;
+      return paths.TryGetValue(edge, out EdgeCellRoute path) ? path : null;
     }
 
     /// <summary>Registers a given (fixed) path of the edge.</summary>
-    internal void QWtu(Edge edge, YWxq path)
+    internal void QWtu(Edge edge, EdgeCellRoute path)
     {
       paths[edge] = path;
     }
@@ -46,7 +46,7 @@ namespace W3
         paths.Remove(edge);
         return;
       }
-      paths[edge] = new YWxq(edge, result, configuration);
+      paths[edge] = new EdgeCellRoute(edge, result, configuration);
     }
 
     /// <summary>Records whether the last segment routing split segments.</summary>

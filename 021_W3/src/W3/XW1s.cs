@@ -124,7 +124,7 @@ namespace W3
             // step 4: reassign the bends to all edges
             foreach (Edge edge in edges)
             {
-                YWxq edgeRouterEdge = channels.WWtA(edge);
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
                 GraphPathHelpers.SetPath(edge, edgeRouterEdge.YW8m());
             }
             // Passes whether segments were split in this call, so the channel structure can
@@ -165,7 +165,7 @@ namespace W3
         }
 
         /// Checks that the segments before and after the given segment do not point in opposite directions.
-        private static bool IsNotTurningBack(EdgeSegmentCell segment, YWxq edgeRouterEdge)
+        private static bool IsNotTurningBack(EdgeSegmentCell segment, EdgeCellRoute edgeRouterEdge)
         {
             // A missing edge structure counts as not turning back, so the check passes and only
             // the later extent test can reject the segment.
@@ -206,8 +206,8 @@ namespace W3
                     && (IsMovable(previous) || IsMovable(current))
                     && AreInDifferentGroups(previous, current) && HaveSameCoordinate(previous, current, slot))
                 {
-                    YWxq previousEdge = GetEdgeRouterEdge(previous, channels);
-                    YWxq currentEdge = GetEdgeRouterEdge(current, channels);
+                    EdgeCellRoute previousEdge = GetEdgeRouterEdge(previous, channels);
+                    EdgeCellRoute currentEdge = GetEdgeRouterEdge(current, channels);
                     if (IsNotTurningBack(previous, previousEdge) && IsNotTurningBack(current, currentEdge))
                     {
                         zaldaNia.Layout.Router.Interval previousExtent = GetExtent(previous, previousEdge);
@@ -249,7 +249,7 @@ namespace W3
                                     bool movedForward = IsForward(moved);
                                     // moveFirst XOR previousFirst is true exactly when the moved
                                     // segment is current, so its own edge structure is chosen.
-                                    YWxq movedEdge = moveFirst ^ previousFirst ? currentEdge : previousEdge;
+                                    EdgeCellRoute movedEdge = moveFirst ^ previousFirst ? currentEdge : previousEdge;
                                     int neighborIndex = (moveFirst ? firstTowardsPredecessor : secondTowardsPredecessor)
                                         ? moved.GetSegmentIndex() - 1
                                         : moved.GetSegmentIndex() + 1;
@@ -338,7 +338,7 @@ namespace W3
             {
                 // Single edge: insert one connector and one shifted segment and collapse the bend
                 // ranges of moved and neighbour to a single point.
-                YWxq edgeRouterEdge = channels.WWtA(moved.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(moved.GetEdge());
                 connector = CreateConnectorSegment(moved, neighbor, atMinimum, freeInterval);
                 shifted = CreateShiftedSegment(moved, neighbor, keepIndex, freeInterval, overlap);
                 range = moved.GetMinExtension();
@@ -373,7 +373,7 @@ namespace W3
             foreach (EdgeSegmentCell member in group.GetMembers())
             {
                 Edge edge = member.GetEdge();
-                YWxq edgeRouterEdge = channels.WWtA(edge);
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
                 EdgeSegmentCell movedMember = edgeRouterEdge.QW8g(movedIndex);
                 EdgeSegmentCell neighborMember = edgeRouterEdge.QW8g(neighborIndex);
                 // Members whose path is too short to hold both indices are skipped and not split.
@@ -459,7 +459,7 @@ namespace W3
             }
             foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
             {
-                YWxq edgeRouterEdge = channels.WWtA(member.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
                 {
                     return false;
@@ -478,7 +478,7 @@ namespace W3
         }
 
         /// Gets the edge structure the segment belongs to; for a group segment the one of its first member.
-        private YWxq GetEdgeRouterEdge(EdgeSegmentCell segment, PathSearchResults channels)
+        private EdgeCellRoute GetEdgeRouterEdge(EdgeSegmentCell segment, PathSearchResults channels)
         {
             // Merged group segments have no edge of their own; the first member's edge structure
             // stands in for the whole group.
@@ -497,7 +497,7 @@ namespace W3
         }
 
         /// Computes the extent of the segment between the coordinates of its preceding and following segments.
-        private zaldaNia.Layout.Router.Interval GetExtent(EdgeSegmentCell segment, YWxq edgeRouterEdge)
+        private zaldaNia.Layout.Router.Interval GetExtent(EdgeSegmentCell segment, EdgeCellRoute edgeRouterEdge)
         {
             int index = segment.GetSegmentIndex();
             double start, end;
@@ -577,7 +577,7 @@ namespace W3
         {
             foreach (Edge e in Graph.Edges)
             {
-                YWxq channel = rawChannels.WWtA(e);
+                EdgeCellRoute channel = rawChannels.WWtA(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)
@@ -758,7 +758,7 @@ namespace W3
             List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
             foreach (Edge e in Graph.Edges)
             {
-                YWxq channel = channels.WWtA(e);
+                EdgeCellRoute channel = channels.WWtA(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)

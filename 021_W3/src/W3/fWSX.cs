@@ -81,7 +81,7 @@ namespace W3
           {
             ReplaceLastSegmentWithLShape(newPath);
           }
-          YWxq groupAccessInfo = new EdgeInfo(edge, newPath).CreateAccessInfo(Configuration);
+          EdgeCellRoute groupAccessInfo = new EdgeInfo(edge, newPath).CreateAccessInfo(Configuration);
           mergeGroup.SetSearchResult(edge, groupAccessInfo.wW8D);
         }
       }
@@ -102,7 +102,7 @@ namespace W3
           for (int i = 0; i < infos.Count; i++)
           {
             EdgeInfo info = infos[i];
-            YWxq accessInfo = info.CreateAccessInfo(Configuration);
+            EdgeCellRoute accessInfo = info.CreateAccessInfo(Configuration);
             edgeInfo.QWtu(info.MergedEdge, accessInfo);
           }
         }
@@ -426,7 +426,7 @@ namespace W3
       /// Rebuilds the path as orthogonal pieces: a diagonal becomes a segment placed at its
       /// interval center, and weights record each piece's offset from the original corner.
       /// </summary>
-      internal YWxq CreateAccessInfo(PathSearchConfiguration configuration)
+      internal EdgeCellRoute CreateAccessInfo(PathSearchConfiguration configuration)
       {
         IList<double> weights = new List<double>(Path.Length);
 
@@ -477,7 +477,7 @@ namespace W3
         segments.Add(new LineSegment(last, Path[Path.Length - 1].SecondEndPoint));
 
         LineSegment[] result = segments.ToArray();
-        return new YWxq(MergedEdge, result, weights, configuration);
+        return new EdgeCellRoute(MergedEdge, result, weights, configuration);
       }
     }
   }

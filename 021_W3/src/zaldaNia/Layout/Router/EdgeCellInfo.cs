@@ -87,7 +87,7 @@ namespace zaldaNia.Layout.Router
 			}
 		}
 
-		internal void AdjustToShape(YWxq shapeData)
+		internal void AdjustToShape(EdgeCellRoute shapeData)
 		{
 			// The shape data must belong to this edge at one of its two ends; otherwise segment
 			// indices would read another edge's coordinates.

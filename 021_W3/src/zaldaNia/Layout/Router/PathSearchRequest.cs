@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Router
 		internal virtual void SetFoundPath ( PathSearchResult foundPath )
 		{
 			FoundPath = foundPath;
-			edgeCellInfos = foundPath != null ? YWxq.HWxz (foundPath, this, portCandidateInfo, null) : null;
+			edgeCellInfos = foundPath != null ? EdgeCellRoute.HWxz (foundPath, this, portCandidateInfo, null) : null;
 		}
 
 		internal bool IsSourceOriginal()

@@ -130,7 +130,7 @@ namespace zaldaNia.Layout.Router {
             PathSearchResults paths = new PathSearchResults(configuration);
             foreach (Edge edge in graph.Edges) {
                 if (EdgeRouter.IsOctilinearEdge(edge, graph)) {
-                    YWxq path = new YWxq(edge, configuration);
+                    EdgeCellRoute path = new EdgeCellRoute(edge, configuration);
                     // Paths with no points are never registered, so WWtA returns null for them in
                     // GroupSharedPoints.
                     if (path.gW85() > 0) {
@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Router {
         private void GroupSharedPoints (LayoutGraph graph,PathSearchResults paths) {
             System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell> pointOwners = new System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell>();
             foreach (Edge edge in graph.Edges) {
-                YWxq path = paths.WWtA(edge);
+                EdgeCellRoute path = paths.WWtA(edge);
                 if (path != null) {
                     IForwardIterator<PointD> points = path.YW8m().hRY();
                     // The first point is skipped so that the enumerator lines up with QW8g(index),

@@ -5,7 +5,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Router;
 using zaldaNia.Utils;
 using W3;
-using RoutedEdgePath = W3.YWxq;
+using RoutedEdgePath = W3.EdgeCellRoute;
 using SegmentGroup = W3.SegmentBundle;
 
 namespace zaldaNia.Layout.Router.Octilinear

@@ -10,7 +10,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-  sealed class YWxq
+  sealed class EdgeCellRoute
   {
     private const double Epsilon = 1e-06;
 
@@ -35,7 +35,7 @@ namespace W3
     private readonly Edge routedEdge;
     private readonly EdgeCellInfo[] edgeCellInfos;
 
-    internal YWxq(Edge edge, LineSegment[] segments, IList<double> distances, PathSearchConfiguration searchConfiguration)
+    internal EdgeCellRoute(Edge edge, LineSegment[] segments, IList<double> distances, PathSearchConfiguration searchConfiguration)
     {
       cellInfos = new Myk<CellEntrance, EdgeCellInfo>();
       configuration = searchConfiguration;
@@ -46,7 +46,7 @@ namespace W3
       InitializeSegments(segments, searchConfiguration);
     }
 
-    internal YWxq(Edge edge, PathSearchConfiguration searchConfiguration)
+    internal EdgeCellRoute(Edge edge, PathSearchConfiguration searchConfiguration)
     {
       cellInfos = new Myk<CellEntrance, EdgeCellInfo>();
       configuration = searchConfiguration;
@@ -79,7 +79,7 @@ namespace W3
       }
     }
 
-    public YWxq(Edge edge, PathSearchResult cellPath, PathSearchConfiguration searchConfiguration)
+    public EdgeCellRoute(Edge edge, PathSearchResult cellPath, PathSearchConfiguration searchConfiguration)
     {
       cellInfos = new Myk<CellEntrance, EdgeCellInfo>();
       configuration = searchConfiguration;
