@@ -37,19 +37,19 @@ namespace W3
 						second = secondInsetsMap[edge];
 					}
 					InsetsD secondInsets = second != null ? second.Value : InsetsD.Empty;
-					y2qw direction = e2Kx.GetFirstDirection(edge);
+					OrthogonalDirection direction = e2Kx.GetFirstDirection(edge);
 					double firstDistance = 0.0;
 					double secondDistance = 0.0;
-					if (y2qw.H2qC.N2qb(direction)) {
+					if (OrthogonalDirection.Up.N2qb(direction)) {
 						firstDistance = firstInsets.Left;
 						secondDistance = secondInsets.Left;
-					} else if (y2qw.R2q4.N2qb(direction)) {
+					} else if (OrthogonalDirection.Right.N2qb(direction)) {
 						firstDistance = firstInsets.Top;
 						secondDistance = secondInsets.Top;
-					} else if (y2qw.K2qz.N2qb(direction)) {
+					} else if (OrthogonalDirection.Down.N2qb(direction)) {
 						firstDistance = secondInsets.Right;
 						secondDistance = firstInsets.Right;
-					} else if (y2qw.y2kd.N2qb(direction)) {
+					} else if (OrthogonalDirection.Left.N2qb(direction)) {
 						firstDistance = secondInsets.Bottom;
 						secondDistance = firstInsets.Bottom;
 					}
@@ -97,11 +97,11 @@ namespace W3
 						// Padding is taken away from the minimum size first; nothing is reserved
 						// when no width is left.
 						if ((width > 0)) {
-							e2Kx.AddItem(new CompactionConstraint(boundary.TopLeft, boundary.BottomRight, width, 1, y2qw.R2q4));
+							e2Kx.AddItem(new CompactionConstraint(boundary.TopLeft, boundary.BottomRight, width, 1, OrthogonalDirection.Right));
 						}
 						int height = GetInnerHeight(minimumSize.Value, padding);
 						if ((height > 0)) {
-							e2Kx.AddItem(new CompactionConstraint(boundary.TopLeft, boundary.BottomRight, height, 1, y2qw.K2qz));
+							e2Kx.AddItem(new CompactionConstraint(boundary.TopLeft, boundary.BottomRight, height, 1, OrthogonalDirection.Down));
 						}
 					}
 				}
@@ -149,7 +149,7 @@ namespace W3
 				Node corner = edge.Source;
 				string directions = string.Empty;
 				foreach (Edge outEdge in corner.OutEdges) {
-					y2qw direction = e2Kx.GetFirstDirection(outEdge);
+					OrthogonalDirection direction = e2Kx.GetFirstDirection(outEdge);
 					directions += direction;
 				}
 				if ((directions.Equals(">_") || directions.Equals("_>"))) {

@@ -174,21 +174,21 @@ namespace W3
 		private void CreateSegments(int dimension, OrthogonalRepresentation data)
 		{
 			LayoutGraph graph = data.GetGraph();
-			y2qw forward;
-			y2qw backward;
+			OrthogonalDirection forward;
+			OrthogonalDirection backward;
 			short orientation;
 			// The axis chooses which edge directions link nodes into one segment. Any dimension
 			// other than 0 or 1 leaves the object empty.
 			switch (dimension)
 			{
 				case 0:
-					forward = y2qw.K2qz;
-					backward = y2qw.H2qC;
+					forward = OrthogonalDirection.Down;
+					backward = OrthogonalDirection.Up;
 					orientation = 0;
 					break;
 				case 1:
-					forward = y2qw.R2q4;
-					backward = y2qw.y2kd;
+					forward = OrthogonalDirection.Right;
+					backward = OrthogonalDirection.Left;
 					orientation = 1;
 					break;
 				default:
@@ -248,8 +248,8 @@ namespace W3
 		private void CreateDistanceConstraints(int dimension, OrthogonalRepresentation data)
 		{
 			LayoutGraph graph = data.GetGraph();
-			y2qw forward;
-			y2qw backward;
+			OrthogonalDirection forward;
+			OrthogonalDirection backward;
 			// All old constraints are cleared first, so calling this again rebuilds them instead
 			// of stacking them.
 			foreach (Edge structureEdge in e26i().Edges)
@@ -261,12 +261,12 @@ namespace W3
 			switch (dimension)
 			{
 				case 0:
-					forward = y2qw.R2q4;
-					backward = y2qw.y2kd;
+					forward = OrthogonalDirection.Right;
+					backward = OrthogonalDirection.Left;
 					break;
 				case 1:
-					forward = y2qw.K2qz;
-					backward = y2qw.H2qC;
+					forward = OrthogonalDirection.Down;
+					backward = OrthogonalDirection.Up;
 					break;
 				default:
 					return;
@@ -329,17 +329,17 @@ namespace W3
 		private void CreatePairedConstraints(int dimension, OrthogonalRepresentation data)
 		{
 			pairedConstraints = e26i().CreateNodeDataMap<SegmentPairConstraint>();
-			y2qw forward;
-			y2qw backward;
+			OrthogonalDirection forward;
+			OrthogonalDirection backward;
 			switch (dimension)
 			{
 				case 0:
-					forward = y2qw.R2q4;
-					backward = y2qw.y2kd;
+					forward = OrthogonalDirection.Right;
+					backward = OrthogonalDirection.Left;
 					break;
 				case 1:
-					forward = y2qw.K2qz;
-					backward = y2qw.H2qC;
+					forward = OrthogonalDirection.Down;
+					backward = OrthogonalDirection.Up;
 					break;
 				default:
 					return;
@@ -372,7 +372,7 @@ namespace W3
 			}
 		}
 
-		private Edge FindChainEdge(Node node, y2qw direction, OrthogonalRepresentation data)
+		private Edge FindChainEdge(Node node, OrthogonalDirection direction, OrthogonalRepresentation data)
 		{
 			// The first matching out-edge is taken, so a node is expected to have at most one
 			// chain edge per direction.

@@ -584,14 +584,14 @@ namespace W3
 			// The count is the number of bends along the chain. It adds the turns inside each
 			// edge's direction string and one more wherever consecutive edges join at a turn. For
 			// example, two edges with two-letter ids whose last and first letters match give 2.
-			y2qw lastDirection = null;
+			OrthogonalDirection lastDirection = null;
 			int length = 0;
 			foreach (Edge edge in edges)
 			{
 				   string str = representation.GetShape(edge);
 				   // Each id string is read from its first character, so every edge must have a
 				   // non-empty direction string.
-				   y2qw direction = y2qw.v2qU(str[0]);
+				   OrthogonalDirection direction = OrthogonalDirection.FromCharacter(str[0]);
 				if (lastDirection != null && !lastDirection.N2qb(direction))
 				{
 					// a turn in the path
@@ -599,7 +599,7 @@ namespace W3
 				}
 				// A string of n direction letters contributes n - 1 internal turns.
 				length += str.Length - 1;
-				lastDirection = y2qw.v2qU(str[str.Length - 1]);
+				lastDirection = OrthogonalDirection.FromCharacter(str[str.Length - 1]);
 			}
 			return length;
 		}
@@ -1032,7 +1032,7 @@ namespace W3
 							{
 								if (localBusEdgeTargetsSet.Contains(edgeInTarget.Target))
 								{
-									this.representation.SetShape(edgeInTarget, y2qw.v2qU(targetIds[0]).p2q0().ToString());
+									this.representation.SetShape(edgeInTarget, OrthogonalDirection.FromCharacter(targetIds[0]).Opposite().ToString());
 									this.representation.SetAngle(this.representation.GetReverseEdge(edgeInTarget), 1);
 								}
 								else
@@ -1091,7 +1091,7 @@ namespace W3
 
 		private void AssignEndOrientations(Edge firstEdge, Edge lastEdge, int index, int count, int middle, bool wasLastLocalBus)
 		{
-			y2qw orientation = this.representation.GetFirstDirection(lastEdge);
+			OrthogonalDirection orientation = this.representation.GetFirstDirection(lastEdge);
 			string[] newNumbers = this.ComputeEndOrientations(orientation, wasLastLocalBus);
 
 			// The middle edge keeps the original orientation. Edges before it take the first
@@ -1160,7 +1160,7 @@ namespace W3
 			// example, 5 split edges give middle 2 and the pattern n2, n2, o, n, n.
 			if (ids.Length == 1)
 			{
-				y2qw orientation = this.representation.GetFirstDirection(sourceLocalBusEdge);
+				OrthogonalDirection orientation = this.representation.GetFirstDirection(sourceLocalBusEdge);
 				string[] numbers = ComputeLoopOrientations(orientation);
 				string newN = numbers[0];
 				string newN2 = numbers[1];
@@ -1276,14 +1276,14 @@ namespace W3
 		/// </summary>
 		/// <param name="orientation">orientation of next edge</param>
 		/// <returns>the direction ids for both sides</returns>
-		private static string[] ComputeLoopOrientations(y2qw orientation)
+		private static string[] ComputeLoopOrientations(OrthogonalDirection orientation)
 		{
 			string[] numbers = new string[2];
 			System.String initletter = orientation.ToString();
 			// Each loop id has five letters. It is the orientation, a side turn, the orientation,
 			// the opposite of that turn, and the orientation again, one for each side.
-			numbers[0] = initletter + orientation.M2qk() + initletter + orientation.M2qk().p2q0() + initletter;
-			numbers[1] = initletter + orientation.s2qV() + initletter + orientation.s2qV().p2q0() + initletter;
+			numbers[0] = initletter + orientation.TurnClockwise() + initletter + orientation.TurnClockwise().Opposite() + initletter;
+			numbers[1] = initletter + orientation.TurnCounterClockwise() + initletter + orientation.TurnCounterClockwise().Opposite() + initletter;
 			return numbers;
 		}
 
@@ -1294,7 +1294,7 @@ namespace W3
 		/// <param name="orientation">orientation of the edge arround the master splitted edge of the local bus edge</param>
 		/// <param name="sameOrientation">whether both new edge connections to the local bus have the same orientation</param>
 		/// <returns>the direction ids for both sides</returns>
-		private string[] ComputeEndOrientations(y2qw orientation, bool sameOrientation)
+		private string[] ComputeEndOrientations(OrthogonalDirection orientation, bool sameOrientation)
 		{
 			string[] newNumbers = new string[2];
 			string init = orientation.ToString();
@@ -1303,20 +1303,20 @@ namespace W3
 			// it uses the opposite of the side turn.
 			if (sameOrientation) // both new edge connection to local bus have same orientation
 			{
-				newNumbers[0] = init + orientation.M2qk() + init;
+				newNumbers[0] = init + orientation.TurnClockwise() + init;
 			}
 			else
 			{
-				newNumbers[0] = init + orientation.M2qk().p2q0() + init;
+				newNumbers[0] = init + orientation.TurnClockwise().Opposite() + init;
 			}
 
 			if (sameOrientation) // both new edge connection to local bus have same orientation
 			{
-				newNumbers[1] = init + orientation.s2qV() + init;
+				newNumbers[1] = init + orientation.TurnCounterClockwise() + init;
 			}
 			else
 			{
-				newNumbers[1] = init + orientation.s2qV().p2q0() + init;
+				newNumbers[1] = init + orientation.TurnCounterClockwise().Opposite() + init;
 			}
 			return newNumbers;
 		}
@@ -1743,8 +1743,8 @@ namespace W3
 			{
 				// need 4 segments for a curve
 				LineSegment[] bends = new LineSegment[4];
-				y2qw[] allUsed = new y2qw[3];
-				y2qw last = null;
+				OrthogonalDirection[] allUsed = new OrthogonalDirection[3];
+				OrthogonalDirection last = null;
 				int i = 0;
 
 				PointD? source = null;
@@ -1755,7 +1755,7 @@ namespace W3
 
 				foreach (var bend in this.compoundEdges.GetSegments(current))
 				{
-					y2qw copyOfCurrent = this.representation.GetFirstDirection(bend);
+					OrthogonalDirection copyOfCurrent = this.representation.GetFirstDirection(bend);
 					if (last != null)
 					{
 						if (copyOfCurrent != last)
@@ -1776,9 +1776,9 @@ namespace W3
 								// The first change fixes the expected sequence. It is the side
 								// turn that is not the current direction, then the reverse of the
 								// current direction, then the starting direction.
-								bool cond = copyOfCurrent == last.M2qk();
-								allUsed[0] = cond ? copyOfCurrent.s2qV() : copyOfCurrent.M2qk();
-								allUsed[1] = copyOfCurrent.p2q0();
+								bool cond = copyOfCurrent == last.TurnClockwise();
+								allUsed[0] = cond ? copyOfCurrent.TurnCounterClockwise() : copyOfCurrent.TurnClockwise();
+								allUsed[1] = copyOfCurrent.Opposite();
 								allUsed[2] = last;
 							}
 							else if (i == 1 && copyOfCurrent != allUsed[0] || (i == 2 && copyOfCurrent != allUsed[1]) || (i == 3 && copyOfCurrent != allUsed[2]))
@@ -1863,7 +1863,7 @@ namespace W3
 					{
 						Edge current2 = inOrder ? it.Current : this.compoundEdges.GetReverse(it.Current);
 
-						y2qw copyOfCurrent2 = this.representation.GetFirstDirection(current2);
+						OrthogonalDirection copyOfCurrent2 = this.representation.GetFirstDirection(current2);
 						if (iterationLastEdge != null)
 						{
 							if (copyOfCurrent2 != this.representation.GetFirstDirection(iterationLastEdge))
@@ -2259,7 +2259,7 @@ namespace W3
 			}
 		}
 
-		internal static y2qw F2FG(LineSegment segment)
+		internal static OrthogonalDirection F2FG(LineSegment segment)
 		{
 			PointD first = segment.FirstEndPoint;
 			PointD second = segment.SecondEndPoint;
@@ -2267,15 +2267,15 @@ namespace W3
 			{
 				if (first.X < second.X)
 				{
-					return y2qw.R2q4;
+					return OrthogonalDirection.Right;
 				}
-				return y2qw.y2kd;
+				return OrthogonalDirection.Left;
 			}
 			if (first.Y < second.Y)
 			{
-				return y2qw.K2qz;
+				return OrthogonalDirection.Down;
 			}
-			return y2qw.H2qC;
+			return OrthogonalDirection.Up;
 		}
 
 		internal static double z2FQ(LineSegment segment)
@@ -2525,22 +2525,22 @@ namespace W3
 			*/
 			private RectD ComputeLocalBusBounds(LineSegment[] segments)
 			{
-				y2qw orientationSegment1 = BusComponentAssigner.F2FG(segments[1]);
-				y2qw orientationSegment2 = BusComponentAssigner.F2FG(segments[3]);
+				OrthogonalDirection orientationSegment1 = BusComponentAssigner.F2FG(segments[1]);
+				OrthogonalDirection orientationSegment2 = BusComponentAssigner.F2FG(segments[3]);
 
 				// Only equal orientations of segments 1 and 3 form a local bus. Otherwise the
 				// curve bounds are used.
 				if (orientationSegment1 == orientationSegment2)
 				{
 					//local bus
-					y2qw edgeOrientation = BusComponentAssigner.F2FG(segments[0]);
+					OrthogonalDirection edgeOrientation = BusComponentAssigner.F2FG(segments[0]);
 
 					PointD position;
 
 					//determine start coordinate
-					if (y2qw.H2qC == edgeOrientation)
+					if (OrthogonalDirection.Up == edgeOrientation)
 					{
-						if (y2qw.R2q4 == orientationSegment1)
+						if (OrthogonalDirection.Right == orientationSegment1)
 						{
 							position = new PointD(segments[1].FirstEndPoint.X, segments[3].FirstEndPoint.Y);
 							Positive = false;
@@ -2552,9 +2552,9 @@ namespace W3
 						}
 						Horizontal = true;
 					}
-					else if (y2qw.K2qz == edgeOrientation)
+					else if (OrthogonalDirection.Down == edgeOrientation)
 					{
-						if (y2qw.R2q4 == orientationSegment1)
+						if (OrthogonalDirection.Right == orientationSegment1)
 						{
 							position = segments[1].FirstEndPoint;
 							Positive = false;
@@ -2566,9 +2566,9 @@ namespace W3
 						}
 						Horizontal = true;
 					}
-					else if (y2qw.R2q4 == edgeOrientation)
+					else if (OrthogonalDirection.Right == edgeOrientation)
 					{
-						if (y2qw.K2qz == orientationSegment1)
+						if (OrthogonalDirection.Down == orientationSegment1)
 						{
 							position = segments[1].FirstEndPoint;
 							Positive = false;
@@ -2582,7 +2582,7 @@ namespace W3
 					}
 					else
 					{
-						if (y2qw.K2qz == orientationSegment1)
+						if (OrthogonalDirection.Down == orientationSegment1)
 						{
 							position = new PointD(segments[3].FirstEndPoint.X, segments[1].FirstEndPoint.Y);
 							Positive = false;
@@ -2597,7 +2597,7 @@ namespace W3
 
 					double width, height;
 
-					if (edgeOrientation.J2q6())
+					if (edgeOrientation.IsVertical())
 					{
 						width = BusComponentAssigner.z2FQ(segments[1]);
 						height = BusComponentAssigner.z2FQ(segments[2]);
@@ -2632,11 +2632,11 @@ namespace W3
 				// part is taken from the far end.
 				bool reversed = width > height;
 
-				y2qw orientationSegment1 = BusComponentAssigner.F2FG(segments[0]);
+				OrthogonalDirection orientationSegment1 = BusComponentAssigner.F2FG(segments[0]);
 
 				PointD position;
 
-				if (y2qw.H2qC == orientationSegment1)
+				if (OrthogonalDirection.Up == orientationSegment1)
 				{
 					if (segments[1].FirstEndPoint.X < segments[1].SecondEndPoint.X)
 					{
@@ -2650,7 +2650,7 @@ namespace W3
 					}
 					Horizontal = true;
 				}
-				else if (y2qw.K2qz == orientationSegment1)
+				else if (OrthogonalDirection.Down == orientationSegment1)
 				{
 					if (segments[1].FirstEndPoint.X < segments[1].SecondEndPoint.X)
 					{
@@ -2664,7 +2664,7 @@ namespace W3
 					}
 					Horizontal = true;
 				}
-				else if (y2qw.R2q4 == orientationSegment1)
+				else if (OrthogonalDirection.Right == orientationSegment1)
 				{
 					if (segments[1].SecondEndPoint.Y > segments[1].FirstEndPoint.Y)
 					{
@@ -2695,7 +2695,7 @@ namespace W3
 
 				//determine opposite coordinate
 				double fullWidth, fullHeight;
-				if (orientationSegment1.J2q6())
+				if (orientationSegment1.IsVertical())
 				{
 					// The smaller of the two legs bounds the area swept, and it is also the
 					// offset. For example, legs of 10 and 30 give an offset of 10.

@@ -16,9 +16,9 @@ namespace W3
     private readonly Node source;
     private readonly Node target;
     private readonly int kind;
-    private readonly y2qw direction;
+    private readonly OrthogonalDirection direction;
 
-    internal CompactionConstraint(Node source, Node target, int distance, int kind, y2qw direction)
+    internal CompactionConstraint(Node source, Node target, int distance, int kind, OrthogonalDirection direction)
     {
       this.source = source;
       this.target = target;
@@ -35,6 +35,6 @@ namespace W3
 
     internal int y2k3() => kind;
 
-    internal y2qw v2kl() => direction;
+    internal OrthogonalDirection v2kl() => direction;
   }
 }

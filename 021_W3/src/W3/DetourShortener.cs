@@ -54,7 +54,7 @@ namespace W3
 					continue;
 				}
 				AxisSegments sourceGraph, targetGraph;
-				if (layoutGraph.GetFirstDirection(edge) == y2qw.H2qC || layoutGraph.GetFirstDirection(edge) == y2qw.K2qz) {
+				if (layoutGraph.GetFirstDirection(edge) == OrthogonalDirection.Up || layoutGraph.GetFirstDirection(edge) == OrthogonalDirection.Down) {
 					sourceGraph = verticalGraph;
 					targetGraph = horizontalGraph;
 				} else {
@@ -78,7 +78,7 @@ namespace W3
 					break;
 				// Kind 4 adds two segments: the reverse segment first, then the forward one.
 				case 4:
-					y2qw opposite = layoutGraph.GetFirstDirection(edge).s2qV();
+					OrthogonalDirection opposite = layoutGraph.GetFirstDirection(edge).TurnCounterClockwise();
 					segment = new Corner(target, start, 1, opposite, 2);
 					chain.Add(segment);
 					segment = new Corner(start, target, 1, layoutGraph.GetFirstDirection(edge), 2);
@@ -116,13 +116,13 @@ namespace W3
 				chain.Add(last);
 				r2be from = fourth.GetFirst();
 				r2be to = last.GetSecond();
-				if (fourth.GetDirection().N2qb(y2qw.y2kd)) {
+				if (fourth.GetDirection().N2qb(OrthogonalDirection.Left)) {
 					r2be.E2bP(horizontalGraph, from, to, 1);
-				} else if (fourth.GetDirection().N2qb(y2qw.R2q4)) {
+				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Right)) {
 					r2be.E2bP(horizontalGraph, to, from, 1);
-				} else if (fourth.GetDirection().N2qb(y2qw.K2qz)) {
+				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Down)) {
 					r2be.E2bP(verticalGraph, to, from, 1);
-				} else if (fourth.GetDirection().N2qb(y2qw.H2qC)) {
+				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Up)) {
 					r2be.E2bP(verticalGraph, from, to, 1);
 				}
 				return true;

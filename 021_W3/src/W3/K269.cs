@@ -72,13 +72,13 @@ namespace W3
 			int total = 0;
 			foreach (Edge edge in data.GetGraph().Edges)
 			{
-				if (data.GetFirstDirection(edge).N2qb(y2qw.R2q4))
+				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
 				{
 					B2Ba source = horizontal.W26N(edge.Source);
 					B2Ba target = horizontal.W26N(edge.Target);
 					total += target.a2CE() - source.a2CE();
 				}
-				if (data.GetFirstDirection(edge).N2qb(y2qw.K2qz))
+				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
 				{
 					B2Ba source = vertical.W26N(edge.Source);
 					B2Ba target = vertical.W26N(edge.Target);

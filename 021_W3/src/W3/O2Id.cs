@@ -821,11 +821,11 @@ namespace W3
 					int reverseDifference=reverseNextCount-reversePreviousCount;
 					if (difference != 0 || reverseDifference != 0)
 					{
-						y2qw direction=y2qw.v2qU(shape[0]);
+						OrthogonalDirection direction=OrthogonalDirection.FromCharacter(shape[0]);
 						// A negative difference, or a tie broken by the reverse edge, bends one
 						// way; any other case bends the opposite way.
-						y2qw bendDirection=(difference < 0 || (difference == 0 && reverseDifference < 0))?direction.M2qk():direction.s2qV();
-						y2qw first=direction;
+						OrthogonalDirection bendDirection=(difference < 0 || (difference == 0 && reverseDifference < 0))?direction.TurnClockwise():direction.TurnCounterClockwise();
+						OrthogonalDirection first=direction;
 						string prefix;
 						if (first==null)
 						{
@@ -836,7 +836,7 @@ namespace W3
 							prefix=first.ToString();
 						}
 						string middle=bendDirection.ToString();
-						y2qw last=direction;
+						OrthogonalDirection last=direction;
 						string suffix;
 						if (last==null)
 						{
@@ -1004,20 +1004,20 @@ namespace W3
 			Edge edge=representation.GetGraph().CreateEdge(second.GetEndNode(), first.GetEndNode(), null, RelativePosition.After, null, RelativePosition.After);
 			PlanarizationInfo embedding=(PlanarizationInfo) representation.GetPlanarInformation();
 			embedding.SplitFace(embedding.GetFace(second.GetStartEdge()), edge);
-			y2qw direction=second.GetLastDirection();
-			if (y2qw.H2qC.N2qb(direction))
+			OrthogonalDirection direction=second.GetLastDirection();
+			if (OrthogonalDirection.Up.N2qb(direction))
 			{
 				representation.SetShape(edge, "<");
 			}
-			else if (y2qw.K2qz.N2qb(direction))
+			else if (OrthogonalDirection.Down.N2qb(direction))
 			{
 				representation.SetShape(edge, ">");
 			}
-			else if (y2qw.R2q4.N2qb(direction))
+			else if (OrthogonalDirection.Right.N2qb(direction))
 			{
 				representation.SetShape(edge, "^");
 			}
-			else if (y2qw.y2kd.N2qb(direction))
+			else if (OrthogonalDirection.Left.N2qb(direction))
 			{
 				representation.SetShape(edge, "_");
 			}
@@ -1180,8 +1180,8 @@ namespace W3
 					Node target=outEdge.Target;
 					if ((object) outEdge != (object) edge && representation.IsCrossing(target))
 					{
-						y2qw direction=representation.GetFirstDirection(outEdge);
-						bool horizontal=y2qw.H2qC.N2qb(direction) || y2qw.K2qz.N2qb(direction);
+						OrthogonalDirection direction=representation.GetFirstDirection(outEdge);
+						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
 						// Half the width or height of each other adjacent marked node is added,
 						// depending on whether that edge runs horizontally. This value feeds the
 						// minimum segment length above.
@@ -1196,8 +1196,8 @@ namespace W3
 					Node source=inEdge.Source;
 					if ((object) inEdge != (object) edge && representation.IsCrossing(source))
 					{
-						y2qw direction=representation.GetFirstDirection(inEdge);
-						bool horizontal=y2qw.H2qC.N2qb(direction) || y2qw.K2qz.N2qb(direction);
+						OrthogonalDirection direction=representation.GetFirstDirection(inEdge);
+						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
 						length=(int) (length+(horizontal?source.Layout.Width*0.5:source.Layout.Height*0.5));
 					}
 				}
@@ -1212,9 +1212,9 @@ namespace W3
 			
 			private readonly Edge startEdge;
 			
-			private readonly y2qw firstDirection;
+			private readonly OrthogonalDirection firstDirection;
 			
-			private readonly y2qw lastDirection;
+			private readonly OrthogonalDirection lastDirection;
 			
 			private readonly bool isSimple;
 			
@@ -1238,8 +1238,8 @@ namespace W3
 				// A chain is simple if its end has degree 2 and its shape has at most two turns,
 				// or three characters that start and end in the same direction.
 				isSimple=EndNode.Degree == 2 && (GetShape().Length < 3 || (GetShape().Length == 3 && GetShape()[0] == GetShape()[2]));
-				firstDirection=y2qw.v2qU(GetShape()[0]);
-				lastDirection=y2qw.v2qU(GetShape()[GetShape().Length-1]);
+				firstDirection=OrthogonalDirection.FromCharacter(GetShape()[0]);
+				lastDirection=OrthogonalDirection.FromCharacter(GetShape()[GetShape().Length-1]);
 			}
 			
 			public Edge GetStartEdge()
@@ -1247,12 +1247,12 @@ namespace W3
 				return startEdge;
 			}
 			
-			public y2qw GetFirstDirection()
+			public OrthogonalDirection GetFirstDirection()
 			{
 				return firstDirection;
 			}
 			
-			public y2qw GetLastDirection()
+			public OrthogonalDirection GetLastDirection()
 			{
 				return lastDirection;
 			}

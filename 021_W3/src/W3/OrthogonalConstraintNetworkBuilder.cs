@@ -282,16 +282,16 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint result;
 		OrthogonalConstraintNetworkBuilder.A56R sourceCorners = S29H[source];
 		OrthogonalConstraintNetworkBuilder.A56R targetCorners = S29H[target];
-		y2qw direction = constraint.v2kl();
-		if (direction == y2qw.K2qz)
+		OrthogonalDirection direction = constraint.v2kl();
+		if (direction == OrthogonalDirection.Down)
 		{
 			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
 		}
-		else if (direction == y2qw.H2qC)
+		else if (direction == OrthogonalDirection.Up)
 		{
 			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.y2k3(), direction);
 		}
-		else if (direction == y2qw.R2q4)
+		else if (direction == OrthogonalDirection.Right)
 		{
 			result = new CompactionConstraint(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
 		}
@@ -435,8 +435,8 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			return null;
 		}
-		y2qw forward = y2qw.q2qv(side).M2qk();
-		y2qw backward = y2qw.q2qv(side).s2qV();
+		OrthogonalDirection forward = OrthogonalDirection.FromIndex(side).TurnClockwise();
+		OrthogonalDirection backward = OrthogonalDirection.FromIndex(side).TurnCounterClockwise();
 		zaldaNia.Layout.Graph.Edge forwardEdge = N29w.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 		x29J.SetShape(forwardEdge, forward.ToString());
 		x29J.SetWeight(forwardEdge, length);
@@ -520,9 +520,9 @@ internal class OrthogonalConstraintNetworkBuilder
 				zaldaNia.Layout.Graph.Node thirdCorner = corners.zNJC();
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
 				int weight = !v29j.YNSV(node) ? 1 : 0;
-				CompactionConstraint firstConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.bNSk(node), weight, y2qw.R2q4);
+				CompactionConstraint firstConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.bNSk(node), weight, OrthogonalDirection.Right);
 				x29J.AddItem(firstConstraint);
-				CompactionConstraint secondConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.zNSh(node), weight, y2qw.K2qz);
+				CompactionConstraint secondConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.zNSh(node), weight, OrthogonalDirection.Down);
 				x29J.AddItem(secondConstraint);
 			}
 		}
@@ -530,7 +530,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	/// <summary>
 	/// Assigns each face edge its turn relative to the previous edge. The value is the difference
-	/// of the two direction codes passed through y2qw.q2qv.
+	/// of the two direction codes passed through OrthogonalDirection.FromIndex.
 	/// </summary>
 	private void AssignTurns()
 	{
@@ -543,9 +543,9 @@ internal class OrthogonalConstraintNetworkBuilder
 			do
 			{
 				zaldaNia.Layout.Graph.Edge current = cursor.Current;
-				int previousDirection = x29J.GetFirstDirection(previous).p2q0().X2qa();
+				int previousDirection = x29J.GetFirstDirection(previous).Opposite().X2qa();
 				int currentDirection = x29J.GetFirstDirectionIndex(current);
-				x29J.SetAngle(current, y2qw.q2qv(currentDirection - previousDirection).X2qa());
+				x29J.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).X2qa());
 				previous = current;
 				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 			} while (cursor.Current != start);
@@ -561,7 +561,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
-					y2qw direction = y2qw.q2qv(side);
+					OrthogonalDirection direction = OrthogonalDirection.FromIndex(side);
 					int[] counts = sideCounts[side];
 					if ((counts[0] + counts[1] + counts[2]) != 0)
 					{
@@ -575,7 +575,7 @@ internal class OrthogonalConstraintNetworkBuilder
 						ordered.AddAll(after.GetCursor());
 						// Orders port nodes one unit apart along the side's axis: before, then
 						// central, then after.
-						char orientation = direction.J2q6() ? '>' : '_';
+						char orientation = direction.IsVertical() ? '>' : '_';
 						zaldaNia.Layout.Graph.Edge current = null;
 						foreach (zaldaNia.Layout.Graph.Edge edge in ordered)
 						{
@@ -585,7 +585,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							{
 								zaldaNia.Layout.Graph.Node previousNode = C29K[previous];
 								zaldaNia.Layout.Graph.Node currentNode = C29K[current];
-								CompactionConstraint constraint = new CompactionConstraint(previousNode, currentNode, 1, 1, y2qw.v2qU(orientation));
+								CompactionConstraint constraint = new CompactionConstraint(previousNode, currentNode, 1, 1, OrthogonalDirection.FromCharacter(orientation));
 								x29J.AddItem(constraint);
 							}
 						}
@@ -609,7 +609,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
-					y2qw direction = y2qw.q2qv(side);
+					OrthogonalDirection direction = OrthogonalDirection.FromIndex(side);
 					int[] counts = sideCounts[side];
 					if ((counts[0] + counts[1] + counts[2]) != 0)
 					{
@@ -621,12 +621,12 @@ internal class OrthogonalConstraintNetworkBuilder
 						after.Reverse();
 						int sideLength = 0;
 						int extent = 0;
-						if (direction.J2q6())
+						if (direction.IsVertical())
 						{
 							extent = v29j.qNS0(node);
 							sideLength = v29j.bNSk(node);
 						}
-						if (direction.Y2qZ())
+						if (direction.IsHorizontal())
 						{
 							extent = v29j.oNSI(node);
 							sideLength = v29j.zNSh(node);
@@ -647,14 +647,14 @@ internal class OrthogonalConstraintNetworkBuilder
 							if (inset != null)
 							{
 								double unit = (g29U * 1.0) / scale;
-								if (direction.J2q6())
+								if (direction.IsVertical())
 								{
 									// Insets are added in sub-grid units, where one unit is g29U /
 									// scale.
 									lowerExtent += (int) Math.Floor(inset.M5s2() / unit);
 									upperExtent += (int) Math.Floor(inset.j5s7() / unit);
 								}
-								else if (direction.Y2qZ())
+								else if (direction.IsHorizontal())
 								{
 									lowerExtent += (int) Math.Floor(inset.f5Z4() / unit);
 									upperExtent += (int) Math.Floor(inset.h5sd() / unit);
@@ -676,8 +676,8 @@ internal class OrthogonalConstraintNetworkBuilder
 							if (useLabelPlacement && nodeData[node] != null)
 							{
 								zaldaNia.Layout.EdgeLabelPreferredPlacement placement = nodeData[node].pQF;
-								y2qw centralDirection = s29D.IsInsertedEdge(central) ? direction.p2q0() : direction;
-								bool reversed = centralDirection == y2qw.H2qC || centralDirection == y2qw.R2q4;
+								OrthogonalDirection centralDirection = s29D.IsInsertedEdge(central) ? direction.Opposite() : direction;
+								bool reversed = centralDirection == OrthogonalDirection.Up || centralDirection == OrthogonalDirection.Right;
 								int lowerDistance = freeSpace + scaledExtent;
 								int upperDistance = freeSpace + scaledExtent;
 								if (!placement.AllowsLeftOfEdge() && !placement.AllowsOnEdge())
@@ -824,32 +824,32 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint first = null;
 		CompactionConstraint second = null;
 		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
-		y2qw direction = s29D.GetFirstDirection(edge);
-		if (direction.N2qb(y2qw.y2kd))
+		OrthogonalDirection direction = s29D.GetFirstDirection(edge);
+		if (direction.N2qb(OrthogonalDirection.Left))
 		{
-			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.K2qz);
-			second = new CompactionConstraint(portNode, corners.eNJB(), upperDistance, 1, y2qw.K2qz);
+			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
+			second = new CompactionConstraint(portNode, corners.eNJB(), upperDistance, 1, OrthogonalDirection.Down);
 		}
-		if (direction.N2qb(y2qw.R2q4))
+		if (direction.N2qb(OrthogonalDirection.Right))
 		{
-			first = new CompactionConstraint(corners.PNJ4(), portNode, lowerDistance, 1, y2qw.K2qz);
-			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, y2qw.K2qz);
+			first = new CompactionConstraint(corners.PNJ4(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
+			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Down);
 		}
-		if (direction.N2qb(y2qw.H2qC))
+		if (direction.N2qb(OrthogonalDirection.Up))
 		{
-			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, y2qw.R2q4);
-			second = new CompactionConstraint(portNode, corners.PNJ4(), upperDistance, 1, y2qw.R2q4);
+			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
+			second = new CompactionConstraint(portNode, corners.PNJ4(), upperDistance, 1, OrthogonalDirection.Right);
 		}
-		if (direction.N2qb(y2qw.K2qz))
+		if (direction.N2qb(OrthogonalDirection.Down))
 		{
-			first = new CompactionConstraint(corners.eNJB(), portNode, lowerDistance, 1, y2qw.R2q4);
-			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, y2qw.R2q4);
+			first = new CompactionConstraint(corners.eNJB(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
+			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Right);
 		}
 		x29J.AddItem(first);
 		x29J.AddItem(second);
 	}
 
-	protected zaldaNia.Layout.Graph.Edge W29u(zaldaNia.Layout.Graph.Node node, y2qw direction, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after, int[] counts)
+	protected zaldaNia.Layout.Graph.Edge W29u(zaldaNia.Layout.Graph.Node node, OrthogonalDirection direction, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after, int[] counts)
 	{
 		// The output lists are cleared, so callers may pass lists they have already used.
 		before.Clear();
@@ -927,7 +927,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		// On these two directions the cyclic order runs opposite to the side's coordinate order.
 		// Both lists are reversed and swapped so that "before" always lies towards the lower
 		// coordinate.
-		if (direction.N2qb(y2qw.y2kd) || direction.N2qb(y2qw.K2qz))
+		if (direction.N2qb(OrthogonalDirection.Left) || direction.N2qb(OrthogonalDirection.Down))
 		{
 			lower.Reverse();
 			upper.Reverse();
@@ -1000,9 +1000,9 @@ internal class OrthogonalConstraintNetworkBuilder
 			zaldaNia.Layout.Graph.Node target = edge.Target;
 			double offsetX = 0.0;
 			double offsetY = 0.0;
-			if (s29D.GetFirstDirection(edge).J2q6())
+			if (s29D.GetFirstDirection(edge).IsVertical())
 			{
-				// The sub-grid shift runs along the side: along X when J2q6 holds for the edge
+				// The sub-grid shift runs along the side: along X when IsVertical holds for the edge
 				// direction, and along Y otherwise.
 				offsetX = p29a[edge] * g29U / v29j.dNSp();
 			}
@@ -1017,22 +1017,22 @@ internal class OrthogonalConstraintNetworkBuilder
 
 			if (!i29T)
 			{
-				if (s29D.GetFirstDirection(edge).N2qb(y2qw.y2kd))
+				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Left))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X + target.Layout.Width, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(y2qw.R2q4))
+				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X + source.Layout.Width, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(y2qw.H2qC))
+				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Up))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y + target.Layout.Height);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(y2qw.K2qz))
+				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y + source.Layout.Height);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y);

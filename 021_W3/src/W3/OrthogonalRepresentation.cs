@@ -101,9 +101,9 @@ namespace W3
             {
                 Edge current = cursor.Current;
                 int previousDirection = GetFirstDirectionIndex(previous);
-                // The direction difference is wrapped into 0..3 by q2qv, so a step from index 3 to
+                // The direction difference is wrapped into 0..3 by FromIndex, so a step from index 3 to
                 // index 0 gives 1 rather than -3.
-                int angle = y2qw.q2qv(GetFirstDirectionIndex(current) - previousDirection).X2qa();
+                int angle = OrthogonalDirection.FromIndex(GetFirstDirectionIndex(current) - previousDirection).X2qa();
                 SetAngle(current, angle);
                 previous = current;
                 cursor.CyclicNext();
@@ -208,7 +208,7 @@ namespace W3
 
         public void SetShapeChar(Edge edge, char shape) => GetEdgeData(edge).SetShape(shape.ToString());
 
-        public void SetShapeDirection(Edge edge, y2qw direction) => GetEdgeData(edge).SetShape(direction.ToString());
+        public void SetShapeDirection(Edge edge, OrthogonalDirection direction) => GetEdgeData(edge).SetShape(direction.ToString());
 
 
         /// <summary>
@@ -229,15 +229,15 @@ namespace W3
 
         /// <summary>
         /// For example, a shape going right then up, read from the other end, goes down then left.
-        /// Each character must be a direction known to y2qw.v2qU.
+        /// Each character must be a direction known to OrthogonalDirection.FromCharacter.
         /// </summary>
         public static string ReverseShape(string shape)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = shape.Length - 1; i >= 0; i--)
             {
-                y2qw direction = y2qw.v2qU(shape[i]);
-                direction = direction.p2q0();
+                OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[i]);
+                direction = direction.Opposite();
                 sb.Append(direction);
             }
             return sb.ToString();
@@ -250,7 +250,7 @@ namespace W3
         /// because a face is only handled once it has an entry edge; otherwise the outer loop never
         /// ends.
         /// </summary>
-        public void AssignShapes(IMapper<Edge, string> bendPatterns, Edge startEdge, y2qw startDirection)
+        public void AssignShapes(IMapper<Edge, string> bendPatterns, Edge startEdge, OrthogonalDirection startDirection)
         {
             bool[] processedFaces = new bool[FaceCount()];
             Edge[] entryEdges = new Edge[FaceCount()];
@@ -287,8 +287,8 @@ namespace W3
                 Edge current = entryEdges[faceIndex[currentFace]];
                 // The walk around the face continues from the reverse of the entry edge, so its
                 // first direction is flipped to give the incoming direction.
-                y2qw direction = y2qw.v2qU(GetShape(GetReverseEdge(current))[0]);
-                direction = direction.p2q0();
+                OrthogonalDirection direction = OrthogonalDirection.FromCharacter(GetShape(GetReverseEdge(current))[0]);
+                direction = direction.Opposite();
                 ICursor<Edge> edgeCursor = currentFace.GetEdges().GetCursor();
                 while (edgeCursor.Current != current)
                 {
@@ -299,8 +299,8 @@ namespace W3
                 {
                     edgeCursor.CyclicNext();
                     current = edgeCursor.Current;
-                    y2qw shapeDirection = direction;
-                    shapeDirection = shapeDirection.p2q0();
+                    OrthogonalDirection shapeDirection = direction;
+                    shapeDirection = shapeDirection.Opposite();
                     // The edge's own angle turns the direction; bendPatterns must hold a non-null
                     // string for every edge reached.
                     shapeDirection = shapeDirection.D2qn(GetAngle(current));
@@ -313,11 +313,11 @@ namespace W3
                         {
                             if (pattern[k] == '<')
                             {
-                                shapeDirection = shapeDirection.s2qV();
+                                shapeDirection = shapeDirection.TurnCounterClockwise();
                             }
                             if (pattern[k] == '>')
                             {
-                                shapeDirection = shapeDirection.M2qk();
+                                shapeDirection = shapeDirection.TurnClockwise();
                             }
                             stringBuilder.Append(shapeDirection);
                         }
@@ -334,7 +334,7 @@ namespace W3
                     entryEdges[faceIndex[neighborFace]] = GetReverseEdge(current);
                     // The last segment of this shape is the incoming direction for the next edge
                     // around the face.
-                    direction = y2qw.v2qU(shape[shape.Length - 1]);
+                    direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]);
                 } while (current != edge);
                 processedFaces[faceIndex[currentFace]] = true;
                 processedCount++;
@@ -351,7 +351,7 @@ namespace W3
             int[] array = new int[4];
             foreach (Edge edge in node.OutEdges)
             {
-                y2qw direction = y2qw.v2qU(GetShape(edge)[0]);
+                OrthogonalDirection direction = OrthogonalDirection.FromCharacter(GetShape(edge)[0]);
                 array[direction.X2qa()]++;
             }
             return array;
@@ -384,7 +384,7 @@ namespace W3
                 // sees the edge it knows about.
                 Edge edge = planarInfo.IsTemporary(outEdge) ? planarInfo.GetReverse(outEdge) : outEdge;
                 int num = (parallelEdgesTool == null) ? 0 : parallelEdgesTool.D2pV(edge);
-                y2qw direction = y2qw.v2qU(GetShape(outEdge)[0]);
+                OrthogonalDirection direction = OrthogonalDirection.FromCharacter(GetShape(outEdge)[0]);
                 if (IsOriginal(outEdge.Target) || IsCrossing(outEdge.Target))
                 {
                     array[direction.X2qa()][1]++;
@@ -408,9 +408,9 @@ namespace W3
         }
 
 
-        public int GetFirstDirectionIndex(Edge edge) => y2qw.v2qU(GetShape(edge)[0]).X2qa();
+        public int GetFirstDirectionIndex(Edge edge) => OrthogonalDirection.FromCharacter(GetShape(edge)[0]).X2qa();
 
-        public y2qw GetFirstDirection(Edge edge) => y2qw.v2qU(GetShape(edge)[0]);
+        public OrthogonalDirection GetFirstDirection(Edge edge) => OrthogonalDirection.FromCharacter(GetShape(edge)[0]);
 
         public int GetOrdinal(Edge edge) => GetEdgeData(edge).GetOrdinal();
 
@@ -476,8 +476,8 @@ namespace W3
             {
                 throw new Exception("Shape not simple: " + GetShape(edge));
             }
-            y2qw direction = GetFirstDirection(edge);
-            y2qw reverseDirection = direction.p2q0();
+            OrthogonalDirection direction = GetFirstDirection(edge);
+            OrthogonalDirection reverseDirection = direction.Opposite();
             int angle = GetAngle(edge);
             int reverseAngle = GetAngle(GetReverseEdge(edge));
 
@@ -547,9 +547,9 @@ namespace W3
                 }
                 else
                 {
-                    int previousDirection = y2qw.v2qU(shape[num - 1]).X2qa();
-                    int currentDirection = y2qw.v2qU(shape[num]).X2qa();
-                    SetAngle(current, y2qw.q2qv(previousDirection - currentDirection).X2qa());
+                    int previousDirection = OrthogonalDirection.FromCharacter(shape[num - 1]).X2qa();
+                    int currentDirection = OrthogonalDirection.FromCharacter(shape[num]).X2qa();
+                    SetAngle(current, OrthogonalDirection.FromIndex(previousDirection - currentDirection).X2qa());
                 }
                 // The last piece keeps the reverse edge's angle at the target; the others take the
                 // turn read from the reverse shape, whose index runs backwards.
@@ -559,9 +559,9 @@ namespace W3
                 }
                 else
                 {
-                    int previousDirection = y2qw.v2qU(reverseShape[reverseShape.Length - num - 2]).X2qa();
-                    int currentDirection = y2qw.v2qU(reverseShape[reverseShape.Length - num - 1]).X2qa();
-                    SetAngle(currentReverse, y2qw.q2qv(previousDirection - currentDirection).X2qa());
+                    int previousDirection = OrthogonalDirection.FromCharacter(reverseShape[reverseShape.Length - num - 2]).X2qa();
+                    int currentDirection = OrthogonalDirection.FromCharacter(reverseShape[reverseShape.Length - num - 1]).X2qa();
+                    SetAngle(currentReverse, OrthogonalDirection.FromIndex(previousDirection - currentDirection).X2qa());
                     SetBend(target);
                     info.MarkDummy(target);
                 }
@@ -600,7 +600,7 @@ namespace W3
                 Edge firstEdge = c.Current;
                 c.Next();
                 Edge secondEdge = c.Current;
-                if (!GetFirstDirection(firstEdge).p2q0().N2qb(GetFirstDirection(secondEdge)))
+                if (!GetFirstDirection(firstEdge).Opposite().N2qb(GetFirstDirection(secondEdge)))
                 {
                     continue;
                 }

@@ -167,7 +167,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = f2aP.CreateEdgeDataMap<string>();
         G2bF(bends);
         // c2aJ should be read only after PNic returns, since it is accumulated during G2bF.
-        K2aO.AssignShapes(bends, f2aP.Edges.First, y2qw.H2qC);
+        K2aO.AssignShapes(bends, f2aP.Edges.First, OrthogonalDirection.Up);
         // The improvement step runs only while P2bb still allows more time.
         if (fNSZ() && P2bb(f2aP))
         {
@@ -185,7 +185,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
                 {
                     zaldaNia.Layout.Graph.Edge edge = node.YX3r;
                     zaldaNia.Layout.Graph.Node source = edge.Source;
-                    y2qw direction = K2aO.GetFirstDirection(edge);
+                    OrthogonalDirection direction = K2aO.GetFirstDirection(edge);
                     SidePartition partition = SidePartition.Create(source, direction, K2aO);
                     // When both sides are equal in size, the edge is left unchanged.
                     if (partition.Positive.Count > partition.Negative.Count)
@@ -227,17 +227,17 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
         {
             throw new System.InvalidOperationException();
         }
-        y2qw direction = y2qw.v2qU(text[0]);
+        OrthogonalDirection direction = OrthogonalDirection.FromCharacter(text[0]);
         string newText;
-        if (y2qw.H2qC.N2qb(direction))
+        if (OrthogonalDirection.Up.N2qb(direction))
         {
             newText = (reverse ? "^<" : "^>");
         }
-        else if (y2qw.K2qz.N2qb(direction))
+        else if (OrthogonalDirection.Down.N2qb(direction))
         {
             newText = (reverse ? "_>" : "_<");
         }
-        else if (y2qw.y2kd.N2qb(direction))
+        else if (OrthogonalDirection.Left.N2qb(direction))
         {
             newText = (reverse ? "<_" : "<^");
         }
@@ -1334,7 +1334,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             Negative = negative;
         }
 
-        internal static SidePartition Create(zaldaNia.Layout.Graph.Node node, y2qw direction, OrthogonalRepresentation representation)
+        internal static SidePartition Create(zaldaNia.Layout.Graph.Node node, OrthogonalDirection direction, OrthogonalRepresentation representation)
         {
             zaldaNia.Layout.Graph.Edge straightEdge = null;
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> positive = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
@@ -1394,28 +1394,28 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
             {
                 throw new System.InvalidOperationException();
             }
-            return IsPositiveTurn(y2qw.v2qU(text[0]), y2qw.v2qU(text[1]));
+            return IsPositiveTurn(OrthogonalDirection.FromCharacter(text[0]), OrthogonalDirection.FromCharacter(text[1]));
         }
 
         /// <summary>
-        /// A positive turn is one quarter step in a fixed rotation: H2qC becomes y2kd, y2kd becomes
-        /// K2qz, K2qz becomes R2q4, and anything else becomes H2qC.
+        /// A positive turn is one quarter step in a fixed rotation: Up becomes Left, Left becomes
+        /// Down, Down becomes Right, and anything else becomes Up.
         /// </summary>
-        private static bool IsPositiveTurn(y2qw from, y2qw to)
+        private static bool IsPositiveTurn(OrthogonalDirection from, OrthogonalDirection to)
         {
-            if (y2qw.H2qC.N2qb(from))
+            if (OrthogonalDirection.Up.N2qb(from))
             {
-                return y2qw.y2kd.N2qb(to);
+                return OrthogonalDirection.Left.N2qb(to);
             }
-            if (y2qw.K2qz.N2qb(from))
+            if (OrthogonalDirection.Down.N2qb(from))
             {
-                return y2qw.R2q4.N2qb(to);
+                return OrthogonalDirection.Right.N2qb(to);
             }
-            if (y2qw.y2kd.N2qb(from))
+            if (OrthogonalDirection.Left.N2qb(from))
             {
-                return y2qw.K2qz.N2qb(to);
+                return OrthogonalDirection.Down.N2qb(to);
             }
-            return y2qw.H2qC.N2qb(to);
+            return OrthogonalDirection.Up.N2qb(to);
         }
     }
 

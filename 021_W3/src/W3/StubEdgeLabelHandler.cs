@@ -264,7 +264,7 @@ namespace W3
 				{
 					// Nodes of horizontal stubs are sorted by X, and all other nodes are sorted by
 					// Y.
-					if (this.RouterField.GetFirstDirection(node.aX3P).Y2qZ())
+					if (this.RouterField.GetFirstDirection(node.aX3P).IsHorizontal())
 					{
 						horizontalNodes.Add(node);
 						coordinates[node] = node.Layout.X;
@@ -425,7 +425,7 @@ namespace W3
 				}
 				PointD source = edge.SourcePortLocation;
 				PointD target = edge.TargetPortLocation;
-				y2qw direction = this.RouterField.GetFirstDirection(edge);
+				OrthogonalDirection direction = this.RouterField.GetFirstDirection(edge);
 				InsetsD? edgeInsets = insets[edge];
 				if (!edgeInsets.HasValue)
 				{
@@ -435,19 +435,19 @@ namespace W3
 				RectD? area = null;
 				// The corner is taken opposite the source on the side chosen by the routing
 				// direction. The area spans both ports and that corner.
-				if (y2qw.H2qC.N2qb(direction))
+				if (OrthogonalDirection.Up.N2qb(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X - value.Left, source.Y + value.Bottom);
 				}
-				else if (y2qw.R2q4.N2qb(direction))
+				else if (OrthogonalDirection.Right.N2qb(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X - value.Left, source.Y - value.Top);
 				}
-				else if (y2qw.K2qz.N2qb(direction))
+				else if (OrthogonalDirection.Down.N2qb(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X + value.Right, source.Y - value.Top);
 				}
-				else if (y2qw.y2kd.N2qb(direction))
+				else if (OrthogonalDirection.Left.N2qb(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X + value.Right, source.Y + value.Bottom);
 				}
@@ -741,20 +741,20 @@ namespace W3
 
 		private Direction GetDirection(Edge e)
 		{
-			y2qw direction = this.RouterField.GetFirstDirection(e);
-			if (y2qw.H2qC.N2qb(direction))
+			OrthogonalDirection direction = this.RouterField.GetFirstDirection(e);
+			if (OrthogonalDirection.Up.N2qb(direction))
 			{
 				return Direction.Up;
 			}
-			if (y2qw.R2q4.N2qb(direction))
+			if (OrthogonalDirection.Right.N2qb(direction))
 			{
 				return Direction.Right;
 			}
-			if (y2qw.K2qz.N2qb(direction))
+			if (OrthogonalDirection.Down.N2qb(direction))
 			{
 				return Direction.Down;
 			}
-			if (y2qw.y2kd.N2qb(direction))
+			if (OrthogonalDirection.Left.N2qb(direction))
 			{
 				return Direction.Left;
 			}

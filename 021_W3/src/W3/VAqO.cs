@@ -161,14 +161,14 @@ namespace W3
 
 		private void ChooseBestRotation(IMapper<Edge, string> a, IMapper<Edge, double> b)
 		{
-			y2qw bestDirection = null;
+			OrthogonalDirection bestDirection = null;
 			double num = double.MaxValue;
 			Edge first = graph.Edges.First;
 			// Tries all four quarter-turn orientations of the first edge and keeps the one whose
 			// edge directions deviate least from the measured geometry.
 			for (int i = 0; i < 4; i++)
 			{
-				y2qw direction = y2qw.q2qv(i);
+				OrthogonalDirection direction = OrthogonalDirection.FromIndex(i);
 				representation.AssignShapes(a, first, direction);
 				double num2 = 0.0;
 				foreach (Edge edge in graph.Edges)
@@ -465,7 +465,7 @@ namespace W3
 
 		private readonly int index;
 
-		private readonly y2qw direction;
+		private readonly OrthogonalDirection direction;
 
 		private readonly r2be first;
 
@@ -475,12 +475,12 @@ namespace W3
 
 		private bool fixedCorner;
 
-		public Corner(r2be a, r2be b, int c, y2qw d, int e)
+		public Corner(r2be a, r2be b, int c, OrthogonalDirection d, int e)
 			: this(a, b, c, d, e, a.A2bx())
 		{
 		}
 
-		public Corner(r2be a, r2be b, int c, y2qw d, int e, double g)
+		public Corner(r2be a, r2be b, int c, OrthogonalDirection d, int e, double g)
 		{
 			first = a;
 			second = b;
@@ -532,7 +532,7 @@ namespace W3
 		}
 
 		[SpecialName]
-		public y2qw GetDirection()
+		public OrthogonalDirection GetDirection()
 		{
 			return direction;
 		}
@@ -688,8 +688,8 @@ namespace W3
 			{
 				// Each direction character is replaced by its reversal, which keeps the string
 				// length unchanged.
-				y2qw direction = y2qw.v2qU(array[i]);
-				stringBuilder.Append(direction.p2q0().I2qt());
+				OrthogonalDirection direction = OrthogonalDirection.FromCharacter(array[i]);
+				stringBuilder.Append(direction.Opposite().I2qt());
 			}
 			return stringBuilder.ToString();
 		}
@@ -702,11 +702,11 @@ namespace W3
 				return null;
 			}
 			Edge firstEdge = a.aX3P;
-			y2qw firstDirection = b.GetFirstDirection(firstEdge);
+			OrthogonalDirection firstDirection = b.GetFirstDirection(firstEdge);
 			Edge secondEdge = firstEdge.Next;
-			y2qw secondDirection = b.GetFirstDirection(secondEdge);
+			OrthogonalDirection secondDirection = b.GetFirstDirection(secondEdge);
 			Edge thirdEdge = secondEdge.Next;
-			y2qw thirdDirection = b.GetFirstDirection(thirdEdge);
+			OrthogonalDirection thirdDirection = b.GetFirstDirection(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
 			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))
 			{
@@ -714,11 +714,11 @@ namespace W3
 			}
 			Edge edge;
 			// Picks the edge that is not opposite another of the three.
-			if (firstDirection.N2qb(secondDirection.p2q0()))
+			if (firstDirection.N2qb(secondDirection.Opposite()))
 			{
 				edge = thirdEdge;
 			}
-			else if (firstDirection.N2qb(thirdDirection.p2q0()))
+			else if (firstDirection.N2qb(thirdDirection.Opposite()))
 			{
 				edge = secondEdge;
 			}

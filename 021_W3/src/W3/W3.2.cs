@@ -277,12 +277,12 @@ internal class V2jg
 
     private int CountSteps(Edge from, Edge to, Edge startEdge)
     {
-      y2qw fromSide = this.context.GetFirstDirection(from);
-      y2qw toSide = this.context.GetFirstDirection(to);
+      OrthogonalDirection fromSide = this.context.GetFirstDirection(from);
+      OrthogonalDirection toSide = this.context.GetFirstDirection(to);
       int steps = -1;
       while (fromSide != toSide)
       {
-        toSide = toSide.s2qV();
+        toSide = toSide.TurnCounterClockwise();
         ++steps;
       }
       // A boundary on the same side as the previous one gives -1. For the group that closes back

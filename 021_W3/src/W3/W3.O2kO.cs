@@ -1318,7 +1318,7 @@ namespace W3
                     string string3 = graphView.GetShape(edge);
                     // The last character of the edge's orientation string gives the side the
                     // subtree currently lies on.
-                    y2qw subtreeOrientation = y2qw.v2qU(string3[string3.Length - 1]);
+                    OrthogonalDirection subtreeOrientation = OrthogonalDirection.FromCharacter(string3[string3.Length - 1]);
 
                     // is the replaced subtree currently not on the demanded orientation?
                     if (A2cF() != SubstructureOrientation.AutoDetect)
@@ -1326,7 +1326,7 @@ namespace W3
 
                         // capture current edge direction
                         Edge e = routingData.GetOuterFace().GetEdges().First;
-                        y2qw desiredOrientation =
+                        OrthogonalDirection desiredOrientation =
                             y2cu.C2cS((LayoutOrientation)A2cF());
 
                         // Re-routing happens only for a fixed orientation that differs from the
@@ -1337,19 +1337,19 @@ namespace W3
                             if (graphView.IsOriginal(bypassAnchor))
                             {
                                 string string2 = graphView.GetShape(edge);
-                                y2qw subtreeOrientation2 = y2qw.v2qU(string2[string2.Length - 1]);
+                                OrthogonalDirection subtreeOrientation2 = OrthogonalDirection.FromCharacter(string2[string2.Length - 1]);
                                 // If the desired side is reached by one turn, its symbol is
                                 // appended directly; otherwise an intermediate turn is added
                                 // first.
-                                if ((desiredOrientation.M2qk() == subtreeOrientation2
-                                     || desiredOrientation.s2qV() == subtreeOrientation2))
+                                if ((desiredOrientation.TurnClockwise() == subtreeOrientation2
+                                     || desiredOrientation.TurnCounterClockwise() == subtreeOrientation2))
                                 {
                                     graphView.SetShape(edge, string2 + desiredOrientation);
                                 }
                                 else
                                 {
                                     graphView.SetShape(edge,
-                                                 string2 + subtreeOrientation2.M2qk() + desiredOrientation);
+                                                 string2 + subtreeOrientation2.TurnClockwise() + desiredOrientation);
                                 }
                                 graphView.UpdateReverseShape(edge);
                                 graphView.SetBend(bypassAnchor);
@@ -1371,7 +1371,7 @@ namespace W3
                                 {
                                     RemoveReferenceEdges(graph, edge, graphView);
                                     // Single-element arrays act as out parameters for g2cO.
-                                    var parsedSubtreeOrientation = new y2qw[1];
+                                    var parsedSubtreeOrientation = new OrthogonalDirection[1];
                                     var reverseThroughEndOfReferencedEdges2 = new bool[1];
                                     actual = g2cO(bypassAnchor, graphView, routingData, parsedSubtreeOrientation,
                                                   reverseThroughEndOfReferencedEdges2);
@@ -1385,7 +1385,7 @@ namespace W3
                                     reverseThroughEndOfReferencedEdges = reverseThroughEndOfReferencedEdges2[0];
                                 }
                                 // mark the route for the reversion loop
-                                if (subtreeOrientation.N2qb(y2qw.y2kd))
+                                if (subtreeOrientation.N2qb(OrthogonalDirection.Left))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1396,7 +1396,7 @@ namespace W3
                                         graphView.SetShape(edge, "<^<");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(y2qw.R2q4))
+                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Right))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1407,7 +1407,7 @@ namespace W3
                                         graphView.SetShape(edge, ">_>");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(y2qw.H2qC))
+                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Up))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1420,7 +1420,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (subtreeOrientation.N2qb(y2qw.K2qz))
+                                    if (subtreeOrientation.N2qb(OrthogonalDirection.Down))
                                     {
                                         if (reverseThroughEndOfReferencedEdges)
                                         {

@@ -99,10 +99,10 @@ namespace W3
 
 				AxisSegments nodeConstraints;
 				AxisSegments edgeConstraints;
-				// An edge running in direction H2qC or K2qz takes its node path from the second
+				// An edge running in direction Up or Down takes its node path from the second
 				// constraint set and its edge segment from the first; every other direction takes
 				// the opposite pairing.
-				if (graph.GetFirstDirection(edge) == y2qw.H2qC || graph.GetFirstDirection(edge) == y2qw.K2qz)
+				if (graph.GetFirstDirection(edge) == OrthogonalDirection.Up || graph.GetFirstDirection(edge) == OrthogonalDirection.Down)
 				{
 					nodeConstraints = secondConstraints;
 					edgeConstraints = firstConstraints;
@@ -164,7 +164,7 @@ namespace W3
 						break;
 					case 4:
 						// self loop: split into 2 spikes
-						y2qw reverseDirection = graph.GetFirstDirection(edge).s2qV();
+						OrthogonalDirection reverseDirection = graph.GetFirstDirection(edge).TurnCounterClockwise();
 
 						Corner backSpike = new Corner(edgePath, nodePath, 1, reverseDirection, nodeKind);
 						_ = spikes.Add(backSpike);
@@ -305,7 +305,7 @@ namespace W3
 
 			r2be firstPath = null;
 			r2be lastPath = null;
-			y2qw direction = null;
+			OrthogonalDirection direction = null;
 			r2be path = new r2be();
 
 			// State 0 marks an area that starts at a self loop. In that case no dummy point is
@@ -456,7 +456,7 @@ namespace W3
 						direction = current.GetDirection();
 
 						// this will be the link symmetry spike after that.
-						y2qw linkDirection = direction.s2qV();
+						OrthogonalDirection linkDirection = direction.TurnCounterClockwise();
 						result.Add(new Corner(lastPath, path, 1, linkDirection, 2));
 						lastPath = path;
 
@@ -485,7 +485,7 @@ namespace W3
 		}
 
 		// creates symmetry link spikes
-		private void AddSymmetryLinks(y2qw direction, r2be from, r2be to)
+		private void AddSymmetryLinks(OrthogonalDirection direction, r2be from, r2be to)
 		{
 			// The direction is still null when no spike ever set it, and in that case no links are
 			// added.
@@ -494,26 +494,26 @@ namespace W3
 				return;
 			}
 
-			y2qw reverse = direction.s2qV();
+			OrthogonalDirection reverse = direction.TurnCounterClockwise();
 			// Each direction's reverse chooses the constraint set and the order of the arguments:
-			// H2qC and K2qz use the first set with opposite orders, while y2kd and R2q4 use the
+			// Up and Down use the first set with opposite orders, while Left and Right use the
 			// second set.
-			if (reverse.N2qb(y2qw.H2qC))
+			if (reverse.N2qb(OrthogonalDirection.Up))
 			{
 				r2be.E2bP(firstConstraints, from, to, 1);
 			}
 
-			if (reverse.N2qb(y2qw.K2qz))
+			if (reverse.N2qb(OrthogonalDirection.Down))
 			{
 				r2be.E2bP(firstConstraints, to, from, 1);
 			}
 
-			if (reverse.N2qb(y2qw.y2kd))
+			if (reverse.N2qb(OrthogonalDirection.Left))
 			{
 				r2be.E2bP(secondConstraints, to, from, 1);
 			}
 
-			if (reverse.N2qb(y2qw.R2q4))
+			if (reverse.N2qb(OrthogonalDirection.Right))
 			{
 				r2be.E2bP(secondConstraints, from, to, 1);
 			}
@@ -548,7 +548,7 @@ namespace W3
 					int index;
 					for (index = 0; index < 4; index++)
 					{
-						if (square[index].GetDirection().N2qb(y2qw.H2qC))
+						if (square[index].GetDirection().N2qb(OrthogonalDirection.Up))
 						{
 							break;
 						}
@@ -867,25 +867,25 @@ namespace W3
 				// The third spike's direction decides which constraint set each link goes into and
 				// in which argument order. Every branch ties the end of third with the end of
 				// first, and the end of second with the start of third.
-				if (match.Third.GetDirection().N2qb(y2qw.y2kd))
+				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
 				{
 					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.R2q4))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
 				{
 					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.K2qz))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
 				{
 					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.H2qC))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
 				{
 					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -929,25 +929,25 @@ namespace W3
 					r2be secondEnd = second.GetSecond();
 					r2be firstEnd = first.GetSecond();
 
-					if (third.GetDirection().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -999,25 +999,25 @@ namespace W3
 				r2be secondEnd = match.Second.GetSecond();
 				r2be firstEnd = match.First.GetSecond();
 
-				if (match.Third.GetDirection().N2qb(y2qw.y2kd))
+				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
 				{
 					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.R2q4))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
 				{
 					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.K2qz))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
 				{
 					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.H2qC))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
 				{
 					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -1061,25 +1061,25 @@ namespace W3
 					r2be secondEnd = second.GetSecond();
 					r2be firstEnd = first.GetSecond();
 
-					if (third.GetDirection().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -1130,25 +1130,25 @@ namespace W3
 				r2be firstEnd = match.First.GetSecond();
 				r2be secondEnd = match.Second.GetSecond();
 
-				if (match.Third.GetDirection().N2qb(y2qw.y2kd))
+				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
 				{
 					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
 					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.R2q4))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
 				{
 					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
 					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.K2qz))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
 				{
 					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
 					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(y2qw.H2qC))
+				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
 				{
 					r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
@@ -1192,25 +1192,25 @@ namespace W3
 					r2be firstEnd = first.GetSecond();
 					r2be secondEnd = second.GetSecond();
 
-					if (third.GetDirection().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
 						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
 						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
 						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
@@ -1270,19 +1270,19 @@ namespace W3
 					r2be thirdStart = third.GetFirst();
 					r2be lastEnd = last.GetSecond();
 
-					if (third.GetDirection().N2qb(y2qw.y2kd))
+					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.R2q4))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.K2qz))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(y2qw.H2qC))
+					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1333,19 +1333,19 @@ namespace W3
 					r2be thirdStart = third.GetFirst();
 					r2be lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(y2qw.y2kd))
+					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.R2q4))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.K2qz))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.H2qC))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1438,19 +1438,19 @@ namespace W3
 					r2be thirdStart = third.GetFirst();
 					r2be lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(y2qw.y2kd))
+					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.R2q4))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.K2qz))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.H2qC))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1500,19 +1500,19 @@ namespace W3
 					r2be thirdStart = third.GetFirst();
 					r2be lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(y2qw.y2kd))
+					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
 						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.R2q4))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
 						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.K2qz))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
 						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(y2qw.H2qC))
+					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
 						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}

@@ -255,10 +255,10 @@ namespace W3
 				Node root = tree.Root;
 				filter.DummyNode = tree.DummyNode;
 				Edge referenceEdge;
-				y2qw direction;
+				OrthogonalDirection direction;
 				// One-element arrays act as out parameters that g2cO fills in with the direction
 				// and the straight-start flag.
-				y2qw[] directions = { null };
+				OrthogonalDirection[] directions = { null };
 				bool[] flags = new bool[1];
 				if (filter.DummyNode == null) {
 					referenceEdge = g2cO(root, representation, embedding, directions, flags);
@@ -364,7 +364,7 @@ namespace W3
 			var treeEdges = new System.Collections.Generic.HashSet<Edge>(tree.Edges);
 			var queue = new YList<Node>(root);
 			var pairs = new System.Collections.Generic.List<SiblingPair>();
-			y2qw direction = C2cS(orientation);
+			OrthogonalDirection direction = C2cS(orientation);
 			// Breadth-first walk that assigns levels: the root is 1 and each child is its parent's
 			// level plus 1. A non-tree edge to a node one level up is taken as the parent edge,
 			// and there may be at most one.
@@ -479,7 +479,7 @@ namespace W3
 			representation.GetGraph().DisposeDataMap(levels);
 		}
 
-		private void AssignShapes(TreeSubstructure tree, YList<Edge> edges, y2qw direction, bool straightStart, Edge refEdge)
+		private void AssignShapes(TreeSubstructure tree, YList<Edge> edges, OrthogonalDirection direction, bool straightStart, Edge refEdge)
 		{
 			if (edges.tRP == 0) {
 				return;
@@ -520,7 +520,7 @@ namespace W3
 			}
 		}
 
-		private void InsertSubstructure(LayoutGraph graph, TreeSubstructure tree, Edge refEdge, y2qw direction, bool straightStart)
+		private void InsertSubstructure(LayoutGraph graph, TreeSubstructure tree, Edge refEdge, OrthogonalDirection direction, bool straightStart)
 		{
 			Face face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
 			Node root = tree.Root;
@@ -609,7 +609,7 @@ namespace W3
 			graph.DisposeDataMap(levels);
 		}
 
-		private Node CreateBendNode(LayoutGraph graph, Node node, TreeSubstructure tree, Edge refEdge, y2qw direction, bool straightStart)
+		private Node CreateBendNode(LayoutGraph graph, Node node, TreeSubstructure tree, Edge refEdge, OrthogonalDirection direction, bool straightStart)
 		{
 			// The bend node is 1 by 1 in size and is recorded on the tree, so RestoreEdgePaths can
 			// later fold it back into the edge routes and remove it.
@@ -635,7 +635,7 @@ namespace W3
 			return bendNode;
 		}
 
-		private void ConnectSiblings(Node first, Node second, IMapper<Node, int> levels, y2qw direction)
+		private void ConnectSiblings(Node first, Node second, IMapper<Node, int> levels, OrthogonalDirection direction)
 		{
 			// Connectors link neighbouring siblings along the direction of the drawing. Their
 			// segment minimums are 0, so they add no spacing, and Dispose removes them all.
@@ -662,7 +662,7 @@ namespace W3
 		/// <summary>
 		/// The values 0, 1 and 3 map to right, down and up. Any other value maps to left.
 		/// </summary>
-		private static string GetDirectionShape(y2qw direction)
+		private static string GetDirectionShape(OrthogonalDirection direction)
 		{
 			switch (direction.X2qa()) {
 				case RightDirection:
@@ -676,7 +676,7 @@ namespace W3
 			}
 		}
 
-		private static string RotateShape(string shape, y2qw direction)
+		private static string RotateShape(string shape, OrthogonalDirection direction)
 		{
 			var builder = new System.Text.StringBuilder();
 			char[] chars = shape.ToCharArray();
@@ -691,15 +691,15 @@ namespace W3
 		/// Turns a shape character from the default orientation into the given direction. The
 		/// default direction returns it unchanged.
 		/// </summary>
-		private static char RotateChar(char c, y2qw direction)
+		private static char RotateChar(char c, OrthogonalDirection direction)
 		{
 			switch (direction.X2qa()) {
 				case RightDirection:
-					return y2qw.v2qU(c).D2qn(2).I2qt();
+					return OrthogonalDirection.FromCharacter(c).D2qn(2).I2qt();
 				case DownDirection:
-					return y2qw.v2qU(c).m2qH(1).I2qt();
+					return OrthogonalDirection.FromCharacter(c).m2qH(1).I2qt();
 				case UpDirection:
-					return y2qw.v2qU(c).D2qn(1).I2qt();
+					return OrthogonalDirection.FromCharacter(c).D2qn(1).I2qt();
 				default:
 					return c;
 			}
@@ -806,8 +806,8 @@ namespace W3
 						var center = bendNode.Layout.Center;
 						bool horizontal = IsHorizontalStart(others);
 						string shape = representation.GetShape(inEdge);
-						y2qw lastDirection = y2qw.v2qU(shape[shape.Length - 1]);
-						if ((horizontal && !lastDirection.J2q6()) || (!horizontal && lastDirection.J2q6())) {
+						OrthogonalDirection lastDirection = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]);
+						if ((horizontal && !lastDirection.IsVertical()) || (!horizontal && lastDirection.IsVertical())) {
 							var last = path.PopLast();
 							if (horizontal) {
 								path.Add(new PointD(last.X, center.Y));
@@ -863,9 +863,9 @@ namespace W3
 			Edge first = edges.First;
 			string shape = representation.GetShape(first);
 			if (shape.Length == 1) {
-				return representation.GetFirstDirection(first).J2q6();
+				return representation.GetFirstDirection(first).IsVertical();
 			}
-			return !y2qw.v2qU(shape[0]).J2q6();
+			return !OrthogonalDirection.FromCharacter(shape[0]).IsVertical();
 		}
 
 		private void RemoveConnectorEdges(LayoutGraph graph)

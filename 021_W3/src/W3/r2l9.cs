@@ -82,9 +82,9 @@ namespace W3
                                 nodes[lwg.GetFirstDirection(e).M2qc()] = e.Source;
                             }
                         }
-                        CompactionConstraint co = new CompactionConstraint(nodes[1], nodes[0], 2, 1, y2qw.R2q4);
+                        CompactionConstraint co = new CompactionConstraint(nodes[1], nodes[0], 2, 1, OrthogonalDirection.Right);
                         lwg.AddItem(co);
-                        CompactionConstraint wl = new CompactionConstraint(nodes[2], nodes[1], 2, 1, y2qw.K2qz);
+                        CompactionConstraint wl = new CompactionConstraint(nodes[2], nodes[1], 2, 1, OrthogonalDirection.Down);
                         lwg.AddItem(wl);
                     }
                 }

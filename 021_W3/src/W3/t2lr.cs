@@ -54,7 +54,7 @@ namespace W3
 debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))], null),
                     null);
             }
-            J2lw.AssignShapes(seqStrings, F2lj.Edges.First, y2qw.H2qC);
+            J2lw.AssignShapes(seqStrings, F2lj.Edges.First, OrthogonalDirection.Up);
             this.F2lj.DisposeDataMap(seqStrings);
             this.F2lj.DisposeDataMap(sourceTieEdges);
             this.F2lj.DisposeDataMap(sequenceEdges);

@@ -66,7 +66,7 @@ namespace W3
 			{
 				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = f2aP.CreateEdgeDataMap<string>();
 				G2bF(shapes);
-				K2aO.AssignShapes(shapes,f2aP.Edges.First,y2qw.H2qC);
+				K2aO.AssignShapes(shapes,f2aP.Edges.First,OrthogonalDirection.Up);
 				// Post-processing runs only when it is enabled and the graph passes the P2bb
 				// check.
 				if (fNSZ() && P2bb(f2aP))

@@ -11,7 +11,7 @@ namespace W3
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> ignoredEdges;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> centerEdges;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> compactNodes;
-        private y2qw orientation;
+        private OrthogonalDirection orientation;
         private int result;
         internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> K2wA;
         internal static readonly zaldaNia.Layout.Graph.EdgeDataKey<bool> H2j4 = bXdP.BXgC;
@@ -24,7 +24,7 @@ namespace W3
             // long.MaxValue, so by default the solver run has no practical time limit until RNi6
             // sets one.
             timeLimit = 9223372036854775807L;
-            orientation = y2qw.H2qC;
+            orientation = OrthogonalDirection.Up;
             K2wA = null;
             J2wE = new I2U7();
         }
@@ -40,7 +40,7 @@ namespace W3
             this.timeLimit = a;
         }
         [System.Runtime.CompilerServices.SpecialName]
-        public void t2jn(y2qw a)
+        public void t2jn(OrthogonalDirection a)
         {
             orientation = a;
         }

@@ -220,7 +220,7 @@ namespace W3
             return q2ct();
         }
 
-        internal Edge g2cO(Node node, OrthogonalRepresentation patterns, PlanarizationInfo embedding, y2qw[] directionOut, bool[] flagOut)
+        internal Edge g2cO(Node node, OrthogonalRepresentation patterns, PlanarizationInfo embedding, OrthogonalDirection[] directionOut, bool[] flagOut)
         {
             return c2co(node, patterns, embedding, directionOut, flagOut, (LayoutOrientation)A2cF(), z2t7());
         }
@@ -241,12 +241,12 @@ namespace W3
         /// must hold at least one element.
         /// </summary>
         internal static Edge c2co(Node node, OrthogonalRepresentation patterns, PlanarizationInfo embedding,
-                               y2qw[] directionOut, bool[] flagOut, LayoutOrientation orientation, bool adjust)
+                               OrthogonalDirection[] directionOut, bool[] flagOut, LayoutOrientation orientation, bool adjust)
         {
             Edge result = null;
             int[] directionCounts = new int[4];
             bool rooted = orientation != (LayoutOrientation)SubstructureOrientation.AutoDetect;
-            y2qw rootDirection = C2cS(orientation);
+            OrthogonalDirection rootDirection = C2cS(orientation);
             // Without an embedding or with no outgoing edges there is nothing to choose; the
             // caller gets the root direction and a null edge.
             if (embedding.GetOuterFace() == null || node.OutDegree == 0)
@@ -258,7 +258,7 @@ namespace W3
             foreach (Edge edge in node.OutEdges)
             {
                 int length = patterns.GetAngle(edge);
-                y2qw firstDirection = patterns.GetFirstDirection(edge);
+                OrthogonalDirection firstDirection = patterns.GetFirstDirection(edge);
                 // Counts how often each first direction is used, so that a rootless layout can
                 // later take the least used side.
                 directionCounts[firstDirection.X2qa()]++;
@@ -287,11 +287,11 @@ namespace W3
                             // as one turned direction meets the side tied to the orientation.
                             for (int step = 0; step < length - 1; step++)
                             {
-                                y2qw turned = firstDirection.m2qH(step + 1);
-                                if (orientation == LayoutOrientation.TopToBottom && y2qw.K2qz.N2qb(turned)
-                                    || orientation == LayoutOrientation.BottomToTop && y2qw.H2qC.N2qb(turned)
-                                    || orientation == LayoutOrientation.LeftToRight && y2qw.R2q4.N2qb(turned)
-                                    || orientation == LayoutOrientation.RightToLeft && y2qw.y2kd.N2qb(turned))
+                                OrthogonalDirection turned = firstDirection.m2qH(step + 1);
+                                if (orientation == LayoutOrientation.TopToBottom && OrthogonalDirection.Down.N2qb(turned)
+                                    || orientation == LayoutOrientation.BottomToTop && OrthogonalDirection.Up.N2qb(turned)
+                                    || orientation == LayoutOrientation.LeftToRight && OrthogonalDirection.Right.N2qb(turned)
+                                    || orientation == LayoutOrientation.RightToLeft && OrthogonalDirection.Left.N2qb(turned))
                                 {
                                     suitable = true;
                                     break;
@@ -333,7 +333,7 @@ namespace W3
                 {
                     // IndexOfMinimum returns the lowest index on ties, so with counts {2,0,0,1}
                     // index 1 wins.
-                    y2qw leastUsed = y2qw.q2qv(IndexOfMinimum(directionCounts));
+                    OrthogonalDirection leastUsed = OrthogonalDirection.FromIndex(IndexOfMinimum(directionCounts));
                     if (adjust)
                     {
                         result = ApplyDirection(node, leastUsed, patterns, embedding);
@@ -351,8 +351,8 @@ namespace W3
             {
                 flagOut[0] = true;
                 // For a rootless layout the reported direction is derived from the first direction
-                // of the chosen edge through s2qV.
-                directionOut[0] = rooted ? rootDirection : patterns.GetFirstDirection(result).s2qV();
+                // of the chosen edge through TurnCounterClockwise.
+                directionOut[0] = rooted ? rootDirection : patterns.GetFirstDirection(result).TurnCounterClockwise();
             }
             return result;
         }
@@ -362,7 +362,7 @@ namespace W3
         /// differs after one that matched the given direction. Returns null when the walk ends at
         /// firstEdge without a match.
         /// </summary>
-        private static Edge FindStartEdge(OrthogonalRepresentation patterns, y2qw direction, Edge firstEdge)
+        private static Edge FindStartEdge(OrthogonalRepresentation patterns, OrthogonalDirection direction, Edge firstEdge)
         {
             // identify the direction of the longest edge possible
             if (firstEdge.Source.OutDegree == 1)
@@ -380,7 +380,7 @@ namespace W3
             Edge current = firstEdge.Next;
             while (true)
             {
-                y2qw currentDirection;
+                OrthogonalDirection currentDirection;
                 if (ReferenceEquals(current, firstEdge))
                 {
                     // Back at firstEdge: this compares references, unlike the N2qb checks
@@ -424,7 +424,7 @@ namespace W3
         /// exactly one of them, the returned one, keeps a length of 1 and the others get 0. Returns
         /// null when no edge was aligned.
         /// </summary>
-        private static Edge ApplyDirection(Node node, y2qw direction, OrthogonalRepresentation patterns, PlanarizationInfo embedding)
+        private static Edge ApplyDirection(Node node, OrthogonalDirection direction, OrthogonalRepresentation patterns, PlanarizationInfo embedding)
         {
             Edge deviating = null, last;
             /*******************************************************
@@ -478,19 +478,19 @@ namespace W3
                 {
                     // the edge route is of simple pattern LL,TT, RR or BB
                     // we still have to insert the direction
-                    if (y2qw.H2qC.N2qb(direction))
+                    if (OrthogonalDirection.Up.N2qb(direction))
                     {
                         patterns.SetShape(edge, ">^");
                     }
-                    else if (y2qw.R2q4.N2qb(direction))
+                    else if (OrthogonalDirection.Right.N2qb(direction))
                     {
                         patterns.SetShape(edge, "_>");
                     }
-                    else if (y2qw.K2qz.N2qb(direction))
+                    else if (OrthogonalDirection.Down.N2qb(direction))
                     {
                         patterns.SetShape(edge, "<_");
                     }
-                    else if (y2qw.y2kd.N2qb(direction))
+                    else if (OrthogonalDirection.Left.N2qb(direction))
                     {
                         patterns.SetShape(edge, "^<");
                     }
@@ -509,7 +509,7 @@ namespace W3
                     if (!started)
                     {
                         // start with simple pattern
-                        started = y2qw.v2qU(pattern[1]).N2qb(direction.M2qk());
+                        started = OrthogonalDirection.FromCharacter(pattern[1]).N2qb(direction.TurnClockwise());
                         if (started)
                         {
                             if (last != null)
@@ -522,7 +522,7 @@ namespace W3
                     if (started)
                     {
                         // insert the direction LL, BB, RR or TT
-                        patterns.SetShape(edge, direction.M2qk()?.ToString() + pattern);
+                        patterns.SetShape(edge, direction.TurnClockwise()?.ToString() + pattern);
                         // Every rewritten edge except the current holder of the extra segment gets
                         // length 0.
                         if (!ReferenceEquals(edge, last))
@@ -532,7 +532,7 @@ namespace W3
                     }
                     else
                     {
-                        patterns.SetShape(edge, direction.s2qV()?.ToString() + pattern);
+                        patterns.SetShape(edge, direction.TurnCounterClockwise()?.ToString() + pattern);
                         patterns.SetAngle(edge, 0);
                         if (last == null)
                         {
@@ -564,23 +564,23 @@ namespace W3
         /// Maps each of the four orientations to its side; any other value, including AutoDetect,
         /// throws.
         /// </summary>
-        internal static y2qw C2cS(LayoutOrientation orientation)
+        internal static OrthogonalDirection C2cS(LayoutOrientation orientation)
         {
             if (orientation == LayoutOrientation.TopToBottom)
             {
-                return y2qw.K2qz;
+                return OrthogonalDirection.Down;
             }
             if (orientation == LayoutOrientation.BottomToTop)
             {
-                return y2qw.H2qC;
+                return OrthogonalDirection.Up;
             }
             if (orientation == LayoutOrientation.LeftToRight)
             {
-                return y2qw.R2q4;
+                return OrthogonalDirection.Right;
             }
             if (orientation == LayoutOrientation.RightToLeft)
             {
-                return y2qw.y2kd;
+                return OrthogonalDirection.Left;
             }
             throw new ArgumentException("Illegal tree orientation");
         }
@@ -588,21 +588,21 @@ namespace W3
         /// <summary>
         /// Inverse of C2cS; throws for a direction that is none of the four sides.
         /// </summary>
-        internal static LayoutOrientation u2cD(y2qw direction)
+        internal static LayoutOrientation u2cD(OrthogonalDirection direction)
         {
-            if (y2qw.H2qC.N2qb(direction))
+            if (OrthogonalDirection.Up.N2qb(direction))
             {
                 return LayoutOrientation.BottomToTop;
             }
-            if (y2qw.K2qz.N2qb(direction))
+            if (OrthogonalDirection.Down.N2qb(direction))
             {
                 return LayoutOrientation.TopToBottom;
             }
-            if (y2qw.R2q4.N2qb(direction))
+            if (OrthogonalDirection.Right.N2qb(direction))
             {
                 return LayoutOrientation.LeftToRight;
             }
-            if (y2qw.y2kd.N2qb(direction))
+            if (OrthogonalDirection.Left.N2qb(direction))
             {
                 return LayoutOrientation.RightToLeft;
             }
