@@ -6,9 +6,9 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Tree;
 namespace W3
 {
-    sealed class AZ2 : Lf4
+    sealed class AZ2 : FramedSubtreePlacerBase
     {
-        internal Lf4.e5lw BZy = Lf4.e5lw.y5lc;
+        internal FramedSubtreePlacerBase.e5lw BZy = FramedSubtreePlacerBase.e5lw.y5lc;
         internal double rZE = 20d;
         internal double KZN = -1d;
         internal double SZL;
@@ -22,10 +22,10 @@ namespace W3
         /// <summary>
         /// Children always take their parent connector from above.
         /// </summary>
-        protected override zaldaNia.Layout.Tree.ParentConnectorDirection yNo4([NotNull] zaldaNia.Layout.Graph.Node child) => zaldaNia.Layout.Tree.ParentConnectorDirection.Up;
+        protected override zaldaNia.Layout.Tree.ParentConnectorDirection GetChildConnectorDirection([NotNull] zaldaNia.Layout.Graph.Node child) => zaldaNia.Layout.Tree.ParentConnectorDirection.Up;
 
         [NotNull]
-        protected override D0e gNoz([NotNull] zaldaNia.Layout.Graph.Node localRoot, zaldaNia.Layout.Tree.ParentConnectorDirection direction)
+        protected override D0e PlaceSubtreeCore([NotNull] zaldaNia.Layout.Graph.Node localRoot, zaldaNia.Layout.Tree.ParentConnectorDirection direction)
         {
             D0e shape = L0g(localRoot);
             // A leaf has no children to place but still needs its parent connector adjusted.
@@ -100,7 +100,7 @@ namespace W3
             }
 
             if (zaldaNia.Layout.Tree.TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
-                Lf4.e5lw.k5lh.V5lv(shape, M0R, rZE);
+                FramedSubtreePlacerBase.e5lw.k5lh.V5lv(shape, M0R, rZE);
             else
                 BZy.y5lU(shape, M0R, rZE, yZA, S0Y);
             shape.w0f();

@@ -41,7 +41,7 @@ namespace W3 {
 			set {
 				// The chosen value is kept here for the getter, while the inner placer receives
 				// the converted form.
-				placer.BZy = Lf4.e5lw.X5lJ(rootAlignment = value);
+				placer.BZy = FramedSubtreePlacerBase.e5lw.X5lJ(rootAlignment = value);
 			}
 		}
 
@@ -70,7 +70,7 @@ namespace W3 {
 			set {
 				// Stored as given and also converted to a matrix for the inner placer; the getter
 				// returns the stored value.
-				placer.V03 = Lf4.PlacerMatrix.r5lf(subtreeTransform = value);
+				placer.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(subtreeTransform = value);
 			}
 		}
 

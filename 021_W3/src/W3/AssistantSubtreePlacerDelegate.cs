@@ -12,7 +12,7 @@ namespace W3 {
 	/// <summary>
 	/// Implementation of the <see cref="AssistantSubtreePlacer" /> using the delegate approach.
 	/// </summary>
-	internal sealed class AssistantSubtreePlacerDelegate : Lf4 {
+	internal sealed class AssistantSubtreePlacerDelegate : FramedSubtreePlacerBase {
 		/// <summary>
 		/// The spacing between adjacent nodes.
 		/// </summary>
@@ -31,7 +31,7 @@ namespace W3 {
 		/// non-assistant children keeps its own.
 		/// </summary>
 		internal void SetModificationMatrix(SubtreeTransform transformation) {
-			leftRightPlacer.corePlacer.V03 = Lf4.PlacerMatrix.r5lf(transformation);
+			leftRightPlacer.corePlacer.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation);
 		}
 
 		/// <summary>
@@ -100,7 +100,7 @@ namespace W3 {
 		/// <param name="node">The node.</param>
 		/// <returns>An exception of type <see cref="InvalidOperationException" />.
 		///</returns>
-		protected override ParentConnectorDirection yNo4([NotNull] Node node) {
+		protected override ParentConnectorDirection GetChildConnectorDirection([NotNull] Node node) {
 			// Placement goes through the inner left/right placer, so this base hook must never be
 			// reached; the throw shows when it is.
 			throw new InvalidOperationException("Should not be called!");
@@ -173,7 +173,7 @@ namespace W3 {
 		/// <param name="relativeDirection">The direction.</param>
 		/// <returns>An exception of type <see cref="InvalidOperationException" />.
 		///</returns>
-		protected override D0e gNoz([NotNull] Node localRoot, ParentConnectorDirection relativeDirection) {
+		protected override D0e PlaceSubtreeCore([NotNull] Node localRoot, ParentConnectorDirection relativeDirection) {
 			throw new InvalidOperationException("Should not be called");
 		}
 

@@ -10,10 +10,10 @@ namespace W3 {
 	/// <summary>
 	/// Implementation of the <see cref="BusSubtreePlacer" /> using the delegate approach.
 	/// </summary>
-	internal sealed class BusSubtreePlacerDelegate : Lf4 {
+	internal sealed class BusSubtreePlacerDelegate : FramedSubtreePlacerBase {
 		internal double spacing = 20;
 
-		public BusSubtreePlacerDelegate([CanBeNull] Lf4.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? Lf4.PlacerMatrix.X5lC) {
+		public BusSubtreePlacerDelegate([CanBeNull] FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
 		}
 
 		/// <summary>
@@ -22,7 +22,7 @@ namespace W3 {
 		/// <param name="node">The node.</param>
 		/// <returns>An exception of type <see cref="InvalidOperationException" />.
 		///</returns>
-		protected override ParentConnectorDirection yNo4(Node node) {
+		protected override ParentConnectorDirection GetChildConnectorDirection(Node node) {
 			throw new InvalidOperationException("Should not reach");
 		}
 
@@ -60,7 +60,7 @@ namespace W3 {
 		/// <param name="relativeDirection">The parent connector direction.</param>
 		/// <returns>The combined shape of the subtree.</returns>
 		[NotNull]
-		protected override D0e gNoz([NotNull] Node localRoot, ParentConnectorDirection relativeDirection) {
+		protected override D0e PlaceSubtreeCore([NotNull] Node localRoot, ParentConnectorDirection relativeDirection) {
 			var result = L0g(localRoot);
 			// A leaf still needs its parent connector, and the border lines built below would be
 			// meaningless without children.

@@ -15,18 +15,18 @@ namespace W3
   /// </summary>
   internal partial class D0e
   {
-    private readonly Lf4.PlacerMatrix matrix;
+    private readonly FramedSubtreePlacerBase.PlacerMatrix matrix;
     private readonly TreeLayout.SubtreeShape original;
     private readonly TreeLayout.SubtreeShape shape;
 
-    internal D0e(Lf4.PlacerMatrix matrix, TreeLayout.SubtreeShape original)
+    internal D0e(FramedSubtreePlacerBase.PlacerMatrix matrix, TreeLayout.SubtreeShape original)
     {
       this.matrix = matrix;
       this.original = original;
       shape = original.CreateTransformedCopy(matrix.z5l6());
     }
 
-    internal Lf4.PlacerMatrix II8()
+    internal FramedSubtreePlacerBase.PlacerMatrix II8()
     {
       return matrix;
     }

@@ -69,11 +69,11 @@ namespace W3
       private readonly Edge edge;
       private readonly PointD sourcePoint;
 
-      internal d53i(Lf4.PlacerMatrix matrix, Edge edge, D0e cursor) : base(cursor)
+      internal d53i(FramedSubtreePlacerBase.PlacerMatrix matrix, Edge edge, D0e cursor) : base(cursor)
       {
         this.edge = edge;
         edge.ClearBends();
-        sourcePoint = Lf4.x0m(matrix, edge.SourcePortLocation);
+        sourcePoint = FramedSubtreePlacerBase.TransformPoint(matrix, edge.SourcePortLocation);
         AddBound(new i53A(sourcePoint));
       }
 

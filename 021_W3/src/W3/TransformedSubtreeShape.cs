@@ -13,11 +13,11 @@ namespace W3 {
 	internal sealed class TransformedSubtreeShape {
 		private readonly SubtreeShape originalShape;
 
-		private readonly Lf4.PlacerMatrix modificationMatrix;
+		private readonly FramedSubtreePlacerBase.PlacerMatrix modificationMatrix;
 
 		private readonly SubtreeShape shape;
 
-		internal TransformedSubtreeShape(Lf4.PlacerMatrix modificationMatrix, SubtreeShape originalShape) {
+		internal TransformedSubtreeShape(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix, SubtreeShape originalShape) {
 			if (originalShape == null) {
 				throw new ArgumentNullException("originalShape", "originalShape was null");
 			}
@@ -179,56 +179,56 @@ namespace W3 {
 			shape.CopyTransformed(originalShape, modificationMatrix);
 		}
 
-		internal Lf4.RowVector PushDown(BorderLine borderLine, double spacing) {
-			return Push(Lf4.RowVector.C5uO, borderLine, spacing, false);
+		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine, double spacing) {
+			return Push(FramedSubtreePlacerBase.RowVector.C5uO, borderLine, spacing, false);
 		}
 
-		internal Lf4.RowVector PushRight(BorderLine borderLine, double spacing) {
-			return Push(Lf4.RowVector.z5uP, borderLine, spacing, false);
+		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine, double spacing) {
+			return Push(FramedSubtreePlacerBase.RowVector.z5uP, borderLine, spacing, false);
 		}
 
-		internal Lf4.RowVector PushLeft(BorderLine borderLine, double spacing) {
-			return Push(Lf4.RowVector.r5ur, borderLine, spacing, false);
+		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine, double spacing) {
+			return Push(FramedSubtreePlacerBase.RowVector.r5ur, borderLine, spacing, false);
 		}
 
-		internal Lf4.RowVector PushDown(BorderLine borderLine) {
-			return Push(Lf4.RowVector.C5uO, borderLine, 0d, false);
+		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine) {
+			return Push(FramedSubtreePlacerBase.RowVector.C5uO, borderLine, 0d, false);
 		}
 
-		internal Lf4.RowVector PushRight(BorderLine borderLine) {
-			return Push(Lf4.RowVector.z5uP, borderLine, 0d, false);
+		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine) {
+			return Push(FramedSubtreePlacerBase.RowVector.z5uP, borderLine, 0d, false);
 		}
 
-		internal Lf4.RowVector PushLeft(BorderLine borderLine) {
-			return Push(Lf4.RowVector.r5ur, borderLine, 0d, false);
+		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine) {
+			return Push(FramedSubtreePlacerBase.RowVector.r5ur, borderLine, 0d, false);
 		}
 
-		internal Lf4.RowVector PushUp(BorderLine borderLine, double spacing = 0d, bool ignoreNegative = false) {
-			return Push(Lf4.RowVector.o5u8, borderLine, spacing, ignoreNegative);
+		internal FramedSubtreePlacerBase.RowVector PushUp(BorderLine borderLine, double spacing = 0d, bool ignoreNegative = false) {
+			return Push(FramedSubtreePlacerBase.RowVector.o5u8, borderLine, spacing, ignoreNegative);
 		}
 
 		/// <summary>
 		/// Moves by the offset and returns it, so callers can shift related shapes by the same
 		/// amount.
 		/// </summary>
-		private Lf4.RowVector Push(Lf4.RowVector direction, BorderLine borderLine, double spacing, bool ignoreNegative) {
-			Lf4.RowVector offset = GetPushOffset(direction, borderLine, spacing, ignoreNegative);
+		private FramedSubtreePlacerBase.RowVector Push(FramedSubtreePlacerBase.RowVector direction, BorderLine borderLine, double spacing, bool ignoreNegative) {
+			FramedSubtreePlacerBase.RowVector offset = GetPushOffset(direction, borderLine, spacing, ignoreNegative);
 			Move(offset.I5uE(0), offset.I5uE(1));
 			return offset;
 		}
 
-		private Lf4.RowVector GetPushOffset(Lf4.RowVector direction, BorderLine borderLine, double spacing, bool ignoreNegative) {
+		private FramedSubtreePlacerBase.RowVector GetPushOffset(FramedSubtreePlacerBase.RowVector direction, BorderLine borderLine, double spacing, bool ignoreNegative) {
 			// The spacing is subtracted, so the shape stops that far short of the border line.
 			// With ignoreNegative set, an overlap (negative distance) yields the E5uo offset and
 			// no movement instead of pushing the shape back.
 			double distance = GetDistance(direction, borderLine) - spacing;
 			if (ignoreNegative && distance < 0.0) {
-				return Lf4.RowVector.E5uo;
+				return FramedSubtreePlacerBase.RowVector.E5uo;
 			}
 			return direction.Q5u1(distance);
 		}
 
-		internal double GetDistance(Lf4.RowVector direction, BorderLine borderLine) {
+		internal double GetDistance(FramedSubtreePlacerBase.RowVector direction, BorderLine borderLine) {
 			// The measuring direction flips with the sign of U5ul(): for negative directions the
 			// distance runs from the given line to this shape's border, otherwise from this
 			// shape's border to the line.
@@ -237,17 +237,17 @@ namespace W3 {
 		}
 
 		internal double GetDistance(ParentConnectorDirection direction, BorderLine borderLine) {
-			return GetDistance(Lf4.RowVector.I5uR(direction), borderLine);
+			return GetDistance(FramedSubtreePlacerBase.RowVector.I5uR(direction), borderLine);
 		}
 
-		internal BorderLine GetBorderLineInDirection(Lf4.RowVector direction) {
-			if (direction.Equals(Lf4.RowVector.o5u8)) {
+		internal BorderLine GetBorderLineInDirection(FramedSubtreePlacerBase.RowVector direction) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.o5u8)) {
 				return GetBorderLine(Side.Top);
 			}
-			if (direction.Equals(Lf4.RowVector.z5uP)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.z5uP)) {
 				return GetBorderLine(Side.Right);
 			}
-			if (direction.Equals(Lf4.RowVector.C5uO)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.C5uO)) {
 				return GetBorderLine(Side.Bottom);
 			}
 			// Any direction that is not up, right or down falls through to the left side.
@@ -255,22 +255,22 @@ namespace W3 {
 		}
 
 		internal BorderLine MergeRightBorderInto(BorderLine target) {
-			return MergeBorderInto(Lf4.RowVector.z5uP, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.z5uP, target);
 		}
 
 		internal BorderLine MergeBottomBorderInto(BorderLine target) {
-			return MergeBorderInto(Lf4.RowVector.C5uO, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.C5uO, target);
 		}
 
 		internal BorderLine MergeLeftBorderInto(BorderLine target) {
-			return MergeBorderInto(Lf4.RowVector.r5ur, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.r5ur, target);
 		}
 
 		internal BorderLine MergeTopBorderInto(BorderLine target) {
-			return MergeBorderInto(Lf4.RowVector.o5u8, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.o5u8, target);
 		}
 
-		private BorderLine MergeBorderInto(Lf4.RowVector direction, BorderLine target) {
+		private BorderLine MergeBorderInto(FramedSubtreePlacerBase.RowVector direction, BorderLine target) {
 			BorderLine borderLine = GetBorderLineInDirection(direction);
 			// Borders facing a negative direction keep minimum values and the others keep maximum
 			// values, so each merged border takes the outermost extent on its side.
@@ -283,22 +283,22 @@ namespace W3 {
 		}
 
 		internal void MergeIntoRightBorder(BorderLine source) {
-			MergeIntoBorder(Lf4.RowVector.z5uP, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.z5uP, source);
 		}
 
 		internal void MergeIntoBottomBorder(BorderLine source) {
-			MergeIntoBorder(Lf4.RowVector.C5uO, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.C5uO, source);
 		}
 
 		internal void MergeIntoLeftBorder(BorderLine source) {
-			MergeIntoBorder(Lf4.RowVector.r5ur, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.r5ur, source);
 		}
 
 		internal void MergeIntoTopBorder(BorderLine source) {
-			MergeIntoBorder(Lf4.RowVector.o5u8, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.o5u8, source);
 		}
 
-		private void MergeIntoBorder(Lf4.RowVector direction, BorderLine source) {
+		private void MergeIntoBorder(FramedSubtreePlacerBase.RowVector direction, BorderLine source) {
 			BorderLine borderLine = GetBorderLineInDirection(direction);
 			if (direction.U5ul() < 0.0) {
 				borderLine.MergeWithMin(source);
@@ -344,7 +344,7 @@ namespace W3 {
 			return GetMaxY() - GetMinY();
 		}
 
-		internal Lf4.PlacerMatrix GetModificationMatrix()
+		internal FramedSubtreePlacerBase.PlacerMatrix GetModificationMatrix()
 		{
 			return modificationMatrix;
 		}

@@ -283,11 +283,11 @@ namespace W3 {
       /// The edge is reset first; its source port, mapped through the transform, becomes the
       /// one-point bound that opens the route.
       /// </summary>
-      internal EdgeSourceRoute(Lf4.PlacerMatrix transform, Edge edge, D0e cursor)
+      internal EdgeSourceRoute(FramedSubtreePlacerBase.PlacerMatrix transform, Edge edge, D0e cursor)
         : base(cursor) {
         this.edge = edge;
         this.edge.ClearBends();
-        sourcePoint = Lf4.x0m(transform, edge.SourcePortLocation);
+        sourcePoint = FramedSubtreePlacerBase.TransformPoint(transform, edge.SourcePortLocation);
         RoutingBound bound = new RoutingBound();
         bound.AddPoint(new PointD(sourcePoint.X, sourcePoint.Y));
         AddBound(bound);

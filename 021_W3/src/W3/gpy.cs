@@ -1,4 +1,4 @@
-using static W3.Lf4;
+using static W3.FramedSubtreePlacerBase;
 
 namespace W3
 {

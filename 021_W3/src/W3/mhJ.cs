@@ -7,8 +7,8 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 namespace W3 {
-    internal sealed class mhJ : Lf4 {
-        internal Lf4.e5lw ahc;
+    internal sealed class mhJ : FramedSubtreePlacerBase {
+        internal FramedSubtreePlacerBase.e5lw ahc;
         internal bool BhV;
         internal bool ohp;
         internal object RhF;
@@ -19,14 +19,14 @@ namespace W3 {
         internal double vhh = 0.5;
         internal double Vhf = 40d;
 
-        internal mhJ(Lf4.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? Lf4.PlacerMatrix.X5lC) {
+        internal mhJ(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
             RhF = id ?? "TheDefaultKey";
-            ahc = Lf4.e5lw.Q5lk;
+            ahc = FramedSubtreePlacerBase.e5lw.Q5lk;
         }
-        protected override ParentConnectorDirection yNo4(Node child) {
+        protected override ParentConnectorDirection GetChildConnectorDirection(Node child) {
             return ParentConnectorDirection.Up;
         }
-        protected override D0e gNoz(Node localRoot, ParentConnectorDirection a) {
+        protected override D0e PlaceSubtreeCore(Node localRoot, ParentConnectorDirection a) {
 
             D0e shape = L0g(localRoot);
             // A leaf has no children to place; only its parent connector is adjusted.
@@ -112,7 +112,7 @@ namespace W3 {
             }
 
             if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y)) {
-                Lf4.e5lw.k5lh.V5lv(shape, M0R, Vhq);
+                FramedSubtreePlacerBase.e5lw.k5lh.V5lv(shape, M0R, Vhq);
             }
             else {
                 ahc.y5lU(shape, M0R, Vhq, ohp, S0Y);
@@ -307,7 +307,7 @@ namespace W3 {
             return Vhf;
         }
 
-        internal static D0e aha(Node node, LayoutGraph graph, TreeLayout treeLayout, Lf4.PlacerMatrix matrix) {
+        internal static D0e aha(Node node, LayoutGraph graph, TreeLayout treeLayout, FramedSubtreePlacerBase.PlacerMatrix matrix) {
             TreeLayout.SubtreeShape nodeShape = treeLayout.ModifyNodeShape(node, treeLayout.CreateDefaultSubtreeShape(node));
             if (treeLayout.ConsiderLabels()) {
                 SubtreeShapePadding labelPlacer = new SubtreeShapePadding(node, graph);
@@ -599,12 +599,12 @@ namespace W3 {
                 this.index = index;
             }
 
-            internal void q51N(Node node, D0e shape, Lf4.PlacerMatrix matrix) {
+            internal void q51N(Node node, D0e shape, FramedSubtreePlacerBase.PlacerMatrix matrix) {
                 nodes.Add(node);
                 UpdateExtents(node, shape, matrix, 0.0, 0.0);
             }
 
-            private void UpdateExtents(Node node, D0e shape, Lf4.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
+            private void UpdateExtents(Node node, D0e shape, FramedSubtreePlacerBase.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
                 gpy box = new gpy(matrix.z5l6(), node.Layout);
                 double anchor = box.tpO() + box.Height * s51M();
                 double leading = anchor - shape.d0T() + extraLeading;
@@ -619,7 +619,7 @@ namespace W3 {
                 }
             }
 
-            internal void z51m(Node node, TreeLayout treeLayout, Lf4.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
+            internal void z51m(Node node, TreeLayout treeLayout, FramedSubtreePlacerBase.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
                 LayoutGraph graph = layers.t51d();
                 var shape = mhJ.aha(node, graph, treeLayout, matrix);
                 UpdateExtents(node, shape, matrix, extraLeading, extraTrailing);

@@ -40,7 +40,7 @@ namespace W3
     }
 
     /// <summary>The placer's transformation (turns the placer's frame, where the layers lie below the root, into graph coordinates).</summary>
-    internal Lf4.PlacerMatrix V03 { get; set; }
+    internal FramedSubtreePlacerBase.PlacerMatrix V03 { get; set; }
 
     /// <summary>The distance between two layers.</summary>
     internal double yVG { get; set; }

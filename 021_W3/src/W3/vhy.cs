@@ -16,9 +16,9 @@ namespace W3
 	/// Places each child of a node on alternating sides of a vertical line below it; when a column
 	/// count above one is set, the children are first split across dummy column nodes.
 	/// </summary>
-	internal sealed class vhy : Lf4
+	internal sealed class vhy : FramedSubtreePlacerBase
 	{
-		public vhy() : base(Lf4.PlacerMatrix.X5lC)
+		public vhy() : base(FramedSubtreePlacerBase.PlacerMatrix.X5lC)
 		{
 		}
 
@@ -72,7 +72,7 @@ namespace W3
 			}
 		}
 
-		protected override ParentConnectorDirection yNo4([NotNull] Node child)
+		protected override ParentConnectorDirection GetChildConnectorDirection([NotNull] Node child)
 		{
 			// Connectors are all assigned in DetermineChildConnectors, so the per-child variant is
 			// not meant to be reached.
@@ -80,7 +80,7 @@ namespace W3
 		}
 
 		[NotNull]
-		protected override D0e gNoz([NotNull] Node localRoot, ParentConnectorDirection a)
+		protected override D0e PlaceSubtreeCore([NotNull] Node localRoot, ParentConnectorDirection a)
 		{
 			// A root that was split into columns is laid out by PlaceSplitRoot, whose children are
 			// the dummy column nodes.
@@ -255,7 +255,7 @@ namespace W3
 				childShape.VI7(left);
 				childShape.w0f();
 			}
-			Lf4.e5lw.Q5lk.y5lU(shape, this.M0R, this.EhM, this.Che, this.S0Y);
+			FramedSubtreePlacerBase.e5lw.Q5lk.y5lU(shape, this.M0R, this.EhM, this.Che, this.S0Y);
 			shape.w0f();
 			// The bottom border is reset here so the bus point is taken at y 0.
 			bottom.SetValue(double.MinValue, double.MaxValue, 0.0);
@@ -410,7 +410,7 @@ namespace W3
 			Node target = first.Target;
 			Node target2 = second.Target;
 			PointD delta = new PointD(target2.Layout.CenterX - target.Layout.CenterX, target2.Layout.CenterY - target.Layout.CenterY);
-			delta = Lf4.x0m(this.j01, delta);
+			delta = FramedSubtreePlacerBase.TransformPoint(this.j01, delta);
 			if (delta.Y != 0.0)
 			{
 				if (!(delta.Y > 0.0))
@@ -454,7 +454,7 @@ namespace W3
 
 			/// <summary>
 			/// True when the parent lies to the right of the child after applying the parent
-			/// placer's transform; false when the parent's placer is not an Lf4. The setter always
+			/// placer's transform; false when the parent's placer is not an FramedSubtreePlacerBase. The setter always
 			/// throws.
 			/// </summary>
 			public bool this[Node key]
@@ -466,9 +466,9 @@ namespace W3
 					NodeLayout layout2 = source.Layout;
 					PointD delta = new PointD(layout2.X - layout.X, layout2.Y - layout.Y);
 					object placer = this.subtreePlacerMap[source];
-					if (placer is Lf4)
+					if (placer is FramedSubtreePlacerBase)
 					{
-						delta = Lf4.x0m(((Lf4)placer).V03, delta);
+						delta = FramedSubtreePlacerBase.TransformPoint(((FramedSubtreePlacerBase)placer).V03, delta);
 						return delta.X > 0.0;
 					}
 					return false;

@@ -9,7 +9,7 @@ namespace W3
     /// <summary>
     /// A strategy which is responsible for subtree placement for the DoubleLayerSubtreePlacer
     /// </summary>
-    internal sealed class ytn : Lf4
+    internal sealed class ytn : FramedSubtreePlacerBase
     {
         internal e5lw Ptb;
         internal bool Kt9;
@@ -24,14 +24,14 @@ namespace W3
         }
 
         /// <inheritdoc/>
-        protected override ParentConnectorDirection yNo4([NotNull]Node child)
+        protected override ParentConnectorDirection GetChildConnectorDirection([NotNull]Node child)
         {
             return ParentConnectorDirection.Up;
         }
 
         /// <inheritdoc/>
         [NotNull]
-        protected override D0e gNoz([NotNull]Node localRoot, ParentConnectorDirection parentconnectorDirection)
+        protected override D0e PlaceSubtreeCore([NotNull]Node localRoot, ParentConnectorDirection parentconnectorDirection)
         {
             var result = L0g(localRoot);
             if (localRoot.OutDegree == 0)

@@ -26,7 +26,7 @@ namespace zaldaNia.Layout.Tree
             {
                 // The field is assigned first, then the converted value is passed to the core, so
                 // the getter and core stay in step.
-                placerCore.Ptb = Lf4.e5lw.X5lJ(rootAlignment = value);
+                placerCore.Ptb = FramedSubtreePlacerBase.e5lw.X5lJ(rootAlignment = value);
             }
         }
 
@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Tree
         {
             get { return transformation; }
             set {
-                placerCore.V03 = Lf4.PlacerMatrix.r5lf(transformation = value);
+                placerCore.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
             }
         }
 

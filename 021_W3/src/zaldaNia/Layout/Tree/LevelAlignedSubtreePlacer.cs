@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Tree
         {
             get => shD;
             // The value is stored, then converted for ehw; the getter returns the stored enum.
-            set => ehw.ahc = Lf4.e5lw.X5lJ(shD = value);
+            set => ehw.ahc = FramedSubtreePlacerBase.e5lw.X5lJ(shD = value);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace zaldaNia.Layout.Tree
         {
             get => Phj;
             // Stores the public value and passes the converted one to ehw.
-            set => ehw.V03 = Lf4.PlacerMatrix.r5lf(Phj = value);
+            set => ehw.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(Phj = value);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Tree
         }
 
         [NotNull]
-        internal Lf4.PlacerMatrix LhS
+        internal FramedSubtreePlacerBase.PlacerMatrix LhS
         {
             get => ehw.V03;
             set => ehw.V03 = value;

@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Tree
       set {
         // The field is assigned first and its converted value goes to the inner placer, so the
         // getter returns the value as it was given.
-        placer.V03 = W3.Lf4.PlacerMatrix.r5lf(transformation = value);
+        placer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
       }
     }
 
@@ -61,11 +61,11 @@ namespace zaldaNia.Layout.Tree
 
 namespace W3
 {
-  sealed class Dko : Lf4, Tree.ISubtreePlacer
+  sealed class Dko : FramedSubtreePlacerBase, Tree.ISubtreePlacer
   {
     public Dko ( ) : base(PlacerMatrix.X5lC) { }
 
-    [zaldaNia.Annotations.NotNull] protected override D0e gNoz ( [zaldaNia.Annotations.NotNull] Graph.Node localRoot , Tree.ParentConnectorDirection parentConnectorDirection ) {
+    [zaldaNia.Annotations.NotNull] protected override D0e PlaceSubtreeCore ( [zaldaNia.Annotations.NotNull] Graph.Node localRoot , Tree.ParentConnectorDirection parentConnectorDirection ) {
       // The shape starts from the root node alone; each child's shape is merged in and its
       // connector is attached at that point.
       D0e shape = L0g(localRoot);
@@ -173,7 +173,7 @@ namespace W3
     }
 
     
-    protected override Tree.ParentConnectorDirection yNo4 ( [zaldaNia.Annotations.NotNull] Graph.Node child ) {
+    protected override Tree.ParentConnectorDirection GetChildConnectorDirection ( [zaldaNia.Annotations.NotNull] Graph.Node child ) {
       // Children report no preferred direction, since their placement is fixed by the
       // transformation.
       return Tree.ParentConnectorDirection.None;

@@ -16,13 +16,13 @@ namespace W3
   using Graph = zaldaNia.Layout.Graph;
   using Tree = zaldaNia.Layout.Tree;
 
-  internal abstract partial class Lf4
+  internal abstract partial class FramedSubtreePlacerBase
   {
-    protected virtual zaldaNia.Layout.Tree.ParentConnectorDirection yNo4([NotNull] zaldaNia.Layout.Graph.Node child) { return default; }
-    protected virtual D0e gNoz([NotNull] zaldaNia.Layout.Graph.Node localRoot, zaldaNia.Layout.Tree.ParentConnectorDirection direction) { return default; }
+    protected virtual zaldaNia.Layout.Tree.ParentConnectorDirection GetChildConnectorDirection([NotNull] zaldaNia.Layout.Graph.Node child) { return default; }
+    protected virtual D0e PlaceSubtreeCore([NotNull] zaldaNia.Layout.Graph.Node localRoot, zaldaNia.Layout.Tree.ParentConnectorDirection direction) { return default; }
     /// <summary>
     /// Places the subtree in the placer's frame: the requested direction is turned back into that
-    /// frame for gNoz, and the root shape is finished before its shape is handed out.
+    /// frame for PlaceSubtreeCore, and the root shape is finished before its shape is handed out.
     /// </summary>
     public virtual TreeLayout.SubtreeShape PlaceSubtree([NotNull] IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider, [NotNull] IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider, [NotNull] LayoutGraph graph, [NotNull] Node localRoot, ParentConnectorDirection localRootParentConnectorDirection)
     {
@@ -30,12 +30,12 @@ namespace W3
       this.subtreeShapeProvider = subtreeShapeProvider;
       S0Y = graph;
       M0R = new List<D0e>();
-      D0e rootShape = gNoz(localRoot, Turn(localRootParentConnectorDirection, V03.z5l6()));
+      D0e rootShape = PlaceSubtreeCore(localRoot, Turn(localRootParentConnectorDirection, V03.z5l6()));
       rootShape.w0f();
       return rootShape.B0F();
     }
     public virtual Comparison<Edge> CreateFromSketchComparison() { return default; }
-    /// <summary>Records each child's connector direction (from yNo4) turned into the layout's frame.</summary>
+    /// <summary>Records each child's connector direction (from GetChildConnectorDirection) turned into the layout's frame.</summary>
     public virtual void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
     {
       S0Y = localRoot.Graph;
@@ -44,7 +44,7 @@ namespace W3
         foreach (Edge edge in localRoot.OutEdges)
         {
           Node child = edge.Target;
-          connectorMap[child] = s0N(yNo4(child));
+          connectorMap[child] = s0N(GetChildConnectorDirection(child));
         }
       }
       finally
@@ -72,7 +72,7 @@ namespace W3
     internal IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider;
     internal IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider;
 
-    protected Lf4(PlacerMatrix modificationMatrix)
+    protected FramedSubtreePlacerBase(PlacerMatrix modificationMatrix)
     {
       // No matrix means no turn or mirror.
       V03 = modificationMatrix ?? PlacerMatrix.X5lC;
@@ -138,7 +138,7 @@ namespace W3
     }
 
     /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
-    internal static PointD x0m(PlacerMatrix matrix, PointD point)
+    internal static PointD TransformPoint(PlacerMatrix matrix, PointD point)
     {
       RowVector transformed = RowVector.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
       return new PointD(transformed.I5uE(0), transformed.I5uE(1));
@@ -263,7 +263,7 @@ namespace W3
         double delta = 0;
         foreach (D0e shape in shapes)
         {
-          double portX = x0m(rootShape.II8(), shape.B0F().GetRoot().YX3r.SourcePortLocation).X;
+          double portX = TransformPoint(rootShape.II8(), shape.B0F().GetRoot().YX3r.SourcePortLocation).X;
           if (Math.Abs(shape.I0G() - portX) < best)
           {
             best = Math.Abs(shape.I0G() - portX);
@@ -362,7 +362,7 @@ namespace W3
     /// <summary>The source port of the edge (on the local root) in the placer's frame.</summary>
     internal PointD x0d(Edge edge)
     {
-      return x0m(V03, edge.SourcePortLocation);
+      return TransformPoint(V03, edge.SourcePortLocation);
     }
 
     /// <summary>A connector direction turned from the placer's frame into the layout's (Any and None stay).</summary>
