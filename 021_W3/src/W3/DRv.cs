@@ -536,7 +536,7 @@ namespace W3 {
     /// </summary>
     /// <param name="rowsColumns">The original rows/columns graph.</param>
     private void ComputeFaces(rXCD rowsColumns) {
-      dartToFace = new i34<IList<Dart>, JXCJ>();
+      dartToFace = new DefaultingHashMap<IList<Dart>, JXCJ>();
       faces = new W3e<JXCJ>();
 
       // Cells are the faces between grid lines, so there is one fewer in each direction than grid
@@ -1793,7 +1793,7 @@ namespace W3 {
     private LayoutGraph gridGraph;
     private LayoutGraph originalGraph;
     private zaldaNia.Analysis.PlanarEmbedding embedding;
-    private i34<IList<Dart>, JXCJ> dartToFace;
+    private DefaultingHashMap<IList<Dart>, JXCJ> dartToFace;
     private W3e<JXCJ> faces;
     private readonly IMapper<Edge, W3e<JXCJ>> edgePaths;
     private rXCD rowsAndColumns;

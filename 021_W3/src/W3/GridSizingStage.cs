@@ -18,13 +18,13 @@ namespace W3
       /// <summary>
       /// A map of columns of the inner <see cref="LayoutGrid"/> to the stitched columns that replace them.
       /// </summary>
-      i34<LayoutGrid.Column, LayoutGrid.Column> stitchedColumnMap;
+      DefaultingHashMap<LayoutGrid.Column, LayoutGrid.Column> stitchedColumnMap;
 
 
       /// <summary>
       /// A map of stitched columns to the columns that were merged into them.
       /// </summary>
-      i34<LayoutGrid.Column, YList<LayoutGrid.Column>> mergedColumnsMap;
+      DefaultingHashMap<LayoutGrid.Column, YList<LayoutGrid.Column>> mergedColumnsMap;
 
 
       /// <summary>
@@ -68,13 +68,13 @@ namespace W3
       /// <summary>
       /// A map of rows of the original <see cref="LayoutGrid"/> to the rows or columns of the inner grid.
       /// </summary>
-      i34<LayoutGrid.Row, IComparable> rowMapping;
+      DefaultingHashMap<LayoutGrid.Row, IComparable> rowMapping;
 
 
       /// <summary>
       /// A map of columns of the original <see cref="LayoutGrid"/> to the columns or rows of the inner grid.
       /// </summary>
-      i34<LayoutGrid.Column, IComparable> columnMapping;
+      DefaultingHashMap<LayoutGrid.Column, IComparable> columnMapping;
 
 
       /// <summary>
@@ -455,8 +455,8 @@ namespace W3
 
         // The mappings are created again on every run. Their values are rows or columns depending
         // on the orientation, which is why they are typed as IComparable and cast on read.
-        this.rowMapping = new i34<LayoutGrid.Row, IComparable>();
-        this.columnMapping = new i34<LayoutGrid.Column, IComparable>();
+        this.rowMapping = new DefaultingHashMap<LayoutGrid.Row, IComparable>();
+        this.columnMapping = new DefaultingHashMap<LayoutGrid.Column, IComparable>();
 
         IMapper<Node, LayoutGrid.CellDescriptor> mapper = a.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 
@@ -860,8 +860,8 @@ namespace W3
       {
         LayoutGrid.CellDescriptor[][] array = CreateCellTable(b, a);
 
-        this.stitchedColumnMap = new i34<LayoutGrid.Column, LayoutGrid.Column>();
-        this.mergedColumnsMap = new i34<LayoutGrid.Column, YList<LayoutGrid.Column>>();
+        this.stitchedColumnMap = new DefaultingHashMap<LayoutGrid.Column, LayoutGrid.Column>();
+        this.mergedColumnsMap = new DefaultingHashMap<LayoutGrid.Column, YList<LayoutGrid.Column>>();
 
 
         StitchedColumnFactory factory = new StitchedColumnFactory();
@@ -888,7 +888,7 @@ namespace W3
           }
         }
 
-        i34<LayoutGrid.Column, LayoutGrid.Column> originalColumns = new i34<LayoutGrid.Column, LayoutGrid.Column>();
+        DefaultingHashMap<LayoutGrid.Column, LayoutGrid.Column> originalColumns = new DefaultingHashMap<LayoutGrid.Column, LayoutGrid.Column>();
         {
           YList<LayoutGrid.Column> columns = a.GetColumns();
           if (columns != null && columns.tRP != 0)
@@ -981,7 +981,7 @@ namespace W3
       /// by the cell descriptor in that row. Rows that have no descriptor are left as default
       /// entries in the result.
       /// </summary>
-      private static LayoutGrid.Column.ColumnSpan[] GetColumnSpans(LayoutGrid.Column a, i34<LayoutGrid.Column, LayoutGrid.Column> b, LayoutGrid.CellDescriptor[][] c)
+      private static LayoutGrid.Column.ColumnSpan[] GetColumnSpans(LayoutGrid.Column a, DefaultingHashMap<LayoutGrid.Column, LayoutGrid.Column> b, LayoutGrid.CellDescriptor[][] c)
       {
         int num = a.Index;
         // The cell table is indexed first by column index and then by row index.

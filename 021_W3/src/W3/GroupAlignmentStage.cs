@@ -19,7 +19,7 @@ namespace W3 {
 	/// </summary>
 	internal class GroupAlignmentStage : AlignmentCore {
 		private double lineSpacing;
-		private i34<Node, GroupAlignmentStage.GroupFrame> groupFrames;
+		private DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame> groupFrames;
 		internal double GetLineSpacing() {
 			return this.lineSpacing;
 		}
@@ -33,7 +33,7 @@ namespace W3 {
 		protected override void ComputeLayoutInternal(LayoutGraph a) {
 			// Frames are rebuilt only when hasGroups is set, and only then are group borders created.
 			if (this.hasGroups) {
-				groupFrames = new i34<Node, GroupAlignmentStage.GroupFrame>();
+				groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 			}
 			ArrangeLines(a, considerGrid, intraCompBAMode);
 			if (grid != null) {
@@ -114,7 +114,7 @@ namespace W3 {
 			FilterLines(horizontalLines, assignment2);
 		}
 		private void DistributeLines(double a, bool b) {
-			i34<object, OverlapSeparator.NodeBox> map = new i34<object, OverlapSeparator.NodeBox>();
+			DefaultingHashMap<object, OverlapSeparator.NodeBox> map = new DefaultingHashMap<object, OverlapSeparator.NodeBox>();
 			// In SnapX only verticalLines holds the solved elements; every other policy uses horizontalLines.
 			W3e<IPlaneObject> list = CreateNodeObstacles((policyPolicyPolicy == AlignmentPolicy.SnapX) ? verticalLines.items : horizontalLines.items, map);
 			if (groupLayoutHelper != null) {
@@ -157,7 +157,7 @@ namespace W3 {
 			PointD point = this.GetSnappingOffset(a);
 			return new PointD(center.X + point.X, center.Y + point.Y);
 		}
-		private W3e<IPlaneObject> CreateNodeObstacles(W3e<LaneAssigner.Item> a, i34<object, OverlapSeparator.NodeBox> b) {
+		private W3e<IPlaneObject> CreateNodeObstacles(W3e<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			W3e<IPlaneObject> list = new W3e<IPlaneObject>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
@@ -173,7 +173,7 @@ namespace W3 {
 			}
 			return list;
 		}
-		private W3e<OverlapSeparator.NodeBox> CreateBorderObstacles(W3e<LaneAssigner.Item> a, i34<object, OverlapSeparator.NodeBox> b) {
+		private W3e<OverlapSeparator.NodeBox> CreateBorderObstacles(W3e<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			W3e<OverlapSeparator.NodeBox> list = new W3e<OverlapSeparator.NodeBox>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
@@ -259,7 +259,7 @@ namespace W3 {
 			RectD rectD = NodeMarginSupport.GetBoundsWithMargins(graph, b);
 			return new RectD(rectD.X - a * 0.5, rectD.Y - a * 0.5, rectD.Width + a, rectD.Height + a);
 		}
-		private W3e<OverlapSeparator.ScanLine> CreateLines(W3e<LaneAssigner.Lane> a, bool b, i34<object, OverlapSeparator.NodeBox> c) {
+		private W3e<OverlapSeparator.ScanLine> CreateLines(W3e<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
 			W3e<OverlapSeparator.ScanLine> list = new W3e<OverlapSeparator.ScanLine>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Lane group = a.G39(i);
@@ -398,7 +398,7 @@ namespace W3 {
 				node.Layout.SetCenter(x, y);
 			}
 		}
-		private OverlapSeparator.NodeBox RegisterObstacle(i34<object, OverlapSeparator.NodeBox> a, GroupAlignmentStage.Line b, LaneAssigner.Item c) {
+		private OverlapSeparator.NodeBox RegisterObstacle(DefaultingHashMap<object, OverlapSeparator.NodeBox> a, GroupAlignmentStage.Line b, LaneAssigner.Item c) {
 			OverlapSeparator.NodeBox obstacle;
 			if (c.GetGroupId() == aM3.mMl) {
 				obstacle = a[c];
@@ -569,7 +569,7 @@ namespace W3 {
 		/// </summary>
 		protected override void CleanUp(LayoutGraph a) {
 			base.CleanUp(a);
-			groupFrames = new i34<Node, GroupAlignmentStage.GroupFrame>();
+			groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 		}
 		private W3e<GroupAlignmentStage.BorderElement> CreateBorderElements(W3e<GroupAlignmentStage.GroupBorder> a) {
 			W3e<GroupAlignmentStage.BorderElement> list = new W3e<GroupAlignmentStage.BorderElement>();
@@ -639,7 +639,7 @@ namespace W3 {
 			return GenerateLines(b, list);
 		}
 		public GroupAlignmentStage() {
-			groupFrames = new i34<Node, GroupAlignmentStage.GroupFrame>();
+			groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 		}
 		internal class GroupBorder : XXu5 {
 			internal RectD Bounds;

@@ -93,7 +93,7 @@ internal class GroupTreeNode
 
 	internal IEnumerable<Node> u7le;
 
-	internal i34<Node, double> r7lx;
+	internal DefaultingHashMap<Node, double> r7lx;
 
 	internal double r7ll = -1.7976931348623157E+308;
 
@@ -104,7 +104,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal GroupTreeNode(GroupingSupport owner, Node groupNode)
 	{
-		r7lx = new i34<Node, double>();
+		r7lx = new DefaultingHashMap<Node, double>();
 		n7l3 = owner;
 		if (groupNode != null)
 		{
@@ -308,7 +308,7 @@ internal class GroupTreeNode
 		{
 			int index = P71q.Index;
 			int lastIndex = u71k.Index;
-			i34<GroupTreeNode, Node> clusterNodes = new i34<GroupTreeNode, Node>();
+			DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 			for (int i = index; i <= lastIndex; i++)
 			{
 				ScoredList y7oI = i71j(i);
@@ -395,7 +395,7 @@ internal class GroupTreeNode
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
 		int index = P71q.Index;
 		int lastIndex = u71k.Index;
-		i34<GroupTreeNode, Node> clusterNodes = new i34<GroupTreeNode, Node>();
+		DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 		for (int i = index; i <= lastIndex; i++)
 		{
 			ScoredList y7oI = i71j(i);
@@ -461,7 +461,7 @@ internal class GroupTreeNode
 	/// Orders two children by first column index and then by second column index. Returns 0 when
 	/// either child has no complete column pair, which means no preference.
 	/// </summary>
-	private int CompareColumns(GroupTreeNode first, GroupTreeNode second, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
+	private int CompareColumns(GroupTreeNode first, GroupTreeNode second, DefaultingHashMap<Node, LayoutGrid.Column[]> columns, DefaultingHashMap<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
 		LayoutGrid.Column[] array = GetColumns(first, columns, fallbackColumns);
 		LayoutGrid.Column[] array2 = GetColumns(second, columns, fallbackColumns);
@@ -491,7 +491,7 @@ internal class GroupTreeNode
 	/// Uses the primary column map first and the fallback map second. Null means neither map has a
 	/// complete pair.
 	/// </summary>
-	private static LayoutGrid.Column[] GetColumns(GroupTreeNode cluster, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
+	private static LayoutGrid.Column[] GetColumns(GroupTreeNode cluster, DefaultingHashMap<Node, LayoutGrid.Column[]> columns, DefaultingHashMap<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
 		LayoutGrid.Column[] array = columns[cluster.i71c];
 		if (HasColumns(array))
@@ -568,7 +568,7 @@ internal class GroupTreeNode
 	/// After that, missing columns are filled in, order sets are propagated, positions are assigned
 	/// and the method recurses.
 	/// </summary>
-	internal void T71P(int layerIndex, bool fromTop, i34<Node, LayoutGrid.Column[]> columns, i34<Node, LayoutGrid.Column[]> fallbackColumns)
+	internal void T71P(int layerIndex, bool fromTop, DefaultingHashMap<Node, LayoutGrid.Column[]> columns, DefaultingHashMap<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
 		YList<object> yList = i71j(layerIndex);
 		ListCell<object> listCell = yList.FirstCell;

@@ -266,7 +266,7 @@ namespace W3
 
 		private readonly IMapper<Edge, Node> originalTargetProxies;
 
-		private readonly i34<Node, LayoutGrid.Column[]> groupColumnRanges;
+		private readonly DefaultingHashMap<Node, LayoutGrid.Column[]> groupColumnRanges;
 
 		private IList<HierarchicalLayoutLayer> insertedConnectorLayers;
 
@@ -297,7 +297,7 @@ namespace W3
 			this.context = context;
 			this.nodeColumns = nodeColumns;
 			this.rootGroup = new GroupTreeRoot(this, graph, context);
-			this.groupColumnRanges = new i34<Node, LayoutGrid.Column[]>();
+			this.groupColumnRanges = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.originalSourceProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 			this.originalTargetProxies = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
 			this.originalBounds = zaldaNia.Utils.Mappers.CreateMapper<Node, RectD?>();
@@ -986,7 +986,7 @@ namespace W3
 			}
 			int firstLayer = this.rootGroup.P71q.Index;
 			int lastLayer = this.rootGroup.u71k.Index;
-			i34<Node, LayoutGrid.Column[]> columnCache = new i34<Node, LayoutGrid.Column[]>();
+			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
 			for (int j = firstLayer; j <= lastLayer; j++)
 			{
@@ -1053,7 +1053,7 @@ namespace W3
 			this.ResetGroupOrder(0, layers.Length);
 			int firstLayer = this.rootGroup.P71q.Index;
 			int lastLayer = this.rootGroup.u71k.Index;
-			i34<Node, LayoutGrid.Column[]> columnCache = new i34<Node, LayoutGrid.Column[]>();
+			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
 			for (int k = firstLayer; k <= lastLayer; k++)
 			{
@@ -1100,7 +1100,7 @@ namespace W3
 			}
 		}
 
-		internal void SortLayer(YList<Node> layer, int layerIndex, float[] values, int[] positions, bool useColumns, i34<Node, LayoutGrid.Column[]> columnCache)
+		internal void SortLayer(YList<Node> layer, int layerIndex, float[] values, int[] positions, bool useColumns, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
 		{
 			if (!this.HasGroups)
 			{
@@ -1170,8 +1170,8 @@ namespace W3
 			}
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			ItemFactory itemFactory = context.ItemFactory;
-			i34<Node, Node> lastBegin = new i34<Node, Node>();
-			i34<Node, Node> lastEnd = new i34<Node, Node>();
+			DefaultingHashMap<Node, Node> lastBegin = new DefaultingHashMap<Node, Node>();
+			DefaultingHashMap<Node, Node> lastEnd = new DefaultingHashMap<Node, Node>();
 			for (int j = 0; j < layers.Count; j++)
 			{
 				ListCell<Node> cell = layers[j].Nodes.FirstCell;
@@ -3185,13 +3185,13 @@ namespace W3
 			}
 			this.insertedConnectorLayers = new List<HierarchicalLayoutLayer>();
 			bool perGroup = allProxies && this.HasCrossGroupSameLayerProxies(context);
-			i34<Node, YList<Node>> topProxies = null;
-			i34<Node, YList<Node>> bottomProxies = null;
+			DefaultingHashMap<Node, YList<Node>> topProxies = null;
+			DefaultingHashMap<Node, YList<Node>> bottomProxies = null;
 			YList<Node> groupNodes = null;
 			if (perGroup)
 			{
-				topProxies = new i34<Node, YList<Node>>();
-				bottomProxies = new i34<Node, YList<Node>>();
+				topProxies = new DefaultingHashMap<Node, YList<Node>>();
+				bottomProxies = new DefaultingHashMap<Node, YList<Node>>();
 				groupNodes = new YList<Node>();
 			}
 			IList<Node> topList = new List<Node>();

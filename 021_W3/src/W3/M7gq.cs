@@ -74,7 +74,7 @@ namespace W3
         /// Bend lists collected per edge during GNjt. GetBends depends on this being non-null, so
         /// bends can only be gathered while GNjt is running.
         /// </summary>
-        private i34<Edge, YList<MutablePoint>> edgeBends;
+        private DefaultingHashMap<Edge, YList<MutablePoint>> edgeBends;
         /// <summary>
         /// Row of the layer currently being routed toward, or null when the two layers share a row.
         /// RouteChannel reads it to split the gap between two rows.
@@ -182,7 +182,7 @@ namespace W3
         /// </summary>
         public void GNjt(LayoutGraph graph, HierarchicalLayoutContext context)
         {
-            edgeBends = new i34<Edge, YList<MutablePoint>>();
+            edgeBends = new DefaultingHashMap<Edge, YList<MutablePoint>>();
             RouteEdges(graph, context);
             foreach (KeyValuePair<Edge, YList<MutablePoint>> entry in edgeBends)
             {
@@ -1136,7 +1136,7 @@ namespace W3
 
             // Maps each direct same-layer edge to the node that was created for it, so the
             // same-layer router can find the space reserved for that edge.
-            i34<Edge, Node> directEdgeNodes = new i34<Edge, Node>();
+            DefaultingHashMap<Edge, Node> directEdgeNodes = new DefaultingHashMap<Edge, Node>();
             foreach (Node directNode in directSameLayerNodes)
             {
                 I7ZU directContext = (I7ZU)context.GetNodeContext(directNode);

@@ -38,7 +38,7 @@ namespace W3
         private IMapper<Node, int?>? layerIndices;
         private IMapper<Node, int[]>? layerSpans;
         private List<ComponentConnectingEdge>? connectingEdges;
-        private i34<ComponentConnectingEdge, Direction>? edgeDirections;
+        private DefaultingHashMap<ComponentConnectingEdge, Direction>? edgeDirections;
         private IMapper<Node, SubcomponentInfo?>? subcomponentOfNode;
         internal static NodeDataKey<int[]> s7hc = bXdP.aX2J;
         internal static NodeDataKey<a7q4> B7ht = bXdP.RX2v;
@@ -68,7 +68,7 @@ namespace W3
             if (subcomponents != null)
             {
                 ReplaceEdgeData(graph);
-                this.edgeDirections = new i34<ComponentConnectingEdge, Direction>();
+                this.edgeDirections = new DefaultingHashMap<ComponentConnectingEdge, Direction>();
                 if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
                 {
                     this.labelOffsets = graph.Context.GetItemMapper(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
@@ -77,7 +77,7 @@ namespace W3
                 CollectConnectingEdges(graph);
                 LayoutGraphSequenceConstraints sequenceConstraints = LayoutGraphSequenceConstraints.CreateReadonlyView(graph);
                 this.FindAnchors(graph, subcomponents, sequenceConstraints);
-                i34<Node, SubcomponentInfo[]> componentsByAnchor = new i34<Node, SubcomponentInfo[]>(subcomponents.Length);
+                DefaultingHashMap<Node, SubcomponentInfo[]> componentsByAnchor = new DefaultingHashMap<Node, SubcomponentInfo[]>(subcomponents.Length);
                 LayoutGraphHider hider = new LayoutGraphHider(graph);
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
@@ -287,7 +287,7 @@ namespace W3
                 // Label layouts of connecting edges are saved before the edges are restored and
                 // reapplied after routing. Reconnecting the edges may otherwise lose the label
                 // positions from the core run.
-                i34<EdgeLabel, IOrientedRectangle?> labelLayouts = new i34<EdgeLabel, IOrientedRectangle?>();
+                DefaultingHashMap<EdgeLabel, IOrientedRectangle?> labelLayouts = new DefaultingHashMap<EdgeLabel, IOrientedRectangle?>();
                 SaveLabelsAndRestoreEdges(graph, labelLayouts);
                 hider.UnhideAll();
                 for (int i = 0; i < subcomponents.Length; i++)
@@ -408,7 +408,7 @@ namespace W3
         /// on one side of the anchor. On success the chosen side is stored with SetExternalPorts. For
         /// top-to-bottom and bottom-to-top layouts the test runs on X, otherwise on Y.
         /// </summary>
-        private bool CanIntegrate(LayoutGraph graph, SubcomponentInfo subcomponent, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
+        private bool CanIntegrate(LayoutGraph graph, SubcomponentInfo subcomponent, DefaultingHashMap<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
             if (subcomponent.IsAlwaysIntegrated())
             {
@@ -1011,7 +1011,7 @@ namespace W3
         /// Saves label layouts and then undoes XytT, so each edge gets its original endpoints
         /// again.
         /// </summary>
-        private void SaveLabelsAndRestoreEdges(LayoutGraph graph, i34<EdgeLabel, IOrientedRectangle?> labelLayouts)
+        private void SaveLabelsAndRestoreEdges(LayoutGraph graph, DefaultingHashMap<EdgeLabel, IOrientedRectangle?> labelLayouts)
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
@@ -1075,7 +1075,7 @@ namespace W3
             }
         }
 
-        private void RestoreLabelLayouts(i34<EdgeLabel, IOrientedRectangle?> labelLayouts)
+        private void RestoreLabelLayouts(DefaultingHashMap<EdgeLabel, IOrientedRectangle?> labelLayouts)
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
@@ -1639,10 +1639,10 @@ namespace W3
                     }
                 }
 
-                i34<ComponentConnectingEdge, O7ki.PortInfo?>? sharedInfos = null;
+                DefaultingHashMap<ComponentConnectingEdge, O7ki.PortInfo?>? sharedInfos = null;
                 if (!vu.yR(groupLists))
                 {
-                    sharedInfos = new i34<ComponentConnectingEdge, O7ki.PortInfo?>();
+                    sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, O7ki.PortInfo?>();
                     foreach (List<ComponentConnectingEdge>? group in groupLists)
                     {
                         // Connections in one group must share a side. The side with most votes
@@ -2465,11 +2465,11 @@ namespace W3
         /// </summary>
         private void FindAnchors(LayoutGraph graph, SubcomponentInfo[] subcomponents, LayoutGraphSequenceConstraints constraints)
         {
-            i34<SubcomponentInfo, Node>
-                anchors = new i34<SubcomponentInfo, Node>();
+            DefaultingHashMap<SubcomponentInfo, Node>
+                anchors = new DefaultingHashMap<SubcomponentInfo, Node>();
             FYu<SubcomponentInfo>
                 rejected = new FYu<SubcomponentInfo>();
-            i34<SubcomponentInfo, List<ComponentConnectingEdge>> anchorConnections = new i34<SubcomponentInfo, List<ComponentConnectingEdge>>();
+            DefaultingHashMap<SubcomponentInfo, List<ComponentConnectingEdge>> anchorConnections = new DefaultingHashMap<SubcomponentInfo, List<ComponentConnectingEdge>>();
             foreach (ComponentConnectingEdge connection in this.connectingEdges!)
             {
                 Node
@@ -3038,7 +3038,7 @@ namespace W3
         /// listed twice is processed once. Anchored components are then attached, their connections
         /// to the anchor leave the connecting-edge list, and their proxies are removed.
         /// </summary>
-        private void IntegrateSubcomponents(LayoutGraph graph, SubcomponentInfo[] subcomponents, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
+        private void IntegrateSubcomponents(LayoutGraph graph, SubcomponentInfo[] subcomponents, DefaultingHashMap<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
             if (this.integrationInfos == null)
             {

@@ -1,7 +1,7 @@
 using System;
 using zaldaNia.Annotations;
 using zaldaNia.Utils;
-using TypeCache = W3.i34<System.Type, object>;
+using TypeCache = W3.DefaultingHashMap<System.Type, object>;
 
 namespace W3
 {

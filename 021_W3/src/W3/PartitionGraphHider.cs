@@ -384,10 +384,10 @@ namespace W3
 			}
 			
 			// will contain the incoming cross edges
-			i34<Edge, ListCell<Edge>> incoming = new i34<Edge, ListCell<Edge>>();
+			DefaultingHashMap<Edge, ListCell<Edge>> incoming = new DefaultingHashMap<Edge, ListCell<Edge>>();
 			
 			// will contain the outgoing cross edges
-			i34<Edge, ListCell<Edge>> outgoing = new i34<Edge, ListCell<Edge>>();
+			DefaultingHashMap<Edge, ListCell<Edge>> outgoing = new DefaultingHashMap<Edge, ListCell<Edge>>();
 			
 			// list for incoming egdes and pointing to them with cells (needed for removing)
 			YList<Edge> incomingEdges = new YList<Edge>();

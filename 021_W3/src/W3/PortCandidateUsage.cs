@@ -13,15 +13,15 @@ namespace W3
 	internal sealed class PortCandidateUsage
 	{
 		private readonly Myk<LayoutPortCandidate, List<PathSearchResult>> portUsages;
-		private readonly i34<PathSearchResult, LayoutPortCandidate> sourceAssignments;
-		private readonly i34<PathSearchResult, LayoutPortCandidate> targetAssignments;
+		private readonly DefaultingHashMap<PathSearchResult, LayoutPortCandidate> sourceAssignments;
+		private readonly DefaultingHashMap<PathSearchResult, LayoutPortCandidate> targetAssignments;
 		private readonly NodePortCandidates candidates;
 		internal PortCandidateUsage(NodePortCandidates nodePortCandidates)
 		{
 			candidates = nodePortCandidates;
 			portUsages = new Myk<LayoutPortCandidate, List<PathSearchResult>>();
-			sourceAssignments = new i34<PathSearchResult, LayoutPortCandidate>();
-			targetAssignments = new i34<PathSearchResult, LayoutPortCandidate>();
+			sourceAssignments = new DefaultingHashMap<PathSearchResult, LayoutPortCandidate>();
+			targetAssignments = new DefaultingHashMap<PathSearchResult, LayoutPortCandidate>();
 		}
 		internal NodePortCandidates rWvc()
 		{
@@ -55,7 +55,7 @@ namespace W3
 		/// </summary>
 		internal void zWva(PathSearchResult result, bool source)
 		{
-			i34<PathSearchResult, LayoutPortCandidate> assignments = (source ? sourceAssignments : targetAssignments);
+			DefaultingHashMap<PathSearchResult, LayoutPortCandidate> assignments = (source ? sourceAssignments : targetAssignments);
 			if (!assignments.VY7(result))
 			{
 				return;

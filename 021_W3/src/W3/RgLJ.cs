@@ -19,7 +19,7 @@ namespace W3
 
         private readonly W3e<DguK> groupBoxes;
 
-        private readonly i34<Node, DguK> groupBoxByOwner;
+        private readonly DefaultingHashMap<Node, DguK> groupBoxByOwner;
 
         private int iterationCount;
 
@@ -92,7 +92,7 @@ namespace W3
 
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
             groupBoxes = new W3e<DguK>();
-            groupBoxByOwner = new i34<Node, DguK>();
+            groupBoxByOwner = new DefaultingHashMap<Node, DguK>();
             nodeShapes = new W3e<IyWp>();
             progressHistory = new ValueHistory(15);
             alignmentConstraints = new W3e<CXlN>();
@@ -272,7 +272,7 @@ namespace W3
         /// </summary>
         private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
-                i34<Containment, Vg8C> constraintByShape = new i34<Containment, Vg8C>();
+                DefaultingHashMap<Containment, Vg8C> constraintByShape = new DefaultingHashMap<Containment, Vg8C>();
                 foreach (Node node in wXln.Nodes) {
                     Containment shape = shapes[node];
                     if (shape != null) {

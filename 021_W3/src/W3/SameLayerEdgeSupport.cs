@@ -120,7 +120,7 @@ namespace W3 {
 			BorderLine borderLine,
 			HierarchicalLayoutLayer layer,
 			double offset,
-			i34<Edge, Node> edgeToRoutingGroup
+			DefaultingHashMap<Edge, Node> edgeToRoutingGroup
 			) {
 			ListCell<Edge> cell = layer.SameLayerEdges.FirstCell;
 			while (cell != null) {

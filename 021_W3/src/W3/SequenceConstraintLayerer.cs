@@ -451,7 +451,7 @@ namespace W3
 
         private readonly IMapper<Node, SCAReversalInfo> infoMap;
         private readonly IMapper<Edge, bool> constraintEdges;
-        private readonly i34<Node, Node> representatives;
+        private readonly DefaultingHashMap<Node, Node> representatives;
         private readonly LayoutGraph graph;
         private readonly HierarchicalLayoutContext context;
         private readonly bool considerFixedElements;
@@ -476,7 +476,7 @@ namespace W3
           constraintGraph = LayoutGraph.CreateStructureGraph();
           infoMap = constraintGraph.CreateNodeDataMap<SCAReversalInfo>();
           constraintEdges = constraintGraph.CreateEdgeDataMap<bool>();
-          representatives = new i34<Node, Node>();
+          representatives = new DefaultingHashMap<Node, Node>();
           topNode = null;
         }
 
@@ -590,7 +590,7 @@ namespace W3
           LayoutGraph g = graph;
           IMapper<Node, OrderingConstraintElement> nCons = g.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
           IMapper<Edge, OrderingConstraintElement> eCons = g.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
-          i34<OrderingConstraintElement, YList<Node>> coreNodeMap = new i34<OrderingConstraintElement, YList<Node>>();
+          DefaultingHashMap<OrderingConstraintElement, YList<Node>> coreNodeMap = new DefaultingHashMap<OrderingConstraintElement, YList<Node>>();
           FYu<Node> visited = new FYu<Node>();
           V7Hm cstr = V7Hm.s7Hp(g);
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
@@ -935,8 +935,8 @@ namespace W3
           }
 
           // collect the group begin and end nodes per group
-          i34<Node, IList<Node>> begins = new i34<Node, IList<Node>>();
-          i34<Node, IList<Node>> ends = new i34<Node, IList<Node>>();
+          DefaultingHashMap<Node, IList<Node>> begins = new DefaultingHashMap<Node, IList<Node>>();
+          DefaultingHashMap<Node, IList<Node>> ends = new DefaultingHashMap<Node, IList<Node>>();
           IList<Node> hierarchv = new List<Node>();
           FYu<Node> doneBkp = new FYu<Node>();
           foreach (Node node in graph.Nodes) {
@@ -982,8 +982,8 @@ namespace W3
           }
 
           // replace each group node by a head and a tail node
-          i34<Node, Node> groupHeads = new i34<Node, Node>();
-          i34<Node, Node> groupTails = new i34<Node, Node>();
+          DefaultingHashMap<Node, Node> groupHeads = new DefaultingHashMap<Node, Node>();
+          DefaultingHashMap<Node, Node> groupTails = new DefaultingHashMap<Node, Node>();
           for (int i = 0, size = hierarchv.Count; i < size; ++i) {
             Node group = hierarchv[i];
             Node groupNode = GetRepresentative(group);
@@ -1060,7 +1060,7 @@ namespace W3
             constraintGraph.Remove(node);
             representatives.zY2(group);
           }
-          i34<Node, object> map = new i34<Node, object>();
+          DefaultingHashMap<Node, object> map = new DefaultingHashMap<Node, object>();
           // derive the orientation of head and tail nodes from the group content
           IMapper<Node, bool> tempMap = constraintGraph.CreateNodeDataMap<bool>();
           for (int i = 0, size = hierarchv.Count; i < size; ++i) {
@@ -1497,7 +1497,7 @@ namespace W3
         /// The result is the OR of the orientations inside the group and is cached in the map, so
         /// both calls in Build return the same bits; a value of 3 means both head and tail content.
         /// </summary>
-        private int PropagateConstraintClassification(Node n, i34<Node, object> map, GroupingSupport partitioning) {
+        private int PropagateConstraintClassification(Node n, DefaultingHashMap<Node, object> map, GroupingSupport partitioning) {
           object cc = map[n];
           if (cc == null) {
             int orientation = 0;

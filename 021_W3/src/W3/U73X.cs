@@ -26,7 +26,7 @@ internal sealed class U73X
   private FYu<Edge> busEdges_;
   private GroupingSupport stateStorage_;
   private List<BusBundle> busBundles_;
-  private i34<Node, BusBundle> busNodeToBundle_;
+  private DefaultingHashMap<Node, BusBundle> busNodeToBundle_;
   private YList<Edge> storedEdges_;
   private IMapper<Edge, Node> storedSources_;
   private IMapper<Edge, Node> storedTargets_;
@@ -117,7 +117,7 @@ internal sealed class U73X
     }
 
     grouping_ = LayoutGraphGrouping.CopyGrouping(layoutGraph_);
-    busNodeToBundle_ = new i34<Node, BusBundle>();
+    busNodeToBundle_ = new DefaultingHashMap<Node, BusBundle>();
     nodeToElement_ = zaldaNia.Utils.Mappers.CreateMapper<Node, BusElement>();
 
     var edgeGroupsDp = layoutGraph_.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);

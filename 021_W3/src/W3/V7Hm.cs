@@ -1919,7 +1919,7 @@ namespace W3
             IMapper<Node, Node> beforeGroups, IMapper<Node, Node> afterGroups, bool direct)
         {
             if (recursiveEdges == null || recursiveEdges.Count == 0) return;
-            i34<Node, ListCell<Node>> groupBegins = new i34<Node, ListCell<Node>>();
+            DefaultingHashMap<Node, ListCell<Node>> groupBegins = new DefaultingHashMap<Node, ListCell<Node>>();
             for (ListCell<Node> cell = layer.FirstCell; cell != null; cell = cell.Next)
             {
                 Node node = cell.Info;
@@ -1971,7 +1971,7 @@ namespace W3
                 }
             }
 
-            i34<Node, ListCell<Node>> groupEnds = new i34<Node, ListCell<Node>>();
+            DefaultingHashMap<Node, ListCell<Node>> groupEnds = new DefaultingHashMap<Node, ListCell<Node>>();
             for (ListCell<Node> cell = layer.LastCell; cell != null; cell = cell.Previous)
             {
                 Node node = cell.Info;

@@ -14,7 +14,7 @@ namespace W3
         private double spacingX;
         private double spacingY;
         private readonly W3e<NodeInfo> nodeInfos;
-        private readonly i34<TXuR, NodeInfo> nodeInfoMap;
+        private readonly DefaultingHashMap<TXuR, NodeInfo> nodeInfoMap;
         private GridConstraint gridConstraint;
         private LEF random;
         private MyzQ groupSizeAdjuster;
@@ -89,7 +89,7 @@ namespace W3
         {
             root = new RootNode();
             nodeInfos = new W3e<NodeInfo>();
-            nodeInfoMap = new i34<TXuR, NodeInfo>();
+            nodeInfoMap = new DefaultingHashMap<TXuR, NodeInfo>();
             overlapFilter = null;
             abortController = layoutAbortController;
         }

@@ -1699,10 +1699,10 @@ namespace W3
         {
             internal SubstructureArrangement(int numNodes, int numEdges)
             {
-                nodeLabelRects = new i34<Node, OrientedRectangle[]>(numNodes);
-                nodeLayouts = new i34<Node, NodeLayout>(numNodes);
-                edgeLabelRects = new i34<Edge, OrientedRectangle[]>(numEdges);
-                edgeLayouts = new i34<Edge, EdgePathSnapshot>(numEdges);
+                nodeLabelRects = new DefaultingHashMap<Node, OrientedRectangle[]>(numNodes);
+                nodeLayouts = new DefaultingHashMap<Node, NodeLayout>(numNodes);
+                edgeLabelRects = new DefaultingHashMap<Edge, OrientedRectangle[]>(numEdges);
+                edgeLayouts = new DefaultingHashMap<Edge, EdgePathSnapshot>(numEdges);
             }
 
             public PointD RootAnchor
@@ -1757,11 +1757,11 @@ namespace W3
                 return edgeLayouts[edge];
             }
 
-            private readonly i34<Node, OrientedRectangle[]> nodeLabelRects;
-            private readonly i34<Edge, OrientedRectangle[]> edgeLabelRects;
-            private readonly i34<Node, NodeLayout> nodeLayouts;
+            private readonly DefaultingHashMap<Node, OrientedRectangle[]> nodeLabelRects;
+            private readonly DefaultingHashMap<Edge, OrientedRectangle[]> edgeLabelRects;
+            private readonly DefaultingHashMap<Node, NodeLayout> nodeLayouts;
 
-            private readonly i34<Edge, EdgePathSnapshot> edgeLayouts;
+            private readonly DefaultingHashMap<Edge, EdgePathSnapshot> edgeLayouts;
 
             private PointD rootAnchor;
         }

@@ -26,7 +26,7 @@ namespace W3
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
 		/// </summary>
-		private readonly i34<Node, XXu5> wrappers;
+		private readonly DefaultingHashMap<Node, XXu5> wrappers;
 		private readonly IMapper<Node, bool> groupFlags;
 		protected W3e<XXu5> qXlJ;
 		protected IMapper<Node, PointD> gXlU;
@@ -49,7 +49,7 @@ namespace W3
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
 			RXlD = new W3e<CXlN>();
-			wrappers = new i34<Node, XXu5>();
+			wrappers = new DefaultingHashMap<Node, XXu5>();
 			qXlJ = new W3e<XXu5>();
 			gXlU = centers;
 			wXln = graph;

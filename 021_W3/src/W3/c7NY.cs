@@ -19,7 +19,7 @@ namespace W3
 
 
     private readonly HierarchicalEdgeLabelHandler labelSupport;
-    private readonly i34<EQJ, PointD> labelOffsets;
+    private readonly DefaultingHashMap<EQJ, PointD> labelOffsets;
 
     private readonly Configuration configuration;
     private readonly double startX;
@@ -44,7 +44,7 @@ namespace W3
       margin = this.labelSupport == null ? 10.0 : this.labelSupport.F7LD();
       labelSpacing = this.labelSupport == null ? 10.0 : this.labelSupport.z7LS();
       this.node = node;
-      labelOffsets = new i34<EQJ, PointD>();
+      labelOffsets = new DefaultingHashMap<EQJ, PointD>();
       // Without label support there are no labels to place.
       IMapper<Node, List<EQJ>> labelsByNode = labelSupport?.S7Lr();
       labels = labelsByNode == null ? new List<EQJ>() : labelsByNode[node];

@@ -863,7 +863,7 @@ namespace W3
         private ConfigurationCost SweepOnce(bool topDown)
         {
             currentGraph.MXLr();
-            i34<Node, LayoutGrid.Column[]> columnCache = new i34<Node, LayoutGrid.Column[]>();
+            DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 
             if (incrementalMode)
             {
@@ -947,7 +947,7 @@ namespace W3
         /// gap with the lowest cumulative crossing change. Ties go to the gap closest to the node's
         /// barycenter.
         /// </summary>
-        private void InsertIncrementalNodes(bool fromAbove, int layerIndex, YList<Node> layer, YList<Node> referenceLayer, float[] weights, int[] positions, HierarchicalLayoutContext context, i34<Node, LayoutGrid.Column[]> columnCache)
+        private void InsertIncrementalNodes(bool fromAbove, int layerIndex, YList<Node> layer, YList<Node> referenceLayer, float[] weights, int[] positions, HierarchicalLayoutContext context, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
         {
             int layerSize = layer.Count;
             int scale = layerSize * 2;
@@ -1245,7 +1245,7 @@ namespace W3
         /// One top-down step. It weighs each node by the positions of its predecessors in the layer
         /// above, adds column or constraint offsets, then sorts the layer.
         /// </summary>
-        private void SweepFromAbove(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, i34<Node, LayoutGrid.Column[]> columnCache)
+        private void SweepFromAbove(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
         {
             YList<Node> referenceLayer = layers[layerIndex - 1];
             YList<Node> layer = layers[layerIndex];
@@ -1324,7 +1324,7 @@ namespace W3
         /// <summary>
         /// Mirror of SweepFromAbove that uses successors in the layer below.
         /// </summary>
-        private void SweepFromBelow(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, i34<Node, LayoutGrid.Column[]> columnCache)
+        private void SweepFromBelow(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
         {
             YList<Node> referenceLayer = layers[layerIndex + 1];
             YList<Node> layer = layers[layerIndex];

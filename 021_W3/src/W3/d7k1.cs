@@ -45,7 +45,7 @@ namespace W3 {
             }
 
             // port side restrictions per edge
-            i34<Edge, PortSideRestriction> restrictions = new i34<Edge, PortSideRestriction>(edges.S3H());
+            DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.S3H());
 
             W3e<SubcomponentInfo> candidates = new W3e<SubcomponentInfo>();
             candidates.K3x(sourceCandidates);

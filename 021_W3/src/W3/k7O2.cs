@@ -21,7 +21,7 @@ namespace W3
 
 		private LayoutGrid columnData;
 
-		private i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor> originalRoutingStyles;
+		private DefaultingHashMap<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor> originalRoutingStyles;
 
 		private IMapper<Node, double> nodeValues;
 
@@ -138,7 +138,7 @@ namespace W3
 			}
 			if (fHb())
 			{
-				originalRoutingStyles = new i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor>();
+				originalRoutingStyles = new DefaultingHashMap<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor>();
 				foreach (Edge edge2 in Tb5.Edges)
 				{
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = layoutContext.GetEdgeContext(edge2).EdgeDescriptor;

@@ -50,7 +50,7 @@ namespace zaldaNia.Layout
 		[NotNull]
 		internal static readonly ValueDataKey<OrientationStage> OrientationStageKey = W3.bXdP.xXgc;
 
-		private W3.i34<W3.EQJ, EdgeLabelPreferredPlacement> preferredEdgeSideTable;
+		private W3.DefaultingHashMap<W3.EQJ, EdgeLabelPreferredPlacement> preferredEdgeSideTable;
 		private IMapper<EdgeLabelPreferredPlacement, EdgeLabelPreferredPlacement> preferredPlacementResultCache;
 
 
@@ -250,7 +250,7 @@ namespace zaldaNia.Layout
 
 			// Both tables live only for one run. They are created fresh here and cleared after
 			// CompleteOrientationChange, so nothing carries over between runs.
-			preferredEdgeSideTable = new W3.i34<W3.EQJ, EdgeLabelPreferredPlacement>();
+			preferredEdgeSideTable = new W3.DefaultingHashMap<W3.EQJ, EdgeLabelPreferredPlacement>();
 			preferredPlacementResultCache =
 				zaldaNia.Utils.Mappers.CreateMapper<EdgeLabelPreferredPlacement, EdgeLabelPreferredPlacement>();
 

@@ -538,8 +538,8 @@ namespace zaldaNia.Layout.Hierarchical
         private void SeparateSameLayerEdges(IMapper<Node, int> layerIndex)
         {
             YList<Node> tempList = new YList<Node>();
-            i34<Node, Node> tempSource = new i34<Node, Node>();
-            i34<Node, Node> tempTarget = new i34<Node, Node>();
+            DefaultingHashMap<Node, Node> tempSource = new DefaultingHashMap<Node, Node>();
+            DefaultingHashMap<Node, Node> tempTarget = new DefaultingHashMap<Node, Node>();
 
             foreach (Node v in edgeDummyNodes)
             {

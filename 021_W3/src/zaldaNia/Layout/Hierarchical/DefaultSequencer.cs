@@ -928,7 +928,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             this.groupingSupport.ProcessLayer(startLayer);
             this.costTracker.S7jT(startLayer, W3.T7jM.b7jO, false);
-            W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
+            W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
             // Layers above the start are ordered against the layer below them, and layers below
             // the start against the layer above, so each layer's reference layer is already
             // ordered.
@@ -954,7 +954,7 @@ namespace zaldaNia.Layout.Hierarchical
             return new W3.ConfigurationCost(crossings, secondaryCost);
         }
 
-        private void OrderByUpperLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
+        private void OrderByUpperLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
         {
             NodeList fixedLayer = layers[layerIndex - 1];
             NodeList nodes = layers[layerIndex];
@@ -1032,7 +1032,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
         }
 
-        private void OrderByLowerLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
+        private void OrderByLowerLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
         {
             NodeList fixedLayer = layers[layerIndex + 1];
             NodeList nodes = layers[layerIndex];

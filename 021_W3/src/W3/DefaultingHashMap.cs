@@ -6,13 +6,13 @@ namespace W3
   /// <summary>
   /// A hash map that reads a missing key as the default value.
   /// </summary>
-  internal class i34<K, V> : Dictionary<K, V>, IMapper<K, V>
+  internal class DefaultingHashMap<K, V> : Dictionary<K, V>, IMapper<K, V>
   {
-    public i34()
+    public DefaultingHashMap()
     {
     }
 
-    public i34(int capacity) : base(capacity)
+    public DefaultingHashMap(int capacity) : base(capacity)
     {
     }
 
