@@ -94,7 +94,7 @@ namespace W3
         {
             private readonly AdjacencyListSorter sorter;
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 fgdu
                 treeNode = (fgdu)node;

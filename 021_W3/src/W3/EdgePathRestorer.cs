@@ -128,7 +128,7 @@ namespace W3
     {
       private readonly EdgePathRestorer parent;
 
-      public void jNDY(jgdO part)
+      public void jNDY(IVisitorNode part)
       {
         if (part.ONDL())
           return;

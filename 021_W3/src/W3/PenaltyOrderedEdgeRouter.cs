@@ -85,7 +85,7 @@ namespace W3
       private readonly PenaltyOrderedEdgeRouter parent;
 
 
-      public void jNDY(jgdO node)
+      public void jNDY(IVisitorNode node)
       {
         // Parts that report either of these flags have no group node whose grid edges should be
         // collected.

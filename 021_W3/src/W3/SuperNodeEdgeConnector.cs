@@ -37,11 +37,11 @@ namespace W3 {
       qg2D.DisposeDataMap<Edge>(originalEdges);
     }
 
-    public jgdO oNDN() {
+    public IVisitorNode oNDN() {
       return new BundleGroupTreeNode();
     }
 
-    public jgdO ONDL() {
+    public IVisitorNode ONDL() {
       return ig2w.ONDL();
     }
 
@@ -106,7 +106,7 @@ namespace W3 {
         // The original edge is remembered in originalEdges and removed until qg2G restores it.
         if (!Rgdw.AgdT(lv1, lv2)) {
 
-          jgdO[] hF = Rgdw.Vgdv(lv1, lv2);
+          IVisitorNode[] hF = Rgdw.Vgdv(lv1, lv2);
           RingQueue = (fgdu) hF[0];
           lg2 = (fgdu) hF[1];
 
@@ -143,7 +143,7 @@ namespace W3 {
     public sealed class e5z3 : ygdr {
       private readonly SuperNodeEdgeConnector owner;
 
-      public void jNDY(jgdO node) {
+      public void jNDY(IVisitorNode node) {
         // Nodes for which nNDE is true have no adjacency hulls and are skipped.
         if (node.nNDE()) {
           return;
@@ -159,7 +159,7 @@ namespace W3 {
     public sealed class j5z1 : ygdr {
       private readonly SuperNodeEdgeConnector owner;
 
-      public void jNDY(jgdO node) {
+      public void jNDY(IVisitorNode node) {
         if (node.nNDE()) {
           return;
         }

@@ -90,7 +90,7 @@ namespace W3 {
       internal BundleGroupTreeNode descriptor;
       internal YList<Edge> componentEdges;
       private readonly SuperNodeEdgeSeparator owner;
-      public void jNDY(jgdO v) {
+      public void jNDY(IVisitorNode v) {
         descriptor = (BundleGroupTreeNode) v;
         if (descriptor.nNDE()) {
           return;

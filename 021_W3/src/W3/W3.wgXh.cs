@@ -142,9 +142,9 @@ namespace W3
 				QgX4(created, 1);
 				AddTemporaryEdge(created);
 			}
-			jgdO startElement = hierarchy.tgdL(start);
-			jgdO endElement = hierarchy.tgdL(end);
-			jgdO ancestor = Rgdw.SgdU(startElement, endElement);
+			IVisitorNode startElement = hierarchy.tgdL(start);
+			IVisitorNode endElement = hierarchy.tgdL(end);
+			IVisitorNode ancestor = Rgdw.SgdU(startElement, endElement);
 			// Climbing starts at the parent, so the start and end elements are never bypassed
 			// themselves. When a parent is already the common ancestor, nothing is added on that
 			// side.

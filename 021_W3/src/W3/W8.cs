@@ -122,7 +122,7 @@ namespace W3
 
             // Routing starts from the first edge of the first child's node under the tree root;
             // this throws if the root has no children or that node has no edges.
-            var firstChild = (fgdu)System.Linq.Enumerable.First<jgdO>(groupTree.ONDL().MNDA());
+            var firstChild = (fgdu)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().MNDA());
 
             var firstEdge = data.GetNonChildEdges(firstChild.ggdR()).First;
             this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
@@ -182,7 +182,7 @@ namespace W3
                 this.owner = owner;
             }
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 // The root and leaf visitor nodes are skipped: the root has no group node, and a
                 // leaf is not a group with children.
@@ -418,7 +418,7 @@ namespace W3
         /// Updates the tree consistently when a new visitor node is created.
         /// The newly created node will be added as a child to the supplied Parent node.
         /// </summary>
-        public fgdu Ygd7(fgdu parent, zaldaNia.Utils.YList<jgdO> children, zaldaNia.Layout.Graph.Node node)
+        public fgdu Ygd7(fgdu parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node node)
         {
             fgdu visitorNode = new fgdu(parent, children, node);
             if (node != null)
@@ -493,7 +493,7 @@ namespace W3
         {
             GroupVisitorTree tree = new GroupVisitorTree(g);
             YList<zaldaNia.Layout.Graph.Node> graphNodes = new YList<zaldaNia.Layout.Graph.Node>();
-            YList<jgdO> visitorNodes = new YList<jgdO>();
+            YList<IVisitorNode> visitorNodes = new YList<IVisitorNode>();
             tree.ogdy(null);
             visitorNodes.Push(tree.ONDL());
             graphNodes.Push(null);
@@ -528,7 +528,7 @@ namespace W3
         /// <param name="parent">visitor node parent</param>
         /// <param name="children">visitor node chidren</param>
         /// <param name="mappedNode">the graph node visited by this visitor</param>
-        public fgdu(fgdu parent, zaldaNia.Utils.YList<jgdO> children, zaldaNia.Layout.Graph.Node mappedNode) : base(parent, children)
+        public fgdu(fgdu parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node mappedNode) : base(parent, children)
         {
             Agd8 = mappedNode;
         }
@@ -561,7 +561,7 @@ namespace W3
             Ugdj = root;
         }
 
-        public jgdO ONDL()
+        public IVisitorNode ONDL()
         {
             return Ugdj;
         }
@@ -597,9 +597,9 @@ namespace W3
     {
         /// <param name="node">visitor node which root should be returned</param>
         /// <returns>root visitor node of the tree containing the supplied node</returns>
-        public static jgdO fgdJ(jgdO node)
+        public static IVisitorNode fgdJ(IVisitorNode node)
         {
-            jgdO current = node;
+            IVisitorNode current = node;
             // Walks parents until one has none; a node whose parent is unset counts as a root.
             while (!current.ONDL())
             {
@@ -609,7 +609,7 @@ namespace W3
         }
 
         /// <returns>true if both nodes have the same parent</returns>
-        public static bool AgdT(jgdO first, jgdO second)
+        public static bool AgdT(IVisitorNode first, IVisitorNode second)
         {
             // A root has no parent, so it never shares a parent with anything.
             if ((first.ONDL() || second.ONDL()))
@@ -625,15 +625,15 @@ namespace W3
 
         /// <returns>an array with a child of both supplied visitor nodes, which is the child
         /// of their lowest common ancestor</returns>
-        public static jgdO[] Vgdv(jgdO first, jgdO second)
+        public static IVisitorNode[] Vgdv(IVisitorNode first, IVisitorNode second)
         {
             if ((first.ONDL() || second.ONDL()))
             {
                 throw new System.Exception("Node is Root Node !!");
             }
 
-            jgdO firstAncestor = first;
-            jgdO secondAncestor = second;
+            IVisitorNode firstAncestor = first;
+            IVisitorNode secondAncestor = second;
 
             // First both nodes are lifted to the same depth, then both climb together until they
             // share a parent. Example: depths 4 and 2, so the first climbs two levels, then each
@@ -651,7 +651,7 @@ namespace W3
                 firstAncestor = firstAncestor.JNDm();
                 secondAncestor = secondAncestor.JNDm();
             }
-            var result = new jgdO[2];
+            var result = new IVisitorNode[2];
 
             result[0] = firstAncestor;
             result[1] = secondAncestor;
@@ -659,22 +659,22 @@ namespace W3
         }
 
         /// <returns>the visitor node which is parent of both given nodes</returns>
-        public static jgdO SgdU(jgdO first, jgdO second)
+        public static IVisitorNode SgdU(IVisitorNode first, IVisitorNode second)
         {
             // Neither node may be the root, since Vgdv throws in that case.
             return Vgdv(first, second)[0].JNDm();
         }
 
         /// <returns>the one of both visitor nodes that is an ancestor of the other (or equal to it), otherwise null</returns>
-        public static jgdO Jgdn(jgdO first, jgdO second)
+        public static IVisitorNode Jgdn(IVisitorNode first, IVisitorNode second)
         {
             if ((first.ONDL() || second.ONDL()))
             {
                 throw new System.Exception("Node is Root Node !!");
             }
 
-            jgdO firstAncestor = first;
-            jgdO secondAncestor = second;
+            IVisitorNode firstAncestor = first;
+            IVisitorNode secondAncestor = second;
 
             while (firstAncestor.aND3() > secondAncestor.aND3())
             {
@@ -699,11 +699,11 @@ namespace W3
 
         /// <param name="node">an visitor node</param>
         /// <returns>the first visitor leaf node found in breadth-first order starting from the supplied node</returns>
-        public static jgdO ogdH(jgdO node)
+        public static IVisitorNode ogdH(IVisitorNode node)
         {
-            jgdO current = null;
+            IVisitorNode current = null;
             bool found = false;
-            var queue = new YList<jgdO>();
+            var queue = new YList<IVisitorNode>();
             queue.AddLast(node);
             // Breadth-first search that stops at the first node without children; it relies on
             // every branch ending in a leaf.
@@ -716,7 +716,7 @@ namespace W3
                 }
                 else
                 {
-                    foreach (jgdO child in current.MNDA())
+                    foreach (IVisitorNode child in current.MNDA())
                     {
                         queue.AddLast(child);
                     }
@@ -727,7 +727,7 @@ namespace W3
 
         /// <param name="start">visitor node where visit should be estarted</param>
         /// <returns>a String representation of the subtree originating from the specified node</returns>
-        public static string BgdK(jgdO start)
+        public static string BgdK(IVisitorNode start)
         {
             TreePrinter printer = new TreePrinter();
             bgWN.OgWL(printer, start);
@@ -744,7 +744,7 @@ namespace W3
         {
             internal string text = string.Empty;
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 text = text + (node?.ToString());
             }
@@ -755,11 +755,11 @@ namespace W3
             }
         }
     }
-    internal class Tgda : jgdO
+    internal class Tgda : IVisitorNode
     {
         protected Tgda cgdh;
 
-        protected YList<jgdO> LgdV;
+        protected YList<IVisitorNode> LgdV;
 
         protected int Ugdp;
 
@@ -772,7 +772,7 @@ namespace W3
         {
         }
 
-        public Tgda(Tgda parent, YList<jgdO> children)
+        public Tgda(Tgda parent, YList<IVisitorNode> children)
         {
             cgdh = parent;
             LgdV = children;
@@ -789,24 +789,24 @@ namespace W3
         /// <param name="parent">visitor node parent</param>
         /// <param name="children">visitor node children</param>
         /// <param name="depth">visitor node depth</param>
-        public Tgda(Tgda parent, YList<jgdO> children, int depth)
+        public Tgda(Tgda parent, YList<IVisitorNode> children, int depth)
         {
             cgdh = parent;
             LgdV = children;
             Ugdp = depth;
         }
 
-        public System.Collections.Generic.IEnumerable<jgdO> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
         {
             // A null child list is swapped for an empty one, so callers can always enumerate.
             if (nNDE())
             {
-                LgdV = new YList<jgdO>();
+                LgdV = new YList<IVisitorNode>();
             }
             return (LgdV);
         }
 
-        public void dgd9(YList<jgdO> children)
+        public void dgd9(YList<IVisitorNode> children)
         {
             LgdV = children;
         }
@@ -821,7 +821,7 @@ namespace W3
             Ugdp = depth;
         }
 
-        public jgdO JNDm()
+        public IVisitorNode JNDm()
         {
             return cgdh;
         }
@@ -861,7 +861,7 @@ namespace W3
         {
             if (LgdV == null)
             {
-                LgdV = new YList<jgdO>();
+                LgdV = new YList<IVisitorNode>();
             }
             LgdV.Add(child);
         }
@@ -881,7 +881,7 @@ namespace W3
     /// Tree node that wraps a visitor node; parent and children are mapped through the owning MirrorTree,
     /// so the wrapper must be linked to both.
     /// </summary>
-    internal abstract class VisitorTreeNode : jgdO
+    internal abstract class VisitorTreeNode : IVisitorNode
     {
         protected Tgda NgdC;
 
@@ -907,9 +907,9 @@ namespace W3
             hgd4 = tree;
         }
 
-        public System.Collections.Generic.IEnumerable<jgdO> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
         {
-            return System.Linq.Enumerable.Select<jgdO, jgdO>(NgdC.MNDA(), ToTreeNode);
+            return System.Linq.Enumerable.Select<IVisitorNode, IVisitorNode>(NgdC.MNDA(), ToTreeNode);
         }
 
         public int aND3()
@@ -917,7 +917,7 @@ namespace W3
             return (NgdC.aND3());
         }
 
-        public jgdO JNDm()
+        public IVisitorNode JNDm()
         {
             var parent = (Tgda) (NgdC.JNDm());
 
@@ -936,7 +936,7 @@ namespace W3
             return NgdC.ONDL();
         }
 
-        private jgdO ToTreeNode(jgdO visitorNode)
+        private IVisitorNode ToTreeNode(IVisitorNode visitorNode)
         {
             return hgd4.xgWg((Tgda) (visitorNode));
         }
@@ -949,12 +949,12 @@ namespace W3
         protected pgdo wgW5;
 
         // Node to visitor mapping
-        private readonly System.Collections.Generic.IDictionary<Tgda, jgdO> nodeMap;
+        private readonly System.Collections.Generic.IDictionary<Tgda, IVisitorNode> nodeMap;
 
         public MirrorTree(pgdo visitorTree)
         {
             wgW5 = visitorTree;
-            nodeMap = new Myk<Tgda, jgdO>();
+            nodeMap = new Myk<Tgda, IVisitorNode>();
         }
 
         public void ygWd()
@@ -967,7 +967,7 @@ namespace W3
             return wgW5;
         }
 
-        public jgdO ONDL()
+        public IVisitorNode ONDL()
         {
             var root = (Tgda) (wgW5.ONDL());
             return xgWg(root);
@@ -984,12 +984,12 @@ namespace W3
         /// </summary>
         /// <param name="visitorNode">VisitorNode that should be inserted</param>
         /// <param name="treeNode">the node in tree that matches the visitor node </param>
-        public void ggW2(Tgda visitorNode, jgdO treeNode)
+        public void ggW2(Tgda visitorNode, IVisitorNode treeNode)
         {
             nodeMap[visitorNode] = treeNode;
         }
 
-        public jgdO xgWg(Tgda visitorNode)
+        public IVisitorNode xgWg(Tgda visitorNode)
         {
             return nodeMap[visitorNode];
         }
@@ -1002,10 +1002,10 @@ namespace W3
                 this.creator = creator;
             }
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 var visitorNode = (Tgda) (node);
-                jgdO treeNode = creator.oNDN();
+                IVisitorNode treeNode = creator.oNDN();
                 tree.ggW2(visitorNode, treeNode);
                 if (treeNode is VisitorTreeNode)
                 {
@@ -1024,15 +1024,15 @@ namespace W3
         /// <summary>
         /// Visits this node and descendants in post order.
         /// </summary>
-        public static void OgWL(ygdr visitor, jgdO start)
+        public static void OgWL(ygdr visitor, IVisitorNode start)
         {
-            var pending = new YList<jgdO>();
+            var pending = new YList<IVisitorNode>();
             pending.AddLast(start);
             while (pending.tRP != 0)
             {
-                jgdO current = pending.Pop();
+                IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (jgdO child in current.MNDA())
+                foreach (IVisitorNode child in current.MNDA())
                 {
                     pending.AddLast(child);
                 }
@@ -1051,15 +1051,15 @@ namespace W3
         /// Depth-first pre-order using a stack. Children are pushed in front, so siblings come out
         /// in reverse order.
         /// </summary>
-        public static void MgWA(ygdr visitor, jgdO start)
+        public static void MgWA(ygdr visitor, IVisitorNode start)
         {
-            var pending = new YList<jgdO>();
+            var pending = new YList<IVisitorNode>();
             pending.AddFirst(start);
             while (pending.tRP != 0)
             {
-                jgdO current = pending.Pop();
+                IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (jgdO child in current.MNDA())
+                foreach (IVisitorNode child in current.MNDA())
                 {
                     pending.AddFirst(child);
                 }
@@ -1078,9 +1078,9 @@ namespace W3
         /// Recursive post-order: every child is visited before its parent, so deep trees use stack
         /// depth in proportion.
         /// </summary>
-        public static void TgW3(ygdr visitor, jgdO start)
+        public static void TgW3(ygdr visitor, IVisitorNode start)
         {
-            foreach (jgdO child in start.MNDA())
+            foreach (IVisitorNode child in start.MNDA())
             {
                 TgW3(visitor, child);
             }
@@ -1270,7 +1270,7 @@ namespace W3
             /// Groups without children are skipped; for the others the members are reinserted, the
             /// bundle is computed and then taken out again.
             /// </summary>
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 group = (BundleGroupTreeNode) (node);
                 if (group.nNDE())
@@ -1322,7 +1322,7 @@ namespace W3
                 this.owner = owner;
             }
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 group = (BundleGroupTreeNode) (node);
                 if (group.nNDE())

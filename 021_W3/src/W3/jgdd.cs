@@ -11,6 +11,6 @@ namespace W3
 
   internal partial interface jgdd
   {
-    jgdO oNDN();
+    IVisitorNode oNDN();
   }
 }

@@ -11,6 +11,6 @@ namespace W3
 
   internal partial interface rgdP
   {
-    jgdO ONDL();
+    IVisitorNode ONDL();
   }
 }

@@ -28,7 +28,7 @@ namespace W3
             structure.Xg2r();
             structure.fg2M();
 
-            YList<jgdO> stack = new YList<jgdO>();
+            YList<IVisitorNode> stack = new YList<IVisitorNode>();
             YList<Node> tmp = new YList<Node>();
             LayoutGraphHider aHider = new LayoutGraphHider(ggXJ);
 

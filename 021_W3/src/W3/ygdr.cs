@@ -12,6 +12,6 @@ namespace W3
 
   internal partial interface ygdr
   {
-    void jNDY(jgdO v);
+    void jNDY(IVisitorNode v);
   }
 }

@@ -7,11 +7,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial interface jgdO
+  internal partial interface IVisitorNode
   {
-    System.Collections.Generic.IEnumerable<jgdO> MNDA();
+    System.Collections.Generic.IEnumerable<IVisitorNode> MNDA();
     bool ONDL();
-    jgdO JNDm();
+    IVisitorNode JNDm();
     int aND3();
     bool nNDE();
   }
