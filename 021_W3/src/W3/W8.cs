@@ -548,7 +548,7 @@ namespace W3
             return "\n\nNode: " + (Agd8?.ToString()) + "\nDepth: " + (Ugdp.ToString());
         }
     }
-    internal class pgdo : rgdP
+    internal class pgdo : IVisitorTree
     {
         protected Tgda Ugdj;
 
@@ -735,7 +735,7 @@ namespace W3
         }
 
         /// <returns>a String representation of the whole visitor tree</returns>
-        public static string Vgdb(rgdP tree)
+        public static string Vgdb(IVisitorTree tree)
         {
             return BgdK(tree.ONDL());
         }
@@ -944,7 +944,7 @@ namespace W3
     /// <summary>
     /// Mirror tree that maps each visitor node to a tree node made by a creator.
     /// </summary>
-    internal class MirrorTree : rgdP
+    internal class MirrorTree : IVisitorTree
     {
         protected pgdo wgW5;
 
@@ -1042,7 +1042,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void qgWm(ygdr visitor, rgdP tree)
+        public static void qgWm(ygdr visitor, IVisitorTree tree)
         {
             MgWA(visitor, tree.ONDL());
         }
@@ -1069,7 +1069,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void pgWE(ygdr visitor, rgdP tree)
+        public static void pgWE(ygdr visitor, IVisitorTree tree)
         {
             OgWL(visitor, tree.ONDL());
         }
@@ -1087,7 +1087,7 @@ namespace W3
             visitor.jNDY(start);
         }
 
-        public static void LgWY(ygdr visitor, rgdP tree)
+        public static void LgWY(ygdr visitor, IVisitorTree tree)
         {
             TgW3(visitor, tree.ONDL());
         }

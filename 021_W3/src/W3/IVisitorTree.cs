@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal partial interface rgdP
+  internal partial interface IVisitorTree
   {
     IVisitorNode ONDL();
   }
