@@ -426,7 +426,7 @@ namespace W3
       {
         foreach (zaldaNia.Layout.Graph.Node node in currentGraph.Nodes)
         {
-          Tgda part = groupHierarchy.tgdL(node);
+          VisitorNode part = groupHierarchy.tgdL(node);
           // Only parts reporting this flag that are also group nodes in the graph are grown; the
           // size never shrinks, e.g. 40x30 with a minimum of 60x20 becomes 60x30.
           if (part != null && part.nNDE() && currentGraph.IsGroupNode(node))

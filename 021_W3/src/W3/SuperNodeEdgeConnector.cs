@@ -62,7 +62,7 @@ namespace W3 {
           throw new Exception("Replace edges by their representatives!");
         }
 
-        ((BundleGroupTreeNode) ig2w.xgWg((Tgda) sourceNodeDescriptors.JNDm())).igWR(e);
+        ((BundleGroupTreeNode) ig2w.xgWg((VisitorNode) sourceNodeDescriptors.JNDm())).igWR(e);
       }
     }
 

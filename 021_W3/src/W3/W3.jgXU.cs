@@ -66,8 +66,8 @@ namespace W3
 			Edge twin = context.GetReverseEdge(edge);
 			Node source = edge.Source;
 			Node target = edge.Target;
-			Tgda sourceElement = tree.tgdL(source);
-			Tgda targetElement = tree.tgdL(target);
+			VisitorNode sourceElement = tree.tgdL(source);
+			VisitorNode targetElement = tree.tgdL(target);
 
 			// replace diagonal edges by rectangular join or replace both edges
 			if (sourceElement == targetElement.JNDm())
@@ -146,8 +146,8 @@ namespace W3
 
 				Node joinedSource;
 				Node joinedTarget;
-				Tgda sourceElement;
-				Tgda targetElement;
+				VisitorNode sourceElement;
+				VisitorNode targetElement;
 				fgdu nodeElement;
 				// With only two edges left in the sequence, the original edge is reinserted
 				// instead of creating a new one. A twin is made with CreateReverseEdge only when none exists.

@@ -252,7 +252,7 @@ namespace W3
       public zaldaNia.Layout.Graph.Edge GetNextFaceEdge(zaldaNia.Layout.Graph.Edge edge)
       {
          fgdu targetGroup = GetHierarchy().tgdL(edge.Target);
-         Tgda sourceGroup = GetHierarchy().tgdL(edge.Source);
+         VisitorNode sourceGroup = GetHierarchy().tgdL(edge.Source);
          zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
          zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges;
          if (targetGroup == sourceGroup.JNDm())
@@ -640,7 +640,7 @@ namespace W3
          foreach (zaldaNia.Layout.Graph.Edge edge in node.OutEdges)
          {
             zaldaNia.Layout.Graph.Node target = edge.Target;
-            Tgda targetGroup = GetHierarchy().tgdL(target);
+            VisitorNode targetGroup = GetHierarchy().tgdL(target);
             if (GetHierarchy().tgdL(node) != targetGroup.JNDm())
             {
                nonChildEdges.AddLast(edge);

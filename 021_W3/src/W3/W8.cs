@@ -517,7 +517,7 @@ namespace W3
             return tree;
         }
     }
-    internal class fgdu : Tgda
+    internal class fgdu : VisitorNode
     {
         protected zaldaNia.Layout.Graph.Node Agd8;
 
@@ -550,13 +550,13 @@ namespace W3
     }
     internal class pgdo : IVisitorTree
     {
-        protected Tgda Ugdj;
+        protected VisitorNode Ugdj;
 
         public pgdo()
         {
         }
 
-        public pgdo(Tgda root)
+        public pgdo(VisitorNode root)
         {
             Ugdj = root;
         }
@@ -566,12 +566,12 @@ namespace W3
             return Ugdj;
         }
 
-        public void MgdG(Tgda root)
+        public void MgdG(VisitorNode root)
         {
             Ugdj = root;
         }
 
-        public void tgdQ(Tgda node)
+        public void tgdQ(VisitorNode node)
         {
             node.Ogdq();
         }
@@ -755,24 +755,24 @@ namespace W3
             }
         }
     }
-    internal class Tgda : IVisitorNode
+    internal class VisitorNode : IVisitorNode
     {
-        protected Tgda cgdh;
+        protected VisitorNode cgdh;
 
         protected YList<IVisitorNode> LgdV;
 
         protected int Ugdp;
 
-        public Tgda() : this((Tgda) null)
+        public VisitorNode() : this((VisitorNode) null)
         {
         }
 
         /// <param name="parent">visitor node parent</param>
-        public Tgda(Tgda parent) : this(parent, null)
+        public VisitorNode(VisitorNode parent) : this(parent, null)
         {
         }
 
-        public Tgda(Tgda parent, YList<IVisitorNode> children)
+        public VisitorNode(VisitorNode parent, YList<IVisitorNode> children)
         {
             cgdh = parent;
             LgdV = children;
@@ -789,7 +789,7 @@ namespace W3
         /// <param name="parent">visitor node parent</param>
         /// <param name="children">visitor node children</param>
         /// <param name="depth">visitor node depth</param>
-        public Tgda(Tgda parent, YList<IVisitorNode> children, int depth)
+        public VisitorNode(VisitorNode parent, YList<IVisitorNode> children, int depth)
         {
             cgdh = parent;
             LgdV = children;
@@ -826,7 +826,7 @@ namespace W3
             return cgdh;
         }
 
-        public void Tgdc(Tgda parent)
+        public void Tgdc(VisitorNode parent)
         {
             cgdh = parent;
         }
@@ -857,7 +857,7 @@ namespace W3
         }
 
         /// <param name="child">child visitor node</param>
-        public void vgdt(Tgda child)
+        public void vgdt(VisitorNode child)
         {
             if (LgdV == null)
             {
@@ -873,7 +873,7 @@ namespace W3
         {
             if (!ONDL())
             {
-                ((Tgda) JNDm()).LgdV.Remove(this);
+                ((VisitorNode) JNDm()).LgdV.Remove(this);
             }
         }
     }
@@ -883,16 +883,16 @@ namespace W3
     /// </summary>
     internal abstract class VisitorTreeNode : IVisitorNode
     {
-        protected Tgda NgdC;
+        protected VisitorNode NgdC;
 
         protected MirrorTree hgd4;
 
-        public Tgda vgd0()
+        public VisitorNode vgd0()
         {
             return NgdC;
         }
 
-        public void FgdI(Tgda visitorNode)
+        public void FgdI(VisitorNode visitorNode)
         {
             NgdC = visitorNode;
         }
@@ -919,7 +919,7 @@ namespace W3
 
         public IVisitorNode JNDm()
         {
-            var parent = (Tgda) (NgdC.JNDm());
+            var parent = (VisitorNode) (NgdC.JNDm());
 
             // Throws if the parent visitor has no matching tree node in the map; the root's null
             // parent is looked up like any other key.
@@ -938,7 +938,7 @@ namespace W3
 
         private IVisitorNode ToTreeNode(IVisitorNode visitorNode)
         {
-            return hgd4.xgWg((Tgda) (visitorNode));
+            return hgd4.xgWg((VisitorNode) (visitorNode));
         }
     }
     /// <summary>
@@ -949,12 +949,12 @@ namespace W3
         protected pgdo wgW5;
 
         // Node to visitor mapping
-        private readonly System.Collections.Generic.IDictionary<Tgda, IVisitorNode> nodeMap;
+        private readonly System.Collections.Generic.IDictionary<VisitorNode, IVisitorNode> nodeMap;
 
         public MirrorTree(pgdo visitorTree)
         {
             wgW5 = visitorTree;
-            nodeMap = new Myk<Tgda, IVisitorNode>();
+            nodeMap = new Myk<VisitorNode, IVisitorNode>();
         }
 
         public void ygWd()
@@ -969,7 +969,7 @@ namespace W3
 
         public IVisitorNode ONDL()
         {
-            var root = (Tgda) (wgW5.ONDL());
+            var root = (VisitorNode) (wgW5.ONDL());
             return xgWg(root);
         }
 
@@ -984,12 +984,12 @@ namespace W3
         /// </summary>
         /// <param name="visitorNode">VisitorNode that should be inserted</param>
         /// <param name="treeNode">the node in tree that matches the visitor node </param>
-        public void ggW2(Tgda visitorNode, IVisitorNode treeNode)
+        public void ggW2(VisitorNode visitorNode, IVisitorNode treeNode)
         {
             nodeMap[visitorNode] = treeNode;
         }
 
-        public IVisitorNode xgWg(Tgda visitorNode)
+        public IVisitorNode xgWg(VisitorNode visitorNode)
         {
             return nodeMap[visitorNode];
         }
@@ -1004,7 +1004,7 @@ namespace W3
 
             public void jNDY(IVisitorNode node)
             {
-                var visitorNode = (Tgda) (node);
+                var visitorNode = (VisitorNode) (node);
                 IVisitorNode treeNode = creator.oNDN();
                 tree.ggW2(visitorNode, treeNode);
                 if (treeNode is VisitorTreeNode)
