@@ -96,8 +96,8 @@ namespace W3
 
             public void jNDY(IVisitorNode node)
             {
-                fgdu
-                treeNode = (fgdu)node;
+                GraphVisitorNode
+                treeNode = (GraphVisitorNode)node;
                 Node
                 node2 = treeNode.ggdR();
                 // The node for which ONDL is true is skipped entirely and is never passed to SortOutEdges.

@@ -69,7 +69,7 @@ namespace W3
             // retrieve a source to target tree path
             Edge backEdge = owner.GetReverseEdge(edge);
             YList<Edge> edgePath = null;
-            fgdu algoAddedSrcNode, algoAddedTgtNode;
+            GraphVisitorNode algoAddedSrcNode, algoAddedTgtNode;
             algoAddedSrcNode = treeManager.tgdL(edge.Source);
             algoAddedTgtNode = treeManager.tgdL(edge.Target);
             // An edge whose end nodes share one tree node needs no decomposition and gives null.
@@ -78,7 +78,7 @@ namespace W3
                 return null;
             }
 
-            YList<fgdu> algoTargetToRoot = new YList<fgdu>();
+            YList<GraphVisitorNode> algoTargetToRoot = new YList<GraphVisitorNode>();
             edgePath = new YList<Edge>();
             owner.SetEdgeList(edge, edgePath);
             // Raises the target side to the source's depth, pushing the skipped tree nodes so the
@@ -87,7 +87,7 @@ namespace W3
             while (algoAddedTgtNode.aND3() > algoAddedSrcNode.aND3())
             {
                 algoTargetToRoot.Push(algoAddedTgtNode);
-                algoAddedTgtNode = (fgdu)algoAddedTgtNode.JNDm();
+                algoAddedTgtNode = (GraphVisitorNode)algoAddedTgtNode.JNDm();
             }
 
             Edge
@@ -96,12 +96,12 @@ namespace W3
             prevBackEdge = null;
 
             // compute path by subtree structure
-            fgdu algoAddedNodeTemp;
+            GraphVisitorNode algoAddedNodeTemp;
             // Climbs both sides one level at a time until they meet at the common ancestor, adding
             // an upward segment from the source side at each step.
             while (!Rgdw.AgdT(algoAddedSrcNode, algoAddedTgtNode))
             {
-                algoAddedNodeTemp = (fgdu)algoAddedSrcNode.JNDm();
+                algoAddedNodeTemp = (GraphVisitorNode)algoAddedSrcNode.JNDm();
 
                 Edge
                 currentEdge = layoutGraph.CreateEdge(algoAddedSrcNode.ggdR(), algoAddedNodeTemp.ggdR(), null,
@@ -120,7 +120,7 @@ namespace W3
                 if (algoAddedSrcNode.aND3() == algoAddedTgtNode.aND3())
                 {
                     algoTargetToRoot.Push(algoAddedTgtNode);
-                    algoAddedTgtNode = (fgdu)algoAddedTgtNode.JNDm();
+                    algoAddedTgtNode = (GraphVisitorNode)algoAddedTgtNode.JNDm();
                 }
 
                 prevEdge = currentEdge;

@@ -136,7 +136,7 @@ namespace W3
         if (part.nNDE())
           return;
 
-        zaldaNia.Layout.Graph.Node node = ((fgdu)part).ggdR();
+        zaldaNia.Layout.Graph.Node node = ((GraphVisitorNode)part).ggdR();
         // Group nodes are reinserted before fitting, since only the graph holds their layout.
         parent.graph.Reinsert(node);
 

@@ -601,21 +601,21 @@ namespace W3
 
         if (edge.Source != edge.Target)
         {
-          fgdu sourcePart = groupHierarchy.tgdL(edge.Source);
-          fgdu targetPart = groupHierarchy.tgdL(edge.Target);
-          fgdu groupPart = (fgdu)Rgdw.Jgdn(sourcePart, targetPart);
+          GraphVisitorNode sourcePart = groupHierarchy.tgdL(edge.Source);
+          GraphVisitorNode targetPart = groupHierarchy.tgdL(edge.Target);
+          GraphVisitorNode groupPart = (GraphVisitorNode)Rgdw.Jgdn(sourcePart, targetPart);
 
           // When the source's part is the common ancestor, the source contains the target, so the
           // edge is split at a dummy node placed in the source's parent part.
           if (groupPart == sourcePart)
           {
             // create a fake node
-            fgdu papaPart = (fgdu)sourcePart.JNDm();
+            GraphVisitorNode papaPart = (GraphVisitorNode)sourcePart.JNDm();
             zaldaNia.Layout.Graph.Node fakeNode = currentGraph.CreateNode(null, null);
             // The dummy has zero size so it adds only a bend point to the path.
             fakeNode.Layout.SetSize(0, 0);
 
-            fgdu groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
+            GraphVisitorNode groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
             papaPart.vgdt(groupPart2);
 
             zaldaNia.Layout.Graph.Edge newSourceEdge = currentGraph.CreateEdge(edge.Source, fakeNode);
@@ -635,11 +635,11 @@ namespace W3
           else if (groupPart == targetPart)
           {
             // create a fake node
-            fgdu papaPart = (fgdu)targetPart.JNDm();
+            GraphVisitorNode papaPart = (GraphVisitorNode)targetPart.JNDm();
             // Same split as above, for the case where the target group contains the source.
             zaldaNia.Layout.Graph.Node fakeNode = currentGraph.CreateNode(0, 0);
 
-            fgdu groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
+            GraphVisitorNode groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
             papaPart.vgdt(groupPart2);
 
             zaldaNia.Layout.Graph.Edge newSourceEdge = currentGraph.CreateEdge(edge.Source, fakeNode);

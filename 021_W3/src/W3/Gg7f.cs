@@ -349,8 +349,8 @@ namespace W3
             Node firstNode = edge.Target;
             Node secondNode = edge.Source;
             Node splitNode = null;
-            fgdu firstTreeNode = treeManager.tgdL(firstNode);
-            fgdu secondTreeNode = treeManager.tgdL(secondNode);
+            GraphVisitorNode firstTreeNode = treeManager.tgdL(firstNode);
+            GraphVisitorNode secondTreeNode = treeManager.tgdL(secondNode);
             bool swapped = false;
             // Normalizes the tree edge so that firstNode is the parent of secondNode. When the
             // source's tree node is the parent, the nodes, tree nodes and both edge directions are
@@ -361,7 +361,7 @@ namespace W3
                 Node tmpNode = firstNode;
                 firstNode = secondNode;
                 secondNode = tmpNode;
-                fgdu tmpTreeNode = firstTreeNode;
+                GraphVisitorNode tmpTreeNode = firstTreeNode;
                 firstTreeNode = secondTreeNode;
                 secondTreeNode = tmpTreeNode;
                 Edge tmpEdge = backEdge;
@@ -375,7 +375,7 @@ namespace W3
             {
                 splitNode = layoutGraph.CreateNode();
                 owner.MarkActive(splitNode);
-                fgdu splitTreeNode = treeManager.Igdg(firstTreeNode, splitNode);
+                GraphVisitorNode splitTreeNode = treeManager.Igdg(firstTreeNode, splitNode);
                 firstTreeNode.vgdt(splitTreeNode);
                 // Which direction to replace depends on which of the edge and its back edge is the
                 // primary one. The new edges are created in that same direction, so their origin
@@ -448,8 +448,8 @@ namespace W3
             {
                 splitNode = layoutGraph.CreateNode();
                 owner.MarkActive(splitNode);
-                fgdu parentTreeNode = (fgdu)firstTreeNode.JNDm();
-                fgdu splitTreeNode = treeManager.Igdg(parentTreeNode, splitNode);
+                GraphVisitorNode parentTreeNode = (GraphVisitorNode)firstTreeNode.JNDm();
+                GraphVisitorNode splitTreeNode = treeManager.Igdg(parentTreeNode, splitNode);
                 parentTreeNode.vgdt(splitTreeNode);
                 if (!owner.IsReversed(backEdge))
                 {

@@ -95,7 +95,7 @@ namespace W3
         if (node.nNDE())
           return;
 
-        zaldaNia.Layout.Graph.Node groupNode = ((fgdu)node).ggdR();
+        zaldaNia.Layout.Graph.Node groupNode = ((GraphVisitorNode)node).ggdR();
 
         // Only edges the grid reports for the group node are collected, so their count depends on
         // the grid set by g2CB before routing.

@@ -53,8 +53,8 @@ namespace W3 {
       Edge e;
       foreach (Edge edge in qg2D.Edges) {
         e = edge;
-        fgdu sourceNodeDescriptors = og2j.tgdL(edge.Source);
-        fgdu targetNodeDescriptors = og2j.tgdL(edge.Target);
+        GraphVisitorNode sourceNodeDescriptors = og2j.tgdL(edge.Source);
+        GraphVisitorNode targetNodeDescriptors = og2j.tgdL(edge.Target);
 
         // All edges are expected to have both ends under the same parent; Xg2r must run first to
         // replace the edges that cross.
@@ -69,14 +69,14 @@ namespace W3 {
     /// <summary>
     /// Create adjacency hulls for a specific super node.
     /// </summary>
-    public void ig2x(fgdu v) {
+    public void ig2x(GraphVisitorNode v) {
       ((BundleGroupTreeNode) ig2w.xgWg(v)).PgWM(qg2D);
     }
 
     /// <summary>
     /// Removes the adjacency hulls for a specific super node.
     /// </summary>
-    public void Jg28(fgdu v) {
+    public void Jg28(GraphVisitorNode v) {
       ((BundleGroupTreeNode) ig2w.xgWg(v)).lgWx(qg2D);
     }
 
@@ -95,10 +95,10 @@ namespace W3 {
     }
 
     public void Xg2r() {
-      fgdu lv1;
-      fgdu lv2;
-      fgdu RingQueue = null;
-      fgdu lg2 = null;
+      GraphVisitorNode lv1;
+      GraphVisitorNode lv2;
+      GraphVisitorNode RingQueue = null;
+      GraphVisitorNode lg2 = null;
       foreach (Edge edge in new List<Edge>(qg2D.Edges)) {
         lv1 = og2j.tgdL(edge.Source);
         lv2 = og2j.tgdL(edge.Target);
@@ -107,8 +107,8 @@ namespace W3 {
         if (!Rgdw.AgdT(lv1, lv2)) {
 
           IVisitorNode[] hF = Rgdw.Vgdv(lv1, lv2);
-          RingQueue = (fgdu) hF[0];
-          lg2 = (fgdu) hF[1];
+          RingQueue = (GraphVisitorNode) hF[0];
+          lg2 = (GraphVisitorNode) hF[1];
 
           Edge e = qg2D.CreateEdge(RingQueue.ggdR(), lg2.ggdR(), null, RelativePosition.After, null, RelativePosition.After);
           Mg2i().Add(e);

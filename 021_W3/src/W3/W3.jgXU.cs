@@ -148,7 +148,7 @@ namespace W3
 				Node joinedTarget;
 				VisitorNode sourceElement;
 				VisitorNode targetElement;
-				fgdu nodeElement;
+				GraphVisitorNode nodeElement;
 				// With only two edges left in the sequence, the original edge is reinserted
 				// instead of creating a new one. A twin is made with CreateReverseEdge only when none exists.
 				if (sequence.Count == 2)

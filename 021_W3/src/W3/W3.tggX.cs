@@ -251,7 +251,7 @@ namespace W3
       /// </summary>
       public zaldaNia.Layout.Graph.Edge GetNextFaceEdge(zaldaNia.Layout.Graph.Edge edge)
       {
-         fgdu targetGroup = GetHierarchy().tgdL(edge.Target);
+         GraphVisitorNode targetGroup = GetHierarchy().tgdL(edge.Target);
          VisitorNode sourceGroup = GetHierarchy().tgdL(edge.Source);
          zaldaNia.Layout.Graph.Edge reverseEdge = embedding.GetReverse(edge);
          zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges;

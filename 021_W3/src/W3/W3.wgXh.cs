@@ -151,12 +151,12 @@ namespace W3
 			startElement = startElement.JNDm();
 			for (; startElement != ancestor; startElement = startElement.JNDm())
 			{
-				wgXZ(((fgdu) startElement).ggdR(), 3);
+				wgXZ(((GraphVisitorNode) startElement).ggdR(), 3);
 			}
 			endElement = endElement.JNDm();
 			for (; endElement != ancestor; endElement = endElement.JNDm())
 			{
-				wgXZ(((fgdu) endElement).ggdR(), 4);
+				wgXZ(((GraphVisitorNode) endElement).ggdR(), 4);
 			}
 		}
 

@@ -122,7 +122,7 @@ namespace W3
 
             // Routing starts from the first edge of the first child's node under the tree root;
             // this throws if the root has no children or that node has no edges.
-            var firstChild = (fgdu)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().MNDA());
+            var firstChild = (GraphVisitorNode)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().MNDA());
 
             var firstEdge = data.GetNonChildEdges(firstChild.ggdR()).First;
             this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
@@ -194,7 +194,7 @@ namespace W3
                 {
                     return;
                 }
-                var groupNode = ((fgdu) (node)).ggdR();
+                var groupNode = ((GraphVisitorNode) (node)).ggdR();
                 var groupEdges = owner.data.GetChildEdges(groupNode);
                 // A group that no rerouted edge passes through stays in the graph unchanged.
                 if (groupEdges.Count == 0)
@@ -388,11 +388,11 @@ namespace W3
         protected zaldaNia.Layout.Graph.LayoutGraph Igd3;
 
         // The node to visitor mapping
-        protected System.Collections.Generic.IDictionary<zaldaNia.Layout.Graph.Node, fgdu> CgdY;
+        protected System.Collections.Generic.IDictionary<zaldaNia.Layout.Graph.Node, GraphVisitorNode> CgdY;
 
         public GroupVisitorTree()
         {
-            CgdY = new Myk<zaldaNia.Layout.Graph.Node, fgdu>();
+            CgdY = new Myk<zaldaNia.Layout.Graph.Node, GraphVisitorNode>();
         }
 
         public GroupVisitorTree(zaldaNia.Layout.Graph.LayoutGraph graph) : this()
@@ -408,7 +408,7 @@ namespace W3
         /// Updates the tree consistently when a new visitor node is created.
         /// The newly created node will be added as a child to the supplied Parent node.
         /// </summary>
-        public fgdu Igdg(fgdu parent, zaldaNia.Layout.Graph.Node node)
+        public GraphVisitorNode Igdg(GraphVisitorNode parent, zaldaNia.Layout.Graph.Node node)
         {
             // The lookup is filled only for non-null nodes; the root visitor has no graph node.
             return Ygd7(parent, null, node);
@@ -418,9 +418,9 @@ namespace W3
         /// Updates the tree consistently when a new visitor node is created.
         /// The newly created node will be added as a child to the supplied Parent node.
         /// </summary>
-        public fgdu Ygd7(fgdu parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node node)
+        public GraphVisitorNode Ygd7(GraphVisitorNode parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node node)
         {
-            fgdu visitorNode = new fgdu(parent, children, node);
+            GraphVisitorNode visitorNode = new GraphVisitorNode(parent, children, node);
             if (node != null)
             {
                 MgdN(node, visitorNode);
@@ -445,7 +445,7 @@ namespace W3
         /// <summary>
         /// Sets the tree root to the given visitor node.
         /// </summary>
-        public void ogdy(fgdu root)
+        public void ogdy(GraphVisitorNode root)
         {
             // A null root makes a fresh root visitor with no graph node and no parent.
             if (root == null)
@@ -461,7 +461,7 @@ namespace W3
         /// </summary>
         /// <param name="node">GraphNode that should be associated with the  node</param>
         /// <param name="vnode">the value to which the specified node will be mapped </param>
-        public void MgdN(zaldaNia.Layout.Graph.Node node, fgdu vnode)
+        public void MgdN(zaldaNia.Layout.Graph.Node node, GraphVisitorNode vnode)
         {
             CgdY[node] = vnode;
         }
@@ -469,13 +469,13 @@ namespace W3
         /// <summary>
         /// Retrieves the visitor tree node for the specified graph node from this tree.
         /// </summary>
-        public fgdu tgdL(zaldaNia.Layout.Graph.Node node)
+        public GraphVisitorNode tgdL(zaldaNia.Layout.Graph.Node node)
         {
             // Throws through the dictionary indexer if the node was never put into the tree.
             return CgdY[node];
         }
 
-        public zaldaNia.Layout.Graph.Node Wgdm(fgdu visitorNode)
+        public zaldaNia.Layout.Graph.Node Wgdm(GraphVisitorNode visitorNode)
         {
             return visitorNode.ggdR();
         }
@@ -500,7 +500,7 @@ namespace W3
             while (graphNodes.tRP != 0)
             {
                 zaldaNia.Layout.Graph.Node parentNode = graphNodes.Pop();
-                fgdu parentVisitor = (fgdu) visitorNodes.Pop();
+                GraphVisitorNode parentVisitor = (GraphVisitorNode) visitorNodes.Pop();
                 foreach (zaldaNia.Layout.Graph.Node child in g.GetChildren(parentNode))
                 {
                     // Depth is derived from the parent, so the parent visitor must exist before
@@ -517,18 +517,18 @@ namespace W3
             return tree;
         }
     }
-    internal class fgdu : VisitorNode
+    internal class GraphVisitorNode : VisitorNode
     {
         protected zaldaNia.Layout.Graph.Node Agd8;
 
-        public fgdu() : this(null, null, null)
+        public GraphVisitorNode() : this(null, null, null)
         {
         }
 
         /// <param name="parent">visitor node parent</param>
         /// <param name="children">visitor node chidren</param>
         /// <param name="mappedNode">the graph node visited by this visitor</param>
-        public fgdu(fgdu parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node mappedNode) : base(parent, children)
+        public GraphVisitorNode(GraphVisitorNode parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node mappedNode) : base(parent, children)
         {
             Agd8 = mappedNode;
         }
@@ -1130,7 +1130,7 @@ namespace W3
             {
                 graph.Remove(edge);
             }
-            foreach (fgdu child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.MNDA())
             {
                 graph.Remove(child.ggdR());
             }
@@ -1141,7 +1141,7 @@ namespace W3
         /// </summary>
         public void lgWx(zaldaNia.Layout.Graph.LayoutGraph graph)
         {
-            foreach (fgdu child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.MNDA())
             {
                 graph.Reinsert(child.ggdR());
             }

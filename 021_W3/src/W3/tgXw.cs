@@ -38,7 +38,7 @@ namespace W3
             stack.Push(ygXT.ONDL());
             while (stack.tRP != 0)
             {
-                fgdu treeObj = (fgdu)stack.Pop();
+                GraphVisitorNode treeObj = (GraphVisitorNode)stack.Pop();
                 if (treeObj.nNDE())
                 {
                     nodes.AddLast(treeObj.ggdR());

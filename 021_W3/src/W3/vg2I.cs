@@ -21,16 +21,16 @@ namespace W3 {
 
         Node s = e.Source;
         Node t = e.Target;
-        fgdu sA = nD.tgdL(s);
-        fgdu tA = nD.tgdL(t);
+        GraphVisitorNode sA = nD.tgdL(s);
+        GraphVisitorNode tA = nD.tgdL(t);
         // Only ends inside a super node are moved to its representative; edges with no such end
         // are left untouched.
         if (!sA.nNDE()) {
-          s = ((fgdu)Rgdw.ogdH(sA)).ggdR();
+          s = ((GraphVisitorNode)Rgdw.ogdH(sA)).ggdR();
           ok = true;
         }
         if (!tA.nNDE()) {
-          t = ((fgdu)Rgdw.ogdH(tA)).ggdR();
+          t = ((GraphVisitorNode)Rgdw.ogdH(tA)).ggdR();
           ok = true;
         }
         if (ok) {
