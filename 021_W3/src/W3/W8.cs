@@ -383,7 +383,7 @@ namespace W3
     /// <summary>
     /// Visitor tree over the group hierarchy, with a lookup from graph node to its visitor node.
     /// </summary>
-    internal class GroupVisitorTree : pgdo
+    internal class GroupVisitorTree : VisitorTree
     {
         protected zaldaNia.Layout.Graph.LayoutGraph Igd3;
 
@@ -548,15 +548,15 @@ namespace W3
             return "\n\nNode: " + (Agd8?.ToString()) + "\nDepth: " + (Ugdp.ToString());
         }
     }
-    internal class pgdo : IVisitorTree
+    internal class VisitorTree : IVisitorTree
     {
         protected VisitorNode Ugdj;
 
-        public pgdo()
+        public VisitorTree()
         {
         }
 
-        public pgdo(VisitorNode root)
+        public VisitorTree(VisitorNode root)
         {
             Ugdj = root;
         }
@@ -946,12 +946,12 @@ namespace W3
     /// </summary>
     internal class MirrorTree : IVisitorTree
     {
-        protected pgdo wgW5;
+        protected VisitorTree wgW5;
 
         // Node to visitor mapping
         private readonly System.Collections.Generic.IDictionary<VisitorNode, IVisitorNode> nodeMap;
 
-        public MirrorTree(pgdo visitorTree)
+        public MirrorTree(VisitorTree visitorTree)
         {
             wgW5 = visitorTree;
             nodeMap = new Myk<VisitorNode, IVisitorNode>();
@@ -962,7 +962,7 @@ namespace W3
             nodeMap.Clear();
         }
 
-        public pgdo ggW7()
+        public VisitorTree ggW7()
         {
             return wgW5;
         }
