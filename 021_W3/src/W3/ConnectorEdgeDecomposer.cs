@@ -73,7 +73,7 @@ namespace W3
             algoAddedSrcNode = treeManager.tgdL(edge.Source);
             algoAddedTgtNode = treeManager.tgdL(edge.Target);
             // An edge whose end nodes share one tree node needs no decomposition and gives null.
-            if (Rgdw.AgdT(algoAddedSrcNode, algoAddedTgtNode))
+            if (VisitorTreeUtil.AgdT(algoAddedSrcNode, algoAddedTgtNode))
             {
                 return null;
             }
@@ -99,7 +99,7 @@ namespace W3
             GraphVisitorNode algoAddedNodeTemp;
             // Climbs both sides one level at a time until they meet at the common ancestor, adding
             // an upward segment from the source side at each step.
-            while (!Rgdw.AgdT(algoAddedSrcNode, algoAddedTgtNode))
+            while (!VisitorTreeUtil.AgdT(algoAddedSrcNode, algoAddedTgtNode))
             {
                 algoAddedNodeTemp = (GraphVisitorNode)algoAddedSrcNode.JNDm();
 

@@ -603,7 +603,7 @@ namespace W3
         {
           GraphVisitorNode sourcePart = groupHierarchy.tgdL(edge.Source);
           GraphVisitorNode targetPart = groupHierarchy.tgdL(edge.Target);
-          GraphVisitorNode groupPart = (GraphVisitorNode)Rgdw.Jgdn(sourcePart, targetPart);
+          GraphVisitorNode groupPart = (GraphVisitorNode)VisitorTreeUtil.Jgdn(sourcePart, targetPart);
 
           // When the source's part is the common ancestor, the source contains the target, so the
           // edge is split at a dummy node placed in the source's parent part.

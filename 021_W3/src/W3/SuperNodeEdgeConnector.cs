@@ -104,9 +104,9 @@ namespace W3 {
         lv2 = og2j.tgdL(edge.Target);
         // Each crossing edge is replaced by an edge between the representatives chosen by Vgdv.
         // The original edge is remembered in originalEdges and removed until qg2G restores it.
-        if (!Rgdw.AgdT(lv1, lv2)) {
+        if (!VisitorTreeUtil.AgdT(lv1, lv2)) {
 
-          IVisitorNode[] hF = Rgdw.Vgdv(lv1, lv2);
+          IVisitorNode[] hF = VisitorTreeUtil.Vgdv(lv1, lv2);
           RingQueue = (GraphVisitorNode) hF[0];
           lg2 = (GraphVisitorNode) hF[1];
 

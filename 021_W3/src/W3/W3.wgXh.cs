@@ -144,7 +144,7 @@ namespace W3
 			}
 			IVisitorNode startElement = hierarchy.tgdL(start);
 			IVisitorNode endElement = hierarchy.tgdL(end);
-			IVisitorNode ancestor = Rgdw.SgdU(startElement, endElement);
+			IVisitorNode ancestor = VisitorTreeUtil.SgdU(startElement, endElement);
 			// Climbing starts at the parent, so the start and end elements are never bypassed
 			// themselves. When a parent is already the common ancestor, nothing is added on that
 			// side.

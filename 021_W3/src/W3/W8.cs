@@ -482,7 +482,7 @@ namespace W3
 
         public override string ToString()
         {
-            return Rgdw.Vgdb(this);
+            return VisitorTreeUtil.Vgdb(this);
         }
     }
     internal sealed class Lgd1
@@ -593,7 +593,7 @@ namespace W3
             tree.ygWd();
         }
     }
-    internal sealed class Rgdw
+    internal sealed class VisitorTreeUtil
     {
         /// <param name="node">visitor node which root should be returned</param>
         /// <returns>root visitor node of the tree containing the supplied node</returns>

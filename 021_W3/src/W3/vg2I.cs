@@ -26,11 +26,11 @@ namespace W3 {
         // Only ends inside a super node are moved to its representative; edges with no such end
         // are left untouched.
         if (!sA.nNDE()) {
-          s = ((GraphVisitorNode)Rgdw.ogdH(sA)).ggdR();
+          s = ((GraphVisitorNode)VisitorTreeUtil.ogdH(sA)).ggdR();
           ok = true;
         }
         if (!tA.nNDE()) {
-          t = ((GraphVisitorNode)Rgdw.ogdH(tA)).ggdR();
+          t = ((GraphVisitorNode)VisitorTreeUtil.ogdH(tA)).ggdR();
           ok = true;
         }
         if (ok) {
