@@ -30,7 +30,7 @@ namespace W3
         public void LgXQ()
         {
             owner.ClassifyAllOutEdges();
-            bgWN.LgWY(new TreeNodeVisitor(this), treeManager);
+            VisitorTreeTraversal.LgWY(new TreeNodeVisitor(this), treeManager);
         }
 
         /// <summary>

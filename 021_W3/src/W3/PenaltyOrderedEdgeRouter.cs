@@ -70,7 +70,7 @@ namespace W3
         // The collector is rebuilt on every read, so each access walks the whole hierarchy again.
         var col = new GroupEdgeCollector(this);
 
-        bgWN.qgWm(col, groupHierarchy);
+        VisitorTreeTraversal.qgWm(col, groupHierarchy);
 
         return col.Edges;
       }

@@ -84,14 +84,14 @@ namespace W3 {
     /// Create adjacency hulls for all super nodes.
     /// </summary>
     public void Mg2P() {
-      bgWN.qgWm(new e5z3(this), ig2w);
+      VisitorTreeTraversal.qgWm(new e5z3(this), ig2w);
     }
 
     /// <summary>
     /// Removes the adjacency hulls for all super nodes.
     /// </summary>
     public void Hg2O() {
-      bgWN.qgWm(new j5z1(this), ig2w);
+      VisitorTreeTraversal.qgWm(new j5z1(this), ig2w);
     }
 
     public void Xg2r() {

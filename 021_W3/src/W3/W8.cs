@@ -77,7 +77,7 @@ namespace W3
         {
             vg2I.gg26(data, reroutedEdges);
             data.ClassifyAllOutEdges();
-            bgWN.qgWm(new GroupNodeSplitter(this), groupTree);
+            VisitorTreeTraversal.qgWm(new GroupNodeSplitter(this), groupTree);
             data.SortAllOutEdges();
             this.SetRouter(new PlanarizationInfo(data.GetGraph()));
 
@@ -730,7 +730,7 @@ namespace W3
         public static string BgdK(IVisitorNode start)
         {
             TreePrinter printer = new TreePrinter();
-            bgWN.OgWL(printer, start);
+            VisitorTreeTraversal.OgWL(printer, start);
             return printer.ToString();
         }
 
@@ -976,7 +976,7 @@ namespace W3
         /// <param name="creator">a TreeNodeCreator which will be used to create the tree nodes</param>
         public void lgWW(jgdd creator)
         {
-            bgWN.qgWm(new TreeNodeMapper(this, creator), wgW5);
+            VisitorTreeTraversal.qgWm(new TreeNodeMapper(this, creator), wgW5);
         }
 
         /// <summary>
@@ -1019,7 +1019,7 @@ namespace W3
             private readonly MirrorTree tree;
         }
     }
-    internal sealed class bgWN
+    internal sealed class VisitorTreeTraversal
     {
         /// <summary>
         /// Visits this node and descendants in post order.
@@ -1243,7 +1243,7 @@ namespace W3
         private void VisitGroups()
         {
             hierarchy.Mg2P();
-            bgWN.qgWm(new BundleCollector(this), hierarchy);
+            VisitorTreeTraversal.qgWm(new BundleCollector(this), hierarchy);
             hierarchy.Hg2O();
         }
 
@@ -1253,7 +1253,7 @@ namespace W3
             hierarchy.fg2M();
             hierarchy.Mg2P();
             var checker = new GroupChecker(this);
-            bgWN.qgWm(checker, hierarchy);
+            VisitorTreeTraversal.qgWm(checker, hierarchy);
             hierarchy.Hg2O();
             hierarchy.qg2G();
             return checker.result;
