@@ -90,7 +90,7 @@ namespace W3
             owner.SetNonChildEdges(node1, correctOuts);
         }
 
-        private sealed class TreeNodeVisitor : ygdr
+        private sealed class TreeNodeVisitor : ITreeNodeVisitor
         {
             private readonly AdjacencyListSorter sorter;
 

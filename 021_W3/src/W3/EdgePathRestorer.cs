@@ -124,7 +124,7 @@ namespace W3
 
     #region Nested Types
 
-    private sealed class GroupNodeFitter : ygdr
+    private sealed class GroupNodeFitter : ITreeNodeVisitor
     {
       private readonly EdgePathRestorer parent;
 

@@ -78,7 +78,7 @@ namespace W3
 
     #region Nested Types
 
-    private sealed class GroupEdgeCollector : ygdr
+    private sealed class GroupEdgeCollector : ITreeNodeVisitor
     {
       internal readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> Edges;
 

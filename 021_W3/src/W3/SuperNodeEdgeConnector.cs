@@ -140,7 +140,7 @@ namespace W3 {
       return originalEdges[neE];
     }
 
-    public sealed class e5z3 : ygdr {
+    public sealed class e5z3 : ITreeNodeVisitor {
       private readonly SuperNodeEdgeConnector owner;
 
       public void jNDY(IVisitorNode node) {
@@ -156,7 +156,7 @@ namespace W3 {
       }
     }
 
-    public sealed class j5z1 : ygdr {
+    public sealed class j5z1 : ITreeNodeVisitor {
       private readonly SuperNodeEdgeConnector owner;
 
       public void jNDY(IVisitorNode node) {

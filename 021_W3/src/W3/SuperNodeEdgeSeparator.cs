@@ -86,7 +86,7 @@ namespace W3 {
       nodeHelper.Hg2O();
     }
 
-    private sealed class OuterEdgeCollector : ygdr {
+    private sealed class OuterEdgeCollector : ITreeNodeVisitor {
       internal BundleGroupTreeNode descriptor;
       internal YList<Edge> componentEdges;
       private readonly SuperNodeEdgeSeparator owner;

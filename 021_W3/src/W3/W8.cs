@@ -175,7 +175,7 @@ namespace W3
             EdgePathRestorer.k2zw(data, reroutedEdges);
         }
 
-        private sealed class GroupNodeSplitter : ygdr
+        private sealed class GroupNodeSplitter : ITreeNodeVisitor
         {
             internal GroupNodeSplitter(GroupNodeRingReplacer owner)
             {
@@ -740,7 +740,7 @@ namespace W3
             return BgdK(tree.ONDL());
         }
 
-        public class TreePrinter : ygdr
+        public class TreePrinter : ITreeNodeVisitor
         {
             internal string text = string.Empty;
 
@@ -994,7 +994,7 @@ namespace W3
             return nodeMap[visitorNode];
         }
 
-        private sealed class TreeNodeMapper : ygdr
+        private sealed class TreeNodeMapper : ITreeNodeVisitor
         {
             internal TreeNodeMapper(MirrorTree tree, jgdd creator)
             {
@@ -1024,7 +1024,7 @@ namespace W3
         /// <summary>
         /// Visits this node and descendants in post order.
         /// </summary>
-        public static void OgWL(ygdr visitor, IVisitorNode start)
+        public static void OgWL(ITreeNodeVisitor visitor, IVisitorNode start)
         {
             var pending = new YList<IVisitorNode>();
             pending.AddLast(start);
@@ -1042,7 +1042,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void qgWm(ygdr visitor, IVisitorTree tree)
+        public static void qgWm(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             MgWA(visitor, tree.ONDL());
         }
@@ -1051,7 +1051,7 @@ namespace W3
         /// Depth-first pre-order using a stack. Children are pushed in front, so siblings come out
         /// in reverse order.
         /// </summary>
-        public static void MgWA(ygdr visitor, IVisitorNode start)
+        public static void MgWA(ITreeNodeVisitor visitor, IVisitorNode start)
         {
             var pending = new YList<IVisitorNode>();
             pending.AddFirst(start);
@@ -1069,7 +1069,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void pgWE(ygdr visitor, IVisitorTree tree)
+        public static void pgWE(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             OgWL(visitor, tree.ONDL());
         }
@@ -1078,7 +1078,7 @@ namespace W3
         /// Recursive post-order: every child is visited before its parent, so deep trees use stack
         /// depth in proportion.
         /// </summary>
-        public static void TgW3(ygdr visitor, IVisitorNode start)
+        public static void TgW3(ITreeNodeVisitor visitor, IVisitorNode start)
         {
             foreach (IVisitorNode child in start.MNDA())
             {
@@ -1087,7 +1087,7 @@ namespace W3
             visitor.jNDY(start);
         }
 
-        public static void LgWY(ygdr visitor, IVisitorTree tree)
+        public static void LgWY(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             TgW3(visitor, tree.ONDL());
         }
@@ -1259,7 +1259,7 @@ namespace W3
             return checker.result;
         }
 
-        private sealed class BundleCollector : ygdr
+        private sealed class BundleCollector : ITreeNodeVisitor
         {
             internal BundleCollector(GroupwiseBundleFinder owner)
             {
@@ -1315,7 +1315,7 @@ namespace W3
             private readonly GroupwiseBundleFinder owner;
         }
 
-        private sealed class GroupChecker : ygdr
+        private sealed class GroupChecker : ITreeNodeVisitor
         {
             internal GroupChecker(GroupwiseBundleFinder owner)
             {

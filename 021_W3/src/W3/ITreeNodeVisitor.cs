@@ -10,7 +10,7 @@ namespace W3
   using System;
   using zaldaNia.Layout.Grouping;
 
-  internal partial interface ygdr
+  internal partial interface ITreeNodeVisitor
   {
     void jNDY(IVisitorNode v);
   }
