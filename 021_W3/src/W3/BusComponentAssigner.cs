@@ -1238,8 +1238,8 @@ namespace W3
 
 				Edge lastE = splitedEdge.Source == sourceLocalBusEdge.Source ? this.compoundEdges.GetReverse(splitedEdge) : splitedEdge;
 
-				y2cu.r2cj(sourceLocalBusEdge.Source, firstE, sourceLocalBusEdge, false);
-				y2cu.r2cj(targetLocalBusEdge.Target, lastE, t2, true);
+				SubstructureProcessor.r2cj(sourceLocalBusEdge.Source, firstE, sourceLocalBusEdge, false);
+				SubstructureProcessor.r2cj(targetLocalBusEdge.Target, lastE, t2, true);
 
 				if (orderedNumbers != null)
 				{

@@ -276,7 +276,7 @@ namespace W3
                     edgeTransformer.UpdateReverseShape(orientedEdge);
                     if (connection != null && cyclicEdge == cutEdge)
                     {
-                        y2cu.r2cj(connection.Target, adapter.GetReverse(orientedEdge), adapter.GetReverse(connection), true);
+                        SubstructureProcessor.r2cj(connection.Target, adapter.GetReverse(orientedEdge), adapter.GetReverse(connection), true);
                     }
                     currentNode = nextNode;
                 }

@@ -50,7 +50,7 @@ namespace W3
 		
 		private bool connectStarNeighborsEnabled;
 		
-		private y2cu treeHandler;
+		private SubstructureProcessor treeHandler;
 		
 		private e2tQ chainHandler;
 		
@@ -1057,12 +1057,12 @@ namespace W3
 			}
 		}
 		
-		public y2cu E2ZH()
+		public SubstructureProcessor E2ZH()
 		{
 			return treeHandler;
 		}
 		
-		public void H2ZK(y2cu value)
+		public void H2ZK(SubstructureProcessor value)
 		{
 			treeHandler = value;
 		}

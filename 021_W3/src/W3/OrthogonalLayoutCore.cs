@@ -674,7 +674,7 @@ namespace W3
                 chainStageCore.b2t6(GetMinimumCycleSize());
             }
 
-            y2cu subtreeLayout = null;
+            SubstructureProcessor subtreeLayout = null;
             if (!IsUsingExistingLayout() && GetTreeSubstructureStyle() != TreeSubstructureStyle.None)
             {
                 // Ports are released before the tree check and assigned again afterwards if the
@@ -880,13 +880,13 @@ namespace W3
         /// from the overall orientation, the preferred tree orientation and the edge-group
         /// direction.
         /// </summary>
-        private y2cu CreateSubtreeLayoutStage(
+        private SubstructureProcessor CreateSubtreeLayoutStage(
             bool topToBottom,
             OrientationStage orientationLayoutStage,
             OrientationStage edgeConstraintApplicationOrientationStage,
             e2tQ chainStageCore)
         {
-            y2cu subtreeLayout;
+            SubstructureProcessor subtreeLayout;
             LayoutOrientation guessedSubtreeOrientation;
             // With AutoDetect, the overall orientation is passed as the preferred one too. The
             // guess then depends only on the overall orientation and topToBottom.

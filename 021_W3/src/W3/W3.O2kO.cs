@@ -13,7 +13,7 @@ namespace W3
     /// <summary>
     /// A subroutine for substructure replacement that employs trees for substructure layout.
     /// </summary>
-    internal class O2kO : y2cu
+    internal class O2kO : SubstructureProcessor
     {
         /// <summary>
         /// Context key under which each tree run gets its own orientation stage; it is added just
@@ -241,7 +241,7 @@ namespace W3
 
             // localEdges is index-aligned with nodeSubstructures. The loop below relies on both
             // lists having the same order and length.
-            var localEdges = y2cu.p2cb(graph, nodeSubstructures);
+            var localEdges = SubstructureProcessor.p2cb(graph, nodeSubstructures);
             var hider = new LayoutGraphHider(graph);
             J2cx(hider);
 
@@ -373,7 +373,7 @@ namespace W3
                 // revert local reversions induced by the core layouter
                 GraphPathHelpers.ReverseEdges(graph, entry.Edges);
                 // ensure that graph is top-down
-                entry.ReversedEdges = y2cu.Q2cK(graph, closureData.Root);
+                entry.ReversedEdges = SubstructureProcessor.Q2cK(graph, closureData.Root);
 
                 // configure the tree layout
                 TreeLayout tree = CreateTreeLayout(graph, closureData.Root, new HashSet<Edge>(entry.ReversedEdges));
@@ -666,7 +666,7 @@ namespace W3
 
             // Edges flipped to make the tree top-down. ComputeSegmentLengths swaps their first and
             // last segment constraints.
-            var local = new HashSet<Edge>(y2cu.Q2cK(graph, replacementData.Root));
+            var local = new HashSet<Edge>(SubstructureProcessor.Q2cK(graph, replacementData.Root));
             TreeLayout tree = CreateTreeLayout(graph, replacementData.Root, local);
             LayoutOrientation lo =
                 (LayoutOrientation)(A2cF() == SubstructureOrientation.AutoDetect
@@ -1327,7 +1327,7 @@ namespace W3
                         // capture current edge direction
                         Edge e = routingData.GetOuterFace().GetEdges().First;
                         OrthogonalDirection desiredOrientation =
-                            y2cu.C2cS((LayoutOrientation)A2cF());
+                            SubstructureProcessor.C2cS((LayoutOrientation)A2cF());
 
                         // Re-routing happens only for a fixed orientation that differs from the
                         // current side.
@@ -1379,7 +1379,7 @@ namespace W3
                                     graph.Reinsert(routingData.GetReverse(edge));
                                     if (actual != null)
                                     {
-                                        y2cu.r2cj(bypassAnchor, edge, actual, false);
+                                        SubstructureProcessor.r2cj(bypassAnchor, edge, actual, false);
                                     }
                                     subtreeOrientation = parsedSubtreeOrientation[0];
                                     reverseThroughEndOfReferencedEdges = reverseThroughEndOfReferencedEdges2[0];
@@ -1461,7 +1461,7 @@ namespace W3
                     {
                         // if we allow all orientations then it is crucial to use the
                         // layout orientation as used during replacement
-                        ApplyArrangement(entry, y2cu.u2cD(subtreeOrientation));
+                        ApplyArrangement(entry, SubstructureProcessor.u2cD(subtreeOrientation));
                     }
                     // Must follow ApplyArrangement, because the margin is computed from
                     // entry.Orientation.
@@ -1550,7 +1550,7 @@ namespace W3
             {
 
                 IMapper<Edge, bool> routingMarks =
-                    graph.Context.GetItemData<bool>(y2cu.P2tm);
+                    graph.Context.GetItemData<bool>(SubstructureProcessor.P2tm);
                 if (routingMarks != null)
                 {
                     foreach (object object2 in replacementGroup)
@@ -1591,7 +1591,7 @@ namespace W3
             if (D2tW())
             {
                 IMapper<Edge, bool> allRoutingMarks =
-                    graph.Context.GetItemData<bool>(y2cu.P2tm);
+                    graph.Context.GetItemData<bool>(SubstructureProcessor.P2tm);
                 if (allRoutingMarks != null)
                 {
                     foreach (Edge edge in graph.Edges)

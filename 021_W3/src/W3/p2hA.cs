@@ -11,7 +11,7 @@ namespace W3
 	/// <summary>
 	/// Stage implementation for tree substructures.
 	/// </summary>
-	internal class p2hA : y2cu
+	internal class p2hA : SubstructureProcessor
 	{
 		private const int RightDirection = 0;
 		private const int DownDirection = 1;
@@ -133,7 +133,7 @@ namespace W3
 				// set is read; the set keeps the original edges whose direction the tree walk must
 				// read inverted.
 				GraphPathHelpers.ReverseEdges(graph, tree.Edges);
-				tree.ReversedEdges = new System.Collections.Generic.HashSet<Edge>(y2cu.Q2cK(graph, tree.Root));
+				tree.ReversedEdges = new System.Collections.Generic.HashSet<Edge>(SubstructureProcessor.Q2cK(graph, tree.Root));
 				CollectSiblingEdges(tree);
 				hider.HideAll();
 			}
@@ -753,7 +753,7 @@ namespace W3
 
 		private void MarkSubstructureEdges(LayoutGraph graph)
 		{
-			IMapper<Edge, bool> marks = graph.Context.GetItemData(y2cu.P2tm);
+			IMapper<Edge, bool> marks = graph.Context.GetItemData(SubstructureProcessor.P2tm);
 			if (marks != null) {
 				if (D2tW()) {
 					foreach (Edge edge in graph.Edges) {

@@ -29,7 +29,7 @@ namespace W3
 		private short bendMode = 2;
 		private bool balanceFlag = true;
 		private int iterationLimit = 50;
-		private y2cu preprocessor;
+		private SubstructureProcessor preprocessor;
 		private e2tQ tracker;
 		private CycleSubstructureToolkit monitor;
 		private BusComponentAssigner postprocessor;
@@ -214,12 +214,12 @@ namespace W3
 			compactionFlag = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public y2cu G2Sx()
+		public SubstructureProcessor G2Sx()
 		{
 			return preprocessor;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void C2S8(y2cu value)
+		public void C2S8(SubstructureProcessor value)
 		{
 			preprocessor = value;
 		}

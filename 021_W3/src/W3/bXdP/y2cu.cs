@@ -1,4 +1,4 @@
-// Data keys that W3/y2cu.cs takes from the library's key registry.
+// Data keys that W3/SubstructureProcessor.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System;
 using zaldaNia.Analysis;

@@ -550,7 +550,7 @@ namespace zaldaNia.Layout.Orthogonal
                 if (strict && !FromSketchMode && TreeSubstructureStyle != TreeSubstructureStyle.None)
                 {
                     // implicitly set the orientation according to TreeSubstructureOrientation
-                    y2cu treeLayout = CreateTreeSubstructureLayout(e2Y0, orthogonalLayout.S2Za());
+                    SubstructureProcessor treeLayout = CreateTreeSubstructureLayout(e2Y0, orthogonalLayout.S2Za());
                     treeLayout.m2c9(descriptors);
                     orthogonalLayout.H2ZK(treeLayout);
                 }
@@ -845,7 +845,7 @@ namespace zaldaNia.Layout.Orthogonal
             }
         }
 
-        private y2cu CreateTreeSubstructureLayout(ILayoutStage orientationStage, e2tQ chainLayout)
+        private SubstructureProcessor CreateTreeSubstructureLayout(ILayoutStage orientationStage, e2tQ chainLayout)
         {
             SubstructureOrientation orientation = TreeSubstructureOrientation;
             if (TreeSubstructureOrientation != SubstructureOrientation.AutoDetect)
@@ -856,7 +856,7 @@ namespace zaldaNia.Layout.Orthogonal
                 orientation = (SubstructureOrientation) GetTreeOrientation(LayoutOrientation, TreeSubstructureOrientation);
             }
 
-            y2cu treeLayout;
+            SubstructureProcessor treeLayout;
             if (TreeSubstructureStyle == TreeSubstructureStyle.Integrated)
             {
                 // When the tree orientation is AutoDetect, the integrated tree style starts from

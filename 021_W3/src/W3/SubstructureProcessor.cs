@@ -21,7 +21,7 @@ namespace W3
 	/// <item>- to restore the nodes (inverse operation of hiding them)</item>
 	/// </list>
 	/// </summary>
-	abstract class y2cu
+	abstract class SubstructureProcessor
     {
         private IList<object> substructureNodes;
         private LayoutGraphHider hider;
@@ -888,7 +888,7 @@ namespace W3
 
         private bool adjustPatterns = true;
 
-        protected y2cu()
+        protected SubstructureProcessor()
         {
         }
 
