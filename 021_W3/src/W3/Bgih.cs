@@ -14,7 +14,7 @@ namespace W3
 
   internal abstract partial class Bgih
   {
-    internal abstract egSl kNDH();
+    internal abstract SubstructureLayoutBase kNDH();
 
     /// <summary>Collects the edges that leave the substructure into agSg and returns its node set.</summary>
     protected virtual HashSet<Node> aNDK()

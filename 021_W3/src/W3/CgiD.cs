@@ -16,7 +16,7 @@ namespace W3
     }
 
     /// <summary>The chain is laid out on a line with the minimum node distance between neighbours.</summary>
-    internal override egSl kNDH()
+    internal override SubstructureLayoutBase kNDH()
     {
       NgGZ line = new NgGZ();
       line.GgGB(minNodeDistance);

@@ -16,14 +16,14 @@ namespace W3
         {
         }
 
-        internal override egSl kNDH()
+        internal override SubstructureLayoutBase kNDH()
         {
             return new RootedLayoutStage(this);
         }
 
         internal static readonly NodeDataKey<bool> UgQZ = bXdP.EXga;
 
-        internal class RootedLayoutStage : egSl
+        internal class RootedLayoutStage : SubstructureLayoutBase
         {
             private readonly GgQI owner;
 

@@ -14,7 +14,7 @@ namespace W3
             this.layout = layout;
         }
 
-        internal override egSl kNDH()
+        internal override SubstructureLayoutBase kNDH()
         {
             GroupSubstructureLayout result = new GroupSubstructureLayout(this.CreateCoreLayout(), this.layout.GroupBoundsCalculator);
             // Passes the node-type data from the context; this may be null, and then no types are
@@ -23,7 +23,7 @@ namespace W3
             return result;
         }
 
-        private egSl CreateCoreLayout()
+        private SubstructureLayoutBase CreateCoreLayout()
         {
             switch (this.layout.GroupSubstructureStyle)
             {
@@ -31,14 +31,14 @@ namespace W3
                 {
                     agrs circle = new agrs();
                     circle.igrC(this.layout.DefaultMinimumNodeDistance);
-                    circle.vgSQ(egSl.bgSu(this));
+                    circle.vgSQ(SubstructureLayoutBase.bgSu(this));
                     return circle;
                 }
                 case GroupSubstructureStyle.Disk:
                 {
                     tgoC disk = new tgoC();
                     disk.Ygoz(this.layout.DefaultMinimumNodeDistance);
-                    disk.vgSQ(egSl.bgSu(this));
+                    disk.vgSQ(SubstructureLayoutBase.bgSu(this));
                     // The disk and organic disk styles differ only in this flag.
                     disk.PgG2(false);
                     return disk;
@@ -47,7 +47,7 @@ namespace W3
                 {
                     tgoC organicDisk = new tgoC();
                     organicDisk.Ygoz(this.layout.DefaultMinimumNodeDistance);
-                    organicDisk.vgSQ(egSl.bgSu(this));
+                    organicDisk.vgSQ(SubstructureLayoutBase.bgSu(this));
                     organicDisk.PgG2(true);
                     return organicDisk;
                 }

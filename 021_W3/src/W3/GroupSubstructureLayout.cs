@@ -10,14 +10,14 @@ namespace W3
     /// Wraps a core layout for a group substructure. The first node of the graph is taken as the
     /// group node; it is hidden while the members are placed and then resized to enclose them.
     /// </summary>
-    internal class GroupSubstructureLayout : egSl
+    internal class GroupSubstructureLayout : SubstructureLayoutBase
     {
-        private readonly egSl coreLayout;
+        private readonly SubstructureLayoutBase coreLayout;
         private IMapper<Node, object> nodeTypes;
         private Node groupNode;
         private readonly IGroupBoundsCalculator boundsCalculator;
 
-        internal GroupSubstructureLayout(egSl coreLayout, IGroupBoundsCalculator boundsCalculator)
+        internal GroupSubstructureLayout(SubstructureLayoutBase coreLayout, IGroupBoundsCalculator boundsCalculator)
         {
             this.coreLayout = coreLayout;
             this.boundsCalculator = boundsCalculator;

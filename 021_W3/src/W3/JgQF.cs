@@ -19,16 +19,16 @@ namespace W3
                 StarSubstructureStyle.RadialNested;
         }
 
-        private egSl CreateLayoutStage(OrganicLayout layout)
+        private SubstructureLayoutBase CreateLayoutStage(OrganicLayout layout)
         {
             var stage = new IndexedStarStage();
             stage.JgQb(agS5.VgSL(layout));
             stage.pgQc(agS5.hgS3(layout, Vgis, mgiZ, true));
-            stage.vgSQ(egSl.bgSu(this));
+            stage.vgSQ(SubstructureLayoutBase.bgSu(this));
             return stage;
         }
 
-        internal override egSl kNDH()
+        internal override SubstructureLayoutBase kNDH()
         {
             return CreateLayoutStage(layout);
         }

@@ -15,12 +15,12 @@ namespace W3
         {
         }
 
-        internal override egSl kNDH()
+        internal override SubstructureLayoutBase kNDH()
         {
             return new TreeSubstructureLayout(this);
         }
 
-        internal class TreeSubstructureLayout : egSl
+        internal class TreeSubstructureLayout : SubstructureLayoutBase
         {
             private readonly LevelAlignedTreeSubstructure substructure;
 

@@ -3,7 +3,7 @@ using zaldaNia.Layout.Graph;
 
 namespace W3
 {
-    internal class OrthogonalOctilinearLayout : egSl
+    internal class OrthogonalOctilinearLayout : SubstructureLayoutBase
     {
         private readonly Sau coreLayout;
         private bool orthogonal;

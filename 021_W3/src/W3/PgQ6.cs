@@ -8,7 +8,7 @@ namespace W3
 {
     //Lays out the nodes circularly; nodes with different indices are
     //laid out as separate groups that are placed side by side
-    internal class PgQ6 : egSl
+    internal class PgQ6 : SubstructureLayoutBase
     {
         private IMapper<Node, int> nodeIndices;
         private double nodeDistance = 5.0;
@@ -82,7 +82,7 @@ namespace W3
 
         private void EgQC(LayoutGraph graph,
             YList<Node>[] scals,
-            egSl subLayout)
+            SubstructureLayoutBase subLayout)
         {
             var hider = new LayoutGraphHider(graph);
 

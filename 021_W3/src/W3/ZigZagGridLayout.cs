@@ -4,7 +4,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class ZigZagGridLayout : egSl
+    internal class ZigZagGridLayout : SubstructureLayoutBase
     {
         public double GetSpacing()
         {

@@ -8,7 +8,7 @@ using zaldaNia.Layout.Circular;
 using zaldaNia.Geometry;
 namespace W3
 {
-	    internal class agrs:egSl
+	    internal class agrs:SubstructureLayoutBase
 	    {
 	        private readonly SingleCycleLayout circularLayout;
 	        private double minNodeDistance;
@@ -119,7 +119,7 @@ namespace W3
 	                fgiC = layout.CycleSubstructureStyle == CycleSubstructureStyle.CircularNested;
 	            }
 
-	            internal override egSl kNDH()
+	            internal override SubstructureLayoutBase kNDH()
 	            {
 	                CycleLayout patternCycle = new CycleLayout(this);
 	                patternCycle.igrC(mindistance);
@@ -227,12 +227,12 @@ namespace W3
 	            return null;
 	        }
 
-	        internal override egSl kNDH()
+	        internal override SubstructureLayoutBase kNDH()
 	        {
 	            agrs patternCycle = new agrs();
 
 	            patternCycle.igrC(minNodeDistance);
-	            patternCycle.vgSQ(egSl.bgSu(this));
+	            patternCycle.vgSQ(SubstructureLayoutBase.bgSu(this));
 	            patternCycle.igod(GetCenterNode());
 
 	            return patternCycle;
@@ -253,7 +253,7 @@ namespace W3
 	                fgiC = circularNested;
 	            }
 
-	            internal override egSl kNDH()
+	            internal override SubstructureLayoutBase kNDH()
 	            {
 	                NgGZ cecl = new NgGZ();
 	                cecl.GgGB(minNodeDistance);
@@ -335,7 +335,7 @@ namespace W3
 
 	        protected abstract ngor MNDT();
 
-	        internal override egSl kNDH()
+	        internal override SubstructureLayoutBase kNDH()
 	        {
 	            ngor cecl = MNDT();
 	            cecl.vgoD(true);
@@ -343,7 +343,7 @@ namespace W3
 	        }
 	    }
 
-	    internal class ngor : egSl
+	    internal class ngor : SubstructureLayoutBase
 	    {
 	        private readonly CompactDiskLayout compactDiskLayout;
 
@@ -439,11 +439,11 @@ namespace W3
 	            this.adjustableHandles = adjustableHandles;
 	        }
 
-	        internal override egSl kNDH()
+	        internal override SubstructureLayoutBase kNDH()
 	        {
 	            double minDistance = agS5.VgSL(qgrr);
 
-	            IComparer<Node> nodeComparer = egSl.bgSu(this);
+	            IComparer<Node> nodeComparer = SubstructureLayoutBase.bgSu(this);
 
 	            if (isCircularDirected)
 	            {
@@ -834,7 +834,7 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph with circle style.
 	    /// </summary>
-	    internal class tgoC : egSl
+	    internal class tgoC : SubstructureLayoutBase
 	        {
 	            private readonly CircularLayout circularLayout;
 

@@ -16,12 +16,12 @@ namespace W3
         {
         }
 
-        internal override egSl kNDH()
+        internal override SubstructureLayoutBase kNDH()
         {
             return new RadialTreeStage(this);
         }
 
-        internal class RadialTreeStage : egSl
+        internal class RadialTreeStage : SubstructureLayoutBase
         {
             private readonly igQs owner;
 

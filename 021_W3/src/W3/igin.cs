@@ -18,7 +18,7 @@ namespace W3
     }
 
     /// <summary>The path is laid out on a straight line with the minimum node distance.</summary>
-    internal override egSl kNDH()
+    internal override SubstructureLayoutBase kNDH()
     {
       NgGZ line = new NgGZ();
       line.GgGB(agS5.VgSL(qgrr));

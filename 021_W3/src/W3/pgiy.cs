@@ -8,7 +8,7 @@ namespace W3
 {
     //Lays out a substructure around a center point; if no center
     //is set, the center of the node bounds is used
-    internal class pgiy : egSl
+    internal class pgiy : SubstructureLayoutBase
     {
         private readonly Sau layout;
         private PointD? center;

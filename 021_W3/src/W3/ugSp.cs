@@ -20,7 +20,7 @@ namespace W3
     internal double AgS0 => preferredEdgeLength;
 
     /// <summary>The root in the laid-out graph, as TreeComponentBase.GetRoot picks it.</summary>
-    internal Node bgSF(LayoutGraph graph, egSl layout)
+    internal Node bgSF(LayoutGraph graph, SubstructureLayoutBase layout)
     {
       return agSg != null ? layout.zgS8(connectorNode) : TreeAlgorithms.GetRoot(graph);
     }

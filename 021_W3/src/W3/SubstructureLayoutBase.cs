@@ -13,7 +13,7 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using zaldaNia.Layout.Circular;
 
-  internal abstract partial class egSl
+  internal abstract partial class SubstructureLayoutBase
   {
     protected internal abstract void jNDn(LayoutGraph graph);
     internal virtual void vNDc(Bgih substructure, LayoutGraph graph) { }
