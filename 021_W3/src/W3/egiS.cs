@@ -1,6 +1,6 @@
 // Missing from the first commit; written from its caller SubstructureHandler and its siblings
 // (GroupManager, ChainManager, MgoB, ParallelSubstructureFinder): the star substructures, a hub with its leaves, laid out
-// by JgQF (radial styles) or Vgo3 (circular).
+// by JgQF (radial styles) or StarCycleSubstructure (circular).
 namespace W3
 {
   using System.Collections.Generic;
@@ -74,7 +74,7 @@ namespace W3
       StarSubstructureStyle style = algorithm.StarSubstructureStyle;
       if (style == StarSubstructureStyle.CircularNested)
       {
-        return new Vgo3(nodes, graph, algorithm);
+        return new StarCycleSubstructure(nodes, graph, algorithm);
       }
       return new JgQF(nodes, graph, algorithm);
     }

@@ -201,11 +201,11 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph for star as a cycle.
 	    /// </summary>
-	    internal class Vgo3 : Bgih
+	    internal class StarCycleSubstructure : Bgih
 	    {
 	        private readonly double minNodeDistance;
 
-	        internal Vgo3(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
+	        internal StarCycleSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	            : base(subgraphNodes, layoutGraph)
 	        {
 	            minNodeDistance = Math.Max(agS5.VgSL(layout),
