@@ -503,7 +503,7 @@ namespace W3 {
         Bgih psd;
         if (rectangular)
         {
-          psd = new ggol(chains[i], graph, minOpt, nested);
+          psd = new ChainSubstructure(chains[i], graph, minOpt, nested);
         }
         else if (disc)
         {

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller ChainManager (AlgorithmManager.cs): the
-// straight-line chain substructure, beside ggol (rectangular) and DiskChainSubstructure (disk).
+// straight-line chain substructure, beside ChainSubstructure (rectangular) and DiskChainSubstructure (disk).
 namespace W3
 {
   using zaldaNia.Layout.Graph;

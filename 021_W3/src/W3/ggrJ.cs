@@ -242,11 +242,11 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph as a chain.
 	    /// </summary>
-	    internal class ggol : Bgih
+	    internal class ChainSubstructure : Bgih
 	        {
 	            private readonly double minNodeDistance;
 
-	            internal ggol(YList<Node> subgraphNodes, LayoutGraph layoutGraph, double distance, bool circularNested)
+	            internal ChainSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, double distance, bool circularNested)
 	                : base(subgraphNodes, layoutGraph)
 	            {
 	                minNodeDistance = distance;
