@@ -36,7 +36,7 @@ namespace W3
                 }
                 case GroupSubstructureStyle.Disk:
                 {
-                    tgoC disk = new tgoC();
+                    CircleSubstructureLayout disk = new CircleSubstructureLayout();
                     disk.Ygoz(this.layout.DefaultMinimumNodeDistance);
                     disk.vgSQ(SubstructureLayoutBase.bgSu(this));
                     // The disk and organic disk styles differ only in this flag.
@@ -45,7 +45,7 @@ namespace W3
                 }
                 case GroupSubstructureStyle.OrganicDisk:
                 {
-                    tgoC organicDisk = new tgoC();
+                    CircleSubstructureLayout organicDisk = new CircleSubstructureLayout();
                     organicDisk.Ygoz(this.layout.DefaultMinimumNodeDistance);
                     organicDisk.vgSQ(SubstructureLayoutBase.bgSu(this));
                     organicDisk.PgG2(true);

@@ -834,11 +834,11 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph with circle style.
 	    /// </summary>
-	    internal class tgoC : SubstructureLayoutBase
+	    internal class CircleSubstructureLayout : SubstructureLayoutBase
 	        {
 	            private readonly CircularLayout circularLayout;
 
-	            internal tgoC()
+	            internal CircleSubstructureLayout()
 	            {
 	                circularLayout = new CircularLayout();
 	                // A single cycle with component layout disabled keeps all nodes on one circle
