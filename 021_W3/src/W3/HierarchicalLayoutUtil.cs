@@ -519,7 +519,7 @@ namespace W3
     /// Performes an ordering step in the iteratively optimization loop of <see cref="EdgeOrderComparers"/>.
     /// </summary>
     public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
-        U7Oa postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
+        IHierarchicalConstraintSupport postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
     {
       var graph = gi.Graph;
       Node startNode = null;

@@ -85,7 +85,7 @@ namespace W3
 			this.SourcePortComparison = new Comparison<Edge>(edgeOrder.CreateOrderComparer(false).Compare);
 			// Constraint index arrays are allocated only when that context data is present;
 			// otherwise both fields share one empty array.
-			if (graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey) != null)
+			if (graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey) != null)
 			{
 				this.ConstraintIndices = new int[graph.Nodes.Count];
 				this.SecondaryConstraintIndices = new int[graph.Nodes.Count];

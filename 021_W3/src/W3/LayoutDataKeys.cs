@@ -242,7 +242,7 @@ namespace W3
         internal static readonly NodeDataKey<bool> HierarchicalTabularGroupsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.TabularGroupsDataKey", false);
         internal static readonly NodeDataKey<bool> HierarchicalUniformPortAssignmentGroupsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.UniformPortAssignmentGroupsDataKey", false);
         internal static readonly NodeDataKey<LayoutGrid.Column> CoreColumnDescriptorDataKey = new NodeDataKey<LayoutGrid.Column>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ColumnDescriptorDataKey", null);
-        internal static readonly ValueDataKey<U7Oa> CoreConstraintSupportDataKey = new ValueDataKey<U7Oa>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ConstraintSupportDataKey");
+        internal static readonly ValueDataKey<IHierarchicalConstraintSupport> CoreConstraintSupportDataKey = new ValueDataKey<IHierarchicalConstraintSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ConstraintSupportDataKey");
         internal static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor> CoreEdgeDescriptorDataKey = new EdgeDataKey<HierarchicalLayoutEdgeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.EdgeDescriptorDataKey", null);
         internal static readonly ValueDataKey<GridPortSupport> CoreGridSupportDataKey = new ValueDataKey<GridPortSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSupportDataKey");
         internal static readonly ValueDataKey<GroupingSupport> CoreGroupingSupportDataKey = new ValueDataKey<GroupingSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupingSupportDataKey");

@@ -17,7 +17,7 @@ namespace W3
     /// Supports sequence constraints in the hierarchical layout. It maintains an auxiliary constraint graph,
     /// derives the layering of that graph and orders the nodes of each layer accordingly.
     /// </summary>
-    internal sealed class SequenceConstraintLayerer : U7Oa  {
+    internal sealed class SequenceConstraintLayerer : IHierarchicalConstraintSupport  {
       
       private readonly bool coreAlgorithmEnabled;
       private readonly bool selfLoopProcessing;

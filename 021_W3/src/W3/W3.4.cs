@@ -12,7 +12,7 @@ namespace W3
 {
 	internal sealed class HierarchicalLayouter_LoadBalancer
 	{
-		private readonly U7Oa _comparer;
+		private readonly IHierarchicalConstraintSupport _comparer;
 		private readonly int[] _predecessor;
 		private readonly int[] _successor;
 		private readonly double[] _edgeWeights;
@@ -21,7 +21,7 @@ namespace W3
 		private readonly zaldaNia.Layout.Graph.LayoutGraph _graph;
 		internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> hasTwoKeys;
 
-		internal HierarchicalLayouter_LoadBalancer(zaldaNia.Layout.Graph.LayoutGraph graph, int[] rankArray, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, U7Oa comparer, int[] predecessor, int[] successor, double[] edgeWeights)
+		internal HierarchicalLayouter_LoadBalancer(zaldaNia.Layout.Graph.LayoutGraph graph, int[] rankArray, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, IHierarchicalConstraintSupport comparer, int[] predecessor, int[] successor, double[] edgeWeights)
 		{
 			this._rankArray = rankArray;
 			this._context = context;

@@ -41,7 +41,7 @@ namespace W3 {
 
     #region Implementation of ISequencer
     public void SequenceNodeLayers(LayoutGraph graph, HierarchicalLayoutContext context) {
-      U7Oa constraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+      IHierarchicalConstraintSupport constraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
       GroupingSupport layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
       i7fV specialNodes = i7fV.Get(graph);
       IMapper<Node, bool> markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
@@ -219,11 +219,11 @@ namespace W3 {
     /// <summary>
     /// Determines if the given node is not to be sequenced, because it has been marked as not insertable.
     /// </summary>
-    private static bool IsRestricted(LayoutGraph graph, Node node, U7Oa constraints) {
+    private static bool IsRestricted(LayoutGraph graph, Node node, IHierarchicalConstraintSupport constraints) {
       return constraints != null && constraints.XNjI(graph, node);
     }
 
-    private static bool MustStopBefore(ListCell<Node> cell, ListCell<Node> predecessor, LayoutGraph graph, HierarchicalLayoutContext context, U7Oa constraints) {
+    private static bool MustStopBefore(ListCell<Node> cell, ListCell<Node> predecessor, LayoutGraph graph, HierarchicalLayoutContext context, IHierarchicalConstraintSupport constraints) {
       Node node = cell.Info;
       Node predecessorNode = predecessor.Info;
       var nodeContext = context.GetNodeContext(node);

@@ -18,7 +18,7 @@ namespace W3 {
     private readonly bool onlyMarkedNodes;
     private IMapper<Node, object> nodeTypes;
     private HierarchicalLayoutContext layoutContext;
-    private U7Oa sequenceConstraints;
+    private IHierarchicalConstraintSupport sequenceConstraints;
     private i7fV specialNodes;
     private U73X groupInfo;
     private IMapper<Node, bool> markedNodes;
@@ -37,7 +37,7 @@ namespace W3 {
       layoutContext = context;
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       specialNodes = i7fV.Get(graph);
-      sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+      sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
       groupInfo = U73X.getFrom(graph);
       markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       List<NodeBundle> bundles = CollectBundles(context);

@@ -26,7 +26,7 @@ namespace W3 {
         private readonly DateTime startTime; 
         private readonly LayoutAbortController abortController; 
 
-        internal NodeTypeSequencingSupport(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] positions, U7Oa constraintSupport, int[] indicesA, int[] indicesB, double[] values, TimeSpan maximumDuration, LayoutAbortController abortController) 
+        internal NodeTypeSequencingSupport(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] positions, IHierarchicalConstraintSupport constraintSupport, int[] indicesA, int[] indicesB, double[] values, TimeSpan maximumDuration, LayoutAbortController abortController) 
         { 
             int edgeCount = graph.Edges.Count; 
             var remainingTime = abortController.timeToStopTime(); 

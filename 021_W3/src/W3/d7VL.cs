@@ -32,7 +32,7 @@ namespace W3
         private int[] columnIndices;
         private int[] maxColumns;
         private Comparison<Node> columnComparison;
-        private U7Oa sequenceConstraints;
+        private IHierarchicalConstraintSupport sequenceConstraints;
         private i7fV swapFilter;
         private V7Hm layerListener;
         private U73X blockHandler;
@@ -460,7 +460,7 @@ namespace W3
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+            sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
             layerListener = V7Hm.s7Hp(graph);
             blockHandler = U73X.getFrom(graph);

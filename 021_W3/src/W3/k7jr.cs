@@ -23,7 +23,7 @@ namespace W3
     private readonly List<Edge>[] sameLayerEdges;
     private readonly double[] layerCrossings;
 
-    internal k7jr(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] sequenceIndices, [CanBeNull] U7Oa constraints,
+    internal k7jr(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] sequenceIndices, [CanBeNull] IHierarchicalConstraintSupport constraints,
       int[] primaryValues, int[] secondaryValues, double[] crossingCosts, TimeSpan duration, LayoutAbortController abortController)
     {
       this.layers = layers;

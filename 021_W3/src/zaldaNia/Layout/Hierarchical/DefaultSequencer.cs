@@ -229,7 +229,7 @@ namespace zaldaNia.Layout.Hierarchical
         private NeighborOrdering outNeighborOrdering;
         private W3.LayerSequencingData data;
         private W3.LayerCrossingCounter crossingCounter;
-        private W3.U7Oa sequenceConstraints;
+        private W3.IHierarchicalConstraintSupport sequenceConstraints;
         private W3.V7Hm layerPostProcessor;
         private int[] nodeColumns;
         private int[] layerColumnLimits;
@@ -447,7 +447,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SequenceNodeLayers(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalLayoutContext layoutContext)
         {
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+            this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
             this.fixedOrderHandler = W3.U73X.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);

@@ -32,7 +32,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal static readonly ValueDataKey<SizeD> GroupSizeDataKey = W3.LayoutDataKeys.GroupSize;
 
     [NotNull]
-    internal static readonly ValueDataKey<W3.U7Oa> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.CoreConstraintSupportDataKey;
+    internal static readonly ValueDataKey<W3.IHierarchicalConstraintSupport> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.CoreConstraintSupportDataKey;
 
     [NotNull]
     internal static readonly ValueDataKey<GroupingSupport> GroupingSupportDataKey = W3.LayoutDataKeys.CoreGroupingSupportDataKey;
@@ -1101,7 +1101,7 @@ namespace zaldaNia.Layout.Hierarchical
       graph.Context.AddItemData<bool>(IncrementalNodesDataKey, incrementalNodes);
       graph.Context.AddData<GroupingSupport>(GroupingSupportDataKey, groupingSupport);
       var sequenceConstraintSupport = CreateSequenceConstraintSupport(graph, edgeGroupingSupport);
-      graph.Context.AddData<W3.U7Oa>(SequenceConstraintSupportDataKey, sequenceConstraintSupport);
+      graph.Context.AddData<W3.IHierarchicalConstraintSupport>(SequenceConstraintSupportDataKey, sequenceConstraintSupport);
 
       // Unless the original group sizes are to be kept, group sizes are prepared from the hints
       // here and restored after layering.
@@ -1702,7 +1702,7 @@ namespace zaldaNia.Layout.Hierarchical
           graph.Context.Remove<bool>(SameLayerEdgeKeys.SameLayerEdgeAllowedDataKey);
         }
         graph.Context.Remove<bool>(IncrementalNodesDataKey);
-        graph.Context.Remove<W3.U7Oa>(SequenceConstraintSupportDataKey);
+        graph.Context.Remove<W3.IHierarchicalConstraintSupport>(SequenceConstraintSupportDataKey);
         graph.Context.Remove<GroupingSupport>(GroupingSupportDataKey);
         graph.Context.Remove<GridSpacingInfo>(GridSpacingDataKey);
         graph.Context.Remove<double>(NodeExtensionKeys.ExtensionBeforeDataKey);
@@ -2654,7 +2654,7 @@ namespace zaldaNia.Layout.Hierarchical
         labelToLabelDistance, labelToElementDistance, useLayerCompression);
     }
 
-    private W3.U7Oa CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
+    private W3.IHierarchicalConstraintSupport CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
     {
       var nodeConstraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
       var edgeConstraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);

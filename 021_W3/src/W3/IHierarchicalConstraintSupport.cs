@@ -13,7 +13,7 @@ namespace W3
   using zaldaNia.Layout.Grid;
   using zaldaNia.Layout.Hierarchical;
 
-  internal partial interface U7Oa
+  internal partial interface IHierarchicalConstraintSupport
   {
     Comparison<Node> qNj6(LayoutGraph graph, YList<Node>[] permutation, int[] oldIndices, bool isPreinitialized);
     bool XNjI(LayoutGraph graph, Node layerNode);
