@@ -2,7 +2,7 @@ using zaldaNia.Annotations;
 
 namespace W3
 {
-    internal sealed class ActionToken : OND
+    internal sealed class ActionToken : IRunnableTask
     {
         private readonly System.Action action;
 
@@ -12,9 +12,9 @@ namespace W3
         }
 
         /// <summary>
-        /// Wraps the delegate without checking it. A null action only fails later, when dNr6 runs.
+        /// Wraps the delegate without checking it. A null action only fails later, when Run runs.
         /// </summary>
-        public static OND Create(System.Action action)
+        public static IRunnableTask Create(System.Action action)
         {
             return new ActionToken(action);
         }
@@ -22,7 +22,7 @@ namespace W3
         /// <summary>
         /// Runs the wrapped action each time it is called, so calling it twice repeats the action.
         /// </summary>
-        public void dNr6()
+        public void Run()
         {
             action();
         }

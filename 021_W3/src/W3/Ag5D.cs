@@ -394,13 +394,13 @@ namespace W3
 						// already sees them.
 						for (int pass = 0; pass < 2; pass++)
 						{
-							List<OND> jobs = new List<OND>(end - start + 1);
+							List<IRunnableTask> jobs = new List<IRunnableTask>(end - start + 1);
 							for (int i = start; i < end; i++)
 							{
 								jobs.Add(new ForceJob(this, movableInfos[i]));
 							}
 
-							executor.WNr4<OND>(jobs);
+							executor.WNr4<IRunnableTask>(jobs);
 							for (int i = 0; i < jobs.Count; i++)
 							{
 								// Moves are applied on this thread in job order after the executor
@@ -416,7 +416,7 @@ namespace W3
 
 					if (QgNj != null)
 					{
-						QgNj.dNr6();
+						QgNj.Run();
 					}
 
 					// steps and untilCheck both advance by one round's node count, matching the
@@ -3131,7 +3131,7 @@ namespace W3
 		}
 
 		/* computes the force on a single node */
-		private sealed class ForceJob : OND
+		private sealed class ForceJob : IRunnableTask
 		{
 			private readonly nydW position;
 			private readonly int seed;
@@ -3161,7 +3161,7 @@ namespace W3
 
 			private void SetForceLength(double a) => forceLength = a;
 
-			public void dNr6()
+			public void Run()
 			{
 				// Each parallel job gets its own closeNodes array, because the shared one in
 				// ApplyLayoutCore is only meant for the sequential loop.

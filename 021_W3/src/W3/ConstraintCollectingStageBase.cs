@@ -73,7 +73,7 @@ namespace W3
 		/// This method has to be called after all constraints have been added.
 		/// It computes the layout and applies it.
 		/// </summary>
-		public virtual void dNr6()
+		public virtual void Run()
 		{
 			// pXl3 must run only after xXlE has registered the wrappers, because every constraint
 			// looks up its nodes' wrappers.

@@ -5,9 +5,9 @@ namespace W3
     internal interface INT
     {
         /// <summary>
-        /// Items must implement OND.
+        /// Items must implement IRunnableTask.
         /// </summary>
-        void WNr4<TItem>(IList<TItem> list) where TItem : OND;
+        void WNr4<TItem>(IList<TItem> list) where TItem : IRunnableTask;
         void Dispose();
     }
 }

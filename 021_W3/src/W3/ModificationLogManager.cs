@@ -57,11 +57,11 @@ namespace W3
                 /// <summary>
                 /// Runs the tokens in list order, so later tokens see the effects of earlier ones.
                 /// </summary>
-                public void WNr4<T>(System.Collections.Generic.IList<T> tokens) where T : OND
+                public void WNr4<T>(System.Collections.Generic.IList<T> tokens) where T : IRunnableTask
                 {
                     foreach (T token in tokens)
                     {
-                        token.dNr6();
+                        token.Run();
                     }
                 }
 

@@ -157,7 +157,7 @@ namespace W3
 		protected internal void ApplyCoreLayout(zaldaNia.Layout.Graph.LayoutGraph layoutGraph)
 		{
 			int level = 0;
-			IList<OND> tasks = null;
+			IList<IRunnableTask> tasks = null;
 			// With fewer than two nodes only the edge paths are reset and the positions are kept.
 			if (layoutGraph == null || layoutGraph.Nodes.Count < 2)
 			{
@@ -225,7 +225,7 @@ namespace W3
 			PlaceCoarsestLevel();
 			for (int p = GetRefinementRounds() - 1; p > 0; --p)
 				RunRound(level, false);
-			tasks = new List<OND>();
+			tasks = new List<IRunnableTask>();
 			for (level = levelCount - 2; level >= 0; --level)
 			{
 				int levelSize = levelSizes[level];
@@ -259,10 +259,10 @@ namespace W3
 				// over threads does not pay off.
 				if (tasks.Count < 10)
 				{
-					defaultExecutor.WNr4<OND>(tasks);
+					defaultExecutor.WNr4<IRunnableTask>(tasks);
 				}
 				else
-					parallelExecutor.WNr4<OND>(tasks);
+					parallelExecutor.WNr4<IRunnableTask>(tasks);
 				tasks.Clear();
 				if (level < 1)
 				{
@@ -469,7 +469,7 @@ namespace W3
 		private void RunRound(int level, bool finestLevel)
 		{
 			int count = levelSizes[level];
-			List<OND> tasks = new List<OND>(count);
+			List<IRunnableTask> tasks = new List<IRunnableTask>(count);
 			for (int h = 0; h < count; ++h)
 			{
 				NodeTask task = new NodeTask(this, orderedNodes[h], level);
@@ -477,10 +477,10 @@ namespace W3
 			}
 			if (tasks.Count < 10)
 			{
-				defaultExecutor.WNr4<OND>(tasks);
+				defaultExecutor.WNr4<IRunnableTask>(tasks);
 			}
 			else
-				parallelExecutor.WNr4<OND>(tasks);
+				parallelExecutor.WNr4<IRunnableTask>(tasks);
 			// Moves are applied only after all tasks are done, so no task sees a half updated
 			// round.
 			for (int j = 0; j < count; ++j)

@@ -502,7 +502,7 @@ namespace W3
         /// The progress value is recorded and the phase is updated before any work. The spacing
         /// factor is therefore always computed for the phase that is about to run.
         /// </summary>
-        public override void dNr6() {
+        public override void Run() {
             progressHistory.Add(simulation.aNTX());
             UpdatePhase();
             UpdateSpacingFactor();

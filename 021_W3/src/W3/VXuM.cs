@@ -301,7 +301,7 @@ namespace W3
                         child.CNwj(new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height));
                     }
 
-                    LXRU().dNr6(children);
+                    LXRU().Run(children);
 
                     for (int i = 0; i < children.S3H(); i++)
                     {
@@ -3151,7 +3151,7 @@ namespace W3
 
         internal interface NyBk
         {
-            void dNr6(W3e<TXuR> nodes);
+            void Run(W3e<TXuR> nodes);
         }
 
         internal interface yyBq

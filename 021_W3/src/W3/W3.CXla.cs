@@ -60,8 +60,8 @@ namespace W3
 		/// <summary>
 		/// This method has to be called after all constraint factories passed to this algorithm have modified their constraint.
 		/// </summary>
-		/// <seealso cref="ConstraintCollectingStageBase.dNr6()"/>
-		public override void dNr6()
+		/// <seealso cref="ConstraintCollectingStageBase.Run()"/>
+		public override void Run()
 		{
 			W3e<TXuR> nodeLayouts = new W3e<TXuR>();
 			foreach (Node n in wXln.Nodes)
@@ -76,7 +76,7 @@ namespace W3
 
 			// The base call builds and runs the arrangement, so the wrappers have to be registered
 			// before it.
-			base.dNr6();
+			base.Run();
 		}
 
 		/// <summary>

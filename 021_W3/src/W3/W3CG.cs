@@ -307,7 +307,7 @@ internal sealed class ForceApplier {
 	public void SetHeatCalculator(egJ2 a) {
 		this.heatCalculator = a;
 	}
-	internal sealed class ForceTask : OND  {
+	internal sealed class ForceTask : IRunnableTask  {
 		private readonly cgjK context;
 		private readonly OrganicLayoutState.OrganicNodeInfo nodeInfo;
 		private readonly ForceApplier owner;
@@ -324,7 +324,7 @@ internal sealed class ForceApplier {
 			return this.nodeInfo;
 		}
 		
-		public void dNr6() {
+		public void Run() {
 			this.owner.CalculateForces(this.GetNodeInfo(), this.context);
 		}
 	}

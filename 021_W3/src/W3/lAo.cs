@@ -12,9 +12,9 @@ namespace W3
 
         private sealed class ParallelLog : INT
         {
-            public void WNr4<T>(IList<T> tokens) where T : OND
+            public void WNr4<T>(IList<T> tokens) where T : IRunnableTask
             {
-                Parallel.ForEach(tokens, token => token.dNr6());
+                Parallel.ForEach(tokens, token => token.Run());
             }
 
             public void Dispose()

@@ -1,10 +1,10 @@
 namespace W3
 {
-    internal interface OND
+    internal interface IRunnableTask
     {
         /// <summary>
         /// This is the only member; INT requires its list items to implement it.
         /// </summary>
-        void dNr6();
+        void Run();
     }
 }
