@@ -15,9 +15,9 @@ namespace OBNOTO
 
 		private double factor;
 
-		private INT defaultSource = null;
+		private ITaskListRunner defaultSource = null;
 
-		private INT graphSizeSource = null;
+		private ITaskListRunner graphSizeSource = null;
 
 		private readonly RandomSource random;
 
@@ -85,12 +85,12 @@ namespace OBNOTO
 			return layouter.LengthParameter;
 		}
 
-		internal virtual INT rNjX()
+		internal virtual ITaskListRunner rNjX()
 		{
 			return defaultSource;
 		}
 
-		internal virtual INT VNj5()
+		internal virtual ITaskListRunner VNj5()
 		{
 			return graphSizeSource;
 		}

@@ -320,7 +320,7 @@ namespace W3
 			// Threads are used only from 20 movable nodes upwards. Below that the sequential loop
 			// is used even if multithreading is on.
 			bool parallel = LgyE() && movableInfos.Length >= 20;
-			INT executor = parallel ? ModificationLogManager.GetLogFactory().CreateLog() : ModificationLogManager.IgnoreLogFactory.CreateLog();
+			ITaskListRunner executor = parallel ? ModificationLogManager.GetLogFactory().CreateLog() : ModificationLogManager.IgnoreLogFactory.CreateLog();
 			bool[] closeNodes = new bool[layoutGraph.Nodes.Count];
 			ForceJob job = new ForceJob(this, null);
 			int half = movableInfos.Length / 2;
@@ -400,7 +400,7 @@ namespace W3
 								jobs.Add(new ForceJob(this, movableInfos[i]));
 							}
 
-							executor.WNr4<IRunnableTask>(jobs);
+							executor.RunAll<IRunnableTask>(jobs);
 							for (int i = 0; i < jobs.Count; i++)
 							{
 								// Moves are applied on this thread in job order after the executor

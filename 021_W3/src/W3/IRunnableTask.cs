@@ -3,7 +3,7 @@ namespace W3
     internal interface IRunnableTask
     {
         /// <summary>
-        /// This is the only member; INT requires its list items to implement it.
+        /// This is the only member; ITaskListRunner requires its list items to implement it.
         /// </summary>
         void Run();
     }

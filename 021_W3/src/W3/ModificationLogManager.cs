@@ -24,7 +24,7 @@ namespace W3
         /// </summary>
         private static ModificationLogManager logFactory = DefaultLogFactory;
 
-        public abstract INT CreateLog();
+        public abstract ITaskListRunner CreateLog();
 
         protected ModificationLogManager()
         {
@@ -50,14 +50,14 @@ namespace W3
 
         private sealed class IgnoringLogFactory : ModificationLogManager
         {
-            public override INT CreateLog() => new ImmediateLog();
+            public override ITaskListRunner CreateLog() => new ImmediateLog();
 
-            private sealed class ImmediateLog : INT
+            private sealed class ImmediateLog : ITaskListRunner
             {
                 /// <summary>
                 /// Runs the tokens in list order, so later tokens see the effects of earlier ones.
                 /// </summary>
-                public void WNr4<T>(System.Collections.Generic.IList<T> tokens) where T : IRunnableTask
+                public void RunAll<T>(System.Collections.Generic.IList<T> tokens) where T : IRunnableTask
                 {
                     foreach (T token in tokens)
                     {

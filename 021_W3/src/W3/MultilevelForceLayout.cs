@@ -10,8 +10,8 @@ namespace W3
 	/// </summary>
 	internal class MultilevelForceLayout : zaldaNia.Layout.ILayoutAlgorithm
 	{
-		private INT parallelExecutor;
-		private INT defaultExecutor;
+		private ITaskListRunner parallelExecutor;
+		private ITaskListRunner defaultExecutor;
 		private int nodeCount;
 		private double[] heat;
 		private double[] previousForceLength;
@@ -259,10 +259,10 @@ namespace W3
 				// over threads does not pay off.
 				if (tasks.Count < 10)
 				{
-					defaultExecutor.WNr4<IRunnableTask>(tasks);
+					defaultExecutor.RunAll<IRunnableTask>(tasks);
 				}
 				else
-					parallelExecutor.WNr4<IRunnableTask>(tasks);
+					parallelExecutor.RunAll<IRunnableTask>(tasks);
 				tasks.Clear();
 				if (level < 1)
 				{
@@ -477,10 +477,10 @@ namespace W3
 			}
 			if (tasks.Count < 10)
 			{
-				defaultExecutor.WNr4<IRunnableTask>(tasks);
+				defaultExecutor.RunAll<IRunnableTask>(tasks);
 			}
 			else
-				parallelExecutor.WNr4<IRunnableTask>(tasks);
+				parallelExecutor.RunAll<IRunnableTask>(tasks);
 			// Moves are applied only after all tasks are done, so no task sees a half updated
 			// round.
 			for (int j = 0; j < count; ++j)

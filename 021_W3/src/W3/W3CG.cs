@@ -189,7 +189,7 @@ internal sealed class ForceApplier {
 						c.Add(new ForceApplier.ForceTask(this, h, a));
 					}
 				}
-				(c.Count < 10 ? a.rNjX() : a.VNj5()).WNr4<ForceApplier.ForceTask>(c);
+				(c.Count < 10 ? a.rNjX() : a.VNj5()).RunAll<ForceApplier.ForceTask>(c);
 				foreach(ForceTask q in c) {
 					OrganicLayoutState.OrganicNodeInfo k = q.GetNodeInfo();
 					MoveNode(k, a);
@@ -390,11 +390,11 @@ internal sealed class ForceApplier {
 			return this.inner.sNj7();
 		}
 		
-		internal override INT rNjX() {
+		internal override ITaskListRunner rNjX() {
 			return this.inner.rNjX();
 		}
 		
-		internal override INT VNj5() {
+		internal override ITaskListRunner VNj5() {
 			return this.inner.VNj5();
 		}
 		

@@ -8,11 +8,11 @@ namespace W3
 
     internal sealed class lAo : ModificationLogManager
     {
-        public override INT CreateLog() => new ParallelLog();
+        public override ITaskListRunner CreateLog() => new ParallelLog();
 
-        private sealed class ParallelLog : INT
+        private sealed class ParallelLog : ITaskListRunner
         {
-            public void WNr4<T>(IList<T> tokens) where T : IRunnableTask
+            public void RunAll<T>(IList<T> tokens) where T : IRunnableTask
             {
                 Parallel.ForEach(tokens, token => token.Run());
             }

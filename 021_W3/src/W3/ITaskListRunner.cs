@@ -2,12 +2,12 @@ namespace W3
 {
     using System.Collections.Generic;
 
-    internal interface INT
+    internal interface ITaskListRunner
     {
         /// <summary>
         /// Items must implement IRunnableTask.
         /// </summary>
-        void WNr4<TItem>(IList<TItem> list) where TItem : IRunnableTask;
+        void RunAll<TItem>(IList<TItem> list) where TItem : IRunnableTask;
         void Dispose();
     }
 }
