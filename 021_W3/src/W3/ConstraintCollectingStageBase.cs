@@ -21,7 +21,7 @@ namespace W3
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in
 		/// this same order.
 		/// </summary>
-		protected W3e<CXlN> RXlD;
+		protected W3e<IArrangementConstraint> RXlD;
 		/// <summary>
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
@@ -48,7 +48,7 @@ namespace W3
 		/// <param name="groupFlags">the flag that is passed on for each group node, may be <c>null</c>.</param>
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
-			RXlD = new W3e<CXlN>();
+			RXlD = new W3e<IArrangementConstraint>();
 			wrappers = new DefaultingHashMap<Node, XXu5>();
 			qXlJ = new W3e<XXu5>();
 			gXlU = centers;
@@ -322,7 +322,7 @@ namespace W3
 		/// </summary>
 		/// <param name="layout">The layout.</param>
 		/// <param name="constraint">the constraint.</param>
-		protected virtual void ENDR(VXuM layout, CXlN constraint)
+		protected virtual void ENDR(VXuM layout, IArrangementConstraint constraint)
 		{
 			constraint.ENDR(layout);
 		}
@@ -357,7 +357,7 @@ namespace W3
 			// replace each one.
 			for (int i = 0; i < RXlD.S3H(); i++)
 			{
-				CXlN constraint = RXlD.G39(i);
+				IArrangementConstraint constraint = RXlD.G39(i);
 				ENDR(layout, constraint);
 			}
 
@@ -629,7 +629,7 @@ namespace W3
 			layoutOption = value;
 		}
 
-		private sealed class AlignmentConstraint : CXlN
+		private sealed class AlignmentConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
@@ -654,7 +654,7 @@ namespace W3
 			}
 		}
 
-		private sealed class OffsetAlignmentConstraint : CXlN
+		private sealed class OffsetAlignmentConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
@@ -681,7 +681,7 @@ namespace W3
 			}
 		}
 
-		private sealed class OrderConstraint : CXlN
+		private sealed class OrderConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
@@ -706,7 +706,7 @@ namespace W3
 			}
 		}
 
-		private sealed class DistanceOrderConstraint : CXlN
+		private sealed class DistanceOrderConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
@@ -733,7 +733,7 @@ namespace W3
 			}
 		}
 
-		private sealed class EqualDistanceConstraint : CXlN
+		private sealed class EqualDistanceConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
@@ -758,7 +758,7 @@ namespace W3
 			}
 		}
 
-		private sealed class RelativePositionConstraint : CXlN
+		private sealed class RelativePositionConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintOrientation orientation;
@@ -839,7 +839,7 @@ namespace W3
 			}
 		}
 
-		private sealed class EdgeDirectionConstraint : CXlN
+		private sealed class EdgeDirectionConstraint : IArrangementConstraint
 		{
 			private readonly YList<Edge> edges;
 			private readonly IMapper<Edge, double?> preferredOrientations;
@@ -895,7 +895,7 @@ namespace W3
 			}
 		}
 
-		private sealed class SeparationConstraint : CXlN
+		private sealed class SeparationConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> firstNodes;
 			private readonly YList<Node> secondNodes;
@@ -924,7 +924,7 @@ namespace W3
 			}
 		}
 
-		private sealed class AreaConstraint : CXlN
+		private sealed class AreaConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly double y;
@@ -955,7 +955,7 @@ namespace W3
 			}
 		}
 
-		private sealed class PositionConstraint : CXlN
+		private sealed class PositionConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly double x;
@@ -982,7 +982,7 @@ namespace W3
 			}
 		}
 
-		private sealed class GridConstraint : CXlN
+		private sealed class GridConstraint : IArrangementConstraint
 		{
 			internal readonly LayoutGraph graph;
 
@@ -1012,7 +1012,7 @@ namespace W3
 			}
 		}
 
-		private sealed class SameLayerConstraint : CXlN
+		private sealed class SameLayerConstraint : IArrangementConstraint
 		{
 			private readonly YList<Node> nodes;
 			private readonly ConstraintCollectingStageBase owner;
@@ -1035,7 +1035,7 @@ namespace W3
 			}
 		}
 
-		private sealed class SequenceConstraint : CXlN
+		private sealed class SequenceConstraint : IArrangementConstraint
 		{
 			private readonly Node first;
 			private readonly Node second;

@@ -51,7 +51,7 @@ namespace W3
 
         private IMapper<Edge, double> preferredEdgeLengths;
 
-        private readonly W3e<CXlN> alignmentConstraints;
+        private readonly W3e<IArrangementConstraint> alignmentConstraints;
         private readonly W3e<Vg8C> shapeConstraints;
 
         private IList<YList<Node>> chains;
@@ -95,7 +95,7 @@ namespace W3
             groupBoxByOwner = new DefaultingHashMap<Node, DguK>();
             nodeShapes = new W3e<IyWp>();
             progressHistory = new ValueHistory(15);
-            alignmentConstraints = new W3e<CXlN>();
+            alignmentConstraints = new W3e<IArrangementConstraint>();
             shapeConstraints = new W3e<Vg8C>();
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
@@ -888,7 +888,7 @@ namespace W3
         /// Constraints of types 5 and 11 are ignored before the ordering phase. Constraints of type
         /// 9 are never applied here.
         /// </summary>
-        protected override void ENDR(VXuM solver, CXlN constraint) {
+        protected override void ENDR(VXuM solver, IArrangementConstraint constraint) {
             // layer constraints are ignored during the first phases
             if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
                 return;
@@ -974,7 +974,7 @@ namespace W3
             return (double)stableCount / infos.Length;
         }
 
-        private bool IsLayerConstraint(CXlN constraint) {
+        private bool IsLayerConstraint(IArrangementConstraint constraint) {
             int type = constraint.eNwL();
             return type == 5 || type == 11;
         }
@@ -1465,7 +1465,7 @@ namespace W3
             }
             return padding.Value;
         }
-        private class AlignmentWithDistanceConstraint : CXlN {
+        private class AlignmentWithDistanceConstraint : IArrangementConstraint {
             private readonly YList<Node> nodes;
             private readonly ConstraintOrientation orientation;
             private readonly double distance;
@@ -1629,7 +1629,7 @@ namespace W3
                 lastDirection = direction;
             }
         }
-        private class GroupBoxConstraint : CXlN {
+        private class GroupBoxConstraint : IArrangementConstraint {
             private readonly DguK box;
             private readonly RgLJ algorithm;
             internal GroupBoxConstraint(RgLJ owner, DguK groupBox) {
@@ -1661,7 +1661,7 @@ namespace W3
                 return 10;
             }
         }
-        private class BoxConstraint : CXlN {
+        private class BoxConstraint : IArrangementConstraint {
             private readonly DguK box;
             private readonly RgLJ algorithm;
             internal BoxConstraint(RgLJ owner, DguK groupBox) {
@@ -1690,7 +1690,7 @@ namespace W3
                 return 1;
             }
         }
-        private class SequenceConstraint : CXlN {
+        private class SequenceConstraint : IArrangementConstraint {
             private readonly YList<Node> nodes;
             private readonly double[] distances;
             private readonly ConstraintOrientation orientation;
@@ -1787,7 +1787,7 @@ namespace W3
                 algorithm = owner;
             }
         }
-        private class AlignmentConstraint : CXlN {
+        private class AlignmentConstraint : IArrangementConstraint {
             private readonly YList<Node> nodes;
             private readonly ConstraintOrientation orientation;
             private readonly RgLJ algorithm;

@@ -3,7 +3,7 @@ namespace W3
     /// <summary>
     /// eNwL returns an int value, and ENDR works on a VXuM context.
     /// </summary>
-    internal interface CXlN
+    internal interface IArrangementConstraint
     {
         void ENDR(VXuM context);
 
