@@ -3,9 +3,9 @@ namespace OBNOTO
 {
 	internal class QgDL : GgS4
 	{
-		internal sealed class cymr : QgUc
+		internal sealed class cymr : IOrganicStage
 		{
-			public void zNDZ(cgjK context, OrganicLayoutState state)
+			public void Apply(cgjK context, OrganicLayoutState state)
 			{
 				// Nothing to prepare when the check on the graph returns true.
 				if (GraphPathHelpers.IsFlat(state.YgUY()))

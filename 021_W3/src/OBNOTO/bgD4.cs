@@ -4,7 +4,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class bgD4 : INodeForce, QgUc
+	internal sealed class bgD4 : INodeForce, IOrganicStage
 	{
 		private double width;
 
@@ -225,7 +225,7 @@ namespace OBNOTO
 			result.XgK9(forceY);
 		}
 
-		public void zNDZ(cgjK context, OrganicLayoutState state)
+		public void Apply(cgjK context, OrganicLayoutState state)
 		{
 			// Shifts every node by the same amount so the state's center lands on the rectangle's
 			// center.

@@ -1,6 +1,6 @@
 using OBNOTO;
 namespace W3 {
-    internal sealed class GroupNodeForceHandler : QgUc {
+    internal sealed class GroupNodeForceHandler : IOrganicStage {
         private readonly ForceDirectedLayoutCore algorithm;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Collections.Generic.List<WeightedCalculator>> nodeForces;
         private GroupNodeForceHandler.NodeForceProvider groupForce;
@@ -14,7 +14,7 @@ namespace W3 {
             }
             return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.IsFixedBoundsGroup(n)), null);
         }
-        public void zNDZ(cgjK state, OrganicLayoutState graphData) {
+        public void Apply(cgjK state, OrganicLayoutState graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
             if (GraphPathHelpers.IsFlat(graph)) {
                 return;
@@ -341,12 +341,12 @@ namespace W3 {
     /// Applies per-node inertia and stress before the simulation runs. It does nothing when no OrganicScopeData
     /// data was given.
     /// </summary>
-    internal sealed class NodeMobilityHandler : QgUc {
+    internal sealed class NodeMobilityHandler : IOrganicStage {
         private readonly OrganicScopeData data;
         internal NodeMobilityHandler(OrganicScopeData data) {
             this.data = data;
         }
-        public void zNDZ(cgjK state, OrganicLayoutState graphData) {
+        public void Apply(cgjK state, OrganicLayoutState graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
             if (data != null) {
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> inertias = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeInertiaDataKey);
@@ -390,14 +390,14 @@ namespace W3 {
     /// </summary>
     internal partial class ForceDirectedLayoutCore : zaldaNia.Layout.ILayoutAlgorithm {
         private readonly System.Collections.Generic.IList<SgU9> graphHandlers;
-        private readonly System.Collections.Generic.IList<QgUc> initializers;
+        private readonly System.Collections.Generic.IList<IOrganicStage> initializers;
         private readonly System.Collections.Generic.IList<INodeForce> forces;
         private readonly AdaptiveHeatController integrationStrategy;
         private readonly MomentumForce movementStrategy;
         private readonly WgKf simulator;
-        private readonly System.Collections.Generic.IList<QgUc> startHandlers;
-        private readonly System.Collections.Generic.IList<QgUc> finishHandlers;
-        private readonly System.Collections.Generic.IList<QgUc> iterationHandlers;
+        private readonly System.Collections.Generic.IList<IOrganicStage> startHandlers;
+        private readonly System.Collections.Generic.IList<IOrganicStage> finishHandlers;
+        private readonly System.Collections.Generic.IList<IOrganicStage> iterationHandlers;
         protected cgjK state;
         private readonly System.Collections.Generic.IList<SgUa> modules;
         private bool secondaryStateOption;
@@ -477,15 +477,15 @@ namespace W3 {
         /// </summary>
         public ForceDirectedLayoutCore(bool addDefaultModule) {
             graphHandlers = new System.Collections.Generic.List<SgU9>();
-            initializers = new System.Collections.Generic.List<QgUc>();
+            initializers = new System.Collections.Generic.List<IOrganicStage>();
             forces = new System.Collections.Generic.List<INodeForce>();
             integrationStrategy = new AdaptiveHeatController();
             movementStrategy = new MomentumForce();
             TerminationCriterion = new ConvergenceMonitor();
             simulator = new WgKf(false);
-            startHandlers = new System.Collections.Generic.List<QgUc>();
-            finishHandlers = new System.Collections.Generic.List<QgUc>();
-            iterationHandlers = new System.Collections.Generic.List<QgUc>();
+            startHandlers = new System.Collections.Generic.List<IOrganicStage>();
+            finishHandlers = new System.Collections.Generic.List<IOrganicStage>();
+            iterationHandlers = new System.Collections.Generic.List<IOrganicStage>();
             modules = new System.Collections.Generic.List<SgUa>();
             if (addDefaultModule) {
                 AddDefaultModule();
@@ -582,17 +582,17 @@ namespace W3 {
         }
         private void RunIterationHandlers() {
             for (int i = 0; i < iterationHandlers.Count; i++) {
-                iterationHandlers[i].zNDZ(state, GraphData);
+                iterationHandlers[i].Apply(state, GraphData);
             }
         }
         private void RunFinishHandlers() {
             for (int i = 0; i < finishHandlers.Count; i++) {
-                finishHandlers[i].zNDZ(state, GraphData);
+                finishHandlers[i].Apply(state, GraphData);
             }
         }
         private void RunStartHandlers() {
             for (int i = 0; i < startHandlers.Count; i++) {
-                startHandlers[i].zNDZ(state, GraphData);
+                startHandlers[i].Apply(state, GraphData);
             }
         }
         protected virtual bool IsFinished() {
@@ -634,7 +634,7 @@ namespace W3 {
         }
         protected void RunInitializers() {
             for (int i = 0; i < initializers.Count; i++) {
-                initializers[i].zNDZ(state, GraphData);
+                initializers[i].Apply(state, GraphData);
             }
         }
         protected void PrepareGraphHandlers(zaldaNia.Layout.Graph.LayoutGraph graph) {
@@ -693,30 +693,30 @@ namespace W3 {
             }
             forces.RemoveAt(index);
         }
-        public void AddStartHandler(QgUc handler) {
+        public void AddStartHandler(IOrganicStage handler) {
             startHandlers.Add(handler);
         }
-        public void RemoveStartHandler(QgUc handler) {
+        public void RemoveStartHandler(IOrganicStage handler) {
             int index = startHandlers.IndexOf(handler);
             if (index < 0) {
                 return;
             }
             startHandlers.RemoveAt(index);
         }
-        public void AddFinishHandler(QgUc handler) {
+        public void AddFinishHandler(IOrganicStage handler) {
             finishHandlers.Add(handler);
         }
-        public void RemoveFinishHandler(QgUc handler) {
+        public void RemoveFinishHandler(IOrganicStage handler) {
             int index = finishHandlers.IndexOf(handler);
             if (index < 0) {
                 return;
             }
             finishHandlers.RemoveAt(index);
         }
-        public void AddIterationHandler(QgUc handler) {
+        public void AddIterationHandler(IOrganicStage handler) {
             iterationHandlers.Add(handler);
         }
-        public void RemoveIterationHandler(QgUc handler) {
+        public void RemoveIterationHandler(IOrganicStage handler) {
             int index = iterationHandlers.IndexOf(handler);
             if (index < 0) {
                 return;
@@ -747,10 +747,10 @@ namespace W3 {
                 terminationCriterion = value;
             }
         }
-        public void AddInitializer(QgUc initializer) {
+        public void AddInitializer(IOrganicStage initializer) {
             initializers.Add(initializer);
         }
-        public void RemoveInitializer(QgUc initializer) {
+        public void RemoveInitializer(IOrganicStage initializer) {
             int index = initializers.IndexOf(initializer);
             if (index < 0) {
                 return;

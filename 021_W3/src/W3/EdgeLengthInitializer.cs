@@ -7,7 +7,7 @@ namespace W3;
 /// Gives each edge with length 0 or 50 the layout's default length, or its own preferred length if
 /// that is positive. Other lengths are left as they are.
 /// </summary>
-internal sealed class EdgeLengthInitializer : QgUc
+internal sealed class EdgeLengthInitializer : IOrganicStage
 {
     private readonly ForceDirectedLayoutCore layout;
 
@@ -16,7 +16,7 @@ internal sealed class EdgeLengthInitializer : QgUc
         this.layout = layout;
     }
 
-    public void zNDZ(cgjK context, OrganicLayoutState state)
+    public void Apply(cgjK context, OrganicLayoutState state)
     {
         IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
         foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)

@@ -8,7 +8,7 @@ namespace W3;
 /// <summary>
 /// Scales all movable nodes toward the center until every node's corners lie inside the ellipse.
 /// </summary>
-internal sealed class EllipseConfinementStage : QgUc
+internal sealed class EllipseConfinementStage : IOrganicStage
 {
     private readonly double centerX;
 
@@ -26,7 +26,7 @@ internal sealed class EllipseConfinementStage : QgUc
         this.radiusY = radiusY;
     }
 
-    public void zNDZ(cgjK context, OrganicLayoutState state)
+    public void Apply(cgjK context, OrganicLayoutState state)
     {
         zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
         LayoutGraphHider layoutGraphHider = new LayoutGraphHider(layoutGraph);

@@ -882,9 +882,9 @@ namespace W3
       }
     }
 
-    internal sealed class yylM : QgUc
+    internal sealed class yylM : IOrganicStage
     {
-      public void zNDZ(cgjK context, OrganicLayoutState state)
+      public void Apply(cgjK context, OrganicLayoutState state)
       {
         foreach (Node node in state.YgUY().Nodes)
         {
@@ -894,10 +894,10 @@ namespace W3
       }
     }
 
-    internal sealed class vylx : QgUc
+    internal sealed class vylx : IOrganicStage
     {
       private readonly SgHB layerer;
-      public void zNDZ(cgjK context, OrganicLayoutState state)
+      public void Apply(cgjK context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
@@ -928,7 +928,7 @@ namespace W3
       }
     }
 
-    internal sealed class Iylo : QgUc
+    internal sealed class Iylo : IOrganicStage
     {
       private double growthFactor;
       private double currentRadius;
@@ -952,7 +952,7 @@ namespace W3
         currentRadius = value;
       }
 
-      public void zNDZ(cgjK context, OrganicLayoutState state)
+      public void Apply(cgjK context, OrganicLayoutState state)
       {
         LayoutGraph graph = state.YgUY();
         YList<Node> circleNodes = layerer.GetNodeOrder();

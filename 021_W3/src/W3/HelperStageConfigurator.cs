@@ -18,7 +18,7 @@ internal sealed class HelperStageConfigurator : GgS4
         layout.AddFinishHandler(new HelperInvoker(helper));
     }
 
-    private sealed class HelperInvoker : QgUc
+    private sealed class HelperInvoker : IOrganicStage
     {
         private readonly GroupNodeForceHandler helper;
 
@@ -27,7 +27,7 @@ internal sealed class HelperStageConfigurator : GgS4
             this.helper = helper;
         }
 
-        public void zNDZ(cgjK context, OrganicLayoutState state)
+        public void Apply(cgjK context, OrganicLayoutState state)
         {
             helper.Cleanup(state);
         }

@@ -404,7 +404,7 @@ internal sealed class ForceApplier {
 	}
 }
 
-internal sealed class BoundsFitStage : QgUc {
+internal sealed class BoundsFitStage : IOrganicStage {
 	private readonly zaldaNia.Geometry.RectD bounds;
 	
 	public BoundsFitStage(zaldaNia.Geometry.RectD a) {
@@ -415,7 +415,7 @@ internal sealed class BoundsFitStage : QgUc {
 	/// Nodes with SyEx() == 1.0 are hidden while fitting, so they are neither measured nor moved,
 	/// and are shown again afterwards.
 	/// </summary>
-	public void zNDZ(cgjK a, OrganicLayoutState b) {
+	public void Apply(cgjK a, OrganicLayoutState b) {
 		zaldaNia.Layout.Graph.LayoutGraph h = b.YgUY();
 		zaldaNia.Layout.Graph.LayoutGraphHider c = new zaldaNia.Layout.Graph.LayoutGraphHider(h);
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> d = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();

@@ -17,7 +17,7 @@ namespace W3
 			layouter.AddFinishHandler(new CleanupStep(handler));
 		}
 
-		private sealed class CleanupStep : QgUc
+		private sealed class CleanupStep : IOrganicStage
 		{
 			private readonly GroupNodeForceHandler handler;
 
@@ -26,7 +26,7 @@ namespace W3
 				this.handler = handler;
 			}
 
-			public void zNDZ(cgjK context, OrganicLayoutState state)
+			public void Apply(cgjK context, OrganicLayoutState state)
 			{
 				handler.Cleanup(state);
 			}

@@ -137,12 +137,12 @@ namespace W3
                 cellForce = new CellForce(this);
             }
 
-            public QgUc GetPlacementStage()
+            public IOrganicStage GetPlacementStage()
             {
                 return placementStage;
             }
 
-            public QgUc GetSetupStage()
+            public IOrganicStage GetSetupStage()
             {
                 return setupStage;
             }
@@ -275,7 +275,7 @@ namespace W3
                 return true;
             }
 
-            internal sealed class GridPlacementStage : QgUc
+            internal sealed class GridPlacementStage : IOrganicStage
             {
                 private readonly GridSupport support;
                 private void BreakCycles(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, bool> isRigidNode)
@@ -532,7 +532,7 @@ namespace W3
                     weights[e2] = 1;
                 }
 
-                public void zNDZ(cgjK context, OrganicLayoutState data)
+                public void Apply(cgjK context, OrganicLayoutState data)
                 {
                     if (support.grid == null)
                     {
@@ -675,7 +675,7 @@ namespace W3
                 }
             }
 
-            internal sealed class GridSetupStage : QgUc, SgU9
+            internal sealed class GridSetupStage : IOrganicStage, SgU9
             {
                 private zaldaNia.Layout.Graph.Node[] rowLineNodes;
                 private zaldaNia.Layout.Graph.Node[] columnLineNodes;
@@ -826,7 +826,7 @@ namespace W3
                     }
                 }
 
-                public void zNDZ(cgjK context, OrganicLayoutState data)
+                public void Apply(cgjK context, OrganicLayoutState data)
                 {
                     if (support.grid == null)
                     {
@@ -1525,8 +1525,8 @@ namespace W3
             internal zaldaNia.Layout.Graph.LayoutGraphGrouping grouping;
             private YList<zaldaNia.Layout.Graph.Node> nodes;
 
-            private readonly QgUc groupSizeStage;
-            private readonly QgUc groupSetupStage;
+            private readonly IOrganicStage groupSizeStage;
+            private readonly IOrganicStage groupSetupStage;
             private readonly INodeForce childAttractionForce;
             private readonly ParentAttractionForce parentAttractionForce;
 
@@ -1538,12 +1538,12 @@ namespace W3
                 parentAttractionForce = new ParentAttractionForce();
             }
 
-            public QgUc GetGroupSizeStage()
+            public IOrganicStage GetGroupSizeStage()
             {
                 return groupSizeStage;
             }
 
-            public QgUc GetGroupSetupStage()
+            public IOrganicStage GetGroupSetupStage()
             {
                 return groupSetupStage;
             }
@@ -1558,12 +1558,12 @@ namespace W3
                 return parentAttractionForce;
             }
 
-            public QgUc GetCleanupStage()
+            public IOrganicStage GetCleanupStage()
             {
                 return new GroupCleanupStage(this);
             }
 
-            private sealed class GroupCleanupStage : QgUc
+            private sealed class GroupCleanupStage : IOrganicStage
             {
                 private readonly GroupSupport support;
 
@@ -1572,7 +1572,7 @@ namespace W3
                     support = groupSupport;
                 }
 
-                public void zNDZ(cgjK context, OrganicLayoutState data)
+                public void Apply(cgjK context, OrganicLayoutState data)
                 {
                     // Clearing the grouping switches off the child attraction force and the size
                     // stage until the next setup.
@@ -1654,11 +1654,11 @@ namespace W3
                 }
             }
 
-            internal sealed class GroupSizeStage : QgUc
+            internal sealed class GroupSizeStage : IOrganicStage
             {
                 private readonly GroupSupport support;
 
-                public void zNDZ(cgjK context, OrganicLayoutState data)
+                public void Apply(cgjK context, OrganicLayoutState data)
                 {
                     var grouping = support.grouping;
                     if (grouping != null)
@@ -1710,11 +1710,11 @@ namespace W3
                 }
             }
 
-            internal sealed class GroupSetupStage : QgUc
+            internal sealed class GroupSetupStage : IOrganicStage
             {
                 private readonly GroupSupport support;
 
-                public void zNDZ(cgjK context, OrganicLayoutState data)
+                public void Apply(cgjK context, OrganicLayoutState data)
                 {
                     // State from any previous run is cleared first. When the graph has no
                     // grouping, the other group stages and forces then see null and do nothing.

@@ -113,7 +113,7 @@ namespace zaldaNia.Layout.Organic
 
         internal sealed class RectangularConstraint : ShapeConstraint
         {
-            private readonly QgUc cage;
+            private readonly IOrganicStage cage;
 
             private readonly double x;
 
@@ -161,9 +161,9 @@ namespace zaldaNia.Layout.Organic
 
         internal sealed class CircularConstraint : ShapeConstraint
         {
-            private readonly QgUc boundsCage;
+            private readonly IOrganicStage boundsCage;
 
-            private readonly QgUc circleCage;
+            private readonly IOrganicStage circleCage;
 
             private readonly double centerX;
 
@@ -209,9 +209,9 @@ namespace zaldaNia.Layout.Organic
 
         internal sealed class EllipticalConstraint : ShapeConstraint
         {
-            private readonly QgUc boundsCage;
+            private readonly IOrganicStage boundsCage;
 
-            private readonly QgUc ellipseCage;
+            private readonly IOrganicStage ellipseCage;
 
             private readonly double x;
 

@@ -12,8 +12,8 @@ namespace W3
   using zaldaNia.Layout.Circular;
   using zaldaNia.Layout.Organic;
 
-  internal partial interface QgUc
+  internal partial interface IOrganicStage
   {
-    void zNDZ(cgjK context, OrganicLayoutState state);
+    void Apply(cgjK context, OrganicLayoutState state);
   }
 }
