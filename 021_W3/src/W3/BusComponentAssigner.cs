@@ -11,7 +11,7 @@ namespace W3
 	/// <summary>
 	/// Helper class that handles assigning the graph components to the computed bus objects.
 	/// </summary>
-	internal sealed class BusComponentAssigner : B2x6
+	internal sealed class BusComponentAssigner : IEdgeChangeListener
 	{
 		// maps edges to the bundle they belong to
 		private IMapper<Edge, PathSegment> edgeToBus;

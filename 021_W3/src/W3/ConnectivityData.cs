@@ -9,7 +9,7 @@ namespace W3
     /// Utility class that holds a mapping for edges and nodes so that
     /// the correspondent tail and head spanning tree edges can be determined.
     /// </summary>
-    internal class SpanningTreeData : B2x6
+    internal class SpanningTreeData : IEdgeChangeListener
     {
         protected IMapper<Node, NodeEdges> nodeEdges;
         protected IMapper<Edge, int> edgeDirections;

@@ -10,7 +10,7 @@ namespace W3 {
     /// Supplies crossing and bend costs per edge, taken from the graph's data keys and scaled to a
     /// small whole-number range.
     /// </summary>
-    sealed class EdgeCrossingBendCosts: B2x6 {
+    sealed class EdgeCrossingBendCosts: IEdgeChangeListener {
 
         IMapper<Edge, EdgeCost> costs;
         EdgeCost defaultCost;

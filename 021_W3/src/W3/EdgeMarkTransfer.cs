@@ -3,7 +3,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal sealed class EdgeMarkTransfer : B2x6
+	internal sealed class EdgeMarkTransfer : IEdgeChangeListener
 	{
 		private readonly IMapper<Edge, bool> firstMarks;
 

@@ -277,7 +277,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             originalEdges[planarInformation.GetReverse(item)] = true;
         }
 
-        B2x6 component = new EdgeMarkTransfer(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
+        IEdgeChangeListener component = new EdgeMarkTransfer(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
         planarInformation.AddListener(component);
         Node endNode = solver.TNSd();
         Node startNode = solver.rNiz();

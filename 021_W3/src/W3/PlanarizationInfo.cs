@@ -19,7 +19,7 @@ namespace W3
       private readonly YList<Edge> splitEdges;
       private IMapper<Edge, ListCell<Edge>> splitEdgeCells;
       private readonly IMapper<Node, NodeInfo> nodeInfos;
-      private readonly List<B2x6> listeners;
+      private readonly List<IEdgeChangeListener> listeners;
       private EdgeCrossingBendCosts weightProvider;
 
       public PlanarizationInfo(LayoutGraph graph):base(graph)
@@ -28,7 +28,7 @@ namespace W3
         this.edgePaths = graph.CreateEdgeDataMap<YList<Edge>>();
         this.segmentToEdge = graph.CreateEdgeDataMap<Edge>();
         this.splitEdgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, ListCell<Edge>>();
-        this.listeners = new List<B2x6>();
+        this.listeners = new List<IEdgeChangeListener>();
         this.splitEdges = new YList<Edge>();
         // Every edge present at construction counts as original, so only those edges can later be
         // reinserted or restored from their segment chains.
@@ -769,12 +769,12 @@ namespace W3
         return merged;
       }
 
-      public void AddListener(B2x6 listener) => this.listeners.Add(listener);
+      public void AddListener(IEdgeChangeListener listener) => this.listeners.Add(listener);
 
       /// <summary>
       /// Removes only the first occurrence. A listener added twice stays registered once.
       /// </summary>
-      public void RemoveListener(B2x6 listener)
+      public void RemoveListener(IEdgeChangeListener listener)
       {
         int index = this.listeners.IndexOf(listener);
         if (index < 0)

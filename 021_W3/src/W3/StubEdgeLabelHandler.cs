@@ -10,7 +10,7 @@ namespace W3
 	/// <summary>
 	/// Handles the labels of edges that are split into stubs during orthogonal routing.
 	/// Each label is represented by a node that sits on one of the stubs. </summary>
-	internal class StubEdgeLabelHandler : B2x6
+	internal class StubEdgeLabelHandler : IEdgeChangeListener
 	{
 		private static bool IsAtMarkedNode(Edge edge, IMapper<Node, SymmetrySyncStep.ContourEdges> markedNodes)
 		{

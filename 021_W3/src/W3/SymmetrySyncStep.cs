@@ -36,7 +36,7 @@ namespace W3
         /// </summary>
         protected static readonly SizeD DummyNodeSize = new SizeD(2.0, 2.0);
 
-        private readonly List<B2x6> listeners;
+        private readonly List<IEdgeChangeListener> listeners;
 
         public IMapper<Edge, bool> CreatedEdgeMap { get; private set; }
 
@@ -196,10 +196,10 @@ namespace W3
             edgeTraces = null;
             CreatedEdgeMap = null;
             contourEdgesMap = null;
-            listeners = new List<B2x6>();
+            listeners = new List<IEdgeChangeListener>();
         }
 
-        public void AddListener(B2x6 synchronizationStepListener)
+        public void AddListener(IEdgeChangeListener synchronizationStepListener)
         {
             listeners.Add(synchronizationStepListener);
         }
@@ -208,7 +208,7 @@ namespace W3
         /// Only the first matching registration is removed, so a listener added twice stays
         /// registered once.
         /// </summary>
-        public void RemoveListener(B2x6 synchronizationStepListener)
+        public void RemoveListener(IEdgeChangeListener synchronizationStepListener)
         {
             int num = listeners.IndexOf(synchronizationStepListener);
             if (num >= 0)

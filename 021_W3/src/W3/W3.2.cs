@@ -8,7 +8,7 @@ namespace W3
 	using zaldaNia.Utils;
 	using System.Linq;
 
-	internal sealed class E2D6 : B2x6 
+	internal sealed class E2D6 : IEdgeChangeListener 
 	{
 		private readonly IMapper<Edge, bool> primaryFlags;
 		private readonly IMapper<Edge, bool> endMarks;

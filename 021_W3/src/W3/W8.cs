@@ -24,8 +24,8 @@ namespace W3
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<zaldaNia.Geometry.InsetsD>> edgePadding;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<zaldaNia.Geometry.InsetsD>> edgeMargins;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> edgeGroups;
-        private B2x6 paddingListener;
-        private B2x6 marginListener;
+        private IEdgeChangeListener paddingListener;
+        private IEdgeChangeListener marginListener;
         private BusComponentAssigner listener;
 
         private PlanarizationInfo router;
@@ -317,7 +317,7 @@ namespace W3
         /// Copies an edge's map value to the pieces when it is split, and takes the first source's
         /// value when edges are merged.
         /// </summary>
-        internal sealed class DataMapListener<T> : B2x6
+        internal sealed class DataMapListener<T> : IEdgeChangeListener
         {
             public void ANik(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Edge[] targets)
             {
@@ -349,7 +349,7 @@ namespace W3
             internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, T> map;
         }
 
-        internal sealed class GroupNodeMapListener : B2x6
+        internal sealed class GroupNodeMapListener : IEdgeChangeListener
         {
             public void ANik(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Edge[] targets)
             {

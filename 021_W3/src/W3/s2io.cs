@@ -404,7 +404,7 @@ namespace W3
 			}
 		}
 		private static readonly ValueDataKey<zaldaNia.Layout.OrientationStage> OrientationKey = zaldaNia.Layout.OrientationStage.OrientationStageKey;
-		private sealed class DescriptorTransfer : B2x6
+		private sealed class DescriptorTransfer : IEdgeChangeListener
 		{
 			private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> descriptors;
 			internal DescriptorTransfer(zaldaNia.Layout.Graph.Edge[] unused, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> map) : this(map)

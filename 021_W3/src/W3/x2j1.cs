@@ -136,7 +136,7 @@ namespace W3
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> bendFlags = p2jz.CreateEdgeDataMap<bool>();
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights = p2jz.CreateEdgeDataMap<int>();
             PlanarizationInfo network = (PlanarizationInfo)(object)this.D2wd.GetPlanarInformation();
-            B2x6 listener = new E2D6(network, priorityEdges, ignoredEdges, bendFlags, edgeWeights);
+            IEdgeChangeListener listener = new E2D6(network, priorityEdges, ignoredEdges, bendFlags, edgeWeights);
             network.AddListener(listener);
             AssignEdgeShapes(bendFlags);
             AssignEdgeWeights(edgeWeights);

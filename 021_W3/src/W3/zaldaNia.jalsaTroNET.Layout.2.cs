@@ -11,7 +11,7 @@ namespace W3
 	/// step with edge splits, merges and face changes. Every lookup throws until ComputeDualGraph
 	/// has run.
 	/// </summary>
-	internal class DualGraph:PlanarEmbedding, B2x6
+	internal class DualGraph:PlanarEmbedding, IEdgeChangeListener
 	{
 		private readonly zaldaNia.Layout.Graph.LayoutGraph originalGraph;
 		private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Edge> originalEdges;

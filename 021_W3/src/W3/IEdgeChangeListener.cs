@@ -6,7 +6,7 @@ namespace W3
     /// <summary>
     /// Both sides of the first two methods are edge arrays; they differ only in parameter order.
     /// </summary>
-    internal interface B2x6
+    internal interface IEdgeChangeListener
     {
         void ANik(Edge edge, Edge[] edges);
 
