@@ -15,7 +15,7 @@ namespace W3
 	/// to the current structure. The resulting list
 	/// of nodes is an order according to this incremental construction.
 	/// </summary>
-	internal sealed class EarDecomposition : DXG1
+	internal sealed class EarDecomposition : INodeSequencer
 	{
 		public IEnumerable<Node> SNwV(LayoutGraph graph)
 		{

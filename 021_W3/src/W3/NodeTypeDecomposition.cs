@@ -5,9 +5,9 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal sealed class NodeTypeDecomposition : DXG1
+	internal sealed class NodeTypeDecomposition : INodeSequencer
 	{
-		private readonly DXG1 innerDecomposition;
+		private readonly INodeSequencer innerDecomposition;
 
 
 		public IEnumerable<Node> SNwV(LayoutGraph graph)

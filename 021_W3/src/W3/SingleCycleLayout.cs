@@ -43,7 +43,7 @@ namespace W3
 
 		internal bool useClustering;
 
-		internal DXG1 nodeSequencer;
+		internal INodeSequencer nodeSequencer;
 
 		internal IEnumerable<Node> predefinedNodeOrder;
 
@@ -202,7 +202,7 @@ namespace W3
 		}
 
 		[NotNull]
-		private DXG1 CreateNodeSequencer()
+		private INodeSequencer CreateNodeSequencer()
 		{
 			if (HasNodeComparison())
 			{
@@ -342,7 +342,7 @@ namespace W3
 			}
 		}
 
-		internal void ApplyPartitionLayout(DXG1 a, double b)
+		internal void ApplyPartitionLayout(INodeSequencer a, double b)
 		{
 			QX83 partitionLayout;
 			// Cluster ids from the clustering sequencer are passed on; any other sequencer puts
@@ -490,7 +490,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class SketchNodeSequencer : DXG1
+		internal sealed class SketchNodeSequencer : INodeSequencer
 		{
 			private PointD center;
 
@@ -534,7 +534,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class ComparisonNodeSequencer : DXG1
+		internal sealed class ComparisonNodeSequencer : INodeSequencer
 		{
 			private readonly Comparison<Node> comparison;
 
@@ -551,7 +551,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class ClusterNodeSequencer : DXG1
+		internal sealed class ClusterNodeSequencer : INodeSequencer
 		{
 			private readonly KMeansDistanceMetric distanceMetric;
 
@@ -669,7 +669,7 @@ namespace W3
 			}
 		}
 
-		private sealed class FixedNodeSequencer : DXG1
+		private sealed class FixedNodeSequencer : INodeSequencer
 		{
 			private readonly IEnumerable<Node> nodes;
 

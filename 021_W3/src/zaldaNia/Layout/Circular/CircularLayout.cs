@@ -1143,7 +1143,7 @@ namespace zaldaNia.Layout.Circular
             }
 
             ComponentGraph pGraphSupport = new ComponentGraph(this.currentGraph);
-            IMapper<Node, DXG1> node2BundleInfo = considerBusses ? zaldaNia.Utils.Mappers.CreateMapper<Node, DXG1>() : null;
+            IMapper<Node, INodeSequencer> node2BundleInfo = considerBusses ? zaldaNia.Utils.Mappers.CreateMapper<Node, INodeSequencer>() : null;
 
             pGraphSupport.Create(PartitioningPolicy);
 

@@ -6,7 +6,7 @@ namespace W3
     /// <summary>
     /// Both the graph argument and the returned node sequence are annotated as not null.
     /// </summary>
-    internal interface DXG1
+    internal interface INodeSequencer
     {        
         [zaldaNia.Annotations.NotNull]
         IEnumerable<Node> SNwV([zaldaNia.Annotations.NotNull] LayoutGraph graph);
