@@ -16,7 +16,7 @@ namespace W3
     private readonly object assigner;
     private readonly System.Func<LayoutGraph, IMapper<Node, int>, YList<Edge>, int> assign;
 
-    public A7w3([NotNull] d7OK layerAssigner)
+    public A7w3([NotNull] IGraphLayerAssigner layerAssigner)
     {
       assigner = layerAssigner;
       assign = layerAssigner.DNjb;

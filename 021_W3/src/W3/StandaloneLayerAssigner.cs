@@ -12,7 +12,7 @@ namespace W3
     /// Wraps an ILayerAssigner so it can be run outside a full layout, writing layer indices into a
     /// mapper and optionally reversing backward edges.
     /// </summary>
-    internal sealed class StandaloneLayerAssigner : d7OK
+    internal sealed class StandaloneLayerAssigner : IGraphLayerAssigner
     {
         private ILayerAssigner assigner;
 
@@ -77,7 +77,7 @@ namespace W3
             return layoutContext.Layers.Count;
         }
 
-        int d7OK.DNjb(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse)
+        int IGraphLayerAssigner.DNjb(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse)
         {
             return d7Sc(layoutGraph, layerIndexDP, edgesToReverse, reverseEdges: true);
         }

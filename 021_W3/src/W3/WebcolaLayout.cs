@@ -697,9 +697,9 @@ namespace W3 {
     } 
 
     internal sealed class LayeringLayerAssigner : zaldaNia.Layout.Hierarchical.ILayerAssigner { 
-        private d7OK layerer; 
+        private IGraphLayerAssigner layerer; 
 
-        public LayeringLayerAssigner(d7OK layerer) { 
+        public LayeringLayerAssigner(IGraphLayerAssigner layerer) { 
             if (layerer == null) { 
                 throw new ArgumentException();
             } 
@@ -726,7 +726,7 @@ namespace W3 {
             graph.DisposeDataMap<int>(layerIds);
         } 
 
-        public d7OK Layerer { 
+        public IGraphLayerAssigner Layerer { 
             get { 
                 return layerer; 
             } 

@@ -11,12 +11,12 @@ namespace zaldaNia.Layout.Hierarchical
     /// Assigns layers by undirected breadth-first search, then reverses edges that point to a lower
     /// layer.
     /// </summary>
-    public class BfsLayerAssigner : W3.d7OK, ILayerAssigner
+    public class BfsLayerAssigner : W3.IGraphLayerAssigner, ILayerAssigner
     {
         [NotNull]
         public static readonly NodeDataKey<bool> CoreNodesDataKey = W3.bXdP.pXWT;
 
-        int W3.d7OK.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) => AssignLayerIds(graph, layerID, reversedEdges);
+        int W3.IGraphLayerAssigner.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) => AssignLayerIds(graph, layerID, reversedEdges);
 
         internal int AssignLayerIds(LayoutGraph graph, IMapper<Node, int> layerIds, YList<Edge> reversedEdges)
         {

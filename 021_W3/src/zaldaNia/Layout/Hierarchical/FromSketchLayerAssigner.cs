@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Hierarchical
 	/// Edges that run from a higher layer to a lower layer are reversed.
 	/// </para>
 	/// </remarks>
-	public class FromSketchLayerAssigner : d7OK, ILayerAssigner
+	public class FromSketchLayerAssigner : IGraphLayerAssigner, ILayerAssigner
 	{
 		/// <summary>
 		/// Gets or sets a scaling factor that scales the height of the nodes.
@@ -125,7 +125,7 @@ namespace zaldaNia.Layout.Hierarchical
 		double nodeScalingFactor = 1.0d;
 		double maximumNodeSize = Double.MaxValue;
 
-		int d7OK.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) {
+		int IGraphLayerAssigner.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) {
 			return AssignLayerIds(graph, layerID, reversedEdges);
 		}
 

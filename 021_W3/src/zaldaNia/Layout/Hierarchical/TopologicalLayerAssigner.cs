@@ -6,7 +6,7 @@ using W3;
 
 namespace zaldaNia.Layout.Hierarchical
 {
-	public class TopologicalLayerAssigner : W3.d7OK, ILayerAssigner
+	public class TopologicalLayerAssigner : W3.IGraphLayerAssigner, ILayerAssigner
 	{
 		internal LayerRerankingPolicy i7Ig;
 
@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Hierarchical
 			return maxLayerIndex;
 		}
 
-		int W3.d7OK.DNjb(LayoutGraph graph, IMapper<Node,int> layerID, YList<Edge>
+		int W3.IGraphLayerAssigner.DNjb(LayoutGraph graph, IMapper<Node,int> layerID, YList<Edge>
 			reversedEdges)
 		{
 			return this.x70C(graph, layerID, reversedEdges);

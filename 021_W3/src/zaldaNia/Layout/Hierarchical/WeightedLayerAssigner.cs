@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Hierarchical
   ///   WeightedLayerAssigner is an algorithm for the layer assignment problem where the weight of each edge &lt;u,v&gt;
   ///   indicates the preferred distance between nodes u and v.
   /// </summary>
-  public class WeightedLayerAssigner : d7OK, ILayerAssigner
+  public class WeightedLayerAssigner : IGraphLayerAssigner, ILayerAssigner
   {
     /// <summary>
     /// The default is TimeSpan.MaxValue, and the setter rejects negative values.
@@ -62,7 +62,7 @@ namespace zaldaNia.Layout.Hierarchical
     }
 
     /// <inheritdoc/>
-    int d7OK.DNjb([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> layerID, [NotNull] YList<Edge> reversedEdges)
+    int IGraphLayerAssigner.DNjb([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> layerID, [NotNull] YList<Edge> reversedEdges)
     {
       if (weightKey != null)
       {

@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.Hierarchical;
 
-  internal partial interface d7OK
+  internal partial interface IGraphLayerAssigner
   {
     int DNjb(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse);
   }
