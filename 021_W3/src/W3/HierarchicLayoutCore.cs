@@ -308,7 +308,7 @@ namespace W3
     }
   }
 
-  internal sealed class SimpleMinCostFlowSolver : q2HH
+  internal sealed class SimpleMinCostFlowSolver : IMinCostFlowSolver
   {
     public int XNSc(LayoutGraph graph, Node source, Node sink, IMapper<Edge, int>  costs, IMapper<Edge, int> flow, int supply,  List<SharedCapacityEdges> groups, List<List<SharedCapacityEdges>> groupCycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap)
     {
@@ -360,7 +360,7 @@ namespace W3
     }
   }
 
-  internal sealed class PotentialMinCostFlowSolver : q2HH
+  internal sealed class PotentialMinCostFlowSolver : IMinCostFlowSolver
   {
     private LayoutGraph graph;
     private int[] capacities;

@@ -1,6 +1,6 @@
 namespace W3
 {
-	internal class I2U7 : q2HH
+	internal class I2U7 : IMinCostFlowSolver
 	{
 		protected SharedCapacityEdges[] edgeGroups;
 		private zaldaNia.Layout.Graph.LayoutGraph graph;

@@ -33,7 +33,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     /// <summary>
     /// The solver used for the min-cost flow problem.
     /// </summary>
-    protected q2HH T2an;
+    protected IMinCostFlowSolver T2an;
 
     /// <summary>
     /// The time the computation started.
@@ -149,7 +149,7 @@ internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
     /// The solver used for the min-cost flow problem.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
-    public void v2aM(q2HH solver)
+    public void v2aM(IMinCostFlowSolver solver)
     {
         T2an = solver;
     }

@@ -13,7 +13,7 @@ namespace W3
 		protected short z2SH;
 		protected short r2Sv = 1;
 		protected short o2Sn = 1;
-		protected q2HH N2SK;
+		protected IMinCostFlowSolver N2SK;
 		private bool postProcessing = true;
 		private bool optionFlag;
 		private bool compactionFlag;
@@ -189,12 +189,12 @@ namespace W3
 			iterationLimit = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public q2HH d2SA()
+		public IMinCostFlowSolver d2SA()
 		{
 			return N2SK;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void M2SE(q2HH value)
+		public void M2SE(IMinCostFlowSolver value)
 		{
 			N2SK = value;
 		}

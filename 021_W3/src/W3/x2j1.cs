@@ -15,7 +15,7 @@ namespace W3
         private int result;
         internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> K2wA;
         internal static readonly zaldaNia.Layout.Graph.EdgeDataKey<bool> H2j4 = bXdP.BXgC;
-        protected q2HH J2wE;
+        protected IMinCostFlowSolver J2wE;
         private long timeLimit;
         private bool option;
 
@@ -115,12 +115,12 @@ namespace W3
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public q2HH J2j6()
+        public IMinCostFlowSolver J2j6()
         {
             return J2wE;
         }
         [System.Runtime.CompilerServices.SpecialName]
-        public void w2jB(q2HH a)
+        public void w2jB(IMinCostFlowSolver a)
         {
             J2wE = a;
         }

@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal partial interface q2HH
+  internal partial interface IMinCostFlowSolver
   {
     int XNSc(LayoutGraph graph, Node source, Node sink, IMapper<Edge, int>  costs, IMapper<Edge, int> flow, int supply,  List<SharedCapacityEdges> groups, List<List<SharedCapacityEdges>> groupCycles, IMapper<Edge, Edge> predecessorMap, IMapper<Edge, Edge> successorMap);
   }
