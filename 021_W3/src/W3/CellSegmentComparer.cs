@@ -634,7 +634,7 @@ namespace W3
         RemoveCycles(graph, weights);
       }
 
-      aNm queue = new NodeBucketQueue(graph);
+      INodeIntPriorityQueue queue = new NodeBucketQueue(graph);
       int nextPriority = 1;
 
       //store for each node its number of incoming edges

@@ -448,7 +448,7 @@ namespace W3
                 }
             }
             hider.UnhideAll();
-            aNm queue = new NodeBucketQueue(constraintGraph);
+            INodeIntPriorityQueue queue = new NodeBucketQueue(constraintGraph);
             foreach (var isolated in isolatedNodes)
             {
                 var members = originalNodes[isolated];

@@ -371,7 +371,7 @@ namespace W3
     private SharedCapacityEdges[] edgeGroups;
     private int edgeCount;
     private int nodeCount;
-    private aNm queue;
+    private INodeIntPriorityQueue queue;
     private List<Node> settledNodes;
     private List<List<SharedCapacityEdges>> groupCycles;
     private Edge[] successors;

@@ -7,7 +7,7 @@ namespace W3
 	/// Bucket queue in which each bucket holds the nodes of one integer priority, and buckets are
 	/// kept in ascending priority without gaps.
 	/// </summary>
-	internal sealed class NodeBucketQueue : aNm
+	internal sealed class NodeBucketQueue : INodeIntPriorityQueue
 	{
 		/// <summary>
 		/// Per node, its cell in its bucket and its bucket's cell in the bucket list, so moving or

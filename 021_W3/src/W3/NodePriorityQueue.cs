@@ -9,7 +9,7 @@ namespace W3
 	/// Priority queue for nodes.
 	/// Nodes are ordered by the given values, ties are broken using the node index.
 	/// </summary>
-	internal sealed class NodePriorityQueue : aNm
+	internal sealed class NodePriorityQueue : INodeIntPriorityQueue
 	{
 		/// <summary>
 		/// Drives the queue's comparer, so a node's priority must not change while the node is

@@ -327,7 +327,7 @@ namespace W3 {
             // The order graph must be acyclic before the topological pass below. Otherwise nodes
             // on a cycle would never reach in-degree zero and would keep order 0.
             RemoveCycles(orderGraph, nodes, half);
-            aNm queue = new NodeBucketQueue(orderGraph);
+            INodeIntPriorityQueue queue = new NodeBucketQueue(orderGraph);
             int nextPriority = 1;
             int[] inDegrees = new int[orderGraph.Nodes.Count];
             int[] order = new int[orderGraph.Nodes.Count];

@@ -149,7 +149,7 @@ namespace W3
     /// removing it allocates nothing. Entries are indexed by node.Index, which must stay below the
     /// graph's node count at construction.
     /// </summary>
-    class BucketNodePriorityQueue : aNm
+    class BucketNodePriorityQueue : INodeIntPriorityQueue
     {
         /// <summary>
         /// When ownsPriorities is true, the map was created here and Dispose returns it to the

@@ -51,7 +51,7 @@ namespace W3
         }
         private readonly WX9b.Statistics statistics;
         private bool checkOptimality;
-        private aNm heap;
+        private INodeIntPriorityQueue heap;
         private bool createHeap;
         public WX9b()
         {
@@ -67,7 +67,7 @@ namespace W3
         {
             checkOptimality = value;
         }
-        public void gX9I(aNm value)
+        public void gX9I(INodeIntPriorityQueue value)
         {
             createHeap = false;
             heap = value;

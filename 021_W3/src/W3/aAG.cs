@@ -4,7 +4,7 @@ namespace W3
 {
   using zaldaNia.Layout.Graph;
 
-  internal sealed class aAG : aNm
+  internal sealed class aAG : INodeIntPriorityQueue
   {
     private readonly NodePriorityQueue queue;
 

@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using System.Linq;
 
-  internal partial interface aNm
+  internal partial interface INodeIntPriorityQueue
   {
     void Clear();
     void Add(Node node, int priority);
