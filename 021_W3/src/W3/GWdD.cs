@@ -11,7 +11,7 @@ namespace W3
   /// joint node between two parts, all centered on one vertical line and the minimum node distance
   /// apart.
   /// </summary>
-  internal sealed class GWdD : oWWk
+  internal sealed class GWdD : ISeriesParallelPlacer
   {
     public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext context)
     {
@@ -77,7 +77,7 @@ namespace W3
   /// Lays out a parallel component: its branches stand side by side, left to right in their order,
   /// their tops on one line and the minimum node distance apart.
   /// </summary>
-  internal sealed class kWdP : oWWk
+  internal sealed class kWdP : ISeriesParallelPlacer
   {
     public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext context)
     {

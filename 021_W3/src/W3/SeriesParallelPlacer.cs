@@ -9,11 +9,11 @@ using static zaldaNia.Layout.SeriesParallel.SeriesParallelLayout;
 
 namespace W3
 {
-    internal abstract class SeriesParallelPlacer : oWWk
+    internal abstract class SeriesParallelPlacer : ISeriesParallelPlacer
     {
         public abstract SeriesParallelShape CreateShape(Node node, SeriesParallelLayoutContext context);
 
-        SeriesParallelShape oWWk.HNG5(Node node, SeriesParallelLayoutContext context) => CreateShape(node, context);
+        SeriesParallelShape ISeriesParallelPlacer.HNG5(Node node, SeriesParallelLayoutContext context) => CreateShape(node, context);
 
         /// <summary>
         /// Assigns ports for every edge of the node, sorting in-edges by the connectors of the

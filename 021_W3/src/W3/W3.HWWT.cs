@@ -8,15 +8,15 @@ namespace W3;
 /// Wraps another bounds provider and grows the result so that the group node encloses it with
 /// padding and insets.
 /// </summary>
-internal sealed class HWWT : oWWk
+internal sealed class HWWT : ISeriesParallelPlacer
 {
 	private static readonly InsetsD DefaultGroupPadding = new InsetsD(15.0, 15.0, 15.0, 15.0);
 
-	private readonly oWWk innerProvider;
+	private readonly ISeriesParallelPlacer innerProvider;
 
 	private readonly Node groupNode;
 
-	public HWWT(oWWk inner, Node node)
+	public HWWT(ISeriesParallelPlacer inner, Node node)
 	{
 		innerProvider = inner;
 		groupNode = node;

@@ -92,7 +92,7 @@ namespace W3
     internal Edge zWdk(Edge edge) => edge;
 
     /// <summary>The layouter of a decomposition node; no decomposition node stands for a group.</summary>
-    internal oWWk dWdB(oWWk layouter, Node node) => layouter;
+    internal ISeriesParallelPlacer dWdB(ISeriesParallelPlacer layouter, Node node) => layouter;
 
     /// <summary>Sizes each group node to enclose its children, inner groups first.</summary>
     internal void HWdz(LayoutGraph graph, SeriesParallelLayoutContext context)

@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.SeriesParallel
         [NotNull]
         public static readonly NodeDataKey<ISeriesParallelLayoutPortAssigner> PortAssignerDataKey = W3.bXdP.bXXd;
 
-        private IMapper<Node, W3.oWWk> nodeLayouters;
+        private IMapper<Node, W3.ISeriesParallelPlacer> nodeLayouters;
 
         // default port assigner (used if no port assigner is assigned at the node)
         private ISeriesParallelLayoutPortAssigner defaultPortAssigner;
@@ -356,7 +356,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             graph.Context.AddData(W3.uUh.tnX, graphContext);
 
-            nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.oWWk>();
+            nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.ISeriesParallelPlacer>();
 
             // The caller's out-edge comparison is saved here because sketch mode replaces it under
             // the same key. The finally block puts it back.
@@ -746,7 +746,7 @@ namespace zaldaNia.Layout.SeriesParallel
             // The abort controller is checked once per decomposition node, so a long layout can be
             // stopped between nodes.
             abortController.Check();
-            W3.oWWk layouter = GetNodeLayouter(node, context.GetDecomposition());
+            W3.ISeriesParallelPlacer layouter = GetNodeLayouter(node, context.GetDecomposition());
             return layouter.HNG5(node, context);
         }
 
@@ -754,21 +754,21 @@ namespace zaldaNia.Layout.SeriesParallel
         /// The layouter is created once per decomposition node and cached in nodeLayouters. That
         /// mapper exists only during ApplyLayoutCore and is set to null in its finally block.
         /// </summary>
-        private W3.oWWk GetNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer GetNodeLayouter(Node node, W3.lWdJ reducer)
         {
-            W3.oWWk cached = nodeLayouters[node];
+            W3.ISeriesParallelPlacer cached = nodeLayouters[node];
             if (cached != null)
             {
                 return cached;
             }
-            W3.oWWk created = CreateNodeLayouter(node, reducer);
+            W3.ISeriesParallelPlacer created = CreateNodeLayouter(node, reducer);
             nodeLayouters[node] = created;
             return created;
         }
 
-        private W3.oWWk CreateNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer CreateNodeLayouter(Node node, W3.lWdJ reducer)
         {
-            W3.oWWk layouter;
+            W3.ISeriesParallelPlacer layouter;
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
             // The kind of layouter depends on the node's configuration. Any value other than the
             // two tested here falls back to the last kind.

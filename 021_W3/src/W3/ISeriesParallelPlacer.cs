@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.SeriesParallel;
 
-  internal partial interface oWWk
+  internal partial interface ISeriesParallelPlacer
   {
     SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction);
   }
