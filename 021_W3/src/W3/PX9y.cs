@@ -21,7 +21,7 @@ namespace W3
         private int phase;
         private int maxLabel;
         private int infiniteCapacity;
-        private vNX queue;
+        private IBucketQueue queue;
         private bool createQueue;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> sinkUnreachable;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> stack;
@@ -81,7 +81,7 @@ namespace W3
         {
             globalRelabelFactor = value;
         }
-        internal void eX9N(vNX value)
+        internal void eX9N(IBucketQueue value)
         {
             createQueue = false;
             queue = value;

@@ -669,7 +669,7 @@ namespace W3
 	/// Nodes are kept in buckets for priorities 0..maximumPriority, and the highest non-empty
 	/// bucket is served first. highestBucket only marks an upper bound and is lowered lazily.
 	/// </summary>
-	internal sealed class BucketQueue:vNX
+	internal sealed class BucketQueue:IBucketQueue
 	{
 		private readonly int maxPriority ;
 		private int highestBucket ;

@@ -11,7 +11,7 @@ namespace W3
   using System.Collections.Generic;
   using System.Collections;
 
-  internal partial interface vNX
+  internal partial interface IBucketQueue
   {
     Node INrO( );
     void dNrV( Node node , int priority );
