@@ -403,7 +403,7 @@ namespace W3 {
         private bool secondaryStateOption;
         private bool running;
         private OrganicLayoutState graphData;
-        private OgHG terminationCriterion;
+        private IConvergenceMonitor terminationCriterion;
         public ForceDirectedLayoutCore() : this(true) {
         }
         public bool SecondaryStateOption {
@@ -739,7 +739,7 @@ namespace W3 {
                 graphData = value;
             }
         }
-        public OgHG TerminationCriterion {
+        public IConvergenceMonitor TerminationCriterion {
             get {
                 return terminationCriterion;
             }

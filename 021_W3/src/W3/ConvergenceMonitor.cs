@@ -8,7 +8,7 @@ namespace W3;
 /// Estimates layout progress from 0 to 1 and decides when to stop, based on two quality thresholds,
 /// an iteration limit and a time limit.
 /// </summary>
-internal sealed class ConvergenceMonitor : OgHG
+internal sealed class ConvergenceMonitor : IConvergenceMonitor
 {
     private double firstThreshold;
 

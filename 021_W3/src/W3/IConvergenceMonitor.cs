@@ -10,7 +10,7 @@ namespace W3
   using System.Runtime.CompilerServices;
   using OBNOTO;
 
-  internal partial interface OgHG
+  internal partial interface IConvergenceMonitor
   {
     double XNjl(cgjK context);
     bool xNju(cgjK context);
