@@ -1778,7 +1778,7 @@ namespace W3
                 return 3;
             }
         }
-        private class SizeAdjuster : VXuM.MyzQ {
+        private class SizeAdjuster : VXuM.ISizeAdjuster {
             private readonly RgLJ algorithm;
             public SizeD PNTN(TXuR shape, double width, double height, RectD? contentBounds) {
                 return algorithm.Kgm3(shape, width, height, contentBounds);

@@ -17,7 +17,7 @@ namespace W3
         private readonly DefaultingHashMap<TXuR, NodeInfo> nodeInfoMap;
         private GridConstraint gridConstraint;
         private LEF random;
-        private MyzQ groupSizeAdjuster;
+        private ISizeAdjuster groupSizeAdjuster;
         private HyBt overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
         private yyBq constraintFilter;
@@ -1250,7 +1250,7 @@ namespace W3
             return node == null || GetInfo(node) == null;
         }
 
-        internal void rXRq(MyzQ adjuster)
+        internal void rXRq(ISizeAdjuster adjuster)
         {
             groupSizeAdjuster = adjuster;
         }
@@ -3144,7 +3144,7 @@ namespace W3
             bool GNTb(TXuR first, TXuR second);
         }
 
-        internal interface MyzQ
+        internal interface ISizeAdjuster
         {
             SizeD PNTN(TXuR group, double width, double height, RectD? contentBounds);
         }
