@@ -33,7 +33,7 @@ namespace W3
 		protected LayoutGraph wXln;
 		private double inLayerDistance;
 		private double betweenLayersDistance;
-		private VXuM.yyBq layoutOption;
+		private VXuM.IGridCellFilter layoutOption;
 		/// <summary>
 		/// Defaults to true, so xXlE links child wrappers to their group wrappers unless
 		/// MNw3(false) is called first.
@@ -618,13 +618,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public VXuM.yyBq AXlQ()
+		public VXuM.IGridCellFilter AXlQ()
 		{
 			return layoutOption;
 		}
 
 		[SpecialName]
-		public void nXli(VXuM.yyBq value)
+		public void nXli(VXuM.IGridCellFilter value)
 		{
 			layoutOption = value;
 		}

@@ -24,7 +24,7 @@ namespace W3
 
     protected W3e<PortCandidatePlaceholder> portCandidates;
 
-    private VXuM.yyBq pathCost;
+    private VXuM.IGridCellFilter pathCost;
 
     private readonly int rowCount;
 
@@ -66,7 +66,7 @@ namespace W3
       return cells[row][column];
     }
 
-    public VXuM.yyBq PathCost
+    public VXuM.IGridCellFilter PathCost
     {
       set { pathCost = value; }
     }

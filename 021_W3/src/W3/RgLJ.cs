@@ -1840,7 +1840,7 @@ namespace W3
                 return true;
             }
         }
-        private class GridCellFilter : VXuM.yyBq {
+        private class GridCellFilter : VXuM.IGridCellFilter {
             private readonly IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
             internal GridCellFilter(LayoutGraph graph) {
                 cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);

@@ -20,7 +20,7 @@ namespace W3
         private ISizeAdjuster groupSizeAdjuster;
         private HyBt overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
-        private yyBq constraintFilter;
+        private IGridCellFilter constraintFilter;
         private NyBk childArranger;
 
         internal void nXRS(HyBt filter)
@@ -38,7 +38,7 @@ namespace W3
             adjustGroupBounds = value;
         }
 
-        public void vXRT(yyBq filter)
+        public void vXRT(IGridCellFilter filter)
         {
             constraintFilter = filter;
         }
@@ -3154,7 +3154,7 @@ namespace W3
             void Run(W3e<TXuR> nodes);
         }
 
-        internal interface yyBq
+        internal interface IGridCellFilter
         {
             bool ENTL(NP3 type, TXuR first, TXuR second);
             bool ENTL(NP3 type, W3e<TXuR> firstNodes, W3e<TXuR> secondNodes);
