@@ -3221,7 +3221,7 @@ namespace W3
 			}
 		}
 
-		private sealed class OrbitContext : RgLJ.uyW4
+		private sealed class OrbitContext : RgLJ.IOrbitContext
 		{
 			private readonly Ag5D algorithm;
 

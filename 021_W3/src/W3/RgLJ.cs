@@ -43,7 +43,7 @@ namespace W3
 
         private bool hasSeveralComponents;
 
-        private uyW4 simulation;
+        private IOrbitContext simulation;
 
         private bool clusterNodes;
 
@@ -1170,7 +1170,7 @@ namespace W3
             return phase == tgLG.FgLw;
         }
 
-        public void Ngmx(uyW4 model) {
+        public void Ngmx(IOrbitContext model) {
             simulation = model;
             InitializeGrid();
             PrepareGroups();
@@ -1928,7 +1928,7 @@ namespace W3
             }
         }
 
-        internal interface uyW4 {
+        internal interface IOrbitContext {
             Ag5D.nydW QNJz();
             LayoutGraphGrouping rNTd();
             Ag5D.LydL[] mNTW();

@@ -4,10 +4,10 @@ namespace W3
 {
   internal class cgxQ : GridConstraintHelper
   {
-    private readonly RgLJ.uyW4 routingData;
+    private readonly RgLJ.IOrbitContext routingData;
     private readonly RgLJ router;
 
-    internal cgxQ(RgLJ.uyW4 data, RgLJ owner) : base(owner.AgmI.egxo, owner.AgmI.sgxG)
+    internal cgxQ(RgLJ.IOrbitContext data, RgLJ owner) : base(owner.AgmI.egxo, owner.AgmI.sgxG)
     {
       routingData = data;
       router = owner;
