@@ -5,7 +5,7 @@ namespace W3
     /// <summary>
     /// Takes the spacing values of a fill/clear-area run and sets them on the layout it configures.
     /// </summary>
-    internal interface o27e
+    internal interface IAreaLayoutConfigurator
     {
         void WNiG(WWzV data);
     }

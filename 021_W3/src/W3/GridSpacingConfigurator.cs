@@ -4,7 +4,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Orthogonal;
 namespace W3
 {
-    internal sealed class GridSpacingConfigurator : o27e
+    internal sealed class GridSpacingConfigurator : IAreaLayoutConfigurator
     {
         private readonly OrthogonalLayout orthogonalLayout;
         internal GridSpacingConfigurator(OrthogonalLayout orthogonalLayout) : base()

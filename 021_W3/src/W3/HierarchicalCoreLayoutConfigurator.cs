@@ -7,7 +7,7 @@ namespace W3
 	/// <summary>
 	/// Passes the minimum node distance from the configuration to the hierarchical layout.
 	/// </summary>
-	internal sealed class HierarchicalCoreLayoutConfigurator : o27e
+	internal sealed class HierarchicalCoreLayoutConfigurator : IAreaLayoutConfigurator
 	{
 		private readonly HierarchicalLayout layout;
 

@@ -6,7 +6,7 @@ namespace W3
     /// <summary>
     /// Placeholder that leaves the layout data unchanged.
     /// </summary>
-    internal sealed class EmptyLayoutConfigurator : o27e
+    internal sealed class EmptyLayoutConfigurator : IAreaLayoutConfigurator
     {
         public void WNiG(WWzV data)
         {

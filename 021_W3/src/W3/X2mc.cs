@@ -7,7 +7,7 @@ namespace W3
 	/// <summary>
 	/// Passes the minimum node distance from the configuration to the organic layout.
 	/// </summary>
-	internal sealed class X2mc : o27e
+	internal sealed class X2mc : IAreaLayoutConfigurator
 	{
 		private readonly OrganicLayout m_layout;
 

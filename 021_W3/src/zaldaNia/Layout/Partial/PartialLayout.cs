@@ -812,7 +812,7 @@ namespace zaldaNia.Layout.Partial
         }
 
 
-        private static o27e CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
+        private static IAreaLayoutConfigurator CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
         {
             if (coreLayout is HierarchicalLayout hierarchicalLayout)
             {
