@@ -32,7 +32,7 @@ namespace W3
 		
 		protected g2x0 o2Z6;
 		
-		protected M2Fz a2ZB;
+		protected IOrthogonalizer a2ZB;
 		
 		protected E2hN z2ZC;
 		
@@ -286,12 +286,12 @@ namespace W3
 			o2Z6 = value;
 		}
 		
-		public M2Fz n2ZG()
+		public IOrthogonalizer n2ZG()
 		{
 			return a2ZB;
 		}
 		
-		public void u2ZQ(M2Fz value)
+		public void u2ZQ(IOrthogonalizer value)
 		{
 			a2ZB = value;
 		}

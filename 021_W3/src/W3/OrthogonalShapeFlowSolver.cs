@@ -4,7 +4,7 @@ namespace W3;
 /// Computes the bends of the edges and the angles between adjacent edges of a planar embedding
 /// by solving a min-cost flow problem on the nodes and faces.
 /// </summary>
-internal class OrthogonalShapeFlowSolver : M2Fz, k2hL
+internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 {
     protected zaldaNia.Layout.Graph.LayoutGraph f2aP;
 

@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal class AngleOrthogonalizer : M2Fz, k2hL
+	internal class AngleOrthogonalizer : IOrthogonalizer, k2hL
 	{
 		private static readonly bool defaultFlag;
 

@@ -304,7 +304,7 @@ namespace W3
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> fixedEdges = null;
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> markedEdges = null;
 			g2x0 shapeStep;
-			M2Fz routeStep;
+			IOrthogonalizer routeStep;
 			// Simple mode uses a lighter shape and route pair sharing one split-edge map.
 			// Otherwise a network and three edge maps are built, and shape and route must receive
 			// the same maps and network because both read what the helper filled in.

@@ -5,7 +5,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 namespace W3
 {
-    class t2lr : M2Fz
+    class t2lr : IOrthogonalizer
     {
         protected LayoutGraph F2lj;
         protected OrthogonalRepresentation J2lw;

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal class x2j1 : M2Fz, k2hL
+    internal class x2j1 : IOrthogonalizer, k2hL
     {
         protected zaldaNia.Layout.Graph.LayoutGraph p2jz;
         protected OrthogonalRepresentation D2wd;

@@ -508,7 +508,7 @@ namespace zaldaNia.Layout.Orthogonal
                 IMapper<Edge, bool> sketchEdges = null;
                 IMapper<Node, bool> sketchNodes = null;
                 g2x0 optimizationStage;
-                M2Fz shapeStage;
+                IOrthogonalizer shapeStage;
                 E2hN routingStage = null;
 
                 bool mediumQuality = IsMediumQualityLevel();

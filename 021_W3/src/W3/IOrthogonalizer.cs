@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal interface M2Fz
+    internal interface IOrthogonalizer
     {
         /// <summary>
         /// The setter takes a OrthogonalRepresentation value, and the getter returns an int.
