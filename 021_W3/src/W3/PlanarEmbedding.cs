@@ -30,7 +30,7 @@ namespace W3 {
     /// </summary>
     protected Face outerFace;
     private readonly IMapper<Edge, EdgeInfo> edgeInfos;
-    private readonly r2xF faceSuccessor;
+    private readonly INextEdgeProvider faceSuccessor;
     
     /// <summary>
     /// Creates a new instance for the specified graph.
@@ -129,7 +129,7 @@ namespace W3 {
       this.CalculateFaces(this.faceSuccessor);
     }
     
-    public void CalculateFaces(r2xF successor){
+    public void CalculateFaces(INextEdgeProvider successor){
       this.faces = new YList<Face>();
       // With no edges the face list stays empty and the outer face is left unchanged.
       if (this.graph.Edges.Count == 0) {
@@ -146,7 +146,7 @@ namespace W3 {
       this.SetOuterFace(null);
     }
     
-    public Face CreateFace(Edge edge, r2xF successor, bool[] visited){
+    public Face CreateFace(Edge edge, INextEdgeProvider successor, bool[] visited){
       Face face = new Face();
       Edge first = edge;
       bool open = true;
@@ -402,7 +402,7 @@ namespace W3 {
       return new EdgeInfo();
     }
     
-    private sealed class FaceSuccessor: r2xF{
+    private sealed class FaceSuccessor: INextEdgeProvider{
       private readonly PlanarEmbedding embedding;
       public FaceSuccessor(PlanarEmbedding embedding){
         this.embedding = embedding;

@@ -13,7 +13,7 @@ namespace W3
       internal PlanarizationInfo embedding;
       private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, PlanarEmbeddingData.NodeData> nodeDataMap;
       private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, PlanarEmbeddingData.EdgeData> edgeDataMap;
-      private readonly r2xF nextEdgeProvider;
+      private readonly INextEdgeProvider nextEdgeProvider;
       private readonly GroupVisitorTree hierarchy;
       
       public PlanarEmbeddingData(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree hierarchy)
@@ -422,7 +422,7 @@ namespace W3
          return GetEdgeData(edge).counter;
       }
 
-      sealed class NextEdgeProvider : r2xF
+      sealed class NextEdgeProvider : INextEdgeProvider
       {
          private readonly PlanarEmbeddingData owner;
          public NextEdgeProvider(PlanarEmbeddingData owner)

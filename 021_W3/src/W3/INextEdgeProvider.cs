@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal partial interface r2xF
+  internal partial interface INextEdgeProvider
   {
     zaldaNia.Layout.Graph.Edge qNSu(zaldaNia.Layout.Graph.Edge edge);
   }
