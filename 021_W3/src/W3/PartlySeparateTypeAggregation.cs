@@ -10,11 +10,11 @@ namespace W3
     /// it also splits each parent's aggregated children into one new group per type of their
     /// immediate aggregator.
     /// </summary>
-    internal class PartlySeparateTypeAggregation : hXaS
+    internal class PartlySeparateTypeAggregation : IAggregationAlgorithm
     {
-        private readonly hXaS core;
+        private readonly IAggregationAlgorithm core;
 
-        public PartlySeparateTypeAggregation(hXaS core)
+        public PartlySeparateTypeAggregation(IAggregationAlgorithm core)
         {
             this.core = core;
         }

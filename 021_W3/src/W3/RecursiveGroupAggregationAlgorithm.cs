@@ -11,10 +11,10 @@ namespace W3
 	/// once at the top level, and finally links each group's results under that group's own
 	/// aggregation.
 	/// </summary>
-	internal class RecursiveGroupAggregationAlgorithm : hXaS
+	internal class RecursiveGroupAggregationAlgorithm : IAggregationAlgorithm
 	{
 		// === members ===
-		private readonly hXaS core;
+		private readonly IAggregationAlgorithm core;
 		private zaldaNia.Layout.Graph.LayoutGraph graph;
 		private zaldaNia.Layout.Graph.LayoutGraphHider hider;
 		private Myk<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> originalSources;
@@ -24,7 +24,7 @@ namespace W3
 		
 		// === constructors ===
 		// constructor
-		public RecursiveGroupAggregationAlgorithm(hXaS core)
+		public RecursiveGroupAggregationAlgorithm(IAggregationAlgorithm core)
 		{
 			this.core = core;
 		}
@@ -127,7 +127,7 @@ namespace W3
 				{
 					// Gives the layout context a chance to stop between groups.
 					abortController.Check();
-					hXaS algorithm = this.GetCore();
+					IAggregationAlgorithm algorithm = this.GetCore();
 					// Hides everything except this group's direct children, so the wrapped step
 					// sees only one level.
 					this.ShowChildren(node);
@@ -147,7 +147,7 @@ namespace W3
 			}
 			// The final pass covers the top-level nodes, including groups whose contents were
 			// already summarized.
-			hXaS rootAlgorithm = this.GetCore();
+			IAggregationAlgorithm rootAlgorithm = this.GetCore();
 			this.ShowChildren(null);
 			if (rootAlgorithm != null)
 			{
@@ -165,7 +165,7 @@ namespace W3
 		}
 		
 		// method
-		private hXaS GetCore()
+		private IAggregationAlgorithm GetCore()
 		{
 			return this.core;
 		}

@@ -10,14 +10,14 @@ namespace W3
 	/// Runs the wrapped step, then gives each node whose own aggregation became a parent of another
 	/// aggregation a fresh aggregation of its own and flags the old one.
 	/// </summary>
-	internal class ReplaceInnerOrigNodes : hXaS
+	internal class ReplaceInnerOrigNodes : IAggregationAlgorithm
 	{
 		// === members ===
-		private readonly hXaS core;
+		private readonly IAggregationAlgorithm core;
 		
 		// === constructors ===
 		// constructor
-		internal ReplaceInnerOrigNodes(hXaS core)
+		internal ReplaceInnerOrigNodes(IAggregationAlgorithm core)
 		{
 			this.core = core;
 		}

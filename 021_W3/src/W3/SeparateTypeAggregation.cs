@@ -11,24 +11,24 @@ namespace W3
 	/// Runs the wrapped step once for each node type found, hiding the nodes of other types, and
 	/// links each type's top aggregations under one shared top.
 	/// </summary>
-	internal class SeparateTypeAggregation : hXaS
+	internal class SeparateTypeAggregation : IAggregationAlgorithm
 	{
 		// === static fields ===
 		private static readonly object NoType = new object();
 		
 		// === members ===
-		private readonly hXaS core;
+		private readonly IAggregationAlgorithm core;
 		private bool separateAnyPolicy;
 		private bool perRootAggregation;
 		
 		// === constructors ===
 		// constructor
-		internal SeparateTypeAggregation(hXaS core) : this(core, false)
+		internal SeparateTypeAggregation(IAggregationAlgorithm core) : this(core, false)
 		{
 		}
 		
 		// constructor
-		internal SeparateTypeAggregation(hXaS core, bool separateAnyPolicy)
+		internal SeparateTypeAggregation(IAggregationAlgorithm core, bool separateAnyPolicy)
 		{
 			this.core = core;
 			this.PXqH(separateAnyPolicy);

@@ -7,9 +7,9 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class YXf2 : hXaS
+    internal class YXf2 : IAggregationAlgorithm
     {
-        private readonly hXaS core;
+        private readonly IAggregationAlgorithm core;
 
         private yXV7 configuration;
         private DateTime startTime;
@@ -21,7 +21,7 @@ namespace W3
         private bool geometric;
         private TimeSpan timeLimit = TimeSpan.MaxValue;
 
-        internal YXf2(hXaS core)
+        internal YXf2(IAggregationAlgorithm core)
         {
             this.core = core;
         }

@@ -11,10 +11,10 @@ namespace W3
 {
 
     /// <summary>
-    /// Wraps another hXaS and, around its kNoy call, folds parallel groups, chains, cycles and
+    /// Wraps another IAggregationAlgorithm and, around its kNoy call, folds parallel groups, chains, cycles and
     /// systems into one node each, then restores them afterwards.
     /// </summary>
-    internal class kXpA : hXaS
+    internal class kXpA : IAggregationAlgorithm
     {
         /// <summary>
         /// Nodes flagged true under this key get a unique type string, so they never share a type
@@ -22,7 +22,7 @@ namespace W3
         /// </summary>
         internal static readonly NodeDataKey<bool> lXpO = bXdP.qXdv;
 
-        private readonly hXaS core;
+        private readonly IAggregationAlgorithm core;
         private bool aggregateSystems;
         /// <summary>
         /// Parallels, chains and cycles are folded by default; systems are folded only after
@@ -33,7 +33,7 @@ namespace W3
         private bool aggregateCycles = true;
 
 
-        internal kXpA(hXaS h)
+        internal kXpA(IAggregationAlgorithm h)
         {
             this.core = h;
         }

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers.
-// The settings that the node-aggregation steps (hXaS) read: the cluster size limits, the node-type
+// The settings that the node-aggregation steps (IAggregationAlgorithm) read: the cluster size limits, the node-type
 // and aggregation policies, the time limit, and whether original nodes may stand for inner
 // aggregations. The defaults are those of LayoutGraphNodeAggregation.
 namespace W3

@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Analysis;
 
-  internal partial interface hXaS
+  internal partial interface IAggregationAlgorithm
   {
     Boolean bNJN(yXV7 config);
     Boolean kNoy(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos, yXV7 config);
