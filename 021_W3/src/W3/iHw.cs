@@ -153,12 +153,12 @@ namespace W3 {
 		}
 
 		private class SweepObject {
-			internal readonly H5A3 obstacle;
+			internal readonly SweepLineObstacle obstacle;
 			internal readonly SweepObject begin;
 			internal readonly bool isBegin;
 			internal bool mirrored = true;
 
-			internal SweepObject(H5A3 sweepable, SweepObject beginObject) {
+			internal SweepObject(SweepLineObstacle sweepable, SweepObject beginObject) {
 				obstacle = sweepable;
 				isBegin = (beginObject == null);
 				begin = beginObject;
@@ -173,17 +173,17 @@ namespace W3 {
 			}
 		}
 
-		internal abstract class H5A3 : IPlaneObject {
+		internal abstract class SweepLineObstacle : IPlaneObject {
 
 			internal X5AN t5Au;
 
 			internal readonly W3e<o5Ew> S5AR;
 
-			protected H5A3() {
+			protected SweepLineObstacle() {
 				S5AR = new W3e<o5Ew>(2);
 			}
 
-			public X5AN o5AY(H5A3 other) {
+			public X5AN o5AY(SweepLineObstacle other) {
 				X5AN result = new X5AN();
 				for (int i = 0; i < S5AR.S3H(); i++) {
 					o5Ew e1 = S5AR.G39(i);
@@ -233,7 +233,7 @@ namespace W3 {
 		/// Represents the computed path for a subpath of an edge.
 		/// A list of these paths defines the final edge routing.
 		/// </summary>
-		internal class t5AO : H5A3 {
+		internal class t5AO : SweepLineObstacle {
 
 			internal double z5Ab;
 			internal double Q5Aa;
@@ -463,7 +463,7 @@ namespace W3 {
 			}
 		}
 
-		private class PaddingObstacle : H5A3 {
+		private class PaddingObstacle : SweepLineObstacle {
 
 			private readonly double minX;
 			private readonly double maxX;
@@ -531,7 +531,7 @@ namespace W3 {
 
 		}
 
-		internal class i5A6 : H5A3 {
+		internal class i5A6 : SweepLineObstacle {
 			private readonly double minX;
 			private readonly double maxX;
 			private readonly double minY;
@@ -662,7 +662,7 @@ namespace W3 {
 			}
 		}
 
-		private class LabelObstacle : H5A3 {
+		private class LabelObstacle : SweepLineObstacle {
 
 			private readonly OrientedRectangle enlarged;
 			private readonly OrientedRectangle actual;
@@ -746,7 +746,7 @@ namespace W3 {
 			}
 
 			[NotNull]
-			public o5Ew A5EQ(H5A3 observable) {
+			public o5Ew A5EQ(SweepLineObstacle observable) {
 				o5Ew node = new o5Ew(R5ED.CreateNode((Node) null, (RectD?) null));
 				node.j5Ev.Tag = node;
 				node.p5En.K3x(observable);
@@ -769,12 +769,12 @@ namespace W3 {
 			public readonly Node j5Ev;
 			private readonly Myk<o5Ew, X5AN> adjacencies;
 
-			internal readonly W3e<H5A3> p5En;
+			internal readonly W3e<SweepLineObstacle> p5En;
 
 			public o5Ew(Node node) {
 				j5Ev = node;
 				adjacencies = new Myk<o5Ew, X5AN>();
-				p5En = new W3e<H5A3>(3);
+				p5En = new W3e<SweepLineObstacle>(3);
 			}
 
 			public void y5EJ(o5Ew info, X5AN obs) {
@@ -857,8 +857,8 @@ namespace W3 {
 			private readonly iHw router;
 
 			public void OnOverlap(object p0, object p1) {
-				H5A3 head = (H5A3) p0;
-				H5A3 mid = (H5A3) p1;
+				SweepLineObstacle head = (SweepLineObstacle) p0;
+				SweepLineObstacle mid = (SweepLineObstacle) p1;
 				int fStype = head.dNJr();
 				int sStype = mid.dNJr();
 
@@ -1450,7 +1450,7 @@ namespace W3 {
 					targetAtLayout = segments[segments.Length - 1];
 				}
 				PointD pt1 = GetBorderIntersection(layout.X, layout.Y, layout.Width, layout.Height, pt.X, pt.Y, pNear.X, pNear.Y);
-				W3e<H5A3> items = zKo(new t5AO[]{targetAtLayout});
+				W3e<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
 				// For the source the first two segments are skipped: segment 0 is the one being
 				// moved and segment 1 shares its end point, so it would always report a touch. For
 				// the target the last two are skipped in the same way.
@@ -1461,7 +1461,7 @@ namespace W3 {
 				}
 				PointD ptA = flagS ? pt1 : pNear;
 				PointD ptB = flagS ? pNear : pt1;
-				H5A3 arrived = FindObstacle(e, ptA, ptB, items);
+				SweepLineObstacle arrived = FindObstacle(e, ptA, ptB, items);
 				if(arrived == null) {
 					if(flagS) {
 						e.SourcePortLocation = pt1;
@@ -1778,7 +1778,7 @@ namespace W3 {
 					// nor any collected obstacle.
 					if(pKX(pt1, pt2, pt2, pt3) != pKX(pt2, pt3, pt3, pt4) &&
 						!this.OverlapsNode(c, pt1, pt2, pt3)) {
-						W3e<H5A3> obs = this.zKo(new t5AO[]{seg1, seg2});
+						W3e<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
 						if(this.FindObstacle(c, pt1, pt3, obs) == null) {
 							li.RemoveCell(cell2);
 							t5AO seg = new t5AO(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
@@ -1937,7 +1937,7 @@ namespace W3 {
 						}
 					}
 					if(!doubleBend) {
-						W3e<H5A3> p0 = zKo(new t5AO[]{r1, r2});
+						W3e<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
@@ -2039,7 +2039,7 @@ namespace W3 {
 			}
 			MutableVector2D dir1 = new MutableVector2D(v0, v1);
 			MutableVector2D dir2 = new MutableVector2D(v5, v2);
-			W3e<H5A3> obs = zKo(new t5AO[]{r1, r2, r3});
+			W3e<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
 			double rel1 = dir1.Length();
 			double rel2 = dir2.Length();
 			double adj;
@@ -2098,11 +2098,11 @@ namespace W3 {
 			return routedEdges.JYr(edge);
 		}
 
-		private bool Collides(Edge c, zxA p, W3e<H5A3> c2) {
+		private bool Collides(Edge c, zxA p, W3e<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
 			for(int i = 0; i < c2.S3H(); i++) {
-				H5A3 t = c2.G39(i);
+				SweepLineObstacle t = c2.G39(i);
 				// The obstacle's t5Au adjacency, set by zKo, chooses which margins apply to this
 				// test.
 				if(t.QNJo(c, thickness, margin, p, t.t5Au)) {
@@ -2122,11 +2122,11 @@ namespace W3 {
 			return false;
 		}
 
-		private H5A3 FindObstacle(Edge c, PointD zi, PointD thP, W3e<H5A3> cd) {
+		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, W3e<SweepLineObstacle> cd) {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
 			for(int i = 0; i < cd.S3H(); i++) {
-				H5A3 t = cd.G39(i);
+				SweepLineObstacle t = cd.G39(i);
 				if(t.QNJo(c, thres, xbw, zi, thP, t.t5Au)) {
 					return t;
 				}
@@ -2332,7 +2332,7 @@ namespace W3 {
 			}
 		}
 
-		private void AddSweepObjects(W3e<SweepObject> sp, H5A3 o) {
+		private void AddSweepObjects(W3e<SweepObject> sp, SweepLineObstacle o) {
 			SweepObject so = new SweepObject(o, null);
 			sp.K3x(so);
 			SweepObject so2 = new SweepObject(o, so);
@@ -2340,8 +2340,8 @@ namespace W3 {
 		}
 
 		private bool IsIgnorableEdge(Edge e) {
-			H5A3 obj1 = I5EG.K5Ei(e.Source).p5En.G39(0);
-			H5A3 obj2 = I5EG.K5Ei(e.Target).p5En.G39(0);
+			SweepLineObstacle obj1 = I5EG.K5Ei(e.Source).p5En.G39(0);
+			SweepLineObstacle obj2 = I5EG.K5Ei(e.Target).p5En.G39(0);
 			// Grid lines always keep their neighbours, and two non-segment obstacles never need a
 			// link.
 			if(obj1.dNJr() == 6 || obj2.dNJr() == 6) {
@@ -2352,7 +2352,7 @@ namespace W3 {
 			}
 			int stype = obj1.dNJr();
 			t5AO os = (t5AO) ((stype == 5) ? obj1 : obj2);
-			H5A3 other = (stype == 5) ? obj2 : obj1;
+			SweepLineObstacle other = (stype == 5) ? obj2 : obj1;
 			if(other.dNJr() == 5) {
 				Edge ose1 = os.k5Ai();
 				Edge ose2 = ((t5AO)other).k5Ai();
@@ -2479,11 +2479,11 @@ namespace W3 {
 			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
-		internal W3e<H5A3> zKo(t5AO[] a) {
+		internal W3e<SweepLineObstacle> zKo(t5AO[] a) {
 			// A capacity hint only: about a third of the sweep nodes.
 			int fh = (int) (gb1.R5ED.Nodes.Count * 0.33);
-			W3e<H5A3> result = new W3e<H5A3>(fh);
-			FYu<H5A3> visited = new FYu<H5A3>(fh);
+			W3e<SweepLineObstacle> result = new W3e<SweepLineObstacle>(fh);
+			FYu<SweepLineObstacle> visited = new FYu<SweepLineObstacle>(fh);
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
 			foreach(t5AO sweepableSegment in a) {
@@ -2495,7 +2495,7 @@ namespace W3 {
 					foreach(Edge edge in n.Edges) {
 						o5Ew info = I5EG.K5Ei(edge.Opposite(n));
 						for(int j = 0; j < info.p5En.S3H(); j++) {
-							H5A3 nei = info.p5En.G39(j);
+							SweepLineObstacle nei = info.p5En.G39(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
 								continue;
 							}
@@ -2527,11 +2527,11 @@ namespace W3 {
 			return result;
 		}
 
-		private static bool IsIgnoredSegment(H5A3 a, bool flagS) {
+		private static bool IsIgnoredSegment(SweepLineObstacle a, bool flagS) {
 			return flagS && a.dNJr() == 5;
 		}
 
-		private bool IsAdjacentNode(H5A3 actS, t5AO[] a) {
+		private bool IsAdjacentNode(SweepLineObstacle actS, t5AO[] a) {
 			if(actS.dNJr() != 0) {
 				return false;
 			}
@@ -3315,7 +3315,7 @@ namespace W3 {
 			return perpendicularInset + parallelInset;
 		}
 
-		internal void mbX(H5A3 st1, H5A3 st2, X5AN path) {
+		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, X5AN path) {
 			// The adjacency is stored both ways, because o5AY can look it up from either obstacle.
 			st1.S5AR.G39(0).y5EJ(st2.S5AR.G39(0), path);
 			st2.S5AR.G39(0).y5EJ(st1.S5AR.G39(0), path);
