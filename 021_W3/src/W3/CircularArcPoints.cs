@@ -20,13 +20,13 @@ namespace W3
 		/// the first child and the last element is the last child, so descs needs at least two
 		/// entries. When the first and last angles coincide, the result is an empty list.
 		/// </summary>
-		public IList<PointD> VNiP(IList<iWsU> descs, RadialCircle[] nodePlacements)
+		public IList<PointD> VNiP(IList<RadialItem> descs, RadialCircle[] nodePlacements)
 		{
 			YList<PointD> points = new YList<PointD>();
 			// build points 
-			iWsU child = descs[0];
-			iWsU first = descs[1];
-			iWsU last = descs[descs.Count - 1];
+			RadialItem child = descs[0];
+			RadialItem first = descs[1];
+			RadialItem last = descs[descs.Count - 1];
 
 			double firstXRadius = nodePlacements[child.iWsF].GetRadius();
 			double lastXRadius = nodePlacements[last.iWsF].GetRadius();
@@ -77,11 +77,11 @@ namespace W3
 					{ // maximum xradius, no next node
 						// determine maximum outer radius in the subtree
 						double maxXRad = 0.0;
-						for (zaldaNia.Utils.ListCell<iWsU> descCell = nodePlacements[child.iWsF].GetFirstCell();
+						for (zaldaNia.Utils.ListCell<RadialItem> descCell = nodePlacements[child.iWsF].GetFirstCell();
 								descCell != null;
 								descCell = descCell.Next)
 						{
-							iWsU childDesc = descCell.Info;
+							RadialItem childDesc = descCell.Info;
 							if (childDesc is SubCircleDescriptor)
 							{
 								SubCircleDescriptor subPlacement = (SubCircleDescriptor)childDesc;
@@ -167,17 +167,17 @@ namespace W3
 		/// unchanged. A YList uses its own Reverse, and any other list is rebuilt by repeated
 		/// inserts.
 		/// </summary>
-		internal static void RevertDescs(IList<iWsU> descs)
+		internal static void RevertDescs(IList<RadialItem> descs)
 		{
 			if (descs == null || descs.Count < 2) return;
-			YList<iWsU> yls = descs as YList<iWsU>;
+			YList<RadialItem> yls = descs as YList<RadialItem>;
 			if (yls != null)
 			{
 				yls.Reverse();
 				return;
 			}
 			for (int i = 0, cnt = descs.Count - 1; i < cnt; i++)
-				descs.Insert(i, Y7L.A7Q<iWsU>(descs, cnt));
+				descs.Insert(i, Y7L.A7Q<RadialItem>(descs, cnt));
 		}
 	}
 }

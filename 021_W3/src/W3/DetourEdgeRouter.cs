@@ -12,12 +12,12 @@ namespace W3;
 /// </summary>
 internal sealed class DetourEdgeRouter : tWZc
 {
-  public IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles)
+  public IList<PointD> VNiP(IList<RadialItem> pathNodes, RadialCircle[] circles)
   {
     YList<PointD> points = new YList<PointD>();
-    iWsU first = pathNodes[0];
-    iWsU second = pathNodes[1];
-    iWsU last = pathNodes[pathNodes.Count - 1];
+    RadialItem first = pathNodes[0];
+    RadialItem second = pathNodes[1];
+    RadialItem last = pathNodes[pathNodes.Count - 1];
     double firstRadius = circles[first.iWsF].GetRadius();
     double lastRadius = circles[last.iWsF].GetRadius();
     bool reversed = false;

@@ -16,7 +16,7 @@ namespace W3
 		/// Always returns the shared empty list, so the arc adds no points. Callers must not modify
 		/// the result.
 		/// </summary>
-		public IList<PointD> VNiP(IList<iWsU> descs, RadialCircle[] nodePlacements)
+		public IList<PointD> VNiP(IList<RadialItem> descs, RadialCircle[] nodePlacements)
 		{
 			return YList<PointD>.EmptyList;
 		}

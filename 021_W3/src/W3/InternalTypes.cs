@@ -623,7 +623,7 @@ namespace W3
 
     internal interface IPathBuilder
     {
-        IList<PointD> BuildPath(IList<iWsU> segments, RadialCircle[] data);
+        IList<PointD> BuildPath(IList<RadialItem> segments, RadialCircle[] data);
     }
 
     internal enum ConnectorType : sbyte

@@ -5,7 +5,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
 
   /// <summary>A bend of an edge that crosses a circle between its end nodes' circles.</summary>
-  internal partial class KWsD : iWsU
+  internal partial class KWsD : RadialItem
   {
     private readonly Edge edge;
 
@@ -28,15 +28,15 @@ namespace W3
     /// </summary>
     internal void OWsJ(RadialCircle[] layers)
     {
-      iWsU upper = eWsZ;
+      RadialItem upper = eWsZ;
       while (upper is KWsD)
       {
         upper = upper.eWsZ;
       }
-      iWsU lower = this;
+      RadialItem lower = this;
       while (lower is KWsD)
       {
-        iWsU next = lower.xWss.Count > 0 ? lower.xWss.First : lower.linked.Count > 0 ? lower.linked.First : null;
+        RadialItem next = lower.xWss.Count > 0 ? lower.xWss.First : lower.linked.Count > 0 ? lower.linked.First : null;
         if (next == null)
         {
           break;

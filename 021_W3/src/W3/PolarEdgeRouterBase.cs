@@ -25,7 +25,7 @@ internal abstract class PolarEdgeRouterBase : tWZc
     this.minimalBendAngleCosine = Math.Cos(this.minimalBendAngle * Math.PI / 180.0);
   }
 
-  public abstract IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles);
+  public abstract IList<PointD> VNiP(IList<RadialItem> pathNodes, RadialCircle[] circles);
 
   public bool ConsiderRingOffsets
   {
@@ -59,11 +59,11 @@ internal abstract class PolarEdgeRouterBase : tWZc
   /// Builds polar points for each path node, adding leave and entry points at ring offsets and a
   /// midpoint between circles when two consecutive nodes share a circle.
   /// </summary>
-  protected YList<PolarPoint> CreatePolarPoints(IList<iWsU> pathNodes, RadialCircle[] circles)
+  protected YList<PolarPoint> CreatePolarPoints(IList<RadialItem> pathNodes, RadialCircle[] circles)
   {
     YList<PolarPoint> points = new YList<PolarPoint>();
-    iWsU previous = null;
-    foreach (iWsU current in pathNodes)
+    RadialItem previous = null;
+    foreach (RadialItem current in pathNodes)
     {
       int circleIndex = current.iWsF;
       double radius = circles[circleIndex].GetRadius();

@@ -11,7 +11,7 @@ namespace W3;
 /// </summary>
 internal class PolylineEdgeRouter : PolarEdgeRouterBase
 {
-  public override IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles)
+  public override IList<PointD> VNiP(IList<RadialItem> pathNodes, RadialCircle[] circles)
   {
     // Two nodes give a straight edge, so no bends are returned.
     if (pathNodes.Count < 3)

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class RWBo : iWsU
+  internal partial class RWBo : RadialItem
   {
     private readonly Node node;
 

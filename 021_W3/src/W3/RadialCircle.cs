@@ -10,12 +10,12 @@ internal sealed class RadialCircle
   private readonly int index;
   private double radius;
   private double ringOffset;
-  private readonly YList<iWsU> nodes;
+  private readonly YList<RadialItem> nodes;
 
   internal RadialCircle(int index)
   {
     this.index = index;
-    this.nodes = new YList<iWsU>();
+    this.nodes = new YList<RadialItem>();
   }
 
   internal int GetIndex() => this.index;
@@ -28,16 +28,16 @@ internal sealed class RadialCircle
 
   internal void SetRingOffset(double ringOffset) => this.ringOffset = ringOffset;
 
-  internal ListCell<iWsU> GetFirstCell() => this.nodes.FirstCell;
+  internal ListCell<RadialItem> GetFirstCell() => this.nodes.FirstCell;
 
-  internal ListCell<iWsU> GetLastCell() => this.nodes.LastCell;
+  internal ListCell<RadialItem> GetLastCell() => this.nodes.LastCell;
 
   /// <summary>
   /// Wraps from the last node back to the first, so the ring has no end.
   /// </summary>
-  internal ListCell<iWsU> GetCyclicSuccessor(ListCell<iWsU> cell) => cell.Next ?? this.nodes.FirstCell;
+  internal ListCell<RadialItem> GetCyclicSuccessor(ListCell<RadialItem> cell) => cell.Next ?? this.nodes.FirstCell;
 
-  internal ListCell<iWsU> GetCyclicPredecessor(ListCell<iWsU> cell) => cell.Previous ?? this.nodes.LastCell;
+  internal ListCell<RadialItem> GetCyclicPredecessor(ListCell<RadialItem> cell) => cell.Previous ?? this.nodes.LastCell;
 
-  internal void Add(iWsU node) => this.nodes.Add(node);
+  internal void Add(RadialItem node) => this.nodes.Add(node);
 }

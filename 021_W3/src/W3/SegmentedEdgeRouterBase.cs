@@ -11,7 +11,7 @@ internal abstract class SegmentedEdgeRouterBase : PolarEdgeRouterBase
   /// Builds arc segments between consecutive polar points, with direction flags passed on so
   /// subclasses can shape each piece.
   /// </summary>
-  public override IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles)
+  public override IList<PointD> VNiP(IList<RadialItem> pathNodes, RadialCircle[] circles)
   {
     YList<PolarPoint> polarPoints = this.CreatePolarPoints(pathNodes, circles);
     YList<PointD> points = new YList<PointD>();

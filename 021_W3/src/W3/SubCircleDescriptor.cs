@@ -8,7 +8,7 @@ namespace W3
 	/// <summary>
 	/// Describes the layout of a subcircle of a certain node.
 	/// </summary>
-	internal sealed class SubCircleDescriptor : iWsU
+	internal sealed class SubCircleDescriptor : RadialItem
 	{
 		/// <summary>
 		/// The top ring node of this subcircle, stored so callers can find the node the subcircle

@@ -2,7 +2,7 @@
 namespace W3
 {
   /// <summary>The single item of the center circle, when no node stands in the center.</summary>
-  internal partial class aWsS : iWsU
+  internal partial class aWsS : RadialItem
   {
     internal aWsS() : base(0, 0)
     {

@@ -14,6 +14,6 @@ namespace W3
 
   internal partial interface tWZc
   {
-    IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles);
+    IList<PointD> VNiP(IList<RadialItem> pathNodes, RadialCircle[] circles);
   }
 }

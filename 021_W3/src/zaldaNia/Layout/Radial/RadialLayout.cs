@@ -985,8 +985,8 @@ namespace zaldaNia.Layout.Radial
 			}
 			W3.MutableVector2D direction;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					W3.iWsU item=cell.Info;
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+					W3.RadialItem item=cell.Info;
 					if (item is W3.RWBo) {
 						zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
 						
@@ -1044,7 +1044,7 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private bool IsLabelHorizontal(W3.iWsU item, int layerCount)
+		private bool IsLabelHorizontal(W3.RadialItem item, int layerCount)
 		{
 			int layer=item.iWsF;
 			if (this.NodeLabelPlacement==RadialNodeLabelPlacement.Horizontal) {
@@ -1281,7 +1281,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems=graph.CreateNodeDataMap<W3.RWBo>();
 			
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies=graph.CreateEdgeDataMap<zaldaNia.Utils.YList<W3.iWsU>>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies=graph.CreateEdgeDataMap<zaldaNia.Utils.YList<W3.RadialItem>>();
 			
 			BuildSectorTree(graph, layers, nodeItems, edgeDummies);
 			AssignRadii(layers, labelInfos);
@@ -1293,7 +1293,7 @@ namespace zaldaNia.Layout.Radial
 				SpreadDendrogramCircles(layers, labelInfos);
 			}
 			PlaceNodesAndEdges(graph, layers, nodeItems, edgeDummies);
-			graph.DisposeDataMap<zaldaNia.Utils.YList<W3.iWsU>>(edgeDummies);
+			graph.DisposeDataMap<zaldaNia.Utils.YList<W3.RadialItem>>(edgeDummies);
 			
 			graph.DisposeDataMap<W3.RWBo>(nodeItems);
 		}
@@ -1345,8 +1345,8 @@ namespace zaldaNia.Layout.Radial
 
 				int maximumLayer=int.MinValue;
 				for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-						W3.iWsU item=cell.Info;
+					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+						W3.RadialItem item=cell.Info;
 						if (item is W3.RWBo) {
 							zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
 							
@@ -1414,13 +1414,13 @@ namespace zaldaNia.Layout.Radial
 		/// attaching to parents needs every dummy list filled, and untangling needs the finished
 		/// tree.
 		/// </summary>
-		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
-			W3.iWsU root=layers[0].GetFirstCell().Info;
+			W3.RadialItem root=layers[0].GetFirstCell().Info;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				W3.RadialCircle layer=layers[layerIndex];
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
-					W3.iWsU item=cell.Info;
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
+					W3.RadialItem item=cell.Info;
 					if (item is W3.RWBo) {
 						W3.RWBo nodeItem=(W3.RWBo)item;
 						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
@@ -1428,9 +1428,9 @@ namespace zaldaNia.Layout.Radial
 						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
 					}  else if (item is W3.KWsD) {
 						W3.KWsD dummy=(W3.KWsD)item;
-						zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[dummy.gWsj()];
+						zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[dummy.gWsj()];
 						if (dummies==null) {
-							dummies=new zaldaNia.Utils.YList<W3.iWsU>();
+							dummies=new zaldaNia.Utils.YList<W3.RadialItem>();
 							edgeDummies[dummy.gWsj()]=dummies;
 						}
 						dummies.Add(dummy);
@@ -1466,17 +1466,17 @@ namespace zaldaNia.Layout.Radial
 		/// it, or the root when there is none. If that parent lies more than one layer up, the
 		/// edge's dummies are threaded between them so each tree step spans exactly one layer.
 		/// </summary>
-		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies, W3.iWsU root)
+		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies, W3.RadialItem root)
 		{
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					W3.iWsU item=cell.Info;
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+					W3.RadialItem item=cell.Info;
 					if (item is W3.RWBo) {
 						W3.RWBo nodeItem=(W3.RWBo)item;
 						zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 						
 						zaldaNia.Geometry.PointD center=node.Layout.Center;
-						W3.iWsU parent=root;
+						W3.RadialItem parent=root;
 						
 						zaldaNia.Layout.Graph.Edge parentEdge=null;
 						double bestDistance=double.MaxValue;
@@ -1499,10 +1499,10 @@ namespace zaldaNia.Layout.Radial
 							}
 						}
 						if (nodeItem.iWsF - parent.iWsF > 1 && parentEdge!=null) {
-							zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[parentEdge];
+							zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[parentEdge];
 							
-							W3.iWsU current=parent;
-							foreach(W3.iWsU dummy in dummies) {
+							W3.RadialItem current=parent;
+							foreach(W3.RadialItem dummy in dummies) {
 								current.nWsK(dummy);
 								dummy.eWsZ=current;
 								current=dummy;
@@ -1522,10 +1522,10 @@ namespace zaldaNia.Layout.Radial
 		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
 		/// nWsK, chaining from the upper end to the lower end of the edge.
 		/// </summary>
-		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
-				zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[edge];
+				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				// The first dummy's parent shows whether AttachToParents already linked this
 				// chain.
 				if (dummies!=null && ((W3.KWsD)dummies.First).eWsZ==null) {
@@ -1534,8 +1534,8 @@ namespace zaldaNia.Layout.Radial
 					W3.RWBo upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
 
 					W3.RWBo lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
-					W3.iWsU current=upperItem;
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
+					W3.RadialItem current=upperItem;
+					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.KWsD dummy=(W3.KWsD)cell.Info;
 						dummy.eWsZ=current;
 						current.yWsb(dummy);
@@ -1558,36 +1558,36 @@ namespace zaldaNia.Layout.Radial
 			layers[0].GetFirstCell().Info.DWs9();
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
 				W3.RadialCircle layer = layers[layerIndex];
-				zaldaNia.Utils.ListCell<W3.iWsU> previousCell=null;
-				W3.iWsU previous=null;
+				zaldaNia.Utils.ListCell<W3.RadialItem> previousCell=null;
+				W3.RadialItem previous=null;
 				int previousFirst=-1;
 				int previousLast=-1;
-				zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetFirstCell();
+				zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell();
 				while(cell!=null) {
-					W3.iWsU current=cell.Info;
+					W3.RadialItem current=cell.Info;
 					if (!current.CWsa()) {
 						cell=cell.Next;
 						continue;
 					}
 					current.DWs9();
-					zaldaNia.Utils.ListCell<W3.iWsU> nextPreviousCell=cell;
-					zaldaNia.Utils.ListCell<W3.iWsU> nextCell=cell.Next;
+					zaldaNia.Utils.ListCell<W3.RadialItem> nextPreviousCell=cell;
+					zaldaNia.Utils.ListCell<W3.RadialItem> nextCell=cell.Next;
 					if (previous!=null) {
 						int currentFirst=current.xWss.First.nWs0;
 						if (previousLast > currentFirst) {
 							bool reachesBack=currentFirst < previousFirst;
-							zaldaNia.Utils.YList<W3.iWsU> overlapping=new zaldaNia.Utils.YList<W3.iWsU>();
+							zaldaNia.Utils.YList<W3.RadialItem> overlapping=new zaldaNia.Utils.YList<W3.RadialItem>();
 							int previousCount=0;
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.Previous) {
-								W3.iWsU child=childCell.Info;
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.Previous) {
+								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 <= currentFirst) {
 									break;
 								}
 								overlapping.AddFirst(child);
 								previousCount++;
 							}
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
-								W3.iWsU child=childCell.Info;
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 >= previousLast) {
 									break;
 								}
@@ -1602,8 +1602,8 @@ namespace zaldaNia.Layout.Radial
 							double bestDistance=double.MaxValue;
 							int currentChildren=0;
 							int remainingPrevious=previousCount;
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
-								W3.iWsU child=childCell.Info;
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
+								W3.RadialItem child=childCell.Info;
 								if (child.eWsZ==current) {
 									int imbalance=System.Math.Abs(remainingPrevious - currentChildren);
 									
@@ -1623,8 +1623,8 @@ namespace zaldaNia.Layout.Radial
 							if (bestImbalance > currentChildren) {
 								splitPosition=previousLast + 1;
 							}
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
-								W3.iWsU child=childCell.Info;
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
+								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
 									current.xWss.Remove(child);
 									if (current is W3.KWsD) {
@@ -1644,8 +1644,8 @@ namespace zaldaNia.Layout.Radial
 							// A dummy that has lost all its children is detached, together with
 							// any chain of dummy ancestors that end up childless in turn.
 							if (previous is W3.KWsD && !previous.CWsa()) {
-								W3.iWsU item=previous;
-								W3.iWsU parent=previous.eWsZ;
+								W3.RadialItem item=previous;
+								W3.RadialItem parent=previous.eWsZ;
 								do {
 									parent.xWss.Remove(item);
 									parent.yWsb(item);
@@ -1654,8 +1654,8 @@ namespace zaldaNia.Layout.Radial
 								}  while (item is W3.KWsD && !item.CWsa());
 							}
 							if (current is W3.KWsD && !current.CWsa()) {
-								W3.iWsU item=current;
-								W3.iWsU parent=current.eWsZ;
+								W3.RadialItem item=current;
+								W3.RadialItem parent=current.eWsZ;
 								do{
 									parent.xWss.Remove(item);
 									parent.yWsb(item);
@@ -1669,8 +1669,8 @@ namespace zaldaNia.Layout.Radial
 							// scanning resumes from an earlier parent, because the move may have
 							// created a new overlap there.
 							if (reachesBack) {
-								zaldaNia.Utils.ListCell<W3.iWsU> parentCell=null;
-								for (zaldaNia.Utils.ListCell<W3.iWsU> searchCell=previousCell.Previous; searchCell!=null; searchCell=searchCell.Previous) {
+								zaldaNia.Utils.ListCell<W3.RadialItem> parentCell=null;
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> searchCell=previousCell.Previous; searchCell!=null; searchCell=searchCell.Previous) {
 									if (searchCell.Info.CWsa()) {
 										parentCell=searchCell;
 										break;
@@ -1711,7 +1711,7 @@ namespace zaldaNia.Layout.Radial
 		private void AssignSectors(W3.RadialCircle[] layers)
 		{
 			ResetSectorData(layers);
-			W3.iWsU root=layers[0].GetFirstCell().Info;
+			W3.RadialItem root=layers[0].GetFirstCell().Info;
 			root.uWst=0.0d;
 			root.MWsq=6.283185307179586d;
 			root.oWsV=6.283185307179586d;
@@ -1724,14 +1724,14 @@ namespace zaldaNia.Layout.Radial
 				// Reduces the child sector limit by the angle a chord of maximumAngle subtends
 				// when seen from the parent's inner radius.
 				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					W3.iWsU item=cell.Info;
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+					W3.RadialItem item=cell.Info;
 					item.hWsh=item.fWsc / radius;
 					item.oWsV=item.hWsh;
 					if (item.aWsk > 0.0d) {
 						if (UseSectorDistance() && item.CWsa()) {
-							W3.iWsU firstLeaf=DescendToRealNode(item.xWss.First);
-							W3.iWsU lastLeaf=DescendToRealNode(item.xWss.Last);
+							W3.RadialItem firstLeaf=DescendToRealNode(item.xWss.First);
+							W3.RadialItem lastLeaf=DescendToRealNode(item.xWss.Last);
 							double extraWidth=0.0d;
 							if (item is W3.RWBo) {
 								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
@@ -1769,8 +1769,8 @@ namespace zaldaNia.Layout.Radial
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				double radius=layers[layerIndex].GetRadius();
 				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					W3.iWsU parent=cell.Info;
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+					W3.RadialItem parent=cell.Info;
 					if (parent.CWsa()) {
 						double requiredAngle=parent.aWsk / nextRadius;
 
@@ -1784,8 +1784,8 @@ namespace zaldaNia.Layout.Radial
 
 						double start=parent.uWst + offset + parent.DWsp / nextRadius;
 						if (scale <= 1) {
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
-								W3.iWsU child=childCell.Info;
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+								W3.RadialItem child=childCell.Info;
 
 								child.uWst=start;
 
@@ -1803,7 +1803,7 @@ namespace zaldaNia.Layout.Radial
 							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.xWss);
 
 							sortedChildren.Sort((first, second) => {
-								double difference=((W3.iWsU)first).hWsh - ((W3.iWsU)second).hWsh;
+								double difference=((W3.RadialItem)first).hWsh - ((W3.RadialItem)second).hWsh;
 								if (difference > 0.0d) {
 									return -1;
 								}
@@ -1817,7 +1817,7 @@ namespace zaldaNia.Layout.Radial
 
 							double remainingWidth=parent.aWsk;
 							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.Next) {
-								W3.iWsU child=(W3.iWsU)childCell.Info;
+								W3.RadialItem child=(W3.RadialItem)childCell.Info;
 
 								remainingWidth-=child.hWsh * nextRadius;
 
@@ -1836,8 +1836,8 @@ namespace zaldaNia.Layout.Radial
 							if (UseSectorDistance() && parent.iWsF > 0) {
 								double gap=parent.DWsp;
 								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
-									W3.iWsU child=childCell.Info;
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+									W3.RadialItem child=childCell.Info;
 									position+=gap;
 									child.uWst=position;
 									position+=child.MWsq;
@@ -1847,8 +1847,8 @@ namespace zaldaNia.Layout.Radial
 								// each child.
 								double gap=remainingAngle / (2 * parent.xWss.Count);
 								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
-									W3.iWsU child=childCell.Info;
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+									W3.RadialItem child=childCell.Info;
 									position+=gap;
  
 									child.uWst=position;
@@ -1861,9 +1861,9 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private static W3.RWBo DescendToRealNode(W3.iWsU item)
+		private static W3.RWBo DescendToRealNode(W3.RadialItem item)
 		{
-			W3.iWsU current=item;
+			W3.RadialItem current=item;
 			while(current is W3.KWsD){
 				current=current.xWss.First;
 			}
@@ -1878,7 +1878,7 @@ namespace zaldaNia.Layout.Radial
 		private void ResetSectorData(W3.RadialCircle[] layers)
 		{
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					cell.Info.kWsH();
 				}
 			}
@@ -1908,12 +1908,12 @@ namespace zaldaNia.Layout.Radial
 					// radius at least one LayerSpacing step beyond this one whenever spacing is
 					// positive.
 					double nextRadius=RoundRadius(radius + 0.0001d);
-					for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-						W3.iWsU parent=cell.Info;
+					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+						W3.RadialItem parent=cell.Info;
 						if (parent.CWsa()) {
 							double childWidth=0d;
-							for (zaldaNia.Utils.ListCell<W3.iWsU> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
-								W3.iWsU child=childCell.Info;
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+								W3.RadialItem child=childCell.Info;
 								childWidth+=child.fWsc;
 								if (child.MWsq > 0d) {
 									// A child whose sector already has an angle needs a radius of
@@ -1958,8 +1958,8 @@ namespace zaldaNia.Layout.Radial
 		private double GetMaximumLabelExtent(W3.RadialCircle layer, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
 			double maximumExtent=0d;
-			for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
-				W3.iWsU item=cell.Info;
+			for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
+				W3.RadialItem item=cell.Info;
 				if (item is W3.RWBo) {
 					zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
 					LabelInfo labelInfo=labelInfos[node];
@@ -2039,13 +2039,13 @@ namespace zaldaNia.Layout.Radial
 			return angle + (System.Math.Sin(remainingAngle) - parentRadius * factor * angle) / (System.Math.Cos(remainingAngle) / 2d + factor * parentRadius);
 		}
 		
-		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, NodePlacementResult> placementResults=graph.Context.GetItemData<NodePlacementResult>(NodePlacementResultDataKey);
 			
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
-				for (zaldaNia.Utils.ListCell<W3.iWsU> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					W3.iWsU item=cell.Info;
+				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
+					W3.RadialItem item=cell.Info;
 					if (item is W3.RWBo) {
 						PlaceNode(layers, (W3.RWBo)item, placementResults);
 					}  else if (item is W3.KWsD && item.MWsq==0.0d) {
@@ -2097,7 +2097,7 @@ namespace zaldaNia.Layout.Radial
 		/// if that lies within its share of the free range; otherwise it goes to whichever end
 		/// deviates less.
 		/// </summary>
-		private void PlaceDummy(W3.RadialCircle[] layers, zaldaNia.Utils.ListCell<W3.iWsU> dummyCell)
+		private void PlaceDummy(W3.RadialCircle[] layers, zaldaNia.Utils.ListCell<W3.RadialItem> dummyCell)
 		{
 			W3.KWsD dummy=(W3.KWsD)dummyCell.Info;
 
@@ -2106,14 +2106,14 @@ namespace zaldaNia.Layout.Radial
 
 			double radius=layers[dummy.iWsF].GetRadius();
 
-			zaldaNia.Utils.ListCell<W3.iWsU> predecessorCell=null;
+			zaldaNia.Utils.ListCell<W3.RadialItem> predecessorCell=null;
 
-			zaldaNia.Utils.ListCell<W3.iWsU> successorCell=null;
+			zaldaNia.Utils.ListCell<W3.RadialItem> successorCell=null;
 			int dummyCount=1;
 
-			zaldaNia.Utils.ListCell<W3.iWsU> cell=layer.GetCyclicPredecessor(dummyCell);
+			zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetCyclicPredecessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
-				W3.iWsU item=cell.Info;
+				W3.RadialItem item=cell.Info;
 				if (item.MWsq > 0d) {
 					predecessorCell=cell;
 					break;
@@ -2126,7 +2126,7 @@ namespace zaldaNia.Layout.Radial
 			}
 			cell=layer.GetCyclicSuccessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
-				W3.iWsU item=cell.Info;
+				W3.RadialItem item=cell.Info;
 				if (item.MWsq > 0d) {
 					successorCell=cell;
 					break;
@@ -2137,9 +2137,9 @@ namespace zaldaNia.Layout.Radial
 				dummyCount++;
 				cell=layer.GetCyclicSuccessor(cell);
 			}
-			W3.iWsU predecessor=predecessorCell.Info;
+			W3.RadialItem predecessor=predecessorCell.Info;
 
-			W3.iWsU successor=successorCell.Info;
+			W3.RadialItem successor=successorCell.Info;
 
 			// Converts MinimumEdgeDistance into an angle on this circle: arc length over radius,
 			// halved.
@@ -2172,8 +2172,8 @@ namespace zaldaNia.Layout.Radial
 			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
 				edgeSpacing=freeAngle / (dummyCount - 1);
 			}
-			zaldaNia.Utils.ListCell<W3.iWsU> forwardCell=layer.GetCyclicSuccessor(predecessorCell);
-			zaldaNia.Utils.ListCell<W3.iWsU> backwardCell=layer.GetCyclicPredecessor(successorCell);
+			zaldaNia.Utils.ListCell<W3.RadialItem> forwardCell=layer.GetCyclicSuccessor(predecessorCell);
+			zaldaNia.Utils.ListCell<W3.RadialItem> backwardCell=layer.GetCyclicPredecessor(successorCell);
 			while(dummyCount > 0) {
 				W3.KWsD forwardDummy=(W3.KWsD)forwardCell.Info;
 
@@ -2281,7 +2281,7 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.iWsU>> edgeDummies)
+		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			zaldaNia.Layout.Graph.LayoutAbortController abortController=graph.Context.LayoutAbortController;
 			int checkCountdown=50;
@@ -2292,19 +2292,19 @@ namespace zaldaNia.Layout.Radial
 					abortController.Check();
 					checkCountdown=50;
 				}
-				zaldaNia.Utils.YList<W3.iWsU> path=new zaldaNia.Utils.YList<W3.iWsU>();
+				zaldaNia.Utils.YList<W3.RadialItem> path=new zaldaNia.Utils.YList<W3.RadialItem>();
 				W3.RWBo sourceItem=nodeItems[edge.Source];
 
 				W3.RWBo targetItem=nodeItems[edge.Target];
-				zaldaNia.Utils.YList<W3.iWsU> dummies=edgeDummies[edge];
+				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				path.Add(sourceItem);
 				if (dummies!=null) {
 					// The dummies are stored from the upper to the lower layer, so an edge
 					// pointing inward takes them in reverse order.
 					if (sourceItem.iWsF < targetItem.iWsF) {
-						path.AddAll((System.Collections.Generic.IEnumerable<W3.iWsU>)dummies);
+						path.AddAll((System.Collections.Generic.IEnumerable<W3.RadialItem>)dummies);
 					}  else {
-						for (zaldaNia.Utils.ListCell<W3.iWsU> cell=dummies.LastCell; cell!=null; cell=cell.Previous) {
+						for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.LastCell; cell!=null; cell=cell.Previous) {
 							path.Add(cell.Info);
 						}
 					}

@@ -7,14 +7,14 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class iWsU
+  internal partial class RadialItem
   {
     /// <summary>The layer (ring) the item is placed on; 0 is the root.</summary>
     internal int iWsF;
     /// <summary>The child items in their order around the parent.</summary>
-    internal YList<iWsU> xWss;
+    internal YList<RadialItem> xWss;
     /// <summary>The item this one hangs from.</summary>
-    internal iWsU eWsZ;
+    internal RadialItem eWsZ;
     /// <summary>The item's position among the items of its layer.</summary>
     internal int nWs0;
     // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,
@@ -30,20 +30,20 @@ namespace W3
     internal double DWsp;
 
     /// <summary>Items linked to this one that are not its tree children (edge chains off the tree).</summary>
-    internal readonly YList<iWsU> linked = new YList<iWsU>();
+    internal readonly YList<RadialItem> linked = new YList<RadialItem>();
 
-    internal iWsU(int circle, int position)
+    internal RadialItem(int circle, int position)
     {
       iWsF = circle;
       nWs0 = position;
-      xWss = new YList<iWsU>();
+      xWss = new YList<RadialItem>();
     }
 
     /// <summary>Adds a tree child.</summary>
-    internal void nWsK(iWsU child) => xWss.Add(child);
+    internal void nWsK(RadialItem child) => xWss.Add(child);
 
     /// <summary>Links an item that hangs from this one outside the tree.</summary>
-    internal void yWsb(iWsU item) => linked.Add(item);
+    internal void yWsb(RadialItem item) => linked.Add(item);
 
     /// <summary>Whether the item has tree children.</summary>
     internal bool CWsa() => xWss.Count > 0;
