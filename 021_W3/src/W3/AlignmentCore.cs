@@ -22,7 +22,7 @@ namespace W3
 		protected Grid.LayoutGrid grid;
 		protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cellInfo;
 
-		private I35<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> gridNodesCellInfo;
+		private MapperBase<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> gridNodesCellInfo;
 
 		protected GridLineConstraint[] columnConstraints;
 		protected GridLineConstraint[] rowConstraints;

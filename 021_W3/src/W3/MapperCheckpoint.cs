@@ -9,7 +9,7 @@ namespace W3
 	/// </summary>
 	/// <typeparam name="TKey">The type of keys </typeparam>
 	/// <typeparam name="TValue">The type of values.</typeparam>
-	internal sealed class MapperCheckpoint<TKey, TValue> : I35<TKey, TValue> where TKey : class
+	internal sealed class MapperCheckpoint<TKey, TValue> : MapperBase<TKey, TValue> where TKey : class
 	{
 		private readonly IMapper<TKey, TValue> mapper;
 		private readonly TValue defaultValue;

@@ -34,7 +34,7 @@ namespace W3
         private DelegatingMapper<Edge, object?>? sourcePortGroupIds;
         private DelegatingMapper<Edge, object?>? targetPortGroupIds;
         private DelegatingMapper<Edge, HierarchicalLayoutEdgeDescriptor?>? edgeDescriptors;
-        private I35<Node, int>? givenLayerIndices;
+        private MapperBase<Node, int>? givenLayerIndices;
         private IMapper<Node, int?>? layerIndices;
         private IMapper<Node, int[]>? layerSpans;
         private List<ComponentConnectingEdge>? connectingEdges;
@@ -719,7 +719,7 @@ namespace W3
             }
 
             IMapper<Node, IncrementalNodeHint>? hints = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey);
-            I35<Node, IncrementalNodeHint>? proxyHints = null;
+            MapperBase<Node, IncrementalNodeHint>? proxyHints = null;
             // In sketch mode the proxy gets the incremental hint of the component's first node.
             // The replaced hint data is restored after layering.
             if (d7hF.FromSketchMode && hints != null)

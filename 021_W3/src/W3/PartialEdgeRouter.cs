@@ -58,8 +58,8 @@ namespace W3
       // When "fixing" the orientation by setting oriented port candidates the actually oriented port may become invalid post-layout
       // since the port candidates are used set on the edge only, we are still left wtih correct geometry, but need to remove the incorrect port candidates
       // For that we automatically restore the previous port candidates.
-      I35<Edge, EdgePortCandidates> sourcePortCandidatesHandler = null;
-      I35<Edge, EdgePortCandidates> targetPortCandidatesHandler = null;
+      MapperBase<Edge, EdgePortCandidates> sourcePortCandidatesHandler = null;
+      MapperBase<Edge, EdgePortCandidates> targetPortCandidatesHandler = null;
 
       // "Fix" the orientation of edges by configuring the router accordingly
       if (bundledLayoutData.c2dY())

@@ -22,10 +22,10 @@ namespace W3
     private IMapper<Edge, YList<Edge>> edgeParts;
     private IMapper<Edge, Edge> originalEdges;
     private IMapper<Edge, Edge> lastParts;
-    private I35<Edge, object> sourceSplitIdOverride;
-    private I35<Edge, object> targetSplitIdOverride;
-    private I35<Edge, EdgePortCandidates> targetPortCandidatesOverride;
-    private I35<Edge, object> targetGroupIdOverride;
+    private MapperBase<Edge, object> sourceSplitIdOverride;
+    private MapperBase<Edge, object> targetSplitIdOverride;
+    private MapperBase<Edge, EdgePortCandidates> targetPortCandidatesOverride;
+    private MapperBase<Edge, object> targetGroupIdOverride;
     internal SplitIdSupport(LayoutGraph graph, LayoutGraphGrouping grouping)
     {
       this.graph = graph;

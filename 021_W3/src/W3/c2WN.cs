@@ -11,7 +11,7 @@ namespace W3
     {
         private readonly PartialEdgeRerouter portCandidates;
         private readonly IMapper<Edge, x2Wg.N5qb> edgeInfos;
-        private readonly List<I35<Edge,object>> registeredMappers = new List<I35<Edge,object>>();
+        private readonly List<MapperBase<Edge,object>> registeredMappers = new List<MapperBase<Edge,object>>();
 
         /// <summary>
         /// Creates a new instance of this layout stage that holds a given mapping.
@@ -57,10 +57,10 @@ namespace W3
             // get no group data.
             if (yList.Count > 0)
             {
-                I35<Edge, object> source = RegisterMapper(c, LayoutKeys.SourceEdgeGroupIdDataKey);
-                I35<Edge, object> target = RegisterMapper(c, LayoutKeys.SourcePortGroupIdDataKey);
-                I35<Edge, object> target2 = RegisterMapper(c, LayoutKeys.TargetEdgeGroupIdDataKey);
-                I35<Edge, object> target3 = RegisterMapper(c, LayoutKeys.TargetPortGroupIdDataKey);
+                MapperBase<Edge, object> source = RegisterMapper(c, LayoutKeys.SourceEdgeGroupIdDataKey);
+                MapperBase<Edge, object> target = RegisterMapper(c, LayoutKeys.SourcePortGroupIdDataKey);
+                MapperBase<Edge, object> target2 = RegisterMapper(c, LayoutKeys.TargetEdgeGroupIdDataKey);
+                MapperBase<Edge, object> target3 = RegisterMapper(c, LayoutKeys.TargetPortGroupIdDataKey);
                 foreach (Edge edge in yList)
                 {
                     x2Wg.N5qb info = edgeInfos[edge];
@@ -119,7 +119,7 @@ namespace W3
             }
         }
 
-        private I35<Edge, object> RegisterMapper(LayoutGraph c, EdgeDataKey<object> dataKey)
+        private MapperBase<Edge, object> RegisterMapper(LayoutGraph c, EdgeDataKey<object> dataKey)
         {
             DelegatingMapper<Edge, object> item = c.Context.GetItemMapper<object>(dataKey, true);
             // Recorded so K2WE can restore every mapper replaced during layout.
@@ -132,7 +132,7 @@ namespace W3
         /// </summary>
         internal void K2WE()
         {
-            foreach (I35<Edge,object> item in registeredMappers)
+            foreach (MapperBase<Edge,object> item in registeredMappers)
             {
                 item.Restore();
             }

@@ -151,7 +151,7 @@ namespace zaldaNia.Layout.Graph
   /// A mapper that stands in the context for a key while another mapper or getter is used;
   /// restoring it brings the key's former mapper back.
   /// </summary>
-  internal sealed class CompositeMapper<K, V> : W3.I35<K, V>
+  internal sealed class CompositeMapper<K, V> : W3.MapperBase<K, V>
   {
     private readonly Action restore;
     private readonly DataGetter<K, V> getter;
@@ -186,10 +186,10 @@ namespace zaldaNia.Layout.Graph
 
   /// <summary>
   /// A mapper that reads and writes through the key's former mapper, or through its own storage
-  /// when the key had none; restoring it brings the former mapper back. It is a scoped mapper (I35),
+  /// when the key had none; restoring it brings the former mapper back. It is a scoped mapper (MapperBase),
   /// as the callers that keep it as one expect.
   /// </summary>
-  internal sealed class DelegatingMapper<K, V> : W3.I35<K, V>
+  internal sealed class DelegatingMapper<K, V> : W3.MapperBase<K, V>
   {
     private readonly IMapper<K, V> target;
     private readonly Action memento;

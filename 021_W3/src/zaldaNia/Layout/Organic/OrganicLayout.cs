@@ -368,7 +368,7 @@ namespace zaldaNia.Layout.Organic
     private class MarginRemovingStage : LayoutStageBase
     {
       private IMapper<Node, SizeD?> originalSizes;
-      private W3.I35<Node, InsetsD?> marginToken;
+      private W3.MapperBase<Node, InsetsD?> marginToken;
       
       public MarginRemovingStage(ILayoutAlgorithm coreLayout) : base(coreLayout)
       {

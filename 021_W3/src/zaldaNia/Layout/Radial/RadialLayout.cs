@@ -479,7 +479,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Layout.Graph.RestoreToken subcomponentToken=graph.Context.HideItemData<zaldaNia.Layout.Hierarchical.SubcomponentDescriptor>(zaldaNia.Layout.Hierarchical.HierarchicalLayout.SubcomponentDescriptorDataKey);
 			
 			
-			W3.I35<zaldaNia.Layout.Graph.Edge, bool> parallelEdgesToken=null;
+			W3.MapperBase<zaldaNia.Layout.Graph.Edge, bool> parallelEdgesToken=null;
 			
 			EdgeBundling previousBundling=null;
 			// A fresh context layer isolates the temporary data added below; it is popped before
@@ -832,7 +832,7 @@ namespace zaldaNia.Layout.Radial
 		/// affected-edges mapping. Unbundled edges keep any previous affected flag. The token it
 		/// returns must be restored after layout.
 		/// </summary>
-		private W3.I35<zaldaNia.Layout.Graph.Edge, bool> RestrictParallelEdgeRouting(zaldaNia.Layout.Graph.LayoutGraph graph)
+		private W3.MapperBase<zaldaNia.Layout.Graph.Edge, bool> RestrictParallelEdgeRouting(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,bool> affectedEdges=graph.Context.GetItemData<bool>(zaldaNia.Layout.Router.ParallelEdgeRouter.AffectedEdgesDataKey);
 			

@@ -9,7 +9,7 @@ namespace W3
   using System.Collections.Generic;
 
   /// <summary>A mapper that stands in for a key's data until it is restored.</summary>
-  internal abstract partial class I35<T1, T2> : RestoreToken, IMapper<T1, T2>
+  internal abstract partial class MapperBase<T1, T2> : RestoreToken, IMapper<T1, T2>
   {
     public abstract T2 this[T1 key] { get; set; }
   }
