@@ -4,7 +4,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class NodeGroupComparer : Kgop<Node>
+    internal class NodeGroupComparer : NodeComparerBase<Node>
     {
         private readonly IMapper<Node, int> groupIndices;
 

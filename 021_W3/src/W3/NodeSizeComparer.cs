@@ -7,7 +7,7 @@ namespace W3
     /// Orders nodes by descending squared diagonal, so larger nodes come first; ties go to the next
     /// comparer.
     /// </summary>
-    internal class NodeSizeComparer : Kgop<Node>
+    internal class NodeSizeComparer : NodeComparerBase<Node>
     {
         public override int Compare(Node first, Node second)
         {

@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class NodeTypeComparer : Kgop<Node>
+    internal class NodeTypeComparer : NodeComparerBase<Node>
     {
         /// <summary>
         /// Stands in for a null type, so that nodes without a type form one group of their own.

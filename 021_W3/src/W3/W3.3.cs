@@ -208,7 +208,7 @@ namespace W3 {
 
         internal static IComparer<Node> CreateNodeComparer(Bgih component) {
             LayoutGraph graph = component.Vgis;
-            Kgop<Node> comparer = new NodeSizeComparer();
+            NodeComparerBase<Node> comparer = new NodeSizeComparer();
             IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             if (nodeTypes != null) {
                 NodeTypeComparer typeComparer = new NodeTypeComparer(graph, nodeTypes);

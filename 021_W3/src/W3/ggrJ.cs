@@ -628,7 +628,7 @@ namespace W3
 	        }
 	    }
 
-	    internal abstract class Kgop<T> : IComparer<T>
+	    internal abstract class NodeComparerBase<T> : IComparer<T>
 	    {
 	        private IComparer<T> secondaryComparer;
 
@@ -644,7 +644,7 @@ namespace W3
 	            secondaryComparer = comparer;
 	        }
 
-	        protected Kgop()
+	        protected NodeComparerBase()
 	        {
 	        }
 	    }
