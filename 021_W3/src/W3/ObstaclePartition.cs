@@ -19,7 +19,7 @@ namespace W3
         private double obstacleSplitCost = 8;
         private double balanceCost = 2;
         private double aspectRatioCost = 2;
-        private readonly List<jWS6> listeners = new List<jWS6>();
+        private readonly List<IPartitionCellListener> listeners = new List<IPartitionCellListener>();
 
         internal int GetHierarchyNodeCount()
         {
@@ -68,12 +68,12 @@ namespace W3
             }
         }
 
-        public void ENGD(jWS6 listener)
+        public void ENGD(IPartitionCellListener listener)
         {
             listeners.Add(listener);
         }
 
-        public void hNGj(jWS6 listener)
+        public void hNGj(IPartitionCellListener listener)
         {
             listeners.Remove(listener);
         }
@@ -84,7 +84,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellSubdivided(cell, children);
             }
@@ -96,7 +96,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellFinalized(cell);
             }
@@ -108,7 +108,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellUnlocked(cell);
             }
@@ -120,7 +120,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellCreated(cell);
             }

@@ -13,14 +13,14 @@ namespace W3
     /// Implementation of the <see cref="IRouterPartition"/> interface that delegates to a dynamic obstacle decomposition
     /// and forwards cell events to registered extensions.
     /// </summary>
-    class ObstacleRouterPartition : IRouterPartition, HWSB, jWS6
+    class ObstacleRouterPartition : IRouterPartition, HWSB, IPartitionCellListener
   {
     private PathSearchConfiguration currentConfiguration;
 
     private double maxEdgeDistance;
 
     private readonly ObstaclePartition decomposition;
-    private readonly List<jWS6> extensions = new List<jWS6>();
+    private readonly List<IPartitionCellListener> extensions = new List<IPartitionCellListener>();
     private readonly Myk<object, RoutingObstacle> obstacleMap = new Myk<object, RoutingObstacle>();
     private readonly List<RoutingObstacle> allObstacles = new List<RoutingObstacle>();
 
@@ -35,12 +35,12 @@ namespace W3
       get { return decomposition; }
     }
 
-    public void ENGD(jWS6 extension)
+    public void ENGD(IPartitionCellListener extension)
     {
       extensions.Add(extension);
     }
 
-    public void hNGj(jWS6 extension)
+    public void hNGj(IPartitionCellListener extension)
     {
       extensions.Remove(extension);
     }

@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.Router;
 
-  internal partial interface XWSz : jWS6
+  internal partial interface XWSz : IPartitionCellListener
   {
     void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition);
     void CleanUp();

@@ -152,7 +152,7 @@ namespace zaldaNia.Layout.Router
     /// <summary>
     /// Internal decorator class for partition extension functionality.
     /// </summary>
-    private sealed class ExtensionAdapter : XWSz, jWS6
+    private sealed class ExtensionAdapter : XWSz, IPartitionCellListener
     {
       private readonly PartitionExtension extension;
       private PathSearchConfiguration configuration;

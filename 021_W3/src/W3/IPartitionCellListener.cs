@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.Router;
 
-  internal partial interface jWS6
+  internal partial interface IPartitionCellListener
   {
     void OnCellSubdivided(PartitionCell cell, IList<PartitionCell> subCells);
     void OnCellFinalized(PartitionCell cell);
