@@ -57,9 +57,9 @@ namespace W3
       // prepare extensions for partition
       for (int i = 0; i < extensions.Count; i++)
       {
-        if (extensions[i] is XWSz)
+        if (extensions[i] is IPartitionExtension)
         {
-          ((XWSz)extensions[i]).PreparePartition(configuration, this);
+          ((IPartitionExtension)extensions[i]).PreparePartition(configuration, this);
         }
       }
       // prepare obstacle objects for the partition
@@ -195,9 +195,9 @@ namespace W3
     {
       for (int i = 0; i < extensions.Count; i++)
       {
-        if (extensions[i] is XWSz)
+        if (extensions[i] is IPartitionExtension)
         {
-          ((XWSz) extensions[i]).CleanUp();
+          ((IPartitionExtension) extensions[i]).CleanUp();
         }
       }
       WWSP.hNGj(this);

@@ -7,7 +7,7 @@ namespace W3
   /// Base for partition extensions: configuration and decomposition are only set between
   /// PreparePartition and CleanUp, and are null outside that window.
   /// </summary>
-  internal abstract class PartitionExtensionBase : XWSz, IPartitionCellListener
+  internal abstract class PartitionExtensionBase : IPartitionExtension, IPartitionCellListener
   {
     private ObstacleRouterPartition decomposition;
     private PathSearchConfiguration configuration;

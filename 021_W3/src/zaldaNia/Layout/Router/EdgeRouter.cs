@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Router
         /// A collection of partition extensions.
         /// </summary>
         [NotNull]
-        internal readonly List<W3.XWSz> partitionExtensions;
+        internal readonly List<W3.IPartitionExtension> partitionExtensions;
 
         /// <summary>
         /// A collection of classes that extend the path search process.
@@ -194,7 +194,7 @@ namespace zaldaNia.Layout.Router
         {
             defaultEdgeDescriptor = new EdgeRouterEdgeDescriptor();
             pathSearchExtensions = new List<PathSearchExtension>();
-            partitionExtensions = new List<W3.XWSz>();
+            partitionExtensions = new List<W3.IPartitionExtension>();
             // The order of the extensions is kept as given. The shared instance is registered both
             // wrapped and on its own.
             AddDefaultExtensions();

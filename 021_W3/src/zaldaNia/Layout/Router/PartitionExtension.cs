@@ -140,7 +140,7 @@ namespace zaldaNia.Layout.Router
     {
     }
 
-    internal XWSz CreateAdapter()
+    internal IPartitionExtension CreateAdapter()
     {
       // The adapter bridges the internal partition callbacks to the public virtual hooks and
       // manages activation.
@@ -152,7 +152,7 @@ namespace zaldaNia.Layout.Router
     /// <summary>
     /// Internal decorator class for partition extension functionality.
     /// </summary>
-    private sealed class ExtensionAdapter : XWSz, IPartitionCellListener
+    private sealed class ExtensionAdapter : IPartitionExtension, IPartitionCellListener
     {
       private readonly PartitionExtension extension;
       private PathSearchConfiguration configuration;

@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.Router;
 
-  internal partial interface XWSz : IPartitionCellListener
+  internal partial interface IPartitionExtension : IPartitionCellListener
   {
     void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition);
     void CleanUp();
