@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal sealed class ObstaclePartition : IRouterPartition, HWSB
+    internal sealed class ObstaclePartition : IRouterPartition, IListenablePartition
     {
         private PartitionCell rootCell;
         private LayoutGraph hierarchyGraph;

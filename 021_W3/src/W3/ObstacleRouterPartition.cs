@@ -13,7 +13,7 @@ namespace W3
     /// Implementation of the <see cref="IRouterPartition"/> interface that delegates to a dynamic obstacle decomposition
     /// and forwards cell events to registered extensions.
     /// </summary>
-    class ObstacleRouterPartition : IRouterPartition, HWSB, IPartitionCellListener
+    class ObstacleRouterPartition : IRouterPartition, IListenablePartition, IPartitionCellListener
   {
     private PathSearchConfiguration currentConfiguration;
 

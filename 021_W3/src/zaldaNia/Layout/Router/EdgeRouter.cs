@@ -643,11 +643,11 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         internal void FirePartitionStarted([NotNull] IRouterPartition partition)
         {
-            if (partition is W3.HWSB) {
+            if (partition is W3.IListenablePartition) {
                 // Only partitions of this type receive the extensions. On finish, each extension
                 // is cleaned up before it is removed.
                 foreach (var extension in partitionExtensions) {
-                    ((W3.HWSB) partition).ENGD(extension);
+                    ((W3.IListenablePartition) partition).ENGD(extension);
                 }
             }
         }
@@ -657,10 +657,10 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         internal void FirePartitionFinished([NotNull] IRouterPartition partition)
         {
-            if (partition is W3.HWSB) {
+            if (partition is W3.IListenablePartition) {
                 foreach (var extension in partitionExtensions) {
                     extension.CleanUp();
-                    ((W3.HWSB) partition).hNGj(extension);
+                    ((W3.IListenablePartition) partition).hNGj(extension);
                 }
             }
         }

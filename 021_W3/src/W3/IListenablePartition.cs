@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal interface HWSB
+    internal interface IListenablePartition
     {
         /// <summary>
         /// The first method takes a listener and the second takes one to undo it; both are
