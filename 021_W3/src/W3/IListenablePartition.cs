@@ -6,7 +6,7 @@ namespace W3
         /// The first method takes a listener and the second takes one to undo it; both are
         /// annotated as not null.
         /// </summary>
-        void ENGD([zaldaNia.Annotations.NotNull] IPartitionCellListener listener);
-        void hNGj([zaldaNia.Annotations.NotNull] IPartitionCellListener listener);
+        void AddListener([zaldaNia.Annotations.NotNull] IPartitionCellListener listener);
+        void RemoveListener([zaldaNia.Annotations.NotNull] IPartitionCellListener listener);
     }
 }

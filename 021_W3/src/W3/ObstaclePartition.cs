@@ -68,12 +68,12 @@ namespace W3
             }
         }
 
-        public void ENGD(IPartitionCellListener listener)
+        public void AddListener(IPartitionCellListener listener)
         {
             listeners.Add(listener);
         }
 
-        public void hNGj(IPartitionCellListener listener)
+        public void RemoveListener(IPartitionCellListener listener)
         {
             listeners.Remove(listener);
         }

@@ -35,12 +35,12 @@ namespace W3
       get { return decomposition; }
     }
 
-    public void ENGD(IPartitionCellListener extension)
+    public void AddListener(IPartitionCellListener extension)
     {
       extensions.Add(extension);
     }
 
-    public void hNGj(IPartitionCellListener extension)
+    public void RemoveListener(IPartitionCellListener extension)
     {
       extensions.Remove(extension);
     }
@@ -53,7 +53,7 @@ namespace W3
 
       // Registers itself with the decomposition so cell events reach it and, through it, the
       // extensions.
-      WWSP.ENGD(this);
+      WWSP.AddListener(this);
       // prepare extensions for partition
       for (int i = 0; i < extensions.Count; i++)
       {
@@ -200,7 +200,7 @@ namespace W3
           ((IPartitionExtension) extensions[i]).CleanUp();
         }
       }
-      WWSP.hNGj(this);
+      WWSP.RemoveListener(this);
       currentConfiguration.GetLayoutDataProvider().ClearRouteProcesses();
       currentConfiguration = null;
       obstacleMap.Clear();

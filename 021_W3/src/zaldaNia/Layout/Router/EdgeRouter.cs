@@ -647,7 +647,7 @@ namespace zaldaNia.Layout.Router
                 // Only partitions of this type receive the extensions. On finish, each extension
                 // is cleaned up before it is removed.
                 foreach (var extension in partitionExtensions) {
-                    ((W3.IListenablePartition) partition).ENGD(extension);
+                    ((W3.IListenablePartition) partition).AddListener(extension);
                 }
             }
         }
@@ -660,7 +660,7 @@ namespace zaldaNia.Layout.Router
             if (partition is W3.IListenablePartition) {
                 foreach (var extension in partitionExtensions) {
                     extension.CleanUp();
-                    ((W3.IListenablePartition) partition).hNGj(extension);
+                    ((W3.IListenablePartition) partition).RemoveListener(extension);
                 }
             }
         }

@@ -232,8 +232,8 @@ namespace zaldaNia.Layout.Router {
             }
             internal override ObstacleRouterPartition CreatePartition(ObstaclePartition context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
-                search.ENGD(new fWvv());
-                search.ENGD(new NWTC());
+                search.AddListener(new fWvv());
+                search.AddListener(new NWTC());
                 return search;
             }
             internal override ObstacleRouterPartition CurrentPartition {
