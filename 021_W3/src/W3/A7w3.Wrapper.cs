@@ -19,7 +19,7 @@ namespace W3
     public A7w3([NotNull] IGraphLayerAssigner layerAssigner)
     {
       assigner = layerAssigner;
-      assign = layerAssigner.DNjb;
+      assign = layerAssigner.AssignLayers;
     }
 
     public A7w3([NotNull] ILayerLabeler layerAssigner)

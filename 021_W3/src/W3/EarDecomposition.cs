@@ -17,7 +17,7 @@ namespace W3
 	/// </summary>
 	internal sealed class EarDecomposition : INodeSequencer
 	{
-		public IEnumerable<Node> SNwV(LayoutGraph graph)
+		public IEnumerable<Node> GetNodeSequence(LayoutGraph graph)
 		{
 			currentGraph = graph;
 			YList<Edge> addedEdges = new YList<Edge>();

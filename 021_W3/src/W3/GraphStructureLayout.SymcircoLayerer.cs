@@ -791,7 +791,7 @@ namespace W3
 
       SetNodeOrder(new YList<Node>());
       centerProvider.SetCenter(new PointD(center.X, center.Y));
-      orderedNodes = new YList<Node>(centerProvider.SNwV(graph));
+      orderedNodes = new YList<Node>(centerProvider.GetNodeSequence(graph));
       foreach (Node node in orderedNodes)
       {
         if (isOnCircle[node])

@@ -79,7 +79,7 @@ namespace W3
             data.UnhideGroups();
             IMapper<Node, int> layerIds = graph.CreateNodeDataMap<int>();
             YList<Edge> reversedEdges = new YList<Edge>();
-            ((IGraphLayerAssigner)layerer).DNjb(graph, layerIds, reversedEdges);
+            ((IGraphLayerAssigner)layerer).AssignLayers(graph, layerIds, reversedEdges);
             // Edges the layerer reversed are turned back to their original direction.
             foreach (Edge reversedEdge in reversedEdges)
             {

@@ -12,6 +12,6 @@ namespace W3
 
   internal partial interface IGraphLayerAssigner
   {
-    int DNjb(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse);
+    int AssignLayers(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse);
   }
 }

@@ -11,6 +11,6 @@ namespace W3
 
   internal partial interface INextEdgeProvider
   {
-    zaldaNia.Layout.Graph.Edge qNSu(zaldaNia.Layout.Graph.Edge edge);
+    zaldaNia.Layout.Graph.Edge GetNextEdge(zaldaNia.Layout.Graph.Edge edge);
   }
 }

@@ -9,6 +9,6 @@ namespace W3
     internal interface INodeSequencer
     {        
         [zaldaNia.Annotations.NotNull]
-        IEnumerable<Node> SNwV([zaldaNia.Annotations.NotNull] LayoutGraph graph);
+        IEnumerable<Node> GetNodeSequence([zaldaNia.Annotations.NotNull] LayoutGraph graph);
     }
 }

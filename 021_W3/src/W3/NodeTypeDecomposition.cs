@@ -10,7 +10,7 @@ namespace W3
 		private readonly INodeSequencer innerDecomposition;
 
 
-		public IEnumerable<Node> SNwV(LayoutGraph graph)
+		public IEnumerable<Node> GetNodeSequence(LayoutGraph graph)
 		{
 			// Parallel edges are hidden for the whole computation and restored after it, so only
 			// one edge per node pair is seen.
@@ -20,7 +20,7 @@ namespace W3
 			// Without node types, the whole graph is ordered as one group.
 			if (nodeTypes == null)
 			{
-				result = innerDecomposition.SNwV(graph);
+				result = innerDecomposition.GetNodeSequence(graph);
 			}
 			else
 			{
@@ -33,7 +33,7 @@ namespace W3
 				foreach (YList<Node> group in groups)
 				{
 					groupHider.UnhideNodes(group, true);
-					order.AddAll(innerDecomposition.SNwV(graph));
+					order.AddAll(innerDecomposition.GetNodeSequence(graph));
 					groupHider.HideNodes(group);
 				}
 				groupHider.UnhideAll();

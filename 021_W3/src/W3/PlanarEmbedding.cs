@@ -154,7 +154,7 @@ namespace W3 {
         face.Append(edge);
         this.GetInfo(edge).SetFace(face);
         visited[edge.Index] = true;
-        Edge next = successor.qNSu(edge);
+        Edge next = successor.GetNextEdge(edge);
         // Reaching an edge already visited before closing the cycle means two faces would share an
         // edge, so the input is not a valid embedding.
         if (visited[next.Index]) {
@@ -407,7 +407,7 @@ namespace W3 {
       public FaceSuccessor(PlanarEmbedding embedding){
         this.embedding = embedding;
       }
-      public Edge qNSu(Edge edge){
+      public Edge GetNextEdge(Edge edge){
         return this.embedding.GetFaceSuccessor(edge);
       }
     }

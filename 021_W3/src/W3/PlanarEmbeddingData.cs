@@ -430,7 +430,7 @@ namespace W3
             this.owner = owner;
          }
 
-         public zaldaNia.Layout.Graph.Edge qNSu(zaldaNia.Layout.Graph.Edge edge)
+         public zaldaNia.Layout.Graph.Edge GetNextEdge(zaldaNia.Layout.Graph.Edge edge)
          {
             return owner.GetNextFaceEdge(edge);
          }

@@ -321,7 +321,7 @@ namespace W3
 				RectD rectD = MDz.Qjy(graph.Nodes);
 				sketchSequencer.SetCenter(new PointD(SSU.lSp(rectD), SSU.tSF(rectD)));
 			}
-			YList<Node> yList = new YList<Node>(nodeSequencer.SNwV(graph));
+			YList<Node> yList = new YList<Node>(nodeSequencer.GetNodeSequence(graph));
 			SetNodeOrder(yList);
 			if (IsAutomaticRadius())
 			{
@@ -350,11 +350,11 @@ namespace W3
 			if (a is ClusterNodeSequencer)
 			{
 				ClusterNodeSequencer clusterSequencer = (ClusterNodeSequencer)a;
-				partitionLayout = new QX83(b, clusterSequencer.SNwV(GetGraph()), clusterSequencer.clusterIds);
+				partitionLayout = new QX83(b, clusterSequencer.GetNodeSequence(GetGraph()), clusterSequencer.clusterIds);
 			}
 			else
 			{
-				partitionLayout = new QX83(b, a.SNwV(GetGraph()), Mappers.FromConstant<Node, int>(0));
+				partitionLayout = new QX83(b, a.GetNodeSequence(GetGraph()), Mappers.FromConstant<Node, int>(0));
 			}
 			partitionLayout.ApplyLayout(GetGraph());
 		}
@@ -506,7 +506,7 @@ namespace W3
 				center = a;
 			}
 
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				YList<Node> yList = a.Nodes.ToYList();
 				IMapper<Node, double> angles = a.CreateNodeDataMap<double>();
@@ -543,7 +543,7 @@ namespace W3
 				comparison = a;
 			}
 
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				YList<Node> yList = a.Nodes.ToYList();
 				yList.Sort(comparison);
@@ -573,7 +573,7 @@ namespace W3
 				graph = a;
 			}
 
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				// The order is computed once and cached, so later calls return the same order and
 				// cluster ids even for a different graph argument.
@@ -682,7 +682,7 @@ namespace W3
 			/// Returned as given, so it should hold exactly the graph's nodes; it is not checked
 			/// against the graph.
 			/// </summary>
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				return nodes;
 			}

@@ -77,7 +77,7 @@ namespace W3
             return layoutContext.Layers.Count;
         }
 
-        int IGraphLayerAssigner.DNjb(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse)
+        int IGraphLayerAssigner.AssignLayers(LayoutGraph layoutGraph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse)
         {
             return d7Sc(layoutGraph, layerIndexDP, edgesToReverse, reverseEdges: true);
         }

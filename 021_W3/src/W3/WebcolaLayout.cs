@@ -709,7 +709,7 @@ namespace W3 {
         public void AssignLayers(LayoutGraph graph, HierarchicalLayoutContext context) { 
             var reversedEdges = new YList<Edge>(); 
             IMapper<Node, int> layerIds = graph.CreateNodeDataMap<int>(); 
-            int layerCount = layerer.DNjb(graph, layerIds, reversedEdges);
+            int layerCount = layerer.AssignLayers(graph, layerIds, reversedEdges);
             for (var layerIndex = 0; layerIndex < layerCount; layerIndex++) { 
                 context.InsertLayer(HierarchicalLayoutLayerType.Regular, layerIndex); 
             } 

@@ -16,7 +16,7 @@ namespace zaldaNia.Layout.Hierarchical
         [NotNull]
         public static readonly NodeDataKey<bool> CoreNodesDataKey = W3.bXdP.pXWT;
 
-        int W3.IGraphLayerAssigner.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) => AssignLayerIds(graph, layerID, reversedEdges);
+        int W3.IGraphLayerAssigner.AssignLayers(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) => AssignLayerIds(graph, layerID, reversedEdges);
 
         internal int AssignLayerIds(LayoutGraph graph, IMapper<Node, int> layerIds, YList<Edge> reversedEdges)
         {

@@ -125,7 +125,7 @@ namespace zaldaNia.Layout.Hierarchical
 		double nodeScalingFactor = 1.0d;
 		double maximumNodeSize = Double.MaxValue;
 
-		int IGraphLayerAssigner.DNjb(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) {
+		int IGraphLayerAssigner.AssignLayers(LayoutGraph graph, IMapper<Node, int> layerID, YList<Edge> reversedEdges) {
 			return AssignLayerIds(graph, layerID, reversedEdges);
 		}
 

@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Hierarchical
 			return maxLayerIndex;
 		}
 
-		int W3.IGraphLayerAssigner.DNjb(LayoutGraph graph, IMapper<Node,int> layerID, YList<Edge>
+		int W3.IGraphLayerAssigner.AssignLayers(LayoutGraph graph, IMapper<Node,int> layerID, YList<Edge>
 			reversedEdges)
 		{
 			return this.x70C(graph, layerID, reversedEdges);

@@ -62,7 +62,7 @@ namespace zaldaNia.Layout.Hierarchical
     }
 
     /// <inheritdoc/>
-    int IGraphLayerAssigner.DNjb([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> layerID, [NotNull] YList<Edge> reversedEdges)
+    int IGraphLayerAssigner.AssignLayers([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, int> layerID, [NotNull] YList<Edge> reversedEdges)
     {
       if (weightKey != null)
       {
