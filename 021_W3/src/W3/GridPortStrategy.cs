@@ -34,7 +34,7 @@ namespace W3
         /// Specifies the helper to use for the handling of space constraints.
         /// </summary>
         [NotNull]
-        protected readonly m7qW spcSupport;
+        protected readonly SelectedPortCandidateSupport spcSupport;
 
         /// <summary>
         /// Specifies the instance to use for actually computing the grid.
@@ -49,7 +49,7 @@ namespace W3
             [NotNull] HierarchicalLayoutPortAssigner portAssigner,
             [NotNull] HierarchicalLayoutContext layoutContext,
             [NotNull] O7Ob portAssignment,
-            [NotNull] m7qW spcSupport,
+            [NotNull] SelectedPortCandidateSupport spcSupport,
             [NotNull] GridPortSupport gridSupport)
         {
             this.portAssigner = portAssigner;

@@ -32,7 +32,7 @@ namespace W3
         /// <param name="gridSupport">The grid support.</param>
         /// <param name="paSupport">The port assignment support.</param>
         public SideBlockPortAssigner([NotNull] HierarchicalLayoutPortAssigner portAssigner, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7Ob portAssignment,
-            [NotNull] m7qW spcSupport, [NotNull] GridPortSupport gridSupport, [NotNull] J7wK paSupport)
+            [NotNull] SelectedPortCandidateSupport spcSupport, [NotNull] GridPortSupport gridSupport, [NotNull] J7wK paSupport)
           : base(portAssigner, layoutContext, portAssignment, spcSupport, gridSupport)
         {
             this.paSupport = paSupport;

@@ -47,7 +47,7 @@ namespace W3
         /// <param name="layoutContext">The layout context.</param>
         /// <param name="spcSupport">Size of node and distance between the ports.</param>
         /// <param name="paSupport">The port assignment support.</param>
-        public BlockCalculator([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] m7qW spcSupport,
+        public BlockCalculator([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] SelectedPortCandidateSupport spcSupport,
             [NotNull] J7wK paSupport)
           : base(node, nodeSide, layoutContext, spcSupport)
         {

@@ -241,7 +241,7 @@ namespace W3
 
         protected readonly HierarchicalLayoutContext layoutContext;
 
-        protected readonly m7qW spcSupport;
+        protected readonly SelectedPortCandidateSupport spcSupport;
 
         protected IList<Edge> edges;
 
@@ -254,7 +254,7 @@ namespace W3
         private bool intervalChanged = true;
 
         protected SidePortDistribution([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext,
-            [NotNull] m7qW spcSupport)
+            [NotNull] SelectedPortCandidateSupport spcSupport)
         {
             this.node = node;
             this.nodeSide = nodeSide;

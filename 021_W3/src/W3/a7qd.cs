@@ -10,7 +10,7 @@ namespace W3
   /// </summary>
   internal class a7qd : H7vU
   {
-    public a7qd([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] m7qW spcSupport) : base(node, nodeSide, layoutContext, spcSupport)
+    public a7qd([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] SelectedPortCandidateSupport spcSupport) : base(node, nodeSide, layoutContext, spcSupport)
     {
     }
 

@@ -744,7 +744,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] NodeSides selfLoopPorts, [NotNull] m7qW spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
+		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] NodeSides selfLoopPorts, [NotNull] SelectedPortCandidateSupport spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
 		{
 			if (selfLoopPorts != null)
 			{
@@ -775,7 +775,7 @@ namespace zaldaNia.Layout.Hierarchical
 		public virtual void AssignPorts([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
 		{
 			List<Node> helperNodes = new List<Node>(64);
-			m7qW spcSupport = new m7qW();
+			SelectedPortCandidateSupport spcSupport = new SelectedPortCandidateSupport();
 			spcSupport.c7q7(ConsiderFixedPorts);
 			int num = 0;
 			foreach (Node node in graph.Nodes)
@@ -955,13 +955,13 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void SortByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] m7qW spcSupport)
+		private static void SortByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] SelectedPortCandidateSupport spcSupport)
 		{
 			SortSideByFixedPorts(node, layoutContext, snp.M7tZ(3), spcSupport);
 			SortSideByFixedPorts(node, layoutContext, snp.M7tZ(1), spcSupport);
 		}
 
-		private static void SortSideByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7DV side, [NotNull] m7qW spcSupport)
+		private static void SortSideByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7DV side, [NotNull] SelectedPortCandidateSupport spcSupport)
 		{
 			YList<Edge> edges = new YList<Edge>(side.GetEdges(false));
 			YList<ListCell<Edge>> fixedCells = new YList<ListCell<Edge>>();
@@ -1010,7 +1010,7 @@ namespace zaldaNia.Layout.Hierarchical
 			ReplaceSideEdges(side, edges, false);
 		}
 
-		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport)
+		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport)
 		{
 			if (!paSupport.HasAlignedPortsAtNode(node))
 			{
@@ -1036,7 +1036,7 @@ namespace zaldaNia.Layout.Hierarchical
 		}
 
 		[NotNull]
-		private static Dictionary<object, int> CollectIdPositions([NotNull] Node node, [NotNull] IEnumerable<Edge> edges, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, out int count)
+		private static Dictionary<object, int> CollectIdPositions([NotNull] Node node, [NotNull] IEnumerable<Edge> edges, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport, out int count)
 		{
 			count = 0;
 			Dictionary<object, int> idToPosition = new Dictionary<object, int>();
@@ -1114,7 +1114,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void SortAgainstFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> leftEdges, [NotNull] YList<Edge> rightEdges, [NotNull] O7DV leftSide, [NotNull] O7DV rightSide, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, int idCount)
+		private static void SortAgainstFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> leftEdges, [NotNull] YList<Edge> rightEdges, [NotNull] O7DV leftSide, [NotNull] O7DV rightSide, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport, int idCount)
 		{
 			Func<Edge, double> leftPosition = (Edge edge) => leftSide.DistanceToBorder((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, true);
 			Func<Edge, double> rightPosition = (Edge edge) => rightSide.DistanceToBorder((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, false);
@@ -1122,7 +1122,7 @@ namespace zaldaNia.Layout.Hierarchical
 			SortRelativeToFixedPorts(node, layoutContext, rightEdges, leftEdges, rightPosition, leftPosition, paSupport, spcSupport, idCount);
 		}
 
-		private static void SortRelativeToFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> firstEdges, [NotNull] YList<Edge> secondEdges, [NotNull] Func<Edge, double> firstToPosition, [NotNull] Func<Edge, double> secondToPosition, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, int idCount)
+		private static void SortRelativeToFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> firstEdges, [NotNull] YList<Edge> secondEdges, [NotNull] Func<Edge, double> firstToPosition, [NotNull] Func<Edge, double> secondToPosition, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport, int idCount)
 		{
 			double[] limits = new double[idCount];
 			double nextFixedPosition = double.PositiveInfinity;

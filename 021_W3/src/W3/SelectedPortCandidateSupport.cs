@@ -6,7 +6,7 @@ namespace W3
   /// <summary>
   /// Decides whether the selected port candidates of edges are regarded.
   /// </summary>
-  internal sealed class m7qW
+  internal sealed class SelectedPortCandidateSupport
   {
     /// <summary>
     /// Selected port candidates are regarded unless turned off through c7q7.
