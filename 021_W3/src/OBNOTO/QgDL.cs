@@ -3,18 +3,18 @@ namespace OBNOTO
 {
 	internal class QgDL : GgS4
 	{
-		internal sealed class cymr : QgUc
+		internal sealed class cymr : IOrganicStage
 		{
-			public void zNDZ(cgjK context, ggvt state)
+			public void Apply(cgjK context, OrganicLayoutState state)
 			{
 				// Nothing to prepare when the check on the graph returns true.
-				if (rXAg.jXAr(state.YgUY()))
+				if (GraphPathHelpers.IsFlat(state.YgUY()))
 				{
 					return;
 				}
 				foreach (zaldaNia.Layout.Graph.Node node in state.YgUY().Nodes)
 				{
-					ggvt.JyAo nodeState = state.Egvf(node);
+					OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 					// Only group nodes that actually have children are flagged.
 					if (state.YgUY().IsGroupNode(node) && state.YgUY().GetChildren(node).Count > 0)
 					{

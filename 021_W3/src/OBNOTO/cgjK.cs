@@ -7,7 +7,7 @@ namespace OBNOTO
 	{
 		private readonly DateTime startTime;
 
-		private ggvt state;
+		private OrganicLayoutState state;
 
 		private readonly ForceDirectedLayoutCore layouter;
 
@@ -15,11 +15,11 @@ namespace OBNOTO
 
 		private double factor;
 
-		private INT defaultSource = null;
+		private ITaskListRunner defaultSource = null;
 
-		private INT graphSizeSource = null;
+		private ITaskListRunner graphSizeSource = null;
 
-		private readonly HRQ random;
+		private readonly RandomSource random;
 
 		protected cgjK()
 		{
@@ -45,12 +45,12 @@ namespace OBNOTO
 			factor = value;
 		}
 
-		public virtual ggvt aNDC()
+		public virtual OrganicLayoutState aNDC()
 		{
 			return state;
 		}
 
-		internal virtual void XND4(ggvt value)
+		internal virtual void XND4(OrganicLayoutState value)
 		{
 			state = value;
 		}
@@ -65,14 +65,14 @@ namespace OBNOTO
 			round = value;
 		}
 
-		public virtual HRQ VNjW()
+		public virtual RandomSource VNjW()
 		{
 			return random;
 		}
 
 		public virtual TimeSpan XNj2()
 		{
-			return tYZ.YY6(startTime);
+			return TimeLimitClock.Elapsed(startTime);
 		}
 
 		public virtual double XNjg()
@@ -85,12 +85,12 @@ namespace OBNOTO
 			return layouter.LengthParameter;
 		}
 
-		internal virtual INT rNjX()
+		internal virtual ITaskListRunner rNjX()
 		{
 			return defaultSource;
 		}
 
-		internal virtual INT VNj5()
+		internal virtual ITaskListRunner VNj5()
 		{
 			return graphSizeSource;
 		}
@@ -103,24 +103,24 @@ namespace OBNOTO
 			graphSizeSource = null;
 		}
 
-		internal cgjK(ggvt state, ForceDirectedLayoutCore layouter)
+		internal cgjK(OrganicLayoutState state, ForceDirectedLayoutCore layouter)
 			: this(state, layouter, true, true)
 		{
 		}
 
-		internal cgjK(ggvt state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
+		internal cgjK(OrganicLayoutState state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
 		{
 			this.state = state;
 			this.layouter = layouter;
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			if (deterministic)
 			{
 				// The fixed seed makes runs repeatable.
-				random = new HRQ(1337L);
+				random = new RandomSource(1337L);
 			}
 			else
 			{
-				random = new HRQ();
+				random = new RandomSource();
 			}
 			defaultSource = ModificationLogManager.IgnoreLogFactory.CreateLog();
 			// When not randomized by graph size, both sources are the same object.

@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class igD2 : ygUt
+	internal sealed class igD2 : INodeForce
 	{
 		private double aspectRatio;
 
@@ -17,7 +17,7 @@ namespace OBNOTO
 		{
 		}
 
-		public rgKi NNDI(ggvt.JyAo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
 		{
 			rgKi position = nodeState.qyA6();
 			double factor = wgDg(context);

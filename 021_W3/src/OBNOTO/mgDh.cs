@@ -3,9 +3,9 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class mgDh : ygUt
+	internal sealed class mgDh : INodeForce
 	{
-		private ygUt activeInfluence;
+		private INodeForce activeInfluence;
 
 		private readonly igD2 aspectRatioInfluence;
 
@@ -70,7 +70,7 @@ namespace OBNOTO
 			activeInfluence = null;
 		}
 
-		public rgKi NNDI(ggvt.JyAo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
 		{
 			if (activeInfluence != null)
 			{

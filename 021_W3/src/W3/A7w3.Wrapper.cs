@@ -9,17 +9,17 @@ namespace W3
   /// Runs a layer assigner that writes layer indices into a mapper (and reverses the edges that
   /// point upwards) as a step of the hierarchical layout: the layers it computes are created in the
   /// layout context and its reversals are undone, so the graph keeps its edges as given. The
-  /// reverse of <see cref="K7S9"/>.
+  /// reverse of <see cref="StandaloneLayerAssigner"/>.
   /// </summary>
   internal sealed class A7w3 : zaldaNia.Layout.Hierarchical.ILayerAssigner
   {
     private readonly object assigner;
     private readonly System.Func<LayoutGraph, IMapper<Node, int>, YList<Edge>, int> assign;
 
-    public A7w3([NotNull] d7OK layerAssigner)
+    public A7w3([NotNull] IGraphLayerAssigner layerAssigner)
     {
       assigner = layerAssigner;
-      assign = layerAssigner.DNjb;
+      assign = layerAssigner.AssignLayers;
     }
 
     public A7w3([NotNull] ILayerLabeler layerAssigner)

@@ -18,7 +18,7 @@ namespace W3
 	internal sealed class AWGf
 	{
 		private readonly PathSearchConfiguration configuration;
-		private readonly gWS3 partition;
+		private readonly ObstacleRouterPartition partition;
 		private bool usePortCandidates;
 		private bool useGroupEntrance;
 		private bool considerCrossings;
@@ -51,7 +51,7 @@ namespace W3
 		{
 			this.candidateIntervals = new OrthogonalInterval[3];
 			this.configuration = configuration;
-			this.partition = (gWS3) configuration.Partition;
+			this.partition = (ObstacleRouterPartition) configuration.Partition;
 			this.crossingCostCache = zaldaNia.Utils.Mappers.CreateMapper<PartitionCell, double?>();
 		}
 
@@ -213,7 +213,7 @@ namespace W3
 			if (currentRequest.Target.Data is Node)
 			{
 				Node targetNode = (Node) this.context.CurrentRequest.Target.Data;
-				this.targetInsets = new InsetsD?(Kwt.Iwk(this.configuration.Graph, targetNode));
+				this.targetInsets = new InsetsD?(NodeMarginSupport.GetMargins(this.configuration.Graph, targetNode));
 			}
 			else
 			{
@@ -222,7 +222,7 @@ namespace W3
 			if (currentRequest.Source.Data is Node)
 			{
 				Node sourceNode = (Node) this.context.CurrentRequest.Source.Data;
-				this.sourceInsets = new InsetsD?(Kwt.Iwk(this.configuration.Graph, sourceNode));
+				this.sourceInsets = new InsetsD?(NodeMarginSupport.GetMargins(this.configuration.Graph, sourceNode));
 			}
 			else
 			{
@@ -273,9 +273,9 @@ namespace W3
 				return null;
 			}
 			Myk<string, CellEntrance> bestEntrances = new Myk<string, CellEntrance>();
-			IMapper<CellEntrance, OXn<CellEntrance>.CXI2> queueCells = Mappers.FromDelegate(
-				new DataGetter<CellEntrance, OXn<CellEntrance>.CXI2>(key => key.GetHandle()),
-				new DataSetter<CellEntrance, OXn<CellEntrance>.CXI2>((key, value) => key.SetHandle(value)));
+			IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> queueCells = Mappers.FromDelegate(
+				new DataGetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>(key => key.GetHandle()),
+				new DataSetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>((key, value) => key.SetHandle(value)));
 			B5C<CellEntrance> queue = new B5C<CellEntrance>(100, queueCells);
 			this.InitializeQueue(queue, bestEntrances, startDirection);
 			if (queue.Empty)
@@ -733,7 +733,7 @@ namespace W3
 		{
 			Edge currentEdge = context.CurrentEdge;
 			PathSearchResult pathSearchResult = context.GetPathSearchResults().nWt1(currentEdge);
-			YWxq edgeLayout = context.GetPathSearchResults().WWtA(currentEdge);
+			EdgeCellRoute edgeLayout = context.GetPathSearchResults().WWtA(currentEdge);
 			CellEntrance entrance = pathSearchResult.GetEntrance(atSource ? 0 : (pathSearchResult.CellEntranceCount - 1));
 			PartitionCell cell;
 			if (atSource)
@@ -772,7 +772,7 @@ namespace W3
 			{
 				return false;
 			}
-			NWhN exemptCells = this.context.GetPreRoutingResult();
+			PreRoutingResult exemptCells = this.context.GetPreRoutingResult();
 			if (exemptCells != null && (exemptCells.MWhm(cell) || exemptCells.IWh3(cell)))
 			{
 				return false;
@@ -1475,7 +1475,7 @@ namespace W3
 						maxCost = Math.Max(nodeCrossingCost, maxCost);
 					}
 				}
-				else if (data is iWvj.L5wL)
+				else if (data is NodeLabelObstacleExtension.L5wL)
 				{
 					maxCost = Math.Max(nodeLabelCrossingCost, maxCost);
 				}

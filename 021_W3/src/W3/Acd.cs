@@ -12,7 +12,7 @@ namespace W3
     internal class p2Gx : T2r4
     {
         private readonly Node node;
-        private readonly c2Ql itemList;
+        private readonly CircularList itemList;
         private YList<w2Q7> pendingItems;
         private K2oY parentEdge;
         private readonly YList<K2oY> childEdges;
@@ -26,7 +26,7 @@ namespace W3
         {
             // This null is overwritten a few lines below with graphNode.
             node = null;
-            itemList = new c2Ql();
+            itemList = new CircularList();
             childEdges = new YList<K2oY>();
             stackedEdges = new YList<K2oY>();
             node = graphNode;
@@ -52,17 +52,17 @@ namespace W3
             return this;
         }
 
-        internal Y2Qv w2G8 (w2Q7 item)
+        internal CircularListCell w2G8 (w2Q7 item)
         {
             return itemList.J2Qe (item);
         }
 
-        internal Y2Qv S2GP (w2Q7 item)
+        internal CircularListCell S2GP (w2Q7 item)
         {
             return itemList.F2Qx (item);
         }
 
-        internal c2Ql v2GO()
+        internal CircularList v2GO()
         {
             return itemList;
         }
@@ -74,7 +74,7 @@ namespace W3
 
         /// <summary>
         /// Joins the neighbours on one side of item to the neighbours on one side of this node
-        /// through e2Qf.S2QC, then removes item from its list. When itemSide equals side, item is
+        /// through PlanarEmbedder.S2QC, then removes item from its list. When itemSide equals side, item is
         /// flipped through y2Q5 first.
         /// </summary>
         internal K2oY A2Go (w2Q7 item, int itemSide, int side)
@@ -90,7 +90,7 @@ namespace W3
             // then handed back on the side where the neighbour now meets this node.
             K2oY pending = ownNeighbor.P2o5();
             int ownNeighborSide = ownNeighbor.G2oX (ownEdge, side ^ 1);
-            K2oY result = e2Qf.S2QC (itemNeighbor, ownNeighbor, itemNeighborSide, ownNeighborSide);
+            K2oY result = PlanarEmbedder.S2QC (itemNeighbor, ownNeighbor, itemNeighborSide, ownNeighborSide);
             if (pending != null)
             {
                 if (ownNeighborSide == 0) ownNeighbor.s2oL (pending);
@@ -293,7 +293,7 @@ namespace W3
     {
         private readonly p2Gx owner;
         private readonly p2Gx child;
-        private Y2Qv listCell;
+        private CircularListCell listCell;
         private bool removed;
 
         internal w2Q7 (p2Gx ownerNode, p2Gx childNode)
@@ -345,7 +345,7 @@ namespace W3
             removed = false;
         }
 
-        internal void g2QL (Y2Qv cell)
+        internal void g2QL (CircularListCell cell)
         {
             listCell = cell;
         }
@@ -375,13 +375,13 @@ namespace W3
     /// Circular list of w2Q7 items around the sentinel k2QT; the first item follows k2QT and the
     /// last one precedes it.
     /// </summary>
-    internal class c2Ql
+    internal class CircularList
     {
-        internal Y2Qv k2QT;
+        internal CircularListCell k2QT;
 
-        internal c2Ql()
+        internal CircularList()
         {
-            k2QT = new Y2Qv (null, null, null);
+            k2QT = new CircularListCell (null, null, null);
             k2QT.B2Qn (k2QT);
             k2QT.X2QH (k2QT);
         }
@@ -391,37 +391,37 @@ namespace W3
             return k2QT.X2QK() == k2QT;
         }
 
-        public aNN<w2Q7> b2QR()
+        public IForwardIterator<w2Q7> b2QR()
         {
             return new Cursor(this);
         }
 
-        internal Y2Qv J2Qe (w2Q7 item)
+        internal CircularListCell J2Qe (w2Q7 item)
         {
             return k2QT.F2Qh.d2Qt (item);
         }
 
-        internal void f2QM (Y2Qv cell)
+        internal void f2QM (CircularListCell cell)
         {
             k2QT.F2Qh.x2Q9 (cell);
         }
 
-        internal Y2Qv F2Qx (w2Q7 item)
+        internal CircularListCell F2Qx (w2Q7 item)
         {
             return k2QT.d2Qt (item);
         }
 
-        internal void Y2Q8 (Y2Qv cell)
+        internal void Y2Q8 (CircularListCell cell)
         {
             k2QT.x2Q9 (cell);
         }
 
-        internal void B2QP (c2Ql other)
+        internal void B2QP (CircularList other)
         {
             I2Qi().N2Qc (other);
         }
 
-        internal void o2QO (c2Ql other)
+        internal void o2QO (CircularList other)
         {
             k2QT.N2Qc (other);
         }
@@ -430,7 +430,7 @@ namespace W3
         /// The other list is reversed first and then appended at the end, so its items land in
         /// reverse order.
         /// </summary>
-        internal void u2Qr (c2Ql other)
+        internal void u2Qr (CircularList other)
         {
             other.y2QJ();
             B2QP (other);
@@ -439,18 +439,18 @@ namespace W3
         /// <summary>
         /// Same as u2Qr but the reversed items go to the front.
         /// </summary>
-        internal void x2QG (c2Ql other)
+        internal void x2QG (CircularList other)
         {
             other.y2QJ();
             o2QO (other);
         }
 
-        internal Y2Qv k2QQ()
+        internal CircularListCell k2QQ()
         {
             return k2QT.g2Qk;
         }
 
-        internal Y2Qv I2Qi()
+        internal CircularListCell I2Qi()
         {
             return k2QT.F2Qh;
         }
@@ -460,7 +460,7 @@ namespace W3
         /// </summary>
         internal w2Q7 K2QS()
         {
-            Y2Qv cell = k2QT.g2Qk;
+            CircularListCell cell = k2QT.g2Qk;
             if (cell != k2QT)
             {
                 w2Q7 item = cell.Y2QU();
@@ -471,7 +471,7 @@ namespace W3
 
         internal w2Q7 O2QD()
         {
-            Y2Qv cell = k2QT.F2Qh;
+            CircularListCell cell = k2QT.F2Qh;
             if (cell != k2QT)
             {
                 w2Q7 item = cell.Y2QU();
@@ -501,8 +501,8 @@ namespace W3
         /// </summary>
         internal void y2QJ()
         {
-            Y2Qv next = null;
-            Y2Qv cell = k2QT;
+            CircularListCell next = null;
+            CircularListCell cell = k2QT;
             do
             {
                 next = cell.X2QK();
@@ -518,7 +518,7 @@ namespace W3
         public override string ToString()
         {
             string text = "[";
-            aNN<w2Q7> cursor = b2QR();
+            IForwardIterator<w2Q7> cursor = b2QR();
             while (cursor.HasNext)
             {
                 if (text != "[") text += ", ";
@@ -531,12 +531,12 @@ namespace W3
         /// Forward cursor that starts at the sentinel and stops when the next cell is the sentinel
         /// again, so it visits each item once.
         /// </summary>
-        private sealed class Cursor : aNN<w2Q7>
+        private sealed class Cursor : IForwardIterator<w2Q7>
         {
-            internal Y2Qv current;
-            private readonly c2Ql list;
+            internal CircularListCell current;
+            private readonly CircularList list;
 
-            public Cursor (c2Ql owner)
+            public Cursor (CircularList owner)
             {
                 list = owner;
                 current = list.k2QT;
@@ -562,13 +562,13 @@ namespace W3
     /// Cell of a circular doubly linked list; g2Qk is the next cell and F2Qh the previous one. A
     /// sentinel cell holds a null item, so an empty list is one cell linked to itself.
     /// </summary>
-    internal sealed class Y2Qv
+    internal sealed class CircularListCell
     {
         internal w2Q7 C2Qq;
-        internal Y2Qv g2Qk;
-        internal Y2Qv F2Qh;
+        internal CircularListCell g2Qk;
+        internal CircularListCell F2Qh;
 
-        internal Y2Qv (w2Q7 item, Y2Qv next, Y2Qv previous)
+        internal CircularListCell (w2Q7 item, CircularListCell next, CircularListCell previous)
         {
             C2Qq = item;
             g2Qk = next;
@@ -580,22 +580,22 @@ namespace W3
             return C2Qq;
         }
 
-        internal void B2Qn (Y2Qv next)
+        internal void B2Qn (CircularListCell next)
         {
             g2Qk = next;
         }
 
-        internal void X2QH (Y2Qv previous)
+        internal void X2QH (CircularListCell previous)
         {
             F2Qh = previous;
         }
 
-        internal Y2Qv X2QK()
+        internal CircularListCell X2QK()
         {
             return g2Qk;
         }
 
-        internal Y2Qv x2Qb()
+        internal CircularListCell x2Qb()
         {
             return F2Qh;
         }
@@ -611,7 +611,7 @@ namespace W3
             F2Qh.B2Qn (g2Qk);
         }
 
-        internal void x2Q9 (Y2Qv cell)
+        internal void x2Q9 (CircularListCell cell)
         {
             cell.B2Qn (g2Qk);
             cell.X2QH (this);
@@ -624,7 +624,7 @@ namespace W3
         /// other list's sentinel still points at the moved cells afterwards, so the other list must
         /// not be used again as a separate list.
         /// </summary>
-        internal void N2Qc (c2Ql other)
+        internal void N2Qc (CircularList other)
         {
             // An empty other list would splice its own sentinel in, so it is skipped.
             if (!other.d2Qu())
@@ -636,9 +636,9 @@ namespace W3
             }
         }
 
-        internal Y2Qv d2Qt (w2Q7 item)
+        internal CircularListCell d2Qt (w2Q7 item)
         {
-            Y2Qv cell = new Y2Qv (item, g2Qk, this);
+            CircularListCell cell = new CircularListCell (item, g2Qk, this);
             g2Qk.X2QH (cell);
             B2Qn (cell);
             return cell;

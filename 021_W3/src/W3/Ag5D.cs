@@ -43,11 +43,11 @@ namespace W3
 		private LydL[] movableInfos;
 
 		/* randomizer for small preturbations and node selection */
-		internal HRQ vgN7;
+		internal RandomSource vgN7;
 
 		private double gravityStrength;
 		private wg53<LydL> grid;
-		private O1E timer;
+		private LayoutStopwatch timer;
 		private LayoutAbortController abortController;
 		private double attractionFactor;
 		private double repulsionFactor;
@@ -283,7 +283,7 @@ namespace W3
 				QgNj.Ngmx(new OrbitContext(this));
 			}
 
-			bool grouped = !rXAg.jXAr(layoutGraph);
+			bool grouped = !GraphPathHelpers.IsFlat(layoutGraph);
 			if (grouped)
 			{
 				if (!PrepareGrouping(layoutGraph))
@@ -320,7 +320,7 @@ namespace W3
 			// Threads are used only from 20 movable nodes upwards. Below that the sequential loop
 			// is used even if multithreading is on.
 			bool parallel = LgyE() && movableInfos.Length >= 20;
-			INT executor = parallel ? ModificationLogManager.GetLogFactory().CreateLog() : ModificationLogManager.IgnoreLogFactory.CreateLog();
+			ITaskListRunner executor = parallel ? ModificationLogManager.GetLogFactory().CreateLog() : ModificationLogManager.IgnoreLogFactory.CreateLog();
 			bool[] closeNodes = new bool[layoutGraph.Nodes.Count];
 			ForceJob job = new ForceJob(this, null);
 			int half = movableInfos.Length / 2;
@@ -357,7 +357,7 @@ namespace W3
 					{
 						// Without QgNj, running out of time or being aborted ends the loop. With
 						// QgNj, TgL6 is told instead and IsFinished decides when to stop.
-						if (timer.f1l() > maximumDuration || abortController.Check())
+						if (timer.ElapsedMilliseconds() > maximumDuration || abortController.Check())
 						{
 							if (QgNj == null)
 							{
@@ -394,13 +394,13 @@ namespace W3
 						// already sees them.
 						for (int pass = 0; pass < 2; pass++)
 						{
-							List<OND> jobs = new List<OND>(end - start + 1);
+							List<IRunnableTask> jobs = new List<IRunnableTask>(end - start + 1);
 							for (int i = start; i < end; i++)
 							{
 								jobs.Add(new ForceJob(this, movableInfos[i]));
 							}
 
-							executor.WNr4<OND>(jobs);
+							executor.RunAll<IRunnableTask>(jobs);
 							for (int i = 0; i < jobs.Count; i++)
 							{
 								// Moves are applied on this thread in job order after the executor
@@ -416,7 +416,7 @@ namespace W3
 
 					if (QgNj != null)
 					{
-						QgNj.dNr6();
+						QgNj.Run();
 					}
 
 					// steps and untilCheck both advance by one round's node count, matching the
@@ -808,7 +808,7 @@ namespace W3
 			}
 
 			graph = layoutGraph;
-			timer = new O1E();
+			timer = new LayoutStopwatch();
 			nodeCount = layoutGraph.Nodes.Count;
 			nodeInfos = new LydL[nodeCount];
 			// Example: 400 nodes give 1 + 250 = 251 moves between checks, which is less than one
@@ -827,7 +827,7 @@ namespace W3
 			maxHeat = Math.Max(20 * preferredEdgeLength, 10);
 			// A fixed seed is used when deterministic mode is on, so repeated runs give the same
 			// shuffles and jitter.
-			vgN7 = cgyw() ? new HRQ(666) : new HRQ();
+			vgN7 = cgyw() ? new RandomSource(666) : new RandomSource();
 			double initialHeat;
 			if (hgyK() == zg5G.vg5S)
 			{
@@ -2772,7 +2772,7 @@ namespace W3
 		}
 
 		/* adds a small random movement to the node. */
-		private static void AddJitter(LydL linfo, nydW pos, HRQ random)
+		private static void AddJitter(LydL linfo, nydW pos, RandomSource random)
 		{
 			// The jitter half-width grows with heat. A heat of 0 still gives a range of ±0.0002,
 			// so stacked nodes can separate.
@@ -3081,7 +3081,7 @@ namespace W3
 
 			internal AgLu eydn;
 
-			internal LydL(Node node, double heat, bool movable, double radius, int count, HRQ random, zg5G mode)
+			internal LydL(Node node, double heat, bool movable, double radius, int count, RandomSource random, zg5G mode)
 			{
 				mydY = node;
 				// A small nonzero last-move length lets the first UpdateHeat run instead of being
@@ -3131,7 +3131,7 @@ namespace W3
 		}
 
 		/* computes the force on a single node */
-		private sealed class ForceJob : OND
+		private sealed class ForceJob : IRunnableTask
 		{
 			private readonly nydW position;
 			private readonly int seed;
@@ -3161,19 +3161,19 @@ namespace W3
 
 			private void SetForceLength(double a) => forceLength = a;
 
-			public void dNr6()
+			public void Run()
 			{
 				// Each parallel job gets its own closeNodes array, because the shared one in
 				// ApplyLayoutCore is only meant for the sequential loop.
 				bool[] closeNodes = new bool[algorithm.graph.Nodes.Count];
-				Compute(closeNodes, new HRQ(seed));
+				Compute(closeNodes, new RandomSource(seed));
 			}
 
 			/// <summary>
 			/// The move vector is zeroed first because AddJitter assigns rather than adds. Jitter
 			/// must therefore stay the first contribution, or it would overwrite earlier forces.
 			/// </summary>
-			public void Compute(bool[] closeNodes, HRQ random)
+			public void Compute(bool[] closeNodes, RandomSource random)
 			{
 				GetInfo().VydT.Vyd7 = 0;
 				GetInfo().VydT.KydX = 0;
@@ -3221,7 +3221,7 @@ namespace W3
 			}
 		}
 
-		private sealed class OrbitContext : RgLJ.uyW4
+		private sealed class OrbitContext : RgLJ.IOrbitContext
 		{
 			private readonly Ag5D algorithm;
 
@@ -3243,7 +3243,7 @@ namespace W3
 			/// </summary>
 			public agRw[] INTg() => algorithm.edgeTypes ?? (algorithm.edgeTypes = new agRw[algorithm.graph.Edges.Count]);
 
-			public HRQ zNT7() => algorithm.vgN7;
+			public RandomSource zNT7() => algorithm.vgN7;
 
 			public double aNTX() => algorithm.heatSum;
 

@@ -6,7 +6,7 @@ using Node = zaldaNia.Layout.Graph.Node;
 
 namespace W3
 {
-	internal sealed class AnnealingLabelingSolver : wg62
+	internal sealed class AnnealingLabelingSolver : ConflictGraphLabelingBase
 	{
 		/// <summary>
 		/// Cooling starts here and the temperature is quartered after every round, e.g. 2.5, 0.625,
@@ -35,7 +35,7 @@ namespace W3
 		private double totalCost;
 
 		// random number generator
-		private HRQ random;
+		private RandomSource random;
 		private DateTime startTime;
 		private long maxDuration;
 		private int initialNodeCount;
@@ -73,7 +73,7 @@ namespace W3
 		private bool HasTimeLeft() {
 			// Elapsed time is compared in milliseconds against maxDuration; a requested abort ends
 			// the search the same way as a timeout.
-			if ((tYZ.RYs(startTime) > maxDuration) || abortController.Check()) {
+			if ((TimeLimitClock.ElapsedMilliseconds(startTime) > maxDuration) || abortController.Check()) {
 				return false;
 			}
 			return true;
@@ -105,7 +105,7 @@ namespace W3
 				// effectively unbounded.
 				maxDuration = int.MaxValue;
 			}
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			abortController = rg6D.Context.LayoutAbortController;
 			this.labels = labels;
 			CollectCandidates();
@@ -115,7 +115,7 @@ namespace W3
 
 			// The fixed seed 11 makes deterministic runs repeatable; otherwise a fresh generator
 			// is used.
-			random = IsDeterministic() ? new HRQ(11) : new HRQ();
+			random = IsDeterministic() ? new RandomSource(11) : new RandomSource();
 
 			// True only when no label has any candidate, in which case there is nothing to choose
 			// and an empty result is returned.

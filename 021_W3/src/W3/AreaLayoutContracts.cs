@@ -5,7 +5,7 @@ namespace W3
     /// <summary>
     /// Takes the spacing values of a fill/clear-area run and sets them on the layout it configures.
     /// </summary>
-    internal interface o27e
+    internal interface IAreaLayoutConfigurator
     {
         void WNiG(WWzV data);
     }
@@ -14,7 +14,7 @@ namespace W3
     /// Routes the edges of a fill/clear-area run: WNiG takes the run's settings, RouteEdges routes,
     /// XNiS gives the routing algorithm (or null).
     /// </summary>
-    internal interface s27M
+    internal interface IAreaEdgeRouter
     {
         void WNiG(EWzB data);
 

@@ -11,7 +11,7 @@ namespace W3
 {
   sealed class BusRoutingExtension : PathSearchExtension
   {
-    private VWAC busStructure;
+    private BusStructure busStructure;
     private List<PartitionCell> busSourceCells;
     private Myk<PartitionCell, Node> cellToBusNode;
 
@@ -21,7 +21,7 @@ namespace W3
       busStructure = configuration.GetLayoutDataProvider().GetExistingPorts();
       if (busStructure != null)
       {
-        gWS3 partition = configuration.GetRouterPartition();
+        ObstacleRouterPartition partition = configuration.GetRouterPartition();
         busSourceCells = new List<PartitionCell>();
         cellToBusNode = new Myk<PartitionCell, Node>();
         System.Collections.Generic.HashSet<PartitionCell> visitedCells = new System.Collections.Generic.HashSet<PartitionCell>();
@@ -180,17 +180,17 @@ namespace W3
       return result;
     }
 
-    static internal System.Collections.Generic.List<VWAC> CreateBuses(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data)
+    static internal System.Collections.Generic.List<BusStructure> CreateBuses(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
       IList<BusDescriptor> descriptors = CollectBusDescriptors(graph, busEdges);
-      System.Collections.Generic.List<VWAC> buses = new System.Collections.Generic.List<VWAC>(descriptors.Count);
+      System.Collections.Generic.List<BusStructure> buses = new System.Collections.Generic.List<BusStructure>(descriptors.Count);
       foreach (BusDescriptor descriptor in descriptors)
       {
         YList<Edge> edges = busEdges[descriptor];
         if (HasEdgeToRoute(edges, data))
         {
-          VWAC bus;
+          BusStructure bus;
           if (descriptor.BusPoints != null)
           {
             data.UnmapBusDescriptors(descriptor);
@@ -214,7 +214,7 @@ namespace W3
               }
             }
           }
-          bus = new VWAC(edges, descriptor);
+          bus = new BusStructure(edges, descriptor);
           buses.Add(bus);
         }
       }
@@ -223,9 +223,9 @@ namespace W3
       return buses;
     }
 
-    private static IComparer<VWAC> CreateEdgeCountComparer()
+    private static IComparer<BusStructure> CreateEdgeCountComparer()
     {
-      return W3.IEnumerableExtensions.CreateComparer<VWAC>((bus1, bus2) =>
+      return W3.IEnumerableExtensions.CreateComparer<BusStructure>((bus1, bus2) =>
           {
             return W3.IEnumerableExtensions.Compare(bus2.TWAz().Count, bus1.TWAz().Count);
           });
@@ -245,7 +245,7 @@ namespace W3
           // Edges that cannot give a path are reported as disconnected right away.
           if (OrthogonalPathHelper.IsOrthogonalPath(edge, 0.000001))
           {
-            path = rXAg.JXAN(edge);
+            path = GraphPathHelpers.GetPathPoints(edge);
           }
           else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
           {
@@ -267,7 +267,7 @@ namespace W3
       }
       // Each crossing of segments from two different edges links their nodes in the structure
       // graph, so connected components are groups of touching edges.
-      UXaO.eXao(segments, new IntersectionHandler(structureGraph));
+      OverlapSweep.ReportOverlaps(segments, new IntersectionHandler(structureGraph));
       YList<Node>[] components;
       components = W3.GraphConnectivity.FindConnectedComponents(structureGraph, null);
       // Keeping the largest component: all other edges are reported as disconnected from the bus.
@@ -320,7 +320,7 @@ namespace W3
       return false;
     }
 
-    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
+    private static void SplitFixedEdge(Edge edge, LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges)
     {
       // A fixed edge whose port already lies inside a bus node is left whole.
       if (IsInsideBusNode(bus, edge.SourcePortLocation) || IsInsideBusNode(bus, edge.TargetPortLocation))
@@ -332,7 +332,7 @@ namespace W3
       Intersection sourceIntersection = null;
       // The path is walked from the source until the first bus node is hit; points are prepended,
       // so sourcePath ends up ordered from the hit point back to the source port.
-      foreach (LineSegment segment in rXAg.sXAY(edge))
+      foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
       {
         sourceIntersection = FindClosestIntersection(bus, segment);
         if (sourceIntersection == null)
@@ -350,7 +350,7 @@ namespace W3
         return;
       }
       Edge sourceEdge = data.AddFakeEdge(sourceIntersection.Node, edge.Source);
-      rXAg.TXAy(sourceEdge, sourcePath);
+      GraphPathHelpers.SetPath(sourceEdge, sourcePath);
       data.sWwd(sourceEdge);
       data.SetHierarchicalEdge(sourceEdge, false);
       originalEdges[sourceEdge] = new YList<Edge>(edge);
@@ -361,7 +361,7 @@ namespace W3
       targetPath.AddFirst(edge.TargetPortLocation);
       Intersection targetIntersection = null;
       // Reversing the path lets the same first-hit search run from the target side.
-      foreach (LineSegment segment in rXAg.eXAM(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Reverse(rXAg.JXAN(edge))))) {
+      foreach (LineSegment segment in GraphPathHelpers.GetSegments(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Reverse(GraphPathHelpers.GetPathPoints(edge))))) {
         targetIntersection = FindClosestIntersection(bus, segment);
         if (targetIntersection == null) {
           targetPath.AddFirst(segment.SecondEndPoint);
@@ -375,7 +375,7 @@ namespace W3
       if (targetIntersection != null)
       {
         Edge targetEdge = data.AddFakeEdge(targetIntersection.Node, edge.Target);
-        rXAg.TXAy(targetEdge, targetPath);
+        GraphPathHelpers.SetPath(targetEdge, targetPath);
         data.sWwd(targetEdge);
         data.SetHierarchicalEdge(targetEdge, false);
         originalEdges[targetEdge] = new YList<Edge>(edge);
@@ -386,7 +386,7 @@ namespace W3
       }
     }
 
-    private static bool IsInsideBusNode(VWAC bus, PointD point)
+    private static bool IsInsideBusNode(BusStructure bus, PointD point)
     {
       foreach (BusEdgeSegment busNode in bus.dWEE())
       {
@@ -398,7 +398,7 @@ namespace W3
       return false;
     }
 
-    private static Intersection FindClosestIntersection(VWAC bus, LineSegment segment)
+    private static Intersection FindClosestIntersection(BusStructure bus, LineSegment segment)
     {
       Intersection closest = null;
       PointD start = segment.FirstEndPoint;
@@ -417,7 +417,7 @@ namespace W3
       return closest;
     }
 
-    static internal bool PrepareBusRouting(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, VWAC bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
+    static internal bool PrepareBusRouting(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data, zaldaNia.Layout.Router.EdgeRouter router, BusStructure bus, double gridSpacing, YList<YList<LineSegment>> previousBackbones)
     {
       YList<LineSegment> backbone = CalculateBackbone(graph, bus, router, data, gridSpacing);
       // An identical backbone to one already tried means another round would repeat the same
@@ -515,7 +515,7 @@ namespace W3
       return false;
     }
 
-    private static void ConnectToBusNode(zaldaNia.Layout.Internal.EdgeRoutingData data, VWAC bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
+    private static void ConnectToBusNode(zaldaNia.Layout.Internal.EdgeRoutingData data, BusStructure bus, IDictionary<GroupKey, Edge> groupEdges, IMapper<Edge, YList<Edge>> originalEdges, Node busNode, Edge edge, bool atSource)
     {
       GroupKey key = new GroupKey(edge, data, bus.lWEU(), atSource);
       // Edges with the same end node and group id share one connector edge; the connector always
@@ -546,13 +546,13 @@ namespace W3
       }
     }
 
-    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Router.EdgeRouter router, zaldaNia.Layout.Internal.EdgeRoutingData data, double gridSpacing)
+    private static YList<LineSegment> CalculateBackbone(LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Router.EdgeRouter router, zaldaNia.Layout.Internal.EdgeRoutingData data, double gridSpacing)
     {
       YList<LineSegment> backbone;
       if (bus.kWEX())
       {
         backbone = new YList<LineSegment>();
-        foreach (LineSegment segment in rXAg.eXAM(bus.GWA4()))
+        foreach (LineSegment segment in GraphPathHelpers.GetSegments(bus.GWA4()))
         {
           backbone.Add(segment);
         }
@@ -591,7 +591,7 @@ namespace W3
       return backbone;
     }
 
-    private static YList<Edge> GetFixedEdges(VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, LayoutGraph graph)
+    private static YList<Edge> GetFixedEdges(BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data, LayoutGraph graph)
     {
       YList<Edge> result = new YList<Edge>();
       foreach (Edge edge in bus.TWAz())
@@ -614,7 +614,7 @@ namespace W3
         {
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
-          PointD[] clippedPath = MDz.Wju(rXAg.JXAN(edge), sourceBounds, targetBounds);
+          PointD[] clippedPath = MDz.Wju(GraphPathHelpers.GetPathPoints(edge), sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
         else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
@@ -638,7 +638,7 @@ namespace W3
       return new RectD(bounds.X - 1, bounds.Y - 1, bounds.Width + 2, bounds.Height + 2);
     }
 
-    private static void RestoreNodeSizes(LayoutGraph graph, VWAC bus, IMapper<Node, SizeD> originalSizes)
+    private static void RestoreNodeSizes(LayoutGraph graph, BusStructure bus, IMapper<Node, SizeD> originalSizes)
     {
       if (originalSizes != null)
       {
@@ -654,7 +654,7 @@ namespace W3
       }
     }
 
-    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data, double minimumDistance)
+    private static IMapper<Node, SizeD> EnlargeNodes(LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data, double minimumDistance)
     {
       double enlargement = minimumDistance;
       IMapper<Node, SizeD> originalSizes = graph.CreateNodeDataMap<SizeD>();
@@ -680,7 +680,7 @@ namespace W3
       return null;
     }
 
-    internal static void ApplyBusRoutes(LayoutGraph graph, VWAC bus, zaldaNia.Layout.Internal.EdgeRoutingData data)
+    internal static void ApplyBusRoutes(LayoutGraph graph, BusStructure bus, zaldaNia.Layout.Internal.EdgeRoutingData data)
     {
       YList<Edge> busEdges = bus.TWAz();
       bus.AWEu(data);
@@ -757,7 +757,7 @@ namespace W3
     private static void CombinePaths(Edge edge, Edge sourceEdge, Edge targetEdge, YList<PointD> busPath)
     {
       YList<PointD> points = new YList<PointD>();
-      YList<PointD> sourcePoints = rXAg.rXA5(sourceEdge);
+      YList<PointD> sourcePoints = GraphPathHelpers.GetPathList(sourceEdge);
       if (!Object.ReferenceEquals(sourceEdge.Source, edge.Source))
       {
         sourcePoints.Reverse();
@@ -767,7 +767,7 @@ namespace W3
       sourcePoints.PopLast();
       points.AddAll(sourcePoints);
       points.AddAll(busPath);
-      YList<PointD> targetPoints = rXAg.rXA5(targetEdge);
+      YList<PointD> targetPoints = GraphPathHelpers.GetPathList(targetEdge);
       if (!Object.ReferenceEquals(targetEdge.Target, edge.Target))
       {
         targetPoints.Reverse();
@@ -781,7 +781,7 @@ namespace W3
         PointD middle = middleCell.Info;
         points.InsertAfter(middle, middleCell);
       }
-      rXAg.TXAy(edge, points);
+      GraphPathHelpers.SetPath(edge, points);
     }
 
     static readonly object DefaultEdgeGroupId = "DEFAULT_EDGE_GROUP_ID";
@@ -871,7 +871,7 @@ namespace W3
         return HashCode.Combine(node, groupId);
       }
     }
-    private sealed class IntersectionHandler : UXaO.iNAo
+    private sealed class IntersectionHandler : OverlapSweep.IOverlapHandler
     {
       private readonly LayoutGraph graph;
 
@@ -880,7 +880,7 @@ namespace W3
         this.graph = graph;
       }
 
-      public void tNJY(object first, object second)
+      public void OnOverlap(object first, object second)
       {
         SegmentOwner firstOwner = (SegmentOwner)first;
         SegmentOwner secondOwner = (SegmentOwner)second;

@@ -392,7 +392,7 @@ namespace W3
       foreach (var candidate in group.gWqO(fromSource))
       {
         var otherNode = fromSource ? edge.Source : edge.Target;
-        if (NWG9.SWGV(graph, otherNode, candidate))
+        if (FixedPortObstacleExtension.SWGV(graph, otherNode, candidate))
         {
           return true;
         }
@@ -533,7 +533,7 @@ namespace W3
     /// routes between the obstacle and the group node, and the original request is rewired to start
     /// or end at the obstacle border.
     /// </summary>
-    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, gWS3 edgeRouter, ObstaclePartition edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
+    private static PathSearchRequest CreatePortObstacleRequest(PathSearchRequest request, ObstacleRouterPartition edgeRouter, ObstaclePartition edgeRouterContext, zaldaNia.Layout.Internal.EdgeRoutingData layoutGroup, LayoutPortCandidate obstacleCandidate, LayoutEdge edge, bool fromSourceToTarget)
     {
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);
@@ -727,7 +727,7 @@ namespace W3
     /// </summary>
     internal static bool jWuV(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
     {
-      return candidate.IsConcrete && !(NWG9.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
+      return candidate.IsConcrete && !(FixedPortObstacleExtension.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
     }
 
     private static PointD GetPortLocation(RoutingObstacle node, LayoutPortCandidate candidate)

@@ -132,7 +132,7 @@ namespace W3
 			}
 			zaldaNia.Geometry.PointD[] corners = SSU.RD5(candidate.Layout);
 			double minDistance = System.Double.MaxValue;
-			foreach (zaldaNia.Geometry.LineSegment segment in rXAg.eXAM(rXAg.JXAN(edgeLabel.Edge))) 
+			foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edgeLabel.Edge))) 
 			{
 				for (int i = 0; i < corners.Length; i++) 
 				{
@@ -200,7 +200,7 @@ namespace W3
 			{
 				// The center distance is 30 percent of the og0F value, but never less than 100;
 				// for 500 it gives 150.
-				centerDistance = System.Math.Max(Tg0U.og0F(graph, edge) * 0.3, 100);
+				centerDistance = System.Math.Max(CandidateLabelingBase.og0F(graph, edge) * 0.3, 100);
 			}
 			return System.Math.Min(System.Math.Max(endDistance, centerDistance), 800);
 		}
@@ -281,7 +281,7 @@ namespace W3
 			}
 			if (placement.AllowsSourcePort()) 
 			{
-				double sourceNodeDistance = SSU.BSH(Kwt.ywh(graph, edge.Source), layout);
+				double sourceNodeDistance = SSU.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source), layout);
 				if (sourceNodeDistance <= 10) 
 				{
 					return 1;
@@ -293,7 +293,7 @@ namespace W3
 			}
 			if (placement.AllowsTargetPort()) 
 			{
-				double targetNodeDistance = SSU.BSH(Kwt.ywh(graph, edge.Target), layout);
+				double targetNodeDistance = SSU.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target), layout);
 				if (targetNodeDistance <= 10) 
 				{
 					return 1;
@@ -307,7 +307,7 @@ namespace W3
 			{
 				// Picks the middle segment: for 5 segments floor(2.5) = 2, the third one.
 				int middleIndex = (int)System.Math.Floor(edge.SegmentCount * 0.5);
-				GXyK middleSegment = edge.Segments[middleIndex];
+				EdgePathSegment middleSegment = edge.Segments[middleIndex];
 				zaldaNia.Geometry.PointD center = zaldaNia.Geometry.PointD.MidPoint(middleSegment.WXyI().Location, middleSegment.iXy6().Location);
 				double centerDistance = SSU.QS9(layout, center);
 				if (centerDistance < preferredDistance) 
@@ -326,7 +326,7 @@ namespace W3
 				// A negative DistanceToEdge uses a fixed 40-unit search radius; otherwise the
 				// radius is the distance plus a small 1.02 margin.
 				double maxDistance = placement.DistanceToEdge < 0 ? 40 : placement.DistanceToEdge + 1.02d;
-				foreach (zaldaNia.Geometry.LineSegment segment in rXAg.sXAY(edge)) 
+				foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetPathSegments(edge)) 
 				{
 					if (SSU.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
 					{
@@ -345,7 +345,7 @@ namespace W3
 				return score;
 			}
 			// A single-segment edge only checks the side and ignores distance and projection.
-			if (!IsOnPreferredSide(candidate, placement, rXAg.RXAR(edge))) 
+			if (!IsOnPreferredSide(candidate, placement, GraphPathHelpers.GetFirstSegment(edge))) 
 			{
 				return 0;
 			}
@@ -378,7 +378,7 @@ namespace W3
 			{
 				return true;
 			}
-			double angle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(FXwh.yXJd(segment.GetPointVector(), new FXwh(-layout.UpY, layout.UpX)));
+			double angle = zaldaNia.Geometry.GeometryUtilities.ToDegrees(MutableVector2D.AngleBetween(segment.GetPointVector(), new MutableVector2D(-layout.UpY, layout.UpX)));
 			// Angles are compared with a tolerance of 0.51 around 0, 180 and 360.
 			return angle < 0.51d || System.Math.Abs(angle - 180) < 0.51d || System.Math.Abs(angle - 360) < 0.51d;
 		}

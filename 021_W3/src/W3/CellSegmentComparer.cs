@@ -17,7 +17,7 @@ namespace W3
   {
     private readonly YList<Channel> cells;
 
-    private readonly SWtm edgeRoutes;
+    private readonly PathSearchResults edgeRoutes;
 
     private readonly IDictionary<CellSegmentComparer.SegmentPair, int> fixedOrders;
 
@@ -29,9 +29,9 @@ namespace W3
 
     // reused by the acyclicity test.
     private int[] inDegreeCounters;
-    private lg1<Node> nodeQueue;
+    private RingQueue<Node> nodeQueue;
 
-    public CellSegmentComparer(YList<Channel> cells, SWtm edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
+    public CellSegmentComparer(YList<Channel> cells, PathSearchResults edgeRoutes, zaldaNia.Layout.Router.PathSearchConfiguration configuration)
     {
       this.cells = cells;
       this.edgeRoutes = edgeRoutes;
@@ -529,7 +529,7 @@ namespace W3
 
     private CellSegmentComparer.NeighborInfo CreateNeighborInfo(EdgeSegmentCell segment)
     {
-      YWxq route = edgeRoutes.WWtA(segment.GetEdge());
+      EdgeCellRoute route = edgeRoutes.WWtA(segment.GetEdge());
       EdgeSegmentCell previous = route.aW87(segment);
       EdgeSegmentCell next = route.TW8X(segment);
       return new CellSegmentComparer.NeighborInfo(previous, segment, next);
@@ -634,7 +634,7 @@ namespace W3
         RemoveCycles(graph, weights);
       }
 
-      aNm queue = new NodeBucketQueue(graph);
+      INodeIntPriorityQueue queue = new NodeBucketQueue(graph);
       int nextPriority = 1;
 
       //store for each node its number of incoming edges
@@ -871,7 +871,7 @@ namespace W3
       if (inDegreeCounters == null || inDegreeCounters.Length < graph.Nodes.Count)
       {
         inDegreeCounters = new int[graph.Nodes.Count];
-        nodeQueue = new lg1<Node>(graph.Nodes.Count);
+        nodeQueue = new RingQueue<Node>(graph.Nodes.Count);
       }
       else
       {
@@ -1054,7 +1054,7 @@ namespace W3
           {
             // The edge is reversed in place and its weight negated, so every edge left in the
             // graph points along a positive preference.
-            rXAg.sXAP(Graph, edge);
+            GraphPathHelpers.ReverseEdge(Graph, edge);
             Weights[edge] = -weight;
           }
         }

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller ChainManager (AlgorithmManager.cs): the
-// straight-line chain substructure, beside ggol (rectangular) and DiskChainSubstructure (disk).
+// straight-line chain substructure, beside ChainSubstructure (rectangular) and DiskChainSubstructure (disk).
 namespace W3
 {
   using zaldaNia.Layout.Graph;
@@ -16,7 +16,7 @@ namespace W3
     }
 
     /// <summary>The chain is laid out on a line with the minimum node distance between neighbours.</summary>
-    internal override egSl kNDH()
+    internal override SubstructureLayoutBase kNDH()
     {
       NgGZ line = new NgGZ();
       line.GgGB(minNodeDistance);

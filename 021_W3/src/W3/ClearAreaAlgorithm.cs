@@ -130,7 +130,7 @@ namespace W3
 			gridNodes = CreateGridNodes(graph, grid, edgeInsets, spacing);
 			YList<Node> minimumSizeNodes = CreateMinimumSizeNodes(graph, grid, edgeInsets, gridNodes, spacing);
 			originalNodeMargins = graph.Context.GetItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey);
-			nodeMargins = v279.t27t(graph, originalNodeMargins, Mappers.FromDelegate<Edge, bool>(new DataGetter<Edge, bool>(IsHelperEdge), null));
+			nodeMargins = LocalClearAreaStrategy.t27t(graph, originalNodeMargins, Mappers.FromDelegate<Edge, bool>(new DataGetter<Edge, bool>(IsHelperEdge), null));
 			IMapper<Node, PointD> originalCenters = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> originalPaths = graph.CreateEdgeDataMap<YList<PointD>>();
 			// Only centers are stored here. They serve both for rollback after a failed local pass
@@ -225,10 +225,10 @@ namespace W3
 				{
 					Node source = edge.Source;
 					Node target = edge.Target;
-					FXwh sourceMove = new FXwh(originalCenters[source], source.Layout.Center);
-					FXwh targetMove = new FXwh(originalCenters[target], target.Layout.Center);
+					MutableVector2D sourceMove = new MutableVector2D(originalCenters[source], source.Layout.Center);
+					MutableVector2D targetMove = new MutableVector2D(originalCenters[target], target.Layout.Center);
 					// Counts as unchanged when both end nodes moved by less than 0.1.
-					if (sourceMove.WXws() < 0.1d && targetMove.WXws() < 0.1d)
+					if (sourceMove.Length() < 0.1d && targetMove.Length() < 0.1d)
 					{
 						unchangedEdges.Add(edge);
 					}
@@ -276,9 +276,9 @@ namespace W3
 		/// Both displacement components must differ by less than 0.1. For example, offsets (10, 0)
 		/// and (10.05, 0) count as the same offset.
 		/// </summary>
-		private static bool HaveSameOffset(FXwh first, FXwh second)
+		private static bool HaveSameOffset(MutableVector2D first, MutableVector2D second)
 		{
-			return System.Math.Abs(first.oXJ2() - second.oXJ2()) < 0.1d && System.Math.Abs(first.TXJX() - second.TXJX()) < 0.1d;
+			return System.Math.Abs(first.GetX() - second.GetX()) < 0.1d && System.Math.Abs(first.GetY() - second.GetY()) < 0.1d;
 		}
 		
 		/// <summary>
@@ -324,7 +324,7 @@ namespace W3
 		
 		internal static bool IsOctilinear(Edge edge, LayoutGraph graph)
 		{
-			foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+			foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
 			{
 				if (!IsOctilinearSegment(segment))
 				{
@@ -379,7 +379,7 @@ namespace W3
 			RectD areaBounds = GetAreaBounds();
 			Node areaGroup = clearAreaLayout.fWCQ();
 			// The area group must still cover the whole area after a 0.1 tolerance is applied.
-			if (areaGroup != null && !SSU.yDY(v279.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
+			if (areaGroup != null && !SSU.yDY(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
 			{
 				return false;
 			}
@@ -495,8 +495,8 @@ namespace W3
 				foreach (Edge edge in graph.Edges)
 				{
 					YList<PointD> path = edgePaths[edge];
-					edgePaths[edge] = rXAg.oXA7(edge);
-					rXAg.TXAy(edge, path);
+					edgePaths[edge] = GraphPathHelpers.GetOriginalPathList(edge);
+					GraphPathHelpers.SetPath(edge, path);
 				}
 			}
 			bool vertical = mode == w2mq.e2mp || mode == w2mq.O2mh;
@@ -513,17 +513,17 @@ namespace W3
 				}
 				foreach (Edge edge in graph.Edges)
 				{
-					rXAg.TXAy(edge, edgePaths[edge]);
+					GraphPathHelpers.SetPath(edge, edgePaths[edge]);
 				}
 			}
 			YList<Edge> crossings = useHorizontal ? horizontalCrossings : verticalCrossings;
 			if (crossings != null && crossings.tRP != 0)
 			{
-				t2my router = clearAreaLayout.aWCD();
-				List<h2Lk> routingData = new List<h2Lk>(crossings.Count);
+				PartialEdgeRerouter router = clearAreaLayout.aWCD();
+				List<EdgeEndRoutingData> routingData = new List<EdgeEndRoutingData>(crossings.Count);
 				foreach (Edge edge in crossings)
 				{
-					h2Lk data = router.GetExtendedEdgeInfo(edge);
+					EdgeEndRoutingData data = router.GetExtendedEdgeInfo(edge);
 					bool sourceIsHelper = !isOriginal[edge.Source];
 					bool targetIsHelper = !isOriginal[edge.Target];
 					LayoutPortCandidate sourceCandidate = data.GetSourcePortCandidate();
@@ -533,7 +533,7 @@ namespace W3
 					// along a group side or grid line.
 					if ((sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete) || (targetIsHelper && targetCandidate != null && targetCandidate.IsConcrete))
 					{
-						h2Lk copy = data.CreateCopy();
+						EdgeEndRoutingData copy = data.CreateCopy();
 						if (sourceIsHelper && sourceCandidate != null && sourceCandidate.IsConcrete)
 						{
 							PointD sourceOffset = edge.SourcePortOffset;
@@ -592,7 +592,7 @@ namespace W3
 			{
 				foreach (Edge edge in graph.Edges)
 				{
-					edgePaths[edge] = rXAg.oXA7(edge);
+					edgePaths[edge] = GraphPathHelpers.GetOriginalPathList(edge);
 				}
 			}
 		}
@@ -603,7 +603,7 @@ namespace W3
 		/// </summary>
 		private bool UseComponentBounds(LayoutGraph graph, bool vertical)
 		{
-			if (rXAg.DXAO(graph))
+			if (GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				return false;
 			}
@@ -1240,9 +1240,9 @@ namespace W3
 				return;
 			}
 			RectD area = GetAreaBounds(0.1d);
-			List<h2Lk> pending = clearAreaLayout.tWC1();
-			List<h2Lk> routingData = pending ?? new List<h2Lk>();
-			t2my router = clearAreaLayout.aWCD();
+			List<EdgeEndRoutingData> pending = clearAreaLayout.tWC1();
+			List<EdgeEndRoutingData> routingData = pending ?? new List<EdgeEndRoutingData>();
+			PartialEdgeRerouter router = clearAreaLayout.aWCD();
 			foreach (Edge edge in graph.Edges)
 			{
 				if (IntersectsArea(edge, area))
@@ -1260,7 +1260,7 @@ namespace W3
 		
 		private bool IntersectsArea(Edge edge, RectD area)
 		{
-			foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+			foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
 			{
 				// An edge counts only when a segment hits the rectangular bounds and the precise
 				// outline test also holds.
@@ -1280,7 +1280,7 @@ namespace W3
 			return false;
 		}
 		
-		private void RouteEdges(List<h2Lk> routingData)
+		private void RouteEdges(List<EdgeEndRoutingData> routingData)
 		{
 			clearAreaLayout.aWCD().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
 		}
@@ -1366,7 +1366,7 @@ namespace W3
 									{
 										foreach (Edge edge in node.OutEdges)
 										{
-											rXAg.TXAy(edge, edgePaths[edge]);
+											GraphPathHelpers.SetPath(edge, edgePaths[edge]);
 										}
 									}
 								}
@@ -1388,7 +1388,7 @@ namespace W3
 								{
 									foreach (Edge edge in node.OutEdges)
 									{
-										edgePaths[edge] = rXAg.oXA7(edge);
+										edgePaths[edge] = GraphPathHelpers.GetOriginalPathList(edge);
 									}
 								}
 							}
@@ -1496,7 +1496,7 @@ namespace W3
 					if (IsHelperEdge(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (t2my.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 						}
@@ -1522,7 +1522,7 @@ namespace W3
 						// Edges inside one component always count when they cross the outline.
 						// Other straight edges count only when neither end node is already an
 						// obstacle.
-						if ((IsInsideComponent(edge, componentMap) && BorderLineUtil.SegmentIntersects(segment, areaBorders)) || (t2my.IsAxisParallel(segment) && TouchesArea(GetSegmentBounds(segment, GetEdgeInsets(edge)), 0.1d) && !found.Contains(edge.Source) && !found.Contains(edge.Target)))
+						if ((IsInsideComponent(edge, componentMap) && BorderLineUtil.SegmentIntersects(segment, areaBorders)) || (PartialEdgeRerouter.IsAxisParallel(segment) && TouchesArea(GetSegmentBounds(segment, GetEdgeInsets(edge)), 0.1d) && !found.Contains(edge.Source) && !found.Contains(edge.Target)))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 							obstacles.Add(new Obstacle(edge.Target, segment));
@@ -1562,7 +1562,7 @@ namespace W3
 					if (seen.Add(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (t2my.IsAxisParallel(segment) && SegmentTouchesArea(segment, 0.1d))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && SegmentTouchesArea(segment, 0.1d))
 						{
 							overlaps++;
 						}
@@ -1625,7 +1625,7 @@ namespace W3
 		
 		private RectD GetNodeBounds(Node node, LayoutGraph graph)
 		{
-			return Kwt.ywh(graph, node);
+			return NodeMarginSupport.GetBoundsWithMargins(graph, node);
 		}
 		
 		/// <summary>
@@ -1633,7 +1633,7 @@ namespace W3
 		/// </summary>
 		internal static RectD? GetBoundsWithLabels(Node node, LayoutGraph graph, bool includeLabels)
 		{
-			RectD? bounds = Kwt.ywh(graph, node);
+			RectD? bounds = NodeMarginSupport.GetBoundsWithMargins(graph, node);
 			if (includeLabels)
 			{
 				foreach (NodeLabel label in node.Labels)
@@ -1836,7 +1836,7 @@ namespace W3
 		/// </summary>
 		internal static GroupInfo[] CreateGroupInfos(LayoutGraph graph, IMapper<Node, GroupInfo> groupInfos, IMapper<Edge, InsetsD?> insets, double spacing)
 		{
-			if (!rXAg.DXAO(graph))
+			if (!GraphPathHelpers.HasLayoutGrid(graph))
 			{
 				return new GroupInfo[0];
 			}
@@ -2213,7 +2213,7 @@ namespace W3
 		/// </summary>
 		private static Direction GetEndDirection(Edge edge, bool atSource)
 		{
-			YList<PointD> points = rXAg.rXA5(edge);
+			YList<PointD> points = GraphPathHelpers.GetPathList(edge);
 			PointD first = atSource ? points.Pop() : points.PopLast();
 			PointD second = atSource ? points.Pop() : points.PopLast();
 			if (System.Math.Abs(first.Y - second.Y) > System.Math.Abs(first.X - second.X))
@@ -2763,7 +2763,7 @@ namespace W3
 				if (!componentSet.Contains(node))
 				{
 					RectD bounds = node.Layout.Bounds;
-					RectD marginBounds = Kwt.ywh(graph, node);
+					RectD marginBounds = NodeMarginSupport.GetBoundsWithMargins(graph, node);
 					if (direction == Direction.Right)
 					{
 						if (bounds.X >= backBorder.GetMinValue(marginBounds.Y, marginBounds.Y + marginBounds.Height))
@@ -2870,7 +2870,7 @@ namespace W3
 			foreach (Edge edge in GetInnerEdges(nodes, nodeSet))
 			{
 				InsetsD insets = GetEdgeInsets(edge);
-				foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+				foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
 				{
 					if (segment.Length() > 0.1d)
 					{
@@ -3171,7 +3171,7 @@ namespace W3
 				outEdges = new YList<Edge>();
 				inEdges = new YList<Edge>();
 				helperNodes = new YList<Node>();
-				margins = Kwt.Iwk(graph, groupNode);
+				margins = NodeMarginSupport.GetMargins(graph, groupNode);
 				InsetsD? groupPadding = paddings == null ? null : paddings[groupNode];
 				padding = groupPadding.HasValue ? groupPadding.GetValueOrDefault() : ClearAreaAlgorithm.ZeroInsets;
 				RectD bounds = groupNode.Layout.Bounds;
@@ -3350,7 +3350,7 @@ namespace W3
 						previousCenter = null;
 					}
 					PointD center = node.Layout.Center;
-					if (previousCenter.HasValue && !t2my.IsAxisParallel(previousCenter.Value, center))
+					if (previousCenter.HasValue && !PartialEdgeRerouter.IsAxisParallel(previousCenter.Value, center))
 					{
 						ClearAreaAlgorithm.MergeComponents(previous, node, components);
 					}
@@ -3365,7 +3365,7 @@ namespace W3
 					YList<Edge> edges = new YList<Edge>();
 					foreach (Edge edge in node.Edges)
 					{
-						if (!t2my.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation) && !ClearAreaAlgorithm.IsInsideComponent(edge, components))
+						if (!PartialEdgeRerouter.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation) && !ClearAreaAlgorithm.IsInsideComponent(edge, components))
 						{
 							edges.Add(edge);
 						}
@@ -3417,7 +3417,7 @@ namespace W3
 					return;
 				}
 				graph.Reinsert(OriginalEdge);
-				rXAg.YXAm(OriginalEdge, GetPathPoints().ToArray());
+				GraphPathHelpers.SetPathPoints(OriginalEdge, GetPathPoints().ToArray());
 				foreach (Node node in bendNodes)
 				{
 					Component component = element2Component == null ? null : element2Component[node];

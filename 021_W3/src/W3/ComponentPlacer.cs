@@ -50,7 +50,7 @@ namespace W3
     public int MaximumSearchDistance { get => maximumSearchDistance; set => maximumSearchDistance = value; }
     public double GridSize { get => gridSize; set => gridSize = value; }
 
-    int GetMaxSearchSteps(F2LD rectBoundRestrictions)
+    int GetMaxSearchSteps(NodeCenterGridCells rectBoundRestrictions)
     {
       int maxIter = MaximumSearchDistance == int.MaxValue
         ? int.MaxValue
@@ -88,7 +88,7 @@ namespace W3
 
     private bool IsGroupNode(Node node) => grouping != null && grouping.IsGroupNode(node);
 
-    internal bool Place(LayoutGraph graph, ISet<LayoutGraphItem> selection, NodeComponent component, F2LD restrictions, bool forceAdjust)
+    internal bool Place(LayoutGraph graph, ISet<LayoutGraphItem> selection, NodeComponent component, NodeCenterGridCells restrictions, bool forceAdjust)
     {
       // With every item kind ignored, no grid can be built, and placement is treated as a success.
       if (IgnoreEdges && IgnoreLabels && IgnoreNodes)
@@ -96,7 +96,7 @@ namespace W3
         return true;
       }
 
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
       abortController = graph.Context.LayoutAbortController;
       if (LayoutGraphGrouping.IsGrouped(graph))
       {
@@ -186,7 +186,7 @@ namespace W3
       }
     }
 
-    void MoveIntoBounds(PlacementGroup group, F2LD restrictions)
+    void MoveIntoBounds(PlacementGroup group, NodeCenterGridCells restrictions)
     {
       if (restrictions == null || !restrictions.AreaBounds.HasValue || !restrictions.RestrictToArea || restrictions.Enabled)
       {
@@ -233,7 +233,7 @@ namespace W3
       {
         return false;
       }
-      return tYZ.YY6(startTime) < MaximumDuration;
+      return TimeLimitClock.Elapsed(startTime) < MaximumDuration;
     }
 
     int GetMinimumGridSize(
@@ -265,7 +265,7 @@ namespace W3
     SnapCandidate PlaceOnLines(
       PlacementGroup group,
       PlacementGroup obstacles,
-      F2LD restrictions,
+      NodeCenterGridCells restrictions,
       rNj<RoutingTrack> segments,
       bool preferredOnly)
     {
@@ -392,11 +392,11 @@ namespace W3
     YList<SnapCandidate> FindIntersections(YList<RoutingTrack> segments)
     {
       IntersectionCollector collector = new IntersectionCollector();
-      UXaO.eXao(segments, collector);
+      OverlapSweep.ReportOverlaps(segments, collector);
       return collector.Intersections;
     }
 
-    bool PlaceFree(PlacementGroup group, PlacementGroup obstacles, F2LD restrictions)
+    bool PlaceFree(PlacementGroup group, PlacementGroup obstacles, NodeCenterGridCells restrictions)
     {
       double oldGridSize = GridSize;
       RectD bounds = group.Bounds;
@@ -496,7 +496,7 @@ namespace W3
     }
 
     YList<PlacementItem> CollectObstacles(
-      F2LD rectBoundRestrictions,
+      NodeCenterGridCells rectBoundRestrictions,
       PlacementGroup group)
     {
       YList<PlacementItem> result = new YList<PlacementItem>();
@@ -568,7 +568,7 @@ namespace W3
       {
         if (item.Kind == AGa.mGc)
         {
-          foreach (LineSegment segment in rXAg.sXAY((Edge) item.Item))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) item.Item))
           {
             minX = Math.Min(minX, (int) Math.Floor(segment.FirstEndPoint.X/GridSize));
             maxX = Math.Max(maxX, (int) Math.Floor(segment.FirstEndPoint.X/GridSize));
@@ -615,7 +615,7 @@ namespace W3
       {
         if (item.Kind == AGa.mGc)
         {
-          foreach (LineSegment segment in rXAg.sXAY((Edge) item.Item))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) item.Item))
           {
             RasterizeLine(grid, segment.FirstEndPoint.X, segment.FirstEndPoint.Y, segment.SecondEndPoint.X,
                           segment.SecondEndPoint.Y, GridSize);
@@ -880,11 +880,11 @@ namespace W3
       }
     }
 
-    internal sealed class IntersectionCollector : UXaO.iNAo
+    internal sealed class IntersectionCollector : OverlapSweep.IOverlapHandler
     {
       private readonly YList<SnapCandidate> intersections;
 
-      public void tNJY(
+      public void OnOverlap(
         object first,
         object second)
       {
@@ -1053,7 +1053,7 @@ namespace W3
             double minY = double.MaxValue;
             double maxX = double.MinValue;
             double maxY = double.MinValue;
-            foreach (PointD point in rXAg.JXAN((Edge) Item))
+            foreach (PointD point in GraphPathHelpers.GetPathPoints((Edge) Item))
             {
               minX = Math.Min(minX, point.X);
               minY = Math.Min(minY, point.Y);
@@ -1080,7 +1080,7 @@ namespace W3
       {
         if (Kind == AGa.mGc)
         {
-          foreach (LineSegment segment in rXAg.sXAY((Edge) Item))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) Item))
           {
             if (segment.Intersects(rectangle))
             {
@@ -1107,7 +1107,7 @@ namespace W3
 
       internal int OffsetY;
 
-      X26 cells;
+      GrowableBitSet cells;
 
       int bestOverlap;
 
@@ -1126,7 +1126,7 @@ namespace W3
         OffsetX = 0;
         Y = y;
         OffsetY = 0;
-        cells = new X26(width*height);
+        cells = new GrowableBitSet(width*height);
       }
 
       internal int GetOffsetX() => OffsetX;
@@ -1201,7 +1201,7 @@ namespace W3
         int step,
         int maxSteps,
         bool useBestEffort,
-        F2LD restrictions,
+        NodeCenterGridCells restrictions,
         YList<RoutingTrack> segments,
         YList<SnapCandidate> intersections,
         bool preferredOnly)
@@ -1291,7 +1291,7 @@ namespace W3
         int centerY,
         int step,
         int maxSteps,
-        F2LD restrictions,
+        NodeCenterGridCells restrictions,
         bool useBestEffort)
       {
         bestOverlap = int.MaxValue;
@@ -1326,7 +1326,7 @@ namespace W3
       internal SnapCandidate FindLineCandidate(
         OccupancyGrid obstacles,
         int radius,
-        F2LD restrictions,
+        NodeCenterGridCells restrictions,
         YList<RoutingTrack> segments,
         bool useBestEffort,
         bool preferredOnly)
@@ -1394,7 +1394,7 @@ namespace W3
         return null;
       }
 
-      internal bool TryRing(OccupancyGrid obstacles, int dx, int dy, int radius, F2LD restrictions, bool useBestEffort)
+      internal bool TryRing(OccupancyGrid obstacles, int dx, int dy, int radius, NodeCenterGridCells restrictions, bool useBestEffort)
       {
         if (radius == 0)
         {
@@ -1455,7 +1455,7 @@ namespace W3
         return false;
       }
 
-      private bool TryOffset(OccupancyGrid obstacles, int dx, int dy, F2LD restrictions, bool useBestEffort)
+      private bool TryOffset(OccupancyGrid obstacles, int dx, int dy, NodeCenterGridCells restrictions, bool useBestEffort)
       {
         // Restrictions are tested at the grid center after the offset, in grid units.
         PointD point = new PointD(dx + X + Width*0.5, dy + Y + Height*0.5);
@@ -1606,7 +1606,7 @@ namespace W3
       internal void Resize(int minX, int minY, int maxX, int maxY)
       {
         int newWidth = maxX - minX;
-        X26 newCells = new X26(newWidth*(maxY - minY));
+        GrowableBitSet newCells = new GrowableBitSet(newWidth*(maxY - minY));
         int index = cells.PgX(0);
         while (index >= 0)
         {

@@ -8,7 +8,7 @@ namespace W3;
 /// Estimates layout progress from 0 to 1 and decides when to stop, based on two quality thresholds,
 /// an iteration limit and a time limit.
 /// </summary>
-internal sealed class ConvergenceMonitor : OgHG
+internal sealed class ConvergenceMonitor : IConvergenceMonitor
 {
     private double firstThreshold;
 
@@ -110,7 +110,7 @@ internal sealed class ConvergenceMonitor : OgHG
             smoothedProgress = 0.0;
         }
         double firstRange = 1.0 - GetFirstThreshold();
-        ggvt state = context.aNDC();
+        OrganicLayoutState state = context.aNDC();
         double firstRatio = (1.0 - state.EgUu()) / firstRange;
         double combinedRange = 1.0 - (GetFirstThreshold() + GetSecondThreshold());
         double combinedRatio = (1.0 - (state.EgUu() + state.Mgv4())) / combinedRange;

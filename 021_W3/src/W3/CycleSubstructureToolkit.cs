@@ -61,7 +61,7 @@ namespace W3
             IMapper<Edge, double?> directions = graph.Context.GetItemData<double?>(LayoutKeys.EdgeDirectednessDataKey);
             IMapper<Node, object> types = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 
-            IList<Substructure> cycleSubstructures = FXpU.zXpb(graph, minimumSize, types, directions);
+            IList<Substructure> cycleSubstructures = SubstructureAnalyzer.zXpb(graph, minimumSize, types, directions);
             isWholeGraphCycle = false;
 
             foreach (Substructure sub in cycleSubstructures)
@@ -276,7 +276,7 @@ namespace W3
                     edgeTransformer.UpdateReverseShape(orientedEdge);
                     if (connection != null && cyclicEdge == cutEdge)
                     {
-                        y2cu.r2cj(connection.Target, adapter.GetReverse(orientedEdge), adapter.GetReverse(connection), true);
+                        SubstructureProcessor.r2cj(connection.Target, adapter.GetReverse(orientedEdge), adapter.GetReverse(connection), true);
                     }
                     currentNode = nextNode;
                 }

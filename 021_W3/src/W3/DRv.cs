@@ -306,7 +306,7 @@ namespace W3 {
         e.ResetPath();
       }
 
-      IEnumerable<Intersection> intersections = KQm.qQA(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
+      IEnumerable<Intersection> intersections = IntersectionFinder.FindIntersections(copy, IntersectionItemTypes.Edge, copy.Edges.ToYList());
       foreach (Intersection i in intersections) {
         Edge e1 = (Edge)i.Item1;
         Edge e2 = (Edge)i.Item2;
@@ -536,7 +536,7 @@ namespace W3 {
     /// </summary>
     /// <param name="rowsColumns">The original rows/columns graph.</param>
     private void ComputeFaces(rXCD rowsColumns) {
-      dartToFace = new i34<IList<Dart>, JXCJ>();
+      dartToFace = new DefaultingHashMap<IList<Dart>, JXCJ>();
       faces = new W3e<JXCJ>();
 
       // Cells are the faces between grid lines, so there is one fewer in each direction than grid
@@ -897,7 +897,7 @@ namespace W3 {
 
       // The first point is the start of the connection and the following points are its bends up
       // to the end. At least two points are required, because index 1 is read unconditionally.
-      PointD[] exteriorBends = rXAg.JXAN(e);
+      PointD[] exteriorBends = GraphPathHelpers.GetPathPoints(e);
 
       PointD currentPoint = exteriorBends[0];
 
@@ -1793,7 +1793,7 @@ namespace W3 {
     private LayoutGraph gridGraph;
     private LayoutGraph originalGraph;
     private zaldaNia.Analysis.PlanarEmbedding embedding;
-    private i34<IList<Dart>, JXCJ> dartToFace;
+    private DefaultingHashMap<IList<Dart>, JXCJ> dartToFace;
     private W3e<JXCJ> faces;
     private readonly IMapper<Edge, W3e<JXCJ>> edgePaths;
     private rXCD rowsAndColumns;

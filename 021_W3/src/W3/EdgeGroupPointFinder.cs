@@ -12,11 +12,11 @@ namespace W3 {
 
 	internal sealed class EdgeGroupPointFinder {
 		
-		class IntersectionHandler : UXaO.iNAo {
+		class IntersectionHandler : OverlapSweep.IOverlapHandler {
 			/// <summary>
 			/// Increments the counters of a query cell depending on the type of the object it intersects.
 			/// </summary>
-			public void tNJY(object first, object second) {
+			public void OnOverlap(object first, object second) {
 				var area = (Area) first;
 				var area2 = (Area) second;
 				// Only pairs with exactly one query cell are counted. Overlaps between two
@@ -345,7 +345,7 @@ namespace W3 {
 			}
 			// The counters are filled only by this sweep, so it has to run after every area is
 			// added and before the rating.
-			UXaO.eXao(yList, new IntersectionHandler());
+			OverlapSweep.ReportOverlaps(yList, new IntersectionHandler());
 			Area val = null;
 			var num3 = double.MinValue;
 			for (var j = 0; j < array2.Length; j++) {
@@ -664,7 +664,7 @@ namespace W3 {
 			// hard. Its bounds and a ring of the minimum distance around them are soft, so cells
 			// near the node are discouraged but not forbidden.
 			if (!this.RoutesInsideGroup(edgeGroup, routingData, layoutGraph)) {
-				var bounds = Kwt.ywh(layoutGraph, node);
+				var bounds = NodeMarginSupport.GetBoundsWithMargins(layoutGraph, node);
 				var num2 = Math.Max(labelSpace, this.GetMinimumDistance(edgeGroup, routingData));
 				var rectD = new RectD(bounds.X - num2, bounds.Y - num2, bounds.Width + 2 * num2, bounds.Height + 2 * num2);
 				list.Add(new Area(EdgeGroupPointFinder.Enlarge(node.Layout.Bounds, num), true));
@@ -676,7 +676,7 @@ namespace W3 {
 				// Ancestor groups are skipped because the query area lies inside them and would
 				// otherwise be blocked completely.
 				if (current != node && !this.GetAncestors(node).Contains(current)) {
-					var bounds2 = Kwt.ywh(layoutGraph, current);
+					var bounds2 = NodeMarginSupport.GetBoundsWithMargins(layoutGraph, current);
 					if (EdgeGroupPointFinder.Intersects(bounds2, queryCallBounds)) {
 						list.Add(new Area(EdgeGroupPointFinder.Enlarge(current.Layout.Bounds, num), true));
 						list.Add(new Area(bounds2, false));
@@ -686,7 +686,7 @@ namespace W3 {
 			}
 			foreach (var current2 in layoutGraph.Edges) {
 				if (!routingData.IsHierarchicalEdge(current2)) {
-					foreach (var current3 in rXAg.eXAM(rXAg.JXAN(current2))) {
+					foreach (var current3 in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(current2))) {
 						if (OrthogonalPathHelper.IsOrthogonal(current3, 1E-06)) {
 							var firstEndPoint = current3.FirstEndPoint;
 							var secondEndPoint = current3.SecondEndPoint;
@@ -721,7 +721,7 @@ namespace W3 {
 			[NotNull] zaldaNia.Layout.Internal.EdgeRoutingData routingData,
 			[NotNull] LayoutGraph layoutGraph)
 		{
-			if (!rXAg.DXAO(layoutGraph)) {
+			if (!GraphPathHelpers.HasLayoutGrid(layoutGraph)) {
 				return false;
 			}
 			var node = edgeGroup.GetCommonNode();
@@ -842,7 +842,7 @@ namespace W3 {
 				return new QueryArea(this, EdgeGroupPointFinder.GetInnerBounds(layoutGraph, node), portLocation, nodeBounds);
 			}
 			portLocation = this.CalculateCenter(edgeGroup, routingData, false);
-			var bounds = Kwt.ywh(layoutGraph, node);
+			var bounds = NodeMarginSupport.GetBoundsWithMargins(layoutGraph, node);
 			var num = Math.Max(labelSpace, this.GetMinimumDistance(edgeGroup, routingData));
 			// The query box is the node's bounds grown by the minimum distance plus 30.
 			var num2 = bounds.X - num - 30;
@@ -882,10 +882,10 @@ namespace W3 {
 			}
 			var nodeCenter = node.Layout.Center;
 			var dist = PointD.Distance(nodeCenter, nodeBounds.GetTopLeft());
-			var lADestPath = new FXwh(portLocation, nodeCenter);
-			lADestPath.mXwV();
-			lADestPath.BXwZ(dist + num);
-			var lAPointInst = FXwh.RXwI(nodeCenter, lADestPath);
+			var lADestPath = new MutableVector2D(portLocation, nodeCenter);
+			lADestPath.Normalize();
+			lADestPath.Scale(dist + num);
+			var lAPointInst = MutableVector2D.MovePoint(nodeCenter, lADestPath);
 			return new QueryArea(this, num2, num4, num3 - num2, num5 - num4, lAPointInst, nodeBounds);
 		}
 

@@ -14,13 +14,13 @@ namespace W3
 	/// edge label obstacles and stores, for each finalized cell, the labels within it together with their
 	/// cost factors.
 	/// </summary>
-	sealed class EdgeLabelCellDataProvider : eWSS
+	sealed class EdgeLabelCellDataProvider : PartitionExtensionBase
 	{
 		internal static readonly zaldaNia.Layout.Graph.EdgeLabelDataKey<bool> MixedLabelDataKey = bXdP.SX7S;
 
 		internal bool labelCrossingEnabled;
 
-		public override void PreparePartition(zaldaNia.Layout.Router.PathSearchConfiguration configuration, gWS3 partitionGrid)
+		public override void PreparePartition(zaldaNia.Layout.Router.PathSearchConfiguration configuration, ObstacleRouterPartition partitionGrid)
 		{
 			base.PreparePartition(configuration, partitionGrid);
 

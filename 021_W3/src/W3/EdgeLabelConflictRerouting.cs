@@ -62,12 +62,12 @@ namespace W3
                 foreach (Edge edge in graph.Edges)
                 {
                     bool alreadyRouted = edgesWithInvalidLabels.Contains(edge);
-                    nW59 edgeInfo = edgeRouter.GetBus(edge);
+                    IncrementalEdgeInfo edgeInfo = edgeRouter.GetBus(edge);
                     List<int> preferredCrossings = edgeInfo != null ? edgeInfo.LWyd() : null;
-                    PointD[] path = rXAg.JXAN(edge);
-                    for (int i = 0; i < rXAg.GXAl(path); i++)
+                    PointD[] path = GraphPathHelpers.GetPathPoints(edge);
+                    for (int i = 0; i < GraphPathHelpers.GetCount(path); i++)
                     {
-                        LineSegment lineSegment = rXAg.lXA1(path, i);
+                        LineSegment lineSegment = GraphPathHelpers.GetSegmentAt(path, i);
                         // A segment is dynamic only if the edge is not yet fixed, has a descriptor
                         // with a non-null crossing list, and that list does not contain the
                         // segment index. Every other segment of a fixed edge is static.
@@ -90,7 +90,7 @@ namespace W3
                 // The visitor is called for item pairs from the plane sweep over the collected
                 // items. It records labels that must be rerouted and weighted conflicts between
                 // different edges.
-                UXaO.eXao<IPlaneObject>(list, visitor);
+                OverlapSweep.ReportOverlaps<IPlaneObject>(list, visitor);
                 YList<Edge> finalEdgesToRoute = visitor.GetEdgesToReroute();
                 foreach (Edge edge in graph.Edges)
                 {
@@ -240,7 +240,7 @@ namespace W3
                 {
                     return false;
                 }
-                nW59 edgeDescriptor = router.GetBus(edge);
+                IncrementalEdgeInfo edgeDescriptor = router.GetBus(edge);
                 if (IsLabelSelected(edgeDescriptor, edgeLabel))
                 {
                     return true;
@@ -281,7 +281,7 @@ namespace W3
                 {
                     continue;
                 }
-                nW59 edgeDescriptor = edgeRouter.GetBus(edge);
+                IncrementalEdgeInfo edgeDescriptor = edgeRouter.GetBus(edge);
                 // Edges without a descriptor, with a crossing list of null, or flagged by the
                 // descriptor keep their current path.
                 if (edgeDescriptor == null || edgeDescriptor.sW5C() || edgeDescriptor.LWyd() == null)
@@ -297,7 +297,7 @@ namespace W3
                     IOrientedRectangle layout = label.Layout;
                     layouts[i] = layout;
                 }
-                rXAg.YXAm(edge, edgeDescriptor.VWyg());
+                GraphPathHelpers.SetPathPoints(edge, edgeDescriptor.VWyg());
                 for (int i = 0; i < labels.Length; i++)
                 {
                     EdgeLabel label = labels[i];
@@ -310,7 +310,7 @@ namespace W3
             }
         }
 
-        private static bool IsLabelSelected(nW59 edgeDescriptor, EdgeLabel label)
+        private static bool IsLabelSelected(IncrementalEdgeInfo edgeDescriptor, EdgeLabel label)
         {
             if (edgeDescriptor == null)
             {
@@ -347,8 +347,8 @@ namespace W3
         private static double CalculateEdgeCost(Edge edge, zaldaNia.Layout.Router.EdgeRouter router, double diameter)
         {
             EdgeRouterCosts costs = router.GetEdgeDescriptor(edge).EdgeRouterCosts;
-            PointD[] path = rXAg.JXAN(edge);
-            double length = rXAg.iXAu(path);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
+            double length = GraphPathHelpers.GetPathLength(path);
             return (costs.BendCost * CountBends(path)) + (costs.SelfCrossingCost * CountSelfCrossings(path)) + (costs.EdgeLengthCost * length / diameter);
         }
 
@@ -359,7 +359,7 @@ namespace W3
         private static int CountBends(PointD[] path)
         {
             int bendCount = 0;
-            foreach (LineSegment segment in rXAg.eXAM(path))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(path))
             {
                 if (segment.IsVertical(1e-08) || segment.IsHorizontal(1e-08))
                 {
@@ -373,7 +373,7 @@ namespace W3
         {
             // Fewer than four segments cannot cross themselves on an orthogonal path, so the sweep
             // is skipped.
-            if (rXAg.GXAl(path) < 4)
+            if (GraphPathHelpers.GetCount(path) < 4)
             {
                 return 0;
             }
@@ -389,7 +389,7 @@ namespace W3
                 }
             }
             SelfCrossingVisitor visitor = new SelfCrossingVisitor();
-            UXaO.eXao<IPlaneObject>(wrappers, visitor);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(wrappers, visitor);
             return visitor.CrossingCount;
         }
 
@@ -455,7 +455,7 @@ namespace W3
             };
             TimeSpan rerouterTimeFactor = router.StopDuration;
             rerouter.StopDuration = rerouterTimeFactor < TimeSpan.Zero ? TimeSpan.Zero : rerouterTimeFactor;
-            rerouter.SetComputedBuses(Mappers.FromDelegate<Edge, nW59>(router.GetBus));
+            rerouter.SetComputedBuses(Mappers.FromDelegate<Edge, IncrementalEdgeInfo>(router.GetBus));
             return rerouter;
         }
 
@@ -636,10 +636,10 @@ namespace W3
             return SSU.PDL(r1, corners[0], 0) && SSU.PDL(r1, corners[1], 0) && SSU.PDL(r1, corners[2], 0) && SSU.PDL(r1, corners[3], 0);
         }
 
-        private sealed class SelfCrossingVisitor : UXaO.iNAo
+        private sealed class SelfCrossingVisitor : OverlapSweep.IOverlapHandler
         {
             internal int CrossingCount;
-            public void tNJY(object x, object y)
+            public void OnOverlap(object x, object y)
             {
                 ThickSegment first = (ThickSegment) x;
                 ThickSegment second = (ThickSegment) y;
@@ -747,7 +747,7 @@ namespace W3
             }
         }
 
-        private sealed class ConflictVisitor : UXaO.iNAo
+        private sealed class ConflictVisitor : OverlapSweep.IOverlapHandler
         {
             private readonly IMapper<Edge, object> sourceGroupIds;
             private readonly IMapper<Edge, object> targetGroupIds;
@@ -775,7 +775,7 @@ namespace W3
                 return this.conflicts;
             }
 
-            public void tNJY(object l, object m)
+            public void OnOverlap(object l, object m)
             {
                 PlaneItem item1 = (PlaneItem) l;
                 PlaneItem item2 = (PlaneItem) m;

@@ -9,7 +9,7 @@ namespace W3;
 /// Pushes a node away from every edge it does not end on, by summing the field of each edge segment
 /// in three dimensions.
 /// </summary>
-internal sealed class EdgeRepulsionForce : ygUt
+internal sealed class EdgeRepulsionForce : INodeForce
 {
     private bool boxFilterEnabled;
 
@@ -39,10 +39,10 @@ internal sealed class EdgeRepulsionForce : ygUt
         edgeDistance = value;
     }
 
-    public rgKi NNDI(ggvt.JyAo node, cgjK context, rgKi force)
+    public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi force)
     {
         zaldaNia.Layout.Graph.Node current = node.yyEe();
-        ggvt state = context.aNDC();
+        OrganicLayoutState state = context.aNDC();
         rgKi position = node.qyA6();
         double x = position.OgKH();
         double y = position.EgKa();

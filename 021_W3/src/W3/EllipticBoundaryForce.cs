@@ -8,7 +8,7 @@ namespace W3;
 /// Pulls a node back toward the center once it passes the horizontal radius minus the margin, with
 /// y stretched by the aspect ratio.
 /// </summary>
-internal sealed class EllipticBoundaryForce : ygUt
+internal sealed class EllipticBoundaryForce : INodeForce
 {
     private double margin;
 
@@ -80,7 +80,7 @@ internal sealed class EllipticBoundaryForce : ygUt
         center = value;
     }
 
-    public rgKi NNDI(ggvt.JyAo node, cgjK context, rgKi force)
+    public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi force)
     {
         rgKi position = node.qyA6();
         double aspect = GetVerticalRadius() / GetHorizontalRadius();

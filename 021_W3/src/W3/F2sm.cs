@@ -14,7 +14,7 @@ namespace W3
 		private OrthogonalRepresentation layoutData;
 		private F2By preprocessor;
 		private F2B5 solver;
-		private readonly O1E timer;
+		private readonly LayoutStopwatch timer;
 		private DateTime startTime;
 		private LayoutAbortController abortController;
 		private bool randomRestarts;
@@ -28,7 +28,7 @@ namespace W3
 
 		public F2sm()
 		{
-			timer = new O1E();
+			timer = new LayoutStopwatch();
 		}
 
 		public long C2sl()
@@ -92,11 +92,11 @@ namespace W3
 		/// </summary>
 		public void n2sA(IMapper<Node,PointD> locations)
 		{
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			// The graph's abort controller is read once and is consulted before every optional
 			// phase.
 			abortController = layoutData.GetGraph().Context.LayoutAbortController;
-			timer.F11();
+			timer.Restart();
 			SetConstructionTime(0);
 			SetPreprocessingTime(0);
 			SetSolvingTime(0);
@@ -106,7 +106,7 @@ namespace W3
 			{
 				// A fixed seed makes the restarts give the same result on every run for the same
 				// input.
-				HRQ random = new HRQ(83L);
+				RandomSource random = new RandomSource(83L);
 				// The five extra candidates are computed even if time runs out partway, because
 				// each one falls back to the cheap solver.
 				for (int i = 0; i < 5; i++)
@@ -140,17 +140,17 @@ namespace W3
 			{
 				return true;
 			}
-			return C2sl() > tYZ.RYs(startTime);
+			return C2sl() > TimeLimitClock.ElapsedMilliseconds(startTime);
 		}
 
-		private LayoutCandidate ComputeCandidate(HRQ random)
+		private LayoutCandidate ComputeCandidate(RandomSource random)
 		{
 			// Each candidate rebuilds segments from layoutData. Any coordinates are read before
 			// r26y releases the segments.
-			J267 horizontal = new J267(0, layoutData);
-			J267 vertical = new J267(1, layoutData);
-			SetConstructionTime(t2sv() + (int)timer.f1l());
-			timer.F11();
+			AxisSegments horizontal = new AxisSegments(0, layoutData);
+			AxisSegments vertical = new AxisSegments(1, layoutData);
+			SetConstructionTime(t2sv() + (int)timer.ElapsedMilliseconds());
+			timer.Restart();
 			if (preprocessor != null)
 			{
 				// Only this preprocessor type is given the random source, so only it varies
@@ -160,8 +160,8 @@ namespace W3
 					(preprocessor as b2K4).J2bE(random);
 				}
 				preprocessor.kNDd(layoutData, horizontal, vertical);
-				SetPreprocessingTime(g2sH() + (int)timer.f1l());
-				timer.F11();
+				SetPreprocessingTime(g2sH() + (int)timer.ElapsedMilliseconds());
+				timer.Restart();
 			}
 			// When the budget is exhausted, z2Ck replaces the configured solver so that
 			// coordinates still get assigned.
@@ -173,8 +173,8 @@ namespace W3
 			{
 				new z2Ck().vNiU(layoutData, horizontal, vertical);
 			}
-			SetSolvingTime(P2s9() + (int)timer.f1l());
-			timer.F11();
+			SetSolvingTime(P2s9() + (int)timer.ElapsedMilliseconds());
+			timer.Restart();
 			// Mode 3 turns improvement off.
 			if (y2sr() != 3 && CanContinue(layoutData.GetGraph()))
 			{
@@ -187,12 +187,12 @@ namespace W3
 				{
 					// The improver gets only the time left from the overall budget, not a fresh
 					// one.
-					long remaining = C2sl() - tYZ.RYs(startTime);
+					long remaining = C2sl() - TimeLimitClock.ElapsedMilliseconds(startTime);
 					improver.b2Bo(remaining);
 				}
 				improver.e2B8(y2sr());
 				improver.vNiU(layoutData, horizontal, vertical);
-				SetImprovementTime(S2sq() + (int)timer.f1l());
+				SetImprovementTime(S2sq() + (int)timer.ElapsedMilliseconds());
 			}
 			// The candidate copies coordinates first, because r26y drops the node-to-segment map
 			// it reads from.
@@ -202,7 +202,7 @@ namespace W3
 			return candidate;
 		}
 
-		public static void m2s1(J267 segments, string name)
+		public static void m2s1(AxisSegments segments, string name)
 		{
 		}
 
@@ -256,7 +256,7 @@ namespace W3
 			private double squaredEdgeLengths;
 			private double area;
 
-			internal LayoutCandidate(J267 horizontal, J267 vertical, LayoutGraph graph)
+			internal LayoutCandidate(AxisSegments horizontal, AxisSegments vertical, LayoutGraph graph)
 			{
 				locations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
 				foreach (Node node in graph.Nodes)

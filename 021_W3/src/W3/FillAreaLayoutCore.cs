@@ -243,7 +243,7 @@ namespace W3
 
             IntersectionHandler handler;
             handler = new IntersectionHandler(true);
-            UXaO.eXao<IPlaneObject>(this.planeObjects, handler);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(this.planeObjects, handler);
             return handler.newIntersectionFound;
         }
 
@@ -284,7 +284,7 @@ namespace W3
             {
                 // The baseline of existing overlaps is recorded only once, so overlaps present
                 // from the start never block a move.
-                UXaO.eXao<IPlaneObject>(this.planeObjects, new IntersectionHandler(false));
+                OverlapSweep.ReportOverlaps<IPlaneObject>(this.planeObjects, new IntersectionHandler(false));
             }
         }
 
@@ -339,13 +339,13 @@ namespace W3
 
 
         /// <summary>
-        /// An edge counts as straight when it has no bends and the t2my.IsAxisParallel test on its two port
+        /// An edge counts as straight when it has no bends and the PartialEdgeRerouter.IsAxisParallel test on its two port
         /// locations fails.
         /// </summary>
         private bool IsStraightEdge(Edge edge)
         {
             // perform only for edges without bends
-            if (edge.Bends.Count == 0 && !t2my.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation))
+            if (edge.Bends.Count == 0 && !PartialEdgeRerouter.IsAxisParallel(edge.SourcePortLocation, edge.TargetPortLocation))
             {
                 return true;
             }
@@ -789,7 +789,7 @@ namespace W3
         /// With checkOnly false, it records every reported pair as an existing overlap. With
         /// checkOnly true, it sets the flag on the first pair not already recorded.
         /// </summary>
-        private sealed class IntersectionHandler : UXaO.iNAo
+        private sealed class IntersectionHandler : OverlapSweep.IOverlapHandler
         {
             internal bool newIntersectionFound;
             private readonly bool checkOnly;
@@ -799,7 +799,7 @@ namespace W3
             }
 
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 NodeInfo firstInfo = (NodeInfo)first;
                 NodeInfo secondInfo = (NodeInfo)second;

@@ -15,9 +15,9 @@ namespace W3
   internal class G24g : zaldaNia.Layout.ILayoutAlgorithm
   {
     private readonly LayoutStageStack stageStack = new LayoutStageStack();
-    private pgdW groupHierarchy;
+    private GroupVisitorTree groupHierarchy;
     private TimeSpan maximumDuration = TimeSpan.MaxValue;
-    private tggX grid;
+    private PlanarEmbeddingData grid;
     private zaldaNia.Layout.Graph.LayoutGraph currentGraph;
     private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> originalEdges;
     private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> originalNodes;
@@ -251,7 +251,7 @@ namespace W3
     /// <summary>
     /// Sets the group hierarchy to use.
     /// </summary>
-    public void B24B(pgdW hierarchy)
+    public void B24B(GroupVisitorTree hierarchy)
     {
       groupHierarchy = hierarchy;
     }
@@ -426,7 +426,7 @@ namespace W3
       {
         foreach (zaldaNia.Layout.Graph.Node node in currentGraph.Nodes)
         {
-          Tgda part = groupHierarchy.tgdL(node);
+          VisitorNode part = groupHierarchy.tgdL(node);
           // Only parts reporting this flag that are also group nodes in the graph are grown; the
           // size never shrinks, e.g. 40x30 with a minimum of 60x20 becomes 60x30.
           if (part != null && part.nNDE() && currentGraph.IsGroupNode(node))
@@ -442,7 +442,7 @@ namespace W3
         }
       }
 
-      grid = new tggX(currentGraph, groupHierarchy);
+      grid = new PlanarEmbeddingData(currentGraph, groupHierarchy);
       foreach (zaldaNia.Layout.Graph.Edge edge in grid.GetGraph().Edges)
       {
         grid.MarkFixed(edge);
@@ -450,15 +450,15 @@ namespace W3
 
       // split edges between a group node and its content
       SplitGroupEdges(labelMap, clonesMap);
-      foreach (zaldaNia.Layout.Graph.Edge edge in rgWP.NgWr(grid.GetGraph(), grid.GetHierarchy()))
+      foreach (zaldaNia.Layout.Graph.Edge edge in GroupwiseBundleFinder.NgWr(grid.GetGraph(), grid.GetHierarchy()))
       {
         grid.MarkInserted(edge);
       }
 
       vg2I.Ig2Z(grid, labelMap, clonesMap);
 
-      y2pb edgeSlotPartitioning =
-        p24V() ? new y2pb() : null;
+      BusComponentAssigner edgeSlotPartitioning =
+        p24V() ? new BusComponentAssigner() : null;
       if (edgeSlotPartitioning != null)
       {
         edgeSlotPartitioning.x2FT(clonesMap);
@@ -475,7 +475,7 @@ namespace W3
       coreLayouter.y2Z5(grid);
       coreLayouter.L2IC(S249());
 
-      OgWK sizeAligner = new OgWK(grid, originalEdges);
+      OrthogonalLayoutStepRunner sizeAligner = new OrthogonalLayoutStepRunner(grid, originalEdges);
       sizeAligner.MgW0(H2zX());
       sizeAligner.Ag22(edgeSlotPartitioning);
       sizeAligner.UgWz(allowSwappings);
@@ -484,10 +484,10 @@ namespace W3
 
       coreLayouter.J2Ic(false);
 
-      s2z9 stubbingEmbedder = new s2z9(grid, originalEdges);
+      GroupNodeRingReplacer stubbingEmbedder = new GroupNodeRingReplacer(grid, originalEdges);
       coreLayouter.U2ZJ(stubbingEmbedder);
 
-      H2Cs edgeRouter = new H2Cs();
+      PenaltyOrderedEdgeRouter edgeRouter = new PenaltyOrderedEdgeRouter();
       edgeRouter.G2au(orientLayout);
       edgeRouter.INSs(fixGroupNodes);
       edgeRouter.T2Cz(groupHierarchy);
@@ -601,21 +601,21 @@ namespace W3
 
         if (edge.Source != edge.Target)
         {
-          fgdu sourcePart = groupHierarchy.tgdL(edge.Source);
-          fgdu targetPart = groupHierarchy.tgdL(edge.Target);
-          fgdu groupPart = (fgdu)Rgdw.Jgdn(sourcePart, targetPart);
+          GraphVisitorNode sourcePart = groupHierarchy.tgdL(edge.Source);
+          GraphVisitorNode targetPart = groupHierarchy.tgdL(edge.Target);
+          GraphVisitorNode groupPart = (GraphVisitorNode)VisitorTreeUtil.Jgdn(sourcePart, targetPart);
 
           // When the source's part is the common ancestor, the source contains the target, so the
           // edge is split at a dummy node placed in the source's parent part.
           if (groupPart == sourcePart)
           {
             // create a fake node
-            fgdu papaPart = (fgdu)sourcePart.JNDm();
+            GraphVisitorNode papaPart = (GraphVisitorNode)sourcePart.JNDm();
             zaldaNia.Layout.Graph.Node fakeNode = currentGraph.CreateNode(null, null);
             // The dummy has zero size so it adds only a bend point to the path.
             fakeNode.Layout.SetSize(0, 0);
 
-            fgdu groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
+            GraphVisitorNode groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
             papaPart.vgdt(groupPart2);
 
             zaldaNia.Layout.Graph.Edge newSourceEdge = currentGraph.CreateEdge(edge.Source, fakeNode);
@@ -635,11 +635,11 @@ namespace W3
           else if (groupPart == targetPart)
           {
             // create a fake node
-            fgdu papaPart = (fgdu)targetPart.JNDm();
+            GraphVisitorNode papaPart = (GraphVisitorNode)targetPart.JNDm();
             // Same split as above, for the case where the target group contains the source.
             zaldaNia.Layout.Graph.Node fakeNode = currentGraph.CreateNode(0, 0);
 
-            fgdu groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
+            GraphVisitorNode groupPart2 = groupHierarchy.Igdg(papaPart, fakeNode);
             papaPart.vgdt(groupPart2);
 
             zaldaNia.Layout.Graph.Edge newSourceEdge = currentGraph.CreateEdge(edge.Source, fakeNode);

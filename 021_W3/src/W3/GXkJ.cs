@@ -166,7 +166,7 @@ namespace W3
 				b[a.Nodes.First] = 0;
 				return 1;
 			}
-			GXkJ.Trace(tYZ.r1d());
+			GXkJ.Trace(TimeLimitClock.CurrentMilliseconds());
 			LayoutAbortController layoutAbortController = a.Context.LayoutAbortController;
 			graph = a;
 			Initialize(b, c, d, e, root, tree);
@@ -408,7 +408,7 @@ namespace W3
 
 		private void BuildFeasibleTree()
 		{
-			AXpq feasibleRanking = new AXpq();
+			TightTreeCompactor feasibleRanking = new TightTreeCompactor();
 			feasibleRanking.mXpk(graph, ranks, minLengths);
 			List<Node> path = new List<Node>();
 			path.Add(rootNode);

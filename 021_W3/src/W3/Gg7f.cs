@@ -8,9 +8,9 @@ namespace W3
 {
     internal sealed class Gg7f
     {
-        private readonly tggX owner;
+        private readonly PlanarEmbeddingData owner;
         private readonly LayoutGraph layoutGraph;
-        private readonly pgdW treeManager;
+        private readonly GroupVisitorTree treeManager;
         private wgXh pathFollower;
         private Edge nonTreeEdge;
         private Edge routedEdge;
@@ -18,7 +18,7 @@ namespace W3
         private YList<Edge> routedEdgeList;
         private bool noTreeDestruction = true;
 
-        public Gg7f(tggX parent)
+        public Gg7f(PlanarEmbeddingData parent)
         {
             owner = parent;
             layoutGraph = owner.GetGraph();
@@ -57,7 +57,7 @@ namespace W3
         /// </summary>
         /// <param name="parent">The owning layout context.</param>
         /// <param name="edge">The edge to be routed.</param>
-        public static void pg7I(tggX parent, Edge edge)
+        public static void pg7I(PlanarEmbeddingData parent, Edge edge)
         {
             Gg7f routingAlgorithm = new Gg7f(parent);
             routingAlgorithm.bgXy(false);
@@ -74,7 +74,7 @@ namespace W3
         /// The edge is not routable if the error number determined by the path follower
         /// exceeds the length of the edge's path.
         /// </remarks>
-        public static bool vg7Z(tggX parent, Edge edge)
+        public static bool vg7Z(PlanarEmbeddingData parent, Edge edge)
         {
             YList<Edge> erroneousTreeEdges = new YList<Edge>();
             YList<Edge> fullPath = parent.GetEdgeList(edge);
@@ -349,8 +349,8 @@ namespace W3
             Node firstNode = edge.Target;
             Node secondNode = edge.Source;
             Node splitNode = null;
-            fgdu firstTreeNode = treeManager.tgdL(firstNode);
-            fgdu secondTreeNode = treeManager.tgdL(secondNode);
+            GraphVisitorNode firstTreeNode = treeManager.tgdL(firstNode);
+            GraphVisitorNode secondTreeNode = treeManager.tgdL(secondNode);
             bool swapped = false;
             // Normalizes the tree edge so that firstNode is the parent of secondNode. When the
             // source's tree node is the parent, the nodes, tree nodes and both edge directions are
@@ -361,7 +361,7 @@ namespace W3
                 Node tmpNode = firstNode;
                 firstNode = secondNode;
                 secondNode = tmpNode;
-                fgdu tmpTreeNode = firstTreeNode;
+                GraphVisitorNode tmpTreeNode = firstTreeNode;
                 firstTreeNode = secondTreeNode;
                 secondTreeNode = tmpTreeNode;
                 Edge tmpEdge = backEdge;
@@ -375,7 +375,7 @@ namespace W3
             {
                 splitNode = layoutGraph.CreateNode();
                 owner.MarkActive(splitNode);
-                fgdu splitTreeNode = treeManager.Igdg(firstTreeNode, splitNode);
+                GraphVisitorNode splitTreeNode = treeManager.Igdg(firstTreeNode, splitNode);
                 firstTreeNode.vgdt(splitTreeNode);
                 // Which direction to replace depends on which of the edge and its back edge is the
                 // primary one. The new edges are created in that same direction, so their origin
@@ -448,8 +448,8 @@ namespace W3
             {
                 splitNode = layoutGraph.CreateNode();
                 owner.MarkActive(splitNode);
-                fgdu parentTreeNode = (fgdu)firstTreeNode.JNDm();
-                fgdu splitTreeNode = treeManager.Igdg(parentTreeNode, splitNode);
+                GraphVisitorNode parentTreeNode = (GraphVisitorNode)firstTreeNode.JNDm();
+                GraphVisitorNode splitTreeNode = treeManager.Igdg(parentTreeNode, splitNode);
                 parentTreeNode.vgdt(splitTreeNode);
                 if (!owner.IsReversed(backEdge))
                 {

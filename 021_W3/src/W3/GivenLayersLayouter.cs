@@ -380,7 +380,7 @@ namespace W3
             // Each component of the constraint graph is layered on its own. The result is the
             // largest layer count over all components.
             var componentCount = GraphConnectivity.FindConnectedComponents(constraintGraph, componentIds).Length;
-            var componentHider = new kXN1<int>(constraintGraph, componentIds);
+            var componentHider = new PartitionNodeHider<int>(constraintGraph, componentIds);
             var layerCount = 0;
             for (var component = 0; component < componentCount; component++)
             {
@@ -448,7 +448,7 @@ namespace W3
                 }
             }
             hider.UnhideAll();
-            aNm queue = new NodeBucketQueue(constraintGraph);
+            INodeIntPriorityQueue queue = new NodeBucketQueue(constraintGraph);
             foreach (var isolated in isolatedNodes)
             {
                 var members = originalNodes[isolated];
@@ -1075,7 +1075,7 @@ namespace W3
         {
             var componentIds = constraintGraph.CreateNodeDataMap<int>();
             var componentCount = GraphConnectivity.FindConnectedComponents(constraintGraph, componentIds).Length;
-            var componentHider = new kXN1<int>(constraintGraph, componentIds);
+            var componentHider = new PartitionNodeHider<int>(constraintGraph, componentIds);
             var layerCount = 0;
             for (var component = 0; component < componentCount; component++)
             {
@@ -1148,7 +1148,7 @@ namespace W3
         private bool RequiresConstraintLayering(LayoutGraph graph)
         {
             // A layout grid always requires constraint layering.
-            if (rXAg.oXAo(graph) != null)
+            if (GraphPathHelpers.GetLayoutGrid(graph) != null)
             {
                 return true;
             }
@@ -1309,7 +1309,7 @@ namespace W3
             originalNodes[tailNode] = new YList<Node>();
 
             //build layer structure
-            var grid = rXAg.oXAo(graph);
+            var grid = GraphPathHelpers.GetLayoutGrid(graph);
             Node[] rowNodes = null;
             int rowCount;
             if (grid != null && grid.GetRows().Count > 1)
@@ -1724,7 +1724,7 @@ namespace W3
                 }
                 // Each node appears once per repetition in the shuffled array. The finished flags
                 // are kept per node index.
-                var random = new HRQ(list.Count);
+                var random = new RandomSource(list.Count);
                 nodes = list.ToArray();
                 random.HRJ(nodes);
                 finished = new bool[graph.Nodes.Count];

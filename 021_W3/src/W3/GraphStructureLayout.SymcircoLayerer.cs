@@ -417,7 +417,7 @@ namespace W3
       }
 
       Nyl5 collector = new Nyl5();
-      UXaO.eXao(planeObjects, collector);
+      OverlapSweep.ReportOverlaps(planeObjects, collector);
       return collector.zyly();
     }
 
@@ -791,7 +791,7 @@ namespace W3
 
       SetNodeOrder(new YList<Node>());
       centerProvider.SetCenter(new PointD(center.X, center.Y));
-      orderedNodes = new YList<Node>(centerProvider.SNwV(graph));
+      orderedNodes = new YList<Node>(centerProvider.GetNodeSequence(graph));
       foreach (Node node in orderedNodes)
       {
         if (isOnCircle[node])
@@ -817,7 +817,7 @@ namespace W3
       return new PointD(num1, num2);
     }
 
-    internal sealed class Nyl5 : UXaO.iNAo
+    internal sealed class Nyl5 : OverlapSweep.IOverlapHandler
     {
       private readonly YList<iylm> overlaps;
       public YList<iylm> zyly()
@@ -825,7 +825,7 @@ namespace W3
         return overlaps;
       }
 
-      public void tNJY(object first, object second)
+      public void OnOverlap(object first, object second)
       {
         DylY firstObject = (DylY) first;
         DylY secondObject = (DylY) second;
@@ -882,9 +882,9 @@ namespace W3
       }
     }
 
-    internal sealed class yylM : QgUc
+    internal sealed class yylM : IOrganicStage
     {
-      public void zNDZ(cgjK context, ggvt state)
+      public void Apply(cgjK context, OrganicLayoutState state)
       {
         foreach (Node node in state.YgUY().Nodes)
         {
@@ -894,10 +894,10 @@ namespace W3
       }
     }
 
-    internal sealed class vylx : QgUc
+    internal sealed class vylx : IOrganicStage
     {
       private readonly SgHB layerer;
-      public void zNDZ(cgjK context, ggvt state)
+      public void Apply(cgjK context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
@@ -913,7 +913,7 @@ namespace W3
     internal sealed class kylP : UgjG
     {
       private readonly SgHB layerer;
-      public override rgKi NNDI(ggvt.JyAo nodeState, cgjK context, rgKi force)
+      public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
@@ -928,7 +928,7 @@ namespace W3
       }
     }
 
-    internal sealed class Iylo : QgUc
+    internal sealed class Iylo : IOrganicStage
     {
       private double growthFactor;
       private double currentRadius;
@@ -952,7 +952,7 @@ namespace W3
         currentRadius = value;
       }
 
-      public void zNDZ(cgjK context, ggvt state)
+      public void Apply(cgjK context, OrganicLayoutState state)
       {
         LayoutGraph graph = state.YgUY();
         YList<Node> circleNodes = layerer.GetNodeOrder();
@@ -988,7 +988,7 @@ namespace W3
         double num7 = TylS() / num6;
         foreach (Node node in circleNodes)
         {
-          ggvt.JyAo jyAo = state.Egvf(node);
+          OrganicLayoutState.OrganicNodeInfo jyAo = state.Egvf(node);
           double num8 = jyAo.eyE7() * num7;
           double num9 = jyAo.EyE5() * num7;
           jyAo.wyAU(num8, num9, 0.0);

@@ -34,7 +34,7 @@ namespace W3
         /// Specifies the helper to use for the handling of space constraints.
         /// </summary>
         [NotNull]
-        protected readonly m7qW spcSupport;
+        protected readonly SelectedPortCandidateSupport spcSupport;
 
         /// <summary>
         /// Specifies the instance to use for actually computing the grid.
@@ -43,13 +43,13 @@ namespace W3
         protected readonly GridPortSupport gridSupport;
 
         [NotNull]
-        protected readonly A7Du portDistanceHelper;
+        protected readonly PortGridNodeEnlarger portDistanceHelper;
 
         public GridPortStrategy(
             [NotNull] HierarchicalLayoutPortAssigner portAssigner,
             [NotNull] HierarchicalLayoutContext layoutContext,
             [NotNull] O7Ob portAssignment,
-            [NotNull] m7qW spcSupport,
+            [NotNull] SelectedPortCandidateSupport spcSupport,
             [NotNull] GridPortSupport gridSupport)
         {
             this.portAssigner = portAssigner;
@@ -57,10 +57,10 @@ namespace W3
             this.portAssignment = portAssignment;
             this.spcSupport = spcSupport;
             this.gridSupport = gridSupport;
-            this.portDistanceHelper = new A7Du(layoutContext, gridSupport);
+            this.portDistanceHelper = new PortGridNodeEnlarger(layoutContext, gridSupport);
         }
 
-        public virtual void AssignPorts([NotNull] Node node, [NotNull] n7tI snp)
+        public virtual void AssignPorts([NotNull] Node node, [NotNull] NodeSides snp)
         {
             // Both calls must run before ports are placed, since they adjust the sides that
             // AssignPortsOnSide then reads.
@@ -81,7 +81,7 @@ namespace W3
         /// Every node side is optimized only after the port distances of all edges on both sides pointing to the given node
         /// have been considered(because the different sides of the node need to move away "in sync").
         /// </remarks>
-        private void AvoidInNodeOverlaps([NotNull] Node node, [NotNull] n7tI snp, bool first)
+        private void AvoidInNodeOverlaps([NotNull] Node node, [NotNull] NodeSides snp, bool first)
         {
             var descriptor = this.layoutContext.GetNodeContext(node)?.NodeDescriptor;
             if (descriptor == null)
@@ -95,13 +95,13 @@ namespace W3
             // Both opposite sides take the larger of their two offsets so they move away in sync;
             // applying each alone would let them drift apart.
             var maxOffset = Math.Max(offset, oppositeOffset);
-            A7Du.m7DR(node, snp.M7tZ(side), maxOffset);
+            PortGridNodeEnlarger.m7DR(node, snp.M7tZ(side), maxOffset);
         }
 
         /// <summary>
         /// Avoids in-node overlaps for minimum port distances by possibly using distant in and/or out port coordinates.
         /// </summary>
-        private double CalculateRequiredOffset([NotNull] Node node, [NotNull] n7tI snp, [NotNull] HierarchicalLayoutNodeDescriptor nld, int side)
+        private double CalculateRequiredOffset([NotNull] Node node, [NotNull] NodeSides snp, [NotNull] HierarchicalLayoutNodeDescriptor nld, int side)
         {
             var minDistance = nld?.MinimumPortDistance ?? double.NegativeInfinity;
             // No minimum port distance configured means no offset is required.
@@ -135,7 +135,7 @@ namespace W3
             h.SetEdges(list);
             o7v1 ret = h.Distribution;
             double maxOffset = this.CalculateMaxOffset(node, nodeSide, ret);
-            S7tG g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.GetFlag());
+            NumberLineInterval g = this.gridSupport.GetInterval(node, nodeSide, this.layoutContext, maxOffset, ret.GetFlag());
 
             // The distribution is recomputed against the grid, so the earlier result must be read
             // again before assigning.

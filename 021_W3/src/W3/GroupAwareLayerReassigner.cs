@@ -29,7 +29,7 @@ namespace W3
             data.HideGroups();
             // UnhideGroups is called on this early exit and again before layering below, so it pairs with
             // the HideGroups call above on both paths.
-            if (!data.HasGroups || rXAg.jXAr(graph))
+            if (!data.HasGroups || GraphPathHelpers.IsFlat(graph))
             {
                 data.UnhideGroups();
                 return;
@@ -64,7 +64,7 @@ namespace W3
                     }
                 }
             }
-            K7S9 layerer = new K7S9(new ConstraintIncrementalLayerAssigner(new TopologicalLayerAssigner()));
+            StandaloneLayerAssigner layerer = new StandaloneLayerAssigner(new ConstraintIncrementalLayerAssigner(new TopologicalLayerAssigner()));
             LayoutGraphLayerConstraints userConstraints = LayoutGraphLayerConstraints.CreateReadonlyView(graph);
             LayoutGraphLayerConstraints constraints = LayoutGraphLayerConstraints.CreateEmpty(graph);
             YList<Node> groupDummies = new YList<Node>();
@@ -79,7 +79,7 @@ namespace W3
             data.UnhideGroups();
             IMapper<Node, int> layerIds = graph.CreateNodeDataMap<int>();
             YList<Edge> reversedEdges = new YList<Edge>();
-            ((d7OK)layerer).DNjb(graph, layerIds, reversedEdges);
+            ((IGraphLayerAssigner)layerer).AssignLayers(graph, layerIds, reversedEdges);
             // Edges the layerer reversed are turned back to their original direction.
             foreach (Edge reversedEdge in reversedEdges)
             {

@@ -259,7 +259,7 @@ namespace W3
 
                 try
                 {
-                    UXaO.eXao(xlist, handler);
+                    OverlapSweep.ReportOverlaps(xlist, handler);
                 }
                 catch (OverlapException)
                 {
@@ -595,9 +595,9 @@ namespace W3
             }
         }
 
-        private sealed class OverlapHandler : UXaO.iNAo
+        private sealed class OverlapHandler : OverlapSweep.IOverlapHandler
         {
-            public void tNJY(object obj1, object obj2)
+            public void OnOverlap(object obj1, object obj2)
             {
                 ScaledNodeBounds nsInfo1 = (ScaledNodeBounds)obj1;
                 ScaledNodeBounds nsInfo2 = (ScaledNodeBounds)obj2;

@@ -12,13 +12,13 @@ internal sealed class HelperStageConfigurator : GgS4
     {
         base.WNiG(layout);
         EgDW(layout, typeof(QgDL));
-        layout.Stages.Prepend(new ygUw());
+        layout.Stages.Prepend(new GroupContentFitter());
         GroupNodeForceHandler helper = new GroupNodeForceHandler(layout);
         layout.AddInitializer(helper);
         layout.AddFinishHandler(new HelperInvoker(helper));
     }
 
-    private sealed class HelperInvoker : QgUc
+    private sealed class HelperInvoker : IOrganicStage
     {
         private readonly GroupNodeForceHandler helper;
 
@@ -27,7 +27,7 @@ internal sealed class HelperStageConfigurator : GgS4
             this.helper = helper;
         }
 
-        public void zNDZ(cgjK context, ggvt state)
+        public void Apply(cgjK context, OrganicLayoutState state)
         {
             helper.Cleanup(state);
         }

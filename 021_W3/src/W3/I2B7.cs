@@ -9,13 +9,13 @@ namespace W3
 	/// </summary>
 	internal sealed  class I2B7 : F2B5
 	{
-		public void vNiU(OrthogonalRepresentation data, J267 horizontal, J267 vertical)
+		public void vNiU(OrthogonalRepresentation data, AxisSegments horizontal, AxisSegments vertical)
 		{
 			P2BX(horizontal);
 			P2BX(vertical);
 		}
 
-		public void P2BX(J267 segments)
+		public void P2BX(AxisSegments segments)
 		{
 			LayoutGraph graph = segments.e26i();
 			int[] supply = new int[graph.Nodes.Count];
@@ -42,7 +42,7 @@ namespace W3
 			foreach (Node node in graph.Nodes)
 			{
 				B2Ba segment = segments.t26Y(node);
-				r266 pair = segments.H26l(segment);
+				SegmentPairConstraint pair = segments.H26l(segment);
 				// Each pair adds one reverse edge, created only from its first segment so it is
 				// not added twice. The edge is removed again after solving.
 				if (pair != null && pair.J26B() == segment)

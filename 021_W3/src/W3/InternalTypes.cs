@@ -22,10 +22,10 @@ namespace W3
     internal interface ISeriesParallelEdgeRouter
     {
         double ComputeDistance(PointD start, PointD end, Edge edge);
-        IList<UWXT.e5Mc> GetItems();
+        IList<SeriesParallelShape.ShapeBorderCrossing> GetItems();
         Node GetReferenceNode(Edge edge);
-        PointD GetSourcePoint(LayoutGraph graph, UWXT.e5Mc item);
-        PointD GetTargetPoint(LayoutGraph graph, UWXT.e5Mc item);
+        PointD GetSourcePoint(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing item);
+        PointD GetTargetPoint(LayoutGraph graph, SeriesParallelShape.ShapeBorderCrossing item);
         IList<PointD> CreatePath(double start, double end, double offset);
         IList<PointD> CreateRoute(double start, double end, double offset, SeriesParallelLayoutEdgeDescriptor descriptor);
         bool CanRoute(double start, double end, SeriesParallelLayoutEdgeDescriptor descriptor);
@@ -34,12 +34,12 @@ namespace W3
 
     internal interface IItemHandler
     {
-        void Handle(cgjK item, ggvt context);
+        void Handle(cgjK item, OrganicLayoutState context);
     }
 
     internal interface IEdgeCollector
     {
-        void Initialize(tggX source);
+        void Initialize(PlanarEmbeddingData source);
         YList<Edge> Edges { get; }
     }
 
@@ -184,7 +184,7 @@ namespace W3
     /// </summary>
     internal interface IPartitionProcessor : IPartitionListener
     {
-        void PreparePartition(PathSearchConfiguration configuration, gWS3 partition);
+        void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition partition);
         void CleanUp();
     }
 
@@ -484,7 +484,7 @@ namespace W3
 
     internal interface IRouteFactory
     {
-        UWXT Create(Node node, SeriesParallelLayoutContext data);
+        SeriesParallelShape Create(Node node, SeriesParallelLayoutContext data);
     }
 
     internal interface INodeLabelBoxFactory
@@ -534,7 +534,7 @@ namespace W3
 
     internal interface IFlowSolver
     {
-        int Solve(LayoutGraph graph, Node source, Node target, IMapper<Edge, int> capacities, IMapper<Edge, int> costs, int limit, List<a2KJ> path, List<List<a2KJ>> paths, IMapper<Edge, Edge> forwardEdges, IMapper<Edge, Edge> backwardEdges);
+        int Solve(LayoutGraph graph, Node source, Node target, IMapper<Edge, int> capacities, IMapper<Edge, int> costs, int limit, List<SharedCapacityEdges> path, List<List<SharedCapacityEdges>> paths, IMapper<Edge, Edge> forwardEdges, IMapper<Edge, Edge> backwardEdges);
     }
 
     internal interface IEdgeMapper
@@ -623,7 +623,7 @@ namespace W3
 
     internal interface IPathBuilder
     {
-        IList<PointD> BuildPath(IList<iWsU> segments, RadialCircle[] data);
+        IList<PointD> BuildPath(IList<RadialItem> segments, RadialCircle[] data);
     }
 
     internal enum ConnectorType : sbyte
@@ -718,7 +718,7 @@ namespace W3
 
     internal interface IResultCombiner
     {
-        rgKi Combine(ggvt.JyAo state, cgjK item, rgKi previous);
+        rgKi Combine(OrganicLayoutState.OrganicNodeInfo state, cgjK item, rgKi previous);
     }
 
     internal interface ITreeItemVisitor

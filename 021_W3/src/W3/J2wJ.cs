@@ -17,7 +17,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
     private IMapper<Edge, bool> edgeFlagsD;
     private YList<Edge> addedEdges;
     private bool postProcessingEnabled;
-    private readonly O1E timer = new O1E();
+    private readonly LayoutStopwatch timer = new LayoutStopwatch();
     private DateTime startTime;
     private LayoutAbortController abortController;
     private bool extendedSearch;
@@ -169,7 +169,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
 
         edgeInfo.SetEmbedding(planarInformation);
         LayoutGraph layoutGraph = planarInformation.GetGraph();
-        startTime = tYZ.wYB();
+        startTime = TimeLimitClock.Start();
         abortController = layoutGraph.Context.LayoutAbortController;
         IMapper<Edge, bool> originalEdges = layoutGraph.CreateEdgeDataMap<bool>();
         IMapper<Edge, int> edgeWeights = edgeInfo.GetDirectionMapper();
@@ -230,7 +230,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
 
         x2T7 edgeRouter = new x2T7(layoutGraph, edgeWeights, edgeFlagsB);
         edgeRouter.q2TX();
-        timer.F11();
+        timer.Restart();
         O2ww solver = new R2Jb();
         // The solver only gets the extended-search flag and search parameter while time remains.
         // Otherwise extended search is forced off.
@@ -247,7 +247,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         solver.vNSK(edgeInfo);
         solver.JNS9(edgeFlagsB);
         solver.cNit(planarInformation);
-        SetFirstPhaseTime((int)timer.f1l());
+        SetFirstPhaseTime((int)timer.ElapsedMilliseconds());
         YList<Edge> directEdges = new YList<Edge>();
         YList<Edge> remainingEdges = new YList<Edge>();
         enumerator = solver.vNiq().GetEnumerator();
@@ -277,11 +277,11 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             originalEdges[planarInformation.GetReverse(item)] = true;
         }
 
-        B2x6 component = new EdgeMarkTransfer(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
+        IEdgeChangeListener component = new EdgeMarkTransfer(planarInformation, edgeFlagsB, edgeFlagsC, originalEdges, edgeFlagsA, edgeFlagsD);
         planarInformation.AddListener(component);
         Node endNode = solver.TNSd();
         Node startNode = solver.rNiz();
-        timer.F11();
+        timer.Restart();
         FacePathFinder edgeInserter = new FacePathFinder(planarInformation, edgeInfo, startNode, endNode);
         edgeInserter.ForbiddenEdges = edgeFlagsB;
         edgeInserter.RequiredEdges = originalEdges;
@@ -308,22 +308,22 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         addedEdges = postProcessor.InsertConnectingEdges(planarInformation);
         // The optimizer gets whatever remains of the overall budget. With the default
         // long.MaxValue this stays close to long.MaxValue.
-        long remainingTime = Y2w9() - tYZ.RYs(startTime);
+        long remainingTime = Y2w9() - TimeLimitClock.ElapsedMilliseconds(startTime);
         DualEdgeRouter optimizer = new DualEdgeRouter(planarInformation, remainingTime);
         // Original edges cost 1. Every other edge costs its v28D value plus 10, which makes
         // original edges the cheaper ones.
         optimizer.SetEdgeCosts(Mappers.FromDelegate(new DataGetter<Edge, int>(edge => originalEdges[edge] ? 1 : planarInformation.GetSecondaryWeight(edge) + 10), null));
         optimizer.RouteEdges(directEdges);
         SetDirectEdgeCount(directEdges.Count);
-        SetSecondPhaseTime((int)timer.f1l());
-        timer.F11();
+        SetSecondPhaseTime((int)timer.ElapsedMilliseconds());
+        timer.Restart();
         // The optional improvement runs only when it is enabled and the time check passes.
         if (HasTimeLeft(layoutGraph) && postProcessingEnabled)
         {
             optimizer.ReduceCrossings(A2wq(), freeEdges);
         }
 
-        SetThirdPhaseTime((int)timer.f1l());
+        SetThirdPhaseTime((int)timer.ElapsedMilliseconds());
         planarInformation.NormalizeFaces();
         // Marked edges are removed only after NormalizeFaces, and the component is unregistered last.
         RemoveMarkedEdges(markedEdges, originalEdges);
@@ -429,7 +429,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             return true;
         }
 
-        return Y2w9() > tYZ.RYs(startTime);
+        return Y2w9() > TimeLimitClock.ElapsedMilliseconds(startTime);
     }
 
     /// <summary>

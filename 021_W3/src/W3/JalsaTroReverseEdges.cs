@@ -13,7 +13,7 @@ namespace W3
 	/// the borders of what is already placed, fixes orientation, then puts the real edges back into
 	/// the graph in the embedded order.
 	/// </summary>
-	internal class  e2Qf:M2iR
+	internal class  PlanarEmbedder:M2iR
 	{
 		internal PlanarizationInfo data;
 		internal LayoutGraph inputGraph;
@@ -27,13 +27,13 @@ namespace W3
 		
 		
 		
-		public  e2Qf():this((I2r6) new H2ir())
+		public  PlanarEmbedder():this((I2r6) new H2ir())
 		{
 		}
 		
 		
 		
-		internal  e2Qf(I2r6 a)
+		internal  PlanarEmbedder(I2r6 a)
 		{
 			// Index 0 and 1 hold the edges collected on each of the two sides walked while an edge
 			// is being embedded.
@@ -170,7 +170,7 @@ namespace W3
 			for (i = 0; i < conDEdges.Length; i++)
 				conDEdges[i] = new zaldaNia.Utils.YList<K2oY>();
 			
-			aNN<zaldaNia.Layout.Graph.Node> nodesInOrder = a.xNSo();
+			IForwardIterator<zaldaNia.Layout.Graph.Node> nodesInOrder = a.xNSo();
 			while (nodesInOrder.HasNext)
 			{
 				zaldaNia.Layout.Graph.Node n = nodesInOrder.Next();
@@ -210,7 +210,7 @@ namespace W3
 						newSortedNodes[newNSIndex] = m1;
 						newNSIndex++;
 						
-						aNN<zaldaNia.Layout.Graph.Edge> eIter = a.cNSr(m1.c2GD());
+						IForwardIterator<zaldaNia.Layout.Graph.Edge> eIter = a.cNSr(m1.c2GD());
 						while (eIter.HasNext)
 						{
 							zaldaNia.Layout.Graph.Edge e = eIter.Next();
@@ -327,7 +327,7 @@ namespace W3
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
 					}
 					
-					aNN<w2Q7> subnodeIter = m1.v2GO().b2QR();
+					IForwardIterator<w2Q7> subnodeIter = m1.v2GO().b2QR();
 					while (subnodeIter.HasNext)
 					{
 						collAux1.Add(subnodeIter.Next().u2QX());
@@ -1326,7 +1326,7 @@ namespace W3
 		/// Without a computed order, iteration falls back to the base order. This covers the
 		/// constructors without face data and graphs with no edges.
 		/// </summary>
-		internal override aNN<zaldaNia.Layout.Graph.Node> xNSo()
+		internal override IForwardIterator<zaldaNia.Layout.Graph.Node> xNSo()
 		{
 			if (edgeOrder == null)
 				return base.xNSo();
@@ -1335,7 +1335,7 @@ namespace W3
 		}
 		
 		
-		private sealed class  OrderedNodeIterator:aNN<zaldaNia.Layout.Graph.Node>
+		private sealed class  OrderedNodeIterator:IForwardIterator<zaldaNia.Layout.Graph.Node>
 		{
 			internal int currentIndex;
 			private readonly I2ie enclosing_instance;

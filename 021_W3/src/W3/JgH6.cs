@@ -6,12 +6,12 @@ namespace W3
 	/// <summary>
 	/// Composite force calculator that sums up the forces from a given set of forces.
 	/// </summary>
-	/// <seealso cref="ygUt"/>
-	internal abstract class JgH6 : ygUt
+	/// <seealso cref="INodeForce"/>
+	internal abstract class JgH6 : INodeForce
 	{
-		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(ggvt.JyAo nodeData, cgjK context);
+		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context);
 
-		public Point3D NNDI(ggvt.JyAo nodeData, cgjK context, Point3D force)
+		public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, Point3D force)
 		{
 			IList<WeightedCalculator> forceCalculators = ENjN(nodeData, context);
 			// Null or empty calculator lists leave the incoming force unchanged.
@@ -24,7 +24,7 @@ namespace W3
 
 			for (int i = 0; i < forceCalculators.Count; i++)
 			{
-				ygUt forceCalculator = forceCalculators[i];
+				INodeForce forceCalculator = forceCalculators[i];
 				// Each calculator gets a cleared buffer, because some add to the force they are
 				// given rather than resetting it.
 				forceBuffer.NgKS();

@@ -15,7 +15,7 @@ namespace W3 {
 
     private readonly TabularSwapScorer costFunction;
     private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-    private readonly HRQ random;
+    private readonly RandomSource random;
 
     /**
      * Decides whether a swap of two nodes may be kept.
@@ -39,7 +39,7 @@ namespace W3 {
     private int maxIterations = 2147483647;
     private int maxRounds = 1000;
 
-    public SwapAnnealingOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, HRQ random, TabularSwapScorer costFunction) {
+    public SwapAnnealingOptimizer(zaldaNia.Layout.Graph.LayoutGraph graph, RandomSource random, TabularSwapScorer costFunction) {
       this.graph = graph;
       this.random = random;
       this.costFunction = costFunction;
@@ -111,7 +111,7 @@ namespace W3 {
       cost.AfterSwap(first, second);
     }
 
-    private bool Accept(double delta, double temperature, HRQ random) {
+    private bool Accept(double delta, double temperature, RandomSource random) {
       if (delta < 0) {
         return true;
       }
@@ -216,7 +216,7 @@ namespace W3 {
     /// only when the edges share no endpoint, judged by source and target.
     /// </summary>
     public static int CountCrossings(zaldaNia.Layout.Graph.LayoutGraph graph) {
-      System.Collections.Generic.IEnumerable<zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection> intersections = KQm.qQA(graph, zaldaNia.Analysis.IntersectionItemTypes.Node | zaldaNia.Analysis.IntersectionItemTypes.Edge, null);
+      System.Collections.Generic.IEnumerable<zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection> intersections = IntersectionFinder.FindIntersections(graph, zaldaNia.Analysis.IntersectionItemTypes.Node | zaldaNia.Analysis.IntersectionItemTypes.Edge, null);
       int count = 0;
       foreach (zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection intersection in intersections) {
         zaldaNia.Layout.Graph.Node firstNode = intersection.Item1 as zaldaNia.Layout.Graph.Node;
@@ -373,7 +373,7 @@ namespace W3 {
     }
 
     private zaldaNia.Geometry.RectD GetNodeBounds(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node) {
-      zaldaNia.Geometry.RectD bounds = Kwt.ywh(graph, node);
+      zaldaNia.Geometry.RectD bounds = NodeMarginSupport.GetBoundsWithMargins(graph, node);
       if (IncludeLabels) {
         foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels) {
           bounds = zaldaNia.Geometry.RectD.Add(bounds, zaldaNia.Geometry.OrientedRectangleExtensions.GetBounds(label.Layout));

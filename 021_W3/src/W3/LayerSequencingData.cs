@@ -85,7 +85,7 @@ namespace W3
 			this.SourcePortComparison = new Comparison<Edge>(edgeOrder.CreateOrderComparer(false).Compare);
 			// Constraint index arrays are allocated only when that context data is present;
 			// otherwise both fields share one empty array.
-			if (graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey) != null)
+			if (graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey) != null)
 			{
 				this.ConstraintIndices = new int[graph.Nodes.Count];
 				this.SecondaryConstraintIndices = new int[graph.Nodes.Count];
@@ -247,7 +247,7 @@ namespace W3
 		}
 
 		[Conditional("DEBUG_CANVAS")]
-		public void DebugShow(string message = "", u7cD crossingCounter = null, IEnumerable<Edge> pathsToHighlight = null)
+		public void DebugShow(string message = "", LayerCrossingCounter crossingCounter = null, IEnumerable<Edge> pathsToHighlight = null)
 		{
 		}
 
@@ -257,7 +257,7 @@ namespace W3
 		}
 
 		[Conditional("DEBUG_CANVAS")]
-		private void DebugHighlightPaths(IEnumerable<Edge> pathsToHighlight, u7cD crossingCounter = null)
+		private void DebugHighlightPaths(IEnumerable<Edge> pathsToHighlight, LayerCrossingCounter crossingCounter = null)
 		{
 		}
 

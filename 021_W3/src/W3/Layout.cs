@@ -7,9 +7,9 @@ namespace W3
     /// AVL tree whose nodes keep parent links. V16 is each node's balance, right subtree height
     /// minus left, and must stay in -1..1.
     /// </summary>
-    internal sealed class pWV<T>:e2i<T>where T:class
+    internal sealed class AvlTree<T>:SortedTree<T>where T:class
     {
-        public pWV(IComparer<T> comparer):base(comparer)
+        public AvlTree(IComparer<T> comparer):base(comparer)
         {
         }
 
@@ -32,7 +32,7 @@ namespace W3
         /// Throws unless every item stored below node can be found again by a normal search from
         /// the root.
         /// </summary>
-        internal void vWf(A1k<T> node)
+        internal void vWf(SortedTreeNode<T> node)
         {
             if(node==null)
             {
@@ -48,7 +48,7 @@ namespace W3
             vWf(node.d1Z);
         }
 
-        internal void QW0(A1k<T> node)
+        internal void QW0(SortedTreeNode<T> node)
         {
             if(node==null)
             {
@@ -67,7 +67,7 @@ namespace W3
             QW0(node.d1Z);
         }
 
-        internal void MWI(A1k<T> node)
+        internal void MWI(SortedTreeNode<T> node)
         {
             if(node.p10==null)
             {
@@ -90,7 +90,7 @@ namespace W3
         /// Prints one node per line with one more space of indent per level. [l] or [r] tells which
         /// side of its parent a node hangs on.
         /// </summary>
-        internal void RWZ(A1k<T> node,string indent)
+        internal void RWZ(SortedTreeNode<T> node,string indent)
         {
             if(node!=null)
             {
@@ -113,7 +113,7 @@ namespace W3
         /// balance differs from the measured difference. A node with one child may only have a leaf
         /// there, so a one-sided height above 1 is an error.
         /// </summary>
-        internal int OWs(A1k<T> node)
+        internal int OWs(SortedTreeNode<T> node)
         {
             var leftHeight=0;
             var rightHeight=0;
@@ -165,11 +165,11 @@ namespace W3
         /// </summary>
         public override void Insert(T item)
         {
-            A1k<T> parent=null;
+            SortedTreeNode<T> parent=null;
             var current=i2Z;
             if(current==null)
             {
-                i2Z=new A1k<T>(item);
+                i2Z=new SortedTreeNode<T>(item);
             }
             else
             {
@@ -193,7 +193,7 @@ namespace W3
 
                 // The new leaf gives parent one more level on one side. If parent had been leaning
                 // the other way, its height stays the same and no rebalancing is needed.
-                current=new A1k<T>(item);
+                current=new SortedTreeNode<T>(item);
                 if(B2n(item,parent.R1s)<0)
                 {
                     parent.J1F(current);
@@ -231,7 +231,7 @@ namespace W3
         /// Called after the subtree rooted at node grew by one level. It walks up, adjusting
         /// balances until a node absorbs the growth or a rotation restores the previous height.
         /// </summary>
-        internal void oWB(A1k<T> node)
+        internal void oWB(SortedTreeNode<T> node)
         {
             int leftGrandChildBalance;
             int rightGrandChildBalance;
@@ -367,7 +367,7 @@ namespace W3
         /// node with two children swaps values with its in-order successor and then deletes the
         /// successor's node instead.
         /// </summary>
-        internal void PW4(A1k<T> node)
+        internal void PW4(SortedTreeNode<T> node)
         {
             if(node.C1I==null&&node.d1Z==null)
             {
@@ -421,7 +421,7 @@ namespace W3
         /// Called after the subtree rooted at node lost one level. The walk continues upward while
         /// the parent's height also shrinks.
         /// </summary>
-        internal void kWz(A1k<T> node)
+        internal void kWz(SortedTreeNode<T> node)
         {
             sbyte siblingBalance;
             int grandChildBalance;
@@ -554,7 +554,7 @@ namespace W3
         /// takes node's old left subtree and becomes the left child, then the values are swapped.
         /// Links from above never change, so the root field never has to be updated.
         /// </summary>
-        internal void v2d(A1k<T> node)
+        internal void v2d(SortedTreeNode<T> node)
         {
             var pivot=node.d1Z;
             node.r1f(pivot.d1Z);
@@ -568,7 +568,7 @@ namespace W3
         /// Right rotation, the mirror of v2d. It also keeps the top node object in place by
         /// swapping values.
         /// </summary>
-        internal void Y2W(A1k<T> node)
+        internal void Y2W(SortedTreeNode<T> node)
         {
             var pivot=node.C1I;
             node.J1F(pivot.C1I);
@@ -582,7 +582,7 @@ namespace W3
         /// Right-left double rotation done in one relinking. The right child's left child supplies
         /// the value that ends up on top.
         /// </summary>
-        internal void G22(A1k<T> node)
+        internal void G22(SortedTreeNode<T> node)
         {
             var child=node.d1Z;
             var pivot=child.C1I;
@@ -596,7 +596,7 @@ namespace W3
         /// <summary>
         /// Left-right double rotation, the mirror of G22.
         /// </summary>
-        internal void a2g(A1k<T> node)
+        internal void a2g(SortedTreeNode<T> node)
         {
             var child=node.C1I;
             var pivot=child.d1Z;
@@ -612,7 +612,7 @@ namespace W3
     /// Two-way map that keeps a forward and a backward table in step. Keys and values are both
     /// reference types, so either direction can be looked up.
     /// </summary>
-    internal sealed class V27<TKey,TValue>:zaldaNia.Utils.IMapper<TKey,TValue>where TKey:class where TValue:class
+    internal sealed class TwoWayMap<TKey,TValue>:zaldaNia.Utils.IMapper<TKey,TValue>where TKey:class where TValue:class
     {
         private readonly Myk<TValue,TKey> backward=new Myk<TValue,TKey>();
         private readonly Myk<TKey,TValue> forward=new Myk<TKey,TValue>();
@@ -712,17 +712,17 @@ namespace W3
     /// Base for the sorted tree. Ordering comes only from the supplied comparer, and items that
     /// compare equal count as the same item.
     /// </summary>
-    internal abstract class e2i<T>where T:class
+    internal abstract class SortedTree<T>where T:class
     {
         private readonly IComparer<T> comparer;
-        protected A1k<T> i2Z;
+        protected SortedTreeNode<T> i2Z;
         protected int o2s;
 
         public abstract void INrO(T item);
 
         public abstract void Insert(T item);
 
-        public e2i(IComparer<T> comparer)
+        public SortedTree(IComparer<T> comparer)
         {
             this.comparer=comparer;
         }
@@ -730,7 +730,7 @@ namespace W3
         /// <summary>
         /// Root node, or null when the tree is empty.
         /// </summary>
-        public A1k<T> D2V()
+        public SortedTreeNode<T> D2V()
         {
             return i2Z;
         }
@@ -797,7 +797,7 @@ namespace W3
         /// <summary>
         /// Binary search by comparer. Returns null when nothing compares equal.
         /// </summary>
-        protected A1k<T> X2b(T item)
+        protected SortedTreeNode<T> X2b(T item)
         {
             var node=i2Z;
             while(node!=null)
@@ -823,14 +823,14 @@ namespace W3
         /// Swaps only the stored values, never the links. The rotations and deletion rely on this
         /// to keep the node objects in place.
         /// </summary>
-        protected static void J29(A1k<T> first,A1k<T> second)
+        protected static void J29(SortedTreeNode<T> first,SortedTreeNode<T> second)
         {
             var value=first.R1s;
             first.R1s=second.R1s;
             second.R1s=value;
         }
 
-        protected A1k<T> f2c(A1k<T> node)
+        protected SortedTreeNode<T> f2c(SortedTreeNode<T> node)
         {
             while(node.C1I!=null)
             {
@@ -844,7 +844,7 @@ namespace W3
         /// In-order successor. If there is no right subtree, it climbs until it arrives from a left
         /// child. Returns null for the largest node.
         /// </summary>
-        protected A1k<T> I2t(A1k<T> node)
+        protected SortedTreeNode<T> I2t(SortedTreeNode<T> node)
         {
             if(node.d1Z!=null)
             {
@@ -881,7 +881,7 @@ namespace W3
             return list;
         }
 
-        private void AddInOrder(A1k<T> node,zaldaNia.Utils.YList<T> list)
+        private void AddInOrder(SortedTreeNode<T> node,zaldaNia.Utils.YList<T> list)
         {
             if(node.Left()!=null)
             {
@@ -900,7 +900,7 @@ namespace W3
     /// Growable bit set made of 32-bit words. sgm() is the logical length, one past the highest set
     /// bit, so it can be much smaller than the capacity qg7().
     /// </summary>
-    internal class X26:System.ICloneable
+    internal class GrowableBitSet:System.ICloneable
     {
         private const int BitsPerWord=32;
         private const string SizeParameterName="nbits";
@@ -909,14 +909,14 @@ namespace W3
         private int[] words;
         private int size;
 
-        public X26()
+        public GrowableBitSet()
         {
             // Starts with room for 64 bits, which is two words.
             words=new int[RoundUpToDoubleWords(64)/BitsPerWord];
             SetSize(0);
         }
 
-        public X26(int bitCount)
+        public GrowableBitSet(int bitCount)
         {
             if(bitCount<0)
             {
@@ -984,7 +984,7 @@ namespace W3
         /// Bitwise OR with other. This set grows when other has bits beyond its capacity, and its
         /// length becomes the larger of the two.
         /// </summary>
-        public void Q2z(X26 other)
+        public void Q2z(GrowableBitSet other)
         {
             if(this==other||other.sgm()==0)
             {
@@ -1147,7 +1147,7 @@ namespace W3
         /// </summary>
         public object Clone()
         {
-            var copy=(X26)MemberwiseClone();
+            var copy=(GrowableBitSet)MemberwiseClone();
             var wordCount=RoundUpToDoubleWords(sgm())/BitsPerWord;
             copy.words=new int[wordCount];
             Array.Copy(words,0,copy.words,0,wordCount);
@@ -1166,9 +1166,9 @@ namespace W3
                 return true;
             }
 
-            if(obj is X26)
+            if(obj is GrowableBitSet)
             {
-                var other=(X26)obj;
+                var other=(GrowableBitSet)obj;
                 if(sgm()==other.sgm())
                 {
                     for(var i=(sgm()+BitsPerWord-1)/BitsPerWord-1;i>=0;i--)
@@ -1465,7 +1465,7 @@ namespace W3
     /// which means capacity n holds at most n items. Adding more than that goes unchecked and
     /// overwrites the oldest items.
     /// </summary>
-    internal sealed class lg1<T>
+    internal sealed class RingQueue<T>
     {
         private readonly T[] items;
         private readonly int first;
@@ -1473,14 +1473,14 @@ namespace W3
         private int head;
         private int tail;
 
-        public lg1(int capacity)
+        public RingQueue(int capacity)
         {
             items=new T[capacity+1];
             tail=head=first=0;
             limit=first+capacity+1;
         }
 
-        public lg1(T[] source,int capacity):this(capacity)
+        public RingQueue(T[] source,int capacity):this(capacity)
         {
             for(var i=0;i<source.Length;i++)
             {
@@ -1488,11 +1488,11 @@ namespace W3
             }
         }
 
-        public lg1(ICollection<T> source,int capacity):this(Y7L.k7u(source),capacity)
+        public RingQueue(ICollection<T> source,int capacity):this(Y7L.k7u(source),capacity)
         {
         }
 
-        internal lg1(aNN<T> source,int capacity):this(capacity)
+        internal RingQueue(IForwardIterator<T> source,int capacity):this(capacity)
         {
             while(source.HasNext)
             {
@@ -1500,7 +1500,7 @@ namespace W3
             }
         }
 
-        public lg1(zaldaNia.Utils.YList<T> source,int capacity):this(capacity)
+        public RingQueue(zaldaNia.Utils.YList<T> source,int capacity):this(capacity)
         {
             for(zaldaNia.Utils.ListCell<T> cell=source.FirstCell;cell!=null;cell=cell.Next)
             {
@@ -1508,7 +1508,7 @@ namespace W3
             }
         }
 
-        public lg1(zaldaNia.Utils.ILinkedItemEnumerable<T> source,int capacity):this(capacity)
+        public RingQueue(zaldaNia.Utils.ILinkedItemEnumerable<T> source,int capacity):this(capacity)
         {
             foreach(var item in source)
             {
@@ -1626,12 +1626,12 @@ namespace W3
     /// Array stack with no growth. top is -1 when empty, and pushing past the capacity throws from
     /// the array.
     /// </summary>
-    internal sealed class xgj<T>
+    internal sealed class ArrayStack<T>
     {
         private readonly T[] items;
         private int top;
 
-        public xgj(int capacity)
+        public ArrayStack(int capacity)
         {
             items=new T[capacity];
             top=-1;

@@ -109,7 +109,7 @@ namespace W3
         /// Edge payload of a list type. The default is null, so readers must not assume an empty
         /// list.
         /// </summary>
-        internal static readonly EdgeDataKey<YList<aXSe.INXF>> TreeCompactorEdgeToMultiEdgesDataKey = new EdgeDataKey<YList<aXSe.INXF>>("zaldaNia.Layout.Circular.TreeCompactor.EdgeToMultiEdgesDataKey", null);
+        internal static readonly EdgeDataKey<YList<SubtreeCompactor.INXF>> TreeCompactorEdgeToMultiEdgesDataKey = new EdgeDataKey<YList<SubtreeCompactor.INXF>>("zaldaNia.Layout.Circular.TreeCompactor.EdgeToMultiEdgesDataKey", null);
         internal static readonly NodeDataKey<int> TreeCompactorNodeShapeDataKey = new NodeDataKey<int>("zaldaNia.Layout.Circular.TreeCompactor.NodeShapeDataKey", 0);
         internal static readonly NodeDataKey<YList<object>> TreeCompactorNodeToLabelBoxesDataKey = new NodeDataKey<YList<object>>("zaldaNia.Layout.Circular.TreeCompactor.NodeToLabelBoxesDataKey", null);
         internal static readonly NodeDataKey<bool> ComponentLayoutAffectedComponentsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.ComponentLayout.AffectedComponentsDataKey", false);
@@ -162,9 +162,9 @@ namespace W3
         internal static readonly NodeDataKey<bool> RadialGroupCollapsedSubtreeRootsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Grouping.RadialGroupLayout.CollapsedSubtreeRootsDataKey", false);
         internal static readonly NodeDataKey<double> RadialGroupParentOverlapRatioDataKey = new NodeDataKey<double>("zaldaNia.Layout.Grouping.RadialGroupLayout.ParentOverlapRatioDataKey", 0d);
         /// <summary>
-        /// Graph-wide helper holding an i34 of Node and LayoutGrid. The key has no default.
+        /// Graph-wide helper holding an DefaultingHashMap of Node and LayoutGrid. The key has no default.
         /// </summary>
-        internal static readonly ValueDataKey<i34<Node, LayoutGrid>> RecursiveGroupGridHelperKey = new ValueDataKey<i34<Node, LayoutGrid>>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupGridHelperKey");
+        internal static readonly ValueDataKey<DefaultingHashMap<Node, LayoutGrid>> RecursiveGroupGridHelperKey = new ValueDataKey<DefaultingHashMap<Node, LayoutGrid>>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupGridHelperKey");
         internal static readonly NodeDataKey<ILayoutAlgorithm> RecursiveGroupNodeLayoutDataKey = new NodeDataKey<ILayoutAlgorithm>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.GroupNodeLayoutDataKey", null);
         internal static readonly EdgeDataKey<object> RecursiveGroupSourceSplitIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.SourceSplitIdDataKey", null);
         internal static readonly EdgeDataKey<object> RecursiveGroupTargetSplitIdDataKey = new EdgeDataKey<object>("zaldaNia.Layout.Grouping.RecursiveGroupLayout.TargetSplitIdDataKey", null);
@@ -192,7 +192,7 @@ namespace W3
         /// </summary>
         internal static readonly EdgeDataKey<int> LayerSequencerSourcePortAlignmentPositionDataKey = new EdgeDataKey<int>("zaldaNia.Layout.Hierarchical.DefaultLayerSequencer.SourcePortAlignmentPosition", 0);
         internal static readonly EdgeDataKey<int> LayerSequencerTargetPortAlignmentPositionDataKey = new EdgeDataKey<int>("zaldaNia.Layout.Hierarchical.DefaultLayerSequencer.TargetPortAlignmentPosition", 0);
-        internal static readonly ValueDataKey<z7Lu> EdgeLabelingSupportInstanceDataKey = new ValueDataKey<z7Lu>("zaldaNia.Layout.Hierarchical.EdgeLabelingSupport.InstanceDataKey");
+        internal static readonly ValueDataKey<HierarchicalEdgeLabelHandler> EdgeLabelingSupportInstanceDataKey = new ValueDataKey<HierarchicalEdgeLabelHandler>("zaldaNia.Layout.Hierarchical.EdgeLabelingSupport.InstanceDataKey");
         /// <summary>
         /// Per-node list of EQJ. The default is null.
         /// </summary>
@@ -220,12 +220,12 @@ namespace W3
         /// as that member.
         /// </summary>
         internal static readonly EdgeDataKey<IncrementalEdgeHint> HierarchicalIncrementalEdgeHintsDataKey = new EdgeDataKey<IncrementalEdgeHint>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.IncrementalEdgeHintsDataKey", IncrementalEdgeHint.None);
-        internal static readonly EdgeDataKey<m7wo> HierarchicalEdgeSequenceConstraintsDataKey = new EdgeDataKey<m7wo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeSequenceConstraintsDataKey", null);
+        internal static readonly EdgeDataKey<OrderingConstraintElement> HierarchicalEdgeSequenceConstraintsDataKey = new EdgeDataKey<OrderingConstraintElement>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeSequenceConstraintsDataKey", null);
         internal static readonly EdgeDataKey<double> HierarchicalEdgeThicknessDataKey = new EdgeDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.EdgeThicknessDataKey", 0d);
         internal static readonly NodeDataKey<bool> HierarchicalFolderNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.FolderNodesDataKey", false);
         internal static readonly EdgeDataKey<GridComponentDescriptor> HierarchicalGridComponentDescriptorDataKey = new EdgeDataKey<GridComponentDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.GridComponentDescriptorDataKey", null);
         internal static readonly NodeDataKey<double> HierarchicalGroupBorderCrossingCostDataKey = new NodeDataKey<double>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.GroupBorderCrossingCostDataKey", 0d);
-        internal static readonly NodeDataKey<m7wo> HierarchicalLayerConstraintsDataKey = new NodeDataKey<m7wo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.LayerConstraintsDataKey", null);
+        internal static readonly NodeDataKey<OrderingConstraintElement> HierarchicalLayerConstraintsDataKey = new NodeDataKey<OrderingConstraintElement>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.LayerConstraintsDataKey", null);
         /// <summary>
         /// The layer and sequence index results are nullable ints. Null stands apart from index 0,
         /// so an unassigned node is not mistaken for the first layer or position.
@@ -235,14 +235,14 @@ namespace W3
         /// The node-hint counterpart of the edge hints, defaulting to IncrementalNodeHint.None.
         /// </summary>
         internal static readonly NodeDataKey<IncrementalNodeHint> HierarchicalIncrementalNodeHintsDataKey = new NodeDataKey<IncrementalNodeHint>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.IncrementalNodeHintsDataKey", IncrementalNodeHint.None);
-        internal static readonly NodeDataKey<m7wo> HierarchicalNodeSequenceConstraintsDataKey = new NodeDataKey<m7wo>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeSequenceConstraintsDataKey", null);
+        internal static readonly NodeDataKey<OrderingConstraintElement> HierarchicalNodeSequenceConstraintsDataKey = new NodeDataKey<OrderingConstraintElement>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.NodeSequenceConstraintsDataKey", null);
         internal static readonly NodeDataKey<int?> HierarchicalSequenceIndexResultDataKey = new NodeDataKey<int?>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.SequenceIndexResultDataKey", null);
         internal static readonly NodeDataKey<SubcomponentDescriptor> HierarchicalSubcomponentDescriptorDataKey = new NodeDataKey<SubcomponentDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.SubcomponentDescriptorDataKey", null);
         internal static readonly NodeDataKey<System.Comparison<Node>> HierarchicalTabularGroupChildComparisonDataKey = new NodeDataKey<System.Comparison<Node>>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.TabularGroupChildComparisonDataKey", null);
         internal static readonly NodeDataKey<bool> HierarchicalTabularGroupsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.TabularGroupsDataKey", false);
         internal static readonly NodeDataKey<bool> HierarchicalUniformPortAssignmentGroupsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.HierarchicalLayout.UniformPortAssignmentGroupsDataKey", false);
         internal static readonly NodeDataKey<LayoutGrid.Column> CoreColumnDescriptorDataKey = new NodeDataKey<LayoutGrid.Column>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ColumnDescriptorDataKey", null);
-        internal static readonly ValueDataKey<U7Oa> CoreConstraintSupportDataKey = new ValueDataKey<U7Oa>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ConstraintSupportDataKey");
+        internal static readonly ValueDataKey<IHierarchicalConstraintSupport> CoreConstraintSupportDataKey = new ValueDataKey<IHierarchicalConstraintSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.ConstraintSupportDataKey");
         internal static readonly EdgeDataKey<HierarchicalLayoutEdgeDescriptor> CoreEdgeDescriptorDataKey = new EdgeDataKey<HierarchicalLayoutEdgeDescriptor>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.EdgeDescriptorDataKey", null);
         internal static readonly ValueDataKey<GridPortSupport> CoreGridSupportDataKey = new ValueDataKey<GridPortSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GridSupportDataKey");
         internal static readonly ValueDataKey<GroupingSupport> CoreGroupingSupportDataKey = new ValueDataKey<GroupingSupport>("zaldaNia.Layout.Hierarchical.HierarchicalLayoutCore.GroupingSupportDataKey");

@@ -281,7 +281,7 @@ namespace W3
         internal static bool IsAcyclic([NotNull] LayoutGraph graph, [NotNull] int[] order)
         {
             int[] indeg = new int[graph.Nodes.Count];
-            lg1<Node> s = new lg1<Node>(graph.Nodes.Count);
+            RingQueue<Node> s = new RingQueue<Node>(graph.Nodes.Count);
             return ComputeTopologicalOrder(graph, order, indeg, s);
         }
 
@@ -332,10 +332,10 @@ namespace W3
         {
             if (stEdge != null)
             {
-                fXVz a = new fXVz(graph);
+                TopologicalOrderer a = new TopologicalOrderer(graph);
                 return a.rXpd(stEdge);
             }
-            fXVz b = new fXVz(graph);
+            TopologicalOrderer b = new TopologicalOrderer(graph);
             return b.eXpg();
         }
 
@@ -400,7 +400,7 @@ namespace W3
         /// <param name="b">receives the assigned order of each node by node index.</param>
         /// <param name="c">working array for the remaining in-degrees.</param>
         /// <param name="d">working stack of nodes.</param>
-        private static bool ComputeTopologicalOrder(zaldaNia.Layout.Graph.LayoutGraph a, int[] b, int[] c, lg1<zaldaNia.Layout.Graph.Node> d)
+        private static bool ComputeTopologicalOrder(zaldaNia.Layout.Graph.LayoutGraph a, int[] b, int[] c, RingQueue<zaldaNia.Layout.Graph.Node> d)
         {
             // Clears the working stack so an instance reused across calls starts empty.
             d.YgP();
@@ -625,7 +625,7 @@ namespace W3
         {
             private int[] order = new int[0];
             private int[] inDegrees = new int[0];
-            private lg1<Node> stack = new lg1<Node>(0);
+            private RingQueue<Node> stack = new RingQueue<Node>(0);
 
             public bool IsAcyclic(LayoutGraph graph)
             {
@@ -639,7 +639,7 @@ namespace W3
                     order = new int[n];
                     inDegrees = new int[n];
 
-                    stack = new lg1<Node>(n);
+                    stack = new RingQueue<Node>(n);
                 }
                 return ComputeTopologicalOrder(graph, order, inDegrees, stack);
             }
@@ -651,29 +651,29 @@ namespace W3
     /// </summary>
     internal sealed class NodeUnionFind
     {
-        internal qXt1.kN3V[] nodeElements;
-        internal qXt1 unionFind;
+        internal DisjointSets.DisjointSetElement[] nodeElements;
+        internal DisjointSets unionFind;
 
         public NodeUnionFind(LayoutGraph graph)
         {
-            nodeElements = new qXt1.kN3V[graph.Nodes.Count];
-            unionFind = new qXt1();
+            nodeElements = new DisjointSets.DisjointSetElement[graph.Nodes.Count];
+            unionFind = new DisjointSets();
             foreach (Node node in graph.Nodes)
             {
                 // Each node gets its own one-element set; elements are stored by node index, so
                 // the graph must not gain or renumber nodes afterwards.
-                nodeElements[node.Index] = unionFind.FXtl(node);
+                nodeElements[node.Index] = unionFind.MakeSet(node);
             }
         }
 
         public void Union(Node node1, Node node2)
         {
-            unionFind.qXte(GetElement(node1), GetElement(node2));
+            unionFind.Union(GetElement(node1), GetElement(node2));
         }
 
         public Node Find(Node node)
         {
-            return ToNode(unionFind.wXtu(GetElement(node)));
+            return ToNode(unionFind.Find(GetElement(node)));
         }
 
         public bool InSameSet(Node node1, Node node2)
@@ -682,16 +682,16 @@ namespace W3
             return Find(node1) == Find(node2);
         }
 
-        private qXt1.kN3V GetElement(Node node)
+        private DisjointSets.DisjointSetElement GetElement(Node node)
         {
             return nodeElements[node.Index];
         }
 
-        private Node ToNode(qXt1.kN3V kN3V)
+        private Node ToNode(DisjointSets.DisjointSetElement DisjointSetElement)
         {
             // A missing element gives a null node.
-            if (kN3V != null)
-                return (Node)unionFind.XXt8(kN3V);
+            if (DisjointSetElement != null)
+                return (Node)unionFind.GetValue(DisjointSetElement);
             return null;
         }
     }

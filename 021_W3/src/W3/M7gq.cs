@@ -18,7 +18,7 @@ namespace W3
         /// </summary>
         private static readonly double Sqrt2 = Math.Sqrt(2.0);
 
-        private readonly L7KC sameLayerRouter;
+        private readonly SameLayerEdgeSupport sameLayerRouter;
 
         private readonly GroupingSupport groupHandler;
 
@@ -74,7 +74,7 @@ namespace W3
         /// Bend lists collected per edge during GNjt. GetBends depends on this being non-null, so
         /// bends can only be gathered while GNjt is running.
         /// </summary>
-        private i34<Edge, YList<MutablePoint>> edgeBends;
+        private DefaultingHashMap<Edge, YList<MutablePoint>> edgeBends;
         /// <summary>
         /// Row of the layer currently being routed toward, or null when the two layers share a row.
         /// RouteChannel reads it to split the gap between two rows.
@@ -85,7 +85,7 @@ namespace W3
         /// </summary>
         private LayoutGrid.Row previousRow;
 
-        internal M7gq(L7KC sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, GridPortSupport snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
+        internal M7gq(SameLayerEdgeSupport sameLayerRouter, GroupingSupport groupHandler, LayoutGrid grid, GridPortSupport snapper, k7O2 slopeFilter, i7fV layerHelper, bool flipped)
         {
             sideProxies = new List<Node>();
             sameLayerSideProxies = new List<Node>();
@@ -182,7 +182,7 @@ namespace W3
         /// </summary>
         public void GNjt(LayoutGraph graph, HierarchicalLayoutContext context)
         {
-            edgeBends = new i34<Edge, YList<MutablePoint>>();
+            edgeBends = new DefaultingHashMap<Edge, YList<MutablePoint>>();
             RouteEdges(graph, context);
             foreach (KeyValuePair<Edge, YList<MutablePoint>> entry in edgeBends)
             {
@@ -1136,7 +1136,7 @@ namespace W3
 
             // Maps each direct same-layer edge to the node that was created for it, so the
             // same-layer router can find the space reserved for that edge.
-            i34<Edge, Node> directEdgeNodes = new i34<Edge, Node>();
+            DefaultingHashMap<Edge, Node> directEdgeNodes = new DefaultingHashMap<Edge, Node>();
             foreach (Node directNode in directSameLayerNodes)
             {
                 I7ZU directContext = (I7ZU)context.GetNodeContext(directNode);
@@ -1181,7 +1181,7 @@ namespace W3
             // channel from above.
             BorderLine lowerBorder = new BorderLine(double.MinValue, double.MaxValue, double.MinValue);
             bool allGroupedPolyline = AllGroupedEdgesPolyline(graph, context);
-            z7Lu labelHelper = z7Lu.l7Lo(graph);
+            HierarchicalEdgeLabelHandler labelHelper = HierarchicalEdgeLabelHandler.l7Lo(graph);
             for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
             {
                 HierarchicalLayoutLayer layer = layers[layerIndex];
@@ -2480,7 +2480,7 @@ namespace W3
             return false;
         }
 
-        private S715 GetGroupRecord(HierarchicalLayoutNodeContext nodeContext)
+        private GroupTreeNode GetGroupRecord(HierarchicalLayoutNodeContext nodeContext)
         {
             Node groupNode = nodeContext.GroupNode;
             if (groupNode == null)
@@ -2491,7 +2491,7 @@ namespace W3
             return groupHandler.GetGroupData(groupNode);
         }
 
-        private S715 GetGroupRecordOfNode(Node node, HierarchicalLayoutContext context)
+        private GroupTreeNode GetGroupRecordOfNode(Node node, HierarchicalLayoutContext context)
         {
             return GetGroupRecord(context.GetNodeContext(node));
         }
@@ -2766,7 +2766,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
+            GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
@@ -2782,7 +2782,7 @@ namespace W3
                 return y;
             }
 
-            S715 groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
+            GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
             P7Qi.KynP segment = channel.W7QJ(groupRecord);
             if (segment != null)
             {
@@ -2798,7 +2798,7 @@ namespace W3
         /// segment that touches a group proxy, the channel gets an ordering link with weight 1
         /// between the group and the segment.
         /// </summary>
-        private P7Qi.KynP AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, P7Qi channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, z7Lu labelHelper)
+        private P7Qi.KynP AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, P7Qi channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, HierarchicalEdgeLabelHandler labelHelper)
         {
             double minimumDistance = Q77E(graph, context, firstEdge);
             double thickness = GetThickness(context, firstEdge);
@@ -3060,7 +3060,7 @@ namespace W3
             }
 
             Edge originalEdge = HierarchicalLayout.GetOriginalEdge(edge, context);
-            S715 groupRecord = GetGroupRecordOfNode(originalEdge.Source, context);
+            GroupTreeNode groupRecord = GetGroupRecordOfNode(originalEdge.Source, context);
             PointD? sourceLocation = FindSourcePortLocation(edge, originalEdge.Source);
             double sourceY;
             // The source Y is taken, in order of preference, from the group record, then from the
@@ -3202,7 +3202,7 @@ namespace W3
         /// the channel's own need, the missing layer distance, the minimum extra distance and the
         /// polyline length and slope deficits.
         /// </summary>
-        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, P7Qi channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, z7Lu labelHelper)
+        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, P7Qi channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, HierarchicalEdgeLabelHandler labelHelper)
         {
             double[] xCoordinates = GetSortedXCoordinates(portLocations);
             foreach (P7Qi.KynP item in channel.t7iI())
@@ -3219,7 +3219,7 @@ namespace W3
                 {
                     item.Byn9 = labelCandidate.GetAboveHeight();
                     item.gync = labelCandidate.GetBelowHeight();
-                    z7Lu.V7L8(labelCandidate.GetNode(), graph, labelHelper);
+                    HierarchicalEdgeLabelHandler.V7L8(labelCandidate.GetNode(), graph, labelHelper);
                 }
                 else
                 {
@@ -3254,7 +3254,7 @@ namespace W3
                 int openCount = 0;
                 IList<Edge> bundle = new List<Edge>(polylineEdges.Count);
                 Sh.IW5<IntervalBound>(bounds, 0, boundCount);
-                X26 openEdges = new X26(graph.Edges.Count);
+                GrowableBitSet openEdges = new GrowableBitSet(graph.Edges.Count);
                 int bundleStart = 0;
                 double bundleMinY = double.MinValue;
                 double bundleMaxY = double.MaxValue;

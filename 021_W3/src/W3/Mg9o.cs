@@ -100,7 +100,7 @@ namespace W3
         /// <summary>
         /// A fixed seed makes swap choices repeat from run to run on the same input.
         /// </summary>
-        private readonly HRQ randomSource = new HRQ(42L);
+        private readonly RandomSource randomSource = new RandomSource(42L);
 
         private double maximumDuration = 1000;
 
@@ -126,17 +126,17 @@ namespace W3
 
         private void StartTimer()
         {
-            startTime = tYZ.wYB();
+            startTime = TimeLimitClock.Start();
         }
 
         private bool IsTimeExceeded()
         {
-            return tYZ.RYs(startTime) > xg9V();
+            return TimeLimitClock.ElapsedMilliseconds(startTime) > xg9V();
         }
 
         private bool IsStepAllowed(int step, int stepCount, zaldaNia.Layout.Graph.LayoutAbortController abortController)
         {
-            long elapsedMilliseconds = tYZ.RYs(startTime);
+            long elapsedMilliseconds = TimeLimitClock.ElapsedMilliseconds(startTime);
             // The budget is shared out evenly, and step i may run until its cumulative share; for
             // example, 1000 ms and 4 groups let step 1 run until 500 ms have elapsed.
             double stepLimit = xg9V() / stepCount * (step + 1);
@@ -205,7 +205,7 @@ namespace W3
         {
             // Bounds are kept relative to the node center, which lets a node take another node's
             // position by translating only.
-            var rectD = Kwt.ywh(graph, node);
+            var rectD = NodeMarginSupport.GetBoundsWithMargins(graph, node);
             if (Mg9C())
             {
                 foreach (var label in node.Labels)
@@ -500,7 +500,7 @@ namespace W3
             // Group nodes are left out, so a child that lies inside its parent does not count as
             // overlapping.
             var planeObjects = new zaldaNia.Utils.YList<NodeBoundsObject>(graph.Nodes.Where(n => !graph.IsGroupNode(n)).Select(n => new NodeBoundsObject(n, nodeBounds[n.Index].GetTranslated(GetCenter(n)))));
-            UXaO.eXao<NodeBoundsObject>(planeObjects, new OverlapMarker(mapper));
+            OverlapSweep.ReportOverlaps<NodeBoundsObject>(planeObjects, new OverlapMarker(mapper));
             return mapper;
         }
 
@@ -524,7 +524,7 @@ namespace W3
             public zaldaNia.Geometry.RectD Bounds => bounds;
         }
 
-        private sealed class OverlapMarker : UXaO.iNAo
+        private sealed class OverlapMarker : OverlapSweep.IOverlapHandler
         {
             private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> overlapping;
 
@@ -536,7 +536,7 @@ namespace W3
             /// <summary>
             /// Both nodes of every reported overlapping pair are marked.
             /// </summary>
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 overlapping[((NodeBoundsObject)a).GetNode()] = true;
                 overlapping[((NodeBoundsObject)b).GetNode()] = true;

@@ -10,8 +10,8 @@ namespace W3
 	/// </summary>
 	internal class MultilevelForceLayout : zaldaNia.Layout.ILayoutAlgorithm
 	{
-		private INT parallelExecutor;
-		private INT defaultExecutor;
+		private ITaskListRunner parallelExecutor;
+		private ITaskListRunner defaultExecutor;
 		private int nodeCount;
 		private double[] heat;
 		private double[] previousForceLength;
@@ -34,7 +34,7 @@ namespace W3
 		private double averageNodeSize;
 		private int[] neighborhoodSizes;
 		private Neighborhood[][] neighborhoods;
-		private HRQ random;
+		private RandomSource random;
 		private double repulsionFactor;
 		private double attractionFactor;
 		private bool multiThreadingAllowed;
@@ -157,7 +157,7 @@ namespace W3
 		protected internal void ApplyCoreLayout(zaldaNia.Layout.Graph.LayoutGraph layoutGraph)
 		{
 			int level = 0;
-			IList<OND> tasks = null;
+			IList<IRunnableTask> tasks = null;
 			// With fewer than two nodes only the edge paths are reset and the positions are kept.
 			if (layoutGraph == null || layoutGraph.Nodes.Count < 2)
 			{
@@ -225,7 +225,7 @@ namespace W3
 			PlaceCoarsestLevel();
 			for (int p = GetRefinementRounds() - 1; p > 0; --p)
 				RunRound(level, false);
-			tasks = new List<OND>();
+			tasks = new List<IRunnableTask>();
 			for (level = levelCount - 2; level >= 0; --level)
 			{
 				int levelSize = levelSizes[level];
@@ -259,10 +259,10 @@ namespace W3
 				// over threads does not pay off.
 				if (tasks.Count < 10)
 				{
-					defaultExecutor.WNr4<OND>(tasks);
+					defaultExecutor.RunAll<IRunnableTask>(tasks);
 				}
 				else
-					parallelExecutor.WNr4<OND>(tasks);
+					parallelExecutor.RunAll<IRunnableTask>(tasks);
 				tasks.Clear();
 				if (level < 1)
 				{
@@ -469,7 +469,7 @@ namespace W3
 		private void RunRound(int level, bool finestLevel)
 		{
 			int count = levelSizes[level];
-			List<OND> tasks = new List<OND>(count);
+			List<IRunnableTask> tasks = new List<IRunnableTask>(count);
 			for (int h = 0; h < count; ++h)
 			{
 				NodeTask task = new NodeTask(this, orderedNodes[h], level);
@@ -477,10 +477,10 @@ namespace W3
 			}
 			if (tasks.Count < 10)
 			{
-				defaultExecutor.WNr4<OND>(tasks);
+				defaultExecutor.RunAll<IRunnableTask>(tasks);
 			}
 			else
-				parallelExecutor.WNr4<OND>(tasks);
+				parallelExecutor.RunAll<IRunnableTask>(tasks);
 			// Moves are applied only after all tasks are done, so no task sees a half updated
 			// round.
 			for (int j = 0; j < count; ++j)
@@ -560,7 +560,7 @@ namespace W3
 			currentGraph = layoutGraph;
 			// The fixed seed makes repeated runs give the same layout; NodeTask seeds its own
 			// generator from this one.
-			HRQ generator = deterministic ? new HRQ(42L) : new HRQ();
+			RandomSource generator = deterministic ? new RandomSource(42L) : new RandomSource();
 			random = generator;
 			foreach (zaldaNia.Layout.Graph.Edge edge in layoutGraph.Edges)
 			{
@@ -666,7 +666,7 @@ namespace W3
 					// task generator keeps this free of shared state between threads.
 					if (l == 0f)
 					{
-						HRQ rnd = task.GetRandom();
+						RandomSource rnd = task.GetRandom();
 						x = rnd.CRj(-0.5, 0.5);
 						y = rnd.CRj(-0.5, 0.5);
 						l = 0.01;
@@ -818,7 +818,7 @@ namespace W3
 		/// </summary>
 		private void CollectNeighborhood(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.Node[] closestNodes, int[] closestDistances)
 		{
-			lg1<zaldaNia.Layout.Graph.Node> queue = new lg1<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
+			RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(nodeCount + 1);
 			bool[] visited = new bool[nodeCount];
 			int[] depth = new int[nodeCount];
 			int index = node.Index;
@@ -981,8 +981,8 @@ namespace W3
 			int selectedCount = 0;
 			int[] result = new int[count + 1];
 			Sh.RWj(result, -1);
-			lg1<zaldaNia.Layout.Graph.Node> covered = new lg1<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count);
-			lg1<zaldaNia.Layout.Graph.Node> queue = new lg1<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count + radius + 1);
+			RingQueue<zaldaNia.Layout.Graph.Node> covered = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count);
+			RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count + radius + 1);
 			int[] positions = new int[layoutGraph.Nodes.Count];
 			for (int o = 0; o < ordered.Length; ++o)
 			{
@@ -1016,7 +1016,7 @@ namespace W3
 		/// Collects the nodes within radius hops of start; null entries in the queue separate the
 		/// hop layers.
 		/// </summary>
-		internal static void CollectWithinDistance(zaldaNia.Layout.Graph.Node start, int radius, int mark, lg1<zaldaNia.Layout.Graph.Node> queue, int[] marks, lg1<zaldaNia.Layout.Graph.Node> collected)
+		internal static void CollectWithinDistance(zaldaNia.Layout.Graph.Node start, int radius, int mark, RingQueue<zaldaNia.Layout.Graph.Node> queue, int[] marks, RingQueue<zaldaNia.Layout.Graph.Node> collected)
 		{
 			queue.YgP();
 			queue.Rge(start);
@@ -1179,7 +1179,7 @@ namespace W3
 		}
 		private sealed class NodeTask
 		{
-			private readonly HRQ random;
+			private readonly RandomSource random;
 			private readonly zaldaNia.Layout.Graph.Node node;
 			private readonly int level;
 			private readonly MultilevelForceLayout layout;
@@ -1188,9 +1188,9 @@ namespace W3
 				this.layout = layout;
 				this.node = node;
 				this.level = level;
-				random = new HRQ((long) (this.layout.random.gE0()));
+				random = new RandomSource((long) (this.layout.random.gE0()));
 			}
-			public HRQ GetRandom()
+			public RandomSource GetRandom()
 			{
 				return random;
 			}

@@ -13,7 +13,7 @@ namespace W3
     /// Partition provider that stores, for each finalized cell, the nodes whose distance-enlarged
     /// bounds reach that cell but whose real bounds do not.
     /// </summary>
-    sealed class NWTC : eWSS
+    sealed class NWTC : PartitionExtensionBase
     {
         /// <summary>
         /// Helper class to wrap original node.
@@ -27,20 +27,20 @@ namespace W3
             }
         }
 
-        public override void PreparePartition(PathSearchConfiguration configuration, gWS3 gridPartition)
+        public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition gridPartition)
         {
             base.PreparePartition(configuration, gridPartition);
             zaldaNia.Layout.Graph.LayoutGraph layoutGraph = configuration.Graph;
             double distance = configuration.EdgeRouter.MinimumNodeToEdgeDistance;
-            // Nothing is added when the distance is zero or less and Twq reports no node insets.
-            if (distance > 0.0 || Kwt.Twq(layoutGraph))
+            // Nothing is added when the distance is zero or less and HasMargins reports no node insets.
+            if (distance > 0.0 || NodeMarginSupport.HasMargins(layoutGraph))
             {
                 foreach (zaldaNia.Layout.Graph.Node current in layoutGraph.Nodes)
                 {
                     if (!configuration.GetLayoutDataProvider().IsFakeGroupNode(current))
                     {
                         RectD rectD = current.Layout.Bounds;
-                        InsetsD e = Kwt.Iwk(layoutGraph, current);
+                        InsetsD e = NodeMarginSupport.GetMargins(layoutGraph, current);
                         if (distance > 0.0 || !InsetsD.Empty.Equals(e))
                         {
                             // The same enlarged rectangle as IsWithinNodeDistance in the search

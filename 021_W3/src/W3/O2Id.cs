@@ -32,17 +32,17 @@ namespace W3
 		
 		protected g2x0 o2Z6;
 		
-		protected M2Fz a2ZB;
+		protected IOrthogonalizer a2ZB;
 		
 		protected E2hN z2ZC;
 		
 		protected O2hm R2Z4;
 		
-		protected W2ha Q2Zz;
+		protected StubEdgeLabelHandler Q2Zz;
 		
 		protected bool A2Z0;
 		
-		private tggX auxiliaryData;
+		private PlanarEmbeddingData auxiliaryData;
 		
 		private OrthogonalLayoutEdgeDescriptor defaultEdgeDescriptor;
 		
@@ -50,13 +50,13 @@ namespace W3
 		
 		private bool connectStarNeighborsEnabled;
 		
-		private y2cu treeHandler;
+		private SubstructureProcessor treeHandler;
 		
 		private e2tQ chainHandler;
 		
 		private CycleSubstructureToolkit cycleHandler;
 		
-		private y2pb groupingHandler;
+		private BusComponentAssigner groupingHandler;
 		
 		private readonly LayoutStageStack stageStack;
 		
@@ -69,11 +69,11 @@ namespace W3
             maximumDuration = TimeSpan.MaxValue;
             p2ZF = null;
             defaultEdgeDescriptor = new OrthogonalLayoutEdgeDescriptor();
-            // d2ZI is still false during construction, so W2ha is never created here; Q2Zz must be
+            // d2ZI is still false during construction, so StubEdgeLabelHandler is never created here; Q2Zz must be
             // set through P2ZU before it is used.
             if (d2ZI)
             {
-                Q2Zz = new W2ha();
+                Q2Zz = new StubEdgeLabelHandler();
             }
             InitializeStages();
 		}
@@ -218,7 +218,7 @@ namespace W3
 			balancePortsEnabled = value;
 		}
 		
-		public void y2Z5(tggX value)
+		public void y2Z5(PlanarEmbeddingData value)
 		{
 			auxiliaryData = value;
 		}
@@ -286,12 +286,12 @@ namespace W3
 			o2Z6 = value;
 		}
 		
-		public M2Fz n2ZG()
+		public IOrthogonalizer n2ZG()
 		{
 			return a2ZB;
 		}
 		
-		public void u2ZQ(M2Fz value)
+		public void u2ZQ(IOrthogonalizer value)
 		{
 			a2ZB = value;
 		}
@@ -316,12 +316,12 @@ namespace W3
 			R2Z4 = value;
 		}
 		
-		public W2ha E2Zv()
+		public StubEdgeLabelHandler E2Zv()
 		{
 			return Q2Zz;
 		}
 		
-		public void P2ZU(W2ha value)
+		public void P2ZU(StubEdgeLabelHandler value)
 		{
 			Q2Zz = value;
 		}
@@ -357,7 +357,7 @@ namespace W3
 		protected internal void m2IX(zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			LayoutAbortController abortController = graph.Context.LayoutAbortController;
-			DateTime startTime = tYZ.wYB();
+			DateTime startTime = TimeLimitClock.Start();
 			// With no edges and no tree, chain or cycle substructures, nothing is embedded. The
 			// current layout is only moved to the origin.
 			if (graph.Edges.Count == 0 && !HasSubstructures())
@@ -370,12 +370,12 @@ namespace W3
 			// When J2Zf is set, the embedding comes from p2ZF instead of being built from the
 			// graph. In that case the handlers' setup and the planarizer are skipped below.
 			PlanarizationInfo embedding = J2Zf?p2ZF:new PlanarizationInfo(graph);
-			z2uB listener = new z2uB(graph, embedding);
+			EdgeCrossingBendCosts listener = new EdgeCrossingBendCosts(graph, embedding);
 			embedding.SetWeightProvider(listener);
 			w20c stateKeeper;
 			bool isExtended;
 			zaldaNia.Utils.YList<Edge> addedEdges;
-			j2aq gridHelper;
+			PortCoveringNodeBoxes gridHelper;
 			zaldaNia.Layout.Graph.LayoutGraph workingGraph;
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors;
 			IMapper<Edge, EQJ[]> portData;
@@ -540,7 +540,7 @@ namespace W3
 				bool treesIntegrated;
 				if (a2ZB is k2hL)
 				{
-					TimeSpan remaining = K2IB()-tYZ.YY6(startTime);
+					TimeSpan remaining = K2IB()-TimeLimitClock.Elapsed(startTime);
 					TimeSpan orientationTime;
 					if (!(K2IB()==TimeSpan.MaxValue))
 					{
@@ -610,7 +610,7 @@ namespace W3
 				BalanceEdgeSides(graph, representation);
 			}
 			abortController.Check();
-			gridHelper = new j2aq();
+			gridHelper = new PortCoveringNodeBoxes();
 			if (IsGridHelperNeeded())
 			{
 				gridHelper.P2ah(graph, U2Zs);
@@ -699,7 +699,7 @@ namespace W3
 					}
 					if (z2ZC is k2hL)
 					{
-						TimeSpan remainingTime=K2IB()-tYZ.YY6(startTime);
+						TimeSpan remainingTime=K2IB()-TimeLimitClock.Elapsed(startTime);
 						TimeSpan compactionTime;
 						if (!(K2IB()==TimeSpan.MaxValue))
 						{
@@ -734,7 +734,7 @@ namespace W3
 					}
 					if (!isExtended && M2Zh() != null)
 					{
-						TimeSpan timeLeft=K2IB()-tYZ.YY6(startTime);
+						TimeSpan timeLeft=K2IB()-TimeLimitClock.Elapsed(startTime);
 						if (!abortController.Check())
 						{
 							// Group post-processing is skipped when a finite budget is already
@@ -821,11 +821,11 @@ namespace W3
 					int reverseDifference=reverseNextCount-reversePreviousCount;
 					if (difference != 0 || reverseDifference != 0)
 					{
-						y2qw direction=y2qw.v2qU(shape[0]);
+						OrthogonalDirection direction=OrthogonalDirection.FromCharacter(shape[0]);
 						// A negative difference, or a tie broken by the reverse edge, bends one
 						// way; any other case bends the opposite way.
-						y2qw bendDirection=(difference < 0 || (difference == 0 && reverseDifference < 0))?direction.M2qk():direction.s2qV();
-						y2qw first=direction;
+						OrthogonalDirection bendDirection=(difference < 0 || (difference == 0 && reverseDifference < 0))?direction.TurnClockwise():direction.TurnCounterClockwise();
+						OrthogonalDirection first=direction;
 						string prefix;
 						if (first==null)
 						{
@@ -836,7 +836,7 @@ namespace W3
 							prefix=first.ToString();
 						}
 						string middle=bendDirection.ToString();
-						y2qw last=direction;
+						OrthogonalDirection last=direction;
 						string suffix;
 						if (last==null)
 						{
@@ -1004,20 +1004,20 @@ namespace W3
 			Edge edge=representation.GetGraph().CreateEdge(second.GetEndNode(), first.GetEndNode(), null, RelativePosition.After, null, RelativePosition.After);
 			PlanarizationInfo embedding=(PlanarizationInfo) representation.GetPlanarInformation();
 			embedding.SplitFace(embedding.GetFace(second.GetStartEdge()), edge);
-			y2qw direction=second.GetLastDirection();
-			if (y2qw.H2qC.N2qb(direction))
+			OrthogonalDirection direction=second.GetLastDirection();
+			if (OrthogonalDirection.Up.N2qb(direction))
 			{
 				representation.SetShape(edge, "<");
 			}
-			else if (y2qw.K2qz.N2qb(direction))
+			else if (OrthogonalDirection.Down.N2qb(direction))
 			{
 				representation.SetShape(edge, ">");
 			}
-			else if (y2qw.R2q4.N2qb(direction))
+			else if (OrthogonalDirection.Right.N2qb(direction))
 			{
 				representation.SetShape(edge, "^");
 			}
-			else if (y2qw.y2kd.N2qb(direction))
+			else if (OrthogonalDirection.Left.N2qb(direction))
 			{
 				representation.SetShape(edge, "_");
 			}
@@ -1057,12 +1057,12 @@ namespace W3
 			}
 		}
 		
-		public y2cu E2ZH()
+		public SubstructureProcessor E2ZH()
 		{
 			return treeHandler;
 		}
 		
-		public void H2ZK(y2cu value)
+		public void H2ZK(SubstructureProcessor value)
 		{
 			treeHandler = value;
 		}
@@ -1087,12 +1087,12 @@ namespace W3
 			cycleHandler = value;
 		}
 		
-		public y2pb M2Zh()
+		public BusComponentAssigner M2Zh()
 		{
 			return groupingHandler;
 		}
 		
-		public void V2ZV(y2pb value)
+		public void V2ZV(BusComponentAssigner value)
 		{
 			groupingHandler = value;
 		}
@@ -1166,8 +1166,8 @@ namespace W3
 				return true;
 			}
 			// Nodes are fixed when the representation marks them, or when the planarizer of type
-			// OgWK reports them.
-			return T2ZO() is OgWK && ((OgWK) T2ZO()).ogWh().IsFinished(node);
+			// OrthogonalLayoutStepRunner reports them.
+			return T2ZO() is OrthogonalLayoutStepRunner && ((OrthogonalLayoutStepRunner) T2ZO()).ogWh().IsFinished(node);
 		}
 		
 		private int GetExtraLength(Edge edge, OrthogonalRepresentation representation)
@@ -1180,8 +1180,8 @@ namespace W3
 					Node target=outEdge.Target;
 					if ((object) outEdge != (object) edge && representation.IsCrossing(target))
 					{
-						y2qw direction=representation.GetFirstDirection(outEdge);
-						bool horizontal=y2qw.H2qC.N2qb(direction) || y2qw.K2qz.N2qb(direction);
+						OrthogonalDirection direction=representation.GetFirstDirection(outEdge);
+						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
 						// Half the width or height of each other adjacent marked node is added,
 						// depending on whether that edge runs horizontally. This value feeds the
 						// minimum segment length above.
@@ -1196,8 +1196,8 @@ namespace W3
 					Node source=inEdge.Source;
 					if ((object) inEdge != (object) edge && representation.IsCrossing(source))
 					{
-						y2qw direction=representation.GetFirstDirection(inEdge);
-						bool horizontal=y2qw.H2qC.N2qb(direction) || y2qw.K2qz.N2qb(direction);
+						OrthogonalDirection direction=representation.GetFirstDirection(inEdge);
+						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
 						length=(int) (length+(horizontal?source.Layout.Width*0.5:source.Layout.Height*0.5));
 					}
 				}
@@ -1212,9 +1212,9 @@ namespace W3
 			
 			private readonly Edge startEdge;
 			
-			private readonly y2qw firstDirection;
+			private readonly OrthogonalDirection firstDirection;
 			
-			private readonly y2qw lastDirection;
+			private readonly OrthogonalDirection lastDirection;
 			
 			private readonly bool isSimple;
 			
@@ -1238,8 +1238,8 @@ namespace W3
 				// A chain is simple if its end has degree 2 and its shape has at most two turns,
 				// or three characters that start and end in the same direction.
 				isSimple=EndNode.Degree == 2 && (GetShape().Length < 3 || (GetShape().Length == 3 && GetShape()[0] == GetShape()[2]));
-				firstDirection=y2qw.v2qU(GetShape()[0]);
-				lastDirection=y2qw.v2qU(GetShape()[GetShape().Length-1]);
+				firstDirection=OrthogonalDirection.FromCharacter(GetShape()[0]);
+				lastDirection=OrthogonalDirection.FromCharacter(GetShape()[GetShape().Length-1]);
 			}
 			
 			public Edge GetStartEdge()
@@ -1247,12 +1247,12 @@ namespace W3
 				return startEdge;
 			}
 			
-			public y2qw GetFirstDirection()
+			public OrthogonalDirection GetFirstDirection()
 			{
 				return firstDirection;
 			}
 			
-			public y2qw GetLastDirection()
+			public OrthogonalDirection GetLastDirection()
 			{
 				return lastDirection;
 			}

@@ -34,11 +34,11 @@ namespace W3
         private DelegatingMapper<Edge, object?>? sourcePortGroupIds;
         private DelegatingMapper<Edge, object?>? targetPortGroupIds;
         private DelegatingMapper<Edge, HierarchicalLayoutEdgeDescriptor?>? edgeDescriptors;
-        private I35<Node, int>? givenLayerIndices;
+        private MapperBase<Node, int>? givenLayerIndices;
         private IMapper<Node, int?>? layerIndices;
         private IMapper<Node, int[]>? layerSpans;
-        private List<jytJ>? connectingEdges;
-        private i34<jytJ, Direction>? edgeDirections;
+        private List<ComponentConnectingEdge>? connectingEdges;
+        private DefaultingHashMap<ComponentConnectingEdge, Direction>? edgeDirections;
         private IMapper<Node, SubcomponentInfo?>? subcomponentOfNode;
         internal static NodeDataKey<int[]> s7hc = bXdP.aX2J;
         internal static NodeDataKey<a7q4> B7ht = bXdP.RX2v;
@@ -68,7 +68,7 @@ namespace W3
             if (subcomponents != null)
             {
                 ReplaceEdgeData(graph);
-                this.edgeDirections = new i34<jytJ, Direction>();
+                this.edgeDirections = new DefaultingHashMap<ComponentConnectingEdge, Direction>();
                 if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
                 {
                     this.labelOffsets = graph.Context.GetItemMapper(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
@@ -77,7 +77,7 @@ namespace W3
                 CollectConnectingEdges(graph);
                 LayoutGraphSequenceConstraints sequenceConstraints = LayoutGraphSequenceConstraints.CreateReadonlyView(graph);
                 this.FindAnchors(graph, subcomponents, sequenceConstraints);
-                i34<Node, SubcomponentInfo[]> componentsByAnchor = new i34<Node, SubcomponentInfo[]>(subcomponents.Length);
+                DefaultingHashMap<Node, SubcomponentInfo[]> componentsByAnchor = new DefaultingHashMap<Node, SubcomponentInfo[]>(subcomponents.Length);
                 LayoutGraphHider hider = new LayoutGraphHider(graph);
                 for (int i = 0; i < subcomponents.Length; i++)
                 {
@@ -287,7 +287,7 @@ namespace W3
                 // Label layouts of connecting edges are saved before the edges are restored and
                 // reapplied after routing. Reconnecting the edges may otherwise lose the label
                 // positions from the core run.
-                i34<EdgeLabel, IOrientedRectangle?> labelLayouts = new i34<EdgeLabel, IOrientedRectangle?>();
+                DefaultingHashMap<EdgeLabel, IOrientedRectangle?> labelLayouts = new DefaultingHashMap<EdgeLabel, IOrientedRectangle?>();
                 SaveLabelsAndRestoreEdges(graph, labelLayouts);
                 hider.UnhideAll();
                 for (int i = 0; i < subcomponents.Length; i++)
@@ -408,7 +408,7 @@ namespace W3
         /// on one side of the anchor. On success the chosen side is stored with SetExternalPorts. For
         /// top-to-bottom and bottom-to-top layouts the test runs on X, otherwise on Y.
         /// </summary>
-        private bool CanIntegrate(LayoutGraph graph, SubcomponentInfo subcomponent, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
+        private bool CanIntegrate(LayoutGraph graph, SubcomponentInfo subcomponent, DefaultingHashMap<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
             if (subcomponent.IsAlwaysIntegrated())
             {
@@ -700,7 +700,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Node source = connection.tytU();
                 Node target = connection.gytH();
                 SubcomponentInfo? sourceComponent = connection.Wyt9();
@@ -719,7 +719,7 @@ namespace W3
             }
 
             IMapper<Node, IncrementalNodeHint>? hints = graph.Context.GetItemData(HierarchicalLayout.IncrementalNodeHintsDataKey);
-            I35<Node, IncrementalNodeHint>? proxyHints = null;
+            MapperBase<Node, IncrementalNodeHint>? proxyHints = null;
             // In sketch mode the proxy gets the incremental hint of the component's first node.
             // The replaced hint data is restored after layering.
             if (d7hF.FromSketchMode && hints != null)
@@ -732,7 +732,7 @@ namespace W3
                 }
             }
 
-            IMapper<Node, m7wo>? layerConstraintData = graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement>? layerConstraintData = graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             LayoutGraphLayerConstraints? layerConstraints = null;
             if (layerConstraintData != null)
             {
@@ -795,7 +795,7 @@ namespace W3
 
             for (int i = 0; i < this.connectingEdges.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 graph.ChangeEdge(connection.Jytb(), connection.tytU(), connection.gytH());
             }
         }
@@ -952,7 +952,7 @@ namespace W3
             bool hasTargetGroups = targetEdgeGroupIds != null || targetPortGroupIds != null;
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Edge? innerEdge = connection.jytz();
                 if (innerEdge != null && graph.Contains(innerEdge))
                 {
@@ -1011,11 +1011,11 @@ namespace W3
         /// Saves label layouts and then undoes XytT, so each edge gets its original endpoints
         /// again.
         /// </summary>
-        private void SaveLabelsAndRestoreEdges(LayoutGraph graph, i34<EdgeLabel, IOrientedRectangle?> labelLayouts)
+        private void SaveLabelsAndRestoreEdges(LayoutGraph graph, DefaultingHashMap<EdgeLabel, IOrientedRectangle?> labelLayouts)
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 foreach (EdgeLabel label in connection.Jytb().Labels)
                 {
                     labelLayouts[label] = label.Layout;
@@ -1035,7 +1035,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Edge edge = connection.Jytb();
                 Node? sourceDummy = connection.byt6;
                 Node? targetDummy = connection.uyt4;
@@ -1075,7 +1075,7 @@ namespace W3
             }
         }
 
-        private void RestoreLabelLayouts(i34<EdgeLabel, IOrientedRectangle?> labelLayouts)
+        private void RestoreLabelLayouts(DefaultingHashMap<EdgeLabel, IOrientedRectangle?> labelLayouts)
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
@@ -1395,14 +1395,14 @@ namespace W3
                 {
                     YList<Edge> group = mergedEdges[i]!;
                     Edge representative = group.Pop();
-                    YList<PointD> path = rXAg.rXA5(representative);
+                    YList<PointD> path = GraphPathHelpers.GetPathList(representative);
                     YList<PointD>? reversedPath = null;
                     foreach (Edge edge in group)
                     {
                         graph.Reinsert(edge);
                         if (representative.Source == edge.Source)
                         {
-                            rXAg.TXAy(edge, path);
+                            GraphPathHelpers.SetPath(edge, path);
                         }
                         else
                         {
@@ -1412,7 +1412,7 @@ namespace W3
                                 reversedPath.Reverse();
                             }
 
-                            rXAg.TXAy(edge, reversedPath);
+                            GraphPathHelpers.SetPath(edge, reversedPath);
                         }
                     }
                 }
@@ -1591,9 +1591,9 @@ namespace W3
         /// </summary>
         private SideConnector?[] CreateConnectors(LayoutGraph graph, SubcomponentInfo subcomponent, IMapper<Node, Edge> dummyEdges)
         {
-            List<jytJ>? outgoing = subcomponent.GetOutgoing();
-            List<jytJ>? incoming = subcomponent.GetIncoming();
-            List<jytJ> connections = new List<jytJ>();
+            List<ComponentConnectingEdge>? outgoing = subcomponent.GetOutgoing();
+            List<ComponentConnectingEdge>? incoming = subcomponent.GetIncoming();
+            List<ComponentConnectingEdge> connections = new List<ComponentConnectingEdge>();
             if (outgoing != null)
             {
                 vu.jO(connections, outgoing);
@@ -1611,9 +1611,9 @@ namespace W3
                 connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
                 connectors[2] = new SideConnector(graph.CreateNode()!, Direction.Down);
                 connectors[3] = new SideConnector(graph.CreateNode()!, Direction.Left);
-                Myk<O7ki.GroupKey, List<jytJ>?> groups = new Myk<O7ki.GroupKey, List<jytJ>?>();
-                List<List<jytJ>?> groupLists = new List<List<jytJ>?>();
-                foreach (jytJ connection in connections)
+                Myk<O7ki.GroupKey, List<ComponentConnectingEdge>?> groups = new Myk<O7ki.GroupKey, List<ComponentConnectingEdge>?>();
+                List<List<ComponentConnectingEdge>?> groupLists = new List<List<ComponentConnectingEdge>?>();
+                foreach (ComponentConnectingEdge connection in connections)
                 {
                     O7ki.GroupKey? key;
                     if (connection.Wyt9() == subcomponent)
@@ -1631,7 +1631,7 @@ namespace W3
                     {
                         if (!groups.ContainsKey(key))
                         {
-                            groups[key] = new List<jytJ>();
+                            groups[key] = new List<ComponentConnectingEdge>();
                             groupLists.Add(groups[key]);
                         }
 
@@ -1639,11 +1639,11 @@ namespace W3
                     }
                 }
 
-                i34<jytJ, O7ki.PortInfo?>? sharedInfos = null;
+                DefaultingHashMap<ComponentConnectingEdge, O7ki.PortInfo?>? sharedInfos = null;
                 if (!vu.yR(groupLists))
                 {
-                    sharedInfos = new i34<jytJ, O7ki.PortInfo?>();
-                    foreach (List<jytJ>? group in groupLists)
+                    sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, O7ki.PortInfo?>();
+                    foreach (List<ComponentConnectingEdge>? group in groupLists)
                     {
                         // Connections in one group must share a side. The side with most votes
                         // wins. A vote is the flow direction when the edge goes to a later layer
@@ -1655,7 +1655,7 @@ namespace W3
                             int[] counts = new int[4];
                             int flow = (int) this.GetFlowDirection();
                             int reverse = (int) this.GetReverseFlowDirection();
-                            foreach (jytJ connection in group)
+                            foreach (ComponentConnectingEdge connection in group)
                             {
                                 bool isOutgoing = connection.Wyt9() == subcomponent;
                                 int
@@ -1692,7 +1692,7 @@ namespace W3
                             }
 
                             O7ki.PortInfo shared = new O7ki.PortInfo(null, null, this.GetPreferredDirection(counts));
-                            foreach (jytJ connection in group)
+                            foreach (ComponentConnectingEdge connection in group)
                             {
                                 bool isOutgoing = connection.Wyt9() == subcomponent;
                                 O7ki.PortInfo? info = this.GetPortInfo(connection.Jytb(), isOutgoing);
@@ -1711,7 +1711,7 @@ namespace W3
                                 }
                             }
 
-                            foreach (jytJ connection in group)
+                            foreach (ComponentConnectingEdge connection in group)
                             {
                                 sharedInfos[connection] = shared;
                             }
@@ -1719,7 +1719,7 @@ namespace W3
                     }
                 }
 
-                foreach (jytJ connection in connections)
+                foreach (ComponentConnectingEdge connection in connections)
                 {
                     bool isOutgoing = connection.Wyt9() == subcomponent;
                     Node dummy = isOutgoing ? connection.byt6! : connection.uyt4!;
@@ -1823,7 +1823,7 @@ namespace W3
         /// port candidate on one of the two allowed sides is used, and the default is KPz.BOW of
         /// the flow.
         /// </summary>
-        private Direction GetDirectionForSameLayer(jytJ connection, bool isOutgoing, O7ki.PortInfo? info)
+        private Direction GetDirectionForSameLayer(ComponentConnectingEdge connection, bool isOutgoing, O7ki.PortInfo? info)
         {
             Direction
                 alternative = KPz.lOd(this.GetFlowDirection()),
@@ -1892,7 +1892,7 @@ namespace W3
             }
         }
 
-        private int GetSourceLayer(jytJ connection)
+        private int GetSourceLayer(ComponentConnectingEdge connection)
         {
             if (connection.Wyt9() != null)
             {
@@ -1902,7 +1902,7 @@ namespace W3
             return this.layerIndices![connection.tytU()].GetValueOrDefault();
         }
 
-        private int GetTargetLayer(jytJ connection)
+        private int GetTargetLayer(ComponentConnectingEdge connection)
         {
             if (connection.tytq() != null)
             {
@@ -2011,7 +2011,7 @@ namespace W3
         /// candidate on the opposite side. A fixed original candidate carries its offset, or the
         /// original port location, over to the dummy edge.
         /// </summary>
-        private void SetConnectorPortCandidates(jytJ connection, bool isOutgoing, Edge dummyEdge, O7ki.PortInfo? info, SideConnector connector)
+        private void SetConnectorPortCandidates(ComponentConnectingEdge connection, bool isOutgoing, Edge dummyEdge, O7ki.PortInfo? info, SideConnector connector)
         {
             LayoutPortCandidate candidate, oppositeCandidate;
             if (Direction.Up.Equals(connector.Side))
@@ -2256,13 +2256,13 @@ namespace W3
 
             bool fromSketch = d7hF.FromSketchMode;
             YList<Node>? groupNodes = null;
-            if (rXAg.DXAO(graph))
+            if (GraphPathHelpers.HasLayoutGrid(graph))
             {
                 this.grouping = LayoutGraphGrouping.CopyGrouping(graph);
                 groupNodes = new YList<Node>();
             }
 
-            if (rXAg.oXAo(graph) != null)
+            if (GraphPathHelpers.GetLayoutGrid(graph) != null)
             {
                 this.cellDescriptors = graph.Context.GetItemMapper(LayoutGrid.LayoutGridCellDescriptorDataKey, false);
             }
@@ -2391,14 +2391,14 @@ namespace W3
 
         private void CollectConnectingEdges(LayoutGraph graph)
         {
-            this.connectingEdges = new List<jytJ>();
+            this.connectingEdges = new List<ComponentConnectingEdge>();
             foreach (Edge edge in graph.Edges)
             {
                 SubcomponentInfo? sourceComponent = this.q7hu(edge.Source);
                 SubcomponentInfo? targetComponent = this.q7hu(edge.Target);
                 if (sourceComponent != targetComponent)
                 {
-                    this.connectingEdges.Add(new jytJ(edge, sourceComponent, targetComponent));
+                    this.connectingEdges.Add(new ComponentConnectingEdge(edge, sourceComponent, targetComponent));
                 }
             }
         }
@@ -2412,7 +2412,7 @@ namespace W3
         {
             for (int i = 0; i < this.connectingEdges!.Count; i++)
             {
-                jytJ connection = this.connectingEdges[i];
+                ComponentConnectingEdge connection = this.connectingEdges[i];
                 Edge edge = connection.Jytb();
                 SubcomponentInfo? sourceComponent = connection.Wyt9();
                 SubcomponentInfo? targetComponent = connection.tytq();
@@ -2465,12 +2465,12 @@ namespace W3
         /// </summary>
         private void FindAnchors(LayoutGraph graph, SubcomponentInfo[] subcomponents, LayoutGraphSequenceConstraints constraints)
         {
-            i34<SubcomponentInfo, Node>
-                anchors = new i34<SubcomponentInfo, Node>();
+            DefaultingHashMap<SubcomponentInfo, Node>
+                anchors = new DefaultingHashMap<SubcomponentInfo, Node>();
             FYu<SubcomponentInfo>
                 rejected = new FYu<SubcomponentInfo>();
-            i34<SubcomponentInfo, List<jytJ>> anchorConnections = new i34<SubcomponentInfo, List<jytJ>>();
-            foreach (jytJ connection in this.connectingEdges!)
+            DefaultingHashMap<SubcomponentInfo, List<ComponentConnectingEdge>> anchorConnections = new DefaultingHashMap<SubcomponentInfo, List<ComponentConnectingEdge>>();
+            foreach (ComponentConnectingEdge connection in this.connectingEdges!)
             {
                 Node
                     source = connection.tytU(),
@@ -2492,7 +2492,7 @@ namespace W3
                         if (existingAnchor == null)
                         {
                             anchors[sourceComponent] = target;
-                            List<jytJ> list = new List<jytJ>();
+                            List<ComponentConnectingEdge> list = new List<ComponentConnectingEdge>();
                             list.Add(connection);
                             anchorConnections[sourceComponent] = list;
                         }
@@ -2519,7 +2519,7 @@ namespace W3
                         if (existingAnchor == null)
                         {
                             anchors[targetComponent] = source;
-                            List<jytJ> list = new List<jytJ>();
+                            List<ComponentConnectingEdge> list = new List<ComponentConnectingEdge>();
                             list.Add(connection);
                             anchorConnections[targetComponent] = list;
                         }
@@ -2591,11 +2591,11 @@ namespace W3
                     // anchored but not rejected either. In that case no integration info is
                     // created.
                     subcomponent.SetLayoutReferenceNode(anchor);
-                    List<jytJ> connectionsToAnchor = new List<jytJ>();
+                    List<ComponentConnectingEdge> connectionsToAnchor = new List<ComponentConnectingEdge>();
                     if (anchor != null)
                     {
                         subcomponent.referencePosition = anchor.Layout.TopLeft;
-                        List<jytJ> collected = anchorConnections[subcomponent];
+                        List<ComponentConnectingEdge> collected = anchorConnections[subcomponent];
                         for (int j = 0; j < collected.Count; j++)
                         {
                             connectionsToAnchor.Add(collected[j]);
@@ -2627,20 +2627,20 @@ namespace W3
         /// not, when the sequence constraints conflict, when the grouping parents differ, or when
         /// the connection shares an edge or port group with edges from outside this subcomponent.
         /// </summary>
-        private bool PreventsAnchoring(SubcomponentInfo subcomponent, Node anchor, Node node, jytJ connection, LayoutGraphSequenceConstraints constraints)
+        private bool PreventsAnchoring(SubcomponentInfo subcomponent, Node anchor, Node node, ComponentConnectingEdge connection, LayoutGraphSequenceConstraints constraints)
         {
             if (this.subcomponentOfNode![anchor] != null)
             {
                 return true;
             }
 
-            IMapper<Node, m7wo>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement>? layerConstraintData = connection.Jytb().Graph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             SubcomponentInfo?
                 ownComponent;
             if (layerConstraintData != null)
             {
-                m7wo? anchorData = layerConstraintData[anchor];
-                m7wo? nodeData = layerConstraintData[node];
+                OrderingConstraintElement? anchorData = layerConstraintData[anchor];
+                OrderingConstraintElement? nodeData = layerConstraintData[node];
                 if (anchorData != null && nodeData != null)
                 {
                     if (anchorData.H7wi() || nodeData.H7wi())
@@ -2890,7 +2890,7 @@ namespace W3
                     int? anchorLayerIndex = this.layerIndices![anchor];
                     if (this.SpansLayer(edge, anchorLayerIndex.GetValueOrDefault()))
                     {
-                        foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+                        foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
                         {
                             double minX = Math.Min(segment.FirstEndPoint.X, segment.SecondEndPoint.X);
                             double maxX = Math.Max(segment.FirstEndPoint.X, segment.SecondEndPoint.X);
@@ -3000,7 +3000,7 @@ namespace W3
         /// same outside node whose other end is not in this subcomponent. Anchoring would split
         /// such a group, so it is refused.
         /// </summary>
-        private bool SharesGroupWithOtherComponent(IMapper<Node, SubcomponentInfo?> componentOfNode, SubcomponentInfo subcomponent, jytJ connection)
+        private bool SharesGroupWithOtherComponent(IMapper<Node, SubcomponentInfo?> componentOfNode, SubcomponentInfo subcomponent, ComponentConnectingEdge connection)
         {
             Edge edge = connection.Jytb();
             bool fromComponent = componentOfNode[edge.Source] == subcomponent;
@@ -3038,7 +3038,7 @@ namespace W3
         /// listed twice is processed once. Anchored components are then attached, their connections
         /// to the anchor leave the connecting-edge list, and their proxies are removed.
         /// </summary>
-        private void IntegrateSubcomponents(LayoutGraph graph, SubcomponentInfo[] subcomponents, i34<Node, SubcomponentInfo[]?> componentsByAnchor)
+        private void IntegrateSubcomponents(LayoutGraph graph, SubcomponentInfo[] subcomponents, DefaultingHashMap<Node, SubcomponentInfo[]?> componentsByAnchor)
         {
             if (this.integrationInfos == null)
             {
@@ -3108,7 +3108,7 @@ namespace W3
                 SubcomponentInfo subcomponent = subcomponents[i];
                 if (subcomponent.GetReferenceNode() != null)
                 {
-                    List<jytJ>
+                    List<ComponentConnectingEdge>
                         anchorConnections = subcomponent.GetOverwriteRouting();
                     for (int j = 0; j < anchorConnections.Count; j++)
                     {
@@ -3309,7 +3309,7 @@ namespace W3
         /// outside any component). It keeps the dummies and the middle edge created when the edge
         /// was split.
         /// </summary>
-        internal sealed class jytJ
+        internal sealed class ComponentConnectingEdge
         {
             private Edge? replacedEdge;
             private readonly Node source;
@@ -3318,7 +3318,7 @@ namespace W3
             private SubcomponentInfo? sourceComponent;
             private SubcomponentInfo? targetComponent;
 
-            internal jytJ(Edge edge, SubcomponentInfo? sourceComponent, SubcomponentInfo? targetComponent)
+            internal ComponentConnectingEdge(Edge edge, SubcomponentInfo? sourceComponent, SubcomponentInfo? targetComponent)
             {
                 source = edge.Source;
                 target = edge.Target;
@@ -3403,7 +3403,7 @@ namespace W3
                 if (replacedEdge != null)
                 {
                     graph.Reinsert(replacedEdge);
-                    rXAg.TXAy(replacedEdge, rXAg.rXA5(Jytb()));
+                    GraphPathHelpers.SetPath(replacedEdge, GraphPathHelpers.GetPathList(Jytb()));
                     graph.ChangeEdge(Jytb(), this.tytU(), this.gytH());
                     graph.Remove(Jytb());
                     replacedEdge = null;

@@ -41,7 +41,7 @@ namespace W3
             bool[][] occupied = Sh.yWq<bool>(columnCount, rowCount);
             // The handler only writes into occupied, indexed [column][row]; the layout of the
             // array must match GetOccupiedSpan.
-            UXaO.eXao<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));
             double rowY = origin.Y;
             List<NodeLabel> labels = new List<NodeLabel>();
             for (int row = 0; row < rowCount; row++)
@@ -98,7 +98,7 @@ namespace W3
             YList<IPlaneObject> obstacles = new YList<IPlaneObject>();
             foreach (Node node in graph.Nodes)
             {
-                obstacles.Add(new zyvk(node, Kwt.ywh(graph, node)));
+                obstacles.Add(new zyvk(node, NodeMarginSupport.GetBoundsWithMargins(graph, node)));
                 foreach (NodeLabel nodeLabel in node.Labels)
                 {
                     RectD bounds = nodeLabel.Layout.GetBounds();
@@ -111,7 +111,7 @@ namespace W3
             }
             foreach (Edge edge in graph.Edges)
             {
-                foreach (LineSegment segment in rXAg.sXAY(edge))
+                foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
                 {
                     obstacles.Add(new cyvp(edge, segment));
                 }
@@ -127,7 +127,7 @@ namespace W3
             return obstacles;
         }
 
-        private sealed class CellIntersectionHandler : UXaO.iNAo
+        private sealed class CellIntersectionHandler : OverlapSweep.IOverlapHandler
         {
             private readonly bool[][] occupied;
 
@@ -136,7 +136,7 @@ namespace W3
                 this.occupied = occupied;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 GridPlaneObject firstObject = (GridPlaneObject)first;
                 GridPlaneObject secondObject = (GridPlaneObject)second;

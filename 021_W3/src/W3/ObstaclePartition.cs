@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal sealed class ObstaclePartition : IRouterPartition, HWSB
+    internal sealed class ObstaclePartition : IRouterPartition, IListenablePartition
     {
         private PartitionCell rootCell;
         private LayoutGraph hierarchyGraph;
@@ -19,7 +19,7 @@ namespace W3
         private double obstacleSplitCost = 8;
         private double balanceCost = 2;
         private double aspectRatioCost = 2;
-        private readonly List<jWS6> listeners = new List<jWS6>();
+        private readonly List<IPartitionCellListener> listeners = new List<IPartitionCellListener>();
 
         internal int GetHierarchyNodeCount()
         {
@@ -68,12 +68,12 @@ namespace W3
             }
         }
 
-        public void ENGD(jWS6 listener)
+        public void AddListener(IPartitionCellListener listener)
         {
             listeners.Add(listener);
         }
 
-        public void hNGj(jWS6 listener)
+        public void RemoveListener(IPartitionCellListener listener)
         {
             listeners.Remove(listener);
         }
@@ -84,7 +84,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellSubdivided(cell, children);
             }
@@ -96,7 +96,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellFinalized(cell);
             }
@@ -108,7 +108,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellUnlocked(cell);
             }
@@ -120,7 +120,7 @@ namespace W3
             {
                 return;
             }
-            foreach (jWS6 listener in listeners)
+            foreach (IPartitionCellListener listener in listeners)
             {
                 listener.OnCellCreated(cell);
             }
@@ -1099,7 +1099,7 @@ namespace W3
             }
 
             IntersectionDetector detector = new IntersectionDetector();
-            UXaO.eXao(planeObjects, detector);
+            OverlapSweep.ReportOverlaps(planeObjects, detector);
             return !(Math.Abs(rootBounds.Width*rootBounds.Height - area) > 1e-06)
                    && insideBorder
                    && !detector.HasIntersection()
@@ -1271,7 +1271,7 @@ namespace W3
             }
         }
 
-        internal sealed class IntersectionDetector : UXaO.iNAo
+        internal sealed class IntersectionDetector : OverlapSweep.IOverlapHandler
         {
             private bool found;
 
@@ -1285,7 +1285,7 @@ namespace W3
                 found = value;
             }
 
-            public void tNJY(Object first, Object second)
+            public void OnOverlap(Object first, Object second)
             {
                 CellPlaneObject x = (CellPlaneObject)first;
                 CellPlaneObject y = (CellPlaneObject)second;

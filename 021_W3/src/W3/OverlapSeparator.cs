@@ -168,9 +168,9 @@ namespace W3
 		/// <summary>
 		/// Collects the overlaps between pairs of boxes.
 		/// </summary>
-		internal sealed class OverlapDetector:UXaO.iNAo
+		internal sealed class OverlapDetector:OverlapSweep.IOverlapHandler
 		{
-			public void tNJY(object a, object b)
+			public void OnOverlap(object a, object b)
 			{
 				var box1 = (NodeBox)a;
 				var box2 = (NodeBox)b;
@@ -518,7 +518,7 @@ namespace W3
 
 		public void Run()
 		{
-			if (!rXAg.jXAr(graph))
+			if (!GraphPathHelpers.IsFlat(graph))
 			{
 				grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
 			}
@@ -619,7 +619,7 @@ namespace W3
 		/// <param name="pl">The boxes.</param>
 		private void FindOverlaps(YList<IPlaneObject> pl)
 		{
-			UXaO.eXao<IPlaneObject>(pl, new OverlapDetector(this));
+			OverlapSweep.ReportOverlaps<IPlaneObject>(pl, new OverlapDetector(this));
 		}
 
 		/// <summary>

@@ -74,7 +74,7 @@ namespace W3
 				return;
 			}
 			
-			var startTime = tYZ.wYB();
+			var startTime = TimeLimitClock.Start();
 			
 			LayoutGraph graph = embedding.GetGraph();
 			YList<Node> embedNodesSorted = new YList<Node>();
@@ -84,7 +84,7 @@ namespace W3
 			*/
 			if (outerNodes != null)
 			{
-				aNm nodeSortedHeap = new aAG(graph);
+				INodeIntPriorityQueue nodeSortedHeap = new aAG(graph);
 				int graphEdgeSize = graph.Edges.Count;
 				for (IEnumerator it = graph.Nodes.GetEnumerator(); it.MoveNext(); )
 				{
@@ -191,7 +191,7 @@ namespace W3
 				EdgeInsertionRunner edgeCostProvider = new EdgeInsertionRunner(embedding);
 				// The cost provider gets only the time still left from the overall budget. If the
 				// budget is Int64.MaxValue, the subtraction stays positive.
-				long localEndTime = (k2Rs() - tYZ.RYs(startTime));
+				long localEndTime = (k2Rs() - TimeLimitClock.ElapsedMilliseconds(startTime));
 				edgeCostProvider.SetMaximalDuration(localEndTime);
 				
 				for (IEnumerator nodeIterator = embedNodesSorted.GetEnumerator(); nodeIterator.MoveNext(); )
@@ -378,23 +378,23 @@ namespace W3
 				edge.UpdatePath();
 			}
 			
-			H2xZ orthogonalConverter = o2Mw.p2Ma;
+			IExactGeometryKernel orthogonalConverter = ExactGeometryKernel.p2Ma;
 			
 			/*
 			* 1) map the nodes and the edge paths of the drawing to grid points
 			*/
-			var nodeToExtraNodesMap = topology.CreateNodeDataMap<j2MV[]>();
-			var nodeToLocationMap = topology.CreateNodeDataMap<j2MV>();
-			var edgeToAllBendsMap = topology.CreateEdgeDataMap<List<S2xr>>();
+			var nodeToExtraNodesMap = topology.CreateNodeDataMap<ExactPoint[]>();
+			var nodeToLocationMap = topology.CreateNodeDataMap<ExactPoint>();
+			var edgeToAllBendsMap = topology.CreateEdgeDataMap<List<ExactSegment>>();
 			
-			var locationToNodeSetMap = new Myk<j2MV, List<Node>>();
+			var locationToNodeSetMap = new Myk<ExactPoint, List<Node>>();
 			for (IEnumerator nodesIt = topology.Nodes.GetEnumerator(); nodesIt.MoveNext(); )
 			{
 				Node node = (Node) nodesIt.Current;
 				
 				double x = node.Layout.CenterX;
 				double y = node.Layout.CenterY;
-				j2MV location = MapNodeToGrid(x, y, orthogonalConverter);
+				ExactPoint location = MapNodeToGrid(x, y, orthogonalConverter);
 				
 				nodeToLocationMap[node] = location;
 				
@@ -421,7 +421,7 @@ namespace W3
 				double flrWidth = System.Math.Floor(node.Layout.Width);
 				double flrHeight = System.Math.Floor(node.Layout.Height);
 				
-				j2MV[] rectangle = new j2MV[4];
+				ExactPoint[] rectangle = new ExactPoint[4];
 				// The box grows by one unit on the left and top and by two on the right and
 				// bottom, after flooring. Example: X=10.7 and Width=5.9 give grid x from 9 to 17.
 				// Port adjustment later uses this box to decide which helper nodes lie at the
@@ -435,8 +435,8 @@ namespace W3
 			}
 			
 			var newSplits = topology.CreateNodeDataMap<bool>();
-			var locationToSetRepNodeMap = new Myk<j2MV, Node>(locationToNodeSetMap.Count);
-			foreach (j2MV location in locationToNodeSetMap.Keys)
+			var locationToSetRepNodeMap = new Myk<ExactPoint, Node>(locationToNodeSetMap.Count);
+			foreach (ExactPoint location in locationToNodeSetMap.Keys)
 			{
 				List<Node> dupSet = locationToNodeSetMap[location];
 				// Every node after the first on a shared grid point is set aside together with its
@@ -481,7 +481,7 @@ namespace W3
 			extendedOrthogonalization.SeparateCornerPorts();
 			extendedOrthogonalization.DistributePorts();
 			
-			YList<S2xr> listOfBends = new YList<S2xr>();
+			YList<ExactSegment> listOfBends = new YList<ExactSegment>();
 			
 			// map from the segments to the edges they belong to
 			IDictionary<IdentityKey, Edge> extBendToOrigEdge = new Myk<IdentityKey, Edge>();
@@ -490,19 +490,19 @@ namespace W3
 			{
 				Edge edge = (Edge) edgeIter.Current;
 				
-				List<j2MV> bendList = new List<j2MV>();
+				List<ExactPoint> bendList = new List<ExactPoint>();
 				
-				j2MV sourceLocation = nodeToLocationMap[edge.Source];
-				j2MV targetLocation = nodeToLocationMap[edge.Target];
+				ExactPoint sourceLocation = nodeToLocationMap[edge.Source];
+				ExactPoint targetLocation = nodeToLocationMap[edge.Target];
 				
 				bendList.Add(sourceLocation);
-				j2MV lastPoint = sourceLocation;
+				ExactPoint lastPoint = sourceLocation;
 				
-				foreach (PointD pathPoint in rXAg.JXAN(edge))
+				foreach (PointD pathPoint in GraphPathHelpers.GetPathPoints(edge))
 				{
 					double tmpX = pathPoint.X;
 					double tmpY = pathPoint.Y;
-					j2MV tmpJ2MV = MapNodeToGrid(tmpX, tmpY, orthogonalConverter);
+					ExactPoint tmpJ2MV = MapNodeToGrid(tmpX, tmpY, orthogonalConverter);
 					
 					// Consecutive points that snap to the same grid point are merged, so no
 					// segment has zero length.
@@ -521,10 +521,10 @@ namespace W3
 				// Every route has at least the source point, so the capacity is never negative. A
 				// route whose ends snap to one point gives an empty list, and the segList[0]
 				// access further down expects a non-empty list.
-				List<S2xr> edgeList = new List<S2xr>(bendList.Count - 1);
+				List<ExactSegment> edgeList = new List<ExactSegment>(bendList.Count - 1);
 				for (int b = 1; b < bendList.Count; b++)
 				{
-					S2xr segment = orthogonalConverter.CNSA(bendList[b - 1], bendList[b]);
+					ExactSegment segment = orthogonalConverter.CNSA(bendList[b - 1], bendList[b]);
 					
 					listOfBends.Add(segment);
 					edgeList.Add(segment);
@@ -541,8 +541,8 @@ namespace W3
 			*/
 			LayoutGraph extendedTopology = LayoutGraph.CreateStructureGraph();
 			var structureTopology = new PlanarEmbedding(extendedTopology);
-			var extToLocationMap = extendedTopology.CreateNodeDataMap<j2MV>();
-			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<S2xr>();
+			var extToLocationMap = extendedTopology.CreateNodeDataMap<ExactPoint>();
+			var edgSegToStrucEdge = extendedTopology.CreateEdgeDataMap<ExactSegment>();
 			new SweepLineArrangement().ComputePlanarGraph(orthogonalConverter, listOfBends, structureTopology, extToLocationMap, edgSegToStrucEdge);
 			
 			var structEdgeToOrigEdgeMap = extendedTopology.CreateEdgeDataMap<Edge>();
@@ -551,7 +551,7 @@ namespace W3
 			// set up the mapper from the structure edges to the original edges
 			foreach (Edge edge in extendedTopology.Edges)
 			{
-				S2xr fromArray = edgSegToStrucEdge[edge];
+				ExactSegment fromArray = edgSegToStrucEdge[edge];
 				
 				Edge inOrTg = extBendToOrigEdge[IdentityKey.Create(fromArray)];
 				structEdgeToOrigEdgeMap[edge] = inOrTg;
@@ -578,7 +578,7 @@ namespace W3
 					structEdgesOrderMap[edge] = outEdgeIndex++;
 				}
 				
-				j2MV nodLoc = extToLocationMap[node];
+				ExactPoint nodLoc = extToLocationMap[node];
 				
 				Node original = null;
 				if ((original = locationToSetRepNodeMap[nodLoc]) == null)
@@ -667,14 +667,14 @@ namespace W3
 						realExtNodeMap[node] = original;
 						
 						Edge structEdge = edge;
-						S2xr orthoEdge = edgSegToStrucEdge[structEdge];
+						ExactSegment orthoEdge = edgSegToStrucEdge[structEdge];
 						
 						Edge origEdge = structEdgeToOrigEdgeMap[structEdge];
 						
-						List<S2xr> segList = edgeToAllBendsMap[origEdge];
+						List<ExactSegment> segList = edgeToAllBendsMap[origEdge];
 						
-						S2xr sourceSegment = segList[0];
-						S2xr targetSegment = segList[segList.Count - 1];
+						ExactSegment sourceSegment = segList[0];
+						ExactSegment targetSegment = segList[segList.Count - 1];
 						
 						// At a real node a segment is only valid as the first segment of an edge
 						// leaving here or the last segment of an edge arriving here. Any other
@@ -765,13 +765,13 @@ namespace W3
 			structureTopology.CalculateFaces();
 			foreach (Face face in structureTopology.GetFaces())
 			{
-				YList<j2MV> listOfStrNodes = new YList<j2MV>();
+				YList<ExactPoint> listOfStrNodes = new YList<ExactPoint>();
 				for (IEnumerator edgeIter = face.GetEdges().GetEnumerator(); edgeIter.MoveNext(); )
 				{
 					Edge edge = (Edge) edgeIter.Current;
 					listOfStrNodes.Add(extToLocationMap[edge.Source]);
 				}
-				var currentCHull = new l2xy(listOfStrNodes.ToArray(), true, orthogonalConverter);
+				var currentCHull = new ExactPolygon(listOfStrNodes.ToArray(), true, orthogonalConverter);
 				
 				// The first face whose point hull gives zero from k2x3 is taken as the outer face
 				// of the structure graph.
@@ -934,7 +934,7 @@ namespace W3
 							
 							PointD? lastLoc = null;
 							PointD? lastTargetLoc = null;
-							j2MV[] rectangle = nodeToExtraNodesMap[node];
+							ExactPoint[] rectangle = nodeToExtraNodesMap[node];
 							
 							// For each route the walk follows helper nodes while they lie inside
 							// the grown box of the node. The port then moves to the last helper
@@ -942,7 +942,7 @@ namespace W3
 							while (embedding.IsDummy(anotherEdge.Target))
 							{
 								Node targetNode = anotherEdge.Target;
-								j2MV targetLoc = nodeToLocationMap[targetNode];
+								ExactPoint targetLoc = nodeToLocationMap[targetNode];
 								
 								if (!orthogonalConverter.YNSg(rectangle, targetLoc))
 								{
@@ -990,15 +990,15 @@ namespace W3
 				}
 			}
 			
-			extendedTopology.DisposeDataMap<j2MV>(extToLocationMap);
+			extendedTopology.DisposeDataMap<ExactPoint>(extToLocationMap);
 			extendedTopology.DisposeDataMap<Node>(realExtNodeMap);
-			extendedTopology.DisposeDataMap<S2xr>(edgSegToStrucEdge);
+			extendedTopology.DisposeDataMap<ExactSegment>(edgSegToStrucEdge);
 			extendedTopology.DisposeDataMap<Edge>(structEdgeToOrigEdgeMap);
 			extendedTopology.DisposeDataMap<int>(structEdgesOrderMap);
 			extendedTopology.DisposeDataMap<Edge>(reconnedClusterEdge);
 			
-			topology.DisposeDataMap<j2MV>(nodeToLocationMap);
-			topology.DisposeDataMap<j2MV[]>(nodeToExtraNodesMap);
+			topology.DisposeDataMap<ExactPoint>(nodeToLocationMap);
+			topology.DisposeDataMap<ExactPoint[]>(nodeToExtraNodesMap);
 			
 			// Set-aside nodes and removed edges are reinserted before the data maps are disposed,
 			// and the edges are then removed again. removedEdges goes back to the caller, which
@@ -1015,7 +1015,7 @@ namespace W3
 				topology.Reinsert(edge);
 			}
 			
-			topology.DisposeDataMap<List<S2xr>>(edgeToAllBendsMap);
+			topology.DisposeDataMap<List<ExactSegment>>(edgeToAllBendsMap);
 			topology.DisposeDataMap<int>(edgeOrder.order);
 			topology.DisposeDataMap<Edge>(reconnectedEdges);
 			
@@ -1034,7 +1034,7 @@ namespace W3
 			embedding.Dispose();
 		}
 		
-		private static j2MV MapNodeToGrid(double x, double y, H2xZ converter)
+		private static ExactPoint MapNodeToGrid(double x, double y, IExactGeometryKernel converter)
 		{
 			return converter.vNSE(x, y);
 		}
@@ -1080,11 +1080,11 @@ namespace W3
 		{
 			private readonly LayoutGraph graph;
 			
-			private readonly H2xZ converter;
+			private readonly IExactGeometryKernel converter;
 			
 			private readonly double maxSpread;
 			
-			internal PortDistributor(LayoutGraph graph, H2xZ converter, double maxSpread)
+			internal PortDistributor(LayoutGraph graph, IExactGeometryKernel converter, double maxSpread)
 			{
 				this.graph = graph;
 				this.converter = converter;
@@ -1212,8 +1212,8 @@ namespace W3
 				bool firstAtSource = first.SourcePortLocation.Equals(location);
 				bool secondAtSource = second.SourcePortLocation.Equals(location);
 				
-				PointD[] aArray = rXAg.JXAN(first);
-				PointD[] bArray = rXAg.JXAN(second);
+				PointD[] aArray = GraphPathHelpers.GetPathPoints(first);
+				PointD[] bArray = GraphPathHelpers.GetPathPoints(second);
 				
 				// Both paths include their port points, so index 1 or Length-2 is the point next
 				// to the port.
@@ -1233,8 +1233,8 @@ namespace W3
 					return result;
 				}
 
-				j2MV[] nc = GetGridPoints(firstAtSource, aArray);
-				j2MV[] oc = GetGridPoints(secondAtSource, bArray);
+				ExactPoint[] nc = GetGridPoints(firstAtSource, aArray);
+				ExactPoint[] oc = GetGridPoints(secondAtSource, bArray);
 
 				int va = CompareTurns(nc, oc);
 				// Only a result of -2 or 2 from CompareTurns, where both routes turn the same way,
@@ -1338,7 +1338,7 @@ namespace W3
 				return W3.IEnumerableExtensions.Compare(dy1 / dx1, dy2 / dx2);
 			}
 			
-			private int CompareTurns(j2MV[] first, j2MV[] second)
+			private int CompareTurns(ExactPoint[] first, ExactPoint[] second)
 			{
 				// A path with fewer than three points has no turn to compare.
 				if ((first.Length < 3) && (second.Length < 3))
@@ -1381,29 +1381,29 @@ namespace W3
 				return 2;
 			}
 			
-			private j2MV[] GetGridPoints(bool atSource, PointD[] path)
+			private ExactPoint[] GetGridPoints(bool atSource, PointD[] path)
 			{
-				j2MV[] points;
+				ExactPoint[] points;
 				if (atSource)
 				{
 					if (path.Length > 2)
 					{
-						points = new j2MV[]{converter.vNSE(path[0]), converter.vNSE(path[1]), converter.vNSE(path[2])};
+						points = new ExactPoint[]{converter.vNSE(path[0]), converter.vNSE(path[1]), converter.vNSE(path[2])};
 					}
 					else
 					{
-						points = new j2MV[]{converter.vNSE(path[0]), converter.vNSE(path[1])};
+						points = new ExactPoint[]{converter.vNSE(path[0]), converter.vNSE(path[1])};
 					}
 				}
 				else
 				{
 					if (path.Length > 2)
 					{
-						points = new j2MV[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2]), converter.vNSE(path[path.Length - 3])};
+						points = new ExactPoint[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2]), converter.vNSE(path[path.Length - 3])};
 					}
 					else
 					{
-						points = new j2MV[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2])};
+						points = new ExactPoint[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2])};
 					}
 				}
 				return points;
@@ -1511,7 +1511,7 @@ namespace W3
 				{
 					Edge edge = (Edge) it.Current;
 					bool isSource = edge.Source.Equals(node);
-					PointD[] edgeArray = rXAg.JXAN(edge);
+					PointD[] edgeArray = GraphPathHelpers.GetPathPoints(edge);
 					
 					PointD curP = isSource?edgeArray[0]:edgeArray[edgeArray.Length - 1];
 					PointD nextP = isSource?edgeArray[1]:edgeArray[edgeArray.Length - 2];

@@ -21,7 +21,7 @@ namespace W3
         private int phase;
         private int maxLabel;
         private int infiniteCapacity;
-        private vNX queue;
+        private IBucketQueue queue;
         private bool createQueue;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> sinkUnreachable;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> stack;
@@ -33,7 +33,7 @@ namespace W3
         internal class Statistics
         {
             private string time;
-            private readonly O1E timer;
+            private readonly LayoutStopwatch timer;
             internal int Relabels;
             internal int Pushes;
             internal int Inspections;
@@ -41,7 +41,7 @@ namespace W3
             internal int Gaps;
             internal Statistics()
             {
-                timer = new O1E();
+                timer = new LayoutStopwatch();
             }
             public void Start()
             {
@@ -52,7 +52,7 @@ namespace W3
                 Gaps = 0;
                 time = "0";
                 timer.Start();
-                timer.F11();
+                timer.Restart();
             }
             public void Stop()
             {
@@ -81,7 +81,7 @@ namespace W3
         {
             globalRelabelFactor = value;
         }
-        internal void eX9N(vNX value)
+        internal void eX9N(IBucketQueue value)
         {
             createQueue = false;
             queue = value;

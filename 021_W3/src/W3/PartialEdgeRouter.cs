@@ -9,7 +9,7 @@ namespace W3
   /// Wraps an edge router for the partial layout and, when orientation is enforced, temporarily
   /// adjusts descriptors and port candidates per edge.
   /// </summary>
-  sealed class PartialEdgeRouter : s27M
+  sealed class PartialEdgeRouter : IAreaEdgeRouter
   {
     private readonly zaldaNia.Layout.Router.EdgeRouter _router;
     internal PartialEdgeRouter()
@@ -58,8 +58,8 @@ namespace W3
       // When "fixing" the orientation by setting oriented port candidates the actually oriented port may become invalid post-layout
       // since the port candidates are used set on the edge only, we are still left wtih correct geometry, but need to remove the incorrect port candidates
       // For that we automatically restore the previous port candidates.
-      I35<Edge, EdgePortCandidates> sourcePortCandidatesHandler = null;
-      I35<Edge, EdgePortCandidates> targetPortCandidatesHandler = null;
+      MapperBase<Edge, EdgePortCandidates> sourcePortCandidatesHandler = null;
+      MapperBase<Edge, EdgePortCandidates> targetPortCandidatesHandler = null;
 
       // "Fix" the orientation of edges by configuring the router accordingly
       if (bundledLayoutData.c2dY())
@@ -101,8 +101,8 @@ namespace W3
           // Example: first and last segment minimums of 10 and 10 plus 5 give 25, then the facing
           // node margins are added.
           var minSegmentLength = desc.MinimumFirstSegmentLength + desc.MinimumLastSegmentLength + 5;
-          var sourceMargin = Kwt.Iwk(graph, edge.Source);
-          var targetMargin = Kwt.Iwk(graph, edge.Target);
+          var sourceMargin = NodeMarginSupport.GetMargins(graph, edge.Source);
+          var targetMargin = NodeMarginSupport.GetMargins(graph, edge.Target);
           // Equal centre heights fall into the bottom-to-top branch.
           if (edge.Source.Layout.CenterY < edge.Target.Layout.CenterY) //if top-to-bottom
           {

@@ -18,7 +18,7 @@ namespace W3
 
 		internal int[] expansionCounts;
 
-		private NWkj searchHelper;
+		private PreRoutingSearch searchHelper;
 
 		private sWh4 heuristicProvider;
 
@@ -123,7 +123,7 @@ namespace W3
 			{
 				this.GetExtensions()[i].Initialize(a);
 			}
-			this.searchHelper = new W3.NWkj(a);
+			this.searchHelper = new W3.PreRoutingSearch(a);
 			this.heuristicProvider = new W3.sWh4(a);
 			this.fallbackRouter = new AWGf(a);
 		}
@@ -195,7 +195,7 @@ namespace W3
 			{
 				PathSearchRequest pathSearchRequest = list[i];
 				array[i] = pathSearchRequest.Descriptor.EdgeRouterCosts;
-				pathSearchRequest.SetPreRoutingResult(new NWhN(searchHelper));
+				pathSearchRequest.SetPreRoutingResult(new PreRoutingResult(searchHelper));
 			}
 			this.edgeExpansionCount = 0;
 			this.expansionCounts = new int[1];
@@ -231,7 +231,7 @@ namespace W3
 						{
 							this.GetExtensions()[l].InitializeCurrentPathRequest();
 						}
-						this.searchHelper.qWkw(a);
+						this.searchHelper.PreRoute(a);
 						this.heuristicProvider.MWVg(a);
 						if (layoutAbortController.Check() || this.configuration.RemainingTime == System.TimeSpan.Zero)
 						{
@@ -402,7 +402,7 @@ namespace W3
 		{
 			foreach (PathSearchRequest current in a)
 			{
-				NWhN nWhN = current.GetPreRoutingResult();
+				PreRoutingResult nWhN = current.GetPreRoutingResult();
 				if (nWhN != null && nWhN.HWhA())
 				{
 					return true;
@@ -483,7 +483,7 @@ namespace W3
 			foreach (Edge current in a.Edges)
 			{
 				a.CurrentEdge = current;
-				DateTime edgeStart = tYZ.wYB();
+				DateTime edgeStart = TimeLimitClock.Start();
 				// A per-edge limit of long.MaxValue means no limit, so no time checks are made.
 				if (a.GetPrimaryMark() == 9223372036854775807L)
 				{
@@ -491,7 +491,7 @@ namespace W3
 				}
 				else
 				{
-					DateTime dateTime = tYZ.wYB();
+					DateTime dateTime = TimeLimitClock.Start();
 					// Each edge gets an equal share of the time still left, but never less than
 					// the per-edge minimum. Example: 3000 ms left for 3 edges gives at least 1000
 					// ms each. The divisor num drops after each edge, so unused time passes to the
@@ -501,21 +501,21 @@ namespace W3
 					this.interruptionPolicy = new PathSearchEngine.TimedInterruptionPolicy(dateTime, deadTime);
 				}
 				this.FindPathsForCurrentEdge(a);
-				num2 -= tYZ.RYs(edgeStart);
+				num2 -= TimeLimitClock.ElapsedMilliseconds(edgeStart);
 				num--;
 			}
 			for (int j = 0; j < this.GetExtensions().Count; j++)
 			{
 				this.GetExtensions()[j].FinalizeEdges();
 			}
-			SWtm edgeCellInfoStore = a.GetPathSearchResults();
+			PathSearchResults edgeCellInfoStore = a.GetPathSearchResults();
 			// Only routed edges register their cell infos in the cells. Extensions see the
 			// finished store only after every edge is done.
 			foreach (Edge current2 in a.Edges)
 			{
 				if (this.GetResult(current2) != null)
 				{
-					YWxq cellPathInfo = edgeCellInfoStore.WWtA(current2);
+					EdgeCellRoute cellPathInfo = edgeCellInfoStore.WWtA(current2);
 					if (cellPathInfo != null)
 					{
 						oWPy pathSearchRequest = a.GetAdjacencyHandler(current2);
@@ -533,7 +533,7 @@ namespace W3
 			}
 		}
 
-		private static void RegisterEdgeCellInfos(YWxq a, oWPy b)
+		private static void RegisterEdgeCellInfos(EdgeCellRoute a, oWPy b)
 		{
 			foreach (EdgeCellInfo current in a.IW8e())
 			{
@@ -1117,8 +1117,8 @@ namespace W3
 				if (a == this.nextCheckCount)
 				{
 					this.lastCheckedCount = a;
-					DateTime dateTime = tYZ.wYB();
-					long num = tYZ.RYs(this.lastCheckTime);
+					DateTime dateTime = TimeLimitClock.Start();
+					long num = TimeLimitClock.ElapsedMilliseconds(this.lastCheckTime);
 					// Waits for half the time left before the deadline, but never less than 10 ms,
 					// so the clock is not read on every call near the end.
 					long num2 = System.Math.Max((long)this.minimumRemainingMillis, (long)(this.deadline - dateTime).TotalMilliseconds / 2L);

@@ -96,7 +96,7 @@ namespace W3
             }
             
             var c = new stc_AssignFixedNodes(b);
-            UXaO.eXao<IPlaneObject>(stc_nodeWrappers, c);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(stc_nodeWrappers, c);
             return c.HasMarkedNodes();
         }
 
@@ -108,7 +108,7 @@ namespace W3
 
 
             // Remaining budget is the maximum duration minus the time elapsed since the start.
-            TimeSpan waitForStability = JgET() - tYZ.YY6(GgEH());
+            TimeSpan waitForStability = JgET() - TimeLimitClock.Elapsed(GgEH());
             // Skips when the mode is off, no stability data is present, or no time is left.
             if (IgEa() == bg8c.agf5K || lg.Context.GetItemData<bool>(pgEt) == null || waitForStability <= TimeSpan.Zero)
             {
@@ -213,7 +213,7 @@ namespace W3
         
         // Marks each stable node whose enlarged bounds overlap
         // the enlarged bounds of another node
-        private sealed class stc_AssignFixedNodes : UXaO.iNAo
+        private sealed class stc_AssignFixedNodes : OverlapSweep.IOverlapHandler
         {
             private bool markedAny;
             private readonly IMapper<Node, bool> markedNodes;
@@ -227,7 +227,7 @@ namespace W3
                 return markedAny;
             }
 
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 var node = (stc_NodeWrapper)a;
                 var test = (stc_NodeWrapper)b;

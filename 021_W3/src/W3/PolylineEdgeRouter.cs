@@ -11,7 +11,7 @@ namespace W3;
 /// </summary>
 internal class PolylineEdgeRouter : PolarEdgeRouterBase
 {
-  public override IList<PointD> VNiP(IList<iWsU> pathNodes, RadialCircle[] circles)
+  public override IList<PointD> VNiP(IList<RadialItem> pathNodes, RadialCircle[] circles)
   {
     // Two nodes give a straight edge, so no bends are returned.
     if (pathNodes.Count < 3)
@@ -20,7 +20,7 @@ internal class PolylineEdgeRouter : PolarEdgeRouterBase
     if (polarPoints.Count < 3)
       return YList<PointD>.EmptyList;
     YList<PointD> points = new YList<PointD>();
-    aNN<PolarPoint> cursor = polarPoints.hRY();
+    IForwardIterator<PolarPoint> cursor = polarPoints.hRY();
     // Skips the first point.
     cursor.Next();
     for (int index = 0; index < polarPoints.Count - 2; ++index)

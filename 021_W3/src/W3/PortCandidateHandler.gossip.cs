@@ -47,7 +47,7 @@ namespace W3
         /// <param name="layoutContext">The layout context.</param>
         /// <param name="spcSupport">Size of node and distance between the ports.</param>
         /// <param name="paSupport">The port assignment support.</param>
-        public BlockCalculator([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] m7qW spcSupport,
+        public BlockCalculator([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] SelectedPortCandidateSupport spcSupport,
             [NotNull] J7wK paSupport)
           : base(node, nodeSide, layoutContext, spcSupport)
         {
@@ -69,7 +69,7 @@ namespace W3
         /// <param name="edges">The edges.</param>
         /// <param name="interval">The interval.</param>
         /// <returns>The distribution of this side.</returns>
-        protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval)
+        protected override o7v1 CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval)
         {
             // Without a partner there is nothing to coordinate, so the single-side distribution of
             // the base class is used.
@@ -473,7 +473,7 @@ namespace W3
         /// </summary>
         /// <param name="blocks">The blocks.</param>
         /// <param name="interval">The interval.</param>
-        private static void MoveOuterFixedBlocks([NotNull] YList<Block> blocks, [NotNull] S7tG interval)
+        private static void MoveOuterFixedBlocks([NotNull] YList<Block> blocks, [NotNull] NumberLineInterval interval)
         {
             ListCell<Block> lastFrontCell = null;
             ListCell<Block> firstBackCell = null;

@@ -186,7 +186,7 @@ namespace W3 {
 
     protected internal override void FinalizeCurrentEdge() {
       base.FinalizeCurrentEdge();
-      SWtm pathResults = this.Context.GetPathSearchResults();
+      PathSearchResults pathResults = this.Context.GetPathSearchResults();
       zaldaNia.Layout.Graph.Edge currentEdge = this.Context.CurrentEdge;
       zaldaNia.Layout.Router.PathSearchResult pathSearchResult = pathResults.nWt1(currentEdge);
       if (pathSearchResult == null)
@@ -231,7 +231,7 @@ namespace W3 {
       // Uses the node candidate when it is fixed, otherwise the edge candidate.
       zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.NodeCandidate != null && chosenMatch.NodeCandidate.IsConcrete ? chosenMatch.NodeCandidate : chosenMatch.EdgeCandidate;
       zaldaNia.Geometry.PointD pointD = portData.vWqr(candidate, atSource);
-      YWxq edgePath = this.Context.GetPathSearchResults().WWtA(edge);
+      EdgeCellRoute edgePath = this.Context.GetPathSearchResults().WWtA(edge);
       if (atSource)
         edgePath.fW88(new System.Nullable<zaldaNia.Geometry.PointD>(pointD));
       else

@@ -29,7 +29,7 @@ internal class QualityConfigurator : GgS4
         secondCountParameter = new ggbl(CreateSecondCountProvider(), ggbl.ggbJ, 0.0, 50.0);
         secondCountParameter.dgbr(ggbl.hgbv);
         secondCountParameter.ugbS(1.0);
-        spacingParameter = new ggbl((ygUt)CreateSpacingProvider(), ggbl.ggbJ, 0.0, 200.0);
+        spacingParameter = new ggbl((INodeForce)CreateSpacingProvider(), ggbl.ggbJ, 0.0, 200.0);
         spacingParameter.dgbr(ggbl.VgbH);
         spacingParameter.ugbS(0.3);
         // Effort starts at 0.0, so no extra effort is spent until a value is set.
@@ -47,17 +47,17 @@ internal class QualityConfigurator : GgS4
         return new tgbz.kyuX();
     }
 
-    internal virtual ygUt CreateFirstCountProvider()
+    internal virtual INodeForce CreateFirstCountProvider()
     {
-        return new fgHf();
+        return new AttractionForce();
     }
 
-    internal virtual ygUt CreateSecondCountProvider()
+    internal virtual INodeForce CreateSecondCountProvider()
     {
-        return new MgHk();
+        return new RepulsionForce();
     }
 
-    internal ygUt CreateEffortProvider()
+    internal INodeForce CreateEffortProvider()
     {
         return new fgUj();
     }
@@ -182,34 +182,34 @@ internal class QualityConfigurator : GgS4
     }
 
     /// <summary>
-    /// The cast assumes the provider is still the MgHk built in the constructor; an override of
+    /// The cast assumes the provider is still the RepulsionForce built in the constructor; an override of
     /// CreateSecondCountProvider that returns another type makes this throw.
     /// </summary>
     [SpecialName]
     public virtual int GetSecondCount()
     {
-        return ((MgHk)(object)secondCountParameter.cgbj()).Type;
+        return ((RepulsionForce)(object)secondCountParameter.cgbj()).Type;
     }
 
     [SpecialName]
     public virtual void SetSecondCount(int count)
     {
-        ((MgHk)(object)secondCountParameter.cgbj()).Type = count;
+        ((RepulsionForce)(object)secondCountParameter.cgbj()).Type = count;
     }
 
     /// <summary>
-    /// Same cast rule as GetSecondCount, for the fgHf from CreateFirstCountProvider.
+    /// Same cast rule as GetSecondCount, for the AttractionForce from CreateFirstCountProvider.
     /// </summary>
     [SpecialName]
     public virtual int GetFirstCount()
     {
-        return ((fgHf)(object)firstCountParameter.cgbj()).Type;
+        return ((AttractionForce)(object)firstCountParameter.cgbj()).Type;
     }
 
     [SpecialName]
     public virtual void SetFirstCount(int count)
     {
-        ((fgHf)(object)firstCountParameter.cgbj()).Type = count;
+        ((AttractionForce)(object)firstCountParameter.cgbj()).Type = count;
     }
 
     /// <summary>

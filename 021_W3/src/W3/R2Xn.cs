@@ -6,7 +6,7 @@ namespace W3
     /// <summary>
     /// Placeholder that leaves the layout data unchanged.
     /// </summary>
-    internal sealed class EmptyLayoutConfigurator : o27e
+    internal sealed class EmptyLayoutConfigurator : IAreaLayoutConfigurator
     {
         public void WNiG(WWzV data)
         {
@@ -15,7 +15,7 @@ namespace W3
     /// <summary>
     /// Routes nothing, and XNiS gives callers no algorithm.
     /// </summary>
-    internal sealed class EmptyEdgeRouter : s27M
+    internal sealed class EmptyEdgeRouter : IAreaEdgeRouter
     {
         public void WNiG(EWzB data)
         {

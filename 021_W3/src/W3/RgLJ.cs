@@ -10,7 +10,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class RgLJ : aXlL
+    internal class RgLJ : ConstraintCollectingStageBase
     {
         private readonly IMapper<Node, SizeD?> nodeSizes;
 
@@ -19,7 +19,7 @@ namespace W3
 
         private readonly W3e<DguK> groupBoxes;
 
-        private readonly i34<Node, DguK> groupBoxByOwner;
+        private readonly DefaultingHashMap<Node, DguK> groupBoxByOwner;
 
         private int iterationCount;
 
@@ -39,11 +39,11 @@ namespace W3
 
         private cgxQ gridHandler;
 
-        private readonly Eg8J progressHistory;
+        private readonly ValueHistory progressHistory;
 
         private bool hasSeveralComponents;
 
-        private uyW4 simulation;
+        private IOrbitContext simulation;
 
         private bool clusterNodes;
 
@@ -51,7 +51,7 @@ namespace W3
 
         private IMapper<Edge, double> preferredEdgeLengths;
 
-        private readonly W3e<CXlN> alignmentConstraints;
+        private readonly W3e<IArrangementConstraint> alignmentConstraints;
         private readonly W3e<Vg8C> shapeConstraints;
 
         private IList<YList<Node>> chains;
@@ -92,10 +92,10 @@ namespace W3
 
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
             groupBoxes = new W3e<DguK>();
-            groupBoxByOwner = new i34<Node, DguK>();
+            groupBoxByOwner = new DefaultingHashMap<Node, DguK>();
             nodeShapes = new W3e<IyWp>();
-            progressHistory = new Eg8J(15);
-            alignmentConstraints = new W3e<CXlN>();
+            progressHistory = new ValueHistory(15);
+            alignmentConstraints = new W3e<IArrangementConstraint>();
             shapeConstraints = new W3e<Vg8C>();
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
@@ -272,7 +272,7 @@ namespace W3
         /// </summary>
         private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
-                i34<Containment, Vg8C> constraintByShape = new i34<Containment, Vg8C>();
+                DefaultingHashMap<Containment, Vg8C> constraintByShape = new DefaultingHashMap<Containment, Vg8C>();
                 foreach (Node node in wXln.Nodes) {
                     Containment shape = shapes[node];
                     if (shape != null) {
@@ -321,7 +321,7 @@ namespace W3
         /// degree-two rings with at least 5 nodes.
         /// </summary>
         private W3e<YList<Node>> FindClusters() {
-            IList<Substructure> substructures = FXpU.zXpb(wXln, 5, null, null);
+            IList<Substructure> substructures = SubstructureAnalyzer.zXpb(wXln, 5, null, null);
             W3e<YList<Node>> clusters = new W3e<YList<Node>>();
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];
@@ -429,7 +429,7 @@ namespace W3
         /// </summary>
         private Vg8C CreateShapeConstraint(Containment shape) {
             if (shape.GetMode() == bg8V.Kg8F || shape.GetMode() == bg8V.lg8M) {
-                return new YgEQ((Containment.RatioContainment) shape, shapeContext);
+                return new EllipsePeripheryPlacer((Containment.RatioContainment) shape, shapeContext);
             }
             if (shape.GetMode() == bg8V.Wg8f) {
                 return new RectangularArrangement((Containment.RatioContainment) shape, shapeContext);
@@ -458,7 +458,7 @@ namespace W3
             // on, the fgLi phase begins.
             if (phase == tgLG.None && iterationCount > 0) {
                 phase = tgLG.fgLi;
-                progressHistory.Sg8H();
+                progressHistory.Clear();
                 phaseCompleted = false;
                 return;
             }
@@ -477,15 +477,15 @@ namespace W3
                 } else if (phase == tgLG.EgLD && spacingIterations > 30) {
                     phase = tgLG.mgLj;
                 }
-                progressHistory.Sg8H();
+                progressHistory.Clear();
                 phaseCompleted = false;
             } else if (phase == tgLG.AgLS && orderingIterations > 30 && orderingIterations > 300) {
                 phase = tgLG.EgLD;
                 EnterSpacingPhase();
-                progressHistory.Sg8H();
+                progressHistory.Clear();
             } else if (phase == tgLG.EgLD && spacingIterations > 30 && spacingIterations > 60) {
                 phase = tgLG.mgLj;
-                progressHistory.Sg8H();
+                progressHistory.Clear();
             }
         }
 
@@ -502,8 +502,8 @@ namespace W3
         /// The progress value is recorded and the phase is updated before any work. The spacing
         /// factor is therefore always computed for the phase that is about to run.
         /// </summary>
-        public override void dNr6() {
-            progressHistory.Vg8v(simulation.aNTX());
+        public override void Run() {
+            progressHistory.Add(simulation.aNTX());
             UpdatePhase();
             UpdateSpacingFactor();
             if (phase == tgLG.None) {
@@ -669,17 +669,17 @@ namespace W3
                 PointD secondMin = new PointD(secondInfo.AydM - secondInfo.RydP * 0.5, secondInfo.bydx - secondInfo.VydO * 0.5);
                 PointD secondMax = new PointD(secondInfo.AydM + secondInfo.RydP * 0.5, secondInfo.bydx + secondInfo.VydO * 0.5);
                 double currentDistance = GetRectangleDistance(firstMin, firstMax, secondMin, secondMax);
-                FXwh vector = new FXwh(new PointD(secondInfo.AydM, secondInfo.bydx), new PointD(firstInfo.AydM, firstInfo.bydx));
-                double centerDistance = vector.WXws();
-                vector.mXwV();
+                MutableVector2D vector = new MutableVector2D(new PointD(secondInfo.AydM, secondInfo.bydx), new PointD(firstInfo.AydM, firstInfo.bydx));
+                double centerDistance = vector.Length();
+                vector.Normalize();
                 // The center-to-center distance is set so that the gap between the rectangles
                 // becomes the minimum distance. The term (centerDistance - currentDistance) is the
                 // part of the center distance taken up by the two boxes. Example: centers 100
                 // apart with a gap of 60 means the boxes use 40, so a minimum of 80 asks for
                 // centers 120 apart.
-                vector.BXwZ(minDistance + (centerDistance - currentDistance));
-                double dx = vector.oXJ2();
-                double dy = vector.TXJX();
+                vector.Scale(minDistance + (centerDistance - currentDistance));
+                double dx = vector.GetX();
+                double dy = vector.GetY();
                 // The split into x and y parts gives one separation constraint per axis, and its
                 // direction follows the sign of the component. A component of zero still yields a
                 // constraint with distance 0.
@@ -888,7 +888,7 @@ namespace W3
         /// Constraints of types 5 and 11 are ignored before the ordering phase. Constraints of type
         /// 9 are never applied here.
         /// </summary>
-        protected override void ENDR(VXuM solver, CXlN constraint) {
+        protected override void ENDR(VXuM solver, IArrangementConstraint constraint) {
             // layer constraints are ignored during the first phases
             if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
                 return;
@@ -959,22 +959,22 @@ namespace W3
                 // The history is created lazily, so the first call records a change against the
                 // default of zgLO.
                 if (info.eydn.mgLr == null) {
-                    info.eydn.mgLr = new Eg8J(10);
+                    info.eydn.mgLr = new ValueHistory(10);
                 }
                 double change = distance - info.eydn.zgLO;
-                info.eydn.mgLr.Vg8v(change);
+                info.eydn.mgLr.Add(change);
                 info.eydn.zgLO = distance;
             }
             int stableCount = 0;
             for (int i = 0; i < infos.Length; i++) {
-                if (Math.Abs(infos[i].eydn.mgLr.rg8n()) <= 10) {
+                if (Math.Abs(infos[i].eydn.mgLr.Sum()) <= 10) {
                     stableCount++;
                 }
             }
             return (double)stableCount / infos.Length;
         }
 
-        private bool IsLayerConstraint(CXlN constraint) {
+        private bool IsLayerConstraint(IArrangementConstraint constraint) {
             int type = constraint.eNwL();
             return type == 5 || type == 11;
         }
@@ -1164,13 +1164,13 @@ namespace W3
             if (simulation.aNTX() <= threshold || iteration >= maxIterations) {
                 MarkPhaseCompleted();
             }
-            if (progressHistory.Ug8T() && progressHistory.fg8U() < 20) {
+            if (progressHistory.IsFull() && progressHistory.Average() < 20) {
                 MarkPhaseCompleted();
             }
             return phase == tgLG.FgLw;
         }
 
-        public void Ngmx(uyW4 model) {
+        public void Ngmx(IOrbitContext model) {
             simulation = model;
             InitializeGrid();
             PrepareGroups();
@@ -1188,7 +1188,7 @@ namespace W3
         /// cell.
         /// </summary>
         private void InitializeGrid() {
-            if (rXAg.oXAo(wXln) == null) {
+            if (GraphPathHelpers.GetLayoutGrid(wXln) == null) {
                 return;
             }
             if (!HasFixedGridCells()) {
@@ -1465,7 +1465,7 @@ namespace W3
             }
             return padding.Value;
         }
-        private class AlignmentWithDistanceConstraint : CXlN {
+        private class AlignmentWithDistanceConstraint : IArrangementConstraint {
             private readonly YList<Node> nodes;
             private readonly ConstraintOrientation orientation;
             private readonly double distance;
@@ -1561,12 +1561,12 @@ namespace W3
                     if (!pNwK() && !MNwa()) {
                         movement.Vyd7 = centerX - vyWs.AydM;
                         movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = aXlL.IXlx(centerX, 10000.0);
-                        vyWs.bydx = aXlL.IXlx(centerY, 10000.0);
+                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 } else {
-                    double width = aXlL.IXlx(bounds.Width, 10000.0);
-                    double height = aXlL.IXlx(bounds.Height, 10000.0);
+                    double width = ConstraintCollectingStageBase.IXlx(bounds.Width, 10000.0);
+                    double height = ConstraintCollectingStageBase.IXlx(bounds.Height, 10000.0);
                     if (!MNwa()) {
                         SyWZ = new SizeD(width, height);
                         vyWs.RydP = width;
@@ -1577,8 +1577,8 @@ namespace W3
                         double centerY = bounds.Y + height / 2;
                         movement.Vyd7 = centerX - vyWs.AydM;
                         movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = aXlL.IXlx(centerX, 10000.0);
-                        vyWs.bydx = aXlL.IXlx(centerY, 10000.0);
+                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 }
             }
@@ -1610,7 +1610,7 @@ namespace W3
                 double dy1 = second.Y - first.Y;
                 double dx2 = third.X - second.X;
                 double dy2 = third.Y - second.Y;
-                double norm = aXlL.IXlx(Math.Sqrt((dx1 * dx1 + dy1 * dy1) * (dx2 * dx2 + dy2 * dy2)), 1000.0);
+                double norm = ConstraintCollectingStageBase.IXlx(Math.Sqrt((dx1 * dx1 + dy1 * dy1) * (dx2 * dx2 + dy2 * dy2)), 1000.0);
                 double direction = (dx1 * dx2 + dy1 * dy2) / norm;
                 // A norm of zero means the node stood still, so no adjustment is made. The
                 // direction is still stored.
@@ -1629,7 +1629,7 @@ namespace W3
                 lastDirection = direction;
             }
         }
-        private class GroupBoxConstraint : CXlN {
+        private class GroupBoxConstraint : IArrangementConstraint {
             private readonly DguK box;
             private readonly RgLJ algorithm;
             internal GroupBoxConstraint(RgLJ owner, DguK groupBox) {
@@ -1661,7 +1661,7 @@ namespace W3
                 return 10;
             }
         }
-        private class BoxConstraint : CXlN {
+        private class BoxConstraint : IArrangementConstraint {
             private readonly DguK box;
             private readonly RgLJ algorithm;
             internal BoxConstraint(RgLJ owner, DguK groupBox) {
@@ -1690,7 +1690,7 @@ namespace W3
                 return 1;
             }
         }
-        private class SequenceConstraint : CXlN {
+        private class SequenceConstraint : IArrangementConstraint {
             private readonly YList<Node> nodes;
             private readonly double[] distances;
             private readonly ConstraintOrientation orientation;
@@ -1778,7 +1778,7 @@ namespace W3
                 return 3;
             }
         }
-        private class SizeAdjuster : VXuM.MyzQ {
+        private class SizeAdjuster : VXuM.ISizeAdjuster {
             private readonly RgLJ algorithm;
             public SizeD PNTN(TXuR shape, double width, double height, RectD? contentBounds) {
                 return algorithm.Kgm3(shape, width, height, contentBounds);
@@ -1787,7 +1787,7 @@ namespace W3
                 algorithm = owner;
             }
         }
-        private class AlignmentConstraint : CXlN {
+        private class AlignmentConstraint : IArrangementConstraint {
             private readonly YList<Node> nodes;
             private readonly ConstraintOrientation orientation;
             private readonly RgLJ algorithm;
@@ -1840,7 +1840,7 @@ namespace W3
                 return true;
             }
         }
-        private class GridCellFilter : VXuM.yyBq {
+        private class GridCellFilter : VXuM.IGridCellFilter {
             private readonly IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
             internal GridCellFilter(LayoutGraph graph) {
                 cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
@@ -1928,14 +1928,14 @@ namespace W3
             }
         }
 
-        internal interface uyW4 {
+        internal interface IOrbitContext {
             Ag5D.nydW QNJz();
             LayoutGraphGrouping rNTd();
             Ag5D.LydL[] mNTW();
             void oNT5(bool updateAll);
             Ag5D.LydL[] pNT2();
             agRw[] INTg();
-            HRQ zNT7();
+            RandomSource zNT7();
             bool JNTy(Node node);
             double aNTX();
         }

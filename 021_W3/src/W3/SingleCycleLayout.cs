@@ -43,7 +43,7 @@ namespace W3
 
 		internal bool useClustering;
 
-		internal DXG1 nodeSequencer;
+		internal INodeSequencer nodeSequencer;
 
 		internal IEnumerable<Node> predefinedNodeOrder;
 
@@ -202,7 +202,7 @@ namespace W3
 		}
 
 		[NotNull]
-		private DXG1 CreateNodeSequencer()
+		private INodeSequencer CreateNodeSequencer()
 		{
 			if (HasNodeComparison())
 			{
@@ -321,7 +321,7 @@ namespace W3
 				RectD rectD = MDz.Qjy(graph.Nodes);
 				sketchSequencer.SetCenter(new PointD(SSU.lSp(rectD), SSU.tSF(rectD)));
 			}
-			YList<Node> yList = new YList<Node>(nodeSequencer.SNwV(graph));
+			YList<Node> yList = new YList<Node>(nodeSequencer.GetNodeSequence(graph));
 			SetNodeOrder(yList);
 			if (IsAutomaticRadius())
 			{
@@ -342,7 +342,7 @@ namespace W3
 			}
 		}
 
-		internal void ApplyPartitionLayout(DXG1 a, double b)
+		internal void ApplyPartitionLayout(INodeSequencer a, double b)
 		{
 			QX83 partitionLayout;
 			// Cluster ids from the clustering sequencer are passed on; any other sequencer puts
@@ -350,11 +350,11 @@ namespace W3
 			if (a is ClusterNodeSequencer)
 			{
 				ClusterNodeSequencer clusterSequencer = (ClusterNodeSequencer)a;
-				partitionLayout = new QX83(b, clusterSequencer.SNwV(GetGraph()), clusterSequencer.clusterIds);
+				partitionLayout = new QX83(b, clusterSequencer.GetNodeSequence(GetGraph()), clusterSequencer.clusterIds);
 			}
 			else
 			{
-				partitionLayout = new QX83(b, a.SNwV(GetGraph()), Mappers.FromConstant<Node, int>(0));
+				partitionLayout = new QX83(b, a.GetNodeSequence(GetGraph()), Mappers.FromConstant<Node, int>(0));
 			}
 			partitionLayout.ApplyLayout(GetGraph());
 		}
@@ -490,7 +490,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class SketchNodeSequencer : DXG1
+		internal sealed class SketchNodeSequencer : INodeSequencer
 		{
 			private PointD center;
 
@@ -506,7 +506,7 @@ namespace W3
 				center = a;
 			}
 
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				YList<Node> yList = a.Nodes.ToYList();
 				IMapper<Node, double> angles = a.CreateNodeDataMap<double>();
@@ -534,7 +534,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class ComparisonNodeSequencer : DXG1
+		internal sealed class ComparisonNodeSequencer : INodeSequencer
 		{
 			private readonly Comparison<Node> comparison;
 
@@ -543,7 +543,7 @@ namespace W3
 				comparison = a;
 			}
 
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				YList<Node> yList = a.Nodes.ToYList();
 				yList.Sort(comparison);
@@ -551,7 +551,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class ClusterNodeSequencer : DXG1
+		internal sealed class ClusterNodeSequencer : INodeSequencer
 		{
 			private readonly KMeansDistanceMetric distanceMetric;
 
@@ -573,7 +573,7 @@ namespace W3
 				graph = a;
 			}
 
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				// The order is computed once and cached, so later calls return the same order and
 				// cluster ids even for a different graph argument.
@@ -669,7 +669,7 @@ namespace W3
 			}
 		}
 
-		private sealed class FixedNodeSequencer : DXG1
+		private sealed class FixedNodeSequencer : INodeSequencer
 		{
 			private readonly IEnumerable<Node> nodes;
 
@@ -682,7 +682,7 @@ namespace W3
 			/// Returned as given, so it should hold exactly the graph's nodes; it is not checked
 			/// against the graph.
 			/// </summary>
-			public IEnumerable<Node> SNwV(LayoutGraph a)
+			public IEnumerable<Node> GetNodeSequence(LayoutGraph a)
 			{
 				return nodes;
 			}

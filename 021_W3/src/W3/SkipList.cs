@@ -16,12 +16,12 @@ namespace W3
 	  private int levelCount;
 	  private readonly IComparer<T> comparer;
 	  private int size;
-	  private readonly HRQ random;
+	  private readonly RandomSource random;
 
 		public SkipList(IComparer<T> comparer)
 		{
 			// Fixed seed, so the level towers and the structure are the same on every run.
-			random = new HRQ(42L);
+			random = new RandomSource(42L);
 			head = topHead = new Cell();
 			tail = topTail = new Cell();
 			head.next = tail;
@@ -401,7 +401,7 @@ namespace W3
 			return PreviousOf(tail);
 		}
 
-		internal aNN<T> Items()
+		internal IForwardIterator<T> Items()
 		{
 			return new CellEnumerator(this, head);
 		}
@@ -500,7 +500,7 @@ namespace W3
 			builder.Append("SkipList{ size: ");
 			builder.Append(Size());
 			builder.Append("; ");
-	  aNN<T> items = Items();
+	  IForwardIterator<T> items = Items();
 	  while (items.HasNext)
 	  {
 		T item = items.Next();
@@ -553,7 +553,7 @@ namespace W3
 		/// Yields the items after the start cell in order; Next must not be called when HasNext is
 		/// false.
 		/// </summary>
-		private sealed class CellEnumerator : aNN<T>
+		private sealed class CellEnumerator : IForwardIterator<T>
 		{
 			private Cell current;
 

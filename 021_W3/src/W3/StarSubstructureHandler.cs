@@ -43,7 +43,7 @@ namespace W3
           // directed edge pointing forward; each one is recorded so it can be flipped back.
           if (directedness != null && directedness < 0)
           {
-            rXAg.sXAP(graph, edge);
+            GraphPathHelpers.ReverseEdge(graph, edge);
             reversedEdges.Add(edge);
           }
         }
@@ -61,7 +61,7 @@ namespace W3
       {
         foreach (Edge edge in reversedEdges)
         {
-          rXAg.sXAP(graph, edge);
+          GraphPathHelpers.ReverseEdge(graph, edge);
         }
         reversedEdges.Clear();
         graph.Context.AddItemData<double?>(LayoutKeys.EdgeDirectednessDataKey, closure.Directedness);
@@ -295,7 +295,7 @@ namespace W3
         PointD center = _root.Layout.Center;
         foreach (Node node in _graph.Nodes)
         {
-          PointD[] corners = GetCorners(Kwt.ywh(_graph, node));
+          PointD[] corners = GetCorners(NodeMarginSupport.GetBoundsWithMargins(_graph, node));
           radius = System.Math.Max(radius, MaxDistance(center, corners));
           if (_starLayout.ConsiderNodeLabels())
           {

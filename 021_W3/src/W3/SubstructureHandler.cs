@@ -56,7 +56,7 @@ namespace W3
             }
             if (layout.ParallelSubstructureStyle != default)
             {
-                result.Add(new hgQP(layout, this.nodeToSubstructure));
+                result.Add(new ParallelSubstructureFinder(layout, this.nodeToSubstructure));
             }
             return result;
         }
@@ -106,7 +106,7 @@ namespace W3
             }
             // Copies the grouping only when the graph has one, and Restore later restores that
             // copy.
-            if (rXAg.DXAO(graph))
+            if (GraphPathHelpers.HasLayoutGrid(graph))
             {
                 grouping = LayoutGraphGrouping.CopyGrouping(graph);
             }

@@ -26,7 +26,7 @@ internal sealed class U73X
   private FYu<Edge> busEdges_;
   private GroupingSupport stateStorage_;
   private List<BusBundle> busBundles_;
-  private i34<Node, BusBundle> busNodeToBundle_;
+  private DefaultingHashMap<Node, BusBundle> busNodeToBundle_;
   private YList<Edge> storedEdges_;
   private IMapper<Edge, Node> storedSources_;
   private IMapper<Edge, Node> storedTargets_;
@@ -117,7 +117,7 @@ internal sealed class U73X
     }
 
     grouping_ = LayoutGraphGrouping.CopyGrouping(layoutGraph_);
-    busNodeToBundle_ = new i34<Node, BusBundle>();
+    busNodeToBundle_ = new DefaultingHashMap<Node, BusBundle>();
     nodeToElement_ = zaldaNia.Utils.Mappers.CreateMapper<Node, BusElement>();
 
     var edgeGroupsDp = layoutGraph_.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
@@ -349,8 +349,8 @@ internal sealed class U73X
 
   private bool hasSubsequentHint(BusBundle bundle)
   {
-    var nodeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-    var edgeHintDp = layoutGraph_.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+    var nodeHintDp = layoutGraph_.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+    var edgeHintDp = layoutGraph_.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
     if (nodeHintDp != null || edgeHintDp != null)
     {
       foreach (BusElement busElement in bundle.Elements)
@@ -683,7 +683,7 @@ internal sealed class U73X
       int lastBeforeIndex = -1;
       int firstAfterIndex = -1;
       int index = 0;
-      aNN<ListCell<Node>> cells = nodeList.hRY();
+      IForwardIterator<ListCell<Node>> cells = nodeList.hRY();
       while (cells.HasNext)
       {
         ListCell<Node> cell = cells.Next();
@@ -1669,7 +1669,7 @@ internal sealed class U73X
 
   private bool isLayerExcludedByConstraints(BusBundle bundle, int layer)
   {
-    S715 descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
+    GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
     // Missing range data means no restriction.
     if (descriptor == null || descriptor.P71q == null || descriptor.u71k == null
         || isLayerInDescriptorRange(layer, descriptor))
@@ -1680,7 +1680,7 @@ internal sealed class U73X
     return true;
   }
 
-  private static bool isLayerInDescriptorRange(int layer, S715 descriptor)
+  private static bool isLayerInDescriptorRange(int layer, GroupTreeNode descriptor)
   {
     // The range is inclusive at both ends.
     return layer >= descriptor.P71q.Index && !(layer > descriptor.u71k.Index);
@@ -2086,36 +2086,36 @@ internal sealed class U73X
           var helper = bundle.BusPathNodes[i];
           if (bundle.IsDirected)
           {
-            YList<PointD> points = rXAg.rXA5(helper.YX3r);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.YX3r);
             // The last point of the incoming bus segment is the helper itself, so it is dropped
             // before the segment is prepended.
             points.PopLast();
             foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.OutEdges))
             {
-              YList<PointD> newPoints = rXAg.rXA5(edge);
+              YList<PointD> newPoints = GraphPathHelpers.GetPathList(edge);
               for (var cell = points.LastCell; cell != null; cell = cell.Previous)
               {
                 newPoints.AddFirst(cell.Info);
               }
 
               layoutGraph_.ChangeEdge(edge, representative, edge.Target);
-              rXAg.TXAy(edge, newPoints);
+              GraphPathHelpers.SetPath(edge, newPoints);
 
               copyPortGroup(edge, busPortGroupDp);
             }
           }
           else
           {
-            YList<PointD> points = rXAg.rXA5(helper.aX3P);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.aX3P);
             points.Pop();
             foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.InEdges))
             {
-              YList<PointD> oldPoints = rXAg.rXA5(edge);
+              YList<PointD> oldPoints = GraphPathHelpers.GetPathList(edge);
               oldPoints.PopLast();
               oldPoints.AddAll(points);
 
               layoutGraph_.ChangeEdge(edge, edge.Source, representative);
-              rXAg.TXAy(edge, oldPoints);
+              GraphPathHelpers.SetPath(edge, oldPoints);
 
               copyPortGroup(edge, busPortGroupDp);
             }

@@ -46,7 +46,7 @@ namespace W3
 
         private J5xs[][] edgeSegments;
 
-        private IMapper<Edge, nW59> edgeInfos;
+        private IMapper<Edge, IncrementalEdgeInfo> edgeInfos;
 
         private EdgePathImprover portHelper;
 
@@ -67,7 +67,7 @@ namespace W3
 
         // Methods
 
-        internal nW59 jWyw(Edge edge)
+        internal IncrementalEdgeInfo jWyw(Edge edge)
         {
             if (edgeInfos != null)
             {
@@ -91,7 +91,7 @@ namespace W3
             // 1.
             edgeSegments = new J5xs[graph.Edges.Count][];
             portHelper = new EdgePathImprover(graph, this);
-            edgeInfos = graph.CreateEdgeDataMap<nW59>();
+            edgeInfos = graph.CreateEdgeDataMap<IncrementalEdgeInfo>();
             IMapper<Edge, object[]> resultData = graph.Context.GetItemData<object[]>(yWNH);
             if (resultData != null)
             {
@@ -107,9 +107,9 @@ namespace W3
                 int edgeIndex = edge.Index;
                 if (jWyw(edge) == null)
                 {
-                    edgeInfos[edge] = new nW59(router.GetEdgeDescriptor(edge), router.GetScope(edge), affectedEdges[edge]);
+                    edgeInfos[edge] = new IncrementalEdgeInfo(router.GetEdgeDescriptor(edge), router.GetScope(edge), affectedEdges[edge]);
                 }
-                nW59 info = jWyw(edge);
+                IncrementalEdgeInfo info = jWyw(edge);
                 CreateSegments(edge);
                 if (!skipEdgeLabels)
                 {
@@ -177,7 +177,7 @@ namespace W3
             // The sweep runs only when there is at least one obstacle and one segment to test.
             if (hasObstacles & hasSegments)
             {
-                UXaO.eXao<IPlaneObject>(planeObjects, handler);
+                OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, handler);
             }
             if (!vu.yR<EdgeLabelObstacle>(handler.GetLabels()))
             {
@@ -187,7 +187,7 @@ namespace W3
                     if (intersections != null)
                     {
                         Edge labelEdge = labelObstacle.GetEdge();
-                        nW59 labelEdgeInfo = jWyw(labelEdge);
+                        IncrementalEdgeInfo labelEdgeInfo = jWyw(labelEdge);
                         int segmentIndex = labelEdgeInfo.KW5f(labelObstacle.GetIndex());
                         // Labels whose nearest segment is already invalid are skipped; that
                         // segment will be rerouted anyway.
@@ -238,7 +238,7 @@ namespace W3
             {
                 if (affectedEdges[edge])
                 {
-                    nW59 info = jWyw(edge);
+                    IncrementalEdgeInfo info = jWyw(edge);
                     // Only affected edges appear in the result, and only those marked whole or
                     // with invalid segments.
                     if (info.sW5C() || info.LWyd() != null)
@@ -326,7 +326,7 @@ namespace W3
                 YList<Edge> checkedEdges = new YList<Edge>();
                 foreach (Edge edge in edges)
                 {
-                    nW59 info = jWyw(edge);
+                    IncrementalEdgeInfo info = jWyw(edge);
                     if (info.sW5C() || info.LWyd() != null)
                     {
                         info.pW54(true);
@@ -335,7 +335,7 @@ namespace W3
                     {
                         fixedEdges.Add(edge);
                     }
-                    else if (busPoints == null || SharesParallelSegment(rXAg.JXAN(edge), busPoints))
+                    else if (busPoints == null || SharesParallelSegment(GraphPathHelpers.GetPathPoints(edge), busPoints))
                     {
                         checkedEdges.Add(edge);
                     }
@@ -363,16 +363,16 @@ namespace W3
         private static bool SharesParallelSegment(PointD[] path, PointD[] busPoints)
         {
             YList<IPlaneObject> segments = new YList<IPlaneObject>();
-            foreach (LineSegment segment in rXAg.eXAM(path))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(path))
             {
                 segments.Add(new PathSegment(segment, "p1"));
             }
-            foreach (LineSegment segment in rXAg.eXAM(busPoints))
+            foreach (LineSegment segment in GraphPathHelpers.GetSegments(busPoints))
             {
                 segments.Add(new PathSegment(segment, "p2"));
             }
             ParallelSegmentFinder finder = new ParallelSegmentFinder();
-            UXaO.eXao<IPlaneObject>(segments, finder);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(segments, finder);
             return finder.Found();
         }
 
@@ -385,7 +385,7 @@ namespace W3
         {
             if (edgeInfos != null)
             {
-                graph.DisposeDataMap<nW59>(edgeInfos);
+                graph.DisposeDataMap<IncrementalEdgeInfo>(edgeInfos);
                 edgeInfos = null;
             }
             edgeSegments = null;
@@ -399,7 +399,7 @@ namespace W3
             {
                 if (SWyJ(edge) == RoutingStyle.Curved)
                 {
-                    nW59 info = jWyw(edge);
+                    IncrementalEdgeInfo info = jWyw(edge);
                     if (info.sW5C() || info.LWyd() != null)
                     {
                         info.pW54(true);
@@ -424,7 +424,7 @@ namespace W3
                     IList<GroupedEdge> remaining = new List<GroupedEdge>();
                     foreach (GroupedEdge groupedEdge in groups[i])
                     {
-                        nW59 info = jWyw(groupedEdge.Edge);
+                        IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                         if (info.sW5C() || info.LWyd() != null)
                         {
                             info.pW54(true);
@@ -449,8 +449,8 @@ namespace W3
             IMapper<Node, GroupedEdge> nodeToEdge = structure.CreateNodeDataMap<GroupedEdge>();
             foreach (GroupedEdge groupedEdge in groupedEdges)
             {
-                LineSegment endSegment = groupedEdge.AtSource ? rXAg.RXAR(groupedEdge.Edge) : rXAg.iXAe(groupedEdge.Edge);
-                nW59 info = jWyw(groupedEdge.Edge);
+                LineSegment endSegment = groupedEdge.AtSource ? GraphPathHelpers.GetFirstSegment(groupedEdge.Edge) : GraphPathHelpers.GetLastSegment(groupedEdge.Edge);
+                IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                 // A checked grouped edge whose end segment is neither horizontal nor vertical is
                 // invalidated outright and left out of the connectivity test.
                 if (info.PW56() && !fWNx(endSegment) && !nWNM(endSegment))
@@ -464,7 +464,7 @@ namespace W3
                     segments.Add(new J5xs(groupedEdge.Edge, endSegment, node));
                 }
             }
-            UXaO.eXao<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
             YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
             {
@@ -487,7 +487,7 @@ namespace W3
                     foreach (Node node in components[i])
                     {
                         GroupedEdge groupedEdge = nodeToEdge[node];
-                        nW59 info = jWyw(groupedEdge.Edge);
+                        IncrementalEdgeInfo info = jWyw(groupedEdge.Edge);
                         if (info.PW56())
                         {
                             info.pW54(true);
@@ -577,7 +577,7 @@ namespace W3
             // Outside segment scope the first misaligned segment is enough, so the loop stops
             // there.
             bool segmentScope = jWyw(edge).SW5s();
-            PointD[] path = rXAg.JXAN(edge);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
             J5xs[] segments = qWNy(edge);
             for (int i = 0; i < segments.Length; i++)
             {
@@ -613,7 +613,7 @@ namespace W3
 
         private void FinishLabels(Edge edge)
         {
-            nW59 info = jWyw(edge);
+            IncrementalEdgeInfo info = jWyw(edge);
             J5xs[] segments = qWNy(edge);
             List<IPlaneObject> labels = info.yW5c();
             if (labels != null && !vu.yR<IPlaneObject>(labels))
@@ -636,14 +636,14 @@ namespace W3
         private void CreateSegments(Edge edge)
         {
             int edgeIndex = edge.Index;
-            PointD[] path = rXAg.JXAN(edge);
-            nW59 info = jWyw(edge);
+            PointD[] path = GraphPathHelpers.GetPathPoints(edge);
+            IncrementalEdgeInfo info = jWyw(edge);
             bool check = info.PW56();
-            edgeSegments[edgeIndex] = new J5xs[rXAg.GXAl(path)];
+            edgeSegments[edgeIndex] = new J5xs[GraphPathHelpers.GetCount(path)];
             double distance = info.qWyY.MinimumEdgeDistance;
-            for (int i = 0; i < rXAg.GXAl(path); i++)
+            for (int i = 0; i < GraphPathHelpers.GetCount(path); i++)
             {
-                LineSegment line = rXAg.lXA1(path, i);
+                LineSegment line = GraphPathHelpers.GetSegmentAt(path, i);
                 edgeSegments[edgeIndex][i] = new J5xs(edge, line, check, i, distance);
             }
         }
@@ -656,7 +656,7 @@ namespace W3
             }
             foreach (Edge edge in graph.Edges)
             {
-                nW59 info = jWyw(edge);
+                IncrementalEdgeInfo info = jWyw(edge);
                 if (info.sW5C() || info.LWyd() != null)
                 {
                     object[] data = GetResultData(edge);
@@ -913,7 +913,7 @@ namespace W3
             {
                 return false;
             }
-            double angle = FXwh.yXJd(line1.GetPointVector(), line2.GetPointVector());
+            double angle = MutableVector2D.AngleBetween(line1.GetPointVector(), line2.GetPointVector());
             // This test accepts only near-parallel pairs: angles within ±0.01 rad of 0, π or 2π.
             // Segments at any other angle never count as too close, however near they lie.
             if ((angle < 0.01 && angle > -0.01) || (angle < 6.293185307179586 && angle > 6.2731853071795864) || (angle < 3.151592653589793 && angle > 3.1315926535897933))
@@ -948,7 +948,7 @@ namespace W3
                 J5xs[] segments = edgeSegments[edgeIndex];
                 // Reads segments[0], so every edge must have at least one segment.
                 Edge edge = segments[0].P5x4();
-                nW59 info = jWyw(edge);
+                IncrementalEdgeInfo info = jWyw(edge);
                 if (info.SW5s() && !info.sW5C())
                 {
                     int first = int.MaxValue;
@@ -1031,13 +1031,13 @@ namespace W3
                             indices.Add(invalid[i].y58d());
                         }
                         info.wWyW(indices);
-                        info.eW5q(rXAg.JXAN(edge));
+                        info.eW5q(GraphPathHelpers.GetPathPoints(edge));
                     }
                 }
             }
         }
 
-        private static void RegisterKeptSegment(J5xs segment, nW59 info)
+        private static void RegisterKeptSegment(J5xs segment, IncrementalEdgeInfo info)
         {
             // Only segments longer than 30 are registered as kept with their direction.
             if (segment.U58X.Length() > 30.0)
@@ -1131,7 +1131,7 @@ namespace W3
                     return false;
                 }
             }
-            FXwh previousDirection = new FXwh(segments[0].k58W().SecondEndPoint, segments[0].k58W().FirstEndPoint);
+            MutableVector2D previousDirection = new MutableVector2D(segments[0].k58W().SecondEndPoint, segments[0].k58W().FirstEndPoint);
             for (int i = 1; i < segments.Length; i++)
             {
                 J5xs segment = segments[i];
@@ -1157,8 +1157,8 @@ namespace W3
                             return false;
                         }
                     }
-                    FXwh direction = new FXwh(line.SecondEndPoint, line.FirstEndPoint);
-                    double angle = FXwh.yXJd(direction, new FXwh(-previousDirection.oXJ2(), -previousDirection.TXJX()));
+                    MutableVector2D direction = new MutableVector2D(line.SecondEndPoint, line.FirstEndPoint);
+                    double angle = MutableVector2D.AngleBetween(direction, new MutableVector2D(-previousDirection.GetX(), -previousDirection.GetY()));
                     // Folds the turn angle into [0, π] so that left and right turns compare alike.
                     // For example, 4.712 becomes 2π − 4.712 ≈ 1.571, a right-angle turn.
                     angle = angle > 3.141592653589793 ? 6.283185307179586 - angle : angle;
@@ -1242,7 +1242,7 @@ namespace W3
 
         private void UpdateLabels(Edge edge, int firstSegment, int lastSegment)
         {
-            nW59 info = jWyw(edge);
+            IncrementalEdgeInfo info = jWyw(edge);
             List<IPlaneObject> labels = info.yW5c();
             if (labels != null)
             {
@@ -1332,7 +1332,7 @@ namespace W3
                 PointD[] path = null;
                 if (IsOrthogonalPath(edge))
                 {
-                    path = rXAg.JXAN(edge);
+                    path = GraphPathHelpers.GetPathPoints(edge);
                 }
                 else if (CheckOctilinearSegments(edge, true))
                 {
@@ -1372,7 +1372,7 @@ namespace W3
                     segments.Add(pathSegments[i]);
                 }
             }
-            UXaO.eXao<IPlaneObject>(segments, new BusSegmentConnector(structure));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(segments, new BusSegmentConnector(structure));
             return invalid;
         }
 
@@ -1537,7 +1537,7 @@ namespace W3
 
         internal void IWND(J5xs segment)
         {
-            nW59 info = jWyw(segment.P5x4());
+            IncrementalEdgeInfo info = jWyw(segment.P5x4());
             // Outside segment scope any invalid segment marks the whole edge.
             if (!info.SW5s())
             {
@@ -1596,11 +1596,11 @@ namespace W3
 
         // Nested Types
 
-        private sealed class ParallelSegmentFinder : UXaO.iNAo
+        private sealed class ParallelSegmentFinder : OverlapSweep.IOverlapHandler
         {
             private bool found;
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 PathSegment segment1 = (PathSegment)first;
                 PathSegment segment2 = (PathSegment)second;
@@ -1641,7 +1641,7 @@ namespace W3
             }
         }
 
-        private sealed class ParallelSegmentConnector : UXaO.iNAo
+        private sealed class ParallelSegmentConnector : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutGraph graph;
 
@@ -1650,7 +1650,7 @@ namespace W3
                 this.graph = graph;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 J5xs segment1 = (J5xs)first;
                 J5xs segment2 = (J5xs)second;
@@ -1675,7 +1675,7 @@ namespace W3
             }
         }
 
-        private sealed class BusSegmentConnector : UXaO.iNAo
+        private sealed class BusSegmentConnector : OverlapSweep.IOverlapHandler
         {
             private readonly LayoutGraph graph;
 
@@ -1684,7 +1684,7 @@ namespace W3
                 this.graph = graph;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 J5xs segment1 = (J5xs)first;
                 J5xs segment2 = (J5xs)second;
@@ -1925,7 +1925,7 @@ namespace W3
             }
         }
 
-        private sealed class IntersectionHandler : UXaO.iNAo
+        private sealed class IntersectionHandler : OverlapSweep.IOverlapHandler
         {
             private readonly List<EdgeLabelObstacle> labels;
 
@@ -1936,7 +1936,7 @@ namespace W3
                 return labels;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 J5xs segment = null;
                 J5xs otherSegment = null;
@@ -1968,7 +1968,7 @@ namespace W3
                     }
                     if (segment.P5x4() == otherSegment.P5x4())
                     {
-                        nW59 info = owner.jWyw(segment.P5x4());
+                        IncrementalEdgeInfo info = owner.jWyw(segment.P5x4());
                         // A self crossing marks the whole edge.
                         if (info.qWyY.EdgeRouterCosts.SelfCrossingCost > 0.0 && SelfCrosses(segment, otherSegment))
                         {
@@ -1996,7 +1996,7 @@ namespace W3
                     {
                         return;
                     }
-                    nW59 info = owner.jWyw(segment.P5x4());
+                    IncrementalEdgeInfo info = owner.jWyw(segment.P5x4());
                     EdgeRouterCosts costs = info.qWyY.EdgeRouterCosts;
                     if (obstacle is NodeObstacle)
                     {

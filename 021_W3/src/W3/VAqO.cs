@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal class AngleOrthogonalizer : M2Fz, k2hL
+	internal class AngleOrthogonalizer : IOrthogonalizer, k2hL
 	{
 		private static readonly bool defaultFlag;
 
@@ -161,14 +161,14 @@ namespace W3
 
 		private void ChooseBestRotation(IMapper<Edge, string> a, IMapper<Edge, double> b)
 		{
-			y2qw bestDirection = null;
+			OrthogonalDirection bestDirection = null;
 			double num = double.MaxValue;
 			Edge first = graph.Edges.First;
 			// Tries all four quarter-turn orientations of the first edge and keeps the one whose
 			// edge directions deviate least from the measured geometry.
 			for (int i = 0; i < 4; i++)
 			{
-				y2qw direction = y2qw.q2qv(i);
+				OrthogonalDirection direction = OrthogonalDirection.FromIndex(i);
 				representation.AssignShapes(a, first, direction);
 				double num2 = 0.0;
 				foreach (Edge edge in graph.Edges)
@@ -221,13 +221,13 @@ namespace W3
 			// Indexed by edge index so angles can be looked up by position; ignored edges keep 0
 			// here.
 			double[] array = new double[a.Edges.Count];
-			FXwh defaultOffset = new FXwh(0.0, 1.0);
+			MutableVector2D defaultOffset = new MutableVector2D(0.0, 1.0);
 			foreach (Edge edge in a.Edges)
 			{
 				if (!c[edge])
 				{
-					FXwh edgeVector = new FXwh(edge.TargetPortLocation, edge.SourcePortLocation);
-					double num = FXwh.yXJd(defaultOffset, edgeVector);
+					MutableVector2D edgeVector = new MutableVector2D(edge.TargetPortLocation, edge.SourcePortLocation);
+					double num = MutableVector2D.AngleBetween(defaultOffset, edgeVector);
 					array[edge.Index] = num;
 					b[edge] = num;
 				}
@@ -465,7 +465,7 @@ namespace W3
 
 		private readonly int index;
 
-		private readonly y2qw direction;
+		private readonly OrthogonalDirection direction;
 
 		private readonly r2be first;
 
@@ -475,12 +475,12 @@ namespace W3
 
 		private bool fixedCorner;
 
-		public Corner(r2be a, r2be b, int c, y2qw d, int e)
+		public Corner(r2be a, r2be b, int c, OrthogonalDirection d, int e)
 			: this(a, b, c, d, e, a.A2bx())
 		{
 		}
 
-		public Corner(r2be a, r2be b, int c, y2qw d, int e, double g)
+		public Corner(r2be a, r2be b, int c, OrthogonalDirection d, int e, double g)
 		{
 			first = a;
 			second = b;
@@ -532,7 +532,7 @@ namespace W3
 		}
 
 		[SpecialName]
-		public y2qw GetDirection()
+		public OrthogonalDirection GetDirection()
 		{
 			return direction;
 		}
@@ -688,8 +688,8 @@ namespace W3
 			{
 				// Each direction character is replaced by its reversal, which keeps the string
 				// length unchanged.
-				y2qw direction = y2qw.v2qU(array[i]);
-				stringBuilder.Append(direction.p2q0().I2qt());
+				OrthogonalDirection direction = OrthogonalDirection.FromCharacter(array[i]);
+				stringBuilder.Append(direction.Opposite().I2qt());
 			}
 			return stringBuilder.ToString();
 		}
@@ -702,11 +702,11 @@ namespace W3
 				return null;
 			}
 			Edge firstEdge = a.aX3P;
-			y2qw firstDirection = b.GetFirstDirection(firstEdge);
+			OrthogonalDirection firstDirection = b.GetFirstDirection(firstEdge);
 			Edge secondEdge = firstEdge.Next;
-			y2qw secondDirection = b.GetFirstDirection(secondEdge);
+			OrthogonalDirection secondDirection = b.GetFirstDirection(secondEdge);
 			Edge thirdEdge = secondEdge.Next;
-			y2qw thirdDirection = b.GetFirstDirection(thirdEdge);
+			OrthogonalDirection thirdDirection = b.GetFirstDirection(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
 			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))
 			{
@@ -714,11 +714,11 @@ namespace W3
 			}
 			Edge edge;
 			// Picks the edge that is not opposite another of the three.
-			if (firstDirection.N2qb(secondDirection.p2q0()))
+			if (firstDirection.N2qb(secondDirection.Opposite()))
 			{
 				edge = thirdEdge;
 			}
-			else if (firstDirection.N2qb(thirdDirection.p2q0()))
+			else if (firstDirection.N2qb(thirdDirection.Opposite()))
 			{
 				edge = secondEdge;
 			}
@@ -798,7 +798,7 @@ namespace W3
 	}
 	internal sealed class BinaryHeap
 	{
-		private readonly V2UK[] items;
+		private readonly ShortestPathHeapEntry[] items;
 
 		private int count;
 
@@ -808,11 +808,11 @@ namespace W3
 		{
 			// Slot 0 holds a sentinel for SiftUp and slot count+1 holds a copy for SiftDown, so
 			// the array needs two spare slots beyond capacity.
-			items = new V2UK[a + 2];
+			items = new ShortestPathHeapEntry[a + 2];
 			count = 0;
 		}
 
-		public void Insert(int a, V2UK b)
+		public void Insert(int a, ShortestPathHeapEntry b)
 		{
 			count++;
 			b.x2Ub = a;
@@ -829,13 +829,13 @@ namespace W3
 			count = 0;
 		}
 
-		public void SiftUp(int a, V2UK b)
+		public void SiftUp(int a, ShortestPathHeapEntry b)
 		{
 			// The sentinel in slot 0 has the key being sifted, so the loop stops at the root
 			// without an index check.
 			items[0] = b;
 			int num = a / 2;
-			V2UK parent = items[num];
+			ShortestPathHeapEntry parent = items[num];
 			while (parent.x2Ub > b.x2Ub)
 			{
 				items[a] = parent;
@@ -848,7 +848,7 @@ namespace W3
 			b.o2Uc = a;
 		}
 
-		public void SiftDown(int a, V2UK b)
+		public void SiftDown(int a, ShortestPathHeapEntry b)
 		{
 			int num = a << 1;
 			// Copies the last item one slot past the end, so the comparison with a right sibling
@@ -856,7 +856,7 @@ namespace W3
 			items[count + 1] = items[count];
 			while (num <= count)
 			{
-				V2UK child = items[num];
+				ShortestPathHeapEntry child = items[num];
 				if (num < count && items[num + 1].x2Ub < child.x2Ub)
 				{
 					child = items[++num];
@@ -874,9 +874,9 @@ namespace W3
 			b.o2Uc = a;
 		}
 
-		public void Remove(V2UK a)
+		public void Remove(ShortestPathHeapEntry a)
 		{
-			V2UK last = items[count];
+			ShortestPathHeapEntry last = items[count];
 			items[count] = null;
 			count--;
 			if (a != last)
@@ -894,14 +894,14 @@ namespace W3
 			}
 		}
 
-		public void UpdateKey(V2UK a, int b)
+		public void UpdateKey(ShortestPathHeapEntry a, int b)
 		{
 			a.x2Ub = b;
 			// Only sifts up, so callers may only lower a key.
 			SiftUp(a.o2Uc, a);
 		}
 
-		public V2UK Peek()
+		public ShortestPathHeapEntry Peek()
 		{
 			return items[1];
 		}
@@ -933,7 +933,7 @@ namespace W3
 
 		private bool firstOption;
 
-		private y2pb settings;
+		private BusComponentAssigner settings;
 
 		private bool secondOption;
 
@@ -964,13 +964,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public y2pb GetSettings()
+		public BusComponentAssigner GetSettings()
 		{
 			return settings;
 		}
 
 		[SpecialName]
-		public void SetSettings(y2pb a)
+		public void SetSettings(BusComponentAssigner a)
 		{
 			settings = a;
 		}
@@ -1050,7 +1050,7 @@ namespace W3
 
 		public virtual void vNiU()
 		{
-			w2a4 obj = new w2a4(representation, mode, sizeParameter, GetSettings());
+			OrthogonalConstraintNetworkBuilder obj = new OrthogonalConstraintNetworkBuilder(representation, mode, sizeParameter, GetSettings());
 			obj.H29d(GetFirstOption());
 			obj.a298(GetSecondOption());
 			obj.b292();

@@ -159,7 +159,7 @@ namespace W3
         /// </summary>
         private bool ViolatesNodeToEdgeDistance(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval enterInterval)
         {
-            NWhN costs = Context.GetPreRoutingResult();
+            PreRoutingResult costs = Context.GetPreRoutingResult();
             // Cells that the cost context marks as exempt never count as violations, so these
             // checks run before any node lookup.
             if (costs.yWhr(exitCell) && costs.IWh3(exitCell)) {
@@ -295,7 +295,7 @@ namespace W3
         {
             double distance = Configuration.EdgeRouter.MinimumNodeToEdgeDistance;
             RectD bounds = node.Layout.Bounds;
-            InsetsD insets = Kwt.Iwk(Configuration.Graph, node);
+            InsetsD insets = NodeMarginSupport.GetMargins(Configuration.Graph, node);
             // The node bounds are grown by the distance on every side plus the node's insets. For
             // example, with a distance of 5 and zero insets, a 20x10 node at (0,0) becomes (-5,-5,
             // 30x20).

@@ -14,13 +14,13 @@ namespace W3
         private double spacingX;
         private double spacingY;
         private readonly W3e<NodeInfo> nodeInfos;
-        private readonly i34<TXuR, NodeInfo> nodeInfoMap;
+        private readonly DefaultingHashMap<TXuR, NodeInfo> nodeInfoMap;
         private GridConstraint gridConstraint;
         private LEF random;
-        private MyzQ groupSizeAdjuster;
+        private ISizeAdjuster groupSizeAdjuster;
         private HyBt overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
-        private yyBq constraintFilter;
+        private IGridCellFilter constraintFilter;
         private NyBk childArranger;
 
         internal void nXRS(HyBt filter)
@@ -38,7 +38,7 @@ namespace W3
             adjustGroupBounds = value;
         }
 
-        public void vXRT(yyBq filter)
+        public void vXRT(IGridCellFilter filter)
         {
             constraintFilter = filter;
         }
@@ -89,7 +89,7 @@ namespace W3
         {
             root = new RootNode();
             nodeInfos = new W3e<NodeInfo>();
-            nodeInfoMap = new i34<TXuR, NodeInfo>();
+            nodeInfoMap = new DefaultingHashMap<TXuR, NodeInfo>();
             overlapFilter = null;
             abortController = layoutAbortController;
         }
@@ -198,7 +198,7 @@ namespace W3
             }
 
             var collector = new OverlapCollector(overlapFilter);
-            UXaO.eXao(boxes, collector);
+            OverlapSweep.ReportOverlaps(boxes, collector);
 
             return collector.GetPairs();
         }
@@ -301,7 +301,7 @@ namespace W3
                         child.CNwj(new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height));
                     }
 
-                    LXRU().dNr6(children);
+                    LXRU().Run(children);
 
                     for (int i = 0; i < children.S3H(); i++)
                     {
@@ -573,7 +573,7 @@ namespace W3
             }
 
             var collector = new OverlapCollector(overlapFilter);
-            UXaO.eXao(boxes, collector);
+            OverlapSweep.ReportOverlaps(boxes, collector);
 
             return collector.GetPairs();
         }
@@ -814,18 +814,18 @@ namespace W3
                     var contentCenterY = contentBounds.Y + contentBounds.Height / 2.0;
                     var innerCenterX = innerBounds.X + innerBounds.Width / 2.0;
                     var innerCenterY = innerBounds.Y + innerBounds.Height / 2.0;
-                    var offset = new FXwh(innerCenterX - contentCenterX, innerCenterY - contentCenterY);
+                    var offset = new MutableVector2D(innerCenterX - contentCenterX, innerCenterY - contentCenterY);
 
                     // Children are shifted so their content is centered in the group's inner area.
                     // No shift is made when the offset is exactly zero.
-                    if (offset.oXJ2() != 0d || offset.TXJX() != 0d)
+                    if (offset.GetX() != 0d || offset.GetY() != 0d)
                     {
                         for (int i = 0; i < children.S3H(); i++)
                         {
                             var child = children.G39(i);
                             var childInfo = GetInfo(child);
-                            childInfo.centerX += offset.oXJ2();
-                            childInfo.centerY += offset.TXJX();
+                            childInfo.centerX += offset.GetX();
+                            childInfo.centerY += offset.GetY();
                         }
                     }
                 }
@@ -1250,7 +1250,7 @@ namespace W3
             return node == null || GetInfo(node) == null;
         }
 
-        internal void rXRq(MyzQ adjuster)
+        internal void rXRq(ISizeAdjuster adjuster)
         {
             groupSizeAdjuster = adjuster;
         }
@@ -2753,7 +2753,7 @@ namespace W3
             }
         }
 
-        private sealed class OverlapCollector : UXaO.iNAo
+        private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
             private readonly HyBt filter;
             private readonly W3e<TXuR[]> pairs;
@@ -2764,7 +2764,7 @@ namespace W3
                 this.filter = filter;
             }
 
-            public void tNJY(object a, object b)
+            public void OnOverlap(object a, object b)
             {
                 var firstBox = (NodeBox)a;
                 var secondBox = (NodeBox)b;
@@ -3144,17 +3144,17 @@ namespace W3
             bool GNTb(TXuR first, TXuR second);
         }
 
-        internal interface MyzQ
+        internal interface ISizeAdjuster
         {
             SizeD PNTN(TXuR group, double width, double height, RectD? contentBounds);
         }
 
         internal interface NyBk
         {
-            void dNr6(W3e<TXuR> nodes);
+            void Run(W3e<TXuR> nodes);
         }
 
-        internal interface yyBq
+        internal interface IGridCellFilter
         {
             bool ENTL(NP3 type, TXuR first, TXuR second);
             bool ENTL(NP3 type, W3e<TXuR> firstNodes, W3e<TXuR> secondNodes);

@@ -8,7 +8,7 @@ namespace W3
 	using zaldaNia.Utils;
 	using System.Linq;
 
-	internal sealed class E2D6 : B2x6 
+	internal sealed class E2D6 : IEdgeChangeListener 
 	{
 		private readonly IMapper<Edge, bool> primaryFlags;
 		private readonly IMapper<Edge, bool> endMarks;
@@ -277,12 +277,12 @@ internal class V2jg
 
     private int CountSteps(Edge from, Edge to, Edge startEdge)
     {
-      y2qw fromSide = this.context.GetFirstDirection(from);
-      y2qw toSide = this.context.GetFirstDirection(to);
+      OrthogonalDirection fromSide = this.context.GetFirstDirection(from);
+      OrthogonalDirection toSide = this.context.GetFirstDirection(to);
       int steps = -1;
       while (fromSide != toSide)
       {
-        toSide = toSide.s2qV();
+        toSide = toSide.TurnCounterClockwise();
         ++steps;
       }
       // A boundary on the same side as the previous one gives -1. For the group that closes back

@@ -8,25 +8,25 @@ namespace W3;
 /// Wraps another bounds provider and grows the result so that the group node encloses it with
 /// padding and insets.
 /// </summary>
-internal sealed class HWWT : oWWk
+internal sealed class HWWT : ISeriesParallelPlacer
 {
 	private static readonly InsetsD DefaultGroupPadding = new InsetsD(15.0, 15.0, 15.0, 15.0);
 
-	private readonly oWWk innerProvider;
+	private readonly ISeriesParallelPlacer innerProvider;
 
 	private readonly Node groupNode;
 
-	public HWWT(oWWk inner, Node node)
+	public HWWT(ISeriesParallelPlacer inner, Node node)
 	{
 		innerProvider = inner;
 		groupNode = node;
 	}
 
-	public UWXT HNG5(Node node, SeriesParallelLayoutContext direction)
+	public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
-		UWXT bounds = innerProvider.HNG5(node, direction);
+		SeriesParallelShape bounds = innerProvider.HNG5(node, direction);
 		LayoutGraph layoutGraph = direction.GetGraph();
-		InsetsD insets = Kwt.Iwk(layoutGraph, groupNode);
+		InsetsD insets = NodeMarginSupport.GetMargins(layoutGraph, groupNode);
 		InsetsD padding = GetGroupPadding(layoutGraph, groupNode);
 		// Padding widens the inner bounds on all four sides before the group's own constraints are
 		// applied.

@@ -13,7 +13,7 @@ namespace W3
     /// <summary>
     /// A subroutine for substructure replacement that employs trees for substructure layout.
     /// </summary>
-    internal class O2kO : y2cu
+    internal class O2kO : SubstructureProcessor
     {
         /// <summary>
         /// Context key under which each tree run gets its own orientation stage; it is added just
@@ -181,7 +181,7 @@ namespace W3
                 nodeSubstructures = new List<YList<Node>>();
 
                 IList<Substructure> substructures =
-                    FXpU.oXpH(graph, B2cI(), nodeTypeDataMapper, edgeDirectednessMapper);
+                    SubstructureAnalyzer.oXpH(graph, B2cI(), nodeTypeDataMapper, edgeDirectednessMapper);
                 // V2t2 records whether the substructures found amount to the whole graph. D2tW
                 // reads that value back below.
                 V2t2(x2cr(graph, substructures));
@@ -241,7 +241,7 @@ namespace W3
 
             // localEdges is index-aligned with nodeSubstructures. The loop below relies on both
             // lists having the same order and length.
-            var localEdges = y2cu.p2cb(graph, nodeSubstructures);
+            var localEdges = SubstructureProcessor.p2cb(graph, nodeSubstructures);
             var hider = new LayoutGraphHider(graph);
             J2cx(hider);
 
@@ -254,7 +254,7 @@ namespace W3
                 YList<Node> nodeSubstructure = nodeSubstructures[nsCount];
                 YList<Edge> localEdgeSubstructure = localEdges[nsCount];
 
-                rXAg.DXAx(graph, localEdgeSubstructure);
+                GraphPathHelpers.ReverseEdges(graph, localEdgeSubstructure);
 
                 var treeSubstructureInfo = new SubstructureInfo();
                 // Pop takes the root off the node list. From here on, Nodes and Root are kept
@@ -371,9 +371,9 @@ namespace W3
                 closureData.Root = entry.Root;
 
                 // revert local reversions induced by the core layouter
-                rXAg.DXAx(graph, entry.Edges);
+                GraphPathHelpers.ReverseEdges(graph, entry.Edges);
                 // ensure that graph is top-down
-                entry.ReversedEdges = y2cu.Q2cK(graph, closureData.Root);
+                entry.ReversedEdges = SubstructureProcessor.Q2cK(graph, closureData.Root);
 
                 // configure the tree layout
                 TreeLayout tree = CreateTreeLayout(graph, closureData.Root, new HashSet<Edge>(entry.ReversedEdges));
@@ -590,13 +590,13 @@ namespace W3
 
             if (reinstantiateNodeLabels)
             {
-                // When another run follows, the reversed edges are handed back to rXAg so that the
+                // When another run follows, the reversed edges are handed back to GraphPathHelpers so that the
                 // next run starts from the same edge state.
                 if (entry.ReversedEdges != null)
                 {
                     foreach (Edge resetCandidate in entry.ReversedEdges)
                     {
-                        rXAg.sXAP(graph, resetCandidate);
+                        GraphPathHelpers.ReverseEdge(graph, resetCandidate);
                     }
                 }
             }
@@ -666,7 +666,7 @@ namespace W3
 
             // Edges flipped to make the tree top-down. ComputeSegmentLengths swaps their first and
             // last segment constraints.
-            var local = new HashSet<Edge>(y2cu.Q2cK(graph, replacementData.Root));
+            var local = new HashSet<Edge>(SubstructureProcessor.Q2cK(graph, replacementData.Root));
             TreeLayout tree = CreateTreeLayout(graph, replacementData.Root, local);
             LayoutOrientation lo =
                 (LayoutOrientation)(A2cF() == SubstructureOrientation.AutoDetect
@@ -1096,12 +1096,12 @@ namespace W3
                     if (otherEdge.Source == entry.Root)
                     {
                         otherEdge.SourcePortLocation = portLocation;
-                        // The bends are appended after the edge's own bends, through rXAg.
+                        // The bends are appended after the edge's own bends, through GraphPathHelpers.
                         if (local.Length != 0)
                         {
                             foreach (Bend p in local)
                             {
-                                rXAg.sXA3(otherEdge, p.X, p.Y);
+                                GraphPathHelpers.AddFirstBend(otherEdge, p.X, p.Y);
                             }
                         }
                     }
@@ -1318,7 +1318,7 @@ namespace W3
                     string string3 = graphView.GetShape(edge);
                     // The last character of the edge's orientation string gives the side the
                     // subtree currently lies on.
-                    y2qw subtreeOrientation = y2qw.v2qU(string3[string3.Length - 1]);
+                    OrthogonalDirection subtreeOrientation = OrthogonalDirection.FromCharacter(string3[string3.Length - 1]);
 
                     // is the replaced subtree currently not on the demanded orientation?
                     if (A2cF() != SubstructureOrientation.AutoDetect)
@@ -1326,8 +1326,8 @@ namespace W3
 
                         // capture current edge direction
                         Edge e = routingData.GetOuterFace().GetEdges().First;
-                        y2qw desiredOrientation =
-                            y2cu.C2cS((LayoutOrientation)A2cF());
+                        OrthogonalDirection desiredOrientation =
+                            SubstructureProcessor.C2cS((LayoutOrientation)A2cF());
 
                         // Re-routing happens only for a fixed orientation that differs from the
                         // current side.
@@ -1337,19 +1337,19 @@ namespace W3
                             if (graphView.IsOriginal(bypassAnchor))
                             {
                                 string string2 = graphView.GetShape(edge);
-                                y2qw subtreeOrientation2 = y2qw.v2qU(string2[string2.Length - 1]);
+                                OrthogonalDirection subtreeOrientation2 = OrthogonalDirection.FromCharacter(string2[string2.Length - 1]);
                                 // If the desired side is reached by one turn, its symbol is
                                 // appended directly; otherwise an intermediate turn is added
                                 // first.
-                                if ((desiredOrientation.M2qk() == subtreeOrientation2
-                                     || desiredOrientation.s2qV() == subtreeOrientation2))
+                                if ((desiredOrientation.TurnClockwise() == subtreeOrientation2
+                                     || desiredOrientation.TurnCounterClockwise() == subtreeOrientation2))
                                 {
                                     graphView.SetShape(edge, string2 + desiredOrientation);
                                 }
                                 else
                                 {
                                     graphView.SetShape(edge,
-                                                 string2 + subtreeOrientation2.M2qk() + desiredOrientation);
+                                                 string2 + subtreeOrientation2.TurnClockwise() + desiredOrientation);
                                 }
                                 graphView.UpdateReverseShape(edge);
                                 graphView.SetBend(bypassAnchor);
@@ -1371,7 +1371,7 @@ namespace W3
                                 {
                                     RemoveReferenceEdges(graph, edge, graphView);
                                     // Single-element arrays act as out parameters for g2cO.
-                                    var parsedSubtreeOrientation = new y2qw[1];
+                                    var parsedSubtreeOrientation = new OrthogonalDirection[1];
                                     var reverseThroughEndOfReferencedEdges2 = new bool[1];
                                     actual = g2cO(bypassAnchor, graphView, routingData, parsedSubtreeOrientation,
                                                   reverseThroughEndOfReferencedEdges2);
@@ -1379,13 +1379,13 @@ namespace W3
                                     graph.Reinsert(routingData.GetReverse(edge));
                                     if (actual != null)
                                     {
-                                        y2cu.r2cj(bypassAnchor, edge, actual, false);
+                                        SubstructureProcessor.r2cj(bypassAnchor, edge, actual, false);
                                     }
                                     subtreeOrientation = parsedSubtreeOrientation[0];
                                     reverseThroughEndOfReferencedEdges = reverseThroughEndOfReferencedEdges2[0];
                                 }
                                 // mark the route for the reversion loop
-                                if (subtreeOrientation.N2qb(y2qw.y2kd))
+                                if (subtreeOrientation.N2qb(OrthogonalDirection.Left))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1396,7 +1396,7 @@ namespace W3
                                         graphView.SetShape(edge, "<^<");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(y2qw.R2q4))
+                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Right))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1407,7 +1407,7 @@ namespace W3
                                         graphView.SetShape(edge, ">_>");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(y2qw.H2qC))
+                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Up))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1420,7 +1420,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (subtreeOrientation.N2qb(y2qw.K2qz))
+                                    if (subtreeOrientation.N2qb(OrthogonalDirection.Down))
                                     {
                                         if (reverseThroughEndOfReferencedEdges)
                                         {
@@ -1461,7 +1461,7 @@ namespace W3
                     {
                         // if we allow all orientations then it is crucial to use the
                         // layout orientation as used during replacement
-                        ApplyArrangement(entry, y2cu.u2cD(subtreeOrientation));
+                        ApplyArrangement(entry, SubstructureProcessor.u2cD(subtreeOrientation));
                     }
                     // Must follow ApplyArrangement, because the margin is computed from
                     // entry.Orientation.
@@ -1550,7 +1550,7 @@ namespace W3
             {
 
                 IMapper<Edge, bool> routingMarks =
-                    graph.Context.GetItemData<bool>(y2cu.P2tm);
+                    graph.Context.GetItemData<bool>(SubstructureProcessor.P2tm);
                 if (routingMarks != null)
                 {
                     foreach (object object2 in replacementGroup)
@@ -1591,7 +1591,7 @@ namespace W3
             if (D2tW())
             {
                 IMapper<Edge, bool> allRoutingMarks =
-                    graph.Context.GetItemData<bool>(y2cu.P2tm);
+                    graph.Context.GetItemData<bool>(SubstructureProcessor.P2tm);
                 if (allRoutingMarks != null)
                 {
                     foreach (Edge edge in graph.Edges)
@@ -1699,10 +1699,10 @@ namespace W3
         {
             internal SubstructureArrangement(int numNodes, int numEdges)
             {
-                nodeLabelRects = new i34<Node, OrientedRectangle[]>(numNodes);
-                nodeLayouts = new i34<Node, NodeLayout>(numNodes);
-                edgeLabelRects = new i34<Edge, OrientedRectangle[]>(numEdges);
-                edgeLayouts = new i34<Edge, EdgePathSnapshot>(numEdges);
+                nodeLabelRects = new DefaultingHashMap<Node, OrientedRectangle[]>(numNodes);
+                nodeLayouts = new DefaultingHashMap<Node, NodeLayout>(numNodes);
+                edgeLabelRects = new DefaultingHashMap<Edge, OrientedRectangle[]>(numEdges);
+                edgeLayouts = new DefaultingHashMap<Edge, EdgePathSnapshot>(numEdges);
             }
 
             public PointD RootAnchor
@@ -1757,11 +1757,11 @@ namespace W3
                 return edgeLayouts[edge];
             }
 
-            private readonly i34<Node, OrientedRectangle[]> nodeLabelRects;
-            private readonly i34<Edge, OrientedRectangle[]> edgeLabelRects;
-            private readonly i34<Node, NodeLayout> nodeLayouts;
+            private readonly DefaultingHashMap<Node, OrientedRectangle[]> nodeLabelRects;
+            private readonly DefaultingHashMap<Edge, OrientedRectangle[]> edgeLabelRects;
+            private readonly DefaultingHashMap<Node, NodeLayout> nodeLayouts;
 
-            private readonly i34<Edge, EdgePathSnapshot> edgeLayouts;
+            private readonly DefaultingHashMap<Edge, EdgePathSnapshot> edgeLayouts;
 
             private PointD rootAnchor;
         }

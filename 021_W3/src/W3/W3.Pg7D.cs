@@ -19,12 +19,12 @@ namespace W3
       /// Removes the edges the finder selects and adds reverse edges for the ones it lists. The
       /// removed edges stay in the list so callers can reach them afterwards.
       /// </summary>
-      public void iNDl(tggX data)
+      public void iNDl(PlanarEmbeddingData data)
       {
          graph = data.GetGraph();
          // Clearing first keeps the list limited to the edges removed by this call.
          nND1().Clear();
-         Ig2K finder = new Ig2K(data.GetGraph(), data.GetHierarchy());
+         SuperNodeEdgeSeparator finder = new SuperNodeEdgeSeparator(data.GetGraph(), data.GetHierarchy());
          finder.sg29();
          nND1().AddAll(finder.ag2t());
          foreach (zaldaNia.Layout.Graph.Edge removedEdge in nND1())

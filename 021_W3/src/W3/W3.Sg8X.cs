@@ -66,7 +66,7 @@ namespace W3
                 this.CoreLayout.ApplyLayout(graph);
             }
 
-            this.startTime = tYZ.wYB();
+            this.startTime = TimeLimitClock.Start();
             this.stopped = false;
             this.iterationCount = 0;
             // Edges are hidden for the whole stage and are brought back only at the end, so the
@@ -97,7 +97,7 @@ namespace W3
             {
                 DelaunayTriangulator.Triangulate(problem);
                 OverlapCollector collector = new OverlapCollector(problem);
-                UXaO.eXao<NodeInfo>(problem.GetAllNodeBuilders(), collector);
+                OverlapSweep.ReportOverlaps<NodeInfo>(problem.GetAllNodeBuilders(), collector);
                 foundOverlaps = collector.FoundOverlap();
                 if (foundOverlaps)
                 {
@@ -153,7 +153,7 @@ namespace W3
                         double maxFixedY = double.MinValue;
                         for (int index = 0; index < node.GetEntryCount(); index++)
                         {
-                            ogAK constraint = node.GetEntry(index);
+                            AlignmentSpring constraint = node.GetEntry(index);
                             NodeInfo neighbor = constraint.getOpposite(node);
                             double neighborX = neighbor.GetCenterX();
                             double neighborY = neighbor.GetCenterY();
@@ -180,7 +180,7 @@ namespace W3
                         node.SetCenterY(weightedY / weightSum);
                         for (int index = 0; index < node.GetEntryCount(); index++)
                         {
-                            ogAK constraint = node.GetEntry(index);
+                            AlignmentSpring constraint = node.GetEntry(index);
                             double oldValue = constraint.K;
                             double newValue = constraint.calculateEnergy();
                             double delta = newValue - oldValue;
@@ -215,7 +215,7 @@ namespace W3
                 if (this.iterationCount >= checkInterval)
                 {
                     this.iterationCount = 0;
-                    System.TimeSpan elapsed = tYZ.YY6(this.startTime);
+                    System.TimeSpan elapsed = TimeLimitClock.Elapsed(this.startTime);
                     if (abortController.Check() || elapsed > this.GetMaximumDuration())
                     {
                         this.stopped = true;
@@ -231,7 +231,7 @@ namespace W3
         /// Callback for the pair search. It records each overlapping pair unless both nodes are
         /// fixed, since neither node of such a pair can move.
         /// </summary>
-        private sealed class OverlapCollector : UXaO.iNAo
+        private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
             private readonly OverlapRemovalGraph problem;
 
@@ -247,7 +247,7 @@ namespace W3
                 return this.foundOverlap;
             }
 
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 NodeInfo firstNode = (NodeInfo)first;
                 NodeInfo secondNode = (NodeInfo)second;

@@ -51,7 +51,7 @@ namespace W3
             list.RemoveAt(lastIndex);
             return last;
         }
-        public static aNN<T> CreateIterator<T>(this List<T> list)
+        public static IForwardIterator<T> CreateIterator<T>(this List<T> list)
         {
             return new ListIterator<T>(list, 0);
         }
@@ -89,7 +89,7 @@ namespace W3
             }
             return array;
         }
-        sealed class ListIterator<T> : aNN<T>
+        sealed class ListIterator<T> : IForwardIterator<T>
         {
             int index;
             readonly int count;
@@ -149,7 +149,7 @@ namespace W3
     /// removing it allocates nothing. Entries are indexed by node.Index, which must stay below the
     /// graph's node count at construction.
     /// </summary>
-    class BucketNodePriorityQueue : aNm
+    class BucketNodePriorityQueue : INodeIntPriorityQueue
     {
         /// <summary>
         /// When ownsPriorities is true, the map was created here and Dispose returns it to the

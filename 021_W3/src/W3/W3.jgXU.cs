@@ -11,16 +11,16 @@ namespace W3
 	/// </summary>
 	internal sealed class jgXU
 	{
-		private readonly tggX context;
+		private readonly PlanarEmbeddingData context;
 		private readonly LayoutGraph graph;
-		private readonly pgdW tree;
+		private readonly GroupVisitorTree tree;
 		private Edge currentEdge;
 
 		/// <summary>
 		/// Caches the layout graph and hierarchy tree from the context, so later calls see the
 		/// graph as it was at construction.
 		/// </summary>
-		public jgXU(tggX context)
+		public jgXU(PlanarEmbeddingData context)
 		{
 			currentEdge = null;
 			this.context = context;
@@ -66,8 +66,8 @@ namespace W3
 			Edge twin = context.GetReverseEdge(edge);
 			Node source = edge.Source;
 			Node target = edge.Target;
-			Tgda sourceElement = tree.tgdL(source);
-			Tgda targetElement = tree.tgdL(target);
+			VisitorNode sourceElement = tree.tgdL(source);
+			VisitorNode targetElement = tree.tgdL(target);
 
 			// replace diagonal edges by rectangular join or replace both edges
 			if (sourceElement == targetElement.JNDm())
@@ -146,9 +146,9 @@ namespace W3
 
 				Node joinedSource;
 				Node joinedTarget;
-				Tgda sourceElement;
-				Tgda targetElement;
-				fgdu nodeElement;
+				VisitorNode sourceElement;
+				VisitorNode targetElement;
+				GraphVisitorNode nodeElement;
 				// With only two edges left in the sequence, the original edge is reinserted
 				// instead of creating a new one. A twin is made with CreateReverseEdge only when none exists.
 				if (sequence.Count == 2)

@@ -18,7 +18,7 @@ namespace W3
 		/// CreateStructureGraph is called after the edge data map exists and before the source and sink nodes are
 		/// added.
 		/// </summary>
-		public wgXh(tggX context) : base(context)
+		public wgXh(PlanarEmbeddingData context) : base(context)
 		{
 			edgeData = structureGraph.CreateEdgeDataMap<EdgeData>();
 			CreateStructureGraph();
@@ -142,21 +142,21 @@ namespace W3
 				QgX4(created, 1);
 				AddTemporaryEdge(created);
 			}
-			jgdO startElement = hierarchy.tgdL(start);
-			jgdO endElement = hierarchy.tgdL(end);
-			jgdO ancestor = Rgdw.SgdU(startElement, endElement);
+			IVisitorNode startElement = hierarchy.tgdL(start);
+			IVisitorNode endElement = hierarchy.tgdL(end);
+			IVisitorNode ancestor = VisitorTreeUtil.SgdU(startElement, endElement);
 			// Climbing starts at the parent, so the start and end elements are never bypassed
 			// themselves. When a parent is already the common ancestor, nothing is added on that
 			// side.
 			startElement = startElement.JNDm();
 			for (; startElement != ancestor; startElement = startElement.JNDm())
 			{
-				wgXZ(((fgdu) startElement).ggdR(), 3);
+				wgXZ(((GraphVisitorNode) startElement).ggdR(), 3);
 			}
 			endElement = endElement.JNDm();
 			for (; endElement != ancestor; endElement = endElement.JNDm())
 			{
-				wgXZ(((fgdu) endElement).ggdR(), 4);
+				wgXZ(((GraphVisitorNode) endElement).ggdR(), 4);
 			}
 		}
 

@@ -5,9 +5,9 @@ namespace W3;
 /// <summary>
 /// Base provider that returns the bounds from the direction object unchanged, with no padding.
 /// </summary>
-internal sealed class zWWh : oWWk
+internal sealed class zWWh : ISeriesParallelPlacer
 {
-	public UWXT HNG5(Node node, SeriesParallelLayoutContext direction)
+	public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
 		return direction.CreateDefaultSubtreeShape(node);
 	}

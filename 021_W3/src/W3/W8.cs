@@ -6,7 +6,7 @@ namespace W3
     /// Replaces every group node that edges pass through with a ring of dummy nodes before routing,
     /// and undoes this in Merge.
     /// </summary>
-    internal sealed class s2z9 : O2hm
+    internal sealed class GroupNodeRingReplacer : O2hm
     {
         /// <summary>
         /// Context keys under which per-edge padding, per-edge margins and the owning group node of
@@ -15,23 +15,23 @@ namespace W3
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<System.Nullable<zaldaNia.Geometry.InsetsD>> f2zq = bXdP.xXgk;
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<System.Nullable<zaldaNia.Geometry.InsetsD>> U2zk = bXdP.JXgq;
         public static readonly zaldaNia.Layout.Graph.EdgeDataKey<zaldaNia.Layout.Graph.Node> V2zh = bXdP.QXgt;
-        private readonly tggX data;
+        private readonly PlanarEmbeddingData data;
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
-        private readonly pgdW groupTree;
+        private readonly GroupVisitorTree groupTree;
         private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reroutedEdges;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.InsetsD>> groupNodePadding;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, System.Nullable<zaldaNia.Geometry.InsetsD>> nodeMargins;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<zaldaNia.Geometry.InsetsD>> edgePadding;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, System.Nullable<zaldaNia.Geometry.InsetsD>> edgeMargins;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> edgeGroups;
-        private B2x6 paddingListener;
-        private B2x6 marginListener;
-        private y2pb listener;
+        private IEdgeChangeListener paddingListener;
+        private IEdgeChangeListener marginListener;
+        private BusComponentAssigner listener;
 
         private PlanarizationInfo router;
 
         /// <param name="edges">an yList of edges to be rerouted.</param>
-        public s2z9(tggX data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
+        public GroupNodeRingReplacer(PlanarEmbeddingData data, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges)
         {
             this.data = data;
             reroutedEdges = edges;
@@ -56,7 +56,7 @@ namespace W3
             groupTree = data.GetHierarchy();
         }
 
-        public void jNiH(y2pb value)
+        public void jNiH(BusComponentAssigner value)
         {
             listener = value;
         }
@@ -77,7 +77,7 @@ namespace W3
         {
             vg2I.gg26(data, reroutedEdges);
             data.ClassifyAllOutEdges();
-            bgWN.qgWm(new GroupNodeSplitter(this), groupTree);
+            VisitorTreeTraversal.qgWm(new GroupNodeSplitter(this), groupTree);
             data.SortAllOutEdges();
             this.SetRouter(new PlanarizationInfo(data.GetGraph()));
 
@@ -122,7 +122,7 @@ namespace W3
 
             // Routing starts from the first edge of the first child's node under the tree root;
             // this throws if the root has no children or that node has no edges.
-            var firstChild = (fgdu)System.Linq.Enumerable.First<jgdO>(groupTree.ONDL().MNDA());
+            var firstChild = (GraphVisitorNode)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().MNDA());
 
             var firstEdge = data.GetNonChildEdges(firstChild.ggdR()).First;
             this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
@@ -140,7 +140,7 @@ namespace W3
 
         /// <summary>
         /// Undoes fNib: the context keys are removed and the maps and listeners released, then the
-        /// router is disposed. V2zj.k2zw runs last, once the router is disposed.
+        /// router is disposed. EdgePathRestorer.k2zw runs last, once the router is disposed.
         /// </summary>
         public void Merge()
         {
@@ -172,17 +172,17 @@ namespace W3
             graph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeGroups);
             this.dNiK().RestoreOriginalEdges();
             this.dNiK().Dispose();
-            V2zj.k2zw(data, reroutedEdges);
+            EdgePathRestorer.k2zw(data, reroutedEdges);
         }
 
-        private sealed class GroupNodeSplitter : ygdr
+        private sealed class GroupNodeSplitter : ITreeNodeVisitor
         {
-            internal GroupNodeSplitter(s2z9 owner)
+            internal GroupNodeSplitter(GroupNodeRingReplacer owner)
             {
                 this.owner = owner;
             }
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 // The root and leaf visitor nodes are skipped: the root has no group node, and a
                 // leaf is not a group with children.
@@ -194,7 +194,7 @@ namespace W3
                 {
                     return;
                 }
-                var groupNode = ((fgdu) (node)).ggdR();
+                var groupNode = ((GraphVisitorNode) (node)).ggdR();
                 var groupEdges = owner.data.GetChildEdges(groupNode);
                 // A group that no rerouted edge passes through stays in the graph unchanged.
                 if (groupEdges.Count == 0)
@@ -310,14 +310,14 @@ namespace W3
                 owner.graph.Remove(groupNode);
             }
 
-            private readonly s2z9 owner;
+            private readonly GroupNodeRingReplacer owner;
         }
 
         /// <summary>
         /// Copies an edge's map value to the pieces when it is split, and takes the first source's
         /// value when edges are merged.
         /// </summary>
-        internal sealed class DataMapListener<T> : B2x6
+        internal sealed class DataMapListener<T> : IEdgeChangeListener
         {
             public void ANik(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Edge[] targets)
             {
@@ -349,7 +349,7 @@ namespace W3
             internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, T> map;
         }
 
-        internal sealed class GroupNodeMapListener : B2x6
+        internal sealed class GroupNodeMapListener : IEdgeChangeListener
         {
             public void ANik(zaldaNia.Layout.Graph.Edge edge, zaldaNia.Layout.Graph.Edge[] targets)
             {
@@ -383,19 +383,19 @@ namespace W3
     /// <summary>
     /// Visitor tree over the group hierarchy, with a lookup from graph node to its visitor node.
     /// </summary>
-    internal class pgdW : pgdo
+    internal class GroupVisitorTree : VisitorTree
     {
         protected zaldaNia.Layout.Graph.LayoutGraph Igd3;
 
         // The node to visitor mapping
-        protected System.Collections.Generic.IDictionary<zaldaNia.Layout.Graph.Node, fgdu> CgdY;
+        protected System.Collections.Generic.IDictionary<zaldaNia.Layout.Graph.Node, GraphVisitorNode> CgdY;
 
-        public pgdW()
+        public GroupVisitorTree()
         {
-            CgdY = new Myk<zaldaNia.Layout.Graph.Node, fgdu>();
+            CgdY = new Myk<zaldaNia.Layout.Graph.Node, GraphVisitorNode>();
         }
 
-        public pgdW(zaldaNia.Layout.Graph.LayoutGraph graph) : this()
+        public GroupVisitorTree(zaldaNia.Layout.Graph.LayoutGraph graph) : this()
         {
             ogdA(graph);
         }
@@ -408,7 +408,7 @@ namespace W3
         /// Updates the tree consistently when a new visitor node is created.
         /// The newly created node will be added as a child to the supplied Parent node.
         /// </summary>
-        public fgdu Igdg(fgdu parent, zaldaNia.Layout.Graph.Node node)
+        public GraphVisitorNode Igdg(GraphVisitorNode parent, zaldaNia.Layout.Graph.Node node)
         {
             // The lookup is filled only for non-null nodes; the root visitor has no graph node.
             return Ygd7(parent, null, node);
@@ -418,9 +418,9 @@ namespace W3
         /// Updates the tree consistently when a new visitor node is created.
         /// The newly created node will be added as a child to the supplied Parent node.
         /// </summary>
-        public fgdu Ygd7(fgdu parent, zaldaNia.Utils.YList<jgdO> children, zaldaNia.Layout.Graph.Node node)
+        public GraphVisitorNode Ygd7(GraphVisitorNode parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node node)
         {
-            fgdu visitorNode = new fgdu(parent, children, node);
+            GraphVisitorNode visitorNode = new GraphVisitorNode(parent, children, node);
             if (node != null)
             {
                 MgdN(node, visitorNode);
@@ -445,7 +445,7 @@ namespace W3
         /// <summary>
         /// Sets the tree root to the given visitor node.
         /// </summary>
-        public void ogdy(fgdu root)
+        public void ogdy(GraphVisitorNode root)
         {
             // A null root makes a fresh root visitor with no graph node and no parent.
             if (root == null)
@@ -461,7 +461,7 @@ namespace W3
         /// </summary>
         /// <param name="node">GraphNode that should be associated with the  node</param>
         /// <param name="vnode">the value to which the specified node will be mapped </param>
-        public void MgdN(zaldaNia.Layout.Graph.Node node, fgdu vnode)
+        public void MgdN(zaldaNia.Layout.Graph.Node node, GraphVisitorNode vnode)
         {
             CgdY[node] = vnode;
         }
@@ -469,38 +469,38 @@ namespace W3
         /// <summary>
         /// Retrieves the visitor tree node for the specified graph node from this tree.
         /// </summary>
-        public fgdu tgdL(zaldaNia.Layout.Graph.Node node)
+        public GraphVisitorNode tgdL(zaldaNia.Layout.Graph.Node node)
         {
             // Throws through the dictionary indexer if the node was never put into the tree.
             return CgdY[node];
         }
 
-        public zaldaNia.Layout.Graph.Node Wgdm(fgdu visitorNode)
+        public zaldaNia.Layout.Graph.Node Wgdm(GraphVisitorNode visitorNode)
         {
             return visitorNode.ggdR();
         }
 
         public override string ToString()
         {
-            return Rgdw.Vgdb(this);
+            return VisitorTreeUtil.Vgdb(this);
         }
     }
     internal sealed class Lgd1
     {
         /// <param name="g">A layout graph this visitor tree is associated with</param>
         /// <returns>a new visitor tree that mirrors the group hierarchy of the graph</returns>
-        public static pgdW Agdl(zaldaNia.Layout.Graph.LayoutGraph g)
+        public static GroupVisitorTree Agdl(zaldaNia.Layout.Graph.LayoutGraph g)
         {
-            pgdW tree = new pgdW(g);
+            GroupVisitorTree tree = new GroupVisitorTree(g);
             YList<zaldaNia.Layout.Graph.Node> graphNodes = new YList<zaldaNia.Layout.Graph.Node>();
-            YList<jgdO> visitorNodes = new YList<jgdO>();
+            YList<IVisitorNode> visitorNodes = new YList<IVisitorNode>();
             tree.ogdy(null);
             visitorNodes.Push(tree.ONDL());
             graphNodes.Push(null);
             while (graphNodes.tRP != 0)
             {
                 zaldaNia.Layout.Graph.Node parentNode = graphNodes.Pop();
-                fgdu parentVisitor = (fgdu) visitorNodes.Pop();
+                GraphVisitorNode parentVisitor = (GraphVisitorNode) visitorNodes.Pop();
                 foreach (zaldaNia.Layout.Graph.Node child in g.GetChildren(parentNode))
                 {
                     // Depth is derived from the parent, so the parent visitor must exist before
@@ -517,18 +517,18 @@ namespace W3
             return tree;
         }
     }
-    internal class fgdu : Tgda
+    internal class GraphVisitorNode : VisitorNode
     {
         protected zaldaNia.Layout.Graph.Node Agd8;
 
-        public fgdu() : this(null, null, null)
+        public GraphVisitorNode() : this(null, null, null)
         {
         }
 
         /// <param name="parent">visitor node parent</param>
         /// <param name="children">visitor node chidren</param>
         /// <param name="mappedNode">the graph node visited by this visitor</param>
-        public fgdu(fgdu parent, zaldaNia.Utils.YList<jgdO> children, zaldaNia.Layout.Graph.Node mappedNode) : base(parent, children)
+        public GraphVisitorNode(GraphVisitorNode parent, zaldaNia.Utils.YList<IVisitorNode> children, zaldaNia.Layout.Graph.Node mappedNode) : base(parent, children)
         {
             Agd8 = mappedNode;
         }
@@ -548,58 +548,58 @@ namespace W3
             return "\n\nNode: " + (Agd8?.ToString()) + "\nDepth: " + (Ugdp.ToString());
         }
     }
-    internal class pgdo : rgdP
+    internal class VisitorTree : IVisitorTree
     {
-        protected Tgda Ugdj;
+        protected VisitorNode Ugdj;
 
-        public pgdo()
+        public VisitorTree()
         {
         }
 
-        public pgdo(Tgda root)
+        public VisitorTree(VisitorNode root)
         {
             Ugdj = root;
         }
 
-        public jgdO ONDL()
+        public IVisitorNode ONDL()
         {
             return Ugdj;
         }
 
-        public void MgdG(Tgda root)
+        public void MgdG(VisitorNode root)
         {
             Ugdj = root;
         }
 
-        public void tgdQ(Tgda node)
+        public void tgdQ(VisitorNode node)
         {
             node.Ogdq();
         }
 
-        public Lgdz Ngdi()
+        public MirrorTree Ngdi()
         {
-            return new Lgdz(this);
+            return new MirrorTree(this);
         }
 
-        public Lgdz sgdS(jgdd creator)
+        public MirrorTree sgdS(jgdd creator)
         {
-            var tree = new Lgdz(this);
+            var tree = new MirrorTree(this);
             tree.lgWW(creator);
             return tree;
         }
 
-        public void HgdD(Lgdz tree)
+        public void HgdD(MirrorTree tree)
         {
             tree.ygWd();
         }
     }
-    internal sealed class Rgdw
+    internal sealed class VisitorTreeUtil
     {
         /// <param name="node">visitor node which root should be returned</param>
         /// <returns>root visitor node of the tree containing the supplied node</returns>
-        public static jgdO fgdJ(jgdO node)
+        public static IVisitorNode fgdJ(IVisitorNode node)
         {
-            jgdO current = node;
+            IVisitorNode current = node;
             // Walks parents until one has none; a node whose parent is unset counts as a root.
             while (!current.ONDL())
             {
@@ -609,7 +609,7 @@ namespace W3
         }
 
         /// <returns>true if both nodes have the same parent</returns>
-        public static bool AgdT(jgdO first, jgdO second)
+        public static bool AgdT(IVisitorNode first, IVisitorNode second)
         {
             // A root has no parent, so it never shares a parent with anything.
             if ((first.ONDL() || second.ONDL()))
@@ -625,15 +625,15 @@ namespace W3
 
         /// <returns>an array with a child of both supplied visitor nodes, which is the child
         /// of their lowest common ancestor</returns>
-        public static jgdO[] Vgdv(jgdO first, jgdO second)
+        public static IVisitorNode[] Vgdv(IVisitorNode first, IVisitorNode second)
         {
             if ((first.ONDL() || second.ONDL()))
             {
                 throw new System.Exception("Node is Root Node !!");
             }
 
-            jgdO firstAncestor = first;
-            jgdO secondAncestor = second;
+            IVisitorNode firstAncestor = first;
+            IVisitorNode secondAncestor = second;
 
             // First both nodes are lifted to the same depth, then both climb together until they
             // share a parent. Example: depths 4 and 2, so the first climbs two levels, then each
@@ -651,7 +651,7 @@ namespace W3
                 firstAncestor = firstAncestor.JNDm();
                 secondAncestor = secondAncestor.JNDm();
             }
-            var result = new jgdO[2];
+            var result = new IVisitorNode[2];
 
             result[0] = firstAncestor;
             result[1] = secondAncestor;
@@ -659,22 +659,22 @@ namespace W3
         }
 
         /// <returns>the visitor node which is parent of both given nodes</returns>
-        public static jgdO SgdU(jgdO first, jgdO second)
+        public static IVisitorNode SgdU(IVisitorNode first, IVisitorNode second)
         {
             // Neither node may be the root, since Vgdv throws in that case.
             return Vgdv(first, second)[0].JNDm();
         }
 
         /// <returns>the one of both visitor nodes that is an ancestor of the other (or equal to it), otherwise null</returns>
-        public static jgdO Jgdn(jgdO first, jgdO second)
+        public static IVisitorNode Jgdn(IVisitorNode first, IVisitorNode second)
         {
             if ((first.ONDL() || second.ONDL()))
             {
                 throw new System.Exception("Node is Root Node !!");
             }
 
-            jgdO firstAncestor = first;
-            jgdO secondAncestor = second;
+            IVisitorNode firstAncestor = first;
+            IVisitorNode secondAncestor = second;
 
             while (firstAncestor.aND3() > secondAncestor.aND3())
             {
@@ -699,11 +699,11 @@ namespace W3
 
         /// <param name="node">an visitor node</param>
         /// <returns>the first visitor leaf node found in breadth-first order starting from the supplied node</returns>
-        public static jgdO ogdH(jgdO node)
+        public static IVisitorNode ogdH(IVisitorNode node)
         {
-            jgdO current = null;
+            IVisitorNode current = null;
             bool found = false;
-            var queue = new YList<jgdO>();
+            var queue = new YList<IVisitorNode>();
             queue.AddLast(node);
             // Breadth-first search that stops at the first node without children; it relies on
             // every branch ending in a leaf.
@@ -716,7 +716,7 @@ namespace W3
                 }
                 else
                 {
-                    foreach (jgdO child in current.MNDA())
+                    foreach (IVisitorNode child in current.MNDA())
                     {
                         queue.AddLast(child);
                     }
@@ -727,24 +727,24 @@ namespace W3
 
         /// <param name="start">visitor node where visit should be estarted</param>
         /// <returns>a String representation of the subtree originating from the specified node</returns>
-        public static string BgdK(jgdO start)
+        public static string BgdK(IVisitorNode start)
         {
             TreePrinter printer = new TreePrinter();
-            bgWN.OgWL(printer, start);
+            VisitorTreeTraversal.OgWL(printer, start);
             return printer.ToString();
         }
 
         /// <returns>a String representation of the whole visitor tree</returns>
-        public static string Vgdb(rgdP tree)
+        public static string Vgdb(IVisitorTree tree)
         {
             return BgdK(tree.ONDL());
         }
 
-        public class TreePrinter : ygdr
+        public class TreePrinter : ITreeNodeVisitor
         {
             internal string text = string.Empty;
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
                 text = text + (node?.ToString());
             }
@@ -755,24 +755,24 @@ namespace W3
             }
         }
     }
-    internal class Tgda : jgdO
+    internal class VisitorNode : IVisitorNode
     {
-        protected Tgda cgdh;
+        protected VisitorNode cgdh;
 
-        protected YList<jgdO> LgdV;
+        protected YList<IVisitorNode> LgdV;
 
         protected int Ugdp;
 
-        public Tgda() : this((Tgda) null)
+        public VisitorNode() : this((VisitorNode) null)
         {
         }
 
         /// <param name="parent">visitor node parent</param>
-        public Tgda(Tgda parent) : this(parent, null)
+        public VisitorNode(VisitorNode parent) : this(parent, null)
         {
         }
 
-        public Tgda(Tgda parent, YList<jgdO> children)
+        public VisitorNode(VisitorNode parent, YList<IVisitorNode> children)
         {
             cgdh = parent;
             LgdV = children;
@@ -789,24 +789,24 @@ namespace W3
         /// <param name="parent">visitor node parent</param>
         /// <param name="children">visitor node children</param>
         /// <param name="depth">visitor node depth</param>
-        public Tgda(Tgda parent, YList<jgdO> children, int depth)
+        public VisitorNode(VisitorNode parent, YList<IVisitorNode> children, int depth)
         {
             cgdh = parent;
             LgdV = children;
             Ugdp = depth;
         }
 
-        public System.Collections.Generic.IEnumerable<jgdO> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
         {
             // A null child list is swapped for an empty one, so callers can always enumerate.
             if (nNDE())
             {
-                LgdV = new YList<jgdO>();
+                LgdV = new YList<IVisitorNode>();
             }
             return (LgdV);
         }
 
-        public void dgd9(YList<jgdO> children)
+        public void dgd9(YList<IVisitorNode> children)
         {
             LgdV = children;
         }
@@ -821,12 +821,12 @@ namespace W3
             Ugdp = depth;
         }
 
-        public jgdO JNDm()
+        public IVisitorNode JNDm()
         {
             return cgdh;
         }
 
-        public void Tgdc(Tgda parent)
+        public void Tgdc(VisitorNode parent)
         {
             cgdh = parent;
         }
@@ -857,11 +857,11 @@ namespace W3
         }
 
         /// <param name="child">child visitor node</param>
-        public void vgdt(Tgda child)
+        public void vgdt(VisitorNode child)
         {
             if (LgdV == null)
             {
-                LgdV = new YList<jgdO>();
+                LgdV = new YList<IVisitorNode>();
             }
             LgdV.Add(child);
         }
@@ -873,43 +873,43 @@ namespace W3
         {
             if (!ONDL())
             {
-                ((Tgda) JNDm()).LgdV.Remove(this);
+                ((VisitorNode) JNDm()).LgdV.Remove(this);
             }
         }
     }
     /// <summary>
-    /// Tree node that wraps a visitor node; parent and children are mapped through the owning Lgdz,
+    /// Tree node that wraps a visitor node; parent and children are mapped through the owning MirrorTree,
     /// so the wrapper must be linked to both.
     /// </summary>
-    internal abstract class hgdF : jgdO
+    internal abstract class VisitorTreeNode : IVisitorNode
     {
-        protected Tgda NgdC;
+        protected VisitorNode NgdC;
 
-        protected Lgdz hgd4;
+        protected MirrorTree hgd4;
 
-        public Tgda vgd0()
+        public VisitorNode vgd0()
         {
             return NgdC;
         }
 
-        public void FgdI(Tgda visitorNode)
+        public void FgdI(VisitorNode visitorNode)
         {
             NgdC = visitorNode;
         }
 
-        public Lgdz Pgds()
+        public MirrorTree Pgds()
         {
             return hgd4;
         }
 
-        public void ngd6(Lgdz tree)
+        public void ngd6(MirrorTree tree)
         {
             hgd4 = tree;
         }
 
-        public System.Collections.Generic.IEnumerable<jgdO> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
         {
-            return System.Linq.Enumerable.Select<jgdO, jgdO>(NgdC.MNDA(), ToTreeNode);
+            return System.Linq.Enumerable.Select<IVisitorNode, IVisitorNode>(NgdC.MNDA(), ToTreeNode);
         }
 
         public int aND3()
@@ -917,9 +917,9 @@ namespace W3
             return (NgdC.aND3());
         }
 
-        public jgdO JNDm()
+        public IVisitorNode JNDm()
         {
-            var parent = (Tgda) (NgdC.JNDm());
+            var parent = (VisitorNode) (NgdC.JNDm());
 
             // Throws if the parent visitor has no matching tree node in the map; the root's null
             // parent is looked up like any other key.
@@ -936,25 +936,25 @@ namespace W3
             return NgdC.ONDL();
         }
 
-        private jgdO ToTreeNode(jgdO visitorNode)
+        private IVisitorNode ToTreeNode(IVisitorNode visitorNode)
         {
-            return hgd4.xgWg((Tgda) (visitorNode));
+            return hgd4.xgWg((VisitorNode) (visitorNode));
         }
     }
     /// <summary>
     /// Mirror tree that maps each visitor node to a tree node made by a creator.
     /// </summary>
-    internal class Lgdz : rgdP
+    internal class MirrorTree : IVisitorTree
     {
-        protected pgdo wgW5;
+        protected VisitorTree wgW5;
 
         // Node to visitor mapping
-        private readonly System.Collections.Generic.IDictionary<Tgda, jgdO> nodeMap;
+        private readonly System.Collections.Generic.IDictionary<VisitorNode, IVisitorNode> nodeMap;
 
-        public Lgdz(pgdo visitorTree)
+        public MirrorTree(VisitorTree visitorTree)
         {
             wgW5 = visitorTree;
-            nodeMap = new Myk<Tgda, jgdO>();
+            nodeMap = new Myk<VisitorNode, IVisitorNode>();
         }
 
         public void ygWd()
@@ -962,21 +962,21 @@ namespace W3
             nodeMap.Clear();
         }
 
-        public pgdo ggW7()
+        public VisitorTree ggW7()
         {
             return wgW5;
         }
 
-        public jgdO ONDL()
+        public IVisitorNode ONDL()
         {
-            var root = (Tgda) (wgW5.ONDL());
+            var root = (VisitorNode) (wgW5.ONDL());
             return xgWg(root);
         }
 
         /// <param name="creator">a TreeNodeCreator which will be used to create the tree nodes</param>
         public void lgWW(jgdd creator)
         {
-            bgWN.qgWm(new TreeNodeMapper(this, creator), wgW5);
+            VisitorTreeTraversal.qgWm(new TreeNodeMapper(this, creator), wgW5);
         }
 
         /// <summary>
@@ -984,55 +984,55 @@ namespace W3
         /// </summary>
         /// <param name="visitorNode">VisitorNode that should be inserted</param>
         /// <param name="treeNode">the node in tree that matches the visitor node </param>
-        public void ggW2(Tgda visitorNode, jgdO treeNode)
+        public void ggW2(VisitorNode visitorNode, IVisitorNode treeNode)
         {
             nodeMap[visitorNode] = treeNode;
         }
 
-        public jgdO xgWg(Tgda visitorNode)
+        public IVisitorNode xgWg(VisitorNode visitorNode)
         {
             return nodeMap[visitorNode];
         }
 
-        private sealed class TreeNodeMapper : ygdr
+        private sealed class TreeNodeMapper : ITreeNodeVisitor
         {
-            internal TreeNodeMapper(Lgdz tree, jgdd creator)
+            internal TreeNodeMapper(MirrorTree tree, jgdd creator)
             {
                 this.tree = tree;
                 this.creator = creator;
             }
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
-                var visitorNode = (Tgda) (node);
-                jgdO treeNode = creator.oNDN();
+                var visitorNode = (VisitorNode) (node);
+                IVisitorNode treeNode = creator.oNDN();
                 tree.ggW2(visitorNode, treeNode);
-                if (treeNode is hgdF)
+                if (treeNode is VisitorTreeNode)
                 {
-                    ((hgdF) (treeNode)).FgdI(visitorNode);
-                    ((hgdF) (treeNode)).ngd6(tree);
+                    ((VisitorTreeNode) (treeNode)).FgdI(visitorNode);
+                    ((VisitorTreeNode) (treeNode)).ngd6(tree);
                 }
             }
 
             private readonly jgdd creator;
 
-            private readonly Lgdz tree;
+            private readonly MirrorTree tree;
         }
     }
-    internal sealed class bgWN
+    internal sealed class VisitorTreeTraversal
     {
         /// <summary>
         /// Visits this node and descendants in post order.
         /// </summary>
-        public static void OgWL(ygdr visitor, jgdO start)
+        public static void OgWL(ITreeNodeVisitor visitor, IVisitorNode start)
         {
-            var pending = new YList<jgdO>();
+            var pending = new YList<IVisitorNode>();
             pending.AddLast(start);
             while (pending.tRP != 0)
             {
-                jgdO current = pending.Pop();
+                IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (jgdO child in current.MNDA())
+                foreach (IVisitorNode child in current.MNDA())
                 {
                     pending.AddLast(child);
                 }
@@ -1042,7 +1042,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void qgWm(ygdr visitor, rgdP tree)
+        public static void qgWm(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             MgWA(visitor, tree.ONDL());
         }
@@ -1051,15 +1051,15 @@ namespace W3
         /// Depth-first pre-order using a stack. Children are pushed in front, so siblings come out
         /// in reverse order.
         /// </summary>
-        public static void MgWA(ygdr visitor, jgdO start)
+        public static void MgWA(ITreeNodeVisitor visitor, IVisitorNode start)
         {
-            var pending = new YList<jgdO>();
+            var pending = new YList<IVisitorNode>();
             pending.AddFirst(start);
             while (pending.tRP != 0)
             {
-                jgdO current = pending.Pop();
+                IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (jgdO child in current.MNDA())
+                foreach (IVisitorNode child in current.MNDA())
                 {
                     pending.AddFirst(child);
                 }
@@ -1069,7 +1069,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void pgWE(ygdr visitor, rgdP tree)
+        public static void pgWE(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             OgWL(visitor, tree.ONDL());
         }
@@ -1078,16 +1078,16 @@ namespace W3
         /// Recursive post-order: every child is visited before its parent, so deep trees use stack
         /// depth in proportion.
         /// </summary>
-        public static void TgW3(ygdr visitor, jgdO start)
+        public static void TgW3(ITreeNodeVisitor visitor, IVisitorNode start)
         {
-            foreach (jgdO child in start.MNDA())
+            foreach (IVisitorNode child in start.MNDA())
             {
                 TgW3(visitor, child);
             }
             visitor.jNDY(start);
         }
 
-        public static void LgWY(ygdr visitor, rgdP tree)
+        public static void LgWY(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             TgW3(visitor, tree.ONDL());
         }
@@ -1095,11 +1095,11 @@ namespace W3
     /// <summary>
     /// Group tree node that owns the bundle edges created for its group.
     /// </summary>
-    internal class RgW1 : hgdF
+    internal class BundleGroupTreeNode : VisitorTreeNode
     {
         protected YList<zaldaNia.Layout.Graph.Edge> JgW8;
 
-        public RgW1()
+        public BundleGroupTreeNode()
         {
             JgW8 = new YList<zaldaNia.Layout.Graph.Edge>();
         }
@@ -1130,7 +1130,7 @@ namespace W3
             {
                 graph.Remove(edge);
             }
-            foreach (fgdu child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.MNDA())
             {
                 graph.Remove(child.ggdR());
             }
@@ -1141,7 +1141,7 @@ namespace W3
         /// </summary>
         public void lgWx(zaldaNia.Layout.Graph.LayoutGraph graph)
         {
-            foreach (fgdu child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.MNDA())
             {
                 graph.Reinsert(child.ggdR());
             }
@@ -1160,23 +1160,23 @@ namespace W3
     /// Finds edge bundles group by group: each group's members are put back in the graph alone, the
     /// bundle is computed on them, and they are removed again.
     /// </summary>
-    internal sealed class rgWP
+    internal sealed class GroupwiseBundleFinder
     {
         private readonly zaldaNia.Layout.Graph.LayoutGraph graph;
 
-        private readonly pgdW groupTree;
+        private readonly GroupVisitorTree groupTree;
 
-        private readonly ig2u hierarchy;
+        private readonly SuperNodeEdgeConnector hierarchy;
 
         private int connectionMode;
 
         private readonly YList<zaldaNia.Layout.Graph.Edge> bundleEdges;
 
-        public rgWP(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public GroupwiseBundleFinder(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
             this.graph = graph;
             groupTree = tree;
-            hierarchy = new ig2u(this.graph, groupTree);
+            hierarchy = new SuperNodeEdgeConnector(this.graph, groupTree);
             bundleEdges = new YList<zaldaNia.Layout.Graph.Edge>();
         }
 
@@ -1192,9 +1192,9 @@ namespace W3
 
         /// <param name="graph">A graph to calculate arbitrary bundles in.</param>
         /// <param name="tree">Hierarchy to operate on.</param>
-        public static YList<zaldaNia.Layout.Graph.Edge> NgWr(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public static YList<zaldaNia.Layout.Graph.Edge> NgWr(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
-            rgWP calculator = new rgWP(graph, tree);
+            GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             calculator.CalculateArbitraryBundles();
             calculator.OgWO();
             return (calculator.ggWw());
@@ -1202,18 +1202,18 @@ namespace W3
 
         /// <param name="graph">A graph to calculate bundles in.</param>
         /// <param name="tree">Hierarchy to operate on.</param>
-        public static YList<zaldaNia.Layout.Graph.Edge> dgWo(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public static YList<zaldaNia.Layout.Graph.Edge> dgWo(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
-            rgWP calculator = new rgWP(graph, tree);
+            GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             calculator.CalculateBundles();
             calculator.OgWO();
             return (calculator.ggWw());
         }
 
         /// <returns>Whether there is at least one hyperedge in the supplied graph</returns>
-        public static bool lgWG(zaldaNia.Layout.Graph.LayoutGraph graph, pgdW tree)
+        public static bool lgWG(zaldaNia.Layout.Graph.LayoutGraph graph, GroupVisitorTree tree)
         {
-            rgWP calculator = new rgWP(graph, tree);
+            GroupwiseBundleFinder calculator = new GroupwiseBundleFinder(graph, tree);
             var result = calculator.CheckGroups();
             calculator.OgWO();
             return (result);
@@ -1243,7 +1243,7 @@ namespace W3
         private void VisitGroups()
         {
             hierarchy.Mg2P();
-            bgWN.qgWm(new BundleCollector(this), hierarchy);
+            VisitorTreeTraversal.qgWm(new BundleCollector(this), hierarchy);
             hierarchy.Hg2O();
         }
 
@@ -1253,15 +1253,15 @@ namespace W3
             hierarchy.fg2M();
             hierarchy.Mg2P();
             var checker = new GroupChecker(this);
-            bgWN.qgWm(checker, hierarchy);
+            VisitorTreeTraversal.qgWm(checker, hierarchy);
             hierarchy.Hg2O();
             hierarchy.qg2G();
             return checker.result;
         }
 
-        private sealed class BundleCollector : ygdr
+        private sealed class BundleCollector : ITreeNodeVisitor
         {
-            internal BundleCollector(rgWP owner)
+            internal BundleCollector(GroupwiseBundleFinder owner)
             {
                 this.owner = owner;
             }
@@ -1270,9 +1270,9 @@ namespace W3
             /// Groups without children are skipped; for the others the members are reinserted, the
             /// bundle is computed and then taken out again.
             /// </summary>
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
-                group = (RgW1) (node);
+                group = (BundleGroupTreeNode) (node);
                 if (group.nNDE())
                 {
                     return;
@@ -1310,21 +1310,21 @@ namespace W3
 
             internal YList<zaldaNia.Layout.Graph.Edge> bundle;
 
-            internal RgW1 group;
+            internal BundleGroupTreeNode group;
 
-            private readonly rgWP owner;
+            private readonly GroupwiseBundleFinder owner;
         }
 
-        private sealed class GroupChecker : ygdr
+        private sealed class GroupChecker : ITreeNodeVisitor
         {
-            internal GroupChecker(rgWP owner)
+            internal GroupChecker(GroupwiseBundleFinder owner)
             {
                 this.owner = owner;
             }
 
-            public void jNDY(jgdO node)
+            public void jNDY(IVisitorNode node)
             {
-                group = (RgW1) (node);
+                group = (BundleGroupTreeNode) (node);
                 if (group.nNDE())
                 {
                     return;
@@ -1344,9 +1344,9 @@ namespace W3
             /// </summary>
             internal bool result = true;
 
-            internal RgW1 group;
+            internal BundleGroupTreeNode group;
 
-            private readonly rgWP owner;
+            private readonly GroupwiseBundleFinder owner;
         }
     }
 }

@@ -26,7 +26,7 @@ namespace W3 {
         private readonly DateTime startTime; 
         private readonly LayoutAbortController abortController; 
 
-        internal NodeTypeSequencingSupport(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] positions, U7Oa constraintSupport, int[] indicesA, int[] indicesB, double[] values, TimeSpan maximumDuration, LayoutAbortController abortController) 
+        internal NodeTypeSequencingSupport(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] positions, IHierarchicalConstraintSupport constraintSupport, int[] indicesA, int[] indicesB, double[] values, TimeSpan maximumDuration, LayoutAbortController abortController) 
         { 
             int edgeCount = graph.Edges.Count; 
             var remainingTime = abortController.timeToStopTime(); 
@@ -35,7 +35,7 @@ namespace W3 {
             // graph has at least 100 edges; in that case every later IsWithinLimits check fails
             // and the whole pass is skipped.
             timeLimit = availableTime.TotalMilliseconds > 500d || edgeCount < 100 ? maximumDuration : TimeSpan.Zero; 
-            startTime = tYZ.wYB(); 
+            startTime = TimeLimitClock.Start(); 
             this.abortController = abortController; 
             if (IsWithinLimits()) { 
                 nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey); 
@@ -171,7 +171,7 @@ namespace W3 {
         } 
 
         private bool IsWithinLimits() { 
-            return tYZ.YY6(startTime) <= timeLimit && abortController.Check() == false;
+            return TimeLimitClock.Elapsed(startTime) <= timeLimit && abortController.Check() == false;
         } 
 
         internal bool HasMixedTypes() { 
@@ -583,7 +583,7 @@ namespace W3 {
             return nodeTypeCache[node.Index]; 
         } 
 
-        internal IComparer<Edge> CreateEdgeComparer(IComparer<Edge> inner, bool useSource, HRQ random) { 
+        internal IComparer<Edge> CreateEdgeComparer(IComparer<Edge> inner, bool useSource, RandomSource random) { 
             if (hasMixedTypes) { 
                 return new NodeTypeEdgeComparer(this, inner, useSource, random); 
             } 
@@ -647,7 +647,7 @@ namespace W3 {
             private int nextRank; 
             private readonly NodeTypeSequencingSupport owner; 
 
-            internal NodeTypeEdgeComparer(NodeTypeSequencingSupport owner, IComparer<Edge> inner, bool useSource, HRQ random) 
+            internal NodeTypeEdgeComparer(NodeTypeSequencingSupport owner, IComparer<Edge> inner, bool useSource, RandomSource random) 
             { 
                 this.owner = owner; 
                 this.inner = inner; 
@@ -697,9 +697,9 @@ namespace W3 {
     } 
 
     internal sealed class LayeringLayerAssigner : zaldaNia.Layout.Hierarchical.ILayerAssigner { 
-        private d7OK layerer; 
+        private IGraphLayerAssigner layerer; 
 
-        public LayeringLayerAssigner(d7OK layerer) { 
+        public LayeringLayerAssigner(IGraphLayerAssigner layerer) { 
             if (layerer == null) { 
                 throw new ArgumentException();
             } 
@@ -709,7 +709,7 @@ namespace W3 {
         public void AssignLayers(LayoutGraph graph, HierarchicalLayoutContext context) { 
             var reversedEdges = new YList<Edge>(); 
             IMapper<Node, int> layerIds = graph.CreateNodeDataMap<int>(); 
-            int layerCount = layerer.DNjb(graph, layerIds, reversedEdges);
+            int layerCount = layerer.AssignLayers(graph, layerIds, reversedEdges);
             for (var layerIndex = 0; layerIndex < layerCount; layerIndex++) { 
                 context.InsertLayer(HierarchicalLayoutLayerType.Regular, layerIndex); 
             } 
@@ -726,7 +726,7 @@ namespace W3 {
             graph.DisposeDataMap<int>(layerIds);
         } 
 
-        public d7OK Layerer { 
+        public IGraphLayerAssigner Layerer { 
             get { 
                 return layerer; 
             } 

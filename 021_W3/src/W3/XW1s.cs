@@ -63,7 +63,7 @@ namespace W3
         /// </summary>
         /// <param name="edges">The edges.</param>
         /// <param name="channels">The channels and segments.</param>
-        public virtual void DoRouting(YList<Edge> edges, SWtm channels)
+        public virtual void DoRouting(YList<Edge> edges, PathSearchResults channels)
         {
             // set up the graph
             LayoutGraph graph = Graph;
@@ -124,8 +124,8 @@ namespace W3
             // step 4: reassign the bends to all edges
             foreach (Edge edge in edges)
             {
-                YWxq edgeRouterEdge = channels.WWtA(edge);
-                rXAg.TXAy(edge, edgeRouterEdge.YW8m());
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
+                GraphPathHelpers.SetPath(edge, edgeRouterEdge.YW8m());
             }
             // Passes whether segments were split in this call, so the channel structure can
             // account for the inserted segments.
@@ -153,7 +153,7 @@ namespace W3
         /// Splits overlapping neighbouring segments in all slots.
         /// </summary>
         /// <returns><c>true</c> if at least one segment was split.</returns>
-        private bool ResolveOverlappingSegments(YList<Channel> slots, SWtm channels)
+        private bool ResolveOverlappingSegments(YList<Channel> slots, PathSearchResults channels)
         {
             var changed = false;
             for (ListCell<Channel> cell = slots.FirstCell; cell != null; cell = cell.Next)
@@ -165,7 +165,7 @@ namespace W3
         }
 
         /// Checks that the segments before and after the given segment do not point in opposite directions.
-        private static bool IsNotTurningBack(EdgeSegmentCell segment, YWxq edgeRouterEdge)
+        private static bool IsNotTurningBack(EdgeSegmentCell segment, EdgeCellRoute edgeRouterEdge)
         {
             // A missing edge structure counts as not turning back, so the check passes and only
             // the later extent test can reject the segment.
@@ -192,7 +192,7 @@ namespace W3
         }
 
         /// Splits neighbouring segments of one slot that lie on the same coordinate and overlap.
-        private bool ResolveOverlappingSegments(Channel slot, SWtm channels)
+        private bool ResolveOverlappingSegments(Channel slot, PathSearchResults channels)
         {
             var changed = false;
             W3e<EdgeSegmentCell> segments = slot.GetSegments();
@@ -206,8 +206,8 @@ namespace W3
                     && (IsMovable(previous) || IsMovable(current))
                     && AreInDifferentGroups(previous, current) && HaveSameCoordinate(previous, current, slot))
                 {
-                    YWxq previousEdge = GetEdgeRouterEdge(previous, channels);
-                    YWxq currentEdge = GetEdgeRouterEdge(current, channels);
+                    EdgeCellRoute previousEdge = GetEdgeRouterEdge(previous, channels);
+                    EdgeCellRoute currentEdge = GetEdgeRouterEdge(current, channels);
                     if (IsNotTurningBack(previous, previousEdge) && IsNotTurningBack(current, currentEdge))
                     {
                         zaldaNia.Layout.Router.Interval previousExtent = GetExtent(previous, previousEdge);
@@ -249,7 +249,7 @@ namespace W3
                                     bool movedForward = IsForward(moved);
                                     // moveFirst XOR previousFirst is true exactly when the moved
                                     // segment is current, so its own edge structure is chosen.
-                                    YWxq movedEdge = moveFirst ^ previousFirst ? currentEdge : previousEdge;
+                                    EdgeCellRoute movedEdge = moveFirst ^ previousFirst ? currentEdge : previousEdge;
                                     int neighborIndex = (moveFirst ? firstTowardsPredecessor : secondTowardsPredecessor)
                                         ? moved.GetSegmentIndex() - 1
                                         : moved.GetSegmentIndex() + 1;
@@ -324,7 +324,7 @@ namespace W3
         }
 
         /// Splits the moved segment by inserting a connecting segment and a shifted segment into its edge (or the edges of its group).
-        private void SplitSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, SWtm channels)
+        private void SplitSegment(EdgeSegmentCell moved, EdgeSegmentCell neighbor, bool atMinimum, bool keepIndex, zaldaNia.Layout.Router.Interval freeInterval, zaldaNia.Layout.Router.Interval overlap, PathSearchResults channels)
         {
             int movedIndex = moved.GetSegmentIndex();
             int neighborIndex = neighbor.GetSegmentIndex();
@@ -338,7 +338,7 @@ namespace W3
             {
                 // Single edge: insert one connector and one shifted segment and collapse the bend
                 // ranges of moved and neighbour to a single point.
-                YWxq edgeRouterEdge = channels.WWtA(moved.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(moved.GetEdge());
                 connector = CreateConnectorSegment(moved, neighbor, atMinimum, freeInterval);
                 shifted = CreateShiftedSegment(moved, neighbor, keepIndex, freeInterval, overlap);
                 range = moved.GetMinExtension();
@@ -373,7 +373,7 @@ namespace W3
             foreach (EdgeSegmentCell member in group.GetMembers())
             {
                 Edge edge = member.GetEdge();
-                YWxq edgeRouterEdge = channels.WWtA(edge);
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
                 EdgeSegmentCell movedMember = edgeRouterEdge.QW8g(movedIndex);
                 EdgeSegmentCell neighborMember = edgeRouterEdge.QW8g(neighborIndex);
                 // Members whose path is too short to hold both indices are skipped and not split.
@@ -436,7 +436,7 @@ namespace W3
         }
 
         /// Checks whether the segment (and all segments of its group) can be moved into the free interval.
-        private bool CanMove(EdgeSegmentCell segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, SWtm channels)
+        private bool CanMove(EdgeSegmentCell segment, zaldaNia.Layout.Router.Interval freeInterval, bool towardsPredecessor, PathSearchResults channels)
         {
             // No free interval means there is nowhere to move; immovable segments are rejected
             // before any group test.
@@ -459,7 +459,7 @@ namespace W3
             }
             foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
             {
-                YWxq edgeRouterEdge = channels.WWtA(member.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.WWtA(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
                 {
                     return false;
@@ -478,7 +478,7 @@ namespace W3
         }
 
         /// Gets the edge structure the segment belongs to; for a group segment the one of its first member.
-        private YWxq GetEdgeRouterEdge(EdgeSegmentCell segment, SWtm channels)
+        private EdgeCellRoute GetEdgeRouterEdge(EdgeSegmentCell segment, PathSearchResults channels)
         {
             // Merged group segments have no edge of their own; the first member's edge structure
             // stands in for the whole group.
@@ -497,7 +497,7 @@ namespace W3
         }
 
         /// Computes the extent of the segment between the coordinates of its preceding and following segments.
-        private zaldaNia.Layout.Router.Interval GetExtent(EdgeSegmentCell segment, YWxq edgeRouterEdge)
+        private zaldaNia.Layout.Router.Interval GetExtent(EdgeSegmentCell segment, EdgeCellRoute edgeRouterEdge)
         {
             int index = segment.GetSegmentIndex();
             double start, end;
@@ -573,11 +573,11 @@ namespace W3
         ///  Computes the offset assignments to all segments that will be used
         ///  during the actual bundle assignments.
         ///</summary>
-        private void AssignMinimumOffsets(SWtm rawChannels)
+        private void AssignMinimumOffsets(PathSearchResults rawChannels)
         {
             foreach (Edge e in Graph.Edges)
             {
-                YWxq channel = rawChannels.WWtA(e);
+                EdgeCellRoute channel = rawChannels.WWtA(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)
@@ -596,7 +596,7 @@ namespace W3
         /// <summary>
         /// Creates the comparator that orders the segments of a slot.
         /// </summary>
-        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<Channel> slots, SWtm channels, PathSearchConfiguration config)
+        protected Comparison<EdgeSegmentCell> CreateSegmentComparator(YList<Channel> slots, PathSearchResults channels, PathSearchConfiguration config)
         {
             return new CellSegmentComparer(slots, channels, config).Compare;
         }
@@ -752,13 +752,13 @@ namespace W3
         /// </summary>
         /// <param name="channels">The channels structure.</param>
         /// <returns>The horizontal slots followed by the vertical slots.</returns>
-        private YList<Channel> CreateSlots(SWtm channels)
+        private YList<Channel> CreateSlots(PathSearchResults channels)
         {
             List<EdgeSegmentCell> horizontalSorting = new List<EdgeSegmentCell>();
             List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
             foreach (Edge e in Graph.Edges)
             {
-                YWxq channel = channels.WWtA(e);
+                EdgeCellRoute channel = channels.WWtA(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)
@@ -786,7 +786,7 @@ namespace W3
         /// <summary>
         /// Computes the segment bends of all slots that are not occupied.
         /// </summary>
-        private void ComputeSegmentBends(YList<Channel> slots, SWtm channels)
+        private void ComputeSegmentBends(YList<Channel> slots, PathSearchResults channels)
         {
             Comparison<EdgeSegmentCell> comparator = null;
             // The comparator is built only with time left; otherwise every slot goes to the

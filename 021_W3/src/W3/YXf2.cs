@@ -7,9 +7,9 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class YXf2 : hXaS
+    internal class YXf2 : IAggregationAlgorithm
     {
-        private readonly hXaS core;
+        private readonly IAggregationAlgorithm core;
 
         private yXV7 configuration;
         private DateTime startTime;
@@ -21,7 +21,7 @@ namespace W3
         private bool geometric;
         private TimeSpan timeLimit = TimeSpan.MaxValue;
 
-        internal YXf2(hXaS core)
+        internal YXf2(IAggregationAlgorithm core)
         {
             this.core = core;
         }
@@ -170,12 +170,12 @@ namespace W3
                 return true;
             }
 
-            return tYZ.YY6(startTime) < GetTimeLimit();
+            return TimeLimitClock.Elapsed(startTime) < GetTimeLimit();
         }
 
         internal void Cluster(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos)
         {
-            startTime = tYZ.wYB();
+            startTime = TimeLimitClock.Start();
             nodeTypeData = graph.Context.GetItemData<Object>(LayoutKeys.NodeTypeDataKey);
             
             AggregationStructure structure = new AggregationStructure(this, graph, nodeAggregationInfos, GetNodeTypePolicy());

@@ -241,11 +241,11 @@ namespace W3
 
         protected readonly HierarchicalLayoutContext layoutContext;
 
-        protected readonly m7qW spcSupport;
+        protected readonly SelectedPortCandidateSupport spcSupport;
 
         protected IList<Edge> edges;
 
-        protected S7tG interval;
+        protected NumberLineInterval interval;
 
         private PortDistribution distribution;
 
@@ -254,7 +254,7 @@ namespace W3
         private bool intervalChanged = true;
 
         protected SidePortDistribution([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext,
-            [NotNull] m7qW spcSupport)
+            [NotNull] SelectedPortCandidateSupport spcSupport)
         {
             this.node = node;
             this.nodeSide = nodeSide;
@@ -262,7 +262,7 @@ namespace W3
             this.spcSupport = spcSupport;
             // The starting interval spans from zero to the value taken from the side, so a side
             // can be built without an explicit SetInterval call.
-            interval = new S7tG(0, nodeSide.NodeSize(), false, false);
+            interval = new NumberLineInterval(0, nodeSide.NodeSize(), false, false);
         }
 
         public void SetEdges([NotNull] IList<Edge> edges)
@@ -273,7 +273,7 @@ namespace W3
             this.edges = edges;
         }
 
-        public void SetInterval([NotNull] S7tG interval)
+        public void SetInterval([NotNull] NumberLineInterval interval)
         {
             intervalChanged |= !ReferenceEquals(interval, this.interval);
             this.interval = interval;
@@ -308,13 +308,13 @@ namespace W3
         /// Determines the port allocation when executed from the scratch.
         /// </summary>
         [NotNull]
-        protected abstract PortDistribution CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval);
+        protected abstract PortDistribution CreatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval);
 
         /// <summary>
         /// Modifies the <see cref="oldPortDistribution"/> in an efficient way to reflect the changes in <see cref="edges"/> and <see cref="interval"/>.
         /// </summary>
         [NotNull]
-        protected abstract PortDistribution UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] S7tG interval, [NotNull] PortDistribution oldPortDistribution);
+        protected abstract PortDistribution UpdatePortDistribution([NotNull] IList<Edge> edges, [NotNull] NumberLineInterval interval, [NotNull] PortDistribution oldPortDistribution);
 
         /// <summary>
         /// Sets a new port distribution directly.

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller, the symmetric circle layerer
-// (GraphStructureLayout.SymcircoLayerer.cs), and the node repulsion MgHk beside it.
+// (GraphStructureLayout.SymcircoLayerer.cs), and the node repulsion RepulsionForce beside it.
 using OBNOTO;
 namespace W3
 {
@@ -10,8 +10,8 @@ namespace W3
 	/// Nodes whose borders are closer than the set distance push each other apart; nodes farther
 	/// apart feel nothing.
 	/// </summary>
-	/// <seealso cref="ygUt"/>
-	internal sealed class bgJu : ygUt
+	/// <seealso cref="INodeForce"/>
+	internal sealed class bgJu : INodeForce
 	{
 		private double distance;
 
@@ -21,11 +21,11 @@ namespace W3
 			this.distance = distance;
 		}
 
-		public rgKi NNDI(ggvt.JyAo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();
-			ggvt layer = context.aNDC();
+			OrganicLayoutState layer = context.aNDC();
 			double sourceNodeRadius = nodeData.lyEO();
 			foreach (Node n in layer.YgUY().Nodes)
 			{
@@ -33,7 +33,7 @@ namespace W3
 				{
 					continue;
 				}
-				ggvt.JyAo otherData = layer.Egvf(n);
+				OrganicLayoutState.OrganicNodeInfo otherData = layer.Egvf(n);
 				rgKi q = otherData.qyA6();
 				double xDistance = p.OgKH() - q.OgKH();
 				double yDistance = p.EgKa() - q.EgKa();

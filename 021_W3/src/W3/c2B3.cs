@@ -46,9 +46,9 @@ namespace W3
 		
 		private DateTime startTime;
 		private LayoutAbortController abortController;
-		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, AxisSegments horizontalGraph, AxisSegments verticalGraph)
 		{
-			startTime = tYZ.wYB();
+			startTime = TimeLimitClock.Start();
 			abortController = layoutGraph.GetGraph().Context.LayoutAbortController;
 			K269 counter = new K269(horizontalGraph, verticalGraph);
 			counter.E26h(layoutGraph);
@@ -101,10 +101,10 @@ namespace W3
 			if ((graph.Edges.Count < 20 || t2BO() == Int64.MaxValue)) {
 				return true;
 			}
-			return t2BO() > tYZ.RYs(startTime);
+			return t2BO() > TimeLimitClock.ElapsedMilliseconds(startTime);
 		}
 		
-		public void T2B1(OrthogonalRepresentation layoutGraph, J267 graph)
+		public void T2B1(OrthogonalRepresentation layoutGraph, AxisSegments graph)
 		{
 			// Runs before any constraint edges are added, since the sweep below inserts them all
 			// again.
@@ -321,9 +321,9 @@ namespace W3
 		#region Nested type: SweepLine
 		internal sealed class SweepLine
 		{
-			internal J267 graph;
+			internal AxisSegments graph;
 			internal YList<B2Ba> activeBounds;
-			internal SweepLine(J267 graph): base()
+			internal SweepLine(AxisSegments graph): base()
 			{
 				activeBounds = new YList<B2Ba>();
 				this.graph = graph;

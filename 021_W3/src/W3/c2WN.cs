@@ -9,14 +9,14 @@ namespace W3
     
     internal class c2WN : LayoutStageBase
     {
-        private readonly t2my portCandidates;
+        private readonly PartialEdgeRerouter portCandidates;
         private readonly IMapper<Edge, x2Wg.N5qb> edgeInfos;
-        private readonly List<I35<Edge,object>> registeredMappers = new List<I35<Edge,object>>();
+        private readonly List<MapperBase<Edge,object>> registeredMappers = new List<MapperBase<Edge,object>>();
 
         /// <summary>
         /// Creates a new instance of this layout stage that holds a given mapping.
         /// </summary>
-        internal c2WN(zaldaNia.Layout.ILayoutAlgorithm a, t2my b, IMapper<Edge, x2Wg.N5qb> c) : base(a)
+        internal c2WN(zaldaNia.Layout.ILayoutAlgorithm a, PartialEdgeRerouter b, IMapper<Edge, x2Wg.N5qb> c) : base(a)
         {
             portCandidates = b;
             edgeInfos = c;
@@ -57,10 +57,10 @@ namespace W3
             // get no group data.
             if (yList.Count > 0)
             {
-                I35<Edge, object> source = RegisterMapper(c, LayoutKeys.SourceEdgeGroupIdDataKey);
-                I35<Edge, object> target = RegisterMapper(c, LayoutKeys.SourcePortGroupIdDataKey);
-                I35<Edge, object> target2 = RegisterMapper(c, LayoutKeys.TargetEdgeGroupIdDataKey);
-                I35<Edge, object> target3 = RegisterMapper(c, LayoutKeys.TargetPortGroupIdDataKey);
+                MapperBase<Edge, object> source = RegisterMapper(c, LayoutKeys.SourceEdgeGroupIdDataKey);
+                MapperBase<Edge, object> target = RegisterMapper(c, LayoutKeys.SourcePortGroupIdDataKey);
+                MapperBase<Edge, object> target2 = RegisterMapper(c, LayoutKeys.TargetEdgeGroupIdDataKey);
+                MapperBase<Edge, object> target3 = RegisterMapper(c, LayoutKeys.TargetPortGroupIdDataKey);
                 foreach (Edge edge in yList)
                 {
                     x2Wg.N5qb info = edgeInfos[edge];
@@ -111,15 +111,15 @@ namespace W3
 
         private static void ClipPath(Edge e, RectD b, RectD c)
         {
-            PointD[] array = LayoutGraphUtil.ClipPath(rXAg.JXAN(e), b, c);
+            PointD[] array = LayoutGraphUtil.ClipPath(GraphPathHelpers.GetPathPoints(e), b, c);
             // An empty clip result leaves the existing path untouched.
             if (array.Length != 0)
             {
-                rXAg.YXAm(e, array);
+                GraphPathHelpers.SetPathPoints(e, array);
             }
         }
 
-        private I35<Edge, object> RegisterMapper(LayoutGraph c, EdgeDataKey<object> dataKey)
+        private MapperBase<Edge, object> RegisterMapper(LayoutGraph c, EdgeDataKey<object> dataKey)
         {
             DelegatingMapper<Edge, object> item = c.Context.GetItemMapper<object>(dataKey, true);
             // Recorded so K2WE can restore every mapper replaced during layout.
@@ -132,7 +132,7 @@ namespace W3
         /// </summary>
         internal void K2WE()
         {
-            foreach (I35<Edge,object> item in registeredMappers)
+            foreach (MapperBase<Edge,object> item in registeredMappers)
             {
                 item.Restore();
             }
@@ -147,7 +147,7 @@ namespace W3
         private LayoutPortCandidate CreateFixedCandidate(Edge edge, bool isSource)
         {
             PointD pointD = (isSource ? edge.SourcePortLocation : edge.TargetPortLocation);
-            PortSides sides = v279.J2XE((isSource ? edge.Source : edge.Target).Layout.Bounds, pointD);
+            PortSides sides = LocalClearAreaStrategy.J2XE((isSource ? edge.Source : edge.Target).Layout.Bounds, pointD);
             PointD value = (isSource ? edge.SourcePortOffset : edge.TargetPortOffset);
             return LayoutPortCandidate.CreateFixed(sides, value, 0.0, 1, null);
         }
@@ -155,7 +155,7 @@ namespace W3
         private YList<PointD> GetBendsInside(Edge edge, Node node, bool isSource)
         {
             zaldaNia.Geometry.RectD rectD = (isSource ? edge.Source.Layout.Bounds : edge.Target.Layout.Bounds);
-            YList<PointD> yList = rXAg.rXA5(edge);
+            YList<PointD> yList = GraphPathHelpers.GetPathList(edge);
             // Target-side bends are walked from the target end, so the reversed list starts at the
             // bend nearest the target.
             if (!isSource)

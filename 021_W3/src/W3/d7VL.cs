@@ -20,7 +20,7 @@ namespace W3
         private LayoutGraph currentGraph;
         private HierarchicalLayoutContext currentContext;
         private LayerSequencingData layoutData;
-        private u7cD crossingCounter;
+        private LayerCrossingCounter crossingCounter;
         private DateTime startTime;
         private Node[][] incrementalNodes;
         private Node[][] fixedNodes;
@@ -32,7 +32,7 @@ namespace W3
         private int[] columnIndices;
         private int[] maxColumns;
         private Comparison<Node> columnComparison;
-        private U7Oa sequenceConstraints;
+        private IHierarchicalConstraintSupport sequenceConstraints;
         private i7fV swapFilter;
         private V7Hm layerListener;
         private U73X blockHandler;
@@ -166,7 +166,7 @@ namespace W3
                             // Neighbour lists must be refreshed for the current order before swaps
                             // are evaluated, otherwise the crossing deltas would use stale
                             // positions.
-                            h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                            HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                             H7tA layerResult = TransposeLayer(i, layer, true, true);
                             // Only the last transposed layer decides whether another pass runs. An
                             // earlier layer that changed does not by itself force a repeat.
@@ -189,7 +189,7 @@ namespace W3
                     if (incrementalNodes[j] != null)
                     {
                         YList<Node> layer2 = layoutData.Layers[j];
-                        h7cI.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                        HierarchicalLayoutUtil.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                         H7tA layerResult2 = TransposeLayer(j, layer2, true, true);
                         changed2 = (layerResult2 & H7tA.F7tu) != 0;
                         result |= layerResult2;
@@ -238,10 +238,10 @@ namespace W3
                     continue;
                 }
 
-                blocked = blockHandler != null && h7cI.p7ty(left.Index, blocked, layoutData, groupingSupport, blockHandler);
+                blocked = blockHandler != null && HierarchicalLayoutUtil.p7ty(left.Index, blocked, layoutData, groupingSupport, blockHandler);
                 if (!blocked && CanSwap(left, right))
                 {
-                    result |= h7cI.x7c4(previousCell, cell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, false);
+                    result |= HierarchicalLayoutUtil.x7c4(previousCell, cell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, false);
                 }
             }
 
@@ -269,10 +269,10 @@ namespace W3
                     continue;
                 }
 
-                blocked = blockHandler != null && h7cI.X7tN(right.Index, blocked, layoutData, groupingSupport, blockHandler);
+                blocked = blockHandler != null && HierarchicalLayoutUtil.X7tN(right.Index, blocked, layoutData, groupingSupport, blockHandler);
                 if (!blocked && CanSwap(left, right))
                 {
-                    result |= h7cI.x7c4(cell, nextCell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, true);
+                    result |= HierarchicalLayoutUtil.x7c4(cell, nextCell, considerAbove, considerBelow, layoutData, crossingCounter, layoutData.SourcePortComparison, layoutData.TargetPortComparison, sameLayerCrossings, true);
                 }
             }
 
@@ -460,7 +460,7 @@ namespace W3
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            sequenceConstraints = graph.Context.GetData<U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+            sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
             layerListener = V7Hm.s7Hp(graph);
             blockHandler = U73X.getFrom(graph);
@@ -488,8 +488,8 @@ namespace W3
             // The budget is the smaller of the abort controller's remaining time and the
             // configured maximum.
             availableMilliseconds = ((remainingTime < maximumDuration) ? remainingTime.TotalMilliseconds : maximumDuration.TotalMilliseconds);
-            layoutData = h7cI.a7cZ(graph, context, w7Vf(), false);
-            crossingCounter = new u7cD(layoutData, GetEdgePairWeight);
+            layoutData = HierarchicalLayoutUtil.a7cZ(graph, context, w7Vf(), false);
+            crossingCounter = new LayerCrossingCounter(layoutData, GetEdgePairWeight);
             if (sequenceConstraints != null)
             {
                 // The layers are exposed in the context only for the duration of the constraint
@@ -512,17 +512,17 @@ namespace W3
             sameLayerCrossings.s7jo(incrementalMapper);
             try
             {
-                startTime = tYZ.wYB();
+                startTime = TimeLimitClock.Start();
                 // A fixed seed keeps the restarts reproducible, so the same input always gives the
                 // same order.
-                HRQ random = new HRQ(666L);
-                h7cI.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
+                RandomSource random = new RandomSource(666L);
+                HierarchicalLayoutUtil.k7t7(layoutData, null, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                 groupingSupport.SortLayers(layoutData.Layers, layoutData.SequenceIndices, true);
                 blockHandler?.PrepareOrdering(layoutData.Layers, layoutData.SequenceIndices);
                 swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);
                 int[] bestPositions = new int[layoutData.SequenceIndices.Length];
                 int[] bestGroupData = new int[layoutData.GroupInfo.OrientationIds.Length];
-                Y7te best = Sweep(random);
+                ConfigurationCost best = Sweep(random);
                 layoutData.SaveSequence(bestPositions, bestGroupData);
                 if (HasTimeLeft())
                 {
@@ -543,14 +543,14 @@ namespace W3
                                 break;
                             }
 
-                            Y7te current;
+                            ConfigurationCost current;
                             // Rounds 0 and 1 of every four reseed the order through the helper.
                             // Rounds 2 and 3 assign random weights per layer instead.
                             switch (i & 3)
                             {
                                 case 0:
                                 case 1:
-                                    h7cI.k7t7(layoutData, random, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
+                                    HierarchicalLayoutUtil.k7t7(layoutData, random, CreateCellMover, sameLayerCrossings, sequenceConstraints, columnComparison, false, false);
                                     break;
                                 default:
                                     {
@@ -717,7 +717,7 @@ namespace W3
         /// </summary>
         private bool HasTimeLeft()
         {
-            return tYZ.YY6(startTime) <= maximumDuration && !abortController.Check();
+            return TimeLimitClock.Elapsed(startTime) <= maximumDuration && !abortController.Check();
         }
 
         /// <summary>
@@ -816,11 +816,11 @@ namespace W3
         /// should not continue. If an earlier sweep beat the final one, the best snapshot is
         /// restored.
         /// </summary>
-        private Y7te Sweep(HRQ random)
+        private ConfigurationCost Sweep(RandomSource random)
         {
             bool improved = false;
-            Y7te best = new Y7te();
-            Y7te candidate = null;
+            ConfigurationCost best = new ConfigurationCost();
+            ConfigurationCost candidate = null;
             if (abortController.Check())
             {
                 return best;
@@ -860,10 +860,10 @@ namespace W3
             return best;
         }
 
-        private Y7te SweepOnce(bool topDown)
+        private ConfigurationCost SweepOnce(bool topDown)
         {
             currentGraph.MXLr();
-            i34<Node, LayoutGrid.Column[]> columnCache = new i34<Node, LayoutGrid.Column[]>();
+            DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 
             if (incrementalMode)
             {
@@ -933,11 +933,11 @@ namespace W3
             return GetCurrentCrossings();
         }
 
-        private Y7te GetCurrentCrossings()
+        private ConfigurationCost GetCurrentCrossings()
         {
             double crossings = crossingCounter.d7cj();
             int sameLayerCount = sameLayerCrossings?.Y7jk() ?? 0;
-            return new Y7te(crossings, sameLayerCount);
+            return new ConfigurationCost(crossings, sameLayerCount);
         }
 
         /// <summary>
@@ -947,7 +947,7 @@ namespace W3
         /// gap with the lowest cumulative crossing change. Ties go to the gap closest to the node's
         /// barycenter.
         /// </summary>
-        private void InsertIncrementalNodes(bool fromAbove, int layerIndex, YList<Node> layer, YList<Node> referenceLayer, float[] weights, int[] positions, HierarchicalLayoutContext context, i34<Node, LayoutGrid.Column[]> columnCache)
+        private void InsertIncrementalNodes(bool fromAbove, int layerIndex, YList<Node> layer, YList<Node> referenceLayer, float[] weights, int[] positions, HierarchicalLayoutContext context, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
         {
             int layerSize = layer.Count;
             int scale = layerSize * 2;
@@ -968,11 +968,11 @@ namespace W3
 
             if (fromAbove)
             {
-                h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
             }
             else
             {
-                h7cI.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
             }
 
             Node[] nodes = incrementalNodes[layerIndex];
@@ -1068,19 +1068,19 @@ namespace W3
                         if (fromAbove)
                         {
                             positions[nodeIndex] = slot;
-                            h7cI.G7t2(node, layoutData.TargetPortComparison, null, true);
+                            HierarchicalLayoutUtil.G7t2(node, layoutData.TargetPortComparison, null, true);
                             change -= crossingCounter.o7cn(node, fixedNode, layoutData.SequenceIndices);
                             positions[nodeIndex] += 2;
-                            h7cI.G7t2(node, layoutData.TargetPortComparison, null, true);
+                            HierarchicalLayoutUtil.G7t2(node, layoutData.TargetPortComparison, null, true);
                             change += crossingCounter.o7cn(fixedNode, node, layoutData.SequenceIndices);
                         }
                         else
                         {
                             positions[nodeIndex] = slot;
-                            h7cI.G7t2(node, null, layoutData.SourcePortComparison, true);
+                            HierarchicalLayoutUtil.G7t2(node, null, layoutData.SourcePortComparison, true);
                             change -= crossingCounter.t7cU(node, fixedNode, layoutData.SequenceIndices);
                             positions[nodeIndex] += 2;
-                            h7cI.G7t2(node, null, layoutData.SourcePortComparison, true);
+                            HierarchicalLayoutUtil.G7t2(node, null, layoutData.SourcePortComparison, true);
                             change += crossingCounter.t7cU(fixedNode, node, layoutData.SequenceIndices);
                         }
 
@@ -1245,7 +1245,7 @@ namespace W3
         /// One top-down step. It weighs each node by the positions of its predecessors in the layer
         /// above, adds column or constraint offsets, then sorts the layer.
         /// </summary>
-        private void SweepFromAbove(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, i34<Node, LayoutGrid.Column[]> columnCache)
+        private void SweepFromAbove(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
         {
             YList<Node> referenceLayer = layers[layerIndex - 1];
             YList<Node> layer = layers[layerIndex];
@@ -1316,7 +1316,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                h7cI.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
                 TransposeLayer(layerIndex, layer, true, false);
             }
         }
@@ -1324,7 +1324,7 @@ namespace W3
         /// <summary>
         /// Mirror of SweepFromAbove that uses successors in the layer below.
         /// </summary>
-        private void SweepFromBelow(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, i34<Node, LayoutGrid.Column[]> columnCache)
+        private void SweepFromBelow(YList<Node>[] layers, int layerIndex, HierarchicalLayoutContext context, DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache)
         {
             YList<Node> referenceLayer = layers[layerIndex + 1];
             YList<Node> layer = layers[layerIndex];
@@ -1390,7 +1390,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                h7cI.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
+                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
                 TransposeLayer(layerIndex, layer, false, true);
             }
         }
@@ -1527,7 +1527,7 @@ namespace W3
                 return (float)((targetSize - 1) * positions[node.Index]) / (float)(layerSize - 1);
             }
 
-            return h7cI.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
         }
 
         private void UpdateMemberMedians(Node node, int layerSize, bool useOutEdges, int targetSize, int[] positions)
@@ -1568,7 +1568,7 @@ namespace W3
                 }
             }
 
-            return h7cI.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
         }
 
         /// <summary>

@@ -9,9 +9,9 @@ namespace W3
 	/// Registers every node as an obstacle and caches the intersecting nodes on each finalized
 	/// cell.
 	/// </summary>
-	internal sealed class fWvv : eWSS
+	internal sealed class fWvv : PartitionExtensionBase
 	{
-		public override void PreparePartition(PathSearchConfiguration configuration, gWS3 obstaclePartition)
+		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition obstaclePartition)
 		{
 			base.PreparePartition(configuration, obstaclePartition);
 			foreach (Node node in configuration.Graph.Nodes)

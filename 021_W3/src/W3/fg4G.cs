@@ -104,7 +104,7 @@ namespace W3 {
         /// long enough to read the edge's labels and is then hidden again, so the hidden state
         /// stays as it was.
         /// </summary>
-        private bool CanPlaceImmediately(zaldaNia.Layout.Graph.LayoutGraph graph, z7Lu bends, Node node) {
+        private bool CanPlaceImmediately(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalEdgeLabelHandler bends, Node node) {
             hider.Unhide(node, true);
             Edge edge = node.eX3H;
 
@@ -128,9 +128,9 @@ namespace W3 {
         /// constraint, ordering or sequence data exists.
         /// </summary>
         private void SetConstraintData(zaldaNia.Layout.Graph.LayoutGraph graph, YList<Node> nc) {
-            var constraintData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
-            var orderingData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-            var sequenceData = graph.Context.GetItemData<m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+            var constraintData = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            var orderingData = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+            var sequenceData = graph.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
             if (constraintData != null || orderingData != null || sequenceData != null) {
                 orderInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, OrderInfo>();
                 foreach (Node node in nc) {
@@ -372,7 +372,7 @@ namespace W3 {
             var layers = context.Layers;
             YList<SplitScheme> ns = new YList<SplitScheme>();
             immediateSchemes = new YList<SplitScheme>();
-            z7Lu bends = z7Lu.l7Lo(graph);
+            HierarchicalEdgeLabelHandler bends = HierarchicalEdgeLabelHandler.l7Lo(graph);
             bool createdUpperLayer = false;
             bool createdLowerLayer = false;
             foreach (Node node in parents) {
@@ -444,7 +444,7 @@ namespace W3 {
         /// neighbour, then inserts the nodes straight next to the neighbour in its layer and hands
         /// their edges to sles. It must run after Tg4b, which fills immediateSchemes.
         /// </summary>
-        internal void tg4a(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, L7KC sles) {
+        internal void tg4a(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context, SameLayerEdgeSupport sles) {
             if (!hasCandidates || immediateSchemes.Count == 0) {
                 return;
             }
@@ -481,7 +481,7 @@ namespace W3 {
         /// <param name="ncs">Process node's nodes.</param>
         private SplitScheme SelectClassifications(zaldaNia.Layout.Graph.LayoutGraph graph,
                                              zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context,
-                                             z7Lu bends,
+                                             HierarchicalEdgeLabelHandler bends,
                                              Node node,
                                              YList<Node> ncs) {
             var layers = context.Layers;
@@ -871,7 +871,7 @@ namespace W3 {
             /// incoming side. sles is used only in that case, so a null sles is fine when Immediate
             /// is false.
             /// </summary>
-            private void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, L7KC sles, bool isNextStep) {
+            private void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, SameLayerEdgeSupport sles, bool isNextStep) {
                 YList<Node> yList = isNextStep ? CommonOutgoing : CommonIncoming;
                 if (yList.Count == 0) {
                     return;
@@ -903,7 +903,7 @@ namespace W3 {
                 AssignToOpenLayer(graph, false);
             }
             
-            internal void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, L7KC sles) {
+            internal void AssignToOwnLayer(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<HierarchicalLayoutLayer> layers, SameLayerEdgeSupport sles) {
                 AssignToOwnLayer(graph, layers, sles, true);
                 AssignToOwnLayer(graph, layers, sles, false);
             }

@@ -8,7 +8,7 @@ using zaldaNia.Layout.Circular;
 using zaldaNia.Geometry;
 namespace W3
 {
-	    internal class agrs:egSl
+	    internal class agrs:SubstructureLayoutBase
 	    {
 	        private readonly SingleCycleLayout circularLayout;
 	        private double minNodeDistance;
@@ -107,7 +107,7 @@ namespace W3
 	            private Node linearSubtreeOccupationCandidate;
 	            private Node cycleBalloonOccupationCandidate;
 	            private readonly double mindistance;
-	            private FXwh circleOffset;
+	            private MutableVector2D circleOffset;
 
 
 	            internal igoy(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
@@ -119,7 +119,7 @@ namespace W3
 	                fgiC = layout.CycleSubstructureStyle == CycleSubstructureStyle.CircularNested;
 	            }
 
-	            internal override egSl kNDH()
+	            internal override SubstructureLayoutBase kNDH()
 	            {
 	                CycleLayout patternCycle = new CycleLayout(this);
 	                patternCycle.igrC(mindistance);
@@ -161,12 +161,12 @@ namespace W3
 	                PointD newCenter = cycleBalloonOccupationCandidate.Layout.Center;
 	                // The circle center is recovered by subtracting the offset recorded after
 	                // layout from the candidate's current center.
-	                PointD circleCenter = new PointD(newCenter.X - circleOffset.oXJ2(), 
-	                    newCenter.Y - circleOffset.TXJX());
-	                FXwh fv = agS5.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
+	                PointD circleCenter = new PointD(newCenter.X - circleOffset.GetX(), 
+	                    newCenter.Y - circleOffset.GetY());
+	                MutableVector2D fv = agS5.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
 
 	                /* determine the angle between target and fixed node */
-	                double angleTarget = FXwh.yXJd(circleOffset, fv);
+	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
 
 	                /* update node of pattern */
 	                pgiy interval = new pgiy();
@@ -201,11 +201,11 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph for star as a cycle.
 	    /// </summary>
-	    internal class Vgo3 : Bgih
+	    internal class StarCycleSubstructure : Bgih
 	    {
 	        private readonly double minNodeDistance;
 
-	        internal Vgo3(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
+	        internal StarCycleSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	            : base(subgraphNodes, layoutGraph)
 	        {
 	            minNodeDistance = Math.Max(agS5.VgSL(layout),
@@ -227,12 +227,12 @@ namespace W3
 	            return null;
 	        }
 
-	        internal override egSl kNDH()
+	        internal override SubstructureLayoutBase kNDH()
 	        {
 	            agrs patternCycle = new agrs();
 
 	            patternCycle.igrC(minNodeDistance);
-	            patternCycle.vgSQ(egSl.bgSu(this));
+	            patternCycle.vgSQ(SubstructureLayoutBase.bgSu(this));
 	            patternCycle.igod(GetCenterNode());
 
 	            return patternCycle;
@@ -242,18 +242,18 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph as a chain.
 	    /// </summary>
-	    internal class ggol : Bgih
+	    internal class ChainSubstructure : Bgih
 	        {
 	            private readonly double minNodeDistance;
 
-	            internal ggol(YList<Node> subgraphNodes, LayoutGraph layoutGraph, double distance, bool circularNested)
+	            internal ChainSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, double distance, bool circularNested)
 	                : base(subgraphNodes, layoutGraph)
 	            {
 	                minNodeDistance = distance;
 	                fgiC = circularNested;
 	            }
 
-	            internal override egSl kNDH()
+	            internal override SubstructureLayoutBase kNDH()
 	            {
 	                NgGZ cecl = new NgGZ();
 	                cecl.GgGB(minNodeDistance);
@@ -278,8 +278,8 @@ namespace W3
 	                    return;
 
 	                RectD vBounds = MDz.Qjy(mgiZ.ToArray());
-	                SizeD firstSize = CalcOverlappingArea(rXAg.RXAR(agSg.First), vBounds);
-	                SizeD lastSize = CalcOverlappingArea(rXAg.RXAR(agSg.Last), vBounds);
+	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
+	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
 	                AgGh adjustOperation = new AgGh();
 	                // If the first and last segments together cover more than the bounds' width,
 	                // an adjustment runs with false. The height check below uses true. Both
@@ -335,7 +335,7 @@ namespace W3
 
 	        protected abstract ngor MNDT();
 
-	        internal override egSl kNDH()
+	        internal override SubstructureLayoutBase kNDH()
 	        {
 	            ngor cecl = MNDT();
 	            cecl.vgoD(true);
@@ -343,7 +343,7 @@ namespace W3
 	        }
 	    }
 
-	    internal class ngor : egSl
+	    internal class ngor : SubstructureLayoutBase
 	    {
 	        private readonly CompactDiskLayout compactDiskLayout;
 
@@ -439,11 +439,11 @@ namespace W3
 	            this.adjustableHandles = adjustableHandles;
 	        }
 
-	        internal override egSl kNDH()
+	        internal override SubstructureLayoutBase kNDH()
 	        {
 	            double minDistance = agS5.VgSL(qgrr);
 
-	            IComparer<Node> nodeComparer = egSl.bgSu(this);
+	            IComparer<Node> nodeComparer = SubstructureLayoutBase.bgSu(this);
 
 	            if (isCircularDirected)
 	            {
@@ -505,33 +505,33 @@ namespace W3
 	            }
 	        }
 
-	        private void RouteEdgeGroups(IList<LgGy> groups)
+	        private void RouteEdgeGroups(IList<AdjacentEdgeGroup> groups)
 	        {
-	            foreach (LgGy group in groups)
+	            foreach (AdjacentEdgeGroup group in groups)
 	            {
 	                // Groups whose key equals Bgih.CgiI are left unrouted.
 	                if (!Bgih.CgiI.Equals(group.igGN()))
 	                {
 	                    RectD bounds = MDz.Qjy(group.XgGE());
 	                    PointD p2 = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
-	                    FXwh v =
-	                        new FXwh(group.OgGm().Layout.Center, p2);
-	                    v.mXwV();
+	                    MutableVector2D v =
+	                        new MutableVector2D(group.OgGm().Layout.Center, p2);
+	                    v.Normalize();
 	                    // The start radius is the mean of half the width and half the height.
 	                    // Example: a 40 by 20 box gives 15.
 	                    double startRadius = (bounds.Width + bounds.Height)/4;
-	                    v.BXwZ(startRadius);
-	                    PointD P1 = FXwh.RXwI(p2, v);
+	                    v.Scale(startRadius);
+	                    PointD P1 = MutableVector2D.MovePoint(p2, v);
 
 	                    /* early bend direction (in relation to endpoint-endpoint edge).*/
-	                    FXwh DAB =
-	                        new FXwh(group.OgGm().Layout.Center, P1);
+	                    MutableVector2D DAB =
+	                        new MutableVector2D(group.OgGm().Layout.Center, P1);
 	                    // With several groups on a circular-directed layout the bend is placed
 	                    // further out, at 0.66 instead of 0.33 of the way.
 	                    double early = isCircularDirected && groups.Count > 1 ? 0.66 : 0.33;
-	                    DAB.BXwZ(early);
+	                    DAB.Scale(early);
 
-	                    PointD P2 = FXwh.RXwI(P1, DAB);
+	                    PointD P2 = MutableVector2D.MovePoint(P1, DAB);
 	                    foreach (Edge edge in group.kgGA())
 	                    {
 	                        // The bend is appended after any existing bends of each edge in the
@@ -545,10 +545,10 @@ namespace W3
 	        protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	        {
 	            /* determine edge vector */
-	            FXwh v = FXwh.UXw4(agS5.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
+	            MutableVector2D v = MutableVector2D.UnitNormal(agS5.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
 
 	            /* determine the angle between target and fixed node */
-	            double angle = FXwh.yXJd(new FXwh(1.0, 0.0), v);
+	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);
 
 	            /* update node of pattern */
 	            pgiy interval = new pgiy();
@@ -628,7 +628,7 @@ namespace W3
 	        }
 	    }
 
-	    internal abstract class Kgop<T> : IComparer<T>
+	    internal abstract class NodeComparerBase<T> : IComparer<T>
 	    {
 	        private IComparer<T> secondaryComparer;
 
@@ -644,7 +644,7 @@ namespace W3
 	            secondaryComparer = comparer;
 	        }
 
-	        protected Kgop()
+	        protected NodeComparerBase()
 	        {
 	        }
 	    }
@@ -665,7 +665,7 @@ namespace W3
 
 	            // Group nodes are hidden during detection and unhidden before returning, so they
 	            // never end up as pattern members.
-	            if (rXAg.DXAO(layoutGraph))
+	            if (GraphPathHelpers.HasLayoutGrid(layoutGraph))
 	            {
 	                foreach (Node node in layoutGraph.Nodes)
 	                {
@@ -834,11 +834,11 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph with circle style.
 	    /// </summary>
-	    internal class tgoC : egSl
+	    internal class CircleSubstructureLayout : SubstructureLayoutBase
 	        {
 	            private readonly CircularLayout circularLayout;
 
-	            internal tgoC()
+	            internal CircleSubstructureLayout()
 	            {
 	                circularLayout = new CircularLayout();
 	                // A single cycle with component layout disabled keeps all nodes on one circle
@@ -890,14 +890,14 @@ namespace W3
 	    /// <summary>
 	    /// Manages a group of edges that are adjacent to the same node.
 	    /// </summary>
-	    internal sealed class LgGy
+	    internal sealed class AdjacentEdgeGroup
 	    {
 	        private readonly object groupKey;
 	        private readonly YList<Edge> edges;
 	        private readonly YList<Node> oppositeNodes;
 	        private readonly Node referenceNode;
 
-	        internal LgGy(object key, Node node)
+	        internal AdjacentEdgeGroup(object key, Node node)
 	        {
 	            groupKey = key;
 	            referenceNode = node;

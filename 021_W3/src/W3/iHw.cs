@@ -153,12 +153,12 @@ namespace W3 {
 		}
 
 		private class SweepObject {
-			internal readonly H5A3 obstacle;
+			internal readonly SweepLineObstacle obstacle;
 			internal readonly SweepObject begin;
 			internal readonly bool isBegin;
 			internal bool mirrored = true;
 
-			internal SweepObject(H5A3 sweepable, SweepObject beginObject) {
+			internal SweepObject(SweepLineObstacle sweepable, SweepObject beginObject) {
 				obstacle = sweepable;
 				isBegin = (beginObject == null);
 				begin = beginObject;
@@ -173,17 +173,17 @@ namespace W3 {
 			}
 		}
 
-		internal abstract class H5A3 : IPlaneObject {
+		internal abstract class SweepLineObstacle : IPlaneObject {
 
 			internal X5AN t5Au;
 
 			internal readonly W3e<o5Ew> S5AR;
 
-			protected H5A3() {
+			protected SweepLineObstacle() {
 				S5AR = new W3e<o5Ew>(2);
 			}
 
-			public X5AN o5AY(H5A3 other) {
+			public X5AN o5AY(SweepLineObstacle other) {
 				X5AN result = new X5AN();
 				for (int i = 0; i < S5AR.S3H(); i++) {
 					o5Ew e1 = S5AR.G39(i);
@@ -233,7 +233,7 @@ namespace W3 {
 		/// Represents the computed path for a subpath of an edge.
 		/// A list of these paths defines the final edge routing.
 		/// </summary>
-		internal class t5AO : H5A3 {
+		internal class t5AO : SweepLineObstacle {
 
 			internal double z5Ab;
 			internal double Q5Aa;
@@ -463,7 +463,7 @@ namespace W3 {
 			}
 		}
 
-		private class PaddingObstacle : H5A3 {
+		private class PaddingObstacle : SweepLineObstacle {
 
 			private readonly double minX;
 			private readonly double maxX;
@@ -531,7 +531,7 @@ namespace W3 {
 
 		}
 
-		internal class i5A6 : H5A3 {
+		internal class i5A6 : SweepLineObstacle {
 			private readonly double minX;
 			private readonly double maxX;
 			private readonly double minY;
@@ -662,7 +662,7 @@ namespace W3 {
 			}
 		}
 
-		private class LabelObstacle : H5A3 {
+		private class LabelObstacle : SweepLineObstacle {
 
 			private readonly OrientedRectangle enlarged;
 			private readonly OrientedRectangle actual;
@@ -746,7 +746,7 @@ namespace W3 {
 			}
 
 			[NotNull]
-			public o5Ew A5EQ(H5A3 observable) {
+			public o5Ew A5EQ(SweepLineObstacle observable) {
 				o5Ew node = new o5Ew(R5ED.CreateNode((Node) null, (RectD?) null));
 				node.j5Ev.Tag = node;
 				node.p5En.K3x(observable);
@@ -769,12 +769,12 @@ namespace W3 {
 			public readonly Node j5Ev;
 			private readonly Myk<o5Ew, X5AN> adjacencies;
 
-			internal readonly W3e<H5A3> p5En;
+			internal readonly W3e<SweepLineObstacle> p5En;
 
 			public o5Ew(Node node) {
 				j5Ev = node;
 				adjacencies = new Myk<o5Ew, X5AN>();
-				p5En = new W3e<H5A3>(3);
+				p5En = new W3e<SweepLineObstacle>(3);
 			}
 
 			public void y5EJ(o5Ew info, X5AN obs) {
@@ -786,7 +786,7 @@ namespace W3 {
 			}
 		}
 
-		private class SharedSegmentCollector : UXaO.iNAo {
+		private class SharedSegmentCollector : OverlapSweep.IOverlapHandler {
 			private readonly Dictionary<PointD, HashSet<EdgeLine>> horizontalLines;
 			private readonly Dictionary<PointD, HashSet<EdgeLine>> verticalLines;
 			private readonly Myk<object, HashSet<Edge>> groups;
@@ -798,7 +798,7 @@ namespace W3 {
 				this.groups = groups;
 			}
 
-			public void tNJY(object p0, object p1) {
+			public void OnOverlap(object p0, object p1) {
 				EdgeLine line1 = (EdgeLine) p0;
 				EdgeLine line2 = (EdgeLine) p1;
 				LineSegment segment1 = line1.segment;
@@ -853,12 +853,12 @@ namespace W3 {
 			}
 		}
 
-		private class IntersectionCollector : UXaO.iNAo {
+		private class IntersectionCollector : OverlapSweep.IOverlapHandler {
 			private readonly iHw router;
 
-			public void tNJY(object p0, object p1) {
-				H5A3 head = (H5A3) p0;
-				H5A3 mid = (H5A3) p1;
+			public void OnOverlap(object p0, object p1) {
+				SweepLineObstacle head = (SweepLineObstacle) p0;
+				SweepLineObstacle mid = (SweepLineObstacle) p1;
 				int fStype = head.dNJr();
 				int sStype = mid.dNJr();
 
@@ -1041,7 +1041,7 @@ namespace W3 {
 			nodeLabels = Tb5.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey);
 			xbA = Tb5.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
 
-			obY = rXAg.oXAo(Tb5);
+			obY = GraphPathHelpers.GetLayoutGrid(Tb5);
 		}
 
 		public virtual void qNob() {
@@ -1067,7 +1067,7 @@ namespace W3 {
 
 			List<EdgeData> processDatas = new List<EdgeData>();
 			foreach(Edge c in edgeTracks) {
-				YList<PointD> edgePath = rXAg.rXA5(c);
+				YList<PointD> edgePath = GraphPathHelpers.GetPathList(c);
 				RemoveClosePoints(edgePath, 0.51d);
 
 				// Paths with fewer than two points after removing near-duplicates are left
@@ -1098,7 +1098,7 @@ namespace W3 {
 								continue;
 							}
 							zxA path = CreateLine(edgePath.First, edgePath.Last);
-							rXAg.YXAm(c, path.ix3());
+							GraphPathHelpers.SetPathPoints(c, path.ix3());
 							continue;
 						}
 					}
@@ -1120,7 +1120,7 @@ namespace W3 {
 						cx.SetTargetFixed(isAdjacentToTarget);
 
 					EdgeData newD = cx;
-					rXAg.TXAy(c, edgePath);
+					GraphPathHelpers.SetPath(c, edgePath);
 					processDatas.Add(newD);
 				}
 			}
@@ -1139,7 +1139,7 @@ namespace W3 {
 					abortController.Check();
 					EdgeData k = processDatas[i];
 					Edge edge = k.GetEdge();
-					List<CurveGroup> segments = CreateCurves(rXAg.rXA5(edge), GetForcedBends(edge), edge);
+					List<CurveGroup> segments = CreateCurves(GraphPathHelpers.GetPathList(edge), GetForcedBends(edge), edge);
 					k.SetCurves(segments);
 					k.SetBlocked(hitRoutedEdge);
 				}
@@ -1164,7 +1164,7 @@ namespace W3 {
 						result = ToPolyline(paths);
 					}
 					if(result.Count >= 2) {
-						rXAg.TXAy(edge, result);
+						GraphPathHelpers.SetPath(edge, result);
 					}
 				}
 			}
@@ -1278,7 +1278,7 @@ namespace W3 {
 		}
 
 		private void CollectPortInfo(Edge edge, Node node, bool sp, YList<Node> opartPoint, IMapper<Node, SideInfo[]> dummyMapper) {
-			PointD[] keyPoints = rXAg.JXAN(edge);
+			PointD[] keyPoints = GraphPathHelpers.GetPathPoints(edge);
 			PointD nearest = sp ? keyPoints[0] : keyPoints[keyPoints.Length - 1];
 			PointD anotherNear = sp ? keyPoints[1] : keyPoints[keyPoints.Length - 2];
 			PointD icon;
@@ -1391,9 +1391,9 @@ namespace W3 {
 			while(this.HasTimeLeft() && pos++ < minP) {
 				for(int i = 0; i < indexedTracks.Count; ++i) {
 					Edge edge = indexedTracks[i].GetEdge();
-					YList<PointD> path = rXAg.rXA5(edge);
+					YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 					if(this.RemoveObsoleteBends(edge, path, this.GetForcedBends(edge))) {
-						rXAg.TXAy(edge, path);
+						GraphPathHelpers.SetPath(edge, path);
 					}
 				}
 			}
@@ -1450,7 +1450,7 @@ namespace W3 {
 					targetAtLayout = segments[segments.Length - 1];
 				}
 				PointD pt1 = GetBorderIntersection(layout.X, layout.Y, layout.Width, layout.Height, pt.X, pt.Y, pNear.X, pNear.Y);
-				W3e<H5A3> items = zKo(new t5AO[]{targetAtLayout});
+				W3e<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
 				// For the source the first two segments are skipped: segment 0 is the one being
 				// moved and segment 1 shares its end point, so it would always report a touch. For
 				// the target the last two are skipped in the same way.
@@ -1461,7 +1461,7 @@ namespace W3 {
 				}
 				PointD ptA = flagS ? pt1 : pNear;
 				PointD ptB = flagS ? pNear : pt1;
-				H5A3 arrived = FindObstacle(e, ptA, ptB, items);
+				SweepLineObstacle arrived = FindObstacle(e, ptA, ptB, items);
 				if(arrived == null) {
 					if(flagS) {
 						e.SourcePortLocation = pt1;
@@ -1658,7 +1658,7 @@ namespace W3 {
 				List<CurveGroup> list = l.GetCurves();
 				Edge item1 = l.GetEdge();
 				RestoreSegments(item1, list);
-				List<CurveGroup> rep = CreateCurves(rXAg.rXA5(item1), GetForcedBends(item1), item1);
+				List<CurveGroup> rep = CreateCurves(GraphPathHelpers.GetPathList(item1), GetForcedBends(item1), item1);
 				l.SetCurves(rep);
 				l.SetBlocked(hitRoutedEdge);
 				int id = GetMaxIterations(rep);
@@ -1778,7 +1778,7 @@ namespace W3 {
 					// nor any collected obstacle.
 					if(pKX(pt1, pt2, pt2, pt3) != pKX(pt2, pt3, pt3, pt4) &&
 						!this.OverlapsNode(c, pt1, pt2, pt3)) {
-						W3e<H5A3> obs = this.zKo(new t5AO[]{seg1, seg2});
+						W3e<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
 						if(this.FindObstacle(c, pt1, pt3, obs) == null) {
 							li.RemoveCell(cell2);
 							t5AO seg = new t5AO(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
@@ -1882,9 +1882,9 @@ namespace W3 {
 		private static bool HasSharpTurn(ListCell<PointD> f, PointD sP, PointD thP) {
 			PointD? refPoint = f?.Info;
 			if(refPoint != null) {
-				FXwh g = new FXwh(refPoint.Value, sP);
-				FXwh n = new FXwh(thP, sP);
-				double a = FXwh.yXJd(g, n);
+				MutableVector2D g = new MutableVector2D(refPoint.Value, sP);
+				MutableVector2D n = new MutableVector2D(thP, sP);
+				double a = MutableVector2D.AngleBetween(g, n);
 				// An angle below 90° or above 270° means the path folds back sharply at sP, so
 				// removing the bend would cut the corner.
 				return a < (Math.PI * 0.5) || a > (Math.PI * 3 / 2);
@@ -1937,7 +1937,7 @@ namespace W3 {
 						}
 					}
 					if(!doubleBend) {
-						W3e<H5A3> p0 = zKo(new t5AO[]{r1, r2});
+						W3e<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
@@ -2025,11 +2025,11 @@ namespace W3 {
 		}
 
 		private static bool AreParallel(PointD v1, PointD v2, PointD vs, PointD vt) {
-			FXwh direction1 = new FXwh(v1, v2);
-			FXwh direction2 = new FXwh(vt, vs);
-			FXwh baseReference = FXwh.UXw4(direction1);
-			double dev1 = FXwh.yXJd(direction1, baseReference);
-			double dev2 = FXwh.yXJd(direction2, baseReference);
+			MutableVector2D direction1 = new MutableVector2D(v1, v2);
+			MutableVector2D direction2 = new MutableVector2D(vt, vs);
+			MutableVector2D baseReference = MutableVector2D.UnitNormal(direction1);
+			double dev1 = MutableVector2D.AngleBetween(direction1, baseReference);
+			double dev2 = MutableVector2D.AngleBetween(direction2, baseReference);
 			return Math.Abs(dev1 - dev2) < 0.001;
 		}
 
@@ -2037,11 +2037,11 @@ namespace W3 {
 			if(!AreParallel(v0, v1, v2, v5)) {
 				return null;
 			}
-			FXwh dir1 = new FXwh(v0, v1);
-			FXwh dir2 = new FXwh(v5, v2);
-			W3e<H5A3> obs = zKo(new t5AO[]{r1, r2, r3});
-			double rel1 = dir1.WXws();
-			double rel2 = dir2.WXws();
+			MutableVector2D dir1 = new MutableVector2D(v0, v1);
+			MutableVector2D dir2 = new MutableVector2D(v5, v2);
+			W3e<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
+			double rel1 = dir1.Length();
+			double rel2 = dir2.Length();
 			double adj;
 			// adj is the distance moved away from v1 and v2. It is capped at half the second
 			// segment so the two bends never cross. For example, rel1 = 40 and rel2 = 100 give adj
@@ -2051,12 +2051,12 @@ namespace W3 {
 			} else {
 				adj = rel2 * 0.5;
 			}
-			dir1.mXwV();
-			dir1.BXwZ(adj);
-			dir2.mXwV();
-			dir2.BXwZ(adj);
-			PointD np1 = FXwh.RXwI(v1, dir1);
-			PointD np2 = FXwh.RXwI(v2, dir2);
+			dir1.Normalize();
+			dir1.Scale(adj);
+			dir2.Normalize();
+			dir2.Scale(adj);
+			PointD np1 = MutableVector2D.MovePoint(v1, dir1);
+			PointD np2 = MutableVector2D.MovePoint(v2, dir2);
 
 			double nip1 = this.tNoU(c);
 			PointD ref1 = new PointD(v0.X * (1 - nip1) + np1.X * nip1, v0.Y * (1 - nip1) + np1.Y * nip1);
@@ -2065,19 +2065,19 @@ namespace W3 {
 			double distMid = v1.DistanceTo(v2);
 			CurveGroup inter = new CurveGroup(r1, r2, r3);
 
-			dir1.BXwZ(-1);
-			dir2.BXwZ(-1);
+			dir1.Scale(-1);
+			dir2.Scale(-1);
 			// Starts the control points far out (at least adj + 15, or a third of the middle
 			// length) and moves them in by a factor of 0.8 until the curve is free; i[0] counts
 			// the tries.
 			double limit = Math.Max(adj + 15, distMid * 0.33);
 			while(limit > adj) {
-				dir1.mXwV();
-				dir1.BXwZ(limit);
-				dir2.mXwV();
-				dir2.BXwZ(limit);
-				PointD mid1 = FXwh.RXwI(np1, dir1);
-				PointD mid2 = FXwh.RXwI(np2, dir2);
+				dir1.Normalize();
+				dir1.Scale(limit);
+				dir2.Normalize();
+				dir2.Scale(limit);
+				PointD mid1 = MutableVector2D.MovePoint(np1, dir1);
+				PointD mid2 = MutableVector2D.MovePoint(np2, dir2);
 				zxA sec = new zxA(new PointD[]{ref1, mid1, mid2, ref2});
 				if(!this.Collides(c, sec, obs)) {
 					if(v0.DistanceTo(ref1) > 0.001) {
@@ -2098,11 +2098,11 @@ namespace W3 {
 			return routedEdges.JYr(edge);
 		}
 
-		private bool Collides(Edge c, zxA p, W3e<H5A3> c2) {
+		private bool Collides(Edge c, zxA p, W3e<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
 			for(int i = 0; i < c2.S3H(); i++) {
-				H5A3 t = c2.G39(i);
+				SweepLineObstacle t = c2.G39(i);
 				// The obstacle's t5Au adjacency, set by zKo, chooses which margins apply to this
 				// test.
 				if(t.QNJo(c, thickness, margin, p, t.t5Au)) {
@@ -2122,11 +2122,11 @@ namespace W3 {
 			return false;
 		}
 
-		private H5A3 FindObstacle(Edge c, PointD zi, PointD thP, W3e<H5A3> cd) {
+		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, W3e<SweepLineObstacle> cd) {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
 			for(int i = 0; i < cd.S3H(); i++) {
-				H5A3 t = cd.G39(i);
+				SweepLineObstacle t = cd.G39(i);
 				if(t.QNJo(c, thres, xbw, zi, thP, t.t5Au)) {
 					return t;
 				}
@@ -2142,7 +2142,7 @@ namespace W3 {
 					c.Add(so.obstacle);
 				}
 			}
-			UXaO.eXao(c, new IntersectionCollector(this));
+			OverlapSweep.ReportOverlaps(c, new IntersectionCollector(this));
 		}
 
 		/// <summary>
@@ -2155,7 +2155,7 @@ namespace W3 {
 			YList<LayoutGrid.Row> rows = obY.GetRows();
 			double[] res = new double[rows.Count + 1];
 			int i = 0;
-			aNN<LayoutGrid.Row> enumL = rows.hRY();
+			IForwardIterator<LayoutGrid.Row> enumL = rows.hRY();
 			while(enumL.HasNext) {
 				LayoutGrid.Row row = enumL.Next();
 				res[i] = row.Position;
@@ -2177,7 +2177,7 @@ namespace W3 {
 			YList<LayoutGrid.Column> columns = obY.GetColumns();
 			double[] res = new double[columns.Count + 1];
 			int i = 0;
-			aNN<LayoutGrid.Column> enumL = columns.hRY();
+			IForwardIterator<LayoutGrid.Column> enumL = columns.hRY();
 			while(enumL.HasNext) {
 				LayoutGrid.Column column = enumL.Next();
 				res[i] = column.Position;
@@ -2226,7 +2226,7 @@ namespace W3 {
 			}
 
 			foreach(Edge c in Tb5.Edges) {
-				YList<PointD> li = rXAg.rXA5(c);
+				YList<PointD> li = GraphPathHelpers.GetPathList(c);
 				int wh = 0;
 				int index = c.Index;
 				// One segment per consecutive point pair; edgeSegments[index] therefore has Count
@@ -2332,7 +2332,7 @@ namespace W3 {
 			}
 		}
 
-		private void AddSweepObjects(W3e<SweepObject> sp, H5A3 o) {
+		private void AddSweepObjects(W3e<SweepObject> sp, SweepLineObstacle o) {
 			SweepObject so = new SweepObject(o, null);
 			sp.K3x(so);
 			SweepObject so2 = new SweepObject(o, so);
@@ -2340,8 +2340,8 @@ namespace W3 {
 		}
 
 		private bool IsIgnorableEdge(Edge e) {
-			H5A3 obj1 = I5EG.K5Ei(e.Source).p5En.G39(0);
-			H5A3 obj2 = I5EG.K5Ei(e.Target).p5En.G39(0);
+			SweepLineObstacle obj1 = I5EG.K5Ei(e.Source).p5En.G39(0);
+			SweepLineObstacle obj2 = I5EG.K5Ei(e.Target).p5En.G39(0);
 			// Grid lines always keep their neighbours, and two non-segment obstacles never need a
 			// link.
 			if(obj1.dNJr() == 6 || obj2.dNJr() == 6) {
@@ -2352,7 +2352,7 @@ namespace W3 {
 			}
 			int stype = obj1.dNJr();
 			t5AO os = (t5AO) ((stype == 5) ? obj1 : obj2);
-			H5A3 other = (stype == 5) ? obj2 : obj1;
+			SweepLineObstacle other = (stype == 5) ? obj2 : obj1;
 			if(other.dNJr() == 5) {
 				Edge ose1 = os.k5Ai();
 				Edge ose2 = ((t5AO)other).k5Ai();
@@ -2479,11 +2479,11 @@ namespace W3 {
 			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
-		internal W3e<H5A3> zKo(t5AO[] a) {
+		internal W3e<SweepLineObstacle> zKo(t5AO[] a) {
 			// A capacity hint only: about a third of the sweep nodes.
 			int fh = (int) (gb1.R5ED.Nodes.Count * 0.33);
-			W3e<H5A3> result = new W3e<H5A3>(fh);
-			FYu<H5A3> visited = new FYu<H5A3>(fh);
+			W3e<SweepLineObstacle> result = new W3e<SweepLineObstacle>(fh);
+			FYu<SweepLineObstacle> visited = new FYu<SweepLineObstacle>(fh);
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
 			foreach(t5AO sweepableSegment in a) {
@@ -2495,7 +2495,7 @@ namespace W3 {
 					foreach(Edge edge in n.Edges) {
 						o5Ew info = I5EG.K5Ei(edge.Opposite(n));
 						for(int j = 0; j < info.p5En.S3H(); j++) {
-							H5A3 nei = info.p5En.G39(j);
+							SweepLineObstacle nei = info.p5En.G39(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
 								continue;
 							}
@@ -2527,11 +2527,11 @@ namespace W3 {
 			return result;
 		}
 
-		private static bool IsIgnoredSegment(H5A3 a, bool flagS) {
+		private static bool IsIgnoredSegment(SweepLineObstacle a, bool flagS) {
 			return flagS && a.dNJr() == 5;
 		}
 
-		private bool IsAdjacentNode(H5A3 actS, t5AO[] a) {
+		private bool IsAdjacentNode(SweepLineObstacle actS, t5AO[] a) {
 			if(actS.dNJr() != 0) {
 				return false;
 			}
@@ -2630,7 +2630,7 @@ namespace W3 {
 				if((dq == null) || dq.Length == 0) {
 					continue;
 				}
-				LineSegment[] cR = rXAg.sXAY(e).ToArray();
+				LineSegment[] cR = GraphPathHelpers.GetPathSegments(e).ToArray();
 				foreach(EQJ l in dq) {
 					OrientedRectangle h = l.DQa;
 					if(h.Height <= 0 || h.Width <= 0) {
@@ -2775,8 +2775,8 @@ namespace W3 {
 		}
 
 		private bool HasPreferredAngle(EQJ a, LineSegment b) {
-			FXwh anglePos = EdgeLabelOrientationSupport.TransformToSegment(NormalizePlacement(a.pQF), GetSegmentDirection(b));
-			return AreEqualDirections(anglePos, new FXwh(a.DQa.UpX, a.DQa.UpY));
+			MutableVector2D anglePos = EdgeLabelOrientationSupport.TransformToSegment(NormalizePlacement(a.pQF), GetSegmentDirection(b));
+			return AreEqualDirections(anglePos, new MutableVector2D(a.DQa.UpX, a.DQa.UpY));
 		}
 
 		private bool HasPreferredDistance(EQJ a, LineSegment b) {
@@ -2839,10 +2839,10 @@ namespace W3 {
 			return p5;
 		}
 
-		private bool AreEqualDirections(FXwh a, FXwh b) {
-			b.mXwV();
-			a.mXwV();
-			return (Math.Abs(a.oXJ2() - b.oXJ2()) < 0.001) && (Math.Abs(a.TXJX() - b.TXJX()) < 0.001);
+		private bool AreEqualDirections(MutableVector2D a, MutableVector2D b) {
+			b.Normalize();
+			a.Normalize();
+			return (Math.Abs(a.GetX() - b.GetX()) < 0.001) && (Math.Abs(a.GetY() - b.GetY()) < 0.001);
 		}
 
 		/** Determines whether a line segment is vertical. This method takes floating point
@@ -2915,10 +2915,10 @@ namespace W3 {
 				object sKey = nNot(e, sourceCache, true);
 				object tKey = nNot(e, targetCache, false);
 				if(sKey != null || tKey != null) {
-					PointD[] corners = rXAg.JXAN(e);
+					PointD[] corners = GraphPathHelpers.GetPathPoints(e);
 					LineSegment last = null;
 					LineSegment current = null;
-					foreach(LineSegment next in rXAg.eXAM(corners)) {
+					foreach(LineSegment next in GraphPathHelpers.GetSegments(corners)) {
 						if(current != null) {
 							lines.Add(new EdgeLine(current, last, next, sKey, tKey, e));
 						}
@@ -2934,8 +2934,8 @@ namespace W3 {
 			Myk<object, HashSet<Edge>> collections = new Myk<object, HashSet<Edge>>();
 			Dictionary<PointD, HashSet<EdgeLine>> horizontalLines = new Dictionary<PointD, HashSet<EdgeLine>>();
 			Dictionary<PointD, HashSet<EdgeLine>> verticalLines = new Dictionary<PointD, HashSet<EdgeLine>>();
-			UXaO.iNAo observer = new SharedSegmentCollector(horizontalLines, verticalLines, collections);
-			UXaO.eXao(lines, observer);
+			OverlapSweep.IOverlapHandler observer = new SharedSegmentCollector(horizontalLines, verticalLines, collections);
+			OverlapSweep.ReportOverlaps(lines, observer);
 			AddGroupBends(horizontalLines, true);
 			AddGroupBends(verticalLines, false);
 			foreach(object key in collections.Keys) {
@@ -3035,13 +3035,13 @@ namespace W3 {
 				if(tKY(e)) {
 					gb2(e, li);
 				}
-				YList<PointD> path = rXAg.oXA7(e);
+				YList<PointD> path = GraphPathHelpers.GetOriginalPathList(e);
 				RemoveCollinearPoints(path);
 				W3.Y7L.N73(me, path);
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {
-					aNN<PointD> points = W3.Y7L.k7u(me);
+					IForwardIterator<PointD> points = W3.Y7L.k7u(me);
 					while(points.HasNext) {
 						PointD cord = points.Next();
 						if(!Enumerable.Any(e.Bends, bend => bend.Location.DistanceTo(cord) < 0.001)) {
@@ -3243,7 +3243,7 @@ namespace W3 {
 		}
 
 		private static void ConvertToCurve(Edge e) {
-			YList<PointD> path = rXAg.rXA5(e);
+			YList<PointD> path = GraphPathHelpers.GetPathList(e);
 			YList<PointD> rP = new YList<PointD>();
 			PointD? previous = null;
 			foreach(PointD point in path) {
@@ -3257,11 +3257,11 @@ namespace W3 {
 				}
 				previous = point;
 			}
-			rXAg.TXAy(e, rP);
+			GraphPathHelpers.SetPath(e, rP);
 		}
 
 		private bool AddPortBend(Edge edge, bool flagS) {
-			YList<PointD> path = rXAg.rXA5(edge);
+			YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 			ListCell<PointD> pt1 = flagS ? path.FirstCell : path.LastCell;
 			PointD p1 = pt1.Info;
 			PointD p2 = flagS ? pt1.Next.Info : pt1.Previous.Info;
@@ -3270,10 +3270,10 @@ namespace W3 {
 			// Places a forced bend at most bizP from the port, limited to the first segment's
 			// length, so the curve leaves the node straight.
 			if(bizP > 0) {
-				FXwh dir = new FXwh(p2, p1);
-				dir.mXwV();
-				dir.BXwZ(Math.Min(bvzP, bizP));
-				this.yHK(edge, FXwh.RXwI(p1, dir));
+				MutableVector2D dir = new MutableVector2D(p2, p1);
+				dir.Normalize();
+				dir.Scale(Math.Min(bvzP, bizP));
+				this.yHK(edge, MutableVector2D.MovePoint(p1, dir));
 				return true;
 			}
 			return false;
@@ -3315,7 +3315,7 @@ namespace W3 {
 			return perpendicularInset + parallelInset;
 		}
 
-		internal void mbX(H5A3 st1, H5A3 st2, X5AN path) {
+		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, X5AN path) {
 			// The adjacency is stored both ways, because o5AY can look it up from either obstacle.
 			st1.S5AR.G39(0).y5EJ(st2.S5AR.G39(0), path);
 			st2.S5AR.G39(0).y5EJ(st1.S5AR.G39(0), path);

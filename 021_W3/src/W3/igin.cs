@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller hgQP (the parallel substructures) and
+// Missing from the first commit; written from its caller ParallelSubstructureFinder (the parallel substructures) and
 // its sibling ugoa: the straight-line form of a path between two endpoint nodes.
 namespace W3
 {
@@ -18,7 +18,7 @@ namespace W3
     }
 
     /// <summary>The path is laid out on a straight line with the minimum node distance.</summary>
-    internal override egSl kNDH()
+    internal override SubstructureLayoutBase kNDH()
     {
       NgGZ line = new NgGZ();
       line.GgGB(agS5.VgSL(qgrr));

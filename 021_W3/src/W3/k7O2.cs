@@ -15,13 +15,13 @@ namespace W3
 
 		private DrawingDistanceCalculator distanceCalculator;
 
-		private H7ao graphModifier;
+		private HierarchicalSelfLoopRouter graphModifier;
 
-		private z7Lu nodeLabelData;
+		private HierarchicalEdgeLabelHandler nodeLabelData;
 
 		private LayoutGrid columnData;
 
-		private i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor> originalRoutingStyles;
+		private DefaultingHashMap<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor> originalRoutingStyles;
 
 		private IMapper<Node, double> nodeValues;
 
@@ -30,12 +30,12 @@ namespace W3
 			layoutContext = context;
 		}
 
-		internal void H7Og(H7ao modifier)
+		internal void H7Og(HierarchicalSelfLoopRouter modifier)
 		{
 			graphModifier = modifier;
 		}
 
-		internal void u7O7(z7Lu labelData)
+		internal void u7O7(HierarchicalEdgeLabelHandler labelData)
 		{
 			nodeLabelData = labelData;
 		}
@@ -138,7 +138,7 @@ namespace W3
 			}
 			if (fHb())
 			{
-				originalRoutingStyles = new i34<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor>();
+				originalRoutingStyles = new DefaultingHashMap<HierarchicalLayoutEdgeDescriptor, RoutingStyleDescriptor>();
 				foreach (Edge edge2 in Tb5.Edges)
 				{
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = layoutContext.GetEdgeContext(edge2).EdgeDescriptor;
@@ -244,7 +244,7 @@ namespace W3
 
 		private double GetMaxInset(Node node)
 		{
-			InsetsD insetsD = Kwt.Iwk(Tb5, node);
+			InsetsD insetsD = NodeMarginSupport.GetMargins(Tb5, node);
 			return Math.Max(insetsD.Bottom, Math.Max(insetsD.Top, Math.Max(insetsD.Right, insetsD.Left)));
 		}
 

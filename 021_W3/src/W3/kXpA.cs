@@ -11,10 +11,10 @@ namespace W3
 {
 
     /// <summary>
-    /// Wraps another hXaS and, around its kNoy call, folds parallel groups, chains, cycles and
+    /// Wraps another IAggregationAlgorithm and, around its kNoy call, folds parallel groups, chains, cycles and
     /// systems into one node each, then restores them afterwards.
     /// </summary>
-    internal class kXpA : hXaS
+    internal class kXpA : IAggregationAlgorithm
     {
         /// <summary>
         /// Nodes flagged true under this key get a unique type string, so they never share a type
@@ -22,7 +22,7 @@ namespace W3
         /// </summary>
         internal static readonly NodeDataKey<bool> lXpO = bXdP.qXdv;
 
-        private readonly hXaS core;
+        private readonly IAggregationAlgorithm core;
         private bool aggregateSystems;
         /// <summary>
         /// Parallels, chains and cycles are folded by default; systems are folded only after
@@ -33,7 +33,7 @@ namespace W3
         private bool aggregateCycles = true;
 
 
-        internal kXpA(hXaS h)
+        internal kXpA(IAggregationAlgorithm h)
         {
             this.core = h;
         }
@@ -117,7 +117,7 @@ namespace W3
 
             if (RXp1())
             {
-                foreach (var substructure in FXpU.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     // AddFirst keeps the list newest first, so expansion later undoes the folds in
                     // reverse order of creation.
@@ -127,7 +127,7 @@ namespace W3
 
             if (mXpR())
             {
-                foreach (var substructure in FXpU.HXpK(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.HXpK(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.rXnk));
                 }
@@ -135,7 +135,7 @@ namespace W3
 
             if (oXpx())
             {
-                foreach (var substructure in FXpU.zXpb(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.zXpb(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.uXna));
                 }
@@ -143,7 +143,7 @@ namespace W3
 
             if (vXpE())
             {
-                foreach (var substructure in FXpU.PXpn(graph, minSize, nodeTypeMapper))
+                foreach (var substructure in SubstructureAnalyzer.PXpn(graph, minSize, nodeTypeMapper))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.tXnC));
                 }
@@ -153,7 +153,7 @@ namespace W3
             // chains, cycles or systems can turn groups into new parallels.
             if (RXp1())
             {
-                foreach (var substructure in FXpU.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
+                foreach (var substructure in SubstructureAnalyzer.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
                     substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.sXnB));
                 }

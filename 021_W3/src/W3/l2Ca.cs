@@ -21,13 +21,13 @@ namespace W3
 			skipInitialCompaction = skip;
 		}
 		
-		public void vNiU(OrthogonalRepresentation layoutGraph, J267 horizontalGraph, J267 verticalGraph)
+		public void vNiU(OrthogonalRepresentation layoutGraph, AxisSegments horizontalGraph, AxisSegments verticalGraph)
 		{
 			A2C9(horizontalGraph);
 			A2C9(verticalGraph);
 		}
 		
-		public void A2C9(J267 graph)
+		public void A2C9(AxisSegments graph)
 		{
 			LayoutGraph layoutGraph = graph.e26i();
 			IMapper<Edge, int> edgeWeights = layoutGraph.CreateEdgeDataMap<int>();
@@ -52,7 +52,7 @@ namespace W3
 			}
 			foreach (Node node in layoutGraph.Nodes) {
 				B2Ba bound = graph.t26Y(node);
-				r266 constraint = graph.H26l(bound);
+				SegmentPairConstraint constraint = graph.H26l(bound);
 				if (constraint != null && constraint.r2BW == bound) {
 					Edge edge = node.cXEz(constraint.u2B2.h2Bf());
 					// The heavy weight makes the rank assignment keep the constrained pair as

@@ -8,13 +8,13 @@ namespace W3
 
     internal sealed class lAo : ModificationLogManager
     {
-        public override INT CreateLog() => new ParallelLog();
+        public override ITaskListRunner CreateLog() => new ParallelLog();
 
-        private sealed class ParallelLog : INT
+        private sealed class ParallelLog : ITaskListRunner
         {
-            public void WNr4<T>(IList<T> tokens) where T : OND
+            public void RunAll<T>(IList<T> tokens) where T : IRunnableTask
             {
-                Parallel.ForEach(tokens, token => token.dNr6());
+                Parallel.ForEach(tokens, token => token.Run());
             }
 
             public void Dispose()

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (the orthogonal compaction's corner
-// rules b2K4 and c2Bj, and Corner): a path of segments (B2Ba) that corners join. Paths grow by
+// rules b2K4 and DetourShortener, and Corner): a path of segments (B2Ba) that corners join. Paths grow by
 // taking the segments of other paths, and a path's length is a corner's default weight.
 namespace W3
 {
@@ -29,7 +29,7 @@ namespace W3
     /// Keeps every segment of <paramref name="to"/> at least <paramref name="distance"/> after
     /// every segment of <paramref name="from"/>, for the segments on the constraints' axis.
     /// </summary>
-    internal static void E2bP(J267 constraints, r2be from, r2be to, int distance)
+    internal static void E2bP(AxisSegments constraints, r2be from, r2be to, int distance)
     {
       foreach (B2Ba axisSegment in constraints.c26O())
       {

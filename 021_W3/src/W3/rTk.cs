@@ -19,7 +19,7 @@ namespace W3 {
             YList<IPlaneObject> objects = CreatePlaneObjects(topologyGraphifier);
             zaldaNia.Layout.Graph.LayoutGraphGrouping graphGrouping = zaldaNia.Layout.Graph.LayoutGraphGrouping.CreateReadOnlyView(topologyGraphifier);
             try {
-                UXaO.eXao<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, true, new int[1]));
+                OverlapSweep.ReportOverlaps<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, true, new int[1]));
                 return false;
             } catch (OverlapFoundException) {
                 return true;
@@ -35,7 +35,7 @@ namespace W3 {
             zaldaNia.Layout.Graph.LayoutGraphGrouping graphGrouping = zaldaNia.Layout.Graph.LayoutGraphGrouping.CreateReadOnlyView(topologyGraphifier);
             // One slot only; the handler increments index 0.
             int[] count = new int[1];
-            UXaO.eXao<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, false, count));
+            OverlapSweep.ReportOverlaps<IPlaneObject>(objects, new OverlapHandler(this, graphGrouping, false, count));
             return count[0];
         }
 
@@ -48,7 +48,7 @@ namespace W3 {
             return result;
         }
 
-        class OverlapHandler : UXaO.iNAo {
+        class OverlapHandler : OverlapSweep.IOverlapHandler {
             private readonly zaldaNia.Layout.Graph.LayoutGraphGrouping grouping;
             private readonly bool stopAtFirst;
             private readonly int[] count;
@@ -61,7 +61,7 @@ namespace W3 {
                 this.count = count;
             }
 
-            public void tNJY(object a, object b) {
+            public void OnOverlap(object a, object b) {
                 NodeBounds first = (NodeBounds)a;
                 NodeBounds second = (NodeBounds)b;
                 if (IsRelevant(first, second)) {
@@ -137,7 +137,7 @@ namespace W3 {
             }
 
             static RectD ComputeBounds(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph, bool labels) {
-                RectD result = Kwt.ywh(graph, node);
+                RectD result = NodeMarginSupport.GetBoundsWithMargins(graph, node);
                 if (!labels) {
                     return result;
                 }

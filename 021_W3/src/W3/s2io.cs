@@ -13,7 +13,7 @@ namespace W3
 		protected short z2SH;
 		protected short r2Sv = 1;
 		protected short o2Sn = 1;
-		protected q2HH N2SK;
+		protected IMinCostFlowSolver N2SK;
 		private bool postProcessing = true;
 		private bool optionFlag;
 		private bool compactionFlag;
@@ -29,10 +29,10 @@ namespace W3
 		private short bendMode = 2;
 		private bool balanceFlag = true;
 		private int iterationLimit = 50;
-		private y2cu preprocessor;
+		private SubstructureProcessor preprocessor;
 		private e2tQ tracker;
 		private CycleSubstructureToolkit monitor;
-		private y2pb postprocessor;
+		private BusComponentAssigner postprocessor;
 		public s2io(zaldaNia.Layout.OrientationStage stage)
 		{
 			N2SK = new I2U7();
@@ -189,12 +189,12 @@ namespace W3
 			iterationLimit = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public q2HH d2SA()
+		public IMinCostFlowSolver d2SA()
 		{
 			return N2SK;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void M2SE(q2HH value)
+		public void M2SE(IMinCostFlowSolver value)
 		{
 			N2SK = value;
 		}
@@ -214,12 +214,12 @@ namespace W3
 			compactionFlag = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public y2cu G2Sx()
+		public SubstructureProcessor G2Sx()
 		{
 			return preprocessor;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void C2S8(y2cu value)
+		public void C2S8(SubstructureProcessor value)
 		{
 			preprocessor = value;
 		}
@@ -244,12 +244,12 @@ namespace W3
 			monitor = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public y2pb G2SS()
+		public BusComponentAssigner G2SS()
 		{
 			return postprocessor;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void H2SD(y2pb value)
+		public void H2SD(BusComponentAssigner value)
 		{
 			postprocessor = value;
 		}
@@ -304,7 +304,7 @@ namespace W3
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> fixedEdges = null;
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> markedEdges = null;
 			g2x0 shapeStep;
-			M2Fz routeStep;
+			IOrthogonalizer routeStep;
 			// Simple mode uses a lighter shape and route pair sharing one split-edge map.
 			// Otherwise a network and three edge maps are built, and shape and route must receive
 			// the same maps and network because both read what the helper filled in.
@@ -361,7 +361,7 @@ namespace W3
 			core.e2Zr(shapeStep);
 			core.u2ZQ(routeStep);
 			core.X2ZD(compactor);
-			W2ha finisher = new W2ha();
+			StubEdgeLabelHandler finisher = new StubEdgeLabelHandler();
 			core.P2ZU(finisher);
 			if (G2SS() != null)
 			{
@@ -404,7 +404,7 @@ namespace W3
 			}
 		}
 		private static readonly ValueDataKey<zaldaNia.Layout.OrientationStage> OrientationKey = zaldaNia.Layout.OrientationStage.OrientationStageKey;
-		private sealed class DescriptorTransfer : B2x6
+		private sealed class DescriptorTransfer : IEdgeChangeListener
 		{
 			private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> descriptors;
 			internal DescriptorTransfer(zaldaNia.Layout.Graph.Edge[] unused, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> map) : this(map)

@@ -48,7 +48,7 @@ namespace W3
             {
                 Node node = graphLayout.tabularGroups[i].GroupNode;
                 NodeLayout layout = node.Layout;
-                InsetsD? value = Kwt.Iwk(graph, node);
+                InsetsD? value = NodeMarginSupport.GetMargins(graph, node);
                 // The margin-expanded top and bottom are pushed one more unit outward, so labels
                 // moved against them keep a gap of at least one unit from the node's margin.
                 topMap[node] = layout.Y - value.Value.Top - 1;
@@ -84,7 +84,7 @@ namespace W3
                 // Edge segments and unmoved labels are gathered only after the moves, so each
                 // label is present once: as a LabelBox here, or as a MovedLabel plus its
                 // old-position box.
-                foreach (LineSegment edgePart in rXAg.sXAY(edge))
+                foreach (LineSegment edgePart in GraphPathHelpers.GetPathSegments(edge))
                 {
                     objects.Add(new EdgeSegmentObject(edge, edgePart));
                 }
@@ -103,7 +103,7 @@ namespace W3
             }
 
             OverlapVisitor visitor = new OverlapVisitor(graphAccessor);
-            UXaO.eXao<IPlaneObject>(objects, visitor);
+            OverlapSweep.ReportOverlaps<IPlaneObject>(objects, visitor);
 
             // Conflicts with nodes, other edges and labels that were not moved always win. Those
             // moved labels are restored first, before label-to-label conflicts are settled.
@@ -185,7 +185,7 @@ namespace W3
                 EQJ[] labels = labelMapper[edge];
                 if (labels != null)
                 {
-                    PointD[] path = rXAg.JXAN(edge);
+                    PointD[] path = GraphPathHelpers.GetPathPoints(edge);
                     List<EQJ> associatedLabels = new List<EQJ>(labels.Length);
                     int segment = -1;
                     for (int i = 0; i < labels.Length; i++)
@@ -575,7 +575,7 @@ namespace W3
             return Math.Sqrt(gg);
         }
 
-        private sealed class OverlapVisitor : UXaO.iNAo
+        private sealed class OverlapVisitor : OverlapSweep.IOverlapHandler
         {
             private readonly GroupingSupport accessor;
 
@@ -591,7 +591,7 @@ namespace W3
                 MovedOverlaps = new List<LabelPair>(20);
             }
 
-            public void tNJY(Object firstItem, Object secondItem)
+            public void OnOverlap(Object firstItem, Object secondItem)
             {
                 //we are only interested in overlaps where at least one of them is a moved label, and not if a label is overlapping with itself
                 bool firstIsMoved = firstItem is MovedLabel;

@@ -5,7 +5,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 namespace W3
 {
-    class t2lr : M2Fz
+    class t2lr : IOrthogonalizer
     {
         protected LayoutGraph F2lj;
         protected OrthogonalRepresentation J2lw;
@@ -54,7 +54,7 @@ namespace W3
 debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))], null),
                     null);
             }
-            J2lw.AssignShapes(seqStrings, F2lj.Edges.First, y2qw.H2qC);
+            J2lw.AssignShapes(seqStrings, F2lj.Edges.First, OrthogonalDirection.Up);
             this.F2lj.DisposeDataMap(seqStrings);
             this.F2lj.DisposeDataMap(sourceTieEdges);
             this.F2lj.DisposeDataMap(sequenceEdges);

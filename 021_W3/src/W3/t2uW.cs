@@ -209,7 +209,7 @@ namespace W3
 						delta[s] -= arcCapacity[k];
 						delta[t] += arcCapacity[k];
 						arcCost[k] = -arcCost[k];
-						rXAg.sXAP(flowGraph, e);
+						GraphPathHelpers.ReverseEdge(flowGraph, e);
 					}
 				}
 			}
@@ -334,7 +334,7 @@ namespace W3
 				// the real flow is capacity minus it. The arc is turned back before the cost is
 				// summed below.
 				flow[k] = arcCapacity[k] - flow[k];
-				rXAg.sXAP(flowGraph, e); // restore back edges
+				GraphPathHelpers.ReverseEdge(flowGraph, e); // restore back edges
 			}
 			// check feasibility of solution
 			bool feasible = true;
@@ -848,7 +848,7 @@ namespace W3
 		private class FlowStatistics
 		{
 			private string time;
-			private readonly O1E timer;
+			private readonly LayoutStopwatch timer;
 
 			internal int Scalings;
 			internal int Augmentations;
@@ -856,7 +856,7 @@ namespace W3
 
 			internal FlowStatistics()
 			{
-				timer   = new O1E();
+				timer   = new LayoutStopwatch();
 			}
 
 			public void Start()
@@ -866,7 +866,7 @@ namespace W3
 				ExtractMins = 0;
 				time = "0";
 				timer.Start();
-				timer.F11();
+				timer.Restart();
 			}
 
 			public void Stop()

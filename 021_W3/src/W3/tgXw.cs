@@ -9,12 +9,12 @@ namespace W3
     /// order they are reached; the children of each inner tree node are ordered by
     /// the base ordering on the temporarily reduced graph.
     /// </summary>
-    internal class tgXw : a2rg
+    internal class tgXw : MinimumDegreeOrderer
     {
         private readonly LayoutGraph ggXJ;
-        private readonly pgdW ygXT;
+        private readonly GroupVisitorTree ygXT;
 
-        public tgXw(LayoutGraph aGraph, pgdW aTree)
+        public tgXw(LayoutGraph aGraph, GroupVisitorTree aTree)
         {
             ggXJ = aGraph;
             ygXT = aTree;
@@ -23,12 +23,12 @@ namespace W3
 
         public override void VNSM(YList<Node> nodes)
         {
-            ig2u structure =
-                new ig2u(ggXJ, ygXT);
+            SuperNodeEdgeConnector structure =
+                new SuperNodeEdgeConnector(ggXJ, ygXT);
             structure.Xg2r();
             structure.fg2M();
 
-            YList<jgdO> stack = new YList<jgdO>();
+            YList<IVisitorNode> stack = new YList<IVisitorNode>();
             YList<Node> tmp = new YList<Node>();
             LayoutGraphHider aHider = new LayoutGraphHider(ggXJ);
 
@@ -38,7 +38,7 @@ namespace W3
             stack.Push(ygXT.ONDL());
             while (stack.tRP != 0)
             {
-                fgdu treeObj = (fgdu)stack.Pop();
+                GraphVisitorNode treeObj = (GraphVisitorNode)stack.Pop();
                 if (treeObj.nNDE())
                 {
                     nodes.AddLast(treeObj.ggdR());

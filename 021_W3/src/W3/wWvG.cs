@@ -30,7 +30,7 @@ namespace W3
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)
 		{
 			PathSearchContext context = Context;
-			NWhN nWhN = context.GetPreRoutingResult();
+			PreRoutingResult nWhN = context.GetPreRoutingResult();
 			double num = 0.0;
 			if (!Context.IsTargetCell(entrance.Cell) && nWhN.yWhr(entrance.Cell))
 			{
@@ -80,10 +80,10 @@ namespace W3
 			}
 			HashSet<object> hashSet = new HashSet<object>(labels);
 			HashSet<object> hashSet2 = new HashSet<object>(otherLabels);
-			aNN<object> aNN = W3.Y7L.k7u(hashSet);
-			while (aNN.HasNext)
+			IForwardIterator<object> IForwardIterator = W3.Y7L.k7u(hashSet);
+			while (IForwardIterator.HasNext)
 			{
-				if (!hashSet2.Contains(aNN.Next()))
+				if (!hashSet2.Contains(IForwardIterator.Next()))
 				{
 					return false;
 				}

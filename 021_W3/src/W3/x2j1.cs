@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal class x2j1 : M2Fz, k2hL
+    internal class x2j1 : IOrthogonalizer, k2hL
     {
         protected zaldaNia.Layout.Graph.LayoutGraph p2jz;
         protected OrthogonalRepresentation D2wd;
@@ -11,11 +11,11 @@ namespace W3
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> ignoredEdges;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> centerEdges;
         private zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> compactNodes;
-        private y2qw orientation;
+        private OrthogonalDirection orientation;
         private int result;
         internal zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> K2wA;
         internal static readonly zaldaNia.Layout.Graph.EdgeDataKey<bool> H2j4 = bXdP.BXgC;
-        protected q2HH J2wE;
+        protected IMinCostFlowSolver J2wE;
         private long timeLimit;
         private bool option;
 
@@ -24,7 +24,7 @@ namespace W3
             // long.MaxValue, so by default the solver run has no practical time limit until RNi6
             // sets one.
             timeLimit = 9223372036854775807L;
-            orientation = y2qw.H2qC;
+            orientation = OrthogonalDirection.Up;
             K2wA = null;
             J2wE = new I2U7();
         }
@@ -40,7 +40,7 @@ namespace W3
             this.timeLimit = a;
         }
         [System.Runtime.CompilerServices.SpecialName]
-        public void t2jn(y2qw a)
+        public void t2jn(OrthogonalDirection a)
         {
             orientation = a;
         }
@@ -115,12 +115,12 @@ namespace W3
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public q2HH J2j6()
+        public IMinCostFlowSolver J2j6()
         {
             return J2wE;
         }
         [System.Runtime.CompilerServices.SpecialName]
-        public void w2jB(q2HH a)
+        public void w2jB(IMinCostFlowSolver a)
         {
             J2wE = a;
         }
@@ -136,7 +136,7 @@ namespace W3
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> bendFlags = p2jz.CreateEdgeDataMap<bool>();
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights = p2jz.CreateEdgeDataMap<int>();
             PlanarizationInfo network = (PlanarizationInfo)(object)this.D2wd.GetPlanarInformation();
-            B2x6 listener = new E2D6(network, priorityEdges, ignoredEdges, bendFlags, edgeWeights);
+            IEdgeChangeListener listener = new E2D6(network, priorityEdges, ignoredEdges, bendFlags, edgeWeights);
             network.AddListener(listener);
             AssignEdgeShapes(bendFlags);
             AssignEdgeWeights(edgeWeights);

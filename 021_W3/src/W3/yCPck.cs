@@ -755,12 +755,12 @@ namespace W3
                 {
                     // This is applied to every edge before the distance computation toward target
                     // and again after it. With both passes, the graph is left as it was.
-                    rXAg.sXAP(graph, edge);
+                    GraphPathHelpers.ReverseEdge(graph, edge);
                 }
                 tXqq.tXqB(graph, target, true, costs, distances, treeEdges);
                 foreach (Edge edge2 in graph.Edges)
                 {
-                    rXAg.sXAP(graph, edge2);
+                    GraphPathHelpers.ReverseEdge(graph, edge2);
                 }
                 YList<Edge> yList = new YList<Edge>();
                 // A source without a tree edge can still reach itself. In that case the first path
@@ -799,7 +799,7 @@ namespace W3
                         // Heaps are built from the target outwards along tree edges. This way a
                         // node's parent heap (the heap of its tree edge's target) always exists
                         // before the node merges its own sidetracks into it.
-                        xgj<Node> pending = new xgj<Node>(graph.Nodes.Count);
+                        ArrayStack<Node> pending = new ArrayStack<Node>(graph.Nodes.Count);
                         pending.CgT(target);
                         while (!pending.Empty)
                         {

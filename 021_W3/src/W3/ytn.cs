@@ -9,7 +9,7 @@ namespace W3
     /// <summary>
     /// A strategy which is responsible for subtree placement for the DoubleLayerSubtreePlacer
     /// </summary>
-    internal sealed class ytn : Lf4
+    internal sealed class ytn : FramedSubtreePlacerBase
     {
         internal e5lw Ptb;
         internal bool Kt9;
@@ -17,21 +17,21 @@ namespace W3
         internal double lta = 20.0;
 
         /// <param name="modificationMatrix">passed to the super class (maybe <code>null</code>).</param>
-        public ytn([CanBeNull] B5lp modificationMatrix = null)
-           : base(modificationMatrix ?? B5lp.X5lC)
+        public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
+           : base(modificationMatrix ?? PlacerMatrix.X5lC)
         {
             Ptb = e5lw.E5lK;
         }
 
         /// <inheritdoc/>
-        protected override ParentConnectorDirection yNo4([NotNull]Node child)
+        protected override ParentConnectorDirection GetChildConnectorDirection([NotNull]Node child)
         {
             return ParentConnectorDirection.Up;
         }
 
         /// <inheritdoc/>
         [NotNull]
-        protected override D0e gNoz([NotNull]Node localRoot, ParentConnectorDirection parentconnectorDirection)
+        protected override D0e PlaceSubtreeCore([NotNull]Node localRoot, ParentConnectorDirection parentconnectorDirection)
         {
             var result = L0g(localRoot);
             if (localRoot.OutDegree == 0)

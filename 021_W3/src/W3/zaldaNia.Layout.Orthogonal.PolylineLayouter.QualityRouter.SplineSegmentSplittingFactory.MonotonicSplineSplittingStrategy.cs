@@ -12,7 +12,7 @@ namespace W3
 	/**
 	 * Splitting strategy that assigns the parts of spline and fixed edges to the partition cells they cross.
 	 */
-	internal sealed class MonotonicSplineSplittingStrategy : eWSS
+	internal sealed class MonotonicSplineSplittingStrategy : PartitionExtensionBase
 	{
 		//partition -> edges mapping, e.g cells where the edges must be added
 		private Myk<PartitionCell, IList<EdgeSegmentsEntry>> cellEntries;
@@ -185,7 +185,7 @@ namespace W3
 			if (entries != null && entries.Count > 0)
 			{
 				CellOccupancy routeInfoMap = cell.GetAttachedData();
-				aNN<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
+				IForwardIterator<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
 				while (iter.HasNext)
 				{
 					EdgeSegmentsEntry entry = iter.Next();
@@ -260,7 +260,7 @@ namespace W3
 			}
 		}
 
-		public override void PreparePartition(PathSearchConfiguration context, gWS3 grid)
+		public override void PreparePartition(PathSearchConfiguration context, ObstacleRouterPartition grid)
 		{
 			base.PreparePartition(context, grid);
 			LayoutGraph graph = context.Graph;
@@ -277,17 +277,17 @@ namespace W3
 				if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(e, graph))
 				{
 					PointD[] points = OrthogonalPathHelper.Orthogonalize(e, 1e-6, 1e-6, null);
-					pendingEntries.Add(new EdgeSegmentsEntry(e, rXAg.eXAM(points).ToArray(), 0));
+					pendingEntries.Add(new EdgeSegmentsEntry(e, GraphPathHelpers.GetSegments(points).ToArray(), 0));
 				}
 				else
 				{
 					//we can safely assume the given input is orthogonal
-					PointD[] points = rXAg.JXAN(e);
+					PointD[] points = GraphPathHelpers.GetPathPoints(e);
 					// Only segments that pass the RWps check are recorded, each with its index
 					// within the path.
-					for (int m = 0; m < rXAg.GXAl(points); ++m)
+					for (int m = 0; m < GraphPathHelpers.GetCount(points); ++m)
 					{
-						LineSegment ls = rXAg.lXA1(points, m);
+						LineSegment ls = GraphPathHelpers.GetSegmentAt(points, m);
 						if (OrthogonalPathHelper.IsOrthogonal(ls, 1e-6))
 						{
 							pendingEntries.Add(new EdgeSegmentsEntry(e, new LineSegment[] { ls }, m));

@@ -50,7 +50,7 @@ namespace zaldaNia.Layout
 		[NotNull]
 		internal static readonly ValueDataKey<OrientationStage> OrientationStageKey = W3.bXdP.xXgc;
 
-		private W3.i34<W3.EQJ, EdgeLabelPreferredPlacement> preferredEdgeSideTable;
+		private W3.DefaultingHashMap<W3.EQJ, EdgeLabelPreferredPlacement> preferredEdgeSideTable;
 		private IMapper<EdgeLabelPreferredPlacement, EdgeLabelPreferredPlacement> preferredPlacementResultCache;
 
 
@@ -242,7 +242,7 @@ namespace zaldaNia.Layout
 			// GetInstalledStage returns it.
 			graph.Context.AddData(OrientationStageKey, this);
 
-			LayoutGrid layoutGrid = W3.rXAg.oXAo(graph);
+			LayoutGrid layoutGrid = W3.GraphPathHelpers.GetLayoutGrid(graph);
 			if (layoutGrid != null)
 			{
 				layoutGrid.RevertOrientationTransformation(this);
@@ -250,7 +250,7 @@ namespace zaldaNia.Layout
 
 			// Both tables live only for one run. They are created fresh here and cleared after
 			// CompleteOrientationChange, so nothing carries over between runs.
-			preferredEdgeSideTable = new W3.i34<W3.EQJ, EdgeLabelPreferredPlacement>();
+			preferredEdgeSideTable = new W3.DefaultingHashMap<W3.EQJ, EdgeLabelPreferredPlacement>();
 			preferredPlacementResultCache =
 				zaldaNia.Utils.Mappers.CreateMapper<EdgeLabelPreferredPlacement, EdgeLabelPreferredPlacement>();
 
@@ -376,7 +376,7 @@ namespace zaldaNia.Layout
 				graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 			// Group paddings are replaced only when the first check on the graph passes and a
 			// padding mapper exists.
-			if (W3.rXAg.DXAO(graph) && originalGroupMarginsMapper != null)
+			if (W3.GraphPathHelpers.HasLayoutGrid(graph) && originalGroupMarginsMapper != null)
 			{
 				changeListeners.Add(
 					() =>

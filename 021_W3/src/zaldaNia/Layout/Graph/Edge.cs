@@ -264,10 +264,10 @@ namespace zaldaNia.Layout.Graph
         /// Gets all edge path points, including port offsets and bends, in sequential order.
         /// </summary>
         [NotNull]
-        public ILinkedItemEnumerable<EdgePathPoint> PathPoints => new tXyU(this);
+        public ILinkedItemEnumerable<EdgePathPoint> PathPoints => new EdgePathPoints(this);
 
         [NotNull]
-        internal ILinkedItemEnumerable<GXyK> Segments => new OXNX(this);
+        internal ILinkedItemEnumerable<EdgePathSegment> Segments => new OXNX(this);
 
         /// <summary>
         /// A path with n bends has n + 1 segments, so an edge with no bends has one straight
@@ -357,7 +357,7 @@ namespace zaldaNia.Layout.Graph
             // An empty point array leaves the current path unchanged.
             if (points.Length > 0)
             {
-                rXAg.YXAm(this, points);
+                GraphPathHelpers.SetPathPoints(this, points);
             }
         }
 

@@ -133,7 +133,7 @@ namespace zaldaNia.Layout.Hierarchical
         ///  </param>
         public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
-            startTime = tYZ.wYB();
+            startTime = TimeLimitClock.Start();
             if (HierarchicalLayoutCore.ContainsMultipleDirectedEdges(graph))
             {
                 IMapper<Edge, double> additionalWeights = graph.Context.GetItemData(AdditionalEdgeWeightDataKey);
@@ -363,7 +363,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool HasNodeGridInformation(LayoutGraph layoutGraph)
         {
-            IMapper<Node, m7wo> gridInformation = layoutGraph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+            IMapper<Node, OrderingConstraintElement> gridInformation = layoutGraph.Context.GetItemData(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
             return gridInformation != null && layoutGraph.Nodes.Any(node => gridInformation[node] != null);
         }
 
@@ -374,7 +374,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return stopDuration;
             }
             // The remaining time never goes below zero; an unlimited duration stays unlimited.
-            var result = stopDuration - tYZ.YY6(startTime);
+            var result = stopDuration - TimeLimitClock.Elapsed(startTime);
             return result < TimeSpan.Zero ? TimeSpan.Zero : result;
         }
 
@@ -538,8 +538,8 @@ namespace zaldaNia.Layout.Hierarchical
         private void SeparateSameLayerEdges(IMapper<Node, int> layerIndex)
         {
             YList<Node> tempList = new YList<Node>();
-            i34<Node, Node> tempSource = new i34<Node, Node>();
-            i34<Node, Node> tempTarget = new i34<Node, Node>();
+            DefaultingHashMap<Node, Node> tempSource = new DefaultingHashMap<Node, Node>();
+            DefaultingHashMap<Node, Node> tempTarget = new DefaultingHashMap<Node, Node>();
 
             foreach (Node v in edgeDummyNodes)
             {
@@ -987,7 +987,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, int> layerIndex = layoutGraphCopy.CreateNodeDataMap<int>();
             // assign layer on layoutGraphCopy
             YList<Edge> backedges = new YList<Edge>();
-            new K7S9(assigner).d7Sc(layoutGraphCopy, layerIndex, backedges, true);
+            new StandaloneLayerAssigner(assigner).d7Sc(layoutGraphCopy, layerIndex, backedges, true);
             LayoutGraphCopyData copyRegistry = layoutGraphCopy.Context.GraphCopyData;
             IMapper<Node, int> inputIndex = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             foreach (Node n in graph.Nodes)
@@ -1009,7 +1009,7 @@ namespace zaldaNia.Layout.Hierarchical
         ///  assigner does not follow the row order of the grid. </returns>
         private static bool IsCoreLayeringCompatibleWithGrid(LayoutGraph g, ILayerAssigner currentAssigner)
         {
-            if (rXAg.oXAo(g) == null || HasNodeGridInformation(g))
+            if (GraphPathHelpers.GetLayoutGrid(g) == null || HasNodeGridInformation(g))
             {
                 return false;
             }
@@ -1133,7 +1133,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 assigner = X7dx();
             }
-            K7S9 longestPathLayerer = new K7S9(assigner);
+            StandaloneLayerAssigner longestPathLayerer = new StandaloneLayerAssigner(assigner);
             // The result is only an initial index used to choose the direction of edge
             // constraints.
             int maximalLayerIndex = longestPathLayerer.d7Sc(layerGraph, initialLayerIndex, reversedEdges, true);
@@ -1172,7 +1172,7 @@ namespace zaldaNia.Layout.Hierarchical
             IMapper<Node, int> subComponentLabelMapper = layerGraph.CreateNodeDataMap<int>();
 
             int subComponentsCount = W3.GraphConnectivity.FindConnectedComponents(layerGraph, subComponentLabelMapper).Length;
-            kXN1<int> componentFilter = new kXN1<int>(layerGraph, subComponentLabelMapper);
+            PartitionNodeHider<int> componentFilter = new PartitionNodeHider<int>(layerGraph, subComponentLabelMapper);
 
             for (int subComponentNumber = 0; subComponentNumber < subComponentsCount; subComponentNumber++)
             {
@@ -1220,7 +1220,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private static bool HasGridData(LayoutGraph graph)
         {
-            if (rXAg.oXAo(graph) != null)
+            if (GraphPathHelpers.GetLayoutGrid(graph) != null)
             {
                 return true;
             }
@@ -1355,7 +1355,7 @@ namespace zaldaNia.Layout.Hierarchical
             representedNodes[bottomNode] = new YList<Node>();
             outerRowEdges = new List<Edge>();
 
-            LayoutGrid g = rXAg.oXAo(graph);
+            LayoutGrid g = GraphPathHelpers.GetLayoutGrid(graph);
             rowNodes = null;
             int rows;
             // With more than one grid row, row nodes form a chain from top to bottom; each node is

@@ -228,8 +228,8 @@ namespace zaldaNia.Layout.Hierarchical
         private NeighborOrdering inNeighborOrdering;
         private NeighborOrdering outNeighborOrdering;
         private W3.LayerSequencingData data;
-        private W3.u7cD crossingCounter;
-        private W3.U7Oa sequenceConstraints;
+        private W3.LayerCrossingCounter crossingCounter;
+        private W3.IHierarchicalConstraintSupport sequenceConstraints;
         private W3.V7Hm layerPostProcessor;
         private int[] nodeColumns;
         private int[] layerColumnLimits;
@@ -319,7 +319,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer <= lastLayer; layer++)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -336,7 +336,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer >= lastLayer; layer--)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -367,10 +367,10 @@ namespace zaldaNia.Layout.Hierarchical
                 next = current.Next;
                 GraphNode first = current.Info;
                 GraphNode second = next.Info;
-                blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(first.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(first.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (!blocked && this.CanSwap(first, second))
                 {
-                    result |= W3.h7cI.x7c4(current, next, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
+                    result |= W3.HierarchicalLayoutUtil.x7c4(current, next, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
                 }
             }
             return result;
@@ -389,10 +389,10 @@ namespace zaldaNia.Layout.Hierarchical
                 previous = previous.Previous;
                 GraphNode first = previous.Info;
                 GraphNode second = current.Info;
-                blocked = this.fixedOrderHandler != null && W3.h7cI.X7tN(second.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.X7tN(second.Index, blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (!blocked && this.CanSwap(first, second))
                 {
-                    result |= W3.h7cI.x7c4(previous, current, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
+                    result |= W3.HierarchicalLayoutUtil.x7c4(previous, current, up, down, this.data, this.crossingCounter, this.data.SourcePortComparison, this.data.TargetPortComparison, this.costTracker, true);
                 }
             }
             return result;
@@ -447,7 +447,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SequenceNodeLayers(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalLayoutContext layoutContext)
         {
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            this.sequenceConstraints = graph.Context.GetData<W3.U7Oa>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
+            this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
             this.fixedOrderHandler = W3.U73X.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);
@@ -458,9 +458,9 @@ namespace zaldaNia.Layout.Hierarchical
             // The time budget is the smaller of the abort controller's remaining time and
             // StopDuration. GetRoundCount and GetPatience read it.
             this.maxDurationMillis = remainingTime < this.stopDuration ? remainingTime.TotalMilliseconds : this.stopDuration.TotalMilliseconds;
-            this.data = W3.h7cI.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
+            this.data = W3.HierarchicalLayoutUtil.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
-            this.crossingCounter = new W3.u7cD(this.data, this.GetCrossingCost);
+            this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
             this.costTracker = new W3.k7jr(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
             SortByTendency(this.data);
             if (this.sequenceConstraints != null)
@@ -478,12 +478,12 @@ namespace zaldaNia.Layout.Hierarchical
             }
             try
             {
-                this.startTime = W3.tYZ.wYB();
+                this.startTime = W3.TimeLimitClock.Start();
                 this.startLayerMode = StartLayerMode.Random;
                 // A fixed seed makes the random restarts, and so the result, the same for the same
                 // input.
-                W3.HRQ random = new W3.HRQ(666L);
-                W3.h7cI.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
+                W3.RandomSource random = new W3.RandomSource(666L);
+                W3.HierarchicalLayoutUtil.k7t7(this.data, null, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                 this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                 this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                 this.swapRestriction?.SortLayers(this.data.Layers, this.data.SequenceIndices);
@@ -491,7 +491,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int[] bestEdgeData = new int[this.data.GroupInfo.OrientationIds.Length];
                 // The first sweep set is the baseline. Its order is saved at once so that later
                 // restarts can only replace it with a better score.
-                W3.Y7te best = this.RunSweeps(random, layoutContext);
+                W3.ConfigurationCost best = this.RunSweeps(random, layoutContext);
                 this.data.SaveSequence(bestPositions, bestEdgeData);
                 if (this.IsTimeLeft() && best.n7tP())
                 {
@@ -519,7 +519,7 @@ namespace zaldaNia.Layout.Hierarchical
                         RestartKind kind = (RestartKind)System.Math.Min(attempt / 2, 2);
                         if (kind == RestartKind.Reinitialize)
                         {
-                            W3.h7cI.k7t7(this.data, random, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
+                            W3.HierarchicalLayoutUtil.k7t7(this.data, random, this.CreateCellMover, this.costTracker, this.sequenceConstraints, this.columnComparison, true, true);
                             this.startLayerMode = StartLayerMode.Random;
                             // A longer cycle leaves more attempts of 4 or more, so each
                             // reinitialization makes later cycles spend more rounds perturbing the
@@ -637,7 +637,7 @@ namespace zaldaNia.Layout.Hierarchical
                         this.groupingSupport.SortLayers(this.data.Layers, this.data.SequenceIndices, true);
                         this.fixedOrderHandler?.PrepareOrdering(this.data.Layers, this.data.SequenceIndices);
                         this.swapRestriction?.SortLayers(this.data.Layers, this.data.SequenceIndices);
-                        W3.Y7te score = this.RunSweeps(random, layoutContext);
+                        W3.ConfigurationCost score = this.RunSweeps(random, layoutContext);
                         if (score.P7t8(best))
                         {
                             this.data.SaveSequence(bestPositions, bestEdgeData);
@@ -764,7 +764,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             // Measures time against StopDuration, not the combined budget, and also stops as soon
             // as the abort controller reports a check.
-            return W3.tYZ.YY6(this.startTime) <= this.stopDuration && !this.abortController.Check();
+            return W3.TimeLimitClock.Elapsed(this.startTime) <= this.stopDuration && !this.abortController.Check();
         }
 
         /// <summary>
@@ -857,11 +857,11 @@ namespace zaldaNia.Layout.Hierarchical
             return new CellMover(this, cells, layerIndices);
         }
 
-        private W3.Y7te RunSweeps(W3.HRQ random, HierarchicalLayoutContext context)
+        private W3.ConfigurationCost RunSweeps(W3.RandomSource random, HierarchicalLayoutContext context)
         {
             bool improved = false;
-            W3.Y7te best = new W3.Y7te();
-            W3.Y7te current = null;
+            W3.ConfigurationCost best = new W3.ConfigurationCost();
+            W3.ConfigurationCost current = null;
             int[] positions = new int[this.data.SequenceIndices.Length];
             int[] edgeData = new int[this.data.GroupInfo.OrientationIds.Length];
             // AnyRandom draws any mode from PNoX(4). Random (-1) draws from PNoX(2). Any other
@@ -905,7 +905,7 @@ namespace zaldaNia.Layout.Hierarchical
             return best;
         }
 
-        private W3.Y7te Sweep(StartLayerMode mode, W3.HRQ random, HierarchicalLayoutContext context)
+        private W3.ConfigurationCost Sweep(StartLayerMode mode, W3.RandomSource random, HierarchicalLayoutContext context)
         {
             this.graph.MXLr();
             int startLayer;
@@ -928,7 +928,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             this.groupingSupport.ProcessLayer(startLayer);
             this.costTracker.S7jT(startLayer, W3.T7jM.b7jO, false);
-            W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
+            W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
             // Layers above the start are ordered against the layer below them, and layers below
             // the start against the layer above, so each layer's reference layer is already
             // ordered.
@@ -947,14 +947,14 @@ namespace zaldaNia.Layout.Hierarchical
             return this.CreateScore();
         }
 
-        private W3.Y7te CreateScore()
+        private W3.ConfigurationCost CreateScore()
         {
             double crossings = this.crossingCounter.d7cj();
             int secondaryCost = this.costTracker?.Y7jk() ?? 0;
-            return new W3.Y7te(crossings, secondaryCost);
+            return new W3.ConfigurationCost(crossings, secondaryCost);
         }
 
-        private void OrderByUpperLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
+        private void OrderByUpperLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
         {
             NodeList fixedLayer = layers[layerIndex - 1];
             NodeList nodes = layers[layerIndex];
@@ -1027,12 +1027,12 @@ namespace zaldaNia.Layout.Hierarchical
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.h7cI.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
+                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
                 this.TransposeLayer(nodes, true, false);
             }
         }
 
-        private void OrderByLowerLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.i34<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
+        private void OrderByLowerLayer(NodeList[] layers, int layerIndex, HierarchicalLayoutContext context, W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache)
         {
             NodeList fixedLayer = layers[layerIndex + 1];
             NodeList nodes = layers[layerIndex];
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.h7cI.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
+                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
                 this.TransposeLayer(nodes, false, true);
             }
         }
@@ -1163,7 +1163,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // = 4.
                 return (float)((fixedCount - 1) * positions[node.Index]) / (float)(count - 1);
             }
-            return W3.h7cI.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
         }
 
         private void UpdateGroupMedianWeights(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1199,7 +1199,7 @@ namespace zaldaNia.Layout.Hierarchical
                     this.data.DegreeBuffer[size++] = this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
-            return W3.h7cI.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
         }
 
         private float BarycenterWeight(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1395,7 +1395,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
-                blocked = this.fixedOrderHandler != null && W3.h7cI.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (blocked)
                 {
                     // Blocked nodes end the current run, and fixed nodes are never included in a

@@ -32,7 +32,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal static readonly ValueDataKey<SizeD> GroupSizeDataKey = W3.LayoutDataKeys.GroupSize;
 
     [NotNull]
-    internal static readonly ValueDataKey<W3.U7Oa> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.CoreConstraintSupportDataKey;
+    internal static readonly ValueDataKey<W3.IHierarchicalConstraintSupport> SequenceConstraintSupportDataKey = W3.LayoutDataKeys.CoreConstraintSupportDataKey;
 
     [NotNull]
     internal static readonly ValueDataKey<GroupingSupport> GroupingSupportDataKey = W3.LayoutDataKeys.CoreGroupingSupportDataKey;
@@ -300,7 +300,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         ILayerAssigner assigner = FromScratchLayerAssigner;
         var containsGridRelevantConstraints = LayoutGrid.IsLayoutGridFeatureUsed(graph, grid)
-                                              || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null;
+                                              || graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null;
         var multipleDirectedEdges = ContainsMultipleDirectedEdges(graph);
         // Grid or layer constraints and mixed edge directedness can only be honoured by a
         // ConstraintIncrementalLayerAssigner. The configured assigner is therefore wrapped as its
@@ -1101,7 +1101,7 @@ namespace zaldaNia.Layout.Hierarchical
       graph.Context.AddItemData<bool>(IncrementalNodesDataKey, incrementalNodes);
       graph.Context.AddData<GroupingSupport>(GroupingSupportDataKey, groupingSupport);
       var sequenceConstraintSupport = CreateSequenceConstraintSupport(graph, edgeGroupingSupport);
-      graph.Context.AddData<W3.U7Oa>(SequenceConstraintSupportDataKey, sequenceConstraintSupport);
+      graph.Context.AddData<W3.IHierarchicalConstraintSupport>(SequenceConstraintSupportDataKey, sequenceConstraintSupport);
 
       // Unless the original group sizes are to be kept, group sizes are prepared from the hints
       // here and restored after layering.
@@ -1280,7 +1280,7 @@ namespace zaldaNia.Layout.Hierarchical
         // swimlane option does not ask to keep the layering, because compaction could violate such
         // constraints.
         if (!(LayoutGrid.IsLayoutGridFeatureUsed(graph, grid)
-              || graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null)
+              || graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey) != null)
             && !keepLayeringForGroupsWithSwimlanes)
         {
           groupingSupport.PrepareLayers(layoutContext);
@@ -1702,7 +1702,7 @@ namespace zaldaNia.Layout.Hierarchical
           graph.Context.Remove<bool>(SameLayerEdgeKeys.SameLayerEdgeAllowedDataKey);
         }
         graph.Context.Remove<bool>(IncrementalNodesDataKey);
-        graph.Context.Remove<W3.U7Oa>(SequenceConstraintSupportDataKey);
+        graph.Context.Remove<W3.IHierarchicalConstraintSupport>(SequenceConstraintSupportDataKey);
         graph.Context.Remove<GroupingSupport>(GroupingSupportDataKey);
         graph.Context.Remove<GridSpacingInfo>(GridSpacingDataKey);
         graph.Context.Remove<double>(NodeExtensionKeys.ExtensionBeforeDataKey);
@@ -2190,7 +2190,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     private static void MarkFixedLayerNodes(LayoutGraph graph, IMapper<Node, bool> fixedLayerNodes)
     {
-      var constraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
+      var constraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalLayerConstraintsDataKey);
       if (constraints == null)
       {
         return;
@@ -2581,12 +2581,12 @@ namespace zaldaNia.Layout.Hierarchical
       return false;
     }
 
-    internal H7ao CreateSelfLoopRouter(GridSpacingInfo gridSpacing, LabelLayoutSupport labelSupport)
+    internal HierarchicalSelfLoopRouter CreateSelfLoopRouter(GridSpacingInfo gridSpacing, LabelLayoutSupport labelSupport)
     {
       LayoutOrientation orientation = hierarchicalLayout.LayoutOrientation;
       MirroredOrientations mirroredOrientations = hierarchicalLayout.LayoutStages.Get<OrientationStage>()?.MirroredOrientations
                                                   ?? MirroredOrientations.BottomToTop;
-      var router = new H7ao(orientation, mirroredOrientations, gridSpacing, labelSupport, hierarchicalLayout.DefaultEdgeDescriptor);
+      var router = new HierarchicalSelfLoopRouter(orientation, mirroredOrientations, gridSpacing, labelSupport, hierarchicalLayout.DefaultEdgeDescriptor);
       bool routeNonIncrementalSelfLoopsFromScratch = true.Equals(GetAlgorithmProperty("y.layout.hierarchic.incremental.routeNonIncrementalSelfloopsFromScratch"));
       bool fromSketch = hierarchicalLayout.FromSketchMode;
       router.SetRouteFromScratch(!fromSketch || routeNonIncrementalSelfLoopsFromScratch);
@@ -2654,10 +2654,10 @@ namespace zaldaNia.Layout.Hierarchical
         labelToLabelDistance, labelToElementDistance, useLayerCompression);
     }
 
-    private W3.U7Oa CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
+    private W3.IHierarchicalConstraintSupport CreateSequenceConstraintSupport(LayoutGraph graph, EdgeGroupingSupport edgeGroupingSupport)
     {
-      var nodeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
-      var edgeConstraints = graph.Context.GetItemData<W3.m7wo>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
+      var nodeConstraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalNodeSequenceConstraintsDataKey);
+      var edgeConstraints = graph.Context.GetItemData<W3.OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
       if ((nodeConstraints == null || graph.Nodes.All(node => nodeConstraints[node] == null))
           && (edgeConstraints == null || graph.Edges.All(edge => edgeConstraints[edge] == null)))
       {

@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Hierarchical
 	/// </summary>
 	public class HierarchicalLayoutPortAssigner : IHierarchicalLayoutPortAssigner
 	{
-		private H7ao selfLoopHandler;
+		private HierarchicalSelfLoopRouter selfLoopHandler;
 
 		private GridPortSupport layoutSettings;
 
@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		internal void SetSelfLoopHandler(H7ao handler)
+		internal void SetSelfLoopHandler(HierarchicalSelfLoopRouter handler)
 		{
 			selfLoopHandler = handler;
 		}
@@ -744,7 +744,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] n7tI selfLoopPorts, [NotNull] m7qW spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
+		private void AssignPortCoordinates([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] NodeSides selfLoopPorts, [NotNull] SelectedPortCandidateSupport spcSupport, [NotNull] PortAlignmentCoordinator paSupport)
 		{
 			if (selfLoopPorts != null)
 			{
@@ -775,7 +775,7 @@ namespace zaldaNia.Layout.Hierarchical
 		public virtual void AssignPorts([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
 		{
 			List<Node> helperNodes = new List<Node>(64);
-			m7qW spcSupport = new m7qW();
+			SelectedPortCandidateSupport spcSupport = new SelectedPortCandidateSupport();
 			spcSupport.c7q7(ConsiderFixedPorts);
 			int num = 0;
 			foreach (Node node in graph.Nodes)
@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Hierarchical
 					YList<Edge> yList2 = new YList<Edge>();
 					CollectGroupedEdges(node3, layoutContext, groupedPorts, sourceSharedPorts, targetSharedPorts, yList2);
 					CollectAlignedEdges(node3, layoutContext, paSupport, alignedPorts, sourceSharedPorts, targetSharedPorts, yList2);
-					n7tI selfLoopPorts = null;
+					NodeSides selfLoopPorts = null;
 					if (selfLoopHandler.f7aT(node3))
 					{
 						selfLoopPorts = selfLoopHandler.F7aw(graph, node3, layoutContext);
@@ -846,7 +846,7 @@ namespace zaldaNia.Layout.Hierarchical
 					{
 						continue;
 					}
-					n7tI snp = new n7tI(node3.Layout);
+					NodeSides snp = new NodeSides(node3.Layout);
 					YList<Edge> yList3 = SortUnsharedEdges(node3.InEdges, targetSharedPorts, buffer, comparer2, comparer4);
 					YList<Edge> yList4 = SortUnsharedEdges(node3.OutEdges, sourceSharedPorts, buffer, comparer, comparer3);
 					// The order of these steps matters. Merging and reordering use the numbers
@@ -873,7 +873,7 @@ namespace zaldaNia.Layout.Hierarchical
 			paSupport.FixPortsOfTopDirectedEdges(graph, layoutContext);
 		}
 
-		private void DistributeOutEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, n7tI snp, sbyte[] sides)
+		private void DistributeOutEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, NodeSides snp, sbyte[] sides)
 		{
 			if (edges.Count == 0)
 			{
@@ -916,7 +916,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private void DistributeInEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, n7tI snp, sbyte[] sides)
+		private void DistributeInEdges(YList<Edge> edges, HierarchicalLayoutContext layoutContext, NodeSides snp, sbyte[] sides)
 		{
 			if (edges.Count == 0)
 			{
@@ -955,13 +955,13 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void SortByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] m7qW spcSupport)
+		private static void SortByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] SelectedPortCandidateSupport spcSupport)
 		{
 			SortSideByFixedPorts(node, layoutContext, snp.M7tZ(3), spcSupport);
 			SortSideByFixedPorts(node, layoutContext, snp.M7tZ(1), spcSupport);
 		}
 
-		private static void SortSideByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7DV side, [NotNull] m7qW spcSupport)
+		private static void SortSideByFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7DV side, [NotNull] SelectedPortCandidateSupport spcSupport)
 		{
 			YList<Edge> edges = new YList<Edge>(side.GetEdges(false));
 			YList<ListCell<Edge>> fixedCells = new YList<ListCell<Edge>>();
@@ -1010,7 +1010,7 @@ namespace zaldaNia.Layout.Hierarchical
 			ReplaceSideEdges(side, edges, false);
 		}
 
-		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] n7tI snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport)
+		private static void AlignPortPairs([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] NodeSides snp, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport)
 		{
 			if (!paSupport.HasAlignedPortsAtNode(node))
 			{
@@ -1036,7 +1036,7 @@ namespace zaldaNia.Layout.Hierarchical
 		}
 
 		[NotNull]
-		private static Dictionary<object, int> CollectIdPositions([NotNull] Node node, [NotNull] IEnumerable<Edge> edges, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, out int count)
+		private static Dictionary<object, int> CollectIdPositions([NotNull] Node node, [NotNull] IEnumerable<Edge> edges, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport, out int count)
 		{
 			count = 0;
 			Dictionary<object, int> idToPosition = new Dictionary<object, int>();
@@ -1114,7 +1114,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 		}
 
-		private static void SortAgainstFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> leftEdges, [NotNull] YList<Edge> rightEdges, [NotNull] O7DV leftSide, [NotNull] O7DV rightSide, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, int idCount)
+		private static void SortAgainstFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> leftEdges, [NotNull] YList<Edge> rightEdges, [NotNull] O7DV leftSide, [NotNull] O7DV rightSide, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport, int idCount)
 		{
 			Func<Edge, double> leftPosition = (Edge edge) => leftSide.DistanceToBorder((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, true);
 			Func<Edge, double> rightPosition = (Edge edge) => rightSide.DistanceToBorder((edge.Source == node) ? edge.SourcePortOffset : edge.TargetPortOffset, false);
@@ -1122,7 +1122,7 @@ namespace zaldaNia.Layout.Hierarchical
 			SortRelativeToFixedPorts(node, layoutContext, rightEdges, leftEdges, rightPosition, leftPosition, paSupport, spcSupport, idCount);
 		}
 
-		private static void SortRelativeToFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> firstEdges, [NotNull] YList<Edge> secondEdges, [NotNull] Func<Edge, double> firstToPosition, [NotNull] Func<Edge, double> secondToPosition, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] m7qW spcSupport, int idCount)
+		private static void SortRelativeToFixedPorts([NotNull] Node node, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] YList<Edge> firstEdges, [NotNull] YList<Edge> secondEdges, [NotNull] Func<Edge, double> firstToPosition, [NotNull] Func<Edge, double> secondToPosition, [NotNull] PortAlignmentCoordinator paSupport, [NotNull] SelectedPortCandidateSupport spcSupport, int idCount)
 		{
 			double[] limits = new double[idCount];
 			double nextFixedPosition = double.PositiveInfinity;

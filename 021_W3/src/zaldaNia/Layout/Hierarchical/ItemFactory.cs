@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly IMapper<Edge, int> targetPortSpreads = Mappers.FromConstant<Edge, int>(0);
     private W3.BendNodeHelper swimLaneDescriptor;
     private W3.I7OM profile;
-    private W3.L7KC crossingMinimization;
+    private W3.SameLayerEdgeSupport crossingMinimization;
     private W3.GroupingSupport stripeDescriptor;
     private readonly IMapper<Edge, LayoutPortCandidate> sourcePortCandidateMap;
     private readonly IMapper<Edge, LayoutPortCandidate> targetPortCandidateMap;
@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Hierarchical
     private readonly W3.iHw splineData;
     private W3.ICoordinateSupport coordinateSupport;
     private BusSupport busSupport;
-    private W3.H7ao selfLoopRouter;
+    private W3.HierarchicalSelfLoopRouter selfLoopRouter;
     private GridComponentSupport componentSupport;
     /// <summary>
     /// Comparers are created lazily on first use and then kept, so every later split in this
@@ -137,20 +137,20 @@ namespace zaldaNia.Layout.Hierarchical
       busSupport = support;
     }
 
-    internal void SetSelfLoopRouter(W3.H7ao router)
+    internal void SetSelfLoopRouter(W3.HierarchicalSelfLoopRouter router)
     {
       selfLoopRouter = router;
     }
 
     /// <summary>The self-loop router of the run.</summary>
-    internal W3.H7ao C7Oh() => selfLoopRouter;
+    internal W3.HierarchicalSelfLoopRouter C7Oh() => selfLoopRouter;
 
     internal void SetComponentSupport(GridComponentSupport support)
     {
       componentSupport = support;
     }
 
-    internal void SetCrossingMinimization(W3.L7KC stage)
+    internal void SetCrossingMinimization(W3.SameLayerEdgeSupport stage)
     {
       crossingMinimization = stage;
     }

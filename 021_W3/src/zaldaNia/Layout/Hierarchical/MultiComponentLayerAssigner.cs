@@ -30,7 +30,7 @@ namespace W3 {
         /// </summary>
         public static RowRange Create(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Graph.LayoutGraph graph)
         {
-            LayoutGrid grid = rXAg.oXAo(graph);
+            LayoutGrid grid = GraphPathHelpers.GetLayoutGrid(graph);
             // Without a layout grid, the node is restricted to row 0.
             if (grid == null)
             {
@@ -112,7 +112,7 @@ namespace zaldaNia.Layout.Hierarchical
                             nodes[mapper[item]].Add(item);
                     }
                     Sort(nodes, mapper);
-                    W3.kXN1<int> componentFilter = new W3.kXN1<int>(graph, mapper);
+                    W3.PartitionNodeHider<int> componentFilter = new W3.PartitionNodeHider<int>(graph, mapper);
                     for (int j = 0; j < num; j++)
                     {
                         // The component index is read from a node, not from j, because Sort may

@@ -636,7 +636,7 @@ namespace zaldaNia.Layout.Hierarchical
         private static bool DetectBackLoops(LayoutGraph graph, HierarchicalLayoutContext context)
         {
             ItemFactory itemFactory = context.ItemFactory;
-            W3.H7ao hider =
+            W3.HierarchicalSelfLoopRouter hider =
                 itemFactory.C7Oh();
             hider.I7aj(graph);
             bool usesBackLoops = W3.K7nR.H7nP(graph);
@@ -895,7 +895,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             // The timer starts here, before helper insertion, so MaxDuration covers the whole
             // sequencing pass.
-            startTime = W3.tYZ.wYB();
+            startTime = W3.TimeLimitClock.Start();
             checkTime = true;
             SameLayerData sameLayerData
                 = InsertSameLayerStructures(graph, layoutContext);
@@ -1156,7 +1156,7 @@ namespace zaldaNia.Layout.Hierarchical
                 ApplyCandidate(outEdges[outIndex++], candidate, true, layoutContext);
             }
 
-            W3.aNN<LayoutPortCandidate> rightEnumerator = W3.vu.O8<LayoutPortCandidate>(assignmentLists[3]);
+            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.vu.O8<LayoutPortCandidate>(assignmentLists[3]);
             while (rightEnumerator.HasNext && outIndex < outEdges.Length)
             {
                 ApplyCandidate(outEdges[outIndex++], rightEnumerator.Next(), true, layoutContext);
@@ -1590,7 +1590,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             // The elapsed time is measured from startTime, which SelectAfterSequencing sets once,
             // so the budget covers all nodes together, not each node.
-            checkTime = MaxDuration > W3.tYZ.RYs(startTime);
+            checkTime = MaxDuration > W3.TimeLimitClock.ElapsedMilliseconds(startTime);
             return checkTime;
         }
 
@@ -1683,9 +1683,9 @@ namespace zaldaNia.Layout.Hierarchical
 
             // A fixed seed makes repeated layouts of the same graph yield the same port choices
             // when Deterministic is set.
-            W3.HRQ lcg = Deterministic
-                ? new W3.HRQ(4242L)
-                : new W3.HRQ();
+            W3.RandomSource lcg = Deterministic
+                ? new W3.RandomSource(4242L)
+                : new W3.RandomSource();
 
             // The starting temperature equals the number of candidate-to-edge arcs, that is all
             // local edges minus nothing, since only arcs exist in the local graph; it shrinks by
@@ -1894,7 +1894,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// Picks a random edge with real freedom, then a random arc of it, and moves one use from
         /// the old candidate to the new one so Uses stays consistent with Selection.
         /// </summary>
-        private static bool RandomMove(int[] selectedEdges, Edge[] selection, Edge[][] allEdges, int[] uses, W3.HRQ rand)
+        private static bool RandomMove(int[] selectedEdges, Edge[] selection, Edge[][] allEdges, int[] uses, W3.RandomSource rand)
         {
             // rnd multi index, rnd next var for this node,
             int rnd = selectedEdges[rand.PNoX(selectedEdges.Length)];

@@ -6,7 +6,7 @@ using W3;
 
 namespace zaldaNia.Layout.Hierarchical
 {
-	public class TopologicalLayerAssigner : W3.d7OK, ILayerAssigner
+	public class TopologicalLayerAssigner : W3.IGraphLayerAssigner, ILayerAssigner
 	{
 		internal LayerRerankingPolicy i7Ig;
 
@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			IMapper<Node,int> tmpMapper = graph.CreateNodeDataMap<int>();
 			int gnodeCount = W3.GraphConnectivity.FindConnectedComponents(graph, tmpMapper).Length;
-			W3.kXN1<int> componentSkipper = new W3.kXN1<int>(graph, tmpMapper);
+			W3.PartitionNodeHider<int> componentSkipper = new W3.PartitionNodeHider<int>(graph, tmpMapper);
 			int maxLayerIndex = 0;
 			for (int componentIndex = 0; componentIndex < gnodeCount; ++componentIndex)
 			{
@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Hierarchical
 			return maxLayerIndex;
 		}
 
-		int W3.d7OK.DNjb(LayoutGraph graph, IMapper<Node,int> layerID, YList<Edge>
+		int W3.IGraphLayerAssigner.AssignLayers(LayoutGraph graph, IMapper<Node,int> layerID, YList<Edge>
 			reversedEdges)
 		{
 			return this.x70C(graph, layerID, reversedEdges);

@@ -22,7 +22,7 @@ namespace zaldaNia.Layout.Internal {
 		private IMapper<Edge, cWq2> edgeEndpoints;
 		private IMapper<Edge, IEnumerable<LayoutPortCandidate>> sourcePortMap;
 		private IMapper<Edge, IEnumerable<LayoutPortCandidate>> targetPortMap;
-		private IMapper<Node, aWvn> nodePortCandidatesMap;
+		private IMapper<Node, PortCandidateUsage> nodePortCandidatesMap;
 		private LayoutGraphGrouping grouping;
 		private IMapper<Edge, EdgeRouterEdgeDescriptor> edgeDescriptors;
 		private readonly bool descriptorsModified;
@@ -36,7 +36,7 @@ namespace zaldaNia.Layout.Internal {
 		private IMapper<Edge, SWMa> secondaryBorderedNetworks;
 		private IList<SWMa> borderedNetworksList;
 		private HashSet<Edge> fixedEdges;
-		private VWAC existingPorts;
+		private BusStructure existingPorts;
 		private IList<BusDescriptor> modifiedBusDescriptors;
 		private Myk<BusDescriptor, PointD[]> originalBusPoints;
 		private readonly OrientationStage orientationStage;
@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Internal {
 			targetPortMap = graph.CreateEdgeDataMap<IEnumerable<LayoutPortCandidate>>();
 			IMapper<Edge, EdgePortCandidates> targetPortCandidates = graph.Context.GetItemData(EdgePortCandidates.TargetPortCandidatesDataKey);
 
-			nodePortCandidatesMap = graph.CreateNodeDataMap<aWvn>();
+			nodePortCandidatesMap = graph.CreateNodeDataMap<PortCandidateUsage>();
 			IMapper<Node, NodePortCandidates> nodePortCandidates = graph.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
 
 			sourceEdgeGroupIds = graph.CreateEdgeDataMap<object>();
@@ -181,10 +181,10 @@ namespace zaldaNia.Layout.Internal {
 
 		private void RegisterNodePortCandidates(Node node, NodePortCandidates source) {
 			if(nodePortCandidatesMap == null) {
-				nodePortCandidatesMap = graph.CreateNodeDataMap<aWvn>();
+				nodePortCandidatesMap = graph.CreateNodeDataMap<PortCandidateUsage>();
 			}
 			if(nodePortCandidatesMap[node] == null) {
-				nodePortCandidatesMap[node] = new aWvn(source);
+				nodePortCandidatesMap[node] = new PortCandidateUsage(source);
 			}
 			nodePortCandidatesModified = true;
 		}
@@ -502,7 +502,7 @@ namespace zaldaNia.Layout.Internal {
 		internal void LinkClusters() {
 			YList<IPlaneObject> objs = new YList<IPlaneObject>();
 			YList<zaldaNia.Layout.Graph.Node> fakeGroupNodes = new YList<zaldaNia.Layout.Graph.Node>();
-			if(rXAg.DXAO(graph)) {
+			if(GraphPathHelpers.HasLayoutGrid(graph)) {
 				foreach(zaldaNia.Layout.Graph.Node node in graph.Nodes) {
 					if(graph.IsGroupNode(node)) {
 						objs.Add(new ClusterObject(node, true));
@@ -517,7 +517,7 @@ namespace zaldaNia.Layout.Internal {
 				foreach(zaldaNia.Layout.Graph.Node node in fakeGroupNodes) {
 					objs.Add(new ClusterObject(node, false));
 				}
-				UXaO.eXao<IPlaneObject>(objs, new ClusterAreaComparer());
+				OverlapSweep.ReportOverlaps<IPlaneObject>(objs, new ClusterAreaComparer());
 				foreach (ClusterObject cobj in objs) {
 					if ( !cobj.IsGroup ) {
 						ClusterObject dummy = cobj.Container;
@@ -544,7 +544,7 @@ namespace zaldaNia.Layout.Internal {
 			}
 		}
 
-		internal aWvn GetNodePortCandidates(zaldaNia.Layout.Graph.Node node) {
+		internal PortCandidateUsage GetNodePortCandidates(zaldaNia.Layout.Graph.Node node) {
 			return nodePortCandidatesMap != null ? nodePortCandidatesMap[node] : null;
 		}
 
@@ -699,11 +699,11 @@ namespace zaldaNia.Layout.Internal {
 			return fixedEdges != null && fixedEdges.Contains(lse);
 		}
 
-		internal void MapToExistingPorts(VWAC vo) {
+		internal void MapToExistingPorts(BusStructure vo) {
 			existingPorts = vo;
 		}
 
-		internal VWAC GetExistingPorts() {
+		internal BusStructure GetExistingPorts() {
 			return existingPorts;
 		}
 
@@ -770,7 +770,7 @@ namespace zaldaNia.Layout.Internal {
 		/// <summary>
 		/// Route processes are created lazily and cached per edge until ClearRouteProcesses.
 		/// </summary>
-		internal oWPy GetRouteProcess(zaldaNia.Layout.Graph.Edge edge, gWS3 cSource) {
+		internal oWPy GetRouteProcess(zaldaNia.Layout.Graph.Edge edge, ObstacleRouterPartition cSource) {
 			oWPy rp = routeProcesses[edge];
 			if(rp == null) {
 				RoutingObstacle src = cSource.gWSx(edge.Source);
@@ -826,7 +826,7 @@ namespace zaldaNia.Layout.Internal {
 		/// Called for each overlapping pair. A group node replaces a non-group object's container
 		/// only when it is no taller and no wider, so the smallest enclosing group wins.
 		/// </summary>
-		private sealed class ClusterAreaComparer : UXaO.iNAo
+		private sealed class ClusterAreaComparer : OverlapSweep.IOverlapHandler
 		{
 			/// <summary>
 			/// Assigns the group object as container of the non-group object
@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Internal {
 			/// </summary>
 			/// <param name="o1">first cluster object</param>
 			/// <param name="o2">second cluster object</param>
-			public void tNJY(object o1, object o2)
+			public void OnOverlap(object o1, object o2)
 			{
 				ClusterObject co1=(ClusterObject) o1;
 				ClusterObject co2=(ClusterObject) o2;

@@ -251,13 +251,13 @@ namespace zaldaNia.Layout.Multipage
     private void Initialize(LayoutGraph graph)
     {
       // The start time is the reference for HasTimeLeft and GetRemainingTime throughout this run.
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
       inputGraph = graph;
       layoutContext = new MultiPageLayoutContext(graph);
       modifiedGraphs = new HashSet<LayoutGraph>();
       pageGraphs = new List<LayoutGraph>();
       boundsCache = new Myk<LayoutGraph, RectD>();
-      Touch(tYZ.r1d());
+      Touch(TimeLimitClock.CurrentMilliseconds());
       // Grouping state is set up after the context exists, because it reads node ids through
       // layoutContext.
       InitializeGrouping();
@@ -444,10 +444,10 @@ namespace zaldaNia.Layout.Multipage
         // The new label is linked to the source label, and the label data is copied so both labels
         // resolve to the same original id.
         newLabel.CopyPositionFrom(label);
-        VgtG labelData = context.GetEdgeLabelInfo(label);
+        MultiPageEdgeLabelInfo labelData = context.GetEdgeLabelInfo(label);
         if (labelData != null)
         {
-          context.SetEdgeLabelInfo(newLabel, new VgtG(labelData));
+          context.SetEdgeLabelInfo(newLabel, new MultiPageEdgeLabelInfo(labelData));
         }
       }
     }
@@ -486,7 +486,7 @@ namespace zaldaNia.Layout.Multipage
 
       // hide all group nodes if there are any
       LayoutGraphGrouping grouping = null;
-      if (rXAg.DXAO(graph))
+      if (GraphPathHelpers.HasLayoutGrid(graph))
       {
         // The input grouping is hidden while pages are built and restored at the end, after the
         // result has been detached.
@@ -617,7 +617,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     internal void bgt6(LayoutGraph graph)
     {
-      if (!graph.IsEmpty && rXAg.DXAO(graph))
+      if (!graph.IsEmpty && GraphPathHelpers.HasLayoutGrid(graph))
       {
         LayoutGraphGrouping view = LayoutGraphGrouping.CreateReadOnlyView(graph);
         YList<Node> emptyGroups = new YList<Node>();
@@ -663,7 +663,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private void DissolveConnectors(List<LayoutGraph> graphs, TimeSpan duration)
     {
-      DateTime start = tYZ.wYB();
+      DateTime start = TimeLimitClock.Start();
       // page index + 1 of each connector that was already visited
       IMapper<Node, int> connectorPages = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       for (int i = 0; i < graphs.Count; i++)
@@ -1510,7 +1510,7 @@ namespace zaldaNia.Layout.Multipage
     private bool HasGroupNodes(LayoutGraph graph)
     {
       // A graph with grouping support and no group node counts as ungrouped.
-      return rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode);
+      return GraphPathHelpers.HasLayoutGrid(graph) && graph.Nodes.Any(graph.IsGroupNode);
     }
 
     /// <summary>
@@ -1559,7 +1559,7 @@ namespace zaldaNia.Layout.Multipage
         return TimeSpan.MaxValue;
       }
 
-      TimeSpan current = stopDuration - tYZ.YY6(startTime);
+      TimeSpan current = stopDuration - TimeLimitClock.Elapsed(startTime);
       if (factor != 1.0)
       {
         // Example: 2 seconds left with a factor of 0.7 gives 1.4 seconds.
@@ -1576,7 +1576,7 @@ namespace zaldaNia.Layout.Multipage
 
     private bool IsWithin(DateTime start, TimeSpan duration)
     {
-      return tYZ.YY6(start) < duration;
+      return TimeLimitClock.Elapsed(start) < duration;
     }
 
     /// <summary>
@@ -1619,7 +1619,7 @@ namespace zaldaNia.Layout.Multipage
       HashSet<object> smaller = firstClusters.Count < secondClusters.Count ? firstClusters : secondClusters;
       HashSet<object> larger = firstClusters.Count < secondClusters.Count ? secondClusters : firstClusters;
       int sharedCount = 0;
-      aNN<object> iterator = W3.Y7L.k7u<object>(smaller);
+      IForwardIterator<object> iterator = W3.Y7L.k7u<object>(smaller);
       while (iterator.HasNext)
       {
         if (larger.Contains(iterator.Next()))
@@ -1646,7 +1646,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private void MergeSmallGraphs(int maxNodeCount, TimeSpan duration)
     {
-      DateTime start = tYZ.wYB();
+      DateTime start = TimeLimitClock.Start();
       YList<LayoutGraph> pending = new YList<LayoutGraph>();
       foreach (LayoutGraph graph in pageGraphs)
         if (graph.Nodes.Count <= maxNodeCount)
@@ -1985,7 +1985,7 @@ namespace zaldaNia.Layout.Multipage
 
       HashSet<object> firstClusters = graphClusters[first];
       HashSet<object> secondClusters = graphClusters[second];
-      aNN<object> iterator = W3.Y7L.k7u<object>(firstClusters);
+      IForwardIterator<object> iterator = W3.Y7L.k7u<object>(firstClusters);
       while (iterator.HasNext)
       {
         if (secondClusters.Contains(iterator.Next()))
@@ -2020,7 +2020,7 @@ namespace zaldaNia.Layout.Multipage
     private void MergePages([NotNull] List<LayoutGraph> graphs, TimeSpan duration, bool pairwise, bool removeFullPages,
       int neighborhoodSize)
     {
-      DateTime start = tYZ.wYB();
+      DateTime start = TimeLimitClock.Start();
       var pages = new YList<LayoutGraph>(graphs);
       var pageCells = new Myk<LayoutGraph, ListCell<LayoutGraph>>();
       for (ListCell<LayoutGraph> cell = pages.FirstCell; cell != null; cell = cell.Next)
@@ -2431,7 +2431,7 @@ namespace zaldaNia.Layout.Multipage
     private void CopyGroupingFrom([NotNull] LayoutGraph source, [NotNull] LayoutGraph target)
     {
       // copy all necessary grouping information
-      if (parentIds == null || !rXAg.DXAO(source))
+      if (parentIds == null || !GraphPathHelpers.HasLayoutGrid(source))
       {
         return;
       }
@@ -2604,17 +2604,17 @@ namespace zaldaNia.Layout.Multipage
     /// Lets a page graph read data from the input graph: each page item is resolved to its original
     /// by id, and values set on the page are kept as overrides.
     /// </summary>
-    internal sealed class AyR0<TItem, TValue> : IMapper<TItem, TValue> where TItem : class
+    internal sealed class PageItemDataMapper<TItem, TValue> : IMapper<TItem, TValue> where TItem : class
     {
       private Myk<TItem, TValue> overrides;
       private readonly IMapper<TItem, TValue> mapper;
       private readonly MultiPageLayout layout;
 
-      internal AyR0(MultiPageLayout layout, IMapper<TItem, TValue> mapper)
+      internal PageItemDataMapper(MultiPageLayout layout, IMapper<TItem, TValue> mapper)
       {
         this.layout = layout;
         // Wrapping a wrapper again reuses the inner mapper, so lookups never go through a chain.
-        if (mapper is AyR0<TItem, TValue> wrapped)
+        if (mapper is PageItemDataMapper<TItem, TValue> wrapped)
         {
           this.mapper = wrapped.mapper;
           return;
@@ -2901,7 +2901,7 @@ namespace zaldaNia.Layout.Multipage
       internal MergeQueue(MultiPageLayout layout, YList<LayoutGraph> graphs, bool removeFullPages, int neighborhoodSize)
       {
         this.layout = layout;
-        IMapper<Edge, OXn<Edge>.CXI2> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, OXn<Edge>.CXI2>();
+        IMapper<Edge, PriorityHeap<Edge>.HeapEntry> edgeCells = zaldaNia.Utils.Mappers.CreateMapper<Edge, PriorityHeap<Edge>.HeapEntry>();
         // Edge queue capacity is the square of the page count, enough for one edge per pair.
         edgeQueue = new MappedPriorityQueue<Edge>(graphs.Count * graphs.Count, edgeCells);
         this.removeFullPages = removeFullPages;
@@ -2912,7 +2912,7 @@ namespace zaldaNia.Layout.Multipage
         if (layout.expandNeighborhoods)
         {
           // compute number of connections for greedy selection
-          IMapper<Node, OXn<Node>.CXI2> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, OXn<Node>.CXI2>();
+          IMapper<Node, PriorityHeap<Node>.HeapEntry> nodeCells = zaldaNia.Utils.Mappers.CreateMapper<Node, PriorityHeap<Node>.HeapEntry>();
           nodeQueue = new MappedPriorityQueue<Node>(metaGraph.Nodes.Count, nodeCells);
           foreach (Node node in metaGraph.Nodes)
           {
@@ -3257,8 +3257,8 @@ namespace zaldaNia.Layout.Multipage
       protected override EdgeLabel CopyEdgeLabel(Edge edge, EdgeLabel original)
       {
         EdgeLabel edgeLabel = base.CopyEdgeLabel(edge, original);
-        VgtG data = layout.layoutContext.GetEdgeLabelInfo(original);
-        layout.layoutContext.SetEdgeLabelInfo(edgeLabel, new VgtG(data));
+        MultiPageEdgeLabelInfo data = layout.layoutContext.GetEdgeLabelInfo(original);
+        layout.layoutContext.SetEdgeLabelInfo(edgeLabel, new MultiPageEdgeLabelInfo(data));
         return edgeLabel;
       }
 
@@ -3315,7 +3315,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<Node, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<Node, TData>(layout, data));
           }
         }
 
@@ -3324,7 +3324,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<Edge, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<Edge, TData>(layout, data));
           }
         }
 
@@ -3333,7 +3333,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<NodeLabel, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<NodeLabel, TData>(layout, data));
           }
         }
 
@@ -3343,7 +3343,7 @@ namespace zaldaNia.Layout.Multipage
           if (!MultiPageLayout.NonCopiedDataKeys.Contains(dataKey))
           {
             targetGraph.Context.AddItemData(dataKey,
-              data == null ? null : new AyR0<EdgeLabel, TData>(layout, data));
+              data == null ? null : new PageItemDataMapper<EdgeLabel, TData>(layout, data));
           }
         }
       }

@@ -368,7 +368,7 @@ namespace zaldaNia.Layout.Organic
     private class MarginRemovingStage : LayoutStageBase
     {
       private IMapper<Node, SizeD?> originalSizes;
-      private W3.I35<Node, InsetsD?> marginToken;
+      private W3.MapperBase<Node, InsetsD?> marginToken;
       
       public MarginRemovingStage(ILayoutAlgorithm coreLayout) : base(coreLayout)
       {
@@ -383,15 +383,15 @@ namespace zaldaNia.Layout.Organic
       
       private void RemoveMargins(LayoutGraph graph)
       {
-        if (W3.Kwt.Twq(graph))
+        if (W3.NodeMarginSupport.HasMargins(graph))
         {
           originalSizes = graph.CreateNodeDataMap<SizeD?>();
           foreach (Node node in graph.Nodes)
           {
-            if (!W3.Kwt.Iwk(graph, node).Equals(InsetsD.Empty))
+            if (!W3.NodeMarginSupport.GetMargins(graph, node).Equals(InsetsD.Empty))
             {
               originalSizes[node] = new SizeD(node.Layout.Width, node.Layout.Height);
-              vgRf(node, W3.Kwt.ywh(graph, node), graph);
+              vgRf(node, W3.NodeMarginSupport.GetBoundsWithMargins(graph, node), graph);
             }
           }
           marginToken = graph.Context.MapItemData<InsetsD?>(LayoutKeys.NodeMarginDataKey, node => InsetsD.Empty);
@@ -807,7 +807,7 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     public virtual void ApplyLayout([NotNull] LayoutGraph graph)
     {
-      layoutGrid = W3.rXAg.oXAo(graph);
+      layoutGrid = W3.GraphPathHelpers.GetLayoutGrid(graph);
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
       // The pushed context layer keeps the data added below apart from the caller's data.
       restorer.AddToken(graph.Context.PushLayer(null));
@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout.Organic
     /// </summary>
     private bool ShouldEnlargeNodes(LayoutGraph graph)
     {
-      return NodeLabelPlacement == NodeLabelPlacement.Consider || W3.Kwt.Twq(graph) || savedNodeMargins != null;
+      return NodeLabelPlacement == NodeLabelPlacement.Consider || W3.NodeMarginSupport.HasMargins(graph) || savedNodeMargins != null;
     }
     
     /// <summary>
@@ -1078,7 +1078,7 @@ namespace zaldaNia.Layout.Organic
           bool isNormalNode = !grouping.IsGroupNode(node);
           if (extendedMode | isNormalNode)
           {
-            RectD bounds = W3.Kwt.ywh(graph, node);
+            RectD bounds = W3.NodeMarginSupport.GetBoundsWithMargins(graph, node);
             if (NodeLabelPlacement == NodeLabelPlacement.Consider)
             {
               foreach (NodeLabel label in node.Labels)
@@ -1100,7 +1100,7 @@ namespace zaldaNia.Layout.Organic
         }
         // Margins are already part of the enlarged normal nodes, so here they stay only on group
         // nodes. The caller's mapper is saved, to be put back.
-        if (W3.Kwt.Twq(graph))
+        if (W3.NodeMarginSupport.HasMargins(graph))
         {
           savedNodeMargins = graph.Context.GetItemData(LayoutKeys.NodeMarginDataKey);
           graph.Context.AddItemData(LayoutKeys.NodeMarginDataKey,
@@ -1210,11 +1210,11 @@ namespace zaldaNia.Layout.Organic
         PrepareExtendedMode(graph);
       }
       EnlargeNodes(graph);
-      Consume(W3.tYZ.r1d());
+      Consume(W3.TimeLimitClock.CurrentMilliseconds());
       // The time budget starts here, after the preparation steps. Elapsed time is measured from
       // startTime.
       StartTimer();
-      bool isFlat = W3.rXAg.jXAr(graph);
+      bool isFlat = W3.GraphPathHelpers.IsFlat(graph);
       W3.SubstructureHandler substructures = new W3.SubstructureHandler(this);
       if (labelHandler != null)
       {
@@ -1277,7 +1277,7 @@ namespace zaldaNia.Layout.Organic
             }
             // Groups selected by the scope are laid out group by group. FixedBoundsCalculator
             // keeps each group's current rectangle.
-            if (scope.HasFixedGroups && !W3.rXAg.jXAr(graph))
+            if (scope.HasFixedGroups && !W3.GraphPathHelpers.IsFlat(graph))
             {
               BeginRecursiveGroupLayout(graph);
               new RecursiveGroupLayout(constraintLayout, null)
@@ -1611,7 +1611,7 @@ namespace zaldaNia.Layout.Organic
       {
         return stopDuration;
       }
-      TimeSpan elapsed = W3.tYZ.YY6(startTime);
+      TimeSpan elapsed = W3.TimeLimitClock.Elapsed(startTime);
       return stopDuration - elapsed;
     }
     
@@ -1742,14 +1742,14 @@ namespace zaldaNia.Layout.Organic
       W3.QualityConfigurator forces;
       if (layoutGrid != null)
       {
-        bool hasGroups = !W3.rXAg.jXAr(graph);
+        bool hasGroups = !W3.GraphPathHelpers.IsFlat(graph);
         forces = new W3.xgHH(hasGroups);
         if (!scope.HasFixedGroups && !scope.HasFixedBoundsGroups && hasGroups)
         {
           ((W3.igUT) forces).FgUn(groupNodeCompactness);
         }
       }
-      else if (W3.rXAg.jXAr(graph))
+      else if (W3.GraphPathHelpers.IsFlat(graph))
       {
         forces = new W3.QualityConfigurator();
       }
@@ -1812,12 +1812,12 @@ namespace zaldaNia.Layout.Organic
     
     private void StartTimer()
     {
-      startTime = W3.tYZ.wYB();
+      startTime = W3.TimeLimitClock.Start();
     }
     
     private bool IsTimeExceeded()
     {
-      return W3.tYZ.YY6(startTime) > stopDuration;
+      return W3.TimeLimitClock.Elapsed(startTime) > stopDuration;
     }
     
     private W3.MultilevelForceLayout CreateInitialLayout(W3.OrganicScopeData scope)
@@ -1849,7 +1849,7 @@ namespace zaldaNia.Layout.Organic
     protected void CalculateInitialPlacement([NotNull] LayoutGraph graph)
     {
       W3.OrganicScopeData scope = graph.Context.GetData(W3.OrganicScopeData.DataKey);
-      bool isFlat = W3.rXAg.jXAr(graph);
+      bool isFlat = W3.GraphPathHelpers.IsFlat(graph);
       bool hasGrid = layoutGrid != null;
       W3.MultilevelForceLayout initialLayout = CreateInitialLayout(scope);
       if (ShouldUseOrientationLayout(initialLayout, scope))

@@ -410,7 +410,7 @@ namespace zaldaNia.Layout.Orthogonal
             bool hasOrientations = orientations != null && graph.Edges.Any(e => !(GetOrientation(orientations, e) == 0));
             // The grouped path runs only when groups are present and there is more than one node;
             // a graph made of one group node falls through to the other branches.
-            if (rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode) && graph.Nodes.Count > 1)
+            if (GraphPathHelpers.HasLayoutGrid(graph) && graph.Nodes.Any(graph.IsGroupNode) && graph.Nodes.Count > 1)
             {
                 OrthogonalLayoutAlgorithm groupLayout = new OrthogonalLayoutAlgorithm();
                 groupLayout.SetAlignDegreeOneNodes(AlignDegreeOneNodes);
@@ -508,7 +508,7 @@ namespace zaldaNia.Layout.Orthogonal
                 IMapper<Edge, bool> sketchEdges = null;
                 IMapper<Node, bool> sketchNodes = null;
                 g2x0 optimizationStage;
-                M2Fz shapeStage;
+                IOrthogonalizer shapeStage;
                 E2hN routingStage = null;
 
                 bool mediumQuality = IsMediumQualityLevel();
@@ -550,7 +550,7 @@ namespace zaldaNia.Layout.Orthogonal
                 if (strict && !FromSketchMode && TreeSubstructureStyle != TreeSubstructureStyle.None)
                 {
                     // implicitly set the orientation according to TreeSubstructureOrientation
-                    y2cu treeLayout = CreateTreeSubstructureLayout(e2Y0, orthogonalLayout.S2Za());
+                    SubstructureProcessor treeLayout = CreateTreeSubstructureLayout(e2Y0, orthogonalLayout.S2Za());
                     treeLayout.m2c9(descriptors);
                     orthogonalLayout.H2ZK(treeLayout);
                 }
@@ -567,10 +567,10 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     orthogonalLayout.c2Zq(null);
                 }
-                y2pb parallelRoutes = null;
+                BusComponentAssigner parallelRoutes = null;
                 if (strict && !FromSketchMode && PreferParallelRoutes)
                 {
-                    parallelRoutes = new y2pb();
+                    parallelRoutes = new BusComponentAssigner();
                     parallelRoutes.x2FT(descriptors);
                     parallelRoutes.E2pt(graph);
                     orthogonalLayout.V2ZV(parallelRoutes);
@@ -580,7 +580,7 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     // The port stage is given the parallel-route data only when that stage was
                     // created; otherwise it runs without it.
-                    W2ha portStage = new W2ha();
+                    StubEdgeLabelHandler portStage = new StubEdgeLabelHandler();
                     if (parallelRoutes != null)
                     {
                         portStage.O2V5(parallelRoutes.w2Fi());
@@ -633,7 +633,7 @@ namespace zaldaNia.Layout.Orthogonal
                     }
                     else
                     {
-                        D2bK strictShape = new D2bK();
+                        OrthogonalShapeFlowSolver strictShape = new OrthogonalShapeFlowSolver();
                         strictShape.F2a5(parallelRoutes);
                         strictShape.f2aA(UniformPortAssignment);
                         strictShape.G2au(basicQuality);
@@ -717,7 +717,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.Relaxed)
                 {
-                    U21C relaxedDrawing = new U21C();
+                    HighDegreeNodeRingReplacer relaxedDrawing = new HighDegreeNodeRingReplacer();
                     relaxedDrawing.i2lN(2);
                     drawStageDescriptor = relaxedDrawing;
                 }
@@ -803,7 +803,7 @@ namespace zaldaNia.Layout.Orthogonal
             // For grouped graphs, the self-loop router is disabled for this run and an extra stage
             // is inserted right before it in the stack. The component layout is also replaced. All
             // three changes are undone after the layout.
-            bool hasGroups = rXAg.DXAO(graph) && graph.Nodes.Any(graph.IsGroupNode);
+            bool hasGroups = GraphPathHelpers.HasLayoutGrid(graph) && graph.Nodes.Any(graph.IsGroupNode);
 
             SelfLoopRouter selfLoopRouter = LayoutStages.Get<SelfLoopRouter>();
             bool selfLoopRouterEnabled = selfLoopRouter.Enabled;
@@ -845,7 +845,7 @@ namespace zaldaNia.Layout.Orthogonal
             }
         }
 
-        private y2cu CreateTreeSubstructureLayout(ILayoutStage orientationStage, e2tQ chainLayout)
+        private SubstructureProcessor CreateTreeSubstructureLayout(ILayoutStage orientationStage, e2tQ chainLayout)
         {
             SubstructureOrientation orientation = TreeSubstructureOrientation;
             if (TreeSubstructureOrientation != SubstructureOrientation.AutoDetect)
@@ -856,7 +856,7 @@ namespace zaldaNia.Layout.Orthogonal
                 orientation = (SubstructureOrientation) GetTreeOrientation(LayoutOrientation, TreeSubstructureOrientation);
             }
 
-            y2cu treeLayout;
+            SubstructureProcessor treeLayout;
             if (TreeSubstructureStyle == TreeSubstructureStyle.Integrated)
             {
                 // When the tree orientation is AutoDetect, the integrated tree style starts from

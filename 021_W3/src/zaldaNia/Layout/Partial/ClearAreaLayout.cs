@@ -69,11 +69,11 @@ namespace zaldaNia.Layout.Partial
     private IMapper<Node, InsetsD?> originalGroupPadding;
     private bool reGroupPaddingNeeded;
     private LayoutGrid.CellDescriptor areaCellDescriptor;
-    private s27M edgeRouter;
-    private t2my router;
+    private IAreaEdgeRouter edgeRouter;
+    private PartialEdgeRerouter router;
     private ComponentAssignmentStrategy componentAssignmentStrategy;
 
-    private List<h2Lk> ownRouteEdgesDescriptors;
+    private List<EdgeEndRoutingData> ownRouteEdgesDescriptors;
     private LayoutGraphHider areaHider;
     private double gridSpacing;
     private NodeLabelPlacement nodeLabelPlacement = NodeLabelPlacement.Consider;
@@ -140,20 +140,20 @@ namespace zaldaNia.Layout.Partial
       }
     }
 
-    internal static s27M bWCL(RoutingStyle style)
+    internal static IAreaEdgeRouter bWCL(RoutingStyle style)
     {
       if (style == RoutingStyle.Automatic)
       {
-        return new t2my.AutomaticRoutingAlgorithm();
+        return new PartialEdgeRerouter.AutomaticRoutingAlgorithm();
       }
       // Octilinear and orthogonal styles both use the same router.
       if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
       {
-        return new t2my.EdgeRouterAlgorithm();
+        return new PartialEdgeRerouter.EdgeRouterAlgorithm();
       }
       if (style == RoutingStyle.StraightLine)
       {
-        return new t2my.StraightLineAlgorithm();
+        return new PartialEdgeRerouter.StraightLineAlgorithm();
       }
       if (style == RoutingStyle.Organic)
       {
@@ -321,7 +321,7 @@ namespace zaldaNia.Layout.Partial
             outlineQuadTree.Add(BorderLineUtil.Blocker.FromOrientedRectangle(labelLayout));
           }
         }
-        foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+        foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
         {
           // Degenerate segments under 0.0001 in length are skipped and never become outline parts.
           if (segment.Length() > 0.0001)
@@ -332,7 +332,7 @@ namespace zaldaNia.Layout.Partial
       }
       foreach (Node node in areaNodes)
       {
-        outlineQuadTree.Add(BorderLineUtil.Blocker.FromRectangle(Kwt.ywh(graph, node)));
+        outlineQuadTree.Add(BorderLineUtil.Blocker.FromRectangle(NodeMarginSupport.GetBoundsWithMargins(graph, node)));
         if (oWCF())
         {
           foreach (NodeLabel nodeLabel in node.Labels)
@@ -485,7 +485,7 @@ namespace zaldaNia.Layout.Partial
 
     protected internal void ApplyLayoutCore([NotNull] LayoutGraph graph)
     {
-      grid = rXAg.oXAo(graph);
+      grid = GraphPathHelpers.GetLayoutGrid(graph);
 
       CoreLayout core = new CoreLayout(this);
 
@@ -512,8 +512,8 @@ namespace zaldaNia.Layout.Partial
     {
       layoutCanceler = graph.Context.LayoutAbortController;
 
-      z2L7 stateKeeper = new z2L7(graph);
-      stateKeeper.M2LX();
+      LayoutSnapshot stateKeeper = new LayoutSnapshot(graph);
+      stateKeeper.Record();
       // The user-set outline is saved here, because area detection overwrites it. It is restored
       // on every exit path.
       BorderLine[] areaOutlineLines = areaOutline;
@@ -529,12 +529,12 @@ namespace zaldaNia.Layout.Partial
       if (!area.HasValue || area.Value.Width <= 0.0 || area.Value.Height <= 0.0)
       {
         areaOutline = areaOutlineLines;
-        stateKeeper.C2L5();
+        stateKeeper.Restore();
         return;
       }
 
       // The time limit counts from here, after the area has been determined.
-      startTime = tYZ.wYB();
+      startTime = TimeLimitClock.Start();
 
       YList<Edge> nodesEdges = ShouldRerouteCrossingEdges(graph) ? FindEdgesCrossingGroups(graph) : null;
 
@@ -551,7 +551,7 @@ namespace zaldaNia.Layout.Partial
       }
       if (nodesEdges != null && nodesEdges.tRP != 0)
       {
-        List<h2Lk> descriptors = new List<h2Lk>();
+        List<EdgeEndRoutingData> descriptors = new List<EdgeEndRoutingData>();
         foreach (Edge e in nodesEdges)
         {
           descriptors.Add(router.GetExtendedEdgeInfo(e));
@@ -564,7 +564,7 @@ namespace zaldaNia.Layout.Partial
       // The router is dropped after every run, so EnsureRouter creates a new one the next time.
       router = null;
       areaOutline = areaOutlineLines;
-      stateKeeper.C2L5();
+      stateKeeper.Restore();
     }
 
     internal bool KWC3()
@@ -577,7 +577,7 @@ namespace zaldaNia.Layout.Partial
       return areaHider != null;
     }
 
-    internal List<h2Lk> tWC1()
+    internal List<EdgeEndRoutingData> tWC1()
     {
       return ownRouteEdgesDescriptors;
     }
@@ -654,7 +654,7 @@ namespace zaldaNia.Layout.Partial
     private bool MovePortToExpandedNode(Edge edge)
     {
       bool atSource = (object)expandedNode == (object)edge.Source;
-      YList<PointD> path = rXAg.rXA5(edge);
+      YList<PointD> path = GraphPathHelpers.GetPathList(edge);
       PointD portLocation = atSource ? path.First : path.Last;
       // This is the bend right next to the port. The first segment's direction decides whether the
       // port sits on a horizontal or a vertical side.
@@ -701,7 +701,7 @@ namespace zaldaNia.Layout.Partial
         {
           path.LastCell.Info = newLocation.Value;
         }
-        rXAg.TXAy(edge, path);
+        GraphPathHelpers.SetPath(edge, path);
         return true;
       }
       return false;
@@ -809,7 +809,7 @@ namespace zaldaNia.Layout.Partial
       LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
       // Grouping handling only runs when the graph has groups. For a flat graph the area group
       // stays null and the node list is used unchanged.
-      if (!rXAg.jXAr(layoutGraph))
+      if (!GraphPathHelpers.IsFlat(layoutGraph))
       {
         YList<Node> addedNodes = new YList<Node>();
         bool hasTopLevelNode = false;
@@ -872,7 +872,7 @@ namespace zaldaNia.Layout.Partial
         }
       }
 
-      ownRouteEdgesDescriptors = new List<h2Lk>();
+      ownRouteEdgesDescriptors = new List<EdgeEndRoutingData>();
       ISet<Edge> edges = new HashSet<Edge>();
       YList<Edge> innerEdges = new YList<Edge>();
       YList<Edge> crossingEdges = new YList<Edge>();
@@ -924,7 +924,7 @@ namespace zaldaNia.Layout.Partial
           }
           if (originalPath != null)
           {
-            rXAg.YXAm(crossingEdge, System.Linq.Enumerable.ToArray(originalPath));
+            GraphPathHelpers.SetPathPoints(crossingEdge, System.Linq.Enumerable.ToArray(originalPath));
           }
         }
         originalGroupPadding = layoutGraph.Context.GetItemData(LayoutKeys.GroupNodePaddingDataKey);
@@ -965,7 +965,7 @@ namespace zaldaNia.Layout.Partial
       EnsureRouter(layoutGraph);
       foreach (Edge crossingEdge in crossingEdges)
       {
-        h2Lk descriptor = router.CreateExtendedEdge(crossingEdge);
+        EdgeEndRoutingData descriptor = router.CreateExtendedEdge(crossingEdge);
         if (FixPorts)
         {
           bool fixSourcePort = true;
@@ -1065,7 +1065,7 @@ namespace zaldaNia.Layout.Partial
           return new ClearAreaAlgorithm(this, ClearAreaStrategy.PreserveShapes);
         }
 
-        return new v279(this);
+        return new LocalClearAreaStrategy(this);
       }
       throw new InvalidOperationException("Unknown strategy.");
     }
@@ -1085,7 +1085,7 @@ namespace zaldaNia.Layout.Partial
       areaGroupNode = node;
     }
 
-    internal t2my aWCD()
+    internal PartialEdgeRerouter aWCD()
     {
       return router;
     }
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Partial
     {
       if (router == null)
       {
-        this.router = new t2my(layoutGraph, this, edgeRouter);
+        this.router = new PartialEdgeRerouter(layoutGraph, this, edgeRouter);
       }
     }
 
@@ -1117,7 +1117,7 @@ namespace zaldaNia.Layout.Partial
 
       // The remaining time is clamped at zero. For example, a 5 s limit after 7 s elapsed gives
       // zero, not minus 2 s.
-      TimeSpan endTime = StopDuration - tYZ.YY6(startTime);
+      TimeSpan endTime = StopDuration - TimeLimitClock.Elapsed(startTime);
       return TimeSpan.Zero <= endTime ? endTime : TimeSpan.Zero;
     }
 
@@ -1168,7 +1168,7 @@ namespace zaldaNia.Layout.Partial
     {
       // Crossing edges are only rerouted for grouped graphs. They are skipped for straight-line
       // and organic styles and for the local strategies.
-      return rXAg.DXAO(graph) && edgeRoutingStyle != RoutingStyle.StraightLine
+      return GraphPathHelpers.HasLayoutGrid(graph) && edgeRoutingStyle != RoutingStyle.StraightLine
           && edgeRoutingStyle != RoutingStyle.Organic
           && ClearAreaStrategy != ClearAreaStrategy.LocalIndividual
           && ClearAreaStrategy != ClearAreaStrategy.LocalUniform;
@@ -1192,7 +1192,7 @@ namespace zaldaNia.Layout.Partial
         {
           RectD sourceBounds = edge.Source.Layout.Bounds;
           RectD targetBounds = edge.Target.Layout.Bounds;
-          foreach (LineSegment segment in rXAg.eXAM(rXAg.JXAN(edge)))
+          foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
           {
             if (ClearAreaAlgorithm.IsOrthogonal(segment))
             {
@@ -1203,13 +1203,13 @@ namespace zaldaNia.Layout.Partial
       }
       nodesEdges = new YList<Edge>();
       edges = new HashSet<Edge>();
-      UXaO.eXao(planeObjectsOverlappingAnyInteriorPath, new IntersectionCollector(edges, nodesEdges));
+      OverlapSweep.ReportOverlaps(planeObjectsOverlappingAnyInteriorPath, new IntersectionCollector(edges, nodesEdges));
       return nodesEdges;
     }
 
     private void ApplyStrategy(LayoutGraph layoutGraph, ILayoutAlgorithm strategy)
     {
-      if (!rXAg.DXAO(layoutGraph))
+      if (!GraphPathHelpers.HasLayoutGrid(layoutGraph))
       {
         strategy.ApplyLayout(layoutGraph);
         return;
@@ -1217,7 +1217,7 @@ namespace zaldaNia.Layout.Partial
       AreaGroupMarker nodeIsGroupMapper = new AreaGroupMarker();
       nodeIsGroupMapper.areaGroups = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
       // The local strategy on a grid ignores the area group and works on the whole graph.
-      if (grid != null && areaGroupNode != null && strategy is v279)
+      if (grid != null && areaGroupNode != null && strategy is LocalClearAreaStrategy)
       {
         areaGroupNode = null;
       }
@@ -1238,13 +1238,13 @@ namespace zaldaNia.Layout.Partial
       c2WN portSideEnsurer = new c2WN(strategy, router, helperOrientationMapper);
       new x2Wg(new FixGroupContentStage(new ClearAreaLayout.o5tA(portSideEnsurer, helperOrientationMapper)), router, helperOrientationMapper, portSideEnsurer)
           .ApplyLayout(layoutGraph);
-      if (ConsiderEdges && strategy is v279)
+      if (ConsiderEdges && strategy is LocalClearAreaStrategy)
       {
         RectD? area = Area;
-        List<h2Lk> descriptors = new List<h2Lk>();
+        List<EdgeEndRoutingData> descriptors = new List<EdgeEndRoutingData>();
         foreach (Edge e in layoutGraph.Edges)
         {
-          foreach (LineSegment segment in rXAg.sXAY(e))
+          foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(e))
           {
             // Area is non-null here only because the local strategy always sets one. An edge is
             // rerouted as soon as one of its segments touches the area.
@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Partial
         nodeForMovingLabels = pLayoutGraph.CreateNode();
         nodeForMovingLabels.Layout.Bounds = bounds.Value;
       }
-      t2my.PlaceEdgeLabels(pLayoutGraph, edgeLabels);
+      PartialEdgeRerouter.PlaceEdgeLabels(pLayoutGraph, edgeLabels);
       if (nodeForMovingLabels != null)
       {
         pLayoutGraph.Remove(nodeForMovingLabels);
@@ -1338,7 +1338,7 @@ namespace zaldaNia.Layout.Partial
       {
         return;
       }
-      if (!rXAg.DXAO(layoutGraph))
+      if (!GraphPathHelpers.HasLayoutGrid(layoutGraph))
       {
         return;
       }
@@ -1448,7 +1448,7 @@ namespace zaldaNia.Layout.Partial
       }
     }
 
-    private sealed class IntersectionCollector : UXaO.iNAo
+    private sealed class IntersectionCollector : OverlapSweep.IOverlapHandler
     {
       private readonly ISet<Edge> seenEdges;
       private readonly YList<Edge> result;
@@ -1459,7 +1459,7 @@ namespace zaldaNia.Layout.Partial
         this.result = result;
       }
 
-      public void tNJY(object firstItem, object secondItem)
+      public void OnOverlap(object firstItem, object secondItem)
       {
         PlaneItem first = (PlaneItem)firstItem;
         PlaneItem second = (PlaneItem)secondItem;
@@ -1540,18 +1540,18 @@ namespace zaldaNia.Layout.Partial
           {
             if (info.r5qt != null)
             {
-              LineSegment firstSegment = rXAg.RXAR(edge);
+              LineSegment firstSegment = GraphPathHelpers.GetFirstSegment(edge);
               // When the first segment runs parallel to the side its source port sits on, a bend
               // is added at the port so the edge leaves perpendicular to that side.
               if ((firstSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, true)) || (firstSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, true)))
               {
                 PointD sourcePortLocation = edge.SourcePortLocation;
-                rXAg.sXA3(edge, sourcePortLocation.X, sourcePortLocation.Y);
+                GraphPathHelpers.AddFirstBend(edge, sourcePortLocation.X, sourcePortLocation.Y);
               }
             }
             if (info.I5qq != null)
             {
-              LineSegment lastSegment = rXAg.iXAe(edge);
+              LineSegment lastSegment = GraphPathHelpers.GetLastSegment(edge);
               if ((lastSegment.IsHorizontal(1E-08) && IsOnTopOrBottomSide(edge, false)) || (lastSegment.IsVertical(1E-08) && IsOnLeftOrRightSide(edge, false)))
               {
                 PointD targetPortLocation = edge.TargetPortLocation;

@@ -26,7 +26,7 @@ namespace W3
 
 namespace W3
 {
-    internal sealed class tWzs : s27M
+    internal sealed class tWzs : IAreaEdgeRouter
     {
         private readonly zaldaNia.Layout.ILayoutAlgorithm coreLayout;
 
@@ -67,7 +67,7 @@ namespace W3
 
         private zaldaNia.Layout.Partial.RoutingStyle routingStyle;
 
-        private System.Collections.Generic.List<h2Lk> edgeInfos;
+        private System.Collections.Generic.List<EdgeEndRoutingData> edgeInfos;
 
         private System.TimeSpan duration;
 
@@ -131,12 +131,12 @@ namespace W3
             routingStyle = value;
         }
 
-        public System.Collections.Generic.List<h2Lk> B2dX()
+        public System.Collections.Generic.List<EdgeEndRoutingData> B2dX()
         {
             return edgeInfos;
         }
 
-        public void V2d5(System.Collections.Generic.List<h2Lk> value)
+        public void V2d5(System.Collections.Generic.List<EdgeEndRoutingData> value)
         {
             edgeInfos = value;
         }
@@ -307,7 +307,7 @@ namespace zaldaNia.Layout.Partial
             // Remaining time is the stop duration minus the time elapsed since startTime. For
             // example, with a 5 s limit and 2 s elapsed this returns 3 s. With 7 s elapsed the
             // difference is negative and is clamped to zero.
-            global::System.TimeSpan remaining = StopDuration - W3.tYZ.YY6(startTime);
+            global::System.TimeSpan remaining = StopDuration - W3.TimeLimitClock.Elapsed(startTime);
             if (global::System.TimeSpan.Zero > remaining)
             {
                 return global::System.TimeSpan.Zero;
@@ -459,14 +459,14 @@ namespace zaldaNia.Layout.Partial
             // The abort controller and start time must be captured before any work, because L2dT
             // measures the time budget from here.
             abortController = graph.Context.LayoutAbortController;
-            startTime = W3.tYZ.wYB();
-            P2dZ = W3.rXAg.oXAo(graph);
-            W3.z2L7 graphState = new W3.z2L7(graph);
-            graphState.M2LX();
+            startTime = W3.TimeLimitClock.Start();
+            P2dZ = W3.GraphPathHelpers.GetLayoutGrid(graph);
+            W3.LayoutSnapshot graphState = new W3.LayoutSnapshot(graph);
+            graphState.Record();
             orientation = ClearAreaLayout.TWCU(graph, LayoutOrientation);
             zaldaNia.Utils.IMapper<Graph.Node, bool> fixedNodes = graph.Context.GetItemData<bool>(FixedNodeDataKey);
             zaldaNia.Utils.IMapper<Graph.Node, bool> expandedFixedNodes = graph.CreateNodeDataMap<bool>();
-            bool grouped = W3.rXAg.DXAO(graph);
+            bool grouped = W3.GraphPathHelpers.HasLayoutGrid(graph);
             bool hasFixedNodes = false;
             if (fixedNodes != null)
             {
@@ -515,9 +515,9 @@ namespace zaldaNia.Layout.Partial
             }
             // The temporary map is disposed only after the original data is back under the key.
             graph.DisposeDataMap<bool>(expandedFixedNodes);
-            // This pairs with M2LX above. The graph state captured at the start is handed back at
+            // This pairs with Record above. The graph state captured at the start is handed back at
             // the end.
-            graphState.C2L5();
+            graphState.Restore();
         }
 
         internal LayoutOrientation j2dU()
@@ -561,7 +561,7 @@ namespace zaldaNia.Layout.Partial
             FillAreaLayout.MarkedGroups markedGroups = new FillAreaLayout.MarkedGroups();
             // Without groups the core layout runs directly. The marked-group handling below
             // applies only to grouped graphs.
-            if (!W3.rXAg.DXAO(graph))
+            if (!W3.GraphPathHelpers.HasLayoutGrid(graph))
             {
                 coreLayout.ApplyLayout(graph);
                 return;
@@ -589,8 +589,8 @@ namespace zaldaNia.Layout.Partial
             // The data under AffectedNodesDataKey reads true only for unmarked groups. It is read-only, since the
             // setter is null.
             graph.Context.AddItemData<bool>(W3.FixGroupContentStage.AffectedNodesDataKey, new zaldaNia.Utils.DataGetter<Graph.Node, bool>(markedGroups.IsUnmarked), (zaldaNia.Utils.DataSetter<Graph.Node, bool>)null);
-            W3.s27M router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
-            W3.t2my partialGraph = new W3.t2my(graph, this, router);
+            W3.IAreaEdgeRouter router = ClearAreaLayout.bWCL(RoutingStyle.Automatic);
+            W3.PartialEdgeRerouter partialGraph = new W3.PartialEdgeRerouter(graph, this, router);
             zaldaNia.Utils.IMapper<Graph.Edge, W3.x2Wg.N5qb> edgeData = zaldaNia.Utils.Mappers.CreateEdgeMapper<W3.x2Wg.N5qb>();
             W3.c2WN edgeRouter = new W3.c2WN(coreLayout, partialGraph, edgeData);
             // The core layout is wrapped in three layers. x2Wg sits outermost, then FixGroupContentStage, then the
@@ -786,13 +786,13 @@ namespace W3
 {
     internal class x2Wg : zaldaNia.Layout.LayoutStageBase
     {
-        private readonly t2my partialGraph;
+        private readonly PartialEdgeRerouter partialGraph;
 
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, N5qb> edgeData;
 
         private readonly c2WN edgeRouter;
 
-        internal x2Wg(zaldaNia.Layout.ILayoutAlgorithm coreLayout, t2my partialGraph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, N5qb> edgeData, c2WN edgeRouter) : base(coreLayout)
+        internal x2Wg(zaldaNia.Layout.ILayoutAlgorithm coreLayout, PartialEdgeRerouter partialGraph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, N5qb> edgeData, c2WN edgeRouter) : base(coreLayout)
         {
             this.partialGraph = partialGraph;
             this.edgeData = edgeData;
@@ -813,12 +813,12 @@ namespace W3
                 N5qb data = edgeData[edge];
                 zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> targetPoints = data.I5qq;
                 zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> sourcePoints = data.r5qt;
-                h2Lk info;
+                EdgeEndRoutingData info;
                 if (sourcePoints != null || targetPoints != null)
                 {
                     // When stored points exist, the edge's end segment is replaced by them. The
                     // points are offsets from the node's Layout X and Y, not from its center.
-                    zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = rXAg.rXA5(edge);
+                    zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> path = GraphPathHelpers.GetPathList(edge);
                     if (sourcePoints != null)
                     {
                         // Pop drops the current first point. Walking the list from its last cell
@@ -845,7 +845,7 @@ namespace W3
                     // Splicing in points can leave bends lying on a straight line, so those are
                     // removed before the path is written back.
                     RemoveCollinearPoints(path);
-                    rXAg.TXAy(edge, path);
+                    GraphPathHelpers.SetPath(edge, path);
                 }
                 info = partialGraph.GetExtendedEdgeInfo(edge);
                 if (info != null)

@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Partial
         private Node referenceNode;
         private readonly SubgraphPlacer localLayout;
         private double graphicsFuzziness;
-        private s27M edgeRouter;
+        private IAreaEdgeRouter edgeRouter;
         private EWzB routingContext;
         private PointD? originalPosition;
         private IMapper<Node, object> clearAreaComponentIds;
@@ -786,21 +786,21 @@ namespace zaldaNia.Layout.Partial
         }
 
 
-        private static s27M CreateEdgeRouter(RoutingStyle style)
+        private static IAreaEdgeRouter CreateEdgeRouter(RoutingStyle style)
         {
             if (style == RoutingStyle.Octilinear || style == RoutingStyle.Orthogonal)
             {
-                return new t2my.EdgeRouterAlgorithm();
+                return new PartialEdgeRerouter.EdgeRouterAlgorithm();
             }
 
             if (style == RoutingStyle.StraightLine)
             {
-                return new t2my.StraightLineAlgorithm();
+                return new PartialEdgeRerouter.StraightLineAlgorithm();
             }
 
             if (style == RoutingStyle.Automatic)
             {
-                return new t2my.AutomaticRoutingAlgorithm();
+                return new PartialEdgeRerouter.AutomaticRoutingAlgorithm();
             }
 
             if (style == RoutingStyle.Organic)
@@ -812,7 +812,7 @@ namespace zaldaNia.Layout.Partial
         }
 
 
-        private static o27e CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
+        private static IAreaLayoutConfigurator CreateCoreLayoutConfigurator(ILayoutAlgorithm coreLayout)
         {
             if (coreLayout is HierarchicalLayout hierarchicalLayout)
             {

@@ -18,12 +18,12 @@ namespace zaldaNia.Layout.Router
 		private double costs;
 		private double heuristicCosts;
 		internal bool Reached;
-		internal W3e<cWe9.T5G0> Items;
+		internal W3e<LaneCrossingChecker.T5G0> Items;
 		internal IndexedHeap<CellEntranceQueue.Priority, CellEntrance>.HeapNode Entry;
 		private bool settled;
 		private bool restricted;
 		private OrthogonalInterval auxiliaryInterval;
-		private OXn<CellEntrance>.CXI2 handle;
+		private PriorityHeap<CellEntrance>.HeapEntry handle;
 		internal CellEntrance Source;
 		internal Myk<object, object> Data;
 		internal W3e<OrthogonalInterval> Intervals;
@@ -196,12 +196,12 @@ namespace zaldaNia.Layout.Router
 			restricted = value;
 		}
 
-		internal OXn<CellEntrance>.CXI2 GetHandle()
+		internal PriorityHeap<CellEntrance>.HeapEntry GetHandle()
 		{
 			return handle;
 		}
 
-		internal void SetHandle(OXn<CellEntrance>.CXI2 value)
+		internal void SetHandle(PriorityHeap<CellEntrance>.HeapEntry value)
 		{
 			handle = value;
 		}

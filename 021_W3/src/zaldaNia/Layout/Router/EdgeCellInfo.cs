@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Router
 
 		private SegmentBundle enterChannel;
 		private SegmentBundle exitChannel;
-		private MWf2 channelPair;
+		private LaneChannels channelPair;
 
 		internal bool warningIssued = false;
 
@@ -87,7 +87,7 @@ namespace zaldaNia.Layout.Router
 			}
 		}
 
-		internal void AdjustToShape(YWxq shapeData)
+		internal void AdjustToShape(EdgeCellRoute shapeData)
 		{
 			// The shape data must belong to this edge at one of its two ends; otherwise segment
 			// indices would read another edge's coordinates.
@@ -346,12 +346,12 @@ namespace zaldaNia.Layout.Router
 			this.channelPair = null;
 		}
 
-		internal MWf2 GetChannelPair()
+		internal LaneChannels GetChannelPair()
 		{
 			// Stays null while neither channel is set.
 			if (this.channelPair == null && (this.enterChannel != null || this.exitChannel != null))
 			{
-				this.channelPair = new MWf2(this.enterChannel, this.exitChannel);
+				this.channelPair = new LaneChannels(this.enterChannel, this.exitChannel);
 			}
 
 			return this.channelPair;
@@ -503,14 +503,14 @@ namespace zaldaNia.Layout.Router
 		internal bool fWMD;
 
 		/// <summary>The edge crossings found for this lane while it was searched (EdgeCrossingCostExtension).</summary>
-		internal W3e<cWe9.T5G0> HWMj;
+		internal W3e<LaneCrossingChecker.T5G0> HWMj;
 
-		private cWe9 crossingTester;
+		private LaneCrossingChecker crossingTester;
 
 		/// <summary>The crossing test of new lanes against this lane, made on first use.</summary>
-		internal cWe9 uWeC()
+		internal LaneCrossingChecker uWeC()
 		{
-			return crossingTester ??= new cWe9(this);
+			return crossingTester ??= new LaneCrossingChecker(this);
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace zaldaNia.Layout.Router
         /// A collection of partition extensions.
         /// </summary>
         [NotNull]
-        internal readonly List<W3.XWSz> partitionExtensions;
+        internal readonly List<W3.IPartitionExtension> partitionExtensions;
 
         /// <summary>
         /// A collection of classes that extend the path search process.
@@ -73,7 +73,7 @@ namespace zaldaNia.Layout.Router
         /// The partition used during the current layout run.
         /// </summary>
         [CanBeNull]
-        private W3.gWS3 partition;
+        private W3.ObstacleRouterPartition partition;
 
         /// <summary>
         /// Reusable decomposition.
@@ -109,7 +109,7 @@ namespace zaldaNia.Layout.Router
         /// The buses that were computed before.
         /// </summary>
         [CanBeNull]
-        private IMapper<Edge, W3.nW59> computedBuses;
+        private IMapper<Edge, W3.IncrementalEdgeInfo> computedBuses;
 
         /// <summary>
         /// The edge descriptor used for edges without a mapped descriptor.
@@ -194,7 +194,7 @@ namespace zaldaNia.Layout.Router
         {
             defaultEdgeDescriptor = new EdgeRouterEdgeDescriptor();
             pathSearchExtensions = new List<PathSearchExtension>();
-            partitionExtensions = new List<W3.XWSz>();
+            partitionExtensions = new List<W3.IPartitionExtension>();
             // The order of the extensions is kept as given. The shared instance is registered both
             // wrapped and on its own.
             AddDefaultExtensions();
@@ -236,10 +236,10 @@ namespace zaldaNia.Layout.Router
             partitionExtensions.Add(new W3.NWTC());
             partitionExtensions.Add(new W3.fWvv());
             partitionExtensions.Add(new GridCellPartitioner());
-            partitionExtensions.Add(new W3.iWvj());
+            partitionExtensions.Add(new W3.NodeLabelObstacleExtension());
             partitionExtensions.Add(new W3.EdgeLabelCellDataProvider());
             partitionExtensions.Add(new W3.MonotonicSplineSplittingStrategy());
-            partitionExtensions.Add(new W3.NWG9());
+            partitionExtensions.Add(new W3.FixedPortObstacleExtension());
         }
 
         /// <summary>
@@ -372,11 +372,11 @@ namespace zaldaNia.Layout.Router
             return W3.OrthogonalPathHelper.AreAligned(first, second, 1.000001);
         }
 
-        private static double ComputeAngle(W3.FXwh first, W3.FXwh second)
+        private static double ComputeAngle(W3.MutableVector2D first, W3.MutableVector2D second)
         {
             // The angle is measured against the reversed previous direction and then folded into
             // [0, π]. For example, a raw value of 3π/2 becomes π/2.
-            double angle = W3.FXwh.yXJd(second, new W3.FXwh(-first.oXJ2(), -first.TXJX()));
+            double angle = W3.MutableVector2D.AngleBetween(second, new W3.MutableVector2D(-first.GetX(), -first.GetY()));
             if (angle > Math.PI) {
                 return 2.0*Math.PI - angle;
             }
@@ -412,7 +412,7 @@ namespace zaldaNia.Layout.Router
         {
             var result = true;
             LineSegment previous = null;
-            foreach (var segment in W3.rXAg.eXAM(points)) {
+            foreach (var segment in W3.GraphPathHelpers.GetSegments(points)) {
                 // A zero-length segment, or one that fails the check, disqualifies the whole path.
                 if (!W3.OrthogonalPathHelper.IsOrthogonal(segment, 1e-06) || segment.DeltaX == 0.0 && segment.DeltaY == 0.0) {
                     result = false;
@@ -446,7 +446,7 @@ namespace zaldaNia.Layout.Router
             // The first segment decides the axis. Every point must then share that segment's X
             // coordinate if it is vertical, or its Y coordinate otherwise, or the path is not
             // treated as folded.
-            var vertical = W3.OrthogonalPathHelper.IsVertical(W3.rXAg.lXA1(points, 0), EPSILON);
+            var vertical = W3.OrthogonalPathHelper.IsVertical(W3.GraphPathHelpers.GetSegmentAt(points, 0), EPSILON);
             var first = points[0];
             foreach (var point in points) {
                 if (vertical && Math.Abs(point.X - first.X) > EPSILON || !vertical && Math.Abs(point.Y - first.Y) > EPSILON) {
@@ -483,7 +483,7 @@ namespace zaldaNia.Layout.Router
         internal static PointD[] GetDistinctPoints(Edge edge)
         {
             var result = new W3.W3e<PointD>();
-            var points = W3.rXAg.JXAN(edge);
+            var points = W3.GraphPathHelpers.GetPathPoints(edge);
             result.K3x(points[0]);
             for (var i = 1; i < points.Length; i++) {
                 var point = points[i];
@@ -511,7 +511,7 @@ namespace zaldaNia.Layout.Router
                 return false;
             }
 
-            var previousDirection = new W3.FXwh(points[1], points[0]);
+            var previousDirection = new W3.MutableVector2D(points[1], points[0]);
             var previousOrthogonal = true;
             for (var i = 1; i < points.Length - 1; i++) {
                 var dx = Math.Abs(points[i].X - points[i + 1].X);
@@ -529,7 +529,7 @@ namespace zaldaNia.Layout.Router
                         return false;
                     }
 
-                    var direction = new W3.FXwh(points[i + 1], points[i]);
+                    var direction = new W3.MutableVector2D(points[i + 1], points[i]);
                     var angle = ComputeAngle(previousDirection, direction);
 
                     if (!IsRightAngle(angle) && !IsObtuseOctilinearAngle(angle) && !IsStraightAngle(angle) && !IsFullAngle(angle)) {
@@ -633,9 +633,9 @@ namespace zaldaNia.Layout.Router
         /// <param name="decomposition">a reusable instance</param>
         /// <returns>the instance to use</returns>
         [NotNull]
-        internal virtual W3.gWS3 CreatePartition([NotNull] W3.ObstaclePartition decomposition)
+        internal virtual W3.ObstacleRouterPartition CreatePartition([NotNull] W3.ObstaclePartition decomposition)
         {
-            return new W3.gWS3(decomposition);
+            return new W3.ObstacleRouterPartition(decomposition);
         }
 
         /// <summary>
@@ -643,11 +643,11 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         internal void FirePartitionStarted([NotNull] IRouterPartition partition)
         {
-            if (partition is W3.HWSB) {
+            if (partition is W3.IListenablePartition) {
                 // Only partitions of this type receive the extensions. On finish, each extension
                 // is cleaned up before it is removed.
                 foreach (var extension in partitionExtensions) {
-                    ((W3.HWSB) partition).ENGD(extension);
+                    ((W3.IListenablePartition) partition).AddListener(extension);
                 }
             }
         }
@@ -657,10 +657,10 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         internal void FirePartitionFinished([NotNull] IRouterPartition partition)
         {
-            if (partition is W3.HWSB) {
+            if (partition is W3.IListenablePartition) {
                 foreach (var extension in partitionExtensions) {
                     extension.CleanUp();
-                    ((W3.HWSB) partition).hNGj(extension);
+                    ((W3.IListenablePartition) partition).RemoveListener(extension);
                 }
             }
         }
@@ -1044,10 +1044,10 @@ namespace zaldaNia.Layout.Router
         //
         private void Route(LayoutGraph graph)
         {
-            LogStart(W3.tYZ.r1d());
+            LogStart(W3.TimeLimitClock.CurrentMilliseconds());
             PartitionCell.ResetIdCounter();
             routingData = new zaldaNia.Layout.Internal.EdgeRoutingData(graph, DefaultEdgeDescriptor, affectedEdges, true);
-            startTime = W3.tYZ.wYB();
+            startTime = W3.TimeLimitClock.Start();
             try {
                 var sortedBlocks = W3.BusRoutingExtension.CreateBuses(graph, routingData);
 
@@ -1101,7 +1101,7 @@ namespace zaldaNia.Layout.Router
 
                         //Perform an additional routing run if time is left and if there is a chance for improving the result
                         if (!block.kWEX() && GetRemainingTime() > TimeSpan.Zero) {
-                            var singleBackboneBlock = new W3.VWAC(block, 1, true);
+                            var singleBackboneBlock = new W3.BusStructure(block, 1, true);
                             var result = RouteBlock(graph, singleBackboneBlock, maxMinEdgeDist, 1, segments);
                             if (result != null) {
                                 // On equal cost the earlier result wins.
@@ -1114,7 +1114,7 @@ namespace zaldaNia.Layout.Router
                             block.TWAz().Count / 2));
                         if (!block.kWEX() && block.lWEU().MultipleBackboneSegments &&
                             desiredPartCount > 1 && GetRemainingTime() > TimeSpan.Zero) {
-                            var splitBlock = new W3.VWAC(block, desiredPartCount, false);
+                            var splitBlock = new W3.BusStructure(block, desiredPartCount, false);
                             var result = RouteBlock(graph, splitBlock, maxMinEdgeDist, desiredPartCount, segments);
                             if (result != null) {
                                 bestResult = result.Cost < bestResult.Cost ? result : bestResult;
@@ -1123,7 +1123,7 @@ namespace zaldaNia.Layout.Router
 
                         if (!block.kWEX() && block.lWEU().MultipleBackboneSegments &&
                             desiredPartCount > 1 && GetRemainingTime() > TimeSpan.Zero) {
-                            var splitBlock = new W3.VWAC(block, desiredPartCount, true);
+                            var splitBlock = new W3.BusStructure(block, desiredPartCount, true);
                             var result = RouteBlock(graph, splitBlock, maxMinEdgeDist, desiredPartCount, segments);
                             if (result != null) {
                                 bestResult = result.Cost < bestResult.Cost ? result : bestResult;
@@ -1135,7 +1135,7 @@ namespace zaldaNia.Layout.Router
                         // RouteBlock collects the paths in the same order as the block's edges, so
                         // the index matches the edge.
                         foreach (var edge in block.TWAz()) {
-                            W3.rXAg.YXAm(edge, bestResult.Paths[pathIndex++]);
+                            W3.GraphPathHelpers.SetPathPoints(edge, bestResult.Paths[pathIndex++]);
                         }
 
                         block.lWEU().SetComputedBusPoints(bestResult.BusPoints);
@@ -1155,7 +1155,7 @@ namespace zaldaNia.Layout.Router
                 // time.
                 if (hider.HiddenEdges.Any()) {
                     hider.UnhideAll();
-                    RouteEdges(graph, W3.tYZ.wYB());
+                    RouteEdges(graph, W3.TimeLimitClock.Start());
                 }
             }
             finally {
@@ -1167,7 +1167,7 @@ namespace zaldaNia.Layout.Router
         /// <summary>
         /// Routes the edges of a block and computes the cost of the result.
         /// </summary>
-        private RoutingResult RouteBlock(LayoutGraph graph, W3.VWAC block, double minimumEdgeDist, int partCount, YList<YList<LineSegment>> segments)
+        private RoutingResult RouteBlock(LayoutGraph graph, W3.BusStructure block, double minimumEdgeDist, int partCount, YList<YList<LineSegment>> segments)
         {
             routingData.MapToExistingPorts(block);
             if (!W3.BusRoutingExtension.PrepareBusRouting(graph, routingData, this, block, minimumEdgeDist, segments)) {
@@ -1176,7 +1176,7 @@ namespace zaldaNia.Layout.Router
 
             var edgeCosts = zaldaNia.Utils.Mappers.CreateEdgeMapper<double>();
 
-            RouteEdges(graph, W3.tYZ.wYB(), edgeCosts);
+            RouteEdges(graph, W3.TimeLimitClock.Start(), edgeCosts);
 
             if (partCount > 1) {
                 RerouteBackboneSegments(block, graph, routingData, edgeCosts);
@@ -1192,9 +1192,9 @@ namespace zaldaNia.Layout.Router
             var paths = new List<PointD[]>();
             foreach (var edge in block.TWAz()) {
                 var costs = routingData.GetEdgeDescriptor(edge).EdgeRouterCosts;
-                var path = W3.rXAg.JXAN(edge);
+                var path = W3.GraphPathHelpers.GetPathPoints(edge);
                 // Path length is weighted by each edge's own length cost.
-                cost += W3.rXAg.iXAu(path) * costs.EdgeLengthCost;
+                cost += W3.GraphPathHelpers.GetPathLength(path) * costs.EdgeLengthCost;
                 paths.Add(path);
             }
 
@@ -1215,7 +1215,7 @@ namespace zaldaNia.Layout.Router
                 return stopDuration;
             }
 
-            var remainingTime = stopDuration - W3.tYZ.YY6(startTime);
+            var remainingTime = stopDuration - W3.TimeLimitClock.Elapsed(startTime);
             // Once the limit has passed, zero is returned instead of a negative span.
             if (TimeSpan.Zero > remainingTime) {
                 return TimeSpan.Zero;
@@ -1229,7 +1229,7 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         /// <param name="edge">the edge to query.</param>
         /// <returns>the bus, or <c>null</c> if there is none.</returns>
-        internal W3.nW59 GetBus(Edge edge)
+        internal W3.IncrementalEdgeInfo GetBus(Edge edge)
         {
             if (computedBuses != null && computedBuses[edge] != null) {
                 return computedBuses[edge];
@@ -1242,17 +1242,17 @@ namespace zaldaNia.Layout.Router
             return busData.jWyw(edge);
         }
 
-        internal IMapper<Edge, W3.nW59> GetComputedBuses()
+        internal IMapper<Edge, W3.IncrementalEdgeInfo> GetComputedBuses()
         {
             return computedBuses;
         }
 
-        internal void SetComputedBuses(IMapper<Edge, W3.nW59> buses)
+        internal void SetComputedBuses(IMapper<Edge, W3.IncrementalEdgeInfo> buses)
         {
             computedBuses = buses;
         }
 
-        private static double ComputeBusCost(W3.VWAC block, IMapper<Edge, double> edgeCosts, zaldaNia.Layout.Internal.EdgeRoutingData data, double normalization)
+        private static double ComputeBusCost(W3.BusStructure block, IMapper<Edge, double> edgeCosts, zaldaNia.Layout.Internal.EdgeRoutingData data, double normalization)
         {
             var firstEdge = block.TWAz().First;
             var costs = data.GetEdgeDescriptor(firstEdge).EdgeRouterCosts;
@@ -1362,7 +1362,7 @@ namespace zaldaNia.Layout.Router
         }
 
         //Routes the edges of backbones with a single edge again while the other backbones stay fixed.
-        private void RerouteBackboneSegments(W3.VWAC block, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data,
+        private void RerouteBackboneSegments(W3.BusStructure block, LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData data,
             IMapper<Edge, double> edgeCosts)
         {
             // If any segment of the block has no backbone, nothing is rerouted.
@@ -1401,7 +1401,7 @@ namespace zaldaNia.Layout.Router
 
             if (!W3.vu.yR(singleEdgeGroups)) {
                 data.MapToExistingPorts(block);
-                RouteEdges(graph, W3.tYZ.wYB(), edgeCosts);
+                RouteEdges(graph, W3.TimeLimitClock.Start(), edgeCosts);
                 data.MapToExistingPorts(null);
                 // The segment state of the single-edge groups is switched back on after their
                 // edges are rerouted.
@@ -1682,7 +1682,7 @@ namespace zaldaNia.Layout.Router
             foreach (var edge in graph.Edges) {
                 var path = originalPaths[edge];
                 if (path != null) {
-                    W3.rXAg.TXAy(edge, path);
+                    W3.GraphPathHelpers.SetPath(edge, path);
                 }
             }
         }
@@ -1697,7 +1697,7 @@ namespace zaldaNia.Layout.Router
             // factor 1.000001. Their original points are saved so that RestorePaths can put them
             // back after routing.
             if (!W3.OrthogonalPathHelper.IsOrthogonalPath(edge, EPSILON) && IsRoughlyOrthogonal(edge)) {
-                var points = W3.rXAg.rXA5(edge);
+                var points = W3.GraphPathHelpers.GetPathList(edge);
                 originalPaths[edge] = new YList<PointD>(points);
 
                 for (var cell = points.FirstCell;
@@ -1713,7 +1713,7 @@ namespace zaldaNia.Layout.Router
                     }
                 }
 
-                W3.rXAg.TXAy(edge, points);
+                W3.GraphPathHelpers.SetPath(edge, points);
             }
         }
 
@@ -1738,18 +1738,18 @@ namespace zaldaNia.Layout.Router
             var hider = new LayoutGraphHider(graph);
             var edgesWithIntermediatePoints = new YList<Edge>();
             var originalPaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
-            var hasGroups = W3.rXAg.DXAO(graph);
+            var hasGroups = W3.GraphPathHelpers.HasLayoutGrid(graph);
             foreach (var edge in graph.Edges) {
                 if (!routingData.IsHierarchicalEdge(edge)) {
                     hider.Hide(edge);
                     continue;
                 }
 
-                var path = W3.rXAg.JXAN(edge);
+                var path = W3.GraphPathHelpers.GetPathPoints(edge);
                 var intermediatePoints = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
                 var hasIntermediatePoints = intermediatePoints != null && !W3.Y7L.P7O(intermediatePoints);
                 // Hidden edges are left out of the collinear-bend removal below.
-                if (edge.SelfLoop && !hasIntermediatePoints && W3.rXAg.GXAl(path) <= 3) {
+                if (edge.SelfLoop && !hasIntermediatePoints && W3.GraphPathHelpers.GetCount(path) <= 3) {
                     hider.Hide(edge);
                     continue;
                 }
@@ -1790,7 +1790,7 @@ namespace zaldaNia.Layout.Router
                     edgesWithIntermediatePoints.Add(edge);
                     // This snapshot is taken before the collinear-bend removal, so it can be
                     // restored if an intermediate point gets lost.
-                    originalPaths[edge] = W3.rXAg.oXA7(edge);
+                    originalPaths[edge] = W3.GraphPathHelpers.GetOriginalPathList(edge);
                 }
             }
 
@@ -1798,13 +1798,13 @@ namespace zaldaNia.Layout.Router
 
             foreach (var edge in edgesWithIntermediatePoints) {
                 var intermediatePoints = GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-                var segments = W3.rXAg.sXAY(edge).ToArray();
+                var segments = W3.GraphPathHelpers.GetPathSegments(edge).ToArray();
 
                 foreach (var point in intermediatePoints) {
                     // If any required intermediate point no longer lies on a segment, within 1e-8,
                     // the path from before the stage is restored.
                     if (!segments.Any(segment => segment.Contains(new PointD(point.X, point.Y), 1e-08))) {
-                        W3.rXAg.TXAy(edge, originalPaths[edge]);
+                        W3.GraphPathHelpers.SetPath(edge, originalPaths[edge]);
                         break;
                     }
                 }
@@ -1835,14 +1835,14 @@ namespace zaldaNia.Layout.Router
 
                 //add all routing segments to the sweepline
                 if (IsOctilinearEdge(edge, graph)) {
-                    foreach (var segment in W3.rXAg.eXAM(W3.rXAg.JXAN(edge))) {
+                    foreach (var segment in W3.GraphPathHelpers.GetSegments(W3.GraphPathHelpers.GetPathPoints(edge))) {
                         segments.Add(new EdgeSegment(edge, segment));
                     }
                 }
             }
 
             //compute the intersecting segments
-            W3.UXaO.eXao(segments, new SegmentIntersectionHandler(this, routingSucceeded, marked, selectedEdges, fitness));
+            W3.OverlapSweep.ReportOverlaps(segments, new SegmentIntersectionHandler(this, routingSucceeded, marked, selectedEdges, fitness));
 
             // Sort edges by decreasing fitness value
             edges.Sort(new Comparison<Edge>((edge1, edge2) =>
@@ -2114,7 +2114,7 @@ namespace zaldaNia.Layout.Router
 
         private static void Shuffle(YList<Edge> edges)
         {
-            var random = new W3.HRQ(42L);
+            var random = new W3.RandomSource(42L);
             var array = edges.ToArray();
             random.HRJ(array);
             edges.Clear();
@@ -2204,7 +2204,7 @@ namespace zaldaNia.Layout.Router
         }
 
         [CanBeNull]
-        internal virtual W3.gWS3 CurrentPartition
+        internal virtual W3.ObstacleRouterPartition CurrentPartition
         {
             get {
                 return partition;
@@ -2228,7 +2228,7 @@ namespace zaldaNia.Layout.Router
             }
         }
 
-        internal void SetPartition(W3.gWS3 value)
+        internal void SetPartition(W3.ObstacleRouterPartition value)
         {
             partition = value;
         }
@@ -2430,9 +2430,9 @@ namespace zaldaNia.Layout.Router
         }
 
 
-        private sealed class SegmentIntersectionHandler : W3.UXaO.iNAo
+        private sealed class SegmentIntersectionHandler : W3.OverlapSweep.IOverlapHandler
         {
-            public void tNJY(object first, object second)
+            public void OnOverlap(object first, object second)
             {
                 var segment1 = (EdgeSegment) first;
                 var segment2 = (EdgeSegment) second;

@@ -10,12 +10,12 @@ namespace zaldaNia.Layout.Router
 	/// Splits the routing area into one rectangle per grid row and column pair, each tagged with
 	/// its indices.
 	/// </summary>
-	internal sealed class GridCellPartitioner : eWSS
+	internal sealed class GridCellPartitioner : PartitionExtensionBase
 	{
-		public override void PreparePartition(PathSearchConfiguration configuration, gWS3 configurationCallback)
+		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition configurationCallback)
 		{
 			base.PreparePartition(configuration, configurationCallback);
-			LayoutGrid layoutGrid = rXAg.oXAo(configuration.Graph);
+			LayoutGrid layoutGrid = GraphPathHelpers.GetLayoutGrid(configuration.Graph);
 			if (layoutGrid == null)
 			{
 				return;

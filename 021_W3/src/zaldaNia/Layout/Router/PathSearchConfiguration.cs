@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Router
 		/// Returns the same partition as Partition, typed for internal use.
 		/// </summary>
 		[System.Runtime.CompilerServices.SpecialName]
-		internal gWS3 GetRouterPartition()
+		internal ObstacleRouterPartition GetRouterPartition()
 		{
 			return this.EdgeRouter.CurrentPartition ;
 		}
@@ -105,7 +105,7 @@ namespace zaldaNia.Layout.Router
 			get
 			{
 				// Elapsed time since startTime, subtracted from the router's StopDuration below.
-				TimeSpan timeSpan = tYZ.YY6 (startTime) ;
+				TimeSpan timeSpan = TimeLimitClock.Elapsed (startTime) ;
 				TimeSpan timeSpan2 = this.EdgeRouter.StopDuration - timeSpan ;
 				// Clamps an overrun to zero rather than going negative. For example, StopDuration
 				// 5 s and 7 s elapsed gives -2 s, so zero is returned; 3 s elapsed gives 2 s.

@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Router {
             router.SetRoutingData(descriptorMap);
             // RWSY must run before the search, and pWSR after it, on the same cached path search.
             router.CurrentPartition.RWSY(configuration);
-            SWtm paths = CreatePaths(graph, configuration);
+            PathSearchResults paths = CreatePaths(graph, configuration);
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
             abortController.Check();
             new Octilinear.OctilinearPathPostProcessingStage{maximumDuration=OWUm}.ProcessEdges(edgesToRoute, paths, configuration, qWUL);
@@ -126,11 +126,11 @@ namespace zaldaNia.Layout.Router {
         private static bool IsInScope(Edge edge, IMapper<Edge, bool> scopeDp) {
             return scopeDp == null || scopeDp[edge];
         }
-        private SWtm CreatePaths (LayoutGraph graph,PathSearchConfiguration configuration) {
-            SWtm paths = new SWtm(configuration);
+        private PathSearchResults CreatePaths (LayoutGraph graph,PathSearchConfiguration configuration) {
+            PathSearchResults paths = new PathSearchResults(configuration);
             foreach (Edge edge in graph.Edges) {
                 if (EdgeRouter.IsOctilinearEdge(edge, graph)) {
-                    YWxq path = new YWxq(edge, configuration);
+                    EdgeCellRoute path = new EdgeCellRoute(edge, configuration);
                     // Paths with no points are never registered, so WWtA returns null for them in
                     // GroupSharedPoints.
                     if (path.gW85() > 0) {
@@ -141,12 +141,12 @@ namespace zaldaNia.Layout.Router {
             GroupSharedPoints(graph, paths);
             return paths;
         }
-        private void GroupSharedPoints (LayoutGraph graph,SWtm paths) {
+        private void GroupSharedPoints (LayoutGraph graph,PathSearchResults paths) {
             System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell> pointOwners = new System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell>();
             foreach (Edge edge in graph.Edges) {
-                YWxq path = paths.WWtA(edge);
+                EdgeCellRoute path = paths.WWtA(edge);
                 if (path != null) {
-                    aNN<PointD> points = path.YW8m().hRY();
+                    IForwardIterator<PointD> points = path.YW8m().hRY();
                     // The first point is skipped so that the enumerator lines up with QW8g(index),
                     // which starts at 1. The loop ends at whichever runs out first.
                     points.Next();
@@ -227,16 +227,16 @@ namespace zaldaNia.Layout.Router {
             }
         }
         private sealed class OctilinearEdgeRouter : EdgeRouter {
-            private gWS3 pathSearch;
+            private ObstacleRouterPartition pathSearch;
             public OctilinearEdgeRouter() : base(null) {
             }
-            internal override gWS3 CreatePartition(ObstaclePartition context) {
+            internal override ObstacleRouterPartition CreatePartition(ObstaclePartition context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
-                search.ENGD(new fWvv());
-                search.ENGD(new NWTC());
+                search.AddListener(new fWvv());
+                search.AddListener(new NWTC());
                 return search;
             }
-            internal override gWS3 CurrentPartition {
+            internal override ObstacleRouterPartition CurrentPartition {
                 get {
                     // The base search is preferred. A new one with both extensions is built only
                     // when the base has none, and it is then cached.
@@ -251,7 +251,7 @@ namespace zaldaNia.Layout.Router {
                 }
             }
         }
-        private sealed class OctilinearPathSearch : gWS3 {
+        private sealed class OctilinearPathSearch : ObstacleRouterPartition {
             public OctilinearPathSearch (ObstaclePartition context) : base (context) {
             }
             internal override RectD nNim (LayoutGraph graph,IList<RoutingObstacle> obstacles) {

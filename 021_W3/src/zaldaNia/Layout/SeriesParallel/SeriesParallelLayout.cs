@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.SeriesParallel
         [NotNull]
         public static readonly NodeDataKey<ISeriesParallelLayoutPortAssigner> PortAssignerDataKey = W3.bXdP.bXXd;
 
-        private IMapper<Node, W3.oWWk> nodeLayouters;
+        private IMapper<Node, W3.ISeriesParallelPlacer> nodeLayouters;
 
         // default port assigner (used if no port assigner is assigned at the node)
         private ISeriesParallelLayoutPortAssigner defaultPortAssigner;
@@ -300,7 +300,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 return false;
             }
-            if (!W3.rXAg.jXAr(graph))
+            if (!W3.GraphPathHelpers.IsFlat(graph))
             {
                 foreach (Node n in graph.Nodes)
                 {
@@ -356,7 +356,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
             graph.Context.AddData(W3.uUh.tnX, graphContext);
 
-            nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.oWWk>();
+            nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.ISeriesParallelPlacer>();
 
             // The caller's out-edge comparison is saved here because sketch mode replaces it under
             // the same key. The finally block puts it back.
@@ -528,7 +528,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 Node node = order[i];
                 PrepareChildren(node, context);
-                W3.UWXT result = LayoutNode(node, context);
+                W3.SeriesParallelShape result = LayoutNode(node, context);
                 context.SetNodeShape(node, result);
                 FinishChildren(node, context);
             }
@@ -544,11 +544,11 @@ namespace zaldaNia.Layout.SeriesParallel
                     // A non-root node is reached through a single incoming tree edge, and its
                     // source is the parent whose offset is inherited.
                     Node pre = nd.YX3r.Source;
-                    W3.UWXT parentInfo = context.CreateDefaultSubtreeShape(pre);
+                    W3.SeriesParallelShape parentInfo = context.CreateDefaultSubtreeShape(pre);
                     dx = parentInfo.dWX6();
                     dy = parentInfo.qWX4();
                 }
-                W3.UWXT result = context.CreateDefaultSubtreeShape(nd);
+                W3.SeriesParallelShape result = context.CreateDefaultSubtreeShape(nd);
 
                 result.QWXB(result.dWX6() + dx);
                 result.kWXz(result.qWX4() + dy);
@@ -654,7 +654,7 @@ namespace zaldaNia.Layout.SeriesParallel
             for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
-                W3.UWXT childInfo = context.CreateDefaultSubtreeShape(child);
+                W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
                 // Children with no recorded layout result are skipped.
                 if (childInfo != null)
                 {
@@ -669,7 +669,7 @@ namespace zaldaNia.Layout.SeriesParallel
             for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
-                W3.UWXT childInfo = context.CreateDefaultSubtreeShape(child);
+                W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
                 if (childInfo != null)
                 {
                     childInfo.QWXB(childInfo.aW5L() - childInfo.dWX6());
@@ -680,7 +680,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void ApplyOffset(Node decompositionNode, double dx, double dy, W3.SeriesParallelLayoutContext context)
         {
-            W3.UWXT layoutInfo = context.CreateDefaultSubtreeShape(decompositionNode);
+            W3.SeriesParallelShape layoutInfo = context.CreateDefaultSubtreeShape(decompositionNode);
             layoutInfo.BWXq(dx, dy);
 
             IMapper<Edge, W3.EQJ[]> mapper = context.GetGraph().Context.GetItemData(W3.LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
@@ -741,12 +741,12 @@ namespace zaldaNia.Layout.SeriesParallel
             }
         }
 
-        private W3.UWXT LayoutNode(Node node, W3.SeriesParallelLayoutContext context)
+        private W3.SeriesParallelShape LayoutNode(Node node, W3.SeriesParallelLayoutContext context)
         {
             // The abort controller is checked once per decomposition node, so a long layout can be
             // stopped between nodes.
             abortController.Check();
-            W3.oWWk layouter = GetNodeLayouter(node, context.GetDecomposition());
+            W3.ISeriesParallelPlacer layouter = GetNodeLayouter(node, context.GetDecomposition());
             return layouter.HNG5(node, context);
         }
 
@@ -754,29 +754,29 @@ namespace zaldaNia.Layout.SeriesParallel
         /// The layouter is created once per decomposition node and cached in nodeLayouters. That
         /// mapper exists only during ApplyLayoutCore and is set to null in its finally block.
         /// </summary>
-        private W3.oWWk GetNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer GetNodeLayouter(Node node, W3.lWdJ reducer)
         {
-            W3.oWWk cached = nodeLayouters[node];
+            W3.ISeriesParallelPlacer cached = nodeLayouters[node];
             if (cached != null)
             {
                 return cached;
             }
-            W3.oWWk created = CreateNodeLayouter(node, reducer);
+            W3.ISeriesParallelPlacer created = CreateNodeLayouter(node, reducer);
             nodeLayouters[node] = created;
             return created;
         }
 
-        private W3.oWWk CreateNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer CreateNodeLayouter(Node node, W3.lWdJ reducer)
         {
-            W3.oWWk layouter;
+            W3.ISeriesParallelPlacer layouter;
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
             // The kind of layouter depends on the node's configuration. Any value other than the
             // two tested here falls back to the last kind.
-            if (W3.jWdu.YWdM == nodeConfig.GetComponent())
+            if (W3.SeriesParallelNodeKind.YWdM == nodeConfig.GetComponent())
             {
                 layouter = new W3.kWdP();
             }
-            else if (W3.jWdu.LWde == nodeConfig.GetComponent())
+            else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
             {
                 layouter = new W3.GWdD();
             }
@@ -1068,7 +1068,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     Node source = node.YX3r.Source;
                     W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
-                    if (nodeConfig.GetComponent() == W3.jWdu.YWdM)
+                    if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.YWdM)
                     {
                         Edge edge = nodeConfig.GetSource().VX3d(nodeConfig.GetTarget());
                         hasSketchPosition[edge] = true;
@@ -1101,7 +1101,7 @@ namespace zaldaNia.Layout.SeriesParallel
                     // the line ends the search. Otherwise the key stays at the target center x.
                     foreach (Edge edge in splitNode.OutEdges)
                     {
-                        PointD[] points = W3.rXAg.JXAN(edge);
+                        PointD[] points = W3.GraphPathHelpers.GetPathPoints(edge);
                         double position = edge.Target.Layout.CenterX;
                         PointD? previous;
                         previous = null;

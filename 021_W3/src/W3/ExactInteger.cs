@@ -1,0 +1,252 @@
+using System;
+using zaldaNia.Layout;
+using zaldaNia.Layout.Graph;
+using zaldaNia.Layout.Orthogonal;
+using zaldaNia.Geometry;
+using zaldaNia.Utils;
+using zaldaNia.Annotations;
+
+namespace W3 {
+    /// <summary>
+    /// An integer kept as a long while it fits and switched to the big-number value otherwise. m2RL
+    /// marks the long form.
+    /// </summary>
+    class ExactInteger: IExactNumber {
+        internal readonly bool      m2RL;
+        internal readonly long      K2Rm;
+        private readonly int        sign;
+        internal ExactBigInteger               y2RE             = null;
+        internal int                f2R3             = -1;
+
+        internal ExactInteger(long v) {
+            this.m2RL = true;
+            K2Rm = v;
+            sign = v != 0 ? ((v > 0) ? 1 : -1) : 0;
+        }
+
+        internal ExactInteger([NotNull] ExactBigInteger initValue) {
+            y2RE = initValue;
+            if(initValue.B2rq()) {
+                this.m2RL = true;
+                K2Rm = initValue.K2rJ();
+                this.sign = K2Rm != 0 ? ((K2Rm > 0) ? 1 : -1) : 0;
+            }
+            else {
+                this.m2RL = false;
+                // In big form K2Rm and sign are placeholders; sign checks go through the big value
+                // instead.
+                K2Rm = 1;
+                this.sign = 0;
+            }
+        }
+
+
+
+        [NotNull]
+        private ExactBigInteger GetBigValue() {
+            if(y2RE == null) {
+                y2RE = ExactBigInteger.P2ru(K2Rm);
+            }
+            return y2RE;
+        }
+
+
+        internal int x2Ry() {
+            if(y2RE == null) {
+                return sign;
+            } else {
+                return y2RE.t2rS();
+            }
+
+        }
+
+        [NotNull]
+        public IExactNumber Add( [NotNull] IExactNumber number) {
+            ExactInteger num = (ExactInteger)number;
+            if(m2RL && num.m2RL) {
+                if(sign != num.sign) {
+                    return new ExactInteger(K2Rm + num.K2Rm);
+                }
+                if(sign > 0) {
+                    // Same-sign sums stay in long form only when both operands are below half of
+                    // Int64.MaxValue, so the sum cannot overflow; mixed signs can never overflow.
+                    if(K2Rm < Int64.MaxValue / 2 && num.K2Rm < Int64.MaxValue / 2) {
+                        return new ExactInteger(K2Rm + num.K2Rm);
+                    }
+                }else if(sign < 0) {
+                    if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm > -(Int64.MaxValue / 2)) {
+                        return new ExactInteger(K2Rm + num.K2Rm);
+                    }
+                }
+            }
+            return new ExactInteger(GetBigValue().r2rR(num.GetBigValue()));
+        }
+
+        [NotNull]
+        public IExactNumber sNiF( [NotNull] IExactNumber number) {
+            ExactInteger num = (ExactInteger)number;
+            if(m2RL && num.m2RL) {
+                // Subtracting numbers of the same sign cannot overflow.
+                if(sign == num.sign) {
+                    return new ExactInteger(K2Rm - num.K2Rm);
+                }
+                if(sign > 0) {
+                    if(K2Rm < Int64.MaxValue / 2 && num.K2Rm > -(Int64.MaxValue / 2)) {
+                        return new ExactInteger(K2Rm - num.K2Rm);
+                    }
+                } else if(sign < 0) {
+                    if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm < Int64.MaxValue / 2) {
+                        return new ExactInteger(K2Rm - num.K2Rm);
+                    }
+                }
+            }
+            return new ExactInteger(GetBigValue().m2re( num.GetBigValue()));
+        }
+
+        [NotNull]
+        public IExactNumber NNif(  [NotNull] IExactNumber number) {
+            ExactInteger num = (ExactInteger)number;
+            if(m2RL && num.m2RL) {
+                // A total of more than 64 leading zeros means the product magnitude stays below
+                // 2^63. For example, 2^30 times 2^30 has 33+33 leading zeros.
+                if (LeadingZeros() + num.LeadingZeros() > 64) {
+                    return new ExactInteger(K2Rm*num.K2Rm);
+                }
+            }
+            return new ExactInteger(GetBigValue().U2r8(num.GetBigValue()));
+        }
+
+        /// <summary>
+        /// Counts the leading zero bits of |K2Rm| by binary search and caches the result in f2R3,
+        /// where -1 means not yet computed.
+        /// </summary>
+        private int LeadingZeros() {
+            if(f2R3 >= 0) {
+                return f2R3;
+            }
+            if(K2Rm == Int64.MinValue) {
+                f2R3 = 0;
+                return f2R3;
+            }
+            long magnitude = Math.Abs(K2Rm);
+            if(magnitude == 0) {
+                f2R3 = 64;
+                return f2R3;
+            }
+
+            long shifted;
+            int count = 64;
+            shifted = magnitude >> 32;
+            if(shifted != 0) {
+                count -= 32;
+                magnitude = shifted;
+            }
+            shifted = magnitude >> 16;
+            if(shifted != 0) {
+                count -= 16;
+                magnitude = shifted;
+            }
+            shifted = magnitude >> 8;
+            if(shifted != 0) {
+                count -= 8;
+                magnitude = shifted;
+            }
+            shifted = magnitude >> 4;
+            if(shifted != 0) {
+                count -= 4;
+                magnitude = shifted;
+            }
+            shifted = magnitude >> 2;
+            if(shifted != 0) {
+                count -= 2;
+                magnitude = shifted;
+            }
+            shifted = magnitude >> 1;
+            f2R3 = shifted != 0 ? count - 2 : (int)(count - magnitude);
+            return f2R3;
+        }
+
+        public int MNi0() {
+            if(!m2RL) {
+                return GetBigValue().t2rS();
+            }
+
+            return sign;
+        }
+
+        [NotNull]
+        public IExactNumber VNiI() {
+            if(!m2RL) {
+                return new ExactInteger(GetBigValue().y2rG());
+            }
+
+            return new ExactInteger(-K2Rm);
+        }
+
+        public int CompareTo([NotNull] object number) {
+            ExactInteger num = (ExactInteger)number;
+            if(!m2RL || !num.m2RL) {
+                return GetBigValue().E2ra(num.GetBigValue());
+            }
+
+            return IEnumerableExtensions.Compare(K2Rm, num.K2Rm);
+        }
+
+
+        public double eNis() {
+            if(m2RL) {
+                return K2Rm;
+            }
+
+            try {
+                return GetBigValue().K2rD();
+            }
+            catch(Exception) {
+                // When conversion throws, the result saturates by sign.
+                return (GetBigValue().t2rS() == -1) ? Double.MinValue : Double.MaxValue;
+            }
+        }
+
+        public override bool Equals([CanBeNull] Object obj) {
+            if(obj == this) {
+                return true;
+            }
+
+            if(!(obj is ExactInteger)) {
+                return false;
+            }
+
+            ExactInteger num = (ExactInteger)obj;
+            // Assumes a value has only one representation; the same number held as a long and as a
+            // big value compares unequal here.
+            if(m2RL != num.m2RL) {
+                return false;
+            }
+
+            if(m2RL) {
+                return K2Rm == num.K2Rm;
+            }
+
+            return GetBigValue().Equals(num.GetBigValue());
+        }
+
+        public override int GetHashCode() {
+            // The long form is converted to a big value first, so both forms hash the same way.
+            return GetBigValue().GetHashCode();
+        }
+
+
+        [NotNull]
+        public override string ToString() {
+            if(!m2RL) {
+                return GetBigValue().ToString();
+            }
+
+            if(sign < 0) {
+                // Formats in hexadecimal with a leading minus sign for negative values.
+                return "-" + Convert.ToString(-K2Rm, 16);
+            }
+            return Convert.ToString(K2Rm, 16);
+        }
+    }
+}

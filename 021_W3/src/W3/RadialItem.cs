@@ -1,0 +1,68 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  internal partial class RadialItem
+  {
+    /// <summary>The layer (ring) the item is placed on; 0 is the root.</summary>
+    internal int iWsF;
+    /// <summary>The child items in their order around the parent.</summary>
+    internal YList<RadialItem> xWss;
+    /// <summary>The item this one hangs from.</summary>
+    internal RadialItem eWsZ;
+    /// <summary>The item's position among the items of its layer.</summary>
+    internal int nWs0;
+    // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,
+    // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
+    // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
+    internal double MWsq;
+    internal double oWsV;
+    internal double uWst;
+    internal double hWsh;
+    internal double FWsI;
+    internal double fWsc;
+    internal double aWsk;
+    internal double DWsp;
+
+    /// <summary>Items linked to this one that are not its tree children (edge chains off the tree).</summary>
+    internal readonly YList<RadialItem> linked = new YList<RadialItem>();
+
+    internal RadialItem(int circle, int position)
+    {
+      iWsF = circle;
+      nWs0 = position;
+      xWss = new YList<RadialItem>();
+    }
+
+    /// <summary>Adds a tree child.</summary>
+    internal void nWsK(RadialItem child) => xWss.Add(child);
+
+    /// <summary>Links an item that hangs from this one outside the tree.</summary>
+    internal void yWsb(RadialItem item) => linked.Add(item);
+
+    /// <summary>Whether the item has tree children.</summary>
+    internal bool CWsa() => xWss.Count > 0;
+
+    /// <summary>Orders the children by their position on their layer.</summary>
+    internal void DWs9() => xWss.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+
+    /// <summary>The angle of the middle of the item's sector.</summary>
+    internal double GWsn() => uWst + MWsq / 2d;
+
+    /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
+    internal void kWsH()
+    {
+      MWsq = 0d;
+      oWsV = 0d;
+      uWst = 0d;
+      hWsh = 0d;
+      aWsk = 0d;
+      DWsp = 0d;
+    }
+  }
+}

@@ -1,0 +1,56 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  /// <summary>
+  /// A node of the balanced search tree SortedTree: its item, its left and right child, its parent and
+  /// its balance (right height less left height).
+  /// </summary>
+  internal partial class SortedTreeNode<T>
+  {
+    public SortedTreeNode(T item)
+    {
+      R1s = item;
+    }
+
+    /// <summary>The item.</summary>
+    public T R1s { get; set; }
+
+    /// <summary>The left child.</summary>
+    public SortedTreeNode<T> C1I { get; set; }
+
+    /// <summary>The right child.</summary>
+    public SortedTreeNode<T> d1Z { get; set; }
+
+    /// <summary>The parent, null at the root.</summary>
+    public SortedTreeNode<T> p10 { get; private set; }
+
+    /// <summary>The balance: right height less left height.</summary>
+    public sbyte V16 { get; set; }
+
+    public SortedTreeNode<T> Left() => C1I;
+
+    public SortedTreeNode<T> Right() => d1Z;
+
+    /// <summary>Makes the node (which may be null) the left child.</summary>
+    public void J1F(SortedTreeNode<T> child)
+    {
+      C1I = child;
+      if (child != null) child.p10 = this;
+    }
+
+    /// <summary>Makes the node (which may be null) the right child.</summary>
+    public void r1f(SortedTreeNode<T> child)
+    {
+      d1Z = child;
+      if (child != null) child.p10 = this;
+    }
+
+    public override string ToString() => R1s?.ToString();
+  }
+}
