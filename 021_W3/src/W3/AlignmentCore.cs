@@ -41,7 +41,7 @@ namespace W3
 
 		protected abstract zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane component);
 
-		protected abstract void CreateIntraConstraints(VXuM layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, TXuR constrainePartner);
+		protected abstract void CreateIntraConstraints(VXuM layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, IConstraintLayoutNode constrainePartner);
 
 		[System.Runtime.CompilerServices.SpecialName]
 		public bool KeepOriginalEdgePorts()
@@ -521,7 +521,7 @@ namespace W3
 				{
 					LaneAssigner.Item line = (LaneAssigner.Item)helperList.G39(j);
 
-					TXuR constraintPartner = line.GetOwner();
+					IConstraintLayoutNode constraintPartner = line.GetOwner();
 					CreateIntraConstraints(layouter, orientation, line, constraintPartner);
 				}
 			}
@@ -542,8 +542,8 @@ namespace W3
 					int i = 1;
 					foreach (Grid.LayoutGrid.Column column in grid.GetColumns())
 					{
-						W3e<TXuR> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
-						W3e<TXuR> upperConstraintPartner = AsList(columnConstraints[i]);
+						W3e<IConstraintLayoutNode> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
+						W3e<IConstraintLayoutNode> upperConstraintPartner = AsList(columnConstraints[i]);
 
 						// Consecutive boundaries must lie at least the column's MinimumWidth
 						// apart.
@@ -564,8 +564,8 @@ namespace W3
 				int i = 1;
 				foreach (Grid.LayoutGrid.Row row in grid.GetRows())
 				{
-					W3e<TXuR> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
-					W3e<TXuR> upperConstraintPartner = AsList(rowConstraints[i]);
+					W3e<IConstraintLayoutNode> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
+					W3e<IConstraintLayoutNode> upperConstraintPartner = AsList(rowConstraints[i]);
 
 					layouter.kXuZ(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Vertical, row.MinimumHeight);
 					i++;
@@ -639,7 +639,7 @@ namespace W3
 						}
 						LaneAssigner.Lane line = (LaneAssigner.Lane)l2.Item;
 
-						TXuR lineConstraint = GetConstraint(line, true);
+						IConstraintLayoutNode lineConstraint = GetConstraint(line, true);
 
 						double minimumPaddingHorizontal = GetUpperPaddingFromGridCell(l2.Cell, horizontal);
 						layouter.kXuZ(AsList(lineConstraint), AsList(constraint), orientation, minimumPaddingHorizontal);
@@ -660,7 +660,7 @@ namespace W3
 						}
 						LaneAssigner.Lane line = (LaneAssigner.Lane)l2.Item;
 
-						TXuR lineConstraint = GetConstraint(line, false);
+						IConstraintLayoutNode lineConstraint = GetConstraint(line, false);
 						double minimumPaddingVertical = GetLowerPaddingFromGridCell(l2.Cell, horizontal);
 						layouter.kXuZ(AsList(constraint), AsList(lineConstraint), orientation, minimumPaddingVertical);
 						if (onlyMinimumPadding)
@@ -731,23 +731,23 @@ namespace W3
 			return cell.Row.TopPadding;
 		}
 
-		private TXuR GetConstraint(LaneAssigner.Lane line, bool lower)
+		private IConstraintLayoutNode GetConstraint(LaneAssigner.Lane line, bool lower)
 		{
 			// lower selects YX4Y and the upper side selects mX41. Place1DConstraintsInGrid uses
 			// the lower one before a boundary and the upper one after it.
 			return (lower ? line.farMost : line.nearMost).GetOwner();
 		}
 
-		protected static W3e<TXuR> AsList(TXuR c)
+		protected static W3e<IConstraintLayoutNode> AsList(IConstraintLayoutNode c)
 		{
-			W3e<TXuR> retval = new W3e<TXuR>();
+			W3e<IConstraintLayoutNode> retval = new W3e<IConstraintLayoutNode>();
 			retval.K3x(c);
 			return retval;
 		}
 
 		protected void RestrictOuterLines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
 		{
-			W3e<TXuR> last = null;
+			W3e<IConstraintLayoutNode> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
 			// apart. Non-qualifying groups are skipped without breaking the chain.
 			for (int i = 0; i < vertical.S3H(); i++)
@@ -755,41 +755,41 @@ namespace W3
 				LaneAssigner.Lane c = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
-					W3e<TXuR> end = new W3e<TXuR>();
+					W3e<IConstraintLayoutNode> end = new W3e<IConstraintLayoutNode>();
 					end.K3x(c.nearMost.GetOwner());
 					if (last != null)
 					{
 						layouter.kXuZ(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
-					last = new W3e<TXuR>();
+					last = new W3e<IConstraintLayoutNode>();
 					last.K3x(c.farMost.GetOwner());
 				}
 			}
-			W3e<TXuR> last2 = null;
+			W3e<IConstraintLayoutNode> last2 = null;
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
 				LaneAssigner.Lane c = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
-					W3e<TXuR> end = new W3e<TXuR>();
+					W3e<IConstraintLayoutNode> end = new W3e<IConstraintLayoutNode>();
 					end.K3x(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
 						layouter.kXuZ(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
-					last2 = new W3e<TXuR>();
+					last2 = new W3e<IConstraintLayoutNode>();
 					last2.K3x(c.farMost.GetOwner());
 				}
 			}
@@ -851,7 +851,7 @@ namespace W3
 				LaneAssigner.Lane gc = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
@@ -865,7 +865,7 @@ namespace W3
 				LaneAssigner.Lane gc = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
@@ -1010,7 +1010,7 @@ namespace W3
 			}
 
 			[System.Runtime.CompilerServices.SpecialName]
-			public override TXuR GetOwner()
+			public override IConstraintLayoutNode GetOwner()
 			{
 				return nodeConstraint;
 			}

@@ -294,7 +294,7 @@ namespace W3
 		/// <summary>
 		/// Adds the given node layouts to the set of all layouts that should be arranged by the algorithm.
 		/// </summary>
-		protected void xXlE(W3e<TXuR> nodeLayouts)
+		protected void xXlE(W3e<IConstraintLayoutNode> nodeLayouts)
 		{
 			int i;
 			// All wrappers must be registered before the grouping pass below, because WNDu and
@@ -437,13 +437,13 @@ namespace W3
 		/// </summary>
 		private void ConstrainChildren(HXlV group)
 		{
-			W3e<TXuR> children = group.tNwv();
+			W3e<IConstraintLayoutNode> children = group.tNwv();
 			YList<Node> alignMyNodes = new YList<Node>();
 
 			int i;
 			for (i = 0; i < children.S3H(); i++)
 			{
-				TXuR renderNode = children.G39(i);
+				IConstraintLayoutNode renderNode = children.G39(i);
 
 				// Only children that are themselves HXlV wrappers take part; their descendants are
 				// constrained first, and each one contributes the node it wraps.
@@ -528,9 +528,9 @@ namespace W3
 		/// Converts a list of nodes to an array of specialized node defs.
 		/// </summary>
 		/// <returns>The array of node defs.</returns>
-		internal protected W3e<TXuR> eXle(YList<Node> nodes)
+		internal protected W3e<IConstraintLayoutNode> eXle(YList<Node> nodes)
 		{
-			W3e<TXuR> result = new W3e<TXuR>();
+			W3e<IConstraintLayoutNode> result = new W3e<IConstraintLayoutNode>();
 			// The result keeps the order of the input list, which order- and sequence-based
 			// constraints depend on.
 			foreach (Node node in nodes)
@@ -555,7 +555,7 @@ namespace W3
 		/// </summary>
 		/// <param name="nodes">the nodes to be considered.</param>
 		/// <returns>the minimal and maximal coordinates of all specified nodes.</returns>
-		protected virtual RectD SNDM(W3e<TXuR> nodes)
+		protected virtual RectD SNDM(W3e<IConstraintLayoutNode> nodes)
 		{
 			// The extremes start at the opposite limits, so an empty list yields a rectangle at
 			// MaxValue/MinValue with a negative width and height.
@@ -804,7 +804,7 @@ namespace W3
 						cursor.Next();
 					}
 
-					W3e<TXuR> wrappedNodes = this.owner.eXle(this.nodes);
+					W3e<IConstraintLayoutNode> wrappedNodes = this.owner.eXle(this.nodes);
 					// Called once for each trailing entry counted in tail, so that wrappedNodes
 					// lines up with the offsets array.
 					for (int i = 1; i <= tail; i++)
@@ -1001,7 +1001,7 @@ namespace W3
 				{
 					// The lookup casts each wrapper to HXlV, so every wrapper passed to the
 					// arrangement must be one.
-					layout.gXRA(grid, Mappers.FromDelegate<TXuR, LayoutGrid.CellDescriptor>(new DataGetter<TXuR, LayoutGrid.CellDescriptor>(dataHolder => descriptors[((HXlV)(object)dataHolder).lXlZ()]), null));
+					layout.gXRA(grid, Mappers.FromDelegate<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(new DataGetter<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(dataHolder => descriptors[((HXlV)(object)dataHolder).lXlZ()]), null));
 				}
 			}
 

@@ -49,9 +49,9 @@ namespace W3
 			// The first UpdateBounds call also fixes OriginalBounds, which copyNodeLayouts uses as
 			// the reference for the shift.
 			for (int i = 0; i < componentCount; i++) _components[i].UpdateBounds();
-			var comps = new W3e<TXuR>(_components.Length);
+			var comps = new W3e<IConstraintLayoutNode>(_components.Length);
 			for (int i = 0; i < _components.Length; i++) comps.K3x(_components[i]);
-			_egsolver = new VXuM().QXuP<TXuR>(comps);
+			_egsolver = new VXuM().QXuP<IConstraintLayoutNode>(comps);
 			// The constraint data is read only if at least one constraint was added; otherwise the
 			// solver runs with components only.
 			var constraintData = _constraintSource.JgLE() ? null : _constraintSource.sgNB();
@@ -179,8 +179,8 @@ namespace W3
 				{
 					sups[_layout._componentIndices[node]]++;
 				}
-				var left = new W3e<TXuR>();
-				var right = new W3e<TXuR>();
+				var left = new W3e<IConstraintLayoutNode>();
+				var right = new W3e<IConstraintLayoutNode>();
 				ComponentItem prevComp = null;
 				for (int comp = 0; comp < sups.Length; comp++)
 				{
@@ -196,7 +196,7 @@ namespace W3
 					}
 				}
 				// An order is posted only when both sides are non-empty.
-				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.kXuZ<TXuR, TXuR>(left, right, orientation, distance);
+				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
 			}
 			/// <summary>
 			/// The remaining constraint kinds concern single nodes and are ignored when whole
@@ -353,14 +353,14 @@ namespace W3
 			{
 				// The border distances are taken from the current border coordinates, so the area
 				// keeps the width and height it was created with.
-				_layout._egsolver.kXuZ<TXuR, TXuR>(ToList(_left), ToList(_right), ConstraintOrientation.Horizontal, _right.X - _left.X);
-				_layout._egsolver.kXuZ<TXuR, TXuR>(ToList(_top), ToList(_bottom), ConstraintOrientation.Vertical, _bottom.Y - _top.Y);
+				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), ToList(_right), ConstraintOrientation.Horizontal, _right.X - _left.X);
+				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), ToList(_bottom), ConstraintOrientation.Vertical, _bottom.Y - _top.Y);
 				ComponentItem previousComponent = null;
 				for (int i = 0; i < _nodeCounts.Length; i++)
 				{
 					if (_nodeCounts[i] > 0)
 					{
-						W3e<TXuR> items = new W3e<TXuR>();
+						W3e<IConstraintLayoutNode> items = new W3e<IConstraintLayoutNode>();
 						items.K3x(_layout._components[i]);
 						ConstrainInside(items);
 						// All components placed in the same area are merged into one set.
@@ -370,16 +370,16 @@ namespace W3
 					}
 				}
 			}
-			private void ConstrainInside(W3e<TXuR> items)
+			private void ConstrainInside(W3e<IConstraintLayoutNode> items)
 			{
-				_layout._egsolver.kXuZ<TXuR, TXuR>(ToList(_left), items, ConstraintOrientation.Horizontal, 0);
-				_layout._egsolver.kXuZ<TXuR, TXuR>(items, ToList(_right), ConstraintOrientation.Horizontal, 0);
-				_layout._egsolver.kXuZ<TXuR, TXuR>(ToList(_top), items, ConstraintOrientation.Vertical, 0);
-				_layout._egsolver.kXuZ<TXuR, TXuR>(items, ToList(_bottom), ConstraintOrientation.Vertical, 0);
+				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), items, ConstraintOrientation.Horizontal, 0);
+				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_right), ConstraintOrientation.Horizontal, 0);
+				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), items, ConstraintOrientation.Vertical, 0);
+				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_bottom), ConstraintOrientation.Vertical, 0);
 			}
-			private W3e<TXuR> ToList(TXuR item)
+			private W3e<IConstraintLayoutNode> ToList(IConstraintLayoutNode item)
 			{
-				W3e<TXuR> items = new W3e<TXuR>();
+				W3e<IConstraintLayoutNode> items = new W3e<IConstraintLayoutNode>();
 				items.K3x(item);
 				return items;
 			}

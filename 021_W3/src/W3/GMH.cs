@@ -11,7 +11,7 @@ namespace W3
   {
     internal abstract partial class hX4S
     {
-      public abstract TXuR KNJL();
+      public abstract IConstraintLayoutNode KNJL();
       public abstract int[] NNJm();
       private readonly RectD bounds;
       private readonly aM3 kind;

@@ -78,7 +78,7 @@ namespace W3
     /// </summary>
     internal void SolveConstraints(bool includeCells)
     {
-      W3e<TXuR> vertices = new W3e<TXuR>();
+      W3e<IConstraintLayoutNode> vertices = new W3e<IConstraintLayoutNode>();
 
       y3p.u30(vertices, separators);
       y3p.u30(vertices, portCandidates);
@@ -106,7 +106,7 @@ namespace W3
       }
     }
 
-    private void AddNonEmptyCells(W3e<TXuR> target, W3e<Cell> source)
+    private void AddNonEmptyCells(W3e<IConstraintLayoutNode> target, W3e<Cell> source)
     {
       for (int i = 0; i < source.S3H(); i++)
       {
@@ -148,9 +148,9 @@ namespace W3
       }
     }
 
-    private W3e<TXuR> CreateSingletonList(TXuR node)
+    private W3e<IConstraintLayoutNode> CreateSingletonList(IConstraintLayoutNode node)
     {
-      W3e<TXuR> col = new W3e<TXuR>();
+      W3e<IConstraintLayoutNode> col = new W3e<IConstraintLayoutNode>();
       col.K3x(node);
       return col;
     }
@@ -203,8 +203,8 @@ namespace W3
     {
       for (int row = 0; row < RowCount; row++)
       {
-        W3e<TXuR> firstCol = CreateSingletonList(rowSeparators[row]);
-        W3e<TXuR> secondCol = CreateSingletonList(rowSeparators[row + 1]);
+        W3e<IConstraintLayoutNode> firstCol = CreateSingletonList(rowSeparators[row]);
+        W3e<IConstraintLayoutNode> secondCol = CreateSingletonList(rowSeparators[row + 1]);
 
         W3e<Cell> placeHolders = new W3e<Cell>();
         for (int i = 0; i < columnCount; i++)
@@ -228,8 +228,8 @@ namespace W3
 
       for (int col = 0; col < columnCount; col++)
       {
-        W3e<TXuR> firstRow = CreateSingletonList(columnSeparators[col]);
-        W3e<TXuR> secondRow = CreateSingletonList(columnSeparators[col + 1]);
+        W3e<IConstraintLayoutNode> firstRow = CreateSingletonList(columnSeparators[col]);
+        W3e<IConstraintLayoutNode> secondRow = CreateSingletonList(columnSeparators[col + 1]);
 
         W3e<Cell> placeHolders = new W3e<Cell>();
         for (int i = 0; i < RowCount; i++)
@@ -535,12 +535,12 @@ namespace W3
     /// Grid-line placeholder. Its index is the grid line number, and its predecessor and successor
     /// optionally chain it to neighbouring vertices.
     /// </summary>
-    internal abstract class Separator : TXuR
+    internal abstract class Separator : IConstraintLayoutNode
     {
       internal int index;
 
-      internal TXuR predecessor;
-      internal TXuR successor;
+      internal IConstraintLayoutNode predecessor;
+      internal IConstraintLayoutNode successor;
 
       internal Separator(int i)
       {
@@ -584,14 +584,14 @@ namespace W3
         return SizeD.Zero;
       }
 
-      public TXuR cNwn()
+      public IConstraintLayoutNode cNwn()
       {
         return null;
       }
 
-      public W3e<TXuR> tNwv()
+      public W3e<IConstraintLayoutNode> tNwv()
       {
-        return new W3e<TXuR>();
+        return new W3e<IConstraintLayoutNode>();
       }
 
       public bool pNwK()
@@ -628,7 +628,7 @@ namespace W3
     /// <summary>
     /// Cell placeholder at (row, column). Whether it joins the solve is decided only by Empty.
     /// </summary>
-    internal abstract class Cell : TXuR
+    internal abstract class Cell : IConstraintLayoutNode
     {
       internal int row;
       internal int column;
@@ -682,14 +682,14 @@ namespace W3
         return SizeD.Zero;
       }
 
-      public TXuR cNwn()
+      public IConstraintLayoutNode cNwn()
       {
         return null;
       }
 
-      public W3e<TXuR> tNwv()
+      public W3e<IConstraintLayoutNode> tNwv()
       {
-        return new W3e<TXuR>();
+        return new W3e<IConstraintLayoutNode>();
       }
 
       public bool pNwK()

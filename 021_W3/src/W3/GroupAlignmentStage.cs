@@ -480,11 +480,11 @@ namespace W3 {
 		/// spacing minimumNodeDistance. Parent and child pairs get only 0.01, so a child can sit close to its
 		/// group's border. A group's own other borders get no constraint.
 		/// </summary>
-		protected override void CreateIntraConstraints(VXuM a, ConstraintOrientation b, LaneAssigner.Item c, TXuR d) {
-			W3e<TXuR> sources = new W3e<TXuR>();
+		protected override void CreateIntraConstraints(VXuM a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
+			W3e<IConstraintLayoutNode> sources = new W3e<IConstraintLayoutNode>();
 			sources.K3x(d);
-			W3e<TXuR> originBorders = new W3e<TXuR>();
-			W3e<TXuR> list = new W3e<TXuR>();
+			W3e<IConstraintLayoutNode> originBorders = new W3e<IConstraintLayoutNode>();
+			W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
 			W3e<LaneAssigner.Item> neighbors = c.overlapping;
 			if (c.GetGroupId() == aM3.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
@@ -534,10 +534,10 @@ namespace W3 {
 				}
 			}
 			if (!originBorders.q3k()) {
-				a.kXuZ<TXuR, TXuR>(sources, originBorders, b, minimumNodeDistance);
+				a.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(sources, originBorders, b, minimumNodeDistance);
 			}
 			if (!list.q3k()) {
-				a.kXuZ<TXuR, TXuR>(sources, list, b, 0.01);
+				a.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(sources, list, b, 0.01);
 			}
 		}
 		/// <summary>
@@ -590,10 +590,10 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private VXuM CreateSolver(W3e<TXuR> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+		private VXuM CreateSolver(W3e<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
 			if (c && cellInfo != null) {
 				W3e<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
-				y3p.u30<TXuR>(a, cells);
+				y3p.u30<IConstraintLayoutNode>(a, cells);
 			}
 			VXuM solver = new VXuM(a, abortController);
 			solver.CXRw(false);
@@ -694,7 +694,7 @@ namespace W3 {
 				this.border = d;
 				this.cellDescriptors = e;
 			}
-			public override TXuR GetOwner() {
+			public override IConstraintLayoutNode GetOwner() {
 				return this.border;
 			}
 			/// <summary>
@@ -749,23 +749,23 @@ namespace W3 {
 			internal W3e<NodeConstraint> Nodes;
 			internal W3e<GroupAlignmentStage.GroupBorder> VerticalBorders;
 			internal W3e<GroupAlignmentStage.GroupBorder> HorizontalBorders;
-			internal W3e<TXuR> GetHorizontalElements() {
-				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR>(list, Nodes);
-				y3p.u30<TXuR>(list, HorizontalBorders);
+			internal W3e<IConstraintLayoutNode> GetHorizontalElements() {
+				W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
+				y3p.u30<IConstraintLayoutNode>(list, Nodes);
+				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
 				return list;
 			}
-			internal W3e<TXuR> GetVerticalElements() {
-				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR>(list, Nodes);
-				y3p.u30<TXuR>(list, VerticalBorders);
+			internal W3e<IConstraintLayoutNode> GetVerticalElements() {
+				W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
+				y3p.u30<IConstraintLayoutNode>(list, Nodes);
+				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
-			public W3e<TXuR> GetAllElements() {
-				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR>(list, Nodes);
-				y3p.u30<TXuR>(list, HorizontalBorders);
-				y3p.u30<TXuR>(list, VerticalBorders);
+			public W3e<IConstraintLayoutNode> GetAllElements() {
+				W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
+				y3p.u30<IConstraintLayoutNode>(list, Nodes);
+				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
+				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ElementSet() {

@@ -49,7 +49,7 @@ namespace W3
 				offsetsX[i - 1] = point.X - origin.X;
 				offsetsY[i - 1] = point.Y - origin.Y;
 			}
-			target.aXuF<TXuR>(GetItem(first), GetItems(others), offsetsX, offsetsY);
+			target.aXuF<IConstraintLayoutNode>(GetItem(first), GetItems(others), offsetsX, offsetsY);
 		}
 
 		/// <summary>
@@ -74,14 +74,14 @@ namespace W3
 			return nodeData.GetNodeCenter(node);
 		}
 
-		internal TXuR GetItem(Node node)
+		internal IConstraintLayoutNode GetItem(Node node)
 		{
 			return nodeData.GetItem(node);
 		}
 
-		internal W3e<TXuR> GetItems(YList<Node> list)
+		internal W3e<IConstraintLayoutNode> GetItems(YList<Node> list)
 		{
-			W3e<TXuR> result = new W3e<TXuR>();
+			W3e<IConstraintLayoutNode> result = new W3e<IConstraintLayoutNode>();
 			foreach (Node item in list)
 			{
 				result.K3x(nodeData.GetItem(item));
@@ -276,7 +276,7 @@ namespace W3
 
 		internal interface INodeData
 		{
-			TXuR GetItem(Node node);
+			IConstraintLayoutNode GetItem(Node node);
 
 			Ag5D.LydL GetNodeCenter(Node node);
 		}

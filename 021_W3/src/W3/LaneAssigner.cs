@@ -755,7 +755,7 @@ namespace W3 {
 			internal W3.LaneAssigner.ItemGroup yGroup;
 			internal W3.LaneAssigner.ItemGroup xGroup;
 			[System.Runtime.CompilerServices.SpecialName]
-			public abstract TXuR GetOwner();
+			public abstract IConstraintLayoutNode GetOwner();
 			protected bool IsCompatible(bool forY,W3.LaneAssigner.Item other) {
 				return true;
 			}

@@ -45,7 +45,7 @@ namespace W3 {
                 }
             }
 
-            var graph = new W3e<TXuR>();
+            var graph = new W3e<IConstraintLayoutNode>();
             VirtualRootNode rootNode = null;
 
             if (virtualRoot != null) {
@@ -71,7 +71,7 @@ namespace W3 {
             PlaceNodes(childNodes, graph, isTentative, onlyPorts);
         }
 
-        void PlaceNodes(W3e<NodeConstraint> sourceNodes, W3e<TXuR> graph, bool isTentative, bool onlyPorts) {
+        void PlaceNodes(W3e<NodeConstraint> sourceNodes, W3e<IConstraintLayoutNode> graph, bool isTentative, bool onlyPorts) {
             // When only ports are handled, or the policy is not SnapXY, one pass with the
             // configured policy is enough.
             if (onlyPorts || policyPolicyPolicy != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
@@ -91,7 +91,7 @@ namespace W3 {
                 var snapYAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapY);
 
                 VXuM snapYManager = CreateGraphManager(
-                        new W3e<TXuR>(graph),
+                        new W3e<IConstraintLayoutNode>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapY,
                         isTentative,
                         snapYAssignment.yLanes,
@@ -108,7 +108,7 @@ namespace W3 {
                 var snapXAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapX);
 
                 VXuM snapXManager = CreateGraphManager(
-                        new W3e<TXuR>(graph),
+                        new W3e<IConstraintLayoutNode>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapX,
                         isTentative,
                         snapXAssignment.yLanes,
@@ -150,13 +150,13 @@ namespace W3 {
             return GenerateLines(policy, nodeInfos);
         }
 
-        VXuM CreateGraphManager(W3e<TXuR> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<LaneAssigner.Lane> layers, W3e<LaneAssigner.Lane> otherLayers,
+        VXuM CreateGraphManager(W3e<IConstraintLayoutNode> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<LaneAssigner.Lane> layers, W3e<LaneAssigner.Lane> otherLayers,
             bool onlyPorts) {
             // Port-direction hints and the extra constraints from CreateGridConstraints are added only for tentative
             // runs that have cell descriptors in cellInfo.
             if (isTentative && cellInfo != null) {
                 W3e<GridLineConstraint> suggestedPortDir = CreateGridConstraints(grid.Rows.Count, grid.Columns.Count, orientation);
-                vu.jO<TXuR>(graph, suggestedPortDir);
+                vu.jO<IConstraintLayoutNode>(graph, suggestedPortDir);
             }
 
             var graphManager = new VXuM(graph, abortController);
@@ -180,10 +180,10 @@ namespace W3 {
             return graphManager;
         }
 
-        protected override void CreateIntraConstraints(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, TXuR node) {
-            W3e<TXuR> sourceNodes = new W3e<TXuR>();
+        protected override void CreateIntraConstraints(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, IConstraintLayoutNode node) {
+            W3e<IConstraintLayoutNode> sourceNodes = new W3e<IConstraintLayoutNode>();
             sourceNodes.K3x(node);
-            W3e<TXuR> targets = new W3e<TXuR>();
+            W3e<IConstraintLayoutNode> targets = new W3e<IConstraintLayoutNode>();
             W3e<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
             for (int i = 0; i < edgeInfos.S3H(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
@@ -192,7 +192,7 @@ namespace W3 {
                 targets.K3x(edge);
             }
 
-            graphManager.kXuZ<TXuR, TXuR>(sourceNodes, targets, orientation, minimumNodeDistance);
+            graphManager.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(sourceNodes, targets, orientation, minimumNodeDistance);
         }
 
         void ApplyGroupOffsets(zaldaNia.Layout.Graph.Node virtualRoot, ILinkedItemEnumerable<zaldaNia.Layout.Graph.Node> children) {

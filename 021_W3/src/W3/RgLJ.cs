@@ -542,7 +542,7 @@ namespace W3
 
         private void Initialize() {
             Ag5D.LydL[] infos = simulation.mNTW();
-            W3e<TXuR> shapes = new W3e<TXuR>();
+            W3e<IConstraintLayoutNode> shapes = new W3e<IConstraintLayoutNode>();
             for (int i = 0; i < infos.Length; i++) {
                 Ag5D.LydL info = infos[i];
                 bool movable = !info.RydS;
@@ -774,7 +774,7 @@ namespace W3
                 offsetsX[i] = projection.X - start.AydM;
                 offsetsY[i] = projection.Y - start.bydx;
             }
-            solver.aXuF<TXuR>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
+            solver.aXuF<IConstraintLayoutNode>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
         }
 
         private double GetDiagonal(Node node) {
@@ -929,7 +929,7 @@ namespace W3
         /// A group node that allows growth is enlarged only once JXlv is set. It grows when the
         /// content exceeds the inner size by more than 0.001, and then it is not shrunk again.
         /// </summary>
-        internal SizeD Kgm3(TXuR shape, double width, double height, RectD? contentBounds) {
+        internal SizeD Kgm3(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
             if (shape.MNwa() && JXlv && contentBounds.HasValue) {
                 IyWp nodeShape = (IyWp) shape;
                 InsetsD padding = shape.zNwM();
@@ -983,7 +983,7 @@ namespace W3
         /// This measures the current simulated positions with the SyWZ size plus margins. SNDM
         /// measures the solver bounds instead. Shapes for which MNw8 is set are skipped in both.
         /// </summary>
-        internal RectD fgml(W3e<TXuR> shapes) {
+        internal RectD fgml(W3e<IConstraintLayoutNode> shapes) {
             double minX = Double.MaxValue;
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
@@ -1005,7 +1005,7 @@ namespace W3
             return new RectD(minX, minY, width, height);
         }
 
-        protected override RectD SNDM(W3e<TXuR> shapes) {
+        protected override RectD SNDM(W3e<IConstraintLayoutNode> shapes) {
             double minX = Double.MaxValue;
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
@@ -1641,11 +1641,11 @@ namespace W3
                 W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
-                W3e<TXuR> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                W3e<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
+                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.sgu6 != null) {
                     solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
                 }
@@ -1673,11 +1673,11 @@ namespace W3
                 W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
-                W3e<TXuR> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                W3e<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
+                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.FgRy) {
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
@@ -1780,7 +1780,7 @@ namespace W3
         }
         private class SizeAdjuster : VXuM.ISizeAdjuster {
             private readonly RgLJ algorithm;
-            public SizeD PNTN(TXuR shape, double width, double height, RectD? contentBounds) {
+            public SizeD PNTN(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
                 return algorithm.Kgm3(shape, width, height, contentBounds);
             }
             internal SizeAdjuster(RgLJ owner) {
@@ -1853,31 +1853,31 @@ namespace W3
             /// <summary>
             /// Without cell data, and for the two ignored types, every constraint is allowed.
             /// </summary>
-            public bool ENTL(NP3 type, TXuR first, TXuR second) {
+            public bool ENTL(NP3 type, IConstraintLayoutNode first, IConstraintLayoutNode second) {
                 return cellDescriptors == null || IsIgnored(type) || InSameCell(first, second);
             }
 
-            public bool ENTL(NP3 type, W3e<TXuR> first, W3e<TXuR> second) {
+            public bool ENTL(NP3 type, W3e<IConstraintLayoutNode> first, W3e<IConstraintLayoutNode> second) {
                 if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                TXuR reference = first.G39(0);
+                IConstraintLayoutNode reference = first.G39(0);
                 return AllInSameCell(reference, first) && AllInSameCell(reference, second);
             }
 
-            public bool ENTL(NP3 type, W3e<TXuR> shapes) {
+            public bool ENTL(NP3 type, W3e<IConstraintLayoutNode> shapes) {
                 if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                TXuR reference = shapes.G39(0);
+                IConstraintLayoutNode reference = shapes.G39(0);
                 return AllInSameCell(reference, shapes);
             }
 
-            public bool ENTL(NP3 type, TXuR[] shapes) {
+            public bool ENTL(NP3 type, IConstraintLayoutNode[] shapes) {
                 if (shapes.Length == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                TXuR reference = shapes[0];
+                IConstraintLayoutNode reference = shapes[0];
                 for (int i = 1; i < shapes.Length; i++) {
                     if (!InSameCell(reference, shapes[i])) {
                         return false;
@@ -1886,13 +1886,13 @@ namespace W3
                 return true;
             }
 
-            public bool ENTL(NP3 type, TXuR reference, W3e<TXuR> shapes) {
+            public bool ENTL(NP3 type, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> shapes) {
                 return cellDescriptors == null || IsIgnored(type) || AllInSameCell(reference, shapes);
             }
 
-            private bool AllInSameCell(TXuR reference, W3e<TXuR> shapes) {
+            private bool AllInSameCell(IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> shapes) {
                 for (int i = 0; i < shapes.S3H(); i++) {
-                    TXuR shape = shapes.G39(i);
+                    IConstraintLayoutNode shape = shapes.G39(i);
                     if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {
                         return false;
                     }
@@ -1904,7 +1904,7 @@ namespace W3
             /// Shapes without a node and nodes without a cell count as sharing a cell, so they are
             /// never filtered.
             /// </summary>
-            private bool InSameCell(TXuR first, TXuR second) {
+            private bool InSameCell(IConstraintLayoutNode first, IConstraintLayoutNode second) {
                 object firstNode = first.JNww();
                 object secondNode = second.JNww();
                 if (firstNode == null || secondNode == null) {
@@ -1917,7 +1917,7 @@ namespace W3
         }
         private class ShapeContext : Vg8C.CyNk {
             private readonly RgLJ algorithm;
-            public TXuR HNTm(Node node) {
+            public IConstraintLayoutNode HNTm(Node node) {
                 return algorithm.cXlM(node);
             }
             public Ag5D.LydL mNTW(Node node) {

@@ -14,7 +14,7 @@ namespace W3
         private double spacingX;
         private double spacingY;
         private readonly W3e<NodeInfo> nodeInfos;
-        private readonly DefaultingHashMap<TXuR, NodeInfo> nodeInfoMap;
+        private readonly DefaultingHashMap<IConstraintLayoutNode, NodeInfo> nodeInfoMap;
         private GridConstraint gridConstraint;
         private LEF random;
         private ISizeAdjuster groupSizeAdjuster;
@@ -73,10 +73,10 @@ namespace W3
             allowOverlaps = value;
         }
 
-        internal VXuM(W3e<TXuR> nodes) : this(nodes, null) {}
+        internal VXuM(W3e<IConstraintLayoutNode> nodes) : this(nodes, null) {}
         internal VXuM() : this((zaldaNia.Layout.Graph.LayoutAbortController)null) {}
 
-        internal VXuM(W3e<TXuR> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
+        internal VXuM(W3e<IConstraintLayoutNode> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
         {
             QXuP(nodes);
         }
@@ -89,22 +89,22 @@ namespace W3
         {
             root = new RootNode();
             nodeInfos = new W3e<NodeInfo>();
-            nodeInfoMap = new DefaultingHashMap<TXuR, NodeInfo>();
+            nodeInfoMap = new DefaultingHashMap<IConstraintLayoutNode, NodeInfo>();
             overlapFilter = null;
             abortController = layoutAbortController;
         }
 
-        internal VXuM QXuP<TNode>(W3e<TNode> nodes) where TNode : TXuR
+        internal VXuM QXuP<TNode>(W3e<TNode> nodes) where TNode : IConstraintLayoutNode
         {
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                YXur((TXuR)nodes.G39(i));
+                YXur((IConstraintLayoutNode)nodes.G39(i));
             }
 
             return this;
         }
 
-        internal void YXur(TXuR node)
+        internal void YXur(IConstraintLayoutNode node)
         {
             AddNode(node);
         }
@@ -135,14 +135,14 @@ namespace W3
 
         private void AddGroupOverlapConstraints()
         {
-            W3e<TXuR[]> overlappingGroups = FindOverlappingGroups();
+            W3e<IConstraintLayoutNode[]> overlappingGroups = FindOverlappingGroups();
 
             for (int i = 0; i < overlappingGroups.S3H(); i++)
             {
                 var pair = overlappingGroups.G39(i);
                 var firstGroup = pair[0];
                 var secondGroup = pair[1];
-                var extremeNodes = new TXuR[4];
+                var extremeNodes = new IConstraintLayoutNode[4];
                 var extremeValues = new double[4];
                 extremeValues[0] = double.MaxValue;
                 extremeValues[1] = double.MaxValue;
@@ -160,9 +160,9 @@ namespace W3
                 {
                     var leftFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
                     var rightFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
-                    var leftmost = new W3e<TXuR>();
+                    var leftmost = new W3e<IConstraintLayoutNode>();
                     leftmost.K3x(extremeNodes[0]);
-                    var rightmost = new W3e<TXuR>();
+                    var rightmost = new W3e<IConstraintLayoutNode>();
                     rightmost.K3x(extremeNodes[2]);
                     this.bXuB(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
                     this.bXuB(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
@@ -171,9 +171,9 @@ namespace W3
                 {
                     var topFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
                     var bottomFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
-                    var topmost = new W3e<TXuR>();
+                    var topmost = new W3e<IConstraintLayoutNode>();
                     topmost.K3x(extremeNodes[1]);
-                    var bottommost = new W3e<TXuR>();
+                    var bottommost = new W3e<IConstraintLayoutNode>();
                     bottommost.K3x(extremeNodes[3]);
                     this.bXuB(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, DP5.OPE);
                     this.bXuB(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, DP5.OPE);
@@ -181,7 +181,7 @@ namespace W3
             }
         }
 
-        private W3e<TXuR[]> FindOverlappingGroups()
+        private W3e<IConstraintLayoutNode[]> FindOverlappingGroups()
         {
             var boxes = new YList<IPlaneObject>();
             MarkGroupOverlaps(root);
@@ -203,7 +203,7 @@ namespace W3
             return collector.GetPairs();
         }
 
-        private void MarkGroupOverlaps(TXuR group)
+        private void MarkGroupOverlaps(IConstraintLayoutNode group)
         {
             var groupInfo = GetInfo(group);
             var children = group.tNwv();
@@ -227,9 +227,9 @@ namespace W3
             }
         }
 
-        private W3e<TXuR> SplitFixedNodes(W3e<TXuR> nodes, TXuR[] extremeNodes, double[] extremeValues)
+        private W3e<IConstraintLayoutNode> SplitFixedNodes(W3e<IConstraintLayoutNode> nodes, IConstraintLayoutNode[] extremeNodes, double[] extremeValues)
         {
-            var freeNodes = new W3e<TXuR>();
+            var freeNodes = new W3e<IConstraintLayoutNode>();
             for (int i = 0; i < nodes.S3H(); i++)
             {
                 var node = nodes.G39(i);
@@ -275,7 +275,7 @@ namespace W3
             return freeNodes;
         }
 
-        private void LayoutGroup(TXuR group, BlockManager variableBlockManager = null)
+        private void LayoutGroup(IConstraintLayoutNode group, BlockManager variableBlockManager = null)
         {
             var children = group.tNwv();
 
@@ -362,9 +362,9 @@ namespace W3
             }
         }
 
-        private FixedPositionConstraint CreateFixedPositionConstraint(TXuR group)
+        private FixedPositionConstraint CreateFixedPositionConstraint(IConstraintLayoutNode group)
         {
-            var fixedNodes = new W3e<TXuR>();
+            var fixedNodes = new W3e<IConstraintLayoutNode>();
             var children = group.tNwv();
             var groupInfo = GetInfo(group);
 
@@ -388,7 +388,7 @@ namespace W3
             return new FixedPositionConstraint(this, fixedNodes);
         }
 
-        private void AddGridConstraints(W3e<Constraint> constraints, W3e<TXuR> nodes, TXuR group)
+        private void AddGridConstraints(W3e<Constraint> constraints, W3e<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
         {
             if (!ReferenceEquals(group, root) || gridConstraint == null)
             {
@@ -405,7 +405,7 @@ namespace W3
             constraints.w3P(gridConstraint.ENDR());
         }
 
-        private void CheckCellAssignment(TXuR node, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper)
+        private void CheckCellAssignment(IConstraintLayoutNode node, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
             if (node.tNwv().S3H() <= 0)
             {
@@ -440,7 +440,7 @@ namespace W3
             throw new ArgumentException("Nodes must be assigned to the same cell as their enclosing group nodes.");
         }
 
-        private W3e<yyze> CollectConstraints(W3e<TXuR> nodes, TXuR group)
+        private W3e<yyze> CollectConstraints(W3e<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
         {
             var seen = new FYu<yyze>();
             var result = new W3e<yyze>();
@@ -467,7 +467,7 @@ namespace W3
             return result;
         }
 
-        private W3e<Variable> CollectVariables(W3e<Constraint> constraints, W3e<TXuR> nodes)
+        private W3e<Variable> CollectVariables(W3e<Constraint> constraints, W3e<IConstraintLayoutNode> nodes)
         {
             var seen = new HashSet<Variable>();
             var variables = new W3e<Variable>();
@@ -554,7 +554,7 @@ namespace W3
             constraints.w3P(separations);
         }
 
-        internal W3e<TXuR[]> SXuH(W3e<TXuR> nodes)
+        internal W3e<IConstraintLayoutNode[]> SXuH(W3e<IConstraintLayoutNode> nodes)
         {
             var boxes = new YList<IPlaneObject>();
 
@@ -578,7 +578,7 @@ namespace W3
             return collector.GetPairs();
         }
 
-        internal W3e<Constraint> tXuK(W3e<TXuR[]> pairs)
+        internal W3e<Constraint> tXuK(W3e<IConstraintLayoutNode[]> pairs)
         {
             var constraints = new W3e<Constraint>();
 
@@ -714,7 +714,7 @@ namespace W3
             return true;
         }
 
-        private void UpdateGroupBounds(TXuR group, W3e<TXuR> children)
+        private void UpdateGroupBounds(IConstraintLayoutNode group, W3e<IConstraintLayoutNode> children)
         {
             var info = GetInfo(group);
 
@@ -738,7 +738,7 @@ namespace W3
             }
         }
 
-        private void ResizeGroup(TXuR group, W3e<TXuR> children)
+        private void ResizeGroup(IConstraintLayoutNode group, W3e<IConstraintLayoutNode> children)
         {
             var info = GetInfo(group);
             var contentBounds = GetBounds(children);
@@ -790,7 +790,7 @@ namespace W3
             }
         }
 
-        private void ApplyLayout(TXuR group)
+        private void ApplyLayout(IConstraintLayoutNode group)
         {
             var children = group.tNwv();
 
@@ -873,12 +873,12 @@ namespace W3
             }
         }
 
-        private RectD? GetBounds(W3e<TXuR> nodes)
+        private RectD? GetBounds(W3e<IConstraintLayoutNode> nodes)
         {
             return GetBounds(nodes, true);
         }
 
-        private RectD? GetBounds(W3e<TXuR> nodes, bool includeFixedNodes)
+        private RectD? GetBounds(W3e<IConstraintLayoutNode> nodes, bool includeFixedNodes)
         {
             double minX = double.MaxValue;
             double maxX = double.MinValue;
@@ -914,7 +914,7 @@ namespace W3
             return new RectD(minX, minY, width, height);
         }
 
-        private RectD? GetGroupBounds(W3e<TXuR> nodes)
+        private RectD? GetGroupBounds(W3e<IConstraintLayoutNode> nodes)
         {
             double minX = double.MaxValue;
             double maxX = double.MinValue;
@@ -950,7 +950,7 @@ namespace W3
             return new RectD(minX, minY, width, height);
         }
 
-        internal void pXup(TXuR node, TXuR otherNode, double distance, ConstraintOrientation orientation)
+        internal void pXup(IConstraintLayoutNode node, IConstraintLayoutNode otherNode, double distance, ConstraintOrientation orientation)
         {
             CheckAxis(orientation);
 
@@ -963,13 +963,13 @@ namespace W3
             RegisterPair(constraint, node, otherNode);
         }
 
-        internal void aXuF<TNode>(TXuR reference, W3e<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : TXuR
+        internal void aXuF<TNode>(IConstraintLayoutNode reference, W3e<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : IConstraintLayoutNode
         {
             this.fXu0(reference, nodes, offsetsX, ConstraintOrientation.Horizontal);
             this.fXu0(reference, nodes, offsetsY, ConstraintOrientation.Vertical);
         }
 
-        internal void fXu0<TNode>(TXuR reference, W3e<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : TXuR
+        internal void fXu0<TNode>(IConstraintLayoutNode reference, W3e<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : IConstraintLayoutNode
         {
             CheckAxis(orientation);
             var knownNodes = FilterKnown(nodes);
@@ -986,17 +986,17 @@ namespace W3
             }
         }
 
-        internal void kXuZ<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : TXuR where TSecond : TXuR
+        internal void kXuZ<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.bXuB(firstNodes, secondNodes, orientation, distance, DP5.gPm);
         }
 
-        internal void bXuB<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority) where TFirst : TXuR where TSecond : TXuR
+        internal void bXuB<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.hXuz(firstNodes, secondNodes, orientation, distance, priority, false);
         }
 
-        internal void hXuz<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority, bool absoluteDistance) where TFirst : TXuR where TSecond : TXuR
+        internal void hXuz<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             CheckAxis(orientation);
 
@@ -1018,7 +1018,7 @@ namespace W3
             RegisterGroups(constraint, knownFirst, knownSecond);
         }
 
-        public void zXR2(TXuR source, TXuR target, ConstraintOrientation orientation, double distance)
+        public void zXR2(IConstraintLayoutNode source, IConstraintLayoutNode target, ConstraintOrientation orientation, double distance)
         {
             CheckAxis(orientation);
 
@@ -1036,7 +1036,7 @@ namespace W3
             RegisterHierarchical(constraint);
         }
 
-        internal void jXRg(W3e<TXuR> nodes, ConstraintOrientation orientation)
+        internal void jXRg(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
         {
             CheckAxis(orientation);
             nodes = this.FilterKnown(nodes);
@@ -1050,7 +1050,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void NXR7(W3e<TXuR> nodes, ConstraintOrientation orientation, double range)
+        internal void NXR7(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range)
         {
             CheckAxis(orientation);
             nodes = this.FilterKnown(nodes);
@@ -1064,7 +1064,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void JXRX(W3e<TXuR> nodes, ConstraintOrientation orientation)
+        internal void JXRX(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
         {
             nodes = this.FilterKnown(nodes);
             CheckAxis(orientation);
@@ -1078,7 +1078,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void yXR5(W3e<TXuR> nodes, double positionY, double positionX, double sizeY, double sizeX)
+        internal void yXR5(W3e<IConstraintLayoutNode> nodes, double positionY, double positionX, double sizeY, double sizeX)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1093,12 +1093,12 @@ namespace W3
             RegisterGroup(horizontalConstraint, nodes);
         }
 
-        internal void EXRy(W3e<TXuR> nodes, double sizeY, double sizeX)
+        internal void EXRy(W3e<IConstraintLayoutNode> nodes, double sizeY, double sizeX)
         {
             hXRN(nodes, sizeY, sizeX, DP5.PPN);
         }
 
-        internal void hXRN(W3e<TXuR> nodes, double sizeY, double sizeX, DP5 priority)
+        internal void hXRN(W3e<IConstraintLayoutNode> nodes, double sizeY, double sizeX, DP5 priority)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1113,7 +1113,7 @@ namespace W3
             RegisterGroup(horizontalConstraint, nodes);
         }
 
-        internal void cXRL(TXuR first, TXuR second, TXuR middle)
+        internal void cXRL(IConstraintLayoutNode first, IConstraintLayoutNode second, IConstraintLayoutNode middle)
         {
             if (IsUnknown(first) || IsUnknown(second) || IsUnknown(middle))
             {
@@ -1124,7 +1124,7 @@ namespace W3
             RegisterNodes(constraint, new[] { first, second, middle });
         }
 
-        internal void iXRm(TXuR first, TXuR second, TXuR middle)
+        internal void iXRm(IConstraintLayoutNode first, IConstraintLayoutNode second, IConstraintLayoutNode middle)
         {
             if (IsUnknown(first) || IsUnknown(second) || IsUnknown(middle))
             {
@@ -1135,12 +1135,12 @@ namespace W3
             RegisterNodes(constraint, new[] { first, second, middle });
         }
 
-        internal void gXRA(LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper)
+        internal void gXRA(LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
             gridConstraint = new GridConstraint(this, grid, cellMapper);
         }
 
-        internal void sXRE(W3e<TXuR> rowDelimiters, W3e<TXuR> columnDelimiters, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper)
+        internal void sXRE(W3e<IConstraintLayoutNode> rowDelimiters, W3e<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
             if (IsEmpty(rowDelimiters) || IsEmpty(columnDelimiters))
             {
@@ -1162,7 +1162,7 @@ namespace W3
             gridConstraint = new GridConstraint(this, rowDelimiters, columnDelimiters, grid, cellMapper);
         }
 
-        internal void sXR3(W3e<TXuR> nodes, ConstraintOrientation orientation)
+        internal void sXR3(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1175,7 +1175,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void yXRY(W3e<TXuR> nodes, ConstraintOrientation orientation, double minimumGap)
+        internal void yXRY(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1188,7 +1188,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void CXRc(W3e<TXuR> nodes)
+        internal void CXRc(W3e<IConstraintLayoutNode> nodes)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1214,25 +1214,25 @@ namespace W3
             }
         }
 
-        private void AddNode(TXuR node)
+        private void AddNode(IConstraintLayoutNode node)
         {
             var info = new NodeInfo(node);
             nodeInfos.K3x(info);
             nodeInfoMap[node] = info;
         }
 
-        private NodeInfo GetInfo(TXuR node)
+        private NodeInfo GetInfo(IConstraintLayoutNode node)
         {
             return nodeInfoMap[node];
         }
 
-        private W3e<TXuR> FilterKnown<TNode>(W3e<TNode> nodes) where TNode : TXuR
+        private W3e<IConstraintLayoutNode> FilterKnown<TNode>(W3e<TNode> nodes) where TNode : IConstraintLayoutNode
         {
-            var result = new W3e<TXuR>();
+            var result = new W3e<IConstraintLayoutNode>();
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = (TXuR)nodes.G39(i);
+                var node = (IConstraintLayoutNode)nodes.G39(i);
 
                 if (!IsUnknown(node))
                 {
@@ -1243,7 +1243,7 @@ namespace W3
             return result;
         }
 
-        private bool IsUnknown(TXuR node)
+        private bool IsUnknown(IConstraintLayoutNode node)
         {
             // A node counts as unknown when it is null or was never added. Constraints naming it
             // are silently ignored.
@@ -1255,12 +1255,12 @@ namespace W3
             groupSizeAdjuster = adjuster;
         }
 
-        private bool IsEmpty(W3e<TXuR> nodes)
+        private bool IsEmpty(W3e<IConstraintLayoutNode> nodes)
         {
             return nodes == null || nodes.S3H() == 0;
         }
 
-        private void RegisterGroup(yyze constraint, W3e<TXuR> nodes)
+        private void RegisterGroup(yyze constraint, W3e<IConstraintLayoutNode> nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
             {
@@ -1279,7 +1279,7 @@ namespace W3
             constraint.Byzr(nodes);
         }
 
-        private void RegisterNodes(yyze constraint, TXuR[] nodes)
+        private void RegisterNodes(yyze constraint, IConstraintLayoutNode[] nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
             {
@@ -1302,7 +1302,7 @@ namespace W3
             }
         }
 
-        private void RegisterWithReference(yyze constraint, TXuR reference, W3e<TXuR> nodes)
+        private void RegisterWithReference(yyze constraint, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), reference, nodes))
             {
@@ -1320,7 +1320,7 @@ namespace W3
             constraint.PyzO(reference);
         }
 
-        private void RegisterPair(yyze constraint, TXuR first, TXuR second)
+        private void RegisterPair(yyze constraint, IConstraintLayoutNode first, IConstraintLayoutNode second)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), first, second))
             {
@@ -1338,7 +1338,7 @@ namespace W3
             constraint.PyzO(second);
         }
 
-        private void RegisterGroups(yyze constraint, W3e<TXuR> firstNodes, W3e<TXuR> secondNodes)
+        private void RegisterGroups(yyze constraint, W3e<IConstraintLayoutNode> firstNodes, W3e<IConstraintLayoutNode> secondNodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), firstNodes, secondNodes))
             {
@@ -1399,7 +1399,7 @@ namespace W3
             internal bool isFixed;
             internal bool hasFixedChildren;
             internal bool hasOverlappingContent;
-            internal readonly TXuR node;
+            internal readonly IConstraintLayoutNode node;
             internal readonly W3e<yyze> constraints;
             internal Variable xVariable;
             internal Variable yVariable;
@@ -1416,12 +1416,12 @@ namespace W3
             internal double boundsHeight;
             internal double boundsCenterX;
             internal double boundsCenterY;
-            internal W3e<TXuR> children;
-            internal TXuR parent;
+            internal W3e<IConstraintLayoutNode> children;
+            internal IConstraintLayoutNode parent;
             internal bool overlapAllowed = true;
             internal readonly bool checkOverlaps = true;
 
-            internal NodeInfo(TXuR node)
+            internal NodeInfo(IConstraintLayoutNode node)
             {
                 constraints = new W3e<yyze>();
                 this.node = node;
@@ -1482,12 +1482,12 @@ namespace W3
         private class RelativePositionConstraint : yyze
         {
             private readonly double[] offsets;
-            private readonly TXuR reference;
+            private readonly IConstraintLayoutNode reference;
             private readonly ConstraintOrientation orientation;
-            private readonly W3e<TXuR> nodes;
+            private readonly W3e<IConstraintLayoutNode> nodes;
             private readonly VXuM owner;
 
-            internal RelativePositionConstraint(VXuM owner, TXuR reference, W3e<TXuR> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
+            internal RelativePositionConstraint(VXuM owner, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.offsets = offsets;
@@ -1511,7 +1511,7 @@ namespace W3
                 throw new ArgumentException("The type is not correctly defined");
             }
 
-            private W3e<Constraint> CreateConstraints(W3e<TXuR> targets, ConstraintOrientation axis)
+            private W3e<Constraint> CreateConstraints(W3e<IConstraintLayoutNode> targets, ConstraintOrientation axis)
             {
                 var result = new W3e<Constraint>();
                 var referenceInfo = owner.GetInfo(reference);
@@ -1551,7 +1551,7 @@ namespace W3
 
         private class DistributionConstraint : yyze
         {
-            internal readonly W3e<TXuR> nodes;
+            internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double minimumGap;
             private readonly VXuM owner;
@@ -1560,9 +1560,9 @@ namespace W3
             /// A minimum gap of -1 means "none given". ENDR then falls back to the average current
             /// gap.
             /// </summary>
-            internal DistributionConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
+            internal DistributionConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
 
-            internal DistributionConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
+            internal DistributionConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -1575,7 +1575,7 @@ namespace W3
                 var result = new W3e<Constraint>();
                 // The nodes are sorted in place by their trailing edge, so the stored list itself
                 // is reordered before neighbouring pairs are chained.
-                nodes.C3T(new Comparison<TXuR>(CompareByEnd));
+                nodes.C3T(new Comparison<IConstraintLayoutNode>(CompareByEnd));
                 var gap = Math.Max(GetMaximumInsetSum(), minimumGap);
 
                 // The count check guards GetAverageGap against dividing by zero when only one node
@@ -1691,7 +1691,7 @@ namespace W3
                 return NP3.gPo;
             }
 
-            private int CompareByEnd(TXuR first, TXuR second)
+            private int CompareByEnd(IConstraintLayoutNode first, IConstraintLayoutNode second)
             {
                 var firstInfo = owner.GetInfo(first);
                 var secondInfo = owner.GetInfo(second);
@@ -1704,13 +1704,13 @@ namespace W3
 
         private class BetweenConstraint : yyze
         {
-            internal readonly TXuR first;
-            internal readonly TXuR second;
-            internal readonly TXuR middle;
+            internal readonly IConstraintLayoutNode first;
+            internal readonly IConstraintLayoutNode second;
+            internal readonly IConstraintLayoutNode middle;
             internal readonly bool strict;
             private readonly VXuM owner;
 
-            internal BetweenConstraint(VXuM owner, TXuR first, TXuR second, TXuR middle, bool strict) : base(owner)
+            internal BetweenConstraint(VXuM owner, IConstraintLayoutNode first, IConstraintLayoutNode second, IConstraintLayoutNode middle, bool strict) : base(owner)
             {
                 this.owner = owner;
                 this.first = first;
@@ -1745,15 +1745,15 @@ namespace W3
 
         private class SeparationConstraint : yyze
         {
-            internal readonly W3e<TXuR> firstNodes;
-            internal readonly W3e<TXuR> secondNodes;
+            internal readonly W3e<IConstraintLayoutNode> firstNodes;
+            internal readonly W3e<IConstraintLayoutNode> secondNodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly DP5 priority;
             internal readonly bool absoluteDistance;
             private readonly double distance;
             private readonly VXuM owner;
 
-            internal SeparationConstraint(VXuM owner, W3e<TXuR> firstNodes, ConstraintOrientation orientation, W3e<TXuR> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
+            internal SeparationConstraint(VXuM owner, W3e<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, W3e<IConstraintLayoutNode> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -1803,7 +1803,7 @@ namespace W3
                 return result;
             }
 
-            private Constraint CreateSingleConstraint(Variable singleVariable, double singleExtent, TXuR other, bool singleFirst)
+            private Constraint CreateSingleConstraint(Variable singleVariable, double singleExtent, IConstraintLayoutNode other, bool singleFirst)
             {
                 var otherInfo = owner.GetInfo(other);
                 // With an absolute distance, the value is used as the center gap as given.
@@ -1821,7 +1821,7 @@ namespace W3
                 return constraint;
             }
 
-            private Constraint CreateMidlineConstraint(Variable midline, TXuR node, bool before)
+            private Constraint CreateMidlineConstraint(Variable midline, IConstraintLayoutNode node, bool before)
             {
                 var info = owner.GetInfo(node);
                 // Each side keeps half the distance plus its own extent from the shared midline,
@@ -1879,15 +1879,15 @@ namespace W3
 
         private class HierarchicalSeparationConstraint : yyze
         {
-            internal readonly TXuR source;
-            internal readonly TXuR target;
-            internal TXuR sourceAncestor;
-            internal TXuR targetAncestor;
+            internal readonly IConstraintLayoutNode source;
+            internal readonly IConstraintLayoutNode target;
+            internal IConstraintLayoutNode sourceAncestor;
+            internal IConstraintLayoutNode targetAncestor;
             internal readonly ConstraintOrientation orientation;
             private readonly double distance;
             private readonly VXuM owner;
 
-            internal HierarchicalSeparationConstraint(VXuM owner, TXuR source, ConstraintOrientation orientation, TXuR target, double distance) : base(owner)
+            internal HierarchicalSeparationConstraint(VXuM owner, IConstraintLayoutNode source, ConstraintOrientation orientation, IConstraintLayoutNode target, double distance) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -1935,7 +1935,7 @@ namespace W3
                 return result;
             }
 
-            private double GetContentCenter(TXuR group, bool horizontal)
+            private double GetContentCenter(IConstraintLayoutNode group, bool horizontal)
             {
                 var minimum = double.MaxValue;
                 var maximum = double.MinValue;
@@ -1971,8 +1971,8 @@ namespace W3
                     return true;
                 }
 
-                var sourceAncestors = new W3e<TXuR>();
-                var ancestorSet = new HashSet<TXuR>();
+                var sourceAncestors = new W3e<IConstraintLayoutNode>();
+                var ancestorSet = new HashSet<IConstraintLayoutNode>();
 
                 if (source.cNwn() == null)
                 {
@@ -2049,17 +2049,17 @@ namespace W3
 
         private class AlignmentConstraint : yyze
         {
-            internal readonly W3e<TXuR> nodes;
+            internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double range;
             private readonly VXuM owner;
 
-            internal AlignmentConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
+            internal AlignmentConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
             {
                 this.range = range;
             }
 
-            internal AlignmentConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : base(owner)
+            internal AlignmentConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -2134,7 +2134,7 @@ namespace W3
                 return result;
             }
 
-            private Constraint Align(TXuR first, TXuR second)
+            private Constraint Align(IConstraintLayoutNode first, IConstraintLayoutNode second)
             {
                 var firstVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(first).yVariable : owner.GetInfo(first).xVariable;
                 var secondVariable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(second).yVariable : owner.GetInfo(second).xVariable;
@@ -2142,7 +2142,7 @@ namespace W3
                 return Constraint.Create(firstVariable, 0d, secondVariable, true);
             }
 
-            private Constraint Bound(TXuR node, bool lowerBound, Variable lower, Variable upper)
+            private Constraint Bound(IConstraintLayoutNode node, bool lowerBound, Variable lower, Variable upper)
             {
                 var variable = orientation == ConstraintOrientation.Horizontal ? owner.GetInfo(node).yVariable : owner.GetInfo(node).xVariable;
 
@@ -2172,7 +2172,7 @@ namespace W3
 
         private class BandConstraint : yyze
         {
-            internal readonly W3e<TXuR> nodes;
+            internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double size;
             internal readonly bool fixedPosition;
@@ -2180,7 +2180,7 @@ namespace W3
             private readonly VXuM owner;
             private readonly DP5 priority = DP5.gPm;
 
-            internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
+            internal BandConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2191,9 +2191,9 @@ namespace W3
                 this.priority = priority;
             }
 
-            internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
+            internal BandConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
 
-            internal BandConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
+            internal BandConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
 
             public override W3e<Constraint> ENDR()
             {
@@ -2236,11 +2236,11 @@ namespace W3
 
         private class SequenceConstraint : yyze
         {
-            internal readonly W3e<TXuR> nodes;
+            internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             private readonly VXuM owner;
 
-            internal SequenceConstraint(VXuM owner, W3e<TXuR> nodes, ConstraintOrientation orientation) : base(owner)
+            internal SequenceConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2261,7 +2261,7 @@ namespace W3
                 return result;
             }
 
-            private Constraint CreateOrder(TXuR first, TXuR second)
+            private Constraint CreateOrder(IConstraintLayoutNode first, IConstraintLayoutNode second)
             {
                 var firstInfo = owner.GetInfo(first);
                 var firstVariable = orientation == ConstraintOrientation.Horizontal ? firstInfo.xVariable : firstInfo.yVariable;
@@ -2286,12 +2286,12 @@ namespace W3
 
         private class FixedPositionConstraint : yyze
         {
-            internal readonly W3e<TXuR> nodes;
+            internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly Variable originX;
             internal readonly Variable originY;
             private readonly VXuM owner;
 
-            internal FixedPositionConstraint(VXuM owner, W3e<TXuR> nodes) : base(owner)
+            internal FixedPositionConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2341,11 +2341,11 @@ namespace W3
 
         private class GridConstraint : yyze
         {
-            internal W3e<TXuR> nodes;
+            internal W3e<IConstraintLayoutNode> nodes;
             internal readonly LayoutGrid grid;
-            internal readonly IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper;
-            internal readonly W3e<TXuR> rowDelimiters;
-            internal readonly W3e<TXuR> columnDelimiters;
+            internal readonly IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper;
+            internal readonly W3e<IConstraintLayoutNode> rowDelimiters;
+            internal readonly W3e<IConstraintLayoutNode> columnDelimiters;
             internal Variable[] rowVariables;
             internal Variable[] columnVariables;
             internal Variable rowCenter;
@@ -2354,7 +2354,7 @@ namespace W3
             private W3e<Constraint> constraints;
             private readonly VXuM owner;
 
-            internal GridConstraint(VXuM owner, W3e<TXuR> rowDelimiters, W3e<TXuR> columnDelimiters, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            internal GridConstraint(VXuM owner, W3e<IConstraintLayoutNode> rowDelimiters, W3e<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
             {
                 this.owner = owner;
                 this.rowDelimiters = rowDelimiters;
@@ -2363,7 +2363,7 @@ namespace W3
                 this.cellMapper = cellMapper;
             }
 
-            internal GridConstraint(VXuM owner, LayoutGrid grid, IMapper<TXuR, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            internal GridConstraint(VXuM owner, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
             {
                 this.owner = owner;
                 this.grid = grid;
@@ -2560,7 +2560,7 @@ namespace W3
                        };
             }
 
-            private void AddNodeConstraints(W3e<TXuR> gridNodes, IMapper<TXuR, LayoutGrid.CellDescriptor> mapper)
+            private void AddNodeConstraints(W3e<IConstraintLayoutNode> gridNodes, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> mapper)
             {
                 for (int i = 0; i < gridNodes.S3H(); i++)
                 {
@@ -2669,13 +2669,13 @@ namespace W3
 
         private class InclusionConstraint : yyze
         {
-            private readonly TXuR node;
-            private readonly TXuR otherNode;
+            private readonly IConstraintLayoutNode node;
+            private readonly IConstraintLayoutNode otherNode;
             private readonly ConstraintOrientation orientation;
             private readonly double distance;
             private readonly VXuM owner;
 
-            public InclusionConstraint(VXuM owner, TXuR node, TXuR otherNode, ConstraintOrientation orientation, double distance) : base(owner)
+            public InclusionConstraint(VXuM owner, IConstraintLayoutNode node, IConstraintLayoutNode otherNode, ConstraintOrientation orientation, double distance) : base(owner)
             {
                 this.owner = owner;
                 this.node = node;
@@ -2756,11 +2756,11 @@ namespace W3
         private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
             private readonly HyBt filter;
-            private readonly W3e<TXuR[]> pairs;
+            private readonly W3e<IConstraintLayoutNode[]> pairs;
 
             internal OverlapCollector(HyBt filter)
             {
-                pairs = new W3e<TXuR[]>();
+                pairs = new W3e<IConstraintLayoutNode[]>();
                 this.filter = filter;
             }
 
@@ -2857,7 +2857,7 @@ namespace W3
                 }
             }
 
-            public W3e<TXuR[]> GetPairs()
+            public W3e<IConstraintLayoutNode[]> GetPairs()
             {
                 return pairs;
             }
@@ -2942,13 +2942,13 @@ namespace W3
 
         internal abstract class yyze
         {
-            internal TXuR jyzo;
+            internal IConstraintLayoutNode jyzo;
             private readonly VXuM owner;
             public abstract W3e<Constraint> ENDR();
             public abstract void mNTa();
             internal abstract NP3 JNT9();
 
-            internal bool Lyzx(W3e<TXuR> nodes)
+            internal bool Lyzx(W3e<IConstraintLayoutNode> nodes)
             {
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
@@ -2963,7 +2963,7 @@ namespace W3
                 return true;
             }
 
-            internal bool ayz8(TXuR node)
+            internal bool ayz8(IConstraintLayoutNode node)
             {
                 if (!ReferenceEquals(node.cNwn(), jyzo))
                 {
@@ -2973,17 +2973,17 @@ namespace W3
                 return true;
             }
 
-            public void gyzP(TXuR node)
+            public void gyzP(IConstraintLayoutNode node)
             {
                 jyzo = node.cNwn();
             }
 
-            internal void PyzO(TXuR node)
+            internal void PyzO(IConstraintLayoutNode node)
             {
                 owner.GetInfo(node).constraints.K3x(this);
             }
 
-            internal void Byzr(W3e<TXuR> nodes)
+            internal void Byzr(W3e<IConstraintLayoutNode> nodes)
             {
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
@@ -2997,11 +2997,11 @@ namespace W3
             }
         }
 
-        private sealed class RootNode : TXuR
+        private sealed class RootNode : IConstraintLayoutNode
         {
-            private readonly W3e<TXuR> children;
+            private readonly W3e<IConstraintLayoutNode> children;
 
-            public void AddChild(TXuR child)
+            public void AddChild(IConstraintLayoutNode child)
             {
                 children.K3x(child);
             }
@@ -3050,12 +3050,12 @@ namespace W3
                 return 0d;
             }
 
-            public TXuR cNwn()
+            public IConstraintLayoutNode cNwn()
             {
                 return null;
             }
 
-            public W3e<TXuR> tNwv()
+            public W3e<IConstraintLayoutNode> tNwv()
             {
                 return children;
             }
@@ -3099,18 +3099,18 @@ namespace W3
 
             public RootNode()
             {
-                children = new W3e<TXuR>();
+                children = new W3e<IConstraintLayoutNode>();
             }
         }
 
         private sealed class SolverCallback : Solver.ISatisfyListener
         {
-            private readonly W3e<TXuR> nodes;
+            private readonly W3e<IConstraintLayoutNode> nodes;
             private readonly Solver solver;
             private readonly W3e<yyze> constraints;
             private readonly VXuM owner;
 
-            internal SolverCallback(VXuM owner, W3e<TXuR> nodes, Solver solver, W3e<yyze> constraints)
+            internal SolverCallback(VXuM owner, W3e<IConstraintLayoutNode> nodes, Solver solver, W3e<yyze> constraints)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -3141,26 +3141,26 @@ namespace W3
 
         internal interface HyBt
         {
-            bool GNTb(TXuR first, TXuR second);
+            bool GNTb(IConstraintLayoutNode first, IConstraintLayoutNode second);
         }
 
         internal interface ISizeAdjuster
         {
-            SizeD PNTN(TXuR group, double width, double height, RectD? contentBounds);
+            SizeD PNTN(IConstraintLayoutNode group, double width, double height, RectD? contentBounds);
         }
 
         internal interface NyBk
         {
-            void Run(W3e<TXuR> nodes);
+            void Run(W3e<IConstraintLayoutNode> nodes);
         }
 
         internal interface IGridCellFilter
         {
-            bool ENTL(NP3 type, TXuR first, TXuR second);
-            bool ENTL(NP3 type, W3e<TXuR> firstNodes, W3e<TXuR> secondNodes);
-            bool ENTL(NP3 type, TXuR[] nodes);
-            bool ENTL(NP3 type, W3e<TXuR> nodes);
-            bool ENTL(NP3 type, TXuR reference, W3e<TXuR> nodes);
+            bool ENTL(NP3 type, IConstraintLayoutNode first, IConstraintLayoutNode second);
+            bool ENTL(NP3 type, W3e<IConstraintLayoutNode> firstNodes, W3e<IConstraintLayoutNode> secondNodes);
+            bool ENTL(NP3 type, IConstraintLayoutNode[] nodes);
+            bool ENTL(NP3 type, W3e<IConstraintLayoutNode> nodes);
+            bool ENTL(NP3 type, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace W3
     /// <summary>What a shape constraint reads from the layout: a node's shape and its position data.</summary>
     internal partial interface CyNk
     {
-      TXuR HNTm(Node node);
+      IConstraintLayoutNode HNTm(Node node);
       Ag5D.LydL mNTW(Node node);
     }
     internal abstract partial class kyNH
@@ -42,7 +42,7 @@ namespace W3
       protected Ag5D.LydL dgPW(Node node) => context.mNTW(node);
 
       /// <summary>The shape of a node.</summary>
-      protected TXuR IgP2(Node node) => context.HNTm(node);
+      protected IConstraintLayoutNode IgP2(Node node) => context.HNTm(node);
 
       /// <summary>One entry per node: its angle around the origin, in [0, 2*pi).</summary>
       protected gNxy[] kyNa(PointD origin)
@@ -114,7 +114,7 @@ namespace W3
         }
         W3e<PointD> positions = aNDr(origin, width, height, dir);
         PointD first = positions.G39(0);
-        var followers = new W3e<TXuR>();
+        var followers = new W3e<IConstraintLayoutNode>();
         double[] offsetsX = new double[wgP7.Count - 1];
         double[] offsetsY = new double[wgP7.Count - 1];
         int i = 0;
@@ -130,7 +130,7 @@ namespace W3
         }
         if (followers.S3H() > 0)
         {
-          solver.aXuF<TXuR>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
+          solver.aXuF<IConstraintLayoutNode>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
         }
       }
 

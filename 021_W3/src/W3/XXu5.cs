@@ -2,11 +2,11 @@ using zaldaNia.Geometry;
 
 namespace W3
 {
-	internal abstract class XXu5 : TXuR
+	internal abstract class XXu5 : IConstraintLayoutNode
 	{
 		protected object kXuE;
 
-		protected W3e<TXuR> oXu3 = new W3e<TXuR>();
+		protected W3e<IConstraintLayoutNode> oXu3 = new W3e<IConstraintLayoutNode>();
 
 		protected XXu5 kXuY;
 
@@ -47,12 +47,12 @@ namespace W3
 			return SizeD.Zero;
 		}
 
-		public W3e<TXuR> tNwv()
+		public W3e<IConstraintLayoutNode> tNwv()
 		{
 			return oXu3;
 		}
 
-		public TXuR cNwn()
+		public IConstraintLayoutNode cNwn()
 		{
 			return kXuY;
 		}

@@ -10,10 +10,10 @@ namespace W3
   using System.Collections.Generic;
   using System.Linq;
 
-  internal partial interface TXuR
+  internal partial interface IConstraintLayoutNode
   {
-    W3e<TXuR> tNwv();
-    TXuR cNwn();
+    W3e<IConstraintLayoutNode> tNwv();
+    IConstraintLayoutNode cNwn();
     bool pNwK();
     RectD CNwD();
     bool DNw9();
