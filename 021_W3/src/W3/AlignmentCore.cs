@@ -41,7 +41,7 @@ namespace W3
 
 		protected abstract zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane component);
 
-		protected abstract void CreateIntraConstraints(VXuM layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, IConstraintLayoutNode constrainePartner);
+		protected abstract void CreateIntraConstraints(ConstraintLayouter layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, IConstraintLayoutNode constrainePartner);
 
 		[System.Runtime.CompilerServices.SpecialName]
 		public bool KeepOriginalEdgePorts()
@@ -499,7 +499,7 @@ namespace W3
 			return retval;
 		}
 
-		internal void CreateInterConstraints(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
+		internal void CreateInterConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
 		{
 			// Interleaving handles only one direction. SnapY works on horizontal groups with
 			// vertical constraints, and every other policy works on vertical groups with
@@ -527,7 +527,7 @@ namespace W3
 			}
 		}
 
-		protected void CreateGridConstraints(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
+		protected void CreateGridConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
 		{
 			if (folding == zaldaNia.Layout.AlignmentPolicy.SnapX || folding == zaldaNia.Layout.AlignmentPolicy.SnapXY)
 			{
@@ -612,7 +612,7 @@ namespace W3
 			return mergeList;
 		}
 
-		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, VXuM layouter, bool horizontal, bool onlyMinimumPadding)
+		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, ConstraintLayouter layouter, bool horizontal, bool onlyMinimumPadding)
 		{
 			// Lines without a cell take one from a neighbour (see GetCellDataPerLine). If no line
 			// has a cell at all, this direction is skipped.
@@ -745,7 +745,7 @@ namespace W3
 			return retval;
 		}
 
-		protected void RestrictOuterLines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
+		protected void RestrictOuterLines(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
 		{
 			W3e<IConstraintLayoutNode> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
@@ -795,12 +795,12 @@ namespace W3
 			}
 		}
 
-		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v)
 		{
 			ApplyEdgeDistanceConstraints(layouter, h, v, null);
 		}
 
-		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v, DRv edgeRouter)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v, DRv edgeRouter)
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines
@@ -843,7 +843,7 @@ namespace W3
 			}
 		}
 
-		protected void FixBacklines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
+		protected void FixBacklines(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
 		{
 			// Each qualifying group has its members held on one line by jXRg.
 			for (int i = 0; i < vertical.S3H(); i++)

@@ -33,7 +33,7 @@ namespace W3
 		protected LayoutGraph wXln;
 		private double inLayerDistance;
 		private double betweenLayersDistance;
-		private VXuM.IGridCellFilter layoutOption;
+		private ConstraintLayouter.IGridCellFilter layoutOption;
 		/// <summary>
 		/// Defaults to true, so xXlE links child wrappers to their group wrappers unless
 		/// MNw3(false) is called first.
@@ -77,7 +77,7 @@ namespace W3
 		{
 			// pXl3 must run only after xXlE has registered the wrappers, because every constraint
 			// looks up its nodes' wrappers.
-			VXuM layout = pXl3();
+			ConstraintLayouter layout = pXl3();
 			layout.rXuo(null);
 		}
 
@@ -322,7 +322,7 @@ namespace W3
 		/// </summary>
 		/// <param name="layout">The layout.</param>
 		/// <param name="constraint">the constraint.</param>
-		protected virtual void ENDR(VXuM layout, IArrangementConstraint constraint)
+		protected virtual void ENDR(ConstraintLayouter layout, IArrangementConstraint constraint)
 		{
 			constraint.ENDR(layout);
 		}
@@ -332,7 +332,7 @@ namespace W3
 		/// This can be used to modify the the layouter before the layout instance is finally computed.
 		/// </summary>
 		/// <param name="layout">the MixedLayout instance that has to be configured</param>
-		protected virtual void CNDe(VXuM layout)
+		protected virtual void CNDe(ConstraintLayouter layout)
 		{
 		}
 
@@ -340,7 +340,7 @@ namespace W3
 		/// Add the constraint objects to the degree layouter instance and return it.
 		/// </summary>
 		/// <returns>the degree layouter.</returns>
-		protected VXuM pXl3()
+		protected ConstraintLayouter pXl3()
 		{
 			// Every wrapper is prepared with rNwr before the arrangement instance is built from
 			// the wrapper list.
@@ -349,7 +349,7 @@ namespace W3
 				qXlJ.G39(i).rNwr();
 			}
 
-			VXuM layout = new VXuM(wXln.Context.LayoutAbortController).QXuP(qXlJ);
+			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(qXlJ);
 
 			layout.vXRT(AXlQ());
 
@@ -618,13 +618,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public VXuM.IGridCellFilter AXlQ()
+		public ConstraintLayouter.IGridCellFilter AXlQ()
 		{
 			return layoutOption;
 		}
 
 		[SpecialName]
-		public void nXli(VXuM.IGridCellFilter value)
+		public void nXli(ConstraintLayouter.IGridCellFilter value)
 		{
 			layoutOption = value;
 		}
@@ -642,7 +642,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.sXR3(this.owner.eXle(this.nodes), this.orientation);
 			}
@@ -669,7 +669,7 @@ namespace W3
 				this.offset = offset;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.yXRY(this.owner.eXle(this.nodes), this.orientation, this.offset);
 			}
@@ -694,7 +694,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.jXRg(this.owner.eXle(this.nodes), this.orientation);
 			}
@@ -721,7 +721,7 @@ namespace W3
 				this.minDistance = minDistance;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.NXR7(this.owner.eXle(this.nodes), this.orientation, this.minDistance);
 			}
@@ -746,7 +746,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.JXRX(this.owner.eXle(this.nodes), this.orientation);
 			}
@@ -771,7 +771,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				// Walks backwards from the end of the list to the last non-null entry; tail counts
 				// the trailing entries up to and including that pivot.
@@ -852,7 +852,7 @@ namespace W3
 				this.preferredOrientations = preferredOrientations;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				foreach (Edge edge in this.edges)
 				{
@@ -912,7 +912,7 @@ namespace W3
 				this.minDistance = minDistance;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.kXuZ(this.owner.eXle(this.firstNodes), this.owner.eXle(this.secondNodes), this.orientation, this.minDistance);
 			}
@@ -943,7 +943,7 @@ namespace W3
 				this.height = height;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.yXR5(this.owner.eXle(this.nodes), this.y, this.x, this.width, this.height);
 			}
@@ -970,7 +970,7 @@ namespace W3
 				this.y = y;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.EXRy(this.owner.eXle(this.nodes), this.x, this.y);
 			}
@@ -991,7 +991,7 @@ namespace W3
 				this.graph = graph;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				// The constraint adds nothing unless the graph has both a layout grid and cell
 				// descriptors.
@@ -1023,7 +1023,7 @@ namespace W3
 				this.nodes = nodes;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.CXRc(this.owner.eXle(this.nodes));
 			}
@@ -1052,7 +1052,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.pXup(this.owner.cXlM(this.first), this.owner.cXlM(this.second), this.minDistance, this.orientation);
 			}

@@ -51,7 +51,7 @@ namespace W3
 			for (int i = 0; i < componentCount; i++) _components[i].UpdateBounds();
 			var comps = new W3e<IConstraintLayoutNode>(_components.Length);
 			for (int i = 0; i < _components.Length; i++) comps.K3x(_components[i]);
-			_egsolver = new VXuM().QXuP<IConstraintLayoutNode>(comps);
+			_egsolver = new ConstraintLayouter().QXuP<IConstraintLayoutNode>(comps);
 			// The constraint data is read only if at least one constraint was added; otherwise the
 			// solver runs with components only.
 			var constraintData = _constraintSource.JgLE() ? null : _constraintSource.sgNB();
@@ -476,7 +476,7 @@ namespace W3
 		private ComponentItem[] _components;
 		private W3e<AreaConstraint> _constraints;
 		private IMapper<Node, int> _componentIndices;
-		private VXuM _egsolver;
+		private ConstraintLayouter _egsolver;
 		#endregion
 	}
 }

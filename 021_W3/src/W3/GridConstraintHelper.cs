@@ -24,7 +24,7 @@ namespace W3
 
     protected W3e<PortCandidatePlaceholder> portCandidates;
 
-    private VXuM.IGridCellFilter pathCost;
+    private ConstraintLayouter.IGridCellFilter pathCost;
 
     private readonly int rowCount;
 
@@ -66,7 +66,7 @@ namespace W3
       return cells[row][column];
     }
 
-    public VXuM.IGridCellFilter PathCost
+    public ConstraintLayouter.IGridCellFilter PathCost
     {
       set { pathCost = value; }
     }
@@ -91,7 +91,7 @@ namespace W3
 
       if (!vertices.q3k())
       {
-        VXuM layeredLayout = new VXuM(vertices);
+        ConstraintLayouter layeredLayout = new ConstraintLayouter(vertices);
         layeredLayout.vXRT(pathCost);
 
         // Separator constraints are added before cell constraints. The cell constraints refer to
@@ -159,7 +159,7 @@ namespace W3
     /// Chains the separator after its predecessor and before its successor with zero minimum
     /// distance. This keeps ordering without adding space, and either link may be null.
     /// </summary>
-    private void AddNeighborConstraints(VXuM instCons, Separator placeHolder, ConstraintOrientation orientation)
+    private void AddNeighborConstraints(ConstraintLayouter instCons, Separator placeHolder, ConstraintOrientation orientation)
     {
       if (placeHolder.predecessor != null)
       {
@@ -176,7 +176,7 @@ namespace W3
     /// column's MinimumWidth, apart. This is the only rule that gives empty rows or columns any
     /// extent in the solver.
     /// </summary>
-    private void AddSeparatorConstraints(VXuM layeredLayout)
+    private void AddSeparatorConstraints(ConstraintLayouter layeredLayout)
     {
       // add placeholder constraint
       for (int i = 0; i < RowCount; i++)
@@ -199,7 +199,7 @@ namespace W3
     /// separator and BottomPadding above the lower one. Columns work the same way with left and
     /// right padding. A row or column with no content adds no constraint.
     /// </summary>
-    private void AddCellConstraints(VXuM instCons)
+    private void AddCellConstraints(ConstraintLayouter instCons)
     {
       for (int row = 0; row < RowCount; row++)
       {

@@ -76,7 +76,7 @@ namespace W3 {
 			GroupAlignmentStage.ElementSet elements;
 			LaneAssigner.Result assignment;
 			DRv edgeRouter;
-			VXuM solver;
+			ConstraintLayouter solver;
 			// A single combined pass is used unless the policy is SnapXY without c. In that case Y
 			// is solved first and X second, because the vertical borders are built from the
 			// already solved top and bottom borders.
@@ -97,7 +97,7 @@ namespace W3 {
 			}
 			elements = CreateElements(a, AlignmentPolicy.SnapY);
 			horizontalLines = BuildLines(elements, AlignmentPolicy.SnapY);
-			VXuM solver2 = CreateSolver(elements.GetHorizontalElements(), AlignmentPolicy.SnapY, b, horizontalLines.yLanes, horizontalLines.xLanes, false, null);
+			ConstraintLayouter solver2 = CreateSolver(elements.GetHorizontalElements(), AlignmentPolicy.SnapY, b, horizontalLines.yLanes, horizontalLines.xLanes, false, null);
 			if (abortController.Check()) {
 				return;
 			}
@@ -106,7 +106,7 @@ namespace W3 {
 			// top and bottom borders at their moved positions.
 			CreateVerticalBorders(elements);
 			LaneAssigner.Result assignment2 = BuildLines(elements, AlignmentPolicy.SnapX);
-			VXuM solver3 = CreateSolver(elements.GetVerticalElements(), AlignmentPolicy.SnapX, b, assignment2.yLanes, assignment2.xLanes, false, null);
+			ConstraintLayouter solver3 = CreateSolver(elements.GetVerticalElements(), AlignmentPolicy.SnapX, b, assignment2.yLanes, assignment2.xLanes, false, null);
 			if (abortController.Check()) {
 				return;
 			}
@@ -480,7 +480,7 @@ namespace W3 {
 		/// spacing minimumNodeDistance. Parent and child pairs get only 0.01, so a child can sit close to its
 		/// group's border. A group's own other borders get no constraint.
 		/// </summary>
-		protected override void CreateIntraConstraints(VXuM a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
+		protected override void CreateIntraConstraints(ConstraintLayouter a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
 			W3e<IConstraintLayoutNode> sources = new W3e<IConstraintLayoutNode>();
 			sources.K3x(d);
 			W3e<IConstraintLayoutNode> originBorders = new W3e<IConstraintLayoutNode>();
@@ -590,12 +590,12 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private VXuM CreateSolver(W3e<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+		private ConstraintLayouter CreateSolver(W3e<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
 			if (c && cellInfo != null) {
 				W3e<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
 				y3p.u30<IConstraintLayoutNode>(a, cells);
 			}
-			VXuM solver = new VXuM(a, abortController);
+			ConstraintLayouter solver = new ConstraintLayouter(a, abortController);
 			solver.CXRw(false);
 			if (c && cellInfo != null) {
 				this.CreateGridConstraints(solver, e, d, b, g);

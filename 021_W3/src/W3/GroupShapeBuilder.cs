@@ -33,7 +33,7 @@ namespace W3
 		/// point, so the shape has at least one point and the offset arrays hold one fewer entry
 		/// than the point count.
 		/// </summary>
-		internal void Apply(VXuM target)
+		internal void Apply(ConstraintLayouter target)
 		{
 			W3e<PointD> shape = CreateShape();
 			YList<Node> others = new YList<Node>((IEnumerable<Node>)nodes);

@@ -1,11 +1,11 @@
 namespace W3
 {
     /// <summary>
-    /// eNwL returns an int value, and ENDR works on a VXuM context.
+    /// eNwL returns an int value, and ENDR works on a ConstraintLayouter context.
     /// </summary>
     internal interface IArrangementConstraint
     {
-        void ENDR(VXuM context);
+        void ENDR(ConstraintLayouter context);
 
         [System.Runtime.CompilerServices.SpecialName]
         int eNwL();

@@ -90,7 +90,7 @@ namespace W3 {
                 // its own alignment, and both results go to FilterLines at the end.
                 var snapYAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapY);
 
-                VXuM snapYManager = CreateGraphManager(
+                ConstraintLayouter snapYManager = CreateGraphManager(
                         new W3e<IConstraintLayoutNode>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapY,
                         isTentative,
@@ -107,7 +107,7 @@ namespace W3 {
 
                 var snapXAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapX);
 
-                VXuM snapXManager = CreateGraphManager(
+                ConstraintLayouter snapXManager = CreateGraphManager(
                         new W3e<IConstraintLayoutNode>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapX,
                         isTentative,
@@ -150,7 +150,7 @@ namespace W3 {
             return GenerateLines(policy, nodeInfos);
         }
 
-        VXuM CreateGraphManager(W3e<IConstraintLayoutNode> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<LaneAssigner.Lane> layers, W3e<LaneAssigner.Lane> otherLayers,
+        ConstraintLayouter CreateGraphManager(W3e<IConstraintLayoutNode> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<LaneAssigner.Lane> layers, W3e<LaneAssigner.Lane> otherLayers,
             bool onlyPorts) {
             // Port-direction hints and the extra constraints from CreateGridConstraints are added only for tentative
             // runs that have cell descriptors in cellInfo.
@@ -159,7 +159,7 @@ namespace W3 {
                 vu.jO<IConstraintLayoutNode>(graph, suggestedPortDir);
             }
 
-            var graphManager = new VXuM(graph, abortController);
+            var graphManager = new ConstraintLayouter(graph, abortController);
             graphManager.CXRw(true);
 
             if (isTentative && cellInfo != null) {
@@ -180,7 +180,7 @@ namespace W3 {
             return graphManager;
         }
 
-        protected override void CreateIntraConstraints(VXuM graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, IConstraintLayoutNode node) {
+        protected override void CreateIntraConstraints(ConstraintLayouter graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, IConstraintLayoutNode node) {
             W3e<IConstraintLayoutNode> sourceNodes = new W3e<IConstraintLayoutNode>();
             sourceNodes.K3x(node);
             W3e<IConstraintLayoutNode> targets = new W3e<IConstraintLayoutNode>();

@@ -581,7 +581,7 @@ namespace W3
             if (phase == tgLG.EgLD) {
                 ApplyAdditionalConstraints();
             }
-            VXuM solver = pXl3();
+            ConstraintLayouter solver = pXl3();
             solver.rXuo(solverQueue);
             UpdateGroupBoxes(infos, solver.LXux());
             RecordPositions(true, infos);
@@ -622,7 +622,7 @@ namespace W3
             for (int i = 0; i < qXlJ.S3H(); i++) {
                 qXlJ.G39(i).rNwr();
             }
-            VXuM solver = new VXuM(wXln.Context.LayoutAbortController).QXuP<XXu5>(qXlJ);
+            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<XXu5>(qXlJ);
             if (gridHandler != null) {
                 solver.vXRT(new GridCellFilter(wXln));
             }
@@ -648,7 +648,7 @@ namespace W3
         }
 
         // minimum distance constraints between node pairs
-        private void ApplyNodePairConstraints(VXuM solver) {
+        private void ApplyNodePairConstraints(ConstraintLayouter solver) {
             // With a spacing factor of 0 every scaled distance would be 0, so no constraints are
             // added then.
             if (nodePairs.q3k() || spacingFactor == 0) {
@@ -733,7 +733,7 @@ namespace W3
         }
 
         // keeps the inner nodes of a nearly straight chain on the line between its end nodes
-        private void ApplyChainConstraint(VXuM solver, YList<Node> chain) {
+        private void ApplyChainConstraint(ConstraintLayouter solver, YList<Node> chain) {
             Ag5D.LydL start = ggmg(chain.First);
             Ag5D.LydL end = ggmg(chain.Last);
             // The initial value is Double.MinValue so that any real deviation replaces it. A chain
@@ -888,7 +888,7 @@ namespace W3
         /// Constraints of types 5 and 11 are ignored before the ordering phase. Constraints of type
         /// 9 are never applied here.
         /// </summary>
-        protected override void ENDR(VXuM solver, IArrangementConstraint constraint) {
+        protected override void ENDR(ConstraintLayouter solver, IArrangementConstraint constraint) {
             // layer constraints are ignored during the first phases
             if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
                 return;
@@ -917,7 +917,7 @@ namespace W3
             }
         }
 
-        protected override void CNDe(VXuM solver) {
+        protected override void CNDe(ConstraintLayouter solver) {
             base.CNDe(solver);
             solver.LXRa((Tgmc() || spacingFactor == 0));
             solver.sXRK(spacingFactor);
@@ -1476,7 +1476,7 @@ namespace W3
                 orientation = direction;
                 distance = spacing;
             }
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 solver.yXRY(algorithm.eXle(nodes), orientation, distance);
             }
             public int eNwL() {
@@ -1636,7 +1636,7 @@ namespace W3
                 algorithm = owner;
                 box = groupBox;
             }
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
                 W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
                 starts.K3x(box.PguF());
@@ -1668,7 +1668,7 @@ namespace W3
                 algorithm = owner;
                 box = groupBox;
             }
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
                 W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
                 starts.K3x(box.PguF());
@@ -1706,7 +1706,7 @@ namespace W3
             /// The sequence order is applied in every phase. During ordering, the nodes are also
             /// sorted once by position, and their distances are computed from that order.
             /// </summary>
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 solver.jXRg(algorithm.eXle(nodes), orientation);
 
                 // during the ordering phase the nodes are also kept apart by their current distances
@@ -1755,7 +1755,7 @@ namespace W3
                 }
             }
 
-            private void ApplyDistances(VXuM solver) {
+            private void ApplyDistances(ConstraintLayouter solver) {
                 Node previous = null;
                 int index = -1;
                 double maxInitApplyPosition = 30;
@@ -1778,7 +1778,7 @@ namespace W3
                 return 3;
             }
         }
-        private class SizeAdjuster : VXuM.ISizeAdjuster {
+        private class SizeAdjuster : ConstraintLayouter.ISizeAdjuster {
             private readonly RgLJ algorithm;
             public SizeD PNTN(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
                 return algorithm.Kgm3(shape, width, height, contentBounds);
@@ -1796,7 +1796,7 @@ namespace W3
                 nodes = constrainedNodes;
                 orientation = direction;
             }
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 solver.sXR3(algorithm.eXle(nodes), orientation);
             }
             public int eNwL() {
@@ -1840,7 +1840,7 @@ namespace W3
                 return true;
             }
         }
-        private class GridCellFilter : VXuM.IGridCellFilter {
+        private class GridCellFilter : ConstraintLayouter.IGridCellFilter {
             private readonly IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
             internal GridCellFilter(LayoutGraph graph) {
                 cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);

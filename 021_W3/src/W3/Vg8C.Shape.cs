@@ -10,7 +10,7 @@ namespace W3
   internal partial class Vg8C
   {
     /// <summary>Hands the constraint to the solver.</summary>
-    internal abstract void ng8z(VXuM solver);
+    internal abstract void ng8z(ConstraintLayouter solver);
 
     /// <summary>What a shape constraint reads from the layout: a node's shape and its position data.</summary>
     internal partial interface CyNk
@@ -77,7 +77,7 @@ namespace W3
       /// from the containment's ratio (width / height); every node is then held at its shape
       /// position's offset from the first node.
       /// </summary>
-      internal override void ng8z(VXuM solver)
+      internal override void ng8z(ConstraintLayouter solver)
       {
         if (wgP7.Count == 0)
         {

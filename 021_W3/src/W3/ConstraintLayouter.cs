@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal sealed class VXuM
+    internal sealed class ConstraintLayouter
     {
         private readonly RootNode root;
         private double spacingX;
@@ -73,10 +73,10 @@ namespace W3
             allowOverlaps = value;
         }
 
-        internal VXuM(W3e<IConstraintLayoutNode> nodes) : this(nodes, null) {}
-        internal VXuM() : this((zaldaNia.Layout.Graph.LayoutAbortController)null) {}
+        internal ConstraintLayouter(W3e<IConstraintLayoutNode> nodes) : this(nodes, null) {}
+        internal ConstraintLayouter() : this((zaldaNia.Layout.Graph.LayoutAbortController)null) {}
 
-        internal VXuM(W3e<IConstraintLayoutNode> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
+        internal ConstraintLayouter(W3e<IConstraintLayoutNode> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
         {
             QXuP(nodes);
         }
@@ -85,7 +85,7 @@ namespace W3
         private double distanceFactor = 1d;
         private bool adjustGroupBounds = true;
 
-        internal VXuM(zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController)
+        internal ConstraintLayouter(zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController)
         {
             root = new RootNode();
             nodeInfos = new W3e<NodeInfo>();
@@ -94,7 +94,7 @@ namespace W3
             abortController = layoutAbortController;
         }
 
-        internal VXuM QXuP<TNode>(W3e<TNode> nodes) where TNode : IConstraintLayoutNode
+        internal ConstraintLayouter QXuP<TNode>(W3e<TNode> nodes) where TNode : IConstraintLayoutNode
         {
             for (int i = 0; i < nodes.S3H(); i++)
             {
@@ -1485,9 +1485,9 @@ namespace W3
             private readonly IConstraintLayoutNode reference;
             private readonly ConstraintOrientation orientation;
             private readonly W3e<IConstraintLayoutNode> nodes;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal RelativePositionConstraint(VXuM owner, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
+            internal RelativePositionConstraint(ConstraintLayouter owner, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.offsets = offsets;
@@ -1554,15 +1554,15 @@ namespace W3
             internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double minimumGap;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
             /// <summary>
             /// A minimum gap of -1 means "none given". ENDR then falls back to the average current
             /// gap.
             /// </summary>
-            internal DistributionConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
+            internal DistributionConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
 
-            internal DistributionConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
+            internal DistributionConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -1708,9 +1708,9 @@ namespace W3
             internal readonly IConstraintLayoutNode second;
             internal readonly IConstraintLayoutNode middle;
             internal readonly bool strict;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal BetweenConstraint(VXuM owner, IConstraintLayoutNode first, IConstraintLayoutNode second, IConstraintLayoutNode middle, bool strict) : base(owner)
+            internal BetweenConstraint(ConstraintLayouter owner, IConstraintLayoutNode first, IConstraintLayoutNode second, IConstraintLayoutNode middle, bool strict) : base(owner)
             {
                 this.owner = owner;
                 this.first = first;
@@ -1751,9 +1751,9 @@ namespace W3
             internal readonly DP5 priority;
             internal readonly bool absoluteDistance;
             private readonly double distance;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal SeparationConstraint(VXuM owner, W3e<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, W3e<IConstraintLayoutNode> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
+            internal SeparationConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, W3e<IConstraintLayoutNode> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -1885,9 +1885,9 @@ namespace W3
             internal IConstraintLayoutNode targetAncestor;
             internal readonly ConstraintOrientation orientation;
             private readonly double distance;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal HierarchicalSeparationConstraint(VXuM owner, IConstraintLayoutNode source, ConstraintOrientation orientation, IConstraintLayoutNode target, double distance) : base(owner)
+            internal HierarchicalSeparationConstraint(ConstraintLayouter owner, IConstraintLayoutNode source, ConstraintOrientation orientation, IConstraintLayoutNode target, double distance) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -2052,14 +2052,14 @@ namespace W3
             internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double range;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal AlignmentConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
+            internal AlignmentConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
             {
                 this.range = range;
             }
 
-            internal AlignmentConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
+            internal AlignmentConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -2177,10 +2177,10 @@ namespace W3
             internal readonly double size;
             internal readonly bool fixedPosition;
             internal readonly double position;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
             private readonly DP5 priority = DP5.gPm;
 
-            internal BandConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
+            internal BandConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2191,9 +2191,9 @@ namespace W3
                 this.priority = priority;
             }
 
-            internal BandConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
+            internal BandConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
 
-            internal BandConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
+            internal BandConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
 
             public override W3e<Constraint> ENDR()
             {
@@ -2238,9 +2238,9 @@ namespace W3
         {
             internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal SequenceConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
+            internal SequenceConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2289,9 +2289,9 @@ namespace W3
             internal readonly W3e<IConstraintLayoutNode> nodes;
             internal readonly Variable originX;
             internal readonly Variable originY;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal FixedPositionConstraint(VXuM owner, W3e<IConstraintLayoutNode> nodes) : base(owner)
+            internal FixedPositionConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2352,9 +2352,9 @@ namespace W3
             internal Variable columnCenter;
             internal readonly bool createsDelimiters;
             private W3e<Constraint> constraints;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal GridConstraint(VXuM owner, W3e<IConstraintLayoutNode> rowDelimiters, W3e<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            internal GridConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> rowDelimiters, W3e<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
             {
                 this.owner = owner;
                 this.rowDelimiters = rowDelimiters;
@@ -2363,7 +2363,7 @@ namespace W3
                 this.cellMapper = cellMapper;
             }
 
-            internal GridConstraint(VXuM owner, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            internal GridConstraint(ConstraintLayouter owner, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
             {
                 this.owner = owner;
                 this.grid = grid;
@@ -2673,9 +2673,9 @@ namespace W3
             private readonly IConstraintLayoutNode otherNode;
             private readonly ConstraintOrientation orientation;
             private readonly double distance;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            public InclusionConstraint(VXuM owner, IConstraintLayoutNode node, IConstraintLayoutNode otherNode, ConstraintOrientation orientation, double distance) : base(owner)
+            public InclusionConstraint(ConstraintLayouter owner, IConstraintLayoutNode node, IConstraintLayoutNode otherNode, ConstraintOrientation orientation, double distance) : base(owner)
             {
                 this.owner = owner;
                 this.node = node;
@@ -2943,7 +2943,7 @@ namespace W3
         internal abstract class yyze
         {
             internal IConstraintLayoutNode jyzo;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
             public abstract W3e<Constraint> ENDR();
             public abstract void mNTa();
             internal abstract NP3 JNT9();
@@ -2991,7 +2991,7 @@ namespace W3
                 }
             }
 
-            internal yyze(VXuM owner)
+            internal yyze(ConstraintLayouter owner)
             {
                 this.owner = owner;
             }
@@ -3108,9 +3108,9 @@ namespace W3
             private readonly W3e<IConstraintLayoutNode> nodes;
             private readonly Solver solver;
             private readonly W3e<yyze> constraints;
-            private readonly VXuM owner;
+            private readonly ConstraintLayouter owner;
 
-            internal SolverCallback(VXuM owner, W3e<IConstraintLayoutNode> nodes, Solver solver, W3e<yyze> constraints)
+            internal SolverCallback(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, Solver solver, W3e<yyze> constraints)
             {
                 this.owner = owner;
                 this.nodes = nodes;
