@@ -268,7 +268,7 @@ namespace W3
 			EdgeLengthExtension.CollectTargetSegments(this.context, this.targetIntervals);
 			HashSet<PartitionCell> targetNeighbors = this.DetermineTargetNeighbors();
 			// No cell can lead into the target, so no path is possible.
-			if (W3.Y7L.E7o<PartitionCell>(targetNeighbors))
+			if (W3.CollectionUtil.E7o<PartitionCell>(targetNeighbors))
 			{
 				return null;
 			}
@@ -298,7 +298,7 @@ namespace W3
 				}
 				// A target entrance is only popped once its full cost is the smallest in the
 				// queue, so returning here yields the cheapest path found under the current rules.
-				if (!W3.Y7L.E7o<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
+				if (!W3.CollectionUtil.E7o<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
 				{
 					if (this.qWiy)
 					{
@@ -986,7 +986,7 @@ namespace W3
 					}
 				}
 			}
-			if (W3.Y7L.E7o<PartitionCell>(result) && !allNeighbors.q3k())
+			if (W3.CollectionUtil.E7o<PartitionCell>(result) && !allNeighbors.q3k())
 			{
 				for (int k = 0; k < allNeighbors.S3H(); k++)
 				{
@@ -997,7 +997,7 @@ namespace W3
 			}
 			if (directions.Count == 1)
 			{
-				this.targetDirection = new Direction?(W3.Y7L.k7u<Direction>(directions).Next());
+				this.targetDirection = new Direction?(W3.CollectionUtil.k7u<Direction>(directions).Next());
 			}
 			return result;
 		}
@@ -1015,13 +1015,13 @@ namespace W3
 			}
 			cWq2 portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = portCandidateInfo.TWqx(atSource);
-			if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates))
+			if (candidates == null || CollectionUtil.E7o<LayoutPortCandidate>(candidates))
 			{
 				return true;
 			}
 			IList<LayoutPortCandidate> matchingCandidates = portCandidateInfo.cWqY(candidates, atSource ? cell : neighbor, atSource ? neighbor : cell, atSource);
 			bool result = false;
-			if (!Y7L.E7o<LayoutPortCandidate>(matchingCandidates))
+			if (!CollectionUtil.E7o<LayoutPortCandidate>(matchingCandidates))
 			{
 				W3e<LayoutPortCandidate> fixedCandidates = null;
 				OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(cell, neighbor);

@@ -446,7 +446,7 @@ namespace W3
             {
                 // Adds to the list only when the set reports a new element, so there are no
                 // duplicates.
-                if (Y7L.G7m<EdgeCellRoute>(this.obstacleSet, obstacle))
+                if (CollectionUtil.G7m<EdgeCellRoute>(this.obstacleSet, obstacle))
                 {
                     this.obstacles.Add(obstacle);
                 }
@@ -466,7 +466,7 @@ namespace W3
             public void Merge(Candidate other)
             {
                 this.obstacles.Splice(other.obstacles);
-                Y7L.N73<EdgeCellRoute>(this.obstacleSet, other.obstacleSet);
+                CollectionUtil.N73<EdgeCellRoute>(this.obstacleSet, other.obstacleSet);
             }
 
             [global::System.Runtime.CompilerServices.SpecialName]
@@ -522,7 +522,7 @@ namespace W3
                 {
                     return true;
                 }
-                Y7L.g71<EdgeCellRoute>(this.obstacleSet, obstacles);
+                CollectionUtil.g71<EdgeCellRoute>(this.obstacleSet, obstacles);
                 this.UpdateCost();
                 return false;
             }

@@ -200,7 +200,7 @@ namespace W3
             System.Collections.Generic.ISet<Edge> disconnected = FindDisconnectedEdges(graph, edges, data);
             // Disconnected fixed edges are removed through the cursor so the list stays valid
             // while iterating.
-            if (!Y7L.K7e(disconnected))
+            if (!CollectionUtil.K7e(disconnected))
             {
               ICursor<Edge> cursor = edges.GetCursor();
               while (cursor.Ok)
@@ -432,7 +432,7 @@ namespace W3
       IMapper<Edge, YList<Edge>> originalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
       // All connector edges of routed bus edges hang off this first bus node; later code only
       // looks at its edges.
-      Node firstBusNode = Y7L.k7u(bus.dWEE()).Next().Corner;
+      Node firstBusNode = CollectionUtil.k7u(bus.dWEE()).Next().Corner;
       // Fixed edges are split before routed edges are connected so that their pieces are already
       // registered in groupEdges and can be reused by ConnectToBusNode.
       foreach (Edge fixedEdge in GetFixedEdges(bus, data, graph))

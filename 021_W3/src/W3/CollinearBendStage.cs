@@ -50,7 +50,7 @@ namespace W3
 						index++;
 					}
 					// A trailing segment is only kept when it dropped at least one bend.
-					if (!Y7L.E7o<double>(segment.Distances))
+					if (!CollectionUtil.E7o<double>(segment.Distances))
 					{
 						AddSegment(start, end, segment, segments);
 					}
@@ -80,7 +80,7 @@ namespace W3
 				if (cell != null)
 				{
 					zaldaNia.Geometry.PointD end = cell.Info;
-					IForwardIterator<double> ratios = Y7L.k7u<double>(segment.Distances);
+					IForwardIterator<double> ratios = CollectionUtil.k7u<double>(segment.Distances);
 					while (ratios.HasNext)
 					{
 						double ratio = ratios.Next();
@@ -118,7 +118,7 @@ namespace W3
 			{
 				get
 				{
-					return Y7L.E7o<double>(Distances);
+					return CollectionUtil.E7o<double>(Distances);
 				}
 			}
 			public void Normalize(zaldaNia.Geometry.PointD start, zaldaNia.Geometry.PointD end)
@@ -128,7 +128,7 @@ namespace W3
 				if (length > 0d)
 				{
 					IList<double> ratios = new List<double>();
-					IForwardIterator<double> distances = Y7L.k7u<double>(Distances);
+					IForwardIterator<double> distances = CollectionUtil.k7u<double>(Distances);
 					while (distances.HasNext)
 					{
 						double distance = distances.Next();

@@ -247,7 +247,7 @@ namespace W3
             }
             else
             {
-                Y7L.N73<zaldaNia.Layout.Graph.Node>(agL1, nodes);
+                CollectionUtil.N73<zaldaNia.Layout.Graph.Node>(agL1, nodes);
             }
         }
 

@@ -355,7 +355,7 @@ namespace W3
             List<EdgeGroupingPathSearchExtension.EdgeGroup> groups = new List<EdgeGroupingPathSearchExtension.EdgeGroup>(2);
             foreach (Edge edge in Context.Edges)
             {
-                if (edgeToGroup != null && edgeToGroup[edge] != null && Y7L.G7m(visited, edgeToGroup[edge]))
+                if (edgeToGroup != null && edgeToGroup[edge] != null && CollectionUtil.G7m(visited, edgeToGroup[edge]))
                 {
                     groups.Add(edgeToGroup[edge]);
                 }
@@ -404,7 +404,7 @@ namespace W3
             foreach (EdgeGroup group in groups) {
                 IList<CellEntrance> entrances = group.Entrances;
                 // Groups without entrances have nothing to copy.
-                if (Y7L.E7o(entrances)) {
+                if (CollectionUtil.E7o(entrances)) {
                     continue;
                 }
                 foreach (CellEntrance entrance in entrances) {
@@ -504,7 +504,7 @@ namespace W3
         /// </summary>
         protected internal override double CalculateStartEntranceCost(CellEntrance entrance)
         {
-            if (currentGroup != null && Context.CurrentRequest.IsSourceOriginal() && !Y7L.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
+            if (currentGroup != null && Context.CurrentRequest.IsSourceOriginal() && !CollectionUtil.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
             {
                 return Context.CurrentEdgeDescriptor.EdgeRouterCosts.InvalidEdgeGroupingCost;
             }

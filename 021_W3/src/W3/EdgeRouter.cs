@@ -454,7 +454,7 @@ namespace W3 {
 				// Self loops without given candidates get the free sides plus the eight fixed
 				// corner candidates. Both ends then have the same set.
 				if(edge.SelfLoop) {
-					Y7L.N73(candidates, CreateSelfLoopPortCandidates(source ? sourceNode.Layout : targetNode.Layout));
+					CollectionUtil.N73(candidates, CreateSelfLoopPortCandidates(source ? sourceNode.Layout : targetNode.Layout));
 				}
 			}
 			return SplitPortCandidates(candidates);
@@ -488,7 +488,7 @@ namespace W3 {
 			}
 			// An empty result, e.g. from candidates with no side flag, also falls back to the four
 			// free sides, so every edge has at least one candidate.
-			if(Y7L.K7e(result)) {
+			if(CollectionUtil.K7e(result)) {
 				result = freePortCandidates;
 			}
 			return result;

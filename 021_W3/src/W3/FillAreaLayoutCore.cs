@@ -163,7 +163,7 @@ namespace W3
                     YList<Node> touched = this.GetTouchedNodes(movedSet, border, graph, KPz.MO2(direction), tolerance);
                     YList<Node> added = ClearAreaAlgorithm.CollectDependentNodes(touched, graph, direction, movedSet, components);
                     movedNodes.AddAll(added);
-                    Y7L.N73<Node>(movedSet, added);
+                    CollectionUtil.N73<Node>(movedSet, added);
                     // Nothing newly reached means the group is complete for this direction.
                     if (touched.tRP == 0)
                     {
@@ -322,7 +322,7 @@ namespace W3
                     }
                 }
             }
-            if (this.routedEdges != null && !W3.Y7L.E7o<Edge>(this.routedEdges))
+            if (this.routedEdges != null && !W3.CollectionUtil.E7o<Edge>(this.routedEdges))
             {
                 this.RouteEdges(graph);
             }
@@ -406,7 +406,7 @@ namespace W3
         /// </summary>
         private BorderLine CreateBorderLine(IList<BorderLineUtil.Blocker> obstacles, Direction direction)
         {
-            if (Y7L.E7o<BorderLineUtil.Blocker>(obstacles))
+            if (CollectionUtil.E7o<BorderLineUtil.Blocker>(obstacles))
             {
                 RectD area = (RectD)this.layout.Area;
                 double value;

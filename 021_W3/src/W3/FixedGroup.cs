@@ -110,20 +110,20 @@ namespace W3
       }
       // Constraints are merged in full when asked, or when either side has no source and target
       // constraints at all; otherwise only one side is replaced.
-      if (addConstraints || (Y7L.E7o(this.TargetPortOffsets) && Y7L.E7o(this.SourcePortOffsets)
-                             || Y7L.E7o(other.TargetPortOffsets) && Y7L.E7o(other.SourcePortOffsets)))
+      if (addConstraints || (CollectionUtil.E7o(this.TargetPortOffsets) && CollectionUtil.E7o(this.SourcePortOffsets)
+                             || CollectionUtil.E7o(other.TargetPortOffsets) && CollectionUtil.E7o(other.SourcePortOffsets)))
       {
         // add all constraints of other to this
-        Y7L.N73(this.TargetPortOffsets, other.TargetPortOffsets);
-        Y7L.N73(this.SourcePortOffsets, other.SourcePortOffsets);
+        CollectionUtil.N73(this.TargetPortOffsets, other.TargetPortOffsets);
+        CollectionUtil.N73(this.SourcePortOffsets, other.SourcePortOffsets);
       } else if (srcConstraint == other.tgtConstraint)
       {
         this.TargetPortOffsets.Clear();
-        Y7L.N73(this.TargetPortOffsets, other.TargetPortOffsets);
+        CollectionUtil.N73(this.TargetPortOffsets, other.TargetPortOffsets);
       } else
       {
         this.SourcePortOffsets.Clear();
-        Y7L.N73(this.SourcePortOffsets, other.SourcePortOffsets);
+        CollectionUtil.N73(this.SourcePortOffsets, other.SourcePortOffsets);
       }
     }
 
@@ -495,7 +495,7 @@ namespace W3
     {
       get
       {
-        if (Y7L.E7o(this.TargetPortOffsets))
+        if (CollectionUtil.E7o(this.TargetPortOffsets))
         {
           return null;
         }
@@ -513,7 +513,7 @@ namespace W3
     {
       get
       {
-        if (Y7L.E7o(this.SourcePortOffsets))
+        if (CollectionUtil.E7o(this.SourcePortOffsets))
         {
           return null;
         }

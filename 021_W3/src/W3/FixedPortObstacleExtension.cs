@@ -49,7 +49,7 @@ namespace W3
                         sourceList = sourceEnumerable.ToList<LayoutPortCandidate>();
                     }
                     List<LayoutPortCandidate> sourceEdgeCandidates = sourceList;
-                    if (sourceEdgeCandidates != null && !Y7L.E7o(sourceEdgeCandidates))
+                    if (sourceEdgeCandidates != null && !CollectionUtil.E7o(sourceEdgeCandidates))
                     {
                         vu.jO(sourceCandidates, sourceEdgeCandidates);
                     }
@@ -64,7 +64,7 @@ namespace W3
                         targetList = targetEnumerable.ToList<LayoutPortCandidate>();
                     }
                     List<LayoutPortCandidate> targetEdgeCandidates = targetList;
-                    if (targetEdgeCandidates != null && !Y7L.E7o(targetEdgeCandidates))
+                    if (targetEdgeCandidates != null && !CollectionUtil.E7o(targetEdgeCandidates))
                     {
                         vu.jO(targetCandidates, targetEdgeCandidates);
                     }
@@ -166,7 +166,7 @@ namespace W3
         {
             IEnumerable<LayoutPortCandidate> sourceCandidates = data.GetPortCandidates(edge,true);
             IEnumerable<LayoutPortCandidate> targetCandidates = data.GetPortCandidates(edge,false);
-            return sourceCandidates != null && !Y7L.P7O(sourceCandidates) || targetCandidates != null && !Y7L.P7O(targetCandidates);
+            return sourceCandidates != null && !CollectionUtil.P7O(sourceCandidates) || targetCandidates != null && !CollectionUtil.P7O(targetCandidates);
         }
 
         private bool HasNodePortCandidates(Edge edge, IMapper<Node, NodePortCandidates> nodePortCandidates)

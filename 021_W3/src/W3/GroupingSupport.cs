@@ -612,7 +612,7 @@ namespace W3
 					}
 				}
 			}
-			if (!Y7L.E7o<Node>(overlapping))
+			if (!CollectionUtil.E7o<Node>(overlapping))
 			{
 				bool hasSources = false;
 				bool hasTargets = false;

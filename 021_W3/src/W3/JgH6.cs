@@ -15,7 +15,7 @@ namespace W3
 		{
 			IList<WeightedCalculator> forceCalculators = ENjN(nodeData, context);
 			// Null or empty calculator lists leave the incoming force unchanged.
-			if(forceCalculators == null || Y7L.E7o<WeightedCalculator>(forceCalculators))
+			if(forceCalculators == null || CollectionUtil.E7o<WeightedCalculator>(forceCalculators))
 			{
 				return force;
 			}

@@ -110,7 +110,7 @@ namespace W3
                 entrance.Costs = 0;
                 if (!IsIgnoringOccupationCell(cell, e.Target)
                     && entrance.EnterInterval != null && entrance.PreviousEntrance != null
-                    && Y7L.G7m(appendedEntrances, entrance))
+                    && CollectionUtil.G7m(appendedEntrances, entrance))
                 {
                   entrancesToBeAppended.Add(entrance);
                 }
@@ -393,7 +393,7 @@ namespace W3
 
           if (!isSourceCell && !isTargetCell || directGroupContentEdgeRouting && (!isSourceCell || !isTargetCell))
           {
-            if (entrance.EnterInterval != null && entrance.PreviousEntrance != null && Y7L.G7m(appendedEntrances, entrance))
+            if (entrance.EnterInterval != null && entrance.PreviousEntrance != null && CollectionUtil.G7m(appendedEntrances, entrance))
             {
               entrancesToBeAppended.Add(entrance);
             }
@@ -722,7 +722,7 @@ namespace W3
       var sourceSide = GetsSourcePort(edge, node);
       var portCandidates = candidateProvider.gWqO(sourceSide);
 
-      if (portCandidates == null || Y7L.E7o(portCandidates))
+      if (portCandidates == null || CollectionUtil.E7o(portCandidates))
       {
         return false;
       }
@@ -1119,7 +1119,7 @@ namespace W3
           var bounds = commonNode.Layout.Bounds;
           var offsetBorderNodeShape = new RectD(bounds.X - allowedBorderOffset, bounds.Y - allowedBorderOffset,
             bounds.Width + 2 * allowedBorderOffset, bounds.Height + 2 * allowedBorderOffset);
-          var e = Y7L.k7u(freePoints);
+          var e = CollectionUtil.k7u(freePoints);
           while (e.HasNext && optimizedPoints.Count < maxNumberOfOptimizationPoints)
           {
             var nextPoint = (PointD)e.Next();
@@ -1136,14 +1136,14 @@ namespace W3
 
 
       PointD resultPoint;
-      if (Y7L.E7o(optimizedPoints))
+      if (CollectionUtil.E7o(optimizedPoints))
       {
         resultPoint = hyperEdgeMediator.NWxY(hyperEdge, graph, edgeOptimizationDatabase, largestMinLength);
       }
       else
       {
         PreserveNodeRelativeInformation(edgeOptimizationDatabase, hyperEdge, optimizedPoints);
-        resultPoint = (PointD)Y7L.d7S(optimizedPoints);
+        resultPoint = (PointD)CollectionUtil.d7S(optimizedPoints);
       }
 
       var newCommonNode = edgeOptimizationDatabase.AddFakeNode(resultPoint);
@@ -1253,7 +1253,7 @@ namespace W3
         const double bendCost = 10.0;
         descriptor.EdgeRouterCosts.BendCost = bendCost;
         descriptor.EdgeRouterCosts.MinimumFirstLastSegmentLengthCost = bendCost * 0.5;
-        if (Y7L.E7o(optimizedPoints))
+        if (CollectionUtil.E7o(optimizedPoints))
         {
           descriptor.IntermediateRoutingPoints = null;
           // Without shared points the trunk must run monotonically in both axes toward the

@@ -568,15 +568,15 @@ namespace W3
 					System.Collections.Generic.ISet<Node> excludedNodes = new HashSet<Node>();
 					if (E2ZH() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, E2ZH().gNDy());
+						CollectionUtil.N73<Node>(excludedNodes, E2ZH().gNDy());
 					}
 					if (o2Zt() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, o2Zt().GetConnectorNodes());
+						CollectionUtil.N73<Node>(excludedNodes, o2Zt().GetConnectorNodes());
 					}
 					if (S2Za() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, S2Za().e2tD());
+						CollectionUtil.N73<Node>(excludedNodes, S2Za().e2tD());
 					}
 					addedEdges.Splice(ConnectStarNeighbors(representation, markedEdges, excludedNodes, embedding));
 				}
@@ -893,15 +893,15 @@ namespace W3
 		
 		private bool HasSubstructures()
 		{
-			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !Y7L.E7o<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
+			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !CollectionUtil.E7o<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
 			{
 				return true;
 			}
-			if (E2ZH() != null && E2ZH().d2cR() != null && !Y7L.E7o<object>(E2ZH().d2cR()))
+			if (E2ZH() != null && E2ZH().d2cR() != null && !CollectionUtil.E7o<object>(E2ZH().d2cR()))
 			{
 				return true;
 			}
-			if (S2Za() != null && S2Za().e2ti() != null && !Y7L.E7o<e2tQ.O56c>(S2Za().e2ti()))
+			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.E7o<e2tQ.O56c>(S2Za().e2ti()))
 			{
 				return true;
 			}

@@ -142,7 +142,7 @@ namespace W3
     {
       IList<RoutingObstacle> obstacles = GetObstacles(cell);
       var result = new List<Node>();
-      if (obstacles != null && !Y7L.E7o(obstacles))
+      if (obstacles != null && !CollectionUtil.E7o(obstacles))
       {
         for (int i = 0; i < obstacles.Count; i++)
         {

@@ -357,8 +357,8 @@ namespace W3 {
 
       IList<object> GetAllChains() {
         YList<object> chains = new YList<object>();
-        Y7L.N73(chains, GetChains(true));
-        Y7L.N73(chains, GetChains(false));
+        CollectionUtil.N73(chains, GetChains(true));
+        CollectionUtil.N73(chains, GetChains(false));
         return chains;
       }
 

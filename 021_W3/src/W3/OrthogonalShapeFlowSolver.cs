@@ -381,7 +381,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 {
                     // include filters the nodes of the component, and G7m decides whether the node
                     // is taken at a level.
-                    if (include[succeedingNode] && Y7L.G7m(visited, succeedingNode))
+                    if (include[succeedingNode] && CollectionUtil.G7m(visited, succeedingNode))
                     {
                         levels[succeedingNode] = level;
                         nextLayer.AddLast(succeedingNode);

@@ -268,7 +268,7 @@ namespace W3
          Sh.dI(events, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
 
          int openCount = 0;
-         bool useMarkers = !Y7L.K7e(markedObjects);
+         bool useMarkers = !CollectionUtil.K7e(markedObjects);
 
          System.Collections.Generic.List<KynP> open = new System.Collections.Generic.List<KynP>(sorted.Length);
          foreach (SweepEvent sweepEvent in events)
@@ -2944,7 +2944,7 @@ namespace W3
       private double ComputeSlopeCorrection(System.Collections.Generic.IList<SlopeRange> slopes, double[] positions, double[] values, KynP segment)
       {
          // Without recorded slopes no correction is needed.
-         if (slopes is null || Y7L.E7o(slopes))
+         if (slopes is null || CollectionUtil.E7o(slopes))
          {
             return 0;
          }
@@ -3422,7 +3422,7 @@ namespace W3
             zaldaNia.Utils.YList<KynP> group = key as zaldaNia.Utils.YList<KynP>;
             // Set only for group segments whose list is not empty. It is used as a tie-breaker in
             // CompareSegments.
-            jynH = group != null && !Y7L.E7o(group);
+            jynH = group != null && !CollectionUtil.E7o(group);
             BynK = key is GroupTreeNode;
 
             // jynt, the larger of the two distances, widens the sweep and overlap tests.

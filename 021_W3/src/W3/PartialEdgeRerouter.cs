@@ -327,7 +327,7 @@ namespace W3
 		}
 		internal static void PlaceEdgeLabels(LayoutGraph graph, ISet<EdgeLabel> labelsToRestrict)
 		{
-			if (labelsToRestrict != null && !Y7L.K7e<EdgeLabel>(labelsToRestrict))
+			if (labelsToRestrict != null && !CollectionUtil.K7e<EdgeLabel>(labelsToRestrict))
 			{
 				GenericLabeling genericLabeling = new GenericLabeling();
 				genericLabeling.Scope = LabelingScope.EdgeLabels;
@@ -496,7 +496,7 @@ namespace W3
 				}
 			}
 			// If no candidate matches the current side, all candidates are considered.
-			if (Y7L.E7o<LayoutPortCandidate>(list))
+			if (CollectionUtil.E7o<LayoutPortCandidate>(list))
 			{
 				list = portCandidates.portCandidates;
 			}

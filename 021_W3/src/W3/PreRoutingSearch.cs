@@ -531,8 +531,8 @@ namespace W3
                         var obj2 = GetCellComponent(partitionCell3);
                         // The component check applies only when the gathered set is non-empty
                         // cells-with-component wise: cells without component are skipped when
-                        // components exist, and vice versa, as decided by Y7L.E7o.
-                        if ((obj2 == null && !W3.Y7L.E7o(hashSet2)) || (obj2 != null && W3.Y7L.E7o(hashSet2)))
+                        // components exist, and vice versa, as decided by CollectionUtil.E7o.
+                        if ((obj2 == null && !W3.CollectionUtil.E7o(hashSet2)) || (obj2 != null && W3.CollectionUtil.E7o(hashSet2)))
                         {
                             continue;
                         }
@@ -934,7 +934,7 @@ namespace W3
                 // A cell already in the obstacle cache reports crossings only when its recorded
                 // set is non-empty; otherwise the costs are computed, which also fills the cache
                 // on first visit.
-                return !Y7L.K7e(crossedObstacles[partitionCell]);
+                return !CollectionUtil.K7e(crossedObstacles[partitionCell]);
             }
 
             return ComputeCrossingCosts(partitionCell) != null;

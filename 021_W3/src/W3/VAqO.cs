@@ -661,7 +661,7 @@ namespace W3
 			{
 				foreach (Edge outEdge in yList2.Pop().OutEdges)
 				{
-					if (Y7L.G7m(set, outEdge.Target))
+					if (CollectionUtil.G7m(set, outEdge.Target))
 					{
 						yList2.Add(outEdge.Target);
 					}

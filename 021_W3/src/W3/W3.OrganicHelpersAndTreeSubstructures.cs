@@ -216,7 +216,7 @@ namespace W3 {
                 comparer = typeComparer;
             }
 
-            if (!Y7L.E7o<NodeGroup>(component.agi6)) {
+            if (!CollectionUtil.E7o<NodeGroup>(component.agi6)) {
                 NodeGroupComparer clusterComparer = new NodeGroupComparer(component);
                 clusterComparer.Cgo0(comparer);
                 comparer = clusterComparer;

@@ -57,7 +57,7 @@ namespace W3
         }
         public static void AddAll<T>(this List<T> list, ICollection<T> items)
         {
-            if (!Y7L.K7e(items))
+            if (!CollectionUtil.K7e(items))
             {
                 list.AddRange(items);
             }

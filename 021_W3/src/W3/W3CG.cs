@@ -297,7 +297,7 @@ internal sealed class ForceApplier {
 	
 	public void SetCalculators(IList<INodeForce> a) {
 		calculators.Clear();
-		Y7L.N73<INodeForce>(this.calculators, a);
+		CollectionUtil.N73<INodeForce>(this.calculators, a);
 	}
 	
 	public void SetNodeMover(Ngwv a) {

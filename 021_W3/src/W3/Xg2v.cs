@@ -25,7 +25,7 @@ namespace W3 {
       foreach (Edge edge in graph.Edges) {
         List<EQJ> labels = U2Vl[edge];
         if (labels != null && labels.Count > 0) {
-          Y7L.N73(Y2VO, labels);
+          CollectionUtil.N73(Y2VO, labels);
         }
       }
 

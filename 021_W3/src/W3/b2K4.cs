@@ -680,7 +680,7 @@ namespace W3
 				matches.Clear();
 				foreach (SpikeStyle style in styles)
 				{
-					Y7L.N73(matches, style.FindMatches(spikes));
+					CollectionUtil.N73(matches, style.FindMatches(spikes));
 				}
 
 				IList<StyleMatch> cheapest = new List<StyleMatch>();
@@ -699,7 +699,7 @@ namespace W3
 					}
 				}
 
-				if (Y7L.E7o(cheapest))
+				if (CollectionUtil.E7o(cheapest))
 				{
 					continue;
 				}
@@ -708,7 +708,7 @@ namespace W3
 				{
 					cheapest[i].Resolve(spikes);
 				}
-			} while (!Y7L.E7o(matches));
+			} while (!CollectionUtil.E7o(matches));
 		}
 
 		/// <summary>

@@ -469,7 +469,7 @@ namespace W3 {
         ISet<Node> ignoredGroups = GetAncestorGroups(parent, grouping);
         // Insets of groups that also contain the parent are left out of the stored bounds. This
         // keeps the parent from counting them a second time.
-        InsetsD remainingInsets = Y7L.K7e(ignoredGroups) ? insets : GetGroupInsets(node, grouping, ignoredGroups);
+        InsetsD remainingInsets = CollectionUtil.K7e(ignoredGroups) ? insets : GetGroupInsets(node, grouping, ignoredGroups);
         subtreeBounds = new RectD?(Enlarge(subtreeBounds.Value, remainingInsets));
         bounds[node] = subtreeBounds;
         // The largest node is the first fitting node, replaced later only by a node with children

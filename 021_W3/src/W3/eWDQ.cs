@@ -169,7 +169,7 @@ namespace W3
 				IList<EQJ>[] partitions = PartitionLabels(labels, totalLength, segmentCount, reversed);
 				for (int k = 0; k < partitions.Length; k++)
 				{
-					if (Y7L.E7o(partitions[k]))
+					if (CollectionUtil.E7o(partitions[k]))
 					{
 						continue;
 					}
@@ -249,7 +249,7 @@ namespace W3
 					// Routed edges are hidden so the partial layout ignores them. Their
 					// intermediate points are kept as obstacles instead.
 					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-					if (intermediateRoutingPoints != null && !Y7L.P7O(intermediateRoutingPoints))
+					if (intermediateRoutingPoints != null && !CollectionUtil.P7O(intermediateRoutingPoints))
 					{
 						foreach (IPoint point in intermediateRoutingPoints)
 						{
@@ -421,7 +421,7 @@ namespace W3
 		{
 			int index = 0;
 			IList<IPoint> points = requestChain.GetIntermediatePoints();
-			if (points != null && !Y7L.E7o(points))
+			if (points != null && !CollectionUtil.E7o(points))
 			{
 				RectD bounds = requestChain.GetFirstSubRequest().Source.Bounds;
 				foreach (IPoint point in points)
@@ -442,7 +442,7 @@ namespace W3
 		{
 			int index = requestChain.GetSubRequests().Count - 1;
 			IList<IPoint> points = requestChain.GetIntermediatePoints();
-			if (points != null && !Y7L.E7o(points))
+			if (points != null && !CollectionUtil.E7o(points))
 			{
 				RectD bounds = requestChain.GetLastSubRequest().Target.Bounds;
 				for (int i = points.Count - 1; i >= 0; i--)

@@ -2946,7 +2946,7 @@ namespace W3 {
 					if(forced == null) {
 						continue;
 					}
-					W3.Y7L.N73(list, forced);
+					W3.CollectionUtil.N73(list, forced);
 				}
 				DNop(edgelist, list);
 			}
@@ -3037,11 +3037,11 @@ namespace W3 {
 				}
 				YList<PointD> path = GraphPathHelpers.GetOriginalPathList(e);
 				RemoveCollinearPoints(path);
-				W3.Y7L.N73(me, path);
+				W3.CollectionUtil.N73(me, path);
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {
-					IForwardIterator<PointD> points = W3.Y7L.k7u(me);
+					IForwardIterator<PointD> points = W3.CollectionUtil.k7u(me);
 					while(points.HasNext) {
 						PointD cord = points.Next();
 						if(!Enumerable.Any(e.Bends, bend => bend.Location.DistanceTo(cord) < 0.001)) {

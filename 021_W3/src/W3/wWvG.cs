@@ -80,7 +80,7 @@ namespace W3
 			}
 			HashSet<object> hashSet = new HashSet<object>(labels);
 			HashSet<object> hashSet2 = new HashSet<object>(otherLabels);
-			IForwardIterator<object> IForwardIterator = W3.Y7L.k7u(hashSet);
+			IForwardIterator<object> IForwardIterator = W3.CollectionUtil.k7u(hashSet);
 			while (IForwardIterator.HasNext)
 			{
 				if (!hashSet2.Contains(IForwardIterator.Next()))

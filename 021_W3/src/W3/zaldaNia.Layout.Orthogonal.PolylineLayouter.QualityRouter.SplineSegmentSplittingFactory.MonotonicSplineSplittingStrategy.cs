@@ -185,7 +185,7 @@ namespace W3
 			if (entries != null && entries.Count > 0)
 			{
 				CellOccupancy routeInfoMap = cell.GetAttachedData();
-				IForwardIterator<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
+				IForwardIterator<EdgeSegmentsEntry> iter = CollectionUtil.k7u(entries);
 				while (iter.HasNext)
 				{
 					EdgeSegmentsEntry entry = iter.Next();
@@ -296,7 +296,7 @@ namespace W3
 				}
 			}
 			// An empty pending list is set to null so that OnCellCreated assigns nothing.
-			if (Y7L.E7o(pendingEntries))
+			if (CollectionUtil.E7o(pendingEntries))
 			{
 				pendingEntries = null;
 			}

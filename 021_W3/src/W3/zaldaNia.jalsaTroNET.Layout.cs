@@ -662,7 +662,7 @@ namespace W3
 		}
 		public static IForwardIterator < T > AsCollection < T >( this HashSet < T > set )
 		{
-			return Y7L . k7u ( set ) ;
+			return CollectionUtil . k7u ( set ) ;
 		}
 	}
 	/// <summary>

@@ -331,12 +331,12 @@ namespace zaldaNia.Analysis
                     }
                 }
                 // Step 3: Accumulation
-                while (!W3.Y7L.P7O(S))
+                while (!W3.CollectionUtil.P7O(S))
                 {
                     double d;
                     // S is consumed from its end, giving reverse order of extraction, which is
                     // non-increasing distance from s.
-                    Node w = W3.Y7L.A7Q(S, S.Count - 1);
+                    Node w = W3.CollectionUtil.A7Q(S, S.Count - 1);
                     IList<object> l = preds[w];
                     for (int p = l.Count; p != 0; p--)
                     {

@@ -788,7 +788,7 @@ namespace zaldaNia.Layout.Grid {
         if (LayoutGrid != that.LayoutGrid) {
           return false;
         }
-        if (cells != null ? !W3.Y7L.H7T(cells, that.cells) : that.cells != null) {
+        if (cells != null ? !W3.CollectionUtil.H7T(cells, that.cells) : that.cells != null) {
           return false;
         }
 
@@ -798,7 +798,7 @@ namespace zaldaNia.Layout.Grid {
       public override int GetHashCode() {
         // The grid is left out of the hash, which only loosens it; equal descriptors still hash
         // alike.
-        return HashCode.Combine(W3.Y7L.o7U(cells), IsSpanning);
+        return HashCode.Combine(W3.CollectionUtil.o7U(cells), IsSpanning);
       }
     }
 

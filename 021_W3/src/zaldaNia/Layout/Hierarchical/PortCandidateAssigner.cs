@@ -166,9 +166,9 @@ namespace zaldaNia.Layout.Hierarchical
         if (candidates != null && candidates.CandidateCount() != 0)
         {
           ICollection<LayoutPortCandidate> assignableCandidateCollection = GetCandidatesForEdgeEnd(candidates, candidate, selectedOffset);
-          // Y7L.K7e is applied to the filtered hard spots; when it holds, an already selected
+          // CollectionUtil.K7e is applied to the filtered hard spots; when it holds, an already selected
           // candidate is returned unchanged and no offset is written to the edge.
-          if (W3.Y7L.K7e(assignableCandidateCollection))
+          if (W3.CollectionUtil.K7e(assignableCandidateCollection))
           {
             if (candidate != null)
             {

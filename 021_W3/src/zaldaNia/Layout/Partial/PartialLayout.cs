@@ -443,7 +443,7 @@ namespace zaldaNia.Layout.Partial
             }
 
             Prepare(graph);
-            if (!W3.Y7L.E7o(outerPartialEdges))
+            if (!W3.CollectionUtil.E7o(outerPartialEdges))
             {
                 var hider = new LayoutGraphHider(graph);
                 hider.HideNodes(componentNodes);
@@ -1591,7 +1591,7 @@ namespace zaldaNia.Layout.Partial
                                 edges.AddAll(incomingEdges);
                                 edges.AddAll(outgoingEdges);
                                 RouteInterEdges(graph, edges);
-                                W3.Y7L.N73(placed, edges);
+                                W3.CollectionUtil.N73(placed, edges);
                             }
                             else
                             {
@@ -1603,7 +1603,7 @@ namespace zaldaNia.Layout.Partial
                         }
                     }
 
-                    W3.Y7L.N73(placed, subgraph.GetAllNodes());
+                    W3.CollectionUtil.N73(placed, subgraph.GetAllNodes());
                 }
             }
         }
@@ -1710,10 +1710,10 @@ namespace zaldaNia.Layout.Partial
                 ClearArea(graph, subgraph, placed);
             }
 
-            W3.Y7L.N73(placed, subgraph.GetAllNodes());
+            W3.CollectionUtil.N73(placed, subgraph.GetAllNodes());
             if (placedDescendants != null)
             {
-                W3.Y7L.N73(placed, placedDescendants);
+                W3.CollectionUtil.N73(placed, placedDescendants);
             }
 
             // The last placed center becomes the fallback position for later subgraphs without any
@@ -1820,7 +1820,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            if (W3.Y7L.E7o(nodesToLayoutSet))
+            if (W3.CollectionUtil.E7o(nodesToLayoutSet))
             {
                 return;
             }
@@ -1917,7 +1917,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
-                    if (nodesToLayoutSet.Contains(target) && W3.Y7L.G7m(visited, target))
+                    if (nodesToLayoutSet.Contains(target) && W3.CollectionUtil.G7m(visited, target))
                     {
                         stack.Push(target);
                     }
@@ -1926,7 +1926,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
-                    if (nodesToLayoutSet.Contains(source) && W3.Y7L.G7m(visited, source))
+                    if (nodesToLayoutSet.Contains(source) && W3.CollectionUtil.G7m(visited, source))
                     {
                         stack.Push(source);
                     }
@@ -1995,7 +1995,7 @@ namespace zaldaNia.Layout.Partial
             if (RouteInterEdgesImmediately)
             {
                 RouteInterEdges(graph, subgraph.GetInterEdges());
-                W3.Y7L.N73(placed, subgraph.GetInterEdges());
+                W3.CollectionUtil.N73(placed, subgraph.GetInterEdges());
             }
         }
 
@@ -2703,7 +2703,7 @@ namespace zaldaNia.Layout.Partial
 
             var edgeCandidates = candidatesMapper[edge];
 
-            if (edgeCandidates == null || W3.Y7L.P7O(edgeCandidates.Candidates))
+            if (edgeCandidates == null || W3.CollectionUtil.P7O(edgeCandidates.Candidates))
             {
                 return null;
             }

@@ -7,7 +7,7 @@ namespace W3
   /// Collection helpers: emptiness checks, adding and removing elements, element-wise equality
   /// and hashing, and a forward iterator over a collection.
   /// </summary>
-  internal static class Y7L
+  internal static class CollectionUtil
   {
     /// <summary>Whether the sequence is null or has no elements.</summary>
     internal static bool E7o<T>(IEnumerable<T> items)
