@@ -268,7 +268,7 @@ namespace W3
 			EdgeLengthExtension.CollectTargetSegments(this.context, this.targetIntervals);
 			HashSet<PartitionCell> targetNeighbors = this.DetermineTargetNeighbors();
 			// No cell can lead into the target, so no path is possible.
-			if (W3.CollectionUtil.E7o<PartitionCell>(targetNeighbors))
+			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(targetNeighbors))
 			{
 				return null;
 			}
@@ -298,7 +298,7 @@ namespace W3
 				}
 				// A target entrance is only popped once its full cost is the smallest in the
 				// queue, so returning here yields the cheapest path found under the current rules.
-				if (!W3.CollectionUtil.E7o<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
+				if (!W3.CollectionUtil.IsNullOrEmpty<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
 				{
 					if (this.qWiy)
 					{
@@ -986,7 +986,7 @@ namespace W3
 					}
 				}
 			}
-			if (W3.CollectionUtil.E7o<PartitionCell>(result) && !allNeighbors.q3k())
+			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.q3k())
 			{
 				for (int k = 0; k < allNeighbors.S3H(); k++)
 				{
@@ -1015,13 +1015,13 @@ namespace W3
 			}
 			cWq2 portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = portCandidateInfo.TWqx(atSource);
-			if (candidates == null || CollectionUtil.E7o<LayoutPortCandidate>(candidates))
+			if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 			{
 				return true;
 			}
 			IList<LayoutPortCandidate> matchingCandidates = portCandidateInfo.cWqY(candidates, atSource ? cell : neighbor, atSource ? neighbor : cell, atSource);
 			bool result = false;
-			if (!CollectionUtil.E7o<LayoutPortCandidate>(matchingCandidates))
+			if (!CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(matchingCandidates))
 			{
 				W3e<LayoutPortCandidate> fixedCandidates = null;
 				OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(cell, neighbor);

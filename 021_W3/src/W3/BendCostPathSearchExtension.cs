@@ -79,7 +79,7 @@ namespace W3
 				// Detailed candidate intervals are built only when none of the candidates is both
 				// unfixed and free to use any side; such a candidate would make every side
 				// reachable.
-				if (!CollectionUtil.E7o<LayoutPortCandidate>(candidates))
+				if (!CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 				{
 					bool hasAnySideCandidate = false;
 					using (IEnumerator<LayoutPortCandidate> enumerator = candidates.GetEnumerator())
@@ -133,7 +133,7 @@ namespace W3
 				fixedCandidates = new List<object>[4];
 				// Without candidates every side is a permitted entry side; a single candidate that
 				// may use any side has the same effect.
-				if (candidates == null || CollectionUtil.E7o<LayoutPortCandidate>(candidates))
+				if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 				{
 					Sh.KWJ(freeEntryDirections, true);
 					return;
@@ -780,7 +780,7 @@ namespace W3
 
 		private static bool HasRestrictedSide(IList<LayoutPortCandidate> candidates)
 		{
-			if (candidates == null || CollectionUtil.E7o<LayoutPortCandidate>(candidates))
+			if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 			{
 				return false;
 			}

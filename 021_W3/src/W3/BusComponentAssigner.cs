@@ -1404,7 +1404,7 @@ namespace W3
 
 		private void AddLabelObjects(zaldaNia.Layout.Graph.LayoutGraph graph, YList<IPlaneObject> objects)
 		{
-			if (this.labelData != null && !CollectionUtil.E7o(this.labelData.Y2VO))
+			if (this.labelData != null && !CollectionUtil.IsNullOrEmpty(this.labelData.Y2VO))
 			{
 				foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges)
 				{
@@ -1596,7 +1596,7 @@ namespace W3
 			{
 				bool b1 = this.ApplySweeper(sweeper, edgeDescriptorMap, defaultDescriptor);
 				var labels = sweeper.LabelsToMove;
-				if (b1 && labels != null && !CollectionUtil.E7o(labels)
+				if (b1 && labels != null && !CollectionUtil.IsNullOrEmpty(labels)
 				   ) //if there are labels then they need to move as well since the main sweepline moved
 				{
 					this.MoveLabels(sweeper, labels);

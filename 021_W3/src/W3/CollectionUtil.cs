@@ -10,7 +10,7 @@ namespace W3
   internal static class CollectionUtil
   {
     /// <summary>Whether the sequence is null or has no elements.</summary>
-    internal static bool E7o<T>(IEnumerable<T> items)
+    internal static bool IsNullOrEmpty<T>(IEnumerable<T> items)
     {
       return items == null || !items.Any();
     }

@@ -50,7 +50,7 @@ namespace W3
 						index++;
 					}
 					// A trailing segment is only kept when it dropped at least one bend.
-					if (!CollectionUtil.E7o<double>(segment.Distances))
+					if (!CollectionUtil.IsNullOrEmpty<double>(segment.Distances))
 					{
 						AddSegment(start, end, segment, segments);
 					}
@@ -118,7 +118,7 @@ namespace W3
 			{
 				get
 				{
-					return CollectionUtil.E7o<double>(Distances);
+					return CollectionUtil.IsNullOrEmpty<double>(Distances);
 				}
 			}
 			public void Normalize(zaldaNia.Geometry.PointD start, zaldaNia.Geometry.PointD end)

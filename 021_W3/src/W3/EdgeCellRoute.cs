@@ -265,7 +265,7 @@ namespace W3
             if (portCandidates != null)
             {
               IList<PortCandidateMatcher.CandidateMatch> candidates = portCandidates.bWq3(portCandidates.WWq1(result, false));
-              if (!CollectionUtil.E7o(candidates))
+              if (!CollectionUtil.IsNullOrEmpty(candidates))
               {
                 var enterDir = entrance.EnterDirection.Value;
                 bool isVerticalEntrance = KPz.wO7(enterDir);
@@ -786,7 +786,7 @@ namespace W3
 
       // Finding no cell means the segment leaves the partition, so routing stops with an exception
       // rather than guessing.
-      if (CollectionUtil.E7o(list))
+      if (CollectionUtil.IsNullOrEmpty(list))
       {
         throw new InvalidOperationException("Did not find a next cell for the line segment");
       }

@@ -404,7 +404,7 @@ namespace W3
             foreach (EdgeGroup group in groups) {
                 IList<CellEntrance> entrances = group.Entrances;
                 // Groups without entrances have nothing to copy.
-                if (CollectionUtil.E7o(entrances)) {
+                if (CollectionUtil.IsNullOrEmpty(entrances)) {
                     continue;
                 }
                 foreach (CellEntrance entrance in entrances) {
@@ -504,7 +504,7 @@ namespace W3
         /// </summary>
         protected internal override double CalculateStartEntranceCost(CellEntrance entrance)
         {
-            if (currentGroup != null && Context.CurrentRequest.IsSourceOriginal() && !CollectionUtil.E7o(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
+            if (currentGroup != null && Context.CurrentRequest.IsSourceOriginal() && !CollectionUtil.IsNullOrEmpty(currentGroup.Entrances) && !currentGroup.EntranceSet.Contains(entrance))
             {
                 return Context.CurrentEdgeDescriptor.EdgeRouterCosts.InvalidEdgeGroupingCost;
             }

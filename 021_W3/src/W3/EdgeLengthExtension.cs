@@ -56,7 +56,7 @@ namespace W3
 			targetSegments.k3i();
 			cWq2 scpc = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> portCandidates = scpc == null ? null : scpc.TWqx(false);
-			if (portCandidates != null && !CollectionUtil.E7o<LayoutPortCandidate>(portCandidates))
+			if (portCandidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(portCandidates))
 			{
 				foreach (LayoutPortCandidate portCandidate in portCandidates)
 				{

@@ -329,7 +329,7 @@ namespace W3
 			int result = -1;
 			for (int i = 0; i < circle.Length; i++)
 			{
-				if (CollectionUtil.E7o<int>(passingEdges[i]))
+				if (CollectionUtil.IsNullOrEmpty<int>(passingEdges[i]))
 				{
 					return i;
 				}

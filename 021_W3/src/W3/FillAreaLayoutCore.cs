@@ -322,7 +322,7 @@ namespace W3
                     }
                 }
             }
-            if (this.routedEdges != null && !W3.CollectionUtil.E7o<Edge>(this.routedEdges))
+            if (this.routedEdges != null && !W3.CollectionUtil.IsNullOrEmpty<Edge>(this.routedEdges))
             {
                 this.RouteEdges(graph);
             }
@@ -406,7 +406,7 @@ namespace W3
         /// </summary>
         private BorderLine CreateBorderLine(IList<BorderLineUtil.Blocker> obstacles, Direction direction)
         {
-            if (CollectionUtil.E7o<BorderLineUtil.Blocker>(obstacles))
+            if (CollectionUtil.IsNullOrEmpty<BorderLineUtil.Blocker>(obstacles))
             {
                 RectD area = (RectD)this.layout.Area;
                 double value;

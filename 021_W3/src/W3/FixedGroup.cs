@@ -110,8 +110,8 @@ namespace W3
       }
       // Constraints are merged in full when asked, or when either side has no source and target
       // constraints at all; otherwise only one side is replaced.
-      if (addConstraints || (CollectionUtil.E7o(this.TargetPortOffsets) && CollectionUtil.E7o(this.SourcePortOffsets)
-                             || CollectionUtil.E7o(other.TargetPortOffsets) && CollectionUtil.E7o(other.SourcePortOffsets)))
+      if (addConstraints || (CollectionUtil.IsNullOrEmpty(this.TargetPortOffsets) && CollectionUtil.IsNullOrEmpty(this.SourcePortOffsets)
+                             || CollectionUtil.IsNullOrEmpty(other.TargetPortOffsets) && CollectionUtil.IsNullOrEmpty(other.SourcePortOffsets)))
       {
         // add all constraints of other to this
         CollectionUtil.N73(this.TargetPortOffsets, other.TargetPortOffsets);
@@ -495,7 +495,7 @@ namespace W3
     {
       get
       {
-        if (CollectionUtil.E7o(this.TargetPortOffsets))
+        if (CollectionUtil.IsNullOrEmpty(this.TargetPortOffsets))
         {
           return null;
         }
@@ -513,7 +513,7 @@ namespace W3
     {
       get
       {
-        if (CollectionUtil.E7o(this.SourcePortOffsets))
+        if (CollectionUtil.IsNullOrEmpty(this.SourcePortOffsets))
         {
           return null;
         }

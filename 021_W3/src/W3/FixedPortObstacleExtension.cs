@@ -49,7 +49,7 @@ namespace W3
                         sourceList = sourceEnumerable.ToList<LayoutPortCandidate>();
                     }
                     List<LayoutPortCandidate> sourceEdgeCandidates = sourceList;
-                    if (sourceEdgeCandidates != null && !CollectionUtil.E7o(sourceEdgeCandidates))
+                    if (sourceEdgeCandidates != null && !CollectionUtil.IsNullOrEmpty(sourceEdgeCandidates))
                     {
                         vu.jO(sourceCandidates, sourceEdgeCandidates);
                     }
@@ -64,7 +64,7 @@ namespace W3
                         targetList = targetEnumerable.ToList<LayoutPortCandidate>();
                     }
                     List<LayoutPortCandidate> targetEdgeCandidates = targetList;
-                    if (targetEdgeCandidates != null && !CollectionUtil.E7o(targetEdgeCandidates))
+                    if (targetEdgeCandidates != null && !CollectionUtil.IsNullOrEmpty(targetEdgeCandidates))
                     {
                         vu.jO(targetCandidates, targetEdgeCandidates);
                     }

@@ -1011,7 +1011,7 @@ namespace W3
 
         private static e7ou GetCandidatesDirection(EdgePortCandidates candidates, bool isSource)
         {
-            if (candidates == null || CollectionUtil.E7o<LayoutPortCandidate>(candidates.portCandidates))
+            if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates.portCandidates))
             {
                 return e7ou.P7ox;
             }

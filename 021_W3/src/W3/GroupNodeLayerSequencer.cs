@@ -69,7 +69,7 @@ namespace W3
                     }
                 }
 
-                if (!CollectionUtil.E7o(groups))
+                if (!CollectionUtil.IsNullOrEmpty(groups))
                 {
                     IList<EdgeGroup> targetGroups = new List<EdgeGroup>();
                     IList<EdgeGroup> sourceGroups = new List<EdgeGroup>();
@@ -92,7 +92,7 @@ namespace W3
                         }
                     }
 
-                    if (!CollectionUtil.E7o(targetGroups))
+                    if (!CollectionUtil.IsNullOrEmpty(targetGroups))
                     {
                         // Target group nodes go into a new layer at the current index, right
                         // before the current layer.
@@ -123,7 +123,7 @@ namespace W3
                         ++layerIndex;
                     }
 
-                    if (!CollectionUtil.E7o(sourceGroups))
+                    if (!CollectionUtil.IsNullOrEmpty(sourceGroups))
                     {
                         // Source group nodes go into a new layer directly after the current layer.
                         HierarchicalLayoutLayer sourceLayer = layoutContext.InsertLayer(HierarchicalLayoutLayerType.SourceGroupNodes, layerIndex + 1);

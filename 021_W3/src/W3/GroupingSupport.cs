@@ -612,7 +612,7 @@ namespace W3
 					}
 				}
 			}
-			if (!CollectionUtil.E7o<Node>(overlapping))
+			if (!CollectionUtil.IsNullOrEmpty<Node>(overlapping))
 			{
 				bool hasSources = false;
 				bool hasTargets = false;

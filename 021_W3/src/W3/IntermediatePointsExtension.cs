@@ -76,7 +76,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
       oWPy prq = Context.GetCurrentAdjacencyHandler();
       // Costs apply only to edges that have intermediate points, and never to the target cell,
       // which may itself hold the point being routed to.
-      if (Context.IsTargetCell(c) || prq.GetIntermediatePoints() is null || CollectionUtil.E7o(prq.GetIntermediatePoints()))
+      if (Context.IsTargetCell(c) || prq.GetIntermediatePoints() is null || CollectionUtil.IsNullOrEmpty(prq.GetIntermediatePoints()))
       {
         return 0;
       }
@@ -128,7 +128,7 @@ sealed class IntermediatePointsExtension : PathSearchExtension
         {
           oWPy requests = edgeMap.GetRouteProcess(edge, context);
           IList<IPoint> intermediatePoints = requests.GetIntermediatePoints();
-          if (intermediatePoints != null && !CollectionUtil.E7o(intermediatePoints))
+          if (intermediatePoints != null && !CollectionUtil.IsNullOrEmpty(intermediatePoints))
           {
             // The first query has no starting constraints as we route free from the source port.
             // For all successive queries we set constraints at both ends.

@@ -15,7 +15,7 @@ namespace W3
 		{
 			IList<WeightedCalculator> forceCalculators = ENjN(nodeData, context);
 			// Null or empty calculator lists leave the incoming force unchanged.
-			if(forceCalculators == null || CollectionUtil.E7o<WeightedCalculator>(forceCalculators))
+			if(forceCalculators == null || CollectionUtil.IsNullOrEmpty<WeightedCalculator>(forceCalculators))
 			{
 				return force;
 			}

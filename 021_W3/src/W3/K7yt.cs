@@ -29,7 +29,7 @@ group.Edges.Add(edge);}}}}}
 // An open group with the same id on an earlier layer is chained to this one by a connector. Its
 // pending edges, whose target side is grouped further down, move over to the new group so that a
 // single group owns them.
-if(layerGroups.Count>0){layerIndex++;var groupLayer=context.InsertLayer(HierarchicalLayoutLayerType.SourceGroupNodes,layerIndex);groupLayer.Row=layer.Row;for(int gi=layerGroupList.Count-1;gi>=0;gi--){EdgeGroup group=layerGroupList[gi];bool sequenced=AllSequencedIncrementally(group,hintMap);sourceGroups.Add(group);Node groupNode=factory.CreateEdgeGroupNode(groupLayer,group.GroupId);group.GroupNode=groupNode;sourceGroupByNode[groupNode]=group;var previous=openSourceGroups[group.GroupId];LayoutGrid.Column minSourceColumn,maxSourceColumn,minTargetColumn,maxTargetColumn;Edge helperEdge;if(previous!=null){Edge firstPending=CollectionUtil.E7o<Edge>(previous.PendingEdges)?null:CollectionUtil.k7u<Edge>(previous.PendingEdges).Next();Edge connector=factory.CreateEdgeGroupingConnectorEdge(previous.GroupNode,groupNode,firstPending);foreach(Edge inEdge in previous.GroupNode.InEdges){AdoptThickness(connector,inEdge,context);AdoptCrossingCost(connector,inEdge,context);AdoptCriticalPriority(connector,inEdge,context);AddReplacedEdge(connector,inEdge);}
+if(layerGroups.Count>0){layerIndex++;var groupLayer=context.InsertLayer(HierarchicalLayoutLayerType.SourceGroupNodes,layerIndex);groupLayer.Row=layer.Row;for(int gi=layerGroupList.Count-1;gi>=0;gi--){EdgeGroup group=layerGroupList[gi];bool sequenced=AllSequencedIncrementally(group,hintMap);sourceGroups.Add(group);Node groupNode=factory.CreateEdgeGroupNode(groupLayer,group.GroupId);group.GroupNode=groupNode;sourceGroupByNode[groupNode]=group;var previous=openSourceGroups[group.GroupId];LayoutGrid.Column minSourceColumn,maxSourceColumn,minTargetColumn,maxTargetColumn;Edge helperEdge;if(previous!=null){Edge firstPending=CollectionUtil.IsNullOrEmpty<Edge>(previous.PendingEdges)?null:CollectionUtil.k7u<Edge>(previous.PendingEdges).Next();Edge connector=factory.CreateEdgeGroupingConnectorEdge(previous.GroupNode,groupNode,firstPending);foreach(Edge inEdge in previous.GroupNode.InEdges){AdoptThickness(connector,inEdge,context);AdoptCrossingCost(connector,inEdge,context);AdoptCriticalPriority(connector,inEdge,context);AddReplacedEdge(connector,inEdge);}
 if(sequenced){hintMap[connector]=IncrementalEdgeHint.SequenceIncrementally;}
 previous.OutConnector=group.InConnector=connector;group.Predecessor=previous;previous.Successor=group;foreach(Edge pending in previous.PendingEdges){if(!group.PendingSet.JYr(pending)){group.PendingSet.hYP(pending);group.PendingEdges.Add(pending);}}
 // The predecessor gives up its pending lists for good. Only the newest group of a chain may hold
@@ -56,7 +56,7 @@ if(maxTargetColumn==null||maxTargetColumn.Index<columnIndex){maxTargetColumn=col
 if(!removedSet.JYr(edge)){removedSet.hYP(edge);removedEdges.Add(edge);}}
 if(sourceSideLabels.Count>0&&helperEdge!=null){labelMap[helperEdge]=sourceSideLabels.ToArray();sourceSideLabels.Clear();}
 // The group stays open only while some of its edges still wait for a target group.
-if(!CollectionUtil.E7o<Edge>(group.PendingEdges)){openSourceGroups[group.GroupId]=group;}
+if(!CollectionUtil.IsNullOrEmpty<Edge>(group.PendingEdges)){openSourceGroups[group.GroupId]=group;}
 // The group node is placed at the middle of the target columns, clamped into the range of the
 // source columns. For example, targets in columns 2 to 8 give 5; with sources in columns 6 to 9
 // this becomes 6. Without target columns the first source column is used, and -1 means no column
@@ -89,7 +89,7 @@ if(otherLabels.Count>0){labelMap[connector]=otherLabels.ToArray();}}else{AdoptTh
 labelMap[connector]=otherLabels.ToArray();}}
 // Once the source group has no pending edges left, it is closed. A later group with the same id
 // then starts a new chain.
-sourceGroup.HelperEdges[edge]=connector;current.HelperEdges[edge]=connector;sourceGroup.PendingEdges.Remove(edge);sourceGroup.PendingSet.sYx(edge);if(CollectionUtil.E7o<Edge>(sourceGroup.PendingEdges)){openSourceGroups.Remove(sourceGroupId);}}
+sourceGroup.HelperEdges[edge]=connector;current.HelperEdges[edge]=connector;sourceGroup.PendingEdges.Remove(edge);sourceGroup.PendingSet.sYx(edge);if(CollectionUtil.IsNullOrEmpty<Edge>(sourceGroup.PendingEdges)){openSourceGroups.Remove(sourceGroupId);}}
 if(useGrid){var sourceContext=context.GetNodeContext(edge.Source);if(sourceContext!=null){var column=sourceContext.Column;if(column!=null){int columnIndex=column.Index;if(minSourceColumn==null||minSourceColumn.Index>columnIndex){minSourceColumn=column;}
 if(maxSourceColumn==null||maxSourceColumn.Index<columnIndex){maxSourceColumn=column;}}}}
 if(!removedSet.JYr(edge)){removedSet.hYP(edge);removedEdges.Add(edge);}}

@@ -232,7 +232,7 @@ namespace W3 {
         }
 
         private static bool IsNullOrEmpty(IList<Label> labels) {
-            return labels == null || CollectionUtil.E7o(labels);
+            return labels == null || CollectionUtil.IsNullOrEmpty(labels);
         }
 
         private static Label SelectLabel(Node node, Label[] labels, double[] nodeWeights, double[] edgeWeights, double[] directedness, RandomSource random) {

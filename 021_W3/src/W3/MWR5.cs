@@ -722,7 +722,7 @@ namespace W3
       var sourceSide = GetsSourcePort(edge, node);
       var portCandidates = candidateProvider.gWqO(sourceSide);
 
-      if (portCandidates == null || CollectionUtil.E7o(portCandidates))
+      if (portCandidates == null || CollectionUtil.IsNullOrEmpty(portCandidates))
       {
         return false;
       }
@@ -1136,7 +1136,7 @@ namespace W3
 
 
       PointD resultPoint;
-      if (CollectionUtil.E7o(optimizedPoints))
+      if (CollectionUtil.IsNullOrEmpty(optimizedPoints))
       {
         resultPoint = hyperEdgeMediator.NWxY(hyperEdge, graph, edgeOptimizationDatabase, largestMinLength);
       }
@@ -1253,7 +1253,7 @@ namespace W3
         const double bendCost = 10.0;
         descriptor.EdgeRouterCosts.BendCost = bendCost;
         descriptor.EdgeRouterCosts.MinimumFirstLastSegmentLengthCost = bendCost * 0.5;
-        if (CollectionUtil.E7o(optimizedPoints))
+        if (CollectionUtil.IsNullOrEmpty(optimizedPoints))
         {
           descriptor.IntermediateRoutingPoints = null;
           // Without shared points the trunk must run monotonically in both axes toward the

@@ -19,7 +19,7 @@ namespace W3
         /// </summary>
         internal static IMapper<Node, int> CreateGroupIndices(Bgih substructure)
         {
-            if (CollectionUtil.E7o<NodeGroup>(substructure.agi6))
+            if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.agi6))
             {
                 return null;
             }

@@ -40,7 +40,7 @@ namespace W3 {
             // Stored in a field because CalculateCosts reads it for every exit interval that the
             // base call goes on to evaluate.
             nearbyNodes = entrance.Cell.GetNodesInNodeToEdgeDistance();
-            if (!CollectionUtil.E7o<Node>(nearbyNodes)) {
+            if (!CollectionUtil.IsNullOrEmpty<Node>(nearbyNodes)) {
                 base.CalculateAllCosts(entrance, cell, exitIntervals, edgeCellInfos, edgeSegmentCosts, costs);
             }
         }

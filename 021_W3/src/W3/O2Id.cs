@@ -893,15 +893,15 @@ namespace W3
 		
 		private bool HasSubstructures()
 		{
-			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !CollectionUtil.E7o<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
+			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !CollectionUtil.IsNullOrEmpty<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
 			{
 				return true;
 			}
-			if (E2ZH() != null && E2ZH().d2cR() != null && !CollectionUtil.E7o<object>(E2ZH().d2cR()))
+			if (E2ZH() != null && E2ZH().d2cR() != null && !CollectionUtil.IsNullOrEmpty<object>(E2ZH().d2cR()))
 			{
 				return true;
 			}
-			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.E7o<e2tQ.O56c>(S2Za().e2ti()))
+			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.IsNullOrEmpty<e2tQ.O56c>(S2Za().e2ti()))
 			{
 				return true;
 			}

@@ -80,7 +80,7 @@ namespace W3
 
         private void FireCellSubdivided(PartitionCell cell, IList<PartitionCell> children)
         {
-            if (CollectionUtil.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -92,7 +92,7 @@ namespace W3
 
         private void FireCellFinalized(PartitionCell cell)
         {
-            if (CollectionUtil.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -104,7 +104,7 @@ namespace W3
 
         private void FireCellUnlocked(PartitionCell cell)
         {
-            if (CollectionUtil.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -116,7 +116,7 @@ namespace W3
 
         private void FireCellCreated(PartitionCell cell)
         {
-            if (CollectionUtil.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -706,7 +706,7 @@ namespace W3
             // alone.
             RectD shrunkBounds = Expand(bounds, -1e-06);
             IList<PartitionCell> queue = new YList<PartitionCell> {rootCell};
-            while (!CollectionUtil.E7o(queue))
+            while (!CollectionUtil.IsNullOrEmpty(queue))
             {
                 PartitionCell cell = CollectionUtil.A7Q(queue, 0);
                 if (SSU.yS6(cell.Bounds, shrunkBounds))

@@ -142,7 +142,7 @@ namespace W3
     {
       IList<RoutingObstacle> obstacles = GetObstacles(cell);
       var result = new List<Node>();
-      if (obstacles != null && !CollectionUtil.E7o(obstacles))
+      if (obstacles != null && !CollectionUtil.IsNullOrEmpty(obstacles))
       {
         for (int i = 0; i < obstacles.Count; i++)
         {

@@ -2944,7 +2944,7 @@ namespace W3
       private double ComputeSlopeCorrection(System.Collections.Generic.IList<SlopeRange> slopes, double[] positions, double[] values, KynP segment)
       {
          // Without recorded slopes no correction is needed.
-         if (slopes is null || CollectionUtil.E7o(slopes))
+         if (slopes is null || CollectionUtil.IsNullOrEmpty(slopes))
          {
             return 0;
          }
@@ -3422,7 +3422,7 @@ namespace W3
             zaldaNia.Utils.YList<KynP> group = key as zaldaNia.Utils.YList<KynP>;
             // Set only for group segments whose list is not empty. It is used as a tie-breaker in
             // CompareSegments.
-            jynH = group != null && !CollectionUtil.E7o(group);
+            jynH = group != null && !CollectionUtil.IsNullOrEmpty(group);
             BynK = key is GroupTreeNode;
 
             // jynt, the larger of the two distances, widens the sweep and overlap tests.

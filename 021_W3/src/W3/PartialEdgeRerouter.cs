@@ -496,7 +496,7 @@ namespace W3
 				}
 			}
 			// If no candidate matches the current side, all candidates are considered.
-			if (CollectionUtil.E7o<LayoutPortCandidate>(list))
+			if (CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(list))
 			{
 				list = portCandidates.portCandidates;
 			}

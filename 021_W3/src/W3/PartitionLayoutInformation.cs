@@ -144,9 +144,9 @@ namespace W3
 
 		public bool ContainsAllGroups<T>(IList<T> items)
 		{
-			// A null list gives false, as does a list that CollectionUtil.E7o accepts. Otherwise every item
+			// A null list gives false, as does a list that CollectionUtil.IsNullOrEmpty accepts. Otherwise every item
 			// must already be a registered group.
-			if (items == null || CollectionUtil.E7o<T>(items))
+			if (items == null || CollectionUtil.IsNullOrEmpty<T>(items))
 			{
 				return false;
 			}

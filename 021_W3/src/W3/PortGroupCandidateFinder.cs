@@ -435,7 +435,7 @@ namespace W3 {
     }
 
     private static double[] GetSortedCoordinates(System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points, zaldaNia.Layout.PortSides side) {
-      if (CollectionUtil.E7o<zaldaNia.Geometry.PointD>(points))
+      if (CollectionUtil.IsNullOrEmpty<zaldaNia.Geometry.PointD>(points))
         return new double[0];
       bool horizontal = side == zaldaNia.Layout.PortSides.Top || side == zaldaNia.Layout.PortSides.Bottom;
       double[] coordinates = new double[points.Count];

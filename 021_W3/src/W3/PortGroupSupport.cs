@@ -294,7 +294,7 @@ namespace W3
                         }
                     }
                     // With no regular groups, no direct flag can be cleared.
-                    if (W3.CollectionUtil.E7o<object>(regularGroups))
+                    if (W3.CollectionUtil.IsNullOrEmpty<object>(regularGroups))
                     {
                         continue;
                     }

@@ -90,7 +90,7 @@ namespace W3
       LayoutPortCandidate matchingEdgeCandidate = null;
       // Check first whether the edge has constraints.
       EdgePortCandidates edgeCandidates = getEdgeCandidates(edge, isSource);
-      if (edgeCandidates != null && !CollectionUtil.E7o(edgeCandidates.portCandidates))
+      if (edgeCandidates != null && !CollectionUtil.IsNullOrEmpty(edgeCandidates.portCandidates))
       {
         matchingEdgeCandidate = getMatchingPortCandidate(portSide, edgeCandidates.portCandidates, portOffset);
         // If no matching candidate is found return false

@@ -531,8 +531,8 @@ namespace W3
                         var obj2 = GetCellComponent(partitionCell3);
                         // The component check applies only when the gathered set is non-empty
                         // cells-with-component wise: cells without component are skipped when
-                        // components exist, and vice versa, as decided by CollectionUtil.E7o.
-                        if ((obj2 == null && !W3.CollectionUtil.E7o(hashSet2)) || (obj2 != null && W3.CollectionUtil.E7o(hashSet2)))
+                        // components exist, and vice versa, as decided by CollectionUtil.IsNullOrEmpty.
+                        if ((obj2 == null && !W3.CollectionUtil.IsNullOrEmpty(hashSet2)) || (obj2 != null && W3.CollectionUtil.IsNullOrEmpty(hashSet2)))
                         {
                             continue;
                         }

@@ -644,7 +644,7 @@ namespace W3
         }
 
         private bool HasAdditionalConstraints() {
-            return !alignmentConstraints.q3k() || !CollectionUtil.E7o(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
+            return !alignmentConstraints.q3k() || !CollectionUtil.IsNullOrEmpty(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
         }
 
         // minimum distance constraints between node pairs

@@ -74,7 +74,7 @@ namespace W3
 					}
 				}
 			}
-			if (!CollectionUtil.E7o<EQJ>(labels))
+			if (!CollectionUtil.IsNullOrEmpty<EQJ>(labels))
 			{
 				ArrangeLabels(shape, labels, anchors, WWXD.qWXw, context);
 			}
@@ -161,7 +161,7 @@ namespace W3
 					}
 				}
 			}
-			if (!CollectionUtil.E7o<EQJ>(labels))
+			if (!CollectionUtil.IsNullOrEmpty<EQJ>(labels))
 			{
 				ArrangeLabels(shape, labels, anchors, atTarget ? WWXD.Above : WWXD.Below, context);
 			}

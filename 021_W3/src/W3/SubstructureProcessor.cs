@@ -201,7 +201,7 @@ namespace W3
         /// </summary>
         public void r2c8()
         {
-            if (substructureNodes != null && !CollectionUtil.E7o<object>(substructureNodes))
+            if (substructureNodes != null && !CollectionUtil.IsNullOrEmpty<object>(substructureNodes))
             {
                 p2cM().UnhideAll();
             }

@@ -505,7 +505,7 @@ namespace W3
     internal bool HasSortableGroups()
     {
       // An empty list means no group got comparisons for itself and every nested group.
-      return this.sortableGroups != null && !CollectionUtil.E7o<Node>(this.sortableGroups);
+      return this.sortableGroups != null && !CollectionUtil.IsNullOrEmpty<Node>(this.sortableGroups);
     }
 
     internal void DetermineSortableGroups(LayoutGraph a)
@@ -550,7 +550,7 @@ namespace W3
         YList<Node> yList2 = new YList<Node>();
         // The list is flattened depth first: a subgroup is swapped for its own sorted children at
         // the front, so its members stay together and in order.
-        while (!CollectionUtil.E7o<object>(yList))
+        while (!CollectionUtil.IsNullOrEmpty<object>(yList))
         {
           object obj = yList.Pop();
           GroupTreeNode subgroup = obj as GroupTreeNode;

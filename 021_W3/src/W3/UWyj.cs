@@ -311,7 +311,7 @@ namespace W3
         {
             Myk<BusDescriptor, YList<Edge>> busEdges = new Myk<BusDescriptor, YList<Edge>>();
             IList<BusDescriptor> buses = BusRoutingExtension.CollectBusDescriptors(graph, busEdges);
-            if (CollectionUtil.E7o<BusDescriptor>(buses))
+            if (CollectionUtil.IsNullOrEmpty<BusDescriptor>(buses))
             {
                 return;
             }
@@ -352,7 +352,7 @@ namespace W3
                 // Bus edges excluded as disconnected get a null descriptor through a filter over
                 // the original descriptors. The filter is then registered as the bus data for the
                 // router.
-                if (filter.ExcludedEdges != null && !W3.CollectionUtil.E7o<Edge>(filter.ExcludedEdges))
+                if (filter.ExcludedEdges != null && !W3.CollectionUtil.IsNullOrEmpty<Edge>(filter.ExcludedEdges))
                 {
                     busDescriptors = Mappers.FromDelegate<Edge, BusDescriptor>(new DataGetter<Edge, BusDescriptor>(filter.GetBusDescriptor), null);
                     graph.Context.AddItemData<BusDescriptor>(zaldaNia.Layout.Router.EdgeRouter.BusDescriptorDataKey, busDescriptors);
@@ -1288,7 +1288,7 @@ namespace W3
             {
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, null, invalid);
-                if (!W3.CollectionUtil.E7o<Edge>(invalid))
+                if (!W3.CollectionUtil.IsNullOrEmpty<Edge>(invalid))
                 {
                     foreach (Edge edge in checkedEdges)
                     {
@@ -1308,7 +1308,7 @@ namespace W3
                 HashSet<Node> fixedNodes = new HashSet<Node>((IEnumerable<Node>)LinkedItemEnumerableExtensions.ToYList<Node>(structure.Nodes));
                 HashSet<Edge> invalid = CreateBusSegments(checkedEdges, structure, nodeSegments);
                 RemoveDisconnectedComponents(structure, nodeSegments, fixedNodes, invalid);
-                if (!W3.CollectionUtil.E7o<Edge>(invalid))
+                if (!W3.CollectionUtil.IsNullOrEmpty<Edge>(invalid))
                 {
                     foreach (Edge edge in checkedEdges)
                     {
@@ -1387,7 +1387,7 @@ namespace W3
             // Otherwise it keeps the largest component, and on a tie the lowest index wins. Edges
             // in every other component are added to removedEdges and their nodes are removed.
             int kept = -1;
-            if (validBusRepNodes != null && !W3.CollectionUtil.E7o<Node>(validBusRepNodes))
+            if (validBusRepNodes != null && !W3.CollectionUtil.IsNullOrEmpty<Node>(validBusRepNodes))
             {
                 for (int i = 0; i < components.Length; i++)
                 {

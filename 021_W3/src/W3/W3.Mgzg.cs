@@ -42,7 +42,7 @@ namespace W3 {
                     if ((edgeContext.SelectedSourcePortCandidate != null) && !edgeContext.SelectedSourcePortCandidate.IsOnAllSides) {
                         return false;
                     }
-                    if ((edgeContext.SourcePortCandidates != null) && !CollectionUtil.E7o<LayoutPortCandidate>(edgeContext.SourcePortCandidates.portCandidates)) {
+                    if ((edgeContext.SourcePortCandidates != null) && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(edgeContext.SourcePortCandidates.portCandidates)) {
                         return false;
                     }
                 }
@@ -59,7 +59,7 @@ namespace W3 {
                     if ((targetEdgeContext.SelectedTargetPortCandidate != null) && !targetEdgeContext.SelectedTargetPortCandidate.IsOnAllSides) {
                         return false;
                     }
-                    if ((targetEdgeContext.TargetPortCandidates != null) && !CollectionUtil.E7o<LayoutPortCandidate>(targetEdgeContext.TargetPortCandidates.portCandidates)) {
+                    if ((targetEdgeContext.TargetPortCandidates != null) && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(targetEdgeContext.TargetPortCandidates.portCandidates)) {
                         return false;
                     }
                 }

@@ -126,7 +126,7 @@ namespace W3
             // reveal nodes to align against
 
             IList<object> replacements = d2cR();
-            if (replacements != null && !CollectionUtil.E7o<object>(replacements))
+            if (replacements != null && !CollectionUtil.IsNullOrEmpty<object>(replacements))
             {
                 // UnhideAll has to come first; otherwise nodes hidden by an earlier pass would
                 // stay hidden, and the Hide calls below would act on a partly hidden graph.
@@ -324,7 +324,7 @@ namespace W3
         /// <inheritdoc/>
         public override ICollection<Node> gNDy()
         {
-            if (d2cR() == null || CollectionUtil.E7o<object>(d2cR()))
+            if (d2cR() == null || CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 return YList<Node>.EmptyList;
             }
@@ -349,7 +349,7 @@ namespace W3
                 return true;
             }
 
-            if (d2cR() != null && !CollectionUtil.E7o<object>(d2cR()))
+            if (d2cR() != null && !CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 LayoutSubstructures(graph);
             }
@@ -1055,7 +1055,7 @@ namespace W3
         /// <inheritdoc/>
         public override void UND5(LayoutGraph graph, OrthogonalRepresentation graphView)
         {
-            if (d2cR() == null || CollectionUtil.E7o<object>(d2cR()))
+            if (d2cR() == null || CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 return;
             }
@@ -1295,7 +1295,7 @@ namespace W3
         /// <inheritdoc/>
         public override void RNDX(LayoutGraph graph, OrthogonalRepresentation graphView, PlanarizationInfo routingData)
         {
-            if (d2cR() != null && !CollectionUtil.E7o<object>(d2cR()))
+            if (d2cR() != null && !CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 // The original provider takes precedence for any node where it has a value (see
                 // GetNodeMargin). The dummies get their margins from replacementMargins only where
@@ -1546,7 +1546,7 @@ namespace W3
         public override void Dispose(LayoutGraph graph)
         {
             IList<object> replacementGroup = d2cR();
-            if (replacementGroup != null && !CollectionUtil.E7o<object>(replacementGroup))
+            if (replacementGroup != null && !CollectionUtil.IsNullOrEmpty<object>(replacementGroup))
             {
 
                 IMapper<Edge, bool> routingMarks =

@@ -216,7 +216,7 @@ namespace W3 {
                 comparer = typeComparer;
             }
 
-            if (!CollectionUtil.E7o<NodeGroup>(component.agi6)) {
+            if (!CollectionUtil.IsNullOrEmpty<NodeGroup>(component.agi6)) {
                 NodeGroupComparer clusterComparer = new NodeGroupComparer(component);
                 clusterComparer.Cgo0(comparer);
                 comparer = clusterComparer;

@@ -1058,7 +1058,7 @@ namespace W3
             }
             // An empty merge is withdrawn and its map entry nulled so it is not treated as a live
             // group.
-            if (CollectionUtil.E7o<EdgeSegmentCell>(merged.GetMembers()))
+            if (CollectionUtil.IsNullOrEmpty<EdgeSegmentCell>(merged.GetMembers()))
             {
                 groups.Remove(merged);
                 groupMap[merged] = null;

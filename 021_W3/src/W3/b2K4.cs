@@ -699,7 +699,7 @@ namespace W3
 					}
 				}
 
-				if (CollectionUtil.E7o(cheapest))
+				if (CollectionUtil.IsNullOrEmpty(cheapest))
 				{
 					continue;
 				}
@@ -708,7 +708,7 @@ namespace W3
 				{
 					cheapest[i].Resolve(spikes);
 				}
-			} while (!CollectionUtil.E7o(matches));
+			} while (!CollectionUtil.IsNullOrEmpty(matches));
 		}
 
 		/// <summary>

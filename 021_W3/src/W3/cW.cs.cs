@@ -238,7 +238,7 @@ namespace W3
     //Returns the candidates whose side lies between the two cells, or an empty list if there are none
     public IList<LayoutPortCandidate> cWqY(IList<LayoutPortCandidate> candidates, PartitionCell fromCell, PartitionCell toCell, bool source)
     {
-      if (candidates != null && !CollectionUtil.E7o<LayoutPortCandidate>(candidates))
+      if (candidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
       {
         IList<LayoutPortCandidate> result = null;
         foreach (LayoutPortCandidate candidate in candidates)
@@ -415,7 +415,7 @@ namespace W3
         return true;
       }
       // Whenever there are no matches at this end, any interval is accepted.
-      if (CollectionUtil.E7o<PortCandidateMatcher.CandidateMatch>(matches))
+      if (CollectionUtil.IsNullOrEmpty<PortCandidateMatcher.CandidateMatch>(matches))
       {
         return true;
       }
@@ -527,8 +527,8 @@ namespace W3
       {
         return cWq2.KWqT;
       }
-      // If E7o holds for the matches, the list is returned as it is, without filtering by cells.
-      if (CollectionUtil.E7o<PortCandidateMatcher.CandidateMatch>(matches))
+      // If IsNullOrEmpty holds for the matches, the list is returned as it is, without filtering by cells.
+      if (CollectionUtil.IsNullOrEmpty<PortCandidateMatcher.CandidateMatch>(matches))
       {
         return matches;
       }

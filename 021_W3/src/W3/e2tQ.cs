@@ -54,7 +54,7 @@ namespace W3
         [System.Runtime.CompilerServices.SpecialName]
         public void p2tC(IMapper<Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> value) { edgeDescriptors = value; }
         internal void Q2tS(ISet<Node> nodes) { excludedNodes = nodes; }
-        internal ICollection<Node> e2tD() { if (chains != null && !CollectionUtil.E7o(chains)) { List<Node> result = new List<Node>(); foreach (O56c chain in chains) { result.Add(chain.R56f); }
+        internal ICollection<Node> e2tD() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { List<Node> result = new List<Node>(); foreach (O56c chain in chains) { result.Add(chain.R56f); }
 
                 return result; } return YList<Node>.EmptyList; }
         public bool D2tj(Edge edge) { return changedEdges != null && changedEdges.Contains(edge); }
@@ -98,15 +98,15 @@ graph.DisposeDataMap(isEndpoint); A2tT(); }
             // A chain endpoint has degree at least 2 when this is called, so a second edge always
             // exists in valid input.
             throw new InvalidOperationException("Did not find non-chain edge!"); }
-        public void A2tT() { if (chains != null && !CollectionUtil.E7o(chains)) { graphHider.UnhideAll(); foreach (O56c chain in chains) { foreach (Node node in chain.S56V) { graphHider.Hide(node); } } } }
-        public void U2tv() { if (chains != null && !CollectionUtil.E7o(chains)) { graphHider.UnhideAll(); } }
+        public void A2tT() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { graphHider.UnhideAll(); foreach (O56c chain in chains) { foreach (Node node in chain.S56V) { graphHider.Hide(node); } } } }
+        public void U2tv() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { graphHider.UnhideAll(); } }
         internal void l2tU(LayoutGraph graph) { if (chains == null) { f2tw(graph); } }
         /// <summary>
         /// Each chain is placed into the current orthogonal representation. The embedding faces are
         /// then recomputed, starting from a face edge whose ends are still in the graph, because
         /// hidden or removed dummies leave stale edges behind.
         /// </summary>
-        internal void n2tn(OrthogonalRepresentation rep, PlanarizationInfo emb) { if (chains == null || CollectionUtil.E7o(chains)) { return; } representation = rep; embedding = emb; if (wholeGraphIsChain) { O56c chain = chains[0]; Node anchor = chain.m56k; U2tv(); LayoutChain(chain, null, OrthogonalDirection.Down); rep.SetBend(anchor); foreach (Node node in chain.S56V) { rep.SetBend(node); } emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(chain.d56p.First)); } else { foreach (O56c chain in chains) { ILinkedItemEnumerable<Edge> faceEdges = rep.GetOuterFace().GetEdges();
+        internal void n2tn(OrthogonalRepresentation rep, PlanarizationInfo emb) { if (chains == null || CollectionUtil.IsNullOrEmpty(chains)) { return; } representation = rep; embedding = emb; if (wholeGraphIsChain) { O56c chain = chains[0]; Node anchor = chain.m56k; U2tv(); LayoutChain(chain, null, OrthogonalDirection.Down); rep.SetBend(anchor); foreach (Node node in chain.S56V) { rep.SetBend(node); } emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(chain.d56p.First)); } else { foreach (O56c chain in chains) { ILinkedItemEnumerable<Edge> faceEdges = rep.GetOuterFace().GetEdges();
                     if (chain.w56h) { LayoutConnectingChain(chain); } else { LayoutDanglingChain(chain); }
 emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(faceEdges.FirstOrDefault(e => e.Source.Graph != null && e.Target.Graph != null) ?? faceEdges.First)); } }
 }
@@ -190,7 +190,7 @@ reverseHelper = embedding.CreateReverseEdge(helper); if (previousEdges[to] != nu
 representation.SetShape(helper, direction.ToString()); representation.UpdateReverseShape(helper); if (helperEdges == null) { helperEdges = new YList<Edge>(); } helperEdges.Add(helper); descriptor = new OrthogonalLayoutEdgeDescriptor(); descriptor.MinimumFirstSegmentLength = 0; descriptor.MinimumLastSegmentLength = 0; descriptor.MinimumSegmentLength = 0; edgeDescriptors[helper] = descriptor; }
         public void I2th(LayoutGraph graph) { RemoveHelperEdges(graph); chains = null; graphHider = null; }
         private void RemoveHelperEdges(LayoutGraph graph) { if (helperEdges != null && helperEdges.Count != 0) { foreach (Edge helper in helperEdges) { graph.Remove(helper); } } }
-        public void p2tp(LayoutGraph graph) { if (chains != null && !CollectionUtil.E7o(chains)) { foreach (O56c chain in chains) { if (chain.w56h) { graph.Remove(chain.H56I); } } } }
-        public void I2tF(LayoutGraph graph) { if (chains != null && !CollectionUtil.E7o(chains)) { foreach (O56c chain in chains) { if (chain.w56h) { graph.Reinsert(chain.H56I); } } } }
+        public void p2tp(LayoutGraph graph) { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { foreach (O56c chain in chains) { if (chain.w56h) { graph.Remove(chain.H56I); } } } }
+        public void I2tF(LayoutGraph graph) { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { foreach (O56c chain in chains) { if (chain.w56h) { graph.Reinsert(chain.H56I); } } } }
     }
 }

@@ -169,7 +169,7 @@ namespace W3
 				IList<EQJ>[] partitions = PartitionLabels(labels, totalLength, segmentCount, reversed);
 				for (int k = 0; k < partitions.Length; k++)
 				{
-					if (CollectionUtil.E7o(partitions[k]))
+					if (CollectionUtil.IsNullOrEmpty(partitions[k]))
 					{
 						continue;
 					}
@@ -421,7 +421,7 @@ namespace W3
 		{
 			int index = 0;
 			IList<IPoint> points = requestChain.GetIntermediatePoints();
-			if (points != null && !CollectionUtil.E7o(points))
+			if (points != null && !CollectionUtil.IsNullOrEmpty(points))
 			{
 				RectD bounds = requestChain.GetFirstSubRequest().Source.Bounds;
 				foreach (IPoint point in points)
@@ -442,7 +442,7 @@ namespace W3
 		{
 			int index = requestChain.GetSubRequests().Count - 1;
 			IList<IPoint> points = requestChain.GetIntermediatePoints();
-			if (points != null && !CollectionUtil.E7o(points))
+			if (points != null && !CollectionUtil.IsNullOrEmpty(points))
 			{
 				RectD bounds = requestChain.GetLastSubRequest().Target.Bounds;
 				for (int i = points.Count - 1; i >= 0; i--)

@@ -45,7 +45,7 @@ namespace W3
     private static int GetPortWeight(IList<CandidateMatch> matches)
     {
       // An end with no candidates scores 0, the same as one that allows any side.
-      if (matches == null || CollectionUtil.E7o<CandidateMatch>(matches))
+      if (matches == null || CollectionUtil.IsNullOrEmpty<CandidateMatch>(matches))
       {
         return 0;
       }

@@ -69,7 +69,7 @@ namespace W3
 				int num2 = CountViolations(directions, startIndex);
 				// When source port directions exist, exempt entrances are not charged, which lets
 				// a route leave its port in a forced direction without penalty.
-				if (num2 > 0 && (CollectionUtil.E7o(sourceDirections) || !IsExemptEntrance(entrance)))
+				if (num2 > 0 && (CollectionUtil.IsNullOrEmpty(sourceDirections) || !IsExemptEntrance(entrance)))
 				{
 					num = monotonyViolationCost * (double)num2;
 				}
@@ -82,7 +82,7 @@ namespace W3
 			{
 				Direction[] directions2 = nextEdgeCellInfo.GetDirections();
 				int num3 = CountViolations(directions2, 1);
-				if (num3 > 0 && (CollectionUtil.E7o(sourceDirections) || !IsExemptEntrance(entrance)))
+				if (num3 > 0 && (CollectionUtil.IsNullOrEmpty(sourceDirections) || !IsExemptEntrance(entrance)))
 				{
 					num = monotonyViolationCost * (double)num3;
 				}
@@ -104,7 +104,7 @@ namespace W3
 			}
 			// Exempt entrances get no estimate when port directions exist, matching the zero
 			// actual cost charged in CalculateCosts.
-			if (IsExemptEntrance(entrance) && !CollectionUtil.E7o(sourceDirections))
+			if (IsExemptEntrance(entrance) && !CollectionUtil.IsNullOrEmpty(sourceDirections))
 			{
 				return 0.0;
 			}
@@ -136,7 +136,7 @@ namespace W3
 					bool flag = !targetDirections.Contains(list2[0]);
 					if (list.Count > 1 || flag)
 					{
-						num = (flag && !CollectionUtil.E7o(targetDirections)) ? (2.0 * monotonyViolationCost) : monotonyViolationCost;
+						num = (flag && !CollectionUtil.IsNullOrEmpty(targetDirections)) ? (2.0 * monotonyViolationCost) : monotonyViolationCost;
 					}
 					break;
 				}
@@ -144,7 +144,7 @@ namespace W3
 					num = monotonyViolationCost;
 					break;
 				default:
-					if (!CollectionUtil.E7o(targetDirections))
+					if (!CollectionUtil.IsNullOrEmpty(targetDirections))
 					{
 						num = monotonyViolationCost;
 					}
@@ -213,7 +213,7 @@ namespace W3
 		private IList<Direction> GetPortDirections(bool start)
 		{
 			IList<LayoutPortCandidate> allowedSourcePorts = Context.CurrentRequest.GetPortCandidateInfo().TWqx(start);
-			if (allowedSourcePorts == null || CollectionUtil.E7o(allowedSourcePorts))
+			if (allowedSourcePorts == null || CollectionUtil.IsNullOrEmpty(allowedSourcePorts))
 			{
 				return YList<Direction>.EmptyList;
 			}

@@ -41,7 +41,7 @@ namespace W3
 		public override void QNDg(LayoutGraph graph)
 		{
 			var substructures = d2cR();
-			if (substructures != null && !CollectionUtil.E7o(substructures)) {
+			if (substructures != null && !CollectionUtil.IsNullOrEmpty(substructures)) {
 				LayoutGraphHider hider = p2cM();
 				hider.UnhideAll();
 				foreach (TreeSubstructure tree in substructures) {
@@ -191,7 +191,7 @@ namespace W3
 			// With automatic orientation, each root gets a helper node and edge, so the direction
 			// that edge takes in the orthogonal drawing later decides where the hidden tree is
 			// placed.
-			if (!D2tW() && A2cF() == SubstructureOrientation.AutoDetect && d2cR() != null && !CollectionUtil.E7o(d2cR())) {
+			if (!D2tW() && A2cF() == SubstructureOrientation.AutoDetect && d2cR() != null && !CollectionUtil.IsNullOrEmpty(d2cR())) {
 				foreach (TreeSubstructure tree in d2cR()) {
 					var dummy = graph.CreateNode();
 					graph.CreateEdge(tree.Root, dummy);
@@ -206,7 +206,7 @@ namespace W3
 		/// </summary>
 		public override System.Collections.Generic.ICollection<Node> gNDy()
 		{
-			if (d2cR() == null || CollectionUtil.E7o(d2cR())) {
+			if (d2cR() == null || CollectionUtil.IsNullOrEmpty(d2cR())) {
 				return YList<Node>.EmptyList;
 			}
 			var result = new System.Collections.Generic.List<Node>();
@@ -221,7 +221,7 @@ namespace W3
 
 		public System.Collections.Generic.ISet<Node> q2hw()
 		{
-			if (d2cR() == null || CollectionUtil.E7o(d2cR())) {
+			if (d2cR() == null || CollectionUtil.IsNullOrEmpty(d2cR())) {
 				return null;
 			}
 			System.Collections.Generic.ISet<Node> roots = new System.Collections.Generic.HashSet<Node>();
@@ -238,7 +238,7 @@ namespace W3
 		{
 			representation = orthogonalRepresentation;
 			embedding = planarEmbedding;
-			if (d2cR() == null || CollectionUtil.E7o(d2cR())) {
+			if (d2cR() == null || CollectionUtil.IsNullOrEmpty(d2cR())) {
 				return;
 			}
 			if (D2tW() || graph.Edges.Count == 0) {
@@ -761,7 +761,7 @@ namespace W3
 					}
 				} else {
 					var substructures = d2cR();
-					if (substructures != null && !CollectionUtil.E7o(substructures)) {
+					if (substructures != null && !CollectionUtil.IsNullOrEmpty(substructures)) {
 						foreach (TreeSubstructure tree in substructures) {
 							foreach (Edge edge in tree.Edges) {
 								marks[edge] = true;
@@ -781,7 +781,7 @@ namespace W3
 		private void RestoreEdgePaths(LayoutGraph graph)
 		{
 			var substructures = d2cR();
-			if (substructures != null && !CollectionUtil.E7o(substructures)) {
+			if (substructures != null && !CollectionUtil.IsNullOrEmpty(substructures)) {
 				foreach (TreeSubstructure tree in substructures) {
 					var reversed = tree.ReversedEdges;
 					foreach (Node bendNode in tree.BendNodes) {

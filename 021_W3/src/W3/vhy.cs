@@ -535,7 +535,7 @@ namespace W3
 			{
 				this.placer.splitRoots.Remove(this.root);
 				// The shared set is dropped once empty so the next run starts fresh.
-				if (W3.CollectionUtil.E7o<Node>(this.placer.splitRoots))
+				if (W3.CollectionUtil.IsNullOrEmpty<Node>(this.placer.splitRoots))
 				{
 					this.placer.splitRoots = null;
 				}

@@ -99,7 +99,7 @@ internal sealed class xWNz
         bool[] horizontal = { true, false };
         for (int i = 0; i < horizontal.Length; ++i)
         {
-            if (!CollectionUtil.E7o(obstacleLists[i]))
+            if (!CollectionUtil.IsNullOrEmpty(obstacleLists[i]))
             {
                 cgB.P7W(obstacleLists[i], static (o1, o2) => -OrthogonalSegmentUtil.Compare(o1.Length(), o2.Length()));
                 int added = 0;
@@ -939,7 +939,7 @@ internal sealed class xWNz
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> nodeToDistance)
     {
         // nothing to do if no obstacles are given
-        if (CollectionUtil.E7o(obstacles))
+        if (CollectionUtil.IsNullOrEmpty(obstacles))
         {
             return;
         }
@@ -1176,7 +1176,7 @@ internal sealed class xWNz
         {
             // An empty list in any direction counts as missing, even if the other direction has
             // candidates.
-            if (CollectionUtil.E7o(miscellaneousObstacles))
+            if (CollectionUtil.IsNullOrEmpty(miscellaneousObstacles))
             {
                 return true;
             }

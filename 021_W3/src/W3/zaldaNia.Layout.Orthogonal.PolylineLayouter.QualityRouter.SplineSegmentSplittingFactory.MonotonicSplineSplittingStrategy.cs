@@ -296,7 +296,7 @@ namespace W3
 				}
 			}
 			// An empty pending list is set to null so that OnCellCreated assigns nothing.
-			if (CollectionUtil.E7o(pendingEntries))
+			if (CollectionUtil.IsNullOrEmpty(pendingEntries))
 			{
 				pendingEntries = null;
 			}

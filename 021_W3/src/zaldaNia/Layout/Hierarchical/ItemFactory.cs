@@ -1275,7 +1275,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       List<LayoutPortCandidate> list = null;
       List<LayoutPortCandidate> list2 = null;
-      if (candidates != null && !W3.CollectionUtil.E7o<LayoutPortCandidate>(candidates.portCandidates))
+      if (candidates != null && !W3.CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates.portCandidates))
       {
         foreach (LayoutPortCandidate e in candidates.portCandidates)
         {

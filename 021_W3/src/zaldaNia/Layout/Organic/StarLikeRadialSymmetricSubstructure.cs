@@ -23,7 +23,7 @@ internal class StarLikeRadialSymmetricSubstructure : Substructure {
     nodes.Remove(centerNode);
 
     DetermineEdgeGroups();
-    hasEdgeGroups = !W3.CollectionUtil.E7o(groups);
+    hasEdgeGroups = !W3.CollectionUtil.IsNullOrEmpty(groups);
   }
 
   private void DetermineEdgeGroups() {
@@ -100,7 +100,7 @@ internal class StarLikeRadialSymmetricSubstructure : Substructure {
 
   public override void RerouteEdgesToProxy() {
     base.RerouteEdgesToProxy();
-    if (!W3.CollectionUtil.E7o(groups) && outerEdges != null) {
+    if (!W3.CollectionUtil.IsNullOrEmpty(groups) && outerEdges != null) {
       // The inner proxy joins the parent of the first leaf, so the leaf list must not be empty
       // here.
       innerProxy = CreateProxyRoot(nodes.First);

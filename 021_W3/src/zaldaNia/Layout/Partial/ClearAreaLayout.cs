@@ -612,7 +612,7 @@ namespace zaldaNia.Layout.Partial
             movedEdges.Add(edge);
           }
         }
-        if (!W3.CollectionUtil.E7o(movedEdges))
+        if (!W3.CollectionUtil.IsNullOrEmpty(movedEdges))
         {
           for (int i = 0; i < ownRouteEdgesDescriptors.Count; i++)
           {
@@ -1312,7 +1312,7 @@ namespace zaldaNia.Layout.Partial
           }
         }
       }
-      if (W3.CollectionUtil.E7o(edgeLabels))
+      if (W3.CollectionUtil.IsNullOrEmpty(edgeLabels))
       {
         return;
       }

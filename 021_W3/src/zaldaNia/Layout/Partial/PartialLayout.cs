@@ -443,7 +443,7 @@ namespace zaldaNia.Layout.Partial
             }
 
             Prepare(graph);
-            if (!W3.CollectionUtil.E7o(outerPartialEdges))
+            if (!W3.CollectionUtil.IsNullOrEmpty(outerPartialEdges))
             {
                 var hider = new LayoutGraphHider(graph);
                 hider.HideNodes(componentNodes);
@@ -1820,7 +1820,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            if (W3.CollectionUtil.E7o(nodesToLayoutSet))
+            if (W3.CollectionUtil.IsNullOrEmpty(nodesToLayoutSet))
             {
                 return;
             }

@@ -2322,7 +2322,7 @@ namespace zaldaNia.Layout.Radial
 					((W3.PolarEdgeRouterBase)router).MinimalBendAngle = minimumBendAngle;
 				}
 				System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points=router.VNiP(path, layers);
-				if (!W3.CollectionUtil.E7o<zaldaNia.Geometry.PointD>(points)) {
+				if (!W3.CollectionUtil.IsNullOrEmpty<zaldaNia.Geometry.PointD>(points)) {
 					foreach(zaldaNia.Geometry.PointD point in points) {
 						edge.AddBend(point.X, point.Y, null, RelativePosition.After);
 					}

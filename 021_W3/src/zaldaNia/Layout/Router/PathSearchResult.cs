@@ -100,7 +100,7 @@ namespace zaldaNia.Layout.Router
 		internal static PathSearchResult CombineResults ( oWPy adjacencyHandler , PathSearchContext context , ObstacleRouterPartition partition )
 		{
 			IList<PathSearchRequest> requests = adjacencyHandler.GetSubRequests () ;
-			if (CollectionUtil.E7o (requests) )
+			if (CollectionUtil.IsNullOrEmpty (requests) )
 			{
 				return null;
 			}
