@@ -354,7 +354,7 @@ namespace W3
                 // A fixed label gets exactly one candidate, its current layout, with weight 1.
                 edgeCandidates.Add(new LabelCandidate(el.Layout, 1.0));
             }
-            else if (candidates == null || CollectionUtil.P7O<LabelCandidate>(candidates.BuildCandidates(el)))
+            else if (candidates == null || CollectionUtil.IsEmpty<LabelCandidate>(candidates.BuildCandidates(el)))
             {
                 // use generic candidates
                 edgeCandidates.AddAll((IEnumerable<LabelCandidate>)EdgeLabelCandidateHelper.RgFw(graph, edge, el, edgeCandidateOption, endCosts));

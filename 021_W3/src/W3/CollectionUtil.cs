@@ -16,7 +16,7 @@ namespace W3
     }
 
     /// <summary>Whether the sequence has no elements.</summary>
-    internal static bool P7O<T>(IEnumerable<T> items)
+    internal static bool IsEmpty<T>(IEnumerable<T> items)
     {
       return !items.Any();
     }

@@ -116,7 +116,7 @@ namespace W3
       PlacementGroup obstacles = new PlacementGroup(this, obstacleNodes, obstacleNodes, true, selection);
       rNj<RoutingTrack> segments = component.GetTracks();
       bool placed;
-      if (segments != null && !CollectionUtil.P7O(segments))
+      if (segments != null && !CollectionUtil.IsEmpty(segments))
       {
         SnapCandidate candidate = PlaceOnLines(moving, obstacles, restrictions, segments, component.IsDirected());
         if (candidate != null)
@@ -297,7 +297,7 @@ namespace W3
       YList<PlacementItem> groupItems = CollectComponentItems(group);
       // When the group will later be aligned to a segment, it can shift by up to one cell, so an
       // extra cell of margin keeps that shift from creating overlap.
-      double margin = Spacing + ((!CollectionUtil.P7O(segments) && AdjustPosition) ? GridSize : 0.0);
+      double margin = Spacing + ((!CollectionUtil.IsEmpty(segments) && AdjustPosition) ? GridSize : 0.0);
       OccupancyGrid groupGrid = CreateGrid(groupItems, margin);
       int centerX = (int) Math.Floor(center.X/GridSize);
       int centerY = (int) Math.Floor(center.Y/GridSize);

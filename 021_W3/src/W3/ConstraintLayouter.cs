@@ -415,7 +415,7 @@ namespace W3
             var cellDescriptor = cellMapper[node];
 
             // A group node may occupy at most one cell. A null or empty cell list is accepted.
-            if (cellDescriptor != null && !CollectionUtil.P7O<LayoutGrid.Cell>(cellDescriptor.Cells) && Enumerable.Count<LayoutGrid.Cell>(cellDescriptor.Cells) > 1)
+            if (cellDescriptor != null && !CollectionUtil.IsEmpty<LayoutGrid.Cell>(cellDescriptor.Cells) && Enumerable.Count<LayoutGrid.Cell>(cellDescriptor.Cells) > 1)
             {
                 throw new ArgumentException("A group node may not span multiple cells.");
             }

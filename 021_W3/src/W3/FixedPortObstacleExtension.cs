@@ -166,7 +166,7 @@ namespace W3
         {
             IEnumerable<LayoutPortCandidate> sourceCandidates = data.GetPortCandidates(edge,true);
             IEnumerable<LayoutPortCandidate> targetCandidates = data.GetPortCandidates(edge,false);
-            return sourceCandidates != null && !CollectionUtil.P7O(sourceCandidates) || targetCandidates != null && !CollectionUtil.P7O(targetCandidates);
+            return sourceCandidates != null && !CollectionUtil.IsEmpty(sourceCandidates) || targetCandidates != null && !CollectionUtil.IsEmpty(targetCandidates);
         }
 
         private bool HasNodePortCandidates(Edge edge, IMapper<Node, NodePortCandidates> nodePortCandidates)

@@ -56,7 +56,7 @@ namespace W3
       {
         result.Add(new LabelCandidate(label.Layout, 1.0));
       }
-      else if (candidates == null || CollectionUtil.P7O<LabelCandidate>(candidates.BuildCandidates(label)))
+      else if (candidates == null || CollectionUtil.IsEmpty<LabelCandidate>(candidates.BuildCandidates(label)))
       {
         result.AddAll((IEnumerable<LabelCandidate>) fg6b(graph, node, label, 4));
       }

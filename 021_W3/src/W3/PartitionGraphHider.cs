@@ -378,7 +378,7 @@ namespace W3
 			ILinkedItemEnumerable<Node> childs = grouping.GetChildren(node);
 			
 			// stop traversing this graph because we reached a leaf node
-			if (CollectionUtil.P7O<Node>(childs))
+			if (CollectionUtil.IsEmpty<Node>(childs))
 			{
 				return;
 			}

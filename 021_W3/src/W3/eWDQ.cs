@@ -249,7 +249,7 @@ namespace W3
 					// Routed edges are hidden so the partial layout ignores them. Their
 					// intermediate points are kept as obstacles instead.
 					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-					if (intermediateRoutingPoints != null && !CollectionUtil.P7O(intermediateRoutingPoints))
+					if (intermediateRoutingPoints != null && !CollectionUtil.IsEmpty(intermediateRoutingPoints))
 					{
 						foreach (IPoint point in intermediateRoutingPoints)
 						{

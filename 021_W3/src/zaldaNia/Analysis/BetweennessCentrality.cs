@@ -331,7 +331,7 @@ namespace zaldaNia.Analysis
                     }
                 }
                 // Step 3: Accumulation
-                while (!W3.CollectionUtil.P7O(S))
+                while (!W3.CollectionUtil.IsEmpty(S))
                 {
                     double d;
                     // S is consumed from its end, giving reverse order of extraction, which is

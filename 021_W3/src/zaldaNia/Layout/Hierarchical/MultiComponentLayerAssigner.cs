@@ -37,9 +37,9 @@ namespace W3 {
                 return new RowRange(0, 0);
             }
             LayoutGrid.CellDescriptor descriptor = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey)?[node];
-            // Nodes with no descriptor, a dynamic descriptor, or the condition tested by P7O on
+            // Nodes with no descriptor, a dynamic descriptor, or the condition tested by IsEmpty on
             // the cells may use every row, from 0 to the row count minus 1.
-            if (descriptor == null || descriptor.IsDynamic || CollectionUtil.P7O<LayoutGrid.Cell>(descriptor.Cells))
+            if (descriptor == null || descriptor.IsDynamic || CollectionUtil.IsEmpty<LayoutGrid.Cell>(descriptor.Cells))
             {
                 return new RowRange(0, grid.GetRows().Count - 1);
             }

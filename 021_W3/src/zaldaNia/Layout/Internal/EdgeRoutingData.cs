@@ -231,7 +231,7 @@ namespace zaldaNia.Layout.Internal {
 			IEnumerable<IPoint> bends =  descriptor.IntermediateRoutingPoints;
 			// Stored only when something changed; the replacement is a copy, so the caller's
 			// descriptor keeps its points.
-			if(bends != null && !CollectionUtil.P7O(bends)) {
+			if(bends != null && !CollectionUtil.IsEmpty(bends)) {
 				bool[] changed = new bool[1];
 				YList<IPoint> transformed = GetPointList(bends, orientationStage, changed);
 				if(RemoveNearPoints(transformed)) {

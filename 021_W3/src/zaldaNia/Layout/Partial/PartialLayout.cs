@@ -2703,7 +2703,7 @@ namespace zaldaNia.Layout.Partial
 
             var edgeCandidates = candidatesMapper[edge];
 
-            if (edgeCandidates == null || W3.CollectionUtil.P7O(edgeCandidates.Candidates))
+            if (edgeCandidates == null || W3.CollectionUtil.IsEmpty(edgeCandidates.Candidates))
             {
                 return null;
             }

@@ -1747,7 +1747,7 @@ namespace zaldaNia.Layout.Router
 
                 var path = W3.GraphPathHelpers.GetPathPoints(edge);
                 var intermediatePoints = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-                var hasIntermediatePoints = intermediatePoints != null && !W3.CollectionUtil.P7O(intermediatePoints);
+                var hasIntermediatePoints = intermediatePoints != null && !W3.CollectionUtil.IsEmpty(intermediatePoints);
                 // Hidden edges are left out of the collinear-bend removal below.
                 if (edge.SelfLoop && !hasIntermediatePoints && W3.GraphPathHelpers.GetCount(path) <= 3) {
                     hider.Hide(edge);
@@ -2590,7 +2590,7 @@ namespace zaldaNia.Layout.Router
                 // The mapped descriptor is read directly, so the default descriptor applies to
                 // edges without a mapping.
                 var intermediatePoints = Router.GetMappedEdgeDescriptor(edge).IntermediateRoutingPoints;
-                if (intermediatePoints != null && !W3.CollectionUtil.P7O(intermediatePoints)) {
+                if (intermediatePoints != null && !W3.CollectionUtil.IsEmpty(intermediatePoints)) {
                     return true;
                 }
 

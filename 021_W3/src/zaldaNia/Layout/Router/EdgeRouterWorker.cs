@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Router
       if (nodeDistanceCost > crossingCost && nodeDistanceCost > 0)
       {
         IList<Node> nodesInDistance = cell.GetNodesInNodeToEdgeDistance();
-        if (nodesInDistance != null && !W3.CollectionUtil.P7O(nodesInDistance))
+        if (nodesInDistance != null && !W3.CollectionUtil.IsEmpty(nodesInDistance))
         {
           for (int i = 0; i < nodesInDistance.Count; i++)
           {
@@ -822,7 +822,7 @@ namespace zaldaNia.Layout.Router
       // Inner edges must exist first, because this reads the straight traversal entries.
       AddOutEdgeSpreadInfo(cell, wrapper, TotalCrossingCost(currentCosts));
       IList<Node> nodesInDistance = cell.GetNodesInNodeToEdgeDistance();
-      if (nodesInDistance != null && !W3.CollectionUtil.P7O(nodesInDistance))
+      if (nodesInDistance != null && !W3.CollectionUtil.IsEmpty(nodesInDistance))
       {
         wrapper.HasNodesInDistance = true;
         bool allIgnored = true;
@@ -965,7 +965,7 @@ namespace zaldaNia.Layout.Router
       // Returns a four-element array in the order top, right, bottom, left. A single candidate
       // that allows any side means no restriction.
       IList<LayoutPortCandidate> candidates = context.CurrentRequest.GetTargetCandidateInfo().GetCandidates(false);
-      if (candidates != null && !W3.CollectionUtil.P7O(candidates))
+      if (candidates != null && !W3.CollectionUtil.IsEmpty(candidates))
       {
         bool[] sides = new bool[4];
         for (int i = 0; i < candidates.Count; i++)
@@ -1621,7 +1621,7 @@ namespace zaldaNia.Layout.Router
         if (nodesInDistance == null)
         {
           IList<Node> nodes = LineCell.GetNodesInNodeToEdgeDistance();
-          if (!W3.CollectionUtil.P7O(nodes))
+          if (!W3.CollectionUtil.IsEmpty(nodes))
           {
             nodesInDistance = HashSets.Create<Node>(nodes.Count);
             for (int i = 0; i < nodes.Count; i++)

@@ -471,7 +471,7 @@ namespace zaldaNia.Layout.Router.Octilinear
                 IList<SegmentGroup> targets = y.GetGroups();
                 // Converters whose segments share a segment group are allowed to meet, so no
                 // separation constraint is added.
-                if (!W3.CollectionUtil.P7O(sources) && !W3.CollectionUtil.P7O(targets)) {
+                if (!W3.CollectionUtil.IsEmpty(sources) && !W3.CollectionUtil.IsEmpty(targets)) {
                     foreach (SegmentGroup sourceGroup in sources) {
                         if (targets.Contains(sourceGroup)) {
                             return;
@@ -636,7 +636,7 @@ namespace zaldaNia.Layout.Router.Octilinear
 
             public YList<PointD> CreateBendPoints() {
                 YList<PointD> resultList = new YList<PointD>();
-                if (BendConverters == null || W3.CollectionUtil.P7O(BendConverters)) {
+                if (BendConverters == null || W3.CollectionUtil.IsEmpty(BendConverters)) {
                     return resultList;
                 }
                 foreach (IPlaneObject planeObject in BendConverters) {
@@ -1135,10 +1135,10 @@ namespace zaldaNia.Layout.Router.Octilinear
             {
                 IList<SegmentGroup> firstGroups = first.GetGroups();
                 IList<SegmentGroup> secondGroups = second.GetGroups();
-                if (W3.CollectionUtil.P7O(firstGroups)) {
+                if (W3.CollectionUtil.IsEmpty(firstGroups)) {
                     return secondGroups;
                 }
-                if (W3.CollectionUtil.P7O(secondGroups)) {
+                if (W3.CollectionUtil.IsEmpty(secondGroups)) {
                     return firstGroups;
                 }
                 List<SegmentGroup> groups = new List<SegmentGroup>(firstGroups.Count + secondGroups.Count);
