@@ -466,7 +466,7 @@ namespace W3
             public void Merge(Candidate other)
             {
                 this.obstacles.Splice(other.obstacles);
-                CollectionUtil.N73<EdgeCellRoute>(this.obstacleSet, other.obstacleSet);
+                CollectionUtil.AddAll<EdgeCellRoute>(this.obstacleSet, other.obstacleSet);
             }
 
             [global::System.Runtime.CompilerServices.SpecialName]

@@ -724,7 +724,7 @@ namespace W3
 				if (!handled.Contains(node))
 				{
 					YList<Node> component = GetComponentNodes(node, componentMap);
-					W3.CollectionUtil.N73(handled, component);
+					W3.CollectionUtil.AddAll(handled, component);
 					MapNodesToList(component, nodeToGroup);
 					// Classifying a whole component means it is never torn apart. Otherwise each
 					// node is classified by itself against the center, and a component can split.
@@ -2371,7 +2371,7 @@ namespace W3
 			bool positive = direction == Direction.Right || direction == Direction.Down;
 			HashSet<Node> componentSet = new HashSet<Node>();
 			YList<Node> component = CollectDependentNodes(start, graph, direction, componentSet, componentMap);
-			W3.CollectionUtil.N73(componentSet, component);
+			W3.CollectionUtil.AddAll(componentSet, component);
 			IList<BorderLineUtil.Blocker> shapes = GetComponentShapes(component, componentSet, graph);
 			BorderLine frontBorder = CreateBorderLine(shapes, direction);
 			BorderLine backBorder = CreateBorderLine(shapes, KPz.MO2(direction));
@@ -2440,7 +2440,7 @@ namespace W3
 					}
 					YList<Node> dependents = CollectDependentNodes(affected, graph, direction, componentSet, componentMap);
 					component.AddAll(dependents);
-					W3.CollectionUtil.N73(componentSet, dependents);
+					W3.CollectionUtil.AddAll(componentSet, dependents);
 					IList<BorderLineUtil.Blocker> dependentShapes = GetComponentShapes(dependents, componentSet, graph);
 					BorderLineUtil.MergeBlockers(frontBorder, dependentShapes, direction);
 					BorderLineUtil.MergeBlockers(backBorder, dependentShapes, KPz.MO2(direction));

@@ -22,7 +22,7 @@ namespace W3
     }
 
     /// <summary>Adds all <paramref name="items"/> to <paramref name="target"/>.</summary>
-    internal static void N73<T>(ICollection<T> target, IEnumerable<T> items)
+    internal static void AddAll<T>(ICollection<T> target, IEnumerable<T> items)
     {
       foreach (T item in items.ToList())
       {

@@ -247,7 +247,7 @@ namespace W3
             }
             else
             {
-                CollectionUtil.N73<zaldaNia.Layout.Graph.Node>(agL1, nodes);
+                CollectionUtil.AddAll<zaldaNia.Layout.Graph.Node>(agL1, nodes);
             }
         }
 

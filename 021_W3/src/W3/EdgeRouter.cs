@@ -454,7 +454,7 @@ namespace W3 {
 				// Self loops without given candidates get the free sides plus the eight fixed
 				// corner candidates. Both ends then have the same set.
 				if(edge.SelfLoop) {
-					CollectionUtil.N73(candidates, CreateSelfLoopPortCandidates(source ? sourceNode.Layout : targetNode.Layout));
+					CollectionUtil.AddAll(candidates, CreateSelfLoopPortCandidates(source ? sourceNode.Layout : targetNode.Layout));
 				}
 			}
 			return SplitPortCandidates(candidates);

@@ -163,7 +163,7 @@ namespace W3
                     YList<Node> touched = this.GetTouchedNodes(movedSet, border, graph, KPz.MO2(direction), tolerance);
                     YList<Node> added = ClearAreaAlgorithm.CollectDependentNodes(touched, graph, direction, movedSet, components);
                     movedNodes.AddAll(added);
-                    CollectionUtil.N73<Node>(movedSet, added);
+                    CollectionUtil.AddAll<Node>(movedSet, added);
                     // Nothing newly reached means the group is complete for this direction.
                     if (touched.tRP == 0)
                     {

@@ -114,16 +114,16 @@ namespace W3
                              || CollectionUtil.IsNullOrEmpty(other.TargetPortOffsets) && CollectionUtil.IsNullOrEmpty(other.SourcePortOffsets)))
       {
         // add all constraints of other to this
-        CollectionUtil.N73(this.TargetPortOffsets, other.TargetPortOffsets);
-        CollectionUtil.N73(this.SourcePortOffsets, other.SourcePortOffsets);
+        CollectionUtil.AddAll(this.TargetPortOffsets, other.TargetPortOffsets);
+        CollectionUtil.AddAll(this.SourcePortOffsets, other.SourcePortOffsets);
       } else if (srcConstraint == other.tgtConstraint)
       {
         this.TargetPortOffsets.Clear();
-        CollectionUtil.N73(this.TargetPortOffsets, other.TargetPortOffsets);
+        CollectionUtil.AddAll(this.TargetPortOffsets, other.TargetPortOffsets);
       } else
       {
         this.SourcePortOffsets.Clear();
-        CollectionUtil.N73(this.SourcePortOffsets, other.SourcePortOffsets);
+        CollectionUtil.AddAll(this.SourcePortOffsets, other.SourcePortOffsets);
       }
     }
 

@@ -157,7 +157,7 @@ namespace W3
                 YList<Edge> yList2 = parallelEdges[edge];
                 if (yList2 == null) { continue; }
                 // Marks all members of the bundle as seen.
-                W3.CollectionUtil.N73(hashSet, yList2);
+                W3.CollectionUtil.AddAll(hashSet, yList2);
                 yList.Add(yList2);
             }
             return yList.ToArray();

@@ -568,15 +568,15 @@ namespace W3
 					System.Collections.Generic.ISet<Node> excludedNodes = new HashSet<Node>();
 					if (E2ZH() != null)
 					{
-						CollectionUtil.N73<Node>(excludedNodes, E2ZH().gNDy());
+						CollectionUtil.AddAll<Node>(excludedNodes, E2ZH().gNDy());
 					}
 					if (o2Zt() != null)
 					{
-						CollectionUtil.N73<Node>(excludedNodes, o2Zt().GetConnectorNodes());
+						CollectionUtil.AddAll<Node>(excludedNodes, o2Zt().GetConnectorNodes());
 					}
 					if (S2Za() != null)
 					{
-						CollectionUtil.N73<Node>(excludedNodes, S2Za().e2tD());
+						CollectionUtil.AddAll<Node>(excludedNodes, S2Za().e2tD());
 					}
 					addedEdges.Splice(ConnectStarNeighbors(representation, markedEdges, excludedNodes, embedding));
 				}

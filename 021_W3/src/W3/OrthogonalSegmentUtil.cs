@@ -357,8 +357,8 @@ namespace W3 {
 
       IList<object> GetAllChains() {
         YList<object> chains = new YList<object>();
-        CollectionUtil.N73(chains, GetChains(true));
-        CollectionUtil.N73(chains, GetChains(false));
+        CollectionUtil.AddAll(chains, GetChains(true));
+        CollectionUtil.AddAll(chains, GetChains(false));
         return chains;
       }
 

@@ -168,7 +168,7 @@ namespace W3 {
         /// </summary>
         private void CollectOrderConstraints(LayoutGraph graph, sbyte[][] constraints) {
             IList<SweepElement> elements = CollectSegments(graph);
-            CollectionUtil.N73<SweepElement>(elements, CreateNodeSides(graph));
+            CollectionUtil.AddAll<SweepElement>(elements, CreateNodeSides(graph));
             cgB.RgC<SweepElement>(elements);
             CollectConstraintGroups(elements, constraints);
         }
@@ -178,7 +178,7 @@ namespace W3 {
         /// </summary>
         private void DistributeSegments(LayoutGraph graph) {
             IList<SweepElement> elements = CollectSegments(graph);
-            CollectionUtil.N73<SweepElement>(elements, CreateNodeSides(graph));
+            CollectionUtil.AddAll<SweepElement>(elements, CreateNodeSides(graph));
             cgB.RgC<SweepElement>(elements);
             DistributeSegmentGroups(elements);
         }

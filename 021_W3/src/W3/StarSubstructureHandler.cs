@@ -493,7 +493,7 @@ namespace W3
         substructure.Restore();
         // All star edges are collected so that curved routing can reroute them together after
         // every substructure is back in place.
-        W3.CollectionUtil.N73(substructureEdges, substructure.Edges);
+        W3.CollectionUtil.AddAll(substructureEdges, substructure.Edges);
       }
       _substructures.Clear();
       _roots.Clear();

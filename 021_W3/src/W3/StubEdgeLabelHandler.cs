@@ -110,7 +110,7 @@ namespace W3
 						list.Add(split[i]);
 					}
 					// Every label is also collected into Y2VO, which s2VW iterates.
-					CollectionUtil.N73<EQJ>(Y2VO, list);
+					CollectionUtil.AddAll<EQJ>(Y2VO, list);
 					// The list is sorted so that its order matches the per-stub order used in
 					// R2hB. Rank 0 labels come first, then FrJ labels, then the rest.
 					cgB.Jgz<EQJ>(list, new PlacementComparer());

@@ -297,7 +297,7 @@ internal sealed class ForceApplier {
 	
 	public void SetCalculators(IList<INodeForce> a) {
 		calculators.Clear();
-		CollectionUtil.N73<INodeForce>(this.calculators, a);
+		CollectionUtil.AddAll<INodeForce>(this.calculators, a);
 	}
 	
 	public void SetNodeMover(Ngwv a) {

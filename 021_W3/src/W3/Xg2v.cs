@@ -25,7 +25,7 @@ namespace W3 {
       foreach (Edge edge in graph.Edges) {
         List<EQJ> labels = U2Vl[edge];
         if (labels != null && labels.Count > 0) {
-          CollectionUtil.N73(Y2VO, labels);
+          CollectionUtil.AddAll(Y2VO, labels);
         }
       }
 

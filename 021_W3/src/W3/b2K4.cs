@@ -680,7 +680,7 @@ namespace W3
 				matches.Clear();
 				foreach (SpikeStyle style in styles)
 				{
-					CollectionUtil.N73(matches, style.FindMatches(spikes));
+					CollectionUtil.AddAll(matches, style.FindMatches(spikes));
 				}
 
 				IList<StyleMatch> cheapest = new List<StyleMatch>();

@@ -255,7 +255,7 @@ namespace W3
     {
       // Uses busEdges, which qNob creates before HandleBuses runs, so this override must not run
       // before qNob.
-      W3.CollectionUtil.N73(busEdges, edges);
+      W3.CollectionUtil.AddAll(busEdges, edges);
       base.DNop(edges, points);
     }
 

@@ -2946,7 +2946,7 @@ namespace W3 {
 					if(forced == null) {
 						continue;
 					}
-					W3.CollectionUtil.N73(list, forced);
+					W3.CollectionUtil.AddAll(list, forced);
 				}
 				DNop(edgelist, list);
 			}
@@ -3037,7 +3037,7 @@ namespace W3 {
 				}
 				YList<PointD> path = GraphPathHelpers.GetOriginalPathList(e);
 				RemoveCollinearPoints(path);
-				W3.CollectionUtil.N73(me, path);
+				W3.CollectionUtil.AddAll(me, path);
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {

@@ -2336,7 +2336,7 @@ namespace zaldaNia.Layout.Circular
                 PointD center = partitionNode.Layout.Center;
                 YList<Edge> edges = pGraphSupport.GetInternalEdges(partitionNode);
                 RouteEdgesInCircle(edges, center, ignoreEdges);
-                W3.CollectionUtil.N73<Edge>(inCircleEdges, edges);
+                W3.CollectionUtil.AddAll<Edge>(inCircleEdges, edges);
             }
             betweenCircleEdges = new YList<Edge>();
             foreach(var edge in graph.Edges)

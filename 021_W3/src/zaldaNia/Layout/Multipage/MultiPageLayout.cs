@@ -2447,7 +2447,7 @@ namespace zaldaNia.Layout.Multipage
       if (graphClusters.ContainsKey(target))
       {
         // Clusters from both pages are combined when several sources are copied into one target.
-        W3.CollectionUtil.N73(graphClusters[target], sourceClusters);
+        W3.CollectionUtil.AddAll(graphClusters[target], sourceClusters);
       }
       else
       {

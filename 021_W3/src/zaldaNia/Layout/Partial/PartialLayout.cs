@@ -1591,7 +1591,7 @@ namespace zaldaNia.Layout.Partial
                                 edges.AddAll(incomingEdges);
                                 edges.AddAll(outgoingEdges);
                                 RouteInterEdges(graph, edges);
-                                W3.CollectionUtil.N73(placed, edges);
+                                W3.CollectionUtil.AddAll(placed, edges);
                             }
                             else
                             {
@@ -1603,7 +1603,7 @@ namespace zaldaNia.Layout.Partial
                         }
                     }
 
-                    W3.CollectionUtil.N73(placed, subgraph.GetAllNodes());
+                    W3.CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
                 }
             }
         }
@@ -1710,10 +1710,10 @@ namespace zaldaNia.Layout.Partial
                 ClearArea(graph, subgraph, placed);
             }
 
-            W3.CollectionUtil.N73(placed, subgraph.GetAllNodes());
+            W3.CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
             if (placedDescendants != null)
             {
-                W3.CollectionUtil.N73(placed, placedDescendants);
+                W3.CollectionUtil.AddAll(placed, placedDescendants);
             }
 
             // The last placed center becomes the fallback position for later subgraphs without any
@@ -1995,7 +1995,7 @@ namespace zaldaNia.Layout.Partial
             if (RouteInterEdgesImmediately)
             {
                 RouteInterEdges(graph, subgraph.GetInterEdges());
-                W3.CollectionUtil.N73(placed, subgraph.GetInterEdges());
+                W3.CollectionUtil.AddAll(placed, subgraph.GetInterEdges());
             }
         }
 
