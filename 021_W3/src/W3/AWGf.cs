@@ -997,7 +997,7 @@ namespace W3
 			}
 			if (directions.Count == 1)
 			{
-				this.targetDirection = new Direction?(W3.CollectionUtil.k7u<Direction>(directions).Next());
+				this.targetDirection = new Direction?(W3.CollectionUtil.CreateIterator<Direction>(directions).Next());
 			}
 			return result;
 		}

@@ -432,7 +432,7 @@ namespace W3
       IMapper<Edge, YList<Edge>> originalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<Edge>>();
       // All connector edges of routed bus edges hang off this first bus node; later code only
       // looks at its edges.
-      Node firstBusNode = CollectionUtil.k7u(bus.dWEE()).Next().Corner;
+      Node firstBusNode = CollectionUtil.CreateIterator(bus.dWEE()).Next().Corner;
       // Fixed edges are split before routed edges are connected so that their pieces are already
       // registered in groupEdges and can be reused by ConnectToBusNode.
       foreach (Edge fixedEdge in GetFixedEdges(bus, data, graph))

@@ -31,7 +31,7 @@ namespace W3
     }
 
     /// <summary>A forward iterator over the collection.</summary>
-    internal static IForwardIterator<T> k7u<T>(ICollection<T> items)
+    internal static IForwardIterator<T> CreateIterator<T>(ICollection<T> items)
     {
       return EnumerableExtensions.CreateIterator(items);
     }

@@ -80,7 +80,7 @@ namespace W3
 				if (cell != null)
 				{
 					zaldaNia.Geometry.PointD end = cell.Info;
-					IForwardIterator<double> ratios = CollectionUtil.k7u<double>(segment.Distances);
+					IForwardIterator<double> ratios = CollectionUtil.CreateIterator<double>(segment.Distances);
 					while (ratios.HasNext)
 					{
 						double ratio = ratios.Next();
@@ -128,7 +128,7 @@ namespace W3
 				if (length > 0d)
 				{
 					IList<double> ratios = new List<double>();
-					IForwardIterator<double> distances = CollectionUtil.k7u<double>(Distances);
+					IForwardIterator<double> distances = CollectionUtil.CreateIterator<double>(Distances);
 					while (distances.HasNext)
 					{
 						double distance = distances.Next();

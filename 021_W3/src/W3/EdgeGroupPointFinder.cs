@@ -335,7 +335,7 @@ namespace W3 {
 			var downThere = queryCall.CreateCells();
 			var array2 = new Area[downThere.Count];
 			var num2 = 0;
-			var cursor = CollectionUtil.k7u(downThere);
+			var cursor = CollectionUtil.CreateIterator(downThere);
 			while (cursor.HasNext) {
 				var downThere2 = cursor.Next();
 				var distToPOI = queryCall.Evaluate(downThere2);

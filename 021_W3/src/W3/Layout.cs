@@ -1488,7 +1488,7 @@ namespace W3
             }
         }
 
-        public RingQueue(ICollection<T> source,int capacity):this(CollectionUtil.k7u(source),capacity)
+        public RingQueue(ICollection<T> source,int capacity):this(CollectionUtil.CreateIterator(source),capacity)
         {
         }
 

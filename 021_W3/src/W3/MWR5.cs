@@ -1119,7 +1119,7 @@ namespace W3
           var bounds = commonNode.Layout.Bounds;
           var offsetBorderNodeShape = new RectD(bounds.X - allowedBorderOffset, bounds.Y - allowedBorderOffset,
             bounds.Width + 2 * allowedBorderOffset, bounds.Height + 2 * allowedBorderOffset);
-          var e = CollectionUtil.k7u(freePoints);
+          var e = CollectionUtil.CreateIterator(freePoints);
           while (e.HasNext && optimizedPoints.Count < maxNumberOfOptimizationPoints)
           {
             var nextPoint = (PointD)e.Next();

@@ -60,7 +60,7 @@ namespace W3
 		{
 			if (VWvT)
 			{
-				IForwardIterator<RoutingObstacle> next = CollectionUtil.k7u(CWSD().GetObstacles(cell));
+				IForwardIterator<RoutingObstacle> next = CollectionUtil.CreateIterator(CWSD().GetObstacles(cell));
 				IList<NodeLabel> list = new List<NodeLabel>();
 				IList<double> list2 = new List<double>();
 				while (next.HasNext)

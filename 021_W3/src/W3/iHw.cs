@@ -3041,7 +3041,7 @@ namespace W3 {
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {
-					IForwardIterator<PointD> points = W3.CollectionUtil.k7u(me);
+					IForwardIterator<PointD> points = W3.CollectionUtil.CreateIterator(me);
 					while(points.HasNext) {
 						PointD cord = points.Next();
 						if(!Enumerable.Any(e.Bends, bend => bend.Location.DistanceTo(cord) < 0.001)) {

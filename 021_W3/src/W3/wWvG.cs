@@ -80,7 +80,7 @@ namespace W3
 			}
 			HashSet<object> hashSet = new HashSet<object>(labels);
 			HashSet<object> hashSet2 = new HashSet<object>(otherLabels);
-			IForwardIterator<object> IForwardIterator = W3.CollectionUtil.k7u(hashSet);
+			IForwardIterator<object> IForwardIterator = W3.CollectionUtil.CreateIterator(hashSet);
 			while (IForwardIterator.HasNext)
 			{
 				if (!hashSet2.Contains(IForwardIterator.Next()))

@@ -1458,7 +1458,7 @@ internal sealed class xWNz
             postitionsList.Add(a);
             var b = new PositionEvent(end, false);
             postitionsList.Add(b);
-            var it = W3.CollectionUtil.k7u(obstacles);
+            var it = W3.CollectionUtil.CreateIterator(obstacles);
             while (it.HasNext)
             {
                 var obstacle = it.Next();

@@ -185,7 +185,7 @@ namespace W3
 			if (entries != null && entries.Count > 0)
 			{
 				CellOccupancy routeInfoMap = cell.GetAttachedData();
-				IForwardIterator<EdgeSegmentsEntry> iter = CollectionUtil.k7u(entries);
+				IForwardIterator<EdgeSegmentsEntry> iter = CollectionUtil.CreateIterator(entries);
 				while (iter.HasNext)
 				{
 					EdgeSegmentsEntry entry = iter.Next();

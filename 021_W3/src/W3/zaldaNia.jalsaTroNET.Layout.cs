@@ -662,7 +662,7 @@ namespace W3
 		}
 		public static IForwardIterator < T > AsCollection < T >( this HashSet < T > set )
 		{
-			return CollectionUtil . k7u ( set ) ;
+			return CollectionUtil . CreateIterator ( set ) ;
 		}
 	}
 	/// <summary>

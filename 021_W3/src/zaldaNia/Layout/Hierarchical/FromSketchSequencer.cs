@@ -599,7 +599,7 @@ namespace zaldaNia.Layout.Hierarchical
             // same one group. With several groups, or none, the single pass runs.
             if (groups.Count == 1)
             {
-                W3.GroupTreeNode group = W3.CollectionUtil.k7u<W3.GroupTreeNode>(groups).Next();
+                W3.GroupTreeNode group = W3.CollectionUtil.CreateIterator<W3.GroupTreeNode>(groups).Next();
                 IMapper<HierarchicalLayoutLayer, int> layer2Index = zaldaNia.Utils.Mappers.CreateMapper<HierarchicalLayoutLayer, int>();
                 // First pass: all other nodes are hidden, so only the flagged nodes are placed,
                 // each layer of them becoming its own layer.

@@ -1177,7 +1177,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (matches != null && matches.Count > 0)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.CollectionUtil.k7u<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.CollectionUtil.CreateIterator<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
                             selectedCandidate);
 
                     ApplyCandidate(edge, portCandidate, false, context);
@@ -1196,7 +1196,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (matches != null && matches.Count > 0)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.CollectionUtil.k7u<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.CollectionUtil.CreateIterator<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
                             selectedCandidate);
 
                     ApplyCandidate(edge, portCandidate, true, context);

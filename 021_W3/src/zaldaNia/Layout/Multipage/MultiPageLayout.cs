@@ -1619,7 +1619,7 @@ namespace zaldaNia.Layout.Multipage
       HashSet<object> smaller = firstClusters.Count < secondClusters.Count ? firstClusters : secondClusters;
       HashSet<object> larger = firstClusters.Count < secondClusters.Count ? secondClusters : firstClusters;
       int sharedCount = 0;
-      IForwardIterator<object> iterator = W3.CollectionUtil.k7u<object>(smaller);
+      IForwardIterator<object> iterator = W3.CollectionUtil.CreateIterator<object>(smaller);
       while (iterator.HasNext)
       {
         if (larger.Contains(iterator.Next()))
@@ -1985,7 +1985,7 @@ namespace zaldaNia.Layout.Multipage
 
       HashSet<object> firstClusters = graphClusters[first];
       HashSet<object> secondClusters = graphClusters[second];
-      IForwardIterator<object> iterator = W3.CollectionUtil.k7u<object>(firstClusters);
+      IForwardIterator<object> iterator = W3.CollectionUtil.CreateIterator<object>(firstClusters);
       while (iterator.HasNext)
       {
         if (secondClusters.Contains(iterator.Next()))
