@@ -446,7 +446,7 @@ namespace W3
             {
                 // Adds to the list only when the set reports a new element, so there are no
                 // duplicates.
-                if (CollectionUtil.G7m<EdgeCellRoute>(this.obstacleSet, obstacle))
+                if (CollectionUtil.AddIfAbsent<EdgeCellRoute>(this.obstacleSet, obstacle))
                 {
                     this.obstacles.Add(obstacle);
                 }

@@ -2542,11 +2542,11 @@ namespace W3
 		
 		internal static void AddContainedEnds(Edge edge, YList<Node> nodes, ISet<Node> nodeSet)
 		{
-			if (CollectionUtil.G7m(nodeSet, edge.Source))
+			if (CollectionUtil.AddIfAbsent(nodeSet, edge.Source))
 			{
 				nodes.Add(edge.Source);
 			}
-			if (CollectionUtil.G7m(nodeSet, edge.Target))
+			if (CollectionUtil.AddIfAbsent(nodeSet, edge.Target))
 			{
 				nodes.Add(edge.Target);
 			}

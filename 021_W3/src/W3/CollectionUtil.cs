@@ -37,7 +37,7 @@ namespace W3
     }
 
     /// <summary>Adds the item unless the collection holds it already; tells whether it was added.</summary>
-    internal static bool G7m<T>(ICollection<T> collection, T item)
+    internal static bool AddIfAbsent<T>(ICollection<T> collection, T item)
     {
       if (collection.Contains(item))
       {

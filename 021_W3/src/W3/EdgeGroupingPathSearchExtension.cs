@@ -355,7 +355,7 @@ namespace W3
             List<EdgeGroupingPathSearchExtension.EdgeGroup> groups = new List<EdgeGroupingPathSearchExtension.EdgeGroup>(2);
             foreach (Edge edge in Context.Edges)
             {
-                if (edgeToGroup != null && edgeToGroup[edge] != null && CollectionUtil.G7m(visited, edgeToGroup[edge]))
+                if (edgeToGroup != null && edgeToGroup[edge] != null && CollectionUtil.AddIfAbsent(visited, edgeToGroup[edge]))
                 {
                     groups.Add(edgeToGroup[edge]);
                 }

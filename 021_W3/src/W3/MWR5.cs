@@ -110,7 +110,7 @@ namespace W3
                 entrance.Costs = 0;
                 if (!IsIgnoringOccupationCell(cell, e.Target)
                     && entrance.EnterInterval != null && entrance.PreviousEntrance != null
-                    && CollectionUtil.G7m(appendedEntrances, entrance))
+                    && CollectionUtil.AddIfAbsent(appendedEntrances, entrance))
                 {
                   entrancesToBeAppended.Add(entrance);
                 }
@@ -393,7 +393,7 @@ namespace W3
 
           if (!isSourceCell && !isTargetCell || directGroupContentEdgeRouting && (!isSourceCell || !isTargetCell))
           {
-            if (entrance.EnterInterval != null && entrance.PreviousEntrance != null && CollectionUtil.G7m(appendedEntrances, entrance))
+            if (entrance.EnterInterval != null && entrance.PreviousEntrance != null && CollectionUtil.AddIfAbsent(appendedEntrances, entrance))
             {
               entrancesToBeAppended.Add(entrance);
             }

@@ -379,9 +379,9 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             {
                 foreach (zaldaNia.Layout.Graph.Node succeedingNode in node.FX3f)
                 {
-                    // include filters the nodes of the component, and G7m decides whether the node
+                    // include filters the nodes of the component, and AddIfAbsent decides whether the node
                     // is taken at a level.
-                    if (include[succeedingNode] && CollectionUtil.G7m(visited, succeedingNode))
+                    if (include[succeedingNode] && CollectionUtil.AddIfAbsent(visited, succeedingNode))
                     {
                         levels[succeedingNode] = level;
                         nextLayer.AddLast(succeedingNode);

@@ -661,7 +661,7 @@ namespace W3
 			{
 				foreach (Edge outEdge in yList2.Pop().OutEdges)
 				{
-					if (CollectionUtil.G7m(set, outEdge.Target))
+					if (CollectionUtil.AddIfAbsent(set, outEdge.Target))
 					{
 						yList2.Add(outEdge.Target);
 					}

@@ -963,7 +963,7 @@ namespace W3
       public void AddEdge(Edge edge)
       {
         // An edge is added to the list only when this check on the set passes.
-        if (CollectionUtil.G7m(edgeSet, edge)) {
+        if (CollectionUtil.AddIfAbsent(edgeSet, edge)) {
           Edges.Add(edge);
         }
       }

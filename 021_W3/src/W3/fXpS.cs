@@ -86,7 +86,7 @@ namespace W3
             foreach (Edge edge in node.Edges)
             {
                 // Edges that the filter check rejects are left out.
-                if (!edge.SelfLoop && CollectionUtil.G7m<Edge>(filter, edge))
+                if (!edge.SelfLoop && CollectionUtil.AddIfAbsent<Edge>(filter, edge))
                 {
                     subst.AddInterstructureEdge(edge);
                 }

@@ -1917,7 +1917,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
-                    if (nodesToLayoutSet.Contains(target) && W3.CollectionUtil.G7m(visited, target))
+                    if (nodesToLayoutSet.Contains(target) && W3.CollectionUtil.AddIfAbsent(visited, target))
                     {
                         stack.Push(target);
                     }
@@ -1926,7 +1926,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
-                    if (nodesToLayoutSet.Contains(source) && W3.CollectionUtil.G7m(visited, source))
+                    if (nodesToLayoutSet.Contains(source) && W3.CollectionUtil.AddIfAbsent(visited, source))
                     {
                         stack.Push(source);
                     }
