@@ -48,7 +48,7 @@ namespace W3
     }
 
     /// <summary>Whether both sequences hold equal elements in the same order.</summary>
-    internal static bool H7T<T>(IEnumerable<T> first, IEnumerable<T> second)
+    internal static bool SequenceEquals<T>(IEnumerable<T> first, IEnumerable<T> second)
     {
       if (first == null || second == null)
       {

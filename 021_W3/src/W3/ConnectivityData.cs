@@ -677,20 +677,20 @@ namespace W3
 
         protected internal bool IsOuterList(IList<Node> list)
         {
-            return CollectionUtil.H7T(list, GetLeftOuterNodes()) || CollectionUtil.H7T(list, GetRightOuterNodes());
+            return CollectionUtil.SequenceEquals(list, GetLeftOuterNodes()) || CollectionUtil.SequenceEquals(list, GetRightOuterNodes());
         }
 
         protected internal IList<Node> GetOppositeOuterList(IList<Node> list)
         {
-            if (CollectionUtil.H7T(list, GetLeftOuterNodes()))
+            if (CollectionUtil.SequenceEquals(list, GetLeftOuterNodes()))
             {
                 return GetRightOuterNodes();
             }
-            if (CollectionUtil.H7T(list, GetRightOuterNodes()))
+            if (CollectionUtil.SequenceEquals(list, GetRightOuterNodes()))
             {
                 return GetLeftOuterNodes();
             }
-            // Only lists that are the outer chains themselves are accepted; CollectionUtil.H7T is the
+            // Only lists that are the outer chains themselves are accepted; CollectionUtil.SequenceEquals is the
             // comparison used.
             throw new Exception("given vector equals neither the left nor the right outer face vector!");
         }

@@ -13,7 +13,7 @@ namespace W3 {
             var obstacles1 = partition.GetObstacles(entrance.Cell);
 			// Each of these early exits makes the cell free, so the cost loop below only runs when
 			// none of them applies.
-			if(CollectionUtil.IsNullOrEmpty<zaldaNia.Layout.Router.RoutingObstacle>(obstacles2) || CollectionUtil.H7T<zaldaNia.Layout.Router.RoutingObstacle>(obstacles2, obstacles1)) return 0;
+			if(CollectionUtil.IsNullOrEmpty<zaldaNia.Layout.Router.RoutingObstacle>(obstacles2) || CollectionUtil.SequenceEquals<zaldaNia.Layout.Router.RoutingObstacle>(obstacles2, obstacles1)) return 0;
 			if(Context.GetPreRoutingResult().xWhx<zaldaNia.Layout.Router.RoutingObstacle>(obstacles2)) return 0;
 			if(TouchesSourceOrTarget(obstacles2)) return 0;
 

@@ -788,7 +788,7 @@ namespace zaldaNia.Layout.Grid {
         if (LayoutGrid != that.LayoutGrid) {
           return false;
         }
-        if (cells != null ? !W3.CollectionUtil.H7T(cells, that.cells) : that.cells != null) {
+        if (cells != null ? !W3.CollectionUtil.SequenceEquals(cells, that.cells) : that.cells != null) {
           return false;
         }
 
