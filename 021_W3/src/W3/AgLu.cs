@@ -7,11 +7,11 @@ namespace W3
         internal double @zgLO;
         internal int @lgLo;
         internal double ngL8;
-        internal Ag5D.nydW ggLP;
+        internal OrganicLayoutCore.nydW ggLP;
         public AgLu()
         {
             LgLR = new PyWJ(5);
-            ggLP = new Ag5D.nydW();
+            ggLP = new OrganicLayoutCore.nydW();
         }
         internal PyWJ LgLR;
 
@@ -45,7 +45,7 @@ namespace W3
                 return TyWa == HyWb;
             }
 
-            internal void LyWv(Ag5D.LydL samplePoint)
+            internal void LyWv(OrganicLayoutCore.LydL samplePoint)
             {
                 VyWc += samplePoint.@Hyde;
                 ayW9 = (ayW9 + 1) % (HyWb);

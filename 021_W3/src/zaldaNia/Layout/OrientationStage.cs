@@ -116,9 +116,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((HierarchicalLayout) ila).LayoutStages;
 			}
-			else if (ila is W3.Ag5D)
+			else if (ila is W3.OrganicLayoutCore)
 			{
-				layoutStageStack = ((W3.Ag5D) ila).AgyN;
+				layoutStageStack = ((W3.OrganicLayoutCore) ila).AgyN;
 			}
 			else if (ila is W3.MultilevelForceLayout)
 			{

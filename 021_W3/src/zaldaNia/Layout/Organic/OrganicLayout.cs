@@ -1312,7 +1312,7 @@ namespace zaldaNia.Layout.Organic
         }
         else 
         {
-          W3.Ag5D substructureLayout = new W3.Ag5D();
+          W3.OrganicLayoutCore substructureLayout = new W3.OrganicLayoutCore();
           substructureLayout.sgND = scope;
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, false);
           ConfigureSubstructureLayout(substructureLayout, graph, fixedGroups, substructures, scope);
@@ -1926,7 +1926,7 @@ namespace zaldaNia.Layout.Organic
       }
     }
     
-    private void ConfigureSubstructureLayout(W3.Ag5D layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.SubstructureHandler substructures, W3.OrganicScopeData scope)
+    private void ConfigureSubstructureLayout(W3.OrganicLayoutCore layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.SubstructureHandler substructures, W3.OrganicScopeData scope)
     {
       if (extendedMode)
       {

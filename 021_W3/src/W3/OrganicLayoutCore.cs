@@ -16,7 +16,7 @@ namespace W3
 	/// <summary>
 	///  Our implementation of an organic layouter
 	/// </summary>
-	sealed class Ag5D : ILayoutAlgorithm
+	sealed class OrganicLayoutCore : ILayoutAlgorithm
 	{
 		/* sum of the heat of all movable nodes */
 		private double heatSum;
@@ -105,7 +105,7 @@ namespace W3
 		private readonly nydW gridForce = new nydW();
 		private zg5G initialPlacement = zg5G.Hg5i;
 
-		public Ag5D()
+		public OrganicLayoutCore()
 		{
 			Initialize();
 		}
@@ -3137,9 +3137,9 @@ namespace W3
 			private readonly int seed;
 			private LydL info;
 			private double forceLength;
-			private readonly Ag5D algorithm;
+			private readonly OrganicLayoutCore algorithm;
 
-			public ForceJob(Ag5D algorithm, LydL nodeInfo)
+			public ForceJob(OrganicLayoutCore algorithm, LydL nodeInfo)
 			{
 				this.algorithm = algorithm;
 				position = new nydW();
@@ -3223,9 +3223,9 @@ namespace W3
 
 		private sealed class OrbitContext : RgLJ.IOrbitContext
 		{
-			private readonly Ag5D algorithm;
+			private readonly OrganicLayoutCore algorithm;
 
-			internal OrbitContext(Ag5D algorithm)
+			internal OrbitContext(OrganicLayoutCore algorithm)
 			{
 				this.algorithm = algorithm;
 			}
