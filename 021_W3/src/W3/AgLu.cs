@@ -45,7 +45,7 @@ namespace W3
                 return TyWa == HyWb;
             }
 
-            internal void LyWv(OrganicLayoutCore.LydL samplePoint)
+            internal void LyWv(OrganicLayoutCore.OrganicNodeInfo samplePoint)
             {
                 VyWc += samplePoint.@Hyde;
                 ayW9 = (ayW9 + 1) % (HyWb);

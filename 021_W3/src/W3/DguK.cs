@@ -67,7 +67,7 @@ namespace W3
     }
 
     /// <summary>Reads the box's bounds back from its corners after the solver moved them.</summary>
-    internal void Dgua(OrganicLayoutCore.LydL[] infos)
+    internal void Dgua(OrganicLayoutCore.OrganicNodeInfo[] infos)
     {
       jgR7 = start.dy7N.X;
       XgRX = start.dy7N.Y;
@@ -79,7 +79,7 @@ namespace W3
     }
 
     /// <summary>A box without a place of its own wraps its nodes' current bounds.</summary>
-    internal void ugu9(OrganicLayoutCore.LydL[] infos)
+    internal void ugu9(OrganicLayoutCore.OrganicNodeInfo[] infos)
     {
       RectD content = ContentBounds(infos);
       if (content.Width >= 0)
@@ -89,11 +89,11 @@ namespace W3
     }
 
     /// <summary>A placed box moves its nodes inside it (the simulation's centre sum is handed along).</summary>
-    internal void kgut(OrganicLayoutCore.LydL[] infos, OrganicLayoutCore.nydW centerSum)
+    internal void kgut(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW centerSum)
     {
       foreach (Node node in AguB)
       {
-        OrganicLayoutCore.LydL info = infos[node.Index];
+        OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
         double minX = jgR7 + info.RydP / 2, maxX = jgR7 + Math.Max(ugu4 - info.RydP / 2, info.RydP / 2);
         double minY = XgRX + info.VydO / 2, maxY = XgRX + Math.Max(fguz - info.VydO / 2, info.VydO / 2);
         info.AydM = Math.Clamp(info.AydM, minX, maxX);
@@ -102,7 +102,7 @@ namespace W3
     }
 
     /// <summary>Before a step, the corners of an unplaced box are set around its nodes.</summary>
-    internal void SguI(OrganicLayoutCore.LydL[] infos, OrganicLayoutCore.nydW centerSum)
+    internal void SguI(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW centerSum)
     {
       ugu9(infos);
     }
@@ -111,7 +111,7 @@ namespace W3
     /// True when a fixed-size box can be released: the solver succeeded and its nodes fit in the
     /// box widened by the spacing factor.
     /// </summary>
-    internal bool wguk(double spacingFactor, bool solverResult, OrganicLayoutCore.LydL[] infos)
+    internal bool wguk(double spacingFactor, bool solverResult, OrganicLayoutCore.OrganicNodeInfo[] infos)
     {
       if (!solverResult)
       {
@@ -121,12 +121,12 @@ namespace W3
       return content.Width <= ugu4 * Math.Max(1, spacingFactor) && content.Height <= fguz * Math.Max(1, spacingFactor);
     }
 
-    private RectD ContentBounds(OrganicLayoutCore.LydL[] infos)
+    private RectD ContentBounds(OrganicLayoutCore.OrganicNodeInfo[] infos)
     {
       double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
       foreach (Node node in AguB)
       {
-        OrganicLayoutCore.LydL info = infos[node.Index];
+        OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
         minX = Math.Min(minX, info.AydM - info.RydP / 2);
         minY = Math.Min(minY, info.bydx - info.VydO / 2);
         maxX = Math.Max(maxX, info.AydM + info.RydP / 2);

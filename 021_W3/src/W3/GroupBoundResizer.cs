@@ -128,18 +128,18 @@ namespace W3
         /// Assigns info to the nodes of that group.
         /// </summary>
         /// <param name="infos">info mapping</param>
-        internal void SetNodeInfos(OrganicLayoutCore.LydL[] infos)
+        internal void SetNodeInfos(OrganicLayoutCore.OrganicNodeInfo[] infos)
         {
             nodeInfos = infos;
         }
 
-        private OrganicLayoutCore.LydL[] nodeInfos;
+        private OrganicLayoutCore.OrganicNodeInfo[] nodeInfos;
 
         /// <summary>
         /// centers the group bounds on the bounds of its nodes
         /// </summary>
         /// <param name="infos">nodeinfos that contains position infos</param>
-        internal void CenterOnNodes(OrganicLayoutCore.LydL[] infos)
+        internal void CenterOnNodes(OrganicLayoutCore.OrganicNodeInfo[] infos)
         {
             var b = CalculateNodeBounds(infos, true);
             if (b != null)
@@ -164,7 +164,7 @@ namespace W3
         /// </summary>
         /// <param name="infos">the current node informations</param>
         /// <param name="totalOffset">accumulates the applied offsets</param>
-        internal void AlignNodesToBounds(OrganicLayoutCore.LydL[] infos, OrganicLayoutCore.nydW totalOffset)
+        internal void AlignNodesToBounds(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW totalOffset)
         {
             //calculate current group bounds
             var groupBounds = CalculateNodeBounds(infos, false);
@@ -193,7 +193,7 @@ namespace W3
             }
         }
 
-        private RectD? CalculateNodeBounds(OrganicLayoutCore.LydL[] infos, bool includeAll)
+        private RectD? CalculateNodeBounds(OrganicLayoutCore.OrganicNodeInfo[] infos, bool includeAll)
         {
             double right = double.MinValue;
             double left = double.MaxValue;
@@ -202,7 +202,7 @@ namespace W3
             bool foundNode = false;
             foreach (Node node in groupNodes)
             {
-                OrganicLayoutCore.LydL ifo = infos[node.Index];
+                OrganicLayoutCore.OrganicNodeInfo ifo = infos[node.Index];
                 if (includeAll || ifo.eydn.dgLx)
                 {
                     foundNode = true;
@@ -222,7 +222,7 @@ namespace W3
         /// <param name="layoutOrientationMinimalNodeDistance">the minimum distance between two nodes along the layout orientation</param>
         /// <param name="layoutIsPartial">whether the partial layout is performed</param>
         /// <param name="infos">the current node positions</param>
-        internal bool IsInvalidated(double layoutOrientationMinimalNodeDistance, bool layoutIsPartial, OrganicLayoutCore.LydL[] infos)
+        internal bool IsInvalidated(double layoutOrientationMinimalNodeDistance, bool layoutIsPartial, OrganicLayoutCore.OrganicNodeInfo[] infos)
         {
 
             // check if other nodes were positioned into the group bounds
@@ -337,7 +337,7 @@ namespace W3
         /// </summary>
         /// <param name="infos">last positions of the nodes</param>
         /// <param name="offset">accumulates the applied offsets</param>
-        internal void MoveByMeanOffset(OrganicLayoutCore.LydL[] infos, OrganicLayoutCore.nydW offset)
+        internal void MoveByMeanOffset(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW offset)
         {
             // calculate the mid value of all nodes in the group
             foreach (Node node in groupNodes)
@@ -614,7 +614,7 @@ namespace W3
         /// </summary>
         private sealed class ScaledNodeBounds : IPlaneObject
         {
-            internal readonly OrganicLayoutCore.LydL info;
+            internal readonly OrganicLayoutCore.OrganicNodeInfo info;
 
             private readonly double factor;
 
@@ -632,7 +632,7 @@ namespace W3
                 }
             }
 
-            internal ScaledNodeBounds(OrganicLayoutCore.LydL ifo, double layoutOrientationMinimalNodeDistance)
+            internal ScaledNodeBounds(OrganicLayoutCore.OrganicNodeInfo ifo, double layoutOrientationMinimalNodeDistance)
             {
                 info = ifo;
                 factor = layoutOrientationMinimalNodeDistance;

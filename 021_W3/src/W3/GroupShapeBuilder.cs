@@ -62,14 +62,14 @@ namespace W3
 			double sumY = 0.0;
 			foreach (Node item in list)
 			{
-				OrganicLayoutCore.LydL position = GetNodeCenter(item);
+				OrganicLayoutCore.OrganicNodeInfo position = GetNodeCenter(item);
 				sumX += position.AydM;
 				sumY += position.bydx;
 			}
 			return new PointD(sumX / list.Count, sumY / list.Count);
 		}
 
-		internal OrganicLayoutCore.LydL GetNodeCenter(Node node)
+		internal OrganicLayoutCore.OrganicNodeInfo GetNodeCenter(Node node)
 		{
 			return nodeData.GetNodeCenter(node);
 		}
@@ -178,7 +178,7 @@ namespace W3
 				int count = 0;
 				foreach (Node item in nodes)
 				{
-					OrganicLayoutCore.LydL position = GetNodeCenter(item);
+					OrganicLayoutCore.OrganicNodeInfo position = GetNodeCenter(item);
 					MutableVector2D direction = new MutableVector2D(new PointD(position.AydM, position.bydx), center);
 					double angle = Math.Atan2(direction.GetY(), direction.GetX());
 					angle = ((!(angle < 0.0)) ? angle : (6.283185307179586 + angle));
@@ -278,7 +278,7 @@ namespace W3
 		{
 			IConstraintLayoutNode GetItem(Node node);
 
-			OrganicLayoutCore.LydL GetNodeCenter(Node node);
+			OrganicLayoutCore.OrganicNodeInfo GetNodeCenter(Node node);
 		}
 	}
 }

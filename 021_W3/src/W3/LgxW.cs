@@ -18,9 +18,9 @@ namespace W3
 
     private readonly Node[] columnLines;
 
-    private OrganicLayoutCore.LydL[] rowLineInfos;
+    private OrganicLayoutCore.OrganicNodeInfo[] rowLineInfos;
 
-    private OrganicLayoutCore.LydL[] columnLineInfos;
+    private OrganicLayoutCore.OrganicNodeInfo[] columnLineInfos;
 
     /// <summary>The rows of the layout grid.</summary>
     internal readonly LayoutGrid.Row[] egxo;
@@ -35,7 +35,7 @@ namespace W3
     internal readonly int YgxP;
 
     /// <summary>The nodes placed in each cell, by row and column.</summary>
-    internal readonly W3e<OrganicLayoutCore.LydL>[][] Dgxx;
+    internal readonly W3e<OrganicLayoutCore.OrganicNodeInfo>[][] Dgxx;
 
     /// <summary>The helper nodes that stand for the grid lines.</summary>
     internal readonly FYu<Node> BgxM = new FYu<Node>();
@@ -47,13 +47,13 @@ namespace W3
       sgxG = grid.Columns.ToArray();
       VgxO = egxo.Length;
       YgxP = sgxG.Length;
-      Dgxx = new W3e<OrganicLayoutCore.LydL>[VgxO][];
+      Dgxx = new W3e<OrganicLayoutCore.OrganicNodeInfo>[VgxO][];
       for (int i = 0; i < VgxO; i++)
       {
-        Dgxx[i] = new W3e<OrganicLayoutCore.LydL>[YgxP];
+        Dgxx[i] = new W3e<OrganicLayoutCore.OrganicNodeInfo>[YgxP];
         for (int j = 0; j < YgxP; j++)
         {
-          Dgxx[i][j] = new W3e<OrganicLayoutCore.LydL>();
+          Dgxx[i][j] = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
         }
       }
       rowLines = CreateLines(VgxO + 1);
@@ -78,13 +78,13 @@ namespace W3
     }
 
     /// <summary>The line above row <paramref name="index" />; its y-coordinate is bydx.</summary>
-    internal OrganicLayoutCore.LydL LgxE(int index)
+    internal OrganicLayoutCore.OrganicNodeInfo LgxE(int index)
     {
       return rowLineInfos[index];
     }
 
     /// <summary>The line left of column <paramref name="index" />; its x-coordinate is AydM.</summary>
-    internal OrganicLayoutCore.LydL TgxA(int index)
+    internal OrganicLayoutCore.OrganicNodeInfo TgxA(int index)
     {
       return columnLineInfos[index];
     }
@@ -95,7 +95,7 @@ namespace W3
     /// enough for its padding and largest node), and places the nodes that still need a position
     /// at a random point of their cell.
     /// </summary>
-    internal void agxX(OrganicLayoutCore.LydL[] infos, RandomSource random, LayoutGraphGrouping grouping)
+    internal void agxX(OrganicLayoutCore.OrganicNodeInfo[] infos, RandomSource random, LayoutGraphGrouping grouping)
     {
       rowLineInfos = rowLines.Select(node => infos[node.Index]).ToArray();
       columnLineInfos = columnLines.Select(node => infos[node.Index]).ToArray();
@@ -117,7 +117,7 @@ namespace W3
         {
           continue;
         }
-        OrganicLayoutCore.LydL info = infos[node.Index];
+        OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
         int row = descriptor.Row.Index;
         int column = descriptor.Column.Index;
         info.eydn.FgLe = row;
@@ -150,10 +150,10 @@ namespace W3
       {
         for (int j = 0; j < YgxP; j++)
         {
-          W3e<OrganicLayoutCore.LydL> cell = Dgxx[i][j];
+          W3e<OrganicLayoutCore.OrganicNodeInfo> cell = Dgxx[i][j];
           for (int k = 0; k < cell.S3H(); k++)
           {
-            OrganicLayoutCore.LydL info = cell.G39(k);
+            OrganicLayoutCore.OrganicNodeInfo info = cell.G39(k);
             if (info.eydn.dgLx)
             {
               double left = columnLineInfos[j].AydM + sgxG[j].LeftPadding + info.RydP / 2;
@@ -187,11 +187,11 @@ namespace W3
 
       private readonly LayoutGraphGrouping grouping;
 
-      private readonly OrganicLayoutCore.LydL[] infos;
+      private readonly OrganicLayoutCore.OrganicNodeInfo[] infos;
 
-      private readonly W3e<OrganicLayoutCore.LydL> nodes = new W3e<OrganicLayoutCore.LydL>();
+      private readonly W3e<OrganicLayoutCore.OrganicNodeInfo> nodes = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
 
-      internal Uyyh(int row, int column, OrganicLayoutCore.nydW centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.LydL[] infos) : base(row, column)
+      internal Uyyh(int row, int column, OrganicLayoutCore.nydW centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
       {
         this.centerSum = centerSum;
         this.grouping = grouping;
@@ -199,7 +199,7 @@ namespace W3
       }
 
       /// <summary>Adds a node to the cell.</summary>
-      internal void cyyV(OrganicLayoutCore.LydL info)
+      internal void cyyV(OrganicLayoutCore.OrganicNodeInfo info)
       {
         nodes.K3x(info);
       }
@@ -215,7 +215,7 @@ namespace W3
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         for (int i = 0; i < nodes.S3H(); i++)
         {
-          OrganicLayoutCore.LydL info = nodes.G39(i);
+          OrganicLayoutCore.OrganicNodeInfo info = nodes.G39(i);
           minX = System.Math.Min(minX, info.AydM - info.RydP / 2);
           minY = System.Math.Min(minY, info.bydx - info.VydO / 2);
           maxX = System.Math.Max(maxX, info.AydM + info.RydP / 2);
@@ -232,7 +232,7 @@ namespace W3
         base.CNwj(value);
         for (int i = 0; i < nodes.S3H(); i++)
         {
-          OrganicLayoutCore.LydL info = nodes.G39(i);
+          OrganicLayoutCore.OrganicNodeInfo info = nodes.G39(i);
           Move(info, dx, dy);
           if (grouping != null && grouping.IsGroupNode(info.mydY))
           {
@@ -244,7 +244,7 @@ namespace W3
         }
       }
 
-      private void Move(OrganicLayoutCore.LydL info, double dx, double dy)
+      private void Move(OrganicLayoutCore.OrganicNodeInfo info, double dx, double dy)
       {
         info.AydM += dx;
         info.bydx += dy;
@@ -266,9 +266,9 @@ namespace W3
     /// <summary>A grid line; its position is the position of the line's helper node.</summary>
     internal sealed class Yyyq : GridConstraintHelper.Separator
     {
-      private readonly OrganicLayoutCore.LydL line;
+      private readonly OrganicLayoutCore.OrganicNodeInfo line;
 
-      internal Yyyq(int index, OrganicLayoutCore.LydL line) : base(index)
+      internal Yyyq(int index, OrganicLayoutCore.OrganicNodeInfo line) : base(index)
       {
         this.line = line;
       }

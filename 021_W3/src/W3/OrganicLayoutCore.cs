@@ -34,19 +34,19 @@ namespace W3
 		private LayoutGraph graph;
 
 		/* array of node data. Will be destroyed at end of algorithm. */
-		private LydL[] nodeInfos;
+		private OrganicNodeInfo[] nodeInfos;
 
 		/* number of nodes to be laid out. */
 		private int nodeCount;
 
 		/* array of free nodes to be laid out. */
-		private LydL[] movableInfos;
+		private OrganicNodeInfo[] movableInfos;
 
 		/* randomizer for small preturbations and node selection */
 		internal RandomSource vgN7;
 
 		private double gravityStrength;
-		private wg53<LydL> grid;
+		private wg53<OrganicNodeInfo> grid;
 		private LayoutStopwatch timer;
 		private LayoutAbortController abortController;
 		private double attractionFactor;
@@ -339,7 +339,7 @@ namespace W3
 			// would share.
 			if (!LgyE() && IgNL && layoutGraph.Nodes.Count > 300 && QgNj == null && !grouped)
 			{
-				grid = new wg53<LydL>(nodeInfos, info => info.AydM, info => info.bydx, info => info.Oyd8);
+				grid = new wg53<OrganicNodeInfo>(nodeInfos, info => info.AydM, info => info.bydx, info => info.Oyd8);
 			}
 			else
 			{
@@ -375,7 +375,7 @@ namespace W3
 					grid?.Rg5u();
 					if (!parallel)
 					{
-						foreach (LydL info in movableInfos)
+						foreach (OrganicNodeInfo info in movableInfos)
 						{
 							job.Reset(info);
 							// closeNodes must be cleared for each node, because Compute marks that
@@ -465,7 +465,7 @@ namespace W3
 
 		private void ApplyMove(bool memorizeBest, ForceJob job)
 		{
-			LydL cur = job.GetInfo();
+			OrganicNodeInfo cur = job.GetInfo();
 			heatSum += cur.Jydv;
 			heatSquareSum += cur.LydU;
 
@@ -620,7 +620,7 @@ namespace W3
 			bool[] handled = new bool[layoutGraph.Nodes.Count];
 			foreach (Node node in grouping.GetDescendants(grouping.Root))
 			{
-				LydL info = nodeInfos[node.Index];
+				OrganicNodeInfo info = nodeInfos[node.Index];
 				if (grouping.IsGroupNode(node))
 				{
 					if (QgNj == null && sgND.IsFixedContentsGroup(node))
@@ -637,7 +637,7 @@ namespace W3
 						{
 							foreach (Node descendant in descendants)
 							{
-								LydL descendantInfo = nodeInfos[descendant.Index];
+								OrganicNodeInfo descendantInfo = nodeInfos[descendant.Index];
 								descendantInfo.FydD = info;
 								handled[descendant.Index] = true;
 								// Content of a fixed group is stored relative to the group's
@@ -691,7 +691,7 @@ namespace W3
 			foreach (Node child in children)
 			{
 				double radius;
-				LydL info = nodeInfos[child.Index];
+				OrganicNodeInfo info = nodeInfos[child.Index];
 				if (groupingView.IsGroupNode(child) && groupingView.GetChildren(child).Count > 0 && info.rydi != hgxz.ig82)
 				{
 					radius = ComputeGroupRadius(groupingView, child);
@@ -810,7 +810,7 @@ namespace W3
 			graph = layoutGraph;
 			timer = new LayoutStopwatch();
 			nodeCount = layoutGraph.Nodes.Count;
-			nodeInfos = new LydL[nodeCount];
+			nodeInfos = new OrganicNodeInfo[nodeCount];
 			// Example: 400 nodes give 1 + 250 = 251 moves between checks, which is less than one
 			// round, so every round is checked. One node gives 100001.
 			checkInterval = 1 + 100000 / nodeCount;
@@ -930,15 +930,15 @@ namespace W3
 					}
 			}
 
-			movableInfos = new LydL[movableCount];
+			movableInfos = new OrganicNodeInfo[movableCount];
 			foreach (Node node in layoutGraph.Nodes)
 			{
-				LydL info;
+				OrganicNodeInfo info;
 				// QgNj-managed nodes are always given a slot and type Ig87, which excludes them
 				// from force computation and from repulsion.
 				if (QgNj != null && QgNj.Hgmn(node))
 				{
-					info = new LydL(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, zg5G.Hg5i);
+					info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, zg5G.Hg5i);
 					info.gydE(hgxz.Ig87);
 					nodeInfos[node.Index] = info;
 					// Slots are filled from the end. The check below requires that every counted
@@ -953,7 +953,7 @@ namespace W3
 					case ScopeMode.Neighborhood:
 						if (IsMovable(node))
 						{
-							info = new LydL(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
 							if (!represented)
 							{
 								movableInfos[--movableCount] = info;
@@ -967,7 +967,7 @@ namespace W3
 						}
 						else
 						{
-							info = new LydL(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
 							info.NydQ = sgND.GetNodeOrder(node);
 							if (sgND.IsInNeighborhood(node) && sgND.IsLaidOut(node) && !represented)
 							{
@@ -982,7 +982,7 @@ namespace W3
 					case ScopeMode.Partial:
 						if (IsMovable(node))
 						{
-							info = new LydL(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
 							if (!represented)
 							{
 								movableInfos[--movableCount] = info;
@@ -994,12 +994,12 @@ namespace W3
 						}
 						else
 						{
-							info = new LydL(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
 						}
 
 						break;
 					default:
-						info = new LydL(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+						info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
 						if (!represented)
 						{
 							movableInfos[--movableCount] = info;
@@ -1018,13 +1018,13 @@ namespace W3
 
 			if (QgNj != null)
 			{
-				foreach (LydL info in nodeInfos)
+				foreach (OrganicNodeInfo info in nodeInfos)
 				{
 					info.eydn = new AgLu();
 					info.eydn.ngL8 = info.Hyde;
 				}
 
-				foreach (LydL info in movableInfos)
+				foreach (OrganicNodeInfo info in movableInfos)
 				{
 					if (!sgND.IsFixedBoundsGroup(info.mydY))
 					{
@@ -1035,7 +1035,7 @@ namespace W3
 				QgNj.FgmT();
 			}
 
-			foreach (LydL info in movableInfos)
+			foreach (OrganicNodeInfo info in movableInfos)
 			{
 				heatSum += info.Hyde;
 				heatSquareSum += Square(info.Hyde);
@@ -1211,7 +1211,7 @@ namespace W3
 				int dy = 0;
 				foreach (Node neighbor in curNode.FX3f)
 				{
-					LydL linfo = nodeInfos[neighbor.Index];
+					OrganicNodeInfo linfo = nodeInfos[neighbor.Index];
 					if (nodeMap[neighbor] == null && IsMovable(neighbor) && linfo.eydn.dgLx)
 					{
 						nodeMap[neighbor] = visitedObject;
@@ -1245,14 +1245,14 @@ namespace W3
 			for (int cnt = movableInfos.Length - 1; cnt > 0; cnt--)
 			{
 				int pos = vgN7.PNoX(cnt+1);
-				LydL tmpinfo = movableInfos[pos];
+				OrganicNodeInfo tmpinfo = movableInfos[pos];
 				movableInfos[pos] = movableInfos[cnt]; 
 				movableInfos[cnt] = tmpinfo;
 			}
 		}
 
 		/* computes attraction of adjacent nodes based on the preferred lengths of incoming and outgoing edges. */
-		private void AddEdgeLengthAttraction(LydL linfo, nydW ret, bool[] closeNodes)
+		private void AddEdgeLengthAttraction(OrganicNodeInfo linfo, nydW ret, bool[] closeNodes)
 		{
 			int tmpidx = linfo.mydY.iX30();
 
@@ -1278,9 +1278,9 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					LydL specInfo = nodeInfos[edge.Source.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Source.iX30()];
 					int adjidx = edge.Target.iX30();
-					LydL adjInfo = nodeInfos[adjidx];
+					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
 					if (specInfo.FydD != null && specInfo.FydD.rydi == hgxz.ig82)
@@ -1323,10 +1323,10 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					LydL specInfo = nodeInfos[edge.Target.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Target.iX30()];
 
 					int adjidx = edge.Source.iX30();
-					LydL adjInfo = nodeInfos[adjidx];
+					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
 					if (specInfo.FydD != null && specInfo.FydD.rydi == hgxz.ig82)
@@ -1369,11 +1369,11 @@ namespace W3
 			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
 			{
 				int adjidx = edge.Source.iX30();
-				LydL adjInfo = nodeInfos[adjidx];
+				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				closeNodes[adjidx] = true;
 
 				double xd, yd, zd;
-				LydL par = adjInfo.FydD;
+				OrganicNodeInfo par = adjInfo.FydD;
 				if (par != null && par.rydi == hgxz.ig82)
 				{
 					xd = par.AydM + adjInfo.AydM - (linfo.AydM);
@@ -1535,11 +1535,11 @@ namespace W3
 			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
 			{
 				int adjidx = edge.Target.iX30();
-				LydL adjInfo = nodeInfos[adjidx];
+				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				closeNodes[adjidx] = true;
 
 				double xd, yd, zd;
-				LydL par = adjInfo.FydD;
+				OrganicNodeInfo par = adjInfo.FydD;
 				if (par != null && par.rydi == hgxz.ig82)
 				{
 					xd = par.AydM + adjInfo.AydM - linfo.AydM;
@@ -1709,15 +1709,15 @@ namespace W3
 			ret.uyd5 += z;
 		}
 
-		private void AddEdgeLengthRepulsion(int forceType, LydL linfo, nydW force, bool[] closeNodes, nydW pos2)
+		private void AddEdgeLengthRepulsion(int forceType, OrganicNodeInfo linfo, nydW force, bool[] closeNodes, nydW pos2)
 		{
-			LydL parInfo = linfo;
+			OrganicNodeInfo parInfo = linfo;
 			if (parInfo != null && parInfo.rydi == hgxz.ig82)
 			{
 				for (int i = 0; i < parInfo.bydJ.Count; i++)
 				{
 					int nindex = parInfo.bydJ[i].iX30();
-					LydL info = nodeInfos[nindex];
+					OrganicNodeInfo info = nodeInfos[nindex];
 
 					pos2.Vyd7 = info.AydM + parInfo.AydM;
 					pos2.KydX = info.bydx + parInfo.bydx;
@@ -1743,7 +1743,7 @@ namespace W3
 			}
 		}
 
-		private void AddSimpleRepulsion(LydL linfo, nydW pos1, nydW force, bool[] closeNodes)
+		private void AddSimpleRepulsion(OrganicNodeInfo linfo, nydW pos1, nydW force, bool[] closeNodes)
 		{
 			double x = 0;
 			double y = 0;
@@ -1761,7 +1761,7 @@ namespace W3
 					continue;
 				}
 
-				LydL other = nodeInfos[otherCnt];
+				OrganicNodeInfo other = nodeInfos[otherCnt];
 
 				if (other.RydS)
 				{
@@ -1769,7 +1769,7 @@ namespace W3
 				}
 
 				/* we need to compute  some relative location here, as if the parent was the root. */
-				LydL par = other.FydD;
+				OrganicNodeInfo par = other.FydD;
 				double xd, yd, zd;
 				if (par != null && par.rydi == hgxz.ig82)
 				{
@@ -1846,7 +1846,7 @@ namespace W3
 			force.uyd5 += z;
 		}
 
-		private void AddAttraction(int forceType, LydL linfo, nydW force, bool[] closeNodes)
+		private void AddAttraction(int forceType, OrganicNodeInfo linfo, nydW force, bool[] closeNodes)
 		{
 			double x = 0;
 			double y = 0;
@@ -1872,9 +1872,9 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					LydL specInfo = nodeInfos[edge.Source.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Source.iX30()];
 					int adjidx = edge.Target.iX30();
-					LydL adjInfo = nodeInfos[adjidx];
+					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
 					if (specInfo.FydD != null && specInfo.FydD.rydi == hgxz.ig82)
@@ -1917,10 +1917,10 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					LydL specInfo = nodeInfos[edge.Target.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Target.iX30()];
 
 					int adjidx = edge.Source.iX30();
-					LydL adjInfo = nodeInfos[adjidx];
+					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
 					if (specInfo.FydD != null && specInfo.FydD.rydi == hgxz.ig82)
@@ -1964,9 +1964,9 @@ namespace W3
 			{
 				int edgeindex = edge.Index;
 				int adjidx = edge.Source.iX30();
-				LydL adjInfo = nodeInfos[adjidx];
+				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;
-				LydL par = adjInfo.FydD;
+				OrganicNodeInfo par = adjInfo.FydD;
 				if (par != null && par.rydi == hgxz.ig82)
 				{
 					xd = par.AydM + adjInfo.AydM - linfo.AydM;
@@ -2108,9 +2108,9 @@ namespace W3
 			{
 				int edgeindex = edge.Index;
 				int adjidx = edge.Target.iX30();
-				LydL adjInfo = nodeInfos[adjidx];
+				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;
-				LydL par = adjInfo.FydD;
+				OrganicNodeInfo par = adjInfo.FydD;
 				if (par != null && par.rydi == hgxz.ig82)
 				{
 					xd = par.AydM + adjInfo.AydM - linfo.AydM;
@@ -2276,15 +2276,15 @@ namespace W3
 			force.uyd5 += z;
 		}
 
-		private void AddRepulsion(int forceType, LydL linfo, nydW force, bool[] closeNodes, nydW pos2)
+		private void AddRepulsion(int forceType, OrganicNodeInfo linfo, nydW force, bool[] closeNodes, nydW pos2)
 		{
-			LydL hilfe = linfo;
+			OrganicNodeInfo hilfe = linfo;
 			if (hilfe != null && hilfe.rydi == hgxz.ig82)
 			{
 				for (int i = 0; i < hilfe.bydJ.Count; i++)
 				{
 					int nindex = hilfe.bydJ[i].iX30();
-					LydL info = nodeInfos[nindex];
+					OrganicNodeInfo info = nodeInfos[nindex];
 					pos2.Vyd7 = info.AydM + hilfe.AydM;
 					pos2.KydX = info.bydx + hilfe.bydx;
 					pos2.uyd5 = info.Oyd8 + hilfe.Oyd8;
@@ -2309,7 +2309,7 @@ namespace W3
 			}
 		}
 
-		private void AddPairRepulsion(int forceType, LydL linfo, nydW pos1, nydW force, bool[] closeNodes)
+		private void AddPairRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, bool[] closeNodes)
 		{
 			double x = 0;
 			double y = 0;
@@ -2329,14 +2329,14 @@ namespace W3
 					continue;
 				}
 
-				LydL other = nodeInfos[otherCnt];
+				OrganicNodeInfo other = nodeInfos[otherCnt];
 
 				if (other.RydS)
 				{
 					continue;
 				}
 
-				LydL par = other.FydD;
+				OrganicNodeInfo par = other.FydD;
 				double xd, yd, zd;
 				if (par != null && par.rydi == hgxz.ig82)
 				{
@@ -2445,7 +2445,7 @@ namespace W3
 			force.uyd5 += z;
 		}
 
-		private void AddGridRepulsion(int forceType, LydL linfo, nydW pos1, nydW force, bool[] closeNodes, bool simple)
+		private void AddGridRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, bool[] closeNodes, bool simple)
 		{
 			gridForce.Vyd7 = 0;
 			gridForce.KydX = 0;
@@ -2457,7 +2457,7 @@ namespace W3
 			{
 				pstop--;
 				int cell = cellStack[pstop];
-				wg53<LydL>.O5zI gridCell = grid.Jg5e[cell];
+				wg53<OrganicNodeInfo>.O5zI gridCell = grid.Jg5e[cell];
 				double diffX = linfo.AydM - gridCell.J5zs[0];
 				double diffY = linfo.bydx - gridCell.J5zs[1];
 				double diffZ = linfo.Oyd8 - gridCell.J5zs[2];
@@ -2521,7 +2521,7 @@ namespace W3
 					{
 						for (int k = gridCell.u5z6; k < gridCell.v5zB; k++)
 						{
-							LydL nearInfo = nodeInfos[grid.wg5R[k]];
+							OrganicNodeInfo nearInfo = nodeInfos[grid.wg5R[k]];
 							if (constraintsApplied && closeNodes[grid.wg5R[k]])
 							{
 								continue;
@@ -2569,10 +2569,10 @@ namespace W3
 			force.uyd5 += gridForce.uyd5;
 		}
 
-		private void AddSimpleNodeRepulsion(int forceType, LydL linfo, nydW pos1, nydW force, LydL other)
+		private void AddSimpleNodeRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, OrganicNodeInfo other)
 		{
 			/* we need to compute  some relative location here, as if the parent was the root. */
-			LydL par = other.FydD;
+			OrganicNodeInfo par = other.FydD;
 			double xd, yd, zd;
 			if (par != null && par.rydi == hgxz.ig82)
 			{
@@ -2644,10 +2644,10 @@ namespace W3
 			force.uyd5 += zd * repFact;
 		}
 
-		private void AddNodeRepulsion(int forceType, LydL linfo, nydW pos1, nydW force, LydL other)
+		private void AddNodeRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, OrganicNodeInfo other)
 		{
 			/* we need to compute  some relative location here, as if the parent was the root. */
-			LydL par = other.FydD;
+			OrganicNodeInfo par = other.FydD;
 			double xd, yd, zd;
 			if (par != null && par.rydi == hgxz.ig82)
 			{
@@ -2749,7 +2749,7 @@ namespace W3
 		}
 
 		/* pulls the node towards the average depth of all movable nodes */
-		private void AddDepthCentering(LydL linfo, nydW force)
+		private void AddDepthCentering(OrganicNodeInfo linfo, nydW force)
 		{
 			// The divisor is at least 2, so a single movable node gets a finite pull. The pull
 			// weakens as total squared heat rises.
@@ -2758,7 +2758,7 @@ namespace W3
 		}
 
 		/* pulls the node towards the center of all movable nodes */
-		private void AddGravity(LydL linfo, nydW force)
+		private void AddGravity(OrganicNodeInfo linfo, nydW force)
 		{
 			if (gravityStrength != 0)
 			{
@@ -2772,7 +2772,7 @@ namespace W3
 		}
 
 		/* adds a small random movement to the node. */
-		private static void AddJitter(LydL linfo, nydW pos, RandomSource random)
+		private static void AddJitter(OrganicNodeInfo linfo, nydW pos, RandomSource random)
 		{
 			// The jitter half-width grows with heat. A heat of 0 still gives a range of ±0.0002,
 			// so stacked nodes can separate.
@@ -2786,7 +2786,7 @@ namespace W3
 		}
 
 		/* moves the radius of a group node gradually towards the radius of its content. */
-		private static void AdjustRadius(LydL linfo)
+		private static void AdjustRadius(OrganicNodeInfo linfo)
 		{
 			if (linfo.Cydw == 0)
 			{
@@ -2814,9 +2814,9 @@ namespace W3
 		}
 
 		/* computes the radius of the parent node that is needed to enclose all its children. */
-		private void UpdateParentRadius(LydL linfo)
+		private void UpdateParentRadius(OrganicNodeInfo linfo)
 		{
-			LydL info = linfo.FydD;
+			OrganicNodeInfo info = linfo.FydD;
 			if (info != null && info.rydi == hgxz.xg8W)
 			{
 				List<Node> children = info.bydJ;
@@ -2824,7 +2824,7 @@ namespace W3
 				double newMax = preferredEdgeLength + 1;
 				for (int i = 0; i < children.Count; i++)
 				{
-					LydL tinfo = nodeInfos[children[i].iX30()];
+					OrganicNodeInfo tinfo = nodeInfos[children[i].iX30()];
 					double diffX = info.AydM - tinfo.AydM;
 					double diffY = info.bydx - tinfo.bydx;
 					double diffZ = info.Oyd8 - tinfo.Oyd8;
@@ -2841,7 +2841,7 @@ namespace W3
 
 		/* compares the new movement with the last one and adjusts the heat of the node:
 		* movements in the same direction heat it up, oscillations cool it down. */
-		private void UpdateHeat(LydL linfo, nydW move, double denominator)
+		private void UpdateHeat(OrganicNodeInfo linfo, nydW move, double denominator)
 		{
 			// Jydv and LydU hold only this move's change in heat and in squared heat. ApplyMove
 			// adds them to heatSum and heatSquareSum, so the sums stay current without a full
@@ -2899,7 +2899,7 @@ namespace W3
 
 		/* change position by the heat of the node multiplied by the
 		* normalized movement vector. */
-		private void Move(LydL linfo, nydW vel, double len)
+		private void Move(OrganicNodeInfo linfo, nydW vel, double len)
 		{
 			// A zero force leaves the node where it is and keeps the previous direction and
 			// length, so the next UpdateHeat still compares against a real move.
@@ -2942,8 +2942,8 @@ namespace W3
 			{
 				foreach (Node cur in grouping.GetDescendants(grouping.Root))
 				{
-					LydL linfo = nodeInfos[cur.Index];
-					LydL par = linfo.FydD;
+					OrganicNodeInfo linfo = nodeInfos[cur.Index];
+					OrganicNodeInfo par = linfo.FydD;
 					if (par != null && par.rydi == hgxz.ig82)
 					{
 						// always add parent location
@@ -2957,7 +2957,7 @@ namespace W3
 			IMapper<Node, double> zMap = graph.Context.GetItemData<double>(OrganicLayout.ZCoordinateResultDataKey);
 			for (int i = nodeInfos.Length - 1; i >= 0; i--)
 			{
-				LydL curInfo = nodeInfos[i];
+				OrganicNodeInfo curInfo = nodeInfos[i];
 				curInfo.mydY.Layout.SetSize(curInfo.RydP, curInfo.VydO);
 				curInfo.mydY.Layout.SetCenter(curInfo.AydM, curInfo.bydx);
 				if (zMap != null)
@@ -3042,7 +3042,7 @@ namespace W3
 			}
 		}
 
-		internal sealed class LydL
+		internal sealed class OrganicNodeInfo
 		{
 			public readonly Node mydY;
 
@@ -3069,7 +3069,7 @@ namespace W3
 			public hgxz rydi;
 			public bool RydS;
 
-			public LydL FydD;
+			public OrganicNodeInfo FydD;
 
 			public double zydj;
 			public double Cydw;
@@ -3081,7 +3081,7 @@ namespace W3
 
 			internal AgLu eydn;
 
-			internal LydL(Node node, double heat, bool movable, double radius, int count, RandomSource random, zg5G mode)
+			internal OrganicNodeInfo(Node node, double heat, bool movable, double radius, int count, RandomSource random, zg5G mode)
 			{
 				mydY = node;
 				// A small nonzero last-move length lets the first UpdateHeat run instead of being
@@ -3135,11 +3135,11 @@ namespace W3
 		{
 			private readonly nydW position;
 			private readonly int seed;
-			private LydL info;
+			private OrganicNodeInfo info;
 			private double forceLength;
 			private readonly OrganicLayoutCore algorithm;
 
-			public ForceJob(OrganicLayoutCore algorithm, LydL nodeInfo)
+			public ForceJob(OrganicLayoutCore algorithm, OrganicNodeInfo nodeInfo)
 			{
 				this.algorithm = algorithm;
 				position = new nydW();
@@ -3151,11 +3151,11 @@ namespace W3
 			}
 
 			/* recycle the job with a new node */
-			public void Reset(LydL a) => SetInfo(a);
+			public void Reset(OrganicNodeInfo a) => SetInfo(a);
 
-			public LydL GetInfo() => info;
+			public OrganicNodeInfo GetInfo() => info;
 
-			private void SetInfo(LydL a) => info = a;
+			private void SetInfo(OrganicNodeInfo a) => info = a;
 
 			public double GetForceLength() => forceLength;
 
@@ -3234,9 +3234,9 @@ namespace W3
 
 			public LayoutGraphGrouping rNTd() => algorithm.grouping;
 
-			public LydL[] mNTW() => algorithm.nodeInfos;
+			public OrganicNodeInfo[] mNTW() => algorithm.nodeInfos;
 
-			public LydL[] pNT2() => algorithm.movableInfos;
+			public OrganicNodeInfo[] pNT2() => algorithm.movableInfos;
 
 			/// <summary>
 			/// edgeTypes is created on first request when no grouping set it up.
@@ -3253,7 +3253,7 @@ namespace W3
 			/// </summary>
 			public void oNT5(bool a)
 			{
-				foreach (LydL info in algorithm.nodeInfos)
+				foreach (OrganicNodeInfo info in algorithm.nodeInfos)
 				{
 					algorithm.heatSum += info.Jydv;
 					algorithm.heatSquareSum += info.LydU;

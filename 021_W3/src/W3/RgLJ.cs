@@ -418,9 +418,9 @@ namespace W3
         }
 
         private bool IsStructuralPair(Node first, Node second) {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
-            OrganicLayoutCore.LydL firstInfo = infos[first.Index];
-            OrganicLayoutCore.LydL secondInfo = infos[second.Index];
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo firstInfo = infos[first.Index];
+            OrganicLayoutCore.OrganicNodeInfo secondInfo = infos[second.Index];
             return firstInfo.eydn.dgLx || secondInfo.eydn.dgLx;
         }
 
@@ -541,10 +541,10 @@ namespace W3
         }
 
         private void Initialize() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             W3e<IConstraintLayoutNode> shapes = new W3e<IConstraintLayoutNode>();
             for (int i = 0; i < infos.Length; i++) {
-                OrganicLayoutCore.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
                 IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
                 shapes.K3x(shape);
@@ -575,7 +575,7 @@ namespace W3
         /// solve gives FyW0 its three-point history.
         /// </summary>
         private void RunIteration() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             PrepareGroupBoxes();
             RecordPositions(false, infos);
             if (phase == tgLG.EgLD) {
@@ -597,7 +597,7 @@ namespace W3
         /// at the children of the root.
         /// </summary>
         private void Finish() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             phase = tgLG.mgLj;
             ShrinkGroupNodes(infos);
             JXlv = true;
@@ -662,8 +662,8 @@ namespace W3
                 minDistance *= 1.01;
                 Node first = pair.sy28;
                 Node second = pair.Ty2P;
-                OrganicLayoutCore.LydL firstInfo = ggmg(first);
-                OrganicLayoutCore.LydL secondInfo = ggmg(second);
+                OrganicLayoutCore.OrganicNodeInfo firstInfo = ggmg(first);
+                OrganicLayoutCore.OrganicNodeInfo secondInfo = ggmg(second);
                 PointD firstMin = new PointD(firstInfo.AydM - firstInfo.RydP * 0.5, firstInfo.bydx - firstInfo.VydO * 0.5);
                 PointD firstMax = new PointD(firstInfo.AydM + firstInfo.RydP * 0.5, firstInfo.bydx + firstInfo.VydO * 0.5);
                 PointD secondMin = new PointD(secondInfo.AydM - secondInfo.RydP * 0.5, secondInfo.bydx - secondInfo.VydO * 0.5);
@@ -728,14 +728,14 @@ namespace W3
             return Math.Sqrt(distanceX * distanceX + distanceY * distanceY);
         }
 
-        internal OrganicLayoutCore.LydL ggmg(Node node) {
+        internal OrganicLayoutCore.OrganicNodeInfo ggmg(Node node) {
             return simulation.mNTW()[node.Index];
         }
 
         // keeps the inner nodes of a nearly straight chain on the line between its end nodes
         private void ApplyChainConstraint(ConstraintLayouter solver, YList<Node> chain) {
-            OrganicLayoutCore.LydL start = ggmg(chain.First);
-            OrganicLayoutCore.LydL end = ggmg(chain.Last);
+            OrganicLayoutCore.OrganicNodeInfo start = ggmg(chain.First);
+            OrganicLayoutCore.OrganicNodeInfo end = ggmg(chain.Last);
             // The initial value is Double.MinValue so that any real deviation replaces it. A chain
             // without inner nodes keeps this value and passes the 20% test.
             double maxDeviation = Double.MinValue;
@@ -747,7 +747,7 @@ namespace W3
             PointD endPoint = new PointD(end.AydM, end.bydx);
             foreach (Node node in chain) {
                 if (node != chain.First && node != chain.Last) {
-                    OrganicLayoutCore.LydL info = ggmg(node);
+                    OrganicLayoutCore.OrganicNodeInfo info = ggmg(node);
                     PointD projection = new PointD(info.AydM, info.bydx).GetProjectionOnSegment(startPoint, endPoint);
                     projections.K3x(projection);
                     if ((projection.X == start.AydM && projection.Y == start.bydx) || (projection.X == end.AydM && projection.Y == end.bydx)) {
@@ -816,7 +816,7 @@ namespace W3
         /// marked as no longer fixed in size. The owner's simulation size is always synced to the
         /// box plus padding.
         /// </summary>
-        private void UpdateGroupBoxes(OrganicLayoutCore.LydL[] infos, bool solverResult) {
+        private void UpdateGroupBoxes(OrganicLayoutCore.OrganicNodeInfo[] infos, bool solverResult) {
             for (int i = 0; i < groupBoxes.S3H(); i++) {
                 DguK box = groupBoxes.G39(i);
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
@@ -830,7 +830,7 @@ namespace W3
                 IyWp shape = (IyWp) box.PguF().cNwn();
                 if (shape != null) {
                     InsetsD padding = shape.zNwM();
-                    OrganicLayoutCore.LydL info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     info.RydP = box.ugu4 + padding.Left + padding.Right;
                     info.VydO = box.fguz + padding.Top + padding.Bottom;
                     info.AydM = box.jgR7 - padding.Left + info.RydP / 2;
@@ -839,9 +839,9 @@ namespace W3
             }
         }
 
-        private void ShrinkGroupNodes(OrganicLayoutCore.LydL[] infos) {
+        private void ShrinkGroupNodes(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < infos.Length; i++) {
-                OrganicLayoutCore.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 Node node = info.mydY;
                 HXlV shape = (HXlV) cXlM(node);
                 if (shape.xXlz() && !shape.MNwa() && !shape.pNwK()) {
@@ -853,7 +853,7 @@ namespace W3
         /// <summary>
         /// The shape is fitted exactly around its content plus padding, ignoring its previous size.
         /// </summary>
-        private void FitToContent(HXlV shape, OrganicLayoutCore.LydL info) {
+        private void FitToContent(HXlV shape, OrganicLayoutCore.OrganicNodeInfo info) {
             RectD content = SNDM(shape.tNwv());
             InsetsD padding = shape.zNwM();
             double left = content.X - padding.Left;
@@ -864,12 +864,12 @@ namespace W3
             info.bydx = top + info.VydO / 2;
         }
 
-        private void RecordPositions(bool notify, OrganicLayoutCore.LydL[] infos) {
+        private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < nodeShapes.S3H(); i++) {
                 if (nodeShapes.G39(i) is IyWp shape) {
                     shape.NyWf();
                     if (notify) {
-                        OrganicLayoutCore.LydL info = infos[shape.lXlZ().Index];
+                        OrganicLayoutCore.OrganicNodeInfo info = infos[shape.lXlZ().Index];
                         if (info.eydn.dgLx) {
                             info.eydn.LgLR.LyWv(info);
                         }
@@ -948,9 +948,9 @@ namespace W3
 
         // fraction of the nodes whose distance to the barycenter hardly changes anymore
         private double GetStableFraction() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < infos.Length; i++) {
-                OrganicLayoutCore.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 OrganicLayoutCore.nydW barycenter = simulation.QNJz();
                 double count = simulation.pNT2().Length;
                 double dx = info.AydM - barycenter.Vyd7 / count;
@@ -990,7 +990,7 @@ namespace W3
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
                 if (shapes.G39(i) is IyWp shape) {
-                    OrganicLayoutCore.LydL info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1083,7 +1083,7 @@ namespace W3
         /// The recursion handles inner groups first, so a parent measures the already resized
         /// children.
         /// </summary>
-        private void AdjustGroupBounds(LayoutGraphGrouping grouping, Node group, OrganicLayoutCore.LydL[] infos) {
+        private void AdjustGroupBounds(LayoutGraphGrouping grouping, Node group, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             ILinkedItemEnumerable<Node> children = grouping.GetChildren(group);
             if (children == null || children.Count == 0) {
                 return;
@@ -1102,7 +1102,7 @@ namespace W3
                 IyWp shape = (IyWp) cXlM(group);
                 SizeD minimumSize = shape.TNwx();
                 InsetsD padding = shape.zNwM();
-                OrganicLayoutCore.LydL info = infos[group.Index];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
                 // prefer original padding insets
                 double width = Math.Max(content.Width + padding.Left + padding.Right, minimumSize.Width);
                 double height = Math.Max(content.Height + padding.Bottom + padding.Top, minimumSize.Height);
@@ -1177,7 +1177,7 @@ namespace W3
         }
 
         // invoked on each node force calculation
-        internal void qgm8(OrganicLayoutCore.LydL info, OrganicLayoutCore.nydW force) {
+        internal void qgm8(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.nydW force) {
             if (AgmI != null) {
                 ApplyGridForces(info, force);
             }
@@ -1240,7 +1240,7 @@ namespace W3
         }
 
         private void SyncGroupBoxes() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
                 DguK box = groupBoxes.G39(i);
                 box.Dgua(infos);
@@ -1253,7 +1253,7 @@ namespace W3
         }
 
         private void PrepareGroupBoxes() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
                 DguK box = groupBoxes.G39(i);
                 if (!box.VgR5) {
@@ -1264,7 +1264,7 @@ namespace W3
 
         private void MarkGridEdges() {
             agRw[] edgeTypes = simulation.INTg();
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             foreach (Edge edge in wXln.Edges) {
                 AgLu sourceData = infos[edge.Source.Index].eydn;
                 AgLu targetData = infos[edge.Target.Index].eydn;
@@ -1276,7 +1276,7 @@ namespace W3
             AssignGridCells(infos);
         }
 
-        private void AssignGridCells(OrganicLayoutCore.LydL[] infos) {
+        private void AssignGridCells(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             gridHandler = new cgxQ(simulation, this);
             gridHandler.Initialize();
             IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
@@ -1286,7 +1286,7 @@ namespace W3
                 }
                 LayoutGrid.CellDescriptor descriptor = cellDescriptors?[node];
                 if (descriptor is { IsDynamic: false }) {
-                    OrganicLayoutCore.LydL info = infos[node.Index];
+                    OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
                     LayoutGraphGrouping grouping = simulation.rNTd();
                     // Only nodes with a fixed cell at the top level are registered with the grid
                     // handler. Fixed nodes are skipped.
@@ -1304,14 +1304,14 @@ namespace W3
         /// that are not assigned to a cell in both directions are instead pushed by the
         /// neighbouring row and column contents.
         /// </summary>
-        private void ApplyGridForces(OrganicLayoutCore.LydL info, OrganicLayoutCore.nydW force) {
+        private void ApplyGridForces(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.nydW force) {
             int column = info.eydn.zgLM;
             int row = info.eydn.FgLe;
             if (!info.RydS && column != -1 && row != -1) {
-                OrganicLayoutCore.LydL leftBorder = AgmI.TgxA(column);
-                OrganicLayoutCore.LydL rightBorder = AgmI.TgxA(column + 1);
-                OrganicLayoutCore.LydL topBorder = AgmI.LgxE(row);
-                OrganicLayoutCore.LydL bottomBorder = AgmI.LgxE(row + 1);
+                OrganicLayoutCore.OrganicNodeInfo leftBorder = AgmI.TgxA(column);
+                OrganicLayoutCore.OrganicNodeInfo rightBorder = AgmI.TgxA(column + 1);
+                OrganicLayoutCore.OrganicNodeInfo topBorder = AgmI.LgxE(row);
+                OrganicLayoutCore.OrganicNodeInfo bottomBorder = AgmI.LgxE(row + 1);
                 LayoutGrid.Row rowInfo = AgmI.egxo[row];
                 LayoutGrid.Column columnInfo = AgmI.sgxG[column];
                 double left = leftBorder.AydM;
@@ -1365,10 +1365,10 @@ namespace W3
             }
         }
 
-        private void ApplyRowForces(OrganicLayoutCore.LydL info, W3e<OrganicLayoutCore.LydL> others, OrganicLayoutCore.nydW force, bool below) {
+        private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.nydW force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
             for (int i = 0; i < others.S3H(); i++) {
-                OrganicLayoutCore.LydL other = others.G39(i);
+                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
                 double halfHeight = other.VydO / 2;
                 double distance = below ? other.bydx - border : border - other.bydx;
                 double padding = below ? AgmI.egxo[other.eydn.FgLe].TopPadding : AgmI.egxo[other.eydn.FgLe].BottomPadding;
@@ -1378,10 +1378,10 @@ namespace W3
             }
         }
 
-        private void ApplyColumnForces(OrganicLayoutCore.LydL info, W3e<OrganicLayoutCore.LydL> others, OrganicLayoutCore.nydW force, bool right) {
+        private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.nydW force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
             for (int i = 0; i < others.S3H(); i++) {
-                OrganicLayoutCore.LydL other = others.G39(i);
+                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
                 double halfWidth = other.RydP / 2;
                 double distance = right ? other.AydM - border : border - other.AydM;
                 double padding = right ? AgmI.sgxG[other.eydn.zgLM].LeftPadding : AgmI.sgxG[other.eydn.zgLM].RightPadding;
@@ -1392,14 +1392,14 @@ namespace W3
         }
 
         internal void FgmT() {
-            OrganicLayoutCore.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             if (AgmI != null) {
                 AgmI.agxX(infos, simulation.zNT7(), simulation.rNTd());
             }
             AssignComponents(infos);
         }
 
-        private void AssignComponents(OrganicLayoutCore.LydL[] infos) {
+        private void AssignComponents(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The component ids are stored only when there is more than one component. Otherwise
             // RgmH returns true at once.
@@ -1422,7 +1422,7 @@ namespace W3
         }
 
         // prevents interactions between distant nodes of disconnected subgraphs
-        internal bool RgmH(OrganicLayoutCore.LydL first, OrganicLayoutCore.LydL second) {
+        internal bool RgmH(OrganicLayoutCore.OrganicNodeInfo first, OrganicLayoutCore.OrganicNodeInfo second) {
             if (!hasSeveralComponents) {
                 return true;
             }
@@ -1436,9 +1436,9 @@ namespace W3
         /// published through Jydv and LydU for one simulation update and then cleared, so it is not
         /// counted again.
         /// </summary>
-        private void RaiseTemperatures(OrganicLayoutCore.LydL[] infos) {
+        private void RaiseTemperatures(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < infos.Length; i++) {
-                OrganicLayoutCore.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 double temperature = Math.Max(info.eydn.ngL8 * 0.25, info.Hyde);
                 double change = temperature - info.Hyde;
                 info.Jydv = change;
@@ -1486,11 +1486,11 @@ namespace W3
         internal class IyWp : HXlV {
             private readonly SizeD originalSize;
             internal SizeD SyWZ;
-            internal OrganicLayoutCore.LydL vyWs;
+            internal OrganicLayoutCore.OrganicNodeInfo vyWs;
             private readonly YList<PointD> recentPositions;
             private readonly RgLJ algorithm;
             private double lastDirection = double.NaN;
-            internal IyWp(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.LydL info, Node node, bool movable) : base(graph, node, movable) {
+            internal IyWp(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
                 algorithm = owner;
                 vyWs = info;
                 recentPositions = new YList<PointD>();
@@ -1721,10 +1721,10 @@ namespace W3
             }
 
             private void SortByPosition() {
-                OrganicLayoutCore.LydL[] infos = algorithm.simulation.mNTW();
+                OrganicLayoutCore.OrganicNodeInfo[] infos = algorithm.simulation.mNTW();
                 nodes.Sort((first, second) => {
-                    OrganicLayoutCore.LydL firstInfo = infos[first.Index];
-                    OrganicLayoutCore.LydL secondInfo = infos[second.Index];
+                    OrganicLayoutCore.OrganicNodeInfo firstInfo = infos[first.Index];
+                    OrganicLayoutCore.OrganicNodeInfo secondInfo = infos[second.Index];
                     double firstCoordinate = orientation == ConstraintOrientation.Horizontal ? firstInfo.AydM : firstInfo.bydx;
                     double secondCoordinate = orientation == ConstraintOrientation.Horizontal ? secondInfo.AydM : secondInfo.bydx;
                     return W3.IEnumerableExtensions.Compare(firstCoordinate, secondCoordinate);
@@ -1733,16 +1733,16 @@ namespace W3
 
             // computes the desired distance between consecutive nodes from the node sizes
             private void ComputeDistances() {
-                OrganicLayoutCore.LydL[] infos = algorithm.simulation.mNTW();
+                OrganicLayoutCore.OrganicNodeInfo[] infos = algorithm.simulation.mNTW();
                 Node previous = null;
                 int index = -1;
                 foreach (Node node in nodes) {
                     if (previous != null) {
-                        OrganicLayoutCore.LydL previousInfo = infos[previous.Index];
+                        OrganicLayoutCore.OrganicNodeInfo previousInfo = infos[previous.Index];
                         IyWp previousShape = (IyWp) algorithm.cXlM(previous);
                         double previousMargin = orientation == ConstraintOrientation.Horizontal ? previousShape.HNwo() : previousShape.ENwQ();
                         double previousExtent = (orientation == ConstraintOrientation.Horizontal ? previousInfo.RydP * 0.5 : previousInfo.VydO * 0.5) + previousMargin;
-                        OrganicLayoutCore.LydL info = infos[node.Index];
+                        OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
                         IyWp shape = (IyWp) algorithm.cXlM(node);
                         double margin = orientation == ConstraintOrientation.Horizontal ? shape.qNwG() : shape.FNwi();
                         double halfSize = orientation == ConstraintOrientation.Horizontal ? info.RydP * 0.5 : info.VydO * 0.5;
@@ -1920,7 +1920,7 @@ namespace W3
             public IConstraintLayoutNode HNTm(Node node) {
                 return algorithm.cXlM(node);
             }
-            public OrganicLayoutCore.LydL mNTW(Node node) {
+            public OrganicLayoutCore.OrganicNodeInfo mNTW(Node node) {
                 return algorithm.ggmg(node);
             }
             internal ShapeContext(RgLJ owner) {
@@ -1931,9 +1931,9 @@ namespace W3
         internal interface IOrbitContext {
             OrganicLayoutCore.nydW QNJz();
             LayoutGraphGrouping rNTd();
-            OrganicLayoutCore.LydL[] mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] mNTW();
             void oNT5(bool updateAll);
-            OrganicLayoutCore.LydL[] pNT2();
+            OrganicLayoutCore.OrganicNodeInfo[] pNT2();
             agRw[] INTg();
             RandomSource zNT7();
             bool JNTy(Node node);

@@ -16,7 +16,7 @@ namespace W3
     internal partial interface CyNk
     {
       IConstraintLayoutNode HNTm(Node node);
-      OrganicLayoutCore.LydL mNTW(Node node);
+      OrganicLayoutCore.OrganicNodeInfo mNTW(Node node);
     }
     internal abstract partial class kyNH
     {
@@ -39,7 +39,7 @@ namespace W3
       }
 
       /// <summary>The position data of a node.</summary>
-      protected OrganicLayoutCore.LydL dgPW(Node node) => context.mNTW(node);
+      protected OrganicLayoutCore.OrganicNodeInfo dgPW(Node node) => context.mNTW(node);
 
       /// <summary>The shape of a node.</summary>
       protected IConstraintLayoutNode IgP2(Node node) => context.HNTm(node);
@@ -51,7 +51,7 @@ namespace W3
         int i = 0;
         foreach (Node node in wgP7)
         {
-          OrganicLayoutCore.LydL info = dgPW(node);
+          OrganicLayoutCore.OrganicNodeInfo info = dgPW(node);
           double angle = System.Math.Atan2(info.bydx - origin.Y, info.AydM - origin.X);
           entries[i++] = new gNxy(node, angle < 0 ? angle + 2 * System.Math.PI : angle);
         }
@@ -86,7 +86,7 @@ namespace W3
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         foreach (Node node in wgP7)
         {
-          OrganicLayoutCore.LydL info = dgPW(node);
+          OrganicLayoutCore.OrganicNodeInfo info = dgPW(node);
           minX = System.Math.Min(minX, info.AydM);
           maxX = System.Math.Max(maxX, info.AydM);
           minY = System.Math.Min(minY, info.bydx);

@@ -32,7 +32,7 @@ namespace W3
     {
       // A single node with dgLx unset makes the whole pass fall back to SolveConstraints(false), and no
       // waypoints are assigned.
-      foreach (OrganicLayoutCore.LydL node in routingData.mNTW())
+      foreach (OrganicLayoutCore.OrganicNodeInfo node in routingData.mNTW())
       {
         if (!node.eydn.dgLx)
         {
@@ -55,10 +55,10 @@ namespace W3
     /// the boundaries of columns and rows.
     /// </summary>
     /// <returns>a list of waypoints that could not be assigned</returns>
-    private W3e<OrganicLayoutCore.LydL> AssignUnassignedWaypoints()
+    private W3e<OrganicLayoutCore.OrganicNodeInfo> AssignUnassignedWaypoints()
     {
-      W3e<OrganicLayoutCore.LydL> buffer = new W3e<OrganicLayoutCore.LydL>();
-      foreach (OrganicLayoutCore.LydL node in routingData.mNTW())
+      W3e<OrganicLayoutCore.OrganicNodeInfo> buffer = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
+      foreach (OrganicLayoutCore.OrganicNodeInfo node in routingData.mNTW())
       {
         if (!node.RydS)
         {
@@ -85,23 +85,23 @@ namespace W3
               (object)routingData.rNTd().GetParent(graphNode) == (object)routingData.rNTd().Root); 
     }
 
-    private bool LocateInGrid(OrganicLayoutCore.LydL waypoint)
+    private bool LocateInGrid(OrganicLayoutCore.OrganicNodeInfo waypoint)
     {
       LgxW grid = router.AgmI;
       // Reads LgxE(i + 1) and TgxA(i2 + 1), so the grid needs one more column and row bound than
       // its VgxO and YgxP counts.
       for (int i = 0; i < grid.VgxO; ++i)
       {
-        OrganicLayoutCore.LydL columnStart = grid.LgxE(i);
-        OrganicLayoutCore.LydL columnEnd = grid.LgxE(i + 1);
+        OrganicLayoutCore.OrganicNodeInfo columnStart = grid.LgxE(i);
+        OrganicLayoutCore.OrganicNodeInfo columnEnd = grid.LgxE(i + 1);
         // Bounds are inclusive, so a waypoint lying exactly on a shared line goes to the
         // lower-index cell.
         if ((columnStart.bydx <= waypoint.bydx) && (waypoint.bydx <= columnEnd.bydx))
         {
           for (int i2 = 0; i2 < grid.YgxP; ++i2)
           {
-            OrganicLayoutCore.LydL rowStart = grid.TgxA(i2);
-            OrganicLayoutCore.LydL rowEnd = grid.TgxA(i2 + 1);
+            OrganicLayoutCore.OrganicNodeInfo rowStart = grid.TgxA(i2);
+            OrganicLayoutCore.OrganicNodeInfo rowEnd = grid.TgxA(i2 + 1);
             if ((rowStart.AydM <= waypoint.AydM) && (waypoint.AydM <= rowEnd.AydM))
             {
               ((LgxW.Uyyh)GetCell(i, i2)).cyyV(waypoint);
@@ -127,7 +127,7 @@ namespace W3
       {
         RgLJ.IyWp point = points.G39(i);
 
-        OrganicLayoutCore.LydL node = point.vyWs;
+        OrganicLayoutCore.OrganicNodeInfo node = point.vyWs;
         if (!(node.RydS) && !(node.eydn.dgLx))
         {
           int dummyX = node.eydn.FgLe;
