@@ -7,11 +7,11 @@ namespace W3
         internal double @zgLO;
         internal int @lgLo;
         internal double ngL8;
-        internal OrganicLayoutCore.nydW ggLP;
+        internal OrganicLayoutCore.Vector3D ggLP;
         public AgLu()
         {
             LgLR = new PyWJ(5);
-            ggLP = new OrganicLayoutCore.nydW();
+            ggLP = new OrganicLayoutCore.Vector3D();
         }
         internal PyWJ LgLR;
 

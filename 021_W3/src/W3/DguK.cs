@@ -89,7 +89,7 @@ namespace W3
     }
 
     /// <summary>A placed box moves its nodes inside it (the simulation's centre sum is handed along).</summary>
-    internal void kgut(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW centerSum)
+    internal void kgut(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.Vector3D centerSum)
     {
       foreach (Node node in AguB)
       {
@@ -102,7 +102,7 @@ namespace W3
     }
 
     /// <summary>Before a step, the corners of an unplaced box are set around its nodes.</summary>
-    internal void SguI(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW centerSum)
+    internal void SguI(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.Vector3D centerSum)
     {
       ugu9(infos);
     }

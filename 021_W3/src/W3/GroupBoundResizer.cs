@@ -68,7 +68,7 @@ namespace W3
         /// </summary>
         private readonly Node owner;
 
-        internal OrganicLayoutCore.nydW meanOffset = new OrganicLayoutCore.nydW();
+        internal OrganicLayoutCore.Vector3D meanOffset = new OrganicLayoutCore.Vector3D();
 
         private readonly IMapper<Node, bool> structureChangedMap;
 
@@ -164,7 +164,7 @@ namespace W3
         /// </summary>
         /// <param name="infos">the current node informations</param>
         /// <param name="totalOffset">accumulates the applied offsets</param>
-        internal void AlignNodesToBounds(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW totalOffset)
+        internal void AlignNodesToBounds(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.Vector3D totalOffset)
         {
             //calculate current group bounds
             var groupBounds = CalculateNodeBounds(infos, false);
@@ -337,7 +337,7 @@ namespace W3
         /// </summary>
         /// <param name="infos">last positions of the nodes</param>
         /// <param name="offset">accumulates the applied offsets</param>
-        internal void MoveByMeanOffset(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.nydW offset)
+        internal void MoveByMeanOffset(OrganicLayoutCore.OrganicNodeInfo[] infos, OrganicLayoutCore.Vector3D offset)
         {
             // calculate the mid value of all nodes in the group
             foreach (Node node in groupNodes)

@@ -183,7 +183,7 @@ namespace W3
     /// <summary>A cell of the grid: moving it moves its nodes (group nodes with their content).</summary>
     internal sealed class Uyyh : GridConstraintHelper.Cell
     {
-      private readonly OrganicLayoutCore.nydW centerSum;
+      private readonly OrganicLayoutCore.Vector3D centerSum;
 
       private readonly LayoutGraphGrouping grouping;
 
@@ -191,7 +191,7 @@ namespace W3
 
       private readonly W3e<OrganicLayoutCore.OrganicNodeInfo> nodes = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
 
-      internal Uyyh(int row, int column, OrganicLayoutCore.nydW centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
+      internal Uyyh(int row, int column, OrganicLayoutCore.Vector3D centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
       {
         this.centerSum = centerSum;
         this.grouping = grouping;

@@ -25,7 +25,7 @@ namespace W3
 		private double heatSquareSum;
 
 		/* sum of the locations of all movable nodes */
-		private nydW centerSum;
+		private Vector3D centerSum;
 
 		/* upper bound for the heat of a node */
 		private double maxHeat;
@@ -102,7 +102,7 @@ namespace W3
 		/// is why the grid is never combined with multithreading.
 		/// </summary>
 		private readonly int[] cellStack = new int[32];
-		private readonly nydW gridForce = new nydW();
+		private readonly Vector3D gridForce = new Vector3D();
 		private zg5G initialPlacement = zg5G.Hg5i;
 
 		public OrganicLayoutCore()
@@ -822,7 +822,7 @@ namespace W3
 			repulsionFactor = Math.Pow(preferredEdgeLength, repulsionExponent + 1);
 			heatSum = 0;
 			heatSquareSum = 0;
-			centerSum = new nydW();
+			centerSum = new Vector3D();
 			// The upper heat bound is 20 preferred edge lengths, but never below 10.
 			maxHeat = Math.Max(20 * preferredEdgeLength, 10);
 			// A fixed seed is used when deterministic mode is on, so repeated runs give the same
@@ -1252,7 +1252,7 @@ namespace W3
 		}
 
 		/* computes attraction of adjacent nodes based on the preferred lengths of incoming and outgoing edges. */
-		private void AddEdgeLengthAttraction(OrganicNodeInfo linfo, nydW ret, bool[] closeNodes)
+		private void AddEdgeLengthAttraction(OrganicNodeInfo linfo, Vector3D ret, bool[] closeNodes)
 		{
 			int tmpidx = linfo.mydY.iX30();
 
@@ -1709,7 +1709,7 @@ namespace W3
 			ret.uyd5 += z;
 		}
 
-		private void AddEdgeLengthRepulsion(int forceType, OrganicNodeInfo linfo, nydW force, bool[] closeNodes, nydW pos2)
+		private void AddEdgeLengthRepulsion(int forceType, OrganicNodeInfo linfo, Vector3D force, bool[] closeNodes, Vector3D pos2)
 		{
 			OrganicNodeInfo parInfo = linfo;
 			if (parInfo != null && parInfo.rydi == hgxz.ig82)
@@ -1743,7 +1743,7 @@ namespace W3
 			}
 		}
 
-		private void AddSimpleRepulsion(OrganicNodeInfo linfo, nydW pos1, nydW force, bool[] closeNodes)
+		private void AddSimpleRepulsion(OrganicNodeInfo linfo, Vector3D pos1, Vector3D force, bool[] closeNodes)
 		{
 			double x = 0;
 			double y = 0;
@@ -1846,7 +1846,7 @@ namespace W3
 			force.uyd5 += z;
 		}
 
-		private void AddAttraction(int forceType, OrganicNodeInfo linfo, nydW force, bool[] closeNodes)
+		private void AddAttraction(int forceType, OrganicNodeInfo linfo, Vector3D force, bool[] closeNodes)
 		{
 			double x = 0;
 			double y = 0;
@@ -2276,7 +2276,7 @@ namespace W3
 			force.uyd5 += z;
 		}
 
-		private void AddRepulsion(int forceType, OrganicNodeInfo linfo, nydW force, bool[] closeNodes, nydW pos2)
+		private void AddRepulsion(int forceType, OrganicNodeInfo linfo, Vector3D force, bool[] closeNodes, Vector3D pos2)
 		{
 			OrganicNodeInfo hilfe = linfo;
 			if (hilfe != null && hilfe.rydi == hgxz.ig82)
@@ -2309,7 +2309,7 @@ namespace W3
 			}
 		}
 
-		private void AddPairRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, bool[] closeNodes)
+		private void AddPairRepulsion(int forceType, OrganicNodeInfo linfo, Vector3D pos1, Vector3D force, bool[] closeNodes)
 		{
 			double x = 0;
 			double y = 0;
@@ -2445,7 +2445,7 @@ namespace W3
 			force.uyd5 += z;
 		}
 
-		private void AddGridRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, bool[] closeNodes, bool simple)
+		private void AddGridRepulsion(int forceType, OrganicNodeInfo linfo, Vector3D pos1, Vector3D force, bool[] closeNodes, bool simple)
 		{
 			gridForce.Vyd7 = 0;
 			gridForce.KydX = 0;
@@ -2569,7 +2569,7 @@ namespace W3
 			force.uyd5 += gridForce.uyd5;
 		}
 
-		private void AddSimpleNodeRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, OrganicNodeInfo other)
+		private void AddSimpleNodeRepulsion(int forceType, OrganicNodeInfo linfo, Vector3D pos1, Vector3D force, OrganicNodeInfo other)
 		{
 			/* we need to compute  some relative location here, as if the parent was the root. */
 			OrganicNodeInfo par = other.FydD;
@@ -2644,7 +2644,7 @@ namespace W3
 			force.uyd5 += zd * repFact;
 		}
 
-		private void AddNodeRepulsion(int forceType, OrganicNodeInfo linfo, nydW pos1, nydW force, OrganicNodeInfo other)
+		private void AddNodeRepulsion(int forceType, OrganicNodeInfo linfo, Vector3D pos1, Vector3D force, OrganicNodeInfo other)
 		{
 			/* we need to compute  some relative location here, as if the parent was the root. */
 			OrganicNodeInfo par = other.FydD;
@@ -2749,7 +2749,7 @@ namespace W3
 		}
 
 		/* pulls the node towards the average depth of all movable nodes */
-		private void AddDepthCentering(OrganicNodeInfo linfo, nydW force)
+		private void AddDepthCentering(OrganicNodeInfo linfo, Vector3D force)
 		{
 			// The divisor is at least 2, so a single movable node gets a finite pull. The pull
 			// weakens as total squared heat rises.
@@ -2758,7 +2758,7 @@ namespace W3
 		}
 
 		/* pulls the node towards the center of all movable nodes */
-		private void AddGravity(OrganicNodeInfo linfo, nydW force)
+		private void AddGravity(OrganicNodeInfo linfo, Vector3D force)
 		{
 			if (gravityStrength != 0)
 			{
@@ -2772,7 +2772,7 @@ namespace W3
 		}
 
 		/* adds a small random movement to the node. */
-		private static void AddJitter(OrganicNodeInfo linfo, nydW pos, RandomSource random)
+		private static void AddJitter(OrganicNodeInfo linfo, Vector3D pos, RandomSource random)
 		{
 			// The jitter half-width grows with heat. A heat of 0 still gives a range of ±0.0002,
 			// so stacked nodes can separate.
@@ -2841,7 +2841,7 @@ namespace W3
 
 		/* compares the new movement with the last one and adjusts the heat of the node:
 		* movements in the same direction heat it up, oscillations cool it down. */
-		private void UpdateHeat(OrganicNodeInfo linfo, nydW move, double denominator)
+		private void UpdateHeat(OrganicNodeInfo linfo, Vector3D move, double denominator)
 		{
 			// Jydv and LydU hold only this move's change in heat and in squared heat. ApplyMove
 			// adds them to heatSum and heatSquareSum, so the sums stay current without a full
@@ -2899,7 +2899,7 @@ namespace W3
 
 		/* change position by the heat of the node multiplied by the
 		* normalized movement vector. */
-		private void Move(OrganicNodeInfo linfo, nydW vel, double len)
+		private void Move(OrganicNodeInfo linfo, Vector3D vel, double len)
 		{
 			// A zero force leaves the node where it is and keeps the previous direction and
 			// length, so the next UpdateHeat still compares against a real move.
@@ -3011,7 +3011,7 @@ namespace W3
 			return length;
 		}
 
-		internal sealed class nydW
+		internal sealed class Vector3D
 		{
 			public double Vyd7;
 			public double KydX;
@@ -3074,7 +3074,7 @@ namespace W3
 			public double zydj;
 			public double Cydw;
 			public List<Node> bydJ;
-			public nydW VydT;
+			public Vector3D VydT;
 
 			public double Jydv;
 			public double LydU;
@@ -3093,7 +3093,7 @@ namespace W3
 				// The node radius is a quarter of width plus height. Example: 30 by 50 gives 20.
 				cydr = (node.Layout.Width + node.Layout.Height) / 4;
 				zydj = radius;
-				VydT = new nydW();
+				VydT = new Vector3D();
 				RydP = node.Layout.Width;
 				VydO = node.Layout.Height;
 				switch (mode)
@@ -3133,7 +3133,7 @@ namespace W3
 		/* computes the force on a single node */
 		private sealed class ForceJob : IRunnableTask
 		{
-			private readonly nydW position;
+			private readonly Vector3D position;
 			private readonly int seed;
 			private OrganicNodeInfo info;
 			private double forceLength;
@@ -3142,7 +3142,7 @@ namespace W3
 			public ForceJob(OrganicLayoutCore algorithm, OrganicNodeInfo nodeInfo)
 			{
 				this.algorithm = algorithm;
-				position = new nydW();
+				position = new Vector3D();
 				SetInfo(nodeInfo);
 				// Each job draws its seed from the shared randomizer when it is created on the
 				// calling thread. A parallel run therefore repeats exactly when the main
@@ -3179,7 +3179,7 @@ namespace W3
 				GetInfo().VydT.KydX = 0;
 				GetInfo().VydT.uyd5 = 0;
 
-				nydW changeForce = GetInfo().VydT;
+				Vector3D changeForce = GetInfo().VydT;
 
 				// Nodes with type Ig87 or ug8g get no forces of their own here. Only the QgNj hook
 				// below may give them a force.
@@ -3230,7 +3230,7 @@ namespace W3
 				this.algorithm = algorithm;
 			}
 
-			public nydW QNJz() => algorithm.centerSum;
+			public Vector3D QNJz() => algorithm.centerSum;
 
 			public LayoutGraphGrouping rNTd() => algorithm.grouping;
 
@@ -3259,7 +3259,7 @@ namespace W3
 					algorithm.heatSquareSum += info.LydU;
 					if (a)
 					{
-						nydW gg = info.eydn.ggLP;
+						Vector3D gg = info.eydn.ggLP;
 						algorithm.centerSum.Vyd7 += gg.Vyd7;
 						algorithm.centerSum.KydX += gg.KydX;
 

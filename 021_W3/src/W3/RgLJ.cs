@@ -951,7 +951,7 @@ namespace W3
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
-                OrganicLayoutCore.nydW barycenter = simulation.QNJz();
+                OrganicLayoutCore.Vector3D barycenter = simulation.QNJz();
                 double count = simulation.pNT2().Length;
                 double dx = info.AydM - barycenter.Vyd7 / count;
                 double dy = info.bydx - barycenter.KydX / count;
@@ -1177,7 +1177,7 @@ namespace W3
         }
 
         // invoked on each node force calculation
-        internal void qgm8(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.nydW force) {
+        internal void qgm8(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.Vector3D force) {
             if (AgmI != null) {
                 ApplyGridForces(info, force);
             }
@@ -1304,7 +1304,7 @@ namespace W3
         /// that are not assigned to a cell in both directions are instead pushed by the
         /// neighbouring row and column contents.
         /// </summary>
-        private void ApplyGridForces(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.nydW force) {
+        private void ApplyGridForces(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.Vector3D force) {
             int column = info.eydn.zgLM;
             int row = info.eydn.FgLe;
             if (!info.RydS && column != -1 && row != -1) {
@@ -1365,7 +1365,7 @@ namespace W3
             }
         }
 
-        private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.nydW force, bool below) {
+        private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
             for (int i = 0; i < others.S3H(); i++) {
                 OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
@@ -1378,7 +1378,7 @@ namespace W3
             }
         }
 
-        private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.nydW force, bool right) {
+        private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
             for (int i = 0; i < others.S3H(); i++) {
                 OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
@@ -1552,7 +1552,7 @@ namespace W3
             /// movement. Coordinates and sizes pass through IXlx with 10000.
             /// </summary>
             public override void CNwj(RectD bounds) {
-                OrganicLayoutCore.nydW movement = vyWs.eydn.ggLP;
+                OrganicLayoutCore.Vector3D movement = vyWs.eydn.ggLP;
                 movement.Vyd7 = 0;
                 movement.KydX = 0;
                 if (!xXlz() || MNwa()) {
@@ -1929,7 +1929,7 @@ namespace W3
         }
 
         internal interface IOrbitContext {
-            OrganicLayoutCore.nydW QNJz();
+            OrganicLayoutCore.Vector3D QNJz();
             LayoutGraphGrouping rNTd();
             OrganicLayoutCore.OrganicNodeInfo[] mNTW();
             void oNT5(bool updateAll);
