@@ -657,7 +657,7 @@ namespace W3 {
                         var labelFirst = sourceSide == 3 || (flip ? sourceSide == 0 : sourceSide == 2);
                         var labelSpace = new double[2];
                         var labelSize = GetLabelSize(labelSpace, graph, edge, p7m9.r7mc, (zaldaNia.Layout.Side)labelSide, true, labelFirst, labelSizer, layoutContext);
-                        P7Qi.KynP first, last;
+                        P7Qi.SegmentData first, last;
                         double firstLabelWidth, lastLabelWidth;
                         if (labelSide == sourceSide) {
                             firstLabelWidth = 0d;
@@ -695,7 +695,7 @@ namespace W3 {
                         var sourceMiddle = AdjacentSideStart(sourceOffset, middleSide, reach, flip);
                         var targetEnd = PortSideExtent(targetOffset, targetSide, reach, !flip);
                         var targetMiddle = AdjacentSideStart(targetOffset, middleSide, reach, !flip);
-                        P7Qi.KynP first, middle, last;
+                        P7Qi.SegmentData first, middle, last;
                         double firstDistance, middleDistance, lastDistance;
                         // With the ends on top and bottom, the labels go on those end segments.
                         // With the ends on left and right, one label goes on the middle segment.
@@ -742,7 +742,7 @@ namespace W3 {
                         var thirdEnd = AdjacentSideStart(targetOffset, thirdSide, reach, !flip);
                         var secondEnd = AdjacentSideEnd(sourceOffset, secondSide, reach, flip);
                         var thirdStart = AdjacentSideEnd(targetOffset, thirdSide, reach, !flip);
-                        P7Qi.KynP first, second, third, last;
+                        P7Qi.SegmentData first, second, third, last;
                         double firstDistance, secondDistance, thirdDistance, lastDistance;
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
@@ -799,7 +799,7 @@ namespace W3 {
                         // distinct in the same placer.
                         var sourceKey = new SegmentKey(edge, true);
                         var targetKey = new SegmentKey(edge, false);
-                        P7Qi.KynP first, second, opposite, fourth, last;
+                        P7Qi.SegmentData first, second, opposite, fourth, last;
                         double firstDistance, secondDistance, oppositeDistance, fourthDistance, lastDistance;
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;

@@ -9,18 +9,18 @@ namespace W3
 
       private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
 
-      private readonly System.Collections.Generic.IDictionary<object, KynP> segmentInfos;
+      private readonly System.Collections.Generic.IDictionary<object, SegmentData> segmentInfos;
 
-      private readonly System.Collections.Generic.IList<KynP> segmentList;
+      private readonly System.Collections.Generic.IList<SegmentData> segmentList;
 
       private double overflow;
       private bool ignoreShortSegments = true;
 
-      private readonly System.Collections.Generic.IDictionary<object, zaldaNia.Utils.YList<KynP>> groups;
+      private readonly System.Collections.Generic.IDictionary<object, zaldaNia.Utils.YList<SegmentData>> groups;
 
-      private readonly System.Collections.Generic.IList<zaldaNia.Utils.YList<KynP>> groupList;
+      private readonly System.Collections.Generic.IList<zaldaNia.Utils.YList<SegmentData>> groupList;
 
-      private readonly System.Collections.Generic.IDictionary<object, zaldaNia.Utils.YList<KynP>> groupOfKey;
+      private readonly System.Collections.Generic.IDictionary<object, zaldaNia.Utils.YList<SegmentData>> groupOfKey;
 
       private readonly System.Collections.Generic.ISet<object> registeredKeys;
       private double minSegmentLength = 0.1;
@@ -36,9 +36,9 @@ namespace W3
       private zaldaNia.Layout.BorderLine upperBorder = null;
       private zaldaNia.Layout.BorderLine lowerBorder = null;
 
-      private readonly System.Collections.Generic.IComparer<KynP> segmentComparer;
+      private readonly System.Collections.Generic.IComparer<SegmentData> segmentComparer;
 
-      private System.Collections.Generic.IList<KynP[]> components;
+      private System.Collections.Generic.IList<SegmentData[]> components;
 
       private zaldaNia.Utils.YList<FrontierEntry> upperFrontier;
 
@@ -62,17 +62,17 @@ namespace W3
 
       public P7Qi(GridPortSupport grid, zaldaNia.Layout.Graph.LayoutAbortController abortController)
       {
-         groups = new Myk<object, zaldaNia.Utils.YList<KynP>>();
-         groupList = new System.Collections.Generic.List<zaldaNia.Utils.YList<KynP>>();
-         groupOfKey = new Myk<object, zaldaNia.Utils.YList<KynP>>();
+         groups = new Myk<object, zaldaNia.Utils.YList<SegmentData>>();
+         groupList = new System.Collections.Generic.List<zaldaNia.Utils.YList<SegmentData>>();
+         groupOfKey = new Myk<object, zaldaNia.Utils.YList<SegmentData>>();
          registeredKeys = new System.Collections.Generic.HashSet<object>();
          markedObjects = new System.Collections.Generic.HashSet<GroupTreeNode>();
          constraints = new System.Collections.Generic.List<object[]>();
          segmentComparer = new SegmentComparer();
          this.grid = grid;
          this.abortController = abortController;
-         segmentInfos = new Myk<object, KynP>(11);
-         segmentList = new System.Collections.Generic.List<KynP>(62);
+         segmentInfos = new Myk<object, SegmentData>(11);
+         segmentList = new System.Collections.Generic.List<SegmentData>(62);
       }
 
       public double L7iU() {return lowerDefault;}
@@ -118,54 +118,54 @@ namespace W3
          R7QU(key, 0.0, 10, start, startFlag, end, endFlag, bent, radius);
       }
 
-      public KynP W7QJ(object key) {return segmentInfos[key];}
+      public SegmentData W7QJ(object key) {return segmentInfos[key];}
 
       public System.Collections.Generic.IEnumerable<object> t7iI() {return segmentInfos.Values;}
 
-      public KynP T7QT(object key, double width, double distance, double start, bool startFlag, double end, bool endFlag) {return o7Qv(key, width, distance, distance, start, startFlag, end, endFlag);}
+      public SegmentData T7QT(object key, double width, double distance, double start, bool startFlag, double end, bool endFlag) {return o7Qv(key, width, distance, distance, start, startFlag, end, endFlag);}
 
-      public KynP o7Qv(object key, double width, double lowerDistance, double upperDistance, double start, bool startFlag, double end, bool endFlag) {return E7Qn(key, width, lowerDistance, upperDistance, start, startFlag, end, endFlag, false, 0);}
+      public SegmentData o7Qv(object key, double width, double lowerDistance, double upperDistance, double start, bool startFlag, double end, bool endFlag) {return E7Qn(key, width, lowerDistance, upperDistance, start, startFlag, end, endFlag, false, 0);}
 
-      public KynP R7QU(object key, double width, double distance, double start, bool startFlag, double end, bool endFlag, bool bent, double radius) {return E7Qn(key, width, distance, distance, start, startFlag, end, endFlag, bent, radius);}
+      public SegmentData R7QU(object key, double width, double distance, double start, bool startFlag, double end, bool endFlag, bool bent, double radius) {return E7Qn(key, width, distance, distance, start, startFlag, end, endFlag, bent, radius);}
 
-      public KynP E7Qn(object key, double width, double lowerDistance, double upperDistance, double start, bool startFlag, double end, bool endFlag, bool bent, double radius) {return l7QH(key, width, lowerDistance, upperDistance, 0, 0, start, startFlag, end, endFlag, bent, radius);}
+      public SegmentData E7Qn(object key, double width, double lowerDistance, double upperDistance, double start, bool startFlag, double end, bool endFlag, bool bent, double radius) {return l7QH(key, width, lowerDistance, upperDistance, 0, 0, start, startFlag, end, endFlag, bent, radius);}
 
-      public KynP l7QH(object key, double width, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, double start, bool startFlag, double end, bool endFlag, bool bent, double radius)
+      public SegmentData l7QH(object key, double width, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, double start, bool startFlag, double end, bool endFlag, bool bent, double radius)
       {
          return i7QK(key, width, lowerDistance, upperDistance, lowerMargin, upperMargin, start, start, startFlag, end, end, endFlag, bent, radius);
       }
 
-      public KynP i7QK(object key, double width, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, double start, double startPort, bool startFlag, double end, double endPort, bool endFlag, bool bent, double radius)
+      public SegmentData i7QK(object key, double width, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, double start, double startPort, bool startFlag, double end, double endPort, bool endFlag, bool bent, double radius)
       {
-         KynP segment;
+         SegmentData segment;
          // Segments are stored with start at or below end. Reversed input swaps ends, ports and
          // flags.
          if (start > end)
-         {segment = KynP.FynG(key, width, end, endPort, endFlag, start, startPort, startFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius);}
+         {segment = SegmentData.FynG(key, width, end, endPort, endFlag, start, startPort, startFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius);}
          else
-         {segment = KynP.FynG(key, width, start, startPort, startFlag, end, endPort, endFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius);}
+         {segment = SegmentData.FynG(key, width, start, startPort, startFlag, end, endPort, endFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius);}
 
          // Registering a key twice replaces the dictionary entry, but both segments stay in the
          // list and are both placed.
          segmentInfos[key] = segment; segmentList.Add(segment); registeredKeys.Add(key); return segment;
       }
 
-      public KynP A7Qb(object key, object groupKey, double start, bool startFlag, double end, bool endFlag) {return H7Qa(key, groupKey, 0, 10, start, startFlag, end, endFlag);}
+      public SegmentData A7Qb(object key, object groupKey, double start, bool startFlag, double end, bool endFlag) {return H7Qa(key, groupKey, 0, 10, start, startFlag, end, endFlag);}
 
-      public KynP H7Qa(object key, object groupKey, double width, double distance, double start, bool startFlag, double end, bool endFlag) {return r7Q9(key, groupKey, width, distance, start, startFlag, end, endFlag, false, 0);}
+      public SegmentData H7Qa(object key, object groupKey, double width, double distance, double start, bool startFlag, double end, bool endFlag) {return r7Q9(key, groupKey, width, distance, start, startFlag, end, endFlag, false, 0);}
 
-      public KynP r7Q9(object key, object groupKey, double width, double distance, double start, bool startFlag, double end, bool endFlag, bool bent, double radius)
+      public SegmentData r7Q9(object key, object groupKey, double width, double distance, double start, bool startFlag, double end, bool endFlag, bool bent, double radius)
       {
          // The first segment for a group key creates the group and lists it. Later segments join
          // the same group.
-         zaldaNia.Utils.YList<KynP> group = groups[groupKey];
+         zaldaNia.Utils.YList<SegmentData> group = groups[groupKey];
          if (group == null)
          {
-            group = new zaldaNia.Utils.YList<KynP>();
+            group = new zaldaNia.Utils.YList<SegmentData>();
             groups[groupKey] = group;
             groupList.Add(group);
          }
-         KynP segment = KynP.uynO(key, width, start, startFlag, end, endFlag, distance, distance, bent, radius);
+         SegmentData segment = SegmentData.uynO(key, width, start, startFlag, end, endFlag, distance, distance, bent, radius);
          group.Add(segment);
          groupOfKey[key] = group;
          return segment;
@@ -179,14 +179,14 @@ namespace W3
       /// </summary>
       public void L7Qt(object source, object target, int weight)
       {
-         zaldaNia.Utils.YList<KynP> sourceGroup = groups[source];
+         zaldaNia.Utils.YList<SegmentData> sourceGroup = groups[source];
          if (sourceGroup != null)
          {
             constraints.Add(new object[] { sourceGroup, target, weight });
             return;
          }
 
-         zaldaNia.Utils.YList<KynP> targetGroup = groups[target];
+         zaldaNia.Utils.YList<SegmentData> targetGroup = groups[target];
          if (targetGroup != null)
          {
             constraints.Add(new object[] { source, targetGroup, weight });
@@ -197,7 +197,7 @@ namespace W3
 
       public bool r7Qk(object groupKey)
       {
-         zaldaNia.Utils.YList<KynP> group = groups[groupKey];
+         zaldaNia.Utils.YList<SegmentData> group = groups[groupKey];
          // True only after the group's combined segment exists, which happens during the ordering
          // run.
          return group != null && segmentInfos.ContainsKey(group);
@@ -225,27 +225,27 @@ namespace W3
             CreateGroupSegments();
          }
 
-         System.Comparison<KynP> byPosition = (o1, o2) => o1 != o2 ? W3.IEnumerableExtensions.Compare(o1.Rynv, o2.Rynv) : 0;
+         System.Comparison<SegmentData> byPosition = (o1, o2) => o1 != o2 ? W3.IEnumerableExtensions.Compare(o1.Rynv, o2.Rynv) : 0;
 
-         components = new System.Collections.Generic.List<KynP[]>();
+         components = new System.Collections.Generic.List<SegmentData[]>();
 
-         KynP[] segments = new KynP[segmentList.Count];
+         SegmentData[] segments = new SegmentData[segmentList.Count];
 
          minExtent = double.MaxValue; maxExtent = double.MinValue;
          for (int index = segmentList.Count - 1; index >= 0; index--)
          {
-            KynP segment = segmentList[index];
+            SegmentData segment = segmentList[index];
             maxExtent = Math.Max(maxExtent, segment.oynj); minExtent = Math.Min(minExtent, segment.wynD);
             segments[index] = segment;
          }
 
-         KynP[] sorted = new KynP[segments.Length];
+         SegmentData[] sorted = new SegmentData[segments.Length];
          Array.Copy(segments, 0, sorted, 0, segments.Length);
 
          SweepEvent[] events = new SweepEvent[sorted.Length * 2];
          for (int index = 0; index < sorted.Length; index++)
          {
-            KynP segment = sorted[index];
+            SegmentData segment = sorted[index];
 
             SweepEvent startEvent = new SweepEvent();
             // Start and end events are widened by the spacing and the half width. Segments that
@@ -270,7 +270,7 @@ namespace W3
          int openCount = 0;
          bool useMarkers = !CollectionUtil.K7e(markedObjects);
 
-         System.Collections.Generic.List<KynP> open = new System.Collections.Generic.List<KynP>(sorted.Length);
+         System.Collections.Generic.List<SegmentData> open = new System.Collections.Generic.List<SegmentData>(sorted.Length);
          foreach (SweepEvent sweepEvent in events)
          {
             if (sweepEvent.IsStart)
@@ -290,7 +290,7 @@ namespace W3
                if (openCount == 0)
                {
                   int count = open.Count;
-                  KynP[] component;
+                  SegmentData[] component;
                   // A single segment needs no ordering graph. It goes straight to the component
                   // list.
                   if (count > 1)
@@ -299,7 +299,7 @@ namespace W3
 
                      zaldaNia.Layout.Graph.LayoutGraph graph = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
                      zaldaNia.Layout.Graph.LayoutGraph overlapGraph = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, KynP> overlapSegments = null;
+                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, SegmentData> overlapSegments = null;
 
                      zaldaNia.Layout.Graph.Node[] overlapNodes;
                      // Components larger than the size limit get no overlap graph. Building and
@@ -310,7 +310,7 @@ namespace W3
                      }
                      else
                      {
-                        overlapSegments = overlapGraph.CreateNodeDataMap<KynP>(); overlapNodes = new zaldaNia.Layout.Graph.Node[open.Count];
+                        overlapSegments = overlapGraph.CreateNodeDataMap<SegmentData>(); overlapNodes = new zaldaNia.Layout.Graph.Node[open.Count];
                      }
                      // Marker nodes exist only when some objects were marked. Unmarked
                      // candidate-free segments get edges from the lower marker and to the upper
@@ -321,13 +321,13 @@ namespace W3
 
                      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeKinds = graph.CreateEdgeDataMap<int>();
                      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeights = graph.CreateEdgeDataMap<int>();
-                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, KynP> nodeSegments = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, KynP>();
+                     zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, SegmentData> nodeSegments = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, SegmentData>();
                      for (int i = 0; i < count; i++)
                      {
 
                         nodes[i] = graph.CreateNode();
 
-                        KynP segment = open[i];
+                        SegmentData segment = open[i];
                         nodeSegments[nodes[i]] = segment;
                         if (overlapGraph != null)
                         {
@@ -374,8 +374,8 @@ namespace W3
 
                      foreach (object[] constraint in constraints)
                      {
-                        KynP from = FindSegment(constraint[0]);
-                        KynP to = FindSegment(constraint[1]);
+                        SegmentData from = FindSegment(constraint[0]);
+                        SegmentData to = FindSegment(constraint[1]);
 
                         // Applies a constraint only when both ends resolve to segments of this
                         // component. The index check rejects segments from other components, and
@@ -406,7 +406,7 @@ namespace W3
                         for (int i = 0; i < count; i++)
                         {
 
-                           KynP first = open[i];
+                           SegmentData first = open[i];
                            // When the time limit or the abort controller stops the run, all three
                            // limits drop to 0. No further overlap edges or constraints are added.
                            // The setters are used, so the zero limits also stay in force for later
@@ -419,7 +419,7 @@ namespace W3
                            for (int j = i + 1; j < count; j++)
                            {
 
-                              KynP second = open[j];
+                              SegmentData second = open[j];
 
                               // Only pairs whose widened extents intersect can overlap. The checks
                               // below clear the overlap flag when the pairs are disjoint without
@@ -520,7 +520,7 @@ namespace W3
                         if (node != sourceNode && node != sinkNode)
                         {
 
-                           KynP segment = nodeSegments[node];
+                           SegmentData segment = nodeSegments[node];
                            if (segment != null)
                            {
                               if (segment.TynQ() == G7QE.M7Q3)
@@ -618,7 +618,7 @@ namespace W3
                      {
 
                         zaldaNia.Layout.Graph.Node node = nodes[i];
-                        KynP segment = open[i];
+                        SegmentData segment = open[i];
                         // The layer becomes the provisional order value. Segments of type M7Q3
                         // move down by 0.25 and W7Ql up by 0.25, so within one layer they sort
                         // below and above the others.
@@ -685,12 +685,12 @@ namespace W3
          kinds[edge] = 3; weights[edge] = 1;
       }
 
-      private bool IsMarkerCandidate(KynP segment)
+      private bool IsMarkerCandidate(SegmentData segment)
       {
          return segment.WynT is GroupTreeNode;
       }
 
-      private bool IsMarked(KynP segment)
+      private bool IsMarked(SegmentData segment)
       {
          return segment.WynT is GroupTreeNode marked && markedObjects.Contains(marked);
       }
@@ -718,7 +718,7 @@ namespace W3
       /// returns a signed preference. A positive result puts the first segment below the second.
       /// The magnitude, from 1 to 3, is the strength of the preference.
       /// </summary>
-      private int CompareSegments(KynP first, KynP second)
+      private int CompareSegments(SegmentData first, SegmentData second)
       {
          if ((first.oynj + first.jynt) < (second.wynD - second.jynt))
          {
@@ -1284,13 +1284,13 @@ namespace W3
 
       public void X7id()
       {
-         foreach (KynP[] component in components)
+         foreach (SegmentData[] component in components)
          {
             // Relies on M7Q3 segments sorting first in each component, so the loop stops at the
             // first segment of another type.
             for (int index = 0; index < component.Length && component[index].synF == G7QE.M7Q3; index++)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                PlaceSegment(lowerFrontier, segment);
             }
          }
@@ -1298,12 +1298,12 @@ namespace W3
 
       public void Y7iW()
       {
-         foreach (KynP[] component in components)
+         foreach (SegmentData[] component in components)
          {
             // W7Ql segments sort last, so the walk runs backward from the end.
             for (int index = component.Length - 1; index >= 0 && component[index].synF == G7QE.W7Ql; index--)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                double lowerBound = segment.fynV, upperBound = segment.Dynp, lowerDistance = segment.vynb, upperDistance = segment.Uyna, lowerMargin = segment.Byn9, upperMargin = segment.gync;
                // Mirrors the segment so the upper frontier can be filled with the same code as the
                // lower one. The bounds swap places and change sign, and the lower and upper
@@ -1328,7 +1328,7 @@ namespace W3
 
       public void x7i2()
       {
-         foreach (KynP[] component in components)
+         foreach (SegmentData[] component in components)
          {
             // Segments up to the split index are placed against the lower frontier. The rest are
             // mirrored onto the upper frontier. The skip loops leave out what the two passes above
@@ -1341,7 +1341,7 @@ namespace W3
             }
             for (; index <= split; index++)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                PlaceSegment(lowerFrontier, segment);
             }
 
@@ -1352,7 +1352,7 @@ namespace W3
             }
             for (; index > split; index--)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                double lowerBound = segment.fynV, upperBound = segment.Dynp, lowerDistance = segment.vynb, upperDistance = segment.Uyna, lowerMargin = segment.Byn9, upperMargin = segment.gync;
                segment.Dynp = -lowerBound;
                segment.fynV = -upperBound;
@@ -1374,12 +1374,12 @@ namespace W3
       /// everything goes to the lower side. Without any M7Q3 segment, the split lies just before
       /// the first W7Ql segment.
       /// </summary>
-      private int SplitIndex(KynP[] component)
+      private int SplitIndex(SegmentData[] component)
       {
          int lastLower = -1, firstUpper = component.Length;
          for (int index = 0; index < component.Length; index++)
          {
-            KynP segment = component[index];
+            SegmentData segment = component[index];
             if (segment.synF == G7QE.M7Q3)
             {
 
@@ -1454,14 +1454,14 @@ namespace W3
          // an earlier run.
          I7Qh();
 
-         foreach (KynP[] component in components)
+         foreach (SegmentData[] component in components)
          {
 
             int split = SplitIndex(component);
             for (int index = 0; index <= split; index++)
             {
 
-               KynP segment = component[index];
+               SegmentData segment = component[index];
 
                double lowerDistance = segment.vynb, upperDistance = segment.Uyna;
                if (distanceFactor != 1)
@@ -1512,7 +1512,7 @@ namespace W3
             for (int index = component.Length - 1; index > split; index--)
             {
 
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                double lowerBound = segment.fynV, upperBound = segment.Dynp;
                if (lowerFactor != 1)
                {
@@ -1608,18 +1608,18 @@ namespace W3
 
          I7Qh();
 
-         foreach (KynP[] component in components)
+         foreach (SegmentData[] component in components)
          {
             int split = SplitIndex(component);
             for (int index = 0; index <= split; index++)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                PlaceSegment(lowerFrontier, segment);
             }
 
             for (int index = component.Length - 1; index > split; index--)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                double lowerBound = segment.fynV, upperBound = segment.Dynp;
 
                double lowerDistance = segment.vynb, upperDistance = segment.Uyna, lowerMargin = segment.Byn9, upperMargin = segment.gync;
@@ -1663,12 +1663,12 @@ namespace W3
       /// Gives segments still holding an infinite value a position next to their placed neighbours.
       /// Segments holding NaN, which were skipped as too short, are left as they are.
       /// </summary>
-      private void PlaceUnassigned(KynP[] component)
+      private void PlaceUnassigned(SegmentData[] component)
       {
 
-         KynP lowest = null, highest = null;
+         SegmentData lowest = null, highest = null;
          bool hasUnassigned = false;
-         foreach (KynP segment in component)
+         foreach (SegmentData segment in component)
          {
 
             double value = segment.Rynv;
@@ -1719,11 +1719,11 @@ namespace W3
             {
                // No segment has been placed yet, so the lower border's maximum serves as the base
                // value.
-               highest = new KynP(null, 0, 0.0, 0.0, 0.0, 0.0, G7QE.W7Ql, double.MinValue, double.MaxValue, 0.0, 0.0, 0.0, 0.0, false, 0.0, 0, 0);
+               highest = new SegmentData(null, 0, 0.0, 0.0, 0.0, 0.0, G7QE.W7Ql, double.MinValue, double.MaxValue, 0.0, 0.0, 0.0, 0.0, false, 0.0, 0, 0);
                highest.Rynv = m7iF().MaxValue;
             }
 
-            foreach (KynP segment in component)
+            foreach (SegmentData segment in component)
             {
 
                if (segment.Rynv == double.MaxValue)
@@ -1739,14 +1739,14 @@ namespace W3
             if (lowest == null)
             {
 
-               lowest = new KynP(null, 0, 0.0, 0.0, 0.0, 0.0, G7QE.W7Ql, double.MinValue, double.MaxValue, 0.0, 0.0, 0.0, 0.0, false, 0.0, 0, 0);
+               lowest = new SegmentData(null, 0, 0.0, 0.0, 0.0, 0.0, G7QE.W7Ql, double.MinValue, double.MaxValue, 0.0, 0.0, 0.0, 0.0, false, 0.0, 0, 0);
                lowest.Rynv = k7ik().MinValue;
             }
 
             for (int index = component.Length - 1; index >= 0; index--)
             {
 
-               KynP segment = component[index];
+               SegmentData segment = component[index];
                if (segment.Rynv == double.MinValue)
                {
                   // Mirror of the loop above: segments with a value of double.MinValue are stacked
@@ -1859,12 +1859,12 @@ namespace W3
             k7ik().AddValueOffset(offset);
          }
 
-         foreach (KynP[] component in components)
+         foreach (SegmentData[] component in components)
          {
             // Only upper-side segments move. The lower side keeps its positions.
             for (int index = SplitIndex(component) + 1; index < component.Length; index++)
             {
-               KynP segment = component[index];
+               SegmentData segment = component[index];
 
                if (!double.IsNaN(segment.Rynv))
                {
@@ -1897,11 +1897,11 @@ namespace W3
 
             bool startFlag = true;
             bool endFlag = true;
-            zaldaNia.Utils.YList<KynP> group = groupList[index];
+            zaldaNia.Utils.YList<SegmentData> group = groupList[index];
             double lowerDistance = 0.0, upperDistance = 0.0, lowerMargin = 0.0, upperMargin = 0.0, halfWidth = 0.0, radius = 0.0;
-            for (zaldaNia.Utils.ListCell<KynP> cell = group.FirstCell; cell != null; cell = cell.Next)
+            for (zaldaNia.Utils.ListCell<SegmentData> cell = group.FirstCell; cell != null; cell = cell.Next)
             {
-               KynP segment = cell.Info;
+               SegmentData segment = cell.Info;
                halfWidth = Math.Max(halfWidth, segment.zynU);
                radius = Math.Max(radius, segment.xynI);
 
@@ -1961,7 +1961,7 @@ namespace W3
                registeredKeys.Add(segment.WynT);
             }
 
-            KynP groupSegment = KynP.oyno(group, halfWidth * 2, start, startFlag, end, endFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, lowerMargin, upperMargin, false, 0.0);
+            SegmentData groupSegment = SegmentData.oyno(group, halfWidth * 2, start, startFlag, end, endFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, lowerMargin, upperMargin, false, 0.0);
             groupSegment.fynV = lowerBound; groupSegment.Dynp = upperBound;
             // The group list object itself is the key. FindSegment maps member keys to it through
             // groupOfKey.
@@ -2002,7 +2002,7 @@ namespace W3
          return C7ie(groups[groupKey]);
       }
 
-      private void PlaceSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, KynP segment)
+      private void PlaceSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, SegmentData segment)
       {
          if (ignoreShortSegments)
          {
@@ -2028,7 +2028,7 @@ namespace W3
 
       }
 
-      private void PlaceStraightSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, KynP segment)
+      private void PlaceStraightSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, SegmentData segment)
       {
          G7QE type = segment.TynQ();
          FrontierEntry startEntry = new FrontierEntry(segment.wynD, 0, 0.0, segment.zynU, segment.Uyna, segment.gync, type == G7QE.M7Q3 || type == G7QE.g7QY);
@@ -2157,14 +2157,14 @@ namespace W3
 
       }
 
-      private static double ValueAt(FrontierEntry entry, double position, KynP segment)
+      private static double ValueAt(FrontierEntry entry, double position, SegmentData segment)
       {
          // A position of double.MaxValue skips the slope term, which would otherwise overflow.
          double value = (position == double.MaxValue) ? entry.Value : entry.Value + (position - entry.Position) * entry.Slope;
          return Math.Max(segment.fynV, value + entry.HalfWidth + Math.Max(entry.Distance, segment.vynb) + entry.Margin);
       }
 
-      private void PlaceBentSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, KynP segment)
+      private void PlaceBentSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, SegmentData segment)
       {
          double extent;
          G7QE type = segment.TynQ();
@@ -2185,17 +2185,17 @@ namespace W3
          maxPlacedValue = Math.Max(maxPlacedValue, maxPlacedValue);
       }
 
-      private static double ValueAtSlope(FrontierEntry entry, double position, KynP segment)
+      private static double ValueAtSlope(FrontierEntry entry, double position, SegmentData segment)
       {
          return Math.Max(segment.fynV, entry.Value + entry.HalfWidth + Math.Max(entry.Distance, segment.vynb) + segment.zynU + (position - entry.Position) * entry.Slope + entry.Margin) + segment.Byn9;
       }
 
-      private static double ValueOf(FrontierEntry entry, KynP segment)
+      private static double ValueOf(FrontierEntry entry, SegmentData segment)
       {
          return Math.Max(segment.fynV, entry.Value + entry.HalfWidth + Math.Max(entry.Distance, segment.vynb) + segment.zynU + entry.Margin) + segment.Byn9;
       }
 
-      private double PlaceUShapedSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, KynP segment)
+      private double PlaceUShapedSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, SegmentData segment)
       {
          zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell;
          FrontierEntry current = cell.Info, previous = current;
@@ -2447,7 +2447,7 @@ namespace W3
          return plateau + segment.zynU;
       }
 
-      private double PlaceForwardSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, KynP segment)
+      private double PlaceForwardSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, SegmentData segment)
       {
          zaldaNia.Utils.ListCell<FrontierEntry> cell = frontier.FirstCell;
          FrontierEntry current = cell.Info, previous = current;
@@ -2702,7 +2702,7 @@ namespace W3
          return segment.Rynv + segment.mynZ - segment.wynD + segment.zynU;
       }
 
-      private double PlaceBackwardSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, KynP segment)
+      private double PlaceBackwardSegment(zaldaNia.Utils.YList<FrontierEntry> frontier, SegmentData segment)
       {
          // Backward bend: mirror of the forward case, walking from the last entry toward lower
          // positions.
@@ -2941,7 +2941,7 @@ namespace W3
          return (segment.Rynv + segment.oynj) - segment.Cyns + segment.zynU;
       }
 
-      private double ComputeSlopeCorrection(System.Collections.Generic.IList<SlopeRange> slopes, double[] positions, double[] values, KynP segment)
+      private double ComputeSlopeCorrection(System.Collections.Generic.IList<SlopeRange> slopes, double[] positions, double[] values, SegmentData segment)
       {
          // Without recorded slopes no correction is needed.
          if (slopes is null || CollectionUtil.IsNullOrEmpty(slopes))
@@ -3072,15 +3072,15 @@ namespace W3
       /// Looks the key up directly first, then through its group. null when neither holds a
       /// segment.
       /// </summary>
-      private KynP FindSegment(object key)
+      private SegmentData FindSegment(object key)
       {
-         KynP segment = W7QJ(key);
+         SegmentData segment = W7QJ(key);
          if (segment != null)
          {
             return segment;
          }
 
-         zaldaNia.Utils.YList<KynP> group = groupOfKey[key];
+         zaldaNia.Utils.YList<SegmentData> group = groupOfKey[key];
          return group != null ? W7QJ(group) : null;
       }
 
@@ -3106,7 +3106,7 @@ namespace W3
 
       sealed class SweepEvent
       {
-         internal KynP Segment;
+         internal SegmentData Segment;
          internal double Position;
          internal bool IsStart;
       }
@@ -3252,9 +3252,9 @@ namespace W3
          }
       }
 
-      sealed class SegmentComparer : System.Collections.Generic.IComparer<KynP>
+      sealed class SegmentComparer : System.Collections.Generic.IComparer<SegmentData>
       {
-         public int Compare(KynP first, KynP second)
+         public int Compare(SegmentData first, SegmentData second)
          {
             // Different types sort by their numeric order first. M7Q3 segments therefore sit
             // together at one end of a component and W7Ql segments at the other.
@@ -3380,7 +3380,7 @@ namespace W3
          }
       }
 
-      internal sealed class KynP
+      internal sealed class SegmentData
       {
          public readonly double wynD;
 
@@ -3417,9 +3417,9 @@ namespace W3
          public double xynI = 20;
          internal int nyn6 = -1;
 
-         internal KynP(object key, double width, double min, double minPort, double max, double maxPort, G7QE type, double lowerBound, double upperBound, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, bool bent, double radius, double bendStart, double bendEnd)
+         internal SegmentData(object key, double width, double min, double minPort, double max, double maxPort, G7QE type, double lowerBound, double upperBound, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, bool bent, double radius, double bendStart, double bendEnd)
          {
-            zaldaNia.Utils.YList<KynP> group = key as zaldaNia.Utils.YList<KynP>;
+            zaldaNia.Utils.YList<SegmentData> group = key as zaldaNia.Utils.YList<SegmentData>;
             // Set only for group segments whose list is not empty. It is used as a tie-breaker in
             // CompareSegments.
             jynH = group != null && !CollectionUtil.IsNullOrEmpty(group);
@@ -3446,22 +3446,22 @@ namespace W3
             return synF;
          }
 
-         internal static KynP uynO(object key, double width, double start, bool startFlag, double end, bool endFlag, double lowerDistance, double upperDistance, bool bent, double radius)
+         internal static SegmentData uynO(object key, double width, double start, bool startFlag, double end, bool endFlag, double lowerDistance, double upperDistance, bool bent, double radius)
          {
             return Fynr(key, width, start, startFlag, end, endFlag, double.MinValue, double.MaxValue, lowerDistance, upperDistance, bent, radius);
          }
 
-         internal static KynP Fynr(object key, double width, double start, bool startFlag, double end, bool endFlag, double lowerBound, double upperBound, double lowerDistance, double upperDistance, bool bent, double radius)
+         internal static SegmentData Fynr(object key, double width, double start, bool startFlag, double end, bool endFlag, double lowerBound, double upperBound, double lowerDistance, double upperDistance, bool bent, double radius)
          {
             return oyno(key, width, start, startFlag, end, endFlag, lowerBound, upperBound, lowerDistance, upperDistance, 0, 0, bent, radius);
          }
 
-         internal static KynP oyno(object key, double width, double start, bool startFlag, double end, bool endFlag, double lowerBound, double upperBound, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, bool bent, double radius)
+         internal static SegmentData oyno(object key, double width, double start, bool startFlag, double end, bool endFlag, double lowerBound, double upperBound, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, bool bent, double radius)
          {
             return FynG(key, width, start, start, startFlag, end, end, endFlag, lowerBound, upperBound, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius);
          }
 
-         internal static KynP FynG(object key, double width, double start, double startPort, bool startFlag, double end, double endPort, bool endFlag, double lowerBound, double upperBound, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, bool bent, double radius)
+         internal static SegmentData FynG(object key, double width, double start, double startPort, bool startFlag, double end, double endPort, bool endFlag, double lowerBound, double upperBound, double lowerDistance, double upperDistance, double lowerMargin, double upperMargin, bool bent, double radius)
          {
             // Ports that differ from the ends require equal flags. In ascending order the ports
             // must lie inside the extent. In descending order they must lie between end and start.
@@ -3498,14 +3498,14 @@ namespace W3
                // Reversed input swaps the flags, so the type is derived as if the segment had been
                // given in ascending order.
                G7QE reversedType = (!endFlag) ? ((!startFlag) ? G7QE.W7Ql : G7QE.z7Q1) : ((!startFlag) ? G7QE.g7QY : G7QE.M7Q3);
-               return new KynP(key, width, end, endPort, start, startPort, reversedType, lowerBound, upperBound, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius, endPort, startPort);
+               return new SegmentData(key, width, end, endPort, start, startPort, reversedType, lowerBound, upperBound, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius, endPort, startPort);
             }
             else
             {
                // The type comes from the two flags: neither gives W7Ql, only the end gives z7Q1,
                // only the start gives g7QY, and both give M7Q3.
                G7QE type = (!startFlag) ? ((!endFlag) ? G7QE.W7Ql : G7QE.z7Q1) : ((!endFlag) ? G7QE.g7QY : G7QE.M7Q3);
-               return new KynP(key, width, start, startPort, end, endPort, type, lowerBound, upperBound, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius, startPort, endPort);
+               return new SegmentData(key, width, start, startPort, end, endPort, type, lowerBound, upperBound, lowerDistance, upperDistance, lowerMargin, upperMargin, bent, radius, startPort, endPort);
             }
 
          }
