@@ -438,7 +438,7 @@ namespace W3 {
 
             // One placer per side, indexed 0 top, 1 right, 2 bottom, 3 left. Every loop reserves
             // its segments in these placers.
-            var placers = new P7Qi[4];
+            var placers = new SelfLoopSegmentPlacer[4];
             for (var j = 0; j < 4; j++) {
                 placers[j] = CreatePlacer(support, graph.Context.LayoutAbortController);
                 // A side without a border gets an unbounded border at value 0, so its placer
@@ -578,8 +578,8 @@ namespace W3 {
         /// The placer limits scale with the value from timeBudgetLeftMillies: below 10 everything is 0, below 100
         /// the limits are 100/20/1000, and otherwise they are unlimited.
         /// </summary>
-        private P7Qi CreatePlacer(GridPortSupport support, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
-            var placer = new P7Qi(support, abortController);
+        private SelfLoopSegmentPlacer CreatePlacer(GridPortSupport support, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
+            var placer = new SelfLoopSegmentPlacer(support, abortController);
             if (abortController.timeBudgetLeftMillies() < 10L) {
                 placer.M7i4(0);
                 placer.M7SW(0);
@@ -601,7 +601,7 @@ namespace W3 {
         /// Reserves, for every loop, one segment per node side it passes. Each segment's fynV is
         /// set to the distance it needs from the node.
         /// </summary>
-        private void AssignSegments(zaldaNia.Layout.Graph.LayoutGraph graph, int count, zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, GridPortSupport support, zaldaNia.Geometry.PointD anchor, HierarchicalEdgeLabelHandler labelSizer) {
+        private void AssignSegments(zaldaNia.Layout.Graph.LayoutGraph graph, int count, zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, GridPortSupport support, zaldaNia.Geometry.PointD anchor, HierarchicalEdgeLabelHandler labelSizer) {
             // A span well beyond the node in every direction, used as the open end of segment
             // ranges. Example: a 30×20 node gives (30 + 50) · 4 = 320.
             var reach = (Math.Max(layout.Width, layout.Height) + 50d) * 4d;
@@ -657,7 +657,7 @@ namespace W3 {
                         var labelFirst = sourceSide == 3 || (flip ? sourceSide == 0 : sourceSide == 2);
                         var labelSpace = new double[2];
                         var labelSize = GetLabelSize(labelSpace, graph, edge, p7m9.r7mc, (zaldaNia.Layout.Side)labelSide, true, labelFirst, labelSizer, layoutContext);
-                        P7Qi.SegmentData first, last;
+                        SelfLoopSegmentPlacer.SegmentData first, last;
                         double firstLabelWidth, lastLabelWidth;
                         if (labelSide == sourceSide) {
                             firstLabelWidth = 0d;
@@ -695,7 +695,7 @@ namespace W3 {
                         var sourceMiddle = AdjacentSideStart(sourceOffset, middleSide, reach, flip);
                         var targetEnd = PortSideExtent(targetOffset, targetSide, reach, !flip);
                         var targetMiddle = AdjacentSideStart(targetOffset, middleSide, reach, !flip);
-                        P7Qi.SegmentData first, middle, last;
+                        SelfLoopSegmentPlacer.SegmentData first, middle, last;
                         double firstDistance, middleDistance, lastDistance;
                         // With the ends on top and bottom, the labels go on those end segments.
                         // With the ends on left and right, one label goes on the middle segment.
@@ -742,7 +742,7 @@ namespace W3 {
                         var thirdEnd = AdjacentSideStart(targetOffset, thirdSide, reach, !flip);
                         var secondEnd = AdjacentSideEnd(sourceOffset, secondSide, reach, flip);
                         var thirdStart = AdjacentSideEnd(targetOffset, thirdSide, reach, !flip);
-                        P7Qi.SegmentData first, second, third, last;
+                        SelfLoopSegmentPlacer.SegmentData first, second, third, last;
                         double firstDistance, secondDistance, thirdDistance, lastDistance;
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
@@ -799,7 +799,7 @@ namespace W3 {
                         // distinct in the same placer.
                         var sourceKey = new SegmentKey(edge, true);
                         var targetKey = new SegmentKey(edge, false);
-                        P7Qi.SegmentData first, second, opposite, fourth, last;
+                        SelfLoopSegmentPlacer.SegmentData first, second, opposite, fourth, last;
                         double firstDistance, secondDistance, oppositeDistance, fourthDistance, lastDistance;
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
@@ -1103,7 +1103,7 @@ namespace W3 {
             return result;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var sourceSide = info.wycL;
             var targetSide = info.Hycm;
@@ -1408,7 +1408,7 @@ namespace W3 {
             return 1d;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, P7Qi[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var right = layout.X + layout.Width;
             var bottom = layout.Y + layout.Height;

@@ -1223,14 +1223,14 @@ internal class GroupTreeNode
 	/// layer when top is set and its bottom layer otherwise. Children are handled first, so their
 	/// bounds are known before this group's end border is processed.
 	/// </summary>
-	public void Q71v(P7Qi constraints, HierarchicalLayoutLayer layer, bool top, double offset)
+	public void Q71v(SelfLoopSegmentPlacer constraints, HierarchicalLayoutLayer layer, bool top, double offset)
 	{
 		HierarchicalLayoutContext context = n7l3.context;
 		LayoutGraph graph = n7l3.graph;
 		bool useInsets = NodeMarginSupport.HasMargins(graph);
 		ScoredList y7oI = i71j(layer.Index);
 		Node beginNode = null;
-		YList<P7Qi.SegmentData> childBounds = new YList<P7Qi.SegmentData>();
+		YList<SelfLoopSegmentPlacer.SegmentData> childBounds = new YList<SelfLoopSegmentPlacer.SegmentData>();
 		ListCell<object> listCell = y7oI.FirstCell;
 		while (listCell != null)
 		{
@@ -1287,13 +1287,13 @@ internal class GroupTreeNode
 						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
 						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
-						P7Qi.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, borderDistance, insets.Top, left, !top, right, !top) : constraints.l7QH(this, 0.0, borderDistance, insets.Top, extraInsets.Value.Top, 0.0, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
+						SelfLoopSegmentPlacer.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, borderDistance, insets.Top, left, !top, right, !top) : constraints.l7QH(this, 0.0, borderDistance, insets.Top, extraInsets.Value.Top, 0.0, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
 						// The top limit is the higher of the two borders plus offset. It is then
 						// lowered so it clears the content between the borders and each child's
 						// top bound plus the larger of the two spacings.
 						kynP.Dynp = Math.Min(beginNode.Layout.Y, node.Layout.Y) + offset;
 						kynP.Dynp = Math.Min(kynP.Dynp, constraints.k7ik().GetMinValue(left, right) - insets.Top);
-						foreach (P7Qi.SegmentData item in childBounds)
+						foreach (SelfLoopSegmentPlacer.SegmentData item in childBounds)
 						{
 							double limit = item.Dynp - Math.Max(item.vynb, insets.Top);
 							kynP.Dynp = Math.Min(kynP.Dynp, limit);
@@ -1423,7 +1423,7 @@ internal class GroupTreeNode
 						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
 						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
-						P7Qi.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, insets.Bottom, borderDistance, left, !top, right, !top) : constraints.l7QH(this, 0.0, insets.Bottom, borderDistance, 0.0, extraInsets.Value.Bottom, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
+						SelfLoopSegmentPlacer.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, insets.Bottom, borderDistance, left, !top, right, !top) : constraints.l7QH(this, 0.0, insets.Bottom, borderDistance, 0.0, extraInsets.Value.Bottom, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
 						IMapper<Node, SizeD?> itemData = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 						if (itemData != null)
 						{
@@ -1438,7 +1438,7 @@ internal class GroupTreeNode
 							kynP.fynV = D7l1;
 						}
 						kynP.fynV = Math.Max(kynP.fynV, constraints.m7iF().GetMaxValue(left, right) + insets.Bottom);
-						foreach (P7Qi.SegmentData item2 in childBounds)
+						foreach (SelfLoopSegmentPlacer.SegmentData item2 in childBounds)
 						{
 							double val = item2.fynV + Math.Max(item2.Uyna, insets.Bottom);
 							kynP.fynV = Math.Max(kynP.fynV, val);
@@ -1548,7 +1548,7 @@ internal class GroupTreeNode
 	/// Constrains the edge against the clusters at both ends and against their parents. The
 	/// direction of each rule flips with top. Edges inside one group add nothing.
 	/// </summary>
-	private void AddSameLayerEdgeConstraints(P7Qi constraints, HierarchicalLayoutContext context, V7Hm helper, Edge edge, bool top)
+	private void AddSameLayerEdgeConstraints(SelfLoopSegmentPlacer constraints, HierarchicalLayoutContext context, V7Hm helper, Edge edge, bool top)
 	{
 		if (InSameGroup(edge.Source, edge.Target, context))
 		{

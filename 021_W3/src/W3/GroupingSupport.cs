@@ -1431,7 +1431,7 @@ namespace W3
 			this.HideGroups();
 		}
 
-		internal void UpdateBorderLine(P7Qi borders, HierarchicalLayoutLayer layer, bool top, double offset)
+		internal void UpdateBorderLine(SelfLoopSegmentPlacer borders, HierarchicalLayoutLayer layer, bool top, double offset)
 		{
 			if (!this.HasGroups)
 			{
@@ -1440,7 +1440,7 @@ namespace W3
 			this.rootGroup.Q71v(borders, layer, top, offset);
 		}
 
-		internal void UpdateGroupBorderDistances(P7Qi borders, HierarchicalLayoutLayer layer, bool top, double offset)
+		internal void UpdateGroupBorderDistances(SelfLoopSegmentPlacer borders, HierarchicalLayoutLayer layer, bool top, double offset)
 		{
 			if (!this.HasGroups)
 			{
@@ -1469,7 +1469,7 @@ namespace W3
 							group.D7l1 = distance;
 							if (borderLine != null)
 							{
-								P7Qi.SegmentData range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + padding.Top);
 							}
 						}
@@ -1479,7 +1479,7 @@ namespace W3
 							group.S7lL = distance - offset - node.Layout.Y;
 							if (borderLine != null)
 							{
-								P7Qi.SegmentData range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + insets.Value.Bottom);
 							}
 						}
@@ -2982,7 +2982,7 @@ namespace W3
 			return type == HierarchicalLayoutNodeType.GroupBegin || type == HierarchicalLayoutNodeType.GroupEnd;
 		}
 
-		internal double EnsureDistance(P7Qi borders, double minDistance, double offset)
+		internal double EnsureDistance(SelfLoopSegmentPlacer borders, double minDistance, double offset)
 		{
 			if (this.HasGroups)
 			{

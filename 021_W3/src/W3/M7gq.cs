@@ -1082,7 +1082,7 @@ namespace W3
             IList<Edge> polylineEdges = new List<Edge>(120);
             double offset = 0.0;
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
-            P7Qi channel = new P7Qi(snapper, abortController);
+            SelfLoopSegmentPlacer channel = new SelfLoopSegmentPlacer(snapper, abortController);
             // The time budget is split evenly across layers unless it is unlimited. For example,
             // 1000 ms over 4 layers gives each channel 250 ms.
             TimeSpan maximumDuration = abortController.timeToStopTime();
@@ -1317,7 +1317,7 @@ namespace W3
                         // When the row changes, the channel gets a segment for the row boundary.
                         // That segment keeps the gap of the rows between, and the paddings on both
                         // sides, free.
-                        P7Qi.SegmentData rowSegment = channel.o7Qv(currentRow, rowGap, previousRow.BottomPadding, currentRow.TopPadding, double.MinValue, false, double.MaxValue, true);
+                        SelfLoopSegmentPlacer.SegmentData rowSegment = channel.o7Qv(currentRow, rowGap, previousRow.BottomPadding, currentRow.TopPadding, double.MinValue, false, double.MaxValue, true);
                         rowSegment.fynV = previousRow.Position + previousRow.MinimumHeight;
                         rowSegment.hynk = rowSegment.fynV;
                     }
@@ -1422,7 +1422,7 @@ namespace W3
                                         YList<MutablePoint> bends = GetBends(edge);
                                         if (IsOctilinear(context, edge))
                                         {
-                                            P7Qi.SegmentData segment = channel.W7QJ(edge);
+                                            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(edge);
                                             if (!double.IsNaN(segment.Rynv))
                                             {
                                                 // Octilinear segment: a 45-degree diagonal runs from
@@ -1571,7 +1571,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, true, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, true, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = Math.Min(segment.Dynp, targetBound);
                                     segment.Mynh = Math.Min(segment.Mynh, targetLimit);
@@ -1601,7 +1601,7 @@ namespace W3
                                     portLocations.Add(targetLocation);
                                     if (targetLocation.X != center.X)
                                     {
-                                        P7Qi.SegmentData segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, lastEdge, offset, center, targetLocation, true, false, labelHelper);
+                                        SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, lastEdge, offset, center, targetLocation, true, false, labelHelper);
                                         portLocations.Add(center);
                                         segment.fynV = sourceBound;
                                         segment.hynk = sourceLimit;
@@ -1672,7 +1672,7 @@ namespace W3
                                 portLocations.Add(targetLocation);
                                 if (center.X != targetLocation.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.fynV = Math.Max(segment.fynV, sourceBound);
                                     segment.hynk = Math.Max(segment.hynk, sourceLimit);
@@ -1702,7 +1702,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, firstEdge, innerGroupId, true, firstEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, firstEdge, innerGroupId, true, firstEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = targetBound;
                                     segment.Mynh = targetLimit;
@@ -1746,7 +1746,7 @@ namespace W3
                                     targetNode.Layout.SetCenter(targetLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        P7Qi.SegmentData segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2016,7 +2016,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = Math.Min(segment.Dynp, targetBound);
                                     segment.Mynh = Math.Min(segment.Mynh, targetLimit);
@@ -2039,7 +2039,7 @@ namespace W3
                                 portLocations.Add(targetLocation);
                                 if (targetLocation.X != center.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.fynV = sourceBound;
                                     segment.hynk = sourceLimit;
@@ -2068,7 +2068,7 @@ namespace W3
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        P7Qi.SegmentData segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2238,7 +2238,7 @@ namespace W3
                                 double upperBound = GetUpperBound(channel, targetContext, targetLocation.Y + offset);
                                 if (center.X != targetLocation.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.fynV = Math.Max(segment.fynV, sourceBound);
                                     segment.hynk = Math.Max(segment.hynk, sourceLimit);
@@ -2264,7 +2264,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.SegmentData segment = AddSegment(graph, context, channel, inEdge, innerGroupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, inEdge, innerGroupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = targetBound;
                                     segment.Mynh = targetLimit;
@@ -2293,7 +2293,7 @@ namespace W3
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        P7Qi.SegmentData segment = channel.W7QJ(lastEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(lastEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2395,7 +2395,7 @@ namespace W3
 
                     // Labels placed on horizontal segments take the Y their segment was given. A
                     // segment without a position uses the channel's fallback Y.
-                    foreach (P7Qi.SegmentData item in channel.t7iI())
+                    foreach (SelfLoopSegmentPlacer.SegmentData item in channel.t7iI())
                     {
                         LongEdgeLabelConfiguration labelCandidate = item.nynf;
                         if (IsLabelCandidate(labelCandidate))
@@ -2424,7 +2424,7 @@ namespace W3
                     currentRow = layer.Row;
                     if (currentRow != null)
                     {
-                        P7Qi.SegmentData rowSegment = channel.o7Qv(currentRow, 0.0, currentRow.BottomPadding, 0.0, double.MinValue, true, double.MaxValue, true);
+                        SelfLoopSegmentPlacer.SegmentData rowSegment = channel.o7Qv(currentRow, 0.0, currentRow.BottomPadding, 0.0, double.MinValue, true, double.MaxValue, true);
                         rowSegment.fynV = currentRow.Position + currentRow.MinimumHeight;
                         rowSegment.hynk = rowSegment.fynV;
                     }
@@ -2532,7 +2532,7 @@ namespace W3
         /// minus horizontal distance minus vertical gap". For example, required 25, horizontal 10
         /// and gap 5 need 10 more. The result is never lower than the value passed in.
         /// </summary>
-        private double UpdateRequiredExtraDistance(HierarchicalLayoutContext context, P7Qi channel, Edge sourceEdge, Edge targetEdge, PointD sourceLocation, PointD targetLocation, double offset, double extraDistance)
+        private double UpdateRequiredExtraDistance(HierarchicalLayoutContext context, SelfLoopSegmentPlacer channel, Edge sourceEdge, Edge targetEdge, PointD sourceLocation, PointD targetLocation, double offset, double extraDistance)
         {
             HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(sourceEdge.Source);
             HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(targetEdge.Target);
@@ -2759,7 +2759,7 @@ namespace W3
         /// For group proxies, the channel segment of the group, or else the group record, pushes
         /// the bound down below the group. Other nodes keep y unchanged.
         /// </summary>
-        private double GetLowerBound(P7Qi channel, HierarchicalLayoutNodeContext nodeContext, double y)
+        private double GetLowerBound(SelfLoopSegmentPlacer channel, HierarchicalLayoutNodeContext nodeContext, double y)
         {
             if (!IsGroupProxy(nodeContext))
             {
@@ -2767,7 +2767,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            P7Qi.SegmentData segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
 
@@ -2775,7 +2775,7 @@ namespace W3
         /// For group proxies, the top of the group's channel segment caps the bound. Other nodes
         /// keep y unchanged.
         /// </summary>
-        private double GetUpperBound(P7Qi channel, HierarchicalLayoutNodeContext nodeContext, double y)
+        private double GetUpperBound(SelfLoopSegmentPlacer channel, HierarchicalLayoutNodeContext nodeContext, double y)
         {
             if (!IsGroupProxy(nodeContext))
             {
@@ -2783,7 +2783,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            P7Qi.SegmentData segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
             if (segment != null)
             {
                 return Math.Min(y, segment.Dynp);
@@ -2798,7 +2798,7 @@ namespace W3
         /// segment that touches a group proxy, the channel gets an ordering link with weight 1
         /// between the group and the segment.
         /// </summary>
-        private P7Qi.SegmentData AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, P7Qi channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, HierarchicalEdgeLabelHandler labelHelper)
+        private SelfLoopSegmentPlacer.SegmentData AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, SelfLoopSegmentPlacer channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, HierarchicalEdgeLabelHandler labelHelper)
         {
             double minimumDistance = Q77E(graph, context, firstEdge);
             double thickness = GetThickness(context, firstEdge);
@@ -2806,7 +2806,7 @@ namespace W3
             // orthogonal counts as octilinear here.
             bool octilinear = (innerGroup ? HasGroupedStyle(context, firstEdge) : IsOctilinear(context, firstEdge));
             double octilinearLength = GetOctilinearSegmentLength(context, firstEdge);
-            P7Qi.SegmentData result;
+            SelfLoopSegmentPlacer.SegmentData result;
             if (groupId != null)
             {
                 result = channel.r7Q9(item, groupId, thickness, minimumDistance, start.X, upperSide, end.X, bothMustBeBacked, octilinear, octilinearLength);
@@ -3202,10 +3202,10 @@ namespace W3
         /// the channel's own need, the missing layer distance, the minimum extra distance and the
         /// polyline length and slope deficits.
         /// </summary>
-        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, P7Qi channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, HierarchicalEdgeLabelHandler labelHelper)
+        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, SelfLoopSegmentPlacer channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, HierarchicalEdgeLabelHandler labelHelper)
         {
             double[] xCoordinates = GetSortedXCoordinates(portLocations);
-            foreach (P7Qi.SegmentData item in channel.t7iI())
+            foreach (SelfLoopSegmentPlacer.SegmentData item in channel.t7iI())
             {
                 LongEdgeLabelConfiguration labelCandidate = item.nynf;
                 if (!IsLabelCandidate(labelCandidate))

@@ -353,7 +353,7 @@ namespace W3 {
 		/// once from its source. Segments that would be wider than their label get widened. The
 		/// lower segment bound is minY above the layer, and the upper bound is maxY below it.
 		/// </summary>
-		public void W7bL(LayoutGraph graph, P7Qi router, HierarchicalLayoutLayer layer, bool upper, double offset, i7fV labelPolicy) {
+		public void W7bL(LayoutGraph graph, SelfLoopSegmentPlacer router, HierarchicalLayoutLayer layer, bool upper, double offset, i7fV labelPolicy) {
 			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -414,7 +414,7 @@ namespace W3 {
 								// between the ends. For example, a label 60 wide over ends 20
 								// apart gives 20 on each side.
 								double overhang = (labelSize.Width - Math.Abs(sourcePoint.X - targetPoint.X)) * 0.5;
-								P7Qi.SegmentData segment;
+								SelfLoopSegmentPlacer.SegmentData segment;
 								if (overhang > 0.0 && labelPolicy != null && labelPolicy.IsInnerTabularEdge(edge, this.context)) {
 									double xLeft;
 									double xRight;
@@ -494,7 +494,7 @@ namespace W3 {
 			}
 			NodeLayout firstLayout = first.Layout;
 			NodeLayout secondLayout = second.Layout;
-			P7Qi router = new P7Qi(this.coordinateHelper, graph.Context.LayoutAbortController);
+			SelfLoopSegmentPlacer router = new SelfLoopSegmentPlacer(this.coordinateHelper, graph.Context.LayoutAbortController);
 			double width = 0.0;
 			router.w7in(0.0);
 			router.C7Sy(true);
@@ -538,7 +538,7 @@ namespace W3 {
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = edgeContext.EdgeDescriptor;
 					double slopedOffset = GetSlopedOffset(edgeContext);
 					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(slopedOffset);
-					P7Qi.SegmentData segment = router.E7Qn(edge, thickness, Math.Max(distance, firstLabelSize.Width) + extraDistance, Math.Max(distance, secondLabelSize.Width) + extraDistance, sourceY + sourceShift, true, targetY + targetShift, false, false, 0.0);
+					SelfLoopSegmentPlacer.SegmentData segment = router.E7Qn(edge, thickness, Math.Max(distance, firstLabelSize.Width) + extraDistance, Math.Max(distance, secondLabelSize.Width) + extraDistance, sourceY + sourceShift, true, targetY + targetShift, false, false, 0.0);
 					segment.fynV = firstSegmentLength;
 					segment.hynk = 0.0;
 					if (edgeDescriptor != null) {
@@ -566,7 +566,7 @@ namespace W3 {
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = edgeContext.EdgeDescriptor;
 					double slopedOffset = GetSlopedOffset(edgeContext);
 					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(slopedOffset);
-					P7Qi.SegmentData segment = router.E7Qn(edge, thickness, Math.Max(distance, secondLabelSize.Width) + extraDistance, Math.Max(distance, firstLabelSize.Width) + extraDistance, targetY + targetShift, true, sourceY + sourceShift, false, false, 0.0);
+					SelfLoopSegmentPlacer.SegmentData segment = router.E7Qn(edge, thickness, Math.Max(distance, secondLabelSize.Width) + extraDistance, Math.Max(distance, firstLabelSize.Width) + extraDistance, targetY + targetShift, true, sourceY + sourceShift, false, false, 0.0);
 					segment.fynV = firstSegmentLength;
 					segment.hynk = 0.0;
 					if (edgeDescriptor != null) {
@@ -580,7 +580,7 @@ namespace W3 {
 			double maxX = double.MinValue;
 			for (int j = 0; j < edges.Count; j++) {
 				Edge edge = edges[j];
-				P7Qi.SegmentData segment = router.W7QJ(edge);
+				SelfLoopSegmentPlacer.SegmentData segment = router.W7QJ(edge);
 				if (segment != null && !double.IsNaN(segment.Rynv)) {
 					PointD sourcePortOffset = edge.SourcePortOffset;
 					PointD targetPortOffset = edge.TargetPortOffset;
@@ -816,7 +816,7 @@ namespace W3 {
 		/// Writes the final bends of same-layer edges on one side of the layer. Each edge is
 		/// reinserted so that it can be edited, and it is removed from the graph again afterwards.
 		/// </summary>
-		public void k7b8(LayoutGraph graph, P7Qi router, HierarchicalLayoutLayer layer, bool upper, double offset) {
+		public void k7b8(LayoutGraph graph, SelfLoopSegmentPlacer router, HierarchicalLayoutLayer layer, bool upper, double offset) {
 			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -863,7 +863,7 @@ namespace W3 {
 									double sourceX = sourceAtSide ? edge.Bends.First.X : edge.SourcePortLocation.X;
 									double targetX = targetAtSide ? edge.Bends.Last.X : edge.TargetPortLocation.X;
 									double slopedOffset = GetSlopedOffset(context.GetEdgeContext(edge));
-									P7Qi.SegmentData segment = router.W7QJ(edge);
+									SelfLoopSegmentPlacer.SegmentData segment = router.W7QJ(edge);
 									bool downward = segment.TynQ() == G7QE.M7Q3;
 									// Derives the channel ends from the segment, offset by the
 									// difference between its outer and inner x bounds, away from

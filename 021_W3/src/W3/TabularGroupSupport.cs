@@ -909,7 +909,7 @@ namespace W3
       this.sequenceConstraints?.Restore();
     }
 
-    internal void RegisterTabularGroups(P7Qi a, HierarchicalLayoutLayer b, HierarchicalLayoutContext c)
+    internal void RegisterTabularGroups(SelfLoopSegmentPlacer a, HierarchicalLayoutLayer b, HierarchicalLayoutContext c)
     {
       if (!this.HasTabularGroups())
       {

@@ -2,7 +2,7 @@ using System;
 
 namespace W3
 {
-   sealed class P7Qi
+   sealed class SelfLoopSegmentPlacer
    {
 
       private static readonly double Sqrt2 = Math.Sqrt(2);
@@ -60,7 +60,7 @@ namespace W3
 
       private int maxConstraints = 500;
 
-      public P7Qi(GridPortSupport grid, zaldaNia.Layout.Graph.LayoutAbortController abortController)
+      public SelfLoopSegmentPlacer(GridPortSupport grid, zaldaNia.Layout.Graph.LayoutAbortController abortController)
       {
          groups = new Myk<object, zaldaNia.Utils.YList<SegmentData>>();
          groupList = new System.Collections.Generic.List<zaldaNia.Utils.YList<SegmentData>>();
