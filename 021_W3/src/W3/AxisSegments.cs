@@ -16,11 +16,11 @@ namespace W3
 		private readonly OrthogonalRepresentation layoutData;
 		private IMapper<Edge, double> minimumDistances;
 		private IMapper<Edge, int> edgeWeights;
-		private IMapper<Node, B2Ba> segmentOfStructureNode;
+		private IMapper<Node, AxisSegment> segmentOfStructureNode;
 		private IMapper<Node, SegmentPairConstraint> pairedConstraints;
-		private IMapper<Node, B2Ba> segmentOfNode;
-		private YList<B2Ba> segments;
-		private B2Ba[] segmentsById;
+		private IMapper<Node, AxisSegment> segmentOfNode;
+		private YList<AxisSegment> segments;
+		private AxisSegment[] segmentsById;
 		private int segmentCount;
 		private LayoutGraph structureGraph;
 
@@ -55,13 +55,13 @@ namespace W3
 		/// </summary>
 		public void r26y()
 		{
-			layoutData.GetGraph().DisposeDataMap<B2Ba>(segmentOfNode);
+			layoutData.GetGraph().DisposeDataMap<AxisSegment>(segmentOfNode);
 			SetStructureGraph(null);
 			segments = null;
 			segmentsById = null;
 		}
 
-		internal IEnumerable<B2Ba> c26O()
+		internal IEnumerable<AxisSegment> c26O()
 		{
 			return segments;
 		}
@@ -76,12 +76,12 @@ namespace W3
 			segmentCount = value;
 		}
 
-		public B2Ba W26N(Node node)
+		public AxisSegment W26N(Node node)
 		{
 			return segmentOfNode[node];
 		}
 
-		public B2Ba N26L(Edge edge)
+		public AxisSegment N26L(Edge edge)
 		{
 			return W26N(edge.Source);
 		}
@@ -108,12 +108,12 @@ namespace W3
 			return minimumDistances[edge];
 		}
 
-		public int c263(B2Ba first, B2Ba second)
+		public int c263(AxisSegment first, AxisSegment second)
 		{
 			throw new Exception("getMinDist not permitted in nonmatrix mode");
 		}
 
-		public B2Ba t26Y(Node node)
+		public AxisSegment t26Y(Node node)
 		{
 			return segmentOfStructureNode[node];
 		}
@@ -122,7 +122,7 @@ namespace W3
 		/// Adds or tightens the constraint "second lies at least distance after first". The spacing
 		/// of each segment's ends is added in: first's i2CR and second's u2C1.
 		/// </summary>
-		public Edge f261(B2Ba first, B2Ba second, int distance)
+		public Edge f261(AxisSegment first, AxisSegment second, int distance)
 		{
 			if (first.Q2BI() != dimension || second.Q2BI() != dimension)
 			{
@@ -150,7 +150,7 @@ namespace W3
 			return edge;
 		}
 
-		public SegmentPairConstraint H26l(B2Ba segment)
+		public SegmentPairConstraint H26l(AxisSegment segment)
 		{
 			Node node = segment.h2Bf();
 			return pairedConstraints[node];
@@ -166,7 +166,7 @@ namespace W3
 			return edgeWeights[edge];
 		}
 
-		public void q26e(B2Ba first, B2Ba second)
+		public void q26e(AxisSegment first, AxisSegment second)
 		{
 			throw new Exception("separate in non-matrix mode");
 		}
@@ -196,9 +196,9 @@ namespace W3
 			}
 			SetStructureGraph(LayoutGraph.CreateStructureGraph());
 			e26i().Context.LayoutAbortController = graph.Context.LayoutAbortController;
-			segmentOfStructureNode = e26i().CreateNodeDataMap<B2Ba>();
-			segmentOfNode = graph.CreateNodeDataMap<B2Ba>();
-			segments = new YList<B2Ba>();
+			segmentOfStructureNode = e26i().CreateNodeDataMap<AxisSegment>();
+			segmentOfNode = graph.CreateNodeDataMap<AxisSegment>();
+			segments = new YList<AxisSegment>();
 			SetSegmentCount(0);
 			foreach (Node start in graph.Nodes)
 			{
@@ -210,7 +210,7 @@ namespace W3
 				if (edge == null)
 				{
 					Node structureNode = e26i().CreateNode();
-					B2Ba segment = new B2Ba(structureNode, f26o(), orientation);
+					AxisSegment segment = new AxisSegment(structureNode, f26o(), orientation);
 					segments.Add(segment);
 					SetSegmentCount(f26o() + 1);
 					segmentOfStructureNode[structureNode] = segment;
@@ -234,11 +234,11 @@ namespace W3
 			}
 			// Segment ids are assigned 0..count-1 in creation order, so indexing by P2Bc fills the
 			// whole array.
-			segmentsById = new B2Ba[f26o()];
-			IForwardIterator<B2Ba> cursor = segments.hRY();
+			segmentsById = new AxisSegment[f26o()];
+			IForwardIterator<AxisSegment> cursor = segments.hRY();
 			while (cursor.HasNext)
 			{
-				B2Ba entry = cursor.Next();
+				AxisSegment entry = cursor.Next();
 				segmentsById[entry.P2Bc()] = entry;
 			}
 			minimumDistances = e26i().CreateEdgeDataMap<double>();
@@ -275,8 +275,8 @@ namespace W3
 			{
 				if (data.i2fk(edge))
 				{
-					B2Ba first = null;
-					B2Ba second = null;
+					AxisSegment first = null;
+					AxisSegment second = null;
 					if (data.GetFirstDirection(edge).N2qb(forward))
 					{
 						first = W26N(edge.Source);
@@ -306,8 +306,8 @@ namespace W3
 				// constraints are handled only as distances here.
 				if (constraint.y2k3() != 2)
 				{
-					B2Ba first = null;
-					B2Ba second = null;
+					AxisSegment first = null;
+					AxisSegment second = null;
 					if (constraint.v2kl().N2qb(forward))
 					{
 						first = W26N(constraint.O2kN());
@@ -348,8 +348,8 @@ namespace W3
 			{
 				if (constraint.y2k3() != 1)
 				{
-					B2Ba first = null;
-					B2Ba second = null;
+					AxisSegment first = null;
+					AxisSegment second = null;
 					if (constraint.v2kl().N2qb(forward))
 					{
 						first = W26N(constraint.O2kN());

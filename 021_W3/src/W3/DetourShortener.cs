@@ -61,7 +61,7 @@ namespace W3
 					sourceGraph = horizontalGraph;
 					targetGraph = verticalGraph;
 				}
-				B2Ba bound = targetGraph.N26L(edge);
+				AxisSegment bound = targetGraph.N26L(edge);
 				Node source = edge.Source;
 				r2be target = new r2be(bound);
 				r2be start = new r2be(sourceGraph.W26N(source));

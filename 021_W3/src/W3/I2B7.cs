@@ -41,7 +41,7 @@ namespace W3
 			}
 			foreach (Node node in graph.Nodes)
 			{
-				B2Ba segment = segments.t26Y(node);
+				AxisSegment segment = segments.t26Y(node);
 				SegmentPairConstraint pair = segments.H26l(segment);
 				// Each pair adds one reverse edge, created only from its first segment so it is
 				// not added twice. The edge is removed again after solving.

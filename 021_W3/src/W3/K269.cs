@@ -11,7 +11,7 @@ namespace W3
 		protected AxisSegments b260;
 		protected AxisSegments O26I;
 		protected LayoutGraph w26Z;
-		protected IMapper<Node, B2Ba> G26s;
+		protected IMapper<Node, AxisSegment> G26s;
 
 		public K269(AxisSegments first, AxisSegments second)
 		{
@@ -25,12 +25,12 @@ namespace W3
 			t26f = value;
 		}
 
-		public YList<B2Ba[]> d26p()
+		public YList<AxisSegment[]> d26p()
 		{
-			YList<B2Ba[]> result = new YList<B2Ba[]>();
+			YList<AxisSegment[]> result = new YList<AxisSegment[]>();
 			foreach (Edge edge in w26Z.Edges)
 			{
-				B2Ba[] pair = new B2Ba[2];
+				AxisSegment[] pair = new AxisSegment[2];
 				pair[0] = S26c(edge.Source);
 				pair[1] = S26c(edge.Target);
 				result.Add(pair);
@@ -38,7 +38,7 @@ namespace W3
 			return result;
 		}
 
-		protected B2Ba S26c(Node node)
+		protected AxisSegment S26c(Node node)
 		{
 			return G26s[node];
 		}
@@ -51,7 +51,7 @@ namespace W3
 
 		private void LinkSegmentEnds(AxisSegments segments, AxisSegments crossSegments)
 		{
-			foreach (B2Ba segment in segments.c26O())
+			foreach (AxisSegment segment in segments.c26O())
 			{
 				// A segment is assumed to contain at least one node, because the cursor's current
 				// node is read right away.
@@ -74,14 +74,14 @@ namespace W3
 			{
 				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
 				{
-					B2Ba source = horizontal.W26N(edge.Source);
-					B2Ba target = horizontal.W26N(edge.Target);
+					AxisSegment source = horizontal.W26N(edge.Source);
+					AxisSegment target = horizontal.W26N(edge.Target);
 					total += target.a2CE() - source.a2CE();
 				}
 				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
 				{
-					B2Ba source = vertical.W26N(edge.Source);
-					B2Ba target = vertical.W26N(edge.Target);
+					AxisSegment source = vertical.W26N(edge.Source);
+					AxisSegment target = vertical.W26N(edge.Target);
 					total += target.a2CE() - source.a2CE();
 				}
 			}

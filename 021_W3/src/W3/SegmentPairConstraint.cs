@@ -5,22 +5,22 @@ namespace W3
 	/// </summary>
 	internal class SegmentPairConstraint
 	{
-		protected internal B2Ba r2BW;
-		protected internal B2Ba u2B2;
+		protected internal AxisSegment r2BW;
+		protected internal AxisSegment u2B2;
 		protected double H2Bg;
-		public SegmentPairConstraint(B2Ba first, B2Ba second, double distance)
+		public SegmentPairConstraint(AxisSegment first, AxisSegment second, double distance)
 		{
 			r2BW = first;
 			u2B2 = second;
 			H2Bg = distance;
 		}
 
-		public B2Ba J26B()
+		public AxisSegment J26B()
 		{
 			return r2BW;
 		}
 
-		public B2Ba e264()
+		public AxisSegment e264()
 		{
 			return u2B2;
 		}

@@ -113,7 +113,7 @@ namespace W3
 					edgeConstraints = secondConstraints;
 				}
 
-				B2Ba edgeSegment = edgeConstraints.N26L(edge);
+				AxisSegment edgeSegment = edgeConstraints.N26L(edge);
 
 				Node source = edge.Source;
 				r2be edgePath = new r2be(edgeSegment);

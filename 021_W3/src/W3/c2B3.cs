@@ -118,14 +118,14 @@ namespace W3
 				mode = sweepEvent.EventType();
 				switch (mode) {
 				case 0:
-					B2Ba bound = sweepEvent.Bound();
-					ListCell<B2Ba> cell = sweepLine.Insert(bound);
+					AxisSegment bound = sweepEvent.Bound();
+					ListCell<AxisSegment> cell = sweepLine.Insert(bound);
 					int start = bound.E2Bz().a2CE();
 					// Walks down the sweep line from the new bound and adds a constraint to each
 					// lower bound it sees.
-					ListCell<B2Ba> lowerCell = cell.Previous;
+					ListCell<AxisSegment> lowerCell = cell.Previous;
 					while ((lowerCell != null)) {
-						B2Ba lowerBound = lowerCell.Info;
+						AxisSegment lowerBound = lowerCell.Info;
 						// Skips bounds on the same coordinate and aligned neighbors, because a
 						// distance constraint between them cannot be met.
 						while ((lowerBound != null && (lowerBound.a2CE() == bound.a2CE() || AreAlignedNeighbors(bound, lowerBound)))) {
@@ -153,9 +153,9 @@ namespace W3
 					}
 					// Does the same as the downward walk, upward, with the new bound as the lower
 					// end of each constraint.
-					ListCell<B2Ba> upperCell = cell.Next;
+					ListCell<AxisSegment> upperCell = cell.Next;
 					while ((upperCell != null)) {
-						B2Ba upperBound = upperCell.Info;
+						AxisSegment upperBound = upperCell.Info;
 						while ((upperBound != null && (upperBound.a2CE() == bound.a2CE() || AreAlignedNeighbors(bound, upperBound)))) {
 							upperCell = upperCell.Next;
 							upperBound = upperCell == null ? null : upperCell.Info;
@@ -201,12 +201,12 @@ namespace W3
 		/// True when the two bounds meet end to start at one coordinate through two distinct
 		/// two-node bounds that hang from the same bound on the same side.
 		/// </summary>
-		private static bool AreAlignedNeighbors(B2Ba first, B2Ba second)
+		private static bool AreAlignedNeighbors(AxisSegment first, AxisSegment second)
 		{
-			B2Ba lower = first.E2Bz().a2CE() < second.E2Bz().a2CE() ? first : second;
-			B2Ba upper = lower == first ? second : first;
-			B2Ba lowerEnd = lower.H2C2();
-			B2Ba upperStart = upper.E2Bz();
+			AxisSegment lower = first.E2Bz().a2CE() < second.E2Bz().a2CE() ? first : second;
+			AxisSegment upper = lower == first ? second : first;
+			AxisSegment lowerEnd = lower.H2C2();
+			AxisSegment upperStart = upper.E2Bz();
 			// Both connecting bounds must have exactly two nodes and must lie at the same
 			// coordinate.
 			if ((lowerEnd.a2CE() != upperStart.a2CE() || lowerEnd == upperStart || (lowerEnd.A2Bk() != 2.0 || upperStart.A2Bk() != 2.0))) {
@@ -220,7 +220,7 @@ namespace W3
 			return false;
 		}
 		
-		private static bool ShareEndpoint(B2Ba first, B2Ba second)
+		private static bool ShareEndpoint(AxisSegment first, AxisSegment second)
 		{
 			return (first.E2Bz() == second.E2Bz()) || (first.H2C2() == second.H2C2());
 		}
@@ -228,10 +228,10 @@ namespace W3
 		/// <summary> Creates a start and an end event for each bound, sorted by their
 		/// sweep-line position.
 		/// </summary>
-		protected YList<SweepEvent> o2Be(IEnumerable<B2Ba> bounds)
+		protected YList<SweepEvent> o2Be(IEnumerable<AxisSegment> bounds)
 		{
 			YList<SweepEvent> events = new YList<SweepEvent>();
-			foreach (B2Ba bound in bounds) {
+			foreach (AxisSegment bound in bounds) {
 				SweepEvent startEvent = new SweepEvent(bound.E2Bz().a2CE(), 0, bound);
 				SweepEvent endEvent = new SweepEvent(bound.H2C2().a2CE(), 1, bound);
 				events.Add(startEvent);
@@ -258,7 +258,7 @@ namespace W3
 		/// <summary> Checks whether the two bounds follow each other and an edge joins
 		/// the last node of the one with the first node of the other.
 		/// </summary>
-		protected static bool k2BM(OrthogonalRepresentation layoutGraph, B2Ba first, B2Ba second)
+		protected static bool k2BM(OrthogonalRepresentation layoutGraph, AxisSegment first, AxisSegment second)
 		{
 			Edge edge;
 			if (first.H2C2() == second.E2Bz()) {
@@ -292,14 +292,14 @@ namespace W3
 			}
 			
 			/// <summary> Gets the bound represented by this event.</summary>
-			public B2Ba Bound()
+			public AxisSegment Bound()
 			{
 				return bound;
 			}
 			
 			private readonly int eventType;
-			private readonly B2Ba bound;
-			public SweepEvent(double position, int eventType, B2Ba bound)
+			private readonly AxisSegment bound;
+			public SweepEvent(double position, int eventType, AxisSegment bound)
 			{
 				this.bound = bound;
 				this.position = position;
@@ -322,10 +322,10 @@ namespace W3
 		internal sealed class SweepLine
 		{
 			internal AxisSegments graph;
-			internal YList<B2Ba> activeBounds;
+			internal YList<AxisSegment> activeBounds;
 			internal SweepLine(AxisSegments graph): base()
 			{
-				activeBounds = new YList<B2Ba>();
+				activeBounds = new YList<AxisSegment>();
 				this.graph = graph;
 			}
 			
@@ -333,9 +333,9 @@ namespace W3
 			/// Keeps the active bounds sorted by coordinate; a new bound goes in front of the first
 			/// bound whose coordinate is equal or greater.
 			/// </summary>
-			public ListCell<B2Ba> Insert(B2Ba bound)
+			public ListCell<AxisSegment> Insert(AxisSegment bound)
 			{
-				ListCell<B2Ba> cell = activeBounds.FirstCell;
+				ListCell<AxisSegment> cell = activeBounds.FirstCell;
 				while ((cell != null)) {
 					if (activeBounds.uRN(cell).a2CE() >= bound.a2CE()) {
 						break;
@@ -345,7 +345,7 @@ namespace W3
 				return activeBounds.InsertBefore(bound, cell);
 			}
 			
-			public void Remove(B2Ba bound)
+			public void Remove(AxisSegment bound)
 			{
 				activeBounds.Remove(bound);
 			}

@@ -51,7 +51,7 @@ namespace W3
 				ranks[node] = graph.t26Y(node).a2CE();
 			}
 			foreach (Node node in layoutGraph.Nodes) {
-				B2Ba bound = graph.t26Y(node);
+				AxisSegment bound = graph.t26Y(node);
 				SegmentPairConstraint constraint = graph.H26l(bound);
 				if (constraint != null && constraint.r2BW == bound) {
 					Edge edge = node.cXEz(constraint.u2B2.h2Bf());

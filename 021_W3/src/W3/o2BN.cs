@@ -27,7 +27,7 @@ namespace W3
 			return values[row][column];
 		}
 
-		public int W2BA(B2Ba first, B2Ba second)
+		public int W2BA(AxisSegment first, AxisSegment second)
 		{
 			return v2Bm(first.P2Bc(), second.P2Bc());
 		}

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (the orthogonal compaction's corner
-// rules b2K4 and DetourShortener, and Corner): a path of segments (B2Ba) that corners join. Paths grow by
+// rules b2K4 and DetourShortener, and Corner): a path of segments (AxisSegment) that corners join. Paths grow by
 // taking the segments of other paths, and a path's length is a corner's default weight.
 namespace W3
 {
@@ -8,20 +8,20 @@ namespace W3
 
   internal sealed partial class r2be
   {
-    private readonly YList<B2Ba> segments = new YList<B2Ba>();
+    private readonly YList<AxisSegment> segments = new YList<AxisSegment>();
 
     internal r2be()
     {
     }
 
-    internal r2be(B2Ba segment)
+    internal r2be(AxisSegment segment)
     {
       segments.Add(segment);
     }
 
-    internal IEnumerable<B2Ba> c2bO() => segments;
+    internal IEnumerable<AxisSegment> c2bO() => segments;
 
-    internal void l2bM(IEnumerable<B2Ba> more) => segments.AddAll(more);
+    internal void l2bM(IEnumerable<AxisSegment> more) => segments.AddAll(more);
 
     internal double A2bx() => segments.Count;
 
@@ -31,12 +31,12 @@ namespace W3
     /// </summary>
     internal static void E2bP(AxisSegments constraints, r2be from, r2be to, int distance)
     {
-      foreach (B2Ba axisSegment in constraints.c26O())
+      foreach (AxisSegment axisSegment in constraints.c26O())
       {
         short axis = axisSegment.Q2BI();
-        foreach (B2Ba first in from.segments)
+        foreach (AxisSegment first in from.segments)
         {
-          foreach (B2Ba second in to.segments)
+          foreach (AxisSegment second in to.segments)
           {
             if (first.Q2BI() == axis && second.Q2BI() == axis && first != second)
             {

@@ -39,7 +39,7 @@ namespace W3
 				if ((position > 100000.0)) {
 					throw new Exception("Compaction did not terminate ...");
 				}
-				B2Ba bound = graph.t26Y(current);
+				AxisSegment bound = graph.t26Y(current);
 				SegmentPairConstraint constraint = graph.H26l(bound);
 				if ((constraint != null && constraint.e264() == bound)) {
 					Node other = constraint.J26B().h2Bf();

@@ -6,11 +6,11 @@ namespace W3
 {
 	/// <summary> A bound: a sequence of nodes that share one coordinate.
 	/// </summary>
-	internal class B2Ba
+	internal class AxisSegment
 	{
 		private readonly Node node;
 		
-		public B2Ba(Node node, int boundType, short type)
+		public AxisSegment(Node node, int boundType, short type)
 		{
 			this.node = node;
 			this.boundType = boundType;
@@ -62,7 +62,7 @@ namespace W3
 			return type == 0;
 		}
 		
-		public void c2Bq(B2Ba from, B2Ba to)
+		public void c2Bq(AxisSegment from, AxisSegment to)
 		{
 			SetFrom(from);
 			SetTo(to);
@@ -72,24 +72,24 @@ namespace W3
 		/// E2Bz and H2C2 hold the bounds where this bound starts and ends; the sweep line uses
 		/// their coordinates as the extent of this bound.
 		/// </summary>
-		private B2Ba from;
-		public B2Ba E2Bz()
+		private AxisSegment from;
+		public AxisSegment E2Bz()
 		{
 			return from;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		private void SetFrom(B2Ba bound)
+		private void SetFrom(AxisSegment bound)
 		{
 			from = bound;
 		}
 		
-		private B2Ba to;
-		public B2Ba H2C2()
+		private AxisSegment to;
+		public AxisSegment H2C2()
 		{
 			return to;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		private void SetTo(B2Ba bound)
+		private void SetTo(AxisSegment bound)
 		{
 			to = bound;
 		}
