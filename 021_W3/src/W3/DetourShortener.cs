@@ -63,8 +63,8 @@ namespace W3
 				}
 				AxisSegment bound = targetGraph.N26L(edge);
 				Node source = edge.Source;
-				r2be target = new r2be(bound);
-				r2be start = new r2be(sourceGraph.W26N(source));
+				SegmentPath target = new SegmentPath(bound);
+				SegmentPath start = new SegmentPath(sourceGraph.W26N(source));
 				Corner segment;
 				int kind = layoutGraph.GetAngle(edge);
 				switch (kind) {
@@ -114,16 +114,16 @@ namespace W3
 				Corner shortcut = new Corner(fourth.GetFirst(), second.GetSecond(), 0, second.GetDirection(), 2);
 				chain.Add(shortcut);
 				chain.Add(last);
-				r2be from = fourth.GetFirst();
-				r2be to = last.GetSecond();
+				SegmentPath from = fourth.GetFirst();
+				SegmentPath to = last.GetSecond();
 				if (fourth.GetDirection().N2qb(OrthogonalDirection.Left)) {
-					r2be.E2bP(horizontalGraph, from, to, 1);
+					SegmentPath.E2bP(horizontalGraph, from, to, 1);
 				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Right)) {
-					r2be.E2bP(horizontalGraph, to, from, 1);
+					SegmentPath.E2bP(horizontalGraph, to, from, 1);
 				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Down)) {
-					r2be.E2bP(verticalGraph, to, from, 1);
+					SegmentPath.E2bP(verticalGraph, to, from, 1);
 				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Up)) {
-					r2be.E2bP(verticalGraph, from, to, 1);
+					SegmentPath.E2bP(verticalGraph, from, to, 1);
 				}
 				return true;
 			}

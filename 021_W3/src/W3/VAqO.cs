@@ -467,20 +467,20 @@ namespace W3
 
 		private readonly OrthogonalDirection direction;
 
-		private readonly r2be first;
+		private readonly SegmentPath first;
 
-		private readonly r2be second;
+		private readonly SegmentPath second;
 
 		private bool processed;
 
 		private bool fixedCorner;
 
-		public Corner(r2be a, r2be b, int c, OrthogonalDirection d, int e)
+		public Corner(SegmentPath a, SegmentPath b, int c, OrthogonalDirection d, int e)
 			: this(a, b, c, d, e, a.A2bx())
 		{
 		}
 
-		public Corner(r2be a, r2be b, int c, OrthogonalDirection d, int e, double g)
+		public Corner(SegmentPath a, SegmentPath b, int c, OrthogonalDirection d, int e, double g)
 		{
 			first = a;
 			second = b;
@@ -538,13 +538,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public r2be GetFirst()
+		public SegmentPath GetFirst()
 		{
 			return first;
 		}
 
 		[SpecialName]
-		public r2be GetSecond()
+		public SegmentPath GetSecond()
 		{
 			return second;
 		}

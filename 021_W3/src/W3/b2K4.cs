@@ -116,8 +116,8 @@ namespace W3
 				AxisSegment edgeSegment = edgeConstraints.N26L(edge);
 
 				Node source = edge.Source;
-				r2be edgePath = new r2be(edgeSegment);
-				r2be nodePath = new r2be(nodeConstraints.W26N(source));
+				SegmentPath edgePath = new SegmentPath(edgeSegment);
+				SegmentPath nodePath = new SegmentPath(nodeConstraints.W26N(source));
 				// The node kind starts at 2 and is overwritten by J2fP and then by D2nB. When both
 				// hold, D2nB wins and the kind is 0.
 				int nodeKind = 2;
@@ -303,10 +303,10 @@ namespace W3
 
 			Corner firstSpike = current;
 
-			r2be firstPath = null;
-			r2be lastPath = null;
+			SegmentPath firstPath = null;
+			SegmentPath lastPath = null;
 			OrthogonalDirection direction = null;
-			r2be path = new r2be();
+			SegmentPath path = new SegmentPath();
 
 			// State 0 marks an area that starts at a self loop. In that case no dummy point is
 			// placed next to the previous spike.
@@ -323,7 +323,7 @@ namespace W3
 			int spikeType = -1;
 
 			current = null;
-			r2be firstPathStart = null;
+			SegmentPath firstPathStart = null;
 
 			// Each outer pass consumes one run of spikes and turns it into a single dummy spike.
 			// The inner loop keeps running until the state stops changing. Any state other than 2,
@@ -332,7 +332,7 @@ namespace W3
 			while (current != firstSpike)
 			{
 				state = 0;
-				r2be pathStart = null;
+				SegmentPath pathStart = null;
 				int previousState;
 				do
 				{
@@ -400,7 +400,7 @@ namespace W3
 				//========================================================
 				// next spike (update vars)
 				lastPath = path;
-				path = new r2be();
+				path = new SegmentPath();
 
 				if (state == -1)
 				{
@@ -461,7 +461,7 @@ namespace W3
 						lastPath = path;
 
 						// for the next path restart
-						path = new r2be();
+						path = new SegmentPath();
 						// current position is also the end of this path
 						path.l2bM(current.GetSecond().c2bO());
 
@@ -485,7 +485,7 @@ namespace W3
 		}
 
 		// creates symmetry link spikes
-		private void AddSymmetryLinks(OrthogonalDirection direction, r2be from, r2be to)
+		private void AddSymmetryLinks(OrthogonalDirection direction, SegmentPath from, SegmentPath to)
 		{
 			// The direction is still null when no spike ever set it, and in that case no links are
 			// added.
@@ -500,22 +500,22 @@ namespace W3
 			// second set.
 			if (reverse.N2qb(OrthogonalDirection.Up))
 			{
-				r2be.E2bP(firstConstraints, from, to, 1);
+				SegmentPath.E2bP(firstConstraints, from, to, 1);
 			}
 
 			if (reverse.N2qb(OrthogonalDirection.Down))
 			{
-				r2be.E2bP(firstConstraints, to, from, 1);
+				SegmentPath.E2bP(firstConstraints, to, from, 1);
 			}
 
 			if (reverse.N2qb(OrthogonalDirection.Left))
 			{
-				r2be.E2bP(secondConstraints, to, from, 1);
+				SegmentPath.E2bP(secondConstraints, to, from, 1);
 			}
 
 			if (reverse.N2qb(OrthogonalDirection.Right))
 			{
-				r2be.E2bP(secondConstraints, from, to, 1);
+				SegmentPath.E2bP(secondConstraints, from, to, 1);
 			}
 		}
 
@@ -554,8 +554,8 @@ namespace W3
 						}
 					}
 
-					r2be.E2bP(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
-					r2be.E2bP(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
+					SegmentPath.E2bP(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
+					SegmentPath.E2bP(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
 				}
 			}
 		}
@@ -859,37 +859,37 @@ namespace W3
 				match.Second.Active = false;
 				match.Third.Active = false;
 
-				r2be thirdStart = match.Third.GetFirst();
-				r2be thirdEnd = match.Third.GetSecond();
-				r2be secondEnd = match.Second.GetSecond();
-				r2be firstEnd = match.First.GetSecond();
+				SegmentPath thirdStart = match.Third.GetFirst();
+				SegmentPath thirdEnd = match.Third.GetSecond();
+				SegmentPath secondEnd = match.Second.GetSecond();
+				SegmentPath firstEnd = match.First.GetSecond();
 
 				// The third spike's direction decides which constraint set each link goes into and
 				// in which argument order. Every branch ties the end of third with the end of
 				// first, and the end of second with the start of third.
 				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
 				{
-					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
 				{
-					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
 				{
-					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
 				{
-					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-					r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 				}
 			}
 
@@ -924,34 +924,34 @@ namespace W3
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.GetFirst();
-					r2be thirdEnd = third.GetSecond();
-					r2be secondEnd = second.GetSecond();
-					r2be firstEnd = first.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath thirdEnd = third.GetSecond();
+					SegmentPath secondEnd = second.GetSecond();
+					SegmentPath firstEnd = first.GetSecond();
 
 					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-						r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 					}
 
 					return true;
@@ -994,34 +994,34 @@ namespace W3
 				match.Second.Active = false;
 				match.Third.Active = false;
 
-				r2be thirdStart = match.Third.GetFirst();
-				r2be thirdEnd = match.Third.GetSecond();
-				r2be secondEnd = match.Second.GetSecond();
-				r2be firstEnd = match.First.GetSecond();
+				SegmentPath thirdStart = match.Third.GetFirst();
+				SegmentPath thirdEnd = match.Third.GetSecond();
+				SegmentPath secondEnd = match.Second.GetSecond();
+				SegmentPath firstEnd = match.First.GetSecond();
 
 				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
 				{
-					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
 				{
-					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
 				{
-					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
 				{
-					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-					r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 				}
 			}
 
@@ -1056,34 +1056,34 @@ namespace W3
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.GetFirst();
-					r2be thirdEnd = third.GetSecond();
-					r2be secondEnd = second.GetSecond();
-					r2be firstEnd = first.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath thirdEnd = third.GetSecond();
+					SegmentPath secondEnd = second.GetSecond();
+					SegmentPath firstEnd = first.GetSecond();
 
 					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-						r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 					}
 
 					return true;
@@ -1125,34 +1125,34 @@ namespace W3
 				match.Second.Active = false;
 				match.Third.Active = false;
 
-				r2be thirdStart = match.Third.GetFirst();
-				r2be thirdEnd = match.Third.GetSecond();
-				r2be firstEnd = match.First.GetSecond();
-				r2be secondEnd = match.Second.GetSecond();
+				SegmentPath thirdStart = match.Third.GetFirst();
+				SegmentPath thirdEnd = match.Third.GetSecond();
+				SegmentPath firstEnd = match.First.GetSecond();
+				SegmentPath secondEnd = match.Second.GetSecond();
 
 				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
 				{
-					r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
-					r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
 				{
-					r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
-					r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
 				{
-					r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
-					r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 				}
 				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
 				{
-					r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
-					r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 				}
 			}
 
@@ -1187,34 +1187,34 @@ namespace W3
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.GetFirst();
-					r2be thirdEnd = third.GetSecond();
-					r2be firstEnd = first.GetSecond();
-					r2be secondEnd = second.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath thirdEnd = third.GetSecond();
+					SegmentPath firstEnd = first.GetSecond();
+					SegmentPath secondEnd = second.GetSecond();
 
 					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
-						r2be.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
-						r2be.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
-						r2be.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
-						r2be.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 					}
 
 					return true;
@@ -1267,24 +1267,24 @@ namespace W3
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.GetFirst();
-					r2be lastEnd = last.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath lastEnd = last.GetSecond();
 
 					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1330,24 +1330,24 @@ namespace W3
 					Corner merged = new Corner(third.GetSecond(), last.GetSecond(), 0, last.GetDirection(), 2); // get rid of self loop
 					spikes.Add(merged);
 
-					r2be thirdStart = third.GetFirst();
-					r2be lastEnd = last.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath lastEnd = last.GetSecond();
 
 					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1435,24 +1435,24 @@ namespace W3
 					Corner merged = new Corner(third.GetSecond(), last.GetSecond(), 0, last.GetDirection(), 2);
 					spikes.Add(merged);
 
-					r2be thirdStart = third.GetFirst();
-					r2be lastEnd = last.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath lastEnd = last.GetSecond();
 
 					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1497,24 +1497,24 @@ namespace W3
 					spikes.Add(merged);
 					spikes.Add(last);
 
-					r2be thirdStart = third.GetFirst();
-					r2be lastEnd = last.GetSecond();
+					SegmentPath thirdStart = third.GetFirst();
+					SegmentPath lastEnd = last.GetSecond();
 
 					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
 					{
-						r2be.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
 					{
-						r2be.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
 					{
-						r2be.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
 					{
-						r2be.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 
 					return true;

@@ -6,15 +6,15 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Utils;
 
-  internal sealed partial class r2be
+  internal sealed partial class SegmentPath
   {
     private readonly YList<AxisSegment> segments = new YList<AxisSegment>();
 
-    internal r2be()
+    internal SegmentPath()
     {
     }
 
-    internal r2be(AxisSegment segment)
+    internal SegmentPath(AxisSegment segment)
     {
       segments.Add(segment);
     }
@@ -29,7 +29,7 @@ namespace W3
     /// Keeps every segment of <paramref name="to"/> at least <paramref name="distance"/> after
     /// every segment of <paramref name="from"/>, for the segments on the constraints' axis.
     /// </summary>
-    internal static void E2bP(AxisSegments constraints, r2be from, r2be to, int distance)
+    internal static void E2bP(AxisSegments constraints, SegmentPath from, SegmentPath to, int distance)
     {
       foreach (AxisSegment axisSegment in constraints.c26O())
       {
