@@ -27,9 +27,9 @@ namespace W3
 		private bool favorShortEdges;
 		private bool splitIntervals;
 		private PathSearchContext context;
-		private Myk<PartitionCell, W3e<PortCandidateInfo>> sourcePortCandidates;
-		private Myk<PartitionCell, W3e<PortCandidateInfo>> targetPortCandidates;
-		private W3e<OrthogonalInterval> targetIntervals;
+		private Myk<PartitionCell, ArrayList<PortCandidateInfo>> sourcePortCandidates;
+		private Myk<PartitionCell, ArrayList<PortCandidateInfo>> targetPortCandidates;
+		private ArrayList<OrthogonalInterval> targetIntervals;
 		private IMapper<string, double> cellPairUsage;
 		private EdgeRouterCosts costs;
 		private IMapper<PartitionCell, double?> crossingCostCache;
@@ -262,9 +262,9 @@ namespace W3
 		private PathSearchResult SearchPath(Direction? startDirection)
 		{
 			this.groupEntrance = null;
-			this.sourcePortCandidates = new Myk<PartitionCell, W3e<PortCandidateInfo>>();
-			this.targetPortCandidates = new Myk<PartitionCell, W3e<PortCandidateInfo>>();
-			this.targetIntervals = new W3e<OrthogonalInterval>();
+			this.sourcePortCandidates = new Myk<PartitionCell, ArrayList<PortCandidateInfo>>();
+			this.targetPortCandidates = new Myk<PartitionCell, ArrayList<PortCandidateInfo>>();
+			this.targetIntervals = new ArrayList<OrthogonalInterval>();
 			EdgeLengthExtension.CollectTargetSegments(this.context, this.targetIntervals);
 			HashSet<PartitionCell> targetNeighbors = this.DetermineTargetNeighbors();
 			// No cell can lead into the target, so no path is possible.
@@ -349,7 +349,7 @@ namespace W3
 						if (isTargetNeighbor)
 						{
 							PartitionCell targetCell = this.targetCellOfNeighbor[neighbor];
-							W3e<PortCandidateInfo> candidates = this.targetPortCandidates[neighbor];
+							ArrayList<PortCandidateInfo> candidates = this.targetPortCandidates[neighbor];
 							PointD? portLocation = null;
 							if (candidates != null)
 							{
@@ -701,7 +701,7 @@ namespace W3
 		/// </summary>
 		internal void qWQP(PathSearchContext context, PathSearchResult result)
 		{
-			W3e<CellEntrance> entrances;
+			ArrayList<CellEntrance> entrances;
 			if (this.usePortCandidates)
 			{
 				oWPy requests = context.GetAdjacencyHandler(context.CurrentEdge);
@@ -744,7 +744,7 @@ namespace W3
 			{
 				cell = entrance.PreviousEntrance.Cell;
 			}
-			W3e<PortCandidateInfo> candidates = (atSource ? this.sourcePortCandidates : this.targetPortCandidates)[cell];
+			ArrayList<PortCandidateInfo> candidates = (atSource ? this.sourcePortCandidates : this.targetPortCandidates)[cell];
 			if (candidates != null)
 			{
 				PartitionCell portCell = entrance.Cell;
@@ -814,7 +814,7 @@ namespace W3
 					{
 						continue;
 					}
-					W3e<PortCandidateInfo> candidates = this.sourcePortCandidates[neighbor];
+					ArrayList<PortCandidateInfo> candidates = this.sourcePortCandidates[neighbor];
 					PointD? portLocation = null;
 					if (candidates != null)
 					{
@@ -966,7 +966,7 @@ namespace W3
 			this.targetCellOfNeighbor = new Myk<PartitionCell, PartitionCell>();
 			HashSet<PartitionCell> result = new HashSet<PartitionCell>();
 			HashSet<Direction> directions = new HashSet<Direction>();
-			W3e<PartitionCell> allNeighbors = new W3e<PartitionCell>();
+			ArrayList<PartitionCell> allNeighbors = new ArrayList<PartitionCell>();
 			for (int i = 0; i < this.context.TargetCellCount(); i++)
 			{
 				PartitionCell targetCell = this.context.GetTargetCell(i);
@@ -1023,7 +1023,7 @@ namespace W3
 			bool result = false;
 			if (!CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(matchingCandidates))
 			{
-				W3e<LayoutPortCandidate> fixedCandidates = null;
+				ArrayList<LayoutPortCandidate> fixedCandidates = null;
 				OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(cell, neighbor);
 				for (int i = 0; i < matchingCandidates.Count; i++)
 				{
@@ -1036,7 +1036,7 @@ namespace W3
 						{
 							if (fixedCandidates == null)
 							{
-								fixedCandidates = new W3e<LayoutPortCandidate>(4);
+								fixedCandidates = new ArrayList<LayoutPortCandidate>(4);
 							}
 							result = true;
 							fixedCandidates.K3x(candidate);
@@ -1062,11 +1062,11 @@ namespace W3
 							minCost = candidate.Cost;
 						}
 					}
-					Myk<PartitionCell, W3e<PortCandidateInfo>> candidateMap = atSource ? this.sourcePortCandidates : this.targetPortCandidates;
-					W3e<PortCandidateInfo> infos = candidateMap[neighbor];
+					Myk<PartitionCell, ArrayList<PortCandidateInfo>> candidateMap = atSource ? this.sourcePortCandidates : this.targetPortCandidates;
+					ArrayList<PortCandidateInfo> infos = candidateMap[neighbor];
 					if (infos == null)
 					{
-						infos = new W3e<PortCandidateInfo>();
+						infos = new ArrayList<PortCandidateInfo>();
 						candidateMap[neighbor] = infos;
 					}
 					infos.K3x(new PortCandidateInfo(bestCandidate, cell));

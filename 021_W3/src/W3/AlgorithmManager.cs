@@ -386,7 +386,7 @@ namespace W3 {
 
     internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
     {
-      W3e<YList<Node>> groupLists = FindGroups(graph);
+      ArrayList<YList<Node>> groupLists = FindGroups(graph);
       List<Bgih> defs = new List<Bgih>();
       using (List<YList<Node>>.Enumerator enumerator = groupLists.L3U())
       {
@@ -448,11 +448,11 @@ namespace W3 {
       return nodes;
     }
 
-    protected W3e<YList<Node>> FindGroups(LayoutGraph graph)
+    protected ArrayList<YList<Node>> FindGroups(LayoutGraph graph)
     {
       LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       oXNU orientedGraph = new oXNU(grouping);
-      W3e<YList<Node>> groupLists = new W3e<YList<Node>>();
+      ArrayList<YList<Node>> groupLists = new ArrayList<YList<Node>>();
       OrganicScopeData constraints = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
       foreach (Node node in graph.Nodes)

@@ -165,7 +165,7 @@ namespace W3
 			}
 		}
 
-		internal LaneAssigner.Result GenerateLines(zaldaNia.Layout.AlignmentPolicy alignmentPolicy, W3e<LaneAssigner.Item> lines)
+		internal LaneAssigner.Result GenerateLines(zaldaNia.Layout.AlignmentPolicy alignmentPolicy, ArrayList<LaneAssigner.Item> lines)
 		{
 			var baComp = new LaneAssigner(lines, snapDistance, alignmentPolicy, this.abortController);
 			LaneAssigner.Result baCompGroups = baComp.AssignLanes();
@@ -324,7 +324,7 @@ namespace W3
 			}
 		}
 
-		protected void ProcessVerticalBusGroups(W3e<LaneAssigner.Lane> groups, bool horizontal)
+		protected void ProcessVerticalBusGroups(ArrayList<LaneAssigner.Lane> groups, bool horizontal)
 		{
 			for (int i = 0; i < groups.S3H(); i++)
 			{
@@ -414,13 +414,13 @@ namespace W3
 
 			if (horizontal)
 			{
-				retval = new LaneAssigner.Result(lines.yLanes, new W3e<LaneAssigner.Lane>(), new W3e<LaneAssigner.Item>());
+				retval = new LaneAssigner.Result(lines.yLanes, new ArrayList<LaneAssigner.Lane>(), new ArrayList<LaneAssigner.Item>());
 			}
 			else
 			{
-				retval = new LaneAssigner.Result(new W3e<LaneAssigner.Lane>(), lines.xLanes, new W3e<LaneAssigner.Item>());
+				retval = new LaneAssigner.Result(new ArrayList<LaneAssigner.Lane>(), lines.xLanes, new ArrayList<LaneAssigner.Item>());
 			}
-			W3e<LaneAssigner.Item> cs = lines.items;
+			ArrayList<LaneAssigner.Item> cs = lines.items;
 			for (int i = 0; i < cs.S3H(); i++)
 			{
 				LaneAssigner.Item c = cs.G39(i);
@@ -460,9 +460,9 @@ namespace W3
 			}
 		}
 
-		internal W3e<LaneAssigner.Item> GenerateSourceTargetLines(W3e<NodeConstraint> nodes)
+		internal ArrayList<LaneAssigner.Item> GenerateSourceTargetLines(ArrayList<NodeConstraint> nodes)
 		{
-			W3e<LaneAssigner.Item> retval = new W3e<LaneAssigner.Item>();
+			ArrayList<LaneAssigner.Item> retval = new ArrayList<LaneAssigner.Item>();
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
 				NodeConstraint hc = nodes.G39(i);
@@ -473,9 +473,9 @@ namespace W3
 			return retval;
 		}
 
-		protected W3e<GridLineConstraint> CreateGridConstraints(int rows, int columns, zaldaNia.Layout.AlignmentPolicy gridType)
+		protected ArrayList<GridLineConstraint> CreateGridConstraints(int rows, int columns, zaldaNia.Layout.AlignmentPolicy gridType)
 		{
-			W3e<GridLineConstraint> retval = new W3e<GridLineConstraint>();
+			ArrayList<GridLineConstraint> retval = new ArrayList<GridLineConstraint>();
 			if (gridType == zaldaNia.Layout.AlignmentPolicy.SnapXY || gridType == 0)
 			{
 				// n rows need n+1 boundary lines, indexed 0..n. A policy of 0 or SnapXY builds
@@ -499,7 +499,7 @@ namespace W3
 			return retval;
 		}
 
-		internal void CreateInterConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
+		internal void CreateInterConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
 		{
 			// Interleaving handles only one direction. SnapY works on horizontal groups with
 			// vertical constraints, and every other policy works on vertical groups with
@@ -511,12 +511,12 @@ namespace W3
 			bool horizontalOnly = folding == zaldaNia.Layout.AlignmentPolicy.SnapY;
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontalOnly ? zaldaNia.Layout.ConstraintOrientation.Vertical : zaldaNia.Layout.ConstraintOrientation.Horizontal;
 
-			W3e<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
+			ArrayList<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
 			LaneAssigner.ComputeOverlaps(lines, horizontalOnly);
 
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				W3e<object> helperList = lines.G39(i).members;
+				ArrayList<object> helperList = lines.G39(i).members;
 				for (int j = 0; j < helperList.S3H(); j++)
 				{
 					LaneAssigner.Item line = (LaneAssigner.Item)helperList.G39(j);
@@ -527,7 +527,7 @@ namespace W3
 			}
 		}
 
-		protected void CreateGridConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
+		protected void CreateGridConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
 		{
 			if (folding == zaldaNia.Layout.AlignmentPolicy.SnapX || folding == zaldaNia.Layout.AlignmentPolicy.SnapXY)
 			{
@@ -542,8 +542,8 @@ namespace W3
 					int i = 1;
 					foreach (Grid.LayoutGrid.Column column in grid.GetColumns())
 					{
-						W3e<IConstraintLayoutNode> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
-						W3e<IConstraintLayoutNode> upperConstraintPartner = AsList(columnConstraints[i]);
+						ArrayList<IConstraintLayoutNode> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
+						ArrayList<IConstraintLayoutNode> upperConstraintPartner = AsList(columnConstraints[i]);
 
 						// Consecutive boundaries must lie at least the column's MinimumWidth
 						// apart.
@@ -564,8 +564,8 @@ namespace W3
 				int i = 1;
 				foreach (Grid.LayoutGrid.Row row in grid.GetRows())
 				{
-					W3e<IConstraintLayoutNode> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
-					W3e<IConstraintLayoutNode> upperConstraintPartner = AsList(rowConstraints[i]);
+					ArrayList<IConstraintLayoutNode> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
+					ArrayList<IConstraintLayoutNode> upperConstraintPartner = AsList(rowConstraints[i]);
 
 					layouter.kXuZ(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Vertical, row.MinimumHeight);
 					i++;
@@ -573,9 +573,9 @@ namespace W3
 			}
 		}
 
-		private static W3e<MergeEntry> MergeBasedOnRowOrColumnIndices(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, bool horizontal, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData)
+		private static ArrayList<MergeEntry> MergeBasedOnRowOrColumnIndices(GridLineConstraint[] constraints, ArrayList<LaneAssigner.Lane> lines, bool horizontal, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData)
 		{
-			W3e<MergeEntry> mergeList = new W3e<MergeEntry>();
+			ArrayList<MergeEntry> mergeList = new ArrayList<MergeEntry>();
 			foreach (var constraint in constraints)
 			{
 				// Kind 2 marks a grid boundary and kind 1 a line group. Boundary k sorts before
@@ -612,7 +612,7 @@ namespace W3
 			return mergeList;
 		}
 
-		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, ConstraintLayouter layouter, bool horizontal, bool onlyMinimumPadding)
+		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, ArrayList<LaneAssigner.Lane> lines, ConstraintLayouter layouter, bool horizontal, bool onlyMinimumPadding)
 		{
 			// Lines without a cell take one from a neighbour (see GetCellDataPerLine). If no line
 			// has a cell at all, this direction is skipped.
@@ -622,7 +622,7 @@ namespace W3
 				return false;
 			}
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontal ? zaldaNia.Layout.ConstraintOrientation.Horizontal : zaldaNia.Layout.ConstraintOrientation.Vertical;
-			W3e<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
+			ArrayList<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
 			for (int i = 0; i < mergeList.S3H(); i++)
 			{
 				MergeEntry l = mergeList.G39(i);
@@ -673,7 +673,7 @@ namespace W3
 			return true;
 		}
 
-		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(W3e<LaneAssigner.Lane> lines)
+		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(ArrayList<LaneAssigner.Lane> lines)
 		{
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.S3H()];
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor lastValidCellDescriptor = null;
@@ -738,16 +738,16 @@ namespace W3
 			return (lower ? line.farMost : line.nearMost).GetOwner();
 		}
 
-		protected static W3e<IConstraintLayoutNode> AsList(IConstraintLayoutNode c)
+		protected static ArrayList<IConstraintLayoutNode> AsList(IConstraintLayoutNode c)
 		{
-			W3e<IConstraintLayoutNode> retval = new W3e<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> retval = new ArrayList<IConstraintLayoutNode>();
 			retval.K3x(c);
 			return retval;
 		}
 
-		protected void RestrictOuterLines(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
+		protected void RestrictOuterLines(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal)
 		{
-			W3e<IConstraintLayoutNode> last = null;
+			ArrayList<IConstraintLayoutNode> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
 			// apart. Non-qualifying groups are skipped without breaking the chain.
 			for (int i = 0; i < vertical.S3H(); i++)
@@ -755,52 +755,52 @@ namespace W3
 				LaneAssigner.Lane c = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
-					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
-					W3e<IConstraintLayoutNode> end = new W3e<IConstraintLayoutNode>();
+					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
 					end.K3x(c.nearMost.GetOwner());
 					if (last != null)
 					{
 						layouter.kXuZ(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
-					last = new W3e<IConstraintLayoutNode>();
+					last = new ArrayList<IConstraintLayoutNode>();
 					last.K3x(c.farMost.GetOwner());
 				}
 			}
-			W3e<IConstraintLayoutNode> last2 = null;
+			ArrayList<IConstraintLayoutNode> last2 = null;
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
 				LaneAssigner.Lane c = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
-					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
-					W3e<IConstraintLayoutNode> end = new W3e<IConstraintLayoutNode>();
+					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
 					end.K3x(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
 						layouter.kXuZ(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
-					last2 = new W3e<IConstraintLayoutNode>();
+					last2 = new ArrayList<IConstraintLayoutNode>();
 					last2.K3x(c.farMost.GetOwner());
 				}
 			}
 		}
 
-		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> h, ArrayList<LaneAssigner.Lane> v)
 		{
 			ApplyEdgeDistanceConstraints(layouter, h, v, null);
 		}
 
-		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v, DRv edgeRouter)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> h, ArrayList<LaneAssigner.Lane> v, DRv edgeRouter)
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines
@@ -843,7 +843,7 @@ namespace W3
 			}
 		}
 
-		protected void FixBacklines(ConstraintLayouter layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
+		protected void FixBacklines(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal)
 		{
 			// Each qualifying group has its members held on one line by jXRg.
 			for (int i = 0; i < vertical.S3H(); i++)
@@ -851,7 +851,7 @@ namespace W3
 				LaneAssigner.Lane gc = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
-					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
@@ -865,7 +865,7 @@ namespace W3
 				LaneAssigner.Lane gc = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
-					W3e<IConstraintLayoutNode> constraintPartners = new W3e<IConstraintLayoutNode>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);

@@ -43,9 +43,9 @@ namespace W3
 		/// </summary>
 		private readonly double[] bounds;
 		private readonly bool[] boundDirty = new[] {true, true, true, true};
-		private W3e<object>[] neighbors;
+		private ArrayList<object>[] neighbors;
 		private YList<EdgeCellInfo> edgeCellInfos;
-		private W3e<Registration> registrations;
+		private ArrayList<Registration> registrations;
 
 		internal CellOccupancy(PartitionCell cell, double distance, fWp4 grid)
 		{
@@ -100,13 +100,13 @@ namespace W3
 		/// so only cells within that distance count. A neighbour that touches only a corner is
 		/// filed under both its X side and its Y side.
 		/// </summary>
-		private W3e<object>[] GetNeighbors()
+		private ArrayList<object>[] GetNeighbors()
 		{
 			if (neighbors == null)
 			{
-				neighbors = new W3e<object>[4];
+				neighbors = new ArrayList<object>[4];
 				var area = new RectD(cell.MinX - minimumDistance, cell.MinY - minimumDistance, cell.Width + 2.0*minimumDistance, cell.Height + 2.0*minimumDistance);
-				W3e<PartitionCell> cells = FindCells(area);
+				ArrayList<PartitionCell> cells = FindCells(area);
 				for (int i = 0; i < cells.S3H(); i++)
 				{
 					PartitionCell other = cells.G39(i);
@@ -134,21 +134,21 @@ namespace W3
 			return neighbors;
 		}
 
-		private W3e<PartitionCell> FindCells(RectD area)
+		private ArrayList<PartitionCell> FindCells(RectD area)
 		{
 			if ((cell.Partition is ObstaclePartition))
 			{
 				return ((ObstaclePartition) cell.Partition).FindFinalIntersectingCells(area);
 			}
-			return new W3e<PartitionCell>((ICollection<PartitionCell>) cell.Partition.GetIntersectingCells(area));
+			return new ArrayList<PartitionCell>((ICollection<PartitionCell>) cell.Partition.GetIntersectingCells(area));
 		}
 
 		private void AddNeighbor(PartitionCell neighbor, int side)
 		{
-			W3e<object> sideNeighbors = neighbors[side];
+			ArrayList<object> sideNeighbors = neighbors[side];
 			if (sideNeighbors == null)
 			{
-				neighbors[side] = sideNeighbors = new W3e<object>();
+				neighbors[side] = sideNeighbors = new ArrayList<object>();
 			}
 			sideNeighbors.K3x(neighbor);
 		}
@@ -178,12 +178,12 @@ namespace W3
 			edgeCellInfos = infos;
 		}
 
-		public W3e<Registration> GetRegistrations()
+		public ArrayList<Registration> GetRegistrations()
 		{
 			return registrations;
 		}
 
-		private void SetRegistrations(W3e<Registration> list)
+		private void SetRegistrations(ArrayList<Registration> list)
 		{
 			registrations = list;
 		}
@@ -220,7 +220,7 @@ namespace W3
 		/// copy of the segment list, so the stored occupancy is left untouched. Additional
 		/// intervals with the other orientation are ignored.
 		/// </summary>
-		internal bool[] ArePassableWith(OrthogonalInterval[] intervals, bool[] ignoreGrid, W3e<OrthogonalInterval> additional)
+		internal bool[] ArePassableWith(OrthogonalInterval[] intervals, bool[] ignoreGrid, ArrayList<OrthogonalInterval> additional)
 		{
 			bool vertical = intervals[0].Vertical;
 			YList<SegmentEntry> segments = vertical ? verticalSegments : horizontalSegments;
@@ -325,7 +325,7 @@ namespace W3
 			if (boundDirty[side])
 			{
 				double bound = this.GetBound(cell, side);
-				W3e<object> sideNeighbors = GetNeighbors()[side];
+				ArrayList<object> sideNeighbors = GetNeighbors()[side];
 				if (sideNeighbors != null)
 				{
 					for (int i = 0; i < sideNeighbors.S3H(); i++)
@@ -369,7 +369,7 @@ namespace W3
 			}
 			if (GetRegistrations() == null)
 			{
-				SetRegistrations(new W3e<Registration>());
+				SetRegistrations(new ArrayList<Registration>());
 			}
 			List<Registration> list = map[key];
 			if (list == null)
@@ -460,7 +460,7 @@ namespace W3
 
 		private void MarkNeighborsDirty(int side)
 		{
-			W3e<object> oppositeNeighbors = GetNeighbors()[Opposite(side)];
+			ArrayList<object> oppositeNeighbors = GetNeighbors()[Opposite(side)];
 			if (oppositeNeighbors != null)
 			{
 				for (int i = 0; i < oppositeNeighbors.S3H(); i++)
@@ -567,8 +567,8 @@ namespace W3
 		/// </summary>
 		private void AssignPositions(YList<SegmentEntry> segments, zaldaNia.Layout.Router.Interval range, bool horizontal)
 		{
-			var ascending = new W3e<SegmentEntry>(segments.Count);
-			var descending = new W3e<SegmentEntry>(segments.Count);
+			var ascending = new ArrayList<SegmentEntry>(segments.Count);
+			var descending = new ArrayList<SegmentEntry>(segments.Count);
 			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.Next)
 			{
 				ascending.K3x(listCell.Info);
@@ -598,7 +598,7 @@ namespace W3
 		/// Takes the first candidate whose minimum is at or below the limit, otherwise the one with
 		/// the smallest minimum. The candidate is removed from the list.
 		/// </summary>
-		private SegmentEntry RemoveLowest(W3e<SegmentEntry> candidates, double limit)
+		private SegmentEntry RemoveLowest(ArrayList<SegmentEntry> candidates, double limit)
 		{
 			double lowest = double.MaxValue;
 			int index = 0;
@@ -619,7 +619,7 @@ namespace W3
 			return candidates.d3O(index);
 		}
 
-		private SegmentEntry RemoveHighest(W3e<SegmentEntry> candidates, double limit)
+		private SegmentEntry RemoveHighest(ArrayList<SegmentEntry> candidates, double limit)
 		{
 			var highest = double.MinValue;
 			int index = 0;
@@ -709,7 +709,7 @@ namespace W3
 		internal sealed class Registration
 		{
 			private ListCell<EdgeCellInfo> infoCell;
-			private W3e<ListCell<SegmentEntry>> segmentCells;
+			private ArrayList<ListCell<SegmentEntry>> segmentCells;
 			private readonly EdgeCellInfo edgeCellInfo;
 			private readonly CellOccupancy owner;
 
@@ -736,7 +736,7 @@ namespace W3
 				}
 				EdgeCellSegment[] segments = GetEdgeCellInfo().GetSegments();
 				infoCell = owner.GetEdgeCellInfos().AddLast(GetEdgeCellInfo());
-				segmentCells = new W3e<ListCell<SegmentEntry>>(segments.Length);
+				segmentCells = new ArrayList<ListCell<SegmentEntry>>(segments.Length);
 				for (int i = 0; i < segments.Length; i++)
 				{
 					EdgeCellSegment segment = segments[i];

@@ -103,7 +103,7 @@ namespace W3
     /// </summary>
     private void CalculateCellOrders(Channel cell, CellSegmentComparer.EdgeOrderGraph orderGraph)
     {
-      W3e<EdgeSegmentCell> segments = cell.GetSegments();
+      ArrayList<EdgeSegmentCell> segments = cell.GetSegments();
       CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.S3H()];
       CellSegmentComparer.EdgeCellInfo[] cellInfos = CreateEdgeCellInfos(cell);
 
@@ -392,17 +392,17 @@ namespace W3
       fixedPairs.Add(order < 0 ? new CellSegmentComparer.SegmentPair(firstKey, secondKey) : new CellSegmentComparer.SegmentPair(secondKey, firstKey));
     }
 
-    private void ReorderSegments(W3e<EdgeSegmentCell> segments, List<CellSegmentComparer.SegmentPair> fixedPairs)
+    private void ReorderSegments(ArrayList<EdgeSegmentCell> segments, List<CellSegmentComparer.SegmentPair> fixedPairs)
     {
       LayoutGraph graph = LayoutGraph.CreateStructureGraph();
       IMapper<Edge, int> weights = graph.CreateEdgeDataMap<int>();
-      var orderedSegments = new W3e<EdgeSegmentCell>();
+      var orderedSegments = new ArrayList<EdgeSegmentCell>();
       HashSet<EdgeSegmentCell> handled = cgB.y7y<EdgeSegmentCell>(segments.S3H());
       IMapper<Node, EdgeSegmentCell> nodeToSegment = graph.CreateNodeDataMap<EdgeSegmentCell>();
       var segmentToNode = new Myk<EdgeSegmentCell, Node>();
       Node[] nodes;
       int[] order;
-      W3e<EdgeSegmentCell> result;
+      ArrayList<EdgeSegmentCell> result;
 
       for (int index = 0; index < fixedPairs.Count; index++)
       {
@@ -452,7 +452,7 @@ namespace W3
       // positions.
       orderedSegments.C3T((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
 
-      result = new W3e<EdgeSegmentCell>(orderedSegments.S3H());
+      result = new ArrayList<EdgeSegmentCell>(orderedSegments.S3H());
 
       for (int y = 0; y < orderedSegments.S3H(); y++)
       {
@@ -497,7 +497,7 @@ namespace W3
     /// </summary>
     private CellSegmentComparer.EdgeCellInfo[] CreateEdgeCellInfos(Channel cell)
     {
-      W3e<EdgeSegmentCell> segments = cell.GetSegments();
+      ArrayList<EdgeSegmentCell> segments = cell.GetSegments();
       CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.S3H()];
 
       IDictionary<Edge, CellSegmentComparer.EdgeCellInfo> infos = new Dictionary<Edge, CellSegmentComparer.EdgeCellInfo>();

@@ -11,7 +11,7 @@ namespace W3
   {
     private RadialNodeLabelPlacement nodeLabelPlacement;
 
-    private readonly W3e<ComponentInfo> components;
+    private readonly ArrayList<ComponentInfo> components;
 
     internal IMapper<Node, double> nodeSizes;
 
@@ -23,7 +23,7 @@ namespace W3
 
     public CompactDiskSubLayout()
     {
-      this.components = new W3e<ComponentInfo>();
+      this.components = new ArrayList<ComponentInfo>();
       // A node's size is the larger of its width and height, so for a 30 by 80 node this gives 80.
       this.nodeSizes = Mappers.FromDelegate<Node, double>(
         node => System.Math.Max(node.Layout.Width, node.Layout.Height), null);
@@ -78,7 +78,7 @@ namespace W3
       order.ApplyForLayer(nodesToRoot);
       if (this.NodeLabelPlacement == RadialNodeLabelPlacement.RayLike)
       {
-        W3e<YList<Node>> partitions = component.Partitions;
+        ArrayList<YList<Node>> partitions = component.Partitions;
         // For ray-like labels every inner ring is ordered as well; the loop stops before the last
         // partition because the outer ring was already handled.
         order = new PositionAwareHorizontalLabelCalculator(graph, distance, center, this.nodeSizes, false);
@@ -193,7 +193,7 @@ namespace W3
 
     internal sealed class ComponentInfo
     {
-      internal W3e<YList<Node>> partitions;
+      internal ArrayList<YList<Node>> partitions;
 
       internal int nodeCount;
 
@@ -204,7 +204,7 @@ namespace W3
       internal ComponentInfo(CompactDiskSubLayout owner, CompactDiskLayout compactDiskLayout)
       {
         this.owner = owner;
-        this.partitions = new W3e<YList<Node>>(compactDiskLayout.GetOrder());
+        this.partitions = new ArrayList<YList<Node>>(compactDiskLayout.GetOrder());
         // Node count is read from the whole graph when the component is created, not from the
         // partitions.
         this.nodeCount = this.owner.GetGraph().Nodes.Count;
@@ -215,7 +215,7 @@ namespace W3
         return this.partitions.G39(index);
       }
 
-      public W3e<YList<Node>> Partitions
+      public ArrayList<YList<Node>> Partitions
       {
         get { return this.partitions; }
       }

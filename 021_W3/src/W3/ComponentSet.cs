@@ -6,7 +6,7 @@ namespace W3
 	internal sealed class ComponentSet
 	{
 		// the components
-		private readonly W3e<Block> components;
+		private readonly ArrayList<Block> components;
 		
 		// the layout manager
 		private readonly BlockManager manager;
@@ -16,7 +16,7 @@ namespace W3
 		{
 			// One component is created per node, so the set starts with exactly nodes.Length
 			// components.
-			components = new W3e<Block>();
+			components = new ArrayList<Block>();
 			this.manager = manager;
 			for (var i = 0; i < nodes.Length; i++)
 			{
@@ -34,7 +34,7 @@ namespace W3
 			// delete all virtual bends
 			DeleteVirtualBends();
 			// list for result of splitting
-			var parts = new W3e<Block>(2);
+			var parts = new ArrayList<Block>(2);
 			// The bound is re-read on every pass because splitting appends two components and
 			// removes one, so the count grows by one per split.
 			for (var i = 0; i < components.S3H(); i++)

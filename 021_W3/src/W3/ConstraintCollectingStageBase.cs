@@ -21,14 +21,14 @@ namespace W3
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in
 		/// this same order.
 		/// </summary>
-		protected W3e<IArrangementConstraint> RXlD;
+		protected ArrayList<IArrangementConstraint> RXlD;
 		/// <summary>
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
 		/// </summary>
 		private readonly DefaultingHashMap<Node, XXu5> wrappers;
 		private readonly IMapper<Node, bool> groupFlags;
-		protected W3e<XXu5> qXlJ;
+		protected ArrayList<XXu5> qXlJ;
 		protected IMapper<Node, PointD> gXlU;
 		protected LayoutGraph wXln;
 		private double inLayerDistance;
@@ -48,9 +48,9 @@ namespace W3
 		/// <param name="groupFlags">the flag that is passed on for each group node, may be <c>null</c>.</param>
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
-			RXlD = new W3e<IArrangementConstraint>();
+			RXlD = new ArrayList<IArrangementConstraint>();
 			wrappers = new DefaultingHashMap<Node, XXu5>();
-			qXlJ = new W3e<XXu5>();
+			qXlJ = new ArrayList<XXu5>();
 			gXlU = centers;
 			wXln = graph;
 			this.groupFlags = groupFlags;
@@ -294,7 +294,7 @@ namespace W3
 		/// <summary>
 		/// Adds the given node layouts to the set of all layouts that should be arranged by the algorithm.
 		/// </summary>
-		protected void xXlE(W3e<IConstraintLayoutNode> nodeLayouts)
+		protected void xXlE(ArrayList<IConstraintLayoutNode> nodeLayouts)
 		{
 			int i;
 			// All wrappers must be registered before the grouping pass below, because WNDu and
@@ -437,7 +437,7 @@ namespace W3
 		/// </summary>
 		private void ConstrainChildren(HXlV group)
 		{
-			W3e<IConstraintLayoutNode> children = group.tNwv();
+			ArrayList<IConstraintLayoutNode> children = group.tNwv();
 			YList<Node> alignMyNodes = new YList<Node>();
 
 			int i;
@@ -528,9 +528,9 @@ namespace W3
 		/// Converts a list of nodes to an array of specialized node defs.
 		/// </summary>
 		/// <returns>The array of node defs.</returns>
-		internal protected W3e<IConstraintLayoutNode> eXle(YList<Node> nodes)
+		internal protected ArrayList<IConstraintLayoutNode> eXle(YList<Node> nodes)
 		{
-			W3e<IConstraintLayoutNode> result = new W3e<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> result = new ArrayList<IConstraintLayoutNode>();
 			// The result keeps the order of the input list, which order- and sequence-based
 			// constraints depend on.
 			foreach (Node node in nodes)
@@ -555,7 +555,7 @@ namespace W3
 		/// </summary>
 		/// <param name="nodes">the nodes to be considered.</param>
 		/// <returns>the minimal and maximal coordinates of all specified nodes.</returns>
-		protected virtual RectD SNDM(W3e<IConstraintLayoutNode> nodes)
+		protected virtual RectD SNDM(ArrayList<IConstraintLayoutNode> nodes)
 		{
 			// The extremes start at the opposite limits, so an empty list yields a rectangle at
 			// MaxValue/MinValue with a negative width and height.
@@ -804,7 +804,7 @@ namespace W3
 						cursor.Next();
 					}
 
-					W3e<IConstraintLayoutNode> wrappedNodes = this.owner.eXle(this.nodes);
+					ArrayList<IConstraintLayoutNode> wrappedNodes = this.owner.eXle(this.nodes);
 					// Called once for each trailing entry counted in tail, so that wrappedNodes
 					// lines up with the offsets array.
 					for (int i = 1; i <= tail; i++)

@@ -13,7 +13,7 @@ namespace W3
         private readonly RootNode root;
         private double spacingX;
         private double spacingY;
-        private readonly W3e<NodeInfo> nodeInfos;
+        private readonly ArrayList<NodeInfo> nodeInfos;
         private readonly DefaultingHashMap<IConstraintLayoutNode, NodeInfo> nodeInfoMap;
         private GridConstraint gridConstraint;
         private LEF random;
@@ -73,10 +73,10 @@ namespace W3
             allowOverlaps = value;
         }
 
-        internal ConstraintLayouter(W3e<IConstraintLayoutNode> nodes) : this(nodes, null) {}
+        internal ConstraintLayouter(ArrayList<IConstraintLayoutNode> nodes) : this(nodes, null) {}
         internal ConstraintLayouter() : this((zaldaNia.Layout.Graph.LayoutAbortController)null) {}
 
-        internal ConstraintLayouter(W3e<IConstraintLayoutNode> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
+        internal ConstraintLayouter(ArrayList<IConstraintLayoutNode> nodes, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController) : this(layoutAbortController)
         {
             QXuP(nodes);
         }
@@ -88,13 +88,13 @@ namespace W3
         internal ConstraintLayouter(zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController)
         {
             root = new RootNode();
-            nodeInfos = new W3e<NodeInfo>();
+            nodeInfos = new ArrayList<NodeInfo>();
             nodeInfoMap = new DefaultingHashMap<IConstraintLayoutNode, NodeInfo>();
             overlapFilter = null;
             abortController = layoutAbortController;
         }
 
-        internal ConstraintLayouter QXuP<TNode>(W3e<TNode> nodes) where TNode : IConstraintLayoutNode
+        internal ConstraintLayouter QXuP<TNode>(ArrayList<TNode> nodes) where TNode : IConstraintLayoutNode
         {
             for (int i = 0; i < nodes.S3H(); i++)
             {
@@ -135,7 +135,7 @@ namespace W3
 
         private void AddGroupOverlapConstraints()
         {
-            W3e<IConstraintLayoutNode[]> overlappingGroups = FindOverlappingGroups();
+            ArrayList<IConstraintLayoutNode[]> overlappingGroups = FindOverlappingGroups();
 
             for (int i = 0; i < overlappingGroups.S3H(); i++)
             {
@@ -160,9 +160,9 @@ namespace W3
                 {
                     var leftFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
                     var rightFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
-                    var leftmost = new W3e<IConstraintLayoutNode>();
+                    var leftmost = new ArrayList<IConstraintLayoutNode>();
                     leftmost.K3x(extremeNodes[0]);
-                    var rightmost = new W3e<IConstraintLayoutNode>();
+                    var rightmost = new ArrayList<IConstraintLayoutNode>();
                     rightmost.K3x(extremeNodes[2]);
                     this.bXuB(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
                     this.bXuB(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
@@ -171,9 +171,9 @@ namespace W3
                 {
                     var topFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
                     var bottomFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
-                    var topmost = new W3e<IConstraintLayoutNode>();
+                    var topmost = new ArrayList<IConstraintLayoutNode>();
                     topmost.K3x(extremeNodes[1]);
-                    var bottommost = new W3e<IConstraintLayoutNode>();
+                    var bottommost = new ArrayList<IConstraintLayoutNode>();
                     bottommost.K3x(extremeNodes[3]);
                     this.bXuB(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, DP5.OPE);
                     this.bXuB(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, DP5.OPE);
@@ -181,7 +181,7 @@ namespace W3
             }
         }
 
-        private W3e<IConstraintLayoutNode[]> FindOverlappingGroups()
+        private ArrayList<IConstraintLayoutNode[]> FindOverlappingGroups()
         {
             var boxes = new YList<IPlaneObject>();
             MarkGroupOverlaps(root);
@@ -227,9 +227,9 @@ namespace W3
             }
         }
 
-        private W3e<IConstraintLayoutNode> SplitFixedNodes(W3e<IConstraintLayoutNode> nodes, IConstraintLayoutNode[] extremeNodes, double[] extremeValues)
+        private ArrayList<IConstraintLayoutNode> SplitFixedNodes(ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode[] extremeNodes, double[] extremeValues)
         {
-            var freeNodes = new W3e<IConstraintLayoutNode>();
+            var freeNodes = new ArrayList<IConstraintLayoutNode>();
             for (int i = 0; i < nodes.S3H(); i++)
             {
                 var node = nodes.G39(i);
@@ -314,7 +314,7 @@ namespace W3
                 }
 
                 var fixedPositionConstraint = CreateFixedPositionConstraint(group);
-                var constraints = new W3e<Constraint>();
+                var constraints = new ArrayList<Constraint>();
                 AddGridConstraints(constraints, children, group);
                 var groupConstraints = CollectConstraints(children, group);
 
@@ -364,7 +364,7 @@ namespace W3
 
         private FixedPositionConstraint CreateFixedPositionConstraint(IConstraintLayoutNode group)
         {
-            var fixedNodes = new W3e<IConstraintLayoutNode>();
+            var fixedNodes = new ArrayList<IConstraintLayoutNode>();
             var children = group.tNwv();
             var groupInfo = GetInfo(group);
 
@@ -388,7 +388,7 @@ namespace W3
             return new FixedPositionConstraint(this, fixedNodes);
         }
 
-        private void AddGridConstraints(W3e<Constraint> constraints, W3e<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
+        private void AddGridConstraints(ArrayList<Constraint> constraints, ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
         {
             if (!ReferenceEquals(group, root) || gridConstraint == null)
             {
@@ -440,10 +440,10 @@ namespace W3
             throw new ArgumentException("Nodes must be assigned to the same cell as their enclosing group nodes.");
         }
 
-        private W3e<yyze> CollectConstraints(W3e<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
+        private ArrayList<yyze> CollectConstraints(ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
         {
             var seen = new FYu<yyze>();
-            var result = new W3e<yyze>();
+            var result = new ArrayList<yyze>();
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
@@ -467,10 +467,10 @@ namespace W3
             return result;
         }
 
-        private W3e<Variable> CollectVariables(W3e<Constraint> constraints, W3e<IConstraintLayoutNode> nodes)
+        private ArrayList<Variable> CollectVariables(ArrayList<Constraint> constraints, ArrayList<IConstraintLayoutNode> nodes)
         {
             var seen = new HashSet<Variable>();
-            var variables = new W3e<Variable>();
+            var variables = new ArrayList<Variable>();
 
             for (int i = 0; i < constraints.S3H(); i++)
             {
@@ -506,13 +506,13 @@ namespace W3
             return variables;
         }
 
-        private void SortByPriority(W3e<Constraint> constraints)
+        private void SortByPriority(ArrayList<Constraint> constraints)
         {
-            var fixedPositions = new W3e<Constraint>();
-            var bounds = new W3e<Constraint>();
-            var others = new W3e<Constraint>();
-            var overlaps = new W3e<Constraint>();
-            var separations = new W3e<Constraint>();
+            var fixedPositions = new ArrayList<Constraint>();
+            var bounds = new ArrayList<Constraint>();
+            var others = new ArrayList<Constraint>();
+            var overlaps = new ArrayList<Constraint>();
+            var separations = new ArrayList<Constraint>();
 
             for (int i = 0; i < constraints.S3H(); i++)
             {
@@ -554,7 +554,7 @@ namespace W3
             constraints.w3P(separations);
         }
 
-        internal W3e<IConstraintLayoutNode[]> SXuH(W3e<IConstraintLayoutNode> nodes)
+        internal ArrayList<IConstraintLayoutNode[]> SXuH(ArrayList<IConstraintLayoutNode> nodes)
         {
             var boxes = new YList<IPlaneObject>();
 
@@ -578,9 +578,9 @@ namespace W3
             return collector.GetPairs();
         }
 
-        internal W3e<Constraint> tXuK(W3e<IConstraintLayoutNode[]> pairs)
+        internal ArrayList<Constraint> tXuK(ArrayList<IConstraintLayoutNode[]> pairs)
         {
-            var constraints = new W3e<Constraint>();
+            var constraints = new ArrayList<Constraint>();
 
             for (int i = 0; i < pairs.S3H(); i++)
             {
@@ -645,7 +645,7 @@ namespace W3
             return constraints;
         }
 
-        private void AddNonOverlapConstraint(W3e<Constraint> constraints, NodeInfo first, NodeInfo second, bool firstAbove, bool firstLeft, bool horizontal, double distanceX, double distanceY)
+        private void AddNonOverlapConstraint(ArrayList<Constraint> constraints, NodeInfo first, NodeInfo second, bool firstAbove, bool firstLeft, bool horizontal, double distanceX, double distanceY)
         {
             var firstVariable = horizontal ? first.xVariable : first.yVariable;
             var secondVariable = horizontal ? second.xVariable : second.yVariable;
@@ -679,7 +679,7 @@ namespace W3
             }
         }
 
-        private bool TryAddConstraint(NodeInfo first, NodeInfo second, PendingSeparation pending, W3e<Constraint> constraints, bool horizontal)
+        private bool TryAddConstraint(NodeInfo first, NodeInfo second, PendingSeparation pending, ArrayList<Constraint> constraints, bool horizontal)
         {
             var firstVariable = horizontal ? first.xVariable : first.yVariable;
             var secondVariable = horizontal ? second.xVariable : second.yVariable;
@@ -714,7 +714,7 @@ namespace W3
             return true;
         }
 
-        private void UpdateGroupBounds(IConstraintLayoutNode group, W3e<IConstraintLayoutNode> children)
+        private void UpdateGroupBounds(IConstraintLayoutNode group, ArrayList<IConstraintLayoutNode> children)
         {
             var info = GetInfo(group);
 
@@ -738,7 +738,7 @@ namespace W3
             }
         }
 
-        private void ResizeGroup(IConstraintLayoutNode group, W3e<IConstraintLayoutNode> children)
+        private void ResizeGroup(IConstraintLayoutNode group, ArrayList<IConstraintLayoutNode> children)
         {
             var info = GetInfo(group);
             var contentBounds = GetBounds(children);
@@ -873,12 +873,12 @@ namespace W3
             }
         }
 
-        private RectD? GetBounds(W3e<IConstraintLayoutNode> nodes)
+        private RectD? GetBounds(ArrayList<IConstraintLayoutNode> nodes)
         {
             return GetBounds(nodes, true);
         }
 
-        private RectD? GetBounds(W3e<IConstraintLayoutNode> nodes, bool includeFixedNodes)
+        private RectD? GetBounds(ArrayList<IConstraintLayoutNode> nodes, bool includeFixedNodes)
         {
             double minX = double.MaxValue;
             double maxX = double.MinValue;
@@ -914,7 +914,7 @@ namespace W3
             return new RectD(minX, minY, width, height);
         }
 
-        private RectD? GetGroupBounds(W3e<IConstraintLayoutNode> nodes)
+        private RectD? GetGroupBounds(ArrayList<IConstraintLayoutNode> nodes)
         {
             double minX = double.MaxValue;
             double maxX = double.MinValue;
@@ -963,13 +963,13 @@ namespace W3
             RegisterPair(constraint, node, otherNode);
         }
 
-        internal void aXuF<TNode>(IConstraintLayoutNode reference, W3e<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : IConstraintLayoutNode
+        internal void aXuF<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : IConstraintLayoutNode
         {
             this.fXu0(reference, nodes, offsetsX, ConstraintOrientation.Horizontal);
             this.fXu0(reference, nodes, offsetsY, ConstraintOrientation.Vertical);
         }
 
-        internal void fXu0<TNode>(IConstraintLayoutNode reference, W3e<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : IConstraintLayoutNode
+        internal void fXu0<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : IConstraintLayoutNode
         {
             CheckAxis(orientation);
             var knownNodes = FilterKnown(nodes);
@@ -986,17 +986,17 @@ namespace W3
             }
         }
 
-        internal void kXuZ<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void kXuZ<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.bXuB(firstNodes, secondNodes, orientation, distance, DP5.gPm);
         }
 
-        internal void bXuB<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void bXuB<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.hXuz(firstNodes, secondNodes, orientation, distance, priority, false);
         }
 
-        internal void hXuz<TFirst, TSecond>(W3e<TFirst> firstNodes, W3e<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void hXuz<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             CheckAxis(orientation);
 
@@ -1036,7 +1036,7 @@ namespace W3
             RegisterHierarchical(constraint);
         }
 
-        internal void jXRg(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
+        internal void jXRg(ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
         {
             CheckAxis(orientation);
             nodes = this.FilterKnown(nodes);
@@ -1050,7 +1050,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void NXR7(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range)
+        internal void NXR7(ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range)
         {
             CheckAxis(orientation);
             nodes = this.FilterKnown(nodes);
@@ -1064,7 +1064,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void JXRX(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
+        internal void JXRX(ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
         {
             nodes = this.FilterKnown(nodes);
             CheckAxis(orientation);
@@ -1078,7 +1078,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void yXR5(W3e<IConstraintLayoutNode> nodes, double positionY, double positionX, double sizeY, double sizeX)
+        internal void yXR5(ArrayList<IConstraintLayoutNode> nodes, double positionY, double positionX, double sizeY, double sizeX)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1093,12 +1093,12 @@ namespace W3
             RegisterGroup(horizontalConstraint, nodes);
         }
 
-        internal void EXRy(W3e<IConstraintLayoutNode> nodes, double sizeY, double sizeX)
+        internal void EXRy(ArrayList<IConstraintLayoutNode> nodes, double sizeY, double sizeX)
         {
             hXRN(nodes, sizeY, sizeX, DP5.PPN);
         }
 
-        internal void hXRN(W3e<IConstraintLayoutNode> nodes, double sizeY, double sizeX, DP5 priority)
+        internal void hXRN(ArrayList<IConstraintLayoutNode> nodes, double sizeY, double sizeX, DP5 priority)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1140,7 +1140,7 @@ namespace W3
             gridConstraint = new GridConstraint(this, grid, cellMapper);
         }
 
-        internal void sXRE(W3e<IConstraintLayoutNode> rowDelimiters, W3e<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
+        internal void sXRE(ArrayList<IConstraintLayoutNode> rowDelimiters, ArrayList<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
             if (IsEmpty(rowDelimiters) || IsEmpty(columnDelimiters))
             {
@@ -1162,7 +1162,7 @@ namespace W3
             gridConstraint = new GridConstraint(this, rowDelimiters, columnDelimiters, grid, cellMapper);
         }
 
-        internal void sXR3(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
+        internal void sXR3(ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1175,7 +1175,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void yXRY(W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap)
+        internal void yXRY(ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1188,7 +1188,7 @@ namespace W3
             RegisterGroup(constraint, nodes);
         }
 
-        internal void CXRc(W3e<IConstraintLayoutNode> nodes)
+        internal void CXRc(ArrayList<IConstraintLayoutNode> nodes)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1226,9 +1226,9 @@ namespace W3
             return nodeInfoMap[node];
         }
 
-        private W3e<IConstraintLayoutNode> FilterKnown<TNode>(W3e<TNode> nodes) where TNode : IConstraintLayoutNode
+        private ArrayList<IConstraintLayoutNode> FilterKnown<TNode>(ArrayList<TNode> nodes) where TNode : IConstraintLayoutNode
         {
-            var result = new W3e<IConstraintLayoutNode>();
+            var result = new ArrayList<IConstraintLayoutNode>();
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
@@ -1255,12 +1255,12 @@ namespace W3
             groupSizeAdjuster = adjuster;
         }
 
-        private bool IsEmpty(W3e<IConstraintLayoutNode> nodes)
+        private bool IsEmpty(ArrayList<IConstraintLayoutNode> nodes)
         {
             return nodes == null || nodes.S3H() == 0;
         }
 
-        private void RegisterGroup(yyze constraint, W3e<IConstraintLayoutNode> nodes)
+        private void RegisterGroup(yyze constraint, ArrayList<IConstraintLayoutNode> nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
             {
@@ -1302,7 +1302,7 @@ namespace W3
             }
         }
 
-        private void RegisterWithReference(yyze constraint, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes)
+        private void RegisterWithReference(yyze constraint, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), reference, nodes))
             {
@@ -1338,7 +1338,7 @@ namespace W3
             constraint.PyzO(second);
         }
 
-        private void RegisterGroups(yyze constraint, W3e<IConstraintLayoutNode> firstNodes, W3e<IConstraintLayoutNode> secondNodes)
+        private void RegisterGroups(yyze constraint, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), firstNodes, secondNodes))
             {
@@ -1400,7 +1400,7 @@ namespace W3
             internal bool hasFixedChildren;
             internal bool hasOverlappingContent;
             internal readonly IConstraintLayoutNode node;
-            internal readonly W3e<yyze> constraints;
+            internal readonly ArrayList<yyze> constraints;
             internal Variable xVariable;
             internal Variable yVariable;
             internal bool horizontalOverlapStart;
@@ -1416,14 +1416,14 @@ namespace W3
             internal double boundsHeight;
             internal double boundsCenterX;
             internal double boundsCenterY;
-            internal W3e<IConstraintLayoutNode> children;
+            internal ArrayList<IConstraintLayoutNode> children;
             internal IConstraintLayoutNode parent;
             internal bool overlapAllowed = true;
             internal readonly bool checkOverlaps = true;
 
             internal NodeInfo(IConstraintLayoutNode node)
             {
-                constraints = new W3e<yyze>();
+                constraints = new ArrayList<yyze>();
                 this.node = node;
 
                 // Negative weights are rejected when the info is created, before any variable uses
@@ -1484,10 +1484,10 @@ namespace W3
             private readonly double[] offsets;
             private readonly IConstraintLayoutNode reference;
             private readonly ConstraintOrientation orientation;
-            private readonly W3e<IConstraintLayoutNode> nodes;
+            private readonly ArrayList<IConstraintLayoutNode> nodes;
             private readonly ConstraintLayouter owner;
 
-            internal RelativePositionConstraint(ConstraintLayouter owner, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
+            internal RelativePositionConstraint(ConstraintLayouter owner, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes, double[] offsets, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.offsets = offsets;
@@ -1496,7 +1496,7 @@ namespace W3
                 this.nodes = nodes;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
                 if (orientation == ConstraintOrientation.Horizontal)
                 {
@@ -1511,9 +1511,9 @@ namespace W3
                 throw new ArgumentException("The type is not correctly defined");
             }
 
-            private W3e<Constraint> CreateConstraints(W3e<IConstraintLayoutNode> targets, ConstraintOrientation axis)
+            private ArrayList<Constraint> CreateConstraints(ArrayList<IConstraintLayoutNode> targets, ConstraintOrientation axis)
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
                 var referenceInfo = owner.GetInfo(reference);
 
                 for (int i = 0; i < targets.S3H(); i++)
@@ -1551,7 +1551,7 @@ namespace W3
 
         private class DistributionConstraint : yyze
         {
-            internal readonly W3e<IConstraintLayoutNode> nodes;
+            internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double minimumGap;
             private readonly ConstraintLayouter owner;
@@ -1560,9 +1560,9 @@ namespace W3
             /// A minimum gap of -1 means "none given". ENDR then falls back to the average current
             /// gap.
             /// </summary>
-            internal DistributionConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
+            internal DistributionConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : this(owner, nodes, orientation, -1d) {}
 
-            internal DistributionConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
+            internal DistributionConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double minimumGap) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -1570,9 +1570,9 @@ namespace W3
                 this.minimumGap = minimumGap;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
                 // The nodes are sorted in place by their trailing edge, so the stored list itself
                 // is reordered before neighbouring pairs are chained.
                 nodes.C3T(new Comparison<IConstraintLayoutNode>(CompareByEnd));
@@ -1719,12 +1719,12 @@ namespace W3
                 this.strict = strict;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
                 var firstInfo = owner.GetInfo(first);
                 var secondInfo = owner.GetInfo(second);
                 var middleInfo = owner.GetInfo(middle);
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
                 // The middle node's center must lie at least half its size beyond the first node
                 // and before the second node, on both axes.
                 result.K3x(Constraint.Create(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
@@ -1745,15 +1745,15 @@ namespace W3
 
         private class SeparationConstraint : yyze
         {
-            internal readonly W3e<IConstraintLayoutNode> firstNodes;
-            internal readonly W3e<IConstraintLayoutNode> secondNodes;
+            internal readonly ArrayList<IConstraintLayoutNode> firstNodes;
+            internal readonly ArrayList<IConstraintLayoutNode> secondNodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly DP5 priority;
             internal readonly bool absoluteDistance;
             private readonly double distance;
             private readonly ConstraintLayouter owner;
 
-            internal SeparationConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, W3e<IConstraintLayoutNode> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
+            internal SeparationConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, ArrayList<IConstraintLayoutNode> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -1764,9 +1764,9 @@ namespace W3
                 this.absoluteDistance = absoluteDistance;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
 
                 if (firstNodes.S3H() == 1 || secondNodes.S3H() == 1)
                 {
@@ -1896,9 +1896,9 @@ namespace W3
                 this.distance = distance;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
                 var horizontal = orientation == ConstraintOrientation.Horizontal;
                 double sourceOffset;
                 double targetOffset;
@@ -1971,7 +1971,7 @@ namespace W3
                     return true;
                 }
 
-                var sourceAncestors = new W3e<IConstraintLayoutNode>();
+                var sourceAncestors = new ArrayList<IConstraintLayoutNode>();
                 var ancestorSet = new HashSet<IConstraintLayoutNode>();
 
                 if (source.cNwn() == null)
@@ -2049,17 +2049,17 @@ namespace W3
 
         private class AlignmentConstraint : yyze
         {
-            internal readonly W3e<IConstraintLayoutNode> nodes;
+            internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double range;
             private readonly ConstraintLayouter owner;
 
-            internal AlignmentConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
+            internal AlignmentConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double range) : this(owner, nodes, orientation)
             {
                 this.range = range;
             }
 
-            internal AlignmentConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
+            internal AlignmentConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -2067,7 +2067,7 @@ namespace W3
                 range = double.NaN;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
                 // NaN marks "no range given", which means exact alignment. Any number, including
                 // 0, selects the range form.
@@ -2079,9 +2079,9 @@ namespace W3
                 return CreateRangeAlignment();
             }
 
-            private W3e<Constraint> CreateExactAlignment()
+            private ArrayList<Constraint> CreateExactAlignment()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
 
                 if (nodes.q3k())
                 {
@@ -2101,9 +2101,9 @@ namespace W3
                 return result;
             }
 
-            private W3e<Constraint> CreateRangeAlignment()
+            private ArrayList<Constraint> CreateRangeAlignment()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
 
                 if (nodes.q3k())
                 {
@@ -2172,7 +2172,7 @@ namespace W3
 
         private class BandConstraint : yyze
         {
-            internal readonly W3e<IConstraintLayoutNode> nodes;
+            internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             internal readonly double size;
             internal readonly bool fixedPosition;
@@ -2180,7 +2180,7 @@ namespace W3
             private readonly ConstraintLayouter owner;
             private readonly DP5 priority = DP5.gPm;
 
-            internal BandConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
+            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2191,13 +2191,13 @@ namespace W3
                 this.priority = priority;
             }
 
-            internal BandConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
+            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
 
-            internal BandConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
+            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
                 // With a fixed position both band borders get weight 1000000, so the band stays at
                 // the requested position. Without one the weight is 0 and the band floats freely.
                 var start = new Variable(fixedPosition ? 1000000d : 0d, position);
@@ -2236,20 +2236,20 @@ namespace W3
 
         private class SequenceConstraint : yyze
         {
-            internal readonly W3e<IConstraintLayoutNode> nodes;
+            internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
             private readonly ConstraintLayouter owner;
 
-            internal SequenceConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
+            internal SequenceConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
                 this.orientation = orientation;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
 
                 for (int i = 0; i < nodes.S3H() - 1; i++)
                 {
@@ -2286,12 +2286,12 @@ namespace W3
 
         private class FixedPositionConstraint : yyze
         {
-            internal readonly W3e<IConstraintLayoutNode> nodes;
+            internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly Variable originX;
             internal readonly Variable originY;
             private readonly ConstraintLayouter owner;
 
-            internal FixedPositionConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes) : base(owner)
+            internal FixedPositionConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2302,9 +2302,9 @@ namespace W3
                 originY = new Variable(1000000d, 0d);
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                var result = new W3e<Constraint>();
+                var result = new ArrayList<Constraint>();
 
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
@@ -2341,20 +2341,20 @@ namespace W3
 
         private class GridConstraint : yyze
         {
-            internal W3e<IConstraintLayoutNode> nodes;
+            internal ArrayList<IConstraintLayoutNode> nodes;
             internal readonly LayoutGrid grid;
             internal readonly IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper;
-            internal readonly W3e<IConstraintLayoutNode> rowDelimiters;
-            internal readonly W3e<IConstraintLayoutNode> columnDelimiters;
+            internal readonly ArrayList<IConstraintLayoutNode> rowDelimiters;
+            internal readonly ArrayList<IConstraintLayoutNode> columnDelimiters;
             internal Variable[] rowVariables;
             internal Variable[] columnVariables;
             internal Variable rowCenter;
             internal Variable columnCenter;
             internal readonly bool createsDelimiters;
-            private W3e<Constraint> constraints;
+            private ArrayList<Constraint> constraints;
             private readonly ConstraintLayouter owner;
 
-            internal GridConstraint(ConstraintLayouter owner, W3e<IConstraintLayoutNode> rowDelimiters, W3e<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
+            internal GridConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> rowDelimiters, ArrayList<IConstraintLayoutNode> columnDelimiters, LayoutGrid grid, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper) : base(owner)
             {
                 this.owner = owner;
                 this.rowDelimiters = rowDelimiters;
@@ -2371,16 +2371,16 @@ namespace W3
                 createsDelimiters = true;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
-                SetConstraints(new W3e<Constraint>());
+                SetConstraints(new ArrayList<Constraint>());
 
                 if (createsDelimiters)
                 {
                     var rowCount = grid.GetRows().Count;
                     var columnCount = grid.GetColumns().Count;
 
-                    SetConstraints(new W3e<Constraint>());
+                    SetConstraints(new ArrayList<Constraint>());
                     // There is one delimiter more than rows. Delimiter i is the top of row i, and
                     // delimiter i+1 is its bottom.
                     rowVariables = new Variable[rowCount + 1];
@@ -2560,7 +2560,7 @@ namespace W3
                        };
             }
 
-            private void AddNodeConstraints(W3e<IConstraintLayoutNode> gridNodes, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> mapper)
+            private void AddNodeConstraints(ArrayList<IConstraintLayoutNode> gridNodes, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> mapper)
             {
                 for (int i = 0; i < gridNodes.S3H(); i++)
                 {
@@ -2631,12 +2631,12 @@ namespace W3
                 GetConstraints().K3x(rightHalf);
             }
 
-            internal W3e<Constraint> GetConstraints()
+            internal ArrayList<Constraint> GetConstraints()
             {
                 return constraints;
             }
 
-            internal void SetConstraints(W3e<Constraint> value)
+            internal void SetConstraints(ArrayList<Constraint> value)
             {
                 constraints = value;
             }
@@ -2684,7 +2684,7 @@ namespace W3
                 this.distance = distance;
             }
 
-            public override W3e<Constraint> ENDR()
+            public override ArrayList<Constraint> ENDR()
             {
                 return CreateConstraints();
             }
@@ -2696,9 +2696,9 @@ namespace W3
                 return NP3.cPY;
             }
 
-            private W3e<Constraint> CreateConstraints()
+            private ArrayList<Constraint> CreateConstraints()
             {
-                var result = new W3e<Constraint>(4);
+                var result = new ArrayList<Constraint>(4);
                 var start = new Variable(0d, 0d);
                 var end = new Variable(0d, 0d);
                 var nodeInfo = owner.GetInfo(node);
@@ -2756,11 +2756,11 @@ namespace W3
         private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
             private readonly HyBt filter;
-            private readonly W3e<IConstraintLayoutNode[]> pairs;
+            private readonly ArrayList<IConstraintLayoutNode[]> pairs;
 
             internal OverlapCollector(HyBt filter)
             {
-                pairs = new W3e<IConstraintLayoutNode[]>();
+                pairs = new ArrayList<IConstraintLayoutNode[]>();
                 this.filter = filter;
             }
 
@@ -2857,7 +2857,7 @@ namespace W3
                 }
             }
 
-            public W3e<IConstraintLayoutNode[]> GetPairs()
+            public ArrayList<IConstraintLayoutNode[]> GetPairs()
             {
                 return pairs;
             }
@@ -2944,11 +2944,11 @@ namespace W3
         {
             internal IConstraintLayoutNode jyzo;
             private readonly ConstraintLayouter owner;
-            public abstract W3e<Constraint> ENDR();
+            public abstract ArrayList<Constraint> ENDR();
             public abstract void mNTa();
             internal abstract NP3 JNT9();
 
-            internal bool Lyzx(W3e<IConstraintLayoutNode> nodes)
+            internal bool Lyzx(ArrayList<IConstraintLayoutNode> nodes)
             {
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
@@ -2983,7 +2983,7 @@ namespace W3
                 owner.GetInfo(node).constraints.K3x(this);
             }
 
-            internal void Byzr(W3e<IConstraintLayoutNode> nodes)
+            internal void Byzr(ArrayList<IConstraintLayoutNode> nodes)
             {
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
@@ -2999,7 +2999,7 @@ namespace W3
 
         private sealed class RootNode : IConstraintLayoutNode
         {
-            private readonly W3e<IConstraintLayoutNode> children;
+            private readonly ArrayList<IConstraintLayoutNode> children;
 
             public void AddChild(IConstraintLayoutNode child)
             {
@@ -3055,7 +3055,7 @@ namespace W3
                 return null;
             }
 
-            public W3e<IConstraintLayoutNode> tNwv()
+            public ArrayList<IConstraintLayoutNode> tNwv()
             {
                 return children;
             }
@@ -3099,18 +3099,18 @@ namespace W3
 
             public RootNode()
             {
-                children = new W3e<IConstraintLayoutNode>();
+                children = new ArrayList<IConstraintLayoutNode>();
             }
         }
 
         private sealed class SolverCallback : Solver.ISatisfyListener
         {
-            private readonly W3e<IConstraintLayoutNode> nodes;
+            private readonly ArrayList<IConstraintLayoutNode> nodes;
             private readonly Solver solver;
-            private readonly W3e<yyze> constraints;
+            private readonly ArrayList<yyze> constraints;
             private readonly ConstraintLayouter owner;
 
-            internal SolverCallback(ConstraintLayouter owner, W3e<IConstraintLayoutNode> nodes, Solver solver, W3e<yyze> constraints)
+            internal SolverCallback(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, Solver solver, ArrayList<yyze> constraints)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -3151,16 +3151,16 @@ namespace W3
 
         internal interface NyBk
         {
-            void Run(W3e<IConstraintLayoutNode> nodes);
+            void Run(ArrayList<IConstraintLayoutNode> nodes);
         }
 
         internal interface IGridCellFilter
         {
             bool ENTL(NP3 type, IConstraintLayoutNode first, IConstraintLayoutNode second);
-            bool ENTL(NP3 type, W3e<IConstraintLayoutNode> firstNodes, W3e<IConstraintLayoutNode> secondNodes);
+            bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes);
             bool ENTL(NP3 type, IConstraintLayoutNode[] nodes);
-            bool ENTL(NP3 type, W3e<IConstraintLayoutNode> nodes);
-            bool ENTL(NP3 type, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> nodes);
+            bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> nodes);
+            bool ENTL(NP3 type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes);
         }
     }
 }

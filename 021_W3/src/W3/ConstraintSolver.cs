@@ -263,7 +263,7 @@ namespace W3
 		private bool constraintsAdded;
 		private readonly int maxIterations;
 		private OXMW queue;
-		private readonly W3e<Constraint> unsatisfiableConstraints;
+		private readonly ArrayList<Constraint> unsatisfiableConstraints;
 
 		private sealed class NoOpSatisfyListener : ISatisfyListener
 		{
@@ -280,21 +280,21 @@ namespace W3
 		private ISatisfyListener satisfyListener = new NoOpSatisfyListener();
 		internal ComponentSet blocks;
 
-		internal Solver(W3e<Variable> variables, W3e<Constraint> constraints, BlockManager variableBlockManager = null) : this(variables, constraints, (zaldaNia.Layout.Graph.LayoutAbortController)null, variableBlockManager)
+		internal Solver(ArrayList<Variable> variables, ArrayList<Constraint> constraints, BlockManager variableBlockManager = null) : this(variables, constraints, (zaldaNia.Layout.Graph.LayoutAbortController)null, variableBlockManager)
 		{
 		}
 
-		internal Solver(W3e<Variable> variables, W3e<Constraint> constraints, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController, BlockManager variableBlockManager = null) : this(variables, constraints, layoutAbortController, 2147483647, variableBlockManager)
+		internal Solver(ArrayList<Variable> variables, ArrayList<Constraint> constraints, zaldaNia.Layout.Graph.LayoutAbortController layoutAbortController, BlockManager variableBlockManager = null) : this(variables, constraints, layoutAbortController, 2147483647, variableBlockManager)
 		{
 		}
 
-		internal Solver(W3e<Variable> variables, W3e<Constraint> constraints, zaldaNia.Layout.Graph.LayoutAbortController abortController, int maxIterations, BlockManager variableBlockManager = null)
+		internal Solver(ArrayList<Variable> variables, ArrayList<Constraint> constraints, zaldaNia.Layout.Graph.LayoutAbortController abortController, int maxIterations, BlockManager variableBlockManager = null)
 		{
 			blockManager = variableBlockManager;
 			this.abortController = abortController;
 			this.variables = new Variable[variables.S3H()];
 			this.constraints = new Constraint[constraints.S3H()];
-			unsatisfiableConstraints = new W3e<Constraint>();
+			unsatisfiableConstraints = new ArrayList<Constraint>();
 			for (int i = 0; i < variables.S3H(); i++)
 			{
 				this.variables[i] = variables.G39(i);
@@ -365,7 +365,7 @@ namespace W3
 			// loop below.
 			blocks.SplitComponents(queue, -0.0001);
 			Constraint constraint = GetNextConstraint();
-			W3e<Block> splitBlocks = new W3e<Block>(2);
+			ArrayList<Block> splitBlocks = new ArrayList<Block>(2);
 			while (constraint != null && (constraint.IsEquality() || constraint.Slack() < -0.0001))
 			{
 				Block leftBlock = constraint.GetLeft().GetBlock();
@@ -439,7 +439,7 @@ namespace W3
 			return (Constraint)queue.RNwt();
 		}
 
-		internal void AddConstraints(W3e<Constraint> newConstraints)
+		internal void AddConstraints(ArrayList<Constraint> newConstraints)
 		{
 			if (newConstraints.S3H() == 0)
 			{
@@ -504,7 +504,7 @@ namespace W3
 
 	internal sealed class Heap
 	{
-		private readonly W3e<HeapItem> items;
+		private readonly ArrayList<HeapItem> items;
 
 		public void DecreaseKey(HeapItem item, double key)
 		{
@@ -743,7 +743,7 @@ namespace W3
 
 		public Heap()
 		{
-			items = new W3e<HeapItem>();
+			items = new ArrayList<HeapItem>();
 		}
 	}
 
@@ -752,8 +752,8 @@ namespace W3
 		private double weight;
 		private double desiredPosition;
 		private double offset;
-		internal readonly W3e<Constraint> inConstraints;
-		internal readonly W3e<Constraint> outConstraints;
+		internal readonly ArrayList<Constraint> inConstraints;
+		internal readonly ArrayList<Constraint> outConstraints;
 		internal Block block;
 
 		internal Variable() : this(1d, 0d)
@@ -762,8 +762,8 @@ namespace W3
 
 		internal Variable(double weight, double desiredPosition)
 		{
-			inConstraints = new W3e<Constraint>();
-			outConstraints = new W3e<Constraint>();
+			inConstraints = new ArrayList<Constraint>();
+			outConstraints = new ArrayList<Constraint>();
 			this.weight = weight;
 			this.desiredPosition = desiredPosition;
 		}
@@ -805,12 +805,12 @@ namespace W3
 			return block.GetPosition() + offset;
 		}
 
-		internal W3e<Constraint> GetInConstraints()
+		internal ArrayList<Constraint> GetInConstraints()
 		{
 			return inConstraints;
 		}
 
-		internal W3e<Constraint> GetOutConstraints()
+		internal ArrayList<Constraint> GetOutConstraints()
 		{
 			return outConstraints;
 		}
@@ -875,13 +875,13 @@ namespace W3
 
 	internal sealed class Block
 	{
-		private readonly W3e<Variable> variables;
+		private readonly ArrayList<Variable> variables;
 		private double position;
 		internal int id;
 		private readonly PositionAccumulator accumulator = new PositionAccumulator();
 		private readonly OffsetVisitor offsetVisitor;
-		private readonly W3e<TreeFrame> pending;
-		private readonly W3e<TreeFrame> postOrder;
+		private readonly ArrayList<TreeFrame> pending;
+		private readonly ArrayList<TreeFrame> postOrder;
 		private readonly TreeVisitor treeVisitor;
 		private readonly MinMultiplierVisitor minMultiplierVisitor;
 		private readonly MinPathMultiplierVisitor minPathMultiplierVisitor;
@@ -889,19 +889,19 @@ namespace W3
 		internal Block(Variable variable, int id)
 		{
 			offsetVisitor = new OffsetVisitor(this);
-			pending = new W3e<TreeFrame>(30);
-			postOrder = new W3e<TreeFrame>(30);
+			pending = new ArrayList<TreeFrame>(30);
+			postOrder = new ArrayList<TreeFrame>(30);
 			treeVisitor = new TreeVisitor(this);
 			minMultiplierVisitor = new MinMultiplierVisitor();
 			minPathMultiplierVisitor = new MinPathMultiplierVisitor();
 			pathSearchVisitor = new PathSearchVisitor(this);
-			variables = new W3e<Variable>();
+			variables = new ArrayList<Variable>();
 			variable.SetOffset(0d);
 			AddVariable(variable);
 			this.id = id;
 		}
 
-		internal W3e<Variable> GetVariables()
+		internal ArrayList<Variable> GetVariables()
 		{
 			return variables;
 		}
@@ -966,7 +966,7 @@ namespace W3
 			UpdateHeapKeys();
 		}
 
-		internal static void Split(Constraint constraint, W3e<Block> result, BlockManager manager)
+		internal static void Split(Constraint constraint, ArrayList<Block> result, BlockManager manager)
 		{
 			constraint.SetActive(false);
 			Block leftBlock = BuildBlock(constraint.GetLeft(), manager);
@@ -1143,7 +1143,7 @@ namespace W3
 			UpdateHeapKeys();
 		}
 
-		internal Constraint SplitBetween(Constraint constraint, W3e<Block> result, BlockManager manager)
+		internal Constraint SplitBetween(Constraint constraint, ArrayList<Block> result, BlockManager manager)
 		{
 			Variable left = constraint.GetLeft();
 			Variable right = constraint.GetRight();

@@ -88,7 +88,7 @@ namespace W3 {
     private double spacing = 10;
 
     public DRv() {
-      edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<JXCJ>>();
+      edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, ArrayList<JXCJ>>();
       source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
     }
 
@@ -301,7 +301,7 @@ namespace W3 {
 
       // create bridges
       IMapper<Edge, bool> edge2Horizontal = copy.Context.GetItemData<bool>(zaldaNia_Layout_ShapeNodes_ShapeNodeLayouter_isDummyBridge);
-      IMapper<Edge, W3e<Intersection>> edge2BridgeNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, W3e<Intersection>>();
+      IMapper<Edge, ArrayList<Intersection>> edge2BridgeNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, ArrayList<Intersection>>();
       foreach (Edge e in copy.Edges) {
         e.ResetPath();
       }
@@ -313,9 +313,9 @@ namespace W3 {
         // Crossings are always stored on the horizontal edge of the pair, so each horizontal
         // segment collects every vertical segment that crosses it.
         Edge edgeView = edge2Horizontal[e1] ? e1 : e2;
-        W3e<Intersection> intersectionList = edge2BridgeNodes[edgeView];
+        ArrayList<Intersection> intersectionList = edge2BridgeNodes[edgeView];
         if (intersectionList == null) {
-          intersectionList = new W3e<Intersection>();
+          intersectionList = new ArrayList<Intersection>();
           edge2BridgeNodes[edgeView] = intersectionList;
         }
         intersectionList.K3x(i);
@@ -323,7 +323,7 @@ namespace W3 {
 
       foreach (Edge currentView in copy.Edges) {
         if (edge2Horizontal[currentView]) {
-          W3e<Intersection> ints = edge2BridgeNodes[currentView];
+          ArrayList<Intersection> ints = edge2BridgeNodes[currentView];
           if (ints != null) {
             ints.C3T(delegate(Intersection o1, Intersection o2) {
               Intersection i1 = o1;
@@ -537,7 +537,7 @@ namespace W3 {
     /// <param name="rowsColumns">The original rows/columns graph.</param>
     private void ComputeFaces(rXCD rowsColumns) {
       dartToFace = new DefaultingHashMap<IList<Dart>, JXCJ>();
-      faces = new W3e<JXCJ>();
+      faces = new ArrayList<JXCJ>();
 
       // Cells are the faces between grid lines, so there is one fewer in each direction than grid
       // lines: (rows + 2) - 1 = rows + 1.
@@ -584,7 +584,7 @@ namespace W3 {
       // iterate over all edges
       foreach (Edge e in originalGraph.Edges) {
         // get the path
-        W3e<JXCJ> path = edgePaths[e];
+        ArrayList<JXCJ> path = edgePaths[e];
 
         // determine the first and last cell
         JXCJ firstCell = path.G39(0);
@@ -653,7 +653,7 @@ namespace W3 {
 
       // Go through all edges in the rows/columns layout and determine the number of edges for each cell boundary edge.
       foreach (Edge e in originalGraph.Edges) {
-        W3e<JXCJ> path = edgePaths[e];
+        ArrayList<JXCJ> path = edgePaths[e];
         JXCJ prevCell = null;
         for (int j = 0; j < path.S3H(); j++) {
           JXCJ currCell = path.G39(j);
@@ -871,13 +871,13 @@ namespace W3 {
 
     private void ComputeEdgePaths() {
       foreach (Edge e in originalGraph.Edges) {
-        W3e<JXCJ> firstToSecondCell = new W3e<JXCJ>();
-        W3e<JXCJ> secondToFirstCell = new W3e<JXCJ>();
+        ArrayList<JXCJ> firstToSecondCell = new ArrayList<JXCJ>();
+        ArrayList<JXCJ> secondToFirstCell = new ArrayList<JXCJ>();
 
         TraceEdgePath(e, firstToSecondCell, secondToFirstCell);
 
         // merge paths from both sides
-        W3e<JXCJ> finalPath = MergePaths(firstToSecondCell, secondToFirstCell);
+        ArrayList<JXCJ> finalPath = MergePaths(firstToSecondCell, secondToFirstCell);
         // remove duplicities from the final path that may arise
         finalPath = RemoveDuplicates(finalPath);
 
@@ -893,7 +893,7 @@ namespace W3 {
     /// <param name="e">Source edge</param>
     /// <param name="firstToSecondCell">First path segment found in the planar embedding</param>
     /// <param name="secondToFirstCell">Second path segment found in the planar embedding</param>
-    private void TraceEdgePath(Edge e, W3e<JXCJ> firstToSecondCell, W3e<JXCJ> secondToFirstCell) {
+    private void TraceEdgePath(Edge e, ArrayList<JXCJ> firstToSecondCell, ArrayList<JXCJ> secondToFirstCell) {
 
       // The first point is the start of the connection and the following points are its bends up
       // to the end. At least two points are required, because index 1 is read unconditionally.
@@ -1301,7 +1301,7 @@ namespace W3 {
     /// <param name="toFirst"></param>
     /// <param name="fromFirst"></param>
     /// <param name="temporaryEdge"></param>
-    private void AddCrossedFaces(PointD targetPoint, PointD sourcePoint, W3e<JXCJ> toFirst, W3e<JXCJ> fromFirst, Edge temporaryEdge) {
+    private void AddCrossedFaces(PointD targetPoint, PointD sourcePoint, ArrayList<JXCJ> toFirst, ArrayList<JXCJ> fromFirst, Edge temporaryEdge) {
       Dart[] dts = embedding.GetDarts(temporaryEdge);
 
       // We determine the orientation of the triangle d_j, d_next, c, where "c" is the tmpEdgeSourceNode,
@@ -1331,8 +1331,8 @@ namespace W3 {
     /// <param name="firstToSecondPath">The from first to second node.</param>
     /// <param name="secondToFirstPath">The from second to first node.</param>
     /// <returns>Merged path without duplicities.</returns>
-    private W3e<JXCJ> MergePaths(W3e<JXCJ> firstToSecondPath, W3e<JXCJ> secondToFirstPath) {
-      W3e<JXCJ> mergedPath = new W3e<JXCJ>();
+    private ArrayList<JXCJ> MergePaths(ArrayList<JXCJ> firstToSecondPath, ArrayList<JXCJ> secondToFirstPath) {
+      ArrayList<JXCJ> mergedPath = new ArrayList<JXCJ>();
       // if paths are different
 
       int differenceStart = -1;
@@ -1374,7 +1374,7 @@ namespace W3 {
       }
 
       // create new path without duplicated nodes
-      W3e<JXCJ> result = new W3e<JXCJ>();
+      ArrayList<JXCJ> result = new ArrayList<JXCJ>();
       for (int i = 0; i < mergedPath.S3H(); i++) {
         JXCJ node = mergedPath.G39(i);
         // Collapses runs of the same cell that the merge produces at the boundaries between
@@ -1394,7 +1394,7 @@ namespace W3 {
     /// <param name="lowerBound"></param>
     /// <param name="upperBound"></param>
     /// <returns></returns>
-    private bool IsFirstPathOrder(W3e<JXCJ> firstToSecondPath, W3e<JXCJ> secondToFirstPath, int lowerBound, int upperBound) {
+    private bool IsFirstPathOrder(ArrayList<JXCJ> firstToSecondPath, ArrayList<JXCJ> secondToFirstPath, int lowerBound, int upperBound) {
       sbyte EQUAL = 0;
       sbyte FST = 1;
       sbyte SND = 2;
@@ -1459,7 +1459,7 @@ namespace W3 {
     /// 
     /// The method returns the same object of no duplicated element was found.
     /// </returns>
-    private W3e<JXCJ> RemoveDuplicates(W3e<JXCJ> container) {
+    private ArrayList<JXCJ> RemoveDuplicates(ArrayList<JXCJ> container) {
       // the same value of index associated
       Myk<JXCJ, int> occupied = new Myk<JXCJ, int>();
       bool[] keeps = new bool[container.S3H()];
@@ -1485,7 +1485,7 @@ namespace W3 {
         return container;
       }
 
-      W3e<JXCJ> result = new W3e<JXCJ>();
+      ArrayList<JXCJ> result = new ArrayList<JXCJ>();
       for (int i = 0; i < container.S3H(); i++) {
         if (keeps[i]) {
           result.K3x(container.G39(i));
@@ -1624,7 +1624,7 @@ namespace W3 {
     /// <param name="start">Whether the first or the last cell of the path is used.</param>
     /// <returns>Dual graph edge.</returns>
     internal Edge VeU(LayoutGraph graph, Edge e, Node v, bool start) {
-      W3e<JXCJ> path = edgePaths[e];
+      ArrayList<JXCJ> path = edgePaths[e];
       JXCJ cell = start ? path.G39(0) : path.G39(path.S3H() - 1);
 
       // find an edge from the dual graph that corresponds to the need
@@ -1662,7 +1662,7 @@ namespace W3 {
 
       // route the edges through the centers of the cells on their paths
       foreach (Edge e in originalGraph.Edges) {
-        W3e<JXCJ> path = edgePaths[e];
+        ArrayList<JXCJ> path = edgePaths[e];
         // The previous bends are dropped and the path is rebuilt with one bend per cell center,
         // from the source end to the target end.
         e.ClearBends();
@@ -1794,8 +1794,8 @@ namespace W3 {
     private LayoutGraph originalGraph;
     private zaldaNia.Analysis.PlanarEmbedding embedding;
     private DefaultingHashMap<IList<Dart>, JXCJ> dartToFace;
-    private W3e<JXCJ> faces;
-    private readonly IMapper<Edge, W3e<JXCJ>> edgePaths;
+    private ArrayList<JXCJ> faces;
+    private readonly IMapper<Edge, ArrayList<JXCJ>> edgePaths;
     private rXCD rowsAndColumns;
     private JXCJ[][] cells;
     private int[] index2Row;

@@ -62,7 +62,7 @@ namespace W3
 			}
 			else
 			{
-				W3e<OrientedRectangle> w3e = new W3e<OrientedRectangle>();
+				ArrayList<OrientedRectangle> w3e = new ArrayList<OrientedRectangle>();
 				foreach (RQQ<DiscreteNodeLabelPositions> rqq in list)
 				{
 					w3e.K3x((OrientedRectangle) rqq.vQj);

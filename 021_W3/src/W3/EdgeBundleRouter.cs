@@ -38,13 +38,13 @@ namespace W3
             int nodeCount = graph.Nodes.Count;
             InitializeNodeInfos();
             YList<Node> leafNodes = CreateLeafNodes(sourceNodes, clusterIds);
-            IDictionary<object, W3e<Node>> clusters = new L1B<object, W3e<Node>>();
+            IDictionary<object, ArrayList<Node>> clusters = new L1B<object, ArrayList<Node>>();
             foreach (Node leaf in leafNodes)
             {
                 object clusterId = GetNodeInfo(leaf).GetIndex();
                 if (clusters[clusterId] == null)
                 {
-                    clusters[clusterId] = new W3e<Node>();
+                    clusters[clusterId] = new ArrayList<Node>();
                 }
                 clusters[clusterId].K3x(leaf);
             }
@@ -124,7 +124,7 @@ namespace W3
             }
         }
 
-        private YList<Node> BuildHierarchy(IDictionary<object, W3e<Node>> clusters, YList<Node> leafNodes, double[] offsets, sbyte direction, Node root, int nodeCount)
+        private YList<Node> BuildHierarchy(IDictionary<object, ArrayList<Node>> clusters, YList<Node> leafNodes, double[] offsets, sbyte direction, Node root, int nodeCount)
         {
             YList<Node> allNodes = new YList<Node>();
             int clusterCount = clusters.Keys.Count;
@@ -145,7 +145,7 @@ namespace W3
             }
             for (int index = 0; index < clusterCount; index++)
             {
-                W3e<Node> cluster = clusters[index];
+                ArrayList<Node> cluster = clusters[index];
                 cluster.C3T((node1, node2) =>
                 {
                     if (clusterOf[node1] < clusterOf[node2])
@@ -411,7 +411,7 @@ namespace W3
             return offsets;
         }
 
-        private double[] ComputeAverageDistances(IDictionary<object, W3e<Node>> clusters)
+        private double[] ComputeAverageDistances(IDictionary<object, ArrayList<Node>> clusters)
         {
             var averages = new double[clusters.Keys.Count];
             // Cluster keys are used directly as array indices, so the ids must run from 0 to

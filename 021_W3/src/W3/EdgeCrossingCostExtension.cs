@@ -123,7 +123,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       YList<EdgeCellInfo> crossingLanes = ended.Cell.GetAttachedData().GetEdgeCellInfos();
       if (crossingLanes != null && crossingLanes.tRP != 0)
       {
-        W3e<LaneCrossingChecker.T5G0> crossings = new W3e<LaneCrossingChecker.T5G0>(crossingLanes.Count);
+        ArrayList<LaneCrossingChecker.T5G0> crossings = new ArrayList<LaneCrossingChecker.T5G0>(crossingLanes.Count);
         HashSet<LaneChannels> visitedSharedLanes = [];
         var dstRequest = Context.CurrentRequest;
         for (ListCell<EdgeCellInfo> cell = crossingLanes.FirstCell; cell != null; cell = cell.Next)

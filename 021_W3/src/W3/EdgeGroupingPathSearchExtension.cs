@@ -274,7 +274,7 @@ namespace W3
                         EdgeCellRoute edgeInfo = Context.GetPathSearchResults().WWtA(edge);
                         if (edgeInfo != null && edgeInfo.wW8D != null)
                         {
-                            W3e<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
+                            ArrayList<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
                             for (int j = 0; j < entrances.S3H(); j++)
                             {
                                 CellEntrance entrance = entrances.G39(j);

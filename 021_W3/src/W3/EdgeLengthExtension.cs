@@ -15,7 +15,7 @@ namespace W3
 	/// </summary>
 	sealed class EdgeLengthExtension : zaldaNia.Layout.Router.PathSearchExtension
 	{
-		private W3e<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments;
+		private ArrayList<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments;
 		private fWp4 helper;
 
 		private double uTurnLength;
@@ -32,7 +32,7 @@ namespace W3
 		{
 			base.Initialize(configuration);
 			helper = configuration.EdgeRouter.Grid;
-			targetSegments = new W3e<zaldaNia.Layout.Router.OrthogonalInterval>();
+			targetSegments = new ArrayList<zaldaNia.Layout.Router.OrthogonalInterval>();
 		}
 
 		protected internal override void InitializeCurrentPathRequest()
@@ -42,7 +42,7 @@ namespace W3
 			CollectTargetSegments(Context, targetSegments);
 		}
 
-		internal static void CollectTargetSegments(zaldaNia.Layout.Router.PathSearchContext context, W3e<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments)
+		internal static void CollectTargetSegments(zaldaNia.Layout.Router.PathSearchContext context, ArrayList<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments)
 		{
 			zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor descriptor = context.CurrentEdgeDescriptor;
 			double navigationCornerMargin = descriptor.MinimumNodeCornerDistance;

@@ -44,18 +44,18 @@ namespace W3 {
 			freePortCandidates.Add(LayoutPortCandidate.CreateFree(PortSides.Right));
 			freePortCandidates.Add(LayoutPortCandidate.CreateFree(PortSides.Bottom));
 			freePortCandidates.Add(LayoutPortCandidate.CreateFree(PortSides.Left));
-			hLineStore = new W3e<Event>();
-			vLineStore = new W3e<Event>();
+			hLineStore = new ArrayList<Event>();
+			vLineStore = new ArrayList<Event>();
 		}
 
 		/// <summary>
 		/// The events of all obstacles and edge paths, sorted along the y-axis.
 		/// </summary>
-		readonly W3e<Event> hLineStore;
+		readonly ArrayList<Event> hLineStore;
 		/// <summary>
 		/// The events of all obstacles and edge paths, sorted along the x-axis.
 		/// </summary>
-		readonly W3e<Event> vLineStore;
+		readonly ArrayList<Event> vLineStore;
 		/// <summary>
 		/// A counter that is passed to every Event object to determine
 		/// if it has already been processed during sweeping.
@@ -1693,7 +1693,7 @@ namespace W3 {
 		/// <param name="coord">The coordinate of the line at the sweep axis.</param>
 		/// <param name="e1">The lower coordinate of the line at the other axis.</param>
 		/// <param name="e2">The upper coordinate of the line at the other axis.</param>
-		private double SumUpIntersectionCosts(Edge edge, double sum, W3e<Event> intervalStore,
+		private double SumUpIntersectionCosts(Edge edge, double sum, ArrayList<Event> intervalStore,
 			double coord, double e1, double e2) {
 			// Get index of the last event before the coordinate
 			var startIndex = GetStartInterval(coord, intervalStore)-1;
@@ -1715,7 +1715,7 @@ namespace W3 {
 			return sum;
 		}
 
-		private int GetStartInterval(double searchvalue, W3e<Event> intervalStore) {
+		private int GetStartInterval(double searchvalue, ArrayList<Event> intervalStore) {
 			if(intervalStore.q3k()) {
 				return 0;
 			}
@@ -1741,7 +1741,7 @@ namespace W3 {
 			return max;
 		}
 
-		private int GetStartIndex(Event searchevent, W3e<Event> intervalStore) {
+		private int GetStartIndex(Event searchevent, ArrayList<Event> intervalStore) {
 			if(intervalStore.q3k()) {
 				return 0;
 			}
@@ -1772,7 +1772,7 @@ namespace W3 {
 
 		#region Interval stores
 
-		private void AddLine(W3e<Event> store, double x1, double y1, double x2, double y2) {
+		private void AddLine(ArrayList<Event> store, double x1, double y1, double x2, double y2) {
 			EventSource line = new LineObject(x1, y1, x2, y2);
 			var yMin = Math.Min(y1, y2);
 			var yMax = Math.Max(y1, y2);
@@ -1784,7 +1784,7 @@ namespace W3 {
 		/// Sorts the events of a store and computes the number of open events. If too many objects stay open
 		/// for too long, they are closed and reopened to shorten the backward search.
 		/// </summary>
-		private void PrepareStore(W3e<Event> store) {
+		private void PrepareStore(ArrayList<Event> store) {
 			store.C3T((e1, e2) => e1.CompareTo(e2));
 			var openObjects = new tXM<EventSource>();
 			var openCount = 0;
@@ -1854,7 +1854,7 @@ namespace W3 {
 			}
 		}
 
-		private void InsertLine(PointD a, PointD b, W3e<Event> store) {
+		private void InsertLine(PointD a, PointD b, ArrayList<Event> store) {
 			PointD start, end;
 			if(a.X<=b.X) {
 				start = a;

@@ -27,7 +27,7 @@ namespace W3
 		{
 			// All per-run state is rebuilt here, so one instance can be applied to several graphs
 			// in turn.
-			_constraints = new W3e<AreaConstraint>();
+			_constraints = new ArrayList<AreaConstraint>();
 			isSpreadComponents = true;
 			_componentIndices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 			int componentCount = FindGraphComponents(graph, _componentIndices);
@@ -49,7 +49,7 @@ namespace W3
 			// The first UpdateBounds call also fixes OriginalBounds, which copyNodeLayouts uses as
 			// the reference for the shift.
 			for (int i = 0; i < componentCount; i++) _components[i].UpdateBounds();
-			var comps = new W3e<IConstraintLayoutNode>(_components.Length);
+			var comps = new ArrayList<IConstraintLayoutNode>(_components.Length);
 			for (int i = 0; i < _components.Length; i++) comps.K3x(_components[i]);
 			_egsolver = new ConstraintLayouter().QXuP<IConstraintLayoutNode>(comps);
 			// The constraint data is read only if at least one constraint was added; otherwise the
@@ -179,8 +179,8 @@ namespace W3
 				{
 					sups[_layout._componentIndices[node]]++;
 				}
-				var left = new W3e<IConstraintLayoutNode>();
-				var right = new W3e<IConstraintLayoutNode>();
+				var left = new ArrayList<IConstraintLayoutNode>();
+				var right = new ArrayList<IConstraintLayoutNode>();
 				ComponentItem prevComp = null;
 				for (int comp = 0; comp < sups.Length; comp++)
 				{
@@ -360,7 +360,7 @@ namespace W3
 				{
 					if (_nodeCounts[i] > 0)
 					{
-						W3e<IConstraintLayoutNode> items = new W3e<IConstraintLayoutNode>();
+						ArrayList<IConstraintLayoutNode> items = new ArrayList<IConstraintLayoutNode>();
 						items.K3x(_layout._components[i]);
 						ConstrainInside(items);
 						// All components placed in the same area are merged into one set.
@@ -370,16 +370,16 @@ namespace W3
 					}
 				}
 			}
-			private void ConstrainInside(W3e<IConstraintLayoutNode> items)
+			private void ConstrainInside(ArrayList<IConstraintLayoutNode> items)
 			{
 				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), items, ConstraintOrientation.Horizontal, 0);
 				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_right), ConstraintOrientation.Horizontal, 0);
 				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), items, ConstraintOrientation.Vertical, 0);
 				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_bottom), ConstraintOrientation.Vertical, 0);
 			}
-			private W3e<IConstraintLayoutNode> ToList(IConstraintLayoutNode item)
+			private ArrayList<IConstraintLayoutNode> ToList(IConstraintLayoutNode item)
 			{
-				W3e<IConstraintLayoutNode> items = new W3e<IConstraintLayoutNode>();
+				ArrayList<IConstraintLayoutNode> items = new ArrayList<IConstraintLayoutNode>();
 				items.K3x(item);
 				return items;
 			}
@@ -439,19 +439,19 @@ namespace W3
 			/// Sets come out ordered by the index of their root; each component appears exactly
 			/// once.
 			/// </summary>
-			public W3e<W3e<ComponentItem>> GetDisjointSets()
+			public ArrayList<ArrayList<ComponentItem>> GetDisjointSets()
 			{
-				W3e<ComponentItem>[] set = new W3e<ComponentItem>[_size];
+				ArrayList<ComponentItem>[] set = new ArrayList<ComponentItem>[_size];
 				for (int i = 0; i < _size; i++)
 				{
 					int si = Find(i);
 					if (set[si] == null)
 					{
-						set[si] = new W3e<ComponentItem>();
+						set[si] = new ArrayList<ComponentItem>();
 					}
 					set[si].K3x(_layout._components[i]);
 				}
-				W3e<W3e<ComponentItem>> ret = new W3e<W3e<ComponentItem>>();
+				ArrayList<ArrayList<ComponentItem>> ret = new ArrayList<ArrayList<ComponentItem>>();
 				for (int i = 0; i < _size; i++)
 				{
 					if (set[i] != null)
@@ -474,7 +474,7 @@ namespace W3
 		private bool isSpreadComponents = true;
 
 		private ComponentItem[] _components;
-		private W3e<AreaConstraint> _constraints;
+		private ArrayList<AreaConstraint> _constraints;
 		private IMapper<Node, int> _componentIndices;
 		private ConstraintLayouter _egsolver;
 		#endregion

@@ -20,9 +20,9 @@ namespace W3
         {
         }
 
-        protected override W3e<PointD> aNDr(PointD a, double b, double c, sbyte d)
+        protected override ArrayList<PointD> aNDr(PointD a, double b, double c, sbyte d)
         {
-            var positions = new W3e<PointD>();
+            var positions = new ArrayList<PointD>();
 
             // equal distance
             if (((Containment.UnconstrainedContainment)KyNt).IsFixOutputRatio())

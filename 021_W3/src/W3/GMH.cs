@@ -19,7 +19,7 @@ namespace W3
       /// <summary>The line's key point: the centre of the element it stands for.</summary>
       internal PointD KX49;
       /// <summary>The other lines this line was found next to while the lines were grouped.</summary>
-      internal W3e<hX4S> qX4a = new W3e<hX4S>();
+      internal ArrayList<hX4S> qX4a = new ArrayList<hX4S>();
 
       protected hX4S(RectD bounds, PointD keyLocation, aM3 kind, AlignmentPolicy policy, int index)
       {
@@ -51,13 +51,13 @@ namespace W3
     internal partial class eX4R
     {
       /// <summary>Groups of lines aligned horizontally (on a shared y).</summary>
-      internal readonly W3e<cX4E> QX4e;
+      internal readonly ArrayList<cX4E> QX4e;
       /// <summary>Groups of lines aligned vertically (on a shared x).</summary>
-      internal readonly W3e<cX4E> eX4M;
+      internal readonly ArrayList<cX4E> eX4M;
       /// <summary>All lines the groups were made from.</summary>
-      internal readonly W3e<hX4S> zX48;
+      internal readonly ArrayList<hX4S> zX48;
 
-      internal eX4R(W3e<cX4E> horizontal, W3e<cX4E> vertical, W3e<hX4S> lines)
+      internal eX4R(ArrayList<cX4E> horizontal, ArrayList<cX4E> vertical, ArrayList<hX4S> lines)
       {
         QX4e = horizontal;
         eX4M = vertical;
@@ -67,7 +67,7 @@ namespace W3
     internal partial class cX4E
     {
       /// <summary>The group's lines (hX4S), in order along the shared line.</summary>
-      internal readonly W3e<object> hX43 = new W3e<object>();
+      internal readonly ArrayList<object> hX43 = new ArrayList<object>();
       /// <summary>The group's first line.</summary>
       internal hX4S mX41 => (hX4S)hX43.G39(0);
       /// <summary>The group's last line.</summary>
@@ -75,9 +75,9 @@ namespace W3
     }
 
     /// <summary>The lines sorted by their key point's x (byX) or y, in a new list.</summary>
-    internal static W3e<hX4S> RM9(W3e<hX4S> lines, bool byX)
+    internal static ArrayList<hX4S> RM9(ArrayList<hX4S> lines, bool byX)
     {
-      var sorted = new W3e<hX4S>(lines);
+      var sorted = new ArrayList<hX4S>(lines);
       Sh.dI(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
       return sorted;
     }
@@ -89,7 +89,7 @@ namespace W3
     internal partial class bX4P
     {
       /// <summary>The lines of the group, in the order they joined.</summary>
-      internal readonly W3e<hX4S> OX4Q = new W3e<hX4S>();
+      internal readonly ArrayList<hX4S> OX4Q = new ArrayList<hX4S>();
 
       /// <summary>
       /// Whether the line can join: on a shared row (snapY) its x-extent, on a shared column its

@@ -12,8 +12,8 @@ namespace W3
   /// </summary>
   internal abstract class GridConstraintHelper
   {
-    private readonly W3e<Cell> allCells;
-    private readonly W3e<Separator> separators;
+    private readonly ArrayList<Cell> allCells;
+    private readonly ArrayList<Separator> separators;
     private readonly Cell[][] cells;
     private readonly LayoutGrid.Row[] gridRows;
     private readonly LayoutGrid.Column[] gridColumns;
@@ -22,7 +22,7 @@ namespace W3
 
     private readonly int columnCount;
 
-    protected W3e<PortCandidatePlaceholder> portCandidates;
+    protected ArrayList<PortCandidatePlaceholder> portCandidates;
 
     private ConstraintLayouter.IGridCellFilter pathCost;
 
@@ -36,9 +36,9 @@ namespace W3
 
     internal GridConstraintHelper(LayoutGrid.Row[] rows, LayoutGrid.Column[] columns)
     {
-      allCells = new W3e<Cell>();
-      separators = new W3e<Separator>();
-      portCandidates = new W3e<PortCandidatePlaceholder>();
+      allCells = new ArrayList<Cell>();
+      separators = new ArrayList<Separator>();
+      portCandidates = new ArrayList<PortCandidatePlaceholder>();
 
       gridRows = rows;
       gridColumns = columns;
@@ -78,7 +78,7 @@ namespace W3
     /// </summary>
     internal void SolveConstraints(bool includeCells)
     {
-      W3e<IConstraintLayoutNode> vertices = new W3e<IConstraintLayoutNode>();
+      ArrayList<IConstraintLayoutNode> vertices = new ArrayList<IConstraintLayoutNode>();
 
       y3p.u30(vertices, separators);
       y3p.u30(vertices, portCandidates);
@@ -106,7 +106,7 @@ namespace W3
       }
     }
 
-    private void AddNonEmptyCells(W3e<IConstraintLayoutNode> target, W3e<Cell> source)
+    private void AddNonEmptyCells(ArrayList<IConstraintLayoutNode> target, ArrayList<Cell> source)
     {
       for (int i = 0; i < source.S3H(); i++)
       {
@@ -148,9 +148,9 @@ namespace W3
       }
     }
 
-    private W3e<IConstraintLayoutNode> CreateSingletonList(IConstraintLayoutNode node)
+    private ArrayList<IConstraintLayoutNode> CreateSingletonList(IConstraintLayoutNode node)
     {
-      W3e<IConstraintLayoutNode> col = new W3e<IConstraintLayoutNode>();
+      ArrayList<IConstraintLayoutNode> col = new ArrayList<IConstraintLayoutNode>();
       col.K3x(node);
       return col;
     }
@@ -203,10 +203,10 @@ namespace W3
     {
       for (int row = 0; row < RowCount; row++)
       {
-        W3e<IConstraintLayoutNode> firstCol = CreateSingletonList(rowSeparators[row]);
-        W3e<IConstraintLayoutNode> secondCol = CreateSingletonList(rowSeparators[row + 1]);
+        ArrayList<IConstraintLayoutNode> firstCol = CreateSingletonList(rowSeparators[row]);
+        ArrayList<IConstraintLayoutNode> secondCol = CreateSingletonList(rowSeparators[row + 1]);
 
-        W3e<Cell> placeHolders = new W3e<Cell>();
+        ArrayList<Cell> placeHolders = new ArrayList<Cell>();
         for (int i = 0; i < columnCount; i++)
         {
           Cell oq = (cells[row][i]);
@@ -228,10 +228,10 @@ namespace W3
 
       for (int col = 0; col < columnCount; col++)
       {
-        W3e<IConstraintLayoutNode> firstRow = CreateSingletonList(columnSeparators[col]);
-        W3e<IConstraintLayoutNode> secondRow = CreateSingletonList(columnSeparators[col + 1]);
+        ArrayList<IConstraintLayoutNode> firstRow = CreateSingletonList(columnSeparators[col]);
+        ArrayList<IConstraintLayoutNode> secondRow = CreateSingletonList(columnSeparators[col + 1]);
 
-        W3e<Cell> placeHolders = new W3e<Cell>();
+        ArrayList<Cell> placeHolders = new ArrayList<Cell>();
         for (int i = 0; i < RowCount; i++)
         {
           Cell oq = cells[i][col];
@@ -589,9 +589,9 @@ namespace W3
         return null;
       }
 
-      public W3e<IConstraintLayoutNode> tNwv()
+      public ArrayList<IConstraintLayoutNode> tNwv()
       {
-        return new W3e<IConstraintLayoutNode>();
+        return new ArrayList<IConstraintLayoutNode>();
       }
 
       public bool pNwK()
@@ -687,9 +687,9 @@ namespace W3
         return null;
       }
 
-      public W3e<IConstraintLayoutNode> tNwv()
+      public ArrayList<IConstraintLayoutNode> tNwv()
       {
-        return new W3e<IConstraintLayoutNode>();
+        return new ArrayList<IConstraintLayoutNode>();
       }
 
       public bool pNwK()

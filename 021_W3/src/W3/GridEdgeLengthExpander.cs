@@ -27,7 +27,7 @@ namespace W3
       layoutGraph = graph;
       // Exits early when no edge is too short. In that case the grid and the nodes are left
       // untouched.
-      W3e<Edge> changedEdges = GetTooShortEdges(expanded);
+      ArrayList<Edge> changedEdges = GetTooShortEdges(expanded);
       if (changedEdges.S3H() == 0) return;
       IMapper<Node, LayoutGrid.CellDescriptor> gridMapping = CreateGridMapping(grid, sourceGridMapping);
       columnShifts = new double[grid.GetColumns().Count - 1];
@@ -45,9 +45,9 @@ namespace W3
       ApplyShifts(grid, gridMapping);
     }
 
-    private W3e<Edge> GetTooShortEdges(IMapper<Edge, double> expanded)
+    private ArrayList<Edge> GetTooShortEdges(IMapper<Edge, double> expanded)
     {
-      W3e<Edge> changedEdges = new W3e<Edge>();
+      ArrayList<Edge> changedEdges = new ArrayList<Edge>();
       foreach (Edge edge in layoutGraph.Edges)
       {
         // The 0.001 tolerance keeps edges that are already long enough, apart from floating-point

@@ -116,7 +116,7 @@ namespace W3 {
 		private void DistributeLines(double a, bool b) {
 			DefaultingHashMap<object, OverlapSeparator.NodeBox> map = new DefaultingHashMap<object, OverlapSeparator.NodeBox>();
 			// In SnapX only verticalLines holds the solved elements; every other policy uses horizontalLines.
-			W3e<IPlaneObject> list = CreateNodeObstacles((policyPolicyPolicy == AlignmentPolicy.SnapX) ? verticalLines.items : horizontalLines.items, map);
+			ArrayList<IPlaneObject> list = CreateNodeObstacles((policyPolicyPolicy == AlignmentPolicy.SnapX) ? verticalLines.items : horizontalLines.items, map);
 			if (groupLayoutHelper != null) {
 				if (policyPolicyPolicy == AlignmentPolicy.SnapXY) {
 					// In SnapXY every frame has all four sides, which Normalize requires.
@@ -132,10 +132,10 @@ namespace W3 {
 					y3p.u30<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
 				}
 			}
-			W3e<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
-			W3e<LaneAssigner.Lane> verticalGroups = verticalLines.xLanes;
-			W3e<OverlapSeparator.ScanLine> list2 = CreateLines(horizontalGroups, true, map);
-			W3e<OverlapSeparator.ScanLine> list3 = CreateLines(verticalGroups, false, map);
+			ArrayList<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
+			ArrayList<LaneAssigner.Lane> verticalGroups = verticalLines.xLanes;
+			ArrayList<OverlapSeparator.ScanLine> list2 = CreateLines(horizontalGroups, true, map);
+			ArrayList<OverlapSeparator.ScanLine> list3 = CreateLines(verticalGroups, false, map);
 			if (b && cellInfo != null) {
 				AddGridLines(horizontalGroups, list2, true);
 				AddGridLines(verticalGroups, list3, false);
@@ -157,8 +157,8 @@ namespace W3 {
 			PointD point = this.GetSnappingOffset(a);
 			return new PointD(center.X + point.X, center.Y + point.Y);
 		}
-		private W3e<IPlaneObject> CreateNodeObstacles(W3e<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
-			W3e<IPlaneObject> list = new W3e<IPlaneObject>();
+		private ArrayList<IPlaneObject> CreateNodeObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
+			ArrayList<IPlaneObject> list = new ArrayList<IPlaneObject>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
 				if (c.GetGroupId() != aM3.mMl) {
@@ -173,8 +173,8 @@ namespace W3 {
 			}
 			return list;
 		}
-		private W3e<OverlapSeparator.NodeBox> CreateBorderObstacles(W3e<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
-			W3e<OverlapSeparator.NodeBox> list = new W3e<OverlapSeparator.NodeBox>();
+		private ArrayList<OverlapSeparator.NodeBox> CreateBorderObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
+			ArrayList<OverlapSeparator.NodeBox> list = new ArrayList<OverlapSeparator.NodeBox>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
 				if (c.GetGroupId() == aM3.mMl) {
@@ -259,8 +259,8 @@ namespace W3 {
 			RectD rectD = NodeMarginSupport.GetBoundsWithMargins(graph, b);
 			return new RectD(rectD.X - a * 0.5, rectD.Y - a * 0.5, rectD.Width + a, rectD.Height + a);
 		}
-		private W3e<OverlapSeparator.ScanLine> CreateLines(W3e<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
-			W3e<OverlapSeparator.ScanLine> list = new W3e<OverlapSeparator.ScanLine>();
+		private ArrayList<OverlapSeparator.ScanLine> CreateLines(ArrayList<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
+			ArrayList<OverlapSeparator.ScanLine> list = new ArrayList<OverlapSeparator.ScanLine>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Lane group = a.G39(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
@@ -288,7 +288,7 @@ namespace W3 {
 		/// distributor moves grid boundaries together with the content. Nothing is added when no
 		/// group lies in a fixed cell.
 		/// </summary>
-		private void AddGridLines(W3e<LaneAssigner.Lane> a, W3e<OverlapSeparator.ScanLine> b, bool c) {
+		private void AddGridLines(ArrayList<LaneAssigner.Lane> a, ArrayList<OverlapSeparator.ScanLine> b, bool c) {
 			CellDescriptor[] array = GetCellDataPerLine(a);
 			if (array == null) {
 				return;
@@ -338,8 +338,8 @@ namespace W3 {
 				return W3.IEnumerableExtensions.Compare(line1.index, line2.index);
 			});
 		}
-		private W3e<GroupAlignmentStage.Line> GetGridLines(W3e<OverlapSeparator.ScanLine> a) {
-			W3e<GroupAlignmentStage.Line> list = new W3e<GroupAlignmentStage.Line>();
+		private ArrayList<GroupAlignmentStage.Line> GetGridLines(ArrayList<OverlapSeparator.ScanLine> a) {
+			ArrayList<GroupAlignmentStage.Line> list = new ArrayList<GroupAlignmentStage.Line>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.G39(i));
 				if (line.orientation == IML.sME) {
@@ -353,10 +353,10 @@ namespace W3 {
 		/// bottom or right edge. Example: a row at 100 with height 50, with offsets 10 and 30,
 		/// becomes position 110 with height 70.
 		/// </summary>
-		private void UpdateGrid(W3e<OverlapSeparator.ScanLine> a, W3e<OverlapSeparator.ScanLine> b) {
+		private void UpdateGrid(ArrayList<OverlapSeparator.ScanLine> a, ArrayList<OverlapSeparator.ScanLine> b) {
 			YList<Row> yList = grid.GetRows();
 			YList<Column> yList2 = grid.GetColumns();
-			W3e<GroupAlignmentStage.Line> list = GetGridLines(a);
+			ArrayList<GroupAlignmentStage.Line> list = GetGridLines(a);
 			// The list is empty when no grid lines were added, and the grid is then left as it is.
 			if (!list.q3k()) {
 				foreach (Row row in yList) {
@@ -368,7 +368,7 @@ namespace W3 {
 					row.Height = num2 - num;
 				}
 			}
-			W3e<GroupAlignmentStage.Line> list2 = GetGridLines(b);
+			ArrayList<GroupAlignmentStage.Line> list2 = GetGridLines(b);
 			if (list2.q3k()) {
 				return;
 			}
@@ -381,7 +381,7 @@ namespace W3 {
 				column.Width = num4 - num3;
 			}
 		}
-		private void ApplyLineOffsets(W3e<OverlapSeparator.ScanLine> a) {
+		private void ApplyLineOffsets(ArrayList<OverlapSeparator.ScanLine> a) {
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.G39(i));
 				this.ApplyLineOffset(a2);
@@ -481,11 +481,11 @@ namespace W3 {
 		/// group's border. A group's own other borders get no constraint.
 		/// </summary>
 		protected override void CreateIntraConstraints(ConstraintLayouter a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
-			W3e<IConstraintLayoutNode> sources = new W3e<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> sources = new ArrayList<IConstraintLayoutNode>();
 			sources.K3x(d);
-			W3e<IConstraintLayoutNode> originBorders = new W3e<IConstraintLayoutNode>();
-			W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
-			W3e<LaneAssigner.Item> neighbors = c.overlapping;
+			ArrayList<IConstraintLayoutNode> originBorders = new ArrayList<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
+			ArrayList<LaneAssigner.Item> neighbors = c.overlapping;
 			if (c.GetGroupId() == aM3.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
@@ -571,8 +571,8 @@ namespace W3 {
 			base.CleanUp(a);
 			groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 		}
-		private W3e<GroupAlignmentStage.BorderElement> CreateBorderElements(W3e<GroupAlignmentStage.GroupBorder> a) {
-			W3e<GroupAlignmentStage.BorderElement> list = new W3e<GroupAlignmentStage.BorderElement>();
+		private ArrayList<GroupAlignmentStage.BorderElement> CreateBorderElements(ArrayList<GroupAlignmentStage.GroupBorder> a) {
+			ArrayList<GroupAlignmentStage.BorderElement> list = new ArrayList<GroupAlignmentStage.BorderElement>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.GroupBorder border = a.G39(i);
 				RectD bounds = border.Bounds;
@@ -590,9 +590,9 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private ConstraintLayouter CreateSolver(W3e<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
 			if (c && cellInfo != null) {
-				W3e<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
+				ArrayList<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
 				y3p.u30<IConstraintLayoutNode>(a, cells);
 			}
 			ConstraintLayouter solver = new ConstraintLayouter(a, abortController);
@@ -626,7 +626,7 @@ namespace W3 {
 			return elements;
 		}
 		private LaneAssigner.Result BuildLines(GroupAlignmentStage.ElementSet a, AlignmentPolicy b) {
-			W3e<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
+			ArrayList<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
 			bTv.YTU(list, b);
 			// Vertical borders take part only in X snapping, and horizontal borders only in Y
 			// snapping.
@@ -746,32 +746,32 @@ namespace W3 {
 			}
 		}
 		internal sealed class ElementSet {
-			internal W3e<NodeConstraint> Nodes;
-			internal W3e<GroupAlignmentStage.GroupBorder> VerticalBorders;
-			internal W3e<GroupAlignmentStage.GroupBorder> HorizontalBorders;
-			internal W3e<IConstraintLayoutNode> GetHorizontalElements() {
-				W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
+			internal ArrayList<NodeConstraint> Nodes;
+			internal ArrayList<GroupAlignmentStage.GroupBorder> VerticalBorders;
+			internal ArrayList<GroupAlignmentStage.GroupBorder> HorizontalBorders;
+			internal ArrayList<IConstraintLayoutNode> GetHorizontalElements() {
+				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
 				y3p.u30<IConstraintLayoutNode>(list, Nodes);
 				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
 				return list;
 			}
-			internal W3e<IConstraintLayoutNode> GetVerticalElements() {
-				W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
+			internal ArrayList<IConstraintLayoutNode> GetVerticalElements() {
+				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
 				y3p.u30<IConstraintLayoutNode>(list, Nodes);
 				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
-			public W3e<IConstraintLayoutNode> GetAllElements() {
-				W3e<IConstraintLayoutNode> list = new W3e<IConstraintLayoutNode>();
+			public ArrayList<IConstraintLayoutNode> GetAllElements() {
+				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
 				y3p.u30<IConstraintLayoutNode>(list, Nodes);
 				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
 				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ElementSet() {
-				this.Nodes = new W3e<NodeConstraint>();
-				this.VerticalBorders = new W3e<GroupAlignmentStage.GroupBorder>();
-				this.HorizontalBorders = new W3e<GroupAlignmentStage.GroupBorder>();
+				this.Nodes = new ArrayList<NodeConstraint>();
+				this.VerticalBorders = new ArrayList<GroupAlignmentStage.GroupBorder>();
+				this.HorizontalBorders = new ArrayList<GroupAlignmentStage.GroupBorder>();
 			}
 		}
 		private sealed class Line : OverlapSeparator.ScanLine {

@@ -15,7 +15,7 @@ namespace W3
 		protected YList<Node> nodes;
 		private readonly INodeData nodeData;
 
-		internal abstract W3e<PointD> CreateShape();
+		internal abstract ArrayList<PointD> CreateShape();
 
 		internal GroupShapeBuilder(INodeData data)
 		{
@@ -35,7 +35,7 @@ namespace W3
 		/// </summary>
 		internal void Apply(ConstraintLayouter target)
 		{
-			W3e<PointD> shape = CreateShape();
+			ArrayList<PointD> shape = CreateShape();
 			YList<Node> others = new YList<Node>((IEnumerable<Node>)nodes);
 			// Pops from a copy, so the builder's own node list stays intact; the popped node is
 			// passed apart from the rest.
@@ -79,9 +79,9 @@ namespace W3
 			return nodeData.GetItem(node);
 		}
 
-		internal W3e<IConstraintLayoutNode> GetItems(YList<Node> list)
+		internal ArrayList<IConstraintLayoutNode> GetItems(YList<Node> list)
 		{
-			W3e<IConstraintLayoutNode> result = new W3e<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> result = new ArrayList<IConstraintLayoutNode>();
 			foreach (Node item in list)
 			{
 				result.K3x(nodeData.GetItem(item));
@@ -99,7 +99,7 @@ namespace W3
 
 			internal double aspectRatio;
 
-			protected abstract W3e<PointD> CreateShape(PointD center, double radiusX, double radiusY, sbyte orientation);
+			protected abstract ArrayList<PointD> CreateShape(PointD center, double radiusX, double radiusY, sbyte orientation);
 
 			internal ProportionalShapeBuilder(Tg80.yyNX shapeSettings, INodeData data)
 				: base(data)
@@ -195,7 +195,7 @@ namespace W3
 			/// The dominant axis sets one radius to the half spread and the other to that divided
 			/// by the aspect ratio, e.g. half width 40 with ratio 2 gives radii 40 and 20.
 			/// </summary>
-			internal override W3e<PointD> CreateShape()
+			internal override ArrayList<PointD> CreateShape()
 			{
 				PointD center = GetCenter(nodes);
 				double[] halfSizes = new double[2]

@@ -12,7 +12,7 @@ namespace W3
 
   internal partial interface IConstraintLayoutNode
   {
-    W3e<IConstraintLayoutNode> tNwv();
+    ArrayList<IConstraintLayoutNode> tNwv();
     IConstraintLayoutNode cNwn();
     bool pNwK();
     RectD CNwD();

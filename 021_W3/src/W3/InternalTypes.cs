@@ -100,7 +100,7 @@ namespace W3
         InsetsD GetInsets();
         SizeD GetMinimumSize();
         IGroupBox GetParent();
-        W3e<IGroupBox> GetChildren();
+        ArrayList<IGroupBox> GetChildren();
         bool IsGroup { get; }
         bool IsEmpty { get; }
         bool IsFixed { get; }

@@ -11,7 +11,7 @@ namespace W3 {
         /// Returns the rectangle picked by JQO. A result that is not already an OrientedRectangle
         /// is copied into one. The list must not be empty, or the copy receives null.
         /// </summary>
-        internal static OrientedRectangle gQP(W3e<OrientedRectangle> rectangles, PointD point) {
+        internal static OrientedRectangle gQP(ArrayList<OrientedRectangle> rectangles, PointD point) {
             List<RQQ<object>> entries = new List<RQQ<object>>();
             for (int i = 0; i < rectangles.S3H(); i++) {
                 entries.Add(new RQQ<object>(rectangles.G39(i), null));

@@ -9,23 +9,23 @@ namespace W3 {
 	/// (negative before it, positive after it) and are renumbered from 0 at the end.
 	/// </summary>
 	internal sealed class LaneAssigner {
-		private readonly W3.W3e <W3.LaneAssigner.Item> items;
-		private readonly W3.W3e <W3.LaneAssigner.Lane> xLanes;
-		private readonly W3.W3e <W3.LaneAssigner.Lane> yLanes;
+		private readonly W3.ArrayList <W3.LaneAssigner.Item> items;
+		private readonly W3.ArrayList <W3.LaneAssigner.Lane> xLanes;
+		private readonly W3.ArrayList <W3.LaneAssigner.Lane> yLanes;
 		private readonly double laneDistance;
 		private readonly zaldaNia.Layout.AlignmentPolicy alignmentPolicy;
 		private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
-		internal LaneAssigner(W3.W3e <W3.LaneAssigner.Item> items, double laneDistance, zaldaNia.Layout.AlignmentPolicy alignmentPolicy, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
+		internal LaneAssigner(W3.ArrayList <W3.LaneAssigner.Item> items, double laneDistance, zaldaNia.Layout.AlignmentPolicy alignmentPolicy, zaldaNia.Layout.Graph.LayoutAbortController abortController) {
 			this.abortController = abortController;
 			this.items = items;
 			this.laneDistance = laneDistance;
-			xLanes = new W3.W3e <W3.LaneAssigner.Lane>();
-			yLanes = new W3.W3e <W3.LaneAssigner.Lane>();
+			xLanes = new W3.ArrayList <W3.LaneAssigner.Lane>();
+			yLanes = new W3.ArrayList <W3.LaneAssigner.Lane>();
 			this.alignmentPolicy = alignmentPolicy;
 		}
 		internal W3.LaneAssigner.Result AssignLanes() {
-			W3.W3e <W3.LaneAssigner.Item> xItems = GetSortedItems(true);
-			W3.W3e <W3.LaneAssigner.Item> yItems = GetSortedItems(false);
+			W3.ArrayList <W3.LaneAssigner.Item> xItems = GetSortedItems(true);
+			W3.ArrayList <W3.LaneAssigner.Item> yItems = GetSortedItems(false);
 			W3.LaneAssigner.Lane[] centerLanes = CreateCenterLanes(xItems,yItems);
 			W3.LaneAssigner.LaneBuilder yForward = new W3.LaneAssigner.LaneBuilder(this,true,false);
 			W3.LaneAssigner.LaneBuilder xForward = new W3.LaneAssigner.LaneBuilder(this,false,false);
@@ -90,12 +90,12 @@ namespace W3 {
 			}
 			return new W3.LaneAssigner.Result(yLanes, xLanes, items);
 		}
-		private W3.W3e <W3.LaneAssigner.Item> GetSortedItems(bool byX) {
+		private W3.ArrayList <W3.LaneAssigner.Item> GetSortedItems(bool byX) {
 			if (byX && alignmentPolicy != zaldaNia.Layout.AlignmentPolicy.SnapX && alignmentPolicy != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
-				return new W3.W3e <W3.LaneAssigner.Item>();
+				return new W3.ArrayList <W3.LaneAssigner.Item>();
 			}
 			if (!byX && alignmentPolicy != zaldaNia.Layout.AlignmentPolicy.SnapY && alignmentPolicy != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
-				return new W3.W3e <W3.LaneAssigner.Item>();
+				return new W3.ArrayList <W3.LaneAssigner.Item>();
 			}
 			return SortItems(items,byX);
 		}
@@ -103,9 +103,9 @@ namespace W3 {
 		/// Items with a fixed lane are ordered by that lane, then by coordinate, then by index.
 		/// Free items are ordered by coordinate alone. The two lists are then merged by coordinate.
 		/// </summary>
-		internal static W3.W3e <W3.LaneAssigner.Item> SortItems(W3.W3e <W3.LaneAssigner.Item> items, bool byX) {
-			W3.W3e <W3.LaneAssigner.Item> fixedItems = new W3.W3e <W3.LaneAssigner.Item>();
-			W3.W3e <W3.LaneAssigner.Item> freeItems = new W3.W3e <W3.LaneAssigner.Item>();
+		internal static W3.ArrayList <W3.LaneAssigner.Item> SortItems(W3.ArrayList <W3.LaneAssigner.Item> items, bool byX) {
+			W3.ArrayList <W3.LaneAssigner.Item> fixedItems = new W3.ArrayList <W3.LaneAssigner.Item>();
+			W3.ArrayList <W3.LaneAssigner.Item> freeItems = new W3.ArrayList <W3.LaneAssigner.Item>();
 			for (int i = 0; i < items.S3H(); i++) {
 				W3.LaneAssigner.Item item = items.G39(i);
 				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).K3x(item);
@@ -139,7 +139,7 @@ namespace W3 {
 			if (fixedItems.S3H() == 0) {
 				return freeItems;
 			}
-			W3.W3e <W3.LaneAssigner.Item> merged = new W3.W3e <W3.LaneAssigner.Item>();
+			W3.ArrayList <W3.LaneAssigner.Item> merged = new W3.ArrayList <W3.LaneAssigner.Item>();
 			int fixedIndex = 0;
 			int freeIndex = 0;
 			while(fixedIndex < fixedItems.S3H() && freeIndex < freeItems.S3H()) {
@@ -165,13 +165,13 @@ namespace W3 {
 			}
 			return merged;
 		}
-		private void AddIfNotEmpty(W3.W3e <W3.LaneAssigner.Lane> lanes, W3.LaneAssigner.LaneBuilder builder) {
+		private void AddIfNotEmpty(W3.ArrayList <W3.LaneAssigner.Lane> lanes, W3.LaneAssigner.LaneBuilder builder) {
 			W3.LaneAssigner.Lane lane = builder.CreateLane();
 			if (!lane.members.q3k()) {
 				lanes.K3x(lane);
 			}
 		}
-		private void TryAssign(W3.LaneAssigner.LaneBuilder builder, int index, W3.W3e <W3.LaneAssigner.Item> candidates, W3.W3e <W3.LaneAssigner.Lane> lanes) {
+		private void TryAssign(W3.LaneAssigner.LaneBuilder builder, int index, W3.ArrayList <W3.LaneAssigner.Item> candidates, W3.ArrayList <W3.LaneAssigner.Lane> lanes) {
 			if (index < 0 || candidates.S3H() <= index) {
 				return;
 			}
@@ -195,13 +195,13 @@ namespace W3 {
 		/// sorted on this axis. For example, with laneDistance 20 and a centre X of 100, items with
 		/// X from 90 to 110 are taken.
 		/// </summary>
-		private W3.W3e <W3.LaneAssigner.Item> CollectCenterItems(W3.W3e <W3.LaneAssigner.Item> sorted, int centerIndex, bool byX) {
+		private W3.ArrayList <W3.LaneAssigner.Item> CollectCenterItems(W3.ArrayList <W3.LaneAssigner.Item> sorted, int centerIndex, bool byX) {
 			// The sorted list is either empty or holds every item, so centerIndex is in range
 			// whenever this line is passed.
 			if (sorted.q3k()) {
 				return sorted;
 			}
-			W3.W3e <W3.LaneAssigner.Item> result = new W3.W3e <W3.LaneAssigner.Item>();
+			W3.ArrayList <W3.LaneAssigner.Item> result = new W3.ArrayList <W3.LaneAssigner.Item>();
 			W3.LaneAssigner.Item centerItem = sorted.G39(centerIndex);
 			result.K3x(centerItem);
 			for (int i = centerIndex+1; i < sorted.S3H(); i++) {
@@ -228,10 +228,10 @@ namespace W3 {
 			);
 			return result;
 		}
-		private W3.LaneAssigner.Lane[] CreateCenterLanes(W3.W3e <W3.LaneAssigner.Item> xItems, W3.W3e <W3.LaneAssigner.Item> yItems) {
+		private W3.LaneAssigner.Lane[] CreateCenterLanes(W3.ArrayList <W3.LaneAssigner.Item> xItems, W3.ArrayList <W3.LaneAssigner.Item> yItems) {
 			int center = items.S3H()/2;
-			W3.W3e <W3.LaneAssigner.Item> xCenterItems = CollectCenterItems(xItems,center,true);
-			W3.W3e <W3.LaneAssigner.Item> yCenterItems = CollectCenterItems(yItems,center,false);
+			W3.ArrayList <W3.LaneAssigner.Item> xCenterItems = CollectCenterItems(xItems,center,true);
+			W3.ArrayList <W3.LaneAssigner.Item> yCenterItems = CollectCenterItems(yItems,center,false);
 			// Both centre builders get index 0, which the outward builders never use: they start
 			// at 1 and -1.
 			W3.LaneAssigner.LaneBuilder yBuilder = new W3.LaneAssigner.LaneBuilder(this,true,false);
@@ -283,11 +283,11 @@ namespace W3 {
 		/// Writes the final position of each lane into its members, replacing the relative index
 		/// that MarkAssigned stored.
 		/// </summary>
-		private void NumberLanes(W3.W3e <W3.LaneAssigner.Lane> lanes, bool xLane) {
+		private void NumberLanes(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool xLane) {
 			for (int i = 0; i < lanes.S3H(); i++) {
 				W3.LaneAssigner.Lane lane = lanes.G39(i);
 				lane.index = i;
-				W3.W3e <object> members = lane.members;
+				W3.ArrayList <object> members = lane.members;
 				for (int j = 0; j < members.S3H(); j++) {
 					W3.LaneAssigner.Item item = (W3.LaneAssigner.Item)members.G39(j);
 					if (xLane) {
@@ -303,17 +303,17 @@ namespace W3 {
 		/// of disjoint ranges is kept. Each new range is inserted whole, and the ranges it hits are
 		/// trimmed, removed or split around it.
 		/// </summary>
-		internal static void ComputeOverlaps(W3.W3e <W3.LaneAssigner.Lane> lanes, bool alongX) {
+		internal static void ComputeOverlaps(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool alongX) {
 			// Lists are reset first, so repeated calls do not pile up old overlaps.
 			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.W3e <object> members = lanes.G39(i).members;
+				W3.ArrayList <object> members = lanes.G39(i).members;
 				for (int j = 0; j < members.S3H(); j++) {
-					((W3.LaneAssigner.Item )members.G39(j)).overlapping = new W3.W3e <W3.LaneAssigner.Item>();
+					((W3.LaneAssigner.Item )members.G39(j)).overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
 				}
 			}
-			W3.W3e <W3.LaneAssigner.Range> ranges = new W3.W3e <W3.LaneAssigner.Range>();
+			W3.ArrayList <W3.LaneAssigner.Range> ranges = new W3.ArrayList <W3.LaneAssigner.Range>();
 			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.W3e <object> members = lanes.G39(i).members;
+				W3.ArrayList <object> members = lanes.G39(i).members;
 				for (int j = 0; j < members.S3H(); j++) {
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.G39(j),alongX);
 					if (i == 0 && j == 0) {
@@ -461,7 +461,7 @@ namespace W3 {
 				if (ranges[range] == null) {
 					return true;
 				}
-				W3.W3e <W3.LaneAssigner.Range> pending = new W3.W3e <W3.LaneAssigner.Range>();
+				W3.ArrayList <W3.LaneAssigner.Range> pending = new W3.ArrayList <W3.LaneAssigner.Range>();
 				pending.K3x(range);
 				while (!pending.q3k()) {
 					W3.LaneAssigner.Range current = W3.vu.HM<W3.LaneAssigner.Range>(pending);
@@ -664,7 +664,7 @@ namespace W3 {
 			internal W3.LaneAssigner.Lane CreateLane() {
 				// Members are copied before the builder is cleared, so the lane keeps them. The
 				// index then advances for the next lane.
-				W3.LaneAssigner.Lane lane = new W3.LaneAssigner.Lane(new W3.W3e <object>((IEnumerable<object>)members),farMost,nearMost,laneIndex,groupId);
+				W3.LaneAssigner.Lane lane = new W3.LaneAssigner.Lane(new W3.ArrayList <object>((IEnumerable<object>)members),farMost,nearMost,laneIndex,groupId);
 				laneIndex+= descending?- 1:1;
 				farMost = null;
 				nearMost = null;
@@ -673,12 +673,12 @@ namespace W3 {
 			}
 		}
 		internal sealed class Lane {
-			internal W3.W3e <object> members;
+			internal W3.ArrayList <object> members;
 			internal readonly W3.LaneAssigner.Item farMost;
 			internal readonly W3.LaneAssigner.Item nearMost;
 			internal int index;
 			internal aM3? groupId;
-			internal Lane(W3.W3e <object> members,W3.LaneAssigner.Item farMost,W3.LaneAssigner.Item nearMost,int index,aM3? groupId) {
+			internal Lane(W3.ArrayList <object> members,W3.LaneAssigner.Item farMost,W3.LaneAssigner.Item nearMost,int index,aM3? groupId) {
 				this.members = members;
 				this.farMost = farMost;
 				this.nearMost = nearMost;
@@ -687,28 +687,28 @@ namespace W3 {
 			}
 		}
 		internal sealed class Result {
-			internal W3.W3e <W3.LaneAssigner.Lane> yLanes;
-			internal W3.W3e <W3.LaneAssigner.Lane> xLanes;
-			internal W3.W3e <W3.LaneAssigner.Item> items;
+			internal W3.ArrayList <W3.LaneAssigner.Lane> yLanes;
+			internal W3.ArrayList <W3.LaneAssigner.Lane> xLanes;
+			internal W3.ArrayList <W3.LaneAssigner.Item> items;
 			/// <summary>
 			/// Used for an aborted run: every list is empty.
 			/// </summary>
 			public Result() {
-				yLanes = new W3.W3e <W3.LaneAssigner.Lane>();
-				xLanes = new W3.W3e <W3.LaneAssigner.Lane>();
-				items = new W3.W3e <W3.LaneAssigner.Item>();
+				yLanes = new W3.ArrayList <W3.LaneAssigner.Lane>();
+				xLanes = new W3.ArrayList <W3.LaneAssigner.Lane>();
+				items = new W3.ArrayList <W3.LaneAssigner.Item>();
 			}
-			public Result(W3.W3e <W3.LaneAssigner.Lane> yLanes,W3.W3e <W3.LaneAssigner.Lane> xLanes,W3.W3e <W3.LaneAssigner.Item> items) {
-				this.yLanes = new W3.W3e <W3.LaneAssigner.Lane>();
-				this.xLanes = new W3.W3e <W3.LaneAssigner.Lane>();
-				this.items = new W3.W3e <W3.LaneAssigner.Item>();
+			public Result(W3.ArrayList <W3.LaneAssigner.Lane> yLanes,W3.ArrayList <W3.LaneAssigner.Lane> xLanes,W3.ArrayList <W3.LaneAssigner.Item> items) {
+				this.yLanes = new W3.ArrayList <W3.LaneAssigner.Lane>();
+				this.xLanes = new W3.ArrayList <W3.LaneAssigner.Lane>();
+				this.items = new W3.ArrayList <W3.LaneAssigner.Item>();
 				this.yLanes = yLanes;
 				this.xLanes = xLanes;
 				this.items = items;
 			}
 		}
 		internal sealed class ItemGroup {
-			internal W3.W3e <W3.LaneAssigner.Item> members;
+			internal W3.ArrayList <W3.LaneAssigner.Item> members;
 			internal void Add(bool forY,W3.LaneAssigner.Item item) {
 				// Each added item overwrites fixedLane, so the last item decides it.
 				fixedLane = forY?item.FixedYLane():item.FixedXLane();
@@ -738,11 +738,11 @@ namespace W3 {
 			}
 			internal int fixedLane = - 1;
 			public ItemGroup() {
-				members = new W3.W3e <W3.LaneAssigner.Item>();
+				members = new W3.ArrayList <W3.LaneAssigner.Item>();
 			}
 		}
 		internal abstract class Item {
-			internal W3.W3e <W3.LaneAssigner.Item> overlapping;
+			internal W3.ArrayList <W3.LaneAssigner.Item> overlapping;
 			internal readonly zaldaNia.Geometry.PointD location;
 			internal zaldaNia.Geometry.RectD bounds;
 			internal bool inXLane;
@@ -760,7 +760,7 @@ namespace W3 {
 				return true;
 			}
 			internal Item(zaldaNia.Geometry.RectD bounds,zaldaNia.Geometry.PointD location,aM3 groupId,zaldaNia.Layout.AlignmentPolicy policy,int index) {
-				overlapping = new W3.W3e <W3.LaneAssigner.Item>();
+				overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
 				this.bounds = bounds;
 				this.location = location;
 				this.groupId = groupId;

@@ -11,7 +11,7 @@ namespace W3
 	/// </summary>
 	internal sealed class LayerEdgeReverser
 	{
-		readonly W3e<Edge> reversedEdges = new W3e<Edge>();
+		readonly ArrayList<Edge> reversedEdges = new ArrayList<Edge>();
 
 		/// <summary>
 		/// Reverses all edges that run "wrongly" from a higher layer to a lower layer.

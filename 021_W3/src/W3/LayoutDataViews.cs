@@ -98,12 +98,12 @@ namespace W3
     }
 
     [NotNull]
-    internal W3e<yy2M> GetSeparations([NotNull] LayoutGraph graph)
+    internal ArrayList<yy2M> GetSeparations([NotNull] LayoutGraph graph)
     {
       if (separationData == null)
       {
         // A fresh empty list is returned so callers never have to check for null.
-        return new W3e<yy2M>();
+        return new ArrayList<yy2M>();
       }
       return separationData.CreateSeparations();
     }
@@ -114,7 +114,7 @@ namespace W3
       private readonly Dictionary<Containment, IEnumerable<Node>> nodesByKey;
 
       [NotNull]
-      private readonly W3e<Containment> keys;
+      private readonly ArrayList<Containment> keys;
 
       [NotNull]
       private readonly OptionalData owner;
@@ -127,7 +127,7 @@ namespace W3
       internal OrderData([NotNull] OptionalData owner)
       {
         this.owner = owner;
-        keys = new W3e<Containment>();
+        keys = new ArrayList<Containment>();
         nodesByKey =
             new Dictionary<Containment, IEnumerable<Node>>
             ();
@@ -212,9 +212,9 @@ namespace W3
       }
 
       [NotNull]
-      internal W3e<yy2M> CreateSeparations()
+      internal ArrayList<yy2M> CreateSeparations()
       {
-        var result = new W3e<yy2M>();
+        var result = new ArrayList<yy2M>();
         // Entries keep the order in which they were added.
         for (var i = 0; i < entries.Count; i++)
         {

@@ -35,7 +35,7 @@ namespace W3
     internal readonly int YgxP;
 
     /// <summary>The nodes placed in each cell, by row and column.</summary>
-    internal readonly W3e<OrganicLayoutCore.OrganicNodeInfo>[][] Dgxx;
+    internal readonly ArrayList<OrganicLayoutCore.OrganicNodeInfo>[][] Dgxx;
 
     /// <summary>The helper nodes that stand for the grid lines.</summary>
     internal readonly FYu<Node> BgxM = new FYu<Node>();
@@ -47,13 +47,13 @@ namespace W3
       sgxG = grid.Columns.ToArray();
       VgxO = egxo.Length;
       YgxP = sgxG.Length;
-      Dgxx = new W3e<OrganicLayoutCore.OrganicNodeInfo>[VgxO][];
+      Dgxx = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>[VgxO][];
       for (int i = 0; i < VgxO; i++)
       {
-        Dgxx[i] = new W3e<OrganicLayoutCore.OrganicNodeInfo>[YgxP];
+        Dgxx[i] = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>[YgxP];
         for (int j = 0; j < YgxP; j++)
         {
-          Dgxx[i][j] = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
+          Dgxx[i][j] = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>();
         }
       }
       rowLines = CreateLines(VgxO + 1);
@@ -150,7 +150,7 @@ namespace W3
       {
         for (int j = 0; j < YgxP; j++)
         {
-          W3e<OrganicLayoutCore.OrganicNodeInfo> cell = Dgxx[i][j];
+          ArrayList<OrganicLayoutCore.OrganicNodeInfo> cell = Dgxx[i][j];
           for (int k = 0; k < cell.S3H(); k++)
           {
             OrganicLayoutCore.OrganicNodeInfo info = cell.G39(k);
@@ -189,7 +189,7 @@ namespace W3
 
       private readonly OrganicLayoutCore.OrganicNodeInfo[] infos;
 
-      private readonly W3e<OrganicLayoutCore.OrganicNodeInfo> nodes = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
+      private readonly ArrayList<OrganicLayoutCore.OrganicNodeInfo> nodes = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>();
 
       internal Uyyh(int row, int column, OrganicLayoutCore.Vector3D centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
       {

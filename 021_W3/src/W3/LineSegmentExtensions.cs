@@ -31,9 +31,9 @@ namespace W3
         /// and the following point.
         /// </summary>
         /// <returns>the line or null if the index is invalid</returns>
-        internal static LineSegment ToLineSegment(this W3e<PointD> points, int index)
+        internal static LineSegment ToLineSegment(this ArrayList<PointD> points, int index)
         {
-            // Same bounds rule as the IList overload, using the S3H count and G39 access of W3e.
+            // Same bounds rule as the IList overload, using the S3H count and G39 access of ArrayList.
             if (index <= points.S3H() - 2)
             {
                 return new LineSegment(points.G39(index), points.G39(index + 1));

@@ -57,7 +57,7 @@ namespace W3
         {
             IList<RoutingObstacle> obstacles = CWSD().GetObstacles(newCell);
             IList<zaldaNia.Layout.Graph.Node> freeCellNodes = null;
-            W3e<zaldaNia.Layout.Graph.Node> directNodes = new W3e<zaldaNia.Layout.Graph.Node>(obstacles.Count);
+            ArrayList<zaldaNia.Layout.Graph.Node> directNodes = new ArrayList<zaldaNia.Layout.Graph.Node>(obstacles.Count);
             for (int i = 0; i < obstacles.Count; i++)
             {
                 if (obstacles[i].Data is zaldaNia.Layout.Graph.Node)

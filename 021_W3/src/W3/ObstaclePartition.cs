@@ -14,7 +14,7 @@ namespace W3
         private LayoutGraph hierarchyGraph;
         private IMapper<Node, PartitionCell> nodeToCell;
         private Dictionary<RoutingObstacle, IList<PartitionCell>> finalCoveredCells;
-        private Myk<RoutingObstacle, W3e<PartitionCell>> pendingCells;
+        private Myk<RoutingObstacle, ArrayList<PartitionCell>> pendingCells;
 
         private double obstacleSplitCost = 8;
         private double balanceCost = 2;
@@ -137,7 +137,7 @@ namespace W3
             {
                 hierarchyGraph = LayoutGraph.CreateStructureGraph();
                 finalCoveredCells = new Dictionary<RoutingObstacle, IList<PartitionCell>>();
-                pendingCells = new Myk<RoutingObstacle, W3e<PartitionCell>>();
+                pendingCells = new Myk<RoutingObstacle, ArrayList<PartitionCell>>();
             }
             nodeToCell = zaldaNia.Utils.Mappers.CreateMapper<Node, PartitionCell>();
             Node node = hierarchyGraph.CreateNode();
@@ -153,7 +153,7 @@ namespace W3
             rootCell.partitionEntry.Node = node;
             foreach (RoutingObstacle obstacle in obstacles)
             {
-                W3e<PartitionCell> cells = new W3e<PartitionCell>();
+                ArrayList<PartitionCell> cells = new ArrayList<PartitionCell>();
                 cells.K3x(rootCell);
                 pendingCells[obstacle] = cells;
             }
@@ -298,7 +298,7 @@ namespace W3
             for (int k = 0; k < obstaclesByX.Count; k++)
             {
                 RoutingObstacle obstacle = obstaclesByX[k];
-                W3e<PartitionCell> cells = pendingCells[obstacle];
+                ArrayList<PartitionCell> cells = pendingCells[obstacle];
                 cells.z3r(cell);
             }
             // Release nulls the lists read by the loops above and by CreateChildCell, so it must
@@ -493,7 +493,7 @@ namespace W3
                 for (int i = 0; i < obstaclesByX.Count; i++)
                 {
                     RoutingObstacle obstacle = obstaclesByX[i];
-                    W3e<PartitionCell> cells = pendingCells[obstacle];
+                    ArrayList<PartitionCell> cells = pendingCells[obstacle];
                     cells.K3x(cell);
                 }
             }
@@ -533,12 +533,12 @@ namespace W3
             return list;
         }
 
-        private W3e<PartitionCell> GetPendingCells(RoutingObstacle obstacle)
+        private ArrayList<PartitionCell> GetPendingCells(RoutingObstacle obstacle)
         {
-            W3e<PartitionCell> cells = pendingCells[obstacle];
+            ArrayList<PartitionCell> cells = pendingCells[obstacle];
             if (cells == null)
             {
-                cells = new W3e<PartitionCell>();
+                cells = new ArrayList<PartitionCell>();
                 pendingCells[obstacle] = cells;
             }
             return cells;
@@ -600,7 +600,7 @@ namespace W3
         /// </summary>
         public IList<PartitionCell> GetCoveredCells(RoutingObstacle obstacle)
         {
-            W3e<PartitionCell> cells = GetPendingCells(obstacle);
+            ArrayList<PartitionCell> cells = GetPendingCells(obstacle);
             while (!cells.q3k())
             {
                 Object[] array = new Object[cells.S3H()];
@@ -700,7 +700,7 @@ namespace W3
                 ExtendRoot(Expand(bounds, extension));
             }
 
-            W3e<PartitionCell> pending = GetPendingCells(obstacle);
+            ArrayList<PartitionCell> pending = GetPendingCells(obstacle);
             IList<PartitionCell> covered = GetFinalCoveredCells(obstacle);
             // The obstacle is shrunk by 1e-06, so cells that merely touch its border are left
             // alone.
@@ -954,9 +954,9 @@ namespace W3
         /// Returns only final cells intersecting the rectangle and never subdivides. Unsplit
         /// pending cells are skipped.
         /// </summary>
-        internal W3e<PartitionCell> FindFinalIntersectingCells(RectD rect)
+        internal ArrayList<PartitionCell> FindFinalIntersectingCells(RectD rect)
         {
-            W3e<PartitionCell> cells = new W3e<PartitionCell>();
+            ArrayList<PartitionCell> cells = new ArrayList<PartitionCell>();
             YList<PartitionCell> queue = new YList<PartitionCell> { rootCell };
             while (queue.tRP != 0)
             {
@@ -1208,7 +1208,7 @@ namespace W3
 
             internal List<PartitionCell> FinalNeighbors;
 
-            internal W3e<PartitionCell> PendingNeighbors;
+            internal ArrayList<PartitionCell> PendingNeighbors;
 
             internal Node Node;
 
@@ -1218,7 +1218,7 @@ namespace W3
                 ObstaclesByY = obstaclesByY;
                 Cell = cell;
                 FinalNeighbors = new List<PartitionCell>();
-                PendingNeighbors = new W3e<PartitionCell>();
+                PendingNeighbors = new ArrayList<PartitionCell>();
                 IsFinal = isFinal;
                 IsSubdivided = false;
             }

@@ -11,7 +11,7 @@ namespace W3 {
 		/// their predecessor are dropped.
 		/// </summary>
 		internal static PointD[] Orthogonalize (Edge edge, double epsilon = 0.000001, double? minSegmentLength = null, IList<double> foundOffsets = null) {
-			W3e<PointD> result = new W3e<PointD>();
+			ArrayList<PointD> result = new ArrayList<PointD>();
 			bool vertical = false;
 			PointD? current = null;
 			LineSegment segment = null;
@@ -70,11 +70,11 @@ namespace W3 {
 			result.K3x(current.Value);
 			result.K3x(segment.SecondEndPoint);
 			if (minSegmentLength != null) {
-				W3e<double> offsets = foundOffsets == null ? null : new W3e<double>(foundOffsets);
+				ArrayList<double> offsets = foundOffsets == null ? null : new ArrayList<double>(foundOffsets);
 				if (foundOffsets != null) {
 					foundOffsets.Clear();
 				}
-				W3e<PointD> filtered = new W3e<PointD>();
+				ArrayList<PointD> filtered = new ArrayList<PointD>();
 				// The first point is always kept. Dropped points also drop their offset, so
 				// foundOffsets stays matched to the kept points.
 				filtered.K3x(result.G39(0));
@@ -109,7 +109,7 @@ namespace W3 {
 			if (points == null || points.Length <= 1) {
 				return points;
 			}
-			W3e<PointD> result = new W3e<PointD>(points.Length);
+			ArrayList<PointD> result = new ArrayList<PointD>(points.Length);
 			result.K3x(points[0]);
 			for (int index = 1; index < points.Length; index++) {
 				PointD point = points[index];

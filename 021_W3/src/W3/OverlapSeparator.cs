@@ -17,7 +17,7 @@ namespace W3
 
 			internal double separation;
 
-			internal W3e<NodeBox> boxes = new();
+			internal ArrayList<NodeBox> boxes = new();
 
 			internal int index;
 
@@ -494,15 +494,15 @@ namespace W3
 
 		private double gridSpacing;
 
-		internal readonly W3e<Overlap> overlaps = new();
+		internal readonly ArrayList<Overlap> overlaps = new();
 
-		private readonly W3e<ScanLine> verticalLines;
+		private readonly ArrayList<ScanLine> verticalLines;
 
-		private readonly W3e<ScanLine> horizontalLines;
+		private readonly ArrayList<ScanLine> horizontalLines;
 
-		private readonly W3e<IPlaneObject> planeObjects;
+		private readonly ArrayList<IPlaneObject> planeObjects;
 
-		public OverlapSeparator(LayoutGraph graph, double minimumNodeDistance, W3e<IPlaneObject> planeObjects, W3e<ScanLine> verticalLines, W3e<ScanLine> horizontalLines)
+		public OverlapSeparator(LayoutGraph graph, double minimumNodeDistance, ArrayList<IPlaneObject> planeObjects, ArrayList<ScanLine> verticalLines, ArrayList<ScanLine> horizontalLines)
 		{
 			this.graph = graph;
 			this.minimumNodeDistance = minimumNodeDistance;
@@ -551,7 +551,7 @@ namespace W3
 		/// <summary>
 		/// Accumulates the separations of the scan lines from first to last.
 		/// </summary>
-		private void ApplySeparations(W3e<ScanLine> verticalOrientationLines)
+		private void ApplySeparations(ArrayList<ScanLine> verticalOrientationLines)
 		{
 			var v = verticalOrientationLines.G39(0);
 			// Only lines with the default orientation act as predecessors for grid snapping; iPi
@@ -627,10 +627,10 @@ namespace W3
 		/// </summary>
 		/// <param name="isVertical">Determines whether we sort horizontal or vertical.</param>
 		/// <returns>A sorted copy of the overlaps.</returns>
-		internal W3e<Overlap> GetSortedOverlaps(bool isVertical)
+		internal ArrayList<Overlap> GetSortedOverlaps(bool isVertical)
 		{
 			var c = new OverlapComparer(isVertical);
-			var pps = new W3e<Overlap>();
+			var pps = new ArrayList<Overlap>();
 			for (var i = 0; i < overlaps.S3H(); i++)
 			{
 				pps.K3x(overlaps.G39(i));
@@ -640,12 +640,12 @@ namespace W3
 			return pps;
 		}
 
-		internal W3e<Overlap> GetOverlapsSortedVertically()
+		internal ArrayList<Overlap> GetOverlapsSortedVertically()
 		{
 			return GetSortedOverlaps(true);
 		}
 
-		internal W3e<Overlap> GetOverlapsSortedHorizontally()
+		internal ArrayList<Overlap> GetOverlapsSortedHorizontally()
 		{
 			return GetSortedOverlaps(false);
 		}

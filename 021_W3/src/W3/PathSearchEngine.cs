@@ -48,7 +48,7 @@ namespace W3
 
 		private List<OrthogonalInterval> splitIntervals;
 
-		private W3e<OrthogonalInterval> uniqueIntervals;
+		private ArrayList<OrthogonalInterval> uniqueIntervals;
 
 		private HashSet<zaldaNia.Layout.Router.Interval> seenRanges;
 
@@ -117,7 +117,7 @@ namespace W3
 			this.totalExpansionCount = 0;
 			this.splitIntervals = new System.Collections.Generic.List<zaldaNia.Layout.Router.OrthogonalInterval>();
 			this.candidateIntervals = new System.Collections.Generic.List<zaldaNia.Layout.Router.OrthogonalInterval>();
-			this.uniqueIntervals = new W3.W3e<zaldaNia.Layout.Router.OrthogonalInterval>();
+			this.uniqueIntervals = new W3.ArrayList<zaldaNia.Layout.Router.OrthogonalInterval>();
 			this.seenRanges = new System.Collections.Generic.HashSet<zaldaNia.Layout.Router.Interval>();
 			for (int i = 0; i < this.GetExtensions().Count; i++)
 			{
@@ -835,7 +835,7 @@ namespace W3
 				}
 				// Queued entrances that lie inside the new interval and cost more are taken out of
 				// the queue, because the new entrance is better than they are.
-				W3e<CellEntrance> w3e = this.GetCoveredEntrances(a, b, orthogonalInterval2);
+				ArrayList<CellEntrance> w3e = this.GetCoveredEntrances(a, b, orthogonalInterval2);
 				if (w3e != null)
 				{
 					for (int num7 = 0; num7 < w3e.S3H(); num7++)
@@ -866,28 +866,28 @@ namespace W3
 				cell.SetSecondaryData(hashMap);
 			}
 			PartitionCell cell2 = a.Cell;
-			W3e<CellEntrance> w3e = (W3e<CellEntrance>)hashMap[cell2];
+			ArrayList<CellEntrance> w3e = (ArrayList<CellEntrance>)hashMap[cell2];
 			if (w3e == null)
 			{
-				w3e = new W3e<CellEntrance>();
+				w3e = new ArrayList<CellEntrance>();
 				hashMap[cell2] = w3e;
 			}
 			w3e.K3x(a);
 		}
 
-		private W3e<CellEntrance> GetCoveredEntrances(CellEntrance a, PartitionCell b, OrthogonalInterval c)
+		private ArrayList<CellEntrance> GetCoveredEntrances(CellEntrance a, PartitionCell b, OrthogonalInterval c)
 		{
 			Myk<object, object> hashMap = a.Cell.GetSecondaryData();
 			if (hashMap == null)
 			{
 				return null;
 			}
-			W3e<CellEntrance> w3e = (W3e<CellEntrance>)hashMap[b];
+			ArrayList<CellEntrance> w3e = (ArrayList<CellEntrance>)hashMap[b];
 			if (w3e == null)
 			{
 				return null;
 			}
-			W3e<CellEntrance> w3e2 = new W3e<CellEntrance>();
+			ArrayList<CellEntrance> w3e2 = new ArrayList<CellEntrance>();
 			for (int i = 0; i < w3e.S3H(); i++)
 			{
 				CellEntrance cellEntrance = w3e.G39(i);
@@ -901,7 +901,7 @@ namespace W3
 
 		private CellEntrance GetCheapestCoveredEntrance(CellEntrance a, PartitionCell b, OrthogonalInterval c)
 		{
-			W3e<CellEntrance> w3e = this.GetCoveredEntrances(a, b, c);
+			ArrayList<CellEntrance> w3e = this.GetCoveredEntrances(a, b, c);
 			if (w3e == null)
 			{
 				return null;
@@ -1047,7 +1047,7 @@ namespace W3
 		}
 
 		[Conditional("DEBUG")]
-		internal void DebugExpansion(CellEntrance a, CellEntrance neighborEntrance, W3e<CellEntrance> b, W3e<CellEntrance> routingCells, PathSearchContext c, int[] d, int e, bool g)
+		internal void DebugExpansion(CellEntrance a, CellEntrance neighborEntrance, ArrayList<CellEntrance> b, ArrayList<CellEntrance> routingCells, PathSearchContext c, int[] d, int e, bool g)
 		{
 		}
 

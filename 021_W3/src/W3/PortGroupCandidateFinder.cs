@@ -148,7 +148,7 @@ namespace W3 {
     private static System.Nullable<zaldaNia.Layout.Direction> GetPathDirection(zaldaNia.Layout.Router.PathSearchResult result, bool atSource) {
       if (result == null)
         return new System.Nullable<zaldaNia.Layout.Direction>();
-      W3e<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
+      ArrayList<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
       if (atSource) {
         for (int index = 0; index < entrances.S3H(); ++index) {
           zaldaNia.Layout.Router.CellEntrance entrance = entrances.G39(index);

@@ -474,7 +474,7 @@ namespace W3
                 }
             }
 
-            var startCells = new W3e<PartitionCell>();
+            var startCells = new ArrayList<PartitionCell>();
             var hashSet3 = new HashSet<PartitionCell>();
             EnqueueStartNeighbors(priorityQueue, partitionCell, hashSet3, startCells, forward);
             if (startCells.q3k())
@@ -563,7 +563,7 @@ namespace W3
         }
 
         private void EnqueueStartNeighbors(B5C<CellEntrance> queue, PartitionCell partitionCell,
-            HashSet<PartitionCell> handled, W3e<PartitionCell> neighbors, bool forward)
+            HashSet<PartitionCell> handled, ArrayList<PartitionCell> neighbors, bool forward)
         {
             // Seeds the queue with every neighbour of every start-side cell, ranked by distance to
             // the cell built from the target cells, so nearer cells are expanded first.
@@ -614,10 +614,10 @@ namespace W3
             return num;
         }
 
-        private W3e<PartitionCell> FindTargetCells(bool forward, bool[] pathFound, HashSet<PartitionCell> possiblesuccessors)
+        private ArrayList<PartitionCell> FindTargetCells(bool forward, bool[] pathFound, HashSet<PartitionCell> possiblesuccessors)
         {
             var targetCells =
-                new W3e<PartitionCell>();
+                new ArrayList<PartitionCell>();
             pathFound[0] = true;
             var list =
                 new YList<PartitionCell>();

@@ -45,7 +45,7 @@ namespace W3 {
                 }
             }
 
-            var graph = new W3e<IConstraintLayoutNode>();
+            var graph = new ArrayList<IConstraintLayoutNode>();
             VirtualRootNode rootNode = null;
 
             if (virtualRoot != null) {
@@ -55,7 +55,7 @@ namespace W3 {
                 graph.K3x(rootNode);
             }
 
-            W3e<NodeConstraint> childNodes = new W3e<NodeConstraint>(children.Count);
+            ArrayList<NodeConstraint> childNodes = new ArrayList<NodeConstraint>(children.Count);
             foreach (var child in children) {
                 // A child with no parent in the grouping, or any child when there is no grouping,
                 // gets -1.
@@ -71,7 +71,7 @@ namespace W3 {
             PlaceNodes(childNodes, graph, isTentative, onlyPorts);
         }
 
-        void PlaceNodes(W3e<NodeConstraint> sourceNodes, W3e<IConstraintLayoutNode> graph, bool isTentative, bool onlyPorts) {
+        void PlaceNodes(ArrayList<NodeConstraint> sourceNodes, ArrayList<IConstraintLayoutNode> graph, bool isTentative, bool onlyPorts) {
             // When only ports are handled, or the policy is not SnapXY, one pass with the
             // configured policy is enough.
             if (onlyPorts || policyPolicyPolicy != zaldaNia.Layout.AlignmentPolicy.SnapXY) {
@@ -91,7 +91,7 @@ namespace W3 {
                 var snapYAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapY);
 
                 ConstraintLayouter snapYManager = CreateGraphManager(
-                        new W3e<IConstraintLayoutNode>(graph),
+                        new ArrayList<IConstraintLayoutNode>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapY,
                         isTentative,
                         snapYAssignment.yLanes,
@@ -108,7 +108,7 @@ namespace W3 {
                 var snapXAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapX);
 
                 ConstraintLayouter snapXManager = CreateGraphManager(
-                        new W3e<IConstraintLayoutNode>(graph),
+                        new ArrayList<IConstraintLayoutNode>(graph),
                         zaldaNia.Layout.AlignmentPolicy.SnapX,
                         isTentative,
                         snapXAssignment.yLanes,
@@ -128,9 +128,9 @@ namespace W3 {
         /// <summary>
         /// Calls groupLayoutHelper.HasChildren, so this is only valid when a grouping exists.
         /// </summary>
-        W3e<LaneAssigner.Item> GetChildlessNodes(W3e<LaneAssigner.Item> nodeInfos) {
+        ArrayList<LaneAssigner.Item> GetChildlessNodes(ArrayList<LaneAssigner.Item> nodeInfos) {
             // collect all nodes with no children
-            W3e<LaneAssigner.Item> childless = new W3e<LaneAssigner.Item>();
+            ArrayList<LaneAssigner.Item> childless = new ArrayList<LaneAssigner.Item>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
                 LaneAssigner.Item nodeInfo = nodeInfos.G39(i);
                 NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
@@ -142,20 +142,20 @@ namespace W3 {
             return childless;
         }
 
-        LaneAssigner.Result AlignNodes(W3e<NodeConstraint> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
-            W3e<LaneAssigner.Item> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
+        LaneAssigner.Result AlignNodes(ArrayList<NodeConstraint> sourceNodeInfos, zaldaNia.Layout.AlignmentPolicy policy) {
+            ArrayList<LaneAssigner.Item> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
             // Only childless nodes are snapped; group nodes keep their coordinates, while GenerateLines
             // still receives every node.
             bTv.YTU(GetChildlessNodes(nodeInfos), policy);
             return GenerateLines(policy, nodeInfos);
         }
 
-        ConstraintLayouter CreateGraphManager(W3e<IConstraintLayoutNode> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, W3e<LaneAssigner.Lane> layers, W3e<LaneAssigner.Lane> otherLayers,
+        ConstraintLayouter CreateGraphManager(ArrayList<IConstraintLayoutNode> graph, zaldaNia.Layout.AlignmentPolicy orientation, bool isTentative, ArrayList<LaneAssigner.Lane> layers, ArrayList<LaneAssigner.Lane> otherLayers,
             bool onlyPorts) {
             // Port-direction hints and the extra constraints from CreateGridConstraints are added only for tentative
             // runs that have cell descriptors in cellInfo.
             if (isTentative && cellInfo != null) {
-                W3e<GridLineConstraint> suggestedPortDir = CreateGridConstraints(grid.Rows.Count, grid.Columns.Count, orientation);
+                ArrayList<GridLineConstraint> suggestedPortDir = CreateGridConstraints(grid.Rows.Count, grid.Columns.Count, orientation);
                 vu.jO<IConstraintLayoutNode>(graph, suggestedPortDir);
             }
 
@@ -181,10 +181,10 @@ namespace W3 {
         }
 
         protected override void CreateIntraConstraints(ConstraintLayouter graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, IConstraintLayoutNode node) {
-            W3e<IConstraintLayoutNode> sourceNodes = new W3e<IConstraintLayoutNode>();
+            ArrayList<IConstraintLayoutNode> sourceNodes = new ArrayList<IConstraintLayoutNode>();
             sourceNodes.K3x(node);
-            W3e<IConstraintLayoutNode> targets = new W3e<IConstraintLayoutNode>();
-            W3e<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
+            ArrayList<IConstraintLayoutNode> targets = new ArrayList<IConstraintLayoutNode>();
+            ArrayList<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
             for (int i = 0; i < edgeInfos.S3H(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.

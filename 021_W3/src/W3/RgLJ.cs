@@ -17,13 +17,13 @@ namespace W3
         // bounds around the nodes, used to compute the margins of the node shapes
         private readonly IMapper<Node, RectD?> nodeBounds;
 
-        private readonly W3e<DguK> groupBoxes;
+        private readonly ArrayList<DguK> groupBoxes;
 
         private readonly DefaultingHashMap<Node, DguK> groupBoxByOwner;
 
         private int iterationCount;
 
-        private readonly W3e<IyWp> nodeShapes;
+        private readonly ArrayList<IyWp> nodeShapes;
 
         internal LgxW AgmI;
 
@@ -51,14 +51,14 @@ namespace W3
 
         private IMapper<Edge, double> preferredEdgeLengths;
 
-        private readonly W3e<IArrangementConstraint> alignmentConstraints;
-        private readonly W3e<Vg8C> shapeConstraints;
+        private readonly ArrayList<IArrangementConstraint> alignmentConstraints;
+        private readonly ArrayList<Vg8C> shapeConstraints;
 
         private IList<YList<Node>> chains;
         private readonly Vg8C.CyNk shapeContext;
 
         private DgN6 constraintProvider;
-        private W3e<yy2M> nodePairs;
+        private ArrayList<yy2M> nodePairs;
 
         private readonly BlockManager solverQueue;
 
@@ -91,15 +91,15 @@ namespace W3
         private double spacingFactor = 1;
 
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
-            groupBoxes = new W3e<DguK>();
+            groupBoxes = new ArrayList<DguK>();
             groupBoxByOwner = new DefaultingHashMap<Node, DguK>();
-            nodeShapes = new W3e<IyWp>();
+            nodeShapes = new ArrayList<IyWp>();
             progressHistory = new ValueHistory(15);
-            alignmentConstraints = new W3e<IArrangementConstraint>();
-            shapeConstraints = new W3e<Vg8C>();
+            alignmentConstraints = new ArrayList<IArrangementConstraint>();
+            shapeConstraints = new ArrayList<Vg8C>();
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
-            nodePairs = new W3e<yy2M>();
+            nodePairs = new ArrayList<yy2M>();
             solverQueue = new BlockManager(graph.Nodes.Count * 2);
             nodeSizes = sizes;
             nodeBounds = bounds;
@@ -131,8 +131,8 @@ namespace W3
 
         // groups the nodes into chains of degree two nodes that share the same key,
         // the chains follow the path through the nodes
-        private W3e<YList<Node>> FindChains(LayoutGraph graph, IMapper<Node, object> chainKeys, int minLength) {
-            W3e<YList<Node>> result = new W3e<YList<Node>>();
+        private ArrayList<YList<Node>> FindChains(LayoutGraph graph, IMapper<Node, object> chainKeys, int minLength) {
+            ArrayList<YList<Node>> result = new ArrayList<YList<Node>>();
             IMapper<Node, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             foreach (Node node in graph.Nodes) {
                 if (!visited[node] && chainKeys[node] != null) {
@@ -176,7 +176,7 @@ namespace W3
         /// When both extensions are the same node, the chain would close into a loop, so it is
         /// dropped entirely.
         /// </summary>
-        private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, W3e<YList<Node>> candidates) {
+        private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, ArrayList<YList<Node>> candidates) {
             List<YList<Node>> result = new List<YList<Node>>();
             for (int i = 0; i < candidates.S3H(); i++) {
                 YList<Node> chain = candidates.G39(i);
@@ -295,8 +295,8 @@ namespace W3
             }
 
             if (clusterNodes) {
-                W3e<YList<Node>> clusters = FindClusters();
-                W3e<YList<Node>> accepted = new W3e<YList<Node>>();
+                ArrayList<YList<Node>> clusters = FindClusters();
+                ArrayList<YList<Node>> accepted = new ArrayList<YList<Node>>();
                 // remove those groups that don't seem to be clustered well enough
                 for (int i = 0; i < clusters.S3H(); i++) {
                     YList<Node> cluster = clusters.G39(i);
@@ -320,9 +320,9 @@ namespace W3
         /// graph. Cycles are added only when there is more than one, and only when they are pure
         /// degree-two rings with at least 5 nodes.
         /// </summary>
-        private W3e<YList<Node>> FindClusters() {
+        private ArrayList<YList<Node>> FindClusters() {
             IList<Substructure> substructures = SubstructureAnalyzer.zXpb(wXln, 5, null, null);
-            W3e<YList<Node>> clusters = new W3e<YList<Node>>();
+            ArrayList<YList<Node>> clusters = new ArrayList<YList<Node>>();
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];
                 if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == wXln.Nodes.Count) {
@@ -373,7 +373,7 @@ namespace W3
         }
 
         private void CollectNodePairs() {
-            W3e<yy2M> pairs = constraintProvider.sgNB().GetSeparations(wXln);
+            ArrayList<yy2M> pairs = constraintProvider.sgNB().GetSeparations(wXln);
             if (preferredEdgeLengths != null) {
                 foreach (Edge edge in wXln.Edges) {
                     double length = preferredEdgeLengths[edge];
@@ -406,8 +406,8 @@ namespace W3
         }
 
         // only keep those node pairs where at least one node is marked as structural
-        private W3e<yy2M> FilterStructuralPairs(W3e<yy2M> pairs) {
-            W3e<yy2M> result = new W3e<yy2M>();
+        private ArrayList<yy2M> FilterStructuralPairs(ArrayList<yy2M> pairs) {
+            ArrayList<yy2M> result = new ArrayList<yy2M>();
             for (int i = 0; i < pairs.S3H(); i++) {
                 yy2M pair = pairs.G39(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
@@ -542,7 +542,7 @@ namespace W3
 
         private void Initialize() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            W3e<IConstraintLayoutNode> shapes = new W3e<IConstraintLayoutNode>();
+            ArrayList<IConstraintLayoutNode> shapes = new ArrayList<IConstraintLayoutNode>();
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
@@ -741,7 +741,7 @@ namespace W3
             double maxDeviation = Double.MinValue;
             double chainLength = PointD.Distance(start.AydM, start.bydx, end.AydM, end.bydx);
             double totalSize = 0;
-            W3e<PointD> projections = new W3e<PointD>();
+            ArrayList<PointD> projections = new ArrayList<PointD>();
             YList<Node> followers = new YList<Node>();
             PointD startPoint = new PointD(start.AydM, start.bydx);
             PointD endPoint = new PointD(end.AydM, end.bydx);
@@ -983,7 +983,7 @@ namespace W3
         /// This measures the current simulated positions with the SyWZ size plus margins. SNDM
         /// measures the solver bounds instead. Shapes for which MNw8 is set are skipped in both.
         /// </summary>
-        internal RectD fgml(W3e<IConstraintLayoutNode> shapes) {
+        internal RectD fgml(ArrayList<IConstraintLayoutNode> shapes) {
             double minX = Double.MaxValue;
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
@@ -1005,7 +1005,7 @@ namespace W3
             return new RectD(minX, minY, width, height);
         }
 
-        protected override RectD SNDM(W3e<IConstraintLayoutNode> shapes) {
+        protected override RectD SNDM(ArrayList<IConstraintLayoutNode> shapes) {
             double minX = Double.MaxValue;
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
@@ -1365,7 +1365,7 @@ namespace W3
             }
         }
 
-        private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
+        private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
             for (int i = 0; i < others.S3H(); i++) {
                 OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
@@ -1378,7 +1378,7 @@ namespace W3
             }
         }
 
-        private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, W3e<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
+        private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
             for (int i = 0; i < others.S3H(); i++) {
                 OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
@@ -1637,11 +1637,11 @@ namespace W3
                 box = groupBox;
             }
             public void ENDR(ConstraintLayouter solver) {
-                W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
-                W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
+                ArrayList<DguK.Qy7L> starts = new ArrayList<DguK.Qy7L>();
+                ArrayList<DguK.Qy7L> ends = new ArrayList<DguK.Qy7L>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
-                W3e<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
+                ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
                 solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
                 solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
                 solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
@@ -1669,11 +1669,11 @@ namespace W3
                 box = groupBox;
             }
             public void ENDR(ConstraintLayouter solver) {
-                W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
-                W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
+                ArrayList<DguK.Qy7L> starts = new ArrayList<DguK.Qy7L>();
+                ArrayList<DguK.Qy7L> ends = new ArrayList<DguK.Qy7L>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
-                W3e<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
+                ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
                 solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
                 solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
                 solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
@@ -1764,9 +1764,9 @@ namespace W3
                 double factor = Math.Min(1, (algorithm.orderingIterations + 1.0) / maxInitApplyPosition);
                 foreach (Node node in nodes) {
                     if (previous != null) {
-                        W3e<XXu5> sources = new W3e<XXu5>();
+                        ArrayList<XXu5> sources = new ArrayList<XXu5>();
                         sources.K3x(algorithm.cXlM(previous));
-                        W3e<XXu5> targets = new W3e<XXu5>();
+                        ArrayList<XXu5> targets = new ArrayList<XXu5>();
                         targets.K3x(algorithm.cXlM(node));
                         solver.hXuz(sources, targets, orientation, factor * distances[index], DP5.gPm, true);
                     }
@@ -1857,7 +1857,7 @@ namespace W3
                 return cellDescriptors == null || IsIgnored(type) || InSameCell(first, second);
             }
 
-            public bool ENTL(NP3 type, W3e<IConstraintLayoutNode> first, W3e<IConstraintLayoutNode> second) {
+            public bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> first, ArrayList<IConstraintLayoutNode> second) {
                 if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
@@ -1865,7 +1865,7 @@ namespace W3
                 return AllInSameCell(reference, first) && AllInSameCell(reference, second);
             }
 
-            public bool ENTL(NP3 type, W3e<IConstraintLayoutNode> shapes) {
+            public bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> shapes) {
                 if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
@@ -1886,11 +1886,11 @@ namespace W3
                 return true;
             }
 
-            public bool ENTL(NP3 type, IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> shapes) {
+            public bool ENTL(NP3 type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
                 return cellDescriptors == null || IsIgnored(type) || AllInSameCell(reference, shapes);
             }
 
-            private bool AllInSameCell(IConstraintLayoutNode reference, W3e<IConstraintLayoutNode> shapes) {
+            private bool AllInSameCell(IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
                 for (int i = 0; i < shapes.S3H(); i++) {
                     IConstraintLayoutNode shape = shapes.G39(i);
                     if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {

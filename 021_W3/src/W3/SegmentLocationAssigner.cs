@@ -30,11 +30,11 @@ namespace W3
 
 			internal readonly int Level;
 
-			internal readonly W3e<SegmentLocationAssigner.SwapCandidate> Candidates;
+			internal readonly ArrayList<SegmentLocationAssigner.SwapCandidate> Candidates;
 
 			internal readonly SegmentLocationAssigner.SegmentPlacement[] Placements;
 
-			internal PlacementResult(SegmentLocationAssigner.SegmentPlacement[] placements, int level, int totalScore, bool hasInfeasible, W3e<SegmentLocationAssigner.SwapCandidate> candidates)
+			internal PlacementResult(SegmentLocationAssigner.SegmentPlacement[] placements, int level, int totalScore, bool hasInfeasible, ArrayList<SegmentLocationAssigner.SwapCandidate> candidates)
 			{
 				Placements = placements;
 				TotalScore = totalScore;
@@ -478,7 +478,7 @@ namespace W3
 
 		public SegmentLocationAssigner.PlacementResult OptimizeOrder()
 		{
-			W3e<EdgeSegmentCell> segments = this.channel.GetSegments();
+			ArrayList<EdgeSegmentCell> segments = this.channel.GetSegments();
 			SegmentLocationAssigner.PlacementResult best = this.ComputePlacement(false);
 			bool improved = true;
 			// Hill climbing: each round tries the candidates in list order, keeps the first move
@@ -492,7 +492,7 @@ namespace W3
 					break;
 				}
 				improved = false;
-				W3e<SegmentLocationAssigner.SwapCandidate> candidates = best.Candidates;
+				ArrayList<SegmentLocationAssigner.SwapCandidate> candidates = best.Candidates;
 				SegmentLocationAssigner.SwapCandidate candidate = candidates.G39(0);
 				int next = 1;
 				while (candidate != null && !candidate.HasMove())
@@ -605,7 +605,7 @@ namespace W3
 			SegmentLocationAssigner.SegmentPlacement[] placements = new SegmentLocationAssigner.SegmentPlacement[this.channel.SegmentCount()];
 			int totalScore = 0;
 			bool hasInfeasible = false;
-			W3e<SegmentLocationAssigner.SwapCandidate> candidates = new W3e<SegmentLocationAssigner.SwapCandidate>();
+			ArrayList<SegmentLocationAssigner.SwapCandidate> candidates = new ArrayList<SegmentLocationAssigner.SwapCandidate>();
 			for (int i = 0; i < this.channel.SegmentCount(); i++)
 			{
 				this.abortController.Check();

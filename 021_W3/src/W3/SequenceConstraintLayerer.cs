@@ -295,8 +295,8 @@ namespace W3
         if (!W3.TopologicalSorting.IsAcyclic(connectedGraph, numbers)) {
           throw new ArgumentException("Cyclic sequence constraints!");
         }
-        W3e<Edge> additionalEdges = new W3e<Edge>();
-        W3e<Node[]> nodeLists = new W3e<Node[]>();
+        ArrayList<Edge> additionalEdges = new ArrayList<Edge>();
+        ArrayList<Node[]> nodeLists = new ArrayList<Node[]>();
         
         // create order edges in connected structural part of the graph
         foreach (YList<Node> sequenceConstraintNodeList in layering) {

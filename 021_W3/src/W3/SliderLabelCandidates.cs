@@ -142,7 +142,7 @@ namespace W3
       // segment.
       if (highQualityCandidates.Count == 0)
         return this.jNjQ(edge, (ISize) labelBounds.GetSize());
-      W3e<OrientedRectangle> rectangles = new W3e<OrientedRectangle>();
+      ArrayList<OrientedRectangle> rectangles = new ArrayList<OrientedRectangle>();
       foreach (SliderLabelCandidates.SliderCandidate candidate in highQualityCandidates)
         rectangles.K3x(this.GetRectangle(edge, (ISize) labelBounds.GetSize(), candidate.GetParameters()));
       return W3.LabelRectangleHelpers.gQP(rectangles, labelBounds.GetCenter());

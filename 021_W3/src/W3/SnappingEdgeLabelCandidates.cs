@@ -107,7 +107,7 @@ namespace W3
       // candidate instead of failing.
       return boundsList.Count == 0
         ? this.GetDefaultCandidate(edge, bounds.GetSize())
-        : LabelRectangleHelpers.gQP(new W3e<OrientedRectangle>(boundsList), bounds.GetCenter());
+        : LabelRectangleHelpers.gQP(new ArrayList<OrientedRectangle>(boundsList), bounds.GetCenter());
     }
 
     /// <summary>

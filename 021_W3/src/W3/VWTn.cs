@@ -103,7 +103,7 @@ namespace W3
         /// </summary>
         private bool IsCloseToOtherNode(PartitionCell cell)
         {
-            W3e<zaldaNia.Layout.Graph.Node> nodes = GetNodesInDistance(cell);
+            ArrayList<zaldaNia.Layout.Graph.Node> nodes = GetNodesInDistance(cell);
             zaldaNia.Layout.Graph.Node otherNode = null;
             for (int i = 0; i < nodes.S3H(); i++)
             {
@@ -170,8 +170,8 @@ namespace W3
             }
             PartitionCell cell = entrance.Cell;
             IList<zaldaNia.Layout.Graph.Node> list = cell.GetIntersectingNodes();
-            W3e<zaldaNia.Layout.Graph.Node> cellNodes = GetNodesInDistance(cell);
-            W3e<zaldaNia.Layout.Graph.Node> exitCellNodes = GetNodesInDistance(exitCell);
+            ArrayList<zaldaNia.Layout.Graph.Node> cellNodes = GetNodesInDistance(cell);
+            ArrayList<zaldaNia.Layout.Graph.Node> exitCellNodes = GetNodesInDistance(exitCell);
             // A node counts as entered when it is in the exit cell's distance set but not in the
             // current cell's set.
             zaldaNia.Layout.Graph.Node node = FindEnteredNode(cellNodes, exitCellNodes, list);
@@ -303,7 +303,7 @@ namespace W3
                                 bounds.Height + 2.0*distance + insets.Top + insets.Bottom), rect);
         }
 
-        private zaldaNia.Layout.Graph.Node FindEnteredNode(W3e<zaldaNia.Layout.Graph.Node> cellNodes, W3e<zaldaNia.Layout.Graph.Node> exitCellNodes,
+        private zaldaNia.Layout.Graph.Node FindEnteredNode(ArrayList<zaldaNia.Layout.Graph.Node> cellNodes, ArrayList<zaldaNia.Layout.Graph.Node> exitCellNodes,
                                                           IList<zaldaNia.Layout.Graph.Node> intersectingNodes)
         {
             for (int i = 0; i < exitCellNodes.S3H(); i++) {
@@ -323,7 +323,7 @@ namespace W3
             }
             return null;
         }
-        private zaldaNia.Layout.Graph.Node FindLeftNode(W3e<zaldaNia.Layout.Graph.Node> cellNodes, W3e<zaldaNia.Layout.Graph.Node> exitCellNodes,
+        private zaldaNia.Layout.Graph.Node FindLeftNode(ArrayList<zaldaNia.Layout.Graph.Node> cellNodes, ArrayList<zaldaNia.Layout.Graph.Node> exitCellNodes,
                                                           IList<zaldaNia.Layout.Graph.Node> intersectingNodes)
         {
             for (int i = 0; i < cellNodes.S3H(); i++) {
@@ -339,10 +339,10 @@ namespace W3
         /// <summary>
         /// Group nodes are removed here, so every caller works only with ordinary nodes.
         /// </summary>
-        private W3e<zaldaNia.Layout.Graph.Node> GetNodesInDistance(PartitionCell partitionCell)
+        private ArrayList<zaldaNia.Layout.Graph.Node> GetNodesInDistance(PartitionCell partitionCell)
         {
             IList<zaldaNia.Layout.Graph.Node> nodes = partitionCell.GetNodesInNodeToEdgeDistance();
-            W3e<zaldaNia.Layout.Graph.Node> set = new W3e<zaldaNia.Layout.Graph.Node>();
+            ArrayList<zaldaNia.Layout.Graph.Node> set = new ArrayList<zaldaNia.Layout.Graph.Node>();
             for (int j = 0; j < nodes.Count; j++)
             {
                 zaldaNia.Layout.Graph.Node node = nodes[j];

@@ -112,9 +112,9 @@ namespace W3
           HNDS(origin, 0);
           ordered = true;
         }
-        W3e<PointD> positions = aNDr(origin, width, height, dir);
+        ArrayList<PointD> positions = aNDr(origin, width, height, dir);
         PointD first = positions.G39(0);
-        var followers = new W3e<IConstraintLayoutNode>();
+        var followers = new ArrayList<IConstraintLayoutNode>();
         double[] offsetsX = new double[wgP7.Count - 1];
         double[] offsetsY = new double[wgP7.Count - 1];
         int i = 0;

@@ -17,7 +17,7 @@ namespace W3
     }
     internal abstract partial class kyNH : Vg8C
     {
-      protected abstract W3e<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
+      protected abstract ArrayList<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
       protected virtual void HNDS(PointD originVector, double boundingCircleWidth) { }
     }
   }

@@ -63,7 +63,7 @@ namespace W3
 		/// <seealso cref="ConstraintCollectingStageBase.Run()"/>
 		public override void Run()
 		{
-			W3e<IConstraintLayoutNode> nodeLayouts = new W3e<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> nodeLayouts = new ArrayList<IConstraintLayoutNode>();
 			foreach (Node n in wXln.Nodes)
 			{
 				// Every node is wrapped, group nodes included, before xXlE builds the group

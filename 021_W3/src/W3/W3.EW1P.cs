@@ -11,9 +11,9 @@ namespace W3{
     /// </summary>
     internal sealed class Channel{
         private bool visited;
-        private readonly W3e<EdgeSegmentCell> segments = null!;
+        private readonly ArrayList<EdgeSegmentCell> segments = null!;
         private readonly Myk<EdgeSegmentCell, double> segmentOffsets = null!;
-        private readonly W3e<SegmentBundle> entries = null!;
+        private readonly ArrayList<SegmentBundle> entries = null!;
         internal double maxSegmentWeight;
         private zaldaNia.Layout.Router.Interval? widthInterval;
         private zaldaNia.Layout.Router.Interval? lengthInterval;
@@ -21,7 +21,7 @@ namespace W3{
 
         public Channel(EdgeSegmentCell segment){
             maxSegmentWeight = segment.GetWeight();
-            segments = new W3e<EdgeSegmentCell>();
+            segments = new ArrayList<EdgeSegmentCell>();
             segmentOffsets = new Myk<EdgeSegmentCell, double>();
             // Must be read before AddSegment runs, because AddSegment compares the new segment's
             // orientation against IsVertical().
@@ -29,7 +29,7 @@ namespace W3{
             AddSegment(segment);
             // Created after AddSegment, which touches only segments and the intervals, so the
             // constructor never reads entries before this line.
-            entries = new W3e<SegmentBundle>();
+            entries = new ArrayList<SegmentBundle>();
         }
 
         public void AddSegment(EdgeSegmentCell segment){
@@ -76,7 +76,7 @@ namespace W3{
             return vertical;
         }
 
-        internal W3e<EdgeSegmentCell> GetSegments(){
+        internal ArrayList<EdgeSegmentCell> GetSegments(){
             return segments;
         }
 

@@ -193,7 +193,7 @@ namespace W3
         /// <param name="width">The width we should use.</param>
         /// <param name="height">The height we should use.</param>
         /// <param name="dir">The direction of the layout.</param>
-        protected override W3e<PointD> aNDr(PointD origin, double width, double height, sbyte dir)
+        protected override ArrayList<PointD> aNDr(PointD origin, double width, double height, sbyte dir)
         {
             // Fewer than four nodes cannot put at least one node on every side.
             if (wgP7.Count < 4)
@@ -215,7 +215,7 @@ namespace W3
         /// (width, -height) and goes toward negative x, then down the left side, across the side at
         /// +height, and back up the right side.
         /// </summary>
-        internal W3e<PointD> PlaceUniformly(PointD origin, double width, double height)
+        internal ArrayList<PointD> PlaceUniformly(PointD origin, double width, double height)
         {
             double horizontalLength = 2.0 * width;
             double verticalLength = 2.0 * height;
@@ -224,7 +224,7 @@ namespace W3
             var position = 0.0;
             var dx = 0.0;
             var dy = 0.0;
-            var positions = new W3e<PointD>();
+            var positions = new ArrayList<PointD>();
             var step = perimeter / (double)this.wgP7.Count;
             for (int i = 0; i < this.wgP7.Count; i++)
             {
@@ -261,9 +261,9 @@ namespace W3
         /// width and height are taken from the average distances of the current node positions. The
         /// other dimension is then recomputed from the ratio, based on dir.
         /// </summary>
-        internal W3e<PointD> PlaceBySize(PointD origin, double width, double height, sbyte dir)
+        internal ArrayList<PointD> PlaceBySize(PointD origin, double width, double height, sbyte dir)
         {
-            var positions = new W3e<PointD>();
+            var positions = new ArrayList<PointD>();
             YList<Node>[] sides = this.DistributeToSides(width, height);
             if (!this.isFirstRun)
             {

@@ -140,7 +140,7 @@ namespace W3
         {
             for (ListCell<Channel> es = slots.FirstCell; es != null; es = es.Next)
             {
-                W3e<EdgeSegmentCell> segments = es.Info.GetSegments();
+                ArrayList<EdgeSegmentCell> segments = es.Info.GetSegments();
                 for (var s = 0; s < segments.S3H(); s++)
                 {
                     EdgeSegmentCell edgeRouterSegment = segments.G39(s);
@@ -195,7 +195,7 @@ namespace W3
         private bool ResolveOverlappingSegments(Channel slot, PathSearchResults channels)
         {
             var changed = false;
-            W3e<EdgeSegmentCell> segments = slot.GetSegments();
+            ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             EdgeSegmentCell previous = null;
             for (var s = 0; s < segments.S3H(); s++)
             {
@@ -610,7 +610,7 @@ namespace W3
 
         private static bool IsCloseToSlot(Channel slot, EdgeSegmentCell es)
         {
-            W3e<EdgeSegmentCell> edgeRouterSegments = slot.GetSegments();
+            ArrayList<EdgeSegmentCell> edgeRouterSegments = slot.GetSegments();
             for (var i = 0; i < edgeRouterSegments.S3H(); i++)
             {
                 EdgeSegmentCell segment = edgeRouterSegments.G39(i);
@@ -730,7 +730,7 @@ namespace W3
             foreach (Channel s in preSlots)
             {
                 var occupied = true;
-                W3e<EdgeSegmentCell> segments = s.GetSegments();
+                ArrayList<EdgeSegmentCell> segments = s.GetSegments();
                 for (var i = 0; i < segments.S3H(); ++i)
                 {
                     EdgeSegmentCell segment = segments.G39(i);
@@ -846,7 +846,7 @@ namespace W3
         }
 
         /// Sorts the segments according to their coordinate.
-        protected void SortSegments(W3e<EdgeSegmentCell> segments, Comparison<EdgeSegmentCell> comparator)
+        protected void SortSegments(ArrayList<EdgeSegmentCell> segments, Comparison<EdgeSegmentCell> comparator)
         {
             var sortedList = new YList<EdgeSegmentCell>();
             using (List<EdgeSegmentCell>.Enumerator enumerator = segments.L3U())
@@ -904,7 +904,7 @@ namespace W3
         /// </summary>
         private void MakePrimarySegments(Channel slot)
         {
-            W3e<EdgeSegmentCell> segments = slot.GetSegments();
+            ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             List<SegmentBundle> groups = new List<SegmentBundle>();
             Myk<SegmentBundle, SegmentBundle> groupMap = new Myk<SegmentBundle, SegmentBundle>();
             EdgeSegmentCell lastFixed = null;
@@ -1100,7 +1100,7 @@ namespace W3
         /// <param name="slot">The slot.</param>
         private void RedistributeBends(Channel slot)
         {
-            W3e<EdgeSegmentCell> segments = slot.GetSegments();
+            ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             for (var s = 0; s < segments.S3H(); s++)
             {
                 EdgeSegmentCell segment = segments.G39(s);
@@ -1119,7 +1119,7 @@ namespace W3
         /// <param name="slot">The slot.</param>
         private void PropagateBends(Channel slot)
         {
-            W3e<EdgeSegmentCell> segments = slot.GetSegments();
+            ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             for (int j = 0, groupCount = slot.EntryCount(); j < groupCount; j++)
             {
                 SegmentBundle edgeRouterSegmentGroup = slot.GetEntry(j);

@@ -6,7 +6,7 @@ namespace W3
 	{
 		protected object kXuE;
 
-		protected W3e<IConstraintLayoutNode> oXu3 = new W3e<IConstraintLayoutNode>();
+		protected ArrayList<IConstraintLayoutNode> oXu3 = new ArrayList<IConstraintLayoutNode>();
 
 		protected XXu5 kXuY;
 
@@ -47,7 +47,7 @@ namespace W3
 			return SizeD.Zero;
 		}
 
-		public W3e<IConstraintLayoutNode> tNwv()
+		public ArrayList<IConstraintLayoutNode> tNwv()
 		{
 			return oXu3;
 		}

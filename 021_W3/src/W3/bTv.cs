@@ -9,7 +9,7 @@ namespace W3 {
     /// </summary>
     static class bTv {
 
-        internal static void YTU(W3e<LaneAssigner.Item> nodeInfos, AlignmentPolicy policy) {
+        internal static void YTU(ArrayList<LaneAssigner.Item> nodeInfos, AlignmentPolicy policy) {
             zaldaNia.Utils.YList<IPlaneObject> boxes = new zaldaNia.Utils.YList<IPlaneObject>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
                 boxes.Add(new NodeBox(nodeInfos.G39(i), i));
@@ -20,7 +20,7 @@ namespace W3 {
             bool[] overlapping = new bool[boxes.Count];
             OverlapMarker marker = new OverlapMarker(overlapping);
             OverlapSweep.ReportOverlaps<IPlaneObject>(boxes, marker);
-            W3e<LaneAssigner.Item> freeNodes = new W3e<LaneAssigner.Item>();
+            ArrayList<LaneAssigner.Item> freeNodes = new ArrayList<LaneAssigner.Item>();
             for (int j = 0; j < nodeInfos.S3H(); j++) {
                 bool isFree = !overlapping[j];
                 if (isFree) {
@@ -82,7 +82,7 @@ namespace W3 {
             }
         }
 
-        static void SnapNodes(W3e<LaneAssigner.Item> nodeInfos, bool snapY) {
+        static void SnapNodes(ArrayList<LaneAssigner.Item> nodeInfos, bool snapY) {
             // Sorts along the snapped coordinate so nodes with nearly equal values are adjacent
             // and a single forward scan can group them.
             nodeInfos = LaneAssigner.SortItems(nodeInfos, !snapY);

@@ -86,7 +86,7 @@ namespace W3 {
             Clear();
         }
 
-        public W3e<CellEntrance> ToList() => heap.ToList();
+        public ArrayList<CellEntrance> ToList() => heap.ToList();
     }
 
    /// <summary>
@@ -125,8 +125,8 @@ namespace W3 {
             comparer = keyComparer;
         }
 
-        public W3e<TValue> ToList() {
-            var list = new W3e<TValue>(Count());
+        public ArrayList<TValue> ToList() {
+            var list = new ArrayList<TValue>(Count());
             for (var i = 1; i <= Count(); i++) {
                 // Reads slots 1 to Count of the 1-based array, which skips the sentinel slot
                 // at index 0.

@@ -55,9 +55,9 @@ namespace W3
     /// the boundaries of columns and rows.
     /// </summary>
     /// <returns>a list of waypoints that could not be assigned</returns>
-    private W3e<OrganicLayoutCore.OrganicNodeInfo> AssignUnassignedWaypoints()
+    private ArrayList<OrganicLayoutCore.OrganicNodeInfo> AssignUnassignedWaypoints()
     {
-      W3e<OrganicLayoutCore.OrganicNodeInfo> buffer = new W3e<OrganicLayoutCore.OrganicNodeInfo>();
+      ArrayList<OrganicLayoutCore.OrganicNodeInfo> buffer = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>();
       foreach (OrganicLayoutCore.OrganicNodeInfo node in routingData.mNTW())
       {
         if (!node.RydS)
@@ -115,7 +115,7 @@ namespace W3
       return false;
     }
 
-    internal void Pgxw(W3e<RgLJ.IyWp> points)
+    internal void Pgxw(ArrayList<RgLJ.IyWp> points)
     {
       int columnCount = RowCount;
       int rowCount = GetColumnCount();

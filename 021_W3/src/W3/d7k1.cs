@@ -34,7 +34,7 @@ namespace W3 {
                 return;
             }
 
-            W3e<Edge> edges = new W3e<Edge>(node.Degree);
+            ArrayList<Edge> edges = new ArrayList<Edge>(node.Degree);
             // collect all in/outgoing edges, self loops only once
             foreach (Edge edge in node.Edges) {
                 // A self loop shows up twice in node.Edges, once as outgoing and once as incoming.
@@ -47,7 +47,7 @@ namespace W3 {
             // port side restrictions per edge
             DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.S3H());
 
-            W3e<SubcomponentInfo> candidates = new W3e<SubcomponentInfo>();
+            ArrayList<SubcomponentInfo> candidates = new ArrayList<SubcomponentInfo>();
             candidates.K3x(sourceCandidates);
             if (targetCandidates != null) {
                 candidates.K3x(targetCandidates);
@@ -186,7 +186,7 @@ namespace W3 {
             return false;
         }
 
-        private bool AssignSelfLoopCandidates(Edge edge, W3e<SubcomponentInfo> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
+        private bool AssignSelfLoopCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
             if (!restriction.HasAny(false)) {
                 for (int i = 0; i < candidates.S3H(); i++) {
                     SubcomponentInfo candidate = candidates.G39(i);
@@ -204,7 +204,7 @@ namespace W3 {
             return AssignCandidates(edge, candidates, restriction, false);
         }
 
-        private bool AssignCandidates(Edge edge, W3e<SubcomponentInfo> candidates, PortSideRestriction restriction, bool atSource) {
+        private bool AssignCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, bool atSource) {
             // The candidate of the edge's other end node is left alone, so it never restricts this
             // end. Self loops have no opposite end, so every candidate applies to them.
             SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);

@@ -921,7 +921,7 @@ namespace W3
 			{
 				return segments;
 			}
-			W3e<CellEntrance> cellEntrances = result.GetEntrances();
+			ArrayList<CellEntrance> cellEntrances = result.GetEntrances();
 			Direction? direction = null;
 			OrthogonalInterval orthogonalInterval = null;
 			// This backward pass narrows each entrance interval to its overlap with the next one

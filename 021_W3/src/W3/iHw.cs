@@ -46,19 +46,19 @@ namespace W3 {
 		}
 		
 		private class SideInfo {
-			internal W3e<PortInfo> first;
-			internal W3e<PortInfo> second;
+			internal ArrayList<PortInfo> first;
+			internal ArrayList<PortInfo> second;
 
 			internal void AddFirst(PortInfo info) {
 				if (this.first == null) {
-					this.first = new W3e<PortInfo>();
+					this.first = new ArrayList<PortInfo>();
 				}
 				this.first.K3x(info);
 			}
 
 			internal void AddSecond(PortInfo info) {
 				if (this.second == null) {
-					this.second = new W3e<PortInfo>();
+					this.second = new ArrayList<PortInfo>();
 				}
 				this.second.K3x(info);
 			}
@@ -177,10 +177,10 @@ namespace W3 {
 
 			internal X5AN t5Au;
 
-			internal readonly W3e<o5Ew> S5AR;
+			internal readonly ArrayList<o5Ew> S5AR;
 
 			protected SweepLineObstacle() {
-				S5AR = new W3e<o5Ew>(2);
+				S5AR = new ArrayList<o5Ew>(2);
 			}
 
 			public X5AN o5AY(SweepLineObstacle other) {
@@ -769,12 +769,12 @@ namespace W3 {
 			public readonly Node j5Ev;
 			private readonly Myk<o5Ew, X5AN> adjacencies;
 
-			internal readonly W3e<SweepLineObstacle> p5En;
+			internal readonly ArrayList<SweepLineObstacle> p5En;
 
 			public o5Ew(Node node) {
 				j5Ev = node;
 				adjacencies = new Myk<o5Ew, X5AN>();
-				p5En = new W3e<SweepLineObstacle>(3);
+				p5En = new ArrayList<SweepLineObstacle>(3);
 			}
 
 			public void y5EJ(o5Ew info, X5AN obs) {
@@ -1237,7 +1237,7 @@ namespace W3 {
 			Tb5.DisposeDataMap(k1);
 		}
 
-		private void AddOrderConstraints(W3e<PortInfo> container, LayoutGraph dummyGraph, IMapper<Node, Edge> edgeMapping, IMapper<Edge, Node> nodeMapping, IMapper<Edge, double> iLengths, Direction sortDir, bool pickFirst) {
+		private void AddOrderConstraints(ArrayList<PortInfo> container, LayoutGraph dummyGraph, IMapper<Node, Edge> edgeMapping, IMapper<Edge, Node> nodeMapping, IMapper<Edge, double> iLengths, Direction sortDir, bool pickFirst) {
 			if(container == null || container.S3H() < 2) {
 				return;
 			}
@@ -1450,7 +1450,7 @@ namespace W3 {
 					targetAtLayout = segments[segments.Length - 1];
 				}
 				PointD pt1 = GetBorderIntersection(layout.X, layout.Y, layout.Width, layout.Height, pt.X, pt.Y, pNear.X, pNear.Y);
-				W3e<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
+				ArrayList<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
 				// For the source the first two segments are skipped: segment 0 is the one being
 				// moved and segment 1 shares its end point, so it would always report a touch. For
 				// the target the last two are skipped in the same way.
@@ -1778,7 +1778,7 @@ namespace W3 {
 					// nor any collected obstacle.
 					if(pKX(pt1, pt2, pt2, pt3) != pKX(pt2, pt3, pt3, pt4) &&
 						!this.OverlapsNode(c, pt1, pt2, pt3)) {
-						W3e<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
+						ArrayList<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
 						if(this.FindObstacle(c, pt1, pt3, obs) == null) {
 							li.RemoveCell(cell2);
 							t5AO seg = new t5AO(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
@@ -1937,7 +1937,7 @@ namespace W3 {
 						}
 					}
 					if(!doubleBend) {
-						W3e<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
+						ArrayList<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
@@ -2039,7 +2039,7 @@ namespace W3 {
 			}
 			MutableVector2D dir1 = new MutableVector2D(v0, v1);
 			MutableVector2D dir2 = new MutableVector2D(v5, v2);
-			W3e<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
+			ArrayList<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
 			double rel1 = dir1.Length();
 			double rel2 = dir2.Length();
 			double adj;
@@ -2098,7 +2098,7 @@ namespace W3 {
 			return routedEdges.JYr(edge);
 		}
 
-		private bool Collides(Edge c, zxA p, W3e<SweepLineObstacle> c2) {
+		private bool Collides(Edge c, zxA p, ArrayList<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
 			for(int i = 0; i < c2.S3H(); i++) {
@@ -2122,7 +2122,7 @@ namespace W3 {
 			return false;
 		}
 
-		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, W3e<SweepLineObstacle> cd) {
+		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, ArrayList<SweepLineObstacle> cd) {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
 			for(int i = 0; i < cd.S3H(); i++) {
@@ -2134,7 +2134,7 @@ namespace W3 {
 			return null;
 		}
 		
-		private void CollectIntersections(W3e<SweepObject> sweepObjects) {
+		private void CollectIntersections(ArrayList<SweepObject> sweepObjects) {
 			YList<IPlaneObject> c = new YList<IPlaneObject>();
 			for(int i = 0; i < sweepObjects.S3H(); i++) {
 				SweepObject so = sweepObjects.G39(i);
@@ -2196,7 +2196,7 @@ namespace W3 {
 
 			IMapper<Node, InsetsD?> nodeInsets = Tb5.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 
-			W3e<SweepObject> sweepables = new W3e<SweepObject>();
+			ArrayList<SweepObject> sweepables = new ArrayList<SweepObject>();
 			foreach(Node n in Tb5.Nodes) {
 				RectD geomN = n.Layout.Bounds;
 
@@ -2299,7 +2299,7 @@ namespace W3 {
 			}
 		}
 
-		private void AddPaddingObstacles(Node node1, RectD geom1, IMapper<Node, InsetsD?> nodeInsets, W3e<SweepObject> ssps) {
+		private void AddPaddingObstacles(Node node1, RectD geom1, IMapper<Node, InsetsD?> nodeInsets, ArrayList<SweepObject> ssps) {
 			InsetsD? insets = nodeInsets[node1];
 			if(insets == null) {
 				return;
@@ -2332,7 +2332,7 @@ namespace W3 {
 			}
 		}
 
-		private void AddSweepObjects(W3e<SweepObject> sp, SweepLineObstacle o) {
+		private void AddSweepObjects(ArrayList<SweepObject> sp, SweepLineObstacle o) {
 			SweepObject so = new SweepObject(o, null);
 			sp.K3x(so);
 			SweepObject so2 = new SweepObject(o, so);
@@ -2399,7 +2399,7 @@ namespace W3 {
 		/// CreateCurves start again from a clean state.
 		/// </summary>
 		private void RestoreSegments(Edge edge, List<CurveGroup> li) {
-			W3e<t5AO> b = new W3e<t5AO>();
+			ArrayList<t5AO> b = new ArrayList<t5AO>();
 			t5AO previous = null;
 			for(int j = 0; j < li.Count; ++j) {
 				CurveGroup inter = li[j];
@@ -2453,7 +2453,7 @@ namespace W3 {
 			edgeSegments[index0] = newTrack;
 		}
 
-		private void Sweep(W3e<SweepObject> sp) {
+		private void Sweep(ArrayList<SweepObject> sp) {
 			sp.C3T(new Comparison<SweepObject>(CompareSweepObjects));
 			YList<SweepObject> cur = new YList<SweepObject>();
 			for(int i = 0; i < sp.S3H(); i++) {
@@ -2479,10 +2479,10 @@ namespace W3 {
 			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
-		internal W3e<SweepLineObstacle> zKo(t5AO[] a) {
+		internal ArrayList<SweepLineObstacle> zKo(t5AO[] a) {
 			// A capacity hint only: about a third of the sweep nodes.
 			int fh = (int) (gb1.R5ED.Nodes.Count * 0.33);
-			W3e<SweepLineObstacle> result = new W3e<SweepLineObstacle>(fh);
+			ArrayList<SweepLineObstacle> result = new ArrayList<SweepLineObstacle>(fh);
 			FYu<SweepLineObstacle> visited = new FYu<SweepLineObstacle>(fh);
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);

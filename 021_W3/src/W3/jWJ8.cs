@@ -25,7 +25,7 @@ namespace W3 {
         private double[] targetCellCosts;
         private double[] exitBufferCosts;
         private OrthogonalInterval[] bufferIntervalBuffer;
-        private W3e<OrthogonalInterval> uTurnIntervals;
+        private ArrayList<OrthogonalInterval> uTurnIntervals;
         private bool calculateBendStraightDistance;
 
         private bool update = true;
@@ -58,12 +58,12 @@ namespace W3 {
             targetCellCosts = new double[15];
             spaceConflict = new bool[15];
             bufferIntervalBuffer = new OrthogonalInterval[1];
-            uTurnIntervals = new W3e<OrthogonalInterval>(15);
+            uTurnIntervals = new ArrayList<OrthogonalInterval>(15);
             calculatableSpaceIntervals = new List<OrthogonalInterval>(15);
             calculatableSpaceIntervalIndices = new int[15];
             subIntervalInfoBuffer = new double[15 + 1];
             sourceBorderIntervalCosts = new double[15 + 1];
-            bufferIntervalBuffers = new W3e<OrthogonalInterval[]>(15);
+            bufferIntervalBuffers = new ArrayList<OrthogonalInterval[]>(15);
         }
 
         protected internal override void InitializeCurrentPathRequest()
@@ -122,15 +122,15 @@ namespace W3 {
                 Sh.KWJ(spaceConflict, false);
             }
 
-            W3e<OrthogonalInterval> additionalSourceIntervals = null;
-            W3e<OrthogonalInterval> additionalTargetIntervals = null;        
+            ArrayList<OrthogonalInterval> additionalSourceIntervals = null;
+            ArrayList<OrthogonalInterval> additionalTargetIntervals = null;        
 
             // The additional intervals come from the entrance recorded in BW1m, the last entrance
             // whose incoming step was not straight; they list intervals this route already
             // occupies in the source and next cell.
             if (dWJD() && entrance.Source != null) {
-                additionalSourceIntervals = (W3e<OrthogonalInterval>) entrance.Source.Data[entrance.Cell];
-                additionalTargetIntervals = (W3e<OrthogonalInterval>) entrance.Source.Data[nextCell];
+                additionalSourceIntervals = (ArrayList<OrthogonalInterval>) entrance.Source.Data[entrance.Cell];
+                additionalTargetIntervals = (ArrayList<OrthogonalInterval>) entrance.Source.Data[nextCell];
             }
             PartitionCell sourceCell = entrance.Cell;            
             // The routing type of the first crossing interval decides which cost tables are
@@ -284,7 +284,7 @@ namespace W3 {
             return costs;
         }
 
-        private void CalculateCellIntervalCosts(PartitionCell cell, OrthogonalInterval[] possibleFreeIntervals, W3e<OrthogonalInterval> additionalIntervals, bool[] gridExceptions, double[] freeCosts)
+        private void CalculateCellIntervalCosts(PartitionCell cell, OrthogonalInterval[] possibleFreeIntervals, ArrayList<OrthogonalInterval> additionalIntervals, bool[] gridExceptions, double[] freeCosts)
         {
             CellOccupancy intervalData = cell.GetAttachedData();
             // Without occupied intervals only the grid and exceptions are checked; otherwise the
@@ -332,15 +332,15 @@ namespace W3 {
             return 0;
         }
 
-        private W3e<OrthogonalInterval> CalcAdditionalIntervals(EdgeCellInfo edgeCellInfo, CellEntrance lastStraightRouteIncompatibleEntrance) {
+        private ArrayList<OrthogonalInterval> CalcAdditionalIntervals(EdgeCellInfo edgeCellInfo, CellEntrance lastStraightRouteIncompatibleEntrance) {
             RoutingType type = edgeCellInfo.Type;
-            W3e<OrthogonalInterval> additionalIntervals = null;
+            ArrayList<OrthogonalInterval> additionalIntervals = null;
             if (lastStraightRouteIncompatibleEntrance != null) {
-                additionalIntervals = (W3e<OrthogonalInterval>) lastStraightRouteIncompatibleEntrance.Data[edgeCellInfo.Cell];
+                additionalIntervals = (ArrayList<OrthogonalInterval>) lastStraightRouteIncompatibleEntrance.Data[edgeCellInfo.Cell];
             }
             // Capacity is the inherited count plus one interval for straight steps and up to three
             // otherwise: enter, exit and exit buffer.
-            W3e<OrthogonalInterval> intervals = new W3e<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.S3H() : 0) + (type == RoutingType.Straight ? 1 : 3)));
+            ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.S3H() : 0) + (type == RoutingType.Straight ? 1 : 3)));
             if (additionalIntervals != null) {
                 for (int i = 0; i < additionalIntervals.S3H(); ++i) {
                     intervals.K3x(additionalIntervals.G39(i));
@@ -363,7 +363,7 @@ namespace W3 {
             foreach (zaldaNia.Layout.Graph.Edge edge in Context.Edges) {
                 PathSearchResult result = this.Context.GetPathSearch().GetResult(edge);
                 if (result != null) {
-                    W3e<CellEntrance> entrances = result.GetEntrances();
+                    ArrayList<CellEntrance> entrances = result.GetEntrances();
                     for (int i = 0; i < entrances.S3H(); i++) {
                         CellEntrance cellEntrance = entrances.G39(i);
                         // Clearing the per-entrance maps and lists once all edges are finished
@@ -416,7 +416,7 @@ namespace W3 {
         private double[] subIntervalInfoBuffer;
         private double[] sourceBorderIntervalCosts;
 
-        private W3e<OrthogonalInterval[]> bufferIntervalBuffers;
+        private ArrayList<OrthogonalInterval[]> bufferIntervalBuffers;
         private List<OrthogonalInterval> calculatableSpaceIntervals;
         private int[] calculatableSpaceIntervalIndices;
         private int currentCellCrossingIntervalIndex;

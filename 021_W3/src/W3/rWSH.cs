@@ -122,7 +122,7 @@ namespace W3
       IList<Node> intersectingNodes = info1.Cell.GetIntersectingNodes();
       IList<Node> intersectingNodes2 = cell2.GetIntersectingNodes();
 
-      W3e<Node> newNodes = GetAddedGroupNodes(intersectingNodes, intersectingNodes2);
+      ArrayList<Node> newNodes = GetAddedGroupNodes(intersectingNodes, intersectingNodes2);
       if (newNodes != null)
       {
         for (int i = 0; i < newNodes.S3H(); i++)
@@ -135,7 +135,7 @@ namespace W3
         }
       }
 
-      W3e<Node> removedNodes = GetRemovedGroupNodes(intersectingNodes, intersectingNodes2);
+      ArrayList<Node> removedNodes = GetRemovedGroupNodes(intersectingNodes, intersectingNodes2);
       if (removedNodes != null)
       {
         for (int i = 0; i < removedNodes.S3H(); i++)
@@ -171,9 +171,9 @@ namespace W3
       return SSU.yDY(new RectD(rect.X - 1.0E-06, rect.Y - 1.0E-06, rect.Width + 2.0E-06, rect.Height + 2.0E-06), a);
     }
 
-    private W3e<Node> GetAddedGroupNodes(IList<Node> nodesA, IList<Node> nodesB)
+    private ArrayList<Node> GetAddedGroupNodes(IList<Node> nodesA, IList<Node> nodesB)
     {
-      W3e<Node> newNodes = null;
+      ArrayList<Node> newNodes = null;
       for (int i = 0; i < nodesB.Count; i++)
       {
         Node node = nodesB[i];
@@ -181,7 +181,7 @@ namespace W3
         {
           if (newNodes == null)
           {
-            newNodes = new W3e<Node>(nodesB.Count);
+            newNodes = new ArrayList<Node>(nodesB.Count);
           }
           newNodes.K3x(node);
         }
@@ -189,9 +189,9 @@ namespace W3
       return newNodes;
     }
 
-    private W3e<Node> GetRemovedGroupNodes(IList<Node> nodesA, IList<Node> nodesB)
+    private ArrayList<Node> GetRemovedGroupNodes(IList<Node> nodesA, IList<Node> nodesB)
     {
-      W3e<Node> removedNodes = null;
+      ArrayList<Node> removedNodes = null;
       for (int i = 0; i < nodesA.Count; i++)
       {
         Node node = nodesA[i];
@@ -199,7 +199,7 @@ namespace W3
         {
           if (removedNodes == null)
           {
-            removedNodes = new W3e<Node>(nodesA.Count);
+            removedNodes = new ArrayList<Node>(nodesA.Count);
           }
           removedNodes.K3x(node);
         }

@@ -64,7 +64,7 @@ namespace W3
 
 		private void ReplaceByRepresentatives(Channel context, List<SegmentBundle> mergedSegments)
 		{
-			W3e<EdgeSegmentCell> map = context.GetSegments();
+			ArrayList<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0; i < mergedSegments.Count; i++)
 			{
 				SegmentBundle merged = mergedSegments[i];
@@ -93,7 +93,7 @@ namespace W3
 
 		private void RestoreOriginalSegments(Channel context)
 		{
-			W3e<EdgeSegmentCell> map = context.GetSegments();
+			ArrayList<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0, count = context.EntryCount(); i < count; ++i)
 			{
 				SegmentBundle merged = context.GetEntry(i);

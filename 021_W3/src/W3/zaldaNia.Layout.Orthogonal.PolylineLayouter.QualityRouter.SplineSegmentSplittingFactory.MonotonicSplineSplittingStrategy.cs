@@ -204,7 +204,7 @@ namespace W3
 		{
 			if (cell.GetAttachedData().GetRegistrations() != null)
 			{
-				W3e<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
+				ArrayList<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
 				for (int i = 0; i < i2r.S3H(); i++)
 				{
 					i2r.G39(i).Remove();

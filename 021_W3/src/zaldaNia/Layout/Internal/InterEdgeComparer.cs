@@ -36,7 +36,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
  /// from the single neighbour's direction.
  /// </summary>
  internal void AssignGroups(Channel channel) {
-  W3e<EdgeSegmentCell> segments=channel.GetSegments();
+  ArrayList<EdgeSegmentCell> segments=channel.GetSegments();
   for (int i=0; i<segments.S3H(); i++) {
    EdgeSegmentCell segment=segments.G39(i);
    int group=0;

@@ -18,7 +18,7 @@ namespace zaldaNia.Layout.Router
 		private double costs;
 		private double heuristicCosts;
 		internal bool Reached;
-		internal W3e<LaneCrossingChecker.T5G0> Items;
+		internal ArrayList<LaneCrossingChecker.T5G0> Items;
 		internal IndexedHeap<CellEntranceQueue.Priority, CellEntrance>.HeapNode Entry;
 		private bool settled;
 		private bool restricted;
@@ -26,7 +26,7 @@ namespace zaldaNia.Layout.Router
 		private PriorityHeap<CellEntrance>.HeapEntry handle;
 		internal CellEntrance Source;
 		internal Myk<object, object> Data;
-		internal W3e<OrthogonalInterval> Intervals;
+		internal ArrayList<OrthogonalInterval> Intervals;
 		private EdgeCellInfo previousEdgeCellInfo;
 
 		/// <summary>

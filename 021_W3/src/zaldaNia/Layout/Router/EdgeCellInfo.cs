@@ -27,7 +27,7 @@ namespace zaldaNia.Layout.Router
 
 		internal bool warningIssued = false;
 
-		internal W3e<CellSideOccupation.SideEdge> pendingConflicts;
+		internal ArrayList<CellSideOccupation.SideEdge> pendingConflicts;
 		private int bendCount;
 		private RoutingType type;
 		private readonly object item;
@@ -503,7 +503,7 @@ namespace zaldaNia.Layout.Router
 		internal bool fWMD;
 
 		/// <summary>The edge crossings found for this lane while it was searched (EdgeCrossingCostExtension).</summary>
-		internal W3e<LaneCrossingChecker.T5G0> HWMj;
+		internal ArrayList<LaneCrossingChecker.T5G0> HWMj;
 
 		private LaneCrossingChecker crossingTester;
 

@@ -482,7 +482,7 @@ namespace zaldaNia.Layout.Router
 
         internal static PointD[] GetDistinctPoints(Edge edge)
         {
-            var result = new W3.W3e<PointD>();
+            var result = new W3.ArrayList<PointD>();
             var points = W3.GraphPathHelpers.GetPathPoints(edge);
             result.K3x(points[0]);
             for (var i = 1; i < points.Length; i++) {

@@ -131,7 +131,7 @@ namespace zaldaNia.Layout.Router
     /// </summary>
     private static CellEntrance GetLastEntrance(PathSearchResult result)
     {
-      W3e<CellEntrance> cellEntrances = result.GetEntrances();
+      ArrayList<CellEntrance> cellEntrances = result.GetEntrances();
       // The last entrance is the one at index CellEntranceCount - 1; an empty result would make
       // this index -1.
       return cellEntrances.G39(result.CellEntranceCount - 1);

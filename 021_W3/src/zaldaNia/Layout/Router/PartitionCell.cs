@@ -277,7 +277,7 @@ namespace zaldaNia.Layout.Router
     /// Creates an empty cell whose bounds contain the bounds of all given cells.
     /// </summary>
     /// <param name="cells">The cells whose bounds should be contained by the newly created empty cell.</param>
-    internal static PartitionCell CreateEnclosingCell(W3e<PartitionCell> cells)
+    internal static PartitionCell CreateEnclosingCell(ArrayList<PartitionCell> cells)
     {
       // The minimum starts at double.MaxValue and the maximum at double.MinValue, so the first
       // cell sets both values.

@@ -27,8 +27,8 @@ namespace zaldaNia.Layout.Router
 		private PathSearchRequest currentRequest;
 		private FYu<PartitionCell> sourceCellSet;
 		private FYu<PartitionCell> targetCellSet;
-		private W3e<PartitionCell> sourceCells;
-		private W3e<PartitionCell> targetCells;
+		private ArrayList<PartitionCell> sourceCells;
+		private ArrayList<PartitionCell> targetCells;
 		private PartitionCell combinedSourceCell;
 		private PartitionCell combinedTargetCell;
 		private long primaryMark;
@@ -320,7 +320,7 @@ namespace zaldaNia.Layout.Router
 		/// </summary>
 		internal void ResetSourceCells ( int a )
 		{
-			sourceCells = new W3e<PartitionCell> (a) ;
+			sourceCells = new ArrayList<PartitionCell> (a) ;
 			sourceCellSet = new FYu<PartitionCell> (a) ;
 			combinedSourceCell = null;
 		}
@@ -332,7 +332,7 @@ namespace zaldaNia.Layout.Router
 
 		internal void ResetTargetCells ( int a )
 		{
-			targetCells = new W3e<PartitionCell> (a) ;
+			targetCells = new ArrayList<PartitionCell> (a) ;
 			targetCellSet = new FYu<PartitionCell> (a) ;
 			combinedTargetCell = null;
 		}

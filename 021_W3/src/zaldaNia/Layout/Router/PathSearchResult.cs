@@ -11,7 +11,7 @@ namespace zaldaNia.Layout.Router
 	/// </summary>
 	public sealed class PathSearchResult
 	{
-		private readonly W3e<CellEntrance> entrances;
+		private readonly ArrayList<CellEntrance> entrances;
 		private readonly double cost;
 
 		/// <summary>
@@ -23,11 +23,11 @@ namespace zaldaNia.Layout.Router
 		{
 			// The public constructor copies the given list. The internal constructor below keeps
 			// the list it receives.
-			this.entrances = new W3e<CellEntrance> (entrances);
+			this.entrances = new ArrayList<CellEntrance> (entrances);
 			this.cost = cost;
 		}
 
-		internal PathSearchResult ( W3e<CellEntrance> entrances , double cost )
+		internal PathSearchResult ( ArrayList<CellEntrance> entrances , double cost )
 		{
 			this.entrances = entrances;
 			this.cost = cost;
@@ -40,7 +40,7 @@ namespace zaldaNia.Layout.Router
 		/// </summary>
 		internal PathSearchResult ( Edge edge , List<EdgeCellSegment> cellSegmentInfos )
 		{
-			entrances = new W3e<CellEntrance> (cellSegmentInfos.Count);
+			entrances = new ArrayList<CellEntrance> (cellSegmentInfos.Count);
 			cost = 0.0;
 			CellEntrance cellEntrance = null;
 			PartitionCell partitionCell = null;
@@ -120,7 +120,7 @@ namespace zaldaNia.Layout.Router
 				}
 				num += foundPath.CellEntranceCount;
 			}
-			W3e<CellEntrance> w3e = new W3e<CellEntrance> (num) ;
+			ArrayList<CellEntrance> w3e = new ArrayList<CellEntrance> (num) ;
 			CellEntrance cellEntrance = null;
 			double num2 = 0.0;
 			int num3 = 0;
@@ -221,7 +221,7 @@ namespace zaldaNia.Layout.Router
 			return false;
 		}
 
-		internal W3e<CellEntrance> GetEntrances()
+		internal ArrayList<CellEntrance> GetEntrances()
 		{
 			return entrances;
 		}

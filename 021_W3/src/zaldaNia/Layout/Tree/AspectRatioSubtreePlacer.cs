@@ -332,8 +332,8 @@ namespace zaldaNia.Layout.Tree {
       }
 
       double childBoundingBoxCenterX = childrenBoundingBox.GetCenterX();
-      W3e<MutableRectangle> leadingChildNV = new W3e<MutableRectangle>();
-      W3e<MutableRectangle> trailingChildNV = new W3e<MutableRectangle>();
+      ArrayList<MutableRectangle> leadingChildNV = new ArrayList<MutableRectangle>();
+      ArrayList<MutableRectangle> trailingChildNV = new ArrayList<MutableRectangle>();
       foreach (MutableRectangle childBoundingBox in boundingBoxes) {
         if (childBoundingBox.GetCenterX() <= childBoundingBoxCenterX) {
           leadingChildNV.K3x(childBoundingBox);

@@ -6,17 +6,17 @@ namespace W3
   /// <summary>
   /// An array list with the library's internal method names next to those of <see cref="List{T}"/>.
   /// </summary>
-  internal class W3e<T> : List<T>
+  internal class ArrayList<T> : List<T>
   {
-    public W3e()
+    public ArrayList()
     {
     }
 
-    public W3e(int capacity) : base(capacity)
+    public ArrayList(int capacity) : base(capacity)
     {
     }
 
-    public W3e(IEnumerable<T> items) : base(items)
+    public ArrayList(IEnumerable<T> items) : base(items)
     {
     }
 
