@@ -9,7 +9,7 @@ namespace W3
     /// Per-node search record. The number, lowPoint and lowestPoint all start at the node's index,
     /// and the two low values only ever go down after that.
     /// </summary>
-    internal class p2Gx : T2r4
+    internal class p2Gx : EmbedderNode
     {
         private readonly Node node;
         private readonly CircularList itemList;
@@ -80,12 +80,12 @@ namespace W3
         internal K2oY A2Go (w2Q7 item, int itemSide, int side)
         {
             K2oY itemEdge = item.G2o7 (itemSide);
-            T2r4 itemNeighbor = itemEdge.R2ou (item);
+            EmbedderNode itemNeighbor = itemEdge.R2ou (item);
             // itemSide ^ 1 gives the opposite side, which is 0 or 1, so sides are expected to be 0
             // or 1.
             int itemNeighborSide = itemNeighbor.G2oX (itemEdge, itemSide ^ 1);
             K2oY ownEdge = G2o7 (side);
-            T2r4 ownNeighbor = ownEdge.R2ou (this);
+            EmbedderNode ownNeighbor = ownEdge.R2ou (this);
             // The pending edge is read before the merge, so the merge cannot replace it; it is
             // then handed back on the side where the neighbour now meets this node.
             K2oY pending = ownNeighbor.P2o5();
@@ -289,7 +289,7 @@ namespace W3
         }
     }
 
-    internal class w2Q7 : T2r4
+    internal class w2Q7 : EmbedderNode
     {
         private readonly p2Gx owner;
         private readonly p2Gx child;
@@ -652,7 +652,7 @@ namespace W3
     {
         internal int W2QF;
 
-        public u2QV (T2r4 source, T2r4 target, int value) : base (source, target)
+        public u2QV (EmbedderNode source, EmbedderNode target, int value) : base (source, target)
         {
             W2QF = value;
         }

@@ -347,7 +347,7 @@ namespace W3
 		
 		
 		
-		protected static K2oY V2QB(T2r4 a, T2r4 b, int aInsertIndex, int bInsertIndex)
+		protected static K2oY V2QB(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
 		{
 			if (b.s2oy())
 			{
@@ -361,7 +361,7 @@ namespace W3
 		
 		
 		
-		protected internal static K2oY S2QC(T2r4 a, T2r4 b, int aInsertIndex, int bInsertIndex)
+		protected internal static K2oY S2QC(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
 		{
 			if (a.G2o7(aInsertIndex) != b.G2o7(bInsertIndex))
 			{
@@ -417,7 +417,7 @@ namespace W3
 			p2Gx n = b;
 			w2Q7 oldSubNode = null;
 			int oldDir = 0;
-			T2r4 oldNode = n;
+			EmbedderNode oldNode = n;
 			int oldInIndex = 0;
 			nodeEdges[0].b2ov();
 			nodeEdges[1].b2ov();
@@ -437,7 +437,7 @@ namespace W3
 				firstDone = firstDone || entryStepperFlag || n.x2Gk(targetIndex);
 				deadEnd[0] = !n.s2oy();
 				deadEnd[1] = false;
-				T2r4 m = null;
+				EmbedderNode m = null;
 				K2oY me = null;
 				w2Q7 ss = null;
 				int ssIndex = 0;
@@ -676,7 +676,7 @@ namespace W3
 			p2Gx n = b;
 			w2Q7 oldSubNode = null;
 			int oldDir = 0;
-			T2r4 oldNode = n;
+			EmbedderNode oldNode = n;
 			int oldInIndex = 0;
 			nodeEdges[0].b2ov();
 			nodeEdges[1].b2ov();
@@ -694,7 +694,7 @@ namespace W3
 				fullTraceBack = fullTraceBack || entryStepperFlag || n.x2Gk(targetIndex);
 				deadEnd[0] = !n.s2oy();
 				deadEnd[1] = false;
-				T2r4 m = null;
+				EmbedderNode m = null;
 				K2oY me = null;
 				w2Q7 ss = null;
 				int ssIndex = 0;

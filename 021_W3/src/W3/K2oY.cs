@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers and subclasses: an edge of the planar
-// embedder (PlanarEmbedder) between two of its nodes (T2r4), carrying the real graph edges it stands for.
+// embedder (PlanarEmbedder) between two of its nodes (EmbedderNode), carrying the real graph edges it stands for.
 namespace W3
 {
   using zaldaNia.Layout.Graph;
@@ -7,19 +7,19 @@ namespace W3
 
   internal partial class K2oY
   {
-    private T2r4 first;
-    private readonly T2r4 second;
+    private EmbedderNode first;
+    private readonly EmbedderNode second;
     private readonly YList<Edge> realEdges;
     private bool embedded;
     private int orientation = 1;
 
-    internal K2oY(T2r4 first, T2r4 second)
+    internal K2oY(EmbedderNode first, EmbedderNode second)
     {
       this.first = first;
       this.second = second;
     }
 
-    internal K2oY(T2r4 first, T2r4 second, Edge realEdge) : this(first, second)
+    internal K2oY(EmbedderNode first, EmbedderNode second, Edge realEdge) : this(first, second)
     {
       if (realEdge != null)
       {
@@ -38,25 +38,25 @@ namespace W3
     internal virtual bool mNSj() { return true; }
 
     /// <summary>The first end.</summary>
-    internal T2r4 H2oM()
+    internal EmbedderNode H2oM()
     {
       return first;
     }
 
     /// <summary>Moves the first end to the given node.</summary>
-    internal void w2oR(T2r4 node)
+    internal void w2oR(EmbedderNode node)
     {
       first = node;
     }
 
     /// <summary>The second end.</summary>
-    internal T2r4 G2oe()
+    internal EmbedderNode G2oe()
     {
       return second;
     }
 
     /// <summary>The end opposite to the given one.</summary>
-    internal T2r4 R2ou(T2r4 node)
+    internal EmbedderNode R2ou(EmbedderNode node)
     {
       return node == first ? second : first;
     }

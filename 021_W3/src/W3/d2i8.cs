@@ -40,7 +40,7 @@ namespace W3
 					foreach (w2Q7 separator in component.U2Gi())
 					{
 						K2oY edge = separator.h2o2();
-						T2r4 next = edge.R2ou(separator);
+						EmbedderNode next = edge.R2ou(separator);
 						weight += edge.QNSw();
 						while (next != separator)
 						{
@@ -82,7 +82,7 @@ namespace W3
 			p2Gx current = start;
 			w2Q7 lastSeparator = null;
 			int lastSide = 0;
-			T2r4 anchor = current;
+			EmbedderNode anchor = current;
 			int anchorSide = 0;
 			nodeEdges[0].b2ov();
 			nodeEdges[1].b2ov();
@@ -100,7 +100,7 @@ namespace W3
 				closed[1] = false;
 				lengths[0] = 0;
 				lengths[1] = 0;
-				T2r4 item = null;
+				EmbedderNode item = null;
 				K2oY edge = null;
 				w2Q7 separator = null;
 				int separatorSide = 0;

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System;
 
-  internal abstract partial class T2r4
+  internal abstract partial class EmbedderNode
   {
     internal abstract int dNSQ();
     internal abstract string FNSG();
