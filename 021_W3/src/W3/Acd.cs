@@ -14,21 +14,21 @@ namespace W3
         private readonly Node node;
         private readonly CircularList itemList;
         private YList<w2Q7> pendingItems;
-        private K2oY parentEdge;
-        private readonly YList<K2oY> childEdges;
-        private readonly YList<K2oY> stackedEdges;
+        private EmbedderEdge parentEdge;
+        private readonly YList<EmbedderEdge> childEdges;
+        private readonly YList<EmbedderEdge> stackedEdges;
         private YList<Edge> edges = null;
         private int number = -1;
         private int lowPoint = int.MaxValue;
         private int lowestPoint = int.MaxValue;
 
-        internal p2Gx (Node graphNode, int index, K2oY parent)
+        internal p2Gx (Node graphNode, int index, EmbedderEdge parent)
         {
             // This null is overwritten a few lines below with graphNode.
             node = null;
             itemList = new CircularList();
-            childEdges = new YList<K2oY>();
-            stackedEdges = new YList<K2oY>();
+            childEdges = new YList<EmbedderEdge>();
+            stackedEdges = new YList<EmbedderEdge>();
             node = graphNode;
             number = index;
             lowestPoint = index;
@@ -67,7 +67,7 @@ namespace W3
             return itemList;
         }
 
-        internal YList<K2oY> r2Gr()
+        internal YList<EmbedderEdge> r2Gr()
         {
             return childEdges;
         }
@@ -77,20 +77,20 @@ namespace W3
         /// through PlanarEmbedder.S2QC, then removes item from its list. When itemSide equals side, item is
         /// flipped through y2Q5 first.
         /// </summary>
-        internal K2oY A2Go (w2Q7 item, int itemSide, int side)
+        internal EmbedderEdge A2Go (w2Q7 item, int itemSide, int side)
         {
-            K2oY itemEdge = item.G2o7 (itemSide);
+            EmbedderEdge itemEdge = item.G2o7 (itemSide);
             EmbedderNode itemNeighbor = itemEdge.R2ou (item);
             // itemSide ^ 1 gives the opposite side, which is 0 or 1, so sides are expected to be 0
             // or 1.
             int itemNeighborSide = itemNeighbor.G2oX (itemEdge, itemSide ^ 1);
-            K2oY ownEdge = G2o7 (side);
+            EmbedderEdge ownEdge = G2o7 (side);
             EmbedderNode ownNeighbor = ownEdge.R2ou (this);
             // The pending edge is read before the merge, so the merge cannot replace it; it is
             // then handed back on the side where the neighbour now meets this node.
-            K2oY pending = ownNeighbor.P2o5();
+            EmbedderEdge pending = ownNeighbor.P2o5();
             int ownNeighborSide = ownNeighbor.G2oX (ownEdge, side ^ 1);
-            K2oY result = PlanarEmbedder.S2QC (itemNeighbor, ownNeighbor, itemNeighborSide, ownNeighborSide);
+            EmbedderEdge result = PlanarEmbedder.S2QC (itemNeighbor, ownNeighbor, itemNeighborSide, ownNeighborSide);
             if (pending != null)
             {
                 if (ownNeighborSide == 0) ownNeighbor.s2oL (pending);
@@ -142,7 +142,7 @@ namespace W3
             return number;
         }
 
-        internal void q2GS (int index, K2oY parent)
+        internal void q2GS (int index, EmbedderEdge parent)
         {
             number = index;
             lowPoint = index;
@@ -155,7 +155,7 @@ namespace W3
             return node;
         }
 
-        internal K2oY b2Gj()
+        internal EmbedderEdge b2Gj()
         {
             return parentEdge;
         }
@@ -188,22 +188,22 @@ namespace W3
             return lowestPoint;
         }
 
-        internal void R2Gn (K2oY edge)
+        internal void R2Gn (EmbedderEdge edge)
         {
             childEdges.AddLast (edge);
         }
 
-        internal YList<K2oY> U2GH()
+        internal YList<EmbedderEdge> U2GH()
         {
             return stackedEdges;
         }
 
-        internal K2oY F2GK()
+        internal EmbedderEdge F2GK()
         {
             return childEdges.Last;
         }
 
-        internal void w2Gb (K2oY edge)
+        internal void w2Gb (EmbedderEdge edge)
         {
             stackedEdges.AddLast (edge);
         }
@@ -227,13 +227,13 @@ namespace W3
             else return stackedEdges.First.G2oe().dNSQ();
         }
 
-        internal K2oY s2Gt()
+        internal EmbedderEdge s2Gt()
         {
             if (stackedEdges.tRP == 0) return null;
             else return stackedEdges.PopLast();
         }
 
-        internal K2oY d2Gq()
+        internal EmbedderEdge d2Gq()
         {
             if (stackedEdges.tRP == 0) return null;
             else return stackedEdges.Last;
@@ -648,7 +648,7 @@ namespace W3
     /// <summary>
     /// Edge carrying a mutable integer W2QF that QNSw returns.
     /// </summary>
-    internal class u2QV : K2oY
+    internal class u2QV : EmbedderEdge
     {
         internal int W2QF;
 

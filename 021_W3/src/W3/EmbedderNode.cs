@@ -24,13 +24,13 @@ namespace W3
     }
 
     /// <summary>The outer edge at the given end of the list (0 the first, otherwise the last).</summary>
-    internal K2oY G2o7(int side)
+    internal EmbedderEdge G2o7(int side)
     {
       return side == 0 ? U2o3.First : U2o3.Last;
     }
 
     /// <summary>The end of the list that holds the edge; the given side when the edge is at both.</summary>
-    internal int G2oX(K2oY edge, int side)
+    internal int G2oX(EmbedderEdge edge, int side)
     {
       if (U2o3.First == edge && U2o3.Last == edge)
       {
@@ -40,18 +40,18 @@ namespace W3
     }
 
     /// <summary>Adds the edge at the front of the list.</summary>
-    internal void s2oL(K2oY edge)
+    internal void s2oL(EmbedderEdge edge)
     {
       U2o3.AddFirst(edge);
     }
 
     /// <summary>Adds the edge at the end of the list.</summary>
-    internal void J2oN(K2oY edge)
+    internal void J2oN(EmbedderEdge edge)
     {
       U2o3.K2oH(edge);
     }
 
-    internal void b2oE(K2oY edge)
+    internal void b2oE(EmbedderEdge edge)
     {
       U2o3.Remove(edge);
     }
@@ -63,19 +63,19 @@ namespace W3
     }
 
     /// <summary>The first outer edge.</summary>
-    internal K2oY h2o2()
+    internal EmbedderEdge h2o2()
     {
       return U2o3.First;
     }
 
     /// <summary>The other outer edge than the given one.</summary>
-    internal K2oY x2oW(K2oY edge)
+    internal EmbedderEdge x2oW(EmbedderEdge edge)
     {
       return U2o3.First == edge ? U2o3.Last : U2o3.First;
     }
 
     /// <summary>The edge held back while the node's outer edges are merged; none is kept.</summary>
-    internal K2oY P2o5()
+    internal EmbedderEdge P2o5()
     {
       return null;
     }

@@ -163,12 +163,12 @@ namespace W3
 			p2Gx[] newSortedNodes = new p2Gx[nodes.Length];
 			int newNSIndex = 0;
 			
-			zaldaNia.Utils.YList<K2oY>[] conDEdges = new zaldaNia.Utils.YList<K2oY>[nodes.Length];
+			zaldaNia.Utils.YList<EmbedderEdge>[] conDEdges = new zaldaNia.Utils.YList<EmbedderEdge>[nodes.Length];
 			zaldaNia.Utils.YList<w2Q7>[] conNodes;
 			int i;
 			
 			for (i = 0; i < conDEdges.Length; i++)
-				conDEdges[i] = new zaldaNia.Utils.YList<K2oY>();
+				conDEdges[i] = new zaldaNia.Utils.YList<EmbedderEdge>();
 			
 			IForwardIterator<zaldaNia.Layout.Graph.Node> nodesInOrder = a.xNSo();
 			while (nodesInOrder.HasNext)
@@ -197,7 +197,7 @@ namespace W3
 						if (m2 != null)
 						{
 							W3.w2Q7 subnode = new w2Q7(m2, m1);
-							K2oY rn = new K2oY(subnode, m1, mainEdge);
+							EmbedderEdge rn = new EmbedderEdge(subnode, m1, mainEdge);
 							subnode.J2oN(rn);
 							m1.J2oN(rn);
 							m1.q2GS(newNSIndex, rn);
@@ -239,7 +239,7 @@ namespace W3
 						else
 						{
 							m1.f2GT(m2.dNSQ());
-							K2oY ndEdge = new K2oY(m2, m1, mainEdge);
+							EmbedderEdge ndEdge = new EmbedderEdge(m2, m1, mainEdge);
 							conDEdges[m2.dNSQ()].Add(ndEdge);
 						}
 					}
@@ -252,10 +252,10 @@ namespace W3
 			{
 				while (conDEdges[n].tRP != 0)
 				{
-					K2oY csEdge = conDEdges[n].Pop();
+					EmbedderEdge csEdge = conDEdges[n].Pop();
 					p2Gx n1 = csEdge.H2oM().ONSS();
 					p2Gx n2 = csEdge.G2oe().ONSS();
-					K2oY last = n1.d2Gq();
+					EmbedderEdge last = n1.d2Gq();
 					if (last != null && (p2Gx) last.G2oe() == n2)
 					{
 						last.W2oP(csEdge.L2or());
@@ -322,7 +322,7 @@ namespace W3
 				while (!vu.yR<p2Gx>(collAux1))
 				{
 					p2Gx m1 = vu.HM<p2Gx>(collAux1);
-					foreach (K2oY ndEdge in m1.U2GH())
+					foreach (EmbedderEdge ndEdge in m1.U2GH())
 					{
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
 					}
@@ -347,7 +347,7 @@ namespace W3
 		
 		
 		
-		protected static K2oY V2QB(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
+		protected static EmbedderEdge V2QB(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
 		{
 			if (b.s2oy())
 			{
@@ -361,13 +361,13 @@ namespace W3
 		
 		
 		
-		protected internal static K2oY S2QC(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
+		protected internal static EmbedderEdge S2QC(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
 		{
 			if (a.G2o7(aInsertIndex) != b.G2o7(bInsertIndex))
 			{
 				// The new edge always points from the lower number to the higher one, so its
 				// direction does not depend on the argument order.
-				K2oY e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
+				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
 				
 				// Index 0 puts the edge at one end of the node's list and any other index puts it
 				// at the other end, for both a and b.
@@ -407,7 +407,7 @@ namespace W3
 		
 		
 		
-		virtual protected bool qNSv(p2Gx a, p2Gx b, K2oY edge)
+		virtual protected bool qNSv(p2Gx a, p2Gx b, EmbedderEdge edge)
 		{
 			int targetIndex = a.dNSQ();
 			
@@ -438,7 +438,7 @@ namespace W3
 				deadEnd[0] = !n.s2oy();
 				deadEnd[1] = false;
 				EmbedderNode m = null;
-				K2oY me = null;
+				EmbedderEdge me = null;
 				w2Q7 ss = null;
 				int ssIndex = 0;
 				if (!firstDone && n.T2GV(targetIndex))
@@ -516,7 +516,7 @@ namespace W3
 									
 									if (na.U2GH().tRP != 0)
 									{
-										K2oY e = na.s2Gt();
+										EmbedderEdge e = na.s2Gt();
 										oldInIndex = nextSide;
 										oldNode = na;
 										if (oldInIndex == 1)
@@ -599,7 +599,7 @@ namespace W3
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
-							K2oY ndEdge = (K2oY) e.A50n();
+							EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
 							ndEdge.w2oR(ss);
 							ndEdge.G2oo(); // dummies
 						}
@@ -645,7 +645,7 @@ namespace W3
 			
 			while (e.Q50K())
 			{
-				K2oY ndEdge = (K2oY) e.A50n();
+				EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
 				
 				if (ndEdge.H2oM() != s)
 				{
@@ -665,7 +665,7 @@ namespace W3
 		/// Works like qNSv, but an edge blocked on both sides is released instead of left
 		/// half-inserted, so the remaining back edges can still be embedded.
 		/// </summary>
-		private bool EmbedBackEdgeWithTraceBack(p2Gx a, p2Gx b, K2oY edge)
+		private bool EmbedBackEdgeWithTraceBack(p2Gx a, p2Gx b, EmbedderEdge edge)
 		{
 			int targetIndex = a.dNSQ();
 			
@@ -695,7 +695,7 @@ namespace W3
 				deadEnd[0] = !n.s2oy();
 				deadEnd[1] = false;
 				EmbedderNode m = null;
-				K2oY me = null;
+				EmbedderEdge me = null;
 				w2Q7 ss = null;
 				int ssIndex = 0;
 				
@@ -799,7 +799,7 @@ namespace W3
 									if (na.U2GH().tRP != 0)
 									{
 										
-										K2oY ms = na.s2Gt(); // find/insert dummy edge
+										EmbedderEdge ms = na.s2Gt(); // find/insert dummy edge
 										oldInIndex = nextSide;
 										oldNode = na;
 										if (oldInIndex == 1)
@@ -876,7 +876,7 @@ namespace W3
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
-							K2oY ndEdge = (K2oY) e.A50n();
+							EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
 							ndEdge.w2oR(ss);
 							ndEdge.G2oo(); // dummies
 						}
@@ -965,7 +965,7 @@ namespace W3
 					K2oJ.u50U e = m1.x2od().T2on();
 					while (e.Q50K())
 					{
-						K2oY me = (K2oY) e.A50n();
+						EmbedderEdge me = (EmbedderEdge) e.A50n();
 						if (me.N2ol() == null || !me.p2oG())
 							continue ;
 						p2Gx m2 = me.R2ou(m1).ONSS();
@@ -997,7 +997,7 @@ namespace W3
 				
 				while (e.Q50K())
 				{
-					K2oY me = (K2oY) e.A50n();
+					EmbedderEdge me = (EmbedderEdge) e.A50n();
 					
 					if (me.N2ol() == null || !me.p2oG())
 						continue ;
@@ -1030,7 +1030,7 @@ namespace W3
 				K2oJ.u50U e = nodes[i].x2od().T2on();
 				while (e.Q50K())
 				{
-					K2oY me = (K2oY) e.A50n();
+					EmbedderEdge me = (EmbedderEdge) e.A50n();
 					
 					// Each pair of nodes is handled only once, from its lower-numbered end.
 					if (me.N2ol() == null || me.R2ou(nodes[i]).dNSQ() <= i)
@@ -1099,7 +1099,7 @@ namespace W3
 			{
 				for (System.Collections.IEnumerator it = nodes[p_0].r2Gr().GetEnumerator(); it.MoveNext(); )
 				{
-					K2oY me = (K2oY) it.Current;
+					EmbedderEdge me = (EmbedderEdge) it.Current;
 					if ((me.p2oG()) || (qNSv(nodes[p_0], me.R2ou(nodes[p_0]).ONSS(), me)))
 						continue ;
 					return false;
@@ -1135,7 +1135,7 @@ namespace W3
 			{
 				for (System.Collections.IEnumerator it = nodes[p_0].r2Gr().GetEnumerator(); it.MoveNext(); )
 				{
-					K2oY me = (K2oY) it.Current;
+					EmbedderEdge me = (EmbedderEdge) it.Current;
 					if (!me.p2oG() && !EmbedBackEdgeWithTraceBack(nodes[p_0], me.R2ou(nodes[p_0]).ONSS(), me))
 					{
 						allOK = false;
@@ -1203,7 +1203,7 @@ namespace W3
 			K2oJ.u50U it = releasedEdges.T2on();
 			while (it.Q50K())
 			{
-				K2oY me = (K2oY) it.A50n();
+				EmbedderEdge me = (EmbedderEdge) it.A50n();
 				if (me.N2ol() != null)
 					sen.AddAll(me.N2ol());
 			}

@@ -6,7 +6,7 @@ namespace W3
 
   internal partial class K2oJ
   {
-    private readonly List<K2oY> edges = new List<K2oY>();
+    private readonly List<EmbedderEdge> edges = new List<EmbedderEdge>();
 
     /// <summary>Removes all edges.</summary>
     internal void b2ov()
@@ -15,13 +15,13 @@ namespace W3
     }
 
     /// <summary>Adds the edge at the end.</summary>
-    internal void K2oH(K2oY edge)
+    internal void K2oH(EmbedderEdge edge)
     {
       edges.Add(edge);
     }
 
     /// <summary>Removes the edge.</summary>
-    internal void Remove(K2oY edge)
+    internal void Remove(EmbedderEdge edge)
     {
       edges.Remove(edge);
     }
@@ -51,7 +51,7 @@ namespace W3
     }
 
     /// <summary>Adds the edge at the front.</summary>
-    internal void AddFirst(K2oY edge)
+    internal void AddFirst(EmbedderEdge edge)
     {
       edges.Insert(0, edge);
     }
@@ -64,9 +64,9 @@ namespace W3
 
     internal int Count => edges.Count;
 
-    internal K2oY First => edges.Count > 0 ? edges[0] : null;
+    internal EmbedderEdge First => edges.Count > 0 ? edges[0] : null;
 
-    internal K2oY Last => edges.Count > 0 ? edges[edges.Count - 1] : null;
+    internal EmbedderEdge Last => edges.Count > 0 ? edges[edges.Count - 1] : null;
 
     /// <summary>A cursor from the first edge on.</summary>
     internal u50U T2on()

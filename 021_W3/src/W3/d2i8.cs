@@ -39,7 +39,7 @@ namespace W3
 				{
 					foreach (w2Q7 separator in component.U2Gi())
 					{
-						K2oY edge = separator.h2o2();
+						EmbedderEdge edge = separator.h2o2();
 						EmbedderNode next = edge.R2ou(separator);
 						weight += edge.QNSw();
 						while (next != separator)
@@ -72,7 +72,7 @@ namespace W3
 		/// Returns true only once the target is reached through a separator; stops early when two
 		/// hits occur without that.
 		/// </summary>
-		protected override bool qNSv(p2Gx target, p2Gx start, K2oY startEdge)
+		protected override bool qNSv(p2Gx target, p2Gx start, EmbedderEdge startEdge)
 		{
 			int targetId = target.dNSQ();
 			bool done = false;
@@ -101,7 +101,7 @@ namespace W3
 				lengths[0] = 0;
 				lengths[1] = 0;
 				EmbedderNode item = null;
-				K2oY edge = null;
+				EmbedderEdge edge = null;
 				w2Q7 separator = null;
 				int separatorSide = 0;
 				if (!reached && current.T2GV(targetId))
@@ -205,7 +205,7 @@ namespace W3
 										// restarts at zero from it.
 										if (component.U2GH().tRP != 0)
 										{
-											K2oY created = component.s2Gt();
+											EmbedderEdge created = component.s2Gt();
 											anchorSide = side;
 											anchor = component;
 											lengths[dir] = 0;
@@ -285,7 +285,7 @@ namespace W3
 						K2oJ.u50U cursor = nodeDummyEdges.T2on();
 						while (cursor.Q50K())
 						{
-							K2oY pending = (K2oY) cursor.A50n();
+							EmbedderEdge pending = (EmbedderEdge) cursor.A50n();
 							pending.w2oR(separator);
 							pending.G2oo();
 						}

@@ -5,7 +5,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class K2oY
+  internal partial class EmbedderEdge
   {
     private EmbedderNode first;
     private readonly EmbedderNode second;
@@ -13,13 +13,13 @@ namespace W3
     private bool embedded;
     private int orientation = 1;
 
-    internal K2oY(EmbedderNode first, EmbedderNode second)
+    internal EmbedderEdge(EmbedderNode first, EmbedderNode second)
     {
       this.first = first;
       this.second = second;
     }
 
-    internal K2oY(EmbedderNode first, EmbedderNode second, Edge realEdge) : this(first, second)
+    internal EmbedderEdge(EmbedderNode first, EmbedderNode second, Edge realEdge) : this(first, second)
     {
       if (realEdge != null)
       {
