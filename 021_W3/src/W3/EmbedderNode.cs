@@ -16,9 +16,9 @@ namespace W3
     internal virtual bool VNSi() { return default; }
 
     /// <summary>The node's embedding edges in order; the first and the last one lie on the outer face.</summary>
-    internal K2oJ U2o3 = new K2oJ();
+    internal EmbedderEdgeList U2o3 = new EmbedderEdgeList();
 
-    internal K2oJ x2od()
+    internal EmbedderEdgeList x2od()
     {
       return U2o3;
     }

@@ -19,10 +19,10 @@ namespace W3
 		internal LayoutGraph inputGraph;
 		internal p2Gx[] nodes;
 		
-		protected K2oJ[] nodeEdges;
-		protected K2oJ nodeDummyEdges;
+		protected EmbedderEdgeList[] nodeEdges;
+		protected EmbedderEdgeList nodeDummyEdges;
 		
-		private readonly K2oJ releasedEdges;
+		private readonly EmbedderEdgeList releasedEdges;
 		internal I2r6 edgeOrder;
 		
 		
@@ -37,11 +37,11 @@ namespace W3
 		{
 			// Index 0 and 1 hold the edges collected on each of the two sides walked while an edge
 			// is being embedded.
-			nodeEdges = new K2oJ[2];
-			nodeDummyEdges = new K2oJ();
-			releasedEdges = new K2oJ();
-			nodeEdges[0] = new K2oJ();
-			nodeEdges[1] = new K2oJ();
+			nodeEdges = new EmbedderEdgeList[2];
+			nodeDummyEdges = new EmbedderEdgeList();
+			releasedEdges = new EmbedderEdgeList();
+			nodeEdges[0] = new EmbedderEdgeList();
+			nodeEdges[1] = new EmbedderEdgeList();
 			edgeOrder = a;
 		}
 		
@@ -595,7 +595,7 @@ namespace W3
 					{
 						// everything found for this side
 						targetFound = true;
-						K2oJ.u50U e;
+						EmbedderEdgeList.u50U e;
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
@@ -639,9 +639,9 @@ namespace W3
 		/// Detaches every edge in the list from its first end, except where that end is s, and
 		/// records the list in releasedEdges so that r2iL can report them.
 		/// </summary>
-		private void  ReleaseEdges(K2oJ list, p2Gx s)
+		private void  ReleaseEdges(EmbedderEdgeList list, p2Gx s)
 		{
-			K2oJ.u50U e = list.T2on();
+			EmbedderEdgeList.u50U e = list.T2on();
 			
 			while (e.Q50K())
 			{
@@ -872,7 +872,7 @@ namespace W3
 							b.J2oN(edge);
 						}
 						
-						K2oJ.u50U e;
+						EmbedderEdgeList.u50U e;
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
@@ -962,7 +962,7 @@ namespace W3
 						m1.x2od().n2oU();
 					
 					
-					K2oJ.u50U e = m1.x2od().T2on();
+					EmbedderEdgeList.u50U e = m1.x2od().T2on();
 					while (e.Q50K())
 					{
 						EmbedderEdge me = (EmbedderEdge) e.A50n();
@@ -993,7 +993,7 @@ namespace W3
 			for (int i = 0; i < nodes.Length; i++)
 			{
 				p2Gx m1 = nodes[i];
-				K2oJ.u50U e = m1.x2od().T2on();
+				EmbedderEdgeList.u50U e = m1.x2od().T2on();
 				
 				while (e.Q50K())
 				{
@@ -1027,7 +1027,7 @@ namespace W3
 			
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				K2oJ.u50U e = nodes[i].x2od().T2on();
+				EmbedderEdgeList.u50U e = nodes[i].x2od().T2on();
 				while (e.Q50K())
 				{
 					EmbedderEdge me = (EmbedderEdge) e.A50n();
@@ -1200,7 +1200,7 @@ namespace W3
 		{
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sen = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 			
-			K2oJ.u50U it = releasedEdges.T2on();
+			EmbedderEdgeList.u50U it = releasedEdges.T2on();
 			while (it.Q50K())
 			{
 				EmbedderEdge me = (EmbedderEdge) it.A50n();

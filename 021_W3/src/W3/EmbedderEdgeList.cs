@@ -4,7 +4,7 @@ namespace W3
 {
   using System.Collections.Generic;
 
-  internal partial class K2oJ
+  internal partial class EmbedderEdgeList
   {
     private readonly List<EmbedderEdge> edges = new List<EmbedderEdge>();
 
@@ -27,25 +27,25 @@ namespace W3
     }
 
     /// <summary>Adds the edges of the other list at the end, in their order.</summary>
-    internal void l2o9(K2oJ other)
+    internal void l2o9(EmbedderEdgeList other)
     {
       edges.AddRange(other.edges.ToArray());
     }
 
     /// <summary>Adds the edges of the other list at the end, in their order.</summary>
-    internal void B2ot(K2oJ other)
+    internal void B2ot(EmbedderEdgeList other)
     {
       l2o9(other);
     }
 
     /// <summary>Adds the edges of the other list at the front, in their order.</summary>
-    internal void b2oh(K2oJ other)
+    internal void b2oh(EmbedderEdgeList other)
     {
       edges.InsertRange(0, other.edges.ToArray());
     }
 
     /// <summary>Adds the edges of the other list at the front, in their order.</summary>
-    internal void H2oc(K2oJ other)
+    internal void H2oc(EmbedderEdgeList other)
     {
       b2oh(other);
     }
@@ -82,10 +82,10 @@ namespace W3
     /// <summary>Walks the list from the first edge on.</summary>
     internal sealed class u50U
     {
-      private readonly K2oJ list;
+      private readonly EmbedderEdgeList list;
       private int index;
 
-      internal u50U(K2oJ list)
+      internal u50U(EmbedderEdgeList list)
       {
         this.list = list;
       }
