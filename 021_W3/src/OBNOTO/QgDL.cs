@@ -5,7 +5,7 @@ namespace OBNOTO
 	{
 		internal sealed class cymr : IOrganicStage
 		{
-			public void Apply(cgjK context, OrganicLayoutState state)
+			public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
 			{
 				// Nothing to prepare when the check on the graph returns true.
 				if (GraphPathHelpers.IsFlat(state.YgUY()))

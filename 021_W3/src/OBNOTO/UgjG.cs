@@ -54,7 +54,7 @@ namespace OBNOTO
 			kgjT(center);
 		}
 
-		public virtual rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
+		public virtual rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi result)
 		{
 			rgKi position = nodeState.qyA6();
 			double dx = jgjJ().OgKH() - position.OgKH();

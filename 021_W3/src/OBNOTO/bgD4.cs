@@ -112,7 +112,7 @@ namespace OBNOTO
 			ogj2(newMargin);
 		}
 
-		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi result)
 		{
 			// An empty rectangle exerts no force.
 			if (width <= 0.0 || height <= 0.0)
@@ -225,7 +225,7 @@ namespace OBNOTO
 			result.XgK9(forceY);
 		}
 
-		public void Apply(cgjK context, OrganicLayoutState state)
+		public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
 		{
 			// Shifts every node by the same amount so the state's center lands on the rectangle's
 			// center.

@@ -17,7 +17,7 @@ namespace OBNOTO
 		{
 		}
 
-		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi result)
 		{
 			rgKi position = nodeState.qyA6();
 			double factor = wgDg(context);
@@ -43,7 +43,7 @@ namespace OBNOTO
 			aspectRatio = ratio;
 		}
 
-		internal double wgDg(cgjK context)
+		internal double wgDg(OrganicLayoutContext context)
 		{
 			double width = context.aNDC().WgUd();
 			double height = context.aNDC().fgU2();

@@ -70,7 +70,7 @@ namespace OBNOTO
 			activeInfluence = null;
 		}
 
-		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi result)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi result)
 		{
 			if (activeInfluence != null)
 			{

@@ -9,7 +9,7 @@ namespace OBNOTO
 	{
 		protected abstract IMapper<Node, List<WeightedCalculator>> GNjL(LayoutGraph graph);
 
-		protected override IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context)
+		protected override IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context)
 		{
 			LayoutGraph graph = context.aNDC().YgUY();
 			IMapper<Node, List<WeightedCalculator>> mapper = GNjL(graph);

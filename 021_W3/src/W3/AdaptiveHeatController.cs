@@ -42,7 +42,7 @@ internal sealed class AdaptiveHeatController
     /// <summary>
     /// A fully fixed node always gets zero heat, and the result is clamped to the range 0 to 1.
     /// </summary>
-    public double ComputeHeat(OrganicLayoutState.OrganicNodeInfo node, cgjK context)
+    public double ComputeHeat(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context)
     {
         if (node.SyEx() == 1.0)
         {

@@ -22,7 +22,7 @@ namespace W3
 
 		private int type = 1;
 
-		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();

@@ -97,7 +97,7 @@ internal sealed class ConvergenceMonitor : IConvergenceMonitor
         }
     }
 
-    public double XNjl(cgjK context)
+    public double XNjl(OrganicLayoutContext context)
     {
         if (xNju(context))
         {
@@ -155,7 +155,7 @@ internal sealed class ConvergenceMonitor : IConvergenceMonitor
         return progress;
     }
 
-    public bool xNju(cgjK context)
+    public bool xNju(OrganicLayoutContext context)
     {
         // Keeps running only with at least two nodes, within both limits, and while at least one
         // of the two measures is still at or above its threshold.

@@ -16,7 +16,7 @@ internal sealed class EdgeLengthInitializer : IOrganicStage
         this.layout = layout;
     }
 
-    public void Apply(cgjK context, OrganicLayoutState state)
+    public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
     {
         IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
         foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)

@@ -39,7 +39,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
         edgeDistance = value;
     }
 
-    public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi force)
+    public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
         zaldaNia.Layout.Graph.Node current = node.yyEe();
         OrganicLayoutState state = context.aNDC();

@@ -26,7 +26,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
         this.radiusY = radiusY;
     }
 
-    public void Apply(cgjK context, OrganicLayoutState state)
+    public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
     {
         zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
         LayoutGraphHider layoutGraphHider = new LayoutGraphHider(layoutGraph);

@@ -80,7 +80,7 @@ internal sealed class EllipticBoundaryForce : INodeForce
         center = value;
     }
 
-    public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi force)
+    public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
         rgKi position = node.qyA6();
         double aspect = GetVerticalRadius() / GetHorizontalRadius();

@@ -14,7 +14,7 @@ namespace W3 {
             }
             return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.IsFixedBoundsGroup(n)), null);
         }
-        public void Apply(cgjK state, OrganicLayoutState graphData) {
+        public void Apply(OrganicLayoutContext state, OrganicLayoutState graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
             if (GraphPathHelpers.IsFlat(graph)) {
                 return;
@@ -262,7 +262,7 @@ namespace W3 {
                 SetBounds(x, y, width, height);
                 Margin = margin;
             }
-            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK state, rgKi result) {
+            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext state, rgKi result) {
                 rgKi position = nodeData.qyA6();
                 // A degenerate box with zero or negative size has no effect. The result is
                 // returned untouched.
@@ -346,7 +346,7 @@ namespace W3 {
         internal NodeMobilityHandler(OrganicScopeData data) {
             this.data = data;
         }
-        public void Apply(cgjK state, OrganicLayoutState graphData) {
+        public void Apply(OrganicLayoutContext state, OrganicLayoutState graphData) {
             zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
             if (data != null) {
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> inertias = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeInertiaDataKey);
@@ -398,7 +398,7 @@ namespace W3 {
         private readonly System.Collections.Generic.IList<IOrganicStage> startHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> finishHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> iterationHandlers;
-        protected cgjK state;
+        protected OrganicLayoutContext state;
         private readonly System.Collections.Generic.IList<SgUa> modules;
         private bool secondaryStateOption;
         private bool running;
@@ -615,15 +615,15 @@ namespace W3 {
                 }
             }
         }
-        public cgjK State {
+        public OrganicLayoutContext State {
             get {
                 return state;
             }
         }
-        internal cgjK GetState() {
+        internal OrganicLayoutContext GetState() {
             return state;
         }
-        internal void SetState(cgjK value) {
+        internal void SetState(OrganicLayoutContext value) {
             state = value;
         }
         protected void FinishGraphData() {
@@ -647,8 +647,8 @@ namespace W3 {
                 graphHandlers[i].Dispose(graph);
             }
         }
-        protected cgjK CreateState() {
-            return new cgjK(GraphData, this, PrimaryStateOption, SecondaryStateOption);
+        protected OrganicLayoutContext CreateState() {
+            return new OrganicLayoutContext(GraphData, this, PrimaryStateOption, SecondaryStateOption);
         }
         public double LengthParameter {
             get {

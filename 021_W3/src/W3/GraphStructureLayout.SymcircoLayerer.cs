@@ -884,7 +884,7 @@ namespace W3
 
     internal sealed class yylM : IOrganicStage
     {
-      public void Apply(cgjK context, OrganicLayoutState state)
+      public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         foreach (Node node in state.YgUY().Nodes)
         {
@@ -897,7 +897,7 @@ namespace W3
     internal sealed class vylx : IOrganicStage
     {
       private readonly SgHB layerer;
-      public void Apply(cgjK context, OrganicLayoutState state)
+      public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
@@ -913,7 +913,7 @@ namespace W3
     internal sealed class kylP : UgjG
     {
       private readonly SgHB layerer;
-      public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi force)
+      public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
@@ -952,7 +952,7 @@ namespace W3
         currentRadius = value;
       }
 
-      public void Apply(cgjK context, OrganicLayoutState state)
+      public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         LayoutGraph graph = state.YgUY();
         YList<Node> circleNodes = layerer.GetNodeOrder();

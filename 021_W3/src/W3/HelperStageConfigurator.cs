@@ -27,7 +27,7 @@ internal sealed class HelperStageConfigurator : GgS4
             this.helper = helper;
         }
 
-        public void Apply(cgjK context, OrganicLayoutState state)
+        public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
         {
             helper.Cleanup(state);
         }

@@ -12,7 +12,7 @@ namespace W3
 
   internal partial interface IConvergenceMonitor
   {
-    double XNjl(cgjK context);
-    bool xNju(cgjK context);
+    double XNjl(OrganicLayoutContext context);
+    bool xNju(OrganicLayoutContext context);
   }
 }

@@ -13,6 +13,6 @@ namespace W3
 
   internal partial interface INodeForce
   {
-    Point3D NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, Point3D force);
+    Point3D NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, Point3D force);
   }
 }

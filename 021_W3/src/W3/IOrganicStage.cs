@@ -14,6 +14,6 @@ namespace W3
 
   internal partial interface IOrganicStage
   {
-    void Apply(cgjK context, OrganicLayoutState state);
+    void Apply(OrganicLayoutContext context, OrganicLayoutState state);
   }
 }

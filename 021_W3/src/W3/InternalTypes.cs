@@ -15,8 +15,8 @@ namespace W3
 {
     internal interface IItemEvaluator
     {
-        bool Accepts(cgjK item);
-        double GetWeight(cgjK item);
+        bool Accepts(OrganicLayoutContext item);
+        double GetWeight(OrganicLayoutContext item);
     }
 
     internal interface ISeriesParallelEdgeRouter
@@ -34,7 +34,7 @@ namespace W3
 
     internal interface IItemHandler
     {
-        void Handle(cgjK item, OrganicLayoutState context);
+        void Handle(OrganicLayoutContext item, OrganicLayoutState context);
     }
 
     internal interface IEdgeCollector
@@ -718,7 +718,7 @@ namespace W3
 
     internal interface IResultCombiner
     {
-        rgKi Combine(OrganicLayoutState.OrganicNodeInfo state, cgjK item, rgKi previous);
+        rgKi Combine(OrganicLayoutState.OrganicNodeInfo state, OrganicLayoutContext item, rgKi previous);
     }
 
     internal interface ITreeItemVisitor

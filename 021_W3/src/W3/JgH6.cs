@@ -9,9 +9,9 @@ namespace W3
 	/// <seealso cref="INodeForce"/>
 	internal abstract class JgH6 : INodeForce
 	{
-		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context);
+		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context);
 
-		public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, Point3D force)
+		public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, Point3D force)
 		{
 			IList<WeightedCalculator> forceCalculators = ENjN(nodeData, context);
 			// Null or empty calculator lists leave the incoming force unchanged.

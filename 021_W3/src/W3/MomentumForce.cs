@@ -34,7 +34,7 @@ internal sealed class MomentumForce
         factor = value;
     }
 
-    public void Apply(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi force)
+    public void Apply(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
         // Zero heat, a fully fixed node or no movement all leave the node untouched.
         if (node.WyEY() == 0.0)

@@ -184,7 +184,7 @@ namespace W3
         /// collection it applied, and calls IgvV() only if a width or height was applied. The whole
         /// batch runs under the same lock as the setters, so no change can arrive halfway through.
         /// </summary>
-        public void ApplyChanges(cgjK target)
+        public void ApplyChanges(OrganicLayoutContext target)
         {
             lock (this)
             {

@@ -162,7 +162,7 @@ internal sealed class ForceApplier {
 	/// One iteration over all nodes. Nodes whose SyEx() is exactly 1.0 never get forces; only their
 	/// heat is updated. The node order is built lazily and kept between calls until ResetNodes.
 	/// </summary>
-	public void Execute(cgjK a)
+	public void Execute(OrganicLayoutContext a)
 	{
 		OrganicLayoutState b = a.aNDC();
 		if (this.nodes == null) {
@@ -227,7 +227,7 @@ internal sealed class ForceApplier {
 	/// 1.75 times EgUu() are pushed one slice length ahead, wrapping around. Then, with probability
 	/// about one half per node, two random positions in the next block are swapped.
 	/// </summary>
-	private void ReorderNodes(int a, int b, cgjK c) {
+	private void ReorderNodes(int a, int b, OrganicLayoutContext c) {
 		OrganicLayoutState e = c.aNDC();
 		double g = e.EgUu();
 		if (this.shuffle) {
@@ -258,7 +258,7 @@ internal sealed class ForceApplier {
 	/// result is passed to JyAK. A calculator may return c itself, so the returned vector must not
 	/// be kept.
 	/// </summary>
-	private void CalculateForces(OrganicLayoutState.OrganicNodeInfo a, cgjK b) {
+	private void CalculateForces(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b) {
 		 a.gyAH();
 		Point3D c = new Point3D();
 		for (int d = 0; d < this.calculators.Count; d++) {
@@ -273,7 +273,7 @@ internal sealed class ForceApplier {
 	/// shared and reset on each call; MoveNode is only called from the calling thread, never from
 	/// tasks.
 	/// </summary>
-	private void MoveNode(OrganicLayoutState.OrganicNodeInfo a, cgjK b) {
+	private void MoveNode(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b) {
 		a.AyE1(this.heatCalculator.ComputeHeat(a, b));
 		this.tempVector.Reset();
 		this.nodeMover.Apply(a, b, this.tempVector);
@@ -308,10 +308,10 @@ internal sealed class ForceApplier {
 		this.heatCalculator = a;
 	}
 	internal sealed class ForceTask : IRunnableTask  {
-		private readonly cgjK context;
+		private readonly OrganicLayoutContext context;
 		private readonly OrganicLayoutState.OrganicNodeInfo nodeInfo;
 		private readonly ForceApplier owner;
-		internal ForceTask(ForceApplier a, OrganicLayoutState.OrganicNodeInfo b, cgjK c) {
+		internal ForceTask(ForceApplier a, OrganicLayoutState.OrganicNodeInfo b, OrganicLayoutContext c) {
 			this.owner = a;
 			this.nodeInfo = b;
 			// Every task gets its own context with its own random generator, seeded from the
@@ -333,11 +333,11 @@ internal sealed class ForceApplier {
 	/// Passes every call through to the wrapped context except VNjW, which returns the task's own
 	/// random generator.
 	/// </summary>
-	internal sealed class TaskContext : cgjK  {
-		private readonly cgjK inner;
+	internal sealed class TaskContext : OrganicLayoutContext  {
+		private readonly OrganicLayoutContext inner;
 		private readonly RandomSource random;
 		
-		internal TaskContext(cgjK a) {
+		internal TaskContext(OrganicLayoutContext a) {
 			this.inner = a;
 			this.random = new RandomSource(a.VNjW().gE0());
 		}
@@ -415,7 +415,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// Nodes with SyEx() == 1.0 are hidden while fitting, so they are neither measured nor moved,
 	/// and are shown again afterwards.
 	/// </summary>
-	public void Apply(cgjK a, OrganicLayoutState b) {
+	public void Apply(OrganicLayoutContext a, OrganicLayoutState b) {
 		zaldaNia.Layout.Graph.LayoutGraph h = b.YgUY();
 		zaldaNia.Layout.Graph.LayoutGraphHider c = new zaldaNia.Layout.Graph.LayoutGraphHider(h);
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> d = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
@@ -434,7 +434,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// fits half the target size, then shifts the layout onto the target's top-left corner if it is
 	/// not contained. If any single node is larger than the target, nothing is changed.
 	/// </summary>
-	internal void FitIntoBounds(cgjK a, OrganicLayoutState b) {
+	internal void FitIntoBounds(OrganicLayoutContext a, OrganicLayoutState b) {
 		zaldaNia.Layout.Graph.LayoutGraph c = b.YgUY();
 		if (c.Nodes.Count == 0) {
 			return;
@@ -491,7 +491,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// Bounding box of the node centers only; node sizes are not included. For an empty graph this
 	/// gives MaxValue/MinValue extents.
 	/// </summary>
-	internal zaldaNia.Geometry.RectD GetBounds(cgjK a, OrganicLayoutState b) {
+	internal zaldaNia.Geometry.RectD GetBounds(OrganicLayoutContext a, OrganicLayoutState b) {
 		double c = double.MaxValue;
 		double d = double.MaxValue;
 		double e = double.MinValue;
@@ -510,7 +510,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// Scales positions by (e, g) about the point (c, d): translate by (c, d), scale, then
 	/// translate back by (-c, -d).
 	/// </summary>
-	internal void Scale(cgjK a, OrganicLayoutState b, double c, double d, double e, double g) {
+	internal void Scale(OrganicLayoutContext a, OrganicLayoutState b, double c, double d, double e, double g) {
 		zaldaNia.Layout.Graph.LayoutGraph n = b.YgUY();
 		AffineTransform h = new AffineTransform();
 		zaldaNia.Geometry.MutablePoint i = new zaldaNia.Geometry.MutablePoint();
@@ -529,7 +529,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 
 internal sealed class RandomForceCalculator : INodeForce {
 	
-	public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
+	public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b, Point3D c) {
 		c.Set(b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d), b.VNjW().CRj(-1.0d, 1.0d));
 		return c;
 	}
@@ -843,7 +843,7 @@ internal class WeightedCalculator : INodeForce {
 	/// the whole vector by the time model weight. When the time model is zero at the current kND6()
 	/// or the factor is 0, c is returned unchanged.
 	/// </summary>
-	public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
+	public Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b, Point3D c) {
 		if (this.IsInactive(b)) {
 			return c;
 		}
@@ -853,11 +853,11 @@ internal class WeightedCalculator : INodeForce {
 		return d;
 	}
 	
-	private void ApplyTimeModel(cgjK a, Point3D b) {
+	private void ApplyTimeModel(OrganicLayoutContext a, Point3D b) {
 		b.Scale(this.GetTimeWeight(a.kND6()));
 	}
 	
-	private bool IsInactive(cgjK a) {
+	private bool IsInactive(OrganicLayoutContext a) {
 		return this.timeModel.IsZero(a.kND6()) || this.GetFactor() == 0.0d;
 	}
 	
@@ -1028,7 +1028,7 @@ internal class FlatteningCalculator : INodeForce  {
 	/// Pushes the node back toward z = 0 with strength kND6()^exponent. Only z is written: x and y
 	/// of c stay as the caller left them, which is zero inside CalculateForces.
 	/// </summary>
-	public virtual Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
+	public virtual Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b, Point3D c) {
 		Point3D d = a.qyA6();
 		c.SetZ(-d.GetZ() * MathUtil.Pow(b.kND6(), this.GetExponent()));
 		return c;
@@ -1054,7 +1054,7 @@ internal class FlatteningCalculator : INodeForce  {
 		/// <summary>
 		/// Nodes for which MyAa() is true get the flattening force multiplied by the factor.
 		/// </summary>
-		public override Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, cgjK b, Point3D c) {
+		public override Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b, Point3D c) {
 			base.NNDI(a, b, c);
 			if (a.MyAa()) {
 				c.Scale(this.GetFactor());

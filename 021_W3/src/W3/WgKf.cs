@@ -45,7 +45,7 @@ namespace W3
     /// push, its heat is updated by the heat controller, and it moves by the force scaled by its
     /// heat and by how free it is.
     /// </summary>
-    internal void EgKI(cgjK state)
+    internal void EgKI(OrganicLayoutContext state)
     {
       OrganicLayoutState data = state.aNDC();
       foreach (Node node in data.YgUY().Nodes)

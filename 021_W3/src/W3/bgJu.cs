@@ -21,7 +21,7 @@ namespace W3
 			this.distance = distance;
 		}
 
-		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi force)
+		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi force)
 		{
 			Node node = nodeData.yyEe();
 			rgKi p = nodeData.qyA6();

@@ -7,7 +7,7 @@ namespace W3 {
     /// </summary>
     internal sealed class fgUj : INodeForce {
 
-        public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result) {
+        public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result) {
             // The result is the vector from the node's center to the mean center, written into the
             // vector passed in by the caller rather than into a new one.
             context.aNDC().BgU5().GgKj(node.qyA6(), result);

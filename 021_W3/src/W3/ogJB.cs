@@ -26,7 +26,7 @@ namespace W3
 				this.handler = handler;
 			}
 
-			public void Apply(cgjK context, OrganicLayoutState state)
+			public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
 			{
 				handler.Cleanup(state);
 			}

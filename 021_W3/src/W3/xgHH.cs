@@ -532,7 +532,7 @@ namespace W3
                     weights[e2] = 1;
                 }
 
-                public void Apply(cgjK context, OrganicLayoutState data)
+                public void Apply(OrganicLayoutContext context, OrganicLayoutState data)
                 {
                     if (support.grid == null)
                     {
@@ -826,7 +826,7 @@ namespace W3
                     }
                 }
 
-                public void Apply(cgjK context, OrganicLayoutState data)
+                public void Apply(OrganicLayoutContext context, OrganicLayoutState data)
                 {
                     if (support.grid == null)
                     {
@@ -969,7 +969,7 @@ namespace W3
                     return force;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result)
                 {
                     if (node.yyA0())
                     {
@@ -1074,7 +1074,7 @@ namespace W3
                     return force;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result)
                 {
                     if (node.yyA0())
                     {
@@ -1145,7 +1145,7 @@ namespace W3
                     return delta * factor;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result)
                 {
                     // Group nodes are not held in cells.
                     if (support.grid == null || node.PyAp())
@@ -1572,7 +1572,7 @@ namespace W3
                     support = groupSupport;
                 }
 
-                public void Apply(cgjK context, OrganicLayoutState data)
+                public void Apply(OrganicLayoutContext context, OrganicLayoutState data)
                 {
                     // Clearing the grouping switches off the child attraction force and the size
                     // stage until the next setup.
@@ -1595,7 +1595,7 @@ namespace W3
                     exponent = value;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
                     var node = nodeData.yyEe();
                     if (support.grouping != null && support.grouping.IsGroupNode(node))
@@ -1658,7 +1658,7 @@ namespace W3
             {
                 private readonly GroupSupport support;
 
-                public void Apply(cgjK context, OrganicLayoutState data)
+                public void Apply(OrganicLayoutContext context, OrganicLayoutState data)
                 {
                     var grouping = support.grouping;
                     if (grouping != null)
@@ -1714,7 +1714,7 @@ namespace W3
             {
                 private readonly GroupSupport support;
 
-                public void Apply(cgjK context, OrganicLayoutState data)
+                public void Apply(OrganicLayoutContext context, OrganicLayoutState data)
                 {
                     // State from any previous run is cleared first. When the graph has no
                     // grouping, the other group stages and forces then see null and do nothing.
@@ -1835,7 +1835,7 @@ namespace W3
                     exponent = value;
                 }
 
-                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
+                public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
                     var parent = nodeData.iyAk();
                     var hasMovableParent = parent != null && !parent.MyAc();
@@ -1908,7 +1908,7 @@ namespace W3
                 exponent = value;
             }
 
-            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
+            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
             {
                 // Grid line nodes neither feel nor exert node repulsion; they move only under the
                 // line and cell forces.
@@ -2109,7 +2109,7 @@ namespace W3
                 return Math.Sqrt(columnDistance * columnDistance + rowDistance * rowDistance);
             }
 
-            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, cgjK context, rgKi result)
+            public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
             {
                 var node = nodeData.yyEe();
                 var position = nodeData.qyA6();

@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal class cgjK
+	internal class OrganicLayoutContext
 	{
 		private readonly DateTime startTime;
 
@@ -21,7 +21,7 @@ namespace OBNOTO
 
 		private readonly RandomSource random;
 
-		protected cgjK()
+		protected OrganicLayoutContext()
 		{
 		}
 
@@ -103,12 +103,12 @@ namespace OBNOTO
 			graphSizeSource = null;
 		}
 
-		internal cgjK(OrganicLayoutState state, ForceDirectedLayoutCore layouter)
+		internal OrganicLayoutContext(OrganicLayoutState state, ForceDirectedLayoutCore layouter)
 			: this(state, layouter, true, true)
 		{
 		}
 
-		internal cgjK(OrganicLayoutState state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
+		internal OrganicLayoutContext(OrganicLayoutState state, ForceDirectedLayoutCore layouter, bool deterministic, bool randomizeByLayoutGraphSize)
 		{
 			this.state = state;
 			this.layouter = layouter;
