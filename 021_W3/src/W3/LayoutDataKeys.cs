@@ -285,7 +285,7 @@ namespace W3
         /// Per-node int array. The default is null rather than an empty array.
         /// </summary>
         internal static readonly NodeDataKey<int[]> SubcomponentGroupLayersDataKey = new NodeDataKey<int[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.GroupLayersDataKey", null);
-        internal static readonly ValueDataKey<O7ki.Jyqe[]> SubcomponentIntegratedComponentsInfoDataKey = new ValueDataKey<O7ki.Jyqe[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.IntegratedComponentsInfoDataKey");
+        internal static readonly ValueDataKey<SubcomponentStage.Jyqe[]> SubcomponentIntegratedComponentsInfoDataKey = new ValueDataKey<SubcomponentStage.Jyqe[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.IntegratedComponentsInfoDataKey");
         internal static readonly NodeDataKey<a7q4> SubcomponentComponentDataDataKey = new NodeDataKey<a7q4>("zaldaNia.Layout.Hierarchical.SubcomponentStage.SubcomponentComponentDataDataKey", null);
         /// <summary>
         /// The identifier again carries "Ytf", unlike the field name.

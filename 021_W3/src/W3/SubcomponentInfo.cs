@@ -25,16 +25,16 @@ namespace W3
         private RectD representativeBounds; // "rep_bounds"
 
         // incoming edges after being reoriented to/from representative node
-        private List<O7ki.ComponentConnectingEdge> incoming; // "incoming"
+        private List<SubcomponentStage.ComponentConnectingEdge> incoming; // "incoming"
         // outgoing edges after being reoriented to/from representative node
-        private List<O7ki.ComponentConnectingEdge> outgoing; // "outgoing"
+        private List<SubcomponentStage.ComponentConnectingEdge> outgoing; // "outgoing"
         // representative node
         private Node layoutReferenceNode; // "reference_node"
         // port sides of original incoming/outgoing edges of content
         private PortSides externalPorts; // "external_ports"
         // bend coordinates for edges incoming/outgoing to/from content after layout 
         // ("overwrite_routing")
-        private List<O7ki.ComponentConnectingEdge> overwriteRouting;
+        private List<SubcomponentStage.ComponentConnectingEdge> overwriteRouting;
         // content bounds after layout of content ("cnt_bounds")
         private RectD? contentBounds;
         // position of the representative node after layout of the content (in the layout
@@ -134,30 +134,30 @@ namespace W3
             representativeBounds = rectD;
         }
 
-        internal void AddIncoming(O7ki.ComponentConnectingEdge edgeDescriptor)
+        internal void AddIncoming(SubcomponentStage.ComponentConnectingEdge edgeDescriptor)
         {
             if (incoming == null)
             {
-                incoming = new List<O7ki.ComponentConnectingEdge>();
+                incoming = new List<SubcomponentStage.ComponentConnectingEdge>();
             }
             incoming.Add(edgeDescriptor);
         }
 
-        internal void AddOutgoing(O7ki.ComponentConnectingEdge edgeDescriptor)
+        internal void AddOutgoing(SubcomponentStage.ComponentConnectingEdge edgeDescriptor)
         {
             if (outgoing == null)
             {
-                outgoing = new List<O7ki.ComponentConnectingEdge>();
+                outgoing = new List<SubcomponentStage.ComponentConnectingEdge>();
             }
             outgoing.Add(edgeDescriptor);
         }
 
-        internal List<O7ki.ComponentConnectingEdge> GetIncoming()
+        internal List<SubcomponentStage.ComponentConnectingEdge> GetIncoming()
         {
             return incoming;
         }
 
-        internal List<O7ki.ComponentConnectingEdge> GetOutgoing()
+        internal List<SubcomponentStage.ComponentConnectingEdge> GetOutgoing()
         {
             return outgoing;
         }
@@ -183,12 +183,12 @@ namespace W3
             externalPorts = portSides;
         }
 
-        internal List<O7ki.ComponentConnectingEdge> GetOverwriteRouting()
+        internal List<SubcomponentStage.ComponentConnectingEdge> GetOverwriteRouting()
         {
             return overwriteRouting;
         }
 
-        internal void SetOverwriteRouting(List<O7ki.ComponentConnectingEdge> list)
+        internal void SetOverwriteRouting(List<SubcomponentStage.ComponentConnectingEdge> list)
         {
             overwriteRouting = list;
         }
@@ -201,7 +201,7 @@ namespace W3
             if (incoming != null)
             {
                 YList<Node> allEdges = new YList<Node>();
-                foreach (O7ki.ComponentConnectingEdge edge in incoming)
+                foreach (SubcomponentStage.ComponentConnectingEdge edge in incoming)
                 {
                     allEdges.Add(edge.byt6);
                 }
@@ -218,7 +218,7 @@ namespace W3
             if (outgoing != null)
             {
                 YList<Node> all = new YList<Node>();
-                foreach (O7ki.ComponentConnectingEdge edge in outgoing)
+                foreach (SubcomponentStage.ComponentConnectingEdge edge in outgoing)
                 {
                     all.Add(edge.uyt4);
                 }
@@ -507,9 +507,9 @@ namespace W3
         /// The edges between the content and the rest of the graph: the incoming descriptors, then
         /// the outgoing ones.
         /// </summary>
-        internal List<O7ki.ComponentConnectingEdge> w7qP()
+        internal List<SubcomponentStage.ComponentConnectingEdge> w7qP()
         {
-            List<O7ki.ComponentConnectingEdge> edges = new List<O7ki.ComponentConnectingEdge>();
+            List<SubcomponentStage.ComponentConnectingEdge> edges = new List<SubcomponentStage.ComponentConnectingEdge>();
             if (incoming != null)
             {
                 edges.AddRange(incoming);

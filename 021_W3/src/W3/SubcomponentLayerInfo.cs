@@ -54,7 +54,7 @@ namespace W3 {
                 }
             }
 
-            O7ki.Jyqe[] originalLabels = GetLabelData(layoutGraph);
+            SubcomponentStage.Jyqe[] originalLabels = GetLabelData(layoutGraph);
             if (originalLabels == null || originalLabels.Length == 0) {
                 return;
             }
@@ -93,8 +93,8 @@ namespace W3 {
             GroupingSupport measures,
             bool morePortCandidates)
         {
-            O7ki.Jyqe[] labels = GetLabelData(layoutGraph);
-            IMapper<Node, int[]> indices = layoutGraph.Context.GetItemData<int[]>(O7ki.s7hc);
+            SubcomponentStage.Jyqe[] labels = GetLabelData(layoutGraph);
+            IMapper<Node, int[]> indices = layoutGraph.Context.GetItemData<int[]>(SubcomponentStage.s7hc);
             // The operators group as (!U7Rm && labels == null) || indices == null, so a missing
             // indices map always ends the method.
             if (!measures.HasGroups && labels == null || indices == null) {
@@ -115,9 +115,9 @@ namespace W3 {
             }
         }
 
-        private static O7ki.Jyqe[] GetLabelData(LayoutGraph layoutGraph)
+        private static SubcomponentStage.Jyqe[] GetLabelData(LayoutGraph layoutGraph)
         {
-            return layoutGraph.Context.GetData<O7ki.Jyqe[]>(O7ki.I7Vy);
+            return layoutGraph.Context.GetData<SubcomponentStage.Jyqe[]>(SubcomponentStage.I7Vy);
         }
     }
 }

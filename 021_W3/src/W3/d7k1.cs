@@ -10,12 +10,12 @@ namespace W3 {
     /// </summary>
     internal sealed class d7k1 {
         private readonly LayoutGraph graph;
-        private readonly O7ki context;
+        private readonly SubcomponentStage context;
 
         /// <summary>
         /// Creates a new instance of <see cref="d7k1"/>.
         /// </summary>
-        internal d7k1(LayoutGraph graph, O7ki context) {
+        internal d7k1(LayoutGraph graph, SubcomponentStage context) {
             this.graph = graph;
             this.context = context;
         }

@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Hierarchical
 			stageStack.Append(new FixNodeLayoutStage(DIR_DOWN));
 			stageStack.Append(new GroupNodeLayerer());
 			stageStack.Append(new PostProcessingStage());
-			stageStack.Prepend(new W3.O7ki());
+			stageStack.Prepend(new W3.SubcomponentStage());
 			stageStack.Prepend(new OrganicVisitor());
 			mCore = new HierarchicalLayoutCore();
 			// Runs once with the field defaults (Consider, Integrated) so the label stage matches
@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Hierarchical
 		public virtual void ApplyLayout([NotNull] LayoutGraph graph)
 		{
 			// The preferred placement stage needs this instance while the stack runs.
-			LayoutStages.Get<W3.O7ki>().d7hF = this;
+			LayoutStages.Get<W3.SubcomponentStage>().d7hF = this;
 
 			W3.RestoreTokenCore result = new W3.RestoreTokenCore();
 			// MaxValue means no limit, so no timeout is started.

@@ -14,7 +14,7 @@ using RoutingStyle = zaldaNia.Layout.Router.RoutingStyle;
 
 namespace W3
 {
-    internal class O7ki : LayoutStageBase
+    internal class SubcomponentStage : LayoutStageBase
     {
         /// <summary>
         /// Shared slack for coordinate comparisons, so that rounding does not make touching borders
@@ -55,7 +55,7 @@ namespace W3
         internal static readonly NodeDataKey<Node?> u7VN = bXdP.iX2U;
         private Jyqe[]? integrationInfos;
 
-        public O7ki() : base(null)
+        public SubcomponentStage() : base(null)
         {
         }
 
@@ -589,7 +589,7 @@ namespace W3
             PointD end = atSource ? points[0] : points[points.Length - 1];
             if (side != PortSides.Right)
             {
-                if (O7ki.D7kv(port, layout) || O7ki.D7kv(end, layout))
+                if (SubcomponentStage.D7kv(port, layout) || SubcomponentStage.D7kv(end, layout))
                 {
                     return true;
                 }
@@ -597,7 +597,7 @@ namespace W3
 
             if (side != PortSides.Left)
             {
-                if (O7ki.S7kU(port, layout) || O7ki.S7kU(end, layout))
+                if (SubcomponentStage.S7kU(port, layout) || SubcomponentStage.S7kU(end, layout))
                 {
                     return true;
                 }
@@ -605,7 +605,7 @@ namespace W3
 
             if (side != PortSides.Bottom)
             {
-                if (O7ki.E7kH(port, layout) || O7ki.E7kH(end, layout))
+                if (SubcomponentStage.E7kH(port, layout) || SubcomponentStage.E7kH(end, layout))
                 {
                     return true;
                 }
@@ -613,7 +613,7 @@ namespace W3
 
             if (side != PortSides.Top)
             {
-                if (O7ki.p7kn(port, layout) || O7ki.p7kn(end, layout))
+                if (SubcomponentStage.p7kn(port, layout) || SubcomponentStage.p7kn(end, layout))
                 {
                     return true;
                 }
@@ -1046,9 +1046,9 @@ namespace W3
                 {
                     edge.SourcePortLocation = sourceDummy.YX3r.SourcePortLocation;
                     edge.ClearBends();
-                    O7ki.AppendBends(edge, sourceDummy.YX3r);
-                    O7ki.AppendBends(edge, sourceDummy.aX3P);
-                    O7ki.AppendBends(edge, targetDummy.aX3P);
+                    SubcomponentStage.AppendBends(edge, sourceDummy.YX3r);
+                    SubcomponentStage.AppendBends(edge, sourceDummy.aX3P);
+                    SubcomponentStage.AppendBends(edge, targetDummy.aX3P);
                     edge.TargetPortLocation = targetDummy.aX3P.TargetPortLocation;
                 }
                 else if (sourceDummy != null || targetDummy != null)
@@ -1058,8 +1058,8 @@ namespace W3
                     Edge outEdge = dummy.aX3P;
                     edge.SourcePortLocation = inEdge.SourcePortLocation;
                     edge.ClearBends();
-                    O7ki.AppendBends(edge, inEdge);
-                    O7ki.AppendBends(edge, outEdge);
+                    SubcomponentStage.AppendBends(edge, inEdge);
+                    SubcomponentStage.AppendBends(edge, outEdge);
                     edge.TargetPortLocation = outEdge.TargetPortLocation;
                 }
 
@@ -1331,9 +1331,9 @@ namespace W3
                 SideConnector connector = connectors[i]!;
                 if (!vu.yR(connector.GetConnections()))
                 {
-                    Myk<O7ki.GroupKey, YList<Edge>?> groups = new Myk<O7ki.GroupKey, YList<Edge>?>();
-                    List<O7ki.GroupKey> keys = new List<O7ki.GroupKey>();
-                    foreach (O7ki.ConnectorEdge connection in connector.GetConnections())
+                    Myk<SubcomponentStage.GroupKey, YList<Edge>?> groups = new Myk<SubcomponentStage.GroupKey, YList<Edge>?>();
+                    List<SubcomponentStage.GroupKey> keys = new List<SubcomponentStage.GroupKey>();
+                    foreach (SubcomponentStage.ConnectorEdge connection in connector.GetConnections())
                     {
                         Node opposite = connection.GetRoutedEdge().Opposite(connector.Node);
                         object? groupId;
@@ -1348,7 +1348,7 @@ namespace W3
 
                         if (groupId != null)
                         {
-                            O7ki.GroupKey key = new O7ki.GroupKey(opposite, groupId);
+                            SubcomponentStage.GroupKey key = new SubcomponentStage.GroupKey(opposite, groupId);
                             if (!groups.ContainsKey(key))
                             {
                                 groups[key] = new YList<Edge>();
@@ -1361,7 +1361,7 @@ namespace W3
 
                     if (!groups.RyI())
                     {
-                        foreach (O7ki.GroupKey key in keys)
+                        foreach (SubcomponentStage.GroupKey key in keys)
                         {
                             YList<Edge>? group = groups[key];
                             if (group!.Count >= 2)
@@ -1474,7 +1474,7 @@ namespace W3
         /// </summary>
         private void ConfigureEdgeDescriptors(SideConnector connector, EdgeRouterEdgeDescriptor defaultDescriptor, IMapper<Edge, EdgeRouterEdgeDescriptor?> routerDescriptors, int[] styleCounts)
         {
-            foreach (O7ki.ConnectorEdge connection in connector.GetConnections())
+            foreach (SubcomponentStage.ConnectorEdge connection in connector.GetConnections())
             {
                 Edge original = connection.GetOriginalEdge();
                 EdgeRouterEdgeDescriptor descriptor = (EdgeRouterEdgeDescriptor) defaultDescriptor.CreateCopy();
@@ -1501,7 +1501,7 @@ namespace W3
         /// </summary>
         private void RelaxSegmentLengths(SideConnector connector)
         {
-            foreach (O7ki.ConnectorEdge connection in connector.GetConnections())
+            foreach (SubcomponentStage.ConnectorEdge connection in connector.GetConnections())
             {
                 Edge original = connection.GetOriginalEdge();
                 Edge routed = connection.GetRoutedEdge();
@@ -1611,20 +1611,20 @@ namespace W3
                 connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
                 connectors[2] = new SideConnector(graph.CreateNode()!, Direction.Down);
                 connectors[3] = new SideConnector(graph.CreateNode()!, Direction.Left);
-                Myk<O7ki.GroupKey, List<ComponentConnectingEdge>?> groups = new Myk<O7ki.GroupKey, List<ComponentConnectingEdge>?>();
+                Myk<SubcomponentStage.GroupKey, List<ComponentConnectingEdge>?> groups = new Myk<SubcomponentStage.GroupKey, List<ComponentConnectingEdge>?>();
                 List<List<ComponentConnectingEdge>?> groupLists = new List<List<ComponentConnectingEdge>?>();
                 foreach (ComponentConnectingEdge connection in connections)
                 {
-                    O7ki.GroupKey? key;
+                    SubcomponentStage.GroupKey? key;
                     if (connection.Wyt9() == subcomponent)
                     {
                         object? sourceGroupId = this.GetGroupId(connection.Jytb(), true);
-                        key = sourceGroupId != null ? new O7ki.GroupKey(connection.tytU(), sourceGroupId) : null;
+                        key = sourceGroupId != null ? new SubcomponentStage.GroupKey(connection.tytU(), sourceGroupId) : null;
                     }
                     else
                     {
                         object? targetGroupId = this.GetGroupId(connection.Jytb(), false);
-                        key = targetGroupId != null ? new O7ki.GroupKey(connection.gytH(), targetGroupId) : null;
+                        key = targetGroupId != null ? new SubcomponentStage.GroupKey(connection.gytH(), targetGroupId) : null;
                     }
 
                     if (key != null)
@@ -1639,10 +1639,10 @@ namespace W3
                     }
                 }
 
-                DefaultingHashMap<ComponentConnectingEdge, O7ki.PortInfo?>? sharedInfos = null;
+                DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>? sharedInfos = null;
                 if (!vu.yR(groupLists))
                 {
-                    sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, O7ki.PortInfo?>();
+                    sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>();
                     foreach (List<ComponentConnectingEdge>? group in groupLists)
                     {
                         // Connections in one group must share a side. The side with most votes
@@ -1691,11 +1691,11 @@ namespace W3
                                 }
                             }
 
-                            O7ki.PortInfo shared = new O7ki.PortInfo(null, null, this.GetPreferredDirection(counts));
+                            SubcomponentStage.PortInfo shared = new SubcomponentStage.PortInfo(null, null, this.GetPreferredDirection(counts));
                             foreach (ComponentConnectingEdge connection in group)
                             {
                                 bool isOutgoing = connection.Wyt9() == subcomponent;
-                                O7ki.PortInfo? info = this.GetPortInfo(connection.Jytb(), isOutgoing);
+                                SubcomponentStage.PortInfo? info = this.GetPortInfo(connection.Jytb(), isOutgoing);
                                 if (info != null)
                                 {
                                     // The group takes the port candidate of the first member whose
@@ -1723,7 +1723,7 @@ namespace W3
                 {
                     bool isOutgoing = connection.Wyt9() == subcomponent;
                     Node dummy = isOutgoing ? connection.byt6! : connection.uyt4!;
-                    O7ki.PortInfo? info = null;
+                    SubcomponentStage.PortInfo? info = null;
                     Direction?
                         direction;
                     Edge
@@ -1823,7 +1823,7 @@ namespace W3
         /// port candidate on one of the two allowed sides is used, and the default is KPz.BOW of
         /// the flow.
         /// </summary>
-        private Direction GetDirectionForSameLayer(ComponentConnectingEdge connection, bool isOutgoing, O7ki.PortInfo? info)
+        private Direction GetDirectionForSameLayer(ComponentConnectingEdge connection, bool isOutgoing, SubcomponentStage.PortInfo? info)
         {
             Direction
                 alternative = KPz.lOd(this.GetFlowDirection()),
@@ -1916,7 +1916,7 @@ namespace W3
         /// Returns the first candidate that lies on any side or on a given side, taken through gjK
         /// with that side. It returns null when the edge has no candidates or none match.
         /// </summary>
-        private O7ki.PortInfo? GetPortInfo(Edge edge, bool atSource)
+        private SubcomponentStage.PortInfo? GetPortInfo(Edge edge, bool atSource)
         {
             EdgePortCandidates? candidates = this.x7hm(edge, atSource);
             if (candidates == null)
@@ -1924,32 +1924,32 @@ namespace W3
                 return null;
             }
 
-            Direction direction = O7ki.ToDirection(d7hF.LayoutOrientation);
+            Direction direction = SubcomponentStage.ToDirection(d7hF.LayoutOrientation);
             foreach (LayoutPortCandidate candidate in candidates.portCandidates)
             {
                 if (candidate.IsOnAnySide(direction))
                 {
-                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Any), candidate, null);
+                    return new SubcomponentStage.PortInfo(candidate.WithSide(PortSides.Any), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Top, direction))
                 {
-                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Top), candidate, null);
+                    return new SubcomponentStage.PortInfo(candidate.WithSide(PortSides.Top), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Bottom, direction))
                 {
-                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Bottom), candidate, null);
+                    return new SubcomponentStage.PortInfo(candidate.WithSide(PortSides.Bottom), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Left, direction))
                 {
-                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Left), candidate, null);
+                    return new SubcomponentStage.PortInfo(candidate.WithSide(PortSides.Left), candidate, null);
                 }
 
                 if (candidate.IsOnSide(PortSides.Right, direction))
                 {
-                    return new O7ki.PortInfo(candidate.WithSide(PortSides.Right), candidate, null);
+                    return new SubcomponentStage.PortInfo(candidate.WithSide(PortSides.Right), candidate, null);
                 }
             }
 
@@ -2011,7 +2011,7 @@ namespace W3
         /// candidate on the opposite side. A fixed original candidate carries its offset, or the
         /// original port location, over to the dummy edge.
         /// </summary>
-        private void SetConnectorPortCandidates(ComponentConnectingEdge connection, bool isOutgoing, Edge dummyEdge, O7ki.PortInfo? info, SideConnector connector)
+        private void SetConnectorPortCandidates(ComponentConnectingEdge connection, bool isOutgoing, Edge dummyEdge, SubcomponentStage.PortInfo? info, SideConnector connector)
         {
             LayoutPortCandidate candidate, oppositeCandidate;
             if (Direction.Up.Equals(connector.Side))
@@ -2923,7 +2923,7 @@ namespace W3
 
             foreach (Node node in subcomponent.GetNodes())
             {
-                if (O7ki.IsIncremental(node, hints))
+                if (SubcomponentStage.IsIncremental(node, hints))
                 {
                     return true;
                 }
@@ -3234,7 +3234,7 @@ namespace W3
                     return false;
                 }
 
-                O7ki.GroupKey other = (O7ki.GroupKey) obj;
+                SubcomponentStage.GroupKey other = (SubcomponentStage.GroupKey) obj;
                 if (this.node != null
                     ? !this.node.Equals(other.node)
                     : other.node != null)
@@ -3262,21 +3262,21 @@ namespace W3
         {
             internal readonly Node Node;
             internal readonly Direction Side;
-            private readonly List<O7ki.ConnectorEdge> connections;
+            private readonly List<SubcomponentStage.ConnectorEdge> connections;
 
             internal SideConnector(Node node, Direction side)
             {
                 this.Node = node;
                 this.Side = side;
-                this.connections = new List<O7ki.ConnectorEdge>();
+                this.connections = new List<SubcomponentStage.ConnectorEdge>();
             }
 
             internal void AddConnection(Edge originalEdge, Edge routedEdge)
             {
-                this.connections.Add(new O7ki.ConnectorEdge(originalEdge, routedEdge));
+                this.connections.Add(new SubcomponentStage.ConnectorEdge(originalEdge, routedEdge));
             }
 
-            internal List<O7ki.ConnectorEdge> GetConnections()
+            internal List<SubcomponentStage.ConnectorEdge> GetConnections()
             {
                 return this.connections;
             }

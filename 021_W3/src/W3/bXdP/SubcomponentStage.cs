@@ -1,4 +1,4 @@
-// Data keys that W3/O7ki.cs takes from the library's key registry.
+// Data keys that W3/SubcomponentStage.cs takes from the library's key registry.
 using RoutingStyle = zaldaNia.Layout.Router.RoutingStyle;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,7 @@ namespace W3
     /// <summary>The key behind B7ht.</summary>
     internal static readonly NodeDataKey<a7q4> RX2v = new NodeDataKey<a7q4>("bXdP.RX2v");
     /// <summary>The key behind I7Vy.</summary>
-    internal static readonly ValueDataKey<O7ki.Jyqe[]?> CX2T = new ValueDataKey<O7ki.Jyqe[]?>("bXdP.CX2T");
+    internal static readonly ValueDataKey<SubcomponentStage.Jyqe[]?> CX2T = new ValueDataKey<SubcomponentStage.Jyqe[]?>("bXdP.CX2T");
     /// <summary>The key behind u7VN.</summary>
     internal static readonly NodeDataKey<Node?> iX2U = new NodeDataKey<Node?>("bXdP.iX2U");
   }
