@@ -134,14 +134,14 @@ namespace W3
 
   internal sealed class e7Zk : i7Z0
   {
-    private a7H5 associatedData;
+    private BendType associatedData;
 
-    public a7H5 Q7Zh()
+    public BendType Q7Zh()
     {
       return associatedData;
     }
 
-    public void f7ZV(a7H5 value)
+    public void f7ZV(BendType value)
     {
       associatedData = value;
     }

@@ -377,7 +377,7 @@ namespace W3
             Node sourceBend;
             if (sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
-                sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, a7H5.i7Hy, sourceColumn);
+                sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.i7Hy, sourceColumn);
                 CreateHelperEdge(edge, context, source, sourceBend, true, false, helperEdges);
             }
             else
@@ -388,7 +388,7 @@ namespace W3
             Node targetBend;
             if (targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
-                targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, a7H5.T7HN, targetColumn);
+                targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.T7HN, targetColumn);
                 CreateHelperEdge(edge, context, targetBend, target, false, true, helperEdges);
             }
             else
@@ -475,14 +475,14 @@ namespace W3
             else if (bendAtSource)
             {
                 sourceBend = CreateBendNode(edge, context, sourceLayer, GetEnclosingGroup(sourceContext, grouping),
-                    a7H5.i7Hy, sourceContext.Column);
+                    BendType.i7Hy, sourceContext.Column);
                 sourceTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, true,
-                    a7H5.i7Hy, sourceContext.Column);
+                    BendType.i7Hy, sourceContext.Column);
             }
             else
             {
                 sourceTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, true,
-                    a7H5.i7Hy, sourceContext.Column);
+                    BendType.i7Hy, sourceContext.Column);
                 sourceBend = null;
             }
 
@@ -495,14 +495,14 @@ namespace W3
             else if (bendAtTarget)
             {
                 targetBend = CreateBendNode(edge, context, targetLayer, GetEnclosingGroup(targetContext, grouping),
-                    a7H5.T7HN, targetContext.Column);
+                    BendType.T7HN, targetContext.Column);
                 targetTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, false,
-                    a7H5.T7HN, targetContext.Column);
+                    BendType.T7HN, targetContext.Column);
             }
             else
             {
                 targetTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, false,
-                    a7H5.T7HN, targetContext.Column);
+                    BendType.T7HN, targetContext.Column);
                 targetBend = null;
             }
 
@@ -684,7 +684,7 @@ namespace W3
             // ancestor, because then no group border needs to be left.
             if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
-                start = CreateBendNode(edge, context, sourceLayer, sourceGroup, a7H5.i7Hy, sourceColumn);
+                start = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.i7Hy, sourceColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Top, source, start, true, false, false, helperEdges);
             }
             else
@@ -695,7 +695,7 @@ namespace W3
             Node end;
             if (!targetAtAncestor && targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
-                end = CreateBendNode(edge, context, targetLayer, targetGroup, a7H5.T7HN, targetColumn);
+                end = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.T7HN, targetColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Bottom, end, target, false, true, true, helperEdges);
             }
             else
@@ -731,7 +731,7 @@ namespace W3
                 if (sourceSide == PortSides.Bottom && targetSide == PortSides.Top ||
                     sourceSide == PortSides.Top && targetSide == PortSides.Bottom)
                 {
-                    Node turn = CreateBendNode(edge, context, bottomLayer, ancestor, a7H5.M7HL, bendColumn);
+                    Node turn = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
                     bool startsAtSource = Equals(start, source);
                     CreateEdgeWithPortSide(edge, context, sourceSide, start, turn, startsAtSource, false, false, helperEdges);
                     bool endsAtTarget = Equals(end, target);
@@ -770,7 +770,7 @@ namespace W3
                 if (sourceLayerIndex != bottomLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, true,
-                        a7H5.i7Hy, sourceColumn);
+                        BendType.i7Hy, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -782,7 +782,7 @@ namespace W3
                 if (targetLayerIndex != topLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, false,
-                        a7H5.T7HN, targetColumn);
+                        BendType.T7HN, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -790,11 +790,11 @@ namespace W3
                     targetTurn = end;
                 }
 
-                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, a7H5.M7HL, bendColumn);
+                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
                 bool turnAtSource = Equals(sourceTurn, source);
                 CreateEdgeWithPortSide(edge, context, sourceSide, sourceTurn, lowerBend, turnAtSource, false, false,
                     helperEdges);
-                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, a7H5.M7HL, bendColumn);
+                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.M7HL, bendColumn);
                 bool turnAtTarget = Equals(targetTurn, target);
                 CreateEdgeWithPortSide(edge, context, targetSide, upperBend, targetTurn, false, turnAtTarget, true,
                     helperEdges);
@@ -807,7 +807,7 @@ namespace W3
                 if (sourceLayerIndex != topLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
-                        a7H5.i7Hy, sourceColumn);
+                        BendType.i7Hy, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -819,7 +819,7 @@ namespace W3
                 if (targetLayerIndex != bottomLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
-                        a7H5.T7HN, targetColumn);
+                        BendType.T7HN, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -828,10 +828,10 @@ namespace W3
                 }
 
                 bool turnAtSource = Equals(sourceTurn, source);
-                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, a7H5.M7HL, bendColumn);
+                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.M7HL, bendColumn);
                 CreateEdgeWithPortSide(edge, context, sourceSide, sourceTurn, upperBend, turnAtSource, false, false,
                     helperEdges);
-                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, a7H5.M7HL, bendColumn);
+                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
                 bool turnAtTarget = Equals(targetTurn, target);
                 CreateEdgeWithPortSide(edge, context, targetSide, lowerBend, targetTurn, false, turnAtTarget, true,
                     helperEdges);
@@ -845,7 +845,7 @@ namespace W3
                 if (sourceContext.Layer != topLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
-                        a7H5.i7Hy, sourceColumn);
+                        BendType.i7Hy, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -857,7 +857,7 @@ namespace W3
                 if (targetContext.Layer != topLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, false,
-                        a7H5.T7HN, targetColumn);
+                        BendType.T7HN, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -900,7 +900,7 @@ namespace W3
                 if (targetContext.Layer != bottomLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
-                        a7H5.T7HN, targetColumn);
+                        BendType.T7HN, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(target, end), helperEdges);
                 }
                 else
@@ -912,7 +912,7 @@ namespace W3
                 if (sourceContext.Layer != bottomLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, true,
-                        a7H5.i7Hy, sourceColumn);
+                        BendType.i7Hy, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(source, start), false, helperEdges);
                 }
                 else
@@ -975,7 +975,7 @@ namespace W3
         }
 
         private Node CreateBendNode(Edge edge, HierarchicalLayoutContext context, HierarchicalLayoutLayer layer,
-            Node group, a7H5 bendType, LayoutGrid.Column column)
+            Node group, BendType bendType, LayoutGrid.Column column)
         {
             // The bend type (i7Hy at the source, T7HN at the target, M7HL in the middle) is stored
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
@@ -988,7 +988,7 @@ namespace W3
         }
 
         private Node CreateGroupBendNode(Edge edge, HierarchicalLayoutContext context, LayoutGraphGrouping grouping,
-            int layerIndex, HierarchicalLayoutLayer layer, bool top, bool atSource, a7H5 bendType,
+            int layerIndex, HierarchicalLayoutLayer layer, bool top, bool atSource, BendType bendType,
             LayoutGrid.Column column)
         {
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
@@ -1383,9 +1383,9 @@ namespace W3
                         middleEdge = helper;
                     else if (helperSourceContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
                              helperTargetContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
-                        if (((e7Zk) helperSourceContext).Q7Zh() == a7H5.i7Hy || ((e7Zk) helperTargetContext).Q7Zh() == a7H5.i7Hy)
+                        if (((e7Zk) helperSourceContext).Q7Zh() == BendType.i7Hy || ((e7Zk) helperTargetContext).Q7Zh() == BendType.i7Hy)
                             upperEdge = helper;
-                        else if (((e7Zk) helperSourceContext).Q7Zh() == a7H5.T7HN || ((e7Zk) helperTargetContext).Q7Zh() == a7H5.T7HN) lowerEdge = helper;
+                        else if (((e7Zk) helperSourceContext).Q7Zh() == BendType.T7HN || ((e7Zk) helperTargetContext).Q7Zh() == BendType.T7HN) lowerEdge = helper;
                 }
 
             bool reversed = context.GetEdgeContext(edge).Reversed;
@@ -2070,7 +2070,7 @@ namespace W3
             foreach (Node bendNode in nodes)
             {
                 HierarchicalLayoutNodeContext bendContext = context.GetNodeContext(bendNode);
-                a7H5 bendType = ((e7Zk) bendContext).Q7Zh();
+                BendType bendType = ((e7Zk) bendContext).Q7Zh();
                 // A chain start is a bend node whose in-edge comes from a node without a context,
                 // meaning a node outside the current layering.
                 bool isChainStart = context.GetNodeContext(bendNode.YX3r.Source) == null;
@@ -2092,24 +2092,24 @@ namespace W3
                     targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide);
                 // A sideways port on a group proxy puts the whole chain on that side of the group:
                 // left ports go before it, right ports after it.
-                if (bendType == a7H5.i7Hy && sourceSideways)
+                if (bendType == BendType.i7Hy && sourceSideways)
                 {
                     bool left = sourceCandidate.IsOnLeftSide;
                     GroupTreeNode group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
-                else if (bendType == a7H5.T7HN && targetSideways)
+                else if (bendType == BendType.T7HN && targetSideways)
                 {
                     bool left = targetCandidate.IsOnLeftSide;
                     GroupTreeNode group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
-                else if (!((bendType == a7H5.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
+                else if (!((bendType == BendType.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
                 {
                     bool crossesGroups;
-                    if (sourceIsProxy && targetIsProxy || bendType == a7H5.M7HL) crossesGroups = true;
-                    else if (bendType == a7H5.T7HN && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
-                    else if (bendType == a7H5.i7Hy && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
+                    if (sourceIsProxy && targetIsProxy || bendType == BendType.M7HL) crossesGroups = true;
+                    else if (bendType == BendType.T7HN && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
+                    else if (bendType == BendType.i7Hy && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
                         crossesGroups = true;
                     else
                         crossesGroups = false;
@@ -2274,24 +2274,24 @@ namespace W3
                             }
                         }
                     }
-                    else if (bendType == a7H5.i7Hy || bendType == a7H5.T7HN)
+                    else if (bendType == BendType.i7Hy || bendType == BendType.T7HN)
                     {
-                        if (bendType == a7H5.i7Hy)
+                        if (bendType == BendType.i7Hy)
                         {
                             if (sourceHandled.JYr(original)) continue;
                             sourceHandled.hYP(original);
                         }
 
-                        if (bendType == a7H5.T7HN)
+                        if (bendType == BendType.T7HN)
                         {
                             if (targetHandled.JYr(original)) continue;
                             targetHandled.hYP(original);
                         }
-                        Node endNode = bendType == a7H5.i7Hy ? original.Source : original.Target;
+                        Node endNode = bendType == BendType.i7Hy ? original.Source : original.Target;
                         if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
                         {
-                            int endLayer = (bendType == a7H5.i7Hy ? sourceContext : targetContext).Layer;
-                            GroupTreeNode endGroup = O7HG(original, bendType == a7H5.T7HN, context);
+                            int endLayer = (bendType == BendType.i7Hy ? sourceContext : targetContext).Layer;
+                            GroupTreeNode endGroup = O7HG(original, bendType == BendType.T7HN, context);
                             if (endGroup.i71c != null && endLayer >= endGroup.P71q.Index && endLayer <= endGroup.u71k.Index)
                             {
                                 bool before = positions[endNode.Index] < GetGroupBorder(endGroup, endLayer, positions, true);
@@ -2368,7 +2368,7 @@ namespace W3
                 if (!visited.JYr(bendNode))
                 {
                     bool forward = bendNode.aX3P != null;
-                    a7H5 bendType = ((e7Zk) context.GetNodeContext(bendNode)).Q7Zh();
+                    BendType bendType = ((e7Zk) context.GetNodeContext(bendNode)).Q7Zh();
                     Edge original = context.GetNodeContext(bendNode).AssociatedEdge;
                     if (alternativePaths[original] != null)
                         for (Node current = bendNode; current != null;)
@@ -2630,21 +2630,21 @@ namespace W3
         /// bottom and top cells. A middle request with only one cell falls back to the side that
         /// exists.
         /// </summary>
-        internal YList<PointD> W7K7(Edge edge, a7H5 bendType, YList<PointD> path)
+        internal YList<PointD> W7K7(Edge edge, BendType bendType, YList<PointD> path)
         {
             DetourCells cells = detourCells[edge];
             ListCell<PointD> bottomCell = cells?.BottomCell, topCell = cells?.TopCell;
             bool hasAny = bottomCell != null || topCell != null;
             bool hasBoth = bottomCell != null && topCell != null;
-            a7H5 effectiveType;
+            BendType effectiveType;
             int direction = detourDirections[edge];
             // At the end the detour starts from, and with both cells present, the end piece is
             // treated as a middle piece.
-            if (direction == 1 && bendType == a7H5.i7Hy && hasBoth) effectiveType = a7H5.M7HL;
-            else if (direction == 2 && bendType == a7H5.T7HN && hasBoth) effectiveType = a7H5.M7HL;
+            if (direction == 1 && bendType == BendType.i7Hy && hasBoth) effectiveType = BendType.M7HL;
+            else if (direction == 2 && bendType == BendType.T7HN && hasBoth) effectiveType = BendType.M7HL;
             else effectiveType = bendType;
             YList<PointD> result;
-            if (effectiveType == a7H5.i7Hy && hasAny)
+            if (effectiveType == BendType.i7Hy && hasAny)
             {
                 result = new YList<PointD>();
                 ListCell<PointD> end;
@@ -2660,7 +2660,7 @@ namespace W3
                 for (ListCell<PointD> cell = path.FirstCell; cell != null && !Equals(cell, end); cell = cell.Next)
                     result.Add(cell.Info);
             }
-            else if (effectiveType == a7H5.T7HN && hasAny)
+            else if (effectiveType == BendType.T7HN && hasAny)
             {
                 result = new YList<PointD>();
                 ListCell<PointD> start;
@@ -2676,7 +2676,7 @@ namespace W3
                 for (ListCell<PointD> cell = start; cell != null; cell = cell.Next)
                     result.Add(cell.Info);
             }
-            else if (effectiveType == a7H5.M7HL)
+            else if (effectiveType == BendType.M7HL)
             {
                 if (hasBoth)
                 {
@@ -2686,8 +2686,8 @@ namespace W3
                 }
                 else
                 {
-                    if (topCell != null) return W7K7(edge, a7H5.i7Hy, path);
-                    return W7K7(edge, a7H5.T7HN, path);
+                    if (topCell != null) return W7K7(edge, BendType.i7Hy, path);
+                    return W7K7(edge, BendType.T7HN, path);
                 }
             }
             else

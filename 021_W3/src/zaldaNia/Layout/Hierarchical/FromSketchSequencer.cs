@@ -1244,7 +1244,7 @@ namespace zaldaNia.Layout.Hierarchical
                                         HierarchicalLayoutNodeContext bendBendTgtCtx = layoutContext.GetNodeContext(bendEdge.Target);
                                         HierarchicalLayoutNodeType srcType = bendBendSrcCtx.Type;
                                         HierarchicalLayoutNodeType tgtType = bendBendTgtCtx.Type;
-                                        W3.a7H5 bendType;
+                                        W3.BendType bendType;
                                         if (srcType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
                                             bendType = ((W3.e7Zk) bendBendSrcCtx).Q7Zh();
@@ -1255,18 +1255,18 @@ namespace zaldaNia.Layout.Hierarchical
                                         }
                                         else if (a_dummies.Count == 1)
                                         {
-                                            bendType = W3.a7H5.M7HL;
+                                            bendType = W3.BendType.M7HL;
                                         }
                                         else
                                         {
-                                            bendType = W3.a7H5.M7HL;
+                                            bendType = W3.BendType.M7HL;
                                         }
 
-                                        if (bendType == W3.a7H5.i7Hy)
+                                        if (bendType == W3.BendType.i7Hy)
                                         {
                                             firstBend = a_dummy;
                                         }
-                                        else if (bendType == W3.a7H5.T7HN)
+                                        else if (bendType == W3.BendType.T7HN)
                                         {
                                             lastBend = a_dummy;
                                         }
@@ -1443,9 +1443,9 @@ namespace zaldaNia.Layout.Hierarchical
                             }
                             else
                             {
-                                W3.a7H5 type2 = firstBend != null ?
-                                               W3.a7H5.i7Hy :
-                                               (lastBend != null ? W3.a7H5.T7HN : W3.a7H5.M7HL);
+                                W3.BendType type2 = firstBend != null ?
+                                               W3.BendType.i7Hy :
+                                               (lastBend != null ? W3.BendType.T7HN : W3.BendType.M7HL);
                                 AssignSingleBend(graph, layoutContext, node, type2, bendAssociatedEdge, upper[i], lower[i], y, unassignedDummies);
                             }
                         }
@@ -1488,10 +1488,10 @@ namespace zaldaNia.Layout.Hierarchical
                             Node first = null, middle = null, last = null;
                             switch (((W3.e7Zk) layoutContext.GetNodeContext(node)).Q7Zh())
                             {
-                                case W3.a7H5.i7Hy:
+                                case W3.BendType.i7Hy:
                                     first = node;
                                     break;
-                                case W3.a7H5.T7HN:
+                                case W3.BendType.T7HN:
                                     last = node;
                                     break;
                                 default:
@@ -1501,10 +1501,10 @@ namespace zaldaNia.Layout.Hierarchical
 
                             switch (((W3.e7Zk) layoutContext.GetNodeContext(partnerNode)).Q7Zh())
                             {
-                                case W3.a7H5.i7Hy:
+                                case W3.BendType.i7Hy:
                                     first = partnerNode;
                                     break;
-                                case W3.a7H5.T7HN:
+                                case W3.BendType.T7HN:
                                     last = partnerNode;
                                     break;
                                 default:
@@ -1518,7 +1518,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                         else
                         {
-                            W3.a7H5 type2 = ((W3.e7Zk) layoutContext.GetNodeContext(node)).Q7Zh();
+                            W3.BendType type2 = ((W3.e7Zk) layoutContext.GetNodeContext(node)).Q7Zh();
 
                             AssignSingleBend(graph, layoutContext, node, type2, recursiveEdge, upper[i], lower[i], y, unassignedDummies);
                         }
@@ -2016,7 +2016,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// node placed later can pull it into line through PropagateX.
         /// </summary>
         private void AssignSingleBend(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-                          Node node, W3.a7H5 type,
+                          Node node, W3.BendType type,
                           Edge edge,
                           double upper, double lower, double layerY, W3.FYu<Node> unassignedDummies)
         {
@@ -2047,11 +2047,11 @@ namespace zaldaNia.Layout.Hierarchical
 
             if (seg.SegmentCount() >= 1)
             {
-                if (type == W3.a7H5.i7Hy)
+                if (type == W3.BendType.i7Hy)
                 {
                     seg.AssignNodes(node, null, null, unassignedDummies, edge, 1, true);
                 }
-                else if (type == W3.a7H5.T7HN)
+                else if (type == W3.BendType.T7HN)
                 {
                     seg.AssignNodes(null, null, node, unassignedDummies, edge, 1, true);
                 }
@@ -2084,11 +2084,11 @@ namespace zaldaNia.Layout.Hierarchical
                     else
                     {
                         double curX;
-                        if (type == W3.a7H5.T7HN)
+                        if (type == W3.BendType.T7HN)
                         {
                             curX = TargetPoint(edge).X;
                         }
-                        else if (type == W3.a7H5.i7Hy)
+                        else if (type == W3.BendType.i7Hy)
                         {
                             curX = SourcePoint(edge).X;
                         }
@@ -2110,15 +2110,15 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.a7H5.i7Hy, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.a7H5.M7HL, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.a7H5.T7HN, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
             }
             else
@@ -2183,15 +2183,15 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.a7H5.i7Hy, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.a7H5.M7HL, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.a7H5.T7HN, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, y, unassignedDummies);
                 }
             }
             else

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum a7H5
+  internal enum BendType
   {
     i7Hy, T7HN, M7HL
   }
