@@ -101,7 +101,7 @@ namespace W3
 				double arcRadius = firstXRadius + (mantleXRadius - firstXRadius) * 0.5;
 				// The arc sits halfway between the parent radius and the mantle. For example, 100
 				// and 140 give an arc radius of 120.
-				points.Add(RadialLayout.X5c3.J5cx( arcRadius, reversed ? lastAngle : firstAngle));
+				points.Add(RadialLayout.PolarPoint.J5cx( arcRadius, reversed ? lastAngle : firstAngle));
 
 				// define the angles for the points on the arc.
 				// we have to look at a potential change of direction for the arc points
@@ -152,12 +152,12 @@ namespace W3
 						}
 					}
 
-					points.Add(RadialLayout.X5c3.J5cx( arcRadius, angle));
+					points.Add(RadialLayout.PolarPoint.J5cx( arcRadius, angle));
 				}
 
 				// The closing point is set from the exact angle rather than the accumulated one,
 				// so rounding drift never shifts the end.
-				points.Add(RadialLayout.X5c3.J5cx(arcRadius, reversed ? firstAngle : lastAngle));
+				points.Add(RadialLayout.PolarPoint.J5cx(arcRadius, reversed ? firstAngle : lastAngle));
 			}
 			return points;
 		}

@@ -54,11 +54,11 @@ namespace W3
 		/// Adds the intermediate points between from and to; the end points themselves are never
 		/// added. Nothing is added when the angular difference is below 1e-4.
 		/// </summary>
-		protected override void AddSegmentPoints(YList<PointD> points, RadialLayout.X5c3 @from, RadialLayout.X5c3 to, bool fromCwFree, bool toCwFree)
+		protected override void AddSegmentPoints(YList<PointD> points, RadialLayout.PolarPoint @from, RadialLayout.PolarPoint to, bool fromCwFree, bool toCwFree)
 		{
 			bool sameArc = @from.V5c1(to);
 			double radDelta = to.q5cP - @from.q5cP;
-			double angleDelta = RadialLayout.X5c3.K5cY(@from.h5cO, to.h5cO, sameArc);
+			double angleDelta = RadialLayout.PolarPoint.K5cY(@from.h5cO, to.h5cO, sameArc);
 			if (Math.Abs(angleDelta) < 1e-4) return;
 
 			// determine number of intermediate points
@@ -127,7 +127,7 @@ namespace W3
 				}
 				double intRadius = @from.q5cP + coeff1 * radDelta;
 				double intAngle = @from.h5cO + coeff2 * angleDelta;
-				points.Add(RadialLayout.X5c3.J5cx( intRadius, intAngle));
+				points.Add(RadialLayout.PolarPoint.J5cx( intRadius, intAngle));
 			}
 
 			// The second loop mirrors x around 1 and walks backward from the to end, so both
@@ -149,7 +149,7 @@ namespace W3
 				}
 				double intRadius = to.q5cP - coeff1 * radDelta;
 				double intAngle = to.h5cO - coeff2 * angleDelta;
-				points.Add(RadialLayout.X5c3.J5cx(intRadius, intAngle));
+				points.Add(RadialLayout.PolarPoint.J5cx(intRadius, intAngle));
 			}
 		}
 	}

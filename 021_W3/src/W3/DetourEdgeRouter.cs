@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Utils;
-using PolarPoint = zaldaNia.Layout.Radial.RadialLayout.X5c3;
+using PolarPoint = zaldaNia.Layout.Radial.RadialLayout.PolarPoint;
 
 namespace W3;
 

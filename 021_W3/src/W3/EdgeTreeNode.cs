@@ -50,12 +50,12 @@ namespace W3
 
             double aMax = firstChild.GetCenterAngle();
             double lastChildAng = nodeLayout[firstChild.Index].GetRadius();
-            bool a1v2 = zaldaNia.Layout.Radial.RadialLayout.X5c3.t5cl(aMin, aMax);
-            double a1v = zaldaNia.Layout.Radial.RadialLayout.X5c3.K5cY(aMin, aMax, a1v2);
+            bool a1v2 = zaldaNia.Layout.Radial.RadialLayout.PolarPoint.t5cl(aMin, aMax);
+            double a1v = zaldaNia.Layout.Radial.RadialLayout.PolarPoint.K5cY(aMin, aMax, a1v2);
             // Uses zero when both layout values are equal.
             double etRange = lastChildAng - firstChildAng;
             double et = etRange != 0 ? (wedgeMin - firstChildAng) / etRange : 0;
-            angle = zaldaNia.Layout.Radial.RadialLayout.X5c3.m5cM(aMin + et * a1v);
+            angle = zaldaNia.Layout.Radial.RadialLayout.PolarPoint.m5cM(aMin + et * a1v);
 
         }
     }

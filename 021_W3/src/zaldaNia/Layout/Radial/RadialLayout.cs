@@ -2071,7 +2071,7 @@ namespace zaldaNia.Layout.Radial
 
 			double angle=nodeItem.GWsn();
 
-			zaldaNia.Geometry.PointD center=RadialLayout.X5c3.J5cx(radius, angle);
+			zaldaNia.Geometry.PointD center=RadialLayout.PolarPoint.J5cx(radius, angle);
 			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
@@ -2154,7 +2154,7 @@ namespace zaldaNia.Layout.Radial
 			if (predecessor==successor) {
 				gap=6.283185307179586d;
 			}  else {
-				gap=RadialLayout.X5c3.K5cY(predecessor.GWsn(),successor.GWsn(), true);
+				gap=RadialLayout.PolarPoint.K5cY(predecessor.GWsn(),successor.GWsn(), true);
 			}
 			double rangeStart;
 			double rangeEnd;
@@ -2167,7 +2167,7 @@ namespace zaldaNia.Layout.Radial
 				rangeStart=predecessor.GWsn() + predecessorHalf;
 				rangeEnd=successor.GWsn() - successorHalf;
 			}
-			double freeAngle=RadialLayout.X5c3.K5cY(rangeStart, rangeEnd, true);
+			double freeAngle=RadialLayout.PolarPoint.K5cY(rangeStart, rangeEnd, true);
 			// Compresses the spacing when the dummies cannot fit at the requested distance.
 			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
 				edgeSpacing=freeAngle / (dummyCount - 1);
@@ -2184,9 +2184,9 @@ namespace zaldaNia.Layout.Radial
 				}
 				if (dummyCount==1) {
 					double angle;
-					if (RadialLayout.X5c3.d5cR(rangeStart, forwardAngle, rangeEnd)) {
+					if (RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, rangeEnd)) {
 						angle=forwardAngle;
-					}  else if (RadialLayout.X5c3.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.X5c3.K5cY(forwardAngle, rangeStart, true)) {
+					}  else if (RadialLayout.PolarPoint.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true)) {
 						angle=rangeEnd;
 					}  else {
 						angle=rangeStart;
@@ -2197,26 +2197,26 @@ namespace zaldaNia.Layout.Radial
 				}
 				double share=System.Math.Max(0.0d, freeAngle - (dummyCount - 1) * edgeSpacing) / dummyCount;
 
-				double forwardLimit=RadialLayout.X5c3.m5cM(rangeStart + share);
+				double forwardLimit=RadialLayout.PolarPoint.m5cM(rangeStart + share);
 
-				double halfRange=RadialLayout.X5c3.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
+				double halfRange=RadialLayout.PolarPoint.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
 
-				double forwardLowerBound=RadialLayout.X5c3.m5cM(rangeStart - halfRange);
-				if (RadialLayout.X5c3.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
-					double angle=RadialLayout.X5c3.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
+				double forwardLowerBound=RadialLayout.PolarPoint.m5cM(rangeStart - halfRange);
+				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
+					double angle=RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
 					forwardDummy.uWst=angle - 5.0E-5;
 					forwardDummy.MWsq=0.0001d;
 
-					double nextStart=RadialLayout.X5c3.m5cM(angle + edgeSpacing);
+					double nextStart=RadialLayout.PolarPoint.m5cM(angle + edgeSpacing);
 
-					freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
+					freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
 					rangeStart=nextStart;
 					dummyCount--;
 					forwardCell=layer.GetCyclicSuccessor(forwardCell);
 				}  else {
-					double forwardDeviationToLimit=RadialLayout.X5c3.K5cY(forwardLimit, forwardAngle, true);
+					double forwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(forwardLimit, forwardAngle, true);
 
-					double forwardDeviationToStart=RadialLayout.X5c3.K5cY(forwardAngle, rangeStart, true);
+					double forwardDeviationToStart=RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true);
 					double forwardDeviation;
 					double forwardPosition;
 					if (forwardDeviationToLimit < forwardDeviationToStart) {
@@ -2230,22 +2230,22 @@ namespace zaldaNia.Layout.Radial
 
 					double backwardAngle=backwardDummy.kWsw();
  
-					double backwardLimit=RadialLayout.X5c3.m5cM(rangeEnd - share);
-					if (RadialLayout.X5c3.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
-						double angle=RadialLayout.X5c3.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
+					double backwardLimit=RadialLayout.PolarPoint.m5cM(rangeEnd - share);
+					if (RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
+						double angle=RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
 						backwardDummy.uWst=angle - 5.0E-5;
 						backwardDummy.MWsq=0.0001d;
 
-						double nextEnd=RadialLayout.X5c3.m5cM(angle - edgeSpacing);
+						double nextEnd=RadialLayout.PolarPoint.m5cM(angle - edgeSpacing);
 
-						freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
+						freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
 						rangeEnd=nextEnd;
 						dummyCount--;
 						backwardCell=layer.GetCyclicPredecessor(backwardCell);
 					}  else {
-						double backwardDeviationToLimit=RadialLayout.X5c3.K5cY(backwardAngle, backwardLimit, true);
+						double backwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(backwardAngle, backwardLimit, true);
 
-						double backwardDeviationToEnd=RadialLayout.X5c3.K5cY(rangeEnd,backwardAngle, true);
+						double backwardDeviationToEnd=RadialLayout.PolarPoint.K5cY(rangeEnd,backwardAngle, true);
 						double backwardDeviation;
 						double backwardPosition;
 						if (backwardDeviationToLimit < backwardDeviationToEnd) {
@@ -2259,9 +2259,9 @@ namespace zaldaNia.Layout.Radial
 							forwardDummy.uWst=forwardPosition - 5.0E-5;
 							forwardDummy.MWsq=0.0001d;
 
-							double nextStart=RadialLayout.X5c3.m5cM(forwardPosition + edgeSpacing);
+							double nextStart=RadialLayout.PolarPoint.m5cM(forwardPosition + edgeSpacing);
 
-							freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
+							freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
 							rangeStart=nextStart;
 							dummyCount--;
 							forwardCell=layer.GetCyclicSuccessor(forwardCell);
@@ -2269,9 +2269,9 @@ namespace zaldaNia.Layout.Radial
 							backwardDummy.uWst=backwardPosition - 5.0E-5;
 							backwardDummy.MWsq=0.0001d;
 
-							double nextEnd=RadialLayout.X5c3.m5cM(backwardPosition - edgeSpacing);
+							double nextEnd=RadialLayout.PolarPoint.m5cM(backwardPosition - edgeSpacing);
 
-							freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
+							freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
 							rangeEnd=nextEnd;
 							dummyCount--;
 							backwardCell=layer.GetCyclicPredecessor(backwardCell);
@@ -2387,13 +2387,13 @@ namespace zaldaNia.Layout.Radial
 			return placement==RadialNodeLabelPlacement.RayLike || placement==RadialNodeLabelPlacement.RayLikeLeaves || placement==RadialNodeLabelPlacement.Horizontal;
 		}
 
-		internal sealed class X5c3
+		internal sealed class PolarPoint
 		{
 			internal double q5cP;
 			
 			internal double h5cO;
 			
-			internal X5c3(double radius, double angle)
+			internal PolarPoint(double radius, double angle)
 			{
 				q5cP=radius;
 				h5cO=angle;
@@ -2414,9 +2414,9 @@ namespace zaldaNia.Layout.Radial
 				return difference;
 			}
 			
-			internal bool V5c1(RadialLayout.X5c3 other)
+			internal bool V5c1(RadialLayout.PolarPoint other)
 			{
-				return RadialLayout.X5c3.t5cl(this.h5cO, other.h5cO);
+				return RadialLayout.PolarPoint.t5cl(this.h5cO, other.h5cO);
 			}
 			
 			internal static bool t5cl(double first, double second)
@@ -2425,9 +2425,9 @@ namespace zaldaNia.Layout.Radial
 				return 0.0d <= difference && difference <= 3.141592653589793d || (difference < 0.0d && difference < -3.141592653589793d);
 			}
 			
-			internal static bool W5cu(RadialLayout.X5c3 start, RadialLayout.X5c3 value, RadialLayout.X5c3 end)
+			internal static bool W5cu(RadialLayout.PolarPoint start, RadialLayout.PolarPoint value, RadialLayout.PolarPoint end)
 			{
-				return RadialLayout.X5c3.d5cR(start.h5cO, value.h5cO, end.h5cO);
+				return RadialLayout.PolarPoint.d5cR(start.h5cO, value.h5cO, end.h5cO);
 			}
 			
 			/// <summary>
@@ -2439,15 +2439,15 @@ namespace zaldaNia.Layout.Radial
 				return start <= value && value <= end || (end < start && (start < value || value < end));
 			}
 
-			internal static RadialLayout.X5c3 V5ce(RadialLayout.X5c3 first, RadialLayout.X5c3 second, bool clockwise)
+			internal static RadialLayout.PolarPoint V5ce(RadialLayout.PolarPoint first, RadialLayout.PolarPoint second, bool clockwise)
 			{
 				double radius=(first.q5cP + second.q5cP) / 2d;
 
-				double difference=RadialLayout.X5c3.K5cY(first.h5cO, second.h5cO, clockwise);
+				double difference=RadialLayout.PolarPoint.K5cY(first.h5cO, second.h5cO, clockwise);
 
-				double angle=RadialLayout.X5c3.m5cM(first.h5cO + difference / 2d);
+				double angle=RadialLayout.PolarPoint.m5cM(first.h5cO + difference / 2d);
 
-				return new RadialLayout.X5c3(radius, angle);
+				return new RadialLayout.PolarPoint(radius, angle);
 			}
 			
 			/// <summary>
@@ -2475,11 +2475,11 @@ namespace zaldaNia.Layout.Radial
 				return new zaldaNia.Geometry.PointD(x, y);
 			}
 
-			public static RadialLayout.X5c3 s5c8(double x, double y)
+			public static RadialLayout.PolarPoint s5c8(double x, double y)
 			{
 				double angle=System.Math.Atan2(y,x);
 				double squaredLength=x * x + y * y;
-				return new RadialLayout.X5c3(squaredLength > 0.0d ? System.Math.Sqrt(squaredLength) : 0.0d, angle);
+				return new RadialLayout.PolarPoint(squaredLength > 0.0d ? System.Math.Sqrt(squaredLength) : 0.0d, angle);
 			}
 		}
 	}
