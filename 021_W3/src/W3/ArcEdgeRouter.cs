@@ -17,21 +17,21 @@ internal class ArcEdgeRouter : SegmentedEdgeRouterBase
     // Interpolates radius and angle together, so the line between two circles becomes a spiral
     // arc.
     bool direction = source.V5c1(target);
-    double radiusDelta = target.q5cP - source.q5cP;
+    double radiusDelta = target.Radius - source.Radius;
     double angleDelta = PolarPoint.K5cY(source.h5cO, target.h5cO, direction);
     // An edge that is almost radial needs no intermediate points.
     if (Math.Abs(angleDelta) < 0.0001)
       return;
     // Approximates arc length as the radial change plus the mean radius times the swept angle; for
     // example radii 100 and 200 over 0.5 rad give 100 + 150*0.5 = 175, which is 7 segments of 25.
-    double length = Math.Abs(radiusDelta) + (source.q5cP + radiusDelta / 2.0) * Math.Abs(angleDelta);
+    double length = Math.Abs(radiusDelta) + (source.Radius + radiusDelta / 2.0) * Math.Abs(angleDelta);
     int segmentCount = (int) Math.Floor(length / this.ArcSegmentLength);
     // Always at least one point; the points split the span into pointCount+1 equal steps, so
     // neither end is repeated.
     int pointCount = Math.Max(1, segmentCount);
     double radiusStep = radiusDelta / (pointCount + 1);
     double angleStep = angleDelta / (pointCount + 1);
-    double radius = source.q5cP;
+    double radius = source.Radius;
     double angle = source.h5cO;
     for (int index = 0; index < pointCount; ++index)
     {

@@ -57,12 +57,12 @@ namespace W3
 		protected override void AddSegmentPoints(YList<PointD> points, RadialLayout.PolarPoint @from, RadialLayout.PolarPoint to, bool fromCwFree, bool toCwFree)
 		{
 			bool sameArc = @from.V5c1(to);
-			double radDelta = to.q5cP - @from.q5cP;
+			double radDelta = to.Radius - @from.Radius;
 			double angleDelta = RadialLayout.PolarPoint.K5cY(@from.h5cO, to.h5cO, sameArc);
 			if (Math.Abs(angleDelta) < 1e-4) return;
 
 			// determine number of intermediate points
-			var lineLength = (Math.Abs(radDelta) + (from.q5cP + radDelta/2) * Math.Abs(angleDelta));
+			var lineLength = (Math.Abs(radDelta) + (from.Radius + radDelta/2) * Math.Abs(angleDelta));
 			// At least one intermediate point is always produced. The count grows with the
 			// approximate path length: the radial difference plus the arc at the mid radius.
 			int changeCount = Math.Max(1, (int)Math.Floor(lineLength / ArcSegmentLength));
@@ -100,7 +100,7 @@ namespace W3
 					else {
 						// this is tricky to calculate, thus we choose a simple approach:
 						// compare arc length between neighboured points and center of both radial ends
-						var curveRad = (from.q5cP + radDelta / 2) * angleDelta;
+						var curveRad = (from.Radius + radDelta / 2) * angleDelta;
 						// The factor is capped at 1, so the blend below never overshoots the
 						// straight-line share.
 						var arcLen = Math.Abs(radDelta / curveRad * 0.125 * Math.PI / angleDelta);
@@ -125,7 +125,7 @@ namespace W3
 					coeff1 = yCoeff;
 					coeff2 = xCoeff;
 				}
-				double intRadius = @from.q5cP + coeff1 * radDelta;
+				double intRadius = @from.Radius + coeff1 * radDelta;
 				double intAngle = @from.h5cO + coeff2 * angleDelta;
 				points.Add(RadialLayout.PolarPoint.J5cx( intRadius, intAngle));
 			}
@@ -147,7 +147,7 @@ namespace W3
 					coeff1 = yCoeff;
 					coeff2 = xCoeff;
 				}
-				double intRadius = to.q5cP - coeff1 * radDelta;
+				double intRadius = to.Radius - coeff1 * radDelta;
 				double intAngle = to.h5cO - coeff2 * angleDelta;
 				points.Add(RadialLayout.PolarPoint.J5cx(intRadius, intAngle));
 			}

@@ -132,7 +132,7 @@ internal abstract class PolarEdgeRouterBase : tWZc
     {
       ListCell<PolarPoint> firstCell = points.FirstCell;
       double lastKeptAngle = firstCell.Info.h5cO;
-      double firstRadius = firstCell.Info.q5cP;
+      double firstRadius = firstCell.Info.Radius;
       ListCell<PolarPoint> candidateCell = firstCell.Next;
       double candidateAngle = candidateCell.Info.h5cO;
       // A first point at radius 0 has no meaningful angle, so the following point's angle stands

@@ -24,24 +24,24 @@ internal abstract class SegmentedEdgeRouterBase : PolarEdgeRouterBase
       {
         bool wasOutward = true;
         if (beforePrevious != null)
-          wasOutward = beforePrevious.q5cP < previous.q5cP;
-        bool isOutward = previous.q5cP < current.q5cP;
+          wasOutward = beforePrevious.Radius < previous.Radius;
+        bool isOutward = previous.Radius < current.Radius;
         bool directionChangesNext = false;
         ListCell<PolarPoint> nextCell = cell.Next;
         if (nextCell != null)
         {
           PolarPoint next = nextCell.Info;
-          bool nextIsOutward = current.q5cP < next.q5cP;
+          bool nextIsOutward = current.Radius < next.Radius;
           directionChangesNext = isOutward != nextIsOutward;
         }
         // With centerAsPoint, segments touching the center are skipped, so no points come from
         // radius 0.
-        if (!this.centerAsPoint || previous.q5cP != 0.0 && current.q5cP != 0.0)
+        if (!this.centerAsPoint || previous.Radius != 0.0 && current.Radius != 0.0)
         {
           // The path's first point is not emitted; each later segment starts with its own source
           // point.
           if (beforePrevious != null)
-            points.Add(PolarPoint.J5cx(previous.q5cP, previous.h5cO));
+            points.Add(PolarPoint.J5cx(previous.Radius, previous.h5cO));
           this.AddSegmentPoints(points, previous, current, wasOutward != isOutward, directionChangesNext);
         }
       }

@@ -2389,13 +2389,13 @@ namespace zaldaNia.Layout.Radial
 
 		internal sealed class PolarPoint
 		{
-			internal double q5cP;
+			internal double Radius;
 			
 			internal double h5cO;
 			
 			internal PolarPoint(double radius, double angle)
 			{
-				q5cP=radius;
+				Radius=radius;
 				h5cO=angle;
 			}
 			
@@ -2441,7 +2441,7 @@ namespace zaldaNia.Layout.Radial
 
 			internal static RadialLayout.PolarPoint V5ce(RadialLayout.PolarPoint first, RadialLayout.PolarPoint second, bool clockwise)
 			{
-				double radius=(first.q5cP + second.q5cP) / 2d;
+				double radius=(first.Radius + second.Radius) / 2d;
 
 				double difference=RadialLayout.PolarPoint.K5cY(first.h5cO, second.h5cO, clockwise);
 
