@@ -18,7 +18,7 @@ internal class ArcEdgeRouter : SegmentedEdgeRouterBase
     // arc.
     bool direction = source.V5c1(target);
     double radiusDelta = target.Radius - source.Radius;
-    double angleDelta = PolarPoint.K5cY(source.h5cO, target.h5cO, direction);
+    double angleDelta = PolarPoint.K5cY(source.Angle, target.Angle, direction);
     // An edge that is almost radial needs no intermediate points.
     if (Math.Abs(angleDelta) < 0.0001)
       return;
@@ -32,7 +32,7 @@ internal class ArcEdgeRouter : SegmentedEdgeRouterBase
     double radiusStep = radiusDelta / (pointCount + 1);
     double angleStep = angleDelta / (pointCount + 1);
     double radius = source.Radius;
-    double angle = source.h5cO;
+    double angle = source.Angle;
     for (int index = 0; index < pointCount; ++index)
     {
       double nextRadius = radius + radiusStep;

@@ -58,7 +58,7 @@ namespace W3
 		{
 			bool sameArc = @from.V5c1(to);
 			double radDelta = to.Radius - @from.Radius;
-			double angleDelta = RadialLayout.PolarPoint.K5cY(@from.h5cO, to.h5cO, sameArc);
+			double angleDelta = RadialLayout.PolarPoint.K5cY(@from.Angle, to.Angle, sameArc);
 			if (Math.Abs(angleDelta) < 1e-4) return;
 
 			// determine number of intermediate points
@@ -126,7 +126,7 @@ namespace W3
 					coeff2 = xCoeff;
 				}
 				double intRadius = @from.Radius + coeff1 * radDelta;
-				double intAngle = @from.h5cO + coeff2 * angleDelta;
+				double intAngle = @from.Angle + coeff2 * angleDelta;
 				points.Add(RadialLayout.PolarPoint.J5cx( intRadius, intAngle));
 			}
 
@@ -148,7 +148,7 @@ namespace W3
 					coeff2 = xCoeff;
 				}
 				double intRadius = to.Radius - coeff1 * radDelta;
-				double intAngle = to.h5cO - coeff2 * angleDelta;
+				double intAngle = to.Angle - coeff2 * angleDelta;
 				points.Add(RadialLayout.PolarPoint.J5cx(intRadius, intAngle));
 			}
 		}

@@ -131,17 +131,17 @@ internal abstract class PolarEdgeRouterBase : tWZc
     if (points.Count > 2)
     {
       ListCell<PolarPoint> firstCell = points.FirstCell;
-      double lastKeptAngle = firstCell.Info.h5cO;
+      double lastKeptAngle = firstCell.Info.Angle;
       double firstRadius = firstCell.Info.Radius;
       ListCell<PolarPoint> candidateCell = firstCell.Next;
-      double candidateAngle = candidateCell.Info.h5cO;
+      double candidateAngle = candidateCell.Info.Angle;
       // A first point at radius 0 has no meaningful angle, so the following point's angle stands
       // in for it.
       if (firstRadius == 0.0)
         lastKeptAngle = candidateAngle;
       for (ListCell<PolarPoint> cell = candidateCell.Next; cell != null; cell = cell.Next)
       {
-        double cellAngle = cell.Info.h5cO;
+        double cellAngle = cell.Info.Angle;
         if (Math.Abs(lastKeptAngle - candidateAngle) < 0.0001 && Math.Abs(candidateAngle - cellAngle) < 0.0001)
           points.RemoveCell(candidateCell);
         else

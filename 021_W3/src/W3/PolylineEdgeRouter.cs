@@ -26,7 +26,7 @@ internal class PolylineEdgeRouter : PolarEdgeRouterBase
     for (int index = 0; index < polarPoints.Count - 2; ++index)
     {
       PolarPoint polarPoint = cursor.Next();
-      points.Add(PolarPoint.J5cx(polarPoint.Radius, polarPoint.h5cO));
+      points.Add(PolarPoint.J5cx(polarPoint.Radius, polarPoint.Angle));
     }
     this.RemoveShallowBends(points);
     return points;

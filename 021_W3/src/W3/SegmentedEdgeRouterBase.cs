@@ -41,7 +41,7 @@ internal abstract class SegmentedEdgeRouterBase : PolarEdgeRouterBase
           // The path's first point is not emitted; each later segment starts with its own source
           // point.
           if (beforePrevious != null)
-            points.Add(PolarPoint.J5cx(previous.Radius, previous.h5cO));
+            points.Add(PolarPoint.J5cx(previous.Radius, previous.Angle));
           this.AddSegmentPoints(points, previous, current, wasOutward != isOutward, directionChangesNext);
         }
       }

@@ -2391,12 +2391,12 @@ namespace zaldaNia.Layout.Radial
 		{
 			internal double Radius;
 			
-			internal double h5cO;
+			internal double Angle;
 			
 			internal PolarPoint(double radius, double angle)
 			{
 				Radius=radius;
-				h5cO=angle;
+				Angle=angle;
 			}
 			
 			/// <summary>
@@ -2416,7 +2416,7 @@ namespace zaldaNia.Layout.Radial
 			
 			internal bool V5c1(RadialLayout.PolarPoint other)
 			{
-				return RadialLayout.PolarPoint.t5cl(this.h5cO, other.h5cO);
+				return RadialLayout.PolarPoint.t5cl(this.Angle, other.Angle);
 			}
 			
 			internal static bool t5cl(double first, double second)
@@ -2427,7 +2427,7 @@ namespace zaldaNia.Layout.Radial
 			
 			internal static bool W5cu(RadialLayout.PolarPoint start, RadialLayout.PolarPoint value, RadialLayout.PolarPoint end)
 			{
-				return RadialLayout.PolarPoint.d5cR(start.h5cO, value.h5cO, end.h5cO);
+				return RadialLayout.PolarPoint.d5cR(start.Angle, value.Angle, end.Angle);
 			}
 			
 			/// <summary>
@@ -2443,9 +2443,9 @@ namespace zaldaNia.Layout.Radial
 			{
 				double radius=(first.Radius + second.Radius) / 2d;
 
-				double difference=RadialLayout.PolarPoint.K5cY(first.h5cO, second.h5cO, clockwise);
+				double difference=RadialLayout.PolarPoint.K5cY(first.Angle, second.Angle, clockwise);
 
-				double angle=RadialLayout.PolarPoint.m5cM(first.h5cO + difference / 2d);
+				double angle=RadialLayout.PolarPoint.m5cM(first.Angle + difference / 2d);
 
 				return new RadialLayout.PolarPoint(radius, angle);
 			}
