@@ -15,9 +15,9 @@ namespace W3
     {
         private readonly ISequencer coreSequencer;
 
-        private readonly U73X layerSupport;
+        private readonly BusBundleHandler layerSupport;
 
-        internal GroupNodeLayerSequencer(ISequencer coreSequencer, U73X layerSupport)
+        internal GroupNodeLayerSequencer(ISequencer coreSequencer, BusBundleHandler layerSupport)
         {
             this.coreSequencer = coreSequencer;
             this.layerSupport = layerSupport;

@@ -36,7 +36,7 @@ namespace W3
     }
 
     /// <summary>After layer assignment, the group spans follow the assigned layers.</summary>
-    internal void b7Rn(HierarchicalLayoutContext context, U73X layering)
+    internal void b7Rn(HierarchicalLayoutContext context, BusBundleHandler layering)
     {
       Y7Rv(context, null);
     }

@@ -385,7 +385,7 @@ namespace W3
 			this.rootGroup.Y7Rv(context, ignoredNodes);
 		}
 
-		internal void AssignLayers(U73X layering)
+		internal void AssignLayers(BusBundleHandler layering)
 		{
 			if (!this.HasGroups)
 			{
@@ -3972,13 +3972,13 @@ namespace W3
 
 		// Settings and steps the hierarchical core hands over; the grouping steps above read the
 		// uniform port groups, edge groups and sequence constraints from the graph themselves.
-		private U73X layeringSupport;
+		private BusBundleHandler layeringSupport;
 
 		private bool minimumFirstLastSegmentLengthConsidered;
 
 		private bool uniformPortAssignment;
 
-		internal void SetLayeringSupport(U73X support) => this.layeringSupport = support;
+		internal void SetLayeringSupport(BusBundleHandler support) => this.layeringSupport = support;
 
 		internal void SetMinimumFirstLastSegmentLengthConsidered(bool value) => this.minimumFirstLastSegmentLengthConsidered = value;
 

@@ -289,7 +289,7 @@ namespace W3
         /// edge that would be distorted if we would expand the associated length via a label dummy node.</param>
         /// <seealso cref="i7fV"/>
         public void y7Lj(LayoutGraph graph, HierarchicalLayoutContext context,
-            IMapper<Node, List<EQJ>> edgeLabels, U73X portAssignment,
+            IMapper<Node, List<EQJ>> edgeLabels, BusBundleHandler portAssignment,
             i7fV contextCenterLabel, IMapper<Node, a7q4> criticalEdgePriorityNodeMapping)
         {
             // Clears the arrow labels found in an earlier run so stale entries don't survive into
@@ -585,7 +585,7 @@ namespace W3
         /// Returns null when the graph has no labels at all.
         /// </summary>
         public IList<HierarchicalLayoutLayer> b7L9(LayoutGraph graph, HierarchicalLayoutContext context,
-            GroupingSupport sameLayerEdgeManager, U73X portAssignment)
+            GroupingSupport sameLayerEdgeManager, BusBundleHandler portAssignment)
         {
             if (!this.HasLabels(graph))
             {
@@ -922,7 +922,7 @@ namespace W3
         /// </summary>
         private void ResizeGhostNode(Node ghostNode, Edge edge, LayoutGraph graph, IList<EQJ> execs, bool reversed,
             HierarchicalLayoutContext context,
-            U73X portAssignment)
+            BusBundleHandler portAssignment)
         {
             if (execs == null)
             {
@@ -1077,7 +1077,7 @@ namespace W3
         /// Does the same sizing as ResizeGhostNode for each node that holds long-edge labels, and
         /// also updates the port of an attached same-layer edge.
         /// </summary>
-        private void ResizeLabelNodes(LayoutGraph graph, HierarchicalLayoutContext context, U73X portAssignment)
+        private void ResizeLabelNodes(LayoutGraph graph, HierarchicalLayoutContext context, BusBundleHandler portAssignment)
         {
             IList<EQJ> labelsL = new List<EQJ>(10);
             IList<EQJ> labelsR = new List<EQJ>(10);
@@ -1263,7 +1263,7 @@ namespace W3
         /// Determine the side of the label on a label dummy, relative to its associated edge. Takes special edges into
         /// account and respects adopted side preferences and edge targets.
         /// </summary>
-        private bool IsOnReversedSide(EQJ ec, Edge realEdge, bool reversed, U73X portAssignment, HierarchicalLayoutContext context)
+        private bool IsOnReversedSide(EQJ ec, Edge realEdge, bool reversed, BusBundleHandler portAssignment, HierarchicalLayoutContext context)
         {
             if (portAssignment.isBusEdgeGroup(ec))
             {

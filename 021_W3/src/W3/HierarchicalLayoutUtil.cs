@@ -620,7 +620,7 @@ namespace W3
           gi.EdgeBuffer);
     }
 
-    public static bool p7ty(int nodeIndex, bool isEnd, LayerSequencingData rankingData, GroupingSupport parameters, U73X contextData)
+    public static bool p7ty(int nodeIndex, bool isEnd, LayerSequencingData rankingData, GroupingSupport parameters, BusBundleHandler contextData)
     {
       if(!parameters.HasGroups)
       {
@@ -649,7 +649,7 @@ namespace W3
       return isEnd;
     }
 
-    public static bool X7tN(int nodeIndex, bool isStart, LayerSequencingData rankingData, GroupingSupport parameters, U73X contextData)
+    public static bool X7tN(int nodeIndex, bool isStart, LayerSequencingData rankingData, GroupingSupport parameters, BusBundleHandler contextData)
     {
       if(!parameters.HasGroups)
       {

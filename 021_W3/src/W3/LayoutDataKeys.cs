@@ -205,7 +205,7 @@ namespace W3
         internal static readonly ValueDataKey<IReadOnlyList<HierarchicalLayoutLayer>> SequenceConstraintLayersDataKey = new ValueDataKey<IReadOnlyList<HierarchicalLayoutLayer>>("zaldaNia.Layout.Hierarchical.GraphBasedSequenceConstraintSupport.LayersDataKey");
         internal static readonly NodeDataKey<bool> GridComponentPlaceBeforeBusDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.GridComponentDescriptor.PlaceBeforeBusDataKey", false);
         internal static readonly NodeDataKey<int> GridComponentRootOffsetDataKey = new NodeDataKey<int>("zaldaNia.Layout.Hierarchical.GridComponentDescriptor.RootOffsetDataKey", 0);
-        internal static readonly ValueDataKey<U73X> GridComponentSupportInstanceDataKey = new ValueDataKey<U73X>("zaldaNia.Layout.Hierarchical.GridComponentSupport.InstanceDataKey");
+        internal static readonly ValueDataKey<BusBundleHandler> GridComponentSupportInstanceDataKey = new ValueDataKey<BusBundleHandler>("zaldaNia.Layout.Hierarchical.GridComponentSupport.InstanceDataKey");
         /// <summary>
         /// The identifier contains "Ytf", which the field name leaves out. Lookups by identifier
         /// must use the string exactly as written.

@@ -111,7 +111,7 @@ namespace W3
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
 			EdgeLabelOrientationSupport portLabels = HierarchicalEdgeLabelHandler.Y7LP(graph);
-			U73X segmentData = U73X.getFrom(graph);
+			BusBundleHandler segmentData = BusBundleHandler.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
 			this.sourceLabelGroups = zaldaNia.Utils.Mappers.CreateEdgeMapper<g7U3>();
@@ -136,7 +136,7 @@ namespace W3
 								{
 									EQJ label = labels[i];
 									EdgeLabelPreferredPlacement placement = label.pQF;
-									bool isAppliedToSegment = U73X.isReversed(context, segmentData, edge, label);
+									bool isAppliedToSegment = BusBundleHandler.isReversed(context, segmentData, edge, label);
 									// When a label applies to a segment, its start or end
 									// preference is swapped.
 									if ((placement.AllowsSource() && !isAppliedToSegment) || (placement.AllowsTarget() && isAppliedToSegment))
@@ -185,7 +185,7 @@ namespace W3
 								{
 									EQJ label = labels[i];
 									EdgeLabelPreferredPlacement placement = label.pQF;
-									bool isAppliedToSegment = U73X.isReversed(context, segmentData, edge, label);
+									bool isAppliedToSegment = BusBundleHandler.isReversed(context, segmentData, edge, label);
 									if ((placement.AllowsTarget() && !isAppliedToSegment) || (placement.AllowsSource() && isAppliedToSegment))
 									{
 										if (targetHasPortGroup || inFragment || (segmentData != null && segmentData.isBusEdgeGroup(label)))

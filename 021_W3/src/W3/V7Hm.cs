@@ -181,7 +181,7 @@ namespace W3
         /// both ends turn upward; 3 both ends go downward; 5 route around the bottom. Every other
         /// edge is left to the normal layering.
         /// </summary>
-        public void A7H3(LayoutGraph graph, HierarchicalLayoutContext context, U73X excludedEdges)
+        public void A7H3(LayoutGraph graph, HierarchicalLayoutContext context, BusBundleHandler excludedEdges)
         {
             graph.Context.AddData(InstanceDataKey, this);
             if (groupLayers.HasGroups)
@@ -1677,7 +1677,7 @@ namespace W3
         /// different parents.
         /// </summary>
         private bool IsRecursiveEdge(Edge edge, LayoutGraphGrouping grouping, HierarchicalLayoutContext context,
-            IMapper<Node, bool> folderNodes, U73X excludedEdges)
+            IMapper<Node, bool> folderNodes, BusBundleHandler excludedEdges)
         {
             if (excludedEdges.isBusEdge(edge)) return false;
             if (context.GetEdgeContext(edge).EdgeDescriptor.RecursiveEdgePolicy == RecursiveEdgePolicy.Off ||

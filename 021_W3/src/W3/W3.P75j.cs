@@ -20,7 +20,7 @@ namespace W3 {
     private HierarchicalLayoutContext layoutContext;
     private IHierarchicalConstraintSupport sequenceConstraints;
     private i7fV specialNodes;
-    private U73X groupInfo;
+    private BusBundleHandler groupInfo;
     private IMapper<Node, bool> markedNodes;
 
     /// <summary>
@@ -38,7 +38,7 @@ namespace W3 {
       nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       specialNodes = i7fV.Get(graph);
       sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-      groupInfo = U73X.getFrom(graph);
+      groupInfo = BusBundleHandler.getFrom(graph);
       markedNodes = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
       List<NodeBundle> bundles = CollectBundles(context);
       foreach (NodeBundle bundle in bundles) {

@@ -35,7 +35,7 @@ namespace W3
         private IHierarchicalConstraintSupport sequenceConstraints;
         private i7fV swapFilter;
         private V7Hm layerListener;
-        private U73X blockHandler;
+        private BusBundleHandler blockHandler;
         private GroupingSupport groupingSupport;
         private LayoutAbortController abortController;
         private k7jr sameLayerCrossings;
@@ -463,7 +463,7 @@ namespace W3
             sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
             layerListener = V7Hm.s7Hp(graph);
-            blockHandler = U73X.getFrom(graph);
+            blockHandler = BusBundleHandler.getFrom(graph);
             currentContext = context;
             IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
             if (incrementalMapper != null)

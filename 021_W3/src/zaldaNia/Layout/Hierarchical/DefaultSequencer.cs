@@ -234,7 +234,7 @@ namespace zaldaNia.Layout.Hierarchical
         private int[] nodeColumns;
         private int[] layerColumnLimits;
         private Comparison<GraphNode> columnComparison;
-        private W3.U73X fixedOrderHandler;
+        private W3.BusBundleHandler fixedOrderHandler;
         private W3.TabularGroupSupport swapRestriction;
         private W3.k7jr costTracker;
         private W3.GroupingSupport groupingSupport;
@@ -449,7 +449,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
-            this.fixedOrderHandler = W3.U73X.getFrom(graph);
+            this.fixedOrderHandler = W3.BusBundleHandler.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             this.graph = graph;

@@ -17,7 +17,7 @@ namespace zaldaNia.Layout.Hierarchical
     internal void SetGridSupport(LayoutGridHandler support) => gridSupport = support;
 
     internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, IMapper<Edge, EQJ[]> edgeLabelInfos,
-      IMapper<Edge, IncrementalEdgeHint> edgeHints, U73X layeringSupport)
+      IMapper<Edge, IncrementalEdgeHint> edgeHints, BusBundleHandler layeringSupport)
     {
     }
 

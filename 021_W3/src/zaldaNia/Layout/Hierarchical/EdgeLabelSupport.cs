@@ -21,7 +21,7 @@ namespace zaldaNia.Layout.Hierarchical
       this.edgeLabelInfos = edgeLabelInfos;
     }
 
-    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, U73X layeringSupport)
+    internal void Prepare(LayoutGraph graph, HierarchicalLayoutContext layoutContext, BusBundleHandler layeringSupport)
     {
     }
 

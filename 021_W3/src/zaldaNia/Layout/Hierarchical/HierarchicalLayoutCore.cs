@@ -935,7 +935,7 @@ namespace zaldaNia.Layout.Hierarchical
       LabelLayoutSupport.Attach(labelSupport, graph);
       nodeLayoutManager.SetLabelSupport(labelSupport);
 
-      var layeringSupport = new U73X(graph, layoutContext, edgeReverser, fromSketch, layerAssigner);
+      var layeringSupport = new BusBundleHandler(graph, layoutContext, edgeReverser, fromSketch, layerAssigner);
       layeringSupport.init(layoutContext, nodeHints, edgeHints);
       LayerConstraintSupport.Prepare(graph, layoutContext);
 
@@ -1979,7 +1979,7 @@ namespace zaldaNia.Layout.Hierarchical
     private void AssignLayersRecursively(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
       IMapper<Node, IncrementalNodeHint> nodeHints, IMapper<Edge, IncrementalEdgeHint> edgeHints,
       ILayerAssigner incrementalLayerAssigner, IMapper<Node, bool> incrementalNodes,
-      GroupingSupport groupingSupport, U73X layeringSupport)
+      GroupingSupport groupingSupport, BusBundleHandler layeringSupport)
     {
       groupingSupport.UnhideGroups();
       // Without real nesting this is a plain flat layering; group nodes must be hidden again
@@ -2025,7 +2025,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// Moves nodes inside groups to the first or last layer of their group if this better fits their neighbors.
     /// </summary>
     private static void PostProcessLayering(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-      GroupingSupport groupingSupport, U73X layeringSupport, bool fromSketch,
+      GroupingSupport groupingSupport, BusBundleHandler layeringSupport, bool fromSketch,
       IMapper<Node, IncrementalNodeHint> nodeHints, LayoutGrid layoutGrid)
     {
       var layers = layoutContext.Layers;

@@ -49,10 +49,10 @@ namespace zaldaNia.Layout.Hierarchical
     /// <summary>The label nodes placed at ports; the plain support makes none.</summary>
     internal static YList<Node> GetPortLabelNodes(LayoutGraph graph) => new YList<Node>();
 
-    internal YList<HierarchicalLayoutLayer> InsertLabelLayers(LayoutGraph graph, HierarchicalLayoutContext layoutContext, GroupingSupport groupingSupport, U73X layeringSupport)
+    internal YList<HierarchicalLayoutLayer> InsertLabelLayers(LayoutGraph graph, HierarchicalLayoutContext layoutContext, GroupingSupport groupingSupport, BusBundleHandler layeringSupport)
       => new YList<HierarchicalLayoutLayer>();
 
-    internal void PlaceEdgeLabelsAtPorts(LayoutGraph graph, HierarchicalLayoutContext layoutContext, YList<Node> portLabelNodes, U73X layeringSupport,
+    internal void PlaceEdgeLabelsAtPorts(LayoutGraph graph, HierarchicalLayoutContext layoutContext, YList<Node> portLabelNodes, BusBundleHandler layeringSupport,
       IncrementalGroupSupport groupSupport, IMapper<Node, NodeAggregationInfo> aggregationInfos)
     {
     }

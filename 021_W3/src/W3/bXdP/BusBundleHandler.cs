@@ -1,4 +1,4 @@
-// Data keys that W3/U73X.cs takes from the library's key registry.
+// Data keys that W3/BusBundleHandler.cs takes from the library's key registry.
 using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
@@ -12,7 +12,7 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind StateDataKey.</summary>
-    internal static readonly ValueDataKey<U73X> SXW0 = new ValueDataKey<U73X>("bXdP.SXW0");
+    internal static readonly ValueDataKey<BusBundleHandler> SXW0 = new ValueDataKey<BusBundleHandler>("bXdP.SXW0");
     /// <summary>The key behind RepresentativeDataKey.</summary>
     internal static readonly NodeDataKey<Node> qXWI = new NodeDataKey<Node>("bXdP.qXWI");
   }

@@ -13,7 +13,7 @@ namespace W3;
 /// of layers before and after the bus, integrates helper bus nodes into the layering and restores the
 /// original structure afterwards.
 /// </summary>
-internal sealed class U73X
+internal sealed class BusBundleHandler
 {
   private readonly LayoutGraph layoutGraph_;
   private readonly HierarchicalLayoutContext hierarchicalLayoutContext_;
@@ -41,7 +41,7 @@ internal sealed class U73X
   private readonly double nodeScalingFactor_ = 1d;
   private readonly double maximumNodeSize_ = double.MaxValue;
 
-  internal U73X(LayoutGraph layoutGraph, HierarchicalLayoutContext hlContext, LayerEdgeReverser busDescriptorProvider,
+  internal BusBundleHandler(LayoutGraph layoutGraph, HierarchicalLayoutContext hlContext, LayerEdgeReverser busDescriptorProvider,
     bool incremental, ILayerAssigner layerAssigner)
   {
     layoutGraph_ = layoutGraph;
@@ -122,7 +122,7 @@ internal sealed class U73X
 
     var edgeGroupsDp = layoutGraph_.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
     var placeBeforeBusDp = layoutGraph_.Context.GetItemData<bool>(GridComponentDescriptor.PlaceBeforeBusDataKey);
-    layoutGraph_.Context.AddData<U73X>(StateDataKey, this);
+    layoutGraph_.Context.AddData<BusBundleHandler>(StateDataKey, this);
 
     var layerIndices = layoutGraph_.Context.GetItemData<int>(GivenLayersAssigner.LayerIndexDataKey);
     // Given layer indices serve as bus offsets when none are set. The flag makes sure only this
@@ -2187,7 +2187,7 @@ internal sealed class U73X
     {
       layoutGraph_.Context.Remove<int>(GridComponentDescriptor.RootOffsetDataKey);
     }
-    layoutGraph_.Context.Remove<U73X>(StateDataKey);
+    layoutGraph_.Context.Remove<BusBundleHandler>(StateDataKey);
   }
 
   private static void inheritContextDataFromExistingBus(HierarchicalLayoutNodeContext toContext,
@@ -2327,7 +2327,7 @@ internal sealed class U73X
   /// <summary>
   /// Determines whether the edge is reversed, taking the reversal of bundle edges into account.
   /// </summary>
-  internal static bool isReversed(HierarchicalLayoutContext hlContext, U73X bundleHandler, Edge edge, EQJ group)
+  internal static bool isReversed(HierarchicalLayoutContext hlContext, BusBundleHandler bundleHandler, Edge edge, EQJ group)
   {
     bool reversed = hlContext.GetEdgeContext(edge).Reversed;
     if (bundleHandler != null && bundleHandler.isBusEdgeGroup(group)
@@ -2339,15 +2339,15 @@ internal sealed class U73X
     return reversed;
   }
 
-  internal static U73X getFrom(LayoutGraph graph)
+  internal static BusBundleHandler getFrom(LayoutGraph graph)
   {
-    return graph.Context.GetData<U73X>(StateDataKey);
+    return graph.Context.GetData<BusBundleHandler>(StateDataKey);
   }
 
   /// <summary>
   /// This key is used to look the integrator up again through getFrom.
   /// </summary>
-  private static readonly ValueDataKey<U73X> StateDataKey = bXdP.SXW0;
+  private static readonly ValueDataKey<BusBundleHandler> StateDataKey = bXdP.SXW0;
   internal static readonly NodeDataKey<Node> RepresentativeDataKey = bXdP.qXWI;
 
   private int compareBySketchTop(BusElement first, BusElement second)
@@ -2544,6 +2544,6 @@ internal sealed class U73X
   /// </summary>
   internal void Dispose()
   {
-    layoutGraph_.Context.Remove<U73X>(StateDataKey);
+    layoutGraph_.Context.Remove<BusBundleHandler>(StateDataKey);
   }
 }
