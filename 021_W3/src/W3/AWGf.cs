@@ -729,7 +729,7 @@ namespace W3
 		/// The port cell is the first or last cell of the path, and candidates are looked up by the
 		/// cell next to it, which matches how CheckPortCandidates stored them.
 		/// </summary>
-		private void ApplyPortLocation(PathSearchContext context, cWq2 pcInfo, bool atSource)
+		private void ApplyPortLocation(PathSearchContext context, EdgePortCandidateAssignment pcInfo, bool atSource)
 		{
 			Edge currentEdge = context.CurrentEdge;
 			PathSearchResult pathSearchResult = context.GetPathSearchResults().nWt1(currentEdge);
@@ -1013,7 +1013,7 @@ namespace W3
 			{
 				return true;
 			}
-			cWq2 portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = portCandidateInfo.TWqx(atSource);
 			if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 			{

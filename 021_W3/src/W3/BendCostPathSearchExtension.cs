@@ -66,7 +66,7 @@ namespace W3
 			singleSideSelfLoopCost = edgeRouterCosts.SingleSideSelfLoopCost;
 			targetCell = Context.CombinedTargetCell;
 			bothEndsRestricted = false;
-			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = ((requestData != null) ? requestData.TWqx(false) : null);
 			if (HasRestrictedSide(candidates) && HasRestrictedSide(requestData.TWqx(true)))
 			{
@@ -428,7 +428,7 @@ namespace W3
 			{
 				return false;
 			}
-			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			List<object> directionCandidates = fixedCandidates[directionIndex];
 			int index = 0;
 			int count = directionCandidates.Count;
@@ -917,7 +917,7 @@ namespace W3
 			internal readonly Direction[] Directions;
 			private readonly BendCostPathSearchExtension owner;
 
-			internal CandidateInfo(BendCostPathSearchExtension owner, LayoutPortCandidate candidate, cWq2 requestData)
+			internal CandidateInfo(BendCostPathSearchExtension owner, LayoutPortCandidate candidate, EdgePortCandidateAssignment requestData)
 			{
 				this.owner = owner;
 				PointD? location;

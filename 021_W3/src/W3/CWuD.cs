@@ -281,7 +281,7 @@ namespace W3
     /// equal cost the last one wins. A fixed candidate also fixes the exit side taken from the
     /// border it lies on.
     /// </summary>
-    private static void AssignGroupNodeCandidate(sWuI specialPortGroupNode, cWq2 group, bool fromSourceToTarget)
+    private static void AssignGroupNodeCandidate(sWuI specialPortGroupNode, EdgePortCandidateAssignment group, bool fromSourceToTarget)
     {
       if (!group.xWqM(fromSourceToTarget))
       {
@@ -319,13 +319,13 @@ namespace W3
       specialPortGroupNode.bWuC = groupNodeCandidate;
     }
 
-    private static bool IsOnAllowedBorderSide(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
+    private static bool IsOnAllowedBorderSide(RectD groupBounds, EdgePortCandidateAssignment group, LayoutPortCandidate candidate, bool fromSource)
     {
       var side = GetBorderSide(groupBounds, group, candidate, fromSource);
       return side.HasValue && candidate.IsOnSide(GetAllowedSides(side.Value));
     }
 
-    private static PortSides? GetBorderSide(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
+    private static PortSides? GetBorderSide(RectD groupBounds, EdgePortCandidateAssignment group, LayoutPortCandidate candidate, bool fromSource)
     {
       var portLoc = group.vWqr(candidate, fromSource);
       // Each border test uses a tolerance of 1E-06 on one coordinate and an inclusive range on the
@@ -387,7 +387,7 @@ namespace W3
       }
     }
 
-    private static bool HasMatchingCandidate(LayoutGraph graph, cWq2 group, LayoutEdge edge, bool fromSource)
+    private static bool HasMatchingCandidate(LayoutGraph graph, EdgePortCandidateAssignment group, LayoutEdge edge, bool fromSource)
     {
       foreach (var candidate in group.gWqO(fromSource))
       {
@@ -725,7 +725,7 @@ namespace W3
     /// True for a fixed candidate that neither lies on an allowed border side nor passes yWGh for
     /// the group bounds.
     /// </summary>
-    internal static bool jWuV(RectD groupBounds, cWq2 group, LayoutPortCandidate candidate, bool fromSource)
+    internal static bool jWuV(RectD groupBounds, EdgePortCandidateAssignment group, LayoutPortCandidate candidate, bool fromSource)
     {
       return candidate.IsConcrete && !(FixedPortObstacleExtension.yWGh(groupBounds, candidate) || IsOnAllowedBorderSide(groupBounds, group, candidate, fromSource));
     }

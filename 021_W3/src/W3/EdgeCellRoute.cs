@@ -207,7 +207,7 @@ namespace W3
     /// path. cellEntrance and prevSpareEnterInterval always hold that later entrance and the
     /// interval it ended up with. Returns the shared empty array when there are no entrances.
     /// </summary>
-    internal static EdgeCellInfo[] HWxz(PathSearchResult result, object requests, cWq2 portCandidates, Myk<CellEntrance, EdgeCellInfo> cellInfoMap)
+    internal static EdgeCellInfo[] HWxz(PathSearchResult result, object requests, EdgePortCandidateAssignment portCandidates, Myk<CellEntrance, EdgeCellInfo> cellInfoMap)
     {
       if (result.CellEntranceCount == 0)
       {

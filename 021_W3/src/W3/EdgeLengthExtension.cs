@@ -54,7 +54,7 @@ namespace W3
 			// The list is refilled for each request, so segments from the previous request never
 			// remain.
 			targetSegments.k3i();
-			cWq2 scpc = currentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment scpc = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> portCandidates = scpc == null ? null : scpc.TWqx(false);
 			if (portCandidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(portCandidates))
 			{

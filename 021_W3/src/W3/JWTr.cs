@@ -204,7 +204,7 @@ namespace W3
                                                  double totalCosts)
         {
             int num = 0;
-            cWq2 layoutDescriptor = Context.CurrentRequest.GetPortCandidateInfo();
+            EdgePortCandidateAssignment layoutDescriptor = Context.CurrentRequest.GetPortCandidateInfo();
             bool flag = false;
             // A port constraint along this step for which t5y0 is true removes the corner penalty.
             foreach (PortCandidateMatcher.CandidateMatch obj in layoutDescriptor.mWql(entrance.Cell, exitCell, enterInterval, false))

@@ -24,7 +24,7 @@ namespace W3 {
         this.active = false;
       }
       else {
-        cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
+        EdgePortCandidateAssignment portData = this.Context.CurrentRequest.GetPortCandidateInfo();
         this.sourceRestricted = portData.xWqM(true);
         this.targetRestricted = portData.xWqM(false);
         this.active = this.sourceRestricted || this.targetRestricted;
@@ -46,7 +46,7 @@ namespace W3 {
       }
     }
 
-    private void AddCandidateCells(zaldaNia.Layout.Router.PathSearchRequest request, cWq2 portData, System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> candidates, bool atSource) {
+    private void AddCandidateCells(zaldaNia.Layout.Router.PathSearchRequest request, EdgePortCandidateAssignment portData, System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> candidates, bool atSource) {
       zaldaNia.Geometry.RectD bounds = (atSource ? request.Source : request.Target).Bounds;
       // Bounds widened by 1E-06 so points on the border count as inside; only candidates outside
       // the node add cells.
@@ -110,7 +110,7 @@ namespace W3 {
       // The target cost applies only on the step that first enters the target area from outside.
       if (!this.targetRestricted || this.Context.IsTargetCell(fromCell) || !this.Context.IsTargetCell(toCell))
         return 0.0;
-      cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
+      EdgePortCandidateAssignment portData = this.Context.CurrentRequest.GetPortCandidateInfo();
       System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> list = portData.mWql(fromCell, toCell, interval, false);
       double cost = this.violationCost;
       foreach (PortCandidateMatcher.CandidateMatch match in list) {
@@ -122,7 +122,7 @@ namespace W3 {
     public void VNiA(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell, zaldaNia.Layout.Router.OrthogonalInterval interval, System.Collections.Generic.IList<zaldaNia.Layout.Router.OrthogonalInterval> intervals, zaldaNia.Layout.Router.PathSearchContext context) {
       if (this.targetCandidates == null || !this.Context.IsTargetCell(cell))
         return;
-      cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
+      EdgePortCandidateAssignment portData = this.Context.CurrentRequest.GetPortCandidateInfo();
       foreach (zaldaNia.Layout.LayoutPortCandidate layoutPortCandidate in portData.cWqY(this.targetCandidates, entrance.Cell, cell, false)) {
         zaldaNia.Geometry.PointD point = portData.vWqr(layoutPortCandidate, false);
         double coordinate = interval.Vertical ? point.Y : point.X;
@@ -152,7 +152,7 @@ namespace W3 {
     protected internal override void AppendStartEntrances(System.Collections.Generic.IList<zaldaNia.Layout.Router.CellEntrance> entrances) {
       if (!this.active)
         return;
-      cWq2 portData = this.Context.CurrentRequest.GetPortCandidateInfo();
+      EdgePortCandidateAssignment portData = this.Context.CurrentRequest.GetPortCandidateInfo();
       System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> list = portData.gWqO(true);
       if (list == null || list.Count == 0)
         return;
@@ -191,7 +191,7 @@ namespace W3 {
       zaldaNia.Layout.Router.PathSearchResult pathSearchResult = pathResults.nWt1(currentEdge);
       if (pathSearchResult == null)
         return;
-      cWq2 portData = this.Context.GetAdjacencyHandler(currentEdge).GetPortCandidateInfo();
+      EdgePortCandidateAssignment portData = this.Context.GetAdjacencyHandler(currentEdge).GetPortCandidateInfo();
       System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> sourceMatches = portData.WWq1(pathSearchResult, true);
       System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> targetMatches = portData.WWq1(pathSearchResult, false);
       PortCandidateMatcher.CandidateMatch sourceMatch = PortCandidatePathSearchExtension.ChooseBestMatch(sourceMatches);
@@ -225,7 +225,7 @@ namespace W3 {
       return best;
     }
 
-    private void ApplyMatch(zaldaNia.Layout.Graph.Edge edge, cWq2 portData, PortCandidateMatcher.CandidateMatch chosenMatch, bool atSource) {
+    private void ApplyMatch(zaldaNia.Layout.Graph.Edge edge, EdgePortCandidateAssignment portData, PortCandidateMatcher.CandidateMatch chosenMatch, bool atSource) {
       if (chosenMatch == null || !chosenMatch.IsFixed())
         return;
       // Uses the node candidate when it is fixed, otherwise the edge candidate.

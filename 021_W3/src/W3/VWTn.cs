@@ -13,7 +13,7 @@ namespace W3
     /// </summary>
     sealed class VWTn : PathSearchExtension
     {
-        private cWq2 requestDescriptor;
+        private EdgePortCandidateAssignment requestDescriptor;
         private object sourceData;
         private object targetData;
         private RectD? targetCellBounds;
@@ -68,7 +68,7 @@ namespace W3
         /// True as soon as one non-null port constraint names a side other than PortSides.Any; an
         /// empty sequence gives false.
         /// </summary>
-        private static bool HasPortSideConstraints(cWq2 descriptor)
+        private static bool HasPortSideConstraints(EdgePortCandidateAssignment descriptor)
         {
             foreach (PortCandidateMatcher.CandidateMatch portConstraint in descriptor.KWqe(false))
             {

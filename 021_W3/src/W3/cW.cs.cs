@@ -13,7 +13,7 @@ namespace W3
 {
   //Represents the port candidate assignment for an edge
   //Provides the candidates available at the source and target of the edge and the matches derived from them
-  internal sealed class cWq2
+  internal sealed class EdgePortCandidateAssignment
   {
     /// <summary>
     /// Shared read-only empty results; adding to them throws.
@@ -34,12 +34,12 @@ namespace W3
     private IMapper<PortCandidateMatcher.CandidateMatch, double> targetPenalties;
     private PortCandidateMatcher.CandidateMatch fixedSourceMatch;
 
-    internal cWq2(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
+    internal EdgePortCandidateAssignment(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
       this.HWqg(edge, candidateData);
     }
     
-    internal cWq2(PathSearchRequest request)
+    internal EdgePortCandidateAssignment(PathSearchRequest request)
     {
       this.vWq7(request);
     }
@@ -190,8 +190,8 @@ namespace W3
       {
         // The shared read-only empty lists are used so callers can test Count without null checks;
         // they must not be modified.
-        this.sourceMatches = cWq2.KWqT;
-        this.sourceMatchesWithSubPath = cWq2.KWqT;
+        this.sourceMatches = EdgePortCandidateAssignment.KWqT;
+        this.sourceMatchesWithSubPath = EdgePortCandidateAssignment.KWqT;
       }
       if (this.targetCandidates != null)
       {
@@ -212,8 +212,8 @@ namespace W3
       }
       else
       {
-        this.targetMatches = cWq2.KWqT;
-        this.targetMatchesWithSubPath = cWq2.KWqT;
+        this.targetMatches = EdgePortCandidateAssignment.KWqT;
+        this.targetMatchesWithSubPath = EdgePortCandidateAssignment.KWqT;
       }
     }
     
@@ -222,7 +222,7 @@ namespace W3
     {
       if (matches == null)
       {
-        return cWq2.KWqT;
+        return EdgePortCandidateAssignment.KWqT;
       }
       List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(matches.Count);
       foreach (PortCandidateMatcher.CandidateMatch match in matches)
@@ -259,7 +259,7 @@ namespace W3
           return result;
         }
       }
-      return cWq2.gWqJ;
+      return EdgePortCandidateAssignment.gWqJ;
     }
 
     //Stores the penalty of each target match relative to the minimum penalty
@@ -525,7 +525,7 @@ namespace W3
       IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)
       {
-        return cWq2.KWqT;
+        return EdgePortCandidateAssignment.KWqT;
       }
       // If IsNullOrEmpty holds for the matches, the list is returned as it is, without filtering by cells.
       if (CollectionUtil.IsNullOrEmpty<PortCandidateMatcher.CandidateMatch>(matches))
@@ -536,7 +536,7 @@ namespace W3
       List<PortCandidateMatcher.CandidateMatch> adjacentMatches = matches.Where(m => AreAdjacent(source ? fromCell : toCell, source ? toCell : fromCell, m.Sides())).ToList<PortCandidateMatcher.CandidateMatch>();
       if (adjacentMatches.Count == 0)
       {
-        return cWq2.KWqT;
+        return EdgePortCandidateAssignment.KWqT;
       }
       List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(adjacentMatches.Count); 
 

@@ -19,7 +19,7 @@ namespace W3
       edgeWeights = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
       foreach (Edge edge in graph.Edges)
       {
-        cWq2 edgeInfo = configuration.GetPortCandidateInfo(edge);
+        EdgePortCandidateAssignment edgeInfo = configuration.GetPortCandidateInfo(edge);
         IList<CandidateMatch> matches = edgeInfo.KWqe(true);
         IList<CandidateMatch> matches2 = edgeInfo.KWqe(false);
         // Weight is the sum over both ends, each end scoring 0, 1 or 3, so it ranges from 0 to 6.

@@ -177,7 +177,7 @@ namespace W3 {
         /// <param name="crossCellInfos">The cross cell infos.</param>
         /// <param name="exceptions">The array to store calculated exceptions in.</param>
         private void IdentifyEdgeCellExceptions(CellEntrance entrance, PartitionCell nextCell, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, bool[] exceptions) {
-            cWq2 exceptionData = this.Context.CurrentRequest.GetPortCandidateInfo();
+            EdgePortCandidateAssignment exceptionData = this.Context.CurrentRequest.GetPortCandidateInfo();
             // The first pass adds straight-route exceptions only for straight intervals and only
             // when the entrance is not flagged by uWYB; the second pass ORs in the general
             // exceptions for all intervals.

@@ -150,7 +150,7 @@ namespace W3
 		private bool HasTargetPortInside(Node node)
 		{
 			PathSearchRequest currentRequest = Context.CurrentRequest;
-			cWq2 portCandidates = currentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment portCandidates = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> nodePortCandidatesForEdge = portCandidates.gWqO(false);
 			if (nodePortCandidatesForEdge != null && nodePortCandidatesForEdge.Count > 0)
 			{

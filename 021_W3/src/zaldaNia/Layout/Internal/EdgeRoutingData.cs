@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Internal {
 		private readonly LayoutGraph graph;
 		private readonly bool portCandidatesModified;
 		private bool nodePortCandidatesModified;
-		private IMapper<Edge, cWq2> edgeEndpoints;
+		private IMapper<Edge, EdgePortCandidateAssignment> edgeEndpoints;
 		private IMapper<Edge, IEnumerable<LayoutPortCandidate>> sourcePortMap;
 		private IMapper<Edge, IEnumerable<LayoutPortCandidate>> targetPortMap;
 		private IMapper<Node, PortCandidateUsage> nodePortCandidatesMap;
@@ -468,7 +468,7 @@ namespace zaldaNia.Layout.Internal {
 		internal zaldaNia.Layout.Graph.Edge AddFakeEdge(zaldaNia.Layout.Graph.Node source, zaldaNia.Layout.Graph.Node target) {
 			zaldaNia.Layout.Graph.Edge edge = graph.CreateEdge( source, target, null, RelativePosition.After, null, RelativePosition.After );
 			if(edgeEndpoints != null) {
-				edgeEndpoints[edge] = new cWq2(edge, this);
+				edgeEndpoints[edge] = new EdgePortCandidateAssignment(edge, this);
 			}
 			edgeDescriptors[edge] = defaultEdgeDescriptor;
 			return edge;
@@ -612,7 +612,7 @@ namespace zaldaNia.Layout.Internal {
 		}
 
 		private void RemapEdges(zaldaNia.Layout.Graph.Edge edge) {
-		    cWq2 o = GetEdgeEndpoint(edge);
+		    EdgePortCandidateAssignment o = GetEdgeEndpoint(edge);
 			if(o != null) {
 				o.HWqg(edge, this);
 			}
@@ -627,11 +627,11 @@ namespace zaldaNia.Layout.Internal {
 		/// Builds endpoints for every edge on first use. Edges created after that get one only
 		/// through AddFakeEdge.
 		/// </summary>
-		internal cWq2 GetEdgeEndpoint(zaldaNia.Layout.Graph.Edge edge) {
+		internal EdgePortCandidateAssignment GetEdgeEndpoint(zaldaNia.Layout.Graph.Edge edge) {
 			if(edgeEndpoints == null) {
-				edgeEndpoints = graph.CreateEdgeDataMap<cWq2>();
+				edgeEndpoints = graph.CreateEdgeDataMap<EdgePortCandidateAssignment>();
 				foreach(zaldaNia.Layout.Graph.Edge ebn in graph.Edges) {
-					edgeEndpoints[ebn] = new cWq2(ebn,this);
+					edgeEndpoints[ebn] = new EdgePortCandidateAssignment(ebn,this);
 				}
 			}
 			return edgeEndpoints[edge];

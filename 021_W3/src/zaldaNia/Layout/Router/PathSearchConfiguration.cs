@@ -117,7 +117,7 @@ namespace zaldaNia.Layout.Router
 			}
 		}
 
-		internal cWq2 GetPortCandidateInfo ( Edge a )
+		internal EdgePortCandidateAssignment GetPortCandidateInfo ( Edge a )
 		{
 			return GetLayoutDataProvider ().GetEdgeEndpoint (a) ;
 		}

@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Router
 		private readonly Node sourceNode;
 		private readonly Node targetNode;
 		private readonly zaldaNia.Layout.Internal.EdgeRoutingData layoutDataProvider;
-		private cWq2 portCandidateInfo;
+		private EdgePortCandidateAssignment portCandidateInfo;
 		private sWuI mergeInfo;
 		private PreRoutingResult preRoutingResult;
 		private EdgeCellInfo[] edgeCellInfos;
@@ -47,7 +47,7 @@ namespace zaldaNia.Layout.Router
 		/// Port candidates are read from the given info: true selects the source side, false the
 		/// target side.
 		/// </summary>
-		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , cWq2 portCandidateInfo )
+		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , EdgePortCandidateAssignment portCandidateInfo )
 			:this (originalEdge, source, target, ldp, descriptor)
 		{
 			this.portCandidateInfo = portCandidateInfo;
@@ -183,7 +183,7 @@ namespace zaldaNia.Layout.Router
 			UpdatePortCandidateInfo () ;
 		}
 
-		internal cWq2 GetPortCandidateInfo()
+		internal EdgePortCandidateAssignment GetPortCandidateInfo()
 		{
 			return portCandidateInfo;
 		}
@@ -313,7 +313,7 @@ namespace zaldaNia.Layout.Router
 		{
 			if (portCandidateInfo == null)
 			{
-				portCandidateInfo = new cWq2 (this) ;
+				portCandidateInfo = new EdgePortCandidateAssignment (this) ;
 			}
 			else
 			{
