@@ -77,7 +77,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
           // because other node types take no index.
           if (nodeContext.Type == HierarchicalLayoutNodeType.Regular)
           {
-            RWBo circleNode = new RWBo(circleIndex, position++, node);
+            RadialNodeItem circleNode = new RadialNodeItem(circleIndex, position++, node);
             circle.Add(circleNode);
           }
           else if (nodeContext.Type == HierarchicalLayoutNodeType.Bend)

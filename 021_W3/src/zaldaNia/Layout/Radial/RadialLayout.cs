@@ -987,8 +987,8 @@ namespace zaldaNia.Layout.Radial
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+					if (item is W3.RadialNodeItem) {
+						zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 						
 						LabelInfo labelInfo=labelInfos[node];
 						if (labelInfo!=null) {
@@ -1279,7 +1279,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private void AssignCoordinates(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems=graph.CreateNodeDataMap<W3.RWBo>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems=graph.CreateNodeDataMap<W3.RadialNodeItem>();
 			
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies=graph.CreateEdgeDataMap<zaldaNia.Utils.YList<W3.RadialItem>>();
 			
@@ -1295,7 +1295,7 @@ namespace zaldaNia.Layout.Radial
 			PlaceNodesAndEdges(graph, layers, nodeItems, edgeDummies);
 			graph.DisposeDataMap<zaldaNia.Utils.YList<W3.RadialItem>>(edgeDummies);
 			
-			graph.DisposeDataMap<W3.RWBo>(nodeItems);
+			graph.DisposeDataMap<W3.RadialNodeItem>(nodeItems);
 		}
 
 		/// <summary>
@@ -1336,7 +1336,7 @@ namespace zaldaNia.Layout.Radial
 		/// the child's sector end. Among such candidates the nearest one in the same component is
 		/// preferred.
 		/// </summary>
-		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems)
+		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems)
 		{
 			if (bundlingEnabled) {
 				System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>> nodesByLayer=new System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>>();
@@ -1347,8 +1347,8 @@ namespace zaldaNia.Layout.Radial
 				for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 						W3.RadialItem item=cell.Info;
-						if (item is W3.RWBo) {
-							zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+						if (item is W3.RadialNodeItem) {
+							zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 							
 							int layer=nodeItems[node].iWsF;
 
@@ -1372,14 +1372,14 @@ namespace zaldaNia.Layout.Radial
 					}
 					for (int parentIndex=0; parentIndex < parents.Count; parentIndex++) {
 						zaldaNia.Layout.Graph.Node parent=parents[parentIndex];
-						W3.RWBo parentItem=nodeItems[parent];
+						W3.RadialNodeItem parentItem=nodeItems[parent];
 
 						double parentAngle=parentItem.GWsn();
 
 						double parentSectorSize=parentItem.MWsq;
 						for (int childIndex=0; childIndex < children.Count; childIndex++) {
 							zaldaNia.Layout.Graph.Node child=children[childIndex];
-							W3.RWBo childItem=nodeItems[child];
+							W3.RadialNodeItem childItem=nodeItems[child];
 
 							double childAngle=childItem.GWsn();
 
@@ -1414,15 +1414,15 @@ namespace zaldaNia.Layout.Radial
 		/// attaching to parents needs every dummy list filled, and untangling needs the finished
 		/// tree.
 		/// </summary>
-		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			W3.RadialItem root=layers[0].GetFirstCell().Info;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				W3.RadialCircle layer=layers[layerIndex];
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						W3.RWBo nodeItem=(W3.RWBo)item;
+					if (item is W3.RadialNodeItem) {
+						W3.RadialNodeItem nodeItem=(W3.RadialNodeItem)item;
 						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
 						nodeItems[nodeItem.OWBG()]=nodeItem;
 						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
@@ -1466,13 +1466,13 @@ namespace zaldaNia.Layout.Radial
 		/// it, or the root when there is none. If that parent lies more than one layer up, the
 		/// edge's dummies are threaded between them so each tree step spans exactly one layer.
 		/// </summary>
-		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies, W3.RadialItem root)
+		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies, W3.RadialItem root)
 		{
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						W3.RWBo nodeItem=(W3.RWBo)item;
+					if (item is W3.RadialNodeItem) {
+						W3.RadialNodeItem nodeItem=(W3.RadialNodeItem)item;
 						zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 						
 						zaldaNia.Geometry.PointD center=node.Layout.Center;
@@ -1482,7 +1482,7 @@ namespace zaldaNia.Layout.Radial
 						double bestDistance=double.MaxValue;
 						foreach(zaldaNia.Layout.Graph.Edge edge in node.Edges) {
 							zaldaNia.Layout.Graph.Node opposite=edge.Opposite(node);
-							W3.RWBo oppositeItem=nodeItems[opposite];
+							W3.RadialNodeItem oppositeItem=nodeItems[opposite];
 							if (oppositeItem.iWsF < nodeItem.iWsF) {
 								zaldaNia.Geometry.PointD oppositeCenter=opposite.Layout.Center;
 								
@@ -1522,18 +1522,18 @@ namespace zaldaNia.Layout.Radial
 		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
 		/// nWsK, chaining from the upper end to the lower end of the edge.
 		/// </summary>
-		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				// The first dummy's parent shows whether AttachToParents already linked this
 				// chain.
 				if (dummies!=null && ((W3.KWsD)dummies.First).eWsZ==null) {
-					W3.RWBo sourceItem=nodeItems[edge.Source];
-					W3.RWBo targetItem=nodeItems[edge.Target];
-					W3.RWBo upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
+					W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
+					W3.RadialNodeItem targetItem=nodeItems[edge.Target];
+					W3.RadialNodeItem upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
 
-					W3.RWBo lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
+					W3.RadialNodeItem lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
 					W3.RadialItem current=upperItem;
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.KWsD dummy=(W3.KWsD)cell.Info;
@@ -1733,7 +1733,7 @@ namespace zaldaNia.Layout.Radial
 							W3.RadialItem firstLeaf=DescendToRealNode(item.xWss.First);
 							W3.RadialItem lastLeaf=DescendToRealNode(item.xWss.Last);
 							double extraWidth=0.0d;
-							if (item is W3.RWBo) {
+							if (item is W3.RadialNodeItem) {
 								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
 								// Only sectors whose first or last leaf reaches the outermost
 								// layer get the extra sector distance. The leading gap is stored
@@ -1861,13 +1861,13 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private static W3.RWBo DescendToRealNode(W3.RadialItem item)
+		private static W3.RadialNodeItem DescendToRealNode(W3.RadialItem item)
 		{
 			W3.RadialItem current=item;
 			while(current is W3.KWsD){
 				current=current.xWss.First;
 			}
-			return (W3.RWBo)current;
+			return (W3.RadialNodeItem)current;
 		}
 
 		private bool UseSectorDistance()
@@ -1960,8 +1960,8 @@ namespace zaldaNia.Layout.Radial
 			double maximumExtent=0d;
 			for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
 				W3.RadialItem item=cell.Info;
-				if (item is W3.RWBo) {
-					zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+				if (item is W3.RadialNodeItem) {
+					zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 					LabelInfo labelInfo=labelInfos[node];
 					if (labelInfo!=null) {
 						// Horizontal labels are kept inside the enlarged node bounds, so they need
@@ -2039,15 +2039,15 @@ namespace zaldaNia.Layout.Radial
 			return angle + (System.Math.Sin(remainingAngle) - parentRadius * factor * angle) / (System.Math.Cos(remainingAngle) / 2d + factor * parentRadius);
 		}
 		
-		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, NodePlacementResult> placementResults=graph.Context.GetItemData<NodePlacementResult>(NodePlacementResultDataKey);
 			
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						PlaceNode(layers, (W3.RWBo)item, placementResults);
+					if (item is W3.RadialNodeItem) {
+						PlaceNode(layers, (W3.RadialNodeItem)item, placementResults);
 					}  else if (item is W3.KWsD && item.MWsq==0.0d) {
 						PlaceDummy(layers, cell);
 					}
@@ -2063,7 +2063,7 @@ namespace zaldaNia.Layout.Radial
 		/// Places the node centre at its angle on its layer's circle. Angle 0 points along +Y and
 		/// angles increase toward +X, as J5cx computes.
 		/// </summary>
-		private void PlaceNode(W3.RadialCircle[] layers, W3.RWBo nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
+		private void PlaceNode(W3.RadialCircle[] layers, W3.RadialNodeItem nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
 		{
 			zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 
@@ -2145,9 +2145,9 @@ namespace zaldaNia.Layout.Radial
 			// halved.
 			double edgeSpacing=MinimumEdgeDistance / (2d * radius);
 
-			double predecessorHalf=(predecessor is W3.RWBo) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
+			double predecessorHalf=(predecessor is W3.RadialNodeItem) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
 
-			double successorHalf=(successor is W3.RWBo) ? successor.fWsc / (2d * radius) : edgeSpacing;
+			double successorHalf=(successor is W3.RadialNodeItem) ? successor.fWsc / (2d * radius) : edgeSpacing;
 			double gap;
 			// When the only angled neighbour is found in both directions, the whole circle counts
 			// as the gap.
@@ -2281,7 +2281,7 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			zaldaNia.Layout.Graph.LayoutAbortController abortController=graph.Context.LayoutAbortController;
 			int checkCountdown=50;
@@ -2293,9 +2293,9 @@ namespace zaldaNia.Layout.Radial
 					checkCountdown=50;
 				}
 				zaldaNia.Utils.YList<W3.RadialItem> path=new zaldaNia.Utils.YList<W3.RadialItem>();
-				W3.RWBo sourceItem=nodeItems[edge.Source];
+				W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
 
-				W3.RWBo targetItem=nodeItems[edge.Target];
+				W3.RadialNodeItem targetItem=nodeItems[edge.Target];
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				path.Add(sourceItem);
 				if (dummies!=null) {

@@ -7,11 +7,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class RWBo : RadialItem
+  internal partial class RadialNodeItem : RadialItem
   {
     private readonly Node node;
 
-    internal RWBo(int circle, int position, Node node) : base(circle, position)
+    internal RadialNodeItem(int circle, int position, Node node) : base(circle, position)
     {
       this.node = node;
     }
