@@ -82,7 +82,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
           }
           else if (nodeContext.Type == HierarchicalLayoutNodeType.Bend)
           {
-            KWsD bendNode = new KWsD(circleIndex, position++, nodeContext.AssociatedEdge);
+            RadialBendItem bendNode = new RadialBendItem(circleIndex, position++, nodeContext.AssociatedEdge);
             circle.Add(bendNode);
           }
         }

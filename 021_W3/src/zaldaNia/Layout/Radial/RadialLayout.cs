@@ -1426,8 +1426,8 @@ namespace zaldaNia.Layout.Radial
 						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
 						nodeItems[nodeItem.OWBG()]=nodeItem;
 						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
-					}  else if (item is W3.KWsD) {
-						W3.KWsD dummy=(W3.KWsD)item;
+					}  else if (item is W3.RadialBendItem) {
+						W3.RadialBendItem dummy=(W3.RadialBendItem)item;
 						zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[dummy.gWsj()];
 						if (dummies==null) {
 							dummies=new zaldaNia.Utils.YList<W3.RadialItem>();
@@ -1528,7 +1528,7 @@ namespace zaldaNia.Layout.Radial
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				// The first dummy's parent shows whether AttachToParents already linked this
 				// chain.
-				if (dummies!=null && ((W3.KWsD)dummies.First).eWsZ==null) {
+				if (dummies!=null && ((W3.RadialBendItem)dummies.First).eWsZ==null) {
 					W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
 					W3.RadialNodeItem targetItem=nodeItems[edge.Target];
 					W3.RadialNodeItem upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
@@ -1536,7 +1536,7 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialNodeItem lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
 					W3.RadialItem current=upperItem;
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
-						W3.KWsD dummy=(W3.KWsD)cell.Info;
+						W3.RadialBendItem dummy=(W3.RadialBendItem)cell.Info;
 						dummy.eWsZ=current;
 						current.yWsb(dummy);
 						current=dummy;
@@ -1627,14 +1627,14 @@ namespace zaldaNia.Layout.Radial
 								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
 									current.xWss.Remove(child);
-									if (current is W3.KWsD) {
+									if (current is W3.RadialBendItem) {
 										current.yWsb(child);
 									}
 									previous.nWsK(child);
 									child.eWsZ=previous;
 								}  else if (child.nWs0 >= splitPosition && child.eWsZ!=current) {
 									previous.xWss.Remove(child);
-									if (previous is W3.KWsD) {
+									if (previous is W3.RadialBendItem) {
 										previous.yWsb(child);
 									}
 									current.nWsK(child);
@@ -1643,7 +1643,7 @@ namespace zaldaNia.Layout.Radial
 							}
 							// A dummy that has lost all its children is detached, together with
 							// any chain of dummy ancestors that end up childless in turn.
-							if (previous is W3.KWsD && !previous.CWsa()) {
+							if (previous is W3.RadialBendItem && !previous.CWsa()) {
 								W3.RadialItem item=previous;
 								W3.RadialItem parent=previous.eWsZ;
 								do {
@@ -1651,9 +1651,9 @@ namespace zaldaNia.Layout.Radial
 									parent.yWsb(item);
 									item=parent;
 									parent=parent.eWsZ;
-								}  while (item is W3.KWsD && !item.CWsa());
+								}  while (item is W3.RadialBendItem && !item.CWsa());
 							}
-							if (current is W3.KWsD && !current.CWsa()) {
+							if (current is W3.RadialBendItem && !current.CWsa()) {
 								W3.RadialItem item=current;
 								W3.RadialItem parent=current.eWsZ;
 								do{
@@ -1661,7 +1661,7 @@ namespace zaldaNia.Layout.Radial
 									parent.yWsb(item);
 									item=parent;
 									parent=parent.eWsZ;
-								}  while (item is W3.KWsD && !item.CWsa());
+								}  while (item is W3.RadialBendItem && !item.CWsa());
 							}
 							previous.DWs9();
 							current.DWs9();
@@ -1864,7 +1864,7 @@ namespace zaldaNia.Layout.Radial
 		private static W3.RadialNodeItem DescendToRealNode(W3.RadialItem item)
 		{
 			W3.RadialItem current=item;
-			while(current is W3.KWsD){
+			while(current is W3.RadialBendItem){
 				current=current.xWss.First;
 			}
 			return (W3.RadialNodeItem)current;
@@ -2048,7 +2048,7 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem item=cell.Info;
 					if (item is W3.RadialNodeItem) {
 						PlaceNode(layers, (W3.RadialNodeItem)item, placementResults);
-					}  else if (item is W3.KWsD && item.MWsq==0.0d) {
+					}  else if (item is W3.RadialBendItem && item.MWsq==0.0d) {
 						PlaceDummy(layers, cell);
 					}
 				}
@@ -2099,7 +2099,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private void PlaceDummy(W3.RadialCircle[] layers, zaldaNia.Utils.ListCell<W3.RadialItem> dummyCell)
 		{
-			W3.KWsD dummy=(W3.KWsD)dummyCell.Info;
+			W3.RadialBendItem dummy=(W3.RadialBendItem)dummyCell.Info;
 
 			dummy.OWsJ(layers);
 			W3.RadialCircle layer=layers[dummy.iWsF];
@@ -2118,8 +2118,8 @@ namespace zaldaNia.Layout.Radial
 					predecessorCell=cell;
 					break;
 				}
-				if (item is W3.KWsD) {
-					((W3.KWsD)item).OWsJ(layers);
+				if (item is W3.RadialBendItem) {
+					((W3.RadialBendItem)item).OWsJ(layers);
 				}
 				dummyCount++;
 				cell=layer.GetCyclicPredecessor(cell);
@@ -2131,8 +2131,8 @@ namespace zaldaNia.Layout.Radial
 					successorCell=cell;
 					break;
 				}
-				if (item is W3.KWsD) {
-					((W3.KWsD)item).OWsJ(layers);
+				if (item is W3.RadialBendItem) {
+					((W3.RadialBendItem)item).OWsJ(layers);
 				}
 				dummyCount++;
 				cell=layer.GetCyclicSuccessor(cell);
@@ -2175,7 +2175,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.ListCell<W3.RadialItem> forwardCell=layer.GetCyclicSuccessor(predecessorCell);
 			zaldaNia.Utils.ListCell<W3.RadialItem> backwardCell=layer.GetCyclicPredecessor(successorCell);
 			while(dummyCount > 0) {
-				W3.KWsD forwardDummy=(W3.KWsD)forwardCell.Info;
+				W3.RadialBendItem forwardDummy=(W3.RadialBendItem)forwardCell.Info;
 
 				double forwardAngle=forwardDummy.kWsw();
 				if (freeAngle < 0.0d) {
@@ -2226,7 +2226,7 @@ namespace zaldaNia.Layout.Radial
 						forwardDeviation=forwardDeviationToStart;
 						forwardPosition=rangeStart;
 					}
-					W3.KWsD backwardDummy=(W3.KWsD)backwardCell.Info;
+					W3.RadialBendItem backwardDummy=(W3.RadialBendItem)backwardCell.Info;
 
 					double backwardAngle=backwardDummy.kWsw();
  

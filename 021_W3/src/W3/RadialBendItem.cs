@@ -5,11 +5,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
 
   /// <summary>A bend of an edge that crosses a circle between its end nodes' circles.</summary>
-  internal partial class KWsD : RadialItem
+  internal partial class RadialBendItem : RadialItem
   {
     private readonly Edge edge;
 
-    internal KWsD(int circle, int position, Edge edge) : base(circle, position)
+    internal RadialBendItem(int circle, int position, Edge edge) : base(circle, position)
     {
       this.edge = edge;
     }
@@ -29,12 +29,12 @@ namespace W3
     internal void OWsJ(RadialCircle[] layers)
     {
       RadialItem upper = eWsZ;
-      while (upper is KWsD)
+      while (upper is RadialBendItem)
       {
         upper = upper.eWsZ;
       }
       RadialItem lower = this;
-      while (lower is KWsD)
+      while (lower is RadialBendItem)
       {
         RadialItem next = lower.xWss.Count > 0 ? lower.xWss.First : lower.linked.Count > 0 ? lower.linked.First : null;
         if (next == null)
@@ -43,7 +43,7 @@ namespace W3
         }
         lower = next;
       }
-      if (upper == null || lower is KWsD)
+      if (upper == null || lower is RadialBendItem)
       {
         preferredAngle = upper != null ? upper.GWsn() : GWsn();
         return;
