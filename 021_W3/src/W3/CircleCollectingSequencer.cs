@@ -55,7 +55,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
     {
       result = new RadialCircle[layerCount + 1];
       RadialCircle centerCircle = new RadialCircle(0);
-      centerCircle.Add(new aWsS());
+      centerCircle.Add(new RadialCenterItem());
       result[0] = centerCircle;
       circleIndex = 1;
     }

@@ -2,9 +2,9 @@
 namespace W3
 {
   /// <summary>The single item of the center circle, when no node stands in the center.</summary>
-  internal partial class aWsS : RadialItem
+  internal partial class RadialCenterItem : RadialItem
   {
-    internal aWsS() : base(0, 0)
+    internal RadialCenterItem() : base(0, 0)
     {
     }
   }
