@@ -17,9 +17,9 @@ namespace W3
         // bounds around the nodes, used to compute the margins of the node shapes
         private readonly IMapper<Node, RectD?> nodeBounds;
 
-        private readonly ArrayList<DguK> groupBoxes;
+        private readonly ArrayList<GroupBox> groupBoxes;
 
-        private readonly DefaultingHashMap<Node, DguK> groupBoxByOwner;
+        private readonly DefaultingHashMap<Node, GroupBox> groupBoxByOwner;
 
         private int iterationCount;
 
@@ -91,8 +91,8 @@ namespace W3
         private double spacingFactor = 1;
 
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
-            groupBoxes = new ArrayList<DguK>();
-            groupBoxByOwner = new DefaultingHashMap<Node, DguK>();
+            groupBoxes = new ArrayList<GroupBox>();
+            groupBoxByOwner = new DefaultingHashMap<Node, GroupBox>();
             nodeShapes = new ArrayList<IyWp>();
             progressHistory = new ValueHistory(15);
             alignmentConstraints = new ArrayList<IArrangementConstraint>();
@@ -552,7 +552,7 @@ namespace W3
             }
 
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 shapes.K3x(box.PguF());
                 shapes.K3x(box.uguf());
                 if (box.sgu6 != null) {
@@ -796,7 +796,7 @@ namespace W3
         protected override void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph) {
             base.WNDu(grouping, graph);
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
                     IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
@@ -818,7 +818,7 @@ namespace W3
         /// </summary>
         private void UpdateGroupBoxes(OrganicLayoutCore.OrganicNodeInfo[] infos, bool solverResult) {
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
                     if (box.rguc() != null) {
@@ -1056,7 +1056,7 @@ namespace W3
             }
             // Boxes with an owner are also indexed by owner, which lets AdjustGroupBounds find
             // them. Empty node lists create no box.
-            DguK box = new DguK(owner, wXln, nodes, x, y, width, height, true);
+            GroupBox box = new GroupBox(owner, wXln, nodes, x, y, width, height, true);
             box.dgub(x, y, width, height);
             groupBoxes.K3x(box);
             groupBoxByOwner[owner] = box;
@@ -1071,7 +1071,7 @@ namespace W3
             if (nodes.tRP == 0) {
                 return;
             }
-            DguK box = new DguK(wXln, nodes, width, height);
+            GroupBox box = new GroupBox(wXln, nodes, width, height);
             groupBoxes.K3x(box);
             RXlD.K3x(new BoxConstraint(this, box));
         }
@@ -1094,7 +1094,7 @@ namespace W3
                 }
             }
             // inner groups may have been resized
-            DguK box = groupBoxByOwner[group];
+            GroupBox box = groupBoxByOwner[group];
             // A group without its own box is resized only when its node is flagged by dgLx. A
             // group with a box is resized only after the box has dropped its FgRy flag.
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
@@ -1242,7 +1242,7 @@ namespace W3
         private void SyncGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 box.Dgua(infos);
                 if (!box.VgR5) {
                     box.ugu9(infos);
@@ -1255,7 +1255,7 @@ namespace W3
         private void PrepareGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 if (!box.VgR5) {
                     box.SguI(infos, simulation.QNJz());
                 }
@@ -1630,22 +1630,22 @@ namespace W3
             }
         }
         private class GroupBoxConstraint : IArrangementConstraint {
-            private readonly DguK box;
+            private readonly GroupBox box;
             private readonly RgLJ algorithm;
-            internal GroupBoxConstraint(RgLJ owner, DguK groupBox) {
+            internal GroupBoxConstraint(RgLJ owner, GroupBox groupBox) {
                 algorithm = owner;
                 box = groupBox;
             }
             public void ENDR(ConstraintLayouter solver) {
-                ArrayList<DguK.Qy7L> starts = new ArrayList<DguK.Qy7L>();
-                ArrayList<DguK.Qy7L> ends = new ArrayList<DguK.Qy7L>();
+                ArrayList<GroupBox.Qy7L> starts = new ArrayList<GroupBox.Qy7L>();
+                ArrayList<GroupBox.Qy7L> ends = new ArrayList<GroupBox.Qy7L>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.sgu6 != null) {
                     solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
                 }
@@ -1653,8 +1653,8 @@ namespace W3
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
@@ -1662,28 +1662,28 @@ namespace W3
             }
         }
         private class BoxConstraint : IArrangementConstraint {
-            private readonly DguK box;
+            private readonly GroupBox box;
             private readonly RgLJ algorithm;
-            internal BoxConstraint(RgLJ owner, DguK groupBox) {
+            internal BoxConstraint(RgLJ owner, GroupBox groupBox) {
                 algorithm = owner;
                 box = groupBox;
             }
             public void ENDR(ConstraintLayouter solver) {
-                ArrayList<DguK.Qy7L> starts = new ArrayList<DguK.Qy7L>();
-                ArrayList<DguK.Qy7L> ends = new ArrayList<DguK.Qy7L>();
+                ArrayList<GroupBox.Qy7L> starts = new ArrayList<GroupBox.Qy7L>();
+                ArrayList<GroupBox.Qy7L> ends = new ArrayList<GroupBox.Qy7L>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<DguK.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<IConstraintLayoutNode, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.FgRy) {
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {

@@ -10,7 +10,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class DguK
+  internal partial class GroupBox
   {
     private readonly Node owner;
     private readonly LayoutGraph graph;
@@ -25,7 +25,7 @@ namespace W3
     internal bool FgRy;
     internal readonly bool VgR5;
 
-    public DguK(Node owner, LayoutGraph graph, YList<Node> nodes, double x, double y, double width, double height, bool fixedSize)
+    public GroupBox(Node owner, LayoutGraph graph, YList<Node> nodes, double x, double y, double width, double height, bool fixedSize)
       : this(graph, nodes, width, height)
     {
       this.owner = owner;
@@ -35,7 +35,7 @@ namespace W3
       dgub(x, y, width, height);
     }
 
-    public DguK(LayoutGraph graph, YList<Node> nodes, double width, double height)
+    public GroupBox(LayoutGraph graph, YList<Node> nodes, double width, double height)
     {
       this.graph = graph;
       AguB = nodes;
@@ -140,7 +140,7 @@ namespace W3
     {
       internal RectD dy7N;
 
-      internal Qy7L(DguK box, RectD bounds) : base(box)
+      internal Qy7L(GroupBox box, RectD bounds) : base(box)
       {
         dy7N = bounds;
       }
