@@ -201,7 +201,7 @@ namespace W3 {
 			public abstract double CNJO();
 			public abstract int dNJr();
 
-			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, zxA actualLine, X5AN pathAdjacency);
+			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve actualLine, X5AN pathAdjacency);
 
 			internal double n5A1(bool sweepMirrored) {
 				return sweepMirrored ? pNJx() : HNJP();
@@ -315,7 +315,7 @@ namespace W3 {
 				return maxY;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, zxA p, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve p, X5AN pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return p.hxM(Y5AD(), i5AJ(), margin);
@@ -396,15 +396,15 @@ namespace W3 {
 
 			internal t5AO[] replaced;
 
-			internal readonly zxA curve;
+			internal readonly CubicBezierCurve curve;
 
-			internal CurveSegment(Edge edge1, zxA path, t5AO original1)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				curve = path;
 				replaced = new t5AO[] { original1 };
 			}
 
-			internal CurveSegment(Edge edge1, zxA path, t5AO original1, t5AO original2)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null) {
 					throw new ArgumentException("Replaced segment(s) must not be null");
@@ -413,7 +413,7 @@ namespace W3 {
 				replaced = new t5AO[] { original1, original2 };
 			}
 
-			internal CurveSegment(Edge edge1, zxA path, t5AO original1, t5AO original2,
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2,
 				t5AO original3)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null || original3 == null) {
@@ -439,7 +439,7 @@ namespace W3 {
 				throw new NotSupportedException("Not supported for bezier element type.");
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, zxA cubicBezier, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve cubicBezier, X5AN pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return curve.zxx(cubicBezier, margin);
@@ -499,7 +499,7 @@ namespace W3 {
 				return 7;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,zxA p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
 				return p.Bxr(rect, edgeThickness * 0.5 - 1e-3);
 			}
 
@@ -596,7 +596,7 @@ namespace W3 {
 				return 0;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,zxA p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001d;
 				return p.Bxr(GetBounds(pathAdjacency), margin);
 			}
@@ -698,7 +698,7 @@ namespace W3 {
 				return 4;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,zxA p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				if (!pathAdjacency.m5AA) {
 					return p.Mxo(enlarged, margin);
@@ -1097,7 +1097,7 @@ namespace W3 {
 							if(!uNow(c)) {
 								continue;
 							}
-							zxA path = CreateLine(edgePath.First, edgePath.Last);
+							CubicBezierCurve path = CreateLine(edgePath.First, edgePath.Last);
 							GraphPathHelpers.SetPathPoints(c, path.ix3());
 							continue;
 						}
@@ -1941,7 +1941,7 @@ namespace W3 {
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
-						zxA replacement = CreateCurve(d, i1, i2, i3, forced, respectForced);
+						CubicBezierCurve replacement = CreateCurve(d, i1, i2, i3, forced, respectForced);
 						bool problem = false;
 
 						while(this.Collides(edge, replacement, p0)) {
@@ -2078,7 +2078,7 @@ namespace W3 {
 				dir2.Scale(limit);
 				PointD mid1 = MutableVector2D.MovePoint(np1, dir1);
 				PointD mid2 = MutableVector2D.MovePoint(np2, dir2);
-				zxA sec = new zxA(new PointD[]{ref1, mid1, mid2, ref2});
+				CubicBezierCurve sec = new CubicBezierCurve(new PointD[]{ref1, mid1, mid2, ref2});
 				if(!this.Collides(c, sec, obs)) {
 					if(v0.DistanceTo(ref1) > 0.001) {
 						CurveSegment pre = new CurveSegment(c, CreateLine(v0, ref1), r1);
@@ -2098,7 +2098,7 @@ namespace W3 {
 			return routedEdges.JYr(edge);
 		}
 
-		private bool Collides(Edge c, zxA p, ArrayList<SweepLineObstacle> c2) {
+		private bool Collides(Edge c, CubicBezierCurve p, ArrayList<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
 			for(int i = 0; i < c2.S3H(); i++) {
@@ -3108,7 +3108,7 @@ namespace W3 {
 		}
 
 		public static YList<PointD> EK6(YList<PointD> edgePath) {
-			List<zxA> transport = new List<zxA>();
+			List<CubicBezierCurve> transport = new List<CubicBezierCurve>();
 			ListCell<PointD> cell = edgePath.FirstCell;
 			while(cell != null) {
 				PointD pointP1 = cell.Info;
@@ -3121,14 +3121,14 @@ namespace W3 {
 						cell = cell.Next;
 						if(cell != null) {
 							PointD pointP4 = cell.Info;
-							transport.Add(new zxA(pointP1, pointP2, pointP3, pointP4));
+							transport.Add(new CubicBezierCurve(pointP1, pointP2, pointP3, pointP4));
 						}
 					}
 				}
 			}
 			YList<PointD> row = new YList<PointD>();
 			for(int i = 0; i < transport.Count; i++) {
-				zxA item = transport[i];
+				CubicBezierCurve item = transport[i];
 				row.Add(item.GxE(0));
 				item.nxG(row);
 				row.Add(item.GxE(3));
@@ -3141,7 +3141,7 @@ namespace W3 {
 		private static YList<PointD> ToPolyline(List<CurveSegment> b) {
 			YList<PointD> row = new YList<PointD>();
 			for(int i = 0; i < b.Count; i++) {
-				zxA item = b[i].curve;
+				CubicBezierCurve item = b[i].curve;
 				row.Add(item.GxE(0));
 				if(!item.QxY()) {
 					item.nxG(row);
@@ -3155,9 +3155,9 @@ namespace W3 {
 
 		private static YList<PointD> ToCurvePath(List<CurveSegment> b) {
 			YList<PointD> row = new YList<PointD>();
-			zxA lastItem = null;
+			CubicBezierCurve lastItem = null;
 			for(int i = 0; i < b.Count; i++) {
-				zxA item = b[i].curve;
+				CubicBezierCurve item = b[i].curve;
 				if(IsDegenerate(item)) {
 					if(i == 0 && b.Count == 1) {
 						row.Add(item.GxE(0));
@@ -3187,7 +3187,7 @@ namespace W3 {
 			return row;
 		}
 
-		private static bool IsDegenerate(zxA actC) {
+		private static bool IsDegenerate(CubicBezierCurve actC) {
 			if (actC.GxE(0).DistanceTo(actC.GxE(1)) < 0.001) {
 				if (actC.GxE(1).DistanceTo(actC.GxE(2)) < 0.001) {
 					return actC.GxE(2).DistanceTo(actC.GxE(3)) < 0.001;
@@ -3196,14 +3196,14 @@ namespace W3 {
 			return false;
 		}
 
-		private static bool CanMerge(zxA currC, zxA lastC) {
+		private static bool CanMerge(CubicBezierCurve currC, CubicBezierCurve lastC) {
 			if(!currC.QxY() || !lastC.QxY()) {
 				return false;
 			}
 			return AreCollinear(currC.GxE(2), lastC.GxE(1), lastC.GxE(2), 2);
 		}
 
-		private static zxA CreateCurve(double l, PointD fp, PointD sp, PointD tp, ISet<PointD> forced, bool hasForced) {
+		private static CubicBezierCurve CreateCurve(double l, PointD fp, PointD sp, PointD tp, ISet<PointD> forced, bool hasForced) {
 			PointD u = new PointD(fp.X * l + (1 - l) * sp.X, fp.Y * l + (1 - l) * sp.Y);
 			PointD a = new PointD(tp.X * l + (1 - l) * sp.X, tp.Y * l + (1 - l) * sp.Y);
 			// Standard quadratic-to-cubic lift: each cubic control point is 1/3 of the end point
@@ -3226,12 +3226,12 @@ namespace W3 {
 				p[2] = new PointD(a.X / 3 + k.X, a.Y / 3 + k.Y);
 				p[3] = a;
 			}
-			return new zxA(p);
+			return new CubicBezierCurve(p);
 		}
 
-		private static zxA CreateLine(PointD fc, PointD sc) {
+		private static CubicBezierCurve CreateLine(PointD fc, PointD sc) {
 			// The control points sit at thirds of the line, so the cubic draws a straight segment.
-			zxA ans = new zxA(new PointD[]{fc, new PointD(fc.X + (sc.X - fc.X) * (1.0 / 3), fc.Y + (sc.Y - fc.Y) * (1.0 / 3)), new PointD(fc.X + (sc.X - fc.X) * (2.0 / 3), fc.Y + (sc.Y - fc.Y) * (2.0 / 3)), sc});
+			CubicBezierCurve ans = new CubicBezierCurve(new PointD[]{fc, new PointD(fc.X + (sc.X - fc.X) * (1.0 / 3), fc.Y + (sc.Y - fc.Y) * (1.0 / 3)), new PointD(fc.X + (sc.X - fc.X) * (2.0 / 3), fc.Y + (sc.Y - fc.Y) * (2.0 / 3)), sc});
 			ans.fx1(true);
 			return ans;
 		}
@@ -3248,7 +3248,7 @@ namespace W3 {
 			PointD? previous = null;
 			foreach(PointD point in path) {
 				if(previous != null) {
-					zxA qmy = CreateLine(previous.Value, point);
+					CubicBezierCurve qmy = CreateLine(previous.Value, point);
 					rP.Add(qmy.GxE(1));
 					rP.Add(qmy.GxE(2));
 					rP.Add(qmy.GxE(3));

@@ -2568,7 +2568,7 @@ namespace zaldaNia.Layout.Circular
                     int secondSideCount = CountEdgesOnSide(pairEdges, toPartition, toCenter, direction, pGraphSupport, false);
                     Vector2D oppositeNormal = new Vector2D(normal);
                     oppositeNormal.Scale(-1);
-                    zxA curve = negativeSide
+                    CubicBezierCurve curve = negativeSide
                         ? CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, normal, secondSideCount, maxNodeSize)
                         : CreateCurve(fromCenter, toCenter, fromRadius, toRadius, gap, direction, oppositeNormal, firstSideCount, maxNodeSize);
                     PointD exitPoint = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.3), direction.GetY() * (fromRadius + gap * 0.3));
@@ -2708,7 +2708,7 @@ namespace zaldaNia.Layout.Circular
             return angle;
         }
 
-        private zxA CreateCurve(PointD fromCenter, PointD toCenter, double fromRadius, double toRadius, double gap,
+        private CubicBezierCurve CreateCurve(PointD fromCenter, PointD toCenter, double fromRadius, double toRadius, double gap,
             Vector2D direction, Vector2D normal, int edgeCount, double maxNodeSize)
         {
             PointD start = fromCenter.CXw3(direction.GetX() * (fromRadius + gap * 0.5), direction.GetY() * (fromRadius + gap * 0.5));
@@ -2717,7 +2717,7 @@ namespace zaldaNia.Layout.Circular
             // and 10 units per edge on that side.
             PointD end = toCenter.CXw3(normal.GetX() * (toRadius + maxNodeSize + 10 * edgeCount), normal.GetY() * (toRadius + maxNodeSize + 10 * edgeCount));
             PointD control2 = end.CXw3(-direction.GetX() * toRadius, -direction.GetY() * toRadius);
-            return new zxA(start, control1, control2, end);
+            return new CubicBezierCurve(start, control1, control2, end);
         }
 
         public virtual void ApplyLayout([NotNull] LayoutGraph graph)

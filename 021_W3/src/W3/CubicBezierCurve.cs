@@ -9,7 +9,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class zxA
+  internal partial class CubicBezierCurve
   {
     /// <summary>The number of straight pieces a curve is sampled into.</summary>
     private const int Steps = 20;
@@ -17,12 +17,12 @@ namespace W3
     private readonly PointD[] controlPoints;
     private bool straight;
 
-    internal zxA(PointD[] controlPoints)
+    internal CubicBezierCurve(PointD[] controlPoints)
     {
       this.controlPoints = (PointD[])controlPoints.Clone();
     }
 
-    internal zxA(PointD p0, PointD p1, PointD p2, PointD p3) : this(new[] { p0, p1, p2, p3 })
+    internal CubicBezierCurve(PointD p0, PointD p1, PointD p2, PointD p3) : this(new[] { p0, p1, p2, p3 })
     {
     }
 
@@ -96,7 +96,7 @@ namespace W3
     }
 
     /// <summary>Whether the curve comes closer than the margin to the other curve.</summary>
-    internal bool zxx(zxA other, double margin)
+    internal bool zxx(CubicBezierCurve other, double margin)
     {
       PointD[] points = other.ix3();
       for (int i = 0; i + 1 < points.Length; i++)
