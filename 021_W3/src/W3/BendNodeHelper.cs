@@ -245,7 +245,7 @@ namespace W3
 				return null;
 			}
 
-			V7Hm expandedState = V7Hm.s7Hp(graph);
+			RecursiveEdgeSupport expandedState = RecursiveEdgeSupport.s7Hp(graph);
 			Edge associatedEdge = layoutContext.GetEdgeContext(edge).AssociatedEdge;
 			// A column from a recursive-edge bend takes precedence. Otherwise, and when there is
 			// no such column, the port-based target column is used.

@@ -1254,7 +1254,7 @@ internal class GroupTreeNode
 			{
 				Node node = (Node)info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-				V7Hm v7Hm = V7Hm.s7Hp(graph);
+				RecursiveEdgeSupport v7Hm = RecursiveEdgeSupport.s7Hp(graph);
 				bool hasConstraints = v7Hm != null && v7Hm.j7Hc();
 				if (top && D7lA == layer)
 				{
@@ -1548,7 +1548,7 @@ internal class GroupTreeNode
 	/// Constrains the edge against the clusters at both ends and against their parents. The
 	/// direction of each rule flips with top. Edges inside one group add nothing.
 	/// </summary>
-	private void AddSameLayerEdgeConstraints(SelfLoopSegmentPlacer constraints, HierarchicalLayoutContext context, V7Hm helper, Edge edge, bool top)
+	private void AddSameLayerEdgeConstraints(SelfLoopSegmentPlacer constraints, HierarchicalLayoutContext context, RecursiveEdgeSupport helper, Edge edge, bool top)
 	{
 		if (InSameGroup(edge.Source, edge.Target, context))
 		{

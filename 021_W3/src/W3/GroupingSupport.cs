@@ -1624,7 +1624,7 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			IMapper<Node, NodePortCandidates> nodePortCandidates = this.graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
 			PortCandidateAssigner portCandidateHelper = new PortCandidateAssigner(context, nodePortCandidates);
-			V7Hm edgeCategories = V7Hm.s7Hp(this.graph);
+			RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(this.graph);
 			foreach (Edge edge in this.graph.Edges)
 			{
 				HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
@@ -3914,7 +3914,7 @@ namespace W3
 						}
 					}
 				}
-				V7Hm edgeCategories = V7Hm.s7Hp(graph);
+				RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(graph);
 				// The edge categories can add more nodes to the result before the descendants of
 				// groups with alternative bounds are marked true.
 				if (edgeCategories != null && edgeCategories.j7Hc())

@@ -15,7 +15,7 @@ namespace W3 {
         private readonly System.Func<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext, double> crossingCostFunction;
 
         /// <summary>An instance of a crossing counter for flat hierarchies.</summary>
-        private readonly V7Hm flatCrossingCounter;
+        private readonly RecursiveEdgeSupport flatCrossingCounter;
 
         /// <summary>Stores the cellpointers to the graph's edges used for Edge-stabbing in topological order.</summary>
         private readonly ListCell<zaldaNia.Layout.Graph.Edge>[] edgeCells;
@@ -68,7 +68,7 @@ namespace W3 {
             }
 
             // This may be null, and then the flat-hierarchy term is left out of the total.
-            flatCrossingCounter = V7Hm.s7Hp(owner.Graph);
+            flatCrossingCounter = RecursiveEdgeSupport.s7Hp(owner.Graph);
         }
 
         /// <summary>Counts the edge crossings in the graph using the current layering.</summary>

@@ -264,7 +264,7 @@ namespace W3
         /// </summary>
         internal static readonly EdgeDataKey<Edge> SourcePortGroupMasterEdgeDataKey = new EdgeDataKey<Edge>("zaldaNia.Layout.Hierarchical.PortGroupHelper.SourcePortGroupMasterEdgeDataKey", null);
         internal static readonly EdgeDataKey<Edge> TargetPortGroupMasterEdgeDataKey = new EdgeDataKey<Edge>("zaldaNia.Layout.Hierarchical.PortGroupHelper.TargetPortGroupMasterEdgeDataKey", null);
-        internal static readonly ValueDataKey<V7Hm> RecursiveEdgeSupportInstanceDataKey = new ValueDataKey<V7Hm>("zaldaNia.Layout.Hierarchical.RecursiveEdgeSupport.InstanceDataKey");
+        internal static readonly ValueDataKey<RecursiveEdgeSupport> RecursiveEdgeSupportInstanceDataKey = new ValueDataKey<RecursiveEdgeSupport>("zaldaNia.Layout.Hierarchical.RecursiveEdgeSupport.InstanceDataKey");
         /// <summary>
         /// All self-loop distance and length keys are plain doubles defaulting to 0d. Unset edges
         /// read as zero.

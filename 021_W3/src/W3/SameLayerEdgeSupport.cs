@@ -11,12 +11,12 @@ namespace W3 {
 		private readonly GridPortSupport coordinateHelper;
 		private readonly HierarchicalEdgeLabelHandler labelHelper;
 		private readonly HierarchicalLayoutContext context;
-		private readonly V7Hm componentHelper;
+		private readonly RecursiveEdgeSupport componentHelper;
 		private double defaultThickness;
 		private readonly YList<Edge> sameLayerEdges;
 		private double minimumEdgeDistance = 10;
 
-		public SameLayerEdgeSupport(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, V7Hm components) {
+		public SameLayerEdgeSupport(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, RecursiveEdgeSupport components) {
 			coordinateHelper = helper;
 			labelHelper = labels;
 			sameLayerEdges = new YList<Edge>();

@@ -74,7 +74,7 @@ namespace W3 {
         /// </summary>
         internal static void AssignGroups(LayoutGraph a, HierarchicalLayoutContext b) {
             var layers = b.Layers;
-            V7Hm edgeFilter = W3.V7Hm.s7Hp(a);
+            RecursiveEdgeSupport edgeFilter = W3.RecursiveEdgeSupport.s7Hp(a);
             var nodePortCandidates = a.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
 
             // Layer indices drive the backward test, so they must be filled in before any degree
@@ -267,7 +267,7 @@ namespace W3 {
             }
         }
         
-        private static bool IsExcluded(V7Hm edgeFilter, Edge edge) {
+        private static bool IsExcluded(RecursiveEdgeSupport edgeFilter, Edge edge) {
             if (edgeFilter != null) {
                 return edgeFilter.E7Ht(edge);
             }

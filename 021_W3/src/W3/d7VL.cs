@@ -34,7 +34,7 @@ namespace W3
         private Comparison<Node> columnComparison;
         private IHierarchicalConstraintSupport sequenceConstraints;
         private i7fV swapFilter;
-        private V7Hm layerListener;
+        private RecursiveEdgeSupport layerListener;
         private BusBundleHandler blockHandler;
         private GroupingSupport groupingSupport;
         private LayoutAbortController abortController;
@@ -462,7 +462,7 @@ namespace W3
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
-            layerListener = V7Hm.s7Hp(graph);
+            layerListener = RecursiveEdgeSupport.s7Hp(graph);
             blockHandler = BusBundleHandler.getFrom(graph);
             currentContext = context;
             IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);

@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Hierarchical
         private W3.LayerSequencingData data;
         private W3.LayerCrossingCounter crossingCounter;
         private W3.IHierarchicalConstraintSupport sequenceConstraints;
-        private W3.V7Hm layerPostProcessor;
+        private W3.RecursiveEdgeSupport layerPostProcessor;
         private int[] nodeColumns;
         private int[] layerColumnLimits;
         private Comparison<GraphNode> columnComparison;
@@ -448,7 +448,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-            this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
+            this.layerPostProcessor = W3.RecursiveEdgeSupport.s7Hp(graph);
             this.fixedOrderHandler = W3.BusBundleHandler.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;

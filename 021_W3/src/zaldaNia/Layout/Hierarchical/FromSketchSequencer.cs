@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Hierarchical
     public class FromSketchSequencer : ISequencer
     {
         private W3.GroupingSupport groupingInfo;
-        private W3.V7Hm edgeOrderInfo;
+        private W3.RecursiveEdgeSupport edgeOrderInfo;
         private IMapper<Edge, YList<PointD>> edgePaths;
 
         private sealed class PathFollower
@@ -559,7 +559,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            edgeOrderInfo = W3.V7Hm.s7Hp(graph);
+            edgeOrderInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
 
             // When no alternative group bounds are set, groupBoundsDp is null and the group-aware
             // path below is skipped.

@@ -423,7 +423,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// Assigns a list of port candidates valid for all edges to given node.
         /// </summary>
         private void AssignPortCandidates(Node node, LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-            W3.V7Hm edgeInfo)
+            W3.RecursiveEdgeSupport edgeInfo)
         {
             // Item1 marks edges that the matcher should skip; Item2 marks port-group master edges,
             // which get their port written even when they have several choices.
@@ -541,7 +541,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         private static Tuple<IMapper<Edge, bool>, IMapper<Edge, bool>> GetRestrictedEdges(Node node,
-            LayoutGraph graph, HierarchicalLayoutContext context, W3.V7Hm edgeInfo)
+            LayoutGraph graph, HierarchicalLayoutContext context, W3.RecursiveEdgeSupport edgeInfo)
         {
             IMapper<Edge, bool> edgeMissing = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             IMapper<Edge, bool> moveSourceEdge = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
@@ -582,7 +582,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
         }
 
-        private static void MarkSpecialEdges(Node node, HierarchicalLayoutContext context, W3.V7Hm edgeInfo,
+        private static void MarkSpecialEdges(Node node, HierarchicalLayoutContext context, W3.RecursiveEdgeSupport edgeInfo,
             IMapper<Edge, bool> edgeMissing)
         {
             foreach (Edge edge in node.Edges)
@@ -617,7 +617,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SelectAfterLayering([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             portAssignments = zaldaNia.Utils.Mappers.CreateMapper<Node, List<LayoutPortCandidate>>();
-            W3.V7Hm edgeInfo = W3.V7Hm.s7Hp(graph);
+            W3.RecursiveEdgeSupport edgeInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
             // We compute for each node the valid port candidates
             foreach (Node node in graph.Nodes)
             {

@@ -1,4 +1,4 @@
-// Data keys that W3/V7Hm.cs takes from the library's key registry.
+// Data keys that W3/RecursiveEdgeSupport.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System.Linq;
 using System;
@@ -14,6 +14,6 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind InstanceDataKey.</summary>
-    internal static readonly ValueDataKey<V7Hm> BX2O = new ValueDataKey<V7Hm>("bXdP.BX2O");
+    internal static readonly ValueDataKey<RecursiveEdgeSupport> BX2O = new ValueDataKey<RecursiveEdgeSupport>("bXdP.BX2O");
   }
 }

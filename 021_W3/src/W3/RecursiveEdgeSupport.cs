@@ -16,13 +16,13 @@ namespace W3
     /// collected path in G7H9. The call order is A7H3 (classify), q7HA (insert bends), the layer
     /// and crossing hooks, then G7H9 (rebuild and clean up).
     /// </summary>
-    internal sealed class V7Hm
+    internal sealed class RecursiveEdgeSupport
     {
         /// <summary>
         /// The instance is stored in the graph context under this key so other phases can reach it
         /// through s7Hp; A7H3 adds it and G7H9 removes it.
         /// </summary>
-        private static readonly ValueDataKey<V7Hm> InstanceDataKey = bXdP.BX2O;
+        private static readonly ValueDataKey<RecursiveEdgeSupport> InstanceDataKey = bXdP.BX2O;
 
         private readonly GroupingSupport groupLayers;
 
@@ -75,7 +75,7 @@ namespace W3
         private IMapper<Edge, bool>
             hasDetour;
 
-        internal V7Hm(GroupingSupport groupLayers, IMapper<Edge, EQJ[]> edgeLabels)
+        internal RecursiveEdgeSupport(GroupingSupport groupLayers, IMapper<Edge, EQJ[]> edgeLabels)
         {
             this.groupLayers = groupLayers;
             this.edgeLabels = edgeLabels;
@@ -1899,7 +1899,7 @@ namespace W3
             return node;
         }
 
-        internal static V7Hm s7Hp(LayoutGraph graph)
+        internal static RecursiveEdgeSupport s7Hp(LayoutGraph graph)
         {
             return graph.Context.GetData(InstanceDataKey);
         }
