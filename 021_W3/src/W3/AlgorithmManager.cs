@@ -495,10 +495,10 @@ namespace W3 {
 
       for (int i = 0; i < chains.Length; i++)
       {
-        // The chain spacing is at least the value agS5.VgSL gives for the algorithm, even when the
+        // The chain spacing is at least the value OrganicSubstructureHelpers.VgSL gives for the algorithm, even when the
         // chain-based value is smaller.
         double minOpt =
-            Math.Max(agS5.VgSL(algorithm), agS5.hgS3(algorithm, graph, chains[i], true));
+            Math.Max(OrganicSubstructureHelpers.VgSL(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
 
         Bgih psd;
         if (rectangular)
@@ -745,8 +745,8 @@ namespace W3 {
       DiskEmbedder idef = new DiskEmbedder(this);
       idef.fgoT(true);
 
-      double activeSize = agS5.VgSL(TgoP);
-      double chainSize = agS5.hgS3(TgoP, Vgis, mgiZ, true);
+      double activeSize = OrganicSubstructureHelpers.VgSL(TgoP);
+      double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, mgiZ, true);
       // The disk spacing uses the same lower bound as the non-disk chains in ChainManager.
       idef.ggoo(Math.Max(activeSize, chainSize));
       return idef;
@@ -799,10 +799,10 @@ namespace W3 {
       }
       Node v = (Node)endpoints.First;
       Node w = (Node)endpoints.Second;
-      MutableVector2D startVector = agS5.ogSN(os,
+      MutableVector2D startVector = OrganicSubstructureHelpers.ogSN(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.
-      double angle = MutableVector2D.AngleBetween(agS5.ogSN(os, w.
+      double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.ogSN(os, w.
           Layout.Center), startVector);
 
       pgiy source = new pgiy();

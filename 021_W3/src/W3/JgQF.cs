@@ -22,8 +22,8 @@ namespace W3
         private SubstructureLayoutBase CreateLayoutStage(OrganicLayout layout)
         {
             var stage = new IndexedStarStage();
-            stage.JgQb(agS5.VgSL(layout));
-            stage.pgQc(agS5.hgS3(layout, Vgis, mgiZ, true));
+            stage.JgQb(OrganicSubstructureHelpers.VgSL(layout));
+            stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, mgiZ, true));
             stage.vgSQ(SubstructureLayoutBase.bgSu(this));
             return stage;
         }
@@ -50,7 +50,7 @@ namespace W3
 
             internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
             {
-                var subIndices = agS5.egSY(subNodes);
+                var subIndices = OrganicSubstructureHelpers.egSY(subNodes);
                 if (subIndices != null)
                 {
                     // With no indices the key is never added, and the star stage then treats all

@@ -133,7 +133,7 @@ namespace W3
             double right = double.MinValue;
             foreach (Node node in nodes)
             {
-                double nodeSize = agS5.QgSm(node);
+                double nodeSize = OrganicSubstructureHelpers.QgSm(node);
                 right = Math.Max(right, node.Layout.CenterX + nodeSize * 0.5);
             }
             return right;
@@ -144,7 +144,7 @@ namespace W3
             double left = double.MaxValue;
             foreach (Node node in graph.Nodes)
             {
-                double nodeSize = agS5.QgSm(node);
+                double nodeSize = OrganicSubstructureHelpers.QgSm(node);
                 left = Math.Min(left, node.Layout.CenterX - nodeSize * 0.5);
             }
             return left;

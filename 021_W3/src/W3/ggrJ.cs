@@ -48,9 +48,9 @@ namespace W3
 
 	        private static double GetMargin(Node node)
 	        {
-	            // The margin is half of the value agS5.QgSm returns for the node. Example: 30
+	            // The margin is half of the value OrganicSubstructureHelpers.QgSm returns for the node. Example: 30
 	            // gives 15.
-	            return agS5.QgSm(node) * 0.5d;
+	            return OrganicSubstructureHelpers.QgSm(node) * 0.5d;
 	        }
 
 	        protected internal override void jNDn(LayoutGraph layoutGraph)
@@ -113,8 +113,8 @@ namespace W3
 	            internal igoy(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	                : base(subgraphNodes, layoutGraph)
 	            {
-	                mindistance = Math.Max(agS5.VgSL(layout),
-	                    agS5.hgS3(layout, layoutGraph, subgraphNodes, true));
+	                mindistance = Math.Max(OrganicSubstructureHelpers.VgSL(layout),
+	                    OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
 	                // Nesting is used only when the cycle style is CircularNested.
 	                fgiC = layout.CycleSubstructureStyle == CycleSubstructureStyle.CircularNested;
 	            }
@@ -163,7 +163,7 @@ namespace W3
 	                // layout from the candidate's current center.
 	                PointD circleCenter = new PointD(newCenter.X - circleOffset.GetX(), 
 	                    newCenter.Y - circleOffset.GetY());
-	                MutableVector2D fv = agS5.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
+	                MutableVector2D fv = OrganicSubstructureHelpers.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
 
 	                /* determine the angle between target and fixed node */
 	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
@@ -187,7 +187,7 @@ namespace W3
 	                    {
 	                        // The offset is captured right after the base layout, while the
 	                        // candidate's position is still relative to that layout.
-	                        owner.circleOffset = agS5.DgSy(owner.cycleBalloonOccupationCandidate.Layout.Center);
+	                        owner.circleOffset = OrganicSubstructureHelpers.DgSy(owner.cycleBalloonOccupationCandidate.Layout.Center);
 	                    }
 	                }
 
@@ -208,8 +208,8 @@ namespace W3
 	        internal StarCycleSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	            : base(subgraphNodes, layoutGraph)
 	        {
-	            minNodeDistance = Math.Max(agS5.VgSL(layout),
-	                agS5.hgS3(layout, layoutGraph, subgraphNodes, true));
+	            minNodeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(layout),
+	                OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
 	            fgiC = layout.StarSubstructureStyle == zaldaNia.Layout.Organic.StarSubstructureStyle.CircularNested;
 	        }
 
@@ -441,7 +441,7 @@ namespace W3
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            double minDistance = agS5.VgSL(qgrr);
+	            double minDistance = OrganicSubstructureHelpers.VgSL(qgrr);
 
 	            IComparer<Node> nodeComparer = SubstructureLayoutBase.bgSu(this);
 
@@ -464,19 +464,19 @@ namespace W3
 	        public override void OND9(LayoutGraphHider layoutGraphHider)
 	        {
 	            //remember edgelength before small edge is removed and restored
-	            double averageDistance = agS5.hgS3(qgrr, Vgis, mgiZ, false);
+	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, mgiZ, false);
 
 	            base.OND9(layoutGraphHider);
 
 	            if (edgeLengths != null)
 	            {
 	                double edgeDistance = Math.Max(
-	                    agS5.VgSL(qgrr),
+	                    OrganicSubstructureHelpers.VgSL(qgrr),
 	                    averageDistance);
 	                // The helper edge length spans the QgSm value of MgS2 plus the distance on
 	                // both sides. Example: QgSm 40 and edgeDistance 15 give 70, and each handle
 	                // edge then gets max(15, 70 * 0.33) = 23.1.
-	                double length = agS5.QgSm(MgS2) + (2 * edgeDistance);
+	                double length = OrganicSubstructureHelpers.QgSm(MgS2) + (2 * edgeDistance);
 	                edgeLengths[helperEdge] = length;
 	                if (adjustableHandles)
 	                {
@@ -545,7 +545,7 @@ namespace W3
 	        protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	        {
 	            /* determine edge vector */
-	            MutableVector2D v = MutableVector2D.UnitNormal(agS5.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
+	            MutableVector2D v = MutableVector2D.UnitNormal(OrganicSubstructureHelpers.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
 
 	            /* determine the angle between target and fixed node */
 	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);
@@ -572,7 +572,7 @@ namespace W3
 
 	        internal void AddNodeMapping(Bgih subgraphManager, LayoutGraph layoutGraph, NodeDataKey<int> dataKey)
 	        {
-	            IMapper<Node, int> iMapper = agS5.egSY(subgraphManager);
+	            IMapper<Node, int> iMapper = OrganicSubstructureHelpers.egSY(subgraphManager);
 	            if (iMapper != null)
 	            {
 	                layoutGraph.Context.AddItemData(dataKey, iMapper);

@@ -21,7 +21,7 @@ namespace W3
     internal override SubstructureLayoutBase kNDH()
     {
       NgGZ line = new NgGZ();
-      line.GgGB(agS5.VgSL(qgrr));
+      line.GgGB(OrganicSubstructureHelpers.VgSL(qgrr));
       return line;
     }
 
@@ -32,11 +32,11 @@ namespace W3
     /// </summary>
     public override void OND9(LayoutGraphHider hider)
     {
-      double averageDistance = agS5.hgS3(qgrr, Vgis, mgiZ, false);
+      double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, mgiZ, false);
       base.OND9(hider);
       if (edgeLengths != null)
       {
-        double edgeDistance = Math.Max(agS5.VgSL(qgrr), averageDistance);
+        double edgeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(qgrr), averageDistance);
         foreach (Edge edge in MgS2.Edges)
         {
           edgeLengths[edge] = edgeDistance;

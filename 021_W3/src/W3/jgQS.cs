@@ -117,12 +117,12 @@ namespace W3
             centerNode.Layout.SetCenter(0d, 0d);
 
             double yOfPrevious = 0.0;
-            var radiusPrevious = agS5.QgSm(centerNode);
+            var radiusPrevious = OrganicSubstructureHelpers.QgSm(centerNode);
 
             for (int i = 0; i < substructures.Length; i++)
             {
                 var substructure = substructures[i];
-                var radius = agS5.QgSm(substructure.First);
+                var radius = OrganicSubstructureHelpers.QgSm(substructure.First);
 
                 // Ring radius = previous radius + half of both node sizes + gap. For example, 0 +
                 // (20+10)*0.5 + 5 = 20.
@@ -139,7 +139,7 @@ namespace W3
                     hider.UnhideNodes(currentChunk, true);
 
                     //calculate the radius of the current chunk
-                    ymin = agS5.SgSA(graph, currentChunk);
+                    ymin = OrganicSubstructureHelpers.SgSA(graph, currentChunk);
                     // The radius is recomputed from the chunk's actual size, which can differ from
                     // the first node's size.
                     yOfCurrent = yOfPrevious + (radiusPrevious + ymin) * 0.5 + main;
@@ -161,7 +161,7 @@ namespace W3
                     //update column count if nodes are left
                     if (substructure.Count != 0)
                     {
-                        double radius1 = agS5.QgSm(substructure.First);
+                        double radius1 = OrganicSubstructureHelpers.QgSm(substructure.First);
                         double yOfCurrent1 = yOfPrevious + (radius1 + radiusPrevious) * 0.5 + main;
                         columns = Math.Max(5, (int)Math.Floor(2 * Math.PI * yOfCurrent1 / (radius1 + subspacing)));
                     }

@@ -9,7 +9,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>Size, distance and vector helpers for laying out organic substructures.</summary>
-  internal static class agS5
+  internal static class OrganicSubstructureHelpers
   {
     /// <summary>The diameter of the circle that covers the node's box.</summary>
     internal static double QgSm(Node node)
