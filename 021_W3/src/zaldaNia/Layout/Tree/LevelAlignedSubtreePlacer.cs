@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Tree
         private SubtreeRootAlignment shD;
 
         private SubtreeTransform Phj;
-        private readonly mhJ ehw;
+        private readonly LevelAlignedSubtreePlacerImpl ehw;
 
         /// <summary>
         /// Gets or sets where the bus of the outgoing edges is placed.
@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Tree
         {
             // The constructor sets center-of-children alignment through the property so ehw gets
             // the converted value.
-            ehw = new mhJ(null, id);
+            ehw = new LevelAlignedSubtreePlacerImpl(null, id);
             RootAlignment = SubtreeRootAlignment.CenterOfChildren;
         }
 

@@ -817,7 +817,7 @@ namespace zaldaNia.Layout.Tree
 
 		private void BuildGroupHierarchyLayerOffsetMapper([NotNull] LayoutGraph graph, [NotNull] YList<Node> groupNodes)
 		{
-			IMapper<Node, mhJ.z51y> layerData = graph.Context.GetItemData(mhJ.kh9);
+			IMapper<Node, LevelAlignedSubtreePlacerImpl.z51y> layerData = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
             if (layerData == null || m_groupNodePaddingDataProvider == null)
 		        return;
 		    IMapper<Node, SizeD?> minimumGroupNodeSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
@@ -2681,6 +2681,6 @@ namespace zaldaNia.Layout.Tree
 		/// The tree's root and depths, computed once per layout by the first bus-style level
 		/// aligned placer that needs them.
 		/// </summary>
-		internal W3.mhJ.Q51i cBn;
+		internal W3.LevelAlignedSubtreePlacerImpl.Q51i cBn;
 	}
 }

@@ -1,4 +1,4 @@
-// Data keys that W3/mhJ.cs takes from the library's key registry.
+// Data keys that W3/LevelAlignedSubtreePlacerImpl.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System;
 using zaldaNia.Annotations;
@@ -13,6 +13,6 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind kh9.</summary>
-    internal static readonly NodeDataKey<mhJ.z51y> UXX1 = new NodeDataKey<mhJ.z51y>("bXdP.UXX1");
+    internal static readonly NodeDataKey<LevelAlignedSubtreePlacerImpl.z51y> UXX1 = new NodeDataKey<LevelAlignedSubtreePlacerImpl.z51y>("bXdP.UXX1");
   }
 }

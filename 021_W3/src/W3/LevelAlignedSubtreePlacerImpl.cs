@@ -7,7 +7,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 namespace W3 {
-    internal sealed class mhJ : FramedSubtreePlacerBase {
+    internal sealed class LevelAlignedSubtreePlacerImpl : FramedSubtreePlacerBase {
         internal FramedSubtreePlacerBase.e5lw ahc;
         internal bool BhV;
         internal bool ohp;
@@ -19,7 +19,7 @@ namespace W3 {
         internal double vhh = 0.5;
         internal double Vhf = 40d;
 
-        internal mhJ(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
+        internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
             RhF = id ?? "TheDefaultKey";
             ahc = FramedSubtreePlacerBase.e5lw.Q5lk;
         }
@@ -321,7 +321,7 @@ namespace W3 {
         internal static readonly NodeDataKey<z51y> kh9 = bXdP.UXX1;
 
         internal sealed class z5YS : ISubtreePlacerProcessor {
-            internal z5YS(mhJ placer, TreeLayout treeLayout, LayoutGraph graph, Node root) {
+            internal z5YS(LevelAlignedSubtreePlacerImpl placer, TreeLayout treeLayout, LayoutGraph graph, Node root) {
                 this.placer = placer;
                 this.treeLayout = treeLayout;
                 this.graph = graph;
@@ -329,7 +329,7 @@ namespace W3 {
             }
 
             public void PreProcess(IMapper<Node, ISubtreePlacer> subtreeMapping, IMapper<Node, ITreeLayoutPortAssigner> portCandidateMapping, IMapper<Node, Comparison<Edge>> comparators) {
-                IMapper<Node, z51y> distanceMap = graph.Context.GetItemData(mhJ.kh9);
+                IMapper<Node, z51y> distanceMap = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
                 // A layer map that already holds the root means an enclosing placer of this kind
                 // has assigned layers; the work is not repeated.
                 if (distanceMap != null && distanceMap[root] != null) {
@@ -340,7 +340,7 @@ namespace W3 {
                 if (distanceMap == null) {
                     createdLayerMap = graph.CreateNodeDataMap<z51y>();
                     distanceMap = createdLayerMap;
-                    graph.Context.AddItemData(mhJ.kh9, distanceMap);
+                    graph.Context.AddItemData(LevelAlignedSubtreePlacerImpl.kh9, distanceMap);
                 }
                 y5YD(distanceMap, subtreeMapping);
             }
@@ -366,7 +366,7 @@ namespace W3 {
                         layer = parentLayer.n513();
                     }
 
-                    D0e nodeShape = mhJ.aha(node, graph, treeLayout, placer.j01);
+                    D0e nodeShape = LevelAlignedSubtreePlacerImpl.aha(node, graph, treeLayout, placer.j01);
                     layer.q51N(node, nodeShape, placer.j01);
 
                     layerMap[node] = layer;
@@ -395,7 +395,7 @@ namespace W3 {
             public void PostProcess() {
                 if (createdLayerMap != null) {
                     graph.DisposeDataMap<z51y>(createdLayerMap);
-                    graph.Context.Remove<z51y>(mhJ.kh9);
+                    graph.Context.Remove<z51y>(LevelAlignedSubtreePlacerImpl.kh9);
                     createdLayerMap = null;
                 }
             }
@@ -413,11 +413,11 @@ namespace W3 {
             private readonly Node root;
             private IMapper<Node, z51y> createdLayerMap;
             private double spacing;
-            private readonly mhJ placer;
+            private readonly LevelAlignedSubtreePlacerImpl placer;
         }
 
         internal sealed class F5Ya : ISubtreePlacerProcessor {
-            internal F5Ya(mhJ placer, TreeLayout treeLayout, LayoutGraph graph, Node root) {
+            internal F5Ya(LevelAlignedSubtreePlacerImpl placer, TreeLayout treeLayout, LayoutGraph graph, Node root) {
                 this.placer = placer;
                 this.treeLayout = treeLayout;
                 this.graph = graph;
@@ -433,14 +433,14 @@ namespace W3 {
             }
 
             public void PreProcess(IMapper<Node, ISubtreePlacer> subtreeMapping, IMapper<Node, ITreeLayoutPortAssigner> portCandidateMapping, IMapper<Node, Comparison<Edge>> comparators) {
-                IMapper<Node, z51y> distanceMap = graph.Context.GetItemData(mhJ.kh9);
+                IMapper<Node, z51y> distanceMap = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
                 if (distanceMap != null && distanceMap[root] != null) {
                     return;
                 }
                 if (distanceMap == null) {
                     createdLayerMap = graph.CreateNodeDataMap<z51y>();
                     distanceMap = createdLayerMap;
-                    graph.Context.AddItemData(mhJ.kh9, createdLayerMap);
+                    graph.Context.AddItemData(LevelAlignedSubtreePlacerImpl.kh9, createdLayerMap);
                 }
                 s5Y9(distanceMap);
             }
@@ -484,7 +484,7 @@ namespace W3 {
                         layer = layerArray[minChildLayer - 1];
                     }
 
-                    D0e nodeShape = mhJ.aha(node, graph, treeLayout, placer.j01);
+                    D0e nodeShape = LevelAlignedSubtreePlacerImpl.aha(node, graph, treeLayout, placer.j01);
                     layer.q51N(node, nodeShape, placer.j01);
                     layerMap[node] = layer;
                 }
@@ -495,7 +495,7 @@ namespace W3 {
             public void PostProcess() {
                 if (createdLayerMap != null) {
                     graph.DisposeDataMap<z51y>(createdLayerMap);
-                    graph.Context.Remove<z51y>(mhJ.kh9);
+                    graph.Context.Remove<z51y>(LevelAlignedSubtreePlacerImpl.kh9);
                     createdLayerMap = null;
                 }
             }
@@ -530,11 +530,11 @@ namespace W3 {
             private IMapper<Node, z51y> createdLayerMap;
             private readonly int layerCount;
             private double spacing;
-            private readonly mhJ placer;
+            private readonly LevelAlignedSubtreePlacerImpl placer;
         }
 
         internal sealed class A5Ys {
-            internal A5Ys(mhJ placer, LayoutGraph graph) {
+            internal A5Ys(LevelAlignedSubtreePlacerImpl placer, LayoutGraph graph) {
                 this.placer = placer;
                 layers = new List<z51y>();
                 this.graph = graph;
@@ -589,7 +589,7 @@ namespace W3 {
             private readonly IList<z51y> layers;
             private readonly LayoutGraph graph;
             private double spacing;
-            private readonly mhJ placer;
+            private readonly LevelAlignedSubtreePlacerImpl placer;
         }
 
         internal sealed class z51y {
@@ -621,7 +621,7 @@ namespace W3 {
 
             internal void z51m(Node node, TreeLayout treeLayout, FramedSubtreePlacerBase.PlacerMatrix matrix, double extraLeading, double extraTrailing) {
                 LayoutGraph graph = layers.t51d();
-                var shape = mhJ.aha(node, graph, treeLayout, matrix);
+                var shape = LevelAlignedSubtreePlacerImpl.aha(node, graph, treeLayout, matrix);
                 UpdateExtents(node, shape, matrix, extraLeading, extraTrailing);
             }
 
