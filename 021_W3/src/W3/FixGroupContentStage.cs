@@ -190,7 +190,7 @@ namespace W3
             }
             else if (this.GetEdgeRoutingMode() == U76i.U76R)
             {
-                uUh portCandidates = new uUh(graph);
+                PortCandidateSupport portCandidates = new PortCandidateSupport(graph);
                 foreach (Edge edge4 in this.originalSources.Keys)
                 {
                     LayoutPortCandidate candidate = portCandidates.IUZ(edge4, true);

@@ -480,7 +480,7 @@ namespace W3
         /// Per-node ISize, defaulting to null.
         /// </summary>
         internal static readonly NodeDataKey<ISize> BarycenterAffectedNodesSizeDataKey = new NodeDataKey<ISize>("zaldaNia.Layout.PlaceNodesAtBarycenterStage.AffectedNodesSizeDataKey", null);
-        internal static readonly ValueDataKey<uUh> PortCandidateSupportKey = new ValueDataKey<uUh>("zaldaNia.Layout.PortCandidateSupport.PortCandidateSupportKey");
+        internal static readonly ValueDataKey<PortCandidateSupport> PortCandidateSupportKey = new ValueDataKey<PortCandidateSupport>("zaldaNia.Layout.PortCandidateSupport.PortCandidateSupportKey");
         internal static readonly ValueDataKey<EdgeBundling> RadialBundleEdgeBundlingDataKey = new ValueDataKey<EdgeBundling>("zaldaNia.Layout.Radial.RadialBundleLayout.EdgeBundlingDataKey");
         internal static readonly NodeDataKey<bool> RadialCenterNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Radial.RadialLayout.CenterNodesDataKey", false);
         internal static readonly NodeDataKey<int> RadialLayerIdDataKey = new NodeDataKey<int>("zaldaNia.Layout.Radial.RadialLayout.LayerIdDataKey", 0);

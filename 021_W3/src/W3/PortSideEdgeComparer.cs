@@ -14,9 +14,9 @@ namespace W3
         public int Compare(Edge first, Edge second)
         {
             LayoutPortCandidate firstCandidate;
-            firstCandidate = uUh.tUF(first);
+            firstCandidate = PortCandidateSupport.tUF(first);
             LayoutPortCandidate secondCandidate;
-            secondCandidate = uUh.tUF(second);
+            secondCandidate = PortCandidateSupport.tUF(second);
             if (firstCandidate != null || secondCandidate != null)
             {
                 int firstSide;

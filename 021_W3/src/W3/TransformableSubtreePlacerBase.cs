@@ -66,7 +66,7 @@ namespace W3
 				candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			else
 			{
-				candidate = uUh.tUF(edge);
+				candidate = PortCandidateSupport.tUF(edge);
 				if (candidate == null)
 					candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			}

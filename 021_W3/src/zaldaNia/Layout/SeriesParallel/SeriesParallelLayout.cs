@@ -277,14 +277,14 @@ namespace zaldaNia.Layout.SeriesParallel
             W3.SeriesParallelLayoutContext context = new W3.SeriesParallelLayoutContext(graph, this);
             W3.lWdJ reducer = new W3.lWdJ(graph, context);
 
-            var graphContext = new W3.uUh(graph);
-            graph.Context.AddData(W3.uUh.tnX, graphContext);
+            var graphContext = new W3.PortCandidateSupport(graph);
+            graph.Context.AddData(W3.PortCandidateSupport.tnX, graphContext);
 
             bool result = Decompose(graph, null, reducer);
 
             // The temporary graph context exists only for the test decomposition and is removed
             // again before the result is returned.
-            graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+            graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
 
             reducer.WWda(graph);
             reducer.TWW2();
@@ -352,9 +352,9 @@ namespace zaldaNia.Layout.SeriesParallel
                 }
             }
 
-            var graphContext = new W3.uUh(graph);
+            var graphContext = new W3.PortCandidateSupport(graph);
 
-            graph.Context.AddData(W3.uUh.tnX, graphContext);
+            graph.Context.AddData(W3.PortCandidateSupport.tnX, graphContext);
 
             nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.ISeriesParallelPlacer>();
 
@@ -412,7 +412,7 @@ namespace zaldaNia.Layout.SeriesParallel
             if (!Decompose(graph, decomposition, reducer))
             {
                 reducer.WWda(graph);
-                graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+                graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
 
                 throw new ArgumentException("Graph is not series-parallel");
             }
@@ -436,7 +436,7 @@ namespace zaldaNia.Layout.SeriesParallel
             if (graph.IsEmpty)
             {
                 reducer.TWW2();
-                graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+                graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
 
                 return;
             }
@@ -480,7 +480,7 @@ namespace zaldaNia.Layout.SeriesParallel
                         graph.Remove(node);
                     }
                 }
-                graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+                graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
             }
         }
 

@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.SeriesParallel
 		{
 			IMapper<Edge, object> sourceGroupIds = graph.Context.GetItemData<object>(LayoutKeys.SourceEdgeGroupIdDataKey);
 			IMapper<Edge, object> targetGroupIds = graph.Context.GetItemData<object>(LayoutKeys.TargetEdgeGroupIdDataKey);
-			uUh portConstraints = uUh.nUV(graph);
+			PortCandidateSupport portConstraints = PortCandidateSupport.nUV(graph);
 			// The side-based path runs only when edge groups, port constraints or a side mode are
 			// present. Otherwise every in-edge goes on top and every out-edge on the bottom.
 			if (sourceGroupIds != null || portConstraints.QUz() || targetGroupIds != null || portConstraints.fn2() || UsesSideModes)
@@ -201,7 +201,7 @@ namespace zaldaNia.Layout.SeriesParallel
 				}
 			}
 		}
-		private void AssignToSide(Edge edge, bool isSource, uUh portConstraints, YList<Edge> topEdges, YList<Edge> bottomEdges, YList<Edge> rightEdges, YList<Edge> leftEdges)
+		private void AssignToSide(Edge edge, bool isSource, PortCandidateSupport portConstraints, YList<Edge> topEdges, YList<Edge> bottomEdges, YList<Edge> rightEdges, YList<Edge> leftEdges)
 		{
 			LayoutPortCandidate layoutPortCandidate = portConstraints.IUZ(edge, isSource);
 			// An edge with no constraint, or one allowed on any side, falls back to bottom for a
@@ -248,7 +248,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 NodeLayout layout = node.Layout;
                 int index = 0;
-                uUh portConstraints = uUh.nUV(graph);
+                PortCandidateSupport portConstraints = PortCandidateSupport.nUV(graph);
                 foreach (Edge item in edges)
                 {
                     bool isSource = item.Source == node;

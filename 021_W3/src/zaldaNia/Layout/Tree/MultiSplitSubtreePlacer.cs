@@ -78,7 +78,7 @@ namespace zaldaNia.Layout.Tree
                     zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sortedEdges = TreeLayoutPortAssigner.OrderInPortGroups(root, portGroupIds);
                     object lastGroupId = null;
                     zaldaNia.Layout.Graph.Node groupNode = null;
-                    W3.uUh candidates = W3.uUh.nUV(graph);
+                    W3.PortCandidateSupport candidates = W3.PortCandidateSupport.nUV(graph);
                     foreach (zaldaNia.Layout.Graph.Edge edge in sortedEdges) {
                         object groupId = TreeLayoutPortAssigner.GetPortGroupId(edge, portGroupIds);
                         // A null id never equals the previous one, so every ungrouped edge gets a

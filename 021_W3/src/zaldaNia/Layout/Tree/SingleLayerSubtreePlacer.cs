@@ -1300,7 +1300,7 @@ namespace zaldaNia.Layout.Tree
                 return;
             }
             // determine used port locations at the parent node
-            LayoutPortCandidate port = W3.uUh.nUV(parentEdge.Graph).IUZ(parentEdge, true) ?? LayoutPortCandidate.CreateFree(PortSides.Any, 0, 1, null);
+            LayoutPortCandidate port = W3.PortCandidateSupport.nUV(parentEdge.Graph).IUZ(parentEdge, true) ?? LayoutPortCandidate.CreateFree(PortSides.Any, 0, 1, null);
 
             // Each case adds target points that lead the parent edge around the subtree to the
             // required side. The arc lengths use at least minLastSegmentLength, so the first bend

@@ -20,7 +20,7 @@ namespace zaldaNia.Layout.Tree
     /// assign ports for two nodes at the same time.
     /// </summary>
     private IMapper<Edge, Kit> edgeInfos;
-    private W3.uUh manager;
+    private W3.PortCandidateSupport manager;
     private IMapper<Node, Info> nodeInfos;
     private double borderToPortGapRatio;
     private PortAssignmentMode mode;
@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Tree
     public virtual void AssignPorts([NotNull] LayoutGraph graph, [NotNull] Node node)
     {
       // The helpers are rebuilt on every call, so nothing is carried over from the previous node.
-      manager = W3.uUh.nUV(graph);
+      manager = W3.PortCandidateSupport.nUV(graph);
       edgeInfos = zaldaNia.Utils.Mappers.CreateMapper<Edge, Kit>();
       nodeInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, Info>();
 

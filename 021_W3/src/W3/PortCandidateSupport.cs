@@ -7,24 +7,24 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class uUh
+  internal partial class PortCandidateSupport
   {
     /// <summary>The key under which a layout registers its port candidate manager in the graph context.</summary>
-    internal static readonly ValueDataKey<uUh> tnX = new ValueDataKey<uUh>("uUh.tnX");
+    internal static readonly ValueDataKey<PortCandidateSupport> tnX = new ValueDataKey<PortCandidateSupport>("uUh.tnX");
 
     private readonly LayoutGraph graph;
     private readonly IMapper<Edge, LayoutPortCandidate> sourceCandidates = Mappers.CreateMapper<Edge, LayoutPortCandidate>();
     private readonly IMapper<Edge, LayoutPortCandidate> targetCandidates = Mappers.CreateMapper<Edge, LayoutPortCandidate>();
 
-    internal uUh(LayoutGraph graph)
+    internal PortCandidateSupport(LayoutGraph graph)
     {
       this.graph = graph;
     }
 
     /// <summary>The manager registered for the graph, or a new one over the graph's port candidates.</summary>
-    internal static uUh nUV(LayoutGraph graph)
+    internal static PortCandidateSupport nUV(LayoutGraph graph)
     {
-      return graph.Context.GetData<uUh>(tnX) ?? new uUh(graph);
+      return graph.Context.GetData<PortCandidateSupport>(tnX) ?? new PortCandidateSupport(graph);
     }
 
     /// <summary>Whether the graph has source port candidates.</summary>
