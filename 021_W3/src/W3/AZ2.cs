@@ -8,7 +8,7 @@ namespace W3
 {
     sealed class AZ2 : FramedSubtreePlacerBase
     {
-        internal FramedSubtreePlacerBase.e5lw BZy = FramedSubtreePlacerBase.e5lw.y5lc;
+        internal FramedSubtreePlacerBase.RootAligner BZy = FramedSubtreePlacerBase.RootAligner.y5lc;
         internal double rZE = 20d;
         internal double KZN = -1d;
         internal double SZL;
@@ -100,7 +100,7 @@ namespace W3
             }
 
             if (zaldaNia.Layout.Tree.TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
-                FramedSubtreePlacerBase.e5lw.k5lh.V5lv(shape, M0R, rZE);
+                FramedSubtreePlacerBase.RootAligner.k5lh.V5lv(shape, M0R, rZE);
             else
                 BZy.y5lU(shape, M0R, rZE, yZA, S0Y);
             shape.w0f();

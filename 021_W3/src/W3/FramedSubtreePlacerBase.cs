@@ -53,7 +53,7 @@ namespace W3
       }
     }
     public virtual ISubtreePlacerProcessor CreateProcessor([NotNull] TreeLayout treeLayout, [NotNull] LayoutGraph graph, [NotNull] Node currentRoot) { return default; }
-    internal partial class e5lw
+    internal partial class RootAligner
     {
     }
     internal partial class PlacerMatrix
@@ -170,27 +170,27 @@ namespace W3
     /// <summary>
     /// Where a subtree's root goes in relation to its children's shapes, in the placer's frame.
     /// </summary>
-    internal partial class e5lw
+    internal partial class RootAligner
     {
       private enum Kind
       {
         Center, CenterOfChildren, CenterOfPorts, Trailing, CriticalEdge
       }
 
-      internal static readonly e5lw Q5lk = new e5lw(Kind.Center);
-      internal static readonly e5lw k5lh = new e5lw(Kind.CriticalEdge);
-      private static readonly e5lw CenterOfChildren = new e5lw(Kind.CenterOfChildren);
-      private static readonly e5lw CenterOfPorts = new e5lw(Kind.CenterOfPorts);
-      private static readonly e5lw Trailing = new e5lw(Kind.Trailing);
+      internal static readonly RootAligner Q5lk = new RootAligner(Kind.Center);
+      internal static readonly RootAligner k5lh = new RootAligner(Kind.CriticalEdge);
+      private static readonly RootAligner CenterOfChildren = new RootAligner(Kind.CenterOfChildren);
+      private static readonly RootAligner CenterOfPorts = new RootAligner(Kind.CenterOfPorts);
+      private static readonly RootAligner Trailing = new RootAligner(Kind.Trailing);
 
       private readonly Kind kind;
 
-      private e5lw(Kind kind)
+      private RootAligner(Kind kind)
       {
         this.kind = kind;
       }
 
-      internal static e5lw X5lJ(SubtreeRootAlignment alignment)
+      internal static RootAligner X5lJ(SubtreeRootAlignment alignment)
       {
         switch (alignment)
         {
@@ -274,8 +274,8 @@ namespace W3
       }
 
       /// <summary>The placers' starting alignments, replaced by their wrappers' RootAlignment at once: Center for DoubleLayerSubtreePlacer, Trailing for AlignedSubtreePlacer.</summary>
-      internal static readonly e5lw E5lK = Q5lk;
-      internal static readonly e5lw y5lc = Trailing;
+      internal static readonly RootAligner E5lK = Q5lk;
+      internal static readonly RootAligner y5lc = Trailing;
     }
 
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>

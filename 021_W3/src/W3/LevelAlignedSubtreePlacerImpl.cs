@@ -8,7 +8,7 @@ using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 namespace W3 {
     internal sealed class LevelAlignedSubtreePlacerImpl : FramedSubtreePlacerBase {
-        internal FramedSubtreePlacerBase.e5lw ahc;
+        internal FramedSubtreePlacerBase.RootAligner ahc;
         internal bool BhV;
         internal bool ohp;
         internal object RhF;
@@ -21,7 +21,7 @@ namespace W3 {
 
         internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
             RhF = id ?? "TheDefaultKey";
-            ahc = FramedSubtreePlacerBase.e5lw.Q5lk;
+            ahc = FramedSubtreePlacerBase.RootAligner.Q5lk;
         }
         protected override ParentConnectorDirection GetChildConnectorDirection(Node child) {
             return ParentConnectorDirection.Up;
@@ -112,7 +112,7 @@ namespace W3 {
             }
 
             if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y)) {
-                FramedSubtreePlacerBase.e5lw.k5lh.V5lv(shape, M0R, Vhq);
+                FramedSubtreePlacerBase.RootAligner.k5lh.V5lv(shape, M0R, Vhq);
             }
             else {
                 ahc.y5lU(shape, M0R, Vhq, ohp, S0Y);

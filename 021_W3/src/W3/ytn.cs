@@ -11,7 +11,7 @@ namespace W3
     /// </summary>
     internal sealed class ytn : FramedSubtreePlacerBase
     {
-        internal e5lw Ptb;
+        internal RootAligner Ptb;
         internal bool Kt9;
         internal double vtK = 0.33;
         internal double lta = 20.0;
@@ -20,7 +20,7 @@ namespace W3
         public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
            : base(modificationMatrix ?? PlacerMatrix.X5lC)
         {
-            Ptb = e5lw.E5lK;
+            Ptb = RootAligner.E5lK;
         }
 
         /// <inheritdoc/>
@@ -168,7 +168,7 @@ namespace W3
             //place the root 
             if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
             {
-                e5lw.k5lh.V5lv(result, M0R, lta);
+                RootAligner.k5lh.V5lv(result, M0R, lta);
             }
             else {
                 Ptb.y5lU(result, M0R, this.lta / 2,Kt9, S0Y);
