@@ -177,7 +177,7 @@ namespace W3
         Center, CenterOfChildren, CenterOfPorts, Trailing, CriticalEdge
       }
 
-      internal static readonly RootAligner Q5lk = new RootAligner(Kind.Center);
+      internal static readonly RootAligner Center = new RootAligner(Kind.Center);
       internal static readonly RootAligner k5lh = new RootAligner(Kind.CriticalEdge);
       private static readonly RootAligner CenterOfChildren = new RootAligner(Kind.CenterOfChildren);
       private static readonly RootAligner CenterOfPorts = new RootAligner(Kind.CenterOfPorts);
@@ -201,7 +201,7 @@ namespace W3
           case SubtreeRootAlignment.Trailing:
             return Trailing;
           default:
-            return Q5lk;
+            return Center;
         }
       }
 
@@ -274,7 +274,7 @@ namespace W3
       }
 
       /// <summary>The placers' starting alignments, replaced by their wrappers' RootAlignment at once: Center for DoubleLayerSubtreePlacer, Trailing for AlignedSubtreePlacer.</summary>
-      internal static readonly RootAligner E5lK = Q5lk;
+      internal static readonly RootAligner E5lK = Center;
       internal static readonly RootAligner y5lc = Trailing;
     }
 

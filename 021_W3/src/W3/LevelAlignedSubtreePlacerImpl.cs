@@ -21,7 +21,7 @@ namespace W3 {
 
         internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
             RhF = id ?? "TheDefaultKey";
-            ahc = FramedSubtreePlacerBase.RootAligner.Q5lk;
+            ahc = FramedSubtreePlacerBase.RootAligner.Center;
         }
         protected override ParentConnectorDirection GetChildConnectorDirection(Node child) {
             return ParentConnectorDirection.Up;
