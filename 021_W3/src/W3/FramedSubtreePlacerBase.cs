@@ -178,7 +178,7 @@ namespace W3
       }
 
       internal static readonly RootAligner Center = new RootAligner(Kind.Center);
-      internal static readonly RootAligner k5lh = new RootAligner(Kind.CriticalEdge);
+      internal static readonly RootAligner CriticalEdge = new RootAligner(Kind.CriticalEdge);
       private static readonly RootAligner CenterOfChildren = new RootAligner(Kind.CenterOfChildren);
       private static readonly RootAligner CenterOfPorts = new RootAligner(Kind.CenterOfPorts);
       private static readonly RootAligner Trailing = new RootAligner(Kind.Trailing);
