@@ -41,7 +41,7 @@ namespace W3 {
 			set {
 				// The chosen value is kept here for the getter, while the inner placer receives
 				// the converted form.
-				placer.BZy = FramedSubtreePlacerBase.RootAligner.X5lJ(rootAlignment = value);
+				placer.BZy = FramedSubtreePlacerBase.RootAligner.ForAlignment(rootAlignment = value);
 			}
 		}
 

@@ -190,7 +190,7 @@ namespace W3
         this.kind = kind;
       }
 
-      internal static RootAligner X5lJ(SubtreeRootAlignment alignment)
+      internal static RootAligner ForAlignment(SubtreeRootAlignment alignment)
       {
         switch (alignment)
         {

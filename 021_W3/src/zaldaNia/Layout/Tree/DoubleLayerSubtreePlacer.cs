@@ -26,7 +26,7 @@ namespace zaldaNia.Layout.Tree
             {
                 // The field is assigned first, then the converted value is passed to the core, so
                 // the getter and core stay in step.
-                placerCore.Ptb = FramedSubtreePlacerBase.RootAligner.X5lJ(rootAlignment = value);
+                placerCore.Ptb = FramedSubtreePlacerBase.RootAligner.ForAlignment(rootAlignment = value);
             }
         }
 

@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Tree
         {
             get => shD;
             // The value is stored, then converted for ehw; the getter returns the stored enum.
-            set => ehw.ahc = FramedSubtreePlacerBase.RootAligner.X5lJ(shD = value);
+            set => ehw.ahc = FramedSubtreePlacerBase.RootAligner.ForAlignment(shD = value);
         }
 
         /// <summary>
