@@ -206,7 +206,7 @@ namespace W3
       }
 
       /// <summary>Moves the root shape sideways to its place over the children's shapes.</summary>
-      internal void V5lv(D0e rootShape, IList<D0e> shapes, double spacing)
+      internal void AlignRoot(D0e rootShape, IList<D0e> shapes, double spacing)
       {
         if (shapes.Count == 0)
         {
@@ -253,7 +253,7 @@ namespace W3
       /// </summary>
       internal void y5lU(D0e rootShape, IList<D0e> shapes, double spacing, bool alignPorts, LayoutGraph graph)
       {
-        V5lv(rootShape, shapes, spacing);
+        AlignRoot(rootShape, shapes, spacing);
         if (!alignPorts || kind == Kind.Trailing || shapes.Count == 0)
         {
           return;

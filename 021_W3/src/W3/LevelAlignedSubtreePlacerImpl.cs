@@ -112,7 +112,7 @@ namespace W3 {
             }
 
             if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y)) {
-                FramedSubtreePlacerBase.RootAligner.CriticalEdge.V5lv(shape, M0R, Vhq);
+                FramedSubtreePlacerBase.RootAligner.CriticalEdge.AlignRoot(shape, M0R, Vhq);
             }
             else {
                 ahc.y5lU(shape, M0R, Vhq, ohp, S0Y);

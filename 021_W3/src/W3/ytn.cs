@@ -168,7 +168,7 @@ namespace W3
             //place the root 
             if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
             {
-                RootAligner.CriticalEdge.V5lv(result, M0R, lta);
+                RootAligner.CriticalEdge.AlignRoot(result, M0R, lta);
             }
             else {
                 Ptb.y5lU(result, M0R, this.lta / 2,Kt9, S0Y);
