@@ -102,7 +102,7 @@ namespace W3
             if (zaldaNia.Layout.Tree.TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
                 FramedSubtreePlacerBase.RootAligner.CriticalEdge.AlignRoot(shape, M0R, rZE);
             else
-                BZy.y5lU(shape, M0R, rZE, yZA, S0Y);
+                BZy.AlignRootAndPorts(shape, M0R, rZE, yZA, S0Y);
             shape.w0f();
 
 

@@ -251,7 +251,7 @@ namespace W3
       /// Aligns the root; with alignPorts the root then moves so that the source port of the child
       /// edge whose connector is nearest lies straight over that child's connector.
       /// </summary>
-      internal void y5lU(D0e rootShape, IList<D0e> shapes, double spacing, bool alignPorts, LayoutGraph graph)
+      internal void AlignRootAndPorts(D0e rootShape, IList<D0e> shapes, double spacing, bool alignPorts, LayoutGraph graph)
       {
         AlignRoot(rootShape, shapes, spacing);
         if (!alignPorts || kind == Kind.Trailing || shapes.Count == 0)

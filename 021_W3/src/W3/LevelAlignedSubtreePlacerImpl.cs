@@ -115,7 +115,7 @@ namespace W3 {
                 FramedSubtreePlacerBase.RootAligner.CriticalEdge.AlignRoot(shape, M0R, Vhq);
             }
             else {
-                ahc.y5lU(shape, M0R, Vhq, ohp, S0Y);
+                ahc.AlignRootAndPorts(shape, M0R, Vhq, ohp, S0Y);
             }
 
             shape.w0f();

@@ -255,7 +255,7 @@ namespace W3
 				childShape.VI7(left);
 				childShape.w0f();
 			}
-			FramedSubtreePlacerBase.RootAligner.Center.y5lU(shape, this.M0R, this.EhM, this.Che, this.S0Y);
+			FramedSubtreePlacerBase.RootAligner.Center.AlignRootAndPorts(shape, this.M0R, this.EhM, this.Che, this.S0Y);
 			shape.w0f();
 			// The bottom border is reset here so the bus point is taken at y 0.
 			bottom.SetValue(double.MinValue, double.MaxValue, 0.0);

@@ -171,7 +171,7 @@ namespace W3
                 RootAligner.CriticalEdge.AlignRoot(result, M0R, lta);
             }
             else {
-                Ptb.y5lU(result, M0R, this.lta / 2,Kt9, S0Y);
+                Ptb.AlignRootAndPorts(result, M0R, this.lta / 2,Kt9, S0Y);
             }
             minY = Math.Min(minY, result.c0J());
             rightMaxX = Math.Max(rightMaxX, result.k0w());
