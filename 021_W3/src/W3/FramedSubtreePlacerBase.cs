@@ -274,7 +274,7 @@ namespace W3
       }
 
       /// <summary>The placers' starting alignments, replaced by their wrappers' RootAlignment at once: Center for DoubleLayerSubtreePlacer, Trailing for AlignedSubtreePlacer.</summary>
-      internal static readonly RootAligner E5lK = Center;
+      internal static readonly RootAligner DoubleLayerInitial = Center;
       internal static readonly RootAligner y5lc = Trailing;
     }
 

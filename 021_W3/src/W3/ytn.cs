@@ -20,7 +20,7 @@ namespace W3
         public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
            : base(modificationMatrix ?? PlacerMatrix.X5lC)
         {
-            Ptb = RootAligner.E5lK;
+            Ptb = RootAligner.DoubleLayerInitial;
         }
 
         /// <inheritdoc/>
