@@ -8,7 +8,7 @@ namespace W3
 {
     sealed class AZ2 : FramedSubtreePlacerBase
     {
-        internal FramedSubtreePlacerBase.RootAligner BZy = FramedSubtreePlacerBase.RootAligner.y5lc;
+        internal FramedSubtreePlacerBase.RootAligner BZy = FramedSubtreePlacerBase.RootAligner.AlignedInitial;
         internal double rZE = 20d;
         internal double KZN = -1d;
         internal double SZL;

@@ -275,7 +275,7 @@ namespace W3
 
       /// <summary>The placers' starting alignments, replaced by their wrappers' RootAlignment at once: Center for DoubleLayerSubtreePlacer, Trailing for AlignedSubtreePlacer.</summary>
       internal static readonly RootAligner DoubleLayerInitial = Center;
-      internal static readonly RootAligner y5lc = Trailing;
+      internal static readonly RootAligner AlignedInitial = Trailing;
     }
 
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>
