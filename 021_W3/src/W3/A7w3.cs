@@ -10,9 +10,9 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Utils;
 
-  internal sealed class l7ZT : HierarchicalLayoutNodeContext
+  internal sealed class BackLoopProxyNodeContext : HierarchicalLayoutNodeContext
   {
-    internal l7ZT(bool isSource, Edge edge, Node node, LayoutGrid.Column column)
+    internal BackLoopProxyNodeContext(bool isSource, Edge edge, Node node, LayoutGrid.Column column)
          : base(null, column)
     {
       // The proxy stands at the source or target end of the given edge, depending on isSource.

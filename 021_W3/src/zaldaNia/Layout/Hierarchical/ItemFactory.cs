@@ -505,7 +505,7 @@ namespace zaldaNia.Layout.Hierarchical
         groupProxyContext.M7ZI(edge);
         return;
       }
-      var sameLayerProxyContext = ctx as W3.l7ZT;
+      var sameLayerProxyContext = ctx as W3.BackLoopProxyNodeContext;
       if (sameLayerProxyContext != null)
       {
         sameLayerProxyContext.K7Zv(edge);
@@ -984,7 +984,7 @@ namespace zaldaNia.Layout.Hierarchical
       Node proxiedNode)
     {
       var oppositeContext = this.context.GetNodeContext(atSource ? edge.Target : edge.Source);
-      HierarchicalLayoutNodeContext nodeContext = new W3.l7ZT(atSource, edge, proxiedNode, oppositeContext.Column);
+      HierarchicalLayoutNodeContext nodeContext = new W3.BackLoopProxyNodeContext(atSource, edge, proxiedNode, oppositeContext.Column);
       this.nodeContexts[proxy] = nodeContext;
       return nodeContext;
     }
