@@ -36,7 +36,7 @@ namespace W3
     }
   }
 
-  internal class I7ZU : HierarchicalLayoutNodeContext
+  internal class DistanceNodeContext : HierarchicalLayoutNodeContext
   {
     internal readonly Edge[] k7Zn;
     internal readonly double n7ZH;
@@ -45,7 +45,7 @@ namespace W3
     /// <summary>
     /// The first argument is stored in r7ZK and the second in n7ZH.
     /// </summary>
-    internal I7ZU(double first, double second, Edge[] edges, LayoutGrid.Column column) : base(null, column)
+    internal DistanceNodeContext(double first, double second, Edge[] edges, LayoutGrid.Column column) : base(null, column)
     {
       Type = HierarchicalLayoutNodeType.DistanceNode;
       IncrementalHint = IncrementalNodeHint.None;

@@ -1139,7 +1139,7 @@ namespace W3
             DefaultingHashMap<Edge, Node> directEdgeNodes = new DefaultingHashMap<Edge, Node>();
             foreach (Node directNode in directSameLayerNodes)
             {
-                I7ZU directContext = (I7ZU)context.GetNodeContext(directNode);
+                DistanceNodeContext directContext = (DistanceNodeContext)context.GetNodeContext(directNode);
                 for (int i = 0; i < directContext.k7Zn.Length; i++)
                 {
                     Edge key = directContext.k7Zn[i];

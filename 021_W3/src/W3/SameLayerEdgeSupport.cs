@@ -135,7 +135,7 @@ namespace W3 {
 					// coordinates.
 					if (edgeToRoutingGroup.VY7(edge)) {
 						Node groupNode = edgeToRoutingGroup[edge];
-						I7ZU groupContext = (I7ZU) context.GetNodeContext(groupNode);
+						DistanceNodeContext groupContext = (DistanceNodeContext) context.GetNodeContext(groupNode);
 						NodeLayout groupLayout = groupNode.Layout;
 						dx = groupLayout.X - groupContext.r7ZK;
 						dy = groupLayout.Y - groupContext.n7ZH;

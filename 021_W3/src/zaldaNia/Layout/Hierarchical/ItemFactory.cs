@@ -751,7 +751,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     internal void DestroyDistanceNode([NotNull] Node distanceNode)
     {
-      var ctx = (W3.I7ZU)nodeContexts[distanceNode];
+      var ctx = (W3.DistanceNodeContext)nodeContexts[distanceNode];
       var layer = context.Layers[ctx.Layer];
       var layout = distanceNode.Layout;
       var dx = layout.X - ctx.r7ZK;
@@ -769,7 +769,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal HierarchicalLayoutNodeContext CreateDistanceNodeContext(Node distanceNode, double x, double y, Edge[] edges)
     {
-      HierarchicalLayoutNodeContext ctx = new W3.I7ZU(
+      HierarchicalLayoutNodeContext ctx = new W3.DistanceNodeContext(
                  x,
                  y,
                  edges,
