@@ -82,11 +82,11 @@ namespace W3
     }
   }
 
-  internal sealed class Q7Z9 : i7Z0
+  internal sealed class RegularNodeContext : i7Z0
   {
     private BorderLine[] borderLines;
 
-    internal Q7Z9([CanBeNull] HierarchicalLayoutNodeDescriptor descriptor, LayoutGrid.Column column, IncrementalNodeHint hint, InsetsD? insets) : base(descriptor, column)
+    internal RegularNodeContext([CanBeNull] HierarchicalLayoutNodeDescriptor descriptor, LayoutGrid.Column column, IncrementalNodeHint hint, InsetsD? insets) : base(descriptor, column)
     {
       IncrementalHint = hint;
       PortConstraint = insets;

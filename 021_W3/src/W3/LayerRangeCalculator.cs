@@ -41,7 +41,7 @@ namespace W3
                 // -1 marks a node that no layer contains. GetInsertionBounds returns null for such
                 // nodes.
                 this.layerIndices[node] = -1;
-                HierarchicalLayoutNodeContext nodeContext = new Q7Z9(null, null, IncrementalNodeHint.None, (InsetsD?)null);
+                HierarchicalLayoutNodeContext nodeContext = new RegularNodeContext(null, null, IncrementalNodeHint.None, (InsetsD?)null);
                 nodeContexts[node] = nodeContext;
             }
             IMapper<Node, bool> scope = graph.Context.GetItemData<bool>(PartialLayout.NodeScopeDataKey);

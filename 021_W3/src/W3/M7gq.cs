@@ -719,7 +719,7 @@ namespace W3
                 LayoutPortCandidate candidate = ((associatedNode == associatedEdge.Source) ? context.GetEdgeContext(associatedEdge).SelectedSourcePortCandidate : context.GetEdgeContext(associatedEdge).SelectedTargetPortCandidate);
                 // Only side ports on a node whose context carries shape border lines need this
                 // step.
-                if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is Q7Z9 shapedContext)
+                if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is RegularNodeContext shapedContext)
                 {
                     PointD topLeft = node.Layout.TopLeft;
                     BorderLine upperLine = shapedContext.v7Zc(0, layout);
@@ -3801,7 +3801,7 @@ namespace W3
             if (isTop)
             {
                 border.SetMinValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y - insets.Value.Top);
-                if (nodeContext is Q7Z9 shapedContext && shapedContext.J7Zt(0) is BorderLine shapeLine)
+                if (nodeContext is RegularNodeContext shapedContext && shapedContext.J7Zt(0) is BorderLine shapeLine)
                 {
                     // The shared shape line is moved to layout coordinates for merging and then
                     // moved back. Skipping the undo would shift it again on the next merge.
@@ -3826,7 +3826,7 @@ namespace W3
             else
             {
                 border.SetMaxValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y + layout.Height + insets.Value.Bottom);
-                if (nodeContext is Q7Z9 shapedContext2 && shapedContext2.J7Zt(2) is BorderLine shapeLine2)
+                if (nodeContext is RegularNodeContext shapedContext2 && shapedContext2.J7Zt(2) is BorderLine shapeLine2)
                 {
                     shapeLine2.AddPositionOffset(layout.X);
                     shapeLine2.AddValueOffset(layout.Y + offset);

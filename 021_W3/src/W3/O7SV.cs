@@ -59,10 +59,10 @@ namespace W3
         public void V7SF(LayoutGraph graph, Node node, HierarchicalLayoutContext context, bool processSpots)
         {
             HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-            Q7Z9 borders = nodeContext as Q7Z9;
+            RegularNodeContext borders = nodeContext as RegularNodeContext;
             if (borders == null)
             {
-                // Only Q7Z9 contexts carry border lines; other nodes get no reserved space.
+                // Only RegularNodeContext contexts carry border lines; other nodes get no reserved space.
                 return;
             }
             NodeLayout layout = node.Layout;
@@ -182,7 +182,7 @@ namespace W3
             layout.SetLocation(x, y);
         }
 
-        private void AddPortLabelBorders(Q7Z9 borders, NodeLayout layout, List<g7U3> portStructures, HierarchicalLayoutContext context)
+        private void AddPortLabelBorders(RegularNodeContext borders, NodeLayout layout, List<g7U3> portStructures, HierarchicalLayoutContext context)
         {
             double halfHeight = layout.Height * 0.5;
             double halfWidth = layout.Width * 0.5;
@@ -272,7 +272,7 @@ namespace W3
         /// right and bottom borders take maxima. Without the layout, borders that do not exist yet
         /// are skipped.
         /// </summary>
-        public void g7SZ(Q7Z9 borders, NodeLayout layout, double x, double y, double width, double height, bool useLayout)
+        public void g7SZ(RegularNodeContext borders, NodeLayout layout, double x, double y, double width, double height, bool useLayout)
         {
             BorderLine borderLine = useLayout ? borders.v7Zc(0, layout) : borders.J7Zt(0);
             if (borderLine != null)

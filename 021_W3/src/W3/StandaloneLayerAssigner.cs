@@ -26,7 +26,7 @@ namespace W3
         }
 
         /// <summary>
-        /// Returns the number of layers. Each node gets a fresh Q7Z9 context first, because the
+        /// Returns the number of layers. Each node gets a fresh RegularNodeContext context first, because the
         /// assigner reads node contexts from the layout context.
         /// </summary>
         public int d7Sc(LayoutGraph graph, IMapper<Node, int> layerIndexDP, YList<Edge> edgesToReverse, bool reverseEdges = true)
@@ -39,7 +39,7 @@ namespace W3
             while (enumerator.MoveNext())
             {
                 var node = enumerator.Current;
-                var hierarchicalLayoutNodeContext = new Q7Z9(null, null, IncrementalNodeHint.None, default(InsetsD?));
+                var hierarchicalLayoutNodeContext = new RegularNodeContext(null, null, IncrementalNodeHint.None, default(InsetsD?));
                 nodeContextDP[node] = hierarchicalLayoutNodeContext;
             }
 

@@ -225,7 +225,7 @@ namespace W3
 					{
 						foreach (Node node in yList)
 						{
-							Q7Z9 nodeContext = layoutContext.GetNodeContext(node) as Q7Z9;
+							RegularNodeContext nodeContext = layoutContext.GetNodeContext(node) as RegularNodeContext;
 							if (nodeContext != null)
 							{
 								InsetsD insetsD = nodeContext.PortConstraint.Value;

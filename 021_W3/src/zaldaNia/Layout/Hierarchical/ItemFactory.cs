@@ -1119,7 +1119,7 @@ namespace zaldaNia.Layout.Hierarchical
       // margins.
       var incrementalNodeHint = g != null ? g[node] : IncrementalNodeHint.None;
       var insets = GetNodeMargin(node);
-      HierarchicalLayoutNodeContext nodeContext = new W3.Q7Z9(nodeDescriptor,
+      HierarchicalLayoutNodeContext nodeContext = new W3.RegularNodeContext(nodeDescriptor,
                                                                         column,
                                                                         incrementalNodeHint,
                                                                         insets);
