@@ -132,7 +132,7 @@ namespace W3
 
   }
 
-  internal sealed class e7Zk : i7Z0
+  internal sealed class RecursiveEdgeBendNodeContext : i7Z0
   {
     private BendType associatedData;
 
@@ -146,7 +146,7 @@ namespace W3
       associatedData = value;
     }
 
-    internal e7Zk(Edge edge, LayoutGrid.Column column) : base(null, column)
+    internal RecursiveEdgeBendNodeContext(Edge edge, LayoutGrid.Column column) : base(null, column)
     {
       AssociatedEdge = edge;
       Type = HierarchicalLayoutNodeType.RecursiveEdgeBend;

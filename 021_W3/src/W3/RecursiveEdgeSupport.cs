@@ -980,7 +980,7 @@ namespace W3
             // The bend type (i7Hy at the source, T7HN at the target, M7HL in the middle) is stored
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
-            ((e7Zk) context.GetNodeContext(bendNode))
+            ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
                 .f7ZV(bendType);
             SetGroup(bendNode, group, context);
             bendNodes.Add(bendNode);
@@ -992,7 +992,7 @@ namespace W3
             LayoutGrid.Column column)
         {
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
-            ((e7Zk) context.GetNodeContext(bendNode))
+            ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
                 .f7ZV(bendType);
             AssignGroup(bendNode, edge, layerIndex, context, grouping, top, atSource);
             bendNodes.Add(bendNode);
@@ -1383,9 +1383,9 @@ namespace W3
                         middleEdge = helper;
                     else if (helperSourceContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
                              helperTargetContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
-                        if (((e7Zk) helperSourceContext).Q7Zh() == BendType.i7Hy || ((e7Zk) helperTargetContext).Q7Zh() == BendType.i7Hy)
+                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.i7Hy || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.i7Hy)
                             upperEdge = helper;
-                        else if (((e7Zk) helperSourceContext).Q7Zh() == BendType.T7HN || ((e7Zk) helperTargetContext).Q7Zh() == BendType.T7HN) lowerEdge = helper;
+                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.T7HN || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.T7HN) lowerEdge = helper;
                 }
 
             bool reversed = context.GetEdgeContext(edge).Reversed;
@@ -2070,7 +2070,7 @@ namespace W3
             foreach (Node bendNode in nodes)
             {
                 HierarchicalLayoutNodeContext bendContext = context.GetNodeContext(bendNode);
-                BendType bendType = ((e7Zk) bendContext).Q7Zh();
+                BendType bendType = ((RecursiveEdgeBendNodeContext) bendContext).Q7Zh();
                 // A chain start is a bend node whose in-edge comes from a node without a context,
                 // meaning a node outside the current layering.
                 bool isChainStart = context.GetNodeContext(bendNode.YX3r.Source) == null;
@@ -2368,7 +2368,7 @@ namespace W3
                 if (!visited.JYr(bendNode))
                 {
                     bool forward = bendNode.aX3P != null;
-                    BendType bendType = ((e7Zk) context.GetNodeContext(bendNode)).Q7Zh();
+                    BendType bendType = ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode)).Q7Zh();
                     Edge original = context.GetNodeContext(bendNode).AssociatedEdge;
                     if (alternativePaths[original] != null)
                         for (Node current = bendNode; current != null;)

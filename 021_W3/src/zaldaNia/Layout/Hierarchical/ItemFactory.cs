@@ -1521,7 +1521,7 @@ namespace zaldaNia.Layout.Hierarchical
       [NotNull] Edge edge,
       LayoutGrid.Column column)
     {
-      HierarchicalLayoutNodeContext bendContext = new W3.e7Zk(edge, column);
+      HierarchicalLayoutNodeContext bendContext = new W3.RecursiveEdgeBendNodeContext(edge, column);
       nodeContexts[node] = bendContext;
       return bendContext;
     }
