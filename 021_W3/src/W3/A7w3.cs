@@ -153,9 +153,9 @@ namespace W3
     }
   }
 
-  internal sealed class n7Zf : i7Z0
+  internal sealed class SameLayerCenterNodeContext : i7Z0
   {
-    internal n7Zf(Edge edge, LayoutGrid.Column column) : base(null, column)
+    internal SameLayerCenterNodeContext(Edge edge, LayoutGrid.Column column) : base(null, column)
     {
       U7ZB = new YList<Edge>();
       AssociatedEdge = edge;
@@ -211,7 +211,7 @@ namespace W3
     /// </summary>
     internal static i7Z0 b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
     {
-      n7Zf proxy = new n7Zf(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
+      SameLayerCenterNodeContext proxy = new SameLayerCenterNodeContext(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
       proxy.setLayer(layer);
       return proxy;
     }

@@ -1008,7 +1008,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal HierarchicalLayoutNodeContext CreateSameLayerSwitchProxyNodeContext(Node node, Edge edge)
     {
-      HierarchicalLayoutNodeContext ctx = new W3.n7Zf(edge, context.GetNodeContext(edge.Source).Column);
+      HierarchicalLayoutNodeContext ctx = new W3.SameLayerCenterNodeContext(edge, context.GetNodeContext(edge.Source).Column);
       nodeContexts[node] = ctx;
       return ctx;
     }
