@@ -573,7 +573,7 @@ namespace W3
         /// </summary>
         internal static readonly NodeDataKey<int> MultiLayerAlternativeLayerIndexDataKey = new NodeDataKey<int>("zaldaNia.Layout.Tree.MultiLayerSubtreePlacer.AlternativeLayerIndexDataKey", 0);
         internal static readonly NodeDataKey<int> MultiLayerIndexDataKey = new NodeDataKey<int>("zaldaNia.Layout.Tree.MultiLayerSubtreePlacer.MultiLayerIndexDataKey", 0);
-        internal static readonly NodeDataKey<LevelAlignedSubtreePlacerImpl.z51y> LevelAlignedDistanceToParentMapDataKey = new NodeDataKey<LevelAlignedSubtreePlacerImpl.z51y>("zaldaNia.Layout.Tree.LevelAlignedSubtreePlacerImpl.DistanceToParentMapDataKey", null);
+        internal static readonly NodeDataKey<LevelAlignedSubtreePlacerImpl.AlignedLayer> LevelAlignedDistanceToParentMapDataKey = new NodeDataKey<LevelAlignedSubtreePlacerImpl.AlignedLayer>("zaldaNia.Layout.Tree.LevelAlignedSubtreePlacerImpl.DistanceToParentMapDataKey", null);
         internal static readonly NodeDataKey<bool> LeftRightDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Tree.LeftRightSubtreePlacer.LeftRightDataKey", false);
         internal static readonly NodeDataKey<bool> RadialTreeInterleavedNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Tree.RadialTreeLayout.InterleavedNodesDataKey", false);
         internal static readonly NodeDataKey<System.Comparison<Edge>> RadialTreeOutEdgeComparisonDataKey = new NodeDataKey<System.Comparison<Edge>>("zaldaNia.Layout.Tree.RadialTreeLayout.OutEdgeComparisonDataKey", null);

@@ -37,12 +37,12 @@ namespace W3 {
 
             // The layer map is filled by a processor's PreProcess before any subtree is placed;
             // without it the layer distances cannot be computed.
-            IMapper<Node, z51y> layerMap = S0Y.Context.GetItemData(kh9);
+            IMapper<Node, AlignedLayer> layerMap = S0Y.Context.GetItemData(kh9);
             if (layerMap == null) {
                 throw new System.InvalidOperationException("distances not set!");
             }
 
-            z51y rootLayer = layerMap[localRoot];
+            AlignedLayer rootLayer = layerMap[localRoot];
             gpy rootBox = new gpy(V03.z5l6(), localRoot.Layout);
             // Every node is aligned on an anchor line at fraction Sht of its height (0.5 =
             // vertical center), so nodes of different heights in one layer share that line.
@@ -62,7 +62,7 @@ namespace W3 {
                 Node child = edge.Target;
                 D0e childShape = D07(child);
 
-                z51y childLayer = layerMap[child];
+                AlignedLayer childLayer = layerMap[child];
                 double layerDistance = GetLayerDistance(rootLayer, childLayer);
                 double targetAnchor = rootAnchor + layerDistance;
                 gpy childBox = new gpy(V03.z5l6(), child.Layout);
@@ -187,7 +187,7 @@ namespace W3 {
             return false;
         }
 
-        private double GetLayerDistance(z51y from, z51y to) {
+        private double GetLayerDistance(AlignedLayer from, AlignedLayer to) {
             // The distance from one layer's anchor line to a deeper one: the upper layer's
             // trailing extent, the lower layer's leading extent, one minimum gap per layer step,
             // and the full extents of every layer skipped in between. For layers 0 and 2 with gap
@@ -195,7 +195,7 @@ namespace W3 {
             double distance = from.d51Y() + to.O51u() + (to.Y51A() - from.Y51A()) * GetMinLayerDistance();
             A5Ys layers = from.F51E();
             for (int i = from.Y51A() + 1; i < to.Y51A(); i++) {
-                z51y layer = layers.t5YC(i);
+                AlignedLayer layer = layers.t5YC(i);
                 distance += layer.d51Y() + layer.O51u();
             }
             return distance;
@@ -318,7 +318,7 @@ namespace W3 {
         }
 
         [NotNull]
-        internal static readonly NodeDataKey<z51y> kh9 = bXdP.UXX1;
+        internal static readonly NodeDataKey<AlignedLayer> kh9 = bXdP.UXX1;
 
         internal sealed class z5YS : ISubtreePlacerProcessor {
             internal z5YS(LevelAlignedSubtreePlacerImpl placer, TreeLayout treeLayout, LayoutGraph graph, Node root) {
@@ -329,7 +329,7 @@ namespace W3 {
             }
 
             public void PreProcess(IMapper<Node, ISubtreePlacer> subtreeMapping, IMapper<Node, ITreeLayoutPortAssigner> portCandidateMapping, IMapper<Node, Comparison<Edge>> comparators) {
-                IMapper<Node, z51y> distanceMap = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
+                IMapper<Node, AlignedLayer> distanceMap = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
                 // A layer map that already holds the root means an enclosing placer of this kind
                 // has assigned layers; the work is not repeated.
                 if (distanceMap != null && distanceMap[root] != null) {
@@ -338,14 +338,14 @@ namespace W3 {
                 // The map is created only when absent and is remembered so that PostProcess
                 // removes only what this processor added.
                 if (distanceMap == null) {
-                    createdLayerMap = graph.CreateNodeDataMap<z51y>();
+                    createdLayerMap = graph.CreateNodeDataMap<AlignedLayer>();
                     distanceMap = createdLayerMap;
                     graph.Context.AddItemData(LevelAlignedSubtreePlacerImpl.kh9, distanceMap);
                 }
                 y5YD(distanceMap, subtreeMapping);
             }
 
-            internal A5Ys y5YD(IMapper<Node, z51y> layerMap, IMapper<Node, ISubtreePlacer> subtreeMapping) {
+            internal A5Ys y5YD(IMapper<Node, AlignedLayer> layerMap, IMapper<Node, ISubtreePlacer> subtreeMapping) {
                 A5Ys layers = new A5Ys(placer, graph);
                 layers.Y512(D5Yw());
 
@@ -354,7 +354,7 @@ namespace W3 {
                 while (queue.Count > 0) {
                     Node node = queue.Pop();
 
-                    z51y layer;
+                    AlignedLayer layer;
                     // The root and any node without an incoming edge open layer 0; every other
                     // node goes one layer below its parent, creating that layer when needed.
                     if (node == root || node.YX3r == null) {
@@ -394,8 +394,8 @@ namespace W3 {
 
             public void PostProcess() {
                 if (createdLayerMap != null) {
-                    graph.DisposeDataMap<z51y>(createdLayerMap);
-                    graph.Context.Remove<z51y>(LevelAlignedSubtreePlacerImpl.kh9);
+                    graph.DisposeDataMap<AlignedLayer>(createdLayerMap);
+                    graph.Context.Remove<AlignedLayer>(LevelAlignedSubtreePlacerImpl.kh9);
                     createdLayerMap = null;
                 }
             }
@@ -411,7 +411,7 @@ namespace W3 {
             private readonly TreeLayout treeLayout;
             private readonly LayoutGraph graph;
             private readonly Node root;
-            private IMapper<Node, z51y> createdLayerMap;
+            private IMapper<Node, AlignedLayer> createdLayerMap;
             private double spacing;
             private readonly LevelAlignedSubtreePlacerImpl placer;
         }
@@ -433,23 +433,23 @@ namespace W3 {
             }
 
             public void PreProcess(IMapper<Node, ISubtreePlacer> subtreeMapping, IMapper<Node, ITreeLayoutPortAssigner> portCandidateMapping, IMapper<Node, Comparison<Edge>> comparators) {
-                IMapper<Node, z51y> distanceMap = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
+                IMapper<Node, AlignedLayer> distanceMap = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
                 if (distanceMap != null && distanceMap[root] != null) {
                     return;
                 }
                 if (distanceMap == null) {
-                    createdLayerMap = graph.CreateNodeDataMap<z51y>();
+                    createdLayerMap = graph.CreateNodeDataMap<AlignedLayer>();
                     distanceMap = createdLayerMap;
                     graph.Context.AddItemData(LevelAlignedSubtreePlacerImpl.kh9, createdLayerMap);
                 }
                 s5Y9(distanceMap);
             }
-            internal A5Ys s5Y9(IMapper<Node, z51y> layerMap) {
+            internal A5Ys s5Y9(IMapper<Node, AlignedLayer> layerMap) {
                 A5Ys layers = new A5Ys(placer, graph);
 
                 layers.Y512(e5Yc());
 
-                z51y[] layerArray = new z51y[layerCount];
+                AlignedLayer[] layerArray = new AlignedLayer[layerCount];
                 for (int i = 0; i < layerCount; i++) {
                     layerArray[i] = layers.W5YB(i);
                 }
@@ -465,7 +465,7 @@ namespace W3 {
                 nodes.Reverse();
 
                 foreach (var node in nodes) {
-                    z51y layer;
+                    AlignedLayer layer;
                     if (node == globalRoot) {
                         layer = layerArray[0];
                     }
@@ -475,7 +475,7 @@ namespace W3 {
                     else {
                         int minChildLayer = int.MaxValue;
                         foreach (var child in node.nX3k) {
-                            z51y childLayer = layerMap[child];
+                            AlignedLayer childLayer = layerMap[child];
                             if (childLayer.Y51A() < minChildLayer) {
                                 minChildLayer = childLayer.Y51A();
                             }
@@ -494,8 +494,8 @@ namespace W3 {
 
             public void PostProcess() {
                 if (createdLayerMap != null) {
-                    graph.DisposeDataMap<z51y>(createdLayerMap);
-                    graph.Context.Remove<z51y>(LevelAlignedSubtreePlacerImpl.kh9);
+                    graph.DisposeDataMap<AlignedLayer>(createdLayerMap);
+                    graph.Context.Remove<AlignedLayer>(LevelAlignedSubtreePlacerImpl.kh9);
                     createdLayerMap = null;
                 }
             }
@@ -527,7 +527,7 @@ namespace W3 {
             private readonly LayoutGraph graph;
             private readonly Node globalRoot;
             private readonly Node root;
-            private IMapper<Node, z51y> createdLayerMap;
+            private IMapper<Node, AlignedLayer> createdLayerMap;
             private readonly int layerCount;
             private double spacing;
             private readonly LevelAlignedSubtreePlacerImpl placer;
@@ -536,11 +536,11 @@ namespace W3 {
         internal sealed class A5Ys {
             internal A5Ys(LevelAlignedSubtreePlacerImpl placer, LayoutGraph graph) {
                 this.placer = placer;
-                layers = new List<z51y>();
+                layers = new List<AlignedLayer>();
                 this.graph = graph;
             }
 
-            internal z51y W5YB(int index) {
+            internal AlignedLayer W5YB(int index) {
                 // Layers must be created strictly in index order, with no gaps and no repeats.
                 if (layers.Count != index) {
                     throw new InvalidOperationException(
@@ -550,13 +550,13 @@ namespace W3 {
                         layers.Count.ToString()
                         );
                 }
-                z51y layer = new z51y(index, this);
+                AlignedLayer layer = new AlignedLayer(index, this);
                 layer.B51x(placer.Sht);
                 layers.Add(layer);
                 return layer;
             }
 
-            internal z51y t5YC(int index) {
+            internal AlignedLayer t5YC(int index) {
                 if (layers.Count > index) {
                     return layers[index];
                 }
@@ -567,7 +567,7 @@ namespace W3 {
             /// Returns an existing layer or creates it, but only when index equals the current
             /// count; a larger index throws.
             /// </summary>
-            internal z51y m5Y4(int index) {
+            internal AlignedLayer m5Y4(int index) {
                 if (layers.Count <= index) {
                     return W5YB(index);
                 }
@@ -586,14 +586,14 @@ namespace W3 {
                 spacing = value;
             }
 
-            private readonly IList<z51y> layers;
+            private readonly IList<AlignedLayer> layers;
             private readonly LayoutGraph graph;
             private double spacing;
             private readonly LevelAlignedSubtreePlacerImpl placer;
         }
 
-        internal sealed class z51y {
-            internal z51y(int index, A5Ys layers) {
+        internal sealed class AlignedLayer {
+            internal AlignedLayer(int index, A5Ys layers) {
                 nodes = new YList<Node>();
                 this.layers = layers;
                 this.index = index;
@@ -657,7 +657,7 @@ namespace W3 {
                 anchorRatio = value;
             }
 
-            internal z51y n513() {
+            internal AlignedLayer n513() {
                 return F51E().m5Y4(index + 1);
             }
 

@@ -13,6 +13,6 @@ namespace W3
   internal static partial class bXdP
   {
     /// <summary>The key behind kh9.</summary>
-    internal static readonly NodeDataKey<LevelAlignedSubtreePlacerImpl.z51y> UXX1 = new NodeDataKey<LevelAlignedSubtreePlacerImpl.z51y>("bXdP.UXX1");
+    internal static readonly NodeDataKey<LevelAlignedSubtreePlacerImpl.AlignedLayer> UXX1 = new NodeDataKey<LevelAlignedSubtreePlacerImpl.AlignedLayer>("bXdP.UXX1");
   }
 }

@@ -817,7 +817,7 @@ namespace zaldaNia.Layout.Tree
 
 		private void BuildGroupHierarchyLayerOffsetMapper([NotNull] LayoutGraph graph, [NotNull] YList<Node> groupNodes)
 		{
-			IMapper<Node, LevelAlignedSubtreePlacerImpl.z51y> layerData = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
+			IMapper<Node, LevelAlignedSubtreePlacerImpl.AlignedLayer> layerData = graph.Context.GetItemData(LevelAlignedSubtreePlacerImpl.kh9);
             if (layerData == null || m_groupNodePaddingDataProvider == null)
 		        return;
 		    IMapper<Node, SizeD?> minimumGroupNodeSizes = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
