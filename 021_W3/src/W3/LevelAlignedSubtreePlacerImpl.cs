@@ -193,7 +193,7 @@ namespace W3 {
             // and the full extents of every layer skipped in between. For layers 0 and 2 with gap
             // 40 the result is trailing(0) + leading(2) + 80 + leading(1) + trailing(1).
             double distance = from.d51Y() + to.O51u() + (to.Y51A() - from.Y51A()) * GetMinLayerDistance();
-            A5Ys layers = from.F51E();
+            AlignedLayers layers = from.F51E();
             for (int i = from.Y51A() + 1; i < to.Y51A(); i++) {
                 AlignedLayer layer = layers.t5YC(i);
                 distance += layer.d51Y() + layer.O51u();
@@ -345,8 +345,8 @@ namespace W3 {
                 y5YD(distanceMap, subtreeMapping);
             }
 
-            internal A5Ys y5YD(IMapper<Node, AlignedLayer> layerMap, IMapper<Node, ISubtreePlacer> subtreeMapping) {
-                A5Ys layers = new A5Ys(placer, graph);
+            internal AlignedLayers y5YD(IMapper<Node, AlignedLayer> layerMap, IMapper<Node, ISubtreePlacer> subtreeMapping) {
+                AlignedLayers layers = new AlignedLayers(placer, graph);
                 layers.Y512(D5Yw());
 
                 YList<Node> queue = new YList<Node>();
@@ -444,8 +444,8 @@ namespace W3 {
                 }
                 s5Y9(distanceMap);
             }
-            internal A5Ys s5Y9(IMapper<Node, AlignedLayer> layerMap) {
-                A5Ys layers = new A5Ys(placer, graph);
+            internal AlignedLayers s5Y9(IMapper<Node, AlignedLayer> layerMap) {
+                AlignedLayers layers = new AlignedLayers(placer, graph);
 
                 layers.Y512(e5Yc());
 
@@ -533,8 +533,8 @@ namespace W3 {
             private readonly LevelAlignedSubtreePlacerImpl placer;
         }
 
-        internal sealed class A5Ys {
-            internal A5Ys(LevelAlignedSubtreePlacerImpl placer, LayoutGraph graph) {
+        internal sealed class AlignedLayers {
+            internal AlignedLayers(LevelAlignedSubtreePlacerImpl placer, LayoutGraph graph) {
                 this.placer = placer;
                 layers = new List<AlignedLayer>();
                 this.graph = graph;
@@ -593,7 +593,7 @@ namespace W3 {
         }
 
         internal sealed class AlignedLayer {
-            internal AlignedLayer(int index, A5Ys layers) {
+            internal AlignedLayer(int index, AlignedLayers layers) {
                 nodes = new YList<Node>();
                 this.layers = layers;
                 this.index = index;
@@ -645,7 +645,7 @@ namespace W3 {
                 return index;
             }
 
-            internal A5Ys F51E() {
+            internal AlignedLayers F51E() {
                 return layers;
             }
 
@@ -662,7 +662,7 @@ namespace W3 {
             }
 
             private readonly int index;
-            private readonly A5Ys layers;
+            private readonly AlignedLayers layers;
             private readonly YList<Node> nodes;
             private double trailingExtent;
             private double leadingExtent;
