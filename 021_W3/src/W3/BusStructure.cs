@@ -651,7 +651,7 @@ namespace W3
       Edge[] parentEdgeMap = new Edge[busGraph.Nodes.Count];
       // Edges are weighted by their euclidean length, so between two routes along the bus the
       // shorter one is taken.
-      tXqq.EXqC(busGraph, source, target, false, GetEdgeLengths(), parentEdgeMap);
+      ShortestPaths.EXqC(busGraph, source, target, false, GetEdgeLengths(), parentEdgeMap);
       // get the path through the bus structure graph that we encounter
       YList<Node> path = new YList<Node>();
       Edge busStructureEdge = parentEdgeMap[target.Index];

@@ -859,7 +859,7 @@ namespace W3
 
             // Connectors and chain edges cost 0, so the path cost is the sum of the crossing
             // costs.
-            YList<Edge> path = tXqq.VXkd(graph, start, end, true, faceGraph.GetCosts());
+            YList<Edge> path = ShortestPaths.VXkd(graph, start, end, true, faceGraph.GetCosts());
             YList<Edge> crossedEdges = new YList<Edge>();
             foreach (Edge pathEdge in path)
             {

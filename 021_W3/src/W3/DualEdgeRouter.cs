@@ -180,7 +180,7 @@ namespace W3 {
         }
       }
       this.ComputeShortestPaths(dualGraph, source, target, true, this.edgeLengths, this.distances, this.predecessors);
-      path = tXqq.uXk3(source, target, this.predecessors);
+      path = ShortestPaths.uXk3(source, target, this.predecessors);
       // An unreachable target keeps the distance int.MaxValue, and the route is then null.
       if (this.distances[target.Index] == int.MaxValue) {
         path = null;

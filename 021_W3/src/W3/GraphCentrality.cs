@@ -21,7 +21,7 @@ namespace W3
 
       int nodeCount = graph.Nodes.Count;
       double[][] shortestPaths = Sh.yWq<double>(nodeCount, nodeCount);
-      tXqq.SXky(graph, useInEdges, weightArray, shortestPaths);
+      ShortestPaths.SXky(graph, useInEdges, weightArray, shortestPaths);
 
       // The cursor follows the graph's node order, which must match the row order of
       // shortestPaths.
@@ -51,7 +51,7 @@ namespace W3
       {
         double maxDist = 0;
         // Runs one search per node, so the cost is one traversal for every node in the graph.
-        tXqq.mXqk(graph, node, useInEdges, distances, null);
+        ShortestPaths.mXqk(graph, node, useInEdges, distances, null);
         for (int k = 0; k != graph.Nodes.Count; k++)
         {
           if (distances[k] > maxDist)

@@ -418,7 +418,7 @@ namespace W3
       double[] distances = new double[graph.Nodes.Count];
       Edge[] previousEdges = new Edge[graph.Nodes.Count];
       Node first = aggregationCandidates.First;
-      tXqq.mXqk(graph, first, false, distances, previousEdges);
+      ShortestPaths.mXqk(graph, first, false, distances, previousEdges);
       foreach (Node candidate in aggregationCandidates)
       {
         Node current = candidate;

@@ -83,7 +83,7 @@ namespace W3
                 // cheapest ties are collected, up to 10.
                 var num = 2.147483647E+09;
                 IEnumerator<IList<Edge>> enumerator =
-                    tXqq.BXkL(componentGraph, componentEdgeCosts, node, node2, 10, true).GetEnumerator();
+                    ShortestPaths.BXkL(componentGraph, componentEdgeCosts, node, node2, 10, true).GetEnumerator();
                 while (enumerator.MoveNext())
                 {
                     var first = enumerator.Current;
@@ -692,7 +692,7 @@ namespace W3
                     var item = imapper[partitionCell3];
                     var num2 = 0;
                     YList<Edge> yList2 =
-                        tXqq.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
+                        ShortestPaths.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
                     // At most 16 paths per candidate are tried; each found path's first edge is
                     // hidden to force a different next path, and all are shown again before the
                     // next candidate.
@@ -732,7 +732,7 @@ namespace W3
                         }
 
                         layoutGraphHider.Hide(yList2.First);
-                        yList2 = tXqq.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
+                        yList2 = ShortestPaths.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
                     }
 
                     layoutGraphHider.UnhideAll();

@@ -1274,7 +1274,7 @@ namespace W3
             double[] trans = new double[constraintGraph.Edges.Count];
             double[][] distances = Sh.yWq<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
             Sh.SWw(trans, 1.0);
-            tXqq.SXky(constraintGraph, true, trans, distances);
+            ShortestPaths.SXky(constraintGraph, true, trans, distances);
             reachability = Sh.yWq<bool>(distances.Length, distances.Length);
             for (int i = 0; i < reachability.Length; ++i) {
               for (int j = 0; j < reachability[i].Length; ++j) {
@@ -1301,7 +1301,7 @@ namespace W3
                 int cnt = 0;
                 int[] temp = new int[k];
                 double[] dists = new double[constraintGraph.Nodes.Count];
-                tXqq.mXqk(constraintGraph, node, true, dists, null);
+                ShortestPaths.mXqk(constraintGraph, node, true, dists, null);
                 for (int other = 0; other < k; ++other) {
                   Node bound = nodes[other];
                   if (!double.IsInfinity(dists[bound.Index])) {

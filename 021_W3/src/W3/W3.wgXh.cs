@@ -50,7 +50,7 @@ namespace W3
 			ConnectTerminals(start, end);
 
 			// initialize costs of edges
-			return tXqq.YXq4(structureGraph, source, sink, true, GetEdgeCosts(structureGraph));
+			return ShortestPaths.YXq4(structureGraph, source, sink, true, GetEdgeCosts(structureGraph));
 		}
 
 		public double ggXF(Node start, Node end, YList<Edge> edges, YList<Edge> path)
@@ -61,7 +61,7 @@ namespace W3
 			ConnectTerminals(start, end);
 
 			// initialize costs of edges
-			double[] costs = tXqq.WXkm(structureGraph);
+			double[] costs = ShortestPaths.WXkm(structureGraph);
 
 			// set zero costs for specified edges
 			foreach (Edge edge in edges)
@@ -72,10 +72,10 @@ namespace W3
 
 			// Sized by node count because the predecessor entries are indexed per node of structureGraph.
 			Edge[] predecessors = new Edge[structureGraph.Nodes.Count];
-			double result = tXqq.EXqC(structureGraph, source, sink, true, costs, predecessors);
+			double result = ShortestPaths.EXqC(structureGraph, source, sink, true, costs, predecessors);
 
 			// return edges on shortest path
-			path.AddAll(tXqq.uXk3(source, sink, predecessors));
+			path.AddAll(ShortestPaths.uXk3(source, sink, predecessors));
 
 			return result;
 		}
@@ -102,10 +102,10 @@ namespace W3
 			}
 
 			Edge[] predecessors = new Edge[structureGraph.Nodes.Count];
-			double result = tXqq.EXqC(structureGraph, source, sink, true, costs, predecessors);
+			double result = ShortestPaths.EXqC(structureGraph, source, sink, true, costs, predecessors);
 
 			// return edges on shortest path
-			path.AddAll(tXqq.uXk3(source, sink, predecessors));
+			path.AddAll(ShortestPaths.uXk3(source, sink, predecessors));
 			return result;
 		}
 

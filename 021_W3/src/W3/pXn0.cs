@@ -18,7 +18,7 @@ namespace W3
 			// Fills an all-pairs distance matrix whose row and column order matches the graph's
 			// node order, which is why rows are matched to nodes with a cursor.
 			double[][] distances = Sh.yWq<double>(nodeCount, nodeCount);
-			tXqq.SXky(graph, directed, costs, distances);
+			ShortestPaths.SXky(graph, directed, costs, distances);
 			ICursor<Node> cursor = graph.Create_Node_Cursor();
 			for (int row = 0; row != nodeCount; row++) {
 				double sum = 0;
@@ -38,7 +38,7 @@ namespace W3
 				double sum = 0;
 				// The same distances array is reused for every source node and overwritten on each
 				// call.
-				tXqq.mXqk(
+				ShortestPaths.mXqk(
 					graph,
 					node,
 					directed,

@@ -757,7 +757,7 @@ namespace W3
                     // and again after it. With both passes, the graph is left as it was.
                     GraphPathHelpers.ReverseEdge(graph, edge);
                 }
-                tXqq.tXqB(graph, target, true, costs, distances, treeEdges);
+                ShortestPaths.tXqB(graph, target, true, costs, distances, treeEdges);
                 foreach (Edge edge2 in graph.Edges)
                 {
                     GraphPathHelpers.ReverseEdge(graph, edge2);

@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-  internal static class tXqq 
+  internal static class ShortestPaths 
   {
         /// <summary>
         /// Unweighted breadth-first search from s. Every reached node gets its edge count from s in
