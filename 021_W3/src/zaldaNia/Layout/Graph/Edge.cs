@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Graph
         {
             // Negative width or height is clamped to zero, so AddLabel(-4, 8) yields a 0 x 8
             // label.
-            EdgeLabel label = new EdgeLabel(this, wX5t.pX50(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
+            EdgeLabel label = new EdgeLabel(this, EdgeLabelPosition.pX50(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
             auxData.labels.Append(label);
             return label;
         }
@@ -158,7 +158,7 @@ namespace zaldaNia.Layout.Graph
             // The rectangle is passed through IXwg before both the position and the size are read
             // from it, so both come from the same rectangle.
             IOrientedRectangle orientedRectangle = OrientedRectangleExtensions.IXwg(rectangle);
-            var label = new EdgeLabel(this, W3.wX5t.xX5k(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
+            var label = new EdgeLabel(this, W3.EdgeLabelPosition.xX5k(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
             auxData.labels.Append(label);
             return label;
         }

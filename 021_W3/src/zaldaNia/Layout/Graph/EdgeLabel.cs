@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Graph {
                 // The stored position's kind depends on the current AbsolutePlacement; only the
                 // size is kept unchanged from the rectangle.
                 IOrientedRectangle rect = OrientedRectangleExtensions.IXwg(value);
-                Position = AbsolutePlacement ? wX5t.SX5I(rect) : wX5t.xX5k(Owner, rect);
+                Position = AbsolutePlacement ? EdgeLabelPosition.SX5I(rect) : EdgeLabelPosition.xX5k(Owner, rect);
                 Size = new SizeD(rect.Width, rect.Height);
             }
         }
@@ -149,7 +149,7 @@ namespace zaldaNia.Layout.Graph {
         /// <summary>
         /// Labels made this way always have relative placement and an owner.
         /// </summary>
-        internal EdgeLabel([NotNull]Edge owner, [NotNull] wX5t position, SizeD size) {
+        internal EdgeLabel([NotNull]Edge owner, [NotNull] EdgeLabelPosition position, SizeD size) {
             if (owner == null) {
                 throw new InvalidOperationException("Owner must not be null.");
             }
@@ -164,17 +164,17 @@ namespace zaldaNia.Layout.Graph {
         internal EdgeLabel(Edge owner, IOrientedRectangle layout) {
             if (owner == null) {
                 absolutePlacement = true;
-                Position = wX5t.SX5I(layout);
+                Position = EdgeLabelPosition.SX5I(layout);
             }
             else {
                 Owner = owner;
-                Position = wX5t.xX5k(owner, layout);
+                Position = EdgeLabelPosition.xX5k(owner, layout);
             }
             Size = OrientedRectangleExtensions.GetSize(layout);
         }
 
         internal void CopyPositionFrom(EdgeLabel from) {
-            wX5t position = from.Position.WX5C();
+            EdgeLabelPosition position = from.Position.WX5C();
             // A position copied between relative and absolute labels is converted with CXyN or
             // LXyL against the relative label's owner and this label's size.
             if (!from.AbsolutePlacement && AbsolutePlacement) {
@@ -186,15 +186,15 @@ namespace zaldaNia.Layout.Graph {
             Position = position;
         }
 
-        wX5t position;
+        EdgeLabelPosition position;
 
-        internal wX5t Position {
+        internal EdgeLabelPosition Position {
             get { return position; }
             private set { position = value; }
         }
 
 
-        internal void SetPosition([NotNull] wX5t @from) {
+        internal void SetPosition([NotNull] EdgeLabelPosition @from) {
             Position = from;
         }
 

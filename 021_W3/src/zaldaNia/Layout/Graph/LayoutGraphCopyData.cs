@@ -18,8 +18,8 @@ namespace zaldaNia.Layout.Graph
         readonly Dictionary <EdgeLabel, EdgeLabel> _copiedEdgeLabel2edgeLabel;
         readonly Dictionary <NodeLabel, LabelModelParameter> _copiedNodeLabel2nodeLabelLocation;
         readonly Dictionary <NodeLabel , LabelModelParameter> _originalNodeLabel2nodeLabelLocation;
-        readonly Dictionary <EdgeLabel, wX5t> _copiedEdgeLabel2edgeLabelLocation;
-        readonly Dictionary <EdgeLabel , wX5t> _originalEdgeLabel2edgeLabelLocation;
+        readonly Dictionary <EdgeLabel, EdgeLabelPosition> _copiedEdgeLabel2edgeLabelLocation;
+        readonly Dictionary <EdgeLabel , EdgeLabelPosition> _originalEdgeLabel2edgeLabelLocation;
         readonly Dictionary <Node, Node>        _node2copiedNode;
         readonly Dictionary <Edge, Edge>        _edge2copiedEdge;
         readonly bool _partial;
@@ -42,8 +42,8 @@ namespace zaldaNia.Layout.Graph
             _copiedNodeLabel2nodeLabelLocation = new Dictionary <NodeLabel, LabelModelParameter>();
             _originalNodeLabel2nodeLabelLocation = new Dictionary <NodeLabel, LabelModelParameter>();
 
-            _copiedEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, wX5t>();
-            _originalEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, wX5t>();
+            _copiedEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, EdgeLabelPosition>();
+            _originalEdgeLabel2edgeLabelLocation = new Dictionary <EdgeLabel, EdgeLabelPosition>();
 
             _node2copiedNode = new Dictionary <Node,Node>();
             _edge2copiedEdge = new Dictionary <Edge, Edge>();

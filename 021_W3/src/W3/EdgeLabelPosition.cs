@@ -11,7 +11,7 @@ namespace W3
   /// a fraction of the path's length, and the center's offset from it, so the label follows the
   /// edge's current path.
   /// </summary>
-  internal sealed class wX5t
+  internal sealed class EdgeLabelPosition
   {
     private readonly bool absolute;
     private readonly double anchorX;
@@ -22,7 +22,7 @@ namespace W3
     private readonly double upX;
     private readonly double upY;
 
-    private wX5t(bool absolute, double anchorX, double anchorY, double ratio, double offsetX, double offsetY, double upX, double upY)
+    private EdgeLabelPosition(bool absolute, double anchorX, double anchorY, double ratio, double offsetX, double offsetY, double upX, double upY)
     {
       this.absolute = absolute;
       this.anchorX = anchorX;
@@ -35,13 +35,13 @@ namespace W3
     }
 
     /// <summary>An absolute position at the rectangle's anchor with its up vector.</summary>
-    internal static wX5t SX5I(IOrientedRectangle rectangle)
+    internal static EdgeLabelPosition SX5I(IOrientedRectangle rectangle)
     {
-      return new wX5t(true, rectangle.AnchorX, rectangle.AnchorY, 0, 0, 0, rectangle.UpX, rectangle.UpY);
+      return new EdgeLabelPosition(true, rectangle.AnchorX, rectangle.AnchorY, 0, 0, 0, rectangle.UpX, rectangle.UpY);
     }
 
     /// <summary>A position relative to the edge's path that puts the label where the rectangle is now.</summary>
-    internal static wX5t xX5k(Edge edge, IOrientedRectangle rectangle)
+    internal static EdgeLabelPosition xX5k(Edge edge, IOrientedRectangle rectangle)
     {
       PointD center = rectangle.GetCenter();
       List<PointD> path = GetPath(edge);
@@ -67,20 +67,20 @@ namespace W3
         walked += segmentLength;
       }
       double fraction = length > 0 ? bestAt / length : 0.5;
-      return new wX5t(false, 0, 0, fraction, center.X - best.X, center.Y - best.Y, rectangle.UpX, rectangle.UpY);
+      return new EdgeLabelPosition(false, 0, 0, fraction, center.X - best.X, center.Y - best.Y, rectangle.UpX, rectangle.UpY);
     }
 
     /// <summary>The default position: centered on the middle of the edge's path, upright.</summary>
-    internal static wX5t pX50() => new wX5t(false, 0, 0, 0.5, 0, 0, 0, -1);
+    internal static EdgeLabelPosition pX50() => new EdgeLabelPosition(false, 0, 0, 0.5, 0, 0, 0, -1);
 
     /// <summary>A copy of this position.</summary>
-    internal wX5t WX5C() => new wX5t(absolute, anchorX, anchorY, ratio, offsetX, offsetY, upX, upY);
+    internal EdgeLabelPosition WX5C() => new EdgeLabelPosition(absolute, anchorX, anchorY, ratio, offsetX, offsetY, upX, upY);
 
     /// <summary>This relative position turned absolute where it puts a label of the given size on the edge now.</summary>
-    internal wX5t CXyN(Edge edge, ISize size) => absolute ? this : SX5I(DXyd(edge, size));
+    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : SX5I(DXyd(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
-    internal wX5t LXyL(Edge edge, ISize size) => absolute ? xX5k(edge, vX5z(size.Width, size.Height)) : this;
+    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? xX5k(edge, vX5z(size.Width, size.Height)) : this;
 
     /// <summary>The label's box of the given size at this position on the edge's current path.</summary>
     internal IOrientedRectangle DXyd(Edge edge, ISize size)
