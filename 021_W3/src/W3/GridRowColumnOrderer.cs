@@ -20,12 +20,12 @@ namespace W3
   internal static class GridRowColumnOrderer
   {
     /// <summary>The position of one row or column, shared by all its nodes.</summary>
-    internal sealed class S53d
+    internal sealed class RowColumnPosition
     {
       private int position;
       private readonly bool movable;
 
-      internal S53d(int position, bool movable)
+      internal RowColumnPosition(int position, bool movable)
       {
         this.position = position;
         this.movable = movable;
@@ -41,13 +41,13 @@ namespace W3
     }
 
     /// <summary>Reorders the movable positions in at most the given number of rounds.</summary>
-    internal static void Hbh(LayoutGraph graph, IMapper<Node, S53d> positions, int rounds, jbs criterion)
+    internal static void Hbh(LayoutGraph graph, IMapper<Node, RowColumnPosition> positions, int rounds, jbs criterion)
     {
-      var holders = new List<S53d>();
-      var seen = new HashSet<S53d>();
+      var holders = new List<RowColumnPosition>();
+      var seen = new HashSet<RowColumnPosition>();
       foreach (Node node in graph.Nodes)
       {
-        S53d holder = positions[node];
+        RowColumnPosition holder = positions[node];
         if (holder != null && seen.Add(holder))
         {
           holders.Add(holder);
@@ -60,11 +60,11 @@ namespace W3
       }
       for (int round = 0; round < rounds; round++)
       {
-        var sum = new Dictionary<S53d, double>();
-        var count = new Dictionary<S53d, int>();
+        var sum = new Dictionary<RowColumnPosition, double>();
+        var count = new Dictionary<RowColumnPosition, int>();
         foreach (Edge edge in graph.Edges)
         {
-          S53d a = positions[edge.Source], b = positions[edge.Target];
+          RowColumnPosition a = positions[edge.Source], b = positions[edge.Target];
           if (a == null || b == null || a == b)
           {
             continue;
@@ -94,7 +94,7 @@ namespace W3
       }
     }
 
-    private static void Add(Dictionary<S53d, double> sum, Dictionary<S53d, int> count, S53d holder, int neighbourPosition)
+    private static void Add(Dictionary<RowColumnPosition, double> sum, Dictionary<RowColumnPosition, int> count, RowColumnPosition holder, int neighbourPosition)
     {
       sum[holder] = (sum.TryGetValue(holder, out double s) ? s : 0) + neighbourPosition;
       count[holder] = (count.TryGetValue(holder, out int c) ? c : 0) + 1;

@@ -425,8 +425,8 @@ namespace zaldaNia.Layout.Grid {
     private void OptimizeRowsColumns(LayoutGraph g, bool optimizeRows) {
       IMapper<Node, CellDescriptor> gridDataMap = g.Context.GetItemData<CellDescriptor>(LayoutGridCellDescriptorDataKey);
       if (gridDataMap != null) {
-        IMapper<Node, W3.GridRowColumnOrderer.S53d> positionDataMap = g.CreateNodeDataMap<W3.GridRowColumnOrderer.S53d>();
-        IDictionary<IComparable, W3.GridRowColumnOrderer.S53d> dataMap = new Dictionary<IComparable, W3.GridRowColumnOrderer.S53d>();
+        IMapper<Node, W3.GridRowColumnOrderer.RowColumnPosition> positionDataMap = g.CreateNodeDataMap<W3.GridRowColumnOrderer.RowColumnPosition>();
+        IDictionary<IComparable, W3.GridRowColumnOrderer.RowColumnPosition> dataMap = new Dictionary<IComparable, W3.GridRowColumnOrderer.RowColumnPosition>();
         YList<IComparable> rowsColumns = new YList<IComparable>();
         bool optimize = false;
         foreach (Node node in g.Nodes) {
@@ -496,7 +496,7 @@ namespace zaldaNia.Layout.Grid {
           int maxIndex = rowsColumns.Count;
           if (optimizeRows) {
             foreach (Row row in GetRows()) {
-              W3.GridRowColumnOrderer.S53d index = dataMap.TryGetValue(row, out W3.GridRowColumnOrderer.S53d rowInfo) ? rowInfo : null;
+              W3.GridRowColumnOrderer.RowColumnPosition index = dataMap.TryGetValue(row, out W3.GridRowColumnOrderer.RowColumnPosition rowInfo) ? rowInfo : null;
               if (index != null) {
                 row.SetIndex(index.o53W());
               } else {
@@ -505,7 +505,7 @@ namespace zaldaNia.Layout.Grid {
             }
           } else {
             foreach (Column column in GetColumns()) {
-              W3.GridRowColumnOrderer.S53d index = dataMap.TryGetValue(column, out W3.GridRowColumnOrderer.S53d columnInfo) ? columnInfo : null;
+              W3.GridRowColumnOrderer.RowColumnPosition index = dataMap.TryGetValue(column, out W3.GridRowColumnOrderer.RowColumnPosition columnInfo) ? columnInfo : null;
               if (index != null) {
                 column.SetIndex(index.o53W());
               } else {
@@ -531,8 +531,8 @@ namespace zaldaNia.Layout.Grid {
     /// <param name="node">The node to optimize.</param>
     /// <param name="optimizeIndices">Indicates if we will need to optimize the ordering.</param>
     private static void optimizeNode(bool optimizeRows, CellDescriptor cellDesc,
-                              IDictionary<IComparable, W3.GridRowColumnOrderer.S53d> dataMap, IList<IComparable> rowsColumns,
-                              IMapper<Node, W3.GridRowColumnOrderer.S53d> positionDataMap, Node node, out bool optimizeIndices) {
+                              IDictionary<IComparable, W3.GridRowColumnOrderer.RowColumnPosition> dataMap, IList<IComparable> rowsColumns,
+                              IMapper<Node, W3.GridRowColumnOrderer.RowColumnPosition> positionDataMap, Node node, out bool optimizeIndices) {
       optimizeIndices = false;
       if (optimizeRows) {
         Row row = cellDesc.Row;
@@ -541,11 +541,11 @@ namespace zaldaNia.Layout.Grid {
           rowsColumns.Add(row);
           // The second argument marks whether the optimizer may move this entry; fixed rows are
           // passed as not movable.
-          W3.GridRowColumnOrderer.S53d info = new W3.GridRowColumnOrderer.S53d(0, !row.IndexFixed);
+          W3.GridRowColumnOrderer.RowColumnPosition info = new W3.GridRowColumnOrderer.RowColumnPosition(0, !row.IndexFixed);
           positionDataMap[node] = info;
           dataMap[row] = info;
         } else {
-          W3.GridRowColumnOrderer.S53d info = dataMap[row];
+          W3.GridRowColumnOrderer.RowColumnPosition info = dataMap[row];
           positionDataMap[node] = info;
         }
         // Accumulates across calls only through the caller, which ORs the result, since this out
@@ -555,11 +555,11 @@ namespace zaldaNia.Layout.Grid {
         Column column = cellDesc.Column;
         if (!dataMap.ContainsKey(column)) {
           rowsColumns.Add(column);
-          W3.GridRowColumnOrderer.S53d info = new W3.GridRowColumnOrderer.S53d(0, !column.IndexFixed);
+          W3.GridRowColumnOrderer.RowColumnPosition info = new W3.GridRowColumnOrderer.RowColumnPosition(0, !column.IndexFixed);
           positionDataMap[node] = info;
           dataMap[column] = info;
         } else {
-          W3.GridRowColumnOrderer.S53d info = dataMap[column];
+          W3.GridRowColumnOrderer.RowColumnPosition info = dataMap[column];
           positionDataMap[node] = info;
         }
         optimizeIndices |= !column.IndexFixed;

@@ -514,8 +514,8 @@ namespace zaldaNia.Layout.Hierarchical
 				return;
 			}
 			
-			IMapper<Node, W3.GridRowColumnOrderer.S53d> columnDescriptorMapper = graph.CreateNodeDataMap<W3.GridRowColumnOrderer.S53d>();
-			IDictionary<LayoutGrid.Column, W3.GridRowColumnOrderer.S53d> laneMap = new Dictionary<LayoutGrid.Column, W3.GridRowColumnOrderer.S53d>();
+			IMapper<Node, W3.GridRowColumnOrderer.RowColumnPosition> columnDescriptorMapper = graph.CreateNodeDataMap<W3.GridRowColumnOrderer.RowColumnPosition>();
+			IDictionary<LayoutGrid.Column, W3.GridRowColumnOrderer.RowColumnPosition> laneMap = new Dictionary<LayoutGrid.Column, W3.GridRowColumnOrderer.RowColumnPosition>();
 			YList<LayoutGrid.Column> laneList = new YList<LayoutGrid.Column>();
 			bool hasFreeLane = false;
 
@@ -524,13 +524,13 @@ namespace zaldaNia.Layout.Hierarchical
 				LayoutGrid.Column lane = laneMapper[node];
 				if (lane != null)
 				{
-					W3.GridRowColumnOrderer.S53d desc;
+					W3.GridRowColumnOrderer.RowColumnPosition desc;
 					// All nodes of one lane share a single descriptor, so sorting moves the lane
 					// as a whole.
 					if (!laneMap.ContainsKey(lane))
 					{
 						laneList.Add(lane);
-						desc = new W3.GridRowColumnOrderer.S53d(0, !lane.IndexFixed);
+						desc = new W3.GridRowColumnOrderer.RowColumnPosition(0, !lane.IndexFixed);
 						columnDescriptorMapper[node] = desc;
 						laneMap[lane] = desc;
 					}
@@ -577,7 +577,7 @@ namespace zaldaNia.Layout.Hierarchical
 					LayoutGrid.Column lane = laneMapper[node];
 					if (lane != null)
 					{
-						W3.GridRowColumnOrderer.S53d desc = columnDescriptorMapper[node];
+						W3.GridRowColumnOrderer.RowColumnPosition desc = columnDescriptorMapper[node];
 						lane.SetIndex(desc.o53W());
 					}
 				}
