@@ -397,7 +397,7 @@ namespace W3
       LayoutGraph graph = LayoutGraph.CreateStructureGraph();
       IMapper<Edge, int> weights = graph.CreateEdgeDataMap<int>();
       var orderedSegments = new ArrayList<EdgeSegmentCell>();
-      HashSet<EdgeSegmentCell> handled = cgB.y7y<EdgeSegmentCell>(segments.S3H());
+      HashSet<EdgeSegmentCell> handled = ListHelpers.y7y<EdgeSegmentCell>(segments.S3H());
       IMapper<Node, EdgeSegmentCell> nodeToSegment = graph.CreateNodeDataMap<EdgeSegmentCell>();
       var segmentToNode = new Myk<EdgeSegmentCell, Node>();
       Node[] nodes;
@@ -843,7 +843,7 @@ namespace W3
 
       // Removed pairs are tried again heaviest first, and each stays in the graph only if it
       // closes no cycle.
-      cgB.P7W(removals, delegate(CellSegmentComparer.EdgePairRemoval removal1, CellSegmentComparer.EdgePairRemoval removal2)
+      ListHelpers.P7W(removals, delegate(CellSegmentComparer.EdgePairRemoval removal1, CellSegmentComparer.EdgePairRemoval removal2)
       {
         int weight1 = weights[removal1.Edge];
         return weights[removal2.Edge] - weight1;

@@ -513,7 +513,7 @@ namespace W3 {
         }
         public System.Collections.Generic.IList<SgUa> Modules {
             get {
-                return cgB.K7X<SgUa>(modules);
+                return ListHelpers.K7X<SgUa>(modules);
             }
         }
         public virtual void ApplyLayout(zaldaNia.Layout.Graph.LayoutGraph graph) {
@@ -679,7 +679,7 @@ namespace W3 {
         }
         public System.Collections.Generic.IList<INodeForce> Forces {
             get {
-                return cgB.K7X<INodeForce>(forces);
+                return ListHelpers.K7X<INodeForce>(forces);
             }
         }
         /// <summary>

@@ -893,7 +893,7 @@ namespace W3
           YList<LayoutGrid.Column> columns = a.GetColumns();
           if (columns != null && columns.tRP != 0)
           {
-            cgB.RgC<LayoutGrid.Column>(columns);
+            ListHelpers.RgC<LayoutGrid.Column>(columns);
             IForwardIterator<LayoutGrid.Column> enumeratorColumns = columns.hRY();
             while (enumeratorColumns.HasNext)
             {
@@ -1242,7 +1242,7 @@ namespace W3
         internal StitchedColumnFactory()
         {
           this.columns = new List<LayoutGrid.Column>();
-          readOnlyColumns = cgB.h7g<LayoutGrid.Column>(columns);
+          readOnlyColumns = ListHelpers.h7g<LayoutGrid.Column>(columns);
         }
 
 

@@ -280,12 +280,12 @@ namespace W3
                     }
                     lower.Add(edge);
                 }
-                cgB.P7W(lower, delegate(Edge e1, Edge e2) {
+                ListHelpers.P7W(lower, delegate(Edge e1, Edge e2) {
                     int firstOrder = order[e1.Opposite(node).Index];
                     int secondOrder = order[e2.Opposite(node).Index];
                     return -IEnumerableExtensions.Compare(firstOrder, secondOrder);
                 });
-                cgB.P7W(upper, delegate(Edge e1, Edge e2) {
+                ListHelpers.P7W(upper, delegate(Edge e1, Edge e2) {
                     int firstOrder = order[e1.Opposite(node).Index];
                     int secondOrder = order[e2.Opposite(node).Index];
                     return IEnumerableExtensions.Compare(firstOrder, secondOrder);

@@ -1828,11 +1828,11 @@ namespace W3
         {
             if (horizontal)
             {
-                cgB.Jgz(list, HierarchicalEdgeLabelHandler.reverseComparer);
+                ListHelpers.Jgz(list, HierarchicalEdgeLabelHandler.reverseComparer);
             }
             else
             {
-                cgB.Jgz(list, HierarchicalEdgeLabelHandler.forwardComparer);
+                ListHelpers.Jgz(list, HierarchicalEdgeLabelHandler.forwardComparer);
             }
         }
 

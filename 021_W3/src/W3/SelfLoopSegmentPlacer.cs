@@ -1082,7 +1082,7 @@ namespace W3
             previous = entry;
          }
 
-         cgB.RgC(events);
+         ListHelpers.RgC(events);
          zaldaNia.Utils.YList<FrontierEntry> result = new zaldaNia.Utils.YList<FrontierEntry>();
          ActiveEntries active = new ActiveEntries();
          FrontierEntry last = null;

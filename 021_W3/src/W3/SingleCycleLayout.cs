@@ -596,7 +596,7 @@ namespace W3
 				foreach (object key in clusters.Keys)
 				{
 					List<Node> list = clusters[key];
-					cgB.P7W<Node>(list, CompareByDegree);
+					ListHelpers.P7W<Node>(list, CompareByDegree);
 					yList.AddAll(list);
 				}
 				return yList;

@@ -101,7 +101,7 @@ internal sealed class xWNz
         {
             if (!CollectionUtil.IsNullOrEmpty(obstacleLists[i]))
             {
-                cgB.P7W(obstacleLists[i], static (o1, o2) => -OrthogonalSegmentUtil.Compare(o1.Length(), o2.Length()));
+                ListHelpers.P7W(obstacleLists[i], static (o1, o2) => -OrthogonalSegmentUtil.Compare(o1.Length(), o2.Length()));
                 int added = 0;
 
                 using var oit = obstacleLists[i].GetEnumerator();
@@ -906,7 +906,7 @@ internal sealed class xWNz
             }
         }
 
-        cgB.Jgz(obstacles, obstacleComparator(nodeToPreferredDistance));
+        ListHelpers.Jgz(obstacles, obstacleComparator(nodeToPreferredDistance));
         graph.DisposeDataMap(nodeToPreferredDistance);
 
         return obstacles;
@@ -914,7 +914,7 @@ internal sealed class xWNz
 
     private List<BusLaneCandidate> virtualMinDistanceFilter(IList<BusLaneCandidate> obstacles)
     {
-        cgB.P7W(obstacles, static (b1, b2) => -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf()));
+        ListHelpers.P7W(obstacles, static (b1, b2) => -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf()));
 
         var obsList = new List<BusLaneCandidate>(obstacles.Count);
         foreach (var nextObstacle in obstacles)
@@ -977,7 +977,7 @@ internal sealed class xWNz
         }
 
         graph.DisposeDataMap(nodeToRect);
-        cgB.Jgz(obstacles, obstacleComparator(nodeToDistance));
+        ListHelpers.Jgz(obstacles, obstacleComparator(nodeToDistance));
     }
 
     // check whether there is already a better label candidate "here"
@@ -1367,7 +1367,7 @@ internal sealed class xWNz
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.Y - moreR, r));
             }
-            cgB.RgC(this.events);
+            ListHelpers.RgC(this.events);
 
             // The sweep status is seeded with two sentinel entries at double.MinValue and
             // double.MaxValue, so every lookup finds a predecessor and every open event has a
@@ -1465,7 +1465,7 @@ internal sealed class xWNz
                 postitionsList.Add(new PositionEvent(obstacle.min, true));
                 postitionsList.Add(new PositionEvent(obstacle.max, false));
             }
-            cgB.RgC(postitionsList);
+            ListHelpers.RgC(postitionsList);
 
             bool reachedA = false;
             var bestRangeBegin = double.NaN;

@@ -1061,7 +1061,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       // Pages with the longest cross side come first, so similar sizes tend to be tried together.
-      cgB.P7W(result, (g1, g2) =>
+      ListHelpers.P7W(result, (g1, g2) =>
       {
         if (horizontal)
         {
@@ -1100,7 +1100,7 @@ namespace zaldaNia.Layout.Multipage
         }
       }
 
-      cgB.P7W(neighbors, (g1, g2) =>
+      ListHelpers.P7W(neighbors, (g1, g2) =>
       {
         if (horizontal)
         {

@@ -8,7 +8,7 @@ namespace W3
   /// <summary>
   /// Collection helpers: stable in-place sorting of lists, presized hash sets and read-only views.
   /// </summary>
-  internal static class cgB
+  internal static class ListHelpers
   {
     /// <summary>Sorts the list in place by the comparison; equal elements keep their order.</summary>
     internal static void P7W<T>(IList<T> list, Comparison<T> comparison)
