@@ -186,8 +186,8 @@ namespace W3
             // Sorting by minimum ascending and maximum descending places covering intervals first.
             // CreateGroupCandidates relies on this order.
             Comparison<EdgeCellRoute> comparison = this.CompareObstacles;
-            ListHelpers.P7W<EdgeCellRoute>(sameDirection, comparison);
-            ListHelpers.P7W<EdgeCellRoute>(otherDirection, comparison);
+            ListHelpers.StableSort<EdgeCellRoute>(sameDirection, comparison);
+            ListHelpers.StableSort<EdgeCellRoute>(otherDirection, comparison);
             YList<Candidate> sameCandidates = this.CreateGroupCandidates(sameDirection);
             YList<Candidate> otherCandidates = this.CreateGroupCandidates(otherDirection);
             return this.MergeCandidates(sameCandidates, otherCandidates);

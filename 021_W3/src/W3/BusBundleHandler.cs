@@ -1149,7 +1149,7 @@ internal sealed class BusBundleHandler
       int representativeLayer = hierarchicalLayoutContext_.GetNodeContext(bundle.Representative).Layer;
       // Incremental elements are ordered by their largest layer distance to nodes outside any
       // bundle.
-      ListHelpers.P7W<BusElement>(incrementalElements, (o1, o2) => W3.IEnumerableExtensions.Compare(
+      ListHelpers.StableSort<BusElement>(incrementalElements, (o1, o2) => W3.IEnumerableExtensions.Compare(
         maxLayerDistance(o1.Node, elementNodes, representativeLayer),
         maxLayerDistance(o2.Node, elementNodes, representativeLayer)));
       foreach (BusElement element in incrementalElements)
@@ -1204,7 +1204,7 @@ internal sealed class BusBundleHandler
   private int assignPairIndicesFromSketch(BusBundle bundle)
   {
     List<BusElement> elements = bundle.SketchElements;
-    ListHelpers.P7W<BusElement>(elements, compareBySketchTop);
+    ListHelpers.StableSort<BusElement>(elements, compareBySketchTop);
     int pairIndex = 0;
     BusElement first = elements[0];
     double currentBottom = getSketchBottom(first.Node);
@@ -1396,7 +1396,7 @@ internal sealed class BusBundleHandler
           if (!vu.yR(pairIndices))
           {
             // sort by distance
-            ListHelpers.P7W<int>(pairIndices, createDistanceComparison(pairIndex2Dist));
+            ListHelpers.StableSort<int>(pairIndices, createDistanceComparison(pairIndex2Dist));
 
             for (int k = 0; k < pairIndices.Count; k++)
             {

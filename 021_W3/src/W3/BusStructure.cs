@@ -494,7 +494,7 @@ namespace W3
         List<OrthogonalInterval> overlapList = intervalsMap[rem];
         // Sorting by minimum lets one forward pass grow a union while neighbors touch and start a
         // new segment at each gap.
-        ListHelpers.P7W(overlapList, (oi1, oi2) => W3.IEnumerableExtensions.Compare(oi1.Minimum, oi2.Minimum));
+        ListHelpers.StableSort(overlapList, (oi1, oi2) => W3.IEnumerableExtensions.Compare(oi1.Minimum, oi2.Minimum));
         zaldaNia.Layout.Router.Interval next = overlapList[0].Range;
         for (int j = 1; j < overlapList.Count; ++j)
         {

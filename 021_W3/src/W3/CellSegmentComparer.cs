@@ -843,7 +843,7 @@ namespace W3
 
       // Removed pairs are tried again heaviest first, and each stays in the graph only if it
       // closes no cycle.
-      ListHelpers.P7W(removals, delegate(CellSegmentComparer.EdgePairRemoval removal1, CellSegmentComparer.EdgePairRemoval removal2)
+      ListHelpers.StableSort(removals, delegate(CellSegmentComparer.EdgePairRemoval removal1, CellSegmentComparer.EdgePairRemoval removal2)
       {
         int weight1 = weights[removal1.Edge];
         return weights[removal2.Edge] - weight1;

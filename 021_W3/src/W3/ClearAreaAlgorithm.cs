@@ -2163,7 +2163,7 @@ namespace W3
 			}
 			// Sorted by side, then clockwise along each side: left to right on top, top to bottom
 			// on the right, and reversed on the bottom and left.
-			ListHelpers.P7W(ends, (first, second) =>
+			ListHelpers.StableSort(ends, (first, second) =>
 				{
 					Direction firstSide = first.Side;
 					Direction secondSide = second.Side;

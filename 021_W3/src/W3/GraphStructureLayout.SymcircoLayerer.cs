@@ -635,7 +635,7 @@ namespace W3
       }
 
       // The circle order is by polar angle around the origin, from -pi to pi.
-      ListHelpers.P7W<Node>(list, (n1, n2) =>
+      ListHelpers.StableSort<Node>(list, (n1, n2) =>
       {
         double a1 = System.Math.Atan2(n1.Layout.CenterY, n1.Layout.CenterX);
         double a2 = System.Math.Atan2(n2.Layout.CenterY, n2.Layout.CenterX);

@@ -280,12 +280,12 @@ namespace W3
                     }
                     lower.Add(edge);
                 }
-                ListHelpers.P7W(lower, delegate(Edge e1, Edge e2) {
+                ListHelpers.StableSort(lower, delegate(Edge e1, Edge e2) {
                     int firstOrder = order[e1.Opposite(node).Index];
                     int secondOrder = order[e2.Opposite(node).Index];
                     return -IEnumerableExtensions.Compare(firstOrder, secondOrder);
                 });
-                ListHelpers.P7W(upper, delegate(Edge e1, Edge e2) {
+                ListHelpers.StableSort(upper, delegate(Edge e1, Edge e2) {
                     int firstOrder = order[e1.Opposite(node).Index];
                     int secondOrder = order[e2.Opposite(node).Index];
                     return IEnumerableExtensions.Compare(firstOrder, secondOrder);

@@ -11,7 +11,7 @@ namespace W3
   internal static class ListHelpers
   {
     /// <summary>Sorts the list in place by the comparison; equal elements keep their order.</summary>
-    internal static void P7W<T>(IList<T> list, Comparison<T> comparison)
+    internal static void StableSort<T>(IList<T> list, Comparison<T> comparison)
     {
       Jgz(list, Comparer<T>.Create(comparison));
     }

@@ -3308,12 +3308,12 @@ namespace W3
                                     }
                                 }
 
-                                ListHelpers.P7W<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
-                                ListHelpers.P7W<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
+                                ListHelpers.StableSort<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
+                                ListHelpers.StableSort<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
                                 AssignSourceBends(rightToLeft, lowerY, context, gridSnapper);
                                 AssignSourceBends(leftToRight, lowerY, context, gridSnapper);
-                                ListHelpers.P7W<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
-                                ListHelpers.P7W<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
+                                ListHelpers.StableSort<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
+                                ListHelpers.StableSort<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
                                 AssignTargetBends(rightToLeft, upperY, chainLength, offset, context, gridSnapper);
                                 AssignTargetBends(leftToRight, upperY, chainLength, offset, context, gridSnapper);
                                 foreach (Edge bundleEdge in bundle)

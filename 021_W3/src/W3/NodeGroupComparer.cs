@@ -41,7 +41,7 @@ namespace W3
 
         private static void SortBySizeDescending(IList<NodeGroup> groups)
         {
-            ListHelpers.P7W<NodeGroup>(groups, (first, second) => -IEnumerableExtensions.Compare(first.GetNodeCount(), second.GetNodeCount()));
+            ListHelpers.StableSort<NodeGroup>(groups, (first, second) => -IEnumerableExtensions.Compare(first.GetNodeCount(), second.GetNodeCount()));
         }
 
         public override int Compare(Node first, Node second)

@@ -59,7 +59,7 @@ namespace W3
 
         private static void SortByFrequencyDescending(IList<object> types, IDictionary<object, YList<Node>> nodesByType)
         {
-            ListHelpers.P7W<object>(types, (first, second) => -W3.IEnumerableExtensions.Compare(nodesByType[first].Count, nodesByType[second].Count));
+            ListHelpers.StableSort<object>(types, (first, second) => -W3.IEnumerableExtensions.Compare(nodesByType[first].Count, nodesByType[second].Count));
         }
 
         public override int Compare(Node first, Node second)

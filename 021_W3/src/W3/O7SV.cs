@@ -102,7 +102,7 @@ namespace W3
             {
                 // Sorting by the x coordinate of the structure part lets a border segment be
                 // closed whenever that coordinate changes.
-                ListHelpers.P7W<C7Np>(spots, (o1, o2) => IEnumerableExtensions.Compare(o1.C7NI().uySN(), o2.C7NI().uySN()));
+                ListHelpers.StableSort<C7Np>(spots, (o1, o2) => IEnumerableExtensions.Compare(o1.C7NI().uySN(), o2.C7NI().uySN()));
                 C7Np prev = null;
                 k7O2 helper = core.Y7Le();
                 foreach (var item in spots)

@@ -146,9 +146,9 @@ namespace W3
             // The two orders are built once here. Splitting keeps them sorted, so children never
             // need to re-sort.
             List<RoutingObstacle> obstaclesByX = new List<RoutingObstacle>(obstacles);
-            ListHelpers.P7W<RoutingObstacle>(obstaclesByX, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.X, o2.Bounds.X));
+            ListHelpers.StableSort<RoutingObstacle>(obstaclesByX, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.X, o2.Bounds.X));
             List<RoutingObstacle> obstaclesByY = new List<RoutingObstacle>(obstacles);
-            ListHelpers.P7W<RoutingObstacle>(obstaclesByY, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.Y, o2.Bounds.Y));
+            ListHelpers.StableSort<RoutingObstacle>(obstaclesByY, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.Y, o2.Bounds.Y));
             rootCell.partitionEntry = new CellData(rootCell, false, obstaclesByX, obstaclesByY);
             rootCell.partitionEntry.Node = node;
             foreach (RoutingObstacle obstacle in obstacles)

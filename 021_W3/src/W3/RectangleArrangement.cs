@@ -742,7 +742,7 @@ namespace W3 {
                 // There is only the default type.
                 return null;
             }
-            ListHelpers.P7W<object>(types, delegate(object type1, object type2) {
+            ListHelpers.StableSort<object>(types, delegate(object type1, object type2) {
 				return -W3.IEnumerableExtensions.Compare(counts[type1].Value, counts[type2].Value);
 			});
             return CreateTypeIndices(types);
@@ -796,7 +796,7 @@ namespace W3 {
 				double average = sum/typeRects.Count;
                 averageHeights[type] = average;
 			}
-            ListHelpers.P7W<object>(types, delegate(object type1, object type2) {
+            ListHelpers.StableSort<object>(types, delegate(object type1, object type2) {
 			    return -W3.IEnumerableExtensions.Compare(averageHeights[type1], averageHeights[type2]);
 			});
             return CreateTypeIndices(types);

@@ -203,7 +203,7 @@ namespace W3
 			Direction nodeOrientation = Direction.Down;
 			// Labels are ordered by preferred placement, so labels with the same placement along
 			// the edge end up next to each other.
-			ListHelpers.P7W<EQJ>(labels, (EQJ o1, EQJ o2) =>
+			ListHelpers.StableSort<EQJ>(labels, (EQJ o1, EQJ o2) =>
 			{
 				EdgeLabelPreferredPlacement first = o1.pQF;
 				EdgeLabelPreferredPlacement second = o2.pQF;

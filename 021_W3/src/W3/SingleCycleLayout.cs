@@ -596,7 +596,7 @@ namespace W3
 				foreach (object key in clusters.Keys)
 				{
 					List<Node> list = clusters[key];
-					ListHelpers.P7W<Node>(list, CompareByDegree);
+					ListHelpers.StableSort<Node>(list, CompareByDegree);
 					yList.AddAll(list);
 				}
 				return yList;

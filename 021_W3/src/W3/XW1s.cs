@@ -629,7 +629,7 @@ namespace W3
         {
             // Sorting by range start lets the sweep below retire slots that end before the current
             // segment begins.
-            ListHelpers.P7W<EdgeSegmentCell>(rawChannel, SegmentRangeComparator);
+            ListHelpers.StableSort<EdgeSegmentCell>(rawChannel, SegmentRangeComparator);
             // slots that cannot overlap with any further segment
             YList<Channel> preSlots = new YList<Channel>();
             // those are the bundles
@@ -976,7 +976,7 @@ namespace W3
                 // Taken before sorting, so the merged group range is that of the first fixed
                 // segment in input order.
                 zaldaNia.Layout.Router.Interval range = fixedSegments[0].GetLocationRange();
-                ListHelpers.P7W<EdgeSegmentCell>(fixedSegments, SegmentLowerBoundComparator);
+                ListHelpers.StableSort<EdgeSegmentCell>(fixedSegments, SegmentLowerBoundComparator);
                 List<EdgeSegmentCell> overlapping = new List<EdgeSegmentCell>();
                 double minimum = double.MaxValue;
                 double maximum = double.MinValue;

@@ -140,7 +140,7 @@ namespace W3
       }
       // Sorting by side then position makes equal segments adjacent, so one linear pass finds the
       // runs.
-      ListHelpers.P7W<EdgeInfo>(candidates, (info1, info2) => CompareInfos(info1, info2, segmentIndex));
+      ListHelpers.StableSort<EdgeInfo>(candidates, (info1, info2) => CompareInfos(info1, info2, segmentIndex));
 
       var dividedInfos = new List<List<EdgeInfo>>();
       EdgeInfo previous = null;

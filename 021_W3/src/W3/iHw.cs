@@ -2958,7 +2958,7 @@ namespace W3 {
 				: W3.IEnumerableExtensions.Compare(Math.Abs(o1.segment.DeltaY), Math.Abs(o2.segment.DeltaY));
 			foreach(PointD nof in lines.Keys) {
 				List<EdgeLine> sortedLines = new List<EdgeLine>(lines[nof]);
-				ListHelpers.P7W(sortedLines, comparison);
+				ListHelpers.StableSort(sortedLines, comparison);
 				List<EdgeLine> pos = new List<EdgeLine>();
 				List<EdgeLine> neg = new List<EdgeLine>();
 				foreach(EdgeLine wIj in sortedLines) {

@@ -101,7 +101,7 @@ internal sealed class xWNz
         {
             if (!CollectionUtil.IsNullOrEmpty(obstacleLists[i]))
             {
-                ListHelpers.P7W(obstacleLists[i], static (o1, o2) => -OrthogonalSegmentUtil.Compare(o1.Length(), o2.Length()));
+                ListHelpers.StableSort(obstacleLists[i], static (o1, o2) => -OrthogonalSegmentUtil.Compare(o1.Length(), o2.Length()));
                 int added = 0;
 
                 using var oit = obstacleLists[i].GetEnumerator();
@@ -914,7 +914,7 @@ internal sealed class xWNz
 
     private List<BusLaneCandidate> virtualMinDistanceFilter(IList<BusLaneCandidate> obstacles)
     {
-        ListHelpers.P7W(obstacles, static (b1, b2) => -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf()));
+        ListHelpers.StableSort(obstacles, static (b1, b2) => -OrthogonalSegmentUtil.Compare(b1.bWLf(), b2.bWLf()));
 
         var obsList = new List<BusLaneCandidate>(obstacles.Count);
         foreach (var nextObstacle in obstacles)

@@ -1061,7 +1061,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       // Pages with the longest cross side come first, so similar sizes tend to be tried together.
-      ListHelpers.P7W(result, (g1, g2) =>
+      ListHelpers.StableSort(result, (g1, g2) =>
       {
         if (horizontal)
         {
@@ -1100,7 +1100,7 @@ namespace zaldaNia.Layout.Multipage
         }
       }
 
-      ListHelpers.P7W(neighbors, (g1, g2) =>
+      ListHelpers.StableSort(neighbors, (g1, g2) =>
       {
         if (horizontal)
         {

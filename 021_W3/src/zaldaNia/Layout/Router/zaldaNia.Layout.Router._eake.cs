@@ -179,7 +179,7 @@ namespace zaldaNia.Layout.Router {
             // The dictionary above only merges exactly equal points. This second pass also joins
             // points within 1e-6 on both axes, which sort next to each other.
             List<PointD> z = new System.Collections.Generic.List<PointD>(pointOwners.Keys);
-            ListHelpers.P7W<PointD>(z, (o1,o2) => {
+            ListHelpers.StableSort<PointD>(z, (o1,o2) => {
                 var p1 = o1;
                 var p2 = o2;
                 if(p1.X < p2.X - 1e-6) return -1;

@@ -90,7 +90,7 @@ namespace zaldaNia.Layout.Tree
         }
       }
       // Sorted by member count, largest first, so the largest group gets rank 1.
-      W3.ListHelpers.P7W( groups, delegate( object o1, object o2 ) { return -W3.IEnumerableExtensions.Compare( counts[o1].Value, counts[o2].Value ); } );
+      W3.ListHelpers.StableSort( groups, delegate( object o1, object o2 ) { return -W3.IEnumerableExtensions.Compare( counts[o1].Value, counts[o2].Value ); } );
       groupRanks = Mappers.CreateMapper<object, int?>();
       nextRank = 1;
       foreach( object group in groups ){
