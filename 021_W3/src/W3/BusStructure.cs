@@ -400,7 +400,7 @@ namespace W3
               // Intersection points are sorted along the segment's own direction before its end
               // points are added at both ends, so consecutive points always form adjacent pieces;
               // for (0,0)-(10,0) with crossings at 7 and 3 this gives pieces 0-3, 3-7 and 7-10.
-              ListHelpers.Jgz(intersectionPoints, new PointComparer(linesegment));
+              ListHelpers.StableSort(intersectionPoints, new PointComparer(linesegment));
               intersectionPoints.AddFirst(linesegment.FirstEndPoint);
               intersectionPoints.Add(linesegment.SecondEndPoint);
               PointD? lastPoint = null;
@@ -1265,7 +1265,7 @@ namespace W3
         if (intersectionPoints != null)
         {
           //sort the series of intersection points 
-          ListHelpers.Jgz(intersectionPoints, new PointComparer(linesegment));
+          ListHelpers.StableSort(intersectionPoints, new PointComparer(linesegment));
 
           //insert the linesegment's endpoints and create a new concatenations of points for the segements
           //this makes repairs again what other classes may have destroyed

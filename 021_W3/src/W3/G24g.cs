@@ -408,7 +408,7 @@ namespace W3
             var labelList = new List<EQJ>(labels);
             // Sorting by placement rank keeps the label lists in a fixed order before they are
             // split or embedded.
-            ListHelpers.Jgz(labelList, new r54F());
+            ListHelpers.StableSort(labelList, new r54F());
             labelMap[edge] = labelList;
           }
         }

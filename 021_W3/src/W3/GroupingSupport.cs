@@ -3030,7 +3030,7 @@ namespace W3
 		private int ShiftPositions(GroupTreeNode group, int layer, int[] positions, int[] minPositions, int[] maxPositions, IComparer<object> comparer, int shift)
 		{
 			List<object> items = new List<object>(group.i71j(layer));
-			ListHelpers.Jgz<object>(items, comparer);
+			ListHelpers.StableSort<object>(items, comparer);
 			for (int i = 0; i < items.Count; i++)
 			{
 				object item = items[i];

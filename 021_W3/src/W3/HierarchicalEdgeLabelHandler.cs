@@ -1828,11 +1828,11 @@ namespace W3
         {
             if (horizontal)
             {
-                ListHelpers.Jgz(list, HierarchicalEdgeLabelHandler.reverseComparer);
+                ListHelpers.StableSort(list, HierarchicalEdgeLabelHandler.reverseComparer);
             }
             else
             {
-                ListHelpers.Jgz(list, HierarchicalEdgeLabelHandler.forwardComparer);
+                ListHelpers.StableSort(list, HierarchicalEdgeLabelHandler.forwardComparer);
             }
         }
 

@@ -13,11 +13,11 @@ namespace W3
     /// <summary>Sorts the list in place by the comparison; equal elements keep their order.</summary>
     internal static void StableSort<T>(IList<T> list, Comparison<T> comparison)
     {
-      Jgz(list, Comparer<T>.Create(comparison));
+      StableSort(list, Comparer<T>.Create(comparison));
     }
 
     /// <summary>Sorts the list in place by the comparer; equal elements keep their order.</summary>
-    internal static void Jgz<T>(IList<T> list, IComparer<T> comparer)
+    internal static void StableSort<T>(IList<T> list, IComparer<T> comparer)
     {
       T[] sorted = list.OrderBy(item => item, comparer ?? Comparer<T>.Default).ToArray();
       for (int i = 0; i < sorted.Length; i++)
@@ -29,7 +29,7 @@ namespace W3
     /// <summary>Sorts the list in place by the elements' natural order.</summary>
     internal static void RgC<T>(IList<T> list)
     {
-      Jgz(list, Comparer<T>.Default);
+      StableSort(list, Comparer<T>.Default);
     }
 
     /// <summary>An empty hash set with room for <paramref name="capacity"/> elements.</summary>

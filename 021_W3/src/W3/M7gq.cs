@@ -414,7 +414,7 @@ namespace W3
                         // walked backwards and others forwards.
                         if (leftLowerToLeft.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(leftLowerToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftLowerToLeft, offsetComparer);
                             // Walked backwards so that, after each item is inserted just before
                             // the node, the list ends up in sorted order.
                             for (int i = leftLowerToLeft.Count - 1; i >= 0; i--)
@@ -439,7 +439,7 @@ namespace W3
 
                         if (leftOutEdges.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(leftOutEdges, outEdgeComparer);
+                            ListHelpers.StableSort<Edge>(leftOutEdges, outEdgeComparer);
                             for (int i = 0; i < leftOutEdges.Count; i++)
                             {
                                 Edge edge = leftOutEdges[i];
@@ -460,7 +460,7 @@ namespace W3
 
                         if (leftLowerToRight.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(leftLowerToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftLowerToRight, offsetComparer);
                             for (int i = leftLowerToRight.Count - 1; i >= 0; i--)
                             {
                                 Edge edge = leftLowerToRight[i];
@@ -481,7 +481,7 @@ namespace W3
 
                         if (leftUpperToLeft.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(leftUpperToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftUpperToLeft, offsetComparer);
                             for (int i = 0; i < leftUpperToLeft.Count; i++)
                             {
                                 Edge edge = leftUpperToLeft[i];
@@ -502,7 +502,7 @@ namespace W3
 
                         if (leftInEdges.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(leftInEdges, inEdgeComparer);
+                            ListHelpers.StableSort<Edge>(leftInEdges, inEdgeComparer);
                             for (int i = 0; i < leftInEdges.Count; i++)
                             {
                                 Edge edge = leftInEdges[i];
@@ -523,7 +523,7 @@ namespace W3
 
                         if (leftUpperToRight.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(leftUpperToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftUpperToRight, offsetComparer);
                             for (int i = 0; i < leftUpperToRight.Count; i++)
                             {
                                 Edge edge = leftUpperToRight[i];
@@ -544,7 +544,7 @@ namespace W3
 
                         if (rightUpperToLeft.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(rightUpperToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightUpperToLeft, offsetComparer);
                             // Walked backwards for the same reason as on the left side: the
                             // outermost proxy has to end up furthest from the node.
                             for (int i = rightUpperToLeft.Count - 1; i >= 0; i--)
@@ -568,7 +568,7 @@ namespace W3
 
                         if (rightInEdges.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(rightInEdges, inEdgeComparer);
+                            ListHelpers.StableSort<Edge>(rightInEdges, inEdgeComparer);
                             for (int i = 0; i < rightInEdges.Count; i++)
                             {
                                 Edge edge = rightInEdges[i];
@@ -590,7 +590,7 @@ namespace W3
 
                         if (rightUpperToRight.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(rightUpperToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightUpperToRight, offsetComparer);
                             for (int i = rightUpperToRight.Count - 1; i >= 0; i--)
                             {
                                 Edge edge = rightUpperToRight[i];
@@ -612,7 +612,7 @@ namespace W3
 
                         if (rightLowerToLeft.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(rightLowerToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightLowerToLeft, offsetComparer);
                             for (int i = 0; i < rightLowerToLeft.Count; i++)
                             {
                                 Edge edge = rightLowerToLeft[i];
@@ -634,7 +634,7 @@ namespace W3
 
                         if (rightOutEdges.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(rightOutEdges, outEdgeComparer);
+                            ListHelpers.StableSort<Edge>(rightOutEdges, outEdgeComparer);
                             for (int i = 0; i < rightOutEdges.Count; i++)
                             {
                                 Edge edge = rightOutEdges[i];
@@ -656,7 +656,7 @@ namespace W3
 
                         if (rightLowerToRight.Count > 0)
                         {
-                            ListHelpers.Jgz<Edge>(rightLowerToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightLowerToRight, offsetComparer);
                             for (int i = 0; i < rightLowerToRight.Count; i++)
                             {
                                 Edge edge = rightLowerToRight[i];

@@ -157,7 +157,7 @@ namespace W3
 
       if (!vu.yR(sharedPortCandidates))
       {
-        ListHelpers.Jgz(sharedPortCandidates, new SharedPortCandidatesComparer());
+        ListHelpers.StableSort(sharedPortCandidates, new SharedPortCandidatesComparer());
         edgeDataProvider.MapPortCandidates(representativeEdge, sharedPortCandidates[0], true);
       }
     }

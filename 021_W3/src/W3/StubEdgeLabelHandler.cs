@@ -113,7 +113,7 @@ namespace W3
 					CollectionUtil.AddAll<EQJ>(Y2VO, list);
 					// The list is sorted so that its order matches the per-stub order used in
 					// R2hB. Rank 0 labels come first, then FrJ labels, then the rest.
-					ListHelpers.Jgz<EQJ>(list, new PlacementComparer());
+					ListHelpers.StableSort<EQJ>(list, new PlacementComparer());
 					this.U2Vl[edge] = list;
 				}
 			}

@@ -54,7 +54,7 @@ namespace W3
 			// Edges are sorted so that reverse edges are created and paired in a fixed order. Each
 			// sweep edge gets a twin running the other way, and the twin pointing along the
 			// original segment direction is passed to MarkAsTemporary.
-			ListHelpers.Jgz<Edge>(edgeList, new EdgeComparator(this, this.segmentStructMap));
+			ListHelpers.StableSort<Edge>(edgeList, new EdgeComparator(this, this.segmentStructMap));
 			for (int i = 0; i < edgeList.Count; i++)
 			{
 				Edge edge2 = edgeList[i];

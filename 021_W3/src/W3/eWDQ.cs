@@ -884,7 +884,7 @@ namespace W3
 			LabelPlacementComparer comparer = new LabelPlacementComparer(reversed);
 			for (int k = 0; k < partitions.Length; k++)
 			{
-				ListHelpers.Jgz(partitions[k], comparer);
+				ListHelpers.StableSort(partitions[k], comparer);
 			}
 			return partitions;
 		}

@@ -906,7 +906,7 @@ internal sealed class xWNz
             }
         }
 
-        ListHelpers.Jgz(obstacles, obstacleComparator(nodeToPreferredDistance));
+        ListHelpers.StableSort(obstacles, obstacleComparator(nodeToPreferredDistance));
         graph.DisposeDataMap(nodeToPreferredDistance);
 
         return obstacles;
@@ -977,7 +977,7 @@ internal sealed class xWNz
         }
 
         graph.DisposeDataMap(nodeToRect);
-        ListHelpers.Jgz(obstacles, obstacleComparator(nodeToDistance));
+        ListHelpers.StableSort(obstacles, obstacleComparator(nodeToDistance));
     }
 
     // check whether there is already a better label candidate "here"

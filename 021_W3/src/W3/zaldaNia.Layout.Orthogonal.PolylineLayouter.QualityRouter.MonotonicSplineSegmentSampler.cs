@@ -161,7 +161,7 @@ namespace W3
 			comparer.CompareGroupsFirst = true;
 			foreach (YList<EdgeSegmentCell> segmentGroup in groups)
 			{
-				ListHelpers.Jgz<EdgeSegmentCell>(segmentGroup, comparer);
+				ListHelpers.StableSort<EdgeSegmentCell>(segmentGroup, comparer);
 				LockGroup(context, segmentGroup);
 			}
 			// This must run after every group is locked, because it reads the positions assigned

@@ -1120,7 +1120,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             for (int i = 0; i < assignmentLists.Length; i++)
             {
-                W3.ListHelpers.Jgz<LayoutPortCandidate>(assignmentLists[i], new CandidatePositionComparer(i));
+                W3.ListHelpers.StableSort<LayoutPortCandidate>(assignmentLists[i], new CandidatePositionComparer(i));
             }
 
             // In-edges receive, in order, the borrowed tail of the left list, all top candidates,
@@ -1306,7 +1306,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             // now we put them all into a deterministic order
-            W3.ListHelpers.Jgz<Node>(portCandidateNodes, new CandidateNodeComparer(candidateDP));
+            W3.ListHelpers.StableSort<Node>(portCandidateNodes, new CandidateNodeComparer(candidateDP));
 
 
             Node[] candidateArray = portCandidateNodes.ToArray();
