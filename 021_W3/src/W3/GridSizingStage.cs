@@ -893,7 +893,7 @@ namespace W3
           YList<LayoutGrid.Column> columns = a.GetColumns();
           if (columns != null && columns.tRP != 0)
           {
-            ListHelpers.RgC<LayoutGrid.Column>(columns);
+            ListHelpers.StableSort<LayoutGrid.Column>(columns);
             IForwardIterator<LayoutGrid.Column> enumeratorColumns = columns.hRY();
             while (enumeratorColumns.HasNext)
             {

@@ -27,7 +27,7 @@ namespace W3
     }
 
     /// <summary>Sorts the list in place by the elements' natural order.</summary>
-    internal static void RgC<T>(IList<T> list)
+    internal static void StableSort<T>(IList<T> list)
     {
       StableSort(list, Comparer<T>.Default);
     }

@@ -371,7 +371,7 @@ namespace W3 {
         foreach (Node aNode in graph.Nodes) {
           centers.Add(aNode.Layout.Center);
         }
-        ListHelpers.RgC(centers);
+        ListHelpers.StableSort(centers);
         IList<SegmentChain> chains = new YList<SegmentChain>();
         IMapper<Node, bool> visited = graph.CreateNodeDataMap<bool>();
         foreach (PointD pt in centers) {
@@ -428,7 +428,7 @@ namespace W3 {
       /// segments then stay in one open run and produce one edge sequence.
       /// </summary>
       void ProcessEvents(IList<SweepEvent> events) {
-        ListHelpers.RgC(events);
+        ListHelpers.StableSort(events);
         int openCount = 0;
         int fixedCount = 0;
         YList<PointD> points = new YList<PointD>();
@@ -792,7 +792,7 @@ namespace W3 {
         if (!intersections.Contains(path[path.Length - 1])) {
           points.Add(path[path.Length - 1]);
         }
-        ListHelpers.RgC(points);
+        ListHelpers.StableSort(points);
         return points;
       }
     }

@@ -169,7 +169,7 @@ namespace W3 {
         private void CollectOrderConstraints(LayoutGraph graph, sbyte[][] constraints) {
             IList<SweepElement> elements = CollectSegments(graph);
             CollectionUtil.AddAll<SweepElement>(elements, CreateNodeSides(graph));
-            ListHelpers.RgC<SweepElement>(elements);
+            ListHelpers.StableSort<SweepElement>(elements);
             CollectConstraintGroups(elements, constraints);
         }
 
@@ -179,7 +179,7 @@ namespace W3 {
         private void DistributeSegments(LayoutGraph graph) {
             IList<SweepElement> elements = CollectSegments(graph);
             CollectionUtil.AddAll<SweepElement>(elements, CreateNodeSides(graph));
-            ListHelpers.RgC<SweepElement>(elements);
+            ListHelpers.StableSort<SweepElement>(elements);
             DistributeSegmentGroups(elements);
         }
 
@@ -457,7 +457,7 @@ namespace W3 {
             // Bounds are sorted by y, with an end placed before a start at the same y (see
             // IntervalBound.CompareTo). Ranges that merely touch, such as [0,10] and [10,20],
             // therefore form separate clusters.
-            ListHelpers.RgC(bounds);
+            ListHelpers.StableSort(bounds);
             int open = 0;
             var min = 0.0d;
             var max = 0.0d;
@@ -532,7 +532,7 @@ namespace W3 {
                     }
                 }
             }
-            ListHelpers.RgC(bounds);
+            ListHelpers.StableSort(bounds);
             int open = 0;
             var min = 0.0d;
             var max = 0.0d;

@@ -1082,7 +1082,7 @@ namespace W3
             previous = entry;
          }
 
-         ListHelpers.RgC(events);
+         ListHelpers.StableSort(events);
          zaldaNia.Utils.YList<FrontierEntry> result = new zaldaNia.Utils.YList<FrontierEntry>();
          ActiveEntries active = new ActiveEntries();
          FrontierEntry last = null;

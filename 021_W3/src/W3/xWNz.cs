@@ -1367,7 +1367,7 @@ internal sealed class xWNz
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.Y - moreR, r));
             }
-            ListHelpers.RgC(this.events);
+            ListHelpers.StableSort(this.events);
 
             // The sweep status is seeded with two sentinel entries at double.MinValue and
             // double.MaxValue, so every lookup finds a predecessor and every open event has a
@@ -1465,7 +1465,7 @@ internal sealed class xWNz
                 postitionsList.Add(new PositionEvent(obstacle.min, true));
                 postitionsList.Add(new PositionEvent(obstacle.max, false));
             }
-            ListHelpers.RgC(postitionsList);
+            ListHelpers.StableSort(postitionsList);
 
             bool reachedA = false;
             var bestRangeBegin = double.NaN;

@@ -733,7 +733,7 @@ namespace zaldaNia.Layout.Grid {
             this.cells.Add(new Cell(row, col));
           }
         }
-        W3.ListHelpers.RgC(cells); //make sure the cells are sorted
+        W3.ListHelpers.StableSort(cells); //make sure the cells are sorted
         // Marked spanning even when only one row and one column were passed.
         spanning = true;
         this.layoutGrid = layoutGrid;
