@@ -164,8 +164,8 @@ namespace W3
                     leftmost.K3x(extremeNodes[0]);
                     var rightmost = new ArrayList<IConstraintLayoutNode>();
                     rightmost.K3x(extremeNodes[2]);
-                    this.bXuB(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
-                    this.bXuB(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, DP5.OPE);
+                    this.bXuB(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
+                    this.bXuB(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                 }
                 else if (!ReferenceEquals(extremeNodes[1].cNwn(), extremeNodes[3].cNwn()))
                 {
@@ -175,8 +175,8 @@ namespace W3
                     topmost.K3x(extremeNodes[1]);
                     var bottommost = new ArrayList<IConstraintLayoutNode>();
                     bottommost.K3x(extremeNodes[3]);
-                    this.bXuB(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, DP5.OPE);
-                    this.bXuB(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, DP5.OPE);
+                    this.bXuB(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
+                    this.bXuB(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
                 }
             }
         }
@@ -520,22 +520,22 @@ namespace W3
 
                 switch (constraint.GetPriority())
                 {
-                    case DP5.PPN:
+                    case ConstraintPriority.PPN:
                         fixedPositions.K3x(constraint);
 
                         continue;
 
-                    case DP5.uPL:
+                    case ConstraintPriority.uPL:
                         bounds.K3x(constraint);
 
                         continue;
 
-                    case DP5.JPA:
+                    case ConstraintPriority.JPA:
                         overlaps.K3x(constraint);
 
                         continue;
 
-                    case DP5.OPE:
+                    case ConstraintPriority.OPE:
                         separations.K3x(constraint);
 
                         continue;
@@ -988,15 +988,15 @@ namespace W3
 
         internal void kXuZ<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
-            this.bXuB(firstNodes, secondNodes, orientation, distance, DP5.gPm);
+            this.bXuB(firstNodes, secondNodes, orientation, distance, ConstraintPriority.gPm);
         }
 
-        internal void bXuB<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void bXuB<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.hXuz(firstNodes, secondNodes, orientation, distance, priority, false);
         }
 
-        internal void hXuz<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, DP5 priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void hXuz<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             CheckAxis(orientation);
 
@@ -1087,18 +1087,18 @@ namespace W3
                 return;
             }
 
-            var verticalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Vertical, positionY, sizeY, DP5.gPm);
-            var horizontalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Horizontal, positionX, sizeX, DP5.gPm);
+            var verticalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Vertical, positionY, sizeY, ConstraintPriority.gPm);
+            var horizontalConstraint = new BandConstraint(this, nodes, ConstraintOrientation.Horizontal, positionX, sizeX, ConstraintPriority.gPm);
             RegisterGroup(verticalConstraint, nodes);
             RegisterGroup(horizontalConstraint, nodes);
         }
 
         internal void EXRy(ArrayList<IConstraintLayoutNode> nodes, double sizeY, double sizeX)
         {
-            hXRN(nodes, sizeY, sizeX, DP5.PPN);
+            hXRN(nodes, sizeY, sizeX, ConstraintPriority.PPN);
         }
 
-        internal void hXRN(ArrayList<IConstraintLayoutNode> nodes, double sizeY, double sizeX, DP5 priority)
+        internal void hXRN(ArrayList<IConstraintLayoutNode> nodes, double sizeY, double sizeX, ConstraintPriority priority)
         {
             nodes = this.FilterKnown(nodes);
 
@@ -1621,7 +1621,7 @@ namespace W3
                     }
 
                     var separation = Constraint.Create(previousVariable, distance, currentVariable);
-                    separation.SetPriority(DP5.OPE);
+                    separation.SetPriority(ConstraintPriority.OPE);
                     result.K3x(separation);
                 }
 
@@ -1748,12 +1748,12 @@ namespace W3
             internal readonly ArrayList<IConstraintLayoutNode> firstNodes;
             internal readonly ArrayList<IConstraintLayoutNode> secondNodes;
             internal readonly ConstraintOrientation orientation;
-            internal readonly DP5 priority;
+            internal readonly ConstraintPriority priority;
             internal readonly bool absoluteDistance;
             private readonly double distance;
             private readonly ConstraintLayouter owner;
 
-            internal SeparationConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, ArrayList<IConstraintLayoutNode> secondNodes, double distance, DP5 priority, bool absoluteDistance) : base(owner)
+            internal SeparationConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> firstNodes, ConstraintOrientation orientation, ArrayList<IConstraintLayoutNode> secondNodes, double distance, ConstraintPriority priority, bool absoluteDistance) : base(owner)
             {
                 this.owner = owner;
                 this.orientation = orientation;
@@ -2149,14 +2149,14 @@ namespace W3
                 if (lowerBound)
                 {
                     var constraint = Constraint.Create(lower, 0d, variable);
-                    constraint.SetPriority(DP5.uPL);
+                    constraint.SetPriority(ConstraintPriority.uPL);
 
                     return constraint;
                 }
                 else
                 {
                     var constraint = Constraint.Create(variable, 0d, upper);
-                    constraint.SetPriority(DP5.uPL);
+                    constraint.SetPriority(ConstraintPriority.uPL);
 
                     return constraint;
                 }
@@ -2178,9 +2178,9 @@ namespace W3
             internal readonly bool fixedPosition;
             internal readonly double position;
             private readonly ConstraintLayouter owner;
-            private readonly DP5 priority = DP5.gPm;
+            private readonly ConstraintPriority priority = ConstraintPriority.gPm;
 
-            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, DP5 priority) : base(owner)
+            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, bool fixedPosition, double position, ConstraintPriority priority) : base(owner)
             {
                 this.owner = owner;
                 this.nodes = nodes;
@@ -2191,9 +2191,9 @@ namespace W3
                 this.priority = priority;
             }
 
-            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, DP5 priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
+            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double size, ConstraintPriority priority) : this(owner, nodes, orientation, size, false, 0d, priority) {}
 
-            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, DP5 priority) : this(owner, nodes, orientation, size, true, position, priority) {}
+            internal BandConstraint(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, ConstraintOrientation orientation, double position, double size, ConstraintPriority priority) : this(owner, nodes, orientation, size, true, position, priority) {}
 
             public override ArrayList<Constraint> ENDR()
             {
@@ -2322,8 +2322,8 @@ namespace W3
                                 ? Constraint.Create(info.yVariable, -info.centerY, originY, true)
                                 : Constraint.Create(originY, info.centerY, info.yVariable, true);
 
-                    horizontal.SetPriority(DP5.PPN);
-                    vertical.SetPriority(DP5.PPN);
+                    horizontal.SetPriority(ConstraintPriority.PPN);
+                    vertical.SetPriority(ConstraintPriority.PPN);
                     result.K3x(horizontal);
                     result.K3x(vertical);
                 }
@@ -2451,7 +2451,7 @@ namespace W3
                     }
 
                     var constraint = Constraint.Create(rowVariables[index], height, rowVariables[index + 1]);
-                    constraint.SetPriority(DP5.uPL);
+                    constraint.SetPriority(ConstraintPriority.uPL);
                     GetConstraints().K3x(constraint);
                 }
 
@@ -2483,7 +2483,7 @@ namespace W3
                     }
 
                     var constraint = Constraint.Create(columnVariables[index], width, columnVariables[index + 1]);
-                    constraint.SetPriority(DP5.uPL);
+                    constraint.SetPriority(ConstraintPriority.uPL);
                     GetConstraints().K3x(constraint);
                 }
 
@@ -2610,9 +2610,9 @@ namespace W3
                 rowVariables[rowVariables.Length - 1].SetDesiredPosition(halfHeight);
                 rowVariables[rowVariables.Length - 1].SetWeight(1d);
                 var upper = Constraint.Create(rowVariables[0], halfHeight, rowCenter);
-                upper.SetPriority(DP5.uPL);
+                upper.SetPriority(ConstraintPriority.uPL);
                 var lower = Constraint.Create(rowCenter, halfHeight, rowVariables[rowVariables.Length - 1]);
-                lower.SetPriority(DP5.uPL);
+                lower.SetPriority(ConstraintPriority.uPL);
                 GetConstraints().K3x(upper);
                 GetConstraints().K3x(lower);
             }
@@ -2624,9 +2624,9 @@ namespace W3
                 columnVariables[columnVariables.Length - 1].SetDesiredPosition(halfWidth);
                 columnVariables[columnVariables.Length - 1].SetWeight(1d);
                 var leftHalf = Constraint.Create(columnVariables[0], halfWidth, columnCenter);
-                leftHalf.SetPriority(DP5.uPL);
+                leftHalf.SetPriority(ConstraintPriority.uPL);
                 var rightHalf = Constraint.Create(columnCenter, halfWidth, columnVariables[columnVariables.Length - 1]);
-                rightHalf.SetPriority(DP5.uPL);
+                rightHalf.SetPriority(ConstraintPriority.uPL);
                 GetConstraints().K3x(leftHalf);
                 GetConstraints().K3x(rightHalf);
             }
@@ -2747,7 +2747,7 @@ namespace W3
             public Constraint Create()
             {
                 var constraint = Constraint.Create(source, distance, target, type);
-                constraint.SetPriority(DP5.JPA);
+                constraint.SetPriority(ConstraintPriority.JPA);
 
                 return constraint;
             }

@@ -22,18 +22,18 @@ namespace W3
 		{
 		}
 
-		private DP5 priority;
+		private ConstraintPriority priority;
 
 		private Constraint(Variable left, double gap, Variable right, bool equality)
 		{
-			priority = DP5.gPm;
+			priority = ConstraintPriority.gPm;
 			this.left = left;
 			this.right = right;
 			this.gap = gap;
 			this.equality = equality;
 			if (equality)
 			{
-				SetPriority(DP5.PPN);
+				SetPriority(ConstraintPriority.PPN);
 			}
 		}
 
@@ -61,12 +61,12 @@ namespace W3
 			return constraint;
 		}
 
-		internal DP5 GetPriority()
+		internal ConstraintPriority GetPriority()
 		{
 			return priority;
 		}
 
-		internal void SetPriority(DP5 value)
+		internal void SetPriority(ConstraintPriority value)
 		{
 			priority = value;
 		}

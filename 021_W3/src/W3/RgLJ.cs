@@ -1768,7 +1768,7 @@ namespace W3
                         sources.K3x(algorithm.cXlM(previous));
                         ArrayList<XXu5> targets = new ArrayList<XXu5>();
                         targets.K3x(algorithm.cXlM(node));
-                        solver.hXuz(sources, targets, orientation, factor * distances[index], DP5.gPm, true);
+                        solver.hXuz(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
                     }
                     previous = node;
                     index++;

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum DP5 : sbyte
+    internal enum ConstraintPriority : sbyte
     {
         /// <summary>
         /// Only the last member has an explicit value, 5, which matches its implicit value.
