@@ -1048,7 +1048,7 @@ namespace W3
 			}
 		}
 
-		internal class GridLineConstraint : XXu5
+		internal class GridLineConstraint : ConstraintLayoutNodeBase
 		{
 			internal double Position;
 			internal readonly zaldaNia.Layout.ConstraintOrientation Orientation;

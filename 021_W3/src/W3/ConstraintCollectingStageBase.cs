@@ -26,9 +26,9 @@ namespace W3
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
 		/// </summary>
-		private readonly DefaultingHashMap<Node, XXu5> wrappers;
+		private readonly DefaultingHashMap<Node, ConstraintLayoutNodeBase> wrappers;
 		private readonly IMapper<Node, bool> groupFlags;
-		protected ArrayList<XXu5> qXlJ;
+		protected ArrayList<ConstraintLayoutNodeBase> qXlJ;
 		protected IMapper<Node, PointD> gXlU;
 		protected LayoutGraph wXln;
 		private double inLayerDistance;
@@ -49,8 +49,8 @@ namespace W3
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
 			RXlD = new ArrayList<IArrangementConstraint>();
-			wrappers = new DefaultingHashMap<Node, XXu5>();
-			qXlJ = new ArrayList<XXu5>();
+			wrappers = new DefaultingHashMap<Node, ConstraintLayoutNodeBase>();
+			qXlJ = new ArrayList<ConstraintLayoutNodeBase>();
 			gXlU = centers;
 			wXln = graph;
 			this.groupFlags = groupFlags;
@@ -280,7 +280,7 @@ namespace W3
 		/// <summary>
 		/// Adds the given node layout to the set of all layouts that should be arranged by the algorithm.
 		/// </summary>
-		protected void FXlA(XXu5 layout)
+		protected void FXlA(ConstraintLayoutNodeBase layout)
 		{
 			qXlJ.K3x(layout);
 			// Only wrappers that report a node are added to the lookup; the others are still
@@ -301,7 +301,7 @@ namespace W3
 			// ConfigureWrappers look them up by node.
 			for (i = 0; i < nodeLayouts.S3H(); i++)
 			{
-				XXu5 layout = (XXu5)(object)nodeLayouts.G39(i);
+				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.G39(i);
 				FXlA(layout);
 			}
 
@@ -544,7 +544,7 @@ namespace W3
 		/// <summary>
 		/// Retrieves the node's NodeWrapper instance.
 		/// </summary>
-		internal protected XXu5 cXlM(Node node)
+		internal protected ConstraintLayoutNodeBase cXlM(Node node)
 		{
 			return wrappers[node];
 		}
@@ -566,7 +566,7 @@ namespace W3
 
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
-				XXu5 n = (XXu5)(object)nodes.G39(i);
+				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.G39(i);
 
 				RectD rec = n.CNwD();
 				// Each side is pushed outwards by the wrapper's border value, so group borders

@@ -250,7 +250,7 @@ namespace W3
 			}
 		}
 		// A connected component as an item for the constraint solver.
-		private class ComponentItem : XXu5
+		private class ComponentItem : ConstraintLayoutNodeBase
 		{
 			public override RectD CNwD()
 			{
@@ -288,7 +288,7 @@ namespace W3
 				if (!OriginalBounds.HasValue) OriginalBounds = Bounds;
 			}
 		}
-		private sealed class BorderItem : XXu5
+		private sealed class BorderItem : ConstraintLayoutNodeBase
 		{
 			internal BorderItem(object tag) : base(tag)
 			{

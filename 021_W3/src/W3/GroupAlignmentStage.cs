@@ -641,7 +641,7 @@ namespace W3 {
 		public GroupAlignmentStage() {
 			groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 		}
-		internal class GroupBorder : XXu5 {
+		internal class GroupBorder : ConstraintLayoutNodeBase {
 			internal RectD Bounds;
 			internal readonly Side BorderSide;
 			internal readonly InsetsD Insets;

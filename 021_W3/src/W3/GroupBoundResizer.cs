@@ -424,7 +424,7 @@ namespace W3
 
         internal static readonly NodeDataKey<bool> StructureChangedKey = bXdP.GXgR;
 
-        internal class FixedBoundsPort : XXu5
+        internal class FixedBoundsPort : ConstraintLayoutNodeBase
         {
 
             internal RectD bounds;
@@ -479,7 +479,7 @@ namespace W3
         /// <summary>
         /// Class acting as movable port for bounds of the group
         /// </summary>
-        internal class ControlPoint : XXu5
+        internal class ControlPoint : ConstraintLayoutNodeBase
         {
             private readonly GroupBoundResizer resizer;
 

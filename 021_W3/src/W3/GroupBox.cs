@@ -136,7 +136,7 @@ namespace W3
     }
 
     /// <summary>A shape of the box for the solver: a corner, or the placed box area.</summary>
-    internal class Qy7L : XXu5
+    internal class Qy7L : ConstraintLayoutNodeBase
     {
       internal RectD dy7N;
 

@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal abstract class HXlV : XXu5
+	internal abstract class HXlV : ConstraintLayoutNodeBase
 	{
 		protected internal Node gXuW;
 

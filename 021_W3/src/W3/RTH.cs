@@ -188,7 +188,7 @@ namespace W3 {
             for (int i = 0; i < edgeInfos.S3H(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.
-                XXu5 edge = (XXu5)edgeInfos.G39(i).GetOwner();
+                ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.G39(i).GetOwner();
                 targets.K3x(edge);
             }
 

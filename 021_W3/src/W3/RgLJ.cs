@@ -622,7 +622,7 @@ namespace W3
             for (int i = 0; i < qXlJ.S3H(); i++) {
                 qXlJ.G39(i).rNwr();
             }
-            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<XXu5>(qXlJ);
+            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(qXlJ);
             if (gridHandler != null) {
                 solver.vXRT(new GridCellFilter(wXln));
             }
@@ -778,7 +778,7 @@ namespace W3
         }
 
         private double GetDiagonal(Node node) {
-            XXu5 shape = cXlM(node);
+            ConstraintLayoutNodeBase shape = cXlM(node);
             RectD bounds = shape.CNwD();
             double width = shape.qNwG() + bounds.Width + shape.HNwo();
             double height = shape.FNwi() + bounds.Height + shape.ENwQ();
@@ -1764,9 +1764,9 @@ namespace W3
                 double factor = Math.Min(1, (algorithm.orderingIterations + 1.0) / maxInitApplyPosition);
                 foreach (Node node in nodes) {
                     if (previous != null) {
-                        ArrayList<XXu5> sources = new ArrayList<XXu5>();
+                        ArrayList<ConstraintLayoutNodeBase> sources = new ArrayList<ConstraintLayoutNodeBase>();
                         sources.K3x(algorithm.cXlM(previous));
-                        ArrayList<XXu5> targets = new ArrayList<XXu5>();
+                        ArrayList<ConstraintLayoutNodeBase> targets = new ArrayList<ConstraintLayoutNodeBase>();
                         targets.K3x(algorithm.cXlM(node));
                         solver.hXuz(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
                     }

@@ -2,13 +2,13 @@ using zaldaNia.Geometry;
 
 namespace W3
 {
-	internal abstract class XXu5 : IConstraintLayoutNode
+	internal abstract class ConstraintLayoutNodeBase : IConstraintLayoutNode
 	{
 		protected object kXuE;
 
 		protected ArrayList<IConstraintLayoutNode> oXu3 = new ArrayList<IConstraintLayoutNode>();
 
-		protected XXu5 kXuY;
+		protected ConstraintLayoutNodeBase kXuY;
 
 		private bool primaryFlag;
 
@@ -22,7 +22,7 @@ namespace W3
 
 		public abstract bool MNw8();
 
-		protected XXu5(object item)
+		protected ConstraintLayoutNodeBase(object item)
 		{
 			kXuE = item;
 		}
@@ -121,7 +121,7 @@ namespace W3
 		{
 		}
 
-		public XXu5 TXuL()
+		public ConstraintLayoutNodeBase TXuL()
 		{
 			return kXuY;
 		}
@@ -130,7 +130,7 @@ namespace W3
 		/// Detaches this item from its current parent's child list before adding it to the new one,
 		/// so it never sits in two parents' child lists at once. The parent must not be null.
 		/// </summary>
-		internal void hXum(XXu5 parent)
+		internal void hXum(ConstraintLayoutNodeBase parent)
 		{
 			if (kXuY != null)
 			{
