@@ -978,7 +978,7 @@ namespace W3
 		{
 			PointD realCenter = node.Layout.Center;
 			SizeD nodeSize = new SizeD(node.Layout.Width, node.Layout.Height);
-			Geometry.RectD bounds = HXlV.iXlF(graph, node, considerNodeLabels);
+			Geometry.RectD bounds = GraphNodeLayoutNodeBase.iXlF(graph, node, considerNodeLabels);
 			double l = bounds.X;
 			double t = bounds.Y;
 			double h = bounds.Height;
@@ -1091,7 +1091,7 @@ namespace W3
 			}
 		}
 
-		internal class NodeConstraint : HXlV
+		internal class NodeConstraint : GraphNodeLayoutNodeBase
 		{
 			private Geometry.RectD bounds;
 			private Geometry.PointD center;

@@ -372,7 +372,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Configures the <see cref="HXlV"/> wrappers of all top-level nodes and, recursively, of their descendants.
+		/// Configures the <see cref="GraphNodeLayoutNodeBase"/> wrappers of all top-level nodes and, recursively, of their descendants.
 		/// </summary>
 		private void ConfigureWrappers(LayoutGraphGrouping grouping)
 		{
@@ -388,7 +388,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Configures the <code>HXlV</code> wrapper of the given node after the wrappers of its children have been configured.
+		/// Configures the <code>GraphNodeLayoutNodeBase</code> wrapper of the given node after the wrappers of its children have been configured.
 		/// </summary>
 		private void ConfigureWrapper(LayoutGraphGrouping grouping, Node node)
 		{
@@ -404,7 +404,7 @@ namespace W3
 				}
 			}
 
-			HXlV wrapper = (HXlV)(object)cXlM(node);
+			GraphNodeLayoutNodeBase wrapper = (GraphNodeLayoutNodeBase)(object)cXlM(node);
 			// A group node without children is treated like an ordinary node.
 			bool isGroup = grouping.IsGroupNode(node) && grouping.HasChildren(node);
 			bool isNestedGroupDirection = wrapper.PNwR();
@@ -435,7 +435,7 @@ namespace W3
 		/// Recursively constrains the nested wrappers among the children of a group to keep their relative positions
 		/// in both directions.
 		/// </summary>
-		private void ConstrainChildren(HXlV group)
+		private void ConstrainChildren(GraphNodeLayoutNodeBase group)
 		{
 			ArrayList<IConstraintLayoutNode> children = group.tNwv();
 			YList<Node> alignMyNodes = new YList<Node>();
@@ -445,11 +445,11 @@ namespace W3
 			{
 				IConstraintLayoutNode renderNode = children.G39(i);
 
-				// Only children that are themselves HXlV wrappers take part; their descendants are
+				// Only children that are themselves GraphNodeLayoutNodeBase wrappers take part; their descendants are
 				// constrained first, and each one contributes the node it wraps.
-				if ((object)renderNode is HXlV)
+				if ((object)renderNode is GraphNodeLayoutNodeBase)
 				{
-					HXlV nested = (HXlV)(object)renderNode;
+					GraphNodeLayoutNodeBase nested = (GraphNodeLayoutNodeBase)(object)renderNode;
 					ConstrainChildren(nested);
 					alignMyNodes.Add(nested.gXuW);
 				}
@@ -463,7 +463,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Builds <code>HXlV</code> tree structure based on the group nodes in the graph.
+		/// Builds <code>GraphNodeLayoutNodeBase</code> tree structure based on the group nodes in the graph.
 		/// </summary>
 		protected virtual void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph)
 		{
@@ -473,10 +473,10 @@ namespace W3
 				if (grouping.IsGroupNode(groupNode))
 				{
 					ILinkedItemEnumerable<Node> group = grouping.GetChildren(groupNode);
-					HXlV rende = (HXlV)(object)cXlM(groupNode);
+					GraphNodeLayoutNodeBase rende = (GraphNodeLayoutNodeBase)(object)cXlM(groupNode);
 					foreach (Node child in group)
 					{
-						((HXlV)(object)cXlM(child)).hXum(rende);
+						((GraphNodeLayoutNodeBase)(object)cXlM(child)).hXum(rende);
 					}
 				}
 			}
@@ -487,8 +487,8 @@ namespace W3
 		/// </summary>
 		internal bool oXlu(Node node1, Node node2)
 		{
-			HXlV layout1 = (HXlV)(object)cXlM(node1);
-			HXlV layout2 = (HXlV)(object)cXlM(node2);
+			GraphNodeLayoutNodeBase layout1 = (GraphNodeLayoutNodeBase)(object)cXlM(node1);
+			GraphNodeLayoutNodeBase layout2 = (GraphNodeLayoutNodeBase)(object)cXlM(node2);
 			// Reference comparison: true only when both wrappers return the very same instance,
 			// including when both return null.
 			return (object)layout1.TXuL() == (object)layout2.TXuL();
@@ -999,9 +999,9 @@ namespace W3
 				IMapper<Node, LayoutGrid.CellDescriptor> descriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 				if (grid != null && descriptors != null)
 				{
-					// The lookup casts each wrapper to HXlV, so every wrapper passed to the
+					// The lookup casts each wrapper to GraphNodeLayoutNodeBase, so every wrapper passed to the
 					// arrangement must be one.
-					layout.gXRA(grid, Mappers.FromDelegate<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(new DataGetter<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(dataHolder => descriptors[((HXlV)(object)dataHolder).lXlZ()]), null));
+					layout.gXRA(grid, Mappers.FromDelegate<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(new DataGetter<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(dataHolder => descriptors[((GraphNodeLayoutNodeBase)(object)dataHolder).lXlZ()]), null));
 				}
 			}
 

@@ -729,7 +729,7 @@ namespace W3
     /// Wraps a port candidate so that it takes part in the solve. Its position always comes from
     /// the wrapped source.
     /// </summary>
-    internal class PortCandidatePlaceholder : HXlV
+    internal class PortCandidatePlaceholder : GraphNodeLayoutNodeBase
     {
       private readonly RgLJ.IyWp source;
 

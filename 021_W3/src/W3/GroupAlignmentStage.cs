@@ -491,7 +491,7 @@ namespace W3 {
 				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
 					LaneAssigner.Item other = neighbors.G39(i);
 					if (other.GetGroupId() != aM3.mMl) {
-						HXlV nodeElement = (HXlV)(other.GetOwner());
+						GraphNodeLayoutNodeBase nodeElement = (GraphNodeLayoutNodeBase)(other.GetOwner());
 						Node node = nodeElement.lXlZ();
 						Node parent = groupLayoutHelper.GetParent(node);
 						if (parent == group) {
@@ -519,7 +519,7 @@ namespace W3 {
 				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
 					LaneAssigner.Item other2 = neighbors.G39(j);
 					if (other2.GetGroupId() != aM3.mMl) {
-						HXlV nodeElement2 = (HXlV)(other2.GetOwner());
+						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
 						originBorders.K3x(nodeElement2);
 					} else {
 						GroupAlignmentStage.GroupBorder border2 = (GroupAlignmentStage.GroupBorder)(other2.GetOwner());

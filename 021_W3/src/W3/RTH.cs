@@ -237,7 +237,7 @@ namespace W3 {
             return true;
         }
 
-        class VirtualRootNode : HXlV {
+        class VirtualRootNode : GraphNodeLayoutNodeBase {
             RectD bounds;
 
             internal VirtualRootNode(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node root) : base(graph, root, true) {

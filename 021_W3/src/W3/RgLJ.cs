@@ -843,7 +843,7 @@ namespace W3
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 Node node = info.mydY;
-                HXlV shape = (HXlV) cXlM(node);
+                GraphNodeLayoutNodeBase shape = (GraphNodeLayoutNodeBase) cXlM(node);
                 if (shape.xXlz() && !shape.MNwa() && !shape.pNwK()) {
                     FitToContent(shape, info);
                 }
@@ -853,7 +853,7 @@ namespace W3
         /// <summary>
         /// The shape is fitted exactly around its content plus padding, ignoring its previous size.
         /// </summary>
-        private void FitToContent(HXlV shape, OrganicLayoutCore.OrganicNodeInfo info) {
+        private void FitToContent(GraphNodeLayoutNodeBase shape, OrganicLayoutCore.OrganicNodeInfo info) {
             RectD content = SNDM(shape.tNwv());
             InsetsD padding = shape.zNwM();
             double left = content.X - padding.Left;
@@ -1483,7 +1483,7 @@ namespace W3
                 return 11;
             }
         }
-        internal class IyWp : HXlV {
+        internal class IyWp : GraphNodeLayoutNodeBase {
             private readonly SizeD originalSize;
             internal SizeD SyWZ;
             internal OrganicLayoutCore.OrganicNodeInfo vyWs;

@@ -82,7 +82,7 @@ namespace W3
 		/// <summary>
 		/// Specific node layout implementation for this stage.
 		/// </summary>
-		private class NodeWrapper : HXlV
+		private class NodeWrapper : GraphNodeLayoutNodeBase
 		{
 			private readonly CXla owner;
 

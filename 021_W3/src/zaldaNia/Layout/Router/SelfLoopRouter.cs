@@ -254,7 +254,7 @@ namespace zaldaNia.Layout.Router
           double offset = 6;
           double sketchDistance = 12;
 
-          InsetsD insets = W3.HXlV.BXlp(graph, n, true);
+          InsetsD insets = W3.GraphNodeLayoutNodeBase.BXlp(graph, n, true);
           // Loops clear the node's visual bounds by at least 15 on each side, so labels and
           // decorations outside the layout box are not crossed.
           double leftNodeLabelsWidth = 15 + insets.Left;

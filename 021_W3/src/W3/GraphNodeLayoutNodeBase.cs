@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal abstract class HXlV : ConstraintLayoutNodeBase
+	internal abstract class GraphNodeLayoutNodeBase : ConstraintLayoutNodeBase
 	{
 		protected internal Node gXuW;
 
@@ -27,7 +27,7 @@ namespace W3
 
 		public abstract override void CNwj(RectD bounds);
 
-		protected HXlV(LayoutGraph graph, Node node, bool flag)
+		protected GraphNodeLayoutNodeBase(LayoutGraph graph, Node node, bool flag)
 			: base((object)node)
 		{
 			gXuW = node;
