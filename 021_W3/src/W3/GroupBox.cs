@@ -14,10 +14,10 @@ namespace W3
   {
     private readonly Node owner;
     private readonly LayoutGraph graph;
-    private readonly Qy7L start;
-    private readonly Qy7L end;
+    private readonly BoxShape start;
+    private readonly BoxShape end;
     internal readonly YList<Node> AguB;
-    internal Qy7L sgu6;
+    internal BoxShape sgu6;
     internal double jgR7;
     internal double XgRX;
     internal double ugu4;
@@ -31,7 +31,7 @@ namespace W3
       this.owner = owner;
       FgRy = fixedSize;
       VgR5 = true;
-      sgu6 = new Qy7L(this, new RectD(x, y, width, height));
+      sgu6 = new BoxShape(this, new RectD(x, y, width, height));
       dgub(x, y, width, height);
     }
 
@@ -41,13 +41,13 @@ namespace W3
       AguB = nodes;
       ugu4 = width;
       fguz = height;
-      start = new Qy7L(this, new RectD(0, 0, 0, 0));
-      end = new Qy7L(this, new RectD(width, height, 0, 0));
+      start = new BoxShape(this, new RectD(0, 0, 0, 0));
+      end = new BoxShape(this, new RectD(width, height, 0, 0));
     }
 
-    internal Qy7L PguF() => start;
+    internal BoxShape PguF() => start;
 
-    internal Qy7L uguf() => end;
+    internal BoxShape uguf() => end;
 
     internal Node rguc() => owner;
 
@@ -136,11 +136,11 @@ namespace W3
     }
 
     /// <summary>A shape of the box for the solver: a corner, or the placed box area.</summary>
-    internal class Qy7L : ConstraintLayoutNodeBase
+    internal class BoxShape : ConstraintLayoutNodeBase
     {
       internal RectD dy7N;
 
-      internal Qy7L(GroupBox box, RectD bounds) : base(box)
+      internal BoxShape(GroupBox box, RectD bounds) : base(box)
       {
         dy7N = bounds;
       }

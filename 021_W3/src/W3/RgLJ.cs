@@ -1637,15 +1637,15 @@ namespace W3
                 box = groupBox;
             }
             public void ENDR(ConstraintLayouter solver) {
-                ArrayList<GroupBox.Qy7L> starts = new ArrayList<GroupBox.Qy7L>();
-                ArrayList<GroupBox.Qy7L> ends = new ArrayList<GroupBox.Qy7L>();
+                ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
+                ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.sgu6 != null) {
                     solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
                 }
@@ -1653,8 +1653,8 @@ namespace W3
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
@@ -1669,21 +1669,21 @@ namespace W3
                 box = groupBox;
             }
             public void ENDR(ConstraintLayouter solver) {
-                ArrayList<GroupBox.Qy7L> starts = new ArrayList<GroupBox.Qy7L>();
-                ArrayList<GroupBox.Qy7L> ends = new ArrayList<GroupBox.Qy7L>();
+                ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
+                ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<GroupBox.Qy7L, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.FgRy) {
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<GroupBox.Qy7L, GroupBox.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
