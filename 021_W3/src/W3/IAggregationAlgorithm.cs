@@ -12,7 +12,7 @@ namespace W3
 
   internal partial interface IAggregationAlgorithm
   {
-    Boolean bNJN(yXV7 config);
-    Boolean kNoy(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos, yXV7 config);
+    Boolean bNJN(NodeAggregationSettings config);
+    Boolean kNoy(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos, NodeAggregationSettings config);
   }
 }

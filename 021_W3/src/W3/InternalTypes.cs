@@ -329,8 +329,8 @@ namespace W3
 
     internal interface INodeAggregationFilter
     {
-        bool Accepts(yXV7 item);
-        bool Aggregate(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> aggregationInfos, yXV7 item);
+        bool Accepts(NodeAggregationSettings item);
+        bool Aggregate(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> aggregationInfos, NodeAggregationSettings item);
     }
 
     internal enum GroupHandling : sbyte

@@ -19,7 +19,7 @@ namespace W3
             this.core = core;
         }
 
-        public bool bNJN(yXV7 policy)
+        public bool bNJN(NodeAggregationSettings policy)
         {
             return this.core.bNJN(policy);
         }
@@ -27,7 +27,7 @@ namespace W3
         public bool kNoy(
           LayoutGraph graph,
           IMapper<Node, NodeAggregationInfo> aggregationInfos,
-          yXV7 policy)
+          NodeAggregationSettings policy)
         {
             IMapper<Node, object> itemData = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             // Without node types or with another type policy, the wrapped result is returned

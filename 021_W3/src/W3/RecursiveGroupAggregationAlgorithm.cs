@@ -31,13 +31,13 @@ namespace W3
 		
 		// === methods ===
 		// method
-		public bool bNJN(yXV7 settings)
+		public bool bNJN(NodeAggregationSettings settings)
 		{
 			return this.core.bNJN(settings);
 		}
 		
 		// method
-		public bool kNoy(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, yXV7 settings)
+		public bool kNoy(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, NodeAggregationSettings settings)
 		{
 			// A graph without grouping needs no per-group passes, so the wrapped step runs once on
 			// the whole graph.
@@ -104,7 +104,7 @@ namespace W3
 		}
 		
 		// method
-		private bool AggregateLevels(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, yXV7 settings)
+		private bool AggregateLevels(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, NodeAggregationSettings settings)
 		{
 			// These fields are shared with the helper methods for the duration of one call.
 			this.graph = graph;

@@ -24,13 +24,13 @@ namespace W3
 		
 		// === methods ===
 		// method
-		public bool bNJN(yXV7 settings)
+		public bool bNJN(NodeAggregationSettings settings)
 		{
 			return this.core.bNJN(settings);
 		}
 		
 		// method
-		public bool kNoy(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, yXV7 settings)
+		public bool kNoy(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, NodeAggregationSettings settings)
 		{
 			// When this setting is on, the wrapped step runs unchanged.
 			if (settings.WXVm())

@@ -60,13 +60,13 @@ namespace W3
 		}
 		
 		// method
-		public bool bNJN(yXV7 settings)
+		public bool bNJN(NodeAggregationSettings settings)
 		{
 			return this.core.bNJN(settings);
 		}
 		
 		// method
-		public bool kNoy(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, yXV7 settings)
+		public bool kNoy(zaldaNia.Layout.Graph.LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Analysis.NodeAggregationInfo> aggregations, NodeAggregationSettings settings)
 		{
 			IMapper<zaldaNia.Layout.Graph.Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 			NodeTypePolicy policy = settings.WXVu();

@@ -11,7 +11,7 @@ namespace W3
     {
         private readonly IAggregationAlgorithm core;
 
-        private yXV7 configuration;
+        private NodeAggregationSettings configuration;
         private DateTime startTime;
         private IMapper<zaldaNia.Layout.Graph.Node, Object> nodeTypeData;
         private VXfI mode;
@@ -97,12 +97,12 @@ namespace W3
 
         #endregion
         
-        public Boolean bNJN(yXV7 config)
+        public Boolean bNJN(NodeAggregationSettings config)
         {
             return core == null || core.bNJN(config);
         }
 
-        public Boolean kNoy(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos, yXV7 config)
+        public Boolean kNoy(LayoutGraph graph, IMapper<zaldaNia.Layout.Graph.Node, NodeAggregationInfo> nodeAggregationInfos, NodeAggregationSettings config)
         {
             Boolean result;
             if (core != null)

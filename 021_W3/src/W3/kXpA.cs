@@ -86,12 +86,12 @@ namespace W3
             aggregateCycles = z;
         }
 
-        public bool bNJN(yXV7 context)
+        public bool bNJN(NodeAggregationSettings context)
         {
             return core.bNJN(context);
         }
 
-        public bool kNoy(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> nodeInfos, yXV7 ctx)
+        public bool kNoy(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> nodeInfos, NodeAggregationSettings ctx)
         {
             // When WXVu() returns 0 the user node types are dropped, so only the ignore flags
             // separate nodes into types.
@@ -264,7 +264,7 @@ namespace W3
                 }
             }
 
-            internal void Expand(LayoutGraph lg, IMapper<Node, NodeAggregationInfo> n2i, yXV7 ctx)
+            internal void Expand(LayoutGraph lg, IMapper<Node, NodeAggregationInfo> n2i, NodeAggregationSettings ctx)
             {
                 // Put the nodes back into the graph and give them the representative's info.
                 NodeAggregationInfo nodeInfo = n2i[representative];

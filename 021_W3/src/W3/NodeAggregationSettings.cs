@@ -12,7 +12,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class yXV7
+  internal partial class NodeAggregationSettings
   {
     private readonly DateTime start = DateTime.Now;
     private int minimumSize = 5;
