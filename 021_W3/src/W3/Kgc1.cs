@@ -30,12 +30,12 @@ namespace W3 {
     /**
      * The callback that is invoked when a new better solution is found.
      */
-    public System.Action<ig9l> ImprovementCallback {
+    public System.Action<AnnealingSolution> ImprovementCallback {
       get { return improvementCallback; }
       set { improvementCallback = value; }
     }
 
-    private System.Action<ig9l> improvementCallback = solution => { };
+    private System.Action<AnnealingSolution> improvementCallback = solution => { };
     private int maxIterations = 2147483647;
     private int maxRounds = 1000;
 
@@ -148,21 +148,21 @@ namespace W3 {
      * <param name="isCanceled">tells whether the optimization should stop</param>
      * <returns>the best solution found</returns>
      */
-    internal ig9l Optimize(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, int candidateCount, int rounds, int keepCount, System.Func<bool> isCanceled) {
+    internal AnnealingSolution Optimize(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, int candidateCount, int rounds, int keepCount, System.Func<bool> isCanceled) {
       CostFunction.Initialize(graph, levels);
-      System.Collections.Generic.List<ig9l> candidates = CreateCandidates(candidateCount);
+      System.Collections.Generic.List<AnnealingSolution> candidates = CreateCandidates(candidateCount);
       return Improve(levels, candidates, rounds, keepCount, isCanceled);
     }
 
-    private System.Collections.Generic.List<ig9l> CreateCandidates(int count) {
-      System.Collections.Generic.List<ig9l> candidates = new System.Collections.Generic.List<ig9l>();
+    private System.Collections.Generic.List<AnnealingSolution> CreateCandidates(int count) {
+      System.Collections.Generic.List<AnnealingSolution> candidates = new System.Collections.Generic.List<AnnealingSolution>();
       double cost = CostFunction.CalculateScore();
       int[] positions = new int[graph.Nodes.Count];
       for (int i = 0; i < positions.Length; i++) {
         positions[i] = i;
       }
       for (int i = 0; i < count; i++) {
-        candidates.Add(new ig9l(graph, positions, cost));
+        candidates.Add(new AnnealingSolution(graph, positions, cost));
       }
       return candidates;
     }
@@ -175,14 +175,14 @@ namespace W3 {
      * <param name="isCanceled">tells whether the optimization should stop</param>
      * <returns>The solution with the lowest cost, which is also applied to the graph</returns>
      */
-    internal ig9l Improve(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, System.Collections.Generic.List<ig9l> candidates, int rounds, int keepCount, System.Func<bool> isCanceled) {
-      System.Collections.Generic.List<ig9l> current = candidates;
-      ig9l best = candidates[0];
+    internal AnnealingSolution Improve(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, System.Collections.Generic.List<AnnealingSolution> candidates, int rounds, int keepCount, System.Func<bool> isCanceled) {
+      System.Collections.Generic.List<AnnealingSolution> current = candidates;
+      AnnealingSolution best = candidates[0];
       for (int round = 0; round < rounds && !isCanceled.Invoke(); round++) {
         current = RunRound(levels, current, isCanceled);
         // Sorted ascending by cost, so index 0 holds the round's best candidate.
         current.Sort((x, y) => x.ug9M.CompareTo(y.ug9M));
-        ig9l roundBest = current[0];
+        AnnealingSolution roundBest = current[0];
         // Ties still replace best when they are a different object, so later equal-cost solutions
         // are reported too.
         if (roundBest.ug9M <= best.ug9M && (object)roundBest != (object)best) {
@@ -195,7 +195,7 @@ namespace W3 {
         // A candidate's counter drops every round; while it stays positive, RunRound keeps that
         // candidate when annealing fails to improve it. A candidate at int.MaxValue is set to 5
         // instead.
-        foreach (ig9l candidate in current) {
+        foreach (AnnealingSolution candidate in current) {
           if (candidate.Hg9x == System.Int32.MaxValue) {
             candidate.Hg9x = 5;
           } else {
@@ -246,9 +246,9 @@ namespace W3 {
       return count;
     }
 
-    private System.Collections.Generic.List<ig9l> RunRound(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, System.Collections.Generic.List<ig9l> candidates, System.Func<bool> isCanceled) {
-      System.Collections.Generic.List<ig9l> results = new System.Collections.Generic.List<ig9l>();
-      foreach (ig9l candidate in candidates) {
+    private System.Collections.Generic.List<AnnealingSolution> RunRound(System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels, System.Collections.Generic.List<AnnealingSolution> candidates, System.Func<bool> isCanceled) {
+      System.Collections.Generic.List<AnnealingSolution> results = new System.Collections.Generic.List<AnnealingSolution>();
+      foreach (AnnealingSolution candidate in candidates) {
         if (isCanceled.Invoke()) {
           return results;
         }
@@ -258,7 +258,7 @@ namespace W3 {
         // solution.
         candidate.Lg9u();
         double cost = Anneal(levels, positions, isCanceled);
-        ig9l result = new ig9l(graph, positions, cost);
+        AnnealingSolution result = new AnnealingSolution(graph, positions, cost);
         // Without improvement, the older candidate stays in the list for as long as its counter is
         // positive.
         if (result.ug9M >= candidate.ug9M && candidate.Hg9x > 0) {

@@ -5,7 +5,7 @@ namespace W3
   using zaldaNia.Geometry;
   using zaldaNia.Layout.Graph;
 
-  internal partial class ig9l
+  internal partial class AnnealingSolution
   {
     private readonly LayoutGraph graph;
     private readonly PointD[] centers;
@@ -20,7 +20,7 @@ namespace W3
     internal int Hg9x = int.MaxValue;
 
     /// <summary>Records the graph's current node centers as the arrangement the positions stand for.</summary>
-    internal ig9l(LayoutGraph graph, int[] positions, double cost)
+    internal AnnealingSolution(LayoutGraph graph, int[] positions, double cost)
     {
       this.graph = graph;
       kg9e = (int[]) positions.Clone();
