@@ -14,7 +14,7 @@ namespace W3
         /// </summary>
         public static bool HW2X(LayoutGraph graph)
         {
-            lWdJ decomposition = new lWdJ(graph, null);
+            SeriesParallelGroupSupport decomposition = new SeriesParallelGroupSupport(graph, null);
             bool ok = uW25(graph, null, decomposition);
             decomposition.WWda(graph);
             decomposition.TWW2();
@@ -23,7 +23,7 @@ namespace W3
 
         internal static readonly NodeDataKey<rWdy> BW2Y = bXdP.cX7C;
 
-        public static bool uW25(LayoutGraph graph, LayoutGraph decomposition, lWdJ decompositionStuff)
+        public static bool uW25(LayoutGraph graph, LayoutGraph decomposition, SeriesParallelGroupSupport decompositionStuff)
         {
             bool hasDecomposition = decomposition != null;
             if (hasDecomposition)
@@ -50,11 +50,11 @@ namespace W3
         /// each Reduce call only sees that group's nodes. Any failure unhides everything and clears
         /// the decomposition.
         /// </summary>
-        private static bool DecomposeGroups(LayoutGraph graph, LayoutGraph decomposition, bool hasDecomposition, IDictionary<SPNodePair, Node> nodePairsThatHaveBeenAdded, lWdJ decompositionStuff)
+        private static bool DecomposeGroups(LayoutGraph graph, LayoutGraph decomposition, bool hasDecomposition, IDictionary<SPNodePair, Node> nodePairsThatHaveBeenAdded, SeriesParallelGroupSupport decompositionStuff)
         {
             LayoutGraphGrouping iGraphGrouping = decompositionStuff.xWW5();
             oXNU stuff = decompositionStuff.hWWN();
-            YList<Node> list = lWdJ.CWdp(iGraphGrouping);
+            YList<Node> list = SeriesParallelGroupSupport.CWdp(iGraphGrouping);
             list.Add(iGraphGrouping.Root);
 
             decompositionStuff.yWdt(graph, iGraphGrouping, stuff, list);

@@ -30,7 +30,7 @@ readonly double minimumNodeToEdgeDistance;
 readonly double minimumEdgeDistance;
 readonly bool alternativeMode;
 readonly double parallelSubgraphAlignment;
-readonly lWdJ decomposition;
+readonly SeriesParallelGroupSupport decomposition;
 readonly bool shapeOptionEnabled;
 readonly zaldaNia.Layout.SeriesParallel.RoutingStyle routingStyle;
 readonly double minimumPolylineSegmentLength;
@@ -47,7 +47,7 @@ nodeData=graph.CreateNodeDataMap<SeriesParallelLayout.E5MW>();
 edgeData=graph.CreateEdgeDataMap<SeriesParallelLayout.G5MX>();
 scaleFactor=2.0;
 layoutHelper=new EdgeLabelOrientationSupport();
-decomposition=new lWdJ(graph,this);
+decomposition=new SeriesParallelGroupSupport(graph,this);
 defaultPortAssigner=layout.DefaultPortAssigner;
 defaultOutEdgeComparer=Comparer<Edge>.Create(l4T.O4H());
 routingStyle=layout.EdgeRoutingStyle;
@@ -209,7 +209,7 @@ return this.alternativeMode;
 public double GetParallelSubgraphAlignment(){
 return this.parallelSubgraphAlignment;
 }
-public lWdJ GetDecomposition(){
+public SeriesParallelGroupSupport GetDecomposition(){
 return this.decomposition;
 }
 public bool IsShapeOptionEnabled(){

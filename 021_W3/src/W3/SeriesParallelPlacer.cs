@@ -49,7 +49,7 @@ namespace W3
             {
                 node.SortOutEdges(CreatePortComparison(below.pW5X(), portLocations));
             }
-            lWdJ nodeTypes;
+            SeriesParallelGroupSupport nodeTypes;
             nodeTypes = context.GetDecomposition();
             ISeriesParallelLayoutPortAssigner portAssigner;
             // Nodes of these two kinds always get centered ports with a ratio of 0.5, whatever
@@ -350,7 +350,7 @@ namespace W3
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
-            lWdJ nodeTypes;
+            SeriesParallelGroupSupport nodeTypes;
             nodeTypes = context.GetDecomposition();
             foreach (SeriesParallelShape.ShapeBorderCrossing connector in router.xNGN())
             {
@@ -416,7 +416,7 @@ namespace W3
             connectors = router.xNGN();
             double cornerLength;
             cornerLength = context.GetOctilinearSegmentOffset();
-            lWdJ nodeTypes;
+            SeriesParallelGroupSupport nodeTypes;
             nodeTypes = context.GetDecomposition();
             foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {

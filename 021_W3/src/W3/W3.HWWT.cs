@@ -34,8 +34,8 @@ internal sealed class HWWT : ISeriesParallelPlacer
 		double right = bounds.CWX0() + padding.Right;
 		double top = bounds.bWXF() - padding.Top;
 		double bottom = bounds.YWXZ() + padding.Bottom;
-		RectD rect = lWdJ.oWWd(layoutGraph, groupNode, left, top, right - left, bottom - top);
-		// Insets are added after the padded rectangle goes through lWdJ.oWWd, so they always
+		RectD rect = SeriesParallelGroupSupport.oWWd(layoutGraph, groupNode, left, top, right - left, bottom - top);
+		// Insets are added after the padded rectangle goes through SeriesParallelGroupSupport.oWWd, so they always
 		// enlarge the final group size.
 		rect = new RectD(rect.X - insets.Left, rect.Y - insets.Top, rect.Width + insets.Left + insets.Right, rect.Height + insets.Top + insets.Bottom);
 		bounds.NWXn(rect.X, rect.Y, rect.Width, rect.Height);

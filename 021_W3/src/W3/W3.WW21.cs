@@ -74,7 +74,7 @@ namespace W3
     /// <summary>
     /// Checks whether the currently shown edges are an improvement.
     /// </summary>
-    private bool IsImprovement(LayoutGraph graph, lWdJ bendCostFactory)
+    private bool IsImprovement(LayoutGraph graph, SeriesParallelGroupSupport bendCostFactory)
     {
       abortController.Check();
       return FW27.uW25(graph, null, bendCostFactory);
@@ -85,7 +85,7 @@ namespace W3
     /// </summary>
     private void ReplaceTreeEdges(LayoutGraph graph, YList<Node> nodeList,
       ISet<Edge> spanningTreeEdges, IMapper<Edge, bool> preAssignedRoutes,
-      lWdJ bendCostFactory)
+      SeriesParallelGroupSupport bendCostFactory)
     {
 
       YList<Node> loopNodes = new YList<Node>();
@@ -159,7 +159,7 @@ namespace W3
     /// Tries to replace the given edges by edges that start at the given node.
     /// </summary>
     private void RerouteFromRoot(LayoutGraph graph, YList<Edge> outgoingSelfLoopPreds,
-      Node dummyLoopNode, ISet<Edge> spanningTreeEdges, lWdJ bendCostFactory)
+      Node dummyLoopNode, ISet<Edge> spanningTreeEdges, SeriesParallelGroupSupport bendCostFactory)
     {
 
       LayoutGraphHider hider = new LayoutGraphHider(graph);
@@ -206,7 +206,7 @@ namespace W3
     /// Adds original edges to the spanning tree edges if this is an improvement.
     /// </summary>
     private void AddTreeEdges(LayoutGraph graph, ISet<Edge> spanningTreeEdges, IMapper<Edge, bool> preassignedRoutes,
-      lWdJ bendCostFactory)
+      SeriesParallelGroupSupport bendCostFactory)
     {
 
       YList<Edge> additionalEdges = new YList<Edge>();
@@ -269,7 +269,7 @@ namespace W3
       bool useHeuristics = graph.Edges.Count < 300;
       // Stays null when heuristics are off or when GraphPathHelpers.IsFlat(graph) holds. The final cleanup only
       // touches it when it is not null.
-      lWdJ bendCostFactory = useHeuristics && !GraphPathHelpers.IsFlat(graph) ? new lWdJ(graph, null) : null;
+      SeriesParallelGroupSupport bendCostFactory = useHeuristics && !GraphPathHelpers.IsFlat(graph) ? new SeriesParallelGroupSupport(graph, null) : null;
 
       // reverse the marked edges
       YList<Edge> reversedEdges = new YList<Edge>();
@@ -915,7 +915,7 @@ namespace W3
         // The bounds are computed from all nodes and edges of the graph, not from the given
         // children.
         RectD innerNodeBounds = zaldaNia.Layout.Graph.LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, false, false, true);
-        return lWdJ.oWWd(
+        return SeriesParallelGroupSupport.oWWd(
             graph,
             groupNode,
             innerNodeBounds.X,

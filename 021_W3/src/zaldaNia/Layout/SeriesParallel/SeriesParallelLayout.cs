@@ -275,7 +275,7 @@ namespace zaldaNia.Layout.SeriesParallel
         internal bool aW2p(LayoutGraph graph)
         {
             W3.SeriesParallelLayoutContext context = new W3.SeriesParallelLayoutContext(graph, this);
-            W3.lWdJ reducer = new W3.lWdJ(graph, context);
+            W3.SeriesParallelGroupSupport reducer = new W3.SeriesParallelGroupSupport(graph, context);
 
             var graphContext = new W3.PortCandidateSupport(graph);
             graph.Context.AddData(W3.PortCandidateSupport.tnX, graphContext);
@@ -293,7 +293,7 @@ namespace zaldaNia.Layout.SeriesParallel
             return result;
         }
 
-        private bool Decompose(LayoutGraph graph, LayoutGraph decomposition, W3.lWdJ reducer)
+        private bool Decompose(LayoutGraph graph, LayoutGraph decomposition, W3.SeriesParallelGroupSupport reducer)
         {
             // A null or empty graph is reported as not decomposable.
             if (graph == null || graph.IsEmpty)
@@ -403,7 +403,7 @@ namespace zaldaNia.Layout.SeriesParallel
             GetNonSeriesParallelRoutingStage().SetRoutingListener(context);
             GetNonSeriesParallelLabelingStage().WWWf(context);
 
-            W3.lWdJ reducer = context.GetDecomposition();
+            W3.SeriesParallelGroupSupport reducer = context.GetDecomposition();
 
             var decomposition = new LayoutGraph();
             // If the graph is not series-parallel, the registered graph context and the reducer's
@@ -511,7 +511,7 @@ namespace zaldaNia.Layout.SeriesParallel
         {
             Node[] order = GetLayoutOrder(root);
 
-            W3.lWdJ splitNodes = context.GetDecomposition();
+            W3.SeriesParallelGroupSupport splitNodes = context.GetDecomposition();
             splitNodes.EWdC();
 
             SortOutEdges(context);
@@ -754,7 +754,7 @@ namespace zaldaNia.Layout.SeriesParallel
         /// The layouter is created once per decomposition node and cached in nodeLayouters. That
         /// mapper exists only during ApplyLayoutCore and is set to null in its finally block.
         /// </summary>
-        private W3.ISeriesParallelPlacer GetNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer GetNodeLayouter(Node node, W3.SeriesParallelGroupSupport reducer)
         {
             W3.ISeriesParallelPlacer cached = nodeLayouters[node];
             if (cached != null)
@@ -766,7 +766,7 @@ namespace zaldaNia.Layout.SeriesParallel
             return created;
         }
 
-        private W3.ISeriesParallelPlacer CreateNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer CreateNodeLayouter(Node node, W3.SeriesParallelGroupSupport reducer)
         {
             W3.ISeriesParallelPlacer layouter;
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];

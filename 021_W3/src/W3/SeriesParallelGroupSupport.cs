@@ -15,7 +15,7 @@ namespace W3
   /// own (children before parents, the root last), groups get no terminal nodes, and after the
   /// layout each group node is sized to enclose its children with the group padding.
   /// </summary>
-  internal partial class lWdJ
+  internal partial class SeriesParallelGroupSupport
   {
     private static readonly InsetsD DefaultGroupPadding = new InsetsD(15.0, 15.0, 15.0, 15.0);
 
@@ -23,7 +23,7 @@ namespace W3
     private readonly LayoutGraphGrouping grouping;
     private GroupBoundaryEdges boundaryEdges;
 
-    internal lWdJ(LayoutGraph graph, SeriesParallelLayoutContext context)
+    internal SeriesParallelGroupSupport(LayoutGraph graph, SeriesParallelLayoutContext context)
     {
       this.graph = graph;
       grouping = GraphPathHelpers.IsFlat(graph) ? null : LayoutGraphGrouping.CreateReadOnlyView(graph);
