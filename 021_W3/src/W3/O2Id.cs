@@ -52,7 +52,7 @@ namespace W3
 		
 		private SubstructureProcessor treeHandler;
 		
-		private e2tQ chainHandler;
+		private OrthogonalChainHandler chainHandler;
 		
 		private CycleSubstructureToolkit cycleHandler;
 		
@@ -901,7 +901,7 @@ namespace W3
 			{
 				return true;
 			}
-			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.IsNullOrEmpty<e2tQ.O56c>(S2Za().e2ti()))
+			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.IsNullOrEmpty<OrthogonalChainHandler.O56c>(S2Za().e2ti()))
 			{
 				return true;
 			}
@@ -1067,12 +1067,12 @@ namespace W3
 			treeHandler = value;
 		}
 		
-		public e2tQ S2Za()
+		public OrthogonalChainHandler S2Za()
 		{
 			return chainHandler;
 		}
 		
-		public void e2Z9(e2tQ value)
+		public void e2Z9(OrthogonalChainHandler value)
 		{
 			chainHandler = value;
 		}

@@ -665,10 +665,10 @@ namespace W3
             }
             orthogonalStageCore.H2SD(layouterPortAssignment);
 
-            e2tQ chainStageCore = null;
+            OrthogonalChainHandler chainStageCore = null;
             if (!IsUsingExistingLayout() && GetChainSubstructureStyle() != ChainSubstructureStyle.None)
             {
-                chainStageCore = new e2tQ(GetChainSubstructureStyle(), GetMinimumChainSize());
+                chainStageCore = new OrthogonalChainHandler(GetChainSubstructureStyle(), GetMinimumChainSize());
                 chainStageCore.p2tC(temporaryEdgeDescriptorMap);
                 chainStageCore.p2tZ(GetCycleSubstructureStyle());
                 chainStageCore.b2t6(GetMinimumCycleSize());
@@ -884,7 +884,7 @@ namespace W3
             bool topToBottom,
             OrientationStage orientationLayoutStage,
             OrientationStage edgeConstraintApplicationOrientationStage,
-            e2tQ chainStageCore)
+            OrthogonalChainHandler chainStageCore)
         {
             SubstructureProcessor subtreeLayout;
             LayoutOrientation guessedSubtreeOrientation;
@@ -1486,7 +1486,7 @@ namespace W3
         /// <summary>
         /// Assigns the default port groups to all edges and then the groups given by the edge group ids.
         /// </summary>
-        private void ConfigureDefaultPortGroups(LayoutGraph graph, IMapper<Edge, PortGroup> sourcePortGroupIds, IMapper<Edge, PortGroup> targetPortGroupIds, e2tQ chainStageCore)
+        private void ConfigureDefaultPortGroups(LayoutGraph graph, IMapper<Edge, PortGroup> sourcePortGroupIds, IMapper<Edge, PortGroup> targetPortGroupIds, OrthogonalChainHandler chainStageCore)
         {
             var directedMap = graph.Context.GetItemData(DirectedDataKey);
             var sourceGroupIds = graph.Context.GetItemData(LayoutKeys.SourceEdgeGroupIdDataKey);
@@ -1553,7 +1553,7 @@ namespace W3
         /// without an id are skipped. A bundle of a single edge keeps its default group. A bundle
         /// is weighted as directed if any of its edges is directed.
         /// </summary>
-        private void ConfigureDefaultPortGroupIds(LayoutGraph graph, IMapper<Edge, object> itemData, bool useSource, IMapper<Edge, bool> mapper, IMapper<Edge, PortGroup> pgIds, e2tQ chainStageCore)
+        private void ConfigureDefaultPortGroupIds(LayoutGraph graph, IMapper<Edge, object> itemData, bool useSource, IMapper<Edge, bool> mapper, IMapper<Edge, PortGroup> pgIds, OrthogonalChainHandler chainStageCore)
         {
             if (itemData != null)
             {

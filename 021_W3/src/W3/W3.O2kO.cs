@@ -52,7 +52,7 @@ namespace W3
         /// Optional interface for connected component grouping during combination. If set, the
         /// created dummy nodes are passed to it.
         /// </summary>
-        private readonly e2tQ componentGrouping;
+        private readonly OrthogonalChainHandler componentGrouping;
 
         /// <summary>
         /// Temporary storage for the data supplied by the
@@ -108,7 +108,7 @@ namespace W3
         /// <param name="useNewApproach">
         /// Indicates whether to use helpful node replacement or use the raw algorithm.
         /// </param>
-        public O2kO(bool labelNodes, bool labelEdges, int minDistance, LayoutOrientation orientation, bool useOldOrientation, OrientationStage stage, e2tQ group, bool useNewApproach)
+        public O2kO(bool labelNodes, bool labelEdges, int minDistance, LayoutOrientation orientation, bool useOldOrientation, OrientationStage stage, OrthogonalChainHandler group, bool useNewApproach)
         {
             this.considerNodeLabels = labelNodes;
             this.considerEdgeLabels = labelEdges;

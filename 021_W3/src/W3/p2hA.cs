@@ -18,13 +18,13 @@ namespace W3
 		private const int UpDirection = 3;
 
 		private readonly LayoutOrientation orientation;
-		private readonly e2tQ rootListener;
+		private readonly OrthogonalChainHandler rootListener;
 		private OrthogonalRepresentation representation;
 		private PlanarizationInfo embedding;
 		private YList<Edge> connectorEdges;
 		private YList<Edge> siblingEdges;
 
-		public p2hA(LayoutOrientation orientation, e2tQ rootListener)
+		public p2hA(LayoutOrientation orientation, OrthogonalChainHandler rootListener)
 		{
 			this.orientation = orientation;
 			this.rootListener = rootListener;

@@ -30,7 +30,7 @@ namespace W3
 		private bool balanceFlag = true;
 		private int iterationLimit = 50;
 		private SubstructureProcessor preprocessor;
-		private e2tQ tracker;
+		private OrthogonalChainHandler tracker;
 		private CycleSubstructureToolkit monitor;
 		private BusComponentAssigner postprocessor;
 		public s2io(zaldaNia.Layout.OrientationStage stage)
@@ -224,12 +224,12 @@ namespace W3
 			preprocessor = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public e2tQ v2SO()
+		public OrthogonalChainHandler v2SO()
 		{
 			return tracker;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void t2Sr(e2tQ value)
+		public void t2Sr(OrthogonalChainHandler value)
 		{
 			tracker = value;
 		}

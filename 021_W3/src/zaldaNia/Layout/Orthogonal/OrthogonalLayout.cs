@@ -536,7 +536,7 @@ namespace zaldaNia.Layout.Orthogonal
                 //
                 if (strict && !FromSketchMode && ChainSubstructureStyle != ChainSubstructureStyle.None)
                 {
-                    e2tQ chainLayout = new e2tQ(ChainSubstructureStyle, ChainSubstructureSize);
+                    OrthogonalChainHandler chainLayout = new OrthogonalChainHandler(ChainSubstructureStyle, ChainSubstructureSize);
                     chainLayout.p2tC(descriptors);
                     chainLayout.p2tZ(CycleSubstructureStyle);
                     chainLayout.b2t6(CycleSubstructureSize);
@@ -845,7 +845,7 @@ namespace zaldaNia.Layout.Orthogonal
             }
         }
 
-        private SubstructureProcessor CreateTreeSubstructureLayout(ILayoutStage orientationStage, e2tQ chainLayout)
+        private SubstructureProcessor CreateTreeSubstructureLayout(ILayoutStage orientationStage, OrthogonalChainHandler chainLayout)
         {
             SubstructureOrientation orientation = TreeSubstructureOrientation;
             if (TreeSubstructureOrientation != SubstructureOrientation.AutoDetect)

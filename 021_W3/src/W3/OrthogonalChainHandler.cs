@@ -9,7 +9,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    sealed class e2tQ
+    sealed class OrthogonalChainHandler
     {
         internal class O56c
         {
@@ -41,7 +41,7 @@ namespace W3
         private PlanarizationInfo embedding;
         private ISet<Node> excludedNodes;
         private p2hA groupInfo;
-        public e2tQ(ChainSubstructureStyle style, int minimumSize) { chainStyle = style; minimumChainSize = minimumSize; }
+        public OrthogonalChainHandler(ChainSubstructureStyle style, int minimumSize) { chainStyle = style; minimumChainSize = minimumSize; }
         [System.Runtime.CompilerServices.SpecialName]
         public p2hA z2tf() { return groupInfo; }
         [System.Runtime.CompilerServices.SpecialName]
