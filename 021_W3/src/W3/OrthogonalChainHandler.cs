@@ -11,7 +11,7 @@ namespace W3
 {
     sealed class OrthogonalChainHandler
     {
-        internal class O56c
+        internal class ChainInfo
         {
             internal Node m56k;
             internal bool w56h;
@@ -22,14 +22,14 @@ namespace W3
             internal Edge M560;
             internal Edge H56I;
             internal bool D56Z;
-            public O56c(YList<Node> nodes, YList<Edge> edges) { S56V = nodes; d56p = edges; }
+            public ChainInfo(YList<Node> nodes, YList<Edge> edges) { S56V = nodes; d56p = edges; }
             internal void t56t(Edge edge) { if (reversedEdges == null) { reversedEdges = new HashSet<Edge>(); } reversedEdges.Add(edge); }
             internal bool C56q(Edge edge) { return reversedEdges != null && reversedEdges.Contains(edge); }
         }
         internal static readonly NodeDataKey<bool> L2q3 = SubstructureAnalyzer.eXpc;
         private bool wholeGraphIsChain;
         private LayoutGraphHider graphHider;
-        private List<O56c> chains;
+        private List<ChainInfo> chains;
         private YList<Edge> helperEdges;
         private IMapper<Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> edgeDescriptors;
         readonly ChainSubstructureStyle chainStyle;
@@ -50,11 +50,11 @@ namespace W3
         public void p2tZ(CycleSubstructureStyle value) { cycleStyle = value; }
         [System.Runtime.CompilerServices.SpecialName]
         public void b2t6(int value) { minimumCycleSize = value; }
-        internal IList<O56c> e2ti() { return chains; }
+        internal IList<ChainInfo> e2ti() { return chains; }
         [System.Runtime.CompilerServices.SpecialName]
         public void p2tC(IMapper<Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> value) { edgeDescriptors = value; }
         internal void Q2tS(ISet<Node> nodes) { excludedNodes = nodes; }
-        internal ICollection<Node> e2tD() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { List<Node> result = new List<Node>(); foreach (O56c chain in chains) { result.Add(chain.R56f); }
+        internal ICollection<Node> e2tD() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { List<Node> result = new List<Node>(); foreach (ChainInfo chain in chains) { result.Add(chain.R56f); }
 
                 return result; } return YList<Node>.EmptyList; }
         public bool D2tj(Edge edge) { return changedEdges != null && changedEdges.Contains(edge); }
@@ -66,7 +66,7 @@ namespace W3
         /// and last node is flagged in isEndpoint so that a chain whose neighbor is another chain's
         /// endpoint can be dropped.
         /// </summary>
-        public void f2tw(LayoutGraph graph) { chains = new List<O56c>(); if (chainStyle == ChainSubstructureStyle.None) { return; } if (graph.Nodes.Count < minimumChainSize) { return; } ISet<Node> markedNodes = z2tf() != null ? z2tf().q2hw() : null; int nodeCount = graph.Nodes.Count; IMapper<Node, bool> oldMarks = graph.Context.GetItemData(L2q3); if (markedNodes != null) { graph.Context.AddItemData(L2q3, new DataGetter<Node, bool>(node => markedNodes.Contains(node)), null); } IMapper<Edge, double?> directedness = graph.Context.GetItemData(LayoutKeys.EdgeDirectednessDataKey); IMapper<Node, object> nodeTypes = graph.Context.GetItemData(LayoutKeys.NodeTypeDataKey); IList<Substructure> substructures = SubstructureAnalyzer.SXpa(graph, minimumChainSize, nodeTypes, directedness); if (markedNodes != null) { if (oldMarks == null) { graph.Context.Remove(L2q3); } else { graph.Context.AddItemData(L2q3, oldMarks); } }IMapper<Node, bool> isEndpoint = graph.CreateNodeDataMap<bool>(); foreach (Substructure substructure in substructures) { YList<Node> substructureNodes = substructure.Nodes; isEndpoint[substructureNodes.First] = true; isEndpoint[substructureNodes.Last] = true; chains.Add(new O56c(substructureNodes, substructure.Edges)); } graphHider = new LayoutGraphHider(graph); wholeGraphIsChain = chains.Count == 1 && chains[0].S56V.Count == nodeCount; for (int index = 0; index < chains.Count; index++) { O56c chain = chains[index]; YList<Node> nodes = chain.S56V; Node first = nodes.First; Node last = nodes.Last; YList<Edge> edges = chain.d56p; if (first.Degree == 1 || last.Degree == 1) { chain.w56h = false;
+        public void f2tw(LayoutGraph graph) { chains = new List<ChainInfo>(); if (chainStyle == ChainSubstructureStyle.None) { return; } if (graph.Nodes.Count < minimumChainSize) { return; } ISet<Node> markedNodes = z2tf() != null ? z2tf().q2hw() : null; int nodeCount = graph.Nodes.Count; IMapper<Node, bool> oldMarks = graph.Context.GetItemData(L2q3); if (markedNodes != null) { graph.Context.AddItemData(L2q3, new DataGetter<Node, bool>(node => markedNodes.Contains(node)), null); } IMapper<Edge, double?> directedness = graph.Context.GetItemData(LayoutKeys.EdgeDirectednessDataKey); IMapper<Node, object> nodeTypes = graph.Context.GetItemData(LayoutKeys.NodeTypeDataKey); IList<Substructure> substructures = SubstructureAnalyzer.SXpa(graph, minimumChainSize, nodeTypes, directedness); if (markedNodes != null) { if (oldMarks == null) { graph.Context.Remove(L2q3); } else { graph.Context.AddItemData(L2q3, oldMarks); } }IMapper<Node, bool> isEndpoint = graph.CreateNodeDataMap<bool>(); foreach (Substructure substructure in substructures) { YList<Node> substructureNodes = substructure.Nodes; isEndpoint[substructureNodes.First] = true; isEndpoint[substructureNodes.Last] = true; chains.Add(new ChainInfo(substructureNodes, substructure.Edges)); } graphHider = new LayoutGraphHider(graph); wholeGraphIsChain = chains.Count == 1 && chains[0].S56V.Count == nodeCount; for (int index = 0; index < chains.Count; index++) { ChainInfo chain = chains[index]; YList<Node> nodes = chain.S56V; Node first = nodes.First; Node last = nodes.Last; YList<Edge> edges = chain.d56p; if (first.Degree == 1 || last.Degree == 1) { chain.w56h = false;
                         // A dangling chain touching an excluded node is dropped, so the graph can
                         // no longer be treated as one chain.
                         if (excludedNodes != null) { if (excludedNodes.Contains(first) || excludedNodes.Contains(last)) { isEndpoint[first] = false; isEndpoint[last] = false; chains.RemoveAt(index--); wholeGraphIsChain = false; continue; } }
@@ -98,7 +98,7 @@ graph.DisposeDataMap(isEndpoint); A2tT(); }
             // A chain endpoint has degree at least 2 when this is called, so a second edge always
             // exists in valid input.
             throw new InvalidOperationException("Did not find non-chain edge!"); }
-        public void A2tT() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { graphHider.UnhideAll(); foreach (O56c chain in chains) { foreach (Node node in chain.S56V) { graphHider.Hide(node); } } } }
+        public void A2tT() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { graphHider.UnhideAll(); foreach (ChainInfo chain in chains) { foreach (Node node in chain.S56V) { graphHider.Hide(node); } } } }
         public void U2tv() { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { graphHider.UnhideAll(); } }
         internal void l2tU(LayoutGraph graph) { if (chains == null) { f2tw(graph); } }
         /// <summary>
@@ -106,7 +106,7 @@ graph.DisposeDataMap(isEndpoint); A2tT(); }
         /// then recomputed, starting from a face edge whose ends are still in the graph, because
         /// hidden or removed dummies leave stale edges behind.
         /// </summary>
-        internal void n2tn(OrthogonalRepresentation rep, PlanarizationInfo emb) { if (chains == null || CollectionUtil.IsNullOrEmpty(chains)) { return; } representation = rep; embedding = emb; if (wholeGraphIsChain) { O56c chain = chains[0]; Node anchor = chain.m56k; U2tv(); LayoutChain(chain, null, OrthogonalDirection.Down); rep.SetBend(anchor); foreach (Node node in chain.S56V) { rep.SetBend(node); } emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(chain.d56p.First)); } else { foreach (O56c chain in chains) { ILinkedItemEnumerable<Edge> faceEdges = rep.GetOuterFace().GetEdges();
+        internal void n2tn(OrthogonalRepresentation rep, PlanarizationInfo emb) { if (chains == null || CollectionUtil.IsNullOrEmpty(chains)) { return; } representation = rep; embedding = emb; if (wholeGraphIsChain) { ChainInfo chain = chains[0]; Node anchor = chain.m56k; U2tv(); LayoutChain(chain, null, OrthogonalDirection.Down); rep.SetBend(anchor); foreach (Node node in chain.S56V) { rep.SetBend(node); } emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(chain.d56p.First)); } else { foreach (ChainInfo chain in chains) { ILinkedItemEnumerable<Edge> faceEdges = rep.GetOuterFace().GetEdges();
                     if (chain.w56h) { LayoutConnectingChain(chain); } else { LayoutDanglingChain(chain); }
 emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(faceEdges.FirstOrDefault(e => e.Source.Graph != null && e.Target.Graph != null) ?? faceEdges.First)); } }
 }
@@ -116,7 +116,7 @@ emb.CalculateFaces(); emb.SetOuterFace(emb.GetFace(faceEdges.FirstOrDefault(e =>
         /// whose shape is the concatenated shapes, and the ports at both ends are kept. If nothing
         /// of the path remains, the original edge is reinserted in place of that path.
         /// </summary>
-        private void LayoutConnectingChain(O56c chain) { LayoutGraph graph = representation.GetGraph(); Edge edge = chain.H56I; Edge reverseEdge = representation.GetReverseEdge(edge); YList<Edge> path = null; if (edge.Graph == null) { path = new YList<Edge>(embedding.GetSegments(edge)); edge = path.First; reverseEdge = representation.GetReverseEdge(edge); if (representation.IsBend(edge.Target)) { Edge current = path.Pop(); Edge firstEdge = current; int firstPort = representation.GetAngle(current); string shape = representation.GetShape(current); YList<Node> dummies = new YList<Node>(); while (representation.IsBend(current.Target)) { dummies.Add(current.Target); current = path.Pop(); shape += representation.GetShape(current); } Node endNode = current.Target; int lastPort = representation.GetAngle(representation.GetReverseEdge(current)); ILinkedItemEnumerable<Edge> faceEdges = representation.GetOuterFace().GetEdges(); if (path.Count == 0) { path = null; graph.Reinsert(chain.H56I); graph.Reinsert(representation.GetReverseEdge(chain.H56I)); edge = chain.H56I; reverseEdge = representation.GetReverseEdge(chain.H56I); representation.SetAngle(edge, firstPort); SubstructureProcessor.r2cj(firstEdge.Source, edge, firstEdge, false); YList<Edge> originalPath = new YList<Edge>(embedding.GetSegments(chain.H56I)); embedding.UpdateRecoveryInfo(chain.H56I, originalPath, u2en.R2eH); } else { graph.ChangeEdge(edge, edge.Source, endNode); graph.ChangeEdge(reverseEdge, endNode, edge.Source); }
+        private void LayoutConnectingChain(ChainInfo chain) { LayoutGraph graph = representation.GetGraph(); Edge edge = chain.H56I; Edge reverseEdge = representation.GetReverseEdge(edge); YList<Edge> path = null; if (edge.Graph == null) { path = new YList<Edge>(embedding.GetSegments(edge)); edge = path.First; reverseEdge = representation.GetReverseEdge(edge); if (representation.IsBend(edge.Target)) { Edge current = path.Pop(); Edge firstEdge = current; int firstPort = representation.GetAngle(current); string shape = representation.GetShape(current); YList<Node> dummies = new YList<Node>(); while (representation.IsBend(current.Target)) { dummies.Add(current.Target); current = path.Pop(); shape += representation.GetShape(current); } Node endNode = current.Target; int lastPort = representation.GetAngle(representation.GetReverseEdge(current)); ILinkedItemEnumerable<Edge> faceEdges = representation.GetOuterFace().GetEdges(); if (path.Count == 0) { path = null; graph.Reinsert(chain.H56I); graph.Reinsert(representation.GetReverseEdge(chain.H56I)); edge = chain.H56I; reverseEdge = representation.GetReverseEdge(chain.H56I); representation.SetAngle(edge, firstPort); SubstructureProcessor.r2cj(firstEdge.Source, edge, firstEdge, false); YList<Edge> originalPath = new YList<Edge>(embedding.GetSegments(chain.H56I)); embedding.UpdateRecoveryInfo(chain.H56I, originalPath, u2en.R2eH); } else { graph.ChangeEdge(edge, edge.Source, endNode); graph.ChangeEdge(reverseEdge, endNode, edge.Source); }
 representation.SetAngle(reverseEdge, lastPort); SubstructureProcessor.r2cj(endNode, reverseEdge, representation.GetReverseEdge(current), false); representation.SetShape(edge, shape); representation.UpdateReverseShape(edge); foreach (Node dummy in dummies) { graph.Remove(dummy); }
 embedding.CalculateFaces(); embedding.SetOuterFace(embedding.GetFace(faceEdges.FirstOrDefault(e => e.Graph != null) ?? faceEdges.First)); } }
 // Wrapped chains use rows of ceil(sqrt(n)) nodes, for example 10 nodes gives rows of 4. A shape of
@@ -143,7 +143,7 @@ graph.DisposeDataMap(previousEdges); }
         /// bend side is tested. They are reinserted in the same order before returning. If neither
         /// side is free, the first direction is appended to the shape as an extra bend.
         /// </summary>
-        private OrthogonalDirection DetermineTurn(O56c chain, Edge edge, String[] shapes) { string shape = representation.GetShape(edge); LayoutGraph graph = representation.GetGraph(); OrthogonalDirection firstDirection = OrthogonalDirection.FromCharacter(shape[0]); OrthogonalDirection secondDirection = OrthogonalDirection.FromCharacter(shape[1]); graph.Remove(chain.M560);
+        private OrthogonalDirection DetermineTurn(ChainInfo chain, Edge edge, String[] shapes) { string shape = representation.GetShape(edge); LayoutGraph graph = representation.GetGraph(); OrthogonalDirection firstDirection = OrthogonalDirection.FromCharacter(shape[0]); OrthogonalDirection secondDirection = OrthogonalDirection.FromCharacter(shape[1]); graph.Remove(chain.M560);
 foreach (Edge chainEdge in chain.d56p) { graph.Remove(chainEdge); } bool sourceFree = IsDirectionFree(edge, firstDirection, secondDirection, true); bool targetFree = IsDirectionFree(edge, firstDirection, secondDirection, false);
 foreach (Edge chainEdge in chain.d56p) { graph.Reinsert(chainEdge); } graph.Reinsert(chain.M560); if (sourceFree) { shapes[0] = firstDirection.ToString(); shapes[1] = shape; return firstDirection; } if (targetFree) { shapes[0] = shape; shapes[1] = secondDirection.ToString(); return secondDirection; } shapes[0] = shape + (firstDirection == null ? null : firstDirection.ToString()); shapes[1] = shape;
 return firstDirection; }
@@ -166,8 +166,8 @@ return false; }
         /// The dangling chain hangs off R56f in the direction of the last segment of its anchor
         /// edge.
         /// </summary>
-        private void LayoutDanglingChain(O56c chain) { graphHider.UnhideNodes(chain.S56V, true); chain.m56k = chain.R56f.YX3r.Source; Edge anchorEdge = chain.m56k.cXEz(chain.R56f); string shape = representation.GetShape(anchorEdge); OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]); LayoutChain(chain, anchorEdge, direction); representation.SetBend(chain.R56f); foreach (Node node in chain.S56V) { representation.SetBend(node); } }
-        private void LayoutChain(O56c chain, Edge refEdge, OrthogonalDirection startDirection) { bool straight = chainStyle == ChainSubstructureStyle.Straight; bool bendsAtTurns = chainStyle == ChainSubstructureStyle.WrappedWithBendsAtTurns;
+        private void LayoutDanglingChain(ChainInfo chain) { graphHider.UnhideNodes(chain.S56V, true); chain.m56k = chain.R56f.YX3r.Source; Edge anchorEdge = chain.m56k.cXEz(chain.R56f); string shape = representation.GetShape(anchorEdge); OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]); LayoutChain(chain, anchorEdge, direction); representation.SetBend(chain.R56f); foreach (Node node in chain.S56V) { representation.SetBend(node); } }
+        private void LayoutChain(ChainInfo chain, Edge refEdge, OrthogonalDirection startDirection) { bool straight = chainStyle == ChainSubstructureStyle.Straight; bool bendsAtTurns = chainStyle == ChainSubstructureStyle.WrappedWithBendsAtTurns;
 // For the whole-graph case the anchor is added as a node, and its first row is one node shorter
 // because the anchor already fills a slot.
 Node current = chain.m56k; if (wholeGraphIsChain) { chain.S56V.Add(chain.m56k); } int rowLength = (int)Math.Ceiling(Math.Sqrt(chain.S56V.Count)); int remaining = 0; IMapper<Node, Edge> previousEdges = null; if (!straight) { if (wholeGraphIsChain) { remaining = rowLength - 1; } else { remaining = rowLength; }
@@ -190,7 +190,7 @@ reverseHelper = embedding.CreateReverseEdge(helper); if (previousEdges[to] != nu
 representation.SetShape(helper, direction.ToString()); representation.UpdateReverseShape(helper); if (helperEdges == null) { helperEdges = new YList<Edge>(); } helperEdges.Add(helper); descriptor = new OrthogonalLayoutEdgeDescriptor(); descriptor.MinimumFirstSegmentLength = 0; descriptor.MinimumLastSegmentLength = 0; descriptor.MinimumSegmentLength = 0; edgeDescriptors[helper] = descriptor; }
         public void I2th(LayoutGraph graph) { RemoveHelperEdges(graph); chains = null; graphHider = null; }
         private void RemoveHelperEdges(LayoutGraph graph) { if (helperEdges != null && helperEdges.Count != 0) { foreach (Edge helper in helperEdges) { graph.Remove(helper); } } }
-        public void p2tp(LayoutGraph graph) { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { foreach (O56c chain in chains) { if (chain.w56h) { graph.Remove(chain.H56I); } } } }
-        public void I2tF(LayoutGraph graph) { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { foreach (O56c chain in chains) { if (chain.w56h) { graph.Reinsert(chain.H56I); } } } }
+        public void p2tp(LayoutGraph graph) { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { foreach (ChainInfo chain in chains) { if (chain.w56h) { graph.Remove(chain.H56I); } } } }
+        public void I2tF(LayoutGraph graph) { if (chains != null && !CollectionUtil.IsNullOrEmpty(chains)) { foreach (ChainInfo chain in chains) { if (chain.w56h) { graph.Reinsert(chain.H56I); } } } }
     }
 }
