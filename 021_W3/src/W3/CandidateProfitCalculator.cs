@@ -536,14 +536,14 @@ namespace W3
 		internal void AddNodeOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Layout.Graph.Node node, zaldaNia.Geometry.RectD nodeBounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = egBb.ogBt(candidate.Layout, nodeBounds);
+			double overlap = LabelOverlapMeasures.ogBt(candidate.Layout, nodeBounds);
 			nodeOverlaps[index] += overlap;
 		}
 		
 		internal void AddLabelOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.OrientedRectangle labelLayout, zaldaNia.Geometry.RectD bounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = egBb.ogBt(labelLayout, bounds);
+			double overlap = LabelOverlapMeasures.ogBt(labelLayout, bounds);
 			labelOverlaps[index] += overlap;
 		}
 		
@@ -551,8 +551,8 @@ namespace W3
 		{
 			int index = candidateIndices[candidate];
 			zaldaNia.Geometry.IOrientedRectangle layout = candidate.Layout;
-			double nodeOverlap = egBb.ogBt(layout, nodeBounds);
-			double haloOverlap = egBb.ogBt(layout, haloBounds);
+			double nodeOverlap = LabelOverlapMeasures.ogBt(layout, nodeBounds);
+			double haloOverlap = LabelOverlapMeasures.ogBt(layout, haloBounds);
 			// Only the part of the halo that lies outside the node itself counts, since overlap
 			// with the node is recorded separately by AddNodeOverlap.
 			nodeHaloOverlaps[index] += haloOverlap - nodeOverlap;
@@ -561,28 +561,28 @@ namespace W3
 		internal void AddLineOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.LineSegment line) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = egBb.WgBf(candidate.Layout, line);
+			double overlap = LabelOverlapMeasures.WgBf(candidate.Layout, line);
 			lineOverlaps[index] += overlap;
 		}
 		
 		internal void AddObstacleOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.RectD bounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = egBb.ogBt(candidate.Layout, bounds);
+			double overlap = LabelOverlapMeasures.ogBt(candidate.Layout, bounds);
 			obstacleOverlaps[index] += overlap;
 		}
 		
 		internal void AddPreferredAreaOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.RectD bounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = egBb.ogBt(candidate.Layout, bounds);
+			double overlap = LabelOverlapMeasures.ogBt(candidate.Layout, bounds);
 			preferredAreaOverlaps[index] += overlap;
 		}
 		
 		internal void AddEdgeOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, object owner, zaldaNia.Layout.Graph.Edge edge, zaldaNia.Geometry.LineSegment segment) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = egBb.WgBf(candidate.Layout, segment);
+			double overlap = LabelOverlapMeasures.WgBf(candidate.Layout, segment);
 			// Crossing the edge the label belongs to is penalized at half the rate of crossing any
 			// other edge.
 			if (edge.Graph != null && owner is zaldaNia.Layout.Graph.Edge && edge.Equals(owner)) 
@@ -594,7 +594,7 @@ namespace W3
 		
 		internal void AddLabelSegmentOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.OrientedRectangle labelLayout, zaldaNia.Geometry.LineSegment segment) 
 		{
-			double overlap = egBb.WgBf(labelLayout, segment);
+			double overlap = LabelOverlapMeasures.WgBf(labelLayout, segment);
 			int index = candidateIndices[candidate];
 			if (candidate.Yg0R()) 
 			{

@@ -123,7 +123,7 @@ namespace W3
       {
         if (node != ownNode && bounds.Intersects(node.Layout.Bounds))
         {
-          cost += costs.NodeOverlapCost * egBb.ogBt(box, node.Layout.Bounds);
+          cost += costs.NodeOverlapCost * LabelOverlapMeasures.ogBt(box, node.Layout.Bounds);
         }
       }
       foreach (Edge edge in graph.Edges)
@@ -134,7 +134,7 @@ namespace W3
           {
             if (bounds.IntersectsLine(segment.FirstEndPoint, segment.SecondEndPoint))
             {
-              cost += costs.EdgeOverlapCost * egBb.WgBf(box, segment);
+              cost += costs.EdgeOverlapCost * LabelOverlapMeasures.WgBf(box, segment);
             }
           }
         }
@@ -143,14 +143,14 @@ namespace W3
       {
         if (other != label && bounds.Intersects(OrientedRectangleExtensions.GetBounds(other.Layout)))
         {
-          cost += costs.LabelOverlapCost * egBb.ggBc(box, other.Layout);
+          cost += costs.LabelOverlapCost * LabelOverlapMeasures.ggBc(box, other.Layout);
         }
       }
       foreach (EdgeLabel other in graph.EdgeLabels)
       {
         if (other != label && bounds.Intersects(OrientedRectangleExtensions.GetBounds(other.Layout)))
         {
-          cost += costs.LabelOverlapCost * egBb.ggBc(box, other.Layout);
+          cost += costs.LabelOverlapCost * LabelOverlapMeasures.ggBc(box, other.Layout);
         }
       }
       return cost;

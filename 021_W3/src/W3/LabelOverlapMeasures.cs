@@ -7,7 +7,7 @@ using zaldaNia.Geometry;
 
 namespace W3
 {
-  internal static class egBb
+  internal static class LabelOverlapMeasures
   {
     /// <summary>The area that the label box and the rectangle share.</summary>
     internal static double ogBt(IOrientedRectangle box, RectD rect)
