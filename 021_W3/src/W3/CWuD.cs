@@ -169,7 +169,7 @@ namespace W3
     /// routing. Otherwise it maps each edge between a group and one of its descendants to a wrapper
     /// of that group, checking the source first.
     /// </summary>
-    internal static IMapper<LayoutEdge, sWuI> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group)
+    internal static IMapper<LayoutEdge, FixedPortGroupNode> nWuw(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group)
     {
       var defaultDescriptor = edgeRouter.DefaultEdgeDescriptor;
       if (!group.DescriptorsModified() && !defaultDescriptor.DirectGroupContentEdgeRouting)
@@ -178,7 +178,7 @@ namespace W3
       }
       // Descendant sets are cached per group node, since many edges can share one group.
       var descendantsCache = new Myk<LayoutNode, HashSet<LayoutNode>>();
-      var result = zaldaNia.Utils.Mappers.CreateEdgeMapper<sWuI>();
+      var result = zaldaNia.Utils.Mappers.CreateEdgeMapper<FixedPortGroupNode>();
       var grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       foreach (var edge in graph.Edges)
       {
@@ -198,7 +198,7 @@ namespace W3
             }
             if (sourceDescendants.Contains(target))
             {
-              result[edge] = new sWuI(source);
+              result[edge] = new FixedPortGroupNode(source);
               continue;
             }
           }
@@ -212,7 +212,7 @@ namespace W3
             }
             if (targetDescendants.Contains(source))
             {
-              result[edge] = new sWuI(target);
+              result[edge] = new FixedPortGroupNode(target);
             }
           }
         }
@@ -281,7 +281,7 @@ namespace W3
     /// equal cost the last one wins. A fixed candidate also fixes the exit side taken from the
     /// border it lies on.
     /// </summary>
-    private static void AssignGroupNodeCandidate(sWuI specialPortGroupNode, EdgePortCandidateAssignment group, bool fromSourceToTarget)
+    private static void AssignGroupNodeCandidate(FixedPortGroupNode specialPortGroupNode, EdgePortCandidateAssignment group, bool fromSourceToTarget)
     {
       if (!group.xWqM(fromSourceToTarget))
       {
@@ -400,7 +400,7 @@ namespace W3
       return false;
     }
 
-    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group, IMapper<LayoutEdge, sWuI> edgeToSpecialNode, bool addGroupsAsObstacles)
+    internal static void TWu9(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData group, IMapper<LayoutEdge, FixedPortGroupNode> edgeToSpecialNode, bool addGroupsAsObstacles)
     {
       var routerData = edgeRouter.CurrentPartition;
       var obstacleContext = routerData.WWSP;
@@ -555,7 +555,7 @@ namespace W3
         var targetGroupCandidates = CreateRelativeCandidates(obstacleCandidate, location, rect);
         copyRequest = new PathSearchRequest(edge, obstacle, portObstacle, layoutGroup, request.Descriptor.CreateCopy(), sourceCandidates, targetGroupCandidates);
       }
-      var portObstacleNode = new sWuI(fromSourceToTarget ? edge.Source : edge.Target);
+      var portObstacleNode = new FixedPortGroupNode(fromSourceToTarget ? edge.Source : edge.Target);
       // The original request's candidate is moved onto the obstacle border on the same side, so
       // both partial routes meet at the obstacle.
       var portObstacleCandidate = CreateBorderCandidate(obstacle, obstacleCandidate);
@@ -773,7 +773,7 @@ namespace W3
   /// In essence this is only a wrapper for group nodes.
   /// </para>
   /// </summary>
-  internal sealed class sWuI
+  internal sealed class FixedPortGroupNode
   {
     private readonly LayoutNode node;
     private LayoutPortCandidate candidate;
@@ -783,7 +783,7 @@ namespace W3
     /**
      * Creates a new wrapper for the given group node.
      */
-    public sWuI(LayoutNode node)
+    public FixedPortGroupNode(LayoutNode node)
     {
       this.node = node;
     }

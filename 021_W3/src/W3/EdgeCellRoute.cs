@@ -561,7 +561,7 @@ namespace W3
       }
       RectD bounds = routedEdge.Source.Layout.Bounds;
       EdgeSegmentCell firstSegment = pathSegments[0];
-      sWuI fixedGroup = GetFixedGroups()[0];
+      FixedPortGroupNode fixedGroup = GetFixedGroups()[0];
       bool flag = fixedGroup != null && fixedGroup.fWuZ() == routedEdge.Source;
       Direction direction = firstSegment.GetDirection();
       if ((Direction.Down == direction && !flag) || (Direction.Up == direction && flag))
@@ -593,7 +593,7 @@ namespace W3
       }
       RectD bounds = routedEdge.Target.Layout.Bounds;
       EdgeSegmentCell lastSegment = pathSegments[pathSegments.Length - 1];
-      sWuI fixedGroup = GetFixedGroups()[1];
+      FixedPortGroupNode fixedGroup = GetFixedGroups()[1];
       bool flag = fixedGroup != null && fixedGroup.fWuZ() == routedEdge.Target;
       Direction direction = lastSegment.GetDirection();
       if ((Direction.Down == direction && !flag) || (Direction.Up == direction && flag))
@@ -907,7 +907,7 @@ namespace W3
     /// </summary>
     void RestrictToFixedGroupCorridor(EdgeSegmentCell[] fixedSegments)
     {
-      sWuI fixedGroup = null;
+      FixedPortGroupNode fixedGroup = null;
       foreach (PathSearchRequest request in vWxp().GetSubRequests())
       {
         fixedGroup = request.GetMergeInfo();
@@ -986,7 +986,7 @@ namespace W3
         return;
       }
       EdgeRouterEdgeDescriptor edgeDescriptor = configuration.EdgeRouter.GetEdgeDescriptor(XW8u());
-      sWuI[] fixedGroups = GetFixedGroups();
+      FixedPortGroupNode[] fixedGroups = GetFixedGroups();
       EdgeSegmentCell secondSegment = segments[1];
       RestrictSegmentNearNode(secondSegment, XW8u().Source, fixedGroups[0], edgeDescriptor.MinimumFirstSegmentLength);
       EdgeSegmentCell penultimateSegment = segments[segments.Length - 2];
@@ -998,7 +998,7 @@ namespace W3
     /// the insets is cut back to the side it starts on. For a node that is its own fixed group, the
     /// range is kept minLength inside the node's bounds instead.
     /// </summary>
-    private void RestrictSegmentNearNode(EdgeSegmentCell segment, Node node, sWuI fixedGroup, double minLength)
+    private void RestrictSegmentNearNode(EdgeSegmentCell segment, Node node, FixedPortGroupNode fixedGroup, double minLength)
     {
       RectD bounds = node.Layout.Bounds;
       InsetsD insets = NodeMarginSupport.GetMargins(configuration.Graph, node);
@@ -1104,13 +1104,13 @@ namespace W3
     /// The fixed group at the source comes from the first request, and the one at the target from
     /// the last. There must be at least one request.
     /// </summary>
-    private sWuI[] GetFixedGroups()
+    private FixedPortGroupNode[] GetFixedGroups()
     {
       IList<PathSearchRequest> list = vWxp().GetSubRequests();
       
       PathSearchRequest request1 = list[0];
       PathSearchRequest request2 = list[list.Count - 1];
-      return new sWuI[] { request1.GetMergeInfo(), request2.GetMergeInfo() };
+      return new FixedPortGroupNode[] { request1.GetMergeInfo(), request2.GetMergeInfo() };
     }
 
   }

@@ -442,7 +442,7 @@ namespace W3
     /// neighbors reached more than once, split into owned and regular edges. Only hyperedges that
     /// pass IsOptimizableHyperEdge are returned. Target-side ones that fail are reverted.
     /// </summary>
-    internal static List<SWMa> LWRY(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider)
+    internal static List<SWMa> LWRY(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider)
     {
       var unoptimizableEdges = new List<SWMa>();
 
@@ -662,7 +662,7 @@ namespace W3
     /// repeated opposite node, a member with the wrong end at the common node, or a member that
     /// belongs to another hyperedge. Otherwise it returns false.
     /// </summary>
-    private static bool IsOptimizableHyperEdge(SWMa candidateHE, zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider, LayoutGraph graph, IMapper<Edge, sWuI> edgeOwnershipProvider)
+    private static bool IsOptimizableHyperEdge(SWMa candidateHE, zaldaNia.Layout.Internal.EdgeRoutingData optimizationDataProvider, LayoutGraph graph, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider)
     {
       if (candidateHE.IsReturnEdge())
       {
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, sWuI> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
@@ -980,7 +980,7 @@ namespace W3
       }
     }
     internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
-      zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, sWuI> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
+      zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
       if (vu.yR(unoptimizableHyperEdges))
       {
@@ -1039,7 +1039,7 @@ namespace W3
     }
 
     private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase,
-        SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, sWuI> owneredges)
+        SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, FixedPortGroupNode> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
       if (transparentEdgesInHE.Count == hyperEdge.GetEdges().Count)
@@ -1270,7 +1270,7 @@ namespace W3
         {
           // After a self-loop bundle is collapsed, ownership moves from the members to the trunk,
           // so the group owner is recorded only once.
-          owneredges[optimizedHyperEdge] = new sWuI(commonNode);
+          owneredges[optimizedHyperEdge] = new FixedPortGroupNode(commonNode);
           foreach (var edge in hyperEdge.GetEdges())
           {
             owneredges[edge] = null;
@@ -1360,7 +1360,7 @@ namespace W3
     }
 
     private static RectD? GetCommonOwnerBorder(SWMa hyperEdge, LayoutGraph graph,
-        IMapper<Edge, sWuI> edgeOwnershipProvider)
+        IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider)
     {
       if (hyperEdge.IsReturnEdge() || edgeOwnershipProvider == null)
       {

@@ -156,7 +156,7 @@ namespace W3 {
       System.Collections.Generic.IList<zaldaNia.Layout.LayoutPortCandidate> list = portData.gWqO(true);
       if (list == null || list.Count == 0)
         return;
-      sWuI sourceInfo = this.Context.CurrentRequest.GetMergeInfo();
+      FixedPortGroupNode sourceInfo = this.Context.CurrentRequest.GetMergeInfo();
       zaldaNia.Layout.Graph.Node node = sourceInfo == null || !sourceInfo.uWu4() ? (zaldaNia.Layout.Graph.Node) null : sourceInfo.fWuZ();
       int index = 0;
       for (int count = this.Context.SourceCellCount(); index < count; ++index) {

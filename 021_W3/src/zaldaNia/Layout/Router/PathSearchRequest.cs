@@ -16,7 +16,7 @@ namespace zaldaNia.Layout.Router
 		private readonly Node targetNode;
 		private readonly zaldaNia.Layout.Internal.EdgeRoutingData layoutDataProvider;
 		private EdgePortCandidateAssignment portCandidateInfo;
-		private sWuI mergeInfo;
+		private FixedPortGroupNode mergeInfo;
 		private PreRoutingResult preRoutingResult;
 		private EdgeCellInfo[] edgeCellInfos;
 		private List<CellOccupancy.Registration> storedEntries;
@@ -249,12 +249,12 @@ namespace zaldaNia.Layout.Router
 			return IsMergedAtSource () || IsMergedAtTarget () ;
 		}
 
-		internal void SetMergeInfo ( sWuI a )
+		internal void SetMergeInfo ( FixedPortGroupNode a )
 		{
 			mergeInfo = a;
 		}
 
-		internal sWuI GetMergeInfo()
+		internal FixedPortGroupNode GetMergeInfo()
 		{
 			return mergeInfo;
 		}
