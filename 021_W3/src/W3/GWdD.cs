@@ -103,7 +103,7 @@ namespace W3
     /// <summary>Moves the shape so that the center of its core (or of its bounds) lies at x.</summary>
     internal static void CenterOn(SeriesParallelShape shape, double x)
     {
-      SeriesParallelShape.D5MG core = shape.zW5x();
+      SeriesParallelShape.ShapeBox core = shape.zW5x();
       double center = core != null ? core.O5Mw() : (shape.HWXk() + shape.CWX0()) / 2;
       shape.BWXq(x - center, 0);
     }

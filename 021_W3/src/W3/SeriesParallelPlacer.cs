@@ -198,7 +198,7 @@ namespace W3
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
                 firstDescriptor = context.GetEdgeDescriptor(firstEdge);
-                SeriesParallelShape.D5MG bounds;
+                SeriesParallelShape.ShapeBox bounds;
                 bounds = shape.zW5x();
                 double offset;
                 offset = bounds != null ? bounds.F5MS() - shape.bWXF() : 0.0;
@@ -261,7 +261,7 @@ namespace W3
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
                 firstDescriptor = context.GetEdgeDescriptor(firstEdge);
-                SeriesParallelShape.D5MG bounds;
+                SeriesParallelShape.ShapeBox bounds;
                 bounds = shape.zW5x();
                 double offset;
                 // Here the offset is the part of the shape below its connection line, which
@@ -635,7 +635,7 @@ namespace W3
             rightCount = 0.0;
             double leftCount;
             leftCount = 0.0;
-            SeriesParallelShape.D5MG bounds;
+            SeriesParallelShape.ShapeBox bounds;
             bounds = shape.zW5x();
             foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {

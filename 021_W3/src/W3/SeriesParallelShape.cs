@@ -21,7 +21,7 @@ namespace W3
     private readonly List<ShapeBorderCrossing> sinkConnectors = new List<ShapeBorderCrossing>();
     private bool hasBounds;
     private double minX, minY, maxX, maxY;
-    private D5MG core;
+    private ShapeBox core;
     private double offsetX, offsetY;
     private double movedX, movedY;
 
@@ -59,7 +59,7 @@ namespace W3
     internal double YWXZ() => hasBounds ? maxY : 0;
 
     /// <summary>The box of the core nodes, or null when the shape has none.</summary>
-    internal D5MG zW5x() => core;
+    internal ShapeBox zW5x() => core;
 
     internal IEnumerable<Node> OW5W() => nodes;
 
@@ -75,7 +75,7 @@ namespace W3
       NWXn(rect.X, rect.Y, rect.Width, rect.Height);
       if (core == null)
       {
-        core = new D5MG(rect.X, rect.Y, rect.X + rect.Width, rect.Y + rect.Height);
+        core = new ShapeBox(rect.X, rect.Y, rect.X + rect.Width, rect.Y + rect.Height);
       }
       else
       {
@@ -166,7 +166,7 @@ namespace W3
       {
         if (core == null)
         {
-          core = new D5MG(other.core.E5MQ(), other.core.F5MS(), other.core.j5Mi(), other.core.G5MD());
+          core = new ShapeBox(other.core.E5MQ(), other.core.F5MS(), other.core.j5Mi(), other.core.G5MD());
         }
         else
         {
@@ -279,11 +279,11 @@ namespace W3
     }
 
     /// <summary>A box: left (E5MQ), top (F5MS), right (j5Mi), bottom (G5MD) and center x (O5Mw).</summary>
-    internal sealed class D5MG
+    internal sealed class ShapeBox
     {
       private double left, top, right, bottom;
 
-      internal D5MG(double left, double top, double right, double bottom)
+      internal ShapeBox(double left, double top, double right, double bottom)
       {
         this.left = left;
         this.top = top;

@@ -104,7 +104,7 @@ internal sealed class AWWb : PWWK
 		List<PointD> list = new List<PointD>();
 		if (direction.IsOctilinear())
 		{
-			SeriesParallelShape.D5MG range = targetBounds.zW5x();
+			SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
 			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
@@ -123,7 +123,7 @@ internal sealed class AWWb : PWWK
 	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		List<PointD> list = new List<PointD>();
-		SeriesParallelShape.D5MG range = targetBounds.zW5x();
+		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
 		double center = range.O5Mw();
 		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
@@ -181,7 +181,7 @@ internal sealed class AWWb : PWWK
 	{
 		double minimumSegmentLength = descriptor.MinimumLastSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
-		SeriesParallelShape.D5MG range = targetBounds.zW5x();
+		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
 		double rangeStart = range.E5MQ();
 		double rangeEnd = range.j5Mi();
 		// Sources within 0.01 of the target X count as a straight vertical run and never need a

@@ -98,7 +98,7 @@ internal sealed class TWW4 : PWWK
 		List<PointD> list = new List<PointD>();
 		if (direction.IsOctilinear())
 		{
-			SeriesParallelShape.D5MG range = sourceBounds.zW5x();
+			SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
 			// The distance is measured from the target X to the near range side. The radius is
 			// limited so the arc stays outside the clearance.
 			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
@@ -117,7 +117,7 @@ internal sealed class TWW4 : PWWK
 	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		List<PointD> list = new List<PointD>();
-		SeriesParallelShape.D5MG range = sourceBounds.zW5x();
+		SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
 		double center = range.O5Mw();
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
@@ -187,7 +187,7 @@ internal sealed class TWW4 : PWWK
 	{
 		double minimumSegmentLength = descriptor.MinimumFirstSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
-		SeriesParallelShape.D5MG range = sourceBounds.zW5x();
+		SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
 		double rangeStart = range.E5MQ();
 		double rangeEnd = range.j5Mi();
 		if (Math.Abs(targetX - sourceX) > 0.01)
