@@ -648,7 +648,7 @@ namespace W3
                 SeriesParallelLayoutEdgeDescriptor descriptor;
                 descriptor = context.GetEdgeDescriptor(connector.G5Mt());
                 double minX;
-                minX = bounds.E5MQ();
+                minX = bounds.GetLeft();
                 double maxX;
                 maxX = bounds.j5Mi();
                 bool blocked;

@@ -105,7 +105,7 @@ internal sealed class AWWb : PWWK
 		if (direction.IsOctilinear())
 		{
 			SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
-			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
+			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.GetLeft()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
 			// target range, less the clearance when the clearance fits.
@@ -130,7 +130,7 @@ internal sealed class AWWb : PWWK
 			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;
 			// The detour goes around the right side when the source lies right of center,
 			// otherwise around the left side, offset by the minimum last segment length.
-			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.j5Mi() + minimumLastSegmentLength, y) : new PointD(range.E5MQ() - minimumLastSegmentLength, y);
+			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.j5Mi() + minimumLastSegmentLength, y) : new PointD(range.GetLeft() - minimumLastSegmentLength, y);
 			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(lastPoint);
@@ -159,7 +159,7 @@ internal sealed class AWWb : PWWK
 		}
 		else
 		{
-			double bendX = range.E5MQ() - descriptor.MinimumLastSegmentLength;
+			double bendX = range.GetLeft() - descriptor.MinimumLastSegmentLength;
 			list.Add(new PointD(sourceX, top - 2.0 * radius));
 			if (Math.Abs(sourceX - bendX + radius) > radius * 2.0)
 			{
@@ -182,7 +182,7 @@ internal sealed class AWWb : PWWK
 		double minimumSegmentLength = descriptor.MinimumLastSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
 		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
-		double rangeStart = range.E5MQ();
+		double rangeStart = range.GetLeft();
 		double rangeEnd = range.j5Mi();
 		// Sources within 0.01 of the target X count as a straight vertical run and never need a
 		// detour.
