@@ -201,7 +201,7 @@ namespace W3
                 SeriesParallelShape.ShapeBox bounds;
                 bounds = shape.zW5x();
                 double offset;
-                offset = bounds != null ? bounds.F5MS() - shape.bWXF() : 0.0;
+                offset = bounds != null ? bounds.GetTop() - shape.bWXF() : 0.0;
                 return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
