@@ -650,7 +650,7 @@ namespace W3
                 double minX;
                 minX = bounds.GetLeft();
                 double maxX;
-                maxX = bounds.j5Mi();
+                maxX = bounds.GetRight();
                 bool blocked;
                 if (Math.Abs(sourceX - targetX) > 0.01)
                 {

@@ -166,11 +166,11 @@ namespace W3
       {
         if (core == null)
         {
-          core = new ShapeBox(other.core.GetLeft(), other.core.GetTop(), other.core.j5Mi(), other.core.G5MD());
+          core = new ShapeBox(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.G5MD());
         }
         else
         {
-          core.Add(other.core.GetLeft(), other.core.GetTop(), other.core.j5Mi(), other.core.G5MD());
+          core.Add(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.G5MD());
         }
       }
       if (addConnectors)
@@ -278,7 +278,7 @@ namespace W3
       }
     }
 
-    /// <summary>A box: left (GetLeft), top (GetTop), right (j5Mi), bottom (G5MD) and center x (O5Mw).</summary>
+    /// <summary>A box: left (GetLeft), top (GetTop), right (GetRight), bottom (G5MD) and center x (O5Mw).</summary>
     internal sealed class ShapeBox
     {
       private double left, top, right, bottom;
@@ -295,7 +295,7 @@ namespace W3
 
       internal double GetTop() => top;
 
-      internal double j5Mi() => right;
+      internal double GetRight() => right;
 
       internal double G5MD() => bottom;
 

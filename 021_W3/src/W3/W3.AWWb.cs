@@ -105,7 +105,7 @@ internal sealed class AWWb : PWWK
 		if (direction.IsOctilinear())
 		{
 			SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
-			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.GetLeft()));
+			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.GetRight() : range.GetLeft()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
 			// target range, less the clearance when the clearance fits.
@@ -130,7 +130,7 @@ internal sealed class AWWb : PWWK
 			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;
 			// The detour goes around the right side when the source lies right of center,
 			// otherwise around the left side, offset by the minimum last segment length.
-			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.j5Mi() + minimumLastSegmentLength, y) : new PointD(range.GetLeft() - minimumLastSegmentLength, y);
+			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.GetRight() + minimumLastSegmentLength, y) : new PointD(range.GetLeft() - minimumLastSegmentLength, y);
 			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(lastPoint);
@@ -140,7 +140,7 @@ internal sealed class AWWb : PWWK
 		double top = targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance();
 		if ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center))
 		{
-			double bendX = range.j5Mi() + descriptor.MinimumLastSegmentLength;
+			double bendX = range.GetRight() + descriptor.MinimumLastSegmentLength;
 			list.Add(new PointD(sourceX, top - 2.0 * radius));
 			// A full rounded jog needs more than two radii of horizontal room. Otherwise a single
 			// diagonal point replaces the three arc points.
@@ -183,7 +183,7 @@ internal sealed class AWWb : PWWK
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
 		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
 		double rangeStart = range.GetLeft();
-		double rangeEnd = range.j5Mi();
+		double rangeEnd = range.GetRight();
 		// Sources within 0.01 of the target X count as a straight vertical run and never need a
 		// detour.
 		if (Math.Abs(sourceX - targetX) > 0.01)

@@ -101,7 +101,7 @@ internal sealed class TWW4 : PWWK
 			SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
 			// The distance is measured from the target X to the near range side. The radius is
 			// limited so the arc stays outside the clearance.
-			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.j5Mi() : range.GetLeft()));
+			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.GetRight() : range.GetLeft()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxFirstSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			double radius = Math.Min(direction.GetOctilinearSegmentOffset(), distance - ((clearance < distance) ? clearance : 0.0));
 			list.Add(new PointD(targetX + ((sourceX < targetX) ? (0.0 - radius) : radius), y));
@@ -121,7 +121,7 @@ internal sealed class TWW4 : PWWK
 		double center = range.O5Mw();
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
-		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.j5Mi() : range.GetLeft();
+		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.GetRight() : range.GetLeft();
 		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
 			double minimumFirstSegmentLength = descriptor.MinimumFirstSegmentLength;
@@ -189,7 +189,7 @@ internal sealed class TWW4 : PWWK
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
 		SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
 		double rangeStart = range.GetLeft();
-		double rangeEnd = range.j5Mi();
+		double rangeEnd = range.GetRight();
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{
 			// A target strictly inside the source range always needs a detour.
