@@ -266,7 +266,7 @@ namespace W3
                 double offset;
                 // Here the offset is the part of the shape below its connection line, which
                 // already adds to the distance.
-                offset = shape.zW5x() != null ? shape.YWXZ() - bounds.G5MD() : 0.0;
+                offset = shape.zW5x() != null ? shape.YWXZ() - bounds.GetBottom() : 0.0;
                 return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 

@@ -166,11 +166,11 @@ namespace W3
       {
         if (core == null)
         {
-          core = new ShapeBox(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.G5MD());
+          core = new ShapeBox(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.GetBottom());
         }
         else
         {
-          core.Add(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.G5MD());
+          core.Add(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.GetBottom());
         }
       }
       if (addConnectors)
@@ -278,7 +278,7 @@ namespace W3
       }
     }
 
-    /// <summary>A box: left (GetLeft), top (GetTop), right (GetRight), bottom (G5MD) and center x (O5Mw).</summary>
+    /// <summary>A box: left (GetLeft), top (GetTop), right (GetRight), bottom (GetBottom) and center x (O5Mw).</summary>
     internal sealed class ShapeBox
     {
       private double left, top, right, bottom;
@@ -297,7 +297,7 @@ namespace W3
 
       internal double GetRight() => right;
 
-      internal double G5MD() => bottom;
+      internal double GetBottom() => bottom;
 
       internal double O5Mw() => (left + right) / 2;
 
