@@ -104,7 +104,7 @@ namespace W3
     internal static void CenterOn(SeriesParallelShape shape, double x)
     {
       SeriesParallelShape.ShapeBox core = shape.zW5x();
-      double center = core != null ? core.O5Mw() : (shape.HWXk() + shape.CWX0()) / 2;
+      double center = core != null ? core.GetCenterX() : (shape.HWXk() + shape.CWX0()) / 2;
       shape.BWXq(x - center, 0);
     }
 

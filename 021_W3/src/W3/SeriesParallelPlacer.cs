@@ -129,7 +129,7 @@ namespace W3
             upperShape.PWXa(upperNode, layoutGraph);
             // Centers the upper shape horizontally on the middle shape by shifting it by the
             // difference of the two values read from their bounds.
-            upperShape.BWXq(shape.zW5x().O5Mw() - upperShape.zW5x().O5Mw(), 0.0);
+            upperShape.BWXq(shape.zW5x().GetCenterX() - upperShape.zW5x().GetCenterX(), 0.0);
             AssignPorts(upperNode, null, shape, context);
             if (refineRouting)
             {
@@ -153,7 +153,7 @@ namespace W3
             SeriesParallelShape lowerShape;
             lowerShape = context.CreateNodeShape(lowerNode);
             lowerShape.PWXa(lowerNode, layoutGraph);
-            lowerShape.BWXq(shape.zW5x().O5Mw() - lowerShape.zW5x().O5Mw(), 0.0);
+            lowerShape.BWXq(shape.zW5x().GetCenterX() - lowerShape.zW5x().GetCenterX(), 0.0);
             AssignPorts(lowerNode, shape, null, context);
             if (refineRouting)
             {

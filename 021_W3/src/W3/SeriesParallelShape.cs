@@ -278,7 +278,7 @@ namespace W3
       }
     }
 
-    /// <summary>A box: left (GetLeft), top (GetTop), right (GetRight), bottom (GetBottom) and center x (O5Mw).</summary>
+    /// <summary>A box: left (GetLeft), top (GetTop), right (GetRight), bottom (GetBottom) and center x (GetCenterX).</summary>
     internal sealed class ShapeBox
     {
       private double left, top, right, bottom;
@@ -299,7 +299,7 @@ namespace W3
 
       internal double GetBottom() => bottom;
 
-      internal double O5Mw() => (left + right) / 2;
+      internal double GetCenterX() => (left + right) / 2;
 
       internal void Add(double x1, double y1, double x2, double y2)
       {

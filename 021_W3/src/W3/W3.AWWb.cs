@@ -124,7 +124,7 @@ internal sealed class AWWb : PWWK
 	{
 		List<PointD> list = new List<PointD>();
 		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
-		double center = range.O5Mw();
+		double center = range.GetCenterX();
 		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
 			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;

@@ -118,7 +118,7 @@ internal sealed class TWW4 : PWWK
 	{
 		List<PointD> list = new List<PointD>();
 		SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
-		double center = range.O5Mw();
+		double center = range.GetCenterX();
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
 		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.GetRight() : range.GetLeft();
