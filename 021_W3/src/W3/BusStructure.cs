@@ -1309,7 +1309,7 @@ namespace W3
     /// Records the nodes in walk order, adding a node again on backtracking, so a tree yields a
     /// closed tour; the node just added is never added twice in a row.
     /// </summary>
-    sealed class RingCollector : MXHq
+    sealed class RingCollector : DepthFirstSearch
     {
       private readonly YList<Node> ring;
       internal Node lastNode;
@@ -1364,7 +1364,7 @@ namespace W3
     /// <summary>
     /// Works like RingCollector, but collects the walk from one start node of a polyline.
     /// </summary>
-    sealed class ChainCollector : MXHq
+    sealed class ChainCollector : DepthFirstSearch
     {
       private readonly YList<Node> chain;
       internal Node lastNode;

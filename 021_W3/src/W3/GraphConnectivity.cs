@@ -454,7 +454,7 @@ namespace W3 {
     internal static YList<Node> FindKCore([NotNull] LayoutGraph graph, int k) {
       return QXaD.zXaw(graph, k);
     }
-    internal class BiconnectedComponentDecomposer : MXHq {
+    internal class BiconnectedComponentDecomposer : DepthFirstSearch {
             internal int[] low;
 
             internal int[] num;

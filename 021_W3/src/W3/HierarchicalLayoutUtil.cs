@@ -518,7 +518,7 @@ namespace W3
     /// <summary>
     /// Performes an ordering step in the iteratively optimization loop of <see cref="EdgeOrderComparers"/>.
     /// </summary>
-    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
+    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], DepthFirstSearch> crossMinStrategyFactory, k7jr swimlaneDescriptor,
         IHierarchicalConstraintSupport postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
     {
       var graph = gi.Graph;

@@ -508,7 +508,7 @@ namespace W3 {
                 spacing = value;
             }
 
-            private sealed class NodeCollector : MXHq {
+            private sealed class NodeCollector : DepthFirstSearch {
                 public NodeCollector(YList<Node> nodes) {
                     this.nodes = nodes;
                 }

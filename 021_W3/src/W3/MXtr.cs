@@ -648,7 +648,7 @@ namespace W3
         /// <summary>
         /// Stores for each reached node the edge by which it was reached.
         /// </summary>
-        private sealed class PredecessorSearch : MXHq
+        private sealed class PredecessorSearch : DepthFirstSearch
         {
             private readonly IMapper<Node, Edge> predecessor;
 
@@ -666,7 +666,7 @@ namespace W3
         /// <summary>
         /// Propagates the two deepest branches of each node to its parent.
         /// </summary>
-        private sealed class TreeDepthSearch : MXHq
+        private sealed class TreeDepthSearch : DepthFirstSearch
         {
             private readonly NodeDepthInfo[] data;
 

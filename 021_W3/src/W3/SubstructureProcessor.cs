@@ -895,7 +895,7 @@ namespace W3
         internal static readonly EdgeDataKey<bool> P2tm = bXdP.eXgh;
         private static readonly object NoTag = new object();
 
-        private sealed class OutEdgeCollector : MXHq
+        private sealed class OutEdgeCollector : DepthFirstSearch
         {
             private readonly YList<Edge> edges;
 

@@ -559,7 +559,7 @@ namespace W3 {
             }
         }
 
-        private sealed class TreeEdgeCollector : MXHq {
+        private sealed class TreeEdgeCollector : DepthFirstSearch {
             private readonly YList<Edge> treeEdges;
             /// <summary>
             /// The list is filled by the caller's traversal in GetTreeEdges, so this object holds a

@@ -1658,7 +1658,7 @@ namespace W3
         /// Used during seeding. It moves each incremental node with a valid layer number to the end
         /// of its layer. A layer number of 0 means none, so the layer index is the number minus 1.
         /// </summary>
-        private sealed class IncrementalCellMover : MXHq
+        private sealed class IncrementalCellMover : DepthFirstSearch
         {
             private readonly ListCell<Node>[] cells;
             private readonly int[] layerNumbers;

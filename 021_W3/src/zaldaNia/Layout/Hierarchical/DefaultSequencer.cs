@@ -1506,7 +1506,7 @@ namespace zaldaNia.Layout.Hierarchical
                 && this.data.LayerIndices[node.aX3P.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
         }
 
-        private sealed class CellMover : W3.MXHq
+        private sealed class CellMover : W3.DepthFirstSearch
         {
             private readonly NodeCell[] cells;
             private readonly int[] layerIndices;

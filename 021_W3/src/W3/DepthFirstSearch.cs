@@ -12,7 +12,7 @@ namespace W3
   /// led to), vNJ7 when a node is done (with its depth-first and completion numbers) and hNJy when a
   /// tree of the search is done (with its root). Each edge is followed once.
   /// </summary>
-  internal abstract partial class MXHq
+  internal abstract partial class DepthFirstSearch
   {
     private bool directed;
     private bool lookFurther = true;
