@@ -18,7 +18,7 @@ namespace W3
     private bool lookFurther = true;
 
     /// <summary>Whether only outgoing edges are followed (false: edges in either direction).</summary>
-    public void CXHp(bool directed) { this.directed = directed; }
+    public void SetDirected(bool directed) { this.directed = directed; }
 
     /// <summary>Whether the search goes on from unreached nodes once the start node's tree is done.</summary>
     public void jXHf(bool lookFurther) { this.lookFurther = lookFurther; }

@@ -571,7 +571,7 @@ namespace W3
       graph.PerformSortEdges(normalInEdgeComparer.Compare, normalOutEdgeComparer.Compare, gi.EdgeBuffer);
 
       var strategy = crossMinStrategyFactory(nodeArray, layerArray);
-      strategy.CXHp(false);
+      strategy.SetDirected(false);
       strategy.jXHf(true);
       strategy.Start(graph, startNode);
 

@@ -457,7 +457,7 @@ namespace W3 {
                 YList<Node> nodes = new YList<Node>();
                 if (!graph.IsEmpty) {
                     NodeCollector collector = new NodeCollector(nodes);
-                    collector.CXHp(true);
+                    collector.SetDirected(true);
                     collector.Start(graph, root);
                 }
                 // The collector adds each node at the front, so reversing puts the nodes into the

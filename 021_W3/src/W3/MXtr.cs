@@ -28,7 +28,7 @@ namespace W3
 			var predecessor = graph.CreateNodeDataMap<Edge>();
 
 			var search = new PredecessorSearch(predecessor);
-			search.CXHp(directed);
+			search.SetDirected(directed);
 			search.jXHf(false);
 			search.Start(graph, startNode);
 
@@ -82,7 +82,7 @@ namespace W3
             }
 
             var visit = new TreeDepthSearch(data);
-            visit.CXHp(false);
+            visit.SetDirected(false);
 
             visit.Start(graph);
 

@@ -841,7 +841,7 @@ namespace W3
             YList<Edge> edges = new YList<Edge>();
             OutEdgeCollector collector = new OutEdgeCollector(edges);
 
-            collector.CXHp(false);
+            collector.SetDirected(false);
             collector.Start(graph, start);
             return edges;
         }

@@ -529,7 +529,7 @@ namespace W3 {
             YList<Edge> normalDirEdges = new YList<Edge>();
             TreeEdgeCollector dfs = new TreeEdgeCollector(normalDirEdges);
             //we don't want the edges to be normalized because then the output won't be correct for us (Edge orientation is messed up)
-            dfs.CXHp(false);
+            dfs.SetDirected(false);
             dfs.Start(tree, root);
 
             //reverse the collected edges
