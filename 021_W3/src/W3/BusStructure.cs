@@ -857,7 +857,7 @@ namespace W3
           }
         }
         RingCollector collector = new RingCollector(nodes);
-        collector.jXHf(false);
+        collector.SetLookFurther(false);
         collector.Start(busGraph, highestDegreeNode);
       }
 
@@ -1067,7 +1067,7 @@ namespace W3
           // collect chain
           YList<Node> chain = new YList<Node>();
           ChainCollector nodeCollector = new ChainCollector(chain);
-          nodeCollector.jXHf(false);
+          nodeCollector.SetLookFurther(false);
           nodeCollector.Start(busGraph, src);
 
           if (chain.Count != 0)

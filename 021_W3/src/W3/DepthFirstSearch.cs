@@ -21,7 +21,7 @@ namespace W3
     public void SetDirected(bool directed) { this.directed = directed; }
 
     /// <summary>Whether the search goes on from unreached nodes once the start node's tree is done.</summary>
-    public void jXHf(bool lookFurther) { this.lookFurther = lookFurther; }
+    public void SetLookFurther(bool lookFurther) { this.lookFurther = lookFurther; }
 
     public virtual void Start(LayoutGraph graph) { Start(graph, graph.Nodes.First); }
 

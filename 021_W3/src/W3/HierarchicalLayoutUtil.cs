@@ -572,7 +572,7 @@ namespace W3
 
       var strategy = crossMinStrategyFactory(nodeArray, layerArray);
       strategy.SetDirected(false);
-      strategy.jXHf(true);
+      strategy.SetLookFurther(true);
       strategy.Start(graph, startNode);
 
       if(postsorter != null)

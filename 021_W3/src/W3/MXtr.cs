@@ -29,7 +29,7 @@ namespace W3
 
 			var search = new PredecessorSearch(predecessor);
 			search.SetDirected(directed);
-			search.jXHf(false);
+			search.SetLookFurther(false);
 			search.Start(graph, startNode);
 
 			// A null entry means the end node was never reached, or it is the node the search
