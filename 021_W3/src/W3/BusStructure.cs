@@ -1324,7 +1324,7 @@ namespace W3
       /// </summary>
       /// <param name="node">The <see cref="zaldaNia.Layout.Graph.Node"/> traversed.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
-      protected override void cNJg(Node node, int treeNumber)
+      protected override void EnterNode(Node node, int treeNumber)
       {
         ring.Add(node);
         lastNode = node;
@@ -1379,7 +1379,7 @@ namespace W3
       /// </summary>
       /// <param name="node">The <see cref="zaldaNia.Layout.Graph.Node"/> traversed.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
-      protected override void cNJg(Node node, int treeNumber)
+      protected override void EnterNode(Node node, int treeNumber)
       {
         chain.Add(node);
         lastNode = node;

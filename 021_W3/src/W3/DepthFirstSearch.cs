@@ -6,7 +6,7 @@ namespace W3
   using System.Linq;
 
   /// <summary>
-  /// A depth-first search over a graph. Subclasses hear of each step: cNJg when a node is reached
+  /// A depth-first search over a graph. Subclasses hear of each step: EnterNode when a node is reached
   /// (with its depth-first number), hNiC before an edge is followed (with the node it leads to and
   /// whether it is a tree edge), jNJ5 when the search comes back over a tree edge (with the node it
   /// led to), vNJ7 when a node is done (with its depth-first and completion numbers) and hNJy when a
@@ -45,7 +45,7 @@ namespace W3
       // graphs off the call stack.
       var stack = new Stack<(Node Node, Edge[] Edges, int Next, Edge Via)>();
       dfsNumber[root.Index] = ++dfsCount;
-      cNJg(root, dfsCount);
+      EnterNode(root, dfsCount);
       stack.Push((root, EdgesOf(root), 0, null));
       while (stack.Count > 0)
       {
@@ -61,7 +61,7 @@ namespace W3
           if (treeEdge)
           {
             dfsNumber[other.Index] = ++dfsCount;
-            cNJg(other, dfsCount);
+            EnterNode(other, dfsCount);
             stack.Push((other, EdgesOf(other), 0, edge));
           }
           continue;
@@ -74,7 +74,7 @@ namespace W3
 
     private Edge[] EdgesOf(Node node) => (directed ? node.OutEdges : node.Edges).ToArray();
 
-    protected virtual void cNJg(Node start, int startNr) { }
+    protected virtual void EnterNode(Node start, int startNr) { }
     protected virtual void hNiC(Edge edge, Node source, bool root) { }
     protected virtual void hNJy(Node node) { }
     protected virtual void jNJ5(Edge edge, Node target) { }

@@ -482,7 +482,7 @@ namespace W3 {
                base.Start(graph);
             }
 
-            protected override void cNJg(Node start, int startNr) {
+            protected override void EnterNode(Node start, int startNr) {
                num![start!.Index!] = (low![start.Index!] = startNr);
             }
 

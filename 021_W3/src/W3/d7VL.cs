@@ -1671,7 +1671,7 @@ namespace W3
                 this.layerNumbers = layerNumbers;
             }
 
-            protected override void cNJg(Node node, int value)
+            protected override void EnterNode(Node node, int value)
             {
                 ListCell<Node> cell = cells[node.Index];
                 int layerIndex = layerNumbers[node.Index] - 1;

@@ -1523,7 +1523,7 @@ namespace zaldaNia.Layout.Hierarchical
             /// The layer indices are stored one higher than the layer, so 0 means no layer and the
             /// cell is left alone. Otherwise the cell is moved to the end of its layer's list.
             /// </summary>
-            protected override void cNJg(GraphNode node, int value)
+            protected override void EnterNode(GraphNode node, int value)
             {
                 NodeCell cell = this.cells[node.Index];
                 int layer = this.layerIndices[node.Index] - 1;
