@@ -7,7 +7,7 @@ namespace W3
 
   /// <summary>
   /// A depth-first search over a graph. Subclasses hear of each step: EnterNode when a node is reached
-  /// (with its depth-first number), hNiC before an edge is followed (with the node it leads to and
+  /// (with its depth-first number), EncounterEdge before an edge is followed (with the node it leads to and
   /// whether it is a tree edge), jNJ5 when the search comes back over a tree edge (with the node it
   /// led to), vNJ7 when a node is done (with its depth-first and completion numbers) and hNJy when a
   /// tree of the search is done (with its root). Each edge is followed once.
@@ -57,7 +57,7 @@ namespace W3
           if (!followed.Add(edge)) continue;
           Node other = edge.Opposite(top.Node);
           bool treeEdge = dfsNumber[other.Index] == 0;
-          hNiC(edge, other, treeEdge);
+          EncounterEdge(edge, other, treeEdge);
           if (treeEdge)
           {
             dfsNumber[other.Index] = ++dfsCount;
@@ -75,7 +75,7 @@ namespace W3
     private Edge[] EdgesOf(Node node) => (directed ? node.OutEdges : node.Edges).ToArray();
 
     protected virtual void EnterNode(Node start, int startNr) { }
-    protected virtual void hNiC(Edge edge, Node source, bool root) { }
+    protected virtual void EncounterEdge(Edge edge, Node source, bool root) { }
     protected virtual void hNJy(Node node) { }
     protected virtual void jNJ5(Edge edge, Node target) { }
     protected virtual void vNJ7(Node node, int treeNumber, int depthFirstIndex) { }

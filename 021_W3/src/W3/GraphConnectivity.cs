@@ -486,7 +486,7 @@ namespace W3 {
                num![start!.Index!] = (low![start.Index!] = startNr);
             }
 
-            protected override void hNiC(Edge edge, Node source, bool root) {
+            protected override void EncounterEdge(Edge edge, Node source, bool root) {
                fStack!.CgT(edge!);
                if (!root) {
                   // Self loops are dropped from the edge stack and given component -1, so they

@@ -37,7 +37,7 @@ namespace W3
 		/// Edges that are not accepted are remembered for later insertion and removed from the
 		/// graph.
 		/// </summary>
-		protected override void hNiC(Edge edge, Node node, bool flag)
+		protected override void EncounterEdge(Edge edge, Node node, bool flag)
 		{
 			if (!flag)
 			{

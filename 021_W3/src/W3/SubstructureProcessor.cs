@@ -904,7 +904,7 @@ namespace W3
                 this.edges = edges;
             }
 
-            protected override void hNiC(
+            protected override void EncounterEdge(
                 Edge edge, Node node, bool outgoing)
             {
                 if (outgoing && ReferenceEquals(edge.Source, node))

@@ -569,7 +569,7 @@ namespace W3 {
                 treeEdges = list;
             }
 
-            protected override void hNiC(Edge edge, Node via,
+            protected override void EncounterEdge(Edge edge, Node via,
                     bool treeEdge) {
                 // Only tree edges are recorded, and only those whose Source is the node they were
                 // reached from; GetTreeEdges reverses exactly these edges.
