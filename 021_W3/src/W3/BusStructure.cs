@@ -1350,7 +1350,7 @@ namespace W3
       /// </summary>
       /// <param name="edge">The traversed <see cref="zaldaNia.Layout.Graph.Edge"/>.</param>
       /// <param name="fromNode">The <see cref="zaldaNia.Layout.Graph.Node"/> from which the edge was traversed.</param>
-      protected override void jNJ5(Edge edge, Node fromNode)
+      protected override void LeaveEdge(Edge edge, Node fromNode)
       {
         Node otherNode = edge.Opposite(fromNode);
         if (lastNode != otherNode)
@@ -1405,7 +1405,7 @@ namespace W3
       /// </summary>
       /// <param name="edge">The traversed <see cref="zaldaNia.Layout.Graph.Edge"/>.</param>
       /// <param name="fromNode">The <see cref="zaldaNia.Layout.Graph.Node"/> from which the edge was traversed.</param>
-      protected override void jNJ5(Edge edge, Node fromNode)
+      protected override void LeaveEdge(Edge edge, Node fromNode)
       {
         Node otherNode = edge.Opposite(fromNode);
         if (lastNode != otherNode)

@@ -509,7 +509,7 @@ namespace W3 {
                first = false;
             }
 
-            protected override void jNJ5(Edge edge, Node target) {
+            protected override void LeaveEdge(Edge edge, Node target) {
                Node node = edge!.Opposite(target)!;
                // When no vertex below target reaches above node, the edges stacked since this tree
                // edge form one biconnected component, and node separates it from the rest.

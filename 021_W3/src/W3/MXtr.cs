@@ -657,7 +657,7 @@ namespace W3
                 this.predecessor = predecessor;
             }
 
-            protected override void jNJ5(Edge edge, Node node)
+            protected override void LeaveEdge(Edge edge, Node node)
             {
                 predecessor[node] = edge;
             }
@@ -675,7 +675,7 @@ namespace W3
                 this.data = data;
             }
 
-            protected override void jNJ5(Edge edge, Node node)
+            protected override void LeaveEdge(Edge edge, Node node)
             {
                 var parent = edge.Opposite(node);
                 var parentInfo = data[parent.Index];
