@@ -1336,7 +1336,7 @@ namespace W3
       /// <param name="node">The newly visited <see cref="zaldaNia.Layout.Graph.Node"/>.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
       /// <param name="depthFirstIndex">The current index in depth-first-search order in the current tree.</param>
-      protected override void vNJ7(Node node, int treeNumber, int depthFirstIndex)
+      protected override void FinishNode(Node node, int treeNumber, int depthFirstIndex)
       {
         if (lastNode != node)
         {
@@ -1391,7 +1391,7 @@ namespace W3
       /// <param name="node">The newly visited <see cref="zaldaNia.Layout.Graph.Node"/>.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
       /// <param name="depthFirstIndex">The current index in depth-first-search order in the current tree.</param>
-      protected override void vNJ7(Node node, int treeNumber, int depthFirstIndex)
+      protected override void FinishNode(Node node, int treeNumber, int depthFirstIndex)
       {
         if (lastNode != node)
         {

@@ -516,7 +516,7 @@ namespace W3 {
                 /// <summary>
                 /// AddFirst reverses the visit order; the caller reverses the list again.
                 /// </summary>
-                protected override void vNJ7(Node a, int b, int c) {
+                protected override void FinishNode(Node a, int b, int c) {
                     nodes.AddFirst(a);
                 }
 
