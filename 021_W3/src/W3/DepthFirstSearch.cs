@@ -9,7 +9,7 @@ namespace W3
   /// A depth-first search over a graph. Subclasses hear of each step: EnterNode when a node is reached
   /// (with its depth-first number), EncounterEdge before an edge is followed (with the node it leads to and
   /// whether it is a tree edge), LeaveEdge when the search comes back over a tree edge (with the node it
-  /// led to), FinishNode when a node is done (with its depth-first and completion numbers) and hNJy when a
+  /// led to), FinishNode when a node is done (with its depth-first and completion numbers) and FinishTree when a
   /// tree of the search is done (with its root). Each edge is followed once.
   /// </summary>
   internal abstract partial class DepthFirstSearch
@@ -69,14 +69,14 @@ namespace W3
         FinishNode(top.Node, dfsNumber[top.Node.Index], ++completionCount);
         if (top.Via != null) LeaveEdge(top.Via, top.Node);
       }
-      hNJy(root);
+      FinishTree(root);
     }
 
     private Edge[] EdgesOf(Node node) => (directed ? node.OutEdges : node.Edges).ToArray();
 
     protected virtual void EnterNode(Node start, int startNr) { }
     protected virtual void EncounterEdge(Edge edge, Node source, bool root) { }
-    protected virtual void hNJy(Node node) { }
+    protected virtual void FinishTree(Node node) { }
     protected virtual void LeaveEdge(Edge edge, Node target) { }
     protected virtual void FinishNode(Node node, int treeNumber, int depthFirstIndex) { }
   }

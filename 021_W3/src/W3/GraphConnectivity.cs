@@ -504,7 +504,7 @@ namespace W3 {
                }
             }
 
-            protected override void hNJy(Node node) {
+            protected override void FinishTree(Node node) {
                // first is reset for each new DFS tree, so every root is checked on its own.
                first = false;
             }
