@@ -656,7 +656,7 @@ namespace W3
             var target = firstBefore ? secondVariable : firstVariable;
             var pending = new PendingSeparation(source, horizontal
                                            ? distanceX
-                                           : distanceY, target, NP3.cPY);
+                                           : distanceY, target, LayouterConstraintKind.cPY);
 
             // If a separation of this type already exists between the two variables on the chosen
             // axis, adding a second one would only duplicate it. The pair is then separated on the
@@ -673,7 +673,7 @@ namespace W3
                 var otherTarget = otherFirstBefore ? otherSecondVariable : otherFirstVariable;
                 var otherPending = new PendingSeparation(otherSource, !horizontal
                                                 ? distanceX
-                                                : distanceY, otherTarget, NP3.cPY);
+                                                : distanceY, otherTarget, LayouterConstraintKind.cPY);
 
                 TryAddConstraint(first, second, otherPending, constraints, !horizontal);
             }
@@ -691,7 +691,7 @@ namespace W3
 
                 // Both directions are checked. An existing edge first→second or second→first of
                 // type cPY counts as already separating the pair.
-                if (existing.GetData() == NP3.cPY && ReferenceEquals(existing.GetLeft(), secondVariable))
+                if (existing.GetData() == LayouterConstraintKind.cPY && ReferenceEquals(existing.GetLeft(), secondVariable))
                 {
                     return false;
                 }
@@ -703,7 +703,7 @@ namespace W3
             {
                 var existing = incoming.G39(j);
 
-                if (existing.GetData() == NP3.cPY && ReferenceEquals(existing.GetRight(), secondVariable))
+                if (existing.GetData() == LayouterConstraintKind.cPY && ReferenceEquals(existing.GetRight(), secondVariable))
                 {
                     return false;
                 }
@@ -1543,9 +1543,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.vPG;
+                return LayouterConstraintKind.vPG;
             }
         }
 
@@ -1686,9 +1686,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.gPo;
+                return LayouterConstraintKind.gPo;
             }
 
             private int CompareByEnd(IConstraintLayoutNode first, IConstraintLayoutNode second)
@@ -1737,9 +1737,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.cPO;
+                return LayouterConstraintKind.cPO;
             }
         }
 
@@ -1871,9 +1871,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.dPP;
+                return LayouterConstraintKind.dPP;
             }
         }
 
@@ -2041,9 +2041,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.SP8;
+                return LayouterConstraintKind.SP8;
             }
         }
 
@@ -2164,9 +2164,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.OPx;
+                return LayouterConstraintKind.OPx;
             }
         }
 
@@ -2228,9 +2228,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.APM;
+                return LayouterConstraintKind.APM;
             }
         }
 
@@ -2278,9 +2278,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.gPe;
+                return LayouterConstraintKind.gPe;
             }
         }
 
@@ -2333,9 +2333,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.IPR;
+                return LayouterConstraintKind.IPR;
             }
         }
 
@@ -2661,9 +2661,9 @@ namespace W3
                 columnVariables[columnVariables.Length - 1].SetDesiredPosition(columnMiddle);
             }
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.EPl;
+                return LayouterConstraintKind.EPl;
             }
         }
 
@@ -2691,9 +2691,9 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override NP3 JNT9()
+            internal override LayouterConstraintKind JNT9()
             {
-                return NP3.cPY;
+                return LayouterConstraintKind.cPY;
             }
 
             private ArrayList<Constraint> CreateConstraints()
@@ -2734,9 +2734,9 @@ namespace W3
             private readonly Variable source;
             private readonly Variable target;
             private readonly double distance;
-            private readonly NP3 type;
+            private readonly LayouterConstraintKind type;
 
-            internal PendingSeparation(Variable source, double distance, Variable target, NP3 type)
+            internal PendingSeparation(Variable source, double distance, Variable target, LayouterConstraintKind type)
             {
                 this.source = source;
                 this.distance = distance;
@@ -2946,7 +2946,7 @@ namespace W3
             private readonly ConstraintLayouter owner;
             public abstract ArrayList<Constraint> ENDR();
             public abstract void mNTa();
-            internal abstract NP3 JNT9();
+            internal abstract LayouterConstraintKind JNT9();
 
             internal bool Lyzx(ArrayList<IConstraintLayoutNode> nodes)
             {
@@ -3156,11 +3156,11 @@ namespace W3
 
         internal interface IGridCellFilter
         {
-            bool ENTL(NP3 type, IConstraintLayoutNode first, IConstraintLayoutNode second);
-            bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes);
-            bool ENTL(NP3 type, IConstraintLayoutNode[] nodes);
-            bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> nodes);
-            bool ENTL(NP3 type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes);
+            bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode first, IConstraintLayoutNode second);
+            bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes);
+            bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode[] nodes);
+            bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> nodes);
+            bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes);
         }
     }
 }

@@ -10,10 +10,10 @@ namespace W3
 		internal bool unsatisfiable;
 		internal Heap.HeapItem heapItem;
 
-		private NP3 data;
+		private LayouterConstraintKind data;
 		private readonly bool equality;
 
-		private Constraint(Variable left, double gap, Variable right, NP3 data) : this(left, gap, right, false)
+		private Constraint(Variable left, double gap, Variable right, LayouterConstraintKind data) : this(left, gap, right, false)
 		{
 			SetData(data);
 		}
@@ -37,7 +37,7 @@ namespace W3
 			}
 		}
 
-		internal static Constraint Create(Variable left, double gap, Variable right, NP3 data)
+		internal static Constraint Create(Variable left, double gap, Variable right, LayouterConstraintKind data)
 		{
 			Constraint constraint = new Constraint(left, gap, right, data);
 			left.GetOutConstraints().K3x(constraint);
@@ -71,12 +71,12 @@ namespace W3
 			priority = value;
 		}
 
-		internal NP3 GetData()
+		internal LayouterConstraintKind GetData()
 		{
 			return data;
 		}
 
-		internal void SetData(NP3 value)
+		internal void SetData(LayouterConstraintKind value)
 		{
 			data = value;
 		}

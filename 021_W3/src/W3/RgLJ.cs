@@ -1846,18 +1846,18 @@ namespace W3
                 cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             }
 
-            private bool IsIgnored(NP3 type) {
-                return type == NP3.EPl || type == NP3.cPY;
+            private bool IsIgnored(LayouterConstraintKind type) {
+                return type == LayouterConstraintKind.EPl || type == LayouterConstraintKind.cPY;
             }
 
             /// <summary>
             /// Without cell data, and for the two ignored types, every constraint is allowed.
             /// </summary>
-            public bool ENTL(NP3 type, IConstraintLayoutNode first, IConstraintLayoutNode second) {
+            public bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode first, IConstraintLayoutNode second) {
                 return cellDescriptors == null || IsIgnored(type) || InSameCell(first, second);
             }
 
-            public bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> first, ArrayList<IConstraintLayoutNode> second) {
+            public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> first, ArrayList<IConstraintLayoutNode> second) {
                 if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
@@ -1865,7 +1865,7 @@ namespace W3
                 return AllInSameCell(reference, first) && AllInSameCell(reference, second);
             }
 
-            public bool ENTL(NP3 type, ArrayList<IConstraintLayoutNode> shapes) {
+            public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> shapes) {
                 if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
@@ -1873,7 +1873,7 @@ namespace W3
                 return AllInSameCell(reference, shapes);
             }
 
-            public bool ENTL(NP3 type, IConstraintLayoutNode[] shapes) {
+            public bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode[] shapes) {
                 if (shapes.Length == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
@@ -1886,7 +1886,7 @@ namespace W3
                 return true;
             }
 
-            public bool ENTL(NP3 type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
+            public bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
                 return cellDescriptors == null || IsIgnored(type) || AllInSameCell(reference, shapes);
             }
 

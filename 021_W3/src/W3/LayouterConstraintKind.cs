@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum NP3 : sbyte
+    internal enum LayouterConstraintKind : sbyte
     {
         /// <summary>
         /// cPY and kPu share the value 1, so they are aliases and cannot be told apart at run time.
