@@ -440,10 +440,10 @@ namespace W3
             throw new ArgumentException("Nodes must be assigned to the same cell as their enclosing group nodes.");
         }
 
-        private ArrayList<yyze> CollectConstraints(ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
+        private ArrayList<LayouterConstraint> CollectConstraints(ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode group)
         {
-            var seen = new FYu<yyze>();
-            var result = new ArrayList<yyze>();
+            var seen = new FYu<LayouterConstraint>();
+            var result = new ArrayList<LayouterConstraint>();
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
@@ -1260,7 +1260,7 @@ namespace W3
             return nodes == null || nodes.S3H() == 0;
         }
 
-        private void RegisterGroup(yyze constraint, ArrayList<IConstraintLayoutNode> nodes)
+        private void RegisterGroup(LayouterConstraint constraint, ArrayList<IConstraintLayoutNode> nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
             {
@@ -1279,7 +1279,7 @@ namespace W3
             constraint.Byzr(nodes);
         }
 
-        private void RegisterNodes(yyze constraint, IConstraintLayoutNode[] nodes)
+        private void RegisterNodes(LayouterConstraint constraint, IConstraintLayoutNode[] nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
             {
@@ -1302,7 +1302,7 @@ namespace W3
             }
         }
 
-        private void RegisterWithReference(yyze constraint, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes)
+        private void RegisterWithReference(LayouterConstraint constraint, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), reference, nodes))
             {
@@ -1320,7 +1320,7 @@ namespace W3
             constraint.PyzO(reference);
         }
 
-        private void RegisterPair(yyze constraint, IConstraintLayoutNode first, IConstraintLayoutNode second)
+        private void RegisterPair(LayouterConstraint constraint, IConstraintLayoutNode first, IConstraintLayoutNode second)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), first, second))
             {
@@ -1338,7 +1338,7 @@ namespace W3
             constraint.PyzO(second);
         }
 
-        private void RegisterGroups(yyze constraint, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes)
+        private void RegisterGroups(LayouterConstraint constraint, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes)
         {
             if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), firstNodes, secondNodes))
             {
@@ -1400,7 +1400,7 @@ namespace W3
             internal bool hasFixedChildren;
             internal bool hasOverlappingContent;
             internal readonly IConstraintLayoutNode node;
-            internal readonly ArrayList<yyze> constraints;
+            internal readonly ArrayList<LayouterConstraint> constraints;
             internal Variable xVariable;
             internal Variable yVariable;
             internal bool horizontalOverlapStart;
@@ -1423,7 +1423,7 @@ namespace W3
 
             internal NodeInfo(IConstraintLayoutNode node)
             {
-                constraints = new ArrayList<yyze>();
+                constraints = new ArrayList<LayouterConstraint>();
                 this.node = node;
 
                 // Negative weights are rejected when the info is created, before any variable uses
@@ -1479,7 +1479,7 @@ namespace W3
             }
         }
 
-        private class RelativePositionConstraint : yyze
+        private class RelativePositionConstraint : LayouterConstraint
         {
             private readonly double[] offsets;
             private readonly IConstraintLayoutNode reference;
@@ -1549,7 +1549,7 @@ namespace W3
             }
         }
 
-        private class DistributionConstraint : yyze
+        private class DistributionConstraint : LayouterConstraint
         {
             internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
@@ -1702,7 +1702,7 @@ namespace W3
             }
         }
 
-        private class BetweenConstraint : yyze
+        private class BetweenConstraint : LayouterConstraint
         {
             internal readonly IConstraintLayoutNode first;
             internal readonly IConstraintLayoutNode second;
@@ -1743,7 +1743,7 @@ namespace W3
             }
         }
 
-        private class SeparationConstraint : yyze
+        private class SeparationConstraint : LayouterConstraint
         {
             internal readonly ArrayList<IConstraintLayoutNode> firstNodes;
             internal readonly ArrayList<IConstraintLayoutNode> secondNodes;
@@ -1877,7 +1877,7 @@ namespace W3
             }
         }
 
-        private class HierarchicalSeparationConstraint : yyze
+        private class HierarchicalSeparationConstraint : LayouterConstraint
         {
             internal readonly IConstraintLayoutNode source;
             internal readonly IConstraintLayoutNode target;
@@ -2047,7 +2047,7 @@ namespace W3
             }
         }
 
-        private class AlignmentConstraint : yyze
+        private class AlignmentConstraint : LayouterConstraint
         {
             internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
@@ -2170,7 +2170,7 @@ namespace W3
             }
         }
 
-        private class BandConstraint : yyze
+        private class BandConstraint : LayouterConstraint
         {
             internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
@@ -2234,7 +2234,7 @@ namespace W3
             }
         }
 
-        private class SequenceConstraint : yyze
+        private class SequenceConstraint : LayouterConstraint
         {
             internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly ConstraintOrientation orientation;
@@ -2284,7 +2284,7 @@ namespace W3
             }
         }
 
-        private class FixedPositionConstraint : yyze
+        private class FixedPositionConstraint : LayouterConstraint
         {
             internal readonly ArrayList<IConstraintLayoutNode> nodes;
             internal readonly Variable originX;
@@ -2339,7 +2339,7 @@ namespace W3
             }
         }
 
-        private class GridConstraint : yyze
+        private class GridConstraint : LayouterConstraint
         {
             internal ArrayList<IConstraintLayoutNode> nodes;
             internal readonly LayoutGrid grid;
@@ -2667,7 +2667,7 @@ namespace W3
             }
         }
 
-        private class InclusionConstraint : yyze
+        private class InclusionConstraint : LayouterConstraint
         {
             private readonly IConstraintLayoutNode node;
             private readonly IConstraintLayoutNode otherNode;
@@ -2940,7 +2940,7 @@ namespace W3
             public GroupContentBox(NodeInfo info, RectD bounds) : base(info, bounds) {}
         }
 
-        internal abstract class yyze
+        internal abstract class LayouterConstraint
         {
             internal IConstraintLayoutNode jyzo;
             private readonly ConstraintLayouter owner;
@@ -2991,7 +2991,7 @@ namespace W3
                 }
             }
 
-            internal yyze(ConstraintLayouter owner)
+            internal LayouterConstraint(ConstraintLayouter owner)
             {
                 this.owner = owner;
             }
@@ -3107,10 +3107,10 @@ namespace W3
         {
             private readonly ArrayList<IConstraintLayoutNode> nodes;
             private readonly Solver solver;
-            private readonly ArrayList<yyze> constraints;
+            private readonly ArrayList<LayouterConstraint> constraints;
             private readonly ConstraintLayouter owner;
 
-            internal SolverCallback(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, Solver solver, ArrayList<yyze> constraints)
+            internal SolverCallback(ConstraintLayouter owner, ArrayList<IConstraintLayoutNode> nodes, Solver solver, ArrayList<LayouterConstraint> constraints)
             {
                 this.owner = owner;
                 this.nodes = nodes;
