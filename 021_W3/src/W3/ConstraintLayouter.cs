@@ -1262,7 +1262,7 @@ namespace W3
 
         private void RegisterGroup(LayouterConstraint constraint, ArrayList<IConstraintLayoutNode> nodes)
         {
-            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.GetKind(), nodes))
             {
                 return;
             }
@@ -1281,7 +1281,7 @@ namespace W3
 
         private void RegisterNodes(LayouterConstraint constraint, IConstraintLayoutNode[] nodes)
         {
-            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), nodes))
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.GetKind(), nodes))
             {
                 return;
             }
@@ -1304,7 +1304,7 @@ namespace W3
 
         private void RegisterWithReference(LayouterConstraint constraint, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> nodes)
         {
-            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), reference, nodes))
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.GetKind(), reference, nodes))
             {
                 return;
             }
@@ -1322,7 +1322,7 @@ namespace W3
 
         private void RegisterPair(LayouterConstraint constraint, IConstraintLayoutNode first, IConstraintLayoutNode second)
         {
-            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), first, second))
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.GetKind(), first, second))
             {
                 return;
             }
@@ -1340,7 +1340,7 @@ namespace W3
 
         private void RegisterGroups(LayouterConstraint constraint, ArrayList<IConstraintLayoutNode> firstNodes, ArrayList<IConstraintLayoutNode> secondNodes)
         {
-            if (constraintFilter != null && !constraintFilter.ENTL(constraint.JNT9(), firstNodes, secondNodes))
+            if (constraintFilter != null && !constraintFilter.ENTL(constraint.GetKind(), firstNodes, secondNodes))
             {
                 return;
             }
@@ -1543,7 +1543,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.vPG;
             }
@@ -1686,7 +1686,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.gPo;
             }
@@ -1737,7 +1737,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.cPO;
             }
@@ -1871,7 +1871,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.dPP;
             }
@@ -2041,7 +2041,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.SP8;
             }
@@ -2164,7 +2164,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.OPx;
             }
@@ -2228,7 +2228,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.APM;
             }
@@ -2278,7 +2278,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.gPe;
             }
@@ -2333,7 +2333,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.IPR;
             }
@@ -2661,7 +2661,7 @@ namespace W3
                 columnVariables[columnVariables.Length - 1].SetDesiredPosition(columnMiddle);
             }
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.EPl;
             }
@@ -2691,7 +2691,7 @@ namespace W3
 
             public override void mNTa() {}
 
-            internal override LayouterConstraintKind JNT9()
+            internal override LayouterConstraintKind GetKind()
             {
                 return LayouterConstraintKind.cPY;
             }
@@ -2946,7 +2946,7 @@ namespace W3
             private readonly ConstraintLayouter owner;
             public abstract ArrayList<Constraint> ENDR();
             public abstract void mNTa();
-            internal abstract LayouterConstraintKind JNT9();
+            internal abstract LayouterConstraintKind GetKind();
 
             internal bool Lyzx(ArrayList<IConstraintLayoutNode> nodes)
             {
