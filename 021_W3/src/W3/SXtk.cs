@@ -18,7 +18,7 @@ namespace W3
 			bool incoming = false
 			)
 		{
-			var solver = new GXkJ();
+			var solver = new NetworkSimplexSolver();
 			var la = graph.Context.LayoutAbortController;
 			Action callOnceAfterLayout = null;
 			if (stopDuration != null && stopDuration.Value != TimeSpan.MaxValue)

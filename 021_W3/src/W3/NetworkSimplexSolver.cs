@@ -4,7 +4,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 namespace W3
 {
-	internal sealed class GXkJ
+	internal sealed class NetworkSimplexSolver
 	{
 		private sealed class LongValue
 		{
@@ -15,9 +15,9 @@ namespace W3
 
 		internal sealed class EdgeEntry
 		{
-			internal GXkJ.EdgeEntry Next;
+			internal NetworkSimplexSolver.EdgeEntry Next;
 
-			internal GXkJ.EdgeEntry Previous;
+			internal NetworkSimplexSolver.EdgeEntry Previous;
 
 			internal readonly int EdgeIndex;
 
@@ -34,11 +34,11 @@ namespace W3
 
 		internal sealed class EdgeList
 		{
-			public GXkJ.EdgeEntry First;
+			public NetworkSimplexSolver.EdgeEntry First;
 
-			public GXkJ.EdgeEntry Last;
+			public NetworkSimplexSolver.EdgeEntry Last;
 
-			public void Append(GXkJ.EdgeEntry entry)
+			public void Append(NetworkSimplexSolver.EdgeEntry entry)
 			{
 				entry.Previous = null;
 				entry.Next = null;
@@ -55,7 +55,7 @@ namespace W3
 			/// <summary>
 			/// The entry must currently be in this list. Its Previous and Next are left untouched.
 			/// </summary>
-			public void Remove(GXkJ.EdgeEntry entry)
+			public void Remove(NetworkSimplexSolver.EdgeEntry entry)
 			{
 				if (entry != First)
 				{
@@ -103,13 +103,13 @@ namespace W3
 
 		private int[] depths;
 
-		private GXkJ.EdgeList[] childLists;
+		private NetworkSimplexSolver.EdgeList[] childLists;
 
-		private GXkJ.EdgeEntry scanStart;
+		private NetworkSimplexSolver.EdgeEntry scanStart;
 
 		private bool[] inTree;
 
-		private GXkJ.EdgeList treeEdges;
+		private NetworkSimplexSolver.EdgeList treeEdges;
 
 		private int[] cutValues;
 
@@ -137,17 +137,17 @@ namespace W3
 
 		private List<Edge> cycleTail;
 
-		private GXkJ.EdgeEntry[] childEntries;
+		private NetworkSimplexSolver.EdgeEntry[] childEntries;
 
-		private GXkJ.EdgeEntry[] treeEntries;
+		private NetworkSimplexSolver.EdgeEntry[] treeEntries;
 
 		private int[][] incidentEdges;
 
-		private GXkJ.LongValue scratch;
+		private NetworkSimplexSolver.LongValue scratch;
 
 		private int scanCountdown;
 
-		private GXkJ.LongValue threshold;
+		private NetworkSimplexSolver.LongValue threshold;
 
 		public int kXkT(LayoutGraph a, IMapper<Node, int> b, IMapper<Edge, int> c, IMapper<Edge, int> d)
 		{
@@ -166,7 +166,7 @@ namespace W3
 				b[a.Nodes.First] = 0;
 				return 1;
 			}
-			GXkJ.Trace(TimeLimitClock.CurrentMilliseconds());
+			NetworkSimplexSolver.Trace(TimeLimitClock.CurrentMilliseconds());
 			LayoutAbortController layoutAbortController = a.Context.LayoutAbortController;
 			graph = a;
 			Initialize(b, c, d, e, root, tree);
@@ -187,7 +187,7 @@ namespace W3
 			}
 			else
 			{
-				checkInterval = 1 + Math.Min(10000, (int)(100f * GXkJ.NodeScale / nodeCount));
+				checkInterval = 1 + Math.Min(10000, (int)(100f * NetworkSimplexSolver.NodeScale / nodeCount));
 			}
 			int countdown = 0;
 			while (true)
@@ -284,7 +284,7 @@ namespace W3
 			// because a cut value can reach the total weight. Every cut value path below branches
 			// on cutValuesHigh being null.
 			cutValuesHigh = (WeightsOverflow() ? new int[edgeCount] : null);
-			treeEdges = new GXkJ.EdgeList();
+			treeEdges = new NetworkSimplexSolver.EdgeList();
 			if (_root == null)
 			{
 				rootNode = graph.Create_Node_Cursor().Current;
@@ -293,18 +293,18 @@ namespace W3
 			{
 				rootNode = _root;
 			}
-			childEntries = new GXkJ.EdgeEntry[edgeCount];
-			treeEntries = new GXkJ.EdgeEntry[edgeCount];
+			childEntries = new NetworkSimplexSolver.EdgeEntry[edgeCount];
+			treeEntries = new NetworkSimplexSolver.EdgeEntry[edgeCount];
 			foreach (Edge e in graph.Edges)
 			{
 				int index = e.Index;
-				childEntries[index] = new GXkJ.EdgeEntry(index, e);
-				treeEntries[index] = new GXkJ.EdgeEntry(index, e);
+				childEntries[index] = new NetworkSimplexSolver.EdgeEntry(index, e);
+				treeEntries[index] = new NetworkSimplexSolver.EdgeEntry(index, e);
 			}
-			childLists = new GXkJ.EdgeList[nodeCount];
+			childLists = new NetworkSimplexSolver.EdgeList[nodeCount];
 			for (int j = 0; j < childLists.Length; j++)
 			{
-				childLists[j] = new GXkJ.EdgeList();
+				childLists[j] = new NetworkSimplexSolver.EdgeList();
 			}
 			inTree = new bool[edgeCount];
 			if (tree != null)
@@ -363,8 +363,8 @@ namespace W3
 				}
 				nodeCursor.Next();
 			}
-			scratch = new GXkJ.LongValue();
-			threshold = new GXkJ.LongValue();
+			scratch = new NetworkSimplexSolver.LongValue();
+			threshold = new NetworkSimplexSolver.LongValue();
 			scanCountdown = 0;
 			// Cut values are skipped if an abort is already signalled.
 			if (!graph.Context.LayoutAbortController.Check())
@@ -473,7 +473,7 @@ namespace W3
 					Node opposite = edge.Opposite(node);
 					if (!visited[opposite.Index] && inTree[edge.Index])
 					{
-						GXkJ.EdgeEntry entry = childEntries[edge.Index];
+						NetworkSimplexSolver.EdgeEntry entry = childEntries[edge.Index];
 						entry.ChildNode = opposite.Index;
 						childLists[node.Index].Append(entry);
 						parentEdges[opposite.Index] = edge;
@@ -555,7 +555,7 @@ namespace W3
 			}
 			else
 			{
-				GXkJ.LongValue result = new GXkJ.LongValue();
+				NetworkSimplexSolver.LongValue result = new NetworkSimplexSolver.LongValue();
 				foreach (var current2 in node.Edges)
 				{
 					edge = current2;
@@ -622,7 +622,7 @@ namespace W3
 			int[] shifts = rankShifts;
 			shifts[startIndex] = 0;
 			int[] lengths = minLengths;
-			GXkJ.EdgeList[] children = childLists;
+			NetworkSimplexSolver.EdgeList[] children = childLists;
 			int[] rankArray = ranks;
 			Edge[] parents = parentEdges;
 			int[] visitArray = visits;
@@ -658,7 +658,7 @@ namespace W3
 					}
 					rankArray[current] += shift;
 					depth++;
-					for (GXkJ.EdgeEntry entry = children[current].First; entry != null; entry = entry.Next)
+					for (NetworkSimplexSolver.EdgeEntry entry = children[current].First; entry != null; entry = entry.Next)
 					{
 						int child = entry.ChildNode;
 						shifts[child] = shift;
@@ -763,19 +763,19 @@ namespace W3
 			// tree edges.
 			if (scanCountdown == 0)
 			{
-				scanCountdown = GXkJ.FullScanInterval;
+				scanCountdown = NetworkSimplexSolver.FullScanInterval;
 				fullScan = true;
 			}
 			scanCountdown--;
-			GXkJ.LongValue best = scratch;
+			NetworkSimplexSolver.LongValue best = scratch;
 			best.High = 0;
 			best.Low = 0;
 			Edge result = null;
 			int[] lowValues = cutValues;
 			int[] highValues = cutValuesHigh;
 			bool singleWord = highValues == null;
-			GXkJ.EdgeEntry entry = scanStart;
-			GXkJ.EdgeEntry found = null;
+			NetworkSimplexSolver.EdgeEntry entry = scanStart;
+			NetworkSimplexSolver.EdgeEntry found = null;
 			int count = 0;
 			// The tree has nodeCount - 1 edges, so nodeCount steps cover each entry at least once.
 			// The scan wraps to First and resumes where the previous call stopped.
@@ -814,7 +814,7 @@ namespace W3
 					found = entry;
 					// On a partial scan, the first improvement below the threshold is accepted at
 					// once.
-					if (!fullScan && GXkJ.Compare(best, threshold, !singleWord) < 0)
+					if (!fullScan && NetworkSimplexSolver.Compare(best, threshold, !singleWord) < 0)
 					{
 						break;
 					}
@@ -827,11 +827,11 @@ namespace W3
 				{
 					// The threshold is 70% of the best negative cut value found. For example, a
 					// best of -100 makes later partial scans stop at the first value below -70.
-					threshold.Low = (int)(best.Low * GXkJ.ThresholdFactor);
+					threshold.Low = (int)(best.Low * NetworkSimplexSolver.ThresholdFactor);
 				}
 				else
 				{
-					threshold.High = (int)(best.High * GXkJ.ThresholdFactor);
+					threshold.High = (int)(best.High * NetworkSimplexSolver.ThresholdFactor);
 				}
 				scanStart = found.Next;
 			}
@@ -978,7 +978,7 @@ namespace W3
 			int deltaHigh = (cutValuesHigh == null) ? 0 : cutValuesHigh[leavingIndex];
 			bool leavingDirection = directions[leavingIndex];
 			int nodeIndex = node.Index;
-			GXkJ.LongValue value = scratch;
+			NetworkSimplexSolver.LongValue value = scratch;
 			value.High = 0;
 			value.Low = 0;
 			if (cutValuesHigh == null)
@@ -1003,7 +1003,7 @@ namespace W3
 						int previousIndex = nodeIndex;
 						node = edge.Opposite(node);
 						nodeIndex = node.Index;
-						GXkJ.EdgeEntry entry = childEntries[edgeIndex];
+						NetworkSimplexSolver.EdgeEntry entry = childEntries[edgeIndex];
 						childLists[nodeIndex].Remove(entry);
 						if (edge != leaving)
 						{
@@ -1040,7 +1040,7 @@ namespace W3
 						int previousIndex2 = nodeIndex;
 						node = edge2.Opposite(node);
 						nodeIndex = node.Index;
-						GXkJ.EdgeEntry entry2 = childEntries[edgeIndex2];
+						NetworkSimplexSolver.EdgeEntry entry2 = childEntries[edgeIndex2];
 						childLists[nodeIndex].Remove(entry2);
 						if (edge2 != leaving)
 						{
@@ -1077,7 +1077,7 @@ namespace W3
 			treeEdges.Remove(treeEntries[leavingIndex]);
 			treeEdges.Append(treeEntries[enteringIndex]);
 			int topIndex = top.Index;
-			GXkJ.EdgeEntry enteringEntry = childEntries[enteringIndex];
+			NetworkSimplexSolver.EdgeEntry enteringEntry = childEntries[enteringIndex];
 			if (IsInHeadComponent(leaving, entering.Source))
 			{
 				enteringEntry.ChildNode = entering.Target.Index;
@@ -1129,7 +1129,7 @@ namespace W3
 		{
 		}
 
-		private static void Add(int firstHigh, int firstLow, int secondHigh, int secondLow, GXkJ.LongValue result)
+		private static void Add(int firstHigh, int firstLow, int secondHigh, int secondLow, NetworkSimplexSolver.LongValue result)
 		{
 			int sum = firstLow + secondLow;
 			// Carry out of the low word, taken from the sign bit of (a & b) | ((a | b) & ~sum).
@@ -1141,7 +1141,7 @@ namespace W3
 			result.Low = sum;
 		}
 
-		private static void Subtract(int firstHigh, int firstLow, int secondHigh, int secondLow, GXkJ.LongValue result)
+		private static void Subtract(int firstHigh, int firstLow, int secondHigh, int secondLow, NetworkSimplexSolver.LongValue result)
 		{
 			int difference = firstLow - secondLow;
 			// Borrow out of the low word, taken from the sign bit, by the unsigned-subtraction
@@ -1152,7 +1152,7 @@ namespace W3
 			result.Low = difference;
 		}
 
-		private static void Negate(int high, int lowWord, GXkJ.LongValue result)
+		private static void Negate(int high, int lowWord, NetworkSimplexSolver.LongValue result)
 		{
 			int negated = ~lowWord + 1;
 			// Two's-complement negation across both words. The +1 carries into the high word only
@@ -1163,7 +1163,7 @@ namespace W3
 			result.Low = negated;
 		}
 
-		private static int Compare(GXkJ.LongValue first, GXkJ.LongValue second, bool useHigh)
+		private static int Compare(NetworkSimplexSolver.LongValue first, NetworkSimplexSolver.LongValue second, bool useHigh)
 		{
 			if (!useHigh)
 			{
