@@ -189,7 +189,7 @@ namespace W3
 					nonTreeEdges.Add(edge);
 				}
 			}
-			SXtk.jXth(structureGraph, layerMapper, e2wMapper, minLengthMapper);
+			RankAssignment.jXth(structureGraph, layerMapper, e2wMapper, minLengthMapper);
 			foreach (Edge e in nonTreeEdges)
 			{
 				structureGraph.ChangeEdge(e, e.Target, e.Source);

@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal static class SXtk
+	internal static class RankAssignment
 	{
 		/// <returns>The newly computed ranking. The minimal rank is always 0.</returns>
 		internal static int jXth([NotNull] LayoutGraph graph,
