@@ -717,7 +717,7 @@ namespace W3
 
             IMapper<Edge, int> weights = Mappers.FromConstant<Edge, int>(1);
 
-            int result = RankAssignment.jXth(originalGraph, layers, lengths, weights, null, null, null, false);
+            int result = RankAssignment.AssignRanks(originalGraph, layers, lengths, weights, null, null, null, false);
 
             hider.UnhideAll();
             foreach (Edge edge in additionalEdges)

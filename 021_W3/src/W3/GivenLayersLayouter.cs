@@ -385,7 +385,7 @@ namespace W3
             for (var component = 0; component < componentCount; component++)
             {
                 componentHider.GXNM(component);
-                layerCount = Math.Max(layerCount, RankAssignment.jXth(constraintGraph, layering, edgeWeights, minimumLengths));
+                layerCount = Math.Max(layerCount, RankAssignment.AssignRanks(constraintGraph, layering, edgeWeights, minimumLengths));
             }
             constraintGraph.DisposeDataMap(componentIds);
             componentHider.YXNP();
@@ -1080,7 +1080,7 @@ namespace W3
             for (var component = 0; component < componentCount; component++)
             {
                 componentHider.GXNM(component);
-                layerCount = Math.Max(layerCount, RankAssignment.jXth(constraintGraph, constraintLayers, edgeWeights, minimumLengths));
+                layerCount = Math.Max(layerCount, RankAssignment.AssignRanks(constraintGraph, constraintLayers, edgeWeights, minimumLengths));
                 foreach (var node in constraintGraph.Nodes)
                 {
                     var layer = constraintLayers[node];

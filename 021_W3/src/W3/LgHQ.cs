@@ -414,7 +414,7 @@ namespace W3
 
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> startPlaces = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
 
-            RankAssignment.jXth(temp, startPlaces, edgeDirections, minLengths, null, null, null, false);
+            RankAssignment.AssignRanks(temp, startPlaces, edgeDirections, minLengths, null, null, null, false);
 
             // The solver may stretch edges. The extents are only satisfied if every edge at the
             // origin keeps exactly its length, meaning each node extent landed on its measured

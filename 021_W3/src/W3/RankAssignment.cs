@@ -8,7 +8,7 @@ namespace W3
 	internal static class RankAssignment
 	{
 		/// <returns>The newly computed ranking. The minimal rank is always 0.</returns>
-		internal static int jXth([NotNull] LayoutGraph graph,
+		internal static int AssignRanks([NotNull] LayoutGraph graph,
 			[NotNull] IMapper<Node, int> layer,
             [CanBeNull] IMapper<Edge, int> w,
             [CanBeNull] IMapper<Edge, int> minLength,

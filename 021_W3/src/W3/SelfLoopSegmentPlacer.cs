@@ -612,7 +612,7 @@ namespace W3
 
                      // Assigns integer layers under the minimum lengths and weights, with the
                      // configured time limit passed on to the layering.
-                     RankAssignment.jXth(graph, layers, minLengths, edgeWeights, new System.Nullable<System.TimeSpan>(r7is()));
+                     RankAssignment.AssignRanks(graph, layers, minLengths, edgeWeights, new System.Nullable<System.TimeSpan>(r7is()));
 
                      for (int i = 0; i < nodes.Length; i++)
                      {

@@ -189,7 +189,7 @@ namespace W3
 					nonTreeEdges.Add(edge);
 				}
 			}
-			RankAssignment.jXth(structureGraph, layerMapper, e2wMapper, minLengthMapper);
+			RankAssignment.AssignRanks(structureGraph, layerMapper, e2wMapper, minLengthMapper);
 			foreach (Edge e in nonTreeEdges)
 			{
 				structureGraph.ChangeEdge(e, e.Target, e.Source);

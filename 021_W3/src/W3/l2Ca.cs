@@ -62,7 +62,7 @@ namespace W3
 			}
 			// The ranks start from the current coordinates and are written back to the bounds
 			// afterwards.
-			RankAssignment.jXth(layoutGraph, ranks, edgeWeights, edgeLengths, default(TimeSpan?), null, null, false);
+			RankAssignment.AssignRanks(layoutGraph, ranks, edgeWeights, edgeLengths, default(TimeSpan?), null, null, false);
 			foreach (Node node in layoutGraph.Nodes) {
 				graph.t26Y(node).P2C3(ranks[node]);
 			}

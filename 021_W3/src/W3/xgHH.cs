@@ -489,7 +489,7 @@ namespace W3
                     }
 
                     var coordinates = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-                    RankAssignment.jXth(constraintGraph, coordinates, weights, minLengths, null, null, null, false);
+                    RankAssignment.AssignRanks(constraintGraph, coordinates, weights, minLengths, null, null, null, false);
 
                     var lastData = kindLookup.Data[previousConstraintNode];
                     // The solver's coordinates are relative. The last rigid node anchors them, so

@@ -185,6 +185,6 @@ namespace zaldaNia.Analysis
     /// </summary>
     public static int SimplexRankAssignment(LayoutGraph graph, IMapper<Node, int> ranks, IMapper<Edge, int> minLength,
       IMapper<Edge, int> weights) =>
-      RankAssignment.jXth(graph, ranks, weights, minLength);
+      RankAssignment.AssignRanks(graph, ranks, weights, minLength);
   }
 }

@@ -1179,7 +1179,7 @@ namespace zaldaNia.Layout.Hierarchical
                 componentFilter.GXNM(subComponentNumber);
                 // Each component is layered separately with the shared weights and minimum lengths
                 // and the remaining time budget.
-                RankAssignment.jXth(layerGraph, tempLayerIndex, edgeWeights, minimumLengths, GetRemainingDuration(), null, null, false);
+                RankAssignment.AssignRanks(layerGraph, tempLayerIndex, edgeWeights, minimumLengths, GetRemainingDuration(), null, null, false);
                 foreach (Node node in layerGraph.Nodes)
                 {
                     int nodeLayer = tempLayerIndex[node];

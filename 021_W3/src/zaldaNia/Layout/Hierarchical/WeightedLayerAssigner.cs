@@ -106,7 +106,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         RemoveCycles(graph, reversedEdges, connectorMap, verbindingMap, verbindingWeightMap);
 
-        ranks = Math.Max(ranks, RankAssignment.jXth(graph, layerID, weightInt, null, stopDuration, null, null, false));
+        ranks = Math.Max(ranks, RankAssignment.AssignRanks(graph, layerID, weightInt, null, stopDuration, null, null, false));
       }
 
       // The filter must be reset before nodeIndex is disposed, because it reads that map.
