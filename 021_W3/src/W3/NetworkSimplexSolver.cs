@@ -151,10 +151,10 @@ namespace W3
 
 		public int kXkT(LayoutGraph a, IMapper<Node, int> b, IMapper<Edge, int> c, IMapper<Edge, int> d)
 		{
-			return DXkv(a, b, c, d, null, null, false);
+			return Solve(a, b, c, d, null, null, false);
 		}
 
-		public int DXkv(LayoutGraph a, IMapper<Node, int> b, IMapper<Edge, int> c, IMapper<Edge, int> d, IMapper<Edge, bool> tree, Node root, bool e)
+		public int Solve(LayoutGraph a, IMapper<Node, int> b, IMapper<Edge, int> c, IMapper<Edge, int> d, IMapper<Edge, bool> tree, Node root, bool e)
 		{
 			// An empty graph gives 0 layers, and a single node sits on layer 0, giving 1 layer.
 			if (a.Nodes.Count < 1)

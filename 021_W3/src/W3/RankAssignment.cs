@@ -27,7 +27,7 @@ namespace W3
 				// only covers this ranking step.
 				callOnceAfterLayout = la.registerStopTime(stopDuration.Value);
 			}
-			var result = solver.DXkv(graph, layer, w, minLength, tree, root, incoming);
+			var result = solver.Solve(graph, layer, w, minLength, tree, root, incoming);
 			// This is not inside a finally block, so if the solver throws, this action is never
 			// called.
 			if (callOnceAfterLayout != null)
