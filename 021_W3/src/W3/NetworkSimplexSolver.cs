@@ -149,7 +149,7 @@ namespace W3
 
 		private NetworkSimplexSolver.LongValue threshold;
 
-		public int kXkT(LayoutGraph a, IMapper<Node, int> b, IMapper<Edge, int> c, IMapper<Edge, int> d)
+		public int Solve(LayoutGraph a, IMapper<Node, int> b, IMapper<Edge, int> c, IMapper<Edge, int> d)
 		{
 			return Solve(a, b, c, d, null, null, false);
 		}
