@@ -10,7 +10,7 @@ namespace W3
 
     internal static class LayoutGraphUtil
     {
-        internal static mOb GetMainEdgeDirection([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Edge, bool> considerEdges)
+        internal static EdgeDirection GetMainEdgeDirection([NotNull] LayoutGraph graph, [CanBeNull] IMapper<Edge, bool> considerEdges)
         {
             int num = 0;
             int[] array = new int[4];
@@ -90,28 +90,28 @@ namespace W3
             return false;
         }
 
-        private static mOb EvaluateDirectionCounts(int[] a, int b)
+        private static EdgeDirection EvaluateDirectionCounts(int[] a, int b)
         {
-            mOb direction = mOb.xOa;
-            mOb opposite = mOb.bO9;
+            EdgeDirection direction = EdgeDirection.xOa;
+            EdgeDirection opposite = EdgeDirection.bO9;
             // Picks the index with the fewest segments; its opposite then becomes the candidate
             // main direction.
             if (a[(int)direction] > a[0])
             {
-                direction = mOb.bO9;
-                opposite = mOb.xOa;
+                direction = EdgeDirection.bO9;
+                opposite = EdgeDirection.xOa;
             }
 
             if (a[(int)direction] > a[3])
             {
-                direction = mOb.mOc;
-                opposite = mOb.GOq;
+                direction = EdgeDirection.mOc;
+                opposite = EdgeDirection.GOq;
             }
 
             if (a[(int)direction] > a[1])
             {
-                direction = mOb.GOq;
-                opposite = mOb.mOc;
+                direction = EdgeDirection.GOq;
+                opposite = EdgeDirection.mOc;
             }
 
             // A direction wins only if more than 30% of all segments point that way and more than
@@ -122,7 +122,7 @@ namespace W3
                 return opposite;
             }
 
-            return mOb.vOk;
+            return EdgeDirection.vOk;
         }
 
         private static void CountSegmentDirection(LineSegment a, int[] b)

@@ -1141,20 +1141,20 @@ namespace zaldaNia.Layout.Partial
     {
       if (layoutOrientation == PartialLayoutOrientation.AutoDetect)
       {
-        mOb detected = LayoutGraphUtil.GetMainEdgeDirection(pLayoutGraph, null);
-        if (detected == mOb.xOa)
+        EdgeDirection detected = LayoutGraphUtil.GetMainEdgeDirection(pLayoutGraph, null);
+        if (detected == EdgeDirection.xOa)
         {
           return zaldaNia.Layout.LayoutOrientation.BottomToTop;
         }
-        if (detected == mOb.GOq)
+        if (detected == EdgeDirection.GOq)
         {
           return zaldaNia.Layout.LayoutOrientation.LeftToRight;
         }
-        if (detected == mOb.mOc)
+        if (detected == EdgeDirection.mOc)
         {
           return zaldaNia.Layout.LayoutOrientation.RightToLeft;
         }
-        if (detected == mOb.jOb)
+        if (detected == EdgeDirection.jOb)
         {
           return zaldaNia.Layout.LayoutOrientation.TopToBottom;
         }

@@ -291,25 +291,25 @@ namespace zaldaNia.Layout.Partial
                         // The mapping is inverted on purpose: a fixed drawing going down maps to
                         // BottomToTop with an upward preference. It is kept as written, since the
                         // orientation stage and the placement below depend on this pairing.
-                        if (direction == W3.mOb.xOa)
+                        if (direction == W3.EdgeDirection.xOa)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.BottomToTop;
                             preferredOrientation = Direction.Up;
                         }
-                        else if (direction == W3.mOb.GOq)
+                        else if (direction == W3.EdgeDirection.GOq)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.LeftToRight;
                             preferredOrientation = Direction.Right;
                         }
-                        else if (direction == W3.mOb.mOc)
+                        else if (direction == W3.EdgeDirection.mOc)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.RightToLeft;
                             preferredOrientation = Direction.Left;
                         }
-                        else if (direction == W3.mOb.jOb)
+                        else if (direction == W3.EdgeDirection.jOb)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.TopToBottom;

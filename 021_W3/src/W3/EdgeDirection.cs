@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum mOb
+  internal enum EdgeDirection
   {
     xOa, GOq, mOc, jOb, bO9, vOk
   }
