@@ -182,13 +182,13 @@ namespace W3
 			}
 			if (global)
 			{
-				w2mq result = ShiftGlobally(graph, GetShiftMode(), isOriginal);
+				ShiftMode result = ShiftGlobally(graph, GetShiftMode(), isOriginal);
 				// If the first pass used one axis and failed to clear everything, the other axis
 				// is tried. The mode v2mk means nothing needs shifting or shifting is impossible,
 				// so no second pass runs then.
-				if (result != w2mq.v2mk && clearAreaLayout.PWCJ())
+				if (result != ShiftMode.v2mk && clearAreaLayout.PWCJ())
 				{
-					w2mq other = result == w2mq.b2mV ? w2mq.O2mh : w2mq.b2mV;
+					ShiftMode other = result == ShiftMode.b2mV ? ShiftMode.O2mh : ShiftMode.b2mV;
 					ShiftGlobally(graph, other, isOriginal);
 				}
 			}
@@ -444,22 +444,22 @@ namespace W3
 		/// Returns e2mp when both axes are allowed, b2mV for horizontal only, O2mh for vertical
 		/// only, and v2mk when neither is allowed.
 		/// </summary>
-		private w2mq GetShiftMode()
+		private ShiftMode GetShiftMode()
 		{
 			bool vertical = AllowsVerticalShift();
 			if (AllowsHorizontalShift())
 			{
 				if (!vertical)
 				{
-					return w2mq.b2mV;
+					return ShiftMode.b2mV;
 				}
-				return w2mq.e2mp;
+				return ShiftMode.e2mp;
 			}
 			if (vertical)
 			{
-				return w2mq.O2mh;
+				return ShiftMode.O2mh;
 			}
-			return w2mq.v2mk;
+			return ShiftMode.v2mk;
 		}
 		
 		/// <summary>
@@ -468,19 +468,19 @@ namespace W3
 		/// the one that cuts fewer edges. Returns the mode it applied, or v2mk when nothing needed
 		/// shifting.
 		/// </summary>
-		private w2mq ShiftGlobally(LayoutGraph graph, w2mq mode, IMapper<Node, bool> isOriginal)
+		private ShiftMode ShiftGlobally(LayoutGraph graph, ShiftMode mode, IMapper<Node, bool> isOriginal)
 		{
 			// Called for its side effect: it may widen areaBorders so that the snapped center lies
 			// inside the area.
 			GetAreaCenter();
-			if (mode == w2mq.v2mk || FindObstacles(graph, false).tRP == 0)
+			if (mode == ShiftMode.v2mk || FindObstacles(graph, false).tRP == 0)
 			{
-				return w2mq.v2mk;
+				return ShiftMode.v2mk;
 			}
 			IMapper<Node, PointD> nodeLocations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
 			IMapper<Edge, YList<PointD>> edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, YList<PointD>>();
 			StoreLayout(graph, nodeLocations, edgePaths, true);
-			bool horizontal = mode == w2mq.e2mp || mode == w2mq.b2mV;
+			bool horizontal = mode == ShiftMode.e2mp || mode == ShiftMode.b2mV;
 			YList<Edge> horizontalCrossings = horizontal ? SplitAndShift(graph, false) : null;
 			if (horizontal)
 			{
@@ -499,7 +499,7 @@ namespace W3
 					GraphPathHelpers.SetPath(edge, path);
 				}
 			}
-			bool vertical = mode == w2mq.e2mp || mode == w2mq.O2mh;
+			bool vertical = mode == ShiftMode.e2mp || mode == ShiftMode.O2mh;
 			YList<Edge> verticalCrossings = vertical ? SplitAndShift(graph, true) : null;
 			// Horizontal wins only when the vertical attempt cuts strictly more edges. A tie keeps
 			// vertical.
@@ -577,9 +577,9 @@ namespace W3
 			}
 			if (!useHorizontal)
 			{
-				return w2mq.O2mh;
+				return ShiftMode.O2mh;
 			}
-			return w2mq.b2mV;
+			return ShiftMode.b2mV;
 		}
 		
 		private static void StoreLayout(LayoutGraph graph, IMapper<Node, PointD> nodeLocations, IMapper<Edge, YList<PointD>> edgePaths, bool storePaths)

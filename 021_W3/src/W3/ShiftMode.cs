@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum w2mq
+  internal enum ShiftMode
   {
     v2mk, b2mV, O2mh, e2mp
   }
