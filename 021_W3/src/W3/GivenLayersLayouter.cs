@@ -976,11 +976,11 @@ namespace W3
                                 // Port sides that imply the opposite direction create a reversed
                                 // edge. Sides that are consistent with the edge create a forward
                                 // one. Both get the lowest priority.
-                                if ((sourceDirection == e7ou.L7oM && targetDirection != default(e7ou)) || (targetDirection == e7ou.L7oM && sourceDirection != default(e7ou)))
+                                if ((sourceDirection == PortDirection.L7oM && targetDirection != default(PortDirection)) || (targetDirection == PortDirection.L7oM && sourceDirection != default(PortDirection)))
                                 {
                                     portEdge = constraintGraph.CreateEdge(target, source, null, RelativePosition.After, null, RelativePosition.After);
                                 }
-                                else if ((sourceDirection == default(e7ou) && targetDirection != e7ou.L7oM) || (targetDirection == default(e7ou) && sourceDirection != e7ou.L7oM))
+                                else if ((sourceDirection == default(PortDirection) && targetDirection != PortDirection.L7oM) || (targetDirection == default(PortDirection) && sourceDirection != PortDirection.L7oM))
                                 {
                                     portEdge = constraintGraph.CreateEdge(source, target, null, RelativePosition.After, null, RelativePosition.After);
                                 }
@@ -1009,11 +1009,11 @@ namespace W3
             return undirectedEdges;
         }
 
-        private static e7ou GetCandidatesDirection(EdgePortCandidates candidates, bool isSource)
+        private static PortDirection GetCandidatesDirection(EdgePortCandidates candidates, bool isSource)
         {
             if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates.portCandidates))
             {
-                return e7ou.P7ox;
+                return PortDirection.P7ox;
             }
             PortSides? side = null;
             foreach (var candidate in candidates.portCandidates)
@@ -1021,13 +1021,13 @@ namespace W3
                 // Mixed or unrecognized candidates give the neutral direction.
                 if (!candidate.IsOnTopSide && !candidate.IsOnBottomSide)
                 {
-                    return e7ou.P7ox;
+                    return PortDirection.P7ox;
                 }
                 if (side != null)
                 {
                     if (side != candidate.Side)
                     {
-                        return e7ou.P7ox;
+                        return PortDirection.P7ox;
                     }
                 }
                 else
@@ -1037,27 +1037,27 @@ namespace W3
             }
             // A single common side for all candidates decides the direction. Top means the reverse
             // direction for a source and the same direction for a target.
-            return (side == PortSides.Top) != isSource ? e7ou.d7oR : e7ou.L7oM;
+            return (side == PortSides.Top) != isSource ? PortDirection.d7oR : PortDirection.L7oM;
         }
 
-        private static e7ou GetCandidateDirection(LayoutPortCandidate candidate, bool isSource)
+        private static PortDirection GetCandidateDirection(LayoutPortCandidate candidate, bool isSource)
         {
             if (candidate == null)
             {
-                return e7ou.P7ox;
+                return PortDirection.P7ox;
             }
             if (candidate.IsOnTopSide)
             {
-                return isSource ? e7ou.L7oM : e7ou.d7oR;
+                return isSource ? PortDirection.L7oM : PortDirection.d7oR;
             }
             if (candidate.IsOnBottomSide)
             {
-                return !isSource ? e7ou.L7oM : e7ou.d7oR;
+                return !isSource ? PortDirection.L7oM : PortDirection.d7oR;
             }
-            return e7ou.P7ox;
+            return PortDirection.P7ox;
         }
 
-        private static e7ou GetPortDirection(HierarchicalLayoutEdgeContext edgeContext, bool isSource)
+        private static PortDirection GetPortDirection(HierarchicalLayoutEdgeContext edgeContext, bool isSource)
         {
             if (isSource)
             {

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum e7ou
+  internal enum PortDirection
   {
     L7oM, P7ox, d7oR
   }
