@@ -13,7 +13,7 @@ namespace W3
     sealed class DivisiveEdgeClustering
     {
         private readonly EdgeBetweennessCalculator betweenness;
-        private KXK4 mode;
+        private EdgeClusteringMode mode;
         private ClusteringQualityMeasure qualityMeasure;
         private int splitSize;
         private int minClusterCount;
@@ -152,7 +152,7 @@ namespace W3
             SetSplitSize(1);
             betweenness = new EdgeBetweennessCalculator();
             qualityMeasure = ClusteringQualityMeasure.CreateDefault();
-            mode = KXK4.BXKz;
+            mode = EdgeClusteringMode.BXKz;
             protectLeafEdges = true;
             batchUpdate = false;
             batchFactor = 1.0;
@@ -174,27 +174,27 @@ namespace W3
             SetMaxClusterCount(2147483647);
             // Components of 4 nodes or fewer are not split further under this preset.
             SetSplitSize(4);
-            SetMode(KXK4.BXKz);
+            SetMode(EdgeClusteringMode.BXKz);
             SetBatchUpdate(false);
             SetBatchFactor(1.0);
             SetMaxPathLength(2);
             if (ratio > 0.84)
             {
-                SetMode(KXK4.BXKz);
+                SetMode(EdgeClusteringMode.BXKz);
                 return;
             }
             if (ratio > 0.69)
             {
-                SetMode(KXK4.eXbd);
+                SetMode(EdgeClusteringMode.eXbd);
                 return;
             }
             if (ratio > 0.29)
             {
-                SetMode(KXK4.eXbd);
+                SetMode(EdgeClusteringMode.eXbd);
                 SetBatchFactor(4.0);
                 return;
             }
-            SetMode(KXK4.wXbW);
+            SetMode(EdgeClusteringMode.wXbW);
             SetMaxPathLength(2);
         }
 
@@ -271,12 +271,12 @@ namespace W3
             minClusterCount = 1;
         }
 
-        internal KXK4 GetMode()
+        internal EdgeClusteringMode GetMode()
         {
             return mode;
         }
 
-        internal void SetMode(KXK4 newMode)
+        internal void SetMode(EdgeClusteringMode newMode)
         {
             mode = newMode;
             betweenness.SetMode(newMode);
@@ -326,25 +326,25 @@ namespace W3
             string text = "";
             switch (mode)
             {
-                case KXK4.BXKz:
+                case EdgeClusteringMode.BXKz:
                     text += "default";
                     if (batchUpdate)
                     {
                         text = text + "_" + batchFactor;
                     }
                     break;
-                case KXK4.eXbd:
+                case EdgeClusteringMode.eXbd:
                     text += "pivot";
                     if (batchUpdate)
                     {
                         text = text + "_" + batchFactor;
                     }
                     break;
-                case KXK4.wXbW:
+                case EdgeClusteringMode.wXbW:
                     text += "local";
                     text = text + "_" + betweenness.GetMaxPathLength();
                     break;
-                case KXK4.QXb2:
+                case EdgeClusteringMode.QXb2:
                     text += "random";
                     break;
                 default:
@@ -366,7 +366,7 @@ namespace W3
             // edge is hidden.
             Edge[] array = graph.Collect_All_Edges();
             EdgeQueue queue;
-            if (mode == KXK4.wXbW)
+            if (mode == EdgeClusteringMode.wXbW)
             {
                 queue = new LocalEdgeQueue(this, graph);
             }

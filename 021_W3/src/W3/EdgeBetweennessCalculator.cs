@@ -12,12 +12,12 @@ namespace W3
     {
         private int maxPathLength;
         private IMapper<Node, int> nodeFilter;
-        private KXK4 mode;
+        private EdgeClusteringMode mode;
         private bool simplifiedAccumulation;
 
         internal EdgeBetweennessCalculator()
         {
-            SetMode(KXK4.BXKz);
+            SetMode(EdgeClusteringMode.BXKz);
             SetMaxPathLength(10);
             SetSimplifiedAccumulation(false);
         }
@@ -97,7 +97,7 @@ namespace W3
                                     neighborInfo.distance = currentInfo.distance + 1;
                                     // In distance-limited mode, nodes beyond the limit still get a
                                     // distance and path count but are not expanded.
-                                    if (GetMode() != KXK4.wXbW || neighborInfo.distance <= GetMaxPathLength())
+                                    if (GetMode() != EdgeClusteringMode.wXbW || neighborInfo.distance <= GetMaxPathLength())
                                     {
                                         yList2.Add(neighborInfo.GetNode());
                                     }
@@ -151,7 +151,7 @@ namespace W3
         /// </summary>
         protected YList<Node> SelectSources(YList<Node> a)
         {
-            if (GetMode() == KXK4.eXbd)
+            if (GetMode() == EdgeClusteringMode.eXbd)
             {
                 LEF random = new LEF(1234L);
                 YList<Node> yList = new YList<Node>();
@@ -190,7 +190,7 @@ namespace W3
             {
                 return;
             }
-            if (GetMode() == KXK4.QXb2)
+            if (GetMode() == EdgeClusteringMode.QXb2)
             {
                 AssignRandomValues(a, nodes, values);
                 return;
@@ -213,23 +213,23 @@ namespace W3
             nodeFilter = null;
         }
 
-        internal void SetMode(KXK4 newMode)
+        internal void SetMode(EdgeClusteringMode newMode)
         {
             mode = newMode;
             switch (newMode)
             {
-                case KXK4.BXKz:
+                case EdgeClusteringMode.BXKz:
                     break;
-                case KXK4.eXbd:
+                case EdgeClusteringMode.eXbd:
                     break;
-                case KXK4.wXbW:
+                case EdgeClusteringMode.wXbW:
                     break;
-                case KXK4.QXb2:
+                case EdgeClusteringMode.QXb2:
                     break;
             }
         }
 
-        internal KXK4 GetMode()
+        internal EdgeClusteringMode GetMode()
         {
             return mode;
         }

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum KXK4
+    internal enum EdgeClusteringMode
     {
         /// <summary>
         /// The values are explicit, from 0 to 3.
