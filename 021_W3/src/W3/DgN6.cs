@@ -215,7 +215,7 @@ namespace W3
             _isEmpty = false;
             // Every node that gets an aspect ratio is also added to agL1.
             addAspectRatioNodes(nodess);
-            var options = new Containment.UnconstrainedContainment(bg8V.Kg8F, aspectRatio);
+            var options = new Containment.UnconstrainedContainment(ContainmentMode.Kg8F, aspectRatio);
             options.SetFixOutputRatio( changeWidth);
             _constraints.AddOrder(nodess, options);
         }
@@ -232,7 +232,7 @@ namespace W3
 
             var nodess = nodes.ToArray();
             addAspectRatioNodes(nodess);
-            Containment options = new Containment.CircularContainment(bg8V.Wg8f, aspectRatio);
+            Containment options = new Containment.CircularContainment(ContainmentMode.Wg8f, aspectRatio);
             _constraints.AddOrder(nodess, options);
         }
 

@@ -181,12 +181,12 @@ namespace W3
         var kind = key.GetMode();
         switch (kind)
         {
-          case bg8V.Kg8F:
+          case ContainmentMode.Kg8F:
             var first = (Containment.UnconstrainedContainment) key;
             // The ratio is inverted for the swapped axes, for example 2 becomes 0.5. A ratio of 0
             // would give infinity.
             return Containment.CreateUnconstrained(first.IsFixOutputRatio(), 1.0d / first.GetRatio());
-          case bg8V.Wg8f:
+          case ContainmentMode.Wg8f:
             var second = (Containment.CircularContainment) key;
             // Inverted in the same way as the case above.
             return Containment.CreateCircular(1.0d / second.GetRatio());

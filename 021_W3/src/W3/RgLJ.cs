@@ -428,10 +428,10 @@ namespace W3
         /// Only the three shape kinds tested here are supported. Any other kind throws.
         /// </summary>
         private Vg8C CreateShapeConstraint(Containment shape) {
-            if (shape.GetMode() == bg8V.Kg8F || shape.GetMode() == bg8V.lg8M) {
+            if (shape.GetMode() == ContainmentMode.Kg8F || shape.GetMode() == ContainmentMode.lg8M) {
                 return new EllipsePeripheryPlacer((Containment.RatioContainment) shape, shapeContext);
             }
-            if (shape.GetMode() == bg8V.Wg8f) {
+            if (shape.GetMode() == ContainmentMode.Wg8f) {
                 return new RectangularArrangement((Containment.RatioContainment) shape, shapeContext);
             }
             throw new Exception("This given type of shape is not supported");

@@ -8,14 +8,14 @@ namespace W3
     /// </summary>
     internal abstract class Containment
     {
-        private readonly bg8V mode = bg8V.Kg8F;
+        private readonly ContainmentMode mode = ContainmentMode.Kg8F;
 
-        internal Containment(bg8V containmentMode)
+        internal Containment(ContainmentMode containmentMode)
         {
             mode = containmentMode;
         }
 
-        internal bg8V GetMode()
+        internal ContainmentMode GetMode()
         {
             return mode;
         }
@@ -37,7 +37,7 @@ namespace W3
                 throw new System.ArgumentException("Aspect ratio must be non-negative");
             }
 
-            UnconstrainedContainment compoundMode = new UnconstrainedContainment(bg8V.Kg8F, ratio);
+            UnconstrainedContainment compoundMode = new UnconstrainedContainment(ContainmentMode.Kg8F, ratio);
             compoundMode.SetFixOutputRatio(fixOutputRatio);
             return compoundMode;
         }
@@ -55,7 +55,7 @@ namespace W3
                 throw new System.ArgumentException("Aspect ratio must be non-negative");
             }
 
-            return new CircularContainment(bg8V.Wg8f, ratio);
+            return new CircularContainment(ContainmentMode.Wg8f, ratio);
         }
 
         internal class RatioContainment: Containment
@@ -69,7 +69,7 @@ namespace W3
             /// the orientation records the direction. For example, 0.5 is stored as 2. A ratio of 0
             /// stays 0.
             /// </summary>
-            internal RatioContainment(bg8V compoundMode, double ratio) : base(compoundMode)
+            internal RatioContainment(ContainmentMode compoundMode, double ratio) : base(compoundMode)
             {
                 orientation = DetermineOrientation(ratio);
                 if (orientation == Rg5L.Rg5E)
@@ -108,7 +108,7 @@ namespace W3
 
         internal sealed class CircularContainment : RatioContainment
         {
-            internal CircularContainment(bg8V compoundMode, double ratio) : base(compoundMode, ratio)
+            internal CircularContainment(ContainmentMode compoundMode, double ratio) : base(compoundMode, ratio)
             {
             }
 
@@ -122,7 +122,7 @@ namespace W3
         {
             private bool fixOutputRatio = true;
 
-            internal UnconstrainedContainment(bg8V compoundMode, double ratio) : base(compoundMode, ratio)
+            internal UnconstrainedContainment(ContainmentMode compoundMode, double ratio) : base(compoundMode, ratio)
             {
             }
 

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum bg8V
+  internal enum ContainmentMode
   {
     Kg8F, Wg8f, lg8M
   }
