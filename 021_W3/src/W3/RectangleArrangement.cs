@@ -13,12 +13,12 @@ namespace W3 {
             [CanBeNull] MutableRectangle[] rectangles,
             [CanBeNull] MutableRectangle finalRect,
             double aspectRatio,
-            DXqo alignment = DXqo.NXqG) {
+            ArrangementAlignment alignment = ArrangementAlignment.NXqG) {
 			return  oXtf(Wrap(rectangles), finalRect, aspectRatio, alignment);
 		}
 		
 		internal static int oXtf(
-		    DXFB[] rects, MutableRectangle finalRect, double aspectRatio, DXqo alignment) {
+		    DXFB[] rects, MutableRectangle finalRect, double aspectRatio, ArrangementAlignment alignment) {
             if (aspectRatio <= 0.0) {
                 throw new System.ArgumentException("View ratio needs to be greater than 0");
             }
@@ -44,7 +44,7 @@ namespace W3 {
 			
 			// Nearly equal sizes (within 5 percent in both directions) use the regular grid, but
 			// only with the default alignment; the return value is then the number of grid rows.
-			if (alignment == DXqo.NXqG && minHeight/maxHeight > 0.95 && minWidth/maxWidth > 0.95) {
+			if (alignment == ArrangementAlignment.NXqG && minHeight/maxHeight > 0.95 && minWidth/maxWidth > 0.95) {
                 int[] gridSize = new int[2];
                 IMapper<object, int> typeIndices = GetTypeOrderByCount(rects);
                 if (typeIndices == null) {
@@ -155,7 +155,7 @@ namespace W3 {
 			// width, right-aligned rows all of it, and justified rows spread it over the gaps
 			// between rectangles.
 			switch (alignment) {
-                case DXqo.aXqS:
+                case ArrangementAlignment.aXqS:
                     foreach (YList<MutableRectangle> row in rows) {
                         double offset = (width - GetRowWidth(row))/2;
                         for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
@@ -164,7 +164,7 @@ namespace W3 {
                         }
                     }
                     break;
-                case DXqo.RXqQ:
+                case ArrangementAlignment.RXqQ:
                     foreach (YList<MutableRectangle> row in rows) {
                         double offset = width - GetRowWidth(row);
                         for (ListCell<MutableRectangle> cell = row.FirstCell; cell != null; cell = cell.Next) {
@@ -173,7 +173,7 @@ namespace W3 {
                         }
                     }
                     break;
-                case DXqo.qXqi:
+                case ArrangementAlignment.qXqi:
                     foreach (YList<MutableRectangle> row in rows) {
                         double x = 0;
                         // A single rectangle in a justified row is left where it is, since there
@@ -208,7 +208,7 @@ namespace W3 {
 		internal static int lXtI(
 			[CanBeNull] MutableRectangle[] rectangles,
 			[CanBeNull] MutableRectangle finalRect, double width,
-			double height, bool compact, nXcu mode, DXqo alignment = DXqo.NXqG) {
+			double height, bool compact, nXcu mode, ArrangementAlignment alignment = ArrangementAlignment.NXqG) {
 			
 			return VXtZ(Wrap(rectangles), finalRect, width, height, compact, mode, alignment, false);
 		}
@@ -216,7 +216,7 @@ namespace W3 {
 		
 		internal static int VXtZ(
 		    DXFB[] rects, MutableRectangle finalRect, double width,
-			double height, bool compact, nXcu mode, DXqo alignment, bool groupByType) {
+			double height, bool compact, nXcu mode, ArrangementAlignment alignment, bool groupByType) {
 			if (rects == null || rects.Length < 1)
             {
                 if (finalRect != null)
@@ -540,7 +540,7 @@ namespace W3 {
 		internal static int FXts(
 		    double[] rowSize, DXFB[] rects, double[] xs, double[] ys,
 			SizeD bounds, double x, double y,
-			int index, object currentType, DXqo alignment) {
+			int index, object currentType, ArrangementAlignment alignment) {
             double remaining = bounds.Width;
             // A zero width makes the method return the index unchanged and leave the row size
             // untouched, so callers must not rely on the row size from an earlier call.
@@ -576,7 +576,7 @@ namespace W3 {
                         // type still fits into the rest of the row height.
                         while (index < rects.Length && HasType(rects[index], currentType) && stackHeight + rects[index].cXF4().Height <= rowHeight) {
                             double subRowY = currentY + stackHeight;
-                            if (alignment == DXqo.NXqG) {
+                            if (alignment == ArrangementAlignment.NXqG) {
                                 double freedWidth = 0.0;
                                 // Only rectangles of this row placed before the stack are checked;
                                 // any that sits left of the current x and ends above the new
@@ -609,10 +609,10 @@ namespace W3 {
                         if (rect.Height < rowHeight) {
                             // Special attention is needed if the row height is greater than this rectangle's height.
                             switch (alignment) {
-                                case DXqo.RXqQ:
+                                case ArrangementAlignment.RXqQ:
                                     ys[index] += rowHeight - rect.Height;
                                     break;
-                                case DXqo.aXqS:
+                                case ArrangementAlignment.aXqS:
                                     ys[index] += (rowHeight - rect.Height)/2;
                                     break;
                             }

@@ -928,14 +928,14 @@ namespace zaldaNia.Layout
     {
       // This is a single row arrangement guided by the preferred aspect ratio. For example, 400 ×
       // 400 gives ratio 1.
-      W3.RectangleArrangement.oXtf(rects, null, prefWidth / prefHeight, W3.DXqo.NXqG);
+      W3.RectangleArrangement.oXtf(rects, null, prefWidth / prefHeight, W3.ArrangementAlignment.NXqG);
     }
 
     private void Arrange(ArrangementBox[] rects, bool compact, BoxConstraintType constraintCriterion,
                          bool typeSeparated)
     {
       W3.RectangleArrangement.VXtZ(rects, null, prefWidth, prefHeight, compact, (W3.nXcu) constraintCriterion,
-        W3.DXqo.NXqG, typeSeparated);
+        W3.ArrangementAlignment.NXqG, typeSeparated);
     }
 
     private void CalculateRowColumnLayout(LayoutGraph graph, SubgraphComponent[] components,

@@ -168,7 +168,7 @@ namespace zaldaNia.Layout.Tree {
         // Because vertical arrangement works on swapped boxes, the requested ratio is inverted to
         // match. Example: ratio 2 becomes 0.5.
         double ratio = isHorizontal ? AspectRatio : 1 / AspectRatio;
-        RectangleArrangement.cXtF(boundingBoxes, childrenBoundingBox, ratio, (DXqo)ChildAlignmentPolicy);
+        RectangleArrangement.cXtF(boundingBoxes, childrenBoundingBox, ratio, (ArrangementAlignment)ChildAlignmentPolicy);
 
         // determine x-coordinate of hub point for centered root placement
         double centerHubX;
@@ -176,7 +176,7 @@ namespace zaldaNia.Layout.Tree {
         // bounding box in place, so it must run before those are used for offsets.
         switch (RootPlacement) {
           case RootPlacementPolicy.Center:
-            centerHubX = ComputeCenterBusXCoordinate(isHorizontal, boundingBoxes, childrenBoundingBox, ratio, (DXqo)ChildAlignmentPolicy);
+            centerHubX = ComputeCenterBusXCoordinate(isHorizontal, boundingBoxes, childrenBoundingBox, ratio, (ArrangementAlignment)ChildAlignmentPolicy);
             break;
           default:
             centerHubX = 0;
@@ -314,7 +314,7 @@ namespace zaldaNia.Layout.Tree {
         RectD childShapeBounds = QuerySubtreeShape(targetNode).Bounds;
         boundingBoxes[index++] = new MutableRectangle(0, 0, childShapeBounds.Width + HorizontalDistance, childShapeBounds.Height + VerticalDistance);
       }
-      RectangleArrangement.cXtF(boundingBoxes, childBoundingBox, AspectRatio, (DXqo)ChildAlignmentPolicy);
+      RectangleArrangement.cXtF(boundingBoxes, childBoundingBox, AspectRatio, (ArrangementAlignment)ChildAlignmentPolicy);
 
       double horizontalArea = (localRoot.Layout.Width + HorizontalDistance + childBoundingBox.Width) * (localRoot.Layout.Height + VerticalDistance + childBoundingBox.Height);
       double verticalArea = (localRoot.Layout.Width + HorizontalDistance + childBoundingBox.Height) * (localRoot.Layout.Height + VerticalDistance + childBoundingBox.Width);
@@ -326,7 +326,7 @@ namespace zaldaNia.Layout.Tree {
     /// and a trailing group; each group gets its own grid at half the ratio, and both are pushed
     /// outward from 0 so the hub runs between them.
     /// </summary>
-    private double ComputeCenterBusXCoordinate(bool isHorizontal, [NotNull] MutableRectangle[] boundingBoxes, [NotNull] MutableRectangle childrenBoundingBox, double aspectRatio, DXqo childAlignmentPolicy) {
+    private double ComputeCenterBusXCoordinate(bool isHorizontal, [NotNull] MutableRectangle[] boundingBoxes, [NotNull] MutableRectangle childrenBoundingBox, double aspectRatio, ArrangementAlignment childAlignmentPolicy) {
       if (AllOnSameLayer(boundingBoxes)) {
         return 0;
       }

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum DXqo
+    internal enum ArrangementAlignment
     {
         /// <summary>
         /// The numbering starts at 1, so the default value 0 is not a declared member.
