@@ -796,7 +796,7 @@ namespace W3 {
                         bool secondUpward = secondLine.FirstEndPoint.Y >= secondLine.SecondEndPoint.Y;
                         // For two intervals of kind GW0V, the comparer's result is negated before
                         // it is recorded.
-                        if(first.kind == EW0t.GW0V && second.kind == EW0t.GW0V) {
+                        if(first.kind == IntervalKind.GW0V && second.kind == IntervalKind.GW0V) {
                             comparison = -comparison;
                         }
 
@@ -1047,7 +1047,7 @@ namespace W3 {
                 /// reference to an object to remember.
                 /// </summary>
                 private Interval(object key, double width, double distance, double min,
-                                    double max, EW0t kind, double lowerBound,
+                                    double max, IntervalKind kind, double lowerBound,
                                     double upperBound) {
                     SetLowerBound(lowerBound);
                     SetUpperBound(upperBound);
@@ -1064,12 +1064,12 @@ namespace W3 {
                     // GW0V and XW0q intervals start out inflexible and the other kinds flexible.
                     // Add can override this later through SetFlexible.
                     switch(kind) {
-                        case EW0t.XW0q:
-                        case EW0t.GW0V:
+                        case IntervalKind.XW0q:
+                        case IntervalKind.GW0V:
                             SetFlexible(false);
                             break;
-                        case EW0t.pW0k:
-                        case EW0t.PW0h:
+                        case IntervalKind.pW0k:
+                        case IntervalKind.PW0h:
                             SetFlexible(true);
                             break;
                         default:
@@ -1081,7 +1081,7 @@ namespace W3 {
                 /// <summary>
                 /// Gets the kind of this interval.
                 /// </summary>
-                internal EW0t GetKind() {
+                internal IntervalKind GetKind() {
                     return kind;
                 }
 
@@ -1098,25 +1098,25 @@ namespace W3 {
                 /// </summary>
                 internal static Interval Create(object key, double width, double distance, double start, bool startLeft,
                                                                   double end, bool endLeft, double lowerBound, double upperBound) {
-                    EW0t kind;
+                    IntervalKind kind;
                     // The range is normalized so min ≤ max, and the left-connection flags are
                     // swapped with their ends. The kind always describes the lower end first.
                     if(start > end) {
                         if(endLeft) {
-                            kind = startLeft ? EW0t.XW0q : EW0t.pW0k;
+                            kind = startLeft ? IntervalKind.XW0q : IntervalKind.pW0k;
                         }
                         else {
-                            kind = startLeft ? EW0t.PW0h : EW0t.GW0V;
+                            kind = startLeft ? IntervalKind.PW0h : IntervalKind.GW0V;
                         }
 
                         return new Interval(key, width, distance, end, start, kind, lowerBound, upperBound);
                     }
                     
                     if(startLeft) {
-                        kind = endLeft ? EW0t.XW0q : EW0t.pW0k;
+                        kind = endLeft ? IntervalKind.XW0q : IntervalKind.pW0k;
                     }
                     else {
-                        kind = endLeft ? EW0t.PW0h : EW0t.GW0V;
+                        kind = endLeft ? IntervalKind.PW0h : IntervalKind.GW0V;
                     }
 
                     return new Interval(key, width, distance, start, end, kind, lowerBound, upperBound);
@@ -1174,7 +1174,7 @@ namespace W3 {
                 internal double location;
                 internal readonly double halfWidth;
                 internal readonly double distance;
-                internal readonly EW0t kind;
+                internal readonly IntervalKind kind;
                 private bool flexible;
                 private readonly object key;
                 private double lowerBound;
@@ -1190,8 +1190,8 @@ namespace W3 {
                 }
                 
                 public int Compare(Interval first, Interval second) {
-                    EW0t firstKind = first.GetKind();
-                    EW0t secondKind = second.GetKind();
+                    IntervalKind firstKind = first.GetKind();
+                    IntervalKind secondKind = second.GetKind();
                     // Intervals of different kinds are ordered by their kind value alone. Ranges
                     // are compared only within one kind.
                     if(firstKind != secondKind) {
@@ -1199,7 +1199,7 @@ namespace W3 {
                     }
                     
                     switch(firstKind) {
-                        case EW0t.XW0q:
+                        case IntervalKind.XW0q:
                             if(first.min == second.min && first.max == second.max) {
                                 // Intervals with identical ranges fall back to the key comparer.
                                 // Without one they compare as equal, which leaves their order to
@@ -1226,7 +1226,7 @@ namespace W3 {
                             }
 
                             return 0;
-                        case EW0t.PW0h:
+                        case IntervalKind.PW0h:
                             if(first.min == second.min && first.max == second.max) {
                                 return innerComparer == null ? 0 : innerComparer.Compare(first.GetKey(), second.GetKey());
                             }
@@ -1266,7 +1266,7 @@ namespace W3 {
                             }
                             
                             return 0;
-                        case EW0t.pW0k:
+                        case IntervalKind.pW0k:
                             if(first.min == second.min && first.max == second.max) {
                                 return innerComparer == null ? 0 : innerComparer.Compare(first.GetKey(), second.GetKey());
                             }
@@ -1298,7 +1298,7 @@ namespace W3 {
                             }
 
                             return 0;
-                        case EW0t.GW0V:
+                        case IntervalKind.GW0V:
                             if(first.min == second.min && first.max == second.max) {
                                 // For GW0V, the key arguments are swapped, so equal ranges fall
                                 // back to the reverse key order.
@@ -1487,7 +1487,7 @@ namespace W3 {
                 intervals[key] = interval;
                 // GW0V intervals are placed from the upper side in mirrored coordinates. All other
                 // kinds are placed from the lower side.
-                if(interval.kind == EW0t.GW0V) {
+                if(interval.kind == IntervalKind.GW0V) {
                     mirroredIntervals.Add(interval);
                 }
                 else {
@@ -1709,7 +1709,7 @@ namespace W3 {
                     return;
                 }
 
-                EW0t kind = startLeft ? endLeft ? EW0t.XW0q : EW0t.pW0k : EW0t.PW0h;
+                IntervalKind kind = startLeft ? endLeft ? IntervalKind.XW0q : IntervalKind.pW0k : IntervalKind.PW0h;
 
                 for(int j = 0; j < sortedRegular.Length; j++) {
                     if(sortedRegular[j].kind == kind) {
@@ -1760,8 +1760,8 @@ namespace W3 {
 
                 for(int i = 0; i < sortedRegular.Length; i++) {
                     Interval interval = sortedRegular[i];
-                    EW0t kind = interval.GetKind();
-                    if(kind == EW0t.XW0q && !interval.IsFlexible()) {
+                    IntervalKind kind = interval.GetKind();
+                    if(kind == IntervalKind.XW0q && !interval.IsFlexible()) {
                         PlaceInterval(lowerProfile, interval, 0.0d, false);
                     }
                 }
@@ -1966,14 +1966,14 @@ namespace W3 {
                         distance = Math.Max(distance, interval.distance);
                         if(interval.min < min) {
                             min = interval.min;
-                            EW0t kind = interval.GetKind();
-                            startLeft = kind == EW0t.pW0k || kind == EW0t.XW0q;
+                            IntervalKind kind = interval.GetKind();
+                            startLeft = kind == IntervalKind.pW0k || kind == IntervalKind.XW0q;
                         }
 
                         if(interval.max > max) {
                             max = interval.max;
-                            EW0t kind = interval.GetKind();
-                            endLeft = kind == EW0t.PW0h || kind == EW0t.XW0q;
+                            IntervalKind kind = interval.GetKind();
+                            endLeft = kind == IntervalKind.PW0h || kind == IntervalKind.XW0q;
                         }
 
                         keys.Add(interval.GetKey());
@@ -1983,7 +1983,7 @@ namespace W3 {
                     merged.SetLowerBound(lowerBound);
                     merged.SetUpperBound(upperBound);
                     intervals[group] = merged;
-                    if(merged.kind == EW0t.GW0V) {
+                    if(merged.kind == IntervalKind.GW0V) {
                         mirroredIntervals.Add(merged);
                     }
                     else {
@@ -2026,11 +2026,11 @@ namespace W3 {
                     return;
                 }
 
-                EW0t kind = interval.GetKind();
+                IntervalKind kind = interval.GetKind();
                 Step startStep = new Step(interval.min, 0.0d, interval.halfWidth, interval.distance,
-                                                           (kind == EW0t.XW0q || kind == EW0t.pW0k));
+                                                           (kind == IntervalKind.XW0q || kind == IntervalKind.pW0k));
                 Step endStep = new Step(interval.max, 0.0d, interval.halfWidth, interval.distance,
-                                                           (kind == EW0t.XW0q || kind == EW0t.PW0h));
+                                                           (kind == IntervalKind.XW0q || kind == IntervalKind.PW0h));
                 ListCell<Step> cell = profile.FirstCell;
                 Step step = cell.Info;
                 double location = step.value + step.extent +
@@ -2129,14 +2129,14 @@ namespace W3 {
                 location += interval.halfWidth;
                 inserted.Info = new Step(interval.min, location, interval.halfWidth * 2.0d,
                                                   interval.distance,
-                                                  (kind == EW0t.XW0q ||
-                                                   kind == EW0t.pW0k));
+                                                  (kind == IntervalKind.XW0q ||
+                                                   kind == IntervalKind.pW0k));
                 // After max, the profile falls back to the value that held before the interval, so
                 // later intervals below it are not pushed further out.
                 profile.InsertAfter(new Step(interval.max, previous.value, previous.extent * 2.0d,
                                                   previous.distance,
-                                                  (kind == EW0t.XW0q ||
-                                                   kind == EW0t.PW0h)), inserted);
+                                                  (kind == IntervalKind.XW0q ||
+                                                   kind == IntervalKind.PW0h)), inserted);
                 interval.SetLocation(location);
                 // The overlap records by how much the location exceeds the interval's upper bound.
                 // It only ever grows until Clear.

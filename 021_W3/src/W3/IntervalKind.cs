@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum EW0t : sbyte
+    internal enum IntervalKind : sbyte
     {
         /// <summary>
         /// The values are implicit, 0 to 3, and stored in an sbyte.
