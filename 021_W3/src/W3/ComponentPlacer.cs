@@ -512,14 +512,14 @@ namespace W3
             result.Add(item);
           }
         }
-        else if (!IgnoreEdges && item.Kind == AGa.mGc)
+        else if (!IgnoreEdges && item.Kind == PlacementItemKind.mGc)
         {
           if (!area.HasValue || item.Intersects(area.Value))
           {
             result.Add(item);
           }
         }
-        else if (!IgnoreNodes && item.Kind == AGa.HG9 && (!area.HasValue || item.Intersects(area.Value)))
+        else if (!IgnoreNodes && item.Kind == PlacementItemKind.HG9 && (!area.HasValue || item.Intersects(area.Value)))
         {
           result.Add(item);
         }
@@ -537,11 +537,11 @@ namespace W3
         {
           result.Add(item);
         }
-        else if (!IgnoreEdges && item.Kind == AGa.mGc)
+        else if (!IgnoreEdges && item.Kind == PlacementItemKind.mGc)
         {
           result.Add(item);
         }
-        else if (!IgnoreNodes && item.Kind == AGa.HG9)
+        else if (!IgnoreNodes && item.Kind == PlacementItemKind.HG9)
         {
           result.Add(item);
         }
@@ -566,7 +566,7 @@ namespace W3
       MutableRectangle rectangle = new MutableRectangle(0.0, 0.0, 0.0, 0.0);
       foreach (PlacementItem item in items)
       {
-        if (item.Kind == AGa.mGc)
+        if (item.Kind == PlacementItemKind.mGc)
         {
           foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) item.Item))
           {
@@ -580,7 +580,7 @@ namespace W3
             maxY = Math.Max(maxY, (int) Math.Floor(segment.SecondEndPoint.Y/GridSize));
           }
         }
-        else if (margin > 0.0 && item.Kind == AGa.HG9)
+        else if (margin > 0.0 && item.Kind == PlacementItemKind.HG9)
         {
           RectD bounds = item.Bounds;
           rectangle.SetShape(bounds.X - margin, bounds.Y - margin, bounds.Width + 2.0*margin,
@@ -613,7 +613,7 @@ namespace W3
       OccupancyGrid grid = new OccupancyGrid(this, minX, minY, maxX - minX, maxY - minY);
       foreach (PlacementItem item in items)
       {
-        if (item.Kind == AGa.mGc)
+        if (item.Kind == PlacementItemKind.mGc)
         {
           foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) item.Item))
           {
@@ -622,7 +622,7 @@ namespace W3
           }
           continue;
         }
-        if (margin > 0.0 && item.Kind == AGa.HG9)
+        if (margin > 0.0 && item.Kind == PlacementItemKind.HG9)
         {
           RectD bounds = item.Bounds;
           rectangle.SetShape(bounds.X - margin, bounds.Y - margin, bounds.Width + 2.0*margin,
@@ -943,7 +943,7 @@ namespace W3
               visited[edge] = true;
             }
           }
-          PlacementItem nodeItem = new PlacementItem(node, node, AGa.HG9);
+          PlacementItem nodeItem = new PlacementItem(node, node, PlacementItemKind.HG9);
           Items.Add(nodeItem);
         }
         foreach (Edge edge in edges)
@@ -954,11 +954,11 @@ namespace W3
           }
           if (isMember[edge.Source] && isMember[edge.Target])
           {
-            PlacementItem edgeItem = new PlacementItem(edge, edge, AGa.mGc);
+            PlacementItem edgeItem = new PlacementItem(edge, edge, PlacementItemKind.mGc);
             Items.Add(edgeItem);
             foreach (EdgeLabel label in edge.Labels)
             {
-              PlacementItem labelItem = new PlacementItem(label, edge, AGa.UGq);
+              PlacementItem labelItem = new PlacementItem(label, edge, PlacementItemKind.UGq);
               Items.Add(labelItem);
             }
           }
@@ -1015,20 +1015,20 @@ namespace W3
 
       internal object Owner;
 
-      internal readonly AGa Kind;
+      internal readonly PlacementItemKind Kind;
 
-      internal PlacementItem(object item, object owner, AGa kind)
+      internal PlacementItem(object item, object owner, PlacementItemKind kind)
       {
         Item = item;
         Owner = owner;
         Kind = kind;
       }
 
-      public bool IsLabel => Kind == AGa.kGt || Kind == AGa.UGq;
+      public bool IsLabel => Kind == PlacementItemKind.kGt || Kind == PlacementItemKind.UGq;
 
       public void Move(double dx, double dy)
       {
-        if (Kind == AGa.mGc)
+        if (Kind == PlacementItemKind.mGc)
         {
           foreach (Bend bend in ((Edge) Item).Bends)
           {
@@ -1036,7 +1036,7 @@ namespace W3
             bend.Y += dy;
           }
         }
-        else if (Kind == AGa.HG9)
+        else if (Kind == PlacementItemKind.HG9)
         {
           Node node = (Node) Item;
           node.Layout.SetLocation(node.Layout.X + dx, node.Layout.Y + dy);
@@ -1047,7 +1047,7 @@ namespace W3
       {
         get
         {
-          if (Kind == AGa.mGc)
+          if (Kind == PlacementItemKind.mGc)
           {
             double minX = double.MaxValue;
             double minY = double.MaxValue;
@@ -1062,11 +1062,11 @@ namespace W3
             }
             return new RectD(minX, minY, maxX - minX, maxY - minY);
           }
-          if (Kind == AGa.UGq)
+          if (Kind == PlacementItemKind.UGq)
           {
             return ((EdgeLabel) Item).Layout.GetBounds();
           }
-          if (Kind == AGa.kGt)
+          if (Kind == PlacementItemKind.kGt)
           {
             return ((NodeLabel) Item).Layout.GetBounds();
           }
@@ -1078,7 +1078,7 @@ namespace W3
       public bool Intersects(
         RectD rectangle)
       {
-        if (Kind == AGa.mGc)
+        if (Kind == PlacementItemKind.mGc)
         {
           foreach (LineSegment segment in GraphPathHelpers.GetPathSegments((Edge) Item))
           {

@@ -927,14 +927,14 @@ namespace W3
             private readonly bool isStatic;
             private readonly IPlaneObject shape;
             private readonly object owner;
-            private readonly AGa kind;
+            private readonly PlacementItemKind kind;
             private readonly IOrientedRectangle labelLayout;
             internal PlaneItem(RectD bounds, Node node, IOrientedRectangle nodeLabelRect)
             {
                 this.shape = new zXwX<RectD>(bounds, bounds);
                 this.owner = node;
                 this.isStatic = false;
-                this.kind = (nodeLabelRect != null) ? AGa.kGt : AGa.HG9;
+                this.kind = (nodeLabelRect != null) ? PlacementItemKind.kGt : PlacementItemKind.HG9;
                 this.labelLayout = nodeLabelRect;
             }
             internal PlaneItem(RectD bounds, Edge edge, bool statik, IOrientedRectangle edgeLabelRect) : this(new zXwX<RectD>(bounds, bounds), edge, statik, edgeLabelRect)
@@ -947,11 +947,11 @@ namespace W3
                 this.isStatic = statik;
                 if (edgeLabelRect != null)
                 {
-                    this.kind = AGa.UGq;
+                    this.kind = PlacementItemKind.UGq;
                 }
                 else
                 {
-                    this.kind = AGa.mGc;
+                    this.kind = PlacementItemKind.mGc;
                 }
                 this.labelLayout = edgeLabelRect;
             }
@@ -965,22 +965,22 @@ namespace W3
 
             internal bool IsNode()
             {
-                return this.kind == AGa.HG9;
+                return this.kind == PlacementItemKind.HG9;
             }
 
             internal bool IsNodeLabel()
             {
-                return this.kind == AGa.kGt;
+                return this.kind == PlacementItemKind.kGt;
             }
 
             internal bool IsEdgeLabel()
             {
-                return this.kind == AGa.UGq;
+                return this.kind == PlacementItemKind.UGq;
             }
 
             internal bool IsEdgeSegment()
             {
-                return this.kind == AGa.mGc;
+                return this.kind == PlacementItemKind.mGc;
             }
 
             internal bool IsStatic()

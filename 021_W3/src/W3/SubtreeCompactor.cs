@@ -591,7 +591,7 @@ namespace W3 {
       int number = 1;
 
       foreach (Node node in layoutGraph.Nodes) {
-        planes.Add(new Plane(node, number++, node.Layout.Bounds, node.Layout.Bounds, AGa.HG9));
+        planes.Add(new Plane(node, number++, node.Layout.Bounds, node.Layout.Bounds, PlacementItemKind.HG9));
 
         YList<object> occupationRects = GetOccupationRectangles(node);
         if (occupationRects != null && occupationRects.tRP != 0) { // Size
@@ -601,19 +601,19 @@ namespace W3 {
                                    center.Y + occupationRect.Y, occupationRect.Width, occupationRect.Height);
             // The relative rectangle is kept as the original bounds, so the absolute position can
             // be recomputed after moves.
-            planes.Add(new Plane(node, number++, rect, occupationRect, AGa.dGh));
+            planes.Add(new Plane(node, number++, rect, occupationRect, PlacementItemKind.dGh));
           }
         }
       }
 
       foreach (Edge edge in layoutGraph.Edges) {
-        planes.Add(new Plane(edge, number++, GetSegment(edge), AGa.mGc));
+        planes.Add(new Plane(edge, number++, GetSegment(edge), PlacementItemKind.mGc));
         YList<INXF> paths = GetDependentPaths(edge);
         if (paths != null && paths.tRP != 0) {
           foreach (INXF path in paths) {
             LineSegment segment = path.GetPath(layoutGraph);
             // Each dependent path gets a plane of its own for the same edge.
-            planes.Add(new Plane(edge, number++, segment, AGa.mGc, path));
+            planes.Add(new Plane(edge, number++, segment, PlacementItemKind.mGc, path));
           }
         }
       }
@@ -672,7 +672,7 @@ namespace W3 {
     }
 
     internal sealed class Plane : IPlaneObject {
-      private readonly AGa kind;
+      private readonly PlacementItemKind kind;
       internal readonly int number;
       private readonly INXF dependentPath;
       private bool movable;
@@ -680,19 +680,19 @@ namespace W3 {
       private readonly object item;
       private IPlaneObject workingPath;
 
-      public Plane(object item, int nr, RectD boundary, RectD oldBounds, AGa flags) {
+      public Plane(object item, int nr, RectD boundary, RectD oldBounds, PlacementItemKind flags) {
         SetOriginalBounds(default(RectD?));
         this.dependentPath = null;
         number = nr;
         this.item = item;
         AssignWorkingPath(new zXwX<RectD>(boundary, boundary));
         kind = flags;
-        if (flags != AGa.mGc) {
+        if (flags != PlacementItemKind.mGc) {
           SetOriginalBounds(new RectD?(oldBounds));
         }
       }
 
-      public Plane(object item, int nr, IPlaneObject path, AGa flags) {
+      public Plane(object item, int nr, IPlaneObject path, PlacementItemKind flags) {
         SetOriginalBounds(default(RectD?));
         this.dependentPath = null;
         number = nr;
@@ -701,14 +701,14 @@ namespace W3 {
         kind = flags;
       }
 
-      public Plane(object item, int nr, IPlaneObject path, AGa flags, INXF dependPath) {
+      public Plane(object item, int nr, IPlaneObject path, PlacementItemKind flags, INXF dependPath) {
         SetOriginalBounds(default(RectD?));
         this.dependentPath = null;
         number = nr;
         this.item = item;
         AssignWorkingPath(path);
         kind = flags;
-        if (flags == AGa.mGc) {
+        if (flags == PlacementItemKind.mGc) {
           this.dependentPath = dependPath;
         }
       }
@@ -730,7 +730,7 @@ namespace W3 {
       }
 
       public bool IsMovableNode() {
-        return this.IsMovable() && this.kind == AGa.HG9;
+        return this.IsMovable() && this.kind == PlacementItemKind.HG9;
       }
 
       public RectD? GetOriginalBounds() {
@@ -746,15 +746,15 @@ namespace W3 {
       }
 
       public bool IsNode() {
-        return this.kind == AGa.HG9;
+        return this.kind == PlacementItemKind.HG9;
       }
 
       public bool IsEdge() {
-        return this.kind == AGa.mGc;
+        return this.kind == PlacementItemKind.mGc;
       }
 
       public bool IsOccupation() {
-        return this.kind == AGa.dGh;
+        return this.kind == PlacementItemKind.dGh;
       }
 
       public object GetItem() {

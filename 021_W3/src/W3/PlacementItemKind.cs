@@ -3,7 +3,7 @@ namespace W3
     /// <summary>
     /// VGk and dGh are declared out of numeric order; rely on their values, not their listing.
     /// </summary>
-    internal enum AGa : sbyte
+    internal enum PlacementItemKind : sbyte
     {
         HG9,
         mGc,
