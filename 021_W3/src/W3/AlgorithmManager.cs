@@ -54,7 +54,7 @@ namespace W3 {
       // The hider is created before any substructure is built, and every later phase passes this
       // same instance on.
       graphHider = new LayoutGraphHider(graph);
-      HashSet<Node> groupNodes = graph.Context.GetData<HashSet<Node>>(DgN6.LgLl);
+      HashSet<Node> groupNodes = graph.Context.GetData<HashSet<Node>>(LayoutConstraintTranslatorContext.LgLl);
       // The excluded set is only replaced when the context provides one, so a set from an earlier
       // Init stays in effect.
       if (groupNodes != null)

@@ -19,7 +19,7 @@ namespace W3
 		/// No explicit component arranger is passed to the base class; the plain ComponentLayout
 		/// pass at the end does the final arranging when it runs.
 		/// </summary>
-		internal EgNq(DgN6 constraints) : base(null)
+		internal EgNq(LayoutConstraintTranslatorContext constraints) : base(null)
 		{
 			_constraintSource = constraints;
 		}
@@ -469,7 +469,7 @@ namespace W3
 		#region private fields
 		private UnionFind _unionFind;
 
-		private readonly DgN6 _constraintSource;
+		private readonly LayoutConstraintTranslatorContext _constraintSource;
 
 		private bool isSpreadComponents = true;
 

@@ -129,8 +129,8 @@ namespace W3 {
             constraints.AddConstraints(nodes1, new LayoutConstraint.SeparationConstraint(orientation, distance), nodes2);
         }
 
-        internal DgN6 CreateTranslatorContext(LayoutGraph layoutGraph) {
-            var layoutConstraintTranslatorContext = new DgN6();
+        internal LayoutConstraintTranslatorContext CreateTranslatorContext(LayoutGraph layoutGraph) {
+            var layoutConstraintTranslatorContext = new LayoutConstraintTranslatorContext();
             // Every stored constraint is translated in insertion order into one shared translator
             // context.
             foreach (var t in constraints.GetTriples()) {

@@ -57,7 +57,7 @@ namespace W3
         private IList<YList<Node>> chains;
         private readonly Vg8C.CyNk shapeContext;
 
-        private DgN6 constraintProvider;
+        private LayoutConstraintTranslatorContext constraintProvider;
         private ArrayList<yy2M> nodePairs;
 
         private readonly BlockManager solverQueue;
@@ -76,7 +76,7 @@ namespace W3
           straightenChains = enabled;
         }
 
-        public void Agma(DgN6 provider) {
+        public void Agma(LayoutConstraintTranslatorContext provider) {
             constraintProvider = provider;
         }
 

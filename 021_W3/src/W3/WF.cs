@@ -14,7 +14,7 @@ namespace W3
 		/// Each constraint forwards its stored settings to the builder. Most kinds read only
 		/// source; only the node-distance kinds read target.
 		/// </summary>
-		internal abstract void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder);
+		internal abstract void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder);
 
 		/// <summary>
 		/// Keeps two node groups apart by a distance along one orientation. Unlike the other group
@@ -37,7 +37,7 @@ namespace W3
 				this.orientation = orientation;
 				this.distance = distance;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.cgLg(source, target, this.GetOrientation(), this.GetDistance());
 			}
@@ -63,7 +63,7 @@ namespace W3
 				this.orientation = orientation;
 				this.range = range;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				double num = this.GetRange();
 				// A range of exactly zero selects the plain alignment call with no range argument;
@@ -88,7 +88,7 @@ namespace W3
 			{
 				this.orientation = orientation;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.rgL5(source, this.GetOrientation());
 			}
@@ -114,7 +114,7 @@ namespace W3
 				this.orientation = orientation;
 				this.distance = distance;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				double distance = this.Distance;
 				// Only a negative distance selects the call without a distance; zero and positive
@@ -145,7 +145,7 @@ namespace W3
 				this.flag = flag;
 				this.value = value;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.vgLL(source, this.GetFlag(), this.GetValue());
 			}
@@ -162,7 +162,7 @@ namespace W3
 			{
 				this.value = value;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.ogLm(source, this.GetValue());
 			}
@@ -194,7 +194,7 @@ namespace W3
 				this.width = width;
 				this.height = height;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.HgLd(source, this.Width, this.Height);
 			}
@@ -243,7 +243,7 @@ namespace W3
 				this.left = left;
 				this.top = top;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.ngLW(source, this.Left, this.Top, this.Width, this.Height);
 			}
@@ -273,7 +273,7 @@ namespace W3
 				this.distance = distance;
 				this.orientation = orientation;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				// Only the first node of each sequence is used and any further nodes are ignored.
 				// First throws InvalidOperationException when either sequence is empty, so both
@@ -296,7 +296,7 @@ namespace W3
 			{
 				this.distance = distance;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				// As with the oriented variant, only the first node of source and of target is
 				// used, and an empty sequence makes First throw.
@@ -315,7 +315,7 @@ namespace W3
 			{
 				this.orientation = orientation;
 			}
-			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, DgN6 builder)
+			internal override void Apply(IEnumerable<Node> source, IEnumerable<Node> target, LayoutConstraintTranslatorContext builder)
 			{
 				builder.GgL2(source, this.GetOrientation());
 			}

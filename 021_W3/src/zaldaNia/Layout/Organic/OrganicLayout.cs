@@ -466,7 +466,7 @@ namespace zaldaNia.Layout.Organic
     private bool allowClusterAsGroupSubstructure;
     private TimeSpan substructureTimeLimit;
     private bool avoidNodeEdgeOverlap;
-    private W3.DgN6 structureInfo;
+    private W3.LayoutConstraintTranslatorContext structureInfo;
     private bool allowNodeOverlaps;
     
     private IMapper<Node, SizeD?> originalNodeSizes;
@@ -515,7 +515,7 @@ namespace zaldaNia.Layout.Organic
       advancedOption = a;
     }
 
-    private W3.DgN6 GetStructureInfo(LayoutGraph graph)
+    private W3.LayoutConstraintTranslatorContext GetStructureInfo(LayoutGraph graph)
     {
       if (structureInfo == null)
       {
@@ -1007,10 +1007,10 @@ namespace zaldaNia.Layout.Organic
     
     private void PrepareExtendedMode(LayoutGraph graph)
     {
-      W3.DgN6 info = GetStructureInfo(graph);
+      W3.LayoutConstraintTranslatorContext info = GetStructureInfo(graph);
       if (info.agL1 != null)
       {
-        graph.Context.AddData(W3.DgN6.LgLl, info.agL1);
+        graph.Context.AddData(W3.LayoutConstraintTranslatorContext.LgLl, info.agL1);
       }
       // Any direction data the caller already had is kept, so that RestoreExtendedModeData can put
       // it back.
@@ -1676,7 +1676,7 @@ namespace zaldaNia.Layout.Organic
             graph.Context.Remove(PreferredEdgeLengthDataKey);
           }
         }
-        graph.Context.Remove(W3.DgN6.LgLl);
+        graph.Context.Remove(W3.LayoutConstraintTranslatorContext.LgLl);
         graph.DisposeDataMap(nodeSizes);
       }
     }

@@ -1,4 +1,4 @@
-// Data keys that W3/DgN6.cs takes from the library's key registry.
+// Data keys that W3/LayoutConstraintTranslatorContext.cs takes from the library's key registry.
 using System.Linq;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout.Organic;

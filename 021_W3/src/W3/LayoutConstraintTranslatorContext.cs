@@ -8,7 +8,7 @@ namespace W3
     /// <summary>
     /// This class provides methods that can be used to add constraints.
     /// </summary>
-    internal sealed class DgN6
+    internal sealed class LayoutConstraintTranslatorContext
     {
         /// <summary>
         /// Key for a set of nodes bound in the graph context.
@@ -30,7 +30,7 @@ namespace W3
         /// </summary>
         private bool _isEmpty = true;
         internal System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> agL1;
-        internal DgN6()
+        internal LayoutConstraintTranslatorContext()
         {
             _constraints = new OptionalData();
         }
