@@ -42,7 +42,7 @@ namespace W3
         // During the label placement algorithm we have to keep track of arrow labels along
         // node by node basis since their position must be adjusted before the regular bbox-calculator
         // can do its work
-        private IMapper<Node, List<C7Np>> nodeArrowLabels;
+        private IMapper<Node, List<NodeArrowLabel>> nodeArrowLabels;
 
         private readonly FYu<EQJ> assignedArrowLabels = new FYu<EQJ>();
 
@@ -302,8 +302,8 @@ namespace W3
                 return;
             }
 
-            this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<C7Np>>();
-            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, C7Np.XyS3>();
+            this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<NodeArrowLabel>>();
+            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeArrowLabel.XyS3>();
             foreach (var node in graph.Nodes)
             {
                 var labels = edgeLabels?[node];
@@ -345,7 +345,7 @@ namespace W3
                         foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed? LabelAlongEdgePlacements.AtTarget 
                                                                        : LabelAlongEdgePlacements.AtSource))
                         {
-                            var side = new C7Np(elj, reversed, nl, minimumDistance, assocEdge);
+                            var side = new NodeArrowLabel(elj, reversed, nl, minimumDistance, assocEdge);
                             // Labels the node storage rejects are not counted, so they stay on the
                             // dummy node and still need space there.
                             if (storage.MySY(side))
@@ -370,7 +370,7 @@ namespace W3
                             ? LabelAlongEdgePlacements.AtSource
                             : LabelAlongEdgePlacements.AtTarget))
                         {
-                            var side = new C7Np(elj, reversed, nl, minimumDistance, assocEdge);
+                            var side = new NodeArrowLabel(elj, reversed, nl, minimumDistance, assocEdge);
                             if (storage.MySY(side))
                             {
                                 continue;
@@ -401,13 +401,13 @@ namespace W3
         /// Builds the per-node storage lazily and caches it, so every dummy that shares a real node
         /// sees the same occupied space.
         /// </summary>
-        private C7Np.XyS3 GetStorage(Node node, IMapper<Node, C7Np.XyS3> nodeStorage, HierarchicalLayoutContext context,
+        private NodeArrowLabel.XyS3 GetStorage(Node node, IMapper<Node, NodeArrowLabel.XyS3> nodeStorage, HierarchicalLayoutContext context,
             LayoutGraph graph)
         {
             var ret = nodeStorage[node];
             if (ret == null)
             {
-                ret = C7Np.u7Nf(node, context, graph, this.edgeGap);
+                ret = NodeArrowLabel.u7Nf(node, context, graph, this.edgeGap);
                 nodeStorage[node] = ret;
             }
 
@@ -415,9 +415,9 @@ namespace W3
         }
 
         /// <summary>
-        /// Adds a given <see cref="C7Np"/> instance to the associated map of a given node.
+        /// Adds a given <see cref="NodeArrowLabel"/> instance to the associated map of a given node.
         /// </summary>
-        internal void S7LJ(C7Np label, Node node)
+        internal void S7LJ(NodeArrowLabel label, Node node)
         {
             // Does nothing unless y7Lj has created the map. The label is also recorded as
             // assigned, which other passes use to skip it.
@@ -426,7 +426,7 @@ namespace W3
                 var list = this.nodeArrowLabels[node];
                 if (list == null)
                 {
-                    list = new List<C7Np>();
+                    list = new List<NodeArrowLabel>();
                     this.nodeArrowLabels[node] = list;
                 }
                 list.Add(label);
@@ -435,18 +435,18 @@ namespace W3
         }
 
         /// <summary>
-        /// Returns the list of <see cref="C7Np"/> instances that have been associated to a given node.
+        /// Returns the list of <see cref="NodeArrowLabel"/> instances that have been associated to a given node.
         /// </summary>
-        internal List<C7Np> q7LT(Node node)
+        internal List<NodeArrowLabel> q7LT(Node node)
         {
             return this.nodeArrowLabels?[node];
         }
 
         /// <summary>
-        /// Retrieves the <see cref="C7Np"/> list that are associated to a given node and for which results have been
+        /// Retrieves the <see cref="NodeArrowLabel"/> list that are associated to a given node and for which results have been
         /// cached during previous layout calculations in the given graph.
         /// </summary>
-        internal static List<C7Np> d7Lv(Node node, LayoutGraph graph)
+        internal static List<NodeArrowLabel> d7Lv(Node node, LayoutGraph graph)
         {
             return HierarchicalEdgeLabelHandler.l7Lo(graph).q7LT(node);
         }

@@ -97,13 +97,13 @@ namespace W3
                 layout.SetLocation(x, y);
                 return;
             }
-            List<C7Np> spots = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
-            if (spots != null && !vu.yR<C7Np>(spots))
+            List<NodeArrowLabel> spots = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
+            if (spots != null && !vu.yR<NodeArrowLabel>(spots))
             {
                 // Sorting by the x coordinate of the structure part lets a border segment be
                 // closed whenever that coordinate changes.
-                ListHelpers.StableSort<C7Np>(spots, (o1, o2) => IEnumerableExtensions.Compare(o1.C7NI().uySN(), o2.C7NI().uySN()));
-                C7Np prev = null;
+                ListHelpers.StableSort<NodeArrowLabel>(spots, (o1, o2) => IEnumerableExtensions.Compare(o1.C7NI().uySN(), o2.C7NI().uySN()));
+                NodeArrowLabel prev = null;
                 k7O2 helper = core.Y7Le();
                 foreach (var item in spots)
                 {
@@ -164,7 +164,7 @@ namespace W3
                 // The last part is not closed inside the loop, so it is closed here the same way.
                 if (prev != null)
                 {
-                    C7Np.RySg structurePart = prev.C7NI();
+                    NodeArrowLabel.RySg structurePart = prev.C7NI();
                     double coord = structurePart.uySN() + halfWidth;
                     BorderLine lastBorder = structurePart.eyS5() ? borders.v7Zc(0, layout) : borders.v7Zc(2, layout);
                     double position = prev.K7Ld() + halfHeight;

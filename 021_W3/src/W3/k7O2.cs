@@ -391,10 +391,10 @@ namespace W3
 					}
 				}
 			}
-			List<C7Np> list2 = nodeLabelData.q7LT(node);
-			if (list2 != null && !vu.yR<C7Np>(list2))
+			List<NodeArrowLabel> list2 = nodeLabelData.q7LT(node);
+			if (list2 != null && !vu.yR<NodeArrowLabel>(list2))
 			{
-				foreach (C7Np item2 in list2)
+				foreach (NodeArrowLabel item2 in list2)
 				{
 					if (BelongsToEdge(edge, item2))
 					{
@@ -420,7 +420,7 @@ namespace W3
 		/// A label belongs to the edge if it names the edge directly or if it matches one of the
 		/// entries xbA holds for the edge.
 		/// </summary>
-		private bool BelongsToEdge(Edge edge, C7Np label)
+		private bool BelongsToEdge(Edge edge, NodeArrowLabel label)
 		{
 			if (label.M7Ns() == edge)
 			{

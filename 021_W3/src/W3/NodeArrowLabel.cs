@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Layout.Hierarchical;
 
-  internal partial class C7Np
+  internal partial class NodeArrowLabel
   {
     private readonly EQJ label;
 
@@ -29,7 +29,7 @@ namespace W3
     /// which points downward; <paramref name="reversed" /> swaps the sides), at the placement's
     /// distance to the edge. Vertically it starts just outside the node.
     /// </summary>
-    internal C7Np(EQJ label, bool reversed, RySg part, double minimumDistance, Edge edge)
+    internal NodeArrowLabel(EQJ label, bool reversed, RySg part, double minimumDistance, Edge edge)
     {
       this.label = label;
       this.part = part;
@@ -138,7 +138,7 @@ namespace W3
       /// Takes the label's width from the free space of its side; returns true (and takes
       /// nothing) when it does not fit.
       /// </summary>
-      internal bool MySY(C7Np label)
+      internal bool MySY(NodeArrowLabel label)
       {
         bool top = label.C7NI().eyS5();
         double used = top ? topUsed : bottomUsed;
