@@ -16,9 +16,9 @@ namespace W3
     /// </summary>
     internal interface IAreaEdgeRouter
     {
-        void WNiG(EWzB data);
+        void WNiG(AreaEdgeRoutingData data);
 
-        void RouteEdges(EWzB data);
+        void RouteEdges(AreaEdgeRoutingData data);
 
         ILayoutAlgorithm XNiS();
     }

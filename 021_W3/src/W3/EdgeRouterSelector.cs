@@ -20,7 +20,7 @@ namespace W3
 		/// chooses an edge router for the given data and routes the edges with it.
 		/// </summary>
 		/// <param name="data">the routing data</param>
-		public void WNiG(EWzB data)
+		public void WNiG(AreaEdgeRoutingData data)
 		{   // choose the right edge router
 			router = ChooseRouter(data.P2dl(), data);
 
@@ -29,7 +29,7 @@ namespace W3
 		}
 
 		// routing the edges
-		public void RouteEdges(EWzB data)
+		public void RouteEdges(AreaEdgeRoutingData data)
 		{
 			router.RouteEdges(data);
 		}
@@ -40,7 +40,7 @@ namespace W3
 		}
 
 		// dispatches between routing algorithms depending on the current data
-		protected virtual IAreaEdgeRouter ChooseRouter(zaldaNia.Layout.Graph.LayoutGraph graph, EWzB data)
+		protected virtual IAreaEdgeRouter ChooseRouter(zaldaNia.Layout.Graph.LayoutGraph graph, AreaEdgeRoutingData data)
 		{
 			// The scope masks come from partial layout data. A missing key leaves the mapper null,
 			// and that counts as no restriction.

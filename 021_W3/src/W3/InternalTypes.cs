@@ -594,8 +594,8 @@ namespace W3
 
     internal interface IEdgeRoutingStep
     {
-        void Apply(EWzB data);
-        void RouteEdges(EWzB data);
+        void Apply(AreaEdgeRoutingData data);
+        void RouteEdges(AreaEdgeRoutingData data);
         ILayoutAlgorithm GetRouter();
     }
 

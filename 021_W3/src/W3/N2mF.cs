@@ -18,10 +18,10 @@ namespace W3
 		{
 			router = new StraightLineEdgeRouter(null);
 		}
-		public void WNiG(EWzB mergedConfig)
+		public void WNiG(AreaEdgeRoutingData mergedConfig)
 		{
 		}
-		public void RouteEdges(EWzB configuration)
+		public void RouteEdges(AreaEdgeRoutingData configuration)
 		{
 			router.ApplyLayout(configuration.P2dl());
 		}

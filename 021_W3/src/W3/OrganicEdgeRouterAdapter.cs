@@ -17,10 +17,10 @@ namespace W3
         /// <summary>
         /// Does nothing. Edges are only routed in RouteEdges.
         /// </summary>
-        public void WNiG(EWzB data)
+        public void WNiG(AreaEdgeRoutingData data)
         {
         }
-        public void RouteEdges(EWzB data)
+        public void RouteEdges(AreaEdgeRoutingData data)
         {
             var layoutGraph = data.P2dl();
             this.router.ApplyLayout(layoutGraph);

@@ -26,7 +26,7 @@ namespace W3
 			{
 				router = new zaldaNia.Layout.Router.EdgeRouter(null);
 			}
-			public void WNiG(EWzB mergedConfig)
+			public void WNiG(AreaEdgeRoutingData mergedConfig)
 			{
 				EdgeRouterEdgeDescriptor defaultEdgeDescriptor = router.DefaultEdgeDescriptor;
 				// Only the octilinear style maps directly; every other partial style is routed
@@ -44,7 +44,7 @@ namespace W3
 				// A fixed clearance of 5 between nodes and edges.
 				router.MinimumNodeToEdgeDistance = 5.0;
 			}
-			public void RouteEdges(EWzB configuration)
+			public void RouteEdges(AreaEdgeRoutingData configuration)
 			{
 				LayoutGraph layoutGraph = configuration.P2dl();
 				router.StopDuration = configuration.M2dN();
@@ -97,7 +97,7 @@ namespace W3
 
 		internal class AutomaticRoutingAlgorithm : EdgeRouterSelector
 		{
-			protected override IAreaEdgeRouter ChooseRouter(LayoutGraph graph, EWzB configuration)
+			protected override IAreaEdgeRouter ChooseRouter(LayoutGraph graph, AreaEdgeRoutingData configuration)
 			{
 				// The routing style is chosen from the current drawing and written into the
 				// configuration before the algorithm is built.
@@ -133,10 +133,10 @@ namespace W3
 			{
 				router = new StraightLineEdgeRouter(null);
 			}
-			public void WNiG(EWzB mergedConfig)
+			public void WNiG(AreaEdgeRoutingData mergedConfig)
 			{
 			}
-			public void RouteEdges(EWzB configuration)
+			public void RouteEdges(AreaEdgeRoutingData configuration)
 			{
 				router.ApplyLayout(configuration.P2dl());
 			}
@@ -154,7 +154,7 @@ namespace W3
 
 		private readonly IAreaEdgeRouter routingAlgorithm;
 
-		private readonly EWzB routingConfiguration;
+		private readonly AreaEdgeRoutingData routingConfiguration;
 
 		private readonly IMapper<Edge, EdgePortCandidates> sourcePortCandidates;
 
@@ -168,13 +168,13 @@ namespace W3
 		internal PartialEdgeRerouter(LayoutGraph graph, ClearAreaLayout configurator, IAreaEdgeRouter routeEdgesAlgorithm)
 			: this(graph, configurator.FixPorts, configurator.yWCo(), routeEdgesAlgorithm)
 		{
-			routingConfiguration = new EWzB(graph, configurator.EdgeRoutingStyle, configurator.oWCF(), configurator.xWCV(), configurator.ConsiderEdges);
+			routingConfiguration = new AreaEdgeRoutingData(graph, configurator.EdgeRoutingStyle, configurator.oWCF(), configurator.xWCV(), configurator.ConsiderEdges);
 			routingAlgorithm.WNiG(routingConfiguration);
 		}
 		internal PartialEdgeRerouter(LayoutGraph graph, FillAreaLayout configurator, IAreaEdgeRouter routeEdgesAlgorithm)
 			: this(graph, fixPorts: true, null, routeEdgesAlgorithm)
 		{
-			routingConfiguration = new EWzB(graph, PartialRoutingStyle.Automatic, configurator.c2d9(), configurator.i2dq(), true);
+			routingConfiguration = new AreaEdgeRoutingData(graph, PartialRoutingStyle.Automatic, configurator.c2d9(), configurator.i2dq(), true);
 			routingAlgorithm.WNiG(routingConfiguration);
 		}
 		private PartialEdgeRerouter(LayoutGraph graph, bool fixPorts, LayoutAbortController abortController, IAreaEdgeRouter routeEdgesAlgorithm)
@@ -194,7 +194,7 @@ namespace W3
 		{
 			this.additionalModelMargin = additionalModelMargin;
 		}
-		internal EWzB GetRoutingConfiguration()
+		internal AreaEdgeRoutingData GetRoutingConfiguration()
 		{
 			return routingConfiguration;
 		}

@@ -21,7 +21,7 @@ namespace W3
       };
     }
 
-    public void WNiG([NotNull] EWzB bundledLayoutData)
+    public void WNiG([NotNull] AreaEdgeRoutingData bundledLayoutData)
     {
       _router.MinimumNodeToEdgeDistance = 4;
       var defaultDescriptor = _router.DefaultEdgeDescriptor;
@@ -46,7 +46,7 @@ namespace W3
       return _router;
     }
 
-    public void RouteEdges([NotNull] EWzB bundledLayoutData)
+    public void RouteEdges([NotNull] AreaEdgeRoutingData bundledLayoutData)
     {
       var graph = bundledLayoutData.P2dl();
 

@@ -17,10 +17,10 @@ namespace W3
     /// </summary>
     internal sealed class EmptyEdgeRouter : IAreaEdgeRouter
     {
-        public void WNiG(EWzB data)
+        public void WNiG(AreaEdgeRoutingData data)
         {
         }
-        public void RouteEdges(EWzB data)
+        public void RouteEdges(AreaEdgeRoutingData data)
         {
         }
         public ILayoutAlgorithm XNiS()

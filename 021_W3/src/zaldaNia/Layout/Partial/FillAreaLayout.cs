@@ -35,14 +35,14 @@ namespace W3
             coreLayout = layout;
         }
 
-        public void WNiG(EWzB context)
+        public void WNiG(AreaEdgeRoutingData context)
         {
         }
 
         /// <summary>
         /// The wrapped layout, when present, runs on the context's graph. WNiG does nothing.
         /// </summary>
-        public void RouteEdges(EWzB context)
+        public void RouteEdges(AreaEdgeRoutingData context)
         {
             if (coreLayout != null)
             {
@@ -59,7 +59,7 @@ namespace W3
 
 namespace W3
 {
-    internal sealed class EWzB
+    internal sealed class AreaEdgeRoutingData
     {
         private double distance;
 
@@ -87,19 +87,19 @@ namespace W3
         /// The style given at construction is kept as the initial style. The current style starts
         /// equal to it and may later be changed with J2dg.
         /// </summary>
-        internal EWzB(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Partial.RoutingStyle style)
+        internal AreaEdgeRoutingData(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Partial.RoutingStyle style)
         {
             this.graph = graph;
             initialRoutingStyle = style;
             J2dg(style);
         }
 
-        internal EWzB(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Partial.RoutingStyle style, bool option) : this(graph, style)
+        internal AreaEdgeRoutingData(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Partial.RoutingStyle style, bool option) : this(graph, style)
         {
             this.option = option;
         }
 
-        internal EWzB(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Partial.RoutingStyle style, bool first, bool second, bool third) : this(graph, style)
+        internal AreaEdgeRoutingData(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Partial.RoutingStyle style, bool first, bool second, bool third) : this(graph, style)
         {
             firstOption = first;
             secondOption = second;

@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Partial
         private readonly SubgraphPlacer localLayout;
         private double graphicsFuzziness;
         private IAreaEdgeRouter edgeRouter;
-        private EWzB routingContext;
+        private AreaEdgeRoutingData routingContext;
         private PointD? originalPosition;
         private IMapper<Node, object> clearAreaComponentIds;
         private IMapper<Node, object> originalSubgraphCompoundMap;
@@ -497,7 +497,7 @@ namespace zaldaNia.Layout.Partial
         {
             grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             groupBoundaryEdges = new GroupBoundaryEdges(grouping);
-            routingContext = new EWzB(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
+            routingContext = new AreaEdgeRoutingData(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
 
             // create some helper mappings
             PrepareComponents(graph);
