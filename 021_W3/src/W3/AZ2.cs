@@ -129,15 +129,15 @@ namespace W3
             }
 
 
-            D9n.i53A connectorPoint;
+            OrthogonalBoundedRoute.i53A connectorPoint;
             if (JZm)
             {
-                connectorPoint = new D9n.i53A(new zaldaNia.Geometry.PointD(0, baseline.MaxValue));
+                connectorPoint = new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseline.MaxValue));
             }
             else
             {
                 // Without JZm edges leave from the vertical middle of the parent's bounds.
-                connectorPoint = new D9n.i53A(new zaldaNia.Geometry.PointD(0, baseline.MaxValue - shape.OI1().Height / 2));
+                connectorPoint = new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseline.MaxValue - shape.OI1().Height / 2));
             }
             double baseY = baseline.MaxValue;
             int rightCount = 0;
@@ -148,14 +148,14 @@ namespace W3
                 zaldaNia.Layout.Graph.Node target = edge.Target;
                 D0e childShape = D07(target);
                 // create poly line connections
-                D9n.d53i connector = P0W(edge, childShape);
+                OrthogonalBoundedRoute.d53i connector = P0W(edge, childShape);
                 if (specRoots)
                 {
                     if (IsRightOfChild(edge))
                     {
                         // Right-side children stack downward in edge order: 0, SZL, 2 * SZL below
                         // baseY.
-                        connector.s9H(new D9n.i53A(new zaldaNia.Geometry.PointD(0, baseY + rightCount * SZL)));
+                        connector.s9H(new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseY + rightCount * SZL)));
                         rightCount++;
                     }
                     else
@@ -164,7 +164,7 @@ namespace W3
                         // Left-side children are numbered from the far end, so the last left edge
                         // gets the lowest height: with specWay = 3 and SZL = 10 the offsets are
                         // 20, 10, 0 above baseY.
-                        connector.s9H(new D9n.i53A(new zaldaNia.Geometry.PointD(0, baseY + ((specWay - specLasy) * SZL))));
+                        connector.s9H(new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseY + ((specWay - specLasy) * SZL))));
                     }
                 }
                 else
@@ -227,7 +227,7 @@ namespace W3
 
             LayoutPortCandidate candidate = z0X(node);
 
-            D9n.g53U connector = e02(node, shape);
+            OrthogonalBoundedRoute.g53U connector = e02(node, shape);
             // Each case adds bends according to the port side so that the incoming edge reaches
             // the node from the requested direction.
             switch (direction)

@@ -98,14 +98,14 @@ namespace W3
       return shape;
     }
 
-    internal D9n.d53i P0W(Edge edge, D0e shape)
+    internal OrthogonalBoundedRoute.d53i P0W(Edge edge, D0e shape)
     {
-      return new D9n.d53i(V03, edge, shape);
+      return new OrthogonalBoundedRoute.d53i(V03, edge, shape);
     }
 
-    internal D9n.g53U e02(Node node, D0e shape)
+    internal OrthogonalBoundedRoute.g53U e02(Node node, D0e shape)
     {
-      return new D9n.g53U(L0g(node), shape);
+      return new OrthogonalBoundedRoute.g53U(L0g(node), shape);
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ namespace W3 {
             // The bus runs at fraction vhh of the minimum layer gap below the root layer's
             // trailing extent.
             PointD busPoint = new PointD(0, distanceToChildren + minLayerDistance * vhh);
-            D9n.i53A busAnchor = new D9n.i53A(busPoint);
+            OrthogonalBoundedRoute.i53A busAnchor = new OrthogonalBoundedRoute.i53A(busPoint);
             D0e merged = null;
             bool previousSkipsLayer = false;
 
@@ -119,7 +119,7 @@ namespace W3 {
             }
 
             shape.w0f();
-            D9n.i53A bendAnchor = null;
+            OrthogonalBoundedRoute.i53A bendAnchor = null;
             // Orthogonal routes and bus mode bend on the shared bus point; otherwise, when edge
             // labels exist, a bend at the highest child top keeps the straight part of each edge
             // clear of the labels.
@@ -134,7 +134,7 @@ namespace W3 {
                     D0e childShape = D07(child);
                     min = System.Math.Min(min, childShape.s0Q());
                 }
-                bendAnchor = new D9n.i53A(new PointD(busPoint.X, min));
+                bendAnchor = new OrthogonalBoundedRoute.i53A(new PointD(busPoint.X, min));
             }
 
             // Non-orthogonal edges without labels and without bus mode are drawn as one straight
@@ -143,7 +143,7 @@ namespace W3 {
                 Node child = edge.Target;
                 if (IsOrthogonal() || OhI || BhV) {
                     D0e childShape = D07(child);
-                    D9n.d53i route = P0W(edge, childShape);
+                    OrthogonalBoundedRoute.d53i route = P0W(edge, childShape);
                     if (bendAnchor != null) {
                         route.s9H(bendAnchor);
                         route.N90(1);
@@ -214,7 +214,7 @@ namespace W3 {
                 return;
             }
             LayoutPortCandidate candidate = z0X(node);
-            D9n.g53U connector = e02(node, shape);
+            OrthogonalBoundedRoute.g53U connector = e02(node, shape);
             switch (direction) {
                 case ParentConnectorDirection.Up: {
                         if (candidate.Side == PortSides.Right) {

@@ -237,14 +237,14 @@ namespace W3
 			return TransformPoint(matrix, edge.SourcePortLocation);
 		}
 
-		internal D9n.d53i CreateEdgeShape(Edge edge, D0e shape)
+		internal OrthogonalBoundedRoute.d53i CreateEdgeShape(Edge edge, D0e shape)
 		{
-			return new D9n.d53i(matrix, edge, shape);
+			return new OrthogonalBoundedRoute.d53i(matrix, edge, shape);
 		}
 
-		internal D9n.g53U CreateNodeShapeWrapper(Node node, D0e shape)
+		internal OrthogonalBoundedRoute.g53U CreateNodeShapeWrapper(Node node, D0e shape)
 		{
-			return new D9n.g53U(CreateNodeShape(node), shape);
+			return new OrthogonalBoundedRoute.g53U(CreateNodeShape(node), shape);
 		}
 
 		[NotNull]

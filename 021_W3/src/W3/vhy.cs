@@ -171,7 +171,7 @@ namespace W3
 					double leftDistance = childShape.bI2(ParentConnectorDirection.Up, leftCopy);
 					double move = Math.Min(rightDistance, leftDistance) - spacing;
 					childShape.s0t(move);
-					D9n.d53i route = this.P0W(edge, childShape);
+					OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
 					childShape.n0n();
 					route.R53D();
 				}
@@ -181,7 +181,7 @@ namespace W3
 					// formed by the leftmost connector.
 					double distance = Math.Max(this.qh1, this.KhR);
 					childShape.j0Z(leftBarrier, distance);
-					D9n.d53i route = this.P0W(edge, childShape);
+					OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
 					route.N9k(0);
 					if (parentIsSplit && rightCount == 0)
 					{
@@ -202,7 +202,7 @@ namespace W3
 				{
 					double distance = Math.Max(this.qh1, this.KhR);
 					childShape.O0s(rightBarrier, distance);
-					D9n.d53i route = this.P0W(edge, childShape);
+					OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
 					route.A9p(0);
 					if (parentIsSplit && leftCount == 0)
 					{
@@ -259,11 +259,11 @@ namespace W3
 			shape.w0f();
 			// The bottom border is reset here so the bus point is taken at y 0.
 			bottom.SetValue(double.MinValue, double.MaxValue, 0.0);
-			D9n.i53A busPoint = new D9n.i53A(new PointD(0.0, bottom.MaxValue));
+			OrthogonalBoundedRoute.i53A busPoint = new OrthogonalBoundedRoute.i53A(new PointD(0.0, bottom.MaxValue));
 			foreach (Edge edge in root.OutEdges)
 			{
 				D0e childShape = this.D07(edge.Target);
-				D9n.d53i route = this.P0W(edge, childShape);
+				OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
 				route.s9H(busPoint);
 				route.N90(1);
 				route.A9p(0);
@@ -286,7 +286,7 @@ namespace W3
 				return;
 			}
 			LayoutPortCandidate candidate = this.z0X(node);
-			D9n.g53U portPartner = this.e02(node, shape);
+			OrthogonalBoundedRoute.g53U portPartner = this.e02(node, shape);
 			switch (direction)
 			{
 			case ParentConnectorDirection.Up:

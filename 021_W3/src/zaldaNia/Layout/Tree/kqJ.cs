@@ -80,7 +80,7 @@ namespace W3
         Graph.Node child = edge.Target;
         D0e childShape = D07(child);
         shape.G09(childShape);
-        D9n.d53i connector = P0W(edge, childShape);
+        OrthogonalBoundedRoute.d53i connector = P0W(edge, childShape);
         // The child keeps its position; only its connector is fitted to the merged shape.
         connector.N90(0);
         childShape.n0n();
@@ -97,7 +97,7 @@ namespace W3
         return;
       }
       LayoutPortCandidate candidate = z0X(node);
-      D9n.g53U connector = e02(node, shape);
+      OrthogonalBoundedRoute.g53U connector = e02(node, shape);
       // For each direction the connector is bent according to the side the port candidate is on,
       // and then it leaves the node toward the parent in that direction.
       switch (direction)

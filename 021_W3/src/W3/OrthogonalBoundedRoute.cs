@@ -11,9 +11,9 @@ namespace W3
   /// An edge route drawn by moving a shape's connector (the cursor) through bounds: each move
   /// changes one coordinate, so every step is axis-parallel.
   /// </summary>
-  internal partial class D9n : BoundedRoute
+  internal partial class OrthogonalBoundedRoute : BoundedRoute
   {
-    protected D9n(D0e cursor) : base(cursor)
+    protected OrthogonalBoundedRoute(D0e cursor) : base(cursor)
     {
     }
 
@@ -64,7 +64,7 @@ namespace W3
     /// The route of an edge into a child's connector; it opens with the edge's source port (in
     /// the placer's frame) as bound 0.
     /// </summary>
-    internal partial class d53i : D9n
+    internal partial class d53i : OrthogonalBoundedRoute
     {
       private readonly Edge edge;
       private readonly PointD sourcePoint;
@@ -102,7 +102,7 @@ namespace W3
     }
 
     /// <summary>A route around two shapes: bound 0 is the first shape, bound 1 the second.</summary>
-    internal partial class g53U : D9n
+    internal partial class g53U : OrthogonalBoundedRoute
     {
       internal g53U(D0e first, D0e second) : base(second)
       {
