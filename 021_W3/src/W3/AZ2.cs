@@ -129,15 +129,15 @@ namespace W3
             }
 
 
-            OrthogonalBoundedRoute.i53A connectorPoint;
+            OrthogonalBoundedRoute.PointBound connectorPoint;
             if (JZm)
             {
-                connectorPoint = new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseline.MaxValue));
+                connectorPoint = new OrthogonalBoundedRoute.PointBound(new zaldaNia.Geometry.PointD(0, baseline.MaxValue));
             }
             else
             {
                 // Without JZm edges leave from the vertical middle of the parent's bounds.
-                connectorPoint = new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseline.MaxValue - shape.OI1().Height / 2));
+                connectorPoint = new OrthogonalBoundedRoute.PointBound(new zaldaNia.Geometry.PointD(0, baseline.MaxValue - shape.OI1().Height / 2));
             }
             double baseY = baseline.MaxValue;
             int rightCount = 0;
@@ -155,7 +155,7 @@ namespace W3
                     {
                         // Right-side children stack downward in edge order: 0, SZL, 2 * SZL below
                         // baseY.
-                        connector.s9H(new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseY + rightCount * SZL)));
+                        connector.s9H(new OrthogonalBoundedRoute.PointBound(new zaldaNia.Geometry.PointD(0, baseY + rightCount * SZL)));
                         rightCount++;
                     }
                     else
@@ -164,7 +164,7 @@ namespace W3
                         // Left-side children are numbered from the far end, so the last left edge
                         // gets the lowest height: with specWay = 3 and SZL = 10 the offsets are
                         // 20, 10, 0 above baseY.
-                        connector.s9H(new OrthogonalBoundedRoute.i53A(new zaldaNia.Geometry.PointD(0, baseY + ((specWay - specLasy) * SZL))));
+                        connector.s9H(new OrthogonalBoundedRoute.PointBound(new zaldaNia.Geometry.PointD(0, baseY + ((specWay - specLasy) * SZL))));
                     }
                 }
                 else

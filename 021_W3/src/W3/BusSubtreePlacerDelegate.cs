@@ -91,7 +91,7 @@ namespace W3 {
 			}
 			// The bus segment begins one spacing below the top of the root shape, at the root's
 			// centre.
-			var top = new OrthogonalBoundedRoute.i53A(new PointD(result.I0G(), result.s0i() + spacing));
+			var top = new OrthogonalBoundedRoute.PointBound(new PointD(result.I0G(), result.s0i() + spacing));
 			// Example with 7 children: halfDegree 3, rest 4, quarterDegree 1, quarterRest 2,
 			// giving groups of 1 left, 2 right, 2 most-left and 2 most-right, in out-edge order.
 			int halfDegree = localRoot.OutDegree / 2;

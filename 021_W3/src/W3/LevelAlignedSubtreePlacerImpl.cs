@@ -53,7 +53,7 @@ namespace W3 {
             // The bus runs at fraction vhh of the minimum layer gap below the root layer's
             // trailing extent.
             PointD busPoint = new PointD(0, distanceToChildren + minLayerDistance * vhh);
-            OrthogonalBoundedRoute.i53A busAnchor = new OrthogonalBoundedRoute.i53A(busPoint);
+            OrthogonalBoundedRoute.PointBound busAnchor = new OrthogonalBoundedRoute.PointBound(busPoint);
             D0e merged = null;
             bool previousSkipsLayer = false;
 
@@ -119,7 +119,7 @@ namespace W3 {
             }
 
             shape.w0f();
-            OrthogonalBoundedRoute.i53A bendAnchor = null;
+            OrthogonalBoundedRoute.PointBound bendAnchor = null;
             // Orthogonal routes and bus mode bend on the shared bus point; otherwise, when edge
             // labels exist, a bend at the highest child top keeps the straight part of each edge
             // clear of the labels.
@@ -134,7 +134,7 @@ namespace W3 {
                     D0e childShape = D07(child);
                     min = System.Math.Min(min, childShape.s0Q());
                 }
-                bendAnchor = new OrthogonalBoundedRoute.i53A(new PointD(busPoint.X, min));
+                bendAnchor = new OrthogonalBoundedRoute.PointBound(new PointD(busPoint.X, min));
             }
 
             // Non-orthogonal edges without labels and without bus mode are drawn as one straight

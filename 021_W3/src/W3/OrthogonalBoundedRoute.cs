@@ -17,7 +17,7 @@ namespace W3
     {
     }
 
-    internal void s9H(i53A bound)
+    internal void s9H(PointBound bound)
     {
       AddBound(bound);
     }
@@ -53,9 +53,9 @@ namespace W3
     }
 
     /// <summary>A bound spanned by one point.</summary>
-    internal partial class i53A : RoutingBound
+    internal partial class PointBound : RoutingBound
     {
-      internal i53A(PointD point) : base(point)
+      internal PointBound(PointD point) : base(point)
       {
       }
     }
@@ -74,7 +74,7 @@ namespace W3
         this.edge = edge;
         edge.ClearBends();
         sourcePoint = FramedSubtreePlacerBase.TransformPoint(matrix, edge.SourcePortLocation);
-        AddBound(new i53A(sourcePoint));
+        AddBound(new PointBound(sourcePoint));
       }
 
       /// <summary>Ends at the source port and writes the route to the edge as bends.</summary>

@@ -259,7 +259,7 @@ namespace W3
 			shape.w0f();
 			// The bottom border is reset here so the bus point is taken at y 0.
 			bottom.SetValue(double.MinValue, double.MaxValue, 0.0);
-			OrthogonalBoundedRoute.i53A busPoint = new OrthogonalBoundedRoute.i53A(new PointD(0.0, bottom.MaxValue));
+			OrthogonalBoundedRoute.PointBound busPoint = new OrthogonalBoundedRoute.PointBound(new PointD(0.0, bottom.MaxValue));
 			foreach (Edge edge in root.OutEdges)
 			{
 				D0e childShape = this.D07(edge.Target);
