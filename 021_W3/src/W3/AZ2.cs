@@ -148,7 +148,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Node target = edge.Target;
                 D0e childShape = D07(target);
                 // create poly line connections
-                OrthogonalBoundedRoute.d53i connector = P0W(edge, childShape);
+                OrthogonalBoundedRoute.ChildEdgeRoute connector = P0W(edge, childShape);
                 if (specRoots)
                 {
                     if (IsRightOfChild(edge))

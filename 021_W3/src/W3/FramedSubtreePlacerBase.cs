@@ -98,9 +98,9 @@ namespace W3
       return shape;
     }
 
-    internal OrthogonalBoundedRoute.d53i P0W(Edge edge, D0e shape)
+    internal OrthogonalBoundedRoute.ChildEdgeRoute P0W(Edge edge, D0e shape)
     {
-      return new OrthogonalBoundedRoute.d53i(V03, edge, shape);
+      return new OrthogonalBoundedRoute.ChildEdgeRoute(V03, edge, shape);
     }
 
     internal OrthogonalBoundedRoute.g53U e02(Node node, D0e shape)

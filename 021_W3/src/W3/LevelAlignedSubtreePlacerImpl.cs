@@ -143,7 +143,7 @@ namespace W3 {
                 Node child = edge.Target;
                 if (IsOrthogonal() || OhI || BhV) {
                     D0e childShape = D07(child);
-                    OrthogonalBoundedRoute.d53i route = P0W(edge, childShape);
+                    OrthogonalBoundedRoute.ChildEdgeRoute route = P0W(edge, childShape);
                     if (bendAnchor != null) {
                         route.s9H(bendAnchor);
                         route.N90(1);

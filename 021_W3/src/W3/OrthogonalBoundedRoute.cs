@@ -64,12 +64,12 @@ namespace W3
     /// The route of an edge into a child's connector; it opens with the edge's source port (in
     /// the placer's frame) as bound 0.
     /// </summary>
-    internal partial class d53i : OrthogonalBoundedRoute
+    internal partial class ChildEdgeRoute : OrthogonalBoundedRoute
     {
       private readonly Edge edge;
       private readonly PointD sourcePoint;
 
-      internal d53i(FramedSubtreePlacerBase.PlacerMatrix matrix, Edge edge, D0e cursor) : base(cursor)
+      internal ChildEdgeRoute(FramedSubtreePlacerBase.PlacerMatrix matrix, Edge edge, D0e cursor) : base(cursor)
       {
         this.edge = edge;
         edge.ClearBends();

@@ -237,9 +237,9 @@ namespace W3
 			return TransformPoint(matrix, edge.SourcePortLocation);
 		}
 
-		internal OrthogonalBoundedRoute.d53i CreateEdgeShape(Edge edge, D0e shape)
+		internal OrthogonalBoundedRoute.ChildEdgeRoute CreateEdgeShape(Edge edge, D0e shape)
 		{
-			return new OrthogonalBoundedRoute.d53i(matrix, edge, shape);
+			return new OrthogonalBoundedRoute.ChildEdgeRoute(matrix, edge, shape);
 		}
 
 		internal OrthogonalBoundedRoute.g53U CreateNodeShapeWrapper(Node node, D0e shape)

@@ -171,7 +171,7 @@ namespace W3
 					double leftDistance = childShape.bI2(ParentConnectorDirection.Up, leftCopy);
 					double move = Math.Min(rightDistance, leftDistance) - spacing;
 					childShape.s0t(move);
-					OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
+					OrthogonalBoundedRoute.ChildEdgeRoute route = this.P0W(edge, childShape);
 					childShape.n0n();
 					route.R53D();
 				}
@@ -181,7 +181,7 @@ namespace W3
 					// formed by the leftmost connector.
 					double distance = Math.Max(this.qh1, this.KhR);
 					childShape.j0Z(leftBarrier, distance);
-					OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
+					OrthogonalBoundedRoute.ChildEdgeRoute route = this.P0W(edge, childShape);
 					route.N9k(0);
 					if (parentIsSplit && rightCount == 0)
 					{
@@ -202,7 +202,7 @@ namespace W3
 				{
 					double distance = Math.Max(this.qh1, this.KhR);
 					childShape.O0s(rightBarrier, distance);
-					OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
+					OrthogonalBoundedRoute.ChildEdgeRoute route = this.P0W(edge, childShape);
 					route.A9p(0);
 					if (parentIsSplit && leftCount == 0)
 					{
@@ -263,7 +263,7 @@ namespace W3
 			foreach (Edge edge in root.OutEdges)
 			{
 				D0e childShape = this.D07(edge.Target);
-				OrthogonalBoundedRoute.d53i route = this.P0W(edge, childShape);
+				OrthogonalBoundedRoute.ChildEdgeRoute route = this.P0W(edge, childShape);
 				route.s9H(busPoint);
 				route.N90(1);
 				route.A9p(0);

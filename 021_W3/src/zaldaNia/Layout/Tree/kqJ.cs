@@ -80,7 +80,7 @@ namespace W3
         Graph.Node child = edge.Target;
         D0e childShape = D07(child);
         shape.G09(childShape);
-        OrthogonalBoundedRoute.d53i connector = P0W(edge, childShape);
+        OrthogonalBoundedRoute.ChildEdgeRoute connector = P0W(edge, childShape);
         // The child keeps its position; only its connector is fitted to the merged shape.
         connector.N90(0);
         childShape.n0n();
