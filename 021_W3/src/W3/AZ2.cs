@@ -227,7 +227,7 @@ namespace W3
 
             LayoutPortCandidate candidate = z0X(node);
 
-            OrthogonalBoundedRoute.g53U connector = e02(node, shape);
+            OrthogonalBoundedRoute.TwoShapeRoute connector = e02(node, shape);
             // Each case adds bends according to the port side so that the incoming edge reaches
             // the node from the requested direction.
             switch (direction)

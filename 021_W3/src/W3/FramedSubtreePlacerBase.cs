@@ -103,9 +103,9 @@ namespace W3
       return new OrthogonalBoundedRoute.ChildEdgeRoute(V03, edge, shape);
     }
 
-    internal OrthogonalBoundedRoute.g53U e02(Node node, D0e shape)
+    internal OrthogonalBoundedRoute.TwoShapeRoute e02(Node node, D0e shape)
     {
-      return new OrthogonalBoundedRoute.g53U(L0g(node), shape);
+      return new OrthogonalBoundedRoute.TwoShapeRoute(L0g(node), shape);
     }
 
     /// <summary>

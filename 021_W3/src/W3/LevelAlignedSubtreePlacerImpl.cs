@@ -214,7 +214,7 @@ namespace W3 {
                 return;
             }
             LayoutPortCandidate candidate = z0X(node);
-            OrthogonalBoundedRoute.g53U connector = e02(node, shape);
+            OrthogonalBoundedRoute.TwoShapeRoute connector = e02(node, shape);
             switch (direction) {
                 case ParentConnectorDirection.Up: {
                         if (candidate.Side == PortSides.Right) {

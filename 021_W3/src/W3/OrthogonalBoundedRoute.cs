@@ -102,9 +102,9 @@ namespace W3
     }
 
     /// <summary>A route around two shapes: bound 0 is the first shape, bound 1 the second.</summary>
-    internal partial class g53U : OrthogonalBoundedRoute
+    internal partial class TwoShapeRoute : OrthogonalBoundedRoute
     {
-      internal g53U(D0e first, D0e second) : base(second)
+      internal TwoShapeRoute(D0e first, D0e second) : base(second)
       {
         AddBound(new RoutingBound(new PointD(first.c0J(), first.d0T()), new PointD(first.k0w(), first.s0i())));
         AddBound(new RoutingBound(new PointD(second.c0J(), second.d0T()), new PointD(second.k0w(), second.s0i())));

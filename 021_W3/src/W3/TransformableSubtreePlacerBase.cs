@@ -242,9 +242,9 @@ namespace W3
 			return new OrthogonalBoundedRoute.ChildEdgeRoute(matrix, edge, shape);
 		}
 
-		internal OrthogonalBoundedRoute.g53U CreateNodeShapeWrapper(Node node, D0e shape)
+		internal OrthogonalBoundedRoute.TwoShapeRoute CreateNodeShapeWrapper(Node node, D0e shape)
 		{
-			return new OrthogonalBoundedRoute.g53U(CreateNodeShape(node), shape);
+			return new OrthogonalBoundedRoute.TwoShapeRoute(CreateNodeShape(node), shape);
 		}
 
 		[NotNull]

@@ -482,7 +482,7 @@ namespace W3
 		{
 			TreeLayout.SubtreeShape shape = nodeShapeProvider[localRoot];
 			D0e shapeBuilder = new D0e(FramedSubtreePlacerBase.PlacerMatrix.X5lC, shape);
-			OrthogonalBoundedRoute.g53U transformer = new OrthogonalBoundedRoute.g53U(shapeBuilder, shapeBuilder);
+			OrthogonalBoundedRoute.TwoShapeRoute transformer = new OrthogonalBoundedRoute.TwoShapeRoute(shapeBuilder, shapeBuilder);
 			// The builder is updated both before and after the transformation steps, so the shape
 			// is finalized only once the rotations are done.
 			shapeBuilder.n0n();

@@ -286,7 +286,7 @@ namespace W3
 				return;
 			}
 			LayoutPortCandidate candidate = this.z0X(node);
-			OrthogonalBoundedRoute.g53U portPartner = this.e02(node, shape);
+			OrthogonalBoundedRoute.TwoShapeRoute portPartner = this.e02(node, shape);
 			switch (direction)
 			{
 			case ParentConnectorDirection.Up:

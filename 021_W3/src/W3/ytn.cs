@@ -187,7 +187,7 @@ namespace W3
 
         private void RouteToParent([NotNull]Node node, ParentConnectorDirection parentPreference,[NotNull]D0e result)
         {
-            OrthogonalBoundedRoute.g53U nodeShape = e02(node, result);
+            OrthogonalBoundedRoute.TwoShapeRoute nodeShape = e02(node, result);
             result.n0n();
             // A node with no incoming edge needs no route to a parent.
             if (node.YX3r == null)

@@ -97,7 +97,7 @@ namespace W3
         return;
       }
       LayoutPortCandidate candidate = z0X(node);
-      OrthogonalBoundedRoute.g53U connector = e02(node, shape);
+      OrthogonalBoundedRoute.TwoShapeRoute connector = e02(node, shape);
       // For each direction the connector is bent according to the side the port candidate is on,
       // and then it leaves the node toward the parent in that direction.
       switch (direction)
