@@ -98,12 +98,12 @@ namespace W3
     }
 
     [NotNull]
-    internal ArrayList<yy2M> GetSeparations([NotNull] LayoutGraph graph)
+    internal ArrayList<MinDistanceNodePair> GetSeparations([NotNull] LayoutGraph graph)
     {
       if (separationData == null)
       {
         // A fresh empty list is returned so callers never have to check for null.
-        return new ArrayList<yy2M>();
+        return new ArrayList<MinDistanceNodePair>();
       }
       return separationData.CreateSeparations();
     }
@@ -212,14 +212,14 @@ namespace W3
       }
 
       [NotNull]
-      internal ArrayList<yy2M> CreateSeparations()
+      internal ArrayList<MinDistanceNodePair> CreateSeparations()
       {
-        var result = new ArrayList<yy2M>();
+        var result = new ArrayList<MinDistanceNodePair>();
         // Entries keep the order in which they were added.
         for (var i = 0; i < entries.Count; i++)
         {
           var entry = entries[i];
-          result.K3x(new yy2M(entry.First, entry.Second, entry.Distance));
+          result.K3x(new MinDistanceNodePair(entry.First, entry.Second, entry.Distance));
         }
         return result;
       }

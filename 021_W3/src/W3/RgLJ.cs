@@ -58,7 +58,7 @@ namespace W3
         private readonly Vg8C.CyNk shapeContext;
 
         private LayoutConstraintTranslatorContext constraintProvider;
-        private ArrayList<yy2M> nodePairs;
+        private ArrayList<MinDistanceNodePair> nodePairs;
 
         private readonly BlockManager solverQueue;
 
@@ -99,7 +99,7 @@ namespace W3
             shapeConstraints = new ArrayList<Vg8C>();
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
-            nodePairs = new ArrayList<yy2M>();
+            nodePairs = new ArrayList<MinDistanceNodePair>();
             solverQueue = new BlockManager(graph.Nodes.Count * 2);
             nodeSizes = sizes;
             nodeBounds = bounds;
@@ -373,12 +373,12 @@ namespace W3
         }
 
         private void CollectNodePairs() {
-            ArrayList<yy2M> pairs = constraintProvider.sgNB().GetSeparations(wXln);
+            ArrayList<MinDistanceNodePair> pairs = constraintProvider.sgNB().GetSeparations(wXln);
             if (preferredEdgeLengths != null) {
                 foreach (Edge edge in wXln.Edges) {
                     double length = preferredEdgeLengths[edge];
                     if (length > 0) {
-                        pairs.K3x(new yy2M(edge.Source, edge.Target, length));
+                        pairs.K3x(new MinDistanceNodePair(edge.Source, edge.Target, length));
                     }
                 }
             }
@@ -392,9 +392,9 @@ namespace W3
                     return byTarget != 0 ? byTarget : W3.IEnumerableExtensions.Compare(second.Ny2O, first.Ny2O);
                 }
             );
-            yy2M previous = null;
+            MinDistanceNodePair previous = null;
             for (int i = 0; i < pairs.S3H(); i++) {
-                yy2M pair = pairs.G39(i);
+                MinDistanceNodePair pair = pairs.G39(i);
                 // Hy2x compares only the two nodes and ignores the distance, so later entries of
                 // the same pair are skipped. A null previous never matches, so the first pair is
                 // always kept.
@@ -406,10 +406,10 @@ namespace W3
         }
 
         // only keep those node pairs where at least one node is marked as structural
-        private ArrayList<yy2M> FilterStructuralPairs(ArrayList<yy2M> pairs) {
-            ArrayList<yy2M> result = new ArrayList<yy2M>();
+        private ArrayList<MinDistanceNodePair> FilterStructuralPairs(ArrayList<MinDistanceNodePair> pairs) {
+            ArrayList<MinDistanceNodePair> result = new ArrayList<MinDistanceNodePair>();
             for (int i = 0; i < pairs.S3H(); i++) {
-                yy2M pair = pairs.G39(i);
+                MinDistanceNodePair pair = pairs.G39(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
                     result.K3x(pair);
                 }
@@ -655,7 +655,7 @@ namespace W3
                 return;
             }
             for (int i = 0; i < nodePairs.S3H(); i++) {
-                yy2M pair = nodePairs.G39(i);
+                MinDistanceNodePair pair = nodePairs.G39(i);
                 double minDistance = pair.Ny2O;
                 // scale the requested distance with the current spacing factor
                 minDistance *= spacingFactor;
@@ -1805,7 +1805,7 @@ namespace W3
         }
 
         // node pair with a minimum distance, used to find duplicate pairs
-        internal sealed class yy2M {
+        internal sealed class MinDistanceNodePair {
             // the node with the smaller index
             internal readonly Node sy28;
 
@@ -1815,7 +1815,7 @@ namespace W3
             // minimum distance for the node pair
             internal readonly double Ny2O;
 
-            internal yy2M(Node first, Node second, double distance) {
+            internal MinDistanceNodePair(Node first, Node second, double distance) {
                 // The nodes are stored ordered by index, so (a,b) and (b,a) become equal pairs and
                 // sort together.
                 sy28 = (first.Index < second.Index) ? first : second;
@@ -1830,7 +1830,7 @@ namespace W3
                 if (other == null || GetType() != other.GetType()) {
                     return false;
                 }
-                yy2M pair = (yy2M)other;
+                MinDistanceNodePair pair = (MinDistanceNodePair)other;
                 if ((sy28 != null) ? !sy28.Equals(pair.sy28) : (pair.sy28 != null)) {
                     return false;
                 }
