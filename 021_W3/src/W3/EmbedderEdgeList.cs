@@ -69,9 +69,9 @@ namespace W3
     internal EmbedderEdge Last => edges.Count > 0 ? edges[edges.Count - 1] : null;
 
     /// <summary>A cursor from the first edge on.</summary>
-    internal u50U T2on()
+    internal EdgeListCursor T2on()
     {
-      return new u50U(this);
+      return new EdgeListCursor(this);
     }
 
     public override string ToString()
@@ -80,12 +80,12 @@ namespace W3
     }
 
     /// <summary>Walks the list from the first edge on.</summary>
-    internal sealed class u50U
+    internal sealed class EdgeListCursor
     {
       private readonly EmbedderEdgeList list;
       private int index;
 
-      internal u50U(EmbedderEdgeList list)
+      internal EdgeListCursor(EmbedderEdgeList list)
       {
         this.list = list;
       }

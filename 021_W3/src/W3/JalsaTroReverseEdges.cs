@@ -595,7 +595,7 @@ namespace W3
 					{
 						// everything found for this side
 						targetFound = true;
-						EmbedderEdgeList.u50U e;
+						EmbedderEdgeList.EdgeListCursor e;
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
@@ -641,7 +641,7 @@ namespace W3
 		/// </summary>
 		private void  ReleaseEdges(EmbedderEdgeList list, p2Gx s)
 		{
-			EmbedderEdgeList.u50U e = list.T2on();
+			EmbedderEdgeList.EdgeListCursor e = list.T2on();
 			
 			while (e.Q50K())
 			{
@@ -872,7 +872,7 @@ namespace W3
 							b.J2oN(edge);
 						}
 						
-						EmbedderEdgeList.u50U e;
+						EmbedderEdgeList.EdgeListCursor e;
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
@@ -962,7 +962,7 @@ namespace W3
 						m1.x2od().n2oU();
 					
 					
-					EmbedderEdgeList.u50U e = m1.x2od().T2on();
+					EmbedderEdgeList.EdgeListCursor e = m1.x2od().T2on();
 					while (e.Q50K())
 					{
 						EmbedderEdge me = (EmbedderEdge) e.A50n();
@@ -993,7 +993,7 @@ namespace W3
 			for (int i = 0; i < nodes.Length; i++)
 			{
 				p2Gx m1 = nodes[i];
-				EmbedderEdgeList.u50U e = m1.x2od().T2on();
+				EmbedderEdgeList.EdgeListCursor e = m1.x2od().T2on();
 				
 				while (e.Q50K())
 				{
@@ -1027,7 +1027,7 @@ namespace W3
 			
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				EmbedderEdgeList.u50U e = nodes[i].x2od().T2on();
+				EmbedderEdgeList.EdgeListCursor e = nodes[i].x2od().T2on();
 				while (e.Q50K())
 				{
 					EmbedderEdge me = (EmbedderEdge) e.A50n();
@@ -1200,7 +1200,7 @@ namespace W3
 		{
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sen = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 			
-			EmbedderEdgeList.u50U it = releasedEdges.T2on();
+			EmbedderEdgeList.EdgeListCursor it = releasedEdges.T2on();
 			while (it.Q50K())
 			{
 				EmbedderEdge me = (EmbedderEdge) it.A50n();

@@ -282,7 +282,7 @@ namespace W3
 					if (separator.dNSQ() == targetId)
 					{
 						done = true;
-						EmbedderEdgeList.u50U cursor = nodeDummyEdges.T2on();
+						EmbedderEdgeList.EdgeListCursor cursor = nodeDummyEdges.T2on();
 						while (cursor.Q50K())
 						{
 							EmbedderEdge pending = (EmbedderEdge) cursor.A50n();
