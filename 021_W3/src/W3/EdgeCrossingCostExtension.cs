@@ -123,7 +123,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       YList<EdgeCellInfo> crossingLanes = ended.Cell.GetAttachedData().GetEdgeCellInfos();
       if (crossingLanes != null && crossingLanes.tRP != 0)
       {
-        ArrayList<LaneCrossingChecker.T5G0> crossings = new ArrayList<LaneCrossingChecker.T5G0>(crossingLanes.Count);
+        ArrayList<LaneCrossingChecker.RequestCrossing> crossings = new ArrayList<LaneCrossingChecker.RequestCrossing>(crossingLanes.Count);
         HashSet<LaneChannels> visitedSharedLanes = [];
         var dstRequest = Context.CurrentRequest;
         for (ListCell<EdgeCellInfo> cell = crossingLanes.FirstCell; cell != null; cell = cell.Next)
@@ -132,7 +132,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           EdgeCellInfo crossinglane = cell.Info;
           // the edge stored as the crossingLane might have no EdgeRoute if it was found as a shared
           // edge in another partition cell of the same edge
-          LaneCrossingChecker.T5G0 edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
+          LaneCrossingChecker.RequestCrossing edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
           LaneCrossingChecker.q5Q7 crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
           LaneChannels crossingEdgeInfo = crossinglane.GetChannelPair();
           // A shared lane is counted only once per cell, however many lanes refer to it.
@@ -262,7 +262,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       return false;
     }
 
-    private LaneCrossingChecker.T5G0 FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
+    private LaneCrossingChecker.RequestCrossing FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
     {
       var edgeCrossings = ended.Items;
       if (edgeCrossings != null && !edgeCrossings.q3k())

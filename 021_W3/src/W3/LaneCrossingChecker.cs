@@ -34,7 +34,7 @@ namespace W3
     /// <param name="previous">the crossing already found between the two edges, or null</param>
     /// <param name="enterRange">the part of the lane's enter interval that is used</param>
     /// <param name="exitRange">the part of the lane's exit interval that is used</param>
-    internal q5Q7 aWet(EdgeCellInfo lane, T5G0 previous, zaldaNia.Layout.Router.Interval enterRange, zaldaNia.Layout.Router.Interval exitRange)
+    internal q5Q7 aWet(EdgeCellInfo lane, RequestCrossing previous, zaldaNia.Layout.Router.Interval enterRange, zaldaNia.Layout.Router.Interval exitRange)
     {
       RectD bounds = registered.Cell.Bounds;
       if (lane.EnterInterval == null || lane.ExitInterval == null || registered.EnterInterval == null || registered.ExitInterval == null)
@@ -60,7 +60,7 @@ namespace W3
         return new q5Q7(0, null);
       }
       // A crossing of the same two edges found before is handed on, so it is kept only once.
-      T5G0 crossing = previous ?? new T5G0(lane.Item, registered.Item);
+      RequestCrossing crossing = previous ?? new RequestCrossing(lane.Item, registered.Item);
       return new q5Q7(1, crossing);
     }
 
@@ -97,12 +97,12 @@ namespace W3
     }
 
     /// <summary>A crossing of the edge of a path search request with another item.</summary>
-    internal partial class T5G0
+    internal partial class RequestCrossing
     {
       private readonly object request;
       private readonly object crossedItem;
 
-      internal T5G0(object request, object crossedItem)
+      internal RequestCrossing(object request, object crossedItem)
       {
         this.request = request;
         this.crossedItem = crossedItem;
@@ -119,9 +119,9 @@ namespace W3
     internal sealed class q5Q7
     {
       private readonly int count;
-      private readonly T5G0 crossing;
+      private readonly RequestCrossing crossing;
 
-      internal q5Q7(int count, T5G0 crossing)
+      internal q5Q7(int count, RequestCrossing crossing)
       {
         this.count = count;
         this.crossing = crossing;
@@ -134,7 +134,7 @@ namespace W3
       internal bool m5QX() => crossing != null;
 
       /// <summary>The crossing found, or null.</summary>
-      internal T5G0 m5Qm() => crossing;
+      internal RequestCrossing m5Qm() => crossing;
     }
   }
 }

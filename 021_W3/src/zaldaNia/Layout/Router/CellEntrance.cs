@@ -18,7 +18,7 @@ namespace zaldaNia.Layout.Router
 		private double costs;
 		private double heuristicCosts;
 		internal bool Reached;
-		internal ArrayList<LaneCrossingChecker.T5G0> Items;
+		internal ArrayList<LaneCrossingChecker.RequestCrossing> Items;
 		internal IndexedHeap<CellEntranceQueue.Priority, CellEntrance>.HeapNode Entry;
 		private bool settled;
 		private bool restricted;

@@ -503,7 +503,7 @@ namespace zaldaNia.Layout.Router
 		internal bool fWMD;
 
 		/// <summary>The edge crossings found for this lane while it was searched (EdgeCrossingCostExtension).</summary>
-		internal ArrayList<LaneCrossingChecker.T5G0> HWMj;
+		internal ArrayList<LaneCrossingChecker.RequestCrossing> HWMj;
 
 		private LaneCrossingChecker crossingTester;
 
