@@ -133,7 +133,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           // the edge stored as the crossingLane might have no EdgeRoute if it was found as a shared
           // edge in another partition cell of the same edge
           LaneCrossingChecker.RequestCrossing edgeCrossing = FindEdgeCrossing(ended, dstRequest, crossinglane.Item);
-          LaneCrossingChecker.q5Q7 crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
+          LaneCrossingChecker.CrossingTestResult crossingType = crossinglane.uWeC().aWet(lane, edgeCrossing, enterInterval, exitIvalPrev);
           LaneChannels crossingEdgeInfo = crossinglane.GetChannelPair();
           // A shared lane is counted only once per cell, however many lanes refer to it.
           if (crossingEdgeInfo is null || visitedSharedLanes.Add(crossingEdgeInfo))

@@ -34,12 +34,12 @@ namespace W3
     /// <param name="previous">the crossing already found between the two edges, or null</param>
     /// <param name="enterRange">the part of the lane's enter interval that is used</param>
     /// <param name="exitRange">the part of the lane's exit interval that is used</param>
-    internal q5Q7 aWet(EdgeCellInfo lane, RequestCrossing previous, zaldaNia.Layout.Router.Interval enterRange, zaldaNia.Layout.Router.Interval exitRange)
+    internal CrossingTestResult aWet(EdgeCellInfo lane, RequestCrossing previous, zaldaNia.Layout.Router.Interval enterRange, zaldaNia.Layout.Router.Interval exitRange)
     {
       RectD bounds = registered.Cell.Bounds;
       if (lane.EnterInterval == null || lane.ExitInterval == null || registered.EnterInterval == null || registered.ExitInterval == null)
       {
-        return new q5Q7(0, null);
+        return new CrossingTestResult(0, null);
       }
       double a1 = GetBorderPosition(bounds, registered.EnterInterval, registered.EnterInterval.Range);
       double a2 = GetBorderPosition(bounds, registered.ExitInterval, registered.ExitInterval.Range);
@@ -51,17 +51,17 @@ namespace W3
       }
       if (IsEnd(b1, a1, a2) || IsEnd(b2, a1, a2))
       {
-        return new q5Q7(0, null);
+        return new CrossingTestResult(0, null);
       }
       bool firstInside = a1 < b1 && b1 < a2;
       bool secondInside = a1 < b2 && b2 < a2;
       if (firstInside == secondInside)
       {
-        return new q5Q7(0, null);
+        return new CrossingTestResult(0, null);
       }
       // A crossing of the same two edges found before is handed on, so it is kept only once.
       RequestCrossing crossing = previous ?? new RequestCrossing(lane.Item, registered.Item);
-      return new q5Q7(1, crossing);
+      return new CrossingTestResult(1, crossing);
     }
 
     private static bool IsEnd(double position, double a1, double a2)
@@ -116,12 +116,12 @@ namespace W3
     }
 
     /// <summary>The result of a crossing test: the number of crossings and the crossing found.</summary>
-    internal sealed class q5Q7
+    internal sealed class CrossingTestResult
     {
       private readonly int count;
       private readonly RequestCrossing crossing;
 
-      internal q5Q7(int count, RequestCrossing crossing)
+      internal CrossingTestResult(int count, RequestCrossing crossing)
       {
         this.count = count;
         this.crossing = crossing;
