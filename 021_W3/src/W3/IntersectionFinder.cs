@@ -284,7 +284,7 @@ namespace W3
             {
                 Node firstNode = ((NodeObject)first).GetNode();
                 Node secondNode = ((NodeObject)second).GetNode();
-                return new Intersection(YXvJ.qXyT, firstNode, secondNode);
+                return new Intersection(IntersectionItemKind.qXyT, firstNode, secondNode);
             }
 
             /// <summary>
@@ -400,7 +400,7 @@ namespace W3
             /// </summary>
             private Intersection CreateEdgeIntersection(LineSegment segment1, LineSegment segment2, Edge edge1, Edge edge2, int index1, int index2)
             {
-                Intersection intersection = new Intersection(YXvJ.vXyz, edge1, edge2, segment1, segment2, index1, index2);
+                Intersection intersection = new Intersection(IntersectionItemKind.vXyz, edge1, edge2, segment1, segment2, index1, index2);
 
                 List<Intersection> list1 = this.edgeIntersections[edge1];
                 if (list1 == null)
@@ -430,7 +430,7 @@ namespace W3
 
                     LabelAndLayout label1 = firstLabel.GetLabel();
                     LabelAndLayout label2 = secondLabel.GetLabel();
-                    return new Intersection(YXvJ.oXyO, label1, label2);
+                    return new Intersection(IntersectionItemKind.oXyO, label1, label2);
                 }
                 return null;
             }
@@ -451,7 +451,7 @@ namespace W3
                 {
                     Node node = nodeObject.GetNode();
                     Edge edge = segmentObject.GetEdge();
-                    return new Intersection(YXvJ.mXys, node, edge, segment);
+                    return new Intersection(IntersectionItemKind.mXys, node, edge, segment);
                 }
                 return null;
             }
@@ -468,7 +468,7 @@ namespace W3
                 if (bounds.Intersects(rectangle, 1e-8))
                 {
                     LabelAndLayout label = labelObject.GetLabel();
-                    return new Intersection(YXvJ.pXyQ, nodeObject.GetNode(), label);
+                    return new Intersection(IntersectionItemKind.pXyQ, nodeObject.GetNode(), label);
                 }
                 return null;
             }
@@ -488,7 +488,7 @@ namespace W3
                     Edge edge = segmentObject.GetEdge();
                     LabelAndLayout label = labelObject.GetLabel();
 
-                    return new Intersection(YXvJ.EdgeLabel, edge, label, segment);
+                    return new Intersection(IntersectionItemKind.EdgeLabel, edge, label, segment);
                 }
 
                 return null;

@@ -17,22 +17,22 @@ namespace zaldaNia.Analysis
 
     internal partial class Intersection
     {
-      private readonly YXvJ type;
+      private readonly IntersectionItemKind type;
       private IList<PointD> points;
 
-      internal Intersection(YXvJ type, object item1, object item2)
+      internal Intersection(IntersectionItemKind type, object item1, object item2)
       {
         this.type = type;
         Item1 = item1;
         Item2 = item2;
       }
 
-      internal Intersection(YXvJ type, object item1, object item2, LineSegment segment) : this(type, item1, item2)
+      internal Intersection(IntersectionItemKind type, object item1, object item2, LineSegment segment) : this(type, item1, item2)
       {
         tNyB = segment;
       }
 
-      internal Intersection(YXvJ type, Edge edge1, Edge edge2, LineSegment segment1, LineSegment segment2, int index1, int index2) : this(type, edge1, edge2, segment1)
+      internal Intersection(IntersectionItemKind type, Edge edge1, Edge edge2, LineSegment segment1, LineSegment segment2, int index1, int index2) : this(type, edge1, edge2, segment1)
       {
         rNy4 = segment2;
         pNyz = index1;

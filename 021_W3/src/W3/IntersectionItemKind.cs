@@ -2,7 +2,7 @@
 namespace W3
 {
   /// <summary>The kinds of drawing items that meet in a <see cref="zaldaNia.Analysis.LayoutGraphAlgorithms.Intersection"/>.</summary>
-  internal enum YXvJ
+  internal enum IntersectionItemKind
   {
     /// <summary>Two nodes.</summary>
     qXyT,
