@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (LayoutConstraintTranslatorContext, EgNq, ConstraintCollectingStageBase, OrganicLayout) and
+// Missing from the first commit; written from its callers (LayoutConstraintTranslatorContext, ConstrainedComponentLayout, ConstraintCollectingStageBase, OrganicLayout) and
 // its subclass OptionalData: the recorded organic constraints, handed in insertion order to a
 // jXue receiver.
 namespace W3

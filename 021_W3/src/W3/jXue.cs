@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers and implementers (ConstraintCollectingStageBase, EgNq's
+// Missing from the first commit; written from its callers and implementers (ConstraintCollectingStageBase, ConstrainedComponentLayout's
 // ConstraintCollector): the receiver that hX1n.nX1H hands each recorded constraint to.
 namespace W3
 {

@@ -1249,7 +1249,7 @@ namespace zaldaNia.Layout.Organic
       CalculateInitialPlacement(graph);
       if (extendedMode && scope.IsFullLayout && componentsHandledInternally)
       {
-        new W3.EgNq(GetStructureInfo(graph)).ApplyLayout(graph);
+        new W3.ConstrainedComponentLayout(GetStructureInfo(graph)).ApplyLayout(graph);
       }
       // If the time is already used up, or the quality ratio is 0.1 or less, only the initial
       // placement is kept.

@@ -13,13 +13,13 @@ namespace W3
 	/// components are satisfied. If no area constraints are given, the components that are linked by
 	/// constraints are arranged together by a plain <see cref="ComponentLayout"/> afterwards.
 	/// </summary>
-	internal class EgNq : ComponentLayout
+	internal class ConstrainedComponentLayout : ComponentLayout
 	{
 		/// <summary>
 		/// No explicit component arranger is passed to the base class; the plain ComponentLayout
 		/// pass at the end does the final arranging when it runs.
 		/// </summary>
-		internal EgNq(LayoutConstraintTranslatorContext constraints) : base(null)
+		internal ConstrainedComponentLayout(LayoutConstraintTranslatorContext constraints) : base(null)
 		{
 			_constraintSource = constraints;
 		}
@@ -242,9 +242,9 @@ namespace W3
 			{
 			}
 			#region private fields
-			private readonly EgNq _layout;
+			private readonly ConstrainedComponentLayout _layout;
 			#endregion
-			internal ConstraintCollector(EgNq layout)
+			internal ConstraintCollector(ConstrainedComponentLayout layout)
 			{
 				_layout = layout;
 			}
@@ -322,7 +322,7 @@ namespace W3
 		/// </summary>
 		private sealed class AreaConstraint
 		{
-			internal AreaConstraint(EgNq layout, YList<zaldaNia.Layout.Graph.Node> nodes, double x, double y, double width, double height)
+			internal AreaConstraint(ConstrainedComponentLayout layout, YList<zaldaNia.Layout.Graph.Node> nodes, double x, double y, double width, double height)
 			{
 				_layout = layout;
 				_nodeCounts = new int[_layout._components.Length];
@@ -389,7 +389,7 @@ namespace W3
 			}
 			#region private fields
 			private readonly int[] _nodeCounts;
-			private readonly EgNq _layout;
+			private readonly ConstrainedComponentLayout _layout;
 			private readonly BorderItem _left;
 			private readonly BorderItem _right;
 			private readonly BorderItem _top;
@@ -402,7 +402,7 @@ namespace W3
 		/// </summary>
 		private sealed class UnionFind
 		{
-			internal UnionFind(EgNq layout, int size)
+			internal UnionFind(ConstrainedComponentLayout layout, int size)
 			{
 				_layout = layout;
 				Init(size);
@@ -462,7 +462,7 @@ namespace W3
 				return ret;
 			}
 			#region private fields
-			private readonly EgNq _layout;
+			private readonly ConstrainedComponentLayout _layout;
 			#endregion
 		}
 		#endregion
