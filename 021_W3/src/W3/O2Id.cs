@@ -455,9 +455,9 @@ namespace W3
 					{
 						M2Zh().E2pt(graph);
 					}
-					if (E2ZH() is p2hA)
+					if (E2ZH() is TreeSubstructureStage)
 					{
-						Q2Zz.r2ht(((p2hA) E2ZH()).W2h1());
+						Q2Zz.r2ht(((TreeSubstructureStage) E2ZH()).W2h1());
 					}
 				}
 				if (S2Za() != null)

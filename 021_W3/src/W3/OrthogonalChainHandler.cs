@@ -40,12 +40,12 @@ namespace W3
         private OrthogonalRepresentation representation;
         private PlanarizationInfo embedding;
         private ISet<Node> excludedNodes;
-        private p2hA groupInfo;
+        private TreeSubstructureStage groupInfo;
         public OrthogonalChainHandler(ChainSubstructureStyle style, int minimumSize) { chainStyle = style; minimumChainSize = minimumSize; }
         [System.Runtime.CompilerServices.SpecialName]
-        public p2hA z2tf() { return groupInfo; }
+        public TreeSubstructureStage z2tf() { return groupInfo; }
         [System.Runtime.CompilerServices.SpecialName]
-        public void C2t0(p2hA value) { groupInfo = value; }
+        public void C2t0(TreeSubstructureStage value) { groupInfo = value; }
         [System.Runtime.CompilerServices.SpecialName]
         public void p2tZ(CycleSubstructureStyle value) { cycleStyle = value; }
         [System.Runtime.CompilerServices.SpecialName]

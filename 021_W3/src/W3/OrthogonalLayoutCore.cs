@@ -907,7 +907,7 @@ namespace W3
 
             if (GetTreeSubstructureStyle() == TreeSubstructureStyle.Integrated)
             {
-                var integratedSubtreeLayout = new p2hA(guessedSubtreeOrientation, chainStageCore);
+                var integratedSubtreeLayout = new TreeSubstructureStage(guessedSubtreeOrientation, chainStageCore);
                 subtreeLayout = integratedSubtreeLayout;
                 if (chainStageCore != null)
                 {

@@ -861,7 +861,7 @@ namespace zaldaNia.Layout.Orthogonal
             {
                 // When the tree orientation is AutoDetect, the integrated tree style starts from
                 // TopToBottom.
-                treeLayout = new p2hA(
+                treeLayout = new TreeSubstructureStage(
                     (LayoutOrientation) (orientation == SubstructureOrientation.AutoDetect
                         ? SubstructureOrientation.TopToBottom
                         : orientation),
@@ -870,7 +870,7 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     // The chain layout is linked back to the integrated tree layout, so the two
                     // refer to each other.
-                    chainLayout.C2t0((p2hA) treeLayout);
+                    chainLayout.C2t0((TreeSubstructureStage) treeLayout);
                 }
             }
             else

@@ -11,7 +11,7 @@ namespace W3
 	/// <summary>
 	/// Stage implementation for tree substructures.
 	/// </summary>
-	internal class p2hA : SubstructureProcessor
+	internal class TreeSubstructureStage : SubstructureProcessor
 	{
 		private const int RightDirection = 0;
 		private const int DownDirection = 1;
@@ -24,7 +24,7 @@ namespace W3
 		private YList<Edge> connectorEdges;
 		private YList<Edge> siblingEdges;
 
-		public p2hA(LayoutOrientation orientation, OrthogonalChainHandler rootListener)
+		public TreeSubstructureStage(LayoutOrientation orientation, OrthogonalChainHandler rootListener)
 		{
 			this.orientation = orientation;
 			this.rootListener = rootListener;
