@@ -38,7 +38,7 @@ namespace W3
             int nodeCount = graph.Nodes.Count;
             InitializeNodeInfos();
             YList<Node> leafNodes = CreateLeafNodes(sourceNodes, clusterIds);
-            IDictionary<object, ArrayList<Node>> clusters = new L1B<object, ArrayList<Node>>();
+            IDictionary<object, ArrayList<Node>> clusters = new SortedMap<object, ArrayList<Node>>();
             foreach (Node leaf in leafNodes)
             {
                 object clusterId = GetNodeInfo(leaf).GetIndex();

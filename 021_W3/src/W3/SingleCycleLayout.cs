@@ -629,7 +629,7 @@ namespace W3
 				// Ten clusters are requested.
 				int num = 10;
 				ClusteringAlgorithms.KMeansClustering(graph, clusterIds, mapper, distanceMetric, num, maxIter, new PointD?[num]);
-				clusters = new L1B<object, List<Node>>();
+				clusters = new SortedMap<object, List<Node>>();
 				foreach (Node node in graph.Nodes)
 				{
 					int key = clusterIds[node];

@@ -96,7 +96,7 @@ namespace W3
 		public void Sweep([NotNull] IExactGeometryKernel kernel, [NotNull] ICollection<ExactSegment> segments)
 		{
 			this.kernel = kernel;
-			L1B<ExactPoint, PointEvent> xStruct = new L1B<ExactPoint, PointEvent>(kernel.XNSy);
+			SortedMap<ExactPoint, PointEvent> xStruct = new SortedMap<ExactPoint, PointEvent>(kernel.XNSy);
 			YStructure yStruct = new YStructure(this);
 			this.InitStructures(segments, xStruct, yStruct);
 			SegmentStruct[] segments2 = new SegmentStruct[2];
@@ -172,7 +172,7 @@ namespace W3
 		/// point under the kernel comparer. It then inserts two horizontal guard segments at plus
 		/// and minus kernelMax around every input.
 		/// </summary>
-		private void InitStructures([NotNull] ICollection<ExactSegment> segments, [NotNull] L1B<ExactPoint, PointEvent> xStruct, [NotNull] YStructure yStruct)
+		private void InitStructures([NotNull] ICollection<ExactSegment> segments, [NotNull] SortedMap<ExactPoint, PointEvent> xStruct, [NotNull] YStructure yStruct)
 		{
 			int num = 0;
 			IComparer<ExactPoint> pointComp = this.kernel.XNSy;
@@ -252,7 +252,7 @@ namespace W3
 		/// Queues the crossing of two adjacent segments only if it lies strictly after the current
 		/// sweep point, so that past or current events are never re-added.
 		/// </summary>
-		protected void CheckIntersection([NotNull] ExactPoint point, [NotNull] L1B<ExactPoint, PointEvent> xStruct, [NotNull] SegmentStruct upper, [NotNull] SegmentStruct lower)
+		protected void CheckIntersection([NotNull] ExactPoint point, [NotNull] SortedMap<ExactPoint, PointEvent> xStruct, [NotNull] SegmentStruct upper, [NotNull] SegmentStruct lower)
 		{
 			ExactPoint intersection = upper.segment.O2xi(lower.segment);
 			if (intersection == null)

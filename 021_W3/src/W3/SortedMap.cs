@@ -8,13 +8,13 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>A map that keeps its keys sorted.</summary>
-  internal partial class L1B<T1, T2> : System.Collections.Generic.SortedDictionary<T1, T2>
+  internal partial class SortedMap<T1, T2> : System.Collections.Generic.SortedDictionary<T1, T2>
   {
-    internal L1B()
+    internal SortedMap()
     {
     }
 
-    internal L1B(System.Collections.Generic.IComparer<T1> comparer) : base(comparer)
+    internal SortedMap(System.Collections.Generic.IComparer<T1> comparer) : base(comparer)
     {
     }
 
