@@ -114,7 +114,7 @@ namespace W3
         }
       }
       PlacementGroup obstacles = new PlacementGroup(this, obstacleNodes, obstacleNodes, true, selection);
-      rNj<RoutingTrack> segments = component.GetTracks();
+      ISortedSet<RoutingTrack> segments = component.GetTracks();
       bool placed;
       if (segments != null && !CollectionUtil.IsEmpty(segments))
       {
@@ -266,7 +266,7 @@ namespace W3
       PlacementGroup group,
       PlacementGroup obstacles,
       NodeCenterGridCells restrictions,
-      rNj<RoutingTrack> segments,
+      ISortedSet<RoutingTrack> segments,
       bool preferredOnly)
     {
       RectD bounds = group.Bounds;
@@ -326,7 +326,7 @@ namespace W3
       return candidate;
     }
 
-    YList<RoutingTrack>[] CollectSegments(int maxSteps, rNj<RoutingTrack> segments, int centerX, int centerY)
+    YList<RoutingTrack>[] CollectSegments(int maxSteps, ISortedSet<RoutingTrack> segments, int centerX, int centerY)
     {
       YList<RoutingTrack>[] result = new YList<RoutingTrack>[2]
       {

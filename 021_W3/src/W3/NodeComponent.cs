@@ -25,7 +25,7 @@ namespace W3
     private readonly YList<Edge> _incomingEdges;
     private readonly YList<Edge> _outgoingEdges;
     private readonly YList<Edge> _innerEdges;
-    private rNj<RoutingTrack> _tracks;
+    private ISortedSet<RoutingTrack> _tracks;
 
     internal NodeComponent([NotNull] YList<Node> nodes, bool directed, bool isFragment, [NotNull] LayoutGraph graph)
     {
@@ -150,17 +150,17 @@ namespace W3
       return GetNodeList().Count;
     }
 
-    public rNj<RoutingTrack> GetTracks()
+    public ISortedSet<RoutingTrack> GetTracks()
     {
       return _tracks;
     }
 
-    private void StoreTracks(rNj<RoutingTrack> value)
+    private void StoreTracks(ISortedSet<RoutingTrack> value)
     {
       _tracks = value;
     }
 
-    internal void SetTracks(rNj<RoutingTrack> value)
+    internal void SetTracks(ISortedSet<RoutingTrack> value)
     {
       StoreTracks(value);
     }

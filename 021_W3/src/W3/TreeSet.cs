@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace W3
 {
 
-	internal class TreeSet<T> : rNj<T>, IEnumerable<T> where T : class
+	internal class TreeSet<T> : ISortedSet<T>, IEnumerable<T> where T : class
 	{
 
 		protected TreeMap<T, object> map;

@@ -14,7 +14,7 @@ namespace W3
 		/// Builds horizontal and vertical lines that would align the moved nodes' centers with
 		/// other nodes' centers, keeping only lines within the area.
 		/// </summary>
-		internal static rNj<RoutingTrack> CreateCandidateLines(LayoutGraph graph, NodeComponent movedNodes, b27w.j5hD area, PointD referenceLocation, bool referenceIsVertical, double additionalModelMargin)
+		internal static ISortedSet<RoutingTrack> CreateCandidateLines(LayoutGraph graph, NodeComponent movedNodes, b27w.j5hD area, PointD referenceLocation, bool referenceIsVertical, double additionalModelMargin)
 		{
 			TreeSet<RoutingTrack> lines = new TreeSet<RoutingTrack>(RoutingTrack.PriorityComparer);
 			RectD movedBounds = MDz.Qjy(movedNodes.GetNodes().ToArray());

@@ -9,7 +9,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>A sorted set (TreeSet implements it); its callers enumerate it in order.</summary>
-  internal partial interface rNj<T> : IEnumerable<T>
+  internal partial interface ISortedSet<T> : IEnumerable<T>
   {
   }
 }
