@@ -215,7 +215,7 @@ namespace W3
         LayerCrossingCounter c,
         Comparison<Edge> outEdgeComparison,
         Comparison<Edge> inEdgeComparison,
-        k7jr random,
+        SameLayerCrossingCounter random,
         bool useAlternationRule = true)
     {
       var n1 = nl1.Info;
@@ -518,7 +518,7 @@ namespace W3
     /// <summary>
     /// Performes an ordering step in the iteratively optimization loop of <see cref="EdgeOrderComparers"/>.
     /// </summary>
-    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], DepthFirstSearch> crossMinStrategyFactory, k7jr swimlaneDescriptor,
+    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], DepthFirstSearch> crossMinStrategyFactory, SameLayerCrossingCounter swimlaneDescriptor,
         IHierarchicalConstraintSupport postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
     {
       var graph = gi.Graph;

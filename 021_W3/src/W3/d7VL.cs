@@ -38,7 +38,7 @@ namespace W3
         private BusBundleHandler blockHandler;
         private GroupingSupport groupingSupport;
         private LayoutAbortController abortController;
-        private k7jr sameLayerCrossings;
+        private SameLayerCrossingCounter sameLayerCrossings;
         private SequencerWeightHeuristic weightHeuristic;
 
         /// <summary>
@@ -508,7 +508,7 @@ namespace W3
             }
 
             currentGraph = graph;
-            sameLayerCrossings = new k7jr(graph, context, layoutData.Layers, layoutData.SequenceIndices, sequenceConstraints, layoutData.PrimaryValues, layoutData.SecondaryValues, crossingCounter.U7ch, maximumDuration, abortController);
+            sameLayerCrossings = new SameLayerCrossingCounter(graph, context, layoutData.Layers, layoutData.SequenceIndices, sequenceConstraints, layoutData.PrimaryValues, layoutData.SecondaryValues, crossingCounter.U7ch, maximumDuration, abortController);
             sameLayerCrossings.s7jo(incrementalMapper);
             try
             {

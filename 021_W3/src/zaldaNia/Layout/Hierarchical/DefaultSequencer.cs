@@ -236,7 +236,7 @@ namespace zaldaNia.Layout.Hierarchical
         private Comparison<GraphNode> columnComparison;
         private W3.BusBundleHandler fixedOrderHandler;
         private W3.TabularGroupSupport swapRestriction;
-        private W3.k7jr costTracker;
+        private W3.SameLayerCrossingCounter costTracker;
         private W3.GroupingSupport groupingSupport;
         private System.DateTime startTime;
         private zaldaNia.Layout.Graph.LayoutAbortController abortController;
@@ -461,7 +461,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.data = W3.HierarchicalLayoutUtil.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
             this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
-            this.costTracker = new W3.k7jr(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
+            this.costTracker = new W3.SameLayerCrossingCounter(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
             SortByTendency(this.data);
             if (this.sequenceConstraints != null)
             {

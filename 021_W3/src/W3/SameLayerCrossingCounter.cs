@@ -15,7 +15,7 @@ namespace W3
   /// each crossing is weighted by the crossing costs of both edges. The count of a layer is
   /// brought up to date by <see cref="S7jT"/> after the layer's order changed.
   /// </summary>
-  internal partial class k7jr
+  internal partial class SameLayerCrossingCounter
   {
     private readonly YList<Node>[] layers;
     private readonly int[] sequenceIndices;
@@ -23,7 +23,7 @@ namespace W3
     private readonly List<Edge>[] sameLayerEdges;
     private readonly double[] layerCrossings;
 
-    internal k7jr(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] sequenceIndices, [CanBeNull] IHierarchicalConstraintSupport constraints,
+    internal SameLayerCrossingCounter(LayoutGraph graph, HierarchicalLayoutContext context, YList<Node>[] layers, int[] sequenceIndices, [CanBeNull] IHierarchicalConstraintSupport constraints,
       int[] primaryValues, int[] secondaryValues, double[] crossingCosts, TimeSpan duration, LayoutAbortController abortController)
     {
       this.layers = layers;
