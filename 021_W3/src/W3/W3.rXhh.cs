@@ -249,7 +249,7 @@ namespace W3
 			{
 				Node item = aggregation.bXUU(edge.Source);
 				Node item2 = aggregation.bXUU(edge.Target);
-				gXUJ.BNNi pair = aggregation.zXUa(item, item2);
+				gXUJ.CommonAncestorInfo pair = aggregation.zXUa(item, item2);
 				Node first = pair.iNNJ();
 				Node second = pair.uNNU();
 				// Each distinct pair is counted once, so parallel edges between the same two nodes

@@ -124,11 +124,11 @@ namespace W3
     /// Where the paths of two tree nodes meet: their nearest common ancestor and its two children
     /// on the paths to them. The children are null when one node lies on the other's path.
     /// </summary>
-    internal BNNi zXUa(Node first, Node second)
+    internal CommonAncestorInfo zXUa(Node first, Node second)
     {
       if (first == null || second == null)
       {
-        return new BNNi(null, null, null);
+        return new CommonAncestorInfo(null, null, null);
       }
       var ancestors = new Dictionary<Node, Node>();
       Node below = null;
@@ -143,11 +143,11 @@ namespace W3
         Node firstBelow;
         if (ancestors.TryGetValue(node, out firstBelow))
         {
-          return new BNNi(node, firstBelow, below);
+          return new CommonAncestorInfo(node, firstBelow, below);
         }
         below = node;
       }
-      return new BNNi(null, null, null);
+      return new CommonAncestorInfo(null, null, null);
     }
 
     private static Node Parent(Node treeNode)
@@ -170,13 +170,13 @@ namespace W3
     }
 
     /// <summary>A common ancestor (bNND) and its children on the paths to the two nodes (iNNJ, uNNU).</summary>
-    internal sealed class BNNi
+    internal sealed class CommonAncestorInfo
     {
       private readonly Node ancestor;
       private readonly Node first;
       private readonly Node second;
 
-      internal BNNi(Node ancestor, Node first, Node second)
+      internal CommonAncestorInfo(Node ancestor, Node first, Node second)
       {
         this.ancestor = ancestor;
         this.first = first;
