@@ -7,7 +7,7 @@ namespace W3
     /// Finds ring-shaped substructures with at least minimumSize nodes. This is either the whole
     /// remaining graph when it is a single ring, or rings hanging off a degree-3 node.
     /// </summary>
-    class CycleSubstructureFinder : fXpS
+    class CycleSubstructureFinder : SubstructureFinderBase
     {
         [System.Runtime.CompilerServices.SpecialName]
         public int GetMinimumSize()

@@ -6,7 +6,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal class LeafGroupAnalyzer : fXpS
+	internal class LeafGroupAnalyzer : SubstructureFinderBase
 	{
 		private bool includeCenterNode = true;
 

@@ -8,7 +8,7 @@ namespace W3
     /// <summary>
     /// Abstract helper class with functionality that is needed to find different sorts of substructures in graphs.
     /// </summary>
-    internal abstract class fXpS
+    internal abstract class SubstructureFinderBase
     {
 
         /// <summary>
