@@ -113,7 +113,7 @@ namespace W3
             // ties them together through a temporary anchor node.
             if (Dg6Q)
             {
-                Xyx4[] components = SplitIntoComponents(labels);
+                ConflictComponent[] components = SplitIntoComponents(labels);
                 for (int i = 0; i < components.Length; i++)
                 {
                     // zy8g reduces bg6j to this component's nodes and edges. Jy82 then renumbers
@@ -279,14 +279,14 @@ namespace W3
         /// One connected component of the conflict graph: its candidate nodes, the conflict edges
         /// inside it, and the labels whose candidates fall in it.
         /// </summary>
-        internal class Xyx4
+        internal class ConflictComponent
         {
             private readonly YList<Node> nodes;
             private readonly YList<Edge> edges;
             private readonly YList<LabelVariable> labels;
             private readonly ConflictGraphLabelingBase algorithm;
 
-            public Xyx4(ConflictGraphLabelingBase algorithm)
+            public ConflictComponent(ConflictGraphLabelingBase algorithm)
             {
                 this.algorithm = algorithm;
                 nodes = new YList<Node>();
@@ -502,7 +502,7 @@ namespace W3
         /// so that the connected components group whole labels. The anchors are removed again
         /// before returning.
         /// </summary>
-        private Xyx4[] SplitIntoComponents(LabelVariable[] labels)
+        private ConflictComponent[] SplitIntoComponents(LabelVariable[] labels)
         {
             IMapper<Node, bool> isAnchor = bg6j.CreateNodeDataMap<bool>();
             Node[] anchors = new Node[labels.Length];
@@ -527,10 +527,10 @@ namespace W3
             // for every node, anchors included.
             IMapper<Node, int> componentIndex = W3.ArrayMappers.CreateNodeMapper(new int[bg6j.Nodes.Count]);
             int componentCount = W3.GraphConnectivity.FindConnectedComponents(bg6j, componentIndex).Length;
-            Xyx4[] components = new Xyx4[componentCount];
+            ConflictComponent[] components = new ConflictComponent[componentCount];
             for (int i = 0; i < componentCount; i++)
             {
-                components[i] = new Xyx4(this);
+                components[i] = new ConflictComponent(this);
             }
 
             // A label with no remaining candidate nodes keeps the default value 0 and is therefore
