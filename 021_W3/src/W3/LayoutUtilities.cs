@@ -176,7 +176,7 @@ namespace W3
         /// </summary>
         internal static int MinCostFlowWithLowerBounds([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> lCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> uCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> cost0DP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> supplyDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> dualsNM)
         {
-            WX9b a = new WX9b();
+            CapacityScalingMinCostFlow a = new CapacityScalingMinCostFlow();
             return a.eX9a(graph, lCapDP, uCapDP, cost0DP, supplyDP, flowEM, dualsNM);
         }
 
@@ -206,7 +206,7 @@ namespace W3
         /// </summary>
         internal static int MinCostSourceSinkFlow([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node s, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node t, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> uCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> cost0DP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> dualsNM)
         {
-            WX9b a = new WX9b();
+            CapacityScalingMinCostFlow a = new CapacityScalingMinCostFlow();
             return a.WX9c(graph, s, t, uCapDP, cost0DP, flowEM, dualsNM);
         }
 

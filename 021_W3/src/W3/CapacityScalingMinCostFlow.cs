@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 namespace W3
 {
     ///<summary>Computes a minimum cost flow with a capacity scaling successive shortest path algorithm.</summary>
-    sealed class WX9b
+    sealed class CapacityScalingMinCostFlow
     {
         private zaldaNia.Layout.Graph.LayoutGraph flowGraph;
         private int[] lowerCapacities;
@@ -49,13 +49,13 @@ namespace W3
                 return "\nMinCostFlow-Statistics:\n   Time: " + time + "\n   Scalings: " + Scalings.ToString() + "\n   Augmentations : " + Augmentations.ToString() + "\n   ExtractMins: " + ExtractMins.ToString();
             }
         }
-        private readonly WX9b.Statistics statistics;
+        private readonly CapacityScalingMinCostFlow.Statistics statistics;
         private bool checkOptimality;
         private INodeIntPriorityQueue heap;
         private bool createHeap;
-        public WX9b()
+        public CapacityScalingMinCostFlow()
         {
-            statistics = new WX9b.Statistics();
+            statistics = new CapacityScalingMinCostFlow.Statistics();
             checkOptimality = false;
             createHeap = true;
         }
