@@ -375,7 +375,7 @@ namespace W3
         }
         public int WX9c([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node s, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node t, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> uCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> cost0DP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> dualsNM)
         {
-            PX9y maxFlow = new PX9y();
+            PushRelabelMaxFlow maxFlow = new PushRelabelMaxFlow();
             int maxflowval = maxFlow.KX9L(graph, s, t, uCapDP, flowEM);
             // The maximum flow value becomes the supply at s and the demand at t, so the min-cost
             // run finds the cheapest flow of that size.

@@ -217,7 +217,7 @@ namespace W3
         /// </summary>
         internal static int MaxFlow([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node source, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node sink, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> eCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM)
         {
-            PX9y a = new PX9y();
+            PushRelabelMaxFlow a = new PushRelabelMaxFlow();
             return a.KX9L(graph, source, sink, eCapDP, flowEM);
         }
 

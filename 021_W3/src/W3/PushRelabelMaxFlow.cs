@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 namespace W3
 {
     ///<summary>Computes a maximum flow between two nodes with a push-relabel algorithm that uses global relabeling and gap detection.</summary>
-    sealed class PX9y
+    sealed class PushRelabelMaxFlow
     {
         private zaldaNia.Layout.Graph.Node[] nodes;
         private zaldaNia.Layout.Graph.Edge[] edges;
@@ -25,7 +25,7 @@ namespace W3
         private bool createQueue;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> sinkUnreachable;
         private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> stack;
-        private readonly PX9y.Statistics statistics;
+        private readonly PushRelabelMaxFlow.Statistics statistics;
         private bool hasInfiniteCapacity;
         private int globalRelabelStep;
         private int nextGlobalRelabel;
@@ -63,10 +63,10 @@ namespace W3
                 return "\nMaxFlow-Statistics:\n   Time: " + time + "\n   Pushes: " + Pushes.ToString() + "\n   Inspections: " + Inspections.ToString() + "\n   Relabels: " + Relabels.ToString() + "\n   GlobalRelabels: " + GlobalRelabels.ToString() + "\n   Gaps: " + Gaps.ToString();
             }
         }
-        public PX9y()
+        public PushRelabelMaxFlow()
         {
             IX9l(5);
-            statistics = new PX9y.Statistics();
+            statistics = new PushRelabelMaxFlow.Statistics();
             createQueue = true;
         }
         public string PX93()
