@@ -33,7 +33,7 @@ namespace W3
             return CreateLayoutStage(layout);
         }
 
-        private class IndexedStarStage : jgQS
+        private class IndexedStarStage : StarSubstructureLayout
         {
             internal override void uNDt(Bgih subNodes,
                 LayoutGraph parentGraph,
@@ -42,9 +42,9 @@ namespace W3
                 // The index data is removed after the base step so the parent graph does not keep
                 // a key that only the sub graph needed.
                 base.uNDt(subNodes, parentGraph, subGraph);
-                if (parentGraph.Context.GetItemData(jgQS.SgQq) != null)
+                if (parentGraph.Context.GetItemData(StarSubstructureLayout.SgQq) != null)
                 {
-                    parentGraph.Context.Remove(jgQS.SgQq);
+                    parentGraph.Context.Remove(StarSubstructureLayout.SgQq);
                 }
             }
 
@@ -55,7 +55,7 @@ namespace W3
                 {
                     // With no indices the key is never added, and the star stage then treats all
                     // nodes as a single segment.
-                    subGraph.Context.AddItemData(jgQS.SgQq, subIndices);
+                    subGraph.Context.AddItemData(StarSubstructureLayout.SgQq, subIndices);
                 }
                 base.vNDc(subNodes, subGraph);
             }

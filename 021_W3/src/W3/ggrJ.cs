@@ -579,7 +579,7 @@ namespace W3
 	            }
 	        }
 
-	        private class CircularDirectedLayout : jgQS
+	        private class CircularDirectedLayout : StarSubstructureLayout
 	        {
 	            private readonly ugoa owner;
 

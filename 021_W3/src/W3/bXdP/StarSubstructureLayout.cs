@@ -1,4 +1,4 @@
-// Data keys that W3/jgQS.cs takes from the library's key registry.
+// Data keys that W3/StarSubstructureLayout.cs takes from the library's key registry.
 using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;

@@ -9,7 +9,7 @@ namespace W3
 {
     //Lays out star substructures: the center node is placed at the origin
     //and the other nodes are arranged in rings around it
-    internal class jgQS : SubstructureLayoutBase
+    internal class StarSubstructureLayout : SubstructureLayoutBase
     {
         private IMapper<Node, int> nodeIndices;
         private bool mergeSmallSegments = true;
