@@ -1,7 +1,7 @@
 // Missing from the first commit; written from its callers.
 namespace W3
 {
-  /// <summary>How the multi-layer placer core (<see cref="shC"/>) spreads the children over layers.</summary>
+  /// <summary>How the multi-layer placer core (<see cref="MultiLayerPlacerCore"/>) spreads the children over layers.</summary>
   internal enum kVD
   {
     /// <summary>All children in one layer, side by side.</summary>

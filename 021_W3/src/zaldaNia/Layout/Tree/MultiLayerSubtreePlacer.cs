@@ -16,7 +16,7 @@ namespace zaldaNia.Layout.Tree {
         public static readonly NodeDataKey<int> LayerIndexDataKey = W3.bXdP.YXXY;
 
         public MultiLayerSubtreePlacer(MultiLayerSubtreePlacerRootAlignment rootAlignment = MultiLayerSubtreePlacerRootAlignment.BusAligned) {
-            RhB = new W3.shC(rootAlignment);
+            RhB = new W3.MultiLayerPlacerCore(rootAlignment);
             RootAlignment = rootAlignment;
         }
         public BusAlignment BusAlignment {
@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Tree {
             get => rootAlignmentSetting;
             // The assigned value is stored in the field first and then converted for the internal
             // placer, so the getter returns exactly what was set.
-            set => RhB.oVi = W3.shC.eh4(rootAlignmentSetting = value);
+            set => RhB.oVi = W3.MultiLayerPlacerCore.eh4(rootAlignmentSetting = value);
         }
 
         public SubtreeTransform Transformation {
@@ -72,6 +72,6 @@ namespace zaldaNia.Layout.Tree {
         private MultiLayerSubtreePlacerRootAlignment rootAlignmentSetting = MultiLayerSubtreePlacerRootAlignment.BusAligned;
         private SubtreeTransform transformation;
 
-        internal readonly W3.shC RhB;
+        internal readonly W3.MultiLayerPlacerCore RhB;
     }
 }

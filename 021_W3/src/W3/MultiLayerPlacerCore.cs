@@ -15,11 +15,11 @@ namespace W3
   /// layers (rows below the root, in out-edge order within a row); a vertical bus runs beside the
   /// rows from the root, and each child is reached by a horizontal bus segment above its row.
   /// </summary>
-  internal partial class shC
+  internal partial class MultiLayerPlacerCore
   {
     private kVD? layering;
 
-    internal shC(MultiLayerSubtreePlacerRootAlignment rootAlignment)
+    internal MultiLayerPlacerCore(MultiLayerSubtreePlacerRootAlignment rootAlignment)
     {
       oVi = eh4(rootAlignment);
       SVx = BusAlignment.Leading;
