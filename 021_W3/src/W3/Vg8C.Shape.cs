@@ -45,15 +45,15 @@ namespace W3
       protected IConstraintLayoutNode IgP2(Node node) => context.HNTm(node);
 
       /// <summary>One entry per node: its angle around the origin, in [0, 2*pi).</summary>
-      protected gNxy[] kyNa(PointD origin)
+      protected AngularNode[] kyNa(PointD origin)
       {
-        var entries = new gNxy[wgP7.Count];
+        var entries = new AngularNode[wgP7.Count];
         int i = 0;
         foreach (Node node in wgP7)
         {
           OrganicLayoutCore.OrganicNodeInfo info = dgPW(node);
           double angle = System.Math.Atan2(info.bydx - origin.Y, info.AydM - origin.X);
-          entries[i++] = new gNxy(node, angle < 0 ? angle + 2 * System.Math.PI : angle);
+          entries[i++] = new AngularNode(node, angle < 0 ? angle + 2 * System.Math.PI : angle);
         }
         return entries;
       }
@@ -135,12 +135,12 @@ namespace W3
       }
 
       /// <summary>A node with its angle around the origin.</summary>
-      internal sealed class gNxy
+      internal sealed class AngularNode
       {
         internal readonly Node WNxL;
         internal double aNxN;
 
-        internal gNxy(Node node, double angle)
+        internal AngularNode(Node node, double angle)
         {
           WNxL = node;
           aNxN = angle;

@@ -23,11 +23,11 @@ namespace W3
         /// </summary>
         protected override void HNDS(PointD originVector, double boundingCircleWidth)
         {
-            Vg8C.kyNH.gNxy[] entries = kyNa(originVector);
+            Vg8C.kyNH.AngularNode[] entries = kyNa(originVector);
             var closestAngle = 0.0;
             for (int i = 0; i < entries.Length; i++)
             {
-                Vg8C.kyNH.gNxy entry = entries[i];
+                Vg8C.kyNH.AngularNode entry = entries[i];
                 if (i == 0)
                 {
                     closestAngle = entry.aNxN;
@@ -44,14 +44,14 @@ namespace W3
             boundingCircleWidth = System.Math.PI * 2.0 - closestAngle - 0.01;
             for (int i = 0; i < entries.Length; i++)
             {
-                Vg8C.kyNH.gNxy entry = entries[i];
+                Vg8C.kyNH.AngularNode entry = entries[i];
                 var angle = entry.aNxN;
                 angle += boundingCircleWidth;
                 angle = angle >= System.Math.PI * 2.0 ? angle - System.Math.PI * 2.0 : angle;
                 entry.aNxN = angle;
             }
 
-            Sh.dI<Vg8C.kyNH.gNxy>(entries, (Vg8C.kyNH.gNxy o1, Vg8C.kyNH.gNxy o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
+            Sh.dI<Vg8C.kyNH.AngularNode>(entries, (Vg8C.kyNH.AngularNode o1, Vg8C.kyNH.AngularNode o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
             wgP7 = new YList<Node>();
             for (int i = 0; i < entries.Length; i++)
             {
