@@ -17,7 +17,7 @@ namespace W3
   /// </summary>
   internal partial class MultiLayerPlacerCore
   {
-    private kVD? layering;
+    private LayerSpreadMode? layering;
 
     internal MultiLayerPlacerCore(MultiLayerSubtreePlacerRootAlignment rootAlignment)
     {
@@ -51,7 +51,7 @@ namespace W3
     private bool fromSketch;
 
     /// <summary>Spreads the children by the given mode instead of the layer index data.</summary>
-    internal void VV2(kVD mode) => layering = mode;
+    internal void VV2(LayerSpreadMode mode) => layering = mode;
 
     /// <summary>The minimum length of the segment at the root.</summary>
     internal void cV7(double length) => minimumFirstSegmentLength = length;
@@ -250,13 +250,13 @@ namespace W3
         int layer;
         switch (layering)
         {
-          case kVD.BVw:
+          case LayerSpreadMode.BVw:
             layer = 0;
             break;
-          case kVD.MVJ:
+          case LayerSpreadMode.MVJ:
             layer = i;
             break;
-          case kVD.LVT:
+          case LayerSpreadMode.LVT:
             layer = i / columns;
             break;
           default:

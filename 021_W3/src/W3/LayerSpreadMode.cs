@@ -2,7 +2,7 @@
 namespace W3
 {
   /// <summary>How the multi-layer placer core (<see cref="MultiLayerPlacerCore"/>) spreads the children over layers.</summary>
-  internal enum kVD
+  internal enum LayerSpreadMode
   {
     /// <summary>All children in one layer, side by side.</summary>
     BVw,
