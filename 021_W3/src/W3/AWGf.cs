@@ -276,7 +276,7 @@ namespace W3
 			IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> queueCells = Mappers.FromDelegate(
 				new DataGetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>(key => key.GetHandle()),
 				new DataSetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>((key, value) => key.SetHandle(value)));
-			B5C<CellEntrance> queue = new B5C<CellEntrance>(100, queueCells);
+			MappedMinQueue<CellEntrance> queue = new MappedMinQueue<CellEntrance>(100, queueCells);
 			this.InitializeQueue(queue, bestEntrances, startDirection);
 			if (queue.Empty)
 			{
@@ -785,7 +785,7 @@ namespace W3
 		/// grouped edges leave the source together. Start entrances carry heuristic cost only,
 		/// since their real cost is zero.
 		/// </summary>
-		private void InitializeQueue(B5C<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances, Direction? excludedDirection)
+		private void InitializeQueue(MappedMinQueue<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances, Direction? excludedDirection)
 		{
 			if (this.useGroupEntrance)
 			{
@@ -865,7 +865,7 @@ namespace W3
 			}
 		}
 		
-		private bool EnqueueGroupEntrance(B5C<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances)
+		private bool EnqueueGroupEntrance(MappedMinQueue<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances)
 		{
 			if (this.groupEntrance == null)
 			{

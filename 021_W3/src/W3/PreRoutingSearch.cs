@@ -456,7 +456,7 @@ namespace W3
             var partitionCell = PartitionCell.CreateEnclosingCell(targetCells);
             IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> otherMapper =
                 zaldaNia.Utils.Mappers.CreateMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>();
-            var priorityQueue = new B5C<CellEntrance>(100, otherMapper);
+            var priorityQueue = new MappedMinQueue<CellEntrance>(100, otherMapper);
             HashSet<object> hashSet2 = null;
             // When target cells came from the crossing graph, the components of those cells are
             // gathered so the search can stop as soon as it reaches one of them.
@@ -562,7 +562,7 @@ namespace W3
             return false;
         }
 
-        private void EnqueueStartNeighbors(B5C<CellEntrance> queue, PartitionCell partitionCell,
+        private void EnqueueStartNeighbors(MappedMinQueue<CellEntrance> queue, PartitionCell partitionCell,
             HashSet<PartitionCell> handled, ArrayList<PartitionCell> neighbors, bool forward)
         {
             // Seeds the queue with every neighbour of every start-side cell, ranked by distance to

@@ -50,7 +50,7 @@ namespace W3 {
       zaldaNia.Utils.IMapper<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry> handleMapper = zaldaNia.Utils.Mappers.FromDelegate<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry>(
           new zaldaNia.Utils.DataGetter<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry>(key => handles[key.GetIndex(state.Count)]),
           new zaldaNia.Utils.DataSetter<RectangleGrower.Event, PriorityHeap<RectangleGrower.Event>.HeapEntry>((key, value) => { handles[key.GetIndex(state.Count)] = value; }));
-      B5C<RectangleGrower.Event> queue = new B5C<RectangleGrower.Event>(eventCount, handleMapper);
+      MappedMinQueue<RectangleGrower.Event> queue = new MappedMinQueue<RectangleGrower.Event>(eventCount, handleMapper);
       // Each unordered pair is queued once, keyed by the earlier moment its growing edges would
       // touch.
       for (int i = 0; i < state.Count - 1; i++) {
@@ -121,7 +121,7 @@ namespace W3 {
     /// After a rectangle changes, its collision time with every other rectangle is recomputed;
     /// pairs where both are fixed cannot meet any more and are skipped.
     /// </summary>
-    private static void UpdateEvents(RectangleGrower.GrowthState state, B5C<RectangleGrower.Event> queue, RectangleGrower.TileEdge[] collisionEdges, int index) {
+    private static void UpdateEvents(RectangleGrower.GrowthState state, MappedMinQueue<RectangleGrower.Event> queue, RectangleGrower.TileEdge[] collisionEdges, int index) {
       bool indexFixed = state.IsFixed(index);
       for (int other = 0; other < state.Count; other++) {
         if (other != index) {

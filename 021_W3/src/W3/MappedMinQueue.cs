@@ -11,12 +11,12 @@ namespace W3
   /// A min-priority queue of items on an PriorityHeap heap; each item's heap entry is kept in the mapper
   /// that the caller hands in, so an item can be found, re-prioritized or removed.
   /// </summary>
-  internal partial class B5C<T>
+  internal partial class MappedMinQueue<T>
   {
     private readonly PriorityHeap<T> heap;
     private readonly IMapper<T, PriorityHeap<T>.HeapEntry> entries;
 
-    public B5C(int capacity, IMapper<T, PriorityHeap<T>.HeapEntry> entries)
+    public MappedMinQueue(int capacity, IMapper<T, PriorityHeap<T>.HeapEntry> entries)
     {
       heap = new PriorityHeap<T>(capacity);
       this.entries = entries;
