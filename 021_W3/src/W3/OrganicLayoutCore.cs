@@ -46,7 +46,7 @@ namespace W3
 		internal RandomSource vgN7;
 
 		private double gravityStrength;
-		private wg53<OrganicNodeInfo> grid;
+		private PointBspTree<OrganicNodeInfo> grid;
 		private LayoutStopwatch timer;
 		private LayoutAbortController abortController;
 		private double attractionFactor;
@@ -339,7 +339,7 @@ namespace W3
 			// would share.
 			if (!LgyE() && IgNL && layoutGraph.Nodes.Count > 300 && QgNj == null && !grouped)
 			{
-				grid = new wg53<OrganicNodeInfo>(nodeInfos, info => info.AydM, info => info.bydx, info => info.Oyd8);
+				grid = new PointBspTree<OrganicNodeInfo>(nodeInfos, info => info.AydM, info => info.bydx, info => info.Oyd8);
 			}
 			else
 			{
@@ -2457,7 +2457,7 @@ namespace W3
 			{
 				pstop--;
 				int cell = cellStack[pstop];
-				wg53<OrganicNodeInfo>.O5zI gridCell = grid.Jg5e[cell];
+				PointBspTree<OrganicNodeInfo>.O5zI gridCell = grid.Jg5e[cell];
 				double diffX = linfo.AydM - gridCell.J5zs[0];
 				double diffY = linfo.bydx - gridCell.J5zs[1];
 				double diffZ = linfo.Oyd8 - gridCell.J5zs[2];

@@ -8,7 +8,7 @@ namespace W3
 	/// <see cref="Jg5e"/> holds the nodes of the tree.
 	/// </summary>
 	/// <typeparam name="TPoint">the type of points to be handled by this tree builder</typeparam>
-	internal class wg53<TPoint>
+	internal class PointBspTree<TPoint>
 	{
 		// predicates to access the x-, y- and z-coordinate of a points
 		private readonly System.Func<TPoint, double> xPredicate;
@@ -25,7 +25,7 @@ namespace W3
 		/// predicates that define how to deduct the x-, y- and z-coordinates of the points.
 		/// The array of points must not be <c>null</c>.
 		/// </summary>
-		public wg53(TPoint[] points, System.Func<TPoint, double> xPred, System.Func<TPoint, double> yPred, System.Func<TPoint, double> zPred)
+		public PointBspTree(TPoint[] points, System.Func<TPoint, double> xPred, System.Func<TPoint, double> yPred, System.Func<TPoint, double> zPred)
 		{
 			xPredicate = xPred;
 			yPredicate = yPred;
