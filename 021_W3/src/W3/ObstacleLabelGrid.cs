@@ -34,7 +34,7 @@ namespace W3
             {
                 for (int row = 0; row < rowCount; row++)
                 {
-                    NyvC cell = new NyvC(column, row, new RectD(origin.X + (double)column * CellSize, origin.Y + (double)row * CellSize, CellSize, CellSize));
+                    LabelGridCell cell = new LabelGridCell(column, row, new RectD(origin.X + (double)column * CellSize, origin.Y + (double)row * CellSize, CellSize, CellSize));
                     planeObjects.Add(cell);
                 }
             }
@@ -146,7 +146,7 @@ namespace W3
                 // nothing.
                 if (firstIsCell != secondIsCell)
                 {
-                    NyvC cell = (NyvC)(firstIsCell ? firstObject : secondObject);
+                    LabelGridCell cell = (LabelGridCell)(firstIsCell ? firstObject : secondObject);
                     GridPlaneObject obstacle = firstIsCell ? secondObject : firstObject;
                     // Line segments are tested against the cell rectangle exactly, since a
                     // diagonal segment's box can touch cells the line never crosses; every other
@@ -187,7 +187,7 @@ namespace W3
         }
 
         /// <summary>A square cell of the grid, at its column and row.</summary>
-        private sealed class NyvC : GridPlaneObject
+        private sealed class LabelGridCell : GridPlaneObject
         {
             private readonly RectD bounds;
 
@@ -197,7 +197,7 @@ namespace W3
             /// <summary>The cell's row.</summary>
             internal readonly int Myvz;
 
-            internal NyvC(int column, int row, RectD bounds) : base(z7o5.G7om)
+            internal LabelGridCell(int column, int row, RectD bounds) : base(z7o5.G7om)
             {
                 this.Gyv4 = column;
                 this.Myvz = row;
