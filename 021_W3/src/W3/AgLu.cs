@@ -10,17 +10,17 @@ namespace W3
         internal OrganicLayoutCore.Vector3D ggLP;
         public AgLu()
         {
-            LgLR = new PyWJ(5);
+            LgLR = new SpanRingBuffer(5);
             ggLP = new OrganicLayoutCore.Vector3D();
         }
-        internal PyWJ LgLR;
+        internal SpanRingBuffer LgLR;
 
         /// <summary>
         /// A ring buffer of span slots that keeps a running sum in VyWc.
         /// </summary>
-        internal sealed class PyWJ
+        internal sealed class SpanRingBuffer
         {
-            internal PyWJ(int @span)
+            internal SpanRingBuffer(int @span)
             {
                 HyWb = span;
                 VyWU = new double[@span];
