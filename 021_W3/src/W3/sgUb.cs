@@ -5,7 +5,7 @@ using zaldaNia.Layout.Grouping;
 
 namespace W3
 {
-    internal sealed class sgUb : igUT
+    internal sealed class sgUb : ForceCalculatorBase
     {
         private readonly xgHH.GroupSupport groupSupport = new xgHH.GroupSupport();
 

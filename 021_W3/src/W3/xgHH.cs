@@ -10,7 +10,7 @@ using OBNOTO;
 namespace W3
 {
 
-    internal class xgHH : igUT
+    internal class xgHH : ForceCalculatorBase
     {
         private readonly bool groupingEnabled;
         private readonly GridSupport gridSupport;

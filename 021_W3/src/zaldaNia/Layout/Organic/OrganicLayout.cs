@@ -1746,7 +1746,7 @@ namespace zaldaNia.Layout.Organic
         forces = new W3.xgHH(hasGroups);
         if (!scope.HasFixedGroups && !scope.HasFixedBoundsGroups && hasGroups)
         {
-          ((W3.igUT) forces).FgUn(groupNodeCompactness);
+          ((W3.ForceCalculatorBase) forces).FgUn(groupNodeCompactness);
         }
       }
       else if (W3.GraphPathHelpers.IsFlat(graph))
@@ -1762,7 +1762,7 @@ namespace zaldaNia.Layout.Organic
         }
         else if (!scope.HasFixedGroups)
         {
-          ((W3.igUT) forces).FgUn(groupNodeCompactness);
+          ((W3.ForceCalculatorBase) forces).FgUn(groupNodeCompactness);
         }
       }
       forces.SetQuality(compactnessFactor);

@@ -8,7 +8,7 @@ namespace W3 {
     ///	Abstract base class to represent algorithms that calculate forces between 
     ///	{@link OrganicLayoutState.OrganicNodeInfo nodes}.
     ///	</summary>
-    internal abstract class igUT : QualityConfigurator {
+    internal abstract class ForceCalculatorBase : QualityConfigurator {
         /// <summary>
         ///	Represents the weight that scales the forces.
         ///	</summary>
