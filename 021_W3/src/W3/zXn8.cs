@@ -67,11 +67,11 @@ namespace W3
         {
             if (edgeCosts == null)
             {
-                pXn0.PXns(graph, closeness, directed);
+                ClosenessCentrality.PXns(graph, closeness, directed);
             }
             else
             {
-                pXn0.cXnI(graph, closeness, edgeCosts, directed);
+                ClosenessCentrality.cXnI(graph, closeness, edgeCosts, directed);
             }
         }
         public static void bXnQ([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, double> centrality, bool directed, [CanBeNull] IMapper<Edge, double> edgeCosts)

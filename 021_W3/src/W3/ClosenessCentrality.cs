@@ -6,7 +6,7 @@ namespace W3
 	/// <summary>
 	/// Calculates the closeness centrality for a graph.
 	/// </summary>
-	static class pXn0 {
+	static class ClosenessCentrality {
 		internal static void cXnI([NotNull] LayoutGraph graph, [NotNull] IMapper<Node, double> closeness, [NotNull] IMapper<Edge, double> edgeCosts, bool directed) {
 			var costs = new double[graph.Edges.Count];
 			int index = 0;
