@@ -228,7 +228,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             }
         }
 
-        x2T7 edgeRouter = new x2T7(layoutGraph, edgeWeights, edgeFlagsB);
+        ParallelEdgeMerger edgeRouter = new ParallelEdgeMerger(layoutGraph, edgeWeights, edgeFlagsB);
         edgeRouter.q2TX();
         timer.Restart();
         O2ww solver = new R2Jb();

@@ -4,10 +4,10 @@ namespace W3{
 /// <summary>
 /// Merges parallel edges between the same node pair and keeps one edge to represent the group.
 /// </summary>
-internal sealed class x2T7{
+internal sealed class ParallelEdgeMerger{
 readonly IMapper<Edge,int>directions;readonly IMapper<Edge,bool>upwardFlags;readonly YList<Edge>removedEdges;readonly IMapper<Edge,YList<Edge>>mergedEdges;readonly
  LayoutGraph graph;
-public x2T7(LayoutGraph graph,IMapper<Edge,int>directions,IMapper<Edge,bool>upwardFlags){this.graph=graph;this.directions=directions;this.upwardFlags=upwardFlags;removedEdges=new YList<Edge>();mergedEdges=this.graph.CreateEdgeDataMap<YList<Edge>>();}
+public ParallelEdgeMerger(LayoutGraph graph,IMapper<Edge,int>directions,IMapper<Edge,bool>upwardFlags){this.graph=graph;this.directions=directions;this.upwardFlags=upwardFlags;removedEdges=new YList<Edge>();mergedEdges=this.graph.CreateEdgeDataMap<YList<Edge>>();}
 public void q2TX(){
 IMapper<Node,Edge>edgeToNeighbor=graph.CreateNodeDataMap<Edge>();foreach(Node node in graph.Nodes){foreach(Edge edge in node.Edges){
 // edgeToNeighbor holds the first edge seen to each neighbor of the current node. It is cleared
