@@ -3,16 +3,16 @@ namespace W3
 	/// <summary>
 	/// A square or rectangular int matrix, indexed by segment ids through W2BA.
 	/// </summary>
-	internal sealed  class o2BN
+	internal sealed  class SegmentMatrix
 	{
 		private readonly int[][] values;
 
-		public o2BN(int size)
+		public SegmentMatrix(int size)
 		{
 			values = Sh.yWq<int>(size, size);
 		}
 
-		public o2BN(int rows, int columns)
+		public SegmentMatrix(int rows, int columns)
 		{
 			values = Sh.yWq<int>(rows, columns);
 		}
