@@ -289,8 +289,8 @@ namespace W3
       partitioner.LengthParameter = minNodeLayerDistance;
       partitioner.DistanceParameter = minNodeLayerDistance;
 
-      ggbl distanceHandler = new ggbl(new bgJu(), ggbl.ggbJ, 0.0, System.Math.Max(minNodeLayerDistance, GetMaximumNodeDiameter()));
-      ((bgJu) distanceHandler.cgbj()).bgJ8(minNodeLayerDistance);
+      ggbl distanceHandler = new ggbl(new BorderRepulsionForce(), ggbl.ggbJ, 0.0, System.Math.Max(minNodeLayerDistance, GetMaximumNodeDiameter()));
+      ((BorderRepulsionForce) distanceHandler.cgbj()).bgJ8(minNodeLayerDistance);
       distanceHandler.ugbS(0.25);
       distanceHandler.dgbr(ggbl.fgb9);
       partitioner.AddForce(distanceHandler);

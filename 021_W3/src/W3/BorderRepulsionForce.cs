@@ -11,7 +11,7 @@ namespace W3
 	/// apart feel nothing.
 	/// </summary>
 	/// <seealso cref="INodeForce"/>
-	internal sealed class bgJu : INodeForce
+	internal sealed class BorderRepulsionForce : INodeForce
 	{
 		private double distance;
 
