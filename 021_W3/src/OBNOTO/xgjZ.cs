@@ -5,7 +5,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal abstract class xgjZ : JgH6
+	internal abstract class xgjZ : CompositeNodeForce
 	{
 		protected abstract IMapper<Node, List<WeightedCalculator>> GNjL(LayoutGraph graph);
 

@@ -7,7 +7,7 @@ namespace W3
 	/// Composite force calculator that sums up the forces from a given set of forces.
 	/// </summary>
 	/// <seealso cref="INodeForce"/>
-	internal abstract class JgH6 : INodeForce
+	internal abstract class CompositeNodeForce : INodeForce
 	{
 		protected abstract System.Collections.Generic.IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context);
 
