@@ -59,7 +59,7 @@ internal class QualityConfigurator : GgS4
 
     internal INodeForce CreateEffortProvider()
     {
-        return new fgUj();
+        return new CenterAttractionForce();
     }
 
     /// <summary>

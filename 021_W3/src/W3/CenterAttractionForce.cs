@@ -5,7 +5,7 @@ namespace W3 {
     /// <summary>
     /// Calculates the force that pulls a node toward the mean center of all nodes.
     /// </summary>
-    internal sealed class fgUj : INodeForce {
+    internal sealed class CenterAttractionForce : INodeForce {
 
         public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result) {
             // The result is the vector from the node's center to the mean center, written into the
