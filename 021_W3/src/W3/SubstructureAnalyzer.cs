@@ -27,7 +27,7 @@ namespace W3
             {
                 graph.Context.AddItemData<object>(SubstructureAnalyzer.pXpt, nodeType);
             }
-            AXnc systemAnalyzer = new AXnc();
+            CliqueDetector systemAnalyzer = new CliqueDetector();
             // The size is raised to at least 3 even if a smaller value is passed.
             systemAnalyzer.Cardinality = Math.Max(3, minSubstructureSize);
             var result = systemAnalyzer.iNJd(graph);

@@ -9,7 +9,7 @@ namespace W3
     /// <summary>
     /// Detects clique substructures with a minimum cardinality.
     /// </summary>
-    internal class AXnc : SubstructureFinderBase
+    internal class CliqueDetector : SubstructureFinderBase
     {
         /// <summary>
         /// Gets/sets the minimum cardinality of the detected structures.
