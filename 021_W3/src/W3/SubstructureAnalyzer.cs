@@ -200,7 +200,7 @@ namespace W3
               graph.Context.AddItemData<double?>(SubstructureAnalyzer.CXp9, edgeDirectedness);
             }
 
-            vXnU parallelAnalyzer = new vXnU();
+            ChainDetector parallelAnalyzer = new ChainDetector();
             // The size is raised to at least 3 even if a smaller value is passed.
             parallelAnalyzer.Length = Math.Max(3, minSubstructureSize);
             var result = parallelAnalyzer.iNJd(graph);

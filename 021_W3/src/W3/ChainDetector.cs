@@ -10,7 +10,7 @@ namespace W3
     /// <summary>
     /// Detects chain substructures with a minimum length.
     /// </summary>
-    internal class vXnU : SubstructureFinderBase
+    internal class ChainDetector : SubstructureFinderBase
     {
         /// <summary>
         /// Gets/sets the minimum length of the detected structures.
