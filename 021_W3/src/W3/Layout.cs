@@ -1848,11 +1848,11 @@ namespace W3
     /// Typed wrapper over a non-generic enumerator. Dispose does nothing, because the non-generic
     /// interface has no Dispose to forward to.
     /// </summary>
-    internal sealed class wgZ<T>:System.Collections.Generic.IEnumerator<T>
+    internal sealed class TypedEnumerator<T>:System.Collections.Generic.IEnumerator<T>
     {
         private readonly System.Collections.IEnumerator source;
 
-        public wgZ(System.Collections.IEnumerator source)
+        public TypedEnumerator(System.Collections.IEnumerator source)
         {
             this.source=source;
         }
