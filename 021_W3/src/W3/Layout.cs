@@ -1680,11 +1680,11 @@ namespace W3
     /// Wraps a sequence so that each enumerator reads the source at most once and keeps what it
     /// read. Separate enumerators do not share their caches.
     /// </summary>
-    internal sealed class lg9<T>:System.Collections.Generic.IEnumerable<T>
+    internal sealed class CachingEnumerable<T>:System.Collections.Generic.IEnumerable<T>
     {
         private readonly IEnumerable<T> source;
 
-        public lg9(IEnumerable<T> source)
+        public CachingEnumerable(IEnumerable<T> source)
         {
             this.source=source;
         }
