@@ -325,7 +325,7 @@ namespace W3
             }
         }
 
-        internal static PointD[] ClipPathAtNodes([NotNull] tX53 pathData, [NotNull] NodeLayout source, [NotNull] NodeLayout target, double outset = 0.0)
+        internal static PointD[] ClipPathAtNodes([NotNull] StoredEdgePath pathData, [NotNull] NodeLayout source, [NotNull] NodeLayout target, double outset = 0.0)
         {
             RectD bounds = source.Bounds.GetEnlarged(outset);
             RectD bounds2 = target.Bounds.GetEnlarged(outset);

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>The stored path of an edge: its port offsets (relative to the node centers) and its bends.</summary>
-  internal partial class tX53
+  internal partial class StoredEdgePath
   {
     internal PointD lX5Y;
     internal PointD bX51;
