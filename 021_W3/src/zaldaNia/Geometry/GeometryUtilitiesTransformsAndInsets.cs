@@ -1345,7 +1345,7 @@ namespace zaldaNia.Geometry {
 /// <seealso cref="InsetsD.ToString"/>
 [zaldaNia.GraphML.GraphML(Name = "InsetsD")]
 [System.Reflection.Obfuscation(Exclude=true, StripAfterObfuscation = false, ApplyToMembers = false)]
-[System.ComponentModel.TypeConverter(typeof(W3.LXjl))]
+[System.ComponentModel.TypeConverter(typeof(W3.InsetsTextConverter))]
 public readonly struct InsetsD: IEquatable<InsetsD> {
 [zaldaNia.GraphML.GraphML(Name = "Empty")]
 public static readonly InsetsD Empty;

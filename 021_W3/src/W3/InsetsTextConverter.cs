@@ -5,7 +5,7 @@ namespace W3
   /// <summary>
   /// Converts insets to and from text as four numbers: left, top, right and bottom.
   /// </summary>
-  internal sealed class LXjl : DoubleValuesConverter<InsetsD>
+  internal sealed class InsetsTextConverter : DoubleValuesConverter<InsetsD>
   {
     internal override InsetsD Create(params double[] values)
     {
