@@ -138,7 +138,7 @@ namespace W3 {
     /// <summary>
     /// Sorts EQJs by their placeAlongEdge values.
     /// </summary>
-    internal sealed class x5zu : IComparer<EQJ> {
+    internal sealed class PlaceAlongEdgeComparer : IComparer<EQJ> {
       public int Compare(EQJ first, EQJ second) {
         if (first == null || second == null) {
           return W3.IEnumerableExtensions.CompareNulls(first, second);
