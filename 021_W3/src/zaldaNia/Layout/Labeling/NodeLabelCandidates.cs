@@ -93,7 +93,7 @@ namespace zaldaNia.Layout.Labeling
 		[NotNull]
 		public NodeLabelCandidates AddFreeCandidates(double weight = 1)
 		{
-			var candidates = new ugfW();
+			var candidates = new NodeLabelCandidatesProvider();
 			candidates.igf7(weight);
 			subsets.Add(candidates);
 			return this;
