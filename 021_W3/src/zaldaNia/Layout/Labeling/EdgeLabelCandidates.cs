@@ -55,7 +55,7 @@ namespace zaldaNia.Layout.Labeling
 		[NotNull]
 		public EdgeLabelCandidates AddFreeCandidates(double weight = 1.0)
 		{
-			qgF0 item = new qgF0();
+			EdgeLabelCandidatesProvider item = new EdgeLabelCandidatesProvider();
 			item.lgFC(weight);
 			this.subsets.Add(item);
 			return this;
