@@ -876,7 +876,7 @@ namespace W3
       {
         return new KShortestPaths().FindPaths(graph, costDP, start, end, count);     
       }
-      return new YXf6().oXfC(graph, costDP, start, end, count);
+      return new EdgeStripeEnumerator().oXfC(graph, costDP, start, end, count);
     }
     [zaldaNia.Annotations.NotNull]
     internal static double[] WXkm(

@@ -14,7 +14,7 @@ namespace W3
     /// Each 'edge stripe' is an acyclic, directed, simple path from source to target.
     /// Enumerator returns the stripes in ascending order of their total length.
     /// </remarks>
-    internal sealed class YXf6
+    internal sealed class EdgeStripeEnumerator
     {
         /// <summary>
         /// Returns the edges of <paramref name="edges"/> from index <paramref name="start"/> (inclusive)
