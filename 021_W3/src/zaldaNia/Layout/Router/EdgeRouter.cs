@@ -225,7 +225,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new ParallelEdgeCostsExtension());
             pathSearchExtensions.Add(new W3.MWR5());
             pathSearchExtensions.Add(new W3.PortCandidatePathSearchExtension());
-            pathSearchExtensions.Add(new W3.JWTr());
+            pathSearchExtensions.Add(new W3.NodeCornerDistanceExtension());
             pathSearchExtensions.Add(new W3.EdgeLabelCrossingExtension());
             pathSearchExtensions.Add(new W3.jWJ8());
             pathSearchExtensions.Add(new W3.HWJZ());

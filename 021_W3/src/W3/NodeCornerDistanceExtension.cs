@@ -11,7 +11,7 @@ namespace W3
     /// Charges MinimumNodeCornerDistanceCost when a path leaves the source or enters the target
     /// closer than MinimumNodeCornerDistance to a corner.
     /// </summary>
-    sealed class JWTr : PathSearchExtension, xWSC
+    sealed class NodeCornerDistanceExtension : PathSearchExtension, xWSC
     {
         private bool considerSourceCorners;
         private double minimumNodeCornerDistance;
