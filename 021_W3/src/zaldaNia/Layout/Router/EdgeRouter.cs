@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
             pathSearchExtensions.Add(new W3.fWSX());
             pathSearchExtensions.Add(new W3.qWv3());
-            pathSearchExtensions.Add(new W3.VWTn());
+            pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.rWSH());
             pathSearchExtensions.Add(new W3.aWTL());
             pathSearchExtensions.Add(new W3.wWvG());

@@ -11,7 +11,7 @@ namespace W3
     /// Path-search extension that charges MinimumNodeToEdgeDistanceCost when a path enters or
     /// leaves the node-to-edge distance zone of a node that is neither its source nor its target.
     /// </summary>
-    sealed class VWTn : PathSearchExtension
+    sealed class NodeToEdgeDistanceExtension : PathSearchExtension
     {
         private EdgePortCandidateAssignment requestDescriptor;
         private object sourceData;
