@@ -213,7 +213,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.qWv3());
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.rWSH());
-            pathSearchExtensions.Add(new W3.aWTL());
+            pathSearchExtensions.Add(new W3.GroupNodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.wWvG());
             pathSearchExtensions.Add(new W3.EdgeCrossingCostExtension());
             pathSearchExtensions.Add(new W3.EdgeGroupingPathSearchExtension());

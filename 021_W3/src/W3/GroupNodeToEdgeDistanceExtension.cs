@@ -18,7 +18,7 @@ namespace W3 {
     /// That cost is added once if a group node is close to the combination of two successive <see cref="CellEntrance"/>s.
     /// </summary>
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterCosts.MinimumGroupNodeToEdgeDistanceCost"/>
-    internal sealed class aWTL : PathSearchExtension
+    internal sealed class GroupNodeToEdgeDistanceExtension : PathSearchExtension
     {
         private double minDistanceCost;
         private object sourceData;
