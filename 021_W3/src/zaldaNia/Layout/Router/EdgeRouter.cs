@@ -227,7 +227,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.PortCandidatePathSearchExtension());
             pathSearchExtensions.Add(new W3.NodeCornerDistanceExtension());
             pathSearchExtensions.Add(new W3.EdgeLabelCrossingExtension());
-            pathSearchExtensions.Add(new W3.jWJ8());
+            pathSearchExtensions.Add(new W3.MinimumEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.HWJZ());
             pathSearchExtensions.Add(sharedExtension);
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());

@@ -16,7 +16,7 @@ namespace W3 {
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterCosts.MinimumEdgeDistanceCost"/>
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor.MinimumEdgeDistance"/>
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouter.GridSpacing"/>
-    internal sealed class jWJ8 : PathSearchExtension {
+    internal sealed class MinimumEdgeDistanceExtension : PathSearchExtension {
 
         private double minDistanceCost;
         private bool[] spaceConflict;
