@@ -219,7 +219,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.EdgeGroupingPathSearchExtension());
             W3.TargetApproachExtension sharedExtension = new W3.TargetApproachExtension();
             pathSearchExtensions.Add(new W3.BendCostPathSearchExtension(sharedExtension));
-            pathSearchExtensions.Add(new W3.kWT4());
+            pathSearchExtensions.Add(new W3.MonotonicPathExtension());
             pathSearchExtensions.Add(new W3.EdgeLengthExtension());
             pathSearchExtensions.Add(new GridCellReentranceExtension());
             pathSearchExtensions.Add(new ParallelEdgeCostsExtension());

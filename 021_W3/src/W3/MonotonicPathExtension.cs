@@ -11,7 +11,7 @@ namespace W3
 	/// edge. Active only for a positive violation cost, a restriction other than None, and a
 	/// non-self-loop edge.
 	/// </summary>
-	internal sealed class kWT4 : PathSearchExtension
+	internal sealed class MonotonicPathExtension : PathSearchExtension
 	{
 		private double monotonyViolationCost;
 		private MonotonicPathRestrictions restriction;
