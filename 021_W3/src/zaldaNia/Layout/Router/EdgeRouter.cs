@@ -210,7 +210,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.CWuD());
             pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
             pathSearchExtensions.Add(new W3.fWSX());
-            pathSearchExtensions.Add(new W3.qWv3());
+            pathSearchExtensions.Add(new W3.NodeCrossingExtension());
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.rWSH());
             pathSearchExtensions.Add(new W3.GroupNodeToEdgeDistanceExtension());

@@ -10,7 +10,7 @@ namespace W3
 	/// Charges for entering or leaving nodes along a route. Group nodes are ignored, and entering
 	/// the target node is free.
 	/// </summary>
-	internal sealed class qWv3 : PathSearchExtension
+	internal sealed class NodeCrossingExtension : PathSearchExtension
 	{
 		private double nodeCrossingCost;
 		private double reducedNodeCrossingCost;
