@@ -212,7 +212,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.fWSX());
             pathSearchExtensions.Add(new W3.NodeCrossingExtension());
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
-            pathSearchExtensions.Add(new W3.rWSH());
+            pathSearchExtensions.Add(new W3.GroupBorderCrossingExtension());
             pathSearchExtensions.Add(new W3.GroupNodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.wWvG());
             pathSearchExtensions.Add(new W3.EdgeCrossingCostExtension());

@@ -11,7 +11,7 @@ namespace W3
   /// <summary>
   /// <see cref="PathSearchExtension"/> that adds costs for crossing the borders of group nodes.
   /// </summary>
-  sealed class rWSH : PathSearchExtension
+  sealed class GroupBorderCrossingExtension : PathSearchExtension
   {
     private double groupNodeCrossingCost;
 
