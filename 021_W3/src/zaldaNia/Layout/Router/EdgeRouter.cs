@@ -214,7 +214,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.GroupBorderCrossingExtension());
             pathSearchExtensions.Add(new W3.GroupNodeToEdgeDistanceExtension());
-            pathSearchExtensions.Add(new W3.wWvG());
+            pathSearchExtensions.Add(new W3.NodeLabelCrossingExtension());
             pathSearchExtensions.Add(new W3.EdgeCrossingCostExtension());
             pathSearchExtensions.Add(new W3.EdgeGroupingPathSearchExtension());
             W3.TargetApproachExtension sharedExtension = new W3.TargetApproachExtension();

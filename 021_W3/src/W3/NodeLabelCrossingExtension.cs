@@ -9,7 +9,7 @@ namespace W3
 	/// Charges for crossing node labels, weighting each by the per-label cost factors stored on the
 	/// cell.
 	/// </summary>
-	internal sealed class wWvG : PathSearchExtension
+	internal sealed class NodeLabelCrossingExtension : PathSearchExtension
 	{
 		private double nodeLabelCrossingCost;
 		private bool enabled;
