@@ -209,7 +209,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.PartialRoutingExtension());
             pathSearchExtensions.Add(new W3.CWuD());
             pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
-            pathSearchExtensions.Add(new W3.fWSX());
+            pathSearchExtensions.Add(new W3.SameSideEdgeMergingExtension());
             pathSearchExtensions.Add(new W3.NodeCrossingExtension());
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.GroupBorderCrossingExtension());

@@ -20,7 +20,7 @@ namespace W3
   /// The benefit is that incoming edges building a group will consume nearly no additional space for awaiting turns at their common side.
   /// </para>
   /// </summary>
-  internal sealed class fWSX : PathSearchExtension
+  internal sealed class SameSideEdgeMergingExtension : PathSearchExtension
   {
     private HashSet<SWMa> handledGroups;
 
