@@ -128,7 +128,7 @@ namespace W3
 			SelfLoopReinserter helper = new SelfLoopReinserter(planarInformation);
 			helper.RemoveSelfLoops();
 			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(planarInformation.GetGraph().Edges);
-			J2xB graphHelper = new J2xB();
+			ParallelEdgeRemover graphHelper = new ParallelEdgeRemover();
 			graphHelper.g2xC(planarInformation.GetGraph());
 			K2xI inserter = null;
 			// Once aborted or over time, a plain default-configured inserter is used instead of

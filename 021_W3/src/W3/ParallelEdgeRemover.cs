@@ -7,13 +7,13 @@ namespace W3
     /// Removes all but one edge between each node pair and keeps the removed ones for later
     /// retrieval.
     /// </summary>
-    internal sealed class J2xB
+    internal sealed class ParallelEdgeRemover
     {
         private readonly YList<Edge> removedEdges;
         private IMapper<Edge, YList<Edge>> parallelEdges;
         private LayoutGraph graph;
 
-        public J2xB()
+        public ParallelEdgeRemover()
         {
             removedEdges = new YList<Edge>();
         }
