@@ -778,7 +778,7 @@ namespace zaldaNia.Layout.SeriesParallel
             }
             else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
             {
-                layouter = new W3.GWdD();
+                layouter = new W3.SeriesComponentLayout();
             }
             else
             {

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (SeriesParallelLayout picks GWdD for a
+// Missing from the first commit; written from its callers (SeriesParallelLayout picks SeriesComponentLayout for a
 // series component and kWdP for a parallel one): the layouters of the composed components.
 namespace W3
 {
@@ -11,7 +11,7 @@ namespace W3
   /// joint node between two parts, all centered on one vertical line and the minimum node distance
   /// apart.
   /// </summary>
-  internal sealed class GWdD : ISeriesParallelPlacer
+  internal sealed class SeriesComponentLayout : ISeriesParallelPlacer
   {
     public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext context)
     {
