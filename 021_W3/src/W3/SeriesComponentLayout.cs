@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (SeriesParallelLayout picks SeriesComponentLayout for a
-// series component and kWdP for a parallel one): the layouters of the composed components.
+// series component and ParallelComponentLayout for a parallel one): the layouters of the composed components.
 namespace W3
 {
   using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace W3
       for (int i = 0; i < ordered.Count; i++)
       {
         SeriesParallelShape part = context.CreateDefaultSubtreeShape(ordered[i]);
-        kWdP.CenterOn(part, 0);
+        ParallelComponentLayout.CenterOn(part, 0);
         part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.bWXF());
         bottom = System.Math.Max(bottom, part.YWXZ());
         shape.aWXv(part, true);
@@ -51,7 +51,7 @@ namespace W3
           Node joint = terminals[ordered[i]].GetTarget();
           SeriesParallelShape jointShape = context.CreateNodeShape(joint);
           jointShape.PWXa(joint, graph);
-          kWdP.CenterOn(jointShape, 0);
+          ParallelComponentLayout.CenterOn(jointShape, 0);
           jointShape.BWXq(0, bottom + distance - jointShape.bWXF());
           bottom = jointShape.YWXZ();
           joints.Add(jointShape);
@@ -67,7 +67,7 @@ namespace W3
       }
       if (node.InDegree == 0)
       {
-        kWdP.PlaceTerminals(shape, info.GetSource(), info.GetTarget(), context);
+        ParallelComponentLayout.PlaceTerminals(shape, info.GetSource(), info.GetTarget(), context);
       }
       return shape;
     }
@@ -77,7 +77,7 @@ namespace W3
   /// Lays out a parallel component: its branches stand side by side, left to right in their order,
   /// their tops on one line and the minimum node distance apart.
   /// </summary>
-  internal sealed class kWdP : ISeriesParallelPlacer
+  internal sealed class ParallelComponentLayout : ISeriesParallelPlacer
   {
     public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext context)
     {

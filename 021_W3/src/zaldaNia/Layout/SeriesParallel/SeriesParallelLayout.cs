@@ -774,7 +774,7 @@ namespace zaldaNia.Layout.SeriesParallel
             // two tested here falls back to the last kind.
             if (W3.SeriesParallelNodeKind.YWdM == nodeConfig.GetComponent())
             {
-                layouter = new W3.kWdP();
+                layouter = new W3.ParallelComponentLayout();
             }
             else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
             {
