@@ -310,7 +310,7 @@ namespace W3
         /// </summary>
         public static void RouteLowerEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
-            AWWb router = new AWWb(shape.VW5y(), childShape, context);
+            TargetBendRouter router = new TargetBendRouter(shape.VW5y(), childShape, context);
             switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:

@@ -11,7 +11,7 @@ namespace W3;
 /// Routes edge bends near the target node. Vertical offsets are handed out per edge, so the call
 /// order decides which edge gets which channel.
 /// </summary>
-internal sealed class AWWb : PWWK
+internal sealed class TargetBendRouter : PWWK
 {
 	private readonly IList<SeriesParallelShape.ShapeBorderCrossing> ports;
 
@@ -23,7 +23,7 @@ internal sealed class AWWb : PWWK
 
 	internal double rightOffset;
 
-	public AWWb(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
+	public TargetBendRouter(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.targetBounds = targetBounds;
