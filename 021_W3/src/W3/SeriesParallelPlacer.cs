@@ -331,7 +331,7 @@ namespace W3
         /// </summary>
         public static void RouteUpperEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
-            TWW4 router = new TWW4(shape.pW5X(), childShape, context);
+            SourceBendRouter router = new SourceBendRouter(shape.pW5X(), childShape, context);
             switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:

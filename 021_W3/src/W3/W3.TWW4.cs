@@ -11,7 +11,7 @@ namespace W3;
 /// Mirror of the target router for bends near the source node. Here Y grows downward from the
 /// source bottom, and the right-side counter shrinks with each edge.
 /// </summary>
-internal sealed class TWW4 : PWWK
+internal sealed class SourceBendRouter : PWWK
 {
 	private readonly IList<SeriesParallelShape.ShapeBorderCrossing> ports;
 
@@ -23,7 +23,7 @@ internal sealed class TWW4 : PWWK
 
 	internal double rightOffset;
 
-	public TWW4(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
+	public SourceBendRouter(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.sourceBounds = sourceBounds;
