@@ -1,4 +1,4 @@
-// Data keys that W3/r7tB.cs takes from the library's key registry.
+// Data keys that W3/PortCandidatePreselectionStage.cs takes from the library's key registry.
 using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;
 using zaldaNia.Layout;

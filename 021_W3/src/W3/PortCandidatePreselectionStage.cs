@@ -8,7 +8,7 @@ namespace W3
   /// <summary>
   /// This stage preselects the port candidates of the edges before the core layout runs.
   /// </summary>
-  internal sealed class r7tB : LayoutStageBase
+  internal sealed class PortCandidatePreselectionStage : LayoutStageBase
   {
     /// <summary>
     /// The data key that identifies <see cref="LayoutPortCandidate">port candidates</see> at the beginning of the edge.
@@ -22,7 +22,7 @@ namespace W3
     [NotNull]
     internal static readonly EdgeDataKey<LayoutPortCandidate> h7tz = bXdP.VX2w;
 
-    public r7tB() : base(null)
+    public PortCandidatePreselectionStage() : base(null)
     {
     }
 
