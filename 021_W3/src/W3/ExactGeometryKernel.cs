@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (P2Rf, ExactSegment, ExactPolygon and
+// Missing from the first commit; written from its callers (DrawingEmbedder, ExactSegment, ExactPolygon and
 // SweepLineArrangement): the exact geometry kernel of the orthogonal drawing, on points with
 // exact homogeneous coordinates (ExactPoint). Doubles are put on a grid of 1/1024 units; orientation
 // and order tests use exact arithmetic (ExactInteger), so that the sweep line never errs by rounding.

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (P2Rf, ClearAreaAlgorithm): map lookups.
+// Missing from the first commit; written from its callers (DrawingEmbedder, ClearAreaAlgorithm): map lookups.
 namespace W3
 {
   using System.Collections.Generic;

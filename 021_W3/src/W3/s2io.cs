@@ -311,7 +311,7 @@ namespace W3
 			if (g2iV())
 			{
 				splitEdges = graph.CreateEdgeDataMap<bool>();
-				P2Rf simpleShape = new P2Rf();
+				DrawingEmbedder simpleShape = new DrawingEmbedder();
 				simpleShape.k2ed(true);
 				simpleShape.C2R6(splitEdges);
 				shapeStep = simpleShape;

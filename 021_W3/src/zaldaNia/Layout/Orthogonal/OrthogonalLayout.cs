@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Orthogonal
                     sketchEdges = graph.CreateEdgeDataMap<bool>();
                     sketchNodes = graph.CreateNodeDataMap<bool>();
                     CopySketchMarks(graph, sketchNodes, sketchEdges);
-                    P2Rf sketchOptimization = new P2Rf();
+                    DrawingEmbedder sketchOptimization = new DrawingEmbedder();
                     sketchOptimization.C2R6(sketchEdges);
                     sketchOptimization.j2RC(sketchNodes);
                     // The sketch optimization gets true in strict mode and false in the other

@@ -18,7 +18,7 @@ namespace W3
 	/// <summary>
 	/// Computes the embedding of a planarized graph from its current drawing and reinserts the nodes that were set aside.
 	/// </summary>
-	sealed class P2Rf : g2x0, k2hL
+	sealed class DrawingEmbedder : g2x0, k2hL
 	{
 		private long maximumDuration = System.Int64.MaxValue;
 		
