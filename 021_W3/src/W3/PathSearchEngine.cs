@@ -20,7 +20,7 @@ namespace W3
 
 		private PreRoutingSearch searchHelper;
 
-		private sWh4 heuristicProvider;
+		private AxisParallelDistanceHeuristic heuristicProvider;
 
 		internal PathSearchConfiguration configuration;
 
@@ -124,7 +124,7 @@ namespace W3
 				this.GetExtensions()[i].Initialize(a);
 			}
 			this.searchHelper = new W3.PreRoutingSearch(a);
-			this.heuristicProvider = new W3.sWh4(a);
+			this.heuristicProvider = new W3.AxisParallelDistanceHeuristic(a);
 			this.fallbackRouter = new AWGf(a);
 		}
 

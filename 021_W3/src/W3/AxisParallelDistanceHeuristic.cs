@@ -14,7 +14,7 @@ namespace W3
   /// way from an entrance to the target cells of the current request. It never overestimates, so
   /// the search stays exact.
   /// </summary>
-  internal partial class sWh4
+  internal partial class AxisParallelDistanceHeuristic
   {
     private PathSearchContext context;
     private RectD? targetBounds;
@@ -22,7 +22,7 @@ namespace W3
 
     /// <param name="configuration">the configuration of the path search; the estimate needs only
     /// the per-request data that MWVg reads from the context</param>
-    internal sWh4(PathSearchConfiguration configuration)
+    internal AxisParallelDistanceHeuristic(PathSearchConfiguration configuration)
     {
     }
 
