@@ -1054,7 +1054,7 @@ namespace W3
 			obj.H29d(GetFirstOption());
 			obj.a298(GetSecondOption());
 			obj.b292();
-			F2sm obj2 = new F2sm();
+			SegmentGraphCompactor obj2 = new SegmentGraphCompactor();
 			obj2.a2sx(CreateCompactionStrategy());
 			obj2.T2se(obj.D29O());
 			obj2.A2su(GetMaximumDuration());

@@ -89,7 +89,7 @@ namespace W3
                     }
                 }
             }
-            F2sm dg = new F2sm();
+            SegmentGraphCompactor dg = new SegmentGraphCompactor();
             dg.y2sG(depth);
             // A bundlingMode other than 0, 1 or 2 sets no strategy on dg.
             switch (bundlingMode)

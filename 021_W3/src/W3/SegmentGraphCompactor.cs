@@ -9,7 +9,7 @@ namespace W3
 	/// Compacts an orthogonal layout by solving each axis separately on segment graphs. With random
 	/// restarts on, it keeps the cheapest of up to six candidates.
 	/// </summary>
-	internal sealed  class F2sm
+	internal sealed  class SegmentGraphCompactor
 	{
 		private OrthogonalRepresentation layoutData;
 		private F2By preprocessor;
@@ -26,7 +26,7 @@ namespace W3
 		private long maximumDuration = long.MaxValue;
 		private int improvementMode = 3;
 
-		public F2sm()
+		public SegmentGraphCompactor()
 		{
 			timer = new LayoutStopwatch();
 		}
