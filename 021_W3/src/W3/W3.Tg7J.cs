@@ -10,7 +10,7 @@ namespace W3
   /// Builds a structure graph that holds one node for each cluster of the embedding
   /// and one weighted edge for each edge that bounds a cluster.
   /// </summary>
-  internal class Tg7J
+  internal class ClusterStructureGraphBuilder
   {
     protected PlanarEmbeddingData data;
     protected LayoutGraph originalGraph;
@@ -23,7 +23,7 @@ namespace W3
     private readonly IMapper<Node, Face> node2ClusterMap;
     private readonly IMapper<Edge, int?> structureEdgeWeights;
 
-    public Tg7J(PlanarEmbeddingData data)
+    public ClusterStructureGraphBuilder(PlanarEmbeddingData data)
     {
       this.data = data;
       originalGraph = data.GetGraph();

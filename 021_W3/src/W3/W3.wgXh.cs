@@ -7,7 +7,7 @@ namespace W3
 	/// <summary>
 	/// Processor computing shortest paths in an auxiliary network with an additional source and sink node.
 	/// </summary>
-	internal class wgXh : Tg7J
+	internal class wgXh : ClusterStructureGraphBuilder
 	{
 		private readonly zaldaNia.Layout.Graph.Node source;
 		private readonly zaldaNia.Layout.Graph.Node sink;
