@@ -280,7 +280,7 @@ namespace W3
 	                RectD vBounds = MDz.Qjy(mgiZ.ToArray());
 	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
 	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
-	                AgGh adjustOperation = new AgGh();
+	                SubstructureMirror adjustOperation = new SubstructureMirror();
 	                // If the first and last segments together cover more than the bounds' width,
 	                // an adjustment runs with false. The height check below uses true. Both
 	                // adjustments can run.

@@ -8,7 +8,7 @@ namespace W3
   /// Mirrors a laid-out substructure across its centre, horizontally or (with LgGF(true))
   /// vertically, so that edges leaving its ends point away from it.
   /// </summary>
-  internal class AgGh : SubstructureLayoutBase
+  internal class SubstructureMirror : SubstructureLayoutBase
   {
     private bool vertical;
 
