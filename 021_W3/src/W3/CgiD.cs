@@ -18,7 +18,7 @@ namespace W3
     /// <summary>The chain is laid out on a line with the minimum node distance between neighbours.</summary>
     internal override SubstructureLayoutBase kNDH()
     {
-      NgGZ line = new NgGZ();
+      ChainCircleLayout line = new ChainCircleLayout();
       line.GgGB(minNodeDistance);
       return line;
     }

@@ -34,7 +34,7 @@ namespace W3
 
         protected internal override void jNDn(LayoutGraph graph)
         {
-            var circular = new NgGZ();
+            var circular = new ChainCircleLayout();
             circular.GgGB(UgiW());
             // The value 1.25 is passed to the circular layout unchanged; this stage itself does
             // nothing else with it.

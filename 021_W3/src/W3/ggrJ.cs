@@ -255,7 +255,7 @@ namespace W3
 
 	            internal override SubstructureLayoutBase kNDH()
 	            {
-	                NgGZ cecl = new NgGZ();
+	                ChainCircleLayout cecl = new ChainCircleLayout();
 	                cecl.GgGB(minNodeDistance);
 	                return cecl;
 	            }

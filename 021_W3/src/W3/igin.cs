@@ -20,7 +20,7 @@ namespace W3
     /// <summary>The path is laid out on a straight line with the minimum node distance.</summary>
     internal override SubstructureLayoutBase kNDH()
     {
-      NgGZ line = new NgGZ();
+      ChainCircleLayout line = new ChainCircleLayout();
       line.GgGB(OrganicSubstructureHelpers.VgSL(qgrr));
       return line;
     }

@@ -11,7 +11,7 @@ namespace W3
   /// order; each node takes an arc as long as its diameter plus the gap (GgGB), and the radius
   /// is stretched by the factor set with UgGz (1 by default).
   /// </summary>
-  internal class NgGZ : SubstructureLayoutBase
+  internal class ChainCircleLayout : SubstructureLayoutBase
   {
     private double distance;
     private double radiusFactor = 1;
