@@ -139,7 +139,7 @@ namespace W3
 			}
 			else if (H2R8())
 			{
-				inserter = new D2uh(u2Rl(K2Ot.t2Oq));
+				inserter = new ComponentWisePlanarizer(u2Rl(K2Ot.t2Oq));
 			}
 			else
 			{

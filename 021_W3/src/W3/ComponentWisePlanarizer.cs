@@ -12,14 +12,14 @@ namespace W3 {
     /// Planarizes each connected component on its own with the inner planarizer, then reassembles
     /// the graph. The edges removed by every run are collected.
     /// </summary>
-    class D2uh: K2xI {
+    class ComponentWisePlanarizer: K2xI {
         LayoutGraph graph;
         readonly YList<Edge> removedEdges;
         readonly K2xI innerPlanarizer;
         PlanarizationInfo planarization;
         bool planarized;
 
-        public D2uh(K2xI planarizer) {
+        public ComponentWisePlanarizer(K2xI planarizer) {
             innerPlanarizer = null;
             innerPlanarizer = planarizer;
             removedEdges = new YList<Edge>();
