@@ -645,7 +645,7 @@ namespace W3
             foreach (Node node in graph.Nodes)
             {
                 RectD rectD = node.Layout.Bounds;
-                yList.Add(new OverlapCandidate(node, rectD, FgZv.mgZU));
+                yList.Add(new OverlapCandidate(node, rectD, OverlapFeatureKind.mgZU));
                 InsetsD insetsD = NodeMarginSupport.GetMargins(graph, node);
                 // The margin rectangle is the node's bounds grown by its insets on each side. For
                 // example, bounds of (10,10,20,20) with insets of 5 on every side give
@@ -653,7 +653,7 @@ namespace W3
                 if (!InsetsD.Empty.Equals(insetsD))
                 {
                     RectD rectD2 = new RectD(rectD.X - insetsD.Left, rectD.Y - insetsD.Top, rectD.Width + insetsD.Left + insetsD.Right, rectD.Height + insetsD.Top + insetsD.Bottom);
-                    yList.Add(new OverlapCandidate(node, rectD2, FgZv.qgZK));
+                    yList.Add(new OverlapCandidate(node, rectD2, OverlapFeatureKind.qgZK));
                 }
             }
 
@@ -661,7 +661,7 @@ namespace W3
             {
                 foreach (LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
                 {
-                    yList.Add(new OverlapCandidate(edge, segment, FgZv.PgZn));
+                    yList.Add(new OverlapCandidate(edge, segment, OverlapFeatureKind.PgZn));
                 }
             }
 
@@ -700,22 +700,22 @@ namespace W3
                     double position3 = item3.Position;
                     PointD start = new PointD(position3, position2);
                     PointD end = new PointD(position3, num2);
-                    yList.Add(new OverlapCandidate(grid, new LineSegment(start, end), FgZv.TgZb));
+                    yList.Add(new OverlapCandidate(grid, new LineSegment(start, end), OverlapFeatureKind.TgZb));
                     // The 0.001 threshold skips padding boxes that are empty or vanishingly thin.
                     if (item3.LeftPadding + num3 > 0.001)
                     {
                         RectD rectD3 = new RectD(start.X - num3, start.Y, num3 + item3.LeftPadding, num4);
-                        yList.Add(new OverlapCandidate(grid, rectD3, FgZv.igZa));
+                        yList.Add(new OverlapCandidate(grid, rectD3, OverlapFeatureKind.igZa));
                     }
 
                     num3 = item3.RightPadding;
                 }
 
-                yList.Add(new OverlapCandidate(grid, new LineSegment(new PointD(num, position2), new PointD(num, num2)), FgZv.TgZb));
+                yList.Add(new OverlapCandidate(grid, new LineSegment(new PointD(num, position2), new PointD(num, num2)), OverlapFeatureKind.TgZb));
                 if (num3 > 0.001)
                 {
                     RectD rectD4 = new RectD(num - num3, position2, num3, num4);
-                    yList.Add(new OverlapCandidate(grid, rectD4, FgZv.igZa));
+                    yList.Add(new OverlapCandidate(grid, rectD4, OverlapFeatureKind.igZa));
                 }
 
                 double num5 = 0.0;
@@ -725,27 +725,27 @@ namespace W3
                     double position4 = item4.Position;
                     PointD pointD = new PointD(position, position4);
                     PointD pointD2 = new PointD(num, position4);
-                    yList.Add(new OverlapCandidate(grid, new LineSegment(pointD, pointD2), FgZv.TgZb));
+                    yList.Add(new OverlapCandidate(grid, new LineSegment(pointD, pointD2), OverlapFeatureKind.TgZb));
                     if (num5 + item4.TopPadding > 0.001)
                     {
                         RectD rectD5 = new RectD(pointD.X, pointD.Y - num5, num6, num5 + item4.TopPadding);
-                        yList.Add(new OverlapCandidate(grid, rectD5, FgZv.igZa));
+                        yList.Add(new OverlapCandidate(grid, rectD5, OverlapFeatureKind.igZa));
                     }
 
                     num5 = item4.BottomPadding;
                 }
 
-                yList.Add(new OverlapCandidate(grid, new LineSegment(new PointD(position, num2), new PointD(num, num2)), FgZv.TgZb));
+                yList.Add(new OverlapCandidate(grid, new LineSegment(new PointD(position, num2), new PointD(num, num2)), OverlapFeatureKind.TgZb));
                 if (num5 > 0.001)
                 {
                     RectD rectD6 = new RectD(position, num2 - num5, num6, num5);
-                    yList.Add(new OverlapCandidate(grid, rectD6, FgZv.igZa));
+                    yList.Add(new OverlapCandidate(grid, rectD6, OverlapFeatureKind.igZa));
                 }
 
                 // This rectangle covers the whole grid, from the leftmost column and top row to
                 // the far edges of the last column and row.
                 RectD rectD7 = new RectD(position, position2, num6, num4);
-                yList.Add(new OverlapCandidate(grid, rectD7, FgZv.DgZ9));
+                yList.Add(new OverlapCandidate(grid, rectD7, OverlapFeatureKind.DgZ9));
             }
 
             foreach (Node node2 in bg6j.Nodes)
@@ -766,11 +766,11 @@ namespace W3
                         {
                             double num7 = DistanceToPath(labelCandidate, edge2);
                             OrientedRectangle enlargedBounds = EnlargeBounds(labelCandidate.Layout, num7);
-                            yList.Add(new OverlapCandidate(edge2, labelCandidate, FgZv.rgZH, enlargedBounds));
+                            yList.Add(new OverlapCandidate(edge2, labelCandidate, OverlapFeatureKind.rgZH, enlargedBounds));
                         }
                         else
                         {
-                            yList.Add(new OverlapCandidate(edge2, labelCandidate, FgZv.rgZH));
+                            yList.Add(new OverlapCandidate(edge2, labelCandidate, OverlapFeatureKind.rgZH));
                         }
                     }
                     else
@@ -782,18 +782,18 @@ namespace W3
                             if (nodeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                             {
                                 OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, SSU.BSH(node3.Layout.Bounds, labelCandidate.Layout));
-                                yList.Add(new OverlapCandidate(node3, labelCandidate, FgZv.rgZH, enlargedBounds2));
+                                yList.Add(new OverlapCandidate(node3, labelCandidate, OverlapFeatureKind.rgZH, enlargedBounds2));
                             }
                             else
                             {
-                                yList.Add(new OverlapCandidate(node3, labelCandidate, FgZv.rgZH));
+                                yList.Add(new OverlapCandidate(node3, labelCandidate, OverlapFeatureKind.rgZH));
                             }
                         }
                         else
                         {
                             // Candidates that belong neither to an edge label nor to a node label
                             // have a null owner. LabelCandidatePairHandler then ignores their node overlaps.
-                            yList.Add(new OverlapCandidate(null, labelCandidate, FgZv.rgZH));
+                            yList.Add(new OverlapCandidate(null, labelCandidate, OverlapFeatureKind.rgZH));
                         }
                     }
                 }
@@ -1101,16 +1101,16 @@ namespace W3
         {
             private readonly object owner;
             private readonly IPlaneObject planeObject;
-            private readonly FgZv feature;
+            private readonly OverlapFeatureKind feature;
             private readonly LabelCandidate candidate;
             private readonly OrientedRectangle orientedBounds;
 
-            internal OverlapCandidate(object owner, RectD bounds, FgZv feature)
+            internal OverlapCandidate(object owner, RectD bounds, OverlapFeatureKind feature)
                 : this(owner, new NodeMap<RectD>(bounds, bounds), feature)
             {
             }
 
-            internal OverlapCandidate(object owner, IPlaneObject planeObject, FgZv feature)
+            internal OverlapCandidate(object owner, IPlaneObject planeObject, OverlapFeatureKind feature)
             {
                 this.owner = owner;
                 this.planeObject = planeObject;
@@ -1118,7 +1118,7 @@ namespace W3
                 candidate = null;
             }
 
-            internal OverlapCandidate(object owner, LabelCandidate candidate, FgZv feature)
+            internal OverlapCandidate(object owner, LabelCandidate candidate, OverlapFeatureKind feature)
             {
                 this.owner = owner;
                 this.candidate = candidate;
@@ -1136,7 +1136,7 @@ namespace W3
                 return planeObject;
             }
 
-            public FgZv py81()
+            public OverlapFeatureKind py81()
             {
                 return feature;
             }
@@ -1164,7 +1164,7 @@ namespace W3
             /// pairs are reported. LabelCandidatePairHandler still tests the exact candidate layout before registering a
             /// direct overlap.
             /// </summary>
-            public OverlapCandidate(object owner, LabelCandidate candidate, FgZv feature, OrientedRectangle orientedBounds) : this(owner, candidate, feature)
+            public OverlapCandidate(object owner, LabelCandidate candidate, OverlapFeatureKind feature, OrientedRectangle orientedBounds) : this(owner, candidate, feature)
             {
                 this.orientedBounds = orientedBounds;
                 planeObject = new NodeMap<RectD>(orientedBounds.Bounds, orientedBounds.Bounds);
@@ -1193,12 +1193,12 @@ namespace W3
                 OverlapCandidate secondItem = (OverlapCandidate)second;
                 OverlapCandidate labelItem = null;
                 OverlapCandidate otherItem = null;
-                if (firstItem.py81() == FgZv.rgZH)
+                if (firstItem.py81() == OverlapFeatureKind.rgZH)
                 {
                     labelItem = firstItem;
                     otherItem = secondItem;
                 }
-                else if (secondItem.py81() == FgZv.rgZH)
+                else if (secondItem.py81() == OverlapFeatureKind.rgZH)
                 {
                     labelItem = secondItem;
                     otherItem = firstItem;
@@ -1207,7 +1207,7 @@ namespace W3
                 if (labelItem != null)
                 {
                     LabelCandidate labelCandidate = labelItem.wy8u();
-                    if (otherItem.py81() == FgZv.mgZU)
+                    if (otherItem.py81() == OverlapFeatureKind.mgZU)
                     {
                         // A node that owns the label counts only as an owner intersection. Only
                         // foreign nodes are registered as conflicts or as near-overlaps through
@@ -1234,7 +1234,7 @@ namespace W3
                             }
                         }
                     }
-                    else if (otherItem.py81() == FgZv.qgZK)
+                    else if (otherItem.py81() == OverlapFeatureKind.qgZK)
                     {
                         if (labelItem.hy8A() != null && labelItem.hy8A() != otherItem.hy8A())
                         {
@@ -1243,7 +1243,7 @@ namespace W3
                     }
                     else
                     {
-                        if (otherItem.py81() == FgZv.rgZH)
+                        if (otherItem.py81() == OverlapFeatureKind.rgZH)
                         {
                             LabelCandidate labelCandidate2 = otherItem.wy8u();
                             Node node = algorithm.tg6J[labelCandidate];
@@ -1264,7 +1264,7 @@ namespace W3
                         }
                         else
                         {
-                            if (otherItem.py81() == FgZv.TgZb)
+                            if (otherItem.py81() == OverlapFeatureKind.TgZb)
                             {
                                 LineSegment eSegment = (LineSegment)otherItem.uy83();
                                 if (SSU.ISq(labelCandidate.Layout, eSegment, 0.001))
@@ -1274,7 +1274,7 @@ namespace W3
                             }
                             else
                             {
-                                if (otherItem.py81() == FgZv.igZa)
+                                if (otherItem.py81() == OverlapFeatureKind.igZa)
                                 {
                                     RectD bounds2 = otherItem.uy83().Bounds;
                                     if (bounds2.Intersects(labelCandidate.Layout, 0.001))
@@ -1284,7 +1284,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (otherItem.py81() == FgZv.DgZ9)
+                                    if (otherItem.py81() == OverlapFeatureKind.DgZ9)
                                     {
                                         RectD bounds3 = otherItem.uy83().Bounds;
                                         if (bounds3.Intersects(labelCandidate.Layout, 0.001))

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum FgZv : sbyte
+    internal enum OverlapFeatureKind : sbyte
     {
         /// <summary>
         /// The values are explicit and contiguous from 0 to 6.
