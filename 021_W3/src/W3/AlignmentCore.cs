@@ -1003,7 +1003,7 @@ namespace W3
 			private readonly NodeConstraint nodeConstraint;
 			private readonly zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cellDescriptors;
 
-			internal NodeLine(Geometry.RectD bounds, NodeConstraint constraint, zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cells) : base(bounds, new Geometry.PointD(constraint.GetCenterX(), constraint.GetCenterY()), aM3.oM1, zaldaNia.Layout.AlignmentPolicy.SnapXY, constraint.GetIndex())
+			internal NodeLine(Geometry.RectD bounds, NodeConstraint constraint, zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cells) : base(bounds, new Geometry.PointD(constraint.GetCenterX(), constraint.GetCenterY()), AlignmentLineKind.oM1, zaldaNia.Layout.AlignmentPolicy.SnapXY, constraint.GetIndex())
 			{
 				nodeConstraint = constraint;
 				cellDescriptors = cells;

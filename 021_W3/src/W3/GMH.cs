@@ -14,14 +14,14 @@ namespace W3
       public abstract IConstraintLayoutNode KNJL();
       public abstract int[] NNJm();
       private readonly RectD bounds;
-      private readonly aM3 kind;
+      private readonly AlignmentLineKind kind;
       private readonly AlignmentPolicy policy;
       /// <summary>The line's key point: the centre of the element it stands for.</summary>
       internal PointD KX49;
       /// <summary>The other lines this line was found next to while the lines were grouped.</summary>
       internal ArrayList<hX4S> qX4a = new ArrayList<hX4S>();
 
-      protected hX4S(RectD bounds, PointD keyLocation, aM3 kind, AlignmentPolicy policy, int index)
+      protected hX4S(RectD bounds, PointD keyLocation, AlignmentLineKind kind, AlignmentPolicy policy, int index)
       {
         this.bounds = bounds;
         this.KX49 = keyLocation;
@@ -32,7 +32,7 @@ namespace W3
 
       private readonly int index;
 
-      internal aM3 cX4j() => kind;
+      internal AlignmentLineKind cX4j() => kind;
 
       /// <summary>Whether the line takes part in the given direction: horizontal lines snap y (SnapY), vertical ones x (SnapX); SnapXY takes part in both.</summary>
       internal bool GX4b(bool horizontal) => policy == AlignmentPolicy.SnapXY || policy == (horizontal ? AlignmentPolicy.SnapY : AlignmentPolicy.SnapX);

@@ -161,7 +161,7 @@ namespace W3 {
 			ArrayList<IPlaneObject> list = new ArrayList<IPlaneObject>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
-				if (c.GetGroupId() != aM3.mMl) {
+				if (c.GetGroupId() != AlignmentLineKind.mMl) {
 					Node node = ((NodeConstraint)c.GetOwner()).lXlZ();
 					RectD rectD = this.GetEnlargedBounds(minimumNodeDistance, node);
 					PointD point = GetNodeCenter(node);
@@ -177,7 +177,7 @@ namespace W3 {
 			ArrayList<OverlapSeparator.NodeBox> list = new ArrayList<OverlapSeparator.NodeBox>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
-				if (c.GetGroupId() == aM3.mMl) {
+				if (c.GetGroupId() == AlignmentLineKind.mMl) {
 					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.GetOwner());
 					RectD bounds = border.Bounds;
 					PointD point = new PointD(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
@@ -265,7 +265,7 @@ namespace W3 {
 				LaneAssigner.Lane group = a.G39(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
 				// against.
-				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == aM3.oM1 ? IML.xMm : IML.lMA, i, b);
+				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == AlignmentLineKind.oM1 ? IML.xMm : IML.lMA, i, b);
 				for (int j = 0; j < group.members.S3H(); j = j + 1) {
 					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.G39(j));
 					OverlapSeparator.NodeBox obstacle = this.RegisterObstacle(c, line, e);
@@ -400,7 +400,7 @@ namespace W3 {
 		}
 		private OverlapSeparator.NodeBox RegisterObstacle(DefaultingHashMap<object, OverlapSeparator.NodeBox> a, GroupAlignmentStage.Line b, LaneAssigner.Item c) {
 			OverlapSeparator.NodeBox obstacle;
-			if (c.GetGroupId() == aM3.mMl) {
+			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				obstacle = a[c];
 			} else {
 				NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
@@ -486,11 +486,11 @@ namespace W3 {
 			ArrayList<IConstraintLayoutNode> originBorders = new ArrayList<IConstraintLayoutNode>();
 			ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
 			ArrayList<LaneAssigner.Item> neighbors = c.overlapping;
-			if (c.GetGroupId() == aM3.mMl) {
+			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
 					LaneAssigner.Item other = neighbors.G39(i);
-					if (other.GetGroupId() != aM3.mMl) {
+					if (other.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement = (GraphNodeLayoutNodeBase)(other.GetOwner());
 						Node node = nodeElement.lXlZ();
 						Node parent = groupLayoutHelper.GetParent(node);
@@ -518,7 +518,7 @@ namespace W3 {
 				Node node3 = ((NodeConstraint)c.GetOwner()).lXlZ();
 				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
 					LaneAssigner.Item other2 = neighbors.G39(j);
-					if (other2.GetGroupId() != aM3.mMl) {
+					if (other2.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
 						originBorders.K3x(nodeElement2);
 					} else {
@@ -548,7 +548,7 @@ namespace W3 {
 			for (int i = 0; i < a.members.S3H(); i = i + 1) {
 				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
 				Node node = null;
-				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == aM3.mMl) {
+				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.mMl) {
 					node = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				} else {
 					NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
@@ -562,7 +562,7 @@ namespace W3 {
 			return null;
 		}
 		protected override bool IsHorizontalAlignmentCompGroup(LaneAssigner.Lane a) {
-			return a.groupId.HasValue && a.groupId.GetValueOrDefault() == aM3.oM1;
+			return a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.oM1;
 		}
 		/// <summary>
 		/// Frames belong to one run and must not carry into the next.
@@ -690,7 +690,7 @@ namespace W3 {
 		private sealed class BorderElement : LaneAssigner.Item {
 			private readonly GroupAlignmentStage.GroupBorder border;
 			private readonly IMapper<Node, CellDescriptor> cellDescriptors;
-			internal BorderElement(RectD a, double b, double c, GroupAlignmentStage.GroupBorder d, IMapper<Node, CellDescriptor> e) : base(a, new PointD(b, c), aM3.mMl, d.GetPolicy(), -1) {
+			internal BorderElement(RectD a, double b, double c, GroupAlignmentStage.GroupBorder d, IMapper<Node, CellDescriptor> e) : base(a, new PointD(b, c), AlignmentLineKind.mMl, d.GetPolicy(), -1) {
 				this.border = d;
 				this.cellDescriptors = e;
 			}

@@ -484,7 +484,7 @@ namespace W3 {
 			internal W3.LaneAssigner.Item farMost;
 			internal W3.LaneAssigner.Item nearMost;
 			internal int laneIndex;
-			internal aM3? groupId;
+			internal AlignmentLineKind? groupId;
 			internal readonly IComparer<W3.LaneAssigner.Item> comparer;
 			private readonly W3.LaneAssigner owner;
 			internal int fixedLane = - 1;
@@ -677,8 +677,8 @@ namespace W3 {
 			internal readonly W3.LaneAssigner.Item farMost;
 			internal readonly W3.LaneAssigner.Item nearMost;
 			internal int index;
-			internal aM3? groupId;
-			internal Lane(W3.ArrayList <object> members,W3.LaneAssigner.Item farMost,W3.LaneAssigner.Item nearMost,int index,aM3? groupId) {
+			internal AlignmentLineKind? groupId;
+			internal Lane(W3.ArrayList <object> members,W3.LaneAssigner.Item farMost,W3.LaneAssigner.Item nearMost,int index,AlignmentLineKind? groupId) {
 				this.members = members;
 				this.farMost = farMost;
 				this.nearMost = nearMost;
@@ -750,7 +750,7 @@ namespace W3 {
 			internal int xLane;
 			internal int yLane;
 			internal int index;
-			internal aM3 groupId;
+			internal AlignmentLineKind groupId;
 			internal zaldaNia.Layout.AlignmentPolicy policy;
 			internal W3.LaneAssigner.ItemGroup yGroup;
 			internal W3.LaneAssigner.ItemGroup xGroup;
@@ -759,7 +759,7 @@ namespace W3 {
 			protected bool IsCompatible(bool forY,W3.LaneAssigner.Item other) {
 				return true;
 			}
-			internal Item(zaldaNia.Geometry.RectD bounds,zaldaNia.Geometry.PointD location,aM3 groupId,zaldaNia.Layout.AlignmentPolicy policy,int index) {
+			internal Item(zaldaNia.Geometry.RectD bounds,zaldaNia.Geometry.PointD location,AlignmentLineKind groupId,zaldaNia.Layout.AlignmentPolicy policy,int index) {
 				overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
 				this.bounds = bounds;
 				this.location = location;
@@ -767,7 +767,7 @@ namespace W3 {
 				this.policy = policy;
 				this.index = index;
 			}
-			internal aM3 GetGroupId() {
+			internal AlignmentLineKind GetGroupId() {
 				return groupId;
 			}
 			[System.Runtime.CompilerServices.SpecialName]

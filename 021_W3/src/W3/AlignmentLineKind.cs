@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum aM3
+  internal enum AlignmentLineKind
   {
     // Node lines come first: the group alignment stage takes the lines whose kind is 0 as node lines.
     oM1, mMl
