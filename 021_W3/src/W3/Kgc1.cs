@@ -295,7 +295,7 @@ namespace W3 {
       set { includeLabels = value; }
     }
 
-    public LevelDistanceCost(bool flag, eg9P options, int first, int second) : base(flag, options, first, second) {}
+    public LevelDistanceCost(bool flag, SwapObjective options, int first, int second) : base(flag, options, first, second) {}
 
     private void InitializeLevels(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.List<System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>> levels) {
       levelBounds = new zaldaNia.Geometry.RectD[levels.Count];

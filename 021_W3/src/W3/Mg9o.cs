@@ -113,7 +113,7 @@ namespace W3
         /// <summary>
         /// Default style passed to the optimizer created in CreateOptimizer.
         /// </summary>
-        private TabularSwapScorer style = new LevelDistanceCost(false, eg9P.qg9O | eg9P.qg9r, 1, 1);
+        private TabularSwapScorer style = new LevelDistanceCost(false, SwapObjective.qg9O | SwapObjective.qg9r, 1, 1);
 
         private DateTime startTime;
         #endregion

@@ -8,7 +8,7 @@ namespace W3
     internal class TabularSwapScorer
     {
         private GridCrossingCounter crossingCounter;
-        private eg9P objective;
+        private SwapObjective objective;
         private int incrementsX;
         private int incrementsY;
         private bool parallel;
@@ -16,7 +16,7 @@ namespace W3
         private double edgeLengthSum;
         private double crossingWeight = 0.5;
 
-        internal TabularSwapScorer(bool parallel, eg9P objective, int incrementsX, int incrementsY)
+        internal TabularSwapScorer(bool parallel, SwapObjective objective, int incrementsX, int incrementsY)
         {
             SetParallel(parallel);
             SetObjective(objective);
@@ -24,12 +24,12 @@ namespace W3
             SetIncrementsY(incrementsY);
         }
 
-        public eg9P GetObjective()
+        public SwapObjective GetObjective()
         {
             return objective;
         }
 
-        public void SetObjective(eg9P value)
+        public void SetObjective(SwapObjective value)
         {
             objective = value;
         }
@@ -96,14 +96,14 @@ namespace W3
 
         protected bool OptimizesCrossings()
         {
-            eg9P current = GetObjective();
-            return (current & eg9P.qg9O) == eg9P.qg9O;
+            SwapObjective current = GetObjective();
+            return (current & SwapObjective.qg9O) == SwapObjective.qg9O;
         }
 
         protected bool OptimizesEdgeLength()
         {
-            eg9P current = GetObjective();
-            return (current & eg9P.qg9r) == eg9P.qg9r;
+            SwapObjective current = GetObjective();
+            return (current & SwapObjective.qg9r) == SwapObjective.qg9r;
         }
 
         private void UpdateEdge(Edge edge)
@@ -129,11 +129,11 @@ namespace W3
         public double CalculateScore()
         {
             double num = 0.0;
-            if (GetObjective() == eg9P.qg9O)
+            if (GetObjective() == SwapObjective.qg9O)
             {
                 num += GetCrossingScore();
             }
-            else if (GetObjective() == eg9P.qg9r)
+            else if (GetObjective() == SwapObjective.qg9r)
             {
                 num += GetEdgeLengthSum();
             }

@@ -1532,7 +1532,7 @@ namespace zaldaNia.Layout.Organic
         W3.Mg9o structureLayout = new W3.Mg9o();
         // The limit set through Hger wins when it is larger than the budget.
         structureLayout.Ig9p(Math.Max(zgeO().TotalMilliseconds, timeLimit));
-        structureLayout.tg96(new W3.LevelDistanceCost(false, W3.eg9P.qg9O, 1, 1));
+        structureLayout.tg96(new W3.LevelDistanceCost(false, W3.SwapObjective.qg9O, 1, 1));
         structureLayout.ApplyLayout(graph);
         graph.Context.PopLayer();
       }

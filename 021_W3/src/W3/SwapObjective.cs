@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum eg9P
+  internal enum SwapObjective
   {
     qg9O, qg9r
   }
