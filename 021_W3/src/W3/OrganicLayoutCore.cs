@@ -58,7 +58,7 @@ namespace W3
 		private IList<Edge> parentChildEdges;
 		private IList<Edge> hiddenInnerEdges;
 		private IDictionary<Node, PointD> originalGroupLocations;
-		private agRw[] edgeTypes;
+		private OrganicEdgeType[] edgeTypes;
 		private double groupAttraction;
 		private double groupSpring;
 		private int[] representatives;
@@ -1084,18 +1084,18 @@ namespace W3
 
 			// Edges that are not parent-child helpers are marked YgRJ when grouping counts them as
 			// normal edges, and SgRU otherwise.
-			edgeTypes = new agRw[layoutGraph.Edges.Count];
+			edgeTypes = new OrganicEdgeType[layoutGraph.Edges.Count];
 			if (grouping != null)
 			{
 				foreach (Edge edge in parentChildEdges)
 				{
 					if (grouping.GetParent(edge.Source) == edge.Target)
 					{
-						edgeTypes[edge.Index] = agRw.hgRT;
+						edgeTypes[edge.Index] = OrganicEdgeType.hgRT;
 					}
 					else
 					{
-						edgeTypes[edge.Index] = agRw.GgRv;
+						edgeTypes[edge.Index] = OrganicEdgeType.GgRv;
 					}
 				}
 
@@ -1106,11 +1106,11 @@ namespace W3
 					{
 						if (grouping.IsNormalEdge(edge))
 						{
-							edgeTypes[index] = agRw.YgRJ;
+							edgeTypes[index] = OrganicEdgeType.YgRJ;
 						}
 						else
 						{
-							edgeTypes[index] = agRw.SgRU;
+							edgeTypes[index] = OrganicEdgeType.SgRU;
 						}
 					}
 				}
@@ -1466,19 +1466,19 @@ namespace W3
 				{
 					switch (edgeTypes[edge.Index])
 					{
-						case agRw.GgRv:
+						case OrganicEdgeType.GgRv:
 							{
 								continue;
 							}
 
-						case agRw.vgRn:
+						case OrganicEdgeType.vgRn:
 							{
 								fact = (1 / preferredEdgeLength) * dist;
 								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 								break;
 							}
 
-						case agRw.SgRU:
+						case OrganicEdgeType.SgRU:
 							{
 								fact = groupAttraction * Math.Pow(dist, groupAttractionExponent + 1);
 								switch (repulsionExponent)
@@ -1511,7 +1511,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.hgRT:
+						case OrganicEdgeType.hgRT:
 							{
 								fact = bendMovementConstraint * Math.Pow(dist, groupSpringExponent + 1);
 								break;
@@ -1630,19 +1630,19 @@ namespace W3
 				{
 					switch (edgeTypes[edge.Index])
 					{
-						case agRw.GgRv:
+						case OrganicEdgeType.GgRv:
 							{
 								continue;
 							}
 
-						case agRw.vgRn:
+						case OrganicEdgeType.vgRn:
 							{
 								fact = (1 / preferredEdgeLength) * dist;
 								fact -= (edgeRepulsionFactors[edge.Index] / (springDist * springDist));
 								break;
 							}
 
-						case agRw.SgRU:
+						case OrganicEdgeType.SgRU:
 							{
 								fact = groupAttraction * Math.Pow(dist, groupAttractionExponent + 1);
 								switch (repulsionExponent)
@@ -1675,7 +1675,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.hgRT:
+						case OrganicEdgeType.hgRT:
 							{
 								if (QgNj != null && adjInfo.gydm())
 								{
@@ -1986,14 +1986,14 @@ namespace W3
 				{
 					switch (edgeTypes[edgeindex])
 					{
-						case agRw.hgRT:
+						case OrganicEdgeType.hgRT:
 							{
 								closeNodes[adjidx] = true;
 								fact = bendMovementConstraint * Math.Pow(dist, groupSpringExponent * 0.5);
 								break;
 							}
 
-						case agRw.vgRn:
+						case OrganicEdgeType.vgRn:
 							{
 								fact = 0;
 
@@ -2019,7 +2019,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.SgRU:
+						case OrganicEdgeType.SgRU:
 							{
 								if (Hgy0())
 								{
@@ -2040,7 +2040,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.GgRv:
+						case OrganicEdgeType.GgRv:
 							{
 								closeNodes[adjidx] = true;
 								continue;
@@ -2130,7 +2130,7 @@ namespace W3
 				{
 					switch (edgeTypes[edgeindex])
 					{
-						case agRw.hgRT:
+						case OrganicEdgeType.hgRT:
 							{
 								closeNodes[adjidx] = true;
 								double zfrac = adjInfo.zydj / adjInfo.Cydw;
@@ -2138,7 +2138,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.vgRn:
+						case OrganicEdgeType.vgRn:
 							{
 								fact = 0;
 
@@ -2164,7 +2164,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.SgRU:
+						case OrganicEdgeType.SgRU:
 							{
 								if (Hgy0())
 								{
@@ -2185,7 +2185,7 @@ namespace W3
 								break;
 							}
 
-						case agRw.GgRv:
+						case OrganicEdgeType.GgRv:
 							{
 								closeNodes[adjidx] = true;
 								continue;
@@ -3241,7 +3241,7 @@ namespace W3
 			/// <summary>
 			/// edgeTypes is created on first request when no grouping set it up.
 			/// </summary>
-			public agRw[] INTg() => algorithm.edgeTypes ?? (algorithm.edgeTypes = new agRw[algorithm.graph.Edges.Count]);
+			public OrganicEdgeType[] INTg() => algorithm.edgeTypes ?? (algorithm.edgeTypes = new OrganicEdgeType[algorithm.graph.Edges.Count]);
 
 			public RandomSource zNT7() => algorithm.vgN7;
 

@@ -1263,14 +1263,14 @@ namespace W3
         }
 
         private void MarkGridEdges() {
-            agRw[] edgeTypes = simulation.INTg();
+            OrganicEdgeType[] edgeTypes = simulation.INTg();
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             foreach (Edge edge in wXln.Edges) {
                 AgLu sourceData = infos[edge.Source.Index].eydn;
                 AgLu targetData = infos[edge.Target.Index].eydn;
                 // Edges whose end nodes lie in different rows or columns are given the vgRn type.
                 if (sourceData.FgLe != targetData.FgLe || sourceData.zgLM != targetData.zgLM) {
-                    edgeTypes[edge.Index] = agRw.vgRn;
+                    edgeTypes[edge.Index] = OrganicEdgeType.vgRn;
                 }
             }
             AssignGridCells(infos);
@@ -1934,7 +1934,7 @@ namespace W3
             OrganicLayoutCore.OrganicNodeInfo[] mNTW();
             void oNT5(bool updateAll);
             OrganicLayoutCore.OrganicNodeInfo[] pNT2();
-            agRw[] INTg();
+            OrganicEdgeType[] INTg();
             RandomSource zNT7();
             bool JNTy(Node node);
             double aNTX();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum agRw
+  internal enum OrganicEdgeType
   {
     hgRT, GgRv, YgRJ, SgRU, vgRn
   }
