@@ -70,7 +70,7 @@ namespace W3
     internal bool j7jJ(int layer) => sameLayerEdges[layer] != null;
 
     /// <summary>Counts the layer's crossings again after its order changed.</summary>
-    internal void S7jT(int layer, T7jM direction, bool changed)
+    internal void S7jT(int layer, LayerSweepDirection direction, bool changed)
     {
       layerCrossings[layer] = CountCrossings(layer);
     }

@@ -11,7 +11,7 @@ namespace W3 {
     /// it adds no crossings and does not lower the cost.
     /// </summary>
     internal sealed class NodeTypeSequencingSupport { 
-        private T7jM checkMode; 
+        private LayerSweepDirection checkMode; 
         private readonly bool optionalPassesEnabled; 
         private readonly M7DO moveEvaluator; 
         private readonly YList<Node>[] layers; 
@@ -182,7 +182,7 @@ namespace W3 {
             return !vu.yR(layerTypes[layerIndex]); 
         } 
 
-        public void OptimizeLayer(int layerIndex, T7jM mode, bool optional) { 
+        public void OptimizeLayer(int layerIndex, LayerSweepDirection mode, bool optional) { 
             if (!HasMixedTypes() || HasTypes(layerIndex) == false || IsWithinLimits() == false) {
                 return; 
             } 
@@ -328,13 +328,13 @@ namespace W3 {
                     } 
                     double upperCost = 0d; 
                     double lowerCost = 0d; 
-                    if (checkMode != T7jM.b7jO) { 
-                        if (checkMode == default(T7jM)) { 
+                    if (checkMode != LayerSweepDirection.b7jO) { 
+                        if (checkMode == default(LayerSweepDirection)) { 
                             upperCost = moveEvaluator.R7DS(cell, delta, true); 
                             lowerCost = moveEvaluator.R7DS(cell, delta, false); 
-                        } else if (checkMode == T7jM.a7j8) { 
+                        } else if (checkMode == LayerSweepDirection.a7j8) { 
                             upperCost = moveEvaluator.R7DS(cell, delta, true); 
-                        } else if (checkMode == T7jM.y7jP) { 
+                        } else if (checkMode == LayerSweepDirection.y7jP) { 
                             lowerCost = moveEvaluator.R7DS(cell, delta, false); 
                         } 
                     } 

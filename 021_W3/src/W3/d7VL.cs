@@ -1156,7 +1156,7 @@ namespace W3
                 layoutData.SortLayerByWeight(layerIndex);
             }
 
-            T7jM direction = (fromAbove ? T7jM.TopDown : T7jM.BottomUp);
+            LayerSweepDirection direction = (fromAbove ? LayerSweepDirection.TopDown : LayerSweepDirection.BottomUp);
             sameLayerCrossings.S7jT(layerIndex, direction, true);
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);

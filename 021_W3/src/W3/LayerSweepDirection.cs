@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum T7jM
+  internal enum LayerSweepDirection
   {
     b7jO, a7j8, y7jP, TopDown, BottomUp, b7jx
   }
