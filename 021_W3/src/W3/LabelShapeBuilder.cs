@@ -110,7 +110,7 @@ namespace W3 {
 				double width = label.Width;
 				double height = label.Height;
 				double distance = Math.Max(0.0, label.pQF.DistanceToEdge);
-				AoL alignment = GetAlignment(label, labelDirection);
+				LabelAlignment alignment = GetAlignment(label, labelDirection);
 				double x;
 				double y;
 				switch (direction) {
@@ -119,9 +119,9 @@ namespace W3 {
 						// grows after each one, so the next label goes beyond it. E.g. MinY 0,
 						// height 20 and spacing 5 give y = -25.
 						y = shape.MinY - height - labelSpacing;
-						if (alignment == AoL.Do3) {
+						if (alignment == LabelAlignment.Do3) {
 							x = connectorX - width - distance;
-						} else if (alignment == AoL.uoE) {
+						} else if (alignment == LabelAlignment.uoE) {
 							x = connectorX + distance;
 						} else {
 							x = connectorX - width * 0.5;
@@ -133,9 +133,9 @@ namespace W3 {
 						break;
 					case ParentConnectorDirection.Right:
 						x = shape.MaxX + labelSpacing;
-						if (alignment == AoL.Tom) {
+						if (alignment == LabelAlignment.Tom) {
 							y = connectorY - height - distance;
-						} else if (alignment == AoL.YoA) {
+						} else if (alignment == LabelAlignment.YoA) {
 							y = connectorY + distance;
 						} else {
 							y = connectorY - height * 0.5;
@@ -145,9 +145,9 @@ namespace W3 {
 						break;
 					case ParentConnectorDirection.Down:
 						y = shape.MaxY + labelSpacing;
-						if (alignment == AoL.uoE) {
+						if (alignment == LabelAlignment.uoE) {
 							x = connectorX + distance;
-						} else if (alignment == AoL.Do3) {
+						} else if (alignment == LabelAlignment.Do3) {
 							x = connectorX - width - distance;
 						} else {
 							x = connectorX - width * 0.5;
@@ -157,9 +157,9 @@ namespace W3 {
 						break;
 					case ParentConnectorDirection.Left:
 						x = shape.MinX - width - labelSpacing;
-						if (alignment == AoL.YoA) {
+						if (alignment == LabelAlignment.YoA) {
 							y = connectorY + distance;
-						} else if (alignment == AoL.Tom) {
+						} else if (alignment == LabelAlignment.Tom) {
 							y = connectorY - height - distance;
 						} else {
 							y = connectorY - height * 0.5;
@@ -261,15 +261,15 @@ namespace W3 {
 				double width = label.Width;
 				double height = label.Height;
 				double distance = Math.Max(0.0, label.pQF.DistanceToEdge);
-				AoL alignment = GetAlignment(label, labelDirection);
+				LabelAlignment alignment = GetAlignment(label, labelDirection);
 				double x;
 				double y;
 				switch (direction) {
 					case ParentConnectorDirection.Up:
 						y = shape.MinY - height - labelSpacing;
-						if (alignment == AoL.Do3) {
+						if (alignment == LabelAlignment.Do3) {
 							x = connectorX - width - distance;
-						} else if (alignment == AoL.uoE) {
+						} else if (alignment == LabelAlignment.uoE) {
 							x = connectorX + distance;
 						} else {
 							x = connectorX - width * 0.5;
@@ -278,9 +278,9 @@ namespace W3 {
 						break;
 					case ParentConnectorDirection.Right:
 						x = shape.MaxX + labelSpacing;
-						if (alignment == AoL.Tom) {
+						if (alignment == LabelAlignment.Tom) {
 							y = connectorY - height - distance;
-						} else if (alignment == AoL.YoA) {
+						} else if (alignment == LabelAlignment.YoA) {
 							y = connectorY + distance;
 						} else {
 							y = connectorY - height * 0.5;
@@ -289,9 +289,9 @@ namespace W3 {
 						break;
 					case ParentConnectorDirection.Down:
 						y = shape.MaxY + labelSpacing;
-						if (alignment == AoL.uoE) {
+						if (alignment == LabelAlignment.uoE) {
 							x = connectorX + distance;
-						} else if (alignment == AoL.Do3) {
+						} else if (alignment == LabelAlignment.Do3) {
 							x = connectorX - width - distance;
 						} else {
 							x = connectorX - width * 0.5;
@@ -300,9 +300,9 @@ namespace W3 {
 						break;
 					case ParentConnectorDirection.Left:
 						x = shape.MinX - width - labelSpacing;
-						if (alignment == AoL.YoA) {
+						if (alignment == LabelAlignment.YoA) {
 							y = connectorY + distance;
-						} else if (alignment == AoL.Tom) {
+						} else if (alignment == LabelAlignment.Tom) {
 							y = connectorY - height - distance;
 						} else {
 							y = connectorY - height * 0.5;
@@ -384,25 +384,25 @@ namespace W3 {
 		/// Maps the preferred placement and the label direction to a side alignment. EoY, the
 		/// centered case, is returned when AllowsOnEdge() holds or when no rule matches.
 		/// </summary>
-		private AoL GetAlignment(EQJ label, Direction direction) {
+		private LabelAlignment GetAlignment(EQJ label, Direction direction) {
 			EdgeLabelPreferredPlacement placement = label.pQF;
 			if (!placement.AllowsOnEdge()) {
 				bool horizontal = direction == Direction.Left || direction == Direction.Right;
 				bool vertical = direction == Direction.Up || direction == Direction.Down;
 				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && vertical && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithRightAbove() && vertical && placement.AllowsLeftOfEdge())) {
-					return AoL.Do3;
+					return LabelAlignment.Do3;
 				}
 				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && vertical && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithRightAbove() && vertical && placement.AllowsRightOfEdge())) {
-					return AoL.uoE;
+					return LabelAlignment.uoE;
 				}
 				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && horizontal && placement.AllowsLeftOfEdge()) || (placement.IsAbsoluteWithRightAbove() && horizontal && placement.AllowsRightOfEdge())) {
-					return AoL.Tom;
+					return LabelAlignment.Tom;
 				}
 				if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithLeftAbove() && horizontal && placement.AllowsRightOfEdge()) || (placement.IsAbsoluteWithRightAbove() && horizontal && placement.AllowsLeftOfEdge())) {
-					return AoL.YoA;
+					return LabelAlignment.YoA;
 				}
 			}
-			return AoL.EoY;
+			return LabelAlignment.EoY;
 		}
 
 		internal void AddNodeLabels(SubtreeShape shape, IMapper<Node, EQJ[]> nodeLabels) {

@@ -260,13 +260,13 @@ namespace W3
 					}
 				}
 				double distance = Math.Max(0.0, preferredPlacement.DistanceToEdge);
-				AoL side = GetLabelSide(label, nodeOrientation);
+				LabelAlignment side = GetLabelSide(label, nodeOrientation);
 				double width = label.Width;
-				if (side == AoL.Do3)
+				if (side == LabelAlignment.Do3)
 				{
 					label.mQv(x - width - distance, label.iQk());
 				}
-				else if (side == AoL.uoE)
+				else if (side == LabelAlignment.uoE)
 				{
 					label.mQv(x + distance, label.iQk());
 				}
@@ -313,32 +313,32 @@ namespace W3
 				label.mQv(label.VQt() - layout.X, label.iQk() - layout.Y);
 			}
 		}
-		private AoL GetLabelSide(EQJ label, Direction direction)
+		private LabelAlignment GetLabelSide(EQJ label, Direction direction)
 		{
 			EdgeLabelPreferredPlacement placement = label.pQF;
 			if (placement.AllowsOnEdge())
 			{
-				return AoL.EoY;
+				return LabelAlignment.EoY;
 			}
 			bool horizontal = direction == Direction.Left || direction == Direction.Right;
 			bool vertical = direction == Direction.Up || direction == Direction.Down;
 			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsRightOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & vertical) && placement.AllowsLeftOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & vertical) && placement.AllowsLeftOfEdge())))
 			{
-				return AoL.Do3;
+				return LabelAlignment.Do3;
 			}
 			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Up && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Down && placement.AllowsLeftOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & vertical) && placement.AllowsRightOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & vertical) && placement.AllowsRightOfEdge())))
 			{
-				return AoL.uoE;
+				return LabelAlignment.uoE;
 			}
 			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsRightOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsLeftOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & horizontal) && placement.AllowsLeftOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & horizontal) && placement.AllowsRightOfEdge())))
 			{
-				return AoL.Tom;
+				return LabelAlignment.Tom;
 			}
 			if ((placement.IsRelativeToEdgeFlow() && direction == Direction.Left && placement.AllowsLeftOfEdge()) || (placement.IsRelativeToEdgeFlow() && direction == Direction.Right && placement.AllowsRightOfEdge()) || (((placement.IsAbsoluteWithLeftAbove() & horizontal) && placement.AllowsRightOfEdge()) || ((placement.IsAbsoluteWithRightAbove() & horizontal) && placement.AllowsLeftOfEdge())))
 			{
-				return AoL.YoA;
+				return LabelAlignment.YoA;
 			}
-			return AoL.EoY;
+			return LabelAlignment.EoY;
 		}
 		internal void AddNodeLabelBounds(SeriesParallelShape shape)
 		{

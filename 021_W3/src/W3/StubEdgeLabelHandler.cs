@@ -800,7 +800,7 @@ namespace W3
 			double pSy = stubEdgeToAttachTo.SourcePortLocation.Y;
 
 			EdgeLabelPreferredPlacement lModel = label.pQF;
-			AoL d = this.GetLabelSide(stubEdgeToAttachTo, lModel);
+			LabelAlignment d = this.GetLabelSide(stubEdgeToAttachTo, lModel);
 
 			double lwidth = label.Width;
 			double lheight = label.Height;
@@ -814,16 +814,16 @@ namespace W3
 			double distance = Math.Max(0, lModel.DistanceToEdge);
 			switch (d)
 			{
-				case AoL.uoE:
+				case LabelAlignment.uoE:
 					resx = pSx + distance;
 					break;
-				case AoL.Do3:
+				case LabelAlignment.Do3:
 					resx = pSx - distance - lwidth;
 					break;
-				case AoL.YoA:
+				case LabelAlignment.YoA:
 					resy = pSy + distance;
 					break;
-				case AoL.Tom:
+				case LabelAlignment.Tom:
 					resy = pSy - distance - lheight;
 					break;
 			}
@@ -863,7 +863,7 @@ namespace W3
 		}
 
 
-		private AoL GetLabelSide(Edge e, EdgeLabelPreferredPlacement model)
+		private LabelAlignment GetLabelSide(Edge e, EdgeLabelPreferredPlacement model)
 		{
 			LabelEdgeSides side = model.EdgeSide;
 			Direction direction = this.GetDirection(e);
@@ -871,22 +871,22 @@ namespace W3
 			{
 				if (direction == Direction.Up && side == LabelEdgeSides.LeftOfEdge || direction == Direction.Down && side == LabelEdgeSides.RightOfEdge)
 				{
-					return AoL.Do3;
+					return LabelAlignment.Do3;
 				}
 				else if (direction == Direction.Up && side == LabelEdgeSides.RightOfEdge || direction == Direction.Down && side == LabelEdgeSides.LeftOfEdge)
 				{
-					return AoL.uoE;
+					return LabelAlignment.uoE;
 				}
 				else if (direction == Direction.Left && side == LabelEdgeSides.RightOfEdge || direction == Direction.Right && side == LabelEdgeSides.LeftOfEdge)
 				{
-					return AoL.Tom;
+					return LabelAlignment.Tom;
 				}
 				else if (direction == Direction.Left && side == LabelEdgeSides.LeftOfEdge || direction == Direction.Right && side == LabelEdgeSides.RightOfEdge)
 				{
-					return AoL.YoA;
+					return LabelAlignment.YoA;
 				}
 			}
-			return AoL.EoY;
+			return LabelAlignment.EoY;
 		}
 
 

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum AoL
+    internal enum LabelAlignment
     {
         /// <summary>
         /// The values are implicit and run from 0 in declaration order.
