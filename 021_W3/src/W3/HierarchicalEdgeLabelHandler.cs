@@ -1901,7 +1901,7 @@ namespace W3
             var requiredSize = this.B7mA(
                 graph,
                 edge,
-                t7QL.q7Qm,
+                AxisOrientation.q7Qm,
                 lrMaxValues,
                 true,
                 posH,
@@ -2017,7 +2017,7 @@ namespace W3
             this.centerPlacementDeterminesBendPositions = value;
         }
 
-        public SizeD B7mA(LayoutGraph graph, Edge edge, t7QL orientation, double[] sidesLorR, bool edgeBased,
+        public SizeD B7mA(LayoutGraph graph, Edge edge, AxisOrientation orientation, double[] sidesLorR, bool edgeBased,
             bool L2R, HierarchicalLayoutContext context)
         {
             return this.E7mE(graph, edge, orientation, sidesLorR, edgeBased, L2R, p7m9.r7mc, context);
@@ -2029,7 +2029,7 @@ namespace W3
         /// swapped when edgeBased is false.
         /// </summary>
         public SizeD E7mE(
-            LayoutGraph graph, Edge edge, t7QL orientation,
+            LayoutGraph graph, Edge edge, AxisOrientation orientation,
             double[] sidesLorR, bool edgeBased, bool L2R, p7m9 sidesFilter,
             HierarchicalLayoutContext context
         )
@@ -2109,7 +2109,7 @@ namespace W3
                         var inverse = this.UsesLeftSide(preferred, sideOfEdge);
                         var ab = inverse ? lix : rix;
                         var multiplyingIndex = inverse ? lix : rix;
-                        if (orientation == t7QL.q7Qm)
+                        if (orientation == AxisOrientation.q7Qm)
                         {
                             if (lrMaxValues[ab] > 0)
                             {
@@ -2150,7 +2150,7 @@ namespace W3
                             lrMaxValues[ab] = System.Math.Max(lrMaxValues[ab], cm);
                         }
                     }
-                    else if (orientation == t7QL.q7Qm)
+                    else if (orientation == AxisOrientation.q7Qm)
                     {
                         if (edgeBased)
                         {
@@ -2271,13 +2271,13 @@ namespace W3
                     var sls = this.raggedLineCalculator.GetSmallestMultipleGreaterOrEqual(this.GetOctilinearOffset(context, e));
                     if (isProxySource)
                     {
-                        var dims = this.B7mA(graph, e, t7QL.q7Qm, new double[2], true, true, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, true, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }
                     else
                     {
-                        var dims = this.B7mA(graph, e, t7QL.q7Qm, new double[2], true, false, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, false, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }

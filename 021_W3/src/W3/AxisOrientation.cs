@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum t7QL
+  internal enum AxisOrientation
   {
     q7Qm, c7QA
   }
