@@ -114,7 +114,7 @@ namespace W3
             edgeWeights = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             minimumLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             var layerNodes = new Node[layers.Count];
-            var layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, s7oA>();
+            var layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayerPosition>();
             var layerEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             for (var layerIndex = 0; layerIndex < layerNodes.Length; layerIndex++)
             {
@@ -131,19 +131,19 @@ namespace W3
                     // can apply.
                     if (layerNodes.Length == 1)
                     {
-                        layerPositions[node] = s7oA.K7ol;
+                        layerPositions[node] = LayerPosition.K7ol;
                     }
                     else if (layerIndex == 0)
                     {
-                        layerPositions[node] = s7oA.W7oY;
+                        layerPositions[node] = LayerPosition.W7oY;
                     }
                     else if (layerIndex == layerNodes.Length - 1)
                     {
-                        layerPositions[node] = s7oA.H7o1;
+                        layerPositions[node] = LayerPosition.H7o1;
                     }
                     else
                     {
-                        layerPositions[node] = s7oA.N7o3;
+                        layerPositions[node] = LayerPosition.N7o3;
                     }
                 }
                 // The whole given layer is represented by one constraint node. Moving that node
@@ -1299,7 +1299,7 @@ namespace W3
         /// <param name="graph">the graph to layer</param>
         /// <param name="layerPositions">the position of each node within the given layers</param>
         /// <param name="layerEdges">the edges between the nodes of the given layers</param>
-        private void CreateConstraintStructure(LayoutGraph graph, IMapper<Node, s7oA> layerPositions, IMapper<Edge, bool> layerEdges)
+        private void CreateConstraintStructure(LayoutGraph graph, IMapper<Node, LayerPosition> layerPositions, IMapper<Edge, bool> layerEdges)
         {
             // Head and tail start with empty member lists. This lets the rest of the code treat
             // them like any other representative, and merges can add members to them.
@@ -1396,7 +1396,7 @@ namespace W3
                                     // Constraints between two nodes that both already sit in given
                                     // layers are skipped. Their layers are fixed by the existing
                                     // layering.
-                                    if (layerPositions[other] != default(s7oA) && position != default(s7oA))
+                                    if (layerPositions[other] != default(LayerPosition) && position != default(LayerPosition))
                                     {
                                         //both nodes belong to given layers
                                         continue;
@@ -1432,7 +1432,7 @@ namespace W3
                             // An AtHead constraint is honored only for a node in row 0 with a
                             // matching layer position. When several apply, the one with the
                             // highest priority wins.
-                            if (type == OrderingConstraintType.AtHead && (position == s7oA.q7oE || position == s7oA.W7oY || position == s7oA.K7ol) && range.GetMinRow() == 0)
+                            if (type == OrderingConstraintType.AtHead && (position == LayerPosition.q7oE || position == LayerPosition.W7oY || position == LayerPosition.K7ol) && range.GetMinRow() == 0)
                             {
                                 if (headConstraint == null)
                                 {
@@ -1443,7 +1443,7 @@ namespace W3
                                     headConstraint = constraint;
                                 }
                             }
-                            else if (type == OrderingConstraintType.AtTail && (position == s7oA.q7oE || position == s7oA.H7o1 || position == s7oA.K7ol) && range.GetMaxRow() == rowCount - 1)
+                            else if (type == OrderingConstraintType.AtTail && (position == LayerPosition.q7oE || position == LayerPosition.H7o1 || position == LayerPosition.K7ol) && range.GetMaxRow() == rowCount - 1)
                             {
                                 if (tailConstraint == null)
                                 {
@@ -1543,7 +1543,7 @@ namespace W3
                                     // edges are moved to the head or tail node before the
                                     // representative is removed, so the chain of given layers
                                     // stays connected.
-                                    if (position != default(s7oA))
+                                    if (position != default(LayerPosition))
                                     {
                                         var iter = representative.Edges.ToList().GetEnumerator();
                                         while (iter.MoveNext())

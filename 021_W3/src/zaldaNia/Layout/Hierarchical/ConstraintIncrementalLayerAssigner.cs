@@ -230,7 +230,7 @@ namespace zaldaNia.Layout.Hierarchical
             edgeWeights = layerGraph.CreateEdgeDataMap<int>();
             minimumLengths = layerGraph.CreateEdgeDataMap<int>();
             Node[] layerNodes = new Node[layers.Count];
-            IMapper<Node, s7oA> layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, s7oA>();
+            IMapper<Node, LayerPosition> layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayerPosition>();
             IMapper<Edge, bool> isLayerChainEdge = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             for (int layerIdx = 0; layerIdx < layerNodes.Length; layerIdx++)
             {
@@ -248,19 +248,19 @@ namespace zaldaNia.Layout.Hierarchical
                     // assign layer position whether this is the very first layer or last layer or inner-layer
                     if (layerNodes.Length == 1)
                     {
-                        layerPositions[n] = s7oA.K7ol;
+                        layerPositions[n] = LayerPosition.K7ol;
                     }
                     else if (layerIdx == 0)
                     {
-                        layerPositions[n] = s7oA.W7oY;
+                        layerPositions[n] = LayerPosition.W7oY;
                     }
                     else if (layerIdx == layerNodes.Length - 1)
                     {
-                        layerPositions[n] = s7oA.H7o1;
+                        layerPositions[n] = LayerPosition.H7o1;
                     }
                     else
                     {
-                        layerPositions[n] = s7oA.N7o3;
+                        layerPositions[n] = LayerPosition.N7o3;
                     }
                 }
 
@@ -1345,7 +1345,7 @@ namespace zaldaNia.Layout.Hierarchical
         ///  ordering constraints.
         /// </summary>
         /// <param name="graph"> </param>
-        private void BuildConstraintGraph(LayoutGraph graph, IMapper<Node, s7oA> assignment, IMapper<Edge, bool> isLayerChainEdge)
+        private void BuildConstraintGraph(LayoutGraph graph, IMapper<Node, LayerPosition> assignment, IMapper<Edge, bool> isLayerChainEdge)
         {
             // Top and bottom nodes carry empty member lists so that code walking represented nodes
             // never sees null for them.
@@ -1405,7 +1405,7 @@ namespace zaldaNia.Layout.Hierarchical
             YList<OrderingConstraintPair> inList = new YList<OrderingConstraintPair>();
             foreach (Node n in graph.Nodes)
             {
-                s7oA position = assignment[n];
+                LayerPosition position = assignment[n];
                 Node representative = GetRepresentative(n);
                 RowColumn memberInfo = RowColumn.GetRowColumn(n, graph);
                 // Row indexes are taken as direct indexes into the row node array; rowNodes[first
@@ -1471,7 +1471,7 @@ namespace zaldaNia.Layout.Hierarchical
                                         // existing layers are ignored, because their layers are
                                         // fixed; only pairs involving at least one new node are
                                         // realized.
-                                        if (assignment[otherNode] == default(s7oA) || position == default(s7oA))
+                                        if (assignment[otherNode] == default(LayerPosition) || position == default(LayerPosition))
                                         {
                                             RowColumn otherInfo = RowColumn.GetRowColumn(otherNode, graph);
                                             if (consType == OrderingConstraintType.Same)
@@ -1500,13 +1500,13 @@ namespace zaldaNia.Layout.Hierarchical
                                 {
                                     switch (position)
                                     {
-                                        case s7oA.q7oE:
+                                        case LayerPosition.q7oE:
                                             break;
-                                        case s7oA.W7oY:
+                                        case LayerPosition.W7oY:
                                             break;
                                         default:
                                         {
-                                            if (position != s7oA.K7ol)
+                                            if (position != LayerPosition.K7ol)
                                             {
                                                 // A head constraint on a node of an existing middle
                                                 // or last layer is skipped, since moving it to the
@@ -1534,13 +1534,13 @@ namespace zaldaNia.Layout.Hierarchical
                                 {
                                     switch (position)
                                     {
-                                        case s7oA.q7oE:
+                                        case LayerPosition.q7oE:
                                             break;
-                                        case s7oA.H7o1:
+                                        case LayerPosition.H7o1:
                                             break;
                                         default:
                                         {
-                                            if (position != s7oA.K7ol)
+                                            if (position != LayerPosition.K7ol)
                                             {
                                                 // Likewise a tail constraint is skipped for nodes of
                                                 // existing first or inner layers.
@@ -1648,7 +1648,7 @@ namespace zaldaNia.Layout.Hierarchical
                                     // For nodes in existing layers the representative is a layer
                                     // node on the chain; its chain edges are moved to the top or
                                     // bottom node so the remaining layers stay linked.
-                                    if (position != default(s7oA))
+                                    if (position != default(LayerPosition))
                                     {
                                         // redirect the edges of the layer chain
                                         foreach (Edge chainEdge in representative.Edges)

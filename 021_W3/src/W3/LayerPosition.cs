@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum s7oA
+  internal enum LayerPosition
   {
     K7ol, W7oY, H7o1, N7o3, q7oE
   }
