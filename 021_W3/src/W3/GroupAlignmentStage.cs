@@ -166,7 +166,7 @@ namespace W3 {
 					RectD rectD = this.GetEnlargedBounds(minimumNodeDistance, node);
 					PointD point = GetNodeCenter(node);
 					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(node, rectD, point);
-					obstacle.kind = jOr.NOo;
+					obstacle.kind = ObstacleKind.NOo;
 					list.K3x(obstacle);
 					b[node] = obstacle;
 				}
@@ -205,19 +205,19 @@ namespace W3 {
 		}
 		private void SetBorderOrientation(OverlapSeparator.NodeBox a, Side b) {
 			if (b == Side.Left) {
-				a.kind = jOr.iOQ;
+				a.kind = ObstacleKind.iOQ;
 				return;
 			}
 			if (b == Side.Right) {
-				a.kind = jOr.eOS;
+				a.kind = ObstacleKind.eOS;
 				return;
 			}
 			if (b == Side.Top) {
-				a.kind = jOr.FOG;
+				a.kind = ObstacleKind.FOG;
 				return;
 			}
 			if (b == Side.Bottom) {
-				a.kind = jOr.nOi;
+				a.kind = ObstacleKind.nOi;
 			}
 		}
 		/// <summary>

@@ -66,7 +66,7 @@ namespace W3
 
 			internal ScanLine horizontalLine;
 
-			internal jOr kind;
+			internal ObstacleKind kind;
 
 			public NodeBox(Node node, RectD box, PointD pos)
 			{
@@ -196,17 +196,17 @@ namespace W3
 			private bool MayOverlap(NodeBox box1, NodeBox box2)
 			{
 				// P9Y boxes are compared against every other P9Y box unconditionally.
-				if (box1.kind == jOr.P9Y && box2.kind == jOr.P9Y)
+				if (box1.kind == ObstacleKind.P9Y && box2.kind == ObstacleKind.P9Y)
 				{
 					return true;
 				}
 
 				// For a P9Y box against another kind, the overlap is ignored only when the other
 				// box's node is an ancestor of the P9Y box's node.
-				if (box1.kind == jOr.P9Y || box2.kind == jOr.P9Y)
+				if (box1.kind == ObstacleKind.P9Y || box2.kind == ObstacleKind.P9Y)
 				{
-					var b = box1.kind == jOr.P9Y ? box1 : box2;
-					var a = box1.kind == jOr.P9Y ? box2 : box1;
+					var b = box1.kind == ObstacleKind.P9Y ? box1 : box2;
+					var a = box1.kind == ObstacleKind.P9Y ? box2 : box1;
 					var ancestor = this.owner.grouping.GetParent(b.node);
 					while (ancestor != null)
 					{
@@ -478,8 +478,8 @@ namespace W3
 			{
 				// Kinds iOQ and eOS exclude the overlap from vertical scans, and FOG and nOi
 				// exclude it from horizontal scans, when either box has that kind.
-				var skipVertical = first.kind == jOr.iOQ || first.kind == jOr.eOS || second.kind == jOr.iOQ || second.kind == jOr.eOS;
-				var skipHorizontal = first.kind == jOr.FOG || first.kind == jOr.nOi || second.kind == jOr.FOG || second.kind == jOr.nOi;
+				var skipVertical = first.kind == ObstacleKind.iOQ || first.kind == ObstacleKind.eOS || second.kind == ObstacleKind.iOQ || second.kind == ObstacleKind.eOS;
+				var skipHorizontal = first.kind == ObstacleKind.FOG || first.kind == ObstacleKind.nOi || second.kind == ObstacleKind.FOG || second.kind == ObstacleKind.nOi;
 				return vertical && skipVertical || (!vertical && skipHorizontal);
 			}
 

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum jOr
+  internal enum ObstacleKind
   {
     P9Y, iOQ, eOS, FOG, nOi, NOo
   }
