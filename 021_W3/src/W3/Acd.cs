@@ -9,7 +9,7 @@ namespace W3
     /// Per-node search record. The number, lowPoint and lowestPoint all start at the node's index,
     /// and the two low values only ever go down after that.
     /// </summary>
-    internal class p2Gx : EmbedderNode
+    internal class EmbedderGraphNode : EmbedderNode
     {
         private readonly Node node;
         private readonly CircularList itemList;
@@ -22,7 +22,7 @@ namespace W3
         private int lowPoint = int.MaxValue;
         private int lowestPoint = int.MaxValue;
 
-        internal p2Gx (Node graphNode, int index, EmbedderEdge parent)
+        internal EmbedderGraphNode (Node graphNode, int index, EmbedderEdge parent)
         {
             // This null is overwritten a few lines below with graphNode.
             node = null;
@@ -47,7 +47,7 @@ namespace W3
             return Convert.ToString (dNSQ());
         }
 
-        internal override p2Gx ONSS()
+        internal override EmbedderGraphNode ONSS()
         {
             return this;
         }
@@ -291,12 +291,12 @@ namespace W3
 
     internal class w2Q7 : EmbedderNode
     {
-        private readonly p2Gx owner;
-        private readonly p2Gx child;
+        private readonly EmbedderGraphNode owner;
+        private readonly EmbedderGraphNode child;
         private CircularListCell listCell;
         private bool removed;
 
-        internal w2Q7 (p2Gx ownerNode, p2Gx childNode)
+        internal w2Q7 (EmbedderGraphNode ownerNode, EmbedderGraphNode childNode)
         {
             owner = ownerNode;
             child = childNode;
@@ -313,12 +313,12 @@ namespace W3
             return dNSQ() + "^" + child.dNSQ();
         }
 
-        internal override p2Gx ONSS()
+        internal override EmbedderGraphNode ONSS()
         {
             return owner;
         }
 
-        internal p2Gx u2QX()
+        internal EmbedderGraphNode u2QX()
         {
             return child;
         }

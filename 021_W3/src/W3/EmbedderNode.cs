@@ -12,7 +12,7 @@ namespace W3
   {
     internal abstract int dNSQ();
     internal abstract string FNSG();
-    internal abstract p2Gx ONSS();
+    internal abstract EmbedderGraphNode ONSS();
     internal virtual bool VNSi() { return default; }
 
     /// <summary>The node's embedding edges in order; the first and the last one lie on the outer face.</summary>

@@ -17,7 +17,7 @@ namespace W3
 	{
 		internal PlanarizationInfo data;
 		internal LayoutGraph inputGraph;
-		internal p2Gx[] nodes;
+		internal EmbedderGraphNode[] nodes;
 		
 		protected EmbedderEdgeList[] nodeEdges;
 		protected EmbedderEdgeList nodeDummyEdges;
@@ -81,12 +81,12 @@ namespace W3
 		virtual internal bool TNSJ()
 		{
 			// Nodes are stored by Node.Index, so indices must be dense from 0 to Count-1.
-			nodes = new p2Gx[inputGraph.Nodes.Count];
+			nodes = new EmbedderGraphNode[inputGraph.Nodes.Count];
 			
 			foreach (zaldaNia.Layout.Graph.Node n in inputGraph.Nodes)
 			{
 				int i = n.Index;
-				nodes[i] = new p2Gx(n, - 1, null);
+				nodes[i] = new EmbedderGraphNode(n, - 1, null);
 				
 				foreach (zaldaNia.Layout.Graph.Edge e in n.OutEdges)
 				{
@@ -158,9 +158,9 @@ namespace W3
 		
 		private bool BuildTraversalTree(I2r6 a)
 		{
-			System.Collections.Generic.List<p2Gx> collAux1 = new System.Collections.Generic.List<p2Gx>();
+			System.Collections.Generic.List<EmbedderGraphNode> collAux1 = new System.Collections.Generic.List<EmbedderGraphNode>();
 			System.Collections.Generic.List<zaldaNia.Layout.Graph.Edge> mainEdges = new System.Collections.Generic.List<zaldaNia.Layout.Graph.Edge>();
-			p2Gx[] newSortedNodes = new p2Gx[nodes.Length];
+			EmbedderGraphNode[] newSortedNodes = new EmbedderGraphNode[nodes.Length];
 			int newNSIndex = 0;
 			
 			zaldaNia.Utils.YList<EmbedderEdge>[] conDEdges = new zaldaNia.Utils.YList<EmbedderEdge>[nodes.Length];
@@ -186,10 +186,10 @@ namespace W3
 				
 				// Two nodes and one edge are pushed together for each work item, so all three
 				// stacks must stay in step for the paired pops below.
-				while (!vu.yR<p2Gx>(collAux1))
+				while (!vu.yR<EmbedderGraphNode>(collAux1))
 				{
-					p2Gx m1 = vu.HM<p2Gx>(collAux1);
-					p2Gx m2 = vu.HM<p2Gx>(collAux1);
+					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m2 = vu.HM<EmbedderGraphNode>(collAux1);
 					zaldaNia.Layout.Graph.Edge mainEdge = vu.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
 					
 					if (m1.dNSQ() == - 1)
@@ -216,7 +216,7 @@ namespace W3
 							zaldaNia.Layout.Graph.Edge e = eIter.Next();
 							if (!IsIgnoredEdge(e) && e.Source != e.Target)
 							{
-								p2Gx n2 = nodes[e.Opposite(m1.c2GD()).Index];
+								EmbedderGraphNode n2 = nodes[e.Opposite(m1.c2GD()).Index];
 								// Skipping the parent keeps the tree edge from being seen again as
 								// a back edge.
 								if (n2 != m2)
@@ -253,10 +253,10 @@ namespace W3
 				while (conDEdges[n].tRP != 0)
 				{
 					EmbedderEdge csEdge = conDEdges[n].Pop();
-					p2Gx n1 = csEdge.H2oM().ONSS();
-					p2Gx n2 = csEdge.G2oe().ONSS();
+					EmbedderGraphNode n1 = csEdge.H2oM().ONSS();
+					EmbedderGraphNode n2 = csEdge.G2oe().ONSS();
 					EmbedderEdge last = n1.d2Gq();
-					if (last != null && (p2Gx) last.G2oe() == n2)
+					if (last != null && (EmbedderGraphNode) last.G2oe() == n2)
 					{
 						last.W2oP(csEdge.L2or());
 					}
@@ -272,7 +272,7 @@ namespace W3
 			// final before its parent's is reduced with it.
 			for (int n = nodes.Length - 1; n >= 0; n--)
 			{
-				p2Gx m = nodes[n];
+				EmbedderGraphNode m = nodes[n];
 				if (m.b2Gj() != null)
 				{
 					m.b2Gj().G2oe().ONSS().L2Gv(m.J2GU());
@@ -283,7 +283,7 @@ namespace W3
 			
 			for (int n = nodes.Length - 1; n >= 0; n--)
 			{
-				p2Gx m = nodes[n];
+				EmbedderGraphNode m = nodes[n];
 				int csIndex = m.J2GU();
 				if (conNodes[csIndex] == null)
 					conNodes[csIndex] = new zaldaNia.Utils.YList<w2Q7>();
@@ -319,9 +319,9 @@ namespace W3
 				if (nodes[n].b2Gj() != null)
 					continue;
 				collAux1.Add(nodes[n]);
-				while (!vu.yR<p2Gx>(collAux1))
+				while (!vu.yR<EmbedderGraphNode>(collAux1))
 				{
-					p2Gx m1 = vu.HM<p2Gx>(collAux1);
+					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
 					foreach (EmbedderEdge ndEdge in m1.U2GH())
 					{
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
@@ -397,7 +397,7 @@ namespace W3
 		
 		
 		
-		virtual protected void  oNST(p2Gx n, int nextSide, int targetIndex)
+		virtual protected void  oNST(EmbedderGraphNode n, int nextSide, int targetIndex)
 		{
 			while (n.T2GV(targetIndex))
 			{
@@ -407,14 +407,14 @@ namespace W3
 		
 		
 		
-		virtual protected bool qNSv(p2Gx a, p2Gx b, EmbedderEdge edge)
+		virtual protected bool qNSv(EmbedderGraphNode a, EmbedderGraphNode b, EmbedderEdge edge)
 		{
 			int targetIndex = a.dNSQ();
 			
 			bool targetFound = false;
 			int i = 0;
 			bool[] deadEnd;
-			p2Gx n = b;
+			EmbedderGraphNode n = b;
 			w2Q7 oldSubNode = null;
 			int oldDir = 0;
 			EmbedderNode oldNode = n;
@@ -493,9 +493,9 @@ namespace W3
 							ss = ma;
 							ssIndex = ma.G2oX(me, j ^ 1);
 						}
-						else if (m is p2Gx)
+						else if (m is EmbedderGraphNode)
 						{
-							p2Gx na = (p2Gx) m;
+							EmbedderGraphNode na = (EmbedderGraphNode) m;
 							if (na.x2Gk(targetIndex))
 							{
 								i++;
@@ -639,7 +639,7 @@ namespace W3
 		/// Detaches every edge in the list from its first end, except where that end is s, and
 		/// records the list in releasedEdges so that r2iL can report them.
 		/// </summary>
-		private void  ReleaseEdges(EmbedderEdgeList list, p2Gx s)
+		private void  ReleaseEdges(EmbedderEdgeList list, EmbedderGraphNode s)
 		{
 			EmbedderEdgeList.EdgeListCursor e = list.T2on();
 			
@@ -665,7 +665,7 @@ namespace W3
 		/// Works like qNSv, but an edge blocked on both sides is released instead of left
 		/// half-inserted, so the remaining back edges can still be embedded.
 		/// </summary>
-		private bool EmbedBackEdgeWithTraceBack(p2Gx a, p2Gx b, EmbedderEdge edge)
+		private bool EmbedBackEdgeWithTraceBack(EmbedderGraphNode a, EmbedderGraphNode b, EmbedderEdge edge)
 		{
 			int targetIndex = a.dNSQ();
 			
@@ -673,7 +673,7 @@ namespace W3
 			int i = 0;
 			int targetSide = - 1;
 			bool[] deadEnd = new bool[2];
-			p2Gx n = b;
+			EmbedderGraphNode n = b;
 			w2Q7 oldSubNode = null;
 			int oldDir = 0;
 			EmbedderNode oldNode = n;
@@ -755,9 +755,9 @@ namespace W3
 							ss = ma;
 							ssIndex = ma.G2oX(me, j ^ 1);
 						}
-						else if (m is p2Gx)
+						else if (m is EmbedderGraphNode)
 						{
-							p2Gx na = (p2Gx) m;
+							EmbedderGraphNode na = (EmbedderGraphNode) m;
 							
 							if (na.x2Gk(targetIndex))
 							{
@@ -941,7 +941,7 @@ namespace W3
 		
 		private void  PropagateOrientation()
 		{
-			System.Collections.Generic.List<p2Gx> nodecollAux1 = new System.Collections.Generic.List<p2Gx>();
+			System.Collections.Generic.List<EmbedderGraphNode> nodecollAux1 = new System.Collections.Generic.List<EmbedderGraphNode>();
 			int[] traversed = new int[nodes.Length];
 			for (int i = 0; i < nodes.Length; i++)
 			{
@@ -954,9 +954,9 @@ namespace W3
 				
 				nodecollAux1.Add(nodes[i]);
 				
-				while (!vu.yR<p2Gx>(nodecollAux1))
+				while (!vu.yR<EmbedderGraphNode>(nodecollAux1))
 				{
-					p2Gx m1 = vu.HM<p2Gx>(nodecollAux1);
+					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(nodecollAux1);
 					int sign = traversed[m1.dNSQ()];
 					if (sign < 0)
 						m1.x2od().n2oU();
@@ -968,7 +968,7 @@ namespace W3
 						EmbedderEdge me = (EmbedderEdge) e.A50n();
 						if (me.N2ol() == null || !me.p2oG())
 							continue ;
-						p2Gx m2 = me.R2ou(m1).ONSS();
+						EmbedderGraphNode m2 = me.R2ou(m1).ONSS();
 						if (m2.b2Gj() != me)
 							continue ;
 						nodecollAux1.Add(m2);
@@ -992,7 +992,7 @@ namespace W3
 			
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				p2Gx m1 = nodes[i];
+				EmbedderGraphNode m1 = nodes[i];
 				EmbedderEdgeList.EdgeListCursor e = m1.x2od().T2on();
 				
 				while (e.Q50K())

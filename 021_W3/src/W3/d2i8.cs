@@ -30,7 +30,7 @@ namespace W3
 		/// computed. The weight sums the edge values around each separator plus the weights of
 		/// nested components, so recursion follows component nesting.
 		/// </summary>
-		internal int k2iP(p2Gx component)
+		internal int k2iP(EmbedderGraphNode component)
 		{
 			if (r2iO[component.dNSQ()] == - 1)
 			{
@@ -44,7 +44,7 @@ namespace W3
 						weight += edge.QNSw();
 						while (next != separator)
 						{
-							weight += k2iP((p2Gx) next);
+							weight += k2iP((EmbedderGraphNode) next);
 							edge = next.x2oW(edge);
 							weight += edge.QNSw();
 							next = edge.R2ou(next);
@@ -59,7 +59,7 @@ namespace W3
 		/// Repeats while the component still reports id, applying 2 plus the component weight; for
 		/// a weight of 5 this gives 7.
 		/// </summary>
-		protected override void oNST(p2Gx component, int side, int id)
+		protected override void oNST(EmbedderGraphNode component, int side, int id)
 		{
 			while (component.T2GV(id))
 			{
@@ -72,14 +72,14 @@ namespace W3
 		/// Returns true only once the target is reached through a separator; stops early when two
 		/// hits occur without that.
 		/// </summary>
-		protected override bool qNSv(p2Gx target, p2Gx start, EmbedderEdge startEdge)
+		protected override bool qNSv(EmbedderGraphNode target, EmbedderGraphNode start, EmbedderEdge startEdge)
 		{
 			int targetId = target.dNSQ();
 			bool done = false;
 			int hits = 0;
 			int[] lengths = new int[2];
 			bool[] closed = new bool[2];
-			p2Gx current = start;
+			EmbedderGraphNode current = start;
 			w2Q7 lastSeparator = null;
 			int lastSide = 0;
 			EmbedderNode anchor = current;
@@ -174,9 +174,9 @@ namespace W3
 								separator = found;
 								separatorSide = found.G2oX(edge, dir ^ 1);
 							}
-							else if (item is p2Gx)
+							else if (item is EmbedderGraphNode)
 							{
-								p2Gx component = (p2Gx) item;
+								EmbedderGraphNode component = (EmbedderGraphNode) item;
 								lengths[dir] += k2iP(component);
 								if (component.x2Gk(targetId))
 								{
