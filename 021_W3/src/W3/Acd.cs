@@ -13,7 +13,7 @@ namespace W3
     {
         private readonly Node node;
         private readonly CircularList itemList;
-        private YList<w2Q7> pendingItems;
+        private YList<EmbedderVirtualNode> pendingItems;
         private EmbedderEdge parentEdge;
         private readonly YList<EmbedderEdge> childEdges;
         private readonly YList<EmbedderEdge> stackedEdges;
@@ -52,12 +52,12 @@ namespace W3
             return this;
         }
 
-        internal CircularListCell w2G8 (w2Q7 item)
+        internal CircularListCell w2G8 (EmbedderVirtualNode item)
         {
             return itemList.J2Qe (item);
         }
 
-        internal CircularListCell S2GP (w2Q7 item)
+        internal CircularListCell S2GP (EmbedderVirtualNode item)
         {
             return itemList.F2Qx (item);
         }
@@ -77,7 +77,7 @@ namespace W3
         /// through PlanarEmbedder.S2QC, then removes item from its list. When itemSide equals side, item is
         /// flipped through y2Q5 first.
         /// </summary>
-        internal EmbedderEdge A2Go (w2Q7 item, int itemSide, int side)
+        internal EmbedderEdge A2Go (EmbedderVirtualNode item, int itemSide, int side)
         {
             EmbedderEdge itemEdge = item.G2o7 (itemSide);
             EmbedderNode itemNeighbor = itemEdge.R2ou (item);
@@ -110,9 +110,9 @@ namespace W3
             }
         }
 
-        internal void y2GG (w2Q7 item)
+        internal void y2GG (EmbedderVirtualNode item)
         {
-            if (pendingItems == null) pendingItems = new YList<w2Q7>();
+            if (pendingItems == null) pendingItems = new YList<EmbedderVirtualNode>();
             pendingItems.Add (item);
         }
 
@@ -124,7 +124,7 @@ namespace W3
         {
             if (pendingItems != null)
             {
-                foreach (w2Q7 item in pendingItems)
+                foreach (EmbedderVirtualNode item in pendingItems)
                 {
                     U2o3.l2o9 (item.x2od());
                     item.g2Qy();
@@ -132,7 +132,7 @@ namespace W3
             }
         }
 
-        internal YList<w2Q7> U2Gi()
+        internal YList<EmbedderVirtualNode> U2Gi()
         {
             return pendingItems;
         }
@@ -248,7 +248,7 @@ namespace W3
             return lowPoint < value || (itemList.f2Qj()) != null && (itemList.f2Qj()).U2Qm (value);
         }
 
-        internal bool G2Gh (w2Q7 item)
+        internal bool G2Gh (EmbedderVirtualNode item)
         {
             return itemList.f2Qj() == item;
         }
@@ -289,14 +289,14 @@ namespace W3
         }
     }
 
-    internal class w2Q7 : EmbedderNode
+    internal class EmbedderVirtualNode : EmbedderNode
     {
         private readonly EmbedderGraphNode owner;
         private readonly EmbedderGraphNode child;
         private CircularListCell listCell;
         private bool removed;
 
-        internal w2Q7 (EmbedderGraphNode ownerNode, EmbedderGraphNode childNode)
+        internal EmbedderVirtualNode (EmbedderGraphNode ownerNode, EmbedderGraphNode childNode)
         {
             owner = ownerNode;
             child = childNode;
@@ -372,7 +372,7 @@ namespace W3
     }
 
     /// <summary>
-    /// Circular list of w2Q7 items around the sentinel k2QT; the first item follows k2QT and the
+    /// Circular list of EmbedderVirtualNode items around the sentinel k2QT; the first item follows k2QT and the
     /// last one precedes it.
     /// </summary>
     internal class CircularList
@@ -391,12 +391,12 @@ namespace W3
             return k2QT.X2QK() == k2QT;
         }
 
-        public IForwardIterator<w2Q7> b2QR()
+        public IForwardIterator<EmbedderVirtualNode> b2QR()
         {
             return new Cursor(this);
         }
 
-        internal CircularListCell J2Qe (w2Q7 item)
+        internal CircularListCell J2Qe (EmbedderVirtualNode item)
         {
             return k2QT.F2Qh.d2Qt (item);
         }
@@ -406,7 +406,7 @@ namespace W3
             k2QT.F2Qh.x2Q9 (cell);
         }
 
-        internal CircularListCell F2Qx (w2Q7 item)
+        internal CircularListCell F2Qx (EmbedderVirtualNode item)
         {
             return k2QT.d2Qt (item);
         }
@@ -458,23 +458,23 @@ namespace W3
         /// <summary>
         /// Removes and returns the first item; an empty list throws instead of returning null.
         /// </summary>
-        internal w2Q7 K2QS()
+        internal EmbedderVirtualNode K2QS()
         {
             CircularListCell cell = k2QT.g2Qk;
             if (cell != k2QT)
             {
-                w2Q7 item = cell.Y2QU();
+                EmbedderVirtualNode item = cell.Y2QU();
                 cell.z2Qa();
                 return item;
             } else throw new Exception ("List is empty! Cannot remove any elements!");
         }
 
-        internal w2Q7 O2QD()
+        internal EmbedderVirtualNode O2QD()
         {
             CircularListCell cell = k2QT.F2Qh;
             if (cell != k2QT)
             {
-                w2Q7 item = cell.Y2QU();
+                EmbedderVirtualNode item = cell.Y2QU();
                 cell.z2Qa();
                 return item;
             } else throw new Exception ("List is empty! Cannot remove any elements!");
@@ -484,12 +484,12 @@ namespace W3
         /// On an empty list this returns the sentinel's null item, so callers get null rather than
         /// an exception.
         /// </summary>
-        internal w2Q7 f2Qj()
+        internal EmbedderVirtualNode f2Qj()
         {
             return k2QT.g2Qk.Y2QU();
         }
 
-        internal w2Q7 F2Qw()
+        internal EmbedderVirtualNode F2Qw()
         {
             return k2QT.F2Qh.Y2QU();
         }
@@ -518,7 +518,7 @@ namespace W3
         public override string ToString()
         {
             string text = "[";
-            IForwardIterator<w2Q7> cursor = b2QR();
+            IForwardIterator<EmbedderVirtualNode> cursor = b2QR();
             while (cursor.HasNext)
             {
                 if (text != "[") text += ", ";
@@ -531,7 +531,7 @@ namespace W3
         /// Forward cursor that starts at the sentinel and stops when the next cell is the sentinel
         /// again, so it visits each item once.
         /// </summary>
-        private sealed class Cursor : IForwardIterator<w2Q7>
+        private sealed class Cursor : IForwardIterator<EmbedderVirtualNode>
         {
             internal CircularListCell current;
             private readonly CircularList list;
@@ -550,7 +550,7 @@ namespace W3
                 }
             }
 
-            public w2Q7 Next()
+            public EmbedderVirtualNode Next()
             {
                 current = current.g2Qk;
                 return current.Y2QU();
@@ -564,18 +564,18 @@ namespace W3
     /// </summary>
     internal sealed class CircularListCell
     {
-        internal w2Q7 C2Qq;
+        internal EmbedderVirtualNode C2Qq;
         internal CircularListCell g2Qk;
         internal CircularListCell F2Qh;
 
-        internal CircularListCell (w2Q7 item, CircularListCell next, CircularListCell previous)
+        internal CircularListCell (EmbedderVirtualNode item, CircularListCell next, CircularListCell previous)
         {
             C2Qq = item;
             g2Qk = next;
             F2Qh = previous;
         }
 
-        internal w2Q7 Y2QU()
+        internal EmbedderVirtualNode Y2QU()
         {
             return C2Qq;
         }
@@ -636,7 +636,7 @@ namespace W3
             }
         }
 
-        internal CircularListCell d2Qt (w2Q7 item)
+        internal CircularListCell d2Qt (EmbedderVirtualNode item)
         {
             CircularListCell cell = new CircularListCell (item, g2Qk, this);
             g2Qk.X2QH (cell);

@@ -164,7 +164,7 @@ namespace W3
 			int newNSIndex = 0;
 			
 			zaldaNia.Utils.YList<EmbedderEdge>[] conDEdges = new zaldaNia.Utils.YList<EmbedderEdge>[nodes.Length];
-			zaldaNia.Utils.YList<w2Q7>[] conNodes;
+			zaldaNia.Utils.YList<EmbedderVirtualNode>[] conNodes;
 			int i;
 			
 			for (i = 0; i < conDEdges.Length; i++)
@@ -196,7 +196,7 @@ namespace W3
 					{
 						if (m2 != null)
 						{
-							W3.w2Q7 subnode = new w2Q7(m2, m1);
+							W3.EmbedderVirtualNode subnode = new EmbedderVirtualNode(m2, m1);
 							EmbedderEdge rn = new EmbedderEdge(subnode, m1, mainEdge);
 							subnode.J2oN(rn);
 							m1.J2oN(rn);
@@ -279,16 +279,16 @@ namespace W3
 				}
 			}
 			
-			conNodes = new zaldaNia.Utils.YList<w2Q7>[nodes.Length];
+			conNodes = new zaldaNia.Utils.YList<EmbedderVirtualNode>[nodes.Length];
 			
 			for (int n = nodes.Length - 1; n >= 0; n--)
 			{
 				EmbedderGraphNode m = nodes[n];
 				int csIndex = m.J2GU();
 				if (conNodes[csIndex] == null)
-					conNodes[csIndex] = new zaldaNia.Utils.YList<w2Q7>();
+					conNodes[csIndex] = new zaldaNia.Utils.YList<EmbedderVirtualNode>();
 				if (m.b2Gj() != null)
-					conNodes[csIndex].AddLast((w2Q7) m.b2Gj().G2oe());
+					conNodes[csIndex].AddLast((EmbedderVirtualNode) m.b2Gj().G2oe());
 			}
 			
 			for (int n = 0; n < conNodes.Length; n++)
@@ -296,7 +296,7 @@ namespace W3
 				if (conNodes[n] != null)
 				{
 					
-					foreach (w2Q7 subnode in conNodes[n])
+					foreach (EmbedderVirtualNode subnode in conNodes[n])
 					{
 						if (subnode.u2QX().J2GU() != subnode.u2QX().dNSQ() && subnode.u2QX().J2GU() != subnode.dNSQ())
 						{
@@ -327,7 +327,7 @@ namespace W3
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
 					}
 					
-					IForwardIterator<w2Q7> subnodeIter = m1.v2GO().b2QR();
+					IForwardIterator<EmbedderVirtualNode> subnodeIter = m1.v2GO().b2QR();
 					while (subnodeIter.HasNext)
 					{
 						collAux1.Add(subnodeIter.Next().u2QX());
@@ -335,7 +335,7 @@ namespace W3
 					
 					if (m1.U2Gi() != null)
 					{
-						foreach (w2Q7 subnode in m1.U2Gi())
+						foreach (EmbedderVirtualNode subnode in m1.U2Gi())
 						{
 							collAux1.Add(subnode.u2QX());
 						}
@@ -415,7 +415,7 @@ namespace W3
 			int i = 0;
 			bool[] deadEnd;
 			EmbedderGraphNode n = b;
-			w2Q7 oldSubNode = null;
+			EmbedderVirtualNode oldSubNode = null;
 			int oldDir = 0;
 			EmbedderNode oldNode = n;
 			int oldInIndex = 0;
@@ -439,7 +439,7 @@ namespace W3
 				deadEnd[1] = false;
 				EmbedderNode m = null;
 				EmbedderEdge me = null;
-				w2Q7 ss = null;
+				EmbedderVirtualNode ss = null;
 				int ssIndex = 0;
 				if (!firstDone && n.T2GV(targetIndex))
 				{
@@ -469,9 +469,9 @@ namespace W3
 					
 					while (!partialDone && !deadEnd[j])
 					{
-						if (m is w2Q7)
+						if (m is EmbedderVirtualNode)
 						{
-							w2Q7 ma = (w2Q7) m;
+							EmbedderVirtualNode ma = (EmbedderVirtualNode) m;
 							partialDone = true;
 							
 							if (firstDone)
@@ -674,7 +674,7 @@ namespace W3
 			int targetSide = - 1;
 			bool[] deadEnd = new bool[2];
 			EmbedderGraphNode n = b;
-			w2Q7 oldSubNode = null;
+			EmbedderVirtualNode oldSubNode = null;
 			int oldDir = 0;
 			EmbedderNode oldNode = n;
 			int oldInIndex = 0;
@@ -696,7 +696,7 @@ namespace W3
 				deadEnd[1] = false;
 				EmbedderNode m = null;
 				EmbedderEdge me = null;
-				w2Q7 ss = null;
+				EmbedderVirtualNode ss = null;
 				int ssIndex = 0;
 				
 				if (!fullTraceBack && n.T2GV(targetIndex))
@@ -729,11 +729,11 @@ namespace W3
 					bool partialDone = false;
 					while (!partialDone && !deadEnd[j])
 					{
-						if (m is w2Q7)
+						if (m is EmbedderVirtualNode)
 						{
 							// subnode reached
 							
-							w2Q7 ma = (w2Q7) m;
+							EmbedderVirtualNode ma = (EmbedderVirtualNode) m;
 							partialDone = true;
 							
 							if (fullTraceBack)

@@ -37,7 +37,7 @@ namespace W3
 				int weight = 0;
 				if (component.U2Gi() != null)
 				{
-					foreach (w2Q7 separator in component.U2Gi())
+					foreach (EmbedderVirtualNode separator in component.U2Gi())
 					{
 						EmbedderEdge edge = separator.h2o2();
 						EmbedderNode next = edge.R2ou(separator);
@@ -80,7 +80,7 @@ namespace W3
 			int[] lengths = new int[2];
 			bool[] closed = new bool[2];
 			EmbedderGraphNode current = start;
-			w2Q7 lastSeparator = null;
+			EmbedderVirtualNode lastSeparator = null;
 			int lastSide = 0;
 			EmbedderNode anchor = current;
 			int anchorSide = 0;
@@ -102,7 +102,7 @@ namespace W3
 				lengths[1] = 0;
 				EmbedderNode item = null;
 				EmbedderEdge edge = null;
-				w2Q7 separator = null;
+				EmbedderVirtualNode separator = null;
 				int separatorSide = 0;
 				if (!reached && current.T2GV(targetId))
 				{
@@ -133,9 +133,9 @@ namespace W3
 						bool stop = false;
 						while (!stop && !closed[dir])
 						{
-							if (item is w2Q7)
+							if (item is EmbedderVirtualNode)
 							{
-								w2Q7 found = (w2Q7) item;
+								EmbedderVirtualNode found = (EmbedderVirtualNode) item;
 								stop = true;
 								if (reached)
 								{
