@@ -9,7 +9,7 @@ namespace W3
 
   internal partial class GMH
   {
-    internal abstract partial class hX4S
+    internal abstract partial class AlignmentLine
     {
       public abstract IConstraintLayoutNode KNJL();
       public abstract int[] NNJm();
@@ -19,9 +19,9 @@ namespace W3
       /// <summary>The line's key point: the centre of the element it stands for.</summary>
       internal PointD KX49;
       /// <summary>The other lines this line was found next to while the lines were grouped.</summary>
-      internal ArrayList<hX4S> qX4a = new ArrayList<hX4S>();
+      internal ArrayList<AlignmentLine> qX4a = new ArrayList<AlignmentLine>();
 
-      protected hX4S(RectD bounds, PointD keyLocation, AlignmentLineKind kind, AlignmentPolicy policy, int index)
+      protected AlignmentLine(RectD bounds, PointD keyLocation, AlignmentLineKind kind, AlignmentPolicy policy, int index)
       {
         this.bounds = bounds;
         this.KX49 = keyLocation;
@@ -55,9 +55,9 @@ namespace W3
       /// <summary>Groups of lines aligned vertically (on a shared x).</summary>
       internal readonly ArrayList<cX4E> eX4M;
       /// <summary>All lines the groups were made from.</summary>
-      internal readonly ArrayList<hX4S> zX48;
+      internal readonly ArrayList<AlignmentLine> zX48;
 
-      internal eX4R(ArrayList<cX4E> horizontal, ArrayList<cX4E> vertical, ArrayList<hX4S> lines)
+      internal eX4R(ArrayList<cX4E> horizontal, ArrayList<cX4E> vertical, ArrayList<AlignmentLine> lines)
       {
         QX4e = horizontal;
         eX4M = vertical;
@@ -66,18 +66,18 @@ namespace W3
     }
     internal partial class cX4E
     {
-      /// <summary>The group's lines (hX4S), in order along the shared line.</summary>
+      /// <summary>The group's lines (AlignmentLine), in order along the shared line.</summary>
       internal readonly ArrayList<object> hX43 = new ArrayList<object>();
       /// <summary>The group's first line.</summary>
-      internal hX4S mX41 => (hX4S)hX43.G39(0);
+      internal AlignmentLine mX41 => (AlignmentLine)hX43.G39(0);
       /// <summary>The group's last line.</summary>
-      internal hX4S YX4Y => (hX4S)hX43.G39(hX43.S3H() - 1);
+      internal AlignmentLine YX4Y => (AlignmentLine)hX43.G39(hX43.S3H() - 1);
     }
 
     /// <summary>The lines sorted by their key point's x (byX) or y, in a new list.</summary>
-    internal static ArrayList<hX4S> RM9(ArrayList<hX4S> lines, bool byX)
+    internal static ArrayList<AlignmentLine> RM9(ArrayList<AlignmentLine> lines, bool byX)
     {
-      var sorted = new ArrayList<hX4S>(lines);
+      var sorted = new ArrayList<AlignmentLine>(lines);
       Sh.dI(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
       return sorted;
     }
@@ -89,17 +89,17 @@ namespace W3
     internal partial class bX4P
     {
       /// <summary>The lines of the group, in the order they joined.</summary>
-      internal readonly ArrayList<hX4S> OX4Q = new ArrayList<hX4S>();
+      internal readonly ArrayList<AlignmentLine> OX4Q = new ArrayList<AlignmentLine>();
 
       /// <summary>
       /// Whether the line can join: on a shared row (snapY) its x-extent, on a shared column its
       /// y-extent, overlaps no member's.
       /// </summary>
-      internal bool fX4o(bool snapY, hX4S line)
+      internal bool fX4o(bool snapY, AlignmentLine line)
       {
         for (int i = 0; i < OX4Q.S3H(); i++)
         {
-          hX4S other = OX4Q.G39(i);
+          AlignmentLine other = OX4Q.G39(i);
           bool overlaps = snapY
               ? line.KX49.X - line.TX4n() < other.KX49.X + other.XX4U() && other.KX49.X - other.TX4n() < line.KX49.X + line.XX4U()
               : line.KX49.Y - line.WX4K() < other.KX49.Y + other.kX4H() && other.KX49.Y - other.WX4K() < line.KX49.Y + line.kX4H();
@@ -112,7 +112,7 @@ namespace W3
       }
 
       /// <summary>Adds the line and snaps its key point onto the group's coordinate.</summary>
-      internal void cX4O(bool snapY, hX4S line)
+      internal void cX4O(bool snapY, AlignmentLine line)
       {
         if (!OX4Q.q3k())
         {

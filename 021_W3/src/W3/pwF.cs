@@ -16,7 +16,7 @@ namespace W3
   internal abstract partial class pwF
   {
     protected virtual void vNoP(LayoutGraph a) { }
-    protected virtual void jNoo(ConstraintLayouter a, ConstraintOrientation b, GMH.hX4S c, IConstraintLayoutNode d) { }
+    protected virtual void jNoo(ConstraintLayouter a, ConstraintOrientation b, GMH.AlignmentLine c, IConstraintLayoutNode d) { }
     protected virtual CellDescriptor INor(GMH.cX4E a) { return default; }
     protected abstract bool UNoO(GMH.cX4E a);
     protected virtual void CleanUp(LayoutGraph a) { }
