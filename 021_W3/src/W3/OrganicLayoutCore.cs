@@ -103,7 +103,7 @@ namespace W3
 		/// </summary>
 		private readonly int[] cellStack = new int[32];
 		private readonly Vector3D gridForce = new Vector3D();
-		private zg5G initialPlacement = zg5G.Hg5i;
+		private InitialPlacement initialPlacement = InitialPlacement.Hg5i;
 
 		public OrganicLayoutCore()
 		{
@@ -215,9 +215,9 @@ namespace W3
 		/// <summary>
 		/// The stored placement applies only while WgOl holds. Otherwise vg5S is reported.
 		/// </summary>
-		public zg5G hgyK() => sgND.IsFullLayout ? initialPlacement : zg5G.vg5S;
+		public InitialPlacement hgyK() => sgND.IsFullLayout ? initialPlacement : InitialPlacement.vg5S;
 
-		public void wgyb(zg5G a) => initialPlacement = a;
+		public void wgyb(InitialPlacement a) => initialPlacement = a;
 
 		/// <summary>
 		/// Determines the time limit for the main stage of this algorithm in milliseconds.
@@ -829,7 +829,7 @@ namespace W3
 			// shuffles and jitter.
 			vgN7 = cgyw() ? new RandomSource(666) : new RandomSource();
 			double initialHeat;
-			if (hgyK() == zg5G.vg5S)
+			if (hgyK() == InitialPlacement.vg5S)
 			{
 				// Example: the default factor 0.65 with length 80 gives 52, or 39 in the vg5S
 				// placement. The result is clamped to [0.1, maxHeat].
@@ -938,7 +938,7 @@ namespace W3
 				// from force computation and from repulsion.
 				if (QgNj != null && QgNj.Hgmn(node))
 				{
-					info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, zg5G.Hg5i);
+					info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, InitialPlacement.Hg5i);
 					info.gydE(hgxz.Ig87);
 					nodeInfos[node.Index] = info;
 					// Slots are filled from the end. The check below requires that every counted
@@ -3081,7 +3081,7 @@ namespace W3
 
 			internal AgLu eydn;
 
-			internal OrganicNodeInfo(Node node, double heat, bool movable, double radius, int count, RandomSource random, zg5G mode)
+			internal OrganicNodeInfo(Node node, double heat, bool movable, double radius, int count, RandomSource random, InitialPlacement mode)
 			{
 				mydY = node;
 				// A small nonzero last-move length lets the first UpdateHeat run instead of being
@@ -3098,7 +3098,7 @@ namespace W3
 				VydO = node.Layout.Height;
 				switch (mode)
 				{
-					case zg5G.Tg5Q:
+					case InitialPlacement.Tg5Q:
 						// The random start cube has a half-size of 0.45 * L * sqrt(n). Example: L
 						// = 80 and n = 100 give 360.
 						double r = 0.45 * radius * Math.Sqrt(count);
@@ -3106,7 +3106,7 @@ namespace W3
 						bydx = random.CRj(-r, r);
 						Oyd8 = random.CRj(-r, r);
 						break;
-					case zg5G.Hg5i:
+					case InitialPlacement.Hg5i:
 						AydM = bydx = Oyd8 = 0;
 						break;
 					default:

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum zg5G
+  internal enum InitialPlacement
   {
     Hg5i, vg5S, Tg5Q
   }
