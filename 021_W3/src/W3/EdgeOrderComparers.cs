@@ -29,27 +29,27 @@ namespace W3 {
         /// arm, so a value with no case still gets a comparer. AlignmentComparer throws when its
         /// position function is null, so the grouping default needs both functions to be non-null.
         /// </summary>
-        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, bg4L edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
             IComparer<Edge> compSourceOffset;
             IComparer<Edge> compTargetOffset;
             // The side arrays use -2 for "no side known". This policy decides whether those edges
             // sort before the known sides, after them, at the middle side (0), or tie with
             // everything.
             switch (edgeStraighteningPolicy) {
-                case bg4L.bg4A:
+                case EdgeStraighteningPolicy.bg4A:
                 default:
                     compSourceOffset = new UnknownSideFirstComparer(sourceSideByEdge);
                     compTargetOffset = new UnknownSideFirstComparer(targetSideByEdge);
                     break;
-                case bg4L.xg4E:
+                case EdgeStraighteningPolicy.xg4E:
                     compSourceOffset = new UnknownSideLastComparer(sourceSideByEdge);
                     compTargetOffset = new UnknownSideLastComparer(targetSideByEdge);
                     break;
-                case bg4L.Xg4m:
+                case EdgeStraighteningPolicy.Xg4m:
                     compSourceOffset = new UnknownSideCenterComparer(sourceSideByEdge);
                     compTargetOffset = new UnknownSideCenterComparer(targetSideByEdge);
                     break;
-                case bg4L.Mg43:
+                case EdgeStraighteningPolicy.Mg43:
                     compSourceOffset = new UnknownSideNeutralComparer(sourceSideByEdge);
                     compTargetOffset = new UnknownSideNeutralComparer(targetSideByEdge);
                     break;
@@ -99,7 +99,7 @@ namespace W3 {
         /// created when null. Passed-in adjustment arrays are not cleared, so edges without a fixed
         /// port keep whatever value they had.
         /// </summary>
-        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, bg4L edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
             layoutGraph.Call_resetChanges();
     
             // init list cache

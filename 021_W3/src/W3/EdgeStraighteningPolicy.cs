@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum bg4L
+  internal enum EdgeStraighteningPolicy
   {
     bg4A, Mg43, xg4E, Xg4m
   }
