@@ -29,7 +29,7 @@ namespace W3 {
         /// arm, so a value with no case still gets a comparer. AlignmentComparer throws when its
         /// position function is null, so the grouping default needs both functions to be non-null.
         /// </summary>
-        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, UgCC edgeGroupingStrategy) {
             IComparer<Edge> compSourceOffset;
             IComparer<Edge> compTargetOffset;
             // The side arrays use -2 for "no side known". This policy decides whether those edges
@@ -58,15 +58,15 @@ namespace W3 {
             // Adjustments of 0 or less count as unset. This policy puts unset edges first, last,
             // or ties them with all others.
             switch (selfLoopPlacement) {
-                case G7ZO.x7Zo:
+                case SelfLoopPlacement.x7Zo:
                     compSourceRing = new UnsetAdjustmentLastComparer(sourceAdjustments);
                     compTargetRing = new UnsetAdjustmentLastComparer(targetAdjustments);
                     break;
-                case G7ZO.R7ZG:
+                case SelfLoopPlacement.R7ZG:
                     compSourceRing = new UnsetAdjustmentNeutralComparer(sourceAdjustments);
                     compTargetRing = new UnsetAdjustmentNeutralComparer(targetAdjustments);
                     break;
-                case G7ZO.t7Zr:
+                case SelfLoopPlacement.t7Zr:
                 default:
                     compSourceRing = new UnsetAdjustmentFirstComparer(sourceAdjustments);
                     compTargetRing = new UnsetAdjustmentFirstComparer(targetAdjustments);
@@ -99,7 +99,7 @@ namespace W3 {
         /// created when null. Passed-in adjustment arrays are not cleared, so edges without a fixed
         /// port keep whatever value they had.
         /// </summary>
-        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, G7ZO selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, UgCC edgeGroupingStrategy) {
             layoutGraph.Call_resetChanges();
     
             // init list cache

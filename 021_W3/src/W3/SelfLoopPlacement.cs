@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum G7ZO : sbyte
+    internal enum SelfLoopPlacement : sbyte
     {
         /// <summary>
         /// The value 2 is skipped, so R7ZG is 3.
