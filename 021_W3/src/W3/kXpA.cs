@@ -121,7 +121,7 @@ namespace W3
                 {
                     // AddFirst keeps the list newest first, so expansion later undoes the folds in
                     // reverse order of creation.
-                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.sXnB));
+                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, SubstructureType.sXnB));
                 }
             }
 
@@ -129,7 +129,7 @@ namespace W3
             {
                 foreach (var substructure in SubstructureAnalyzer.HXpK(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
-                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.rXnk));
+                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, SubstructureType.rXnk));
                 }
             }
 
@@ -137,7 +137,7 @@ namespace W3
             {
                 foreach (var substructure in SubstructureAnalyzer.zXpb(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
-                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.uXna));
+                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, SubstructureType.uXna));
                 }
             }
 
@@ -145,7 +145,7 @@ namespace W3
             {
                 foreach (var substructure in SubstructureAnalyzer.PXpn(graph, minSize, nodeTypeMapper))
                 {
-                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.tXnC));
+                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, SubstructureType.tXnC));
                 }
             }
             
@@ -155,7 +155,7 @@ namespace W3
             {
                 foreach (var substructure in SubstructureAnalyzer.SXpa(graph, minSize, nodeTypeMapper, edgeDirectedness))
                 {
-                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, CXn6.sXnB));
+                    substructures.AddFirst(new CollapsedSubstructure(substructure, graph, SubstructureType.sXnB));
                 }
             }
             
@@ -190,16 +190,16 @@ namespace W3
         private sealed class CollapsedSubstructure
         {
             private readonly Node representative;
-            private readonly CXn6 substructureType;
+            private readonly SubstructureType substructureType;
             private readonly YList<Node> substructureNodes;
             private readonly List<EdgeState> edgeStates;
 
-            internal CollapsedSubstructure(Substructure substructureInfo, LayoutGraph lg, CXn6 type)
+            internal CollapsedSubstructure(Substructure substructureInfo, LayoutGraph lg, SubstructureType type)
                 : this(substructureInfo.Nodes, null, lg, type)
             {
             }
 
-            internal CollapsedSubstructure(YList<Node> n, Node rep, LayoutGraph lg, CXn6 t)
+            internal CollapsedSubstructure(YList<Node> n, Node rep, LayoutGraph lg, SubstructureType t)
             {
                 substructureNodes = n;
                 substructureType = t;
@@ -288,7 +288,7 @@ namespace W3
                 }
 
                 // Move the node info to the first node with more than one edge.
-                if (ctx.WXVm() && substructureType == CXn6.tXnC)
+                if (ctx.WXVm() && substructureType == SubstructureType.tXnC)
                 {
                     Node firstBranchNode = null;
                     foreach (Node branchDataHolder in substructureNodes)

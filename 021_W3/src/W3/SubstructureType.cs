@@ -1,9 +1,9 @@
 namespace W3
 {
-    internal enum CXn6 : sbyte
+    internal enum SubstructureType : sbyte
     {
         /// <summary>
-        /// There is no zero member, so default(CXn6) names no declared value.
+        /// There is no zero member, so default(SubstructureType) names no declared value.
         /// </summary>
         oXnB = 1, tXnC = 2, hXn4 = 3, dXnz = 4,
 
