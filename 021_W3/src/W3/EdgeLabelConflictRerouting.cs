@@ -931,13 +931,13 @@ namespace W3
             private readonly IOrientedRectangle labelLayout;
             internal PlaneItem(RectD bounds, Node node, IOrientedRectangle nodeLabelRect)
             {
-                this.shape = new zXwX<RectD>(bounds, bounds);
+                this.shape = new BoundedPlaneItem<RectD>(bounds, bounds);
                 this.owner = node;
                 this.isStatic = false;
                 this.kind = (nodeLabelRect != null) ? PlacementItemKind.kGt : PlacementItemKind.HG9;
                 this.labelLayout = nodeLabelRect;
             }
-            internal PlaneItem(RectD bounds, Edge edge, bool statik, IOrientedRectangle edgeLabelRect) : this(new zXwX<RectD>(bounds, bounds), edge, statik, edgeLabelRect)
+            internal PlaneItem(RectD bounds, Edge edge, bool statik, IOrientedRectangle edgeLabelRect) : this(new BoundedPlaneItem<RectD>(bounds, bounds), edge, statik, edgeLabelRect)
             {
             }
             internal PlaneItem(IPlaneObject lineSegment, Edge edge, bool statik, IOrientedRectangle edgeLabelRect)

@@ -202,7 +202,7 @@ namespace W3 {
           if (modifiable) {
             var bounds = node.Layout.Bounds;
             var workingBounds = Enlarge(bounds, XXSI()); // MinimumDistance
-            plane.SetWorkingPath(new zXwX<RectD>(workingBounds, workingBounds));
+            plane.SetWorkingPath(new BoundedPlaneItem<RectD>(workingBounds, workingBounds));
             plane.SetOriginalBounds(bounds);
             plane.SetMovable(modifiable);
             if (SSU.yS6(workingBounds, affectedRect)) {
@@ -211,7 +211,7 @@ namespace W3 {
             }
           } else if (plane.IsMovable()) {
             var bounds = node.Layout.Bounds;
-            plane.SetWorkingPath(new zXwX<RectD>(bounds, bounds));
+            plane.SetWorkingPath(new BoundedPlaneItem<RectD>(bounds, bounds));
             plane.SetOriginalBounds(bounds);
             plane.SetMovable(false);
             if (SSU.yS6(bounds, affectedRect)) {
@@ -229,7 +229,7 @@ namespace W3 {
             // current center.
             RectD relativeBounds = plane.GetOriginalBounds().Value;
             var temp = new RectD(node.Layout.CenterX + relativeBounds.X, node.Layout.CenterY + relativeBounds.Y, relativeBounds.Width, relativeBounds.Height);
-            plane.SetWorkingPath(new zXwX<RectD>(temp, temp));
+            plane.SetWorkingPath(new BoundedPlaneItem<RectD>(temp, temp));
             plane.SetMovable(employ);
             if (SSU.yS6(temp, affectedRect)) {
               if (employ) {
@@ -522,7 +522,7 @@ namespace W3 {
           var bounds = ((Node)plane.GetItem()).Layout.Bounds;
           var workingBounds = Enlarge(bounds, XXSI()); // MinimumDistance
           plane.SetOriginalBounds(new RectD?(bounds));
-          plane.SetWorkingPath(new zXwX<RectD>(workingBounds, workingBounds));
+          plane.SetWorkingPath(new BoundedPlaneItem<RectD>(workingBounds, workingBounds));
           minx = Math.Min(minx, workingBounds.X);
           miny = Math.Min(miny, workingBounds.Y);
           maxx = Math.Max(maxx, workingBounds.X + workingBounds.Width);
@@ -544,7 +544,7 @@ namespace W3 {
           var center = ((Node)plane.GetItem()).Layout.Center;
           var bounds = plane.GetOriginalBounds().Value;
           var workingBounds = new RectD(center.X + bounds.X, center.Y + bounds.Y, bounds.Width, bounds.Height);
-          plane.SetWorkingPath(new zXwX<RectD>(workingBounds, workingBounds));
+          plane.SetWorkingPath(new BoundedPlaneItem<RectD>(workingBounds, workingBounds));
           minx = Math.Min(minx, workingBounds.X);
           miny = Math.Min(miny, workingBounds.Y);
           maxx = Math.Max(maxx, workingBounds.X + workingBounds.Width);
@@ -685,7 +685,7 @@ namespace W3 {
         this.dependentPath = null;
         number = nr;
         this.item = item;
-        AssignWorkingPath(new zXwX<RectD>(boundary, boundary));
+        AssignWorkingPath(new BoundedPlaneItem<RectD>(boundary, boundary));
         kind = flags;
         if (flags != PlacementItemKind.mGc) {
           SetOriginalBounds(new RectD?(oldBounds));

@@ -4,11 +4,11 @@ namespace W3
 {
   using zaldaNia.Geometry;
 
-  internal sealed class zXwX<T> : IPlaneObject
+  internal sealed class BoundedPlaneItem<T> : IPlaneObject
   {
     private readonly RectD bounds;
 
-    internal zXwX(T item, RectD bounds)
+    internal BoundedPlaneItem(T item, RectD bounds)
     {
       Item = item;
       this.bounds = bounds;
