@@ -232,7 +232,7 @@ namespace W3
             Node node,
             HierarchicalLayoutContext context,
             i7fV contextCenterLabel,
-            IMapper<Node, a7q4> criticalEdgePriorityNodeMapping
+            IMapper<Node, SubcomponentProxyData> criticalEdgePriorityNodeMapping
         )
         {
             var nodeContext = context.GetNodeContext(node);
@@ -290,7 +290,7 @@ namespace W3
         /// <seealso cref="i7fV"/>
         public void y7Lj(LayoutGraph graph, HierarchicalLayoutContext context,
             IMapper<Node, List<EQJ>> edgeLabels, BusBundleHandler portAssignment,
-            i7fV contextCenterLabel, IMapper<Node, a7q4> criticalEdgePriorityNodeMapping)
+            i7fV contextCenterLabel, IMapper<Node, SubcomponentProxyData> criticalEdgePriorityNodeMapping)
         {
             // Clears the arrow labels found in an earlier run so stale entries don't survive into
             // this one.

@@ -286,7 +286,7 @@ namespace W3
         /// </summary>
         internal static readonly NodeDataKey<int[]> SubcomponentGroupLayersDataKey = new NodeDataKey<int[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.GroupLayersDataKey", null);
         internal static readonly ValueDataKey<SubcomponentStage.Jyqe[]> SubcomponentIntegratedComponentsInfoDataKey = new ValueDataKey<SubcomponentStage.Jyqe[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.IntegratedComponentsInfoDataKey");
-        internal static readonly NodeDataKey<a7q4> SubcomponentComponentDataDataKey = new NodeDataKey<a7q4>("zaldaNia.Layout.Hierarchical.SubcomponentStage.SubcomponentComponentDataDataKey", null);
+        internal static readonly NodeDataKey<SubcomponentProxyData> SubcomponentComponentDataDataKey = new NodeDataKey<SubcomponentProxyData>("zaldaNia.Layout.Hierarchical.SubcomponentStage.SubcomponentComponentDataDataKey", null);
         /// <summary>
         /// The identifier again carries "Ytf", unlike the field name.
         /// </summary>

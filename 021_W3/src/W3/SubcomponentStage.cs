@@ -21,7 +21,7 @@ namespace W3
         /// count as crossing.
         /// </summary>
         private const double Tolerance = 0.0001;
-        private IMapper<Node, a7q4>? proxyNodeData;
+        private IMapper<Node, SubcomponentProxyData>? proxyNodeData;
         private IMapper<Node, NodePortCandidates>? nodePortCandidates;
         internal HierarchicalLayout d7hF;
         private LayoutGraphGrouping? grouping;
@@ -41,7 +41,7 @@ namespace W3
         private DefaultingHashMap<ComponentConnectingEdge, Direction>? edgeDirections;
         private IMapper<Node, SubcomponentInfo?>? subcomponentOfNode;
         internal static NodeDataKey<int[]> s7hc = bXdP.aX2J;
-        internal static NodeDataKey<a7q4> B7ht = bXdP.RX2v;
+        internal static NodeDataKey<SubcomponentProxyData> B7ht = bXdP.RX2v;
         /// <summary>
         /// Sentinel for "no group parent". It is compared only by reference and is never a node.
         /// </summary>
@@ -2273,7 +2273,7 @@ namespace W3
                 graph.Context.GetItemData(HierarchicalLayout.LayerIndexResultDataKey) != null ||
                 graph.Context.GetItemData(HierarchicalLayout.SequenceIndexResultDataKey) != null)
             {
-                this.proxyNodeData = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, a7q4>();
+                this.proxyNodeData = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, SubcomponentProxyData>();
                 graph.Context.AddItemData(B7ht, this.proxyNodeData);
             }
 
@@ -2365,7 +2365,7 @@ namespace W3
 
                 if (proxyNodeData != null)
                 {
-                    proxyNodeData[subcomponent.GetLayoutReferenceNode()!] = new a7q4(nodes);
+                    proxyNodeData[subcomponent.GetLayoutReferenceNode()!] = new SubcomponentProxyData(nodes);
                 }
             }
 

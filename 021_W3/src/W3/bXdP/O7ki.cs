@@ -17,7 +17,7 @@ namespace W3
     /// <summary>The key behind s7hc.</summary>
     internal static readonly NodeDataKey<int[]> aX2J = new NodeDataKey<int[]>("bXdP.aX2J");
     /// <summary>The key behind B7ht.</summary>
-    internal static readonly NodeDataKey<a7q4> RX2v = new NodeDataKey<a7q4>("bXdP.RX2v");
+    internal static readonly NodeDataKey<SubcomponentProxyData> RX2v = new NodeDataKey<SubcomponentProxyData>("bXdP.RX2v");
     /// <summary>The key behind I7Vy.</summary>
     internal static readonly ValueDataKey<SubcomponentStage.Jyqe[]?> CX2T = new ValueDataKey<SubcomponentStage.Jyqe[]?>("bXdP.CX2T");
     /// <summary>The key behind u7VN.</summary>

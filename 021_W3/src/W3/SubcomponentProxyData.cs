@@ -5,9 +5,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class a7q4
+  internal partial class SubcomponentProxyData
   {
-    internal a7q4(YList<Node> nodes)
+    internal SubcomponentProxyData(YList<Node> nodes)
     {
       Nodes = nodes;
     }
