@@ -36,7 +36,7 @@ namespace W3
                 return this.core.kNoy(graph, aggregationInfos, policy);
             if (!this.core.kNoy(graph, aggregationInfos, policy))
                 return false;
-            gXUJ hierarchy = new gXUJ(graph, aggregationInfos);
+            AggregationTree hierarchy = new AggregationTree(graph, aggregationInfos);
             foreach (Node node1 in hierarchy.DXUK().Nodes)
             {
                 if (node1.OutDegree != 0)

@@ -112,7 +112,7 @@ namespace W3
 				// a single tree.
 				if (this.SXqJ())
 				{
-					gXUJ hierarchy = new gXUJ(graph, aggregations);
+					AggregationTree hierarchy = new AggregationTree(graph, aggregations);
 					zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> roots = hierarchy.nXUH();
 					IEnumerator<zaldaNia.Layout.Graph.Node> rootEnumerator = hierarchy.aXUc(roots).GetEnumerator();
 					while (rootEnumerator.MoveNext())

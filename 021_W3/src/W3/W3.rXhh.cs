@@ -63,7 +63,7 @@ namespace W3
 			// between the same nodes count as duplicates.
 			bool directed = HasUniformDirection(graph);
 			HideSelfLoopsAndMultiEdges(graph, layoutGraphHider, directed);
-			gXUJ aggregation = new gXUJ(graph, aggregationInfos);
+			AggregationTree aggregation = new AggregationTree(graph, aggregationInfos);
 			double degree = ComputeDegreeScore(graph, settings, aggregation);
 			double connectivity = ComputeConnectivityScore(graph, aggregation, directed);
 			double weightDistance = ComputeWeightDistanceScore(graph.Context.GetItemData<double>(LayoutDataKeys.NodeAggregationNodeWeightDataKey), aggregation);
@@ -74,7 +74,7 @@ namespace W3
 			return new AggregationQuality(degree, connectivity, weightDistance);
 		}
 
-		private static double ComputeDegreeScore(LayoutGraph graph, AggregationSettings settings, gXUJ aggregation)
+		private static double ComputeDegreeScore(LayoutGraph graph, AggregationSettings settings, AggregationTree aggregation)
 		{
 			// When the limits allow any child count, no node can be penalized, so the aggregated
 			// graph is not scanned.
@@ -203,7 +203,7 @@ namespace W3
 		/// the start layer, so it lies in (0, 1]. Example: weights 2 at layer 1 and 2 at layer 3
 		/// give 4 / 8 = 0.5. A negative weight throws.
 		/// </summary>
-		private static double ComputeWeightDistanceScore(IMapper<Node, double> nodeWeights, gXUJ aggregation)
+		private static double ComputeWeightDistanceScore(IMapper<Node, double> nodeWeights, AggregationTree aggregation)
 		{
 			LayoutGraph aggregatedGraph = aggregation.DXUK();
 			if (nodeWeights == null || aggregatedGraph.Edges.Count == 0)
@@ -240,7 +240,7 @@ namespace W3
 			return 1.0;
 		}
 
-		private static double ComputeConnectivityScore(LayoutGraph graph, gXUJ aggregation, bool directed)
+		private static double ComputeConnectivityScore(LayoutGraph graph, AggregationTree aggregation, bool directed)
 		{
 			LayoutGraph layoutGraph = aggregation.DXUK();
 			IMapper<Node, int> mapper = layoutGraph.CreateNodeDataMap<int>();
@@ -249,7 +249,7 @@ namespace W3
 			{
 				Node item = aggregation.bXUU(edge.Source);
 				Node item2 = aggregation.bXUU(edge.Target);
-				gXUJ.CommonAncestorInfo pair = aggregation.zXUa(item, item2);
+				AggregationTree.CommonAncestorInfo pair = aggregation.zXUa(item, item2);
 				Node first = pair.iNNJ();
 				Node second = pair.uNNU();
 				// Each distinct pair is counted once, so parallel edges between the same two nodes

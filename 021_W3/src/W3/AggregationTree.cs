@@ -11,7 +11,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class gXUJ
+  internal partial class AggregationTree
   {
     private LayoutGraph tree = new LayoutGraph();
     private Dictionary<NodeAggregationInfo, Node> infoNodes = new Dictionary<NodeAggregationInfo, Node>();
@@ -19,7 +19,7 @@ namespace W3
     private Dictionary<Node, Node> treeToGraph = new Dictionary<Node, Node>();
     private Dictionary<Node, Node> graphToTree = new Dictionary<Node, Node>();
 
-    internal gXUJ(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> aggregationInfos)
+    internal AggregationTree(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> aggregationInfos)
     {
       foreach (Node node in graph.Nodes)
       {
