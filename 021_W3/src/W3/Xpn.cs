@@ -13,7 +13,7 @@ namespace W3
     {
         public static readonly NodeDataKey<bool> YFL = TreeLayout.SelectedRootDataKey;
 
-        private UsS rootedTree;
+        private RootedTree rootedTree;
 
         private LayoutGraph tree;
 
@@ -89,7 +89,7 @@ namespace W3
 
             var reversedEdges = TreeAlgorithms.GetTreeEdges(graph, root);
             tree = graph;
-            rootedTree = new UsS(graph, root);
+            rootedTree = new RootedTree(graph, root);
             foreach (Edge edge in graph.Edges) {
                 // Existing bends are dropped so only the bus bends added below remain.
                 edge.ResetPath(true);
@@ -122,7 +122,7 @@ namespace W3
             }
         }
 
-        private void AssignCoordinates(UsS levelGraph)
+        private void AssignCoordinates(RootedTree levelGraph)
         {
             YList<Node>[] nodesPerLevel = GetNodesPerLevel(levelGraph);
             double tempMax;
@@ -204,7 +204,7 @@ namespace W3
             }
         }
 
-        private YList<Node>[] GetNodesPerLevel(UsS graph)
+        private YList<Node>[] GetNodesPerLevel(RootedTree graph)
         {
             // One list per tree level, using the tree's level count; the traversal below writes
             // into these lists by depth.
@@ -240,7 +240,7 @@ namespace W3
             return nodesPerLevel;
         }
 
-        public void rp9(UsS graph)
+        public void rp9(RootedTree graph)
         {
             var todo = new YList<object>();
             Node root = graph.ksU();

@@ -5,13 +5,13 @@ namespace W3
   using System.Collections.Generic;
   using zaldaNia.Layout.Graph;
 
-  internal partial class UsS
+  internal partial class RootedTree
   {
     private readonly Node root;
 
     private readonly int levelCount;
 
-    internal UsS(LayoutGraph graph, Node root)
+    internal RootedTree(LayoutGraph graph, Node root)
     {
       this.root = root;
       if (root == null)
