@@ -84,7 +84,7 @@ namespace W3
 			*/
 			if (outerNodes != null)
 			{
-				INodeIntPriorityQueue nodeSortedHeap = new aAG(graph);
+				INodeIntPriorityQueue nodeSortedHeap = new NodeIntPriorityQueue(graph);
 				int graphEdgeSize = graph.Edges.Count;
 				for (IEnumerator it = graph.Nodes.GetEnumerator(); it.MoveNext(); )
 				{

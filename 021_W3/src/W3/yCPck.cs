@@ -37,7 +37,7 @@ namespace W3
         internal static List<Node> FindIndependentSet([NotNull] LayoutGraph conflictGraph)
         {
             List<Node> result = new List<Node>();
-            aAG queue = new aAG(conflictGraph);
+            NodeIntPriorityQueue queue = new NodeIntPriorityQueue(conflictGraph);
             foreach (Node n in conflictGraph.Nodes)
             {
                 queue.Add(n, n.Degree);
@@ -468,7 +468,7 @@ namespace W3
                 }
             }
             LayoutAbortController layoutAbortController = graph.Context.LayoutAbortController;
-            aAG queue = new aAG(graph);
+            NodeIntPriorityQueue queue = new NodeIntPriorityQueue(graph);
             int steps = 0;
             foreach (Node node in graph.Nodes)
             {

@@ -4,11 +4,11 @@ namespace W3
 {
   using zaldaNia.Layout.Graph;
 
-  internal sealed class aAG : INodeIntPriorityQueue
+  internal sealed class NodeIntPriorityQueue : INodeIntPriorityQueue
   {
     private readonly NodePriorityQueue queue;
 
-    public aAG(LayoutGraph graph)
+    public NodeIntPriorityQueue(LayoutGraph graph)
     {
       queue = new NodePriorityQueue(graph);
     }
