@@ -175,7 +175,7 @@ namespace W3 {
     /// Creates a new face mapper. It can be used to map information for a whole face.
     /// </summary>
     public IMapper<Face, TValue> CreateFaceMap<TValue>(){
-      return new q2Mi<TValue>();
+      return new FaceMap<TValue>();
     }
     
     /// <summary>
@@ -183,7 +183,7 @@ namespace W3 {
     /// A dispose method is useful to free memory if the mapper is not needed anymore.
     /// </summary>
     public void DisposeFaceMap<TValue>(IMapper<Face, TValue> map){
-      ((q2Mi<TValue>)map).m2MD();
+      ((FaceMap<TValue>)map).m2MD();
     }
     
     /// <summary>

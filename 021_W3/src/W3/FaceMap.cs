@@ -2,7 +2,7 @@
 // data per face; m2MD releases it.
 namespace W3
 {
-  internal sealed class q2Mi<TValue> : Myk<Face, TValue>
+  internal sealed class FaceMap<TValue> : Myk<Face, TValue>
   {
     internal void m2MD()
     {
