@@ -1786,7 +1786,7 @@ namespace W3 {
 		/// </summary>
 		private void PrepareStore(ArrayList<Event> store) {
 			store.C3T((e1, e2) => e1.CompareTo(e2));
-			var openObjects = new tXM<EventSource>();
+			var openObjects = new InsertionOrderedSet<EventSource>();
 			var openCount = 0;
 			var load = 0;
 			var lastX = double.MinValue;

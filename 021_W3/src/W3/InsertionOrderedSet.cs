@@ -5,7 +5,7 @@ namespace W3
   using System.Collections;
   using System.Collections.Generic;
 
-  internal partial class tXM<T> : IEnumerable<T>
+  internal partial class InsertionOrderedSet<T> : IEnumerable<T>
   {
     private readonly LinkedList<T> items = new LinkedList<T>();
     private readonly Dictionary<T, LinkedListNode<T>> cells = new Dictionary<T, LinkedListNode<T>>();
