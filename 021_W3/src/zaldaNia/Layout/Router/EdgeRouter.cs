@@ -1354,7 +1354,7 @@ namespace zaldaNia.Layout.Router
                 // Octilinear edges are first routed like the other simple edges and then converted
                 // here, one edge at a time.
                 if (edgeDescriptor.RoutingStyle == RoutingStyle.Octilinear) {
-                    var octilinearizer = new W3.uWiu();
+                    var octilinearizer = new W3.OctilinearCornerCutter();
                     octilinearizer.WWi8(edgeDescriptor.PreferredOctilinearSegmentLength);
                     octilinearizer.sWiR(edge);
                 }

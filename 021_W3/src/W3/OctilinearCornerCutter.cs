@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Geometry;
   using zaldaNia.Layout.Graph;
 
-  internal sealed class uWiu
+  internal sealed class OctilinearCornerCutter
   {
     private double preferredSegmentLength;
 
