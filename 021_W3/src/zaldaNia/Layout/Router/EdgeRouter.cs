@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Router
             router.aWHa(descriptor.EdgeRouterCosts.NodeCrossingCost);
 
             router.qWHr(MinimumNodeToEdgeDistance);
-            var mapToGrid = new W3.fWKN();
+            var mapToGrid = new W3.GridSegmentSnapper();
             // Grid mapping keeps the larger of the node-to-edge and edge-to-edge distances.
             mapToGrid.MWKF(Math.Max(MinimumNodeToEdgeDistance, descriptor.MinimumEdgeDistance));
 

@@ -9,7 +9,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal sealed class fWKN : ILayoutAlgorithm
+  internal sealed class GridSegmentSnapper : ILayoutAlgorithm
   {
     private double minimumDistance;
     private bool gridEnabled;
