@@ -1316,7 +1316,7 @@ namespace zaldaNia.Layout.Router
         private void RouteSimpleEdges(LayoutGraph graph, List<Edge> edges,
             EdgeRouterEdgeDescriptor descriptor)
         {
-            var router = new W3.dWnn();
+            var router = new W3.FastOrthogonalRouter();
 
             router.WWH8(descriptor.MonotonicPathRestriction);
             router.nWHH(5);

@@ -11,7 +11,7 @@ namespace W3
   using zaldaNia.Layout.Router;
   using zaldaNia.Utils;
 
-  internal sealed class dWnn : ILayoutAlgorithm
+  internal sealed class FastOrthogonalRouter : ILayoutAlgorithm
   {
     private MonotonicPathRestrictions monotonicRestriction;
     private int candidateCount = 5;
