@@ -511,7 +511,7 @@ namespace W3 {
         }
         else
         {
-          psd = new CgiD(chains[i], graph, minOpt, nested);
+          psd = new StraightLineChainSubstructure(chains[i], graph, minOpt, nested);
         }
         defs.Add(psd);
       }

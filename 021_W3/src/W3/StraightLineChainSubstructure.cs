@@ -5,11 +5,11 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal sealed class CgiD : Bgih
+  internal sealed class StraightLineChainSubstructure : Bgih
   {
     private readonly double minNodeDistance;
 
-    internal CgiD(YList<Node> nodes, LayoutGraph graph, double distance, bool nested) : base(nodes, graph)
+    internal StraightLineChainSubstructure(YList<Node> nodes, LayoutGraph graph, double distance, bool nested) : base(nodes, graph)
     {
       minNodeDistance = distance;
       fgiC = nested;
