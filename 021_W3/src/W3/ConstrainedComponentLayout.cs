@@ -62,7 +62,7 @@ namespace W3
 			_egsolver.CXRc(comps);
 			// Area constraints must be reduced and registered with the solver before it runs.
 			divideComponents();
-			_egsolver.rXuo(null);
+			_egsolver.Solve(null);
 			copyNodeLayouts();
 			if (isSpreadComponents)
 			{

@@ -78,7 +78,7 @@ namespace W3
 			// pXl3 must run only after xXlE has registered the wrappers, because every constraint
 			// looks up its nodes' wrappers.
 			ConstraintLayouter layout = pXl3();
-			layout.rXuo(null);
+			layout.Solve(null);
 		}
 
 		/// <summary>

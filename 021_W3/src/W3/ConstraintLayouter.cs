@@ -109,7 +109,7 @@ namespace W3
             AddNode(node);
         }
 
-        internal void rXuo(BlockManager variableBlockManager = null)
+        internal void Solve(BlockManager variableBlockManager = null)
         {
             // A fixed seed makes the random axis choice in tXuK reproducible from run to run.
             random = new LEF(32342L);
@@ -631,7 +631,7 @@ namespace W3
 
                     // When more than two overlap flags are set on the chosen axis, the nodes are
                     // squeezed from several sides. The axis is then picked at random. The
-                    // generator is seeded with a constant in rXuo, so repeated runs give the same
+                    // generator is seeded with a constant in Solve, so repeated runs give the same
                     // choice.
                     if (flagCount > 2)
                     {

@@ -102,7 +102,7 @@ namespace W3
           AddCellConstraints(layeredLayout);
         }
 
-        layeredLayout.rXuo(null);
+        layeredLayout.Solve(null);
       }
     }
 

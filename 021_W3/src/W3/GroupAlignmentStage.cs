@@ -88,7 +88,7 @@ namespace W3 {
 				if (abortController.Check()) {
 					return;
 				}
-				solver.rXuo(null);
+				solver.Solve(null);
 				if (edgeRouter != null) {
 					edgeRouter.Aen();
 				}
@@ -101,8 +101,8 @@ namespace W3 {
 			if (abortController.Check()) {
 				return;
 			}
-			solver2.rXuo(null);
-			// This must follow solver2.rXuo. The left and right borders take their extent from the
+			solver2.Solve(null);
+			// This must follow solver2.Solve. The left and right borders take their extent from the
 			// top and bottom borders at their moved positions.
 			CreateVerticalBorders(elements);
 			LaneAssigner.Result assignment2 = BuildLines(elements, AlignmentPolicy.SnapX);
@@ -110,7 +110,7 @@ namespace W3 {
 			if (abortController.Check()) {
 				return;
 			}
-			solver3.rXuo(null);
+			solver3.Solve(null);
 			FilterLines(horizontalLines, assignment2);
 		}
 		private void DistributeLines(double a, bool b) {

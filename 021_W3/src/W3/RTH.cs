@@ -83,7 +83,7 @@ namespace W3 {
                     return;
                 }
 
-                graphManager.rXuo(null);
+                graphManager.Solve(null);
                 FilterLines(portAssignment, portAssignment);
             } else {
                 // SnapXY runs separate Y and X passes, each on its own copy of the graph and with
@@ -103,7 +103,7 @@ namespace W3 {
                     return;
                 }
 
-                snapYManager.rXuo(null);
+                snapYManager.Solve(null);
 
                 var snapXAssignment = AlignNodes(sourceNodes, zaldaNia.Layout.AlignmentPolicy.SnapX);
 
@@ -119,7 +119,7 @@ namespace W3 {
                     return;
                 }
 
-                snapXManager.rXuo(null);
+                snapXManager.Solve(null);
 
                 FilterLines(snapYAssignment, snapXAssignment);
             }

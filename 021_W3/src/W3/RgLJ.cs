@@ -582,7 +582,7 @@ namespace W3
                 ApplyAdditionalConstraints();
             }
             ConstraintLayouter solver = pXl3();
-            solver.rXuo(solverQueue);
+            solver.Solve(solverQueue);
             UpdateGroupBoxes(infos, solver.LXux());
             RecordPositions(true, infos);
             UpdateTemperatures();
@@ -602,7 +602,7 @@ namespace W3
             ShrinkGroupNodes(infos);
             JXlv = true;
             ApplyAdditionalConstraints();
-            pXl3().rXuo(solverQueue);
+            pXl3().Solve(solverQueue);
             UpdateTemperatures();
             LayoutGraphGrouping grouping = simulation.rNTd();
             if (grouping != null) {
@@ -640,7 +640,7 @@ namespace W3
                 shapeConstraints.G39(i).ng8z(solver);
             }
             ApplyNodePairConstraints(solver);
-            solver.rXuo(solverQueue);
+            solver.Solve(solverQueue);
         }
 
         private bool HasAdditionalConstraints() {
