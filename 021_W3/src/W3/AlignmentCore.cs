@@ -547,7 +547,7 @@ namespace W3
 
 						// Consecutive boundaries must lie at least the column's MinimumWidth
 						// apart.
-						layouter.kXuZ(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Horizontal, column.MinimumWidth);
+						layouter.AddSeparationConstraint(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Horizontal, column.MinimumWidth);
 						i++;
 					}
 				}
@@ -567,7 +567,7 @@ namespace W3
 					ArrayList<IConstraintLayoutNode> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
 					ArrayList<IConstraintLayoutNode> upperConstraintPartner = AsList(rowConstraints[i]);
 
-					layouter.kXuZ(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Vertical, row.MinimumHeight);
+					layouter.AddSeparationConstraint(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Vertical, row.MinimumHeight);
 					i++;
 				}
 			}
@@ -642,7 +642,7 @@ namespace W3
 						IConstraintLayoutNode lineConstraint = GetConstraint(line, true);
 
 						double minimumPaddingHorizontal = GetUpperPaddingFromGridCell(l2.Cell, horizontal);
-						layouter.kXuZ(AsList(lineConstraint), AsList(constraint), orientation, minimumPaddingHorizontal);
+						layouter.AddSeparationConstraint(AsList(lineConstraint), AsList(constraint), orientation, minimumPaddingHorizontal);
 						// With onlyMinimumPadding, only the group nearest the boundary is
 						// constrained. The rest are expected to follow through their own spacing.
 						if (onlyMinimumPadding)
@@ -662,7 +662,7 @@ namespace W3
 
 						IConstraintLayoutNode lineConstraint = GetConstraint(line, false);
 						double minimumPaddingVertical = GetLowerPaddingFromGridCell(l2.Cell, horizontal);
-						layouter.kXuZ(AsList(constraint), AsList(lineConstraint), orientation, minimumPaddingVertical);
+						layouter.AddSeparationConstraint(AsList(constraint), AsList(lineConstraint), orientation, minimumPaddingVertical);
 						if (onlyMinimumPadding)
 						{
 							break;
@@ -765,7 +765,7 @@ namespace W3
 					end.K3x(c.nearMost.GetOwner());
 					if (last != null)
 					{
-						layouter.kXuZ(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
+						layouter.AddSeparationConstraint(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
 					last = new ArrayList<IConstraintLayoutNode>();
 					last.K3x(c.farMost.GetOwner());
@@ -787,7 +787,7 @@ namespace W3
 					end.K3x(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
-						layouter.kXuZ(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
+						layouter.AddSeparationConstraint(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
 					last2 = new ArrayList<IConstraintLayoutNode>();
 					last2.K3x(c.farMost.GetOwner());

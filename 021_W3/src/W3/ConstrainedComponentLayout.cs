@@ -196,7 +196,7 @@ namespace W3
 					}
 				}
 				// An order is posted only when both sides are non-empty.
-				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
+				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
 			}
 			/// <summary>
 			/// The remaining constraint kinds concern single nodes and are ignored when whole
@@ -353,8 +353,8 @@ namespace W3
 			{
 				// The border distances are taken from the current border coordinates, so the area
 				// keeps the width and height it was created with.
-				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), ToList(_right), ConstraintOrientation.Horizontal, _right.X - _left.X);
-				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), ToList(_bottom), ConstraintOrientation.Vertical, _bottom.Y - _top.Y);
+				_layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), ToList(_right), ConstraintOrientation.Horizontal, _right.X - _left.X);
+				_layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), ToList(_bottom), ConstraintOrientation.Vertical, _bottom.Y - _top.Y);
 				ComponentItem previousComponent = null;
 				for (int i = 0; i < _nodeCounts.Length; i++)
 				{
@@ -372,10 +372,10 @@ namespace W3
 			}
 			private void ConstrainInside(ArrayList<IConstraintLayoutNode> items)
 			{
-				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), items, ConstraintOrientation.Horizontal, 0);
-				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_right), ConstraintOrientation.Horizontal, 0);
-				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), items, ConstraintOrientation.Vertical, 0);
-				_layout._egsolver.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_bottom), ConstraintOrientation.Vertical, 0);
+				_layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_left), items, ConstraintOrientation.Horizontal, 0);
+				_layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_right), ConstraintOrientation.Horizontal, 0);
+				_layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(ToList(_top), items, ConstraintOrientation.Vertical, 0);
+				_layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(items, ToList(_bottom), ConstraintOrientation.Vertical, 0);
 			}
 			private ArrayList<IConstraintLayoutNode> ToList(IConstraintLayoutNode item)
 			{

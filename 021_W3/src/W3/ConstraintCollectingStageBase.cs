@@ -874,14 +874,14 @@ namespace W3
 							{
 								// The 0.01 minimum distance asks for a strictly lower target
 								// without adding visible spacing.
-								layout.kXuZ(this.owner.eXle(new YList<Node>(source)), this.owner.eXle(new YList<Node>(target)), ConstraintOrientation.Vertical, 0.01);
+								layout.AddSeparationConstraint(this.owner.eXle(new YList<Node>(source)), this.owner.eXle(new YList<Node>(target)), ConstraintOrientation.Vertical, 0.01);
 							}
 						}
 						else if (val < 0)
 						{
 							if (this.owner.sXlR(target, source))
 							{
-								layout.kXuZ(this.owner.eXle(new YList<Node>(target)), this.owner.eXle(new YList<Node>(source)), ConstraintOrientation.Vertical, 0.01);
+								layout.AddSeparationConstraint(this.owner.eXle(new YList<Node>(target)), this.owner.eXle(new YList<Node>(source)), ConstraintOrientation.Vertical, 0.01);
 							}
 						}
 					}
@@ -914,7 +914,7 @@ namespace W3
 
 			public void ENDR(ConstraintLayouter layout)
 			{
-				layout.kXuZ(this.owner.eXle(this.firstNodes), this.owner.eXle(this.secondNodes), this.orientation, this.minDistance);
+				layout.AddSeparationConstraint(this.owner.eXle(this.firstNodes), this.owner.eXle(this.secondNodes), this.orientation, this.minDistance);
 			}
 
 			[SpecialName]

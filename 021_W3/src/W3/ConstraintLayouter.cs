@@ -986,7 +986,7 @@ namespace W3
             }
         }
 
-        internal void kXuZ<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void AddSeparationConstraint<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.bXuB(firstNodes, secondNodes, orientation, distance, ConstraintPriority.gPm);
         }

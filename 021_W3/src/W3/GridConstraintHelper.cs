@@ -163,11 +163,11 @@ namespace W3
     {
       if (placeHolder.predecessor != null)
       {
-        instCons.kXuZ(CreateSingletonList(placeHolder.predecessor), CreateSingletonList(placeHolder), orientation, 0.0);
+        instCons.AddSeparationConstraint(CreateSingletonList(placeHolder.predecessor), CreateSingletonList(placeHolder), orientation, 0.0);
       }
       if (placeHolder.successor != null)
       {
-        instCons.kXuZ(CreateSingletonList(placeHolder), CreateSingletonList(placeHolder.successor), orientation, 0.0);
+        instCons.AddSeparationConstraint(CreateSingletonList(placeHolder), CreateSingletonList(placeHolder.successor), orientation, 0.0);
       }
     }
 
@@ -182,14 +182,14 @@ namespace W3
       for (int i = 0; i < RowCount; i++)
       {
         Separator ph = rowSeparators[i];
-        layeredLayout.kXuZ(CreateSingletonList(ph), CreateSingletonList(rowSeparators[i + 1]), ConstraintOrientation.Vertical, gridRows[i].MinimumHeight);
+        layeredLayout.AddSeparationConstraint(CreateSingletonList(ph), CreateSingletonList(rowSeparators[i + 1]), ConstraintOrientation.Vertical, gridRows[i].MinimumHeight);
         AddNeighborConstraints(layeredLayout, ph, ConstraintOrientation.Vertical);
       }
       for (int i = 0; i < columnCount; i++)
       {
         Separator ph = columnSeparators[i];
 
-        layeredLayout.kXuZ(CreateSingletonList(columnSeparators[i]), CreateSingletonList(columnSeparators[i + 1]), ConstraintOrientation.Horizontal, gridColumns[i].MinimumWidth);
+        layeredLayout.AddSeparationConstraint(CreateSingletonList(columnSeparators[i]), CreateSingletonList(columnSeparators[i + 1]), ConstraintOrientation.Horizontal, gridColumns[i].MinimumWidth);
         AddNeighborConstraints(layeredLayout, ph, ConstraintOrientation.Horizontal);
       }
     }
@@ -220,8 +220,8 @@ namespace W3
         {
           LayoutGrid.Row gridRow = gridRows[row];
 
-          instCons.kXuZ(firstCol, placeHolders, ConstraintOrientation.Vertical, gridRow.TopPadding);
-          instCons.kXuZ(placeHolders, secondCol, ConstraintOrientation.Vertical, gridRow.BottomPadding);
+          instCons.AddSeparationConstraint(firstCol, placeHolders, ConstraintOrientation.Vertical, gridRow.TopPadding);
+          instCons.AddSeparationConstraint(placeHolders, secondCol, ConstraintOrientation.Vertical, gridRow.BottomPadding);
         }
       }
 
@@ -245,8 +245,8 @@ namespace W3
         {
           LayoutGrid.Column hexagon = gridColumns[col];
 
-          instCons.kXuZ(firstRow, placeHolders, ConstraintOrientation.Horizontal, hexagon.LeftPadding);
-          instCons.kXuZ(placeHolders, secondRow, ConstraintOrientation.Horizontal, hexagon.RightPadding);
+          instCons.AddSeparationConstraint(firstRow, placeHolders, ConstraintOrientation.Horizontal, hexagon.LeftPadding);
+          instCons.AddSeparationConstraint(placeHolders, secondRow, ConstraintOrientation.Horizontal, hexagon.RightPadding);
         }
       }
     }

@@ -534,10 +534,10 @@ namespace W3 {
 				}
 			}
 			if (!originBorders.q3k()) {
-				a.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(sources, originBorders, b, minimumNodeDistance);
+				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, originBorders, b, minimumNodeDistance);
 			}
 			if (!list.q3k()) {
-				a.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(sources, list, b, 0.01);
+				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, list, b, 0.01);
 			}
 		}
 		/// <summary>

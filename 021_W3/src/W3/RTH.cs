@@ -192,7 +192,7 @@ namespace W3 {
                 targets.K3x(edge);
             }
 
-            graphManager.kXuZ<IConstraintLayoutNode, IConstraintLayoutNode>(sourceNodes, targets, orientation, minimumNodeDistance);
+            graphManager.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sourceNodes, targets, orientation, minimumNodeDistance);
         }
 
         void ApplyGroupOffsets(zaldaNia.Layout.Graph.Node virtualRoot, ILinkedItemEnumerable<zaldaNia.Layout.Graph.Node> children) {

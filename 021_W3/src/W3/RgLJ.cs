@@ -1642,10 +1642,10 @@ namespace W3
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.sgu6 != null) {
                     solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
                 }
@@ -1653,8 +1653,8 @@ namespace W3
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
@@ -1674,16 +1674,16 @@ namespace W3
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.FgRy) {
                     solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
                     solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
