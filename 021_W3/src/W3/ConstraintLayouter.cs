@@ -164,8 +164,8 @@ namespace W3
                     leftmost.K3x(extremeNodes[0]);
                     var rightmost = new ArrayList<IConstraintLayoutNode>();
                     rightmost.K3x(extremeNodes[2]);
-                    this.bXuB(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
-                    this.bXuB(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
+                    this.AddSeparationConstraint(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
+                    this.AddSeparationConstraint(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                 }
                 else if (!ReferenceEquals(extremeNodes[1].cNwn(), extremeNodes[3].cNwn()))
                 {
@@ -175,8 +175,8 @@ namespace W3
                     topmost.K3x(extremeNodes[1]);
                     var bottommost = new ArrayList<IConstraintLayoutNode>();
                     bottommost.K3x(extremeNodes[3]);
-                    this.bXuB(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
-                    this.bXuB(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
+                    this.AddSeparationConstraint(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
+                    this.AddSeparationConstraint(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
                 }
             }
         }
@@ -988,10 +988,10 @@ namespace W3
 
         internal void AddSeparationConstraint<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
-            this.bXuB(firstNodes, secondNodes, orientation, distance, ConstraintPriority.gPm);
+            this.AddSeparationConstraint(firstNodes, secondNodes, orientation, distance, ConstraintPriority.gPm);
         }
 
-        internal void bXuB<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void AddSeparationConstraint<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             this.hXuz(firstNodes, secondNodes, orientation, distance, priority, false);
         }
