@@ -819,7 +819,7 @@ namespace W3
 					{
 						pos = edgeRouter.BRn(i - 1);
 					}
-					layouter.hXuz(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Vertical, pos, ConstraintPriority.gPm, true);
+					layouter.AddSeparationConstraint(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Vertical, pos, ConstraintPriority.gPm, true);
 				}
 			}
 			// apply edge distance constraints for horizontal bus-lines
@@ -838,7 +838,7 @@ namespace W3
 					{
 						pos = edgeRouter.cRH(i - 1);
 					}
-					layouter.hXuz(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Horizontal, pos, ConstraintPriority.gPm, true);
+					layouter.AddSeparationConstraint(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Horizontal, pos, ConstraintPriority.gPm, true);
 				}
 			}
 		}

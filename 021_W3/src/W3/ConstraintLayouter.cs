@@ -993,10 +993,10 @@ namespace W3
 
         internal void AddSeparationConstraint<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
-            this.hXuz(firstNodes, secondNodes, orientation, distance, priority, false);
+            this.AddSeparationConstraint(firstNodes, secondNodes, orientation, distance, priority, false);
         }
 
-        internal void hXuz<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
+        internal void AddSeparationConstraint<TFirst, TSecond>(ArrayList<TFirst> firstNodes, ArrayList<TSecond> secondNodes, ConstraintOrientation orientation, double distance, ConstraintPriority priority, bool absoluteDistance) where TFirst : IConstraintLayoutNode where TSecond : IConstraintLayoutNode
         {
             CheckAxis(orientation);
 

@@ -1768,7 +1768,7 @@ namespace W3
                         sources.K3x(algorithm.cXlM(previous));
                         ArrayList<ConstraintLayoutNodeBase> targets = new ArrayList<ConstraintLayoutNodeBase>();
                         targets.K3x(algorithm.cXlM(node));
-                        solver.hXuz(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
+                        solver.AddSeparationConstraint(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
                     }
                     previous = node;
                     index++;
