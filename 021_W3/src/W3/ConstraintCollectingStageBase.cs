@@ -812,7 +812,7 @@ namespace W3
 						vu.HM(wrappedNodes);
 					}
 
-					layout.fXu0(this.owner.cXlM(pivot), wrappedNodes, offsets, this.orientation);
+					layout.AddRelativePositionConstraint(this.owner.cXlM(pivot), wrappedNodes, offsets, this.orientation);
 				}
 			}
 

@@ -965,11 +965,11 @@ namespace W3
 
         internal void aXuF<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : IConstraintLayoutNode
         {
-            this.fXu0(reference, nodes, offsetsX, ConstraintOrientation.Horizontal);
-            this.fXu0(reference, nodes, offsetsY, ConstraintOrientation.Vertical);
+            this.AddRelativePositionConstraint(reference, nodes, offsetsX, ConstraintOrientation.Horizontal);
+            this.AddRelativePositionConstraint(reference, nodes, offsetsY, ConstraintOrientation.Vertical);
         }
 
-        internal void fXu0<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : IConstraintLayoutNode
+        internal void AddRelativePositionConstraint<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsets, ConstraintOrientation orientation) where TNode : IConstraintLayoutNode
         {
             CheckAxis(orientation);
             var knownNodes = FilterKnown(nodes);

@@ -1650,8 +1650,8 @@ namespace W3
                     solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
                 }
                 if (box.FgRy) {
-                    solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
-                    solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
                     solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
                     solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
@@ -1679,8 +1679,8 @@ namespace W3
                 solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
                 solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.FgRy) {
-                    solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
-                    solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
                     solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
                     solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
