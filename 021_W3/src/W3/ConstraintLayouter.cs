@@ -963,7 +963,7 @@ namespace W3
             RegisterPair(constraint, node, otherNode);
         }
 
-        internal void aXuF<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : IConstraintLayoutNode
+        internal void AddRelativePositionConstraints<TNode>(IConstraintLayoutNode reference, ArrayList<TNode> nodes, double[] offsetsX, double[] offsetsY) where TNode : IConstraintLayoutNode
         {
             this.AddRelativePositionConstraint(reference, nodes, offsetsX, ConstraintOrientation.Horizontal);
             this.AddRelativePositionConstraint(reference, nodes, offsetsY, ConstraintOrientation.Vertical);

@@ -49,7 +49,7 @@ namespace W3
 				offsetsX[i - 1] = point.X - origin.X;
 				offsetsY[i - 1] = point.Y - origin.Y;
 			}
-			target.aXuF<IConstraintLayoutNode>(GetItem(first), GetItems(others), offsetsX, offsetsY);
+			target.AddRelativePositionConstraints<IConstraintLayoutNode>(GetItem(first), GetItems(others), offsetsX, offsetsY);
 		}
 
 		/// <summary>

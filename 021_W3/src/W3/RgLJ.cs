@@ -774,7 +774,7 @@ namespace W3
                 offsetsX[i] = projection.X - start.AydM;
                 offsetsY[i] = projection.Y - start.bydx;
             }
-            solver.aXuF<IConstraintLayoutNode>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
+            solver.AddRelativePositionConstraints<IConstraintLayoutNode>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
         }
 
         private double GetDiagonal(Node node) {

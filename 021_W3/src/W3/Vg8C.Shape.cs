@@ -130,7 +130,7 @@ namespace W3
         }
         if (followers.S3H() > 0)
         {
-          solver.aXuF<IConstraintLayoutNode>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
+          solver.AddRelativePositionConstraints<IConstraintLayoutNode>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
         }
       }
 
