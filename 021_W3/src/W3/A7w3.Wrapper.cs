@@ -11,18 +11,18 @@ namespace W3
   /// layout context and its reversals are undone, so the graph keeps its edges as given. The
   /// reverse of <see cref="StandaloneLayerAssigner"/>.
   /// </summary>
-  internal sealed class A7w3 : zaldaNia.Layout.Hierarchical.ILayerAssigner
+  internal sealed class LayerAssignerWrapper : zaldaNia.Layout.Hierarchical.ILayerAssigner
   {
     private readonly object assigner;
     private readonly System.Func<LayoutGraph, IMapper<Node, int>, YList<Edge>, int> assign;
 
-    public A7w3([NotNull] IGraphLayerAssigner layerAssigner)
+    public LayerAssignerWrapper([NotNull] IGraphLayerAssigner layerAssigner)
     {
       assigner = layerAssigner;
       assign = layerAssigner.AssignLayers;
     }
 
-    public A7w3([NotNull] ILayerLabeler layerAssigner)
+    public LayerAssignerWrapper([NotNull] ILayerLabeler layerAssigner)
     {
       assigner = layerAssigner;
       assign = layerAssigner.DoLabeling;

@@ -75,6 +75,6 @@ namespace zaldaNia.Layout.Hierarchical
             return layers.Length;
         }
 
-        public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext) => new W3.A7w3(this).AssignLayers(graph, layoutContext);
+        public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext) => new W3.LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
     }
 }

@@ -962,7 +962,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 obj = cs.SingleComponentLayerAssigner;
             }
-            if (obj is A7w3 wrapper)
+            if (obj is LayerAssignerWrapper wrapper)
             {
                 obj = wrapper.x7wY();
             }

@@ -166,7 +166,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// Assigns layers according to the original positions of the nodes.
 		/// </summary>
 		public void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext) {
-			new A7w3(this).AssignLayers(graph, layoutContext);
+			new LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
 		}
 	}
 }

@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Hierarchical
 		/// <param name="layoutContext">The actual coreLayout instance</param>
 		public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
 		{
-			new A7w3(this).AssignLayers(graph, layoutContext);
+			new LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
 		}
 	}
 }

@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 		public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
 		{
-			new W3.A7w3(this).AssignLayers(graph, layoutContext);
+			new W3.LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
 		}
 	}
 }

@@ -239,7 +239,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// <inheritdoc/>
     public void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
     {
-      new A7w3(this).AssignLayers(graph, layoutContext);
+      new LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
     }
 
     /// <summary>
