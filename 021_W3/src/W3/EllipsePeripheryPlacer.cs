@@ -11,12 +11,12 @@ namespace W3
     /// <summary>
     /// Places periphery nodes on an ellipse with semi-axes b and c around center a.
     /// </summary>
-    internal class EllipsePeripheryPlacer : Vg8C.kyNH
+    internal class EllipsePeripheryPlacer : ShapeArrangementConstraint.kyNH
     {
 
         // Places a set of periphery nodes on an ellipse around a given center.
         // The ellipse itself is described by its semi-axes and is centered at the center.
-        internal EllipsePeripheryPlacer(Containment.RatioContainment a, Vg8C.CyNk b) : base(a, b)
+        internal EllipsePeripheryPlacer(Containment.RatioContainment a, ShapeArrangementConstraint.CyNk b) : base(a, b)
         {
         }
 

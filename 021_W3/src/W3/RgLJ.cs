@@ -52,10 +52,10 @@ namespace W3
         private IMapper<Edge, double> preferredEdgeLengths;
 
         private readonly ArrayList<IArrangementConstraint> alignmentConstraints;
-        private readonly ArrayList<Vg8C> shapeConstraints;
+        private readonly ArrayList<ShapeArrangementConstraint> shapeConstraints;
 
         private IList<YList<Node>> chains;
-        private readonly Vg8C.CyNk shapeContext;
+        private readonly ShapeArrangementConstraint.CyNk shapeContext;
 
         private LayoutConstraintTranslatorContext constraintProvider;
         private ArrayList<MinDistanceNodePair> nodePairs;
@@ -96,7 +96,7 @@ namespace W3
             nodeShapes = new ArrayList<IyWp>();
             progressHistory = new ValueHistory(15);
             alignmentConstraints = new ArrayList<IArrangementConstraint>();
-            shapeConstraints = new ArrayList<Vg8C>();
+            shapeConstraints = new ArrayList<ShapeArrangementConstraint>();
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
             nodePairs = new ArrayList<MinDistanceNodePair>();
@@ -272,11 +272,11 @@ namespace W3
         /// </summary>
         private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
-                DefaultingHashMap<Containment, Vg8C> constraintByShape = new DefaultingHashMap<Containment, Vg8C>();
+                DefaultingHashMap<Containment, ShapeArrangementConstraint> constraintByShape = new DefaultingHashMap<Containment, ShapeArrangementConstraint>();
                 foreach (Node node in wXln.Nodes) {
                     Containment shape = shapes[node];
                     if (shape != null) {
-                        Vg8C constraint = constraintByShape[shape];
+                        ShapeArrangementConstraint constraint = constraintByShape[shape];
                         if (constraint == null) {
                             constraint = CreateShapeConstraint(shape);
                             constraintByShape[shape] = constraint;
@@ -306,7 +306,7 @@ namespace W3
                 }
                 for (int i = 0; i < accepted.S3H(); i++) {
                     YList<Node> cluster = accepted.G39(i);
-                    Vg8C constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
+                    ShapeArrangementConstraint constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
                     foreach (Node node in cluster) {
                         constraint.lg84(node);
                     }
@@ -427,7 +427,7 @@ namespace W3
         /// <summary>
         /// Only the three shape kinds tested here are supported. Any other kind throws.
         /// </summary>
-        private Vg8C CreateShapeConstraint(Containment shape) {
+        private ShapeArrangementConstraint CreateShapeConstraint(Containment shape) {
             if (shape.GetMode() == ContainmentMode.Kg8F || shape.GetMode() == ContainmentMode.lg8M) {
                 return new EllipsePeripheryPlacer((Containment.RatioContainment) shape, shapeContext);
             }
@@ -491,8 +491,8 @@ namespace W3
 
         private void ResetShapeConstraints() {
             for (int i = 0; i < shapeConstraints.S3H(); i++) {
-                Vg8C constraint = shapeConstraints.G39(i);
-                if (constraint is Vg8C.kyNH resettable) {
+                ShapeArrangementConstraint constraint = shapeConstraints.G39(i);
+                if (constraint is ShapeArrangementConstraint.kyNH resettable) {
                     resettable.DyN9();
                 }
             }
@@ -1915,7 +1915,7 @@ namespace W3
                 return firstCell == null || secondCell == null || firstCell.Equals(secondCell);
             }
         }
-        private class ShapeContext : Vg8C.CyNk {
+        private class ShapeContext : ShapeArrangementConstraint.CyNk {
             private readonly RgLJ algorithm;
             public IConstraintLayoutNode HNTm(Node node) {
                 return algorithm.cXlM(node);

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class Vg8C
+  internal partial class ShapeArrangementConstraint
   {
     /// <summary>Hands the constraint to the solver.</summary>
     internal abstract void ng8z(ConstraintLayouter solver);

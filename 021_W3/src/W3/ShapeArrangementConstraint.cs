@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal abstract partial class Vg8C
+  internal abstract partial class ShapeArrangementConstraint
   {
     /// <summary>Adds a node to the constraint.</summary>
     internal abstract void lg84(Node node);
@@ -15,7 +15,7 @@ namespace W3
     internal partial interface CyNk
     {
     }
-    internal abstract partial class kyNH : Vg8C
+    internal abstract partial class kyNH : ShapeArrangementConstraint
     {
       protected abstract ArrayList<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
       protected virtual void HNDS(PointD originVector, double boundingCircleWidth) { }
