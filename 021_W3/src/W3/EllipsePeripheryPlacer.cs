@@ -11,7 +11,7 @@ namespace W3
     /// <summary>
     /// Places periphery nodes on an ellipse with semi-axes b and c around center a.
     /// </summary>
-    internal class EllipsePeripheryPlacer : ShapeArrangementConstraint.kyNH
+    internal class EllipsePeripheryPlacer : ShapeArrangementConstraint.PeripheryShapeConstraint
     {
 
         // Places a set of periphery nodes on an ellipse around a given center.

@@ -492,7 +492,7 @@ namespace W3
         private void ResetShapeConstraints() {
             for (int i = 0; i < shapeConstraints.S3H(); i++) {
                 ShapeArrangementConstraint constraint = shapeConstraints.G39(i);
-                if (constraint is ShapeArrangementConstraint.kyNH resettable) {
+                if (constraint is ShapeArrangementConstraint.PeripheryShapeConstraint resettable) {
                     resettable.DyN9();
                 }
             }

@@ -15,7 +15,7 @@ namespace W3
     internal partial interface CyNk
     {
     }
-    internal abstract partial class kyNH : ShapeArrangementConstraint
+    internal abstract partial class PeripheryShapeConstraint : ShapeArrangementConstraint
     {
       protected abstract ArrayList<PointD> aNDr(PointD origin, double width, double height, sbyte dir);
       protected virtual void HNDS(PointD originVector, double boundingCircleWidth) { }

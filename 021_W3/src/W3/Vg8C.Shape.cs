@@ -18,7 +18,7 @@ namespace W3
       IConstraintLayoutNode HNTm(Node node);
       OrganicLayoutCore.OrganicNodeInfo mNTW(Node node);
     }
-    internal abstract partial class kyNH
+    internal abstract partial class PeripheryShapeConstraint
     {
       /// <summary>The containment whose shape the nodes are arranged on.</summary>
       protected readonly Containment KyNt;
@@ -31,7 +31,7 @@ namespace W3
 
       private readonly CyNk context;
 
-      protected kyNH(Containment.RatioContainment shape, CyNk context)
+      protected PeripheryShapeConstraint(Containment.RatioContainment shape, CyNk context)
       {
         KyNt = shape;
         fyNq = shape.GetRatio();

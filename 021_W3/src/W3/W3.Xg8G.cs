@@ -8,7 +8,7 @@ namespace W3
     /// <summary>
     /// Places nodes around the edge of a rectangle centred on an origin.
     /// </summary>
-    internal class RectangularArrangement : ShapeArrangementConstraint.kyNH
+    internal class RectangularArrangement : ShapeArrangementConstraint.PeripheryShapeConstraint
     {
         private bool isFirstRun = true;
 
@@ -23,11 +23,11 @@ namespace W3
         /// </summary>
         protected override void HNDS(PointD originVector, double boundingCircleWidth)
         {
-            ShapeArrangementConstraint.kyNH.AngularNode[] entries = kyNa(originVector);
+            ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode[] entries = kyNa(originVector);
             var closestAngle = 0.0;
             for (int i = 0; i < entries.Length; i++)
             {
-                ShapeArrangementConstraint.kyNH.AngularNode entry = entries[i];
+                ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode entry = entries[i];
                 if (i == 0)
                 {
                     closestAngle = entry.aNxN;
@@ -44,14 +44,14 @@ namespace W3
             boundingCircleWidth = System.Math.PI * 2.0 - closestAngle - 0.01;
             for (int i = 0; i < entries.Length; i++)
             {
-                ShapeArrangementConstraint.kyNH.AngularNode entry = entries[i];
+                ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode entry = entries[i];
                 var angle = entry.aNxN;
                 angle += boundingCircleWidth;
                 angle = angle >= System.Math.PI * 2.0 ? angle - System.Math.PI * 2.0 : angle;
                 entry.aNxN = angle;
             }
 
-            Sh.dI<ShapeArrangementConstraint.kyNH.AngularNode>(entries, (ShapeArrangementConstraint.kyNH.AngularNode o1, ShapeArrangementConstraint.kyNH.AngularNode o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
+            Sh.dI<ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode>(entries, (ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o1, ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
             wgP7 = new YList<Node>();
             for (int i = 0; i < entries.Length; i++)
             {
