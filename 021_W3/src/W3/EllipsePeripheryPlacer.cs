@@ -16,7 +16,7 @@ namespace W3
 
         // Places a set of periphery nodes on an ellipse around a given center.
         // The ellipse itself is described by its semi-axes and is centered at the center.
-        internal EllipsePeripheryPlacer(Containment.RatioContainment a, ShapeArrangementConstraint.CyNk b) : base(a, b)
+        internal EllipsePeripheryPlacer(Containment.RatioContainment a, ShapeArrangementConstraint.IShapeContext b) : base(a, b)
         {
         }
 

@@ -55,7 +55,7 @@ namespace W3
         private readonly ArrayList<ShapeArrangementConstraint> shapeConstraints;
 
         private IList<YList<Node>> chains;
-        private readonly ShapeArrangementConstraint.CyNk shapeContext;
+        private readonly ShapeArrangementConstraint.IShapeContext shapeContext;
 
         private LayoutConstraintTranslatorContext constraintProvider;
         private ArrayList<MinDistanceNodePair> nodePairs;
@@ -1915,7 +1915,7 @@ namespace W3
                 return firstCell == null || secondCell == null || firstCell.Equals(secondCell);
             }
         }
-        private class ShapeContext : ShapeArrangementConstraint.CyNk {
+        private class ShapeContext : ShapeArrangementConstraint.IShapeContext {
             private readonly RgLJ algorithm;
             public IConstraintLayoutNode HNTm(Node node) {
                 return algorithm.cXlM(node);

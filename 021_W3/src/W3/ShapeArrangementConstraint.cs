@@ -12,7 +12,7 @@ namespace W3
     /// <summary>Adds a node to the constraint.</summary>
     internal abstract void lg84(Node node);
 
-    internal partial interface CyNk
+    internal partial interface IShapeContext
     {
     }
     internal abstract partial class PeripheryShapeConstraint : ShapeArrangementConstraint

@@ -13,7 +13,7 @@ namespace W3
     internal abstract void ng8z(ConstraintLayouter solver);
 
     /// <summary>What a shape constraint reads from the layout: a node's shape and its position data.</summary>
-    internal partial interface CyNk
+    internal partial interface IShapeContext
     {
       IConstraintLayoutNode HNTm(Node node);
       OrganicLayoutCore.OrganicNodeInfo mNTW(Node node);
@@ -29,9 +29,9 @@ namespace W3
       /// <summary>The nodes of the constraint, in arrangement order.</summary>
       protected YList<Node> wgP7 = new YList<Node>();
 
-      private readonly CyNk context;
+      private readonly IShapeContext context;
 
-      protected PeripheryShapeConstraint(Containment.RatioContainment shape, CyNk context)
+      protected PeripheryShapeConstraint(Containment.RatioContainment shape, IShapeContext context)
       {
         KyNt = shape;
         fyNq = shape.GetRatio();

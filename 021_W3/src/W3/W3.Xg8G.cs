@@ -12,7 +12,7 @@ namespace W3
     {
         private bool isFirstRun = true;
 
-        internal RectangularArrangement(Containment.RatioContainment aspectRatio, ShapeArrangementConstraint.CyNk outputRestrictions) : base(aspectRatio, outputRestrictions)
+        internal RectangularArrangement(Containment.RatioContainment aspectRatio, ShapeArrangementConstraint.IShapeContext outputRestrictions) : base(aspectRatio, outputRestrictions)
         {
         }
 
