@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (xWNz, the bus backbone calculator).
+// Missing from the first commit; written from its callers (BusBackboneCalculator, the bus backbone calculator).
 namespace W3
 {
   using zaldaNia.Annotations;

@@ -567,7 +567,7 @@ namespace W3
         // distance 5 and minimum segment 10 grows a 40x20 node to 60x40 around the same center.
         IMapper<Node, SizeD> originalSizes = EnlargeNodes(graph, bus, data, router.MinimumNodeToEdgeDistance);
         double minimumBackboneSegmentLength = bus.lWEU().MinimumBackboneSegmentLength;
-        xWNz backboneCalculator = new xWNz(router, minimumBackboneSegmentLength, bus.eWEJ(), gridSpacing);
+        BusBackboneCalculator backboneCalculator = new BusBackboneCalculator(router, minimumBackboneSegmentLength, bus.eWEJ(), gridSpacing);
         YList<Edge> fixedEdges = GetFixedEdges(bus, data, graph);
         if (fixedEdges.Count == 0)
         {
@@ -605,7 +605,7 @@ namespace W3
       return result;
     }
 
-    private static YList<LineSegment> CalculateBackboneFromEdges(LayoutGraph graph, YList<Edge> edges, xWNz backboneCalculator)
+    private static YList<LineSegment> CalculateBackboneFromEdges(LayoutGraph graph, YList<Edge> edges, BusBackboneCalculator backboneCalculator)
     {
       System.Collections.Generic.IList<PointD[]> paths = new System.Collections.Generic.List<PointD[]>();
       foreach (Edge edge in edges)

@@ -5,9 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using zaldaNia.Geometry;
 
-internal sealed class xWNz
+internal sealed class BusBackboneCalculator
 {
-    internal xWNz(
+    internal BusBackboneCalculator(
         zaldaNia.Layout.Router.EdgeRouter edgeRouter,
         double edgeLabelOffsetLowerBound,
         int maximumNumberOfLaneCandidates,
@@ -1302,10 +1302,10 @@ internal sealed class xWNz
 
     private sealed class PlaneSweep
     {
-        private readonly xWNz owner;
+        private readonly BusBackboneCalculator owner;
         private readonly IList<zaldaNia.Geometry.RectD> obstacleRectangles;
 
-        public PlaneSweep(xWNz owner, IList<zaldaNia.Geometry.RectD> obstacleRectangles)
+        public PlaneSweep(BusBackboneCalculator owner, IList<zaldaNia.Geometry.RectD> obstacleRectangles)
         {
             this.owner = owner;
             this.obstacleRectangles = obstacleRectangles;
