@@ -25,7 +25,7 @@ namespace W3
         private IDictionary<Edge, Node> originalTargets;
         private IDictionary<object, object> contentOffsets;
         private RestoreToken restoreToken;
-        private U76i edgeRoutingMode;
+        private EdgeRoutingMode edgeRoutingMode;
         private ILayoutAlgorithm edgeRoutingAlgorithm;
         
         public FixGroupContentStage([CanBeNull] ILayoutAlgorithm coreLayout = null) : base(coreLayout)
@@ -33,7 +33,7 @@ namespace W3
         }
 
         [SpecialName]
-        public U76i GetEdgeRoutingMode() => 
+        public EdgeRoutingMode GetEdgeRoutingMode() => 
             this.edgeRoutingMode;
 
         [NotNull]
@@ -46,7 +46,7 @@ namespace W3
         }
 
         [SpecialName]
-        public void SetEdgeRoutingMode(U76i mode)
+        public void SetEdgeRoutingMode(EdgeRoutingMode mode)
         {
             this.edgeRoutingMode = mode;
         }
@@ -171,7 +171,7 @@ namespace W3
             // Path reset discards bends of reconnected edges; routing mode reroutes only marked
             // edges; the third mode keeps paths but clears port offsets that are not backed by a
             // port candidate.
-            if (this.GetEdgeRoutingMode() == U76i.w76j)
+            if (this.GetEdgeRoutingMode() == EdgeRoutingMode.w76j)
             {
                 foreach (Edge edge3 in graph.Edges)
                 {
@@ -181,14 +181,14 @@ namespace W3
                     }
                 }
             }
-            else if (this.GetEdgeRoutingMode() == U76i.W76D)
+            else if (this.GetEdgeRoutingMode() == EdgeRoutingMode.W76D)
             {
                 using (graph.Context.MapItemData<bool>(LayoutKeys.RouteEdgesDataKey, mapper))
                 {
                     this.EdgeRoutingAlgorithm.ApplyLayout(graph);
                 }
             }
-            else if (this.GetEdgeRoutingMode() == U76i.U76R)
+            else if (this.GetEdgeRoutingMode() == EdgeRoutingMode.U76R)
             {
                 PortCandidateSupport portCandidates = new PortCandidateSupport(graph);
                 foreach (Edge edge4 in this.originalSources.Keys)

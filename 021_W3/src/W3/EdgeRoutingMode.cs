@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum U76i
+  internal enum EdgeRoutingMode
   {
     w76j, W76D, U76R
   }
