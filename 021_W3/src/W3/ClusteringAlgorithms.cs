@@ -732,7 +732,7 @@ namespace W3
                     // The fixed seed makes the start centroids, and therefore the result, repeat
                     // for the same graph. Two picks may hit the same node, which can leave
                     // clusters empty.
-                    LEF random = new LEF(42L);
+                    SeededRandom random = new SeededRandom(42L);
                     for (int i = 0; i < clusterCount; i++)
                     {
                         centroids[i] = nodePositions[nodes[random.PNoX(nodes.Length)]];

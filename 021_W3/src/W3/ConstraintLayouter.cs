@@ -16,7 +16,7 @@ namespace W3
         private readonly ArrayList<NodeInfo> nodeInfos;
         private readonly DefaultingHashMap<IConstraintLayoutNode, NodeInfo> nodeInfoMap;
         private GridConstraint gridConstraint;
-        private LEF random;
+        private SeededRandom random;
         private ISizeAdjuster groupSizeAdjuster;
         private HyBt overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
@@ -112,7 +112,7 @@ namespace W3
         internal void Solve(BlockManager variableBlockManager = null)
         {
             // A fixed seed makes the random axis choice in tXuK reproducible from run to run.
-            random = new LEF(32342L);
+            random = new SeededRandom(32342L);
 
             for (int i = 0; i < nodeInfos.S3H(); i++)
             {

@@ -28,7 +28,7 @@ namespace W3
         /// </summary>
         private void AssignRandomValues(LayoutGraph graph, YList<Node> nodes, IMapper<Edge, double> values)
         {
-            LEF random = new LEF(1234L);
+            SeededRandom random = new SeededRandom(1234L);
             IMapper<Node, bool> parent = W3.ArrayMappers.CreateNodeMapper<bool>(new bool[graph.Nodes.Count]);
             foreach (Node node in nodes)
             {
@@ -153,7 +153,7 @@ namespace W3
         {
             if (GetMode() == EdgeClusteringMode.eXbd)
             {
-                LEF random = new LEF(1234L);
+                SeededRandom random = new SeededRandom(1234L);
                 YList<Node> yList = new YList<Node>();
                 System.Collections.Generic.List<Node> list = new System.Collections.Generic.List<Node>(a);
                 // A component of one node gives log 0, which rounds to 0 sources.

@@ -280,7 +280,7 @@ namespace W3
 
 		private readonly IMapper<Node, int> proxySides;
 
-		private readonly LEF random;
+		private readonly SeededRandom random;
 
 		internal IMapper<Node, bool> nodeFilter;
 
@@ -292,7 +292,7 @@ namespace W3
 			this.edgeReconnections = new YList<GroupingSupport.EdgeReconnection>();
 			// A fixed seed of 0 keeps the random positions used by SortLayers the same from run to
 			// run.
-			this.random = new LEF(0L);
+			this.random = new SeededRandom(0L);
 			this.graph = graph;
 			this.context = context;
 			this.nodeColumns = nodeColumns;

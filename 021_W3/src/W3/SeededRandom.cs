@@ -8,11 +8,11 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>A seeded random source, so runs that start from the same seed repeat.</summary>
-  internal partial class LEF
+  internal partial class SeededRandom
   {
     private readonly System.Random random;
 
-    public LEF(long seed)
+    public SeededRandom(long seed)
     {
       random = new System.Random(unchecked((int)(seed ^ (seed >> 32))));
     }
