@@ -5,11 +5,11 @@ using W3;
 
 namespace OBNOTO
 {
-	internal abstract class xgjZ : JgH6
+	internal abstract class xgjZ : CompositeNodeForce
 	{
 		protected abstract IMapper<Node, List<WeightedCalculator>> GNjL(LayoutGraph graph);
 
-		protected override IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context)
+		protected override IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context)
 		{
 			LayoutGraph graph = context.aNDC().YgUY();
 			IMapper<Node, List<WeightedCalculator>> mapper = GNjL(graph);

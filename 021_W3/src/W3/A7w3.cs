@@ -10,9 +10,9 @@ namespace W3
   using zaldaNia.Layout;
   using zaldaNia.Utils;
 
-  internal sealed class l7ZT : HierarchicalLayoutNodeContext
+  internal sealed class BackLoopProxyNodeContext : HierarchicalLayoutNodeContext
   {
-    internal l7ZT(bool isSource, Edge edge, Node node, LayoutGrid.Column column)
+    internal BackLoopProxyNodeContext(bool isSource, Edge edge, Node node, LayoutGrid.Column column)
          : base(null, column)
     {
       // The proxy stands at the source or target end of the given edge, depending on isSource.
@@ -36,7 +36,7 @@ namespace W3
     }
   }
 
-  internal class I7ZU : HierarchicalLayoutNodeContext
+  internal class DistanceNodeContext : HierarchicalLayoutNodeContext
   {
     internal readonly Edge[] k7Zn;
     internal readonly double n7ZH;
@@ -45,7 +45,7 @@ namespace W3
     /// <summary>
     /// The first argument is stored in r7ZK and the second in n7ZH.
     /// </summary>
-    internal I7ZU(double first, double second, Edge[] edges, LayoutGrid.Column column) : base(null, column)
+    internal DistanceNodeContext(double first, double second, Edge[] edges, LayoutGrid.Column column) : base(null, column)
     {
       Type = HierarchicalLayoutNodeType.DistanceNode;
       IncrementalHint = IncrementalNodeHint.None;
@@ -82,11 +82,11 @@ namespace W3
     }
   }
 
-  internal sealed class Q7Z9 : i7Z0
+  internal sealed class RegularNodeContext : i7Z0
   {
     private BorderLine[] borderLines;
 
-    internal Q7Z9([CanBeNull] HierarchicalLayoutNodeDescriptor descriptor, LayoutGrid.Column column, IncrementalNodeHint hint, InsetsD? insets) : base(descriptor, column)
+    internal RegularNodeContext([CanBeNull] HierarchicalLayoutNodeDescriptor descriptor, LayoutGrid.Column column, IncrementalNodeHint hint, InsetsD? insets) : base(descriptor, column)
     {
       IncrementalHint = hint;
       PortConstraint = insets;
@@ -132,30 +132,30 @@ namespace W3
 
   }
 
-  internal sealed class e7Zk : i7Z0
+  internal sealed class RecursiveEdgeBendNodeContext : i7Z0
   {
-    private a7H5 associatedData;
+    private BendType associatedData;
 
-    public a7H5 Q7Zh()
+    public BendType Q7Zh()
     {
       return associatedData;
     }
 
-    public void f7ZV(a7H5 value)
+    public void f7ZV(BendType value)
     {
       associatedData = value;
     }
 
-    internal e7Zk(Edge edge, LayoutGrid.Column column) : base(null, column)
+    internal RecursiveEdgeBendNodeContext(Edge edge, LayoutGrid.Column column) : base(null, column)
     {
       AssociatedEdge = edge;
       Type = HierarchicalLayoutNodeType.RecursiveEdgeBend;
     }
   }
 
-  internal sealed class n7Zf : i7Z0
+  internal sealed class SameLayerCenterNodeContext : i7Z0
   {
-    internal n7Zf(Edge edge, LayoutGrid.Column column) : base(null, column)
+    internal SameLayerCenterNodeContext(Edge edge, LayoutGrid.Column column) : base(null, column)
     {
       U7ZB = new YList<Edge>();
       AssociatedEdge = edge;
@@ -211,7 +211,7 @@ namespace W3
     /// </summary>
     internal static i7Z0 b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
     {
-      n7Zf proxy = new n7Zf(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
+      SameLayerCenterNodeContext proxy = new SameLayerCenterNodeContext(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
       proxy.setLayer(layer);
       return proxy;
     }

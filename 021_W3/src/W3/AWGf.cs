@@ -27,9 +27,9 @@ namespace W3
 		private bool favorShortEdges;
 		private bool splitIntervals;
 		private PathSearchContext context;
-		private Myk<PartitionCell, W3e<PortCandidateInfo>> sourcePortCandidates;
-		private Myk<PartitionCell, W3e<PortCandidateInfo>> targetPortCandidates;
-		private W3e<OrthogonalInterval> targetIntervals;
+		private Myk<PartitionCell, ArrayList<PortCandidateInfo>> sourcePortCandidates;
+		private Myk<PartitionCell, ArrayList<PortCandidateInfo>> targetPortCandidates;
+		private ArrayList<OrthogonalInterval> targetIntervals;
 		private IMapper<string, double> cellPairUsage;
 		private EdgeRouterCosts costs;
 		private IMapper<PartitionCell, double?> crossingCostCache;
@@ -262,13 +262,13 @@ namespace W3
 		private PathSearchResult SearchPath(Direction? startDirection)
 		{
 			this.groupEntrance = null;
-			this.sourcePortCandidates = new Myk<PartitionCell, W3e<PortCandidateInfo>>();
-			this.targetPortCandidates = new Myk<PartitionCell, W3e<PortCandidateInfo>>();
-			this.targetIntervals = new W3e<OrthogonalInterval>();
+			this.sourcePortCandidates = new Myk<PartitionCell, ArrayList<PortCandidateInfo>>();
+			this.targetPortCandidates = new Myk<PartitionCell, ArrayList<PortCandidateInfo>>();
+			this.targetIntervals = new ArrayList<OrthogonalInterval>();
 			EdgeLengthExtension.CollectTargetSegments(this.context, this.targetIntervals);
 			HashSet<PartitionCell> targetNeighbors = this.DetermineTargetNeighbors();
 			// No cell can lead into the target, so no path is possible.
-			if (W3.Y7L.E7o<PartitionCell>(targetNeighbors))
+			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(targetNeighbors))
 			{
 				return null;
 			}
@@ -276,7 +276,7 @@ namespace W3
 			IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> queueCells = Mappers.FromDelegate(
 				new DataGetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>(key => key.GetHandle()),
 				new DataSetter<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>((key, value) => key.SetHandle(value)));
-			B5C<CellEntrance> queue = new B5C<CellEntrance>(100, queueCells);
+			MappedMinQueue<CellEntrance> queue = new MappedMinQueue<CellEntrance>(100, queueCells);
 			this.InitializeQueue(queue, bestEntrances, startDirection);
 			if (queue.Empty)
 			{
@@ -298,7 +298,7 @@ namespace W3
 				}
 				// A target entrance is only popped once its full cost is the smallest in the
 				// queue, so returning here yields the cheapest path found under the current rules.
-				if (!W3.Y7L.E7o<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
+				if (!W3.CollectionUtil.IsNullOrEmpty<CellEntrance>(finalEntrances) && finalEntrances.Contains(entrance))
 				{
 					if (this.qWiy)
 					{
@@ -349,7 +349,7 @@ namespace W3
 						if (isTargetNeighbor)
 						{
 							PartitionCell targetCell = this.targetCellOfNeighbor[neighbor];
-							W3e<PortCandidateInfo> candidates = this.targetPortCandidates[neighbor];
+							ArrayList<PortCandidateInfo> candidates = this.targetPortCandidates[neighbor];
 							PointD? portLocation = null;
 							if (candidates != null)
 							{
@@ -701,7 +701,7 @@ namespace W3
 		/// </summary>
 		internal void qWQP(PathSearchContext context, PathSearchResult result)
 		{
-			W3e<CellEntrance> entrances;
+			ArrayList<CellEntrance> entrances;
 			if (this.usePortCandidates)
 			{
 				oWPy requests = context.GetAdjacencyHandler(context.CurrentEdge);
@@ -729,7 +729,7 @@ namespace W3
 		/// The port cell is the first or last cell of the path, and candidates are looked up by the
 		/// cell next to it, which matches how CheckPortCandidates stored them.
 		/// </summary>
-		private void ApplyPortLocation(PathSearchContext context, cWq2 pcInfo, bool atSource)
+		private void ApplyPortLocation(PathSearchContext context, EdgePortCandidateAssignment pcInfo, bool atSource)
 		{
 			Edge currentEdge = context.CurrentEdge;
 			PathSearchResult pathSearchResult = context.GetPathSearchResults().nWt1(currentEdge);
@@ -744,7 +744,7 @@ namespace W3
 			{
 				cell = entrance.PreviousEntrance.Cell;
 			}
-			W3e<PortCandidateInfo> candidates = (atSource ? this.sourcePortCandidates : this.targetPortCandidates)[cell];
+			ArrayList<PortCandidateInfo> candidates = (atSource ? this.sourcePortCandidates : this.targetPortCandidates)[cell];
 			if (candidates != null)
 			{
 				PartitionCell portCell = entrance.Cell;
@@ -785,7 +785,7 @@ namespace W3
 		/// grouped edges leave the source together. Start entrances carry heuristic cost only,
 		/// since their real cost is zero.
 		/// </summary>
-		private void InitializeQueue(B5C<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances, Direction? excludedDirection)
+		private void InitializeQueue(MappedMinQueue<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances, Direction? excludedDirection)
 		{
 			if (this.useGroupEntrance)
 			{
@@ -814,7 +814,7 @@ namespace W3
 					{
 						continue;
 					}
-					W3e<PortCandidateInfo> candidates = this.sourcePortCandidates[neighbor];
+					ArrayList<PortCandidateInfo> candidates = this.sourcePortCandidates[neighbor];
 					PointD? portLocation = null;
 					if (candidates != null)
 					{
@@ -865,7 +865,7 @@ namespace W3
 			}
 		}
 		
-		private bool EnqueueGroupEntrance(B5C<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances)
+		private bool EnqueueGroupEntrance(MappedMinQueue<CellEntrance> queue, Myk<string, CellEntrance> bestEntrances)
 		{
 			if (this.groupEntrance == null)
 			{
@@ -966,7 +966,7 @@ namespace W3
 			this.targetCellOfNeighbor = new Myk<PartitionCell, PartitionCell>();
 			HashSet<PartitionCell> result = new HashSet<PartitionCell>();
 			HashSet<Direction> directions = new HashSet<Direction>();
-			W3e<PartitionCell> allNeighbors = new W3e<PartitionCell>();
+			ArrayList<PartitionCell> allNeighbors = new ArrayList<PartitionCell>();
 			for (int i = 0; i < this.context.TargetCellCount(); i++)
 			{
 				PartitionCell targetCell = this.context.GetTargetCell(i);
@@ -986,7 +986,7 @@ namespace W3
 					}
 				}
 			}
-			if (W3.Y7L.E7o<PartitionCell>(result) && !allNeighbors.q3k())
+			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.q3k())
 			{
 				for (int k = 0; k < allNeighbors.S3H(); k++)
 				{
@@ -997,7 +997,7 @@ namespace W3
 			}
 			if (directions.Count == 1)
 			{
-				this.targetDirection = new Direction?(W3.Y7L.k7u<Direction>(directions).Next());
+				this.targetDirection = new Direction?(W3.CollectionUtil.CreateIterator<Direction>(directions).Next());
 			}
 			return result;
 		}
@@ -1013,17 +1013,17 @@ namespace W3
 			{
 				return true;
 			}
-			cWq2 portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment portCandidateInfo = this.context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = portCandidateInfo.TWqx(atSource);
-			if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates))
+			if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 			{
 				return true;
 			}
 			IList<LayoutPortCandidate> matchingCandidates = portCandidateInfo.cWqY(candidates, atSource ? cell : neighbor, atSource ? neighbor : cell, atSource);
 			bool result = false;
-			if (!Y7L.E7o<LayoutPortCandidate>(matchingCandidates))
+			if (!CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(matchingCandidates))
 			{
-				W3e<LayoutPortCandidate> fixedCandidates = null;
+				ArrayList<LayoutPortCandidate> fixedCandidates = null;
 				OrthogonalInterval interval = PathSearchEngine.GetCommonBorder(cell, neighbor);
 				for (int i = 0; i < matchingCandidates.Count; i++)
 				{
@@ -1036,7 +1036,7 @@ namespace W3
 						{
 							if (fixedCandidates == null)
 							{
-								fixedCandidates = new W3e<LayoutPortCandidate>(4);
+								fixedCandidates = new ArrayList<LayoutPortCandidate>(4);
 							}
 							result = true;
 							fixedCandidates.K3x(candidate);
@@ -1062,11 +1062,11 @@ namespace W3
 							minCost = candidate.Cost;
 						}
 					}
-					Myk<PartitionCell, W3e<PortCandidateInfo>> candidateMap = atSource ? this.sourcePortCandidates : this.targetPortCandidates;
-					W3e<PortCandidateInfo> infos = candidateMap[neighbor];
+					Myk<PartitionCell, ArrayList<PortCandidateInfo>> candidateMap = atSource ? this.sourcePortCandidates : this.targetPortCandidates;
+					ArrayList<PortCandidateInfo> infos = candidateMap[neighbor];
 					if (infos == null)
 					{
-						infos = new W3e<PortCandidateInfo>();
+						infos = new ArrayList<PortCandidateInfo>();
 						candidateMap[neighbor] = infos;
 					}
 					infos.K3x(new PortCandidateInfo(bestCandidate, cell));

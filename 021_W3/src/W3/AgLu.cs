@@ -7,20 +7,20 @@ namespace W3
         internal double @zgLO;
         internal int @lgLo;
         internal double ngL8;
-        internal Ag5D.nydW ggLP;
+        internal OrganicLayoutCore.Vector3D ggLP;
         public AgLu()
         {
-            LgLR = new PyWJ(5);
-            ggLP = new Ag5D.nydW();
+            LgLR = new SpanRingBuffer(5);
+            ggLP = new OrganicLayoutCore.Vector3D();
         }
-        internal PyWJ LgLR;
+        internal SpanRingBuffer LgLR;
 
         /// <summary>
         /// A ring buffer of span slots that keeps a running sum in VyWc.
         /// </summary>
-        internal sealed class PyWJ
+        internal sealed class SpanRingBuffer
         {
-            internal PyWJ(int @span)
+            internal SpanRingBuffer(int @span)
             {
                 HyWb = span;
                 VyWU = new double[@span];
@@ -45,7 +45,7 @@ namespace W3
                 return TyWa == HyWb;
             }
 
-            internal void LyWv(Ag5D.LydL samplePoint)
+            internal void LyWv(OrganicLayoutCore.OrganicNodeInfo samplePoint)
             {
                 VyWc += samplePoint.@Hyde;
                 ayW9 = (ayW9 + 1) % (HyWb);

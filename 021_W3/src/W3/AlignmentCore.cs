@@ -41,7 +41,7 @@ namespace W3
 
 		protected abstract zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane component);
 
-		protected abstract void CreateIntraConstraints(VXuM layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, TXuR constrainePartner);
+		protected abstract void CreateIntraConstraints(ConstraintLayouter layouter, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item line, IConstraintLayoutNode constrainePartner);
 
 		[System.Runtime.CompilerServices.SpecialName]
 		public bool KeepOriginalEdgePorts()
@@ -165,7 +165,7 @@ namespace W3
 			}
 		}
 
-		internal LaneAssigner.Result GenerateLines(zaldaNia.Layout.AlignmentPolicy alignmentPolicy, W3e<LaneAssigner.Item> lines)
+		internal LaneAssigner.Result GenerateLines(zaldaNia.Layout.AlignmentPolicy alignmentPolicy, ArrayList<LaneAssigner.Item> lines)
 		{
 			var baComp = new LaneAssigner(lines, snapDistance, alignmentPolicy, this.abortController);
 			LaneAssigner.Result baCompGroups = baComp.AssignLanes();
@@ -324,7 +324,7 @@ namespace W3
 			}
 		}
 
-		protected void ProcessVerticalBusGroups(W3e<LaneAssigner.Lane> groups, bool horizontal)
+		protected void ProcessVerticalBusGroups(ArrayList<LaneAssigner.Lane> groups, bool horizontal)
 		{
 			for (int i = 0; i < groups.S3H(); i++)
 			{
@@ -414,13 +414,13 @@ namespace W3
 
 			if (horizontal)
 			{
-				retval = new LaneAssigner.Result(lines.yLanes, new W3e<LaneAssigner.Lane>(), new W3e<LaneAssigner.Item>());
+				retval = new LaneAssigner.Result(lines.yLanes, new ArrayList<LaneAssigner.Lane>(), new ArrayList<LaneAssigner.Item>());
 			}
 			else
 			{
-				retval = new LaneAssigner.Result(new W3e<LaneAssigner.Lane>(), lines.xLanes, new W3e<LaneAssigner.Item>());
+				retval = new LaneAssigner.Result(new ArrayList<LaneAssigner.Lane>(), lines.xLanes, new ArrayList<LaneAssigner.Item>());
 			}
-			W3e<LaneAssigner.Item> cs = lines.items;
+			ArrayList<LaneAssigner.Item> cs = lines.items;
 			for (int i = 0; i < cs.S3H(); i++)
 			{
 				LaneAssigner.Item c = cs.G39(i);
@@ -460,9 +460,9 @@ namespace W3
 			}
 		}
 
-		internal W3e<LaneAssigner.Item> GenerateSourceTargetLines(W3e<NodeConstraint> nodes)
+		internal ArrayList<LaneAssigner.Item> GenerateSourceTargetLines(ArrayList<NodeConstraint> nodes)
 		{
-			W3e<LaneAssigner.Item> retval = new W3e<LaneAssigner.Item>();
+			ArrayList<LaneAssigner.Item> retval = new ArrayList<LaneAssigner.Item>();
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
 				NodeConstraint hc = nodes.G39(i);
@@ -473,9 +473,9 @@ namespace W3
 			return retval;
 		}
 
-		protected W3e<GridLineConstraint> CreateGridConstraints(int rows, int columns, zaldaNia.Layout.AlignmentPolicy gridType)
+		protected ArrayList<GridLineConstraint> CreateGridConstraints(int rows, int columns, zaldaNia.Layout.AlignmentPolicy gridType)
 		{
-			W3e<GridLineConstraint> retval = new W3e<GridLineConstraint>();
+			ArrayList<GridLineConstraint> retval = new ArrayList<GridLineConstraint>();
 			if (gridType == zaldaNia.Layout.AlignmentPolicy.SnapXY || gridType == 0)
 			{
 				// n rows need n+1 boundary lines, indexed 0..n. A policy of 0 or SnapXY builds
@@ -499,7 +499,7 @@ namespace W3
 			return retval;
 		}
 
-		internal void CreateInterConstraints(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
+		internal void CreateInterConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding)
 		{
 			// Interleaving handles only one direction. SnapY works on horizontal groups with
 			// vertical constraints, and every other policy works on vertical groups with
@@ -511,23 +511,23 @@ namespace W3
 			bool horizontalOnly = folding == zaldaNia.Layout.AlignmentPolicy.SnapY;
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontalOnly ? zaldaNia.Layout.ConstraintOrientation.Vertical : zaldaNia.Layout.ConstraintOrientation.Horizontal;
 
-			W3e<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
+			ArrayList<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
 			LaneAssigner.ComputeOverlaps(lines, horizontalOnly);
 
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				W3e<object> helperList = lines.G39(i).members;
+				ArrayList<object> helperList = lines.G39(i).members;
 				for (int j = 0; j < helperList.S3H(); j++)
 				{
 					LaneAssigner.Item line = (LaneAssigner.Item)helperList.G39(j);
 
-					TXuR constraintPartner = line.GetOwner();
+					IConstraintLayoutNode constraintPartner = line.GetOwner();
 					CreateIntraConstraints(layouter, orientation, line, constraintPartner);
 				}
 			}
 		}
 
-		protected void CreateGridConstraints(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
+		protected void CreateGridConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal, zaldaNia.Layout.AlignmentPolicy folding, bool onlyMinimumPadding)
 		{
 			if (folding == zaldaNia.Layout.AlignmentPolicy.SnapX || folding == zaldaNia.Layout.AlignmentPolicy.SnapXY)
 			{
@@ -542,12 +542,12 @@ namespace W3
 					int i = 1;
 					foreach (Grid.LayoutGrid.Column column in grid.GetColumns())
 					{
-						W3e<TXuR> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
-						W3e<TXuR> upperConstraintPartner = AsList(columnConstraints[i]);
+						ArrayList<IConstraintLayoutNode> lowerConstraintPartner = AsList(columnConstraints[i - 1]);
+						ArrayList<IConstraintLayoutNode> upperConstraintPartner = AsList(columnConstraints[i]);
 
 						// Consecutive boundaries must lie at least the column's MinimumWidth
 						// apart.
-						layouter.kXuZ(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Horizontal, column.MinimumWidth);
+						layouter.AddSeparationConstraint(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Horizontal, column.MinimumWidth);
 						i++;
 					}
 				}
@@ -564,18 +564,18 @@ namespace W3
 				int i = 1;
 				foreach (Grid.LayoutGrid.Row row in grid.GetRows())
 				{
-					W3e<TXuR> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
-					W3e<TXuR> upperConstraintPartner = AsList(rowConstraints[i]);
+					ArrayList<IConstraintLayoutNode> lowerConstraintPartner = AsList(rowConstraints[i - 1]);
+					ArrayList<IConstraintLayoutNode> upperConstraintPartner = AsList(rowConstraints[i]);
 
-					layouter.kXuZ(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Vertical, row.MinimumHeight);
+					layouter.AddSeparationConstraint(lowerConstraintPartner, upperConstraintPartner, zaldaNia.Layout.ConstraintOrientation.Vertical, row.MinimumHeight);
 					i++;
 				}
 			}
 		}
 
-		private static W3e<MergeEntry> MergeBasedOnRowOrColumnIndices(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, bool horizontal, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData)
+		private static ArrayList<MergeEntry> MergeBasedOnRowOrColumnIndices(GridLineConstraint[] constraints, ArrayList<LaneAssigner.Lane> lines, bool horizontal, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData)
 		{
-			W3e<MergeEntry> mergeList = new W3e<MergeEntry>();
+			ArrayList<MergeEntry> mergeList = new ArrayList<MergeEntry>();
 			foreach (var constraint in constraints)
 			{
 				// Kind 2 marks a grid boundary and kind 1 a line group. Boundary k sorts before
@@ -612,7 +612,7 @@ namespace W3
 			return mergeList;
 		}
 
-		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, W3e<LaneAssigner.Lane> lines, VXuM layouter, bool horizontal, bool onlyMinimumPadding)
+		private bool Place1DConstraintsInGrid(GridLineConstraint[] constraints, ArrayList<LaneAssigner.Lane> lines, ConstraintLayouter layouter, bool horizontal, bool onlyMinimumPadding)
 		{
 			// Lines without a cell take one from a neighbour (see GetCellDataPerLine). If no line
 			// has a cell at all, this direction is skipped.
@@ -622,7 +622,7 @@ namespace W3
 				return false;
 			}
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontal ? zaldaNia.Layout.ConstraintOrientation.Horizontal : zaldaNia.Layout.ConstraintOrientation.Vertical;
-			W3e<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
+			ArrayList<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
 			for (int i = 0; i < mergeList.S3H(); i++)
 			{
 				MergeEntry l = mergeList.G39(i);
@@ -639,10 +639,10 @@ namespace W3
 						}
 						LaneAssigner.Lane line = (LaneAssigner.Lane)l2.Item;
 
-						TXuR lineConstraint = GetConstraint(line, true);
+						IConstraintLayoutNode lineConstraint = GetConstraint(line, true);
 
 						double minimumPaddingHorizontal = GetUpperPaddingFromGridCell(l2.Cell, horizontal);
-						layouter.kXuZ(AsList(lineConstraint), AsList(constraint), orientation, minimumPaddingHorizontal);
+						layouter.AddSeparationConstraint(AsList(lineConstraint), AsList(constraint), orientation, minimumPaddingHorizontal);
 						// With onlyMinimumPadding, only the group nearest the boundary is
 						// constrained. The rest are expected to follow through their own spacing.
 						if (onlyMinimumPadding)
@@ -660,9 +660,9 @@ namespace W3
 						}
 						LaneAssigner.Lane line = (LaneAssigner.Lane)l2.Item;
 
-						TXuR lineConstraint = GetConstraint(line, false);
+						IConstraintLayoutNode lineConstraint = GetConstraint(line, false);
 						double minimumPaddingVertical = GetLowerPaddingFromGridCell(l2.Cell, horizontal);
-						layouter.kXuZ(AsList(constraint), AsList(lineConstraint), orientation, minimumPaddingVertical);
+						layouter.AddSeparationConstraint(AsList(constraint), AsList(lineConstraint), orientation, minimumPaddingVertical);
 						if (onlyMinimumPadding)
 						{
 							break;
@@ -673,7 +673,7 @@ namespace W3
 			return true;
 		}
 
-		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(W3e<LaneAssigner.Lane> lines)
+		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(ArrayList<LaneAssigner.Lane> lines)
 		{
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.S3H()];
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor lastValidCellDescriptor = null;
@@ -731,23 +731,23 @@ namespace W3
 			return cell.Row.TopPadding;
 		}
 
-		private TXuR GetConstraint(LaneAssigner.Lane line, bool lower)
+		private IConstraintLayoutNode GetConstraint(LaneAssigner.Lane line, bool lower)
 		{
 			// lower selects YX4Y and the upper side selects mX41. Place1DConstraintsInGrid uses
 			// the lower one before a boundary and the upper one after it.
 			return (lower ? line.farMost : line.nearMost).GetOwner();
 		}
 
-		protected static W3e<TXuR> AsList(TXuR c)
+		protected static ArrayList<IConstraintLayoutNode> AsList(IConstraintLayoutNode c)
 		{
-			W3e<TXuR> retval = new W3e<TXuR>();
+			ArrayList<IConstraintLayoutNode> retval = new ArrayList<IConstraintLayoutNode>();
 			retval.K3x(c);
 			return retval;
 		}
 
-		protected void RestrictOuterLines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
+		protected void RestrictOuterLines(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal)
 		{
-			W3e<TXuR> last = null;
+			ArrayList<IConstraintLayoutNode> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
 			// apart. Non-qualifying groups are skipped without breaking the chain.
 			for (int i = 0; i < vertical.S3H(); i++)
@@ -755,52 +755,52 @@ namespace W3
 				LaneAssigner.Lane c = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
-					W3e<TXuR> end = new W3e<TXuR>();
+					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
 					end.K3x(c.nearMost.GetOwner());
 					if (last != null)
 					{
-						layouter.kXuZ(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
+						layouter.AddSeparationConstraint(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
-					last = new W3e<TXuR>();
+					last = new ArrayList<IConstraintLayoutNode>();
 					last.K3x(c.farMost.GetOwner());
 				}
 			}
-			W3e<TXuR> last2 = null;
+			ArrayList<IConstraintLayoutNode> last2 = null;
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
 				LaneAssigner.Lane c = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
-					W3e<TXuR> end = new W3e<TXuR>();
+					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
 					end.K3x(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
-						layouter.kXuZ(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
+						layouter.AddSeparationConstraint(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
-					last2 = new W3e<TXuR>();
+					last2 = new ArrayList<IConstraintLayoutNode>();
 					last2.K3x(c.farMost.GetOwner());
 				}
 			}
 		}
 
-		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> h, ArrayList<LaneAssigner.Lane> v)
 		{
 			ApplyEdgeDistanceConstraints(layouter, h, v, null);
 		}
 
-		internal void ApplyEdgeDistanceConstraints(VXuM layouter, W3e<LaneAssigner.Lane> h, W3e<LaneAssigner.Lane> v, DRv edgeRouter)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> h, ArrayList<LaneAssigner.Lane> v, DRv edgeRouter)
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines
@@ -819,7 +819,7 @@ namespace W3
 					{
 						pos = edgeRouter.BRn(i - 1);
 					}
-					layouter.hXuz(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Vertical, pos, DP5.gPm, true);
+					layouter.AddSeparationConstraint(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Vertical, pos, ConstraintPriority.gPm, true);
 				}
 			}
 			// apply edge distance constraints for horizontal bus-lines
@@ -838,12 +838,12 @@ namespace W3
 					{
 						pos = edgeRouter.cRH(i - 1);
 					}
-					layouter.hXuz(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Horizontal, pos, DP5.gPm, true);
+					layouter.AddSeparationConstraint(AsList(c1), AsList(c2), zaldaNia.Layout.ConstraintOrientation.Horizontal, pos, ConstraintPriority.gPm, true);
 				}
 			}
 		}
 
-		protected void FixBacklines(VXuM layouter, W3e<LaneAssigner.Lane> vertical, W3e<LaneAssigner.Lane> horizontal)
+		protected void FixBacklines(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal)
 		{
 			// Each qualifying group has its members held on one line by jXRg.
 			for (int i = 0; i < vertical.S3H(); i++)
@@ -851,7 +851,7 @@ namespace W3
 				LaneAssigner.Lane gc = vertical.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
@@ -865,7 +865,7 @@ namespace W3
 				LaneAssigner.Lane gc = horizontal.G39(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
-					W3e<TXuR> constraintPartners = new W3e<TXuR>();
+					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
@@ -978,7 +978,7 @@ namespace W3
 		{
 			PointD realCenter = node.Layout.Center;
 			SizeD nodeSize = new SizeD(node.Layout.Width, node.Layout.Height);
-			Geometry.RectD bounds = HXlV.iXlF(graph, node, considerNodeLabels);
+			Geometry.RectD bounds = GraphNodeLayoutNodeBase.iXlF(graph, node, considerNodeLabels);
 			double l = bounds.X;
 			double t = bounds.Y;
 			double h = bounds.Height;
@@ -1003,14 +1003,14 @@ namespace W3
 			private readonly NodeConstraint nodeConstraint;
 			private readonly zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cellDescriptors;
 
-			internal NodeLine(Geometry.RectD bounds, NodeConstraint constraint, zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cells) : base(bounds, new Geometry.PointD(constraint.GetCenterX(), constraint.GetCenterY()), aM3.oM1, zaldaNia.Layout.AlignmentPolicy.SnapXY, constraint.GetIndex())
+			internal NodeLine(Geometry.RectD bounds, NodeConstraint constraint, zaldaNia.Utils.IMapper<Node, zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor> cells) : base(bounds, new Geometry.PointD(constraint.GetCenterX(), constraint.GetCenterY()), AlignmentLineKind.oM1, zaldaNia.Layout.AlignmentPolicy.SnapXY, constraint.GetIndex())
 			{
 				nodeConstraint = constraint;
 				cellDescriptors = cells;
 			}
 
 			[System.Runtime.CompilerServices.SpecialName]
-			public override TXuR GetOwner()
+			public override IConstraintLayoutNode GetOwner()
 			{
 				return nodeConstraint;
 			}
@@ -1048,7 +1048,7 @@ namespace W3
 			}
 		}
 
-		internal class GridLineConstraint : XXu5
+		internal class GridLineConstraint : ConstraintLayoutNodeBase
 		{
 			internal double Position;
 			internal readonly zaldaNia.Layout.ConstraintOrientation Orientation;
@@ -1091,7 +1091,7 @@ namespace W3
 			}
 		}
 
-		internal class NodeConstraint : HXlV
+		internal class NodeConstraint : GraphNodeLayoutNodeBase
 		{
 			private Geometry.RectD bounds;
 			private Geometry.PointD center;

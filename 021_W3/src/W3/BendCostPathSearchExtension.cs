@@ -66,7 +66,7 @@ namespace W3
 			singleSideSelfLoopCost = edgeRouterCosts.SingleSideSelfLoopCost;
 			targetCell = Context.CombinedTargetCell;
 			bothEndsRestricted = false;
-			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> candidates = ((requestData != null) ? requestData.TWqx(false) : null);
 			if (HasRestrictedSide(candidates) && HasRestrictedSide(requestData.TWqx(true)))
 			{
@@ -79,7 +79,7 @@ namespace W3
 				// Detailed candidate intervals are built only when none of the candidates is both
 				// unfixed and free to use any side; such a candidate would make every side
 				// reachable.
-				if (!Y7L.E7o<LayoutPortCandidate>(candidates))
+				if (!CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 				{
 					bool hasAnySideCandidate = false;
 					using (IEnumerator<LayoutPortCandidate> enumerator = candidates.GetEnumerator())
@@ -133,7 +133,7 @@ namespace W3
 				fixedCandidates = new List<object>[4];
 				// Without candidates every side is a permitted entry side; a single candidate that
 				// may use any side has the same effect.
-				if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates))
+				if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 				{
 					Sh.KWJ(freeEntryDirections, true);
 					return;
@@ -428,7 +428,7 @@ namespace W3
 			{
 				return false;
 			}
-			cWq2 requestData = Context.CurrentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment requestData = Context.CurrentRequest.GetPortCandidateInfo();
 			List<object> directionCandidates = fixedCandidates[directionIndex];
 			int index = 0;
 			int count = directionCandidates.Count;
@@ -780,7 +780,7 @@ namespace W3
 
 		private static bool HasRestrictedSide(IList<LayoutPortCandidate> candidates)
 		{
-			if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates))
+			if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 			{
 				return false;
 			}
@@ -917,7 +917,7 @@ namespace W3
 			internal readonly Direction[] Directions;
 			private readonly BendCostPathSearchExtension owner;
 
-			internal CandidateInfo(BendCostPathSearchExtension owner, LayoutPortCandidate candidate, cWq2 requestData)
+			internal CandidateInfo(BendCostPathSearchExtension owner, LayoutPortCandidate candidate, EdgePortCandidateAssignment requestData)
 			{
 				this.owner = owner;
 				PointD? location;

@@ -400,7 +400,7 @@ namespace W3
               // Intersection points are sorted along the segment's own direction before its end
               // points are added at both ends, so consecutive points always form adjacent pieces;
               // for (0,0)-(10,0) with crossings at 7 and 3 this gives pieces 0-3, 3-7 and 7-10.
-              cgB.Jgz(intersectionPoints, new PointComparer(linesegment));
+              ListHelpers.StableSort(intersectionPoints, new PointComparer(linesegment));
               intersectionPoints.AddFirst(linesegment.FirstEndPoint);
               intersectionPoints.Add(linesegment.SecondEndPoint);
               PointD? lastPoint = null;
@@ -494,7 +494,7 @@ namespace W3
         List<OrthogonalInterval> overlapList = intervalsMap[rem];
         // Sorting by minimum lets one forward pass grow a union while neighbors touch and start a
         // new segment at each gap.
-        cgB.P7W(overlapList, (oi1, oi2) => W3.IEnumerableExtensions.Compare(oi1.Minimum, oi2.Minimum));
+        ListHelpers.StableSort(overlapList, (oi1, oi2) => W3.IEnumerableExtensions.Compare(oi1.Minimum, oi2.Minimum));
         zaldaNia.Layout.Router.Interval next = overlapList[0].Range;
         for (int j = 1; j < overlapList.Count; ++j)
         {
@@ -651,7 +651,7 @@ namespace W3
       Edge[] parentEdgeMap = new Edge[busGraph.Nodes.Count];
       // Edges are weighted by their euclidean length, so between two routes along the bus the
       // shorter one is taken.
-      tXqq.EXqC(busGraph, source, target, false, GetEdgeLengths(), parentEdgeMap);
+      ShortestPaths.EXqC(busGraph, source, target, false, GetEdgeLengths(), parentEdgeMap);
       // get the path through the bus structure graph that we encounter
       YList<Node> path = new YList<Node>();
       Edge busStructureEdge = parentEdgeMap[target.Index];
@@ -857,7 +857,7 @@ namespace W3
           }
         }
         RingCollector collector = new RingCollector(nodes);
-        collector.jXHf(false);
+        collector.SetLookFurther(false);
         collector.Start(busGraph, highestDegreeNode);
       }
 
@@ -1067,7 +1067,7 @@ namespace W3
           // collect chain
           YList<Node> chain = new YList<Node>();
           ChainCollector nodeCollector = new ChainCollector(chain);
-          nodeCollector.jXHf(false);
+          nodeCollector.SetLookFurther(false);
           nodeCollector.Start(busGraph, src);
 
           if (chain.Count != 0)
@@ -1265,7 +1265,7 @@ namespace W3
         if (intersectionPoints != null)
         {
           //sort the series of intersection points 
-          cgB.Jgz(intersectionPoints, new PointComparer(linesegment));
+          ListHelpers.StableSort(intersectionPoints, new PointComparer(linesegment));
 
           //insert the linesegment's endpoints and create a new concatenations of points for the segements
           //this makes repairs again what other classes may have destroyed
@@ -1309,7 +1309,7 @@ namespace W3
     /// Records the nodes in walk order, adding a node again on backtracking, so a tree yields a
     /// closed tour; the node just added is never added twice in a row.
     /// </summary>
-    sealed class RingCollector : MXHq
+    sealed class RingCollector : DepthFirstSearch
     {
       private readonly YList<Node> ring;
       internal Node lastNode;
@@ -1324,7 +1324,7 @@ namespace W3
       /// </summary>
       /// <param name="node">The <see cref="zaldaNia.Layout.Graph.Node"/> traversed.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
-      protected override void cNJg(Node node, int treeNumber)
+      protected override void EnterNode(Node node, int treeNumber)
       {
         ring.Add(node);
         lastNode = node;
@@ -1336,7 +1336,7 @@ namespace W3
       /// <param name="node">The newly visited <see cref="zaldaNia.Layout.Graph.Node"/>.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
       /// <param name="depthFirstIndex">The current index in depth-first-search order in the current tree.</param>
-      protected override void vNJ7(Node node, int treeNumber, int depthFirstIndex)
+      protected override void FinishNode(Node node, int treeNumber, int depthFirstIndex)
       {
         if (lastNode != node)
         {
@@ -1350,7 +1350,7 @@ namespace W3
       /// </summary>
       /// <param name="edge">The traversed <see cref="zaldaNia.Layout.Graph.Edge"/>.</param>
       /// <param name="fromNode">The <see cref="zaldaNia.Layout.Graph.Node"/> from which the edge was traversed.</param>
-      protected override void jNJ5(Edge edge, Node fromNode)
+      protected override void LeaveEdge(Edge edge, Node fromNode)
       {
         Node otherNode = edge.Opposite(fromNode);
         if (lastNode != otherNode)
@@ -1364,7 +1364,7 @@ namespace W3
     /// <summary>
     /// Works like RingCollector, but collects the walk from one start node of a polyline.
     /// </summary>
-    sealed class ChainCollector : MXHq
+    sealed class ChainCollector : DepthFirstSearch
     {
       private readonly YList<Node> chain;
       internal Node lastNode;
@@ -1379,7 +1379,7 @@ namespace W3
       /// </summary>
       /// <param name="node">The <see cref="zaldaNia.Layout.Graph.Node"/> traversed.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
-      protected override void cNJg(Node node, int treeNumber)
+      protected override void EnterNode(Node node, int treeNumber)
       {
         chain.Add(node);
         lastNode = node;
@@ -1391,7 +1391,7 @@ namespace W3
       /// <param name="node">The newly visited <see cref="zaldaNia.Layout.Graph.Node"/>.</param>
       /// <param name="treeNumber">the number of the tree this node belongs to.</param>
       /// <param name="depthFirstIndex">The current index in depth-first-search order in the current tree.</param>
-      protected override void vNJ7(Node node, int treeNumber, int depthFirstIndex)
+      protected override void FinishNode(Node node, int treeNumber, int depthFirstIndex)
       {
         if (lastNode != node)
         {
@@ -1405,7 +1405,7 @@ namespace W3
       /// </summary>
       /// <param name="edge">The traversed <see cref="zaldaNia.Layout.Graph.Edge"/>.</param>
       /// <param name="fromNode">The <see cref="zaldaNia.Layout.Graph.Node"/> from which the edge was traversed.</param>
-      protected override void jNJ5(Edge edge, Node fromNode)
+      protected override void LeaveEdge(Edge edge, Node fromNode)
       {
         Node otherNode = edge.Opposite(fromNode);
         if (lastNode != otherNode)

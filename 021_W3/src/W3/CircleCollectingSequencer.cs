@@ -55,7 +55,7 @@ internal sealed class CircleCollectingSequencer : ISequencer
     {
       result = new RadialCircle[layerCount + 1];
       RadialCircle centerCircle = new RadialCircle(0);
-      centerCircle.Add(new aWsS());
+      centerCircle.Add(new RadialCenterItem());
       result[0] = centerCircle;
       circleIndex = 1;
     }
@@ -77,12 +77,12 @@ internal sealed class CircleCollectingSequencer : ISequencer
           // because other node types take no index.
           if (nodeContext.Type == HierarchicalLayoutNodeType.Regular)
           {
-            RWBo circleNode = new RWBo(circleIndex, position++, node);
+            RadialNodeItem circleNode = new RadialNodeItem(circleIndex, position++, node);
             circle.Add(circleNode);
           }
           else if (nodeContext.Type == HierarchicalLayoutNodeType.Bend)
           {
-            KWsD bendNode = new KWsD(circleIndex, position++, nodeContext.AssociatedEdge);
+            RadialBendItem bendNode = new RadialBendItem(circleIndex, position++, nodeContext.AssociatedEdge);
             circle.Add(bendNode);
           }
         }

@@ -677,20 +677,20 @@ namespace W3
 
         protected internal bool IsOuterList(IList<Node> list)
         {
-            return Y7L.H7T(list, GetLeftOuterNodes()) || Y7L.H7T(list, GetRightOuterNodes());
+            return CollectionUtil.SequenceEquals(list, GetLeftOuterNodes()) || CollectionUtil.SequenceEquals(list, GetRightOuterNodes());
         }
 
         protected internal IList<Node> GetOppositeOuterList(IList<Node> list)
         {
-            if (Y7L.H7T(list, GetLeftOuterNodes()))
+            if (CollectionUtil.SequenceEquals(list, GetLeftOuterNodes()))
             {
                 return GetRightOuterNodes();
             }
-            if (Y7L.H7T(list, GetRightOuterNodes()))
+            if (CollectionUtil.SequenceEquals(list, GetRightOuterNodes()))
             {
                 return GetLeftOuterNodes();
             }
-            // Only lists that are the outer chains themselves are accepted; Y7L.H7T is the
+            // Only lists that are the outer chains themselves are accepted; CollectionUtil.SequenceEquals is the
             // comparison used.
             throw new Exception("given vector equals neither the left nor the right outer face vector!");
         }
@@ -717,7 +717,7 @@ namespace W3
 
             IMapper<Edge, int> weights = Mappers.FromConstant<Edge, int>(1);
 
-            int result = SXtk.jXth(originalGraph, layers, lengths, weights, null, null, null, false);
+            int result = RankAssignment.AssignRanks(originalGraph, layers, lengths, weights, null, null, null, false);
 
             hider.UnhideAll();
             foreach (Edge edge in additionalEdges)
@@ -859,7 +859,7 @@ namespace W3
 
             // Connectors and chain edges cost 0, so the path cost is the sum of the crossing
             // costs.
-            YList<Edge> path = tXqq.VXkd(graph, start, end, true, faceGraph.GetCosts());
+            YList<Edge> path = ShortestPaths.VXkd(graph, start, end, true, faceGraph.GetCosts());
             YList<Edge> crossedEdges = new YList<Edge>();
             foreach (Edge pathEdge in path)
             {

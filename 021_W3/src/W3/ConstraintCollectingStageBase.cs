@@ -21,19 +21,19 @@ namespace W3
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in
 		/// this same order.
 		/// </summary>
-		protected W3e<IArrangementConstraint> RXlD;
+		protected ArrayList<IArrangementConstraint> RXlD;
 		/// <summary>
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
 		/// </summary>
-		private readonly DefaultingHashMap<Node, XXu5> wrappers;
+		private readonly DefaultingHashMap<Node, ConstraintLayoutNodeBase> wrappers;
 		private readonly IMapper<Node, bool> groupFlags;
-		protected W3e<XXu5> qXlJ;
+		protected ArrayList<ConstraintLayoutNodeBase> qXlJ;
 		protected IMapper<Node, PointD> gXlU;
 		protected LayoutGraph wXln;
 		private double inLayerDistance;
 		private double betweenLayersDistance;
-		private VXuM.IGridCellFilter layoutOption;
+		private ConstraintLayouter.IGridCellFilter layoutOption;
 		/// <summary>
 		/// Defaults to true, so xXlE links child wrappers to their group wrappers unless
 		/// MNw3(false) is called first.
@@ -48,9 +48,9 @@ namespace W3
 		/// <param name="groupFlags">the flag that is passed on for each group node, may be <c>null</c>.</param>
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
-			RXlD = new W3e<IArrangementConstraint>();
-			wrappers = new DefaultingHashMap<Node, XXu5>();
-			qXlJ = new W3e<XXu5>();
+			RXlD = new ArrayList<IArrangementConstraint>();
+			wrappers = new DefaultingHashMap<Node, ConstraintLayoutNodeBase>();
+			qXlJ = new ArrayList<ConstraintLayoutNodeBase>();
 			gXlU = centers;
 			wXln = graph;
 			this.groupFlags = groupFlags;
@@ -77,8 +77,8 @@ namespace W3
 		{
 			// pXl3 must run only after xXlE has registered the wrappers, because every constraint
 			// looks up its nodes' wrappers.
-			VXuM layout = pXl3();
-			layout.rXuo(null);
+			ConstraintLayouter layout = pXl3();
+			layout.Solve(null);
 		}
 
 		/// <summary>
@@ -280,7 +280,7 @@ namespace W3
 		/// <summary>
 		/// Adds the given node layout to the set of all layouts that should be arranged by the algorithm.
 		/// </summary>
-		protected void FXlA(XXu5 layout)
+		protected void FXlA(ConstraintLayoutNodeBase layout)
 		{
 			qXlJ.K3x(layout);
 			// Only wrappers that report a node are added to the lookup; the others are still
@@ -294,14 +294,14 @@ namespace W3
 		/// <summary>
 		/// Adds the given node layouts to the set of all layouts that should be arranged by the algorithm.
 		/// </summary>
-		protected void xXlE(W3e<TXuR> nodeLayouts)
+		protected void xXlE(ArrayList<IConstraintLayoutNode> nodeLayouts)
 		{
 			int i;
 			// All wrappers must be registered before the grouping pass below, because WNDu and
 			// ConfigureWrappers look them up by node.
 			for (i = 0; i < nodeLayouts.S3H(); i++)
 			{
-				XXu5 layout = (XXu5)(object)nodeLayouts.G39(i);
+				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.G39(i);
 				FXlA(layout);
 			}
 
@@ -322,7 +322,7 @@ namespace W3
 		/// </summary>
 		/// <param name="layout">The layout.</param>
 		/// <param name="constraint">the constraint.</param>
-		protected virtual void ENDR(VXuM layout, IArrangementConstraint constraint)
+		protected virtual void ENDR(ConstraintLayouter layout, IArrangementConstraint constraint)
 		{
 			constraint.ENDR(layout);
 		}
@@ -332,7 +332,7 @@ namespace W3
 		/// This can be used to modify the the layouter before the layout instance is finally computed.
 		/// </summary>
 		/// <param name="layout">the MixedLayout instance that has to be configured</param>
-		protected virtual void CNDe(VXuM layout)
+		protected virtual void CNDe(ConstraintLayouter layout)
 		{
 		}
 
@@ -340,7 +340,7 @@ namespace W3
 		/// Add the constraint objects to the degree layouter instance and return it.
 		/// </summary>
 		/// <returns>the degree layouter.</returns>
-		protected VXuM pXl3()
+		protected ConstraintLayouter pXl3()
 		{
 			// Every wrapper is prepared with rNwr before the arrangement instance is built from
 			// the wrapper list.
@@ -349,7 +349,7 @@ namespace W3
 				qXlJ.G39(i).rNwr();
 			}
 
-			VXuM layout = new VXuM(wXln.Context.LayoutAbortController).QXuP(qXlJ);
+			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(qXlJ);
 
 			layout.vXRT(AXlQ());
 
@@ -372,7 +372,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Configures the <see cref="HXlV"/> wrappers of all top-level nodes and, recursively, of their descendants.
+		/// Configures the <see cref="GraphNodeLayoutNodeBase"/> wrappers of all top-level nodes and, recursively, of their descendants.
 		/// </summary>
 		private void ConfigureWrappers(LayoutGraphGrouping grouping)
 		{
@@ -388,7 +388,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Configures the <code>HXlV</code> wrapper of the given node after the wrappers of its children have been configured.
+		/// Configures the <code>GraphNodeLayoutNodeBase</code> wrapper of the given node after the wrappers of its children have been configured.
 		/// </summary>
 		private void ConfigureWrapper(LayoutGraphGrouping grouping, Node node)
 		{
@@ -404,7 +404,7 @@ namespace W3
 				}
 			}
 
-			HXlV wrapper = (HXlV)(object)cXlM(node);
+			GraphNodeLayoutNodeBase wrapper = (GraphNodeLayoutNodeBase)(object)cXlM(node);
 			// A group node without children is treated like an ordinary node.
 			bool isGroup = grouping.IsGroupNode(node) && grouping.HasChildren(node);
 			bool isNestedGroupDirection = wrapper.PNwR();
@@ -435,21 +435,21 @@ namespace W3
 		/// Recursively constrains the nested wrappers among the children of a group to keep their relative positions
 		/// in both directions.
 		/// </summary>
-		private void ConstrainChildren(HXlV group)
+		private void ConstrainChildren(GraphNodeLayoutNodeBase group)
 		{
-			W3e<TXuR> children = group.tNwv();
+			ArrayList<IConstraintLayoutNode> children = group.tNwv();
 			YList<Node> alignMyNodes = new YList<Node>();
 
 			int i;
 			for (i = 0; i < children.S3H(); i++)
 			{
-				TXuR renderNode = children.G39(i);
+				IConstraintLayoutNode renderNode = children.G39(i);
 
-				// Only children that are themselves HXlV wrappers take part; their descendants are
+				// Only children that are themselves GraphNodeLayoutNodeBase wrappers take part; their descendants are
 				// constrained first, and each one contributes the node it wraps.
-				if ((object)renderNode is HXlV)
+				if ((object)renderNode is GraphNodeLayoutNodeBase)
 				{
-					HXlV nested = (HXlV)(object)renderNode;
+					GraphNodeLayoutNodeBase nested = (GraphNodeLayoutNodeBase)(object)renderNode;
 					ConstrainChildren(nested);
 					alignMyNodes.Add(nested.gXuW);
 				}
@@ -463,7 +463,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Builds <code>HXlV</code> tree structure based on the group nodes in the graph.
+		/// Builds <code>GraphNodeLayoutNodeBase</code> tree structure based on the group nodes in the graph.
 		/// </summary>
 		protected virtual void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph)
 		{
@@ -473,10 +473,10 @@ namespace W3
 				if (grouping.IsGroupNode(groupNode))
 				{
 					ILinkedItemEnumerable<Node> group = grouping.GetChildren(groupNode);
-					HXlV rende = (HXlV)(object)cXlM(groupNode);
+					GraphNodeLayoutNodeBase rende = (GraphNodeLayoutNodeBase)(object)cXlM(groupNode);
 					foreach (Node child in group)
 					{
-						((HXlV)(object)cXlM(child)).hXum(rende);
+						((GraphNodeLayoutNodeBase)(object)cXlM(child)).hXum(rende);
 					}
 				}
 			}
@@ -487,8 +487,8 @@ namespace W3
 		/// </summary>
 		internal bool oXlu(Node node1, Node node2)
 		{
-			HXlV layout1 = (HXlV)(object)cXlM(node1);
-			HXlV layout2 = (HXlV)(object)cXlM(node2);
+			GraphNodeLayoutNodeBase layout1 = (GraphNodeLayoutNodeBase)(object)cXlM(node1);
+			GraphNodeLayoutNodeBase layout2 = (GraphNodeLayoutNodeBase)(object)cXlM(node2);
 			// Reference comparison: true only when both wrappers return the very same instance,
 			// including when both return null.
 			return (object)layout1.TXuL() == (object)layout2.TXuL();
@@ -528,9 +528,9 @@ namespace W3
 		/// Converts a list of nodes to an array of specialized node defs.
 		/// </summary>
 		/// <returns>The array of node defs.</returns>
-		internal protected W3e<TXuR> eXle(YList<Node> nodes)
+		internal protected ArrayList<IConstraintLayoutNode> eXle(YList<Node> nodes)
 		{
-			W3e<TXuR> result = new W3e<TXuR>();
+			ArrayList<IConstraintLayoutNode> result = new ArrayList<IConstraintLayoutNode>();
 			// The result keeps the order of the input list, which order- and sequence-based
 			// constraints depend on.
 			foreach (Node node in nodes)
@@ -544,7 +544,7 @@ namespace W3
 		/// <summary>
 		/// Retrieves the node's NodeWrapper instance.
 		/// </summary>
-		internal protected XXu5 cXlM(Node node)
+		internal protected ConstraintLayoutNodeBase cXlM(Node node)
 		{
 			return wrappers[node];
 		}
@@ -555,7 +555,7 @@ namespace W3
 		/// </summary>
 		/// <param name="nodes">the nodes to be considered.</param>
 		/// <returns>the minimal and maximal coordinates of all specified nodes.</returns>
-		protected virtual RectD SNDM(W3e<TXuR> nodes)
+		protected virtual RectD SNDM(ArrayList<IConstraintLayoutNode> nodes)
 		{
 			// The extremes start at the opposite limits, so an empty list yields a rectangle at
 			// MaxValue/MinValue with a negative width and height.
@@ -566,7 +566,7 @@ namespace W3
 
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
-				XXu5 n = (XXu5)(object)nodes.G39(i);
+				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.G39(i);
 
 				RectD rec = n.CNwD();
 				// Each side is pushed outwards by the wrapper's border value, so group borders
@@ -618,13 +618,13 @@ namespace W3
 		}
 
 		[SpecialName]
-		public VXuM.IGridCellFilter AXlQ()
+		public ConstraintLayouter.IGridCellFilter AXlQ()
 		{
 			return layoutOption;
 		}
 
 		[SpecialName]
-		public void nXli(VXuM.IGridCellFilter value)
+		public void nXli(ConstraintLayouter.IGridCellFilter value)
 		{
 			layoutOption = value;
 		}
@@ -642,7 +642,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.sXR3(this.owner.eXle(this.nodes), this.orientation);
 			}
@@ -669,7 +669,7 @@ namespace W3
 				this.offset = offset;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.yXRY(this.owner.eXle(this.nodes), this.orientation, this.offset);
 			}
@@ -694,7 +694,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.jXRg(this.owner.eXle(this.nodes), this.orientation);
 			}
@@ -721,7 +721,7 @@ namespace W3
 				this.minDistance = minDistance;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.NXR7(this.owner.eXle(this.nodes), this.orientation, this.minDistance);
 			}
@@ -746,7 +746,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.JXRX(this.owner.eXle(this.nodes), this.orientation);
 			}
@@ -771,7 +771,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				// Walks backwards from the end of the list to the last non-null entry; tail counts
 				// the trailing entries up to and including that pivot.
@@ -804,7 +804,7 @@ namespace W3
 						cursor.Next();
 					}
 
-					W3e<TXuR> wrappedNodes = this.owner.eXle(this.nodes);
+					ArrayList<IConstraintLayoutNode> wrappedNodes = this.owner.eXle(this.nodes);
 					// Called once for each trailing entry counted in tail, so that wrappedNodes
 					// lines up with the offsets array.
 					for (int i = 1; i <= tail; i++)
@@ -812,7 +812,7 @@ namespace W3
 						vu.HM(wrappedNodes);
 					}
 
-					layout.fXu0(this.owner.cXlM(pivot), wrappedNodes, offsets, this.orientation);
+					layout.AddRelativePositionConstraint(this.owner.cXlM(pivot), wrappedNodes, offsets, this.orientation);
 				}
 			}
 
@@ -852,7 +852,7 @@ namespace W3
 				this.preferredOrientations = preferredOrientations;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				foreach (Edge edge in this.edges)
 				{
@@ -874,14 +874,14 @@ namespace W3
 							{
 								// The 0.01 minimum distance asks for a strictly lower target
 								// without adding visible spacing.
-								layout.kXuZ(this.owner.eXle(new YList<Node>(source)), this.owner.eXle(new YList<Node>(target)), ConstraintOrientation.Vertical, 0.01);
+								layout.AddSeparationConstraint(this.owner.eXle(new YList<Node>(source)), this.owner.eXle(new YList<Node>(target)), ConstraintOrientation.Vertical, 0.01);
 							}
 						}
 						else if (val < 0)
 						{
 							if (this.owner.sXlR(target, source))
 							{
-								layout.kXuZ(this.owner.eXle(new YList<Node>(target)), this.owner.eXle(new YList<Node>(source)), ConstraintOrientation.Vertical, 0.01);
+								layout.AddSeparationConstraint(this.owner.eXle(new YList<Node>(target)), this.owner.eXle(new YList<Node>(source)), ConstraintOrientation.Vertical, 0.01);
 							}
 						}
 					}
@@ -912,9 +912,9 @@ namespace W3
 				this.minDistance = minDistance;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
-				layout.kXuZ(this.owner.eXle(this.firstNodes), this.owner.eXle(this.secondNodes), this.orientation, this.minDistance);
+				layout.AddSeparationConstraint(this.owner.eXle(this.firstNodes), this.owner.eXle(this.secondNodes), this.orientation, this.minDistance);
 			}
 
 			[SpecialName]
@@ -943,7 +943,7 @@ namespace W3
 				this.height = height;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.yXR5(this.owner.eXle(this.nodes), this.y, this.x, this.width, this.height);
 			}
@@ -970,7 +970,7 @@ namespace W3
 				this.y = y;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.EXRy(this.owner.eXle(this.nodes), this.x, this.y);
 			}
@@ -991,7 +991,7 @@ namespace W3
 				this.graph = graph;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				// The constraint adds nothing unless the graph has both a layout grid and cell
 				// descriptors.
@@ -999,9 +999,9 @@ namespace W3
 				IMapper<Node, LayoutGrid.CellDescriptor> descriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
 				if (grid != null && descriptors != null)
 				{
-					// The lookup casts each wrapper to HXlV, so every wrapper passed to the
+					// The lookup casts each wrapper to GraphNodeLayoutNodeBase, so every wrapper passed to the
 					// arrangement must be one.
-					layout.gXRA(grid, Mappers.FromDelegate<TXuR, LayoutGrid.CellDescriptor>(new DataGetter<TXuR, LayoutGrid.CellDescriptor>(dataHolder => descriptors[((HXlV)(object)dataHolder).lXlZ()]), null));
+					layout.gXRA(grid, Mappers.FromDelegate<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(new DataGetter<IConstraintLayoutNode, LayoutGrid.CellDescriptor>(dataHolder => descriptors[((GraphNodeLayoutNodeBase)(object)dataHolder).lXlZ()]), null));
 				}
 			}
 
@@ -1023,7 +1023,7 @@ namespace W3
 				this.nodes = nodes;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.CXRc(this.owner.eXle(this.nodes));
 			}
@@ -1052,7 +1052,7 @@ namespace W3
 				this.orientation = orientation;
 			}
 
-			public void ENDR(VXuM layout)
+			public void ENDR(ConstraintLayouter layout)
 			{
 				layout.pXup(this.owner.cXlM(this.first), this.owner.cXlM(this.second), this.minDistance, this.orientation);
 			}

@@ -1488,7 +1488,7 @@ namespace W3
             }
         }
 
-        public RingQueue(ICollection<T> source,int capacity):this(Y7L.k7u(source),capacity)
+        public RingQueue(ICollection<T> source,int capacity):this(CollectionUtil.CreateIterator(source),capacity)
         {
         }
 
@@ -1680,11 +1680,11 @@ namespace W3
     /// Wraps a sequence so that each enumerator reads the source at most once and keeps what it
     /// read. Separate enumerators do not share their caches.
     /// </summary>
-    internal sealed class lg9<T>:System.Collections.Generic.IEnumerable<T>
+    internal sealed class CachingEnumerable<T>:System.Collections.Generic.IEnumerable<T>
     {
         private readonly IEnumerable<T> source;
 
-        public lg9(IEnumerable<T> source)
+        public CachingEnumerable(IEnumerable<T> source)
         {
             this.source=source;
         }
@@ -1848,11 +1848,11 @@ namespace W3
     /// Typed wrapper over a non-generic enumerator. Dispose does nothing, because the non-generic
     /// interface has no Dispose to forward to.
     /// </summary>
-    internal sealed class wgZ<T>:System.Collections.Generic.IEnumerator<T>
+    internal sealed class TypedEnumerator<T>:System.Collections.Generic.IEnumerator<T>
     {
         private readonly System.Collections.IEnumerator source;
 
-        public wgZ(System.Collections.IEnumerator source)
+        public TypedEnumerator(System.Collections.IEnumerator source)
         {
             this.source=source;
         }

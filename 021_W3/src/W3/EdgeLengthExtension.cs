@@ -15,7 +15,7 @@ namespace W3
 	/// </summary>
 	sealed class EdgeLengthExtension : zaldaNia.Layout.Router.PathSearchExtension
 	{
-		private W3e<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments;
+		private ArrayList<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments;
 		private fWp4 helper;
 
 		private double uTurnLength;
@@ -32,7 +32,7 @@ namespace W3
 		{
 			base.Initialize(configuration);
 			helper = configuration.EdgeRouter.Grid;
-			targetSegments = new W3e<zaldaNia.Layout.Router.OrthogonalInterval>();
+			targetSegments = new ArrayList<zaldaNia.Layout.Router.OrthogonalInterval>();
 		}
 
 		protected internal override void InitializeCurrentPathRequest()
@@ -42,7 +42,7 @@ namespace W3
 			CollectTargetSegments(Context, targetSegments);
 		}
 
-		internal static void CollectTargetSegments(zaldaNia.Layout.Router.PathSearchContext context, W3e<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments)
+		internal static void CollectTargetSegments(zaldaNia.Layout.Router.PathSearchContext context, ArrayList<zaldaNia.Layout.Router.OrthogonalInterval> targetSegments)
 		{
 			zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor descriptor = context.CurrentEdgeDescriptor;
 			double navigationCornerMargin = descriptor.MinimumNodeCornerDistance;
@@ -54,9 +54,9 @@ namespace W3
 			// The list is refilled for each request, so segments from the previous request never
 			// remain.
 			targetSegments.k3i();
-			cWq2 scpc = currentRequest.GetPortCandidateInfo();
+			EdgePortCandidateAssignment scpc = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> portCandidates = scpc == null ? null : scpc.TWqx(false);
-			if (portCandidates != null && !Y7L.E7o<LayoutPortCandidate>(portCandidates))
+			if (portCandidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(portCandidates))
 			{
 				foreach (LayoutPortCandidate portCandidate in portCandidates)
 				{

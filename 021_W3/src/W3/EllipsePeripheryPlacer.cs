@@ -11,18 +11,18 @@ namespace W3
     /// <summary>
     /// Places periphery nodes on an ellipse with semi-axes b and c around center a.
     /// </summary>
-    internal class EllipsePeripheryPlacer : Vg8C.kyNH
+    internal class EllipsePeripheryPlacer : ShapeArrangementConstraint.PeripheryShapeConstraint
     {
 
         // Places a set of periphery nodes on an ellipse around a given center.
         // The ellipse itself is described by its semi-axes and is centered at the center.
-        internal EllipsePeripheryPlacer(Containment.RatioContainment a, Vg8C.CyNk b) : base(a, b)
+        internal EllipsePeripheryPlacer(Containment.RatioContainment a, ShapeArrangementConstraint.IShapeContext b) : base(a, b)
         {
         }
 
-        protected override W3e<PointD> aNDr(PointD a, double b, double c, sbyte d)
+        protected override ArrayList<PointD> aNDr(PointD a, double b, double c, sbyte d)
         {
-            var positions = new W3e<PointD>();
+            var positions = new ArrayList<PointD>();
 
             // equal distance
             if (((Containment.UnconstrainedContainment)KyNt).IsFixOutputRatio())

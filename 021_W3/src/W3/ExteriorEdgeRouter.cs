@@ -41,7 +41,7 @@ namespace W3
 		/// </summary>
 		private YList<Edge> GetExteriorEdges(Node[] circle)
 		{
-			HashSet<Node> circleNodes = cgB.y7y<Node>(circle.Length);
+			HashSet<Node> circleNodes = ListHelpers.y7y<Node>(circle.Length);
 			HashSet<Edge> leavingEdges = new HashSet<Edge>();
 			foreach (Node node in circle)
 			{
@@ -329,7 +329,7 @@ namespace W3
 			int result = -1;
 			for (int i = 0; i < circle.Length; i++)
 			{
-				if (Y7L.E7o<int>(passingEdges[i]))
+				if (CollectionUtil.IsNullOrEmpty<int>(passingEdges[i]))
 				{
 					return i;
 				}

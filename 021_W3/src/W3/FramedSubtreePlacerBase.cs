@@ -53,7 +53,7 @@ namespace W3
       }
     }
     public virtual ISubtreePlacerProcessor CreateProcessor([NotNull] TreeLayout treeLayout, [NotNull] LayoutGraph graph, [NotNull] Node currentRoot) { return default; }
-    internal partial class e5lw
+    internal partial class RootAligner
     {
     }
     internal partial class PlacerMatrix
@@ -98,14 +98,14 @@ namespace W3
       return shape;
     }
 
-    internal D9n.d53i P0W(Edge edge, D0e shape)
+    internal OrthogonalBoundedRoute.ChildEdgeRoute P0W(Edge edge, D0e shape)
     {
-      return new D9n.d53i(V03, edge, shape);
+      return new OrthogonalBoundedRoute.ChildEdgeRoute(V03, edge, shape);
     }
 
-    internal D9n.g53U e02(Node node, D0e shape)
+    internal OrthogonalBoundedRoute.TwoShapeRoute e02(Node node, D0e shape)
     {
-      return new D9n.g53U(L0g(node), shape);
+      return new OrthogonalBoundedRoute.TwoShapeRoute(L0g(node), shape);
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ namespace W3
     internal LayoutPortCandidate z0X(Node localRoot)
     {
       Edge edge = localRoot.YX3r;
-      LayoutPortCandidate candidate = edge == null ? null : uUh.tUF(edge);
+      LayoutPortCandidate candidate = edge == null ? null : PortCandidateSupport.tUF(edge);
       if (candidate == null)
       {
         return LayoutPortCandidate.CreateFree(PortSides.Any);
@@ -170,27 +170,27 @@ namespace W3
     /// <summary>
     /// Where a subtree's root goes in relation to its children's shapes, in the placer's frame.
     /// </summary>
-    internal partial class e5lw
+    internal partial class RootAligner
     {
       private enum Kind
       {
         Center, CenterOfChildren, CenterOfPorts, Trailing, CriticalEdge
       }
 
-      internal static readonly e5lw Q5lk = new e5lw(Kind.Center);
-      internal static readonly e5lw k5lh = new e5lw(Kind.CriticalEdge);
-      private static readonly e5lw CenterOfChildren = new e5lw(Kind.CenterOfChildren);
-      private static readonly e5lw CenterOfPorts = new e5lw(Kind.CenterOfPorts);
-      private static readonly e5lw Trailing = new e5lw(Kind.Trailing);
+      internal static readonly RootAligner Center = new RootAligner(Kind.Center);
+      internal static readonly RootAligner CriticalEdge = new RootAligner(Kind.CriticalEdge);
+      private static readonly RootAligner CenterOfChildren = new RootAligner(Kind.CenterOfChildren);
+      private static readonly RootAligner CenterOfPorts = new RootAligner(Kind.CenterOfPorts);
+      private static readonly RootAligner Trailing = new RootAligner(Kind.Trailing);
 
       private readonly Kind kind;
 
-      private e5lw(Kind kind)
+      private RootAligner(Kind kind)
       {
         this.kind = kind;
       }
 
-      internal static e5lw X5lJ(SubtreeRootAlignment alignment)
+      internal static RootAligner ForAlignment(SubtreeRootAlignment alignment)
       {
         switch (alignment)
         {
@@ -201,12 +201,12 @@ namespace W3
           case SubtreeRootAlignment.Trailing:
             return Trailing;
           default:
-            return Q5lk;
+            return Center;
         }
       }
 
       /// <summary>Moves the root shape sideways to its place over the children's shapes.</summary>
-      internal void V5lv(D0e rootShape, IList<D0e> shapes, double spacing)
+      internal void AlignRoot(D0e rootShape, IList<D0e> shapes, double spacing)
       {
         if (shapes.Count == 0)
         {
@@ -251,9 +251,9 @@ namespace W3
       /// Aligns the root; with alignPorts the root then moves so that the source port of the child
       /// edge whose connector is nearest lies straight over that child's connector.
       /// </summary>
-      internal void y5lU(D0e rootShape, IList<D0e> shapes, double spacing, bool alignPorts, LayoutGraph graph)
+      internal void AlignRootAndPorts(D0e rootShape, IList<D0e> shapes, double spacing, bool alignPorts, LayoutGraph graph)
       {
-        V5lv(rootShape, shapes, spacing);
+        AlignRoot(rootShape, shapes, spacing);
         if (!alignPorts || kind == Kind.Trailing || shapes.Count == 0)
         {
           return;
@@ -274,8 +274,8 @@ namespace W3
       }
 
       /// <summary>The placers' starting alignments, replaced by their wrappers' RootAlignment at once: Center for DoubleLayerSubtreePlacer, Trailing for AlignedSubtreePlacer.</summary>
-      internal static readonly e5lw E5lK = Q5lk;
-      internal static readonly e5lw y5lc = Trailing;
+      internal static readonly RootAligner DoubleLayerInitial = Center;
+      internal static readonly RootAligner AlignedInitial = Trailing;
     }
 
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>

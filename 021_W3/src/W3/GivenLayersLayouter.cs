@@ -114,7 +114,7 @@ namespace W3
             edgeWeights = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             minimumLengths = zaldaNia.Utils.Mappers.CreateEdgeMapper<int>();
             var layerNodes = new Node[layers.Count];
-            var layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, s7oA>();
+            var layerPositions = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, LayerPosition>();
             var layerEdges = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             for (var layerIndex = 0; layerIndex < layerNodes.Length; layerIndex++)
             {
@@ -131,19 +131,19 @@ namespace W3
                     // can apply.
                     if (layerNodes.Length == 1)
                     {
-                        layerPositions[node] = s7oA.K7ol;
+                        layerPositions[node] = LayerPosition.K7ol;
                     }
                     else if (layerIndex == 0)
                     {
-                        layerPositions[node] = s7oA.W7oY;
+                        layerPositions[node] = LayerPosition.W7oY;
                     }
                     else if (layerIndex == layerNodes.Length - 1)
                     {
-                        layerPositions[node] = s7oA.H7o1;
+                        layerPositions[node] = LayerPosition.H7o1;
                     }
                     else
                     {
-                        layerPositions[node] = s7oA.N7o3;
+                        layerPositions[node] = LayerPosition.N7o3;
                     }
                 }
                 // The whole given layer is represented by one constraint node. Moving that node
@@ -385,7 +385,7 @@ namespace W3
             for (var component = 0; component < componentCount; component++)
             {
                 componentHider.GXNM(component);
-                layerCount = Math.Max(layerCount, SXtk.jXth(constraintGraph, layering, edgeWeights, minimumLengths));
+                layerCount = Math.Max(layerCount, RankAssignment.AssignRanks(constraintGraph, layering, edgeWeights, minimumLengths));
             }
             constraintGraph.DisposeDataMap(componentIds);
             componentHider.YXNP();
@@ -976,11 +976,11 @@ namespace W3
                                 // Port sides that imply the opposite direction create a reversed
                                 // edge. Sides that are consistent with the edge create a forward
                                 // one. Both get the lowest priority.
-                                if ((sourceDirection == e7ou.L7oM && targetDirection != default(e7ou)) || (targetDirection == e7ou.L7oM && sourceDirection != default(e7ou)))
+                                if ((sourceDirection == PortDirection.L7oM && targetDirection != default(PortDirection)) || (targetDirection == PortDirection.L7oM && sourceDirection != default(PortDirection)))
                                 {
                                     portEdge = constraintGraph.CreateEdge(target, source, null, RelativePosition.After, null, RelativePosition.After);
                                 }
-                                else if ((sourceDirection == default(e7ou) && targetDirection != e7ou.L7oM) || (targetDirection == default(e7ou) && sourceDirection != e7ou.L7oM))
+                                else if ((sourceDirection == default(PortDirection) && targetDirection != PortDirection.L7oM) || (targetDirection == default(PortDirection) && sourceDirection != PortDirection.L7oM))
                                 {
                                     portEdge = constraintGraph.CreateEdge(source, target, null, RelativePosition.After, null, RelativePosition.After);
                                 }
@@ -1009,11 +1009,11 @@ namespace W3
             return undirectedEdges;
         }
 
-        private static e7ou GetCandidatesDirection(EdgePortCandidates candidates, bool isSource)
+        private static PortDirection GetCandidatesDirection(EdgePortCandidates candidates, bool isSource)
         {
-            if (candidates == null || Y7L.E7o<LayoutPortCandidate>(candidates.portCandidates))
+            if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates.portCandidates))
             {
-                return e7ou.P7ox;
+                return PortDirection.P7ox;
             }
             PortSides? side = null;
             foreach (var candidate in candidates.portCandidates)
@@ -1021,13 +1021,13 @@ namespace W3
                 // Mixed or unrecognized candidates give the neutral direction.
                 if (!candidate.IsOnTopSide && !candidate.IsOnBottomSide)
                 {
-                    return e7ou.P7ox;
+                    return PortDirection.P7ox;
                 }
                 if (side != null)
                 {
                     if (side != candidate.Side)
                     {
-                        return e7ou.P7ox;
+                        return PortDirection.P7ox;
                     }
                 }
                 else
@@ -1037,27 +1037,27 @@ namespace W3
             }
             // A single common side for all candidates decides the direction. Top means the reverse
             // direction for a source and the same direction for a target.
-            return (side == PortSides.Top) != isSource ? e7ou.d7oR : e7ou.L7oM;
+            return (side == PortSides.Top) != isSource ? PortDirection.d7oR : PortDirection.L7oM;
         }
 
-        private static e7ou GetCandidateDirection(LayoutPortCandidate candidate, bool isSource)
+        private static PortDirection GetCandidateDirection(LayoutPortCandidate candidate, bool isSource)
         {
             if (candidate == null)
             {
-                return e7ou.P7ox;
+                return PortDirection.P7ox;
             }
             if (candidate.IsOnTopSide)
             {
-                return isSource ? e7ou.L7oM : e7ou.d7oR;
+                return isSource ? PortDirection.L7oM : PortDirection.d7oR;
             }
             if (candidate.IsOnBottomSide)
             {
-                return !isSource ? e7ou.L7oM : e7ou.d7oR;
+                return !isSource ? PortDirection.L7oM : PortDirection.d7oR;
             }
-            return e7ou.P7ox;
+            return PortDirection.P7ox;
         }
 
-        private static e7ou GetPortDirection(HierarchicalLayoutEdgeContext edgeContext, bool isSource)
+        private static PortDirection GetPortDirection(HierarchicalLayoutEdgeContext edgeContext, bool isSource)
         {
             if (isSource)
             {
@@ -1080,7 +1080,7 @@ namespace W3
             for (var component = 0; component < componentCount; component++)
             {
                 componentHider.GXNM(component);
-                layerCount = Math.Max(layerCount, SXtk.jXth(constraintGraph, constraintLayers, edgeWeights, minimumLengths));
+                layerCount = Math.Max(layerCount, RankAssignment.AssignRanks(constraintGraph, constraintLayers, edgeWeights, minimumLengths));
                 foreach (var node in constraintGraph.Nodes)
                 {
                     var layer = constraintLayers[node];
@@ -1299,7 +1299,7 @@ namespace W3
         /// <param name="graph">the graph to layer</param>
         /// <param name="layerPositions">the position of each node within the given layers</param>
         /// <param name="layerEdges">the edges between the nodes of the given layers</param>
-        private void CreateConstraintStructure(LayoutGraph graph, IMapper<Node, s7oA> layerPositions, IMapper<Edge, bool> layerEdges)
+        private void CreateConstraintStructure(LayoutGraph graph, IMapper<Node, LayerPosition> layerPositions, IMapper<Edge, bool> layerEdges)
         {
             // Head and tail start with empty member lists. This lets the rest of the code treat
             // them like any other representative, and merges can add members to them.
@@ -1396,7 +1396,7 @@ namespace W3
                                     // Constraints between two nodes that both already sit in given
                                     // layers are skipped. Their layers are fixed by the existing
                                     // layering.
-                                    if (layerPositions[other] != default(s7oA) && position != default(s7oA))
+                                    if (layerPositions[other] != default(LayerPosition) && position != default(LayerPosition))
                                     {
                                         //both nodes belong to given layers
                                         continue;
@@ -1432,7 +1432,7 @@ namespace W3
                             // An AtHead constraint is honored only for a node in row 0 with a
                             // matching layer position. When several apply, the one with the
                             // highest priority wins.
-                            if (type == OrderingConstraintType.AtHead && (position == s7oA.q7oE || position == s7oA.W7oY || position == s7oA.K7ol) && range.GetMinRow() == 0)
+                            if (type == OrderingConstraintType.AtHead && (position == LayerPosition.q7oE || position == LayerPosition.W7oY || position == LayerPosition.K7ol) && range.GetMinRow() == 0)
                             {
                                 if (headConstraint == null)
                                 {
@@ -1443,7 +1443,7 @@ namespace W3
                                     headConstraint = constraint;
                                 }
                             }
-                            else if (type == OrderingConstraintType.AtTail && (position == s7oA.q7oE || position == s7oA.H7o1 || position == s7oA.K7ol) && range.GetMaxRow() == rowCount - 1)
+                            else if (type == OrderingConstraintType.AtTail && (position == LayerPosition.q7oE || position == LayerPosition.H7o1 || position == LayerPosition.K7ol) && range.GetMaxRow() == rowCount - 1)
                             {
                                 if (tailConstraint == null)
                                 {
@@ -1543,7 +1543,7 @@ namespace W3
                                     // edges are moved to the head or tail node before the
                                     // representative is removed, so the chain of given layers
                                     // stays connected.
-                                    if (position != default(s7oA))
+                                    if (position != default(LayerPosition))
                                     {
                                         var iter = representative.Edges.ToList().GetEnumerator();
                                         while (iter.MoveNext())

@@ -454,7 +454,7 @@ namespace W3 {
     internal static YList<Node> FindKCore([NotNull] LayoutGraph graph, int k) {
       return QXaD.zXaw(graph, k);
     }
-    internal class BiconnectedComponentDecomposer : MXHq {
+    internal class BiconnectedComponentDecomposer : DepthFirstSearch {
             internal int[] low;
 
             internal int[] num;
@@ -482,11 +482,11 @@ namespace W3 {
                base.Start(graph);
             }
 
-            protected override void cNJg(Node start, int startNr) {
+            protected override void EnterNode(Node start, int startNr) {
                num![start!.Index!] = (low![start.Index!] = startNr);
             }
 
-            protected override void hNiC(Edge edge, Node source, bool root) {
+            protected override void EncounterEdge(Edge edge, Node source, bool root) {
                fStack!.CgT(edge!);
                if (!root) {
                   // Self loops are dropped from the edge stack and given component -1, so they
@@ -504,12 +504,12 @@ namespace W3 {
                }
             }
 
-            protected override void hNJy(Node node) {
+            protected override void FinishTree(Node node) {
                // first is reset for each new DFS tree, so every root is checked on its own.
                first = false;
             }
 
-            protected override void jNJ5(Edge edge, Node target) {
+            protected override void LeaveEdge(Edge edge, Node target) {
                Node node = edge!.Opposite(target)!;
                // When no vertex below target reaches above node, the edges stacked since this tree
                // edge form one biconnected component, and node separates it from the rest.

@@ -289,8 +289,8 @@ namespace W3
       partitioner.LengthParameter = minNodeLayerDistance;
       partitioner.DistanceParameter = minNodeLayerDistance;
 
-      ggbl distanceHandler = new ggbl(new bgJu(), ggbl.ggbJ, 0.0, System.Math.Max(minNodeLayerDistance, GetMaximumNodeDiameter()));
-      ((bgJu) distanceHandler.cgbj()).bgJ8(minNodeLayerDistance);
+      ggbl distanceHandler = new ggbl(new BorderRepulsionForce(), ggbl.ggbJ, 0.0, System.Math.Max(minNodeLayerDistance, GetMaximumNodeDiameter()));
+      ((BorderRepulsionForce) distanceHandler.cgbj()).bgJ8(minNodeLayerDistance);
       distanceHandler.ugbS(0.25);
       distanceHandler.dgbr(ggbl.fgb9);
       partitioner.AddForce(distanceHandler);
@@ -635,7 +635,7 @@ namespace W3
       }
 
       // The circle order is by polar angle around the origin, from -pi to pi.
-      cgB.P7W<Node>(list, (n1, n2) =>
+      ListHelpers.StableSort<Node>(list, (n1, n2) =>
       {
         double a1 = System.Math.Atan2(n1.Layout.CenterY, n1.Layout.CenterX);
         double a2 = System.Math.Atan2(n2.Layout.CenterY, n2.Layout.CenterX);
@@ -884,7 +884,7 @@ namespace W3
 
     internal sealed class yylM : IOrganicStage
     {
-      public void Apply(cgjK context, OrganicLayoutState state)
+      public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         foreach (Node node in state.YgUY().Nodes)
         {
@@ -897,7 +897,7 @@ namespace W3
     internal sealed class vylx : IOrganicStage
     {
       private readonly SgHB layerer;
-      public void Apply(cgjK context, OrganicLayoutState state)
+      public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
@@ -913,7 +913,7 @@ namespace W3
     internal sealed class kylP : UgjG
     {
       private readonly SgHB layerer;
-      public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, cgjK context, rgKi force)
+      public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
@@ -952,7 +952,7 @@ namespace W3
         currentRadius = value;
       }
 
-      public void Apply(cgjK context, OrganicLayoutState state)
+      public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         LayoutGraph graph = state.YgUY();
         YList<Node> circleNodes = layerer.GetNodeOrder();

@@ -12,8 +12,8 @@ namespace W3
   /// </summary>
   internal abstract class GridConstraintHelper
   {
-    private readonly W3e<Cell> allCells;
-    private readonly W3e<Separator> separators;
+    private readonly ArrayList<Cell> allCells;
+    private readonly ArrayList<Separator> separators;
     private readonly Cell[][] cells;
     private readonly LayoutGrid.Row[] gridRows;
     private readonly LayoutGrid.Column[] gridColumns;
@@ -22,9 +22,9 @@ namespace W3
 
     private readonly int columnCount;
 
-    protected W3e<PortCandidatePlaceholder> portCandidates;
+    protected ArrayList<PortCandidatePlaceholder> portCandidates;
 
-    private VXuM.IGridCellFilter pathCost;
+    private ConstraintLayouter.IGridCellFilter pathCost;
 
     private readonly int rowCount;
 
@@ -36,9 +36,9 @@ namespace W3
 
     internal GridConstraintHelper(LayoutGrid.Row[] rows, LayoutGrid.Column[] columns)
     {
-      allCells = new W3e<Cell>();
-      separators = new W3e<Separator>();
-      portCandidates = new W3e<PortCandidatePlaceholder>();
+      allCells = new ArrayList<Cell>();
+      separators = new ArrayList<Separator>();
+      portCandidates = new ArrayList<PortCandidatePlaceholder>();
 
       gridRows = rows;
       gridColumns = columns;
@@ -66,7 +66,7 @@ namespace W3
       return cells[row][column];
     }
 
-    public VXuM.IGridCellFilter PathCost
+    public ConstraintLayouter.IGridCellFilter PathCost
     {
       set { pathCost = value; }
     }
@@ -78,7 +78,7 @@ namespace W3
     /// </summary>
     internal void SolveConstraints(bool includeCells)
     {
-      W3e<TXuR> vertices = new W3e<TXuR>();
+      ArrayList<IConstraintLayoutNode> vertices = new ArrayList<IConstraintLayoutNode>();
 
       y3p.u30(vertices, separators);
       y3p.u30(vertices, portCandidates);
@@ -91,7 +91,7 @@ namespace W3
 
       if (!vertices.q3k())
       {
-        VXuM layeredLayout = new VXuM(vertices);
+        ConstraintLayouter layeredLayout = new ConstraintLayouter(vertices);
         layeredLayout.vXRT(pathCost);
 
         // Separator constraints are added before cell constraints. The cell constraints refer to
@@ -102,11 +102,11 @@ namespace W3
           AddCellConstraints(layeredLayout);
         }
 
-        layeredLayout.rXuo(null);
+        layeredLayout.Solve(null);
       }
     }
 
-    private void AddNonEmptyCells(W3e<TXuR> target, W3e<Cell> source)
+    private void AddNonEmptyCells(ArrayList<IConstraintLayoutNode> target, ArrayList<Cell> source)
     {
       for (int i = 0; i < source.S3H(); i++)
       {
@@ -148,9 +148,9 @@ namespace W3
       }
     }
 
-    private W3e<TXuR> CreateSingletonList(TXuR node)
+    private ArrayList<IConstraintLayoutNode> CreateSingletonList(IConstraintLayoutNode node)
     {
-      W3e<TXuR> col = new W3e<TXuR>();
+      ArrayList<IConstraintLayoutNode> col = new ArrayList<IConstraintLayoutNode>();
       col.K3x(node);
       return col;
     }
@@ -159,15 +159,15 @@ namespace W3
     /// Chains the separator after its predecessor and before its successor with zero minimum
     /// distance. This keeps ordering without adding space, and either link may be null.
     /// </summary>
-    private void AddNeighborConstraints(VXuM instCons, Separator placeHolder, ConstraintOrientation orientation)
+    private void AddNeighborConstraints(ConstraintLayouter instCons, Separator placeHolder, ConstraintOrientation orientation)
     {
       if (placeHolder.predecessor != null)
       {
-        instCons.kXuZ(CreateSingletonList(placeHolder.predecessor), CreateSingletonList(placeHolder), orientation, 0.0);
+        instCons.AddSeparationConstraint(CreateSingletonList(placeHolder.predecessor), CreateSingletonList(placeHolder), orientation, 0.0);
       }
       if (placeHolder.successor != null)
       {
-        instCons.kXuZ(CreateSingletonList(placeHolder), CreateSingletonList(placeHolder.successor), orientation, 0.0);
+        instCons.AddSeparationConstraint(CreateSingletonList(placeHolder), CreateSingletonList(placeHolder.successor), orientation, 0.0);
       }
     }
 
@@ -176,20 +176,20 @@ namespace W3
     /// column's MinimumWidth, apart. This is the only rule that gives empty rows or columns any
     /// extent in the solver.
     /// </summary>
-    private void AddSeparatorConstraints(VXuM layeredLayout)
+    private void AddSeparatorConstraints(ConstraintLayouter layeredLayout)
     {
       // add placeholder constraint
       for (int i = 0; i < RowCount; i++)
       {
         Separator ph = rowSeparators[i];
-        layeredLayout.kXuZ(CreateSingletonList(ph), CreateSingletonList(rowSeparators[i + 1]), ConstraintOrientation.Vertical, gridRows[i].MinimumHeight);
+        layeredLayout.AddSeparationConstraint(CreateSingletonList(ph), CreateSingletonList(rowSeparators[i + 1]), ConstraintOrientation.Vertical, gridRows[i].MinimumHeight);
         AddNeighborConstraints(layeredLayout, ph, ConstraintOrientation.Vertical);
       }
       for (int i = 0; i < columnCount; i++)
       {
         Separator ph = columnSeparators[i];
 
-        layeredLayout.kXuZ(CreateSingletonList(columnSeparators[i]), CreateSingletonList(columnSeparators[i + 1]), ConstraintOrientation.Horizontal, gridColumns[i].MinimumWidth);
+        layeredLayout.AddSeparationConstraint(CreateSingletonList(columnSeparators[i]), CreateSingletonList(columnSeparators[i + 1]), ConstraintOrientation.Horizontal, gridColumns[i].MinimumWidth);
         AddNeighborConstraints(layeredLayout, ph, ConstraintOrientation.Horizontal);
       }
     }
@@ -199,14 +199,14 @@ namespace W3
     /// separator and BottomPadding above the lower one. Columns work the same way with left and
     /// right padding. A row or column with no content adds no constraint.
     /// </summary>
-    private void AddCellConstraints(VXuM instCons)
+    private void AddCellConstraints(ConstraintLayouter instCons)
     {
       for (int row = 0; row < RowCount; row++)
       {
-        W3e<TXuR> firstCol = CreateSingletonList(rowSeparators[row]);
-        W3e<TXuR> secondCol = CreateSingletonList(rowSeparators[row + 1]);
+        ArrayList<IConstraintLayoutNode> firstCol = CreateSingletonList(rowSeparators[row]);
+        ArrayList<IConstraintLayoutNode> secondCol = CreateSingletonList(rowSeparators[row + 1]);
 
-        W3e<Cell> placeHolders = new W3e<Cell>();
+        ArrayList<Cell> placeHolders = new ArrayList<Cell>();
         for (int i = 0; i < columnCount; i++)
         {
           Cell oq = (cells[row][i]);
@@ -220,18 +220,18 @@ namespace W3
         {
           LayoutGrid.Row gridRow = gridRows[row];
 
-          instCons.kXuZ(firstCol, placeHolders, ConstraintOrientation.Vertical, gridRow.TopPadding);
-          instCons.kXuZ(placeHolders, secondCol, ConstraintOrientation.Vertical, gridRow.BottomPadding);
+          instCons.AddSeparationConstraint(firstCol, placeHolders, ConstraintOrientation.Vertical, gridRow.TopPadding);
+          instCons.AddSeparationConstraint(placeHolders, secondCol, ConstraintOrientation.Vertical, gridRow.BottomPadding);
         }
       }
 
 
       for (int col = 0; col < columnCount; col++)
       {
-        W3e<TXuR> firstRow = CreateSingletonList(columnSeparators[col]);
-        W3e<TXuR> secondRow = CreateSingletonList(columnSeparators[col + 1]);
+        ArrayList<IConstraintLayoutNode> firstRow = CreateSingletonList(columnSeparators[col]);
+        ArrayList<IConstraintLayoutNode> secondRow = CreateSingletonList(columnSeparators[col + 1]);
 
-        W3e<Cell> placeHolders = new W3e<Cell>();
+        ArrayList<Cell> placeHolders = new ArrayList<Cell>();
         for (int i = 0; i < RowCount; i++)
         {
           Cell oq = cells[i][col];
@@ -245,8 +245,8 @@ namespace W3
         {
           LayoutGrid.Column hexagon = gridColumns[col];
 
-          instCons.kXuZ(firstRow, placeHolders, ConstraintOrientation.Horizontal, hexagon.LeftPadding);
-          instCons.kXuZ(placeHolders, secondRow, ConstraintOrientation.Horizontal, hexagon.RightPadding);
+          instCons.AddSeparationConstraint(firstRow, placeHolders, ConstraintOrientation.Horizontal, hexagon.LeftPadding);
+          instCons.AddSeparationConstraint(placeHolders, secondRow, ConstraintOrientation.Horizontal, hexagon.RightPadding);
         }
       }
     }
@@ -535,12 +535,12 @@ namespace W3
     /// Grid-line placeholder. Its index is the grid line number, and its predecessor and successor
     /// optionally chain it to neighbouring vertices.
     /// </summary>
-    internal abstract class Separator : TXuR
+    internal abstract class Separator : IConstraintLayoutNode
     {
       internal int index;
 
-      internal TXuR predecessor;
-      internal TXuR successor;
+      internal IConstraintLayoutNode predecessor;
+      internal IConstraintLayoutNode successor;
 
       internal Separator(int i)
       {
@@ -584,14 +584,14 @@ namespace W3
         return SizeD.Zero;
       }
 
-      public TXuR cNwn()
+      public IConstraintLayoutNode cNwn()
       {
         return null;
       }
 
-      public W3e<TXuR> tNwv()
+      public ArrayList<IConstraintLayoutNode> tNwv()
       {
-        return new W3e<TXuR>();
+        return new ArrayList<IConstraintLayoutNode>();
       }
 
       public bool pNwK()
@@ -628,7 +628,7 @@ namespace W3
     /// <summary>
     /// Cell placeholder at (row, column). Whether it joins the solve is decided only by Empty.
     /// </summary>
-    internal abstract class Cell : TXuR
+    internal abstract class Cell : IConstraintLayoutNode
     {
       internal int row;
       internal int column;
@@ -682,14 +682,14 @@ namespace W3
         return SizeD.Zero;
       }
 
-      public TXuR cNwn()
+      public IConstraintLayoutNode cNwn()
       {
         return null;
       }
 
-      public W3e<TXuR> tNwv()
+      public ArrayList<IConstraintLayoutNode> tNwv()
       {
-        return new W3e<TXuR>();
+        return new ArrayList<IConstraintLayoutNode>();
       }
 
       public bool pNwK()
@@ -729,7 +729,7 @@ namespace W3
     /// Wraps a port candidate so that it takes part in the solve. Its position always comes from
     /// the wrapped source.
     /// </summary>
-    internal class PortCandidatePlaceholder : HXlV
+    internal class PortCandidatePlaceholder : GraphNodeLayoutNodeBase
     {
       private readonly RgLJ.IyWp source;
 

@@ -76,7 +76,7 @@ namespace W3 {
 			GroupAlignmentStage.ElementSet elements;
 			LaneAssigner.Result assignment;
 			DRv edgeRouter;
-			VXuM solver;
+			ConstraintLayouter solver;
 			// A single combined pass is used unless the policy is SnapXY without c. In that case Y
 			// is solved first and X second, because the vertical borders are built from the
 			// already solved top and bottom borders.
@@ -88,7 +88,7 @@ namespace W3 {
 				if (abortController.Check()) {
 					return;
 				}
-				solver.rXuo(null);
+				solver.Solve(null);
 				if (edgeRouter != null) {
 					edgeRouter.Aen();
 				}
@@ -97,26 +97,26 @@ namespace W3 {
 			}
 			elements = CreateElements(a, AlignmentPolicy.SnapY);
 			horizontalLines = BuildLines(elements, AlignmentPolicy.SnapY);
-			VXuM solver2 = CreateSolver(elements.GetHorizontalElements(), AlignmentPolicy.SnapY, b, horizontalLines.yLanes, horizontalLines.xLanes, false, null);
+			ConstraintLayouter solver2 = CreateSolver(elements.GetHorizontalElements(), AlignmentPolicy.SnapY, b, horizontalLines.yLanes, horizontalLines.xLanes, false, null);
 			if (abortController.Check()) {
 				return;
 			}
-			solver2.rXuo(null);
-			// This must follow solver2.rXuo. The left and right borders take their extent from the
+			solver2.Solve(null);
+			// This must follow solver2.Solve. The left and right borders take their extent from the
 			// top and bottom borders at their moved positions.
 			CreateVerticalBorders(elements);
 			LaneAssigner.Result assignment2 = BuildLines(elements, AlignmentPolicy.SnapX);
-			VXuM solver3 = CreateSolver(elements.GetVerticalElements(), AlignmentPolicy.SnapX, b, assignment2.yLanes, assignment2.xLanes, false, null);
+			ConstraintLayouter solver3 = CreateSolver(elements.GetVerticalElements(), AlignmentPolicy.SnapX, b, assignment2.yLanes, assignment2.xLanes, false, null);
 			if (abortController.Check()) {
 				return;
 			}
-			solver3.rXuo(null);
+			solver3.Solve(null);
 			FilterLines(horizontalLines, assignment2);
 		}
 		private void DistributeLines(double a, bool b) {
 			DefaultingHashMap<object, OverlapSeparator.NodeBox> map = new DefaultingHashMap<object, OverlapSeparator.NodeBox>();
 			// In SnapX only verticalLines holds the solved elements; every other policy uses horizontalLines.
-			W3e<IPlaneObject> list = CreateNodeObstacles((policyPolicyPolicy == AlignmentPolicy.SnapX) ? verticalLines.items : horizontalLines.items, map);
+			ArrayList<IPlaneObject> list = CreateNodeObstacles((policyPolicyPolicy == AlignmentPolicy.SnapX) ? verticalLines.items : horizontalLines.items, map);
 			if (groupLayoutHelper != null) {
 				if (policyPolicyPolicy == AlignmentPolicy.SnapXY) {
 					// In SnapXY every frame has all four sides, which Normalize requires.
@@ -132,10 +132,10 @@ namespace W3 {
 					y3p.u30<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
 				}
 			}
-			W3e<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
-			W3e<LaneAssigner.Lane> verticalGroups = verticalLines.xLanes;
-			W3e<OverlapSeparator.ScanLine> list2 = CreateLines(horizontalGroups, true, map);
-			W3e<OverlapSeparator.ScanLine> list3 = CreateLines(verticalGroups, false, map);
+			ArrayList<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
+			ArrayList<LaneAssigner.Lane> verticalGroups = verticalLines.xLanes;
+			ArrayList<OverlapSeparator.ScanLine> list2 = CreateLines(horizontalGroups, true, map);
+			ArrayList<OverlapSeparator.ScanLine> list3 = CreateLines(verticalGroups, false, map);
 			if (b && cellInfo != null) {
 				AddGridLines(horizontalGroups, list2, true);
 				AddGridLines(verticalGroups, list3, false);
@@ -157,27 +157,27 @@ namespace W3 {
 			PointD point = this.GetSnappingOffset(a);
 			return new PointD(center.X + point.X, center.Y + point.Y);
 		}
-		private W3e<IPlaneObject> CreateNodeObstacles(W3e<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
-			W3e<IPlaneObject> list = new W3e<IPlaneObject>();
+		private ArrayList<IPlaneObject> CreateNodeObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
+			ArrayList<IPlaneObject> list = new ArrayList<IPlaneObject>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
-				if (c.GetGroupId() != aM3.mMl) {
+				if (c.GetGroupId() != AlignmentLineKind.mMl) {
 					Node node = ((NodeConstraint)c.GetOwner()).lXlZ();
 					RectD rectD = this.GetEnlargedBounds(minimumNodeDistance, node);
 					PointD point = GetNodeCenter(node);
 					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(node, rectD, point);
-					obstacle.kind = jOr.NOo;
+					obstacle.kind = ObstacleKind.NOo;
 					list.K3x(obstacle);
 					b[node] = obstacle;
 				}
 			}
 			return list;
 		}
-		private W3e<OverlapSeparator.NodeBox> CreateBorderObstacles(W3e<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
-			W3e<OverlapSeparator.NodeBox> list = new W3e<OverlapSeparator.NodeBox>();
+		private ArrayList<OverlapSeparator.NodeBox> CreateBorderObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
+			ArrayList<OverlapSeparator.NodeBox> list = new ArrayList<OverlapSeparator.NodeBox>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Item c = a.G39(i);
-				if (c.GetGroupId() == aM3.mMl) {
+				if (c.GetGroupId() == AlignmentLineKind.mMl) {
 					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.GetOwner());
 					RectD bounds = border.Bounds;
 					PointD point = new PointD(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
@@ -205,19 +205,19 @@ namespace W3 {
 		}
 		private void SetBorderOrientation(OverlapSeparator.NodeBox a, Side b) {
 			if (b == Side.Left) {
-				a.kind = jOr.iOQ;
+				a.kind = ObstacleKind.iOQ;
 				return;
 			}
 			if (b == Side.Right) {
-				a.kind = jOr.eOS;
+				a.kind = ObstacleKind.eOS;
 				return;
 			}
 			if (b == Side.Top) {
-				a.kind = jOr.FOG;
+				a.kind = ObstacleKind.FOG;
 				return;
 			}
 			if (b == Side.Bottom) {
-				a.kind = jOr.nOi;
+				a.kind = ObstacleKind.nOi;
 			}
 		}
 		/// <summary>
@@ -259,13 +259,13 @@ namespace W3 {
 			RectD rectD = NodeMarginSupport.GetBoundsWithMargins(graph, b);
 			return new RectD(rectD.X - a * 0.5, rectD.Y - a * 0.5, rectD.Width + a, rectD.Height + a);
 		}
-		private W3e<OverlapSeparator.ScanLine> CreateLines(W3e<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
-			W3e<OverlapSeparator.ScanLine> list = new W3e<OverlapSeparator.ScanLine>();
+		private ArrayList<OverlapSeparator.ScanLine> CreateLines(ArrayList<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
+			ArrayList<OverlapSeparator.ScanLine> list = new ArrayList<OverlapSeparator.ScanLine>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				LaneAssigner.Lane group = a.G39(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
 				// against.
-				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == aM3.oM1 ? IML.xMm : IML.lMA, i, b);
+				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == AlignmentLineKind.oM1 ? IML.xMm : IML.lMA, i, b);
 				for (int j = 0; j < group.members.S3H(); j = j + 1) {
 					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.G39(j));
 					OverlapSeparator.NodeBox obstacle = this.RegisterObstacle(c, line, e);
@@ -288,7 +288,7 @@ namespace W3 {
 		/// distributor moves grid boundaries together with the content. Nothing is added when no
 		/// group lies in a fixed cell.
 		/// </summary>
-		private void AddGridLines(W3e<LaneAssigner.Lane> a, W3e<OverlapSeparator.ScanLine> b, bool c) {
+		private void AddGridLines(ArrayList<LaneAssigner.Lane> a, ArrayList<OverlapSeparator.ScanLine> b, bool c) {
 			CellDescriptor[] array = GetCellDataPerLine(a);
 			if (array == null) {
 				return;
@@ -338,8 +338,8 @@ namespace W3 {
 				return W3.IEnumerableExtensions.Compare(line1.index, line2.index);
 			});
 		}
-		private W3e<GroupAlignmentStage.Line> GetGridLines(W3e<OverlapSeparator.ScanLine> a) {
-			W3e<GroupAlignmentStage.Line> list = new W3e<GroupAlignmentStage.Line>();
+		private ArrayList<GroupAlignmentStage.Line> GetGridLines(ArrayList<OverlapSeparator.ScanLine> a) {
+			ArrayList<GroupAlignmentStage.Line> list = new ArrayList<GroupAlignmentStage.Line>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.G39(i));
 				if (line.orientation == IML.sME) {
@@ -353,10 +353,10 @@ namespace W3 {
 		/// bottom or right edge. Example: a row at 100 with height 50, with offsets 10 and 30,
 		/// becomes position 110 with height 70.
 		/// </summary>
-		private void UpdateGrid(W3e<OverlapSeparator.ScanLine> a, W3e<OverlapSeparator.ScanLine> b) {
+		private void UpdateGrid(ArrayList<OverlapSeparator.ScanLine> a, ArrayList<OverlapSeparator.ScanLine> b) {
 			YList<Row> yList = grid.GetRows();
 			YList<Column> yList2 = grid.GetColumns();
-			W3e<GroupAlignmentStage.Line> list = GetGridLines(a);
+			ArrayList<GroupAlignmentStage.Line> list = GetGridLines(a);
 			// The list is empty when no grid lines were added, and the grid is then left as it is.
 			if (!list.q3k()) {
 				foreach (Row row in yList) {
@@ -368,7 +368,7 @@ namespace W3 {
 					row.Height = num2 - num;
 				}
 			}
-			W3e<GroupAlignmentStage.Line> list2 = GetGridLines(b);
+			ArrayList<GroupAlignmentStage.Line> list2 = GetGridLines(b);
 			if (list2.q3k()) {
 				return;
 			}
@@ -381,7 +381,7 @@ namespace W3 {
 				column.Width = num4 - num3;
 			}
 		}
-		private void ApplyLineOffsets(W3e<OverlapSeparator.ScanLine> a) {
+		private void ApplyLineOffsets(ArrayList<OverlapSeparator.ScanLine> a) {
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.G39(i));
 				this.ApplyLineOffset(a2);
@@ -400,7 +400,7 @@ namespace W3 {
 		}
 		private OverlapSeparator.NodeBox RegisterObstacle(DefaultingHashMap<object, OverlapSeparator.NodeBox> a, GroupAlignmentStage.Line b, LaneAssigner.Item c) {
 			OverlapSeparator.NodeBox obstacle;
-			if (c.GetGroupId() == aM3.mMl) {
+			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				obstacle = a[c];
 			} else {
 				NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
@@ -480,18 +480,18 @@ namespace W3 {
 		/// spacing minimumNodeDistance. Parent and child pairs get only 0.01, so a child can sit close to its
 		/// group's border. A group's own other borders get no constraint.
 		/// </summary>
-		protected override void CreateIntraConstraints(VXuM a, ConstraintOrientation b, LaneAssigner.Item c, TXuR d) {
-			W3e<TXuR> sources = new W3e<TXuR>();
+		protected override void CreateIntraConstraints(ConstraintLayouter a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
+			ArrayList<IConstraintLayoutNode> sources = new ArrayList<IConstraintLayoutNode>();
 			sources.K3x(d);
-			W3e<TXuR> originBorders = new W3e<TXuR>();
-			W3e<TXuR> list = new W3e<TXuR>();
-			W3e<LaneAssigner.Item> neighbors = c.overlapping;
-			if (c.GetGroupId() == aM3.mMl) {
+			ArrayList<IConstraintLayoutNode> originBorders = new ArrayList<IConstraintLayoutNode>();
+			ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
+			ArrayList<LaneAssigner.Item> neighbors = c.overlapping;
+			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
 					LaneAssigner.Item other = neighbors.G39(i);
-					if (other.GetGroupId() != aM3.mMl) {
-						HXlV nodeElement = (HXlV)(other.GetOwner());
+					if (other.GetGroupId() != AlignmentLineKind.mMl) {
+						GraphNodeLayoutNodeBase nodeElement = (GraphNodeLayoutNodeBase)(other.GetOwner());
 						Node node = nodeElement.lXlZ();
 						Node parent = groupLayoutHelper.GetParent(node);
 						if (parent == group) {
@@ -518,8 +518,8 @@ namespace W3 {
 				Node node3 = ((NodeConstraint)c.GetOwner()).lXlZ();
 				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
 					LaneAssigner.Item other2 = neighbors.G39(j);
-					if (other2.GetGroupId() != aM3.mMl) {
-						HXlV nodeElement2 = (HXlV)(other2.GetOwner());
+					if (other2.GetGroupId() != AlignmentLineKind.mMl) {
+						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
 						originBorders.K3x(nodeElement2);
 					} else {
 						GroupAlignmentStage.GroupBorder border2 = (GroupAlignmentStage.GroupBorder)(other2.GetOwner());
@@ -534,10 +534,10 @@ namespace W3 {
 				}
 			}
 			if (!originBorders.q3k()) {
-				a.kXuZ<TXuR, TXuR>(sources, originBorders, b, minimumNodeDistance);
+				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, originBorders, b, minimumNodeDistance);
 			}
 			if (!list.q3k()) {
-				a.kXuZ<TXuR, TXuR>(sources, list, b, 0.01);
+				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, list, b, 0.01);
 			}
 		}
 		/// <summary>
@@ -548,7 +548,7 @@ namespace W3 {
 			for (int i = 0; i < a.members.S3H(); i = i + 1) {
 				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
 				Node node = null;
-				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == aM3.mMl) {
+				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.mMl) {
 					node = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				} else {
 					NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
@@ -562,7 +562,7 @@ namespace W3 {
 			return null;
 		}
 		protected override bool IsHorizontalAlignmentCompGroup(LaneAssigner.Lane a) {
-			return a.groupId.HasValue && a.groupId.GetValueOrDefault() == aM3.oM1;
+			return a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.oM1;
 		}
 		/// <summary>
 		/// Frames belong to one run and must not carry into the next.
@@ -571,8 +571,8 @@ namespace W3 {
 			base.CleanUp(a);
 			groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 		}
-		private W3e<GroupAlignmentStage.BorderElement> CreateBorderElements(W3e<GroupAlignmentStage.GroupBorder> a) {
-			W3e<GroupAlignmentStage.BorderElement> list = new W3e<GroupAlignmentStage.BorderElement>();
+		private ArrayList<GroupAlignmentStage.BorderElement> CreateBorderElements(ArrayList<GroupAlignmentStage.GroupBorder> a) {
+			ArrayList<GroupAlignmentStage.BorderElement> list = new ArrayList<GroupAlignmentStage.BorderElement>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
 				GroupAlignmentStage.GroupBorder border = a.G39(i);
 				RectD bounds = border.Bounds;
@@ -590,12 +590,12 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private VXuM CreateSolver(W3e<TXuR> a, AlignmentPolicy b, bool c, W3e<LaneAssigner.Lane> d, W3e<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
 			if (c && cellInfo != null) {
-				W3e<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
-				y3p.u30<TXuR>(a, cells);
+				ArrayList<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
+				y3p.u30<IConstraintLayoutNode>(a, cells);
 			}
-			VXuM solver = new VXuM(a, abortController);
+			ConstraintLayouter solver = new ConstraintLayouter(a, abortController);
 			solver.CXRw(false);
 			if (c && cellInfo != null) {
 				this.CreateGridConstraints(solver, e, d, b, g);
@@ -626,7 +626,7 @@ namespace W3 {
 			return elements;
 		}
 		private LaneAssigner.Result BuildLines(GroupAlignmentStage.ElementSet a, AlignmentPolicy b) {
-			W3e<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
+			ArrayList<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
 			bTv.YTU(list, b);
 			// Vertical borders take part only in X snapping, and horizontal borders only in Y
 			// snapping.
@@ -641,7 +641,7 @@ namespace W3 {
 		public GroupAlignmentStage() {
 			groupFrames = new DefaultingHashMap<Node, GroupAlignmentStage.GroupFrame>();
 		}
-		internal class GroupBorder : XXu5 {
+		internal class GroupBorder : ConstraintLayoutNodeBase {
 			internal RectD Bounds;
 			internal readonly Side BorderSide;
 			internal readonly InsetsD Insets;
@@ -690,11 +690,11 @@ namespace W3 {
 		private sealed class BorderElement : LaneAssigner.Item {
 			private readonly GroupAlignmentStage.GroupBorder border;
 			private readonly IMapper<Node, CellDescriptor> cellDescriptors;
-			internal BorderElement(RectD a, double b, double c, GroupAlignmentStage.GroupBorder d, IMapper<Node, CellDescriptor> e) : base(a, new PointD(b, c), aM3.mMl, d.GetPolicy(), -1) {
+			internal BorderElement(RectD a, double b, double c, GroupAlignmentStage.GroupBorder d, IMapper<Node, CellDescriptor> e) : base(a, new PointD(b, c), AlignmentLineKind.mMl, d.GetPolicy(), -1) {
 				this.border = d;
 				this.cellDescriptors = e;
 			}
-			public override TXuR GetOwner() {
+			public override IConstraintLayoutNode GetOwner() {
 				return this.border;
 			}
 			/// <summary>
@@ -746,32 +746,32 @@ namespace W3 {
 			}
 		}
 		internal sealed class ElementSet {
-			internal W3e<NodeConstraint> Nodes;
-			internal W3e<GroupAlignmentStage.GroupBorder> VerticalBorders;
-			internal W3e<GroupAlignmentStage.GroupBorder> HorizontalBorders;
-			internal W3e<TXuR> GetHorizontalElements() {
-				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR>(list, Nodes);
-				y3p.u30<TXuR>(list, HorizontalBorders);
+			internal ArrayList<NodeConstraint> Nodes;
+			internal ArrayList<GroupAlignmentStage.GroupBorder> VerticalBorders;
+			internal ArrayList<GroupAlignmentStage.GroupBorder> HorizontalBorders;
+			internal ArrayList<IConstraintLayoutNode> GetHorizontalElements() {
+				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
+				y3p.u30<IConstraintLayoutNode>(list, Nodes);
+				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
 				return list;
 			}
-			internal W3e<TXuR> GetVerticalElements() {
-				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR>(list, Nodes);
-				y3p.u30<TXuR>(list, VerticalBorders);
+			internal ArrayList<IConstraintLayoutNode> GetVerticalElements() {
+				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
+				y3p.u30<IConstraintLayoutNode>(list, Nodes);
+				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
-			public W3e<TXuR> GetAllElements() {
-				W3e<TXuR> list = new W3e<TXuR>();
-				y3p.u30<TXuR>(list, Nodes);
-				y3p.u30<TXuR>(list, HorizontalBorders);
-				y3p.u30<TXuR>(list, VerticalBorders);
+			public ArrayList<IConstraintLayoutNode> GetAllElements() {
+				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
+				y3p.u30<IConstraintLayoutNode>(list, Nodes);
+				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
+				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ElementSet() {
-				this.Nodes = new W3e<NodeConstraint>();
-				this.VerticalBorders = new W3e<GroupAlignmentStage.GroupBorder>();
-				this.HorizontalBorders = new W3e<GroupAlignmentStage.GroupBorder>();
+				this.Nodes = new ArrayList<NodeConstraint>();
+				this.VerticalBorders = new ArrayList<GroupAlignmentStage.GroupBorder>();
+				this.HorizontalBorders = new ArrayList<GroupAlignmentStage.GroupBorder>();
 			}
 		}
 		private sealed class Line : OverlapSeparator.ScanLine {

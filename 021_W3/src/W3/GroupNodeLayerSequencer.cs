@@ -15,9 +15,9 @@ namespace W3
     {
         private readonly ISequencer coreSequencer;
 
-        private readonly U73X layerSupport;
+        private readonly BusBundleHandler layerSupport;
 
-        internal GroupNodeLayerSequencer(ISequencer coreSequencer, U73X layerSupport)
+        internal GroupNodeLayerSequencer(ISequencer coreSequencer, BusBundleHandler layerSupport)
         {
             this.coreSequencer = coreSequencer;
             this.layerSupport = layerSupport;
@@ -69,7 +69,7 @@ namespace W3
                     }
                 }
 
-                if (!Y7L.E7o(groups))
+                if (!CollectionUtil.IsNullOrEmpty(groups))
                 {
                     IList<EdgeGroup> targetGroups = new List<EdgeGroup>();
                     IList<EdgeGroup> sourceGroups = new List<EdgeGroup>();
@@ -92,7 +92,7 @@ namespace W3
                         }
                     }
 
-                    if (!Y7L.E7o(targetGroups))
+                    if (!CollectionUtil.IsNullOrEmpty(targetGroups))
                     {
                         // Target group nodes go into a new layer at the current index, right
                         // before the current layer.
@@ -123,7 +123,7 @@ namespace W3
                         ++layerIndex;
                     }
 
-                    if (!Y7L.E7o(sourceGroups))
+                    if (!CollectionUtil.IsNullOrEmpty(sourceGroups))
                     {
                         // Source group nodes go into a new layer directly after the current layer.
                         HierarchicalLayoutLayer sourceLayer = layoutContext.InsertLayer(HierarchicalLayoutLayerType.SourceGroupNodes, layerIndex + 1);

@@ -15,7 +15,7 @@ namespace W3
 		protected YList<Node> nodes;
 		private readonly INodeData nodeData;
 
-		internal abstract W3e<PointD> CreateShape();
+		internal abstract ArrayList<PointD> CreateShape();
 
 		internal GroupShapeBuilder(INodeData data)
 		{
@@ -33,9 +33,9 @@ namespace W3
 		/// point, so the shape has at least one point and the offset arrays hold one fewer entry
 		/// than the point count.
 		/// </summary>
-		internal void Apply(VXuM target)
+		internal void Apply(ConstraintLayouter target)
 		{
-			W3e<PointD> shape = CreateShape();
+			ArrayList<PointD> shape = CreateShape();
 			YList<Node> others = new YList<Node>((IEnumerable<Node>)nodes);
 			// Pops from a copy, so the builder's own node list stays intact; the popped node is
 			// passed apart from the rest.
@@ -49,7 +49,7 @@ namespace W3
 				offsetsX[i - 1] = point.X - origin.X;
 				offsetsY[i - 1] = point.Y - origin.Y;
 			}
-			target.aXuF<TXuR>(GetItem(first), GetItems(others), offsetsX, offsetsY);
+			target.AddRelativePositionConstraints<IConstraintLayoutNode>(GetItem(first), GetItems(others), offsetsX, offsetsY);
 		}
 
 		/// <summary>
@@ -62,26 +62,26 @@ namespace W3
 			double sumY = 0.0;
 			foreach (Node item in list)
 			{
-				Ag5D.LydL position = GetNodeCenter(item);
+				OrganicLayoutCore.OrganicNodeInfo position = GetNodeCenter(item);
 				sumX += position.AydM;
 				sumY += position.bydx;
 			}
 			return new PointD(sumX / list.Count, sumY / list.Count);
 		}
 
-		internal Ag5D.LydL GetNodeCenter(Node node)
+		internal OrganicLayoutCore.OrganicNodeInfo GetNodeCenter(Node node)
 		{
 			return nodeData.GetNodeCenter(node);
 		}
 
-		internal TXuR GetItem(Node node)
+		internal IConstraintLayoutNode GetItem(Node node)
 		{
 			return nodeData.GetItem(node);
 		}
 
-		internal W3e<TXuR> GetItems(YList<Node> list)
+		internal ArrayList<IConstraintLayoutNode> GetItems(YList<Node> list)
 		{
-			W3e<TXuR> result = new W3e<TXuR>();
+			ArrayList<IConstraintLayoutNode> result = new ArrayList<IConstraintLayoutNode>();
 			foreach (Node item in list)
 			{
 				result.K3x(nodeData.GetItem(item));
@@ -99,7 +99,7 @@ namespace W3
 
 			internal double aspectRatio;
 
-			protected abstract W3e<PointD> CreateShape(PointD center, double radiusX, double radiusY, sbyte orientation);
+			protected abstract ArrayList<PointD> CreateShape(PointD center, double radiusX, double radiusY, sbyte orientation);
 
 			internal ProportionalShapeBuilder(Tg80.yyNX shapeSettings, INodeData data)
 				: base(data)
@@ -178,7 +178,7 @@ namespace W3
 				int count = 0;
 				foreach (Node item in nodes)
 				{
-					Ag5D.LydL position = GetNodeCenter(item);
+					OrganicLayoutCore.OrganicNodeInfo position = GetNodeCenter(item);
 					MutableVector2D direction = new MutableVector2D(new PointD(position.AydM, position.bydx), center);
 					double angle = Math.Atan2(direction.GetY(), direction.GetX());
 					angle = ((!(angle < 0.0)) ? angle : (6.283185307179586 + angle));
@@ -195,7 +195,7 @@ namespace W3
 			/// The dominant axis sets one radius to the half spread and the other to that divided
 			/// by the aspect ratio, e.g. half width 40 with ratio 2 gives radii 40 and 20.
 			/// </summary>
-			internal override W3e<PointD> CreateShape()
+			internal override ArrayList<PointD> CreateShape()
 			{
 				PointD center = GetCenter(nodes);
 				double[] halfSizes = new double[2]
@@ -276,9 +276,9 @@ namespace W3
 
 		internal interface INodeData
 		{
-			TXuR GetItem(Node node);
+			IConstraintLayoutNode GetItem(Node node);
 
-			Ag5D.LydL GetNodeCenter(Node node);
+			OrganicLayoutCore.OrganicNodeInfo GetNodeCenter(Node node);
 		}
 	}
 }

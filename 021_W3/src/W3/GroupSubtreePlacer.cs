@@ -482,12 +482,12 @@ namespace W3
 		{
 			TreeLayout.SubtreeShape shape = nodeShapeProvider[localRoot];
 			D0e shapeBuilder = new D0e(FramedSubtreePlacerBase.PlacerMatrix.X5lC, shape);
-			D9n.g53U transformer = new D9n.g53U(shapeBuilder, shapeBuilder);
+			OrthogonalBoundedRoute.TwoShapeRoute transformer = new OrthogonalBoundedRoute.TwoShapeRoute(shapeBuilder, shapeBuilder);
 			// The builder is updated both before and after the transformation steps, so the shape
 			// is finalized only once the rotations are done.
 			shapeBuilder.n0n();
 			Edge inEdge = localRoot.YX3r;
-			LayoutPortCandidate portCandidate = inEdge != null ? uUh.tUF(inEdge) : null;
+			LayoutPortCandidate portCandidate = inEdge != null ? PortCandidateSupport.tUF(inEdge) : null;
 			switch (parentConnectorDirection)
 			{
 				case ParentConnectorDirection.Up:

@@ -280,7 +280,7 @@ namespace W3
 
 		private readonly IMapper<Node, int> proxySides;
 
-		private readonly LEF random;
+		private readonly SeededRandom random;
 
 		internal IMapper<Node, bool> nodeFilter;
 
@@ -292,7 +292,7 @@ namespace W3
 			this.edgeReconnections = new YList<GroupingSupport.EdgeReconnection>();
 			// A fixed seed of 0 keeps the random positions used by SortLayers the same from run to
 			// run.
-			this.random = new LEF(0L);
+			this.random = new SeededRandom(0L);
 			this.graph = graph;
 			this.context = context;
 			this.nodeColumns = nodeColumns;
@@ -385,7 +385,7 @@ namespace W3
 			this.rootGroup.Y7Rv(context, ignoredNodes);
 		}
 
-		internal void AssignLayers(U73X layering)
+		internal void AssignLayers(BusBundleHandler layering)
 		{
 			if (!this.HasGroups)
 			{
@@ -612,7 +612,7 @@ namespace W3
 					}
 				}
 			}
-			if (!Y7L.E7o<Node>(overlapping))
+			if (!CollectionUtil.IsNullOrEmpty<Node>(overlapping))
 			{
 				bool hasSources = false;
 				bool hasTargets = false;
@@ -1431,7 +1431,7 @@ namespace W3
 			this.HideGroups();
 		}
 
-		internal void UpdateBorderLine(P7Qi borders, HierarchicalLayoutLayer layer, bool top, double offset)
+		internal void UpdateBorderLine(SelfLoopSegmentPlacer borders, HierarchicalLayoutLayer layer, bool top, double offset)
 		{
 			if (!this.HasGroups)
 			{
@@ -1440,7 +1440,7 @@ namespace W3
 			this.rootGroup.Q71v(borders, layer, top, offset);
 		}
 
-		internal void UpdateGroupBorderDistances(P7Qi borders, HierarchicalLayoutLayer layer, bool top, double offset)
+		internal void UpdateGroupBorderDistances(SelfLoopSegmentPlacer borders, HierarchicalLayoutLayer layer, bool top, double offset)
 		{
 			if (!this.HasGroups)
 			{
@@ -1469,7 +1469,7 @@ namespace W3
 							group.D7l1 = distance;
 							if (borderLine != null)
 							{
-								P7Qi.KynP range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + padding.Top);
 							}
 						}
@@ -1479,7 +1479,7 @@ namespace W3
 							group.S7lL = distance - offset - node.Layout.Y;
 							if (borderLine != null)
 							{
-								P7Qi.KynP range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + insets.Value.Bottom);
 							}
 						}
@@ -1624,7 +1624,7 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			IMapper<Node, NodePortCandidates> nodePortCandidates = this.graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
 			PortCandidateAssigner portCandidateHelper = new PortCandidateAssigner(context, nodePortCandidates);
-			V7Hm edgeCategories = V7Hm.s7Hp(this.graph);
+			RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(this.graph);
 			foreach (Edge edge in this.graph.Edges)
 			{
 				HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
@@ -2982,7 +2982,7 @@ namespace W3
 			return type == HierarchicalLayoutNodeType.GroupBegin || type == HierarchicalLayoutNodeType.GroupEnd;
 		}
 
-		internal double EnsureDistance(P7Qi borders, double minDistance, double offset)
+		internal double EnsureDistance(SelfLoopSegmentPlacer borders, double minDistance, double offset)
 		{
 			if (this.HasGroups)
 			{
@@ -3030,7 +3030,7 @@ namespace W3
 		private int ShiftPositions(GroupTreeNode group, int layer, int[] positions, int[] minPositions, int[] maxPositions, IComparer<object> comparer, int shift)
 		{
 			List<object> items = new List<object>(group.i71j(layer));
-			cgB.Jgz<object>(items, comparer);
+			ListHelpers.StableSort<object>(items, comparer);
 			for (int i = 0; i < items.Count; i++)
 			{
 				object item = items[i];
@@ -3914,7 +3914,7 @@ namespace W3
 						}
 					}
 				}
-				V7Hm edgeCategories = V7Hm.s7Hp(graph);
+				RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(graph);
 				// The edge categories can add more nodes to the result before the descendants of
 				// groups with alternative bounds are marked true.
 				if (edgeCategories != null && edgeCategories.j7Hc())
@@ -3972,13 +3972,13 @@ namespace W3
 
 		// Settings and steps the hierarchical core hands over; the grouping steps above read the
 		// uniform port groups, edge groups and sequence constraints from the graph themselves.
-		private U73X layeringSupport;
+		private BusBundleHandler layeringSupport;
 
 		private bool minimumFirstLastSegmentLengthConsidered;
 
 		private bool uniformPortAssignment;
 
-		internal void SetLayeringSupport(U73X support) => this.layeringSupport = support;
+		internal void SetLayeringSupport(BusBundleHandler support) => this.layeringSupport = support;
 
 		internal void SetMinimumFirstLastSegmentLengthConsidered(bool value) => this.minimumFirstLastSegmentLengthConsidered = value;
 

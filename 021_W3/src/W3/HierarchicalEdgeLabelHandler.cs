@@ -42,7 +42,7 @@ namespace W3
         // During the label placement algorithm we have to keep track of arrow labels along
         // node by node basis since their position must be adjusted before the regular bbox-calculator
         // can do its work
-        private IMapper<Node, List<C7Np>> nodeArrowLabels;
+        private IMapper<Node, List<NodeArrowLabel>> nodeArrowLabels;
 
         private readonly FYu<EQJ> assignedArrowLabels = new FYu<EQJ>();
 
@@ -232,7 +232,7 @@ namespace W3
             Node node,
             HierarchicalLayoutContext context,
             i7fV contextCenterLabel,
-            IMapper<Node, a7q4> criticalEdgePriorityNodeMapping
+            IMapper<Node, SubcomponentProxyData> criticalEdgePriorityNodeMapping
         )
         {
             var nodeContext = context.GetNodeContext(node);
@@ -289,8 +289,8 @@ namespace W3
         /// edge that would be distorted if we would expand the associated length via a label dummy node.</param>
         /// <seealso cref="i7fV"/>
         public void y7Lj(LayoutGraph graph, HierarchicalLayoutContext context,
-            IMapper<Node, List<EQJ>> edgeLabels, U73X portAssignment,
-            i7fV contextCenterLabel, IMapper<Node, a7q4> criticalEdgePriorityNodeMapping)
+            IMapper<Node, List<EQJ>> edgeLabels, BusBundleHandler portAssignment,
+            i7fV contextCenterLabel, IMapper<Node, SubcomponentProxyData> criticalEdgePriorityNodeMapping)
         {
             // Clears the arrow labels found in an earlier run so stale entries don't survive into
             // this one.
@@ -302,8 +302,8 @@ namespace W3
                 return;
             }
 
-            this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<C7Np>>();
-            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, C7Np.XyS3>();
+            this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<NodeArrowLabel>>();
+            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeArrowLabel.XyS3>();
             foreach (var node in graph.Nodes)
             {
                 var labels = edgeLabels?[node];
@@ -345,7 +345,7 @@ namespace W3
                         foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed? LabelAlongEdgePlacements.AtTarget 
                                                                        : LabelAlongEdgePlacements.AtSource))
                         {
-                            var side = new C7Np(elj, reversed, nl, minimumDistance, assocEdge);
+                            var side = new NodeArrowLabel(elj, reversed, nl, minimumDistance, assocEdge);
                             // Labels the node storage rejects are not counted, so they stay on the
                             // dummy node and still need space there.
                             if (storage.MySY(side))
@@ -370,7 +370,7 @@ namespace W3
                             ? LabelAlongEdgePlacements.AtSource
                             : LabelAlongEdgePlacements.AtTarget))
                         {
-                            var side = new C7Np(elj, reversed, nl, minimumDistance, assocEdge);
+                            var side = new NodeArrowLabel(elj, reversed, nl, minimumDistance, assocEdge);
                             if (storage.MySY(side))
                             {
                                 continue;
@@ -401,13 +401,13 @@ namespace W3
         /// Builds the per-node storage lazily and caches it, so every dummy that shares a real node
         /// sees the same occupied space.
         /// </summary>
-        private C7Np.XyS3 GetStorage(Node node, IMapper<Node, C7Np.XyS3> nodeStorage, HierarchicalLayoutContext context,
+        private NodeArrowLabel.XyS3 GetStorage(Node node, IMapper<Node, NodeArrowLabel.XyS3> nodeStorage, HierarchicalLayoutContext context,
             LayoutGraph graph)
         {
             var ret = nodeStorage[node];
             if (ret == null)
             {
-                ret = C7Np.u7Nf(node, context, graph, this.edgeGap);
+                ret = NodeArrowLabel.u7Nf(node, context, graph, this.edgeGap);
                 nodeStorage[node] = ret;
             }
 
@@ -415,9 +415,9 @@ namespace W3
         }
 
         /// <summary>
-        /// Adds a given <see cref="C7Np"/> instance to the associated map of a given node.
+        /// Adds a given <see cref="NodeArrowLabel"/> instance to the associated map of a given node.
         /// </summary>
-        internal void S7LJ(C7Np label, Node node)
+        internal void S7LJ(NodeArrowLabel label, Node node)
         {
             // Does nothing unless y7Lj has created the map. The label is also recorded as
             // assigned, which other passes use to skip it.
@@ -426,7 +426,7 @@ namespace W3
                 var list = this.nodeArrowLabels[node];
                 if (list == null)
                 {
-                    list = new List<C7Np>();
+                    list = new List<NodeArrowLabel>();
                     this.nodeArrowLabels[node] = list;
                 }
                 list.Add(label);
@@ -435,18 +435,18 @@ namespace W3
         }
 
         /// <summary>
-        /// Returns the list of <see cref="C7Np"/> instances that have been associated to a given node.
+        /// Returns the list of <see cref="NodeArrowLabel"/> instances that have been associated to a given node.
         /// </summary>
-        internal List<C7Np> q7LT(Node node)
+        internal List<NodeArrowLabel> q7LT(Node node)
         {
             return this.nodeArrowLabels?[node];
         }
 
         /// <summary>
-        /// Retrieves the <see cref="C7Np"/> list that are associated to a given node and for which results have been
+        /// Retrieves the <see cref="NodeArrowLabel"/> list that are associated to a given node and for which results have been
         /// cached during previous layout calculations in the given graph.
         /// </summary>
-        internal static List<C7Np> d7Lv(Node node, LayoutGraph graph)
+        internal static List<NodeArrowLabel> d7Lv(Node node, LayoutGraph graph)
         {
             return HierarchicalEdgeLabelHandler.l7Lo(graph).q7LT(node);
         }
@@ -585,7 +585,7 @@ namespace W3
         /// Returns null when the graph has no labels at all.
         /// </summary>
         public IList<HierarchicalLayoutLayer> b7L9(LayoutGraph graph, HierarchicalLayoutContext context,
-            GroupingSupport sameLayerEdgeManager, U73X portAssignment)
+            GroupingSupport sameLayerEdgeManager, BusBundleHandler portAssignment)
         {
             if (!this.HasLabels(graph))
             {
@@ -922,7 +922,7 @@ namespace W3
         /// </summary>
         private void ResizeGhostNode(Node ghostNode, Edge edge, LayoutGraph graph, IList<EQJ> execs, bool reversed,
             HierarchicalLayoutContext context,
-            U73X portAssignment)
+            BusBundleHandler portAssignment)
         {
             if (execs == null)
             {
@@ -1077,7 +1077,7 @@ namespace W3
         /// Does the same sizing as ResizeGhostNode for each node that holds long-edge labels, and
         /// also updates the port of an attached same-layer edge.
         /// </summary>
-        private void ResizeLabelNodes(LayoutGraph graph, HierarchicalLayoutContext context, U73X portAssignment)
+        private void ResizeLabelNodes(LayoutGraph graph, HierarchicalLayoutContext context, BusBundleHandler portAssignment)
         {
             IList<EQJ> labelsL = new List<EQJ>(10);
             IList<EQJ> labelsR = new List<EQJ>(10);
@@ -1263,7 +1263,7 @@ namespace W3
         /// Determine the side of the label on a label dummy, relative to its associated edge. Takes special edges into
         /// account and respects adopted side preferences and edge targets.
         /// </summary>
-        private bool IsOnReversedSide(EQJ ec, Edge realEdge, bool reversed, U73X portAssignment, HierarchicalLayoutContext context)
+        private bool IsOnReversedSide(EQJ ec, Edge realEdge, bool reversed, BusBundleHandler portAssignment, HierarchicalLayoutContext context)
         {
             if (portAssignment.isBusEdgeGroup(ec))
             {
@@ -1828,11 +1828,11 @@ namespace W3
         {
             if (horizontal)
             {
-                cgB.Jgz(list, HierarchicalEdgeLabelHandler.reverseComparer);
+                ListHelpers.StableSort(list, HierarchicalEdgeLabelHandler.reverseComparer);
             }
             else
             {
-                cgB.Jgz(list, HierarchicalEdgeLabelHandler.forwardComparer);
+                ListHelpers.StableSort(list, HierarchicalEdgeLabelHandler.forwardComparer);
             }
         }
 
@@ -1901,7 +1901,7 @@ namespace W3
             var requiredSize = this.B7mA(
                 graph,
                 edge,
-                t7QL.q7Qm,
+                AxisOrientation.q7Qm,
                 lrMaxValues,
                 true,
                 posH,
@@ -2017,7 +2017,7 @@ namespace W3
             this.centerPlacementDeterminesBendPositions = value;
         }
 
-        public SizeD B7mA(LayoutGraph graph, Edge edge, t7QL orientation, double[] sidesLorR, bool edgeBased,
+        public SizeD B7mA(LayoutGraph graph, Edge edge, AxisOrientation orientation, double[] sidesLorR, bool edgeBased,
             bool L2R, HierarchicalLayoutContext context)
         {
             return this.E7mE(graph, edge, orientation, sidesLorR, edgeBased, L2R, p7m9.r7mc, context);
@@ -2029,7 +2029,7 @@ namespace W3
         /// swapped when edgeBased is false.
         /// </summary>
         public SizeD E7mE(
-            LayoutGraph graph, Edge edge, t7QL orientation,
+            LayoutGraph graph, Edge edge, AxisOrientation orientation,
             double[] sidesLorR, bool edgeBased, bool L2R, p7m9 sidesFilter,
             HierarchicalLayoutContext context
         )
@@ -2109,7 +2109,7 @@ namespace W3
                         var inverse = this.UsesLeftSide(preferred, sideOfEdge);
                         var ab = inverse ? lix : rix;
                         var multiplyingIndex = inverse ? lix : rix;
-                        if (orientation == t7QL.q7Qm)
+                        if (orientation == AxisOrientation.q7Qm)
                         {
                             if (lrMaxValues[ab] > 0)
                             {
@@ -2150,7 +2150,7 @@ namespace W3
                             lrMaxValues[ab] = System.Math.Max(lrMaxValues[ab], cm);
                         }
                     }
-                    else if (orientation == t7QL.q7Qm)
+                    else if (orientation == AxisOrientation.q7Qm)
                     {
                         if (edgeBased)
                         {
@@ -2271,13 +2271,13 @@ namespace W3
                     var sls = this.raggedLineCalculator.GetSmallestMultipleGreaterOrEqual(this.GetOctilinearOffset(context, e));
                     if (isProxySource)
                     {
-                        var dims = this.B7mA(graph, e, t7QL.q7Qm, new double[2], true, true, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, true, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }
                     else
                     {
-                        var dims = this.B7mA(graph, e, t7QL.q7Qm, new double[2], true, false, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, false, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }

@@ -47,7 +47,7 @@ namespace W3
       // With originalOrderWins, the comparers come from the existing order; otherwise another pair
       // is used.
       var comparers = originalOrderWins ? PortAlignmentSplitter.CreateUnsplit(graph, layoutContext) : PortAlignmentSplitter.Split(graph, layoutContext);
-      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, bg4L.bg4A, G7ZO.t7Zr, UgCC.dgC4);
+      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, UgCC.dgC4);
       if (normalizeSelfLoops)
       {
         foreach (var graphEdge in graph.Edges)
@@ -215,7 +215,7 @@ namespace W3
         LayerCrossingCounter c,
         Comparison<Edge> outEdgeComparison,
         Comparison<Edge> inEdgeComparison,
-        k7jr random,
+        SameLayerCrossingCounter random,
         bool useAlternationRule = true)
     {
       var n1 = nl1.Info;
@@ -518,7 +518,7 @@ namespace W3
     /// <summary>
     /// Performes an ordering step in the iteratively optimization loop of <see cref="EdgeOrderComparers"/>.
     /// </summary>
-    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], MXHq> crossMinStrategyFactory, k7jr swimlaneDescriptor,
+    public static void k7t7(LayerSequencingData gi, RandomSource random, Func<ListCell<Node>[], int[], DepthFirstSearch> crossMinStrategyFactory, SameLayerCrossingCounter swimlaneDescriptor,
         IHierarchicalConstraintSupport postsorter, Comparison<Node> swimlaneComparison, bool noInterSwimlaneCrossingOptimization = true, bool postProcessSwimlanes = true)
     {
       var graph = gi.Graph;
@@ -571,8 +571,8 @@ namespace W3
       graph.PerformSortEdges(normalInEdgeComparer.Compare, normalOutEdgeComparer.Compare, gi.EdgeBuffer);
 
       var strategy = crossMinStrategyFactory(nodeArray, layerArray);
-      strategy.CXHp(false);
-      strategy.jXHf(true);
+      strategy.SetDirected(false);
+      strategy.SetLookFurther(true);
       strategy.Start(graph, startNode);
 
       if(postsorter != null)
@@ -595,7 +595,7 @@ namespace W3
       {
         for(var i = 0; i < gi.Layers.Length; i++)
         {
-          swimlaneDescriptor.S7jT(i, T7jM.b7jx, false);
+          swimlaneDescriptor.S7jT(i, LayerSweepDirection.b7jx, false);
         }
       }
     }
@@ -620,7 +620,7 @@ namespace W3
           gi.EdgeBuffer);
     }
 
-    public static bool p7ty(int nodeIndex, bool isEnd, LayerSequencingData rankingData, GroupingSupport parameters, U73X contextData)
+    public static bool p7ty(int nodeIndex, bool isEnd, LayerSequencingData rankingData, GroupingSupport parameters, BusBundleHandler contextData)
     {
       if(!parameters.HasGroups)
       {
@@ -649,7 +649,7 @@ namespace W3
       return isEnd;
     }
 
-    public static bool X7tN(int nodeIndex, bool isStart, LayerSequencingData rankingData, GroupingSupport parameters, U73X contextData)
+    public static bool X7tN(int nodeIndex, bool isStart, LayerSequencingData rankingData, GroupingSupport parameters, BusBundleHandler contextData)
     {
       if(!parameters.HasGroups)
       {

@@ -15,8 +15,8 @@ namespace W3
 {
     internal interface IItemEvaluator
     {
-        bool Accepts(cgjK item);
-        double GetWeight(cgjK item);
+        bool Accepts(OrganicLayoutContext item);
+        double GetWeight(OrganicLayoutContext item);
     }
 
     internal interface ISeriesParallelEdgeRouter
@@ -34,7 +34,7 @@ namespace W3
 
     internal interface IItemHandler
     {
-        void Handle(cgjK item, OrganicLayoutState context);
+        void Handle(OrganicLayoutContext item, OrganicLayoutState context);
     }
 
     internal interface IEdgeCollector
@@ -100,7 +100,7 @@ namespace W3
         InsetsD GetInsets();
         SizeD GetMinimumSize();
         IGroupBox GetParent();
-        W3e<IGroupBox> GetChildren();
+        ArrayList<IGroupBox> GetChildren();
         bool IsGroup { get; }
         bool IsEmpty { get; }
         bool IsFixed { get; }
@@ -329,8 +329,8 @@ namespace W3
 
     internal interface INodeAggregationFilter
     {
-        bool Accepts(yXV7 item);
-        bool Aggregate(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> aggregationInfos, yXV7 item);
+        bool Accepts(NodeAggregationSettings item);
+        bool Aggregate(LayoutGraph graph, IMapper<Node, NodeAggregationInfo> aggregationInfos, NodeAggregationSettings item);
     }
 
     internal enum GroupHandling : sbyte
@@ -594,8 +594,8 @@ namespace W3
 
     internal interface IEdgeRoutingStep
     {
-        void Apply(EWzB data);
-        void RouteEdges(EWzB data);
+        void Apply(AreaEdgeRoutingData data);
+        void RouteEdges(AreaEdgeRoutingData data);
         ILayoutAlgorithm GetRouter();
     }
 
@@ -718,7 +718,7 @@ namespace W3
 
     internal interface IResultCombiner
     {
-        rgKi Combine(OrganicLayoutState.OrganicNodeInfo state, cgjK item, rgKi previous);
+        rgKi Combine(OrganicLayoutState.OrganicNodeInfo state, OrganicLayoutContext item, rgKi previous);
     }
 
     internal interface ITreeItemVisitor

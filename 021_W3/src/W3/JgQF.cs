@@ -22,8 +22,8 @@ namespace W3
         private SubstructureLayoutBase CreateLayoutStage(OrganicLayout layout)
         {
             var stage = new IndexedStarStage();
-            stage.JgQb(agS5.VgSL(layout));
-            stage.pgQc(agS5.hgS3(layout, Vgis, mgiZ, true));
+            stage.JgQb(OrganicSubstructureHelpers.VgSL(layout));
+            stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, mgiZ, true));
             stage.vgSQ(SubstructureLayoutBase.bgSu(this));
             return stage;
         }
@@ -33,7 +33,7 @@ namespace W3
             return CreateLayoutStage(layout);
         }
 
-        private class IndexedStarStage : jgQS
+        private class IndexedStarStage : StarSubstructureLayout
         {
             internal override void uNDt(Bgih subNodes,
                 LayoutGraph parentGraph,
@@ -42,20 +42,20 @@ namespace W3
                 // The index data is removed after the base step so the parent graph does not keep
                 // a key that only the sub graph needed.
                 base.uNDt(subNodes, parentGraph, subGraph);
-                if (parentGraph.Context.GetItemData(jgQS.SgQq) != null)
+                if (parentGraph.Context.GetItemData(StarSubstructureLayout.SgQq) != null)
                 {
-                    parentGraph.Context.Remove(jgQS.SgQq);
+                    parentGraph.Context.Remove(StarSubstructureLayout.SgQq);
                 }
             }
 
             internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
             {
-                var subIndices = agS5.egSY(subNodes);
+                var subIndices = OrganicSubstructureHelpers.egSY(subNodes);
                 if (subIndices != null)
                 {
                     // With no indices the key is never added, and the star stage then treats all
                     // nodes as a single segment.
-                    subGraph.Context.AddItemData(jgQS.SgQq, subIndices);
+                    subGraph.Context.AddItemData(StarSubstructureLayout.SgQq, subIndices);
                 }
                 base.vNDc(subNodes, subGraph);
             }

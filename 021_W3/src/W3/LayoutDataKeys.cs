@@ -205,7 +205,7 @@ namespace W3
         internal static readonly ValueDataKey<IReadOnlyList<HierarchicalLayoutLayer>> SequenceConstraintLayersDataKey = new ValueDataKey<IReadOnlyList<HierarchicalLayoutLayer>>("zaldaNia.Layout.Hierarchical.GraphBasedSequenceConstraintSupport.LayersDataKey");
         internal static readonly NodeDataKey<bool> GridComponentPlaceBeforeBusDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Hierarchical.GridComponentDescriptor.PlaceBeforeBusDataKey", false);
         internal static readonly NodeDataKey<int> GridComponentRootOffsetDataKey = new NodeDataKey<int>("zaldaNia.Layout.Hierarchical.GridComponentDescriptor.RootOffsetDataKey", 0);
-        internal static readonly ValueDataKey<U73X> GridComponentSupportInstanceDataKey = new ValueDataKey<U73X>("zaldaNia.Layout.Hierarchical.GridComponentSupport.InstanceDataKey");
+        internal static readonly ValueDataKey<BusBundleHandler> GridComponentSupportInstanceDataKey = new ValueDataKey<BusBundleHandler>("zaldaNia.Layout.Hierarchical.GridComponentSupport.InstanceDataKey");
         /// <summary>
         /// The identifier contains "Ytf", which the field name leaves out. Lookups by identifier
         /// must use the string exactly as written.
@@ -264,7 +264,7 @@ namespace W3
         /// </summary>
         internal static readonly EdgeDataKey<Edge> SourcePortGroupMasterEdgeDataKey = new EdgeDataKey<Edge>("zaldaNia.Layout.Hierarchical.PortGroupHelper.SourcePortGroupMasterEdgeDataKey", null);
         internal static readonly EdgeDataKey<Edge> TargetPortGroupMasterEdgeDataKey = new EdgeDataKey<Edge>("zaldaNia.Layout.Hierarchical.PortGroupHelper.TargetPortGroupMasterEdgeDataKey", null);
-        internal static readonly ValueDataKey<V7Hm> RecursiveEdgeSupportInstanceDataKey = new ValueDataKey<V7Hm>("zaldaNia.Layout.Hierarchical.RecursiveEdgeSupport.InstanceDataKey");
+        internal static readonly ValueDataKey<RecursiveEdgeSupport> RecursiveEdgeSupportInstanceDataKey = new ValueDataKey<RecursiveEdgeSupport>("zaldaNia.Layout.Hierarchical.RecursiveEdgeSupport.InstanceDataKey");
         /// <summary>
         /// All self-loop distance and length keys are plain doubles defaulting to 0d. Unset edges
         /// read as zero.
@@ -285,8 +285,8 @@ namespace W3
         /// Per-node int array. The default is null rather than an empty array.
         /// </summary>
         internal static readonly NodeDataKey<int[]> SubcomponentGroupLayersDataKey = new NodeDataKey<int[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.GroupLayersDataKey", null);
-        internal static readonly ValueDataKey<O7ki.Jyqe[]> SubcomponentIntegratedComponentsInfoDataKey = new ValueDataKey<O7ki.Jyqe[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.IntegratedComponentsInfoDataKey");
-        internal static readonly NodeDataKey<a7q4> SubcomponentComponentDataDataKey = new NodeDataKey<a7q4>("zaldaNia.Layout.Hierarchical.SubcomponentStage.SubcomponentComponentDataDataKey", null);
+        internal static readonly ValueDataKey<SubcomponentStage.Jyqe[]> SubcomponentIntegratedComponentsInfoDataKey = new ValueDataKey<SubcomponentStage.Jyqe[]>("zaldaNia.Layout.Hierarchical.SubcomponentStage.IntegratedComponentsInfoDataKey");
+        internal static readonly NodeDataKey<SubcomponentProxyData> SubcomponentComponentDataDataKey = new NodeDataKey<SubcomponentProxyData>("zaldaNia.Layout.Hierarchical.SubcomponentStage.SubcomponentComponentDataDataKey", null);
         /// <summary>
         /// The identifier again carries "Ytf", unlike the field name.
         /// </summary>
@@ -480,7 +480,7 @@ namespace W3
         /// Per-node ISize, defaulting to null.
         /// </summary>
         internal static readonly NodeDataKey<ISize> BarycenterAffectedNodesSizeDataKey = new NodeDataKey<ISize>("zaldaNia.Layout.PlaceNodesAtBarycenterStage.AffectedNodesSizeDataKey", null);
-        internal static readonly ValueDataKey<uUh> PortCandidateSupportKey = new ValueDataKey<uUh>("zaldaNia.Layout.PortCandidateSupport.PortCandidateSupportKey");
+        internal static readonly ValueDataKey<PortCandidateSupport> PortCandidateSupportKey = new ValueDataKey<PortCandidateSupport>("zaldaNia.Layout.PortCandidateSupport.PortCandidateSupportKey");
         internal static readonly ValueDataKey<EdgeBundling> RadialBundleEdgeBundlingDataKey = new ValueDataKey<EdgeBundling>("zaldaNia.Layout.Radial.RadialBundleLayout.EdgeBundlingDataKey");
         internal static readonly NodeDataKey<bool> RadialCenterNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Radial.RadialLayout.CenterNodesDataKey", false);
         internal static readonly NodeDataKey<int> RadialLayerIdDataKey = new NodeDataKey<int>("zaldaNia.Layout.Radial.RadialLayout.LayerIdDataKey", 0);
@@ -573,7 +573,7 @@ namespace W3
         /// </summary>
         internal static readonly NodeDataKey<int> MultiLayerAlternativeLayerIndexDataKey = new NodeDataKey<int>("zaldaNia.Layout.Tree.MultiLayerSubtreePlacer.AlternativeLayerIndexDataKey", 0);
         internal static readonly NodeDataKey<int> MultiLayerIndexDataKey = new NodeDataKey<int>("zaldaNia.Layout.Tree.MultiLayerSubtreePlacer.MultiLayerIndexDataKey", 0);
-        internal static readonly NodeDataKey<mhJ.z51y> LevelAlignedDistanceToParentMapDataKey = new NodeDataKey<mhJ.z51y>("zaldaNia.Layout.Tree.LevelAlignedSubtreePlacerImpl.DistanceToParentMapDataKey", null);
+        internal static readonly NodeDataKey<LevelAlignedSubtreePlacerImpl.AlignedLayer> LevelAlignedDistanceToParentMapDataKey = new NodeDataKey<LevelAlignedSubtreePlacerImpl.AlignedLayer>("zaldaNia.Layout.Tree.LevelAlignedSubtreePlacerImpl.DistanceToParentMapDataKey", null);
         internal static readonly NodeDataKey<bool> LeftRightDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Tree.LeftRightSubtreePlacer.LeftRightDataKey", false);
         internal static readonly NodeDataKey<bool> RadialTreeInterleavedNodesDataKey = new NodeDataKey<bool>("zaldaNia.Layout.Tree.RadialTreeLayout.InterleavedNodesDataKey", false);
         internal static readonly NodeDataKey<System.Comparison<Edge>> RadialTreeOutEdgeComparisonDataKey = new NodeDataKey<System.Comparison<Edge>>("zaldaNia.Layout.Tree.RadialTreeLayout.OutEdgeComparisonDataKey", null);

@@ -157,7 +157,7 @@ namespace W3
                 YList<Edge> yList2 = parallelEdges[edge];
                 if (yList2 == null) { continue; }
                 // Marks all members of the bundle as seen.
-                W3.Y7L.N73(hashSet, yList2);
+                W3.CollectionUtil.AddAll(hashSet, yList2);
                 yList.Add(yList2);
             }
             return yList.ToArray();
@@ -176,7 +176,7 @@ namespace W3
         /// </summary>
         internal static int MinCostFlowWithLowerBounds([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> lCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> uCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> cost0DP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> supplyDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> dualsNM)
         {
-            WX9b a = new WX9b();
+            CapacityScalingMinCostFlow a = new CapacityScalingMinCostFlow();
             return a.eX9a(graph, lCapDP, uCapDP, cost0DP, supplyDP, flowEM, dualsNM);
         }
 
@@ -206,7 +206,7 @@ namespace W3
         /// </summary>
         internal static int MinCostSourceSinkFlow([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node s, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node t, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> uCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> cost0DP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM, [zaldaNia.Annotations.CanBeNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> dualsNM)
         {
-            WX9b a = new WX9b();
+            CapacityScalingMinCostFlow a = new CapacityScalingMinCostFlow();
             return a.WX9c(graph, s, t, uCapDP, cost0DP, flowEM, dualsNM);
         }
 
@@ -217,7 +217,7 @@ namespace W3
         /// </summary>
         internal static int MaxFlow([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node source, [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node sink, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> eCapDP, [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flowEM)
         {
-            PX9y a = new PX9y();
+            PushRelabelMaxFlow a = new PushRelabelMaxFlow();
             return a.KX9L(graph, source, sink, eCapDP, flowEM);
         }
 

@@ -414,7 +414,7 @@ namespace W3
                         // walked backwards and others forwards.
                         if (leftLowerToLeft.Count > 0)
                         {
-                            cgB.Jgz<Edge>(leftLowerToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftLowerToLeft, offsetComparer);
                             // Walked backwards so that, after each item is inserted just before
                             // the node, the list ends up in sorted order.
                             for (int i = leftLowerToLeft.Count - 1; i >= 0; i--)
@@ -439,7 +439,7 @@ namespace W3
 
                         if (leftOutEdges.Count > 0)
                         {
-                            cgB.Jgz<Edge>(leftOutEdges, outEdgeComparer);
+                            ListHelpers.StableSort<Edge>(leftOutEdges, outEdgeComparer);
                             for (int i = 0; i < leftOutEdges.Count; i++)
                             {
                                 Edge edge = leftOutEdges[i];
@@ -460,7 +460,7 @@ namespace W3
 
                         if (leftLowerToRight.Count > 0)
                         {
-                            cgB.Jgz<Edge>(leftLowerToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftLowerToRight, offsetComparer);
                             for (int i = leftLowerToRight.Count - 1; i >= 0; i--)
                             {
                                 Edge edge = leftLowerToRight[i];
@@ -481,7 +481,7 @@ namespace W3
 
                         if (leftUpperToLeft.Count > 0)
                         {
-                            cgB.Jgz<Edge>(leftUpperToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftUpperToLeft, offsetComparer);
                             for (int i = 0; i < leftUpperToLeft.Count; i++)
                             {
                                 Edge edge = leftUpperToLeft[i];
@@ -502,7 +502,7 @@ namespace W3
 
                         if (leftInEdges.Count > 0)
                         {
-                            cgB.Jgz<Edge>(leftInEdges, inEdgeComparer);
+                            ListHelpers.StableSort<Edge>(leftInEdges, inEdgeComparer);
                             for (int i = 0; i < leftInEdges.Count; i++)
                             {
                                 Edge edge = leftInEdges[i];
@@ -523,7 +523,7 @@ namespace W3
 
                         if (leftUpperToRight.Count > 0)
                         {
-                            cgB.Jgz<Edge>(leftUpperToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(leftUpperToRight, offsetComparer);
                             for (int i = 0; i < leftUpperToRight.Count; i++)
                             {
                                 Edge edge = leftUpperToRight[i];
@@ -544,7 +544,7 @@ namespace W3
 
                         if (rightUpperToLeft.Count > 0)
                         {
-                            cgB.Jgz<Edge>(rightUpperToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightUpperToLeft, offsetComparer);
                             // Walked backwards for the same reason as on the left side: the
                             // outermost proxy has to end up furthest from the node.
                             for (int i = rightUpperToLeft.Count - 1; i >= 0; i--)
@@ -568,7 +568,7 @@ namespace W3
 
                         if (rightInEdges.Count > 0)
                         {
-                            cgB.Jgz<Edge>(rightInEdges, inEdgeComparer);
+                            ListHelpers.StableSort<Edge>(rightInEdges, inEdgeComparer);
                             for (int i = 0; i < rightInEdges.Count; i++)
                             {
                                 Edge edge = rightInEdges[i];
@@ -590,7 +590,7 @@ namespace W3
 
                         if (rightUpperToRight.Count > 0)
                         {
-                            cgB.Jgz<Edge>(rightUpperToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightUpperToRight, offsetComparer);
                             for (int i = rightUpperToRight.Count - 1; i >= 0; i--)
                             {
                                 Edge edge = rightUpperToRight[i];
@@ -612,7 +612,7 @@ namespace W3
 
                         if (rightLowerToLeft.Count > 0)
                         {
-                            cgB.Jgz<Edge>(rightLowerToLeft, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightLowerToLeft, offsetComparer);
                             for (int i = 0; i < rightLowerToLeft.Count; i++)
                             {
                                 Edge edge = rightLowerToLeft[i];
@@ -634,7 +634,7 @@ namespace W3
 
                         if (rightOutEdges.Count > 0)
                         {
-                            cgB.Jgz<Edge>(rightOutEdges, outEdgeComparer);
+                            ListHelpers.StableSort<Edge>(rightOutEdges, outEdgeComparer);
                             for (int i = 0; i < rightOutEdges.Count; i++)
                             {
                                 Edge edge = rightOutEdges[i];
@@ -656,7 +656,7 @@ namespace W3
 
                         if (rightLowerToRight.Count > 0)
                         {
-                            cgB.Jgz<Edge>(rightLowerToRight, offsetComparer);
+                            ListHelpers.StableSort<Edge>(rightLowerToRight, offsetComparer);
                             for (int i = 0; i < rightLowerToRight.Count; i++)
                             {
                                 Edge edge = rightLowerToRight[i];
@@ -719,7 +719,7 @@ namespace W3
                 LayoutPortCandidate candidate = ((associatedNode == associatedEdge.Source) ? context.GetEdgeContext(associatedEdge).SelectedSourcePortCandidate : context.GetEdgeContext(associatedEdge).SelectedTargetPortCandidate);
                 // Only side ports on a node whose context carries shape border lines need this
                 // step.
-                if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is Q7Z9 shapedContext)
+                if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is RegularNodeContext shapedContext)
                 {
                     PointD topLeft = node.Layout.TopLeft;
                     BorderLine upperLine = shapedContext.v7Zc(0, layout);
@@ -1082,7 +1082,7 @@ namespace W3
             IList<Edge> polylineEdges = new List<Edge>(120);
             double offset = 0.0;
             LayoutAbortController abortController = graph.Context.LayoutAbortController;
-            P7Qi channel = new P7Qi(snapper, abortController);
+            SelfLoopSegmentPlacer channel = new SelfLoopSegmentPlacer(snapper, abortController);
             // The time budget is split evenly across layers unless it is unlimited. For example,
             // 1000 ms over 4 layers gives each channel 250 ms.
             TimeSpan maximumDuration = abortController.timeToStopTime();
@@ -1139,7 +1139,7 @@ namespace W3
             DefaultingHashMap<Edge, Node> directEdgeNodes = new DefaultingHashMap<Edge, Node>();
             foreach (Node directNode in directSameLayerNodes)
             {
-                I7ZU directContext = (I7ZU)context.GetNodeContext(directNode);
+                DistanceNodeContext directContext = (DistanceNodeContext)context.GetNodeContext(directNode);
                 for (int i = 0; i < directContext.k7Zn.Length; i++)
                 {
                     Edge key = directContext.k7Zn[i];
@@ -1317,7 +1317,7 @@ namespace W3
                         // When the row changes, the channel gets a segment for the row boundary.
                         // That segment keeps the gap of the rows between, and the paddings on both
                         // sides, free.
-                        P7Qi.KynP rowSegment = channel.o7Qv(currentRow, rowGap, previousRow.BottomPadding, currentRow.TopPadding, double.MinValue, false, double.MaxValue, true);
+                        SelfLoopSegmentPlacer.SegmentData rowSegment = channel.o7Qv(currentRow, rowGap, previousRow.BottomPadding, currentRow.TopPadding, double.MinValue, false, double.MaxValue, true);
                         rowSegment.fynV = previousRow.Position + previousRow.MinimumHeight;
                         rowSegment.hynk = rowSegment.fynV;
                     }
@@ -1422,7 +1422,7 @@ namespace W3
                                         YList<MutablePoint> bends = GetBends(edge);
                                         if (IsOctilinear(context, edge))
                                         {
-                                            P7Qi.KynP segment = channel.W7QJ(edge);
+                                            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(edge);
                                             if (!double.IsNaN(segment.Rynv))
                                             {
                                                 // Octilinear segment: a 45-degree diagonal runs from
@@ -1571,7 +1571,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, true, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, true, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = Math.Min(segment.Dynp, targetBound);
                                     segment.Mynh = Math.Min(segment.Mynh, targetLimit);
@@ -1601,7 +1601,7 @@ namespace W3
                                     portLocations.Add(targetLocation);
                                     if (targetLocation.X != center.X)
                                     {
-                                        P7Qi.KynP segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, lastEdge, offset, center, targetLocation, true, false, labelHelper);
+                                        SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, lastEdge, offset, center, targetLocation, true, false, labelHelper);
                                         portLocations.Add(center);
                                         segment.fynV = sourceBound;
                                         segment.hynk = sourceLimit;
@@ -1672,7 +1672,7 @@ namespace W3
                                 portLocations.Add(targetLocation);
                                 if (center.X != targetLocation.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.fynV = Math.Max(segment.fynV, sourceBound);
                                     segment.hynk = Math.Max(segment.hynk, sourceLimit);
@@ -1702,7 +1702,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, firstEdge, innerGroupId, true, firstEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, firstEdge, innerGroupId, true, firstEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = targetBound;
                                     segment.Mynh = targetLimit;
@@ -1746,7 +1746,7 @@ namespace W3
                                     targetNode.Layout.SetCenter(targetLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        P7Qi.KynP segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2016,7 +2016,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, inEdge, groupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = Math.Min(segment.Dynp, targetBound);
                                     segment.Mynh = Math.Min(segment.Mynh, targetLimit);
@@ -2039,7 +2039,7 @@ namespace W3
                                 portLocations.Add(targetLocation);
                                 if (targetLocation.X != center.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, innerGroupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.fynV = sourceBound;
                                     segment.hynk = sourceLimit;
@@ -2068,7 +2068,7 @@ namespace W3
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        P7Qi.KynP segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2238,7 +2238,7 @@ namespace W3
                                 double upperBound = GetUpperBound(channel, targetContext, targetLocation.Y + offset);
                                 if (center.X != targetLocation.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, outEdge, groupId, true, outEdge, outEdge, offset, center, targetLocation, false, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.fynV = Math.Max(segment.fynV, sourceBound);
                                     segment.hynk = Math.Max(segment.hynk, sourceLimit);
@@ -2264,7 +2264,7 @@ namespace W3
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
                                 {
-                                    P7Qi.KynP segment = AddSegment(graph, context, channel, inEdge, innerGroupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
+                                    SelfLoopSegmentPlacer.SegmentData segment = AddSegment(graph, context, channel, inEdge, innerGroupId, true, inEdge, inEdge, offset, sourceLocation, center, true, false, labelHelper);
                                     portLocations.Add(center);
                                     segment.Dynp = targetBound;
                                     segment.Mynh = targetLimit;
@@ -2293,7 +2293,7 @@ namespace W3
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        P7Qi.KynP segment = channel.W7QJ(lastEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(lastEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2395,7 +2395,7 @@ namespace W3
 
                     // Labels placed on horizontal segments take the Y their segment was given. A
                     // segment without a position uses the channel's fallback Y.
-                    foreach (P7Qi.KynP item in channel.t7iI())
+                    foreach (SelfLoopSegmentPlacer.SegmentData item in channel.t7iI())
                     {
                         LongEdgeLabelConfiguration labelCandidate = item.nynf;
                         if (IsLabelCandidate(labelCandidate))
@@ -2424,7 +2424,7 @@ namespace W3
                     currentRow = layer.Row;
                     if (currentRow != null)
                     {
-                        P7Qi.KynP rowSegment = channel.o7Qv(currentRow, 0.0, currentRow.BottomPadding, 0.0, double.MinValue, true, double.MaxValue, true);
+                        SelfLoopSegmentPlacer.SegmentData rowSegment = channel.o7Qv(currentRow, 0.0, currentRow.BottomPadding, 0.0, double.MinValue, true, double.MaxValue, true);
                         rowSegment.fynV = currentRow.Position + currentRow.MinimumHeight;
                         rowSegment.hynk = rowSegment.fynV;
                     }
@@ -2532,7 +2532,7 @@ namespace W3
         /// minus horizontal distance minus vertical gap". For example, required 25, horizontal 10
         /// and gap 5 need 10 more. The result is never lower than the value passed in.
         /// </summary>
-        private double UpdateRequiredExtraDistance(HierarchicalLayoutContext context, P7Qi channel, Edge sourceEdge, Edge targetEdge, PointD sourceLocation, PointD targetLocation, double offset, double extraDistance)
+        private double UpdateRequiredExtraDistance(HierarchicalLayoutContext context, SelfLoopSegmentPlacer channel, Edge sourceEdge, Edge targetEdge, PointD sourceLocation, PointD targetLocation, double offset, double extraDistance)
         {
             HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(sourceEdge.Source);
             HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(targetEdge.Target);
@@ -2759,7 +2759,7 @@ namespace W3
         /// For group proxies, the channel segment of the group, or else the group record, pushes
         /// the bound down below the group. Other nodes keep y unchanged.
         /// </summary>
-        private double GetLowerBound(P7Qi channel, HierarchicalLayoutNodeContext nodeContext, double y)
+        private double GetLowerBound(SelfLoopSegmentPlacer channel, HierarchicalLayoutNodeContext nodeContext, double y)
         {
             if (!IsGroupProxy(nodeContext))
             {
@@ -2767,7 +2767,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            P7Qi.KynP segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
 
@@ -2775,7 +2775,7 @@ namespace W3
         /// For group proxies, the top of the group's channel segment caps the bound. Other nodes
         /// keep y unchanged.
         /// </summary>
-        private double GetUpperBound(P7Qi channel, HierarchicalLayoutNodeContext nodeContext, double y)
+        private double GetUpperBound(SelfLoopSegmentPlacer channel, HierarchicalLayoutNodeContext nodeContext, double y)
         {
             if (!IsGroupProxy(nodeContext))
             {
@@ -2783,7 +2783,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            P7Qi.KynP segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
             if (segment != null)
             {
                 return Math.Min(y, segment.Dynp);
@@ -2798,7 +2798,7 @@ namespace W3
         /// segment that touches a group proxy, the channel gets an ordering link with weight 1
         /// between the group and the segment.
         /// </summary>
-        private P7Qi.KynP AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, P7Qi channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, HierarchicalEdgeLabelHandler labelHelper)
+        private SelfLoopSegmentPlacer.SegmentData AddSegment(LayoutGraph graph, HierarchicalLayoutContext context, SelfLoopSegmentPlacer channel, object item, object groupId, bool innerGroup, Edge firstEdge, Edge lastEdge, double offset, PointD start, PointD end, bool upperSide, bool bothMustBeBacked, HierarchicalEdgeLabelHandler labelHelper)
         {
             double minimumDistance = Q77E(graph, context, firstEdge);
             double thickness = GetThickness(context, firstEdge);
@@ -2806,7 +2806,7 @@ namespace W3
             // orthogonal counts as octilinear here.
             bool octilinear = (innerGroup ? HasGroupedStyle(context, firstEdge) : IsOctilinear(context, firstEdge));
             double octilinearLength = GetOctilinearSegmentLength(context, firstEdge);
-            P7Qi.KynP result;
+            SelfLoopSegmentPlacer.SegmentData result;
             if (groupId != null)
             {
                 result = channel.r7Q9(item, groupId, thickness, minimumDistance, start.X, upperSide, end.X, bothMustBeBacked, octilinear, octilinearLength);
@@ -3202,10 +3202,10 @@ namespace W3
         /// the channel's own need, the missing layer distance, the minimum extra distance and the
         /// polyline length and slope deficits.
         /// </summary>
-        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, P7Qi channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, HierarchicalEdgeLabelHandler labelHelper)
+        private double RouteChannel(LayoutGraph graph, HierarchicalLayoutContext context, HierarchicalLayoutLayer sourceLayer, double sourceBottom, HierarchicalLayoutLayer targetLayer, double targetTop, SelfLoopSegmentPlacer channel, IList<Edge> polylineEdges, double offset, double minimumExtraDistance, YList<PointD> portLocations, bool skipLabels, HierarchicalEdgeLabelHandler labelHelper)
         {
             double[] xCoordinates = GetSortedXCoordinates(portLocations);
-            foreach (P7Qi.KynP item in channel.t7iI())
+            foreach (SelfLoopSegmentPlacer.SegmentData item in channel.t7iI())
             {
                 LongEdgeLabelConfiguration labelCandidate = item.nynf;
                 if (!IsLabelCandidate(labelCandidate))
@@ -3308,12 +3308,12 @@ namespace W3
                                     }
                                 }
 
-                                cgB.P7W<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
-                                cgB.P7W<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
+                                ListHelpers.StableSort<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
+                                ListHelpers.StableSort<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.SourcePortLocation.X, edge2.SourcePortLocation.X));
                                 AssignSourceBends(rightToLeft, lowerY, context, gridSnapper);
                                 AssignSourceBends(leftToRight, lowerY, context, gridSnapper);
-                                cgB.P7W<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
-                                cgB.P7W<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
+                                ListHelpers.StableSort<Edge>(rightToLeft, (edge1, edge2) => W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
+                                ListHelpers.StableSort<Edge>(leftToRight, (edge1, edge2) => -W3.IEnumerableExtensions.Compare(edge1.TargetPortLocation.X, edge2.TargetPortLocation.X));
                                 AssignTargetBends(rightToLeft, upperY, chainLength, offset, context, gridSnapper);
                                 AssignTargetBends(leftToRight, upperY, chainLength, offset, context, gridSnapper);
                                 foreach (Edge bundleEdge in bundle)
@@ -3801,7 +3801,7 @@ namespace W3
             if (isTop)
             {
                 border.SetMinValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y - insets.Value.Top);
-                if (nodeContext is Q7Z9 shapedContext && shapedContext.J7Zt(0) is BorderLine shapeLine)
+                if (nodeContext is RegularNodeContext shapedContext && shapedContext.J7Zt(0) is BorderLine shapeLine)
                 {
                     // The shared shape line is moved to layout coordinates for merging and then
                     // moved back. Skipping the undo would shift it again on the next merge.
@@ -3826,7 +3826,7 @@ namespace W3
             else
             {
                 border.SetMaxValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y + layout.Height + insets.Value.Bottom);
-                if (nodeContext is Q7Z9 shapedContext2 && shapedContext2.J7Zt(2) is BorderLine shapeLine2)
+                if (nodeContext is RegularNodeContext shapedContext2 && shapedContext2.J7Zt(2) is BorderLine shapeLine2)
                 {
                     shapeLine2.AddPositionOffset(layout.X);
                     shapeLine2.AddValueOffset(layout.Y + offset);

@@ -28,8 +28,8 @@ namespace W3
 			var predecessor = graph.CreateNodeDataMap<Edge>();
 
 			var search = new PredecessorSearch(predecessor);
-			search.CXHp(directed);
-			search.jXHf(false);
+			search.SetDirected(directed);
+			search.SetLookFurther(false);
 			search.Start(graph, startNode);
 
 			// A null entry means the end node was never reached, or it is the node the search
@@ -82,7 +82,7 @@ namespace W3
             }
 
             var visit = new TreeDepthSearch(data);
-            visit.CXHp(false);
+            visit.SetDirected(false);
 
             visit.Start(graph);
 
@@ -648,7 +648,7 @@ namespace W3
         /// <summary>
         /// Stores for each reached node the edge by which it was reached.
         /// </summary>
-        private sealed class PredecessorSearch : MXHq
+        private sealed class PredecessorSearch : DepthFirstSearch
         {
             private readonly IMapper<Node, Edge> predecessor;
 
@@ -657,7 +657,7 @@ namespace W3
                 this.predecessor = predecessor;
             }
 
-            protected override void jNJ5(Edge edge, Node node)
+            protected override void LeaveEdge(Edge edge, Node node)
             {
                 predecessor[node] = edge;
             }
@@ -666,7 +666,7 @@ namespace W3
         /// <summary>
         /// Propagates the two deepest branches of each node to its parent.
         /// </summary>
-        private sealed class TreeDepthSearch : MXHq
+        private sealed class TreeDepthSearch : DepthFirstSearch
         {
             private readonly NodeDepthInfo[] data;
 
@@ -675,7 +675,7 @@ namespace W3
                 this.data = data;
             }
 
-            protected override void jNJ5(Edge edge, Node node)
+            protected override void LeaveEdge(Edge edge, Node node)
             {
                 var parent = edge.Opposite(node);
                 var parentInfo = data[parent.Index];

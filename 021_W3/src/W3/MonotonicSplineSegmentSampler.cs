@@ -64,7 +64,7 @@ namespace W3
 
 		private void ReplaceByRepresentatives(Channel context, List<SegmentBundle> mergedSegments)
 		{
-			W3e<EdgeSegmentCell> map = context.GetSegments();
+			ArrayList<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0; i < mergedSegments.Count; i++)
 			{
 				SegmentBundle merged = mergedSegments[i];
@@ -93,7 +93,7 @@ namespace W3
 
 		private void RestoreOriginalSegments(Channel context)
 		{
-			W3e<EdgeSegmentCell> map = context.GetSegments();
+			ArrayList<EdgeSegmentCell> map = context.GetSegments();
 			for (int i = 0, count = context.EntryCount(); i < count; ++i)
 			{
 				SegmentBundle merged = context.GetEntry(i);
@@ -161,7 +161,7 @@ namespace W3
 			comparer.CompareGroupsFirst = true;
 			foreach (YList<EdgeSegmentCell> segmentGroup in groups)
 			{
-				cgB.Jgz<EdgeSegmentCell>(segmentGroup, comparer);
+				ListHelpers.StableSort<EdgeSegmentCell>(segmentGroup, comparer);
 				LockGroup(context, segmentGroup);
 			}
 			// This must run after every group is locked, because it reads the positions assigned

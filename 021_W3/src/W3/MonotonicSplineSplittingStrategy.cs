@@ -185,7 +185,7 @@ namespace W3
 			if (entries != null && entries.Count > 0)
 			{
 				CellOccupancy routeInfoMap = cell.GetAttachedData();
-				IForwardIterator<EdgeSegmentsEntry> iter = Y7L.k7u(entries);
+				IForwardIterator<EdgeSegmentsEntry> iter = CollectionUtil.CreateIterator(entries);
 				while (iter.HasNext)
 				{
 					EdgeSegmentsEntry entry = iter.Next();
@@ -204,7 +204,7 @@ namespace W3
 		{
 			if (cell.GetAttachedData().GetRegistrations() != null)
 			{
-				W3e<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
+				ArrayList<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
 				for (int i = 0; i < i2r.S3H(); i++)
 				{
 					i2r.G39(i).Remove();
@@ -296,7 +296,7 @@ namespace W3
 				}
 			}
 			// An empty pending list is set to null so that OnCellCreated assigns nothing.
-			if (Y7L.E7o(pendingEntries))
+			if (CollectionUtil.IsNullOrEmpty(pendingEntries))
 			{
 				pendingEntries = null;
 			}

@@ -19,7 +19,7 @@ namespace W3
         /// </summary>
         internal static IMapper<Node, int> CreateGroupIndices(Bgih substructure)
         {
-            if (Y7L.E7o<NodeGroup>(substructure.agi6))
+            if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.agi6))
             {
                 return null;
             }
@@ -41,7 +41,7 @@ namespace W3
 
         private static void SortBySizeDescending(IList<NodeGroup> groups)
         {
-            cgB.P7W<NodeGroup>(groups, (first, second) => -IEnumerableExtensions.Compare(first.GetNodeCount(), second.GetNodeCount()));
+            ListHelpers.StableSort<NodeGroup>(groups, (first, second) => -IEnumerableExtensions.Compare(first.GetNodeCount(), second.GetNodeCount()));
         }
 
         public override int Compare(Node first, Node second)

@@ -52,7 +52,7 @@ namespace W3
 		
 		private SubstructureProcessor treeHandler;
 		
-		private e2tQ chainHandler;
+		private OrthogonalChainHandler chainHandler;
 		
 		private CycleSubstructureToolkit cycleHandler;
 		
@@ -455,9 +455,9 @@ namespace W3
 					{
 						M2Zh().E2pt(graph);
 					}
-					if (E2ZH() is p2hA)
+					if (E2ZH() is TreeSubstructureStage)
 					{
-						Q2Zz.r2ht(((p2hA) E2ZH()).W2h1());
+						Q2Zz.r2ht(((TreeSubstructureStage) E2ZH()).W2h1());
 					}
 				}
 				if (S2Za() != null)
@@ -568,15 +568,15 @@ namespace W3
 					System.Collections.Generic.ISet<Node> excludedNodes = new HashSet<Node>();
 					if (E2ZH() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, E2ZH().gNDy());
+						CollectionUtil.AddAll<Node>(excludedNodes, E2ZH().gNDy());
 					}
 					if (o2Zt() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, o2Zt().GetConnectorNodes());
+						CollectionUtil.AddAll<Node>(excludedNodes, o2Zt().GetConnectorNodes());
 					}
 					if (S2Za() != null)
 					{
-						Y7L.N73<Node>(excludedNodes, S2Za().e2tD());
+						CollectionUtil.AddAll<Node>(excludedNodes, S2Za().e2tD());
 					}
 					addedEdges.Splice(ConnectStarNeighbors(representation, markedEdges, excludedNodes, embedding));
 				}
@@ -893,15 +893,15 @@ namespace W3
 		
 		private bool HasSubstructures()
 		{
-			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !Y7L.E7o<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
+			if (o2Zt() != null && o2Zt().GetCycleParts() != null && !CollectionUtil.IsNullOrEmpty<CycleSubstructureToolkit.CyclePart>(o2Zt().GetCycleParts()))
 			{
 				return true;
 			}
-			if (E2ZH() != null && E2ZH().d2cR() != null && !Y7L.E7o<object>(E2ZH().d2cR()))
+			if (E2ZH() != null && E2ZH().d2cR() != null && !CollectionUtil.IsNullOrEmpty<object>(E2ZH().d2cR()))
 			{
 				return true;
 			}
-			if (S2Za() != null && S2Za().e2ti() != null && !Y7L.E7o<e2tQ.O56c>(S2Za().e2ti()))
+			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.IsNullOrEmpty<OrthogonalChainHandler.ChainInfo>(S2Za().e2ti()))
 			{
 				return true;
 			}
@@ -1067,12 +1067,12 @@ namespace W3
 			treeHandler = value;
 		}
 		
-		public e2tQ S2Za()
+		public OrthogonalChainHandler S2Za()
 		{
 			return chainHandler;
 		}
 		
-		public void e2Z9(e2tQ value)
+		public void e2Z9(OrthogonalChainHandler value)
 		{
 			chainHandler = value;
 		}

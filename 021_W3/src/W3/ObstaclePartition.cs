@@ -14,7 +14,7 @@ namespace W3
         private LayoutGraph hierarchyGraph;
         private IMapper<Node, PartitionCell> nodeToCell;
         private Dictionary<RoutingObstacle, IList<PartitionCell>> finalCoveredCells;
-        private Myk<RoutingObstacle, W3e<PartitionCell>> pendingCells;
+        private Myk<RoutingObstacle, ArrayList<PartitionCell>> pendingCells;
 
         private double obstacleSplitCost = 8;
         private double balanceCost = 2;
@@ -80,7 +80,7 @@ namespace W3
 
         private void FireCellSubdivided(PartitionCell cell, IList<PartitionCell> children)
         {
-            if (Y7L.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -92,7 +92,7 @@ namespace W3
 
         private void FireCellFinalized(PartitionCell cell)
         {
-            if (Y7L.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -104,7 +104,7 @@ namespace W3
 
         private void FireCellUnlocked(PartitionCell cell)
         {
-            if (Y7L.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -116,7 +116,7 @@ namespace W3
 
         private void FireCellCreated(PartitionCell cell)
         {
-            if (Y7L.E7o(listeners))
+            if (CollectionUtil.IsNullOrEmpty(listeners))
             {
                 return;
             }
@@ -137,7 +137,7 @@ namespace W3
             {
                 hierarchyGraph = LayoutGraph.CreateStructureGraph();
                 finalCoveredCells = new Dictionary<RoutingObstacle, IList<PartitionCell>>();
-                pendingCells = new Myk<RoutingObstacle, W3e<PartitionCell>>();
+                pendingCells = new Myk<RoutingObstacle, ArrayList<PartitionCell>>();
             }
             nodeToCell = zaldaNia.Utils.Mappers.CreateMapper<Node, PartitionCell>();
             Node node = hierarchyGraph.CreateNode();
@@ -146,14 +146,14 @@ namespace W3
             // The two orders are built once here. Splitting keeps them sorted, so children never
             // need to re-sort.
             List<RoutingObstacle> obstaclesByX = new List<RoutingObstacle>(obstacles);
-            cgB.P7W<RoutingObstacle>(obstaclesByX, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.X, o2.Bounds.X));
+            ListHelpers.StableSort<RoutingObstacle>(obstaclesByX, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.X, o2.Bounds.X));
             List<RoutingObstacle> obstaclesByY = new List<RoutingObstacle>(obstacles);
-            cgB.P7W<RoutingObstacle>(obstaclesByY, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.Y, o2.Bounds.Y));
+            ListHelpers.StableSort<RoutingObstacle>(obstaclesByY, (o1, o2) => IEnumerableExtensions.Compare(o1.Bounds.Y, o2.Bounds.Y));
             rootCell.partitionEntry = new CellData(rootCell, false, obstaclesByX, obstaclesByY);
             rootCell.partitionEntry.Node = node;
             foreach (RoutingObstacle obstacle in obstacles)
             {
-                W3e<PartitionCell> cells = new W3e<PartitionCell>();
+                ArrayList<PartitionCell> cells = new ArrayList<PartitionCell>();
                 cells.K3x(rootCell);
                 pendingCells[obstacle] = cells;
             }
@@ -298,7 +298,7 @@ namespace W3
             for (int k = 0; k < obstaclesByX.Count; k++)
             {
                 RoutingObstacle obstacle = obstaclesByX[k];
-                W3e<PartitionCell> cells = pendingCells[obstacle];
+                ArrayList<PartitionCell> cells = pendingCells[obstacle];
                 cells.z3r(cell);
             }
             // Release nulls the lists read by the loops above and by CreateChildCell, so it must
@@ -493,7 +493,7 @@ namespace W3
                 for (int i = 0; i < obstaclesByX.Count; i++)
                 {
                     RoutingObstacle obstacle = obstaclesByX[i];
-                    W3e<PartitionCell> cells = pendingCells[obstacle];
+                    ArrayList<PartitionCell> cells = pendingCells[obstacle];
                     cells.K3x(cell);
                 }
             }
@@ -533,12 +533,12 @@ namespace W3
             return list;
         }
 
-        private W3e<PartitionCell> GetPendingCells(RoutingObstacle obstacle)
+        private ArrayList<PartitionCell> GetPendingCells(RoutingObstacle obstacle)
         {
-            W3e<PartitionCell> cells = pendingCells[obstacle];
+            ArrayList<PartitionCell> cells = pendingCells[obstacle];
             if (cells == null)
             {
-                cells = new W3e<PartitionCell>();
+                cells = new ArrayList<PartitionCell>();
                 pendingCells[obstacle] = cells;
             }
             return cells;
@@ -600,7 +600,7 @@ namespace W3
         /// </summary>
         public IList<PartitionCell> GetCoveredCells(RoutingObstacle obstacle)
         {
-            W3e<PartitionCell> cells = GetPendingCells(obstacle);
+            ArrayList<PartitionCell> cells = GetPendingCells(obstacle);
             while (!cells.q3k())
             {
                 Object[] array = new Object[cells.S3H()];
@@ -700,15 +700,15 @@ namespace W3
                 ExtendRoot(Expand(bounds, extension));
             }
 
-            W3e<PartitionCell> pending = GetPendingCells(obstacle);
+            ArrayList<PartitionCell> pending = GetPendingCells(obstacle);
             IList<PartitionCell> covered = GetFinalCoveredCells(obstacle);
             // The obstacle is shrunk by 1e-06, so cells that merely touch its border are left
             // alone.
             RectD shrunkBounds = Expand(bounds, -1e-06);
             IList<PartitionCell> queue = new YList<PartitionCell> {rootCell};
-            while (!Y7L.E7o(queue))
+            while (!CollectionUtil.IsNullOrEmpty(queue))
             {
-                PartitionCell cell = Y7L.A7Q(queue, 0);
+                PartitionCell cell = CollectionUtil.A7Q(queue, 0);
                 if (SSU.yS6(cell.Bounds, shrunkBounds))
                 {
                     CellData data = GetData(cell);
@@ -954,9 +954,9 @@ namespace W3
         /// Returns only final cells intersecting the rectangle and never subdivides. Unsplit
         /// pending cells are skipped.
         /// </summary>
-        internal W3e<PartitionCell> FindFinalIntersectingCells(RectD rect)
+        internal ArrayList<PartitionCell> FindFinalIntersectingCells(RectD rect)
         {
-            W3e<PartitionCell> cells = new W3e<PartitionCell>();
+            ArrayList<PartitionCell> cells = new ArrayList<PartitionCell>();
             YList<PartitionCell> queue = new YList<PartitionCell> { rootCell };
             while (queue.tRP != 0)
             {
@@ -1208,7 +1208,7 @@ namespace W3
 
             internal List<PartitionCell> FinalNeighbors;
 
-            internal W3e<PartitionCell> PendingNeighbors;
+            internal ArrayList<PartitionCell> PendingNeighbors;
 
             internal Node Node;
 
@@ -1218,7 +1218,7 @@ namespace W3
                 ObstaclesByY = obstaclesByY;
                 Cell = cell;
                 FinalNeighbors = new List<PartitionCell>();
-                PendingNeighbors = new W3e<PartitionCell>();
+                PendingNeighbors = new ArrayList<PartitionCell>();
                 IsFinal = isFinal;
                 IsSubdivided = false;
             }

@@ -98,12 +98,12 @@ namespace W3
     }
 
     [NotNull]
-    internal W3e<yy2M> GetSeparations([NotNull] LayoutGraph graph)
+    internal ArrayList<MinDistanceNodePair> GetSeparations([NotNull] LayoutGraph graph)
     {
       if (separationData == null)
       {
         // A fresh empty list is returned so callers never have to check for null.
-        return new W3e<yy2M>();
+        return new ArrayList<MinDistanceNodePair>();
       }
       return separationData.CreateSeparations();
     }
@@ -114,7 +114,7 @@ namespace W3
       private readonly Dictionary<Containment, IEnumerable<Node>> nodesByKey;
 
       [NotNull]
-      private readonly W3e<Containment> keys;
+      private readonly ArrayList<Containment> keys;
 
       [NotNull]
       private readonly OptionalData owner;
@@ -127,7 +127,7 @@ namespace W3
       internal OrderData([NotNull] OptionalData owner)
       {
         this.owner = owner;
-        keys = new W3e<Containment>();
+        keys = new ArrayList<Containment>();
         nodesByKey =
             new Dictionary<Containment, IEnumerable<Node>>
             ();
@@ -181,12 +181,12 @@ namespace W3
         var kind = key.GetMode();
         switch (kind)
         {
-          case bg8V.Kg8F:
+          case ContainmentMode.Kg8F:
             var first = (Containment.UnconstrainedContainment) key;
             // The ratio is inverted for the swapped axes, for example 2 becomes 0.5. A ratio of 0
             // would give infinity.
             return Containment.CreateUnconstrained(first.IsFixOutputRatio(), 1.0d / first.GetRatio());
-          case bg8V.Wg8f:
+          case ContainmentMode.Wg8f:
             var second = (Containment.CircularContainment) key;
             // Inverted in the same way as the case above.
             return Containment.CreateCircular(1.0d / second.GetRatio());
@@ -212,14 +212,14 @@ namespace W3
       }
 
       [NotNull]
-      internal W3e<yy2M> CreateSeparations()
+      internal ArrayList<MinDistanceNodePair> CreateSeparations()
       {
-        var result = new W3e<yy2M>();
+        var result = new ArrayList<MinDistanceNodePair>();
         // Entries keep the order in which they were added.
         for (var i = 0; i < entries.Count; i++)
         {
           var entry = entries[i];
-          result.K3x(new yy2M(entry.First, entry.Second, entry.Distance));
+          result.K3x(new MinDistanceNodePair(entry.First, entry.Second, entry.Distance));
         }
         return result;
       }

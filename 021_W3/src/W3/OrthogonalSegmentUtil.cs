@@ -357,8 +357,8 @@ namespace W3 {
 
       IList<object> GetAllChains() {
         YList<object> chains = new YList<object>();
-        Y7L.N73(chains, GetChains(true));
-        Y7L.N73(chains, GetChains(false));
+        CollectionUtil.AddAll(chains, GetChains(true));
+        CollectionUtil.AddAll(chains, GetChains(false));
         return chains;
       }
 
@@ -371,7 +371,7 @@ namespace W3 {
         foreach (Node aNode in graph.Nodes) {
           centers.Add(aNode.Layout.Center);
         }
-        cgB.RgC(centers);
+        ListHelpers.StableSort(centers);
         IList<SegmentChain> chains = new YList<SegmentChain>();
         IMapper<Node, bool> visited = graph.CreateNodeDataMap<bool>();
         foreach (PointD pt in centers) {
@@ -428,7 +428,7 @@ namespace W3 {
       /// segments then stay in one open run and produce one edge sequence.
       /// </summary>
       void ProcessEvents(IList<SweepEvent> events) {
-        cgB.RgC(events);
+        ListHelpers.StableSort(events);
         int openCount = 0;
         int fixedCount = 0;
         YList<PointD> points = new YList<PointD>();
@@ -792,7 +792,7 @@ namespace W3 {
         if (!intersections.Contains(path[path.Length - 1])) {
           points.Add(path[path.Length - 1]);
         }
-        cgB.RgC(points);
+        ListHelpers.StableSort(points);
         return points;
       }
     }

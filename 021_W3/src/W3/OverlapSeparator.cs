@@ -17,7 +17,7 @@ namespace W3
 
 			internal double separation;
 
-			internal W3e<NodeBox> boxes = new();
+			internal ArrayList<NodeBox> boxes = new();
 
 			internal int index;
 
@@ -66,7 +66,7 @@ namespace W3
 
 			internal ScanLine horizontalLine;
 
-			internal jOr kind;
+			internal ObstacleKind kind;
 
 			public NodeBox(Node node, RectD box, PointD pos)
 			{
@@ -196,17 +196,17 @@ namespace W3
 			private bool MayOverlap(NodeBox box1, NodeBox box2)
 			{
 				// P9Y boxes are compared against every other P9Y box unconditionally.
-				if (box1.kind == jOr.P9Y && box2.kind == jOr.P9Y)
+				if (box1.kind == ObstacleKind.P9Y && box2.kind == ObstacleKind.P9Y)
 				{
 					return true;
 				}
 
 				// For a P9Y box against another kind, the overlap is ignored only when the other
 				// box's node is an ancestor of the P9Y box's node.
-				if (box1.kind == jOr.P9Y || box2.kind == jOr.P9Y)
+				if (box1.kind == ObstacleKind.P9Y || box2.kind == ObstacleKind.P9Y)
 				{
-					var b = box1.kind == jOr.P9Y ? box1 : box2;
-					var a = box1.kind == jOr.P9Y ? box2 : box1;
+					var b = box1.kind == ObstacleKind.P9Y ? box1 : box2;
+					var a = box1.kind == ObstacleKind.P9Y ? box2 : box1;
 					var ancestor = this.owner.grouping.GetParent(b.node);
 					while (ancestor != null)
 					{
@@ -478,8 +478,8 @@ namespace W3
 			{
 				// Kinds iOQ and eOS exclude the overlap from vertical scans, and FOG and nOi
 				// exclude it from horizontal scans, when either box has that kind.
-				var skipVertical = first.kind == jOr.iOQ || first.kind == jOr.eOS || second.kind == jOr.iOQ || second.kind == jOr.eOS;
-				var skipHorizontal = first.kind == jOr.FOG || first.kind == jOr.nOi || second.kind == jOr.FOG || second.kind == jOr.nOi;
+				var skipVertical = first.kind == ObstacleKind.iOQ || first.kind == ObstacleKind.eOS || second.kind == ObstacleKind.iOQ || second.kind == ObstacleKind.eOS;
+				var skipHorizontal = first.kind == ObstacleKind.FOG || first.kind == ObstacleKind.nOi || second.kind == ObstacleKind.FOG || second.kind == ObstacleKind.nOi;
 				return vertical && skipVertical || (!vertical && skipHorizontal);
 			}
 
@@ -494,15 +494,15 @@ namespace W3
 
 		private double gridSpacing;
 
-		internal readonly W3e<Overlap> overlaps = new();
+		internal readonly ArrayList<Overlap> overlaps = new();
 
-		private readonly W3e<ScanLine> verticalLines;
+		private readonly ArrayList<ScanLine> verticalLines;
 
-		private readonly W3e<ScanLine> horizontalLines;
+		private readonly ArrayList<ScanLine> horizontalLines;
 
-		private readonly W3e<IPlaneObject> planeObjects;
+		private readonly ArrayList<IPlaneObject> planeObjects;
 
-		public OverlapSeparator(LayoutGraph graph, double minimumNodeDistance, W3e<IPlaneObject> planeObjects, W3e<ScanLine> verticalLines, W3e<ScanLine> horizontalLines)
+		public OverlapSeparator(LayoutGraph graph, double minimumNodeDistance, ArrayList<IPlaneObject> planeObjects, ArrayList<ScanLine> verticalLines, ArrayList<ScanLine> horizontalLines)
 		{
 			this.graph = graph;
 			this.minimumNodeDistance = minimumNodeDistance;
@@ -551,7 +551,7 @@ namespace W3
 		/// <summary>
 		/// Accumulates the separations of the scan lines from first to last.
 		/// </summary>
-		private void ApplySeparations(W3e<ScanLine> verticalOrientationLines)
+		private void ApplySeparations(ArrayList<ScanLine> verticalOrientationLines)
 		{
 			var v = verticalOrientationLines.G39(0);
 			// Only lines with the default orientation act as predecessors for grid snapping; iPi
@@ -627,10 +627,10 @@ namespace W3
 		/// </summary>
 		/// <param name="isVertical">Determines whether we sort horizontal or vertical.</param>
 		/// <returns>A sorted copy of the overlaps.</returns>
-		internal W3e<Overlap> GetSortedOverlaps(bool isVertical)
+		internal ArrayList<Overlap> GetSortedOverlaps(bool isVertical)
 		{
 			var c = new OverlapComparer(isVertical);
-			var pps = new W3e<Overlap>();
+			var pps = new ArrayList<Overlap>();
 			for (var i = 0; i < overlaps.S3H(); i++)
 			{
 				pps.K3x(overlaps.G39(i));
@@ -640,12 +640,12 @@ namespace W3
 			return pps;
 		}
 
-		internal W3e<Overlap> GetOverlapsSortedVertically()
+		internal ArrayList<Overlap> GetOverlapsSortedVertically()
 		{
 			return GetSortedOverlaps(true);
 		}
 
-		internal W3e<Overlap> GetOverlapsSortedHorizontally()
+		internal ArrayList<Overlap> GetOverlapsSortedHorizontally()
 		{
 			return GetSortedOverlaps(false);
 		}

@@ -19,7 +19,7 @@ namespace W3
             this.core = core;
         }
 
-        public bool bNJN(yXV7 policy)
+        public bool bNJN(NodeAggregationSettings policy)
         {
             return this.core.bNJN(policy);
         }
@@ -27,7 +27,7 @@ namespace W3
         public bool kNoy(
           LayoutGraph graph,
           IMapper<Node, NodeAggregationInfo> aggregationInfos,
-          yXV7 policy)
+          NodeAggregationSettings policy)
         {
             IMapper<Node, object> itemData = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
             // Without node types or with another type policy, the wrapped result is returned
@@ -36,7 +36,7 @@ namespace W3
                 return this.core.kNoy(graph, aggregationInfos, policy);
             if (!this.core.kNoy(graph, aggregationInfos, policy))
                 return false;
-            gXUJ hierarchy = new gXUJ(graph, aggregationInfos);
+            AggregationTree hierarchy = new AggregationTree(graph, aggregationInfos);
             foreach (Node node1 in hierarchy.DXUK().Nodes)
             {
                 if (node1.OutDegree != 0)

@@ -34,7 +34,7 @@ namespace W3
 
         protected internal override void jNDn(LayoutGraph graph)
         {
-            var circular = new NgGZ();
+            var circular = new ChainCircleLayout();
             circular.GgGB(UgiW());
             // The value 1.25 is passed to the circular layout unchanged; this stage itself does
             // nothing else with it.
@@ -133,7 +133,7 @@ namespace W3
             double right = double.MinValue;
             foreach (Node node in nodes)
             {
-                double nodeSize = agS5.QgSm(node);
+                double nodeSize = OrganicSubstructureHelpers.QgSm(node);
                 right = Math.Max(right, node.Layout.CenterX + nodeSize * 0.5);
             }
             return right;
@@ -144,7 +144,7 @@ namespace W3
             double left = double.MaxValue;
             foreach (Node node in graph.Nodes)
             {
-                double nodeSize = agS5.QgSm(node);
+                double nodeSize = OrganicSubstructureHelpers.QgSm(node);
                 left = Math.Min(left, node.Layout.CenterX - nodeSize * 0.5);
             }
             return left;

@@ -17,12 +17,12 @@ namespace W3
 	{
 		internal PlanarizationInfo data;
 		internal LayoutGraph inputGraph;
-		internal p2Gx[] nodes;
+		internal EmbedderGraphNode[] nodes;
 		
-		protected K2oJ[] nodeEdges;
-		protected K2oJ nodeDummyEdges;
+		protected EmbedderEdgeList[] nodeEdges;
+		protected EmbedderEdgeList nodeDummyEdges;
 		
-		private readonly K2oJ releasedEdges;
+		private readonly EmbedderEdgeList releasedEdges;
 		internal I2r6 edgeOrder;
 		
 		
@@ -37,11 +37,11 @@ namespace W3
 		{
 			// Index 0 and 1 hold the edges collected on each of the two sides walked while an edge
 			// is being embedded.
-			nodeEdges = new K2oJ[2];
-			nodeDummyEdges = new K2oJ();
-			releasedEdges = new K2oJ();
-			nodeEdges[0] = new K2oJ();
-			nodeEdges[1] = new K2oJ();
+			nodeEdges = new EmbedderEdgeList[2];
+			nodeDummyEdges = new EmbedderEdgeList();
+			releasedEdges = new EmbedderEdgeList();
+			nodeEdges[0] = new EmbedderEdgeList();
+			nodeEdges[1] = new EmbedderEdgeList();
 			edgeOrder = a;
 		}
 		
@@ -81,12 +81,12 @@ namespace W3
 		virtual internal bool TNSJ()
 		{
 			// Nodes are stored by Node.Index, so indices must be dense from 0 to Count-1.
-			nodes = new p2Gx[inputGraph.Nodes.Count];
+			nodes = new EmbedderGraphNode[inputGraph.Nodes.Count];
 			
 			foreach (zaldaNia.Layout.Graph.Node n in inputGraph.Nodes)
 			{
 				int i = n.Index;
-				nodes[i] = new p2Gx(n, - 1, null);
+				nodes[i] = new EmbedderGraphNode(n, - 1, null);
 				
 				foreach (zaldaNia.Layout.Graph.Edge e in n.OutEdges)
 				{
@@ -158,17 +158,17 @@ namespace W3
 		
 		private bool BuildTraversalTree(I2r6 a)
 		{
-			System.Collections.Generic.List<p2Gx> collAux1 = new System.Collections.Generic.List<p2Gx>();
+			System.Collections.Generic.List<EmbedderGraphNode> collAux1 = new System.Collections.Generic.List<EmbedderGraphNode>();
 			System.Collections.Generic.List<zaldaNia.Layout.Graph.Edge> mainEdges = new System.Collections.Generic.List<zaldaNia.Layout.Graph.Edge>();
-			p2Gx[] newSortedNodes = new p2Gx[nodes.Length];
+			EmbedderGraphNode[] newSortedNodes = new EmbedderGraphNode[nodes.Length];
 			int newNSIndex = 0;
 			
-			zaldaNia.Utils.YList<K2oY>[] conDEdges = new zaldaNia.Utils.YList<K2oY>[nodes.Length];
-			zaldaNia.Utils.YList<w2Q7>[] conNodes;
+			zaldaNia.Utils.YList<EmbedderEdge>[] conDEdges = new zaldaNia.Utils.YList<EmbedderEdge>[nodes.Length];
+			zaldaNia.Utils.YList<EmbedderVirtualNode>[] conNodes;
 			int i;
 			
 			for (i = 0; i < conDEdges.Length; i++)
-				conDEdges[i] = new zaldaNia.Utils.YList<K2oY>();
+				conDEdges[i] = new zaldaNia.Utils.YList<EmbedderEdge>();
 			
 			IForwardIterator<zaldaNia.Layout.Graph.Node> nodesInOrder = a.xNSo();
 			while (nodesInOrder.HasNext)
@@ -186,18 +186,18 @@ namespace W3
 				
 				// Two nodes and one edge are pushed together for each work item, so all three
 				// stacks must stay in step for the paired pops below.
-				while (!vu.yR<p2Gx>(collAux1))
+				while (!vu.yR<EmbedderGraphNode>(collAux1))
 				{
-					p2Gx m1 = vu.HM<p2Gx>(collAux1);
-					p2Gx m2 = vu.HM<p2Gx>(collAux1);
+					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m2 = vu.HM<EmbedderGraphNode>(collAux1);
 					zaldaNia.Layout.Graph.Edge mainEdge = vu.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
 					
 					if (m1.dNSQ() == - 1)
 					{
 						if (m2 != null)
 						{
-							W3.w2Q7 subnode = new w2Q7(m2, m1);
-							K2oY rn = new K2oY(subnode, m1, mainEdge);
+							W3.EmbedderVirtualNode subnode = new EmbedderVirtualNode(m2, m1);
+							EmbedderEdge rn = new EmbedderEdge(subnode, m1, mainEdge);
 							subnode.J2oN(rn);
 							m1.J2oN(rn);
 							m1.q2GS(newNSIndex, rn);
@@ -216,7 +216,7 @@ namespace W3
 							zaldaNia.Layout.Graph.Edge e = eIter.Next();
 							if (!IsIgnoredEdge(e) && e.Source != e.Target)
 							{
-								p2Gx n2 = nodes[e.Opposite(m1.c2GD()).Index];
+								EmbedderGraphNode n2 = nodes[e.Opposite(m1.c2GD()).Index];
 								// Skipping the parent keeps the tree edge from being seen again as
 								// a back edge.
 								if (n2 != m2)
@@ -239,7 +239,7 @@ namespace W3
 						else
 						{
 							m1.f2GT(m2.dNSQ());
-							K2oY ndEdge = new K2oY(m2, m1, mainEdge);
+							EmbedderEdge ndEdge = new EmbedderEdge(m2, m1, mainEdge);
 							conDEdges[m2.dNSQ()].Add(ndEdge);
 						}
 					}
@@ -252,11 +252,11 @@ namespace W3
 			{
 				while (conDEdges[n].tRP != 0)
 				{
-					K2oY csEdge = conDEdges[n].Pop();
-					p2Gx n1 = csEdge.H2oM().ONSS();
-					p2Gx n2 = csEdge.G2oe().ONSS();
-					K2oY last = n1.d2Gq();
-					if (last != null && (p2Gx) last.G2oe() == n2)
+					EmbedderEdge csEdge = conDEdges[n].Pop();
+					EmbedderGraphNode n1 = csEdge.H2oM().ONSS();
+					EmbedderGraphNode n2 = csEdge.G2oe().ONSS();
+					EmbedderEdge last = n1.d2Gq();
+					if (last != null && (EmbedderGraphNode) last.G2oe() == n2)
 					{
 						last.W2oP(csEdge.L2or());
 					}
@@ -272,23 +272,23 @@ namespace W3
 			// final before its parent's is reduced with it.
 			for (int n = nodes.Length - 1; n >= 0; n--)
 			{
-				p2Gx m = nodes[n];
+				EmbedderGraphNode m = nodes[n];
 				if (m.b2Gj() != null)
 				{
 					m.b2Gj().G2oe().ONSS().L2Gv(m.J2GU());
 				}
 			}
 			
-			conNodes = new zaldaNia.Utils.YList<w2Q7>[nodes.Length];
+			conNodes = new zaldaNia.Utils.YList<EmbedderVirtualNode>[nodes.Length];
 			
 			for (int n = nodes.Length - 1; n >= 0; n--)
 			{
-				p2Gx m = nodes[n];
+				EmbedderGraphNode m = nodes[n];
 				int csIndex = m.J2GU();
 				if (conNodes[csIndex] == null)
-					conNodes[csIndex] = new zaldaNia.Utils.YList<w2Q7>();
+					conNodes[csIndex] = new zaldaNia.Utils.YList<EmbedderVirtualNode>();
 				if (m.b2Gj() != null)
-					conNodes[csIndex].AddLast((w2Q7) m.b2Gj().G2oe());
+					conNodes[csIndex].AddLast((EmbedderVirtualNode) m.b2Gj().G2oe());
 			}
 			
 			for (int n = 0; n < conNodes.Length; n++)
@@ -296,7 +296,7 @@ namespace W3
 				if (conNodes[n] != null)
 				{
 					
-					foreach (w2Q7 subnode in conNodes[n])
+					foreach (EmbedderVirtualNode subnode in conNodes[n])
 					{
 						if (subnode.u2QX().J2GU() != subnode.u2QX().dNSQ() && subnode.u2QX().J2GU() != subnode.dNSQ())
 						{
@@ -319,15 +319,15 @@ namespace W3
 				if (nodes[n].b2Gj() != null)
 					continue;
 				collAux1.Add(nodes[n]);
-				while (!vu.yR<p2Gx>(collAux1))
+				while (!vu.yR<EmbedderGraphNode>(collAux1))
 				{
-					p2Gx m1 = vu.HM<p2Gx>(collAux1);
-					foreach (K2oY ndEdge in m1.U2GH())
+					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
+					foreach (EmbedderEdge ndEdge in m1.U2GH())
 					{
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
 					}
 					
-					IForwardIterator<w2Q7> subnodeIter = m1.v2GO().b2QR();
+					IForwardIterator<EmbedderVirtualNode> subnodeIter = m1.v2GO().b2QR();
 					while (subnodeIter.HasNext)
 					{
 						collAux1.Add(subnodeIter.Next().u2QX());
@@ -335,7 +335,7 @@ namespace W3
 					
 					if (m1.U2Gi() != null)
 					{
-						foreach (w2Q7 subnode in m1.U2Gi())
+						foreach (EmbedderVirtualNode subnode in m1.U2Gi())
 						{
 							collAux1.Add(subnode.u2QX());
 						}
@@ -347,7 +347,7 @@ namespace W3
 		
 		
 		
-		protected static K2oY V2QB(T2r4 a, T2r4 b, int aInsertIndex, int bInsertIndex)
+		protected static EmbedderEdge V2QB(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
 		{
 			if (b.s2oy())
 			{
@@ -361,13 +361,13 @@ namespace W3
 		
 		
 		
-		protected internal static K2oY S2QC(T2r4 a, T2r4 b, int aInsertIndex, int bInsertIndex)
+		protected internal static EmbedderEdge S2QC(EmbedderNode a, EmbedderNode b, int aInsertIndex, int bInsertIndex)
 		{
 			if (a.G2o7(aInsertIndex) != b.G2o7(bInsertIndex))
 			{
 				// The new edge always points from the lower number to the higher one, so its
 				// direction does not depend on the argument order.
-				K2oY e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
+				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
 				
 				// Index 0 puts the edge at one end of the node's list and any other index puts it
 				// at the other end, for both a and b.
@@ -397,7 +397,7 @@ namespace W3
 		
 		
 		
-		virtual protected void  oNST(p2Gx n, int nextSide, int targetIndex)
+		virtual protected void  oNST(EmbedderGraphNode n, int nextSide, int targetIndex)
 		{
 			while (n.T2GV(targetIndex))
 			{
@@ -407,17 +407,17 @@ namespace W3
 		
 		
 		
-		virtual protected bool qNSv(p2Gx a, p2Gx b, K2oY edge)
+		virtual protected bool qNSv(EmbedderGraphNode a, EmbedderGraphNode b, EmbedderEdge edge)
 		{
 			int targetIndex = a.dNSQ();
 			
 			bool targetFound = false;
 			int i = 0;
 			bool[] deadEnd;
-			p2Gx n = b;
-			w2Q7 oldSubNode = null;
+			EmbedderGraphNode n = b;
+			EmbedderVirtualNode oldSubNode = null;
 			int oldDir = 0;
-			T2r4 oldNode = n;
+			EmbedderNode oldNode = n;
 			int oldInIndex = 0;
 			nodeEdges[0].b2ov();
 			nodeEdges[1].b2ov();
@@ -437,9 +437,9 @@ namespace W3
 				firstDone = firstDone || entryStepperFlag || n.x2Gk(targetIndex);
 				deadEnd[0] = !n.s2oy();
 				deadEnd[1] = false;
-				T2r4 m = null;
-				K2oY me = null;
-				w2Q7 ss = null;
+				EmbedderNode m = null;
+				EmbedderEdge me = null;
+				EmbedderVirtualNode ss = null;
 				int ssIndex = 0;
 				if (!firstDone && n.T2GV(targetIndex))
 				{
@@ -469,9 +469,9 @@ namespace W3
 					
 					while (!partialDone && !deadEnd[j])
 					{
-						if (m is w2Q7)
+						if (m is EmbedderVirtualNode)
 						{
-							w2Q7 ma = (w2Q7) m;
+							EmbedderVirtualNode ma = (EmbedderVirtualNode) m;
 							partialDone = true;
 							
 							if (firstDone)
@@ -493,9 +493,9 @@ namespace W3
 							ss = ma;
 							ssIndex = ma.G2oX(me, j ^ 1);
 						}
-						else if (m is p2Gx)
+						else if (m is EmbedderGraphNode)
 						{
-							p2Gx na = (p2Gx) m;
+							EmbedderGraphNode na = (EmbedderGraphNode) m;
 							if (na.x2Gk(targetIndex))
 							{
 								i++;
@@ -516,7 +516,7 @@ namespace W3
 									
 									if (na.U2GH().tRP != 0)
 									{
-										K2oY e = na.s2Gt();
+										EmbedderEdge e = na.s2Gt();
 										oldInIndex = nextSide;
 										oldNode = na;
 										if (oldInIndex == 1)
@@ -595,11 +595,11 @@ namespace W3
 					{
 						// everything found for this side
 						targetFound = true;
-						K2oJ.u50U e;
+						EmbedderEdgeList.EdgeListCursor e;
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
-							K2oY ndEdge = (K2oY) e.A50n();
+							EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
 							ndEdge.w2oR(ss);
 							ndEdge.G2oo(); // dummies
 						}
@@ -639,13 +639,13 @@ namespace W3
 		/// Detaches every edge in the list from its first end, except where that end is s, and
 		/// records the list in releasedEdges so that r2iL can report them.
 		/// </summary>
-		private void  ReleaseEdges(K2oJ list, p2Gx s)
+		private void  ReleaseEdges(EmbedderEdgeList list, EmbedderGraphNode s)
 		{
-			K2oJ.u50U e = list.T2on();
+			EmbedderEdgeList.EdgeListCursor e = list.T2on();
 			
 			while (e.Q50K())
 			{
-				K2oY ndEdge = (K2oY) e.A50n();
+				EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
 				
 				if (ndEdge.H2oM() != s)
 				{
@@ -665,7 +665,7 @@ namespace W3
 		/// Works like qNSv, but an edge blocked on both sides is released instead of left
 		/// half-inserted, so the remaining back edges can still be embedded.
 		/// </summary>
-		private bool EmbedBackEdgeWithTraceBack(p2Gx a, p2Gx b, K2oY edge)
+		private bool EmbedBackEdgeWithTraceBack(EmbedderGraphNode a, EmbedderGraphNode b, EmbedderEdge edge)
 		{
 			int targetIndex = a.dNSQ();
 			
@@ -673,10 +673,10 @@ namespace W3
 			int i = 0;
 			int targetSide = - 1;
 			bool[] deadEnd = new bool[2];
-			p2Gx n = b;
-			w2Q7 oldSubNode = null;
+			EmbedderGraphNode n = b;
+			EmbedderVirtualNode oldSubNode = null;
 			int oldDir = 0;
-			T2r4 oldNode = n;
+			EmbedderNode oldNode = n;
 			int oldInIndex = 0;
 			nodeEdges[0].b2ov();
 			nodeEdges[1].b2ov();
@@ -694,9 +694,9 @@ namespace W3
 				fullTraceBack = fullTraceBack || entryStepperFlag || n.x2Gk(targetIndex);
 				deadEnd[0] = !n.s2oy();
 				deadEnd[1] = false;
-				T2r4 m = null;
-				K2oY me = null;
-				w2Q7 ss = null;
+				EmbedderNode m = null;
+				EmbedderEdge me = null;
+				EmbedderVirtualNode ss = null;
 				int ssIndex = 0;
 				
 				if (!fullTraceBack && n.T2GV(targetIndex))
@@ -729,11 +729,11 @@ namespace W3
 					bool partialDone = false;
 					while (!partialDone && !deadEnd[j])
 					{
-						if (m is w2Q7)
+						if (m is EmbedderVirtualNode)
 						{
 							// subnode reached
 							
-							w2Q7 ma = (w2Q7) m;
+							EmbedderVirtualNode ma = (EmbedderVirtualNode) m;
 							partialDone = true;
 							
 							if (fullTraceBack)
@@ -755,9 +755,9 @@ namespace W3
 							ss = ma;
 							ssIndex = ma.G2oX(me, j ^ 1);
 						}
-						else if (m is p2Gx)
+						else if (m is EmbedderGraphNode)
 						{
-							p2Gx na = (p2Gx) m;
+							EmbedderGraphNode na = (EmbedderGraphNode) m;
 							
 							if (na.x2Gk(targetIndex))
 							{
@@ -799,7 +799,7 @@ namespace W3
 									if (na.U2GH().tRP != 0)
 									{
 										
-										K2oY ms = na.s2Gt(); // find/insert dummy edge
+										EmbedderEdge ms = na.s2Gt(); // find/insert dummy edge
 										oldInIndex = nextSide;
 										oldNode = na;
 										if (oldInIndex == 1)
@@ -872,11 +872,11 @@ namespace W3
 							b.J2oN(edge);
 						}
 						
-						K2oJ.u50U e;
+						EmbedderEdgeList.EdgeListCursor e;
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
-							K2oY ndEdge = (K2oY) e.A50n();
+							EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
 							ndEdge.w2oR(ss);
 							ndEdge.G2oo(); // dummies
 						}
@@ -941,7 +941,7 @@ namespace W3
 		
 		private void  PropagateOrientation()
 		{
-			System.Collections.Generic.List<p2Gx> nodecollAux1 = new System.Collections.Generic.List<p2Gx>();
+			System.Collections.Generic.List<EmbedderGraphNode> nodecollAux1 = new System.Collections.Generic.List<EmbedderGraphNode>();
 			int[] traversed = new int[nodes.Length];
 			for (int i = 0; i < nodes.Length; i++)
 			{
@@ -954,21 +954,21 @@ namespace W3
 				
 				nodecollAux1.Add(nodes[i]);
 				
-				while (!vu.yR<p2Gx>(nodecollAux1))
+				while (!vu.yR<EmbedderGraphNode>(nodecollAux1))
 				{
-					p2Gx m1 = vu.HM<p2Gx>(nodecollAux1);
+					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(nodecollAux1);
 					int sign = traversed[m1.dNSQ()];
 					if (sign < 0)
 						m1.x2od().n2oU();
 					
 					
-					K2oJ.u50U e = m1.x2od().T2on();
+					EmbedderEdgeList.EdgeListCursor e = m1.x2od().T2on();
 					while (e.Q50K())
 					{
-						K2oY me = (K2oY) e.A50n();
+						EmbedderEdge me = (EmbedderEdge) e.A50n();
 						if (me.N2ol() == null || !me.p2oG())
 							continue ;
-						p2Gx m2 = me.R2ou(m1).ONSS();
+						EmbedderGraphNode m2 = me.R2ou(m1).ONSS();
 						if (m2.b2Gj() != me)
 							continue ;
 						nodecollAux1.Add(m2);
@@ -992,12 +992,12 @@ namespace W3
 			
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				p2Gx m1 = nodes[i];
-				K2oJ.u50U e = m1.x2od().T2on();
+				EmbedderGraphNode m1 = nodes[i];
+				EmbedderEdgeList.EdgeListCursor e = m1.x2od().T2on();
 				
 				while (e.Q50K())
 				{
-					K2oY me = (K2oY) e.A50n();
+					EmbedderEdge me = (EmbedderEdge) e.A50n();
 					
 					if (me.N2ol() == null || !me.p2oG())
 						continue ;
@@ -1027,10 +1027,10 @@ namespace W3
 			
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				K2oJ.u50U e = nodes[i].x2od().T2on();
+				EmbedderEdgeList.EdgeListCursor e = nodes[i].x2od().T2on();
 				while (e.Q50K())
 				{
-					K2oY me = (K2oY) e.A50n();
+					EmbedderEdge me = (EmbedderEdge) e.A50n();
 					
 					// Each pair of nodes is handled only once, from its lower-numbered end.
 					if (me.N2ol() == null || me.R2ou(nodes[i]).dNSQ() <= i)
@@ -1099,7 +1099,7 @@ namespace W3
 			{
 				for (System.Collections.IEnumerator it = nodes[p_0].r2Gr().GetEnumerator(); it.MoveNext(); )
 				{
-					K2oY me = (K2oY) it.Current;
+					EmbedderEdge me = (EmbedderEdge) it.Current;
 					if ((me.p2oG()) || (qNSv(nodes[p_0], me.R2ou(nodes[p_0]).ONSS(), me)))
 						continue ;
 					return false;
@@ -1135,7 +1135,7 @@ namespace W3
 			{
 				for (System.Collections.IEnumerator it = nodes[p_0].r2Gr().GetEnumerator(); it.MoveNext(); )
 				{
-					K2oY me = (K2oY) it.Current;
+					EmbedderEdge me = (EmbedderEdge) it.Current;
 					if (!me.p2oG() && !EmbedBackEdgeWithTraceBack(nodes[p_0], me.R2ou(nodes[p_0]).ONSS(), me))
 					{
 						allOK = false;
@@ -1200,10 +1200,10 @@ namespace W3
 		{
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> sen = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 			
-			K2oJ.u50U it = releasedEdges.T2on();
+			EmbedderEdgeList.EdgeListCursor it = releasedEdges.T2on();
 			while (it.Q50K())
 			{
-				K2oY me = (K2oY) it.A50n();
+				EmbedderEdge me = (EmbedderEdge) it.A50n();
 				if (me.N2ol() != null)
 					sen.AddAll(me.N2ol());
 			}

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using zaldaNia.Geometry;
 using zaldaNia.Utils;
-using PolarPoint = zaldaNia.Layout.Radial.RadialLayout.X5c3;
+using PolarPoint = zaldaNia.Layout.Radial.RadialLayout.PolarPoint;
 
 namespace W3;
 
@@ -26,7 +26,7 @@ internal class PolylineEdgeRouter : PolarEdgeRouterBase
     for (int index = 0; index < polarPoints.Count - 2; ++index)
     {
       PolarPoint polarPoint = cursor.Next();
-      points.Add(PolarPoint.J5cx(polarPoint.q5cP, polarPoint.h5cO));
+      points.Add(PolarPoint.J5cx(polarPoint.Radius, polarPoint.Angle));
     }
     this.RemoveShallowBends(points);
     return points;

@@ -148,7 +148,7 @@ namespace W3 {
     private static System.Nullable<zaldaNia.Layout.Direction> GetPathDirection(zaldaNia.Layout.Router.PathSearchResult result, bool atSource) {
       if (result == null)
         return new System.Nullable<zaldaNia.Layout.Direction>();
-      W3e<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
+      ArrayList<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
       if (atSource) {
         for (int index = 0; index < entrances.S3H(); ++index) {
           zaldaNia.Layout.Router.CellEntrance entrance = entrances.G39(index);
@@ -435,7 +435,7 @@ namespace W3 {
     }
 
     private static double[] GetSortedCoordinates(System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points, zaldaNia.Layout.PortSides side) {
-      if (Y7L.E7o<zaldaNia.Geometry.PointD>(points))
+      if (CollectionUtil.IsNullOrEmpty<zaldaNia.Geometry.PointD>(points))
         return new double[0];
       bool horizontal = side == zaldaNia.Layout.PortSides.Top || side == zaldaNia.Layout.PortSides.Bottom;
       double[] coordinates = new double[points.Count];

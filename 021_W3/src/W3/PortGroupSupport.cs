@@ -203,7 +203,7 @@ namespace W3
             }
             ItemFactory itemFactory = context.ItemFactory;
             groupInfo.HideGroups();
-            V7Hm edgeInfo = V7Hm.s7Hp(graph);
+            RecursiveEdgeSupport edgeInfo = RecursiveEdgeSupport.s7Hp(graph);
             foreach (Edge edge in graph.Edges)
             {
                 bool directGroupContentEdgeRouting = context.GetEdgeContext(edge).EdgeDescriptor.DirectGroupContentEdgeRouting;
@@ -294,7 +294,7 @@ namespace W3
                         }
                     }
                     // With no regular groups, no direct flag can be cleared.
-                    if (W3.Y7L.E7o<object>(regularGroups))
+                    if (W3.CollectionUtil.IsNullOrEmpty<object>(regularGroups))
                     {
                         continue;
                     }

@@ -83,7 +83,7 @@ namespace W3
                 // cheapest ties are collected, up to 10.
                 var num = 2.147483647E+09;
                 IEnumerator<IList<Edge>> enumerator =
-                    tXqq.BXkL(componentGraph, componentEdgeCosts, node, node2, 10, true).GetEnumerator();
+                    ShortestPaths.BXkL(componentGraph, componentEdgeCosts, node, node2, 10, true).GetEnumerator();
                 while (enumerator.MoveNext())
                 {
                     var first = enumerator.Current;
@@ -456,7 +456,7 @@ namespace W3
             var partitionCell = PartitionCell.CreateEnclosingCell(targetCells);
             IMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry> otherMapper =
                 zaldaNia.Utils.Mappers.CreateMapper<CellEntrance, PriorityHeap<CellEntrance>.HeapEntry>();
-            var priorityQueue = new B5C<CellEntrance>(100, otherMapper);
+            var priorityQueue = new MappedMinQueue<CellEntrance>(100, otherMapper);
             HashSet<object> hashSet2 = null;
             // When target cells came from the crossing graph, the components of those cells are
             // gathered so the search can stop as soon as it reaches one of them.
@@ -474,7 +474,7 @@ namespace W3
                 }
             }
 
-            var startCells = new W3e<PartitionCell>();
+            var startCells = new ArrayList<PartitionCell>();
             var hashSet3 = new HashSet<PartitionCell>();
             EnqueueStartNeighbors(priorityQueue, partitionCell, hashSet3, startCells, forward);
             if (startCells.q3k())
@@ -531,8 +531,8 @@ namespace W3
                         var obj2 = GetCellComponent(partitionCell3);
                         // The component check applies only when the gathered set is non-empty
                         // cells-with-component wise: cells without component are skipped when
-                        // components exist, and vice versa, as decided by Y7L.E7o.
-                        if ((obj2 == null && !W3.Y7L.E7o(hashSet2)) || (obj2 != null && W3.Y7L.E7o(hashSet2)))
+                        // components exist, and vice versa, as decided by CollectionUtil.IsNullOrEmpty.
+                        if ((obj2 == null && !W3.CollectionUtil.IsNullOrEmpty(hashSet2)) || (obj2 != null && W3.CollectionUtil.IsNullOrEmpty(hashSet2)))
                         {
                             continue;
                         }
@@ -562,8 +562,8 @@ namespace W3
             return false;
         }
 
-        private void EnqueueStartNeighbors(B5C<CellEntrance> queue, PartitionCell partitionCell,
-            HashSet<PartitionCell> handled, W3e<PartitionCell> neighbors, bool forward)
+        private void EnqueueStartNeighbors(MappedMinQueue<CellEntrance> queue, PartitionCell partitionCell,
+            HashSet<PartitionCell> handled, ArrayList<PartitionCell> neighbors, bool forward)
         {
             // Seeds the queue with every neighbour of every start-side cell, ranked by distance to
             // the cell built from the target cells, so nearer cells are expanded first.
@@ -614,10 +614,10 @@ namespace W3
             return num;
         }
 
-        private W3e<PartitionCell> FindTargetCells(bool forward, bool[] pathFound, HashSet<PartitionCell> possiblesuccessors)
+        private ArrayList<PartitionCell> FindTargetCells(bool forward, bool[] pathFound, HashSet<PartitionCell> possiblesuccessors)
         {
             var targetCells =
-                new W3e<PartitionCell>();
+                new ArrayList<PartitionCell>();
             pathFound[0] = true;
             var list =
                 new YList<PartitionCell>();
@@ -692,7 +692,7 @@ namespace W3
                     var item = imapper[partitionCell3];
                     var num2 = 0;
                     YList<Edge> yList2 =
-                        tXqq.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
+                        ShortestPaths.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
                     // At most 16 paths per candidate are tried; each found path's first edge is
                     // hidden to force a different next path, and all are shown again before the
                     // next candidate.
@@ -732,7 +732,7 @@ namespace W3
                         }
 
                         layoutGraphHider.Hide(yList2.First);
-                        yList2 = tXqq.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
+                        yList2 = ShortestPaths.VXkd(crossingGraph, crossingGraphSource, item, true, imapper3);
                     }
 
                     layoutGraphHider.UnhideAll();
@@ -934,7 +934,7 @@ namespace W3
                 // A cell already in the obstacle cache reports crossings only when its recorded
                 // set is non-empty; otherwise the costs are computed, which also fills the cache
                 // on first visit.
-                return !Y7L.K7e(crossedObstacles[partitionCell]);
+                return !CollectionUtil.K7e(crossedObstacles[partitionCell]);
             }
 
             return ComputeCrossingCosts(partitionCell) != null;

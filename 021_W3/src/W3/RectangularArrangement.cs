@@ -8,11 +8,11 @@ namespace W3
     /// <summary>
     /// Places nodes around the edge of a rectangle centred on an origin.
     /// </summary>
-    internal class RectangularArrangement : Vg8C.kyNH
+    internal class RectangularArrangement : ShapeArrangementConstraint.PeripheryShapeConstraint
     {
         private bool isFirstRun = true;
 
-        internal RectangularArrangement(Containment.RatioContainment aspectRatio, Vg8C.CyNk outputRestrictions) : base(aspectRatio, outputRestrictions)
+        internal RectangularArrangement(Containment.RatioContainment aspectRatio, ShapeArrangementConstraint.IShapeContext outputRestrictions) : base(aspectRatio, outputRestrictions)
         {
         }
 
@@ -23,11 +23,11 @@ namespace W3
         /// </summary>
         protected override void HNDS(PointD originVector, double boundingCircleWidth)
         {
-            Vg8C.kyNH.gNxy[] entries = kyNa(originVector);
+            ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode[] entries = kyNa(originVector);
             var closestAngle = 0.0;
             for (int i = 0; i < entries.Length; i++)
             {
-                Vg8C.kyNH.gNxy entry = entries[i];
+                ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode entry = entries[i];
                 if (i == 0)
                 {
                     closestAngle = entry.aNxN;
@@ -44,14 +44,14 @@ namespace W3
             boundingCircleWidth = System.Math.PI * 2.0 - closestAngle - 0.01;
             for (int i = 0; i < entries.Length; i++)
             {
-                Vg8C.kyNH.gNxy entry = entries[i];
+                ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode entry = entries[i];
                 var angle = entry.aNxN;
                 angle += boundingCircleWidth;
                 angle = angle >= System.Math.PI * 2.0 ? angle - System.Math.PI * 2.0 : angle;
                 entry.aNxN = angle;
             }
 
-            Sh.dI<Vg8C.kyNH.gNxy>(entries, (Vg8C.kyNH.gNxy o1, Vg8C.kyNH.gNxy o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
+            Sh.dI<ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode>(entries, (ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o1, ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
             wgP7 = new YList<Node>();
             for (int i = 0; i < entries.Length; i++)
             {
@@ -193,7 +193,7 @@ namespace W3
         /// <param name="width">The width we should use.</param>
         /// <param name="height">The height we should use.</param>
         /// <param name="dir">The direction of the layout.</param>
-        protected override W3e<PointD> aNDr(PointD origin, double width, double height, sbyte dir)
+        protected override ArrayList<PointD> aNDr(PointD origin, double width, double height, sbyte dir)
         {
             // Fewer than four nodes cannot put at least one node on every side.
             if (wgP7.Count < 4)
@@ -215,7 +215,7 @@ namespace W3
         /// (width, -height) and goes toward negative x, then down the left side, across the side at
         /// +height, and back up the right side.
         /// </summary>
-        internal W3e<PointD> PlaceUniformly(PointD origin, double width, double height)
+        internal ArrayList<PointD> PlaceUniformly(PointD origin, double width, double height)
         {
             double horizontalLength = 2.0 * width;
             double verticalLength = 2.0 * height;
@@ -224,7 +224,7 @@ namespace W3
             var position = 0.0;
             var dx = 0.0;
             var dy = 0.0;
-            var positions = new W3e<PointD>();
+            var positions = new ArrayList<PointD>();
             var step = perimeter / (double)this.wgP7.Count;
             for (int i = 0; i < this.wgP7.Count; i++)
             {
@@ -261,9 +261,9 @@ namespace W3
         /// width and height are taken from the average distances of the current node positions. The
         /// other dimension is then recomputed from the ratio, based on dir.
         /// </summary>
-        internal W3e<PointD> PlaceBySize(PointD origin, double width, double height, sbyte dir)
+        internal ArrayList<PointD> PlaceBySize(PointD origin, double width, double height, sbyte dir)
         {
-            var positions = new W3e<PointD>();
+            var positions = new ArrayList<PointD>();
             YList<Node>[] sides = this.DistributeToSides(width, height);
             if (!this.isFirstRun)
             {

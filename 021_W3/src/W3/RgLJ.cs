@@ -17,13 +17,13 @@ namespace W3
         // bounds around the nodes, used to compute the margins of the node shapes
         private readonly IMapper<Node, RectD?> nodeBounds;
 
-        private readonly W3e<DguK> groupBoxes;
+        private readonly ArrayList<GroupBox> groupBoxes;
 
-        private readonly DefaultingHashMap<Node, DguK> groupBoxByOwner;
+        private readonly DefaultingHashMap<Node, GroupBox> groupBoxByOwner;
 
         private int iterationCount;
 
-        private readonly W3e<IyWp> nodeShapes;
+        private readonly ArrayList<IyWp> nodeShapes;
 
         internal LgxW AgmI;
 
@@ -51,14 +51,14 @@ namespace W3
 
         private IMapper<Edge, double> preferredEdgeLengths;
 
-        private readonly W3e<IArrangementConstraint> alignmentConstraints;
-        private readonly W3e<Vg8C> shapeConstraints;
+        private readonly ArrayList<IArrangementConstraint> alignmentConstraints;
+        private readonly ArrayList<ShapeArrangementConstraint> shapeConstraints;
 
         private IList<YList<Node>> chains;
-        private readonly Vg8C.CyNk shapeContext;
+        private readonly ShapeArrangementConstraint.IShapeContext shapeContext;
 
-        private DgN6 constraintProvider;
-        private W3e<yy2M> nodePairs;
+        private LayoutConstraintTranslatorContext constraintProvider;
+        private ArrayList<MinDistanceNodePair> nodePairs;
 
         private readonly BlockManager solverQueue;
 
@@ -76,7 +76,7 @@ namespace W3
           straightenChains = enabled;
         }
 
-        public void Agma(DgN6 provider) {
+        public void Agma(LayoutConstraintTranslatorContext provider) {
             constraintProvider = provider;
         }
 
@@ -91,15 +91,15 @@ namespace W3
         private double spacingFactor = 1;
 
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
-            groupBoxes = new W3e<DguK>();
-            groupBoxByOwner = new DefaultingHashMap<Node, DguK>();
-            nodeShapes = new W3e<IyWp>();
+            groupBoxes = new ArrayList<GroupBox>();
+            groupBoxByOwner = new DefaultingHashMap<Node, GroupBox>();
+            nodeShapes = new ArrayList<IyWp>();
             progressHistory = new ValueHistory(15);
-            alignmentConstraints = new W3e<IArrangementConstraint>();
-            shapeConstraints = new W3e<Vg8C>();
+            alignmentConstraints = new ArrayList<IArrangementConstraint>();
+            shapeConstraints = new ArrayList<ShapeArrangementConstraint>();
             chains = new List<YList<Node>>();
             shapeContext = new ShapeContext(this);
-            nodePairs = new W3e<yy2M>();
+            nodePairs = new ArrayList<MinDistanceNodePair>();
             solverQueue = new BlockManager(graph.Nodes.Count * 2);
             nodeSizes = sizes;
             nodeBounds = bounds;
@@ -131,8 +131,8 @@ namespace W3
 
         // groups the nodes into chains of degree two nodes that share the same key,
         // the chains follow the path through the nodes
-        private W3e<YList<Node>> FindChains(LayoutGraph graph, IMapper<Node, object> chainKeys, int minLength) {
-            W3e<YList<Node>> result = new W3e<YList<Node>>();
+        private ArrayList<YList<Node>> FindChains(LayoutGraph graph, IMapper<Node, object> chainKeys, int minLength) {
+            ArrayList<YList<Node>> result = new ArrayList<YList<Node>>();
             IMapper<Node, bool> visited = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
             foreach (Node node in graph.Nodes) {
                 if (!visited[node] && chainKeys[node] != null) {
@@ -176,7 +176,7 @@ namespace W3
         /// When both extensions are the same node, the chain would close into a loop, so it is
         /// dropped entirely.
         /// </summary>
-        private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, W3e<YList<Node>> candidates) {
+        private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, ArrayList<YList<Node>> candidates) {
             List<YList<Node>> result = new List<YList<Node>>();
             for (int i = 0; i < candidates.S3H(); i++) {
                 YList<Node> chain = candidates.G39(i);
@@ -272,11 +272,11 @@ namespace W3
         /// </summary>
         private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
-                DefaultingHashMap<Containment, Vg8C> constraintByShape = new DefaultingHashMap<Containment, Vg8C>();
+                DefaultingHashMap<Containment, ShapeArrangementConstraint> constraintByShape = new DefaultingHashMap<Containment, ShapeArrangementConstraint>();
                 foreach (Node node in wXln.Nodes) {
                     Containment shape = shapes[node];
                     if (shape != null) {
-                        Vg8C constraint = constraintByShape[shape];
+                        ShapeArrangementConstraint constraint = constraintByShape[shape];
                         if (constraint == null) {
                             constraint = CreateShapeConstraint(shape);
                             constraintByShape[shape] = constraint;
@@ -295,8 +295,8 @@ namespace W3
             }
 
             if (clusterNodes) {
-                W3e<YList<Node>> clusters = FindClusters();
-                W3e<YList<Node>> accepted = new W3e<YList<Node>>();
+                ArrayList<YList<Node>> clusters = FindClusters();
+                ArrayList<YList<Node>> accepted = new ArrayList<YList<Node>>();
                 // remove those groups that don't seem to be clustered well enough
                 for (int i = 0; i < clusters.S3H(); i++) {
                     YList<Node> cluster = clusters.G39(i);
@@ -306,7 +306,7 @@ namespace W3
                 }
                 for (int i = 0; i < accepted.S3H(); i++) {
                     YList<Node> cluster = accepted.G39(i);
-                    Vg8C constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
+                    ShapeArrangementConstraint constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
                     foreach (Node node in cluster) {
                         constraint.lg84(node);
                     }
@@ -320,9 +320,9 @@ namespace W3
         /// graph. Cycles are added only when there is more than one, and only when they are pure
         /// degree-two rings with at least 5 nodes.
         /// </summary>
-        private W3e<YList<Node>> FindClusters() {
+        private ArrayList<YList<Node>> FindClusters() {
             IList<Substructure> substructures = SubstructureAnalyzer.zXpb(wXln, 5, null, null);
-            W3e<YList<Node>> clusters = new W3e<YList<Node>>();
+            ArrayList<YList<Node>> clusters = new ArrayList<YList<Node>>();
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];
                 if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == wXln.Nodes.Count) {
@@ -373,12 +373,12 @@ namespace W3
         }
 
         private void CollectNodePairs() {
-            W3e<yy2M> pairs = constraintProvider.sgNB().GetSeparations(wXln);
+            ArrayList<MinDistanceNodePair> pairs = constraintProvider.sgNB().GetSeparations(wXln);
             if (preferredEdgeLengths != null) {
                 foreach (Edge edge in wXln.Edges) {
                     double length = preferredEdgeLengths[edge];
                     if (length > 0) {
-                        pairs.K3x(new yy2M(edge.Source, edge.Target, length));
+                        pairs.K3x(new MinDistanceNodePair(edge.Source, edge.Target, length));
                     }
                 }
             }
@@ -392,9 +392,9 @@ namespace W3
                     return byTarget != 0 ? byTarget : W3.IEnumerableExtensions.Compare(second.Ny2O, first.Ny2O);
                 }
             );
-            yy2M previous = null;
+            MinDistanceNodePair previous = null;
             for (int i = 0; i < pairs.S3H(); i++) {
-                yy2M pair = pairs.G39(i);
+                MinDistanceNodePair pair = pairs.G39(i);
                 // Hy2x compares only the two nodes and ignores the distance, so later entries of
                 // the same pair are skipped. A null previous never matches, so the first pair is
                 // always kept.
@@ -406,10 +406,10 @@ namespace W3
         }
 
         // only keep those node pairs where at least one node is marked as structural
-        private W3e<yy2M> FilterStructuralPairs(W3e<yy2M> pairs) {
-            W3e<yy2M> result = new W3e<yy2M>();
+        private ArrayList<MinDistanceNodePair> FilterStructuralPairs(ArrayList<MinDistanceNodePair> pairs) {
+            ArrayList<MinDistanceNodePair> result = new ArrayList<MinDistanceNodePair>();
             for (int i = 0; i < pairs.S3H(); i++) {
-                yy2M pair = pairs.G39(i);
+                MinDistanceNodePair pair = pairs.G39(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
                     result.K3x(pair);
                 }
@@ -418,20 +418,20 @@ namespace W3
         }
 
         private bool IsStructuralPair(Node first, Node second) {
-            Ag5D.LydL[] infos = simulation.mNTW();
-            Ag5D.LydL firstInfo = infos[first.Index];
-            Ag5D.LydL secondInfo = infos[second.Index];
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo firstInfo = infos[first.Index];
+            OrganicLayoutCore.OrganicNodeInfo secondInfo = infos[second.Index];
             return firstInfo.eydn.dgLx || secondInfo.eydn.dgLx;
         }
 
         /// <summary>
         /// Only the three shape kinds tested here are supported. Any other kind throws.
         /// </summary>
-        private Vg8C CreateShapeConstraint(Containment shape) {
-            if (shape.GetMode() == bg8V.Kg8F || shape.GetMode() == bg8V.lg8M) {
+        private ShapeArrangementConstraint CreateShapeConstraint(Containment shape) {
+            if (shape.GetMode() == ContainmentMode.Kg8F || shape.GetMode() == ContainmentMode.lg8M) {
                 return new EllipsePeripheryPlacer((Containment.RatioContainment) shape, shapeContext);
             }
-            if (shape.GetMode() == bg8V.Wg8f) {
+            if (shape.GetMode() == ContainmentMode.Wg8f) {
                 return new RectangularArrangement((Containment.RatioContainment) shape, shapeContext);
             }
             throw new Exception("This given type of shape is not supported");
@@ -491,8 +491,8 @@ namespace W3
 
         private void ResetShapeConstraints() {
             for (int i = 0; i < shapeConstraints.S3H(); i++) {
-                Vg8C constraint = shapeConstraints.G39(i);
-                if (constraint is Vg8C.kyNH resettable) {
+                ShapeArrangementConstraint constraint = shapeConstraints.G39(i);
+                if (constraint is ShapeArrangementConstraint.PeripheryShapeConstraint resettable) {
                     resettable.DyN9();
                 }
             }
@@ -541,10 +541,10 @@ namespace W3
         }
 
         private void Initialize() {
-            Ag5D.LydL[] infos = simulation.mNTW();
-            W3e<TXuR> shapes = new W3e<TXuR>();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
+            ArrayList<IConstraintLayoutNode> shapes = new ArrayList<IConstraintLayoutNode>();
             for (int i = 0; i < infos.Length; i++) {
-                Ag5D.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
                 IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
                 shapes.K3x(shape);
@@ -552,7 +552,7 @@ namespace W3
             }
 
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 shapes.K3x(box.PguF());
                 shapes.K3x(box.uguf());
                 if (box.sgu6 != null) {
@@ -575,14 +575,14 @@ namespace W3
         /// solve gives FyW0 its three-point history.
         /// </summary>
         private void RunIteration() {
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             PrepareGroupBoxes();
             RecordPositions(false, infos);
             if (phase == tgLG.EgLD) {
                 ApplyAdditionalConstraints();
             }
-            VXuM solver = pXl3();
-            solver.rXuo(solverQueue);
+            ConstraintLayouter solver = pXl3();
+            solver.Solve(solverQueue);
             UpdateGroupBoxes(infos, solver.LXux());
             RecordPositions(true, infos);
             UpdateTemperatures();
@@ -597,12 +597,12 @@ namespace W3
         /// at the children of the root.
         /// </summary>
         private void Finish() {
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             phase = tgLG.mgLj;
             ShrinkGroupNodes(infos);
             JXlv = true;
             ApplyAdditionalConstraints();
-            pXl3().rXuo(solverQueue);
+            pXl3().Solve(solverQueue);
             UpdateTemperatures();
             LayoutGraphGrouping grouping = simulation.rNTd();
             if (grouping != null) {
@@ -622,7 +622,7 @@ namespace W3
             for (int i = 0; i < qXlJ.S3H(); i++) {
                 qXlJ.G39(i).rNwr();
             }
-            VXuM solver = new VXuM(wXln.Context.LayoutAbortController).QXuP<XXu5>(qXlJ);
+            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(qXlJ);
             if (gridHandler != null) {
                 solver.vXRT(new GridCellFilter(wXln));
             }
@@ -640,30 +640,30 @@ namespace W3
                 shapeConstraints.G39(i).ng8z(solver);
             }
             ApplyNodePairConstraints(solver);
-            solver.rXuo(solverQueue);
+            solver.Solve(solverQueue);
         }
 
         private bool HasAdditionalConstraints() {
-            return !alignmentConstraints.q3k() || !Y7L.E7o(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
+            return !alignmentConstraints.q3k() || !CollectionUtil.IsNullOrEmpty(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
         }
 
         // minimum distance constraints between node pairs
-        private void ApplyNodePairConstraints(VXuM solver) {
+        private void ApplyNodePairConstraints(ConstraintLayouter solver) {
             // With a spacing factor of 0 every scaled distance would be 0, so no constraints are
             // added then.
             if (nodePairs.q3k() || spacingFactor == 0) {
                 return;
             }
             for (int i = 0; i < nodePairs.S3H(); i++) {
-                yy2M pair = nodePairs.G39(i);
+                MinDistanceNodePair pair = nodePairs.G39(i);
                 double minDistance = pair.Ny2O;
                 // scale the requested distance with the current spacing factor
                 minDistance *= spacingFactor;
                 minDistance *= 1.01;
                 Node first = pair.sy28;
                 Node second = pair.Ty2P;
-                Ag5D.LydL firstInfo = ggmg(first);
-                Ag5D.LydL secondInfo = ggmg(second);
+                OrganicLayoutCore.OrganicNodeInfo firstInfo = ggmg(first);
+                OrganicLayoutCore.OrganicNodeInfo secondInfo = ggmg(second);
                 PointD firstMin = new PointD(firstInfo.AydM - firstInfo.RydP * 0.5, firstInfo.bydx - firstInfo.VydO * 0.5);
                 PointD firstMax = new PointD(firstInfo.AydM + firstInfo.RydP * 0.5, firstInfo.bydx + firstInfo.VydO * 0.5);
                 PointD secondMin = new PointD(secondInfo.AydM - secondInfo.RydP * 0.5, secondInfo.bydx - secondInfo.VydO * 0.5);
@@ -728,26 +728,26 @@ namespace W3
             return Math.Sqrt(distanceX * distanceX + distanceY * distanceY);
         }
 
-        internal Ag5D.LydL ggmg(Node node) {
+        internal OrganicLayoutCore.OrganicNodeInfo ggmg(Node node) {
             return simulation.mNTW()[node.Index];
         }
 
         // keeps the inner nodes of a nearly straight chain on the line between its end nodes
-        private void ApplyChainConstraint(VXuM solver, YList<Node> chain) {
-            Ag5D.LydL start = ggmg(chain.First);
-            Ag5D.LydL end = ggmg(chain.Last);
+        private void ApplyChainConstraint(ConstraintLayouter solver, YList<Node> chain) {
+            OrganicLayoutCore.OrganicNodeInfo start = ggmg(chain.First);
+            OrganicLayoutCore.OrganicNodeInfo end = ggmg(chain.Last);
             // The initial value is Double.MinValue so that any real deviation replaces it. A chain
             // without inner nodes keeps this value and passes the 20% test.
             double maxDeviation = Double.MinValue;
             double chainLength = PointD.Distance(start.AydM, start.bydx, end.AydM, end.bydx);
             double totalSize = 0;
-            W3e<PointD> projections = new W3e<PointD>();
+            ArrayList<PointD> projections = new ArrayList<PointD>();
             YList<Node> followers = new YList<Node>();
             PointD startPoint = new PointD(start.AydM, start.bydx);
             PointD endPoint = new PointD(end.AydM, end.bydx);
             foreach (Node node in chain) {
                 if (node != chain.First && node != chain.Last) {
-                    Ag5D.LydL info = ggmg(node);
+                    OrganicLayoutCore.OrganicNodeInfo info = ggmg(node);
                     PointD projection = new PointD(info.AydM, info.bydx).GetProjectionOnSegment(startPoint, endPoint);
                     projections.K3x(projection);
                     if ((projection.X == start.AydM && projection.Y == start.bydx) || (projection.X == end.AydM && projection.Y == end.bydx)) {
@@ -774,11 +774,11 @@ namespace W3
                 offsetsX[i] = projection.X - start.AydM;
                 offsetsY[i] = projection.Y - start.bydx;
             }
-            solver.aXuF<TXuR>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
+            solver.AddRelativePositionConstraints<IConstraintLayoutNode>(cXlM(chain.First), eXle(followers), offsetsX, offsetsY);
         }
 
         private double GetDiagonal(Node node) {
-            XXu5 shape = cXlM(node);
+            ConstraintLayoutNodeBase shape = cXlM(node);
             RectD bounds = shape.CNwD();
             double width = shape.qNwG() + bounds.Width + shape.HNwo();
             double height = shape.FNwi() + bounds.Height + shape.ENwQ();
@@ -796,7 +796,7 @@ namespace W3
         protected override void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph) {
             base.WNDu(grouping, graph);
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
                     IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
@@ -816,9 +816,9 @@ namespace W3
         /// marked as no longer fixed in size. The owner's simulation size is always synced to the
         /// box plus padding.
         /// </summary>
-        private void UpdateGroupBoxes(Ag5D.LydL[] infos, bool solverResult) {
+        private void UpdateGroupBoxes(OrganicLayoutCore.OrganicNodeInfo[] infos, bool solverResult) {
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
                     if (box.rguc() != null) {
@@ -830,7 +830,7 @@ namespace W3
                 IyWp shape = (IyWp) box.PguF().cNwn();
                 if (shape != null) {
                     InsetsD padding = shape.zNwM();
-                    Ag5D.LydL info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     info.RydP = box.ugu4 + padding.Left + padding.Right;
                     info.VydO = box.fguz + padding.Top + padding.Bottom;
                     info.AydM = box.jgR7 - padding.Left + info.RydP / 2;
@@ -839,11 +839,11 @@ namespace W3
             }
         }
 
-        private void ShrinkGroupNodes(Ag5D.LydL[] infos) {
+        private void ShrinkGroupNodes(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < infos.Length; i++) {
-                Ag5D.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 Node node = info.mydY;
-                HXlV shape = (HXlV) cXlM(node);
+                GraphNodeLayoutNodeBase shape = (GraphNodeLayoutNodeBase) cXlM(node);
                 if (shape.xXlz() && !shape.MNwa() && !shape.pNwK()) {
                     FitToContent(shape, info);
                 }
@@ -853,7 +853,7 @@ namespace W3
         /// <summary>
         /// The shape is fitted exactly around its content plus padding, ignoring its previous size.
         /// </summary>
-        private void FitToContent(HXlV shape, Ag5D.LydL info) {
+        private void FitToContent(GraphNodeLayoutNodeBase shape, OrganicLayoutCore.OrganicNodeInfo info) {
             RectD content = SNDM(shape.tNwv());
             InsetsD padding = shape.zNwM();
             double left = content.X - padding.Left;
@@ -864,12 +864,12 @@ namespace W3
             info.bydx = top + info.VydO / 2;
         }
 
-        private void RecordPositions(bool notify, Ag5D.LydL[] infos) {
+        private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < nodeShapes.S3H(); i++) {
                 if (nodeShapes.G39(i) is IyWp shape) {
                     shape.NyWf();
                     if (notify) {
-                        Ag5D.LydL info = infos[shape.lXlZ().Index];
+                        OrganicLayoutCore.OrganicNodeInfo info = infos[shape.lXlZ().Index];
                         if (info.eydn.dgLx) {
                             info.eydn.LgLR.LyWv(info);
                         }
@@ -888,7 +888,7 @@ namespace W3
         /// Constraints of types 5 and 11 are ignored before the ordering phase. Constraints of type
         /// 9 are never applied here.
         /// </summary>
-        protected override void ENDR(VXuM solver, IArrangementConstraint constraint) {
+        protected override void ENDR(ConstraintLayouter solver, IArrangementConstraint constraint) {
             // layer constraints are ignored during the first phases
             if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
                 return;
@@ -917,7 +917,7 @@ namespace W3
             }
         }
 
-        protected override void CNDe(VXuM solver) {
+        protected override void CNDe(ConstraintLayouter solver) {
             base.CNDe(solver);
             solver.LXRa((Tgmc() || spacingFactor == 0));
             solver.sXRK(spacingFactor);
@@ -929,7 +929,7 @@ namespace W3
         /// A group node that allows growth is enlarged only once JXlv is set. It grows when the
         /// content exceeds the inner size by more than 0.001, and then it is not shrunk again.
         /// </summary>
-        internal SizeD Kgm3(TXuR shape, double width, double height, RectD? contentBounds) {
+        internal SizeD Kgm3(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
             if (shape.MNwa() && JXlv && contentBounds.HasValue) {
                 IyWp nodeShape = (IyWp) shape;
                 InsetsD padding = shape.zNwM();
@@ -948,10 +948,10 @@ namespace W3
 
         // fraction of the nodes whose distance to the barycenter hardly changes anymore
         private double GetStableFraction() {
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < infos.Length; i++) {
-                Ag5D.LydL info = infos[i];
-                Ag5D.nydW barycenter = simulation.QNJz();
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
+                OrganicLayoutCore.Vector3D barycenter = simulation.QNJz();
                 double count = simulation.pNT2().Length;
                 double dx = info.AydM - barycenter.Vyd7 / count;
                 double dy = info.bydx - barycenter.KydX / count;
@@ -983,14 +983,14 @@ namespace W3
         /// This measures the current simulated positions with the SyWZ size plus margins. SNDM
         /// measures the solver bounds instead. Shapes for which MNw8 is set are skipped in both.
         /// </summary>
-        internal RectD fgml(W3e<TXuR> shapes) {
+        internal RectD fgml(ArrayList<IConstraintLayoutNode> shapes) {
             double minX = Double.MaxValue;
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
                 if (shapes.G39(i) is IyWp shape) {
-                    Ag5D.LydL info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1005,7 +1005,7 @@ namespace W3
             return new RectD(minX, minY, width, height);
         }
 
-        protected override RectD SNDM(W3e<TXuR> shapes) {
+        protected override RectD SNDM(ArrayList<IConstraintLayoutNode> shapes) {
             double minX = Double.MaxValue;
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
@@ -1056,7 +1056,7 @@ namespace W3
             }
             // Boxes with an owner are also indexed by owner, which lets AdjustGroupBounds find
             // them. Empty node lists create no box.
-            DguK box = new DguK(owner, wXln, nodes, x, y, width, height, true);
+            GroupBox box = new GroupBox(owner, wXln, nodes, x, y, width, height, true);
             box.dgub(x, y, width, height);
             groupBoxes.K3x(box);
             groupBoxByOwner[owner] = box;
@@ -1071,7 +1071,7 @@ namespace W3
             if (nodes.tRP == 0) {
                 return;
             }
-            DguK box = new DguK(wXln, nodes, width, height);
+            GroupBox box = new GroupBox(wXln, nodes, width, height);
             groupBoxes.K3x(box);
             RXlD.K3x(new BoxConstraint(this, box));
         }
@@ -1083,7 +1083,7 @@ namespace W3
         /// The recursion handles inner groups first, so a parent measures the already resized
         /// children.
         /// </summary>
-        private void AdjustGroupBounds(LayoutGraphGrouping grouping, Node group, Ag5D.LydL[] infos) {
+        private void AdjustGroupBounds(LayoutGraphGrouping grouping, Node group, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             ILinkedItemEnumerable<Node> children = grouping.GetChildren(group);
             if (children == null || children.Count == 0) {
                 return;
@@ -1094,7 +1094,7 @@ namespace W3
                 }
             }
             // inner groups may have been resized
-            DguK box = groupBoxByOwner[group];
+            GroupBox box = groupBoxByOwner[group];
             // A group without its own box is resized only when its node is flagged by dgLx. A
             // group with a box is resized only after the box has dropped its FgRy flag.
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
@@ -1102,7 +1102,7 @@ namespace W3
                 IyWp shape = (IyWp) cXlM(group);
                 SizeD minimumSize = shape.TNwx();
                 InsetsD padding = shape.zNwM();
-                Ag5D.LydL info = infos[group.Index];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
                 // prefer original padding insets
                 double width = Math.Max(content.Width + padding.Left + padding.Right, minimumSize.Width);
                 double height = Math.Max(content.Height + padding.Bottom + padding.Top, minimumSize.Height);
@@ -1177,7 +1177,7 @@ namespace W3
         }
 
         // invoked on each node force calculation
-        internal void qgm8(Ag5D.LydL info, Ag5D.nydW force) {
+        internal void qgm8(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.Vector3D force) {
             if (AgmI != null) {
                 ApplyGridForces(info, force);
             }
@@ -1240,9 +1240,9 @@ namespace W3
         }
 
         private void SyncGroupBoxes() {
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 box.Dgua(infos);
                 if (!box.VgR5) {
                     box.ugu9(infos);
@@ -1253,9 +1253,9 @@ namespace W3
         }
 
         private void PrepareGroupBoxes() {
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                DguK box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.G39(i);
                 if (!box.VgR5) {
                     box.SguI(infos, simulation.QNJz());
                 }
@@ -1263,20 +1263,20 @@ namespace W3
         }
 
         private void MarkGridEdges() {
-            agRw[] edgeTypes = simulation.INTg();
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicEdgeType[] edgeTypes = simulation.INTg();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             foreach (Edge edge in wXln.Edges) {
                 AgLu sourceData = infos[edge.Source.Index].eydn;
                 AgLu targetData = infos[edge.Target.Index].eydn;
                 // Edges whose end nodes lie in different rows or columns are given the vgRn type.
                 if (sourceData.FgLe != targetData.FgLe || sourceData.zgLM != targetData.zgLM) {
-                    edgeTypes[edge.Index] = agRw.vgRn;
+                    edgeTypes[edge.Index] = OrganicEdgeType.vgRn;
                 }
             }
             AssignGridCells(infos);
         }
 
-        private void AssignGridCells(Ag5D.LydL[] infos) {
+        private void AssignGridCells(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             gridHandler = new cgxQ(simulation, this);
             gridHandler.Initialize();
             IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
@@ -1286,7 +1286,7 @@ namespace W3
                 }
                 LayoutGrid.CellDescriptor descriptor = cellDescriptors?[node];
                 if (descriptor is { IsDynamic: false }) {
-                    Ag5D.LydL info = infos[node.Index];
+                    OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
                     LayoutGraphGrouping grouping = simulation.rNTd();
                     // Only nodes with a fixed cell at the top level are registered with the grid
                     // handler. Fixed nodes are skipped.
@@ -1304,14 +1304,14 @@ namespace W3
         /// that are not assigned to a cell in both directions are instead pushed by the
         /// neighbouring row and column contents.
         /// </summary>
-        private void ApplyGridForces(Ag5D.LydL info, Ag5D.nydW force) {
+        private void ApplyGridForces(OrganicLayoutCore.OrganicNodeInfo info, OrganicLayoutCore.Vector3D force) {
             int column = info.eydn.zgLM;
             int row = info.eydn.FgLe;
             if (!info.RydS && column != -1 && row != -1) {
-                Ag5D.LydL leftBorder = AgmI.TgxA(column);
-                Ag5D.LydL rightBorder = AgmI.TgxA(column + 1);
-                Ag5D.LydL topBorder = AgmI.LgxE(row);
-                Ag5D.LydL bottomBorder = AgmI.LgxE(row + 1);
+                OrganicLayoutCore.OrganicNodeInfo leftBorder = AgmI.TgxA(column);
+                OrganicLayoutCore.OrganicNodeInfo rightBorder = AgmI.TgxA(column + 1);
+                OrganicLayoutCore.OrganicNodeInfo topBorder = AgmI.LgxE(row);
+                OrganicLayoutCore.OrganicNodeInfo bottomBorder = AgmI.LgxE(row + 1);
                 LayoutGrid.Row rowInfo = AgmI.egxo[row];
                 LayoutGrid.Column columnInfo = AgmI.sgxG[column];
                 double left = leftBorder.AydM;
@@ -1365,10 +1365,10 @@ namespace W3
             }
         }
 
-        private void ApplyRowForces(Ag5D.LydL info, W3e<Ag5D.LydL> others, Ag5D.nydW force, bool below) {
+        private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
             for (int i = 0; i < others.S3H(); i++) {
-                Ag5D.LydL other = others.G39(i);
+                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
                 double halfHeight = other.VydO / 2;
                 double distance = below ? other.bydx - border : border - other.bydx;
                 double padding = below ? AgmI.egxo[other.eydn.FgLe].TopPadding : AgmI.egxo[other.eydn.FgLe].BottomPadding;
@@ -1378,10 +1378,10 @@ namespace W3
             }
         }
 
-        private void ApplyColumnForces(Ag5D.LydL info, W3e<Ag5D.LydL> others, Ag5D.nydW force, bool right) {
+        private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
             for (int i = 0; i < others.S3H(); i++) {
-                Ag5D.LydL other = others.G39(i);
+                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
                 double halfWidth = other.RydP / 2;
                 double distance = right ? other.AydM - border : border - other.AydM;
                 double padding = right ? AgmI.sgxG[other.eydn.zgLM].LeftPadding : AgmI.sgxG[other.eydn.zgLM].RightPadding;
@@ -1392,14 +1392,14 @@ namespace W3
         }
 
         internal void FgmT() {
-            Ag5D.LydL[] infos = simulation.mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             if (AgmI != null) {
                 AgmI.agxX(infos, simulation.zNT7(), simulation.rNTd());
             }
             AssignComponents(infos);
         }
 
-        private void AssignComponents(Ag5D.LydL[] infos) {
+        private void AssignComponents(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The component ids are stored only when there is more than one component. Otherwise
             // RgmH returns true at once.
@@ -1422,7 +1422,7 @@ namespace W3
         }
 
         // prevents interactions between distant nodes of disconnected subgraphs
-        internal bool RgmH(Ag5D.LydL first, Ag5D.LydL second) {
+        internal bool RgmH(OrganicLayoutCore.OrganicNodeInfo first, OrganicLayoutCore.OrganicNodeInfo second) {
             if (!hasSeveralComponents) {
                 return true;
             }
@@ -1436,9 +1436,9 @@ namespace W3
         /// published through Jydv and LydU for one simulation update and then cleared, so it is not
         /// counted again.
         /// </summary>
-        private void RaiseTemperatures(Ag5D.LydL[] infos) {
+        private void RaiseTemperatures(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < infos.Length; i++) {
-                Ag5D.LydL info = infos[i];
+                OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 double temperature = Math.Max(info.eydn.ngL8 * 0.25, info.Hyde);
                 double change = temperature - info.Hyde;
                 info.Jydv = change;
@@ -1476,21 +1476,21 @@ namespace W3
                 orientation = direction;
                 distance = spacing;
             }
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 solver.yXRY(algorithm.eXle(nodes), orientation, distance);
             }
             public int eNwL() {
                 return 11;
             }
         }
-        internal class IyWp : HXlV {
+        internal class IyWp : GraphNodeLayoutNodeBase {
             private readonly SizeD originalSize;
             internal SizeD SyWZ;
-            internal Ag5D.LydL vyWs;
+            internal OrganicLayoutCore.OrganicNodeInfo vyWs;
             private readonly YList<PointD> recentPositions;
             private readonly RgLJ algorithm;
             private double lastDirection = double.NaN;
-            internal IyWp(RgLJ owner, LayoutGraph graph, Ag5D.LydL info, Node node, bool movable) : base(graph, node, movable) {
+            internal IyWp(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
                 algorithm = owner;
                 vyWs = info;
                 recentPositions = new YList<PointD>();
@@ -1552,7 +1552,7 @@ namespace W3
             /// movement. Coordinates and sizes pass through IXlx with 10000.
             /// </summary>
             public override void CNwj(RectD bounds) {
-                Ag5D.nydW movement = vyWs.eydn.ggLP;
+                OrganicLayoutCore.Vector3D movement = vyWs.eydn.ggLP;
                 movement.Vyd7 = 0;
                 movement.KydX = 0;
                 if (!xXlz() || MNwa()) {
@@ -1630,31 +1630,31 @@ namespace W3
             }
         }
         private class GroupBoxConstraint : IArrangementConstraint {
-            private readonly DguK box;
+            private readonly GroupBox box;
             private readonly RgLJ algorithm;
-            internal GroupBoxConstraint(RgLJ owner, DguK groupBox) {
+            internal GroupBoxConstraint(RgLJ owner, GroupBox groupBox) {
                 algorithm = owner;
                 box = groupBox;
             }
-            public void ENDR(VXuM solver) {
-                W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
-                W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
+            public void ENDR(ConstraintLayouter solver) {
+                ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
+                ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
-                W3e<TXuR> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.sgu6 != null) {
                     solver.cXRL(box.PguF(), box.uguf(), box.sgu6);
                 }
                 if (box.FgRy) {
-                    solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
-                    solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
@@ -1662,28 +1662,28 @@ namespace W3
             }
         }
         private class BoxConstraint : IArrangementConstraint {
-            private readonly DguK box;
+            private readonly GroupBox box;
             private readonly RgLJ algorithm;
-            internal BoxConstraint(RgLJ owner, DguK groupBox) {
+            internal BoxConstraint(RgLJ owner, GroupBox groupBox) {
                 algorithm = owner;
                 box = groupBox;
             }
-            public void ENDR(VXuM solver) {
-                W3e<DguK.Qy7L> starts = new W3e<DguK.Qy7L>();
-                W3e<DguK.Qy7L> ends = new W3e<DguK.Qy7L>();
+            public void ENDR(ConstraintLayouter solver) {
+                ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
+                ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
                 starts.K3x(box.PguF());
                 ends.K3x(box.uguf());
-                W3e<TXuR> contents = algorithm.eXle(box.AguB);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Horizontal, 0);
-                solver.kXuZ<DguK.Qy7L, TXuR>(starts, contents, ConstraintOrientation.Vertical, 0);
-                solver.kXuZ<TXuR, DguK.Qy7L>(contents, ends, ConstraintOrientation.Vertical, 0);
+                ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
+                solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Vertical, 0);
+                solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Vertical, 0);
                 if (box.FgRy) {
-                    solver.fXu0(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
-                    solver.fXu0(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.ugu4}, ConstraintOrientation.Horizontal);
+                    solver.AddRelativePositionConstraint(box.PguF(), ends, new []{box.fguz}, ConstraintOrientation.Vertical);
                 } else {
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
-                    solver.kXuZ<DguK.Qy7L, DguK.Qy7L>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Horizontal, box.ugu4);
+                    solver.AddSeparationConstraint<GroupBox.BoxShape, GroupBox.BoxShape>(starts, ends, ConstraintOrientation.Vertical, box.fguz);
                 }
             }
             public int eNwL() {
@@ -1706,7 +1706,7 @@ namespace W3
             /// The sequence order is applied in every phase. During ordering, the nodes are also
             /// sorted once by position, and their distances are computed from that order.
             /// </summary>
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 solver.jXRg(algorithm.eXle(nodes), orientation);
 
                 // during the ordering phase the nodes are also kept apart by their current distances
@@ -1721,10 +1721,10 @@ namespace W3
             }
 
             private void SortByPosition() {
-                Ag5D.LydL[] infos = algorithm.simulation.mNTW();
+                OrganicLayoutCore.OrganicNodeInfo[] infos = algorithm.simulation.mNTW();
                 nodes.Sort((first, second) => {
-                    Ag5D.LydL firstInfo = infos[first.Index];
-                    Ag5D.LydL secondInfo = infos[second.Index];
+                    OrganicLayoutCore.OrganicNodeInfo firstInfo = infos[first.Index];
+                    OrganicLayoutCore.OrganicNodeInfo secondInfo = infos[second.Index];
                     double firstCoordinate = orientation == ConstraintOrientation.Horizontal ? firstInfo.AydM : firstInfo.bydx;
                     double secondCoordinate = orientation == ConstraintOrientation.Horizontal ? secondInfo.AydM : secondInfo.bydx;
                     return W3.IEnumerableExtensions.Compare(firstCoordinate, secondCoordinate);
@@ -1733,16 +1733,16 @@ namespace W3
 
             // computes the desired distance between consecutive nodes from the node sizes
             private void ComputeDistances() {
-                Ag5D.LydL[] infos = algorithm.simulation.mNTW();
+                OrganicLayoutCore.OrganicNodeInfo[] infos = algorithm.simulation.mNTW();
                 Node previous = null;
                 int index = -1;
                 foreach (Node node in nodes) {
                     if (previous != null) {
-                        Ag5D.LydL previousInfo = infos[previous.Index];
+                        OrganicLayoutCore.OrganicNodeInfo previousInfo = infos[previous.Index];
                         IyWp previousShape = (IyWp) algorithm.cXlM(previous);
                         double previousMargin = orientation == ConstraintOrientation.Horizontal ? previousShape.HNwo() : previousShape.ENwQ();
                         double previousExtent = (orientation == ConstraintOrientation.Horizontal ? previousInfo.RydP * 0.5 : previousInfo.VydO * 0.5) + previousMargin;
-                        Ag5D.LydL info = infos[node.Index];
+                        OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
                         IyWp shape = (IyWp) algorithm.cXlM(node);
                         double margin = orientation == ConstraintOrientation.Horizontal ? shape.qNwG() : shape.FNwi();
                         double halfSize = orientation == ConstraintOrientation.Horizontal ? info.RydP * 0.5 : info.VydO * 0.5;
@@ -1755,7 +1755,7 @@ namespace W3
                 }
             }
 
-            private void ApplyDistances(VXuM solver) {
+            private void ApplyDistances(ConstraintLayouter solver) {
                 Node previous = null;
                 int index = -1;
                 double maxInitApplyPosition = 30;
@@ -1764,11 +1764,11 @@ namespace W3
                 double factor = Math.Min(1, (algorithm.orderingIterations + 1.0) / maxInitApplyPosition);
                 foreach (Node node in nodes) {
                     if (previous != null) {
-                        W3e<XXu5> sources = new W3e<XXu5>();
+                        ArrayList<ConstraintLayoutNodeBase> sources = new ArrayList<ConstraintLayoutNodeBase>();
                         sources.K3x(algorithm.cXlM(previous));
-                        W3e<XXu5> targets = new W3e<XXu5>();
+                        ArrayList<ConstraintLayoutNodeBase> targets = new ArrayList<ConstraintLayoutNodeBase>();
                         targets.K3x(algorithm.cXlM(node));
-                        solver.hXuz(sources, targets, orientation, factor * distances[index], DP5.gPm, true);
+                        solver.AddSeparationConstraint(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
                     }
                     previous = node;
                     index++;
@@ -1778,9 +1778,9 @@ namespace W3
                 return 3;
             }
         }
-        private class SizeAdjuster : VXuM.ISizeAdjuster {
+        private class SizeAdjuster : ConstraintLayouter.ISizeAdjuster {
             private readonly RgLJ algorithm;
-            public SizeD PNTN(TXuR shape, double width, double height, RectD? contentBounds) {
+            public SizeD PNTN(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
                 return algorithm.Kgm3(shape, width, height, contentBounds);
             }
             internal SizeAdjuster(RgLJ owner) {
@@ -1796,7 +1796,7 @@ namespace W3
                 nodes = constrainedNodes;
                 orientation = direction;
             }
-            public void ENDR(VXuM solver) {
+            public void ENDR(ConstraintLayouter solver) {
                 solver.sXR3(algorithm.eXle(nodes), orientation);
             }
             public int eNwL() {
@@ -1805,7 +1805,7 @@ namespace W3
         }
 
         // node pair with a minimum distance, used to find duplicate pairs
-        internal sealed class yy2M {
+        internal sealed class MinDistanceNodePair {
             // the node with the smaller index
             internal readonly Node sy28;
 
@@ -1815,7 +1815,7 @@ namespace W3
             // minimum distance for the node pair
             internal readonly double Ny2O;
 
-            internal yy2M(Node first, Node second, double distance) {
+            internal MinDistanceNodePair(Node first, Node second, double distance) {
                 // The nodes are stored ordered by index, so (a,b) and (b,a) become equal pairs and
                 // sort together.
                 sy28 = (first.Index < second.Index) ? first : second;
@@ -1830,7 +1830,7 @@ namespace W3
                 if (other == null || GetType() != other.GetType()) {
                     return false;
                 }
-                yy2M pair = (yy2M)other;
+                MinDistanceNodePair pair = (MinDistanceNodePair)other;
                 if ((sy28 != null) ? !sy28.Equals(pair.sy28) : (pair.sy28 != null)) {
                     return false;
                 }
@@ -1840,44 +1840,44 @@ namespace W3
                 return true;
             }
         }
-        private class GridCellFilter : VXuM.IGridCellFilter {
+        private class GridCellFilter : ConstraintLayouter.IGridCellFilter {
             private readonly IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors;
             internal GridCellFilter(LayoutGraph graph) {
                 cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             }
 
-            private bool IsIgnored(NP3 type) {
-                return type == NP3.EPl || type == NP3.cPY;
+            private bool IsIgnored(LayouterConstraintKind type) {
+                return type == LayouterConstraintKind.EPl || type == LayouterConstraintKind.cPY;
             }
 
             /// <summary>
             /// Without cell data, and for the two ignored types, every constraint is allowed.
             /// </summary>
-            public bool ENTL(NP3 type, TXuR first, TXuR second) {
+            public bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode first, IConstraintLayoutNode second) {
                 return cellDescriptors == null || IsIgnored(type) || InSameCell(first, second);
             }
 
-            public bool ENTL(NP3 type, W3e<TXuR> first, W3e<TXuR> second) {
+            public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> first, ArrayList<IConstraintLayoutNode> second) {
                 if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                TXuR reference = first.G39(0);
+                IConstraintLayoutNode reference = first.G39(0);
                 return AllInSameCell(reference, first) && AllInSameCell(reference, second);
             }
 
-            public bool ENTL(NP3 type, W3e<TXuR> shapes) {
+            public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> shapes) {
                 if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                TXuR reference = shapes.G39(0);
+                IConstraintLayoutNode reference = shapes.G39(0);
                 return AllInSameCell(reference, shapes);
             }
 
-            public bool ENTL(NP3 type, TXuR[] shapes) {
+            public bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode[] shapes) {
                 if (shapes.Length == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                TXuR reference = shapes[0];
+                IConstraintLayoutNode reference = shapes[0];
                 for (int i = 1; i < shapes.Length; i++) {
                     if (!InSameCell(reference, shapes[i])) {
                         return false;
@@ -1886,13 +1886,13 @@ namespace W3
                 return true;
             }
 
-            public bool ENTL(NP3 type, TXuR reference, W3e<TXuR> shapes) {
+            public bool ENTL(LayouterConstraintKind type, IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
                 return cellDescriptors == null || IsIgnored(type) || AllInSameCell(reference, shapes);
             }
 
-            private bool AllInSameCell(TXuR reference, W3e<TXuR> shapes) {
+            private bool AllInSameCell(IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
                 for (int i = 0; i < shapes.S3H(); i++) {
-                    TXuR shape = shapes.G39(i);
+                    IConstraintLayoutNode shape = shapes.G39(i);
                     if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {
                         return false;
                     }
@@ -1904,7 +1904,7 @@ namespace W3
             /// Shapes without a node and nodes without a cell count as sharing a cell, so they are
             /// never filtered.
             /// </summary>
-            private bool InSameCell(TXuR first, TXuR second) {
+            private bool InSameCell(IConstraintLayoutNode first, IConstraintLayoutNode second) {
                 object firstNode = first.JNww();
                 object secondNode = second.JNww();
                 if (firstNode == null || secondNode == null) {
@@ -1915,12 +1915,12 @@ namespace W3
                 return firstCell == null || secondCell == null || firstCell.Equals(secondCell);
             }
         }
-        private class ShapeContext : Vg8C.CyNk {
+        private class ShapeContext : ShapeArrangementConstraint.IShapeContext {
             private readonly RgLJ algorithm;
-            public TXuR HNTm(Node node) {
+            public IConstraintLayoutNode HNTm(Node node) {
                 return algorithm.cXlM(node);
             }
-            public Ag5D.LydL mNTW(Node node) {
+            public OrganicLayoutCore.OrganicNodeInfo mNTW(Node node) {
                 return algorithm.ggmg(node);
             }
             internal ShapeContext(RgLJ owner) {
@@ -1929,12 +1929,12 @@ namespace W3
         }
 
         internal interface IOrbitContext {
-            Ag5D.nydW QNJz();
+            OrganicLayoutCore.Vector3D QNJz();
             LayoutGraphGrouping rNTd();
-            Ag5D.LydL[] mNTW();
+            OrganicLayoutCore.OrganicNodeInfo[] mNTW();
             void oNT5(bool updateAll);
-            Ag5D.LydL[] pNT2();
-            agRw[] INTg();
+            OrganicLayoutCore.OrganicNodeInfo[] pNT2();
+            OrganicEdgeType[] INTg();
             RandomSource zNT7();
             bool JNTy(Node node);
             double aNTX();

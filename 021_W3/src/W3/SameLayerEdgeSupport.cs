@@ -11,12 +11,12 @@ namespace W3 {
 		private readonly GridPortSupport coordinateHelper;
 		private readonly HierarchicalEdgeLabelHandler labelHelper;
 		private readonly HierarchicalLayoutContext context;
-		private readonly V7Hm componentHelper;
+		private readonly RecursiveEdgeSupport componentHelper;
 		private double defaultThickness;
 		private readonly YList<Edge> sameLayerEdges;
 		private double minimumEdgeDistance = 10;
 
-		public SameLayerEdgeSupport(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, V7Hm components) {
+		public SameLayerEdgeSupport(HierarchicalLayoutContext layoutContext, GridPortSupport helper, HierarchicalEdgeLabelHandler labels, RecursiveEdgeSupport components) {
 			coordinateHelper = helper;
 			labelHelper = labels;
 			sameLayerEdges = new YList<Edge>();
@@ -135,7 +135,7 @@ namespace W3 {
 					// coordinates.
 					if (edgeToRoutingGroup.VY7(edge)) {
 						Node groupNode = edgeToRoutingGroup[edge];
-						I7ZU groupContext = (I7ZU) context.GetNodeContext(groupNode);
+						DistanceNodeContext groupContext = (DistanceNodeContext) context.GetNodeContext(groupNode);
 						NodeLayout groupLayout = groupNode.Layout;
 						dx = groupLayout.X - groupContext.r7ZK;
 						dy = groupLayout.Y - groupContext.n7ZH;
@@ -212,7 +212,7 @@ namespace W3 {
 			EQJ[] labels = (labelHelper != null) ? labelHelper.Y7LZ(graph, edge) : null;
 			if (labels != null && labels.Length > 0) {
 				double[] extents = new double[2];
-				labelHelper.B7mA(graph, edge, t7QL.q7Qm, extents, true, (firstX < lastX), context);
+				labelHelper.B7mA(graph, edge, AxisOrientation.q7Qm, extents, true, (firstX < lastX), context);
 				double labelOffset = extents[1];
 				if (labelOffset > 0) {
 					int index = 0;
@@ -353,7 +353,7 @@ namespace W3 {
 		/// once from its source. Segments that would be wider than their label get widened. The
 		/// lower segment bound is minY above the layer, and the upper bound is maxY below it.
 		/// </summary>
-		public void W7bL(LayoutGraph graph, P7Qi router, HierarchicalLayoutLayer layer, bool upper, double offset, i7fV labelPolicy) {
+		public void W7bL(LayoutGraph graph, SelfLoopSegmentPlacer router, HierarchicalLayoutLayer layer, bool upper, double offset, i7fV labelPolicy) {
 			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -408,13 +408,13 @@ namespace W3 {
 								double distance = this.r7b3(graph, this.context, edge);
 								double[] labelExtents = new double[2];
 								bool leftToRight = sourcePoint.X < targetPoint.X;
-								SizeD labelSize = this.labelHelper.B7mA(graph, edge, t7QL.q7Qm, labelExtents, true, leftToRight, this.context);
+								SizeD labelSize = this.labelHelper.B7mA(graph, edge, AxisOrientation.q7Qm, labelExtents, true, leftToRight, this.context);
 								double thickness = this.GetThickness(edge, this.context);
 								// Half of the label width that sticks out beyond the distance
 								// between the ends. For example, a label 60 wide over ends 20
 								// apart gives 20 on each side.
 								double overhang = (labelSize.Width - Math.Abs(sourcePoint.X - targetPoint.X)) * 0.5;
-								P7Qi.KynP segment;
+								SelfLoopSegmentPlacer.SegmentData segment;
 								if (overhang > 0.0 && labelPolicy != null && labelPolicy.IsInnerTabularEdge(edge, this.context)) {
 									double xLeft;
 									double xRight;
@@ -494,7 +494,7 @@ namespace W3 {
 			}
 			NodeLayout firstLayout = first.Layout;
 			NodeLayout secondLayout = second.Layout;
-			P7Qi router = new P7Qi(this.coordinateHelper, graph.Context.LayoutAbortController);
+			SelfLoopSegmentPlacer router = new SelfLoopSegmentPlacer(this.coordinateHelper, graph.Context.LayoutAbortController);
 			double width = 0.0;
 			router.w7in(0.0);
 			router.C7Sy(true);
@@ -515,8 +515,8 @@ namespace W3 {
 				SizeD secondLabelSize = new SizeD(0.0, 0.0);
 				if (edge.Source == first) {
 					if (this.labelHelper != null) {
-						firstLabelSize = this.labelHelper.E7mE(graph, edge, t7QL.q7Qm, firstExtents, true, true, p7m9.I7mk, layoutContext);
-						secondLabelSize = this.labelHelper.E7mE(graph, edge, t7QL.q7Qm, secondExtents, true, true, p7m9.K7mq, layoutContext);
+						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, true, p7m9.I7mk, layoutContext);
+						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, true, p7m9.K7mq, layoutContext);
 					}
 					double sourceY = firstLayout.Y + firstLayout.Height * 0.5 + edge.SourcePortOffset.Y;
 					double targetY = secondLayout.Y + secondLayout.Height * 0.5 + edge.TargetPortOffset.Y;
@@ -538,7 +538,7 @@ namespace W3 {
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = edgeContext.EdgeDescriptor;
 					double slopedOffset = GetSlopedOffset(edgeContext);
 					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(slopedOffset);
-					P7Qi.KynP segment = router.E7Qn(edge, thickness, Math.Max(distance, firstLabelSize.Width) + extraDistance, Math.Max(distance, secondLabelSize.Width) + extraDistance, sourceY + sourceShift, true, targetY + targetShift, false, false, 0.0);
+					SelfLoopSegmentPlacer.SegmentData segment = router.E7Qn(edge, thickness, Math.Max(distance, firstLabelSize.Width) + extraDistance, Math.Max(distance, secondLabelSize.Width) + extraDistance, sourceY + sourceShift, true, targetY + targetShift, false, false, 0.0);
 					segment.fynV = firstSegmentLength;
 					segment.hynk = 0.0;
 					if (edgeDescriptor != null) {
@@ -546,8 +546,8 @@ namespace W3 {
 					}
 				} else {
 					if (this.labelHelper != null) {
-						firstLabelSize = this.labelHelper.E7mE(graph, edge, t7QL.q7Qm, firstExtents, true, false, p7m9.I7mk, layoutContext);
-						secondLabelSize = this.labelHelper.E7mE(graph, edge, t7QL.q7Qm, secondExtents, true, false, p7m9.K7mq, layoutContext);
+						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, false, p7m9.I7mk, layoutContext);
+						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, false, p7m9.K7mq, layoutContext);
 					}
 					double targetY = firstLayout.Y + firstLayout.Height * 0.5 + edge.TargetPortOffset.Y;
 					double sourceY = secondLayout.Y + secondLayout.Height * 0.5 + edge.SourcePortOffset.Y;
@@ -566,7 +566,7 @@ namespace W3 {
 					HierarchicalLayoutEdgeDescriptor edgeDescriptor = edgeContext.EdgeDescriptor;
 					double slopedOffset = GetSlopedOffset(edgeContext);
 					double extraDistance = this.IsOrthogonal(layoutContext, edge) ? 0.0 : this.coordinateHelper.GetSmallestMultipleGreaterOrEqual(slopedOffset);
-					P7Qi.KynP segment = router.E7Qn(edge, thickness, Math.Max(distance, secondLabelSize.Width) + extraDistance, Math.Max(distance, firstLabelSize.Width) + extraDistance, targetY + targetShift, true, sourceY + sourceShift, false, false, 0.0);
+					SelfLoopSegmentPlacer.SegmentData segment = router.E7Qn(edge, thickness, Math.Max(distance, secondLabelSize.Width) + extraDistance, Math.Max(distance, firstLabelSize.Width) + extraDistance, targetY + targetShift, true, sourceY + sourceShift, false, false, 0.0);
 					segment.fynV = firstSegmentLength;
 					segment.hynk = 0.0;
 					if (edgeDescriptor != null) {
@@ -580,7 +580,7 @@ namespace W3 {
 			double maxX = double.MinValue;
 			for (int j = 0; j < edges.Count; j++) {
 				Edge edge = edges[j];
-				P7Qi.KynP segment = router.W7QJ(edge);
+				SelfLoopSegmentPlacer.SegmentData segment = router.W7QJ(edge);
 				if (segment != null && !double.IsNaN(segment.Rynv)) {
 					PointD sourcePortOffset = edge.SourcePortOffset;
 					PointD targetPortOffset = edge.TargetPortOffset;
@@ -816,7 +816,7 @@ namespace W3 {
 		/// Writes the final bends of same-layer edges on one side of the layer. Each edge is
 		/// reinserted so that it can be edited, and it is removed from the graph again afterwards.
 		/// </summary>
-		public void k7b8(LayoutGraph graph, P7Qi router, HierarchicalLayoutLayer layer, bool upper, double offset) {
+		public void k7b8(LayoutGraph graph, SelfLoopSegmentPlacer router, HierarchicalLayoutLayer layer, bool upper, double offset) {
 			for (ListCell<Node> cell = layer.Nodes.FirstCell; cell != null; cell = cell.Next) {
 				Node node = cell.Info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
@@ -863,7 +863,7 @@ namespace W3 {
 									double sourceX = sourceAtSide ? edge.Bends.First.X : edge.SourcePortLocation.X;
 									double targetX = targetAtSide ? edge.Bends.Last.X : edge.TargetPortLocation.X;
 									double slopedOffset = GetSlopedOffset(context.GetEdgeContext(edge));
-									P7Qi.KynP segment = router.W7QJ(edge);
+									SelfLoopSegmentPlacer.SegmentData segment = router.W7QJ(edge);
 									bool downward = segment.TynQ() == G7QE.M7Q3;
 									// Derives the channel ends from the segment, offset by the
 									// difference between its outer and inner x bounds, away from

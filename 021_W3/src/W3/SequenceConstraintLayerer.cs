@@ -295,8 +295,8 @@ namespace W3
         if (!W3.TopologicalSorting.IsAcyclic(connectedGraph, numbers)) {
           throw new ArgumentException("Cyclic sequence constraints!");
         }
-        W3e<Edge> additionalEdges = new W3e<Edge>();
-        W3e<Node[]> nodeLists = new W3e<Node[]>();
+        ArrayList<Edge> additionalEdges = new ArrayList<Edge>();
+        ArrayList<Node[]> nodeLists = new ArrayList<Node[]>();
         
         // create order edges in connected structural part of the graph
         foreach (YList<Node> sequenceConstraintNodeList in layering) {
@@ -582,7 +582,7 @@ namespace W3
           return this;
         }
         
-        private static bool IsExcluded(Edge e, V7Hm cs) {
+        private static bool IsExcluded(Edge e, RecursiveEdgeSupport cs) {
           return cs != null && cs.E7Ht(e);
         }
         
@@ -592,7 +592,7 @@ namespace W3
           IMapper<Edge, OrderingConstraintElement> eCons = g.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
           DefaultingHashMap<OrderingConstraintElement, YList<Node>> coreNodeMap = new DefaultingHashMap<OrderingConstraintElement, YList<Node>>();
           FYu<Node> visited = new FYu<Node>();
-          V7Hm cstr = V7Hm.s7Hp(g);
+          RecursiveEdgeSupport cstr = RecursiveEdgeSupport.s7Hp(g);
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
           LayoutGrid.Column.ColumnSpan[] coreColumns = new LayoutGrid.Column.ColumnSpan[g.Nodes.Count];
           int maxColumn = -1;
@@ -1274,7 +1274,7 @@ namespace W3
             double[] trans = new double[constraintGraph.Edges.Count];
             double[][] distances = Sh.yWq<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
             Sh.SWw(trans, 1.0);
-            tXqq.SXky(constraintGraph, true, trans, distances);
+            ShortestPaths.SXky(constraintGraph, true, trans, distances);
             reachability = Sh.yWq<bool>(distances.Length, distances.Length);
             for (int i = 0; i < reachability.Length; ++i) {
               for (int j = 0; j < reachability[i].Length; ++j) {
@@ -1301,7 +1301,7 @@ namespace W3
                 int cnt = 0;
                 int[] temp = new int[k];
                 double[] dists = new double[constraintGraph.Nodes.Count];
-                tXqq.mXqk(constraintGraph, node, true, dists, null);
+                ShortestPaths.mXqk(constraintGraph, node, true, dists, null);
                 for (int other = 0; other < k; ++other) {
                   Node bound = nodes[other];
                   if (!double.IsInfinity(dists[bound.Index])) {

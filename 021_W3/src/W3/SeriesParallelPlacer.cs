@@ -49,7 +49,7 @@ namespace W3
             {
                 node.SortOutEdges(CreatePortComparison(below.pW5X(), portLocations));
             }
-            lWdJ nodeTypes;
+            SeriesParallelGroupSupport nodeTypes;
             nodeTypes = context.GetDecomposition();
             ISeriesParallelLayoutPortAssigner portAssigner;
             // Nodes of these two kinds always get centered ports with a ratio of 0.5, whatever
@@ -129,7 +129,7 @@ namespace W3
             upperShape.PWXa(upperNode, layoutGraph);
             // Centers the upper shape horizontally on the middle shape by shifting it by the
             // difference of the two values read from their bounds.
-            upperShape.BWXq(shape.zW5x().O5Mw() - upperShape.zW5x().O5Mw(), 0.0);
+            upperShape.BWXq(shape.zW5x().GetCenterX() - upperShape.zW5x().GetCenterX(), 0.0);
             AssignPorts(upperNode, null, shape, context);
             if (refineRouting)
             {
@@ -153,7 +153,7 @@ namespace W3
             SeriesParallelShape lowerShape;
             lowerShape = context.CreateNodeShape(lowerNode);
             lowerShape.PWXa(lowerNode, layoutGraph);
-            lowerShape.BWXq(shape.zW5x().O5Mw() - lowerShape.zW5x().O5Mw(), 0.0);
+            lowerShape.BWXq(shape.zW5x().GetCenterX() - lowerShape.zW5x().GetCenterX(), 0.0);
             AssignPorts(lowerNode, shape, null, context);
             if (refineRouting)
             {
@@ -198,10 +198,10 @@ namespace W3
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
                 firstDescriptor = context.GetEdgeDescriptor(firstEdge);
-                SeriesParallelShape.D5MG bounds;
+                SeriesParallelShape.ShapeBox bounds;
                 bounds = shape.zW5x();
                 double offset;
-                offset = bounds != null ? bounds.F5MS() - shape.bWXF() : 0.0;
+                offset = bounds != null ? bounds.GetTop() - shape.bWXF() : 0.0;
                 return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
@@ -261,12 +261,12 @@ namespace W3
                 firstEdge = firstConnector.G5Mt();
                 SeriesParallelLayoutEdgeDescriptor firstDescriptor;
                 firstDescriptor = context.GetEdgeDescriptor(firstEdge);
-                SeriesParallelShape.D5MG bounds;
+                SeriesParallelShape.ShapeBox bounds;
                 bounds = shape.zW5x();
                 double offset;
                 // Here the offset is the part of the shape below its connection line, which
                 // already adds to the distance.
-                offset = shape.zW5x() != null ? shape.YWXZ() - bounds.G5MD() : 0.0;
+                offset = shape.zW5x() != null ? shape.YWXZ() - bounds.GetBottom() : 0.0;
                 return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
@@ -310,7 +310,7 @@ namespace W3
         /// </summary>
         public static void RouteLowerEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
-            AWWb router = new AWWb(shape.VW5y(), childShape, context);
+            TargetBendRouter router = new TargetBendRouter(shape.VW5y(), childShape, context);
             switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:
@@ -331,7 +331,7 @@ namespace W3
         /// </summary>
         public static void RouteUpperEdges(SeriesParallelShape childShape, SeriesParallelShape shape, SeriesParallelShape targetShape, SeriesParallelLayoutContext context)
         {
-            TWW4 router = new TWW4(shape.pW5X(), childShape, context);
+            SourceBendRouter router = new SourceBendRouter(shape.pW5X(), childShape, context);
             switch (context.GetRoutingStyle())
             {
                 case RoutingStyle.Octilinear:
@@ -350,7 +350,7 @@ namespace W3
         {
             LayoutGraph layoutGraph;
             layoutGraph = context.GetGraph();
-            lWdJ nodeTypes;
+            SeriesParallelGroupSupport nodeTypes;
             nodeTypes = context.GetDecomposition();
             foreach (SeriesParallelShape.ShapeBorderCrossing connector in router.xNGN())
             {
@@ -416,7 +416,7 @@ namespace W3
             connectors = router.xNGN();
             double cornerLength;
             cornerLength = context.GetOctilinearSegmentOffset();
-            lWdJ nodeTypes;
+            SeriesParallelGroupSupport nodeTypes;
             nodeTypes = context.GetDecomposition();
             foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
@@ -635,7 +635,7 @@ namespace W3
             rightCount = 0.0;
             double leftCount;
             leftCount = 0.0;
-            SeriesParallelShape.D5MG bounds;
+            SeriesParallelShape.ShapeBox bounds;
             bounds = shape.zW5x();
             foreach (SeriesParallelShape.ShapeBorderCrossing connector in connectors)
             {
@@ -648,9 +648,9 @@ namespace W3
                 SeriesParallelLayoutEdgeDescriptor descriptor;
                 descriptor = context.GetEdgeDescriptor(connector.G5Mt());
                 double minX;
-                minX = bounds.E5MQ();
+                minX = bounds.GetLeft();
                 double maxX;
-                maxX = bounds.j5Mi();
+                maxX = bounds.GetRight();
                 bool blocked;
                 if (Math.Abs(sourceX - targetX) > 0.01)
                 {

@@ -21,7 +21,7 @@ namespace W3
     private readonly List<ShapeBorderCrossing> sinkConnectors = new List<ShapeBorderCrossing>();
     private bool hasBounds;
     private double minX, minY, maxX, maxY;
-    private D5MG core;
+    private ShapeBox core;
     private double offsetX, offsetY;
     private double movedX, movedY;
 
@@ -59,7 +59,7 @@ namespace W3
     internal double YWXZ() => hasBounds ? maxY : 0;
 
     /// <summary>The box of the core nodes, or null when the shape has none.</summary>
-    internal D5MG zW5x() => core;
+    internal ShapeBox zW5x() => core;
 
     internal IEnumerable<Node> OW5W() => nodes;
 
@@ -75,7 +75,7 @@ namespace W3
       NWXn(rect.X, rect.Y, rect.Width, rect.Height);
       if (core == null)
       {
-        core = new D5MG(rect.X, rect.Y, rect.X + rect.Width, rect.Y + rect.Height);
+        core = new ShapeBox(rect.X, rect.Y, rect.X + rect.Width, rect.Y + rect.Height);
       }
       else
       {
@@ -166,11 +166,11 @@ namespace W3
       {
         if (core == null)
         {
-          core = new D5MG(other.core.E5MQ(), other.core.F5MS(), other.core.j5Mi(), other.core.G5MD());
+          core = new ShapeBox(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.GetBottom());
         }
         else
         {
-          core.Add(other.core.E5MQ(), other.core.F5MS(), other.core.j5Mi(), other.core.G5MD());
+          core.Add(other.core.GetLeft(), other.core.GetTop(), other.core.GetRight(), other.core.GetBottom());
         }
       }
       if (addConnectors)
@@ -278,12 +278,12 @@ namespace W3
       }
     }
 
-    /// <summary>A box: left (E5MQ), top (F5MS), right (j5Mi), bottom (G5MD) and center x (O5Mw).</summary>
-    internal sealed class D5MG
+    /// <summary>A box: left (GetLeft), top (GetTop), right (GetRight), bottom (GetBottom) and center x (GetCenterX).</summary>
+    internal sealed class ShapeBox
     {
       private double left, top, right, bottom;
 
-      internal D5MG(double left, double top, double right, double bottom)
+      internal ShapeBox(double left, double top, double right, double bottom)
       {
         this.left = left;
         this.top = top;
@@ -291,15 +291,15 @@ namespace W3
         this.bottom = bottom;
       }
 
-      internal double E5MQ() => left;
+      internal double GetLeft() => left;
 
-      internal double F5MS() => top;
+      internal double GetTop() => top;
 
-      internal double j5Mi() => right;
+      internal double GetRight() => right;
 
-      internal double G5MD() => bottom;
+      internal double GetBottom() => bottom;
 
-      internal double O5Mw() => (left + right) / 2;
+      internal double GetCenterX() => (left + right) / 2;
 
       internal void Add(double x1, double y1, double x2, double y2)
       {

@@ -596,7 +596,7 @@ namespace W3
 				foreach (object key in clusters.Keys)
 				{
 					List<Node> list = clusters[key];
-					cgB.P7W<Node>(list, CompareByDegree);
+					ListHelpers.StableSort<Node>(list, CompareByDegree);
 					yList.AddAll(list);
 				}
 				return yList;
@@ -629,7 +629,7 @@ namespace W3
 				// Ten clusters are requested.
 				int num = 10;
 				ClusteringAlgorithms.KMeansClustering(graph, clusterIds, mapper, distanceMetric, num, maxIter, new PointD?[num]);
-				clusters = new L1B<object, List<Node>>();
+				clusters = new SortedMap<object, List<Node>>();
 				foreach (Node node in graph.Nodes)
 				{
 					int key = clusterIds[node];

@@ -54,7 +54,7 @@ namespace W3 {
       // The hider is created before any substructure is built, and every later phase passes this
       // same instance on.
       graphHider = new LayoutGraphHider(graph);
-      HashSet<Node> groupNodes = graph.Context.GetData<HashSet<Node>>(DgN6.LgLl);
+      HashSet<Node> groupNodes = graph.Context.GetData<HashSet<Node>>(LayoutConstraintTranslatorContext.LgLl);
       // The excluded set is only replaced when the context provides one, so a set from an earlier
       // Init stays in effect.
       if (groupNodes != null)
@@ -386,7 +386,7 @@ namespace W3 {
 
     internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
     {
-      W3e<YList<Node>> groupLists = FindGroups(graph);
+      ArrayList<YList<Node>> groupLists = FindGroups(graph);
       List<Bgih> defs = new List<Bgih>();
       using (List<YList<Node>>.Enumerator enumerator = groupLists.L3U())
       {
@@ -448,11 +448,11 @@ namespace W3 {
       return nodes;
     }
 
-    protected W3e<YList<Node>> FindGroups(LayoutGraph graph)
+    protected ArrayList<YList<Node>> FindGroups(LayoutGraph graph)
     {
       LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
       oXNU orientedGraph = new oXNU(grouping);
-      W3e<YList<Node>> groupLists = new W3e<YList<Node>>();
+      ArrayList<YList<Node>> groupLists = new ArrayList<YList<Node>>();
       OrganicScopeData constraints = graph.Context.GetData<OrganicScopeData>(OrganicScopeData.DataKey);
 
       foreach (Node node in graph.Nodes)
@@ -495,10 +495,10 @@ namespace W3 {
 
       for (int i = 0; i < chains.Length; i++)
       {
-        // The chain spacing is at least the value agS5.VgSL gives for the algorithm, even when the
+        // The chain spacing is at least the value OrganicSubstructureHelpers.VgSL gives for the algorithm, even when the
         // chain-based value is smaller.
         double minOpt =
-            Math.Max(agS5.VgSL(algorithm), agS5.hgS3(algorithm, graph, chains[i], true));
+            Math.Max(OrganicSubstructureHelpers.VgSL(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
 
         Bgih psd;
         if (rectangular)
@@ -511,7 +511,7 @@ namespace W3 {
         }
         else
         {
-          psd = new CgiD(chains[i], graph, minOpt, nested);
+          psd = new StraightLineChainSubstructure(chains[i], graph, minOpt, nested);
         }
         defs.Add(psd);
       }
@@ -745,8 +745,8 @@ namespace W3 {
       DiskEmbedder idef = new DiskEmbedder(this);
       idef.fgoT(true);
 
-      double activeSize = agS5.VgSL(TgoP);
-      double chainSize = agS5.hgS3(TgoP, Vgis, mgiZ, true);
+      double activeSize = OrganicSubstructureHelpers.VgSL(TgoP);
+      double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, mgiZ, true);
       // The disk spacing uses the same lower bound as the non-disk chains in ChainManager.
       idef.ggoo(Math.Max(activeSize, chainSize));
       return idef;
@@ -799,10 +799,10 @@ namespace W3 {
       }
       Node v = (Node)endpoints.First;
       Node w = (Node)endpoints.Second;
-      MutableVector2D startVector = agS5.ogSN(os,
+      MutableVector2D startVector = OrganicSubstructureHelpers.ogSN(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.
-      double angle = MutableVector2D.AngleBetween(agS5.ogSN(os, w.
+      double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.ogSN(os, w.
           Layout.Center), startVector);
 
       pgiy source = new pgiy();

@@ -201,7 +201,7 @@ namespace W3
         /// </summary>
         public void r2c8()
         {
-            if (substructureNodes != null && !Y7L.E7o<object>(substructureNodes))
+            if (substructureNodes != null && !CollectionUtil.IsNullOrEmpty<object>(substructureNodes))
             {
                 p2cM().UnhideAll();
             }
@@ -841,7 +841,7 @@ namespace W3
             YList<Edge> edges = new YList<Edge>();
             OutEdgeCollector collector = new OutEdgeCollector(edges);
 
-            collector.CXHp(false);
+            collector.SetDirected(false);
             collector.Start(graph, start);
             return edges;
         }
@@ -895,7 +895,7 @@ namespace W3
         internal static readonly EdgeDataKey<bool> P2tm = bXdP.eXgh;
         private static readonly object NoTag = new object();
 
-        private sealed class OutEdgeCollector : MXHq
+        private sealed class OutEdgeCollector : DepthFirstSearch
         {
             private readonly YList<Edge> edges;
 
@@ -904,7 +904,7 @@ namespace W3
                 this.edges = edges;
             }
 
-            protected override void hNiC(
+            protected override void EncounterEdge(
                 Edge edge, Node node, bool outgoing)
             {
                 if (outgoing && ReferenceEquals(edge.Source, node))

@@ -66,7 +66,7 @@ namespace W3
 				candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			else
 			{
-				candidate = uUh.tUF(edge);
+				candidate = PortCandidateSupport.tUF(edge);
 				if (candidate == null)
 					candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			}
@@ -237,14 +237,14 @@ namespace W3
 			return TransformPoint(matrix, edge.SourcePortLocation);
 		}
 
-		internal D9n.d53i CreateEdgeShape(Edge edge, D0e shape)
+		internal OrthogonalBoundedRoute.ChildEdgeRoute CreateEdgeShape(Edge edge, D0e shape)
 		{
-			return new D9n.d53i(matrix, edge, shape);
+			return new OrthogonalBoundedRoute.ChildEdgeRoute(matrix, edge, shape);
 		}
 
-		internal D9n.g53U CreateNodeShapeWrapper(Node node, D0e shape)
+		internal OrthogonalBoundedRoute.TwoShapeRoute CreateNodeShapeWrapper(Node node, D0e shape)
 		{
-			return new D9n.g53U(CreateNodeShape(node), shape);
+			return new OrthogonalBoundedRoute.TwoShapeRoute(CreateNodeShape(node), shape);
 		}
 
 		[NotNull]
@@ -345,7 +345,7 @@ namespace W3
 				// SubtreeTransform's member order.
 				var list = new List<TransformMatrix>(10)
 				    { Identity, Rotate90, Rotate180, Rotate270, FlipY, FlipX, MirrorAntiDiagonal, MirrorDiagonal };
-				All = cgB.K7X(list);
+				All = ListHelpers.K7X(list);
 				// Inverses are assigned directly instead of computed. Each rotation pairs with its
 				// opposite rotation, and every reflection is its own inverse.
 				Identity.Inverse = Identity;

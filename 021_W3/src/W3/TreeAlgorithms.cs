@@ -529,7 +529,7 @@ namespace W3 {
             YList<Edge> normalDirEdges = new YList<Edge>();
             TreeEdgeCollector dfs = new TreeEdgeCollector(normalDirEdges);
             //we don't want the edges to be normalized because then the output won't be correct for us (Edge orientation is messed up)
-            dfs.CXHp(false);
+            dfs.SetDirected(false);
             dfs.Start(tree, root);
 
             //reverse the collected edges
@@ -559,7 +559,7 @@ namespace W3 {
             }
         }
 
-        private sealed class TreeEdgeCollector : MXHq {
+        private sealed class TreeEdgeCollector : DepthFirstSearch {
             private readonly YList<Edge> treeEdges;
             /// <summary>
             /// The list is filled by the caller's traversal in GetTreeEdges, so this object holds a
@@ -569,7 +569,7 @@ namespace W3 {
                 treeEdges = list;
             }
 
-            protected override void hNiC(Edge edge, Node via,
+            protected override void EncounterEdge(Edge edge, Node via,
                     bool treeEdge) {
                 // Only tree edges are recorded, and only those whose Source is the node they were
                 // reached from; GetTreeEdges reverses exactly these edges.

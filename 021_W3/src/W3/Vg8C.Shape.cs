@@ -7,18 +7,18 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class Vg8C
+  internal partial class ShapeArrangementConstraint
   {
     /// <summary>Hands the constraint to the solver.</summary>
-    internal abstract void ng8z(VXuM solver);
+    internal abstract void ng8z(ConstraintLayouter solver);
 
     /// <summary>What a shape constraint reads from the layout: a node's shape and its position data.</summary>
-    internal partial interface CyNk
+    internal partial interface IShapeContext
     {
-      TXuR HNTm(Node node);
-      Ag5D.LydL mNTW(Node node);
+      IConstraintLayoutNode HNTm(Node node);
+      OrganicLayoutCore.OrganicNodeInfo mNTW(Node node);
     }
-    internal abstract partial class kyNH
+    internal abstract partial class PeripheryShapeConstraint
     {
       /// <summary>The containment whose shape the nodes are arranged on.</summary>
       protected readonly Containment KyNt;
@@ -29,9 +29,9 @@ namespace W3
       /// <summary>The nodes of the constraint, in arrangement order.</summary>
       protected YList<Node> wgP7 = new YList<Node>();
 
-      private readonly CyNk context;
+      private readonly IShapeContext context;
 
-      protected kyNH(Containment.RatioContainment shape, CyNk context)
+      protected PeripheryShapeConstraint(Containment.RatioContainment shape, IShapeContext context)
       {
         KyNt = shape;
         fyNq = shape.GetRatio();
@@ -39,21 +39,21 @@ namespace W3
       }
 
       /// <summary>The position data of a node.</summary>
-      protected Ag5D.LydL dgPW(Node node) => context.mNTW(node);
+      protected OrganicLayoutCore.OrganicNodeInfo dgPW(Node node) => context.mNTW(node);
 
       /// <summary>The shape of a node.</summary>
-      protected TXuR IgP2(Node node) => context.HNTm(node);
+      protected IConstraintLayoutNode IgP2(Node node) => context.HNTm(node);
 
       /// <summary>One entry per node: its angle around the origin, in [0, 2*pi).</summary>
-      protected gNxy[] kyNa(PointD origin)
+      protected AngularNode[] kyNa(PointD origin)
       {
-        var entries = new gNxy[wgP7.Count];
+        var entries = new AngularNode[wgP7.Count];
         int i = 0;
         foreach (Node node in wgP7)
         {
-          Ag5D.LydL info = dgPW(node);
+          OrganicLayoutCore.OrganicNodeInfo info = dgPW(node);
           double angle = System.Math.Atan2(info.bydx - origin.Y, info.AydM - origin.X);
-          entries[i++] = new gNxy(node, angle < 0 ? angle + 2 * System.Math.PI : angle);
+          entries[i++] = new AngularNode(node, angle < 0 ? angle + 2 * System.Math.PI : angle);
         }
         return entries;
       }
@@ -77,7 +77,7 @@ namespace W3
       /// from the containment's ratio (width / height); every node is then held at its shape
       /// position's offset from the first node.
       /// </summary>
-      internal override void ng8z(VXuM solver)
+      internal override void ng8z(ConstraintLayouter solver)
       {
         if (wgP7.Count == 0)
         {
@@ -86,7 +86,7 @@ namespace W3
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         foreach (Node node in wgP7)
         {
-          Ag5D.LydL info = dgPW(node);
+          OrganicLayoutCore.OrganicNodeInfo info = dgPW(node);
           minX = System.Math.Min(minX, info.AydM);
           maxX = System.Math.Max(maxX, info.AydM);
           minY = System.Math.Min(minY, info.bydx);
@@ -112,9 +112,9 @@ namespace W3
           HNDS(origin, 0);
           ordered = true;
         }
-        W3e<PointD> positions = aNDr(origin, width, height, dir);
+        ArrayList<PointD> positions = aNDr(origin, width, height, dir);
         PointD first = positions.G39(0);
-        var followers = new W3e<TXuR>();
+        var followers = new ArrayList<IConstraintLayoutNode>();
         double[] offsetsX = new double[wgP7.Count - 1];
         double[] offsetsY = new double[wgP7.Count - 1];
         int i = 0;
@@ -130,17 +130,17 @@ namespace W3
         }
         if (followers.S3H() > 0)
         {
-          solver.aXuF<TXuR>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
+          solver.AddRelativePositionConstraints<IConstraintLayoutNode>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
         }
       }
 
       /// <summary>A node with its angle around the origin.</summary>
-      internal sealed class gNxy
+      internal sealed class AngularNode
       {
         internal readonly Node WNxL;
         internal double aNxN;
 
-        internal gNxy(Node node, double angle)
+        internal AngularNode(Node node, double angle)
         {
           WNxL = node;
           aNxN = angle;

@@ -11,7 +11,7 @@ namespace W3;
 /// Routes edge bends near the target node. Vertical offsets are handed out per edge, so the call
 /// order decides which edge gets which channel.
 /// </summary>
-internal sealed class AWWb : PWWK
+internal sealed class TargetBendRouter : PWWK
 {
 	private readonly IList<SeriesParallelShape.ShapeBorderCrossing> ports;
 
@@ -23,7 +23,7 @@ internal sealed class AWWb : PWWK
 
 	internal double rightOffset;
 
-	public AWWb(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
+	public TargetBendRouter(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape targetBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.targetBounds = targetBounds;
@@ -104,8 +104,8 @@ internal sealed class AWWb : PWWK
 		List<PointD> list = new List<PointD>();
 		if (direction.IsOctilinear())
 		{
-			SeriesParallelShape.D5MG range = targetBounds.zW5x();
-			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
+			SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
+			double distance = Math.Abs(sourceX - ((!(sourceX < targetX)) ? range.GetRight() : range.GetLeft()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			// The radius shrinks so the arc fits between the source X and the near side of the
 			// target range, less the clearance when the clearance fits.
@@ -123,14 +123,14 @@ internal sealed class AWWb : PWWK
 	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		List<PointD> list = new List<PointD>();
-		SeriesParallelShape.D5MG range = targetBounds.zW5x();
-		double center = range.O5Mw();
+		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
+		double center = range.GetCenterX();
 		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
 			double minimumLastSegmentLength = descriptor.MinimumLastSegmentLength;
 			// The detour goes around the right side when the source lies right of center,
 			// otherwise around the left side, offset by the minimum last segment length.
-			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.j5Mi() + minimumLastSegmentLength, y) : new PointD(range.E5MQ() - minimumLastSegmentLength, y);
+			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.GetRight() + minimumLastSegmentLength, y) : new PointD(range.GetLeft() - minimumLastSegmentLength, y);
 			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(lastPoint);
@@ -140,7 +140,7 @@ internal sealed class AWWb : PWWK
 		double top = targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance();
 		if ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center))
 		{
-			double bendX = range.j5Mi() + descriptor.MinimumLastSegmentLength;
+			double bendX = range.GetRight() + descriptor.MinimumLastSegmentLength;
 			list.Add(new PointD(sourceX, top - 2.0 * radius));
 			// A full rounded jog needs more than two radii of horizontal room. Otherwise a single
 			// diagonal point replaces the three arc points.
@@ -159,7 +159,7 @@ internal sealed class AWWb : PWWK
 		}
 		else
 		{
-			double bendX = range.E5MQ() - descriptor.MinimumLastSegmentLength;
+			double bendX = range.GetLeft() - descriptor.MinimumLastSegmentLength;
 			list.Add(new PointD(sourceX, top - 2.0 * radius));
 			if (Math.Abs(sourceX - bendX + radius) > radius * 2.0)
 			{
@@ -181,9 +181,9 @@ internal sealed class AWWb : PWWK
 	{
 		double minimumSegmentLength = descriptor.MinimumLastSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
-		SeriesParallelShape.D5MG range = targetBounds.zW5x();
-		double rangeStart = range.E5MQ();
-		double rangeEnd = range.j5Mi();
+		SeriesParallelShape.ShapeBox range = targetBounds.zW5x();
+		double rangeStart = range.GetLeft();
+		double rangeEnd = range.GetRight();
 		// Sources within 0.01 of the target X count as a straight vertical run and never need a
 		// detour.
 		if (Math.Abs(sourceX - targetX) > 0.01)

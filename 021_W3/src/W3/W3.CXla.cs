@@ -63,7 +63,7 @@ namespace W3
 		/// <seealso cref="ConstraintCollectingStageBase.Run()"/>
 		public override void Run()
 		{
-			W3e<TXuR> nodeLayouts = new W3e<TXuR>();
+			ArrayList<IConstraintLayoutNode> nodeLayouts = new ArrayList<IConstraintLayoutNode>();
 			foreach (Node n in wXln.Nodes)
 			{
 				// Every node is wrapped, group nodes included, before xXlE builds the group
@@ -82,7 +82,7 @@ namespace W3
 		/// <summary>
 		/// Specific node layout implementation for this stage.
 		/// </summary>
-		private class NodeWrapper : HXlV
+		private class NodeWrapper : GraphNodeLayoutNodeBase
 		{
 			private readonly CXla owner;
 

@@ -52,7 +52,7 @@ namespace W3
         /// Optional interface for connected component grouping during combination. If set, the
         /// created dummy nodes are passed to it.
         /// </summary>
-        private readonly e2tQ componentGrouping;
+        private readonly OrthogonalChainHandler componentGrouping;
 
         /// <summary>
         /// Temporary storage for the data supplied by the
@@ -108,7 +108,7 @@ namespace W3
         /// <param name="useNewApproach">
         /// Indicates whether to use helpful node replacement or use the raw algorithm.
         /// </param>
-        public O2kO(bool labelNodes, bool labelEdges, int minDistance, LayoutOrientation orientation, bool useOldOrientation, OrientationStage stage, e2tQ group, bool useNewApproach)
+        public O2kO(bool labelNodes, bool labelEdges, int minDistance, LayoutOrientation orientation, bool useOldOrientation, OrientationStage stage, OrthogonalChainHandler group, bool useNewApproach)
         {
             this.considerNodeLabels = labelNodes;
             this.considerEdgeLabels = labelEdges;
@@ -126,7 +126,7 @@ namespace W3
             // reveal nodes to align against
 
             IList<object> replacements = d2cR();
-            if (replacements != null && !Y7L.E7o<object>(replacements))
+            if (replacements != null && !CollectionUtil.IsNullOrEmpty<object>(replacements))
             {
                 // UnhideAll has to come first; otherwise nodes hidden by an earlier pass would
                 // stay hidden, and the Hide calls below would act on a partly hidden graph.
@@ -324,7 +324,7 @@ namespace W3
         /// <inheritdoc/>
         public override ICollection<Node> gNDy()
         {
-            if (d2cR() == null || Y7L.E7o<object>(d2cR()))
+            if (d2cR() == null || CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 return YList<Node>.EmptyList;
             }
@@ -349,7 +349,7 @@ namespace W3
                 return true;
             }
 
-            if (d2cR() != null && !Y7L.E7o<object>(d2cR()))
+            if (d2cR() != null && !CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 LayoutSubstructures(graph);
             }
@@ -1055,7 +1055,7 @@ namespace W3
         /// <inheritdoc/>
         public override void UND5(LayoutGraph graph, OrthogonalRepresentation graphView)
         {
-            if (d2cR() == null || Y7L.E7o<object>(d2cR()))
+            if (d2cR() == null || CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 return;
             }
@@ -1295,7 +1295,7 @@ namespace W3
         /// <inheritdoc/>
         public override void RNDX(LayoutGraph graph, OrthogonalRepresentation graphView, PlanarizationInfo routingData)
         {
-            if (d2cR() != null && !Y7L.E7o<object>(d2cR()))
+            if (d2cR() != null && !CollectionUtil.IsNullOrEmpty<object>(d2cR()))
             {
                 // The original provider takes precedence for any node where it has a value (see
                 // GetNodeMargin). The dummies get their margins from replacementMargins only where
@@ -1546,7 +1546,7 @@ namespace W3
         public override void Dispose(LayoutGraph graph)
         {
             IList<object> replacementGroup = d2cR();
-            if (replacementGroup != null && !Y7L.E7o<object>(replacementGroup))
+            if (replacementGroup != null && !CollectionUtil.IsNullOrEmpty<object>(replacementGroup))
             {
 
                 IMapper<Edge, bool> routingMarks =

@@ -11,7 +11,7 @@ namespace W3;
 /// Mirror of the target router for bends near the source node. Here Y grows downward from the
 /// source bottom, and the right-side counter shrinks with each edge.
 /// </summary>
-internal sealed class TWW4 : PWWK
+internal sealed class SourceBendRouter : PWWK
 {
 	private readonly IList<SeriesParallelShape.ShapeBorderCrossing> ports;
 
@@ -23,7 +23,7 @@ internal sealed class TWW4 : PWWK
 
 	internal double rightOffset;
 
-	public TWW4(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
+	public SourceBendRouter(IList<SeriesParallelShape.ShapeBorderCrossing> ports, SeriesParallelShape sourceBounds, SeriesParallelLayoutContext direction)
 	{
 		this.ports = ports;
 		this.sourceBounds = sourceBounds;
@@ -98,10 +98,10 @@ internal sealed class TWW4 : PWWK
 		List<PointD> list = new List<PointD>();
 		if (direction.IsOctilinear())
 		{
-			SeriesParallelShape.D5MG range = sourceBounds.zW5x();
+			SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
 			// The distance is measured from the target X to the near range side. The radius is
 			// limited so the arc stays outside the clearance.
-			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.j5Mi() : range.E5MQ()));
+			double distance = Math.Abs(targetX - ((!(sourceX < targetX)) ? range.GetRight() : range.GetLeft()));
 			double clearance = Math.Max(SeriesParallelPlacer.GetMaxFirstSegmentLength(ports, direction), direction.GetMinimumNodeToEdgeDistance());
 			double radius = Math.Min(direction.GetOctilinearSegmentOffset(), distance - ((clearance < distance) ? clearance : 0.0));
 			list.Add(new PointD(targetX + ((sourceX < targetX) ? (0.0 - radius) : radius), y));
@@ -117,11 +117,11 @@ internal sealed class TWW4 : PWWK
 	public IList<PointD> vNG3(double sourceX, double targetX, double y, SeriesParallelLayoutEdgeDescriptor descriptor)
 	{
 		List<PointD> list = new List<PointD>();
-		SeriesParallelShape.D5MG range = sourceBounds.zW5x();
-		double center = range.O5Mw();
+		SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
+		double center = range.GetCenterX();
 		// Picks the range side the detour leaves from: the right end unless the target lies left
 		// of center.
-		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.j5Mi() : range.E5MQ();
+		double sideX = ((sourceX <= targetX || targetX >= center) && (sourceX >= targetX || targetX >= center)) ? range.GetRight() : range.GetLeft();
 		if (direction.GetRoutingStyle() == RoutingStyle.Orthogonal)
 		{
 			double minimumFirstSegmentLength = descriptor.MinimumFirstSegmentLength;
@@ -187,9 +187,9 @@ internal sealed class TWW4 : PWWK
 	{
 		double minimumSegmentLength = descriptor.MinimumFirstSegmentLength;
 		double radius = (direction.IsOctilinear() ? direction.GetOctilinearSegmentOffset() : 0.0);
-		SeriesParallelShape.D5MG range = sourceBounds.zW5x();
-		double rangeStart = range.E5MQ();
-		double rangeEnd = range.j5Mi();
+		SeriesParallelShape.ShapeBox range = sourceBounds.zW5x();
+		double rangeStart = range.GetLeft();
+		double rangeEnd = range.GetRight();
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{
 			// A target strictly inside the source range always needs a detour.

@@ -13,7 +13,7 @@ namespace W3
 {
   //Represents the port candidate assignment for an edge
   //Provides the candidates available at the source and target of the edge and the matches derived from them
-  internal sealed class cWq2
+  internal sealed class EdgePortCandidateAssignment
   {
     /// <summary>
     /// Shared read-only empty results; adding to them throws.
@@ -34,12 +34,12 @@ namespace W3
     private IMapper<PortCandidateMatcher.CandidateMatch, double> targetPenalties;
     private PortCandidateMatcher.CandidateMatch fixedSourceMatch;
 
-    internal cWq2(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
+    internal EdgePortCandidateAssignment(Edge edge, zaldaNia.Layout.Internal.EdgeRoutingData candidateData)
     {
       this.HWqg(edge, candidateData);
     }
     
-    internal cWq2(PathSearchRequest request)
+    internal EdgePortCandidateAssignment(PathSearchRequest request)
     {
       this.vWq7(request);
     }
@@ -190,8 +190,8 @@ namespace W3
       {
         // The shared read-only empty lists are used so callers can test Count without null checks;
         // they must not be modified.
-        this.sourceMatches = cWq2.KWqT;
-        this.sourceMatchesWithSubPath = cWq2.KWqT;
+        this.sourceMatches = EdgePortCandidateAssignment.KWqT;
+        this.sourceMatchesWithSubPath = EdgePortCandidateAssignment.KWqT;
       }
       if (this.targetCandidates != null)
       {
@@ -212,8 +212,8 @@ namespace W3
       }
       else
       {
-        this.targetMatches = cWq2.KWqT;
-        this.targetMatchesWithSubPath = cWq2.KWqT;
+        this.targetMatches = EdgePortCandidateAssignment.KWqT;
+        this.targetMatchesWithSubPath = EdgePortCandidateAssignment.KWqT;
       }
     }
     
@@ -222,7 +222,7 @@ namespace W3
     {
       if (matches == null)
       {
-        return cWq2.KWqT;
+        return EdgePortCandidateAssignment.KWqT;
       }
       List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(matches.Count);
       foreach (PortCandidateMatcher.CandidateMatch match in matches)
@@ -238,7 +238,7 @@ namespace W3
     //Returns the candidates whose side lies between the two cells, or an empty list if there are none
     public IList<LayoutPortCandidate> cWqY(IList<LayoutPortCandidate> candidates, PartitionCell fromCell, PartitionCell toCell, bool source)
     {
-      if (candidates != null && !Y7L.E7o<LayoutPortCandidate>(candidates))
+      if (candidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
       {
         IList<LayoutPortCandidate> result = null;
         foreach (LayoutPortCandidate candidate in candidates)
@@ -259,7 +259,7 @@ namespace W3
           return result;
         }
       }
-      return cWq2.gWqJ;
+      return EdgePortCandidateAssignment.gWqJ;
     }
 
     //Stores the penalty of each target match relative to the minimum penalty
@@ -415,7 +415,7 @@ namespace W3
         return true;
       }
       // Whenever there are no matches at this end, any interval is accepted.
-      if (Y7L.E7o<PortCandidateMatcher.CandidateMatch>(matches))
+      if (CollectionUtil.IsNullOrEmpty<PortCandidateMatcher.CandidateMatch>(matches))
       {
         return true;
       }
@@ -525,10 +525,10 @@ namespace W3
       IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)
       {
-        return cWq2.KWqT;
+        return EdgePortCandidateAssignment.KWqT;
       }
-      // If E7o holds for the matches, the list is returned as it is, without filtering by cells.
-      if (Y7L.E7o<PortCandidateMatcher.CandidateMatch>(matches))
+      // If IsNullOrEmpty holds for the matches, the list is returned as it is, without filtering by cells.
+      if (CollectionUtil.IsNullOrEmpty<PortCandidateMatcher.CandidateMatch>(matches))
       {
         return matches;
       }
@@ -536,7 +536,7 @@ namespace W3
       List<PortCandidateMatcher.CandidateMatch> adjacentMatches = matches.Where(m => AreAdjacent(source ? fromCell : toCell, source ? toCell : fromCell, m.Sides())).ToList<PortCandidateMatcher.CandidateMatch>();
       if (adjacentMatches.Count == 0)
       {
-        return cWq2.KWqT;
+        return EdgePortCandidateAssignment.KWqT;
       }
       List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(adjacentMatches.Count); 
 
@@ -578,7 +578,7 @@ namespace W3
           }
         }
       }
-      return cgB.K7X<PortCandidateMatcher.CandidateMatch>(result);
+      return ListHelpers.K7X<PortCandidateMatcher.CandidateMatch>(result);
     }
   }
 }

@@ -30,21 +30,21 @@ namespace W3
 		/// computed. The weight sums the edge values around each separator plus the weights of
 		/// nested components, so recursion follows component nesting.
 		/// </summary>
-		internal int k2iP(p2Gx component)
+		internal int k2iP(EmbedderGraphNode component)
 		{
 			if (r2iO[component.dNSQ()] == - 1)
 			{
 				int weight = 0;
 				if (component.U2Gi() != null)
 				{
-					foreach (w2Q7 separator in component.U2Gi())
+					foreach (EmbedderVirtualNode separator in component.U2Gi())
 					{
-						K2oY edge = separator.h2o2();
-						T2r4 next = edge.R2ou(separator);
+						EmbedderEdge edge = separator.h2o2();
+						EmbedderNode next = edge.R2ou(separator);
 						weight += edge.QNSw();
 						while (next != separator)
 						{
-							weight += k2iP((p2Gx) next);
+							weight += k2iP((EmbedderGraphNode) next);
 							edge = next.x2oW(edge);
 							weight += edge.QNSw();
 							next = edge.R2ou(next);
@@ -59,7 +59,7 @@ namespace W3
 		/// Repeats while the component still reports id, applying 2 plus the component weight; for
 		/// a weight of 5 this gives 7.
 		/// </summary>
-		protected override void oNST(p2Gx component, int side, int id)
+		protected override void oNST(EmbedderGraphNode component, int side, int id)
 		{
 			while (component.T2GV(id))
 			{
@@ -72,17 +72,17 @@ namespace W3
 		/// Returns true only once the target is reached through a separator; stops early when two
 		/// hits occur without that.
 		/// </summary>
-		protected override bool qNSv(p2Gx target, p2Gx start, K2oY startEdge)
+		protected override bool qNSv(EmbedderGraphNode target, EmbedderGraphNode start, EmbedderEdge startEdge)
 		{
 			int targetId = target.dNSQ();
 			bool done = false;
 			int hits = 0;
 			int[] lengths = new int[2];
 			bool[] closed = new bool[2];
-			p2Gx current = start;
-			w2Q7 lastSeparator = null;
+			EmbedderGraphNode current = start;
+			EmbedderVirtualNode lastSeparator = null;
 			int lastSide = 0;
-			T2r4 anchor = current;
+			EmbedderNode anchor = current;
 			int anchorSide = 0;
 			nodeEdges[0].b2ov();
 			nodeEdges[1].b2ov();
@@ -100,9 +100,9 @@ namespace W3
 				closed[1] = false;
 				lengths[0] = 0;
 				lengths[1] = 0;
-				T2r4 item = null;
-				K2oY edge = null;
-				w2Q7 separator = null;
+				EmbedderNode item = null;
+				EmbedderEdge edge = null;
+				EmbedderVirtualNode separator = null;
 				int separatorSide = 0;
 				if (!reached && current.T2GV(targetId))
 				{
@@ -133,9 +133,9 @@ namespace W3
 						bool stop = false;
 						while (!stop && !closed[dir])
 						{
-							if (item is w2Q7)
+							if (item is EmbedderVirtualNode)
 							{
-								w2Q7 found = (w2Q7) item;
+								EmbedderVirtualNode found = (EmbedderVirtualNode) item;
 								stop = true;
 								if (reached)
 								{
@@ -174,9 +174,9 @@ namespace W3
 								separator = found;
 								separatorSide = found.G2oX(edge, dir ^ 1);
 							}
-							else if (item is p2Gx)
+							else if (item is EmbedderGraphNode)
 							{
-								p2Gx component = (p2Gx) item;
+								EmbedderGraphNode component = (EmbedderGraphNode) item;
 								lengths[dir] += k2iP(component);
 								if (component.x2Gk(targetId))
 								{
@@ -205,7 +205,7 @@ namespace W3
 										// restarts at zero from it.
 										if (component.U2GH().tRP != 0)
 										{
-											K2oY created = component.s2Gt();
+											EmbedderEdge created = component.s2Gt();
 											anchorSide = side;
 											anchor = component;
 											lengths[dir] = 0;
@@ -282,10 +282,10 @@ namespace W3
 					if (separator.dNSQ() == targetId)
 					{
 						done = true;
-						K2oJ.u50U cursor = nodeDummyEdges.T2on();
+						EmbedderEdgeList.EdgeListCursor cursor = nodeDummyEdges.T2on();
 						while (cursor.Q50K())
 						{
-							K2oY pending = (K2oY) cursor.A50n();
+							EmbedderEdge pending = (EmbedderEdge) cursor.A50n();
 							pending.w2oR(separator);
 							pending.G2oo();
 						}

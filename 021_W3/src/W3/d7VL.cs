@@ -34,11 +34,11 @@ namespace W3
         private Comparison<Node> columnComparison;
         private IHierarchicalConstraintSupport sequenceConstraints;
         private i7fV swapFilter;
-        private V7Hm layerListener;
-        private U73X blockHandler;
+        private RecursiveEdgeSupport layerListener;
+        private BusBundleHandler blockHandler;
         private GroupingSupport groupingSupport;
         private LayoutAbortController abortController;
-        private k7jr sameLayerCrossings;
+        private SameLayerCrossingCounter sameLayerCrossings;
         private SequencerWeightHeuristic weightHeuristic;
 
         /// <summary>
@@ -462,8 +462,8 @@ namespace W3
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
-            layerListener = V7Hm.s7Hp(graph);
-            blockHandler = U73X.getFrom(graph);
+            layerListener = RecursiveEdgeSupport.s7Hp(graph);
+            blockHandler = BusBundleHandler.getFrom(graph);
             currentContext = context;
             IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);
             if (incrementalMapper != null)
@@ -508,7 +508,7 @@ namespace W3
             }
 
             currentGraph = graph;
-            sameLayerCrossings = new k7jr(graph, context, layoutData.Layers, layoutData.SequenceIndices, sequenceConstraints, layoutData.PrimaryValues, layoutData.SecondaryValues, crossingCounter.U7ch, maximumDuration, abortController);
+            sameLayerCrossings = new SameLayerCrossingCounter(graph, context, layoutData.Layers, layoutData.SequenceIndices, sequenceConstraints, layoutData.PrimaryValues, layoutData.SecondaryValues, crossingCounter.U7ch, maximumDuration, abortController);
             sameLayerCrossings.s7jo(incrementalMapper);
             try
             {
@@ -1156,7 +1156,7 @@ namespace W3
                 layoutData.SortLayerByWeight(layerIndex);
             }
 
-            T7jM direction = (fromAbove ? T7jM.TopDown : T7jM.BottomUp);
+            LayerSweepDirection direction = (fromAbove ? LayerSweepDirection.TopDown : LayerSweepDirection.BottomUp);
             sameLayerCrossings.S7jT(layerIndex, direction, true);
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);
@@ -1658,7 +1658,7 @@ namespace W3
         /// Used during seeding. It moves each incremental node with a valid layer number to the end
         /// of its layer. A layer number of 0 means none, so the layer index is the number minus 1.
         /// </summary>
-        private sealed class IncrementalCellMover : MXHq
+        private sealed class IncrementalCellMover : DepthFirstSearch
         {
             private readonly ListCell<Node>[] cells;
             private readonly int[] layerNumbers;
@@ -1671,7 +1671,7 @@ namespace W3
                 this.layerNumbers = layerNumbers;
             }
 
-            protected override void cNJg(Node node, int value)
+            protected override void EnterNode(Node node, int value)
             {
                 ListCell<Node> cell = cells[node.Index];
                 int layerIndex = layerNumbers[node.Index] - 1;

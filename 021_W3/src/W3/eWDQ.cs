@@ -169,7 +169,7 @@ namespace W3
 				IList<EQJ>[] partitions = PartitionLabels(labels, totalLength, segmentCount, reversed);
 				for (int k = 0; k < partitions.Length; k++)
 				{
-					if (Y7L.E7o(partitions[k]))
+					if (CollectionUtil.IsNullOrEmpty(partitions[k]))
 					{
 						continue;
 					}
@@ -249,7 +249,7 @@ namespace W3
 					// Routed edges are hidden so the partial layout ignores them. Their
 					// intermediate points are kept as obstacles instead.
 					IEnumerable<IPoint> intermediateRoutingPoints = he_finder.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-					if (intermediateRoutingPoints != null && !Y7L.P7O(intermediateRoutingPoints))
+					if (intermediateRoutingPoints != null && !CollectionUtil.IsEmpty(intermediateRoutingPoints))
 					{
 						foreach (IPoint point in intermediateRoutingPoints)
 						{
@@ -421,7 +421,7 @@ namespace W3
 		{
 			int index = 0;
 			IList<IPoint> points = requestChain.GetIntermediatePoints();
-			if (points != null && !Y7L.E7o(points))
+			if (points != null && !CollectionUtil.IsNullOrEmpty(points))
 			{
 				RectD bounds = requestChain.GetFirstSubRequest().Source.Bounds;
 				foreach (IPoint point in points)
@@ -442,7 +442,7 @@ namespace W3
 		{
 			int index = requestChain.GetSubRequests().Count - 1;
 			IList<IPoint> points = requestChain.GetIntermediatePoints();
-			if (points != null && !Y7L.E7o(points))
+			if (points != null && !CollectionUtil.IsNullOrEmpty(points))
 			{
 				RectD bounds = requestChain.GetLastSubRequest().Target.Bounds;
 				for (int i = points.Count - 1; i >= 0; i--)
@@ -884,7 +884,7 @@ namespace W3
 			LabelPlacementComparer comparer = new LabelPlacementComparer(reversed);
 			for (int k = 0; k < partitions.Length; k++)
 			{
-				cgB.Jgz(partitions[k], comparer);
+				ListHelpers.StableSort(partitions[k], comparer);
 			}
 			return partitions;
 		}
@@ -921,7 +921,7 @@ namespace W3
 			{
 				return segments;
 			}
-			W3e<CellEntrance> cellEntrances = result.GetEntrances();
+			ArrayList<CellEntrance> cellEntrances = result.GetEntrances();
 			Direction? direction = null;
 			OrthogonalInterval orthogonalInterval = null;
 			// This backward pass narrows each entrance interval to its overlap with the next one

@@ -46,19 +46,19 @@ namespace W3 {
 		}
 		
 		private class SideInfo {
-			internal W3e<PortInfo> first;
-			internal W3e<PortInfo> second;
+			internal ArrayList<PortInfo> first;
+			internal ArrayList<PortInfo> second;
 
 			internal void AddFirst(PortInfo info) {
 				if (this.first == null) {
-					this.first = new W3e<PortInfo>();
+					this.first = new ArrayList<PortInfo>();
 				}
 				this.first.K3x(info);
 			}
 
 			internal void AddSecond(PortInfo info) {
 				if (this.second == null) {
-					this.second = new W3e<PortInfo>();
+					this.second = new ArrayList<PortInfo>();
 				}
 				this.second.K3x(info);
 			}
@@ -177,10 +177,10 @@ namespace W3 {
 
 			internal X5AN t5Au;
 
-			internal readonly W3e<o5Ew> S5AR;
+			internal readonly ArrayList<o5Ew> S5AR;
 
 			protected SweepLineObstacle() {
-				S5AR = new W3e<o5Ew>(2);
+				S5AR = new ArrayList<o5Ew>(2);
 			}
 
 			public X5AN o5AY(SweepLineObstacle other) {
@@ -201,7 +201,7 @@ namespace W3 {
 			public abstract double CNJO();
 			public abstract int dNJr();
 
-			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, zxA actualLine, X5AN pathAdjacency);
+			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve actualLine, X5AN pathAdjacency);
 
 			internal double n5A1(bool sweepMirrored) {
 				return sweepMirrored ? pNJx() : HNJP();
@@ -315,7 +315,7 @@ namespace W3 {
 				return maxY;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, zxA p, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve p, X5AN pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return p.hxM(Y5AD(), i5AJ(), margin);
@@ -396,15 +396,15 @@ namespace W3 {
 
 			internal t5AO[] replaced;
 
-			internal readonly zxA curve;
+			internal readonly CubicBezierCurve curve;
 
-			internal CurveSegment(Edge edge1, zxA path, t5AO original1)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				curve = path;
 				replaced = new t5AO[] { original1 };
 			}
 
-			internal CurveSegment(Edge edge1, zxA path, t5AO original1, t5AO original2)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null) {
 					throw new ArgumentException("Replaced segment(s) must not be null");
@@ -413,7 +413,7 @@ namespace W3 {
 				replaced = new t5AO[] { original1, original2 };
 			}
 
-			internal CurveSegment(Edge edge1, zxA path, t5AO original1, t5AO original2,
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2,
 				t5AO original3)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null || original3 == null) {
@@ -439,7 +439,7 @@ namespace W3 {
 				throw new NotSupportedException("Not supported for bezier element type.");
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, zxA cubicBezier, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve cubicBezier, X5AN pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return curve.zxx(cubicBezier, margin);
@@ -499,7 +499,7 @@ namespace W3 {
 				return 7;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,zxA p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
 				return p.Bxr(rect, edgeThickness * 0.5 - 1e-3);
 			}
 
@@ -596,7 +596,7 @@ namespace W3 {
 				return 0;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,zxA p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001d;
 				return p.Bxr(GetBounds(pathAdjacency), margin);
 			}
@@ -698,7 +698,7 @@ namespace W3 {
 				return 4;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,zxA p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				if (!pathAdjacency.m5AA) {
 					return p.Mxo(enlarged, margin);
@@ -769,12 +769,12 @@ namespace W3 {
 			public readonly Node j5Ev;
 			private readonly Myk<o5Ew, X5AN> adjacencies;
 
-			internal readonly W3e<SweepLineObstacle> p5En;
+			internal readonly ArrayList<SweepLineObstacle> p5En;
 
 			public o5Ew(Node node) {
 				j5Ev = node;
 				adjacencies = new Myk<o5Ew, X5AN>();
-				p5En = new W3e<SweepLineObstacle>(3);
+				p5En = new ArrayList<SweepLineObstacle>(3);
 			}
 
 			public void y5EJ(o5Ew info, X5AN obs) {
@@ -1097,7 +1097,7 @@ namespace W3 {
 							if(!uNow(c)) {
 								continue;
 							}
-							zxA path = CreateLine(edgePath.First, edgePath.Last);
+							CubicBezierCurve path = CreateLine(edgePath.First, edgePath.Last);
 							GraphPathHelpers.SetPathPoints(c, path.ix3());
 							continue;
 						}
@@ -1237,7 +1237,7 @@ namespace W3 {
 			Tb5.DisposeDataMap(k1);
 		}
 
-		private void AddOrderConstraints(W3e<PortInfo> container, LayoutGraph dummyGraph, IMapper<Node, Edge> edgeMapping, IMapper<Edge, Node> nodeMapping, IMapper<Edge, double> iLengths, Direction sortDir, bool pickFirst) {
+		private void AddOrderConstraints(ArrayList<PortInfo> container, LayoutGraph dummyGraph, IMapper<Node, Edge> edgeMapping, IMapper<Edge, Node> nodeMapping, IMapper<Edge, double> iLengths, Direction sortDir, bool pickFirst) {
 			if(container == null || container.S3H() < 2) {
 				return;
 			}
@@ -1450,7 +1450,7 @@ namespace W3 {
 					targetAtLayout = segments[segments.Length - 1];
 				}
 				PointD pt1 = GetBorderIntersection(layout.X, layout.Y, layout.Width, layout.Height, pt.X, pt.Y, pNear.X, pNear.Y);
-				W3e<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
+				ArrayList<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
 				// For the source the first two segments are skipped: segment 0 is the one being
 				// moved and segment 1 shares its end point, so it would always report a touch. For
 				// the target the last two are skipped in the same way.
@@ -1778,7 +1778,7 @@ namespace W3 {
 					// nor any collected obstacle.
 					if(pKX(pt1, pt2, pt2, pt3) != pKX(pt2, pt3, pt3, pt4) &&
 						!this.OverlapsNode(c, pt1, pt2, pt3)) {
-						W3e<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
+						ArrayList<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
 						if(this.FindObstacle(c, pt1, pt3, obs) == null) {
 							li.RemoveCell(cell2);
 							t5AO seg = new t5AO(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
@@ -1937,11 +1937,11 @@ namespace W3 {
 						}
 					}
 					if(!doubleBend) {
-						W3e<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
+						ArrayList<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
-						zxA replacement = CreateCurve(d, i1, i2, i3, forced, respectForced);
+						CubicBezierCurve replacement = CreateCurve(d, i1, i2, i3, forced, respectForced);
 						bool problem = false;
 
 						while(this.Collides(edge, replacement, p0)) {
@@ -2039,7 +2039,7 @@ namespace W3 {
 			}
 			MutableVector2D dir1 = new MutableVector2D(v0, v1);
 			MutableVector2D dir2 = new MutableVector2D(v5, v2);
-			W3e<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
+			ArrayList<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
 			double rel1 = dir1.Length();
 			double rel2 = dir2.Length();
 			double adj;
@@ -2078,7 +2078,7 @@ namespace W3 {
 				dir2.Scale(limit);
 				PointD mid1 = MutableVector2D.MovePoint(np1, dir1);
 				PointD mid2 = MutableVector2D.MovePoint(np2, dir2);
-				zxA sec = new zxA(new PointD[]{ref1, mid1, mid2, ref2});
+				CubicBezierCurve sec = new CubicBezierCurve(new PointD[]{ref1, mid1, mid2, ref2});
 				if(!this.Collides(c, sec, obs)) {
 					if(v0.DistanceTo(ref1) > 0.001) {
 						CurveSegment pre = new CurveSegment(c, CreateLine(v0, ref1), r1);
@@ -2098,7 +2098,7 @@ namespace W3 {
 			return routedEdges.JYr(edge);
 		}
 
-		private bool Collides(Edge c, zxA p, W3e<SweepLineObstacle> c2) {
+		private bool Collides(Edge c, CubicBezierCurve p, ArrayList<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
 			for(int i = 0; i < c2.S3H(); i++) {
@@ -2122,7 +2122,7 @@ namespace W3 {
 			return false;
 		}
 
-		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, W3e<SweepLineObstacle> cd) {
+		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, ArrayList<SweepLineObstacle> cd) {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
 			for(int i = 0; i < cd.S3H(); i++) {
@@ -2134,7 +2134,7 @@ namespace W3 {
 			return null;
 		}
 		
-		private void CollectIntersections(W3e<SweepObject> sweepObjects) {
+		private void CollectIntersections(ArrayList<SweepObject> sweepObjects) {
 			YList<IPlaneObject> c = new YList<IPlaneObject>();
 			for(int i = 0; i < sweepObjects.S3H(); i++) {
 				SweepObject so = sweepObjects.G39(i);
@@ -2196,7 +2196,7 @@ namespace W3 {
 
 			IMapper<Node, InsetsD?> nodeInsets = Tb5.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 
-			W3e<SweepObject> sweepables = new W3e<SweepObject>();
+			ArrayList<SweepObject> sweepables = new ArrayList<SweepObject>();
 			foreach(Node n in Tb5.Nodes) {
 				RectD geomN = n.Layout.Bounds;
 
@@ -2299,7 +2299,7 @@ namespace W3 {
 			}
 		}
 
-		private void AddPaddingObstacles(Node node1, RectD geom1, IMapper<Node, InsetsD?> nodeInsets, W3e<SweepObject> ssps) {
+		private void AddPaddingObstacles(Node node1, RectD geom1, IMapper<Node, InsetsD?> nodeInsets, ArrayList<SweepObject> ssps) {
 			InsetsD? insets = nodeInsets[node1];
 			if(insets == null) {
 				return;
@@ -2332,7 +2332,7 @@ namespace W3 {
 			}
 		}
 
-		private void AddSweepObjects(W3e<SweepObject> sp, SweepLineObstacle o) {
+		private void AddSweepObjects(ArrayList<SweepObject> sp, SweepLineObstacle o) {
 			SweepObject so = new SweepObject(o, null);
 			sp.K3x(so);
 			SweepObject so2 = new SweepObject(o, so);
@@ -2399,7 +2399,7 @@ namespace W3 {
 		/// CreateCurves start again from a clean state.
 		/// </summary>
 		private void RestoreSegments(Edge edge, List<CurveGroup> li) {
-			W3e<t5AO> b = new W3e<t5AO>();
+			ArrayList<t5AO> b = new ArrayList<t5AO>();
 			t5AO previous = null;
 			for(int j = 0; j < li.Count; ++j) {
 				CurveGroup inter = li[j];
@@ -2453,7 +2453,7 @@ namespace W3 {
 			edgeSegments[index0] = newTrack;
 		}
 
-		private void Sweep(W3e<SweepObject> sp) {
+		private void Sweep(ArrayList<SweepObject> sp) {
 			sp.C3T(new Comparison<SweepObject>(CompareSweepObjects));
 			YList<SweepObject> cur = new YList<SweepObject>();
 			for(int i = 0; i < sp.S3H(); i++) {
@@ -2479,10 +2479,10 @@ namespace W3 {
 			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
-		internal W3e<SweepLineObstacle> zKo(t5AO[] a) {
+		internal ArrayList<SweepLineObstacle> zKo(t5AO[] a) {
 			// A capacity hint only: about a third of the sweep nodes.
 			int fh = (int) (gb1.R5ED.Nodes.Count * 0.33);
-			W3e<SweepLineObstacle> result = new W3e<SweepLineObstacle>(fh);
+			ArrayList<SweepLineObstacle> result = new ArrayList<SweepLineObstacle>(fh);
 			FYu<SweepLineObstacle> visited = new FYu<SweepLineObstacle>(fh);
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
@@ -2946,7 +2946,7 @@ namespace W3 {
 					if(forced == null) {
 						continue;
 					}
-					W3.Y7L.N73(list, forced);
+					W3.CollectionUtil.AddAll(list, forced);
 				}
 				DNop(edgelist, list);
 			}
@@ -2958,7 +2958,7 @@ namespace W3 {
 				: W3.IEnumerableExtensions.Compare(Math.Abs(o1.segment.DeltaY), Math.Abs(o2.segment.DeltaY));
 			foreach(PointD nof in lines.Keys) {
 				List<EdgeLine> sortedLines = new List<EdgeLine>(lines[nof]);
-				cgB.P7W(sortedLines, comparison);
+				ListHelpers.StableSort(sortedLines, comparison);
 				List<EdgeLine> pos = new List<EdgeLine>();
 				List<EdgeLine> neg = new List<EdgeLine>();
 				foreach(EdgeLine wIj in sortedLines) {
@@ -3037,11 +3037,11 @@ namespace W3 {
 				}
 				YList<PointD> path = GraphPathHelpers.GetOriginalPathList(e);
 				RemoveCollinearPoints(path);
-				W3.Y7L.N73(me, path);
+				W3.CollectionUtil.AddAll(me, path);
 			}
 			foreach(Edge e in edges) {
 				if(tKY(e)) {
-					IForwardIterator<PointD> points = W3.Y7L.k7u(me);
+					IForwardIterator<PointD> points = W3.CollectionUtil.CreateIterator(me);
 					while(points.HasNext) {
 						PointD cord = points.Next();
 						if(!Enumerable.Any(e.Bends, bend => bend.Location.DistanceTo(cord) < 0.001)) {
@@ -3108,7 +3108,7 @@ namespace W3 {
 		}
 
 		public static YList<PointD> EK6(YList<PointD> edgePath) {
-			List<zxA> transport = new List<zxA>();
+			List<CubicBezierCurve> transport = new List<CubicBezierCurve>();
 			ListCell<PointD> cell = edgePath.FirstCell;
 			while(cell != null) {
 				PointD pointP1 = cell.Info;
@@ -3121,14 +3121,14 @@ namespace W3 {
 						cell = cell.Next;
 						if(cell != null) {
 							PointD pointP4 = cell.Info;
-							transport.Add(new zxA(pointP1, pointP2, pointP3, pointP4));
+							transport.Add(new CubicBezierCurve(pointP1, pointP2, pointP3, pointP4));
 						}
 					}
 				}
 			}
 			YList<PointD> row = new YList<PointD>();
 			for(int i = 0; i < transport.Count; i++) {
-				zxA item = transport[i];
+				CubicBezierCurve item = transport[i];
 				row.Add(item.GxE(0));
 				item.nxG(row);
 				row.Add(item.GxE(3));
@@ -3141,7 +3141,7 @@ namespace W3 {
 		private static YList<PointD> ToPolyline(List<CurveSegment> b) {
 			YList<PointD> row = new YList<PointD>();
 			for(int i = 0; i < b.Count; i++) {
-				zxA item = b[i].curve;
+				CubicBezierCurve item = b[i].curve;
 				row.Add(item.GxE(0));
 				if(!item.QxY()) {
 					item.nxG(row);
@@ -3155,9 +3155,9 @@ namespace W3 {
 
 		private static YList<PointD> ToCurvePath(List<CurveSegment> b) {
 			YList<PointD> row = new YList<PointD>();
-			zxA lastItem = null;
+			CubicBezierCurve lastItem = null;
 			for(int i = 0; i < b.Count; i++) {
-				zxA item = b[i].curve;
+				CubicBezierCurve item = b[i].curve;
 				if(IsDegenerate(item)) {
 					if(i == 0 && b.Count == 1) {
 						row.Add(item.GxE(0));
@@ -3187,7 +3187,7 @@ namespace W3 {
 			return row;
 		}
 
-		private static bool IsDegenerate(zxA actC) {
+		private static bool IsDegenerate(CubicBezierCurve actC) {
 			if (actC.GxE(0).DistanceTo(actC.GxE(1)) < 0.001) {
 				if (actC.GxE(1).DistanceTo(actC.GxE(2)) < 0.001) {
 					return actC.GxE(2).DistanceTo(actC.GxE(3)) < 0.001;
@@ -3196,14 +3196,14 @@ namespace W3 {
 			return false;
 		}
 
-		private static bool CanMerge(zxA currC, zxA lastC) {
+		private static bool CanMerge(CubicBezierCurve currC, CubicBezierCurve lastC) {
 			if(!currC.QxY() || !lastC.QxY()) {
 				return false;
 			}
 			return AreCollinear(currC.GxE(2), lastC.GxE(1), lastC.GxE(2), 2);
 		}
 
-		private static zxA CreateCurve(double l, PointD fp, PointD sp, PointD tp, ISet<PointD> forced, bool hasForced) {
+		private static CubicBezierCurve CreateCurve(double l, PointD fp, PointD sp, PointD tp, ISet<PointD> forced, bool hasForced) {
 			PointD u = new PointD(fp.X * l + (1 - l) * sp.X, fp.Y * l + (1 - l) * sp.Y);
 			PointD a = new PointD(tp.X * l + (1 - l) * sp.X, tp.Y * l + (1 - l) * sp.Y);
 			// Standard quadratic-to-cubic lift: each cubic control point is 1/3 of the end point
@@ -3226,12 +3226,12 @@ namespace W3 {
 				p[2] = new PointD(a.X / 3 + k.X, a.Y / 3 + k.Y);
 				p[3] = a;
 			}
-			return new zxA(p);
+			return new CubicBezierCurve(p);
 		}
 
-		private static zxA CreateLine(PointD fc, PointD sc) {
+		private static CubicBezierCurve CreateLine(PointD fc, PointD sc) {
 			// The control points sit at thirds of the line, so the cubic draws a straight segment.
-			zxA ans = new zxA(new PointD[]{fc, new PointD(fc.X + (sc.X - fc.X) * (1.0 / 3), fc.Y + (sc.Y - fc.Y) * (1.0 / 3)), new PointD(fc.X + (sc.X - fc.X) * (2.0 / 3), fc.Y + (sc.Y - fc.Y) * (2.0 / 3)), sc});
+			CubicBezierCurve ans = new CubicBezierCurve(new PointD[]{fc, new PointD(fc.X + (sc.X - fc.X) * (1.0 / 3), fc.Y + (sc.Y - fc.Y) * (1.0 / 3)), new PointD(fc.X + (sc.X - fc.X) * (2.0 / 3), fc.Y + (sc.Y - fc.Y) * (2.0 / 3)), sc});
 			ans.fx1(true);
 			return ans;
 		}
@@ -3248,7 +3248,7 @@ namespace W3 {
 			PointD? previous = null;
 			foreach(PointD point in path) {
 				if(previous != null) {
-					zxA qmy = CreateLine(previous.Value, point);
+					CubicBezierCurve qmy = CreateLine(previous.Value, point);
 					rP.Add(qmy.GxE(1));
 					rP.Add(qmy.GxE(2));
 					rP.Add(qmy.GxE(3));

@@ -51,7 +51,7 @@ namespace W3
 				ranks[node] = graph.t26Y(node).a2CE();
 			}
 			foreach (Node node in layoutGraph.Nodes) {
-				B2Ba bound = graph.t26Y(node);
+				AxisSegment bound = graph.t26Y(node);
 				SegmentPairConstraint constraint = graph.H26l(bound);
 				if (constraint != null && constraint.r2BW == bound) {
 					Edge edge = node.cXEz(constraint.u2B2.h2Bf());
@@ -62,7 +62,7 @@ namespace W3
 			}
 			// The ranks start from the current coordinates and are written back to the bounds
 			// afterwards.
-			SXtk.jXth(layoutGraph, ranks, edgeWeights, edgeLengths, default(TimeSpan?), null, null, false);
+			RankAssignment.AssignRanks(layoutGraph, ranks, edgeWeights, edgeLengths, default(TimeSpan?), null, null, false);
 			foreach (Node node in layoutGraph.Nodes) {
 				graph.t26Y(node).P2C3(ranks[node]);
 			}

@@ -11,7 +11,7 @@ namespace W3
     /// </summary>
     internal sealed class ytn : FramedSubtreePlacerBase
     {
-        internal e5lw Ptb;
+        internal RootAligner Ptb;
         internal bool Kt9;
         internal double vtK = 0.33;
         internal double lta = 20.0;
@@ -20,7 +20,7 @@ namespace W3
         public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
            : base(modificationMatrix ?? PlacerMatrix.X5lC)
         {
-            Ptb = e5lw.E5lK;
+            Ptb = RootAligner.DoubleLayerInitial;
         }
 
         /// <inheritdoc/>
@@ -168,10 +168,10 @@ namespace W3
             //place the root 
             if (TreeLayout.HasCriticalOutEdge(localRoot, S0Y))
             {
-                e5lw.k5lh.V5lv(result, M0R, lta);
+                RootAligner.CriticalEdge.AlignRoot(result, M0R, lta);
             }
             else {
-                Ptb.y5lU(result, M0R, this.lta / 2,Kt9, S0Y);
+                Ptb.AlignRootAndPorts(result, M0R, this.lta / 2,Kt9, S0Y);
             }
             minY = Math.Min(minY, result.c0J());
             rightMaxX = Math.Max(rightMaxX, result.k0w());
@@ -187,7 +187,7 @@ namespace W3
 
         private void RouteToParent([NotNull]Node node, ParentConnectorDirection parentPreference,[NotNull]D0e result)
         {
-            D9n.g53U nodeShape = e02(node, result);
+            OrthogonalBoundedRoute.TwoShapeRoute nodeShape = e02(node, result);
             result.n0n();
             // A node with no incoming edge needs no route to a parent.
             if (node.YX3r == null)

@@ -230,13 +230,13 @@ namespace zaldaNia.Layout.Hierarchical
         private W3.LayerSequencingData data;
         private W3.LayerCrossingCounter crossingCounter;
         private W3.IHierarchicalConstraintSupport sequenceConstraints;
-        private W3.V7Hm layerPostProcessor;
+        private W3.RecursiveEdgeSupport layerPostProcessor;
         private int[] nodeColumns;
         private int[] layerColumnLimits;
         private Comparison<GraphNode> columnComparison;
-        private W3.U73X fixedOrderHandler;
+        private W3.BusBundleHandler fixedOrderHandler;
         private W3.TabularGroupSupport swapRestriction;
-        private W3.k7jr costTracker;
+        private W3.SameLayerCrossingCounter costTracker;
         private W3.GroupingSupport groupingSupport;
         private System.DateTime startTime;
         private zaldaNia.Layout.Graph.LayoutAbortController abortController;
@@ -448,8 +448,8 @@ namespace zaldaNia.Layout.Hierarchical
         {
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-            this.layerPostProcessor = W3.V7Hm.s7Hp(graph);
-            this.fixedOrderHandler = W3.U73X.getFrom(graph);
+            this.layerPostProcessor = W3.RecursiveEdgeSupport.s7Hp(graph);
+            this.fixedOrderHandler = W3.BusBundleHandler.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             this.graph = graph;
@@ -461,7 +461,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.data = W3.HierarchicalLayoutUtil.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
             this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
-            this.costTracker = new W3.k7jr(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
+            this.costTracker = new W3.SameLayerCrossingCounter(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
             SortByTendency(this.data);
             if (this.sequenceConstraints != null)
             {
@@ -660,7 +660,7 @@ namespace zaldaNia.Layout.Hierarchical
                 this.layerPostProcessor?.F7HZ(layoutContext, this.data.SequenceIndices, this.data.Layers, null);
                 for (int layer = 0; layer < this.data.Layers.Length; ++layer)
                 {
-                    this.costTracker.S7jT(layer, W3.T7jM.b7jx, false);
+                    this.costTracker.S7jT(layer, W3.LayerSweepDirection.b7jx, false);
                 }
                 // The final full transposition only runs while the best score still has a nonzero
                 // first component.
@@ -927,7 +927,7 @@ namespace zaldaNia.Layout.Hierarchical
                     break;
             }
             this.groupingSupport.ProcessLayer(startLayer);
-            this.costTracker.S7jT(startLayer, W3.T7jM.b7jO, false);
+            this.costTracker.S7jT(startLayer, W3.LayerSweepDirection.b7jO, false);
             W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
             // Layers above the start are ordered against the layer below them, and layers below
             // the start against the layer above, so each layer's reference layer is already
@@ -1021,7 +1021,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 this.data.SortLayerByWeight(layerIndex);
             }
-            this.costTracker.S7jT(layerIndex, W3.T7jM.a7j8, true);
+            this.costTracker.S7jT(layerIndex, W3.LayerSweepDirection.a7j8, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
@@ -1088,7 +1088,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 this.data.SortLayerByWeight(layerIndex);
             }
-            this.costTracker.S7jT(layerIndex, W3.T7jM.y7jP, true);
+            this.costTracker.S7jT(layerIndex, W3.LayerSweepDirection.y7jP, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
@@ -1506,7 +1506,7 @@ namespace zaldaNia.Layout.Hierarchical
                 && this.data.LayerIndices[node.aX3P.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
         }
 
-        private sealed class CellMover : W3.MXHq
+        private sealed class CellMover : W3.DepthFirstSearch
         {
             private readonly NodeCell[] cells;
             private readonly int[] layerIndices;
@@ -1523,7 +1523,7 @@ namespace zaldaNia.Layout.Hierarchical
             /// The layer indices are stored one higher than the layer, so 0 means no layer and the
             /// cell is left alone. Otherwise the cell is moved to the end of its layer's list.
             /// </summary>
-            protected override void cNJg(GraphNode node, int value)
+            protected override void EnterNode(GraphNode node, int value)
             {
                 NodeCell cell = this.cells[node.Index];
                 int layer = this.layerIndices[node.Index] - 1;

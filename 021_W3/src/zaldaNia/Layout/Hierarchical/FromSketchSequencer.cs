@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Hierarchical
     public class FromSketchSequencer : ISequencer
     {
         private W3.GroupingSupport groupingInfo;
-        private W3.V7Hm edgeOrderInfo;
+        private W3.RecursiveEdgeSupport edgeOrderInfo;
         private IMapper<Edge, YList<PointD>> edgePaths;
 
         private sealed class PathFollower
@@ -559,7 +559,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            edgeOrderInfo = W3.V7Hm.s7Hp(graph);
+            edgeOrderInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
 
             // When no alternative group bounds are set, groupBoundsDp is null and the group-aware
             // path below is skipped.
@@ -599,7 +599,7 @@ namespace zaldaNia.Layout.Hierarchical
             // same one group. With several groups, or none, the single pass runs.
             if (groups.Count == 1)
             {
-                W3.GroupTreeNode group = W3.Y7L.k7u<W3.GroupTreeNode>(groups).Next();
+                W3.GroupTreeNode group = W3.CollectionUtil.CreateIterator<W3.GroupTreeNode>(groups).Next();
                 IMapper<HierarchicalLayoutLayer, int> layer2Index = zaldaNia.Utils.Mappers.CreateMapper<HierarchicalLayoutLayer, int>();
                 // First pass: all other nodes are hidden, so only the flagged nodes are placed,
                 // each layer of them becoming its own layer.
@@ -1244,29 +1244,29 @@ namespace zaldaNia.Layout.Hierarchical
                                         HierarchicalLayoutNodeContext bendBendTgtCtx = layoutContext.GetNodeContext(bendEdge.Target);
                                         HierarchicalLayoutNodeType srcType = bendBendSrcCtx.Type;
                                         HierarchicalLayoutNodeType tgtType = bendBendTgtCtx.Type;
-                                        W3.a7H5 bendType;
+                                        W3.BendType bendType;
                                         if (srcType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
-                                            bendType = ((W3.e7Zk) bendBendSrcCtx).Q7Zh();
+                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendSrcCtx).Q7Zh();
                                         }
                                         else if (tgtType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
-                                            bendType = ((W3.e7Zk) bendBendTgtCtx).Q7Zh();
+                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendTgtCtx).Q7Zh();
                                         }
                                         else if (a_dummies.Count == 1)
                                         {
-                                            bendType = W3.a7H5.M7HL;
+                                            bendType = W3.BendType.M7HL;
                                         }
                                         else
                                         {
-                                            bendType = W3.a7H5.M7HL;
+                                            bendType = W3.BendType.M7HL;
                                         }
 
-                                        if (bendType == W3.a7H5.i7Hy)
+                                        if (bendType == W3.BendType.i7Hy)
                                         {
                                             firstBend = a_dummy;
                                         }
-                                        else if (bendType == W3.a7H5.T7HN)
+                                        else if (bendType == W3.BendType.T7HN)
                                         {
                                             lastBend = a_dummy;
                                         }
@@ -1443,9 +1443,9 @@ namespace zaldaNia.Layout.Hierarchical
                             }
                             else
                             {
-                                W3.a7H5 type2 = firstBend != null ?
-                                               W3.a7H5.i7Hy :
-                                               (lastBend != null ? W3.a7H5.T7HN : W3.a7H5.M7HL);
+                                W3.BendType type2 = firstBend != null ?
+                                               W3.BendType.i7Hy :
+                                               (lastBend != null ? W3.BendType.T7HN : W3.BendType.M7HL);
                                 AssignSingleBend(graph, layoutContext, node, type2, bendAssociatedEdge, upper[i], lower[i], y, unassignedDummies);
                             }
                         }
@@ -1486,12 +1486,12 @@ namespace zaldaNia.Layout.Hierarchical
                             && layoutContext.GetNodeContext(partnerNode).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                         {
                             Node first = null, middle = null, last = null;
-                            switch (((W3.e7Zk) layoutContext.GetNodeContext(node)).Q7Zh())
+                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh())
                             {
-                                case W3.a7H5.i7Hy:
+                                case W3.BendType.i7Hy:
                                     first = node;
                                     break;
-                                case W3.a7H5.T7HN:
+                                case W3.BendType.T7HN:
                                     last = node;
                                     break;
                                 default:
@@ -1499,12 +1499,12 @@ namespace zaldaNia.Layout.Hierarchical
                                     break;
                             }
 
-                            switch (((W3.e7Zk) layoutContext.GetNodeContext(partnerNode)).Q7Zh())
+                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(partnerNode)).Q7Zh())
                             {
-                                case W3.a7H5.i7Hy:
+                                case W3.BendType.i7Hy:
                                     first = partnerNode;
                                     break;
-                                case W3.a7H5.T7HN:
+                                case W3.BendType.T7HN:
                                     last = partnerNode;
                                     break;
                                 default:
@@ -1518,7 +1518,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                         else
                         {
-                            W3.a7H5 type2 = ((W3.e7Zk) layoutContext.GetNodeContext(node)).Q7Zh();
+                            W3.BendType type2 = ((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh();
 
                             AssignSingleBend(graph, layoutContext, node, type2, recursiveEdge, upper[i], lower[i], y, unassignedDummies);
                         }
@@ -2016,7 +2016,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// node placed later can pull it into line through PropagateX.
         /// </summary>
         private void AssignSingleBend(LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-                          Node node, W3.a7H5 type,
+                          Node node, W3.BendType type,
                           Edge edge,
                           double upper, double lower, double layerY, W3.FYu<Node> unassignedDummies)
         {
@@ -2047,11 +2047,11 @@ namespace zaldaNia.Layout.Hierarchical
 
             if (seg.SegmentCount() >= 1)
             {
-                if (type == W3.a7H5.i7Hy)
+                if (type == W3.BendType.i7Hy)
                 {
                     seg.AssignNodes(node, null, null, unassignedDummies, edge, 1, true);
                 }
-                else if (type == W3.a7H5.T7HN)
+                else if (type == W3.BendType.T7HN)
                 {
                     seg.AssignNodes(null, null, node, unassignedDummies, edge, 1, true);
                 }
@@ -2084,11 +2084,11 @@ namespace zaldaNia.Layout.Hierarchical
                     else
                     {
                         double curX;
-                        if (type == W3.a7H5.T7HN)
+                        if (type == W3.BendType.T7HN)
                         {
                             curX = TargetPoint(edge).X;
                         }
-                        else if (type == W3.a7H5.i7Hy)
+                        else if (type == W3.BendType.i7Hy)
                         {
                             curX = SourcePoint(edge).X;
                         }
@@ -2110,15 +2110,15 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.a7H5.i7Hy, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.a7H5.M7HL, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.a7H5.T7HN, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
             }
             else
@@ -2183,15 +2183,15 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.a7H5.i7Hy, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.a7H5.M7HL, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.a7H5.T7HN, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, y, unassignedDummies);
                 }
             }
             else

@@ -505,7 +505,7 @@ namespace zaldaNia.Layout.Hierarchical
         groupProxyContext.M7ZI(edge);
         return;
       }
-      var sameLayerProxyContext = ctx as W3.l7ZT;
+      var sameLayerProxyContext = ctx as W3.BackLoopProxyNodeContext;
       if (sameLayerProxyContext != null)
       {
         sameLayerProxyContext.K7Zv(edge);
@@ -751,7 +751,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// </summary>
     internal void DestroyDistanceNode([NotNull] Node distanceNode)
     {
-      var ctx = (W3.I7ZU)nodeContexts[distanceNode];
+      var ctx = (W3.DistanceNodeContext)nodeContexts[distanceNode];
       var layer = context.Layers[ctx.Layer];
       var layout = distanceNode.Layout;
       var dx = layout.X - ctx.r7ZK;
@@ -769,7 +769,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal HierarchicalLayoutNodeContext CreateDistanceNodeContext(Node distanceNode, double x, double y, Edge[] edges)
     {
-      HierarchicalLayoutNodeContext ctx = new W3.I7ZU(
+      HierarchicalLayoutNodeContext ctx = new W3.DistanceNodeContext(
                  x,
                  y,
                  edges,
@@ -984,7 +984,7 @@ namespace zaldaNia.Layout.Hierarchical
       Node proxiedNode)
     {
       var oppositeContext = this.context.GetNodeContext(atSource ? edge.Target : edge.Source);
-      HierarchicalLayoutNodeContext nodeContext = new W3.l7ZT(atSource, edge, proxiedNode, oppositeContext.Column);
+      HierarchicalLayoutNodeContext nodeContext = new W3.BackLoopProxyNodeContext(atSource, edge, proxiedNode, oppositeContext.Column);
       this.nodeContexts[proxy] = nodeContext;
       return nodeContext;
     }
@@ -1008,7 +1008,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal HierarchicalLayoutNodeContext CreateSameLayerSwitchProxyNodeContext(Node node, Edge edge)
     {
-      HierarchicalLayoutNodeContext ctx = new W3.n7Zf(edge, context.GetNodeContext(edge.Source).Column);
+      HierarchicalLayoutNodeContext ctx = new W3.SameLayerCenterNodeContext(edge, context.GetNodeContext(edge.Source).Column);
       nodeContexts[node] = ctx;
       return ctx;
     }
@@ -1119,7 +1119,7 @@ namespace zaldaNia.Layout.Hierarchical
       // margins.
       var incrementalNodeHint = g != null ? g[node] : IncrementalNodeHint.None;
       var insets = GetNodeMargin(node);
-      HierarchicalLayoutNodeContext nodeContext = new W3.Q7Z9(nodeDescriptor,
+      HierarchicalLayoutNodeContext nodeContext = new W3.RegularNodeContext(nodeDescriptor,
                                                                         column,
                                                                         incrementalNodeHint,
                                                                         insets);
@@ -1275,7 +1275,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       List<LayoutPortCandidate> list = null;
       List<LayoutPortCandidate> list2 = null;
-      if (candidates != null && !W3.Y7L.E7o<LayoutPortCandidate>(candidates.portCandidates))
+      if (candidates != null && !W3.CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates.portCandidates))
       {
         foreach (LayoutPortCandidate e in candidates.portCandidates)
         {
@@ -1521,7 +1521,7 @@ namespace zaldaNia.Layout.Hierarchical
       [NotNull] Edge edge,
       LayoutGrid.Column column)
     {
-      HierarchicalLayoutNodeContext bendContext = new W3.e7Zk(edge, column);
+      HierarchicalLayoutNodeContext bendContext = new W3.RecursiveEdgeBendNodeContext(edge, column);
       nodeContexts[node] = bendContext;
       return bendContext;
     }

@@ -423,7 +423,7 @@ namespace zaldaNia.Layout.Hierarchical
         /// Assigns a list of port candidates valid for all edges to given node.
         /// </summary>
         private void AssignPortCandidates(Node node, LayoutGraph graph, HierarchicalLayoutContext layoutContext,
-            W3.V7Hm edgeInfo)
+            W3.RecursiveEdgeSupport edgeInfo)
         {
             // Item1 marks edges that the matcher should skip; Item2 marks port-group master edges,
             // which get their port written even when they have several choices.
@@ -541,7 +541,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         private static Tuple<IMapper<Edge, bool>, IMapper<Edge, bool>> GetRestrictedEdges(Node node,
-            LayoutGraph graph, HierarchicalLayoutContext context, W3.V7Hm edgeInfo)
+            LayoutGraph graph, HierarchicalLayoutContext context, W3.RecursiveEdgeSupport edgeInfo)
         {
             IMapper<Edge, bool> edgeMissing = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
             IMapper<Edge, bool> moveSourceEdge = zaldaNia.Utils.Mappers.CreateEdgeMapper<bool>();
@@ -582,7 +582,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
         }
 
-        private static void MarkSpecialEdges(Node node, HierarchicalLayoutContext context, W3.V7Hm edgeInfo,
+        private static void MarkSpecialEdges(Node node, HierarchicalLayoutContext context, W3.RecursiveEdgeSupport edgeInfo,
             IMapper<Edge, bool> edgeMissing)
         {
             foreach (Edge edge in node.Edges)
@@ -617,7 +617,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SelectAfterLayering([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             portAssignments = zaldaNia.Utils.Mappers.CreateMapper<Node, List<LayoutPortCandidate>>();
-            W3.V7Hm edgeInfo = W3.V7Hm.s7Hp(graph);
+            W3.RecursiveEdgeSupport edgeInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
             // We compute for each node the valid port candidates
             foreach (Node node in graph.Nodes)
             {
@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Hierarchical
             W3.EdgeOrderComparers tool = W3.EdgeOrderComparers.CreateFromLayers(graph, context, layer, new int[graph.Nodes.Count],
                 new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.LastSourcePortPosition ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
-                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.bg4L.bg4A, W3.G7ZO.t7Zr, W3.UgCC.dgC4);
+                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.EdgeStraighteningPolicy.bg4A, W3.SelfLoopPlacement.t7Zr, W3.UgCC.dgC4);
 
             foreach (Node helperNode
                 in sameLayerData.HelperNodes)
@@ -1120,7 +1120,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             for (int i = 0; i < assignmentLists.Length; i++)
             {
-                W3.cgB.Jgz<LayoutPortCandidate>(assignmentLists[i], new CandidatePositionComparer(i));
+                W3.ListHelpers.StableSort<LayoutPortCandidate>(assignmentLists[i], new CandidatePositionComparer(i));
             }
 
             // In-edges receive, in order, the borrowed tail of the left list, all top candidates,
@@ -1177,7 +1177,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (matches != null && matches.Count > 0)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.Y7L.k7u<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.CollectionUtil.CreateIterator<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
                             selectedCandidate);
 
                     ApplyCandidate(edge, portCandidate, false, context);
@@ -1196,7 +1196,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (matches != null && matches.Count > 0)
                 {
                     LayoutPortCandidate portCandidate =
-                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.Y7L.k7u<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
+                        W3.PortCandidateMatcher.CreateCompatibleCandidate(W3.CollectionUtil.CreateIterator<W3.PortCandidateMatcher.CandidateMatch>(matches).Next().CreateCandidate(),
                             selectedCandidate);
 
                     ApplyCandidate(edge, portCandidate, true, context);
@@ -1306,7 +1306,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
 
             // now we put them all into a deterministic order
-            W3.cgB.Jgz<Node>(portCandidateNodes, new CandidateNodeComparer(candidateDP));
+            W3.ListHelpers.StableSort<Node>(portCandidateNodes, new CandidateNodeComparer(candidateDP));
 
 
             Node[] candidateArray = portCandidateNodes.ToArray();

@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Hierarchical
 			int[] edgeWeights = new int[graph.Edges.Count];
 			// Every edge gets weight 1 in the tightening.
 			W3.Sh.RWj(edgeWeights, 1);
-			int height = W3.SXtk.IXtV(graph, nodeLayers, edgeWeights);
+			int height = W3.RankAssignment.IXtV(graph, nodeLayers, edgeWeights);
 			foreach (Node node in graph.Nodes)
 			{
 				layerIds[node] = nodeLayers[node.Index];
@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 		public virtual void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
 		{
-			new W3.A7w3(this).AssignLayers(graph, layoutContext);
+			new W3.LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
 		}
 	}
 }

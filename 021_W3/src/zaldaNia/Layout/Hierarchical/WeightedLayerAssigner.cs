@@ -106,7 +106,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         RemoveCycles(graph, reversedEdges, connectorMap, verbindingMap, verbindingWeightMap);
 
-        ranks = Math.Max(ranks, SXtk.jXth(graph, layerID, weightInt, null, stopDuration, null, null, false));
+        ranks = Math.Max(ranks, RankAssignment.AssignRanks(graph, layerID, weightInt, null, stopDuration, null, null, false));
       }
 
       // The filter must be reset before nodeIndex is disposed, because it reads that map.
@@ -239,7 +239,7 @@ namespace zaldaNia.Layout.Hierarchical
     /// <inheritdoc/>
     public void AssignLayers([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
     {
-      new A7w3(this).AssignLayers(graph, layoutContext);
+      new LayerAssignerWrapper(this).AssignLayers(graph, layoutContext);
     }
 
     /// <summary>

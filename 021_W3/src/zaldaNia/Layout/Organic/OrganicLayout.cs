@@ -466,7 +466,7 @@ namespace zaldaNia.Layout.Organic
     private bool allowClusterAsGroupSubstructure;
     private TimeSpan substructureTimeLimit;
     private bool avoidNodeEdgeOverlap;
-    private W3.DgN6 structureInfo;
+    private W3.LayoutConstraintTranslatorContext structureInfo;
     private bool allowNodeOverlaps;
     
     private IMapper<Node, SizeD?> originalNodeSizes;
@@ -515,7 +515,7 @@ namespace zaldaNia.Layout.Organic
       advancedOption = a;
     }
 
-    private W3.DgN6 GetStructureInfo(LayoutGraph graph)
+    private W3.LayoutConstraintTranslatorContext GetStructureInfo(LayoutGraph graph)
     {
       if (structureInfo == null)
       {
@@ -1007,10 +1007,10 @@ namespace zaldaNia.Layout.Organic
     
     private void PrepareExtendedMode(LayoutGraph graph)
     {
-      W3.DgN6 info = GetStructureInfo(graph);
+      W3.LayoutConstraintTranslatorContext info = GetStructureInfo(graph);
       if (info.agL1 != null)
       {
-        graph.Context.AddData(W3.DgN6.LgLl, info.agL1);
+        graph.Context.AddData(W3.LayoutConstraintTranslatorContext.LgLl, info.agL1);
       }
       // Any direction data the caller already had is kept, so that RestoreExtendedModeData can put
       // it back.
@@ -1249,7 +1249,7 @@ namespace zaldaNia.Layout.Organic
       CalculateInitialPlacement(graph);
       if (extendedMode && scope.IsFullLayout && componentsHandledInternally)
       {
-        new W3.EgNq(GetStructureInfo(graph)).ApplyLayout(graph);
+        new W3.ConstrainedComponentLayout(GetStructureInfo(graph)).ApplyLayout(graph);
       }
       // If the time is already used up, or the quality ratio is 0.1 or less, only the initial
       // placement is kept.
@@ -1312,7 +1312,7 @@ namespace zaldaNia.Layout.Organic
         }
         else 
         {
-          W3.Ag5D substructureLayout = new W3.Ag5D();
+          W3.OrganicLayoutCore substructureLayout = new W3.OrganicLayoutCore();
           substructureLayout.sgND = scope;
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, false);
           ConfigureSubstructureLayout(substructureLayout, graph, fixedGroups, substructures, scope);
@@ -1532,7 +1532,7 @@ namespace zaldaNia.Layout.Organic
         W3.Mg9o structureLayout = new W3.Mg9o();
         // The limit set through Hger wins when it is larger than the budget.
         structureLayout.Ig9p(Math.Max(zgeO().TotalMilliseconds, timeLimit));
-        structureLayout.tg96(new W3.LevelDistanceCost(false, W3.eg9P.qg9O, 1, 1));
+        structureLayout.tg96(new W3.LevelDistanceCost(false, W3.SwapObjective.qg9O, 1, 1));
         structureLayout.ApplyLayout(graph);
         graph.Context.PopLayer();
       }
@@ -1676,7 +1676,7 @@ namespace zaldaNia.Layout.Organic
             graph.Context.Remove(PreferredEdgeLengthDataKey);
           }
         }
-        graph.Context.Remove(W3.DgN6.LgLl);
+        graph.Context.Remove(W3.LayoutConstraintTranslatorContext.LgLl);
         graph.DisposeDataMap(nodeSizes);
       }
     }
@@ -1746,7 +1746,7 @@ namespace zaldaNia.Layout.Organic
         forces = new W3.xgHH(hasGroups);
         if (!scope.HasFixedGroups && !scope.HasFixedBoundsGroups && hasGroups)
         {
-          ((W3.igUT) forces).FgUn(groupNodeCompactness);
+          ((W3.ForceCalculatorBase) forces).FgUn(groupNodeCompactness);
         }
       }
       else if (W3.GraphPathHelpers.IsFlat(graph))
@@ -1762,7 +1762,7 @@ namespace zaldaNia.Layout.Organic
         }
         else if (!scope.HasFixedGroups)
         {
-          ((W3.igUT) forces).FgUn(groupNodeCompactness);
+          ((W3.ForceCalculatorBase) forces).FgUn(groupNodeCompactness);
         }
       }
       forces.SetQuality(compactnessFactor);
@@ -1926,7 +1926,7 @@ namespace zaldaNia.Layout.Organic
       }
     }
     
-    private void ConfigureSubstructureLayout(W3.Ag5D layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.SubstructureHandler substructures, W3.OrganicScopeData scope)
+    private void ConfigureSubstructureLayout(W3.OrganicLayoutCore layout, LayoutGraph graph, IMapper<Node, bool> fixedGroups, W3.SubstructureHandler substructures, W3.OrganicScopeData scope)
     {
       if (extendedMode)
       {
@@ -1952,7 +1952,7 @@ namespace zaldaNia.Layout.Organic
       layout.fgym(Create3DLayout);
       layout.ggy3(AllowMultiThreading);
       layout.cgyF((int) defaultPreferredEdgeLength);
-      layout.wgyb(W3.zg5G.vg5S);
+      layout.wgyb(W3.InitialPlacement.vg5S);
       layout.igyT(Deterministic);
       layout.IgNL = Fgex();
       // The compactness factor is mapped to fixed value sets in steps of 0.1. A factor of exactly

@@ -536,7 +536,7 @@ namespace zaldaNia.Layout.Orthogonal
                 //
                 if (strict && !FromSketchMode && ChainSubstructureStyle != ChainSubstructureStyle.None)
                 {
-                    e2tQ chainLayout = new e2tQ(ChainSubstructureStyle, ChainSubstructureSize);
+                    OrthogonalChainHandler chainLayout = new OrthogonalChainHandler(ChainSubstructureStyle, ChainSubstructureSize);
                     chainLayout.p2tC(descriptors);
                     chainLayout.p2tZ(CycleSubstructureStyle);
                     chainLayout.b2t6(CycleSubstructureSize);
@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Orthogonal
                     sketchEdges = graph.CreateEdgeDataMap<bool>();
                     sketchNodes = graph.CreateNodeDataMap<bool>();
                     CopySketchMarks(graph, sketchNodes, sketchEdges);
-                    P2Rf sketchOptimization = new P2Rf();
+                    DrawingEmbedder sketchOptimization = new DrawingEmbedder();
                     sketchOptimization.C2R6(sketchEdges);
                     sketchOptimization.j2RC(sketchNodes);
                     // The sketch optimization gets true in strict mode and false in the other
@@ -845,7 +845,7 @@ namespace zaldaNia.Layout.Orthogonal
             }
         }
 
-        private SubstructureProcessor CreateTreeSubstructureLayout(ILayoutStage orientationStage, e2tQ chainLayout)
+        private SubstructureProcessor CreateTreeSubstructureLayout(ILayoutStage orientationStage, OrthogonalChainHandler chainLayout)
         {
             SubstructureOrientation orientation = TreeSubstructureOrientation;
             if (TreeSubstructureOrientation != SubstructureOrientation.AutoDetect)
@@ -861,7 +861,7 @@ namespace zaldaNia.Layout.Orthogonal
             {
                 // When the tree orientation is AutoDetect, the integrated tree style starts from
                 // TopToBottom.
-                treeLayout = new p2hA(
+                treeLayout = new TreeSubstructureStage(
                     (LayoutOrientation) (orientation == SubstructureOrientation.AutoDetect
                         ? SubstructureOrientation.TopToBottom
                         : orientation),
@@ -870,7 +870,7 @@ namespace zaldaNia.Layout.Orthogonal
                 {
                     // The chain layout is linked back to the integrated tree layout, so the two
                     // refer to each other.
-                    chainLayout.C2t0((p2hA) treeLayout);
+                    chainLayout.C2t0((TreeSubstructureStage) treeLayout);
                 }
             }
             else

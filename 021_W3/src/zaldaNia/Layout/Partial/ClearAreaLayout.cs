@@ -612,7 +612,7 @@ namespace zaldaNia.Layout.Partial
             movedEdges.Add(edge);
           }
         }
-        if (!W3.Y7L.E7o(movedEdges))
+        if (!W3.CollectionUtil.IsNullOrEmpty(movedEdges))
         {
           for (int i = 0; i < ownRouteEdgesDescriptors.Count; i++)
           {
@@ -1141,20 +1141,20 @@ namespace zaldaNia.Layout.Partial
     {
       if (layoutOrientation == PartialLayoutOrientation.AutoDetect)
       {
-        mOb detected = LayoutGraphUtil.GetMainEdgeDirection(pLayoutGraph, null);
-        if (detected == mOb.xOa)
+        EdgeDirection detected = LayoutGraphUtil.GetMainEdgeDirection(pLayoutGraph, null);
+        if (detected == EdgeDirection.xOa)
         {
           return zaldaNia.Layout.LayoutOrientation.BottomToTop;
         }
-        if (detected == mOb.GOq)
+        if (detected == EdgeDirection.GOq)
         {
           return zaldaNia.Layout.LayoutOrientation.LeftToRight;
         }
-        if (detected == mOb.mOc)
+        if (detected == EdgeDirection.mOc)
         {
           return zaldaNia.Layout.LayoutOrientation.RightToLeft;
         }
-        if (detected == mOb.jOb)
+        if (detected == EdgeDirection.jOb)
         {
           return zaldaNia.Layout.LayoutOrientation.TopToBottom;
         }
@@ -1312,7 +1312,7 @@ namespace zaldaNia.Layout.Partial
           }
         }
       }
-      if (W3.Y7L.E7o(edgeLabels))
+      if (W3.CollectionUtil.IsNullOrEmpty(edgeLabels))
       {
         return;
       }

@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Partial
         private readonly SubgraphPlacer localLayout;
         private double graphicsFuzziness;
         private IAreaEdgeRouter edgeRouter;
-        private EWzB routingContext;
+        private AreaEdgeRoutingData routingContext;
         private PointD? originalPosition;
         private IMapper<Node, object> clearAreaComponentIds;
         private IMapper<Node, object> originalSubgraphCompoundMap;
@@ -291,25 +291,25 @@ namespace zaldaNia.Layout.Partial
                         // The mapping is inverted on purpose: a fixed drawing going down maps to
                         // BottomToTop with an upward preference. It is kept as written, since the
                         // orientation stage and the placement below depend on this pairing.
-                        if (direction == W3.mOb.xOa)
+                        if (direction == W3.EdgeDirection.xOa)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.BottomToTop;
                             preferredOrientation = Direction.Up;
                         }
-                        else if (direction == W3.mOb.GOq)
+                        else if (direction == W3.EdgeDirection.GOq)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.LeftToRight;
                             preferredOrientation = Direction.Right;
                         }
-                        else if (direction == W3.mOb.mOc)
+                        else if (direction == W3.EdgeDirection.mOc)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.RightToLeft;
                             preferredOrientation = Direction.Left;
                         }
-                        else if (direction == W3.mOb.jOb)
+                        else if (direction == W3.EdgeDirection.jOb)
                         {
                             areNorthEastSouthWestOrientationsUsed = true;
                             orientation = zaldaNia.Layout.LayoutOrientation.TopToBottom;
@@ -443,7 +443,7 @@ namespace zaldaNia.Layout.Partial
             }
 
             Prepare(graph);
-            if (!W3.Y7L.E7o(outerPartialEdges))
+            if (!W3.CollectionUtil.IsNullOrEmpty(outerPartialEdges))
             {
                 var hider = new LayoutGraphHider(graph);
                 hider.HideNodes(componentNodes);
@@ -497,7 +497,7 @@ namespace zaldaNia.Layout.Partial
         {
             grouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
             groupBoundaryEdges = new GroupBoundaryEdges(grouping);
-            routingContext = new EWzB(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
+            routingContext = new AreaEdgeRoutingData(graph, edgeRoutingStyle, areNorthEastSouthWestOrientationsUsed);
 
             // create some helper mappings
             PrepareComponents(graph);
@@ -1591,7 +1591,7 @@ namespace zaldaNia.Layout.Partial
                                 edges.AddAll(incomingEdges);
                                 edges.AddAll(outgoingEdges);
                                 RouteInterEdges(graph, edges);
-                                W3.Y7L.N73(placed, edges);
+                                W3.CollectionUtil.AddAll(placed, edges);
                             }
                             else
                             {
@@ -1603,7 +1603,7 @@ namespace zaldaNia.Layout.Partial
                         }
                     }
 
-                    W3.Y7L.N73(placed, subgraph.GetAllNodes());
+                    W3.CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
                 }
             }
         }
@@ -1710,10 +1710,10 @@ namespace zaldaNia.Layout.Partial
                 ClearArea(graph, subgraph, placed);
             }
 
-            W3.Y7L.N73(placed, subgraph.GetAllNodes());
+            W3.CollectionUtil.AddAll(placed, subgraph.GetAllNodes());
             if (placedDescendants != null)
             {
-                W3.Y7L.N73(placed, placedDescendants);
+                W3.CollectionUtil.AddAll(placed, placedDescendants);
             }
 
             // The last placed center becomes the fallback position for later subgraphs without any
@@ -1820,7 +1820,7 @@ namespace zaldaNia.Layout.Partial
                 }
             }
 
-            if (W3.Y7L.E7o(nodesToLayoutSet))
+            if (W3.CollectionUtil.IsNullOrEmpty(nodesToLayoutSet))
             {
                 return;
             }
@@ -1917,7 +1917,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.aX3P; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
-                    if (nodesToLayoutSet.Contains(target) && W3.Y7L.G7m(visited, target))
+                    if (nodesToLayoutSet.Contains(target) && W3.CollectionUtil.AddIfAbsent(visited, target))
                     {
                         stack.Push(target);
                     }
@@ -1926,7 +1926,7 @@ namespace zaldaNia.Layout.Partial
                 for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
-                    if (nodesToLayoutSet.Contains(source) && W3.Y7L.G7m(visited, source))
+                    if (nodesToLayoutSet.Contains(source) && W3.CollectionUtil.AddIfAbsent(visited, source))
                     {
                         stack.Push(source);
                     }
@@ -1995,7 +1995,7 @@ namespace zaldaNia.Layout.Partial
             if (RouteInterEdgesImmediately)
             {
                 RouteInterEdges(graph, subgraph.GetInterEdges());
-                W3.Y7L.N73(placed, subgraph.GetInterEdges());
+                W3.CollectionUtil.AddAll(placed, subgraph.GetInterEdges());
             }
         }
 
@@ -2703,7 +2703,7 @@ namespace zaldaNia.Layout.Partial
 
             var edgeCandidates = candidatesMapper[edge];
 
-            if (edgeCandidates == null || W3.Y7L.P7O(edgeCandidates.Candidates))
+            if (edgeCandidates == null || W3.CollectionUtil.IsEmpty(edgeCandidates.Candidates))
             {
                 return null;
             }

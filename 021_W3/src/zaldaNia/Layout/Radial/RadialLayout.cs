@@ -987,8 +987,8 @@ namespace zaldaNia.Layout.Radial
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+					if (item is W3.RadialNodeItem) {
+						zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 						
 						LabelInfo labelInfo=labelInfos[node];
 						if (labelInfo!=null) {
@@ -1208,7 +1208,7 @@ namespace zaldaNia.Layout.Radial
 				graph.Context.AddItemData<bool>(zaldaNia.Layout.Hierarchical.BfsLayerAssigner.CoreNodesDataKey, new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node,bool>(centerNodes.Contains), null);
 			}  else {
 				zaldaNia.Layout.Graph.Node firstCenter=null;
-				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.cgB.y7y<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
+				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.ListHelpers.y7y<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
 				
 				foreach(zaldaNia.Layout.Graph.Node node in centerNodes) {
 					if (firstCenter==null) {
@@ -1279,7 +1279,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private void AssignCoordinates(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,LabelInfo> labelInfos)
 		{
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems=graph.CreateNodeDataMap<W3.RWBo>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems=graph.CreateNodeDataMap<W3.RadialNodeItem>();
 			
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies=graph.CreateEdgeDataMap<zaldaNia.Utils.YList<W3.RadialItem>>();
 			
@@ -1295,7 +1295,7 @@ namespace zaldaNia.Layout.Radial
 			PlaceNodesAndEdges(graph, layers, nodeItems, edgeDummies);
 			graph.DisposeDataMap<zaldaNia.Utils.YList<W3.RadialItem>>(edgeDummies);
 			
-			graph.DisposeDataMap<W3.RWBo>(nodeItems);
+			graph.DisposeDataMap<W3.RadialNodeItem>(nodeItems);
 		}
 
 		/// <summary>
@@ -1336,7 +1336,7 @@ namespace zaldaNia.Layout.Radial
 		/// the child's sector end. Among such candidates the nearest one in the same component is
 		/// preferred.
 		/// </summary>
-		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems)
+		private void AssignBundleParents(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems)
 		{
 			if (bundlingEnabled) {
 				System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>> nodesByLayer=new System.Collections.Generic.Dictionary<int,zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>>();
@@ -1347,8 +1347,8 @@ namespace zaldaNia.Layout.Radial
 				for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 						W3.RadialItem item=cell.Info;
-						if (item is W3.RWBo) {
-							zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+						if (item is W3.RadialNodeItem) {
+							zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 							
 							int layer=nodeItems[node].iWsF;
 
@@ -1372,14 +1372,14 @@ namespace zaldaNia.Layout.Radial
 					}
 					for (int parentIndex=0; parentIndex < parents.Count; parentIndex++) {
 						zaldaNia.Layout.Graph.Node parent=parents[parentIndex];
-						W3.RWBo parentItem=nodeItems[parent];
+						W3.RadialNodeItem parentItem=nodeItems[parent];
 
 						double parentAngle=parentItem.GWsn();
 
 						double parentSectorSize=parentItem.MWsq;
 						for (int childIndex=0; childIndex < children.Count; childIndex++) {
 							zaldaNia.Layout.Graph.Node child=children[childIndex];
-							W3.RWBo childItem=nodeItems[child];
+							W3.RadialNodeItem childItem=nodeItems[child];
 
 							double childAngle=childItem.GWsn();
 
@@ -1414,20 +1414,20 @@ namespace zaldaNia.Layout.Radial
 		/// attaching to parents needs every dummy list filled, and untangling needs the finished
 		/// tree.
 		/// </summary>
-		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void BuildSectorTree(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			W3.RadialItem root=layers[0].GetFirstCell().Info;
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				W3.RadialCircle layer=layers[layerIndex];
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						W3.RWBo nodeItem=(W3.RWBo)item;
+					if (item is W3.RadialNodeItem) {
+						W3.RadialNodeItem nodeItem=(W3.RadialNodeItem)item;
 						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
 						nodeItems[nodeItem.OWBG()]=nodeItem;
 						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
-					}  else if (item is W3.KWsD) {
-						W3.KWsD dummy=(W3.KWsD)item;
+					}  else if (item is W3.RadialBendItem) {
+						W3.RadialBendItem dummy=(W3.RadialBendItem)item;
 						zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[dummy.gWsj()];
 						if (dummies==null) {
 							dummies=new zaldaNia.Utils.YList<W3.RadialItem>();
@@ -1466,13 +1466,13 @@ namespace zaldaNia.Layout.Radial
 		/// it, or the root when there is none. If that parent lies more than one layer up, the
 		/// edge's dummies are threaded between them so each tree step spans exactly one layer.
 		/// </summary>
-		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies, W3.RadialItem root)
+		private void AttachToParents(W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies, W3.RadialItem root)
 		{
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						W3.RWBo nodeItem=(W3.RWBo)item;
+					if (item is W3.RadialNodeItem) {
+						W3.RadialNodeItem nodeItem=(W3.RadialNodeItem)item;
 						zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 						
 						zaldaNia.Geometry.PointD center=node.Layout.Center;
@@ -1482,7 +1482,7 @@ namespace zaldaNia.Layout.Radial
 						double bestDistance=double.MaxValue;
 						foreach(zaldaNia.Layout.Graph.Edge edge in node.Edges) {
 							zaldaNia.Layout.Graph.Node opposite=edge.Opposite(node);
-							W3.RWBo oppositeItem=nodeItems[opposite];
+							W3.RadialNodeItem oppositeItem=nodeItems[opposite];
 							if (oppositeItem.iWsF < nodeItem.iWsF) {
 								zaldaNia.Geometry.PointD oppositeCenter=opposite.Layout.Center;
 								
@@ -1522,21 +1522,21 @@ namespace zaldaNia.Layout.Radial
 		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
 		/// nWsK, chaining from the upper end to the lower end of the edge.
 		/// </summary>
-		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				// The first dummy's parent shows whether AttachToParents already linked this
 				// chain.
-				if (dummies!=null && ((W3.KWsD)dummies.First).eWsZ==null) {
-					W3.RWBo sourceItem=nodeItems[edge.Source];
-					W3.RWBo targetItem=nodeItems[edge.Target];
-					W3.RWBo upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
+				if (dummies!=null && ((W3.RadialBendItem)dummies.First).eWsZ==null) {
+					W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
+					W3.RadialNodeItem targetItem=nodeItems[edge.Target];
+					W3.RadialNodeItem upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
 
-					W3.RWBo lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
+					W3.RadialNodeItem lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
 					W3.RadialItem current=upperItem;
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
-						W3.KWsD dummy=(W3.KWsD)cell.Info;
+						W3.RadialBendItem dummy=(W3.RadialBendItem)cell.Info;
 						dummy.eWsZ=current;
 						current.yWsb(dummy);
 						current=dummy;
@@ -1627,14 +1627,14 @@ namespace zaldaNia.Layout.Radial
 								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
 									current.xWss.Remove(child);
-									if (current is W3.KWsD) {
+									if (current is W3.RadialBendItem) {
 										current.yWsb(child);
 									}
 									previous.nWsK(child);
 									child.eWsZ=previous;
 								}  else if (child.nWs0 >= splitPosition && child.eWsZ!=current) {
 									previous.xWss.Remove(child);
-									if (previous is W3.KWsD) {
+									if (previous is W3.RadialBendItem) {
 										previous.yWsb(child);
 									}
 									current.nWsK(child);
@@ -1643,7 +1643,7 @@ namespace zaldaNia.Layout.Radial
 							}
 							// A dummy that has lost all its children is detached, together with
 							// any chain of dummy ancestors that end up childless in turn.
-							if (previous is W3.KWsD && !previous.CWsa()) {
+							if (previous is W3.RadialBendItem && !previous.CWsa()) {
 								W3.RadialItem item=previous;
 								W3.RadialItem parent=previous.eWsZ;
 								do {
@@ -1651,9 +1651,9 @@ namespace zaldaNia.Layout.Radial
 									parent.yWsb(item);
 									item=parent;
 									parent=parent.eWsZ;
-								}  while (item is W3.KWsD && !item.CWsa());
+								}  while (item is W3.RadialBendItem && !item.CWsa());
 							}
-							if (current is W3.KWsD && !current.CWsa()) {
+							if (current is W3.RadialBendItem && !current.CWsa()) {
 								W3.RadialItem item=current;
 								W3.RadialItem parent=current.eWsZ;
 								do{
@@ -1661,7 +1661,7 @@ namespace zaldaNia.Layout.Radial
 									parent.yWsb(item);
 									item=parent;
 									parent=parent.eWsZ;
-								}  while (item is W3.KWsD && !item.CWsa());
+								}  while (item is W3.RadialBendItem && !item.CWsa());
 							}
 							previous.DWs9();
 							current.DWs9();
@@ -1733,7 +1733,7 @@ namespace zaldaNia.Layout.Radial
 							W3.RadialItem firstLeaf=DescendToRealNode(item.xWss.First);
 							W3.RadialItem lastLeaf=DescendToRealNode(item.xWss.Last);
 							double extraWidth=0.0d;
-							if (item is W3.RWBo) {
+							if (item is W3.RadialNodeItem) {
 								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
 								// Only sectors whose first or last leaf reaches the outermost
 								// layer get the extra sector distance. The leading gap is stored
@@ -1861,13 +1861,13 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private static W3.RWBo DescendToRealNode(W3.RadialItem item)
+		private static W3.RadialNodeItem DescendToRealNode(W3.RadialItem item)
 		{
 			W3.RadialItem current=item;
-			while(current is W3.KWsD){
+			while(current is W3.RadialBendItem){
 				current=current.xWss.First;
 			}
-			return (W3.RWBo)current;
+			return (W3.RadialNodeItem)current;
 		}
 
 		private bool UseSectorDistance()
@@ -1960,8 +1960,8 @@ namespace zaldaNia.Layout.Radial
 			double maximumExtent=0d;
 			for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell(); cell!=null; cell=cell.Next) {
 				W3.RadialItem item=cell.Info;
-				if (item is W3.RWBo) {
-					zaldaNia.Layout.Graph.Node node=((W3.RWBo)item).OWBG();
+				if (item is W3.RadialNodeItem) {
+					zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 					LabelInfo labelInfo=labelInfos[node];
 					if (labelInfo!=null) {
 						// Horizontal labels are kept inside the enlarged node bounds, so they need
@@ -2039,16 +2039,16 @@ namespace zaldaNia.Layout.Radial
 			return angle + (System.Math.Sin(remainingAngle) - parentRadius * factor * angle) / (System.Math.Cos(remainingAngle) / 2d + factor * parentRadius);
 		}
 		
-		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void PlaceNodesAndEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, NodePlacementResult> placementResults=graph.Context.GetItemData<NodePlacementResult>(NodePlacementResultDataKey);
 			
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					if (item is W3.RWBo) {
-						PlaceNode(layers, (W3.RWBo)item, placementResults);
-					}  else if (item is W3.KWsD && item.MWsq==0.0d) {
+					if (item is W3.RadialNodeItem) {
+						PlaceNode(layers, (W3.RadialNodeItem)item, placementResults);
+					}  else if (item is W3.RadialBendItem && item.MWsq==0.0d) {
 						PlaceDummy(layers, cell);
 					}
 				}
@@ -2063,7 +2063,7 @@ namespace zaldaNia.Layout.Radial
 		/// Places the node centre at its angle on its layer's circle. Angle 0 points along +Y and
 		/// angles increase toward +X, as J5cx computes.
 		/// </summary>
-		private void PlaceNode(W3.RadialCircle[] layers, W3.RWBo nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
+		private void PlaceNode(W3.RadialCircle[] layers, W3.RadialNodeItem nodeItem, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,NodePlacementResult> placementResults)
 		{
 			zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 
@@ -2071,7 +2071,7 @@ namespace zaldaNia.Layout.Radial
 
 			double angle=nodeItem.GWsn();
 
-			zaldaNia.Geometry.PointD center=RadialLayout.X5c3.J5cx(radius, angle);
+			zaldaNia.Geometry.PointD center=RadialLayout.PolarPoint.J5cx(radius, angle);
 			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
@@ -2099,7 +2099,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private void PlaceDummy(W3.RadialCircle[] layers, zaldaNia.Utils.ListCell<W3.RadialItem> dummyCell)
 		{
-			W3.KWsD dummy=(W3.KWsD)dummyCell.Info;
+			W3.RadialBendItem dummy=(W3.RadialBendItem)dummyCell.Info;
 
 			dummy.OWsJ(layers);
 			W3.RadialCircle layer=layers[dummy.iWsF];
@@ -2118,8 +2118,8 @@ namespace zaldaNia.Layout.Radial
 					predecessorCell=cell;
 					break;
 				}
-				if (item is W3.KWsD) {
-					((W3.KWsD)item).OWsJ(layers);
+				if (item is W3.RadialBendItem) {
+					((W3.RadialBendItem)item).OWsJ(layers);
 				}
 				dummyCount++;
 				cell=layer.GetCyclicPredecessor(cell);
@@ -2131,8 +2131,8 @@ namespace zaldaNia.Layout.Radial
 					successorCell=cell;
 					break;
 				}
-				if (item is W3.KWsD) {
-					((W3.KWsD)item).OWsJ(layers);
+				if (item is W3.RadialBendItem) {
+					((W3.RadialBendItem)item).OWsJ(layers);
 				}
 				dummyCount++;
 				cell=layer.GetCyclicSuccessor(cell);
@@ -2145,16 +2145,16 @@ namespace zaldaNia.Layout.Radial
 			// halved.
 			double edgeSpacing=MinimumEdgeDistance / (2d * radius);
 
-			double predecessorHalf=(predecessor is W3.RWBo) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
+			double predecessorHalf=(predecessor is W3.RadialNodeItem) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
 
-			double successorHalf=(successor is W3.RWBo) ? successor.fWsc / (2d * radius) : edgeSpacing;
+			double successorHalf=(successor is W3.RadialNodeItem) ? successor.fWsc / (2d * radius) : edgeSpacing;
 			double gap;
 			// When the only angled neighbour is found in both directions, the whole circle counts
 			// as the gap.
 			if (predecessor==successor) {
 				gap=6.283185307179586d;
 			}  else {
-				gap=RadialLayout.X5c3.K5cY(predecessor.GWsn(),successor.GWsn(), true);
+				gap=RadialLayout.PolarPoint.K5cY(predecessor.GWsn(),successor.GWsn(), true);
 			}
 			double rangeStart;
 			double rangeEnd;
@@ -2167,7 +2167,7 @@ namespace zaldaNia.Layout.Radial
 				rangeStart=predecessor.GWsn() + predecessorHalf;
 				rangeEnd=successor.GWsn() - successorHalf;
 			}
-			double freeAngle=RadialLayout.X5c3.K5cY(rangeStart, rangeEnd, true);
+			double freeAngle=RadialLayout.PolarPoint.K5cY(rangeStart, rangeEnd, true);
 			// Compresses the spacing when the dummies cannot fit at the requested distance.
 			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
 				edgeSpacing=freeAngle / (dummyCount - 1);
@@ -2175,7 +2175,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.ListCell<W3.RadialItem> forwardCell=layer.GetCyclicSuccessor(predecessorCell);
 			zaldaNia.Utils.ListCell<W3.RadialItem> backwardCell=layer.GetCyclicPredecessor(successorCell);
 			while(dummyCount > 0) {
-				W3.KWsD forwardDummy=(W3.KWsD)forwardCell.Info;
+				W3.RadialBendItem forwardDummy=(W3.RadialBendItem)forwardCell.Info;
 
 				double forwardAngle=forwardDummy.kWsw();
 				if (freeAngle < 0.0d) {
@@ -2184,9 +2184,9 @@ namespace zaldaNia.Layout.Radial
 				}
 				if (dummyCount==1) {
 					double angle;
-					if (RadialLayout.X5c3.d5cR(rangeStart, forwardAngle, rangeEnd)) {
+					if (RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, rangeEnd)) {
 						angle=forwardAngle;
-					}  else if (RadialLayout.X5c3.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.X5c3.K5cY(forwardAngle, rangeStart, true)) {
+					}  else if (RadialLayout.PolarPoint.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true)) {
 						angle=rangeEnd;
 					}  else {
 						angle=rangeStart;
@@ -2197,26 +2197,26 @@ namespace zaldaNia.Layout.Radial
 				}
 				double share=System.Math.Max(0.0d, freeAngle - (dummyCount - 1) * edgeSpacing) / dummyCount;
 
-				double forwardLimit=RadialLayout.X5c3.m5cM(rangeStart + share);
+				double forwardLimit=RadialLayout.PolarPoint.m5cM(rangeStart + share);
 
-				double halfRange=RadialLayout.X5c3.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
+				double halfRange=RadialLayout.PolarPoint.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
 
-				double forwardLowerBound=RadialLayout.X5c3.m5cM(rangeStart - halfRange);
-				if (RadialLayout.X5c3.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
-					double angle=RadialLayout.X5c3.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
+				double forwardLowerBound=RadialLayout.PolarPoint.m5cM(rangeStart - halfRange);
+				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
+					double angle=RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
 					forwardDummy.uWst=angle - 5.0E-5;
 					forwardDummy.MWsq=0.0001d;
 
-					double nextStart=RadialLayout.X5c3.m5cM(angle + edgeSpacing);
+					double nextStart=RadialLayout.PolarPoint.m5cM(angle + edgeSpacing);
 
-					freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
+					freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
 					rangeStart=nextStart;
 					dummyCount--;
 					forwardCell=layer.GetCyclicSuccessor(forwardCell);
 				}  else {
-					double forwardDeviationToLimit=RadialLayout.X5c3.K5cY(forwardLimit, forwardAngle, true);
+					double forwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(forwardLimit, forwardAngle, true);
 
-					double forwardDeviationToStart=RadialLayout.X5c3.K5cY(forwardAngle, rangeStart, true);
+					double forwardDeviationToStart=RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true);
 					double forwardDeviation;
 					double forwardPosition;
 					if (forwardDeviationToLimit < forwardDeviationToStart) {
@@ -2226,26 +2226,26 @@ namespace zaldaNia.Layout.Radial
 						forwardDeviation=forwardDeviationToStart;
 						forwardPosition=rangeStart;
 					}
-					W3.KWsD backwardDummy=(W3.KWsD)backwardCell.Info;
+					W3.RadialBendItem backwardDummy=(W3.RadialBendItem)backwardCell.Info;
 
 					double backwardAngle=backwardDummy.kWsw();
  
-					double backwardLimit=RadialLayout.X5c3.m5cM(rangeEnd - share);
-					if (RadialLayout.X5c3.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
-						double angle=RadialLayout.X5c3.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
+					double backwardLimit=RadialLayout.PolarPoint.m5cM(rangeEnd - share);
+					if (RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
+						double angle=RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
 						backwardDummy.uWst=angle - 5.0E-5;
 						backwardDummy.MWsq=0.0001d;
 
-						double nextEnd=RadialLayout.X5c3.m5cM(angle - edgeSpacing);
+						double nextEnd=RadialLayout.PolarPoint.m5cM(angle - edgeSpacing);
 
-						freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
+						freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
 						rangeEnd=nextEnd;
 						dummyCount--;
 						backwardCell=layer.GetCyclicPredecessor(backwardCell);
 					}  else {
-						double backwardDeviationToLimit=RadialLayout.X5c3.K5cY(backwardAngle, backwardLimit, true);
+						double backwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(backwardAngle, backwardLimit, true);
 
-						double backwardDeviationToEnd=RadialLayout.X5c3.K5cY(rangeEnd,backwardAngle, true);
+						double backwardDeviationToEnd=RadialLayout.PolarPoint.K5cY(rangeEnd,backwardAngle, true);
 						double backwardDeviation;
 						double backwardPosition;
 						if (backwardDeviationToLimit < backwardDeviationToEnd) {
@@ -2259,9 +2259,9 @@ namespace zaldaNia.Layout.Radial
 							forwardDummy.uWst=forwardPosition - 5.0E-5;
 							forwardDummy.MWsq=0.0001d;
 
-							double nextStart=RadialLayout.X5c3.m5cM(forwardPosition + edgeSpacing);
+							double nextStart=RadialLayout.PolarPoint.m5cM(forwardPosition + edgeSpacing);
 
-							freeAngle-=RadialLayout.X5c3.K5cY(rangeStart, nextStart, true);
+							freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
 							rangeStart=nextStart;
 							dummyCount--;
 							forwardCell=layer.GetCyclicSuccessor(forwardCell);
@@ -2269,9 +2269,9 @@ namespace zaldaNia.Layout.Radial
 							backwardDummy.uWst=backwardPosition - 5.0E-5;
 							backwardDummy.MWsq=0.0001d;
 
-							double nextEnd=RadialLayout.X5c3.m5cM(backwardPosition - edgeSpacing);
+							double nextEnd=RadialLayout.PolarPoint.m5cM(backwardPosition - edgeSpacing);
 
-							freeAngle-=RadialLayout.X5c3.K5cY(nextEnd, rangeEnd, true);
+							freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
 							rangeEnd=nextEnd;
 							dummyCount--;
 							backwardCell=layer.GetCyclicPredecessor(backwardCell);
@@ -2281,7 +2281,7 @@ namespace zaldaNia.Layout.Radial
 			}
 		}
 
-		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RWBo> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
+		private void RouteEdges(zaldaNia.Layout.Graph.LayoutGraph graph, W3.RadialCircle[] layers, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
 			zaldaNia.Layout.Graph.LayoutAbortController abortController=graph.Context.LayoutAbortController;
 			int checkCountdown=50;
@@ -2293,9 +2293,9 @@ namespace zaldaNia.Layout.Radial
 					checkCountdown=50;
 				}
 				zaldaNia.Utils.YList<W3.RadialItem> path=new zaldaNia.Utils.YList<W3.RadialItem>();
-				W3.RWBo sourceItem=nodeItems[edge.Source];
+				W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
 
-				W3.RWBo targetItem=nodeItems[edge.Target];
+				W3.RadialNodeItem targetItem=nodeItems[edge.Target];
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				path.Add(sourceItem);
 				if (dummies!=null) {
@@ -2322,7 +2322,7 @@ namespace zaldaNia.Layout.Radial
 					((W3.PolarEdgeRouterBase)router).MinimalBendAngle = minimumBendAngle;
 				}
 				System.Collections.Generic.IList<zaldaNia.Geometry.PointD> points=router.VNiP(path, layers);
-				if (!W3.Y7L.E7o<zaldaNia.Geometry.PointD>(points)) {
+				if (!W3.CollectionUtil.IsNullOrEmpty<zaldaNia.Geometry.PointD>(points)) {
 					foreach(zaldaNia.Geometry.PointD point in points) {
 						edge.AddBend(point.X, point.Y, null, RelativePosition.After);
 					}
@@ -2387,16 +2387,16 @@ namespace zaldaNia.Layout.Radial
 			return placement==RadialNodeLabelPlacement.RayLike || placement==RadialNodeLabelPlacement.RayLikeLeaves || placement==RadialNodeLabelPlacement.Horizontal;
 		}
 
-		internal sealed class X5c3
+		internal sealed class PolarPoint
 		{
-			internal double q5cP;
+			internal double Radius;
 			
-			internal double h5cO;
+			internal double Angle;
 			
-			internal X5c3(double radius, double angle)
+			internal PolarPoint(double radius, double angle)
 			{
-				q5cP=radius;
-				h5cO=angle;
+				Radius=radius;
+				Angle=angle;
 			}
 			
 			/// <summary>
@@ -2414,9 +2414,9 @@ namespace zaldaNia.Layout.Radial
 				return difference;
 			}
 			
-			internal bool V5c1(RadialLayout.X5c3 other)
+			internal bool V5c1(RadialLayout.PolarPoint other)
 			{
-				return RadialLayout.X5c3.t5cl(this.h5cO, other.h5cO);
+				return RadialLayout.PolarPoint.t5cl(this.Angle, other.Angle);
 			}
 			
 			internal static bool t5cl(double first, double second)
@@ -2425,9 +2425,9 @@ namespace zaldaNia.Layout.Radial
 				return 0.0d <= difference && difference <= 3.141592653589793d || (difference < 0.0d && difference < -3.141592653589793d);
 			}
 			
-			internal static bool W5cu(RadialLayout.X5c3 start, RadialLayout.X5c3 value, RadialLayout.X5c3 end)
+			internal static bool W5cu(RadialLayout.PolarPoint start, RadialLayout.PolarPoint value, RadialLayout.PolarPoint end)
 			{
-				return RadialLayout.X5c3.d5cR(start.h5cO, value.h5cO, end.h5cO);
+				return RadialLayout.PolarPoint.d5cR(start.Angle, value.Angle, end.Angle);
 			}
 			
 			/// <summary>
@@ -2439,15 +2439,15 @@ namespace zaldaNia.Layout.Radial
 				return start <= value && value <= end || (end < start && (start < value || value < end));
 			}
 
-			internal static RadialLayout.X5c3 V5ce(RadialLayout.X5c3 first, RadialLayout.X5c3 second, bool clockwise)
+			internal static RadialLayout.PolarPoint V5ce(RadialLayout.PolarPoint first, RadialLayout.PolarPoint second, bool clockwise)
 			{
-				double radius=(first.q5cP + second.q5cP) / 2d;
+				double radius=(first.Radius + second.Radius) / 2d;
 
-				double difference=RadialLayout.X5c3.K5cY(first.h5cO, second.h5cO, clockwise);
+				double difference=RadialLayout.PolarPoint.K5cY(first.Angle, second.Angle, clockwise);
 
-				double angle=RadialLayout.X5c3.m5cM(first.h5cO + difference / 2d);
+				double angle=RadialLayout.PolarPoint.m5cM(first.Angle + difference / 2d);
 
-				return new RadialLayout.X5c3(radius, angle);
+				return new RadialLayout.PolarPoint(radius, angle);
 			}
 			
 			/// <summary>
@@ -2475,11 +2475,11 @@ namespace zaldaNia.Layout.Radial
 				return new zaldaNia.Geometry.PointD(x, y);
 			}
 
-			public static RadialLayout.X5c3 s5c8(double x, double y)
+			public static RadialLayout.PolarPoint s5c8(double x, double y)
 			{
 				double angle=System.Math.Atan2(y,x);
 				double squaredLength=x * x + y * y;
-				return new RadialLayout.X5c3(squaredLength > 0.0d ? System.Math.Sqrt(squaredLength) : 0.0d, angle);
+				return new RadialLayout.PolarPoint(squaredLength > 0.0d ? System.Math.Sqrt(squaredLength) : 0.0d, angle);
 			}
 		}
 	}

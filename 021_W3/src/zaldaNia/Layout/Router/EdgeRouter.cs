@@ -209,25 +209,25 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.PartialRoutingExtension());
             pathSearchExtensions.Add(new W3.CWuD());
             pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
-            pathSearchExtensions.Add(new W3.fWSX());
-            pathSearchExtensions.Add(new W3.qWv3());
-            pathSearchExtensions.Add(new W3.VWTn());
-            pathSearchExtensions.Add(new W3.rWSH());
-            pathSearchExtensions.Add(new W3.aWTL());
-            pathSearchExtensions.Add(new W3.wWvG());
+            pathSearchExtensions.Add(new W3.SameSideEdgeMergingExtension());
+            pathSearchExtensions.Add(new W3.NodeCrossingExtension());
+            pathSearchExtensions.Add(new W3.NodeToEdgeDistanceExtension());
+            pathSearchExtensions.Add(new W3.GroupBorderCrossingExtension());
+            pathSearchExtensions.Add(new W3.GroupNodeToEdgeDistanceExtension());
+            pathSearchExtensions.Add(new W3.NodeLabelCrossingExtension());
             pathSearchExtensions.Add(new W3.EdgeCrossingCostExtension());
             pathSearchExtensions.Add(new W3.EdgeGroupingPathSearchExtension());
             W3.TargetApproachExtension sharedExtension = new W3.TargetApproachExtension();
             pathSearchExtensions.Add(new W3.BendCostPathSearchExtension(sharedExtension));
-            pathSearchExtensions.Add(new W3.kWT4());
+            pathSearchExtensions.Add(new W3.MonotonicPathExtension());
             pathSearchExtensions.Add(new W3.EdgeLengthExtension());
             pathSearchExtensions.Add(new GridCellReentranceExtension());
             pathSearchExtensions.Add(new ParallelEdgeCostsExtension());
             pathSearchExtensions.Add(new W3.MWR5());
             pathSearchExtensions.Add(new W3.PortCandidatePathSearchExtension());
-            pathSearchExtensions.Add(new W3.JWTr());
+            pathSearchExtensions.Add(new W3.NodeCornerDistanceExtension());
             pathSearchExtensions.Add(new W3.EdgeLabelCrossingExtension());
-            pathSearchExtensions.Add(new W3.jWJ8());
+            pathSearchExtensions.Add(new W3.MinimumEdgeDistanceExtension());
             pathSearchExtensions.Add(new W3.HWJZ());
             pathSearchExtensions.Add(sharedExtension);
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());
@@ -482,7 +482,7 @@ namespace zaldaNia.Layout.Router
 
         internal static PointD[] GetDistinctPoints(Edge edge)
         {
-            var result = new W3.W3e<PointD>();
+            var result = new W3.ArrayList<PointD>();
             var points = W3.GraphPathHelpers.GetPathPoints(edge);
             result.K3x(points[0]);
             for (var i = 1; i < points.Length; i++) {
@@ -1316,7 +1316,7 @@ namespace zaldaNia.Layout.Router
         private void RouteSimpleEdges(LayoutGraph graph, List<Edge> edges,
             EdgeRouterEdgeDescriptor descriptor)
         {
-            var router = new W3.dWnn();
+            var router = new W3.FastOrthogonalRouter();
 
             router.WWH8(descriptor.MonotonicPathRestriction);
             router.nWHH(5);
@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Router
             router.aWHa(descriptor.EdgeRouterCosts.NodeCrossingCost);
 
             router.qWHr(MinimumNodeToEdgeDistance);
-            var mapToGrid = new W3.fWKN();
+            var mapToGrid = new W3.GridSegmentSnapper();
             // Grid mapping keeps the larger of the node-to-edge and edge-to-edge distances.
             mapToGrid.MWKF(Math.Max(MinimumNodeToEdgeDistance, descriptor.MinimumEdgeDistance));
 
@@ -1354,7 +1354,7 @@ namespace zaldaNia.Layout.Router
                 // Octilinear edges are first routed like the other simple edges and then converted
                 // here, one edge at a time.
                 if (edgeDescriptor.RoutingStyle == RoutingStyle.Octilinear) {
-                    var octilinearizer = new W3.uWiu();
+                    var octilinearizer = new W3.OctilinearCornerCutter();
                     octilinearizer.WWi8(edgeDescriptor.PreferredOctilinearSegmentLength);
                     octilinearizer.sWiR(edge);
                 }
@@ -1747,7 +1747,7 @@ namespace zaldaNia.Layout.Router
 
                 var path = W3.GraphPathHelpers.GetPathPoints(edge);
                 var intermediatePoints = routingData.GetEdgeDescriptor(edge).IntermediateRoutingPoints;
-                var hasIntermediatePoints = intermediatePoints != null && !W3.Y7L.P7O(intermediatePoints);
+                var hasIntermediatePoints = intermediatePoints != null && !W3.CollectionUtil.IsEmpty(intermediatePoints);
                 // Hidden edges are left out of the collinear-bend removal below.
                 if (edge.SelfLoop && !hasIntermediatePoints && W3.GraphPathHelpers.GetCount(path) <= 3) {
                     hider.Hide(edge);
@@ -2590,7 +2590,7 @@ namespace zaldaNia.Layout.Router
                 // The mapped descriptor is read directly, so the default descriptor applies to
                 // edges without a mapping.
                 var intermediatePoints = Router.GetMappedEdgeDescriptor(edge).IntermediateRoutingPoints;
-                if (intermediatePoints != null && !W3.Y7L.P7O(intermediatePoints)) {
+                if (intermediatePoints != null && !W3.CollectionUtil.IsEmpty(intermediatePoints)) {
                     return true;
                 }
 

@@ -15,8 +15,8 @@ namespace zaldaNia.Layout.Router
 		private readonly Node sourceNode;
 		private readonly Node targetNode;
 		private readonly zaldaNia.Layout.Internal.EdgeRoutingData layoutDataProvider;
-		private cWq2 portCandidateInfo;
-		private sWuI mergeInfo;
+		private EdgePortCandidateAssignment portCandidateInfo;
+		private FixedPortGroupNode mergeInfo;
 		private PreRoutingResult preRoutingResult;
 		private EdgeCellInfo[] edgeCellInfos;
 		private List<CellOccupancy.Registration> storedEntries;
@@ -47,7 +47,7 @@ namespace zaldaNia.Layout.Router
 		/// Port candidates are read from the given info: true selects the source side, false the
 		/// target side.
 		/// </summary>
-		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , cWq2 portCandidateInfo )
+		internal PathSearchRequest ( Edge originalEdge , RoutingObstacle source , RoutingObstacle target , zaldaNia.Layout.Internal.EdgeRoutingData ldp , EdgeRouterEdgeDescriptor descriptor , EdgePortCandidateAssignment portCandidateInfo )
 			:this (originalEdge, source, target, ldp, descriptor)
 		{
 			this.portCandidateInfo = portCandidateInfo;
@@ -183,7 +183,7 @@ namespace zaldaNia.Layout.Router
 			UpdatePortCandidateInfo () ;
 		}
 
-		internal cWq2 GetPortCandidateInfo()
+		internal EdgePortCandidateAssignment GetPortCandidateInfo()
 		{
 			return portCandidateInfo;
 		}
@@ -249,12 +249,12 @@ namespace zaldaNia.Layout.Router
 			return IsMergedAtSource () || IsMergedAtTarget () ;
 		}
 
-		internal void SetMergeInfo ( sWuI a )
+		internal void SetMergeInfo ( FixedPortGroupNode a )
 		{
 			mergeInfo = a;
 		}
 
-		internal sWuI GetMergeInfo()
+		internal FixedPortGroupNode GetMergeInfo()
 		{
 			return mergeInfo;
 		}
@@ -313,7 +313,7 @@ namespace zaldaNia.Layout.Router
 		{
 			if (portCandidateInfo == null)
 			{
-				portCandidateInfo = new cWq2 (this) ;
+				portCandidateInfo = new EdgePortCandidateAssignment (this) ;
 			}
 			else
 			{

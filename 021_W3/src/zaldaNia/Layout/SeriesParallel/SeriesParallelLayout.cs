@@ -275,16 +275,16 @@ namespace zaldaNia.Layout.SeriesParallel
         internal bool aW2p(LayoutGraph graph)
         {
             W3.SeriesParallelLayoutContext context = new W3.SeriesParallelLayoutContext(graph, this);
-            W3.lWdJ reducer = new W3.lWdJ(graph, context);
+            W3.SeriesParallelGroupSupport reducer = new W3.SeriesParallelGroupSupport(graph, context);
 
-            var graphContext = new W3.uUh(graph);
-            graph.Context.AddData(W3.uUh.tnX, graphContext);
+            var graphContext = new W3.PortCandidateSupport(graph);
+            graph.Context.AddData(W3.PortCandidateSupport.tnX, graphContext);
 
             bool result = Decompose(graph, null, reducer);
 
             // The temporary graph context exists only for the test decomposition and is removed
             // again before the result is returned.
-            graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+            graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
 
             reducer.WWda(graph);
             reducer.TWW2();
@@ -293,7 +293,7 @@ namespace zaldaNia.Layout.SeriesParallel
             return result;
         }
 
-        private bool Decompose(LayoutGraph graph, LayoutGraph decomposition, W3.lWdJ reducer)
+        private bool Decompose(LayoutGraph graph, LayoutGraph decomposition, W3.SeriesParallelGroupSupport reducer)
         {
             // A null or empty graph is reported as not decomposable.
             if (graph == null || graph.IsEmpty)
@@ -352,9 +352,9 @@ namespace zaldaNia.Layout.SeriesParallel
                 }
             }
 
-            var graphContext = new W3.uUh(graph);
+            var graphContext = new W3.PortCandidateSupport(graph);
 
-            graph.Context.AddData(W3.uUh.tnX, graphContext);
+            graph.Context.AddData(W3.PortCandidateSupport.tnX, graphContext);
 
             nodeLayouters = zaldaNia.Utils.Mappers.CreateMapper<Node, W3.ISeriesParallelPlacer>();
 
@@ -403,7 +403,7 @@ namespace zaldaNia.Layout.SeriesParallel
             GetNonSeriesParallelRoutingStage().SetRoutingListener(context);
             GetNonSeriesParallelLabelingStage().WWWf(context);
 
-            W3.lWdJ reducer = context.GetDecomposition();
+            W3.SeriesParallelGroupSupport reducer = context.GetDecomposition();
 
             var decomposition = new LayoutGraph();
             // If the graph is not series-parallel, the registered graph context and the reducer's
@@ -412,7 +412,7 @@ namespace zaldaNia.Layout.SeriesParallel
             if (!Decompose(graph, decomposition, reducer))
             {
                 reducer.WWda(graph);
-                graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+                graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
 
                 throw new ArgumentException("Graph is not series-parallel");
             }
@@ -436,7 +436,7 @@ namespace zaldaNia.Layout.SeriesParallel
             if (graph.IsEmpty)
             {
                 reducer.TWW2();
-                graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+                graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
 
                 return;
             }
@@ -480,7 +480,7 @@ namespace zaldaNia.Layout.SeriesParallel
                         graph.Remove(node);
                     }
                 }
-                graph.Context.Remove<W3.uUh>(W3.uUh.tnX);
+                graph.Context.Remove<W3.PortCandidateSupport>(W3.PortCandidateSupport.tnX);
             }
         }
 
@@ -511,7 +511,7 @@ namespace zaldaNia.Layout.SeriesParallel
         {
             Node[] order = GetLayoutOrder(root);
 
-            W3.lWdJ splitNodes = context.GetDecomposition();
+            W3.SeriesParallelGroupSupport splitNodes = context.GetDecomposition();
             splitNodes.EWdC();
 
             SortOutEdges(context);
@@ -754,7 +754,7 @@ namespace zaldaNia.Layout.SeriesParallel
         /// The layouter is created once per decomposition node and cached in nodeLayouters. That
         /// mapper exists only during ApplyLayoutCore and is set to null in its finally block.
         /// </summary>
-        private W3.ISeriesParallelPlacer GetNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer GetNodeLayouter(Node node, W3.SeriesParallelGroupSupport reducer)
         {
             W3.ISeriesParallelPlacer cached = nodeLayouters[node];
             if (cached != null)
@@ -766,7 +766,7 @@ namespace zaldaNia.Layout.SeriesParallel
             return created;
         }
 
-        private W3.ISeriesParallelPlacer CreateNodeLayouter(Node node, W3.lWdJ reducer)
+        private W3.ISeriesParallelPlacer CreateNodeLayouter(Node node, W3.SeriesParallelGroupSupport reducer)
         {
             W3.ISeriesParallelPlacer layouter;
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
@@ -774,11 +774,11 @@ namespace zaldaNia.Layout.SeriesParallel
             // two tested here falls back to the last kind.
             if (W3.SeriesParallelNodeKind.YWdM == nodeConfig.GetComponent())
             {
-                layouter = new W3.kWdP();
+                layouter = new W3.ParallelComponentLayout();
             }
             else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
             {
-                layouter = new W3.GWdD();
+                layouter = new W3.SeriesComponentLayout();
             }
             else
             {

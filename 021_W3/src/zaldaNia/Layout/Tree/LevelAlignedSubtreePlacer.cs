@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Tree
         private SubtreeRootAlignment shD;
 
         private SubtreeTransform Phj;
-        private readonly mhJ ehw;
+        private readonly LevelAlignedSubtreePlacerImpl ehw;
 
         /// <summary>
         /// Gets or sets where the bus of the outgoing edges is placed.
@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Tree
         {
             get => shD;
             // The value is stored, then converted for ehw; the getter returns the stored enum.
-            set => ehw.ahc = FramedSubtreePlacerBase.e5lw.X5lJ(shD = value);
+            set => ehw.ahc = FramedSubtreePlacerBase.RootAligner.ForAlignment(shD = value);
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Tree
         {
             // The constructor sets center-of-children alignment through the property so ehw gets
             // the converted value.
-            ehw = new mhJ(null, id);
+            ehw = new LevelAlignedSubtreePlacerImpl(null, id);
             RootAlignment = SubtreeRootAlignment.CenterOfChildren;
         }
 
