@@ -1,4 +1,4 @@
-// Data keys that W3/FillAreaLayout.cs takes from the library's key registry.
+// Data keys that zaldaNia/Layout/Partial/FillAreaLayout.cs takes from the library's key registry.
 using zaldaNia.Layout.Graph;
 
 namespace W3

@@ -1,4 +1,4 @@
-// Data keys that zaldaNia/Layout/Tree/TreeLayout.TreeBuilder.cs takes from the library's key registry.
+// Data keys that zaldaNia/Layout/Tree/LeftRightSubtreePlacer.cs takes from the library's key registry.
 using System;
 using zaldaNia.Annotations;
 using zaldaNia.Geometry;

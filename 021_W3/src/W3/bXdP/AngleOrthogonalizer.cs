@@ -1,4 +1,4 @@
-// Data keys that W3/VAqO.cs takes from the library's key registry.
+// Data keys that W3/AngleOrthogonalizer.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;

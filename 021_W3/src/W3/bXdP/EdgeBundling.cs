@@ -1,4 +1,4 @@
-// Data keys that zaldaNia/Layout/r2.cs takes from the library's key registry.
+// Data keys that zaldaNia/Layout/EdgeBundling.cs takes from the library's key registry.
 using System;
 using zaldaNia.Annotations;
 using zaldaNia.Layout.Graph;

@@ -1,4 +1,4 @@
-// Data keys that W3/W8.cs takes from the library's key registry.
+// Data keys that W3/GroupNodeRingReplacerAndVisitorTrees.cs takes from the library's key registry.
 using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 

@@ -1,4 +1,4 @@
-// Data keys that W3/W3.Mgzg.cs takes from the library's key registry.
+// Data keys that W3/AutomaticEdgeGrouping.cs takes from the library's key registry.
 using System.Runtime.CompilerServices;
 using System;
 using zaldaNia.Annotations;

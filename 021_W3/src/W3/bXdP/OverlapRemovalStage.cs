@@ -1,4 +1,4 @@
-// Data keys that W3/W3.Sg8X.cs takes from the library's key registry.
+// Data keys that W3/OverlapRemovalStage.cs takes from the library's key registry.
 using zaldaNia.Algorithms;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
