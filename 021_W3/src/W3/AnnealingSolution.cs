@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers: one arrangement found by
-// SwapAnnealingOptimizer (Kgc1.cs), with its cost.
+// SwapAnnealingOptimizer, with its cost.
 namespace W3
 {
   using zaldaNia.Geometry;

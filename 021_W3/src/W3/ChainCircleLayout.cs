@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (PgQ6, which lays nodes out
-// "circularly", and the chain substructure in ggrJ.cs).
+// "circularly", and the chain substructure in SubstructureLayouts.cs).
 namespace W3
 {
   using System;

@@ -1,5 +1,5 @@
 // BasicAssigner, SelfLoopSupport and EdgeChunk, this assigner's other-version names, are the port
-// allocator base PortAllocatorBase (W3.tgze.cs), the self-loop support HierarchicalSelfLoopRouter and PortChunk (_.cs).
+// allocator base PortAllocatorBase (PortAllocatorBase.cs), the self-loop support HierarchicalSelfLoopRouter and PortChunk (PortDistribution.cs).
 global using BasicAssigner = W3.PortAllocatorBase;
 global using SelfLoopSupport = W3.HierarchicalSelfLoopRouter;
 global using EdgeChunk = W3.PortChunk;

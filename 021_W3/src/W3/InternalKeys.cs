@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller (OrganicScopeData in
-// zaldaNia.OrganicLayout.W3_lgP9.cs).
+// OrganicScopeData.cs).
 namespace W3
 {
   using zaldaNia.Layout.Graph;

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller ChainManager (AlgorithmManager.cs): the
+// Missing from the first commit; written from its caller ChainManager (SubstructureManagers.cs): the
 // straight-line chain substructure, beside ChainSubstructure (rectangular) and DiskChainSubstructure (disk).
 namespace W3
 {

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller (the chain substructure in ggrJ.cs).
+// Missing from the first commit; written from its caller (the chain substructure in SubstructureLayouts.cs).
 namespace W3
 {
   using zaldaNia.Geometry;

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller (LevelDistanceCost in Kgc1.cs).
+// Missing from the first commit; written from its caller (LevelDistanceCost in SwapAnnealingOptimizer.cs).
 namespace W3
 {
   using zaldaNia.Geometry;

@@ -1,3 +1,3 @@
-// tgze is the other version's name of PortAllocatorBase (W3.tgze.cs: spreads a node side's port
+// tgze is the other version's name of PortAllocatorBase (PortAllocatorBase.cs: spreads a node side's port
 // chunks over an interval); its callers are joined to it here.
 global using tgze = W3.PortAllocatorBase;

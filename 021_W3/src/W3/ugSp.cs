@@ -1,6 +1,6 @@
 // Missing from the first commit; written from its subclasses (igQs, GgQI,
 // LevelAlignedTreeSubstructure): the tree substructure of this version, on its readable twin
-// TreeComponentBase (W3.3.cs), whose distances and root it hands on under the names they use.
+// TreeComponentBase (W3.OrganicHelpersAndTreeSubstructures.cs), whose distances and root it hands on under the names they use.
 namespace W3
 {
   using zaldaNia.Layout.Graph;
