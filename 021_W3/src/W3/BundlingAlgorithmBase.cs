@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Sh = W3.vq;
-using vu = W3.Vd;
+using CollectionOps = W3.Vd;
 using MDz = W3.pcs;
 using SSU = W3.ksa;
 using zaldaNia.Geometry;
@@ -408,9 +408,9 @@ namespace W3
 				var tail = Simplify(points, splitIndex, end, tolerance);
 				// The split point ends the head and starts the tail, so one copy is dropped before
 				// the tail is appended.
-				vu.jO<PointD>(result, head);
-				vu.HM<PointD>(result);
-				vu.jO<PointD>(result, tail);
+				CollectionOps.jO<PointD>(result, head);
+				CollectionOps.HM<PointD>(result);
+				CollectionOps.jO<PointD>(result, tail);
 			}
 			else
 			{

@@ -1813,7 +1813,7 @@ namespace W3
 								{
 									labelsToMove = new System.Collections.Generic.List<EQJ>();
 								}
-								vu.jO(labelsToMove, labels);
+								CollectionOps.jO(labelsToMove, labels);
 							}
 						}
 					}
@@ -2180,7 +2180,7 @@ namespace W3
 					{
 						collected = new System.Collections.Generic.List<EQJ>();
 					}
-					vu.jO(collected, partLabels);
+					CollectionOps.jO(collected, partLabels);
 				}
 				// All part labels go to the third part, index 2, and the other parts are cleared.
 				// Edges with fewer than three parts, or with no labels, are left untouched.

@@ -457,7 +457,7 @@ namespace W3
         }
       }
 
-      if (vu.yR(oilist))
+      if (CollectionOps.yR(oilist))
       {
         return linesegments;
       }
@@ -483,7 +483,7 @@ namespace W3
         intervalList.Add(oi);
       }
 
-      if (vu.yR(overlapLocations))
+      if (CollectionOps.yR(overlapLocations))
       {
         return linesegments;
       }

@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 namespace W3
 {
   /// <summary>Queries on collections.</summary>
-  internal static class vu
+  internal static class CollectionOps
   {
     /// <summary>Whether the collection is null or empty.</summary>
     internal static bool yR<T>(IEnumerable<T> items) => items == null || !items.Any();

@@ -976,7 +976,7 @@ namespace W3
 
             for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
             {
-                reference = vu.HM(knownNodes);
+                reference = CollectionOps.HM(knownNodes);
             }
 
             if (!IsUnknown(reference) && !IsEmpty(knownNodes))

@@ -89,9 +89,9 @@ namespace W3 {
       // A flip only happens when the quadrilateral is convex, checked by the two turn tests, and
       // the fourth point lies inside the circle. The four surrounding edges are then checked
       // again.
-      while (!vu.yR<Edge>(pending))
+      while (!CollectionOps.yR<Edge>(pending))
       {
-        Edge current = vu.HM<Edge>(pending);
+        Edge current = CollectionOps.HM<Edge>(pending);
         Edge reverse = reverseEdges[current];
         if (!onHull[current.Index] && !onHull[reverse.Index])
         {

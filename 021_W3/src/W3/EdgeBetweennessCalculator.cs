@@ -168,7 +168,7 @@ namespace W3
                     }
                     else
                     {
-                        list[num2] = vu.HM<Node>(list);
+                        list[num2] = CollectionOps.HM<Node>(list);
                     }
                 }
                 return yList;

@@ -331,7 +331,7 @@ namespace W3
     /// </summary>
     void CreateSegments(List<EdgeCellSegment> segmentInfos)
     {
-      if (vu.yR(segmentInfos))
+      if (CollectionOps.yR(segmentInfos))
       {
         pathSegments = new EdgeSegmentCell[0];
         return;

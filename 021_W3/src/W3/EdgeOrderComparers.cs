@@ -198,7 +198,7 @@ namespace W3 {
                     // degree 3 (nodeSize 4), Y offsets 9, 9, 5 give 4, 4, 8. lastY starts at
                     // double.MinValue, so the first edge always opens a new group.
                     if (onSourceSide.Count > 0) {
-                        vu.si<Edge>(onSourceSide, edges);
+                        CollectionOps.si<Edge>(onSourceSide, edges);
                         // offsSucc sorts in descending order because PortOffsetComparer swaps its
                         // arguments. The loop direction that follows therefore decides whether the
                         // largest or the smallest offset gets the lowest value.
@@ -216,7 +216,7 @@ namespace W3 {
                         }
                     }
                     if (onLayerSide.Count > 0) {
-                        vu.si<Edge>(onLayerSide, edges);
+                        CollectionOps.si<Edge>(onLayerSide, edges);
                         Sh.Ps<Edge>(edges, 0, onLayerSide.Count, offsSucc);
                         var value = 0;
                         double lastY = double.MinValue;
@@ -233,7 +233,7 @@ namespace W3 {
                         }
                     }
                     if (onTargetSide.Count > 0) {
-                        vu.si<Edge>(onTargetSide, edges);
+                        CollectionOps.si<Edge>(onTargetSide, edges);
                         Sh.Ps<Edge>(edges, 0, onTargetSide.Count, offsPred);
                         var value = 0;
                         double lastX = double.MinValue;
@@ -290,7 +290,7 @@ namespace W3 {
     
                     // reverse
                     if (onSourceSide.Count > 0) {
-                        vu.si<Edge>(onSourceSide, edges);
+                        CollectionOps.si<Edge>(onSourceSide, edges);
                         Sh.Ps<Edge>(edges, 0, onSourceSide.Count, offtSucc);
                         var value = 0;
                         double lastY = double.MinValue;
@@ -306,7 +306,7 @@ namespace W3 {
                     }
                     // normal
                     if (onLayerSide.Count > 0) {
-                        vu.si<Edge>(onLayerSide, edges);
+                        CollectionOps.si<Edge>(onLayerSide, edges);
                         Sh.Ps<Edge>(edges, 0, onLayerSide.Count, offtSucc);
                         var value = 0;
                         double lastY = double.MinValue;
@@ -322,7 +322,7 @@ namespace W3 {
                     }
                     // reverse
                     if (onTargetSide.Count > 0) {
-                        vu.si<Edge>(onTargetSide, edges);
+                        CollectionOps.si<Edge>(onTargetSide, edges);
                         Sh.Ps<Edge>(edges, 0, onTargetSide.Count, offtPred);
                         var value = 0;
                         double lastX = double.MinValue;

@@ -111,7 +111,7 @@ namespace W3
             for (int index = count - 1; index > 0; index--) {
                 abortController.Check();
                 Node node = nodesByOrder[index];
-                if (!vu.yR(upperEdges[node.Index])) {
+                if (!CollectionOps.yR(upperEdges[node.Index])) {
                     UpdatePaths(node, nodesByOrder, edgePaths, edgePathWeights, order);
                 }
             }
@@ -137,7 +137,7 @@ namespace W3
             for (int index = count - 1; index > 0; index--) {
                 abortController.Check();
                 Node node = nodesByOrder[index];
-                if (!vu.yR(upperEdges[node.Index])) {
+                if (!CollectionOps.yR(upperEdges[node.Index])) {
                     UpdatePaths(node, nodesByOrder, edgePaths, edgePathWeights, order);
                 }
             }
@@ -235,7 +235,7 @@ namespace W3
                         bestPath.Add(connecting);
                         List<Edge> path = paths[connectingIndex];
                         path.Clear();
-                        vu.jO(path, bestPath);
+                        CollectionOps.jO(path, bestPath);
                         bestWeight += edgeWeights[connecting];
                         weights[connectingIndex] = bestWeight;
                     }
@@ -251,8 +251,8 @@ namespace W3
                         int upperEdgeIndex = upperEdge.Index;
                         List<Edge> tail = paths[upperEdgeIndex];
                         List<Edge> combined = new List<Edge>(bestPath.Count + tail.Count);
-                        vu.jO(combined, bestPath);
-                        vu.jO(combined, tail);
+                        CollectionOps.jO(combined, bestPath);
+                        CollectionOps.jO(combined, tail);
                         candidatePaths[upperEdgeIndex] = combined;
                         candidateWeights[upperEdgeIndex] = bestWeight + weights[upperEdgeIndex];
                     }

@@ -218,12 +218,12 @@ namespace W3 {
 			foreach (Edge edge in node.InEdges) {
 				EQJ[] edgeLabelArray = edgeLabels[edge];
 				if (edgeLabelArray != null) {
-					vu.jO<EQJ>(labels, Sh.AWc<EQJ>(edgeLabelArray));
+					CollectionOps.jO<EQJ>(labels, Sh.AWc<EQJ>(edgeLabelArray));
 				}
 			}
 			// The same empty and zero-width rules as for parent edge labels apply, but to the
 			// combined list.
-			if (vu.yR<EQJ>(labels) || (labels.Count == 1 && labels[0].Width == 0.0)) {
+			if (CollectionOps.yR<EQJ>(labels) || (labels.Count == 1 && labels[0].Width == 0.0)) {
 				return;
 			}
 			if ((int)direction < 0) {

@@ -218,7 +218,7 @@ namespace W3 {
                 }
             }
 
-            if (vu.yR<OrthogonalInterval>(calculatableSpaceIntervals)) {
+            if (CollectionOps.yR<OrthogonalInterval>(calculatableSpaceIntervals)) {
                 return;
             }
             int n = calculatableSpaceIntervals.Count;

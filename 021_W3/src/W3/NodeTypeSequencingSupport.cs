@@ -179,7 +179,7 @@ namespace W3 {
         } 
 
         internal bool HasTypes(int layerIndex) { 
-            return !vu.yR(layerTypes[layerIndex]); 
+            return !CollectionOps.yR(layerTypes[layerIndex]); 
         } 
 
         public void OptimizeLayer(int layerIndex, LayerSweepDirection mode, bool optional) { 
@@ -297,7 +297,7 @@ namespace W3 {
 
         private double TryMoveBlock(Block block, Block target, double cost, YList<Node> layer, int layerIndex) { 
             List<Move> moves = MoveBlockTowards(block, target, layer); 
-            if (vu.yR(moves)) { 
+            if (CollectionOps.yR(moves)) { 
                 return cost; 
             } 
             double newCost = EvaluateCost(layer, layerIndex); 

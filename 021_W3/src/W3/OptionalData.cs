@@ -203,7 +203,7 @@ namespace W3
 
       internal bool IsEmpty()
       {
-        return vu.yR(entries);
+        return CollectionOps.yR(entries);
       }
 
       internal void Add(Node first, Node second, double distance)

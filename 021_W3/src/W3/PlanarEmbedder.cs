@@ -186,11 +186,11 @@ namespace W3
 				
 				// Two nodes and one edge are pushed together for each work item, so all three
 				// stacks must stay in step for the paired pops below.
-				while (!vu.yR<EmbedderGraphNode>(collAux1))
+				while (!CollectionOps.yR<EmbedderGraphNode>(collAux1))
 				{
-					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
-					EmbedderGraphNode m2 = vu.HM<EmbedderGraphNode>(collAux1);
-					zaldaNia.Layout.Graph.Edge mainEdge = vu.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
+					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m2 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
+					zaldaNia.Layout.Graph.Edge mainEdge = CollectionOps.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
 					
 					if (m1.dNSQ() == - 1)
 					{
@@ -319,9 +319,9 @@ namespace W3
 				if (nodes[n].b2Gj() != null)
 					continue;
 				collAux1.Add(nodes[n]);
-				while (!vu.yR<EmbedderGraphNode>(collAux1))
+				while (!CollectionOps.yR<EmbedderGraphNode>(collAux1))
 				{
-					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
 					foreach (EmbedderEdge ndEdge in m1.U2GH())
 					{
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
@@ -954,9 +954,9 @@ namespace W3
 				
 				nodecollAux1.Add(nodes[i]);
 				
-				while (!vu.yR<EmbedderGraphNode>(nodecollAux1))
+				while (!CollectionOps.yR<EmbedderGraphNode>(nodecollAux1))
 				{
-					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(nodecollAux1);
+					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(nodecollAux1);
 					int sign = traversed[m1.dNSQ()];
 					if (sign < 0)
 						m1.x2od().n2oU();

@@ -445,7 +445,7 @@ namespace W3
         if (stopFace != null)
           faceList.Add(stopFace);
         Face[] oldFaces = new Face[faceList.Count];
-        vu.si<Face>(faceList, oldFaces);
+        CollectionOps.si<Face>(faceList, oldFaces);
         if (this.GetEdgeInfo(edge).IsOriginal())
         {
           ListCell<Edge> cell = this.splitEdgeCells[edge];

@@ -52,12 +52,12 @@ namespace W3
                         // receives the other and is kept.
                         if (RouterField.IsInsertedEdge(originalEdge))
                         {
-                            vu.jO(list2, list);
+                            CollectionOps.jO(list2, list);
                             U2Vl[edge2] = list2;
                         }
                         else
                         {
-                            vu.jO(list, list2);
+                            CollectionOps.jO(list, list2);
                             U2Vl[edge2] = list;
                         }
                     }

@@ -1354,9 +1354,9 @@ namespace W3
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			List<SegmentBundle> pending = new List<SegmentBundle>();
 			pending.Add(group);
-			while (!vu.yR<SegmentBundle>(pending))
+			while (!CollectionOps.yR<SegmentBundle>(pending))
 			{
-				SegmentBundle current = vu.HM<SegmentBundle>(pending);
+				SegmentBundle current = CollectionOps.HM<SegmentBundle>(pending);
 				foreach (EdgeSegmentCell member in current.GetMembers())
 				{
 					if (member.GetEdge() != null)

@@ -546,13 +546,13 @@ namespace W3
 				List<EQJ> oldLeftList = SynthesizedEdgesMapField[oldLeftEdge];
 				if (oldLeftList != null)
 				{
-					vu.jO<EQJ>(list, oldLeftList);
+					CollectionOps.jO<EQJ>(list, oldLeftList);
 					SynthesizedEdgesMapField[oldLeftEdge] = null;
 				}
 				List<EQJ> oldRightList = SynthesizedEdgesMapField[oldRightEdge];
 				if (oldRightList != null)
 				{
-					vu.jO<EQJ>(list, oldRightList);
+					CollectionOps.jO<EQJ>(list, oldRightList);
 					SynthesizedEdgesMapField[oldRightEdge] = null;
 				}
 				// Both new edges share the same list instance, so a change through one is seen
@@ -619,7 +619,7 @@ namespace W3
 			var labels = this.U2Vl[e];
 			// Edges without labels, or split into fewer than two stubs, keep their current
 			// assignment.
-			if (labels == null || vu.yR<EQJ>(labels) || stubs.Length < 2)
+			if (labels == null || CollectionOps.yR<EQJ>(labels) || stubs.Length < 2)
 			{
 				return;
 			}
@@ -653,7 +653,7 @@ namespace W3
 			if (stubs.Length == 2)
 			{
 				this.U2Vl[stubs[0]] = noLabels;
-				vu.jO<EQJ>(end, begin);
+				CollectionOps.jO<EQJ>(end, begin);
 				this.U2Vl[stubs[1]] = end;
 			}
 			else
@@ -914,7 +914,7 @@ namespace W3
 					}
 					else
 					{
-						vu.jO<EQJ>(joinedLabels, labels);
+						CollectionOps.jO<EQJ>(joinedLabels, labels);
 					}
 				}
 			}

@@ -1329,7 +1329,7 @@ namespace W3
             for (int i = 0; i < connectors.Length; i++)
             {
                 SideConnector connector = connectors[i]!;
-                if (!vu.yR(connector.GetConnections()))
+                if (!CollectionOps.yR(connector.GetConnections()))
                 {
                     Myk<SubcomponentStage.GroupKey, YList<Edge>?> groups = new Myk<SubcomponentStage.GroupKey, YList<Edge>?>();
                     List<SubcomponentStage.GroupKey> keys = new List<SubcomponentStage.GroupKey>();
@@ -1389,7 +1389,7 @@ namespace W3
         /// </summary>
         private void RestoreGroupedEdges(LayoutGraph graph, List<YList<Edge>?>? mergedEdges)
         {
-            if (mergedEdges != null && !vu.yR(mergedEdges))
+            if (mergedEdges != null && !CollectionOps.yR(mergedEdges))
             {
                 for (int i = 0; i < mergedEdges.Count; i++)
                 {
@@ -1596,16 +1596,16 @@ namespace W3
             List<ComponentConnectingEdge> connections = new List<ComponentConnectingEdge>();
             if (outgoing != null)
             {
-                vu.jO(connections, outgoing);
+                CollectionOps.jO(connections, outgoing);
             }
 
             if (incoming != null)
             {
-                vu.jO(connections, incoming);
+                CollectionOps.jO(connections, incoming);
             }
 
             SideConnector?[] connectors = new SideConnector[4];
-            if (!vu.yR(connections))
+            if (!CollectionOps.yR(connections))
             {
                 connectors[0] = new SideConnector(graph.CreateNode()!, Direction.Up);
                 connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
@@ -1640,7 +1640,7 @@ namespace W3
                 }
 
                 DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>? sharedInfos = null;
-                if (!vu.yR(groupLists))
+                if (!CollectionOps.yR(groupLists))
                 {
                     sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>();
                     foreach (List<ComponentConnectingEdge>? group in groupLists)
@@ -2249,7 +2249,7 @@ namespace W3
                 }
             }
 
-            if (vu.yR(descriptors))
+            if (CollectionOps.yR(descriptors))
             {
                 return null;
             }

@@ -71,7 +71,7 @@ namespace W3
         /// </summary>
         public bool HasHandlers()
         {
-            return !vu.yR<SubstructureManager>(this.handlers);
+            return !CollectionOps.yR<SubstructureManager>(this.handlers);
         }
 
         public void Prepare(LayoutGraph graph)

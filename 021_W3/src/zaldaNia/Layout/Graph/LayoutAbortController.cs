@@ -424,7 +424,7 @@ namespace zaldaNia.Layout.Graph
 
 		internal TimeSpan maxElapsedStopTime()
 		{
-			return W3.vu.HM<TimeSpan>(stopAtoms);
+			return W3.CollectionOps.HM<TimeSpan>(stopAtoms);
 		}
 
 		internal TimeSpan timeToStopTime()
@@ -463,7 +463,7 @@ namespace zaldaNia.Layout.Graph
 				return TimeSpan.MaxValue;
 			}
 
-			if (!W3.vu.yR<TimeSpan>(stopAtoms))
+			if (!W3.CollectionOps.yR<TimeSpan>(stopAtoms))
 			{
 				return W3.nmw.KmJ<TimeSpan>(stopAtoms);
 			}

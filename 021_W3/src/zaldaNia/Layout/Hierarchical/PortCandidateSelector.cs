@@ -1115,7 +1115,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Leftover side-free candidates go to the bottom list for out-edges.
             if (additionalFixedCandidates.tRP != 0)
             {
-                W3.vu.jO<LayoutPortCandidate>(assignmentLists[2], additionalFixedCandidates);
+                W3.CollectionOps.jO<LayoutPortCandidate>(assignmentLists[2], additionalFixedCandidates);
             }
 
             for (int i = 0; i < assignmentLists.Length; i++)
@@ -1156,7 +1156,7 @@ namespace zaldaNia.Layout.Hierarchical
                 ApplyCandidate(outEdges[outIndex++], candidate, true, layoutContext);
             }
 
-            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.vu.O8<LayoutPortCandidate>(assignmentLists[3]);
+            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.CollectionOps.O8<LayoutPortCandidate>(assignmentLists[3]);
             while (rightEnumerator.HasNext && outIndex < outEdges.Length)
             {
                 ApplyCandidate(outEdges[outIndex++], rightEnumerator.Next(), true, layoutContext);

@@ -811,7 +811,7 @@ namespace zaldaNia.Layout.Multipage
       bool done = true;
       // Any successful join may change which pages are small, so the list is rebuilt and scanned
       // again.
-      while (done && !vu.yR(smallPages))
+      while (done && !CollectionOps.yR(smallPages))
       {
         done = false;
 
@@ -906,7 +906,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       bool done = true;
-      while (done && !vu.yR(smallPages))
+      while (done && !CollectionOps.yR(smallPages))
       {
         done = false;
 
@@ -1163,12 +1163,12 @@ namespace zaldaNia.Layout.Multipage
             layoutContext.GetNodeInfo(original).Rank = 0;
             Node proxy = ExtractNode(page, original);
             List<LayoutGraph> parts = new List<LayoutGraph>();
-            vu.jO(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
+            CollectionOps.jO(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
             agqZ(page);
             Ygqb(page);
             // Both the extracted part and the original page may still be too large; each is split
             // until it fits.
-            vu.jO(parts, SplitRecursively(page, data.GetNodeId()));
+            CollectionOps.jO(parts, SplitRecursively(page, data.GetNodeId()));
             if (data.ClusterId != null)
             {
               LayoutGraph originalPage = layoutContext.GetPageNode(data.GetNodeId()).Graph;
@@ -1190,8 +1190,8 @@ namespace zaldaNia.Layout.Multipage
               MergePages(parts, TimeSpan.MaxValue, false, false, 2);
             }
 
-            vu.jO(pageGraphs, parts);
-            vu.jO(createdPages, parts);
+            CollectionOps.jO(pageGraphs, parts);
+            CollectionOps.jO(createdPages, parts);
           }
         }
       }
@@ -1211,7 +1211,7 @@ namespace zaldaNia.Layout.Multipage
         JoinNeighborPages(false, pages);
         cgtz(pages);
         DissolveConnectors(pages, GetRemainingTime());
-        vu.jO(pageGraphs, pages);
+        CollectionOps.jO(pageGraphs, pages);
       }
     }
 
@@ -1375,14 +1375,14 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph newGraph1 = CopySubgraph(graph, parts[0], true);
       agqZ(newGraph1);
       Ygqb(newGraph1);
-      vu.jO(result, SplitByConnectors(newGraph1, original, originalId));
+      CollectionOps.jO(result, SplitByConnectors(newGraph1, original, originalId));
 
       LayoutGraph newGraph2 = CopySubgraph(graph, parts[1], true);
       agqZ(newGraph2);
       Ygqb(newGraph2);
       // The second half is split relative to the new proxy; the proxy node itself is passed in the
       // id position.
-      vu.jO(result, SplitByConnectors(newGraph2, original, proxy));
+      CollectionOps.jO(result, SplitByConnectors(newGraph2, original, proxy));
 
       return result;
     }
@@ -1452,12 +1452,12 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph newGraph1 = CopySubgraph(graph, parts[0], true);
       agqZ(newGraph1);
       Ygqb(newGraph1);
-      vu.jO(result, SplitRecursively(newGraph1, originalId));
+      CollectionOps.jO(result, SplitRecursively(newGraph1, originalId));
 
       LayoutGraph newGraph2 = CopySubgraph(graph, parts[1], true);
       agqZ(newGraph2);
       Ygqb(newGraph2);
-      vu.jO(result, SplitRecursively(newGraph2, proxy));
+      CollectionOps.jO(result, SplitRecursively(newGraph2, proxy));
 
       return result;
     }
@@ -2213,7 +2213,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private LayoutGraph MergeGraphs(List<LayoutGraph> graphs, HashSet<Node> markedNodes, YList<Edge> changedEdges, YList<Node> obsoleteNodes)
     {
-      if (vu.yR(graphs))
+      if (CollectionOps.yR(graphs))
       {
         return null;
       }

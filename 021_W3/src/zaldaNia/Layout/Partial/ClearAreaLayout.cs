@@ -627,7 +627,7 @@ namespace zaldaNia.Layout.Partial
         // routed against that group.
         pLayoutGraph.Remove(expandedNodeGroup);
       }
-      if (!vu.yR(ownRouteEdgesDescriptors))
+      if (!CollectionOps.yR(ownRouteEdgesDescriptors))
       {
         router.RouteEdges(ownRouteEdgesDescriptors, this, null, MonotonicPathRestrictions.None);
       }

@@ -293,7 +293,7 @@ namespace zaldaNia.Layout.Router {
 
                     // finally add the endpoint
                     pathPoints.Add(new MutablePoint(target.X, target.Y));
-                    StepPositions[j] = vu.si<MutablePoint>(pathPoints, new MutablePoint[pathPoints.Count]);
+                    StepPositions[j] = CollectionOps.si<MutablePoint>(pathPoints, new MutablePoint[pathPoints.Count]);
                 }
             }
         }
@@ -482,7 +482,7 @@ namespace zaldaNia.Layout.Router {
                 result.AddRange(firstPoints);
                 // The split point ends the first half and starts the second half, so one copy is
                 // removed before the halves are joined.
-                vu.HM<MutablePoint>(result);
+                CollectionOps.HM<MutablePoint>(result);
                 result.AddRange(lastPoints);
             } else {
                 result.Add(points[first]);
