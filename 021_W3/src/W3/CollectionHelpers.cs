@@ -58,7 +58,7 @@ namespace W3
   }
 
   /// <summary>Queries on collections.</summary>
-  internal static class nmw
+  internal static class SequenceEnds
   {
     /// <summary>The last element.</summary>
     internal static T KmJ<T>(IEnumerable<T> items) => items.Last();

@@ -95,7 +95,7 @@ namespace W3 {
             tempList4.Clear();
             // The same lists are passed in a different role order from the outgoing pass, so an
             // edge put in by one endpoint is taken out when its other endpoint is reached.
-            foreach (var node in nmw.lmv<YList<YNode>>(layerer.Layers)) {
+            foreach (var node in SequenceEnds.lmv<YList<YNode>>(layerer.Layers)) {
                 crossings += CountIngoingCrossings(node, tempList2, tempList4, tempList1);
             }
 
@@ -104,7 +104,7 @@ namespace W3 {
             tempList2.Clear();
             tempList3.Clear();
             // This walks the layers in the opposite direction to the pass above.
-            foreach (var node in nmw.KmJ<YList<YNode>>(layerer.Layers)) {
+            foreach (var node in SequenceEnds.KmJ<YList<YNode>>(layerer.Layers)) {
                 crossings += CountOutgoingCrossings(node, tempList1, tempList3, tempList2);
             }
 

@@ -228,11 +228,11 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				if (group.InCells.Count > 0)
 				{
-					firstInCell = nmw.lmv(group.InCells);
+					firstInCell = SequenceEnds.lmv(group.InCells);
 				}
 				if (group.OutCells.Count > 0)
 				{
-					firstOutCell = nmw.lmv(group.OutCells);
+					firstOutCell = SequenceEnds.lmv(group.OutCells);
 				}
 				group.FirstInCell = firstInCell;
 				group.FirstOutCell = firstOutCell;
