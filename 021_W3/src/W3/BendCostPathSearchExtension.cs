@@ -135,7 +135,7 @@ namespace W3
 				// may use any side has the same effect.
 				if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 				{
-					Sh.KWJ(freeEntryDirections, true);
+					ArrayOps.KWJ(freeEntryDirections, true);
 					return;
 				}
 				using (IEnumerator<LayoutPortCandidate> enumerator = candidates.GetEnumerator())
@@ -145,7 +145,7 @@ namespace W3
 						LayoutPortCandidate candidate = enumerator.Current;
 						if (candidate.Side == PortSides.Any)
 						{
-							Sh.KWJ(freeEntryDirections, true);
+							ArrayOps.KWJ(freeEntryDirections, true);
 							return;
 						}
 						Direction? direction = ToEntryDirection(candidate.Side);
@@ -214,7 +214,7 @@ namespace W3
 			if (cost > 0.0)
 			{
 				// Adds the cost to every exit entry; entries are untouched when the cost is zero.
-				Sh.SWw(costs, cost);
+				ArrayOps.SWw(costs, cost);
 			}
 		}
 

@@ -875,7 +875,7 @@ namespace W3
       }
       else
       {
-        Sh.RWj(inDegreeCounters, 0);
+        ArrayOps.RWj(inDegreeCounters, 0);
         nodeQueue.YgP();
       }
 

@@ -239,7 +239,7 @@ namespace W3
             YList<Edge>[] componentEdgeLists = W3.GraphConnectivity.GroupEdgesByComponent(graph, edgeState, componentsCount);
             // Lists are sorted by size, smallest first. A node shared by several components is
             // overwritten by each of them, so it ends up in the largest one.
-            Sh.dI<YList<Edge>>(componentEdgeLists, (list1, list2) => list1.Count - list2.Count);
+            ArrayOps.dI<YList<Edge>>(componentEdgeLists, (list1, list2) => list1.Count - list2.Count);
 
             foreach (YList<Edge> list in componentEdgeLists)
             {
@@ -914,7 +914,7 @@ namespace W3
 
                 // The matrix is n by n and the distance function is called n squared times,
                 // including each node with itself.
-                double[][] dists = Sh.yWq<double>(nodeCount, nodeCount);
+                double[][] dists = ArrayOps.yWq<double>(nodeCount, nodeCount);
 
                 // compute distance matrix
                 int counter = 0;

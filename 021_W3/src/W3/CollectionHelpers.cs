@@ -68,7 +68,7 @@ namespace W3
   }
 
   /// <summary>Array and number helpers.</summary>
-  internal static class Sh
+  internal static class ArrayOps
   {
     /// <summary>Compares two numbers: negative, zero or positive.</summary>
     internal static int nWQ(double a, double b) => a.CompareTo(b);

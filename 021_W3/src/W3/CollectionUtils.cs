@@ -13,7 +13,7 @@ namespace W3
       // The list is copied to an array, sorted there, then written back slot by slot, so any IList
       // works, including ones without their own sort.
       T[] array = list.ToArray();
-      Sh.D4<T>(array);
+      ArrayOps.D4<T>(array);
       for (int i = 0; i < array.Length; i++)
       {
         list[i] = array[i];
@@ -24,7 +24,7 @@ namespace W3
     {
       T[] array = list.ToArray();
       // A null comparer falls back to the elements' IComparable ordering through ToComparison.
-      Sh.dI<T>(array, IEnumerableExtensions.ToComparison<T>(comparer));
+      ArrayOps.dI<T>(array, IEnumerableExtensions.ToComparison<T>(comparer));
       for (int i = 0; i < array.Length; i++)
       {
         list[i] = array[i];
@@ -34,7 +34,7 @@ namespace W3
     public static void Sort<T>(IList<T> list, Comparison<T> comparison)
     {
       T[] array = list.ToArray();
-      Sh.dI<T>(array, comparison);
+      ArrayOps.dI<T>(array, comparison);
       for (int i = 0; i < array.Length; i++)
       {
         list[i] = array[i];

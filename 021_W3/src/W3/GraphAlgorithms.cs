@@ -158,7 +158,7 @@ namespace W3
                 }
             }
             SweepEvent[] array = yList.ToArray();
-            Sh.EV<SweepEvent, SweepEvent>(array, new EventComparer());
+            ArrayOps.EV<SweepEvent, SweepEvent>(array, new EventComparer());
             return array;
         }
 

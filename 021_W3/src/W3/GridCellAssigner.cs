@@ -74,7 +74,7 @@ internal sealed class GridCellAssigner
 
     private void Run(LayoutGraph graph, int rowCount, int columnCount, IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors, IMapper<Node, int> rowIndices, IMapper<Node, int?> columnIndices, TimeSpan duration)
     {
-        var grid = Sh.yWq<Node>(rowCount, columnCount);
+        var grid = ArrayOps.yWq<Node>(rowCount, columnCount);
         maximumDuration = duration;
         startTime = TimeLimitClock.Start();
         abortController = graph.Context.LayoutAbortController;
@@ -84,7 +84,7 @@ internal sealed class GridCellAssigner
         // The fixed seed makes repeated runs on the same graph produce the same grid.
         var random = new RandomSource(42L);
         double bestCost = double.MaxValue;
-        var bestGrid = Sh.yWq<Node>(rowCount, columnCount);
+        var bestGrid = ArrayOps.yWq<Node>(rowCount, columnCount);
         var nodes = graph.Collect_All_Nodes();
         Node[] movableNodes = GetMovableNodes(nodes, cellDescriptors);
         for (int round = 0; round < 20; round++)
@@ -310,7 +310,7 @@ internal sealed class GridCellAssigner
         layout.ApplyLayout(graph);
         // Nodes are ordered by layer, then by in-degree minus out-degree. A node with no layer
         // index sorts as layer 0.
-        Sh.dI<Node>(nodes, (Node first, Node second) =>
+        ArrayOps.dI<Node>(nodes, (Node first, Node second) =>
         {
             int? firstLayer = layerIndices[first];
             int? secondLayer = layerIndices[second];

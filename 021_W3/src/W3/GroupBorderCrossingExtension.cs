@@ -96,7 +96,7 @@ namespace W3
 
       if (crossingCosts > 0)
       {
-        Sh.SWw(previousCrossingCost, crossingCosts);
+        ArrayOps.SWw(previousCrossingCost, crossingCosts);
       }
     }
 

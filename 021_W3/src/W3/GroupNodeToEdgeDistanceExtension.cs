@@ -93,7 +93,7 @@ namespace W3 {
                 cost = minDistanceCost;
             }
             if (cost > 0) {
-                Sh.SWw(costs, cost);
+                ArrayOps.SWw(costs, cost);
             }
         }
 

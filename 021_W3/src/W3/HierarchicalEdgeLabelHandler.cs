@@ -1816,11 +1816,11 @@ namespace W3
         {
             if (horizontal)
             {
-                Sh.dI(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
+                ArrayOps.dI(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
             }
             else
             {
-                Sh.dI(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
+                ArrayOps.dI(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
             }
         }
 

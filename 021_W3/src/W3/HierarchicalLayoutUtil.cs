@@ -562,7 +562,7 @@ namespace W3
         ShuffleEdges(gi, random);
         // All positions are reset to 0 after the shuffle so the strategy begins with no
         // carried-over order.
-        Sh.RWj(gi.SequenceIndices, 0);
+        ArrayOps.RWj(gi.SequenceIndices, 0);
       }
 
       IComparer<Edge> normalOutEdgeComparer = swimlaneDescriptor.o7jZ(new EdgeOrderComparers.UnknownSideNeutralComparer(gi.PrimaryFlags), false, random);
@@ -687,7 +687,7 @@ namespace W3
     public static float x7tL(float[] values, int size)
     {
       //Sort the list.
-      Sh.mWx(values, 0, size);
+      ArrayOps.mWx(values, 0, size);
 
       var m = size >> 1;
       if((size % 2) == 1)

@@ -100,7 +100,7 @@ namespace W3
       // margin 10 need a gap of at least 60.
       var requiredWidth = configuration.Width + 2.0 * margin;
 
-      var searchResult = Sh.TWn(portXs, startX);
+      var searchResult = ArrayOps.TWn(portXs, startX);
       // A negative search result is treated as the bitwise complement of the insertion point, e.g.
       // -3 gives index 2, so the scan starts at the first port not left of startX.
       int startIndex = searchResult < 0 ? -searchResult - 1 : searchResult;
@@ -653,15 +653,15 @@ namespace W3
         inPortXs = new double[inCount];
         Array.Copy(inXs, 0, GetInPortXs(), 0, inCount);
         // Sorting is required because TryComputeLabelX and Overlaps search these arrays by value.
-        Sh.nWu(GetOutPortXs());
-        Sh.nWu(GetInPortXs());
+        ArrayOps.nWu(GetOutPortXs());
+        ArrayOps.nWu(GetInPortXs());
       }
 
       public bool Overlaps(IncidentEdgeLabel label)
       {
         var portContext = label.GetPortContext();
         var portXs = portContext.IsIncoming() ? this.GetInPortXs() : this.GetOutPortXs();
-        var index = Sh.TWn(portXs, portContext.GetPortX());
+        var index = ArrayOps.TWn(portXs, portContext.GetPortX());
         // A port not found among the sorted coordinates of its side is treated as overlapping.
         if (index < 0)
         {

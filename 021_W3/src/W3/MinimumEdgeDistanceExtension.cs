@@ -119,7 +119,7 @@ namespace W3 {
             } else {
                 // Reused arrays must have their conflict flags reset, because
                 // IdentifyEdgeCellExceptions only sets flags and never clears them.
-                Sh.KWJ(spaceConflict, false);
+                ArrayOps.KWJ(spaceConflict, false);
             }
 
             ArrayList<OrthogonalInterval> additionalSourceIntervals = null;
@@ -204,7 +204,7 @@ namespace W3 {
         private void CalculateStraightSpaceIntervals(CellEntrance firstEntrance, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, bool[] exceptions, double[] costs) {
             calculatableSpaceIntervals.Clear();
 
-            Sh.SWw(costs, 0d);
+            ArrayOps.SWw(costs, 0d);
             double edgeIntervalSize = firstEntrance.EnterInterval.Size;
             for (int i = 0; i < crossingIntervals.Length; i++) {
                 // Only narrowing straight crossings without an exception qualify; for example an
@@ -223,7 +223,7 @@ namespace W3 {
             }
             int n = calculatableSpaceIntervals.Count;
             int m = n + 1;
-            Sh.SWw(subIntervalInfoBuffer, 0d);
+            ArrayOps.SWw(subIntervalInfoBuffer, 0d);
             OrthogonalInterval[] additionalSpaceIntervals = GetBufferIntervalBuffer(m);
             for (int j = 0; j < n; j++) {
                 additionalSpaceIntervals[j] = calculatableSpaceIntervals[j];
@@ -236,7 +236,7 @@ namespace W3 {
             
             EdgeCellInfo subCellInfo = entrance.PreviousEdgeCellInfo;
             while (subCellInfo != null) {
-                Sh.SWw(sourceBorderIntervalCosts, 0d);
+                ArrayOps.SWw(sourceBorderIntervalCosts, 0d);
                 this.CalculateCellIntervalCosts(subCellInfo.Cell, additionalSpaceIntervals, entrance.Intervals, null, sourceBorderIntervalCosts);
                 // Subtracting the enter interval's cost charges only the extra penalty a narrower
                 // interval would add in that cell: a candidate that is blocked where the enter

@@ -385,7 +385,7 @@ namespace W3
 				// back, because other sorts rely on its default state.
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByMinimum;
 				comparer.CompareGroupsFirst = false;
-				Sh.dI(minSortedSegments, comparer.Compare);
+				ArrayOps.dI(minSortedSegments, comparer.Compare);
 				comparer.CompareGroupsFirst = true;
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByCenter;
 			}
@@ -395,7 +395,7 @@ namespace W3
 				Array.Copy(segments, 0, maxSortedSegments, 0, segmentCount);
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByMaximum;
 				comparer.CompareGroupsFirst = false;
-				Sh.dI(maxSortedSegments, comparer.Compare);
+				ArrayOps.dI(maxSortedSegments, comparer.Compare);
 				comparer.CompareGroupsFirst = true;
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByCenter;
 			}

@@ -593,7 +593,7 @@ namespace W3
 			positionX = new double[nodeCount];
 			positionY = new double[nodeCount];
 			CalculateNeighborhoodSizes();
-			neighborhoods = Sh.yWq<Neighborhood>(nodeCount, levelCount);
+			neighborhoods = ArrayOps.yWq<Neighborhood>(nodeCount, levelCount);
 			for (int c = 0; c < nodeCount; ++c)
 			{
 				heat[c] = GetInitialHeat();
@@ -980,7 +980,7 @@ namespace W3
 			int g;
 			int selectedCount = 0;
 			int[] result = new int[count + 1];
-			Sh.RWj(result, -1);
+			ArrayOps.RWj(result, -1);
 			RingQueue<zaldaNia.Layout.Graph.Node> covered = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count);
 			RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count + radius + 1);
 			int[] positions = new int[layoutGraph.Nodes.Count];

@@ -141,7 +141,7 @@ namespace W3
             if (considerNodeToEdgeDistance && ViolatesNodeToEdgeDistance(entrance, exitCell, null))
                 cost = nodeToEdgeDistanceCost;
             if (cost > 0)
-                Sh.SWw(enterAndExitCosts, cost);
+                ArrayOps.SWw(enterAndExitCosts, cost);
         }
 
         protected override double CalculateCosts(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval enterInterval,

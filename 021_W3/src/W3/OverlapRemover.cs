@@ -340,7 +340,7 @@ namespace W3
 					StorePositions(boxes, startX, startY);
 					// Balanced mode runs a downward sweep and a mirrored upward sweep from the
 					// same start and averages the two.
-					Sh.EV(nodes, comparer);
+					ArrayOps.EV(nodes, comparer);
 					Sweep();
 					StorePositions(boxes, downX, downY);
 					RestorePositions(startX, startY, boxes);
@@ -352,7 +352,7 @@ namespace W3
 				}
 				else
 				{
-					Sh.EV(nodes, comparer);
+					ArrayOps.EV(nodes, comparer);
 					Sweep();
 				}
 			}
@@ -368,7 +368,7 @@ namespace W3
 				DoubleBoxes(boxes);
 				ShrinkOverlaps();
 				StorePositions(boxes, startX2, startY2);
-				Sh.EV(nodes, comparer);
+				ArrayOps.EV(nodes, comparer);
 				Sweep();
 				StorePositions(boxes, downX2, downY2);
 				RestorePositions(startX2, startY2, boxes);
@@ -383,7 +383,7 @@ namespace W3
 				// the transposed frame until the matching second Transpose.
 				Transpose();
 				StorePositions(boxes, startX2, startY2);
-				Sh.EV(nodes, comparer);
+				ArrayOps.EV(nodes, comparer);
 				Sweep();
 				StorePositions(boxes, downX2, downY2);
 				RestorePositions(startX2, startY2, boxes);
@@ -399,7 +399,7 @@ namespace W3
 			else
 			{
 				ShrinkOverlaps();
-				Sh.EV(nodes, comparer);
+				ArrayOps.EV(nodes, comparer);
 				Sweep();
 				bool hasFixedNodes = fixedNodes != null;
 				if (hasFixedNodes)
@@ -407,7 +407,7 @@ namespace W3
 					// A mirrored pass lets free nodes move upward, since downward sweeps alone
 					// cannot clear a fixed node placed above them.
 					MirrorVertically();
-					Sh.EV(nodes, comparer);
+					ArrayOps.EV(nodes, comparer);
 					Sweep();
 					MirrorVertically();
 				}
@@ -415,22 +415,22 @@ namespace W3
 				// are.
 				RestoreWidths();
 				Transpose();
-				Sh.EV(nodes, comparer);
+				ArrayOps.EV(nodes, comparer);
 				Sweep();
 				if (hasFixedNodes)
 				{
 					MirrorVertically();
-					Sh.EV(nodes, comparer);
+					ArrayOps.EV(nodes, comparer);
 					Sweep();
 					MirrorVertically();
 				}
 				Transpose();
 				if (hasFixedNodes)
 				{
-					Sh.EV(nodes, comparer);
+					ArrayOps.EV(nodes, comparer);
 					Sweep();
 					MirrorVertically();
-					Sh.EV(nodes, comparer);
+					ArrayOps.EV(nodes, comparer);
 					Sweep();
 					MirrorVertically();
 				}
@@ -513,7 +513,7 @@ namespace W3
 		{
 			savedWidths = new int[boxes.Length];
 			savedX = new int[boxes.Length];
-			Sh.EV(nodes, comparer);
+			ArrayOps.EV(nodes, comparer);
 			YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
 			int i = nodes.Length - 1;
 			while (i >= 0)

@@ -9,12 +9,12 @@ namespace W3
 
 		public SegmentMatrix(int size)
 		{
-			values = Sh.yWq<int>(size, size);
+			values = ArrayOps.yWq<int>(size, size);
 		}
 
 		public SegmentMatrix(int rows, int columns)
 		{
-			values = Sh.yWq<int>(rows, columns);
+			values = ArrayOps.yWq<int>(rows, columns);
 		}
 
 		public void p2BL(int row, int column, int value)

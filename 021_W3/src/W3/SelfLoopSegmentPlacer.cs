@@ -265,7 +265,7 @@ namespace W3
 
          // Events are processed in position order. A component ends exactly where the count of
          // open intervals falls back to zero.
-         Sh.dI(events, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
+         ArrayOps.dI(events, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
 
          int openCount = 0;
          bool useMarkers = !CollectionUtil.K7e(markedObjects);
@@ -665,8 +665,8 @@ namespace W3
                   open.Clear();
                   // Sorts by segment type and span first, then by the layered value. Later passes
                   // rely on M7Q3 segments coming first and W7Ql segments last in each component.
-                  Sh.EV(component, segmentComparer);
-                  Sh.dI(component, byPosition);
+                  ArrayOps.EV(component, segmentComparer);
+                  ArrayOps.dI(component, byPosition);
                   components.Add(component);
                }
             }

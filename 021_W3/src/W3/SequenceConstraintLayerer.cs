@@ -246,7 +246,7 @@ namespace W3
           for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.Next) {
             arr[k++] = cell.Info;
           }
-          Sh.CW2(arr, 0, k, comparer);
+          ArrayOps.CW2(arr, 0, k, comparer);
           k = 0;
           for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.Next) {
             cell.Info = arr[k++];
@@ -303,7 +303,7 @@ namespace W3
           if (sequenceConstraintNodeList.Count >= 2) {
             Node[] nodes = sequenceConstraintNodeList.ToArray();
             if (callback.positions != null) {
-              Sh.dI(nodes, callback.CompareByPositions);
+              ArrayOps.dI(nodes, callback.CompareByPositions);
             }
             nodeLists.K3x(nodes);
             
@@ -485,7 +485,7 @@ namespace W3
             return reachability[a][b];
           }
           int[] ar = reachableInLayer[a];
-          return ar != null && Sh.bWv(ar, b) >= 0;
+          return ar != null && ArrayOps.bWv(ar, b) >= 0;
         }
         
         internal bool IsBendNode(Node node) {
@@ -1272,10 +1272,10 @@ namespace W3
           }
           if (useReachabilityMatrix) {
             double[] trans = new double[constraintGraph.Edges.Count];
-            double[][] distances = Sh.yWq<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
-            Sh.SWw(trans, 1.0);
+            double[][] distances = ArrayOps.yWq<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
+            ArrayOps.SWw(trans, 1.0);
             ShortestPaths.SXky(constraintGraph, true, trans, distances);
-            reachability = Sh.yWq<bool>(distances.Length, distances.Length);
+            reachability = ArrayOps.yWq<bool>(distances.Length, distances.Length);
             for (int i = 0; i < reachability.Length; ++i) {
               for (int j = 0; j < reachability[i].Length; ++j) {
                 reachability[i][j] = !double.IsInfinity(distances[i][j]);
@@ -1311,7 +1311,7 @@ namespace W3
                 if (cnt < temp.Length) {
                   temp = Truncate(temp, cnt);
                 }
-                Sh.D4(temp);
+                ArrayOps.D4(temp);
                 int[] prev = reachableInLayer[nj];
                 if (prev == null) {
                   reachableInLayer[nj] = temp;

@@ -367,8 +367,8 @@ namespace W3
             zaldaNia.Layout.Graph.Node[] ends = new zaldaNia.Layout.Graph.Node[2];
             ends[0] = source;
             ends[1] = sink;
-            double[][] dists = Sh.yWq<double>(2, graph.Nodes.Count);
-            zaldaNia.Layout.Graph.Edge[][] preds = Sh.yWq<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
+            double[][] dists = ArrayOps.yWq<double>(2, graph.Nodes.Count);
+            zaldaNia.Layout.Graph.Edge[][] preds = ArrayOps.yWq<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
             SortedPriorityQueue[] queues = new SortedPriorityQueue [2]; queues[0] = new SortedPriorityQueue(graph.Nodes.Count);
             queues[1] = new SortedPriorityQueue(graph.Nodes.Count);
             queues[0].Add(ends[0], 0d);
@@ -883,7 +883,7 @@ namespace W3
         [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
         {
             double[] costs = new double[graph.Edges.Count];
-            Sh.SWw(costs, 1d);
+            ArrayOps.SWw(costs, 1d);
             return costs;
     }
     [zaldaNia.Annotations.NotNull]
@@ -970,7 +970,7 @@ namespace W3
       {
         if (defaultValue != 0.0)
         {
-                    Sh.SWw(array, defaultValue);      
+                    ArrayOps.SWw(array, defaultValue);      
         }
       }
       return array;

@@ -813,8 +813,8 @@ namespace zaldaNia.Layout.Hierarchical
 
             // upper starts at MaxValue and lower at MinValue, so the first min/max update always
             // wins. They also serve as "no real node in this layer" markers further down.
-            W3.Sh.SWw(upper, double.MaxValue);
-            W3.Sh.SWw(lower, double.MinValue);
+            W3.ArrayOps.SWw(upper, double.MaxValue);
+            W3.ArrayOps.SWw(lower, double.MinValue);
 
             for (int i = 0; i < layerCount; i++)
             {
@@ -1651,7 +1651,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (HasDistinctPositions(path))
                 {
-                    W3.Sh.dI<PathFollower>(path, (s1, s2) => W3.IEnumerableExtensions.Compare(s1.X, s2.X));
+                    W3.ArrayOps.dI<PathFollower>(path, (s1, s2) => W3.IEnumerableExtensions.Compare(s1.X, s2.X));
 
                     Node n1 = path[0].Dummy;
                     // Example: ties at x=10 whose followers sort as B, A, C get the new positions
@@ -1714,7 +1714,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 positions[i] = x;
             }
-            W3.Sh.nWu(positions);
+            W3.ArrayOps.nWu(positions);
             for (int i = 1; i < positions.Length; i++)
             {
                 if (positions[i - 1] == positions[i])
