@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ArrayOps = W3.vq;
 using CollectionOps = W3.Vd;
-using MDz = W3.pcs;
+using LayoutGeometry = W3.pcs;
 using SSU = W3.ksa;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
@@ -492,7 +492,7 @@ namespace W3
 					window[2] = window[3];
 				}
 			}
-			result = MDz.qjo(result, 5);
+			result = LayoutGeometry.qjo(result, 5);
 			// The tolerance of 1 drops points lying within one unit of their simplified segment.
 			return Simplify(result, 0, result.Count - 1, 1);
 		}

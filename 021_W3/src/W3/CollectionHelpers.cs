@@ -162,7 +162,7 @@ namespace W3
   }
 
   /// <summary>Computes the points of an edge's path from its stored offsets and bends, checks label boxes and moves nodes.</summary>
-  internal static class MDz
+  internal static class LayoutGeometry
   {
     /// <summary>The smallest rectangle that holds the nodes; empty for no nodes.</summary>
     internal static RectD Qjy(IEnumerable<Node> nodes)

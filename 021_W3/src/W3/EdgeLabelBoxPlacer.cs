@@ -100,7 +100,7 @@ namespace W3
       // Subtracting a full turn keeps the same orientation. The box starts at the configured angle
       // even when the angle is not relative to edge flow.
       labelBox.Angle = Angle - 6.283185307179586;
-      path = MDz.Hjl(edgeLayout.CreateSnapshot(), sourceLayout, targetLayout, 0.0);
+      path = LayoutGeometry.Hjl(edgeLayout.CreateSnapshot(), sourceLayout, targetLayout, 0.0);
       // With fewer than two points there is no segment to measure along. The box is put beside the
       // source node's corner instead, centered half its width to the right and half its height
       // above.
@@ -110,7 +110,7 @@ namespace W3
         labelBox.SetCenter(sourceLayout.X + bounds.Width * 0.5, sourceLayout.Y - bounds.Height * 0.5);
         if (AdjustOrientation)
         {
-          MDz.Ijr(labelBox);
+          LayoutGeometry.Ijr(labelBox);
         }
         return labelBox;
       }
@@ -121,7 +121,7 @@ namespace W3
         labelBox.SetCenter(path[0].X, path[0].Y);
         if (AdjustOrientation)
         {
-          MDz.Ijr(labelBox);
+          LayoutGeometry.Ijr(labelBox);
         }
         return labelBox;
       }
@@ -214,7 +214,7 @@ namespace W3
       }
       if (AdjustOrientation)
       {
-        MDz.Ijr(labelBox);
+        LayoutGeometry.Ijr(labelBox);
       }
       return labelBox;
     }

@@ -99,7 +99,7 @@ namespace W3
                 edgeTargetLayout = owner.Target.Layout;
                 targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Target);
                 // Neither end is nested, so the path is clipped against both full node layouts.
-                edgePoints = MDz.Hjl( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
+                edgePoints = LayoutGeometry.Hjl( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
             }
 
             // With fewer than two points there is no segment, so no candidates can be built and
@@ -140,7 +140,7 @@ namespace W3
                             PlaceLabel( orientedLayout, firstSeg, firstSeg.FirstEndPoint, positionDescriptor );
                             if ( testPlacement )
                             {
-                                MDz.Ijr( orientedLayout );
+                                LayoutGeometry.Ijr( orientedLayout );
                             }
 
                             // Adding 2π keeps the angle positive without changing the direction it
@@ -175,7 +175,7 @@ namespace W3
                             PlaceLabel( orientedLayout, lastSeg, lastSeg.SecondEndPoint, positionDescriptor );
                             if ( testPlacement )
                             {
-                                MDz.Ijr( orientedLayout );
+                                LayoutGeometry.Ijr( orientedLayout );
                             }
 
                             double outputAngle = 2 * Math.PI + orientedLayout.Angle;
@@ -221,7 +221,7 @@ namespace W3
                                 PlaceLabel( newLayout, ls, newCenter, positionDescriptor );
                                 if ( testPlacement )
                                 {
-                                    MDz.Ijr( newLayout );
+                                    LayoutGeometry.Ijr( newLayout );
                                 }
 
                                 bool bFound = false;

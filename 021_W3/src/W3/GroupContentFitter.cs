@@ -149,7 +149,7 @@ namespace W3 {
 
             // The scales only ever decrease from 1.0, so content is shrunk and never enlarged.
             if (scale_x < 1.0 || scale_y < 1.0) {
-                PointD graphCenter = MDz.Wjm(graph, false, false, false).GetCenter();
+                PointD graphCenter = LayoutGeometry.Wjm(graph, false, false, false).GetCenter();
                 Sau.Nai(graph, graphCenter, scale_x, scale_y, false);
             }
 
@@ -158,7 +158,7 @@ namespace W3 {
             // the two rectangles differ.
             RectD newRect = LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges);
             if (!newRect.Equals(rect)) {
-                MDz.fj5(graph, graph.Nodes, SSU.lSp(rect) - SSU.lSp(newRect), SSU.tSF(rect) - SSU.tSF(newRect));
+                LayoutGeometry.fj5(graph, graph.Nodes, SSU.lSp(rect) - SSU.lSp(newRect), SSU.tSF(rect) - SSU.tSF(newRect));
             }
         }
     }

@@ -117,7 +117,7 @@ namespace W3
                     zaldaNia.Geometry.PointD newComponentCenter = GetComponentCenter(component);
                     var dx = newComponentCenter.X - component.GetCenterX();
                     var dy = newComponentCenter.Y - component.GetCenterY();
-                    MDz.fj5(graph, component.GetNodes(), dx, dy);
+                    LayoutGeometry.fj5(graph, component.GetNodes(), dx, dy);
                 }
             }
         }

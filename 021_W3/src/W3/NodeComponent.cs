@@ -180,7 +180,7 @@ namespace W3
 
     internal void UpdateBounds()
     {
-      _bounds = MDz.Qjy(GetNodeList().ToArray());
+      _bounds = LayoutGeometry.Qjy(GetNodeList().ToArray());
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ namespace W3
     /// </summary>
     internal void Move(double dx, double dy)
     {
-      MDz.fj5(_graph, GetNodes(), dx, dy);
+      LayoutGeometry.fj5(_graph, GetNodes(), dx, dy);
       var oldBounds = _bounds;
       _bounds = new RectD(oldBounds.X + dx, oldBounds.Y + dy, oldBounds.Width, oldBounds.Height);
     }

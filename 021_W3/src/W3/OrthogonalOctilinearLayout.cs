@@ -35,13 +35,13 @@ namespace W3
             PointD after = GetReferencePoint(graph);
             if (before.X != after.X || before.Y != after.Y)
             {
-                MDz.fj5(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
+                LayoutGeometry.fj5(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
             }
         }
 
         private static PointD GetReferencePoint(LayoutGraph graph)
         {
-            RectD bounds = MDz.Qjy(graph.Nodes);
+            RectD bounds = LayoutGeometry.Qjy(graph.Nodes);
             return new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
         }
     }

@@ -318,7 +318,7 @@ namespace W3
 			// so the centre must be set before the order is taken.
 			if (sketchSequencer != null)
 			{
-				RectD rectD = MDz.Qjy(graph.Nodes);
+				RectD rectD = LayoutGeometry.Qjy(graph.Nodes);
 				sketchSequencer.SetCenter(new PointD(SSU.lSp(rectD), SSU.tSF(rectD)));
 			}
 			YList<Node> yList = new YList<Node>(nodeSequencer.GetNodeSequence(graph));

@@ -134,8 +134,8 @@ namespace W3
     /// </param>
     public OrientedRectangle kNjG(Edge edge, IOrientedRectangle labelBounds)
     {
-      // Label bounds rejected by MDz.gjO cause an ArgumentException instead of a candidate search.
-      if (MDz.gjO(labelBounds))
+      // Label bounds rejected by LayoutGeometry.gjO cause an ArgumentException instead of a candidate search.
+      if (LayoutGeometry.gjO(labelBounds))
         throw new global::System.ArgumentException("Invalid label bounds: " + labelBounds);
       List<LabelCandidate> highQualityCandidates = this.CreateCandidates((ISize) labelBounds.GetSize(), edge);
       // An empty candidate list falls back to the default placement at the start of the first
@@ -197,7 +197,7 @@ namespace W3
           result.SetCenter(pointD.X, pointD.Y);
         }
         if (this.IsAutoFlip())
-          MDz.Ijr(result);
+          LayoutGeometry.Ijr(result);
         return result;
       }
       int num1;
@@ -214,7 +214,7 @@ namespace W3
         RectD rectD = result.Bounds;
         result.SetCenter(layout1.X + rectD.Width * 0.5, layout1.Y + rectD.Height * 0.5);
         if (this.IsAutoFlip())
-          MDz.Ijr(result);
+          LayoutGeometry.Ijr(result);
         return result;
       }
       PointD firstEndPoint = targetSegment1.FirstEndPoint;
@@ -260,7 +260,7 @@ namespace W3
       PointD center = new PointD(selectedCandidate1.AnchorX * (1.0 - ratio) + selectedCandidate2.AnchorX * ratio, selectedCandidate1.AnchorY * (1.0 - ratio) + selectedCandidate2.AnchorY * ratio);
       result.Anchor = (IPoint) center;
       if (this.IsAutoFlip())
-        MDz.Ijr(result);
+        LayoutGeometry.Ijr(result);
       return result;
     }
 
@@ -689,7 +689,7 @@ namespace W3
       zaldaNia.Layout.Graph.NodeLayout layout2 = edge.Target.Layout;
       // Candidates are made from this augmented point list, so segment indices refer to it rather
       // than to edge.CalculatePathPoints(), which GetRectangle uses.
-      PointD[] fromPointsAugmented = MDz.Hjl(edge.auxData.CreateSnapshot(), layout1, layout2, 0.0);
+      PointD[] fromPointsAugmented = LayoutGeometry.Hjl(edge.auxData.CreateSnapshot(), layout1, layout2, 0.0);
       if (fromPointsAugmented.Length < 2 || fromPointsAugmented.Length == 2 && PointD.Distance(fromPointsAugmented[0], fromPointsAugmented[1]) < 0.0001)
       {
         OrientedRectangle space = new OrientedRectangle(0.0, 0.0, optimalSize.Width, optimalSize.Height, 0.0, -1.0);

@@ -86,7 +86,7 @@ namespace W3
                     originalLocations[i] = node.Layout.TopLeft;
                     i++;
                 }
-                originalBounds = MDz.Qjy(nodes.ToArray());
+                originalBounds = LayoutGeometry.Qjy(nodes.ToArray());
                 referenceNode.Layout.SetSize(1d, 1d);
                 double cy = SSU.tSF(originalBounds);
                 referenceNode.Layout.SetCenter(SSU.lSp(originalBounds), cy);
@@ -489,7 +489,7 @@ namespace W3
                 affectedNodes.AddAll(outgoingNodes);
             }
 
-            MDz.fj5(graph, affectedNodes, x, y);
+            LayoutGeometry.fj5(graph, affectedNodes, x, y);
         }
 
         public void RemoveLabelCandidates(LayoutGraph toplevelGraph)

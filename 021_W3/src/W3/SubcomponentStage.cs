@@ -2739,7 +2739,7 @@ namespace W3
             }
 
             NodeLayout anchorLayout = anchor.Layout;
-            RectD bounds = MDz.Qjy(nodes.ToArray());
+            RectD bounds = LayoutGeometry.Qjy(nodes.ToArray());
             return !this.Overlaps(anchorLayout, bounds);
         }
 

@@ -51,7 +51,7 @@ namespace W3
             // skipped.
             if (input.X != 0.0 || input.Y != 0.0)
             {
-                MDz.fj5(graph, graph.Nodes, -input.X, -input.Y);
+                LayoutGeometry.fj5(graph, graph.Nodes, -input.X, -input.Y);
             }
 
             layout.gaj(J9O.X9G);
@@ -61,13 +61,13 @@ namespace W3
 
             if (input.X != 0.0 || input.Y != 0.0)
             {
-                MDz.fj5(graph, graph.Nodes, input.X, input.Y);
+                LayoutGeometry.fj5(graph, graph.Nodes, input.X, input.Y);
             }
         }
 
         private static PointD GetCenter(LayoutGraph graph)
         {
-            var rectD = MDz.Qjy(graph.Nodes);
+            var rectD = LayoutGeometry.Qjy(graph.Nodes);
             return new PointD(SSU.lSp(rectD), SSU.tSF(rectD));
         }
     }

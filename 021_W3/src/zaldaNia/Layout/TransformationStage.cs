@@ -201,7 +201,7 @@ namespace zaldaNia.Layout
                 CoreLayout.ApplyLayout(graph);
             }
 
-            var bbox = MDz.Wjm(graph, false, false, false);
+            var bbox = LayoutGeometry.Wjm(graph, false, false, false);
             // An empty or degenerate layout, with zero width or height, is left unchanged.
             if (bbox.Width <= 0 || bbox.Height <= 0)
             {
@@ -230,7 +230,7 @@ namespace zaldaNia.Layout
                     break;
                 case ETransformationMode.TRANSLATE:
                     // A null AffectedNodes moves every node.
-                    MDz.fj5(graph, AffectedNodes ?? graph.Nodes, TranslationX, TranslationY);
+                    LayoutGeometry.fj5(graph, AffectedNodes ?? graph.Nodes, TranslationX, TranslationY);
                     break;
             }
 
