@@ -538,7 +538,7 @@ namespace W3
 					if (!this.ignoredNodes.Contains(node) && node != source.Data && node != target.Data)
 					{
 						RectD bounds = node.Layout.Bounds;
-						if (SSU.yDY(bounds, source.Bounds) || SSU.yDY(bounds, target.Bounds))
+						if (RectangleOps.yDY(bounds, source.Bounds) || RectangleOps.yDY(bounds, target.Bounds))
 						{
 							this.ignoredNodes.Add(node);
 						}
@@ -1386,8 +1386,8 @@ namespace W3
 			}
 			RectD sourceBounds = this.context.CombinedSourceCell.Bounds;
 			RectD targetBounds = this.combinedTargetCell.Bounds;
-			this.targetEnclosesSource = SSU.yDY(targetBounds, sourceBounds);
-			this.sourceEnclosesTarget = SSU.yDY(sourceBounds, targetBounds);
+			this.targetEnclosesSource = RectangleOps.yDY(targetBounds, sourceBounds);
+			this.sourceEnclosesTarget = RectangleOps.yDY(sourceBounds, targetBounds);
 			if (this.targetEnclosesSource || this.sourceEnclosesTarget)
 			{
 				this.sourceTargetOverlap = true;

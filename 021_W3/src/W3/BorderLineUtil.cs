@@ -180,7 +180,7 @@ namespace W3
 			MutableVector2D rot = segment.GetPointVector().Rotated(-Math.PI/2); // -90deg
 			// The segment is turned into a rectangle 0.001 thick, rotated to follow the segment,
 			// so it can reuse the rectangle logic.
-			return GetOrientedBorderLines(SSU.bDW(segment.FirstEndPoint, new SizeD(segment.Length(), 0.001), rot));
+			return GetOrientedBorderLines(RectangleOps.bDW(segment.FirstEndPoint, new SizeD(segment.Length(), 0.001), rot));
 		}
 
 		internal static BorderLine[] GetOrientedBorderLines(IOrientedRectangle rect)
@@ -562,7 +562,7 @@ namespace W3
 			internal RectangleCorners(IOrientedRectangle bounds)
 			{
 				// oriented bounds -> points
-				PointD[] origPoints = SSU.RD5(bounds);
+				PointD[] origPoints = RectangleOps.RD5(bounds);
 				top = origPoints[0];
 				bottom = origPoints[0];
 				left = origPoints[0];

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ArrayOps = W3.vq;
 using CollectionOps = W3.Vd;
 using LayoutGeometry = W3.pcs;
-using SSU = W3.ksa;
+using RectangleOps = W3.ksa;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
@@ -565,7 +565,7 @@ namespace W3
 				var firstNormal = MutableVector2D.UnitNormal(new MutableVector2D(p1, p2));
 				var secondMid = PointD.MidPoint(p2, p3);
 				var secondNormal = MutableVector2D.UnitNormal(new MutableVector2D(p2, p3));
-				return SSU.sDl(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
+				return RectangleOps.sDl(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
 			}
 		}
 

@@ -79,10 +79,10 @@ internal sealed class BusBackboneCalculator
         {
             // revert to safe, default solution
             var defaultObstacle = new zaldaNia.Geometry.LineSegment(
-                SSU.lSp(this.boundingBoxWithThreshold.Value) - 10,
-                SSU.tSF(this.boundingBoxWithThreshold.Value),
-                SSU.lSp(this.boundingBoxWithThreshold.Value) + 10,
-                SSU.tSF(this.boundingBoxWithThreshold.Value)
+                RectangleOps.lSp(this.boundingBoxWithThreshold.Value) - 10,
+                RectangleOps.tSF(this.boundingBoxWithThreshold.Value),
+                RectangleOps.lSp(this.boundingBoxWithThreshold.Value) + 10,
+                RectangleOps.tSF(this.boundingBoxWithThreshold.Value)
             );
             obstacleLists[0].Add(new(defaultObstacle, true, this.boundingBoxWithThreshold));
         }
@@ -531,7 +531,7 @@ internal sealed class BusBackboneCalculator
             {
                 // Each node's distance is measured to the nearest lane in the set, so adding a
                 // lane can only lower this term.
-                dist = Math.Min(dist, SSU.WSC(node, rectangle));
+                dist = Math.Min(dist, RectangleOps.WSC(node, rectangle));
             }
             distanceToAllControlledBends += dist;
         }
@@ -1086,11 +1086,11 @@ internal sealed class BusBackboneCalculator
         switch (startPosition)
         {
             case MWLa.JWLc:
-                pos = Math.Floor(SSU.ySh(rect));
+                pos = Math.Floor(RectangleOps.ySh(rect));
                 horizontalWall = false;
                 break;
             case MWLa.yWLt:
-                pos = Math.Floor(SSU.TSV(rect));
+                pos = Math.Floor(RectangleOps.TSV(rect));
                 horizontalWall = true;
                 break;
             case MWLa.aWLq:
@@ -1105,7 +1105,7 @@ internal sealed class BusBackboneCalculator
                 horizontalWall = horizontal;
                 // The centred case rounds up, while the right and bottom cases round down. Walls
                 // therefore always stay inside the rectangle.
-                pos = horizontal ? Math.Ceiling(SSU.tSF(rect)) : Math.Ceiling(SSU.lSp(rect));
+                pos = horizontal ? Math.Ceiling(RectangleOps.tSF(rect)) : Math.Ceiling(RectangleOps.lSp(rect));
                 break;
             default:
                 return null;
@@ -1114,8 +1114,8 @@ internal sealed class BusBackboneCalculator
         // The wall ends are rounded inward to whole coordinates.
         var rectBegin = horizontalWall ? Math.Ceiling(rect.X) : Math.Ceiling(rect.Y);
         var rectEnd = horizontalWall
-                          ? Math.Floor(SSU.ySh(rect))
-                          : Math.Floor(SSU.TSV(rect));
+                          ? Math.Floor(RectangleOps.ySh(rect))
+                          : Math.Floor(RectangleOps.TSV(rect));
 
         // The label direction is cast to an int sign, so only its integer part selects the shift.
         // When clearings are respected the position and both ends are snapped, and a NaN result or
@@ -1125,7 +1125,7 @@ internal sealed class BusBackboneCalculator
             // edge label clearings have been respected, so at this point they have to be restored
             var sign = (int)(horizontalWall ? orignalEdgeLabelDirection.Value.X : orignalEdgeLabelDirection.Value.Y);
             var boundStart = horizontalWall ? rect.Y : rect.X;
-            var boundEnd = horizontalWall ? SSU.TSV(rect) : SSU.ySh(rect);
+            var boundEnd = horizontalWall ? RectangleOps.TSV(rect) : RectangleOps.ySh(rect);
 
             pos = OrthogonalSegmentUtil.SnapToGridInRange(pos, sign, angle, boundStart, boundEnd);
             rectBegin = OrthogonalSegmentUtil.SnapToGridDirected(rectBegin, sign, angle, true);
@@ -1356,14 +1356,14 @@ internal sealed class BusBackboneCalculator
             if (horizontal)
             {
                 var r = new SweepEvent(
-                    SSU.ySh(boundingBox) + moreR, boundingBox.Y, SSU.TSV(boundingBox));
+                    RectangleOps.ySh(boundingBox) + moreR, boundingBox.Y, RectangleOps.TSV(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.X - moreR, r));
             }
             else
             {
                 var r = new SweepEvent(
-                    SSU.TSV(boundingBox) + moreR, boundingBox.X, SSU.ySh(boundingBox));
+                    RectangleOps.TSV(boundingBox) + moreR, boundingBox.X, RectangleOps.ySh(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.Y - moreR, r));
             }
@@ -1726,8 +1726,8 @@ internal sealed class BusBackboneCalculator
             {
                 var newLeft = Math.Max(region.X, box.X);
                 var newTop = Math.Max(region.Y, box.Y);
-                var newRight = Math.Min(SSU.ySh(region), SSU.ySh(box));
-                var newBottom = Math.Min(SSU.TSV(region), SSU.TSV(box));
+                var newRight = Math.Min(RectangleOps.ySh(region), RectangleOps.ySh(box));
+                var newBottom = Math.Min(RectangleOps.TSV(region), RectangleOps.TSV(box));
                 var o = this.horizontal ? new SweepEvent(newLeft, newTop, newBottom) : new SweepEvent(newTop, newLeft, newRight);
                 events.Add(o);
                 events.Add(new SweepEvent(this.horizontal ? newRight : newBottom, o));

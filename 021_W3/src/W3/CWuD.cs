@@ -234,7 +234,7 @@ namespace W3
         var bounds = node.Layout.Bounds;
         foreach (var point in points)
         {
-          if (!(SSU.SDE(bounds, point.X, point.Y)))
+          if (!(RectangleOps.SDE(bounds, point.X, point.Y)))
           {
             return true;
           }
@@ -419,7 +419,7 @@ namespace W3
             {
               // Only paths whose end at the group node is related by yDY to the opposite end's
               // bounds are handled here.
-              if (path.Source.Data == cell.fWuZ() && SSU.yDY(path.Source.Bounds, path.Target.Bounds))
+              if (path.Source.Data == cell.fWuZ() && RectangleOps.yDY(path.Source.Bounds, path.Target.Bounds))
               {
                 AssignGroupNodeCandidate(cell, path.GetPortCandidateInfo(), true);
                 var sourceCandidate = cell.bWuC;
@@ -430,7 +430,7 @@ namespace W3
               }
               else
               {
-                if (path.Target.Data != cell.fWuZ() || !(SSU.yDY(path.Target.Bounds, path.Source.Bounds)))
+                if (path.Target.Data != cell.fWuZ() || !(RectangleOps.yDY(path.Target.Bounds, path.Source.Bounds)))
                 {
                   continue;
                 }

@@ -239,7 +239,7 @@ namespace W3
             RectD labelBounds = OrientedRectangleExtensions.GetBounds(label.Layout);
             // If the label itself does not lie inside the node, the label is not an interior
             // label, regardless of its candidates.
-            if (!SSU.yDY(nodeBounds, labelBounds))
+            if (!RectangleOps.yDY(nodeBounds, labelBounds))
             {
                 return false;
             }
@@ -250,7 +250,7 @@ namespace W3
             {
                 return true;
             }
-            return modelCandidates.All(candidate => SSU.yDY(nodeBounds, candidate.BoundingBox));
+            return modelCandidates.All(candidate => RectangleOps.yDY(nodeBounds, candidate.BoundingBox));
         }
 
         internal static NodeLabelCandidates Ag0a(LayoutGraph g, NodeLabel lp)
@@ -999,7 +999,7 @@ namespace W3
 
                 // The 0.001 value is a tolerance, so that grazing contact is not counted as
                 // overlap.
-                if (SSU.ISq(lc.Layout, edge.GetSegment(), 0.001))
+                if (RectangleOps.ISq(lc.Layout, edge.GetSegment(), 0.001))
                 {
                     overlappingCandidates[lc] = true;
                 }

@@ -130,7 +130,7 @@ namespace W3
 			{
 				return 0;
 			}
-			zaldaNia.Geometry.PointD[] corners = SSU.RD5(candidate.Layout);
+			zaldaNia.Geometry.PointD[] corners = RectangleOps.RD5(candidate.Layout);
 			double minDistance = System.Double.MaxValue;
 			foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edgeLabel.Edge))) 
 			{
@@ -250,7 +250,7 @@ namespace W3
 			{
 				zaldaNia.Geometry.PointD[] bends = zaldaNia.Layout.Graph.LayoutGraphHelper.GetBendsAsPointArray(edge);
 				zaldaNia.Geometry.PointD sourcePoint = bends.Length > 0 ? bends[0] : edge.SourcePortLocation;
-				double sourceDistance = SSU.QS9(layout, sourcePoint);
+				double sourceDistance = RectangleOps.QS9(layout, sourcePoint);
 				// A candidate within 5 units of the end point, or 10 of the end node, scores the
 				// full 1 at once and skips the remaining checks.
 				if (System.Math.Abs(sourceDistance) <= 5) 
@@ -269,7 +269,7 @@ namespace W3
 			{
 				zaldaNia.Geometry.PointD[] bends = zaldaNia.Layout.Graph.LayoutGraphHelper.GetBendsAsPointArray(edge);
 				zaldaNia.Geometry.PointD targetPoint = bends.Length > 0 ? bends[bends.Length - 1] : edge.TargetPortLocation;
-				double targetDistance = SSU.QS9(layout, targetPoint);
+				double targetDistance = RectangleOps.QS9(layout, targetPoint);
 				if (System.Math.Abs(targetDistance) <= 5) 
 				{
 					return 1;
@@ -281,7 +281,7 @@ namespace W3
 			}
 			if (placement.AllowsSourcePort()) 
 			{
-				double sourceNodeDistance = SSU.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source), layout);
+				double sourceNodeDistance = RectangleOps.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source), layout);
 				if (sourceNodeDistance <= 10) 
 				{
 					return 1;
@@ -293,7 +293,7 @@ namespace W3
 			}
 			if (placement.AllowsTargetPort()) 
 			{
-				double targetNodeDistance = SSU.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target), layout);
+				double targetNodeDistance = RectangleOps.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target), layout);
 				if (targetNodeDistance <= 10) 
 				{
 					return 1;
@@ -309,7 +309,7 @@ namespace W3
 				int middleIndex = (int)System.Math.Floor(edge.SegmentCount * 0.5);
 				EdgePathSegment middleSegment = edge.Segments[middleIndex];
 				zaldaNia.Geometry.PointD center = zaldaNia.Geometry.PointD.MidPoint(middleSegment.WXyI().Location, middleSegment.iXy6().Location);
-				double centerDistance = SSU.QS9(layout, center);
+				double centerDistance = RectangleOps.QS9(layout, center);
 				if (centerDistance < preferredDistance) 
 				{
 					factor *= centerDistance / preferredDistance;
@@ -328,7 +328,7 @@ namespace W3
 				double maxDistance = placement.DistanceToEdge < 0 ? 40 : placement.DistanceToEdge + 1.02d;
 				foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetPathSegments(edge)) 
 				{
-					if (SSU.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
+					if (RectangleOps.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
 					{
 						if (IsParallel(segment, candidate)) 
 						{
@@ -402,7 +402,7 @@ namespace W3
 			bool onEdge = placement.AllowsOnEdge();
 			// A candidate touching the segment within the -1.02 tolerance counts as on the edge,
 			// and its score depends only on AllowsOnEdge.
-			if (SSU.ISq(w, segment, -1.02d)) 
+			if (RectangleOps.ISq(w, segment, -1.02d)) 
 			{
 				return onEdge;
 			}

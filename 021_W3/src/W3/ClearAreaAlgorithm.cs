@@ -379,7 +379,7 @@ namespace W3
 			RectD areaBounds = GetAreaBounds();
 			Node areaGroup = clearAreaLayout.fWCQ();
 			// The area group must still cover the whole area after a 0.1 tolerance is applied.
-			if (areaGroup != null && !SSU.yDY(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
+			if (areaGroup != null && !RectangleOps.yDY(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
 			{
 				return false;
 			}
@@ -1044,7 +1044,7 @@ namespace W3
 		/// </summary>
 		private PointD GetSnappedCenter(RectD target, PointD center, RectD areaBounds)
 		{
-			if (SSU.xD3(target, center))
+			if (RectangleOps.xD3(target, center))
 			{
 				return center;
 			}
@@ -1496,7 +1496,7 @@ namespace W3
 					if (IsHelperEdge(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (PartialEdgeRerouter.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && RectangleOps.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 						}
@@ -1711,7 +1711,7 @@ namespace W3
 					for (int i = 0; i < labels.Length; i++)
 					{
 						IOrientedRectangle labelLayout = labels[i].Layout;
-						if (!SSU.yDY(nodeBounds, labelLayout.GetBounds()))
+						if (!RectangleOps.yDY(nodeBounds, labelLayout.GetBounds()))
 						{
 							Node proxyNode = CreateProxyNode(graph, labelLayout.GetBounds());
 							component.Add(proxyNode);

@@ -101,8 +101,8 @@ namespace W3
 
 		private static double CompareAxisParallelRects(double x, double y, double w, double h, double ox, double oy, double ow, double oh)
 		{
-			if (SSU.dDA(x, y, w, h, ox, oy) && SSU.dDA(x, y, w, h, ox + ow, oy + oh) ||
-				 (SSU.dDA(ox, oy, ow, oh, x, y) && SSU.dDA(ox, oy, ow, oh, x + w, y + h)) ||
+			if (RectangleOps.dDA(x, y, w, h, ox, oy) && RectangleOps.dDA(x, y, w, h, ox + ow, oy + oh) ||
+				 (RectangleOps.dDA(ox, oy, ow, oh, x, y) && RectangleOps.dDA(ox, oy, ow, oh, x + w, y + h)) ||
 				 (x == ox && y == oy && w == ow && h == oh))
 			{
 				return 1;
@@ -267,7 +267,7 @@ namespace W3
 				ToAxisParallelRect(rect);
 				return CompareBoxAndSegment(tmpRect.x, tmpRect.y, tmpRect.width, tmpRect.height, segment.FirstEndPoint.X, segment.FirstEndPoint.Y, segment.SecondEndPoint.X, segment.SecondEndPoint.Y);
 			}
-			if (!SSU.ISq(rect, segment, 0.001))
+			if (!RectangleOps.ISq(rect, segment, 0.001))
 			{
 				return 0;
 			}
@@ -387,7 +387,7 @@ namespace W3
 			}
 			else if (intersectionPoints.Length == 1)
 			{
-				a = SSU.dDA(x, y, width, height, x3, y3) ? s : t;
+				a = RectangleOps.dDA(x, y, width, height, x3, y3) ? s : t;
 				b = intersectionPoints[0];
 			}
 			else

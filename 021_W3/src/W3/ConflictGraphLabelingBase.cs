@@ -781,7 +781,7 @@ namespace W3
                             Node node3 = nodeLabelItem.Node;
                             if (nodeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                             {
-                                OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, SSU.BSH(node3.Layout.Bounds, labelCandidate.Layout));
+                                OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, RectangleOps.BSH(node3.Layout.Bounds, labelCandidate.Layout));
                                 yList.Add(new OverlapCandidate(node3, labelCandidate, OverlapFeatureKind.rgZH, enlargedBounds2));
                             }
                             else
@@ -825,7 +825,7 @@ namespace W3
             double num = double.MaxValue;
             foreach (LineSegment segment in GraphPathHelpers.GetSegments(pathPoints))
             {
-                num = Math.Min(SSU.gSK(labelCandidate.Layout, segment), num);
+                num = Math.Min(RectangleOps.gSK(labelCandidate.Layout, segment), num);
             }
 
             return num;
@@ -1267,7 +1267,7 @@ namespace W3
                             if (otherItem.py81() == OverlapFeatureKind.TgZb)
                             {
                                 LineSegment eSegment = (LineSegment)otherItem.uy83();
-                                if (SSU.ISq(labelCandidate.Layout, eSegment, 0.001))
+                                if (RectangleOps.ISq(labelCandidate.Layout, eSegment, 0.001))
                                 {
                                     algorithm.Xg6O(labelCandidate, eSegment);
                                 }
@@ -1299,7 +1299,7 @@ namespace W3
                                         // the sweep must be handled above this branch.
                                         Edge edge2 = (Edge)otherItem.hy8A();
                                         LineSegment eSegment2 = (LineSegment)otherItem.uy83();
-                                        if (SSU.ISq(labelCandidate.Layout, eSegment2, 0.001))
+                                        if (RectangleOps.ISq(labelCandidate.Layout, eSegment2, 0.001))
                                         {
                                             algorithm.Ig6x(labelCandidate, labelItem.hy8A(), edge2, eSegment2);
                                             return;

@@ -261,7 +261,7 @@ namespace W3
         internal static DistancePlacement FromLayout(IOrientedRectangle layout)
         {
             // The reference corner is the point at relative position (0.5, 0.5) of the layout.
-            PointD corner = SSU.ED1(layout, PositionDefault.X, PositionDefault.Y);
+            PointD corner = RectangleOps.ED1(layout, PositionDefault.X, PositionDefault.Y);
             // Both segment points are the origin, so CreateForSegment takes its zero-length
             // branch. The corner's absolute coordinates then become the distance and the position.
             return CreateForSegment(0, PointD.Origin, PointD.Origin, PositionDefault, corner, layout);
@@ -451,7 +451,7 @@ namespace W3
         /// <param name="edgeLabelLayout">The layout information of the edge label.</param>
         private static DistancePlacement FromEdge(Edge edge, PointD position, IOrientedRectangle edgeLabelLayout)
         {
-            PointD corner = SSU.ED1(edgeLabelLayout, position.X, position.Y);
+            PointD corner = RectangleOps.ED1(edgeLabelLayout, position.X, position.Y);
 
             //find closest segment:
             EdgePathPoint[] edgePath = edge.PathPoints.ToArray();
@@ -677,7 +677,7 @@ namespace W3
         internal OrientedRectangle GetLabelLayout(double width, double height)
         {
             PointD pos = GetUnrotatedOffset(width, height);
-            return SSU.hD2(pos.X, pos.Y, width, height, Angle, Ratio);
+            return RectangleOps.hD2(pos.X, pos.Y, width, height, Angle, Ratio);
         }
 
         /// <summary>
@@ -694,7 +694,7 @@ namespace W3
             GetReferenceSegment(edge, out PointD? segSource, out PointD? segTarget);
             MutableVector2D rot = GetRotation(segSource, segTarget);
             PointD offset = GetLabelLocation(edge, size);
-            return SSU.hD2(offset.X, offset.Y, size.Width, size.Height, rot.GetX(), rot.GetY());
+            return RectangleOps.hD2(offset.X, offset.Y, size.Width, size.Height, rot.GetX(), rot.GetY());
         }
 
         /// <summary>

@@ -327,7 +327,7 @@ namespace W3 {
 					// Partition cells outside the query area are dropped. The set keeps a cell
 					// shared by several edge paths from being counted more than once per query
 					// cell.
-					if (SSU.yS6(current.Bounds, queryCall.Bounds) && hashSet.Add(current)) {
+					if (RectangleOps.yS6(current.Bounds, queryCall.Bounds) && hashSet.Add(current)) {
 						yList.Add(new Area(current));
 					}
 				}
@@ -464,7 +464,7 @@ namespace W3 {
 				var point3 = EdgeGroupPointFinder.GetPreferredPortLocation(node, yList.First, routingData, pOICenter);
 				if (!point3.HasValue) {
 					var bounds = node.Layout.Bounds;
-					if (SSU.xD3(bounds, pOICenter)) {
+					if (RectangleOps.xD3(bounds, pOICenter)) {
 						var vertical = pOICenter.Y - bounds.Y < bounds.Height * 0.5 ? new PointD(pOICenter.X, bounds.Y) : new PointD(pOICenter.X, bounds.Y + bounds.Height);
 						var horizontal = pOICenter.X - bounds.X < bounds.Width * 0.5 ? new PointD(bounds.X, pOICenter.Y) : new PointD(bounds.X + bounds.Width, pOICenter.Y);
 						point3 = PointD.Distance(pOICenter, vertical) < PointD.Distance(pOICenter, horizontal) ? vertical : horizontal;
@@ -735,7 +735,7 @@ namespace W3 {
 				// Nodes marked as obstacles are treated as ordinary nodes. They count as inside
 				// the group only if their bounds are contained in it.
 				if (this.obstacleNodes[node2]) {
-					flag = !SSU.yDY(node.Layout.Bounds, node2.Layout.Bounds);
+					flag = !RectangleOps.yDY(node.Layout.Bounds, node2.Layout.Bounds);
 				} else {
 					flag = !groupContents.Contains(node2);
 				}
@@ -873,7 +873,7 @@ namespace W3 {
 				var rect = EdgeGroupPointFinder.GetInnerBounds(layoutGraph, node2);
 				// Inside a parent group, the box is clamped to the parent's padded interior. This
 				// only happens if that interior meets the node.
-				if (SSU.yS6(rect, nodeBounds)) {
+				if (RectangleOps.yS6(rect, nodeBounds)) {
 					num2 = Math.Max(num2, rect.X);
 					num4 = Math.Max(num4, rect.Y);
 					num3 = Math.Min(num3, rect.X + rect.Width);

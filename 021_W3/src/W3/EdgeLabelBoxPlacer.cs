@@ -357,7 +357,7 @@ namespace W3
       direction.Scale(Distance + labelBox.Width + labelBox.Height);
       PointD pointD = MutableVector2D.MovePoint(point, direction);
       labelBox.SetCenter(pointD.X, pointD.Y);
-      PointD[] array = SSU.RD5(labelBox);
+      PointD[] array = RectangleOps.RD5(labelBox);
       double num2 = double.MaxValue;
       for (int i = 0; i < array.Length; i++)
       {
@@ -390,7 +390,7 @@ namespace W3
       Side side = GetSide(segment);
       IPoint anchor = CalculateAnchor(side, segment, labelBox, nodeLayout, position, atSource, isMiddleSegment);
       labelBox.Anchor = anchor;
-      double nodeDistance = SSU.BSH(nodeBounds, labelBox);
+      double nodeDistance = RectangleOps.BSH(nodeBounds, labelBox);
       RectD bounds = labelBox.Bounds;
       bool tryAlternative = false;
       if (Math.Abs(nodePoint.X - otherPoint.X) > 0.0001 && Math.Abs(nodePoint.Y - otherPoint.Y) > 0.0001 && (nodeDistance < 2.5 || nodeDistance > 6.0))
@@ -409,7 +409,7 @@ namespace W3
         Side alternativeSide = GetAlternativeSide(segment);
         IPoint alternativeAnchor = CalculateAnchor(alternativeSide, segment, labelBox, nodeLayout, position, atSource, isMiddleSegment);
         labelBox.Anchor = alternativeAnchor;
-        double alternativeDistance = SSU.BSH(nodeBounds, labelBox);
+        double alternativeDistance = RectangleOps.BSH(nodeBounds, labelBox);
         // The alternative is dropped if it nearly touches the node, or if it is farther than a
         // primary placement that was not touching.
         if (alternativeDistance < 2.5 || (alternativeDistance > nodeDistance && nodeDistance > 2.5))
@@ -454,7 +454,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(SSU.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
         }
         // The reference point, either the center or the corner nearest the segment, is slid along
         // the axis until it touches the segment's line. Then Distance is added away from it. Value
@@ -493,7 +493,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(SSU.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
         }
         PointD intersection = IntersectWithLine(segment, reference, 1.0, 0.0).Value;
         candidate.MoveBy(intersection.X - reference.X, 0.0);
@@ -528,7 +528,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(SSU.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
         }
         PointD intersection = IntersectWithLine(segment, reference, 0.0, 1.0).Value;
         candidate.MoveBy(0.0, intersection.Y - reference.Y);
@@ -563,7 +563,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(SSU.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
         }
         PointD intersection = IntersectWithLine(segment, reference, 0.0, 1.0).Value;
         candidate.MoveBy(0.0, intersection.Y - reference.Y);

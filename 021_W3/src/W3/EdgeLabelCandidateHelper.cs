@@ -248,11 +248,11 @@ namespace W3
                                     }
                                     if ( preferredPlacement.AllowsSourcePort() )
                                     {
-                                        wgt = Math.Min( wgt, SSU.QS9(newLayout, firstPos) );
+                                        wgt = Math.Min( wgt, RectangleOps.QS9(newLayout, firstPos) );
                                     }
                                     if ( preferredPlacement.AllowsTargetPort() )
                                     {
-                                        wgt = Math.Min( wgt, SSU.QS9(newLayout, lastPos) );
+                                        wgt = Math.Min( wgt, RectangleOps.QS9(newLayout, lastPos) );
                                     }
                                     bFound = wgt < Mgpf.qgpB( graph, owner, preferredPlacement, edgeSegmentsDpKey );
                                 }
@@ -276,8 +276,8 @@ namespace W3
         {
             // Both the top-left and the bottom-right corner of n2 must lie in n1. For axis-aligned
             // boxes this means n2 lies wholly inside.
-            return SSU.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X, n2.Y) &&
-                   SSU.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X + n2.Width, n2.Y + n2.Height);
+            return RectangleOps.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X, n2.Y) &&
+                   RectangleOps.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X + n2.Width, n2.Y + n2.Height);
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace W3
             RectD b = new RectD(node.X-e, node.Y-e, node.Width+2*e, node.Height+2*e);
             foreach (LineSegment ls in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
             {
-                if (!SSU.yDY(b, ls.Bounds))
+                if (!RectangleOps.yDY(b, ls.Bounds))
                 {
                     return false;
                 }
@@ -537,7 +537,7 @@ namespace W3
         /// </summary>
         private static double DistanceToRectangle( RectD r, OrientedRectangle shape )
         {
-            return SSU.BSH(r, shape);
+            return RectangleOps.BSH(r, shape);
         }
 
         /// <summary>
@@ -575,7 +575,7 @@ namespace W3
         private static OrientedRectangle CreateLabelLayout( SizeD labelSize, MutableVector2D vector, double angle )
         {
             MutableVector2D labelDir = angle != 0 ? vector.Rotated(angle) : vector;
-            return SSU.bDW(Origin, labelSize, labelDir);
+            return RectangleOps.bDW(Origin, labelSize, labelDir);
         }
 
         /// <summary>
@@ -685,7 +685,7 @@ namespace W3
                 PointD newCenter = MutableVector2D.MovePoint(pointVal, horzDir);
 
                 orientedLayout.SetCenter( newCenter.X, newCenter.Y );
-                PointD[] cornerAndCenter = SSU.RD5(orientedLayout);
+                PointD[] cornerAndCenter = RectangleOps.RD5(orientedLayout);
                 double distance = MinDistance(edgeSegment, cornerAndCenter);
 
                 MutableVector2D reverseh = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );

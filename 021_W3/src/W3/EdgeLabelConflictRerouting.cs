@@ -613,10 +613,10 @@ namespace W3
             {
                 return true;
             }
-            OrientedRectangle shrunk = SSU.hD2(0, 0, (first.Width - 0.000002), (first.Height - 0.000002), first.UpX, first.UpY);
+            OrientedRectangle shrunk = RectangleOps.hD2(0, 0, (first.Width - 0.000002), (first.Height - 0.000002), first.UpX, first.UpY);
             shrunk.Center = first.GetCenter();
-            PointD[] fCorners = SSU.RD5(shrunk);
-            PointD[] sCorners = SSU.RD5(second);
+            PointD[] fCorners = RectangleOps.RD5(shrunk);
+            PointD[] sCorners = RectangleOps.RD5(second);
             if (ContainsAllCorners(shrunk, sCorners) || ContainsAllCorners(second, fCorners))
             {
                 return true;
@@ -633,7 +633,7 @@ namespace W3
 
         private static bool ContainsAllCorners(IOrientedRectangle r1, PointD[] corners)
         {
-            return SSU.PDL(r1, corners[0], 0) && SSU.PDL(r1, corners[1], 0) && SSU.PDL(r1, corners[2], 0) && SSU.PDL(r1, corners[3], 0);
+            return RectangleOps.PDL(r1, corners[0], 0) && RectangleOps.PDL(r1, corners[1], 0) && RectangleOps.PDL(r1, corners[2], 0) && RectangleOps.PDL(r1, corners[3], 0);
         }
 
         private sealed class SelfCrossingVisitor : OverlapSweep.IOverlapHandler

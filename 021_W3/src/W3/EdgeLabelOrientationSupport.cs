@@ -397,7 +397,7 @@ namespace W3
         {
             MutableVector2D rotation = TransformToSegment(label.pQF, segmentDirection);
             OrientedRectangle orientedRectangle = label.DQa;
-            SSU.bDg(orientedRectangle, rotation.GetX(), rotation.GetY());
+            RectangleOps.bDg(orientedRectangle, rotation.GetX(), rotation.GetY());
             label.DQa = orientedRectangle;
         }
 

@@ -24,7 +24,7 @@ namespace W3 {
 			RectD targetBox = atSource ? CreateTinyRect(edge.TargetPortLocation) : edge.Target.Layout.Bounds;
 			// Gives up when the node box already overlaps the opposite end's tiny rectangle, so
 			// the end points stay as they are.
-			if (atSource && SSU.yDY(sourceBox, targetBox) || !atSource && SSU.yDY(targetBox, sourceBox)) {
+			if (atSource && RectangleOps.yDY(sourceBox, targetBox) || !atSource && RectangleOps.yDY(targetBox, sourceBox)) {
 				return false;
 			}
 			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
@@ -32,7 +32,7 @@ namespace W3 {
 			PointD port = atSource ? edge.SourcePortLocation : edge.TargetPortLocation;
 			// A port whose 1.02-wide square around it misses the node box is off the border; it is
 			// snapped along the end segment's axis instead of being clipped.
-			if (!SSU.yS6(new RectD(port.X - 0.51, port.Y - 0.51, 1.02, 1.02), nodeBox)) {
+			if (!RectangleOps.yS6(new RectD(port.X - 0.51, port.Y - 0.51, 1.02, 1.02), nodeBox)) {
 				PointD next = atSource ? GraphPathHelpers.GetFirstSegment(edge).SecondEndPoint : GraphPathHelpers.GetLastSegment(edge).FirstEndPoint;
 				PointD? newPort = null;
 				// For an end segment on one vertical line, the port keeps its X and moves to the

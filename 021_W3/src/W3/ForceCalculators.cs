@@ -452,8 +452,8 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double g = 1;
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
-			double l = Math.Abs(SSU.lSp(k) - u.eyE7());
-			double o = Math.Abs(SSU.tSF(k) - u.EyE5());
+			double l = Math.Abs(RectangleOps.lSp(k) - u.eyE7());
+			double o = Math.Abs(RectangleOps.tSF(k) - u.EyE5());
 			double p = m - u.Width / 2;
 			double q = n - u.Height / 2;
 			// This ratio is only ever lowered from 1, so nodes are never enlarged. A node sitting
@@ -463,11 +463,11 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			g = Math.Min(g, q / o);
 		}
 		if (e < 1 || g < 1) {
-			this.Scale(a, b, SSU.lSp(k), SSU.tSF(k), e, g);
+			this.Scale(a, b, RectangleOps.lSp(k), RectangleOps.tSF(k), e, g);
 		}
 		zaldaNia.Geometry.RectD h = this.GetBounds(a, b);
-		double i = SSU.lSp(this.bounds) - SSU.lSp(h);
-		double j = SSU.tSF(this.bounds) - SSU.tSF(h);
+		double i = RectangleOps.lSp(this.bounds) - RectangleOps.lSp(h);
+		double j = RectangleOps.tSF(this.bounds) - RectangleOps.tSF(h);
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
@@ -481,7 +481,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		// A box with zero width or height is tested by its two corner points, apparently to avoid
 		// the degenerate case in the rectangle containment test.
 		if (b.Height == 0 || b.Width == 0) {
-			return SSU.SDE(a, b.X, b.Y) && SSU.SDE(a, b.X + b.Width, b.Y + b.Height);
+			return RectangleOps.SDE(a, b.X, b.Y) && RectangleOps.SDE(a, b.X + b.Width, b.Y + b.Height);
 		}else {
 			return a.Contains(b);
 		}
@@ -1098,7 +1098,7 @@ internal static class GeometryUtil {
 			double p = m[0].Y;
 			// The single hit is measured to c,d when that point lies in the box, and to e,g
 			// otherwise.
-			if (SSU.dDA(a.X, a.Y, b.X - a.X, b.Y - a.Y, c, d)) {
+			if (RectangleOps.dDA(a.X, a.Y, b.X - a.X, b.Y - a.Y, c, d)) {
 				return PointD.Distance(o, p, c, d);
 			}
 			return PointD.Distance(o, p, e, g);

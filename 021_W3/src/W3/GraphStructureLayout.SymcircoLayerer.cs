@@ -156,7 +156,7 @@ namespace W3
       circlePlacer.XgDE(IsAutomaticRadius());
       // Shifts all nodes so the bounding box starts at the origin before the circle placer runs.
       RectD bounds = LayoutGeometry.Qjy(workGraph.Nodes);
-      PointD upperLeft = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
+      PointD upperLeft = new PointD(RectangleOps.lSp(bounds), RectangleOps.tSF(bounds));
       double xOffset = upperLeft.X;
       double yOffset = upperLeft.Y;
       foreach (Node node in workGraph.Nodes)
@@ -857,7 +857,7 @@ namespace W3
           return HylE.Layout.Bounds.DistanceTo(Fyl3.Layout.Bounds) < distance;
         }
 
-        return SSU.yS6(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
+        return RectangleOps.yS6(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
       }
     }
 

@@ -144,8 +144,8 @@ namespace W3
             var b = CalculateNodeBounds(infos, true);
             if (b != null)
             {
-                var centerX = SSU.lSp(b.Value);
-                var centerY = SSU.tSF(b.Value);
+                var centerX = RectangleOps.lSp(b.Value);
+                var centerY = RectangleOps.tSF(b.Value);
                 MoveTo(centerX, centerY);
             }
         }
@@ -176,8 +176,8 @@ namespace W3
             //calculate the difference between the centers of the old and new group bounds
             double oldCenterX = (groupLeft + (0.5 * groupWidth));
             double oldCenterY = (groupTop + (0.5 * groupHeight));
-            double deltaX = oldCenterX - SSU.lSp(groupBounds.Value);
-            double deltaY = oldCenterY - SSU.tSF(groupBounds.Value);
+            double deltaX = oldCenterX - RectangleOps.lSp(groupBounds.Value);
+            double deltaY = oldCenterY - RectangleOps.tSF(groupBounds.Value);
 
             foreach (Node node in groupNodes)
             {
@@ -239,7 +239,7 @@ namespace W3
                     return false;
                 }
                 var gb = groupBounds.Value;
-                if (gb.X < groupLeft - 1E-3 || gb.Y < groupTop - 1E-3 || SSU.ySh(gb) > groupLeft + groupWidth + 1E-3 || SSU.TSV(gb) > groupTop + groupHeight + 1E-3)
+                if (gb.X < groupLeft - 1E-3 || gb.Y < groupTop - 1E-3 || RectangleOps.ySh(gb) > groupLeft + groupWidth + 1E-3 || RectangleOps.TSV(gb) > groupTop + groupHeight + 1E-3)
                 {
                     Invalidate();
                     return true;
@@ -394,13 +394,13 @@ namespace W3
                 if (nodeBounds.Value.Width <= originalWidth && width > originalWidth)
                 {
                     // only nodes fit
-                    newLeft = SSU.lSp(nodeBounds.Value) - originalWidth / 2.0;
+                    newLeft = RectangleOps.lSp(nodeBounds.Value) - originalWidth / 2.0;
                     width = originalWidth;
                 }
                 if (nodeBounds.Value.Height <= originalHeight && height > originalHeight)
                 {
                     // only nodes fit
-                    newTop = SSU.tSF(nodeBounds.Value) - originalHeight / 2.0;
+                    newTop = RectangleOps.tSF(nodeBounds.Value) - originalHeight / 2.0;
                     height = originalHeight;
                 }
 

@@ -483,7 +483,7 @@ namespace W3
 
                 // Segment-against-rotated-rectangle test with a tolerance of 1e-8, applied to the
                 // label's widened rectangle.
-                if (SSU.ISq(labelObject.GetRectangle(), segment, 1e-8))
+                if (RectangleOps.ISq(labelObject.GetRectangle(), segment, 1e-8))
                 {
                     Edge edge = segmentObject.GetEdge();
                     LabelAndLayout label = labelObject.GetLabel();
@@ -561,7 +561,7 @@ namespace W3
                 {
                     continue;
                 }
-                if (SSU.yS6(bounds, other.Bounds))
+                if (RectangleOps.yS6(bounds, other.Bounds))
                 {
                     collector.OnOverlap(candidate, other);
                 }

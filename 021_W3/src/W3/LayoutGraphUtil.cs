@@ -254,8 +254,8 @@ namespace W3
 
             double num = Math.Min(a.X, b.X);
             double num2 = Math.Min(a.Y, b.Y);
-            double num3 = Math.Max(SSU.ySh(a), b.X);
-            double num4 = Math.Max(SSU.TSV(a), b.Y);
+            double num3 = Math.Max(RectangleOps.ySh(a), b.X);
+            double num4 = Math.Max(RectangleOps.TSV(a), b.Y);
             a.SetShape(num, num2, num3 - num, num4 - num2);
         }
 
@@ -275,8 +275,8 @@ namespace W3
 
             double num = Math.Min(a.X, b.X);
             double num2 = Math.Min(a.Y, b.Y);
-            double num3 = Math.Max(SSU.ySh(a), b.GetMaxX());
-            double num4 = Math.Max(SSU.TSV(a), b.GetMaxY());
+            double num3 = Math.Max(RectangleOps.ySh(a), b.GetMaxX());
+            double num4 = Math.Max(RectangleOps.TSV(a), b.GetMaxY());
             a.SetShape(num, num2, num3 - num, num4 - num2);
         }
 
@@ -310,8 +310,8 @@ namespace W3
 
             double num5 = Math.Min(a.X, num);
             double num6 = Math.Min(a.Y, num2);
-            double num7 = Math.Max(SSU.ySh(a), num + num3);
-            double num8 = Math.Max(SSU.TSV(a), num2 + num4);
+            double num7 = Math.Max(RectangleOps.ySh(a), num + num3);
+            double num8 = Math.Max(RectangleOps.TSV(a), num2 + num4);
             a.SetShape(num5, num6, num7 - num5, num8 - num6);
         }
 
@@ -553,7 +553,7 @@ namespace W3
                 PointD center = rect.Center;
                 // Reversing the up vector turns the box by 180 degrees; the center is saved and
                 // set back so it stays in place.
-                SSU.bDg(rect, -rect.UpX, -upY);
+                RectangleOps.bDg(rect, -rect.UpX, -upY);
                 rect.Center = center;
                 return true;
             }

@@ -615,7 +615,7 @@ namespace W3
       {
         var sourceBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source);
         var targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target);
-        var borderDistance = SSU.WSC(sourceBounds, targetBounds);
+        var borderDistance = RectangleOps.WSC(sourceBounds, targetBounds);
         var edgeRouterDescriptor = edgeDataProvider.GetEdgeDescriptor(edge);
         if (edgeRouterDescriptor != null)
         {
@@ -1125,7 +1125,7 @@ namespace W3
             var nextPoint = (PointD)e.Next();
             // Only the first two points are taken unconditionally. Later points must lie within
             // 100 units of the common node's bounds, so the trunk does not run far from the node.
-            if (optimizedPoints.Count >= 2 && !SSU.xD3(offsetBorderNodeShape, nextPoint))
+            if (optimizedPoints.Count >= 2 && !RectangleOps.xD3(offsetBorderNodeShape, nextPoint))
             {
               break;
             }
@@ -1310,7 +1310,7 @@ namespace W3
     {
       // Points already inside the border are kept. Otherwise each coordinate is clamped on its
       // own, so the point moves to the nearest spot on the border.
-      if (!border.HasValue || SSU.SDE(border.Value, point.X, point.Y))
+      if (!border.HasValue || RectangleOps.SDE(border.Value, point.X, point.Y))
       {
         return point;
       }

@@ -158,7 +158,7 @@ namespace W3
 				foreach (LayoutPortCandidate item in nodePortCandidatesForEdge)
 				{
 					PointD location = portCandidates.vWqr(item, false);
-					if (SSU.xD3(nodeBounds, location))
+					if (RectangleOps.xD3(nodeBounds, location))
 					{
 						return true;
 					}
@@ -171,7 +171,7 @@ namespace W3
 			RectD bounds2 = node.Layout.Bounds;
 			// Widens the node by 1E-06 on each side so that a node touching the target bounds
 			// still counts as enclosed.
-			return SSU.yDY(new RectD(bounds2.X - 1E-06, bounds2.Y - 1E-06, bounds2.Width + 2E-06, bounds2.Height + 2E-06), bounds);
+			return RectangleOps.yDY(new RectD(bounds2.X - 1E-06, bounds2.Y - 1E-06, bounds2.Width + 2E-06, bounds2.Height + 2E-06), bounds);
 		}
 		private Node FindEnteredNode(IList<Node> previousNodes, IList<Node> nextNodes)
 		{

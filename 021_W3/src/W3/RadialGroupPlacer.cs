@@ -398,7 +398,7 @@ namespace W3
 
 		private Pair GetLabelBorders(IOrientedRectangle labelLayout, PointD center, PointD lowerTangent, PointD higherTangent, double lowerAngle, double higherAngle, bool asBorderLines)
 		{
-			PointD[] corners = SSU.RD5(labelLayout);
+			PointD[] corners = RectangleOps.RD5(labelLayout);
 			double minDistance = double.MaxValue;
 			double maxDistance = (double.MinValue);
 			double lower = lowerAngle;
@@ -514,7 +514,7 @@ namespace W3
 						double upAngle = zaldaNia.Layout.Grouping.RadialGroupLayout.a7Br(anchor,reference,anchor.CXw3(up.GetX(),up.GetY()));
 						upAngle = MutableVector2D.PXJW(upAngle,angle);
 						up = new MutableVector2D(System.Math.Cos(upAngle),System.Math.Sin(upAngle));
-						OrientedRectangle newLayout = SSU.bDW(anchors[index],layout.GetSize(),up);
+						OrientedRectangle newLayout = RectangleOps.bDW(anchors[index],layout.GetSize(),up);
 						labels[index].Layout = newLayout;
 					}
 				}

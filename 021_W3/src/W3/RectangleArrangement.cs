@@ -695,8 +695,8 @@ namespace W3 {
 		       {
                     MutableRectangle rect = rects[i].cXF4();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
-                    right = System.Math.Max(right, SSU.ySh(rect));
-                    bottom = System.Math.Max(bottom, SSU.TSV(rect));
+                    right = System.Math.Max(right, RectangleOps.ySh(rect));
+                    bottom = System.Math.Max(bottom, RectangleOps.TSV(rect));
                     if (++column >= columns) {
                         row++;
                         column = 0;
@@ -707,8 +707,8 @@ namespace W3 {
                 {
                     MutableRectangle rect = rects[i].cXF4();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
-                    right = System.Math.Max(right, SSU.ySh(rect));
-                    bottom = System.Math.Max(bottom, SSU.TSV(rect));
+                    right = System.Math.Max(right, RectangleOps.ySh(rect));
+                    bottom = System.Math.Max(bottom, RectangleOps.TSV(rect));
                     if (++row >= rows) {
                         column++;
                         row = 0;

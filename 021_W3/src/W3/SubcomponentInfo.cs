@@ -88,8 +88,8 @@ namespace W3
                 }
                 originalBounds = LayoutGeometry.Qjy(nodes.ToArray());
                 referenceNode.Layout.SetSize(1d, 1d);
-                double cy = SSU.tSF(originalBounds);
-                referenceNode.Layout.SetCenter(SSU.lSp(originalBounds), cy);
+                double cy = RectangleOps.tSF(originalBounds);
+                referenceNode.Layout.SetCenter(RectangleOps.lSp(originalBounds), cy);
             }
         }
 

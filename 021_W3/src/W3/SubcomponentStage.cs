@@ -1460,7 +1460,7 @@ namespace W3
             for (int i = 0; i < labels.Length; i++)
             {
                 IOrientedRectangle labelLayout = labels[i].Layout;
-                offsets[i] = new EQJ(SSU.tDX(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
+                offsets[i] = new EQJ(RectangleOps.tDX(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
                     labels[i], null);
             }
 
@@ -2753,7 +2753,7 @@ namespace W3
             bool vertical = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
                             d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
             double layoutMin = vertical ? layout.Y : layout.X, layoutMax = vertical ? layout.Y + layout.Height : layout.X + layout.Width, boundsMin = vertical ? bounds.Y : bounds.X,
-                boundsMax = vertical ? SSU.TSV(bounds) : SSU.ySh(bounds);
+                boundsMax = vertical ? RectangleOps.TSV(bounds) : RectangleOps.ySh(bounds);
             return IntervalsOverlap(layoutMin, layoutMax, boundsMin, boundsMax);
         }
 
@@ -2799,22 +2799,22 @@ namespace W3
             if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Left;
-                actualBefore = SSU.lSp(bounds) < anchor.Layout.CenterX;
+                actualBefore = RectangleOps.lSp(bounds) < anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Right;
-                actualBefore = SSU.lSp(bounds) > anchor.Layout.CenterX;
+                actualBefore = RectangleOps.lSp(bounds) > anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Bottom;
-                actualBefore = SSU.tSF(bounds) > anchor.Layout.CenterY;
+                actualBefore = RectangleOps.tSF(bounds) > anchor.Layout.CenterY;
             }
             else
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Top;
-                actualBefore = SSU.tSF(bounds) < anchor.Layout.CenterY;
+                actualBefore = RectangleOps.tSF(bounds) < anchor.Layout.CenterY;
             }
 
             if (expectedBefore != actualBefore)
@@ -2827,13 +2827,13 @@ namespace W3
             {
                 bool onLeft = subcomponent.GetExternalPorts() == PortSides.Left;
                 gapStart = onLeft ? bounds.X : anchor.Layout.X + anchor.Layout.Width;
-                gapEnd = onLeft ? anchor.Layout.X : SSU.ySh(bounds);
+                gapEnd = onLeft ? anchor.Layout.X : RectangleOps.ySh(bounds);
             }
             else
             {
                 bool onTop = subcomponent.GetExternalPorts() == PortSides.Top;
                 gapStart = onTop ? bounds.Y : anchor.Layout.Y + anchor.Layout.Height;
-                gapEnd = onTop ? anchor.Layout.Y : SSU.TSV(bounds);
+                gapEnd = onTop ? anchor.Layout.Y : RectangleOps.TSV(bounds);
             }
 
             double layerCenter;
@@ -2961,7 +2961,7 @@ namespace W3
 
         private bool IsBeforeBounds(bool horizontal, RectD bounds, Node node)
         {
-            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? SSU.lSp(bounds) : SSU.tSF(bounds);
+            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? RectangleOps.lSp(bounds) : RectangleOps.tSF(bounds);
             return this.Precedes(nodeCenter, boundsCenter);
         }
 

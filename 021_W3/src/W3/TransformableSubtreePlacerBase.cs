@@ -664,9 +664,9 @@ namespace W3
 				{
 					var bounds = GetBounds(shapes);
 					var box = rootShape.X0r();
-					// The root's center moves onto the value SSU.lSp derives from the children's
+					// The root's center moves onto the value RectangleOps.lSp derives from the children's
 					// combined box.
-					rootShape.a0V(-(box.BNeu() + box.iNeR()) * 0.5 + SSU.lSp(bounds));
+					rootShape.a0V(-(box.BNeu() + box.iNeR()) * 0.5 + RectangleOps.lSp(bounds));
 				}
 				public override String ToString()
 				{
@@ -744,8 +744,8 @@ namespace W3
 				{
 					var box = rootShape.X0r();
 					var bounds = GetBounds(shapes);
-					// The root starts spacing past the value SSU.ySh gives for the children's box.
-					rootShape.a0V(-box.BNeu() + (SSU.ySh(bounds) + spacing));
+					// The root starts spacing past the value RectangleOps.ySh gives for the children's box.
+					rootShape.a0V(-box.BNeu() + (RectangleOps.ySh(bounds) + spacing));
 				}
 				public override String ToString()
 				{
@@ -772,9 +772,9 @@ namespace W3
 				{
 					var box = rootShape.X0r();
 					var bounds = GetBounds(shapes);
-					// The root's right side lines up with the value SSU.ySh gives for the
+					// The root's right side lines up with the value RectangleOps.ySh gives for the
 					// children's box.
-					rootShape.a0V(-box.BNeu() + SSU.ySh(bounds) - box.Width);
+					rootShape.a0V(-box.BNeu() + RectangleOps.ySh(bounds) - box.Width);
 				}
 				public override String ToString()
 				{

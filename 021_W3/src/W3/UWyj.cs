@@ -742,7 +742,7 @@ namespace W3
                 {
                     // Segments of the same edge, of grouped edges and of the same bus never
                     // conflict with a label.
-                    return !AreGrouped(segment.P5x4(), label.GetEdge()) && SSU.ISq(label.GetLayout(), segment.k58W(), -0.51);
+                    return !AreGrouped(segment.P5x4(), label.GetEdge()) && RectangleOps.ISq(label.GetLayout(), segment.k58W(), -0.51);
                 }
             }
             else if (other is NodeObstacle nodeObstacle && nodeObstacle.IsGroup && IgnoresGroupNode(label, nodeObstacle))
@@ -760,10 +760,10 @@ namespace W3
             }
             // Shrinking by 2·TWNB makes rectangles that only touch along a side not count as
             // intersecting.
-            OrientedRectangle shrunk = SSU.hD2(0.0, 0.0, first.Width - 2.0 * TWNB, first.Height - 2.0 * TWNB, first.UpX, first.UpY);
+            OrientedRectangle shrunk = RectangleOps.hD2(0.0, 0.0, first.Width - 2.0 * TWNB, first.Height - 2.0 * TWNB, first.UpX, first.UpY);
             shrunk.Center = first.GetCenter();
-            PointD[] shrunkCorners = SSU.RD5(shrunk);
-            PointD[] corners = SSU.RD5(second);
+            PointD[] shrunkCorners = RectangleOps.RD5(shrunk);
+            PointD[] corners = RectangleOps.RD5(second);
             // Full containment is tested first, because the side tests below find no crossing when
             // one rectangle lies wholly inside the other.
             if (ContainsAllPoints(shrunk, corners) || ContainsAllPoints(second, shrunkCorners))
@@ -775,7 +775,7 @@ namespace W3
 
         private static bool ContainsAllPoints(IOrientedRectangle rectangle, PointD[] points)
         {
-            return SSU.PDL(rectangle, points[0], 0.0) && SSU.PDL(rectangle, points[1], 0.0) && SSU.PDL(rectangle, points[2], 0.0) && SSU.PDL(rectangle, points[3], 0.0);
+            return RectangleOps.PDL(rectangle, points[0], 0.0) && RectangleOps.PDL(rectangle, points[1], 0.0) && RectangleOps.PDL(rectangle, points[2], 0.0) && RectangleOps.PDL(rectangle, points[3], 0.0);
         }
 
         private bool IgnoresGroupNode(EdgeLabelObstacle label, NodeObstacle groupNode)
@@ -936,7 +936,7 @@ namespace W3
             IOrientedRectangle layout = label.GetLayout();
             // Labels are shrunk by 0.51 so that obstacles merely touching the label border are not
             // reported.
-            OrientedRectangle shrunk = SSU.hD2(0.0, 0.0, layout.Width - 0.51, layout.Height - 0.51, layout.UpX, layout.UpY);
+            OrientedRectangle shrunk = RectangleOps.hD2(0.0, 0.0, layout.Width - 0.51, layout.Height - 0.51, layout.UpX, layout.UpY);
             shrunk.Center = layout.GetCenter();
             return shrunk;
         }
@@ -1487,7 +1487,7 @@ namespace W3
 
         private static double GetDistance(IOrientedRectangle layout, LineSegment line)
         {
-            PointD[] corners = SSU.RD5(layout);
+            PointD[] corners = RectangleOps.RD5(layout);
             PointD start = line.FirstEndPoint;
             PointD end = line.SecondEndPoint;
             double distance = GetSegmentDistance(corners[0], corners[1], start, end, true);
@@ -1569,14 +1569,14 @@ namespace W3
         internal bool pWNv(RectD bounds, J5xs segment)
         {
             LineSegment line = segment.U58X;
-            return SSU.xD3(bounds, line.FirstEndPoint) && SSU.xD3(bounds, line.SecondEndPoint);
+            return RectangleOps.xD3(bounds, line.FirstEndPoint) && RectangleOps.xD3(bounds, line.SecondEndPoint);
         }
 
         internal bool XWNU(Node node, RectD bounds)
         {
             RectD nodeBounds = node.Layout.Bounds;
             // Used to count end nodes of an edge relative to group bounds.
-            return SSU.yDY(bounds, nodeBounds);
+            return RectangleOps.yDY(bounds, nodeBounds);
         }
 
         internal int qWNn(Edge edge, RectD bounds)
@@ -2167,7 +2167,7 @@ namespace W3
 
             private bool CrossesNodeLabel(J5xs segment, NodeLabelObstacle label)
             {
-                return SSU.ISq(label.GetLayout(), segment.k58W(), owner.TWNB);
+                return RectangleOps.ISq(label.GetLayout(), segment.k58W(), owner.TWNB);
             }
 
             public IntersectionHandler(UWyj owner)

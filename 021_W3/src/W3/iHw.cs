@@ -1329,7 +1329,7 @@ namespace W3 {
 		}
 
 		private Direction? GetFlowDirection(Node node, PointD source, PointD target) {
-			if(SSU.xD3(node.Layout.Bounds, target)) {
+			if(RectangleOps.xD3(node.Layout.Bounds, target)) {
 				return null;
 			}
 
@@ -1845,11 +1845,11 @@ namespace W3 {
 		/// </summary>
 		private static bool TriangleIntersects(PointD cp, PointD fsP, PointD thP, RectD bBox, RectD obj) {
 			//check, whether the bounding box of the three points intersects the bb of the object
-			if(!SSU.yS6(obj,bBox)) {
+			if(!RectangleOps.yS6(obj,bBox)) {
 				return false;
 			}
 				
-			bool p = SSU.xD3(obj, cp) || SSU.xD3(obj, fsP) || SSU.xD3(obj, thP)
+			bool p = RectangleOps.xD3(obj, cp) || RectangleOps.xD3(obj, fsP) || RectangleOps.xD3(obj, thP)
 					|| LineSegment.BoxIntersectsSegment(obj, cp, fsP)
 					|| LineSegment.BoxIntersectsSegment(obj, fsP, thP)
 					|| LineSegment.BoxIntersectsSegment(obj, thP, cp);
@@ -2210,9 +2210,9 @@ namespace W3 {
 				EQJ[] labels = MNoa(n);
 				if(labels != null) {
 					foreach(EQJ jqp in labels) {
-						OrientedRectangle orientedRectangle = SSU.tDX(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
+						OrientedRectangle orientedRectangle = RectangleOps.tDX(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
 						// Labels already inside the node bounds add nothing as obstacles.
-						if(SSU.yDY(geomN, orientedRectangle.Bounds)) {
+						if(RectangleOps.yDY(geomN, orientedRectangle.Bounds)) {
 							continue;
 						}
 						LabelObstacle lab = new LabelObstacle(orientedRectangle, n, actNod);
@@ -2571,7 +2571,7 @@ namespace W3 {
 
 		private static bool IsOutside(PointD p, i5A6 v) {
 			RectD r = v.d5E5;
-			return !W3.SSU.dDA(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
+			return !W3.RectangleOps.dDA(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
 		}
 
 		private void ConnectOverlapping(YList<SweepObject> cur, SweepObject so) {
@@ -2716,7 +2716,7 @@ namespace W3 {
 							}
 
 						} else {
-							PointD[] corners = SSU.RD5(h);
+							PointD[] corners = RectangleOps.RD5(h);
 							foreach(PointD corner in corners) {
 								this.yHK(e, corner.GetProjectionOnSegment(start, end));
 							}
@@ -2875,10 +2875,10 @@ namespace W3 {
 		}
 
 		private double GetDistance(OrientedRectangle a, LineSegment b) {
-			if(SSU.ISq(a,b,0)) {
+			if(RectangleOps.ISq(a,b,0)) {
 				return 0d;
 			}
-			PointD[] corners = SSU.RD5(a);
+			PointD[] corners = RectangleOps.RD5(a);
 			return Math.Min(Math.Min(Math.Min(GetDistanceToLine(b, corners[0]), GetDistanceToLine(b, corners[1])), GetDistanceToLine(b, corners[2])), GetDistanceToLine(b, corners[3]));
 		}
 

@@ -24,9 +24,9 @@ namespace W3
 			// Lines reach beyond the other nodes by the moved bounds times the node count plus the
 			// margin, e.g. 10 nodes and width 20 add 200 on each side.
 			double minX = boundingBox.X - graph.Nodes.Count * movedBounds.Width - additionalModelMargin;
-			double maxX = SSU.ySh(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
+			double maxX = RectangleOps.ySh(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
 			double minY = boundingBox.Y - graph.Nodes.Count * movedBounds.Height - additionalModelMargin;
-			double maxY = SSU.TSV(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
+			double maxY = RectangleOps.TSV(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
 			bool hasHorizontalLine = false;
 			foreach (Node movedNode in movedNodes.GetNodeList())
 			{
@@ -41,7 +41,7 @@ namespace W3
 					// offset are skipped.
 					if (usedYOffsets.Add(dy))
 					{
-						double y = SSU.tSF(movedBounds) + dy;
+						double y = RectangleOps.tSF(movedBounds) + dy;
 						RectD bounds = area.Bounds;
 						if (y >= bounds.Y && y <= bounds.Y + bounds.Height)
 						{
@@ -65,7 +65,7 @@ namespace W3
 					{
 						continue;
 					}
-					double x = SSU.lSp(movedBounds) + dx;
+					double x = RectangleOps.lSp(movedBounds) + dx;
 					RectD bounds2 = area.Bounds;
 					if (x >= bounds2.X && x <= bounds2.X + bounds2.Width)
 					{

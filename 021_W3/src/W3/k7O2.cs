@@ -470,7 +470,7 @@ namespace W3
 				return new double[2]
 				{
 					rectD.Y,
-					SSU.TSV(rectD)
+					RectangleOps.TSV(rectD)
 				};
 			}
 			return base.UNo9();

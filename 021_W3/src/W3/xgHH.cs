@@ -758,7 +758,7 @@ namespace W3
                     }
                     {
                         var lastColumn = support.columns[support.columns.Length - 1];
-                        var width = Math.Max(lastColumn.MinimumWidth, SSU.ySh(bounds) + lastColumn.RightPadding - lastColumn.Position);
+                        var width = Math.Max(lastColumn.MinimumWidth, RectangleOps.ySh(bounds) + lastColumn.RightPadding - lastColumn.Position);
                         lastColumn.Width = width;
                     }
                     {
@@ -770,7 +770,7 @@ namespace W3
                     }
                     {
                         var lastRow = support.rows[support.rows.Length - 1];
-                        var height = Math.Max(lastRow.MinimumHeight, SSU.TSV(bounds) + lastRow.BottomPadding - lastRow.Position);
+                        var height = Math.Max(lastRow.MinimumHeight, RectangleOps.TSV(bounds) + lastRow.BottomPadding - lastRow.Position);
                         lastRow.Height = height;
                     }
 

@@ -32,7 +32,7 @@ namespace W3
   using zaldaNia.Geometry;
 
   /// <summary>Oriented rectangles from anchors and up vectors.</summary>
-  internal static class SSU
+  internal static class RectangleOps
   {
     /// <summary>The oriented rectangle with the given anchor, size and up vector.</summary>
     internal static OrientedRectangle hD2(double anchorX, double anchorY, double width, double height, double upX, double upY)

@@ -89,8 +89,8 @@ namespace zaldaNia.Layout.Grouping
                 double y = node.Layout.Y;
                 double minX = Math.Min(rectangle.X, x);
                 double minY = Math.Min(rectangle.Y, y);
-                double maxX = Math.Max(SSU.ySh(rectangle), x + node.Layout.Width);
-                double maxY = Math.Max(SSU.TSV(rectangle), y + node.Layout.Height);
+                double maxX = Math.Max(RectangleOps.ySh(rectangle), x + node.Layout.Width);
+                double maxY = Math.Max(RectangleOps.TSV(rectangle), y + node.Layout.Height);
                 RectangleExtensions.SetShape(rectangle, minX, minY, maxX - minX, maxY - minY);
                 cursor.Next();
             }
@@ -220,7 +220,7 @@ namespace zaldaNia.Layout.Grouping
 
             MutableRectangle rectangle = new MutableRectangle(minX, minY, maxX - minX, maxY - minY);
             MutableRectangle rectangle2 = new MutableRectangle(bounds);
-            SSU.mDu(bounds, rectangle, rectangle2);
+            RectangleOps.mDu(bounds, rectangle, rectangle2);
             return rectangle2;
         }
 
