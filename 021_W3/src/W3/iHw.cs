@@ -124,18 +124,18 @@ namespace W3 {
 		private class CurveGroup {
 			internal readonly List<CurveSegment> curves;
 			internal int iterations;
-			internal readonly List<t5AO> originals;
+			internal readonly List<EdgeSubpath> originals;
 
-			internal CurveGroup(t5AO firstSegment, t5AO secondSegment) {
+			internal CurveGroup(EdgeSubpath firstSegment, EdgeSubpath secondSegment) {
 				curves = new List<CurveSegment>(3);
-				originals = new List<t5AO>(3);
+				originals = new List<EdgeSubpath>(3);
 				originals.Add(firstSegment);
 				if (secondSegment != null) {
 					originals.Add(secondSegment);
 				}
 			}
 
-			internal CurveGroup(t5AO firstSegment, t5AO secondSegment, t5AO thirdSegment)
+			internal CurveGroup(EdgeSubpath firstSegment, EdgeSubpath secondSegment, EdgeSubpath thirdSegment)
 				: this(firstSegment, secondSegment) {
 				if (thirdSegment != null) {
 					originals.Add(thirdSegment);
@@ -224,7 +224,7 @@ namespace W3 {
 			internal abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, PointD p0, PointD p1,
 			X5AN pathAdjacency);
 
-			internal abstract X5AN jNJG(t5AO other, t5AO[][] fbl);
+			internal abstract X5AN jNJG(EdgeSubpath other, EdgeSubpath[][] fbl);
 
 			public abstract RectD Bounds { get; }
 		}
@@ -233,7 +233,7 @@ namespace W3 {
 		/// Represents the computed path for a subpath of an edge.
 		/// A list of these paths defines the final edge routing.
 		/// </summary>
-		internal class t5AO : SweepLineObstacle {
+		internal class EdgeSubpath : SweepLineObstacle {
 
 			internal double z5Ab;
 			internal double Q5Aa;
@@ -246,13 +246,13 @@ namespace W3 {
 			private PointD start;
 			private PointD end;
 
-			internal t5AO(Edge edge, double edgeThickness, double sideSegmentNodeMargin) {
+			internal EdgeSubpath(Edge edge, double edgeThickness, double sideSegmentNodeMargin) {
 				this.edge = edge;
 				z5Ab = edgeThickness;
 				Q5Aa = sideSegmentNodeMargin;
 			}
 
-			internal t5AO(Edge edge, PointD begin, PointD end, double edgeThickness,
+			internal EdgeSubpath(Edge edge, PointD begin, PointD end, double edgeThickness,
 				double sideSegmentNodeMargin)
 				: this(edge, edgeThickness, sideSegmentNodeMargin) {
 				b5Ar(begin, end, edgeThickness, sideSegmentNodeMargin);
@@ -333,7 +333,7 @@ namespace W3 {
 				return a == 0 || a < margin;
 			}
 
-			internal override X5AN jNJG(t5AO other, t5AO[][] segmentMap) {
+			internal override X5AN jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
 				if (other.k5Ai() != k5Ai()) {
 					double k = iHw.PKw(Y5AD().X, Y5AD().Y,
 						i5AJ().X, i5AJ().Y,
@@ -350,7 +350,7 @@ namespace W3 {
 				return null;
 			}
 
-			private bool SharesPort(t5AO c, t5AO d) {
+			private bool SharesPort(EdgeSubpath c, EdgeSubpath d) {
 				Edge edge1 = c.k5Ai();
 				Edge edge2 = d.k5Ai();
 				if (edge1 != null && edge2 != null) {
@@ -392,35 +392,35 @@ namespace W3 {
 			}
 		}
 
-		private class CurveSegment : t5AO {
+		private class CurveSegment : EdgeSubpath {
 
-			internal t5AO[] replaced;
+			internal EdgeSubpath[] replaced;
 
 			internal readonly CubicBezierCurve curve;
 
-			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, EdgeSubpath original1)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				curve = path;
-				replaced = new t5AO[] { original1 };
+				replaced = new EdgeSubpath[] { original1 };
 			}
 
-			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, EdgeSubpath original1, EdgeSubpath original2)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null) {
 					throw new ArgumentException("Replaced segment(s) must not be null");
 				}
 				curve = path;
-				replaced = new t5AO[] { original1, original2 };
+				replaced = new EdgeSubpath[] { original1, original2 };
 			}
 
-			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2,
-				t5AO original3)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, EdgeSubpath original1, EdgeSubpath original2,
+				EdgeSubpath original3)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null || original3 == null) {
 					throw new ArgumentException("Replaced segment(s) must not be null");
 				}
 				curve = path;
-				replaced = new t5AO[] { original1, original2, original3 };
+				replaced = new EdgeSubpath[] { original1, original2, original3 };
 			}
 
 			public override double pNJx() {
@@ -511,7 +511,7 @@ namespace W3 {
 					p0.X, p0.Y, p1.X, p1.Y);
 			}
 
-			internal override X5AN jNJG(t5AO other, t5AO[][] segmentMap) {
+			internal override X5AN jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
 				double margin = other.I5AU() * 0.5 - 1e-3;
 				PointD p0 = other.Y5AD();
 				PointD p1 = other.i5AJ();
@@ -624,7 +624,7 @@ namespace W3 {
 				return outerBounds;
 			}
 
-			internal override X5AN jNJG(t5AO a, t5AO[][] segmentMap) {
+			internal override X5AN jNJG(EdgeSubpath a, EdgeSubpath[][] segmentMap) {
 				if (lKi(a, this, segmentMap[a.k5Ai().Index])) {
 					return new X5AN(true, true, true);
 				}
@@ -715,7 +715,7 @@ namespace W3 {
 				return actual.Intersects(p0, p1, margin);
 			}
 
-			internal override X5AN jNJG(t5AO a, t5AO[][] fbl) {
+			internal override X5AN jNJG(EdgeSubpath a, EdgeSubpath[][] fbl) {
 				double margin = a.I5AU() * 0.5 - 1e-3;
 				if (actual.Intersects(a.Y5AD(), a.i5AJ(), margin)) {
 					return new X5AN { l5Am = true, m5AA = true };
@@ -863,7 +863,7 @@ namespace W3 {
 				int sStype = mid.dNJr();
 
 				if (fStype == 5 || sStype == 5) {
-					t5AO cs = fStype == 5 ? (t5AO) head : (t5AO) mid;
+					EdgeSubpath cs = fStype == 5 ? (EdgeSubpath) head : (EdgeSubpath) mid;
 					X5AN o = ((fStype == 5 ? mid : head)).jNJG(cs, router.edgeSegments);
 					if (o != null) {
 						router.mbX(head, mid, o);
@@ -901,7 +901,7 @@ namespace W3 {
 			}
 		}
 
-		private class GridLine : t5AO {
+		private class GridLine : EdgeSubpath {
 			internal GridLine(PointD p0, PointD p1, double a)
 				: base(null, p0, p1, a, 0) {
 			}
@@ -923,7 +923,7 @@ namespace W3 {
 		protected LayoutGrid obY;
 		internal I5EG gb1;
 
-		private t5AO[][] edgeSegments;
+		private EdgeSubpath[][] edgeSegments;
 
 		private readonly FYu<Edge> routedEdges;
 		private LayoutAbortController abortController;
@@ -1030,7 +1030,7 @@ namespace W3 {
 			return routedEdges.IYi() != 0;
 		}
 
-		internal t5AO kHa(Edge edge, int segment) {
+		internal EdgeSubpath kHa(Edge edge, int segment) {
 			return edgeSegments[edge.Index][segment];
 		}
 
@@ -1440,8 +1440,8 @@ namespace W3 {
 				PointD pt = new PointD(layout.X + layout.Width * 0.5,
 					layout.Y + layout.Height * 0.5);
 				PointD pNear;
-				t5AO targetAtLayout;
-				t5AO[] segments = edgeSegments[e.Index];
+				EdgeSubpath targetAtLayout;
+				EdgeSubpath[] segments = edgeSegments[e.Index];
 				if(flagS) {
 					pNear = segments[0].i5AJ();
 					targetAtLayout = segments[0];
@@ -1450,7 +1450,7 @@ namespace W3 {
 					targetAtLayout = segments[segments.Length - 1];
 				}
 				PointD pt1 = GetBorderIntersection(layout.X, layout.Y, layout.Width, layout.Height, pt.X, pt.Y, pNear.X, pNear.Y);
-				ArrayList<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
+				ArrayList<SweepLineObstacle> items = zKo(new EdgeSubpath[]{targetAtLayout});
 				// For the source the first two segments are skipped: segment 0 is the one being
 				// moved and segment 1 shares its end point, so it would always report a touch. For
 				// the target the last two are skipped in the same way.
@@ -1473,7 +1473,7 @@ namespace W3 {
 					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.z5Ab, targetAtLayout.Q5Aa);
 					edges.RemoveAt(i--);
 				} else {
-					t5AO seg = arrived as t5AO;
+					EdgeSubpath seg = arrived as EdgeSubpath;
 					// A hit on another segment of the same edge also ends the attempt for this
 					// edge; only hits on foreign obstacles keep it in the list for another pass.
 					if(seg != null && seg.k5Ai() == e) {
@@ -1771,17 +1771,17 @@ namespace W3 {
 				bool checkedForces = formerForced == null || (!(formerForced.Contains(pt1) ||
 					formerForced.Contains(pt2) || formerForced.Contains(pt3)));
 				if(checkedForces && !HasSharpTurn(cell1.Previous, pt1, pt3)) {
-					t5AO seg1 = this.kHa(c, first);
-					t5AO seg2 = this.kHa(c, second);
+					EdgeSubpath seg1 = this.kHa(c, first);
+					EdgeSubpath seg2 = this.kHa(c, second);
 					// Removes pt2 only when the two turns at pt2 and pt3 bend in opposite
 					// directions (an S-step) and the shortcut pt1-pt3 hits neither a node triangle
 					// nor any collected obstacle.
 					if(pKX(pt1, pt2, pt2, pt3) != pKX(pt2, pt3, pt3, pt4) &&
 						!this.OverlapsNode(c, pt1, pt2, pt3)) {
-						ArrayList<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
+						ArrayList<SweepLineObstacle> obs = this.zKo(new EdgeSubpath[]{seg1, seg2});
 						if(this.FindObstacle(c, pt1, pt3, obs) == null) {
 							li.RemoveCell(cell2);
-							t5AO seg = new t5AO(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
+							EdgeSubpath seg = new EdgeSubpath(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
 							// The two old segments are swapped for the merged one in edgeSegments
 							// and in the sweep graph, so the index-based kHa lookups below stay
 							// aligned with the list.
@@ -1911,8 +1911,8 @@ namespace W3 {
 				PointD i1 = point1.Info;
 				PointD i2 = point2.Info;
 				PointD i3 = point3.Info;
-				t5AO r1 = this.kHa(edge, iteration);
-				t5AO r2 = this.kHa(edge, num);
+				EdgeSubpath r1 = this.kHa(edge, iteration);
+				EdgeSubpath r2 = this.kHa(edge, num);
 				if(forced != null && forced.Contains(i2)) {
 					AddStraightCurve(edge, i1, i2, r1, result, 0);
 				} else {
@@ -1923,7 +1923,7 @@ namespace W3 {
 							PointD aim = (result.Count == 0) ? i1 :
 								result[result.Count - 1].GetEnd();
 							PointD i5 = point3.Next.Info;
-							t5AO a = this.kHa(edge, num + 1);
+							EdgeSubpath a = this.kHa(edge, num + 1);
 							CurveGroup med = this.CreateDoubleBendCurve(edge, aim, i2, i3, i5, r1, r2, a, l);
 							if(med != null) {
 								result.Add(med);
@@ -1937,7 +1937,7 @@ namespace W3 {
 						}
 					}
 					if(!doubleBend) {
-						ArrayList<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
+						ArrayList<SweepLineObstacle> p0 = zKo(new EdgeSubpath[]{r1, r2});
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
@@ -2002,7 +2002,7 @@ namespace W3 {
 			PointD end = edgePath.Last;
 			if(start.DistanceTo(end) > 0.001) {
 				CurveGroup lef = result[result.Count - 1];
-				t5AO v = this.kHa(edge,iteration);
+				EdgeSubpath v = this.kHa(edge,iteration);
 				CurveSegment ser = new CurveSegment(edge, CreateLine(start, end), v);
 				lef.Add(ser, 0);
 				// Avoids adding the last segment twice when the group already ends with it.
@@ -2016,7 +2016,7 @@ namespace W3 {
 			return result;
 		}
 
-		private void AddStraightCurve(Edge e, PointD v0, PointD v1, t5AO seg, List<CurveGroup> re, int d) {
+		private void AddStraightCurve(Edge e, PointD v0, PointD v1, EdgeSubpath seg, List<CurveGroup> re, int d) {
 			CurveGroup inter = new CurveGroup(seg, null);
 			PointD fo = CollectionOps.yR(re) ? v0 : re[re.Count - 1].GetEnd();
 			CurveSegment r = new CurveSegment(e, CreateLine(fo, v1), seg);
@@ -2033,13 +2033,13 @@ namespace W3 {
 			return Math.Abs(dev1 - dev2) < 0.001;
 		}
 
-		private CurveGroup CreateDoubleBendCurve(Edge c, PointD v0, PointD v1, PointD v2, PointD v5, t5AO r1, t5AO r2, t5AO r3, int[] i) {
+		private CurveGroup CreateDoubleBendCurve(Edge c, PointD v0, PointD v1, PointD v2, PointD v5, EdgeSubpath r1, EdgeSubpath r2, EdgeSubpath r3, int[] i) {
 			if(!AreParallel(v0, v1, v2, v5)) {
 				return null;
 			}
 			MutableVector2D dir1 = new MutableVector2D(v0, v1);
 			MutableVector2D dir2 = new MutableVector2D(v5, v2);
-			ArrayList<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
+			ArrayList<SweepLineObstacle> obs = zKo(new EdgeSubpath[]{r1, r2, r3});
 			double rel1 = dir1.Length();
 			double rel2 = dir2.Length();
 			double adj;
@@ -2109,7 +2109,7 @@ namespace W3 {
 					// Notes when the blocking obstacle is a segment of an edge that is itself
 					// being routed, so the edge is later marked blocked and rerouted.
 					if(!hitRoutedEdge && t.dNJr() == 5) {
-						Edge ed2 = ((t5AO) t).k5Ai();
+						Edge ed2 = ((EdgeSubpath) t).k5Ai();
 						if(tKY(ed2)) {
 							if(rNoJ(c)) {
 								hitRoutedEdge = true;
@@ -2192,7 +2192,7 @@ namespace W3 {
 		internal void HKR() {
 			gb1 = new I5EG();
 
-			edgeSegments = new t5AO[Tb5.Edges.Count][];
+			edgeSegments = new EdgeSubpath[Tb5.Edges.Count][];
 
 			IMapper<Node, InsetsD?> nodeInsets = Tb5.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 
@@ -2231,11 +2231,11 @@ namespace W3 {
 				int index = c.Index;
 				// One segment per consecutive point pair; edgeSegments[index] therefore has Count
 				// − 1 entries matching the path order.
-				edgeSegments[index] = new t5AO[li.Count - 1];
+				edgeSegments[index] = new EdgeSubpath[li.Count - 1];
 				PointD? previous = null;
 				foreach(PointD n in li) {
 					if(previous != null) {
-						t5AO seg = new t5AO(c, previous.Value, n, LNoS(c), xNoQ(c));
+						EdgeSubpath seg = new EdgeSubpath(c, previous.Value, n, LNoS(c), xNoQ(c));
 						gb1.A5EQ(seg);
 						edgeSegments[index][wh++] = seg;
 						AddSweepObjects(sweepables, seg);
@@ -2351,11 +2351,11 @@ namespace W3 {
 				return true;
 			}
 			int stype = obj1.dNJr();
-			t5AO os = (t5AO) ((stype == 5) ? obj1 : obj2);
+			EdgeSubpath os = (EdgeSubpath) ((stype == 5) ? obj1 : obj2);
 			SweepLineObstacle other = (stype == 5) ? obj2 : obj1;
 			if(other.dNJr() == 5) {
 				Edge ose1 = os.k5Ai();
-				Edge ose2 = ((t5AO)other).k5Ai();
+				Edge ose2 = ((EdgeSubpath)other).k5Ai();
 				// A segment touching its own edge's segments or labels needs no collision link.
 				if(ReferenceEquals(ose1, ose2)) {
 					return true;
@@ -2373,7 +2373,7 @@ namespace W3 {
 			int index;
 			for(int i = 0; i < ls.Count; i++) {
 				CurveSegment j = ls[i];
-				foreach(t5AO t in j.replaced) {
+				foreach(EdgeSubpath t in j.replaced) {
 					for(int k = 0; k < t.S5AR.S3H(); k++) {
 						o5Ew wq = t.S5AR.G39(k);
 						// The sweep-graph node now holds the curve instead of the replaced
@@ -2386,7 +2386,7 @@ namespace W3 {
 				j.replaced = null;
 			}
 			index = s.Index;
-			edgeSegments[index] = new t5AO[ls.Count];
+			edgeSegments[index] = new EdgeSubpath[ls.Count];
 
 			for(int i = 0; i < edgeSegments[index].Length; ++i) {
 				edgeSegments[index][i] = ls[i];
@@ -2399,8 +2399,8 @@ namespace W3 {
 		/// CreateCurves start again from a clean state.
 		/// </summary>
 		private void RestoreSegments(Edge edge, List<CurveGroup> li) {
-			ArrayList<t5AO> b = new ArrayList<t5AO>();
-			t5AO previous = null;
+			ArrayList<EdgeSubpath> b = new ArrayList<EdgeSubpath>();
+			EdgeSubpath previous = null;
 			for(int j = 0; j < li.Count; ++j) {
 				CurveGroup inter = li[j];
 				foreach(CurveSegment part in inter.curves) {
@@ -2410,7 +2410,7 @@ namespace W3 {
 					}
 					part.S5AR.k3i();
 				}
-				foreach(t5AO pattern in inter.originals) {
+				foreach(EdgeSubpath pattern in inter.originals) {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
 						b.K3x(pattern);
 						for(int i = 0; i < pattern.S5AR.S3H(); i++) {
@@ -2424,15 +2424,15 @@ namespace W3 {
 			edgeSegments[edge.Index] = b.p3v();
 		}
 
-		private void MergeSegments(Edge t, t5AO seg1, t5AO seg2, t5AO seg3) {
+		private void MergeSegments(Edge t, EdgeSubpath seg1, EdgeSubpath seg2, EdgeSubpath seg3) {
 			int index0 = t.Index;
-			t5AO[] oldTrack = edgeSegments[index0];
+			EdgeSubpath[] oldTrack = edgeSegments[index0];
 			// Two segments become one, so the track shrinks by one entry.
-			t5AO[] newTrack = new t5AO[oldTrack.Length - 1];
+			EdgeSubpath[] newTrack = new EdgeSubpath[oldTrack.Length - 1];
 			int pos = 0;
 			int i = 0;
 			while(i < oldTrack.Length) {
-				t5AO item = oldTrack[i];
+				EdgeSubpath item = oldTrack[i];
 				if(ReferenceEquals(item, seg1)) {
 					newTrack[pos] = seg3;
 					i += 2;
@@ -2479,14 +2479,14 @@ namespace W3 {
 			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
-		internal ArrayList<SweepLineObstacle> zKo(t5AO[] a) {
+		internal ArrayList<SweepLineObstacle> zKo(EdgeSubpath[] a) {
 			// A capacity hint only: about a third of the sweep nodes.
 			int fh = (int) (gb1.R5ED.Nodes.Count * 0.33);
 			ArrayList<SweepLineObstacle> result = new ArrayList<SweepLineObstacle>(fh);
 			FYu<SweepLineObstacle> visited = new FYu<SweepLineObstacle>(fh);
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
-			foreach(t5AO sweepableSegment in a) {
+			foreach(EdgeSubpath sweepableSegment in a) {
 				for(int i = 0; i < sweepableSegment.S5AR.S3H(); i++) {
 					Node n = sweepableSegment.S5AR.G39(i).j5Ev;
 					if(n == null || n.Degree == 0) {
@@ -2506,7 +2506,7 @@ namespace W3 {
 								continue;
 							}
 							X5AN rep = new X5AN();
-							foreach(t5AO a2 in a) {
+							foreach(EdgeSubpath a2 in a) {
 								X5AN cod = a2.o5AY(nei);
 								rep.b5AL(cod);
 								if(rep.l5Am) {
@@ -2531,7 +2531,7 @@ namespace W3 {
 			return flagS && a.dNJr() == 5;
 		}
 
-		private bool IsAdjacentNode(SweepLineObstacle actS, t5AO[] a) {
+		private bool IsAdjacentNode(SweepLineObstacle actS, EdgeSubpath[] a) {
 			if(actS.dNJr() != 0) {
 				return false;
 			}
@@ -2539,7 +2539,7 @@ namespace W3 {
 			return a.Any(s => lKi(s, c2, this.edgeSegments[s.k5Ai().Index]));
 		}
 
-		internal static bool lKi(t5AO cs, i5A6 v, t5AO[] l) {
+		internal static bool lKi(EdgeSubpath cs, i5A6 v, EdgeSubpath[] l) {
 			Edge f = cs.k5Ai();
 			Node a = v.b5AC();
 			bool src = ReferenceEquals(f.Source, a);
