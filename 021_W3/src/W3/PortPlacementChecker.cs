@@ -43,7 +43,7 @@ namespace W3
             // only delay edge if route part segments are permitted
             if (ed.SW5s())
             {
-              UWyj.J5xs[] routeParts = edgeData.qWNy(edge);
+              UWyj.EdgeSegmentItem[] routeParts = edgeData.qWNy(edge);
               // Delay routing of source part?
               if (!b1)
               {

@@ -55,7 +55,7 @@ namespace W3
     {
       foreach (Edge edge in graph.Edges)
       {
-        UWyj.J5xs[] segments = routingData.qWNy(edge);
+        UWyj.EdgeSegmentItem[] segments = routingData.qWNy(edge);
         if (segments == null || segments.Length == 0)
         {
           continue;

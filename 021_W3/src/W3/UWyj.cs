@@ -44,7 +44,7 @@ namespace W3
 
         internal bool EWNk;
 
-        private J5xs[][] edgeSegments;
+        private EdgeSegmentItem[][] edgeSegments;
 
         private IMapper<Edge, IncrementalEdgeInfo> edgeInfos;
 
@@ -89,7 +89,7 @@ namespace W3
             }
             // Segments are stored by Edge.Index, so edge indices must run from 0 to Edges.Count −
             // 1.
-            edgeSegments = new J5xs[graph.Edges.Count][];
+            edgeSegments = new EdgeSegmentItem[graph.Edges.Count][];
             portHelper = new EdgePathImprover(graph, this);
             edgeInfos = graph.CreateEdgeDataMap<IncrementalEdgeInfo>();
             IMapper<Edge, object[]> resultData = graph.Context.GetItemData<object[]>(yWNH);
@@ -208,11 +208,11 @@ namespace W3
                                         // loop stops at the first one.
                                         break;
                                     }
-                                    if (!(other is J5xs))
+                                    if (!(other is EdgeSegmentItem))
                                     {
                                         break;
                                     }
-                                    IWND((J5xs)other);
+                                    IWND((EdgeSegmentItem)other);
                                     break;
                                 }
                             }
@@ -461,7 +461,7 @@ namespace W3
                 {
                     Node node = structure.CreateNode();
                     nodeToEdge[node] = groupedEdge;
-                    segments.Add(new J5xs(groupedEdge.Edge, endSegment, node));
+                    segments.Add(new EdgeSegmentItem(groupedEdge.Edge, endSegment, node));
                 }
             }
             OverlapSweep.ReportOverlaps<IPlaneObject>(segments, new ParallelSegmentConnector(structure));
@@ -578,10 +578,10 @@ namespace W3
             // there.
             bool segmentScope = jWyw(edge).SW5s();
             PointD[] path = GraphPathHelpers.GetPathPoints(edge);
-            J5xs[] segments = qWNy(edge);
+            EdgeSegmentItem[] segments = qWNy(edge);
             for (int i = 0; i < segments.Length; i++)
             {
-                J5xs segment = segments[i];
+                EdgeSegmentItem segment = segments[i];
                 LineSegment line = segment.U58X;
                 // The first and last segments are exempt when the grid helper accepts their port
                 // end. Only horizontal or vertical segments are tested against the grid.
@@ -614,7 +614,7 @@ namespace W3
         private void FinishLabels(Edge edge)
         {
             IncrementalEdgeInfo info = jWyw(edge);
-            J5xs[] segments = qWNy(edge);
+            EdgeSegmentItem[] segments = qWNy(edge);
             List<IPlaneObject> labels = info.yW5c();
             if (labels != null && !CollectionOps.yR<IPlaneObject>(labels))
             {
@@ -639,12 +639,12 @@ namespace W3
             PointD[] path = GraphPathHelpers.GetPathPoints(edge);
             IncrementalEdgeInfo info = jWyw(edge);
             bool check = info.PW56();
-            edgeSegments[edgeIndex] = new J5xs[GraphPathHelpers.GetCount(path)];
+            edgeSegments[edgeIndex] = new EdgeSegmentItem[GraphPathHelpers.GetCount(path)];
             double distance = info.qWyY.MinimumEdgeDistance;
             for (int i = 0; i < GraphPathHelpers.GetCount(path); i++)
             {
                 LineSegment line = GraphPathHelpers.GetSegmentAt(path, i);
-                edgeSegments[edgeIndex][i] = new J5xs(edge, line, check, i, distance);
+                edgeSegments[edgeIndex][i] = new EdgeSegmentItem(edge, line, check, i, distance);
             }
         }
 
@@ -732,7 +732,7 @@ namespace W3
                 // is ignored when that label's segment is already invalid.
                 return RectanglesIntersect(ShrinkLabel(label), otherLabel.GetLayout());
             }
-            if (other is J5xs segment)
+            if (other is EdgeSegmentItem segment)
             {
                 if (segment.P5x4() == label.GetEdge())
                 {
@@ -829,7 +829,7 @@ namespace W3
             return InSameBus(edge1, edge2);
         }
 
-        internal bool tWNd(J5xs segment1, J5xs segment2)
+        internal bool tWNd(EdgeSegmentItem segment1, EdgeSegmentItem segment2)
         {
             EdgeRouterEdgeDescriptor descriptor1 = jWyw(segment1.P5x4()).qWyY;
             EdgeRouterEdgeDescriptor descriptor2 = jWyw(segment2.P5x4()).qWyY;
@@ -858,7 +858,7 @@ namespace W3
             return false;
         }
 
-        private bool Overlap(J5xs segment1, J5xs segment2)
+        private bool Overlap(EdgeSegmentItem segment1, EdgeSegmentItem segment2)
         {
             LineSegment line1 = segment1.k58W();
             LineSegment line2 = segment2.k58W();
@@ -881,7 +881,7 @@ namespace W3
             return false;
         }
 
-        private bool ShareGroupedEnd(J5xs segment1, J5xs segment2)
+        private bool ShareGroupedEnd(EdgeSegmentItem segment1, EdgeSegmentItem segment2)
         {
             Node source1 = segment1.P5x4().Source;
             Node target1 = segment1.P5x4().Target;
@@ -945,7 +945,7 @@ namespace W3
         {
             for (int edgeIndex = 0; edgeIndex < edgeSegments.Length; edgeIndex++)
             {
-                J5xs[] segments = edgeSegments[edgeIndex];
+                EdgeSegmentItem[] segments = edgeSegments[edgeIndex];
                 // Reads segments[0], so every edge must have at least one segment.
                 Edge edge = segments[0].P5x4();
                 IncrementalEdgeInfo info = jWyw(edge);
@@ -971,7 +971,7 @@ namespace W3
                         // rerouted part ends on an axis-parallel segment.
                         if (first > 0)
                         {
-                            J5xs previous = segments[first - 1];
+                            EdgeSegmentItem previous = segments[first - 1];
                             previous.c5x6();
                             if (IsOrthogonal(previous))
                             {
@@ -981,7 +981,7 @@ namespace W3
                             }
                             else if (first > 1)
                             {
-                                J5xs beforePrevious = segments[first - 2];
+                                EdgeSegmentItem beforePrevious = segments[first - 2];
                                 beforePrevious.c5x6();
                                 if (IsOrthogonal(beforePrevious))
                                 {
@@ -991,7 +991,7 @@ namespace W3
                         }
                         if (last < segments.Length - 1)
                         {
-                            J5xs next = segments[last + 1];
+                            EdgeSegmentItem next = segments[last + 1];
                             next.c5x6();
                             if (IsOrthogonal(next))
                             {
@@ -999,7 +999,7 @@ namespace W3
                             }
                             else if (last < segments.Length - 2)
                             {
-                                J5xs afterNext = segments[last + 2];
+                                EdgeSegmentItem afterNext = segments[last + 2];
                                 afterNext.c5x6();
                                 if (IsOrthogonal(afterNext))
                                 {
@@ -1014,16 +1014,16 @@ namespace W3
                             segments[i].c5x6();
                         }
                     }
-                    List<J5xs> invalid = new List<J5xs>();
+                    List<EdgeSegmentItem> invalid = new List<EdgeSegmentItem>();
                     for (int i = 0; i < segments.Length; i++)
                     {
-                        J5xs segment = segments[i];
+                        EdgeSegmentItem segment = segments[i];
                         if (segment.h5xB())
                         {
                             invalid.Add(segment);
                         }
                     }
-                    if (!CollectionOps.yR<J5xs>(invalid))
+                    if (!CollectionOps.yR<EdgeSegmentItem>(invalid))
                     {
                         List<int> indices = new List<int>(invalid.Count);
                         for (int i = 0; i < invalid.Count; i++)
@@ -1037,7 +1037,7 @@ namespace W3
             }
         }
 
-        private static void RegisterKeptSegment(J5xs segment, IncrementalEdgeInfo info)
+        private static void RegisterKeptSegment(EdgeSegmentItem segment, IncrementalEdgeInfo info)
         {
             // Only segments longer than 30 are registered as kept with their direction.
             if (segment.U58X.Length() > 30.0)
@@ -1046,7 +1046,7 @@ namespace W3
             }
         }
 
-        internal J5xs[] qWNy(Edge edge)
+        internal EdgeSegmentItem[] qWNy(Edge edge)
         {
             return edgeSegments[edge.Index];
         }
@@ -1088,7 +1088,7 @@ namespace W3
 
         private void CheckOrthogonalSegments(Edge edge)
         {
-            foreach (J5xs segment in qWNy(edge))
+            foreach (EdgeSegmentItem segment in qWNy(edge))
             {
                 if (!aWNO(segment.k58W().FirstEndPoint, segment.k58W().SecondEndPoint))
                 {
@@ -1103,7 +1103,7 @@ namespace W3
 
         private bool CheckOctilinearSegments(Edge edge, bool testOnly)
         {
-            J5xs[] segments = qWNy(edge);
+            EdgeSegmentItem[] segments = qWNy(edge);
             bool segmentScope = jWyw(edge).SW5s();
             // The end segments of an octilinear path must be orthogonal.
             if (!IsOrthogonal(segments[0]))
@@ -1134,7 +1134,7 @@ namespace W3
             MutableVector2D previousDirection = new MutableVector2D(segments[0].k58W().SecondEndPoint, segments[0].k58W().FirstEndPoint);
             for (int i = 1; i < segments.Length; i++)
             {
-                J5xs segment = segments[i];
+                EdgeSegmentItem segment = segments[i];
                 LineSegment line = segment.k58W();
                 double dx = Math.Abs(line.FirstEndPoint.X - line.SecondEndPoint.X);
                 double dy = Math.Abs(line.FirstEndPoint.Y - line.SecondEndPoint.Y);
@@ -1184,13 +1184,13 @@ namespace W3
 
         private void CheckPorts(Edge edge, bool repairEnds, RWyu gridHelper)
         {
-            J5xs[] segments = qWNy(edge);
-            J5xs first = segments[0];
+            EdgeSegmentItem[] segments = qWNy(edge);
+            EdgeSegmentItem first = segments[0];
             if (repairEnds && !IsOrthogonal(first))
             {
                 RepairEndSegment(edge, true);
             }
-            J5xs last = segments[segments.Length - 1];
+            EdgeSegmentItem last = segments[segments.Length - 1];
             if (repairEnds && !IsOrthogonal(last))
             {
                 RepairEndSegment(edge, false);
@@ -1225,8 +1225,8 @@ namespace W3
 
         private void AdjustEndSegment(Edge edge, bool atSource)
         {
-            J5xs[] segments = qWNy(edge);
-            J5xs endSegment = segments[atSource ? 0 : segments.Length - 1];
+            EdgeSegmentItem[] segments = qWNy(edge);
+            EdgeSegmentItem endSegment = segments[atSource ? 0 : segments.Length - 1];
             if (IsOrthogonal(endSegment) && portHelper.AdjustEnd(edge, endSegment.k58W(), atSource))
             {
                 int firstSegment = atSource ? 0 : qWNy(edge).Length - 1;
@@ -1278,7 +1278,7 @@ namespace W3
         private HashSet<Edge> CheckBusConnectivity(YList<Edge> fixedEdges, YList<Edge> checkedEdges)
         {
             LayoutGraph structure = LayoutGraph.CreateStructureGraph();
-            IMapper<Node, J5xs[]> nodeSegments = structure.CreateNodeDataMap<J5xs[]>();
+            IMapper<Node, EdgeSegmentItem[]> nodeSegments = structure.CreateNodeDataMap<EdgeSegmentItem[]>();
             HashSet<Edge> excluded = null;
             // With no fixed bus edges, only the checked edges decide connectivity. With fixed
             // edges, the fixed part is built first and kept as anchor. Any checked edge that joins
@@ -1319,11 +1319,11 @@ namespace W3
                     }
                 }
             }
-            structure.DisposeDataMap<J5xs[]>(nodeSegments);
+            structure.DisposeDataMap<EdgeSegmentItem[]>(nodeSegments);
             return excluded;
         }
 
-        private HashSet<Edge> CreateBusSegments(YList<Edge> edges, LayoutGraph structure, IMapper<Node, J5xs[]> nodeSegments)
+        private HashSet<Edge> CreateBusSegments(YList<Edge> edges, LayoutGraph structure, IMapper<Node, EdgeSegmentItem[]> nodeSegments)
         {
             HashSet<Edge> invalid = new HashSet<Edge>();
             YList<IPlaneObject> segments;
@@ -1347,7 +1347,7 @@ namespace W3
                     Node node = structure.CreateNode();
                     // A path of n points gives n − 1 segments, all tagged with the same structure
                     // node.
-                    J5xs[] pathSegments = new J5xs[path.Length - 1];
+                    EdgeSegmentItem[] pathSegments = new EdgeSegmentItem[path.Length - 1];
                     PointD? previous;
                     previous = default(PointD?);
                     int count = 0;
@@ -1355,7 +1355,7 @@ namespace W3
                     {
                         if (previous.HasValue)
                         {
-                            J5xs segment = new J5xs(edge, new LineSegment(previous.Value, point), node);
+                            EdgeSegmentItem segment = new EdgeSegmentItem(edge, new LineSegment(previous.Value, point), node);
                             pathSegments[count++] = segment;
                         }
                         previous = point;
@@ -1366,7 +1366,7 @@ namespace W3
             segments = new YList<IPlaneObject>();
             foreach (Node node in structure.Nodes)
             {
-                J5xs[] pathSegments = nodeSegments[node];
+                EdgeSegmentItem[] pathSegments = nodeSegments[node];
                 for (int i = 0; i < pathSegments.Length; i++)
                 {
                     segments.Add(pathSegments[i]);
@@ -1376,7 +1376,7 @@ namespace W3
             return invalid;
         }
 
-        private void RemoveDisconnectedComponents(LayoutGraph structure, IMapper<Node, J5xs[]> nodeSegments, HashSet<Node> validBusRepNodes, HashSet<Edge> removedEdges)
+        private void RemoveDisconnectedComponents(LayoutGraph structure, IMapper<Node, EdgeSegmentItem[]> nodeSegments, HashSet<Node> validBusRepNodes, HashSet<Edge> removedEdges)
         {
             YList<Node>[] components = W3.GraphConnectivity.FindConnectedComponents(structure, null);
             if (components.Length <= 1)
@@ -1451,14 +1451,14 @@ namespace W3
             return xWN8(point1, point2) || HWNP(point1, point2);
         }
 
-        private static bool IsOrthogonal(J5xs segment)
+        private static bool IsOrthogonal(EdgeSegmentItem segment)
         {
             return aWNO(segment.k58W().FirstEndPoint, segment.k58W().SecondEndPoint);
         }
 
         private bool IsOrthogonalPath(Edge edge)
         {
-            foreach (J5xs segment in qWNy(edge))
+            foreach (EdgeSegmentItem segment in qWNy(edge))
             {
                 if (!IsOrthogonal(segment))
                 {
@@ -1468,7 +1468,7 @@ namespace W3
             return true;
         }
 
-        private static int FindClosestSegment(IOrientedRectangle layout, J5xs[] segments)
+        private static int FindClosestSegment(IOrientedRectangle layout, EdgeSegmentItem[] segments)
         {
             int closest = 0;
             double minimumDistance = double.MaxValue;
@@ -1535,7 +1535,7 @@ namespace W3
             return distance;
         }
 
-        internal void IWND(J5xs segment)
+        internal void IWND(EdgeSegmentItem segment)
         {
             IncrementalEdgeInfo info = jWyw(segment.P5x4());
             // Outside segment scope any invalid segment marks the whole edge.
@@ -1546,17 +1546,17 @@ namespace W3
             segment.c5x6();
         }
 
-        internal bool QWNj(J5xs segment)
+        internal bool QWNj(EdgeSegmentItem segment)
         {
             return jWyw(segment.P5x4()).sW5C() || segment.h5xB();
         }
 
-        internal bool cWNw(J5xs segment)
+        internal bool cWNw(EdgeSegmentItem segment)
         {
             return qWNy(segment.P5x4()).Length - 1 == segment.y58d();
         }
 
-        internal bool NWNJ(J5xs segment)
+        internal bool NWNJ(EdgeSegmentItem segment)
         {
             return segment.y58d() == 0;
         }
@@ -1566,7 +1566,7 @@ namespace W3
             return PointD.Distance(point1, point2) < 0.51;
         }
 
-        internal bool pWNv(RectD bounds, J5xs segment)
+        internal bool pWNv(RectD bounds, EdgeSegmentItem segment)
         {
             LineSegment line = segment.U58X;
             return RectangleOps.xD3(bounds, line.FirstEndPoint) && RectangleOps.xD3(bounds, line.SecondEndPoint);
@@ -1652,8 +1652,8 @@ namespace W3
 
             public void OnOverlap(object first, object second)
             {
-                J5xs segment1 = (J5xs)first;
-                J5xs segment2 = (J5xs)second;
+                EdgeSegmentItem segment1 = (EdgeSegmentItem)first;
+                EdgeSegmentItem segment2 = (EdgeSegmentItem)second;
                 if (segment1.c58g(segment2))
                 {
                     // Parallel overlapping end segments join their edges in the structure graph.
@@ -1686,8 +1686,8 @@ namespace W3
 
             public void OnOverlap(object first, object second)
             {
-                J5xs segment1 = (J5xs)first;
-                J5xs segment2 = (J5xs)second;
+                EdgeSegmentItem segment1 = (EdgeSegmentItem)first;
+                EdgeSegmentItem segment2 = (EdgeSegmentItem)second;
                 if (segment1.E587(segment2))
                 {
                     graph.CreateEdge((Node)segment1.L58L, (Node)segment2.L58L);
@@ -1811,7 +1811,7 @@ namespace W3
             public RectD Bounds => bounds;
         }
 
-        internal sealed class J5xs : IPlaneObject
+        internal sealed class EdgeSegmentItem : IPlaneObject
         {
             internal readonly LineSegment U58X;
 
@@ -1827,7 +1827,7 @@ namespace W3
 
             private readonly RectD bounds;
 
-            internal J5xs(Edge edge, LineSegment segment, bool check, int index, double distance)
+            internal EdgeSegmentItem(Edge edge, LineSegment segment, bool check, int index, double distance)
             {
                 this.edge = edge;
                 this.check = check;
@@ -1844,7 +1844,7 @@ namespace W3
                 bounds = new RectD(minX, minY, maxX - minX, maxY - minY);
             }
 
-            internal J5xs(Edge edge, LineSegment segment, object tag)
+            internal EdgeSegmentItem(Edge edge, LineSegment segment, object tag)
             {
                 this.edge = edge;
                 U58X = segment;
@@ -1912,12 +1912,12 @@ namespace W3
                 throw new ArgumentException("Can not compute Direction of non-orthogonal segment");
             }
 
-            internal bool c58g(J5xs other)
+            internal bool c58g(EdgeSegmentItem other)
             {
                 return UWyj.nWNM(U58X) && UWyj.nWNM(other.U58X) || UWyj.fWNx(U58X) && UWyj.fWNx(other.U58X);
             }
 
-            internal bool E587(J5xs other)
+            internal bool E587(EdgeSegmentItem other)
             {
                 // Segments tagged with different structure nodes belong to different edges, so
                 // only those pairs connect.
@@ -1938,24 +1938,24 @@ namespace W3
 
             public void OnOverlap(object first, object second)
             {
-                J5xs segment = null;
-                J5xs otherSegment = null;
+                EdgeSegmentItem segment = null;
+                EdgeSegmentItem otherSegment = null;
                 IPlaneObject obstacle = null;
-                if (first is J5xs)
+                if (first is EdgeSegmentItem)
                 {
-                    segment = (J5xs)first;
-                    if (second is J5xs)
+                    segment = (EdgeSegmentItem)first;
+                    if (second is EdgeSegmentItem)
                     {
-                        otherSegment = (J5xs)second;
+                        otherSegment = (EdgeSegmentItem)second;
                     }
                     else
                     {
                         obstacle = (IPlaneObject)second;
                     }
                 }
-                else if (second is J5xs)
+                else if (second is EdgeSegmentItem)
                 {
-                    segment = (J5xs)second;
+                    segment = (EdgeSegmentItem)second;
                     obstacle = (IPlaneObject)first;
                 }
                 if (segment != null && otherSegment != null)
@@ -2100,14 +2100,14 @@ namespace W3
                 }
             }
 
-            private bool AreAdjacent(J5xs segment1, J5xs segment2)
+            private bool AreAdjacent(EdgeSegmentItem segment1, EdgeSegmentItem segment2)
             {
                 // Consecutive segments share an end point, so they can never count as a self
                 // crossing.
                 return Math.Abs(segment1.c58N - segment2.c58N) <= 1;
             }
 
-            private bool SelfCrosses(J5xs segment1, J5xs segment2)
+            private bool SelfCrosses(EdgeSegmentItem segment1, EdgeSegmentItem segment2)
             {
                 if (AreAdjacent(segment1, segment2))
                 {
@@ -2125,7 +2125,7 @@ namespace W3
                 return !owner.uWNT(point, line1.FirstEndPoint) && !owner.uWNT(point, line1.SecondEndPoint) && !owner.uWNT(point, line2.FirstEndPoint) && !owner.uWNT(point, line2.SecondEndPoint);
             }
 
-            private bool CrossesNode(J5xs segment, NodeObstacle nodeObstacle, bool includeDistance)
+            private bool CrossesNode(EdgeSegmentItem segment, NodeObstacle nodeObstacle, bool includeDistance)
             {
                 Edge edge = segment.P5x4();
                 Node node = nodeObstacle.GetNode();
@@ -2165,7 +2165,7 @@ namespace W3
                 return false;
             }
 
-            private bool CrossesNodeLabel(J5xs segment, NodeLabelObstacle label)
+            private bool CrossesNodeLabel(EdgeSegmentItem segment, NodeLabelObstacle label)
             {
                 return RectangleOps.ISq(label.GetLayout(), segment.k58W(), owner.TWNB);
             }
