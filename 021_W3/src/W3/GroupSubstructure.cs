@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class GroupSubstructure : Bgih
+    internal class GroupSubstructure : SubstructureBase
     {
         private readonly OrganicLayout layout;
 

@@ -28,13 +28,13 @@ namespace W3
             this.nodeTypes = nodeTypes;
         }
 
-        internal override void vNDc(Bgih substructure, LayoutGraph graph)
+        internal override void vNDc(SubstructureBase substructure, LayoutGraph graph)
         {
             this.coreLayout.vNDc(substructure, graph);
             base.vNDc(substructure, graph);
         }
 
-        internal override void uNDt(Bgih substructure, LayoutGraph graph, LayoutGraph targetGraph)
+        internal override void uNDt(SubstructureBase substructure, LayoutGraph graph, LayoutGraph targetGraph)
         {
             LayoutGraphHider hider = new LayoutGraphHider(targetGraph);
             // The group node is hidden so the core layout never treats it as a member.

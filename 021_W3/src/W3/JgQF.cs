@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 namespace W3
 {
     //Handles substructures in form of a star
-    internal class JgQF : Bgih
+    internal class JgQF : SubstructureBase
     {
         private readonly OrganicLayout layout;
 
@@ -35,7 +35,7 @@ namespace W3
 
         private class IndexedStarStage : StarSubstructureLayout
         {
-            internal override void uNDt(Bgih subNodes,
+            internal override void uNDt(SubstructureBase subNodes,
                 LayoutGraph parentGraph,
                 LayoutGraph subGraph)
             {
@@ -48,7 +48,7 @@ namespace W3
                 }
             }
 
-            internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
+            internal override void vNDc(SubstructureBase subNodes, LayoutGraph subGraph)
             {
                 var subIndices = OrganicSubstructureHelpers.egSY(subNodes);
                 if (subIndices != null)

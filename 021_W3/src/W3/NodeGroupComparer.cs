@@ -8,7 +8,7 @@ namespace W3
     {
         private readonly IMapper<Node, int> groupIndices;
 
-        internal NodeGroupComparer(Bgih substructure)
+        internal NodeGroupComparer(SubstructureBase substructure)
         {
             this.groupIndices = CreateGroupIndices(substructure);
         }
@@ -17,7 +17,7 @@ namespace W3
         /// Returns null when there are no groups; Compare then defers to the next comparer in the
         /// chain.
         /// </summary>
-        internal static IMapper<Node, int> CreateGroupIndices(Bgih substructure)
+        internal static IMapper<Node, int> CreateGroupIndices(SubstructureBase substructure)
         {
             if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.agi6))
             {

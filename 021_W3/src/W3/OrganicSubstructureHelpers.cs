@@ -54,7 +54,7 @@ namespace W3
     }
 
     /// <summary>Each node of the substructure mapped to its position in the substructure's list.</summary>
-    internal static IMapper<Node, int> egSY(Bgih substructure)
+    internal static IMapper<Node, int> egSY(SubstructureBase substructure)
     {
       IMapper<Node, int> indices = Mappers.CreateMapper<Node, int>();
       int index = 0;

@@ -15,7 +15,7 @@ namespace W3
         private IMapper<Edge, double?> edgeDirectedness;
 
         internal ParallelSubstructureFinder(OrganicLayout layout,
-            IMapper<Node, Bgih> map)
+            IMapper<Node, SubstructureBase> map)
             : base(layout, map)
         {
             minimumSize = layout.ParallelSubstructureSize;
@@ -53,7 +53,7 @@ namespace W3
             }
         }
 
-        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
+        internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph graph)
         {
             this.graph = graph;
 
@@ -77,7 +77,7 @@ namespace W3
                 (DataSetter<Edge, double?>)null);
 
             //find parallel paths and create substructures
-            var list = new List<Bgih>();
+            var list = new List<SubstructureBase>();
             var nodeToPath = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, PathKey>();
             var paths = FindParallelPaths(graph, nodeToPath);
             var substructureStyle = algorithm.ParallelSubstructureStyle;
@@ -87,7 +87,7 @@ namespace W3
                 // Every node in a path maps to the same key, so the first node is enough to find
                 // the start and end.
                 var path = nodeToPath[pathNodes.First];
-                Bgih substructure;
+                SubstructureBase substructure;
                 // Paths with fewer than four nodes always use the straight-line form, whatever
                 // style is chosen.
                 if (substructureStyle == ParallelSubstructureStyle.StraightLine ||

@@ -27,7 +27,7 @@ namespace W3
             nodeDistance = value;
         }
 
-        internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
+        internal override void vNDc(SubstructureBase subNodes, LayoutGraph subGraph)
         {
             nodeIndices = subGraph.Context.GetItemData(ngi7);
         }

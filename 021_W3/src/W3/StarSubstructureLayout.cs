@@ -77,7 +77,7 @@ namespace W3
             return centerNode;
         }
 
-        internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
+        internal override void vNDc(SubstructureBase subNodes, LayoutGraph subGraph)
         {
             nodeIndices = subGraph.Context.GetItemData(SgQq);
         }

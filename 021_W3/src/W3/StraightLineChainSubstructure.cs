@@ -5,7 +5,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal sealed class StraightLineChainSubstructure : Bgih
+  internal sealed class StraightLineChainSubstructure : SubstructureBase
   {
     private readonly double minNodeDistance;
 

@@ -14,7 +14,7 @@ namespace W3
     {
         private readonly List<SubstructureManager> handlers;
         private readonly YList<Edge> reversedEdges;
-        private IMapper<Node, Bgih> nodeToSubstructure;
+        private IMapper<Node, SubstructureBase> nodeToSubstructure;
         private LayoutGraphGrouping grouping;
 
         public SubstructureHandler(OrganicLayout layout)
@@ -33,7 +33,7 @@ namespace W3
             List<SubstructureManager> result = new List<SubstructureManager>();
             // One node-to-substructure map is shared by all handlers, so a node claimed by an
             // earlier handler is visible to the later ones.
-            this.nodeToSubstructure = zaldaNia.Utils.Mappers.CreateMapper<Node, Bgih>();
+            this.nodeToSubstructure = zaldaNia.Utils.Mappers.CreateMapper<Node, SubstructureBase>();
             if (layout.GroupSubstructureScope != default)
             {
                 result.Add(new GroupManager(layout, this.nodeToSubstructure));
@@ -176,7 +176,7 @@ namespace W3
         {
             for (int i = 0; i < this.handlers.Count; i++)
             {
-                IList<Bgih> substructures = this.handlers[i].substructures;
+                IList<SubstructureBase> substructures = this.handlers[i].substructures;
                 for (int j = 0; j < substructures.Count; j++)
                 {
                     if (substructures[j] is igin)

@@ -16,8 +16,8 @@ namespace W3
   internal abstract partial class SubstructureLayoutBase
   {
     protected internal abstract void jNDn(LayoutGraph graph);
-    internal virtual void vNDc(Bgih substructure, LayoutGraph graph) { }
-    internal virtual void uNDt(Bgih substructure, LayoutGraph graph, LayoutGraph targetGraph) { }
+    internal virtual void vNDc(SubstructureBase substructure, LayoutGraph graph) { }
+    internal virtual void uNDt(SubstructureBase substructure, LayoutGraph graph, LayoutGraph targetGraph) { }
   
     /// <summary>
     /// The node of the laid-out graph that the given node of the substructure stands for. The
@@ -50,7 +50,7 @@ namespace W3
     /// <summary>
     /// Lays out the substructure's nodes with this layout, the rest of the graph hidden meanwhile.
     /// </summary>
-    internal void VgSR(Bgih substructure)
+    internal void VgSR(SubstructureBase substructure)
     {
       LayoutGraph graph = substructure.Vgis;
       HashSet<Node> members = new HashSet<Node>(substructure.mgiZ);
@@ -63,7 +63,7 @@ namespace W3
     }
 
     /// <summary>Orders nodes as the substructure lists them; other nodes come last.</summary>
-    internal static IComparer<Node> bgSu(Bgih substructure)
+    internal static IComparer<Node> bgSu(SubstructureBase substructure)
     {
       Dictionary<Node, int> index = new Dictionary<Node, int>();
       foreach (Node node in substructure.mgiZ)

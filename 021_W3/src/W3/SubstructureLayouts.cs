@@ -101,7 +101,7 @@ namespace W3
 	    /// <summary>
 	    /// Creates a Hamiltonian cycle where the nodes to be layouted are part of a linear subtree.
 	    /// </summary>
-	    internal class igoy : Bgih
+	    internal class igoy : SubstructureBase
 	        {
 
 	            private Node linearSubtreeOccupationCandidate;
@@ -179,7 +179,7 @@ namespace W3
 	            {
 	                private readonly igoy owner;
 
-	                internal override void uNDt(Bgih a, LayoutGraph b, LayoutGraph c)
+	                internal override void uNDt(SubstructureBase a, LayoutGraph b, LayoutGraph c)
 	                {
 	                    base.uNDt(a, b, c);
 
@@ -201,7 +201,7 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph for star as a cycle.
 	    /// </summary>
-	    internal class StarCycleSubstructure : Bgih
+	    internal class StarCycleSubstructure : SubstructureBase
 	    {
 	        private readonly double minNodeDistance;
 
@@ -242,7 +242,7 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph as a chain.
 	    /// </summary>
-	    internal class ChainSubstructure : Bgih
+	    internal class ChainSubstructure : SubstructureBase
 	        {
 	            private readonly double minNodeDistance;
 
@@ -316,7 +316,7 @@ namespace W3
 	            }
 	        }
 
-	    internal abstract class Agoe : Bgih
+	    internal abstract class Agoe : SubstructureBase
 	    {
 	        internal OrganicLayout TgoP;
 
@@ -509,8 +509,8 @@ namespace W3
 	        {
 	            foreach (AdjacentEdgeGroup group in groups)
 	            {
-	                // Groups whose key equals Bgih.CgiI are left unrouted.
-	                if (!Bgih.CgiI.Equals(group.igGN()))
+	                // Groups whose key equals SubstructureBase.CgiI are left unrouted.
+	                if (!SubstructureBase.CgiI.Equals(group.igGN()))
 	                {
 	                    RectD bounds = LayoutGeometry.Qjy(group.XgGE());
 	                    PointD p2 = new PointD(RectangleOps.lSp(bounds), RectangleOps.tSF(bounds));
@@ -570,7 +570,7 @@ namespace W3
 	            }
 	        }
 
-	        internal void AddNodeMapping(Bgih subgraphManager, LayoutGraph layoutGraph, NodeDataKey<int> dataKey)
+	        internal void AddNodeMapping(SubstructureBase subgraphManager, LayoutGraph layoutGraph, NodeDataKey<int> dataKey)
 	        {
 	            IMapper<Node, int> iMapper = OrganicSubstructureHelpers.egSY(subgraphManager);
 	            if (iMapper != null)
@@ -583,14 +583,14 @@ namespace W3
 	        {
 	            private readonly ugoa owner;
 
-	            internal override void uNDt(Bgih subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
+	            internal override void uNDt(SubstructureBase subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
 	            {
 	                base.uNDt(subgraphManager, layoutGraph, hiddenGraph);
 	                // The helper edge is created only after the base setup has run.
 	                owner.InsertHelperEdge(layoutGraph, SgQq);
 	            }
 
-	            internal override void vNDc(Bgih subgraphManager, LayoutGraph layoutGraph)
+	            internal override void vNDc(SubstructureBase subgraphManager, LayoutGraph layoutGraph)
 	            {
 	                // The mapping must be in place before base.vNDc runs.
 	                owner.AddNodeMapping(subgraphManager, layoutGraph, SgQq);
@@ -607,13 +607,13 @@ namespace W3
 	        {
 	            private readonly ugoa owner;
 
-	            internal override void uNDt(Bgih subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
+	            internal override void uNDt(SubstructureBase subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
 	            {
 	                base.uNDt(subgraphManager, layoutGraph, hiddenGraph);
 	                owner.InsertHelperEdge(layoutGraph, ngi7);
 	            }
 
-	            internal override void vNDc(Bgih subgraphManager, LayoutGraph layoutGraph)
+	            internal override void vNDc(SubstructureBase subgraphManager, LayoutGraph layoutGraph)
 	            {
 	                // The mapping must be in place before base.vNDc runs, matching the
 	                // circular-directed variant.
@@ -651,14 +651,14 @@ namespace W3
 
 	    internal class MgoB : SubstructureManager
 	    {
-	        internal MgoB(OrganicLayout layoutFactory, IMapper<Node, Bgih> nodeCellMap)
+	        internal MgoB(OrganicLayout layoutFactory, IMapper<Node, SubstructureBase> nodeCellMap)
 	            : base(layoutFactory, nodeCellMap)
 	        {
 	            // The minimum bucket size is taken from the layout's cycle substructure size.
 	            minimumSize = layoutFactory.CycleSubstructureSize;
 	        }
 
-	        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph layoutGraph)
+	        internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph layoutGraph)
 	        {
 	            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
 	            LayoutGraphHider hider = new LayoutGraphHider(layoutGraph);
@@ -676,7 +676,7 @@ namespace W3
 	                }
 	            }
 
-	            List<Bgih> bucket = new List<Bgih>();
+	            List<SubstructureBase> bucket = new List<SubstructureBase>();
 
 	            YList<Edge>[] edgesWithEqualEndpoints = W3.GraphConnectivity.FindBiconnectedComponents(layoutGraph, null, null);
 	            // The arrays are sized by the node count at this point. Hidden nodes still occupy

@@ -22,10 +22,10 @@ namespace W3 {
     /// Maps each merged node to the substructure it stands for. May be null, and then no node
     /// counts as merged.
     /// </summary>
-    protected readonly IMapper<Node, Bgih> nodeToSubstructure;
+    protected readonly IMapper<Node, SubstructureBase> nodeToSubstructure;
     protected OrganicLayout algorithm;
     protected LayoutGraphHider graphHider;
-    protected internal IList<Bgih> substructures;
+    protected internal IList<SubstructureBase> substructures;
     protected IMapper<Node, object> nodeTypes;
     protected int minimumSize;
     protected OrganicScopeData nodeConstraints;
@@ -38,9 +38,9 @@ namespace W3 {
     /// </summary>
     internal static readonly object DefaultType = new object();
 
-    internal abstract List<Bgih> CreateSubstructureParameters(LayoutGraph graph);
+    internal abstract List<SubstructureBase> CreateSubstructureParameters(LayoutGraph graph);
 
-    internal SubstructureManager(OrganicLayout algorithm, IMapper<Node, Bgih> ssNodes)
+    internal SubstructureManager(OrganicLayout algorithm, IMapper<Node, SubstructureBase> ssNodes)
     {
       this.algorithm = algorithm;
       this.nodeToSubstructure = ssNodes;
@@ -70,7 +70,7 @@ namespace W3 {
 
       // Every substructure is prepared with the hider before it is registered, so the map only
       // points to prepared substructures.
-      foreach (Bgih currentSubstructure in substructures)
+      foreach (SubstructureBase currentSubstructure in substructures)
       {
         currentSubstructure.OND9(graphHider);
         if (currentSubstructure.MgS2 != null && nodeToSubstructure != null)
@@ -176,7 +176,7 @@ namespace W3 {
     {
       // The per-substructure phases below each run over every substructure in list order, all with
       // the shared hider.
-      foreach (Bgih currentSubstructure in substructures)
+      foreach (SubstructureBase currentSubstructure in substructures)
       {
         currentSubstructure.CNDf(graphHider);
       }
@@ -187,7 +187,7 @@ namespace W3 {
     /// </summary>
     internal void MergeSubstructures()
     {
-      foreach (Bgih currentSubstructure in substructures)
+      foreach (SubstructureBase currentSubstructure in substructures)
       {
         currentSubstructure.RND0(graphHider);
       }
@@ -195,7 +195,7 @@ namespace W3 {
 
     public virtual void Restore()
     {
-      foreach (Bgih currentSubstructure in substructures)
+      foreach (SubstructureBase currentSubstructure in substructures)
       {
         currentSubstructure.Restore(graphHider);
       }
@@ -206,7 +206,7 @@ namespace W3 {
     /// </summary>
     internal void PrepareSubstructures()
     {
-      foreach (Bgih currentSubstructure in substructures)
+      foreach (SubstructureBase currentSubstructure in substructures)
       {
         currentSubstructure.LNDF(graphHider);
       }
@@ -219,7 +219,7 @@ namespace W3 {
     /// <param name="ssNodes">node data map</param>
     internal void UpdateSubstructureNodes(IMapper<Node, bool> ssNodes)
     {
-      foreach (Bgih currentSubstructure in substructures)
+      foreach (SubstructureBase currentSubstructure in substructures)
       {
         // Only substructures that have a representative node MgS2 are recorded.
         if (currentSubstructure.MgS2 != null)
@@ -233,7 +233,7 @@ namespace W3 {
   /// <summary>
   /// Base class for substructures whose nodes are all connected to the same two endpoint nodes.
   /// </summary>
-  abstract class ParallelSubstructure : Bgih
+  abstract class ParallelSubstructure : SubstructureBase
   {
     protected readonly OrganicLayout algorithm;
     protected readonly Node firstEndpoint;
@@ -315,7 +315,7 @@ namespace W3 {
       foreach (AdjacentEdgeGroup group in groups)
       {
         // Groups of the default edge type CgiI are not counted as typed.
-        if (!Bgih.CgiI.Equals(group.igGN()))
+        if (!SubstructureBase.CgiI.Equals(group.igGN()))
         {
           count++;
         }
@@ -355,7 +355,7 @@ namespace W3 {
         {
           groupsByType[type].cgGL(edge);
           // Two edges of the default type landing in the same group do not count as a merge.
-          if (type != Bgih.CgiI)
+          if (type != SubstructureBase.CgiI)
           {
             merged = true;
           }
@@ -379,15 +379,15 @@ namespace W3 {
   class GroupManager : SubstructureManager
   {
 
-    internal GroupManager(OrganicLayout algorithm, IMapper<Node, Bgih> ssNodes) : base(algorithm, ssNodes)
+    internal GroupManager(OrganicLayout algorithm, IMapper<Node, SubstructureBase> ssNodes) : base(algorithm, ssNodes)
     {
       minimumSize = algorithm.GroupSubstructureSize;
     }
 
-    internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
+    internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph graph)
     {
       ArrayList<YList<Node>> groupLists = FindGroups(graph);
-      List<Bgih> defs = new List<Bgih>();
+      List<SubstructureBase> defs = new List<SubstructureBase>();
       using (List<YList<Node>>.Enumerator enumerator = groupLists.L3U())
       {
         while (enumerator.MoveNext())
@@ -479,15 +479,15 @@ namespace W3 {
   class ChainManager : SubstructureManager
   {
 
-    internal ChainManager(OrganicLayout algorithm, IMapper<Node, Bgih> ssNodes) : base(algorithm, ssNodes)
+    internal ChainManager(OrganicLayout algorithm, IMapper<Node, SubstructureBase> ssNodes) : base(algorithm, ssNodes)
     {
       minimumSize = algorithm.ChainSubstructureSize;
     }
 
-    internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
+    internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph graph)
     {
       YList<Node>[] chains = FindChains(graph);
-      List<Bgih> defs = new List<Bgih>();
+      List<SubstructureBase> defs = new List<SubstructureBase>();
 
       bool nested = IsNested();
       bool rectangular = IsRectangular();
@@ -500,7 +500,7 @@ namespace W3 {
         double minOpt =
             Math.Max(OrganicSubstructureHelpers.VgSL(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
 
-        Bgih psd;
+        SubstructureBase psd;
         if (rectangular)
         {
           psd = new ChainSubstructure(chains[i], graph, minOpt, nested);

@@ -158,7 +158,7 @@ namespace W3 {
         /// <summary>
         /// Returns the cluster/subcomponent configuration for the specified component.
         /// </summary>
-        internal static IMapper<Node, int> GetComponentMapper(Bgih component) {
+        internal static IMapper<Node, int> GetComponentMapper(SubstructureBase component) {
             // With more than one entry the cluster-based mapping is used, and node types are not
             // consulted at all.
             if (component.agi6.Count > 1) {
@@ -206,7 +206,7 @@ namespace W3 {
             set { nodeComparer = value; }
         }
 
-        internal static IComparer<Node> CreateNodeComparer(Bgih component) {
+        internal static IComparer<Node> CreateNodeComparer(SubstructureBase component) {
             LayoutGraph graph = component.Vgis;
             NodeComparerBase<Node> comparer = new NodeSizeComparer();
             IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
@@ -234,7 +234,7 @@ namespace W3 {
         /// Layout a subcomponent with this layout algorithm.
         /// </summary>
         ///<param name="component">the component.</param>
-        public void ApplyLayout(Bgih component) {
+        public void ApplyLayout(SubstructureBase component) {
             // An empty component is skipped entirely: no callbacks run and no copy is built.
             if (component.mgiZ.tRP == 0) {
                 return;
@@ -313,7 +313,7 @@ namespace W3 {
         /// </summary>
         /// <param name="component">The component.</param>
         /// <param name="graph">Original graph to layout</param>
-        internal virtual void OnBeforeLayout(Bgih component, LayoutGraph graph) { }
+        internal virtual void OnBeforeLayout(SubstructureBase component, LayoutGraph graph) { }
 
         /// <summary>
         /// Callback operation invoked after the layout of the internal copy of the sub graph is calculated.
@@ -321,7 +321,7 @@ namespace W3 {
         /// <param name="component">The component.</param>
         /// <param name="graph">Original graph.</param>
         /// <param name="copy">Layouted internal copy of the original graph.</param>
-        internal virtual void OnAfterLayout(Bgih component, LayoutGraph graph, LayoutGraph copy) { }
+        internal virtual void OnAfterLayout(SubstructureBase component, LayoutGraph graph, LayoutGraph copy) { }
 
         /// <summary>
         /// Sets up the layout of the internal copy of the sub graph.
@@ -392,18 +392,18 @@ namespace W3 {
     }
 
     internal class TreeSubstructureHandler : SubstructureManager {
-        internal TreeSubstructureHandler(OrganicLayout layout, IMapper<Node, Bgih> components) : base(layout, components) {
+        internal TreeSubstructureHandler(OrganicLayout layout, IMapper<Node, SubstructureBase> components) : base(layout, components) {
             minimumSize = layout.TreeSubstructureSize;
         }
 
-        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph) {
+        internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph graph) {
             Tuple<YList<Node>, bool>[] trees = FindTrees(graph);
-            List<Bgih> components = new List<Bgih>();
+            List<SubstructureBase> components = new List<SubstructureBase>();
             for (int index = 0; index < trees.Length; index++) {
                 YList<Node> treeNodes = trees[index].Item1;
                 double nodeDistance = OrganicLayoutHelper.GetMinimumNodeDistance(algorithm);
                 double edgeLength = OrganicLayoutHelper.GetPreferredEdgeLength(algorithm, graph, treeNodes, true);
-                Bgih component;
+                SubstructureBase component;
                 if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.RadialTree) {
                     component = new igQs(treeNodes, graph, nodeDistance, edgeLength, true);
                 } else if (algorithm.TreeSubstructureStyle == TreeSubstructureStyle.Oriented) {
@@ -825,7 +825,7 @@ namespace W3 {
         }
     }
 
-    internal abstract class TreeComponentBase : Bgih {
+    internal abstract class TreeComponentBase : SubstructureBase {
         protected readonly double minimumNodeDistance;
         protected readonly double preferredEdgeLength;
         protected Node connectorNode;

@@ -10,7 +10,7 @@ namespace W3
 
   internal sealed class egiS : SubstructureManager
   {
-    internal egiS(OrganicLayout layout, IMapper<Node, Bgih> nodeToSubstructure) : base(layout, nodeToSubstructure)
+    internal egiS(OrganicLayout layout, IMapper<Node, SubstructureBase> nodeToSubstructure) : base(layout, nodeToSubstructure)
     {
       minimumSize = layout.StarSubstructureSize;
     }
@@ -25,9 +25,9 @@ namespace W3
     /// A hub becomes a star with its allowed leaves (degree one, same cell) of one type when there
     /// are at least minimumSize - 1 of them; the hub comes first in the node list.
     /// </summary>
-    internal override List<Bgih> CreateSubstructureParameters(LayoutGraph graph)
+    internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph graph)
     {
-      List<Bgih> stars = new List<Bgih>();
+      List<SubstructureBase> stars = new List<SubstructureBase>();
       foreach (Node hub in graph.Nodes)
       {
         if (hub.Degree < 2 || !IsAllowedInSubstructure(hub))
@@ -69,7 +69,7 @@ namespace W3
       return stars;
     }
 
-    private Bgih CreateStar(YList<Node> nodes, LayoutGraph graph)
+    private SubstructureBase CreateStar(YList<Node> nodes, LayoutGraph graph)
     {
       StarSubstructureStyle style = algorithm.StarSubstructureStyle;
       if (style == StarSubstructureStyle.CircularNested)

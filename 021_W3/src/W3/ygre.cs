@@ -15,7 +15,7 @@ namespace W3
   /// A substructure whose nodes all hang between the same two endpoint nodes (the other
   /// version's ParallelSubstructure).
   /// </summary>
-  internal abstract partial class ygre : Bgih
+  internal abstract partial class ygre : SubstructureBase
   {
     protected readonly OrganicLayout qgrr;
     protected readonly Node Xgro;

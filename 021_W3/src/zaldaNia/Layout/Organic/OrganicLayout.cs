@@ -1515,10 +1515,10 @@ namespace zaldaNia.Layout.Organic
       if (groupSubstructures != null)
       {
         graph.Context.PushLayer(null);
-        IList<W3.Bgih> structures = groupSubstructures.substructures;
+        IList<W3.SubstructureBase> structures = groupSubstructures.substructures;
         IMapper<Node, object> structureIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, object>();
         IMapper<Node, bool> fixedNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
-        foreach (W3.Bgih structure in structures)
+        foreach (W3.SubstructureBase structure in structures)
         {
           foreach (Node node in structure.mgiZ)
           {

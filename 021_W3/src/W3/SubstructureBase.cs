@@ -12,7 +12,7 @@ namespace W3
   using System.Linq;
   using zaldaNia.Layout.Circular;
 
-  internal abstract partial class Bgih
+  internal abstract partial class SubstructureBase
   {
     internal abstract SubstructureLayoutBase kNDH();
 
@@ -82,7 +82,7 @@ namespace W3
     /// <summary>The groups the substructure's nodes are split into (by edge group id); empty for none.</summary>
     internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
 
-    protected Bgih(YList<Node> nodes, LayoutGraph graph)
+    protected SubstructureBase(YList<Node> nodes, LayoutGraph graph)
     {
       mgiZ = nodes;
       Vgis = graph;
