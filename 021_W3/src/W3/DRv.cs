@@ -37,7 +37,7 @@ namespace W3 {
       }
     }
 
-    internal class JXCJ {
+    internal class FaceCell {
       internal PointD nXCv;
       internal readonly IList<Dart> DXCU;
       internal readonly int eXCH;
@@ -48,7 +48,7 @@ namespace W3 {
       /// Each cell has one row index, one column index and the darts that bound its face. The dual
       /// node and the center are filled in later.
       /// </summary>
-      internal JXCJ(IList<Dart> darts, int row, int column) {
+      internal FaceCell(IList<Dart> darts, int row, int column) {
         this.eXCH = row;
         this.PXCK = column;
         this.DXCU = darts;
@@ -88,7 +88,7 @@ namespace W3 {
     private double spacing = 10;
 
     public DRv() {
-      edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, ArrayList<JXCJ>>();
+      edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, ArrayList<FaceCell>>();
       source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
     }
 
@@ -536,19 +536,19 @@ namespace W3 {
     /// </summary>
     /// <param name="rowsColumns">The original rows/columns graph.</param>
     private void ComputeFaces(rXCD rowsColumns) {
-      dartToFace = new DefaultingHashMap<IList<Dart>, JXCJ>();
-      faces = new ArrayList<JXCJ>();
+      dartToFace = new DefaultingHashMap<IList<Dart>, FaceCell>();
+      faces = new ArrayList<FaceCell>();
 
       // Cells are the faces between grid lines, so there is one fewer in each direction than grid
       // lines: (rows + 2) - 1 = rows + 1.
-      cells = ArrayOps.yWq<JXCJ>(rowsColumns.wXCw.Length + 1, rowsColumns.FXCj.Length + 1);
+      cells = ArrayOps.yWq<FaceCell>(rowsColumns.wXCw.Length + 1, rowsColumns.FXCj.Length + 1);
 
       // for each face of the planar embedding
       foreach (IList<Dart> face in embedding.Faces) {
         // if it is not the outer face
         if (embedding.OuterFace != face) {
           int[] cell = GetCellIndices(face);
-          JXCJ cellFace = new JXCJ(face, cell[0], cell[1]);
+          FaceCell cellFace = new FaceCell(face, cell[0], cell[1]);
           cells[cell[0]][cell[1]] = cellFace;
           dartToFace[face] = cellFace;
           faces.K3x(cellFace);
@@ -584,11 +584,11 @@ namespace W3 {
       // iterate over all edges
       foreach (Edge e in originalGraph.Edges) {
         // get the path
-        ArrayList<JXCJ> path = edgePaths[e];
+        ArrayList<FaceCell> path = edgePaths[e];
 
         // determine the first and last cell
-        JXCJ firstCell = path.G39(0);
-        JXCJ lastCell = path.G39(path.S3H() - 1);
+        FaceCell firstCell = path.G39(0);
+        FaceCell lastCell = path.G39(path.S3H() - 1);
 
         // determine shared boundaries for the source side
         Edge matchingFirstEdge = GetDualEdge(e.Source, firstCell);
@@ -653,10 +653,10 @@ namespace W3 {
 
       // Go through all edges in the rows/columns layout and determine the number of edges for each cell boundary edge.
       foreach (Edge e in originalGraph.Edges) {
-        ArrayList<JXCJ> path = edgePaths[e];
-        JXCJ prevCell = null;
+        ArrayList<FaceCell> path = edgePaths[e];
+        FaceCell prevCell = null;
         for (int j = 0; j < path.S3H(); j++) {
-          JXCJ currCell = path.G39(j);
+          FaceCell currCell = path.G39(j);
           Edge separatingEdge;
           // The first step is counted on the node-to-cell link of the source. Each later step is
           // counted on the dual edge between consecutive cells, so every boundary the connection
@@ -688,7 +688,7 @@ namespace W3 {
     /// <param name="node">Graph node for which an edge needed.</param>
     /// <param name="cell">Dual graph node for which an edge should be found.</param>
     /// <returns>Dual graph edge.</returns>
-    private Edge GetDualEdge(Node node, JXCJ cell) {
+    private Edge GetDualEdge(Node node, FaceCell cell) {
       Node originalDualNode = BMd[node];
 
       // find an edge from the dual graph that corresponds to the need
@@ -792,7 +792,7 @@ namespace W3 {
       int sourceRow = index2Row[node.Index];
       int sourceColumn = index2Column[node.Index];
 
-      JXCJ dart = dualNodeToCell[targetNode.Index];
+      FaceCell dart = dualNodeToCell[targetNode.Index];
       int targetRow = dart.eXCH;
       int targetColumn = dart.PXCK;
 
@@ -871,13 +871,13 @@ namespace W3 {
 
     private void ComputeEdgePaths() {
       foreach (Edge e in originalGraph.Edges) {
-        ArrayList<JXCJ> firstToSecondCell = new ArrayList<JXCJ>();
-        ArrayList<JXCJ> secondToFirstCell = new ArrayList<JXCJ>();
+        ArrayList<FaceCell> firstToSecondCell = new ArrayList<FaceCell>();
+        ArrayList<FaceCell> secondToFirstCell = new ArrayList<FaceCell>();
 
         TraceEdgePath(e, firstToSecondCell, secondToFirstCell);
 
         // merge paths from both sides
-        ArrayList<JXCJ> finalPath = MergePaths(firstToSecondCell, secondToFirstCell);
+        ArrayList<FaceCell> finalPath = MergePaths(firstToSecondCell, secondToFirstCell);
         // remove duplicities from the final path that may arise
         finalPath = RemoveDuplicates(finalPath);
 
@@ -893,7 +893,7 @@ namespace W3 {
     /// <param name="e">Source edge</param>
     /// <param name="firstToSecondCell">First path segment found in the planar embedding</param>
     /// <param name="secondToFirstCell">Second path segment found in the planar embedding</param>
-    private void TraceEdgePath(Edge e, ArrayList<JXCJ> firstToSecondCell, ArrayList<JXCJ> secondToFirstCell) {
+    private void TraceEdgePath(Edge e, ArrayList<FaceCell> firstToSecondCell, ArrayList<FaceCell> secondToFirstCell) {
 
       // The first point is the start of the connection and the following points are its bends up
       // to the end. At least two points are required, because index 1 is read unconditionally.
@@ -906,7 +906,7 @@ namespace W3 {
 
       // The starting cell is chosen by the direction from the source's grid node toward the first
       // bend, so it is fixed before any crossing is found.
-      JXCJ firstEnclosingCell = FindFaceInDirection(originalToCopy[e.Source], exteriorBends[1]);
+      FaceCell firstEnclosingCell = FindFaceInDirection(originalToCopy[e.Source], exteriorBends[1]);
       LXCQ intersection = null;
       while (exteriorBendsIdx < exteriorBends.Length) {
         PointD currentTarget = exteriorBends[exteriorBendsIdx];
@@ -965,7 +965,7 @@ namespace W3 {
     /// <param name="n">Node from which the face should be determined.</param>
     /// <param name="p">The second point defining direction of the returned face.</param>
     /// <returns>Face lying in the specified direction.</returns>
-    private JXCJ FindFaceInDirection(Node n, PointD p) {
+    private FaceCell FindFaceInDirection(Node n, PointD p) {
       PointD center = n.Layout.Center;
       // get darts originating from the current node
       Dart dart = embedding.GetOutgoingDarts(n)[0];
@@ -1023,7 +1023,7 @@ namespace W3 {
     /// <param name="p1">Point determining the next face.</param>
     /// <param name="f1">Face where we are currently.</param>
     /// <returns>The next face.</returns>
-    private JXCJ GetNextFace(LXCQ intersection, PointD p1, JXCJ f1) {
+    private FaceCell GetNextFace(LXCQ intersection, PointD p1, FaceCell f1) {
       // if there is no current intersection, return the current face
       if (intersection == null) {
         return f1;
@@ -1070,7 +1070,7 @@ namespace W3 {
     /// <param name="e">Edge </param>
     /// <param name="f"></param>
     /// <returns></returns>
-    internal Dart ye3(Edge e, JXCJ f) {
+    internal Dart ye3(Edge e, FaceCell f) {
       // get the darts
       Dart[] originalDarts = embedding.GetDarts(e);
       // if it is a different face than the current one
@@ -1090,7 +1090,7 @@ namespace W3 {
     /// <param name="intersection"></param>
     /// <param name="direction"></param>
     /// <returns></returns>
-    private JXCJ GetFaceAcrossEdge(Edge currentEdge, LXCQ intersection, int direction) {
+    private FaceCell GetFaceAcrossEdge(Edge currentEdge, LXCQ intersection, int direction) {
       // A zero orientation means the target lies on the edge's line. The face of the
       // source-to-target dart is then used.
       if (direction == 0) {
@@ -1116,11 +1116,11 @@ namespace W3 {
       return GetFace(originalDart);
     }
 
-    private JXCJ GetFace(Dart d) {
+    private FaceCell GetFace(Dart d) {
       return GetCell(d.Face);
     }
 
-    private JXCJ GetCell(IList<Dart> face) {
+    private FaceCell GetCell(IList<Dart> face) {
       return dartToFace[face];
     }
 
@@ -1150,7 +1150,7 @@ namespace W3 {
     /// <param name="p2"></param>
     /// <param name="face"></param>
     /// <returns></returns>
-    private LXCQ FindNextIntersection(PointD p1, PointD p2, JXCJ face) {
+    private LXCQ FindNextIntersection(PointD p1, PointD p2, FaceCell face) {
       // current closest distance
       Edge tmpEdge = null;
       PointD[] closestIntersection = new PointD[0];
@@ -1301,7 +1301,7 @@ namespace W3 {
     /// <param name="toFirst"></param>
     /// <param name="fromFirst"></param>
     /// <param name="temporaryEdge"></param>
-    private void AddCrossedFaces(PointD targetPoint, PointD sourcePoint, ArrayList<JXCJ> toFirst, ArrayList<JXCJ> fromFirst, Edge temporaryEdge) {
+    private void AddCrossedFaces(PointD targetPoint, PointD sourcePoint, ArrayList<FaceCell> toFirst, ArrayList<FaceCell> fromFirst, Edge temporaryEdge) {
       Dart[] dts = embedding.GetDarts(temporaryEdge);
 
       // We determine the orientation of the triangle d_j, d_next, c, where "c" is the tmpEdgeSourceNode,
@@ -1331,8 +1331,8 @@ namespace W3 {
     /// <param name="firstToSecondPath">The from first to second node.</param>
     /// <param name="secondToFirstPath">The from second to first node.</param>
     /// <returns>Merged path without duplicities.</returns>
-    private ArrayList<JXCJ> MergePaths(ArrayList<JXCJ> firstToSecondPath, ArrayList<JXCJ> secondToFirstPath) {
-      ArrayList<JXCJ> mergedPath = new ArrayList<JXCJ>();
+    private ArrayList<FaceCell> MergePaths(ArrayList<FaceCell> firstToSecondPath, ArrayList<FaceCell> secondToFirstPath) {
+      ArrayList<FaceCell> mergedPath = new ArrayList<FaceCell>();
       // if paths are different
 
       int differenceStart = -1;
@@ -1340,8 +1340,8 @@ namespace W3 {
       // first.
       for (int i = 0; i < firstToSecondPath.S3H(); i++) {
         // if they are different
-        JXCJ fromFirst = firstToSecondPath.G39(i);
-        JXCJ fromSecond = secondToFirstPath.G39(i);
+        FaceCell fromFirst = firstToSecondPath.G39(i);
+        FaceCell fromSecond = secondToFirstPath.G39(i);
         if (fromFirst != fromSecond) {
           //then find closest nodes that are the same in both paths both directions
           differenceStart = i;
@@ -1374,9 +1374,9 @@ namespace W3 {
       }
 
       // create new path without duplicated nodes
-      ArrayList<JXCJ> result = new ArrayList<JXCJ>();
+      ArrayList<FaceCell> result = new ArrayList<FaceCell>();
       for (int i = 0; i < mergedPath.S3H(); i++) {
-        JXCJ node = mergedPath.G39(i);
+        FaceCell node = mergedPath.G39(i);
         // Collapses runs of the same cell that the merge produces at the boundaries between
         // stretches.
         if (result.q3k() || result.G39(result.S3H() - 1) != node) {
@@ -1394,7 +1394,7 @@ namespace W3 {
     /// <param name="lowerBound"></param>
     /// <param name="upperBound"></param>
     /// <returns></returns>
-    private bool IsFirstPathOrder(ArrayList<JXCJ> firstToSecondPath, ArrayList<JXCJ> secondToFirstPath, int lowerBound, int upperBound) {
+    private bool IsFirstPathOrder(ArrayList<FaceCell> firstToSecondPath, ArrayList<FaceCell> secondToFirstPath, int lowerBound, int upperBound) {
       sbyte EQUAL = 0;
       sbyte FST = 1;
       sbyte SND = 2;
@@ -1402,9 +1402,9 @@ namespace W3 {
 
       // first check up the path, because the current and last shared node should be closer
       if (upperBound + 1 < firstToSecondPath.S3H()) {
-        JXCJ uv = firstToSecondPath.G39(upperBound + 1);
-        JXCJ v = firstToSecondPath.G39(upperBound);
-        JXCJ w = secondToFirstPath.G39(upperBound);
+        FaceCell uv = firstToSecondPath.G39(upperBound + 1);
+        FaceCell v = firstToSecondPath.G39(upperBound);
+        FaceCell w = secondToFirstPath.G39(upperBound);
 
         // if next cell is the same
         if (uv == v) {
@@ -1423,9 +1423,9 @@ namespace W3 {
       // then down the path from the last common cell,
       // but only if there is no result from the upper path!
       if (lowerBound - 1 >= 0) {
-        JXCJ uv = firstToSecondPath.G39(lowerBound - 1);
-        JXCJ v = firstToSecondPath.G39(lowerBound);
-        JXCJ w = secondToFirstPath.G39(lowerBound);
+        FaceCell uv = firstToSecondPath.G39(lowerBound - 1);
+        FaceCell v = firstToSecondPath.G39(lowerBound);
+        FaceCell w = secondToFirstPath.G39(lowerBound);
 
         // if next cell is the same
         if (uv == v) {
@@ -1459,14 +1459,14 @@ namespace W3 {
     /// 
     /// The method returns the same object of no duplicated element was found.
     /// </returns>
-    private ArrayList<JXCJ> RemoveDuplicates(ArrayList<JXCJ> container) {
+    private ArrayList<FaceCell> RemoveDuplicates(ArrayList<FaceCell> container) {
       // the same value of index associated
-      Myk<JXCJ, int> occupied = new Myk<JXCJ, int>();
+      Myk<FaceCell, int> occupied = new Myk<FaceCell, int>();
       bool[] keeps = new bool[container.S3H()];
       bool dpl = false;
 
       for (int i = 0; i < container.S3H(); i++) {
-        JXCJ node = container.G39(i);
+        FaceCell node = container.G39(i);
         int previousIndex;
         // try to add node to the set
         if (!occupied.TryGetValue(node, out previousIndex))
@@ -1485,7 +1485,7 @@ namespace W3 {
         return container;
       }
 
-      ArrayList<JXCJ> result = new ArrayList<JXCJ>();
+      ArrayList<FaceCell> result = new ArrayList<FaceCell>();
       for (int i = 0; i < container.S3H(); i++) {
         if (keeps[i]) {
           result.K3x(container.G39(i));
@@ -1505,11 +1505,11 @@ namespace W3 {
     /// <returns>
     /// True if the faces are neighbors, false otherwise.
     /// </returns>
-    private bool AreNeighbors(JXCJ af, JXCJ bf) {
+    private bool AreNeighbors(FaceCell af, FaceCell bf) {
       IList<Dart> darts = af.DXCU;
       for (int q = 0; q < darts.Count; q++) {
         Dart od = darts[q].OppositeDart;
-        JXCJ face = dartToFace[od.Face];
+        FaceCell face = dartToFace[od.Face];
         // if the opposite face has been found
         if (face == bf) {
           return true;
@@ -1526,9 +1526,9 @@ namespace W3 {
     /// Places the center of each cell at the average of the end points of its boundary edges.
     /// </summary>
     private void ComputeCellCenters() {
-      using (List<JXCJ>.Enumerator enumerator = faces.L3U()) {
+      using (List<FaceCell>.Enumerator enumerator = faces.L3U()) {
         while (enumerator.MoveNext()) {
-          JXCJ cell = enumerator.Current;
+          FaceCell cell = enumerator.Current;
           double sumX = 0;
           double sumY = 0;
           double count = 0;
@@ -1557,13 +1557,13 @@ namespace W3 {
       // Cell nodes are created first, so a cell's dual node index equals its position in row-major
       // order. The array also covers the original-node dual nodes created afterwards, which map to
       // null.
-      dualNodeToCell = new JXCJ[cells.Length * cells[0].Length + originalGraph.Nodes.Count];
+      dualNodeToCell = new FaceCell[cells.Length * cells[0].Length + originalGraph.Nodes.Count];
       dualToOriginal = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
 
       // create a node for each cell
       for (int i = 0; i < cells.Length; i++) {
         for (int j = 0; j < cells[0].Length; j++) {
-          JXCJ cell = cells[i][j];
+          FaceCell cell = cells[i][j];
           Node dualNode = dualGraph.CreateNode(1, 1);
           cell.qXCb = dualNode;
           dualNodeToCell[dualNode.Index] = cell;
@@ -1624,8 +1624,8 @@ namespace W3 {
     /// <param name="start">Whether the first or the last cell of the path is used.</param>
     /// <returns>Dual graph edge.</returns>
     internal Edge VeU(LayoutGraph graph, Edge e, Node v, bool start) {
-      ArrayList<JXCJ> path = edgePaths[e];
-      JXCJ cell = start ? path.G39(0) : path.G39(path.S3H() - 1);
+      ArrayList<FaceCell> path = edgePaths[e];
+      FaceCell cell = start ? path.G39(0) : path.G39(path.S3H() - 1);
 
       // find an edge from the dual graph that corresponds to the need
       Node nodePlanar = cell.qXCb;
@@ -1662,7 +1662,7 @@ namespace W3 {
 
       // route the edges through the centers of the cells on their paths
       foreach (Edge e in originalGraph.Edges) {
-        ArrayList<JXCJ> path = edgePaths[e];
+        ArrayList<FaceCell> path = edgePaths[e];
         // The previous bends are dropped and the path is rebuilt with one bend per cell center,
         // from the source end to the target end.
         e.ClearBends();
@@ -1674,7 +1674,7 @@ namespace W3 {
 
       // for all nodes newly added connections to dual nodes
       foreach (Edge dual in addedDualEdges) {
-        JXCJ dualNode = dualNodeToCell[dual.Target.Index];
+        FaceCell dualNode = dualNodeToCell[dual.Target.Index];
         BoundaryEdges xEnd = source2SharedBoundary[dual];
         if (xEnd != null) {
           YList<Edge> paths = xEnd.VerticalEdges;
@@ -1692,7 +1692,7 @@ namespace W3 {
     /// A connection gets a boundary bend only on the side whose dual node is the source of this
     /// link. The other end is left unchanged.
     /// </summary>
-    private void AddBoundaryBends(double[] coordinates, Edge dual, JXCJ dualNode, YList<Edge> paths, bool isHorizontal) {
+    private void AddBoundaryBends(double[] coordinates, Edge dual, FaceCell dualNode, YList<Edge> paths, bool isHorizontal) {
       foreach (Edge originalEdge in paths) {
         Node sourceDual = BMd[originalEdge.Source];
         Node targetDual = BMd[originalEdge.Target];
@@ -1749,9 +1749,9 @@ namespace W3 {
     }
 
     private void AssignCellCenters(double[] yCoords, double[] xCoords) {
-      using (List<JXCJ>.Enumerator enumerator = faces.L3U()) {
+      using (List<FaceCell>.Enumerator enumerator = faces.L3U()) {
         while (enumerator.MoveNext()) {
-          JXCJ cell = enumerator.Current;
+          FaceCell cell = enumerator.Current;
           // After layout, each cell center moves onto the grid line coordinates for its row and
           // column.
           cell.nXCv = new PointD(xCoords[cell.PXCK], yCoords[cell.eXCH]);
@@ -1793,16 +1793,16 @@ namespace W3 {
     private LayoutGraph gridGraph;
     private LayoutGraph originalGraph;
     private zaldaNia.Analysis.PlanarEmbedding embedding;
-    private DefaultingHashMap<IList<Dart>, JXCJ> dartToFace;
-    private ArrayList<JXCJ> faces;
-    private readonly IMapper<Edge, ArrayList<JXCJ>> edgePaths;
+    private DefaultingHashMap<IList<Dart>, FaceCell> dartToFace;
+    private ArrayList<FaceCell> faces;
+    private readonly IMapper<Edge, ArrayList<FaceCell>> edgePaths;
     private rXCD rowsAndColumns;
-    private JXCJ[][] cells;
+    private FaceCell[][] cells;
     private int[] index2Row;
     private int[] index2Column;
     internal IMapper<Node, Node> BMd;
     private sOD[] edgeTypes;
-    private JXCJ[] dualNodeToCell;
+    private FaceCell[] dualNodeToCell;
     private int[] maxWidthRows;
     private int[] maxWidthColumns;
     private IMapper<Edge, BoundaryEdges> source2SharedBoundary;
