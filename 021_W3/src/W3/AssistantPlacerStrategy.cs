@@ -41,7 +41,7 @@ namespace W3 {
       return true;
     }
 
-    public override void oNof(Node root, kku first, kku second, kku[] additional, Utc layoutContext) {
+    public override void oNof(Node root, ExtentTable first, ExtentTable second, ExtentTable[] additional, Utc layoutContext) {
       context = layoutContext;
       localRoot = root;
       assistantMap = layoutContext.GetLayoutGraph().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
@@ -61,7 +61,7 @@ namespace W3 {
       }
     }
 
-    private void AddCandidates(Node[] children, kku first, kku second, kku[] additional) {
+    private void AddCandidates(Node[] children, ExtentTable first, ExtentTable second, ExtentTable[] additional) {
       int start = FindMinimumDummyChildWidth();
       SizeD rootSize = context.GetMultiINode(localRoot);
       // Candidate heights start at the dummy subtree's smallest width-table entry. Each candidate
@@ -84,7 +84,7 @@ namespace W3 {
           for (int j = 0; j < children.Length; j++) {
             Node node = children[j];
             if (node != dummyNode) {
-              kku table = context.Leftwards(node);
+              ExtentTable table = context.Leftwards(node);
               height += context.AH(node, i, null);
               if (height < context.GetMaxWNG()) {
                 width = (int)System.Math.Max(width, table.dke(height) + rootSize.Width);
@@ -100,8 +100,8 @@ namespace W3 {
     }
 
     public override void YNoI(Node node, SizeD size, Utc layoutContext) {
-      kku heightTable = layoutContext.GetA(node);
-      kku widthTable = layoutContext.Leftwards(node);
+      ExtentTable heightTable = layoutContext.GetA(node);
+      ExtentTable widthTable = layoutContext.Leftwards(node);
       int sizeWidth = (int)size.Width;
       int height = heightTable.dke(sizeWidth);
       int width = widthTable.dke(height);
@@ -163,7 +163,7 @@ namespace W3 {
       int minimum = int.MaxValue;
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        kku table = context.Leftwards(child);
+        ExtentTable table = context.Leftwards(child);
         for (int i = 0; i < table.pkM(); i++) {
           minimum = System.Math.Min(minimum, table.dke(i));
         }

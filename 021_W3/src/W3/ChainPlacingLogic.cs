@@ -21,7 +21,7 @@ namespace W3 {
 		/// <param name="combinedSubtreeShape">A shape that represents all the space that is occupied by the children.</param>
 		/// <param name="childrenSubtreeShapes">The list of subtree shapes of the children.</param>
 		/// <param name="commonLayout">The common subtree layout object.</param>
-		public override void oNof(zaldaNia.Layout.Graph.Node localRoot, kku nodeShape, kku combinedSubtreeShape, kku[] childrenSubtreeShapes, Utc commonLayout) {
+		public override void oNof(zaldaNia.Layout.Graph.Node localRoot, ExtentTable nodeShape, ExtentTable combinedSubtreeShape, ExtentTable[] childrenSubtreeShapes, Utc commonLayout) {
 			currentRoot = localRoot;
 			layout = commonLayout;
 			// The children are copied into an array because they are indexed by position below,
@@ -39,9 +39,9 @@ namespace W3 {
 		/// <param name="realChild">The real size of a child.</param>
 		/// <param name="resultChildShape">The shape of the rectangle to write the result into.</param>
 		/// <param name="childrenShape">The subtree shapes of the children.</param>
-		private void CalculateChainLayouts([NotNull] zaldaNia.Layout.Graph.Node[] childNodes, kku realChild, kku resultChildShape, [NotNull] kku[] childrenShape) {
-			var childrenWidths = new kku[childNodes.Length];
-			var childrenHeights = new kku[childNodes.Length];
+		private void CalculateChainLayouts([NotNull] zaldaNia.Layout.Graph.Node[] childNodes, ExtentTable realChild, ExtentTable resultChildShape, [NotNull] ExtentTable[] childrenShape) {
+			var childrenWidths = new ExtentTable[childNodes.Length];
+			var childrenHeights = new ExtentTable[childNodes.Length];
 			layout.GetALOnNodes(childNodes, childrenHeights, childrenWidths);
 			// this is the real w/h of the children extents...
 			var layoutSize = layout.GetMultiINode(currentRoot);
@@ -81,7 +81,7 @@ namespace W3 {
 		/// In spite of the max, this returns the first finite entry of the profile, because the
 		/// loop stops at the first finite value it finds.
 		/// </summary>
-		private static int FirstFiniteValue([NotNull] kku shape) {
+		private static int FirstFiniteValue([NotNull] ExtentTable shape) {
 			int w = 0;
 			for (int i = 0; i < shape.pkM(); i++) {
 				if (shape.dke(i) != int.MaxValue) {

@@ -391,7 +391,7 @@ namespace W3
 	}
 	internal class HorizontalArrangement : R9S
 	{
-		public override void oNof(Node root,kku widthDomain,kku heightDomain,kku[] arrangementDomains,Utc model) {
+		public override void oNof(Node root,ExtentTable widthDomain,ExtentTable heightDomain,ExtentTable[] arrangementDomains,Utc model) {
 			EdgeTargetComparer comparer = new EdgeTargetComparer();
 			comparer.Model = model;
 			G9D(comparer.Model,root,comparer.Compare);
@@ -399,8 +399,8 @@ namespace W3
 			int rootWidth = (int)rootSize.Width;
 			int rootHeight = (int)rootSize.Height;
 			Node[] children = root.nX3k.ToArray();
-			kku[] widthLookups = new kku[children.Length];
-			kku[] heightLookups = new kku[children.Length];
+			ExtentTable[] widthLookups = new ExtentTable[children.Length];
+			ExtentTable[] heightLookups = new ExtentTable[children.Length];
 			comparer.Model.GetALOnNodes(children,heightLookups,widthLookups);
 			// Tries each candidate height above the root and records the combinations whose total
 			// width and height fit within the model limits.
@@ -425,9 +425,9 @@ namespace W3
 		}
 
 		public override void YNoI(Node node,SizeD size,Utc model) {
-			kku widthLookup = model.Leftwards(node);
-			kku heightLookup = model.GetA(node);
-			kku[] arrangementLookups = model.GetAL(node);
+			ExtentTable widthLookup = model.Leftwards(node);
+			ExtentTable heightLookup = model.GetA(node);
+			ExtentTable[] arrangementLookups = model.GetAL(node);
 			SizeD ownerSize = model.GetMultiINode(node.GX3D);
 			int availableHeight = (int)(size.Height-ownerSize.Height);
 			int width = widthLookup.dke(availableHeight);

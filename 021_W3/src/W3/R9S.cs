@@ -15,7 +15,7 @@ namespace W3
   {
     public virtual void YNoI(zaldaNia.Layout.Graph.Node localRoot, SizeD originalNodeShape, Utc commonLayout) { }
     public abstract SubtreePlacement yNoZ();
-    public virtual void oNof(zaldaNia.Layout.Graph.Node localRoot, kku nodeShape, kku combinedSubtreeShape, kku[] childrenSubtreeShapes, Utc commonLayout) { }
+    public virtual void oNof(zaldaNia.Layout.Graph.Node localRoot, ExtentTable nodeShape, ExtentTable combinedSubtreeShape, ExtentTable[] childrenSubtreeShapes, Utc commonLayout) { }
 
     /// <summary>The arrangement table indexed by height.</summary>
     protected const int o9v = 0;
@@ -49,7 +49,7 @@ namespace W3
     /// and the width for the height in the height table, each only where it beats the stored
     /// value, together with this strategy's placement in the matching arrangement table.
     /// </summary>
-    protected void nNo0(int height, int width, kku heightDomain, kku widthDomain, kku[] arrangementDomains)
+    protected void nNo0(int height, int width, ExtentTable heightDomain, ExtentTable widthDomain, ExtentTable[] arrangementDomains)
     {
       if (width >= 0 && width < widthDomain.pkM() && height < widthDomain.dke(width))
       {

@@ -29,7 +29,7 @@ namespace W3
         /// Lays out the node and its direct children as a one-level temporary graph to measure how
         /// much room the node needs.
         /// </summary>
-        public override void oNof(Node node, kku parent, kku direct_predecessor, kku[] children, Utc layoutAttributes)
+        public override void oNof(Node node, ExtentTable parent, ExtentTable direct_predecessor, ExtentTable[] children, Utc layoutAttributes)
         {
             LayoutGraph g = new LayoutGraph();
 

@@ -144,7 +144,7 @@ namespace W3 {
       return new SizeD(width, height);
     }
 
-    internal void GetALOnNodes(Node[] nodes, kku[] knorksArray , kku[] orandoljonitesArray) {
+    internal void GetALOnNodes(Node[] nodes, ExtentTable[] knorksArray , ExtentTable[] orandoljonitesArray) {
       //     If nodes are described by n_1, n_2, ..., n_k, then the function
       //      fills the arrays: L(n_1), L(n_2), ..., L(n_k), A(n_1), A(n_2), ..., A(n_k).
       var i = 0;
@@ -160,7 +160,7 @@ namespace W3 {
     /// A cell holding int.MaxValue counts as unset; unset cells return maxHNG + 1 so they compare
     /// greater than any valid grid height.
     /// </summary>
-    internal int LH(Node node, int h, kku L) {
+    internal int LH(Node node, int h, ExtentTable L) {
       //      if L is null, the L array of node is used.
       //      Returns L_h if it is set.
       if (L != null) {
@@ -169,14 +169,14 @@ namespace W3 {
         }
         return maxHNG + 1; //in the case that L[h] isnt set: return something greater than NG.H(T)
       }
-      kku l = Leftwards(node);
+      ExtentTable l = Leftwards(node);
       if (l.dke(h) != int.MaxValue) {
         return l.dke(h);
       }
       return maxHNG + 1;
     }
 
-    internal int AH(Node node, int h, kku A) {
+    internal int AH(Node node, int h, ExtentTable A) {
       //if A is null, the A array of node is used.
       //Returns A_h if it is set.
       if (A != null) {
@@ -186,7 +186,7 @@ namespace W3 {
         // Unset A cells return maxWNG + 1, one past any valid width.
         return maxWNG + 1;
       }
-      kku L = GetCtcNData(node).A;
+      ExtentTable L = GetCtcNData(node).A;
       if (L.dke(h) != int.MaxValue) {
         return L.dke(h);
       }
@@ -204,28 +204,28 @@ namespace W3 {
       return maxWNG;
     }
 
-    internal kku Leftwards(Node node) {
+    internal ExtentTable Leftwards(Node node) {
       return GetCtcNData(node).L;
     }
 
-    internal void SetL(Node node, kku L) {
+    internal void SetL(Node node, ExtentTable L) {
       GetCtcNData(node).L = L;
     }
 
-    internal kku GetA(Node node) {
+    internal ExtentTable GetA(Node node) {
       return GetCtcNData(node).A;
     }
 
-    internal void SetA(Node node, kku A) {
+    internal void SetA(Node node, ExtentTable A) {
       GetCtcNData(node).A = A;
     }
 
-    internal kku[] GetAL(Node node) {
+    internal ExtentTable[] GetAL(Node node) {
       //gets the arrays corresponding to node
       return GetCtcNData(node).knorksArray;
     }
 
-    internal void SetAL(Node node, kku[] knorkses) {
+    internal void SetAL(Node node, ExtentTable[] knorkses) {
       //sets the arrays for node
       GetCtcNData(node).knorksArray = knorkses;
     }
@@ -299,7 +299,7 @@ namespace W3 {
 		/// this throws.
 		/// </summary>
 		internal int GetMaximalHeight(Node node) {
-      kku ctc = GetCtcNData(node).A;
+      ExtentTable ctc = GetCtcNData(node).A;
       //return the first set cell of the array
       for (int i = 0; i < ctc.pkM(); i++) {
         if (ctc.dke(i) != int.MaxValue) {
@@ -369,9 +369,9 @@ namespace W3 {
       internal int[] opW; // Node.height x (H(T) + 1)
       internal int[] opH; // Node.width  x (W(T) + 1)
       internal int wng;
-      internal kku A;
-      internal kku L;
-      internal kku[] knorksArray;// all arrays for a node
+      internal ExtentTable A;
+      internal ExtentTable L;
+      internal ExtentTable[] knorksArray;// all arrays for a node
       internal IMapper<Node, int>[] submapping;
       internal SizeD multiI;
       internal SizeD? alternativeNodeSize;

@@ -264,7 +264,7 @@ namespace W3
                 if (area1 < area2)
                 {
                     size = bestHorizontal;
-                    // The dimension is read from the extents at the chosen width; kku.dke clamps
+                    // The dimension is read from the extents at the chosen width; ExtentTable.dke clamps
                     // indices past the end to the last entry.
                     dimension = vecExtentsV.dke((int)bestHorizontal.Width);
                 }
@@ -334,9 +334,9 @@ namespace W3
                         abortController.Check();
 
                         var count = adapter.GetNormalizedHeight(child);
-                        var sizes = new kku(count);
-                        var rows = new kku(count);
-                        var areas = new kku[2];
+                        var sizes = new ExtentTable(count);
+                        var rows = new ExtentTable(count);
+                        var areas = new ExtentTable[2];
                         InitializeExtents(sizes, rows, areas);
 
                         ApplyStrategies(child, sizes, rows, areas);
@@ -359,7 +359,7 @@ namespace W3
         /// <param name="v1">The first extents.</param>
         /// <param name="v2">The second extents.</param>
         /// <param name="areas">Receives the two area arrays.</param>
-        private static void InitializeExtents(kku v1, kku v2, kku[] areas)
+        private static void InitializeExtents(ExtentTable v1, ExtentTable v2, ExtentTable[] areas)
         {
             // Every slot starts at int.MaxValue so that each strategy can keep the minimum it
             // finds, and slots no strategy fills stay recognisable as unused.
@@ -371,8 +371,8 @@ namespace W3
             {
                 v2.xkR(i, int.MaxValue);
             }
-            var hArea = new kku(v2.pkM());
-            var vArea = new kku(v1.pkM());
+            var hArea = new ExtentTable(v2.pkM());
+            var vArea = new ExtentTable(v1.pkM());
             for (var i = 0; i < hArea.pkM(); i++)
             {
                 hArea.xkR(i, int.MaxValue);
@@ -394,7 +394,7 @@ namespace W3
         /// <param name="v1">A reference to an array containing the extents of the parent after the reduction. </param>
         /// <param name="v2">A reference to an array containing the extents of the parent after the reduction. </param>
         /// <param name="areas">Stores the area of different layouts after the reduction has been performed.</param>
-        private void ApplyStrategies(Graph.Node node, kku v1, kku v2, kku[] areas)
+        private void ApplyStrategies(Graph.Node node, ExtentTable v1, ExtentTable v2, ExtentTable[] areas)
         {
             foreach (var strategy in nodeStrategies[node])
             {
@@ -406,7 +406,7 @@ namespace W3
         /// Determines the size whose ratio comes closest to the given aspect ratio, where the
         /// index of the extents is the height.
         /// </summary>
-        private static SizeD GetBestSizeByHeight(kku v, double aspectRatio)
+        private static SizeD GetBestSizeByHeight(ExtentTable v, double aspectRatio)
         {
             var bestRows = 1;
             var bestHeight = 1;
@@ -440,7 +440,7 @@ namespace W3
         /// Determines the size whose ratio comes closest to the given aspect ratio, where the
         /// index of the extents is the width.
         /// </summary>
-        private static SizeD GetBestSizeByWidth(kku v, double aspectRatio)
+        private static SizeD GetBestSizeByWidth(ExtentTable v, double aspectRatio)
         {
             var bestRows = 1;
             var bestHeight = 1;
@@ -471,7 +471,7 @@ namespace W3
         /// <summary>
         /// Determines the size with the smallest sum of squared width and height.
         /// </summary>
-        private static SizeD GetMostCompactSize(kku v)
+        private static SizeD GetMostCompactSize(ExtentTable v)
         {
             var bestRows = 1;
             var bestHeight = 1;
@@ -502,17 +502,17 @@ namespace W3
         /// <param name="graph">The current LayoutGraph</param>
         private void InitializeLeafs(LayoutGraph graph)
         {
-            kku[] areas = new kku[2];
+            ExtentTable[] areas = new ExtentTable[2];
             foreach (var node in graph.Nodes)
             {
                 if (node.OutDegree != 0)
                 {
                     continue;
                 }
-                var vertical = new kku(1);
-                var horizontal = new kku(1);
-                var vertPos = new kku(1);
-                var horPos = new kku(1);
+                var vertical = new ExtentTable(1);
+                var horizontal = new ExtentTable(1);
+                var vertPos = new ExtentTable(1);
+                var horPos = new ExtentTable(1);
 
                 var size = adapter.GetMultiINode(node);
 
@@ -626,13 +626,13 @@ namespace W3
         }
     }
 
-    sealed class kku
+    sealed class ExtentTable
     {
         private readonly int[] values;
 
         private readonly int count;
 
-        public kku(int size)
+        public ExtentTable(int size)
         {
             values = new int[size];
             count = size;
