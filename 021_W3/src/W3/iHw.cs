@@ -11,22 +11,22 @@ using zaldaNia.Utils;
 
 namespace W3 {
 	internal class iHw {
-		internal class X5AN {
+		internal class PathAdjacency {
 			internal bool l5Am;
 			internal bool m5AA;
 			internal bool F5AE;
 
-			internal X5AN()
+			internal PathAdjacency()
 				: this(false, false, false) {
 			}
 
-			internal X5AN(bool l, bool t, bool r) {
+			internal PathAdjacency(bool l, bool t, bool r) {
 				this.l5Am = l;
 				this.m5AA = t;
 				this.F5AE = r;
 			}
 
-			internal virtual void b5AL(X5AN e) {
+			internal virtual void b5AL(PathAdjacency e) {
 				if (e != null) {
 					l5Am = l5Am || e.l5Am;
 					m5AA = m5AA || e.m5AA;
@@ -175,7 +175,7 @@ namespace W3 {
 
 		internal abstract class SweepLineObstacle : IPlaneObject {
 
-			internal X5AN t5Au;
+			internal PathAdjacency t5Au;
 
 			internal readonly ArrayList<o5Ew> S5AR;
 
@@ -183,8 +183,8 @@ namespace W3 {
 				S5AR = new ArrayList<o5Ew>(2);
 			}
 
-			public X5AN o5AY(SweepLineObstacle other) {
-				X5AN result = new X5AN();
+			public PathAdjacency o5AY(SweepLineObstacle other) {
+				PathAdjacency result = new PathAdjacency();
 				for (int i = 0; i < S5AR.S3H(); i++) {
 					o5Ew e1 = S5AR.G39(i);
 					for (int j = 0; j < other.S5AR.S3H(); j++) {
@@ -201,7 +201,7 @@ namespace W3 {
 			public abstract double CNJO();
 			public abstract int dNJr();
 
-			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve actualLine, X5AN pathAdjacency);
+			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve actualLine, PathAdjacency pathAdjacency);
 
 			internal double n5A1(bool sweepMirrored) {
 				return sweepMirrored ? pNJx() : HNJP();
@@ -222,9 +222,9 @@ namespace W3 {
 			/// <param name="p1">End of the tested edge segment</param>
 			/// <param name="pathAdjacency">Specifies whether the path has a node or edge adjacency</param>
 			internal abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, PointD p0, PointD p1,
-			X5AN pathAdjacency);
+			PathAdjacency pathAdjacency);
 
-			internal abstract X5AN jNJG(EdgeSubpath other, EdgeSubpath[][] fbl);
+			internal abstract PathAdjacency jNJG(EdgeSubpath other, EdgeSubpath[][] fbl);
 
 			public abstract RectD Bounds { get; }
 		}
@@ -315,14 +315,14 @@ namespace W3 {
 				return maxY;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve p, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve p, PathAdjacency pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return p.hxM(Y5AD(), i5AJ(), margin);
 			}
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				double a = iHw.PKw(
@@ -333,18 +333,18 @@ namespace W3 {
 				return a == 0 || a < margin;
 			}
 
-			internal override X5AN jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
+			internal override PathAdjacency jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
 				if (other.k5Ai() != k5Ai()) {
 					double k = iHw.PKw(Y5AD().X, Y5AD().Y,
 						i5AJ().X, i5AJ().Y,
 						other.Y5AD().X, other.Y5AD().Y,
 						other.i5AJ().X, other.i5AJ().Y);
 					if (k < 1e-3) {
-						return new X5AN{ l5Am = true, m5AA = true };
+						return new PathAdjacency{ l5Am = true, m5AA = true };
 					}
 					double margin = Math.Max(1e-3, I5AQ(other.I5AU(), other.V5AH(), true));
 					if (k < margin || SharesPort(this, other)) {
-						return new X5AN{ m5AA = true };
+						return new PathAdjacency{ m5AA = true };
 					}
 				}
 				return null;
@@ -439,7 +439,7 @@ namespace W3 {
 				throw new NotSupportedException("Not supported for bezier element type.");
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve cubicBezier, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve cubicBezier, PathAdjacency pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return curve.zxx(cubicBezier, margin);
@@ -447,7 +447,7 @@ namespace W3 {
 
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 
 
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
@@ -499,26 +499,26 @@ namespace W3 {
 				return 7;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,PathAdjacency pathAdjacency) {
 				return p.Bxr(rect, edgeThickness * 0.5 - 1e-3);
 			}
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 1e-3;
 				return LineSegment.BoxIntersectsSegment(rect.X - margin, rect.Y - margin,
 					rect.X + rect.Width + margin, rect.Y + rect.Height + margin,
 					p0.X, p0.Y, p1.X, p1.Y);
 			}
 
-			internal override X5AN jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
+			internal override PathAdjacency jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
 				double margin = other.I5AU() * 0.5 - 1e-3;
 				PointD p0 = other.Y5AD();
 				PointD p1 = other.i5AJ();
 
 				if (LineSegment.BoxIntersectsSegment(rect.X - margin, rect.Y - margin, rect.X + rect.Width + margin,
 					 rect.Y + rect.Height + margin, p0.X, p0.Y, p1.X, p1.Y)) {
-					return new X5AN(true, true, true);
+					return new PathAdjacency(true, true, true);
 				}
 				return null;
 			}
@@ -596,7 +596,7 @@ namespace W3 {
 				return 0;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001d;
 				return p.Bxr(GetBounds(pathAdjacency), margin);
 			}
@@ -604,14 +604,14 @@ namespace W3 {
 			
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				RectD bds = GetBounds(pathAdjacency);
 				return LineSegment.BoxIntersectsSegment(bds.X - margin, bds.Y - margin, bds.X + bds.Width + margin,
 					bds.Y + bds.Height + margin, p0.X, p0.Y, p1.X, p1.Y);
 			}
 
-			private RectD GetBounds(X5AN pathAdjacency) {
+			private RectD GetBounds(PathAdjacency pathAdjacency) {
 				if (pathAdjacency.F5AE && pathAdjacency.m5AA) {
 					return d5E5;
 				}
@@ -624,16 +624,16 @@ namespace W3 {
 				return outerBounds;
 			}
 
-			internal override X5AN jNJG(EdgeSubpath a, EdgeSubpath[][] segmentMap) {
+			internal override PathAdjacency jNJG(EdgeSubpath a, EdgeSubpath[][] segmentMap) {
 				if (lKi(a, this, segmentMap[a.k5Ai().Index])) {
-					return new X5AN(true, true, true);
+					return new PathAdjacency(true, true, true);
 				}
 				double margin = a.I5AU() * 0.5 - 1e-3;
 				PointD p0 = a.Y5AD();
 				PointD p1 = a.i5AJ();
 				if (LineSegment.BoxIntersectsSegment(outerBounds.X - margin, outerBounds.Y - margin, outerBounds.X + outerBounds.Width + margin,
 					outerBounds.Y + outerBounds.Height + margin, p0.X, p0.Y, p1.X, p1.Y)) {
-					X5AN result = new X5AN();
+					PathAdjacency result = new PathAdjacency();
 					if (extendedBounds == null && marginBounds == null
 						|| LineSegment.BoxIntersectsSegment(d5E5.X - margin, d5E5.Y - margin,
 							d5E5.X + d5E5.Width + margin, d5E5.Y + d5E5.Height + margin, p0.X, p0.Y, p1.X, p1.Y)) {
@@ -698,7 +698,7 @@ namespace W3 {
 				return 4;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				if (!pathAdjacency.m5AA) {
 					return p.Mxo(enlarged, margin);
@@ -707,7 +707,7 @@ namespace W3 {
 			}
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				if (!pathAdjacency.m5AA) {
 					return enlarged.Intersects(p0, p1, margin);
@@ -715,13 +715,13 @@ namespace W3 {
 				return actual.Intersects(p0, p1, margin);
 			}
 
-			internal override X5AN jNJG(EdgeSubpath a, EdgeSubpath[][] fbl) {
+			internal override PathAdjacency jNJG(EdgeSubpath a, EdgeSubpath[][] fbl) {
 				double margin = a.I5AU() * 0.5 - 1e-3;
 				if (actual.Intersects(a.Y5AD(), a.i5AJ(), margin)) {
-					return new X5AN { l5Am = true, m5AA = true };
+					return new PathAdjacency { l5Am = true, m5AA = true };
 				}
 				if (!ReferenceEquals(enlarged, actual) && enlarged.Intersects(a.Y5AD(), a.i5AJ(), margin)) {
-					return new X5AN { m5AA = true };
+					return new PathAdjacency { m5AA = true };
 				}
 				return null;
 			}
@@ -767,21 +767,21 @@ namespace W3 {
 			/// </summary>
 			[NotNull]
 			public readonly Node j5Ev;
-			private readonly Myk<o5Ew, X5AN> adjacencies;
+			private readonly Myk<o5Ew, PathAdjacency> adjacencies;
 
 			internal readonly ArrayList<SweepLineObstacle> p5En;
 
 			public o5Ew(Node node) {
 				j5Ev = node;
-				adjacencies = new Myk<o5Ew, X5AN>();
+				adjacencies = new Myk<o5Ew, PathAdjacency>();
 				p5En = new ArrayList<SweepLineObstacle>(3);
 			}
 
-			public void y5EJ(o5Ew info, X5AN obs) {
+			public void y5EJ(o5Ew info, PathAdjacency obs) {
 				adjacencies[info] = obs;
 			}
 
-			public X5AN X5ET(o5Ew info) {
+			public PathAdjacency X5ET(o5Ew info) {
 				return adjacencies[info];
 			}
 		}
@@ -864,7 +864,7 @@ namespace W3 {
 
 				if (fStype == 5 || sStype == 5) {
 					EdgeSubpath cs = fStype == 5 ? (EdgeSubpath) head : (EdgeSubpath) mid;
-					X5AN o = ((fStype == 5 ? mid : head)).jNJG(cs, router.edgeSegments);
+					PathAdjacency o = ((fStype == 5 ? mid : head)).jNJG(cs, router.edgeSegments);
 					if (o != null) {
 						router.mbX(head, mid, o);
 					}
@@ -1456,7 +1456,7 @@ namespace W3 {
 				// the target the last two are skipped in the same way.
 				int len = flagS ? segments.Length : segments.Length - 2;
 				for(int startPosition = flagS ? 2 : 0; startPosition < len; ++startPosition) {
-					segments[startPosition].t5Au = new X5AN(false, true, false);
+					segments[startPosition].t5Au = new PathAdjacency(false, true, false);
 					items.K3x(segments[startPosition]);
 				}
 				PointD ptA = flagS ? pt1 : pNear;
@@ -2505,9 +2505,9 @@ namespace W3 {
 							if(this.IsAdjacentNode(nei, a)) {
 								continue;
 							}
-							X5AN rep = new X5AN();
+							PathAdjacency rep = new PathAdjacency();
 							foreach(EdgeSubpath a2 in a) {
-								X5AN cod = a2.o5AY(nei);
+								PathAdjacency cod = a2.o5AY(nei);
 								rep.b5AL(cod);
 								if(rep.l5Am) {
 									break;
@@ -3315,7 +3315,7 @@ namespace W3 {
 			return perpendicularInset + parallelInset;
 		}
 
-		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, X5AN path) {
+		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, PathAdjacency path) {
 			// The adjacency is stored both ways, because o5AY can look it up from either obstacle.
 			st1.S5AR.G39(0).y5EJ(st2.S5AR.G39(0), path);
 			st2.S5AR.G39(0).y5EJ(st1.S5AR.G39(0), path);
