@@ -731,9 +731,9 @@ namespace W3
     /// </summary>
     internal class PortCandidatePlaceholder : GraphNodeLayoutNodeBase
     {
-      private readonly RgLJ.IyWp source;
+      private readonly RgLJ.OrganicGraphNode source;
 
-      protected internal PortCandidatePlaceholder(RgLJ.IyWp grX)
+      protected internal PortCandidatePlaceholder(RgLJ.OrganicGraphNode grX)
         : base(grX.qXl6(), grX.lXlZ(), grX.wNwP())
       {
         source = grX;

@@ -23,7 +23,7 @@ namespace W3
 
         private int iterationCount;
 
-        private readonly ArrayList<IyWp> nodeShapes;
+        private readonly ArrayList<OrganicGraphNode> nodeShapes;
 
         internal LgxW AgmI;
 
@@ -93,7 +93,7 @@ namespace W3
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
             groupBoxes = new ArrayList<GroupBox>();
             groupBoxByOwner = new DefaultingHashMap<Node, GroupBox>();
-            nodeShapes = new ArrayList<IyWp>();
+            nodeShapes = new ArrayList<OrganicGraphNode>();
             progressHistory = new ValueHistory(15);
             alignmentConstraints = new ArrayList<IArrangementConstraint>();
             shapeConstraints = new ArrayList<ShapeArrangementConstraint>();
@@ -546,7 +546,7 @@ namespace W3
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
-                IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
+                OrganicGraphNode shape = new OrganicGraphNode(this, wXln, info, info.mydY, movable);
                 shapes.K3x(shape);
                 nodeShapes.K3x(shape);
             }
@@ -799,7 +799,7 @@ namespace W3
                 GroupBox box = groupBoxes.G39(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
-                    IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
+                    OrganicGraphNode parentShape = (OrganicGraphNode) cXlM(firstNode).cNwn();
                     if (parentShape != null) {
                         box.uguf().hXum(parentShape);
                         box.PguF().hXum(parentShape);
@@ -822,12 +822,12 @@ namespace W3
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
                     if (box.rguc() != null) {
-                        IyWp ownerShape = (IyWp) cXlM(box.rguc());
+                        OrganicGraphNode ownerShape = (OrganicGraphNode) cXlM(box.rguc());
                         ownerShape.KNwb(false);
                         ownerShape.xXuy(false);
                     }
                 }
-                IyWp shape = (IyWp) box.PguF().cNwn();
+                OrganicGraphNode shape = (OrganicGraphNode) box.PguF().cNwn();
                 if (shape != null) {
                     InsetsD padding = shape.zNwM();
                     OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
@@ -866,7 +866,7 @@ namespace W3
 
         private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < nodeShapes.S3H(); i++) {
-                if (nodeShapes.G39(i) is IyWp shape) {
+                if (nodeShapes.G39(i) is OrganicGraphNode shape) {
                     shape.NyWf();
                     if (notify) {
                         OrganicLayoutCore.OrganicNodeInfo info = infos[shape.lXlZ().Index];
@@ -931,7 +931,7 @@ namespace W3
         /// </summary>
         internal SizeD Kgm3(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
             if (shape.MNwa() && JXlv && contentBounds.HasValue) {
-                IyWp nodeShape = (IyWp) shape;
+                OrganicGraphNode nodeShape = (OrganicGraphNode) shape;
                 InsetsD padding = shape.zNwM();
                 double innerWidth = width - padding.Left - padding.Right;
                 double innerHeight = height - padding.Top - padding.Bottom;
@@ -989,7 +989,7 @@ namespace W3
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is IyWp shape) {
+                if (shapes.G39(i) is OrganicGraphNode shape) {
                     OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     if (shape.MNw8()) {
                         continue;
@@ -1011,7 +1011,7 @@ namespace W3
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is IyWp shape) {
+                if (shapes.G39(i) is OrganicGraphNode shape) {
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1099,7 +1099,7 @@ namespace W3
             // group with a box is resized only after the box has dropped its FgRy flag.
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
                 RectD content = GetContentBounds(children.ToYList());
-                IyWp shape = (IyWp) cXlM(group);
+                OrganicGraphNode shape = (OrganicGraphNode) cXlM(group);
                 SizeD minimumSize = shape.TNwx();
                 InsetsD padding = shape.zNwM();
                 OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
@@ -1483,14 +1483,14 @@ namespace W3
                 return 11;
             }
         }
-        internal class IyWp : GraphNodeLayoutNodeBase {
+        internal class OrganicGraphNode : GraphNodeLayoutNodeBase {
             private readonly SizeD originalSize;
             internal SizeD SyWZ;
             internal OrganicLayoutCore.OrganicNodeInfo vyWs;
             private readonly YList<PointD> recentPositions;
             private readonly RgLJ algorithm;
             private double lastDirection = double.NaN;
-            internal IyWp(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
+            internal OrganicGraphNode(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
                 algorithm = owner;
                 vyWs = info;
                 recentPositions = new YList<PointD>();
@@ -1739,11 +1739,11 @@ namespace W3
                 foreach (Node node in nodes) {
                     if (previous != null) {
                         OrganicLayoutCore.OrganicNodeInfo previousInfo = infos[previous.Index];
-                        IyWp previousShape = (IyWp) algorithm.cXlM(previous);
+                        OrganicGraphNode previousShape = (OrganicGraphNode) algorithm.cXlM(previous);
                         double previousMargin = orientation == ConstraintOrientation.Horizontal ? previousShape.HNwo() : previousShape.ENwQ();
                         double previousExtent = (orientation == ConstraintOrientation.Horizontal ? previousInfo.RydP * 0.5 : previousInfo.VydO * 0.5) + previousMargin;
                         OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
-                        IyWp shape = (IyWp) algorithm.cXlM(node);
+                        OrganicGraphNode shape = (OrganicGraphNode) algorithm.cXlM(node);
                         double margin = orientation == ConstraintOrientation.Horizontal ? shape.qNwG() : shape.FNwi();
                         double halfSize = orientation == ConstraintOrientation.Horizontal ? info.RydP * 0.5 : info.VydO * 0.5;
                         double extent = margin + halfSize;

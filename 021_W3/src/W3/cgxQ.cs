@@ -115,17 +115,17 @@ namespace W3
       return false;
     }
 
-    internal void Pgxw(ArrayList<RgLJ.IyWp> points)
+    internal void Pgxw(ArrayList<RgLJ.OrganicGraphNode> points)
     {
       int columnCount = RowCount;
       int rowCount = GetColumnCount();
-      RgLJ.IyWp[] rowLower = new RgLJ.IyWp[rowCount + 1];
-      RgLJ.IyWp[] rowUpper = new RgLJ.IyWp[rowCount + 1];
-      RgLJ.IyWp[] columnLower = new RgLJ.IyWp[columnCount + 1];
-      RgLJ.IyWp[] columnUpper = new RgLJ.IyWp[columnCount + 1];
+      RgLJ.OrganicGraphNode[] rowLower = new RgLJ.OrganicGraphNode[rowCount + 1];
+      RgLJ.OrganicGraphNode[] rowUpper = new RgLJ.OrganicGraphNode[rowCount + 1];
+      RgLJ.OrganicGraphNode[] columnLower = new RgLJ.OrganicGraphNode[columnCount + 1];
+      RgLJ.OrganicGraphNode[] columnUpper = new RgLJ.OrganicGraphNode[columnCount + 1];
       for (int i = 0; i < points.S3H(); i++)
       {
-        RgLJ.IyWp point = points.G39(i);
+        RgLJ.OrganicGraphNode point = points.G39(i);
 
         OrganicLayoutCore.OrganicNodeInfo node = point.vyWs;
         if (!(node.RydS) && !(node.eydn.dgLx))
@@ -171,7 +171,7 @@ namespace W3
       {
         // The same waypoint can be the extreme of both a row and a column, or of both sides of one
         // boundary. The set keeps it from being added to portCandidates twice.
-        var processed = new System.Collections.Generic.HashSet<RgLJ.IyWp>();
+        var processed = new System.Collections.Generic.HashSet<RgLJ.OrganicGraphNode>();
         for (int i = 0; i < columnCount + 1; i++)
         {
           var column = rowSeparators[i];
@@ -191,7 +191,7 @@ namespace W3
       }
     }
 
-    private void AddBoundaryWaypoint(RgLJ.IyWp point, System.Collections.Generic.HashSet<RgLJ.IyWp> processed)
+    private void AddBoundaryWaypoint(RgLJ.OrganicGraphNode point, System.Collections.Generic.HashSet<RgLJ.OrganicGraphNode> processed)
     {
       if (point != null && !processed.Contains(point))
       {
@@ -204,12 +204,12 @@ namespace W3
     /// Null slots are skipped, so each entry is checked against the previous non-null one. Edges
     /// that only touch pass, because the test uses a strict less-than.
     /// </summary>
-    private bool IsMonotonic(RgLJ.IyWp[] waypoints, bool isColumn)
+    private bool IsMonotonic(RgLJ.OrganicGraphNode[] waypoints, bool isColumn)
     {
-      RgLJ.IyWp lastNode = null;
+      RgLJ.OrganicGraphNode lastNode = null;
       for (int i = 0; i < waypoints.Length; i++)
       {
-        RgLJ.IyWp node = waypoints[i];
+        RgLJ.OrganicGraphNode node = waypoints[i];
         if (lastNode != null && node != null)
         {
           var currentY = node.vyWs.AydM;
