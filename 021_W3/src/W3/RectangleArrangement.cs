@@ -18,7 +18,7 @@ namespace W3 {
 		}
 		
 		internal static int oXtf(
-		    DXFB[] rects, MutableRectangle finalRect, double aspectRatio, ArrangementAlignment alignment) {
+		    TypedRectangle[] rects, MutableRectangle finalRect, double aspectRatio, ArrangementAlignment alignment) {
             if (aspectRatio <= 0.0) {
                 throw new System.ArgumentException("View ratio needs to be greater than 0");
             }
@@ -51,15 +51,15 @@ namespace W3 {
                     gXtB(rects, finalRect, aspectRatio, gridSize);
                 }
                 else {
-                    DXFB[] sorted = new DXFB[rects.Length];
+                    TypedRectangle[] sorted = new TypedRectangle[rects.Length];
                     System.Array.Copy(rects, 0, sorted, 0, rects.Length);
                     // The sort works on a copy so the caller's array order is kept.
-                    ArrayOps.EV<DXFB, DXFB>(sorted, new TypeFirstComparer(typeIndices));
+                    ArrayOps.EV<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
                     gXtB(sorted, finalRect, aspectRatio, gridSize);
                 }
                 return gridSize[0];
             }
-            YList<DXFB> list = new YList<DXFB>();
+            YList<TypedRectangle> list = new YList<TypedRectangle>();
             double area = 0.0;
             for (int i = 0; i < rects.Length; i++)
 		    {
@@ -88,7 +88,7 @@ namespace W3 {
                 totalWidth = totalHeight = rowWidth = 0.0;
                 // Rows here are simple: rectangles are added until the row width would be
                 // exceeded, with at least one rectangle per row.
-                for (ListCell<DXFB> cell = list.FirstCell; cell != null; cell = cell.Next) {
+                for (ListCell<TypedRectangle> cell = list.FirstCell; cell != null; cell = cell.Next) {
                     MutableRectangle rect = cell.Info.cXF4();
                     if (rowWidth + rect.Width > maxRowWidth && row.Count > 0) {
                         minOverflowWidth = System.Math.Min(rowWidth + rect.Width, minOverflowWidth);
@@ -194,13 +194,13 @@ namespace W3 {
             return rows.Count;
 		}   	
 		
-		private static DXFB[] Wrap(MutableRectangle[] rectangles) {
+		private static TypedRectangle[] Wrap(MutableRectangle[] rectangles) {
             if (rectangles == null) {
                 return null;
             }
-            DXFB[] result = new DXFB[rectangles.Length];
+            TypedRectangle[] result = new TypedRectangle[rectangles.Length];
             for (int i = 0; i < result.Length; i++) {
-                result[i] = new DXFB(rectangles[i]);
+                result[i] = new TypedRectangle(rectangles[i]);
 			}
             return result;
 		}
@@ -215,7 +215,7 @@ namespace W3 {
 		
 		
 		internal static int VXtZ(
-		    DXFB[] rects, MutableRectangle finalRect, double width,
+		    TypedRectangle[] rects, MutableRectangle finalRect, double width,
 			double height, bool compact, nXcu mode, ArrangementAlignment alignment, bool groupByType) {
 			if (rects == null || rects.Length < 1)
             {
@@ -228,7 +228,7 @@ namespace W3 {
             double maxWidth = 0.0;
             double maxHeight = 0.0;
             double minWidth = double.MaxValue;
-            DXFB[] sorted = new DXFB[count];
+            TypedRectangle[] sorted = new TypedRectangle[count];
 			
 			for (int i = 0; i < count; i++) {
                 sorted[i] = rects[i];
@@ -243,9 +243,9 @@ namespace W3 {
             IMapper<object, int> typeIndices = GetTypeOrderByCount(sorted);
             bool byType = typeIndices != null && mode == nXcu.sXcR && groupByType;
             if (byType)
-                ArrayOps.EV<DXFB, DXFB>(sorted, new TypeFirstComparer(typeIndices));
+                ArrayOps.EV<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
             else
-                ArrayOps.EV<DXFB, DXFB>(sorted, new HeightFirstComparer(typeIndices));
+                ArrayOps.EV<TypedRectangle, TypedRectangle>(sorted, new HeightFirstComparer(typeIndices));
             double[] xs = new double[count];
             double[] ys = new double[count];
             double[] bestXs = new double[count];
@@ -538,7 +538,7 @@ namespace W3 {
 		}
 		
 		internal static int FXts(
-		    double[] rowSize, DXFB[] rects, double[] xs, double[] ys,
+		    double[] rowSize, TypedRectangle[] rects, double[] xs, double[] ys,
 			SizeD bounds, double x, double y,
 			int index, object currentType, ArrangementAlignment alignment) {
             double remaining = bounds.Width;
@@ -647,7 +647,7 @@ namespace W3 {
 		
 		
 		internal static void gXtB(
-		    DXFB[] rects, MutableRectangle finalRect, double aspectRatio, int[] gridSize) {
+		    TypedRectangle[] rects, MutableRectangle finalRect, double aspectRatio, int[] gridSize) {
 			if (rects == null || rects.Length < 1) {
                 if (finalRect != null) {
                     finalRect.SetShape(0, 0, 0, 0);
@@ -725,7 +725,7 @@ namespace W3 {
         ///Returns <c>null</c> if there are fewer than two types.
         ///</summary>
         private static IMapper<object, int> GetTypeOrderByCount(
-		    DXFB[] rects) {
+		    TypedRectangle[] rects) {
             // Counts per type are kept as nullable ints so a missing entry tells a new type from
             // one already seen.
             IMapper<object, int?> counts = zaldaNia.Utils.Mappers.CreateMapper<object, int?>();
@@ -759,14 +759,14 @@ namespace W3 {
 			return indices;
 		}
 		
-		private static bool HasType(DXFB rect, object currentType) {
+		private static bool HasType(TypedRectangle rect, object currentType) {
 			if (currentType == null)
                 return true;
             return currentType.Equals(rect.RXFC());
 		}
 		
 		
-		private static IMapper<object, int> GetTypeOrderByAverageHeight(DXFB[] rects) {
+		private static IMapper<object, int> GetTypeOrderByAverageHeight(TypedRectangle[] rects) {
             List<object> types = new List<object>();
             IMapper<object, List<MutableRectangle>> rectsByType = zaldaNia.Utils.Mappers.CreateMapper<object, List<MutableRectangle>>();
             for (int i = 0; i < rects.Length; i++)
@@ -821,14 +821,14 @@ namespace W3 {
             return width;
 		}
 
-        private sealed class HeightFirstComparer : System.Collections.Generic.IComparer<DXFB>
+        private sealed class HeightFirstComparer : System.Collections.Generic.IComparer<TypedRectangle>
         {
             private readonly IMapper<object, int> typeIndices;
             internal HeightFirstComparer(IMapper<object, int> typeIndices)
             {
                 this.typeIndices = typeIndices;
             }
-            public int Compare(DXFB a, DXFB b) {
+            public int Compare(TypedRectangle a, TypedRectangle b) {
                 MutableRectangle rectA = a.cXF4();
                 MutableRectangle rectB = b.cXF4();
                 // Sizes are compared as whole numbers, so heights differing by less than one count
@@ -848,14 +848,14 @@ namespace W3 {
             }
         }
 
-        private sealed class TypeFirstComparer : System.Collections.Generic.IComparer<DXFB>
+        private sealed class TypeFirstComparer : System.Collections.Generic.IComparer<TypedRectangle>
         {
             private readonly IMapper<object, int> typeIndices;
             internal TypeFirstComparer(IMapper<object, int> typeIndices)
             {
                 this.typeIndices = typeIndices;
             }
-            public int Compare(DXFB a, DXFB b) {
+            public int Compare(TypedRectangle a, TypedRectangle b) {
                 if (typeIndices != null) {
                     int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
                     if (typeResult != 0) {

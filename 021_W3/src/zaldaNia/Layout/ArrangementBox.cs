@@ -8,7 +8,7 @@ namespace zaldaNia.Layout
   using W3;
 
   /// <summary>A component's box for the row arrangement, with the node category it is grouped by.</summary>
-  internal partial class ArrangementBox : DXFB
+  internal partial class ArrangementBox : TypedRectangle
   {
     internal ArrangementBox(MutableRectangle rectangle, object category) : base(rectangle, category)
     {

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>A rectangle to arrange, with the type that rows may be grouped by.</summary>
-  internal partial class DXFB
+  internal partial class TypedRectangle
   {
     /// <summary>The type of rectangles given without one; with it alone there is one type.</summary>
     private static readonly object DefaultType = new object();
@@ -16,11 +16,11 @@ namespace W3
     private readonly MutableRectangle rectangle;
     private readonly object type;
 
-    internal DXFB(MutableRectangle rectangle) : this(rectangle, DefaultType)
+    internal TypedRectangle(MutableRectangle rectangle) : this(rectangle, DefaultType)
     {
     }
 
-    internal DXFB(MutableRectangle rectangle, object type)
+    internal TypedRectangle(MutableRectangle rectangle, object type)
     {
       this.rectangle = rectangle;
       this.type = type;
