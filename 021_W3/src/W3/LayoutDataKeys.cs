@@ -109,7 +109,7 @@ namespace W3
         /// Edge payload of a list type. The default is null, so readers must not assume an empty
         /// list.
         /// </summary>
-        internal static readonly EdgeDataKey<YList<SubtreeCompactor.INXF>> TreeCompactorEdgeToMultiEdgesDataKey = new EdgeDataKey<YList<SubtreeCompactor.INXF>>("zaldaNia.Layout.Circular.TreeCompactor.EdgeToMultiEdgesDataKey", null);
+        internal static readonly EdgeDataKey<YList<SubtreeCompactor.OffsetEdgePath>> TreeCompactorEdgeToMultiEdgesDataKey = new EdgeDataKey<YList<SubtreeCompactor.OffsetEdgePath>>("zaldaNia.Layout.Circular.TreeCompactor.EdgeToMultiEdgesDataKey", null);
         internal static readonly NodeDataKey<int> TreeCompactorNodeShapeDataKey = new NodeDataKey<int>("zaldaNia.Layout.Circular.TreeCompactor.NodeShapeDataKey", 0);
         internal static readonly NodeDataKey<YList<object>> TreeCompactorNodeToLabelBoxesDataKey = new NodeDataKey<YList<object>>("zaldaNia.Layout.Circular.TreeCompactor.NodeToLabelBoxesDataKey", null);
         internal static readonly NodeDataKey<bool> ComponentLayoutAffectedComponentsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.ComponentLayout.AffectedComponentsDataKey", false);

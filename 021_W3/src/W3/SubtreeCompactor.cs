@@ -23,7 +23,7 @@ namespace W3 {
     /// <summary>
     /// DataProvider key for edges that caches the additional edge paths that depend on the node positions
     /// </summary>
-    public static readonly EdgeDataKey<YList<INXF>> RXDd = bXdP.wXdB;
+    public static readonly EdgeDataKey<YList<OffsetEdgePath>> RXDd = bXdP.wXdB;
     /// <summary>
     /// the minimum edge length that is remained throughout the layout process
     /// </summary>
@@ -45,7 +45,7 @@ namespace W3 {
 
     private IMapper<Node, YList<object>> occupationRectangles;
 
-    private IMapper<Edge, YList<INXF>> dependentEdgePaths;
+    private IMapper<Edge, YList<OffsetEdgePath>> dependentEdgePaths;
 
     private readonly sbyte movablePlanesIndex = (sbyte)0;
 
@@ -61,7 +61,7 @@ namespace W3 {
       layoutGraph = graph;
       nodeKinds = graph.Context.GetItemData<int>(DXS4);
       occupationRectangles = graph.Context.GetItemData<YList<object>>(JXSz);
-      dependentEdgePaths = graph.Context.GetItemData<YList<INXF>>(RXDd);
+      dependentEdgePaths = graph.Context.GetItemData<YList<OffsetEdgePath>>(RXDd);
 
       // The minimum distance is kept at 1 or more before any plane is built, and edgeDistance is
       // also clamped to 1 or more.
@@ -342,7 +342,7 @@ namespace W3 {
       return Math.Max(node.Layout.Width, node.Layout.Height) * 0.5;
     }
 
-    private YList<INXF> GetDependentPaths(Edge edge) {
+    private YList<OffsetEdgePath> GetDependentPaths(Edge edge) {
       if (dependentEdgePaths == null) return null;
       return dependentEdgePaths[edge];
     }
@@ -350,9 +350,9 @@ namespace W3 {
     private bool IsValidPlacement(Edge edge, YList<Plane>[] areas) {
       // Both the port-to-port distance and every dependent path must keep the minimum edge length.
       if (PointD.Distance(edge.SourcePortLocation, edge.TargetPortLocation) < QXSF() /*MinimumEdgeLength*/) return false;
-      YList<INXF> paths = GetDependentPaths(edge);
+      YList<OffsetEdgePath> paths = GetDependentPaths(edge);
       if (paths != null) {
-        foreach (INXF path in paths) {
+        foreach (OffsetEdgePath path in paths) {
           if (path.GetPath(layoutGraph).Length() < QXSF()) return false;
         }
       }
@@ -608,9 +608,9 @@ namespace W3 {
 
       foreach (Edge edge in layoutGraph.Edges) {
         planes.Add(new Plane(edge, number++, GetSegment(edge), PlacementItemKind.mGc));
-        YList<INXF> paths = GetDependentPaths(edge);
+        YList<OffsetEdgePath> paths = GetDependentPaths(edge);
         if (paths != null && paths.tRP != 0) {
-          foreach (INXF path in paths) {
+          foreach (OffsetEdgePath path in paths) {
             LineSegment segment = path.GetPath(layoutGraph);
             // Each dependent path gets a plane of its own for the same edge.
             planes.Add(new Plane(edge, number++, segment, PlacementItemKind.mGc, path));
@@ -674,7 +674,7 @@ namespace W3 {
     internal sealed class Plane : IPlaneObject {
       private readonly PlacementItemKind kind;
       internal readonly int number;
-      private readonly INXF dependentPath;
+      private readonly OffsetEdgePath dependentPath;
       private bool movable;
       private RectD? originalBounds;
       private readonly object item;
@@ -701,7 +701,7 @@ namespace W3 {
         kind = flags;
       }
 
-      public Plane(object item, int nr, IPlaneObject path, PlacementItemKind flags, INXF dependPath) {
+      public Plane(object item, int nr, IPlaneObject path, PlacementItemKind flags, OffsetEdgePath dependPath) {
         SetOriginalBounds(default(RectD?));
         this.dependentPath = null;
         number = nr;
@@ -717,7 +717,7 @@ namespace W3 {
         return this.GetDependentPath() != null;
       }
 
-      public INXF GetDependentPath() {
+      public OffsetEdgePath GetDependentPath() {
         return this.dependentPath;
       }
 
@@ -935,12 +935,12 @@ namespace W3 {
       }
     }
 
-    internal sealed class INXF {
+    internal sealed class OffsetEdgePath {
       private readonly Edge edge;
       private readonly PointD sourceOffset;
       private readonly PointD targetOffset;
 
-      internal INXF(Edge iEdge, PointD loc1, PointD loc2) {
+      internal OffsetEdgePath(Edge iEdge, PointD loc1, PointD loc2) {
         edge = iEdge;
         sourceOffset = loc1;
         targetOffset = loc2;

@@ -16,6 +16,6 @@ namespace W3
     /// <summary>The key behind JXSz.</summary>
     internal static readonly NodeDataKey<YList<object>> xXd4 = new NodeDataKey<YList<object>>("bXdP.xXd4");
     /// <summary>The key behind RXDd.</summary>
-    internal static readonly EdgeDataKey<YList<SubtreeCompactor.INXF>> wXdB = new EdgeDataKey<YList<SubtreeCompactor.INXF>>("bXdP.wXdB");
+    internal static readonly EdgeDataKey<YList<SubtreeCompactor.OffsetEdgePath>> wXdB = new EdgeDataKey<YList<SubtreeCompactor.OffsetEdgePath>>("bXdP.wXdB");
   }
 }

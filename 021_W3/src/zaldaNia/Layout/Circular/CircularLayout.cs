@@ -1492,9 +1492,9 @@ namespace zaldaNia.Layout.Circular
                     node2ChildLabels[node] = new YList<object>();
                 }
 
-                IMapper<Edge, YList<SubtreeCompactor.INXF>> edge2Segments =
-                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<SubtreeCompactor.INXF>>();
-                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<SubtreeCompactor.INXF>>(SubtreeCompactor.RXDd, edge2Segments);
+                IMapper<Edge, YList<SubtreeCompactor.OffsetEdgePath>> edge2Segments =
+                    pGraphSupport.GetReducedGraph().CreateEdgeDataMap<YList<SubtreeCompactor.OffsetEdgePath>>();
+                pGraphSupport.GetReducedGraph().Context.AddItemData<YList<SubtreeCompactor.OffsetEdgePath>>(SubtreeCompactor.RXDd, edge2Segments);
 
                 foreach(var e in pGraphSupport.GetReducedEdges())
                 {
@@ -1514,13 +1514,13 @@ namespace zaldaNia.Layout.Circular
                         e.SourcePortLocation = sourceNode.Layout.Center;
                         e.TargetPortLocation = targetNode.Layout.Center;
 
-                        YList<SubtreeCompactor.INXF> points = new YList<SubtreeCompactor.INXF>();
+                        YList<SubtreeCompactor.OffsetEdgePath> points = new YList<SubtreeCompactor.OffsetEdgePath>();
                         foreach(var herEdge in edges)
                         {
                             Node innerSourceNode = e.Source == pGraphSupport.GetRepresentative(herEdge.Source) ? herEdge.Source : herEdge.Target;
                             Node innerTargetNode = e.Target == pGraphSupport.GetRepresentative(herEdge.Target) ? herEdge.Target : herEdge.Source;
 
-                            points.Add(new SubtreeCompactor.INXF(e, innerSourceNode.Layout.Center,
+                            points.Add(new SubtreeCompactor.OffsetEdgePath(e, innerSourceNode.Layout.Center,
                                     innerTargetNode.Layout.Center));
                         }
                         edge2Segments[e] = points;
@@ -1572,8 +1572,8 @@ namespace zaldaNia.Layout.Circular
                 pGraphSupport.GetReducedGraph().DisposeDataMap<int>(node2LevelIndexHolder);
                 pGraphSupport.GetReducedGraph().Context.Remove<YList<object>>(SubtreeCompactor.JXSz);
                 pGraphSupport.GetReducedGraph().DisposeDataMap<YList<object>>(node2ChildLabels);
-                pGraphSupport.GetReducedGraph().Context.Remove<YList<SubtreeCompactor.INXF>>(SubtreeCompactor.RXDd);
-                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<SubtreeCompactor.INXF>>(edge2Segments);
+                pGraphSupport.GetReducedGraph().Context.Remove<YList<SubtreeCompactor.OffsetEdgePath>>(SubtreeCompactor.RXDd);
+                pGraphSupport.GetReducedGraph().DisposeDataMap<YList<SubtreeCompactor.OffsetEdgePath>>(edge2Segments);
             }
 
             HashSet<Edge> ignoreEdges = null;
