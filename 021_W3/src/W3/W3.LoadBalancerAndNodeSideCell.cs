@@ -666,31 +666,31 @@ namespace W3
 		private const int Bottom = 2;
 		private const int Left = 3;
 
-		public YList<I7J1> Layers()
+		public YList<EdgeBucket> Layers()
 		{
 			return _layers;
 		}
-		readonly YList<I7J1> _layers;
-		public YList<I7J1> Tracks()
+		readonly YList<EdgeBucket> _layers;
+		public YList<EdgeBucket> Tracks()
 		{
 			return _tracks;
 		}
-		readonly YList<I7J1> _tracks;
-		public I7J1 FirstLayer()
+		readonly YList<EdgeBucket> _tracks;
+		public EdgeBucket FirstLayer()
 		{
 			return _firstLayer;
 		}
-		readonly I7J1 _firstLayer;
-		public I7J1 SecondLayer()
+		readonly EdgeBucket _firstLayer;
+		public EdgeBucket SecondLayer()
 		{
 			return _secondLayer;
 		}
-		readonly I7J1 _secondLayer;
-		public I7J1 FirstTrack()
+		readonly EdgeBucket _secondLayer;
+		public EdgeBucket FirstTrack()
 		{
 			return _firstTrack;
 		}
-		readonly I7J1 _firstTrack;
+		readonly EdgeBucket _firstTrack;
 
 		/// <summary>
 		/// The side represented by this cell.
@@ -722,15 +722,15 @@ namespace W3
 		{
 			_side = side;
 			_layout = layout;
-			_layers = new YList<I7J1>();
-			_tracks = new YList<I7J1>();
+			_layers = new YList<EdgeBucket>();
+			_tracks = new YList<EdgeBucket>();
 			// The first and second layer and the first track always exist, so these lists are
 			// never empty.
-			_firstLayer = new I7J1();
+			_firstLayer = new EdgeBucket();
 			Layers().Add(FirstLayer());
-			_secondLayer = new I7J1();
+			_secondLayer = new EdgeBucket();
 			Layers().Add(SecondLayer());
-			_firstTrack = new I7J1();
+			_firstTrack = new EdgeBucket();
 			Tracks().Add(FirstTrack());
 		}
 
@@ -741,13 +741,13 @@ namespace W3
 		/// <param name="rhs">The cell whose layers and tracks should be added.</param>
 		public void AddLayersAndTracks(NodeSideCell rhs)
 		{
-			ListCell<I7J1> cell = Layers().FirstCell;
-			foreach (I7J1 otherTrack in rhs.Layers())
+			ListCell<EdgeBucket> cell = Layers().FirstCell;
+			foreach (EdgeBucket otherTrack in rhs.Layers())
 			{
 				Layers().InsertBefore(otherTrack, cell);
 			}
 			cell = Tracks().FirstCell;
-			foreach (I7J1 otherTrack in rhs.Tracks())
+			foreach (EdgeBucket otherTrack in rhs.Tracks())
 			{
 				Tracks().InsertBefore(otherTrack, cell);
 			}
@@ -755,11 +755,11 @@ namespace W3
 
 		public void Reset()
 		{
-			foreach (I7J1 layer in Layers())
+			foreach (EdgeBucket layer in Layers())
 			{
 				layer.B7JR();
 			}
-			foreach (I7J1 track in Tracks())
+			foreach (EdgeBucket track in Tracks())
 			{
 				track.B7JR();
 			}
@@ -942,11 +942,11 @@ namespace W3
 			//Attention the order is important
 			if (reverse)
 			{
-				foreach (I7J1 jtrack in Tracks())
+				foreach (EdgeBucket jtrack in Tracks())
 				{
 					edges.AddRange(jtrack.C7Je());
 				}
-				for (ListCell<I7J1> cell = Layers().LastCell;
+				for (ListCell<EdgeBucket> cell = Layers().LastCell;
 				     cell != null;
 				     cell = cell.Previous)
 				{
@@ -960,11 +960,11 @@ namespace W3
 			}
 			else
 			{
-				foreach (I7J1 track in Layers())
+				foreach (EdgeBucket track in Layers())
 				{
 					edges.AddRange(track.C7Je());
 				}
-				for (ListCell<I7J1> cell = Tracks().LastCell;
+				for (ListCell<EdgeBucket> cell = Tracks().LastCell;
 				     cell != null;
 				     cell = cell.Previous)
 				{

@@ -879,9 +879,9 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return;
 			}
-			I7J1 bottomEdges = snp.M7tZ(2).FirstLayer();
-			I7J1 rightEdges = snp.M7tZ(1).FirstTrack();
-			I7J1 leftEdges = snp.M7tZ(3).SecondLayer();
+			EdgeBucket bottomEdges = snp.M7tZ(2).FirstLayer();
+			EdgeBucket rightEdges = snp.M7tZ(1).FirstTrack();
+			EdgeBucket leftEdges = snp.M7tZ(3).SecondLayer();
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedSourcePortCandidate = layoutContext.GetEdgeContext(item).SelectedSourcePortCandidate;
@@ -922,9 +922,9 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return;
 			}
-			I7J1 topEdges = snp.M7tZ(0).FirstLayer();
-			I7J1 rightEdges = snp.M7tZ(1).SecondLayer();
-			I7J1 leftEdges = snp.M7tZ(3).FirstTrack();
+			EdgeBucket topEdges = snp.M7tZ(0).FirstLayer();
+			EdgeBucket rightEdges = snp.M7tZ(1).SecondLayer();
+			EdgeBucket leftEdges = snp.M7tZ(3).FirstTrack();
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedTargetPortCandidate = layoutContext.GetEdgeContext(item).SelectedTargetPortCandidate;

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class I7J1
+  internal partial class EdgeBucket
   {
     private readonly YList<Edge> edges = new YList<Edge>();
 
