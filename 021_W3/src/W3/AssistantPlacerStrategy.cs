@@ -5,7 +5,7 @@ using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 
 namespace W3 {
-  internal class AssistantPlacerStrategy : R9S {
+  internal class AssistantPlacerStrategy : SubtreePlacerStrategy {
     private Node dummyNode;
 
     private Node localRoot;

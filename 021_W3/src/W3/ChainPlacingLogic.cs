@@ -8,7 +8,7 @@ namespace W3 {
 	/// <summary>
 	/// Row/column placing logic that arranges the children of a local root as a chain.
 	/// </summary>
-	internal class ChainPlacingLogic : R9S {
+	internal class ChainPlacingLogic : SubtreePlacerStrategy {
 		private zaldaNia.Layout.Graph.Node currentRoot;
 
 		private Utc layout;

@@ -363,7 +363,7 @@ namespace W3
 			}
 		}
 
-		internal static R9S Create(SubtreePlacement arrangement) {
+		internal static SubtreePlacerStrategy Create(SubtreePlacement arrangement) {
 			if (arrangement==SubtreePlacement.Horizontal) {
 				return new HorizontalArrangement();
 			}
@@ -389,7 +389,7 @@ namespace W3
 			throw new ArgumentException();
 		}
 	}
-	internal class HorizontalArrangement : R9S
+	internal class HorizontalArrangement : SubtreePlacerStrategy
 	{
 		public override void oNof(Node root,ExtentTable widthDomain,ExtentTable heightDomain,ExtentTable[] arrangementDomains,Utc model) {
 			EdgeTargetComparer comparer = new EdgeTargetComparer();

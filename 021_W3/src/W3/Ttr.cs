@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class Ttr : R9S
+    internal class Ttr : SubtreePlacerStrategy
     {
 
         private zaldaNia.Layout.Tree.ISubtreePlacer subtreePlacer;

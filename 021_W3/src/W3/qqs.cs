@@ -25,7 +25,7 @@ namespace W3
         /// <summary>
         /// A map which determines for each node the possible reduction strategies.
         /// </summary>
-        private IMapper<Graph.Node, IList<R9S>> nodeStrategies;
+        private IMapper<Graph.Node, IList<SubtreePlacerStrategy>> nodeStrategies;
         /// <summary>
         /// The underlying tree layout.
         /// </summary>
@@ -50,7 +50,7 @@ namespace W3
             // The strategy map must be filled before leaves are initialized and before the
             // bottom-up pass, because the bottom-up pass looks up every inner node's strategies
             // here.
-            nodeStrategies = zaldaNia.Utils.Mappers.CreateMapper<Graph.Node, IList<R9S>>();
+            nodeStrategies = zaldaNia.Utils.Mappers.CreateMapper<Graph.Node, IList<SubtreePlacerStrategy>>();
             InitializeStrategies(graph, maxLeafCount);
             InitializeLeafs(graph);
             BottomUp(leafs);
@@ -119,9 +119,9 @@ namespace W3
         /// </summary>
         /// <param name="strategy">The given strategy.</param>
         /// <returns>A list containing the given strategy.</returns>
-        private static IList<R9S> CreateList(R9S strategy)
+        private static IList<SubtreePlacerStrategy> CreateList(SubtreePlacerStrategy strategy)
         {
-            var result = new List<R9S>();
+            var result = new List<SubtreePlacerStrategy>();
             result.Add(strategy);
             return result;
         }
@@ -132,13 +132,13 @@ namespace W3
         /// </summary>
         /// <param name="strategy">The given strategy.</param>
         /// <returns>A list containing the given strategy and, for Stacked, Horizontal and Vertical.</returns>
-        private static IList<R9S> CreateMementoStrategies(SubtreePlacement strategy)
+        private static IList<SubtreePlacerStrategy> CreateMementoStrategies(SubtreePlacement strategy)
         {
             var s = ArrangementFactory.Create(strategy);
             // Every memento strategy gets q9w(true), including the Horizontal and Vertical
             // alternatives added for Stacked.
             s.q9w(true);
-            IList<R9S> result = CreateList(s);
+            IList<SubtreePlacerStrategy> result = CreateList(s);
             if (strategy == SubtreePlacement.Stacked)
             {
                 var horizontal = ArrangementFactory.Create(SubtreePlacement.Horizontal);
@@ -156,36 +156,36 @@ namespace W3
         /// Creates a new array containing pre-initialized IEnumerables of IStrategies.
         /// </summary>
         /// <returns>A new array containing pre-initialized IEnumerables of IStrategies.</returns>
-        private IList<R9S>[] CreateDefaultStrategies()
+        private IList<SubtreePlacerStrategy>[] CreateDefaultStrategies()
         {
             // The index is the value of maxLeafCount: 0 gives Vertical, Horizontal and Stacked; 1
             // Assistant; 2 adds VerticalLeafs to those three; 3 Chain; 4 Vertical and Horizontal;
             // 5 Vertical, Horizontal and VerticalLeafs.
-            var result = new IList<R9S>[6];
-            IList<R9S> assistantStrategies = new List<R9S>();
+            var result = new IList<SubtreePlacerStrategy>[6];
+            IList<SubtreePlacerStrategy> assistantStrategies = new List<SubtreePlacerStrategy>();
             assistantStrategies.Add(ArrangementFactory.Create(SubtreePlacement.Assistant));
             result[1] = assistantStrategies;
-            IList<R9S> hVS = new List<R9S>();
+            IList<SubtreePlacerStrategy> hVS = new List<SubtreePlacerStrategy>();
             hVS.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hVS.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             hVS.Add(ArrangementFactory.Create(SubtreePlacement.Stacked));
             result[0] = hVS;
-            IList<R9S> hvs = new List<R9S>();
+            IList<SubtreePlacerStrategy> hvs = new List<SubtreePlacerStrategy>();
             hvs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hvs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             result[4] = hvs;
-            IList<R9S> hVSLs = new List<R9S>();
+            IList<SubtreePlacerStrategy> hVSLs = new List<SubtreePlacerStrategy>();
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Stacked));
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.VerticalLeafs));
             result[2] = hVSLs;
-            IList<R9S> hVLs = new List<R9S>();
+            IList<SubtreePlacerStrategy> hVLs = new List<SubtreePlacerStrategy>();
             hVLs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hVLs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             hVLs.Add(ArrangementFactory.Create(SubtreePlacement.VerticalLeafs));
             result[5] = hVLs;
-            IList<R9S> chainStrategies = new List<R9S>();
+            IList<SubtreePlacerStrategy> chainStrategies = new List<SubtreePlacerStrategy>();
             chainStrategies.Add(ArrangementFactory.Create(SubtreePlacement.Chain));
             result[3] = chainStrategies;
             return result;

@@ -11,7 +11,7 @@ namespace W3
   using zaldaNia.Layout.Tree;
   using System.Collections.Generic;
 
-  internal abstract partial class R9S
+  internal abstract partial class SubtreePlacerStrategy
   {
     public virtual void YNoI(zaldaNia.Layout.Graph.Node localRoot, SizeD originalNodeShape, Utc commonLayout) { }
     public abstract SubtreePlacement yNoZ();
