@@ -9,23 +9,23 @@ namespace W3
   internal partial class G2bG
   {
     /// <summary>The key the per-node distances are published under.</summary>
-    internal static readonly NodeDataKey<B5Z6> s2bj = LayoutDataKeys.MinDistAroundNodesMinDistDataKey;
+    internal static readonly NodeDataKey<SideDistances> s2bj = LayoutDataKeys.MinDistAroundNodesMinDistDataKey;
 
     private readonly LayoutGraph graph;
-    private readonly IMapper<Node, B5Z6> distances;
+    private readonly IMapper<Node, SideDistances> distances;
 
     /// <summary>Publishes an (empty) distance map on the graph; the grid size is not needed here.</summary>
     internal G2bG(LayoutGraph graph, int gridSize)
     {
       this.graph = graph;
-      distances = Mappers.CreateMapper<Node, B5Z6>();
+      distances = Mappers.CreateMapper<Node, SideDistances>();
       graph.Context.AddItemData(s2bj, distances);
     }
 
     /// <summary>Widens the node by its distances, each rounded up to a whole unit, and records them.</summary>
-    internal B5Z6 L2bQ(Node node, double top, double bottom, double left, double right)
+    internal SideDistances L2bQ(Node node, double top, double bottom, double left, double right)
     {
-      B5Z6 result = new B5Z6((int)System.Math.Ceiling(top), (int)System.Math.Ceiling(bottom), (int)System.Math.Ceiling(left), (int)System.Math.Ceiling(right));
+      SideDistances result = new SideDistances((int)System.Math.Ceiling(top), (int)System.Math.Ceiling(bottom), (int)System.Math.Ceiling(left), (int)System.Math.Ceiling(right));
       Widen(node, result, 1);
       distances[node] = result;
       return result;
@@ -40,7 +40,7 @@ namespace W3
       graph.Context.Remove(s2bj);
     }
 
-    private static void Widen(Node node, B5Z6 d, int sign)
+    private static void Widen(Node node, SideDistances d, int sign)
     {
       NodeLayout l = node.Layout;
       l.Bounds = new zaldaNia.Geometry.RectD(l.X - sign * d.M5s2(), l.Y - sign * d.f5Z4(), l.Width + sign * (d.M5s2() + d.j5s7()), l.Height + sign * (d.f5Z4() + d.h5sd()));

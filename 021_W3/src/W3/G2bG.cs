@@ -13,14 +13,14 @@ namespace W3
   /// </summary>
   internal partial class G2bG
   {
-    internal partial class B5Z6
+    internal partial class SideDistances
     {
       private readonly int top;
       private readonly int bottom;
       private readonly int left;
       private readonly int right;
 
-      internal B5Z6(int top, int bottom, int left, int right)
+      internal SideDistances(int top, int bottom, int left, int right)
       {
         this.top = top;
         this.bottom = bottom;
