@@ -54,7 +54,7 @@ namespace W3
 			{
 				throw new ArgumentException("Invalid label bounds: " + bounds);
 			}
-			List<RQQ<DiscreteNodeLabelPositions>> list = this.CreatePositionedBoxes(bounds.GetSize(), node.Layout);
+			List<TaggedRectangle<DiscreteNodeLabelPositions>> list = this.CreatePositionedBoxes(bounds.GetSize(), node.Layout);
 			OrientedRectangle result;
 			if (list.Count == 0)
 			{
@@ -63,7 +63,7 @@ namespace W3
 			else
 			{
 				ArrayList<OrientedRectangle> w3e = new ArrayList<OrientedRectangle>();
-				foreach (RQQ<DiscreteNodeLabelPositions> rqq in list)
+				foreach (TaggedRectangle<DiscreteNodeLabelPositions> rqq in list)
 				{
 					w3e.K3x((OrientedRectangle) rqq.vQj);
 				}
@@ -107,15 +107,15 @@ namespace W3
 			return list;
 		}
 
-		private List<RQQ<DiscreteNodeLabelPositions>> CreatePositionedBoxes(ISize labelSize, NodeLayout nodeLayout)
+		private List<TaggedRectangle<DiscreteNodeLabelPositions>> CreatePositionedBoxes(ISize labelSize, NodeLayout nodeLayout)
 		{
-			List<RQQ<DiscreteNodeLabelPositions>> list = new List<RQQ<DiscreteNodeLabelPositions>>();
+			List<TaggedRectangle<DiscreteNodeLabelPositions>> list = new List<TaggedRectangle<DiscreteNodeLabelPositions>>();
 			foreach (DiscreteNodeLabelPositions discreteNodeLabelPositions in AllPositions)
 			{
 				bool flag = (this.positions & discreteNodeLabelPositions) != 0;
 				if (flag)
 				{
-					list.Add(new RQQ<DiscreteNodeLabelPositions>(this.CreateBox(labelSize, nodeLayout, discreteNodeLabelPositions), discreteNodeLabelPositions));
+					list.Add(new TaggedRectangle<DiscreteNodeLabelPositions>(this.CreateBox(labelSize, nodeLayout, discreteNodeLabelPositions), discreteNodeLabelPositions));
 				}
 			}
 			return list;

@@ -12,9 +12,9 @@ namespace W3 {
         /// is copied into one. The list must not be empty, or the copy receives null.
         /// </summary>
         internal static OrientedRectangle gQP(ArrayList<OrientedRectangle> rectangles, PointD point) {
-            List<RQQ<object>> entries = new List<RQQ<object>>();
+            List<TaggedRectangle<object>> entries = new List<TaggedRectangle<object>>();
             for (int i = 0; i < rectangles.S3H(); i++) {
-                entries.Add(new RQQ<object>(rectangles.G39(i), null));
+                entries.Add(new TaggedRectangle<object>(rectangles.G39(i), null));
             }
             var best = JQO(entries, point).vQj;
             return best as OrientedRectangle ?? new OrientedRectangle(best);
@@ -25,9 +25,9 @@ namespace W3 {
         /// point, with zero tolerance, win over all others. If the list is empty, the result has a
         /// null rectangle.
         /// </summary>
-        internal static RQQ<T> JQO<T>(List<RQQ<T>> rectangles, PointD point) {
-            RQQ<T> nearest = new RQQ<T>(null, default(T));
-            RQQ<T> nearestContaining = new RQQ<T>(null, default(T));
+        internal static TaggedRectangle<T> JQO<T>(List<TaggedRectangle<T>> rectangles, PointD point) {
+            TaggedRectangle<T> nearest = new TaggedRectangle<T>(null, default(T));
+            TaggedRectangle<T> nearestContaining = new TaggedRectangle<T>(null, default(T));
             var minDistance = double.MaxValue;
             var minContainingDistance = double.MaxValue;
 
@@ -81,11 +81,11 @@ namespace W3 {
         }
     }
 
-    internal readonly struct RQQ<T> {
+    internal readonly struct TaggedRectangle<T> {
         internal readonly IOrientedRectangle vQj;
         internal readonly T oQw;
 
-        public RQQ(IOrientedRectangle rectangle, T data) {
+        public TaggedRectangle(IOrientedRectangle rectangle, T data) {
             this.vQj = rectangle;
             this.oQw = data;
         }
