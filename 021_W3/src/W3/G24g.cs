@@ -496,7 +496,7 @@ namespace W3
 
       A2Cp boundingEdges = new A2Cp();
       boundingEdges.w2Kd(edgeSlotPartitioning);
-      currentGraph.Context.AddItemConstantData(H2HI.B2KM, 5);
+      currentGraph.Context.AddItemConstantData(OrthogonalCompactionStage.B2KM, 5);
       // Fixed group nodes take the value 2, otherwise 3.
       boundingEdges.K2KA(fixGroupNodes ? 2 : 3);
       coreLayouter.X2ZD(boundingEdges);
@@ -539,7 +539,7 @@ namespace W3
       {
         currentGraph.Context.Remove(bXdP.FX7d);
       }
-      currentGraph.Context.Remove(H2HI.B2KM);
+      currentGraph.Context.Remove(OrthogonalCompactionStage.B2KM);
 
       // The label map is disposed only when no input labels were given.
       if (inputLabelMap == null)

@@ -104,7 +104,7 @@ namespace W3
       gridSizes = graph.CreateNodeDataMap<GridPair>();
       gridOffsets = graph.CreateNodeDataMap<GridPair>();
       double scale = gridSpacing;
-      IMapper<Node, int> cornerRadii = graph.Context.GetItemData<int>(H2HI.B2KM);
+      IMapper<Node, int> cornerRadii = graph.Context.GetItemData<int>(OrthogonalCompactionStage.B2KM);
       IMapper<Node, G2bG.SideDistances> nodeInsets = graph.Context.GetItemData<G2bG.SideDistances>(G2bG.s2bj);
       // First pass: shrink the scale until every grid node's ports fit along the straight part of
       // each half-side. The scale starts at gridSpacing and is only ever lowered.

@@ -329,7 +329,7 @@ namespace W3
 		private bool IsGridHelperNeeded()
 		{
 			bool result = false;
-			if (H2ZS() is H2HI && ((H2HI)H2ZS()).S2KX() == 0)
+			if (H2ZS() is OrthogonalCompactionStage && ((OrthogonalCompactionStage)H2ZS()).S2KX() == 0)
 			{
 				result = true;
 			}

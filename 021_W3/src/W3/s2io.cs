@@ -275,7 +275,7 @@ namespace W3
 				G2SG().HideCycleNodes();
 			}
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> nodeMarks = graph.CreateNodeDataMap<int>();
-			graph.Context.AddItemData<int>(H2HI.B2KM, nodeMarks);
+			graph.Context.AddItemData<int>(OrthogonalCompactionStage.B2KM, nodeMarks);
 			// Every node starts with mark 5 before the helper adjusts marks.
 			foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes)
 			{
@@ -351,7 +351,7 @@ namespace W3
 				route.w2jB(N2SK);
 				routeStep = route;
 			}
-			H2HI compactor = new H2HI();
+			OrthogonalCompactionStage compactor = new OrthogonalCompactionStage();
 			compactor.ENiv(b2it());
 			compactor.c2K5(c2SU);
 			compactor.m2KN(z2SH);
@@ -393,7 +393,7 @@ namespace W3
 			}
 			graph.DisposeDataMap<bool>(nodeFlags);
 			helper.DisposeMaps(graph);
-			graph.Context.Remove<int>(H2HI.B2KM);
+			graph.Context.Remove<int>(OrthogonalCompactionStage.B2KM);
 			graph.DisposeDataMap<int>(nodeMarks);
 			// Restores the earlier orientation, even when it was null, so a caller's setting
 			// survives this run.

@@ -650,13 +650,13 @@ namespace zaldaNia.Layout.Orthogonal
 
                 if (strict)
                 {
-                    H2HI strictRouting = new H2HI();
+                    OrthogonalCompactionStage strictRouting = new OrthogonalCompactionStage();
                     strictRouting.l2HC(UniformPortAssignment);
                     strictRouting.c2K5(0);
                     // This constant is added to the graph context for strict routing only. It is
                     // removed after ApplyLayout, and the removal must stay paired with this line
                     // so the entry does not leak into later runs on the same graph.
-                    graph.Context.AddItemConstantData(H2HI.B2KM, 5);
+                    graph.Context.AddItemConstantData(OrthogonalCompactionStage.B2KM, 5);
                     strictRouting.w2Kd(parallelRoutes);
                     strictRouting.m2KN(2);
                     strictRouting.m2Kl(optimizationQuality);
@@ -691,7 +691,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.Relaxed)
                 {
-                    H2HI relaxedRouting = new H2HI();
+                    OrthogonalCompactionStage relaxedRouting = new OrthogonalCompactionStage();
                     relaxedRouting.c2K5(0);
                     if (mediumQuality)
                     {
@@ -757,7 +757,7 @@ namespace zaldaNia.Layout.Orthogonal
 
                 if (strict)
                 {
-                    graph.Context.Remove(H2HI.B2KM);
+                    graph.Context.Remove(OrthogonalCompactionStage.B2KM);
                 }
 
                 // Collinear bends are removed after the core layout, so the edge paths are cleaned

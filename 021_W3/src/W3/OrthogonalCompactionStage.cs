@@ -8,7 +8,7 @@ namespace W3
   /// The compaction stage of the orthogonal layouts: OrthogonalLayoutCore under the setter names
   /// its callers use.
   /// </summary>
-  internal partial class H2HI : OrthogonalLayoutCore
+  internal partial class OrthogonalCompactionStage : OrthogonalLayoutCore
   {
     public static readonly NodeDataKey<int> B2KM = NodeInfoKey;
 
