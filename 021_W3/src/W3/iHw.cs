@@ -177,18 +177,18 @@ namespace W3 {
 
 			internal PathAdjacency t5Au;
 
-			internal readonly ArrayList<o5Ew> S5AR;
+			internal readonly ArrayList<SweepGraphNode> S5AR;
 
 			protected SweepLineObstacle() {
-				S5AR = new ArrayList<o5Ew>(2);
+				S5AR = new ArrayList<SweepGraphNode>(2);
 			}
 
 			public PathAdjacency o5AY(SweepLineObstacle other) {
 				PathAdjacency result = new PathAdjacency();
 				for (int i = 0; i < S5AR.S3H(); i++) {
-					o5Ew e1 = S5AR.G39(i);
+					SweepGraphNode e1 = S5AR.G39(i);
 					for (int j = 0; j < other.S5AR.S3H(); j++) {
-						o5Ew e2 = other.S5AR.G39(j);
+						SweepGraphNode e2 = other.S5AR.G39(j);
 						result.b5AL(e1.X5ET(e2));
 					}
 				}
@@ -746,42 +746,42 @@ namespace W3 {
 			}
 
 			[NotNull]
-			public o5Ew A5EQ(SweepLineObstacle observable) {
-				o5Ew node = new o5Ew(R5ED.CreateNode((Node) null, (RectD?) null));
+			public SweepGraphNode A5EQ(SweepLineObstacle observable) {
+				SweepGraphNode node = new SweepGraphNode(R5ED.CreateNode((Node) null, (RectD?) null));
 				node.j5Ev.Tag = node;
 				node.p5En.K3x(observable);
 				observable.S5AR.K3x(node);
 				return node;
 			}
 
-			public static o5Ew K5Ei([NotNull] Node node) {
-				return (o5Ew) node.Tag;
+			public static SweepGraphNode K5Ei([NotNull] Node node) {
+				return (SweepGraphNode) node.Tag;
 			}
 			
 			private readonly LayoutGraph graph = LayoutGraph.CreateStructureGraph();
 		}
 
-		internal class o5Ew {
+		internal class SweepGraphNode {
 			/// <summary>
 			/// Representative inside the sweepgraph.
 			/// </summary>
 			[NotNull]
 			public readonly Node j5Ev;
-			private readonly Myk<o5Ew, PathAdjacency> adjacencies;
+			private readonly Myk<SweepGraphNode, PathAdjacency> adjacencies;
 
 			internal readonly ArrayList<SweepLineObstacle> p5En;
 
-			public o5Ew(Node node) {
+			public SweepGraphNode(Node node) {
 				j5Ev = node;
-				adjacencies = new Myk<o5Ew, PathAdjacency>();
+				adjacencies = new Myk<SweepGraphNode, PathAdjacency>();
 				p5En = new ArrayList<SweepLineObstacle>(3);
 			}
 
-			public void y5EJ(o5Ew info, PathAdjacency obs) {
+			public void y5EJ(SweepGraphNode info, PathAdjacency obs) {
 				adjacencies[info] = obs;
 			}
 
-			public PathAdjacency X5ET(o5Ew info) {
+			public PathAdjacency X5ET(SweepGraphNode info) {
 				return adjacencies[info];
 			}
 		}
@@ -2375,7 +2375,7 @@ namespace W3 {
 				CurveSegment j = ls[i];
 				foreach(EdgeSubpath t in j.replaced) {
 					for(int k = 0; k < t.S5AR.S3H(); k++) {
-						o5Ew wq = t.S5AR.G39(k);
+						SweepGraphNode wq = t.S5AR.G39(k);
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
 						wq.p5En.z3r(t);
@@ -2405,7 +2405,7 @@ namespace W3 {
 				CurveGroup inter = li[j];
 				foreach(CurveSegment part in inter.curves) {
 					for(int i = 0; i < part.S5AR.S3H(); i++) {
-						o5Ew r = part.S5AR.G39(i);
+						SweepGraphNode r = part.S5AR.G39(i);
 						r.p5En.z3r(part);
 					}
 					part.S5AR.k3i();
@@ -2414,7 +2414,7 @@ namespace W3 {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
 						b.K3x(pattern);
 						for(int i = 0; i < pattern.S5AR.S3H(); i++) {
-							o5Ew r = pattern.S5AR.G39(i);
+							SweepGraphNode r = pattern.S5AR.G39(i);
 							r.p5En.K3x(pattern);
 						}
 					}
@@ -2436,8 +2436,8 @@ namespace W3 {
 				if(ReferenceEquals(item, seg1)) {
 					newTrack[pos] = seg3;
 					i += 2;
-					o5Ew st = seg1.S5AR.G39(0);
-					o5Ew se = seg2.S5AR.G39(0);
+					SweepGraphNode st = seg1.S5AR.G39(0);
+					SweepGraphNode se = seg2.S5AR.G39(0);
 					seg3.S5AR.K3x(st);
 					seg3.S5AR.K3x(se);
 					st.p5En.z3r(seg1);
@@ -2493,7 +2493,7 @@ namespace W3 {
 						continue;
 					}
 					foreach(Edge edge in n.Edges) {
-						o5Ew info = I5EG.K5Ei(edge.Opposite(n));
+						SweepGraphNode info = I5EG.K5Ei(edge.Opposite(n));
 						for(int j = 0; j < info.p5En.S3H(); j++) {
 							SweepLineObstacle nei = info.p5En.G39(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
