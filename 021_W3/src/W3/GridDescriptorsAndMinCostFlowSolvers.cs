@@ -105,7 +105,7 @@ namespace W3
       gridOffsets = graph.CreateNodeDataMap<GridPair>();
       double scale = gridSpacing;
       IMapper<Node, int> cornerRadii = graph.Context.GetItemData<int>(OrthogonalCompactionStage.B2KM);
-      IMapper<Node, G2bG.SideDistances> nodeInsets = graph.Context.GetItemData<G2bG.SideDistances>(G2bG.s2bj);
+      IMapper<Node, MinDistAroundNodes.SideDistances> nodeInsets = graph.Context.GetItemData<MinDistAroundNodes.SideDistances>(MinDistAroundNodes.s2bj);
       // First pass: shrink the scale until every grid node's ports fit along the straight part of
       // each half-side. The scale starts at gridSpacing and is only ever lowered.
       foreach (Node node in graph.Nodes)
@@ -208,7 +208,7 @@ namespace W3
           var insetRight = 0;
           if (nodeInsets != null)
           {
-            G2bG.SideDistances insets = nodeInsets[node];
+            MinDistAroundNodes.SideDistances insets = nodeInsets[node];
             if (insets != null)
             {
               insetTop = insets.f5Z4();

@@ -440,7 +440,7 @@ namespace W3
         /// Integer border marker per node, defaulting to 0.
         /// </summary>
         internal static readonly NodeDataKey<int> KanCompactorBorderDataKey = new NodeDataKey<int>("zaldaNia.Layout.Orthogonal.Kandinsky.KanCompactor.BorderDataKey", 0);
-        internal static readonly NodeDataKey<G2bG.SideDistances> MinDistAroundNodesMinDistDataKey = new NodeDataKey<G2bG.SideDistances>("zaldaNia.Layout.Orthogonal.Kandinsky.MinDistAroundNodes.MinDistDataKey", null);
+        internal static readonly NodeDataKey<MinDistAroundNodes.SideDistances> MinDistAroundNodesMinDistDataKey = new NodeDataKey<MinDistAroundNodes.SideDistances>("zaldaNia.Layout.Orthogonal.Kandinsky.MinDistAroundNodes.MinDistDataKey", null);
         internal static readonly EdgeDataKey<p2Sz> MixedSourceGroupDataKey = new EdgeDataKey<p2Sz>("zaldaNia.Layout.Orthogonal.Mixed.Group.SourceGroupDataKey", null);
         internal static readonly EdgeDataKey<p2Sz> MixedTargetGroupDataKey = new EdgeDataKey<p2Sz>("zaldaNia.Layout.Orthogonal.Mixed.Group.TargetGroupDataKey", null);
         internal static readonly NodeDataKey<SymmetrySyncStep.ContourEdges> GroupingManagerDummyNodeGroupDataKey = new NodeDataKey<SymmetrySyncStep.ContourEdges>("zaldaNia.Layout.Orthogonal.Mixed.GroupingManager.DummyNodeGroupDataKey", null);

@@ -599,7 +599,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	{
 		// Either map may be absent. Label placement is applied only for the scaled grid model.
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.SideDistances> insets = s29D.GetGraph().Context.GetItemData<G2bG.SideDistances>(G2bG.s2bj);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, MinDistAroundNodes.SideDistances> insets = s29D.GetGraph().Context.GetItemData<MinDistAroundNodes.SideDistances>(MinDistAroundNodes.s2bj);
 		bool useLabelPlacement = v29j is ScaledGridDescriptor && nodeData != null;
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
@@ -643,7 +643,7 @@ internal class OrthogonalConstraintNetworkBuilder
 						OrthogonalConstraintNetworkBuilder.SideSlots slots;
 						if (insets != null && s29D.IsCrossing(node))
 						{
-							G2bG.SideDistances inset = insets[node];
+							MinDistAroundNodes.SideDistances inset = insets[node];
 							if (inset != null)
 							{
 								double unit = (g29U * 1.0) / scale;

@@ -13,8 +13,8 @@ namespace W3
     /// </summary>
     internal sealed class PortCoveringNodeBoxes
     {
-        private G2bG? insets;
-        private IMapper<Node, G2bG.SideDistances>? nodeInsets;
+        private MinDistAroundNodes? insets;
+        private IMapper<Node, MinDistAroundNodes.SideDistances>? nodeInsets;
 
         private static IMapper<Node, bool> CreateGroupNodeMapper(LayoutGraph a)
         {
@@ -40,8 +40,8 @@ namespace W3
             if (IsActive(a))
             {
                 IMapper<Node, bool> isGroupNode = CreateGroupNodeMapper(a);
-                insets = new G2bG(a, b);
-                nodeInsets = zaldaNia.Utils.Mappers.CreateMapper<Node, G2bG.SideDistances>();
+                insets = new MinDistAroundNodes(a, b);
+                nodeInsets = zaldaNia.Utils.Mappers.CreateMapper<Node, MinDistAroundNodes.SideDistances>();
                 foreach (Node node in a.Nodes)
                 {
                     // ignore group nodes
@@ -74,7 +74,7 @@ namespace W3
                         double left = nodeBounds.X - enlargedBounds.X;
                         double right = enlargedBounds.X + enlargedBounds.Width - nodeBounds.X - nodeBounds.Width;
 
-                        G2bG.SideDistances inset = insets.L2bQ(node, top, bottom, left, right);
+                        MinDistAroundNodes.SideDistances inset = insets.L2bQ(node, top, bottom, left, right);
                         nodeInsets[node] = inset;
                     }
                 }
@@ -93,7 +93,7 @@ namespace W3
             YList<RectD> yList = new YList<RectD>();
             // A missing inset, or an inactive graph, yields just the node's own bounds as the
             // single obstacle.
-            G2bG.SideDistances? inset = nodeInsets?[b];
+            MinDistAroundNodes.SideDistances? inset = nodeInsets?[b];
             if (inset == null || !IsActive(a))
             {
                 yList.Add(b.Layout.Bounds);
@@ -122,7 +122,7 @@ namespace W3
             return yList;
         }
 
-        private static RectD ApplyInset(RectD a, G2bG.SideDistances b)
+        private static RectD ApplyInset(RectD a, MinDistAroundNodes.SideDistances b)
         {
             double num = b.f5Z4();
             double num2 = b.h5sd();

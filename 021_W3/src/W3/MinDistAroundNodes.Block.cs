@@ -1,4 +1,4 @@
-// More of G2bG (a shell of an earlier session): the published distance map. A piece of the block
+// More of MinDistAroundNodes (a shell of an earlier session): the published distance map. A piece of the block
 // (its key is in LayoutDataKeys, which does not build yet), so it waits with it out of the build.
 namespace W3
 {
@@ -6,7 +6,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class G2bG
+  internal partial class MinDistAroundNodes
   {
     /// <summary>The key the per-node distances are published under.</summary>
     internal static readonly NodeDataKey<SideDistances> s2bj = LayoutDataKeys.MinDistAroundNodesMinDistDataKey;
@@ -15,7 +15,7 @@ namespace W3
     private readonly IMapper<Node, SideDistances> distances;
 
     /// <summary>Publishes an (empty) distance map on the graph; the grid size is not needed here.</summary>
-    internal G2bG(LayoutGraph graph, int gridSize)
+    internal MinDistAroundNodes(LayoutGraph graph, int gridSize)
     {
       this.graph = graph;
       distances = Mappers.CreateMapper<Node, SideDistances>();

@@ -9,9 +9,9 @@ namespace W3
 
   /// <summary>
   /// The minimum distances kept around nodes (MinDistAroundNodes): per node, the room its ports or
-  /// labels need beyond its box, published under s2bj while the owner uses them (G2bG.Block.cs).
+  /// labels need beyond its box, published under s2bj while the owner uses them (MinDistAroundNodes.Block.cs).
   /// </summary>
-  internal partial class G2bG
+  internal partial class MinDistAroundNodes
   {
     internal partial class SideDistances
     {
