@@ -210,7 +210,7 @@ namespace W3
 			{
 				return 1.0;
 			}
-			YList<Node>[] layers = UXnY.OXn1(aggregatedGraph, new YList<Node>(aggregation.nXUH()), null, TraversalDirection.Undirected, 0);
+			YList<Node>[] layers = BfsLayerer.OXn1(aggregatedGraph, new YList<Node>(aggregation.nXUH()), null, TraversalDirection.Undirected, 0);
 			double weightSum = 0.0;
 			double weightedDistanceSum = 0.0;
 			for (int i = 1; i < layers.Length; i++)

@@ -104,7 +104,7 @@ namespace W3
 			}
 			// Depths are assigned from the root, which is depth 0. GetDepth and
 			// CommonAncestorPaths rely on these values.
-			UXnY.OXn1(this.structureGraph, new YList<Node>
+			BfsLayerer.OXn1(this.structureGraph, new YList<Node>
 			{
 				this.root
 			}, this.depth, TraversalDirection.Undirected, 0);

@@ -149,7 +149,7 @@ namespace W3 {
 		/// for all nodes v distances[v] := bfs distance to the closest node u with nodeFilter(u) == true
 		private void ComputeLimitedBfsDistances(LayoutGraph graph, IMapper<Node, int> distances, IMapper<Node, bool> nodeFilter) {
 			IMapper<Node, int> bfsDistances = Mappers.CreateFastNodeMap(graph.Nodes.Count);
-			UXnY.OXn1(graph, graph.Nodes.Where(node => nodeFilter[node]), bfsDistances, TraversalDirection.Undirected, 0);
+			BfsLayerer.OXn1(graph, graph.Nodes.Where(node => nodeFilter[node]), bfsDistances, TraversalDirection.Undirected, 0);
 			foreach (Node node in graph.Nodes) {
 				int bfsDistance = bfsDistances[node];
 				distances[node] = -1;

@@ -281,7 +281,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         int count = graph.Nodes.Count;
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> subtreeSizes = W3.ArrayMappers.CreateNodeMapper(new int[count]);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> levels = W3.ArrayMappers.CreateNodeMapper(new int[count]);
-        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = UXnY.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(first), levels, zaldaNia.Analysis.TraversalDirection.Undirected);
+        zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayerer.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(first), levels, zaldaNia.Analysis.TraversalDirection.Undirected);
         for (int layer = layers.Length - 1; layer >= 0; layer--)
         {
             foreach (zaldaNia.Layout.Graph.Node node in layers[layer])

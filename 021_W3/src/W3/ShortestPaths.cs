@@ -819,7 +819,7 @@ namespace W3
             }
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layerIndex = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> onPath = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
-            zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = UXnY.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(start), 
+            zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayerer.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(start), 
                     layerIndex, directed ? zaldaNia.Analysis.TraversalDirection.Successor : zaldaNia.Analysis.TraversalDirection.Undirected, 
                     0);
             int endLayer = layerIndex[end];

@@ -659,7 +659,7 @@ namespace W3 {
     }
 
     public void rXSp(Node startNode, IMapper<Node, int> levelMap) {
-      UXnY.OXn1(layoutGraph, new YList<Node>(startNode), levelMap, TraversalDirection.Undirected, 0);
+      BfsLayerer.OXn1(layoutGraph, new YList<Node>(startNode), levelMap, TraversalDirection.Undirected, 0);
     }
 
     /// <summary>

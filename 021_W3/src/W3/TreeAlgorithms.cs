@@ -420,12 +420,12 @@ namespace W3 {
          */
         private static YList<Node> GetLongestPath(LayoutGraph tree) {
             //the farthest node from an arbitrary node is one end of the path
-            YList<Node>[] layers = UXnY.OXn1(tree, new YList<Node>(tree.Nodes.First), null, TraversalDirection.Undirected, 0);
+            YList<Node>[] layers = BfsLayerer.OXn1(tree, new YList<Node>(tree.Nodes.First), null, TraversalDirection.Undirected, 0);
             // The last layer of a breadth-first search holds the nodes farthest from the start. In
             // a tree, one of them is an end of a longest path.
             Node start = layers[layers.Length - 1].First;
             //the farthest node from this end is the other end of the path
-            YList<Node>[] layersFromStart = UXnY.OXn1(tree, new YList<Node>(start), null, TraversalDirection.Undirected, 0);
+            YList<Node>[] layersFromStart = BfsLayerer.OXn1(tree, new YList<Node>(start), null, TraversalDirection.Undirected, 0);
             Node end = layersFromStart[layersFromStart.Length - 1].First;
             return MXtr.oXtS(MXtr.jXto(tree, start, end, false));
         }

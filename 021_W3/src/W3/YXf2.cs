@@ -206,7 +206,7 @@ namespace W3
             }
             
             IMapper<zaldaNia.Layout.Graph.Node, Int32> depths = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Int32>();
-            UXnY.OXn1(structureGraph, new YList<zaldaNia.Layout.Graph.Node>(structure.Root), depths, TraversalDirection.Undirected, 0);
+            BfsLayerer.OXn1(structureGraph, new YList<zaldaNia.Layout.Graph.Node>(structure.Root), depths, TraversalDirection.Undirected, 0);
             YList<zaldaNia.Layout.Graph.Node> nodes = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(structureGraph.Nodes);
 
             // Sorts deepest nodes first, so a group is resized only after all groups below it have

@@ -170,7 +170,7 @@ namespace zaldaNia.Analysis
     /// distance from the roots in <paramref name="layers"/>. Returns the nodes of each distance.
     /// </summary>
     public static YList<Node>[] Bfs(LayoutGraph graph, System.Collections.Generic.IEnumerable<Node> roots, IMapper<Node, int> layers, TraversalDirection direction) =>
-      UXnY.OXn1(graph, roots, layers, direction);
+      BfsLayerer.OXn1(graph, roots, layers, direction);
 
     /// <summary>
     /// Marks in <paramref name="cycleEdges"/> a set of edges of low total <paramref name="costs"/> whose reversal leaves

@@ -26,7 +26,7 @@ namespace zaldaNia.Layout.Circular
         }
         startNodes = start == null ? new YList<Node>() : new YList<Node>(start);
       }
-      return W3.UXnY.OXn1(graph, startNodes);
+      return W3.BfsLayerer.OXn1(graph, startNodes);
     }
   }
 }

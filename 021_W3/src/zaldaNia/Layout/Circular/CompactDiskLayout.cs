@@ -1106,7 +1106,7 @@ namespace zaldaNia.Layout.Circular
 			}
 
 			IMapper<Node, int> layerIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-			W3.UXnY.OXn1(currentGraph, new YList<Node>(startNode), layerIds, TraversalDirection.Undirected, 0);
+			W3.BfsLayerer.OXn1(currentGraph, new YList<Node>(startNode), layerIds, TraversalDirection.Undirected, 0);
 
 			Node farthestNode = null;
 			int maxLayer = -1;
@@ -1121,7 +1121,7 @@ namespace zaldaNia.Layout.Circular
 			}
 
 			IMapper<Node, int> distances = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
-			W3.UXnY.OXn1(currentGraph, new YList<Node>(farthestNode), distances, TraversalDirection.Undirected, 0);
+			W3.BfsLayerer.OXn1(currentGraph, new YList<Node>(farthestNode), distances, TraversalDirection.Undirected, 0);
 			W3.CollectionUtils.Sort(nodes, (n1, n2) => distances[n1] - distances[n2]);
 		}
 

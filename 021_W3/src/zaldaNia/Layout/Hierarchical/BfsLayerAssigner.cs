@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                 }
             }
-            layers = W3.UXnY.OXn1(graph, startNodes, layerIds, TraversalDirection.Undirected, 0);
+            layers = W3.BfsLayerer.OXn1(graph, startNodes, layerIds, TraversalDirection.Undirected, 0);
             // The list holds only the reversals from this run.
             reversedEdges.Clear();
             foreach (Edge edge in graph.Edges)

@@ -2671,7 +2671,7 @@ namespace zaldaNia.Layout.Partial
         private static YList<Node> GetNearestNodes(LayoutGraph graph, PartialSubgraph subgraph)
         {
             var nearestNodes = new YList<Node>();
-            var layers = W3.UXnY.OXn1(graph, subgraph.GetAllNodes(), null, TraversalDirection.Undirected, 0);
+            var layers = W3.BfsLayerer.OXn1(graph, subgraph.GetAllNodes(), null, TraversalDirection.Undirected, 0);
             for (var i = 1; i < layers.Length && nearestNodes.Count == 0; i++)
             {
                 foreach (var node in layers[i])

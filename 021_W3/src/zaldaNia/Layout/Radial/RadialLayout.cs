@@ -1241,7 +1241,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> distances=graph.CreateNodeDataMap<int>();
 			
-			W3.UXnY.OXn1(graph, centerNodes, distances, zaldaNia.Analysis.TraversalDirection.Undirected, 0);
+			W3.BfsLayerer.OXn1(graph, centerNodes, distances, zaldaNia.Analysis.TraversalDirection.Undirected, 0);
 			
 			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 				if (distances[edge.Target] < distances[edge.Source]) {

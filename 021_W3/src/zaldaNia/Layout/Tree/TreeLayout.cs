@@ -934,7 +934,7 @@ namespace zaldaNia.Layout.Tree
 			IMapper<Node, int> bfsOrder = Mappers.FromNodeArray<int>(new int[graph.Nodes.Count]);
 			// BFS runs undirected, so a depth layer is found even when an edge has not yet been
 			// reversed. The layer index serves as the depth for FindCCA.
-			YList<Node>[] bfs = W3.UXnY.OXn1(graph, new YList<Node>(root), null, TraversalDirection.Undirected, 0);
+			YList<Node>[] bfs = W3.BfsLayerer.OXn1(graph, new YList<Node>(root), null, TraversalDirection.Undirected, 0);
 			for (int nodeBfsIndex = 0; nodeBfsIndex < bfs.Length; nodeBfsIndex++)
 			{
 				foreach (Node node in bfs[nodeBfsIndex])
@@ -1634,7 +1634,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				IMapper<Node, int> breadthFirstPosInNodes = Mappers.CreateMapper<Node, int>();
 				int idx = 0;
-				foreach (var node in UXnY.OXn1(graph, new[] { root }).SelectMany(layer => layer))
+				foreach (var node in BfsLayerer.OXn1(graph, new[] { root }).SelectMany(layer => layer))
 				{
 					breadthFirstPosInNodes[node] = idx++;
 				}

@@ -529,7 +529,7 @@ namespace zaldaNia.Layout.Tree
 		void SliceAndDiceLayout(LayoutGraph graph, Node root, bool isTree)
 		{
 			IMapper<Node, int> nodeDepths = graph.CreateNodeDataMap<int>();
-			foreach (YList<Node> traversalPath in W3.UXnY.OXn1(graph, new YList<Node>(root), nodeDepths,
+			foreach (YList<Node> traversalPath in W3.BfsLayerer.OXn1(graph, new YList<Node>(root), nodeDepths,
 			                                                                  TraversalDirection.Undirected, 0))
 			{
 				foreach (Node parent in traversalPath)
@@ -640,7 +640,7 @@ namespace zaldaNia.Layout.Tree
 
 		void SquarifiedLayout(LayoutGraph graph, Node root, bool isTree)
 		{
-			foreach (YList<Node> traversalPath in W3.UXnY.OXn1(graph, new YList<Node>(root), null,
+			foreach (YList<Node> traversalPath in W3.BfsLayerer.OXn1(graph, new YList<Node>(root), null,
 			                                                                  TraversalDirection.Undirected, 0))
 			{
 				foreach (Node parent in traversalPath)

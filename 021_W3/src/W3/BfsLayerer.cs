@@ -6,7 +6,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 namespace W3
 {
-	internal static class UXnY
+	internal static class BfsLayerer
 	{
 		[NotNull]
 		public static YList<Node>[] OXn1([NotNull] LayoutGraph graph, [NotNull] IEnumerable<Node> startingNodes, [CanBeNull] IMapper<Node, int> resultLayers = null, TraversalDirection direction = TraversalDirection.Undirected, int maxDepthLevel = 0)
