@@ -80,8 +80,8 @@ namespace W3
     {
       ArrayList<IConstraintLayoutNode> vertices = new ArrayList<IConstraintLayoutNode>();
 
-      y3p.u30(vertices, separators);
-      y3p.u30(vertices, portCandidates);
+      ListOps.u30(vertices, separators);
+      ListOps.u30(vertices, portCandidates);
 
 
       if (includeCells)

@@ -3,7 +3,7 @@ namespace W3
 {
   using System.Collections.Generic;
 
-  internal static class y3p
+  internal static class ListOps
   {
     /// <summary>Appends all items to the target.</summary>
     internal static void u30<T>(ICollection<T> target, IEnumerable<T> items)
