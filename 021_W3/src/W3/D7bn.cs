@@ -2,8 +2,8 @@ using System;
 
 namespace W3 {
     internal sealed class D7bn {
-        private readonly System.Collections.Generic.IList<vycy> infoPool;
-        private vycy[] infoArray;
+        private readonly System.Collections.Generic.IList<LoopRecord> infoPool;
+        private LoopRecord[] infoArray;
         private readonly double defaultFirstSegmentLength;
         private readonly double defaultLastSegmentLength;
         private readonly double defaultEdgeDistance;
@@ -13,8 +13,8 @@ namespace W3 {
         private bool useSketch;
 
         public D7bn(double segmentLength, double edgeDistance) {
-            infoPool = new System.Collections.Generic.List<vycy>(60);
-            infoArray = new vycy[60];
+            infoPool = new System.Collections.Generic.List<LoopRecord>(60);
+            infoArray = new LoopRecord[60];
             defaultEdgeDistance = edgeDistance;
             defaultFirstSegmentLength = defaultLastSegmentLength = segmentLength;
         }
@@ -23,24 +23,24 @@ namespace W3 {
         /// Collects the self loops among edges, decides their sides and loop type, and routes them
         /// all around node in one pass. Non-loop edges are skipped.
         /// </summary>
-        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, HierarchicalEdgeLabelHandler labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, vycy> edge2EdgeInfo) {
+        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, HierarchicalEdgeLabelHandler labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, LoopRecord> edge2EdgeInfo) {
             int count = 0;
             foreach (var edge in edges) {
                 if (edge.SelfLoop) {
-                    vycy info;
+                    LoopRecord info;
                     // Records in infoPool are reused across calls and overwritten field by field.
                     // Only the first count entries are valid for this call; older entries past
                     // count keep stale data.
                     if (infoPool.Count > count) {
                         info = infoPool[count];
                     } else {
-                        info = new vycy();
+                        info = new LoopRecord();
                         infoPool.Add(info);
                     }
 
                     info.oycN = edge;
                     
-                    vycy candidatedInfo;
+                    LoopRecord candidatedInfo;
                     // A precomputed record, when present, supplies sides, flag and loop type
                     // unchanged. No geometry check is run for it.
                     if(edge2EdgeInfo != null && (candidatedInfo = edge2EdgeInfo[edge]) != null) {
@@ -70,7 +70,7 @@ namespace W3 {
             }
         }
 
-        private static int ComputeLoopType(vycy info, zaldaNia.Layout.Graph.LayoutGraph graph) {
+        private static int ComputeLoopType(LoopRecord info, zaldaNia.Layout.Graph.LayoutGraph graph) {
             return o7bb(info.oycN, info.wycL, info.Hycm, info.jycA, graph);
         }
 
@@ -327,7 +327,7 @@ namespace W3 {
         /// (0..3), jycA is the flag passed to o7bb as skipGeometry, and uycE is the loop type from
         /// o7bb.
         /// </summary>
-        internal sealed class vycy {
+        internal sealed class LoopRecord {
             internal zaldaNia.Layout.Graph.Edge oycN;
             internal int wycL;
             internal int Hycm;
@@ -401,7 +401,7 @@ namespace W3 {
             // The array only grows, and it is sized to the whole pool. CopyTo needs room for every
             // pool entry, not just count.
             if (infoArray.Length < infoPool.Count) {
-                infoArray = new vycy[infoPool.Count];
+                infoArray = new LoopRecord[infoPool.Count];
             }
 
             infoPool.CopyTo(infoArray, 0);
@@ -1103,7 +1103,7 @@ namespace W3 {
             return result;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, LoopRecord info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var sourceSide = info.wycL;
             var targetSide = info.Hycm;
@@ -1408,7 +1408,7 @@ namespace W3 {
             return 1d;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, LoopRecord info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var right = layout.X + layout.Width;
             var bottom = layout.Y + layout.Height;
