@@ -15,7 +15,7 @@ namespace W3
   /// start of each layering call and disposed at its end, so the helpers below are valid only
   /// during gNjP or vNjO.
   /// </summary>
-  internal class SgHB : SingleCycleLayout
+  internal class CircleRingLayout : SingleCycleLayout
   {
     private IMapper<Node, bool> isOnCircle;
     internal static readonly ValueDataKey<YList<Node>> hgKM = bXdP.hXgY;
@@ -896,7 +896,7 @@ namespace W3
 
     internal sealed class vylx : IOrganicStage
     {
-      private readonly SgHB layerer;
+      private readonly CircleRingLayout layerer;
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
@@ -905,14 +905,14 @@ namespace W3
           state.Egvf(node).NyE8(1.0);
         }
       }
-      internal vylx(SgHB owner)
+      internal vylx(CircleRingLayout owner)
       {
         layerer = owner;
       }
     }
     internal sealed class kylP : UgjG
     {
-      private readonly SgHB layerer;
+      private readonly CircleRingLayout layerer;
       public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
@@ -922,7 +922,7 @@ namespace W3
         return force;
       }
 
-      internal kylP(SgHB owner)
+      internal kylP(CircleRingLayout owner)
       {
         layerer = owner;
       }
@@ -932,7 +932,7 @@ namespace W3
     {
       private double growthFactor;
       private double currentRadius;
-      private readonly SgHB layerer;
+      private readonly CircleRingLayout layerer;
       public double fylG()
       {
         return growthFactor;
@@ -995,7 +995,7 @@ namespace W3
         }
       }
 
-      internal Iylo(SgHB owner)
+      internal Iylo(CircleRingLayout owner)
       {
         layerer = owner;
       }

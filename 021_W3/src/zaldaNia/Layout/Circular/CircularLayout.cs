@@ -86,13 +86,13 @@ namespace zaldaNia.Layout.Circular
                     break;
 
                 case PartitionStyle.Disk:
-                    SgHB mcl = new SgHB();
+                    CircleRingLayout mcl = new CircleRingLayout();
                     mcl.vgK1(false);
                     PartitionLayout = mcl;
                     break;
 
                 case PartitionStyle.Organic:
-                    SgHB mco = new SgHB();
+                    CircleRingLayout mco = new CircleRingLayout();
                     mco.vgK1(true);
                     PartitionLayout = mco;
                     break;
@@ -1207,7 +1207,7 @@ namespace zaldaNia.Layout.Circular
                 pGraphSupport.ActivateComponent(root);
                 if(this.currentGraph.Nodes.Count > 1 || (this.currentGraph.Nodes.Count == 1 && PartitionDescriptor.Style == PartitionStyle.CompactDisk))
                 {
-                    SgHB multiCycleLayout = PartitionLayout as SgHB;
+                    CircleRingLayout multiCycleLayout = PartitionLayout as CircleRingLayout;
                     if(multiCycleLayout != null)
                     {
                         multiCycleLayout.BgKu(pGraphSupport.GetConnectorNodes(root));
