@@ -680,7 +680,7 @@ namespace W3 {
 		// Whether the node is moved by this run: it is laid out and not held by a fixed group.
 		internal bool qgOm(Node node) => IsLaidOut(node) && !IsInsideFixedGroup(node);
 
-		// The scope mode in the form that the overlap stage (PgEi) takes.
+		// The scope mode in the form that the overlap stage (StableNodeRearrangeStage) takes.
 		internal bg8c zgO3() => Mode == ScopeMode.Neighborhood ? bg8c.Fg8q : Mode == ScopeMode.Partial ? bg8c.ag8h : bg8c.agf5K;
 	}
 }

@@ -1346,7 +1346,7 @@ namespace zaldaNia.Layout.Organic
         {
           // With a partial scope, nodes that may not move are marked fixed for the overlap stages.
           graph.Context.AddItemData(RemoveOverlapsStage.FixedNodeDataKey, node => !IsMovable(scope, node));
-          graph.Context.AddItemData(W3.PgEi.pgEt, node => IsMovable(scope, node));
+          graph.Context.AddItemData(W3.StableNodeRearrangeStage.pgEt, node => IsMovable(scope, node));
         }
         TimeSpan remainingTime = GetRemainingTime();
         W3.ugA3 overlapStage = new W3.ugA3(this);
@@ -1372,7 +1372,7 @@ namespace zaldaNia.Layout.Organic
           }
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
           dy5k boundsCalculator = new dy5k(new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
-          W3.PgEi overlapLayout = W3.PgEi.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
+          W3.StableNodeRearrangeStage overlapLayout = W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
           BeginRecursiveGroupLayout(graph);
           new RecursiveGroupLayout(new MarginRemovingStage(overlapLayout), boundsCalculator)
           {
@@ -1411,14 +1411,14 @@ namespace zaldaNia.Layout.Organic
           overlapRemover.SetMinimumDistance(minimumNodeDistance);
           overlapRemover.SetBalanced(false);
           overlapStage.CoreLayout = overlapRemover;
-          W3.PgEi.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime).ApplyLayout(graph);
+          W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime).ApplyLayout(graph);
         }
         // The temporary overlap data is removed again, so that later stages and the caller do not
         // see it.
         if (!scope.IsFullLayout)
         {
           graph.Context.Remove(RemoveOverlapsStage.FixedNodeDataKey);
-          graph.Context.Remove(W3.PgEi.pgEt);
+          graph.Context.Remove(W3.StableNodeRearrangeStage.pgEt);
         }
         if (substructures.HasHandlers())
         {

@@ -15,7 +15,7 @@ namespace W3
     /// Layout stage that, after the core layout, moves stable nodes that sit too close to others
     /// using a partial layout within the remaining time.
     /// </summary>
-    internal class PgEi : LayoutStageBase
+    internal class StableNodeRearrangeStage : LayoutStageBase
     {
         private double nodeDistance;
         private TimeSpan maximumDuration;
@@ -25,15 +25,15 @@ namespace W3
 
         // creates a stage that rearranges stable nodes
         // which are too close to other nodes
-        public PgEi(ILayoutAlgorithm a) : base(a)
+        public StableNodeRearrangeStage(ILayoutAlgorithm a) : base(a)
         {
         }
 
         // factory method that improves code readability
-        internal static PgEi CgES(ILayoutAlgorithm a, double b, TimeSpan c, bg8c d, DateTime e)
+        internal static StableNodeRearrangeStage CgES(ILayoutAlgorithm a, double b, TimeSpan c, bg8c d, DateTime e)
         {
             // All settings are set before use, since ApplyLayoutImpl reads them.
-            var stage = new PgEi(a);
+            var stage = new StableNodeRearrangeStage(a);
             stage.BgEw(b);
             stage.wgEv(c);
             stage.ogE9(d);
@@ -172,9 +172,9 @@ namespace W3
             // points to node
             private readonly Node node;
 
-            private readonly PgEi owner;
+            private readonly StableNodeRearrangeStage owner;
 
-            internal stc_NodeWrapper(PgEi a, Node b, bool c)
+            internal stc_NodeWrapper(StableNodeRearrangeStage a, Node b, bool c)
             {
                 owner = a;
                 node = b;
