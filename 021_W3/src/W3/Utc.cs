@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 namespace W3 {
 	/// <summary>
 	/// Holds per-node grid data for one tree layout pass; the constructor fills postorder numbers
-	/// and size multiples, so every node has a Ctc entry before any getter runs.
+	/// and size multiples, so every node has a TreeNodeData entry before any getter runs.
 	/// </summary>
 	internal class Utc {
 		/// <summary>************************* CONSTRUCTION ****************************</summary>
@@ -17,9 +17,9 @@ namespace W3 {
 			this.root = TreeAlgorithms.GetRoot(graph); 
 			this.subtreeRootMap = subtreeRootMap;
 			this.tLayout = tLayout;
-			// Node data is created lazily by GetCtcNData, so getters never see a null Ctc, though
+			// Node data is created lazily by GetCtcNData, so getters never see a null TreeNodeData, though
 			// its array fields stay null until set.
-			this.nData = graph.CreateNodeDataMap<Ctc>();
+			this.nData = graph.CreateNodeDataMap<TreeNodeData>();
 			this.merge = graph.Context.GetItemData(TreeLayout.OutEdgeComparisonDataKey);
       // Runs before DetermineWNGMinMax; both only read the graph, but wng must exist for
       // GetNormalizedHeight.
@@ -46,10 +46,10 @@ namespace W3 {
 		}
 
 
-		private Ctc GetCtcNData(Node node) {
-			Ctc n = nData[node];
+		private TreeNodeData GetCtcNData(Node node) {
+			TreeNodeData n = nData[node];
 			if (n == null) {
-				n = new Ctc();
+				n = new TreeNodeData();
 				nData[node] = n;
 			}
 			return n;
@@ -149,7 +149,7 @@ namespace W3 {
       //      fills the arrays: L(n_1), L(n_2), ..., L(n_k), A(n_1), A(n_2), ..., A(n_k).
       var i = 0;
       foreach (Node node in nodes) {
-        Ctc ctc = GetCtcNData(node);
+        TreeNodeData ctc = GetCtcNData(node);
         orandoljonitesArray[i] = ctc.L;
         knorksArray[i] = ctc.A;
         i++;
@@ -244,7 +244,7 @@ namespace W3 {
 
 		internal void SetOptimalHeight(int n, int h, Node node) {
 			//sets height(n,h) for node
-			Ctc ncMn = GetCtcNData(node);
+			TreeNodeData ncMn = GetCtcNData(node);
 			int[] opH = ncMn.opH;
 			if (opH == null) {
 				// Both optimal arrays have maxHNG slots, so h and w must be below node count plus
@@ -262,7 +262,7 @@ namespace W3 {
 
 		internal void SetOptimalWidth(int n, int w, Node node) {
 			//sets width(n,w) for node
-			Ctc ncMn = GetCtcNData(node);
+			TreeNodeData ncMn = GetCtcNData(node);
 			int[] opW = ncMn.opW;
 			if (opW == null) {
 				// This array is sized by maxHNG, not maxWNG; both hold the same value here.
@@ -274,7 +274,7 @@ namespace W3 {
 
 		internal void SetSubtreeMapping(int h, IMapper<Node, int> mapping, Node node) {
 			//sets the subtree mapping for h for node
-			Ctc ctcNd = GetCtcNData(node);
+			TreeNodeData ctcNd = GetCtcNData(node);
 			IMapper<Node, int>[] smp = ctcNd.submapping;
 			if ( smp == null) {
 				smp = new IMapper<Node, int>[maxHNG];
@@ -364,7 +364,7 @@ namespace W3 {
     /// One record per node, created on first access and released together with the map in
     /// Destructor.
     /// </summary>
-    internal class Ctc {
+    internal class TreeNodeData {
       //management of nodewise data like sizes, mappings and grid graphs
       internal int[] opW; // Node.height x (H(T) + 1)
       internal int[] opH; // Node.width  x (W(T) + 1)
@@ -383,8 +383,8 @@ namespace W3 {
 
 		internal readonly IMapper<Node, Comparison<Edge>> merge;
 		private readonly LayoutGraph graph;
-    private readonly IMapper<Node, Ctc> nData;
-    // stores the contents described in Ctc, e.g. A, L, multiI etc.
+    private readonly IMapper<Node, TreeNodeData> nData;
+    // stores the contents described in TreeNodeData, e.g. A, L, multiI etc.
     private readonly IMapper<Node, bool> subtreeRootMap;
     private readonly Node root;
     private int maxWNG; //length of SI array (widthCount, heightCount)
