@@ -112,7 +112,7 @@ namespace W3 {
 								? SubtreePlacement.Stacked
 								: order);
           }
-          CompactSubtreePlacer.w53p sp = tLayout.GetLayoutData(n);
+          CompactSubtreePlacer.DelegatingPlacerProcessor sp = tLayout.GetLayoutData(n);
           // if order is assistant set the child subtree placer
           if (order == SubtreePlacement.Assistant) {
             // add assistant subtree placer

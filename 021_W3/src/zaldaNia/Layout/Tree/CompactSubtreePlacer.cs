@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Tree
         {
             // The processor is registered with the layout for this root before it is returned, so
             // the per-node placer lookup in wtL can reach it.
-            var preProcessor = new w53p
+            var preProcessor = new DelegatingPlacerProcessor
                 (
                     this,
                     treeLayout,
@@ -345,7 +345,7 @@ namespace zaldaNia.Layout.Tree
         /// Per-root processor that forwards PreProcess and PostProcess to the processor of the
         /// placer chosen for this root, once C53F has created it.
         /// </summary>
-        internal sealed class w53p : ISubtreePlacerProcessor
+        internal sealed class DelegatingPlacerProcessor : ISubtreePlacerProcessor
         {
             private readonly TreeLayout treeLayout;
             private readonly Node root;
@@ -354,7 +354,7 @@ namespace zaldaNia.Layout.Tree
             private ISubtreePlacer placer;
             private ISubtreePlacerProcessor processor;
 
-            internal w53p(CompactSubtreePlacer owner, TreeLayout treeLayout, LayoutGraph graph, Node root)
+            internal DelegatingPlacerProcessor(CompactSubtreePlacer owner, TreeLayout treeLayout, LayoutGraph graph, Node root)
             {
                 this.owner = owner;
                 this.treeLayout = treeLayout;

@@ -25,7 +25,7 @@ namespace zaldaNia.Layout.Tree
       var state = new LayoutDataBackupState();
       foreach (Node node in graph.Nodes)
       {
-        CompactSubtreePlacer.w53p data = treeLayout.GetLayoutData(node);
+        CompactSubtreePlacer.DelegatingPlacerProcessor data = treeLayout.GetLayoutData(node);
         if (data != null)
         {
           state.Placers[data] = data.n530();
@@ -37,7 +37,7 @@ namespace zaldaNia.Layout.Tree
     /// <summary>Gives the recorded layout data their placers back.</summary>
     internal void Restore([NotNull] LayoutDataBackupState state, [NotNull] LayoutGraph graph)
     {
-      foreach (KeyValuePair<CompactSubtreePlacer.w53p, ISubtreePlacer> entry in state.Placers)
+      foreach (KeyValuePair<CompactSubtreePlacer.DelegatingPlacerProcessor, ISubtreePlacer> entry in state.Placers)
       {
         entry.Key.n53I(entry.Value);
       }
@@ -47,6 +47,6 @@ namespace zaldaNia.Layout.Tree
   /// <summary>What <see cref="LayoutDataBackup.Store"/> recorded: each layout data with its placer.</summary>
   internal sealed class LayoutDataBackupState
   {
-    internal readonly Dictionary<CompactSubtreePlacer.w53p, ISubtreePlacer> Placers = new Dictionary<CompactSubtreePlacer.w53p, ISubtreePlacer>();
+    internal readonly Dictionary<CompactSubtreePlacer.DelegatingPlacerProcessor, ISubtreePlacer> Placers = new Dictionary<CompactSubtreePlacer.DelegatingPlacerProcessor, ISubtreePlacer>();
   }
 }

@@ -79,7 +79,7 @@ namespace zaldaNia.Layout.Tree
 		private MultiParentSupport m_multiParentSupport;
 		private HashSet<Node> m_originalNodes;
 		private bool m_nodeMargins;
-		private IMapper<Node, CompactSubtreePlacer.w53p> m_layoutData;
+		private IMapper<Node, CompactSubtreePlacer.DelegatingPlacerProcessor> m_layoutData;
 		private IMapper<Edge, LabelProxy[]> m_edgeLabelProxies;
 		private IMapper<Node, LabelProxy[]> m_nodeLabelProxies;
 		private IMapper<Node, InsetsD?> m_nodeMarginProvider;
@@ -143,17 +143,17 @@ namespace zaldaNia.Layout.Tree
 		}
 
         /// <summary>
-        /// Returns the (optional) instance of <see cref="CompactSubtreePlacer.w53p"/> that was assigned to the given node.
+        /// Returns the (optional) instance of <see cref="CompactSubtreePlacer.DelegatingPlacerProcessor"/> that was assigned to the given node.
         /// </summary>
-        internal CompactSubtreePlacer.w53p GetLayoutData(Node cNode) {
+        internal CompactSubtreePlacer.DelegatingPlacerProcessor GetLayoutData(Node cNode) {
             // Null when the map is not set, as is the case outside ApplyLayoutCore.
             return m_layoutData == null ? null : m_layoutData[cNode];
         }
 
         /// <summary>
-        /// Sets the (optional) instance of <see cref="CompactSubtreePlacer.w53p"/> that was used at the given node.
+        /// Sets the (optional) instance of <see cref="CompactSubtreePlacer.DelegatingPlacerProcessor"/> that was used at the given node.
         /// </summary>
-        internal void SetLayoutData(Node cNode, CompactSubtreePlacer.w53p layoutData) {
+        internal void SetLayoutData(Node cNode, CompactSubtreePlacer.DelegatingPlacerProcessor layoutData) {
             if (m_layoutData != null) {
                 m_layoutData[cNode] = layoutData;
             }
@@ -599,7 +599,7 @@ namespace zaldaNia.Layout.Tree
 				m_portAssignmentMapper = graph.Context.GetItemMapper<ITreeLayoutPortAssigner>(PortAssignerDataKey, true);
 				m_edgeComparatorMapper = graph.Context.GetItemMapper<Comparison<Edge>>(OutEdgeComparisonDataKey, true);
 				m_layouterMapper = Mappers.CreateMapper<Node, ISubtreePlacer>();
-				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.w53p>();
+				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.DelegatingPlacerProcessor>();
 				graph.Context.AddData<TreeLayout>(CompactSubtreePlacer.ltY, this);
 				m_nodeLabelProxies = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.NodeLabelProxiesDataKey);
 				m_edgeLabelProxies = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.EdgeLabelProxiesDataKey);
@@ -1144,7 +1144,7 @@ namespace zaldaNia.Layout.Tree
 	        while (nodesToVisit.Count > 0)
 	        {
 	            Node n = nodesToVisit.PopLast();
-	            CompactSubtreePlacer.w53p layouterData = GetLayoutData(n);
+	            CompactSubtreePlacer.DelegatingPlacerProcessor layouterData = GetLayoutData(n);
 	            if (layouterData != null)
 	            {
 	                layouterData.Reset();
