@@ -181,7 +181,7 @@ namespace W3 {
 		/// Returns true only when the path moved beyond routingData.TWNB at some point or its point
 		/// count changed. Straight edges and paths of identical points are skipped.
 		/// </summary>
-		internal bool Improve (Edge edge, RWyu checker) {
+		internal bool Improve (Edge edge, PortCandidateChecker checker) {
 			if (edge.Bends.Count == 0) {
 				return false;
 			}
@@ -231,7 +231,7 @@ namespace W3 {
 		/// Snaps each segment to its predecessor's X or Y until the first segment that is neither
 		/// nearly vertical nor nearly horizontal. After that, points are copied unchanged.
 		/// </summary>
-		bool AlignSegments (Edge edge, LayoutGraph layoutGraph, bool fromSource, RWyu checker) {
+		bool AlignSegments (Edge edge, LayoutGraph layoutGraph, bool fromSource, PortCandidateChecker checker) {
 			PointD[] path = GraphPathHelpers.GetPathPoints(edge);
 			YList<PointD> points = new YList<PointD>();
 			bool aligned = true;
@@ -258,7 +258,7 @@ namespace W3 {
 				// If snapping moved the far end by at least TWNB, the original end point is
 				// restored when the checker flags the path or the shifted point falls outside the
 				// node bounds.
-				if (!(PointD.Distance(end, last) < routingData.TWNB) && (checker.eWye(edge, layoutGraph, path, false) || !RWyu.OWyP(edge.Target.Layout.Bounds, last))) {
+				if (!(PointD.Distance(end, last) < routingData.TWNB) && (checker.eWye(edge, layoutGraph, path, false) || !PortCandidateChecker.OWyP(edge.Target.Layout.Bounds, last))) {
 					points.PopLast();
 					points.AddLast(end);
 				}
@@ -282,7 +282,7 @@ namespace W3 {
 				}
 				PointD first = points.First;
 				PointD start = path[0];
-				if (!(PointD.Distance(start, first) < routingData.TWNB) && (checker.eWye(edge, layoutGraph, path, true) || !RWyu.OWyP(edge.Source.Layout.Bounds, first))) {
+				if (!(PointD.Distance(start, first) < routingData.TWNB) && (checker.eWye(edge, layoutGraph, path, true) || !PortCandidateChecker.OWyP(edge.Source.Layout.Bounds, first))) {
 					points.RemoveAt(0);
 					points.AddFirst(start);
 				}

@@ -101,7 +101,7 @@ namespace W3
             YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
             bool hasSegments = false;
             bool hasObstacles = false;
-            RWyu gridHelper = new RWyu(graph);
+            PortCandidateChecker gridHelper = new PortCandidateChecker(graph);
             foreach (Edge edge in graph.Edges)
             {
                 int edgeIndex = edge.Index;
@@ -567,7 +567,7 @@ namespace W3
             return new RectD(layout.X - margin.Value.Left - distance, layout.Y - margin.Value.Top - distance, layout.Width + margin.Value.Left + margin.Value.Right + (distance * 2.0), layout.Height + margin.Value.Top + margin.Value.Bottom + (distance * 2.0));
         }
 
-        private void CheckGridAlignment(Edge edge, LayoutGraph graph, RWyu gridHelper)
+        private void CheckGridAlignment(Edge edge, LayoutGraph graph, PortCandidateChecker gridHelper)
         {
             // A grid spacing of zero or less means there is no grid to check.
             if (gridSpacing <= 0.0)
@@ -1051,7 +1051,7 @@ namespace W3
             return edgeSegments[edge.Index];
         }
 
-        private void CheckEdgePath(Edge edge, RWyu gridHelper)
+        private void CheckEdgePath(Edge edge, PortCandidateChecker gridHelper)
         {
             if (skipPathChecks)
             {
@@ -1182,7 +1182,7 @@ namespace W3
             return true;
         }
 
-        private void CheckPorts(Edge edge, bool repairEnds, RWyu gridHelper)
+        private void CheckPorts(Edge edge, bool repairEnds, PortCandidateChecker gridHelper)
         {
             EdgeSegmentItem[] segments = qWNy(edge);
             EdgeSegmentItem first = segments[0];

@@ -8,13 +8,13 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class RWyu
+  internal partial class PortCandidateChecker
   {
     private readonly IMapper<Edge, EdgePortCandidates> sourcePortCandidates;
 
     private readonly IMapper<Edge, EdgePortCandidates> targetPortCandidates;
 
-    internal RWyu(LayoutGraph graph)
+    internal PortCandidateChecker(LayoutGraph graph)
     {
       sourcePortCandidates = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.SourcePortCandidatesDataKey);
       targetPortCandidates = graph.Context.GetItemData<EdgePortCandidates>(EdgePortCandidates.TargetPortCandidatesDataKey);
