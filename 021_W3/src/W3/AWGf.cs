@@ -1475,7 +1475,7 @@ namespace W3
 						maxCost = Math.Max(nodeCrossingCost, maxCost);
 					}
 				}
-				else if (data is NodeLabelObstacleExtension.L5wL)
+				else if (data is NodeLabelObstacleExtension.WeightedNodeLabel)
 				{
 					maxCost = Math.Max(nodeLabelCrossingCost, maxCost);
 				}

@@ -42,7 +42,7 @@ namespace W3
 							RectD obstacleBounds = Enlarge(bounds);
 							// Without factor data every label gets factor 1.
 							double costFactor = ((itemData != null) ? itemData[label] : 1.0);
-							obstaclePartition.kWSM(obstacleBounds, new L5wL(label, costFactor));
+							obstaclePartition.kWSM(obstacleBounds, new WeightedNodeLabel(label, costFactor));
 						}
 					}
 				}
@@ -66,9 +66,9 @@ namespace W3
 				while (next.HasNext)
 				{
 					RoutingObstacle routingObstacle = next.Next();
-					if (routingObstacle.Data is L5wL)
+					if (routingObstacle.Data is WeightedNodeLabel)
 					{
-						L5wL l5wL = (L5wL)routingObstacle.Data;
+						WeightedNodeLabel l5wL = (WeightedNodeLabel)routingObstacle.Data;
 						list.Add(l5wL.z5wA);
 						list2.Add(l5wL.L5wE);
 					}
@@ -89,11 +89,11 @@ namespace W3
 			cell.RemoveContextData<IList<NodeLabel>>(PartitionCell.NodeLabelsKey);
 			cell.RemoveContextData<IList<double>>(PartitionCell.PrimaryValuesKey);
 		}
-		internal sealed class L5wL
+		internal sealed class WeightedNodeLabel
 		{
 			internal readonly NodeLabel z5wA;
 			internal readonly double L5wE;
-			internal L5wL(NodeLabel label, double costFactor)
+			internal WeightedNodeLabel(NodeLabel label, double costFactor)
 			{
 				z5wA = label;
 				L5wE = costFactor;

@@ -881,9 +881,9 @@ namespace W3
                         upcomingLabels.mWhu(data);
                     }
                 }
-                else if (data is NodeLabelObstacleExtension.L5wL)
+                else if (data is NodeLabelObstacleExtension.WeightedNodeLabel)
                 {
-                    var nodeLabel = ((NodeLabelObstacleExtension.L5wL) data).n5wm();
+                    var nodeLabel = ((NodeLabelObstacleExtension.WeightedNodeLabel) data).n5wm();
                     if (nodeLabel != null)
                     {
                         if (add)
@@ -993,7 +993,7 @@ namespace W3
                 }
                 else
                 {
-                    if (nodeLabelCrossingCost > 0.0 && data is NodeLabelObstacleExtension.L5wL)
+                    if (nodeLabelCrossingCost > 0.0 && data is NodeLabelObstacleExtension.WeightedNodeLabel)
                     {
                         array[1] = nodeLabelCrossingCost;
                         flag = true;
@@ -1004,7 +1004,7 @@ namespace W3
                             continue;
                         }
 
-                        set.Add((NodeLabelObstacleExtension.L5wL) data);
+                        set.Add((NodeLabelObstacleExtension.WeightedNodeLabel) data);
                         continue;
                     }
 
