@@ -27,11 +27,11 @@ namespace W3 {
       }
     }
 
-    internal sealed class rXCD {
+    internal sealed class DenseRowsAndColumns {
       internal YList<Node>[] FXCj;
       internal YList<Node>[] wXCw;
 
-      internal rXCD(YList<Node>[] denseRows, YList<Node>[] denseColumns) {
+      internal DenseRowsAndColumns(YList<Node>[] denseRows, YList<Node>[] denseColumns) {
         this.wXCw = denseRows;
         this.FXCj = denseColumns;
       }
@@ -92,7 +92,7 @@ namespace W3 {
       source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
     }
 
-    internal void tRU(LayoutGraph graph, rXCD rowsColumns) {
+    internal void tRU(LayoutGraph graph, DenseRowsAndColumns rowsColumns) {
       this.originalGraph = graph;
       this.rowsAndColumns = rowsColumns;
 
@@ -151,7 +151,7 @@ namespace W3 {
     /// <param name="rowsColumns"><code>RowsColumns</code> data structure instance.</param>
     /// <param name="graph">Original graph instance.</param>
     /// <returns>New graph instance.</returns>
-    private LayoutGraph CreateGridGraph(LayoutGraph graph, rXCD rowsColumns) {
+    private LayoutGraph CreateGridGraph(LayoutGraph graph, DenseRowsAndColumns rowsColumns) {
 
       // create new graph instance
       this.originalGraph = graph;
@@ -200,7 +200,7 @@ namespace W3 {
     /// <param name="denseColumns"></param>
     /// <param name="edge2Horizontal"></param>
     /// <returns></returns>
-    private int[][] CreateRowColumnNodes(rXCD rowsColumns, LayoutGraph original, LayoutGraph copy, YList<Node>[] denseRows, YList<Node>[] denseColumns, IMapper<Edge, bool> edge2Horizontal) {
+    private int[][] CreateRowColumnNodes(DenseRowsAndColumns rowsColumns, LayoutGraph original, LayoutGraph copy, YList<Node>[] denseRows, YList<Node>[] denseColumns, IMapper<Edge, bool> edge2Horizontal) {
       int[] index2RowCount = new int[original.Nodes.Count];
       int[] index2ColumnCount = new int[original.Nodes.Count];
 
@@ -259,7 +259,7 @@ namespace W3 {
     /// <param name="index2Column">Index to column mapping.</param>
     /// <param name="rowsColumns"><code>RowsColumns</code> data structure instance.</param>
     /// <returns>2D grid of nodes instantiated.</returns>
-    private Node[][] CreateNodeMatrix(LayoutGraph graph, int[] index2Row, int[] index2Column, rXCD rowsColumns) {
+    private Node[][] CreateNodeMatrix(LayoutGraph graph, int[] index2Row, int[] index2Column, DenseRowsAndColumns rowsColumns) {
       // Two extra rows and columns form the border ring that CreateBoundaryNodes and the corner
       // nodes fill. Original nodes are shifted by +1 into the interior.
       Node[][] nodes = ArrayOps.yWq<Node>(rowsColumns.wXCw.Length + 2, rowsColumns.FXCj.Length + 2);
@@ -535,7 +535,7 @@ namespace W3 {
     /// Computes the faces of the planar embedding.
     /// </summary>
     /// <param name="rowsColumns">The original rows/columns graph.</param>
-    private void ComputeFaces(rXCD rowsColumns) {
+    private void ComputeFaces(DenseRowsAndColumns rowsColumns) {
       dartToFace = new DefaultingHashMap<IList<Dart>, FaceCell>();
       faces = new ArrayList<FaceCell>();
 
@@ -1796,7 +1796,7 @@ namespace W3 {
     private DefaultingHashMap<IList<Dart>, FaceCell> dartToFace;
     private ArrayList<FaceCell> faces;
     private readonly IMapper<Edge, ArrayList<FaceCell>> edgePaths;
-    private rXCD rowsAndColumns;
+    private DenseRowsAndColumns rowsAndColumns;
     private FaceCell[][] cells;
     private int[] index2Row;
     private int[] index2Column;

@@ -54,7 +54,7 @@ namespace W3 {
 			}
 			return list;
 		}
-		private DRv.rXCD CreateRoutingData(LaneAssigner.Result a) {
+		private DRv.DenseRowsAndColumns CreateRoutingData(LaneAssigner.Result a) {
 			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
 			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
 			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
@@ -65,7 +65,7 @@ namespace W3 {
 				LaneAssigner.Lane d = a.xLanes.G39(j);
 				array2[j] = CollectNodes(d);
 			}
-			return new DRv.rXCD(array, array2);
+			return new DRv.DenseRowsAndColumns(array, array2);
 		}
 		private DRv CreateEdgeRouter(LaneAssigner.Result a) {
 			DRv router = new DRv();
