@@ -169,7 +169,7 @@ namespace W3
 	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
 
 	                /* update node of pattern */
-	                pgiy interval = new pgiy();
+	                CenteredSubstructureLayout interval = new CenteredSubstructureLayout();
 	                interval.pgim(angleTarget);
 	                interval.xgi3(targetCenter);
 	                interval.VgSR(this);
@@ -551,7 +551,7 @@ namespace W3
 	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);
 
 	            /* update node of pattern */
-	            pgiy interval = new pgiy();
+	            CenteredSubstructureLayout interval = new CenteredSubstructureLayout();
 	            interval.pgim(angle);
 	            interval.xgi3(targetCenter);
 	            interval.VgSR(this);

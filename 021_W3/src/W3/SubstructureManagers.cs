@@ -805,7 +805,7 @@ namespace W3 {
       double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.ogSN(os, w.
           Layout.Center), startVector);
 
-      pgiy source = new pgiy();
+      CenteredSubstructureLayout source = new CenteredSubstructureLayout();
       source.pgim(angle);
       source.xgi3(os);
       source.VgSR(this);

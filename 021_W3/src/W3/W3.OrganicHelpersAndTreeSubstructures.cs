@@ -876,7 +876,7 @@ namespace W3 {
             // neighbors. Rotating by it around the center turns the connector side toward those
             // neighbors.
             double angle = MutableVector2D.AngleBetween(connectorDirection, neighborDirection);
-            pgiy rotation = new pgiy();
+            CenteredSubstructureLayout rotation = new CenteredSubstructureLayout();
             rotation.pgim(angle);
             rotation.xgi3(center);
             rotation.VgSR(this);

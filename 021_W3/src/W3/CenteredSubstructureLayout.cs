@@ -8,13 +8,13 @@ namespace W3
 {
     //Lays out a substructure around a center point; if no center
     //is set, the center of the node bounds is used
-    internal class pgiy : SubstructureLayoutBase
+    internal class CenteredSubstructureLayout : SubstructureLayoutBase
     {
         private readonly Sau layout;
         private PointD? center;
         private double angle;
 
-        internal pgiy()
+        internal CenteredSubstructureLayout()
         {
             layout = new Sau();
         }
