@@ -359,7 +359,7 @@ namespace W3
       if (scale > 1.0) ScaleInnerNodes(scale);
       if (!IsAutomaticRadius()) return radius;
       {
-        YList<iylm> overlaps = FindOverlaps(graph.Nodes,
+        YList<OverlappingNodePair> overlaps = FindOverlaps(graph.Nodes,
           minNodeLayerDistance);
         RemoveResolvedOverlaps(overlaps, minNodeLayerDistance);
         double step = System.Math.Max(maxNodeSize / 5.0, 5.0);
@@ -394,9 +394,9 @@ namespace W3
       return new RectD(rect.X - margin, rect.Y - margin, rect.Width + 2.0*margin, rect.Height + 2.0*margin);
     }
 
-    private void RemoveResolvedOverlaps(YList<iylm> overlaps, double minimumNodeLayerDistance)
+    private void RemoveResolvedOverlaps(YList<OverlappingNodePair> overlaps, double minimumNodeLayerDistance)
     {
-      for (ICursor<iylm> cursor = overlaps.GetCursor(); cursor.Ok; cursor.Next())
+      for (ICursor<OverlappingNodePair> cursor = overlaps.GetCursor(); cursor.Ok; cursor.Next())
       {
         // Pairs that still overlap are kept; resolved pairs are removed, so an empty list ends the
         // growth loop.
@@ -405,7 +405,7 @@ namespace W3
       }
     }
 
-    private YList<iylm> FindOverlaps(ILinkedItemEnumerable<Node> nodes, double s)
+    private YList<OverlappingNodePair> FindOverlaps(ILinkedItemEnumerable<Node> nodes, double s)
     {
       YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
       // Each box is enlarged by half the distance on every side, so two enlarged boxes meet once
@@ -819,8 +819,8 @@ namespace W3
 
     internal sealed class Nyl5 : OverlapSweep.IOverlapHandler
     {
-      private readonly YList<iylm> overlaps;
-      public YList<iylm> zyly()
+      private readonly YList<OverlappingNodePair> overlaps;
+      public YList<OverlappingNodePair> zyly()
       {
         return overlaps;
       }
@@ -829,20 +829,20 @@ namespace W3
       {
         DylY firstObject = (DylY) first;
         DylY secondObject = (DylY) second;
-        zyly().Add(new iylm(firstObject.gyl1(), secondObject.gyl1()));
+        zyly().Add(new OverlappingNodePair(firstObject.gyl1(), secondObject.gyl1()));
       }
 
       public Nyl5()
       {
-        overlaps = new YList<iylm>();
+        overlaps = new YList<OverlappingNodePair>();
       }
     }
 
-    internal sealed class iylm
+    internal sealed class OverlappingNodePair
     {
       internal Node HylE;
       internal Node Fyl3;
-      internal iylm(Node first, Node second)
+      internal OverlappingNodePair(Node first, Node second)
       {
         HylE = first;
         Fyl3 = second;
