@@ -1079,7 +1079,7 @@ namespace W3
 			// Any compaction style other than 0, 1 or 2 yields no strategy.
 			return compactionStyle switch
 			{
-				0 => new z2Ck(), 
+				0 => new TopologicalOrderCompactor(), 
 				1 => new I2B7(), 
 				2 => new l2Ca(), 
 				_ => null, 

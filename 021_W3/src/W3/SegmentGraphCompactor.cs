@@ -163,7 +163,7 @@ namespace W3
 				SetPreprocessingTime(g2sH() + (int)timer.ElapsedMilliseconds());
 				timer.Restart();
 			}
-			// When the budget is exhausted, z2Ck replaces the configured solver so that
+			// When the budget is exhausted, TopologicalOrderCompactor replaces the configured solver so that
 			// coordinates still get assigned.
 			if (CanContinue(layoutData.GetGraph()))
 			{
@@ -171,7 +171,7 @@ namespace W3
 			}
 			else
 			{
-				new z2Ck().vNiU(layoutData, horizontal, vertical);
+				new TopologicalOrderCompactor().vNiU(layoutData, horizontal, vertical);
 			}
 			SetSolvingTime(P2s9() + (int)timer.ElapsedMilliseconds());
 			timer.Restart();

@@ -185,7 +185,7 @@ namespace W3
 			mode = N2Bx();
 			switch (mode) {
 			case 0:
-				z2Ck compaction = new z2Ck();
+				TopologicalOrderCompactor compaction = new TopologicalOrderCompactor();
 				compaction.T2Ch(graph);
 				break;
 			case 1:

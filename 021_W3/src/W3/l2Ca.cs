@@ -44,7 +44,7 @@ namespace W3
 			// Gives the rank assignment a feasible start; it can be skipped when the coordinates
 			// already meet the constraints.
 			if ((!skipInitialCompaction)) {
-				z2Ck compaction = new z2Ck();
+				TopologicalOrderCompactor compaction = new TopologicalOrderCompactor();
 				compaction.T2Ch(graph);
 			}
 			foreach (Node node in layoutGraph.Nodes) {

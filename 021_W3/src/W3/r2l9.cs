@@ -95,7 +95,7 @@ namespace W3
             switch (bundlingMode)
             {
                 case 0:
-                    dg.a2sx(new z2Ck());
+                    dg.a2sx(new TopologicalOrderCompactor());
                     dg.j2sP(new DetourShortener());
                     break;
                 case 1:
