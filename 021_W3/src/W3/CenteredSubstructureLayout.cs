@@ -10,13 +10,13 @@ namespace W3
     //is set, the center of the node bounds is used
     internal class CenteredSubstructureLayout : SubstructureLayoutBase
     {
-        private readonly Sau layout;
+        private readonly GraphTransformLayout layout;
         private PointD? center;
         private double angle;
 
         internal CenteredSubstructureLayout()
         {
-            layout = new Sau();
+            layout = new GraphTransformLayout();
         }
 
         [System.Runtime.CompilerServices.SpecialName]

@@ -145,7 +145,7 @@ namespace W3
           // Rescales so the farthest node center sits at GetFixedRadius(); the division has no guard if
           // every center is at the origin.
           double density = GetMaximumCenterDistance();
-          Sau scaling = new Sau();
+          GraphTransformLayout scaling = new GraphTransformLayout();
           scaling.Jaf(GetFixedRadius() / density);
           scaling.ApplyLayout(workGraph);
         }
@@ -278,7 +278,7 @@ namespace W3
       if (IsAutomaticRadius() && radius > initialRadius)
       {
         double v = initialRadius / radius;
-        Sau shrinkNodeLayout = new Sau();
+        GraphTransformLayout shrinkNodeLayout = new GraphTransformLayout();
         shrinkNodeLayout.Jaf(v);
         shrinkNodeLayout.nap(false);
         shrinkNodeLayout.ApplyLayout(graph);

@@ -5,12 +5,12 @@ namespace W3
 {
     internal class OrthogonalOctilinearLayout : SubstructureLayoutBase
     {
-        private readonly Sau coreLayout;
+        private readonly GraphTransformLayout coreLayout;
         private bool orthogonal;
 
         internal OrthogonalOctilinearLayout()
         {
-            this.coreLayout = new Sau();
+            this.coreLayout = new GraphTransformLayout();
         }
 
         public bool IsOrthogonal()

@@ -12,7 +12,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class Sau : ILayoutAlgorithm
+  internal partial class GraphTransformLayout : ILayoutAlgorithm
   {
     private J9O operation = J9O.M9Q;
     private double angle;
