@@ -54,7 +54,7 @@ namespace W3
                 LayoutGeometry.fj5(graph, graph.Nodes, -input.X, -input.Y);
             }
 
-            layout.gaj(J9O.X9G);
+            layout.gaj(GraphTransformOperation.X9G);
             // The angle is kept in degrees and converted before it is handed to the layout.
             layout.Sab(zaldaNia.Geometry.GeometryUtilities.ToDegrees(GgiL()));
             layout.ApplyLayout(graph);

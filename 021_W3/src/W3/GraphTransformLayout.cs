@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers and subclasses.
-// A layout that transforms the drawing as a whole: J9O names the operation (X9G rotates by the angle
+// A layout that transforms the drawing as a whole: GraphTransformOperation names the operation (X9G rotates by the angle
 // Sab sets, in degrees, about the origin; M9Q, the default, scales by the factor Jaf sets about the
 // origin); nap tells whether node sizes are scaled too.
 namespace W3
@@ -14,12 +14,12 @@ namespace W3
 
   internal partial class GraphTransformLayout : ILayoutAlgorithm
   {
-    private J9O operation = J9O.M9Q;
+    private GraphTransformOperation operation = GraphTransformOperation.M9Q;
     private double angle;
     private double scaleFactor = 1.0;
     private bool scaleNodeSize;
 
-    internal void gaj(J9O value)
+    internal void gaj(GraphTransformOperation value)
     {
       operation = value;
     }
@@ -43,12 +43,12 @@ namespace W3
     {
       switch (operation)
       {
-        case J9O.X9G:
+        case GraphTransformOperation.X9G:
           double radians = angle * Math.PI / 180.0;
           double cos = Math.Cos(radians), sin = Math.Sin(radians);
           Transform(graph, p => new PointD(p.X * cos - p.Y * sin, p.X * sin + p.Y * cos), 1.0, 1.0);
           break;
-        case J9O.M9Q:
+        case GraphTransformOperation.M9Q:
           Nai(graph, new PointD(0, 0), scaleFactor, scaleFactor, scaleNodeSize);
           break;
       }

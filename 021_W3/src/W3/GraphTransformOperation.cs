@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum J9O
+    internal enum GraphTransformOperation
     {
         /// <summary>
         /// The values are explicit and contiguous from 0 to 4.
