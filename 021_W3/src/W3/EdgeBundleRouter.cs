@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class QX83 : BundlingAlgorithmBase
+    internal class CircleBundlingAlgorithm : BundlingAlgorithmBase
     {
         private readonly double radius;
         private PointD center;
@@ -17,7 +17,7 @@ namespace W3
         private readonly YList<Node> sourceNodes;
         private readonly IMapper<Node, int> clusterIds;
 
-        public QX83(double radius, IEnumerable<Node> nodes, IMapper<Node, int> clusterIds)
+        public CircleBundlingAlgorithm(double radius, IEnumerable<Node> nodes, IMapper<Node, int> clusterIds)
         {
             this.radius = radius;
             sourceNodes = new YList<Node>(nodes);

@@ -344,17 +344,17 @@ namespace W3
 
 		internal void ApplyPartitionLayout(INodeSequencer a, double b)
 		{
-			QX83 partitionLayout;
+			CircleBundlingAlgorithm partitionLayout;
 			// Cluster ids from the clustering sequencer are passed on; any other sequencer puts
 			// every node into partition 0.
 			if (a is ClusterNodeSequencer)
 			{
 				ClusterNodeSequencer clusterSequencer = (ClusterNodeSequencer)a;
-				partitionLayout = new QX83(b, clusterSequencer.GetNodeSequence(GetGraph()), clusterSequencer.clusterIds);
+				partitionLayout = new CircleBundlingAlgorithm(b, clusterSequencer.GetNodeSequence(GetGraph()), clusterSequencer.clusterIds);
 			}
 			else
 			{
-				partitionLayout = new QX83(b, a.GetNodeSequence(GetGraph()), Mappers.FromConstant<Node, int>(0));
+				partitionLayout = new CircleBundlingAlgorithm(b, a.GetNodeSequence(GetGraph()), Mappers.FromConstant<Node, int>(0));
 			}
 			partitionLayout.ApplyLayout(GetGraph());
 		}
