@@ -29,7 +29,7 @@ namespace W3
             {
                 case GroupSubstructureStyle.Circle:
                 {
-                    agrs circle = new agrs();
+                    SingleCycleSubstructureLayout circle = new SingleCycleSubstructureLayout();
                     circle.igrC(this.layout.DefaultMinimumNodeDistance);
                     circle.vgSQ(SubstructureLayoutBase.bgSu(this));
                     return circle;

@@ -8,12 +8,12 @@ using zaldaNia.Layout.Circular;
 using zaldaNia.Geometry;
 namespace W3
 {
-	    internal class agrs:SubstructureLayoutBase
+	    internal class SingleCycleSubstructureLayout:SubstructureLayoutBase
 	    {
 	        private readonly SingleCycleLayout circularLayout;
 	        private double minNodeDistance;
 	        private Node chainCircleStart;
-	        internal agrs()
+	        internal SingleCycleSubstructureLayout()
 	        {
 	            circularLayout = new SingleCycleLayout();
 	            // Component arrangement is turned off so the pattern keeps its position in the
@@ -175,7 +175,7 @@ namespace W3
 	                interval.VgSR(this);
 	            }
 
-	            private class CycleLayout : agrs
+	            private class CycleLayout : SingleCycleSubstructureLayout
 	            {
 	                private readonly igoy owner;
 
@@ -229,7 +229,7 @@ namespace W3
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            agrs patternCycle = new agrs();
+	            SingleCycleSubstructureLayout patternCycle = new SingleCycleSubstructureLayout();
 
 	            patternCycle.igrC(minNodeDistance);
 	            patternCycle.vgSQ(SubstructureLayoutBase.bgSu(this));
