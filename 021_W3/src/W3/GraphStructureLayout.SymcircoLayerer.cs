@@ -416,7 +416,7 @@ namespace W3
         planeObjects.Add(new DylY(node, Enlarge(node.Layout.Bounds, safetyRange)));
       }
 
-      Nyl5 collector = new Nyl5();
+      NodeOverlapCollector collector = new NodeOverlapCollector();
       OverlapSweep.ReportOverlaps(planeObjects, collector);
       return collector.zyly();
     }
@@ -817,7 +817,7 @@ namespace W3
       return new PointD(num1, num2);
     }
 
-    internal sealed class Nyl5 : OverlapSweep.IOverlapHandler
+    internal sealed class NodeOverlapCollector : OverlapSweep.IOverlapHandler
     {
       private readonly YList<OverlappingNodePair> overlaps;
       public YList<OverlappingNodePair> zyly()
@@ -832,7 +832,7 @@ namespace W3
         zyly().Add(new OverlappingNodePair(firstObject.gyl1(), secondObject.gyl1()));
       }
 
-      public Nyl5()
+      public NodeOverlapCollector()
       {
         overlaps = new YList<OverlappingNodePair>();
       }
