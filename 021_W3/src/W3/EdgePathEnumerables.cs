@@ -50,9 +50,9 @@ namespace W3
   /// <summary>
   /// The segments of an edge's path, one more than the edge has bends.
   /// </summary>
-  internal sealed class OXNX : SnapshotEnumerable<EdgePathSegment>
+  internal sealed class EdgePathSegments : SnapshotEnumerable<EdgePathSegment>
   {
-    internal OXNX(Edge edge) : base(Collect(edge))
+    internal EdgePathSegments(Edge edge) : base(Collect(edge))
     {
     }
 

@@ -267,7 +267,7 @@ namespace zaldaNia.Layout.Graph
         public ILinkedItemEnumerable<EdgePathPoint> PathPoints => new EdgePathPoints(this);
 
         [NotNull]
-        internal ILinkedItemEnumerable<EdgePathSegment> Segments => new OXNX(this);
+        internal ILinkedItemEnumerable<EdgePathSegment> Segments => new EdgePathSegments(this);
 
         /// <summary>
         /// A path with n bends has n + 1 segments, so an edge with no bends has one straight
