@@ -31,7 +31,7 @@ namespace W3 {
       var assistantChildMap = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       CreateAssistantChildMap(graph, assistantChildMap, subtreeRoot);
 
-      var outInfo = new dqs()
+      var outInfo = new BottomUpReductionStep()
         .mq6(graph, postOrder, subtreeRoot, assistantChildMap, tLayout);
 
       // Placers are assigned while the virtual nodes still exist, because the search for the

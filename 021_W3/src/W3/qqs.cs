@@ -16,7 +16,7 @@ namespace W3
     /// reduction strategies and finds the best parent node reduction for each node,
     /// parent node wise from bottom to top, by asking the strategies.
     /// </summary>
-    sealed class dqs
+    sealed class BottomUpReductionStep
     {
         /// <summary>
         /// The current LayoutGraphAdapter.
