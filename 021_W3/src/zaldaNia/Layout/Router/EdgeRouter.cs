@@ -232,7 +232,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(sharedExtension);
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());
             pathSearchExtensions.Add(new Polyline.OctilinearPolylineEdgeRouterExtension());
-            pathSearchExtensions.Add(new W3.NWvs());
+            pathSearchExtensions.Add(new W3.ObstacleCostExtension());
             partitionExtensions.Add(new W3.NWTC());
             partitionExtensions.Add(new W3.fWvv());
             partitionExtensions.Add(new GridCellPartitioner());

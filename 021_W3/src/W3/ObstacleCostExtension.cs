@@ -1,5 +1,5 @@
 namespace W3 {
-    internal class NWvs : zaldaNia.Layout.Router.PathSearchExtension {
+    internal class ObstacleCostExtension : zaldaNia.Layout.Router.PathSearchExtension {
         internal override void CalculateAllCosts(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell, zaldaNia.Layout.Router.OrthogonalInterval[] intervals, zaldaNia.Layout.Router.EdgeCellInfo[] edgeCellInfos, double[] costs, double[] otherCosts) {
             double cost = GetObstacleCost(entrance, cell);
             // Costs are only touched when some obstacle actually adds cost.
