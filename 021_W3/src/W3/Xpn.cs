@@ -37,7 +37,7 @@ namespace W3
 
         public Xpn()
         {
-            eFy = System.Collections.Generic.Comparer<Edge>.Create(l4T.O4H());
+            eFy = System.Collections.Generic.Comparer<Edge>.Create(TreeRootHelpers.O4H());
         }
 
         [zaldaNia.Annotations.NotNull]
@@ -81,7 +81,7 @@ namespace W3
             }
 
             // A root chosen through the node data key wins; otherwise one is computed.
-            Node root = l4T.P4U(graph, YFL) ?? TreeAlgorithms.GetRoot(graph);
+            Node root = TreeRootHelpers.P4U(graph, YFL) ?? TreeAlgorithms.GetRoot(graph);
             var mediator = eFy as TargetNodeTypeEdgeComparer;
             if (mediator != null) {
                 mediator.ksM(root);

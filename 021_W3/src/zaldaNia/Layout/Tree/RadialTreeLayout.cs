@@ -451,7 +451,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 			}
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> nodes = W3.l4T.c4v(root);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> nodes = W3.TreeRootHelpers.c4v(root);
 			ComputeSubtreeAreas(nodes, subtreeAreas);
 			// Edge paths are cleared before layout, so only the node positions define the straight
 			// edges afterwards.
@@ -655,7 +655,7 @@ namespace zaldaNia.Layout.Tree
 		private zaldaNia.Layout.Graph.Node DetermineRoot([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			zaldaNia.Layout.Graph.Node result;
-			if ((result = W3.l4T.P4U(graph, RadialTreeLayout.SelectedRootDataKey)) == null)
+			if ((result = W3.TreeRootHelpers.P4U(graph, RadialTreeLayout.SelectedRootDataKey)) == null)
 			{
 				switch (this.RootSelectionPolicy)
 				{

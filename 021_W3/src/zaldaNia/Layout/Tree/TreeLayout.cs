@@ -796,7 +796,7 @@ namespace zaldaNia.Layout.Tree
 			Comparison<Edge> comparison = graph.Context.GetItemData(OutEdgeComparisonDataKey)?[graph.Nodes.First];
 			if (comparison == null)
 			{
-				comparison = l4T.O4H();
+				comparison = TreeRootHelpers.O4H();
 			}
 			if (hasNodeTypes)
 			{
@@ -1624,7 +1624,7 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			// retrieve root of tree
-			Node root = l4T.P4U(graph, SelectedRootDataKey);
+			Node root = TreeRootHelpers.P4U(graph, SelectedRootDataKey);
 			if (root == null)
 				root = W3.TreeAlgorithms.GetRoot(graph);
 

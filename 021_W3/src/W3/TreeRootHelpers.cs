@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>Root and node-order helpers of the tree layouts.</summary>
-  internal static class l4T
+  internal static class TreeRootHelpers
   {
     /// <summary>The first node that the given key marks as root, or null.</summary>
     [CanBeNull]
