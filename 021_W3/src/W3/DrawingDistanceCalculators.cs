@@ -104,7 +104,7 @@ namespace W3 {
             var predLine = (predNodeContext as RegularNodeContext)?.J7Zt(1);
             // Where q7DW holds, the exact border-line distance is computed and the simple estimate
             // is skipped.
-            if (c7Sz.q7DW(graph, layoutContext, pred, succ, UsePreciseDistances, layoutInfo)) {
+            if (PortPositionHelpers.q7DW(graph, layoutContext, pred, succ, UsePreciseDistances, layoutInfo)) {
                 return GetBorderLineDistance(pred, succ, graph, layoutContext);
             }
 
@@ -189,23 +189,23 @@ namespace W3 {
             double succCenterX = succLayout.X + succLayout.Width / 2.0;
             if (succLayout.Y > minPosition)
             {
-                double value = c7Sz.Y7Dd(succ, graph, true, layoutContext, true) + succCenterX;
+                double value = PortPositionHelpers.Y7Dd(succ, graph, true, layoutContext, true) + succCenterX;
                 succLine.SetMinValue(minPosition, succLayout.Y, value);
             }
             if (maxPosition > succLayout.Y + succLayout.Height)
             {
-                double value = c7Sz.Y7Dd(succ, graph, false, layoutContext, true) + succCenterX;
+                double value = PortPositionHelpers.Y7Dd(succ, graph, false, layoutContext, true) + succCenterX;
                 succLine.SetMinValue(succLayout.Y + succLayout.Height, maxPosition, value);
             }
             double predCenterX = predLayout.X + predLayout.Width / 2.0;
             if (maxPosition > predLayout.Y + predLayout.Height)
             {
-                double value = c7Sz.Y7Dd(pred, graph, false, layoutContext, false) + predCenterX;
+                double value = PortPositionHelpers.Y7Dd(pred, graph, false, layoutContext, false) + predCenterX;
                 predLine.SetMaxValue(predLayout.Y + predLayout.Height, maxPosition, value);
             }
             if (minPosition < predLayout.Y)
             {
-                double value = c7Sz.Y7Dd(pred, graph, true, layoutContext, false) + predCenterX;
+                double value = PortPositionHelpers.Y7Dd(pred, graph, true, layoutContext, false) + predCenterX;
                 predLine.SetMaxValue(minPosition, predLayout.Y, value);
             }
             double distanceTo = predLine.GetDistanceTo(succLine);

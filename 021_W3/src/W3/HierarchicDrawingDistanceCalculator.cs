@@ -24,10 +24,10 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
         var leftIsAbove = left.Layout.Y < right.Layout.Y;
         var first = left;
         var flag = !leftIsAbove;
-        var leftOffset = c7Sz.Y7Dd(first, graph, flag, context, false);
+        var leftOffset = PortPositionHelpers.Y7Dd(first, graph, flag, context, false);
         var second = right;
         flag = leftIsAbove;
-        var rightOffset = c7Sz.Y7Dd(second, graph, flag, context, true);
+        var rightOffset = PortPositionHelpers.Y7Dd(second, graph, flag, context, true);
         var leftContext = context.GetNodeContext(left); 
         var rightContext = context.GetNodeContext(right); 
         var leftBox = leftContext.PortConstraint;
@@ -55,7 +55,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
                 else {
                     // Edge-pair handling goes first, so the kind rules below never apply to a pair
                     // that qualifies for it.
-                    if (c7Sz.q7DW(graph, context, left, right, this.IsEdgePairHandling(), this.edgePairInfo)) {
+                    if (PortPositionHelpers.q7DW(graph, context, left, right, this.IsEdgePairHandling(), this.edgePairInfo)) {
                         return this.GetEdgePairDistance(left, right, graph, context);
                     }
                     var leftContext = context.GetNodeContext(left);

@@ -13,7 +13,7 @@ namespace W3
     /// Helpers for port positions and for deciding whether two nodes in a layer may be spaced
     /// against each other.
     /// </summary>
-    internal sealed class c7Sz
+    internal sealed class PortPositionHelpers
     {
         /// <summary>
         /// Returns the leftmost (isLeft) or rightmost port x offset at one end of the node,
