@@ -13,7 +13,7 @@ namespace W3
 
     private readonly Edge edge;
 
-    private readonly RySg part;
+    private readonly VerticalSidePort part;
 
     private readonly double minimumDistance;
 
@@ -29,7 +29,7 @@ namespace W3
     /// which points downward; <paramref name="reversed" /> swaps the sides), at the placement's
     /// distance to the edge. Vertically it starts just outside the node.
     /// </summary>
-    internal NodeArrowLabel(EQJ label, bool reversed, RySg part, double minimumDistance, Edge edge)
+    internal NodeArrowLabel(EQJ label, bool reversed, VerticalSidePort part, double minimumDistance, Edge edge)
     {
       this.label = label;
       this.part = part;
@@ -61,7 +61,7 @@ namespace W3
     internal Edge M7Ns() => edge;
 
     /// <summary>The port the label is placed at.</summary>
-    internal RySg C7NI() => part;
+    internal VerticalSidePort C7NI() => part;
 
     internal double Height => label.Height;
 
@@ -121,7 +121,7 @@ namespace W3
       /// The port of the edge at this node: an edge leaving the node starts at its bottom side,
       /// an edge entering it ends at its top side; null for an edge that does not end here.
       /// </summary>
-      internal RySg XyS1(Edge edge)
+      internal VerticalSidePort XyS1(Edge edge)
       {
         if (edge == null)
         {
@@ -129,9 +129,9 @@ namespace W3
         }
         if (edge.Source == node)
         {
-          return new RySg(node, edge, false);
+          return new VerticalSidePort(node, edge, false);
         }
-        return edge.Target == node ? new RySg(node, edge, true) : null;
+        return edge.Target == node ? new VerticalSidePort(node, edge, true) : null;
       }
 
       /// <summary>
@@ -160,7 +160,7 @@ namespace W3
     }
 
     /// <summary>The port of an edge on the top or bottom side of a node.</summary>
-    internal sealed class RySg
+    internal sealed class VerticalSidePort
     {
       private readonly Node node;
 
@@ -168,7 +168,7 @@ namespace W3
 
       private readonly bool top;
 
-      internal RySg(Node node, Edge edge, bool top)
+      internal VerticalSidePort(Node node, Edge edge, bool top)
       {
         this.node = node;
         this.edge = edge;

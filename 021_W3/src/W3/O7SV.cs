@@ -164,7 +164,7 @@ namespace W3
                 // The last part is not closed inside the loop, so it is closed here the same way.
                 if (prev != null)
                 {
-                    NodeArrowLabel.RySg structurePart = prev.C7NI();
+                    NodeArrowLabel.VerticalSidePort structurePart = prev.C7NI();
                     double coord = structurePart.uySN() + halfWidth;
                     BorderLine lastBorder = structurePart.eyS5() ? borders.v7Zc(0, layout) : borders.v7Zc(2, layout);
                     double position = prev.K7Ld() + halfHeight;
