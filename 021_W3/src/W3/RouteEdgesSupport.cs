@@ -24,10 +24,10 @@ namespace W3
         }
 
         /// <summary>
-        /// By default every edge gets mode LWv0; Apply treats any mode other than default(mWvF) as
+        /// By default every edge gets mode LWv0; Apply treats any mode other than default(EdgeIncludeMode) as
         /// "route this edge".
         /// </summary>
-        private EdgeModeGetter edgeModeGetter = edge => mWvF.LWv0;
+        private EdgeModeGetter edgeModeGetter = edge => EdgeIncludeMode.LWv0;
 
         internal RouteEdgesSupport(LayoutGraph graph)
         {
@@ -55,7 +55,7 @@ namespace W3
                 {
                     return routeEdges[edge];
                 }
-                return this.GetEdgeModeGetter()(edge) != default(mWvF);
+                return this.GetEdgeModeGetter()(edge) != default(EdgeIncludeMode);
             }), null);
             // This replaces the key's data in the context; the returned handle is what Restore
             // undoes.
@@ -87,6 +87,6 @@ namespace W3
         /// <summary>Delegate that determines how the specified edge is handled.</summary>
         ///
         /// <param name="edge">the edge to test</param>
-        internal delegate mWvF EdgeModeGetter(Edge edge);
+        internal delegate EdgeIncludeMode EdgeModeGetter(Edge edge);
     }
 }

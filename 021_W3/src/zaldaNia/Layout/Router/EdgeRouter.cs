@@ -2093,19 +2093,19 @@ namespace zaldaNia.Layout.Router
             return 1; //bend
         }
 
-        private W3.mWvF GetIncludeType(Edge edge)
+        private W3.EdgeIncludeMode GetIncludeType(Edge edge)
         {
             // Any scope value outside the four handled ones throws an exception.
             var scope = scopes != null ? scopes[edge] : EdgeRouterScope.Path;
             switch (scope) {
                 case EdgeRouterScope.Ignore:
-                    return W3.mWvF.yWvf;
+                    return W3.EdgeIncludeMode.yWvf;
                 case EdgeRouterScope.Path:
-                    return W3.mWvF.LWv0;
+                    return W3.EdgeIncludeMode.LWv0;
                 case EdgeRouterScope.PathAsNeeded:
-                    return W3.mWvF.XWvI;
+                    return W3.EdgeIncludeMode.XWvI;
                 case EdgeRouterScope.SegmentsAsNeeded:
-                    return W3.mWvF.qWvZ;
+                    return W3.EdgeIncludeMode.qWvZ;
                 default:
                     throw new ArgumentOutOfRangeException();
             }

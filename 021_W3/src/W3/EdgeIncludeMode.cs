@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>How an edge takes part in routing, by its router scope (ignore, path, path as needed, segments as needed).</summary>
-  internal enum mWvF
+  internal enum EdgeIncludeMode
   {
     LWv0, yWvf, XWvI, qWvZ
   }
