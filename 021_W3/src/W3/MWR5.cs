@@ -757,16 +757,16 @@ namespace W3
       }
     }
 
-    internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
+    internal static Myk<Node, List<NeighborEdgeGroup>> lWRO(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
     {
       var nodes = graph.Collect_All_Nodes();
-      var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
+      var edgeOwnershipMap = new Myk<Node, List<NeighborEdgeGroup>>();
       for (var j = 0; j < nodes.Length; j++)
       {
         var redundant = new HashSet<object>();
         var node = nodes[j];
-        var neighbors = new List<Q5Gd>();
-        var map = new Myk<object, Q5Gd>();
+        var neighbors = new List<NeighborEdgeGroup>();
+        var map = new Myk<object, NeighborEdgeGroup>();
 
         foreach (var edge in node.OutEdges)
         {
@@ -778,7 +778,7 @@ namespace W3
 
           if (!map.ContainsKey(neighbor))
           {
-            var pair = new Q5Gd(neighbor);
+            var pair = new NeighborEdgeGroup(neighbor);
             map[neighbor] = pair;
             neighbors.Add(pair);
           }
@@ -806,7 +806,7 @@ namespace W3
 
           if (!map.ContainsKey(neighbor))
           {
-            var pair = new Q5Gd(neighbor);
+            var pair = new NeighborEdgeGroup(neighbor);
             map[neighbor] = pair;
             neighbors.Add(pair);
           }
@@ -839,12 +839,12 @@ namespace W3
       bool IsApplicable(Edge edge);
     }
 
-    internal sealed class Q5Gd
+    internal sealed class NeighborEdgeGroup
     {
       internal readonly object g5GW;
       internal readonly YList<Edge> e5G2;
 
-      internal Q5Gd(object neighbor)
+      internal NeighborEdgeGroup(object neighbor)
       {
         this.g5GW = neighbor;
         this.e5G2 = new YList<Edge>();
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, Myk<Node, List<NeighborEdgeGroup>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
