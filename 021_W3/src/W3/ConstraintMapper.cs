@@ -12,14 +12,14 @@ namespace W3
   /// </summary>
   internal sealed class ConstraintMapper<TItem, TBackend, TPredicate> where TItem : class where TBackend : class where TPredicate : class
   {
-    internal delegate TBackend BackendFactory(Pov<TBackend, TPredicate> constraints);
-    internal readonly Pov<TBackend, TPredicate> Constraints;
+    internal delegate TBackend BackendFactory(PredicateOntology<TBackend, TPredicate> constraints);
+    internal readonly PredicateOntology<TBackend, TPredicate> Constraints;
     internal readonly TwoWayMap<TItem, TBackend> Maps;
     internal readonly BackendFactory CreateBackend;
-    internal ConstraintMapper(Pov<TBackend, TPredicate> constraints, TwoWayMap<TItem, TBackend> maps, BackendFactory backendFactory)
+    internal ConstraintMapper(PredicateOntology<TBackend, TPredicate> constraints, TwoWayMap<TItem, TBackend> maps, BackendFactory backendFactory)
     {
       // Null arguments are replaced by fresh, empty stores, so the fields are never null.
-      this.Constraints = constraints != null ? constraints : new Pov<TBackend, TPredicate>();
+      this.Constraints = constraints != null ? constraints : new PredicateOntology<TBackend, TPredicate>();
       this.Maps = maps != null ? maps : new TwoWayMap<TItem, TBackend>();
       this.CreateBackend = backendFactory;
       return;

@@ -326,7 +326,7 @@ namespace W3
 	/// Holds layout constraints keyed by items of type TItem; each item can own a group of type
 	/// ConstraintNode that belongs to a nested collection.
 	/// </summary>
-	internal sealed class ConstraintCollection<TItem> : Pov<TItem, LayoutConstraint> where TItem : class
+	internal sealed class ConstraintCollection<TItem> : PredicateOntology<TItem, LayoutConstraint> where TItem : class
 	{
 		public IMapper<TItem, ConstraintNode> CreateMapper(IEnumerable<TItem> items)
 		{

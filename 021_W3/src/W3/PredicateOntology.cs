@@ -12,7 +12,7 @@ namespace W3
     /// <summary>A structure that allows to create ontology of predicates.</summary>
     /// <typeparam name="TSubject">Type of the subject node.</typeparam>
     /// <typeparam name="TPredicate">Type of the interconnecting predicate node.</typeparam>
-    class Pov<TSubject, TPredicate> where TSubject : class where TPredicate : class
+    class PredicateOntology<TSubject, TPredicate> where TSubject : class where TPredicate : class
     {
         /// <summary>
         /// The layout graph is built so that every relation is subject node -&gt; predicate node
@@ -37,7 +37,7 @@ namespace W3
         /// </summary>
         readonly List<Node> subjectNodeList = new List<Node>();
 
-        public Pov()
+        public PredicateOntology()
         {
             graph = LayoutGraph.CreateStructureGraph();
             dummyNode = graph.CreateNode();
@@ -331,7 +331,7 @@ namespace W3
         }
 
         /// <summary>Creates predicates from the connections of the site.</summary>
-        internal IMapper<TSubject, TTarget> mG3<TTarget>([CanBeNull] IEnumerable<TSubject> items, Func<TTarget> a, Pov<TTarget, TPredicate> p) where TTarget : class
+        internal IMapper<TSubject, TTarget> mG3<TTarget>([CanBeNull] IEnumerable<TSubject> items, Func<TTarget> a, PredicateOntology<TTarget, TPredicate> p) where TTarget : class
         {
             var connections = CollectConnections(items);
 
@@ -417,7 +417,7 @@ namespace W3
             return connections;
         }
 
-        internal void uGe<TTarget>(Pov<TTarget, TPredicate> a, Func<TSubject, TTarget> b) where TTarget : class
+        internal void uGe<TTarget>(PredicateOntology<TTarget, TPredicate> a, Func<TSubject, TTarget> b) where TTarget : class
         {
             var nodeMap = graph.CreateNodeDataMap<Node>();
 
