@@ -345,7 +345,7 @@ namespace W3 {
     /// Prints out a cyclic outedge order.
     /// </summary>
     public void PrintOutEdgeOrder(){
-      Nm0.Qms("CIRCULAR OUTEDGE ORDER");
+      DebugOutput.Qms("CIRCULAR OUTEDGE ORDER");
       foreach (Node node in this.graph.Nodes){
         string prefix = "Node: ";
         zaldaNia.Layout.Graph.Node current = node;
@@ -356,11 +356,11 @@ namespace W3 {
         else {
           text = current.ToString();
         }
-        Nm0.Qms(prefix + text);
+        DebugOutput.Qms(prefix + text);
         ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
         cursor.ToFirst();
         while (cursor.Ok){
-          Nm0.Qms("  edge: " + (cursor.Current)?.ToString());
+          DebugOutput.Qms("  edge: " + (cursor.Current)?.ToString());
           cursor.Next();
         }
       }
@@ -370,7 +370,7 @@ namespace W3 {
     /// Prints out the current faceslist.
     /// </summary>
     public void PrintFaces(){
-      Nm0.Qms("SHOWING FACES");
+      DebugOutput.Qms("SHOWING FACES");
       foreach (Face face in this.GetFaces()){
         string prefix = "Face: ";
         Face current = face;
@@ -381,7 +381,7 @@ namespace W3 {
         else {
           text = current.ToString();
         }
-        Nm0.Qms(prefix + text);
+        DebugOutput.Qms(prefix + text);
       }
     }
     

@@ -4,7 +4,7 @@ namespace W3
 {
   using System.Diagnostics;
 
-  internal static class Nm0
+  internal static class DebugOutput
   {
     /// <summary>Writes a line of debug output.</summary>
     internal static void Qms(string text)
