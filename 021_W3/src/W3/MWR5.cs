@@ -729,7 +729,7 @@ namespace W3
 
       foreach (var candidate in portCandidates)
       {
-        if (!CWuD.jWuV(border, candidateProvider, candidate, sourceSide))
+        if (!GroupNodePathSearchExtension.jWuV(border, candidateProvider, candidate, sourceSide))
         {
           return false;
         }

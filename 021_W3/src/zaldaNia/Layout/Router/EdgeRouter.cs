@@ -207,7 +207,7 @@ namespace zaldaNia.Layout.Router
         {
             pathSearchExtensions.Add(new W3.BusRoutingExtension());
             pathSearchExtensions.Add(new W3.PartialRoutingExtension());
-            pathSearchExtensions.Add(new W3.CWuD());
+            pathSearchExtensions.Add(new W3.GroupNodePathSearchExtension());
             pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
             pathSearchExtensions.Add(new W3.SameSideEdgeMergingExtension());
             pathSearchExtensions.Add(new W3.NodeCrossingExtension());
@@ -1456,7 +1456,7 @@ namespace zaldaNia.Layout.Router
             SplitMultiSideCandidates(graph, routingData, true);
             SplitMultiSideCandidates(graph, routingData, false);
 
-            var joiningEquivalences = W3.CWuD.nWuw(graph, this, routingData);
+            var joiningEquivalences = W3.GroupNodePathSearchExtension.nWuw(graph, this, routingData);
 
             // A new partition is created on every call. The decomposition is shared between runs.
             partition = CreatePartition(GetDecomposition());
@@ -1520,7 +1520,7 @@ namespace zaldaNia.Layout.Router
                 W3.eWDQ.bWDi(configuration, labelState);
             }
 
-            W3.CWuD.TWu9(graph, view, this, routingData, joiningEquivalences, (GetRemainingTime() > TimeSpan.Zero));
+            W3.GroupNodePathSearchExtension.TWu9(graph, view, this, routingData, joiningEquivalences, (GetRemainingTime() > TimeSpan.Zero));
 
             // A caller-supplied edge order takes precedence over the default comparison.
             var edgeOrder = graph.Context.GetData(EdgeOrderDataKey) ?? CreateEdgeComparison(graph, configuration);

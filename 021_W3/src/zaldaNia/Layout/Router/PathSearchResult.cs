@@ -210,7 +210,7 @@ namespace zaldaNia.Layout.Router
 		private static bool ContinuesAtSameEntrance ( PathSearchRequest a , PathSearchRequest b , CellEntrance c , CellEntrance d )
 		{
 			// Same-entrance continuation is only possible when one side's obstacle data is a T5o4.
-			if (!(a.Target.Data is CWuD.T5o4) && ! (b.Source.Data is CWuD.T5o4) )
+			if (!(a.Target.Data is GroupNodePathSearchExtension.T5o4) && ! (b.Source.Data is GroupNodePathSearchExtension.T5o4) )
 			{
 				return false;
 			}

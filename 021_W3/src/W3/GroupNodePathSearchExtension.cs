@@ -18,7 +18,7 @@ namespace W3
   /// Ensures that edge group search starts at allowed positions.
   /// </para>
   /// </summary>
-  internal class CWuD : PathSearchExtension
+  internal class GroupNodePathSearchExtension : PathSearchExtension
   {
     private const PortSides NoSide = (PortSides)(-1);
 
@@ -449,7 +449,7 @@ namespace W3
                 var node = path.Source.Data == cell.fWuZ() ? path.Source : path.Target;
                 var location = GetPortLocation(node, candidate);
                 var rect = CreatePortObstacleBounds(node, location);
-                var portObstacle = routerData.kWSM(rect, new CWuD.T5o4());
+                var portObstacle = routerData.kWSM(rect, new GroupNodePathSearchExtension.T5o4());
                 portObstacle.Cost = cost;
                 obstacleContext.AddObstacle(portObstacle, routerData.MWS1());
               }
@@ -538,7 +538,7 @@ namespace W3
       var obstacle = fromSourceToTarget ? request.Source : request.Target;
       var location = GetPortLocation(obstacle, obstacleCandidate);
       var rect = CreatePortObstacleBounds(obstacle, location);
-      var portObstacle = edgeRouter.kWSM(rect, new CWuD.T5o4());
+      var portObstacle = edgeRouter.kWSM(rect, new GroupNodePathSearchExtension.T5o4());
       var cost = layoutGroup.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
       portObstacle.Cost = cost;
       edgeRouterContext.AddObstacle(portObstacle, edgeRouter.MWS1());
