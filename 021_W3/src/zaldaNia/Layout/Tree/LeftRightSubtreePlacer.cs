@@ -15,7 +15,7 @@ namespace zaldaNia.Layout.Tree
 	{
 		SubtreeTransform transformation;
 
-		internal readonly W3.vhy corePlacer = new W3.vhy();
+		internal readonly W3.AlternatingSubtreePlacer corePlacer = new W3.AlternatingSubtreePlacer();
 
 		/// <summary>
 		/// The horizontal distance between sibling subtrees.

@@ -16,9 +16,9 @@ namespace W3
 	/// Places each child of a node on alternating sides of a vertical line below it; when a column
 	/// count above one is set, the children are first split across dummy column nodes.
 	/// </summary>
-	internal sealed class vhy : FramedSubtreePlacerBase
+	internal sealed class AlternatingSubtreePlacer : FramedSubtreePlacerBase
 	{
-		public vhy() : base(FramedSubtreePlacerBase.PlacerMatrix.X5lC)
+		public AlternatingSubtreePlacer() : base(FramedSubtreePlacerBase.PlacerMatrix.X5lC)
 		{
 		}
 
@@ -381,7 +381,7 @@ namespace W3
 			if (columnCount > 1)
 			{
 				this.splitRoots.Add(currentRoot);
-				return new vhy.SplitProcessor(this, graph, currentRoot, columnCount, treeLayout);
+				return new AlternatingSubtreePlacer.SplitProcessor(this, graph, currentRoot, columnCount, treeLayout);
 			}
 			return null;
 		}
@@ -398,7 +398,7 @@ namespace W3
 
 		public static IMapper<Node, bool> JhE([NotNull] IMapper<Node, object> subtreePlacerMap)
 		{
-			return new vhy.LeftRightMapper(subtreePlacerMap);
+			return new AlternatingSubtreePlacer.LeftRightMapper(subtreePlacerMap);
 		}
 
 		/// <summary>
@@ -481,7 +481,7 @@ namespace W3
 
 		private sealed class SplitProcessor : ISubtreePlacerProcessor
 		{
-			internal SplitProcessor(vhy placer, LayoutGraph graph, Node root, int columnCount, TreeLayout treeLayout)
+			internal SplitProcessor(AlternatingSubtreePlacer placer, LayoutGraph graph, Node root, int columnCount, TreeLayout treeLayout)
 			{
 				this.placer = placer;
 				this.graph = graph;
@@ -566,7 +566,7 @@ namespace W3
 
 			private readonly TreeLayout treeLayout;
 
-			private readonly vhy placer;
+			private readonly AlternatingSubtreePlacer placer;
 		}
 	}
 }
