@@ -55,7 +55,7 @@ namespace W3
                 case GroupSubstructureStyle.CompactDisk:
                 default:
                 {
-                    ngor compactDisk = new ngor();
+                    CompactDiskSubstructureLayout compactDisk = new CompactDiskSubstructureLayout();
                     compactDisk.ggoo(this.layout.DefaultMinimumNodeDistance);
                     compactDisk.fgoT(true);
                     compactDisk.vgoD(true);

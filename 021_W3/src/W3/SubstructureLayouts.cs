@@ -333,24 +333,24 @@ namespace W3
 	            return TgoP;
 	        }
 
-	        protected abstract ngor MNDT();
+	        protected abstract CompactDiskSubstructureLayout MNDT();
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            ngor cecl = MNDT();
+	            CompactDiskSubstructureLayout cecl = MNDT();
 	            cecl.vgoD(true);
 	            return cecl;
 	        }
 	    }
 
-	    internal class ngor : SubstructureLayoutBase
+	    internal class CompactDiskSubstructureLayout : SubstructureLayoutBase
 	    {
 	        private readonly CompactDiskLayout compactDiskLayout;
 
 	        private bool overrideNodeMargins;
 	        private bool diskOption;
 
-	        public ngor()
+	        public CompactDiskSubstructureLayout()
 	        {
 	            compactDiskLayout = new CompactDiskLayout();
 	        }

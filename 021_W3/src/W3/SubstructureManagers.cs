@@ -740,7 +740,7 @@ namespace W3 {
     {
     }
 
-    protected override ngor MNDT()
+    protected override CompactDiskSubstructureLayout MNDT()
     {
       DiskEmbedder idef = new DiskEmbedder(this);
       idef.fgoT(true);
@@ -814,7 +814,7 @@ namespace W3 {
     /// <summary>
     /// Embeds the chain nodes on a disk in the order of the chain.
     /// </summary>
-    private sealed class DiskEmbedder : ngor
+    private sealed class DiskEmbedder : CompactDiskSubstructureLayout
     {
       public DiskEmbedder(DiskChainSubstructure owner)
       {
