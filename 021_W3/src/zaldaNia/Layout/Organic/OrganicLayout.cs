@@ -250,19 +250,19 @@ namespace zaldaNia.Layout.Organic
     /// size, and takes the calculated size only when its width or height is 0. Unmarked groups use
     /// the wrapped calculator.
     /// </summary>
-    internal sealed class gy59 : IGroupBoundsCalculator
+    internal sealed class NonShrinkingGroupBoundsCalculator : IGroupBoundsCalculator
     {
       private readonly IGroupBoundsCalculator calculator;
       private IMapper<Node, bool> marks = null;
       private readonly NodeDataKey<bool> marksKey = null;
       
-      public gy59([NotNull] IGroupBoundsCalculator calculator, [NotNull] NodeDataKey<bool> marksKey)
+      public NonShrinkingGroupBoundsCalculator([NotNull] IGroupBoundsCalculator calculator, [NotNull] NodeDataKey<bool> marksKey)
       {
         this.marksKey = marksKey;
         this.calculator = calculator;
       }
       
-      public gy59([NotNull] IGroupBoundsCalculator calculator, [NotNull] IMapper<Node, bool> marks)
+      public NonShrinkingGroupBoundsCalculator([NotNull] IGroupBoundsCalculator calculator, [NotNull] IMapper<Node, bool> marks)
       {
         this.marks = marks;
         this.calculator = calculator;
@@ -1298,7 +1298,7 @@ namespace zaldaNia.Layout.Organic
               IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
               IGroupBoundsCalculator calculator = GroupBoundsCalculator;
               BeginRecursiveGroupLayout(graph);
-              new RecursiveGroupLayout(null, new Wy5F(new gy59(calculator, fixedGroups)))
+              new RecursiveGroupLayout(null, new Wy5F(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups)))
               {
                 ConsiderEmptyGroups = false
               }.ApplyLayout(graph);
@@ -1371,7 +1371,7 @@ namespace zaldaNia.Layout.Organic
             overlapStage.CoreLayout = new RemoveOverlapsStage {OverlapRemovalPolicy = OverlapRemovalPolicy.PreserveRelativeLocations, MinimumNodeDistance = minimumNodeDistance, StopDuration = remainingTime};
           }
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          dy5k boundsCalculator = new dy5k(new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
+          dy5k boundsCalculator = new dy5k(new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
           W3.StableNodeRearrangeStage overlapLayout = W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
           BeginRecursiveGroupLayout(graph);
           new RecursiveGroupLayout(new MarginRemovingStage(overlapLayout), boundsCalculator)
@@ -1437,7 +1437,7 @@ namespace zaldaNia.Layout.Organic
         if (!isFlat)
         {
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          boundsCalculator = new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups));
+          boundsCalculator = new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups));
         }
         // Nodes are snapped to the grid. The minimum edge lengths are enforced afterwards, so the
         // snapping cannot shorten them.
@@ -1892,7 +1892,7 @@ namespace zaldaNia.Layout.Organic
             new RecursiveGroupLayout(null, null)
             {
               ConsiderEmptyGroups = false,
-              GroupBoundsCalculator = new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups))
+              GroupBoundsCalculator = new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups))
             }.ApplyLayout(graph);
             EndRecursiveGroupLayout(graph);
           }
@@ -2040,7 +2040,7 @@ namespace zaldaNia.Layout.Organic
       layout.kgyD(2 - qualityTimeRatio);
       layout.Pgyh(1 + (qualityTimeRatio * qualityTimeRatio * 100));
       IGroupBoundsCalculator calculator = groupBoundsCalculator;
-      layout.CgyP = new Wy5F(new gy59(calculator, fixedGroups));
+      layout.CgyP = new Wy5F(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups));
     }
     
     /// <summary>
