@@ -391,7 +391,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
       // The subgraph sequencer takes over the transposition setting only when the from-scratch
       // sequencer is a DefaultSequencer. It always receives the algorithm properties.
-      var result = new d7VL();
+      var result = new CrossingMinimizingSequencer();
       var defaultSequencer = FromScratchSequencer as DefaultSequencer;
       if (defaultSequencer != null)
       {
@@ -1448,7 +1448,7 @@ namespace zaldaNia.Layout.Hierarchical
           if (RequiresSubgraphSequencing(graph))
           {
             ISequencer subgraphSequencer;
-            if (!(subgraphLayerSequencer is d7VL))
+            if (!(subgraphLayerSequencer is CrossingMinimizingSequencer))
             {
               subgraphSequencer = subgraphLayerSequencer;
             }
@@ -2500,7 +2500,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         return defaultSequencer.StopDuration;
       }
-      if (sequencer is d7VL subgraphLayerSequencer)
+      if (sequencer is CrossingMinimizingSequencer subgraphLayerSequencer)
       {
         return subgraphLayerSequencer.l7VB();
       }

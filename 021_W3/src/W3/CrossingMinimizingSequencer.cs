@@ -15,7 +15,7 @@ namespace W3
     /// neighbour swaps. When an incremental marker is present, only nodes flagged incremental (and
     /// layers with marked nodes) are moved, and the other nodes keep their relative order.
     /// </summary>
-    internal sealed class d7VL : zaldaNia.Layout.Hierarchical.ISequencer
+    internal sealed class CrossingMinimizingSequencer : zaldaNia.Layout.Hierarchical.ISequencer
     {
         private LayoutGraph currentGraph;
         private HierarchicalLayoutContext currentContext;
@@ -805,7 +805,7 @@ namespace W3
             return false;
         }
 
-        private d7VL.IncrementalCellMover CreateCellMover(ListCell<Node>[] cells, int[] layerNumbers)
+        private CrossingMinimizingSequencer.IncrementalCellMover CreateCellMover(ListCell<Node>[] cells, int[] layerNumbers)
         {
             return new IncrementalCellMover(this, cells, layerNumbers);
         }
@@ -1650,7 +1650,7 @@ namespace W3
         private bool layoutDataOption = true;
         private int randomizationRounds = 250;
 
-        public d7VL()
+        public CrossingMinimizingSequencer()
         {
         }
 
@@ -1662,9 +1662,9 @@ namespace W3
         {
             private readonly ListCell<Node>[] cells;
             private readonly int[] layerNumbers;
-            private readonly d7VL owner;
+            private readonly CrossingMinimizingSequencer owner;
 
-            public IncrementalCellMover(d7VL owner, ListCell<Node>[] cells, int[] layerNumbers)
+            public IncrementalCellMover(CrossingMinimizingSequencer owner, ListCell<Node>[] cells, int[] layerNumbers)
             {
                 this.owner = owner;
                 this.cells = cells;
