@@ -308,13 +308,13 @@ namespace zaldaNia.Layout.Organic
     /// 40) give a rectangle at (80, 40) of size 60×40. Otherwise the fallback or the current bounds
     /// are used.
     /// </summary>
-    internal sealed class dy5k : IGroupBoundsCalculator
+    internal sealed class ReferenceNodeGroupBoundsCalculator : IGroupBoundsCalculator
     {
       private readonly IGroupBoundsCalculator fallback;
       private readonly IMapper<Node, Node> referenceNodes;
       private readonly IMapper<Node, RectD> offsets;
       
-      public dy5k(IGroupBoundsCalculator fallback, [NotNull] IMapper<Node, RectD> offsets,
+      public ReferenceNodeGroupBoundsCalculator(IGroupBoundsCalculator fallback, [NotNull] IMapper<Node, RectD> offsets,
                                     [NotNull] IMapper<Node, Node> referenceNodes)
       {
         this.fallback = fallback;
@@ -915,7 +915,7 @@ namespace zaldaNia.Layout.Organic
     
     /// <summary>
     /// For each group that GgO2 accepts, every descendant group stores its top-left corner and size
-    /// relative to the centre of its first child. dy5k later rebuilds the group bounds from these
+    /// relative to the centre of its first child. ReferenceNodeGroupBoundsCalculator later rebuilds the group bounds from these
     /// values after the child has moved. Groups that GgO2 rejects are searched further down.
     /// </summary>
     private void RecordGroupOffsets(LayoutGraph graph, W3.OrganicScopeData scope, W3.RestoreTokenCore restorer)
@@ -1324,7 +1324,7 @@ namespace zaldaNia.Layout.Organic
       if (extendedMode)
       {
         BeginRecursiveGroupLayout(graph);
-        dy5k offsetCalculator = new dy5k(null, groupOffsets, groupReferenceNodes);
+        ReferenceNodeGroupBoundsCalculator offsetCalculator = new ReferenceNodeGroupBoundsCalculator(null, groupOffsets, groupReferenceNodes);
         new RecursiveGroupLayout(null, offsetCalculator)
         {
           ConsiderEmptyGroups = false
@@ -1371,7 +1371,7 @@ namespace zaldaNia.Layout.Organic
             overlapStage.CoreLayout = new RemoveOverlapsStage {OverlapRemovalPolicy = OverlapRemovalPolicy.PreserveRelativeLocations, MinimumNodeDistance = minimumNodeDistance, StopDuration = remainingTime};
           }
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          dy5k boundsCalculator = new dy5k(new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
+          ReferenceNodeGroupBoundsCalculator boundsCalculator = new ReferenceNodeGroupBoundsCalculator(new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
           W3.StableNodeRearrangeStage overlapLayout = W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
           BeginRecursiveGroupLayout(graph);
           new RecursiveGroupLayout(new MarginRemovingStage(overlapLayout), boundsCalculator)
