@@ -115,7 +115,7 @@ namespace W3
 			{
 				mapper4[item] = num;
 			}
-			u2Ut orthogonalizer = new u2Ut();
+			StairBundleShapeFlowSolver orthogonalizer = new StairBundleShapeFlowSolver();
 			orthogonalizer.eNiT(representation);
 			orthogonalizer.N2UI(mapper);
 			orthogonalizer.RNi6(GetMaximumDuration());

@@ -8,7 +8,7 @@ namespace W3
   /// Edge router that orders the edges by their penalties. Edges at group nodes
   /// get the highest penalty.
   /// </summary>
-  internal class PenaltyOrderedEdgeRouter : u2Ut
+  internal class PenaltyOrderedEdgeRouter : StairBundleShapeFlowSolver
   {
     private PlanarEmbeddingData routingGrid = null;
     private GroupVisitorTree groupHierarchy = null;

@@ -145,7 +145,7 @@ namespace W3
             portAssigner.x2jm(sideAssignment);
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Utils.YList<NodeAngle>> nodeData = p2jz.CreateNodeDataMap<zaldaNia.Utils.YList<NodeAngle>>();
             portAssigner.f2j7(nodeData);
-            u2Ut solver = new u2Ut();
+            StairBundleShapeFlowSolver solver = new StairBundleShapeFlowSolver();
             solver.G2au(x2jK());
             solver.eNiT(D2wd);
             solver.v2Uf(edgeWeights);

@@ -10,9 +10,9 @@ namespace W3
 	/// Builds the orthogonal-shape flow network for a planar embedding with stair-shaped port
 	/// bundles, solves it, and writes each edge's bend string and length back into the embedding.
 	/// </summary>
-	internal class u2Ut : OrthogonalShapeFlowSolver
+	internal class StairBundleShapeFlowSolver : OrthogonalShapeFlowSolver
 	{
-		public u2Ut()
+		public StairBundleShapeFlowSolver()
 		{
 			// Every edge costs one per bend unless another cost mapper is set.
 			I2U4 = Mappers.FromConstant<zaldaNia.Layout.Graph.Edge,int>(1);
