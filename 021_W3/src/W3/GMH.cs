@@ -51,20 +51,20 @@ namespace W3
     internal partial class eX4R
     {
       /// <summary>Groups of lines aligned horizontally (on a shared y).</summary>
-      internal readonly ArrayList<cX4E> QX4e;
+      internal readonly ArrayList<AlignmentLineGroup> QX4e;
       /// <summary>Groups of lines aligned vertically (on a shared x).</summary>
-      internal readonly ArrayList<cX4E> eX4M;
+      internal readonly ArrayList<AlignmentLineGroup> eX4M;
       /// <summary>All lines the groups were made from.</summary>
       internal readonly ArrayList<AlignmentLine> zX48;
 
-      internal eX4R(ArrayList<cX4E> horizontal, ArrayList<cX4E> vertical, ArrayList<AlignmentLine> lines)
+      internal eX4R(ArrayList<AlignmentLineGroup> horizontal, ArrayList<AlignmentLineGroup> vertical, ArrayList<AlignmentLine> lines)
       {
         QX4e = horizontal;
         eX4M = vertical;
         zX48 = lines;
       }
     }
-    internal partial class cX4E
+    internal partial class AlignmentLineGroup
     {
       /// <summary>The group's lines (AlignmentLine), in order along the shared line.</summary>
       internal readonly ArrayList<object> hX43 = new ArrayList<object>();

@@ -17,8 +17,8 @@ namespace W3
   {
     protected virtual void vNoP(LayoutGraph a) { }
     protected virtual void jNoo(ConstraintLayouter a, ConstraintOrientation b, GMH.AlignmentLine c, IConstraintLayoutNode d) { }
-    protected virtual CellDescriptor INor(GMH.cX4E a) { return default; }
-    protected abstract bool UNoO(GMH.cX4E a);
+    protected virtual CellDescriptor INor(GMH.AlignmentLineGroup a) { return default; }
+    protected abstract bool UNoO(GMH.AlignmentLineGroup a);
     protected virtual void CleanUp(LayoutGraph a) { }
     internal partial class t5Xb
     {
