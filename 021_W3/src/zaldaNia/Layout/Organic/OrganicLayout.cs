@@ -1349,10 +1349,10 @@ namespace zaldaNia.Layout.Organic
           graph.Context.AddItemData(W3.StableNodeRearrangeStage.pgEt, node => IsMovable(scope, node));
         }
         TimeSpan remainingTime = GetRemainingTime();
-        W3.ugA3 overlapStage = new W3.ugA3(this);
+        W3.LeafNodePlacementStage overlapStage = new W3.LeafNodePlacementStage(this);
         overlapStage.LeafNodeOffset = (Math.Max(minimumNodeDistance, defaultPreferredEdgeLength));
         overlapStage.Timeout = remainingTime;
-        graph.Context.AddItemData(W3.ugA3.LeafNodeKey, degreeOneNodes);
+        graph.Context.AddItemData(W3.LeafNodePlacementStage.LeafNodeKey, degreeOneNodes);
         if (!isFlat)
         {
           // A low quality ratio, a partial scope or no time left chooses the lighter remover
@@ -1424,7 +1424,7 @@ namespace zaldaNia.Layout.Organic
         {
           graph.Context.Remove(W3.OverlapRemovalStage.AffectedNodesDataKey);
         }
-        graph.Context.Remove(W3.ugA3.LeafNodeKey);
+        graph.Context.Remove(W3.LeafNodePlacementStage.LeafNodeKey);
       }
       substructures.FinishSubstructures();
       if (labelHandler != null)

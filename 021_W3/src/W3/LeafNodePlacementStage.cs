@@ -21,7 +21,7 @@ namespace W3
 	/// This class is for internal use only.
 	/// </p>
 	/// </summary>
-	internal class ugA3 : LayoutStageBase
+	internal class LeafNodePlacementStage : LayoutStageBase
 	{
 		private double leafNodeDistance = 0;
 
@@ -38,7 +38,7 @@ namespace W3
 		/// <summary>
 		/// Instantiates a new instance using the provided layout instance for configuration data.
 		/// </summary>
-		public ugA3(OrganicLayout layout) : base(null)
+		public LeafNodePlacementStage(OrganicLayout layout) : base(null)
 		{
 			this.layout = layout;
 		}

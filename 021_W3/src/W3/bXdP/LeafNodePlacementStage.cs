@@ -1,4 +1,4 @@
-// Data keys that W3/ugA3.cs takes from the library's key registry.
+// Data keys that W3/LeafNodePlacementStage.cs takes from the library's key registry.
 using Edge = zaldaNia.Layout.Graph.Edge;
 using Node = zaldaNia.Layout.Graph.Node;
 using System.Collections.Generic;
