@@ -303,7 +303,7 @@ namespace W3
             }
 
             this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<NodeArrowLabel>>();
-            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeArrowLabel.XyS3>();
+            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeArrowLabel.PortSideLabelSpace>();
             foreach (var node in graph.Nodes)
             {
                 var labels = edgeLabels?[node];
@@ -401,7 +401,7 @@ namespace W3
         /// Builds the per-node storage lazily and caches it, so every dummy that shares a real node
         /// sees the same occupied space.
         /// </summary>
-        private NodeArrowLabel.XyS3 GetStorage(Node node, IMapper<Node, NodeArrowLabel.XyS3> nodeStorage, HierarchicalLayoutContext context,
+        private NodeArrowLabel.PortSideLabelSpace GetStorage(Node node, IMapper<Node, NodeArrowLabel.PortSideLabelSpace> nodeStorage, HierarchicalLayoutContext context,
             LayoutGraph graph)
         {
             var ret = nodeStorage[node];

@@ -92,16 +92,16 @@ namespace W3
     }
 
     /// <summary>Creates the label space of a node.</summary>
-    internal static XyS3 u7Nf(Node node, HierarchicalLayoutContext context, LayoutGraph graph, double edgeGap)
+    internal static PortSideLabelSpace u7Nf(Node node, HierarchicalLayoutContext context, LayoutGraph graph, double edgeGap)
     {
-      return new XyS3(node, edgeGap);
+      return new PortSideLabelSpace(node, edgeGap);
     }
 
     /// <summary>
     /// The space beside the ports on the top and bottom side of a node that labels may take: the
     /// labels of one side, with the edge gap between them, must fit into the node's width.
     /// </summary>
-    internal partial class XyS3
+    internal partial class PortSideLabelSpace
     {
       private readonly Node node;
 
@@ -111,7 +111,7 @@ namespace W3
 
       private double bottomUsed;
 
-      internal XyS3(Node node, double edgeGap)
+      internal PortSideLabelSpace(Node node, double edgeGap)
       {
         this.node = node;
         this.edgeGap = edgeGap;
