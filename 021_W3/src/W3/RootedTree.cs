@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller (the tree layout Xpn): a tree whose edges
+// Missing from the first commit; written from its caller (the tree layout ContourTreeLayout): a tree whose edges
 // point away from its root, with the root, the number of levels and the leaves.
 namespace W3
 {

@@ -164,9 +164,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((RadialTreeLayout) ila).LayoutStages;
 			}
-			else if (ila is W3.Xpn)
+			else if (ila is W3.ContourTreeLayout)
 			{
-				layoutStageStack = ((W3.Xpn) ila).Gph;
+				layoutStageStack = ((W3.ContourTreeLayout) ila).Gph;
 			}
 			else if (ila is TreeLayout)
 			{

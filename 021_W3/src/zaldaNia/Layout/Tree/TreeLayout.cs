@@ -765,7 +765,7 @@ namespace zaldaNia.Layout.Tree
 				? FFM.dF8
 				: FFM.zFP;
 
-			var fastLayout = new Xpn();
+			var fastLayout = new ContourTreeLayout();
 			ConfigureOutEdgeOrder(graph, fastLayout);
 			fastLayout.cp0(edgeStyle);
 			fastLayout.vpC(placer.LayerSpacing);
@@ -778,7 +778,7 @@ namespace zaldaNia.Layout.Tree
 			fastLayout.ApplyLayout(graph);
 		}
 
-		private static void ConfigureOutEdgeOrder(LayoutGraph graph, Xpn fastLayout)
+		private static void ConfigureOutEdgeOrder(LayoutGraph graph, ContourTreeLayout fastLayout)
 		{
 			IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 			bool hasNodeTypes = false;

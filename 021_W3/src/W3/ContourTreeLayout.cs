@@ -9,7 +9,7 @@ namespace W3
     /// Lays a tree out level by level: each subtree gets left and right contours, siblings are
     /// pushed apart by the sibling distance, and each parent is centered over its children.
     /// </summary>
-    internal class Xpn : ILayoutAlgorithm
+    internal class ContourTreeLayout : ILayoutAlgorithm
     {
         public static readonly NodeDataKey<bool> YFL = TreeLayout.SelectedRootDataKey;
 
@@ -35,7 +35,7 @@ namespace W3
 
         private gFu routingStyle;
 
-        public Xpn()
+        public ContourTreeLayout()
         {
             eFy = System.Collections.Generic.Comparer<Edge>.Create(TreeRootHelpers.O4H());
         }
