@@ -337,11 +337,11 @@ namespace zaldaNia.Layout.Organic
     /// <summary>
     /// Empty groups get at least 1×1 and stay centred on their current centre.
     /// </summary>
-    internal sealed class Wy5F : IGroupBoundsCalculator
+    internal sealed class MinimumSizeGroupBoundsCalculator : IGroupBoundsCalculator
     {
       private readonly IGroupBoundsCalculator calculator;
       
-      public Wy5F(IGroupBoundsCalculator calculator)
+      public MinimumSizeGroupBoundsCalculator(IGroupBoundsCalculator calculator)
       {
         this.calculator = calculator;
       }
@@ -1298,7 +1298,7 @@ namespace zaldaNia.Layout.Organic
               IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
               IGroupBoundsCalculator calculator = GroupBoundsCalculator;
               BeginRecursiveGroupLayout(graph);
-              new RecursiveGroupLayout(null, new Wy5F(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups)))
+              new RecursiveGroupLayout(null, new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups)))
               {
                 ConsiderEmptyGroups = false
               }.ApplyLayout(graph);
@@ -1371,7 +1371,7 @@ namespace zaldaNia.Layout.Organic
             overlapStage.CoreLayout = new RemoveOverlapsStage {OverlapRemovalPolicy = OverlapRemovalPolicy.PreserveRelativeLocations, MinimumNodeDistance = minimumNodeDistance, StopDuration = remainingTime};
           }
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          ReferenceNodeGroupBoundsCalculator boundsCalculator = new ReferenceNodeGroupBoundsCalculator(new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
+          ReferenceNodeGroupBoundsCalculator boundsCalculator = new ReferenceNodeGroupBoundsCalculator(new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
           W3.StableNodeRearrangeStage overlapLayout = W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
           BeginRecursiveGroupLayout(graph);
           new RecursiveGroupLayout(new MarginRemovingStage(overlapLayout), boundsCalculator)
@@ -1437,7 +1437,7 @@ namespace zaldaNia.Layout.Organic
         if (!isFlat)
         {
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          boundsCalculator = new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups));
+          boundsCalculator = new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups));
         }
         // Nodes are snapped to the grid. The minimum edge lengths are enforced afterwards, so the
         // snapping cannot shorten them.
@@ -1892,7 +1892,7 @@ namespace zaldaNia.Layout.Organic
             new RecursiveGroupLayout(null, null)
             {
               ConsiderEmptyGroups = false,
-              GroupBoundsCalculator = new Wy5F(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups))
+              GroupBoundsCalculator = new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups))
             }.ApplyLayout(graph);
             EndRecursiveGroupLayout(graph);
           }
@@ -2040,7 +2040,7 @@ namespace zaldaNia.Layout.Organic
       layout.kgyD(2 - qualityTimeRatio);
       layout.Pgyh(1 + (qualityTimeRatio * qualityTimeRatio * 100));
       IGroupBoundsCalculator calculator = groupBoundsCalculator;
-      layout.CgyP = new Wy5F(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups));
+      layout.CgyP = new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups));
     }
     
     /// <summary>
