@@ -231,17 +231,17 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         ParallelEdgeMerger edgeRouter = new ParallelEdgeMerger(layoutGraph, edgeWeights, edgeFlagsB);
         edgeRouter.q2TX();
         timer.Restart();
-        O2ww solver = new R2Jb();
+        O2ww solver = new UpwardEdgeOrienter();
         // The solver only gets the extended-search flag and search parameter while time remains.
         // Otherwise extended search is forced off.
         if (HasTimeLeft(layoutGraph))
         {
-            ((R2Jb)solver).d2MA(g2wV());
-            ((R2Jb)solver).k2MY(P2w0());
+            ((UpwardEdgeOrienter)solver).d2MA(g2wV());
+            ((UpwardEdgeOrienter)solver).k2MY(P2w0());
         }
         else
         {
-            ((R2Jb)solver).d2MA(false);
+            ((UpwardEdgeOrienter)solver).d2MA(false);
         }
 
         solver.vNSK(edgeInfo);

@@ -10,7 +10,7 @@ namespace W3{
 /// Orients edges so upward-constrained ones point up, orders nodes, and optionally links
 /// consecutive nodes so the result has one source and one sink.
 /// </summary>
-class R2Jb:v2Mg,O2ww,K2xI{
+class UpwardEdgeOrienter:v2Mg,O2ww,K2xI{
 F2Tn edgeDirections;
 readonly YList<Edge>addedEdges;
 YList<Edge>orientedEdges;
@@ -19,7 +19,7 @@ protected IMapper<Edge,bool>a2TW;
 bool singleSourceAndSink;
 bool orientUndirected;
 readonly bool checkTerminals=true;
-public R2Jb(){
+public UpwardEdgeOrienter(){
 // Every edge starts out unconstrained, so an unset upward mapper still gives each edge a defined
 // flag.
 edgeDirections=null;a2TW=null;addedEdges=new YList<Edge>();i2JF(true);d2Js(true);a2TW=Mappers.FromConstant<Edge,
