@@ -1416,13 +1416,13 @@ namespace zaldaNia.Layout.Router
             var edgeFilter = new PostProcessingFilter();
             edgeFilter.Router = this;
             edgeFilter.SkipLabeledEdges = skipLabeledEdges;
-            graph.Context.AddItemData<EdgeRouterEdgeDescriptor>(W3.OW0p.vW0s, GetEdgeDescriptor, null);
+            graph.Context.AddItemData<EdgeRouterEdgeDescriptor>(W3.SelfCrossingRemoval.vW0s, GetEdgeDescriptor, null);
             edgeFilter.RoutingData = GetRoutingData();
-            graph.Context.AddItemData<bool>(W3.OW0p.qW06, edgeFilter.IsSkipped, null);
+            graph.Context.AddItemData<bool>(W3.SelfCrossingRemoval.qW06, edgeFilter.IsSkipped, null);
 
-            new W3.OW0p(routingData).ApplyLayout(graph);
-            graph.Context.Remove<EdgeRouterEdgeDescriptor>(W3.OW0p.vW0s);
-            graph.Context.Remove<bool>(W3.OW0p.qW06);
+            new W3.SelfCrossingRemoval(routingData).ApplyLayout(graph);
+            graph.Context.Remove<EdgeRouterEdgeDescriptor>(W3.SelfCrossingRemoval.vW0s);
+            graph.Context.Remove<bool>(W3.SelfCrossingRemoval.qW06);
         }
 
         /// <summary>

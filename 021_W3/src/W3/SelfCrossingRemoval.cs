@@ -10,7 +10,7 @@ namespace W3
   using zaldaNia.Layout.Router;
   using zaldaNia.Utils;
 
-  internal sealed class OW0p : ILayoutAlgorithm
+  internal sealed class SelfCrossingRemoval : ILayoutAlgorithm
   {
     /// <summary>The descriptor of each edge; its self-crossing cost decides whether loops are cut.</summary>
     internal static readonly EdgeDataKey<EdgeRouterEdgeDescriptor> vW0s = LayoutDataKeys.SelfCrossingRemovalLayoutDescriptorDataKey;
@@ -20,7 +20,7 @@ namespace W3
 
     private readonly zaldaNia.Layout.Internal.EdgeRoutingData routingData;
 
-    internal OW0p(zaldaNia.Layout.Internal.EdgeRoutingData routingData)
+    internal SelfCrossingRemoval(zaldaNia.Layout.Internal.EdgeRoutingData routingData)
     {
       this.routingData = routingData;
     }
