@@ -57,7 +57,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     public OrthogonalShapeFlowSolver()
     {
-        T2an = new I2U7();
+        T2an = new SharedCapacityMinCostFlowSolver();
     }
 
     [System.Runtime.CompilerServices.SpecialName]

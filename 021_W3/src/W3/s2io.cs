@@ -35,7 +35,7 @@ namespace W3
 		private BusComponentAssigner postprocessor;
 		public s2io(zaldaNia.Layout.OrientationStage stage)
 		{
-			N2SK = new I2U7();
+			N2SK = new SharedCapacityMinCostFlowSolver();
 			orientation = stage;
 		}
 		[System.Runtime.CompilerServices.SpecialName]

@@ -26,7 +26,7 @@ namespace W3
             timeLimit = 9223372036854775807L;
             orientation = OrthogonalDirection.Up;
             K2wA = null;
-            J2wE = new I2U7();
+            J2wE = new SharedCapacityMinCostFlowSolver();
         }
 
         [System.Runtime.CompilerServices.SpecialName]

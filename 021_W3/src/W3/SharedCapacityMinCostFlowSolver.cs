@@ -1,6 +1,6 @@
 namespace W3
 {
-	internal class I2U7 : IMinCostFlowSolver
+	internal class SharedCapacityMinCostFlowSolver : IMinCostFlowSolver
 	{
 		protected SharedCapacityEdges[] edgeGroups;
 		private zaldaNia.Layout.Graph.LayoutGraph graph;
@@ -31,7 +31,7 @@ namespace W3
 			{
 				return Solve(graph, source, sink, costs, flowResult, flowValue, groups, groupSets, successors, predecessors);
 			}
-			catch (I2U7.UnknownPredecessorException)
+			catch (SharedCapacityMinCostFlowSolver.UnknownPredecessorException)
 			{
 				SimpleMinCostFlowSolver fallback = new SimpleMinCostFlowSolver();
 				return fallback.XNSc(graph, source, sink, costs, flowResult, flowValue, groups, groupSets, successors, predecessors);
@@ -280,7 +280,7 @@ namespace W3
 					}
 					else
 					{
-						throw new I2U7.UnknownPredecessorException();
+						throw new SharedCapacityMinCostFlowSolver.UnknownPredecessorException();
 					}
 					if (capacity < augmentation)
 					{
@@ -422,7 +422,7 @@ namespace W3
 			}
 		}
 		
-		public I2U7()
+		public SharedCapacityMinCostFlowSolver()
 		{
 		}
 		
