@@ -275,7 +275,7 @@ namespace W3
 			}
 			else
 			{
-				H2RY planarEmbedder = new H2RY();
+				PlanarEmbeddingCalculator planarEmbedder = new PlanarEmbeddingCalculator();
 				planarEmbedder.RNi6(k2Rs());
 				
 				for (IEnumerator edgeIt = reinsertedEdges.GetEnumerator(); edgeIt.MoveNext(); )

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller (H2RY): hands a v2Mg book planarizer in
+// Missing from the first commit; written from its caller (PlanarEmbeddingCalculator): hands a v2Mg book planarizer in
 // where a K2xI planarizer is expected.
 using zaldaNia.Utils;
 

@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers and subclasses (H2RY, UpwardEdgeOrienter, Qg2C,
+// Missing from the first commit; written from its callers and subclasses (PlanarEmbeddingCalculator, UpwardEdgeOrienter, Qg2C,
 // J2wJ).
 namespace W3
 {

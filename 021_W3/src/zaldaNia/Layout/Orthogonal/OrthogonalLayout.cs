@@ -612,7 +612,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else
                 {
-                    H2RY optimization = new H2RY();
+                    PlanarEmbeddingCalculator optimization = new PlanarEmbeddingCalculator();
                     // High quality, a ratio of 0.8 or more, turns on its own flag and turns off
                     // the flag just above it, which stays on below 0.8.
                     optimization.L2Ri(-1);

@@ -8,7 +8,7 @@ namespace W3
 	/// Computes the planar embedding: inserts edges, optionally improves the result within the
 	/// remaining time budget, then picks the face with the most edges as the outer face.
 	/// </summary>
-	internal class H2RY : g2x0, k2hL
+	internal class PlanarEmbeddingCalculator : g2x0, k2hL
 	{
 		private PlanarizationInfo planarInformation;
 
