@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (G24g, StubEdgeLabelHandler, the WW21 router): the
+// Missing from the first commit; written from its callers (OrthogonalGroupGridLayout, StubEdgeLabelHandler, the WW21 router): the
 // default edge label placement keeper, with the base adjustment of hOh.
 namespace W3
 {

@@ -21,7 +21,7 @@ namespace W3
     /// </summary>
     internal class OrthogonalLayoutAlgorithm : ILayoutAlgorithm
     {
-        private readonly G24g core;
+        private readonly OrthogonalGroupGridLayout core;
 
         private OrthogonalLayoutEdgeDescriptor? edgeDescriptor;
 
@@ -51,7 +51,7 @@ namespace W3
 
         public OrthogonalLayoutAlgorithm()
         {
-            this.core = new G24g();
+            this.core = new OrthogonalGroupGridLayout();
             // Quality 1 turns on both quality flags of the core.
             this.SetQuality(1);
             // Stages are set up before labeling so the labeling stage found in the stack already

@@ -132,9 +132,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((OrganicLayout) ila).LayoutStages;
 			}
-			else if (ila is W3.G24g)
+			else if (ila is W3.OrthogonalGroupGridLayout)
 			{
-				layoutStageStack = ((W3.G24g) ila).E24E;
+				layoutStageStack = ((W3.OrthogonalGroupGridLayout) ila).E24E;
 			}
 			else if (ila is W3.OrthogonalLayoutCore)
 			{

@@ -12,7 +12,7 @@ namespace W3
   /// <summary>
   /// Computes orthogonal layouts of grouped graphs by routing the edges on a grid.
   /// </summary>
-  internal class G24g : zaldaNia.Layout.ILayoutAlgorithm
+  internal class OrthogonalGroupGridLayout : zaldaNia.Layout.ILayoutAlgorithm
   {
     private readonly LayoutStageStack stageStack = new LayoutStageStack();
     private GroupVisitorTree groupHierarchy;
@@ -37,7 +37,7 @@ namespace W3
     /// <summary>
     /// Initializes an orthogonal layouter with default settings.
     /// </summary>
-    public G24g()
+    public OrthogonalGroupGridLayout()
     {
       groupHierarchy = null;
       N24z(new OrthogonalLayoutEdgeDescriptor());
