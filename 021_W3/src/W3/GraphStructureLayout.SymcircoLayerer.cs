@@ -413,7 +413,7 @@ namespace W3
       double safetyRange = s*0.5;
       foreach (Node node in nodes)
       {
-        planeObjects.Add(new DylY(node, Enlarge(node.Layout.Bounds, safetyRange)));
+        planeObjects.Add(new NodeAreaItem(node, Enlarge(node.Layout.Bounds, safetyRange)));
       }
 
       NodeOverlapCollector collector = new NodeOverlapCollector();
@@ -827,8 +827,8 @@ namespace W3
 
       public void OnOverlap(object first, object second)
       {
-        DylY firstObject = (DylY) first;
-        DylY secondObject = (DylY) second;
+        NodeAreaItem firstObject = (NodeAreaItem) first;
+        NodeAreaItem secondObject = (NodeAreaItem) second;
         zyly().Add(new OverlappingNodePair(firstObject.gyl1(), secondObject.gyl1()));
       }
 
@@ -861,11 +861,11 @@ namespace W3
       }
     }
 
-    internal sealed class DylY : IPlaneObject
+    internal sealed class NodeAreaItem : IPlaneObject
     {
       private readonly Node owner;
       private readonly RectD area;
-      internal DylY(Node node, RectD bounds)
+      internal NodeAreaItem(Node node, RectD bounds)
       {
         owner = node;
         area = bounds;
