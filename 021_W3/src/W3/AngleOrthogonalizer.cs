@@ -1081,7 +1081,7 @@ namespace W3
 			{
 				0 => new TopologicalOrderCompactor(), 
 				1 => new I2B7(), 
-				2 => new l2Ca(), 
+				2 => new RankAssignmentCompactor(), 
 				_ => null, 
 			};
 		}

@@ -190,7 +190,7 @@ namespace W3
 				break;
 			case 1:
 			case 2:
-				l2Ca flowCompaction = new l2Ca();
+				RankAssignmentCompactor flowCompaction = new RankAssignmentCompactor();
 				flowCompaction.r2Cc(true);
 				flowCompaction.A2C9(graph);
 				break;

@@ -103,7 +103,7 @@ namespace W3
                     dg.j2sP(new DetourShortener());
                     break;
                 case 2:
-                    dg.a2sx(new l2Ca());
+                    dg.a2sx(new RankAssignmentCompactor());
                     dg.j2sP(new DetourShortener());
                     break;
             }

@@ -7,11 +7,11 @@ namespace W3
 	/// <summary> Assigns the coordinates of the bounds by a rank assignment on the
 	/// constraint graph.
 	/// </summary>
-	internal sealed class l2Ca : F2B5
+	internal sealed class RankAssignmentCompactor : F2B5
 	{
 		private bool skipInitialCompaction;
 		
-		public l2Ca() : base()
+		public RankAssignmentCompactor() : base()
 		{
 		}
 		
