@@ -14,7 +14,7 @@ namespace W3 {
     /// the layer above or below. Dg4Q must run first; Tg4b and tg4a do nothing unless it found
     /// candidates.
     /// </summary>
-    internal sealed class fg4G {
+    internal sealed class DegreeOneNodeHandler {
         private zaldaNia.Layout.Graph.LayoutGraphHider hider;
         private readonly LayerEdgeReverser layoutStage;
         private readonly zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext;
@@ -29,7 +29,7 @@ namespace W3 {
         private bool hasAtTailConstraint;
         private readonly zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> mergeableEdges;
         private zaldaNia.Layout.Hierarchical.LayoutGraphSequenceConstraints sequenceConstraints;
-        internal fg4G(LayerEdgeReverser layoutStage, GroupingSupport orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
+        internal DegreeOneNodeHandler(LayerEdgeReverser layoutStage, GroupingSupport orderer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext hlContext
             , zaldaNia.Layout.Graph.LayoutGraph graph) {
             // Null when no mergeable data is registered; IsMergeable then treats every edge as
             // mergeable.
@@ -770,9 +770,9 @@ namespace W3 {
             internal bool Immediate;
             
             private zaldaNia.Utils.IMapper<Node, bool> markedBends;
-            private readonly fg4G owner;
+            private readonly DegreeOneNodeHandler owner;
 
-            internal SplitScheme(fg4G owner, Node n) {
+            internal SplitScheme(DegreeOneNodeHandler owner, Node n) {
                 this.owner = owner;
                 CommonOutgoing = new YList<Node>();
                 CommonIncoming = new YList<Node>();
@@ -851,7 +851,7 @@ namespace W3 {
                     // hLayer is non-null here because Tg4b filled any missing candidate with a
                     // newly inserted layer.
                     hLayer.Add(current);
-                    fg4G.Mg4V(owner.hlContext.GetNodeContext(current), NodeContext);
+                    DegreeOneNodeHandler.Mg4V(owner.hlContext.GetNodeContext(current), NodeContext);
                     Edge edge = current.eX3H;
                     int sourceLayer = owner.hlContext.GetNodeContext(edge.Source).Layer;
                     int targetLayer = owner.hlContext.GetNodeContext(edge.Target).Layer;
@@ -880,7 +880,7 @@ namespace W3 {
                 HierarchicalLayoutLayer current = layers[NodeContext.Layer];
                 foreach (Node current2 in yList) { 
                     current.Add(current2);
-                    fg4G.Mg4V(owner.hlContext.GetNodeContext(current2), NodeContext); // this will cause the node being layered in the same column as the source node of the bend node - used for directedness processing
+                    DegreeOneNodeHandler.Mg4V(owner.hlContext.GetNodeContext(current2), NodeContext); // this will cause the node being layered in the same column as the source node of the bend node - used for directedness processing
                     if (Immediate) {
                         YList<Node> nodes = current.Nodes;
                         // The node is removed before the neighbour's index is read, so the index
