@@ -28,7 +28,7 @@ namespace W3
         /// grid points.
         /// </summary>
         [NotNull]
-        protected readonly O7Ob portAssignment;
+        protected readonly IIntervalPortAssigner portAssignment;
 
         /// <summary>
         /// Specifies the helper to use for the handling of space constraints.
@@ -48,7 +48,7 @@ namespace W3
         public GridPortStrategy(
             [NotNull] HierarchicalLayoutPortAssigner portAssigner,
             [NotNull] HierarchicalLayoutContext layoutContext,
-            [NotNull] O7Ob portAssignment,
+            [NotNull] IIntervalPortAssigner portAssignment,
             [NotNull] SelectedPortCandidateSupport spcSupport,
             [NotNull] GridPortSupport gridSupport)
         {

@@ -10,7 +10,7 @@ namespace W3 {
     /// Base for spreading ports along one node side. Fixed candidates split the side into
     /// sub-intervals, and each run of dynamic candidates between them is handed to AllocateBatch.
     /// </summary>
-    abstract class PortAllocatorBase : O7Ob {
+    abstract class PortAllocatorBase : IIntervalPortAssigner {
 
         [NotNull]
         protected readonly HierarchicalLayoutContext LayoutContext;

@@ -31,7 +31,7 @@ namespace W3
         /// <param name="spcSupport">The size of the node and the distance between the ports.</param>
         /// <param name="gridSupport">The grid support.</param>
         /// <param name="paSupport">The port assignment support.</param>
-        public SideBlockPortAssigner([NotNull] HierarchicalLayoutPortAssigner portAssigner, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] O7Ob portAssignment,
+        public SideBlockPortAssigner([NotNull] HierarchicalLayoutPortAssigner portAssigner, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] IIntervalPortAssigner portAssignment,
             [NotNull] SelectedPortCandidateSupport spcSupport, [NotNull] GridPortSupport gridSupport, [NotNull] J7wK paSupport)
           : base(portAssigner, layoutContext, portAssignment, spcSupport, gridSupport)
         {

@@ -750,7 +750,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				snp.P7ts(selfLoopPorts);
 			}
-			O7Ob distributor;
+			IIntervalPortAssigner distributor;
 			if (!layoutSettings.IsActive())
 			{
 				distributor = new a7Ze(layoutContext, selfLoopHandler);

@@ -1,7 +1,7 @@
 namespace W3
 {
     /// <summary>Assigns ports within an interval.</summary>
-    internal interface O7Ob
+    internal interface IIntervalPortAssigner
     {
         /// <summary>
         /// Both the port distribution and the interval are annotated as not null.
