@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Router
         /// The cost model used during the current layout run.
         /// </summary>
         [CanBeNull]
-        private W3.XW1s costModel;
+        private W3.ChannelRoutingImprover costModel;
 
         /// <summary>
         /// The edge data used during the current layout run.
@@ -707,9 +707,9 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         /// <returns>the instance to use</returns>
         [NotNull]
-        internal virtual W3.XW1s CreateCostModel()
+        internal virtual W3.ChannelRoutingImprover CreateCostModel()
         {
-            return new W3.XW1s();
+            return new W3.ChannelRoutingImprover();
         }
 
         /// <param name="edges">the edges to group</param>
@@ -2265,7 +2265,7 @@ namespace zaldaNia.Layout.Router
         /// Gets the cost model instance to use.
         /// A new instance is created if there is none yet.
         /// </summary>
-        private W3.XW1s GetCostModel()
+        private W3.ChannelRoutingImprover GetCostModel()
         {
             return costModel ?? (costModel = CreateCostModel());
         }

@@ -10,13 +10,13 @@ namespace W3
     /// <summary>
     /// Improves an initial routing by reassigning the edge and segment bends in a channel or bundle of segments.
     /// </summary>
-    internal class XW1s
+    internal class ChannelRoutingImprover
     {
         private readonly Myk<EdgeSegmentCell, Channel> channelToSlotMap;
 
         private LayoutAbortController iterationAbortChecker;
 
-        public XW1s()
+        public ChannelRoutingImprover()
         {
             channelToSlotMap = new Myk<EdgeSegmentCell, Channel>();
         }
