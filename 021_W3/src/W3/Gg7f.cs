@@ -11,7 +11,7 @@ namespace W3
         private readonly PlanarEmbeddingData owner;
         private readonly LayoutGraph layoutGraph;
         private readonly GroupVisitorTree treeManager;
-        private wgXh pathFollower;
+        private AuxiliaryShortestPathNetwork pathFollower;
         private Edge nonTreeEdge;
         private Edge routedEdge;
         private Edge reverseEdge;
@@ -79,7 +79,7 @@ namespace W3
             YList<Edge> erroneousTreeEdges = new YList<Edge>();
             YList<Edge> fullPath = parent.GetEdgeList(edge);
             Gg7f routingAlgorithm = new Gg7f(parent);
-            routingAlgorithm.pathFollower = new wgXh(parent);
+            routingAlgorithm.pathFollower = new AuxiliaryShortestPathNetwork(parent);
             routingAlgorithm.bgXy(false);
             double errorNumber = routingAlgorithm.pathFollower.QgXf(edge, erroneousTreeEdges);
             routingAlgorithm.rg70();
@@ -103,7 +103,7 @@ namespace W3
                 // previous edge.
                 if (pathFollower == null)
                 {
-                    pathFollower = new wgXh(owner);
+                    pathFollower = new AuxiliaryShortestPathNetwork(owner);
                 }
 
                 // The routing steps read this field rather than taking the edge as a parameter, so

@@ -7,7 +7,7 @@ namespace W3
 	/// <summary>
 	/// Processor computing shortest paths in an auxiliary network with an additional source and sink node.
 	/// </summary>
-	internal class wgXh : ClusterStructureGraphBuilder
+	internal class AuxiliaryShortestPathNetwork : ClusterStructureGraphBuilder
 	{
 		private readonly zaldaNia.Layout.Graph.Node source;
 		private readonly zaldaNia.Layout.Graph.Node sink;
@@ -18,7 +18,7 @@ namespace W3
 		/// CreateStructureGraph is called after the edge data map exists and before the source and sink nodes are
 		/// added.
 		/// </summary>
-		public wgXh(PlanarEmbeddingData context) : base(context)
+		public AuxiliaryShortestPathNetwork(PlanarEmbeddingData context) : base(context)
 		{
 			edgeData = structureGraph.CreateEdgeDataMap<EdgeData>();
 			CreateStructureGraph();
