@@ -648,11 +648,11 @@ namespace W3
     /// <summary>
     /// Edge carrying a mutable integer W2QF that QNSw returns.
     /// </summary>
-    internal class u2QV : EmbedderEdge
+    internal class WeightedEmbedderEdge : EmbedderEdge
     {
         internal int W2QF;
 
-        public u2QV (EmbedderNode source, EmbedderNode target, int value) : base (source, target)
+        public WeightedEmbedderEdge (EmbedderNode source, EmbedderNode target, int value) : base (source, target)
         {
             W2QF = value;
         }

@@ -367,7 +367,7 @@ namespace W3
 			{
 				// The new edge always points from the lower number to the higher one, so its
 				// direction does not depend on the argument order.
-				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
+				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new WeightedEmbedderEdge(a, b, 1):new WeightedEmbedderEdge(b, a, 1);
 				
 				// Index 0 puts the edge at one end of the node's list and any other index puts it
 				// at the other end, for both a and b.

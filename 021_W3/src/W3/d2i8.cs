@@ -63,7 +63,7 @@ namespace W3
 		{
 			while (component.T2GV(id))
 			{
-				((u2QV) component.A2Go(component.v2GO().F2Qw(), side ^ 1, side)).v2Qp(2 + k2iP(component));
+				((WeightedEmbedderEdge) component.A2Go(component.v2GO().F2Qw(), side ^ 1, side)).v2Qp(2 + k2iP(component));
 			}
 		}
 		/// <summary>
