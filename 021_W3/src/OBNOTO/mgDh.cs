@@ -7,7 +7,7 @@ namespace OBNOTO
 	{
 		private INodeForce activeInfluence;
 
-		private readonly igD2 aspectRatioInfluence;
+		private readonly AspectRatioInfluence aspectRatioInfluence;
 
 		private readonly bgD4 rectangleInfluence;
 
@@ -17,7 +17,7 @@ namespace OBNOTO
 
 		public mgDh()
 		{
-			aspectRatioInfluence = new igD2(1.0);
+			aspectRatioInfluence = new AspectRatioInfluence(1.0);
 			rectangleInfluence = new bgD4(0.0, 0.0, 500.0, 500.0, 50.0);
 			ovalInfluence = new EllipticBoundaryForce();
 			circleInfluence = new UgjG();

@@ -3,16 +3,16 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class igD2 : INodeForce
+	internal sealed class AspectRatioInfluence : INodeForce
 	{
 		private double aspectRatio;
 
-		internal igD2(double ratio)
+		internal AspectRatioInfluence(double ratio)
 		{
 			AgDX(ratio);
 		}
 
-		internal igD2()
+		internal AspectRatioInfluence()
 			: this(0.2)
 		{
 		}
