@@ -9,7 +9,7 @@ namespace OBNOTO
 
 		private readonly AspectRatioInfluence aspectRatioInfluence;
 
-		private readonly bgD4 rectangleInfluence;
+		private readonly RectangleInfluence rectangleInfluence;
 
 		private readonly EllipticBoundaryForce ovalInfluence;
 
@@ -18,7 +18,7 @@ namespace OBNOTO
 		public mgDh()
 		{
 			aspectRatioInfluence = new AspectRatioInfluence(1.0);
-			rectangleInfluence = new bgD4(0.0, 0.0, 500.0, 500.0, 50.0);
+			rectangleInfluence = new RectangleInfluence(0.0, 0.0, 500.0, 500.0, 50.0);
 			ovalInfluence = new EllipticBoundaryForce();
 			circleInfluence = new UgjG();
 		}

@@ -52,7 +52,7 @@ namespace W3 {
                     // of 90x60 gives a margin of 6. A padding wider than the node makes this
                     // negative.
                     margin = System.Math.Min(width, height) / 10d;
-                    innerForce = new WeightedCalculator(new bgD4(left, top, width, height, margin), WeightedCalculator.Constant, 0d, 1d);
+                    innerForce = new WeightedCalculator(new RectangleInfluence(left, top, width, height, margin), WeightedCalculator.Constant, 0d, 1d);
                     innerForce.SetFactor(10d);
                     forces = new System.Collections.Generic.List<WeightedCalculator>(1);
                     forces.Add(innerForce);

@@ -4,7 +4,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class bgD4 : INodeForce, IOrganicStage
+	internal sealed class RectangleInfluence : INodeForce, IOrganicStage
 	{
 		private double width;
 
@@ -98,13 +98,13 @@ namespace OBNOTO
 			centerY = y + height / 2.0;
 		}
 
-		public bgD4()
+		public RectangleInfluence()
 		{
 			centerX = x + width / 2.0;
 			centerY = y + height / 2.0;
 		}
 
-		public bgD4(double left, double top, double newWidth, double newHeight, double newMargin)
+		public RectangleInfluence(double left, double top, double newWidth, double newHeight, double newMargin)
 		{
 			centerX = x + width / 2.0;
 			centerY = y + height / 2.0;
