@@ -13,7 +13,7 @@ namespace W3
     /// matches them with the blocks of the partner side, so both distributions are built in one
     /// pass.
     /// </summary>
-    internal class BlockCalculator : a7qd
+    internal class BlockCalculator : SourceSidingPortDistribution
     {
         /// <summary>
         ///   The port assignment calculator

@@ -116,7 +116,7 @@ namespace W3
             {
                 return 0.0;
             }
-            var helper = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
+            var helper = new SourceSidingPortDistribution(node, nodeSide, this.layoutContext, this.spcSupport);
             helper.SetEdges(edges);
             var distribution = helper.Distribution;
             var ratio = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.Side());
@@ -131,7 +131,7 @@ namespace W3
                 return;
             }
 
-            var h = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
+            var h = new SourceSidingPortDistribution(node, nodeSide, this.layoutContext, this.spcSupport);
             h.SetEdges(list);
             o7v1 ret = h.Distribution;
             double maxOffset = this.CalculateMaxOffset(node, nodeSide, ret);

@@ -8,9 +8,9 @@ namespace W3
   /// <summary>
   /// Helper for assigning proper ports to edges at their outgoing source node for cases in which a regular source siding exists.
   /// </summary>
-  internal class a7qd : H7vU
+  internal class SourceSidingPortDistribution : H7vU
   {
-    public a7qd([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] SelectedPortCandidateSupport spcSupport) : base(node, nodeSide, layoutContext, spcSupport)
+    public SourceSidingPortDistribution([NotNull] Node node, [NotNull] O7DV nodeSide, [NotNull] HierarchicalLayoutContext layoutContext, [NotNull] SelectedPortCandidateSupport spcSupport) : base(node, nodeSide, layoutContext, spcSupport)
     {
     }
 
