@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its callers (PgQ6, which lays nodes out
+// Missing from the first commit; written from its callers (CircularGroupsSubstructureLayout, which lays nodes out
 // "circularly", and the chain substructure in SubstructureLayouts.cs).
 namespace W3
 {

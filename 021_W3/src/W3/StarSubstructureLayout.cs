@@ -187,7 +187,7 @@ namespace W3
             }
 
             var map = Mappers.FromDelegate<Node, int>(new DataGetter<Node, int>(GetIndex), null);
-            var substructures = PgQ6.kgQB(graph, map);
+            var substructures = CircularGroupsSubstructureLayout.kgQB(graph, map);
             if (!mgQv())
             {
                 return substructures;

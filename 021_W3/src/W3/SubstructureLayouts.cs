@@ -603,7 +603,7 @@ namespace W3
 	            }
 	        }
 
-	        private class DefaultLayout : PgQ6
+	        private class DefaultLayout : CircularGroupsSubstructureLayout
 	        {
 	            private readonly ugoa owner;
 

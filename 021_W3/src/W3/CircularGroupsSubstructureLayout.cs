@@ -8,7 +8,7 @@ namespace W3
 {
     //Lays out the nodes circularly; nodes with different indices are
     //laid out as separate groups that are placed side by side
-    internal class PgQ6 : SubstructureLayoutBase
+    internal class CircularGroupsSubstructureLayout : SubstructureLayoutBase
     {
         private IMapper<Node, int> nodeIndices;
         private double nodeDistance = 5.0;

@@ -1,4 +1,4 @@
-// Data keys that W3/PgQ6.cs takes from the library's key registry.
+// Data keys that W3/CircularGroupsSubstructureLayout.cs takes from the library's key registry.
 using System;
 using zaldaNia.Geometry;
 using zaldaNia.Layout.Graph;
