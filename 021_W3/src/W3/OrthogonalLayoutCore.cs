@@ -919,7 +919,7 @@ namespace W3
                 // The separate tree core gets the mirroring of the combined stage, but the
                 // unrotated user orientation from GetOrientation.
                 bool orientationLayoutStageIsMirrored = orientationLayoutStage.IsMirrored(orientationLayoutStage.Orientation);
-                subtreeLayout = new O2kO(
+                subtreeLayout = new TreeSubstructureProcessor(
                     GetConsiderNodeLabels(),
                     GetIntegratedEdgeLabeling(),
                     gridSize,

@@ -884,7 +884,7 @@ namespace zaldaNia.Layout.Orthogonal
                     mirrored = stage.IsMirrored(stage.Orientation);
                 }
 
-                treeLayout = new O2kO(A2Yq(), e2YV(), gridSpacing, LayoutOrientation, mirrored, null, chainLayout, true);
+                treeLayout = new TreeSubstructureProcessor(A2Yq(), e2YV(), gridSpacing, LayoutOrientation, mirrored, null, chainLayout, true);
             }
 
             treeLayout.h2cf(orientation);

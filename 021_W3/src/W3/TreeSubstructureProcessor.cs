@@ -13,7 +13,7 @@ namespace W3
     /// <summary>
     /// A subroutine for substructure replacement that employs trees for substructure layout.
     /// </summary>
-    internal class O2kO : SubstructureProcessor
+    internal class TreeSubstructureProcessor : SubstructureProcessor
     {
         /// <summary>
         /// Context key under which each tree run gets its own orientation stage; it is added just
@@ -108,7 +108,7 @@ namespace W3
         /// <param name="useNewApproach">
         /// Indicates whether to use helpful node replacement or use the raw algorithm.
         /// </param>
-        public O2kO(bool labelNodes, bool labelEdges, int minDistance, LayoutOrientation orientation, bool useOldOrientation, OrientationStage stage, OrthogonalChainHandler group, bool useNewApproach)
+        public TreeSubstructureProcessor(bool labelNodes, bool labelEdges, int minDistance, LayoutOrientation orientation, bool useOldOrientation, OrientationStage stage, OrthogonalChainHandler group, bool useNewApproach)
         {
             this.considerNodeLabels = labelNodes;
             this.considerEdgeLabels = labelEdges;

@@ -1,4 +1,4 @@
-// Data keys that W3/W3.O2kO.cs takes from the library's key registry.
+// Data keys that W3/TreeSubstructureProcessor.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System;
 using zaldaNia.Analysis;
