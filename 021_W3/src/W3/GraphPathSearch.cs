@@ -6,7 +6,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-	internal static class MXtr
+	internal static class GraphPathSearch
 	{
         /// <summary>
         /// Uses a depth-first search to find a tree path between the start and target node.
