@@ -23,7 +23,7 @@ public UpwardEdgeOrienter(){
 // Every edge starts out unconstrained, so an unset upward mapper still gives each edge a defined
 // flag.
 edgeDirections=null;a2TW=null;addedEdges=new YList<Edge>();i2JF(true);d2Js(true);a2TW=Mappers.FromConstant<Edge,
-bool>(false);g2MM=new E2T1();((E2T1)g2MM).e2T8(a2TW);
+bool>(false);g2MM=new UpwardConstrainedNodeOrder();((UpwardConstrainedNodeOrder)g2MM).e2T8(a2TW);
 }
 [SpecialName]public bool j2Jp(){
 return singleSourceAndSink;
@@ -70,7 +70,7 @@ I2Ml=layoutData;C2Mu=layoutData.GetGraph();
 // An empty node or edge set ends here with no ranking; the flag is still set so the getters do not
 // throw.
 if(C2Mu.Nodes.Count==0||C2Mu.Edges.Count==0){q2MP=new YList<Edge>();S2MR=true;return;}
-directionMap=Mappers.FromDelegate<Edge,int>(GetDirection,null);g2MM.DNSe(C2Mu);((E2T1)g2MM).p2vz(directionMap);g2MM.E2rX(E2Mm());((E2T1)g2MM).e2T8(a2TW);
+directionMap=Mappers.FromDelegate<Edge,int>(GetDirection,null);g2MM.DNSe(C2Mu);((UpwardConstrainedNodeOrder)g2MM).p2vz(directionMap);g2MM.E2rX(E2Mm());((UpwardConstrainedNodeOrder)g2MM).e2T8(a2TW);
 int[]ranks=new int[C2Mu.Nodes.Count];
 IMapper<Edge,int>weights=Mappers.FromDelegate<Edge,int>(GetWeight,null);HeaviestPathFinder ranking=new HeaviestPathFinder(C2Mu,weights);YList<Node>order=E2M7(ranks,ranking);
 // Ranks are filled from the computed order, so a node's rank is its position in that order.

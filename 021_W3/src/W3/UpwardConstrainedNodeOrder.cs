@@ -8,7 +8,7 @@ namespace W3{
 /// Computes a node order in which constrained upward edges are honoured, falling back to a
 /// minimum-degree choice for the remaining nodes.
 /// </summary>
-class E2T1:o2v4{
+class UpwardConstrainedNodeOrder:o2v4{
 internal bool[]r2TO;
 internal int[]D2Tr;
 internal int[]N2To;
