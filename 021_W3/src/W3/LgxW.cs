@@ -181,7 +181,7 @@ namespace W3
     }
 
     /// <summary>A cell of the grid: moving it moves its nodes (group nodes with their content).</summary>
-    internal sealed class Uyyh : GridConstraintHelper.Cell
+    internal sealed class NodeGridCell : GridConstraintHelper.Cell
     {
       private readonly OrganicLayoutCore.Vector3D centerSum;
 
@@ -191,7 +191,7 @@ namespace W3
 
       private readonly ArrayList<OrganicLayoutCore.OrganicNodeInfo> nodes = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>();
 
-      internal Uyyh(int row, int column, OrganicLayoutCore.Vector3D centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
+      internal NodeGridCell(int row, int column, OrganicLayoutCore.Vector3D centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
       {
         this.centerSum = centerSum;
         this.grouping = grouping;

@@ -1291,7 +1291,7 @@ namespace W3
                     // Only nodes with a fixed cell at the top level are registered with the grid
                     // handler. Fixed nodes are skipped.
                     if (grouping == null || grouping.GetParent(info.mydY) == grouping.Root) {
-                        ((LgxW.Uyyh) gridHandler.GetCell(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
+                        ((LgxW.NodeGridCell) gridHandler.GetCell(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
                     }
                 }
             }

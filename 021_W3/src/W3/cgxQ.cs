@@ -15,7 +15,7 @@ namespace W3
 
     public override Cell CreateCell(int column, int row)
     {
-      return new LgxW.Uyyh(column, row, routingData.QNJz(), routingData.rNTd(), routingData.mNTW());
+      return new LgxW.NodeGridCell(column, row, routingData.QNJz(), routingData.rNTd(), routingData.mNTW());
     }
 
     public override Separator CreateRowSeparator(int index)
@@ -104,7 +104,7 @@ namespace W3
             OrganicLayoutCore.OrganicNodeInfo rowEnd = grid.TgxA(i2 + 1);
             if ((rowStart.AydM <= waypoint.AydM) && (waypoint.AydM <= rowEnd.AydM))
             {
-              ((LgxW.Uyyh)GetCell(i, i2)).cyyV(waypoint);
+              ((LgxW.NodeGridCell)GetCell(i, i2)).cyyV(waypoint);
               waypoint.eydn.FgLe = i;
               waypoint.eydn.zgLM = i2;
               return true;
