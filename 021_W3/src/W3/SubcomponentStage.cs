@@ -3070,7 +3070,7 @@ namespace W3
                 }
             }
 
-            d7k1 integrator = new d7k1(graph, this);
+            NodePortSideRestriction integrator = new NodePortSideRestriction(graph, this);
             foreach (Node anchor in anchors)
             {
                 SubcomponentInfo?[]? components = componentsByAnchor[anchor];

@@ -8,14 +8,14 @@ namespace W3 {
     /// <summary>
     /// Restricts the port sides that the edges of a node may use.
     /// </summary>
-    internal sealed class d7k1 {
+    internal sealed class NodePortSideRestriction {
         private readonly LayoutGraph graph;
         private readonly SubcomponentStage context;
 
         /// <summary>
-        /// Creates a new instance of <see cref="d7k1"/>.
+        /// Creates a new instance of <see cref="NodePortSideRestriction"/>.
         /// </summary>
-        internal d7k1(LayoutGraph graph, SubcomponentStage context) {
+        internal NodePortSideRestriction(LayoutGraph graph, SubcomponentStage context) {
             this.graph = graph;
             this.context = context;
         }
