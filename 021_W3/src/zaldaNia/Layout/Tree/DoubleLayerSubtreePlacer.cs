@@ -14,7 +14,7 @@ namespace zaldaNia.Layout.Tree
 
         private SubtreeRootAlignment rootAlignment; //  root alignment for the double layer layout
         private SubtreeTransform transformation;
-        private readonly ytn placerCore;
+        private readonly DoubleLayerPlacementStrategy placerCore;
 
         /// <summary>
         /// Gets or sets the alignment of the root node on the first layer
@@ -47,7 +47,7 @@ namespace zaldaNia.Layout.Tree
         public DoubleLayerSubtreePlacer()
         {
             // The core must exist before RootAlignment is set, since the setter writes to it.
-            placerCore= new ytn(null);
+            placerCore= new DoubleLayerPlacementStrategy(null);
             RootAlignment = SubtreeRootAlignment.Center;
         }
 

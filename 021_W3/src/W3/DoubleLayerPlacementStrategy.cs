@@ -9,7 +9,7 @@ namespace W3
     /// <summary>
     /// A strategy which is responsible for subtree placement for the DoubleLayerSubtreePlacer
     /// </summary>
-    internal sealed class ytn : FramedSubtreePlacerBase
+    internal sealed class DoubleLayerPlacementStrategy : FramedSubtreePlacerBase
     {
         internal RootAligner Ptb;
         internal bool Kt9;
@@ -17,7 +17,7 @@ namespace W3
         internal double lta = 20.0;
 
         /// <param name="modificationMatrix">passed to the super class (maybe <code>null</code>).</param>
-        public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
+        public DoubleLayerPlacementStrategy([CanBeNull] PlacerMatrix modificationMatrix = null)
            : base(modificationMatrix ?? PlacerMatrix.X5lC)
         {
             Ptb = RootAligner.DoubleLayerInitial;
