@@ -860,7 +860,7 @@ namespace W3
 
 			// The swapper works on compound edges, and each outer bus edge is passed to MarkOriginal
 			// before it is handed over.
-			x2eo edgeSwapper = new x2eo(this.compoundEdges);
+			LocalBusEdgeMerger edgeSwapper = new LocalBusEdgeMerger(this.compoundEdges);
 
 			int count = 0;
 

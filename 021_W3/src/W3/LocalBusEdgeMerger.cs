@@ -12,11 +12,11 @@ namespace W3
   /// each local bus edge is split at a new local bus node, and the outer bus edge is laid as a path
   /// through these nodes, one face at a time, next to the previous path.
   /// </summary>
-  internal partial class x2eo
+  internal partial class LocalBusEdgeMerger
   {
     private readonly PlanarizationInfo embedding;
 
-    public x2eo(PlanarizationInfo embedding)
+    public LocalBusEdgeMerger(PlanarizationInfo embedding)
     {
       this.embedding = embedding;
     }
