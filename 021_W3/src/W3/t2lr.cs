@@ -172,7 +172,7 @@ debugBoundarySequenceSegment[segmentLookup.GetFace(segmentLookup.GetReverse(e))]
         {
             sequenceLength = 0;
             IMapper<Edge, int> segmentSequence = graph.CreateEdgeDataMap<int>();
-            t2uW segmentOrder = new t2uW();
+            SuccessiveShortestPathMinCostFlow segmentOrder = new SuccessiveShortestPathMinCostFlow();
 
             segmentOrder.GetMinCost(graph, null,
             graphLabelTieMinLength, graphLabelTieWeight, graphNodeWeight, segmentSequence, null);

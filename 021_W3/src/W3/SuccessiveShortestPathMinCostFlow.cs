@@ -26,7 +26,7 @@ namespace W3
 	/// algorithm uses a binary heap as priority queue.
 	/// </para>
 	/// </remarks>
-	internal sealed class t2uW
+	internal sealed class SuccessiveShortestPathMinCostFlow
 	{
 		private LayoutGraph flowGraph;
 		private int[] lowerBound;
@@ -49,7 +49,7 @@ namespace W3
 		private int[] processedNodes;
 		private int processedCount;
 
-		public t2uW()
+		public SuccessiveShortestPathMinCostFlow()
 		{
 			statistics = new FlowStatistics();
 			debug = false;
