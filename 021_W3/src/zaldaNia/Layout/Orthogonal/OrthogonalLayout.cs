@@ -711,7 +711,7 @@ namespace zaldaNia.Layout.Orthogonal
 
                 if (LayoutMode == OrthogonalLayoutMode.ForcedStraightLine)
                 {
-                    q2ui straightLineDrawing = new q2ui();
+                    NodeRingExpander straightLineDrawing = new NodeRingExpander();
                     straightLineDrawing.o2uT(0);
                     drawStageDescriptor = straightLineDrawing;
                 }

@@ -13,7 +13,7 @@ namespace W3 {
     /// outgoing edge, so the expanded graph can be laid out and then collapsed back onto the
     /// original nodes by Merge.
     /// </summary>
-    sealed class q2ui: O2hm {
+    sealed class NodeRingExpander: O2hm {
 
         int spacing;
         short mode;
@@ -26,7 +26,7 @@ namespace W3 {
         IMapper<Edge, Node> sourceCopies;
         IMapper<Edge, Node> targetCopies;
 
-        public q2ui() {
+        public NodeRingExpander() {
         }
         public PlanarizationInfo dNiK() {
             return expandedPlanarization;
