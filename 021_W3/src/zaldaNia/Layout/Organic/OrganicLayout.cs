@@ -48,7 +48,7 @@ namespace zaldaNia.Layout.Organic
     /// Groups the nodes into clusters, rebuilds the grouping with one new group node per cluster,
     /// and undoes both in ry5T.
     /// </summary>
-    internal sealed class ny5j
+    internal sealed class ClusterGrouping
     {
       private readonly LayoutGraph graph;
       private readonly ClusteringPolicy policy;
@@ -58,7 +58,7 @@ namespace zaldaNia.Layout.Organic
       private IMapper<Node, bool> clusterNodeMarks;
       private LayoutGraphGrouping replacedGrouping;
       
-      internal ny5j(OrganicLayout layout, LayoutGraph graph)
+      internal ClusterGrouping(OrganicLayout layout, LayoutGraph graph)
       {
         this.graph = graph;
         policy = layout.ClusteringPolicy;
@@ -821,7 +821,7 @@ namespace zaldaNia.Layout.Organic
       // set. Given ids win over the policy.
       if (graph.Context.GetItemData(ClusterIdDataKey)!= null || ClusteringPolicy != ClusteringPolicy.None)
       {
-        ny5j clustering = new ny5j(this, graph);
+        ClusterGrouping clustering = new ClusterGrouping(this, graph);
         clustering.hy5w(scope);
         restorer.AddAction(clustering.ry5T);
       }
