@@ -164,7 +164,7 @@ namespace W3 {
       // CanImproveRoutes is evaluated first, so an abort or an elapsed time limit also skips route
       // improvement when it is enabled.
       if (CanImproveRoutes(graph) && FgW4()) {
-        jgXU routeImprover = new jgXU(orthogonalGraph);
+        ComplexStarRemover routeImprover = new ComplexStarRemover(orthogonalGraph);
         routeImprover.IgXn(regularEdges);
       }
 

@@ -9,7 +9,7 @@ namespace W3
 	/// by some graphs elements, where each of those elements has a degree of
 	/// two and is connected with at least one other element of a structure.
 	/// </summary>
-	internal sealed class jgXU
+	internal sealed class ComplexStarRemover
 	{
 		private readonly PlanarEmbeddingData context;
 		private readonly LayoutGraph graph;
@@ -20,7 +20,7 @@ namespace W3
 		/// Caches the layout graph and hierarchy tree from the context, so later calls see the
 		/// graph as it was at construction.
 		/// </summary>
-		public jgXU(PlanarEmbeddingData context)
+		public ComplexStarRemover(PlanarEmbeddingData context)
 		{
 			currentEdge = null;
 			this.context = context;
