@@ -6,7 +6,7 @@ using zaldaNia.Utils;
 namespace W3
 {
   /// <summary>The criterion by which <see cref="GridRowColumnOrderer"/> orders rows or columns.</summary>
-  internal enum jbs
+  internal enum GridOrderCriterion
   {
     /// <summary>By the barycenter of the positions of the neighbours.</summary>
     wbC
@@ -41,7 +41,7 @@ namespace W3
     }
 
     /// <summary>Reorders the movable positions in at most the given number of rounds.</summary>
-    internal static void Hbh(LayoutGraph graph, IMapper<Node, RowColumnPosition> positions, int rounds, jbs criterion)
+    internal static void Hbh(LayoutGraph graph, IMapper<Node, RowColumnPosition> positions, int rounds, GridOrderCriterion criterion)
     {
       var holders = new List<RowColumnPosition>();
       var seen = new HashSet<RowColumnPosition>();

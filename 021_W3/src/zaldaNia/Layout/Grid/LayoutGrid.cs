@@ -489,7 +489,7 @@ namespace zaldaNia.Layout.Grid {
             dataMap[entity].r532(counter++);
           }
 
-          W3.GridRowColumnOrderer.Hbh(g, positionDataMap, 5, W3.jbs.wbC);
+          W3.GridRowColumnOrderer.Hbh(g, positionDataMap, 5, W3.GridOrderCriterion.wbC);
 
           // Rows or columns that no node refers to are numbered after all used ones, keeping their
           // relative list order; with 3 used and 2 unused entries these get 3 and 4.

@@ -571,7 +571,7 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 				// The node sort may reorder sequence indices; the results are written back as each
 				// lane's integral grid index.
-				W3.GridRowColumnOrderer.Hbh(graph, columnDescriptorMapper, 5, W3.jbs.wbC);
+				W3.GridRowColumnOrderer.Hbh(graph, columnDescriptorMapper, 5, W3.GridOrderCriterion.wbC);
 				foreach (Node node in graph.Nodes)
 				{
 					LayoutGrid.Column lane = laneMapper[node];
