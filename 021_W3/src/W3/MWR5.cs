@@ -987,7 +987,7 @@ namespace W3
         return;
       }
 
-      var hyperEdgeMediator = new hWxA(graph, grouping, edgeRouter);
+      var hyperEdgeMediator = new EdgeGroupJunctionHelper(graph, grouping, edgeRouter);
 
       foreach (var unoptimizableHE in unoptimizableHyperEdges)
       {
@@ -1039,7 +1039,7 @@ namespace W3
     }
 
     private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase,
-        SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, FixedPortGroupNode> owneredges)
+        SWMa hyperEdge, EdgeGroupJunctionHelper hyperEdgeMediator, IMapper<Edge, FixedPortGroupNode> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
       if (transparentEdgesInHE.Count == hyperEdge.GetEdges().Count)

@@ -12,12 +12,12 @@ namespace W3
   /// junction where the members share no points (NWxY), registers each junction node as an
   /// obstacle of the routing partition (kWx1), and forgets them when the joining is done (vWxE).
   /// </summary>
-  internal partial class hWxA
+  internal partial class EdgeGroupJunctionHelper
   {
     private readonly zaldaNia.Layout.Router.EdgeRouter edgeRouter;
     private readonly System.Collections.Generic.List<Node> junctions = new System.Collections.Generic.List<Node>();
 
-    internal hWxA(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter)
+    internal EdgeGroupJunctionHelper(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter)
     {
       this.edgeRouter = edgeRouter;
     }
