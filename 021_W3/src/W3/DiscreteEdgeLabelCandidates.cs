@@ -10,7 +10,7 @@ namespace W3
   /// Edge label candidates at a set of discrete positions near the source, in the middle and near
   /// the target of the edge, each on the path or on one of its sides.
   /// </summary>
-  internal class DiscreteEdgeLabelCandidates : EdgeLabelCandidates, gg0y
+  internal class DiscreteEdgeLabelCandidates : EdgeLabelCandidates, IEdgeLabelBoxCandidates
   {
     private readonly DiscreteEdgeLabelPositions positions;
     private double angle;

@@ -10,7 +10,7 @@ namespace W3
     /// <summary>
     /// Candidates provider used in EdgeLabelModel implementation.
     /// </summary>
-    internal class EdgeLabelCandidatesProvider : EdgeLabelCandidates, gg0y
+    internal class EdgeLabelCandidatesProvider : EdgeLabelCandidates, IEdgeLabelBoxCandidates
     {
         /// <summary>
         ///   Whether candidate layouts are normalized.

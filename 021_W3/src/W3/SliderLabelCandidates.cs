@@ -13,7 +13,7 @@ namespace W3
   /// </summary>
   /// <seealso cref="F:zaldaNia.Layout.Labeling.EdgeLabelSliderMode.Center" />
   /// <seealso cref="F:zaldaNia.Layout.Labeling.EdgeLabelSliderMode.Side" />
-  internal class SliderLabelCandidates : EdgeLabelCandidates, gg0y
+  internal class SliderLabelCandidates : EdgeLabelCandidates, IEdgeLabelBoxCandidates
   {
     private static readonly MutableVector2D UnitX = new MutableVector2D(1.0, 0.0);
 

@@ -6,7 +6,7 @@ namespace W3
   /// <summary>
   /// Edge label candidates that can place a label box along an edge.
   /// </summary>
-  internal interface gg0y
+  internal interface IEdgeLabelBoxCandidates
   {
     /// <summary>The candidate box nearest to the given box on the edge.</summary>
     OrientedRectangle kNjG(Edge edge, IOrientedRectangle box);
