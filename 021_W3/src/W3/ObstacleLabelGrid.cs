@@ -105,7 +105,7 @@ namespace W3
                     // Captions with zero width or height are skipped and never mark cells.
                     if (bounds.Height > 0.0 && bounds.Width > 0.0)
                     {
-                        obstacles.Add(new cyvs(bounds, node));
+                        obstacles.Add(new LabelBoxObstacle(bounds, node));
                     }
                 }
             }
@@ -120,7 +120,7 @@ namespace W3
                     RectD labelBounds = edgeLabel.Layout.GetBounds();
                     if (labelBounds.Height > 0.0 && labelBounds.Width > 0.0)
                     {
-                        obstacles.Add(new cyvs(labelBounds, edge));
+                        obstacles.Add(new LabelBoxObstacle(labelBounds, edge));
                     }
                 }
             }
@@ -227,12 +227,12 @@ namespace W3
         }
 
         /// <summary>A node or edge label box as an obstacle, owned by its node or edge.</summary>
-        private sealed class cyvs : GridPlaneObject
+        private sealed class LabelBoxObstacle : GridPlaneObject
         {
             private readonly object owner;
             private readonly RectD bounds;
 
-            internal cyvs(RectD bounds, object owner) : base(z7o5.Obstacle)
+            internal LabelBoxObstacle(RectD bounds, object owner) : base(z7o5.Obstacle)
             {
                 this.bounds = bounds;
                 this.owner = owner;
