@@ -113,7 +113,7 @@ namespace W3
             {
                 foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
                 {
-                    obstacles.Add(new cyvp(edge, segment));
+                    obstacles.Add(new EdgeSegmentObstacle(edge, segment));
                 }
                 foreach (EdgeLabel edgeLabel in edge.Labels)
                 {
@@ -153,7 +153,7 @@ namespace W3
                     // obstacle kind marks the cell as soon as it is reported.
                     if (obstacle.GetKind() == z7o5.l7oL)
                     {
-                        if (((cyvp)obstacle).PyvF().Intersects(cell.Bounds))
+                        if (((EdgeSegmentObstacle)obstacle).PyvF().Intersects(cell.Bounds))
                         {
                             this.occupied[cell.Gyv4][cell.Myvz] = true;
                             return;
@@ -244,12 +244,12 @@ namespace W3
         }
 
         /// <summary>A segment of an edge path as an obstacle.</summary>
-        private sealed class cyvp : GridPlaneObject
+        private sealed class EdgeSegmentObstacle : GridPlaneObject
         {
             private readonly Edge edge;
             private readonly LineSegment segment;
 
-            internal cyvp(Edge edge, LineSegment segment) : base(z7o5.l7oL)
+            internal EdgeSegmentObstacle(Edge edge, LineSegment segment) : base(z7o5.l7oL)
             {
                 this.edge = edge;
                 this.segment = segment;
