@@ -178,7 +178,7 @@ namespace W3
 			// Mode 3 turns improvement off.
 			if (y2sr() != 3 && CanContinue(layoutData.GetGraph()))
 			{
-				c2B3 improver = new c2B3();
+				SweepLineCompactor improver = new SweepLineCompactor();
 				if (C2sl() == long.MaxValue)
 				{
 					improver.b2Bo(long.MaxValue);
