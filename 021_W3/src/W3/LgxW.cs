@@ -264,11 +264,11 @@ namespace W3
     }
 
     /// <summary>A grid line; its position is the position of the line's helper node.</summary>
-    internal sealed class Yyyq : GridConstraintHelper.Separator
+    internal sealed class GridLineSeparator : GridConstraintHelper.Separator
     {
       private readonly OrganicLayoutCore.OrganicNodeInfo line;
 
-      internal Yyyq(int index, OrganicLayoutCore.OrganicNodeInfo line) : base(index)
+      internal GridLineSeparator(int index, OrganicLayoutCore.OrganicNodeInfo line) : base(index)
       {
         this.line = line;
       }

@@ -20,12 +20,12 @@ namespace W3
 
     public override Separator CreateRowSeparator(int index)
     {
-      return new LgxW.Yyyq(index, router.AgmI.LgxE(index));
+      return new LgxW.GridLineSeparator(index, router.AgmI.LgxE(index));
     }
 
     public override Separator CreateColumnSeparator(int index)
     {
-      return new LgxW.Yyyq(index, router.AgmI.TgxA(index));
+      return new LgxW.GridLineSeparator(index, router.AgmI.TgxA(index));
     }
 
     public void Rgxi()
