@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller in PartialLayout, beside its organic and
-// orthogonal counterparts (X2mc, GridSpacingConfigurator).
+// orthogonal counterparts (OrganicAreaLayoutConfigurator, GridSpacingConfigurator).
 using zaldaNia.Layout.Hierarchical;
 
 namespace W3

@@ -821,7 +821,7 @@ namespace zaldaNia.Layout.Partial
 
             if (coreLayout is OrganicLayout organicLayout)
             {
-                return new X2mc(organicLayout);
+                return new OrganicAreaLayoutConfigurator(organicLayout);
             }
 
             if (coreLayout is OrthogonalLayout orthogonalLayout)

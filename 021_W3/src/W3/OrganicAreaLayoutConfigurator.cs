@@ -7,11 +7,11 @@ namespace W3
 	/// <summary>
 	/// Passes the minimum node distance from the configuration to the organic layout.
 	/// </summary>
-	internal sealed class X2mc : IAreaLayoutConfigurator
+	internal sealed class OrganicAreaLayoutConfigurator : IAreaLayoutConfigurator
 	{
 		private readonly OrganicLayout m_layout;
 
-		internal X2mc(OrganicLayout layout)
+		internal OrganicAreaLayoutConfigurator(OrganicLayout layout)
 		{
 			m_layout = layout;
 		}
