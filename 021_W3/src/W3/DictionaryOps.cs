@@ -3,7 +3,7 @@ namespace W3
 {
   using System.Collections.Generic;
 
-  internal static class OAU
+  internal static class DictionaryOps
   {
     /// <summary>The value stored for the key, or the default (null) when the map has none.</summary>
     internal static V EAn<K, V>(IDictionary<K, V> map, K key)
