@@ -2,7 +2,7 @@ using zaldaNia.Layout;
 
 #nullable disable
 namespace W3 {
-  internal class AlongEdgePlacementAdjuster : hOh {
+  internal class AlongEdgePlacementAdjuster : EdgeLabelPlacementAdjuster {
     /// <summary>
     /// Starts from the base adjustment, then pins the placement along the edge to the source or
     /// target end depending on which of the two checks passes first.

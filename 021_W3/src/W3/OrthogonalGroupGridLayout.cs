@@ -393,7 +393,7 @@ namespace W3
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, List<EQJ>> labelMap = currentGraph.CreateEdgeDataMap<List<EQJ>>();
       zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, EQJ[]> inputLabelMap =
         currentGraph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
-      hOh hider = null;
+      EdgeLabelPlacementAdjuster hider = null;
       if (inputLabelMap != null)
       {
         // The hider is only created when input labels exist, and its restore call at the end runs

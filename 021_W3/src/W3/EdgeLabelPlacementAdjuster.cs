@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal abstract partial class hOh
+  internal abstract partial class EdgeLabelPlacementAdjuster
   {
     /// <summary>The base adjustment: a changeable copy of the original, which may be frozen.</summary>
     protected virtual EdgeLabelPreferredPlacement gNoN( EdgeLabelPreferredPlacement original) => new EdgeLabelPreferredPlacement(original);
