@@ -291,7 +291,7 @@ namespace W3
       }
 
       IMapper<Edge, EQJ[]> edgeLabels = graph.Context.GetItemData<EQJ[]>(LayoutDataKeys.TranslatorEdgeLabelLayoutDataKey);
-      DMn labelBackup = new DMn();
+      DefaultEdgeLabelPlacementAdjuster labelBackup = new DefaultEdgeLabelPlacementAdjuster();
       // The labels of reversed edges are inverted only if label data exists and at least one edge
       // was reversed. The backup is taken first so the label state can be restored at the end.
       if (edgeLabels != null && reversedEdges.tRP != 0) {

@@ -398,7 +398,7 @@ namespace W3
       {
         // The hider is only created when input labels exist, and its restore call at the end runs
         // under the same condition.
-        hider = new DMn();
+        hider = new DefaultEdgeLabelPlacementAdjuster();
         hider.xOf(currentGraph);
         foreach (zaldaNia.Layout.Graph.Edge edge in graph.Edges)
         {

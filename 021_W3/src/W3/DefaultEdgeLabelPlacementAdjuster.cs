@@ -2,7 +2,7 @@
 // default edge label placement keeper, with the base adjustment of EdgeLabelPlacementAdjuster.
 namespace W3
 {
-  internal class DMn : EdgeLabelPlacementAdjuster
+  internal class DefaultEdgeLabelPlacementAdjuster : EdgeLabelPlacementAdjuster
   {
   }
 }
