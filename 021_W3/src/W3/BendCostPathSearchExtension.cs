@@ -675,7 +675,7 @@ namespace W3
 		private int CalculateMinimumCandidateBends(CellEntrance entrance, int lowerBound)
 		{
 			int minimum = int.MaxValue;
-			if (candidateInfos != null && !CollectionOps.yR<CandidateInfo>(candidateInfos))
+			if (candidateInfos != null && !CollectionOps.IsNullOrEmpty<CandidateInfo>(candidateInfos))
 			{
 				using (List<CandidateInfo>.Enumerator enumerator = candidateInfos.GetEnumerator())
 				{

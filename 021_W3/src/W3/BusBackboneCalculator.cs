@@ -922,7 +922,7 @@ internal sealed class BusBackboneCalculator
             var obstacle = nextObstacle;
             // Candidates are taken widest first, and the loop stops at the first one not wider
             // than the offset bound. Once the list has an entry, everything narrower is ignored.
-            if (!(obstacle.bWLf() > this.edgeLabelOffsetLowerBound) && !CollectionOps.yR(obsList))
+            if (!(obstacle.bWLf() > this.edgeLabelOffsetLowerBound) && !CollectionOps.IsNullOrEmpty(obsList))
             {
                 break;
             }

@@ -110,7 +110,7 @@ internal sealed class BusBundleHandler
 
     removeDuplicateElements(bundleRepresentatives);
 
-    if (CollectionOps.yR(busBundles_))
+    if (CollectionOps.IsNullOrEmpty(busBundles_))
     {
       busBundles_ = null;
       return;
@@ -600,7 +600,7 @@ internal sealed class BusBundleHandler
 
   internal void PrepareOrdering(YList<Node>[] layers, int[] nodeToIndex)
   {
-    if (busBundles_ == null || CollectionOps.yR(busBundles_))
+    if (busBundles_ == null || CollectionOps.IsNullOrEmpty(busBundles_))
     {
       return;
     }
@@ -805,7 +805,7 @@ internal sealed class BusBundleHandler
     }
 
     bool busFound = false;
-    if (!CollectionOps.yR(bundleKeys))
+    if (!CollectionOps.IsNullOrEmpty(bundleKeys))
     {
       // remove spurious information
       for (int i = 0; i < bundleKeys.Count; i++)
@@ -836,7 +836,7 @@ internal sealed class BusBundleHandler
       }
 
       // still bundles after cleanup?
-      if (!CollectionOps.yR(bundleKeys))
+      if (!CollectionOps.IsNullOrEmpty(bundleKeys))
       {
         if (busBundles_ == null)
         {
@@ -1047,7 +1047,7 @@ internal sealed class BusBundleHandler
     int maxPairSize = 0;
     int maxBeforeSize = 0;
     int maxAfterSize = 0;
-    if (sketchElements != null && !CollectionOps.yR(sketchElements))
+    if (sketchElements != null && !CollectionOps.IsNullOrEmpty(sketchElements))
     {
       int[] pairSizes = new int[bundle.Size];
       int[] beforeSizes = new int[bundle.Size];
@@ -1136,7 +1136,7 @@ internal sealed class BusBundleHandler
       bundle.MaxAfter = after;
     }
 
-    if (sketchElements != null && !CollectionOps.yR(sketchElements))
+    if (sketchElements != null && !CollectionOps.IsNullOrEmpty(sketchElements))
     {
       foreach (BusElement element in sketchElements)
       {
@@ -1144,7 +1144,7 @@ internal sealed class BusBundleHandler
       }
     }
 
-    if (incrementalElements != null && !CollectionOps.yR(incrementalElements))
+    if (incrementalElements != null && !CollectionOps.IsNullOrEmpty(incrementalElements))
     {
       int representativeLayer = hierarchicalLayoutContext_.GetNodeContext(bundle.Representative).Layer;
       // Incremental elements are ordered by their largest layer distance to nodes outside any
@@ -1322,7 +1322,7 @@ internal sealed class BusBundleHandler
     var incrementalElements = bundle.IncrementalElements;
     bool changed = false;
 
-    if (incrementalElements != null && !CollectionOps.yR(incrementalElements))
+    if (incrementalElements != null && !CollectionOps.IsNullOrEmpty(incrementalElements))
     {
       var movableElements = new List<YList<BusElement>>(bundle.Size);
       var incrementalSet = new FYu<BusElement>(incrementalElements);
@@ -1393,7 +1393,7 @@ internal sealed class BusBundleHandler
             }
           }
 
-          if (!CollectionOps.yR(pairIndices))
+          if (!CollectionOps.IsNullOrEmpty(pairIndices))
           {
             // sort by distance
             ListHelpers.StableSort<int>(pairIndices, createDistanceComparison(pairIndex2Dist));

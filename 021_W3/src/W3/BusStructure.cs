@@ -457,7 +457,7 @@ namespace W3
         }
       }
 
-      if (CollectionOps.yR(oilist))
+      if (CollectionOps.IsNullOrEmpty(oilist))
       {
         return linesegments;
       }
@@ -483,7 +483,7 @@ namespace W3
         intervalList.Add(oi);
       }
 
-      if (CollectionOps.yR(overlapLocations))
+      if (CollectionOps.IsNullOrEmpty(overlapLocations))
       {
         return linesegments;
       }

@@ -796,7 +796,7 @@ namespace W3
 
             private static void RemoveEmptyClusters(List<List<Node>> clusters)
             {
-                clusters.RemoveAll(cluster => CollectionOps.yR<Node>(cluster));
+                clusters.RemoveAll(cluster => CollectionOps.IsNullOrEmpty<Node>(cluster));
             }
         }
 

@@ -11,7 +11,7 @@ namespace W3
   internal static class CollectionOps
   {
     /// <summary>Whether the collection is null or empty.</summary>
-    internal static bool yR<T>(IEnumerable<T> items) => items == null || !items.Any();
+    internal static bool IsNullOrEmpty<T>(IEnumerable<T> items) => items == null || !items.Any();
 
     /// <summary>Removes the last element and returns it (the callers use their lists as stacks).</summary>
     internal static T HM<T>(IList<T> items)

@@ -89,7 +89,7 @@ namespace W3 {
       // A flip only happens when the quadrilateral is convex, checked by the two turn tests, and
       // the fourth point lies inside the circle. The four surrounding edges are then checked
       // again.
-      while (!CollectionOps.yR<Edge>(pending))
+      while (!CollectionOps.IsNullOrEmpty<Edge>(pending))
       {
         Edge current = CollectionOps.HM<Edge>(pending);
         Edge reverse = reverseEdges[current];

@@ -331,7 +331,7 @@ namespace W3
     /// </summary>
     void CreateSegments(List<EdgeCellSegment> segmentInfos)
     {
-      if (CollectionOps.yR(segmentInfos))
+      if (CollectionOps.IsNullOrEmpty(segmentInfos))
       {
         pathSegments = new EdgeSegmentCell[0];
         return;

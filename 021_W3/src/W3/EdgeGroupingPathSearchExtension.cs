@@ -437,7 +437,7 @@ namespace W3
                 }
                 // Each round takes the first remaining path plus every path starting like it, then
                 // removes them. The first path is always handled, so the loop ends.
-                while (!CollectionOps.yR(remaining)) {
+                while (!CollectionOps.IsNullOrEmpty(remaining)) {
                     CellEntrance firstEntrance = null;
                     List<EdgeCellRoute> edgeInfos = new List<EdgeCellRoute>(remaining.Count);
                     List<EdgePath> handled = new List<EdgePath>(remaining.Count);

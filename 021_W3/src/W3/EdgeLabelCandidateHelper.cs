@@ -190,9 +190,9 @@ namespace W3
 
             PointD firstPos = edgePoints[ 0 ];
             PointD lastPos = edgePoints[ edgePoints.Length - 1 ];
-            // Relaxed weights apply only to a straight two-point edge, and only when the CollectionOps.yR
+            // Relaxed weights apply only to a straight two-point edge, and only when the CollectionOps.IsNullOrEmpty
             // test holds for the end candidates gathered so far.
-            bool bRelaxedWeights = edgePoints.Length == 2 && CollectionOps.yR( result );
+            bool bRelaxedWeights = edgePoints.Length == 2 && CollectionOps.IsNullOrEmpty( result );
 
             foreach ( LineSegment ls in GraphPathHelpers.GetSegments( edgePoints ) )
             {

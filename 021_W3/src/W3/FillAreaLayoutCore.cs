@@ -70,7 +70,7 @@ namespace W3
             bool moved = true;
             // Runs while the last pass moved something, some direction is still untried, and
             // j2dv() holds.
-            while (moved && !CollectionOps.yR<Direction>(directions) && this.layout.j2dv())
+            while (moved && !CollectionOps.IsNullOrEmpty<Direction>(directions) && this.layout.j2dv())
             {
                 moved = this.MoveNodes(graph, directions, nodeData, components);
             }

@@ -185,7 +185,7 @@ namespace W3
             if (simpleCase && splitEdgeWeights == null)
             {
                 //simple DAG case
-                if (CollectionOps.yR<Node>(newNodes) || noGivenLayers)
+                if (CollectionOps.IsNullOrEmpty<Node>(newNodes) || noGivenLayers)
                 {
                     //delegate, but don't touch external nodes
                     DelegateLayering(graph, context);

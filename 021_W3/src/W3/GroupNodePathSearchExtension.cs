@@ -671,9 +671,9 @@ namespace W3
           insideGroupNodeCandidates.Add(candidate);
         }
       }
-      // yR appears to test for an empty list here. With no candidates inside the partner, the
+      // IsNullOrEmpty appears to test for an empty list here. With no candidates inside the partner, the
       // group candidates are only replaced when at least one border side was narrowed.
-      if (CollectionOps.yR<LayoutPortCandidate>(insidePartnerNodeCandidates))
+      if (CollectionOps.IsNullOrEmpty<LayoutPortCandidate>(insidePartnerNodeCandidates))
       {
         if (needsEdgeChange)
         {
@@ -683,7 +683,7 @@ namespace W3
       }
       // Only candidates inside the partner remain, so the cheapest is taken; on equal cost the
       // first one stays.
-      if (CollectionOps.yR<LayoutPortCandidate>(insideGroupNodeCandidates))
+      if (CollectionOps.IsNullOrEmpty<LayoutPortCandidate>(insideGroupNodeCandidates))
       {
         var winner = insidePartnerNodeCandidates[0];
         for (var a = 1; a < insidePartnerNodeCandidates.Count; a++)

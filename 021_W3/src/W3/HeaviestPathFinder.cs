@@ -111,7 +111,7 @@ namespace W3
             for (int index = count - 1; index > 0; index--) {
                 abortController.Check();
                 Node node = nodesByOrder[index];
-                if (!CollectionOps.yR(upperEdges[node.Index])) {
+                if (!CollectionOps.IsNullOrEmpty(upperEdges[node.Index])) {
                     UpdatePaths(node, nodesByOrder, edgePaths, edgePathWeights, order);
                 }
             }
@@ -137,7 +137,7 @@ namespace W3
             for (int index = count - 1; index > 0; index--) {
                 abortController.Check();
                 Node node = nodesByOrder[index];
-                if (!CollectionOps.yR(upperEdges[node.Index])) {
+                if (!CollectionOps.IsNullOrEmpty(upperEdges[node.Index])) {
                     UpdatePaths(node, nodesByOrder, edgePaths, edgePathWeights, order);
                 }
             }

@@ -1392,7 +1392,7 @@ namespace W3
             foreach (var node in graph.Nodes)
             {
                 var arrowLabels = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
-                if (arrowLabels == null || CollectionOps.yR(arrowLabels))
+                if (arrowLabels == null || CollectionOps.IsNullOrEmpty(arrowLabels))
                 {
                     continue;
                 }

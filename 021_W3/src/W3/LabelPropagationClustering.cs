@@ -213,7 +213,7 @@ namespace W3 {
                 }
             }
 
-            if (maxScore <= 0.0 && CollectionOps.yR(candidates)) {
+            if (maxScore <= 0.0 && CollectionOps.IsNullOrEmpty(candidates)) {
                 return null;
             }
 

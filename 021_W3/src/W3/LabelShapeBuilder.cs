@@ -223,7 +223,7 @@ namespace W3 {
 			}
 			// The same empty and zero-width rules as for parent edge labels apply, but to the
 			// combined list.
-			if (CollectionOps.yR<EQJ>(labels) || (labels.Count == 1 && labels[0].Width == 0.0)) {
+			if (CollectionOps.IsNullOrEmpty<EQJ>(labels) || (labels.Count == 1 && labels[0].Width == 0.0)) {
 				return;
 			}
 			if ((int)direction < 0) {

@@ -48,13 +48,13 @@ namespace W3 {
       var layerUpdater = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
       // The layer data is refreshed only when nodes were removed. This keeps it consistent with
       // the shortened layers before the wrapped sequencer runs.
-      if (!CollectionOps.yR(bundles)) {
+      if (!CollectionOps.IsNullOrEmpty(bundles)) {
         layerUpdater.UpdateGroupLayers(context);
         layerUpdater.RebuildStructure(context);
       }
 
       nextSequencer.SequenceNodeLayers(graph, context);
-      if (!CollectionOps.yR(bundles)) {
+      if (!CollectionOps.IsNullOrEmpty(bundles)) {
         foreach (NodeBundle bundle in bundles) {
           bundle.Expand(context);
         }

@@ -155,7 +155,7 @@ namespace W3
         edgeDataProvider.MapPortCandidates(edge, null, sourceSide);
       }
 
-      if (!CollectionOps.yR(sharedPortCandidates))
+      if (!CollectionOps.IsNullOrEmpty(sharedPortCandidates))
       {
         ListHelpers.StableSort(sharedPortCandidates, new SharedPortCandidatesComparer());
         edgeDataProvider.MapPortCandidates(representativeEdge, sharedPortCandidates[0], true);
@@ -259,7 +259,7 @@ namespace W3
       // Each round groups the members whose first entrance matches the first remaining one, by
       // cell, direction and interval, and shares ports within that group. The remaining members
       // are handled in later rounds until none are left.
-      while (!CollectionOps.yR(portOptimizationInfoList))
+      while (!CollectionOps.IsNullOrEmpty(portOptimizationInfoList))
       {
         CellEntrance nextEntrance = null;
         var infos = new List<EdgeCellRoute>(portOptimizationInfoList.Count);
@@ -574,7 +574,7 @@ namespace W3
       }
 
       var optimizedEdges = new List<SWMa>();
-      if (!CollectionOps.yR(unoptimizableEdges))
+      if (!CollectionOps.IsNullOrEmpty(unoptimizableEdges))
       {
         foreach (var hyperEdge in unoptimizableEdges)
         {
@@ -823,7 +823,7 @@ namespace W3
         neighbors.RemoveAll(o => !redundant.Contains(o.g5GW)
         );
 
-        if (!CollectionOps.yR(neighbors))
+        if (!CollectionOps.IsNullOrEmpty(neighbors))
         {
           edgeOwnershipMap[node] = neighbors;
         }
@@ -982,7 +982,7 @@ namespace W3
     internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
       zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
-      if (CollectionOps.yR(unoptimizableHyperEdges))
+      if (CollectionOps.IsNullOrEmpty(unoptimizableHyperEdges))
       {
         return;
       }
@@ -1452,7 +1452,7 @@ namespace W3
           if (pointsForEdge != null && pointsForEdge.Count > 0)
           {
             var edgePoints = OrientPoints(edge, hyperEdge, pointsForEdge);
-            if (CollectionOps.yR(points))
+            if (CollectionOps.IsNullOrEmpty(points))
             {
               for (var i = 0; i < edgePoints.Length; i++)
               {
@@ -1493,7 +1493,7 @@ namespace W3
           }
 
           // A mismatch at the very first point means there is no shared start, so nothing is kept.
-          if (!CollectionOps.yR(points) && points[0] == null)
+          if (!CollectionOps.IsNullOrEmpty(points) && points[0] == null)
           {
             points.Clear();
             break;
@@ -1501,7 +1501,7 @@ namespace W3
         }
       }
 
-      if (!CollectionOps.yR(points))
+      if (!CollectionOps.IsNullOrEmpty(points))
       {
         // remove nulls in list
         for (var i = 0; i < points.Count; i++)

@@ -64,22 +64,22 @@ namespace W3
 			}
 			// The candidate list is empty only when the graph has no nodes, and then this throws.
 			this.FindMinDegreeNodes(remainingNodes, candidates);
-			if (CollectionOps.yR<Node>(candidates))
+			if (CollectionOps.IsNullOrEmpty<Node>(candidates))
 			{
 				// abort with error
 				throw new System.Exception("Graph consists only of directed circles");
 			}
 			this.RemoveNode(remainingNodes, candidates, neighbours, result);
-			while (!CollectionOps.yR<Node>(remainingNodes))
+			while (!CollectionOps.IsNullOrEmpty<Node>(remainingNodes))
 			{
 				// Neighbours of the last removed node are preferred. The search falls back to all
 				// remaining nodes only when the last node had no unremoved neighbours.
 				FindMinDegreeNodes(neighbours, candidates);
-				if (CollectionOps.yR<Node>(candidates))
+				if (CollectionOps.IsNullOrEmpty<Node>(candidates))
 				{
 					FindMinDegreeNodes(remainingNodes, candidates);
 				}
-				if (CollectionOps.yR<Node>(candidates))
+				if (CollectionOps.IsNullOrEmpty<Node>(candidates))
 				{
 					// abort with error
 					throw new System.Exception("Graph contains a directed circle");

@@ -218,7 +218,7 @@ namespace W3 {
                 }
             }
 
-            if (CollectionOps.yR<OrthogonalInterval>(calculatableSpaceIntervals)) {
+            if (CollectionOps.IsNullOrEmpty<OrthogonalInterval>(calculatableSpaceIntervals)) {
                 return;
             }
             int n = calculatableSpaceIntervals.Count;

@@ -421,7 +421,7 @@ namespace W3
 				cursors[current.Index] = current.SXEZ();
 				nodeCursor.Next();
 			}
-			while (!CollectionOps.yR<Node>(path))
+			while (!CollectionOps.IsNullOrEmpty<Node>(path))
 			{
 				Node node = path[path.Count - 1];
 				visited[node.Index] = true;
@@ -462,7 +462,7 @@ namespace W3
 			}
 			// A depth-first walk from the root orients the marked tree edges, filling the child
 			// lists, the parent edges and treeEdges. An unmarked edge is never linked.
-			while (!CollectionOps.yR<Node>(path))
+			while (!CollectionOps.IsNullOrEmpty<Node>(path))
 			{
 				Node node = path[path.Count - 1];
 				visited[node.Index] = true;

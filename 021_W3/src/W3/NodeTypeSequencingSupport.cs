@@ -179,7 +179,7 @@ namespace W3 {
         } 
 
         internal bool HasTypes(int layerIndex) { 
-            return !CollectionOps.yR(layerTypes[layerIndex]); 
+            return !CollectionOps.IsNullOrEmpty(layerTypes[layerIndex]); 
         } 
 
         public void OptimizeLayer(int layerIndex, LayerSweepDirection mode, bool optional) { 
@@ -297,7 +297,7 @@ namespace W3 {
 
         private double TryMoveBlock(Block block, Block target, double cost, YList<Node> layer, int layerIndex) { 
             List<Move> moves = MoveBlockTowards(block, target, layer); 
-            if (CollectionOps.yR(moves)) { 
+            if (CollectionOps.IsNullOrEmpty(moves)) { 
                 return cost; 
             } 
             double newCost = EvaluateCost(layer, layerIndex); 

@@ -44,7 +44,7 @@ namespace W3
             foreach (var node in graph.Nodes)
             {
                 List<g7U3> portStructures = core.t7LK(node);
-                if (processAll || processSpots || (portStructures != null && !CollectionOps.yR<g7U3>(portStructures)))
+                if (processAll || processSpots || (portStructures != null && !CollectionOps.IsNullOrEmpty<g7U3>(portStructures)))
                 {
                     V7SF(graph, node, context, processSpots);
                 }
@@ -98,7 +98,7 @@ namespace W3
                 return;
             }
             List<NodeArrowLabel> spots = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
-            if (spots != null && !CollectionOps.yR<NodeArrowLabel>(spots))
+            if (spots != null && !CollectionOps.IsNullOrEmpty<NodeArrowLabel>(spots))
             {
                 // Sorting by the x coordinate of the structure part lets a border segment be
                 // closed whenever that coordinate changes.

@@ -203,7 +203,7 @@ namespace W3
 
       internal bool IsEmpty()
       {
-        return CollectionOps.yR(entries);
+        return CollectionOps.IsNullOrEmpty(entries);
       }
 
       internal void Add(Node first, Node second, double distance)

@@ -671,7 +671,7 @@ namespace W3
       List<EQJ> labels = labelMap[edgeToSplit];
       // Nothing is distributed for edges without labels, so both halves are then left without a
       // label list.
-      if (labels == null || CollectionOps.yR(labels))
+      if (labels == null || CollectionOps.IsNullOrEmpty(labels))
       {
         return;
       }

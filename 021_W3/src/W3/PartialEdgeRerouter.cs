@@ -247,7 +247,7 @@ namespace W3
 		private void RouteEdges(List<EdgeEndRoutingData> edges, RectD? modelRectangle, double gridSpacing, Node parentGroup, MonotonicPathRestrictions monotonicPathRestrictions, TimeSpan stopDuration)
 		{
 			// Nothing is routed for a null or empty list, or after an abort.
-			if (edges == null || CollectionOps.yR<EdgeEndRoutingData>(edges) || abortController.Check())
+			if (edges == null || CollectionOps.IsNullOrEmpty<EdgeEndRoutingData>(edges) || abortController.Check())
 			{
 				return;
 			}

@@ -174,7 +174,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 			}
 			IncrementalEdgeInfo nW = router.GetBus(item);
 			List<int> list2 = ((nW != null) ? nW.LWyd() : null);
-			if (list2 == null || CollectionOps.yR(list2))
+			if (list2 == null || CollectionOps.IsNullOrEmpty(list2))
 			{
 				continue;
 			}
@@ -291,7 +291,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 				}
 			}
 		}
-		if (CollectionOps.yR(list))
+		if (CollectionOps.IsNullOrEmpty(list))
 		{
 			return list;
 		}
@@ -680,7 +680,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 
 	internal static void RestoreMinimumSegmentLengths(zaldaNia.Layout.Internal.EdgeRoutingData helper, List<SplitEdge> splitEdges)
 	{
-		if (splitEdges == null || CollectionOps.yR(splitEdges))
+		if (splitEdges == null || CollectionOps.IsNullOrEmpty(splitEdges))
 		{
 			return;
 		}
@@ -709,7 +709,7 @@ internal sealed class PartialRoutingExtension : PathSearchExtension
 	/// </summary>
 	internal static void MergeSplitEdges(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData helper, List<SplitEdge> splitEdges)
 	{
-		if (splitEdges == null || CollectionOps.yR(splitEdges))
+		if (splitEdges == null || CollectionOps.IsNullOrEmpty(splitEdges))
 		{
 			return;
 		}

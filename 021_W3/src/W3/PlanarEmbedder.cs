@@ -186,7 +186,7 @@ namespace W3
 				
 				// Two nodes and one edge are pushed together for each work item, so all three
 				// stacks must stay in step for the paired pops below.
-				while (!CollectionOps.yR<EmbedderGraphNode>(collAux1))
+				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(collAux1))
 				{
 					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
 					EmbedderGraphNode m2 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
@@ -319,7 +319,7 @@ namespace W3
 				if (nodes[n].b2Gj() != null)
 					continue;
 				collAux1.Add(nodes[n]);
-				while (!CollectionOps.yR<EmbedderGraphNode>(collAux1))
+				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(collAux1))
 				{
 					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
 					foreach (EmbedderEdge ndEdge in m1.U2GH())
@@ -954,7 +954,7 @@ namespace W3
 				
 				nodecollAux1.Add(nodes[i]);
 				
-				while (!CollectionOps.yR<EmbedderGraphNode>(nodecollAux1))
+				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(nodecollAux1))
 				{
 					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(nodecollAux1);
 					int sign = traversed[m1.dNSQ()];

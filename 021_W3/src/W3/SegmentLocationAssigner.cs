@@ -1354,7 +1354,7 @@ namespace W3
 			zaldaNia.Layout.Router.EdgeRouter edgeRouter = configuration.EdgeRouter;
 			List<SegmentBundle> pending = new List<SegmentBundle>();
 			pending.Add(group);
-			while (!CollectionOps.yR<SegmentBundle>(pending))
+			while (!CollectionOps.IsNullOrEmpty<SegmentBundle>(pending))
 			{
 				SegmentBundle current = CollectionOps.HM<SegmentBundle>(pending);
 				foreach (EdgeSegmentCell member in current.GetMembers())

@@ -482,7 +482,7 @@ namespace W3
 
     internal void Restore(LayoutGraph graph)
     {
-      if (CollectionOps.yR<StarSubstructure>(_substructures))
+      if (CollectionOps.IsNullOrEmpty<StarSubstructure>(_substructures))
       {
         return;
       }

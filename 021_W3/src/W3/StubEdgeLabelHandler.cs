@@ -619,7 +619,7 @@ namespace W3
 			var labels = this.U2Vl[e];
 			// Edges without labels, or split into fewer than two stubs, keep their current
 			// assignment.
-			if (labels == null || CollectionOps.yR<EQJ>(labels) || stubs.Length < 2)
+			if (labels == null || CollectionOps.IsNullOrEmpty<EQJ>(labels) || stubs.Length < 2)
 			{
 				return;
 			}

@@ -1329,7 +1329,7 @@ namespace W3
             for (int i = 0; i < connectors.Length; i++)
             {
                 SideConnector connector = connectors[i]!;
-                if (!CollectionOps.yR(connector.GetConnections()))
+                if (!CollectionOps.IsNullOrEmpty(connector.GetConnections()))
                 {
                     Myk<SubcomponentStage.GroupKey, YList<Edge>?> groups = new Myk<SubcomponentStage.GroupKey, YList<Edge>?>();
                     List<SubcomponentStage.GroupKey> keys = new List<SubcomponentStage.GroupKey>();
@@ -1389,7 +1389,7 @@ namespace W3
         /// </summary>
         private void RestoreGroupedEdges(LayoutGraph graph, List<YList<Edge>?>? mergedEdges)
         {
-            if (mergedEdges != null && !CollectionOps.yR(mergedEdges))
+            if (mergedEdges != null && !CollectionOps.IsNullOrEmpty(mergedEdges))
             {
                 for (int i = 0; i < mergedEdges.Count; i++)
                 {
@@ -1605,7 +1605,7 @@ namespace W3
             }
 
             SideConnector?[] connectors = new SideConnector[4];
-            if (!CollectionOps.yR(connections))
+            if (!CollectionOps.IsNullOrEmpty(connections))
             {
                 connectors[0] = new SideConnector(graph.CreateNode()!, Direction.Up);
                 connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
@@ -1640,7 +1640,7 @@ namespace W3
                 }
 
                 DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>? sharedInfos = null;
-                if (!CollectionOps.yR(groupLists))
+                if (!CollectionOps.IsNullOrEmpty(groupLists))
                 {
                     sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>();
                     foreach (List<ComponentConnectingEdge>? group in groupLists)
@@ -2249,7 +2249,7 @@ namespace W3
                 }
             }
 
-            if (CollectionOps.yR(descriptors))
+            if (CollectionOps.IsNullOrEmpty(descriptors))
             {
                 return null;
             }

@@ -71,7 +71,7 @@ namespace W3
         /// </summary>
         public bool HasHandlers()
         {
-            return !CollectionOps.yR<SubstructureManager>(this.handlers);
+            return !CollectionOps.IsNullOrEmpty<SubstructureManager>(this.handlers);
         }
 
         public void Prepare(LayoutGraph graph)

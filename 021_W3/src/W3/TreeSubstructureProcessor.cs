@@ -204,7 +204,7 @@ namespace W3
             }
             // An empty list means there is nothing to replace. The context data below is installed
             // only when at least one tree will be replaced.
-            if (nodeSubstructures == null || CollectionOps.yR<YList<Node>>(nodeSubstructures))
+            if (nodeSubstructures == null || CollectionOps.IsNullOrEmpty<YList<Node>>(nodeSubstructures))
             {
                 return false;
             }

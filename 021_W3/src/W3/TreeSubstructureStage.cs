@@ -106,7 +106,7 @@ namespace W3
 				QNDg(graph);
 				return false;
 			}
-			if (treeNodeLists == null || CollectionOps.yR(treeNodeLists)) {
+			if (treeNodeLists == null || CollectionOps.IsNullOrEmpty(treeNodeLists)) {
 				return false;
 			}
 			System.Collections.Generic.ISet<Node> roots = null;

@@ -179,7 +179,7 @@ namespace W3
             {
                 OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, handler);
             }
-            if (!CollectionOps.yR<EdgeLabelObstacle>(handler.GetLabels()))
+            if (!CollectionOps.IsNullOrEmpty<EdgeLabelObstacle>(handler.GetLabels()))
             {
                 foreach (EdgeLabelObstacle labelObstacle in handler.GetLabels())
                 {
@@ -616,7 +616,7 @@ namespace W3
             IncrementalEdgeInfo info = jWyw(edge);
             EdgeSegmentItem[] segments = qWNy(edge);
             List<IPlaneObject> labels = info.yW5c();
-            if (labels != null && !CollectionOps.yR<IPlaneObject>(labels))
+            if (labels != null && !CollectionOps.IsNullOrEmpty<IPlaneObject>(labels))
             {
                 for (int i = 0; i < labels.Count; i++)
                 {
@@ -663,7 +663,7 @@ namespace W3
                     if (data != null)
                     {
                         List<int> invalidSegments = info.LWyd();
-                        if (invalidSegments != null && !CollectionOps.yR<int>(invalidSegments))
+                        if (invalidSegments != null && !CollectionOps.IsNullOrEmpty<int>(invalidSegments))
                         {
                             int lastIndex = edge.SegmentCount - 1;
                             int? first = null;
@@ -1023,7 +1023,7 @@ namespace W3
                             invalid.Add(segment);
                         }
                     }
-                    if (!CollectionOps.yR<EdgeSegmentItem>(invalid))
+                    if (!CollectionOps.IsNullOrEmpty<EdgeSegmentItem>(invalid))
                     {
                         List<int> indices = new List<int>(invalid.Count);
                         for (int i = 0; i < invalid.Count; i++)

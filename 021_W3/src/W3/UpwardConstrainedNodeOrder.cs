@@ -43,7 +43,7 @@ foreach(Edge edge in current.Edges){Node neighbor=edge.Opposite(current);int ind
 W2TS=false;
 // When no candidate has N2To at or below 0, no node can be placed, which is reported as a directed
 // cycle.
-while(!CollectionOps.yR<Node>(i2Ti)&&!W2TS){dNS8(X2rE,K2r3);if(CollectionOps.yR<Node>(K2r3)){dNS8(i2Ti,K2r3);}if(CollectionOps.yR<Node>(K2r3)){throw new Exception(
+while(!CollectionOps.IsNullOrEmpty<Node>(i2Ti)&&!W2TS){dNS8(X2rE,K2r3);if(CollectionOps.IsNullOrEmpty<Node>(K2r3)){dNS8(i2Ti,K2r3);}if(CollectionOps.IsNullOrEmpty<Node>(K2r3)){throw new Exception(
 "UpwardGT: Graph contains a directed circle");}FNSP(i2Ti,K2r3,X2rE,order);}
 }
 // Nodes are gathered in reverse, so the list is flipped at the end.

@@ -53,7 +53,7 @@ namespace W3 {
       foreach (Edge edge in mergedEdges) {
         List<EQJ> labels = U2Vl[edge];
         // if there was no edge data for the edge then we can skip the edge while processing the labels
-        if (labels != null && !CollectionOps.yR<EQJ>(labels)) {
+        if (labels != null && !CollectionOps.IsNullOrEmpty<EQJ>(labels)) {
           YList<Edge> labelPath = graph.GetEdgeList(edge);
           if (labelPath != null) {
             // Masked pieces are removed first, so that labels are only put on edges that stay in
@@ -91,7 +91,7 @@ namespace W3 {
       List<EQJ> baseLabels = U2Vl[baseEdge];
       // An empty path or no labels leaves the mapping unchanged. With one edge, that edge gets the
       // full label list.
-      if (baseLabels == null || CollectionOps.yR<EQJ>(baseLabels) || labelEdges.Length == 0) {
+      if (baseLabels == null || CollectionOps.IsNullOrEmpty<EQJ>(baseLabels) || labelEdges.Length == 0) {
         return;
       }
       if (labelEdges.Length == 1) {

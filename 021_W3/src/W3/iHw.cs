@@ -1125,7 +1125,7 @@ namespace W3 {
 				}
 			}
 
-			if(!CollectionOps.yR(processDatas)) {
+			if(!CollectionOps.IsNullOrEmpty(processDatas)) {
 				abortController.Check();
 				HKR();
 
@@ -1427,7 +1427,7 @@ namespace W3 {
 			// One pass is enough for a single port; otherwise up to five passes, since moving one
 			// port can free space for another.
 			int numP = 2 > (problems.Count + orthogonalEndDir.Count) ? 1 : 5;
-			for(int i = 0; i < numP && ((!CollectionOps.yR(problems) || !CollectionOps.yR(orthogonalEndDir))); i++) {
+			for(int i = 0; i < numP && ((!CollectionOps.IsNullOrEmpty(problems) || !CollectionOps.IsNullOrEmpty(orthogonalEndDir))); i++) {
 				this.RelocatePorts(problems, true);
 				this.RelocatePorts(orthogonalEndDir, false);
 			}
@@ -2018,7 +2018,7 @@ namespace W3 {
 
 		private void AddStraightCurve(Edge e, PointD v0, PointD v1, EdgeSubpath seg, List<CurveGroup> re, int d) {
 			CurveGroup inter = new CurveGroup(seg, null);
-			PointD fo = CollectionOps.yR(re) ? v0 : re[re.Count - 1].GetEnd();
+			PointD fo = CollectionOps.IsNullOrEmpty(re) ? v0 : re[re.Count - 1].GetEnd();
 			CurveSegment r = new CurveSegment(e, CreateLine(fo, v1), seg);
 			inter.Add(r, d);
 			re.Add(inter);
@@ -2091,7 +2091,7 @@ namespace W3 {
 				i[0]++;
 			}
 			// null tells the caller to fall back to a single-bend curve.
-			return (CollectionOps.yR(inter.curves) == false) ? inter : null;
+			return (CollectionOps.IsNullOrEmpty(inter.curves) == false) ? inter : null;
 		}
 
 		public bool tKY(Edge edge) {

@@ -392,7 +392,7 @@ namespace W3
 				}
 			}
 			List<NodeArrowLabel> list2 = nodeLabelData.q7LT(node);
-			if (list2 != null && !CollectionOps.yR<NodeArrowLabel>(list2))
+			if (list2 != null && !CollectionOps.IsNullOrEmpty<NodeArrowLabel>(list2))
 			{
 				foreach (NodeArrowLabel item2 in list2)
 				{

@@ -463,7 +463,7 @@ namespace zaldaNia.Layout.Graph
 				return TimeSpan.MaxValue;
 			}
 
-			if (!W3.CollectionOps.yR<TimeSpan>(stopAtoms))
+			if (!W3.CollectionOps.IsNullOrEmpty<TimeSpan>(stopAtoms))
 			{
 				return W3.SequenceEnds.KmJ<TimeSpan>(stopAtoms);
 			}

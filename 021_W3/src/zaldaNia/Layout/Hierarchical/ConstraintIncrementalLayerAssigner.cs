@@ -301,7 +301,7 @@ namespace zaldaNia.Layout.Hierarchical
             if (noLayerConstraints && additionalEdgeWeights == null)
             {
                 // A non-bitwise or is used, so both operands are always evaluated.
-                if (CollectionOps.yR(nodesToLayout) | createLayers)
+                if (CollectionOps.IsNullOrEmpty(nodesToLayout) | createLayers)
                 {
                     AssignWithCoreAssigner(graph, layoutContext);
                 }

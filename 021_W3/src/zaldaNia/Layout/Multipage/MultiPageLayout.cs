@@ -811,7 +811,7 @@ namespace zaldaNia.Layout.Multipage
       bool done = true;
       // Any successful join may change which pages are small, so the list is rebuilt and scanned
       // again.
-      while (done && !CollectionOps.yR(smallPages))
+      while (done && !CollectionOps.IsNullOrEmpty(smallPages))
       {
         done = false;
 
@@ -906,7 +906,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       bool done = true;
-      while (done && !CollectionOps.yR(smallPages))
+      while (done && !CollectionOps.IsNullOrEmpty(smallPages))
       {
         done = false;
 
@@ -2213,7 +2213,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private LayoutGraph MergeGraphs(List<LayoutGraph> graphs, HashSet<Node> markedNodes, YList<Edge> changedEdges, YList<Node> obsoleteNodes)
     {
-      if (CollectionOps.yR(graphs))
+      if (CollectionOps.IsNullOrEmpty(graphs))
       {
         return null;
       }

@@ -627,7 +627,7 @@ namespace zaldaNia.Layout.Partial
         // routed against that group.
         pLayoutGraph.Remove(expandedNodeGroup);
       }
-      if (!CollectionOps.yR(ownRouteEdgesDescriptors))
+      if (!CollectionOps.IsNullOrEmpty(ownRouteEdgesDescriptors))
       {
         router.RouteEdges(ownRouteEdgesDescriptors, this, null, MonotonicPathRestrictions.None);
       }

@@ -1399,7 +1399,7 @@ namespace zaldaNia.Layout.Router
                 }
             }
 
-            if (!W3.CollectionOps.yR(singleEdgeGroups)) {
+            if (!W3.CollectionOps.IsNullOrEmpty(singleEdgeGroups)) {
                 data.MapToExistingPorts(block);
                 RouteEdges(graph, W3.TimeLimitClock.Start(), edgeCosts);
                 data.MapToExistingPorts(null);
@@ -1470,8 +1470,8 @@ namespace zaldaNia.Layout.Router
             var sharedEdgesWithSameSourceAndTarget = W3.MWR5.LWRY(graph, routingData, joiningEquivalences);
             var resolvedNodePortModel = W3.MWR5.lWRO(graph, routingData);
 
-            if (!W3.CollectionOps.yR(sharedEdgesWithSameSourceAndTarget) || !resolvedNodePortModel.RyI() ||
-                !W3.CollectionOps.yR(edgeLabelDataList)) {
+            if (!W3.CollectionOps.IsNullOrEmpty(sharedEdgesWithSameSourceAndTarget) || !resolvedNodePortModel.RyI() ||
+                !W3.CollectionOps.IsNullOrEmpty(edgeLabelDataList)) {
                 var groupingView = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 var preparationConfiguration = new PathSearchConfiguration(graph, groupingView, this);
 

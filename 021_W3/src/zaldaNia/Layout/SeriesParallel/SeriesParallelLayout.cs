@@ -812,7 +812,7 @@ namespace zaldaNia.Layout.SeriesParallel
             }
 
             num = 0;
-            while (!W3.CollectionOps.yR<Node>(linkedList))
+            while (!W3.CollectionOps.IsNullOrEmpty<Node>(linkedList))
             {
                 Node current = W3.CollectionOps.HM(linkedList);
                 // The root has no incoming edge, so it is the only node whose parent is not
