@@ -322,7 +322,7 @@ namespace W3
 				List<PointD> recResults1 = Simplify(pointList, first, index, epsilon);
 				List<PointD> recResults2 = Simplify(pointList, index, last, epsilon);
 				CollectionOps.jO(resultList, recResults1);
-				CollectionOps.HM(resultList);
+				CollectionOps.RemoveLast(resultList);
 				CollectionOps.jO(resultList, recResults2);
 
 			} else {

@@ -409,7 +409,7 @@ namespace W3
 				// The split point ends the head and starts the tail, so one copy is dropped before
 				// the tail is appended.
 				CollectionOps.jO<PointD>(result, head);
-				CollectionOps.HM<PointD>(result);
+				CollectionOps.RemoveLast<PointD>(result);
 				CollectionOps.jO<PointD>(result, tail);
 			}
 			else

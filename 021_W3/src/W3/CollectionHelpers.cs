@@ -14,7 +14,7 @@ namespace W3
     internal static bool IsNullOrEmpty<T>(IEnumerable<T> items) => items == null || !items.Any();
 
     /// <summary>Removes the last element and returns it (the callers use their lists as stacks).</summary>
-    internal static T HM<T>(IList<T> items)
+    internal static T RemoveLast<T>(IList<T> items)
     {
       T last = items[items.Count - 1];
       items.RemoveAt(items.Count - 1);

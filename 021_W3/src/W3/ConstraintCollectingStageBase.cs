@@ -809,7 +809,7 @@ namespace W3
 					// lines up with the offsets array.
 					for (int i = 1; i <= tail; i++)
 					{
-						CollectionOps.HM(wrappedNodes);
+						CollectionOps.RemoveLast(wrappedNodes);
 					}
 
 					layout.AddRelativePositionConstraint(this.owner.cXlM(pivot), wrappedNodes, offsets, this.orientation);

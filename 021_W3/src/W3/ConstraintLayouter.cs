@@ -976,7 +976,7 @@ namespace W3
 
             for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
             {
-                reference = CollectionOps.HM(knownNodes);
+                reference = CollectionOps.RemoveLast(knownNodes);
             }
 
             if (!IsUnknown(reference) && !IsEmpty(knownNodes))

@@ -630,7 +630,7 @@ namespace W3
 			// at the root.
 			HeapItem last = items.G39(items.S3H() - 1);
 			Swap(min, last);
-			CollectionOps.HM(items);
+			CollectionOps.RemoveLast(items);
 			SiftDown(last);
 			return min;
 		}
@@ -996,7 +996,7 @@ namespace W3
 			pending.K3x(rootFrame);
 			while (!pending.q3k())
 			{
-				TreeFrame frame = CollectionOps.HM(pending);
+				TreeFrame frame = CollectionOps.RemoveLast(pending);
 				if (frame != rootFrame)
 				{
 					AddVariable(frame.variable);
@@ -1024,7 +1024,7 @@ namespace W3
 			pending.K3x(rootFrame);
 			while (!pending.q3k())
 			{
-				TreeFrame frame = CollectionOps.HM(pending);
+				TreeFrame frame = CollectionOps.RemoveLast(pending);
 				if (frame != rootFrame)
 				{
 					postOrder.K3x(frame);
@@ -1034,7 +1034,7 @@ namespace W3
 			}
 			while (!postOrder.q3k())
 			{
-				TreeFrame frame = CollectionOps.HM(postOrder);
+				TreeFrame frame = CollectionOps.RemoveLast(postOrder);
 				TreeFrame parent = frame.parent;
 				// Example: a right child with subtree derivative 4 gives its edge a multiplier of
 				// 4. A left child with the same sum gives -4.
@@ -1079,7 +1079,7 @@ namespace W3
 			// cleared so the shared list starts empty next time.
 			while (!pending.q3k() && pathSearchVisitor.found == null)
 			{
-				TreeFrame frame = CollectionOps.HM(pending);
+				TreeFrame frame = CollectionOps.RemoveLast(pending);
 				pathSearchVisitor.current = frame;
 				pathSearchVisitor.target = to;
 				frame.variable.VisitNeighbors(frame.parentVariable, pathSearchVisitor);

@@ -91,7 +91,7 @@ namespace W3 {
       // again.
       while (!CollectionOps.IsNullOrEmpty<Edge>(pending))
       {
-        Edge current = CollectionOps.HM<Edge>(pending);
+        Edge current = CollectionOps.RemoveLast<Edge>(pending);
         Edge reverse = reverseEdges[current];
         if (!onHull[current.Index] && !onHull[reverse.Index])
         {

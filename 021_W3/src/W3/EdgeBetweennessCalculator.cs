@@ -168,7 +168,7 @@ namespace W3
                     }
                     else
                     {
-                        list[num2] = CollectionOps.HM<Node>(list);
+                        list[num2] = CollectionOps.RemoveLast<Node>(list);
                     }
                 }
                 return yList;

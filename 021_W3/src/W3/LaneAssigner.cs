@@ -464,7 +464,7 @@ namespace W3 {
 				W3.ArrayList <W3.LaneAssigner.Range> pending = new W3.ArrayList <W3.LaneAssigner.Range>();
 				pending.K3x(range);
 				while (!pending.q3k()) {
-					W3.LaneAssigner.Range current = W3.CollectionOps.HM<W3.LaneAssigner.Range>(pending);
+					W3.LaneAssigner.Range current = W3.CollectionOps.RemoveLast<W3.LaneAssigner.Range>(pending);
 					W3.LaneAssigner.Range overlap = ranges[current];
 					if (overlap != null) {
 						W3.LaneAssigner.Range[] parts = current.Subtract(overlap);

@@ -188,9 +188,9 @@ namespace W3
 				// stacks must stay in step for the paired pops below.
 				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(collAux1))
 				{
-					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
-					EmbedderGraphNode m2 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
-					zaldaNia.Layout.Graph.Edge mainEdge = CollectionOps.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
+					EmbedderGraphNode m1 = CollectionOps.RemoveLast<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m2 = CollectionOps.RemoveLast<EmbedderGraphNode>(collAux1);
+					zaldaNia.Layout.Graph.Edge mainEdge = CollectionOps.RemoveLast<zaldaNia.Layout.Graph.Edge>(mainEdges);
 					
 					if (m1.dNSQ() == - 1)
 					{
@@ -321,7 +321,7 @@ namespace W3
 				collAux1.Add(nodes[n]);
 				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(collAux1))
 				{
-					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m1 = CollectionOps.RemoveLast<EmbedderGraphNode>(collAux1);
 					foreach (EmbedderEdge ndEdge in m1.U2GH())
 					{
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
@@ -956,7 +956,7 @@ namespace W3
 				
 				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(nodecollAux1))
 				{
-					EmbedderGraphNode m1 = CollectionOps.HM<EmbedderGraphNode>(nodecollAux1);
+					EmbedderGraphNode m1 = CollectionOps.RemoveLast<EmbedderGraphNode>(nodecollAux1);
 					int sign = traversed[m1.dNSQ()];
 					if (sign < 0)
 						m1.x2od().n2oU();

@@ -300,7 +300,7 @@ namespace W3
                 List<PointD> list1 = ClosenessCut(fittedbeziers, first, maxi, d);
                 List<PointD> list2 = ClosenessCut(fittedbeziers, maxi, last, d);
                 CollectionOps.jO(result, list1);
-                CollectionOps.HM(result);
+                CollectionOps.RemoveLast(result);
                 CollectionOps.jO(result, list2);
             }
             else

@@ -1356,7 +1356,7 @@ namespace W3
 			pending.Add(group);
 			while (!CollectionOps.IsNullOrEmpty<SegmentBundle>(pending))
 			{
-				SegmentBundle current = CollectionOps.HM<SegmentBundle>(pending);
+				SegmentBundle current = CollectionOps.RemoveLast<SegmentBundle>(pending);
 				foreach (EdgeSegmentCell member in current.GetMembers())
 				{
 					if (member.GetEdge() != null)

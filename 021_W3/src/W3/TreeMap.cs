@@ -655,7 +655,7 @@ namespace W3
 			list.Add(start);
 			while (list.Count > 0)
 			{
-				Node node = CollectionOps.HM<Node>(list);
+				Node node = CollectionOps.RemoveLast<Node>(list);
 				// Both reference and Equals checks are made; this lets a null value match a node
 				// storing null.
 				if (object.ReferenceEquals(node.GetValue(), value) || object.Equals(node.GetValue(), value))
@@ -1350,7 +1350,7 @@ namespace W3
 					}
 					else
 					{
-						node = CollectionOps.HM<Node>(list);
+						node = CollectionOps.RemoveLast<Node>(list);
 						// Nodes are added to the front of the pending list in ascending order, and
 						// MoveNext takes from that list; the two helper calls together must hand
 						// back nodes in ascending key order.

@@ -138,7 +138,7 @@ namespace W3
 				}
 				while (S.Count != 0)
 				{
-					Node w = CollectionOps.HM(S);
+					Node w = CollectionOps.RemoveLast(S);
 					List<object> temp_list3 = pred[w];
 					for (int i = temp_list3.Count - 1; i >= 0; i--)
 					{
@@ -372,7 +372,7 @@ namespace W3
 				}
 				while (S.Count != 0)
 				{
-					Node w = CollectionOps.HM(S);
+					Node w = CollectionOps.RemoveLast(S);
 					List<object> temp_list8 = pred[w];
 					for (int i = temp_list8.Count - 1; i >= 0; i--)
 					{

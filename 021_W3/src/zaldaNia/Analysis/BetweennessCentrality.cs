@@ -142,7 +142,7 @@ namespace zaldaNia.Analysis
                     // Nodes are taken off S in the reverse order of their discovery, so every node
                     // farther from s has already passed its dependency to its predecessors before
                     // this node's own dependency is read.
-                    Node w = CollectionOps.HM(S);
+                    Node w = CollectionOps.RemoveLast(S);
                     IList<object> l = preds[w];
                     for (int p = l.Count; p != 0; p--)
                     {
@@ -473,7 +473,7 @@ namespace zaldaNia.Analysis
                 // Step 3: Accumulation
                 while (S.Count != 0)
                 {
-                    Node w = CollectionOps.HM(S);
+                    Node w = CollectionOps.RemoveLast(S);
                     IList<object> l = preds[w];
                     // With the edge stored, undirected mode still works: Opposite gives the
                     // predecessor whether w is the target or the source of the edge.
@@ -837,7 +837,7 @@ namespace zaldaNia.Analysis
                 // Step 3: Accumulation
                 while (S.Count != 0)
                 {
-                    Node w = CollectionOps.HM(S);
+                    Node w = CollectionOps.RemoveLast(S);
                     IList<object> l = preds[w];
                     for (int p = l.Count - 1; p >= 0; p--)
                     {
@@ -1075,7 +1075,7 @@ namespace zaldaNia.Analysis
                 // Step 3: Accumulation
                 while (S.Count != 0)
                 {
-                    Node w = CollectionOps.HM(S);
+                    Node w = CollectionOps.RemoveLast(S);
                     IList<object> l = preds[w];
                     for (int p = l.Count - 1; p >= 0; p--)
                     {

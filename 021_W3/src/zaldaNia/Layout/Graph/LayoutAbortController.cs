@@ -424,7 +424,7 @@ namespace zaldaNia.Layout.Graph
 
 		internal TimeSpan maxElapsedStopTime()
 		{
-			return W3.CollectionOps.HM<TimeSpan>(stopAtoms);
+			return W3.CollectionOps.RemoveLast<TimeSpan>(stopAtoms);
 		}
 
 		internal TimeSpan timeToStopTime()

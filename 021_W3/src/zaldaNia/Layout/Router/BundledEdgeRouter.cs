@@ -482,7 +482,7 @@ namespace zaldaNia.Layout.Router {
                 result.AddRange(firstPoints);
                 // The split point ends the first half and starts the second half, so one copy is
                 // removed before the halves are joined.
-                CollectionOps.HM<MutablePoint>(result);
+                CollectionOps.RemoveLast<MutablePoint>(result);
                 result.AddRange(lastPoints);
             } else {
                 result.Add(points[first]);

@@ -814,7 +814,7 @@ namespace zaldaNia.Layout.SeriesParallel
             num = 0;
             while (!W3.CollectionOps.IsNullOrEmpty<Node>(linkedList))
             {
-                Node current = W3.CollectionOps.HM(linkedList);
+                Node current = W3.CollectionOps.RemoveLast(linkedList);
                 // The root has no incoming edge, so it is the only node whose parent is not
                 // decremented.
                 if (current != root)
