@@ -321,9 +321,9 @@ namespace W3
 			if (dmax > epsilon) {
 				List<PointD> recResults1 = Simplify(pointList, first, index, epsilon);
 				List<PointD> recResults2 = Simplify(pointList, index, last, epsilon);
-				CollectionOps.jO(resultList, recResults1);
+				CollectionOps.AddAll(resultList, recResults1);
 				CollectionOps.RemoveLast(resultList);
-				CollectionOps.jO(resultList, recResults2);
+				CollectionOps.AddAll(resultList, recResults2);
 
 			} else {
 				resultList.Add(pointList[first]);

@@ -408,9 +408,9 @@ namespace W3
 				var tail = Simplify(points, splitIndex, end, tolerance);
 				// The split point ends the head and starts the tail, so one copy is dropped before
 				// the tail is appended.
-				CollectionOps.jO<PointD>(result, head);
+				CollectionOps.AddAll<PointD>(result, head);
 				CollectionOps.RemoveLast<PointD>(result);
-				CollectionOps.jO<PointD>(result, tail);
+				CollectionOps.AddAll<PointD>(result, tail);
 			}
 			else
 			{

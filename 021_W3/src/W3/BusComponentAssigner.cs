@@ -1813,7 +1813,7 @@ namespace W3
 								{
 									labelsToMove = new System.Collections.Generic.List<EQJ>();
 								}
-								CollectionOps.jO(labelsToMove, labels);
+								CollectionOps.AddAll(labelsToMove, labels);
 							}
 						}
 					}
@@ -2180,7 +2180,7 @@ namespace W3
 					{
 						collected = new System.Collections.Generic.List<EQJ>();
 					}
-					CollectionOps.jO(collected, partLabels);
+					CollectionOps.AddAll(collected, partLabels);
 				}
 				// All part labels go to the third part, index 2, and the other parts are cleared.
 				// Edges with fewer than three parts, or with no labels, are left untouched.

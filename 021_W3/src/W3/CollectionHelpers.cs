@@ -22,7 +22,7 @@ namespace W3
     }
 
     /// <summary>Adds all items to the collection.</summary>
-    internal static void jO<T>(ICollection<T> target, IEnumerable<T> items)
+    internal static void AddAll<T>(ICollection<T> target, IEnumerable<T> items)
     {
       foreach (T item in items)
       {
@@ -42,7 +42,7 @@ namespace W3
     }
 
     /// <summary>Adds all items to the end of the list.</summary>
-    internal static void jO<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
+    internal static void AddAll<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
 
     /// <summary>A HasNext/Next iterator over the list.</summary>
     internal static IForwardIterator<T> O8<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);

@@ -51,7 +51,7 @@ namespace W3
                     List<LayoutPortCandidate> sourceEdgeCandidates = sourceList;
                     if (sourceEdgeCandidates != null && !CollectionUtil.IsNullOrEmpty(sourceEdgeCandidates))
                     {
-                        CollectionOps.jO(sourceCandidates, sourceEdgeCandidates);
+                        CollectionOps.AddAll(sourceCandidates, sourceEdgeCandidates);
                     }
                     IEnumerable<LayoutPortCandidate> targetEnumerable = data.GetPortCandidates(edge,false);
                     List<LayoutPortCandidate> targetList;
@@ -66,7 +66,7 @@ namespace W3
                     List<LayoutPortCandidate> targetEdgeCandidates = targetList;
                     if (targetEdgeCandidates != null && !CollectionUtil.IsNullOrEmpty(targetEdgeCandidates))
                     {
-                        CollectionOps.jO(targetCandidates, targetEdgeCandidates);
+                        CollectionOps.AddAll(targetCandidates, targetEdgeCandidates);
                     }
                 }
                 else if (HasNodePortCandidates(edge, nodePortCandidates))

@@ -235,7 +235,7 @@ namespace W3
                         bestPath.Add(connecting);
                         List<Edge> path = paths[connectingIndex];
                         path.Clear();
-                        CollectionOps.jO(path, bestPath);
+                        CollectionOps.AddAll(path, bestPath);
                         bestWeight += edgeWeights[connecting];
                         weights[connectingIndex] = bestWeight;
                     }
@@ -251,8 +251,8 @@ namespace W3
                         int upperEdgeIndex = upperEdge.Index;
                         List<Edge> tail = paths[upperEdgeIndex];
                         List<Edge> combined = new List<Edge>(bestPath.Count + tail.Count);
-                        CollectionOps.jO(combined, bestPath);
-                        CollectionOps.jO(combined, tail);
+                        CollectionOps.AddAll(combined, bestPath);
+                        CollectionOps.AddAll(combined, tail);
                         candidatePaths[upperEdgeIndex] = combined;
                         candidateWeights[upperEdgeIndex] = bestWeight + weights[upperEdgeIndex];
                     }

@@ -1082,7 +1082,7 @@ namespace W3
                     neighborsConsistent = false;
                 }
                 List<PartitionCell> neighbors = new List<PartitionCell>(data.FinalNeighbors.Count + data.PendingNeighbors.S3H());
-                CollectionOps.jO(neighbors, data.FinalNeighbors);
+                CollectionOps.AddAll(neighbors, data.FinalNeighbors);
                 for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
                 {
                     neighbors.Add(data.PendingNeighbors.G39(i));

@@ -156,7 +156,7 @@ namespace W3 {
             // runs that have cell descriptors in cellInfo.
             if (isTentative && cellInfo != null) {
                 ArrayList<GridLineConstraint> suggestedPortDir = CreateGridConstraints(grid.Rows.Count, grid.Columns.Count, orientation);
-                CollectionOps.jO<IConstraintLayoutNode>(graph, suggestedPortDir);
+                CollectionOps.AddAll<IConstraintLayoutNode>(graph, suggestedPortDir);
             }
 
             var graphManager = new ConstraintLayouter(graph, abortController);

@@ -299,9 +299,9 @@ namespace W3
                 // lists without duplicating it.
                 List<PointD> list1 = ClosenessCut(fittedbeziers, first, maxi, d);
                 List<PointD> list2 = ClosenessCut(fittedbeziers, maxi, last, d);
-                CollectionOps.jO(result, list1);
+                CollectionOps.AddAll(result, list1);
                 CollectionOps.RemoveLast(result);
-                CollectionOps.jO(result, list2);
+                CollectionOps.AddAll(result, list2);
             }
             else
             {

@@ -52,12 +52,12 @@ namespace W3
                         // receives the other and is kept.
                         if (RouterField.IsInsertedEdge(originalEdge))
                         {
-                            CollectionOps.jO(list2, list);
+                            CollectionOps.AddAll(list2, list);
                             U2Vl[edge2] = list2;
                         }
                         else
                         {
-                            CollectionOps.jO(list, list2);
+                            CollectionOps.AddAll(list, list2);
                             U2Vl[edge2] = list;
                         }
                     }

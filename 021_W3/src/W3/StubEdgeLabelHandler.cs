@@ -546,13 +546,13 @@ namespace W3
 				List<EQJ> oldLeftList = SynthesizedEdgesMapField[oldLeftEdge];
 				if (oldLeftList != null)
 				{
-					CollectionOps.jO<EQJ>(list, oldLeftList);
+					CollectionOps.AddAll<EQJ>(list, oldLeftList);
 					SynthesizedEdgesMapField[oldLeftEdge] = null;
 				}
 				List<EQJ> oldRightList = SynthesizedEdgesMapField[oldRightEdge];
 				if (oldRightList != null)
 				{
-					CollectionOps.jO<EQJ>(list, oldRightList);
+					CollectionOps.AddAll<EQJ>(list, oldRightList);
 					SynthesizedEdgesMapField[oldRightEdge] = null;
 				}
 				// Both new edges share the same list instance, so a change through one is seen
@@ -653,7 +653,7 @@ namespace W3
 			if (stubs.Length == 2)
 			{
 				this.U2Vl[stubs[0]] = noLabels;
-				CollectionOps.jO<EQJ>(end, begin);
+				CollectionOps.AddAll<EQJ>(end, begin);
 				this.U2Vl[stubs[1]] = end;
 			}
 			else
@@ -914,7 +914,7 @@ namespace W3
 					}
 					else
 					{
-						CollectionOps.jO<EQJ>(joinedLabels, labels);
+						CollectionOps.AddAll<EQJ>(joinedLabels, labels);
 					}
 				}
 			}

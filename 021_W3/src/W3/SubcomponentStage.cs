@@ -1596,12 +1596,12 @@ namespace W3
             List<ComponentConnectingEdge> connections = new List<ComponentConnectingEdge>();
             if (outgoing != null)
             {
-                CollectionOps.jO(connections, outgoing);
+                CollectionOps.AddAll(connections, outgoing);
             }
 
             if (incoming != null)
             {
-                CollectionOps.jO(connections, incoming);
+                CollectionOps.AddAll(connections, incoming);
             }
 
             SideConnector?[] connectors = new SideConnector[4];

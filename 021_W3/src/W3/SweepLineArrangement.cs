@@ -147,7 +147,7 @@ namespace W3
 				{
 					// The pair loops cover every ordered pair, including a segment paired with
 					// itself, and both (a,b) and (b,a).
-					CollectionOps.jO<SegmentStruct>(list, y.startingSegments);
+					CollectionOps.AddAll<SegmentStruct>(list, y.startingSegments);
 					for (int i = 0; i < list.Count; i++)
 					{
 						SegmentStruct segmentStruct = list[i];

@@ -118,7 +118,7 @@ namespace W3 {
       if (labelEdges.Length == 2) {
 
         U2Vl[labelEdges[0]] = sourceEdgeLabels;
-        CollectionOps.jO(middleEdgeLabels, targetEdgeLabels);
+        CollectionOps.AddAll(middleEdgeLabels, targetEdgeLabels);
         U2Vl[labelEdges[1]] = middleEdgeLabels;
       } else {
         // source edge

@@ -1115,7 +1115,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Leftover side-free candidates go to the bottom list for out-edges.
             if (additionalFixedCandidates.tRP != 0)
             {
-                W3.CollectionOps.jO<LayoutPortCandidate>(assignmentLists[2], additionalFixedCandidates);
+                W3.CollectionOps.AddAll<LayoutPortCandidate>(assignmentLists[2], additionalFixedCandidates);
             }
 
             for (int i = 0; i < assignmentLists.Length; i++)

@@ -1163,12 +1163,12 @@ namespace zaldaNia.Layout.Multipage
             layoutContext.GetNodeInfo(original).Rank = 0;
             Node proxy = ExtractNode(page, original);
             List<LayoutGraph> parts = new List<LayoutGraph>();
-            CollectionOps.jO(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
+            CollectionOps.AddAll(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
             agqZ(page);
             Ygqb(page);
             // Both the extracted part and the original page may still be too large; each is split
             // until it fits.
-            CollectionOps.jO(parts, SplitRecursively(page, data.GetNodeId()));
+            CollectionOps.AddAll(parts, SplitRecursively(page, data.GetNodeId()));
             if (data.ClusterId != null)
             {
               LayoutGraph originalPage = layoutContext.GetPageNode(data.GetNodeId()).Graph;
@@ -1190,8 +1190,8 @@ namespace zaldaNia.Layout.Multipage
               MergePages(parts, TimeSpan.MaxValue, false, false, 2);
             }
 
-            CollectionOps.jO(pageGraphs, parts);
-            CollectionOps.jO(createdPages, parts);
+            CollectionOps.AddAll(pageGraphs, parts);
+            CollectionOps.AddAll(createdPages, parts);
           }
         }
       }
@@ -1211,7 +1211,7 @@ namespace zaldaNia.Layout.Multipage
         JoinNeighborPages(false, pages);
         cgtz(pages);
         DissolveConnectors(pages, GetRemainingTime());
-        CollectionOps.jO(pageGraphs, pages);
+        CollectionOps.AddAll(pageGraphs, pages);
       }
     }
 
@@ -1375,14 +1375,14 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph newGraph1 = CopySubgraph(graph, parts[0], true);
       agqZ(newGraph1);
       Ygqb(newGraph1);
-      CollectionOps.jO(result, SplitByConnectors(newGraph1, original, originalId));
+      CollectionOps.AddAll(result, SplitByConnectors(newGraph1, original, originalId));
 
       LayoutGraph newGraph2 = CopySubgraph(graph, parts[1], true);
       agqZ(newGraph2);
       Ygqb(newGraph2);
       // The second half is split relative to the new proxy; the proxy node itself is passed in the
       // id position.
-      CollectionOps.jO(result, SplitByConnectors(newGraph2, original, proxy));
+      CollectionOps.AddAll(result, SplitByConnectors(newGraph2, original, proxy));
 
       return result;
     }
@@ -1452,12 +1452,12 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph newGraph1 = CopySubgraph(graph, parts[0], true);
       agqZ(newGraph1);
       Ygqb(newGraph1);
-      CollectionOps.jO(result, SplitRecursively(newGraph1, originalId));
+      CollectionOps.AddAll(result, SplitRecursively(newGraph1, originalId));
 
       LayoutGraph newGraph2 = CopySubgraph(graph, parts[1], true);
       agqZ(newGraph2);
       Ygqb(newGraph2);
-      CollectionOps.jO(result, SplitRecursively(newGraph2, proxy));
+      CollectionOps.AddAll(result, SplitRecursively(newGraph2, proxy));
 
       return result;
     }
