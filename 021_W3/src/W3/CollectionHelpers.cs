@@ -45,7 +45,7 @@ namespace W3
     internal static void AddAll<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
 
     /// <summary>A HasNext/Next iterator over the list.</summary>
-    internal static IForwardIterator<T> O8<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
+    internal static IForwardIterator<T> ForwardIterator<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
 
     /// <summary>Removes each of the items from the target once.</summary>
     internal static void hG<T>(ICollection<T> target, IEnumerable<T> items)

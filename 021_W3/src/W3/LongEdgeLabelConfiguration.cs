@@ -347,7 +347,7 @@ namespace W3
     {
       var atSource = true;
       var atTarget = true;
-      var iterator = CollectionOps.O8<EQJ>(this.labels);
+      var iterator = CollectionOps.ForwardIterator<EQJ>(this.labels);
       // Iteration stops early once both flags are false, since the result can only be AtCenter
       // then.
       while (iterator.HasNext && atSource && atTarget)

@@ -1156,7 +1156,7 @@ namespace zaldaNia.Layout.Hierarchical
                 ApplyCandidate(outEdges[outIndex++], candidate, true, layoutContext);
             }
 
-            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.CollectionOps.O8<LayoutPortCandidate>(assignmentLists[3]);
+            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.CollectionOps.ForwardIterator<LayoutPortCandidate>(assignmentLists[3]);
             while (rightEnumerator.HasNext && outIndex < outEdges.Length)
             {
                 ApplyCandidate(outEdges[outIndex++], rightEnumerator.Next(), true, layoutContext);
