@@ -48,7 +48,7 @@ namespace W3
     internal static IForwardIterator<T> ForwardIterator<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
 
     /// <summary>Removes each of the items from the target once.</summary>
-    internal static void hG<T>(ICollection<T> target, IEnumerable<T> items)
+    internal static void RemoveAll<T>(ICollection<T> target, IEnumerable<T> items)
     {
       foreach (T item in items.ToList())
       {

@@ -492,7 +492,7 @@ namespace W3
                         remaining.Clear();
                         continue;
                     }
-                    CollectionOps.hG(remaining, handled);
+                    CollectionOps.RemoveAll(remaining, handled);
                 }
             }
         }

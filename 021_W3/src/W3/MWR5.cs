@@ -316,7 +316,7 @@ namespace W3
         }
         else
         {
-          CollectionOps.hG(portOptimizationInfoList, selectedPortOptimizationInfo);
+          CollectionOps.RemoveAll(portOptimizationInfoList, selectedPortOptimizationInfo);
         }
       }
     }
