@@ -71,7 +71,7 @@ namespace W3
   internal static class ArrayOps
   {
     /// <summary>Compares two numbers: negative, zero or positive.</summary>
-    internal static int nWQ(double a, double b) => a.CompareTo(b);
+    internal static int Compare(double a, double b) => a.CompareTo(b);
 
     /// <summary>An array of <paramref name="rows"/> arrays of <paramref name="columns"/> elements each.</summary>
     internal static T[][] yWq<T>(int rows, int columns)

@@ -336,7 +336,7 @@ namespace zaldaNia.Layout
         internal static int CompareValues(
             double a, double b)
         {
-            return W3.ArrayOps.nWQ(a, b);
+            return W3.ArrayOps.Compare(a, b);
         }
 
         private void AddEnumToString(

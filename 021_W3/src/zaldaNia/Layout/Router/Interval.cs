@@ -276,7 +276,7 @@ public sealed class Interval
 
     var that = (Interval)other;
 
-    // Bounds are compared through ArrayOps.nWQ rather than with the == operator.
+    // Bounds are compared through ArrayOps.Compare rather than with the == operator.
     if (Compare(that.Maximum, Maximum) != 0)
     {
       return false;
@@ -293,6 +293,6 @@ public sealed class Interval
 
   private static int Compare(double a, double b)
   {
-    return W3.ArrayOps.nWQ(a, b);
+    return W3.ArrayOps.Compare(a, b);
   }
 }
