@@ -283,7 +283,7 @@ namespace W3
 		private static double[][] Multiply(double[][] left, double[][] right) {
 			// The result has as many rows as left and as many columns as right; the left column
 			// count must equal the right row count.
-			double[][] result = ArrayOps.yWq<double>(left.Length, right[0].Length);
+			double[][] result = ArrayOps.NewJaggedArray<double>(left.Length, right[0].Length);
 			for (int i = 0; i < left.Length; i++) {
 				for (int j = 0; j < right[0].Length; j++) {
 					result[i][j] = 0;

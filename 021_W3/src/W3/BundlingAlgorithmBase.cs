@@ -368,7 +368,7 @@ namespace W3
 		{
 			// The result is a left-rows by right-columns matrix; left's column count must equal
 			// right's row count.
-			var result = ArrayOps.yWq<double>(left.Length, right[0].Length);
+			var result = ArrayOps.NewJaggedArray<double>(left.Length, right[0].Length);
 			for (var row = 0; row < left.Length; row++)
 			{
 				for (var column = 0; column < right[0].Length; column++)

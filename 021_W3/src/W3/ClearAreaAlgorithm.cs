@@ -1874,7 +1874,7 @@ namespace W3
 			}
 			LayoutGrid.Row[] rows = grid.GetRows().ToArray();
 			LayoutGrid.Column[] columns = grid.GetColumns().ToArray();
-			Node[][] nodes = ArrayOps.yWq<Node>(columns.Length + 1, rows.Length + 1);
+			Node[][] nodes = ArrayOps.NewJaggedArray<Node>(columns.Length + 1, rows.Length + 1);
 			for (int row = 0; row <= rows.Length; row++)
 			{
 				double y = row < rows.Length ? rows[row].Position : rows[row - 1].Position + rows[row - 1].Height;

@@ -17,7 +17,7 @@ namespace W3
 			int nodeCount = graph.Nodes.Count;
 			// Fills an all-pairs distance matrix whose row and column order matches the graph's
 			// node order, which is why rows are matched to nodes with a cursor.
-			double[][] distances = ArrayOps.yWq<double>(nodeCount, nodeCount);
+			double[][] distances = ArrayOps.NewJaggedArray<double>(nodeCount, nodeCount);
 			ShortestPaths.SXky(graph, directed, costs, distances);
 			ICursor<Node> cursor = graph.Create_Node_Cursor();
 			for (int row = 0; row != nodeCount; row++) {

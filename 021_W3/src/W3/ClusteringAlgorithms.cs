@@ -914,7 +914,7 @@ namespace W3
 
                 // The matrix is n by n and the distance function is called n squared times,
                 // including each node with itself.
-                double[][] dists = ArrayOps.yWq<double>(nodeCount, nodeCount);
+                double[][] dists = ArrayOps.NewJaggedArray<double>(nodeCount, nodeCount);
 
                 // compute distance matrix
                 int counter = 0;

@@ -48,7 +48,7 @@ namespace W3
         /// </summary>
         internal static double[][] CountClusterEdges(zaldaNia.Layout.Graph.Edge[] edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> clusterIds, int clusterCount)
         {
-            double[][] counts = ArrayOps.yWq<double>(2, clusterCount);
+            double[][] counts = ArrayOps.NewJaggedArray<double>(2, clusterCount);
             for (int index = 0; index < edges.Length; index++)
             {
                 zaldaNia.Layout.Graph.Edge edge = edges[index];

@@ -74,7 +74,7 @@ namespace W3
     internal static int Compare(double a, double b) => a.CompareTo(b);
 
     /// <summary>An array of <paramref name="rows"/> arrays of <paramref name="columns"/> elements each.</summary>
-    internal static T[][] yWq<T>(int rows, int columns)
+    internal static T[][] NewJaggedArray<T>(int rows, int columns)
     {
       var result = new T[rows][];
       for (int i = 0; i < rows; i++)

@@ -262,7 +262,7 @@ namespace W3 {
     private Node[][] CreateNodeMatrix(LayoutGraph graph, int[] index2Row, int[] index2Column, DenseRowsAndColumns rowsColumns) {
       // Two extra rows and columns form the border ring that CreateBoundaryNodes and the corner
       // nodes fill. Original nodes are shifted by +1 into the interior.
-      Node[][] nodes = ArrayOps.yWq<Node>(rowsColumns.wXCw.Length + 2, rowsColumns.FXCj.Length + 2);
+      Node[][] nodes = ArrayOps.NewJaggedArray<Node>(rowsColumns.wXCw.Length + 2, rowsColumns.FXCj.Length + 2);
       foreach (Node node in graph.Nodes) {
         int rowIndex = index2Row[node.Index];
         int columnIndex = index2Column[node.Index];
@@ -541,7 +541,7 @@ namespace W3 {
 
       // Cells are the faces between grid lines, so there is one fewer in each direction than grid
       // lines: (rows + 2) - 1 = rows + 1.
-      cells = ArrayOps.yWq<FaceCell>(rowsColumns.wXCw.Length + 1, rowsColumns.FXCj.Length + 1);
+      cells = ArrayOps.NewJaggedArray<FaceCell>(rowsColumns.wXCw.Length + 1, rowsColumns.FXCj.Length + 1);
 
       // for each face of the planar embedding
       foreach (IList<Dart> face in embedding.Faces) {

@@ -93,7 +93,7 @@ namespace W3
 			int[] nodeIndexToTopo=ComputeSortedOutEdges(graph);
 			Node[] topo=TopologicalSorting.SortByOrder(graph,nodeIndexToTopo).ToArray();
 			int size=nodeIndexToTopo.Length;
-			bool[][] isReachable=ArrayOps.yWq<bool>(size,size);
+			bool[][] isReachable=ArrayOps.NewJaggedArray<bool>(size,size);
 			bool[] visited=new bool[size];
 			bool[] markedTransitiveEdges;
 			if (transitiveEdges != null)
@@ -365,7 +365,7 @@ namespace W3
 					topoChain[topo2Indices[n.Index]] = r;
 				}
 			}
-			firstReachable=ArrayOps.yWq<int>(chains.Length,topoChain.Length);
+			firstReachable=ArrayOps.NewJaggedArray<int>(chains.Length,topoChain.Length);
 			for (int i = 0; i < chains.Length; i++)
 			{
 				for (int j = 0; j < topoChain.Length; j++)

@@ -94,7 +94,7 @@ namespace W3
         /// </summary>
         private double ComputeModularity(zaldaNia.Layout.Graph.Edge[] edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> clusterIds, int clusterCount, bool directed)
         {
-            double[][] edgeCounts = ArrayOps.yWq<double>(clusterCount, clusterCount);
+            double[][] edgeCounts = ArrayOps.NewJaggedArray<double>(clusterCount, clusterCount);
             int edgeCount = edges.Length;
             double trace, productSum;
             if (directed)

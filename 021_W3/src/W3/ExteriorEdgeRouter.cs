@@ -103,8 +103,8 @@ namespace W3
 			YList<Edge> result = null;
 			if (segments.Count != 0)
 			{
-				double[][] weights = ArrayOps.yWq<double>(count, count);
-				YList<Edge>[][] edgeLists = ArrayOps.yWq<YList<Edge>>(count, count);
+				double[][] weights = ArrayOps.NewJaggedArray<double>(count, count);
+				YList<Edge>[][] edgeLists = ArrayOps.NewJaggedArray<YList<Edge>>(count, count);
 				CrossingHandler handler = new CrossingHandler(weights, edgeLists, indexMapping);
 				OverlapSweep.ReportOverlaps<IPlaneObject>(segments, handler);
 				if (handler.HasCrossings())

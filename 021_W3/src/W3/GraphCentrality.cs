@@ -20,7 +20,7 @@ namespace W3
       }
 
       int nodeCount = graph.Nodes.Count;
-      double[][] shortestPaths = ArrayOps.yWq<double>(nodeCount, nodeCount);
+      double[][] shortestPaths = ArrayOps.NewJaggedArray<double>(nodeCount, nodeCount);
       ShortestPaths.SXky(graph, useInEdges, weightArray, shortestPaths);
 
       // The cursor follows the graph's node order, which must match the row order of

@@ -74,7 +74,7 @@ internal sealed class GridCellAssigner
 
     private void Run(LayoutGraph graph, int rowCount, int columnCount, IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors, IMapper<Node, int> rowIndices, IMapper<Node, int?> columnIndices, TimeSpan duration)
     {
-        var grid = ArrayOps.yWq<Node>(rowCount, columnCount);
+        var grid = ArrayOps.NewJaggedArray<Node>(rowCount, columnCount);
         maximumDuration = duration;
         startTime = TimeLimitClock.Start();
         abortController = graph.Context.LayoutAbortController;
@@ -84,7 +84,7 @@ internal sealed class GridCellAssigner
         // The fixed seed makes repeated runs on the same graph produce the same grid.
         var random = new RandomSource(42L);
         double bestCost = double.MaxValue;
-        var bestGrid = ArrayOps.yWq<Node>(rowCount, columnCount);
+        var bestGrid = ArrayOps.NewJaggedArray<Node>(rowCount, columnCount);
         var nodes = graph.Collect_All_Nodes();
         Node[] movableNodes = GetMovableNodes(nodes, cellDescriptors);
         for (int round = 0; round < 20; round++)

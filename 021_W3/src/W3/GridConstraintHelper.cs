@@ -48,7 +48,7 @@ namespace W3
 
       // The cell matrix is allocated here but filled only by Initialize, because subclasses create
       // the cells through the abstract factory methods.
-      cells = ArrayOps.yWq<Cell>(RowCount, columnCount);
+      cells = ArrayOps.NewJaggedArray<Cell>(RowCount, columnCount);
     }
 
     protected int RowCount

@@ -1194,7 +1194,7 @@ namespace W3
         LayoutGraphGrouping layoutGraphGrouping = LayoutGraphGrouping.CreateReadOnlyView(graph);
         // Duplicate references from the same descriptor are allowed. Two different descriptors
         // claiming one cell is rejected.
-        LayoutGrid.CellDescriptor[][] array = ArrayOps.yWq<LayoutGrid.CellDescriptor>(grid.GetColumns().Count, grid.GetRows().Count);
+        LayoutGrid.CellDescriptor[][] array = ArrayOps.NewJaggedArray<LayoutGrid.CellDescriptor>(grid.GetColumns().Count, grid.GetRows().Count);
         IMapper<Node, LayoutGrid.CellDescriptor> mapper = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
         foreach (Node node in graph.Nodes)
         {

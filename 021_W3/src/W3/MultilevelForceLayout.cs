@@ -593,7 +593,7 @@ namespace W3
 			positionX = new double[nodeCount];
 			positionY = new double[nodeCount];
 			CalculateNeighborhoodSizes();
-			neighborhoods = ArrayOps.yWq<Neighborhood>(nodeCount, levelCount);
+			neighborhoods = ArrayOps.NewJaggedArray<Neighborhood>(nodeCount, levelCount);
 			for (int c = 0; c < nodeCount; ++c)
 			{
 				heat[c] = GetInitialHeat();

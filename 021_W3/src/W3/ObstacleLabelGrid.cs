@@ -38,7 +38,7 @@ namespace W3
                     planeObjects.Add(cell);
                 }
             }
-            bool[][] occupied = ArrayOps.yWq<bool>(columnCount, rowCount);
+            bool[][] occupied = ArrayOps.NewJaggedArray<bool>(columnCount, rowCount);
             // The handler only writes into occupied, indexed [column][row]; the layout of the
             // array must match GetOccupiedSpan.
             OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));

@@ -253,7 +253,7 @@ namespace W3
         }
         private static double[][] Multiply(double[][] A, double[][] B)
         {
-            double[][] result = ArrayOps.yWq<double>(A.Length, B[0].Length);
+            double[][] result = ArrayOps.NewJaggedArray<double>(A.Length, B[0].Length);
             for (int i = 0; i < A.Length; i++)
             {
                 for (int j = 0; j < B[0].Length; j++)

@@ -139,7 +139,7 @@ namespace W3 {
             // The matrix has 2·E rows and columns for E edges. Row and column e stand for the
             // upward segments of edge e, and e + E for its downward segments. Only the lower
             // triangle (row > column) is ever written or read.
-            sbyte[][] constraints = ArrayOps.yWq<sbyte>(graph.Edges.Count * 2, graph.Edges.Count * 2);
+            sbyte[][] constraints = ArrayOps.NewJaggedArray<sbyte>(graph.Edges.Count * 2, graph.Edges.Count * 2);
             CollectOrderConstraints(graph, constraints);
             // Constraints are gathered a second time with the graph mirrored right to left, into
             // the same matrix. Both passes add their votes to the same counters, so a pair's final

@@ -9,12 +9,12 @@ namespace W3
 
 		public SegmentMatrix(int size)
 		{
-			values = ArrayOps.yWq<int>(size, size);
+			values = ArrayOps.NewJaggedArray<int>(size, size);
 		}
 
 		public SegmentMatrix(int rows, int columns)
 		{
-			values = ArrayOps.yWq<int>(rows, columns);
+			values = ArrayOps.NewJaggedArray<int>(rows, columns);
 		}
 
 		public void p2BL(int row, int column, int value)

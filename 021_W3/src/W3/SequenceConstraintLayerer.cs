@@ -1272,10 +1272,10 @@ namespace W3
           }
           if (useReachabilityMatrix) {
             double[] trans = new double[constraintGraph.Edges.Count];
-            double[][] distances = ArrayOps.yWq<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
+            double[][] distances = ArrayOps.NewJaggedArray<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
             ArrayOps.SWw(trans, 1.0);
             ShortestPaths.SXky(constraintGraph, true, trans, distances);
-            reachability = ArrayOps.yWq<bool>(distances.Length, distances.Length);
+            reachability = ArrayOps.NewJaggedArray<bool>(distances.Length, distances.Length);
             for (int i = 0; i < reachability.Length; ++i) {
               for (int j = 0; j < reachability[i].Length; ++j) {
                 reachability[i][j] = !double.IsInfinity(distances[i][j]);

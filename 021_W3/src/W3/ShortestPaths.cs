@@ -367,8 +367,8 @@ namespace W3
             zaldaNia.Layout.Graph.Node[] ends = new zaldaNia.Layout.Graph.Node[2];
             ends[0] = source;
             ends[1] = sink;
-            double[][] dists = ArrayOps.yWq<double>(2, graph.Nodes.Count);
-            zaldaNia.Layout.Graph.Edge[][] preds = ArrayOps.yWq<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
+            double[][] dists = ArrayOps.NewJaggedArray<double>(2, graph.Nodes.Count);
+            zaldaNia.Layout.Graph.Edge[][] preds = ArrayOps.NewJaggedArray<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
             SortedPriorityQueue[] queues = new SortedPriorityQueue [2]; queues[0] = new SortedPriorityQueue(graph.Nodes.Count);
             queues[1] = new SortedPriorityQueue(graph.Nodes.Count);
             queues[0].Add(ends[0], 0d);
