@@ -875,7 +875,7 @@ namespace W3
       }
       else
       {
-        ArrayOps.RWj(inDegreeCounters, 0);
+        ArrayOps.Fill(inDegreeCounters, 0);
         nodeQueue.YgP();
       }
 

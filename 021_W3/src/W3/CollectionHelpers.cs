@@ -85,7 +85,7 @@ namespace W3
     }
 
     /// <summary>Sets every element of the array to the value.</summary>
-    internal static void RWj<T>(T[] array, T value) => Array.Fill(array, value);
+    internal static void Fill<T>(T[] array, T value) => Array.Fill(array, value);
 
     /// <summary>Sets every element of the array to the value.</summary>
     internal static void SWw<T>(T[] array, T value) => Array.Fill(array, value);

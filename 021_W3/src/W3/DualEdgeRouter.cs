@@ -159,7 +159,7 @@ namespace W3 {
       }
       // Every dual edge costs 1 by default, so the shortest path equals the number of crossings.
       // Custom costs from edgeCosts, or from the crossing-cost data, replace these values.
-      ArrayOps.RWj(this.edgeLengths, 1);
+      ArrayOps.Fill(this.edgeLengths, 1);
       if (this.edgeCosts != null) {
         foreach (Edge primalEdge in this.graphData.GetGraph().Edges){
           Edge dualEdge = dual.GetDualEdge(primalEdge);

@@ -1235,7 +1235,7 @@ namespace W3
             // first. It stays empty whenever end is not reached from start.
             path.Clear();
             var distances = new int[graph.Nodes.Count];
-            ArrayOps.RWj(distances, -1);
+            ArrayOps.Fill(distances, -1);
             distances[start.Index] = 0;
             var predecessors = new Node[graph.Nodes.Count];
             // Nodes that come before start in this order are skipped, so only nodes from start

@@ -562,7 +562,7 @@ namespace W3
         ShuffleEdges(gi, random);
         // All positions are reset to 0 after the shuffle so the strategy begins with no
         // carried-over order.
-        ArrayOps.RWj(gi.SequenceIndices, 0);
+        ArrayOps.Fill(gi.SequenceIndices, 0);
       }
 
       IComparer<Edge> normalOutEdgeComparer = swimlaneDescriptor.o7jZ(new EdgeOrderComparers.UnknownSideNeutralComparer(gi.PrimaryFlags), false, random);

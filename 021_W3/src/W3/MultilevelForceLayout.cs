@@ -980,7 +980,7 @@ namespace W3
 			int g;
 			int selectedCount = 0;
 			int[] result = new int[count + 1];
-			ArrayOps.RWj(result, -1);
+			ArrayOps.Fill(result, -1);
 			RingQueue<zaldaNia.Layout.Graph.Node> covered = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count);
 			RingQueue<zaldaNia.Layout.Graph.Node> queue = new RingQueue<zaldaNia.Layout.Graph.Node>(layoutGraph.Nodes.Count + radius + 1);
 			int[] positions = new int[layoutGraph.Nodes.Count];

@@ -303,7 +303,7 @@ namespace W3 {
       edgeLevels = new int[graph.Edges.Count];
       // Edges whose endpoints lie in different levels keep -1, so every level is charged against
       // them.
-      ArrayOps.RWj(edgeLevels, -1);
+      ArrayOps.Fill(edgeLevels, -1);
       for (int levelIndex = 0; levelIndex < levels.Count; levelIndex++) {
         System.Collections.Generic.List<zaldaNia.Layout.Graph.Node> level = levels[levelIndex];
         zaldaNia.Geometry.RectD bounds = GetLevelBounds(graph, level);

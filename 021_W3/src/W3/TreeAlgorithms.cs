@@ -489,7 +489,7 @@ namespace W3 {
             int[] degs = new int[tree.Nodes.Count];
             // degs serves as the subtree size array of ComputeWeightsRecursive; every entry is
             // written before it is read.
-            ArrayOps.RWj(degs, -1); //-1 is the filler!
+            ArrayOps.Fill(degs, -1); //-1 is the filler!
             // This reverses edges of the graph in place. They must be reversed back before
             // returning, otherwise the caller's graph stays modified.
             YList<Edge> normalDirEdges = GetTreeEdges(tree, start);

@@ -1283,7 +1283,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             result.Clear();
             int[] distance = new int[graph.Nodes.Count];
-            ArrayOps.RWj(distance, -1);
+            ArrayOps.Fill(distance, -1);
             distance[source.Index] = 0;
             Node[] predecessors = new Node[graph.Nodes.Count];
             // Nodes are walked in topological order starting at the source, so every predecessor

@@ -143,7 +143,7 @@ namespace zaldaNia.Layout.Hierarchical
 			}
 			int[] edgeWeights = new int[graph.Edges.Count];
 			// Every edge gets weight 1 in the tightening.
-			W3.ArrayOps.RWj(edgeWeights, 1);
+			W3.ArrayOps.Fill(edgeWeights, 1);
 			int height = W3.RankAssignment.IXtV(graph, nodeLayers, edgeWeights);
 			foreach (Node node in graph.Nodes)
 			{
