@@ -214,7 +214,7 @@ namespace W3
 			if (cost > 0.0)
 			{
 				// Adds the cost to every exit entry; entries are untouched when the cost is zero.
-				ArrayOps.SWw(costs, cost);
+				ArrayOps.SetAll(costs, cost);
 			}
 		}
 

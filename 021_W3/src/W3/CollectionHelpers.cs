@@ -88,7 +88,7 @@ namespace W3
     internal static void Fill<T>(T[] array, T value) => Array.Fill(array, value);
 
     /// <summary>Sets every element of the array to the value.</summary>
-    internal static void SWw<T>(T[] array, T value) => Array.Fill(array, value);
+    internal static void SetAll<T>(T[] array, T value) => Array.Fill(array, value);
 
     /// <summary>Sorts the list stably by the comparison.</summary>
     internal static void dI<T>(IList<T> list, Comparison<T> comparison)

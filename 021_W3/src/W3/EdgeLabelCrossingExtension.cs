@@ -49,7 +49,7 @@ namespace W3
 			double value = GetEdgeLabelCrossingCost(targetCell, entrance.Cell);
 			if (value > 0)
 			{
-				ArrayOps.SWw(distances, value);
+				ArrayOps.SetAll(distances, value);
 			}
 		}
 	

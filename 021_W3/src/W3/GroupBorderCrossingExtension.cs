@@ -96,7 +96,7 @@ namespace W3
 
       if (crossingCosts > 0)
       {
-        ArrayOps.SWw(previousCrossingCost, crossingCosts);
+        ArrayOps.SetAll(previousCrossingCost, crossingCosts);
       }
     }
 

@@ -93,7 +93,7 @@ namespace W3 {
                 cost = minDistanceCost;
             }
             if (cost > 0) {
-                ArrayOps.SWw(costs, cost);
+                ArrayOps.SetAll(costs, cost);
             }
         }
 

@@ -204,7 +204,7 @@ namespace W3 {
         private void CalculateStraightSpaceIntervals(CellEntrance firstEntrance, OrthogonalInterval[] crossingIntervals, EdgeCellInfo[] crossCellInfos, bool[] exceptions, double[] costs) {
             calculatableSpaceIntervals.Clear();
 
-            ArrayOps.SWw(costs, 0d);
+            ArrayOps.SetAll(costs, 0d);
             double edgeIntervalSize = firstEntrance.EnterInterval.Size;
             for (int i = 0; i < crossingIntervals.Length; i++) {
                 // Only narrowing straight crossings without an exception qualify; for example an
@@ -223,7 +223,7 @@ namespace W3 {
             }
             int n = calculatableSpaceIntervals.Count;
             int m = n + 1;
-            ArrayOps.SWw(subIntervalInfoBuffer, 0d);
+            ArrayOps.SetAll(subIntervalInfoBuffer, 0d);
             OrthogonalInterval[] additionalSpaceIntervals = GetBufferIntervalBuffer(m);
             for (int j = 0; j < n; j++) {
                 additionalSpaceIntervals[j] = calculatableSpaceIntervals[j];
@@ -236,7 +236,7 @@ namespace W3 {
             
             EdgeCellInfo subCellInfo = entrance.PreviousEdgeCellInfo;
             while (subCellInfo != null) {
-                ArrayOps.SWw(sourceBorderIntervalCosts, 0d);
+                ArrayOps.SetAll(sourceBorderIntervalCosts, 0d);
                 this.CalculateCellIntervalCosts(subCellInfo.Cell, additionalSpaceIntervals, entrance.Intervals, null, sourceBorderIntervalCosts);
                 // Subtracting the enter interval's cost charges only the extra penalty a narrower
                 // interval would add in that cell: a candidate that is blocked where the enter

@@ -66,7 +66,7 @@ namespace W3
 			double num = CalculateCrossingCost(entrance, nextCell);
 			if (num > 0.0)
 			{
-				ArrayOps.SWw(costs, num);
+				ArrayOps.SetAll(costs, num);
 			}
 		}
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)

@@ -24,7 +24,7 @@ namespace W3
 			double num = CalculateLabelCrossingCost(nextCell, entrance.Cell);
 			if (num > 0.0)
 			{
-				ArrayOps.SWw(costs, num);
+				ArrayOps.SetAll(costs, num);
 			}
 		}
 		protected internal override double CalculateHeuristicCosts(CellEntrance entrance)

@@ -141,7 +141,7 @@ namespace W3
             if (considerNodeToEdgeDistance && ViolatesNodeToEdgeDistance(entrance, exitCell, null))
                 cost = nodeToEdgeDistanceCost;
             if (cost > 0)
-                ArrayOps.SWw(enterAndExitCosts, cost);
+                ArrayOps.SetAll(enterAndExitCosts, cost);
         }
 
         protected override double CalculateCosts(CellEntrance entrance, PartitionCell exitCell, OrthogonalInterval enterInterval,

@@ -4,7 +4,7 @@ namespace W3 {
             double cost = GetObstacleCost(entrance, cell);
             // Costs are only touched when some obstacle actually adds cost.
             if (cost > 0d) {
-                ArrayOps.SWw(costs, cost);
+                ArrayOps.SetAll(costs, cost);
             }
         }
         private double GetObstacleCost(zaldaNia.Layout.Router.CellEntrance entrance, zaldaNia.Layout.Router.PartitionCell cell) {

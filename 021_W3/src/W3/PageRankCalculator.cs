@@ -246,7 +246,7 @@ namespace W3
             }
             int count = graph.Nodes.Count;
             double num1 = 1.0;
-            ArrayOps.SWw(ranks, num1);
+            ArrayOps.SetAll(ranks, num1);
             return count;
         }
 
@@ -331,7 +331,7 @@ namespace W3
                     return produce;
                 }
             }
-            ArrayOps.SWw(produce, 1.0);
+            ArrayOps.SetAll(produce, 1.0);
             return produce;
         }
 
@@ -343,7 +343,7 @@ namespace W3
           double[] transitionWeights,
           double[] resetDistribution)
         {
-            ArrayOps.SWw(nextRanks, 0.0);
+            ArrayOps.SetAll(nextRanks, 0.0);
             int count = graph.Nodes.Count;
             // The undamped part of the total, split evenly per node before the reset weights are
             // applied.

@@ -776,7 +776,7 @@ namespace W3
 			}
 			else
 			{
-				ArrayOps.SWw(this.enterCosts, 0.0);
+				ArrayOps.SetAll(this.enterCosts, 0.0);
 			}
 			this.CalculateEnterCosts(a, b, array2, array3, c, this.enterCosts, this.maxCosts);
 			for (int j = 0; j < array2.Length; j++)
@@ -932,7 +932,7 @@ namespace W3
 			}
 			for (int i = 0; i < this.GetExtensions().Count; i++)
 			{
-				ArrayOps.SWw(this.extensionCosts, 0.0);
+				ArrayOps.SetAll(this.extensionCosts, 0.0);
 				PathSearchExtension pathSearchExtension = this.GetExtensions()[i];
 				pathSearchExtension.CalculateAllCosts(a, b, c, d, this.extensionCosts, h);
 				bool flag = true;

@@ -1273,7 +1273,7 @@ namespace W3
           if (useReachabilityMatrix) {
             double[] trans = new double[constraintGraph.Edges.Count];
             double[][] distances = ArrayOps.NewJaggedArray<double>(constraintGraph.Nodes.Count, constraintGraph.Nodes.Count);
-            ArrayOps.SWw(trans, 1.0);
+            ArrayOps.SetAll(trans, 1.0);
             ShortestPaths.SXky(constraintGraph, true, trans, distances);
             reachability = ArrayOps.NewJaggedArray<bool>(distances.Length, distances.Length);
             for (int i = 0; i < reachability.Length; ++i) {

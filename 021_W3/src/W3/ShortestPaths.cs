@@ -883,7 +883,7 @@ namespace W3
         [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
         {
             double[] costs = new double[graph.Edges.Count];
-            ArrayOps.SWw(costs, 1d);
+            ArrayOps.SetAll(costs, 1d);
             return costs;
     }
     [zaldaNia.Annotations.NotNull]
@@ -970,7 +970,7 @@ namespace W3
       {
         if (defaultValue != 0.0)
         {
-                    ArrayOps.SWw(array, defaultValue);      
+                    ArrayOps.SetAll(array, defaultValue);      
         }
       }
       return array;

@@ -52,7 +52,7 @@ namespace W3
 			// Infinity marks a node not yet reached. Negative infinity marks a node already in the
 			// tree, so no cost can replace its edge.
 			double[] bestCosts = new double[graph.Nodes.Count];
-			ArrayOps.SWw(bestCosts, double.PositiveInfinity);
+			ArrayOps.SetAll(bestCosts, double.PositiveInfinity);
 			Edge[] bestEdges = new Edge[graph.Nodes.Count];
 			foreach (Node node in graph.Nodes)
 			{

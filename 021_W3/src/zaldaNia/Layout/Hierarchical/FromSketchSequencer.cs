@@ -813,8 +813,8 @@ namespace zaldaNia.Layout.Hierarchical
 
             // upper starts at MaxValue and lower at MinValue, so the first min/max update always
             // wins. They also serve as "no real node in this layer" markers further down.
-            W3.ArrayOps.SWw(upper, double.MaxValue);
-            W3.ArrayOps.SWw(lower, double.MinValue);
+            W3.ArrayOps.SetAll(upper, double.MaxValue);
+            W3.ArrayOps.SetAll(lower, double.MinValue);
 
             for (int i = 0; i < layerCount; i++)
             {

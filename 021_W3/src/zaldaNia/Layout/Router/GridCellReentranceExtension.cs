@@ -45,7 +45,7 @@ namespace zaldaNia.Layout.Router
 			if (num > 0.0)
 			{
 				// The cost is added only when positive, so unaffected steps leave g untouched.
-				W3.ArrayOps.SWw(g, num);
+				W3.ArrayOps.SetAll(g, num);
 			}
 		}
 
