@@ -135,7 +135,7 @@ namespace W3
 				// may use any side has the same effect.
 				if (candidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(candidates))
 				{
-					ArrayOps.KWJ(freeEntryDirections, true);
+					ArrayOps.Fill(freeEntryDirections, true);
 					return;
 				}
 				using (IEnumerator<LayoutPortCandidate> enumerator = candidates.GetEnumerator())
@@ -145,7 +145,7 @@ namespace W3
 						LayoutPortCandidate candidate = enumerator.Current;
 						if (candidate.Side == PortSides.Any)
 						{
-							ArrayOps.KWJ(freeEntryDirections, true);
+							ArrayOps.Fill(freeEntryDirections, true);
 							return;
 						}
 						Direction? direction = ToEntryDirection(candidate.Side);

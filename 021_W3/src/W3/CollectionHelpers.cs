@@ -145,7 +145,7 @@ namespace W3
 
     internal static void mWx(float[] array, int from, int to) => Array.Sort(array, from, to - from);
 
-    internal static void KWJ(bool[] array, bool value) => Array.Fill(array, value);
+    internal static void Fill(bool[] array, bool value) => Array.Fill(array, value);
 
     internal static void vWT(sbyte[] array, sbyte value) => Array.Fill(array, value);
 

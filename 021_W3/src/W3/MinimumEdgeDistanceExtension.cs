@@ -119,7 +119,7 @@ namespace W3 {
             } else {
                 // Reused arrays must have their conflict flags reset, because
                 // IdentifyEdgeCellExceptions only sets flags and never clears them.
-                ArrayOps.KWJ(spaceConflict, false);
+                ArrayOps.Fill(spaceConflict, false);
             }
 
             ArrayList<OrthogonalInterval> additionalSourceIntervals = null;

@@ -380,7 +380,7 @@ namespace W3
 							job.Reset(info);
 							// closeNodes must be cleared for each node, because Compute marks that
 							// node's neighbors to exclude them from repulsion.
-							ArrayOps.KWJ(closeNodes, false);
+							ArrayOps.Fill(closeNodes, false);
 							job.Compute(closeNodes, vgN7);
 							ApplyMove(grouped, job);
 						}
