@@ -147,7 +147,7 @@ namespace W3
 
     internal static void Fill(bool[] array, bool value) => Array.Fill(array, value);
 
-    internal static void vWT(sbyte[] array, sbyte value) => Array.Fill(array, value);
+    internal static void Fill(sbyte[] array, sbyte value) => Array.Fill(array, value);
 
     /// <summary>Binary search in a sorted array: the index, or the complement of the insertion point.</summary>
     internal static int TWn(double[] array, double value) => Array.BinarySearch(array, value);

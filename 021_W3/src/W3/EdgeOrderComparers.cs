@@ -119,14 +119,14 @@ namespace W3 {
             if (sourceSideByEdge == null) {
                 sourceSideByEdge = new sbyte[layoutGraph.Edges.Count];
             }
-            ArrayOps.vWT(sourceSideByEdge, -2);
+            ArrayOps.Fill(sourceSideByEdge, -2);
             if (sourceAdjustments==null) {
                 sourceAdjustments = new int[layoutGraph.Edges.Count];
             }
             if (targetSideByEdge == null) {
                 targetSideByEdge = new sbyte[layoutGraph.Edges.Count];
             }
-            ArrayOps.vWT(targetSideByEdge, -2);
+            ArrayOps.Fill(targetSideByEdge, -2);
             if (targetAdjustments == null) {
                 targetAdjustments = new int[layoutGraph.Edges.Count];
             }
