@@ -59,7 +59,7 @@ namespace W3
             var comparison = new Comparison<Node>((x, y) => W3.IEnumerableExtensions.Compare(indexMapper[x], indexMapper[y]));
             // Sorting by index makes equal indices adjacent, so one linear pass can split the
             // nodes into groups.
-            ArrayOps.dI(nodes, comparison);
+            ArrayOps.StableSort(nodes, comparison);
 
             //split the sorted nodes into groups of equal index
             var componentScals = new YList<YList<Node>>();

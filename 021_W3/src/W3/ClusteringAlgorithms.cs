@@ -239,7 +239,7 @@ namespace W3
             YList<Edge>[] componentEdgeLists = W3.GraphConnectivity.GroupEdgesByComponent(graph, edgeState, componentsCount);
             // Lists are sorted by size, smallest first. A node shared by several components is
             // overwritten by each of them, so it ends up in the largest one.
-            ArrayOps.dI<YList<Edge>>(componentEdgeLists, (list1, list2) => list1.Count - list2.Count);
+            ArrayOps.StableSort<YList<Edge>>(componentEdgeLists, (list1, list2) => list1.Count - list2.Count);
 
             foreach (YList<Edge> list in componentEdgeLists)
             {

@@ -91,7 +91,7 @@ namespace W3
     internal static void SetAll<T>(T[] array, T value) => Array.Fill(array, value);
 
     /// <summary>Sorts the list stably by the comparison.</summary>
-    internal static void dI<T>(IList<T> list, Comparison<T> comparison)
+    internal static void StableSort<T>(IList<T> list, Comparison<T> comparison)
     {
       var items = new T[list.Count];
       list.CopyTo(items, 0);
@@ -103,12 +103,12 @@ namespace W3
     }
 
     /// <summary>Sorts the list stably by the comparison.</summary>
-    internal static void dI<T>(YList<T> list, Comparison<T> comparison) => list.Sort(comparison);
+    internal static void StableSort<T>(YList<T> list, Comparison<T> comparison) => list.Sort(comparison);
 
     /// <summary>Sorts the list stably by the comparer.</summary>
     internal static void EV<T, TKey>(IList<T> list, IComparer<TKey> comparer) where T : TKey
     {
-      dI(list, (a, b) => comparer.Compare(a, b));
+      StableSort(list, (a, b) => comparer.Compare(a, b));
     }
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparer.</summary>

@@ -24,7 +24,7 @@ namespace W3
     {
       T[] array = list.ToArray();
       // A null comparer falls back to the elements' IComparable ordering through ToComparison.
-      ArrayOps.dI<T>(array, IEnumerableExtensions.ToComparison<T>(comparer));
+      ArrayOps.StableSort<T>(array, IEnumerableExtensions.ToComparison<T>(comparer));
       for (int i = 0; i < array.Length; i++)
       {
         list[i] = array[i];
@@ -34,7 +34,7 @@ namespace W3
     public static void Sort<T>(IList<T> list, Comparison<T> comparison)
     {
       T[] array = list.ToArray();
-      ArrayOps.dI<T>(array, comparison);
+      ArrayOps.StableSort<T>(array, comparison);
       for (int i = 0; i < array.Length; i++)
       {
         list[i] = array[i];

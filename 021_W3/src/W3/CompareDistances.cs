@@ -204,7 +204,7 @@ namespace W3
 			cc.Center = GetCentroid(points);
 			// The vertices are sorted by angle around their centroid so that they form a convex
 			// polygon in order, which the shoelace sum requires.
-			ArrayOps.dI(points, new Comparison<PointD>(cc.Compare));
+			ArrayOps.StableSort(points, new Comparison<PointD>(cc.Compare));
 			return points;
 		}
 

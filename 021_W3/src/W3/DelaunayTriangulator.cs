@@ -14,7 +14,7 @@ namespace W3 {
     {
       NodeInfo[] points = data.GetNodeBuilders();
       // Points are sorted by x, then y. The sweep below relies on this order.
-      ArrayOps.dI<NodeInfo>(points, ComparePositions);
+      ArrayOps.StableSort<NodeInfo>(points, ComparePositions);
       double lastX = double.MinValue;
       double lastY = double.MinValue;
       for (int i = 0; i < points.Length; i++)

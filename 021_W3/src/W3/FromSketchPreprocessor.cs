@@ -134,7 +134,7 @@ namespace W3
             comparer.owner = this;
             // The comparer puts group nodes first and sorts the rest by lower bound, so every
             // group sits before firstNonGroup. The layer sweep relies on that ascending order.
-            ArrayOps.dI(nodes, new Comparison<Node>(comparer.Compare));
+            ArrayOps.StableSort(nodes, new Comparison<Node>(comparer.Compare));
             int firstNonGroup = IndexOfFirstNonGroup(nodes, comparer.grouping);
             int layer;
             double upperBound;
@@ -313,7 +313,7 @@ namespace W3
             // lie in consecutive layers. Chaining each neighbour pair therefore fixes the whole
             // layering. Groups sort first because their index is -1, and the loop starts after
             // them.
-            ArrayOps.dI(children, new Comparison<Node>(comparers.CompareLayers));
+            ArrayOps.StableSort(children, new Comparison<Node>(comparers.CompareLayers));
             int firstNonGroup = IndexOfFirstNonGroup(children, comparers.grouping);
             // Starting at firstNonGroup + 1 makes children[i - 1] always a non-group node.
             for (int i = firstNonGroup + 1; i < children.Length; i++)
@@ -359,7 +359,7 @@ namespace W3
             // Sorting by x makes the left-to-right scan add sequence constraints in the drawn
             // order. Groups use their leftmost descendant x, and on equal x the shallower node
             // goes first.
-            ArrayOps.dI(children, new Comparison<Node>(comparers.CompareX));
+            ArrayOps.StableSort(children, new Comparison<Node>(comparers.CompareX));
             for (int l = 0; l < children.Length; l++)
             {
                 Node child = children[l];

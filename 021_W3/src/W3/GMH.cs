@@ -78,7 +78,7 @@ namespace W3
     internal static ArrayList<AlignmentLine> RM9(ArrayList<AlignmentLine> lines, bool byX)
     {
       var sorted = new ArrayList<AlignmentLine>(lines);
-      ArrayOps.dI(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
+      ArrayOps.StableSort(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
       return sorted;
     }
 

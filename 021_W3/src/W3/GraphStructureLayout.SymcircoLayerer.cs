@@ -483,7 +483,7 @@ namespace W3
       }
 
       // Sorting by score puts preferred nodes (-1) first, then nodes with the closest neighbours.
-      ArrayOps.dI<Node>(nodes, (n1, n2) => IEnumerableExtensions.Compare(scores[n1], scores[n2]));
+      ArrayOps.StableSort<Node>(nodes, (n1, n2) => IEnumerableExtensions.Compare(scores[n1], scores[n2]));
       int selected = 0;
       for (int i = 0; i < count; i++)
       {

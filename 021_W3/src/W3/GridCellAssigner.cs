@@ -310,7 +310,7 @@ internal sealed class GridCellAssigner
         layout.ApplyLayout(graph);
         // Nodes are ordered by layer, then by in-degree minus out-degree. A node with no layer
         // index sorts as layer 0.
-        ArrayOps.dI<Node>(nodes, (Node first, Node second) =>
+        ArrayOps.StableSort<Node>(nodes, (Node first, Node second) =>
         {
             int? firstLayer = layerIndices[first];
             int? secondLayer = layerIndices[second];

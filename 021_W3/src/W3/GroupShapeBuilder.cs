@@ -160,7 +160,7 @@ namespace W3
 					angle = ((!(angle >= 6.283185307179586)) ? angle : (angle - 6.283185307179586));
 					entry2.Angle = angle;
 				}
-				ArrayOps.dI(angles, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Angle, o2.Angle));
+				ArrayOps.StableSort(angles, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Angle, o2.Angle));
 				nodes = new YList<Node>();
 				for (int k = 0; k < angles.Length; k++)
 				{

@@ -1816,11 +1816,11 @@ namespace W3
         {
             if (horizontal)
             {
-                ArrayOps.dI(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
+                ArrayOps.StableSort(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
             }
             else
             {
-                ArrayOps.dI(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
+                ArrayOps.StableSort(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
             }
         }
 

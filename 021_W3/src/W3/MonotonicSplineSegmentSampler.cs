@@ -385,7 +385,7 @@ namespace W3
 				// back, because other sorts rely on its default state.
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByMinimum;
 				comparer.CompareGroupsFirst = false;
-				ArrayOps.dI(minSortedSegments, comparer.Compare);
+				ArrayOps.StableSort(minSortedSegments, comparer.Compare);
 				comparer.CompareGroupsFirst = true;
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByCenter;
 			}
@@ -395,7 +395,7 @@ namespace W3
 				Array.Copy(segments, 0, maxSortedSegments, 0, segmentCount);
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByMaximum;
 				comparer.CompareGroupsFirst = false;
-				ArrayOps.dI(maxSortedSegments, comparer.Compare);
+				ArrayOps.StableSort(maxSortedSegments, comparer.Compare);
 				comparer.CompareGroupsFirst = true;
 				comparer.Order = zaldaNia.Layout.Internal.IntervalOrder.ByCenter;
 			}

@@ -51,7 +51,7 @@ namespace W3
                 entry.aNxN = angle;
             }
 
-            ArrayOps.dI<ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode>(entries, (ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o1, ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
+            ArrayOps.StableSort<ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode>(entries, (ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o1, ShapeArrangementConstraint.PeripheryShapeConstraint.AngularNode o2) => IEnumerableExtensions.Compare(o2.aNxN, o1.aNxN));
             wgP7 = new YList<Node>();
             for (int i = 0; i < entries.Length; i++)
             {

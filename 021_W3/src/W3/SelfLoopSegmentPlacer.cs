@@ -265,7 +265,7 @@ namespace W3
 
          // Events are processed in position order. A component ends exactly where the count of
          // open intervals falls back to zero.
-         ArrayOps.dI(events, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
+         ArrayOps.StableSort(events, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Position, o2.Position));
 
          int openCount = 0;
          bool useMarkers = !CollectionUtil.K7e(markedObjects);
@@ -666,7 +666,7 @@ namespace W3
                   // Sorts by segment type and span first, then by the layered value. Later passes
                   // rely on M7Q3 segments coming first and W7Ql segments last in each component.
                   ArrayOps.EV(component, segmentComparer);
-                  ArrayOps.dI(component, byPosition);
+                  ArrayOps.StableSort(component, byPosition);
                   components.Add(component);
                }
             }

@@ -303,7 +303,7 @@ namespace W3
           if (sequenceConstraintNodeList.Count >= 2) {
             Node[] nodes = sequenceConstraintNodeList.ToArray();
             if (callback.positions != null) {
-              ArrayOps.dI(nodes, callback.CompareByPositions);
+              ArrayOps.StableSort(nodes, callback.CompareByPositions);
             }
             nodeLists.K3x(nodes);
             

@@ -285,7 +285,7 @@ namespace zaldaNia.Analysis.Aggregation
 						Node[] nodes = graph.Collect_All_Nodes();
 						// Sorts by descending rank, so the first entries are the highest ranked
 						// nodes.
-						W3.ArrayOps.dI(nodes, (first, second) => -W3.IEnumerableExtensions.Compare(ranks[first], ranks[second]));
+						W3.ArrayOps.StableSort(nodes, (first, second) => -W3.IEnumerableExtensions.Compare(ranks[first], ranks[second]));
 						graph.DisposeDataMap(ranks);
 						IMapper<Node, bool> topRanked = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
 						// At most five nodes become priority nodes; a graph with fewer nodes marks

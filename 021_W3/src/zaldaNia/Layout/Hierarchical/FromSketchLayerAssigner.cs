@@ -90,7 +90,7 @@ namespace zaldaNia.Layout.Hierarchical
 			// Sorting by minimum is what makes a single running maximum enough. An overlap chain
 			// such as A [0,10], B [5,20], C [15,30] puts all three on one layer, even though A and
 			// C do not overlap.
-			ArrayOps.dI(nodes, (a, b) => W3.IEnumerableExtensions.Compare(GetMinimum(graph, a), GetMinimum(graph, b)));
+			ArrayOps.StableSort(nodes, (a, b) => W3.IEnumerableExtensions.Compare(GetMinimum(graph, a), GetMinimum(graph, b)));
 
 			var currentID = 0;
 			var currentMax = GetMaximum(graph, nodes[0]);

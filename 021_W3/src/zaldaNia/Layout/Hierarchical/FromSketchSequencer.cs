@@ -1651,7 +1651,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (HasDistinctPositions(path))
                 {
-                    W3.ArrayOps.dI<PathFollower>(path, (s1, s2) => W3.IEnumerableExtensions.Compare(s1.X, s2.X));
+                    W3.ArrayOps.StableSort<PathFollower>(path, (s1, s2) => W3.IEnumerableExtensions.Compare(s1.X, s2.X));
 
                     Node n1 = path[0].Dummy;
                     // Example: ties at x=10 whose followers sort as B, A, C get the new positions

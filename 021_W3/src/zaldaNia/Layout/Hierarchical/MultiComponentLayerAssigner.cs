@@ -150,7 +150,7 @@ namespace zaldaNia.Layout.Hierarchical
             // A null comparison leaves the components in the order of their component index.
             if (componentComparison != null)
             {
-                W3.ArrayOps.dI(nodeLists, componentComparison);
+                W3.ArrayOps.StableSort(nodeLists, componentComparison);
             }
         }
         

@@ -1031,7 +1031,7 @@ namespace zaldaNia.Layout.Hierarchical
             // In-edges are sorted by the given order; out-edges are sorted then reversed, which
             // matches the order the crossing test expects.
             Edge[] inEdges = LinkedItemEnumerableExtensions.ToArray<Edge>(node.InEdges);
-            W3.ArrayOps.dI<Edge>(inEdges, inEdgeOrder);
+            W3.ArrayOps.StableSort<Edge>(inEdges, inEdgeOrder);
             YList<Edge> sortedOutEdges = new YList<Edge>(node.OutEdges);
             sortedOutEdges.Sort(outEdgeOrder);
             sortedOutEdges.Reverse();

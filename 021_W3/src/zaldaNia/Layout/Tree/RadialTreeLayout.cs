@@ -871,7 +871,7 @@ namespace zaldaNia.Layout.Tree
 				nodeTypeHandler.rsi = RadialTreeLayout.CreateInterleavedComparison(this);
 			}
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.ArrayOps.dI<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.nodeTypeHandler.Compare));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.nodeTypeHandler.Compare));
 			zaldaNia.Utils.YList<int> groupSizes = new zaldaNia.Utils.YList<int>();
 			int groupSize = 0;
 			object currentType = (edges.Length == 0) ? null : this.nodeTypeHandler.Esl(edges[0].Target);
@@ -1042,7 +1042,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = node.wXAI;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.ArrayOps.dI<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateInterleavedComparison(this));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateInterleavedComparison(this));
 			for (int i = 0; i < edges.Length; i++)
 			{
 				graph.Remove(edges[i]);
@@ -1068,7 +1068,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = node.Graph;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.ArrayOps.dI<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateAreaComparison(this));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateAreaComparison(this));
 			for (int i = 0; i < edges.Length; i++)
 			{
 				graph.Remove(edges[i]);
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = node.Graph;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.ArrayOps.dI<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.CompareSectorAngles));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.CompareSectorAngles));
 			for (int i = 0; i < edges.Length; i++)
 			{
 				graph.Remove(edges[i]);
