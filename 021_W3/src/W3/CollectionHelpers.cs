@@ -106,7 +106,7 @@ namespace W3
     internal static void StableSort<T>(YList<T> list, Comparison<T> comparison) => list.Sort(comparison);
 
     /// <summary>Sorts the list stably by the comparer.</summary>
-    internal static void EV<T, TKey>(IList<T> list, IComparer<TKey> comparer) where T : TKey
+    internal static void StableSort<T, TKey>(IList<T> list, IComparer<TKey> comparer) where T : TKey
     {
       StableSort(list, (a, b) => comparer.Compare(a, b));
     }

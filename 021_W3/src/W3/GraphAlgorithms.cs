@@ -158,7 +158,7 @@ namespace W3
                 }
             }
             SweepEvent[] array = yList.ToArray();
-            ArrayOps.EV<SweepEvent, SweepEvent>(array, new EventComparer());
+            ArrayOps.StableSort<SweepEvent, SweepEvent>(array, new EventComparer());
             return array;
         }
 

@@ -340,7 +340,7 @@ namespace W3
 					StorePositions(boxes, startX, startY);
 					// Balanced mode runs a downward sweep and a mirrored upward sweep from the
 					// same start and averages the two.
-					ArrayOps.EV(nodes, comparer);
+					ArrayOps.StableSort(nodes, comparer);
 					Sweep();
 					StorePositions(boxes, downX, downY);
 					RestorePositions(startX, startY, boxes);
@@ -352,7 +352,7 @@ namespace W3
 				}
 				else
 				{
-					ArrayOps.EV(nodes, comparer);
+					ArrayOps.StableSort(nodes, comparer);
 					Sweep();
 				}
 			}
@@ -368,7 +368,7 @@ namespace W3
 				DoubleBoxes(boxes);
 				ShrinkOverlaps();
 				StorePositions(boxes, startX2, startY2);
-				ArrayOps.EV(nodes, comparer);
+				ArrayOps.StableSort(nodes, comparer);
 				Sweep();
 				StorePositions(boxes, downX2, downY2);
 				RestorePositions(startX2, startY2, boxes);
@@ -383,7 +383,7 @@ namespace W3
 				// the transposed frame until the matching second Transpose.
 				Transpose();
 				StorePositions(boxes, startX2, startY2);
-				ArrayOps.EV(nodes, comparer);
+				ArrayOps.StableSort(nodes, comparer);
 				Sweep();
 				StorePositions(boxes, downX2, downY2);
 				RestorePositions(startX2, startY2, boxes);
@@ -399,7 +399,7 @@ namespace W3
 			else
 			{
 				ShrinkOverlaps();
-				ArrayOps.EV(nodes, comparer);
+				ArrayOps.StableSort(nodes, comparer);
 				Sweep();
 				bool hasFixedNodes = fixedNodes != null;
 				if (hasFixedNodes)
@@ -407,7 +407,7 @@ namespace W3
 					// A mirrored pass lets free nodes move upward, since downward sweeps alone
 					// cannot clear a fixed node placed above them.
 					MirrorVertically();
-					ArrayOps.EV(nodes, comparer);
+					ArrayOps.StableSort(nodes, comparer);
 					Sweep();
 					MirrorVertically();
 				}
@@ -415,22 +415,22 @@ namespace W3
 				// are.
 				RestoreWidths();
 				Transpose();
-				ArrayOps.EV(nodes, comparer);
+				ArrayOps.StableSort(nodes, comparer);
 				Sweep();
 				if (hasFixedNodes)
 				{
 					MirrorVertically();
-					ArrayOps.EV(nodes, comparer);
+					ArrayOps.StableSort(nodes, comparer);
 					Sweep();
 					MirrorVertically();
 				}
 				Transpose();
 				if (hasFixedNodes)
 				{
-					ArrayOps.EV(nodes, comparer);
+					ArrayOps.StableSort(nodes, comparer);
 					Sweep();
 					MirrorVertically();
-					ArrayOps.EV(nodes, comparer);
+					ArrayOps.StableSort(nodes, comparer);
 					Sweep();
 					MirrorVertically();
 				}
@@ -513,7 +513,7 @@ namespace W3
 		{
 			savedWidths = new int[boxes.Length];
 			savedX = new int[boxes.Length];
-			ArrayOps.EV(nodes, comparer);
+			ArrayOps.StableSort(nodes, comparer);
 			YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
 			int i = nodes.Length - 1;
 			while (i >= 0)

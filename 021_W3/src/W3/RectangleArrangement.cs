@@ -54,7 +54,7 @@ namespace W3 {
                     TypedRectangle[] sorted = new TypedRectangle[rects.Length];
                     System.Array.Copy(rects, 0, sorted, 0, rects.Length);
                     // The sort works on a copy so the caller's array order is kept.
-                    ArrayOps.EV<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
+                    ArrayOps.StableSort<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
                     gXtB(sorted, finalRect, aspectRatio, gridSize);
                 }
                 return gridSize[0];
@@ -243,9 +243,9 @@ namespace W3 {
             IMapper<object, int> typeIndices = GetTypeOrderByCount(sorted);
             bool byType = typeIndices != null && mode == nXcu.sXcR && groupByType;
             if (byType)
-                ArrayOps.EV<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
+                ArrayOps.StableSort<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
             else
-                ArrayOps.EV<TypedRectangle, TypedRectangle>(sorted, new HeightFirstComparer(typeIndices));
+                ArrayOps.StableSort<TypedRectangle, TypedRectangle>(sorted, new HeightFirstComparer(typeIndices));
             double[] xs = new double[count];
             double[] ys = new double[count];
             double[] bestXs = new double[count];

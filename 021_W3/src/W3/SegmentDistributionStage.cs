@@ -1560,8 +1560,8 @@ namespace W3 {
                 }
 
                 comparer = new IntervalComparer(GetKeyComparer());
-                ArrayOps.EV(sortedMirrored, comparer);
-                ArrayOps.EV(sortedRegular, comparer);
+                ArrayOps.StableSort(sortedMirrored, comparer);
+                ArrayOps.StableSort(sortedRegular, comparer);
                 InitializeProfiles();
             }
 

@@ -665,7 +665,7 @@ namespace W3
                   open.Clear();
                   // Sorts by segment type and span first, then by the layered value. Later passes
                   // rely on M7Q3 segments coming first and W7Ql segments last in each component.
-                  ArrayOps.EV(component, segmentComparer);
+                  ArrayOps.StableSort(component, segmentComparer);
                   ArrayOps.StableSort(component, byPosition);
                   components.Add(component);
                }

@@ -267,7 +267,7 @@ where TNode : class
 			TNode[] sortedNodes = layoutData.Nodes.ToArray();
 			// Sorting by comparable puts equal values next to each other, so each run of equal
 			// values forms one group in a single pass.
-			ArrayOps.EV<TNode, TNode>(sortedNodes, new ComparableComparer(comparables));
+			ArrayOps.StableSort<TNode, TNode>(sortedNodes, new ComparableComparer(comparables));
 			List<TNode> previousGroup = new List<TNode>();
 			List<TNode> currentGroup = new List<TNode>();
 			IComparable lastComparable = null;

@@ -186,7 +186,7 @@ namespace zaldaNia.Layout.Hierarchical {
         }
         // Sorting puts items without a comparable after all items that have one, so the loop below
         // can stop at the first null.
-        ArrayOps.EV(ret, new ComparableComparer<TItem>(itemComparables));
+        ArrayOps.StableSort(ret, new ComparableComparer<TItem>(itemComparables));
         i = 0;
         List<TItem> list = new List<TItem>();
         List<TItem> list2 = new List<TItem>();

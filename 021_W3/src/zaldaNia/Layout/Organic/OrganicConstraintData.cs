@@ -214,7 +214,7 @@ namespace zaldaNia.Layout.Organic
             var comparableMapping = comparables.CreateMapping();
             var optimizedNodes = domain.ToArray();
             // Nodes without a value sort last under Comparer, which the loop below depends on.
-            ArrayOps.EV<TNode, TNode>(optimizedNodes, new Comparer(comparableMapping));
+            ArrayOps.StableSort<TNode, TNode>(optimizedNodes, new Comparer(comparableMapping));
             var orderedNodes = new List<TNode>();
             foreach (var node in optimizedNodes)
             {
