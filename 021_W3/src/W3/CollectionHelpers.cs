@@ -134,7 +134,7 @@ namespace W3
     }
 
     /// <summary>Sorts the array stably by the elements' own ordering.</summary>
-    internal static void D4<T>(T[] array) => CW2(array, 0, array.Length, Comparer<T>.Default.Compare);
+    internal static void StableSort<T>(T[] array) => CW2(array, 0, array.Length, Comparer<T>.Default.Compare);
 
     /// <summary>Sorts the range [from, to) stably; the buffer is scratch space of at least the array's length.</summary>
     internal static void TW7<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => CW2(array, from, to, comparison);

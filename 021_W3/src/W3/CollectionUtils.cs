@@ -13,7 +13,7 @@ namespace W3
       // The list is copied to an array, sorted there, then written back slot by slot, so any IList
       // works, including ones without their own sort.
       T[] array = list.ToArray();
-      ArrayOps.D4<T>(array);
+      ArrayOps.StableSort<T>(array);
       for (int i = 0; i < array.Length; i++)
       {
         list[i] = array[i];

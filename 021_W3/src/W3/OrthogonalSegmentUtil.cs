@@ -754,7 +754,7 @@ namespace W3 {
       internal EdgeSegment(Edge edge) {
         PointD[] path = RoundPoints(GraphPathHelpers.GetPathPoints(edge));
         if (path.Length != 2) throw new ArgumentException("Edge path length must be equal to 2.");
-        ArrayOps.D4(path);
+        ArrayOps.StableSort(path);
         this.edge = edge;
         segment = new LineSegment(path[0], path[1]);
         bounds = new RectD(path[0].X, path[0].Y, path[1].X - path[0].X, path[1].Y - path[0].Y);

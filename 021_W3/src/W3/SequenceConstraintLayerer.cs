@@ -1311,7 +1311,7 @@ namespace W3
                 if (cnt < temp.Length) {
                   temp = Truncate(temp, cnt);
                 }
-                ArrayOps.D4(temp);
+                ArrayOps.StableSort(temp);
                 int[] prev = reachableInLayer[nj];
                 if (prev == null) {
                   reachableInLayer[nj] = temp;
