@@ -112,7 +112,7 @@ namespace W3
     }
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparer.</summary>
-    internal static void Ps<T>(T[] array, int from, int to, IComparer<T> comparer) => CW2(array, from, to, comparer.Compare);
+    internal static void StableSortRange<T>(T[] array, int from, int to, IComparer<T> comparer) => CW2(array, from, to, comparer.Compare);
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparison.</summary>
     internal static void CW2<T>(T[] array, int from, int to, Comparison<T> comparison)

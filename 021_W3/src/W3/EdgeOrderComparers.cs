@@ -202,7 +202,7 @@ namespace W3 {
                         // offsSucc sorts in descending order because PortOffsetComparer swaps its
                         // arguments. The loop direction that follows therefore decides whether the
                         // largest or the smallest offset gets the lowest value.
-                        ArrayOps.Ps<Edge>(edges, 0, onSourceSide.Count, offsSucc);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onSourceSide.Count, offsSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         for (int i = 0; i < onSourceSide.Count; i++) {
@@ -217,7 +217,7 @@ namespace W3 {
                     }
                     if (onLayerSide.Count > 0) {
                         CollectionOps.si<Edge>(onLayerSide, edges);
-                        ArrayOps.Ps<Edge>(edges, 0, onLayerSide.Count, offsSucc);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onLayerSide.Count, offsSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         // Walks the sorted bucket backwards, so here the smallest Y offset gets
@@ -234,7 +234,7 @@ namespace W3 {
                     }
                     if (onTargetSide.Count > 0) {
                         CollectionOps.si<Edge>(onTargetSide, edges);
-                        ArrayOps.Ps<Edge>(edges, 0, onTargetSide.Count, offsPred);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onTargetSide.Count, offsPred);
                         var value = 0;
                         double lastX = double.MinValue;
                         // Also walks backwards: among the edges on this side, the smallest X
@@ -291,7 +291,7 @@ namespace W3 {
                     // reverse
                     if (onSourceSide.Count > 0) {
                         CollectionOps.si<Edge>(onSourceSide, edges);
-                        ArrayOps.Ps<Edge>(edges, 0, onSourceSide.Count, offtSucc);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onSourceSide.Count, offtSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         for (int i = onSourceSide.Count - 1; i >= 0; i--) {
@@ -307,7 +307,7 @@ namespace W3 {
                     // normal
                     if (onLayerSide.Count > 0) {
                         CollectionOps.si<Edge>(onLayerSide, edges);
-                        ArrayOps.Ps<Edge>(edges, 0, onLayerSide.Count, offtSucc);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onLayerSide.Count, offtSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         for (int i = 0; i < onLayerSide.Count; i++) {
@@ -323,7 +323,7 @@ namespace W3 {
                     // reverse
                     if (onTargetSide.Count > 0) {
                         CollectionOps.si<Edge>(onTargetSide, edges);
-                        ArrayOps.Ps<Edge>(edges, 0, onTargetSide.Count, offtPred);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onTargetSide.Count, offtPred);
                         var value = 0;
                         double lastX = double.MinValue;
                         for (int i = onTargetSide.Count - 1; i >= 0; i--) {

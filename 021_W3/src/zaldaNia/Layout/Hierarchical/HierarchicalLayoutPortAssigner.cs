@@ -581,9 +581,9 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 			}
 			// Two passes. The second comparer sets the final order and the first acts as a
-			// tiebreak. This assumes ArrayOps.Ps keeps the order of equal items.
-			ArrayOps.Ps<Edge>(buffer, 0, num, firstComparer);
-			ArrayOps.Ps<Edge>(buffer, 0, num, secondComparer);
+			// tiebreak. This assumes ArrayOps.StableSortRange keeps the order of equal items.
+			ArrayOps.StableSortRange<Edge>(buffer, 0, num, firstComparer);
+			ArrayOps.StableSortRange<Edge>(buffer, 0, num, secondComparer);
 			return CreateList(buffer, num);
 		}
 

@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Router
 
             // The comparer orders segments by end-side class first, then by nesting and overlap,
             // so that inner segments are placed before outer ones.
-            W3.ArrayOps.Ps(keyArray, 0, keyArray.Length, new SegmentComparer(this));
+            W3.ArrayOps.StableSortRange(keyArray, 0, keyArray.Length, new SegmentComparer(this));
 
             YList<TubePoint> channelTube = new YList<TubePoint>();
             // The tube starts as a single column at height -1 covering the whole X range; the
