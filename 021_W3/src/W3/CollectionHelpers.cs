@@ -95,7 +95,7 @@ namespace W3
     {
       var items = new T[list.Count];
       list.CopyTo(items, 0);
-      CW2(items, 0, items.Length, comparison);
+      StableSortRange(items, 0, items.Length, comparison);
       for (int i = 0; i < items.Length; i++)
       {
         list[i] = items[i];
@@ -112,10 +112,10 @@ namespace W3
     }
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparer.</summary>
-    internal static void StableSortRange<T>(T[] array, int from, int to, IComparer<T> comparer) => CW2(array, from, to, comparer.Compare);
+    internal static void StableSortRange<T>(T[] array, int from, int to, IComparer<T> comparer) => StableSortRange(array, from, to, comparer.Compare);
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparison.</summary>
-    internal static void CW2<T>(T[] array, int from, int to, Comparison<T> comparison)
+    internal static void StableSortRange<T>(T[] array, int from, int to, Comparison<T> comparison)
     {
       var range = new KeyValuePair<int, T>[to - from];
       for (int i = from; i < to; i++)
@@ -134,10 +134,10 @@ namespace W3
     }
 
     /// <summary>Sorts the array stably by the elements' own ordering.</summary>
-    internal static void StableSort<T>(T[] array) => CW2(array, 0, array.Length, Comparer<T>.Default.Compare);
+    internal static void StableSort<T>(T[] array) => StableSortRange(array, 0, array.Length, Comparer<T>.Default.Compare);
 
     /// <summary>Sorts the range [from, to) stably; the buffer is scratch space of at least the array's length.</summary>
-    internal static void TW7<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => CW2(array, from, to, comparison);
+    internal static void TW7<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => StableSortRange(array, from, to, comparison);
 
     internal static void nWu(double[] array) => Array.Sort(array);
 

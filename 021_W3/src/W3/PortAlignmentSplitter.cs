@@ -151,7 +151,7 @@ namespace W3
 						i++;
 					}
 					//sort with comparator
-					ArrayOps.CW2(nodeBuffer, 0, i, comparer);
+					ArrayOps.StableSortRange(nodeBuffer, 0, i, comparer);
 					//fix orientation ids
 					for (int k = 0; k < i; k++) {
 						SetOrientationId(nodeBuffer[k], k + 1);

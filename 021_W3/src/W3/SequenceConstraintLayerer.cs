@@ -246,7 +246,7 @@ namespace W3
           for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.Next) {
             arr[k++] = cell.Info;
           }
-          ArrayOps.CW2(arr, 0, k, comparer);
+          ArrayOps.StableSortRange(arr, 0, k, comparer);
           k = 0;
           for (ListCell<Node> cell = coreNodeOrder.FirstCell; cell != null; cell = cell.Next) {
             cell.Info = arr[k++];

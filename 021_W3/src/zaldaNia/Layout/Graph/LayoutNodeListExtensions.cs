@@ -23,7 +23,7 @@ namespace zaldaNia.Layout.Graph
       else
       {
         T[] array = LinkedItemEnumerableExtensions.ToArray<T>(list);
-        W3.ArrayOps.CW2(array, 0, array.Length, comparison);
+        W3.ArrayOps.StableSortRange(array, 0, array.Length, comparison);
         // Clear resets only the head and tail; each Append then rewrites the element's links, so
         // the old links do not matter.
         list.Clear();

@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Graph {
         edgeArray[i] = current;
         ++i;
       }
-      W3.ArrayOps.CW2(edgeArray, 0, n,comparison);
+      W3.ArrayOps.StableSortRange(edgeArray, 0, n,comparison);
       last=VX3s=edgeArray[0];
       last.previous = null;
       for (i = 1; i < n; ++i) {
@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Graph {
         edgeArray[i] = current;
         ++i;
       }
-      W3.ArrayOps.CW2(edgeArray, 0, n, comparison);
+      W3.ArrayOps.StableSortRange(edgeArray, 0, n, comparison);
       last = OX3Z = edgeArray[0];
       last.previousLinked = null;
       for (i = 1; i < n; ++i) {
