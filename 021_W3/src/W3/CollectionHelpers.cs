@@ -137,7 +137,7 @@ namespace W3
     internal static void StableSort<T>(T[] array) => StableSortRange(array, 0, array.Length, Comparer<T>.Default.Compare);
 
     /// <summary>Sorts the range [from, to) stably; the buffer is scratch space of at least the array's length.</summary>
-    internal static void TW7<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => StableSortRange(array, from, to, comparison);
+    internal static void StableSortRange<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => StableSortRange(array, from, to, comparison);
 
     internal static void nWu(double[] array) => Array.Sort(array);
 

@@ -191,7 +191,7 @@ namespace W3
 				num++;
 			}
 			// SortBuffer is passed as scratch space so no memory is allocated per sort.
-			ArrayOps.TW7<Node>(this.NodeBuffer, 0, layer.Count, comparison, this.SortBuffer);
+			ArrayOps.StableSortRange<Node>(this.NodeBuffer, 0, layer.Count, comparison, this.SortBuffer);
 			num = 0;
 			ListCell<Node> firstCell = layer.FirstCell;
 			while (firstCell != null)

@@ -1438,16 +1438,16 @@ namespace zaldaNia.Layout.Hierarchical
         private void SortRun(NodeCell start, NodeCell end, NeighborOrdering ordering)
         {
             int count = this.CollectMatching(start, end, ordering.HasLayeredNeighbor);
-            W3.ArrayOps.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighbor, this.data.SortBuffer);
+            W3.ArrayOps.StableSortRange<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighbor, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasLayeredNeighbor);
             count = this.CollectMatching(start, end, ordering.HasSide);
-            W3.ArrayOps.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborAndSide, this.data.SortBuffer);
+            W3.ArrayOps.StableSortRange<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborAndSide, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasSide);
             count = this.CollectMatching(start, end, ordering.HasGroup);
-            W3.ArrayOps.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborSideAndGroup, this.data.SortBuffer);
+            W3.ArrayOps.StableSortRange<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborSideAndGroup, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasGroup);
             count = this.CollectMatching(start, end, ordering.HasSecondaryGroup);
-            W3.ArrayOps.TW7<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborSideAndSecondaryGroup, this.data.SortBuffer);
+            W3.ArrayOps.StableSortRange<GraphNode>(this.data.NodeBuffer, 0, count, ordering.CompareByNeighborSideAndSecondaryGroup, this.data.SortBuffer);
             this.WriteBack(count, start, ordering.HasSecondaryGroup);
         }
 
