@@ -139,7 +139,7 @@ namespace W3
     /// <summary>Sorts the range [from, to) stably; the buffer is scratch space of at least the array's length.</summary>
     internal static void StableSortRange<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => StableSortRange(array, from, to, comparison);
 
-    internal static void nWu(double[] array) => Array.Sort(array);
+    internal static void Sort(double[] array) => Array.Sort(array);
 
     internal static void IW5<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
 

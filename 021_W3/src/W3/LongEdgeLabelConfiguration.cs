@@ -653,8 +653,8 @@ namespace W3
         inPortXs = new double[inCount];
         Array.Copy(inXs, 0, GetInPortXs(), 0, inCount);
         // Sorting is required because TryComputeLabelX and Overlaps search these arrays by value.
-        ArrayOps.nWu(GetOutPortXs());
-        ArrayOps.nWu(GetInPortXs());
+        ArrayOps.Sort(GetOutPortXs());
+        ArrayOps.Sort(GetInPortXs());
       }
 
       public bool Overlaps(IncidentEdgeLabel label)

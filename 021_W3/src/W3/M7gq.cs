@@ -3181,7 +3181,7 @@ namespace W3
                 array[index++] = item.X;
             }
 
-            ArrayOps.nWu(array);
+            ArrayOps.Sort(array);
             return array;
         }
 

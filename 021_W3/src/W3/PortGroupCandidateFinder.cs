@@ -443,7 +443,7 @@ namespace W3 {
       foreach (zaldaNia.Geometry.PointD point in points) {
         coordinates[index++] = horizontal ? point.X : point.Y;
       }
-      ArrayOps.nWu(coordinates);
+      ArrayOps.Sort(coordinates);
       return coordinates;
     }
 

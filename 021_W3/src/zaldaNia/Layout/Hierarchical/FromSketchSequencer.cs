@@ -1714,7 +1714,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 positions[i] = x;
             }
-            W3.ArrayOps.nWu(positions);
+            W3.ArrayOps.Sort(positions);
             for (int i = 1; i < positions.Length; i++)
             {
                 if (positions[i - 1] == positions[i])
