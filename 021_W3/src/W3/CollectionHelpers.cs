@@ -141,7 +141,7 @@ namespace W3
 
     internal static void Sort(double[] array) => Array.Sort(array);
 
-    internal static void IW5<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
+    internal static void SortRange<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
 
     internal static void mWx(float[] array, int from, int to) => Array.Sort(array, from, to - from);
 

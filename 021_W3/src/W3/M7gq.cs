@@ -3253,7 +3253,7 @@ namespace W3
                 int boundCount = polylineEdges.Count * 2;
                 int openCount = 0;
                 IList<Edge> bundle = new List<Edge>(polylineEdges.Count);
-                ArrayOps.IW5<IntervalBound>(bounds, 0, boundCount);
+                ArrayOps.SortRange<IntervalBound>(bounds, 0, boundCount);
                 GrowableBitSet openEdges = new GrowableBitSet(graph.Edges.Count);
                 int bundleStart = 0;
                 double bundleMinY = double.MinValue;
