@@ -143,7 +143,7 @@ namespace W3
 
     internal static void SortRange<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
 
-    internal static void mWx(float[] array, int from, int to) => Array.Sort(array, from, to - from);
+    internal static void SortRange(float[] array, int from, int to) => Array.Sort(array, from, to - from);
 
     internal static void Fill(bool[] array, bool value) => Array.Fill(array, value);
 

@@ -687,7 +687,7 @@ namespace W3
     public static float x7tL(float[] values, int size)
     {
       //Sort the list.
-      ArrayOps.mWx(values, 0, size);
+      ArrayOps.SortRange(values, 0, size);
 
       var m = size >> 1;
       if((size % 2) == 1)
