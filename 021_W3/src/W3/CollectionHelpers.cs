@@ -150,7 +150,7 @@ namespace W3
     internal static void Fill(sbyte[] array, sbyte value) => Array.Fill(array, value);
 
     /// <summary>Binary search in a sorted array: the index, or the complement of the insertion point.</summary>
-    internal static int TWn(double[] array, double value) => Array.BinarySearch(array, value);
+    internal static int BinarySearch(double[] array, double value) => Array.BinarySearch(array, value);
 
     internal static int bWv<T>(T[] array, T value) => Array.IndexOf(array, value);
 

@@ -100,7 +100,7 @@ namespace W3
       // margin 10 need a gap of at least 60.
       var requiredWidth = configuration.Width + 2.0 * margin;
 
-      var searchResult = ArrayOps.TWn(portXs, startX);
+      var searchResult = ArrayOps.BinarySearch(portXs, startX);
       // A negative search result is treated as the bitwise complement of the insertion point, e.g.
       // -3 gives index 2, so the scan starts at the first port not left of startX.
       int startIndex = searchResult < 0 ? -searchResult - 1 : searchResult;
@@ -661,7 +661,7 @@ namespace W3
       {
         var portContext = label.GetPortContext();
         var portXs = portContext.IsIncoming() ? this.GetInPortXs() : this.GetOutPortXs();
-        var index = ArrayOps.TWn(portXs, portContext.GetPortX());
+        var index = ArrayOps.BinarySearch(portXs, portContext.GetPortX());
         // A port not found among the sorted coordinates of its side is treated as overlapping.
         if (index < 0)
         {
