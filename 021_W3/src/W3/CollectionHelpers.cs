@@ -152,7 +152,7 @@ namespace W3
     /// <summary>Binary search in a sorted array: the index, or the complement of the insertion point.</summary>
     internal static int BinarySearch(double[] array, double value) => Array.BinarySearch(array, value);
 
-    internal static int bWv<T>(T[] array, T value) => Array.IndexOf(array, value);
+    internal static int IndexOf<T>(T[] array, T value) => Array.IndexOf(array, value);
 
     internal static bool tWa(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
 

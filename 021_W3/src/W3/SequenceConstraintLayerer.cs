@@ -485,7 +485,7 @@ namespace W3
             return reachability[a][b];
           }
           int[] ar = reachableInLayer[a];
-          return ar != null && ArrayOps.bWv(ar, b) >= 0;
+          return ar != null && ArrayOps.IndexOf(ar, b) >= 0;
         }
         
         internal bool IsBendNode(Node node) {
