@@ -154,7 +154,7 @@ namespace W3
 
     internal static int IndexOf<T>(T[] array, T value) => Array.IndexOf(array, value);
 
-    internal static bool tWa(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
+    internal static bool SequenceEqual(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
 
     internal static bool gWb(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
 

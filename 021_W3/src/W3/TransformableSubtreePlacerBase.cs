@@ -488,7 +488,7 @@ namespace W3
 					return false;
 
 				var otherVector = (Vector)other;
-				return ArrayOps.tWa(values, otherVector.values);
+				return ArrayOps.SequenceEqual(values, otherVector.values);
 			}
 
 			private Vector(double[] values)
