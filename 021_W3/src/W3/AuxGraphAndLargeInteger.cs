@@ -1199,7 +1199,7 @@ namespace W3 {
                 return false;
             }
             LargeInteger other = (LargeInteger)obj;
-            return signum == other.signum && magnitude.Length == other.magnitude.Length && ArrayOps.gWb(magnitude, other.magnitude);
+            return signum == other.signum && magnitude.Length == other.magnitude.Length && ArrayOps.SequenceEqual(magnitude, other.magnitude);
         }
 
         /// <summary>

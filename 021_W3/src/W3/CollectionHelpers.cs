@@ -156,7 +156,7 @@ namespace W3
 
     internal static bool SequenceEqual(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
 
-    internal static bool gWb(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
+    internal static bool SequenceEqual(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
 
     internal static IList<T> AWc<T>(T[] array) => array;
   }
