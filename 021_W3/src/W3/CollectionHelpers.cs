@@ -158,7 +158,7 @@ namespace W3
 
     internal static bool SequenceEqual(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
 
-    internal static IList<T> AWc<T>(T[] array) => array;
+    internal static IList<T> AsList<T>(T[] array) => array;
   }
 
   /// <summary>Computes the points of an edge's path from its stored offsets and bends, checks label boxes and moves nodes.</summary>

@@ -218,7 +218,7 @@ namespace W3 {
 			foreach (Edge edge in node.InEdges) {
 				EQJ[] edgeLabelArray = edgeLabels[edge];
 				if (edgeLabelArray != null) {
-					CollectionOps.AddAll<EQJ>(labels, ArrayOps.AWc<EQJ>(edgeLabelArray));
+					CollectionOps.AddAll<EQJ>(labels, ArrayOps.AsList<EQJ>(edgeLabelArray));
 				}
 			}
 			// The same empty and zero-width rules as for parent edge labels apply, but to the
