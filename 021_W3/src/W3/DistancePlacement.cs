@@ -677,7 +677,7 @@ namespace W3
         internal OrientedRectangle GetLabelLayout(double width, double height)
         {
             PointD pos = GetUnrotatedOffset(width, height);
-            return RectangleOps.hD2(pos.X, pos.Y, width, height, Angle, Ratio);
+            return RectangleOps.Create(pos.X, pos.Y, width, height, Angle, Ratio);
         }
 
         /// <summary>
@@ -694,7 +694,7 @@ namespace W3
             GetReferenceSegment(edge, out PointD? segSource, out PointD? segTarget);
             MutableVector2D rot = GetRotation(segSource, segTarget);
             PointD offset = GetLabelLocation(edge, size);
-            return RectangleOps.hD2(offset.X, offset.Y, size.Width, size.Height, rot.GetX(), rot.GetY());
+            return RectangleOps.Create(offset.X, offset.Y, size.Width, size.Height, rot.GetX(), rot.GetY());
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace W3
         /// </summary>
         public void uQT(double width, double height)
         {
-            DQa = RectangleOps.hD2(DQa.AnchorX, DQa.AnchorY, width, height, DQa.UpX, DQa.UpY);
+            DQa = RectangleOps.Create(DQa.AnchorX, DQa.AnchorY, width, height, DQa.UpX, DQa.UpY);
         }
 
         public double Width {

@@ -613,7 +613,7 @@ namespace W3
             {
                 return true;
             }
-            OrientedRectangle shrunk = RectangleOps.hD2(0, 0, (first.Width - 0.000002), (first.Height - 0.000002), first.UpX, first.UpY);
+            OrientedRectangle shrunk = RectangleOps.Create(0, 0, (first.Width - 0.000002), (first.Height - 0.000002), first.UpX, first.UpY);
             shrunk.Center = first.GetCenter();
             PointD[] fCorners = RectangleOps.RD5(shrunk);
             PointD[] sCorners = RectangleOps.RD5(second);

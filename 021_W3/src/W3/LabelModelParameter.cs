@@ -49,7 +49,7 @@ namespace W3
       var lv = GetAnchor(areaX, areaY, areaWidth, areaHeight, labelWidth, labelHeight);
       // GetRatioOffset turns the ratio into a distance from the bottom-left corner and rotates it
       // by the up vector; for an unrotated 20x10 label at ratio (0.5, 0.5), x is 10 and y is -5.
-      return RectangleOps.hD2(lv.X, lv.Y, labelWidth, labelHeight, GetUpX(), GetUpY());
+      return RectangleOps.Create(lv.X, lv.Y, labelWidth, labelHeight, GetUpX(), GetUpY());
     } double GetLabelRatioOffset(double width, double height, bool xComponent = true) { return GetRatioOffset(width, height, GetLabelRatio(), xComponent); } double GetRatioOffset(double width, double height, PointD ratio, bool xComponent = true) { var bx = width * ratio.X; var by = height * (1d - ratio.Y); if (xComponent) return GetUpX() * by - GetUpY() * bx; return GetUpY() * by + GetUpX() * bx; } static PointD GetRatioPoint(double x, double y, double width, double height, PointD ratio) { return new PointD(x + width * ratio.X, y + height * ratio.Y); } static PointD GetRatioPoint(IOrientedRectangle layout, PointD ratio) { return GetRotatedRatioPoint(layout.AnchorX, layout.AnchorY, layout.Width, layout.Height, ratio, layout.UpX, layout.UpY); } static PointD GetRotatedRatioPoint(double anchorX, double anchorY, double width, double height, PointD ratio, double rectUpX = 0d, double rectUpY = -1d) { double bx = width * ratio.X, by = height * (1d - ratio.Y); return new PointD(anchorX + (rectUpX * by - rectUpY * bx), anchorY + (rectUpY * by + rectUpX * bx)); }
     /// <summary>
     /// The center is turned back into the label-ratio point, and the offset is measured from the

@@ -141,7 +141,7 @@ namespace W3
 				maxX = Math.Max(maxX, layouts[i].AnchorX + layouts[i].Width);
 				maxY = Math.Max(maxY, layouts[i].AnchorY + layouts[i].Height);
 			}
-			return RectangleOps.hD2(minX, minY, maxX - minX, maxY - minY, upX, upY);
+			return RectangleOps.Create(minX, minY, maxX - minX, maxY - minY, upX, upY);
 		}
 	}
 }

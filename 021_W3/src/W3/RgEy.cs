@@ -498,7 +498,7 @@ namespace W3
                 var stc_translatedPos2 = MutableVector2D.MovePoint(stc_translatedPos, stc_horizontalVectorOfLength1);
 
                 // (3) create the rotated label layout
-                var stc_finalLabelDef = RectangleOps.hD2(0, 0, a.Size.Width, a.Size.Height, stc_upTmp.GetX(), stc_upTmp.GetY());
+                var stc_finalLabelDef = RectangleOps.Create(0, 0, a.Size.Width, a.Size.Height, stc_upTmp.GetX(), stc_upTmp.GetY());
                 // The label is built at the origin with the rotated up vector, then moved so its
                 // center is the computed point.
                 stc_finalLabelDef.Center = stc_translatedPos2;

@@ -760,7 +760,7 @@ namespace W3
             }
             // Shrinking by 2·TWNB makes rectangles that only touch along a side not count as
             // intersecting.
-            OrientedRectangle shrunk = RectangleOps.hD2(0.0, 0.0, first.Width - 2.0 * TWNB, first.Height - 2.0 * TWNB, first.UpX, first.UpY);
+            OrientedRectangle shrunk = RectangleOps.Create(0.0, 0.0, first.Width - 2.0 * TWNB, first.Height - 2.0 * TWNB, first.UpX, first.UpY);
             shrunk.Center = first.GetCenter();
             PointD[] shrunkCorners = RectangleOps.RD5(shrunk);
             PointD[] corners = RectangleOps.RD5(second);
@@ -936,7 +936,7 @@ namespace W3
             IOrientedRectangle layout = label.GetLayout();
             // Labels are shrunk by 0.51 so that obstacles merely touching the label border are not
             // reported.
-            OrientedRectangle shrunk = RectangleOps.hD2(0.0, 0.0, layout.Width - 0.51, layout.Height - 0.51, layout.UpX, layout.UpY);
+            OrientedRectangle shrunk = RectangleOps.Create(0.0, 0.0, layout.Width - 0.51, layout.Height - 0.51, layout.UpX, layout.UpY);
             shrunk.Center = layout.GetCenter();
             return shrunk;
         }

@@ -35,7 +35,7 @@ namespace W3
   internal static class RectangleOps
   {
     /// <summary>The oriented rectangle with the given anchor, size and up vector.</summary>
-    internal static OrientedRectangle hD2(double anchorX, double anchorY, double width, double height, double upX, double upY)
+    internal static OrientedRectangle Create(double anchorX, double anchorY, double width, double height, double upX, double upY)
     {
       return new OrientedRectangle(anchorX, anchorY, width, height, upX, upY);
     }
