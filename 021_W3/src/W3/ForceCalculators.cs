@@ -452,7 +452,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double g = 1;
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
-			double l = Math.Abs(RectangleOps.lSp(k) - u.eyE7());
+			double l = Math.Abs(RectangleOps.CenterX(k) - u.eyE7());
 			double o = Math.Abs(RectangleOps.tSF(k) - u.EyE5());
 			double p = m - u.Width / 2;
 			double q = n - u.Height / 2;
@@ -463,10 +463,10 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			g = Math.Min(g, q / o);
 		}
 		if (e < 1 || g < 1) {
-			this.Scale(a, b, RectangleOps.lSp(k), RectangleOps.tSF(k), e, g);
+			this.Scale(a, b, RectangleOps.CenterX(k), RectangleOps.tSF(k), e, g);
 		}
 		zaldaNia.Geometry.RectD h = this.GetBounds(a, b);
-		double i = RectangleOps.lSp(this.bounds) - RectangleOps.lSp(h);
+		double i = RectangleOps.CenterX(this.bounds) - RectangleOps.CenterX(h);
 		double j = RectangleOps.tSF(this.bounds) - RectangleOps.tSF(h);
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {

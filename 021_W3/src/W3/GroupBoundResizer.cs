@@ -144,7 +144,7 @@ namespace W3
             var b = CalculateNodeBounds(infos, true);
             if (b != null)
             {
-                var centerX = RectangleOps.lSp(b.Value);
+                var centerX = RectangleOps.CenterX(b.Value);
                 var centerY = RectangleOps.tSF(b.Value);
                 MoveTo(centerX, centerY);
             }
@@ -176,7 +176,7 @@ namespace W3
             //calculate the difference between the centers of the old and new group bounds
             double oldCenterX = (groupLeft + (0.5 * groupWidth));
             double oldCenterY = (groupTop + (0.5 * groupHeight));
-            double deltaX = oldCenterX - RectangleOps.lSp(groupBounds.Value);
+            double deltaX = oldCenterX - RectangleOps.CenterX(groupBounds.Value);
             double deltaY = oldCenterY - RectangleOps.tSF(groupBounds.Value);
 
             foreach (Node node in groupNodes)
@@ -394,7 +394,7 @@ namespace W3
                 if (nodeBounds.Value.Width <= originalWidth && width > originalWidth)
                 {
                     // only nodes fit
-                    newLeft = RectangleOps.lSp(nodeBounds.Value) - originalWidth / 2.0;
+                    newLeft = RectangleOps.CenterX(nodeBounds.Value) - originalWidth / 2.0;
                     width = originalWidth;
                 }
                 if (nodeBounds.Value.Height <= originalHeight && height > originalHeight)

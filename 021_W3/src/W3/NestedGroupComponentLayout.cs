@@ -99,7 +99,7 @@ namespace W3 {
                     // The snap is applied to both sides, so the size grows by twice the delta;
                     // e.g. grid 10, value 13 gives delta -3, so x0 moves 6 left and width grows by
                     // 6.
-                    double deltaX = SnapToGrid(RectangleOps.lSp(groupBounds)) - RectangleOps.lSp(groupBounds);
+                    double deltaX = SnapToGrid(RectangleOps.CenterX(groupBounds)) - RectangleOps.CenterX(groupBounds);
                     double deltaY = SnapToGrid(RectangleOps.tSF(groupBounds)) - RectangleOps.tSF(groupBounds);
                     double x0 = groupBounds.X;
                     double y0 = groupBounds.Y;

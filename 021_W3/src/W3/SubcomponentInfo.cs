@@ -89,7 +89,7 @@ namespace W3
                 originalBounds = LayoutGeometry.Qjy(nodes.ToArray());
                 referenceNode.Layout.SetSize(1d, 1d);
                 double cy = RectangleOps.tSF(originalBounds);
-                referenceNode.Layout.SetCenter(RectangleOps.lSp(originalBounds), cy);
+                referenceNode.Layout.SetCenter(RectangleOps.CenterX(originalBounds), cy);
             }
         }
 

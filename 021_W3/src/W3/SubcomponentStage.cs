@@ -2799,12 +2799,12 @@ namespace W3
             if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Left;
-                actualBefore = RectangleOps.lSp(bounds) < anchor.Layout.CenterX;
+                actualBefore = RectangleOps.CenterX(bounds) < anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Right;
-                actualBefore = RectangleOps.lSp(bounds) > anchor.Layout.CenterX;
+                actualBefore = RectangleOps.CenterX(bounds) > anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
@@ -2961,7 +2961,7 @@ namespace W3
 
         private bool IsBeforeBounds(bool horizontal, RectD bounds, Node node)
         {
-            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? RectangleOps.lSp(bounds) : RectangleOps.tSF(bounds);
+            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? RectangleOps.CenterX(bounds) : RectangleOps.tSF(bounds);
             return this.Precedes(nodeCenter, boundsCenter);
         }
 

@@ -664,9 +664,9 @@ namespace W3
 				{
 					var bounds = GetBounds(shapes);
 					var box = rootShape.X0r();
-					// The root's center moves onto the value RectangleOps.lSp derives from the children's
+					// The root's center moves onto the value RectangleOps.CenterX derives from the children's
 					// combined box.
-					rootShape.a0V(-(box.BNeu() + box.iNeR()) * 0.5 + RectangleOps.lSp(bounds));
+					rootShape.a0V(-(box.BNeu() + box.iNeR()) * 0.5 + RectangleOps.CenterX(bounds));
 				}
 				public override String ToString()
 				{

@@ -65,7 +65,7 @@ namespace W3
 					{
 						continue;
 					}
-					double x = RectangleOps.lSp(movedBounds) + dx;
+					double x = RectangleOps.CenterX(movedBounds) + dx;
 					RectD bounds2 = area.Bounds;
 					if (x >= bounds2.X && x <= bounds2.X + bounds2.Width)
 					{

@@ -41,7 +41,7 @@ namespace W3
     }
 
     /// <summary>The x coordinate of the rectangle's center.</summary>
-    internal static double lSp(IRectangle r) => r.X + r.Width / 2;
+    internal static double CenterX(IRectangle r) => r.X + r.Width / 2;
 
     /// <summary>The y coordinate of the rectangle's center.</summary>
     internal static double tSF(IRectangle r) => r.Y + r.Height / 2;
