@@ -80,9 +80,9 @@ internal sealed class BusBackboneCalculator
             // revert to safe, default solution
             var defaultObstacle = new zaldaNia.Geometry.LineSegment(
                 RectangleOps.CenterX(this.boundingBoxWithThreshold.Value) - 10,
-                RectangleOps.tSF(this.boundingBoxWithThreshold.Value),
+                RectangleOps.CenterY(this.boundingBoxWithThreshold.Value),
                 RectangleOps.CenterX(this.boundingBoxWithThreshold.Value) + 10,
-                RectangleOps.tSF(this.boundingBoxWithThreshold.Value)
+                RectangleOps.CenterY(this.boundingBoxWithThreshold.Value)
             );
             obstacleLists[0].Add(new(defaultObstacle, true, this.boundingBoxWithThreshold));
         }
@@ -1105,7 +1105,7 @@ internal sealed class BusBackboneCalculator
                 horizontalWall = horizontal;
                 // The centred case rounds up, while the right and bottom cases round down. Walls
                 // therefore always stay inside the rectangle.
-                pos = horizontal ? Math.Ceiling(RectangleOps.tSF(rect)) : Math.Ceiling(RectangleOps.CenterX(rect));
+                pos = horizontal ? Math.Ceiling(RectangleOps.CenterY(rect)) : Math.Ceiling(RectangleOps.CenterX(rect));
                 break;
             default:
                 return null;

@@ -68,7 +68,7 @@ namespace W3
         private static PointD GetCenter(LayoutGraph graph)
         {
             var rectD = LayoutGeometry.Qjy(graph.Nodes);
-            return new PointD(RectangleOps.CenterX(rectD), RectangleOps.tSF(rectD));
+            return new PointD(RectangleOps.CenterX(rectD), RectangleOps.CenterY(rectD));
         }
     }
 }

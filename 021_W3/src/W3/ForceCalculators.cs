@@ -453,7 +453,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
 			double l = Math.Abs(RectangleOps.CenterX(k) - u.eyE7());
-			double o = Math.Abs(RectangleOps.tSF(k) - u.EyE5());
+			double o = Math.Abs(RectangleOps.CenterY(k) - u.EyE5());
 			double p = m - u.Width / 2;
 			double q = n - u.Height / 2;
 			// This ratio is only ever lowered from 1, so nodes are never enlarged. A node sitting
@@ -463,11 +463,11 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			g = Math.Min(g, q / o);
 		}
 		if (e < 1 || g < 1) {
-			this.Scale(a, b, RectangleOps.CenterX(k), RectangleOps.tSF(k), e, g);
+			this.Scale(a, b, RectangleOps.CenterX(k), RectangleOps.CenterY(k), e, g);
 		}
 		zaldaNia.Geometry.RectD h = this.GetBounds(a, b);
 		double i = RectangleOps.CenterX(this.bounds) - RectangleOps.CenterX(h);
-		double j = RectangleOps.tSF(this.bounds) - RectangleOps.tSF(h);
+		double j = RectangleOps.CenterY(this.bounds) - RectangleOps.CenterY(h);
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);

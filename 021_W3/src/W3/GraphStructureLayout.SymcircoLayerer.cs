@@ -156,7 +156,7 @@ namespace W3
       circlePlacer.XgDE(IsAutomaticRadius());
       // Shifts all nodes so the bounding box starts at the origin before the circle placer runs.
       RectD bounds = LayoutGeometry.Qjy(workGraph.Nodes);
-      PointD upperLeft = new PointD(RectangleOps.CenterX(bounds), RectangleOps.tSF(bounds));
+      PointD upperLeft = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
       double xOffset = upperLeft.X;
       double yOffset = upperLeft.Y;
       foreach (Node node in workGraph.Nodes)

@@ -145,7 +145,7 @@ namespace W3
             if (b != null)
             {
                 var centerX = RectangleOps.CenterX(b.Value);
-                var centerY = RectangleOps.tSF(b.Value);
+                var centerY = RectangleOps.CenterY(b.Value);
                 MoveTo(centerX, centerY);
             }
         }
@@ -177,7 +177,7 @@ namespace W3
             double oldCenterX = (groupLeft + (0.5 * groupWidth));
             double oldCenterY = (groupTop + (0.5 * groupHeight));
             double deltaX = oldCenterX - RectangleOps.CenterX(groupBounds.Value);
-            double deltaY = oldCenterY - RectangleOps.tSF(groupBounds.Value);
+            double deltaY = oldCenterY - RectangleOps.CenterY(groupBounds.Value);
 
             foreach (Node node in groupNodes)
             {
@@ -400,7 +400,7 @@ namespace W3
                 if (nodeBounds.Value.Height <= originalHeight && height > originalHeight)
                 {
                     // only nodes fit
-                    newTop = RectangleOps.tSF(nodeBounds.Value) - originalHeight / 2.0;
+                    newTop = RectangleOps.CenterY(nodeBounds.Value) - originalHeight / 2.0;
                     height = originalHeight;
                 }
 

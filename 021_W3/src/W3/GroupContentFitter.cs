@@ -154,11 +154,11 @@ namespace W3 {
             }
 
             // After scaling, the content is shifted by the difference between the rectangle and
-            // the content bounds, measured at the coordinates RectangleOps.CenterX and RectangleOps.tSF return, whenever
+            // the content bounds, measured at the coordinates RectangleOps.CenterX and RectangleOps.CenterY return, whenever
             // the two rectangles differ.
             RectD newRect = LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges);
             if (!newRect.Equals(rect)) {
-                LayoutGeometry.fj5(graph, graph.Nodes, RectangleOps.CenterX(rect) - RectangleOps.CenterX(newRect), RectangleOps.tSF(rect) - RectangleOps.tSF(newRect));
+                LayoutGeometry.fj5(graph, graph.Nodes, RectangleOps.CenterX(rect) - RectangleOps.CenterX(newRect), RectangleOps.CenterY(rect) - RectangleOps.CenterY(newRect));
             }
         }
     }

@@ -61,7 +61,7 @@ namespace W3
             hider.UnhideAll();
             // Size is set before position, so the position set next is applied with the new size.
             this.groupNode.Layout.SetSize(bounds.Width, bounds.Height);
-            this.groupNode.Layout.SetCenter(RectangleOps.CenterX(bounds), RectangleOps.tSF(bounds));
+            this.groupNode.Layout.SetCenter(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
             if (this.nodeTypes != null)
             {
                 this.RemoveNodeTypes(graph);

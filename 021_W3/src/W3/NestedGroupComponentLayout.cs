@@ -100,7 +100,7 @@ namespace W3 {
                     // e.g. grid 10, value 13 gives delta -3, so x0 moves 6 left and width grows by
                     // 6.
                     double deltaX = SnapToGrid(RectangleOps.CenterX(groupBounds)) - RectangleOps.CenterX(groupBounds);
-                    double deltaY = SnapToGrid(RectangleOps.tSF(groupBounds)) - RectangleOps.tSF(groupBounds);
+                    double deltaY = SnapToGrid(RectangleOps.CenterY(groupBounds)) - RectangleOps.CenterY(groupBounds);
                     double x0 = groupBounds.X;
                     double y0 = groupBounds.Y;
                     double width = groupBounds.Width;

@@ -77,7 +77,7 @@ namespace W3
     public PointD GetLocation()
     {
       var b = GetBounds();
-      return new PointD(RectangleOps.CenterX(b), RectangleOps.tSF(b));
+      return new PointD(RectangleOps.CenterX(b), RectangleOps.CenterY(b));
     }
 
     [NotNull]
@@ -207,7 +207,7 @@ namespace W3
       else
       {
         var oldBounds = GetBounds();
-        Move(value.X - RectangleOps.CenterX(oldBounds), value.Y - RectangleOps.tSF(oldBounds));
+        Move(value.X - RectangleOps.CenterX(oldBounds), value.Y - RectangleOps.CenterY(oldBounds));
       }
     }
   }

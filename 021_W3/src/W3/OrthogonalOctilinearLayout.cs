@@ -42,7 +42,7 @@ namespace W3
         private static PointD GetReferencePoint(LayoutGraph graph)
         {
             RectD bounds = LayoutGeometry.Qjy(graph.Nodes);
-            return new PointD(RectangleOps.CenterX(bounds), RectangleOps.tSF(bounds));
+            return new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
         }
     }
 }

@@ -319,7 +319,7 @@ namespace W3
 			if (sketchSequencer != null)
 			{
 				RectD rectD = LayoutGeometry.Qjy(graph.Nodes);
-				sketchSequencer.SetCenter(new PointD(RectangleOps.CenterX(rectD), RectangleOps.tSF(rectD)));
+				sketchSequencer.SetCenter(new PointD(RectangleOps.CenterX(rectD), RectangleOps.CenterY(rectD)));
 			}
 			YList<Node> yList = new YList<Node>(nodeSequencer.GetNodeSequence(graph));
 			SetNodeOrder(yList);

@@ -88,7 +88,7 @@ namespace W3
                 }
                 originalBounds = LayoutGeometry.Qjy(nodes.ToArray());
                 referenceNode.Layout.SetSize(1d, 1d);
-                double cy = RectangleOps.tSF(originalBounds);
+                double cy = RectangleOps.CenterY(originalBounds);
                 referenceNode.Layout.SetCenter(RectangleOps.CenterX(originalBounds), cy);
             }
         }

@@ -2809,12 +2809,12 @@ namespace W3
             else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Bottom;
-                actualBefore = RectangleOps.tSF(bounds) > anchor.Layout.CenterY;
+                actualBefore = RectangleOps.CenterY(bounds) > anchor.Layout.CenterY;
             }
             else
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Top;
-                actualBefore = RectangleOps.tSF(bounds) < anchor.Layout.CenterY;
+                actualBefore = RectangleOps.CenterY(bounds) < anchor.Layout.CenterY;
             }
 
             if (expectedBefore != actualBefore)
@@ -2961,7 +2961,7 @@ namespace W3
 
         private bool IsBeforeBounds(bool horizontal, RectD bounds, Node node)
         {
-            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? RectangleOps.CenterX(bounds) : RectangleOps.tSF(bounds);
+            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? RectangleOps.CenterX(bounds) : RectangleOps.CenterY(bounds);
             return this.Precedes(nodeCenter, boundsCenter);
         }
 

@@ -513,7 +513,7 @@ namespace W3
 	                if (!SubstructureBase.CgiI.Equals(group.igGN()))
 	                {
 	                    RectD bounds = LayoutGeometry.Qjy(group.XgGE());
-	                    PointD p2 = new PointD(RectangleOps.CenterX(bounds), RectangleOps.tSF(bounds));
+	                    PointD p2 = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
 	                    MutableVector2D v =
 	                        new MutableVector2D(group.OgGm().Layout.Center, p2);
 	                    v.Normalize();

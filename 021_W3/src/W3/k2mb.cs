@@ -41,7 +41,7 @@ namespace W3
 					// offset are skipped.
 					if (usedYOffsets.Add(dy))
 					{
-						double y = RectangleOps.tSF(movedBounds) + dy;
+						double y = RectangleOps.CenterY(movedBounds) + dy;
 						RectD bounds = area.Bounds;
 						if (y >= bounds.Y && y <= bounds.Y + bounds.Height)
 						{

@@ -44,7 +44,7 @@ namespace W3
     internal static double CenterX(IRectangle r) => r.X + r.Width / 2;
 
     /// <summary>The y coordinate of the rectangle's center.</summary>
-    internal static double tSF(IRectangle r) => r.Y + r.Height / 2;
+    internal static double CenterY(IRectangle r) => r.Y + r.Height / 2;
 
     /// <summary>The right border of the rectangle.</summary>
     internal static double ySh(IRectangle r) => r.X + r.Width;

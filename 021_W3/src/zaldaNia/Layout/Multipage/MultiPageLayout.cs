@@ -724,7 +724,7 @@ namespace zaldaNia.Layout.Multipage
       // The bounds leave out the new edges, so the box is centered on the layout that is already
       // fixed.
       RectD currentRec = GetPartialBounds(graph, null, Mappers.FromDelegate<Edge, bool>(edge => currentEdges.Contains(edge), null));
-      PointD clusterCenter = new PointD(RectangleOps.CenterX(currentRec), RectangleOps.tSF(currentRec));
+      PointD clusterCenter = new PointD(RectangleOps.CenterX(currentRec), RectangleOps.CenterY(currentRec));
       // Example: a center of (400, 300) on a 1000 by 1000 page gives a box from (-100, -200) to
       // (900, 800).
       RectD pageBounds = new RectD(clusterCenter.X - maximumPageSize.Width * 0.5, clusterCenter.Y - maximumPageSize.Height * 0.5, maximumPageSize.Width, maximumPageSize.Height);
@@ -1804,7 +1804,7 @@ namespace zaldaNia.Layout.Multipage
       [CanBeNull] IMapper<Edge, bool> partialEdgesDP)
     {
       RectD bounds = GetPartialBounds(graph, partialNodesDP, partialEdgesDP);
-      PointD center = new PointD(RectangleOps.CenterX(bounds), RectangleOps.tSF(bounds));
+      PointD center = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
       // page sized dummy group that contains all top-level nodes
       Node pageNode = graph.CreateNode();
       pageNode.Layout.SetSize(maximumPageSize.Width, maximumPageSize.Height);
