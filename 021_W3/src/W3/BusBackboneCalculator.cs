@@ -1086,7 +1086,7 @@ internal sealed class BusBackboneCalculator
         switch (startPosition)
         {
             case MWLa.JWLc:
-                pos = Math.Floor(RectangleOps.ySh(rect));
+                pos = Math.Floor(RectangleOps.MaxX(rect));
                 horizontalWall = false;
                 break;
             case MWLa.yWLt:
@@ -1114,7 +1114,7 @@ internal sealed class BusBackboneCalculator
         // The wall ends are rounded inward to whole coordinates.
         var rectBegin = horizontalWall ? Math.Ceiling(rect.X) : Math.Ceiling(rect.Y);
         var rectEnd = horizontalWall
-                          ? Math.Floor(RectangleOps.ySh(rect))
+                          ? Math.Floor(RectangleOps.MaxX(rect))
                           : Math.Floor(RectangleOps.TSV(rect));
 
         // The label direction is cast to an int sign, so only its integer part selects the shift.
@@ -1125,7 +1125,7 @@ internal sealed class BusBackboneCalculator
             // edge label clearings have been respected, so at this point they have to be restored
             var sign = (int)(horizontalWall ? orignalEdgeLabelDirection.Value.X : orignalEdgeLabelDirection.Value.Y);
             var boundStart = horizontalWall ? rect.Y : rect.X;
-            var boundEnd = horizontalWall ? RectangleOps.TSV(rect) : RectangleOps.ySh(rect);
+            var boundEnd = horizontalWall ? RectangleOps.TSV(rect) : RectangleOps.MaxX(rect);
 
             pos = OrthogonalSegmentUtil.SnapToGridInRange(pos, sign, angle, boundStart, boundEnd);
             rectBegin = OrthogonalSegmentUtil.SnapToGridDirected(rectBegin, sign, angle, true);
@@ -1356,14 +1356,14 @@ internal sealed class BusBackboneCalculator
             if (horizontal)
             {
                 var r = new SweepEvent(
-                    RectangleOps.ySh(boundingBox) + moreR, boundingBox.Y, RectangleOps.TSV(boundingBox));
+                    RectangleOps.MaxX(boundingBox) + moreR, boundingBox.Y, RectangleOps.TSV(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.X - moreR, r));
             }
             else
             {
                 var r = new SweepEvent(
-                    RectangleOps.TSV(boundingBox) + moreR, boundingBox.X, RectangleOps.ySh(boundingBox));
+                    RectangleOps.TSV(boundingBox) + moreR, boundingBox.X, RectangleOps.MaxX(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.Y - moreR, r));
             }
@@ -1726,7 +1726,7 @@ internal sealed class BusBackboneCalculator
             {
                 var newLeft = Math.Max(region.X, box.X);
                 var newTop = Math.Max(region.Y, box.Y);
-                var newRight = Math.Min(RectangleOps.ySh(region), RectangleOps.ySh(box));
+                var newRight = Math.Min(RectangleOps.MaxX(region), RectangleOps.MaxX(box));
                 var newBottom = Math.Min(RectangleOps.TSV(region), RectangleOps.TSV(box));
                 var o = this.horizontal ? new SweepEvent(newLeft, newTop, newBottom) : new SweepEvent(newTop, newLeft, newRight);
                 events.Add(o);

@@ -254,7 +254,7 @@ namespace W3
 
             double num = Math.Min(a.X, b.X);
             double num2 = Math.Min(a.Y, b.Y);
-            double num3 = Math.Max(RectangleOps.ySh(a), b.X);
+            double num3 = Math.Max(RectangleOps.MaxX(a), b.X);
             double num4 = Math.Max(RectangleOps.TSV(a), b.Y);
             a.SetShape(num, num2, num3 - num, num4 - num2);
         }
@@ -275,7 +275,7 @@ namespace W3
 
             double num = Math.Min(a.X, b.X);
             double num2 = Math.Min(a.Y, b.Y);
-            double num3 = Math.Max(RectangleOps.ySh(a), b.GetMaxX());
+            double num3 = Math.Max(RectangleOps.MaxX(a), b.GetMaxX());
             double num4 = Math.Max(RectangleOps.TSV(a), b.GetMaxY());
             a.SetShape(num, num2, num3 - num, num4 - num2);
         }
@@ -310,7 +310,7 @@ namespace W3
 
             double num5 = Math.Min(a.X, num);
             double num6 = Math.Min(a.Y, num2);
-            double num7 = Math.Max(RectangleOps.ySh(a), num + num3);
+            double num7 = Math.Max(RectangleOps.MaxX(a), num + num3);
             double num8 = Math.Max(RectangleOps.TSV(a), num2 + num4);
             a.SetShape(num5, num6, num7 - num5, num8 - num6);
         }

@@ -695,7 +695,7 @@ namespace W3 {
 		       {
                     MutableRectangle rect = rects[i].cXF4();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
-                    right = System.Math.Max(right, RectangleOps.ySh(rect));
+                    right = System.Math.Max(right, RectangleOps.MaxX(rect));
                     bottom = System.Math.Max(bottom, RectangleOps.TSV(rect));
                     if (++column >= columns) {
                         row++;
@@ -707,7 +707,7 @@ namespace W3 {
                 {
                     MutableRectangle rect = rects[i].cXF4();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
-                    right = System.Math.Max(right, RectangleOps.ySh(rect));
+                    right = System.Math.Max(right, RectangleOps.MaxX(rect));
                     bottom = System.Math.Max(bottom, RectangleOps.TSV(rect));
                     if (++row >= rows) {
                         column++;

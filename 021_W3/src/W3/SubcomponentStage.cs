@@ -2753,7 +2753,7 @@ namespace W3
             bool vertical = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
                             d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
             double layoutMin = vertical ? layout.Y : layout.X, layoutMax = vertical ? layout.Y + layout.Height : layout.X + layout.Width, boundsMin = vertical ? bounds.Y : bounds.X,
-                boundsMax = vertical ? RectangleOps.TSV(bounds) : RectangleOps.ySh(bounds);
+                boundsMax = vertical ? RectangleOps.TSV(bounds) : RectangleOps.MaxX(bounds);
             return IntervalsOverlap(layoutMin, layoutMax, boundsMin, boundsMax);
         }
 
@@ -2827,7 +2827,7 @@ namespace W3
             {
                 bool onLeft = subcomponent.GetExternalPorts() == PortSides.Left;
                 gapStart = onLeft ? bounds.X : anchor.Layout.X + anchor.Layout.Width;
-                gapEnd = onLeft ? anchor.Layout.X : RectangleOps.ySh(bounds);
+                gapEnd = onLeft ? anchor.Layout.X : RectangleOps.MaxX(bounds);
             }
             else
             {

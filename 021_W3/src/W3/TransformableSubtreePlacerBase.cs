@@ -744,8 +744,8 @@ namespace W3
 				{
 					var box = rootShape.X0r();
 					var bounds = GetBounds(shapes);
-					// The root starts spacing past the value RectangleOps.ySh gives for the children's box.
-					rootShape.a0V(-box.BNeu() + (RectangleOps.ySh(bounds) + spacing));
+					// The root starts spacing past the value RectangleOps.MaxX gives for the children's box.
+					rootShape.a0V(-box.BNeu() + (RectangleOps.MaxX(bounds) + spacing));
 				}
 				public override String ToString()
 				{
@@ -772,9 +772,9 @@ namespace W3
 				{
 					var box = rootShape.X0r();
 					var bounds = GetBounds(shapes);
-					// The root's right side lines up with the value RectangleOps.ySh gives for the
+					// The root's right side lines up with the value RectangleOps.MaxX gives for the
 					// children's box.
-					rootShape.a0V(-box.BNeu() + RectangleOps.ySh(bounds) - box.Width);
+					rootShape.a0V(-box.BNeu() + RectangleOps.MaxX(bounds) - box.Width);
 				}
 				public override String ToString()
 				{

@@ -24,7 +24,7 @@ namespace W3
 			// Lines reach beyond the other nodes by the moved bounds times the node count plus the
 			// margin, e.g. 10 nodes and width 20 add 200 on each side.
 			double minX = boundingBox.X - graph.Nodes.Count * movedBounds.Width - additionalModelMargin;
-			double maxX = RectangleOps.ySh(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
+			double maxX = RectangleOps.MaxX(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
 			double minY = boundingBox.Y - graph.Nodes.Count * movedBounds.Height - additionalModelMargin;
 			double maxY = RectangleOps.TSV(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
 			bool hasHorizontalLine = false;

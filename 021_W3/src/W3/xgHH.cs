@@ -758,7 +758,7 @@ namespace W3
                     }
                     {
                         var lastColumn = support.columns[support.columns.Length - 1];
-                        var width = Math.Max(lastColumn.MinimumWidth, RectangleOps.ySh(bounds) + lastColumn.RightPadding - lastColumn.Position);
+                        var width = Math.Max(lastColumn.MinimumWidth, RectangleOps.MaxX(bounds) + lastColumn.RightPadding - lastColumn.Position);
                         lastColumn.Width = width;
                     }
                     {

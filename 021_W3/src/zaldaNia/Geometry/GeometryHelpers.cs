@@ -47,7 +47,7 @@ namespace W3
     internal static double CenterY(IRectangle r) => r.Y + r.Height / 2;
 
     /// <summary>The right border of the rectangle.</summary>
-    internal static double ySh(IRectangle r) => r.X + r.Width;
+    internal static double MaxX(IRectangle r) => r.X + r.Width;
 
     /// <summary>The bottom border of the rectangle.</summary>
     internal static double TSV(IRectangle r) => r.Y + r.Height;

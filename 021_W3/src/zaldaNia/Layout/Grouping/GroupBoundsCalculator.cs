@@ -89,7 +89,7 @@ namespace zaldaNia.Layout.Grouping
                 double y = node.Layout.Y;
                 double minX = Math.Min(rectangle.X, x);
                 double minY = Math.Min(rectangle.Y, y);
-                double maxX = Math.Max(RectangleOps.ySh(rectangle), x + node.Layout.Width);
+                double maxX = Math.Max(RectangleOps.MaxX(rectangle), x + node.Layout.Width);
                 double maxY = Math.Max(RectangleOps.TSV(rectangle), y + node.Layout.Height);
                 RectangleExtensions.SetShape(rectangle, minX, minY, maxX - minX, maxY - minY);
                 cursor.Next();
