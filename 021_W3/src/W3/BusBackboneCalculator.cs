@@ -1090,7 +1090,7 @@ internal sealed class BusBackboneCalculator
                 horizontalWall = false;
                 break;
             case MWLa.yWLt:
-                pos = Math.Floor(RectangleOps.TSV(rect));
+                pos = Math.Floor(RectangleOps.MaxY(rect));
                 horizontalWall = true;
                 break;
             case MWLa.aWLq:
@@ -1115,7 +1115,7 @@ internal sealed class BusBackboneCalculator
         var rectBegin = horizontalWall ? Math.Ceiling(rect.X) : Math.Ceiling(rect.Y);
         var rectEnd = horizontalWall
                           ? Math.Floor(RectangleOps.MaxX(rect))
-                          : Math.Floor(RectangleOps.TSV(rect));
+                          : Math.Floor(RectangleOps.MaxY(rect));
 
         // The label direction is cast to an int sign, so only its integer part selects the shift.
         // When clearings are respected the position and both ends are snapped, and a NaN result or
@@ -1125,7 +1125,7 @@ internal sealed class BusBackboneCalculator
             // edge label clearings have been respected, so at this point they have to be restored
             var sign = (int)(horizontalWall ? orignalEdgeLabelDirection.Value.X : orignalEdgeLabelDirection.Value.Y);
             var boundStart = horizontalWall ? rect.Y : rect.X;
-            var boundEnd = horizontalWall ? RectangleOps.TSV(rect) : RectangleOps.MaxX(rect);
+            var boundEnd = horizontalWall ? RectangleOps.MaxY(rect) : RectangleOps.MaxX(rect);
 
             pos = OrthogonalSegmentUtil.SnapToGridInRange(pos, sign, angle, boundStart, boundEnd);
             rectBegin = OrthogonalSegmentUtil.SnapToGridDirected(rectBegin, sign, angle, true);
@@ -1356,14 +1356,14 @@ internal sealed class BusBackboneCalculator
             if (horizontal)
             {
                 var r = new SweepEvent(
-                    RectangleOps.MaxX(boundingBox) + moreR, boundingBox.Y, RectangleOps.TSV(boundingBox));
+                    RectangleOps.MaxX(boundingBox) + moreR, boundingBox.Y, RectangleOps.MaxY(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.X - moreR, r));
             }
             else
             {
                 var r = new SweepEvent(
-                    RectangleOps.TSV(boundingBox) + moreR, boundingBox.X, RectangleOps.MaxX(boundingBox));
+                    RectangleOps.MaxY(boundingBox) + moreR, boundingBox.X, RectangleOps.MaxX(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.Y - moreR, r));
             }
@@ -1727,7 +1727,7 @@ internal sealed class BusBackboneCalculator
                 var newLeft = Math.Max(region.X, box.X);
                 var newTop = Math.Max(region.Y, box.Y);
                 var newRight = Math.Min(RectangleOps.MaxX(region), RectangleOps.MaxX(box));
-                var newBottom = Math.Min(RectangleOps.TSV(region), RectangleOps.TSV(box));
+                var newBottom = Math.Min(RectangleOps.MaxY(region), RectangleOps.MaxY(box));
                 var o = this.horizontal ? new SweepEvent(newLeft, newTop, newBottom) : new SweepEvent(newTop, newLeft, newRight);
                 events.Add(o);
                 events.Add(new SweepEvent(this.horizontal ? newRight : newBottom, o));

@@ -239,7 +239,7 @@ namespace W3
                     return false;
                 }
                 var gb = groupBounds.Value;
-                if (gb.X < groupLeft - 1E-3 || gb.Y < groupTop - 1E-3 || RectangleOps.MaxX(gb) > groupLeft + groupWidth + 1E-3 || RectangleOps.TSV(gb) > groupTop + groupHeight + 1E-3)
+                if (gb.X < groupLeft - 1E-3 || gb.Y < groupTop - 1E-3 || RectangleOps.MaxX(gb) > groupLeft + groupWidth + 1E-3 || RectangleOps.MaxY(gb) > groupTop + groupHeight + 1E-3)
                 {
                     Invalidate();
                     return true;

@@ -2685,7 +2685,7 @@ namespace W3
 						if (keepInside)
 						{
 							PointD last = path.Last;
-							edge.TargetPortLocation = new PointD(last.X, upward ? bounds.Y : RectangleOps.TSV(bounds));
+							edge.TargetPortLocation = new PointD(last.X, upward ? bounds.Y : RectangleOps.MaxY(bounds));
 						}
 					}
 					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
@@ -2705,7 +2705,7 @@ namespace W3
 						if (keepInside)
 						{
 							PointD first = path.First;
-							edge.SourcePortLocation = new PointD(first.X, upward ? RectangleOps.TSV(bounds) : bounds.Y);
+							edge.SourcePortLocation = new PointD(first.X, upward ? RectangleOps.MaxY(bounds) : bounds.Y);
 						}
 					}
 					this.graph.Remove(node);

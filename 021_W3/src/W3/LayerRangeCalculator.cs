@@ -108,7 +108,7 @@ namespace W3
             {
                 HierarchicalLayoutLayer layer = layers[layerIndex];
                 // Tops and bottoms start from the graph bounds. Only fixed nodes move them.
-                this.layerTops[layerIndex] = RectangleOps.TSV((IRectangle)graphBounds);
+                this.layerTops[layerIndex] = RectangleOps.MaxY((IRectangle)graphBounds);
                 this.layerBottoms[layerIndex] = graphBounds.Y;
                 int fixedCount = 0;
                 foreach (Node layerNode in layer.Nodes)
@@ -160,8 +160,8 @@ namespace W3
                     break;
                 }
             }
-            double bottom = RectangleOps.TSV((IRectangle)searchBounds);
-            double nextCenter = RectangleOps.TSV((IRectangle)searchBounds);
+            double bottom = RectangleOps.MaxY((IRectangle)searchBounds);
+            double nextCenter = RectangleOps.MaxY((IRectangle)searchBounds);
             // The nearest fixed layer below bounds the bottom, one spacing above its top.
             for (int index = layerIndex + 1; index < this.layerHasFixedNodes.Length; ++index)
             {

@@ -255,7 +255,7 @@ namespace W3
             double num = Math.Min(a.X, b.X);
             double num2 = Math.Min(a.Y, b.Y);
             double num3 = Math.Max(RectangleOps.MaxX(a), b.X);
-            double num4 = Math.Max(RectangleOps.TSV(a), b.Y);
+            double num4 = Math.Max(RectangleOps.MaxY(a), b.Y);
             a.SetShape(num, num2, num3 - num, num4 - num2);
         }
 
@@ -276,7 +276,7 @@ namespace W3
             double num = Math.Min(a.X, b.X);
             double num2 = Math.Min(a.Y, b.Y);
             double num3 = Math.Max(RectangleOps.MaxX(a), b.GetMaxX());
-            double num4 = Math.Max(RectangleOps.TSV(a), b.GetMaxY());
+            double num4 = Math.Max(RectangleOps.MaxY(a), b.GetMaxY());
             a.SetShape(num, num2, num3 - num, num4 - num2);
         }
 
@@ -311,7 +311,7 @@ namespace W3
             double num5 = Math.Min(a.X, num);
             double num6 = Math.Min(a.Y, num2);
             double num7 = Math.Max(RectangleOps.MaxX(a), num + num3);
-            double num8 = Math.Max(RectangleOps.TSV(a), num2 + num4);
+            double num8 = Math.Max(RectangleOps.MaxY(a), num2 + num4);
             a.SetShape(num5, num6, num7 - num5, num8 - num6);
         }
 

@@ -696,7 +696,7 @@ namespace W3 {
                     MutableRectangle rect = rects[i].cXF4();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
                     right = System.Math.Max(right, RectangleOps.MaxX(rect));
-                    bottom = System.Math.Max(bottom, RectangleOps.TSV(rect));
+                    bottom = System.Math.Max(bottom, RectangleOps.MaxY(rect));
                     if (++column >= columns) {
                         row++;
                         column = 0;
@@ -708,7 +708,7 @@ namespace W3 {
                     MutableRectangle rect = rects[i].cXF4();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
                     right = System.Math.Max(right, RectangleOps.MaxX(rect));
-                    bottom = System.Math.Max(bottom, RectangleOps.TSV(rect));
+                    bottom = System.Math.Max(bottom, RectangleOps.MaxY(rect));
                     if (++row >= rows) {
                         column++;
                         row = 0;

@@ -2753,7 +2753,7 @@ namespace W3
             bool vertical = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
                             d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
             double layoutMin = vertical ? layout.Y : layout.X, layoutMax = vertical ? layout.Y + layout.Height : layout.X + layout.Width, boundsMin = vertical ? bounds.Y : bounds.X,
-                boundsMax = vertical ? RectangleOps.TSV(bounds) : RectangleOps.MaxX(bounds);
+                boundsMax = vertical ? RectangleOps.MaxY(bounds) : RectangleOps.MaxX(bounds);
             return IntervalsOverlap(layoutMin, layoutMax, boundsMin, boundsMax);
         }
 
@@ -2833,7 +2833,7 @@ namespace W3
             {
                 bool onTop = subcomponent.GetExternalPorts() == PortSides.Top;
                 gapStart = onTop ? bounds.Y : anchor.Layout.Y + anchor.Layout.Height;
-                gapEnd = onTop ? anchor.Layout.Y : RectangleOps.TSV(bounds);
+                gapEnd = onTop ? anchor.Layout.Y : RectangleOps.MaxY(bounds);
             }
 
             double layerCenter;

@@ -26,7 +26,7 @@ namespace W3
 			double minX = boundingBox.X - graph.Nodes.Count * movedBounds.Width - additionalModelMargin;
 			double maxX = RectangleOps.MaxX(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
 			double minY = boundingBox.Y - graph.Nodes.Count * movedBounds.Height - additionalModelMargin;
-			double maxY = RectangleOps.TSV(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
+			double maxY = RectangleOps.MaxY(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
 			bool hasHorizontalLine = false;
 			foreach (Node movedNode in movedNodes.GetNodeList())
 			{

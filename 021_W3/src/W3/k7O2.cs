@@ -470,7 +470,7 @@ namespace W3
 				return new double[2]
 				{
 					rectD.Y,
-					RectangleOps.TSV(rectD)
+					RectangleOps.MaxY(rectD)
 				};
 			}
 			return base.UNo9();

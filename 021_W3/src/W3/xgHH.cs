@@ -770,7 +770,7 @@ namespace W3
                     }
                     {
                         var lastRow = support.rows[support.rows.Length - 1];
-                        var height = Math.Max(lastRow.MinimumHeight, RectangleOps.TSV(bounds) + lastRow.BottomPadding - lastRow.Position);
+                        var height = Math.Max(lastRow.MinimumHeight, RectangleOps.MaxY(bounds) + lastRow.BottomPadding - lastRow.Position);
                         lastRow.Height = height;
                     }
 

@@ -50,7 +50,7 @@ namespace W3
     internal static double MaxX(IRectangle r) => r.X + r.Width;
 
     /// <summary>The bottom border of the rectangle.</summary>
-    internal static double TSV(IRectangle r) => r.Y + r.Height;
+    internal static double MaxY(IRectangle r) => r.Y + r.Height;
 
     /// <summary>Whether the point lies in the rectangle, borders included.</summary>
     internal static bool xD3(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);

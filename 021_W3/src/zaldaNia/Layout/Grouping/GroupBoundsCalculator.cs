@@ -90,7 +90,7 @@ namespace zaldaNia.Layout.Grouping
                 double minX = Math.Min(rectangle.X, x);
                 double minY = Math.Min(rectangle.Y, y);
                 double maxX = Math.Max(RectangleOps.MaxX(rectangle), x + node.Layout.Width);
-                double maxY = Math.Max(RectangleOps.TSV(rectangle), y + node.Layout.Height);
+                double maxY = Math.Max(RectangleOps.MaxY(rectangle), y + node.Layout.Height);
                 RectangleExtensions.SetShape(rectangle, minX, minY, maxX - minX, maxY - minY);
                 cursor.Next();
             }

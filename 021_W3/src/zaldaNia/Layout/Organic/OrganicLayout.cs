@@ -296,7 +296,7 @@ namespace zaldaNia.Layout.Organic
           double minX = Math.Min(bounds.X, layout.X);
           double minY = Math.Min(bounds.Y, layout.Y);
           double maxX = Math.Max(W3.RectangleOps.MaxX(bounds), layout.X + layout.Width);
-          double maxY = Math.Max(W3.RectangleOps.TSV(bounds), layout.Y + layout.Height);
+          double maxY = Math.Max(W3.RectangleOps.MaxY(bounds), layout.Y + layout.Height);
           return new RectD(minX, minY, maxX - minX, maxY - minY);
         }
       }
