@@ -390,7 +390,7 @@ namespace W3
     {
       foreach (BusEdgeSegment busNode in bus.dWEE())
       {
-        if (RectangleOps.xD3(busNode.Corner.Layout.Bounds, point))
+        if (RectangleOps.Contains(busNode.Corner.Layout.Bounds, point))
         {
           return true;
         }

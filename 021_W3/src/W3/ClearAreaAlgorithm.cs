@@ -1044,7 +1044,7 @@ namespace W3
 		/// </summary>
 		private PointD GetSnappedCenter(RectD target, PointD center, RectD areaBounds)
 		{
-			if (RectangleOps.xD3(target, center))
+			if (RectangleOps.Contains(target, center))
 			{
 				return center;
 			}

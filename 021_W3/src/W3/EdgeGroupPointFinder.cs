@@ -464,7 +464,7 @@ namespace W3 {
 				var point3 = EdgeGroupPointFinder.GetPreferredPortLocation(node, yList.First, routingData, pOICenter);
 				if (!point3.HasValue) {
 					var bounds = node.Layout.Bounds;
-					if (RectangleOps.xD3(bounds, pOICenter)) {
+					if (RectangleOps.Contains(bounds, pOICenter)) {
 						var vertical = pOICenter.Y - bounds.Y < bounds.Height * 0.5 ? new PointD(pOICenter.X, bounds.Y) : new PointD(pOICenter.X, bounds.Y + bounds.Height);
 						var horizontal = pOICenter.X - bounds.X < bounds.Width * 0.5 ? new PointD(bounds.X, pOICenter.Y) : new PointD(bounds.X + bounds.Width, pOICenter.Y);
 						point3 = PointD.Distance(pOICenter, vertical) < PointD.Distance(pOICenter, horizontal) ? vertical : horizontal;

@@ -1125,7 +1125,7 @@ namespace W3
             var nextPoint = (PointD)e.Next();
             // Only the first two points are taken unconditionally. Later points must lie within
             // 100 units of the common node's bounds, so the trunk does not run far from the node.
-            if (optimizedPoints.Count >= 2 && !RectangleOps.xD3(offsetBorderNodeShape, nextPoint))
+            if (optimizedPoints.Count >= 2 && !RectangleOps.Contains(offsetBorderNodeShape, nextPoint))
             {
               break;
             }

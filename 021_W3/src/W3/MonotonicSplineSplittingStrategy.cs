@@ -44,7 +44,7 @@ namespace W3
 						lastSegment = entry.Segments[l];
 						// A segment whose end leaves the current cell closes the entry collected
 						// so far for that cell.
-						if (lastCell != null && !RectangleOps.xD3(lastCell.Bounds, lastSegment.SecondEndPoint))
+						if (lastCell != null && !RectangleOps.Contains(lastCell.Bounds, lastSegment.SecondEndPoint))
 						{
 							int arrLen = l - start + 1;
 							EdgeSegmentsEntry remainingEntry = CreateSubEntry(e, entry, start, arrLen);
@@ -92,7 +92,7 @@ namespace W3
 				{
 					// The cell holding the end point is returned instead of added here, so the
 					// caller can extend the entry with the following segments.
-					if (RectangleOps.xD3(cell.Bounds, currentSegment.SecondEndPoint))
+					if (RectangleOps.Contains(cell.Bounds, currentSegment.SecondEndPoint))
 					{
 						last = cell;
 						continue;

@@ -158,7 +158,7 @@ namespace W3
 				foreach (LayoutPortCandidate item in nodePortCandidatesForEdge)
 				{
 					PointD location = portCandidates.vWqr(item, false);
-					if (RectangleOps.xD3(nodeBounds, location))
+					if (RectangleOps.Contains(nodeBounds, location))
 					{
 						return true;
 					}

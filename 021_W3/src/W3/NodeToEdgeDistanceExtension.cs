@@ -282,7 +282,7 @@ namespace W3
                 foreach (LayoutPortCandidate candidate in candidates)
                 {
                     PointD location = requestDescriptor.vWqr(candidate, false);
-                    if (RectangleOps.xD3(bounds, location))
+                    if (RectangleOps.Contains(bounds, location))
                     {
                         return true;
                     }

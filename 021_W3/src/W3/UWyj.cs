@@ -1569,7 +1569,7 @@ namespace W3
         internal bool pWNv(RectD bounds, EdgeSegmentItem segment)
         {
             LineSegment line = segment.U58X;
-            return RectangleOps.xD3(bounds, line.FirstEndPoint) && RectangleOps.xD3(bounds, line.SecondEndPoint);
+            return RectangleOps.Contains(bounds, line.FirstEndPoint) && RectangleOps.Contains(bounds, line.SecondEndPoint);
         }
 
         internal bool XWNU(Node node, RectD bounds)

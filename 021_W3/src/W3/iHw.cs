@@ -1329,7 +1329,7 @@ namespace W3 {
 		}
 
 		private Direction? GetFlowDirection(Node node, PointD source, PointD target) {
-			if(RectangleOps.xD3(node.Layout.Bounds, target)) {
+			if(RectangleOps.Contains(node.Layout.Bounds, target)) {
 				return null;
 			}
 
@@ -1849,7 +1849,7 @@ namespace W3 {
 				return false;
 			}
 				
-			bool p = RectangleOps.xD3(obj, cp) || RectangleOps.xD3(obj, fsP) || RectangleOps.xD3(obj, thP)
+			bool p = RectangleOps.Contains(obj, cp) || RectangleOps.Contains(obj, fsP) || RectangleOps.Contains(obj, thP)
 					|| LineSegment.BoxIntersectsSegment(obj, cp, fsP)
 					|| LineSegment.BoxIntersectsSegment(obj, fsP, thP)
 					|| LineSegment.BoxIntersectsSegment(obj, thP, cp);

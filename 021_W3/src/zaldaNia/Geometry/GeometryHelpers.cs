@@ -53,7 +53,7 @@ namespace W3
     internal static double MaxY(IRectangle r) => r.Y + r.Height;
 
     /// <summary>Whether the point lies in the rectangle, borders included.</summary>
-    internal static bool xD3(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
+    internal static bool Contains(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
 
     /// <summary>Whether the point (x, y) lies in the rectangle, borders included.</summary>
     internal static bool SDE(IRectangle r, double x, double y) => dDA(r.X, r.Y, r.Width, r.Height, x, y);
