@@ -557,7 +557,7 @@ namespace W3
           RectD bounds = source ? this.sourceBounds : this.targetBounds;
           if (this.IsOutsideBounds(candidate.Offset, bounds))
           {
-            bool inCell = RectangleOps.SDE((source ? fromCell : toCell).Bounds, location.X, location.Y);
+            bool inCell = RectangleOps.Contains((source ? fromCell : toCell).Bounds, location.X, location.Y);
             // A sub-path match outside the node bounds is kept only if its location lies in the
             // cell at the node and the entering interval is a single point exactly at that
             // coordinate; a range of size zero at 5.0 keeps a location with coordinate 5.0 and

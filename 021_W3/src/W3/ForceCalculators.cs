@@ -481,7 +481,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		// A box with zero width or height is tested by its two corner points, apparently to avoid
 		// the degenerate case in the rectangle containment test.
 		if (b.Height == 0 || b.Width == 0) {
-			return RectangleOps.SDE(a, b.X, b.Y) && RectangleOps.SDE(a, b.X + b.Width, b.Y + b.Height);
+			return RectangleOps.Contains(a, b.X, b.Y) && RectangleOps.Contains(a, b.X + b.Width, b.Y + b.Height);
 		}else {
 			return a.Contains(b);
 		}

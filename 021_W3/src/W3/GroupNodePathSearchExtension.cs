@@ -221,7 +221,7 @@ namespace W3
     }
 
     /// <summary>
-    /// True if any intermediate routing point lies outside the node bounds, going by SDE. Such
+    /// True if any intermediate routing point lies outside the node bounds, going by Contains. Such
     /// edges keep their normal routing.
     /// </summary>
     private static bool HasRoutingPointOutside(LayoutNode node, EdgeRouterEdgeDescriptor descriptor)
@@ -234,7 +234,7 @@ namespace W3
         var bounds = node.Layout.Bounds;
         foreach (var point in points)
         {
-          if (!(RectangleOps.SDE(bounds, point.X, point.Y)))
+          if (!(RectangleOps.Contains(bounds, point.X, point.Y)))
           {
             return true;
           }

@@ -428,7 +428,7 @@ namespace W3
 						// The box is grown by 1 on every side so ports lying exactly on the node
 						// border count as inside.
 						bounds.SetShape(endNode.Layout.X - 1.0, endNode.Layout.Y - 1.0, endNode.Layout.Width + 2.0, endNode.Layout.Height + 2.0);
-						bool isOutside = !RectangleOps.SDE(bounds, portCenter.X, portCenter.Y);
+						bool isOutside = !RectangleOps.Contains(bounds, portCenter.X, portCenter.Y);
 						if (isOutside)
 						{
 							PointD sourcePortLocation = edge.SourcePortLocation;
@@ -455,7 +455,7 @@ namespace W3
 					{
 						PointD portCenter = this.targetNodeMap[edge].Layout.Center;
 						bounds.SetShape(endNode.Layout.X - 1.0, endNode.Layout.Y - 1.0, endNode.Layout.Width + 2.0, endNode.Layout.Height + 2.0);
-						bool isOutside = !RectangleOps.SDE(bounds, portCenter.X, portCenter.Y);
+						bool isOutside = !RectangleOps.Contains(bounds, portCenter.X, portCenter.Y);
 						if (isOutside)
 						{
 							PointD targetPortLocation = edge.TargetPortLocation;

@@ -1310,7 +1310,7 @@ namespace W3
     {
       // Points already inside the border are kept. Otherwise each coordinate is clamped on its
       // own, so the point moves to the nearest spot on the border.
-      if (!border.HasValue || RectangleOps.SDE(border.Value, point.X, point.Y))
+      if (!border.HasValue || RectangleOps.Contains(border.Value, point.X, point.Y))
       {
         return point;
       }

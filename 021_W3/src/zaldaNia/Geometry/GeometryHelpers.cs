@@ -56,7 +56,7 @@ namespace W3
     internal static bool Contains(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
 
     /// <summary>Whether the point (x, y) lies in the rectangle, borders included.</summary>
-    internal static bool SDE(IRectangle r, double x, double y) => dDA(r.X, r.Y, r.Width, r.Height, x, y);
+    internal static bool Contains(IRectangle r, double x, double y) => dDA(r.X, r.Y, r.Width, r.Height, x, y);
 
     /// <summary>Whether the segment meets the oriented rectangle grown by eps on every side.</summary>
     internal static bool ISq(IOrientedRectangle r, LineSegment segment, double eps)

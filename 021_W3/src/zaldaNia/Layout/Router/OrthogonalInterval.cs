@@ -297,7 +297,7 @@ public sealed class OrthogonalInterval {
 		
 		// True if at least one end point passes the rectangle test. For both end points, use
 		// ContainsBothEndPoints.
-		return W3.RectangleOps.SDE(rect, i, j) || W3.RectangleOps.SDE(rect, l, k);
+		return W3.RectangleOps.Contains(rect, i, j) || W3.RectangleOps.Contains(rect, l, k);
 	}
 	
 	internal static bool ContainsBothEndPoints(RectD rect, OrthogonalInterval interval) {
@@ -305,6 +305,6 @@ public sealed class OrthogonalInterval {
 		var j = interval.StartY();
 		var l = interval.EndX();
 		var k = interval.EndY();
-		return W3.RectangleOps.SDE(rect, i, j) && W3.RectangleOps.SDE(rect, l, k);
+		return W3.RectangleOps.Contains(rect, i, j) && W3.RectangleOps.Contains(rect, l, k);
 	}
 }
