@@ -101,8 +101,8 @@ namespace W3
 
 		private static double CompareAxisParallelRects(double x, double y, double w, double h, double ox, double oy, double ow, double oh)
 		{
-			if (RectangleOps.dDA(x, y, w, h, ox, oy) && RectangleOps.dDA(x, y, w, h, ox + ow, oy + oh) ||
-				 (RectangleOps.dDA(ox, oy, ow, oh, x, y) && RectangleOps.dDA(ox, oy, ow, oh, x + w, y + h)) ||
+			if (RectangleOps.Contains(x, y, w, h, ox, oy) && RectangleOps.Contains(x, y, w, h, ox + ow, oy + oh) ||
+				 (RectangleOps.Contains(ox, oy, ow, oh, x, y) && RectangleOps.Contains(ox, oy, ow, oh, x + w, y + h)) ||
 				 (x == ox && y == oy && w == ow && h == oh))
 			{
 				return 1;
@@ -387,7 +387,7 @@ namespace W3
 			}
 			else if (intersectionPoints.Length == 1)
 			{
-				a = RectangleOps.dDA(x, y, width, height, x3, y3) ? s : t;
+				a = RectangleOps.Contains(x, y, width, height, x3, y3) ? s : t;
 				b = intersectionPoints[0];
 			}
 			else

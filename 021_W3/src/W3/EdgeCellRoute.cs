@@ -750,7 +750,7 @@ namespace W3
         RectD bounds = curCell.Bounds;
         // Cell bounds are widened by Epsilon on each side, so points on a shared border still
         // match the current cell. The current cell is then kept rather than switched.
-        if (RectangleOps.dDA(bounds.X - Epsilon, bounds.Y - Epsilon, bounds.Width + 2e-06, bounds.Height + 2e-06, x, y))
+        if (RectangleOps.Contains(bounds.X - Epsilon, bounds.Y - Epsilon, bounds.Width + 2e-06, bounds.Height + 2e-06, x, y))
         {
           return curCell;
         }
@@ -768,7 +768,7 @@ namespace W3
         foreach (PartitionCell cell in neighbors)
         {
           RectD bounds = cell.Bounds;
-          if (RectangleOps.dDA(bounds.X - Epsilon, bounds.Y - Epsilon, bounds.Width + 2e-06, bounds.Height + 2e-06, x, y))
+          if (RectangleOps.Contains(bounds.X - Epsilon, bounds.Y - Epsilon, bounds.Width + 2e-06, bounds.Height + 2e-06, x, y))
           {
             // A neighbour that lies in the segment's direction from the current cell is put first,
             // so it wins when several cells contain the probe point.
@@ -857,7 +857,7 @@ namespace W3
       double width = bounds.Width;
       double inY = bounds.Y;
       double height = bounds.Height;
-      if (!RectangleOps.dDA(inX - Epsilon, inY - Epsilon, width + 2e-06, height + 2e-06, x, y))
+      if (!RectangleOps.Contains(inX - Epsilon, inY - Epsilon, width + 2e-06, height + 2e-06, x, y))
       {
         throw new ArgumentException("LineSegment doesn't start in passed cell");
       }

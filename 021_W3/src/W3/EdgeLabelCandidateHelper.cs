@@ -276,8 +276,8 @@ namespace W3
         {
             // Both the top-left and the bottom-right corner of n2 must lie in n1. For axis-aligned
             // boxes this means n2 lies wholly inside.
-            return RectangleOps.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X, n2.Y) &&
-                   RectangleOps.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X + n2.Width, n2.Y + n2.Height);
+            return RectangleOps.Contains(n1.X, n1.Y, n1.Width, n1.Height, n2.X, n2.Y) &&
+                   RectangleOps.Contains(n1.X, n1.Y, n1.Width, n1.Height, n2.X + n2.Width, n2.Y + n2.Height);
         }
 
         /// <summary>

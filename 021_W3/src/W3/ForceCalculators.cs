@@ -1098,7 +1098,7 @@ internal static class GeometryUtil {
 			double p = m[0].Y;
 			// The single hit is measured to c,d when that point lies in the box, and to e,g
 			// otherwise.
-			if (RectangleOps.dDA(a.X, a.Y, b.X - a.X, b.Y - a.Y, c, d)) {
+			if (RectangleOps.Contains(a.X, a.Y, b.X - a.X, b.Y - a.Y, c, d)) {
 				return PointD.Distance(o, p, c, d);
 			}
 			return PointD.Distance(o, p, e, g);

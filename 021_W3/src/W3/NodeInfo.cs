@@ -387,7 +387,7 @@ namespace W3
         /// </returns>
         private static bool ContainsPoint(NodeInfo @this, double x, double y)
         {
-            return RectangleOps.dDA(@this.centerX - @this.Width * .5, @this.centerY - @this.Height * .5, @this.Width, @this.Height, x, y);
+            return RectangleOps.Contains(@this.centerX - @this.Width * .5, @this.centerY - @this.Height * .5, @this.Width, @this.Height, x, y);
         }
 
         /// <summary>

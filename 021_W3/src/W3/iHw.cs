@@ -2571,7 +2571,7 @@ namespace W3 {
 
 		private static bool IsOutside(PointD p, i5A6 v) {
 			RectD r = v.d5E5;
-			return !W3.RectangleOps.dDA(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
+			return !W3.RectangleOps.Contains(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
 		}
 
 		private void ConnectOverlapping(YList<SweepObject> cur, SweepObject so) {

@@ -53,10 +53,10 @@ namespace W3
     internal static double MaxY(IRectangle r) => r.Y + r.Height;
 
     /// <summary>Whether the point lies in the rectangle, borders included.</summary>
-    internal static bool Contains(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
+    internal static bool Contains(IRectangle r, IPoint p) => Contains(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
 
     /// <summary>Whether the point (x, y) lies in the rectangle, borders included.</summary>
-    internal static bool Contains(IRectangle r, double x, double y) => dDA(r.X, r.Y, r.Width, r.Height, x, y);
+    internal static bool Contains(IRectangle r, double x, double y) => Contains(r.X, r.Y, r.Width, r.Height, x, y);
 
     /// <summary>Whether the segment meets the oriented rectangle grown by eps on every side.</summary>
     internal static bool ISq(IOrientedRectangle r, LineSegment segment, double eps)
@@ -86,7 +86,7 @@ namespace W3
     }
 
     /// <summary>Whether the point (px, py) lies in the rectangle (x, y, w, h), borders included.</summary>
-    internal static bool dDA(double x, double y, double w, double h, double px, double py)
+    internal static bool Contains(double x, double y, double w, double h, double px, double py)
     {
       return px >= x && py >= y && px <= x + w && py <= y + h;
     }
