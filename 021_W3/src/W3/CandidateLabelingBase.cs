@@ -999,7 +999,7 @@ namespace W3
 
                 // The 0.001 value is a tolerance, so that grazing contact is not counted as
                 // overlap.
-                if (RectangleOps.ISq(lc.Layout, edge.GetSegment(), 0.001))
+                if (RectangleOps.IntersectsSegment(lc.Layout, edge.GetSegment(), 0.001))
                 {
                     overlappingCandidates[lc] = true;
                 }

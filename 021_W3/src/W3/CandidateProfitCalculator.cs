@@ -402,7 +402,7 @@ namespace W3
 			bool onEdge = placement.AllowsOnEdge();
 			// A candidate touching the segment within the -1.02 tolerance counts as on the edge,
 			// and its score depends only on AllowsOnEdge.
-			if (RectangleOps.ISq(w, segment, -1.02d)) 
+			if (RectangleOps.IntersectsSegment(w, segment, -1.02d)) 
 			{
 				return onEdge;
 			}

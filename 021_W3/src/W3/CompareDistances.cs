@@ -267,7 +267,7 @@ namespace W3
 				ToAxisParallelRect(rect);
 				return CompareBoxAndSegment(tmpRect.x, tmpRect.y, tmpRect.width, tmpRect.height, segment.FirstEndPoint.X, segment.FirstEndPoint.Y, segment.SecondEndPoint.X, segment.SecondEndPoint.Y);
 			}
-			if (!RectangleOps.ISq(rect, segment, 0.001))
+			if (!RectangleOps.IntersectsSegment(rect, segment, 0.001))
 			{
 				return 0;
 			}

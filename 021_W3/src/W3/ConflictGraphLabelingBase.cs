@@ -1267,7 +1267,7 @@ namespace W3
                             if (otherItem.py81() == OverlapFeatureKind.TgZb)
                             {
                                 LineSegment eSegment = (LineSegment)otherItem.uy83();
-                                if (RectangleOps.ISq(labelCandidate.Layout, eSegment, 0.001))
+                                if (RectangleOps.IntersectsSegment(labelCandidate.Layout, eSegment, 0.001))
                                 {
                                     algorithm.Xg6O(labelCandidate, eSegment);
                                 }
@@ -1299,7 +1299,7 @@ namespace W3
                                         // the sweep must be handled above this branch.
                                         Edge edge2 = (Edge)otherItem.hy8A();
                                         LineSegment eSegment2 = (LineSegment)otherItem.uy83();
-                                        if (RectangleOps.ISq(labelCandidate.Layout, eSegment2, 0.001))
+                                        if (RectangleOps.IntersectsSegment(labelCandidate.Layout, eSegment2, 0.001))
                                         {
                                             algorithm.Ig6x(labelCandidate, labelItem.hy8A(), edge2, eSegment2);
                                             return;

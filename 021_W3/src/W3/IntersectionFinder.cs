@@ -483,7 +483,7 @@ namespace W3
 
                 // Segment-against-rotated-rectangle test with a tolerance of 1e-8, applied to the
                 // label's widened rectangle.
-                if (RectangleOps.ISq(labelObject.GetRectangle(), segment, 1e-8))
+                if (RectangleOps.IntersectsSegment(labelObject.GetRectangle(), segment, 1e-8))
                 {
                     Edge edge = segmentObject.GetEdge();
                     LabelAndLayout label = labelObject.GetLabel();

@@ -742,7 +742,7 @@ namespace W3
                 {
                     // Segments of the same edge, of grouped edges and of the same bus never
                     // conflict with a label.
-                    return !AreGrouped(segment.P5x4(), label.GetEdge()) && RectangleOps.ISq(label.GetLayout(), segment.k58W(), -0.51);
+                    return !AreGrouped(segment.P5x4(), label.GetEdge()) && RectangleOps.IntersectsSegment(label.GetLayout(), segment.k58W(), -0.51);
                 }
             }
             else if (other is NodeObstacle nodeObstacle && nodeObstacle.IsGroup && IgnoresGroupNode(label, nodeObstacle))
@@ -2167,7 +2167,7 @@ namespace W3
 
             private bool CrossesNodeLabel(EdgeSegmentItem segment, NodeLabelObstacle label)
             {
-                return RectangleOps.ISq(label.GetLayout(), segment.k58W(), owner.TWNB);
+                return RectangleOps.IntersectsSegment(label.GetLayout(), segment.k58W(), owner.TWNB);
             }
 
             public IntersectionHandler(UWyj owner)

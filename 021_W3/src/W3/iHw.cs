@@ -2875,7 +2875,7 @@ namespace W3 {
 		}
 
 		private double GetDistance(OrientedRectangle a, LineSegment b) {
-			if(RectangleOps.ISq(a,b,0)) {
+			if(RectangleOps.IntersectsSegment(a,b,0)) {
 				return 0d;
 			}
 			PointD[] corners = RectangleOps.RD5(a);

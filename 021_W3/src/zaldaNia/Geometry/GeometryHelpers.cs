@@ -59,7 +59,7 @@ namespace W3
     internal static bool Contains(IRectangle r, double x, double y) => Contains(r.X, r.Y, r.Width, r.Height, x, y);
 
     /// <summary>Whether the segment meets the oriented rectangle grown by eps on every side.</summary>
-    internal static bool ISq(IOrientedRectangle r, LineSegment segment, double eps)
+    internal static bool IntersectsSegment(IOrientedRectangle r, LineSegment segment, double eps)
     {
       PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;
       if (PDL(r, a, eps) || PDL(r, b, eps))
@@ -259,7 +259,7 @@ namespace W3
     /// <summary>The shortest distance between the oriented rectangle and the segment; 0 when they meet.</summary>
     internal static double gSK(IOrientedRectangle r, LineSegment segment)
     {
-      if (ISq(r, segment, 0))
+      if (IntersectsSegment(r, segment, 0))
       {
         return 0;
       }
