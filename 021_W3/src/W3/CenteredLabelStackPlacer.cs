@@ -35,7 +35,7 @@ namespace W3
 			for (int i = 0; i < labels.Length; i++)
 			{
 				OrientedRectangle layout = new OrientedRectangle(labels[i].Layout);
-				RectangleOps.bDg(layout, up.GetX(), up.GetY());
+				RectangleOps.SetUpVector(layout, up.GetX(), up.GetY());
 				MutableVector2D shift = new MutableVector2D(up);
 				double distance = offset - layout.Height / 2.0;
 				// A zero distance means the label sits exactly on the center, which happens for a

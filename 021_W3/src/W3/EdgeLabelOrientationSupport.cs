@@ -397,7 +397,7 @@ namespace W3
         {
             MutableVector2D rotation = TransformToSegment(label.pQF, segmentDirection);
             OrientedRectangle orientedRectangle = label.DQa;
-            RectangleOps.bDg(orientedRectangle, rotation.GetX(), rotation.GetY());
+            RectangleOps.SetUpVector(orientedRectangle, rotation.GetX(), rotation.GetY());
             label.DQa = orientedRectangle;
         }
 

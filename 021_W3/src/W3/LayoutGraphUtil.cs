@@ -553,7 +553,7 @@ namespace W3
                 PointD center = rect.Center;
                 // Reversing the up vector turns the box by 180 degrees; the center is saved and
                 // set back so it stays in place.
-                RectangleOps.bDg(rect, -rect.UpX, -upY);
+                RectangleOps.SetUpVector(rect, -rect.UpX, -upY);
                 rect.Center = center;
                 return true;
             }

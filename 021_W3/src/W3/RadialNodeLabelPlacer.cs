@@ -75,7 +75,7 @@ namespace W3 {
             for (int index = 0; index < labels.Length; index++)
             {
                 OrientedRectangle rectangle = new OrientedRectangle(labels[index].Layout);
-                RectangleOps.bDg(rectangle, labelDirection.GetX(), labelDirection.GetY());
+                RectangleOps.SetUpVector(rectangle, labelDirection.GetX(), labelDirection.GetY());
                 radialDirection.Normalize();
                 double halfSize = nodeSize / 2;
                 double offset;

@@ -78,7 +78,7 @@ namespace W3
     }
 
     /// <summary>Gives the rectangle the up vector, keeping its center.</summary>
-    internal static void bDg(OrientedRectangle r, double upX, double upY)
+    internal static void SetUpVector(OrientedRectangle r, double upX, double upY)
     {
       PointD center = r.GetCenter();
       r.SetUpVector(upX, upY);

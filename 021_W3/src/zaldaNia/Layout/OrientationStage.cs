@@ -953,7 +953,7 @@ namespace zaldaNia.Layout
 			// The label's model position is converted with the same transform, so it stays
 			// consistent with the label box.
 			PointD modelPosition = ConvertPoint(new PointD(label.DQa.UpX, label.DQa.UpY), convert);
-			W3.RectangleOps.bDg(label.DQa, modelPosition.X, modelPosition.Y);
+			W3.RectangleOps.SetUpVector(label.DQa, modelPosition.X, modelPosition.Y);
 
 			double x = (center.X) - label.Width / 2;
 			double y = (center.Y) - label.Height / 2;
@@ -972,7 +972,7 @@ namespace zaldaNia.Layout
 				new PointD(label.VQt() + label.Width / 2, label.iQk() + label.Height / 2), convert);
 
 			PointD modelPosition = ConvertPoint(new PointD(label.DQa.UpX, label.DQa.UpY), convert);
-			W3.RectangleOps.bDg(label.DQa, modelPosition.X, modelPosition.Y);
+			W3.RectangleOps.SetUpVector(label.DQa, modelPosition.X, modelPosition.Y);
 
 			double x = (center.X) - label.Width / 2;
 			double y = (center.Y) - label.Height / 2;

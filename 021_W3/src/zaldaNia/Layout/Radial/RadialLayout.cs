@@ -1004,7 +1004,7 @@ namespace zaldaNia.Layout.Radial
 							foreach(zaldaNia.Layout.Graph.NodeLabel label in node.Labels) {
 								zaldaNia.Geometry.OrientedRectangle labelLayout=new zaldaNia.Geometry.OrientedRectangle(label.Layout);
 								
-								W3.RectangleOps.bDg(labelLayout, -direction.GetX(), -direction.GetY());
+								W3.RectangleOps.SetUpVector(labelLayout, -direction.GetX(), -direction.GetY());
 								if (!horizontal) {
 									ray.Normalize();
 									double distance=(xW68(graph, node) - MinimumNodeDistance) / 2d + nodeLabelSpacing + labelInfo.MaximumWidth / 2d - (labelInfo.MaximumWidth - labelLayout.Width) / 2d;

@@ -1543,7 +1543,7 @@ namespace zaldaNia.Layout.Tree
 			foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels)
 			{
 				zaldaNia.Geometry.OrientedRectangle rectangle = new zaldaNia.Geometry.OrientedRectangle(label.Layout);
-				W3.RectangleOps.bDg(rectangle, -up.GetX(), -up.GetY());
+				W3.RectangleOps.SetUpVector(rectangle, -up.GetX(), -up.GetY());
 				if (!horizontal && toParent != null)
 				{
 					toParent.Normalize();
@@ -1795,7 +1795,7 @@ namespace zaldaNia.Layout.Tree
 						sideDirection.Scale(offsetY);
 						anchor = W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, sideDirection);
 					}
-					W3.RectangleOps.bDg(rectangle, -up.GetX(), -up.GetY());
+					W3.RectangleOps.SetUpVector(rectangle, -up.GetX(), -up.GetY());
 					double offsetX = -labelInfo.GetOffset(i).X;
 					if (offsetX == 0d)
 					{
