@@ -1496,7 +1496,7 @@ namespace W3
 					if (IsHelperEdge(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (PartialEdgeRerouter.IsAxisParallel(segment) && RectangleOps.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && RectangleOps.Overlaps(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 						}

@@ -1089,7 +1089,7 @@ namespace W3
           }
           return false;
         }
-        return RectangleOps.yS6(rectangle, Bounds);
+        return RectangleOps.Overlaps(rectangle, Bounds);
       }
     }
 

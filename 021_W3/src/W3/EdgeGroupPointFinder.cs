@@ -327,7 +327,7 @@ namespace W3 {
 					// Partition cells outside the query area are dropped. The set keeps a cell
 					// shared by several edge paths from being counted more than once per query
 					// cell.
-					if (RectangleOps.yS6(current.Bounds, queryCall.Bounds) && hashSet.Add(current)) {
+					if (RectangleOps.Overlaps(current.Bounds, queryCall.Bounds) && hashSet.Add(current)) {
 						yList.Add(new Area(current));
 					}
 				}
@@ -873,7 +873,7 @@ namespace W3 {
 				var rect = EdgeGroupPointFinder.GetInnerBounds(layoutGraph, node2);
 				// Inside a parent group, the box is clamped to the parent's padded interior. This
 				// only happens if that interior meets the node.
-				if (RectangleOps.yS6(rect, nodeBounds)) {
+				if (RectangleOps.Overlaps(rect, nodeBounds)) {
 					num2 = Math.Max(num2, rect.X);
 					num4 = Math.Max(num4, rect.Y);
 					num3 = Math.Min(num3, rect.X + rect.Width);

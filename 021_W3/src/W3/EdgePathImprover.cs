@@ -32,7 +32,7 @@ namespace W3 {
 			PointD port = atSource ? edge.SourcePortLocation : edge.TargetPortLocation;
 			// A port whose 1.02-wide square around it misses the node box is off the border; it is
 			// snapped along the end segment's axis instead of being clipped.
-			if (!RectangleOps.yS6(new RectD(port.X - 0.51, port.Y - 0.51, 1.02, 1.02), nodeBox)) {
+			if (!RectangleOps.Overlaps(new RectD(port.X - 0.51, port.Y - 0.51, 1.02, 1.02), nodeBox)) {
 				PointD next = atSource ? GraphPathHelpers.GetFirstSegment(edge).SecondEndPoint : GraphPathHelpers.GetLastSegment(edge).FirstEndPoint;
 				PointD? newPort = null;
 				// For an end segment on one vertical line, the port keeps its X and moves to the

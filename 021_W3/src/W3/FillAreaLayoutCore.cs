@@ -596,7 +596,7 @@ namespace W3
 
 
         /// <summary>
-        /// Each node wider than DummySize that satisfies RectangleOps.yS6 against the area scores the node count,
+        /// Each node wider than DummySize that satisfies RectangleOps.Overlaps against the area scores the node count,
         /// and each edge segment scores 1. So with 10 nodes and 4 edges the maximum is 104. The
         /// score is halved when the direction runs along the layout orientation.
         /// </summary>
@@ -607,7 +607,7 @@ namespace W3
             foreach (Node node in graph.Nodes)
             {
                 RectD bounds = ClearAreaAlgorithm.GetBoundsWithLabels(node, graph, this.layout.c2d9()).Value;
-                if (bounds.Width > ClearAreaAlgorithm.DummySize && RectangleOps.yS6(
+                if (bounds.Width > ClearAreaAlgorithm.DummySize && RectangleOps.Overlaps(
               (RectD)area, bounds))
                 {
                     score += graph.Nodes.Count;
@@ -616,7 +616,7 @@ namespace W3
             foreach (Edge edge in graph.Edges)
             {
                 LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-                if (RectangleOps.yS6(segment.Bounds, area.Value))
+                if (RectangleOps.Overlaps(segment.Bounds, area.Value))
                 {
                     score++;
                 }

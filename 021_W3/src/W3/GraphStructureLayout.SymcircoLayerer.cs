@@ -857,7 +857,7 @@ namespace W3
           return HylE.Layout.Bounds.DistanceTo(Fyl3.Layout.Bounds) < distance;
         }
 
-        return RectangleOps.yS6(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
+        return RectangleOps.Overlaps(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
       }
     }
 

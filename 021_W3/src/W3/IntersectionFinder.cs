@@ -561,7 +561,7 @@ namespace W3
                 {
                     continue;
                 }
-                if (RectangleOps.yS6(bounds, other.Bounds))
+                if (RectangleOps.Overlaps(bounds, other.Bounds))
                 {
                     collector.OnOverlap(candidate, other);
                 }

@@ -226,7 +226,7 @@ namespace W3
                 if (IsEndpointOfCurrentEdge(parent))
                 {
                     RectD bounds = parent.Layout.Bounds;
-                    if (!RectangleOps.yS6(insets, bounds) && RectangleOps.yDY(bounds, otherNode.Layout.Bounds))
+                    if (!RectangleOps.Overlaps(insets, bounds) && RectangleOps.yDY(bounds, otherNode.Layout.Bounds))
                     {
                         return true;
                     }

@@ -38,7 +38,7 @@ namespace W3 {
             zaldaNia.Geometry.RectD targetBounds = GetEnlargedBounds(target, -0.09);
             for (int index = 0; index < obstacles.Count; index++) {
                 zaldaNia.Geometry.RectD bounds = obstacles[index].Bounds;
-                if (RectangleOps.yS6(bounds, sourceBounds) || RectangleOps.yS6(bounds, targetBounds)) {
+                if (RectangleOps.Overlaps(bounds, sourceBounds) || RectangleOps.Overlaps(bounds, targetBounds)) {
                     return true;
                 }
             }

@@ -646,7 +646,7 @@ namespace W3
             {
                 PartitionCell cell = queue.RemoveAt(0);
                 CellData data = GetData(cell);
-                if (RectangleOps.yS6(cell.Bounds, rect))
+                if (RectangleOps.Overlaps(cell.Bounds, rect))
                 {
                     if (data.IsFinal)
                     {
@@ -709,7 +709,7 @@ namespace W3
             while (!CollectionUtil.IsNullOrEmpty(queue))
             {
                 PartitionCell cell = CollectionUtil.A7Q(queue, 0);
-                if (RectangleOps.yS6(cell.Bounds, shrunkBounds))
+                if (RectangleOps.Overlaps(cell.Bounds, shrunkBounds))
                 {
                     CellData data = GetData(cell);
                     if (data.IsFinal)
@@ -962,7 +962,7 @@ namespace W3
             {
                 PartitionCell cell = queue.Pop();
                 CellData data = GetData(cell);
-                if (RectangleOps.yS6(cell.Bounds, rect))
+                if (RectangleOps.Overlaps(cell.Bounds, rect))
                 {
                     if (data.IsFinal)
                     {
@@ -1125,7 +1125,7 @@ namespace W3
             RectD bounds = first.Bounds;
             // The first rectangle is shrunk by 1e-06 on each side, so cells that only share an
             // edge are not reported.
-            return RectangleOps.yS6(new RectD(bounds.X + 1e-06, bounds.Y + 1e-06, bounds.Width - 2e-06, bounds.Height - 2e-06), second.Bounds);
+            return RectangleOps.Overlaps(new RectD(bounds.X + 1e-06, bounds.Y + 1e-06, bounds.Width - 2e-06, bounds.Height - 2e-06), second.Bounds);
         }
 
         private static readonly XAxisAccessor XAxis = new XAxisAccessor();

@@ -304,7 +304,7 @@ namespace W3
 			/// <returns>the intersection, possibly <see keyword="null"/>.</returns>
 			private RectD? Intersect(RectD box1, RectD box2)
 			{
-				if (!RectangleOps.yS6(box1, box2))
+				if (!RectangleOps.Overlaps(box1, box2))
 				{
 					return null;
 				}
@@ -388,12 +388,12 @@ namespace W3
 						var fat1 = OverlapSeparator.ShrinkAlongAxis(minBox.box, true, -this.owner.minimumNodeDistance);
 						fat = OverlapSeparator.ShrinkAlongAxis(maxBox.box, false, -this.owner.minimumNodeDistance);
 						// A negative result means the boxes overlap along X by that amount.
-						return RectangleOps.yS6(fat1, fat) ? fat.X - (minBox.box.X + minBox.box.Width) : maxBox.box.X - (minBox.box.X + minBox.box.Width);
+						return RectangleOps.Overlaps(fat1, fat) ? fat.X - (minBox.box.X + minBox.box.Width) : maxBox.box.X - (minBox.box.X + minBox.box.Width);
 					}
 					
 					var fat2 = OverlapSeparator.ShrinkAlongAxis(maxBox.box, true, -this.owner.minimumNodeDistance);
 					fat = OverlapSeparator.ShrinkAlongAxis(minBox.box, false, -this.owner.minimumNodeDistance);
-					return RectangleOps.yS6(fat2, fat) ? fat.X + fat.Width - maxBox.box.X : minBox.box.X + minBox.box.Width - maxBox.box.X;
+					return RectangleOps.Overlaps(fat2, fat) ? fat.X + fat.Width - maxBox.box.X : minBox.box.X + minBox.box.Width - maxBox.box.X;
 				}
 
 				if (first.verticalIndex == second.verticalIndex)
@@ -407,12 +407,12 @@ namespace W3
 				{
 					var fat1 = OverlapSeparator.ShrinkAlongAxis(minBox2.box, false, -this.owner.minimumNodeDistance);
 					var fat2 = OverlapSeparator.ShrinkAlongAxis(maxBox2.box, true, -this.owner.minimumNodeDistance);
-					return RectangleOps.yS6(fat2, fat1) ? fat2.Y - (minBox2.box.Y + minBox2.box.Height) : maxBox2.box.Y - (minBox2.box.Y + minBox2.box.Height);
+					return RectangleOps.Overlaps(fat2, fat1) ? fat2.Y - (minBox2.box.Y + minBox2.box.Height) : maxBox2.box.Y - (minBox2.box.Y + minBox2.box.Height);
 				}
 
 				var fat3 = OverlapSeparator.ShrinkAlongAxis(maxBox2.box, false, -this.owner.minimumNodeDistance);
 				var fat4 = OverlapSeparator.ShrinkAlongAxis(minBox2.box, true, -this.owner.minimumNodeDistance);
-				return RectangleOps.yS6(fat4, fat3) ? fat4.Y + fat4.Height - maxBox2.box.Y : minBox2.box.Y + minBox2.box.Height - maxBox2.box.Y;
+				return RectangleOps.Overlaps(fat4, fat3) ? fat4.Y + fat4.Height - maxBox2.box.Y : minBox2.box.Y + minBox2.box.Height - maxBox2.box.Y;
 			}
 
 			/// <summary>

@@ -141,10 +141,10 @@ namespace W3
 
     internal static bool IsOrthogonal(RectD b, PointD p)
     {
-      // A square of side 1.02 around the port point, tested against the node bounds with RectangleOps.yS6.
+      // A square of side 1.02 around the port point, tested against the node bounds with RectangleOps.Overlaps.
       RectD bounds = new RectD(p.X - POINT_TOLERANCE, p.Y - POINT_TOLERANCE, 2 * POINT_TOLERANCE, 2 * POINT_TOLERANCE
       );
-      return RectangleOps.yS6(b, bounds);
+      return RectangleOps.Overlaps(b, bounds);
     }
 
     private EdgePortCandidates getEdgeCandidates(Edge edge, bool isSource)

@@ -232,7 +232,7 @@ namespace W3
                 var node = (stc_NodeWrapper)a;
                 var test = (stc_NodeWrapper)b;
                 // Pairs whose enlarged bounds do not intersect are ignored.
-                if (!RectangleOps.yS6(node.Bounds, test.Bounds))
+                if (!RectangleOps.Overlaps(node.Bounds, test.Bounds))
                 {
                     return;
                 }

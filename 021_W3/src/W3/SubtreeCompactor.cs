@@ -205,7 +205,7 @@ namespace W3 {
             plane.SetWorkingPath(new BoundedPlaneItem<RectD>(workingBounds, workingBounds));
             plane.SetOriginalBounds(bounds);
             plane.SetMovable(modifiable);
-            if (RectangleOps.yS6(workingBounds, affectedRect)) {
+            if (RectangleOps.Overlaps(workingBounds, affectedRect)) {
               result[movablePlanesIndex].Add(plane);
               result[allPlanesIndex].Add(plane);
             }
@@ -214,10 +214,10 @@ namespace W3 {
             plane.SetWorkingPath(new BoundedPlaneItem<RectD>(bounds, bounds));
             plane.SetOriginalBounds(bounds);
             plane.SetMovable(false);
-            if (RectangleOps.yS6(bounds, affectedRect)) {
+            if (RectangleOps.Overlaps(bounds, affectedRect)) {
               result[allPlanesIndex].Add(plane);
             }
-          } else if (RectangleOps.yS6(plane.Bounds, affectedRect)) {
+          } else if (RectangleOps.Overlaps(plane.Bounds, affectedRect)) {
             result[allPlanesIndex].Add(plane);
           }
         } else if (plane.IsOccupation()) {
@@ -231,13 +231,13 @@ namespace W3 {
             var temp = new RectD(node.Layout.CenterX + relativeBounds.X, node.Layout.CenterY + relativeBounds.Y, relativeBounds.Width, relativeBounds.Height);
             plane.SetWorkingPath(new BoundedPlaneItem<RectD>(temp, temp));
             plane.SetMovable(employ);
-            if (RectangleOps.yS6(temp, affectedRect)) {
+            if (RectangleOps.Overlaps(temp, affectedRect)) {
               if (employ) {
                 result[movablePlanesIndex].Add(plane);
               }
               result[allPlanesIndex].Add(plane);
             }
-          } else if (RectangleOps.yS6(plane.Bounds, affectedRect)) {
+          } else if (RectangleOps.Overlaps(plane.Bounds, affectedRect)) {
             result[allPlanesIndex].Add(plane);
           }
         } else {
@@ -250,11 +250,11 @@ namespace W3 {
             LineSegment workingPath = plane.HasDependentPath() ? plane.GetDependentPath().GetPath(layoutGraph) : GetSegment(edge);
             plane.SetWorkingPath(workingPath);
             plane.SetMovable(employ);
-            if (RectangleOps.yS6(workingPath.Bounds, affectedRect)) {
+            if (RectangleOps.Overlaps(workingPath.Bounds, affectedRect)) {
               if (employ) result[movablePlanesIndex].Add(plane);
               result[allPlanesIndex].Add(plane);
             }
-          } else if (RectangleOps.yS6(plane.Bounds, affectedRect)) {
+          } else if (RectangleOps.Overlaps(plane.Bounds, affectedRect)) {
             result[allPlanesIndex].Add(plane);
           }
         }
@@ -367,7 +367,7 @@ namespace W3 {
       RectD aRect = a.Bounds;
       RectD bRect = b.Bounds;
       // Cheap rectangle test first. The finer tests below only run when the bounds intersect.
-      if (!RectangleOps.yS6(aRect, bRect)) return false;
+      if (!RectangleOps.Overlaps(aRect, bRect)) return false;
       // Two location-modifiable nodes conflict as soon as their rectangles intersect.
       if (IsLocationModifiable(nodeA) && IsLocationModifiable(nodeB)) return true;
       else if (IsCenterFixed(nodeA) && IsCenterFixed(nodeB)) {
@@ -400,7 +400,7 @@ namespace W3 {
     }
 
     internal bool NodeTouchesSegment(Node node, LineSegment segment) {
-      if (!RectangleOps.yS6(node.Layout.Bounds, segment.Bounds)) return false;
+      if (!RectangleOps.Overlaps(node.Layout.Bounds, segment.Bounds)) return false;
       var distance = 0d;
       // The edge must stay edgeDistance clear of the node's circle: half the longer side for fixed
       // centers, half the diagonal otherwise.
@@ -426,7 +426,7 @@ namespace W3 {
       var occupiedRect = occupationPlane.Bounds;
       // The test uses the node's unenlarged original bounds, not its working rectangle, which may
       // have been enlarged by the minimum distance.
-      if (!RectangleOps.yS6(nodePlane.GetOriginalBounds().Value, occupiedRect)) return false;
+      if (!RectangleOps.Overlaps(nodePlane.GetOriginalBounds().Value, occupiedRect)) return false;
       if (IsLocationModifiable(node)) return true;
       else {
         // The occupied rectangle is approximated by a circle with half its diagonal as radius,
@@ -557,7 +557,7 @@ namespace W3 {
       foreach (Plane plane in areas[allPlanesIndex]) {
         if (plane.IsMovable()) {
           candidatePlanes.Add(plane);
-        } else if (RectangleOps.yS6(plane.Bounds, area)) {
+        } else if (RectangleOps.Overlaps(plane.Bounds, area)) {
           candidatePlanes.Add(plane);
         }
       }
@@ -848,7 +848,7 @@ namespace W3 {
       public void OnOverlap(object a, object b) {
         Plane first = (Plane)a;
         Plane second = (Plane)b;
-        if (!RectangleOps.yS6(first.Bounds, second.Bounds)) return;
+        if (!RectangleOps.Overlaps(first.Bounds, second.Bounds)) return;
         PlanePair pair = new PlanePair(first, second);
         if (first.IsOccupation() || second.IsOccupation()) {
           if (first.IsOccupation() && second.IsOccupation()) {

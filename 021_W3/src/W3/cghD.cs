@@ -271,7 +271,7 @@ namespace W3 {
         return added;
       }
 
-      if (RectangleOps.yS6(current.Value, added)) {
+      if (RectangleOps.Overlaps(current.Value, added)) {
         return Union(current, added).Value;
       }
 

@@ -1845,7 +1845,7 @@ namespace W3 {
 		/// </summary>
 		private static bool TriangleIntersects(PointD cp, PointD fsP, PointD thP, RectD bBox, RectD obj) {
 			//check, whether the bounding box of the three points intersects the bb of the object
-			if(!RectangleOps.yS6(obj,bBox)) {
+			if(!RectangleOps.Overlaps(obj,bBox)) {
 				return false;
 			}
 				

@@ -92,7 +92,7 @@ namespace W3
     }
 
     /// <summary>Whether the two rectangles overlap with some area; touching borders do not count.</summary>
-    internal static bool yS6(RectD a, RectD b)
+    internal static bool Overlaps(RectD a, RectD b)
     {
       return a.X < b.GetMaxX() && b.X < a.GetMaxX() && a.Y < b.GetMaxY() && b.Y < a.GetMaxY();
     }

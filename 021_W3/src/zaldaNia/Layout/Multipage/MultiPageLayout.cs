@@ -1932,7 +1932,7 @@ namespace zaldaNia.Layout.Multipage
             bounds.Height + 2 * distance);
           foreach (Node other in graph.Nodes)
           {
-            if (other != node && RectangleOps.yS6(other.Layout.Bounds, enlarged))
+            if (other != node && RectangleOps.Overlaps(other.Layout.Bounds, enlarged))
             {
               return true;
             }

@@ -1516,7 +1516,7 @@ namespace zaldaNia.Layout.Partial
         PlaneItem segment = a.IsSegment() ? a : b;
         // A segment counts as crossing a group only if the group does not contain the edge's
         // source or target bounds. An edge leaving its own group is therefore not collected.
-        return !RectangleOps.yS6(group.Bounds, segment.sourceBounds) && !RectangleOps.yS6(group.Bounds, segment.targetBounds);
+        return !RectangleOps.Overlaps(group.Bounds, segment.sourceBounds) && !RectangleOps.Overlaps(group.Bounds, segment.targetBounds);
       }
     }
 

@@ -574,10 +574,10 @@ namespace zaldaNia.Layout.Partial
             {
                 if (grouping.IsGroupNode(node))
                 {
-                    // A group is marked when RectangleOps.yS6 holds for the area and the group's bounds. A
+                    // A group is marked when RectangleOps.Overlaps holds for the area and the group's bounds. A
                     // group is also marked when it is not fixed itself but holds a fixed
                     // descendant.
-                    if (W3.RectangleOps.yS6(area.Value, node.Layout.Bounds) || fixedNodes != null && !fixedNodes[node] && HasFixedDescendant(node, grouping, fixedNodes))
+                    if (W3.RectangleOps.Overlaps(area.Value, node.Layout.Bounds) || fixedNodes != null && !fixedNodes[node] && HasFixedDescendant(node, grouping, fixedNodes))
                     {
                         markedGroups.marked[node] = true;
                     }
