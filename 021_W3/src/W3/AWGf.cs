@@ -538,7 +538,7 @@ namespace W3
 					if (!this.ignoredNodes.Contains(node) && node != source.Data && node != target.Data)
 					{
 						RectD bounds = node.Layout.Bounds;
-						if (RectangleOps.yDY(bounds, source.Bounds) || RectangleOps.yDY(bounds, target.Bounds))
+						if (RectangleOps.OverlapsOrTouches(bounds, source.Bounds) || RectangleOps.OverlapsOrTouches(bounds, target.Bounds))
 						{
 							this.ignoredNodes.Add(node);
 						}
@@ -1386,8 +1386,8 @@ namespace W3
 			}
 			RectD sourceBounds = this.context.CombinedSourceCell.Bounds;
 			RectD targetBounds = this.combinedTargetCell.Bounds;
-			this.targetEnclosesSource = RectangleOps.yDY(targetBounds, sourceBounds);
-			this.sourceEnclosesTarget = RectangleOps.yDY(sourceBounds, targetBounds);
+			this.targetEnclosesSource = RectangleOps.OverlapsOrTouches(targetBounds, sourceBounds);
+			this.sourceEnclosesTarget = RectangleOps.OverlapsOrTouches(sourceBounds, targetBounds);
 			if (this.targetEnclosesSource || this.sourceEnclosesTarget)
 			{
 				this.sourceTargetOverlap = true;

@@ -239,7 +239,7 @@ namespace W3
             RectD labelBounds = OrientedRectangleExtensions.GetBounds(label.Layout);
             // If the label itself does not lie inside the node, the label is not an interior
             // label, regardless of its candidates.
-            if (!RectangleOps.yDY(nodeBounds, labelBounds))
+            if (!RectangleOps.OverlapsOrTouches(nodeBounds, labelBounds))
             {
                 return false;
             }
@@ -250,7 +250,7 @@ namespace W3
             {
                 return true;
             }
-            return modelCandidates.All(candidate => RectangleOps.yDY(nodeBounds, candidate.BoundingBox));
+            return modelCandidates.All(candidate => RectangleOps.OverlapsOrTouches(nodeBounds, candidate.BoundingBox));
         }
 
         internal static NodeLabelCandidates Ag0a(LayoutGraph g, NodeLabel lp)

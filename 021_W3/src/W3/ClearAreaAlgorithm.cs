@@ -379,7 +379,7 @@ namespace W3
 			RectD areaBounds = GetAreaBounds();
 			Node areaGroup = clearAreaLayout.fWCQ();
 			// The area group must still cover the whole area after a 0.1 tolerance is applied.
-			if (areaGroup != null && !RectangleOps.yDY(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
+			if (areaGroup != null && !RectangleOps.OverlapsOrTouches(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
 			{
 				return false;
 			}
@@ -1711,7 +1711,7 @@ namespace W3
 					for (int i = 0; i < labels.Length; i++)
 					{
 						IOrientedRectangle labelLayout = labels[i].Layout;
-						if (!RectangleOps.yDY(nodeBounds, labelLayout.GetBounds()))
+						if (!RectangleOps.OverlapsOrTouches(nodeBounds, labelLayout.GetBounds()))
 						{
 							Node proxyNode = CreateProxyNode(graph, labelLayout.GetBounds());
 							component.Add(proxyNode);

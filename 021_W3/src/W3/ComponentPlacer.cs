@@ -196,7 +196,7 @@ namespace W3
       PointD areaCenter = new PointD(area.X + 0.5*area.Width, area.Y + 0.5*area.Height);
       RectD bounds = group.Bounds;
       PointD center = new PointD(bounds.X + 0.5*bounds.Width, bounds.Y + 0.5*bounds.Height);
-      if (!RectangleOps.yDY(area, bounds))
+      if (!RectangleOps.OverlapsOrTouches(area, bounds))
       {
         // An area narrower than the group cannot contain it, so the group is centered on that axis
         // instead of pushed against one side.

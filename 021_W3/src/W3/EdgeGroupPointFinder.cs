@@ -735,7 +735,7 @@ namespace W3 {
 				// Nodes marked as obstacles are treated as ordinary nodes. They count as inside
 				// the group only if their bounds are contained in it.
 				if (this.obstacleNodes[node2]) {
-					flag = !RectangleOps.yDY(node.Layout.Bounds, node2.Layout.Bounds);
+					flag = !RectangleOps.OverlapsOrTouches(node.Layout.Bounds, node2.Layout.Bounds);
 				} else {
 					flag = !groupContents.Contains(node2);
 				}

@@ -291,7 +291,7 @@ namespace W3
             RectD b = new RectD(node.X-e, node.Y-e, node.Width+2*e, node.Height+2*e);
             foreach (LineSegment ls in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
             {
-                if (!RectangleOps.yDY(b, ls.Bounds))
+                if (!RectangleOps.OverlapsOrTouches(b, ls.Bounds))
                 {
                     return false;
                 }

@@ -24,7 +24,7 @@ namespace W3 {
 			RectD targetBox = atSource ? CreateTinyRect(edge.TargetPortLocation) : edge.Target.Layout.Bounds;
 			// Gives up when the node box already overlaps the opposite end's tiny rectangle, so
 			// the end points stay as they are.
-			if (atSource && RectangleOps.yDY(sourceBox, targetBox) || !atSource && RectangleOps.yDY(targetBox, sourceBox)) {
+			if (atSource && RectangleOps.OverlapsOrTouches(sourceBox, targetBox) || !atSource && RectangleOps.OverlapsOrTouches(targetBox, sourceBox)) {
 				return false;
 			}
 			PointD[] path = GraphPathHelpers.GetPathPoints(edge);

@@ -168,7 +168,7 @@ namespace W3
       RectD rect = n.Layout.Bounds;
       // Node bounds are widened by 1e-6 on each side so nodes touching the cell border still count
       // as inside.
-      return RectangleOps.yDY(new RectD(rect.X - 1.0E-06, rect.Y - 1.0E-06, rect.Width + 2.0E-06, rect.Height + 2.0E-06), a);
+      return RectangleOps.OverlapsOrTouches(new RectD(rect.X - 1.0E-06, rect.Y - 1.0E-06, rect.Width + 2.0E-06, rect.Height + 2.0E-06), a);
     }
 
     private ArrayList<Node> GetAddedGroupNodes(IList<Node> nodesA, IList<Node> nodesB)

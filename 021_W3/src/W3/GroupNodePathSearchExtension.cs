@@ -417,9 +417,9 @@ namespace W3
             var cost = group.GetEdgeDescriptor(edge).EdgeRouterCosts.PortCrossingCost;
             foreach (var path in request.GetSubRequests())
             {
-              // Only paths whose end at the group node is related by yDY to the opposite end's
+              // Only paths whose end at the group node is related by OverlapsOrTouches to the opposite end's
               // bounds are handled here.
-              if (path.Source.Data == cell.fWuZ() && RectangleOps.yDY(path.Source.Bounds, path.Target.Bounds))
+              if (path.Source.Data == cell.fWuZ() && RectangleOps.OverlapsOrTouches(path.Source.Bounds, path.Target.Bounds))
               {
                 AssignGroupNodeCandidate(cell, path.GetPortCandidateInfo(), true);
                 var sourceCandidate = cell.bWuC;
@@ -430,7 +430,7 @@ namespace W3
               }
               else
               {
-                if (path.Target.Data != cell.fWuZ() || !(RectangleOps.yDY(path.Target.Bounds, path.Source.Bounds)))
+                if (path.Target.Data != cell.fWuZ() || !(RectangleOps.OverlapsOrTouches(path.Target.Bounds, path.Source.Bounds)))
                 {
                   continue;
                 }

@@ -102,8 +102,8 @@ namespace W3 {
             for (int i = 0; i < groupNodesInDistance.Count; i++) {
                 Node node = groupNodesInDistance[i];
                 // A group node counts only when it is not the source and its bounds do not satisfy
-                // the RectangleOps.yDY test against the combined target cell.
-                if (grouping.IsGroupNode(node) && !Equals(node, this.sourceData) && !RectangleOps.yDY(node.Layout.Bounds, targetCellBoundaries.Value)) {
+                // the RectangleOps.OverlapsOrTouches test against the combined target cell.
+                if (grouping.IsGroupNode(node) && !Equals(node, this.sourceData) && !RectangleOps.OverlapsOrTouches(node.Layout.Bounds, targetCellBoundaries.Value)) {
                     return true;
                 }
             }
@@ -183,7 +183,7 @@ namespace W3 {
             // for example X = 10, distance 5 and left inset 2 give a left edge at 3.
             RectD nWithInsets = new RectD((nBounds.X - distance - insets.Left), (nBounds.Y - distance - insets.Top), (nBounds.Width + 2 * distance + insets.Left + insets.Right), (nBounds.Height + 2 * distance + insets.Top + insets.Bottom));
             
-            return RectangleOps.yDY(nWithInsets, cellBoundaries);
+            return RectangleOps.OverlapsOrTouches(nWithInsets, cellBoundaries);
         }
 
         private Node FindGroupNode(IList<Node> nodesInDistanceCurrent, IList<Node> nodesInDistanceOther, IList<Node> intersectingNodesInCell) {            

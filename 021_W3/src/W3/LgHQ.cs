@@ -497,7 +497,7 @@ namespace W3
                     // have no fixed cell, are moved. Each axis is shifted only as much as needed.
                     // A node wider than the area is centered in it, and otherwise it is snapped to
                     // the edge it crosses.
-                    if (effectiveJumpBounds.HasValue && !RectangleOps.yDY(effectiveJumpBounds.Value, newNodeBounds))
+                    if (effectiveJumpBounds.HasValue && !RectangleOps.OverlapsOrTouches(effectiveJumpBounds.Value, newNodeBounds))
                 {
                         zaldaNia.Geometry.RectD jumpAreaToUse = effectiveJumpBounds.Value;
 

@@ -171,7 +171,7 @@ namespace W3
 			RectD bounds2 = node.Layout.Bounds;
 			// Widens the node by 1E-06 on each side so that a node touching the target bounds
 			// still counts as enclosed.
-			return RectangleOps.yDY(new RectD(bounds2.X - 1E-06, bounds2.Y - 1E-06, bounds2.Width + 2E-06, bounds2.Height + 2E-06), bounds);
+			return RectangleOps.OverlapsOrTouches(new RectD(bounds2.X - 1E-06, bounds2.Y - 1E-06, bounds2.Width + 2E-06, bounds2.Height + 2E-06), bounds);
 		}
 		private Node FindEnteredNode(IList<Node> previousNodes, IList<Node> nextNodes)
 		{

@@ -158,7 +158,7 @@ namespace W3 {
             // Grows the node by Epsilon on every side, so a node that only touches the cell border
             // still counts as overlapping.
             var value = new RectD(bounds.X - Epsilon, bounds.Y - Epsilon, bounds.Width + 2*Epsilon, bounds.Height + 2*Epsilon);
-            return RectangleOps.yDY(value, cellBounds);
+            return RectangleOps.OverlapsOrTouches(value, cellBounds);
         }
     }
 }

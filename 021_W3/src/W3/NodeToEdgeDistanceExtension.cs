@@ -226,7 +226,7 @@ namespace W3
                 if (IsEndpointOfCurrentEdge(parent))
                 {
                     RectD bounds = parent.Layout.Bounds;
-                    if (!RectangleOps.Overlaps(insets, bounds) && RectangleOps.yDY(bounds, otherNode.Layout.Bounds))
+                    if (!RectangleOps.Overlaps(insets, bounds) && RectangleOps.OverlapsOrTouches(bounds, otherNode.Layout.Bounds))
                     {
                         return true;
                     }
@@ -299,7 +299,7 @@ namespace W3
             // The node bounds are grown by the distance on every side plus the node's insets. For
             // example, with a distance of 5 and zero insets, a 20x10 node at (0,0) becomes (-5,-5,
             // 30x20).
-            return RectangleOps.yDY(new RectD(bounds.X - distance - insets.Left, bounds.Y - distance - insets.Top, bounds.Width + 2.0*distance + insets.Left + insets.Right,
+            return RectangleOps.OverlapsOrTouches(new RectD(bounds.X - distance - insets.Left, bounds.Y - distance - insets.Top, bounds.Width + 2.0*distance + insets.Left + insets.Right,
                                 bounds.Height + 2.0*distance + insets.Top + insets.Bottom), rect);
         }
 

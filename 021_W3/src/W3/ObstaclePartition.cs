@@ -695,7 +695,7 @@ namespace W3
             {
                 return;
             }
-            if (!RectangleOps.yDY(rootCell.Bounds, Expand(bounds, extension - 1e-06)))
+            if (!RectangleOps.OverlapsOrTouches(rootCell.Bounds, Expand(bounds, extension - 1e-06)))
             {
                 ExtendRoot(Expand(bounds, extension));
             }
@@ -1071,7 +1071,7 @@ namespace W3
             {
                 area += cell.Height*cell.Width;
                 planeObjects.Add(new CellPlaneObject(cell));
-                if (!RectangleOps.yDY(border, cell.Bounds))
+                if (!RectangleOps.OverlapsOrTouches(border, cell.Bounds))
                 {
                     Console.WriteLine("Cell " + cell.Id + " leaves the border!");
                     insideBorder = false;

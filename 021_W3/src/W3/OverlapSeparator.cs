@@ -310,12 +310,12 @@ namespace W3
 				}
 
 				// When one box contains the other, the contained box is returned directly.
-				if (RectangleOps.yDY(box1, box2))
+				if (RectangleOps.OverlapsOrTouches(box1, box2))
 				{
 					return box2;
 				}
 
-				if (RectangleOps.yDY(box2, box1))
+				if (RectangleOps.OverlapsOrTouches(box2, box1))
 				{
 					return box1;
 				}

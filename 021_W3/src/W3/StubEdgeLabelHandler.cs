@@ -585,7 +585,7 @@ namespace W3
 				RectD placement = placementObj.Bounds;
 				// A placement counts if it overlaps the query rectangle or either rectangle
 				// contains the other.
-				if (RectangleOps.Overlaps(placement, labelRect) || RectangleOps.yDY(placement, labelRect) || RectangleOps.yDY(labelRect, placement))
+				if (RectangleOps.Overlaps(placement, labelRect) || RectangleOps.OverlapsOrTouches(placement, labelRect) || RectangleOps.OverlapsOrTouches(labelRect, placement))
 				{
 					@fixed.Add(placement);
 				}

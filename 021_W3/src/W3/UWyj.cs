@@ -1576,7 +1576,7 @@ namespace W3
         {
             RectD nodeBounds = node.Layout.Bounds;
             // Used to count end nodes of an edge relative to group bounds.
-            return RectangleOps.yDY(bounds, nodeBounds);
+            return RectangleOps.OverlapsOrTouches(bounds, nodeBounds);
         }
 
         internal int qWNn(Edge edge, RectD bounds)

@@ -343,11 +343,11 @@ namespace W3
 				YList<RectD> endBounds = new YList<RectD>();
 				RectD sourceBounds = labelGroup.o5D0.GetFirstSubRequest().Source.Bounds;
 				RectD targetBounds = labelGroup.o5D0.GetLastSubRequest().Target.Bounds;
-				if (!RectangleOps.yDY(sourceBounds, targetBounds))
+				if (!RectangleOps.OverlapsOrTouches(sourceBounds, targetBounds))
 				{
 					endBounds.Add(sourceBounds);
 				}
-				if (!RectangleOps.yDY(targetBounds, sourceBounds))
+				if (!RectangleOps.OverlapsOrTouches(targetBounds, sourceBounds))
 				{
 					endBounds.Add(targetBounds);
 				}

@@ -2212,7 +2212,7 @@ namespace W3 {
 					foreach(EQJ jqp in labels) {
 						OrientedRectangle orientedRectangle = RectangleOps.tDX(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
 						// Labels already inside the node bounds add nothing as obstacles.
-						if(RectangleOps.yDY(geomN, orientedRectangle.Bounds)) {
+						if(RectangleOps.OverlapsOrTouches(geomN, orientedRectangle.Bounds)) {
 							continue;
 						}
 						LabelObstacle lab = new LabelObstacle(orientedRectangle, n, actNod);

@@ -98,7 +98,7 @@ namespace W3
     }
 
     /// <summary>Whether the two rectangles overlap or touch.</summary>
-    internal static bool yDY(RectD a, RectD b)
+    internal static bool OverlapsOrTouches(RectD a, RectD b)
     {
       return a.X <= b.GetMaxX() && b.X <= a.GetMaxX() && a.Y <= b.GetMaxY() && b.Y <= a.GetMaxY();
     }

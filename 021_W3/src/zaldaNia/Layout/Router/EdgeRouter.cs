@@ -1763,10 +1763,10 @@ namespace zaldaNia.Layout.Router
                     clippedPath = path;
                 }
                 else {
-                    if (graph.IsGroupNode(edge.Source) && W3.RectangleOps.yDY(sourceBounds, targetBounds)) {
+                    if (graph.IsGroupNode(edge.Source) && W3.RectangleOps.OverlapsOrTouches(sourceBounds, targetBounds)) {
                         clippedPath = W3.LayoutGraphUtil.ClipPath(path, sourceBounds, sourceBounds);
                     }
-                    else if (graph.IsGroupNode(edge.Target) && W3.RectangleOps.yDY(targetBounds, sourceBounds)) {
+                    else if (graph.IsGroupNode(edge.Target) && W3.RectangleOps.OverlapsOrTouches(targetBounds, sourceBounds)) {
                         clippedPath = W3.LayoutGraphUtil.ClipPath(path, targetBounds, targetBounds);
                     }
                     else {
