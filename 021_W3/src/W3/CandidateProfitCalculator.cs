@@ -250,7 +250,7 @@ namespace W3
 			{
 				zaldaNia.Geometry.PointD[] bends = zaldaNia.Layout.Graph.LayoutGraphHelper.GetBendsAsPointArray(edge);
 				zaldaNia.Geometry.PointD sourcePoint = bends.Length > 0 ? bends[0] : edge.SourcePortLocation;
-				double sourceDistance = RectangleOps.QS9(layout, sourcePoint);
+				double sourceDistance = RectangleOps.DistanceToPoint(layout, sourcePoint);
 				// A candidate within 5 units of the end point, or 10 of the end node, scores the
 				// full 1 at once and skips the remaining checks.
 				if (System.Math.Abs(sourceDistance) <= 5) 
@@ -269,7 +269,7 @@ namespace W3
 			{
 				zaldaNia.Geometry.PointD[] bends = zaldaNia.Layout.Graph.LayoutGraphHelper.GetBendsAsPointArray(edge);
 				zaldaNia.Geometry.PointD targetPoint = bends.Length > 0 ? bends[bends.Length - 1] : edge.TargetPortLocation;
-				double targetDistance = RectangleOps.QS9(layout, targetPoint);
+				double targetDistance = RectangleOps.DistanceToPoint(layout, targetPoint);
 				if (System.Math.Abs(targetDistance) <= 5) 
 				{
 					return 1;
@@ -309,7 +309,7 @@ namespace W3
 				int middleIndex = (int)System.Math.Floor(edge.SegmentCount * 0.5);
 				EdgePathSegment middleSegment = edge.Segments[middleIndex];
 				zaldaNia.Geometry.PointD center = zaldaNia.Geometry.PointD.MidPoint(middleSegment.WXyI().Location, middleSegment.iXy6().Location);
-				double centerDistance = RectangleOps.QS9(layout, center);
+				double centerDistance = RectangleOps.DistanceToPoint(layout, center);
 				if (centerDistance < preferredDistance) 
 				{
 					factor *= centerDistance / preferredDistance;

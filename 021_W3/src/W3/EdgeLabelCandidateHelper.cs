@@ -248,11 +248,11 @@ namespace W3
                                     }
                                     if ( preferredPlacement.AllowsSourcePort() )
                                     {
-                                        wgt = Math.Min( wgt, RectangleOps.QS9(newLayout, firstPos) );
+                                        wgt = Math.Min( wgt, RectangleOps.DistanceToPoint(newLayout, firstPos) );
                                     }
                                     if ( preferredPlacement.AllowsTargetPort() )
                                     {
-                                        wgt = Math.Min( wgt, RectangleOps.QS9(newLayout, lastPos) );
+                                        wgt = Math.Min( wgt, RectangleOps.DistanceToPoint(newLayout, lastPos) );
                                     }
                                     bFound = wgt < Mgpf.qgpB( graph, owner, preferredPlacement, edgeSegmentsDpKey );
                                 }

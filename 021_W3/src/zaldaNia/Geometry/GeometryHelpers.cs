@@ -104,7 +104,7 @@ namespace W3
     }
 
     /// <summary>The distance from the oriented rectangle to the point; 0 when the point lies in it.</summary>
-    internal static double QS9(IOrientedRectangle r, PointD p)
+    internal static double DistanceToPoint(IOrientedRectangle r, PointD p)
     {
       if (PDL(r, p, 0))
       {
