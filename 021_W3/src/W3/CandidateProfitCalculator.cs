@@ -281,7 +281,7 @@ namespace W3
 			}
 			if (placement.AllowsSourcePort()) 
 			{
-				double sourceNodeDistance = RectangleOps.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source), layout);
+				double sourceNodeDistance = RectangleOps.DistanceToOriented(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source), layout);
 				if (sourceNodeDistance <= 10) 
 				{
 					return 1;
@@ -293,7 +293,7 @@ namespace W3
 			}
 			if (placement.AllowsTargetPort()) 
 			{
-				double targetNodeDistance = RectangleOps.BSH(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target), layout);
+				double targetNodeDistance = RectangleOps.DistanceToOriented(NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target), layout);
 				if (targetNodeDistance <= 10) 
 				{
 					return 1;

@@ -781,7 +781,7 @@ namespace W3
                             Node node3 = nodeLabelItem.Node;
                             if (nodeLabelItem.GetCosts().AmbiguousPlacementCost > 0.0)
                             {
-                                OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, RectangleOps.BSH(node3.Layout.Bounds, labelCandidate.Layout));
+                                OrientedRectangle enlargedBounds2 = EnlargeBounds(labelCandidate.Layout, RectangleOps.DistanceToOriented(node3.Layout.Bounds, labelCandidate.Layout));
                                 yList.Add(new OverlapCandidate(node3, labelCandidate, OverlapFeatureKind.rgZH, enlargedBounds2));
                             }
                             else

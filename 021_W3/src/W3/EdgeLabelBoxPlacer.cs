@@ -390,7 +390,7 @@ namespace W3
       Side side = GetSide(segment);
       IPoint anchor = CalculateAnchor(side, segment, labelBox, nodeLayout, position, atSource, isMiddleSegment);
       labelBox.Anchor = anchor;
-      double nodeDistance = RectangleOps.BSH(nodeBounds, labelBox);
+      double nodeDistance = RectangleOps.DistanceToOriented(nodeBounds, labelBox);
       RectD bounds = labelBox.Bounds;
       bool tryAlternative = false;
       if (Math.Abs(nodePoint.X - otherPoint.X) > 0.0001 && Math.Abs(nodePoint.Y - otherPoint.Y) > 0.0001 && (nodeDistance < 2.5 || nodeDistance > 6.0))
@@ -409,7 +409,7 @@ namespace W3
         Side alternativeSide = GetAlternativeSide(segment);
         IPoint alternativeAnchor = CalculateAnchor(alternativeSide, segment, labelBox, nodeLayout, position, atSource, isMiddleSegment);
         labelBox.Anchor = alternativeAnchor;
-        double alternativeDistance = RectangleOps.BSH(nodeBounds, labelBox);
+        double alternativeDistance = RectangleOps.DistanceToOriented(nodeBounds, labelBox);
         // The alternative is dropped if it nearly touches the node, or if it is farther than a
         // primary placement that was not touching.
         if (alternativeDistance < 2.5 || (alternativeDistance > nodeDistance && nodeDistance > 2.5))

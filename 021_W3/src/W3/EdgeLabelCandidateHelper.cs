@@ -537,7 +537,7 @@ namespace W3
         /// </summary>
         private static double DistanceToRectangle( RectD r, OrientedRectangle shape )
         {
-            return RectangleOps.BSH(r, shape);
+            return RectangleOps.DistanceToOriented(r, shape);
         }
 
         /// <summary>

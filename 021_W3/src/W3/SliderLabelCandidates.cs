@@ -377,7 +377,7 @@ namespace W3
       Side lastSide = SliderLabelCandidates.GetSide(line);
       IPoint old1 = this.GetAnchorForSide(lastSide, line, space, layout, useSourceNode, distance);
       space.Anchor = old1;
-      double dst1 = RectangleOps.BSH(targetBounds, space);
+      double dst1 = RectangleOps.DistanceToOriented(targetBounds, space);
       RectD rect1 = space.Bounds;
       bool retry;
       // A retry happens only for diagonal segments, where neither dx nor dy is below 0.0001, when
@@ -399,7 +399,7 @@ namespace W3
       Side newSide = SliderLabelCandidates.GetAlternativeSide(line);
       IPoint old2 = this.GetAnchorForSide(newSide, line, space, layout, useSourceNode, distance);
       space.Anchor = old2;
-      double num2 = RectangleOps.BSH(targetBounds, space);
+      double num2 = RectangleOps.DistanceToOriented(targetBounds, space);
       // The alternative anchor is dropped if it comes within 2.5 of the node, or if it is farther
       // away than the first one when that one was already clear of 2.5.
       if (num2 < 2.5 || num2 > dst1 && dst1 > 2.5)

@@ -155,7 +155,7 @@ namespace W3
     }
 
     /// <summary>The distance between the rectangle and the oriented rectangle; 0 when they meet.</summary>
-    internal static double BSH(RectD rect, IOrientedRectangle r)
+    internal static double DistanceToOriented(RectD rect, IOrientedRectangle r)
     {
       PointD[] corners = RD5(r);
       foreach (PointD corner in corners)
