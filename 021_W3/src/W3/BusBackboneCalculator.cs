@@ -531,7 +531,7 @@ internal sealed class BusBackboneCalculator
             {
                 // Each node's distance is measured to the nearest lane in the set, so adding a
                 // lane can only lower this term.
-                dist = Math.Min(dist, RectangleOps.WSC(node, rectangle));
+                dist = Math.Min(dist, RectangleOps.DistanceBetween(node, rectangle));
             }
             distanceToAllControlledBends += dist;
         }

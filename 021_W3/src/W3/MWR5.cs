@@ -615,7 +615,7 @@ namespace W3
       {
         var sourceBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source);
         var targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target);
-        var borderDistance = RectangleOps.WSC(sourceBounds, targetBounds);
+        var borderDistance = RectangleOps.DistanceBetween(sourceBounds, targetBounds);
         var edgeRouterDescriptor = edgeDataProvider.GetEdgeDescriptor(edge);
         if (edgeRouterDescriptor != null)
         {

@@ -924,7 +924,7 @@ namespace W3
 
         private static double GetDistance(PartitionCell partitionCell, PartitionCell partitionCell2)
         {
-            return RectangleOps.WSC(partitionCell2.Bounds, partitionCell.Bounds);
+            return RectangleOps.DistanceBetween(partitionCell2.Bounds, partitionCell.Bounds);
         }
 
         private bool HasCrossings(PartitionCell partitionCell)

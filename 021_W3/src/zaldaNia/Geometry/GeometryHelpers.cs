@@ -249,7 +249,7 @@ namespace W3
     }
 
     /// <summary>The shortest distance between the two rectangles; 0 when they overlap or touch.</summary>
-    internal static double WSC(RectD a, RectD b)
+    internal static double DistanceBetween(RectD a, RectD b)
     {
       double dx = Math.Max(0, Math.Max(a.X - b.GetMaxX(), b.X - a.GetMaxX()));
       double dy = Math.Max(0, Math.Max(a.Y - b.GetMaxY(), b.Y - a.GetMaxY()));

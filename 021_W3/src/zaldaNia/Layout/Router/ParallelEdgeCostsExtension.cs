@@ -98,7 +98,7 @@ namespace zaldaNia.Layout.Router
 
         // An entrance whose previous cell lies within the minimum node-to-edge distance of the
         // combined target cell takes the full distance cost.
-        if (RectangleOps.WSC(entranceBounds, combinedTargetCell) <= minimumDistance)
+        if (RectangleOps.DistanceBetween(entranceBounds, combinedTargetCell) <= minimumDistance)
         {
           return Context.CurrentEdgeDescriptor.EdgeRouterCosts.MinimumNodeToEdgeDistanceCost;
         }
