@@ -328,7 +328,7 @@ namespace W3
 				double maxDistance = placement.DistanceToEdge < 0 ? 40 : placement.DistanceToEdge + 1.02d;
 				foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetPathSegments(edge)) 
 				{
-					if (RectangleOps.gSK(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
+					if (RectangleOps.DistanceToSegment(candidate.Layout, segment) < maxDistance && OverlapsInProjection(candidate.BoundingBox, segment) && IsOnPreferredSide(candidate, placement, segment)) 
 					{
 						if (IsParallel(segment, candidate)) 
 						{

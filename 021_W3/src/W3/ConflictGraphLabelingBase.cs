@@ -825,7 +825,7 @@ namespace W3
             double num = double.MaxValue;
             foreach (LineSegment segment in GraphPathHelpers.GetSegments(pathPoints))
             {
-                num = Math.Min(RectangleOps.gSK(labelCandidate.Layout, segment), num);
+                num = Math.Min(RectangleOps.DistanceToSegment(labelCandidate.Layout, segment), num);
             }
 
             return num;

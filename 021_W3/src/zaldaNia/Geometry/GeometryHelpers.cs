@@ -257,7 +257,7 @@ namespace W3
     }
 
     /// <summary>The shortest distance between the oriented rectangle and the segment; 0 when they meet.</summary>
-    internal static double gSK(IOrientedRectangle r, LineSegment segment)
+    internal static double DistanceToSegment(IOrientedRectangle r, LineSegment segment)
     {
       if (IntersectsSegment(r, segment, 0))
       {
