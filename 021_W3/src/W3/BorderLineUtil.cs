@@ -180,7 +180,7 @@ namespace W3
 			MutableVector2D rot = segment.GetPointVector().Rotated(-Math.PI/2); // -90deg
 			// The segment is turned into a rectangle 0.001 thick, rotated to follow the segment,
 			// so it can reuse the rectangle logic.
-			return GetOrientedBorderLines(RectangleOps.bDW(segment.FirstEndPoint, new SizeD(segment.Length(), 0.001), rot));
+			return GetOrientedBorderLines(RectangleOps.CreateAlongDirection(segment.FirstEndPoint, new SizeD(segment.Length(), 0.001), rot));
 		}
 
 		internal static BorderLine[] GetOrientedBorderLines(IOrientedRectangle rect)

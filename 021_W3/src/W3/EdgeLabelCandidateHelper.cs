@@ -575,7 +575,7 @@ namespace W3
         private static OrientedRectangle CreateLabelLayout( SizeD labelSize, MutableVector2D vector, double angle )
         {
             MutableVector2D labelDir = angle != 0 ? vector.Rotated(angle) : vector;
-            return RectangleOps.bDW(Origin, labelSize, labelDir);
+            return RectangleOps.CreateAlongDirection(Origin, labelSize, labelDir);
         }
 
         /// <summary>

@@ -514,7 +514,7 @@ namespace W3
 						double upAngle = zaldaNia.Layout.Grouping.RadialGroupLayout.a7Br(anchor,reference,anchor.CXw3(up.GetX(),up.GetY()));
 						upAngle = MutableVector2D.PXJW(upAngle,angle);
 						up = new MutableVector2D(System.Math.Cos(upAngle),System.Math.Sin(upAngle));
-						OrientedRectangle newLayout = RectangleOps.bDW(anchors[index],layout.GetSize(),up);
+						OrientedRectangle newLayout = RectangleOps.CreateAlongDirection(anchors[index],layout.GetSize(),up);
 						labels[index].Layout = newLayout;
 					}
 				}

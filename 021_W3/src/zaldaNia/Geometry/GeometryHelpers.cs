@@ -123,7 +123,7 @@ namespace W3
     /// A box of the given size anchored at the point whose text runs along the direction: its up
     /// vector is the direction turned a right angle counterclockwise on the screen.
     /// </summary>
-    internal static OrientedRectangle bDW(PointD anchor, SizeD size, MutableVector2D direction)
+    internal static OrientedRectangle CreateAlongDirection(PointD anchor, SizeD size, MutableVector2D direction)
     {
       double length = direction.Length();
       double dx = length > 0 ? direction.GetX() / length : 1, dy = length > 0 ? direction.GetY() / length : 0;
