@@ -562,7 +562,7 @@ namespace W3
 			internal RectangleCorners(IOrientedRectangle bounds)
 			{
 				// oriented bounds -> points
-				PointD[] origPoints = RectangleOps.RD5(bounds);
+				PointD[] origPoints = RectangleOps.GetCorners(bounds);
 				top = origPoints[0];
 				bottom = origPoints[0];
 				left = origPoints[0];

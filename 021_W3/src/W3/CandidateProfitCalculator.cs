@@ -130,7 +130,7 @@ namespace W3
 			{
 				return 0;
 			}
-			zaldaNia.Geometry.PointD[] corners = RectangleOps.RD5(candidate.Layout);
+			zaldaNia.Geometry.PointD[] corners = RectangleOps.GetCorners(candidate.Layout);
 			double minDistance = System.Double.MaxValue;
 			foreach (zaldaNia.Geometry.LineSegment segment in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edgeLabel.Edge))) 
 			{

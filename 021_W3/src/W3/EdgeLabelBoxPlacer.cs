@@ -357,7 +357,7 @@ namespace W3
       direction.Scale(Distance + labelBox.Width + labelBox.Height);
       PointD pointD = MutableVector2D.MovePoint(point, direction);
       labelBox.SetCenter(pointD.X, pointD.Y);
-      PointD[] array = RectangleOps.RD5(labelBox);
+      PointD[] array = RectangleOps.GetCorners(labelBox);
       double num2 = double.MaxValue;
       for (int i = 0; i < array.Length; i++)
       {
@@ -454,7 +454,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.GetCorners(candidate), segment);
         }
         // The reference point, either the center or the corner nearest the segment, is slid along
         // the axis until it touches the segment's line. Then Distance is added away from it. Value
@@ -493,7 +493,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.GetCorners(candidate), segment);
         }
         PointD intersection = IntersectWithLine(segment, reference, 1.0, 0.0).Value;
         candidate.MoveBy(intersection.X - reference.X, 0.0);
@@ -528,7 +528,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.GetCorners(candidate), segment);
         }
         PointD intersection = IntersectWithLine(segment, reference, 0.0, 1.0).Value;
         candidate.MoveBy(0.0, intersection.Y - reference.Y);
@@ -563,7 +563,7 @@ namespace W3
         }
         else
         {
-          reference = GetClosestCorner(RectangleOps.RD5(candidate), segment);
+          reference = GetClosestCorner(RectangleOps.GetCorners(candidate), segment);
         }
         PointD intersection = IntersectWithLine(segment, reference, 0.0, 1.0).Value;
         candidate.MoveBy(0.0, intersection.Y - reference.Y);

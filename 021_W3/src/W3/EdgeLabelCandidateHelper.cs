@@ -685,7 +685,7 @@ namespace W3
                 PointD newCenter = MutableVector2D.MovePoint(pointVal, horzDir);
 
                 orientedLayout.SetCenter( newCenter.X, newCenter.Y );
-                PointD[] cornerAndCenter = RectangleOps.RD5(orientedLayout);
+                PointD[] cornerAndCenter = RectangleOps.GetCorners(orientedLayout);
                 double distance = MinDistance(edgeSegment, cornerAndCenter);
 
                 MutableVector2D reverseh = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );

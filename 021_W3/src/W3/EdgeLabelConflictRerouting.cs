@@ -615,8 +615,8 @@ namespace W3
             }
             OrientedRectangle shrunk = RectangleOps.Create(0, 0, (first.Width - 0.000002), (first.Height - 0.000002), first.UpX, first.UpY);
             shrunk.Center = first.GetCenter();
-            PointD[] fCorners = RectangleOps.RD5(shrunk);
-            PointD[] sCorners = RectangleOps.RD5(second);
+            PointD[] fCorners = RectangleOps.GetCorners(shrunk);
+            PointD[] sCorners = RectangleOps.GetCorners(second);
             if (ContainsAllCorners(shrunk, sCorners) || ContainsAllCorners(second, fCorners))
             {
                 return true;

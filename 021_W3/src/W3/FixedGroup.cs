@@ -186,7 +186,7 @@ namespace W3
       {
         // Each side of a rotated rectangle is added as a line; the modulo closes the outline from
         // the last corner back to the first.
-        PointD[] rectPositions = RectangleOps.RD5(rect);
+        PointD[] rectPositions = RectangleOps.GetCorners(rect);
         for (int i = 0; i < rectPositions.Length; i++)
         {
           PointD start = rectPositions[i];

@@ -17,19 +17,19 @@ namespace W3
         new PointD(rect.X, rect.Y), new PointD(rect.X + rect.Width, rect.Y),
         new PointD(rect.X + rect.Width, rect.Y + rect.Height), new PointD(rect.X, rect.Y + rect.Height)
       };
-      return IntersectionArea(RectangleOps.RD5(box), corners);
+      return IntersectionArea(RectangleOps.GetCorners(box), corners);
     }
 
     /// <summary>The area that the two label boxes share.</summary>
     internal static double ggBc(IOrientedRectangle first, IOrientedRectangle second)
     {
-      return IntersectionArea(RectangleOps.RD5(first), RectangleOps.RD5(second));
+      return IntersectionArea(RectangleOps.GetCorners(first), RectangleOps.GetCorners(second));
     }
 
     /// <summary>The length of the part of the segment that lies inside the label box.</summary>
     internal static double WgBf(IOrientedRectangle box, LineSegment segment)
     {
-      PointD[] polygon = RectangleOps.RD5(box);
+      PointD[] polygon = RectangleOps.GetCorners(box);
       PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;
       double sign = Math.Sign(SignedArea(polygon));
       if (sign == 0)

@@ -203,7 +203,7 @@ namespace W3
 
 			internal ExtremePoints(OrientedRectangle obb)
 			{
-				PointD[] array = RectangleOps.RD5(obb);
+				PointD[] array = RectangleOps.GetCorners(obb);
 				this.minYPoint = array[0];
 				this.maxYPoint = array[0];
 				this.minXPoint = array[0];

@@ -398,7 +398,7 @@ namespace W3
 
 		private Pair GetLabelBorders(IOrientedRectangle labelLayout, PointD center, PointD lowerTangent, PointD higherTangent, double lowerAngle, double higherAngle, bool asBorderLines)
 		{
-			PointD[] corners = RectangleOps.RD5(labelLayout);
+			PointD[] corners = RectangleOps.GetCorners(labelLayout);
 			double minDistance = double.MaxValue;
 			double maxDistance = (double.MinValue);
 			double lower = lowerAngle;

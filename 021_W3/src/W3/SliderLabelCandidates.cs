@@ -312,7 +312,7 @@ namespace W3
         direction.Scale(global::System.Math.Abs(distance) + space.Width + space.Height);
         PointD labelanchor = MutableVector2D.MovePoint((IPoint) extreme, direction);
         space.SetCenter(labelanchor.X, labelanchor.Y);
-        PointD[] labelCornersCurrent = RectangleOps.RD5(space);
+        PointD[] labelCornersCurrent = RectangleOps.GetCorners(space);
         double val1_1 = double.MaxValue;
         for (int i = 0; i < labelCornersCurrent.Length; ++i)
           val1_1 = global::System.Math.Min(val1_1, SliderLabelCandidates.GetDistanceToLine(labelEdge, labelCornersCurrent[i]));
@@ -428,7 +428,7 @@ namespace W3
           y = secondEndPoint.Y;
         double x = flag2 ? global::System.Math.Min(firstEndPoint.X, secondEndPoint.X) - bounds.Width : global::System.Math.Max(firstEndPoint.X, secondEndPoint.X) + bounds.Width;
         rectangle.SetCenter(x, y);
-        PointD labelcenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.RD5(rectangle), line);
+        PointD labelcenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.GetCorners(rectangle), line);
         double x1 = SliderLabelCandidates.GetAxisIntersection(line, labelcenter, 1.0, 0.0).Value.X;
         rectangle.MoveBy(x1 - labelcenter.X, 0.0);
         if (!flag1)
@@ -453,7 +453,7 @@ namespace W3
           y = secondEndPoint.Y;
         double x = flag2 ? global::System.Math.Min(firstEndPoint.X, secondEndPoint.X) - bounds.Width : global::System.Math.Max(firstEndPoint.X, secondEndPoint.X) + bounds.Width;
         rectangle.SetCenter(x, y);
-        PointD labelCenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.RD5(rectangle), line);
+        PointD labelCenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.GetCorners(rectangle), line);
         double x1 = SliderLabelCandidates.GetAxisIntersection(line, labelCenter, 1.0, 0.0).Value.X;
         rectangle.MoveBy(x1 - labelCenter.X, 0.0);
         if (!flag1)
@@ -476,7 +476,7 @@ namespace W3
           x = secondEndPoint.X;
         double y = flag2 ? global::System.Math.Max(firstEndPoint.Y, secondEndPoint.Y) + bounds.Height : global::System.Math.Min(firstEndPoint.Y, secondEndPoint.Y) - bounds.Height;
         rectangle.SetCenter(x, y);
-        PointD labelcenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.RD5(rectangle), line);
+        PointD labelcenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.GetCorners(rectangle), line);
         double y1 = SliderLabelCandidates.GetAxisIntersection(line, labelcenter, 0.0, 1.0).Value.Y;
         rectangle.MoveBy(0.0, y1 - labelcenter.Y);
         if (!flag1)
@@ -499,7 +499,7 @@ namespace W3
           x = secondEndPoint.X;
         double y = flag2 ? global::System.Math.Max(firstEndPoint.Y, secondEndPoint.Y) + bounds.Height : global::System.Math.Min(firstEndPoint.Y, secondEndPoint.Y) - bounds.Height;
         rectangle.SetCenter(x, y);
-        PointD labelCenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.RD5(rectangle), line);
+        PointD labelCenter = flag1 ? rectangle.Center : SliderLabelCandidates.GetClosestPoint(RectangleOps.GetCorners(rectangle), line);
         double y1 = SliderLabelCandidates.GetAxisIntersection(line, labelCenter, 0.0, 1.0).Value.Y;
         rectangle.MoveBy(0.0, y1 - labelCenter.Y);
         if (!flag1)
@@ -792,13 +792,13 @@ namespace W3
       // intermediate candidates are made for such labels.
       if (optimalSize.Height == 0.0 || optimalSize.Width == 0.0)
         return;
-      PointD[] pointDArray1 = RectangleOps.RD5(currentSpacePosSource);
+      PointD[] pointDArray1 = RectangleOps.GetCorners(currentSpacePosSource);
       int num1 = SliderLabelCandidates.GetClosestPointIndex(pointDArray1, labelEdge);
       PointD secondEndPoint = num1 > 0 ? pointDArray1[num1 - 1] : pointDArray1[3];
       LineSegment line1 = new LineSegment(pointDArray1[num1], secondEndPoint);
       PointD endPoint1 = num1 < 3 ? pointDArray1[num1 + 1] : pointDArray1[0];
       LineSegment line2 = new LineSegment(pointDArray1[num1], endPoint1);
-      PointD[] pointDArray2 = RectangleOps.RD5(currentSpacePosTarget);
+      PointD[] pointDArray2 = RectangleOps.GetCorners(currentSpacePosTarget);
       System.Nullable<PointD> pointD1 = SliderLabelCandidates.GetPerpendicularIntersection(pointDArray2[num1], line1, pointDArray1[num1]);
       PointD pointD2 = pointD1.Value;
       double num2 = PointD.Distance(pointDArray1[num1], pointD2);

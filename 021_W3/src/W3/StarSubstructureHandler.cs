@@ -302,7 +302,7 @@ namespace W3
             foreach (NodeLabel label in node.Labels)
             {
               IOrientedRectangle labelLayout = label.Layout;
-              radius = System.Math.Max(radius, MaxDistance(center, RectangleOps.RD5(labelLayout)));
+              radius = System.Math.Max(radius, MaxDistance(center, RectangleOps.GetCorners(labelLayout)));
             }
           }
         }

@@ -762,8 +762,8 @@ namespace W3
             // intersecting.
             OrientedRectangle shrunk = RectangleOps.Create(0.0, 0.0, first.Width - 2.0 * TWNB, first.Height - 2.0 * TWNB, first.UpX, first.UpY);
             shrunk.Center = first.GetCenter();
-            PointD[] shrunkCorners = RectangleOps.RD5(shrunk);
-            PointD[] corners = RectangleOps.RD5(second);
+            PointD[] shrunkCorners = RectangleOps.GetCorners(shrunk);
+            PointD[] corners = RectangleOps.GetCorners(second);
             // Full containment is tested first, because the side tests below find no crossing when
             // one rectangle lies wholly inside the other.
             if (ContainsAllPoints(shrunk, corners) || ContainsAllPoints(second, shrunkCorners))
@@ -1487,7 +1487,7 @@ namespace W3
 
         private static double GetDistance(IOrientedRectangle layout, LineSegment line)
         {
-            PointD[] corners = RectangleOps.RD5(layout);
+            PointD[] corners = RectangleOps.GetCorners(layout);
             PointD start = line.FirstEndPoint;
             PointD end = line.SecondEndPoint;
             double distance = GetSegmentDistance(corners[0], corners[1], start, end, true);

@@ -2716,7 +2716,7 @@ namespace W3 {
 							}
 
 						} else {
-							PointD[] corners = RectangleOps.RD5(h);
+							PointD[] corners = RectangleOps.GetCorners(h);
 							foreach(PointD corner in corners) {
 								this.yHK(e, corner.GetProjectionOnSegment(start, end));
 							}
@@ -2878,7 +2878,7 @@ namespace W3 {
 			if(RectangleOps.IntersectsSegment(a,b,0)) {
 				return 0d;
 			}
-			PointD[] corners = RectangleOps.RD5(a);
+			PointD[] corners = RectangleOps.GetCorners(a);
 			return Math.Min(Math.Min(Math.Min(GetDistanceToLine(b, corners[0]), GetDistanceToLine(b, corners[1])), GetDistanceToLine(b, corners[2])), GetDistanceToLine(b, corners[3]));
 		}
 

@@ -66,7 +66,7 @@ namespace W3
       {
         return true;
       }
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       for (int i = 0; i < 4; i++)
       {
         if (GeometryUtilities.LinesIntersect(a, b, corners[i], corners[(i + 1) % 4]))
@@ -110,7 +110,7 @@ namespace W3
       {
         return 0;
       }
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       double best = double.PositiveInfinity;
       for (int i = 0; i < 4; i++)
       {
@@ -131,7 +131,7 @@ namespace W3
     }
 
     /// <summary>The four corners: the anchor, then the corners along the up side and the far corner.</summary>
-    internal static PointD[] RD5(IOrientedRectangle r)
+    internal static PointD[] GetCorners(IOrientedRectangle r)
     {
       // The anchor is the lower-left corner; "up" leads to the upper-left one, and the width runs
       // along the up vector turned clockwise.
@@ -157,7 +157,7 @@ namespace W3
     /// <summary>The distance between the rectangle and the oriented rectangle; 0 when they meet.</summary>
     internal static double DistanceToOriented(RectD rect, IOrientedRectangle r)
     {
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       foreach (PointD corner in corners)
       {
         if (rect.Contains(corner))
@@ -263,7 +263,7 @@ namespace W3
       {
         return 0;
       }
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       double best = double.PositiveInfinity;
       for (int i = 0; i < 4; i++)
       {
