@@ -633,7 +633,7 @@ namespace W3
 
         private static bool ContainsAllCorners(IOrientedRectangle r1, PointD[] corners)
         {
-            return RectangleOps.PDL(r1, corners[0], 0) && RectangleOps.PDL(r1, corners[1], 0) && RectangleOps.PDL(r1, corners[2], 0) && RectangleOps.PDL(r1, corners[3], 0);
+            return RectangleOps.ContainsGrown(r1, corners[0], 0) && RectangleOps.ContainsGrown(r1, corners[1], 0) && RectangleOps.ContainsGrown(r1, corners[2], 0) && RectangleOps.ContainsGrown(r1, corners[3], 0);
         }
 
         private sealed class SelfCrossingVisitor : OverlapSweep.IOverlapHandler

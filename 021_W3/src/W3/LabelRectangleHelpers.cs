@@ -41,7 +41,7 @@ namespace W3 {
                     minDistance = distance;
                     nearest = rectangles[i];
                 }
-                if (distance < minContainingDistance && RectangleOps.PDL(rectangle, point, 0d)) {
+                if (distance < minContainingDistance && RectangleOps.ContainsGrown(rectangle, point, 0d)) {
                     minContainingDistance = distance;
                     nearestContaining = rectangles[i];
                 }

@@ -775,7 +775,7 @@ namespace W3
 
         private static bool ContainsAllPoints(IOrientedRectangle rectangle, PointD[] points)
         {
-            return RectangleOps.PDL(rectangle, points[0], 0.0) && RectangleOps.PDL(rectangle, points[1], 0.0) && RectangleOps.PDL(rectangle, points[2], 0.0) && RectangleOps.PDL(rectangle, points[3], 0.0);
+            return RectangleOps.ContainsGrown(rectangle, points[0], 0.0) && RectangleOps.ContainsGrown(rectangle, points[1], 0.0) && RectangleOps.ContainsGrown(rectangle, points[2], 0.0) && RectangleOps.ContainsGrown(rectangle, points[3], 0.0);
         }
 
         private bool IgnoresGroupNode(EdgeLabelObstacle label, NodeObstacle groupNode)

@@ -62,7 +62,7 @@ namespace W3
     internal static bool IntersectsSegment(IOrientedRectangle r, LineSegment segment, double eps)
     {
       PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;
-      if (PDL(r, a, eps) || PDL(r, b, eps))
+      if (ContainsGrown(r, a, eps) || ContainsGrown(r, b, eps))
       {
         return true;
       }
@@ -106,7 +106,7 @@ namespace W3
     /// <summary>The distance from the oriented rectangle to the point; 0 when the point lies in it.</summary>
     internal static double DistanceToPoint(IOrientedRectangle r, PointD p)
     {
-      if (PDL(r, p, 0))
+      if (ContainsGrown(r, p, 0))
       {
         return 0;
       }
@@ -144,7 +144,7 @@ namespace W3
     }
 
     /// <summary>Whether the point lies in the oriented rectangle, grown by eps on every side.</summary>
-    internal static bool PDL(IOrientedRectangle r, IPoint p, double eps)
+    internal static bool ContainsGrown(IOrientedRectangle r, IPoint p, double eps)
     {
       // In the rectangle's own axes the point must lie within [0, width] and [0, height].
       double rightX = -r.UpY, rightY = r.UpX;
@@ -168,7 +168,7 @@ namespace W3
       var rectCorners = new[] { new PointD(rect.X, rect.Y), new PointD(rect.GetMaxX(), rect.Y), new PointD(rect.GetMaxX(), rect.GetMaxY()), new PointD(rect.X, rect.GetMaxY()) };
       foreach (PointD corner in rectCorners)
       {
-        if (PDL(r, corner, 0))
+        if (ContainsGrown(r, corner, 0))
         {
           return 0;
         }
