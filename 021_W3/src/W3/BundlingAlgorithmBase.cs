@@ -565,7 +565,7 @@ namespace W3
 				var firstNormal = MutableVector2D.UnitNormal(new MutableVector2D(p1, p2));
 				var secondMid = PointD.MidPoint(p2, p3);
 				var secondNormal = MutableVector2D.UnitNormal(new MutableVector2D(p2, p3));
-				return RectangleOps.sDl(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
+				return RectangleOps.LineIntersection(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
 			}
 		}
 

@@ -206,7 +206,7 @@ namespace W3
 
     /// <summary>The point where the line through the first point along the first direction meets
     /// the line through the second point along the second direction; null for parallel lines.</summary>
-    internal static PointD? sDl(PointD first, MutableVector2D firstDirection, PointD second, MutableVector2D secondDirection)
+    internal static PointD? LineIntersection(PointD first, MutableVector2D firstDirection, PointD second, MutableVector2D secondDirection)
     {
       double dx1 = firstDirection.GetX(), dy1 = firstDirection.GetY();
       double dx2 = secondDirection.GetX(), dy2 = secondDirection.GetY();
