@@ -159,7 +159,7 @@ namespace W3
                             // Subtracting the owner center stores an offset: with source bounds
                             // X=10, Y=20, W=40, H=60 the center is (30, 50), so a label at (45,
                             // 35) is stored at (15, -15).
-                            var bounds = RectangleOps.tDX(orientedRectangle, -(sourceLayout.X + sourceLayout.Width * 0.5), -(sourceLayout.Y + sourceLayout.Height * 0.5));
+                            var bounds = RectangleOps.Translated(orientedRectangle, -(sourceLayout.X + sourceLayout.Width * 0.5), -(sourceLayout.Y + sourceLayout.Height * 0.5));
                             positions.Add(new EQJ(bounds, label, preferredPlacements?[label]));
                         }
                     }
@@ -190,7 +190,7 @@ namespace W3
                                 bounds.Center = center; 
                             }
                             // Node entries carry no preferred placement, unlike edge entries.
-                            positions.Add(new EQJ(RectangleOps.tDX(bounds, -(nodeLayout.X + nodeLayout.Width * 0.5), -(nodeLayout.Y + nodeLayout.Height * 0.5)), labels[i], null));
+                            positions.Add(new EQJ(RectangleOps.Translated(bounds, -(nodeLayout.X + nodeLayout.Width * 0.5), -(nodeLayout.Y + nodeLayout.Height * 0.5)), labels[i], null));
                         }
                     }
                     _nodeLabelPositions[node] = positions.ToArray();
@@ -295,7 +295,7 @@ namespace W3
             // label lands near the origin rather than its owner.
             if (GetTranslateEdgeLabels())
             {
-                orientedRectangle = RectangleOps.tDX(orientedRectangle, sourceLayout.X + sourceLayout.Width * 0.5, sourceLayout.Y + sourceLayout.Height * 0.5);
+                orientedRectangle = RectangleOps.Translated(orientedRectangle, sourceLayout.X + sourceLayout.Width * 0.5, sourceLayout.Y + sourceLayout.Height * 0.5);
             }
             label.Layout = orientedRectangle;
         }
@@ -308,7 +308,7 @@ namespace W3
             {
                 // Adds the owner center back: stored (15, -15) with a node now centered at (100,
                 // 200) puts the label at (115, 185).
-                orientedRectangle = RectangleOps.tDX(orientedRectangle, nodeLayout.X + nodeLayout.Width * 0.5, nodeLayout.Y + nodeLayout.Height * 0.5);
+                orientedRectangle = RectangleOps.Translated(orientedRectangle, nodeLayout.X + nodeLayout.Width * 0.5, nodeLayout.Y + nodeLayout.Height * 0.5);
             }
 
             label.Layout = orientedRectangle;

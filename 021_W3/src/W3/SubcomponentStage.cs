@@ -1460,7 +1460,7 @@ namespace W3
             for (int i = 0; i < labels.Length; i++)
             {
                 IOrientedRectangle labelLayout = labels[i].Layout;
-                offsets[i] = new EQJ(RectangleOps.tDX(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
+                offsets[i] = new EQJ(RectangleOps.Translated(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
                     labels[i], null);
             }
 

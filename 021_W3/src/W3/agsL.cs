@@ -81,7 +81,7 @@ namespace W3
                 {
                   continue;
                 }
-                OrientedRectangle shifted = RectangleOps.tDX(box, dx * distance, dy * distance);
+                OrientedRectangle shifted = RectangleOps.Translated(box, dx * distance, dy * distance);
                 double shiftedCost = GetOverlapCost(graph, label, shifted);
                 if (shiftedCost < cost)
                 {

@@ -2210,7 +2210,7 @@ namespace W3 {
 				EQJ[] labels = MNoa(n);
 				if(labels != null) {
 					foreach(EQJ jqp in labels) {
-						OrientedRectangle orientedRectangle = RectangleOps.tDX(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
+						OrientedRectangle orientedRectangle = RectangleOps.Translated(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
 						// Labels already inside the node bounds add nothing as obstacles.
 						if(RectangleOps.OverlapsOrTouches(geomN, orientedRectangle.Bounds)) {
 							continue;

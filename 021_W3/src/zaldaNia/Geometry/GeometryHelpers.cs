@@ -220,7 +220,7 @@ namespace W3
     }
 
     /// <summary>A copy of the oriented rectangle moved by the given amounts.</summary>
-    internal static OrientedRectangle tDX(IOrientedRectangle rectangle, double dx, double dy)
+    internal static OrientedRectangle Translated(IOrientedRectangle rectangle, double dx, double dy)
     {
       var moved = new OrientedRectangle(rectangle);
       moved.MoveBy(dx, dy);
