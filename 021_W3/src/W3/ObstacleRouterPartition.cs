@@ -86,7 +86,7 @@ namespace W3
       foreach (RoutingObstacle obstacle in obstacles)
       {
         RectD rectD = obstacle.Bounds;
-        RectangleOps.mDu(bounds, rectD, bounds);
+        RectangleOps.SetToUnion(bounds, rectD, bounds);
       }
       double margin = MWS1();
       return new RectD(bounds.X - margin, bounds.Y - margin, bounds.Width + 2 * margin, bounds.Height + 2 * margin);

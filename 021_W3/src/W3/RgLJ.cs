@@ -1145,7 +1145,7 @@ namespace W3
                 // grown by the padding, and the merge is written back into bounds.
                 if (box != null && box.sgu6 != null) {
                     IRectangle boxBounds = new MutableRectangle(box.sgu6.dy7N.X - padding.Left, box.sgu6.dy7N.Y - padding.Top, box.sgu6.dy7N.Width + padding.Left + padding.Right, box.sgu6.dy7N.Height + padding.Top + padding.Bottom);
-                    RectangleOps.mDu(bounds, boxBounds, bounds);
+                    RectangleOps.SetToUnion(bounds, boxBounds, bounds);
                 }
                 shape.SyWZ = new SizeD(bounds.Width, bounds.Height);
                 info.RydP = bounds.Width;

@@ -228,7 +228,7 @@ namespace W3
     }
 
     /// <summary>Sets the result to the union of the two rectangles (an empty one adds nothing).</summary>
-    internal static void mDu(IRectangle first, IRectangle second, MutableRectangle result)
+    internal static void SetToUnion(IRectangle first, IRectangle second, MutableRectangle result)
     {
       RectD union = new RectD(first.X, first.Y, first.Width, first.Height) + new RectD(second.X, second.Y, second.Width, second.Height);
       result.X = union.X;

@@ -220,7 +220,7 @@ namespace zaldaNia.Layout.Grouping
 
             MutableRectangle rectangle = new MutableRectangle(minX, minY, maxX - minX, maxY - minY);
             MutableRectangle rectangle2 = new MutableRectangle(bounds);
-            RectangleOps.mDu(bounds, rectangle, rectangle2);
+            RectangleOps.SetToUnion(bounds, rectangle, rectangle2);
             return rectangle2;
         }
 

@@ -260,7 +260,7 @@ namespace zaldaNia.Layout.Router {
                 // bounds still lie inside the search area.
                 foreach (RoutingObstacle obstacle in obstacles) {
                     RectD bounds = obstacle.Bounds;
-                    RectangleOps.mDu(rect, bounds, rect);
+                    RectangleOps.SetToUnion(rect, bounds, rect);
                 }
                 // The margin is added on every side: a 200 x 100 area at (0,0) with margin 10
                 // becomes 220 x 120 at (-10,-10).
