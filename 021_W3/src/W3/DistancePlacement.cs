@@ -261,7 +261,7 @@ namespace W3
         internal static DistancePlacement FromLayout(IOrientedRectangle layout)
         {
             // The reference corner is the point at relative position (0.5, 0.5) of the layout.
-            PointD corner = RectangleOps.ED1(layout, PositionDefault.X, PositionDefault.Y);
+            PointD corner = RectangleOps.PointAt(layout, PositionDefault.X, PositionDefault.Y);
             // Both segment points are the origin, so CreateForSegment takes its zero-length
             // branch. The corner's absolute coordinates then become the distance and the position.
             return CreateForSegment(0, PointD.Origin, PointD.Origin, PositionDefault, corner, layout);
@@ -451,7 +451,7 @@ namespace W3
         /// <param name="edgeLabelLayout">The layout information of the edge label.</param>
         private static DistancePlacement FromEdge(Edge edge, PointD position, IOrientedRectangle edgeLabelLayout)
         {
-            PointD corner = RectangleOps.ED1(edgeLabelLayout, position.X, position.Y);
+            PointD corner = RectangleOps.PointAt(edgeLabelLayout, position.X, position.Y);
 
             //find closest segment:
             EdgePathPoint[] edgePath = edge.PathPoints.ToArray();

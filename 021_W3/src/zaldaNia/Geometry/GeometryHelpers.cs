@@ -241,7 +241,7 @@ namespace W3
     /// The point at the relative position (rx, ry) of the oriented rectangle: rx runs along the
     /// width, ry from the top (0) to the anchor's side (1); (0.5, 0.5) is the center.
     /// </summary>
-    internal static PointD ED1(IOrientedRectangle r, double rx, double ry)
+    internal static PointD PointAt(IOrientedRectangle r, double rx, double ry)
     {
       double ux = r.UpX, uy = r.UpY;
       double w = r.Width * rx, h = r.Height * (1 - ry);
