@@ -359,7 +359,7 @@ internal sealed class BusBackboneCalculator
         {
             throw new InvalidOperationException("Plane backbone objects list is empty.");
         }
-        var allNodeslayout = LayoutGeometry.Qjy(graph.Nodes);
+        var allNodeslayout = LayoutGeometry.GetNodeBounds(graph.Nodes);
         // Distances are divided by the layout's width plus height. This keeps the distance term
         // comparable across graphs of different sizes, and a distance equal to that sum costs one
         // unit of edge length cost.
@@ -626,7 +626,7 @@ internal sealed class BusBackboneCalculator
         // box costs a flat 2. This prefers lanes next to the nodes.
         if (!edgeIndependentPortCandidateFound)
         {
-            var bbox = LayoutGeometry.Qjy(grp.EWEd());
+            var bbox = LayoutGeometry.GetNodeBounds(grp.EWEd());
             if (!bbox.Intersects(edgeSegmentOuterTunnelWall.PWLF()))
             {
                 cost += 2.0;
@@ -822,7 +822,7 @@ internal sealed class BusBackboneCalculator
 
     private void CollectEdgesAndLabels(List<zaldaNia.Layout.Graph.Node> nodes)
     {
-        this.boundingBoxOfNodes = LayoutGeometry.Qjy(nodes);
+        this.boundingBoxOfNodes = LayoutGeometry.GetNodeBounds(nodes);
 
         // Respect minimum edge to node distance, but also edge label offset if applicable
         var nodeThreshold = Math.Max((int)this.edgeRouter.MinimumNodeToEdgeDistance, (int)this.gridSpacing);

@@ -238,7 +238,7 @@ internal sealed class BusBundleHandler
       {
         // The bus node takes the bounding box of the sketch elements, so sketch-based layering
         // places it among them.
-        RectD bounds = LayoutGeometry.Qjy(sketchNodes.ToArray());
+        RectD bounds = LayoutGeometry.GetNodeBounds(sketchNodes.ToArray());
         busNode.Layout.SetSize(bounds.Width, bounds.Height);
         busNode.Layout.SetLocation(bounds.X, bounds.Y);
       }

@@ -67,7 +67,7 @@ namespace W3
 
         private static PointD GetCenter(LayoutGraph graph)
         {
-            var rectD = LayoutGeometry.Qjy(graph.Nodes);
+            var rectD = LayoutGeometry.GetNodeBounds(graph.Nodes);
             return new PointD(RectangleOps.CenterX(rectD), RectangleOps.CenterY(rectD));
         }
     }

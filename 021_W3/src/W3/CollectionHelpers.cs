@@ -165,7 +165,7 @@ namespace W3
   internal static class LayoutGeometry
   {
     /// <summary>The smallest rectangle that holds the nodes; empty for no nodes.</summary>
-    internal static RectD Qjy(IEnumerable<Node> nodes)
+    internal static RectD GetNodeBounds(IEnumerable<Node> nodes)
     {
       RectD bounds = RectD.Empty;
       foreach (Node node in nodes)

@@ -283,7 +283,7 @@ namespace W3
 			}
 			internal void UpdateBounds()
 			{
-				RectD boundingBox = LayoutGeometry.Qjy(Nodes.ToArray());
+				RectD boundingBox = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
 				Bounds = new RectD(boundingBox.X, boundingBox.Y, boundingBox.Width, boundingBox.Height);
 				if (!OriginalBounds.HasValue) OriginalBounds = Bounds;
 			}

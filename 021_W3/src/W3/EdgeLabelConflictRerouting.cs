@@ -120,7 +120,7 @@ namespace W3
                 if (edgesWithInvalidLabels.Count < graph.Edges.Count)
                 {
                     IMapper<Edge, double> costBefore = zaldaNia.Utils.Mappers.CreateMapper<Edge, double>();
-                    RectD bounds = LayoutGeometry.Qjy(graph.Nodes);
+                    RectD bounds = LayoutGeometry.GetNodeBounds(graph.Nodes);
                     // Width plus height of the node bounds normalizes edge length in the cost. For
                     // a 300 by 200 layout, a path of length 250 adds EdgeLengthCost * 0.5.
                     double diameter = bounds.Width + bounds.Height;

@@ -332,7 +332,7 @@ namespace W3
 
 	            // Offset of the content bounds from the group's top-left corner, e.g. contents at
 	            // (110, 60) in a group at (100, 50) give (10, 10).
-	            RectD rect = LayoutGeometry.Qjy(grouping.GetDescendants(group).ToArray<Node>());
+	            RectD rect = LayoutGeometry.GetNodeBounds(grouping.GetDescendants(group).ToArray<Node>());
 	            PointD point = new PointD(rect.X - group.Layout.X, rect.Y - group.Layout.Y);
 		        stage.contentOffsets[group] = point;
 	        }
@@ -367,7 +367,7 @@ namespace W3
 	        {
 	            ILinkedItemEnumerable<Node> descendants = grouping.GetDescendants(group);
 	            PointD referencePos = (PointD) stage.contentOffsets[group];
-	            RectD rect = LayoutGeometry.Qjy(descendants.ToArray<Node>());
+	            RectD rect = LayoutGeometry.GetNodeBounds(descendants.ToArray<Node>());
 	            // Shift equals the new target position minus the current content position; e.g.
 	            // group now at (300, 50), offset (10, 10), contents at (110, 60) move by (200, 0).
 	            LayoutGeometry.fj5(graph, descendants, (group.Layout.X + referencePos.X) - rect.X, (group.Layout.Y + referencePos.Y) - rect.Y);

@@ -155,7 +155,7 @@ namespace W3
       circlePlacer.cgDv(isOnCircle);
       circlePlacer.XgDE(IsAutomaticRadius());
       // Shifts all nodes so the bounding box starts at the origin before the circle placer runs.
-      RectD bounds = LayoutGeometry.Qjy(workGraph.Nodes);
+      RectD bounds = LayoutGeometry.GetNodeBounds(workGraph.Nodes);
       PointD upperLeft = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
       double xOffset = upperLeft.X;
       double yOffset = upperLeft.Y;

@@ -180,7 +180,7 @@ namespace W3
 
     internal void UpdateBounds()
     {
-      _bounds = LayoutGeometry.Qjy(GetNodeList().ToArray());
+      _bounds = LayoutGeometry.GetNodeBounds(GetNodeList().ToArray());
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ namespace W3
 
         private static PointD GetReferencePoint(LayoutGraph graph)
         {
-            RectD bounds = LayoutGeometry.Qjy(graph.Nodes);
+            RectD bounds = LayoutGeometry.GetNodeBounds(graph.Nodes);
             return new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
         }
     }

@@ -318,7 +318,7 @@ namespace W3
 			// so the centre must be set before the order is taken.
 			if (sketchSequencer != null)
 			{
-				RectD rectD = LayoutGeometry.Qjy(graph.Nodes);
+				RectD rectD = LayoutGeometry.GetNodeBounds(graph.Nodes);
 				sketchSequencer.SetCenter(new PointD(RectangleOps.CenterX(rectD), RectangleOps.CenterY(rectD)));
 			}
 			YList<Node> yList = new YList<Node>(nodeSequencer.GetNodeSequence(graph));

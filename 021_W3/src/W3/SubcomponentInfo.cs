@@ -86,7 +86,7 @@ namespace W3
                     originalLocations[i] = node.Layout.TopLeft;
                     i++;
                 }
-                originalBounds = LayoutGeometry.Qjy(nodes.ToArray());
+                originalBounds = LayoutGeometry.GetNodeBounds(nodes.ToArray());
                 referenceNode.Layout.SetSize(1d, 1d);
                 double cy = RectangleOps.CenterY(originalBounds);
                 referenceNode.Layout.SetCenter(RectangleOps.CenterX(originalBounds), cy);

@@ -2739,7 +2739,7 @@ namespace W3
             }
 
             NodeLayout anchorLayout = anchor.Layout;
-            RectD bounds = LayoutGeometry.Qjy(nodes.ToArray());
+            RectD bounds = LayoutGeometry.GetNodeBounds(nodes.ToArray());
             return !this.Overlaps(anchorLayout, bounds);
         }
 

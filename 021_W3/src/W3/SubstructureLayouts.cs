@@ -263,7 +263,7 @@ namespace W3
 	            [System.Runtime.CompilerServices.SpecialName]
 	            protected override RectD nNDb()
 	            {
-	                RectD vBounds = LayoutGeometry.Qjy(mgiZ.ToArray());
+	                RectD vBounds = LayoutGeometry.GetNodeBounds(mgiZ.ToArray());
 	                return new RectD(vBounds.X, vBounds.Y, vBounds.Width, vBounds.Height);
 	            }
 
@@ -277,7 +277,7 @@ namespace W3
 	                if (agSg == null)
 	                    return;
 
-	                RectD vBounds = LayoutGeometry.Qjy(mgiZ.ToArray());
+	                RectD vBounds = LayoutGeometry.GetNodeBounds(mgiZ.ToArray());
 	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
 	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
 	                SubstructureMirror adjustOperation = new SubstructureMirror();
@@ -512,7 +512,7 @@ namespace W3
 	                // Groups whose key equals SubstructureBase.CgiI are left unrouted.
 	                if (!SubstructureBase.CgiI.Equals(group.igGN()))
 	                {
-	                    RectD bounds = LayoutGeometry.Qjy(group.XgGE());
+	                    RectD bounds = LayoutGeometry.GetNodeBounds(group.XgGE());
 	                    PointD p2 = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
 	                    MutableVector2D v =
 	                        new MutableVector2D(group.OgGm().Layout.Center, p2);

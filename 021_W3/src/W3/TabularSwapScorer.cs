@@ -160,7 +160,7 @@ namespace W3
         {
             SetCrossingScore(0.0);
             SetEdgeLengthSum(0.0);
-            RectD rectD = LayoutGeometry.Qjy(graph.Nodes);
+            RectD rectD = LayoutGeometry.GetNodeBounds(graph.Nodes);
             // The grid is 1000 by 1000 cells over the node bounds; incrementsX becomes the
             // crossing penalty and incrementsY the touch penalty.
             crossingCounter = new GridCrossingCounter(1000, 1000, graph.Edges.Count, graph.Nodes.Count,

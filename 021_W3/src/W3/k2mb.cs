@@ -17,7 +17,7 @@ namespace W3
 		internal static ISortedSet<RoutingTrack> CreateCandidateLines(LayoutGraph graph, NodeComponent movedNodes, b27w.j5hD area, PointD referenceLocation, bool referenceIsVertical, double additionalModelMargin)
 		{
 			TreeSet<RoutingTrack> lines = new TreeSet<RoutingTrack>(RoutingTrack.PriorityComparer);
-			RectD movedBounds = LayoutGeometry.Qjy(movedNodes.GetNodes().ToArray());
+			RectD movedBounds = LayoutGeometry.GetNodeBounds(movedNodes.GetNodes().ToArray());
 			RectD boundingBox = GetBoundsOfOtherNodes(graph, movedNodes);
 			HashSet<double> usedYOffsets = new HashSet<double>();
 			HashSet<double> usedXOffsets = new HashSet<double>();

@@ -1182,7 +1182,7 @@ namespace zaldaNia.Layout.Router
                 RerouteBackboneSegments(block, graph, routingData, edgeCosts);
             }
 
-            var graphBounds = W3.LayoutGeometry.Qjy(graph.Nodes);
+            var graphBounds = W3.LayoutGeometry.GetNodeBounds(graph.Nodes);
             // Normalizing by the graph's width plus height keeps the bus cost independent of
             // scale.
             var cost = ComputeBusCost(block, edgeCosts, routingData, graphBounds.Width + graphBounds.Height);
