@@ -51,7 +51,7 @@ namespace W3
             // skipped.
             if (input.X != 0.0 || input.Y != 0.0)
             {
-                LayoutGeometry.fj5(graph, graph.Nodes, -input.X, -input.Y);
+                LayoutGeometry.MoveNodes(graph, graph.Nodes, -input.X, -input.Y);
             }
 
             layout.gaj(GraphTransformOperation.X9G);
@@ -61,7 +61,7 @@ namespace W3
 
             if (input.X != 0.0 || input.Y != 0.0)
             {
-                LayoutGeometry.fj5(graph, graph.Nodes, input.X, input.Y);
+                LayoutGeometry.MoveNodes(graph, graph.Nodes, input.X, input.Y);
             }
         }
 

@@ -902,7 +902,7 @@ namespace W3
 			{
 				double shift = SnapUp(overlap, gridSpacing);
 				beforeBorder.AddValueOffset(shift);
-				LayoutGeometry.fj5(graph, before, vertical ? 0.0d : shift, vertical ? shift : 0.0d);
+				LayoutGeometry.MoveNodes(graph, before, vertical ? 0.0d : shift, vertical ? shift : 0.0d);
 			}
 			BorderLine afterBorder = CreateBorderLine(GetComponentShapes(after, graph), vertical ? Direction.Up : Direction.Left);
 			// The after side is measured against the shifted before side or the far area border,
@@ -912,7 +912,7 @@ namespace W3
 			if (gap < 0.0d)
 			{
 				double shift = SnapUp(gap, gridSpacing);
-				LayoutGeometry.fj5(graph, after, vertical ? 0.0d : -shift, vertical ? -shift : 0.0d);
+				LayoutGeometry.MoveNodes(graph, after, vertical ? 0.0d : -shift, vertical ? -shift : 0.0d);
 			}
 			YList<Edge> crossingEdges = new YList<Edge>();
 			foreach (Edge edge in graph.Edges)
@@ -2537,7 +2537,7 @@ namespace W3
 			{
 				return;
 			}
-			LayoutGeometry.fj5(graph, nodes, dx, dy);
+			LayoutGeometry.MoveNodes(graph, nodes, dx, dy);
 		}
 		
 		internal static void AddContainedEnds(Edge edge, YList<Node> nodes, ISet<Node> nodeSet)

@@ -179,7 +179,7 @@ namespace W3
     /// Moves the nodes by (dx, dy), and with them the bends of the edges between two moved nodes;
     /// ports move with their nodes.
     /// </summary>
-    internal static void fj5(LayoutGraph graph, IEnumerable<Node> nodes, double dx, double dy)
+    internal static void MoveNodes(LayoutGraph graph, IEnumerable<Node> nodes, double dx, double dy)
     {
       var moved = new HashSet<Node>(nodes);
       foreach (Node node in moved)

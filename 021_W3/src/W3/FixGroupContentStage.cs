@@ -370,7 +370,7 @@ namespace W3
 	            RectD rect = LayoutGeometry.GetNodeBounds(descendants.ToArray<Node>());
 	            // Shift equals the new target position minus the current content position; e.g.
 	            // group now at (300, 50), offset (10, 10), contents at (110, 60) move by (200, 0).
-	            LayoutGeometry.fj5(graph, descendants, (group.Layout.X + referencePos.X) - rect.X, (group.Layout.Y + referencePos.Y) - rect.Y);
+	            LayoutGeometry.MoveNodes(graph, descendants, (group.Layout.X + referencePos.X) - rect.X, (group.Layout.Y + referencePos.Y) - rect.Y);
 	        }
         }
 

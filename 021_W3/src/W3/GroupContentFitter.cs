@@ -158,7 +158,7 @@ namespace W3 {
             // the two rectangles differ.
             RectD newRect = LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges);
             if (!newRect.Equals(rect)) {
-                LayoutGeometry.fj5(graph, graph.Nodes, RectangleOps.CenterX(rect) - RectangleOps.CenterX(newRect), RectangleOps.CenterY(rect) - RectangleOps.CenterY(newRect));
+                LayoutGeometry.MoveNodes(graph, graph.Nodes, RectangleOps.CenterX(rect) - RectangleOps.CenterX(newRect), RectangleOps.CenterY(rect) - RectangleOps.CenterY(newRect));
             }
         }
     }

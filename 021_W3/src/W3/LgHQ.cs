@@ -117,7 +117,7 @@ namespace W3
                     zaldaNia.Geometry.PointD newComponentCenter = GetComponentCenter(component);
                     var dx = newComponentCenter.X - component.GetCenterX();
                     var dy = newComponentCenter.Y - component.GetCenterY();
-                    LayoutGeometry.fj5(graph, component.GetNodes(), dx, dy);
+                    LayoutGeometry.MoveNodes(graph, component.GetNodes(), dx, dy);
                 }
             }
         }

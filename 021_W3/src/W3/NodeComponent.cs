@@ -189,7 +189,7 @@ namespace W3
     /// </summary>
     internal void Move(double dx, double dy)
     {
-      LayoutGeometry.fj5(_graph, GetNodes(), dx, dy);
+      LayoutGeometry.MoveNodes(_graph, GetNodes(), dx, dy);
       var oldBounds = _bounds;
       _bounds = new RectD(oldBounds.X + dx, oldBounds.Y + dy, oldBounds.Width, oldBounds.Height);
     }

@@ -35,7 +35,7 @@ namespace W3
             PointD after = GetReferencePoint(graph);
             if (before.X != after.X || before.Y != after.Y)
             {
-                LayoutGeometry.fj5(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
+                LayoutGeometry.MoveNodes(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
             }
         }
 

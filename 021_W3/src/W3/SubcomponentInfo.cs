@@ -489,7 +489,7 @@ namespace W3
                 affectedNodes.AddAll(outgoingNodes);
             }
 
-            LayoutGeometry.fj5(graph, affectedNodes, x, y);
+            LayoutGeometry.MoveNodes(graph, affectedNodes, x, y);
         }
 
         public void RemoveLabelCandidates(LayoutGraph toplevelGraph)

@@ -179,7 +179,7 @@ namespace W3 {
         // The offset is always middle minus the first end point. After an accepted move the first
         // end point becomes the old midpoint, which is where the subtree now is. After a rejected
         // move the subtree is restored and the first end point stays the same.
-        LayoutGeometry.fj5(layoutGraph, subtree, middle.X - source.X, middle.Y - source.Y);
+        LayoutGeometry.MoveNodes(layoutGraph, subtree, middle.X - source.X, middle.Y - source.Y);
         if (IsValidPlacement(edge, areas)) {
           segment = new LineSegment(GetMidPoint(segment), segment.SecondEndPoint);
         } else {

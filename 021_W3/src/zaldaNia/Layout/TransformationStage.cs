@@ -230,7 +230,7 @@ namespace zaldaNia.Layout
                     break;
                 case ETransformationMode.TRANSLATE:
                     // A null AffectedNodes moves every node.
-                    LayoutGeometry.fj5(graph, AffectedNodes ?? graph.Nodes, TranslationX, TranslationY);
+                    LayoutGeometry.MoveNodes(graph, AffectedNodes ?? graph.Nodes, TranslationX, TranslationY);
                     break;
             }
 

@@ -984,7 +984,7 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph joined = new LayoutGraph();
       var copier = new GraphCopier(new CopyHandler(this, true));
       var firstLocation = GetLocation(first);
-      LayoutGeometry.fj5(first, first.Nodes, -firstLocation.X, -firstLocation.Y);
+      LayoutGeometry.MoveNodes(first, first.Nodes, -firstLocation.X, -firstLocation.Y);
       copier.CopyGraph(first, joined);
 
       var secondLocation = GetLocation(second);
@@ -1003,7 +1003,7 @@ namespace zaldaNia.Layout.Multipage
         bounds = new RectD(0, 0, Math.Ceiling(Math.Max(GetWidth(first), GetWidth(second))), Math.Ceiling(GetHeight(first) + GetHeight(second) + 50));
       }
 
-      LayoutGeometry.fj5(second, second.Nodes, offset.X - secondLocation.X, offset.Y - secondLocation.Y);
+      LayoutGeometry.MoveNodes(second, second.Nodes, offset.X - secondLocation.X, offset.Y - secondLocation.Y);
       copier.CopyGraph(second, joined);
 
       CopyGrouping(joined, first, second);

@@ -906,7 +906,7 @@ namespace zaldaNia.Layout.Organic
           // With no movement, the translation is skipped.
           if (dx != 0 || dy != 0)
           {
-            W3.LayoutGeometry.fj5(graph, graph.Nodes, dx, dy);
+            W3.LayoutGeometry.MoveNodes(graph, graph.Nodes, dx, dy);
             TranslateGrid(layoutGrid, dx, dy);
           }
         });

@@ -666,7 +666,7 @@ namespace zaldaNia.Layout.Partial
                 double dy = W3.ClearAreaAlgorithm.SnapDown(centerY - center.Y, gridSpacing);
                 if (dx != 0 || dy != 0)
                 {
-                    W3.LayoutGeometry.fj5(graph, graph.Nodes, dx, dy);
+                    W3.LayoutGeometry.MoveNodes(graph, graph.Nodes, dx, dy);
                 }
                 // Grid rows and columns move by the same offset as the nodes, so nodes keep their
                 // positions relative to the grid.
