@@ -200,7 +200,7 @@ namespace W3
     }
 
     /// <summary>Whether the box cannot be a label's box: a size that is negative or not finite, or no up vector.</summary>
-    internal static bool gjO(IOrientedRectangle box)
+    internal static bool IsInvalidLabelBox(IOrientedRectangle box)
     {
       return !(box.Width >= 0) || !(box.Height >= 0) || !double.IsFinite(box.Width) || !double.IsFinite(box.Height)
           || !double.IsFinite(box.AnchorX) || !double.IsFinite(box.AnchorY) || (box.UpX == 0 && box.UpY == 0);

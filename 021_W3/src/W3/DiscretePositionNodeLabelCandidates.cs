@@ -50,7 +50,7 @@ namespace W3
 		public OrientedRectangle FindCandidateBox(Node node, IOrientedRectangle bounds)
 		{
 			// Bounds rejected by this check raise an ArgumentException before any box is built.
-			if (LayoutGeometry.gjO(bounds))
+			if (LayoutGeometry.IsInvalidLabelBox(bounds))
 			{
 				throw new ArgumentException("Invalid label bounds: " + bounds);
 			}

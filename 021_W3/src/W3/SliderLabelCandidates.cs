@@ -134,8 +134,8 @@ namespace W3
     /// </param>
     public OrientedRectangle kNjG(Edge edge, IOrientedRectangle labelBounds)
     {
-      // Label bounds rejected by LayoutGeometry.gjO cause an ArgumentException instead of a candidate search.
-      if (LayoutGeometry.gjO(labelBounds))
+      // Label bounds rejected by LayoutGeometry.IsInvalidLabelBox cause an ArgumentException instead of a candidate search.
+      if (LayoutGeometry.IsInvalidLabelBox(labelBounds))
         throw new global::System.ArgumentException("Invalid label bounds: " + labelBounds);
       List<LabelCandidate> highQualityCandidates = this.CreateCandidates((ISize) labelBounds.GetSize(), edge);
       // An empty candidate list falls back to the default placement at the start of the first

@@ -99,7 +99,7 @@ namespace W3
     {
       // Bounds rejected by this check cannot be snapped and raise an exception instead of falling
       // back to the default.
-      if (LayoutGeometry.gjO(bounds))
+      if (LayoutGeometry.IsInvalidLabelBox(bounds))
         throw new ArgumentException("Invalid label bounds: " + bounds);
       YList<OrientedRectangle> boundsList = this.ComputeCandidateBounds(bounds.GetSize(), edge, edge.Source.Layout,
         edge.Target.Layout);
