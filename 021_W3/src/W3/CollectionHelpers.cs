@@ -207,7 +207,7 @@ namespace W3
     }
 
     /// <summary>Turns a box that would be read upside down by half a turn about its center.</summary>
-    internal static void Ijr(OrientedRectangle box)
+    internal static void TurnUpright(OrientedRectangle box)
     {
       if (box.UpY > 0)
       {

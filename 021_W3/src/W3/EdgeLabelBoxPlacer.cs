@@ -110,7 +110,7 @@ namespace W3
         labelBox.SetCenter(sourceLayout.X + bounds.Width * 0.5, sourceLayout.Y - bounds.Height * 0.5);
         if (AdjustOrientation)
         {
-          LayoutGeometry.Ijr(labelBox);
+          LayoutGeometry.TurnUpright(labelBox);
         }
         return labelBox;
       }
@@ -121,7 +121,7 @@ namespace W3
         labelBox.SetCenter(path[0].X, path[0].Y);
         if (AdjustOrientation)
         {
-          LayoutGeometry.Ijr(labelBox);
+          LayoutGeometry.TurnUpright(labelBox);
         }
         return labelBox;
       }
@@ -214,7 +214,7 @@ namespace W3
       }
       if (AdjustOrientation)
       {
-        LayoutGeometry.Ijr(labelBox);
+        LayoutGeometry.TurnUpright(labelBox);
       }
       return labelBox;
     }

@@ -140,7 +140,7 @@ namespace W3
                             PlaceLabel( orientedLayout, firstSeg, firstSeg.FirstEndPoint, positionDescriptor );
                             if ( testPlacement )
                             {
-                                LayoutGeometry.Ijr( orientedLayout );
+                                LayoutGeometry.TurnUpright( orientedLayout );
                             }
 
                             // Adding 2π keeps the angle positive without changing the direction it
@@ -175,7 +175,7 @@ namespace W3
                             PlaceLabel( orientedLayout, lastSeg, lastSeg.SecondEndPoint, positionDescriptor );
                             if ( testPlacement )
                             {
-                                LayoutGeometry.Ijr( orientedLayout );
+                                LayoutGeometry.TurnUpright( orientedLayout );
                             }
 
                             double outputAngle = 2 * Math.PI + orientedLayout.Angle;
@@ -221,7 +221,7 @@ namespace W3
                                 PlaceLabel( newLayout, ls, newCenter, positionDescriptor );
                                 if ( testPlacement )
                                 {
-                                    LayoutGeometry.Ijr( newLayout );
+                                    LayoutGeometry.TurnUpright( newLayout );
                                 }
 
                                 bool bFound = false;

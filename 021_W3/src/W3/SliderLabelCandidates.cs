@@ -197,7 +197,7 @@ namespace W3
           result.SetCenter(pointD.X, pointD.Y);
         }
         if (this.IsAutoFlip())
-          LayoutGeometry.Ijr(result);
+          LayoutGeometry.TurnUpright(result);
         return result;
       }
       int num1;
@@ -214,7 +214,7 @@ namespace W3
         RectD rectD = result.Bounds;
         result.SetCenter(layout1.X + rectD.Width * 0.5, layout1.Y + rectD.Height * 0.5);
         if (this.IsAutoFlip())
-          LayoutGeometry.Ijr(result);
+          LayoutGeometry.TurnUpright(result);
         return result;
       }
       PointD firstEndPoint = targetSegment1.FirstEndPoint;
@@ -260,7 +260,7 @@ namespace W3
       PointD center = new PointD(selectedCandidate1.AnchorX * (1.0 - ratio) + selectedCandidate2.AnchorX * ratio, selectedCandidate1.AnchorY * (1.0 - ratio) + selectedCandidate2.AnchorY * ratio);
       result.Anchor = (IPoint) center;
       if (this.IsAutoFlip())
-        LayoutGeometry.Ijr(result);
+        LayoutGeometry.TurnUpright(result);
       return result;
     }
 
