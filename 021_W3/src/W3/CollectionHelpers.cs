@@ -221,7 +221,7 @@ namespace W3
     /// The visible path: the source port, the bends and the target port, with the part inside the
     /// source node's box and the part inside the target node's box (each grown by the margin) cut off.
     /// </summary>
-    internal static PointD[] Hjl(EdgePathSnapshot snapshot, NodeLayout sourceLayout, NodeLayout targetLayout, double margin)
+    internal static PointD[] GetVisiblePath(EdgePathSnapshot snapshot, NodeLayout sourceLayout, NodeLayout targetLayout, double margin)
     {
       var points = new List<PointD>(snapshot.bendLocations.Length + 2)
       {

@@ -100,7 +100,7 @@ namespace W3
       // Subtracting a full turn keeps the same orientation. The box starts at the configured angle
       // even when the angle is not relative to edge flow.
       labelBox.Angle = Angle - 6.283185307179586;
-      path = LayoutGeometry.Hjl(edgeLayout.CreateSnapshot(), sourceLayout, targetLayout, 0.0);
+      path = LayoutGeometry.GetVisiblePath(edgeLayout.CreateSnapshot(), sourceLayout, targetLayout, 0.0);
       // With fewer than two points there is no segment to measure along. The box is put beside the
       // source node's corner instead, centered half its width to the right and half its height
       // above.

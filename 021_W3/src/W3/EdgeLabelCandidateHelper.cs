@@ -99,7 +99,7 @@ namespace W3
                 edgeTargetLayout = owner.Target.Layout;
                 targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Target);
                 // Neither end is nested, so the path is clipped against both full node layouts.
-                edgePoints = LayoutGeometry.Hjl( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
+                edgePoints = LayoutGeometry.GetVisiblePath( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
             }
 
             // With fewer than two points there is no segment, so no candidates can be built and

@@ -689,7 +689,7 @@ namespace W3
       zaldaNia.Layout.Graph.NodeLayout layout2 = edge.Target.Layout;
       // Candidates are made from this augmented point list, so segment indices refer to it rather
       // than to edge.CalculatePathPoints(), which GetRectangle uses.
-      PointD[] fromPointsAugmented = LayoutGeometry.Hjl(edge.auxData.CreateSnapshot(), layout1, layout2, 0.0);
+      PointD[] fromPointsAugmented = LayoutGeometry.GetVisiblePath(edge.auxData.CreateSnapshot(), layout1, layout2, 0.0);
       if (fromPointsAugmented.Length < 2 || fromPointsAugmented.Length == 2 && PointD.Distance(fromPointsAugmented[0], fromPointsAugmented[1]) < 0.0001)
       {
         OrientedRectangle space = new OrientedRectangle(0.0, 0.0, optimalSize.Width, optimalSize.Height, 0.0, -1.0);

@@ -1206,7 +1206,7 @@ namespace W3
                 // Bend positions include the end points as computed from the stored node layouts.
                 // For edges leaving the root, the first point is skipped on the flow axis only, so
                 // the root's port does not widen the margin on the side facing the dummy.
-                PointD[] bendPositions = LayoutGeometry.Hjl(edge.auxData.CreateSnapshot(), sourceLayout, targetLayout, 0);
+                PointD[] bendPositions = LayoutGeometry.GetVisiblePath(edge.auxData.CreateSnapshot(), sourceLayout, targetLayout, 0);
                 bool skipSourceHard = false;
                 bool skipSourceRelaxed = false;
 

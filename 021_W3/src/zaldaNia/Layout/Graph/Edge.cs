@@ -362,6 +362,6 @@ namespace zaldaNia.Layout.Graph
         }
 
         [NotNull]
-        internal PointD[] CalculatePathPoints() => LayoutGeometry.Hjl(auxData.CreateSnapshot(), Source.Layout, Target.Layout, 0);
+        internal PointD[] CalculatePathPoints() => LayoutGeometry.GetVisiblePath(auxData.CreateSnapshot(), Source.Layout, Target.Layout, 0);
     }
 }
