@@ -231,7 +231,7 @@ namespace W3
 				}
 			}
 
-			v = LayoutGeometry.qjo(v, 5);
+			v = LayoutGeometry.ThinPoints(v, 5);
 			// Ramer-Douglas-Peucker with a tolerance of 1 drops points lying within one unit of
 			// the chord between kept points.
 			v = Simplify(v, 0, v.Count - 1, 1f);

@@ -492,7 +492,7 @@ namespace W3
 					window[2] = window[3];
 				}
 			}
-			result = LayoutGeometry.qjo(result, 5);
+			result = LayoutGeometry.ThinPoints(result, 5);
 			// The tolerance of 1 drops points lying within one unit of their simplified segment.
 			return Simplify(result, 0, result.Count - 1, 1);
 		}

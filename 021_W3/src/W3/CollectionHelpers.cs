@@ -259,7 +259,7 @@ namespace W3
 
     /// <summary>Thins sampled curve points: keeps the first and the last point and every point at
     /// least the given distance away from the point kept before it.</summary>
-    internal static List<PointD> qjo(List<PointD> points, double minimumDistance)
+    internal static List<PointD> ThinPoints(List<PointD> points, double minimumDistance)
     {
       var result = new List<PointD>();
       for (int i = 0; i < points.Count; i++)

@@ -209,7 +209,7 @@ namespace W3
                 }
             }
             // The samples are thinned, then reduced by recursive cutting with a tolerance of 1.
-            fittedbeziers = LayoutGeometry.qjo(fittedbeziers, 5);
+            fittedbeziers = LayoutGeometry.ThinPoints(fittedbeziers, 5);
             return ClosenessCut(fittedbeziers, 0, fittedbeziers.Count - 1, (float)1);
         }
         /// <summary>
