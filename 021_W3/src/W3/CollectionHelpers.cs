@@ -273,7 +273,7 @@ namespace W3
     }
 
     /// <summary>The bounds of the whole graph: all nodes and edge paths, with labels and margins where asked.</summary>
-    internal static RectD Wjm(LayoutGraph graph, bool includeNodeLabels, bool includeEdgeLabels, bool includeMargins)
+    internal static RectD GetGraphBounds(LayoutGraph graph, bool includeNodeLabels, bool includeEdgeLabels, bool includeMargins)
     {
       return LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, includeNodeLabels, includeEdgeLabels, includeMargins);
     }

@@ -31,7 +31,7 @@ namespace W3
         public void CalculateLayers(LayoutGraph graph, LayoutGraphGrouping grouping)
         {
             this.layerIndices = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
-            RectD graphBounds = LayoutGeometry.Wjm(graph, false, false, false);
+            RectD graphBounds = LayoutGeometry.GetGraphBounds(graph, false, false, false);
             IMapper<Node, HierarchicalLayoutNodeContext> nodeContexts = zaldaNia.Utils.Mappers.CreateMapper<Node, HierarchicalLayoutNodeContext>();
             IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContexts = zaldaNia.Utils.Mappers.CreateMapper<Edge, HierarchicalLayoutEdgeContext>();
             YList<HierarchicalLayoutLayer> layers = new YList<HierarchicalLayoutLayer>();

@@ -94,7 +94,7 @@ namespace W3 {
                     }
                 }
                 if (parents[j] != null) {
-                    RectD graphBounds = LayoutGeometry.Wjm(graph, false, false, false);
+                    RectD graphBounds = LayoutGeometry.GetGraphBounds(graph, false, false, false);
                     RectD groupBounds = groupBoundsCalculator.CalculateBounds(graph, parents[j], grouping.GetChildren(parents[j]));
                     // The snap is applied to both sides, so the size grows by twice the delta;
                     // e.g. grid 10, value 13 gives delta -3, so x0 moves 6 left and width grows by

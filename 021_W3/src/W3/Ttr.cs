@@ -64,7 +64,7 @@ namespace W3
                                                        SingleLayerSubtreePlacerRoutingStyle.Orthogonal, 20, 20, 20, 20, 0.1, 0);
             layouter.ApplyLayout(g);
 
-            var gBounds = layoutAttributes.MultiINode(LayoutGeometry.Wjm(g, false, false, false));
+            var gBounds = layoutAttributes.MultiINode(LayoutGeometry.GetGraphBounds(g, false, false, false));
             var parentBorderWidth = layoutAttributes.GetNormalizedHeight(node);
             // Both sides are capped one below the parent's border width, then truncated to whole
             // units; a 130.7 tall layout under width 100 gives 99.

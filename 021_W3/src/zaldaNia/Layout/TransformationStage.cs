@@ -201,7 +201,7 @@ namespace zaldaNia.Layout
                 CoreLayout.ApplyLayout(graph);
             }
 
-            var bbox = LayoutGeometry.Wjm(graph, false, false, false);
+            var bbox = LayoutGeometry.GetGraphBounds(graph, false, false, false);
             // An empty or degenerate layout, with zero width or height, is left unchanged.
             if (bbox.Width <= 0 || bbox.Height <= 0)
             {
