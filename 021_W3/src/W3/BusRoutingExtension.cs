@@ -614,7 +614,7 @@ namespace W3
         {
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
-          PointD[] clippedPath = LayoutGeometry.Wju(GraphPathHelpers.GetPathPoints(edge), sourceBounds, targetBounds);
+          PointD[] clippedPath = LayoutGeometry.ClipPathToBoxes(GraphPathHelpers.GetPathPoints(edge), sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
         else if (zaldaNia.Layout.Router.EdgeRouter.IsOctilinearEdge(edge, graph))
@@ -622,7 +622,7 @@ namespace W3
           PointD[] path = OrthogonalPathHelper.Orthogonalize(edge, OrthogonalSegmentUtil.Epsilon, null, null);
           RectD sourceBounds = GetEnlargedBounds(edge.Source);
           RectD targetBounds = GetEnlargedBounds(edge.Target);
-          PointD[] clippedPath = LayoutGeometry.Wju(path, sourceBounds, targetBounds);
+          PointD[] clippedPath = LayoutGeometry.ClipPathToBoxes(path, sourceBounds, targetBounds);
           paths.Add(clippedPath);
         }
       }

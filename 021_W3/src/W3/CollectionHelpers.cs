@@ -282,7 +282,7 @@ namespace W3
     /// The path with the part inside the source box and the part inside the target box cut off;
     /// empty when the whole path lies inside one of the boxes.
     /// </summary>
-    internal static PointD[] Wju(PointD[] path, RectD sourceBox, RectD targetBox)
+    internal static PointD[] ClipPathToBoxes(PointD[] path, RectD sourceBox, RectD targetBox)
     {
       var points = new List<PointD>(path);
       if (points.TrueForAll(p => sourceBox.Contains(p)) || points.TrueForAll(p => targetBox.Contains(p)))

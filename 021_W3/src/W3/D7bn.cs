@@ -86,7 +86,7 @@ namespace W3 {
             }
             var sourceBox = HierarchicalSelfLoopRouter.c79y(edge.Source, graph);
             var bounds = HierarchicalSelfLoopRouter.F797(sourceBox);
-            var points = LayoutGeometry.Wju(HierarchicalSelfLoopRouter.S795(edge, graph), bounds, bounds);
+            var points = LayoutGeometry.ClipPathToBoxes(HierarchicalSelfLoopRouter.S795(edge, graph), bounds, bounds);
             // An empty outline means there is nothing to test against, so the plain value from the
             // side difference is kept.
             if (points.Length == 0) {

@@ -68,7 +68,7 @@ namespace W3 {
 			}
 			// Clipping is against the node box at this end and a 0.001-wide rectangle around the
 			// other end's port. An empty result leaves the edge untouched.
-			PointD[] clipped = LayoutGeometry.Wju(path, sourceBox, targetBox);
+			PointD[] clipped = LayoutGeometry.ClipPathToBoxes(path, sourceBox, targetBox);
 			if (clipped.Length == 0) {
 				return false;
 			}
