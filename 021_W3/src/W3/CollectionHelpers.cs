@@ -61,7 +61,7 @@ namespace W3
   internal static class SequenceEnds
   {
     /// <summary>The last element.</summary>
-    internal static T KmJ<T>(IEnumerable<T> items) => items.Last();
+    internal static T Last<T>(IEnumerable<T> items) => items.Last();
 
     /// <summary>The first element, or the default when there is none.</summary>
     internal static T lmv<T>(IEnumerable<T> items) => items.FirstOrDefault();

@@ -104,7 +104,7 @@ namespace W3 {
             tempList2.Clear();
             tempList3.Clear();
             // This walks the layers in the opposite direction to the pass above.
-            foreach (var node in SequenceEnds.KmJ<YList<YNode>>(layerer.Layers)) {
+            foreach (var node in SequenceEnds.Last<YList<YNode>>(layerer.Layers)) {
                 crossings += CountOutgoingCrossings(node, tempList1, tempList3, tempList2);
             }
 

@@ -465,7 +465,7 @@ namespace zaldaNia.Layout.Graph
 
 			if (!W3.CollectionOps.IsNullOrEmpty<TimeSpan>(stopAtoms))
 			{
-				return W3.SequenceEnds.KmJ<TimeSpan>(stopAtoms);
+				return W3.SequenceEnds.Last<TimeSpan>(stopAtoms);
 			}
 
 			return TimeSpan.MaxValue;
