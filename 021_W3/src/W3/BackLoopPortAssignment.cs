@@ -79,7 +79,7 @@ namespace W3 {
 
         private static LayoutPortCandidate GetStaticEdgePortCandidate(HierarchicalLayoutEdgeContext edgeContext, bool source) {
             EdgePortCandidates edgePortCandidates = source ? edgeContext.SourcePortCandidates : edgeContext.TargetPortCandidates;
-            LayoutPortCandidate result = edgePortCandidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(edgePortCandidates.portCandidates) ? null : SequenceEnds.lmv<LayoutPortCandidate>(edgePortCandidates.portCandidates);
+            LayoutPortCandidate result = edgePortCandidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(edgePortCandidates.portCandidates) ? null : SequenceEnds.FirstOrDefault<LayoutPortCandidate>(edgePortCandidates.portCandidates);
             // A static candidate is reused only when it lies on one of the s7ey sides. Otherwise
             // it is dropped.
             if (result == null || !result.IsOnAnySide(HierarchicalLayout.DIR_DOWN)) {
@@ -101,7 +101,7 @@ namespace W3 {
             if (edgePortCandidates == null || CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(edgePortCandidates.portCandidates)) {
                 return false;
             }
-            return edgePortCandidates.CandidateCount() != 1 || !SequenceEnds.lmv<LayoutPortCandidate>(edgePortCandidates.portCandidates).IsOnAnySide(HierarchicalLayout.DIR_DOWN);
+            return edgePortCandidates.CandidateCount() != 1 || !SequenceEnds.FirstOrDefault<LayoutPortCandidate>(edgePortCandidates.portCandidates).IsOnAnySide(HierarchicalLayout.DIR_DOWN);
         }
 
         private static double GetDirectedness(Edge edge, HierarchicalLayoutContext layoutContext, IMapper<Edge, double?> edgeDirectedness) {

@@ -64,7 +64,7 @@ namespace W3
     internal static T Last<T>(IEnumerable<T> items) => items.Last();
 
     /// <summary>The first element, or the default when there is none.</summary>
-    internal static T lmv<T>(IEnumerable<T> items) => items.FirstOrDefault();
+    internal static T FirstOrDefault<T>(IEnumerable<T> items) => items.FirstOrDefault();
   }
 
   /// <summary>Array and number helpers.</summary>

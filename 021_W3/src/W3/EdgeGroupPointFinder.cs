@@ -504,7 +504,7 @@ namespace W3 {
 			if (list == null || list.Count == 0) {
 				return null;
 			}
-			var layoutPortCandidate = SequenceEnds.lmv(list);
+			var layoutPortCandidate = SequenceEnds.FirstOrDefault(list);
 			// The candidate with the lowest cost wins. On a tie the earlier candidate is kept.
 			foreach (var current in list) {
 				if (layoutPortCandidate.Cost > current.Cost) {

@@ -95,7 +95,7 @@ namespace W3 {
             tempList4.Clear();
             // The same lists are passed in a different role order from the outgoing pass, so an
             // edge put in by one endpoint is taken out when its other endpoint is reached.
-            foreach (var node in SequenceEnds.lmv<YList<YNode>>(layerer.Layers)) {
+            foreach (var node in SequenceEnds.FirstOrDefault<YList<YNode>>(layerer.Layers)) {
                 crossings += CountIngoingCrossings(node, tempList2, tempList4, tempList1);
             }
 

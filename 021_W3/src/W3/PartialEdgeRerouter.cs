@@ -484,7 +484,7 @@ namespace W3
 			}
 			if (portCandidates.CandidateCount() == 1)
 			{
-				return SequenceEnds.lmv<LayoutPortCandidate>(portCandidates.portCandidates);
+				return SequenceEnds.FirstOrDefault<LayoutPortCandidate>(portCandidates.portCandidates);
 			}
 			PortSides side = GetPortSide(edge, sourceEdgeEnd);
 			List<LayoutPortCandidate> list = new List<LayoutPortCandidate>(portCandidates.CandidateCount());

@@ -353,7 +353,7 @@ namespace W3
 			internal Node DefaultNode {
 				// The first node in the list, added by the constructor, is always the default.
 				// Later nodes are appended after it.
-				get { return SequenceEnds.lmv(Nodes); }
+				get { return SequenceEnds.FirstOrDefault(Nodes); }
 			}
 
 			/// <summary>

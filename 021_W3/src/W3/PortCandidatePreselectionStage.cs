@@ -99,7 +99,7 @@ namespace W3
         {
           //suppress automated port location change - callers should consider the options if they don't want our algo's output
 
-          var result = SequenceEnds.lmv<LayoutPortCandidate>(portCandidatesSource.portCandidates);
+          var result = SequenceEnds.FirstOrDefault<LayoutPortCandidate>(portCandidatesSource.portCandidates);
           // The port offset is set only for a matching candidate that is not taken from the
           // sketch.
           if (result.IsConcrete && result.Type != PortCandidateType.FixedFromSketch)
@@ -114,7 +114,7 @@ namespace W3
         {
           //suppress automated port location change - callers should consider the options if they don't want our algo's output
 
-          var result = SequenceEnds.lmv<LayoutPortCandidate>(portCandidatesTarget.portCandidates);
+          var result = SequenceEnds.FirstOrDefault<LayoutPortCandidate>(portCandidatesTarget.portCandidates);
           if (result.IsConcrete && result.Type != PortCandidateType.FixedFromSketch)
             edge.TargetPortOffset = result.Offset;
           return result;

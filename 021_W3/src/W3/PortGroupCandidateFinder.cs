@@ -90,7 +90,7 @@ namespace W3 {
       System.Collections.Generic.List<zaldaNia.Layout.LayoutPortCandidate> list = candidateList;
       if (list == null || list.Count != 1)
         return (zaldaNia.Layout.LayoutPortCandidate) null;
-      zaldaNia.Layout.LayoutPortCandidate single = SequenceEnds.lmv<zaldaNia.Layout.LayoutPortCandidate>(list);
+      zaldaNia.Layout.LayoutPortCandidate single = SequenceEnds.FirstOrDefault<zaldaNia.Layout.LayoutPortCandidate>(list);
       if (!single.IsConcrete)
         return (zaldaNia.Layout.LayoutPortCandidate) null;
       return single;

@@ -636,7 +636,7 @@ namespace W3 {
             // ranks numbers the path from the first node up to the root, from 1 upward. The root
             // gets the highest rank, and 0 means not yet visited.
             int[] ranks = new int[tree.Nodes.Count];
-            Node node = SequenceEnds.lmv<Node>(nodeList);
+            Node node = SequenceEnds.FirstOrDefault<Node>(nodeList);
             // If the first node is the root, the root is the answer and no climbing is needed.
             if ((object)node == (object)root) {
                 return root;
@@ -649,7 +649,7 @@ namespace W3 {
             }
             ranks[node.Index] = rank;
 
-            Node ancestor = GetParent(SequenceEnds.lmv<Node>(nodeList), directedFromRoot);
+            Node ancestor = GetParent(SequenceEnds.FirstOrDefault<Node>(nodeList), directedFromRoot);
             // The search stops early once the ancestor is the root, since nothing can lie above
             // it.
             for (int i = 1; (object)ancestor != (object)root && i < nodeList.Count; i++) {

@@ -228,11 +228,11 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				if (group.InCells.Count > 0)
 				{
-					firstInCell = SequenceEnds.lmv(group.InCells);
+					firstInCell = SequenceEnds.FirstOrDefault(group.InCells);
 				}
 				if (group.OutCells.Count > 0)
 				{
-					firstOutCell = SequenceEnds.lmv(group.OutCells);
+					firstOutCell = SequenceEnds.FirstOrDefault(group.OutCells);
 				}
 				group.FirstInCell = firstInCell;
 				group.FirstOutCell = firstOutCell;

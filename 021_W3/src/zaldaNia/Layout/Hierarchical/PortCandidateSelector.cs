@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return true;
             }
 
-            PortSides singleResult = W3.SequenceEnds.lmv<LayoutPortCandidate>(epc.portCandidates).Side;
+            PortSides singleResult = W3.SequenceEnds.FirstOrDefault<LayoutPortCandidate>(epc.portCandidates).Side;
 
             if (!IsSingleSide(singleResult))
             {
