@@ -80,8 +80,8 @@ namespace W3
     {
       ArrayList<IConstraintLayoutNode> vertices = new ArrayList<IConstraintLayoutNode>();
 
-      ListOps.u30(vertices, separators);
-      ListOps.u30(vertices, portCandidates);
+      ListOps.AddAll(vertices, separators);
+      ListOps.AddAll(vertices, portCandidates);
 
 
       if (includeCells)

@@ -126,10 +126,10 @@ namespace W3 {
 					}
 				}
 				if (policyPolicyPolicy == AlignmentPolicy.SnapY || policyPolicyPolicy == AlignmentPolicy.SnapXY) {
-					ListOps.u30<IPlaneObject>(list, CreateBorderObstacles(horizontalLines.items, map));
+					ListOps.AddAll<IPlaneObject>(list, CreateBorderObstacles(horizontalLines.items, map));
 				}
 				if (policyPolicyPolicy == AlignmentPolicy.SnapX || policyPolicyPolicy == AlignmentPolicy.SnapXY) {
-					ListOps.u30<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
+					ListOps.AddAll<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
 				}
 			}
 			ArrayList<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
@@ -593,7 +593,7 @@ namespace W3 {
 		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
 			if (c && cellInfo != null) {
 				ArrayList<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
-				ListOps.u30<IConstraintLayoutNode>(a, cells);
+				ListOps.AddAll<IConstraintLayoutNode>(a, cells);
 			}
 			ConstraintLayouter solver = new ConstraintLayouter(a, abortController);
 			solver.CXRw(false);
@@ -631,10 +631,10 @@ namespace W3 {
 			// Vertical borders take part only in X snapping, and horizontal borders only in Y
 			// snapping.
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapX) {
-				ListOps.u30<LaneAssigner.Item>(list, CreateBorderElements(a.VerticalBorders));
+				ListOps.AddAll<LaneAssigner.Item>(list, CreateBorderElements(a.VerticalBorders));
 			}
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapY) {
-				ListOps.u30<LaneAssigner.Item>(list, CreateBorderElements(a.HorizontalBorders));
+				ListOps.AddAll<LaneAssigner.Item>(list, CreateBorderElements(a.HorizontalBorders));
 			}
 			return GenerateLines(b, list);
 		}
@@ -751,21 +751,21 @@ namespace W3 {
 			internal ArrayList<GroupAlignmentStage.GroupBorder> HorizontalBorders;
 			internal ArrayList<IConstraintLayoutNode> GetHorizontalElements() {
 				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
-				ListOps.u30<IConstraintLayoutNode>(list, Nodes);
-				ListOps.u30<IConstraintLayoutNode>(list, HorizontalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, Nodes);
+				ListOps.AddAll<IConstraintLayoutNode>(list, HorizontalBorders);
 				return list;
 			}
 			internal ArrayList<IConstraintLayoutNode> GetVerticalElements() {
 				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
-				ListOps.u30<IConstraintLayoutNode>(list, Nodes);
-				ListOps.u30<IConstraintLayoutNode>(list, VerticalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, Nodes);
+				ListOps.AddAll<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ArrayList<IConstraintLayoutNode> GetAllElements() {
 				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
-				ListOps.u30<IConstraintLayoutNode>(list, Nodes);
-				ListOps.u30<IConstraintLayoutNode>(list, HorizontalBorders);
-				ListOps.u30<IConstraintLayoutNode>(list, VerticalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, Nodes);
+				ListOps.AddAll<IConstraintLayoutNode>(list, HorizontalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ElementSet() {

@@ -6,7 +6,7 @@ namespace W3
   internal static class ListOps
   {
     /// <summary>Appends all items to the target.</summary>
-    internal static void u30<T>(ICollection<T> target, IEnumerable<T> items)
+    internal static void AddAll<T>(ICollection<T> target, IEnumerable<T> items)
     {
       foreach (T item in items)
       {
