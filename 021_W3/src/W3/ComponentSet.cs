@@ -101,7 +101,7 @@ namespace W3
 			// get last element in list
 			var last = GetComponent(components.S3H() - 1);
 			// move last component to the given index to fill gap in list
-			ListOps.N3F<Block>(components);
+			ListOps.RemoveLast<Block>(components);
 			// When the removed component was already last, dropping the tail is enough; otherwise
 			// the last component moves into its slot and takes its index, so removal costs O(1)
 			// and indices stay dense.

@@ -15,7 +15,7 @@ namespace W3
     }
 
     /// <summary>Removes the last item of the list and returns it.</summary>
-    internal static T N3F<T>(IList<T> list)
+    internal static T RemoveLast<T>(IList<T> list)
     {
       T last = list[list.Count - 1];
       list.RemoveAt(list.Count - 1);
