@@ -1173,7 +1173,7 @@ namespace W3
 			foreach (Node node in graph.Nodes)
 			{
 				int clusterId = clusterIds[node];
-				Component component = DictionaryOps.EAn(clusters, clusterId);
+				Component component = DictionaryOps.GetOrDefault(clusters, clusterId);
 				if (component == null)
 				{
 					component = new Component();

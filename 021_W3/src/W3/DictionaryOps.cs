@@ -6,7 +6,7 @@ namespace W3
   internal static class DictionaryOps
   {
     /// <summary>The value stored for the key, or the default (null) when the map has none.</summary>
-    internal static V EAn<K, V>(IDictionary<K, V> map, K key)
+    internal static V GetOrDefault<K, V>(IDictionary<K, V> map, K key)
     {
       return map.TryGetValue(key, out V value) ? value : default;
     }

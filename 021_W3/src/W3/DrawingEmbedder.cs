@@ -1469,14 +1469,14 @@ namespace W3
 					PointD sourcePort = ed.SourcePortLocation;
 					PointD targetPort = ed.TargetPortLocation;
 					
-					YList<Edge> sourceEdges = DictionaryOps.EAn(result, sourcePort);
+					YList<Edge> sourceEdges = DictionaryOps.GetOrDefault(result, sourcePort);
 					if (sourceEdges == null)
 					{
 						sourceEdges = new YList<Edge>();
 						result[sourcePort] = sourceEdges;
 					}
 					
-					YList<Edge> targetEdges = DictionaryOps.EAn(result, targetPort);
+					YList<Edge> targetEdges = DictionaryOps.GetOrDefault(result, targetPort);
 					if (targetEdges == null)
 					{
 						targetEdges = new YList<Edge>();
