@@ -7,7 +7,7 @@ namespace W3
   internal static class DebugOutput
   {
     /// <summary>Writes a line of debug output.</summary>
-    internal static void Qms(string text)
+    internal static void WriteLine(string text)
     {
       Debug.WriteLine(text);
     }

@@ -345,7 +345,7 @@ namespace W3 {
     /// Prints out a cyclic outedge order.
     /// </summary>
     public void PrintOutEdgeOrder(){
-      DebugOutput.Qms("CIRCULAR OUTEDGE ORDER");
+      DebugOutput.WriteLine("CIRCULAR OUTEDGE ORDER");
       foreach (Node node in this.graph.Nodes){
         string prefix = "Node: ";
         zaldaNia.Layout.Graph.Node current = node;
@@ -356,11 +356,11 @@ namespace W3 {
         else {
           text = current.ToString();
         }
-        DebugOutput.Qms(prefix + text);
+        DebugOutput.WriteLine(prefix + text);
         ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
         cursor.ToFirst();
         while (cursor.Ok){
-          DebugOutput.Qms("  edge: " + (cursor.Current)?.ToString());
+          DebugOutput.WriteLine("  edge: " + (cursor.Current)?.ToString());
           cursor.Next();
         }
       }
@@ -370,7 +370,7 @@ namespace W3 {
     /// Prints out the current faceslist.
     /// </summary>
     public void PrintFaces(){
-      DebugOutput.Qms("SHOWING FACES");
+      DebugOutput.WriteLine("SHOWING FACES");
       foreach (Face face in this.GetFaces()){
         string prefix = "Face: ";
         Face current = face;
@@ -381,7 +381,7 @@ namespace W3 {
         else {
           text = current.ToString();
         }
-        DebugOutput.Qms(prefix + text);
+        DebugOutput.WriteLine(prefix + text);
       }
     }
     
