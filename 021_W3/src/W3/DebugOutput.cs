@@ -13,7 +13,7 @@ namespace W3
     }
 
     /// <summary>Writes a line of debug output at the given level.</summary>
-    internal static void amZ(int level, string text)
+    internal static void WriteLine(int level, string text)
     {
       Debug.WriteLine(text);
     }

@@ -1053,7 +1053,7 @@ namespace W3
       public void PrintRecoveryInfo(bool detailed)
       {
         YList<Edge> edges = this.splitEdges;
-        DebugOutput.amZ(0, "Edge recovery info:");
+        DebugOutput.WriteLine(0, "Edge recovery info:");
         if (detailed)
         {
           foreach (Edge edge in edges)
@@ -1062,7 +1062,7 @@ namespace W3
             cursor.ToFirst();
             while (cursor.Ok)
             {
-              DebugOutput.amZ(0, "    segment: " + cursor.Current?.ToString() + " org. Edge: " + this.segmentToEdge[cursor.Current]?.ToString());
+              DebugOutput.WriteLine(0, "    segment: " + cursor.Current?.ToString() + " org. Edge: " + this.segmentToEdge[cursor.Current]?.ToString());
               cursor.Next();
             }
           }
@@ -1072,7 +1072,7 @@ namespace W3
           foreach (Edge edge in edges)
           {
             YList<Edge> path = this.edgePaths[edge];
-            DebugOutput.amZ(0, "edge: " + edge?.ToString() + " segments: " + path?.ToString());
+            DebugOutput.WriteLine(0, "edge: " + edge?.ToString() + " segments: " + path?.ToString());
           }
         }
       }
