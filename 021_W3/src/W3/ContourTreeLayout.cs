@@ -81,7 +81,7 @@ namespace W3
             }
 
             // A root chosen through the node data key wins; otherwise one is computed.
-            Node root = TreeRootHelpers.P4U(graph, YFL) ?? TreeAlgorithms.GetRoot(graph);
+            Node root = TreeRootHelpers.FindSelectedRoot(graph, YFL) ?? TreeAlgorithms.GetRoot(graph);
             var mediator = eFy as TargetNodeTypeEdgeComparer;
             if (mediator != null) {
                 mediator.ksM(root);

@@ -12,7 +12,7 @@ namespace W3
   {
     /// <summary>The first node that the given key marks as root, or null.</summary>
     [CanBeNull]
-    internal static Node P4U([NotNull] LayoutGraph graph, [NotNull] NodeDataKey<bool> selectedRootKey)
+    internal static Node FindSelectedRoot([NotNull] LayoutGraph graph, [NotNull] NodeDataKey<bool> selectedRootKey)
     {
       IMapper<Node, bool> selected = graph.Context.GetItemData(selectedRootKey);
       if (selected == null)

@@ -655,7 +655,7 @@ namespace zaldaNia.Layout.Tree
 		private zaldaNia.Layout.Graph.Node DetermineRoot([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			zaldaNia.Layout.Graph.Node result;
-			if ((result = W3.TreeRootHelpers.P4U(graph, RadialTreeLayout.SelectedRootDataKey)) == null)
+			if ((result = W3.TreeRootHelpers.FindSelectedRoot(graph, RadialTreeLayout.SelectedRootDataKey)) == null)
 			{
 				switch (this.RootSelectionPolicy)
 				{

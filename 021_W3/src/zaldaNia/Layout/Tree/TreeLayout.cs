@@ -1624,7 +1624,7 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			// retrieve root of tree
-			Node root = TreeRootHelpers.P4U(graph, SelectedRootDataKey);
+			Node root = TreeRootHelpers.FindSelectedRoot(graph, SelectedRootDataKey);
 			if (root == null)
 				root = W3.TreeAlgorithms.GetRoot(graph);
 
