@@ -31,7 +31,7 @@ namespace W3
 
     /// <summary>The nodes of the subtree of the given root, leaves first (every node before its parent).</summary>
     [NotNull]
-    internal static YList<Node> c4v([NotNull] Node root)
+    internal static YList<Node> GetNodesBottomUp([NotNull] Node root)
     {
       // Pre-order puts every node before its children, so the reversed order has it after them.
       YList<Node> nodes = new YList<Node>();

@@ -451,7 +451,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 			}
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> nodes = W3.TreeRootHelpers.c4v(root);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> nodes = W3.TreeRootHelpers.GetNodesBottomUp(root);
 			ComputeSubtreeAreas(nodes, subtreeAreas);
 			// Edge paths are cleared before layout, so only the node positions define the straight
 			// edges afterwards.
