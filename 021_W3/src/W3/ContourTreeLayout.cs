@@ -37,7 +37,7 @@ namespace W3
 
         public ContourTreeLayout()
         {
-            eFy = System.Collections.Generic.Comparer<Edge>.Create(TreeRootHelpers.O4H());
+            eFy = System.Collections.Generic.Comparer<Edge>.Create(TreeRootHelpers.ByTargetPosition());
         }
 
         [zaldaNia.Annotations.NotNull]

@@ -43,7 +43,7 @@ namespace W3
 
     /// <summary>Orders edges by the current position of their targets, left to right, then top to bottom.</summary>
     [NotNull]
-    internal static Comparison<Edge> O4H()
+    internal static Comparison<Edge> ByTargetPosition()
     {
       return (first, second) =>
       {

@@ -192,7 +192,7 @@ namespace zaldaNia.Layout.Tree
         [NotNull]
         public Comparison<Edge> CreateFromSketchComparison()
         {
-            return W3.TreeRootHelpers.O4H();
+            return W3.TreeRootHelpers.ByTargetPosition();
         }
 
     }

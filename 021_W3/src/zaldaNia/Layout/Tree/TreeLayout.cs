@@ -796,7 +796,7 @@ namespace zaldaNia.Layout.Tree
 			Comparison<Edge> comparison = graph.Context.GetItemData(OutEdgeComparisonDataKey)?[graph.Nodes.First];
 			if (comparison == null)
 			{
-				comparison = TreeRootHelpers.O4H();
+				comparison = TreeRootHelpers.ByTargetPosition();
 			}
 			if (hasNodeTypes)
 			{
