@@ -135,7 +135,7 @@ namespace W3
 			// the configured strategy.
 			if (!c2R1(planarInformation.GetGraph()))
 			{
-				inserter = new W2PS(new v2Mg());
+				inserter = new W2PS(new TwoPageBookPlanarizer());
 			}
 			else if (H2R8())
 			{
@@ -216,7 +216,7 @@ namespace W3
 			{
 			case K2Ot.t2Oq:
 			{
-				v2Mg settings = new v2Mg();
+				TwoPageBookPlanarizer settings = new TwoPageBookPlanarizer();
 				settings.d2MA(e2RD());
 				settings.k2MY(n2RJ());
 				return new W2PS(settings);

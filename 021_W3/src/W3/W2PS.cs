@@ -1,4 +1,4 @@
-// Missing from the first commit; written from its caller (PlanarEmbeddingCalculator): hands a v2Mg book planarizer in
+// Missing from the first commit; written from its caller (PlanarEmbeddingCalculator): hands a TwoPageBookPlanarizer book planarizer in
 // where a K2xI planarizer is expected.
 using zaldaNia.Utils;
 
@@ -6,9 +6,9 @@ namespace W3
 {
   internal sealed class W2PS : K2xI
   {
-    private readonly v2Mg planarizer;
+    private readonly TwoPageBookPlanarizer planarizer;
 
-    internal W2PS(v2Mg planarizer)
+    internal W2PS(TwoPageBookPlanarizer planarizer)
     {
       this.planarizer = planarizer;
     }

@@ -19,7 +19,7 @@ namespace W3
   /// extended search (d2MA) the order is computed k2MY times with ties broken at random, and the
   /// one that removes the fewest edges is kept.
   /// </summary>
-  internal partial class v2Mg
+  internal partial class TwoPageBookPlanarizer
   {
     public virtual Node rNiz() { return M2MO; }
     public virtual Node TNSd() { return L2Mr; }
