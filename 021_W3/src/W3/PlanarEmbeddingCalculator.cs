@@ -135,7 +135,7 @@ namespace W3
 			// the configured strategy.
 			if (!c2R1(planarInformation.GetGraph()))
 			{
-				inserter = new W2PS(new TwoPageBookPlanarizer());
+				inserter = new BookPlanarizerAdapter(new TwoPageBookPlanarizer());
 			}
 			else if (H2R8())
 			{
@@ -219,7 +219,7 @@ namespace W3
 				TwoPageBookPlanarizer settings = new TwoPageBookPlanarizer();
 				settings.d2MA(e2RD());
 				settings.k2MY(n2RJ());
-				return new W2PS(settings);
+				return new BookPlanarizerAdapter(settings);
 			}
 			case K2Ot.n2Ok:
 				return new O2RV();

@@ -4,11 +4,11 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-  internal sealed class W2PS : K2xI
+  internal sealed class BookPlanarizerAdapter : K2xI
   {
     private readonly TwoPageBookPlanarizer planarizer;
 
-    internal W2PS(TwoPageBookPlanarizer planarizer)
+    internal BookPlanarizerAdapter(TwoPageBookPlanarizer planarizer)
     {
       this.planarizer = planarizer;
     }
