@@ -1,10 +1,10 @@
 // Missing from the first commit; written from its caller (PlanarEmbeddingCalculator): hands a TwoPageBookPlanarizer book planarizer in
-// where a K2xI planarizer is expected.
+// where a IEdgeRemovalPlanarizer planarizer is expected.
 using zaldaNia.Utils;
 
 namespace W3
 {
-  internal sealed class BookPlanarizerAdapter : K2xI
+  internal sealed class BookPlanarizerAdapter : IEdgeRemovalPlanarizer
   {
     private readonly TwoPageBookPlanarizer planarizer;
 

@@ -12,14 +12,14 @@ namespace W3 {
     /// Planarizes each connected component on its own with the inner planarizer, then reassembles
     /// the graph. The edges removed by every run are collected.
     /// </summary>
-    class ComponentWisePlanarizer: K2xI {
+    class ComponentWisePlanarizer: IEdgeRemovalPlanarizer {
         LayoutGraph graph;
         readonly YList<Edge> removedEdges;
-        readonly K2xI innerPlanarizer;
+        readonly IEdgeRemovalPlanarizer innerPlanarizer;
         PlanarizationInfo planarization;
         bool planarized;
 
-        public ComponentWisePlanarizer(K2xI planarizer) {
+        public ComponentWisePlanarizer(IEdgeRemovalPlanarizer planarizer) {
             innerPlanarizer = null;
             innerPlanarizer = planarizer;
             removedEdges = new YList<Edge>();

@@ -3,7 +3,7 @@ namespace W3
 	using zaldaNia.Layout.Graph;
 	using zaldaNia.Utils;
 
-	internal class O2RV : DepthFirstSearch, K2xI
+	internal class O2RV : DepthFirstSearch, IEdgeRemovalPlanarizer
 	{
 		private LayoutGraph graph;
 

@@ -4,9 +4,9 @@ namespace W3
     using zaldaNia.Utils;
 
     /// <summary>
-    /// This adds edge and node getters to those declared in K2xI.
+    /// This adds edge and node getters to those declared in IEdgeRemovalPlanarizer.
     /// </summary>
-    internal interface O2ww : K2xI
+    internal interface O2ww : IEdgeRemovalPlanarizer
     {
         [System.Runtime.CompilerServices.SpecialName]
         YList<Edge> vNSb();

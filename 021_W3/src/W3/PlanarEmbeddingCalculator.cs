@@ -130,7 +130,7 @@ namespace W3
 			YList<Edge> originalEdges = LinkedItemEnumerableExtensions.ToYList<Edge>(planarInformation.GetGraph().Edges);
 			ParallelEdgeRemover graphHelper = new ParallelEdgeRemover();
 			graphHelper.g2xC(planarInformation.GetGraph());
-			K2xI inserter = null;
+			IEdgeRemovalPlanarizer inserter = null;
 			// Once aborted or over time, a plain default-configured inserter is used instead of
 			// the configured strategy.
 			if (!c2R1(planarInformation.GetGraph()))
@@ -210,7 +210,7 @@ namespace W3
 			planarInformation.Dispose();
 		}
 
-		protected K2xI u2Rl(K2Ot type)
+		protected IEdgeRemovalPlanarizer u2Rl(K2Ot type)
 		{
 			switch (type)
 			{

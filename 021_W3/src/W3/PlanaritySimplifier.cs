@@ -57,11 +57,11 @@ namespace W3 {
   /// remembers which one ran, so that the edges still to be embedded are asked of that same
   /// planarizer.
   /// </summary>
-  internal sealed class SimplifyingPlanarizer: K2xI {
+  internal sealed class SimplifyingPlanarizer: IEdgeRemovalPlanarizer {
     /// <summary>
     /// the planarizer to be used for non-planar graphs
     /// </summary>
-    internal K2xI nonPlanarHandler;
+    internal IEdgeRemovalPlanarizer nonPlanarHandler;
     
     /// <summary>
     /// the number of the planarizer that is used to create the planarization
@@ -76,7 +76,7 @@ namespace W3 {
     /// <summary>
     /// The handler is required because it is the only path taken when simplification fails.
     /// </summary>
-    public SimplifyingPlanarizer(K2xI nonPlanarHandler){
+    public SimplifyingPlanarizer(IEdgeRemovalPlanarizer nonPlanarHandler){
       this.nonPlanarHandler = null;
       if (nonPlanarHandler == null) {
       throw new System.ArgumentException("You must specify a handler for non-planar graphs!");

@@ -10,7 +10,7 @@ namespace W3{
 /// Orients edges so upward-constrained ones point up, orders nodes, and optionally links
 /// consecutive nodes so the result has one source and one sink.
 /// </summary>
-class UpwardEdgeOrienter:TwoPageBookPlanarizer,O2ww,K2xI{
+class UpwardEdgeOrienter:TwoPageBookPlanarizer,O2ww,IEdgeRemovalPlanarizer{
 F2Tn edgeDirections;
 readonly YList<Edge>addedEdges;
 YList<Edge>orientedEdges;

@@ -3,7 +3,7 @@ namespace W3
     using zaldaNia.Layout.Graph;
     using zaldaNia.Utils;
 
-    internal interface K2xI
+    internal interface IEdgeRemovalPlanarizer
     {
         /// <summary>
         /// The setter takes a PlanarizationInfo value and the getter returns an edge list.
