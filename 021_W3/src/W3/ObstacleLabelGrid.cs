@@ -98,7 +98,7 @@ namespace W3
             YList<IPlaneObject> obstacles = new YList<IPlaneObject>();
             foreach (Node node in graph.Nodes)
             {
-                obstacles.Add(new zyvk(node, NodeMarginSupport.GetBoundsWithMargins(graph, node)));
+                obstacles.Add(new NodeBoxObstacle(node, NodeMarginSupport.GetBoundsWithMargins(graph, node)));
                 foreach (NodeLabel nodeLabel in node.Labels)
                 {
                     RectD bounds = nodeLabel.Layout.GetBounds();
@@ -210,12 +210,12 @@ namespace W3
         }
 
         /// <summary>A node, with its margins, as an obstacle.</summary>
-        private sealed class zyvk : GridPlaneObject
+        private sealed class NodeBoxObstacle : GridPlaneObject
         {
             private readonly Node node;
             private readonly RectD bounds;
 
-            internal zyvk(Node node, RectD bounds) : base(z7o5.Obstacle)
+            internal NodeBoxObstacle(Node node, RectD bounds) : base(z7o5.Obstacle)
             {
                 this.node = node;
                 this.bounds = bounds;
