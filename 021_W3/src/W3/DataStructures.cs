@@ -1781,11 +1781,11 @@ namespace W3
     /// Typed view of a sequence. The generic enumerator casts each item to TResult, while the
     /// non-generic one returns the source items as they are.
     /// </summary>
-    internal sealed class zgq<TSource,TResult>:System.Collections.Generic.IEnumerable<TResult>
+    internal sealed class CastingEnumerable<TSource,TResult>:System.Collections.Generic.IEnumerable<TResult>
     {
         private readonly IEnumerable<TSource> source;
 
-        public zgq(IEnumerable<TSource> source)
+        public CastingEnumerable(IEnumerable<TSource> source)
         {
             this.source=source;
         }

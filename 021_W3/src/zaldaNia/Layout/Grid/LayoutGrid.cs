@@ -742,7 +742,7 @@ namespace zaldaNia.Layout.Grid {
       /// <returns>the set of cells that are defined by this cell descriptor</returns>
       [NotNull]
       public IEnumerable<Cell> Cells {
-        get { return new W3.zgq<object, Cell>(this.cells); }
+        get { return new W3.CastingEnumerable<object, Cell>(this.cells); }
       }
 
       /// <returns><code>true</code> if this descriptor spans over multiple rows and columns, e.g. if
