@@ -29,7 +29,7 @@ namespace W3 {
       // Self-loops go first, so the parallel edge check never meets a loop.
       RemoveParallelEdges();
 
-      g2MM = new tgXw(graph.GetGraph(), graph.GetHierarchy());
+      g2MM = new SubtreeNodeOrderer(graph.GetGraph(), graph.GetHierarchy());
       cNit(layout);
 
       foreach (Edge edge in C2Mu.Edges) {

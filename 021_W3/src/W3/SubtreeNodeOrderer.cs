@@ -9,12 +9,12 @@ namespace W3
     /// order they are reached; the children of each inner tree node are ordered by
     /// the base ordering on the temporarily reduced graph.
     /// </summary>
-    internal class tgXw : MinimumDegreeOrderer
+    internal class SubtreeNodeOrderer : MinimumDegreeOrderer
     {
         private readonly LayoutGraph ggXJ;
         private readonly GroupVisitorTree ygXT;
 
-        public tgXw(LayoutGraph aGraph, GroupVisitorTree aTree)
+        public SubtreeNodeOrderer(LayoutGraph aGraph, GroupVisitorTree aTree)
         {
             ggXJ = aGraph;
             ygXT = aTree;
