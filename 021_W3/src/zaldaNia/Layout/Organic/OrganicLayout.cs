@@ -1737,7 +1737,7 @@ namespace zaldaNia.Layout.Organic
       layout.rgTa(AllowMultiThreading);
       if (!scope.IsFullLayout)
       {
-        layout.AddModule(new W3.rgTg(scope));
+        layout.AddModule(new W3.PartialScopeForceCore(scope));
       }
       W3.QualityConfigurator forces;
       if (layoutGrid != null)

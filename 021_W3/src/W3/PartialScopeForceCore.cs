@@ -7,11 +7,11 @@ namespace W3
 	/// The force core module for a partial scope: before the simulation runs, the nodes outside the
 	/// scope are pinned and the inertia and stress of the others are set (NodeMobilityHandler).
 	/// </summary>
-	internal sealed class rgTg : GgS4
+	internal sealed class PartialScopeForceCore : GgS4
 	{
 		private readonly OrganicScopeData scope;
 
-		internal rgTg(OrganicScopeData scope)
+		internal PartialScopeForceCore(OrganicScopeData scope)
 		{
 			this.scope = scope;
 		}
