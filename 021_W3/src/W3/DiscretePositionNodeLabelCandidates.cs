@@ -10,7 +10,7 @@ namespace W3
 	/// Computes label boxes at fixed spots inside or around a node, one per flag set in the
 	/// positions mask, each offset from the node border by Distance.
 	/// </summary>
-	internal class DiscretePositionNodeLabelCandidates : NodeLabelCandidates, og0L
+	internal class DiscretePositionNodeLabelCandidates : NodeLabelCandidates, INodeLabelBoxCandidates
 	{
 		public DiscretePositionNodeLabelCandidates() : this(DiscreteNodeLabelPositions.Inside, 4.0)
 		{

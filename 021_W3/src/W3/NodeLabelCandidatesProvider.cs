@@ -9,7 +9,7 @@ namespace W3
     /// <summary>
     /// Candidates provider used in NodeLabelModel implementation.
     /// </summary>
-    internal class NodeLabelCandidatesProvider : NodeLabelCandidates, og0L
+    internal class NodeLabelCandidatesProvider : NodeLabelCandidates, INodeLabelBoxCandidates
     {
         /// <summary>
         /// Gets the weight of a candidate.

@@ -6,7 +6,7 @@ namespace W3
   /// <summary>
   /// Node label candidates that can place a label box at a node.
   /// </summary>
-  internal interface og0L
+  internal interface INodeLabelBoxCandidates
   {
     /// <summary>The candidate box nearest to the given box at the node.</summary>
     OrientedRectangle FindCandidateBox(Node node, IOrientedRectangle box);
