@@ -14,7 +14,7 @@ namespace W3
     /// Wraps another IAggregationAlgorithm and, around its kNoy call, folds parallel groups, chains, cycles and
     /// systems into one node each, then restores them afterwards.
     /// </summary>
-    internal class kXpA : IAggregationAlgorithm
+    internal class SubstructureFoldingAggregation : IAggregationAlgorithm
     {
         /// <summary>
         /// Nodes flagged true under this key get a unique type string, so they never share a type
@@ -33,7 +33,7 @@ namespace W3
         private bool aggregateCycles = true;
 
 
-        internal kXpA(IAggregationAlgorithm h)
+        internal SubstructureFoldingAggregation(IAggregationAlgorithm h)
         {
             this.core = h;
         }
