@@ -1729,7 +1729,7 @@ namespace zaldaNia.Layout.Router
         [NotNull]
         private Comparison<Edge> CreateEdgeComparison([NotNull] LayoutGraph graph, [NotNull] PathSearchConfiguration configuration)
         {
-            var comparer = new W3.gWuG(graph, configuration);
+            var comparer = new W3.FixedPortEdgeComparer(graph, configuration);
             return comparer.Compare;
         }
 

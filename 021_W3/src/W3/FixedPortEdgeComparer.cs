@@ -10,11 +10,11 @@ namespace W3
   /// <summary>
   /// Orders edges so that short connections with strictly fixed ports come first.
   /// </summary>
-  internal sealed class gWuG : IComparer<Edge>
+  internal sealed class FixedPortEdgeComparer : IComparer<Edge>
   {
     private readonly IMapper<Edge, int> edgeWeights;
 
-    public gWuG(LayoutGraph graph, PathSearchConfiguration configuration)
+    public FixedPortEdgeComparer(LayoutGraph graph, PathSearchConfiguration configuration)
     {
       edgeWeights = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
       foreach (Edge edge in graph.Edges)
