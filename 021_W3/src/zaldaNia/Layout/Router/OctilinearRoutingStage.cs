@@ -232,7 +232,7 @@ namespace zaldaNia.Layout.Router {
             }
             internal override ObstacleRouterPartition CreatePartition(ObstaclePartition context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
-                search.AddListener(new fWvv());
+                search.AddListener(new NodeObstaclePartitionExtension());
                 search.AddListener(new NWTC());
                 return search;
             }

@@ -9,7 +9,7 @@ namespace W3
 	/// Registers every node as an obstacle and caches the intersecting nodes on each finalized
 	/// cell.
 	/// </summary>
-	internal sealed class fWvv : PartitionExtensionBase
+	internal sealed class NodeObstaclePartitionExtension : PartitionExtensionBase
 	{
 		public override void PreparePartition(PathSearchConfiguration configuration, ObstacleRouterPartition obstaclePartition)
 		{
