@@ -43,10 +43,10 @@ namespace W3
       internal double kX4H() => bounds.Y + bounds.Height - KX49.Y;
 
       /// <summary>The row (shared y) that snapping put this line into, if any.</summary>
-      internal bX4P KX4f;
+      internal SnappedAlignmentLines KX4f;
 
       /// <summary>The column (shared x) that snapping put this line into, if any.</summary>
-      internal bX4P PX40;
+      internal SnappedAlignmentLines PX40;
     }
     internal partial class eX4R
     {
@@ -86,7 +86,7 @@ namespace W3
     /// Lines snapped onto one row (shared y) or column (shared x): every line that joins takes the
     /// first line's coordinate, unless its box would then overlap the box of a line already there.
     /// </summary>
-    internal partial class bX4P
+    internal partial class SnappedAlignmentLines
     {
       /// <summary>The lines of the group, in the order they joined.</summary>
       internal readonly ArrayList<AlignmentLine> OX4Q = new ArrayList<AlignmentLine>();
