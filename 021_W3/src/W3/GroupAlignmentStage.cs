@@ -627,7 +627,7 @@ namespace W3 {
 		}
 		private LaneAssigner.Result BuildLines(GroupAlignmentStage.ElementSet a, AlignmentPolicy b) {
 			ArrayList<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
-			bTv.YTU(list, b);
+			FreeNodeSnapper.YTU(list, b);
 			// Vertical borders take part only in X snapping, and horizontal borders only in Y
 			// snapping.
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapX) {

@@ -146,7 +146,7 @@ namespace W3 {
             ArrayList<LaneAssigner.Item> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
             // Only childless nodes are snapped; group nodes keep their coordinates, while GenerateLines
             // still receives every node.
-            bTv.YTU(GetChildlessNodes(nodeInfos), policy);
+            FreeNodeSnapper.YTU(GetChildlessNodes(nodeInfos), policy);
             return GenerateLines(policy, nodeInfos);
         }
 

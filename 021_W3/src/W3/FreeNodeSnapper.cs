@@ -7,7 +7,7 @@ namespace W3 {
     /// Marks nodes whose boxes overlap no other node box and snaps only those free nodes onto
     /// shared rows or columns, so overlapping nodes keep their positions.
     /// </summary>
-    static class bTv {
+    static class FreeNodeSnapper {
 
         internal static void YTU(ArrayList<LaneAssigner.Item> nodeInfos, AlignmentPolicy policy) {
             zaldaNia.Utils.YList<IPlaneObject> boxes = new zaldaNia.Utils.YList<IPlaneObject>();
