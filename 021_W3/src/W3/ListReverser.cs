@@ -1,9 +1,9 @@
-// tWBi: the list helper whose UWBS reverses a list in place (DetourEdgeRouter turns a path around with it).
+// ListReverser: the list helper whose UWBS reverses a list in place (DetourEdgeRouter turns a path around with it).
 using System.Collections.Generic;
 
 namespace W3
 {
-  internal static class tWBi
+  internal static class ListReverser
   {
     internal static void UWBS<T>(IList<T> list)
     {
