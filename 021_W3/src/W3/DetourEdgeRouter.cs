@@ -25,7 +25,7 @@ internal sealed class DetourEdgeRouter : tWZc
     {
       // Reverses the path so it runs inward to outward; the result is reversed back at the end,
       // and the caller's list stays reversed.
-      ListReverser.UWBS(pathNodes);
+      ListReverser.Reverse(pathNodes);
       first = pathNodes[0];
       second = pathNodes[1];
       last = pathNodes[pathNodes.Count - 1];
