@@ -1792,7 +1792,7 @@ namespace W3
 
         IEnumerator<TResult> System.Collections.Generic.IEnumerable<TResult>.GetEnumerator()
         {
-            return new Ogp<TSource,TResult>(source.GetEnumerator());
+            return new CastingEnumerator<TSource,TResult>(source.GetEnumerator());
         }
 
         public System.Collections.IEnumerator GetEnumerator()
@@ -1801,11 +1801,11 @@ namespace W3
         }
     }
 
-    internal sealed class Ogp<TSource,TResult>:System.Collections.Generic.IEnumerator<TResult>
+    internal sealed class CastingEnumerator<TSource,TResult>:System.Collections.Generic.IEnumerator<TResult>
     {
         private readonly IEnumerator<TSource> source;
 
-        public Ogp(IEnumerator<TSource> source)
+        public CastingEnumerator(IEnumerator<TSource> source)
         {
             this.source=source;
         }
