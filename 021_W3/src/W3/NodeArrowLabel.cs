@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (HierarchicalEdgeLabelHandler, which moves edge labels from a
-// label dummy node to the real node at the edge's end, and O7SV and k7O2, which reserve their
+// label dummy node to the real node at the edge's end, and LabelSpaceReserver and k7O2, which reserve their
 // space): an edge label placed beside the port of its edge at the top or bottom side of a node.
 namespace W3
 {

@@ -13,13 +13,13 @@ namespace W3
     /// Reserves room around nodes for node labels, port labels and edge labels at ports by widening
     /// the node's border lines.
     /// </summary>
-    internal class O7SV
+    internal class LabelSpaceReserver
     {
         private readonly HierarchicalEdgeLabelHandler core;
 
         private double minimumDistance = 1.0;
 
-        public O7SV(HierarchicalEdgeLabelHandler core)
+        public LabelSpaceReserver(HierarchicalEdgeLabelHandler core)
         {
             this.core = core;
         }
