@@ -1188,7 +1188,7 @@ namespace zaldaNia.Layout.Organic
     protected void ApplyLayoutCore([NotNull] LayoutGraph graph)
     {
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
-      W3.RgEy labelHandler = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? new W3.RgEy() : null;
+      W3.LabelAwareEdgeLengthPass labelHandler = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? new W3.LabelAwareEdgeLengthPass() : null;
       if (labelHandler != null)
       {
         labelHandler.QgEN(graph, DefaultPreferredEdgeLength);

@@ -11,7 +11,7 @@ namespace W3
     /// Holds the state of one label-aware edge length pass: QgEN installs the length mappers, NgEA
     /// fills them, pgEe and AgEx place labels, and qgE8 restores the previous mappers.
     /// </summary>
-    internal sealed class RgEy
+    internal sealed class LabelAwareEdgeLengthPass
     {
         private IMapper<Edge, double> oldMinimumEdgeLengths;
         private IMapper<Edge, double?> oldPreferredEdgeLengths;
