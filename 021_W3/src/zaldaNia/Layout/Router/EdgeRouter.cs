@@ -233,7 +233,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());
             pathSearchExtensions.Add(new Polyline.OctilinearPolylineEdgeRouterExtension());
             pathSearchExtensions.Add(new W3.ObstacleCostExtension());
-            partitionExtensions.Add(new W3.NWTC());
+            partitionExtensions.Add(new W3.NodeDistancePartitionExtension());
             partitionExtensions.Add(new W3.NodeObstaclePartitionExtension());
             partitionExtensions.Add(new GridCellPartitioner());
             partitionExtensions.Add(new W3.NodeLabelObstacleExtension());

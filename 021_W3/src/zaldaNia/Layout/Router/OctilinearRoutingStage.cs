@@ -233,7 +233,7 @@ namespace zaldaNia.Layout.Router {
             internal override ObstacleRouterPartition CreatePartition(ObstaclePartition context) {
                 OctilinearPathSearch search = new OctilinearPathSearch(context);
                 search.AddListener(new NodeObstaclePartitionExtension());
-                search.AddListener(new NWTC());
+                search.AddListener(new NodeDistancePartitionExtension());
                 return search;
             }
             internal override ObstacleRouterPartition CurrentPartition {

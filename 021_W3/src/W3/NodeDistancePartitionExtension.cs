@@ -13,7 +13,7 @@ namespace W3
     /// Partition provider that stores, for each finalized cell, the nodes whose distance-enlarged
     /// bounds reach that cell but whose real bounds do not.
     /// </summary>
-    sealed class NWTC : PartitionExtensionBase
+    sealed class NodeDistancePartitionExtension : PartitionExtensionBase
     {
         /// <summary>
         /// Helper class to wrap original node.
