@@ -64,7 +64,7 @@ namespace W3
 
 			// Otherwise straight-line routing is most appropriate.
 			data.J2dg(zaldaNia.Layout.Partial.RoutingStyle.StraightLine);
-			return new N2mF();
+			return new StraightLineAreaEdgeRouter();
 		}
 
 		// check graph properties

@@ -10,11 +10,11 @@ namespace W3
 	/// <summary>
 	/// Routes the configured graph with straight lines and needs no setup, so WNiG does nothing.
 	/// </summary>
-	internal sealed class N2mF : IAreaEdgeRouter
+	internal sealed class StraightLineAreaEdgeRouter : IAreaEdgeRouter
 	{
 		private readonly StraightLineEdgeRouter router;
 
-		internal N2mF()
+		internal StraightLineAreaEdgeRouter()
 		{
 			router = new StraightLineEdgeRouter(null);
 		}
