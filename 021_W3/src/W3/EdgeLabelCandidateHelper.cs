@@ -227,7 +227,7 @@ namespace W3
                                 bool bFound = false;
                                 // When FrJ holds, every position along the segment is kept.
                                 // Otherwise a candidate must be nearer to one of the preferred
-                                // ends than the threshold from Mgpf.qgpB.
+                                // ends than the threshold from LabelAtEndThreshold.qgpB.
                                 if ( preferredPlacement.AllowsCenter() )
                                 {
                                     bFound = true;
@@ -254,7 +254,7 @@ namespace W3
                                     {
                                         wgt = Math.Min( wgt, RectangleOps.DistanceToPoint(newLayout, lastPos) );
                                     }
-                                    bFound = wgt < Mgpf.qgpB( graph, owner, preferredPlacement, edgeSegmentsDpKey );
+                                    bFound = wgt < LabelAtEndThreshold.qgpB( graph, owner, preferredPlacement, edgeSegmentsDpKey );
                                 }
                                 if (bFound)
                                 {

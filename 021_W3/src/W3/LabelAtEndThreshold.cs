@@ -8,7 +8,7 @@ namespace W3
   /// <summary>
   /// How near an edge label must be to an end of its edge to count as placed at that end.
   /// </summary>
-  internal class Mgpf
+  internal class LabelAtEndThreshold
   {
     /// <summary>
     /// A third of the edge's length, measured along its segments (the lengths from the mapper
