@@ -1080,7 +1080,7 @@ namespace W3
 			return compactionStyle switch
 			{
 				0 => new TopologicalOrderCompactor(), 
-				1 => new I2B7(), 
+				1 => new MinCostFlowCompactor(), 
 				2 => new RankAssignmentCompactor(), 
 				_ => null, 
 			};

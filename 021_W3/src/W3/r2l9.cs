@@ -99,7 +99,7 @@ namespace W3
                     dg.j2sP(new DetourShortener());
                     break;
                 case 1:
-                    dg.a2sx(new I2B7());
+                    dg.a2sx(new MinCostFlowCompactor());
                     dg.j2sP(new DetourShortener());
                     break;
                 case 2:
