@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its callers (SeriesParallelLayout, its context, FW27,
-// the group bounds of HWWT and the monotonic routing stage): the group support of the
+// the group bounds of GroupPaddingPlacer and the monotonic routing stage): the group support of the
 // series-parallel layout.
 namespace W3
 {

@@ -8,7 +8,7 @@ namespace W3;
 /// Wraps another bounds provider and grows the result so that the group node encloses it with
 /// padding and insets.
 /// </summary>
-internal sealed class HWWT : ISeriesParallelPlacer
+internal sealed class GroupPaddingPlacer : ISeriesParallelPlacer
 {
 	private static readonly InsetsD DefaultGroupPadding = new InsetsD(15.0, 15.0, 15.0, 15.0);
 
@@ -16,7 +16,7 @@ internal sealed class HWWT : ISeriesParallelPlacer
 
 	private readonly Node groupNode;
 
-	public HWWT(ISeriesParallelPlacer inner, Node node)
+	public GroupPaddingPlacer(ISeriesParallelPlacer inner, Node node)
 	{
 		innerProvider = inner;
 		groupNode = node;
