@@ -494,7 +494,7 @@ namespace W3
       edgeRouter.g2CB(grid);
       coreLayouter.u2ZQ(edgeRouter);
 
-      A2Cp boundingEdges = new A2Cp();
+      GroupInsetCompactionStage boundingEdges = new GroupInsetCompactionStage();
       boundingEdges.w2Kd(edgeSlotPartitioning);
       currentGraph.Context.AddItemConstantData(OrthogonalCompactionStage.B2KM, 5);
       // Fixed group nodes take the value 2, otherwise 3.

@@ -8,7 +8,7 @@ namespace W3
 {
 	/// <summary> Reserves space for edge insets and minimum group node sizes.
 	/// </summary>
-	internal class A2Cp : OrthogonalCompactionStage
+	internal class GroupInsetCompactionStage : OrthogonalCompactionStage
 	{
 		private static readonly InsetsD ZeroInsets = new InsetsD(0.0, 0.0, 0.0, 0.0);
 		
