@@ -1074,7 +1074,7 @@ namespace W3
 		}
 
 		[SpecialName]
-		protected F2B5 CreateCompactionStrategy()
+		protected ICompactionStrategy CreateCompactionStrategy()
 		{
 			// Any compaction style other than 0, 1 or 2 yields no strategy.
 			return compactionStyle switch

@@ -1,7 +1,7 @@
 namespace W3
 {
 				/// <summary>
-				/// The signature matches F2B5.vNiU but the method has a different name.
+				/// The signature matches ICompactionStrategy.vNiU but the method has a different name.
 				/// </summary>
 				internal interface F2By
     {

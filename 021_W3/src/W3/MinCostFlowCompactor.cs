@@ -7,7 +7,7 @@ namespace W3
 	/// <summary>
 	/// Solves each axis as a min-cost flow. The node potentials become the segment coordinates.
 	/// </summary>
-	internal sealed  class MinCostFlowCompactor : F2B5
+	internal sealed  class MinCostFlowCompactor : ICompactionStrategy
 	{
 		public void vNiU(OrthogonalRepresentation data, AxisSegments horizontal, AxisSegments vertical)
 		{

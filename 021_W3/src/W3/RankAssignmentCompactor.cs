@@ -7,7 +7,7 @@ namespace W3
 	/// <summary> Assigns the coordinates of the bounds by a rank assignment on the
 	/// constraint graph.
 	/// </summary>
-	internal sealed class RankAssignmentCompactor : F2B5
+	internal sealed class RankAssignmentCompactor : ICompactionStrategy
 	{
 		private bool skipInitialCompaction;
 		

@@ -13,7 +13,7 @@ namespace W3
 	{
 		private OrthogonalRepresentation layoutData;
 		private F2By preprocessor;
-		private F2B5 solver;
+		private ICompactionStrategy solver;
 		private readonly LayoutStopwatch timer;
 		private DateTime startTime;
 		private LayoutAbortController abortController;
@@ -46,7 +46,7 @@ namespace W3
 			layoutData = value;
 		}
 
-		public void a2sx(F2B5 value)
+		public void a2sx(ICompactionStrategy value)
 		{
 			solver = value;
 		}

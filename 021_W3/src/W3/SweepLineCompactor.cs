@@ -8,7 +8,7 @@ namespace W3
 	/// <summary> Inserts constraint edges between bounds that see each other along a sweep-line
 	/// and compacts the horizontal and vertical graphs alternately as long as this improves the result.
 	/// </summary>
-	internal class SweepLineCompactor : F2B5
+	internal class SweepLineCompactor : ICompactionStrategy
 	{
 		public SweepLineCompactor() : base()
 		{

@@ -7,7 +7,7 @@ namespace W3
 	/// <summary> Assigns each bound the smallest coordinate that satisfies the
 	/// constraints of the graph, processing the nodes in topological order.
 	/// </summary>
-	internal sealed class TopologicalOrderCompactor : F2B5
+	internal sealed class TopologicalOrderCompactor : ICompactionStrategy
 	{
 		public void vNiU(OrthogonalRepresentation layoutGraph, AxisSegments horizontalGraph, AxisSegments verticalGraph)
 		{

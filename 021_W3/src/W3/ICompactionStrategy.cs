@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal interface F2B5
+    internal interface ICompactionStrategy
     {
         /// <summary>
         /// The owner-changed object is passed with both the old and the new AxisSegments location.
