@@ -109,17 +109,17 @@ namespace W3
 			// The mode picks which helper chain is walked: with direction, the source climbs the
 			// middle-parent chain and the target the up-parent chain; without it, both ends climb
 			// the down-parent chain.
-			oxs dir = (considerDirection ? oxs.bx6 : oxs.VxC);
+			ChainDirection dir = (considerDirection ? ChainDirection.bx6 : ChainDirection.VxC);
 			// An edge of the root tree has its direction mode swapped before the endpoints are
 			// shifted.
 			if (rootEdges.Contains(rerouted)) {
-				if (dir == oxs.bx6) dir = oxs.OxB;
-				else dir = oxs.VxC;
+				if (dir == ChainDirection.bx6) dir = ChainDirection.OxB;
+				else dir = ChainDirection.VxC;
 			}
 
-			if (dir == oxs.bx6) {
+			if (dir == ChainDirection.bx6) {
 				T = GetData(T).GetUp();
-			} else if (dir == oxs.OxB) {
+			} else if (dir == ChainDirection.OxB) {
 				S = GetData(S).GetUp();
 			} else {
 				T = GetData(T).GetDown();
@@ -127,10 +127,10 @@ namespace W3
 			}
 
 			zaldaNia.Layout.Graph.Node P = FindCommonNode(S, T, dir);
-			YList seq1 = GetSequence(S, P, ((dir == oxs.bx6) ? oxs.bx6 : oxs.VxC));
+			YList seq1 = GetSequence(S, P, ((dir == ChainDirection.bx6) ? ChainDirection.bx6 : ChainDirection.VxC));
 			// With direction, the target side stops one step above the common node unless that
 			// node is the root, so the common node is not visited twice.
-			YList seq2 = GetSequence(T, ((dir == oxs.bx6 && !object.ReferenceEquals(P, rootNode)) ? GetData(P).GetUp() : P), ((dir == oxs.bx6) ? oxs.OxB : oxs.VxC));
+			YList seq2 = GetSequence(T, ((dir == ChainDirection.bx6 && !object.ReferenceEquals(P, rootNode)) ? GetData(P).GetUp() : P), ((dir == ChainDirection.bx6) ? ChainDirection.OxB : ChainDirection.VxC));
 
 			HashSet<zaldaNia.Layout.Graph.Node> set = new HashSet<zaldaNia.Layout.Graph.Node>(seq1);
 			zaldaNia.Layout.Graph.Node[] seq2Nodes = seq2.ToArray();
@@ -441,16 +441,16 @@ namespace W3
 			}
 		}
 
-		private zaldaNia.Layout.Graph.Node FindCommonNode(zaldaNia.Layout.Graph.Node s, zaldaNia.Layout.Graph.Node t, oxs d) {
+		private zaldaNia.Layout.Graph.Node FindCommonNode(zaldaNia.Layout.Graph.Node s, zaldaNia.Layout.Graph.Node t, ChainDirection d) {
 			zaldaNia.Layout.Graph.Node p = null;
 			YList seq1, seq2;
 
-			if (d == oxs.bx6) {
-				seq1 = GetChain(s, oxs.bx6);
-				seq2 = GetChain(t, oxs.OxB);
+			if (d == ChainDirection.bx6) {
+				seq1 = GetChain(s, ChainDirection.bx6);
+				seq2 = GetChain(t, ChainDirection.OxB);
 			} else {
-				seq1 = GetChain(s, oxs.VxC);
-				seq2 = GetChain(t, oxs.VxC);
+				seq1 = GetChain(s, ChainDirection.VxC);
+				seq2 = GetChain(t, ChainDirection.VxC);
 			}
 
 			HashSet<zaldaNia.Layout.Graph.Node> set = new HashSet<zaldaNia.Layout.Graph.Node>(seq2);
@@ -464,7 +464,7 @@ namespace W3
 			else {
 				for (IEnumerator<zaldaNia.Layout.Graph.Node> it = seq1.GetEnumerator(); it.MoveNext();) {
 					zaldaNia.Layout.Graph.Node node = it.Current;
-					if (d == oxs.bx6) {
+					if (d == ChainDirection.bx6) {
 						// With direction, a node also matches when its up node is on the other
 						// chain, since the two ends climb different chains.
 						if (set.Contains(GetData(node).GetUp()) || set.Contains(node)) {
@@ -484,7 +484,7 @@ namespace W3
 			return p;
 		}
 
-		private YList GetChain(zaldaNia.Layout.Graph.Node n, oxs d) {
+		private YList GetChain(zaldaNia.Layout.Graph.Node n, ChainDirection d) {
 			YList sequence = new YList();
 			sequence.Add(n);
 			for (zaldaNia.Layout.Graph.Node predOrSucc = GetNext(n, d); predOrSucc != null; predOrSucc = GetNext(predOrSucc, d))
@@ -492,10 +492,10 @@ namespace W3
 			return sequence;
 		}
 
-		private zaldaNia.Layout.Graph.Node GetNext(zaldaNia.Layout.Graph.Node n, oxs d) {
+		private zaldaNia.Layout.Graph.Node GetNext(zaldaNia.Layout.Graph.Node n, ChainDirection d) {
 			BundledSplineRouter.NodeData data = GetData(n);
-			if (d == oxs.bx6) return data.GetMiddleParent();
-			else if (d == oxs.OxB) return data.GetUpParent();
+			if (d == ChainDirection.bx6) return data.GetMiddleParent();
+			else if (d == ChainDirection.OxB) return data.GetUpParent();
 			else
 				return data.GetDownParent();
 		}
@@ -504,7 +504,7 @@ namespace W3
 		/// Walks parent links from s until t is reached; t must lie on the chain from s, otherwise
 		/// GetNext returns null and Equals is called on null.
 		/// </summary>
-		private YList GetSequence(zaldaNia.Layout.Graph.Node s, zaldaNia.Layout.Graph.Node t, oxs d) {
+		private YList GetSequence(zaldaNia.Layout.Graph.Node s, zaldaNia.Layout.Graph.Node t, ChainDirection d) {
 			YList seq = new YList();
 			bool found = false;
 			zaldaNia.Layout.Graph.Node tmp = s;

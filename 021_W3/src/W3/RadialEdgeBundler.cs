@@ -326,8 +326,8 @@ namespace W3
 
             // With direction considered, the source climbs the out-parent chain and the target
             // climbs the in-parent chain of the twins; otherwise both climb the center chain.
-            var ocl = considerDirection ? oxs.bx6 : oxs.VxC;
-            if (ocl == oxs.bx6)
+            var ocl = considerDirection ? ChainDirection.bx6 : ChainDirection.VxC;
+            if (ocl == ChainDirection.bx6)
             {
                 toNode = GetData(toNode).GetTwin();
             }
@@ -343,8 +343,8 @@ namespace W3
             // then down from the target's root.
             if (commonSection == null)
             {
-                path = GetPathToRoot(fromNode, ocl == oxs.bx6 ? oxs.bx6 : oxs.VxC);
-                var reversePath = GetPathToRoot(toNode, ocl == oxs.bx6 ? oxs.OxB : oxs.VxC).ToArray();
+                path = GetPathToRoot(fromNode, ocl == ChainDirection.bx6 ? ChainDirection.bx6 : ChainDirection.VxC);
+                var reversePath = GetPathToRoot(toNode, ocl == ChainDirection.bx6 ? ChainDirection.OxB : ChainDirection.VxC).ToArray();
                 for (int ind = reversePath.Length - 1; ind >= 0; --ind)
                 {
                     path.Add(reversePath[ind]);
@@ -356,12 +356,12 @@ namespace W3
                 if (commonSection != toNode && commonSection != GetData(toNode).GetTwin())
                 {
                     path = GetPath(fromNode, commonSection,
-                        ocl == oxs.bx6 ? oxs.bx6 : oxs.VxC);
+                        ocl == ChainDirection.bx6 ? ChainDirection.bx6 : ChainDirection.VxC);
                 }
                 if (commonSection != fromNode && commonSection != GetData(fromNode).GetTwin())
                 {
-                    var path2 = GetPath(toNode, (ocl == oxs.bx6 && commonSection != rootDummy) ? nodeData[commonSection].GetTwin() : commonSection,
-                            ocl == oxs.bx6 ? oxs.OxB : oxs.VxC);
+                    var path2 = GetPath(toNode, (ocl == ChainDirection.bx6 && commonSection != rootDummy) ? nodeData[commonSection].GetTwin() : commonSection,
+                            ocl == ChainDirection.bx6 ? ChainDirection.OxB : ChainDirection.VxC);
                     if (path == null)
                     {
                         path = new YList<Node>();
@@ -395,20 +395,20 @@ namespace W3
         /// A path of length one means that node has no bundle parent, so it serves as the shared
         /// ancestor.
         /// </summary>
-        private Node FindCommonAncestor(Node source, Node target, oxs bundleType)
+        private Node FindCommonAncestor(Node source, Node target, ChainDirection bundleType)
         {
             Node result = null;
             YList<Node> sourcePath;
             YList<Node> targetPath;
-            if (bundleType == oxs.bx6)
+            if (bundleType == ChainDirection.bx6)
             {
-                sourcePath = GetPathToRoot(source, oxs.bx6);
-                targetPath = GetPathToRoot(target, oxs.OxB);
+                sourcePath = GetPathToRoot(source, ChainDirection.bx6);
+                targetPath = GetPathToRoot(target, ChainDirection.OxB);
             }
             else
             {
-                sourcePath = GetPathToRoot(source, oxs.VxC);
-                targetPath = GetPathToRoot(target, oxs.VxC);
+                sourcePath = GetPathToRoot(source, ChainDirection.VxC);
+                targetPath = GetPathToRoot(target, ChainDirection.VxC);
             }
 
             var targetSet = new System.Collections.Generic.HashSet<Node>(targetPath);
@@ -424,7 +424,7 @@ namespace W3
             {
                 foreach (var current in sourcePath)
                 {
-                    if (bundleType == oxs.bx6)
+                    if (bundleType == ChainDirection.bx6)
                     {
                         // In directed mode the two chains use twin nodes, so a match counts either
                         // on the node itself or on its twin.
@@ -447,7 +447,7 @@ namespace W3
             return result;
         }
 
-        private YList<Node> GetPathToRoot(Node n, oxs ocl)
+        private YList<Node> GetPathToRoot(Node n, ChainDirection ocl)
         {
             var result = new YList<Node>();
             result.Add(n);
@@ -462,7 +462,7 @@ namespace W3
         /// Climbs from sa until ta is reached. The caller must make sure ta lies on the chain, or a
         /// null parent is reached.
         /// </summary>
-        private YList<Node> GetPath(Node sa, Node ta, oxs ocl)
+        private YList<Node> GetPath(Node sa, Node ta, ChainDirection ocl)
         {
             var result = new YList<Node>();
             bool goal = false;
@@ -482,14 +482,14 @@ namespace W3
             return result;
         }
 
-        private Node GetBundleParent(Node n, oxs ocl)
+        private Node GetBundleParent(Node n, ChainDirection ocl)
         {
             NodeData nd = this.GetData(n);
-            if (ocl == oxs.bx6)
+            if (ocl == ChainDirection.bx6)
             {
                 return nd.GetOutParent();
             }
-            if (ocl == oxs.OxB)
+            if (ocl == ChainDirection.OxB)
             {
                 return nd.GetInParent();
             }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum oxs
+  internal enum ChainDirection
   {
     bx6, VxC, OxB
   }
