@@ -132,7 +132,7 @@ namespace W3
             return crossingCounter.y7cH(first.Index) * crossingCounter.y7cH(second.Index);
         }
 
-        private H7tA TransposeAllLayers()
+        private TransposeResult TransposeAllLayers()
         {
             return TransposeLayers(0, layoutData.Layers.Length - 1);
         }
@@ -143,9 +143,9 @@ namespace W3
         /// toLayer, the layers are walked downward instead. This only runs once incremental data
         /// exists, because a null incremental array returns early.
         /// </summary>
-        private H7tA TransposeLayers(int fromLayer, int toLayer)
+        private TransposeResult TransposeLayers(int fromLayer, int toLayer)
         {
-            H7tA result = H7tA.D7tR;
+            TransposeResult result = TransposeResult.D7tR;
             if (incrementalNodes == null)
             {
                 return result;
@@ -167,10 +167,10 @@ namespace W3
                             // are evaluated, otherwise the crossing deltas would use stale
                             // positions.
                             HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
-                            H7tA layerResult = TransposeLayer(i, layer, true, true);
+                            TransposeResult layerResult = TransposeLayer(i, layer, true, true);
                             // Only the last transposed layer decides whether another pass runs. An
                             // earlier layer that changed does not by itself force a repeat.
-                            changed = (layerResult & H7tA.F7tu) != 0;
+                            changed = (layerResult & TransposeResult.F7tu) != 0;
                             result |= layerResult;
                         }
                     }
@@ -190,8 +190,8 @@ namespace W3
                     {
                         YList<Node> layer2 = layoutData.Layers[j];
                         HierarchicalLayoutUtil.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
-                        H7tA layerResult2 = TransposeLayer(j, layer2, true, true);
-                        changed2 = (layerResult2 & H7tA.F7tu) != 0;
+                        TransposeResult layerResult2 = TransposeLayer(j, layer2, true, true);
+                        changed2 = (layerResult2 & TransposeResult.F7tu) != 0;
                         result |= layerResult2;
                     }
                 }
@@ -204,15 +204,15 @@ namespace W3
         /// Swaps neighbours in both directions. In incremental mode, a layer with no incremental
         /// nodes is left untouched.
         /// </summary>
-        private H7tA TransposeLayer(int layerIndex, YList<Node> layer, bool considerAbove, bool considerBelow)
+        private TransposeResult TransposeLayer(int layerIndex, YList<Node> layer, bool considerAbove, bool considerBelow)
         {
             if (incrementalMode && incrementalNodes[layerIndex] == null)
             {
-                return H7tA.D7tR;
+                return TransposeResult.D7tR;
             }
 
-            H7tA forwardResult = TransposeForward(layer, considerAbove, considerBelow);
-            H7tA backwardResult = TransposeBackward(layer, considerAbove, considerBelow);
+            TransposeResult forwardResult = TransposeForward(layer, considerAbove, considerBelow);
+            TransposeResult backwardResult = TransposeBackward(layer, considerAbove, considerBelow);
 
             return forwardResult | backwardResult;
         }
@@ -221,9 +221,9 @@ namespace W3
         /// Walks adjacent pairs from left to right. The blocked flag is carried from pair to pair,
         /// so the handler can keep a run of nodes together.
         /// </summary>
-        private H7tA TransposeForward(YList<Node> layer, bool considerAbove, bool considerBelow)
+        private TransposeResult TransposeForward(YList<Node> layer, bool considerAbove, bool considerBelow)
         {
-            H7tA result = H7tA.D7tR;
+            TransposeResult result = TransposeResult.D7tR;
             ListCell<Node> cell = layer.FirstCell;
             bool blocked = false;
             currentGraph.MXLr();
@@ -252,9 +252,9 @@ namespace W3
         /// Mirror of the forward pass that walks from right to left. The last argument tells the
         /// swap helper that the direction is reversed.
         /// </summary>
-        private H7tA TransposeBackward(YList<Node> layer, bool considerAbove, bool considerBelow)
+        private TransposeResult TransposeBackward(YList<Node> layer, bool considerAbove, bool considerBelow)
         {
-            H7tA result = H7tA.D7tR;
+            TransposeResult result = TransposeResult.D7tR;
             ListCell<Node> cell = layer.LastCell;
             bool blocked = false;
             currentGraph.MXLr();

@@ -206,7 +206,7 @@ namespace W3
     /// Swaps the two neighboring nodes if this reduces the number of crossings
     /// or, if the crossings stay the same, the number of edge bends.
     /// </summary>
-    public static H7tA x7c4(
+    public static TransposeResult x7c4(
         ListCell<Node> nl1,
         ListCell<Node> nl2,
         bool useInEdges,
@@ -251,14 +251,14 @@ namespace W3
       //Exchange nodes only if it leads to less crossings.
       if (crossings < reverseCrossings)
       {
-        return H7tA.D7tR;
+        return TransposeResult.D7tR;
       }
 
-      var result = H7tA.D7tR;
+      var result = TransposeResult.D7tR;
 
       if (crossings > reverseCrossings)
       {
-        result |= H7tA.F7tu;
+        result |= TransposeResult.F7tu;
         // The graph info, the two list cells and the edge order at both nodes must all be swapped
         // together, or they stop agreeing.
         gi.SwapSequenceIndices(n1Idx, n2Idx);
@@ -268,11 +268,11 @@ namespace W3
         // knows which sides to look at again.
         if (n1.OutDegree > 0 || n2.OutDegree > 0)
         {
-          result |= H7tA.K7t1;
+          result |= TransposeResult.K7t1;
         }
         if (n1.InDegree > 0 || n2.InDegree > 0)
         {
-          result |= H7tA.o7tl;
+          result |= TransposeResult.o7tl;
         }
         var incompare = useInEdges ? inEdgeComparison : null;
         var outcompare = useOutEdges ? outEdgeComparison : null;
@@ -293,11 +293,11 @@ namespace W3
           nl1.Info = n2;
           if (n1.OutDegree > 0 || n2.OutDegree > 0)
           {
-            result |= H7tA.K7t1;
+            result |= TransposeResult.K7t1;
           }
           if (n1.InDegree > 0 || n2.InDegree > 0)
           {
-            result |= H7tA.o7tl;
+            result |= TransposeResult.o7tl;
           }
           var incompare = useInEdges ? inEdgeComparison : null;
           var outcompare = useOutEdges ? outEdgeComparison : null;

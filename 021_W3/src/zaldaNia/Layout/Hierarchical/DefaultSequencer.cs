@@ -299,14 +299,14 @@ namespace zaldaNia.Layout.Hierarchical
             this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.aX3P, node => node.aX3P.Target);
         }
 
-        private W3.H7tA TransposeAll()
+        private W3.TransposeResult TransposeAll()
         {
             return this.Transpose(0, this.data.Layers.Length - 1);
         }
 
-        private W3.H7tA Transpose(int firstLayer, int lastLayer)
+        private W3.TransposeResult Transpose(int firstLayer, int lastLayer)
         {
-            W3.H7tA result = W3.H7tA.D7tR;
+            W3.TransposeResult result = W3.TransposeResult.D7tR;
             if (firstLayer <= lastLayer)
             {
                 bool changed = true;
@@ -320,8 +320,8 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         NodeList nodes = this.data.Layers[layer];
                         W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
-                        W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
-                        changed = (swaps & W3.H7tA.F7tu) != 0;
+                        W3.TransposeResult swaps = this.TransposeLayer(nodes, true, true);
+                        changed = (swaps & W3.TransposeResult.F7tu) != 0;
                         result |= swaps;
                     }
                 }
@@ -337,8 +337,8 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         NodeList nodes = this.data.Layers[layer];
                         W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
-                        W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
-                        changed = (swaps & W3.H7tA.F7tu) != 0;
+                        W3.TransposeResult swaps = this.TransposeLayer(nodes, true, true);
+                        changed = (swaps & W3.TransposeResult.F7tu) != 0;
                         result |= swaps;
                     }
                 }
@@ -346,16 +346,16 @@ namespace zaldaNia.Layout.Hierarchical
             return result;
         }
 
-        private W3.H7tA TransposeLayer(NodeList nodes, bool up, bool down)
+        private W3.TransposeResult TransposeLayer(NodeList nodes, bool up, bool down)
         {
-            W3.H7tA forward = this.SwapForward(nodes, up, down);
-            W3.H7tA backward = this.SwapBackward(nodes, up, down);
+            W3.TransposeResult forward = this.SwapForward(nodes, up, down);
+            W3.TransposeResult backward = this.SwapBackward(nodes, up, down);
             return forward | backward;
         }
 
-        private W3.H7tA SwapForward(NodeList nodes, bool up, bool down)
+        private W3.TransposeResult SwapForward(NodeList nodes, bool up, bool down)
         {
-            W3.H7tA result = W3.H7tA.D7tR;
+            W3.TransposeResult result = W3.TransposeResult.D7tR;
             NodeCell next = nodes.FirstCell;
             bool blocked = false;
             this.graph.MXLr();
@@ -376,9 +376,9 @@ namespace zaldaNia.Layout.Hierarchical
             return result;
         }
 
-        private W3.H7tA SwapBackward(NodeList nodes, bool up, bool down)
+        private W3.TransposeResult SwapBackward(NodeList nodes, bool up, bool down)
         {
-            W3.H7tA result = W3.H7tA.D7tR;
+            W3.TransposeResult result = W3.TransposeResult.D7tR;
             NodeCell previous = nodes.LastCell;
             bool blocked = false;
             this.graph.MXLr();

@@ -3,7 +3,7 @@ namespace W3
     using System;
 
     [Flags]
-    internal enum H7tA : sbyte
+    internal enum TransposeResult : sbyte
     {
         /// <summary>
         /// C7tY is the combination of K7t1 and o7tl, with value 3; D7tR is 0, meaning no flags are
