@@ -35,7 +35,7 @@ namespace W3
 
         private bool phaseCompleted;
 
-        private tgLG phase;
+        private LayoutPhase phase;
 
         private cgxQ gridHandler;
 
@@ -456,35 +456,35 @@ namespace W3
         private void UpdatePhase() {
             // The first call only runs Initialize while the phase is None. From the second call
             // on, the fgLi phase begins.
-            if (phase == tgLG.None && iterationCount > 0) {
-                phase = tgLG.fgLi;
+            if (phase == LayoutPhase.None && iterationCount > 0) {
+                phase = LayoutPhase.fgLi;
                 progressHistory.Clear();
                 phaseCompleted = false;
                 return;
             }
             if (phaseCompleted) {
-                if (phase == tgLG.fgLi) {
+                if (phase == LayoutPhase.fgLi) {
                     if (hasSequenceConstraints) {
-                        phase = tgLG.AgLS;
+                        phase = LayoutPhase.AgLS;
                         RaiseTemperatures(simulation.mNTW());
                     } else {
-                        phase = tgLG.EgLD;
+                        phase = LayoutPhase.EgLD;
                         EnterSpacingPhase();
                     }
-                } else if (phase == tgLG.AgLS) {
-                    phase = tgLG.EgLD;
+                } else if (phase == LayoutPhase.AgLS) {
+                    phase = LayoutPhase.EgLD;
                     EnterSpacingPhase();
-                } else if (phase == tgLG.EgLD && spacingIterations > 30) {
-                    phase = tgLG.mgLj;
+                } else if (phase == LayoutPhase.EgLD && spacingIterations > 30) {
+                    phase = LayoutPhase.mgLj;
                 }
                 progressHistory.Clear();
                 phaseCompleted = false;
-            } else if (phase == tgLG.AgLS && orderingIterations > 30 && orderingIterations > 300) {
-                phase = tgLG.EgLD;
+            } else if (phase == LayoutPhase.AgLS && orderingIterations > 30 && orderingIterations > 300) {
+                phase = LayoutPhase.EgLD;
                 EnterSpacingPhase();
                 progressHistory.Clear();
-            } else if (phase == tgLG.EgLD && spacingIterations > 30 && spacingIterations > 60) {
-                phase = tgLG.mgLj;
+            } else if (phase == LayoutPhase.EgLD && spacingIterations > 30 && spacingIterations > 60) {
+                phase = LayoutPhase.mgLj;
                 progressHistory.Clear();
             }
         }
@@ -506,19 +506,19 @@ namespace W3
             progressHistory.Add(simulation.aNTX());
             UpdatePhase();
             UpdateSpacingFactor();
-            if (phase == tgLG.None) {
+            if (phase == LayoutPhase.None) {
                 Initialize();
-            } else if (phase == tgLG.fgLi) {
+            } else if (phase == LayoutPhase.fgLi) {
                 RunIteration();
-            } else if (phase == tgLG.AgLS) {
+            } else if (phase == LayoutPhase.AgLS) {
                 RunIteration();
                 orderingIterations++;
-            } else if (phase == tgLG.EgLD) {
+            } else if (phase == LayoutPhase.EgLD) {
                 RunIteration();
                 spacingIterations++;
-            } else if (phase == tgLG.mgLj) {
+            } else if (phase == LayoutPhase.mgLj) {
                 Finish();
-                phase = tgLG.FgLw;
+                phase = LayoutPhase.FgLw;
             }
             iterationCount++;
             // The simulation is updated after every step, including Initialize and Finish.
@@ -531,13 +531,13 @@ namespace W3
         /// counts as done when at least 97% of the nodes are stable.
         /// </summary>
         private void CheckConvergence() {
-            if (phase == tgLG.fgLi && iterationCount > 200 && GetStableFraction() >= 0.97) {
+            if (phase == LayoutPhase.fgLi && iterationCount > 200 && GetStableFraction() >= 0.97) {
                 MarkPhaseCompleted();
             }
         }
 
         internal void TgL6() {
-            phase = tgLG.mgLj;
+            phase = LayoutPhase.mgLj;
         }
 
         private void Initialize() {
@@ -578,7 +578,7 @@ namespace W3
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             PrepareGroupBoxes();
             RecordPositions(false, infos);
-            if (phase == tgLG.EgLD) {
+            if (phase == LayoutPhase.EgLD) {
                 ApplyAdditionalConstraints();
             }
             ConstraintLayouter solver = pXl3();
@@ -598,7 +598,7 @@ namespace W3
         /// </summary>
         private void Finish() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            phase = tgLG.mgLj;
+            phase = LayoutPhase.mgLj;
             ShrinkGroupNodes(infos);
             JXlv = true;
             ApplyAdditionalConstraints();
@@ -626,7 +626,7 @@ namespace W3
             if (gridHandler != null) {
                 solver.vXRT(new GridCellFilter(wXln));
             }
-            solver.CXRw(phase == tgLG.mgLj);
+            solver.CXRw(phase == LayoutPhase.mgLj);
             for (int i = 0; i < alignmentConstraints.S3H(); i++) {
                 alignmentConstraints.G39(i).ENDR(solver);
             }
@@ -890,7 +890,7 @@ namespace W3
         /// </summary>
         protected override void ENDR(ConstraintLayouter solver, IArrangementConstraint constraint) {
             // layer constraints are ignored during the first phases
-            if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
+            if (phase < LayoutPhase.AgLS && IsLayerConstraint(constraint)) {
                 return;
             }
             if (constraint.eNwL() != 9) {constraint.ENDR(solver);}
@@ -902,17 +902,17 @@ namespace W3
         /// sizes are not yet enforced in full.
         /// </summary>
         private void UpdateSpacingFactor() {
-            if (phase == tgLG.None) {
+            if (phase == LayoutPhase.None) {
                 spacingFactor = 0;
-            } else if (phase == tgLG.fgLi) {
+            } else if (phase == LayoutPhase.fgLi) {
                 spacingFactor = 0;
-            } else if (phase == tgLG.EgLD) {
+            } else if (phase == LayoutPhase.EgLD) {
               if (spacingIterations <= 30) {
                 spacingFactor = spacingIterations / 30.0;
               } else {
                 spacingFactor = 1.0;
               }
-            } else if (phase == tgLG.mgLj) {
+            } else if (phase == LayoutPhase.mgLj) {
                 spacingFactor = 1;
             }
         }
@@ -922,7 +922,7 @@ namespace W3
             solver.LXRa((Tgmc() || spacingFactor == 0));
             solver.sXRK(spacingFactor);
             solver.rXRq(new SizeAdjuster(this));
-            solver.CXRw(JXlv && phase == tgLG.mgLj);
+            solver.CXRw(JXlv && phase == LayoutPhase.mgLj);
         }
 
         /// <summary>
@@ -1167,7 +1167,7 @@ namespace W3
             if (progressHistory.IsFull() && progressHistory.Average() < 20) {
                 MarkPhaseCompleted();
             }
-            return phase == tgLG.FgLw;
+            return phase == LayoutPhase.FgLw;
         }
 
         public void Ngmx(IOrbitContext model) {
@@ -1710,7 +1710,7 @@ namespace W3
                 solver.jXRg(algorithm.eXle(nodes), orientation);
 
                 // during the ordering phase the nodes are also kept apart by their current distances
-                if (algorithm.phase == tgLG.AgLS) {
+                if (algorithm.phase == LayoutPhase.AgLS) {
                     if (!prepared) {
                         SortByPosition();
                         ComputeDistances();

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum tgLG
+  internal enum LayoutPhase
   {
     None, fgLi, AgLS, EgLD, mgLj, FgLw
   }
