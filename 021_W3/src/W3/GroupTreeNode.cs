@@ -1347,11 +1347,11 @@ internal class GroupTreeNode
 							Edge associatedEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
 							if (v7Hm.E7Ht(associatedEdge))
 							{
-								if ((v7Hm.S7Hq(associatedEdge) != l7KM.x7Kr && oppositeContext.Type != HierarchicalLayoutNodeType.RecursiveEdgeBend) || oppositeContext.GroupNode != nodeContext.GroupNode)
+								if ((v7Hm.S7Hq(associatedEdge) != EdgeCategory.x7Kr && oppositeContext.Type != HierarchicalLayoutNodeType.RecursiveEdgeBend) || oppositeContext.GroupNode != nodeContext.GroupNode)
 								{
 									AddSameLayerEdgeConstraints(constraints, context, v7Hm, edge, true);
 								}
-								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
+								else if (v7Hm.S7Hq(associatedEdge) == EdgeCategory.x7Kr)
 								{
 									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(cluster, edge, 1);
@@ -1492,11 +1492,11 @@ internal class GroupTreeNode
 							Edge associatedEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
 							if (v7Hm.E7Ht(associatedEdge))
 							{
-								if ((v7Hm.S7Hq(associatedEdge) != l7KM.x7Kr && oppositeContext.Type != HierarchicalLayoutNodeType.RecursiveEdgeBend) || oppositeContext.GroupNode != nodeContext.GroupNode)
+								if ((v7Hm.S7Hq(associatedEdge) != EdgeCategory.x7Kr && oppositeContext.Type != HierarchicalLayoutNodeType.RecursiveEdgeBend) || oppositeContext.GroupNode != nodeContext.GroupNode)
 								{
 									AddSameLayerEdgeConstraints(constraints, context, v7Hm, edge, false);
 								}
-								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
+								else if (v7Hm.S7Hq(associatedEdge) == EdgeCategory.x7Kr)
 								{
 									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(edge, cluster, 1);

@@ -1682,8 +1682,8 @@ namespace W3
 							}
 							else if (isCategorized)
 							{
-								l7KM category = edgeCategories.S7Hq(edge);
-								if (category == l7KM.Y7KG)
+								EdgeCategory category = edgeCategories.S7Hq(edge);
+								if (category == EdgeCategory.Y7KG)
 								{
 									if (candidate == null)
 									{
@@ -1697,7 +1697,7 @@ namespace W3
 										side = 0;
 									}
 								}
-								else if (category == l7KM.J7Kx || category == l7KM.s7KO || category == l7KM.x7Kr)
+								else if (category == EdgeCategory.J7Kx || category == EdgeCategory.s7KO || category == EdgeCategory.x7Kr)
 								{
 									proxyLayer = lastLayer;
 									side = 1;
@@ -1935,8 +1935,8 @@ namespace W3
 							}
 							else if (isCategorized)
 							{
-								l7KM category = edgeCategories.S7Hq(edge);
-								if (category == l7KM.Y7KG)
+								EdgeCategory category = edgeCategories.S7Hq(edge);
+								if (category == EdgeCategory.Y7KG)
 								{
 									if (candidate == null)
 									{
@@ -1968,7 +1968,7 @@ namespace W3
 										side = 0;
 									}
 								}
-								else if (category == l7KM.J7Kx || category == l7KM.C7KP || category == l7KM.x7Kr)
+								else if (category == EdgeCategory.J7Kx || category == EdgeCategory.C7KP || category == EdgeCategory.x7Kr)
 								{
 									proxyLayer = firstLayer;
 									side = 0;

@@ -43,7 +43,7 @@ namespace W3
         private YList<Edge> reversedEdges;
 
         /// <summary>
-        /// Routing type per edge, stored as the int value of l7KM. Helper edges inherit their
+        /// Routing type per edge, stored as the int value of EdgeCategory. Helper edges inherit their
         /// original's value in CreateHelperEdge, so S7Hq also works on helpers.
         /// </summary>
         private IMapper<Edge, int>
@@ -109,11 +109,11 @@ namespace W3
                 // selected port candidates that AssignPortCandidatesForEdge fixes.
                 foreach (Edge edge in recursiveEdges)
                 {
-                    l7KM type = S7Hq(edge);
+                    EdgeCategory type = S7Hq(edge);
                     portAssigner.AssignPortCandidatesForEdge(edge, context);
-                    if (type == l7KM.x7Kr)
+                    if (type == EdgeCategory.x7Kr)
                         RouteWithPortBends(context, grouping, edge);
-                    else if (type == l7KM.Y7Ko)
+                    else if (type == EdgeCategory.Y7Ko)
                     {
                         // Upward variants are reversed first, so they can be routed like the
                         // downward variants. The edge is remembered so G7H9 can reverse it back.
@@ -121,19 +121,19 @@ namespace W3
                         reversedEdges.Add(edge);
                         RouteWithPortBends(context, grouping, edge);
                     }
-                    else if (type == l7KM.Z7Ku)
+                    else if (type == EdgeCategory.Z7Ku)
                         RouteAcrossGroups(edge, context, grouping, folderNodes, useColumns);
-                    else if (type == l7KM.P7K8)
+                    else if (type == EdgeCategory.P7K8)
                     {
                         edgeReverser.ReverseEdge(graph, context, edge);
                         reversedEdges.Add(edge);
                         RouteAcrossGroups(edge, context, grouping, folderNodes, useColumns);
                     }
-                    else if (type == l7KM.s7KO)
+                    else if (type == EdgeCategory.s7KO)
                         RouteOnOneSide(edge, context, grouping, false);
-                    else if (type == l7KM.C7KP)
+                    else if (type == EdgeCategory.C7KP)
                         RouteOnOneSide(edge, context, grouping, true);
-                    else if (type == l7KM.Y7KG)
+                    else if (type == EdgeCategory.Y7KG)
                         RouteSelfLoop(edge, context);
                 }
 
@@ -1777,9 +1777,9 @@ namespace W3
             return recursiveEdgeSet != null && recursiveEdgeSet.IYi() != 0 && recursiveEdgeSet.JYr(edge);
         }
 
-        internal l7KM S7Hq(Edge edge)
+        internal EdgeCategory S7Hq(Edge edge)
         {
-            return (l7KM) routingTypes[edge];
+            return (EdgeCategory) routingTypes[edge];
         }
 
         /// <summary>
@@ -2428,7 +2428,7 @@ namespace W3
                 hasDetour = zaldaNia.Utils.Mappers.CreateMapper<Edge, bool>();
                 foreach (Edge edge in recursiveEdges)
                 {
-                    if (S7Hq(edge) == l7KM.Y7Ko || S7Hq(edge) == l7KM.x7Kr)
+                    if (S7Hq(edge) == EdgeCategory.Y7Ko || S7Hq(edge) == EdgeCategory.x7Kr)
                         continue;
                     // Edges whose items all lie outside the current layers are skipped.
                     if (!itemsInLayers.JYr(edge) && !itemsInLayers.JYr(edge.Source) &&

@@ -1217,11 +1217,11 @@ namespace zaldaNia.Layout.Hierarchical
                                 fromClosestPredNode = SourcePoint(bendAssociatedEdge);
                                 fromClosestSuccNode = TargetPoint(bendAssociatedEdge);
 
-                                W3.l7KM direction = edgeOrderInfo.S7Hq(a_e);
+                                W3.EdgeCategory direction = edgeOrderInfo.S7Hq(a_e);
                                 // Reversed edges that carry order information skip the grouped
                                 // handling. They are marked handled here, and fall through to the
                                 // path interpolation below.
-                                if (direction == W3.l7KM.x7Kr || direction == W3.l7KM.Y7Ko)
+                                if (direction == W3.EdgeCategory.x7Kr || direction == W3.EdgeCategory.Y7Ko)
                                 {
                                     isReversedBend = true;
                                     handledNodes.hYP(node);

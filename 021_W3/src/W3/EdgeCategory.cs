@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum l7KM
+  internal enum EdgeCategory
   {
     x7Kr, Y7Ko, Z7Ku, P7K8, s7KO, C7KP, Y7KG, J7Kx
   }
