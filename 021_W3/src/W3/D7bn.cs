@@ -638,7 +638,7 @@ namespace W3 {
                         // comparison is reversed there.
                         var ascending = sourceSide != 2 ? sourcePosition < targetPosition : sourcePosition > targetPosition;
                         var labelSpace = new double[2];
-                        GetLabelSize(labelSpace, graph, edge, default(p7m9), (zaldaNia.Layout.Side)sourceSide, sourceSide == 0 || sourceSide == 2, ascending, labelSizer, layoutContext);
+                        GetLabelSize(labelSpace, graph, edge, default(EdgeLabelPart), (zaldaNia.Layout.Side)sourceSide, sourceSide == 0 || sourceSide == 2, ascending, labelSizer, layoutContext);
                         // A short loop uses one segment on its only side. It sits as far out as
                         // the longer of the first and last segment lengths.
                         placers[sourceSide].l7QH(key, thickness, edgeDistance, edgeDistance, labelSpace[0], labelSpace[1], sourcePosition, true, targetPosition, true, octilinear, minLength).fynV = Math.Max(firstLength, lastLength) + InvertedDistanceToSide(layout, anchor, sourceSide, invert);
@@ -656,7 +656,7 @@ namespace W3 {
                         var labelSide = sourceSide == 0 || sourceSide == 2 ? sourceSide : targetSide;
                         var labelFirst = sourceSide == 3 || (flip ? sourceSide == 0 : sourceSide == 2);
                         var labelSpace = new double[2];
-                        var labelSize = GetLabelSize(labelSpace, graph, edge, p7m9.r7mc, (zaldaNia.Layout.Side)labelSide, true, labelFirst, labelSizer, layoutContext);
+                        var labelSize = GetLabelSize(labelSpace, graph, edge, EdgeLabelPart.r7mc, (zaldaNia.Layout.Side)labelSide, true, labelFirst, labelSizer, layoutContext);
                         SelfLoopSegmentPlacer.SegmentData first, last;
                         double firstLabelWidth, lastLabelWidth;
                         if (labelSide == sourceSide) {
@@ -702,9 +702,9 @@ namespace W3 {
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = sourceSide == 0 ? flip : !flip;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             middle = placers[middleSide].R7QU(key, thickness, edgeDistance, sourceMiddle, true, targetMiddle, true, octilinear, minLength);
                             last = placers[targetSide].l7QH(key, thickness, edgeDistance, edgeDistance, targetLabelSpace[0], targetLabelSpace[1], targetEnd, true, targetPosition, true, octilinear, minLength);
@@ -714,7 +714,7 @@ namespace W3 {
                         } else {
                             var labelFirst = sourceSide == 3;
                             var labelSpace = new double[2];
-                            var labelSize = GetLabelSize(labelSpace, graph, edge, p7m9.r7mc, (zaldaNia.Layout.Side)middleSide, true, labelFirst, labelSizer, layoutContext);
+                            var labelSize = GetLabelSize(labelSpace, graph, edge, EdgeLabelPart.r7mc, (zaldaNia.Layout.Side)middleSide, true, labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].R7QU(key, thickness, edgeDistance, sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             middle = placers[middleSide].l7QH(key, thickness, edgeDistance, edgeDistance, labelSpace[0], labelSpace[1], sourceMiddle, true, targetMiddle, true, octilinear, minLength);
                             last = placers[targetSide].R7QU(key, thickness, edgeDistance, targetEnd, true, targetPosition, true, octilinear, minLength);
@@ -747,9 +747,9 @@ namespace W3 {
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)thirdSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)thirdSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].R7QU(key, thickness, edgeDistance, secondStart, true, secondEnd, true, octilinear, minLength);
                             third = placers[thirdSide].l7QH(key, thickness, edgeDistance, edgeDistance, targetLabelSpace[0], targetLabelSpace[1], thirdStart, true, thirdEnd, true, octilinear, minLength);
@@ -761,9 +761,9 @@ namespace W3 {
                         } else {
                             var labelFirst = sourceSide == 3;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].R7QU(key, thickness, edgeDistance, sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], secondStart, true, secondEnd, true, octilinear, minLength);
                             third = placers[thirdSide].R7QU(key, thickness, edgeDistance, thirdStart, true, thirdEnd, true, octilinear, minLength);
@@ -804,11 +804,11 @@ namespace W3 {
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
                             // Both labels share labelFirst here, while cases 2 and -1 pass
                             // !labelFirst for the target label.
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)targetSide, true, labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)targetSide, true, labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].l7QH(sourceKey, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].R7QU(key, thickness, edgeDistance, secondStart, true, secondEnd, true, octilinear, minLength);
                             opposite = placers[oppositeSide].R7QU(key, thickness, edgeDistance, oppositeStart, true, oppositeEnd, true, octilinear, minLength);
@@ -822,9 +822,9 @@ namespace W3 {
                         } else {
                             var labelFirst = sourceSide == 3;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)fourthSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)fourthSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].R7QU(sourceKey, thickness, edgeDistance, sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], secondStart, true, secondEnd, true, octilinear, minLength);
                             opposite = placers[oppositeSide].R7QU(key, thickness, edgeDistance, oppositeStart, true, oppositeEnd, true, octilinear, minLength);
@@ -1089,7 +1089,7 @@ namespace W3 {
             }
         }
 
-        private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, p7m9 placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, HierarchicalEdgeLabelHandler labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
+        private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, EdgeLabelPart placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, HierarchicalEdgeLabelHandler labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
             var orientation = horizontal ? AxisOrientation.q7Qm : AxisOrientation.c7QA;
             var result = labelSizer.E7mE(graph, edge, orientation, space, horizontal, labelFirst, placement, context);
             // Side 0 gets its two label space values swapped after sizing, so they are in that

@@ -2020,7 +2020,7 @@ namespace W3
         public SizeD B7mA(LayoutGraph graph, Edge edge, AxisOrientation orientation, double[] sidesLorR, bool edgeBased,
             bool L2R, HierarchicalLayoutContext context)
         {
-            return this.E7mE(graph, edge, orientation, sidesLorR, edgeBased, L2R, p7m9.r7mc, context);
+            return this.E7mE(graph, edge, orientation, sidesLorR, edgeBased, L2R, EdgeLabelPart.r7mc, context);
         }
 
         /// <summary>
@@ -2030,7 +2030,7 @@ namespace W3
         /// </summary>
         public SizeD E7mE(
             LayoutGraph graph, Edge edge, AxisOrientation orientation,
-            double[] sidesLorR, bool edgeBased, bool L2R, p7m9 sidesFilter,
+            double[] sidesLorR, bool edgeBased, bool L2R, EdgeLabelPart sidesFilter,
             HierarchicalLayoutContext context
         )
         {
@@ -2065,9 +2065,9 @@ namespace W3
                 for (var i = 0; i < orderedLabels.Length; i++)
                 {
                     var preferred = orderedLabels[i].pQF;
-                    if ((sidesFilter == p7m9.r7mc)
-                        || (sidesFilter == p7m9.I7mk && (preferred.AllowsSourcePort() || preferred.AllowsCenter()))
-                        || (sidesFilter == p7m9.K7mq && (!preferred.AllowsSourcePort() && !preferred.AllowsCenter())))
+                    if ((sidesFilter == EdgeLabelPart.r7mc)
+                        || (sidesFilter == EdgeLabelPart.I7mk && (preferred.AllowsSourcePort() || preferred.AllowsCenter()))
+                        || (sidesFilter == EdgeLabelPart.K7mq && (!preferred.AllowsSourcePort() && !preferred.AllowsCenter())))
                     {
                         edgeCopy.Add(orderedLabels[i]);
                         if (!this.thicknessAdjustedLabels.JYr(orderedLabels[i]))

@@ -515,8 +515,8 @@ namespace W3 {
 				SizeD secondLabelSize = new SizeD(0.0, 0.0);
 				if (edge.Source == first) {
 					if (this.labelHelper != null) {
-						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, true, p7m9.I7mk, layoutContext);
-						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, true, p7m9.K7mq, layoutContext);
+						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, true, EdgeLabelPart.I7mk, layoutContext);
+						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, true, EdgeLabelPart.K7mq, layoutContext);
 					}
 					double sourceY = firstLayout.Y + firstLayout.Height * 0.5 + edge.SourcePortOffset.Y;
 					double targetY = secondLayout.Y + secondLayout.Height * 0.5 + edge.TargetPortOffset.Y;
@@ -546,8 +546,8 @@ namespace W3 {
 					}
 				} else {
 					if (this.labelHelper != null) {
-						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, false, p7m9.I7mk, layoutContext);
-						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, false, p7m9.K7mq, layoutContext);
+						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, false, EdgeLabelPart.I7mk, layoutContext);
+						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, false, EdgeLabelPart.K7mq, layoutContext);
 					}
 					double targetY = firstLayout.Y + firstLayout.Height * 0.5 + edge.TargetPortOffset.Y;
 					double sourceY = secondLayout.Y + secondLayout.Height * 0.5 + edge.SourcePortOffset.Y;

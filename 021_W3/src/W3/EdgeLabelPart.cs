@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum p7m9
+  internal enum EdgeLabelPart
   {
     I7mk, K7mq, r7mc
   }
