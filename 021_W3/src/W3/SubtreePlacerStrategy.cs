@@ -53,13 +53,13 @@ namespace W3
     {
       if (width >= 0 && width < widthDomain.pkM() && height < widthDomain.dke(width))
       {
-        widthDomain.xkR(width, height);
-        arrangementDomains[C9T].xkR(width, (int)yNoZ());
+        widthDomain.Set(width, height);
+        arrangementDomains[C9T].Set(width, (int)yNoZ());
       }
       if (height >= 0 && height < heightDomain.pkM() && width < heightDomain.dke(height))
       {
-        heightDomain.xkR(height, width);
-        arrangementDomains[o9v].xkR(height, (int)yNoZ());
+        heightDomain.Set(height, width);
+        arrangementDomains[o9v].Set(height, (int)yNoZ());
       }
     }
   }

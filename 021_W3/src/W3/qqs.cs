@@ -365,21 +365,21 @@ namespace W3
             // finds, and slots no strategy fills stay recognisable as unused.
             for (int i = 0; i < v1.pkM(); i++)
             {
-                v1.xkR(i, int.MaxValue);
+                v1.Set(i, int.MaxValue);
             }
             for (int i = 0; i < v2.pkM(); i++)
             {
-                v2.xkR(i, int.MaxValue);
+                v2.Set(i, int.MaxValue);
             }
             var hArea = new ExtentTable(v2.pkM());
             var vArea = new ExtentTable(v1.pkM());
             for (var i = 0; i < hArea.pkM(); i++)
             {
-                hArea.xkR(i, int.MaxValue);
+                hArea.Set(i, int.MaxValue);
             }
             for (var i = 0; i < vArea.pkM(); i++)
             {
-                vArea.xkR(i, int.MaxValue);
+                vArea.Set(i, int.MaxValue);
             }
             // The area for v2 goes into index 0 and the one for v1 into index 1, matching the
             // order that InitializeLeafs uses.
@@ -522,19 +522,19 @@ namespace W3
                 // area arrays.
                 for (var i = 0; i < vertical.pkM(); i++)
                 {
-                    vertical.xkR(i, width);
+                    vertical.Set(i, width);
                 }
                 for (var i = 0; i < horizontal.pkM(); i++)
                 {
-                    horizontal.xkR(i, height);
+                    horizontal.Set(i, height);
                 }
                 for (var i = 0; i < vertPos.pkM(); i++)
                 {
-                    vertPos.xkR(i, 1);
+                    vertPos.Set(i, 1);
                 }
                 for (var i = 0; i < horPos.pkM(); i++)
                 {
-                    horPos.xkR(i, 1);
+                    horPos.Set(i, 1);
                 }
                 adapter.SetL(node, horizontal);
                 adapter.SetA(node, vertical);
@@ -638,7 +638,7 @@ namespace W3
             count = size;
         }
 
-        public void xkR(int idx, int value)
+        public void Set(int idx, int value)
         {
             values[idx] = value;
         }
