@@ -87,7 +87,7 @@ namespace W3 {
               ExtentTable table = context.Leftwards(node);
               height += context.AH(node, i, null);
               if (height < context.GetMaxWNG()) {
-                width = (int)System.Math.Max(width, table.dke(height) + rootSize.Width);
+                width = (int)System.Math.Max(width, table.Get(height) + rootSize.Width);
               }
             }
           }
@@ -103,11 +103,11 @@ namespace W3 {
       ExtentTable heightTable = layoutContext.GetA(node);
       ExtentTable widthTable = layoutContext.Leftwards(node);
       int sizeWidth = (int)size.Width;
-      int height = heightTable.dke(sizeWidth);
-      int width = widthTable.dke(height);
+      int height = heightTable.Get(sizeWidth);
+      int width = widthTable.Get(height);
       // Placement 3 additionally gives every child the value the context maps to it for this
       // width.
-      int placement = layoutContext.GetAL(node)[C9T].dke(width);
+      int placement = layoutContext.GetAL(node)[C9T].Get(width);
       layoutContext.SetUp(node, (SubtreePlacement)placement);
       layoutContext.SetAlternativeNodeSize(node, new SizeD(width, height));
       if (placement == 3) {
@@ -126,7 +126,7 @@ namespace W3 {
       int height = 0;
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        height = context.GetA(child).dke(index);
+        height = context.GetA(child).Get(index);
       }
 
       // int.MaxValue is turned into the context's upper limit, so callers compare against that
@@ -165,7 +165,7 @@ namespace W3 {
         Node child = dummyNode.TX3G;
         ExtentTable table = context.Leftwards(child);
         for (int i = 0; i < table.pkM(); i++) {
-          minimum = System.Math.Min(minimum, table.dke(i));
+          minimum = System.Math.Min(minimum, table.Get(i));
         }
 
         return minimum;
@@ -177,7 +177,7 @@ namespace W3 {
     private int LookupDummyChildWidth(int height) {
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        return context.Leftwards(child).dke(height);
+        return context.Leftwards(child).Get(height);
       }
 
       return 0;

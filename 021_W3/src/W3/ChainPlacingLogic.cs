@@ -52,7 +52,7 @@ namespace W3 {
 			var childH = childrenHeights[0];
 			// The loop begins at the larger of the root width and the last entry of the first
 			// child's width profile.
-			int offset = Math.Max(halfW, childW.dke(childW.pkM() - 1));
+			int offset = Math.Max(halfW, childW.Get(childW.pkM() - 1));
 			// Entries equal to int.MaxValue are treated as unbounded and skipped, and if every
 			// entry is unbounded the result is 0.
 			int min = FirstFiniteValue(childW);
@@ -67,7 +67,7 @@ namespace W3 {
 				// The width grows only while the height is still within the limit, since
 				// candidates past it are dropped anyway.
 				if (height < layout.GetMaxHNG()) {
-					width = Math.Max(width, childW.dke(spacing));
+					width = Math.Max(width, childW.Get(spacing));
 				}
 				// A candidate is stored only if it fits both limits and its width does not go past
 				// the tried width i.
@@ -84,8 +84,8 @@ namespace W3 {
 		private static int FirstFiniteValue([NotNull] ExtentTable shape) {
 			int w = 0;
 			for (int i = 0; i < shape.pkM(); i++) {
-				if (shape.dke(i) != int.MaxValue) {
-					w = Math.Max(w, shape.dke(i));
+				if (shape.Get(i) != int.MaxValue) {
+					w = Math.Max(w, shape.Get(i));
 					break;
 				}
 			}
@@ -105,7 +105,7 @@ namespace W3 {
 			// The node's own size is the lower bound, so the reported width never falls below the
 			// original node shape.
 			int halfW = (int)Math.Max(originalNodeShape.Width, layoutSize.Width);
-			int offset = childrenShapes[C9T].dke(halfW);
+			int offset = childrenShapes[C9T].Get(halfW);
 			if (offset == 3) {
 				var locations = commonLayout.GetSubtreeMapping(halfW, localRoot);
 				foreach (var child in localRoot.nX3k) {
@@ -115,7 +115,7 @@ namespace W3 {
 			// The stored offset is cast straight to a logic type, so the values in the C9T profile
 			// must be valid SubtreePlacement members.
 			commonLayout.SetUp(localRoot, (SubtreePlacement)offset);
-			commonLayout.SetAlternativeNodeSize(localRoot, new SizeD(halfW, resultShape.dke(halfW)));
+			commonLayout.SetAlternativeNodeSize(localRoot, new SizeD(halfW, resultShape.Get(halfW)));
 		}
 
 		/// <summary>

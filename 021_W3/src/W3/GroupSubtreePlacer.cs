@@ -414,7 +414,7 @@ namespace W3
 					// A child's height only counts while the running width is still below the
 					// limit.
 					if (totalWidth<comparer.Model.GetMaxWNG()) {
-						maxHeight = Math.Max(heightLookups[index].dke(childWidth)+rootHeight,maxHeight);
+						maxHeight = Math.Max(heightLookups[index].Get(childWidth)+rootHeight,maxHeight);
 					}
 				}
 				totalWidth = Math.Max(totalWidth,rootWidth);
@@ -430,9 +430,9 @@ namespace W3
 			ExtentTable[] arrangementLookups = model.GetAL(node);
 			SizeD ownerSize = model.GetMultiINode(node.GX3D);
 			int availableHeight = (int)(size.Height-ownerSize.Height);
-			int width = widthLookup.dke(availableHeight);
-			int height = heightLookup.dke(width);
-			int arrangement = arrangementLookups[o9v].dke(height);
+			int width = widthLookup.Get(availableHeight);
+			int height = heightLookup.Get(width);
+			int arrangement = arrangementLookups[o9v].Get(height);
 			// Arrangement value 3 also assigns per-child values taken from the model.
 			if (arrangement==3) {
 				IMapper<Node,int> childValues = model.GetSubtreeMapping(width,node);

@@ -164,14 +164,14 @@ namespace W3 {
       //      if L is null, the L array of node is used.
       //      Returns L_h if it is set.
       if (L != null) {
-        if (L.dke(h) != int.MaxValue) {
-          return L.dke(h);
+        if (L.Get(h) != int.MaxValue) {
+          return L.Get(h);
         }
         return maxHNG + 1; //in the case that L[h] isnt set: return something greater than NG.H(T)
       }
       ExtentTable l = Leftwards(node);
-      if (l.dke(h) != int.MaxValue) {
-        return l.dke(h);
+      if (l.Get(h) != int.MaxValue) {
+        return l.Get(h);
       }
       return maxHNG + 1;
     }
@@ -180,15 +180,15 @@ namespace W3 {
       //if A is null, the A array of node is used.
       //Returns A_h if it is set.
       if (A != null) {
-        if (A.dke(h) != int.MaxValue) {
-          return A.dke(h);
+        if (A.Get(h) != int.MaxValue) {
+          return A.Get(h);
         }
         // Unset A cells return maxWNG + 1, one past any valid width.
         return maxWNG + 1;
       }
       ExtentTable L = GetCtcNData(node).A;
-      if (L.dke(h) != int.MaxValue) {
-        return L.dke(h);
+      if (L.Get(h) != int.MaxValue) {
+        return L.Get(h);
       }
       return maxWNG + 1;
     }
@@ -302,8 +302,8 @@ namespace W3 {
       ExtentTable ctc = GetCtcNData(node).A;
       //return the first set cell of the array
       for (int i = 0; i < ctc.pkM(); i++) {
-        if (ctc.dke(i) != int.MaxValue) {
-          return ctc.dke(i);
+        if (ctc.Get(i) != int.MaxValue) {
+          return ctc.Get(i);
         }
       }
       return 0;
@@ -313,8 +313,8 @@ namespace W3 {
       var ctc = GetCtcNData(node).L;
       //return the first set cell of the array
       for (int i = 0; i < ctc.pkM(); i++) {
-        if (ctc.dke(i) != int.MaxValue) {
-          return ctc.dke(i);
+        if (ctc.Get(i) != int.MaxValue) {
+          return ctc.Get(i);
         }
       }
       return 0;

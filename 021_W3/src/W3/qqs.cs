@@ -264,20 +264,20 @@ namespace W3
                 if (area1 < area2)
                 {
                     size = bestHorizontal;
-                    // The dimension is read from the extents at the chosen width; ExtentTable.dke clamps
+                    // The dimension is read from the extents at the chosen width; ExtentTable.Get clamps
                     // indices past the end to the last entry.
-                    dimension = vecExtentsV.dke((int)bestHorizontal.Width);
+                    dimension = vecExtentsV.Get((int)bestHorizontal.Width);
                 }
                 else
                 {
                     size = bestVertical;
-                    dimension = vecExtentsH.dke((int)bestVertical.Height);
+                    dimension = vecExtentsH.Get((int)bestVertical.Height);
                 }
             }
             else
             {
                 var mMSizeD = GetMostCompactSize(vertical);
-                dimension = vecExtentsV.dke((int)mMSizeD.Width);
+                dimension = vecExtentsV.Get((int)mMSizeD.Width);
                 size = mMSizeD;
             }
             // The chosen size is stored so that ReduceChildren and ApplyParentReduction can later
@@ -415,7 +415,7 @@ namespace W3
             var lastRows = int.MaxValue;
             for (var i = 0; i < v.pkM(); i++)
             {
-                var currentHeight = v.dke(i);
+                var currentHeight = v.Get(i);
                 // If there are less than i nodes, the height for i + 1 nodes
                 // will be the same as for i nodes
                 if (currentHeight != int.MaxValue && currentHeight < lastRows)
@@ -450,7 +450,7 @@ namespace W3
             // Starts at 1, so a width of 0 is never tried.
             for (var i = 1; i < v.pkM(); i++)
             {
-                var currentHeight = v.dke(i);
+                var currentHeight = v.Get(i);
                 // If there are less than i nodes, the height for i + 1 nodes
                 // will be the same as for i nodes
                 if (currentHeight != int.MaxValue && currentHeight < lastHeight)
@@ -479,15 +479,15 @@ namespace W3
 
             for (var i = 0; i < v.pkM(); i++)
             {
-                if (v.dke(i) != int.MaxValue)
+                if (v.Get(i) != int.MaxValue)
                 {
                     // For example extent 4 at index 3 scores 16+9=25; the smallest score wins,
                     // with later indices winning ties.
-                    var diff = v.dke(i) * v.dke(i) + i * i;
+                    var diff = v.Get(i) * v.Get(i) + i * i;
                     if (diff <= minDiff)
                     {
                         minDiff = diff;
-                        bestHeight = v.dke(i);
+                        bestHeight = v.Get(i);
                         bestRows = i;
                     }
                 }
@@ -643,7 +643,7 @@ namespace W3
             values[idx] = value;
         }
 
-        public int dke(int idx)
+        public int Get(int idx)
         {
             // Reading past the end returns the last value, so extents stay constant beyond the
             // measured range; for example size 3 and index 7 return values[2].
