@@ -164,7 +164,7 @@ namespace W3 {
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
         ExtentTable table = context.Leftwards(child);
-        for (int i = 0; i < table.pkM(); i++) {
+        for (int i = 0; i < table.Count(); i++) {
           minimum = System.Math.Min(minimum, table.Get(i));
         }
 

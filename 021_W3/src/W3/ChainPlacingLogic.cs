@@ -52,7 +52,7 @@ namespace W3 {
 			var childH = childrenHeights[0];
 			// The loop begins at the larger of the root width and the last entry of the first
 			// child's width profile.
-			int offset = Math.Max(halfW, childW.Get(childW.pkM() - 1));
+			int offset = Math.Max(halfW, childW.Get(childW.Count() - 1));
 			// Entries equal to int.MaxValue are treated as unbounded and skipped, and if every
 			// entry is unbounded the result is 0.
 			int min = FirstFiniteValue(childW);
@@ -83,7 +83,7 @@ namespace W3 {
 		/// </summary>
 		private static int FirstFiniteValue([NotNull] ExtentTable shape) {
 			int w = 0;
-			for (int i = 0; i < shape.pkM(); i++) {
+			for (int i = 0; i < shape.Count(); i++) {
 				if (shape.Get(i) != int.MaxValue) {
 					w = Math.Max(w, shape.Get(i));
 					break;

@@ -51,12 +51,12 @@ namespace W3
     /// </summary>
     protected void nNo0(int height, int width, ExtentTable heightDomain, ExtentTable widthDomain, ExtentTable[] arrangementDomains)
     {
-      if (width >= 0 && width < widthDomain.pkM() && height < widthDomain.Get(width))
+      if (width >= 0 && width < widthDomain.Count() && height < widthDomain.Get(width))
       {
         widthDomain.Set(width, height);
         arrangementDomains[C9T].Set(width, (int)yNoZ());
       }
-      if (height >= 0 && height < heightDomain.pkM() && width < heightDomain.Get(height))
+      if (height >= 0 && height < heightDomain.Count() && width < heightDomain.Get(height))
       {
         heightDomain.Set(height, width);
         arrangementDomains[o9v].Set(height, (int)yNoZ());

@@ -301,7 +301,7 @@ namespace W3 {
 		internal int GetMaximalHeight(Node node) {
       ExtentTable ctc = GetCtcNData(node).A;
       //return the first set cell of the array
-      for (int i = 0; i < ctc.pkM(); i++) {
+      for (int i = 0; i < ctc.Count(); i++) {
         if (ctc.Get(i) != int.MaxValue) {
           return ctc.Get(i);
         }
@@ -312,7 +312,7 @@ namespace W3 {
 		internal int GetMaximalWidth(Node node) {
       var ctc = GetCtcNData(node).L;
       //return the first set cell of the array
-      for (int i = 0; i < ctc.pkM(); i++) {
+      for (int i = 0; i < ctc.Count(); i++) {
         if (ctc.Get(i) != int.MaxValue) {
           return ctc.Get(i);
         }

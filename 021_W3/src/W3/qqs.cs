@@ -363,21 +363,21 @@ namespace W3
         {
             // Every slot starts at int.MaxValue so that each strategy can keep the minimum it
             // finds, and slots no strategy fills stay recognisable as unused.
-            for (int i = 0; i < v1.pkM(); i++)
+            for (int i = 0; i < v1.Count(); i++)
             {
                 v1.Set(i, int.MaxValue);
             }
-            for (int i = 0; i < v2.pkM(); i++)
+            for (int i = 0; i < v2.Count(); i++)
             {
                 v2.Set(i, int.MaxValue);
             }
-            var hArea = new ExtentTable(v2.pkM());
-            var vArea = new ExtentTable(v1.pkM());
-            for (var i = 0; i < hArea.pkM(); i++)
+            var hArea = new ExtentTable(v2.Count());
+            var vArea = new ExtentTable(v1.Count());
+            for (var i = 0; i < hArea.Count(); i++)
             {
                 hArea.Set(i, int.MaxValue);
             }
-            for (var i = 0; i < vArea.pkM(); i++)
+            for (var i = 0; i < vArea.Count(); i++)
             {
                 vArea.Set(i, int.MaxValue);
             }
@@ -413,7 +413,7 @@ namespace W3
             var minDiff = double.MaxValue;
 
             var lastRows = int.MaxValue;
-            for (var i = 0; i < v.pkM(); i++)
+            for (var i = 0; i < v.Count(); i++)
             {
                 var currentHeight = v.Get(i);
                 // If there are less than i nodes, the height for i + 1 nodes
@@ -448,7 +448,7 @@ namespace W3
 
             var lastHeight = int.MaxValue;
             // Starts at 1, so a width of 0 is never tried.
-            for (var i = 1; i < v.pkM(); i++)
+            for (var i = 1; i < v.Count(); i++)
             {
                 var currentHeight = v.Get(i);
                 // If there are less than i nodes, the height for i + 1 nodes
@@ -477,7 +477,7 @@ namespace W3
             var bestHeight = 1;
             var minDiff = double.MaxValue;
 
-            for (var i = 0; i < v.pkM(); i++)
+            for (var i = 0; i < v.Count(); i++)
             {
                 if (v.Get(i) != int.MaxValue)
                 {
@@ -520,19 +520,19 @@ namespace W3
                 var height = (int)size.Height;
                 // Each leaf has a single slot: its width, its height, and a count of 1 in both
                 // area arrays.
-                for (var i = 0; i < vertical.pkM(); i++)
+                for (var i = 0; i < vertical.Count(); i++)
                 {
                     vertical.Set(i, width);
                 }
-                for (var i = 0; i < horizontal.pkM(); i++)
+                for (var i = 0; i < horizontal.Count(); i++)
                 {
                     horizontal.Set(i, height);
                 }
-                for (var i = 0; i < vertPos.pkM(); i++)
+                for (var i = 0; i < vertPos.Count(); i++)
                 {
                     vertPos.Set(i, 1);
                 }
-                for (var i = 0; i < horPos.pkM(); i++)
+                for (var i = 0; i < horPos.Count(); i++)
                 {
                     horPos.Set(i, 1);
                 }
@@ -647,14 +647,14 @@ namespace W3
         {
             // Reading past the end returns the last value, so extents stay constant beyond the
             // measured range; for example size 3 and index 7 return values[2].
-            if (idx > pkM() - 1)
+            if (idx > Count() - 1)
             {
-                return values[pkM() - 1];
+                return values[Count() - 1];
             }
             return values[idx];
         }
 
-        public int pkM()
+        public int Count()
         {
             return count;
         }
