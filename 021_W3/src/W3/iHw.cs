@@ -235,7 +235,7 @@ namespace W3 {
 		/// </summary>
 		internal class EdgeSubpath : SweepLineObstacle {
 
-			internal double z5Ab;
+			internal double EdgeThickness;
 			internal double Q5Aa;
 			private double minX;
 			private double minY;
@@ -248,7 +248,7 @@ namespace W3 {
 
 			internal EdgeSubpath(Edge edge, double edgeThickness, double sideSegmentNodeMargin) {
 				this.edge = edge;
-				z5Ab = edgeThickness;
+				EdgeThickness = edgeThickness;
 				Q5Aa = sideSegmentNodeMargin;
 			}
 
@@ -292,7 +292,7 @@ namespace W3 {
 			}
 
 			public double I5AU() {
-				return this.z5Ab;
+				return this.EdgeThickness;
 			}
 
 			public double V5AH() {
@@ -373,7 +373,7 @@ namespace W3 {
 
 			internal double I5AQ(double otherThickness, double otherMargin, bool isAdjacent) {
 				double adjacent = isAdjacent ? Math.Max(0, Math.Max(Q5Aa, otherMargin) - 0.5) : 0;
-				return z5Ab * 0.5 + otherThickness * 0.5 + adjacent;
+				return EdgeThickness * 0.5 + otherThickness * 0.5 + adjacent;
 			}
 
 			public override int dNJr() {
@@ -1470,7 +1470,7 @@ namespace W3 {
 					}
 					// The moved segment is rebuilt in place so that its bounds and later obstacle
 					// tests use the new port location.
-					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.z5Ab, targetAtLayout.Q5Aa);
+					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.EdgeThickness, targetAtLayout.Q5Aa);
 					edges.RemoveAt(i--);
 				} else {
 					EdgeSubpath seg = arrived as EdgeSubpath;
