@@ -236,7 +236,7 @@ namespace W3 {
 		internal class EdgeSubpath : SweepLineObstacle {
 
 			internal double EdgeThickness;
-			internal double Q5Aa;
+			internal double SideSegmentNodeMargin;
 			private double minX;
 			private double minY;
 			private double maxX;
@@ -249,7 +249,7 @@ namespace W3 {
 			internal EdgeSubpath(Edge edge, double edgeThickness, double sideSegmentNodeMargin) {
 				this.edge = edge;
 				EdgeThickness = edgeThickness;
-				Q5Aa = sideSegmentNodeMargin;
+				SideSegmentNodeMargin = sideSegmentNodeMargin;
 			}
 
 			internal EdgeSubpath(Edge edge, PointD begin, PointD end, double edgeThickness,
@@ -296,7 +296,7 @@ namespace W3 {
 			}
 
 			public double V5AH() {
-				return this.Q5Aa;
+				return this.SideSegmentNodeMargin;
 			}
 
 			public override double pNJx() {
@@ -372,7 +372,7 @@ namespace W3 {
 			}
 
 			internal double I5AQ(double otherThickness, double otherMargin, bool isAdjacent) {
-				double adjacent = isAdjacent ? Math.Max(0, Math.Max(Q5Aa, otherMargin) - 0.5) : 0;
+				double adjacent = isAdjacent ? Math.Max(0, Math.Max(SideSegmentNodeMargin, otherMargin) - 0.5) : 0;
 				return EdgeThickness * 0.5 + otherThickness * 0.5 + adjacent;
 			}
 
@@ -1470,7 +1470,7 @@ namespace W3 {
 					}
 					// The moved segment is rebuilt in place so that its bounds and later obstacle
 					// tests use the new port location.
-					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.EdgeThickness, targetAtLayout.Q5Aa);
+					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.EdgeThickness, targetAtLayout.SideSegmentNodeMargin);
 					edges.RemoveAt(i--);
 				} else {
 					EdgeSubpath seg = arrived as EdgeSubpath;
