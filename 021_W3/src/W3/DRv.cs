@@ -38,7 +38,7 @@ namespace W3 {
     }
 
     internal class FaceCell {
-      internal PointD nXCv;
+      internal PointD Center;
       internal readonly IList<Dart> DXCU;
       internal readonly int eXCH;
         internal readonly int PXCK;
@@ -1541,7 +1541,7 @@ namespace W3 {
             sumY += p.Y;
             count += 2;
           }
-          cell.nXCv = new PointD(sumX / count, sumY / count);
+          cell.Center = new PointD(sumX / count, sumY / count);
         }
       }
     }
@@ -1567,7 +1567,7 @@ namespace W3 {
           Node dualNode = dualGraph.CreateNode(1, 1);
           cell.qXCb = dualNode;
           dualNodeToCell[dualNode.Index] = cell;
-          dualNode.Layout.SetCenter(cell.nXCv.X, cell.nXCv.Y);
+          dualNode.Layout.SetCenter(cell.Center.X, cell.Center.Y);
         }
       }
 
@@ -1667,7 +1667,7 @@ namespace W3 {
         // from the source end to the target end.
         e.ClearBends();
         for (int i = 0; i < path.S3H(); i++) {
-          PointD cntr = path.G39(i).nXCv;
+          PointD cntr = path.G39(i).Center;
           e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);
         }
       }
@@ -1754,7 +1754,7 @@ namespace W3 {
           FaceCell cell = enumerator.Current;
           // After layout, each cell center moves onto the grid line coordinates for its row and
           // column.
-          cell.nXCv = new PointD(xCoords[cell.PXCK], yCoords[cell.eXCH]);
+          cell.Center = new PointD(xCoords[cell.PXCK], yCoords[cell.eXCH]);
         }
       }
     }
