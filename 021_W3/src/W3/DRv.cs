@@ -39,7 +39,7 @@ namespace W3 {
 
     internal class FaceCell {
       internal PointD Center;
-      internal readonly IList<Dart> DXCU;
+      internal readonly IList<Dart> Darts;
       internal readonly int eXCH;
         internal readonly int PXCK;
         internal Node qXCb;
@@ -51,13 +51,13 @@ namespace W3 {
       internal FaceCell(IList<Dart> darts, int row, int column) {
         this.eXCH = row;
         this.PXCK = column;
-        this.DXCU = darts;
+        this.Darts = darts;
       }
 
       public YList<Edge> vXCT() {
         YList<Edge> edges = new YList<Edge>();
-        for (int i = 0; i < DXCU.Count; i++) {
-          Dart dart = DXCU[i];
+        for (int i = 0; i < Darts.Count; i++) {
+          Dart dart = Darts[i];
           edges.Add(dart.AssociatedEdge);
         }
         return edges;
@@ -66,8 +66,8 @@ namespace W3 {
       public override string ToString() {
         HashSet<Node> nodeSet = new HashSet<Node>();
         string result = string.Empty;
-        for (int i = 0; i < DXCU.Count; i++) {
-          Dart dart = DXCU[i];
+        for (int i = 0; i < Darts.Count; i++) {
+          Dart dart = Darts[i];
           Node n1 = dart.AssociatedEdge.Source;
           if (nodeSet.Add(n1)) {
             result += n1.Index
@@ -1074,7 +1074,7 @@ namespace W3 {
       // get the darts
       Dart[] originalDarts = embedding.GetDarts(e);
       // if it is a different face than the current one
-      if (originalDarts[0].Face != f.DXCU) {
+      if (originalDarts[0].Face != f.Darts) {
         return originalDarts[1];
       } else {
         return originalDarts[0];
@@ -1506,7 +1506,7 @@ namespace W3 {
     /// True if the faces are neighbors, false otherwise.
     /// </returns>
     private bool AreNeighbors(FaceCell af, FaceCell bf) {
-      IList<Dart> darts = af.DXCU;
+      IList<Dart> darts = af.Darts;
       for (int q = 0; q < darts.Count; q++) {
         Dart od = darts[q].OppositeDart;
         FaceCell face = dartToFace[od.Face];
