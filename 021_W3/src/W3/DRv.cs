@@ -40,7 +40,7 @@ namespace W3 {
     internal class FaceCell {
       internal PointD Center;
       internal readonly IList<Dart> Darts;
-      internal readonly int eXCH;
+      internal readonly int Row;
         internal readonly int PXCK;
         internal Node qXCb;
 
@@ -49,7 +49,7 @@ namespace W3 {
       /// node and the center are filled in later.
       /// </summary>
       internal FaceCell(IList<Dart> darts, int row, int column) {
-        this.eXCH = row;
+        this.Row = row;
         this.PXCK = column;
         this.Darts = darts;
       }
@@ -632,14 +632,14 @@ namespace W3 {
         // else, the edge is adjacent to more cells
         else {
           // if the path from the source node is horizontal
-          if (path.G39(1).eXCH == firstCell.eXCH) {
+          if (path.G39(1).Row == firstCell.Row) {
             data.HorizontalEdges.Add(e);
           } else {
             data.VerticalEdges.Add(e);
           }
 
           // if the path from the target node is horizontal
-          if (path.G39(path.S3H() - 2).eXCH == lastCell.eXCH) {
+          if (path.G39(path.S3H() - 2).Row == lastCell.Row) {
             dataLast.HorizontalEdges.Add(e);
           } else {
             dataLast.VerticalEdges.Add(e);
@@ -777,7 +777,7 @@ namespace W3 {
     }
 
     private int GetRow(Edge e) {
-      return dualNodeToCell[e.Source.Index].eXCH;
+      return dualNodeToCell[e.Source.Index].Row;
     }
 
     private int GetColumn(Edge e) {
@@ -793,7 +793,7 @@ namespace W3 {
       int sourceColumn = index2Column[node.Index];
 
       FaceCell dart = dualNodeToCell[targetNode.Index];
-      int targetRow = dart.eXCH;
+      int targetRow = dart.Row;
       int targetColumn = dart.PXCK;
 
       // Determine directions starting with above and going clockwise.
@@ -1701,7 +1701,7 @@ namespace W3 {
           // adjust edge source
           PointD coord = isHorizontal
                         ? new PointD(coordinates[dualNode.PXCK], originalEdge.Source.Layout.CenterY)
-                        : new PointD(originalEdge.Source.Layout.CenterX, coordinates[dualNode.eXCH]);
+                        : new PointD(originalEdge.Source.Layout.CenterX, coordinates[dualNode.Row]);
           // Inserted before the first bend, so the boundary bend lies between the source and the
           // first cell center.
           originalEdge.AddBend(coord.X, coord.Y, originalEdge.Bends.First, RelativePosition.Before);
@@ -1709,7 +1709,7 @@ namespace W3 {
           // adjust edge target
           PointD coord = isHorizontal
                         ? new PointD(coordinates[dualNode.PXCK], originalEdge.Target.Layout.CenterY)
-                        : new PointD(originalEdge.Target.Layout.CenterX, coordinates[dualNode.eXCH]);
+                        : new PointD(originalEdge.Target.Layout.CenterX, coordinates[dualNode.Row]);
 
 
           // Appended after the last bend, so the boundary bend lies between the last cell center
@@ -1754,7 +1754,7 @@ namespace W3 {
           FaceCell cell = enumerator.Current;
           // After layout, each cell center moves onto the grid line coordinates for its row and
           // column.
-          cell.Center = new PointD(xCoords[cell.PXCK], yCoords[cell.eXCH]);
+          cell.Center = new PointD(xCoords[cell.PXCK], yCoords[cell.Row]);
         }
       }
     }
