@@ -41,7 +41,7 @@ namespace W3 {
       internal PointD Center;
       internal readonly IList<Dart> Darts;
       internal readonly int Row;
-        internal readonly int PXCK;
+        internal readonly int Column;
         internal Node qXCb;
 
       /// <summary>
@@ -50,7 +50,7 @@ namespace W3 {
       /// </summary>
       internal FaceCell(IList<Dart> darts, int row, int column) {
         this.Row = row;
-        this.PXCK = column;
+        this.Column = column;
         this.Darts = darts;
       }
 
@@ -781,7 +781,7 @@ namespace W3 {
     }
 
     private int GetColumn(Edge e) {
-      return dualNodeToCell[e.Source.Index].PXCK;
+      return dualNodeToCell[e.Source.Index].Column;
     }
 
     private Edge[] GetBoundaryEdges(Edge s) {
@@ -794,7 +794,7 @@ namespace W3 {
 
       FaceCell dart = dualNodeToCell[targetNode.Index];
       int targetRow = dart.Row;
-      int targetColumn = dart.PXCK;
+      int targetColumn = dart.Column;
 
       // Determine directions starting with above and going clockwise.
       // Above the cell.
@@ -1700,7 +1700,7 @@ namespace W3 {
         if (sourceDual == dual.Source) {
           // adjust edge source
           PointD coord = isHorizontal
-                        ? new PointD(coordinates[dualNode.PXCK], originalEdge.Source.Layout.CenterY)
+                        ? new PointD(coordinates[dualNode.Column], originalEdge.Source.Layout.CenterY)
                         : new PointD(originalEdge.Source.Layout.CenterX, coordinates[dualNode.Row]);
           // Inserted before the first bend, so the boundary bend lies between the source and the
           // first cell center.
@@ -1708,7 +1708,7 @@ namespace W3 {
         } else if (targetDual == dual.Source) {
           // adjust edge target
           PointD coord = isHorizontal
-                        ? new PointD(coordinates[dualNode.PXCK], originalEdge.Target.Layout.CenterY)
+                        ? new PointD(coordinates[dualNode.Column], originalEdge.Target.Layout.CenterY)
                         : new PointD(originalEdge.Target.Layout.CenterX, coordinates[dualNode.Row]);
 
 
@@ -1754,7 +1754,7 @@ namespace W3 {
           FaceCell cell = enumerator.Current;
           // After layout, each cell center moves onto the grid line coordinates for its row and
           // column.
-          cell.Center = new PointD(xCoords[cell.PXCK], yCoords[cell.Row]);
+          cell.Center = new PointD(xCoords[cell.Column], yCoords[cell.Row]);
         }
       }
     }
