@@ -42,7 +42,7 @@ namespace W3 {
       internal readonly IList<Dart> Darts;
       internal readonly int Row;
         internal readonly int Column;
-        internal Node qXCb;
+        internal Node DualNode;
 
       /// <summary>
       /// Each cell has one row index, one column index and the darts that bound its face. The dual
@@ -664,7 +664,7 @@ namespace W3 {
           if (prevCell == null) {
             separatingEdge = GetDualEdge(e.Source, currCell);
           } else {
-            separatingEdge = GetConnectingEdge(prevCell.qXCb, currCell.qXCb);
+            separatingEdge = GetConnectingEdge(prevCell.DualNode, currCell.DualNode);
           }
           {
             ++edge2WayWidth[separatingEdge.Index];
@@ -692,7 +692,7 @@ namespace W3 {
       Node originalDualNode = BMd[node];
 
       // find an edge from the dual graph that corresponds to the need
-      Node nodePlanar = cell.qXCb;
+      Node nodePlanar = cell.DualNode;
       foreach (Edge e in originalDualNode.OutEdges) {
         if (e.Target == nodePlanar) {
           return e;
@@ -1565,7 +1565,7 @@ namespace W3 {
         for (int j = 0; j < cells[0].Length; j++) {
           FaceCell cell = cells[i][j];
           Node dualNode = dualGraph.CreateNode(1, 1);
-          cell.qXCb = dualNode;
+          cell.DualNode = dualNode;
           dualNodeToCell[dualNode.Index] = cell;
           dualNode.Layout.SetCenter(cell.Center.X, cell.Center.Y);
         }
@@ -1580,13 +1580,13 @@ namespace W3 {
       for (int i = 0; i < cells.Length; i++) {
         for (int j = 0; j < cells[0].Length; j++) {
           if (i + 1 < cells.Length) {
-            Edge rowEdge = dualGraph.CreateEdge(cells[i][j].qXCb, cells[i + 1][j].qXCb);
+            Edge rowEdge = dualGraph.CreateEdge(cells[i][j].DualNode, cells[i + 1][j].DualNode);
             // Vertical neighbors are tagged NOj and horizontal neighbors wOw. The tag is the only
             // way ComputeMaxWidths tells the directions apart.
             edgeTypes[rowEdge.Index] = sOD.NOj;
           }
           if (j + 1 < cells[0].Length) {
-            Edge columnEdge = dualGraph.CreateEdge(cells[i][j].qXCb, cells[i][j + 1].qXCb);
+            Edge columnEdge = dualGraph.CreateEdge(cells[i][j].DualNode, cells[i][j + 1].DualNode);
             edgeTypes[columnEdge.Index] = sOD.wOw;
           }
         }
@@ -1628,7 +1628,7 @@ namespace W3 {
       FaceCell cell = start ? path.G39(0) : path.G39(path.S3H() - 1);
 
       // find an edge from the dual graph that corresponds to the need
-      Node nodePlanar = cell.qXCb;
+      Node nodePlanar = cell.DualNode;
       Edge result = null;
       // An existing link from this node to the cell is reused, so shared boundaries accumulate on
       // a single dual edge.
