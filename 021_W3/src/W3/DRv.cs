@@ -54,7 +54,7 @@ namespace W3 {
         this.Darts = darts;
       }
 
-      public YList<Edge> vXCT() {
+      public YList<Edge> GetEdges() {
         YList<Edge> edges = new YList<Edge>();
         for (int i = 0; i < Darts.Count; i++) {
           Dart dart = Darts[i];
@@ -1156,7 +1156,7 @@ namespace W3 {
       PointD[] closestIntersection = new PointD[0];
 
       // determine the edges
-      foreach (Edge segmentsOfFace in face.vXCT()) {
+      foreach (Edge segmentsOfFace in face.GetEdges()) {
         // get points of the current edge
         PointD e1 = segmentsOfFace.Source.Layout.Center;
         PointD e2 = segmentsOfFace.Target.Layout.Center;
@@ -1532,7 +1532,7 @@ namespace W3 {
           double sumX = 0;
           double sumY = 0;
           double count = 0;
-          foreach (Edge e in cell.vXCT()) {
+          foreach (Edge e in cell.GetEdges()) {
             PointD p = e.Source.Layout.Center;
             sumX += p.X;
             sumY += p.Y;
