@@ -980,7 +980,7 @@ namespace W3
         }
 
         /// <summary>
-        /// This measures the current simulated positions with the SyWZ size plus margins. SNDM
+        /// This measures the current simulated positions with the CurrentSize size plus margins. SNDM
         /// measures the solver bounds instead. Shapes for which MNw8 is set are skipped in both.
         /// </summary>
         internal RectD fgml(ArrayList<IConstraintLayoutNode> shapes) {
@@ -994,10 +994,10 @@ namespace W3
                     if (shape.MNw8()) {
                         continue;
                     }
-                    minX = Math.Min(info.AydM - shape.SyWZ.Width / 2 - shape.qNwG(), minX);
-                    maxX = Math.Max(info.AydM + shape.SyWZ.Width / 2 + shape.HNwo(), maxX);
-                    minY = Math.Min(info.bydx - shape.SyWZ.Height / 2 - shape.FNwi(), minY);
-                    maxY = Math.Max(info.bydx + shape.SyWZ.Height / 2 + shape.ENwQ(), maxY);
+                    minX = Math.Min(info.AydM - shape.CurrentSize.Width / 2 - shape.qNwG(), minX);
+                    maxX = Math.Max(info.AydM + shape.CurrentSize.Width / 2 + shape.HNwo(), maxX);
+                    minY = Math.Min(info.bydx - shape.CurrentSize.Height / 2 - shape.FNwi(), minY);
+                    maxY = Math.Max(info.bydx + shape.CurrentSize.Height / 2 + shape.ENwQ(), maxY);
                 }
             }
             double width = maxX - minX;
@@ -1147,7 +1147,7 @@ namespace W3
                     IRectangle boxBounds = new MutableRectangle(box.sgu6.dy7N.X - padding.Left, box.sgu6.dy7N.Y - padding.Top, box.sgu6.dy7N.Width + padding.Left + padding.Right, box.sgu6.dy7N.Height + padding.Top + padding.Bottom);
                     RectangleOps.SetToUnion(bounds, boxBounds, bounds);
                 }
-                shape.SyWZ = new SizeD(bounds.Width, bounds.Height);
+                shape.CurrentSize = new SizeD(bounds.Width, bounds.Height);
                 info.RydP = bounds.Width;
                 info.VydO = bounds.Height;
                 info.AydM = bounds.X + info.RydP * 0.5;
@@ -1485,7 +1485,7 @@ namespace W3
         }
         internal class OrganicGraphNode : GraphNodeLayoutNodeBase {
             private readonly SizeD originalSize;
-            internal SizeD SyWZ;
+            internal SizeD CurrentSize;
             internal OrganicLayoutCore.OrganicNodeInfo vyWs;
             private readonly YList<PointD> recentPositions;
             private readonly RgLJ algorithm;
@@ -1496,7 +1496,7 @@ namespace W3
                 recentPositions = new YList<PointD>();
                 SizeD? size = algorithm.nodeSizes[node];
                 originalSize = size.HasValue ? size.GetValueOrDefault() : new SizeD(0, 0);
-                SyWZ = new SizeD(originalSize.Width, originalSize.Height);
+                CurrentSize = new SizeD(originalSize.Width, originalSize.Height);
                 MXu7 = ComputeMargins(node);
             }
 
@@ -1568,7 +1568,7 @@ namespace W3
                     double width = ConstraintCollectingStageBase.IXlx(bounds.Width, 10000.0);
                     double height = ConstraintCollectingStageBase.IXlx(bounds.Height, 10000.0);
                     if (!MNwa()) {
-                        SyWZ = new SizeD(width, height);
+                        CurrentSize = new SizeD(width, height);
                         vyWs.RydP = width;
                         vyWs.VydO = height;
                     }
