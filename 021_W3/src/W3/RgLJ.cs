@@ -830,7 +830,7 @@ namespace W3
                 OrganicGraphNode shape = (OrganicGraphNode) box.PguF().cNwn();
                 if (shape != null) {
                     InsetsD padding = shape.zNwM();
-                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.NodeInfo;
                     info.RydP = box.ugu4 + padding.Left + padding.Right;
                     info.VydO = box.fguz + padding.Top + padding.Bottom;
                     info.AydM = box.jgR7 - padding.Left + info.RydP / 2;
@@ -990,7 +990,7 @@ namespace W3
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
                 if (shapes.G39(i) is OrganicGraphNode shape) {
-                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.NodeInfo;
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1486,13 +1486,13 @@ namespace W3
         internal class OrganicGraphNode : GraphNodeLayoutNodeBase {
             private readonly SizeD originalSize;
             internal SizeD CurrentSize;
-            internal OrganicLayoutCore.OrganicNodeInfo vyWs;
+            internal OrganicLayoutCore.OrganicNodeInfo NodeInfo;
             private readonly YList<PointD> recentPositions;
             private readonly RgLJ algorithm;
             private double lastDirection = double.NaN;
             internal OrganicGraphNode(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
                 algorithm = owner;
-                vyWs = info;
+                NodeInfo = info;
                 recentPositions = new YList<PointD>();
                 SizeD? size = algorithm.nodeSizes[node];
                 originalSize = size.HasValue ? size.GetValueOrDefault() : new SizeD(0, 0);
@@ -1515,11 +1515,11 @@ namespace W3
             }
 
             public override bool PNwR() {
-                return vyWs.eydn.dgLx;
+                return NodeInfo.eydn.dgLx;
             }
 
             public override bool ONwe() {
-                return vyWs.gydm();
+                return NodeInfo.gydm();
             }
 
             /// <summary>
@@ -1531,14 +1531,14 @@ namespace W3
             public override RectD CNwD() {
                 if (TXu2 == null) {
                     if (!xXlz() || MNwa()) {
-                        TXu2 = new RectD(vyWs.AydM - originalSize.Width / 2, vyWs.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
+                        TXu2 = new RectD(NodeInfo.AydM - originalSize.Width / 2, NodeInfo.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
                     } else {
                         RectD content = algorithm.fgml(tNwv());
                         InsetsD padding = zNwM();
-                        double width = Math.Max(vyWs.RydP, content.Width + padding.Left + padding.Right);
-                        double height = Math.Max(vyWs.VydO, content.Height + padding.Top + padding.Bottom);
+                        double width = Math.Max(NodeInfo.RydP, content.Width + padding.Left + padding.Right);
+                        double height = Math.Max(NodeInfo.VydO, content.Height + padding.Top + padding.Bottom);
                         if (pNwK()) {
-                            TXu2 = new RectD(vyWs.AydM - width / 2, vyWs.bydx - height / 2, width, height);
+                            TXu2 = new RectD(NodeInfo.AydM - width / 2, NodeInfo.bydx - height / 2, width, height);
                         } else {
                             TXu2 = new RectD(content.X - padding.Left, content.Y - padding.Top, width, height);
                         }
@@ -1552,33 +1552,33 @@ namespace W3
             /// movement. Coordinates and sizes pass through IXlx with 10000.
             /// </summary>
             public override void CNwj(RectD bounds) {
-                OrganicLayoutCore.Vector3D movement = vyWs.eydn.ggLP;
+                OrganicLayoutCore.Vector3D movement = NodeInfo.eydn.ggLP;
                 movement.Vyd7 = 0;
                 movement.KydX = 0;
                 if (!xXlz() || MNwa()) {
                     double centerX = bounds.X + bounds.Width / 2;
                     double centerY = bounds.Y + bounds.Height / 2;
                     if (!pNwK() && !MNwa()) {
-                        movement.Vyd7 = centerX - vyWs.AydM;
-                        movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
-                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
+                        movement.Vyd7 = centerX - NodeInfo.AydM;
+                        movement.KydX = centerY - NodeInfo.bydx;
+                        NodeInfo.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        NodeInfo.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 } else {
                     double width = ConstraintCollectingStageBase.IXlx(bounds.Width, 10000.0);
                     double height = ConstraintCollectingStageBase.IXlx(bounds.Height, 10000.0);
                     if (!MNwa()) {
                         CurrentSize = new SizeD(width, height);
-                        vyWs.RydP = width;
-                        vyWs.VydO = height;
+                        NodeInfo.RydP = width;
+                        NodeInfo.VydO = height;
                     }
                     if (!pNwK()) {
                         double centerX = bounds.X + width / 2;
                         double centerY = bounds.Y + height / 2;
-                        movement.Vyd7 = centerX - vyWs.AydM;
-                        movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
-                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
+                        movement.Vyd7 = centerX - NodeInfo.AydM;
+                        movement.KydX = centerY - NodeInfo.bydx;
+                        NodeInfo.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        NodeInfo.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 }
             }
@@ -1587,7 +1587,7 @@ namespace W3
             /// Only the last three positions are kept, which is exactly what FyW0 needs.
             /// </summary>
             internal void NyWf() {
-                recentPositions.Add(new PointD(vyWs.AydM, vyWs.bydx));
+                recentPositions.Add(new PointD(NodeInfo.AydM, NodeInfo.bydx));
                 if (recentPositions.Count > 3) {
                     recentPositions.Pop();
                 }
@@ -1596,9 +1596,9 @@ namespace W3
             // adapts the temperature to the direction changes of the last movements
             internal void FyW0() {
                 double minTemperature = 0.1;
-                if (vyWs.eydn.dgLx) {
-                  vyWs.Jydv = 0.0;
-                  vyWs.LydU = 0.0;
+                if (NodeInfo.eydn.dgLx) {
+                  NodeInfo.Jydv = 0.0;
+                  NodeInfo.LydU = 0.0;
                 }
                 if (recentPositions.Count != 3) {
                     return;
@@ -1615,16 +1615,16 @@ namespace W3
                 // A norm of zero means the node stood still, so no adjustment is made. The
                 // direction is still stored.
                 if (!Double.IsNaN(lastDirection) && norm > 0) {
-                    double temperature = vyWs.Hyde;
+                    double temperature = NodeInfo.Hyde;
                     if (direction * lastDirection > 0) {
                         temperature += 0.4 * direction;
                     } else {
                         temperature += 0.2 * direction;
                     }
-                    temperature = Math.Max(minTemperature, Math.Min(temperature, vyWs.Hyde));
-                    vyWs.Jydv += temperature - vyWs.Hyde;
-                    vyWs.LydU += (temperature - vyWs.Hyde) * (temperature - vyWs.Hyde);
-                    vyWs.Hyde = temperature;
+                    temperature = Math.Max(minTemperature, Math.Min(temperature, NodeInfo.Hyde));
+                    NodeInfo.Jydv += temperature - NodeInfo.Hyde;
+                    NodeInfo.LydU += (temperature - NodeInfo.Hyde) * (temperature - NodeInfo.Hyde);
+                    NodeInfo.Hyde = temperature;
                 }
                 lastDirection = direction;
             }

@@ -127,7 +127,7 @@ namespace W3
       {
         RgLJ.OrganicGraphNode point = points.G39(i);
 
-        OrganicLayoutCore.OrganicNodeInfo node = point.vyWs;
+        OrganicLayoutCore.OrganicNodeInfo node = point.NodeInfo;
         if (!(node.RydS) && !(node.eydn.dgLx))
         {
           int dummyX = node.eydn.FgLe;
@@ -139,24 +139,24 @@ namespace W3
             // A waypoint in cell row r marks the upper side of boundary r+1 and the lower side of
             // boundary r, which is why the arrays hold count+1 slots. For example, row 1 writes
             // rowUpper[2] and rowLower[1].
-            var upperRowNode = rowUpper[dummyY + 1] != null ? rowUpper[dummyY + 1].vyWs : null;
+            var upperRowNode = rowUpper[dummyY + 1] != null ? rowUpper[dummyY + 1].NodeInfo : null;
             // Extents are compared, not centers: AydM 10 with RydP 4 gives an upper edge of 12 and
             // a lower edge of 8.
             if (upperRowNode == null || upperRowNode.AydM + upperRowNode.RydP * 0.5 < node.AydM + node.RydP * 0.5)
             {
               rowUpper[dummyY + 1] = point;
             }
-            var lowerRowNode = rowLower[dummyY] != null ? rowLower[dummyY].vyWs : null;
+            var lowerRowNode = rowLower[dummyY] != null ? rowLower[dummyY].NodeInfo : null;
             if (lowerRowNode == null || lowerRowNode.AydM - lowerRowNode.RydP * 0.5 > node.AydM - node.RydP * 0.5)
             {
               rowLower[dummyY] = point;
             }
-            var upperColumnNode = columnUpper[dummyX + 1] != null ? columnUpper[dummyX + 1].vyWs : null;
+            var upperColumnNode = columnUpper[dummyX + 1] != null ? columnUpper[dummyX + 1].NodeInfo : null;
             if (upperColumnNode == null || upperColumnNode.bydx + upperColumnNode.VydO * 0.5 < node.bydx + node.VydO * 0.5)
             {
               columnUpper[dummyX + 1] = point;
             }
-            var lowerColumnNode = columnLower[dummyX] != null ? columnLower[dummyX].vyWs : null;
+            var lowerColumnNode = columnLower[dummyX] != null ? columnLower[dummyX].NodeInfo : null;
             if (lowerColumnNode == null || lowerColumnNode.bydx - lowerColumnNode.VydO * 0.5 > node.bydx - node.VydO * 0.5)
             {
               columnLower[dummyX] = point;
@@ -212,18 +212,18 @@ namespace W3
         RgLJ.OrganicGraphNode node = waypoints[i];
         if (lastNode != null && node != null)
         {
-          var currentY = node.vyWs.AydM;
-          var lastY = lastNode.vyWs.AydM;
+          var currentY = node.NodeInfo.AydM;
+          var lastY = lastNode.NodeInfo.AydM;
           // When the flag is true only the vertical extents (AydM, RydP) are compared; otherwise
           // only the horizontal ones (bydx, VydO).
-          if (isColumn && currentY - node.vyWs.RydP / 2.0 < lastY + lastNode.vyWs.RydP / 2.0)
+          if (isColumn && currentY - node.NodeInfo.RydP / 2.0 < lastY + lastNode.NodeInfo.RydP / 2.0)
           {
             return false;
           }
-          var currentX = node.vyWs.bydx;
-          var lastX = lastNode.vyWs.bydx;
+          var currentX = node.NodeInfo.bydx;
+          var lastX = lastNode.NodeInfo.bydx;
 
-          if (!isColumn && currentX - node.vyWs.VydO / 2.0 < lastX + lastNode.vyWs.VydO / 2.0)
+          if (!isColumn && currentX - node.NodeInfo.VydO / 2.0 < lastX + lastNode.NodeInfo.VydO / 2.0)
           {
             return false;
           }
