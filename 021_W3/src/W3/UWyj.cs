@@ -582,7 +582,7 @@ namespace W3
             for (int i = 0; i < segments.Length; i++)
             {
                 EdgeSegmentItem segment = segments[i];
-                LineSegment line = segment.U58X;
+                LineSegment line = segment.Segment;
                 // The first and last segments are exempt when the grid helper accepts their port
                 // end. Only horizontal or vertical segments are tested against the grid.
                 if ((i != 0 || !gridHelper.eWye(edge, graph, path, true)) && (i != segments.Length - 1 || !gridHelper.eWye(edge, graph, path, false)) && ((line.IsHorizontal(1e-08) && !IsOnGridY(line.FirstEndPoint)) || (line.IsVertical(1e-08) && !IsOnGridX(line.FirstEndPoint))))
@@ -1040,7 +1040,7 @@ namespace W3
         private static void RegisterKeptSegment(EdgeSegmentItem segment, IncrementalEdgeInfo info)
         {
             // Only segments longer than 30 are registered as kept with their direction.
-            if (segment.U58X.Length() > 30.0)
+            if (segment.Segment.Length() > 30.0)
             {
                 info.jW5k(segment.y58d(), segment.o582());
             }
@@ -1568,7 +1568,7 @@ namespace W3
 
         internal bool pWNv(RectD bounds, EdgeSegmentItem segment)
         {
-            LineSegment line = segment.U58X;
+            LineSegment line = segment.Segment;
             return RectangleOps.Contains(bounds, line.FirstEndPoint) && RectangleOps.Contains(bounds, line.SecondEndPoint);
         }
 
@@ -1813,7 +1813,7 @@ namespace W3
 
         internal sealed class EdgeSegmentItem : IPlaneObject
         {
-            internal readonly LineSegment U58X;
+            internal readonly LineSegment Segment;
 
             private readonly Edge edge;
 
@@ -1831,7 +1831,7 @@ namespace W3
             {
                 this.edge = edge;
                 this.check = check;
-                U58X = segment;
+                Segment = segment;
                 c58N = index;
                 PointD start = segment.FirstEndPoint;
                 PointD end = segment.SecondEndPoint;
@@ -1847,7 +1847,7 @@ namespace W3
             internal EdgeSegmentItem(Edge edge, LineSegment segment, object tag)
             {
                 this.edge = edge;
-                U58X = segment;
+                Segment = segment;
                 L58L = tag;
                 // Structure segments keep exact bounds; only touching or overlapping pairs are
                 // reported.
@@ -1883,7 +1883,7 @@ namespace W3
 
             internal LineSegment k58W()
             {
-                return U58X;
+                return Segment;
             }
 
             /// <summary>
@@ -1891,8 +1891,8 @@ namespace W3
             /// </summary>
             internal zaldaNia.Layout.Direction o582()
             {
-                PointD start = U58X.FirstEndPoint;
-                PointD end = U58X.SecondEndPoint;
+                PointD start = Segment.FirstEndPoint;
+                PointD end = Segment.SecondEndPoint;
                 if (start.X < end.X && Math.Abs(start.Y - end.Y) < 0.51)
                 {
                     return zaldaNia.Layout.Direction.Right;
@@ -1914,7 +1914,7 @@ namespace W3
 
             internal bool c58g(EdgeSegmentItem other)
             {
-                return UWyj.nWNM(U58X) && UWyj.nWNM(other.U58X) || UWyj.fWNx(U58X) && UWyj.fWNx(other.U58X);
+                return UWyj.nWNM(Segment) && UWyj.nWNM(other.Segment) || UWyj.fWNx(Segment) && UWyj.fWNx(other.Segment);
             }
 
             internal bool E587(EdgeSegmentItem other)
@@ -2113,8 +2113,8 @@ namespace W3
                 {
                     return false;
                 }
-                LineSegment line1 = segment1.U58X;
-                LineSegment line2 = segment2.U58X;
+                LineSegment line1 = segment1.Segment;
+                LineSegment line2 = segment2.Segment;
                 PointD? intersection = LineSegment.GetIntersection(line1, line2, 1E-08);
                 if (!intersection.HasValue)
                 {
