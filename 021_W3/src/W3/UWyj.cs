@@ -1819,7 +1819,7 @@ namespace W3
 
             private readonly bool check;
 
-            internal int c58N;
+            internal int Index;
 
             internal object L58L;
 
@@ -1832,7 +1832,7 @@ namespace W3
                 this.edge = edge;
                 this.check = check;
                 Segment = segment;
-                c58N = index;
+                Index = index;
                 PointD start = segment.FirstEndPoint;
                 PointD end = segment.SecondEndPoint;
                 // Bounds are inflated by the minimum edge distance so that the sweep also reports
@@ -1876,7 +1876,7 @@ namespace W3
 
             internal int y58d()
             {
-                return c58N;
+                return Index;
             }
 
             public RectD Bounds => bounds;
@@ -2104,7 +2104,7 @@ namespace W3
             {
                 // Consecutive segments share an end point, so they can never count as a self
                 // crossing.
-                return Math.Abs(segment1.c58N - segment2.c58N) <= 1;
+                return Math.Abs(segment1.Index - segment2.Index) <= 1;
             }
 
             private bool SelfCrosses(EdgeSegmentItem segment1, EdgeSegmentItem segment2)
