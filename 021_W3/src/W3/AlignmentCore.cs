@@ -800,7 +800,7 @@ namespace W3
 			ApplyEdgeDistanceConstraints(layouter, h, v, null);
 		}
 
-		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> h, ArrayList<LaneAssigner.Lane> v, DRv edgeRouter)
+		internal void ApplyEdgeDistanceConstraints(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> h, ArrayList<LaneAssigner.Lane> v, RowColumnEdgeRouter edgeRouter)
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines

@@ -54,7 +54,7 @@ namespace W3 {
 			}
 			return list;
 		}
-		private DRv.DenseRowsAndColumns CreateRoutingData(LaneAssigner.Result a) {
+		private RowColumnEdgeRouter.DenseRowsAndColumns CreateRoutingData(LaneAssigner.Result a) {
 			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
 			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
 			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
@@ -65,17 +65,17 @@ namespace W3 {
 				LaneAssigner.Lane d = a.xLanes.G39(j);
 				array2[j] = CollectNodes(d);
 			}
-			return new DRv.DenseRowsAndColumns(array, array2);
+			return new RowColumnEdgeRouter.DenseRowsAndColumns(array, array2);
 		}
-		private DRv CreateEdgeRouter(LaneAssigner.Result a) {
-			DRv router = new DRv();
+		private RowColumnEdgeRouter CreateEdgeRouter(LaneAssigner.Result a) {
+			RowColumnEdgeRouter router = new RowColumnEdgeRouter();
 			router.tRU(graph, CreateRoutingData(a));
 			return router;
 		}
 		private void ArrangeLines(LayoutGraph a, bool b, bool c) {
 			GroupAlignmentStage.ElementSet elements;
 			LaneAssigner.Result assignment;
-			DRv edgeRouter;
+			RowColumnEdgeRouter edgeRouter;
 			ConstraintLayouter solver;
 			// A single combined pass is used unless the policy is SnapXY without c. In that case Y
 			// is solved first and X second, because the vertical borders are built from the
@@ -590,7 +590,7 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, RowColumnEdgeRouter edgeRouter) {
 			if (c && cellInfo != null) {
 				ArrayList<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
 				ListOps.AddAll<IConstraintLayoutNode>(a, cells);

@@ -1,4 +1,4 @@
-// Data keys that W3/DRv.cs takes from the library's key registry.
+// Data keys that W3/RowColumnEdgeRouter.cs takes from the library's key registry.
 using System.Collections.Generic;
 using System.Linq;
 using System;

@@ -9,7 +9,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 
 namespace W3 {
-  internal sealed class DRv {
+  internal sealed class RowColumnEdgeRouter {
 
     /// <summary>
     /// This key holds a flag per edge: true for an edge along a row, false for an edge along a
@@ -87,7 +87,7 @@ namespace W3 {
     private readonly double padding = 10;
     private double spacing = 10;
 
-    public DRv() {
+    public RowColumnEdgeRouter() {
       edgePaths = zaldaNia.Utils.Mappers.CreateMapper<Edge, ArrayList<FaceCell>>();
       source2SharedBoundary = zaldaNia.Utils.Mappers.CreateMapper<Edge, BoundaryEdges>();
     }
