@@ -217,7 +217,7 @@ namespace W3
     }
   }
 
-  internal class E7ZC : HierarchicalLayoutEdgeContext
+  internal class CopiedEdgeContext : HierarchicalLayoutEdgeContext
   {
     private readonly bool isRecursive;
     private readonly bool originalReversed;
@@ -256,7 +256,7 @@ namespace W3
       }
     }
 
-    private E7ZC(Edge edge, HierarchicalLayoutEdgeContext context, bool recursive = false)
+    private CopiedEdgeContext(Edge edge, HierarchicalLayoutEdgeContext context, bool recursive = false)
         : base(edge, null)
     {
       // The reversal state at construction is kept separately, because ANj4 consults it later when
@@ -272,17 +272,17 @@ namespace W3
       CriticalEdgePriority = context.CriticalEdgePriority;
     }
 
-    public static E7ZC H7Z4(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext H7Z4(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      return new E7ZC(edge, context, false);
+      return new CopiedEdgeContext(edge, context, false);
     }
 
     /// <summary>
     /// This copies only the source-side port data. The target side stays at its defaults.
     /// </summary>
-    public static E7ZC U7Zz(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext U7Zz(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedSourcePortCandidate = context.SelectedSourcePortCandidate,
         SourcePortCandidates = context.SourcePortCandidates,
@@ -297,9 +297,9 @@ namespace W3
     /// <summary>
     /// This copies only the target-side port data.
     /// </summary>
-    public static E7ZC S7sd(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext S7sd(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedTargetPortCandidate = context.SelectedTargetPortCandidate,
         TargetPortCandidates = context.TargetPortCandidates,
@@ -311,9 +311,9 @@ namespace W3
       return result;
     }
 
-    public static E7ZC v7sW(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext v7sW(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, true)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, true)
       {
         SelectedSourcePortCandidate = context.SelectedSourcePortCandidate,
         SourcePortCandidates = context.SourcePortCandidates,
@@ -325,9 +325,9 @@ namespace W3
       return result;
     }
 
-    public static E7ZC V7s2(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext V7s2(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, true)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, true)
       {
         SelectedTargetPortCandidate = context.SelectedTargetPortCandidate,
         TargetPortCandidates = context.TargetPortCandidates,
@@ -343,9 +343,9 @@ namespace W3
     /// The context's target data becomes the new source, and the reversal flag is inverted to match
     /// the swapped direction.
     /// </summary>
-    public static E7ZC T7sg(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext T7sg(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedSourcePortCandidate = context.SelectedTargetPortCandidate,
         SourcePortCandidates = context.TargetPortCandidates,
@@ -361,9 +361,9 @@ namespace W3
     /// <summary>
     /// The context's source data becomes the new target, and the flag is inverted as well.
     /// </summary>
-    public static E7ZC r7s7(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext r7s7(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedTargetPortCandidate = context.SelectedSourcePortCandidate,
         TargetPortCandidates = context.SourcePortCandidates,

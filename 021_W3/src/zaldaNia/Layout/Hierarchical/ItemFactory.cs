@@ -796,17 +796,17 @@ namespace zaldaNia.Layout.Hierarchical
       {
         if (sourceEnd)
         {
-          subEdgeContext = W3.E7ZC.T7sg(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.CopiedEdgeContext.T7sg(oldEdge, oldEdgeContext);
           subEdge.SourcePortOffset = oldEdge.TargetPortOffset;
         }
         else if (targetEnd)
         {
-          subEdgeContext = W3.E7ZC.r7s7(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.CopiedEdgeContext.r7s7(oldEdge, oldEdgeContext);
           subEdge.TargetPortOffset = oldEdge.SourcePortOffset;
         }
         else
         {
-          var ctx = W3.E7ZC.H7Z4(oldEdge, oldEdgeContext);
+          var ctx = W3.CopiedEdgeContext.H7Z4(oldEdge, oldEdgeContext);
           ctx.SetReversed(true);
           subEdgeContext = ctx;
         }
@@ -815,12 +815,12 @@ namespace zaldaNia.Layout.Hierarchical
       {
         if (sourceEnd)
         {
-          subEdgeContext = W3.E7ZC.v7sW(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.CopiedEdgeContext.v7sW(oldEdge, oldEdgeContext);
           subEdge.SourcePortOffset = oldEdge.SourcePortOffset;
         }
         else if (targetEnd)
         {
-          subEdgeContext = W3.E7ZC.V7s2(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.CopiedEdgeContext.V7s2(oldEdge, oldEdgeContext);
           subEdge.TargetPortOffset = oldEdge.TargetPortOffset;
         }
         else
@@ -830,17 +830,17 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else if (sourceEnd)
       {
-        subEdgeContext = W3.E7ZC.U7Zz(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.CopiedEdgeContext.U7Zz(oldEdge, oldEdgeContext);
         subEdge.SourcePortOffset = oldEdge.SourcePortOffset;
       }
       else if (targetEnd)
       {
-        subEdgeContext = W3.E7ZC.S7sd(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.CopiedEdgeContext.S7sd(oldEdge, oldEdgeContext);
         subEdge.TargetPortOffset = oldEdge.TargetPortOffset;
       }
       else
       {
-        subEdgeContext = W3.E7ZC.H7Z4(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.CopiedEdgeContext.H7Z4(oldEdge, oldEdgeContext);
       }
       edgeContexts[subEdge] = subEdgeContext;
       return subEdge;
@@ -901,7 +901,7 @@ namespace zaldaNia.Layout.Hierarchical
         proxyEdge.SourcePortOffset = edge.SourcePortOffset;
         edge.SourcePortOffset = PointD.Origin;
         layoutGraph.ChangeEdge(edge, proxy, edge.Target);
-        proxyEdgeContext = W3.E7ZC.U7Zz(edge, context.GetEdgeContext(edge));
+        proxyEdgeContext = W3.CopiedEdgeContext.U7Zz(edge, context.GetEdgeContext(edge));
       }
       else
       {
@@ -909,7 +909,7 @@ namespace zaldaNia.Layout.Hierarchical
         proxyEdge.TargetPortOffset = edge.TargetPortOffset;
         edge.TargetPortOffset = PointD.Origin;
         layoutGraph.ChangeEdge(edge, edge.Source, proxy);
-        proxyEdgeContext = W3.E7ZC.S7sd(edge, context.GetEdgeContext(edge));
+        proxyEdgeContext = W3.CopiedEdgeContext.S7sd(edge, context.GetEdgeContext(edge));
       }
       edgeContexts[proxyEdge] = proxyEdgeContext;
       CreateSameLayerProxyNodeContext(atSource, proxy, edge, toProxy);
@@ -1051,7 +1051,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       var firstEdge = layoutGraph.CreateEdge(edge.Source, node);
       firstEdge.SourcePortOffset = edge.SourcePortOffset;
-      HierarchicalLayoutEdgeContext edgeContext2 = W3.E7ZC.U7Zz(edge, edgeContext1);
+      HierarchicalLayoutEdgeContext edgeContext2 = W3.CopiedEdgeContext.U7Zz(edge, edgeContext1);
       if (labelCandidates != null)
       {
         labelCandidates[firstEdge] = labels1.ToArray();
@@ -1060,7 +1060,7 @@ namespace zaldaNia.Layout.Hierarchical
       
       var secondEdge = layoutGraph.CreateEdge(node, edge.Target);
       secondEdge.TargetPortOffset = edge.TargetPortOffset;
-      edgeContext2 = W3.E7ZC.S7sd(edge, edgeContext1);
+      edgeContext2 = W3.CopiedEdgeContext.S7sd(edge, edgeContext1);
       if (labelCandidates != null)
       {
         labelCandidates[secondEdge] = labels2.ToArray();
