@@ -272,7 +272,7 @@ namespace W3
       CriticalEdgePriority = context.CriticalEdgePriority;
     }
 
-    public static CopiedEdgeContext H7Z4(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext CopyOf(Edge edge, HierarchicalLayoutEdgeContext context)
     {
       return new CopiedEdgeContext(edge, context, false);
     }

@@ -806,7 +806,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         else
         {
-          var ctx = W3.CopiedEdgeContext.H7Z4(oldEdge, oldEdgeContext);
+          var ctx = W3.CopiedEdgeContext.CopyOf(oldEdge, oldEdgeContext);
           ctx.SetReversed(true);
           subEdgeContext = ctx;
         }
@@ -840,7 +840,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else
       {
-        subEdgeContext = W3.CopiedEdgeContext.H7Z4(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.CopiedEdgeContext.CopyOf(oldEdge, oldEdgeContext);
       }
       edgeContexts[subEdge] = subEdgeContext;
       return subEdge;
