@@ -280,7 +280,7 @@ namespace W3
     /// <summary>
     /// This copies only the source-side port data. The target side stays at its defaults.
     /// </summary>
-    public static CopiedEdgeContext U7Zz(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext CopyWithSourcePorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
       CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {

@@ -830,7 +830,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else if (sourceEnd)
       {
-        subEdgeContext = W3.CopiedEdgeContext.U7Zz(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.CopiedEdgeContext.CopyWithSourcePorts(oldEdge, oldEdgeContext);
         subEdge.SourcePortOffset = oldEdge.SourcePortOffset;
       }
       else if (targetEnd)
@@ -901,7 +901,7 @@ namespace zaldaNia.Layout.Hierarchical
         proxyEdge.SourcePortOffset = edge.SourcePortOffset;
         edge.SourcePortOffset = PointD.Origin;
         layoutGraph.ChangeEdge(edge, proxy, edge.Target);
-        proxyEdgeContext = W3.CopiedEdgeContext.U7Zz(edge, context.GetEdgeContext(edge));
+        proxyEdgeContext = W3.CopiedEdgeContext.CopyWithSourcePorts(edge, context.GetEdgeContext(edge));
       }
       else
       {
@@ -1051,7 +1051,7 @@ namespace zaldaNia.Layout.Hierarchical
 
       var firstEdge = layoutGraph.CreateEdge(edge.Source, node);
       firstEdge.SourcePortOffset = edge.SourcePortOffset;
-      HierarchicalLayoutEdgeContext edgeContext2 = W3.CopiedEdgeContext.U7Zz(edge, edgeContext1);
+      HierarchicalLayoutEdgeContext edgeContext2 = W3.CopiedEdgeContext.CopyWithSourcePorts(edge, edgeContext1);
       if (labelCandidates != null)
       {
         labelCandidates[firstEdge] = labels1.ToArray();
