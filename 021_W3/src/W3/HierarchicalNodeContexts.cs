@@ -297,7 +297,7 @@ namespace W3
     /// <summary>
     /// This copies only the target-side port data.
     /// </summary>
-    public static CopiedEdgeContext S7sd(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext CopyWithTargetPorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
       CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {

@@ -835,7 +835,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else if (targetEnd)
       {
-        subEdgeContext = W3.CopiedEdgeContext.S7sd(oldEdge, oldEdgeContext);
+        subEdgeContext = W3.CopiedEdgeContext.CopyWithTargetPorts(oldEdge, oldEdgeContext);
         subEdge.TargetPortOffset = oldEdge.TargetPortOffset;
       }
       else
@@ -909,7 +909,7 @@ namespace zaldaNia.Layout.Hierarchical
         proxyEdge.TargetPortOffset = edge.TargetPortOffset;
         edge.TargetPortOffset = PointD.Origin;
         layoutGraph.ChangeEdge(edge, edge.Source, proxy);
-        proxyEdgeContext = W3.CopiedEdgeContext.S7sd(edge, context.GetEdgeContext(edge));
+        proxyEdgeContext = W3.CopiedEdgeContext.CopyWithTargetPorts(edge, context.GetEdgeContext(edge));
       }
       edgeContexts[proxyEdge] = proxyEdgeContext;
       CreateSameLayerProxyNodeContext(atSource, proxy, edge, toProxy);
@@ -1060,7 +1060,7 @@ namespace zaldaNia.Layout.Hierarchical
       
       var secondEdge = layoutGraph.CreateEdge(node, edge.Target);
       secondEdge.TargetPortOffset = edge.TargetPortOffset;
-      edgeContext2 = W3.CopiedEdgeContext.S7sd(edge, edgeContext1);
+      edgeContext2 = W3.CopiedEdgeContext.CopyWithTargetPorts(edge, edgeContext1);
       if (labelCandidates != null)
       {
         labelCandidates[secondEdge] = labels2.ToArray();
