@@ -311,7 +311,7 @@ namespace W3
       return result;
     }
 
-    public static CopiedEdgeContext v7sW(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext RecursiveCopyWithSourcePorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
       CopiedEdgeContext result = new CopiedEdgeContext(edge, context, true)
       {

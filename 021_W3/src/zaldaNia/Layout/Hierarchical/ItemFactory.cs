@@ -815,7 +815,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         if (sourceEnd)
         {
-          subEdgeContext = W3.CopiedEdgeContext.v7sW(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.CopiedEdgeContext.RecursiveCopyWithSourcePorts(oldEdge, oldEdgeContext);
           subEdge.SourcePortOffset = oldEdge.SourcePortOffset;
         }
         else if (targetEnd)
