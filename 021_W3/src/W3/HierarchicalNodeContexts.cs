@@ -325,7 +325,7 @@ namespace W3
       return result;
     }
 
-    public static CopiedEdgeContext V7s2(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext RecursiveCopyWithTargetPorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
       CopiedEdgeContext result = new CopiedEdgeContext(edge, context, true)
       {

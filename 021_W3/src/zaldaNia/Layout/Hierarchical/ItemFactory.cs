@@ -820,7 +820,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
         else if (targetEnd)
         {
-          subEdgeContext = W3.CopiedEdgeContext.V7s2(oldEdge, oldEdgeContext);
+          subEdgeContext = W3.CopiedEdgeContext.RecursiveCopyWithTargetPorts(oldEdge, oldEdgeContext);
           subEdge.TargetPortOffset = oldEdge.TargetPortOffset;
         }
         else
