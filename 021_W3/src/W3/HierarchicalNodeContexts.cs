@@ -55,9 +55,9 @@ namespace W3
     }
   }
 
-  internal sealed class S7Zb : i7Z0
+  internal sealed class GroupBorderNodeContext : i7Z0
   {
-    internal S7Zb(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
+    internal GroupBorderNodeContext(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
         : base(null, column)
     {
       PortConstraint = CreateInsets(insets, type);

@@ -1566,7 +1566,7 @@ namespace zaldaNia.Layout.Hierarchical
           column = stripeDescriptor.GetLastColumn(groupNode);
           break;
       }
-      HierarchicalLayoutNodeContext borderContext = new W3.S7Zb(column, groupNode, layer, type,
+      HierarchicalLayoutNodeContext borderContext = new W3.GroupBorderNodeContext(column, groupNode, layer, type,
                                                               GetNodeMargin(groupNode));
       nodeContexts[node] = borderContext;
       stripeDescriptor.GetGroupData(groupNode).r71y(node);
