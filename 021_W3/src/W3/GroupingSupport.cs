@@ -2415,7 +2415,7 @@ namespace W3
 								Node borderNode = left ? this.FindGroupBegin(groupNode, groupLayer, context) : this.FindGroupEnd(groupNode, groupLayer, context);
 								HierarchicalLayoutNodeContext borderContext = context.GetNodeContext(borderNode);
 								ItemFactory.RegisterSameLayerEdge(sameLayerEdge, borderContext);
-								((i7Z0)nodeContext).R7ZZ(edgeCell);
+								((EdgeListNodeContext)nodeContext).R7ZZ(edgeCell);
 								this.edgeReconnections.Add(new GroupingSupport.EdgeReconnection(this, sameLayerEdge, node, borderNode));
 								if (sameLayerEdge.Source == node)
 								{
@@ -2520,7 +2520,7 @@ namespace W3
 					{
 						continue;
 					}
-					i7Z0 proxyContext = (i7Z0)nodeContext;
+					EdgeListNodeContext proxyContext = (EdgeListNodeContext)nodeContext;
 					GroupTreeNode group = this.GetGroupData(proxyContext.GroupNode);
 					Edge edge = edgeCell.Info;
 					HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);

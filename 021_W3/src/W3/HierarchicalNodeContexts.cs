@@ -55,7 +55,7 @@ namespace W3
     }
   }
 
-  internal sealed class GroupBorderNodeContext : i7Z0
+  internal sealed class GroupBorderNodeContext : EdgeListNodeContext
   {
     internal GroupBorderNodeContext(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
         : base(null, column)
@@ -82,7 +82,7 @@ namespace W3
     }
   }
 
-  internal sealed class RegularNodeContext : i7Z0
+  internal sealed class RegularNodeContext : EdgeListNodeContext
   {
     private BorderLine[] borderLines;
 
@@ -132,7 +132,7 @@ namespace W3
 
   }
 
-  internal sealed class RecursiveEdgeBendNodeContext : i7Z0
+  internal sealed class RecursiveEdgeBendNodeContext : EdgeListNodeContext
   {
     private BendType associatedData;
 
@@ -153,7 +153,7 @@ namespace W3
     }
   }
 
-  internal sealed class SameLayerCenterNodeContext : i7Z0
+  internal sealed class SameLayerCenterNodeContext : EdgeListNodeContext
   {
     internal SameLayerCenterNodeContext(Edge edge, LayoutGrid.Column column) : base(null, column)
     {
@@ -163,11 +163,11 @@ namespace W3
     }
   }
 
-  internal abstract class i7Z0 : HierarchicalLayoutNodeContext
+  internal abstract class EdgeListNodeContext : HierarchicalLayoutNodeContext
   {
     internal YList<Edge> U7ZB;
 
-    internal i7Z0(HierarchicalLayoutNodeDescriptor nld, LayoutGrid.Column column) : base(nld, column)
+    internal EdgeListNodeContext(HierarchicalLayoutNodeDescriptor nld, LayoutGrid.Column column) : base(nld, column)
     {
     }
 
@@ -209,7 +209,7 @@ namespace W3
     /// The result is a same-layer center node whose type has been changed to a proxy for an edge at
     /// the group node.
     /// </summary>
-    internal static i7Z0 b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
+    internal static EdgeListNodeContext b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
     {
       SameLayerCenterNodeContext proxy = new SameLayerCenterNodeContext(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
       proxy.setLayer(layer);

@@ -499,7 +499,7 @@ namespace zaldaNia.Layout.Hierarchical
 
     internal static void RegisterSameLayerEdge(Edge edge, HierarchicalLayoutNodeContext ctx)
     {
-      var groupProxyContext = ctx as W3.i7Z0;
+      var groupProxyContext = ctx as W3.EdgeListNodeContext;
       if (groupProxyContext != null)
       {
         groupProxyContext.M7ZI(edge);
@@ -1445,7 +1445,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       Node node2 = layoutGraph.CreateNode();
       node2.Layout.SetSize(0d, 0d);
-      var proxyContext = W3.i7Z0.b7Z6(column, groupNode, layer, edge);
+      var proxyContext = W3.EdgeListNodeContext.b7Z6(column, groupNode, layer, edge);
       if (directContentConnector)
       {
         proxyContext.Type = HierarchicalLayoutNodeType.ProxyForContentEdgeAtGroup;
