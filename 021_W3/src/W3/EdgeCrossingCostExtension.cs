@@ -283,11 +283,11 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
     /// <summary>
     /// Store crossings for the current lane
     /// </summary>
-    public void MNiE(CellEntrance dstEntrance, PathSearchContext context, KWGH semaphoreStatus)
+    public void MNiE(CellEntrance dstEntrance, PathSearchContext context, SemaphoreStatus semaphoreStatus)
     {
       // On any status other than gWGK (popped), the crossings stored on the lane are copied to the
       // entrance, where FindEdgeCrossing later reads them.
-      if (semaphoreStatus != KWGH.gWGK)
+      if (semaphoreStatus != SemaphoreStatus.gWGK)
       {
         var lane = dstEntrance.PreviousEdgeCellInfo;
         if (dstEntrance.PreviousEntrance != null && lane != null)

@@ -279,10 +279,10 @@ namespace W3 {
             return bend;
         }
 
-        public void MNiE(CellEntrance cellEntrance, PathSearchContext pathSearchContext, KWGH mode) {
+        public void MNiE(CellEntrance cellEntrance, PathSearchContext pathSearchContext, SemaphoreStatus mode) {
             // Sets uWYB for the new entrance; it stays false when there is no earlier entrance or
             // interval, and it is inherited once set.
-            if (mode != default(KWGH)) {
+            if (mode != default(SemaphoreStatus)) {
                 CellEntrance bendEntrance = cellEntrance.PreviousEntrance;
                 if (bendEntrance == null || bendEntrance.EnterInterval == null) {
                     cellEntrance.SetRestricted(false);

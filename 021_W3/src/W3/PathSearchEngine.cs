@@ -87,7 +87,7 @@ namespace W3
 			this.entranceListeners.Remove(a);
 		}
 
-		private void NotifyEntranceListeners(CellEntrance a, PathSearchContext b, KWGH c)
+		private void NotifyEntranceListeners(CellEntrance a, PathSearchContext b, SemaphoreStatus c)
 		{
 			foreach (CWS4 e in this.GetEntranceListeners())
 			{
@@ -247,13 +247,13 @@ namespace W3
 							current.HeuristicCosts = System.Math.Max(this.CalculateBaseHeuristicCosts(current), this.CalculateExtensionHeuristicCosts(current));
 							this.queue.Add(current, current.Costs + current.HeuristicCosts);
 							current.SetSettled(true);
-							this.NotifyEntranceListeners(current, a, KWGH.eWGb);
+							this.NotifyEntranceListeners(current, a, SemaphoreStatus.eWGb);
 						}
 						while (!this.queue.Empty)
 						{
 							flag3 = false;
 							CellEntrance cellEntrance = this.queue.Pop();
-							this.NotifyEntranceListeners(cellEntrance, a, KWGH.gWGK);
+							this.NotifyEntranceListeners(cellEntrance, a, SemaphoreStatus.gWGK);
 							cellEntrance.SetSettled(false);
 							PartitionCell cell = cellEntrance.Cell;
 							this.CheckDebugStop(a, false);
@@ -820,7 +820,7 @@ namespace W3
 					cellEntrance4.HeuristicCosts = num5;
 					double priority = num4 + num5;
 					this.queue.UpdateCost(cellEntrance4, priority);
-					this.NotifyEntranceListeners(cellEntrance4, c, KWGH.XWGa);
+					this.NotifyEntranceListeners(cellEntrance4, c, SemaphoreStatus.XWGa);
 				}
 				else
 				{
@@ -831,7 +831,7 @@ namespace W3
 					double priority2 = num4 + num6;
 					this.queue.Add(cellEntrance4, priority2);
 					this.RegisterEntrance(cellEntrance4, a);
-					this.NotifyEntranceListeners(cellEntrance4, c, KWGH.eWGb);
+					this.NotifyEntranceListeners(cellEntrance4, c, SemaphoreStatus.eWGb);
 				}
 				// Queued entrances that lie inside the new interval and cost more are taken out of
 				// the queue, because the new entrance is better than they are.

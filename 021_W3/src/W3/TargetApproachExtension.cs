@@ -91,7 +91,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
       return candidate.EnterInterval.Range.CoveredBy(restrictingInterval);
     }
 
-    public void MNiE(CellEntrance dstEntrance, PathSearchContext context, KWGH semaphoreStatus)
+    public void MNiE(CellEntrance dstEntrance, PathSearchContext context, SemaphoreStatus semaphoreStatus)
     {
       if (!enabled)
       {
@@ -99,7 +99,7 @@ sealed class TargetApproachExtension : PathSearchExtension, CWS4
         dstEntrance.SetMarked(true);
         return;
       }
-      if (semaphoreStatus == KWGH.eWGb || semaphoreStatus == KWGH.XWGa)
+      if (semaphoreStatus == SemaphoreStatus.eWGb || semaphoreStatus == SemaphoreStatus.XWGa)
       {
         var prev = dstEntrance.PreviousEntrance;
         if (prev != null && prev.IsMarked())

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum KWGH : sbyte
+    internal enum SemaphoreStatus : sbyte
     {
         /// <summary>
         /// The values are explicit, from 0 to 2, stored in an sbyte.
