@@ -62,7 +62,7 @@ namespace W3
         {
             private readonly double ratio;
 
-            private readonly Rg5L orientation;
+            private readonly ShapeOrientation orientation;
 
             /// <summary>
             /// A ratio between 0 and 1 is stored inverted, so the stored ratio is at least 1 and
@@ -72,7 +72,7 @@ namespace W3
             internal RatioContainment(ContainmentMode compoundMode, double ratio) : base(compoundMode)
             {
                 orientation = DetermineOrientation(ratio);
-                if (orientation == Rg5L.Rg5E)
+                if (orientation == ShapeOrientation.Rg5E)
                 {
                     ratio = 1.0 / ratio;
                 }
@@ -80,22 +80,22 @@ namespace W3
                 this.ratio = ratio;
             }
 
-            private Rg5L DetermineOrientation(double ratio)
+            private ShapeOrientation DetermineOrientation(double ratio)
             {
                 if (ratio >= 1.0)
                 {
-                    return Rg5L.Tg5A;
+                    return ShapeOrientation.Tg5A;
                 }
 
                 if (ratio > 0.0)
                 {
-                    return Rg5L.Rg5E;
+                    return ShapeOrientation.Rg5E;
                 }
 
-                return Rg5L.Mg5m;
+                return ShapeOrientation.Mg5m;
             }
 
-            internal Rg5L GetOrientation()
+            internal ShapeOrientation GetOrientation()
             {
                 return orientation;
             }

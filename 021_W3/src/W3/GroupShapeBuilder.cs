@@ -231,7 +231,7 @@ namespace W3
 			/// </summary>
 			internal void UpdateAspectRatio()
 			{
-				if (settings.JyNy() != default(Rg5L))
+				if (settings.JyNy() != default(ShapeOrientation))
 				{
 					aspectRatio = settings.cyNN();
 					return;
@@ -251,11 +251,11 @@ namespace W3
 			private sbyte GetOrientation(double[] halfSizes)
 			{
 				sbyte result;
-				if (settings.JyNy() == default(Rg5L))
+				if (settings.JyNy() == default(ShapeOrientation))
 				{
 					result = (sbyte)((!(halfSizes[0] >= halfSizes[1])) ? 1 : 0);
 				}
-				else if (settings.JyNy() == Rg5L.Tg5A)
+				else if (settings.JyNy() == ShapeOrientation.Tg5A)
 				{
 					result = 0;
 				}

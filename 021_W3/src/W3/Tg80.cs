@@ -12,12 +12,12 @@ namespace W3
     internal partial class yyNX
     {
       /// <summary>The orientation the shape keeps; the default leaves it to the nodes' spread.</summary>
-      private Rg5L orientation;
+      private ShapeOrientation orientation;
 
       /// <summary>The width-to-height ratio the shape keeps while an orientation is set.</summary>
       private double aspectRatio;
 
-      internal Rg5L JyNy() => orientation;
+      internal ShapeOrientation JyNy() => orientation;
 
       internal double cyNN() => aspectRatio;
     }

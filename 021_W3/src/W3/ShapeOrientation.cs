@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum Rg5L
+  internal enum ShapeOrientation
   {
     Rg5E, Tg5A, Mg5m
   }
