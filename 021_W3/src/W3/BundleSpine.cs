@@ -496,14 +496,14 @@ namespace W3
                     // in the average below.
                     if (cellInterval.Size != 0)
                     {
-                        aW5H alignment = cell.GetAuxiliaryInfo();
-                        if (alignment == aW5H.SW5K)
+                        CellAlignment alignment = cell.GetAuxiliaryInfo();
+                        if (alignment == CellAlignment.SW5K)
                         {
                             // Distance from the candidate interval to the aligned end, relative to
                             // the cell size. Example: size 10, distance 2 gives 0.2.
                             distancePenalty += (double)this.interval.DistanceTo(cellInterval.Minimum) / (double)cellInterval.Size;
                         }
-                        else if (alignment == aW5H.WW5b)
+                        else if (alignment == CellAlignment.WW5b)
                         {
                             distancePenalty += (double)this.interval.DistanceTo(cellInterval.Maximum) / (double)cellInterval.Size;
                         }

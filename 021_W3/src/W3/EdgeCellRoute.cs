@@ -368,11 +368,11 @@ namespace W3
               {
                 if (previousDirection == Direction.Down || previousDirection == Direction.Right)
                 {
-                  segment.SetAuxiliaryInfo(aW5H.SW5K);
+                  segment.SetAuxiliaryInfo(CellAlignment.SW5K);
                 }
                 else
                 {
-                  segment.SetAuxiliaryInfo(aW5H.WW5b);
+                  segment.SetAuxiliaryInfo(CellAlignment.WW5b);
                 }
               }
             }

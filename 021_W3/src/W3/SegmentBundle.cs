@@ -70,7 +70,7 @@ namespace W3
             EdgeSegmentCell first = this.GetMembers()[0];
             int segmentIndex = first.GetSegmentIndex();
             Direction direction = first.GetDirection();
-            aW5H alignment = first.GetAuxiliaryInfo();
+            CellAlignment alignment = first.GetAuxiliaryInfo();
             bool sameAlignment = true;
             double intervalMin = double.MaxValue;
             double intervalMax = double.MinValue;

@@ -22,7 +22,7 @@ namespace W3
         private zaldaNia.Layout.Router.Interval minExtension;
         private readonly zaldaNia.Layout.Router.Interval maxExtension;
         private zaldaNia.Layout.Router.Interval locationRange;
-        private aW5H auxiliaryInfo;
+        private CellAlignment auxiliaryInfo;
         private bool isFixed;
 
         public override string ToString()
@@ -160,12 +160,12 @@ namespace W3
             StoreLocationRange(i);
         }
 
-        public aW5H GetAuxiliaryInfo()
+        public CellAlignment GetAuxiliaryInfo()
         {
             return auxiliaryInfo;
         }
 
-        public void SetAuxiliaryInfo(aW5H a)
+        public void SetAuxiliaryInfo(CellAlignment a)
         {
             auxiliaryInfo = a;
         }

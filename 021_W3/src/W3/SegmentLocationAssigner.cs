@@ -1272,7 +1272,7 @@ namespace W3
 			for (int i = count - 1; i >= 0; i--)
 			{
 				EdgeSegmentCell segment = channel.GetSegment(i);
-				if (segment.GetAuxiliaryInfo() == aW5H.WW5b)
+				if (segment.GetAuxiliaryInfo() == CellAlignment.WW5b)
 				{
 					double limit = segment.GetLocationRange().Maximum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);
@@ -1306,7 +1306,7 @@ namespace W3
 			for (int k = 0; k < count; k++)
 			{
 				EdgeSegmentCell segment = channel.GetSegment(k);
-				if (segment.GetAuxiliaryInfo() == aW5H.SW5K)
+				if (segment.GetAuxiliaryInfo() == CellAlignment.SW5K)
 				{
 					double limit = segment.GetLocationRange().Minimum;
 					double distance = SegmentLocationAssigner.GetMinimumEdgeDistance(segment, configuration);

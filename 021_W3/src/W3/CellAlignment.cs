@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum aW5H
+  internal enum CellAlignment
   {
     WW5b, SW5K
   }
