@@ -140,8 +140,8 @@ namespace W3
             {
                 GridPlaneObject firstObject = (GridPlaneObject)first;
                 GridPlaneObject secondObject = (GridPlaneObject)second;
-                bool firstIsCell = firstObject.GetKind() == z7o5.G7om;
-                bool secondIsCell = secondObject.GetKind() == z7o5.G7om;
+                bool firstIsCell = firstObject.GetKind() == GridObjectKind.G7om;
+                bool secondIsCell = secondObject.GetKind() == GridObjectKind.G7om;
                 // Only cell–obstacle pairs count; a pair of two cells or two obstacles changes
                 // nothing.
                 if (firstIsCell != secondIsCell)
@@ -151,7 +151,7 @@ namespace W3
                     // Line segments are tested against the cell rectangle exactly, since a
                     // diagonal segment's box can touch cells the line never crosses; every other
                     // obstacle kind marks the cell as soon as it is reported.
-                    if (obstacle.GetKind() == z7o5.l7oL)
+                    if (obstacle.GetKind() == GridObjectKind.l7oL)
                     {
                         if (((EdgeSegmentObstacle)obstacle).PyvF().Intersects(cell.Bounds))
                         {
@@ -169,14 +169,14 @@ namespace W3
 
         private abstract class GridPlaneObject : IPlaneObject
         {
-            private readonly z7o5 kind;
+            private readonly GridObjectKind kind;
 
-            internal GridPlaneObject(z7o5 kind)
+            internal GridPlaneObject(GridObjectKind kind)
             {
                 this.kind = kind;
             }
 
-            public z7o5 GetKind()
+            public GridObjectKind GetKind()
             {
                 return this.kind;
             }
@@ -197,7 +197,7 @@ namespace W3
             /// <summary>The cell's row.</summary>
             internal readonly int Myvz;
 
-            internal LabelGridCell(int column, int row, RectD bounds) : base(z7o5.G7om)
+            internal LabelGridCell(int column, int row, RectD bounds) : base(GridObjectKind.G7om)
             {
                 this.Gyv4 = column;
                 this.Myvz = row;
@@ -215,7 +215,7 @@ namespace W3
             private readonly Node node;
             private readonly RectD bounds;
 
-            internal NodeBoxObstacle(Node node, RectD bounds) : base(z7o5.Obstacle)
+            internal NodeBoxObstacle(Node node, RectD bounds) : base(GridObjectKind.Obstacle)
             {
                 this.node = node;
                 this.bounds = bounds;
@@ -232,7 +232,7 @@ namespace W3
             private readonly object owner;
             private readonly RectD bounds;
 
-            internal LabelBoxObstacle(RectD bounds, object owner) : base(z7o5.Obstacle)
+            internal LabelBoxObstacle(RectD bounds, object owner) : base(GridObjectKind.Obstacle)
             {
                 this.bounds = bounds;
                 this.owner = owner;
@@ -249,7 +249,7 @@ namespace W3
             private readonly Edge edge;
             private readonly LineSegment segment;
 
-            internal EdgeSegmentObstacle(Edge edge, LineSegment segment) : base(z7o5.l7oL)
+            internal EdgeSegmentObstacle(Edge edge, LineSegment segment) : base(GridObjectKind.l7oL)
             {
                 this.edge = edge;
                 this.segment = segment;

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum z7o5
+  internal enum GridObjectKind
   {
     G7om, l7oL,
 
