@@ -681,6 +681,6 @@ namespace W3 {
 		internal bool qgOm(Node node) => IsLaidOut(node) && !IsInsideFixedGroup(node);
 
 		// The scope mode in the form that the overlap stage (StableNodeRearrangeStage) takes.
-		internal bg8c zgO3() => Mode == ScopeMode.Neighborhood ? bg8c.Fg8q : Mode == ScopeMode.Partial ? bg8c.ag8h : bg8c.agf5K;
+		internal RearrangeScope zgO3() => Mode == ScopeMode.Neighborhood ? RearrangeScope.Fg8q : Mode == ScopeMode.Partial ? RearrangeScope.ag8h : RearrangeScope.agf5K;
 	}
 }

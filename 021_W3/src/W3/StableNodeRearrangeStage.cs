@@ -20,7 +20,7 @@ namespace W3
         private double nodeDistance;
         private TimeSpan maximumDuration;
         private DateTime startTime;
-        private bg8c mode;
+        private RearrangeScope mode;
         public static readonly NodeDataKey<bool> pgEt = bXdP.HXg3;
 
         // creates a stage that rearranges stable nodes
@@ -30,7 +30,7 @@ namespace W3
         }
 
         // factory method that improves code readability
-        internal static StableNodeRearrangeStage CgES(ILayoutAlgorithm a, double b, TimeSpan c, bg8c d, DateTime e)
+        internal static StableNodeRearrangeStage CgES(ILayoutAlgorithm a, double b, TimeSpan c, RearrangeScope d, DateTime e)
         {
             // All settings are set before use, since ApplyLayoutImpl reads them.
             var stage = new StableNodeRearrangeStage(a);
@@ -72,12 +72,12 @@ namespace W3
             startTime = a;
         }
 
-        public bg8c IgEa()
+        public RearrangeScope IgEa()
         {
             return mode;
         }
 
-        public void ogE9(bg8c a)
+        public void ogE9(RearrangeScope a)
         {
             mode = a;
         }
@@ -110,7 +110,7 @@ namespace W3
             // Remaining budget is the maximum duration minus the time elapsed since the start.
             TimeSpan waitForStability = JgET() - TimeLimitClock.Elapsed(GgEH());
             // Skips when the mode is off, no stability data is present, or no time is left.
-            if (IgEa() == bg8c.agf5K || lg.Context.GetItemData<bool>(pgEt) == null || waitForStability <= TimeSpan.Zero)
+            if (IgEa() == RearrangeScope.agf5K || lg.Context.GetItemData<bool>(pgEt) == null || waitForStability <= TimeSpan.Zero)
             {
                 return;
             }

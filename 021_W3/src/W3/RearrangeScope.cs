@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum bg8c
+  internal enum RearrangeScope
   {
     Fg8q, ag8h, agf5K
   }
