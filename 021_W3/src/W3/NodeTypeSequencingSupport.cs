@@ -124,12 +124,12 @@ namespace W3 {
         /// conflicting type.
         /// </summary>
         private void PropagateTypes() { 
-            var states = new M7wN[nodeTypeCache.Length]; 
+            var states = new PropagationState[nodeTypeCache.Length]; 
             PropagateTypes(states, false); 
             PropagateTypes(states, true); 
         }
 
-        private void PropagateTypes(M7wN[] states, bool downward) { 
+        private void PropagateTypes(PropagationState[] states, bool downward) { 
             for (var step = 0; step < layers.Length; step++) { 
                 var layerIndex = downward ? step : layers.Length - 1 - step; 
                 foreach (Node node in layers[layerIndex]) { 
@@ -149,21 +149,21 @@ namespace W3 {
         /// overwritten. An untyped neighbor takes the first type that reaches it and loses it again
         /// if a different type arrives later.
         /// </summary>
-        private void AssignTypeToNeighbors(object type, ILinkedItemEnumerable<Node> neighbors, M7wN[] states) { 
+        private void AssignTypeToNeighbors(object type, ILinkedItemEnumerable<Node> neighbors, PropagationState[] states) { 
             foreach (Node neighbor in neighbors) { 
                 int index = neighbor.Index; 
                 if (neighbor.Degree == 1) { 
-                    states[index] = M7wN.m7wE; 
-                } else if (states[index] == default(M7wN)) { 
+                    states[index] = PropagationState.m7wE; 
+                } else if (states[index] == default(PropagationState)) { 
                     if (GetNodeType(neighbor) != null) { 
-                        states[index] = M7wN.m7wE;
+                        states[index] = PropagationState.m7wE;
                     } else { 
-                        states[index] = M7wN.U7wA; 
+                        states[index] = PropagationState.U7wA; 
                         nodeTypeCache[index] = type; 
                     } 
-                } else if (states[index] == M7wN.U7wA) { 
+                } else if (states[index] == PropagationState.U7wA) { 
                     if (!type.Equals(GetNodeType(neighbor))) { 
-                        states[index] = M7wN.m7wE; 
+                        states[index] = PropagationState.m7wE; 
                         nodeTypeCache[index] = null; 
                     } 
                 } 

@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum M7wN
+    internal enum PropagationState
     {
         /// <summary>
         /// The values are implicit, from 0 to 2.
