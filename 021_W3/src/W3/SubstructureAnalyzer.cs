@@ -66,7 +66,7 @@ namespace W3
               graph.Context.AddItemData<double?>(SubstructureAnalyzer.CXp9, edgeDirectedness);
             }
 
-            VXFn systemAnalyzer = new VXFn();
+            TypedTreeSubstructureFinder systemAnalyzer = new TypedTreeSubstructureFinder();
             // The size is raised to at least 3 even if a smaller value is passed.
             systemAnalyzer.gXFt(Math.Max(3, minSubstructureSize));
             var result = systemAnalyzer.iNJd(graph);

@@ -15,7 +15,7 @@ namespace W3
     /// as its edge to that neighbour: all away from the root, all towards it, or all undirected
     /// (<see cref="SubstructureAnalyzer.CXp9"/>). Nodes marked as ignored take no part.
     /// </summary>
-    internal class VXFn : SubstructureFinderBase
+    internal class TypedTreeSubstructureFinder : SubstructureFinderBase
     {
         private const int Undirected = 0;
         private const int AwayFromRoot = 1;
