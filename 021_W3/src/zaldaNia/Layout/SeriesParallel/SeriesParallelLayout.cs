@@ -782,7 +782,7 @@ namespace zaldaNia.Layout.SeriesParallel
             }
             else
             {
-                layouter = new W3.zWWh();
+                layouter = new W3.UnpaddedPlacer();
             }
             return reducer.dWdB(layouter, node);
         }

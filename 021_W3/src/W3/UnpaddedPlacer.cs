@@ -5,7 +5,7 @@ namespace W3;
 /// <summary>
 /// Base provider that returns the bounds from the direction object unchanged, with no padding.
 /// </summary>
-internal sealed class zWWh : ISeriesParallelPlacer
+internal sealed class UnpaddedPlacer : ISeriesParallelPlacer
 {
 	public SeriesParallelShape HNG5(Node node, SeriesParallelLayoutContext direction)
 	{
