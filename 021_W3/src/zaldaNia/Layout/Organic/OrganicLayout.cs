@@ -1758,7 +1758,7 @@ namespace zaldaNia.Layout.Organic
         forces = new W3.sgUb();
         if (scope.HasFixedBoundsGroups)
         {
-          layout.AddModule(new W3.ogJB());
+          layout.AddModule(new W3.FixedGroupBoundsForceCore());
         }
         else if (!scope.HasFixedGroups)
         {
