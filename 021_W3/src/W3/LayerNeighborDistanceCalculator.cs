@@ -13,13 +13,13 @@ namespace W3
     /// Spacing between neighbouring nodes of a layer, worked out once in Initialize for each node
     /// against its right neighbour.
     /// </summary>
-    internal sealed class V7Dy : IDrawingDistanceCalculator
+    internal sealed class LayerNeighborDistanceCalculator : IDrawingDistanceCalculator
     {
         internal double P7D1 = 0.0;
 
         private IMapper<Node, double> nodeOffsets;
 
-        public V7Dy()
+        public LayerNeighborDistanceCalculator()
         {
         }
 
