@@ -3293,7 +3293,7 @@ namespace zaldaNia.Layout.Multipage
         LayoutGraphGrouping.HideGrouping(copy);
       }
 
-      private class DataCopier : SXNy
+      private class DataCopier : ContextDataProviderVisitor
       {
         private readonly LayoutGraph targetGraph;
         private readonly MultiPageLayout layout;

@@ -18,7 +18,7 @@ namespace W3
   /// Visits the data providers of a layout graph's context (see
   /// <see cref="LayoutGraphContext.ExecuteVisitor"/>): each provider is handed to the matching mNwy.
   /// </summary>
-  internal abstract partial class SXNy : zaldaNia.Layout.Data.DataProviderVisitor
+  internal abstract partial class ContextDataProviderVisitor : zaldaNia.Layout.Data.DataProviderVisitor
   {
     public abstract void mNwy<TData>(ValueDataKey<TData> dataKey, TData data);
     public abstract void mNwy<TData>(NodeDataKey<TData> dataKey, IMapper<Node, TData> data, bool remapAccess);
