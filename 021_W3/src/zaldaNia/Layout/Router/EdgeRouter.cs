@@ -228,7 +228,7 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.NodeCornerDistanceExtension());
             pathSearchExtensions.Add(new W3.EdgeLabelCrossingExtension());
             pathSearchExtensions.Add(new W3.MinimumEdgeDistanceExtension());
-            pathSearchExtensions.Add(new W3.HWJZ());
+            pathSearchExtensions.Add(new W3.ShortEndSegmentCostExtension());
             pathSearchExtensions.Add(sharedExtension);
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());
             pathSearchExtensions.Add(new Polyline.OctilinearPolylineEdgeRouterExtension());

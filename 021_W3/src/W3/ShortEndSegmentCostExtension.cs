@@ -17,7 +17,7 @@ namespace W3 {
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterCosts.MinimumFirstLastSegmentLengthCost"/>
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor.MinimumFirstSegmentLength"/>
     /// <seealso cref="zaldaNia.Layout.Router.EdgeRouterEdgeDescriptor.MinimumLastSegmentLength"/>
-    internal sealed class HWJZ : PathSearchExtension, CWS4, xWSC {
+    internal sealed class ShortEndSegmentCostExtension : PathSearchExtension, CWS4, xWSC {
         private RectD? sourceSegmentBoundaries;
         private zaldaNia.Layout.Router.Interval horizontalFirstLastSegmentInterval;
         private zaldaNia.Layout.Router.Interval verticalFirstLastSegmentInterval;
