@@ -8,7 +8,7 @@ namespace W3
     /// <summary>
     /// Provides functionality for calculating centrality values within a graph.
     /// </summary>
-    internal static class zXn8
+    internal static class CentralityCalculator
     {
         /// <summary>
         /// Resets every node's centrality to zero before accumulating, so values left in the map by
