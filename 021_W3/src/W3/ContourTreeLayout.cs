@@ -31,7 +31,7 @@ namespace W3
 
         private IMapper<Node, NodeOffset> offsets;
 
-        private FFM portStyle;
+        private TreePortStyle portStyle;
 
         private gFu routingStyle;
 
@@ -43,9 +43,9 @@ namespace W3
         [zaldaNia.Annotations.NotNull]
         public LayoutStageStack Gph => stageStack;
 
-        public FFM UpV() => portStyle;
+        public TreePortStyle UpV() => portStyle;
 
-        public void ypp(FFM value) => portStyle = value;
+        public void ypp(TreePortStyle value) => portStyle = value;
 
         public gFu Jpf() => routingStyle;
 
@@ -157,14 +157,14 @@ namespace W3
             }
 
             // reset node port offsets
-            if (UpV() == FFM.dF8) {
+            if (UpV() == TreePortStyle.dF8) {
                 foreach (Edge edge in tree.Edges) {
                     NodeLayout daddyLayout = edge.Source.Layout;
                     edge.SourcePortOffset = new zaldaNia.Geometry.PointD(0, daddyLayout.Height / 2);
                     NodeLayout childLayout = edge.Target.Layout;
                     edge.TargetPortOffset = new zaldaNia.Geometry.PointD(0, -childLayout.Height / 2);
                 }
-            } else if (UpV() == FFM.zFP) {
+            } else if (UpV() == TreePortStyle.zFP) {
                 foreach (Node node2 in tree.Nodes) {
                     if (node2.OutDegree > 0) {
                         // Source ports are spread evenly across the parent's width. Example: width

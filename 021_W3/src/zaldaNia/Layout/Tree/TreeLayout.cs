@@ -761,9 +761,9 @@ namespace zaldaNia.Layout.Tree
 			// The cast is valid because CheckGraphCompliance allows only TreeLayoutPortAssigner
 			// before this method is called.
 			var assigner = (TreeLayoutPortAssigner)(graph.Context.GetItemData<ITreeLayoutPortAssigner>(PortAssignerDataKey)?[graph.Nodes.First] ?? m_defaultPortAssigner);
-			FFM portStyle = assigner.Mode == PortAssignmentMode.Center
-				? FFM.dF8
-				: FFM.zFP;
+			TreePortStyle portStyle = assigner.Mode == PortAssignmentMode.Center
+				? TreePortStyle.dF8
+				: TreePortStyle.zFP;
 
 			var fastLayout = new ContourTreeLayout();
 			ConfigureOutEdgeOrder(graph, fastLayout);

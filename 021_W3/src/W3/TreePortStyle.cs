@@ -1,6 +1,6 @@
 namespace W3
 {
-    internal enum FFM
+    internal enum TreePortStyle
     {
         /// <summary>
         /// The values are implicit, 0 to 3, in declaration order.
