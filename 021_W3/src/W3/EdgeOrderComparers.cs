@@ -29,7 +29,7 @@ namespace W3 {
         /// arm, so a value with no case still gets a comparer. AlignmentComparer throws when its
         /// position function is null, so the grouping default needs both functions to be non-null.
         /// </summary>
-        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, EdgeGroupingStrategy edgeGroupingStrategy) {
             IComparer<Edge> compSourceOffset;
             IComparer<Edge> compTargetOffset;
             // The side arrays use -2 for "no side known". This policy decides whether those edges
@@ -76,12 +76,12 @@ namespace W3 {
             // Under the neutral option, an alignment position of 0 ties with every other position
             // instead of taking part in the order.
             switch (edgeGroupingStrategy) {
-                case UgCC.dgC4:
+                case EdgeGroupingStrategy.dgC4:
                 default:
                     compSelfLoopSource = new AlignmentComparer(sourceSelfLoopAlignmentPosition);
                     compSelfLoopTarget = new AlignmentComparer(targetSelfLoopAlignmentPosition);
                     break;
-                case UgCC.fgCz:
+                case EdgeGroupingStrategy.fgCz:
                     compSelfLoopSource = new UnsetAlignmentNeutralComparer(sourceSelfLoopAlignmentPosition);
                     compSelfLoopTarget = new UnsetAlignmentNeutralComparer(targetSelfLoopAlignmentPosition);
                     break;
@@ -99,7 +99,7 @@ namespace W3 {
         /// created when null. Passed-in adjustment arrays are not cleared, so edges without a fixed
         /// port keep whatever value they had.
         /// </summary>
-        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, EdgeGroupingStrategy edgeGroupingStrategy) {
             layoutGraph.Call_resetChanges();
     
             // init list cache

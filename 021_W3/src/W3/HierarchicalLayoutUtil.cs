@@ -47,7 +47,7 @@ namespace W3
       // With originalOrderWins, the comparers come from the existing order; otherwise another pair
       // is used.
       var comparers = originalOrderWins ? PortAlignmentSplitter.CreateUnsplit(graph, layoutContext) : PortAlignmentSplitter.Split(graph, layoutContext);
-      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, UgCC.dgC4);
+      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, EdgeGroupingStrategy.dgC4);
       if (normalizeSelfLoops)
       {
         foreach (var graphEdge in graph.Edges)

@@ -813,12 +813,12 @@ namespace zaldaNia.Layout.Hierarchical
 			PortAlignmentCoordinator paSupport = CreatePortAlignmentSupport(graph, layoutContext, sourceSides, targetSides);
 			Func<Edge, int> func = (Edge edge) => paSupport.GetOriginalSourceSideIsTop(edge);
 			Func<Edge, int> func2 = (Edge edge) => paSupport.GetOriginalTargetSideIsTop(edge);
-			EdgeOrderComparers sortSupport = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, UgCC.dgC4);
+			EdgeOrderComparers sortSupport = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, EdgeGroupingStrategy.dgC4);
 			IComparer<Edge> comparer = sortSupport.CreateContextComparer(true, layoutContext);
 			IComparer<Edge> comparer2 = sortSupport.CreateContextComparer(false, layoutContext);
 			IComparer<Edge> comparer3 = sortSupport.CreateEdgeComparer(true);
 			IComparer<Edge> comparer4 = sortSupport.CreateEdgeComparer(false);
-			EdgeOrderComparers sortSupport2 = EdgeOrderComparers.Create(layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.Mg43, SelfLoopPlacement.R7ZG, UgCC.fgCz);
+			EdgeOrderComparers sortSupport2 = EdgeOrderComparers.Create(layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.Mg43, SelfLoopPlacement.R7ZG, EdgeGroupingStrategy.fgCz);
 			IComparer<Edge> comparer5 = sortSupport2.CreateEdgeComparer(true);
 			IComparer<Edge> comparer6 = sortSupport2.CreateEdgeComparer(false);
 			Edge[] buffer = new Edge[maxDegree];

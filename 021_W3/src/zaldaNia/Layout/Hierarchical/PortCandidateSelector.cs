@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Hierarchical
             W3.EdgeOrderComparers tool = W3.EdgeOrderComparers.CreateFromLayers(graph, context, layer, new int[graph.Nodes.Count],
                 new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.LastSourcePortPosition ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
-                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.EdgeStraighteningPolicy.bg4A, W3.SelfLoopPlacement.t7Zr, W3.UgCC.dgC4);
+                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.EdgeStraighteningPolicy.bg4A, W3.SelfLoopPlacement.t7Zr, W3.EdgeGroupingStrategy.dgC4);
 
             foreach (Node helperNode
                 in sameLayerData.HelperNodes)

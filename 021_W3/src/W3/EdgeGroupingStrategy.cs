@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal enum UgCC
+  internal enum EdgeGroupingStrategy
   {
     dgC4, fgCz
   }
