@@ -33,17 +33,17 @@ namespace zaldaNia.Layout.Organic
         /// All constraints share one restriction object per context, and it is created only if none
         /// exists yet.
         /// </summary>
-        internal mgDh GetOrCreateRestriction(ForceDirectedLayoutCore context)
+        internal ShapeRestriction GetOrCreateRestriction(ForceDirectedLayoutCore context)
         {
             foreach (INodeForce item in context.Forces)
             {
-                if (item is mgDh)
+                if (item is ShapeRestriction)
                 {
-                    return (mgDh) item;
+                    return (ShapeRestriction) item;
                 }
             }
 
-            mgDh restriction = new mgDh();
+            ShapeRestriction restriction = new ShapeRestriction();
             context.AddForce(restriction);
             return restriction;
         }

@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class mgDh : INodeForce
+	internal sealed class ShapeRestriction : INodeForce
 	{
 		private INodeForce activeInfluence;
 
@@ -15,7 +15,7 @@ namespace OBNOTO
 
 		private readonly UgjG circleInfluence;
 
-		public mgDh()
+		public ShapeRestriction()
 		{
 			aspectRatioInfluence = new AspectRatioInfluence(1.0);
 			rectangleInfluence = new RectangleInfluence(0.0, 0.0, 500.0, 500.0, 50.0);
