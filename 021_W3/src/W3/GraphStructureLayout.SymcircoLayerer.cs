@@ -151,7 +151,7 @@ namespace W3
         }
       }
 
-      mgDm circlePlacer = new mgDm();
+      CirclePlacer circlePlacer = new CirclePlacer();
       circlePlacer.cgDv(isOnCircle);
       circlePlacer.XgDE(IsAutomaticRadius());
       // Shifts all nodes so the bounding box starts at the origin before the circle placer runs.
@@ -750,7 +750,7 @@ namespace W3
 
       LayoutGraphHider hider = new LayoutGraphHider(graph);
       hider.HideNodes(outliers);
-      mgDm circlePlacer = new mgDm();
+      CirclePlacer circlePlacer = new CirclePlacer();
       circlePlacer.pgDJ(true);
       circlePlacer.bgD8(center);
       circlePlacer.cgDv(isOnCircle);

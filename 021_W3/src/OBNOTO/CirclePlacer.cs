@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 
 namespace OBNOTO
 {
-	internal sealed class mgDm : ILayoutAlgorithm
+	internal sealed class CirclePlacer : ILayoutAlgorithm
 	{
 		private sealed class SortContext
 		{
@@ -312,7 +312,7 @@ namespace OBNOTO
 			markedNodes = marker;
 		}
 
-		public mgDm()
+		public CirclePlacer()
 		{
 			center = default(PointD);
 		}
