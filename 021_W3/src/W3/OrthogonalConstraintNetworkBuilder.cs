@@ -23,7 +23,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
 	private readonly BusComponentAssigner groupingData;
-	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, OrthogonalConstraintNetworkBuilder.A56R> S29H;
+	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, OrthogonalConstraintNetworkBuilder.ICornerNodes> S29H;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> C29K;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> S29b;
 	protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, double> p29a;
@@ -127,7 +127,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
 		x29J = new MarkableRepresentation(N29w);
 
-		S29H = f29S.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.A56R>();
+		S29H = f29S.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.ICornerNodes>();
 		CreateStructureNodes();
 
 		C29K = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
@@ -142,7 +142,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
 			zaldaNia.Layout.Graph.Node node = current;
 			zaldaNia.Layout.Graph.Node[] corners = new zaldaNia.Layout.Graph.Node[4];
-			OrthogonalConstraintNetworkBuilder.A56R structure = S29H[node];
+			OrthogonalConstraintNetworkBuilder.ICornerNodes structure = S29H[node];
 			corners[0] = structure.bNJ6();
 			corners[1] = structure.PNJ4();
 			corners[2] = structure.zNJC();
@@ -280,8 +280,8 @@ internal class OrthogonalConstraintNetworkBuilder
 		zaldaNia.Layout.Graph.Node source = constraint.O2kN();
 		zaldaNia.Layout.Graph.Node target = constraint.V2km();
 		CompactionConstraint result;
-		OrthogonalConstraintNetworkBuilder.A56R sourceCorners = S29H[source];
-		OrthogonalConstraintNetworkBuilder.A56R targetCorners = S29H[target];
+		OrthogonalConstraintNetworkBuilder.ICornerNodes sourceCorners = S29H[source];
+		OrthogonalConstraintNetworkBuilder.ICornerNodes targetCorners = S29H[target];
 		OrthogonalDirection direction = constraint.v2kl();
 		if (direction == OrthogonalDirection.Down)
 		{
@@ -515,7 +515,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			if (v29j.xNSq(node))
 			{
-				OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
+				OrthogonalConstraintNetworkBuilder.ICornerNodes corners = S29H[node];
 				zaldaNia.Layout.Graph.Node firstCorner = corners.bNJ6();
 				zaldaNia.Layout.Graph.Node thirdCorner = corners.zNJC();
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
@@ -605,7 +605,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			if (v29j.xNSq(node))
 			{
-				OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
+				OrthogonalConstraintNetworkBuilder.ICornerNodes corners = S29H[node];
 				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
@@ -709,7 +709,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 	}
 
-	private void DistributePorts(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, OrthogonalConstraintNetworkBuilder.A56R corners, int sideLength, int freeSpace, int scale, int extentSum, int offset, bool forward, bool shifted, OrthogonalConstraintNetworkBuilder.Slot[] slots)
+	private void DistributePorts(zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> edges, OrthogonalConstraintNetworkBuilder.ICornerNodes corners, int sideLength, int freeSpace, int scale, int extentSum, int offset, bool forward, bool shifted, OrthogonalConstraintNetworkBuilder.Slot[] slots)
 	{
 		int count = slots == null || slots.Length == 0 ? edges.Count : slots.Length;
 		if (count == 0)
@@ -819,7 +819,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// Ties the port node between two corners along the side, with lowerDistance and upperDistance.
 	/// Only one of the direction tests is expected to match; the last match wins.
 	/// </summary>
-	private void AddPortPositionConstraints(zaldaNia.Layout.Graph.Edge edge, OrthogonalConstraintNetworkBuilder.A56R corners, int lowerDistance, int upperDistance)
+	private void AddPortPositionConstraints(zaldaNia.Layout.Graph.Edge edge, OrthogonalConstraintNetworkBuilder.ICornerNodes corners, int lowerDistance, int upperDistance)
 	{
 		CompactionConstraint first = null;
 		CompactionConstraint second = null;
@@ -964,7 +964,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
-			OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
+			OrthogonalConstraintNetworkBuilder.ICornerNodes corners = S29H[node];
 			zaldaNia.Geometry.PointD firstCorner = coordinates[corners.bNJ6()];
 			zaldaNia.Geometry.PointD thirdCorner = coordinates[corners.zNJC()];
 			// Corner distances in grid cells are scaled to coordinates. Nodes are centred in the
@@ -1058,7 +1058,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				target.Layout.SetCenter(targetPoint.X, targetPoint.Y);
 			}
 		}
-		f29S.DisposeDataMap<OrthogonalConstraintNetworkBuilder.A56R>(S29H);
+		f29S.DisposeDataMap<OrthogonalConstraintNetworkBuilder.ICornerNodes>(S29H);
 		f29S.DisposeDataMap<double>(p29a);
 		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
 		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
@@ -1439,7 +1439,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 	}
 
-	internal sealed class X56x : OrthogonalConstraintNetworkBuilder.A56R
+	internal sealed class X56x : OrthogonalConstraintNetworkBuilder.ICornerNodes
 	{
 		internal zaldaNia.Layout.Graph.Node b56o;
 		internal zaldaNia.Layout.Graph.Node p56G;
@@ -1484,7 +1484,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 	}
 
-	internal sealed class c56S : OrthogonalConstraintNetworkBuilder.A56R
+	internal sealed class c56S : OrthogonalConstraintNetworkBuilder.ICornerNodes
 	{
 		internal zaldaNia.Layout.Graph.Node r56D;
 
@@ -1514,7 +1514,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 	}
 
-	internal interface A56R
+	internal interface ICornerNodes
 	{
 		zaldaNia.Layout.Graph.Node bNJ6();
 		zaldaNia.Layout.Graph.Node eNJB();
