@@ -13,14 +13,14 @@ namespace OBNOTO
 
 		private readonly EllipticBoundaryForce ovalInfluence;
 
-		private readonly UgjG circleInfluence;
+		private readonly CircleInfluence circleInfluence;
 
 		public ShapeRestriction()
 		{
 			aspectRatioInfluence = new AspectRatioInfluence(1.0);
 			rectangleInfluence = new RectangleInfluence(0.0, 0.0, 500.0, 500.0, 50.0);
 			ovalInfluence = new EllipticBoundaryForce();
-			circleInfluence = new UgjG();
+			circleInfluence = new CircleInfluence();
 		}
 
 		public void HgD0(double ratio)

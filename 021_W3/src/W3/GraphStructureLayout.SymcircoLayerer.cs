@@ -21,7 +21,7 @@ namespace W3
     internal static readonly ValueDataKey<YList<Node>> hgKM = bXdP.hXgY;
     private IMapper<Node, double> nodeForces;
     private YList<Node> preferredCircleNodes;
-    private UgjG circleForce;
+    private CircleInfluence circleForce;
     private int nodeCount;
     private double initialRadius;
     private YList<Node> orderedNodes;
@@ -295,7 +295,7 @@ namespace W3
       distanceHandler.dgbr(ggbl.fgb9);
       partitioner.AddForce(distanceHandler);
 
-      circleForce = new UgjG();
+      circleForce = new CircleInfluence();
       // The circle force aims half a spacing inside the radius, so nodes on the circle keep their
       // full size inside the final ring.
       double publicValueRadiusV = System.Math.Max(minNodeLayerDistance/2, GetMaximumNodeDiameter()/2);
@@ -910,7 +910,7 @@ namespace W3
         layerer = owner;
       }
     }
-    internal sealed class kylP : UgjG
+    internal sealed class kylP : CircleInfluence
     {
       private readonly CircleRingLayout layerer;
       public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi force)

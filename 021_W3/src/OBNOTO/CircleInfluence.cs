@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal class UgjG : INodeForce
+	internal class CircleInfluence : INodeForce
 	{
 		private double margin;
 
@@ -41,12 +41,12 @@ namespace OBNOTO
 			center = value;
 		}
 
-		public UgjG()
+		public CircleInfluence()
 		{
 			kgjT(new rgKi());
 		}
 
-		public UgjG(rgKi center, double innerRadius, double outerRadius)
+		public CircleInfluence(rgKi center, double innerRadius, double outerRadius)
 		{
 			kgjT(new rgKi());
 			Ygji(innerRadius);
