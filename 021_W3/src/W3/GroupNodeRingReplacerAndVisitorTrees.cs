@@ -581,7 +581,7 @@ namespace W3
             return new MirrorTree(this);
         }
 
-        public MirrorTree sgdS(jgdd creator)
+        public MirrorTree sgdS(IVisitorNodeCreator creator)
         {
             var tree = new MirrorTree(this);
             tree.lgWW(creator);
@@ -974,7 +974,7 @@ namespace W3
         }
 
         /// <param name="creator">a TreeNodeCreator which will be used to create the tree nodes</param>
-        public void lgWW(jgdd creator)
+        public void lgWW(IVisitorNodeCreator creator)
         {
             VisitorTreeTraversal.qgWm(new TreeNodeMapper(this, creator), wgW5);
         }
@@ -996,7 +996,7 @@ namespace W3
 
         private sealed class TreeNodeMapper : ITreeNodeVisitor
         {
-            internal TreeNodeMapper(MirrorTree tree, jgdd creator)
+            internal TreeNodeMapper(MirrorTree tree, IVisitorNodeCreator creator)
             {
                 this.tree = tree;
                 this.creator = creator;
@@ -1014,7 +1014,7 @@ namespace W3
                 }
             }
 
-            private readonly jgdd creator;
+            private readonly IVisitorNodeCreator creator;
 
             private readonly MirrorTree tree;
         }

@@ -9,7 +9,7 @@ namespace W3 {
   /// Connects edges whose end nodes lie in different super nodes through temporary replacement
   /// edges, and manages the adjacency hulls of the super nodes.
   /// </summary>
-  internal class SuperNodeEdgeConnector : jgdd, IVisitorTree {
+  internal class SuperNodeEdgeConnector : IVisitorNodeCreator, IVisitorTree {
     protected LayoutGraph qg2D;
     protected GroupVisitorTree og2j;
     protected MirrorTree ig2w;

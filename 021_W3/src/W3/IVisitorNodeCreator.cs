@@ -9,7 +9,7 @@ namespace W3
   using System;
   using System.Collections.Generic;
 
-  internal partial interface jgdd
+  internal partial interface IVisitorNodeCreator
   {
     IVisitorNode oNDN();
   }
