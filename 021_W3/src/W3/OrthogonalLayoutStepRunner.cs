@@ -132,7 +132,7 @@ namespace W3 {
 
       abortController.Check();
       // run the layout for the subgraph first
-      QgXv subgraphLayouter = CreateSubgraphLayouter();
+      ISubgraphLayouter subgraphLayouter = CreateSubgraphLayouter();
       subgraphLayouter.iNDl(orthogonalGraph);
       removedEdges = subgraphLayouter.nND1();
 
@@ -241,7 +241,7 @@ namespace W3 {
       }
     }
 
-    QgXv CreateSubgraphLayouter() {
+    ISubgraphLayouter CreateSubgraphLayouter() {
       switch (lgWf()) {
         case 0:
           return new Pg7D();
@@ -275,7 +275,7 @@ namespace W3 {
       // Switching to 0 also makes the caller skip a second validation.
       MgW0(0);
       // retry with the default subgraph algorithm
-      QgXv slo = CreateSubgraphLayouter();
+      ISubgraphLayouter slo = CreateSubgraphLayouter();
       slo.iNDl(orthogonalGraph);
       removedEdges = slo.nND1();
     }

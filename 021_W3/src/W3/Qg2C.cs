@@ -6,7 +6,7 @@ namespace W3 {
   /// <summary>
   /// Subgraph layouter that sets self-loops and parallel edges aside before running the base layout.
   /// </summary>
-  internal sealed class Qg2C : TwoPageBookPlanarizer, QgXv {
+  internal sealed class Qg2C : TwoPageBookPlanarizer, ISubgraphLayouter {
     private readonly YList<Edge> removedEdges;
 
     public Qg2C() {

@@ -1,6 +1,6 @@
 namespace W3
 {
-   sealed internal class Pg7D : QgXv
+   sealed internal class Pg7D : ISubgraphLayouter
    {
       private zaldaNia.Layout.Graph.LayoutGraph graph;
       private readonly zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> removedEdges;

@@ -8,7 +8,7 @@ namespace W3
   using zaldaNia.Utils;
   using System.Collections.Generic;
 
-  internal partial interface QgXv
+  internal partial interface ISubgraphLayouter
   {
     void iNDl(PlanarEmbeddingData graph);
     YList<Edge> nND1();
