@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace OBNOTO
 {
-	internal abstract class GgS4 : SgUa
+	internal abstract class GgS4 : IForceCoreModule
 	{
 		public virtual void WNiG(ForceDirectedLayoutCore layouter)
 		{
@@ -22,7 +22,7 @@ namespace OBNOTO
 		/// </summary>
 		protected void wgDd(ForceDirectedLayoutCore layouter)
 		{
-			IList<SgUa> features = layouter.Modules;
+			IList<IForceCoreModule> features = layouter.Modules;
 			for (int i = 0; i < features.Count; i++)
 			{
 				if (features[i].GetType() == GetType())
@@ -38,7 +38,7 @@ namespace OBNOTO
 		/// </summary>
 		protected void EgDW(ForceDirectedLayoutCore layouter, Type requiredFeature)
 		{
-			IList<SgUa> features = layouter.Modules;
+			IList<IForceCoreModule> features = layouter.Modules;
 			for (int i = 0; i < features.Count; i++)
 			{
 				if (features[i].GetType() == requiredFeature)

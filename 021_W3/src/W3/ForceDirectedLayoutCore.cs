@@ -399,7 +399,7 @@ namespace W3 {
         private readonly System.Collections.Generic.IList<IOrganicStage> finishHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> iterationHandlers;
         protected OrganicLayoutContext state;
-        private readonly System.Collections.Generic.IList<SgUa> modules;
+        private readonly System.Collections.Generic.IList<IForceCoreModule> modules;
         private bool secondaryStateOption;
         private bool running;
         private OrganicLayoutState graphData;
@@ -486,7 +486,7 @@ namespace W3 {
             startHandlers = new System.Collections.Generic.List<IOrganicStage>();
             finishHandlers = new System.Collections.Generic.List<IOrganicStage>();
             iterationHandlers = new System.Collections.Generic.List<IOrganicStage>();
-            modules = new System.Collections.Generic.List<SgUa>();
+            modules = new System.Collections.Generic.List<IForceCoreModule>();
             if (addDefaultModule) {
                 AddDefaultModule();
             }
@@ -507,13 +507,13 @@ namespace W3 {
         protected void AddStandardModule() {
             AddModule(new QgDL());
         }
-        public void AddModule(SgUa module) {
+        public void AddModule(IForceCoreModule module) {
             module.WNiG(this);
             modules.Add(module);
         }
-        public System.Collections.Generic.IList<SgUa> Modules {
+        public System.Collections.Generic.IList<IForceCoreModule> Modules {
             get {
-                return ListHelpers.K7X<SgUa>(modules);
+                return ListHelpers.K7X<IForceCoreModule>(modules);
             }
         }
         public virtual void ApplyLayout(zaldaNia.Layout.Graph.LayoutGraph graph) {

@@ -10,7 +10,7 @@ namespace W3
   using System.Collections.Generic;
   using OBNOTO;
 
-  internal partial interface SgUa
+  internal partial interface IForceCoreModule
   {
     void WNiG(ForceDirectedLayoutCore layouter);
   }
