@@ -1,7 +1,7 @@
 using W3;
 namespace OBNOTO
 {
-	internal class QgDL : GgS4
+	internal class QgDL : ForceCoreModuleBase
 	{
 		internal sealed class cymr : IOrganicStage
 		{

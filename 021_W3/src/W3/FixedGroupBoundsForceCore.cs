@@ -7,7 +7,7 @@ namespace W3
 	/// The force core module for groups with fixed bounds: the group forces are built when the
 	/// simulation starts (GroupNodeForceHandler) and removed again when it finishes.
 	/// </summary>
-	internal sealed class FixedGroupBoundsForceCore : GgS4
+	internal sealed class FixedGroupBoundsForceCore : ForceCoreModuleBase
 	{
 		public override void WNiG(ForceDirectedLayoutCore layouter)
 		{

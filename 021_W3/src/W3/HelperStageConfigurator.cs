@@ -6,7 +6,7 @@ namespace W3;
 /// <summary>
 /// Adds a helper to the layout and a stage that runs it on the layout state.
 /// </summary>
-internal sealed class HelperStageConfigurator : GgS4
+internal sealed class HelperStageConfigurator : ForceCoreModuleBase
 {
     public override void WNiG(ForceDirectedLayoutCore layout)
     {

@@ -7,7 +7,7 @@ namespace W3
 	/// The force core module for a partial scope: before the simulation runs, the nodes outside the
 	/// scope are pinned and the inertia and stress of the others are set (NodeMobilityHandler).
 	/// </summary>
-	internal sealed class PartialScopeForceCore : GgS4
+	internal sealed class PartialScopeForceCore : ForceCoreModuleBase
 	{
 		private readonly OrganicScopeData scope;
 

@@ -7,7 +7,7 @@ namespace W3;
 /// Groups five tuning parameters and registers them with a layout; each is created with a provider,
 /// a fixed range and a start value.
 /// </summary>
-internal class QualityConfigurator : GgS4
+internal class QualityConfigurator : ForceCoreModuleBase
 {
     internal ggbl firstCountParameter;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace OBNOTO
 {
-	internal abstract class GgS4 : IForceCoreModule
+	internal abstract class ForceCoreModuleBase : IForceCoreModule
 	{
 		public virtual void WNiG(ForceDirectedLayoutCore layouter)
 		{
