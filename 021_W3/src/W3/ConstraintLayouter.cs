@@ -18,12 +18,12 @@ namespace W3
         private GridConstraint gridConstraint;
         private SeededRandom random;
         private ISizeAdjuster groupSizeAdjuster;
-        private HyBt overlapFilter;
+        private IOverlapFilter overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
         private IGridCellFilter constraintFilter;
         private NyBk childArranger;
 
-        internal void nXRS(HyBt filter)
+        internal void nXRS(IOverlapFilter filter)
         {
             overlapFilter = filter;
         }
@@ -2755,10 +2755,10 @@ namespace W3
 
         private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
-            private readonly HyBt filter;
+            private readonly IOverlapFilter filter;
             private readonly ArrayList<IConstraintLayoutNode[]> pairs;
 
-            internal OverlapCollector(HyBt filter)
+            internal OverlapCollector(IOverlapFilter filter)
             {
                 pairs = new ArrayList<IConstraintLayoutNode[]>();
                 this.filter = filter;
@@ -3139,7 +3139,7 @@ namespace W3
             }
         }
 
-        internal interface HyBt
+        internal interface IOverlapFilter
         {
             bool GNTb(IConstraintLayoutNode first, IConstraintLayoutNode second);
         }
