@@ -28,7 +28,7 @@ namespace zaldaNia.Layout.Organic {
 	[System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "UnusedMember.Global", Justification = "Public API")]
 	public sealed class InteractiveOrganicLayout : ILayoutAlgorithm {
 		private readonly W3.UgUq organicLayout;
-		private readonly OBNOTO.TgjV timeSpanStopCriterion;
+		private readonly OBNOTO.TimeSpanStopCriterion timeSpanStopCriterion;
 		private double compactnessFactor;
 		private readonly W3.QualityConfigurator multiscaleStopCriterion;
 		private ShapeConstraint shapeConstraint = Organic.ShapeConstraint.None;
@@ -41,7 +41,7 @@ namespace zaldaNia.Layout.Organic {
 			// Builds the stop criteria before setting CompactnessFactor, because its setter writes
 			// into multiscaleStopCriterion.
 			organicLayout = new W3.UgUq(false);
-			timeSpanStopCriterion = new OBNOTO.TgjV();
+			timeSpanStopCriterion = new OBNOTO.TimeSpanStopCriterion();
 			organicLayout.mgv8(timeSpanStopCriterion);
 
 			multiscaleStopCriterion = new W3.QualityConfigurator();

@@ -3,7 +3,7 @@ using W3;
 
 namespace OBNOTO
 {
-	internal sealed class TgjV : Qgnt
+	internal sealed class TimeSpanStopCriterion : Qgnt
 	{
 		private double quality;
 
@@ -32,7 +32,7 @@ namespace OBNOTO
 			fgnF(secondMaximum - secondRange * value);
 		}
 
-		public TgjV()
+		public TimeSpanStopCriterion()
 		{
 			// No time limit by default.
 			Kgn6(TimeSpan.MaxValue);
