@@ -21,7 +21,7 @@ namespace W3
         private IOverlapFilter overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
         private IGridCellFilter constraintFilter;
-        private NyBk childArranger;
+        private IChildArranger childArranger;
 
         internal void nXRS(IOverlapFilter filter)
         {
@@ -43,12 +43,12 @@ namespace W3
             constraintFilter = filter;
         }
 
-        internal NyBk LXRU()
+        internal IChildArranger LXRU()
         {
             return childArranger;
         }
 
-        internal void YXRn(NyBk arranger)
+        internal void YXRn(IChildArranger arranger)
         {
             childArranger = arranger;
         }
@@ -3149,7 +3149,7 @@ namespace W3
             SizeD PNTN(IConstraintLayoutNode group, double width, double height, RectD? contentBounds);
         }
 
-        internal interface NyBk
+        internal interface IChildArranger
         {
             void Run(ArrayList<IConstraintLayoutNode> nodes);
         }
