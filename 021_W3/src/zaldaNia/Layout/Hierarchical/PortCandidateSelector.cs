@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
         private DateTime startTime;
         private bool checkTime;
-        private readonly W3.K7nR backLoopSelector;
+        private readonly W3.BackLoopSelector backLoopSelector;
         private bool usesBackLoops;
         private LayoutAbortController externalAbortController;
 
@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         public PortCandidateSelector()
         {
-            backLoopSelector = new W3.K7nR();
+            backLoopSelector = new W3.BackLoopSelector();
         }
 
         internal int MaxStructureIterations
@@ -639,7 +639,7 @@ namespace zaldaNia.Layout.Hierarchical
             W3.HierarchicalSelfLoopRouter hider =
                 itemFactory.C7Oh();
             hider.I7aj(graph);
-            bool usesBackLoops = W3.K7nR.H7nP(graph);
+            bool usesBackLoops = W3.BackLoopSelector.H7nP(graph);
             hider.P7aS(graph);
             return usesBackLoops;
         }

@@ -10,7 +10,7 @@ namespace W3
   using zaldaNia.Layout.Hierarchical;
   using zaldaNia.Utils;
 
-  internal partial class K7nR
+  internal partial class BackLoopSelector
   {
     private double cost;
     private HierarchicalLayoutContext context;
