@@ -234,7 +234,7 @@ namespace W3
 
       // The radius adjuster starts at the initial radius and gets a growth factor of 20 percent of
       // it.
-      Iylo radiusAdjuster = new Iylo(this);
+      RadiusAdjuster radiusAdjuster = new RadiusAdjuster(this);
       partitioner.AddStartHandler(radiusAdjuster);
       radiusAdjuster.XylD(radius);
       radiusAdjuster.xylQ(0.2*radius);
@@ -928,7 +928,7 @@ namespace W3
       }
     }
 
-    internal sealed class Iylo : IOrganicStage
+    internal sealed class RadiusAdjuster : IOrganicStage
     {
       private double growthFactor;
       private double currentRadius;
@@ -995,7 +995,7 @@ namespace W3
         }
       }
 
-      internal Iylo(CircleRingLayout owner)
+      internal RadiusAdjuster(CircleRingLayout owner)
       {
         layerer = owner;
       }
