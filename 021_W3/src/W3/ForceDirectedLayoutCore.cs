@@ -394,7 +394,7 @@ namespace W3 {
         private readonly System.Collections.Generic.IList<INodeForce> forces;
         private readonly AdaptiveHeatController integrationStrategy;
         private readonly MomentumForce movementStrategy;
-        private readonly WgKf simulator;
+        private readonly ForceSimulator simulator;
         private readonly System.Collections.Generic.IList<IOrganicStage> startHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> finishHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> iterationHandlers;
@@ -482,7 +482,7 @@ namespace W3 {
             integrationStrategy = new AdaptiveHeatController();
             movementStrategy = new MomentumForce();
             TerminationCriterion = new ConvergenceMonitor();
-            simulator = new WgKf(false);
+            simulator = new ForceSimulator(false);
             startHandlers = new System.Collections.Generic.List<IOrganicStage>();
             finishHandlers = new System.Collections.Generic.List<IOrganicStage>();
             iterationHandlers = new System.Collections.Generic.List<IOrganicStage>();

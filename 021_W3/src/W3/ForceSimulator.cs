@@ -6,7 +6,7 @@ namespace W3
   using OBNOTO;
   using zaldaNia.Layout.Graph;
 
-  internal partial class WgKf
+  internal partial class ForceSimulator
   {
     private readonly bool threeDimensional;
     private IList<INodeForce> forces = new List<INodeForce>();
@@ -14,7 +14,7 @@ namespace W3
     private MomentumForce momentum;
 
     /// <summary>Without the third dimension, movements keep every node's z coordinate.</summary>
-    internal WgKf(bool threeDimensional)
+    internal ForceSimulator(bool threeDimensional)
     {
       this.threeDimensional = threeDimensional;
     }
