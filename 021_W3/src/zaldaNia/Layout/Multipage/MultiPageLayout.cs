@@ -495,7 +495,7 @@ namespace zaldaNia.Layout.Multipage
 
       Initialize(graph);
 
-      cghD pageHelper = new cghD(this);
+      MultiPageHelper pageHelper = new MultiPageHelper(this);
       // If the helper can handle the graph by its own scheme, its pages replace the whole create,
       // combine and compact pipeline.
       if (pageHelper.Nghw(inputGraph))

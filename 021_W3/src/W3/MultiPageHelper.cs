@@ -11,12 +11,12 @@ namespace W3 {
   using zaldaNia.Layout.Tree;
   using zaldaNia.Utils;
 
-  internal sealed class cghD {
+  internal sealed class MultiPageHelper {
     private readonly MultiPageLayout multiPageLayout;
     private MultiPageLayoutContext context;
     private List<LayoutGraph> pageGraphs;
 
-    internal cghD(MultiPageLayout layout) {
+    internal MultiPageHelper(MultiPageLayout layout) {
       multiPageLayout = layout;
     }
 
