@@ -423,7 +423,7 @@ namespace W3 {
                 this.graph = graph;
                 this.root = root;
                 if (treeLayout.cBn == null) {
-                    Q51i depthInfo = new Q51i(graph);
+                    SubtreeDepthInfo depthInfo = new SubtreeDepthInfo(graph);
                     this.treeLayout.cBn = depthInfo;
                     globalRoot = depthInfo.m51D;
                     // Only the first processor on a layout computes the depth information; later
@@ -669,8 +669,8 @@ namespace W3 {
             private double anchorRatio;
         }
 
-        internal sealed class Q51i {
-            internal Q51i(LayoutGraph graph) {
+        internal sealed class SubtreeDepthInfo {
+            internal SubtreeDepthInfo(LayoutGraph graph) {
                 C51S = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 m51D = TreeAlgorithms.GetRoot(graph);
                 TreeAlgorithms.GetSubtreeDepths(graph, C51S);

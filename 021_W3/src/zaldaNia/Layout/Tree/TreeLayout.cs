@@ -2681,6 +2681,6 @@ namespace zaldaNia.Layout.Tree
 		/// The tree's root and depths, computed once per layout by the first bus-style level
 		/// aligned placer that needs them.
 		/// </summary>
-		internal W3.LevelAlignedSubtreePlacerImpl.Q51i cBn;
+		internal W3.LevelAlignedSubtreePlacerImpl.SubtreeDepthInfo cBn;
 	}
 }
