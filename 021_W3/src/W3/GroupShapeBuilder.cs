@@ -95,13 +95,13 @@ namespace W3
 		/// </summary>
 		internal abstract class ProportionalShapeBuilder : GroupShapeBuilder
 		{
-			internal Tg80.yyNX settings;
+			internal Tg80.ShapeSettings settings;
 
 			internal double aspectRatio;
 
 			protected abstract ArrayList<PointD> CreateShape(PointD center, double radiusX, double radiusY, sbyte orientation);
 
-			internal ProportionalShapeBuilder(Tg80.yyNX shapeSettings, INodeData data)
+			internal ProportionalShapeBuilder(Tg80.ShapeSettings shapeSettings, INodeData data)
 				: base(data)
 			{
 				settings = shapeSettings;

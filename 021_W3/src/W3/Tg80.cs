@@ -9,7 +9,7 @@ namespace W3
 
   internal partial class Tg80
   {
-    internal partial class yyNX
+    internal partial class ShapeSettings
     {
       /// <summary>The orientation the shape keeps; the default leaves it to the nodes' spread.</summary>
       private ShapeOrientation orientation;
