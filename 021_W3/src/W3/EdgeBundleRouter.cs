@@ -450,10 +450,10 @@ namespace W3
         private HashSet<Edge> reversedEdges;
         private YList<Node> dummyNodes;
         private readonly LayoutGraph originalGraph;
-        private readonly fXGZ graphCopier;
+        private readonly LayoutGraphCopier graphCopier;
         private readonly IMapper<Edge, bool> excludedEdges;
 
-        internal NX8j(fXGZ copier, IMapper<Edge, bool> excluded)
+        internal NX8j(LayoutGraphCopier copier, IMapper<Edge, bool> excluded)
         {
             originalGraph = copier.iXQx();
             graphCopier = copier;

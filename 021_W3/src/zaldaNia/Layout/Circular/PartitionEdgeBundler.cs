@@ -17,7 +17,7 @@ namespace zaldaNia.Layout.Circular
         new EdgeDataKey<bool>("zaldaNia.Layout.Circular.PartitionEdgeBundler.AffectedEdgesDataKey", false);
 
     internal PartitionEdgeBundler(ComponentGraph partitions, IMapper<Edge, bool> excludedEdges)
-        : base(new fXGZ(partitions.GetInputGraph(), Mappers.FromDelegate<Node, Node>(partitions.GetRepresentative)), excludedEdges)
+        : base(new LayoutGraphCopier(partitions.GetInputGraph(), Mappers.FromDelegate<Node, Node>(partitions.GetRepresentative)), excludedEdges)
     {
     }
   }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial class fXGZ
+  internal partial class LayoutGraphCopier
   {
     private LayoutGraph originalGraph;
     private IMapper<Node, Node> copiedNodes;
@@ -25,7 +25,7 @@ namespace W3
     }
 
     /// <summary>Joins a graph to the copy of it that the given mapper finds for each node.</summary>
-    internal fXGZ(LayoutGraph originalGraph, IMapper<Node, Node> copiedNodes)
+    internal LayoutGraphCopier(LayoutGraph originalGraph, IMapper<Node, Node> copiedNodes)
     {
       this.originalGraph = originalGraph;
       this.copiedNodes = copiedNodes;
