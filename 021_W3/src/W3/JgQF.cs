@@ -23,7 +23,7 @@ namespace W3
         {
             var stage = new IndexedStarStage();
             stage.JgQb(OrganicSubstructureHelpers.VgSL(layout));
-            stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, mgiZ, true));
+            stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, Nodes, true));
             stage.vgSQ(SubstructureLayoutBase.bgSu(this));
             return stage;
         }

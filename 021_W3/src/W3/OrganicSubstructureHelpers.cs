@@ -58,7 +58,7 @@ namespace W3
     {
       IMapper<Node, int> indices = Mappers.CreateMapper<Node, int>();
       int index = 0;
-      foreach (Node node in substructure.mgiZ)
+      foreach (Node node in substructure.Nodes)
       {
         indices[node] = index++;
       }

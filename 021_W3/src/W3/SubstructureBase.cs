@@ -19,8 +19,8 @@ namespace W3
     /// <summary>Collects the edges that leave the substructure into agSg and returns its node set.</summary>
     protected virtual HashSet<Node> aNDK()
     {
-      HashSet<Node> nodeSet = new HashSet<Node>(mgiZ);
-      foreach (Node node in mgiZ)
+      HashSet<Node> nodeSet = new HashSet<Node>(Nodes);
+      foreach (Node node in Nodes)
       {
         foreach (Edge edge in node.Edges)
         {
@@ -46,11 +46,11 @@ namespace W3
     /// </summary>
     protected virtual RectD nNDb()
     {
-      RectD box = LayoutGraphUtilities.GetBounds(Vgis, mgiZ, new Edge[0]);
+      RectD box = LayoutGraphUtilities.GetBounds(Vgis, Nodes, new Edge[0]);
       double centerX = box.X + box.Width * 0.5;
       double centerY = box.Y + box.Height * 0.5;
       double radius = 0;
-      foreach (Node node in mgiZ)
+      foreach (Node node in Nodes)
       {
         double distance = PointD.Distance(centerX, centerY, node.Layout.CenterX, node.Layout.CenterY) + Math.Max(node.Layout.Width, node.Layout.Height) * 0.5;
         radius = Math.Max(radius, distance);
@@ -64,7 +64,7 @@ namespace W3
     internal static readonly object CgiI = new object();
 
     /// <summary>The nodes of the substructure and the graph that holds them.</summary>
-    protected internal readonly YList<Node> mgiZ;
+    protected internal readonly YList<Node> Nodes;
     protected internal readonly LayoutGraph Vgis;
 
     /// <summary>Whether a node of this substructure may also belong to another (nested) one.</summary>
@@ -84,7 +84,7 @@ namespace W3
 
     protected SubstructureBase(YList<Node> nodes, LayoutGraph graph)
     {
-      mgiZ = nodes;
+      Nodes = nodes;
       Vgis = graph;
     }
 
@@ -100,16 +100,16 @@ namespace W3
     {
       MgS2 = Vgis.CreateNode();
       MgS2.Layout.SetSize(1, 1);
-      if (mgiZ.Count > 0)
+      if (Nodes.Count > 0)
       {
-        Vgis.SetParent(MgS2, Vgis.GetParent(mgiZ.First));
+        Vgis.SetParent(MgS2, Vgis.GetParent(Nodes.First));
       }
       // MgS2 takes the node type that all typed nodes of the substructure share, if any.
       IMapper<Node, object> nodeTypes = Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       if (nodeTypes != null)
       {
         object sharedType = null;
-        foreach (Node node in mgiZ)
+        foreach (Node node in Nodes)
         {
           object type = nodeTypes[node];
           if (type != null && sharedType != null && !sharedType.Equals(type))
@@ -147,11 +147,11 @@ namespace W3
       MgS2.Layout.SetSize(bounds.Width, bounds.Height);
       MgS2.Layout.SetCenter(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
       PointD center = MgS2.Layout.Center;
-      foreach (Node node in mgiZ)
+      foreach (Node node in Nodes)
       {
         node.Layout.SetCenter(node.Layout.CenterX - center.X, node.Layout.CenterY - center.Y);
       }
-      hider.HideNodes(mgiZ);
+      hider.HideNodes(Nodes);
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ namespace W3
     /// </summary>
     public virtual void Restore(LayoutGraphHider hider)
     {
-      hider.UnhideNodes(mgiZ, true);
+      hider.UnhideNodes(Nodes, true);
       if (agSg != null)
       {
         foreach (Edge edge in agSg)
@@ -176,7 +176,7 @@ namespace W3
         }
       }
       PointD center = MgS2.Layout.Center;
-      foreach (Node node in mgiZ)
+      foreach (Node node in Nodes)
       {
         node.Layout.SetCenter(center.X + node.Layout.CenterX, center.Y + node.Layout.CenterY);
       }

@@ -53,7 +53,7 @@ namespace W3
     internal void VgSR(SubstructureBase substructure)
     {
       LayoutGraph graph = substructure.Vgis;
-      HashSet<Node> members = new HashSet<Node>(substructure.mgiZ);
+      HashSet<Node> members = new HashSet<Node>(substructure.Nodes);
       LayoutGraphHider others = new LayoutGraphHider(graph);
       others.HideNodes(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(graph.Nodes, node => !members.Contains(node))));
       vNDc(substructure, graph);
@@ -66,7 +66,7 @@ namespace W3
     internal static IComparer<Node> bgSu(SubstructureBase substructure)
     {
       Dictionary<Node, int> index = new Dictionary<Node, int>();
-      foreach (Node node in substructure.mgiZ)
+      foreach (Node node in substructure.Nodes)
       {
         index[node] = index.Count;
       }

@@ -217,7 +217,7 @@ namespace W3
 	        {
 	            // The first member with degree above 1 is taken as the center. If every member has
 	            // degree 1 or less, null is returned and no start node is set.
-	            foreach (Node node in mgiZ)
+	            foreach (Node node in Nodes)
 	            {
 	                if (node.Degree > 1)
 	                {
@@ -263,7 +263,7 @@ namespace W3
 	            [System.Runtime.CompilerServices.SpecialName]
 	            protected override RectD nNDb()
 	            {
-	                RectD vBounds = LayoutGeometry.GetNodeBounds(mgiZ.ToArray());
+	                RectD vBounds = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
 	                return new RectD(vBounds.X, vBounds.Y, vBounds.Width, vBounds.Height);
 	            }
 
@@ -277,7 +277,7 @@ namespace W3
 	                if (agSg == null)
 	                    return;
 
-	                RectD vBounds = LayoutGeometry.GetNodeBounds(mgiZ.ToArray());
+	                RectD vBounds = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
 	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
 	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
 	                SubstructureMirror adjustOperation = new SubstructureMirror();
@@ -464,7 +464,7 @@ namespace W3
 	        public override void OND9(LayoutGraphHider layoutGraphHider)
 	        {
 	            //remember edgelength before small edge is removed and restored
-	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, mgiZ, false);
+	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, Nodes, false);
 
 	            base.OND9(layoutGraphHider);
 

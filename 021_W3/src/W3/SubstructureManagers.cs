@@ -340,7 +340,7 @@ namespace W3 {
         groups = firstGroups = new List<AdjacentEdgeGroup>();
       }
       bool merged = false;
-      foreach (Node node in mgiZ)
+      foreach (Node node in Nodes)
       {
         Edge edge = node.VX3d(atSecondEndpoint ? secondEndpoint : firstEndpoint);
         object type = GetEdgeType(node, atSecondEndpoint);
@@ -746,7 +746,7 @@ namespace W3 {
       idef.fgoT(true);
 
       double activeSize = OrganicSubstructureHelpers.VgSL(TgoP);
-      double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, mgiZ, true);
+      double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, Nodes, true);
       // The disk spacing uses the same lower bound as the non-disk chains in ChainManager.
       idef.ggoo(Math.Max(activeSize, chainSize));
       return idef;
@@ -762,7 +762,7 @@ namespace W3 {
         return true;
       }
       Node otherNode = (Node)endpoints.Second;
-      if (mgiZ.First == otherNode)
+      if (Nodes.First == otherNode)
       {
         return true;
       }
@@ -845,7 +845,7 @@ namespace W3 {
 
         int i = 0;
 
-        foreach (Node n in owner.mgiZ)
+        foreach (Node n in owner.Nodes)
         {
           // Indices are stored on the node returned by XgSx for each chain node, since those are
           // the nodes the comparer is given.

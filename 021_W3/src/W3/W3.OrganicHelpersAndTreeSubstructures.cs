@@ -236,7 +236,7 @@ namespace W3 {
         ///<param name="component">the component.</param>
         public void ApplyLayout(SubstructureBase component) {
             // An empty component is skipped entirely: no callbacks run and no copy is built.
-            if (component.mgiZ.tRP == 0) {
+            if (component.Nodes.tRP == 0) {
                 return;
             }
 
@@ -248,7 +248,7 @@ namespace W3 {
             copyToOriginalNodes = zaldaNia.Utils.Mappers.CreateMapper<Node, Node>();
             originalToCopyEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
             copyToOriginalEdges = zaldaNia.Utils.Mappers.CreateMapper<Edge, Edge>();
-            LayoutGraph copy = CreateCopy(component.mgiZ, graph);
+            LayoutGraph copy = CreateCopy(component.Nodes, graph);
 
             // Sorting happens after the copy is built, because the comparer works on original
             // nodes and needs the copy-to-original map filled.

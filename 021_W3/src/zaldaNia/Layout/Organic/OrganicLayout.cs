@@ -1520,7 +1520,7 @@ namespace zaldaNia.Layout.Organic
         IMapper<Node, bool> fixedNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
         foreach (W3.SubstructureBase structure in structures)
         {
-          foreach (Node node in structure.mgiZ)
+          foreach (Node node in structure.Nodes)
           {
             structureIds[node] = structure;
             // Nodes outside the affected scope are kept fixed.
