@@ -16,7 +16,7 @@ namespace W3
   {
     internal abstract SubstructureLayoutBase kNDH();
 
-    /// <summary>Collects the edges that leave the substructure into agSg and returns its node set.</summary>
+    /// <summary>Collects the edges that leave the substructure into OutgoingEdges and returns its node set.</summary>
     protected virtual HashSet<Node> aNDK()
     {
       HashSet<Node> nodeSet = new HashSet<Node>(Nodes);
@@ -26,11 +26,11 @@ namespace W3
         {
           if (!nodeSet.Contains(edge.Opposite(node)))
           {
-            if (agSg == null)
+            if (OutgoingEdges == null)
             {
-              agSg = new YList<Edge>();
+              OutgoingEdges = new YList<Edge>();
             }
-            agSg.Add(edge);
+            OutgoingEdges.Add(edge);
           }
         }
       }
@@ -77,7 +77,7 @@ namespace W3
     internal Node MgS2;
 
     /// <summary>The edges that leave the substructure, if known.</summary>
-    internal YList<Edge> agSg;
+    internal YList<Edge> OutgoingEdges;
 
     /// <summary>The groups the substructure's nodes are split into (by edge group id); empty for none.</summary>
     internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
@@ -125,10 +125,10 @@ namespace W3
         }
       }
       HashSet<Node> nodeSet = aNDK();
-      if (agSg != null)
+      if (OutgoingEdges != null)
       {
         CgS7 = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
-        foreach (Edge edge in agSg)
+        foreach (Edge edge in OutgoingEdges)
         {
           if (nodeSet.Contains(edge.Source))
           {
@@ -161,9 +161,9 @@ namespace W3
     public virtual void Restore(LayoutGraphHider hider)
     {
       hider.UnhideNodes(Nodes, true);
-      if (agSg != null)
+      if (OutgoingEdges != null)
       {
-        foreach (Edge edge in agSg)
+        foreach (Edge edge in OutgoingEdges)
         {
           if (edge.Source == MgS2)
           {

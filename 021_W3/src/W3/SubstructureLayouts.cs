@@ -130,12 +130,12 @@ namespace W3
 	            protected override HashSet<Node> aNDK()
 	            {
 	                HashSet<Node> bucket = base.aNDK();
-	                // The first edge in agSg links the cycle to the rest of the graph. Its
+	                // The first edge in OutgoingEdges links the cycle to the rest of the graph. Its
 	                // endpoint inside the bucket becomes the cycle candidate and the other
 	                // endpoint the subtree candidate.
-	                if (agSg != null) /* Found, so init the two nodes */
+	                if (OutgoingEdges != null) /* Found, so init the two nodes */
 	                {
-	                    Edge edge = agSg.First;
+	                    Edge edge = OutgoingEdges.First;
 	                    if (bucket.Contains(edge.Source))
 	                    {
 	                        cycleBalloonOccupationCandidate = edge.Source;
@@ -152,7 +152,7 @@ namespace W3
 
 	            protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	            {
-	                // The offset is set only when agSg was non-null during layout. Without it
+	                // The offset is set only when OutgoingEdges was non-null during layout. Without it
 	                // there is nothing to align.
 	                if (circleOffset == null)
 	                    return;
@@ -183,7 +183,7 @@ namespace W3
 	                {
 	                    base.uNDt(a, b, c);
 
-	                    if (owner.agSg != null)
+	                    if (owner.OutgoingEdges != null)
 	                    {
 	                        // The offset is captured right after the base layout, while the
 	                        // candidate's position is still relative to that layout.
@@ -274,12 +274,12 @@ namespace W3
 
 	            protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	            {
-	                if (agSg == null)
+	                if (OutgoingEdges == null)
 	                    return;
 
 	                RectD vBounds = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
-	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
-	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
+	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(OutgoingEdges.First), vBounds);
+	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(OutgoingEdges.Last), vBounds);
 	                SubstructureMirror adjustOperation = new SubstructureMirror();
 	                // If the first and last segments together cover more than the bounds' width,
 	                // an adjustment runs with false. The height check below uses true. Both

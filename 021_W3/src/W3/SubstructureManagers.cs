@@ -775,11 +775,11 @@ namespace W3 {
     /// <returns>source and target of the boundary edge or <code>null</code>.</returns>
     private Pair GetBoundaryEndpoints()
     {
-      if (agSg == null)
+      if (OutgoingEdges == null)
       {
         return null;
       }
-      Edge edge = (Edge)agSg.First;
+      Edge edge = (Edge)OutgoingEdges.First;
       Node otherNode = (Node)CgS7[edge];
       // The endpoint that is neither MgS2 nor otherNode is taken as the outer node of the boundary
       // edge.

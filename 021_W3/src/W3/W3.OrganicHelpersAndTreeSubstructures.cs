@@ -840,12 +840,12 @@ namespace W3 {
         public Node GetRoot(LayoutGraph graph, SubgraphLayoutBase layout) {
             // With a connection to the rest of the graph, the root is the copy of the connector
             // node; otherwise it is chosen by the tree utility.
-            return agSg != null ? layout.GetCopyNode(connectorNode) : TreeAlgorithms.GetRoot(graph);
+            return OutgoingEdges != null ? layout.GetCopyNode(connectorNode) : TreeAlgorithms.GetRoot(graph);
         }
 
         protected override HashSet<Node> aNDK() {
             HashSet<Node> nodes = base.aNDK();
-            Edge connection = agSg == null ? null : agSg.First;
+            Edge connection = OutgoingEdges == null ? null : OutgoingEdges.First;
             if (connection != null) {
                 // The connector is whichever endpoint of the first connecting edge lies inside
                 // this component.
@@ -858,14 +858,14 @@ namespace W3 {
         protected override void iNDU(LayoutGraphHider hider, PointD center) {
             // Rotation is skipped when it is disabled or when the component has no outside
             // connection.
-            if (!rotateToConnection || agSg == null) {
+            if (!rotateToConnection || OutgoingEdges == null) {
                 return;
             }
 
             PointD connectorCenter = connectorNode.Layout.Center;
             MutableVector2D connectorDirection = OrganicLayoutHelper.CreateDirection(center, connectorCenter);
             YList<Node> neighbors = new YList<Node>();
-            foreach (Edge edge in agSg) {
+            foreach (Edge edge in OutgoingEdges) {
                 neighbors.Add(edge.Opposite(connectorNode));
             }
 

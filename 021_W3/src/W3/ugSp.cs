@@ -22,7 +22,7 @@ namespace W3
     /// <summary>The root in the laid-out graph, as TreeComponentBase.GetRoot picks it.</summary>
     internal Node bgSF(LayoutGraph graph, SubstructureLayoutBase layout)
     {
-      return agSg != null ? layout.zgS8(connectorNode) : TreeAlgorithms.GetRoot(graph);
+      return OutgoingEdges != null ? layout.zgS8(connectorNode) : TreeAlgorithms.GetRoot(graph);
     }
   }
 }
