@@ -37,11 +37,11 @@ namespace W3
       return nodeSet;
     }
 
-    /// <summary>Adjusts the restored substructure to the final center of MgS2; nothing by default.</summary>
+    /// <summary>Adjusts the restored substructure to the final center of RepresentativeNode; nothing by default.</summary>
     protected virtual void iNDU(LayoutGraphHider hider, PointD center) { }
 
     /// <summary>
-    /// The bounds of MgS2: the square around the circle, taken from the bounding box center,
+    /// The bounds of RepresentativeNode: the square around the circle, taken from the bounding box center,
     /// that holds every node.
     /// </summary>
     protected virtual RectD nNDb()
@@ -74,7 +74,7 @@ namespace W3
     internal bool AgiB;
 
     /// <summary>The node that stands for the substructure in the enclosing layout, if any.</summary>
-    internal Node MgS2;
+    internal Node RepresentativeNode;
 
     /// <summary>The edges that leave the substructure, if known.</summary>
     internal YList<Edge> OutgoingEdges;
@@ -88,23 +88,23 @@ namespace W3
       Vgis = graph;
     }
 
-    /// <summary>The inner node each outer edge had before it was moved to MgS2.</summary>
+    /// <summary>The inner node each outer edge had before it was moved to RepresentativeNode.</summary>
     internal IMapper<Edge, Node> CgS7;
 
     /// <summary>
-    /// Replaces the substructure by the node MgS2 (the twin Substructure's HideSubstructure): MgS2
-    /// gets the shared node type, the outer edges are moved to MgS2, the substructure is laid out by itself, MgS2 gets its
-    /// bounds, the node positions become relative to the center of MgS2 and the nodes are hidden.
+    /// Replaces the substructure by the node RepresentativeNode (the twin Substructure's HideSubstructure): RepresentativeNode
+    /// gets the shared node type, the outer edges are moved to RepresentativeNode, the substructure is laid out by itself, RepresentativeNode gets its
+    /// bounds, the node positions become relative to the center of RepresentativeNode and the nodes are hidden.
     /// </summary>
     public virtual void OND9(LayoutGraphHider hider)
     {
-      MgS2 = Vgis.CreateNode();
-      MgS2.Layout.SetSize(1, 1);
+      RepresentativeNode = Vgis.CreateNode();
+      RepresentativeNode.Layout.SetSize(1, 1);
       if (Nodes.Count > 0)
       {
-        Vgis.SetParent(MgS2, Vgis.GetParent(Nodes.First));
+        Vgis.SetParent(RepresentativeNode, Vgis.GetParent(Nodes.First));
       }
-      // MgS2 takes the node type that all typed nodes of the substructure share, if any.
+      // RepresentativeNode takes the node type that all typed nodes of the substructure share, if any.
       IMapper<Node, object> nodeTypes = Vgis.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
       if (nodeTypes != null)
       {
@@ -121,7 +121,7 @@ namespace W3
         }
         if (sharedType != null)
         {
-          nodeTypes[MgS2] = sharedType;
+          nodeTypes[RepresentativeNode] = sharedType;
         }
       }
       HashSet<Node> nodeSet = aNDK();
@@ -133,20 +133,20 @@ namespace W3
           if (nodeSet.Contains(edge.Source))
           {
             CgS7[edge] = edge.Source;
-            Vgis.ChangeEdge(edge, MgS2, edge.Target);
+            Vgis.ChangeEdge(edge, RepresentativeNode, edge.Target);
           }
           else
           {
             CgS7[edge] = edge.Target;
-            Vgis.ChangeEdge(edge, edge.Source, MgS2);
+            Vgis.ChangeEdge(edge, edge.Source, RepresentativeNode);
           }
         }
       }
       kNDH().VgSR(this);
       RectD bounds = nNDb();
-      MgS2.Layout.SetSize(bounds.Width, bounds.Height);
-      MgS2.Layout.SetCenter(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
-      PointD center = MgS2.Layout.Center;
+      RepresentativeNode.Layout.SetSize(bounds.Width, bounds.Height);
+      RepresentativeNode.Layout.SetCenter(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
+      PointD center = RepresentativeNode.Layout.Center;
       foreach (Node node in Nodes)
       {
         node.Layout.SetCenter(node.Layout.CenterX - center.X, node.Layout.CenterY - center.Y);
@@ -156,7 +156,7 @@ namespace W3
 
     /// <summary>
     /// Shows the nodes again, moves the outer edges back, places the nodes around the final
-    /// center of MgS2, removes MgS2 and lets iNDU adjust the result.
+    /// center of RepresentativeNode, removes RepresentativeNode and lets iNDU adjust the result.
     /// </summary>
     public virtual void Restore(LayoutGraphHider hider)
     {
@@ -165,22 +165,22 @@ namespace W3
       {
         foreach (Edge edge in OutgoingEdges)
         {
-          if (edge.Source == MgS2)
+          if (edge.Source == RepresentativeNode)
           {
             Vgis.ChangeEdge(edge, CgS7[edge], edge.Target);
           }
-          else if (edge.Target == MgS2)
+          else if (edge.Target == RepresentativeNode)
           {
             Vgis.ChangeEdge(edge, edge.Source, CgS7[edge]);
           }
         }
       }
-      PointD center = MgS2.Layout.Center;
+      PointD center = RepresentativeNode.Layout.Center;
       foreach (Node node in Nodes)
       {
         node.Layout.SetCenter(center.X + node.Layout.CenterX, center.Y + node.Layout.CenterY);
       }
-      Vgis.Remove(MgS2);
+      Vgis.Remove(RepresentativeNode);
       iNDU(hider, center);
     }
 

@@ -473,14 +473,14 @@ namespace W3
 	                double edgeDistance = Math.Max(
 	                    OrganicSubstructureHelpers.VgSL(qgrr),
 	                    averageDistance);
-	                // The helper edge length spans the QgSm value of MgS2 plus the distance on
+	                // The helper edge length spans the QgSm value of RepresentativeNode plus the distance on
 	                // both sides. Example: QgSm 40 and edgeDistance 15 give 70, and each handle
 	                // edge then gets max(15, 70 * 0.33) = 23.1.
-	                double length = OrganicSubstructureHelpers.QgSm(MgS2) + (2 * edgeDistance);
+	                double length = OrganicSubstructureHelpers.QgSm(RepresentativeNode) + (2 * edgeDistance);
 	                edgeLengths[helperEdge] = length;
 	                if (adjustableHandles)
 	                {
-	                    foreach (Edge edge in MgS2.Edges)
+	                    foreach (Edge edge in RepresentativeNode.Edges)
 	                    {
 	                        // The 0.33 factor keeps handle edges at roughly a third of the helper
 	                        // edge, but never shorter than edgeDistance.

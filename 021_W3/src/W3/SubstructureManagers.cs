@@ -73,9 +73,9 @@ namespace W3 {
       foreach (SubstructureBase currentSubstructure in substructures)
       {
         currentSubstructure.OND9(graphHider);
-        if (currentSubstructure.MgS2 != null && nodeToSubstructure != null)
+        if (currentSubstructure.RepresentativeNode != null && nodeToSubstructure != null)
         {
-          nodeToSubstructure[currentSubstructure.MgS2] = currentSubstructure;
+          nodeToSubstructure[currentSubstructure.RepresentativeNode] = currentSubstructure;
         }
       }
     }
@@ -221,10 +221,10 @@ namespace W3 {
     {
       foreach (SubstructureBase currentSubstructure in substructures)
       {
-        // Only substructures that have a representative node MgS2 are recorded.
-        if (currentSubstructure.MgS2 != null)
+        // Only substructures that have a representative node RepresentativeNode are recorded.
+        if (currentSubstructure.RepresentativeNode != null)
         {
-          ssNodes[currentSubstructure.MgS2] = currentSubstructure.yNDa();
+          ssNodes[currentSubstructure.RepresentativeNode] = currentSubstructure.yNDa();
         }
       }
     }
@@ -781,9 +781,9 @@ namespace W3 {
       }
       Edge edge = (Edge)OutgoingEdges.First;
       Node otherNode = (Node)CgS7[edge];
-      // The endpoint that is neither MgS2 nor otherNode is taken as the outer node of the boundary
+      // The endpoint that is neither RepresentativeNode nor otherNode is taken as the outer node of the boundary
       // edge.
-      if (edge.Target == MgS2 || edge.Target == otherNode)
+      if (edge.Target == RepresentativeNode || edge.Target == otherNode)
       {
         return new Pair(edge.Source, otherNode);
       }

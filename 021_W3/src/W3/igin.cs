@@ -26,7 +26,7 @@ namespace W3
     }
 
     /// <summary>
-    /// After the path is replaced by MgS2, the edges at MgS2 get at least the minimum node
+    /// After the path is replaced by RepresentativeNode, the edges at RepresentativeNode get at least the minimum node
     /// distance, or the path's average edge length when that is larger, as ugoa does for its
     /// handles.
     /// </summary>
@@ -37,7 +37,7 @@ namespace W3
       if (edgeLengths != null)
       {
         double edgeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(qgrr), averageDistance);
-        foreach (Edge edge in MgS2.Edges)
+        foreach (Edge edge in RepresentativeNode.Edges)
         {
           edgeLengths[edge] = edgeDistance;
         }
