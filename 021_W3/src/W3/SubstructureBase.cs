@@ -89,7 +89,7 @@ namespace W3
     }
 
     /// <summary>The inner node each outer edge had before it was moved to RepresentativeNode.</summary>
-    internal IMapper<Edge, Node> CgS7;
+    internal IMapper<Edge, Node> OriginalInnerNodes;
 
     /// <summary>
     /// Replaces the substructure by the node RepresentativeNode (the twin Substructure's HideSubstructure): RepresentativeNode
@@ -127,17 +127,17 @@ namespace W3
       HashSet<Node> nodeSet = aNDK();
       if (OutgoingEdges != null)
       {
-        CgS7 = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
+        OriginalInnerNodes = zaldaNia.Utils.Mappers.CreateMapper<Edge, Node>();
         foreach (Edge edge in OutgoingEdges)
         {
           if (nodeSet.Contains(edge.Source))
           {
-            CgS7[edge] = edge.Source;
+            OriginalInnerNodes[edge] = edge.Source;
             Vgis.ChangeEdge(edge, RepresentativeNode, edge.Target);
           }
           else
           {
-            CgS7[edge] = edge.Target;
+            OriginalInnerNodes[edge] = edge.Target;
             Vgis.ChangeEdge(edge, edge.Source, RepresentativeNode);
           }
         }
@@ -167,11 +167,11 @@ namespace W3
         {
           if (edge.Source == RepresentativeNode)
           {
-            Vgis.ChangeEdge(edge, CgS7[edge], edge.Target);
+            Vgis.ChangeEdge(edge, OriginalInnerNodes[edge], edge.Target);
           }
           else if (edge.Target == RepresentativeNode)
           {
-            Vgis.ChangeEdge(edge, edge.Source, CgS7[edge]);
+            Vgis.ChangeEdge(edge, edge.Source, OriginalInnerNodes[edge]);
           }
         }
       }

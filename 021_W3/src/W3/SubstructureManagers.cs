@@ -780,7 +780,7 @@ namespace W3 {
         return null;
       }
       Edge edge = (Edge)OutgoingEdges.First;
-      Node otherNode = (Node)CgS7[edge];
+      Node otherNode = (Node)OriginalInnerNodes[edge];
       // The endpoint that is neither RepresentativeNode nor otherNode is taken as the outer node of the boundary
       // edge.
       if (edge.Target == RepresentativeNode || edge.Target == otherNode)
