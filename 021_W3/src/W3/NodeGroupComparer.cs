@@ -19,16 +19,16 @@ namespace W3
         /// </summary>
         internal static IMapper<Node, int> CreateGroupIndices(SubstructureBase substructure)
         {
-            if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.agi6))
+            if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.NodeGroups))
             {
                 return null;
             }
             // Sorts the groups in place by size, largest first, so nodes of the largest group get
             // index 1 and sort first.
-            SortBySizeDescending(substructure.agi6);
+            SortBySizeDescending(substructure.NodeGroups);
             IMapper<Node, int> indices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int index = 1;
-            foreach (NodeGroup group in substructure.agi6)
+            foreach (NodeGroup group in substructure.NodeGroups)
             {
                 foreach (Node node in group.GetNodes())
                 {

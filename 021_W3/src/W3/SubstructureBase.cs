@@ -80,7 +80,7 @@ namespace W3
     internal YList<Edge> OutgoingEdges;
 
     /// <summary>The groups the substructure's nodes are split into (by edge group id); empty for none.</summary>
-    internal readonly List<NodeGroup> agi6 = new List<NodeGroup>();
+    internal readonly List<NodeGroup> NodeGroups = new List<NodeGroup>();
 
     protected SubstructureBase(YList<Node> nodes, LayoutGraph graph)
     {

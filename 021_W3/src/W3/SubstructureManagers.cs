@@ -273,7 +273,7 @@ namespace W3 {
         {
           AdjacentEdgeGroup group = groups[i];
           NodeGroup part = new NodeGroup(group.igGN());
-          agi6.Add(part);
+          NodeGroups.Add(part);
           foreach (Edge edge in group.kgGA())
           {
             part.AddNode(edge.Opposite(group.OgGm()));

@@ -161,7 +161,7 @@ namespace W3 {
         internal static IMapper<Node, int> GetComponentMapper(SubstructureBase component) {
             // With more than one entry the cluster-based mapping is used, and node types are not
             // consulted at all.
-            if (component.agi6.Count > 1) {
+            if (component.NodeGroups.Count > 1) {
                 return NodeGroupComparer.CreateGroupIndices(component);
             }
 
@@ -216,7 +216,7 @@ namespace W3 {
                 comparer = typeComparer;
             }
 
-            if (!CollectionUtil.IsNullOrEmpty<NodeGroup>(component.agi6)) {
+            if (!CollectionUtil.IsNullOrEmpty<NodeGroup>(component.NodeGroups)) {
                 NodeGroupComparer clusterComparer = new NodeGroupComparer(component);
                 clusterComparer.Cgo0(comparer);
                 comparer = clusterComparer;
