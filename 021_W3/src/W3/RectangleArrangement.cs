@@ -28,16 +28,16 @@ namespace W3 {
                 return 0;
             }
 			
-			double minWidth = rects[0].cXF4().Width;
+			double minWidth = rects[0].GetMutableRectangle().Width;
             double maxWidth = minWidth;
-            double minHeight = rects[0].cXF4().Height;
+            double minHeight = rects[0].GetMutableRectangle().Height;
             double maxHeight = minHeight;
             for (int i = 1; i < rects.Length; i++)
 		    {
-                double w = rects[i].cXF4().Width;
+                double w = rects[i].GetMutableRectangle().Width;
                 minWidth = System.Math.Min(minWidth, w);
                 maxWidth = System.Math.Max(maxWidth, w);
-                double h = rects[i].cXF4().Height;
+                double h = rects[i].GetMutableRectangle().Height;
                 minHeight = System.Math.Min(minHeight, h);
                 maxHeight = System.Math.Max(maxHeight, h);
             }
@@ -64,7 +64,7 @@ namespace W3 {
             for (int i = 0; i < rects.Length; i++)
 		    {
                 list.Add(rects[i]);
-                MutableRectangle rect = rects[i].cXF4();
+                MutableRectangle rect = rects[i].GetMutableRectangle();
                 area += rect.Width*rect.Height;
             }
             IMapper<object, int> typeOrder = GetTypeOrderByAverageHeight(rects);
@@ -89,7 +89,7 @@ namespace W3 {
                 // Rows here are simple: rectangles are added until the row width would be
                 // exceeded, with at least one rectangle per row.
                 for (ListCell<TypedRectangle> cell = list.FirstCell; cell != null; cell = cell.Next) {
-                    MutableRectangle rect = cell.Info.cXF4();
+                    MutableRectangle rect = cell.Info.GetMutableRectangle();
                     if (rowWidth + rect.Width > maxRowWidth && row.Count > 0) {
                         minOverflowWidth = System.Math.Min(rowWidth + rect.Width, minOverflowWidth);
                         totalWidth = System.Math.Max(totalWidth, rowWidth);
@@ -232,7 +232,7 @@ namespace W3 {
 			
 			for (int i = 0; i < count; i++) {
                 sorted[i] = rects[i];
-                MutableRectangle rect = rects[i].cXF4();
+                MutableRectangle rect = rects[i].GetMutableRectangle();
                 double w = rect.Width;
                 double h = rect.Height;
                 area += w*h;
@@ -265,7 +265,7 @@ namespace W3 {
                     // A zero row width means the rectangle at next is wider than the given width;
                     // it gets a row of its own so the loop still moves on.
                     if (rowSize[0] == 0.0) {
-                        MutableRectangle rect = sorted[next].cXF4();
+                        MutableRectangle rect = sorted[next].GetMutableRectangle();
                         xs[next] = 0.0;
                         ys[next] = totalHeight;
                         next++;
@@ -293,7 +293,7 @@ namespace W3 {
             else if (mode == nXcu.mXce) {
                 // Sorted by descending height, so only the first rectangle has to be checked to
                 // know whether any is taller than the allowed height.
-                bool tooHigh = sorted[0].cXF4().Height > height;
+                bool tooHigh = sorted[0].GetMutableRectangle().Height > height;
                 if (compact || tooHigh) {
                     double rowWidth = maxWidth;
                     int placedCount = 0;
@@ -303,7 +303,7 @@ namespace W3 {
                         // top; the loop stops after the first one that fits, whose width is also
                         // added to the offset.
                         for (int i = 0; i < count; i++) {
-                            MutableRectangle rect = sorted[i].cXF4();
+                            MutableRectangle rect = sorted[i].GetMutableRectangle();
                             if (rect.Height > height) {
                                 xs[i] = offset;
                                 ys[i] = 0;
@@ -326,7 +326,7 @@ namespace W3 {
                     else {
                         // Subtracting that width again gives the x where the fitting rectangles
                         // start, right after the too-tall ones.
-                        double startX = offset == 0.0 ? 0.0 : offset - sorted[placedCount].cXF4().Width;
+                        double startX = offset == 0.0 ? 0.0 : offset - sorted[placedCount].GetMutableRectangle().Width;
                         int iterations = maxIterations;
                         while (iterations-- > 0) {
                             totalHeight = totalWidth = 0.0;
@@ -389,7 +389,7 @@ namespace W3 {
                             // Same guard as in the fixed-width case: a rectangle wider than the
                             // tried width is put on its own row so that next always grows.
                             if (rowSize[0] == 0.0) {
-                                MutableRectangle rect = sorted[next].cXF4();
+                                MutableRectangle rect = sorted[next].GetMutableRectangle();
                                 xs[next] = 0.0;
                                 ys[next] = totalHeight;
                                 next++;
@@ -522,7 +522,7 @@ namespace W3 {
             double resultWidth = 0.0;
             double resultHeight = 0.0;
             for (int i = 0; i < count; i++) {
-                MutableRectangle rect = sorted[i].cXF4();
+                MutableRectangle rect = sorted[i].GetMutableRectangle();
                 double rectX = bestXs[i];
                 double rectY = bestYs[i];
                 // Positions are applied only here, so the trial layouts above never change the
@@ -553,9 +553,9 @@ namespace W3 {
             double currentY = y;
             // A bounds height of zero means the first rectangle of the row sets the row height;
             // the sort by descending height makes it the tallest one.
-            double rowHeight = bounds.Height == 0.0 ? rects[index].cXF4().Height : bounds.Height;
+            double rowHeight = bounds.Height == 0.0 ? rects[index].GetMutableRectangle().Height : bounds.Height;
             while (index < rects.Length && HasType(rects[index], currentType)) {
-                MutableRectangle rect = rects[index].cXF4();
+                MutableRectangle rect = rects[index].GetMutableRectangle();
                 // A rectangle joins the row only if it fits both the remaining width and the row
                 // height; the first one that does not ends the row, so later, smaller rectangles
                 // are never pulled forward and the sort order is kept.
@@ -563,7 +563,7 @@ namespace W3 {
                     // Stacking starts only when the next rectangle together with this one fits
                     // into the row height; e.g. row height 40 with heights 20 and 15 gives a
                     // column of sub-rows inside this row.
-                    if (index < rects.Length - 1 && rects[(index + 1)].cXF4().Height + rect.Height <= rowHeight) {
+                    if (index < rects.Length - 1 && rects[(index + 1)].GetMutableRectangle().Height + rect.Height <= rowHeight) {
                         // The next rectangle fits below this one, so stack sub-rows within this row.
                         double[] subRowSize = new double[2];
                         int first = index;
@@ -574,7 +574,7 @@ namespace W3 {
                         double stackWidth = subRowSize[0];
                         // Further sub-rows are added below while the next rectangle of the same
                         // type still fits into the rest of the row height.
-                        while (index < rects.Length && HasType(rects[index], currentType) && stackHeight + rects[index].cXF4().Height <= rowHeight) {
+                        while (index < rects.Length && HasType(rects[index], currentType) && stackHeight + rects[index].GetMutableRectangle().Height <= rowHeight) {
                             double subRowY = currentY + stackHeight;
                             if (alignment == ArrangementAlignment.NXqG) {
                                 double freedWidth = 0.0;
@@ -582,14 +582,14 @@ namespace W3 {
                                 // any that sits left of the current x and ends above the new
                                 // sub-row frees its width, so the sub-row can start further left.
                                 for (int j = first - 1; j > start; j--) {
-                                    if (xs[j] < currentX && ys[j] + rects[j].cXF4().Height < subRowY) {
+                                    if (xs[j] < currentX && ys[j] + rects[j].GetMutableRectangle().Height < subRowY) {
                                         currentX = xs[j];
-                                        freedWidth += rects[j].cXF4().Width;
+                                        freedWidth += rects[j].GetMutableRectangle().Width;
                                     }
                                 }
                                 remaining += freedWidth;
                             }
-                            index = FXts(subRowSize, rects, xs, ys, new SizeD(remaining, rects[index].cXF4().Height), currentX, subRowY, index, currentType, alignment);
+                            index = FXts(subRowSize, rects, xs, ys, new SizeD(remaining, rects[index].GetMutableRectangle().Height), currentX, subRowY, index, currentType, alignment);
                             // A sub-row that places nothing ends stacking; without this break the
                             // loop would call again with the same index forever.
                             if (subRowSize[0] == 0.0) {
@@ -658,7 +658,7 @@ namespace W3 {
 			double cellWidth = 0.0;
             double cellHeight = 0.0;
             for (int i = 0; i < rects.Length; i++) {
-                MutableRectangle rect = rects[i].cXF4();
+                MutableRectangle rect = rects[i].GetMutableRectangle();
                 cellWidth = System.Math.Max(cellWidth, rect.Width);
                 cellHeight = System.Math.Max(cellHeight, rect.Height);
             }
@@ -693,7 +693,7 @@ namespace W3 {
             if (cellWidth > cellHeight)
                 for (int i = 0; i < rects.Length; i++)
 		       {
-                    MutableRectangle rect = rects[i].cXF4();
+                    MutableRectangle rect = rects[i].GetMutableRectangle();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
                     right = System.Math.Max(right, RectangleOps.MaxX(rect));
                     bottom = System.Math.Max(bottom, RectangleOps.MaxY(rect));
@@ -705,7 +705,7 @@ namespace W3 {
             else
                 for (int i = 0; i < rects.Length; i++)
                 {
-                    MutableRectangle rect = rects[i].cXF4();
+                    MutableRectangle rect = rects[i].GetMutableRectangle();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
                     right = System.Math.Max(right, RectangleOps.MaxX(rect));
                     bottom = System.Math.Max(bottom, RectangleOps.MaxY(rect));
@@ -774,11 +774,11 @@ namespace W3 {
                 object type = rects[i].RXFC();
                 List<MutableRectangle> typeRects = rectsByType[type];
                 if (typeRects != null) {
-                    typeRects.Add(rects[i].cXF4());
+                    typeRects.Add(rects[i].GetMutableRectangle());
                 }
 				else {
                     types.Add(type);                    
-                    List<MutableRectangle> newRects = new List<MutableRectangle>{rects[i].cXF4()};
+                    List<MutableRectangle> newRects = new List<MutableRectangle>{rects[i].GetMutableRectangle()};
                     rectsByType[type] = newRects;
                 }
             }
@@ -829,8 +829,8 @@ namespace W3 {
                 this.typeIndices = typeIndices;
             }
             public int Compare(TypedRectangle a, TypedRectangle b) {
-                MutableRectangle rectA = a.cXF4();
-                MutableRectangle rectB = b.cXF4();
+                MutableRectangle rectA = a.GetMutableRectangle();
+                MutableRectangle rectB = b.GetMutableRectangle();
                 // Sizes are compared as whole numbers, so heights differing by less than one count
                 // as equal and fall through to the type and width order.
                 int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
@@ -862,8 +862,8 @@ namespace W3 {
                         return typeResult;
                     }
                 }
-                MutableRectangle rectA = a.cXF4();
-                MutableRectangle rectB = b.cXF4();
+                MutableRectangle rectA = a.GetMutableRectangle();
+                MutableRectangle rectB = b.GetMutableRectangle();
                 int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
                 if (heightResult != 0) {
                     return heightResult;

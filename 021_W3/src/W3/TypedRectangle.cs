@@ -27,7 +27,7 @@ namespace W3
     }
 
     /// <summary>The rectangle.</summary>
-    internal MutableRectangle cXF4() => rectangle;
+    internal MutableRectangle GetMutableRectangle() => rectangle;
 
     /// <summary>The rectangle's type.</summary>
     internal object RXFC() => type;

@@ -14,7 +14,7 @@ namespace zaldaNia.Layout
     {
     }
 
-    internal MutableRectangle GetRectangle() => cXF4();
+    internal MutableRectangle GetRectangle() => GetMutableRectangle();
 
     internal object GetCategory() => RXFC();
   }
