@@ -444,7 +444,7 @@ namespace W3 {
                     do {
                         // When grouping by type, each row is limited to the type of its first
                         // rectangle.
-                        object type = byType ? sorted[next].RXFC() : null;
+                        object type = byType ? sorted[next].GetRectangleType() : null;
                         next = FXts(rowSize, sorted, xs, ys, rowBounds, 0.0, totalHeight, next, type, alignment);
                         minRowWidth = System.Math.Min(minRowWidth, rowSize[0]);
                         totalWidth = System.Math.Max(totalWidth, rowSize[0]);
@@ -731,7 +731,7 @@ namespace W3 {
             IMapper<object, int?> counts = zaldaNia.Utils.Mappers.CreateMapper<object, int?>();
             List<object> types = new List<object>();
             for (int i = 0; i < rects.Length; i++) {
-                object type = rects[i].RXFC();
+                object type = rects[i].GetRectangleType();
                 int? count = counts[type];
                 if (!count.HasValue) {
                     types.Add(type);
@@ -762,7 +762,7 @@ namespace W3 {
 		private static bool HasType(TypedRectangle rect, object currentType) {
 			if (currentType == null)
                 return true;
-            return currentType.Equals(rect.RXFC());
+            return currentType.Equals(rect.GetRectangleType());
 		}
 		
 		
@@ -771,7 +771,7 @@ namespace W3 {
             IMapper<object, List<MutableRectangle>> rectsByType = zaldaNia.Utils.Mappers.CreateMapper<object, List<MutableRectangle>>();
             for (int i = 0; i < rects.Length; i++)
 		    {
-                object type = rects[i].RXFC();
+                object type = rects[i].GetRectangleType();
                 List<MutableRectangle> typeRects = rectsByType[type];
                 if (typeRects != null) {
                     typeRects.Add(rects[i].GetMutableRectangle());
@@ -839,7 +839,7 @@ namespace W3 {
                 }
                 int typeResult = 0;
                 if (typeIndices != null) {
-                    typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.GetRectangleType()], typeIndices[b.GetRectangleType()]);
                 }
                 if (typeResult != 0) {
                     return typeResult;
@@ -857,7 +857,7 @@ namespace W3 {
             }
             public int Compare(TypedRectangle a, TypedRectangle b) {
                 if (typeIndices != null) {
-                    int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.GetRectangleType()], typeIndices[b.GetRectangleType()]);
                     if (typeResult != 0) {
                         return typeResult;
                     }

@@ -30,6 +30,6 @@ namespace W3
     internal MutableRectangle GetMutableRectangle() => rectangle;
 
     /// <summary>The rectangle's type.</summary>
-    internal object RXFC() => type;
+    internal object GetRectangleType() => type;
   }
 }

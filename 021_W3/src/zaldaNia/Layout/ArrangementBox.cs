@@ -16,6 +16,6 @@ namespace zaldaNia.Layout
 
     internal MutableRectangle GetRectangle() => GetMutableRectangle();
 
-    internal object GetCategory() => RXFC();
+    internal object GetCategory() => GetRectangleType();
   }
 }
