@@ -12,7 +12,7 @@ namespace W3
   {
     private readonly YList<Edge> edges = new YList<Edge>();
 
-    public YList<Edge> C7Je()
+    public YList<Edge> GetEdges()
     {
       return edges;
     }

@@ -944,13 +944,13 @@ namespace W3
 			{
 				foreach (EdgeBucket jtrack in Tracks())
 				{
-					edges.AddRange(jtrack.C7Je());
+					edges.AddRange(jtrack.GetEdges());
 				}
 				for (ListCell<EdgeBucket> cell = Layers().LastCell;
 				     cell != null;
 				     cell = cell.Previous)
 				{
-					for (ListCell<zaldaNia.Layout.Graph.Edge> edgeCell = cell.Info.C7Je().LastCell;
+					for (ListCell<zaldaNia.Layout.Graph.Edge> edgeCell = cell.Info.GetEdges().LastCell;
 					     edgeCell != null;
 					     edgeCell = edgeCell.Previous)
 					{
@@ -962,13 +962,13 @@ namespace W3
 			{
 				foreach (EdgeBucket track in Layers())
 				{
-					edges.AddRange(track.C7Je());
+					edges.AddRange(track.GetEdges());
 				}
 				for (ListCell<EdgeBucket> cell = Tracks().LastCell;
 				     cell != null;
 				     cell = cell.Previous)
 				{
-					for (ListCell<zaldaNia.Layout.Graph.Edge> edgeCell = cell.Info.C7Je().LastCell;
+					for (ListCell<zaldaNia.Layout.Graph.Edge> edgeCell = cell.Info.GetEdges().LastCell;
 					     edgeCell != null;
 					     edgeCell = edgeCell.Previous)
 					{

@@ -1187,7 +1187,7 @@ namespace zaldaNia.Layout.Hierarchical
 		private static void ReplaceSideEdges([NotNull] O7DV side, [NotNull] IEnumerable<Edge> edges, bool reverse = false)
 		{
 			side.Reset();
-			YList<Edge> sideEdges = side.FirstLayer().C7Je();
+			YList<Edge> sideEdges = side.FirstLayer().GetEdges();
 			IEnumerable<Edge> ordered = reverse ? Enumerable.Reverse(edges) : edges;
 			sideEdges.AddAll(ordered);
 		}
