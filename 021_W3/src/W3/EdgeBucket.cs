@@ -17,7 +17,7 @@ namespace W3
       return edges;
     }
 
-    public void B7JR()
+    public void Clear()
     {
       edges.Clear();
     }

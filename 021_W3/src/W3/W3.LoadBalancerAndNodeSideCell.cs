@@ -757,11 +757,11 @@ namespace W3
 		{
 			foreach (EdgeBucket layer in Layers())
 			{
-				layer.B7JR();
+				layer.Clear();
 			}
 			foreach (EdgeBucket track in Tracks())
 			{
-				track.B7JR();
+				track.Clear();
 			}
 		}
 
