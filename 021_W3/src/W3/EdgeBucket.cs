@@ -22,7 +22,7 @@ namespace W3
       edges.Clear();
     }
 
-    public void E7Jl(Edge edge)
+    public void AddLast(Edge edge)
     {
       edges.Add(edge);
     }

@@ -188,8 +188,8 @@ namespace W3
       {
         if (edge.Source == node && graph.Contains(edge))
         {
-          ports.M7tZ(0).FirstLayer().E7Jl(edge);
-          ports.M7tZ(1).FirstLayer().E7Jl(edge);
+          ports.M7tZ(0).FirstLayer().AddLast(edge);
+          ports.M7tZ(1).FirstLayer().AddLast(edge);
         }
       }
       return ports;

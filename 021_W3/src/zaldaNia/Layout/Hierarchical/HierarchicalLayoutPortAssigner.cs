@@ -901,7 +901,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
-						rightEdges.E7Jl(item);
+						rightEdges.AddLast(item);
 					}
 					sides[item.Index] = 1;
 				}
@@ -932,7 +932,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (selectedTargetPortCandidate == null || ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
-						topEdges.E7Jl(item);
+						topEdges.AddLast(item);
 					}
 					sides[item.Index] = 0;
 				}
@@ -940,7 +940,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
-						rightEdges.E7Jl(item);
+						rightEdges.AddLast(item);
 					}
 					sides[item.Index] = 1;
 				}
