@@ -27,7 +27,7 @@ namespace W3
       edges.Add(edge);
     }
 
-    public void v7Ju(Edge edge)
+    public void AddFirst(Edge edge)
     {
       edges.AddFirst(edge);
     }

@@ -893,7 +893,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (selectedSourcePortCandidate == null || ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
-						bottomEdges.v7Ju(item);
+						bottomEdges.AddFirst(item);
 					}
 					sides[item.Index] = 0;
 				}
@@ -909,7 +909,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
-						leftEdges.v7Ju(item);
+						leftEdges.AddFirst(item);
 					}
 					sides[item.Index] = -1;
 				}
@@ -948,7 +948,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
-						leftEdges.v7Ju(item);
+						leftEdges.AddFirst(item);
 					}
 					sides[item.Index] = -1;
 				}
