@@ -142,7 +142,7 @@ namespace W3
             var insets = nodeInsets[node];
             if (insets != null)
             {
-              insetTop = insets.f5Z4();
+              insetTop = insets.Top();
               insetBottom = insets.h5sd();
               insetLeft = insets.M5s2();
               insetRight = insets.j5s7();
@@ -211,7 +211,7 @@ namespace W3
             MinDistAroundNodes.SideDistances insets = nodeInsets[node];
             if (insets != null)
             {
-              insetTop = insets.f5Z4();
+              insetTop = insets.Top();
               insetBottom = insets.h5sd();
               insetLeft = insets.M5s2();
               insetRight = insets.j5s7();

@@ -28,7 +28,7 @@ namespace W3
         this.right = right;
       }
 
-      internal int f5Z4() => top;
+      internal int Top() => top;
 
       internal int h5sd() => bottom;
 

@@ -656,7 +656,7 @@ internal class OrthogonalConstraintNetworkBuilder
 								}
 								else if (direction.IsHorizontal())
 								{
-									lowerExtent += (int) Math.Floor(inset.f5Z4() / unit);
+									lowerExtent += (int) Math.Floor(inset.Top() / unit);
 									upperExtent += (int) Math.Floor(inset.h5sd() / unit);
 								}
 							}

@@ -124,7 +124,7 @@ namespace W3
 
         private static RectD ApplyInset(RectD a, MinDistAroundNodes.SideDistances b)
         {
-            double num = b.f5Z4();
+            double num = b.Top();
             double num2 = b.h5sd();
             double num3 = b.M5s2();
             double num4 = b.j5s7();
