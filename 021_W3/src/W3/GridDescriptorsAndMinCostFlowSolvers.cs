@@ -143,7 +143,7 @@ namespace W3
             if (insets != null)
             {
               insetTop = insets.Top();
-              insetBottom = insets.h5sd();
+              insetBottom = insets.Bottom();
               insetLeft = insets.M5s2();
               insetRight = insets.j5s7();
             }
@@ -212,7 +212,7 @@ namespace W3
             if (insets != null)
             {
               insetTop = insets.Top();
-              insetBottom = insets.h5sd();
+              insetBottom = insets.Bottom();
               insetLeft = insets.M5s2();
               insetRight = insets.j5s7();
             }

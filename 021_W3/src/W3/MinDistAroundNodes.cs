@@ -30,7 +30,7 @@ namespace W3
 
       internal int Top() => top;
 
-      internal int h5sd() => bottom;
+      internal int Bottom() => bottom;
 
       internal int M5s2() => left;
 

@@ -657,7 +657,7 @@ internal class OrthogonalConstraintNetworkBuilder
 								else if (direction.IsHorizontal())
 								{
 									lowerExtent += (int) Math.Floor(inset.Top() / unit);
-									upperExtent += (int) Math.Floor(inset.h5sd() / unit);
+									upperExtent += (int) Math.Floor(inset.Bottom() / unit);
 								}
 							}
 							lowerOffset = (int)(Math.Ceiling((lowerExtent * 1.0) / scale));

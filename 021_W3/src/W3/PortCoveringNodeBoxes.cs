@@ -125,7 +125,7 @@ namespace W3
         private static RectD ApplyInset(RectD a, MinDistAroundNodes.SideDistances b)
         {
             double num = b.Top();
-            double num2 = b.h5sd();
+            double num2 = b.Bottom();
             double num3 = b.M5s2();
             double num4 = b.j5s7();
             // Left and top move the origin, while all four insets shrink the size, undoing the
