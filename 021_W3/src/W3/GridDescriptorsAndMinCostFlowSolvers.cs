@@ -144,7 +144,7 @@ namespace W3
             {
               insetTop = insets.Top();
               insetBottom = insets.Bottom();
-              insetLeft = insets.M5s2();
+              insetLeft = insets.Left();
               insetRight = insets.j5s7();
             }
           }
@@ -213,7 +213,7 @@ namespace W3
             {
               insetTop = insets.Top();
               insetBottom = insets.Bottom();
-              insetLeft = insets.M5s2();
+              insetLeft = insets.Left();
               insetRight = insets.j5s7();
             }
           }

@@ -32,7 +32,7 @@ namespace W3
 
       internal int Bottom() => bottom;
 
-      internal int M5s2() => left;
+      internal int Left() => left;
 
       internal int j5s7() => right;
     }

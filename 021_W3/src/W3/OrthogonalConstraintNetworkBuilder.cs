@@ -651,7 +651,7 @@ internal class OrthogonalConstraintNetworkBuilder
 								{
 									// Insets are added in sub-grid units, where one unit is g29U /
 									// scale.
-									lowerExtent += (int) Math.Floor(inset.M5s2() / unit);
+									lowerExtent += (int) Math.Floor(inset.Left() / unit);
 									upperExtent += (int) Math.Floor(inset.j5s7() / unit);
 								}
 								else if (direction.IsHorizontal())

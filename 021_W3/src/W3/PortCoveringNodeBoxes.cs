@@ -126,7 +126,7 @@ namespace W3
         {
             double num = b.Top();
             double num2 = b.Bottom();
-            double num3 = b.M5s2();
+            double num3 = b.Left();
             double num4 = b.j5s7();
             // Left and top move the origin, while all four insets shrink the size, undoing the
             // widening done in P2ah.
