@@ -145,7 +145,7 @@ namespace W3
               insetTop = insets.Top();
               insetBottom = insets.Bottom();
               insetLeft = insets.Left();
-              insetRight = insets.j5s7();
+              insetRight = insets.Right();
             }
           }
           // The vertical sides (1 and 3) and the horizontal sides (0 and 2) each use their busier
@@ -214,7 +214,7 @@ namespace W3
               insetTop = insets.Top();
               insetBottom = insets.Bottom();
               insetLeft = insets.Left();
-              insetRight = insets.j5s7();
+              insetRight = insets.Right();
             }
           }
           var halfWidth = node.Layout.Width/2.0;

@@ -43,7 +43,7 @@ namespace W3
     private static void Widen(Node node, SideDistances d, int sign)
     {
       NodeLayout l = node.Layout;
-      l.Bounds = new zaldaNia.Geometry.RectD(l.X - sign * d.Left(), l.Y - sign * d.Top(), l.Width + sign * (d.Left() + d.j5s7()), l.Height + sign * (d.Top() + d.Bottom()));
+      l.Bounds = new zaldaNia.Geometry.RectD(l.X - sign * d.Left(), l.Y - sign * d.Top(), l.Width + sign * (d.Left() + d.Right()), l.Height + sign * (d.Top() + d.Bottom()));
     }
   }
 }

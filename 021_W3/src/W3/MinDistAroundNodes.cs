@@ -34,7 +34,7 @@ namespace W3
 
       internal int Left() => left;
 
-      internal int j5s7() => right;
+      internal int Right() => right;
     }
   }
 }

@@ -652,7 +652,7 @@ internal class OrthogonalConstraintNetworkBuilder
 									// Insets are added in sub-grid units, where one unit is g29U /
 									// scale.
 									lowerExtent += (int) Math.Floor(inset.Left() / unit);
-									upperExtent += (int) Math.Floor(inset.j5s7() / unit);
+									upperExtent += (int) Math.Floor(inset.Right() / unit);
 								}
 								else if (direction.IsHorizontal())
 								{

@@ -127,7 +127,7 @@ namespace W3
             double num = b.Top();
             double num2 = b.Bottom();
             double num3 = b.Left();
-            double num4 = b.j5s7();
+            double num4 = b.Right();
             // Left and top move the origin, while all four insets shrink the size, undoing the
             // widening done in P2ah.
             return new RectD(a.X + num3, a.Y + num, a.Width - num3 - num4, a.Height - num - num2);
