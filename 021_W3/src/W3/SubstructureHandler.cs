@@ -40,7 +40,7 @@ namespace W3
             }
             if (layout.CycleSubstructureStyle != default)
             {
-                result.Add(new MgoB(layout, this.nodeToSubstructure));
+                result.Add(new CycleManager(layout, this.nodeToSubstructure));
             }
             if (layout.TreeSubstructureStyle != default)
             {

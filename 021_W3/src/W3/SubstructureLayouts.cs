@@ -649,9 +649,9 @@ namespace W3
 	        }
 	    }
 
-	    internal class MgoB : SubstructureManager
+	    internal class CycleManager : SubstructureManager
 	    {
-	        internal MgoB(OrganicLayout layoutFactory, IMapper<Node, SubstructureBase> nodeCellMap)
+	        internal CycleManager(OrganicLayout layoutFactory, IMapper<Node, SubstructureBase> nodeCellMap)
 	            : base(layoutFactory, nodeCellMap)
 	        {
 	            // The minimum bucket size is taken from the layout's cycle substructure size.

@@ -1,5 +1,5 @@
 // Missing from the first commit; written from its caller SubstructureHandler and its siblings
-// (GroupManager, ChainManager, MgoB, ParallelSubstructureFinder): the star substructures, a hub with its leaves, laid out
+// (GroupManager, ChainManager, CycleManager, ParallelSubstructureFinder): the star substructures, a hub with its leaves, laid out
 // by JgQF (radial styles) or StarCycleSubstructure (circular).
 namespace W3
 {
