@@ -48,7 +48,7 @@ namespace W3
             }
             if (layout.StarSubstructureStyle != default)
             {
-                result.Add(new egiS(layout, this.nodeToSubstructure));
+                result.Add(new StarManager(layout, this.nodeToSubstructure));
             }
             if (layout.ChainSubstructureStyle != default)
             {

@@ -8,9 +8,9 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using zaldaNia.Utils;
 
-  internal sealed class egiS : SubstructureManager
+  internal sealed class StarManager : SubstructureManager
   {
-    internal egiS(OrganicLayout layout, IMapper<Node, SubstructureBase> nodeToSubstructure) : base(layout, nodeToSubstructure)
+    internal StarManager(OrganicLayout layout, IMapper<Node, SubstructureBase> nodeToSubstructure) : base(layout, nodeToSubstructure)
     {
       minimumSize = layout.StarSubstructureSize;
     }
