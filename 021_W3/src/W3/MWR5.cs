@@ -912,7 +912,7 @@ namespace W3
       }
 
       var nodePortCandidates = graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
-      var nodePortCandidatesAllocator = new DWqV(edgeRouter, nodePortCandidates);
+      var nodePortCandidatesAllocator = new SharedPortCandidateSelector(edgeRouter, nodePortCandidates);
 
       foreach (var node in graph.Nodes)
       {

@@ -8,11 +8,11 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-  internal sealed class DWqV
+  internal sealed class SharedPortCandidateSelector
   {
     private readonly IMapper<Node, NodePortCandidates> nodePortCandidates;
 
-    internal DWqV(zaldaNia.Layout.Router.EdgeRouter edgeRouter, IMapper<Node, NodePortCandidates> nodePortCandidates)
+    internal SharedPortCandidateSelector(zaldaNia.Layout.Router.EdgeRouter edgeRouter, IMapper<Node, NodePortCandidates> nodePortCandidates)
     {
       this.nodePortCandidates = nodePortCandidates;
     }
