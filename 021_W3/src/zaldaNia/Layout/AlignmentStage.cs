@@ -181,7 +181,7 @@ namespace zaldaNia.Layout {
             if (GraphPathHelpers.IsFlat(a)) {
                 return false;
             }
-            var dTkk = new rTk(false, IsConsiderNodeLabels());
+            var dTkk = new OverlapChecker(false, IsConsiderNodeLabels());
 
             return dTkk.MTh(a);
         }

@@ -3,10 +3,10 @@ using zaldaNia.Geometry;
 using zaldaNia.Utils;
 
 namespace W3 {
-    sealed class rTk {
+    sealed class OverlapChecker {
         internal bool iTf, NT0;
 
-        internal rTk(bool ignoreGrouping, bool includeLabels) {
+        internal OverlapChecker(bool ignoreGrouping, bool includeLabels) {
             this.iTf = ignoreGrouping;
             this.NT0 = includeLabels;
         }
@@ -52,9 +52,9 @@ namespace W3 {
             private readonly zaldaNia.Layout.Graph.LayoutGraphGrouping grouping;
             private readonly bool stopAtFirst;
             private readonly int[] count;
-            private readonly rTk owner;
+            private readonly OverlapChecker owner;
 
-            public OverlapHandler(rTk owner, zaldaNia.Layout.Graph.LayoutGraphGrouping grouping, bool stopAtFirst, int[] count) {
+            public OverlapHandler(OverlapChecker owner, zaldaNia.Layout.Graph.LayoutGraphGrouping grouping, bool stopAtFirst, int[] count) {
                 this.owner = owner;
                 this.grouping = grouping;
                 this.stopAtFirst = stopAtFirst;
