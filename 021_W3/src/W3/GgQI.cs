@@ -5,7 +5,7 @@ using OBNOTO;
 namespace W3
 {
     //Substructure whose root node is marked for the layout
-    internal class GgQI : ugSp
+    internal class GgQI : TreeSubstructureBase
     {
         internal GgQI(YList<Node> subNodes,
             LayoutGraph graph,

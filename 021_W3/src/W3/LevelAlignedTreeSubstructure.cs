@@ -7,7 +7,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class LevelAlignedTreeSubstructure : ugSp
+    internal class LevelAlignedTreeSubstructure : TreeSubstructureBase
     {
         private static readonly double Sqrt2 = Math.Sqrt(2.0);
 

@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 namespace W3
 {
     //Substructure that is laid out as a radial tree around its root node
-    internal class igQs : ugSp
+    internal class igQs : TreeSubstructureBase
     {
         internal igQs(YList<Node> subNodes,
             LayoutGraph graph,

@@ -6,9 +6,9 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal abstract partial class ugSp : TreeComponentBase
+  internal abstract partial class TreeSubstructureBase : TreeComponentBase
   {
-    protected ugSp(YList<Node> nodes, LayoutGraph graph, double nodeDistance, double edgeLength, bool rotateToConnection)
+    protected TreeSubstructureBase(YList<Node> nodes, LayoutGraph graph, double nodeDistance, double edgeLength, bool rotateToConnection)
       : base(nodes, graph, nodeDistance, edgeLength, rotateToConnection)
     {
     }
