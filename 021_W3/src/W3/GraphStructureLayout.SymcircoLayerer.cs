@@ -83,7 +83,7 @@ namespace W3
         cutAssistant.SetFirstThreshold(0.05);
         cutAssistant.SetSecondThreshold(0.03);
         selectionPartitioner.TerminationCriterion = cutAssistant;
-        selectionPartitioner.AddIterationHandler(new yylM());
+        selectionPartitioner.AddIterationHandler(new LargerSideSizeStage());
         selectionPartitioner.AddIterationHandler(new vylx(this));
         double minNodeLayerDistance;
         if (HgKY())
@@ -655,7 +655,7 @@ namespace W3
       QualityConfigurator algorithm = new QualityConfigurator();
       selectionPartitioner.AddModule(algorithm);
       selectionPartitioner.PrimaryStateOption = true;
-      selectionPartitioner.AddIterationHandler(new yylM());
+      selectionPartitioner.AddIterationHandler(new LargerSideSizeStage());
       selectionPartitioner.AddIterationHandler(new vylx(this));
       nodeCount = graph.Nodes.Count;
       if(!HgKY())
@@ -882,7 +882,7 @@ namespace W3
       }
     }
 
-    internal sealed class yylM : IOrganicStage
+    internal sealed class LargerSideSizeStage : IOrganicStage
     {
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
