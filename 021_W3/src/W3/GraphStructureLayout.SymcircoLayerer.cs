@@ -224,7 +224,7 @@ namespace W3
       // Inner nodes start at the origin, so the forces push them outward from the circle center.
       igKA();
 
-      circleForce = new kylP(this);
+      circleForce = new ForceRecordingCircleInfluence(this);
       circleForce.egjj(radius);
       circleForce.Ygji(0.2*radius);
       ggbl circleHandler = new ggbl(circleForce, ggbl.VgbU, 0.0, 1.0);
@@ -910,7 +910,7 @@ namespace W3
         layerer = owner;
       }
     }
-    internal sealed class kylP : CircleInfluence
+    internal sealed class ForceRecordingCircleInfluence : CircleInfluence
     {
       private readonly CircleRingLayout layerer;
       public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi force)
@@ -922,7 +922,7 @@ namespace W3
         return force;
       }
 
-      internal kylP(CircleRingLayout owner)
+      internal ForceRecordingCircleInfluence(CircleRingLayout owner)
       {
         layerer = owner;
       }
