@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Partial
     public ILayoutAlgorithm EdgeRouter
     {
       get {return edgeRouter.XNiS();}
-      set { edgeRouter = new tWzs(value); }
+      set { edgeRouter = new LayoutAlgorithmEdgeRouter(value); }
     }
 
     public RoutingStyle EdgeRoutingStyle

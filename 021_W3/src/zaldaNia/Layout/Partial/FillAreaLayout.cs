@@ -26,11 +26,11 @@ namespace W3
 
 namespace W3
 {
-    internal sealed class tWzs : IAreaEdgeRouter
+    internal sealed class LayoutAlgorithmEdgeRouter : IAreaEdgeRouter
     {
         private readonly zaldaNia.Layout.ILayoutAlgorithm coreLayout;
 
-        internal tWzs(zaldaNia.Layout.ILayoutAlgorithm layout)
+        internal LayoutAlgorithmEdgeRouter(zaldaNia.Layout.ILayoutAlgorithm layout)
         {
             coreLayout = layout;
         }

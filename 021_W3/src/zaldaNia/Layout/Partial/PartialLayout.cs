@@ -206,7 +206,7 @@ namespace zaldaNia.Layout.Partial
                            ? null
                            : edgeRouter.XNiS();
             }
-            set { edgeRouter = new tWzs(value); }
+            set { edgeRouter = new LayoutAlgorithmEdgeRouter(value); }
         }
 
         public RoutingStyle EdgeRoutingStyle
