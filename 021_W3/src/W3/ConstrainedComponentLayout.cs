@@ -157,7 +157,7 @@ namespace W3
 			}
 		}
 		#region nested types
-		private sealed class ConstraintCollector : jXue
+		private sealed class ConstraintCollector : IConstraintReceiver
 		{
 			public void lNDP(YList<zaldaNia.Layout.Graph.Node> nodes, double x, double y, double width, double height)
 			{

@@ -15,7 +15,7 @@ namespace W3
 	/// <summary>
 	/// Base class for layout stages that collect constraints for the nodes of a graph and arrange them accordingly.
 	/// </summary>
-	internal abstract class ConstraintCollectingStageBase : jXue
+	internal abstract class ConstraintCollectingStageBase : IConstraintReceiver
 	{
 		/// <summary>
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in

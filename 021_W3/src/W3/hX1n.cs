@@ -1,6 +1,6 @@
 // Missing from the first commit; written from its callers (LayoutConstraintTranslatorContext, ConstrainedComponentLayout, ConstraintCollectingStageBase, OrganicLayout) and
 // its subclass OptionalData: the recorded organic constraints, handed in insertion order to a
-// jXue receiver.
+// IConstraintReceiver receiver.
 namespace W3
 {
   using System;
@@ -17,7 +17,7 @@ namespace W3
     /// </summary>
     internal static readonly EdgeDataKey<double?> QXlW = new EdgeDataKey<double?>("W3.hX1n.QXlW");
 
-    private readonly List<Action<LayoutGraph, jXue>> constraints = new List<Action<LayoutGraph, jXue>>();
+    private readonly List<Action<LayoutGraph, IConstraintReceiver>> constraints = new List<Action<LayoutGraph, IConstraintReceiver>>();
 
     private LayoutGraph graph;
 
@@ -106,10 +106,10 @@ namespace W3
     /// Hands every recorded constraint, restricted to the nodes of the graph, to the receiver,
     /// then the edge directions registered on the graph under QXlW.
     /// </summary>
-    internal void nX1H(LayoutGraph graph, jXue receiver)
+    internal void nX1H(LayoutGraph graph, IConstraintReceiver receiver)
     {
       this.graph = graph;
-      foreach (Action<LayoutGraph, jXue> constraint in constraints)
+      foreach (Action<LayoutGraph, IConstraintReceiver> constraint in constraints)
       {
         constraint(graph, receiver);
       }

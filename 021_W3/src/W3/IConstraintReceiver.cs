@@ -6,7 +6,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
   using zaldaNia.Utils;
 
-  internal partial interface jXue
+  internal partial interface IConstraintReceiver
   {
     /// <summary>Keeps the nodes' coordinates within the range from the first to the second value.</summary>
     void lNDP(YList<Node> nodes, double x, double y);
