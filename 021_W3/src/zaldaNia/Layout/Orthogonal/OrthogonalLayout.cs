@@ -675,7 +675,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.ForcedStraightLine)
                 {
-                    r2l9 straightLineRouting = new r2l9();
+                    StraightLineRoutingStage straightLineRouting = new StraightLineRoutingStage();
                     straightLineRouting.o2lq(0);
                     if (mediumQuality)
                     {

@@ -5,7 +5,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 namespace W3
 {
-    internal sealed class r2l9 : E2hN
+    internal sealed class StraightLineRoutingStage : E2hN
     {
         public int g2lz;
         private short bundlingMode;
@@ -14,7 +14,7 @@ namespace W3
         private OrthogonalRepresentation lwg;
         private LayoutGraph g;
         private bool dm;
-        public r2l9()
+        public StraightLineRoutingStage()
         {
         }
         public void eNiT(OrthogonalRepresentation lwg)
