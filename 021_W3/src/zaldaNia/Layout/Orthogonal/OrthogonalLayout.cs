@@ -643,7 +643,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else
                 {
-                    t2lr relaxedShape = new t2lr();
+                    RelaxedShapeOrthogonalizer relaxedShape = new RelaxedShapeOrthogonalizer();
                     relaxedShape.a2lS(basicQuality);
                     shapeStage = relaxedShape;
                 }

@@ -5,7 +5,7 @@ using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
 namespace W3
 {
-    class t2lr : IOrthogonalizer
+    class RelaxedShapeOrthogonalizer : IOrthogonalizer
     {
         protected LayoutGraph F2lj;
         protected OrthogonalRepresentation J2lw;
@@ -14,7 +14,7 @@ namespace W3
         private static readonly double Epsilon = 0.001;
         private IMapper<Edge, Edge> sourceTieEdges;
         private IMapper<Edge, Edge> sequenceEdges;
-        public t2lr()
+        public RelaxedShapeOrthogonalizer()
         {
         }
         public int dNi9()
