@@ -50,7 +50,7 @@ namespace W3
 		{
 			startTime = TimeLimitClock.Start();
 			abortController = layoutGraph.GetGraph().Context.LayoutAbortController;
-			K269 counter = new K269(horizontalGraph, verticalGraph);
+			CrossSegmentConnector counter = new CrossSegmentConnector(horizontalGraph, verticalGraph);
 			counter.E26h(layoutGraph);
 			// Starts at Int32.MaxValue so that the first count always counts as an improvement.
 			int minimumCount = Int32.MaxValue;
@@ -66,7 +66,7 @@ namespace W3
 				case 0:
 					next = 1;
 					T2B1(layoutGraph, horizontalGraph);
-					int horizontalCount = K269.p26k(layoutGraph, horizontalGraph, verticalGraph);
+					int horizontalCount = CrossSegmentConnector.p26k(layoutGraph, horizontalGraph, verticalGraph);
 					if ((horizontalCount < minimumCount)) {
 						improved = true;
 					}
@@ -77,7 +77,7 @@ namespace W3
 				case 1:
 					next = 0;
 					T2B1(layoutGraph, verticalGraph);
-					int verticalCount = K269.p26k(layoutGraph, horizontalGraph, verticalGraph);
+					int verticalCount = CrossSegmentConnector.p26k(layoutGraph, horizontalGraph, verticalGraph);
 					if ((verticalCount < minimumCount)) {
 						improved = true;
 					}

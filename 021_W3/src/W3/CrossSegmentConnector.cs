@@ -5,7 +5,7 @@ namespace W3
 	/// <summary>
 	/// Connects each segment to the cross-axis segments that hold its first and last nodes.
 	/// </summary>
-	internal class K269
+	internal class CrossSegmentConnector
 	{
 		protected OrthogonalRepresentation t26f;
 		protected AxisSegments b260;
@@ -13,7 +13,7 @@ namespace W3
 		protected LayoutGraph w26Z;
 		protected IMapper<Node, AxisSegment> G26s;
 
-		public K269(AxisSegments first, AxisSegments second)
+		public CrossSegmentConnector(AxisSegments first, AxisSegments second)
 		{
 			b260 = first;
 			O26I = second;
