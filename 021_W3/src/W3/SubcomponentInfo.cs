@@ -293,7 +293,7 @@ namespace W3
             // PlaceLabelCandidates later measure offsets from it.
             referenceNode.Layout.SetLocation(repX, repY);
             representativePosition = new PointD(repX, repY);
-            o7o2 helper = new o7o2();
+            ReferenceNodeLabelHelper helper = new ReferenceNodeLabelHelper();
             helper.w7og(toplevelGraph, referenceNode, contentBounds);
         }
 
@@ -308,7 +308,7 @@ namespace W3
             // representative node and move it to the new position obtained 
             // after the segmented port node layout.
             layoutReferenceNode.Layout.TopLeft = representativePosition.Value;
-            labelCandidates = new o7o2().w7og(toplevelGraph, layoutReferenceNode, contentBounds.Value);
+            labelCandidates = new ReferenceNodeLabelHelper().w7og(toplevelGraph, layoutReferenceNode, contentBounds.Value);
             contentBounds = null;
         }
 

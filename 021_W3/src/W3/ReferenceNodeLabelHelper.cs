@@ -7,7 +7,7 @@ using zaldaNia.Layout.Graph;
 
 namespace W3
 {
-  internal sealed class o7o2
+  internal sealed class ReferenceNodeLabelHelper
   {
     /// <summary>The labels added to the reference node: one over the content bounds, none for empty bounds.</summary>
     internal List<NodeLabel> w7og(LayoutGraph graph, Node referenceNode, RectD contentBounds)
