@@ -222,7 +222,7 @@ namespace W3
 				return new BookPlanarizerAdapter(settings);
 			}
 			case K2Ot.n2Ok:
-				return new O2RV();
+				return new DfsEdgeRemovalPlanarizer();
 			default:
 				// Any other type yields null, which oNiB would then dereference.
 				return null;

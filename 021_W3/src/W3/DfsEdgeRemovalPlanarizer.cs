@@ -3,7 +3,7 @@ namespace W3
 	using zaldaNia.Layout.Graph;
 	using zaldaNia.Utils;
 
-	internal class O2RV : DepthFirstSearch, IEdgeRemovalPlanarizer
+	internal class DfsEdgeRemovalPlanarizer : DepthFirstSearch, IEdgeRemovalPlanarizer
 	{
 		private LayoutGraph graph;
 
@@ -46,7 +46,7 @@ namespace W3
 			}
 		}
 
-		public O2RV()
+		public DfsEdgeRemovalPlanarizer()
 		{
 			removedEdges = new YList<Edge>();
 			graph = null;
