@@ -32,7 +32,7 @@ namespace W3
 
     private IMapper<Node, Node> tabularGroupOf;
 
-    private s7fD groupProcessor;
+    private TabularGroupProcessor groupProcessor;
 
     private LayoutGraphSequenceConstraints sequenceConstraints;
 
@@ -453,7 +453,7 @@ namespace W3
     {
       if (this.groupProcessor == null)
       {
-        this.groupProcessor = new s7fD(this.graph, this, this.groupSupport);
+        this.groupProcessor = new TabularGroupProcessor(this.graph, this, this.groupSupport);
       }
       this.groupProcessor.e7fj(a);
     }

@@ -9,14 +9,14 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    sealed class s7fD
+    sealed class TabularGroupProcessor
     {
         private readonly LayoutGraph graph;
         private readonly i7fV graphLayout;
         private readonly HashSet<EQJ> candidateLabels;
         private readonly GroupingSupport graphAccessor;
 
-        internal s7fD(LayoutGraph graph, i7fV graphLayout, GroupingSupport graphAccessor)
+        internal TabularGroupProcessor(LayoutGraph graph, i7fV graphLayout, GroupingSupport graphAccessor)
         {
             this.graph = graph;
             this.graphLayout = graphLayout;
