@@ -206,7 +206,7 @@ namespace W3
 
         internal virtual void rNjJ(LayoutGraph graph, IMapper<NodeLabel, bool> fixedNodeLabelMap, IMapper<EdgeLabel, bool> fixedEdgeLabelMap, int candidateItemsLength)
         {
-            agsL defaultLabeling = new agsL(ugId());
+            LabelOverlapReducer defaultLabeling = new LabelOverlapReducer(ugId());
 
             // scale the setting with the number of nodes, edges and labels
             int numberOfLabelsAndEdges = graph.Nodes.Count + graph.Edges.Count + candidateItemsLength;

@@ -253,7 +253,7 @@ namespace W3
         /// <param name="labelOverlapCandidatesCount">The total number of labels that have overlap candidates.</param>
         internal override void rNjJ(LayoutGraph graph, IMapper<NodeLabel, bool> nodeLabelMask, IMapper<EdgeLabel, bool> edgeLabelMask, int labelOverlapCandidatesCount)
         {
-            agsL engine = new agsL(ugId());
+            LabelOverlapReducer engine = new LabelOverlapReducer(ugId());
             int elementCount = graph.Nodes.Count + graph.Edges.Count + labelOverlapCandidatesCount;
             if (elementCount > 5000)
             {

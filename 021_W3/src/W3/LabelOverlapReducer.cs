@@ -12,7 +12,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-  internal sealed class agsL
+  internal sealed class LabelOverlapReducer
   {
     private readonly LabelingCosts costs;
     private int rounds = 1;
@@ -21,7 +21,7 @@ namespace W3
     private bool moveNodeLabels;
     private bool moveEdgeLabels;
 
-    internal agsL(LabelingCosts costs)
+    internal LabelOverlapReducer(LabelingCosts costs)
     {
       this.costs = costs;
     }
