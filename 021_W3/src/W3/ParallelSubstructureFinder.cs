@@ -93,7 +93,7 @@ namespace W3
                 if (substructureStyle == ParallelSubstructureStyle.StraightLine ||
                     pathNodes.Count < 4)
                 {
-                    substructure = new igin(path.Start,
+                    substructure = new StraightPathSubstructure(path.Start,
                         path.End,
                         pathNodes,
                         graph,

@@ -179,7 +179,7 @@ namespace W3
                 IList<SubstructureBase> substructures = this.handlers[i].substructures;
                 for (int j = 0; j < substructures.Count; j++)
                 {
-                    if (substructures[j] is igin)
+                    if (substructures[j] is StraightPathSubstructure)
                     {
                         return true;
                     }

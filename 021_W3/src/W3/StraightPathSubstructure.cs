@@ -7,11 +7,11 @@ namespace W3
   using zaldaNia.Layout.Organic;
   using zaldaNia.Utils;
 
-  internal sealed class igin : ygre
+  internal sealed class StraightPathSubstructure : ygre
   {
     private readonly IMapper<Edge, double?> edgeLengths;
 
-    internal igin(Node first, Node second, YList<Node> nodes, LayoutGraph graph, OrganicLayout layout, IMapper<Edge, double?> edgeLengths)
+    internal StraightPathSubstructure(Node first, Node second, YList<Node> nodes, LayoutGraph graph, OrganicLayout layout, IMapper<Edge, double?> edgeLengths)
       : base(first, second, nodes, graph, layout)
     {
       this.edgeLengths = edgeLengths;
