@@ -71,7 +71,7 @@ namespace W3
 							f = distance/(optimalDistance*optimalDistance);
 							break;
 						default:
-							f = rgbs.egb6((distance/optimalDistance), Type)/distance;
+							f = ForceMath.egb6((distance/optimalDistance), Type)/distance;
 							break;
 					}
 

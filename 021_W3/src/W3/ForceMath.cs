@@ -3,7 +3,7 @@ namespace W3
 {
   using System;
 
-  internal static class rgbs
+  internal static class ForceMath
   {
     /// <summary>The base raised to the given power: the force magnitude of exponent Type.</summary>
     internal static double egb6(double value, int exponent)
