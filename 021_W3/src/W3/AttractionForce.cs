@@ -71,7 +71,7 @@ namespace W3
 							f = distance/(optimalDistance*optimalDistance);
 							break;
 						default:
-							f = ForceMath.egb6((distance/optimalDistance), Type)/distance;
+							f = ForceMath.Power((distance/optimalDistance), Type)/distance;
 							break;
 					}
 

@@ -6,7 +6,7 @@ namespace W3
   internal static class ForceMath
   {
     /// <summary>The base raised to the given power: the force magnitude of exponent Type.</summary>
-    internal static double egb6(double value, int exponent)
+    internal static double Power(double value, int exponent)
     {
       return Math.Pow(value, exponent);
     }

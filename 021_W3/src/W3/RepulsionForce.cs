@@ -71,7 +71,7 @@ namespace W3
 								cr = (cR*cR)/(realDistance*realDistance*distance);
 								break;
 							default:
-								cr = ForceMath.egb6((cR/realDistance), Type)/distance;
+								cr = ForceMath.Power((cR/realDistance), Type)/distance;
 								break;
 						}
 
