@@ -15,7 +15,7 @@ namespace W3
     /// The standard deviation of count values given their sum and the sum of their squares;
     /// 0 for no values.
     /// </summary>
-    internal static double Rgb4(int count, double sum, double squaredSum)
+    internal static double StandardDeviation(int count, double sum, double squaredSum)
     {
       if (count <= 0)
       {
