@@ -6,7 +6,7 @@ namespace W3
   using zaldaNia.Utils;
 
   /// <summary>Partitions the nodes of a graph into groups (clusters).</summary>
-  internal static partial class bXa7
+  internal static partial class NodeClustering
   {
     /// <summary>
     /// Gives every node the id of a biconnected component it belongs to; a node in several
