@@ -16,7 +16,7 @@ namespace W3
         /// Logs from this factory run each token at once and record nothing.
         /// </summary>
         public static readonly ModificationLogManager IgnoreLogFactory = new IgnoringLogFactory();
-        public static readonly ModificationLogManager DefaultLogFactory = new lAo();
+        public static readonly ModificationLogManager DefaultLogFactory = new ParallelLogManager();
 
         /// <summary>
         /// Process-wide mutable state with no locking. A change affects every later CreateLog

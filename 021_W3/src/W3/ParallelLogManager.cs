@@ -6,7 +6,7 @@ namespace W3
     using System.Collections.Generic;
     using System.Threading.Tasks;
 
-    internal sealed class lAo : ModificationLogManager
+    internal sealed class ParallelLogManager : ModificationLogManager
     {
         public override ITaskListRunner CreateLog() => new ParallelLog();
 
