@@ -202,7 +202,7 @@ namespace W3
                 {
                     case zaldaNia.Layout.Circular.PartitioningPolicy.BccCompact:
                         IMapper<Node, int> componentIds = GetInputGraph().CreateNodeDataMap<int>();
-                        NodeClustering.GXay(GetInputGraph(), componentIds);
+                        NodeClustering.BiconnectedComponentIds(GetInputGraph(), componentIds);
 
                         // construct the contracted graph
                         ContractByPartition(componentIds);

@@ -13,7 +13,7 @@ namespace W3
     /// components (a cut node) joins the largest of them, a node without edges gets an id of its
     /// own. Returns the number of ids used.
     /// </summary>
-    internal static int GXay(LayoutGraph graph, IMapper<Node, int> componentIds)
+    internal static int BiconnectedComponentIds(LayoutGraph graph, IMapper<Node, int> componentIds)
     {
       IMapper<Edge, int> edgeComponents = graph.CreateEdgeDataMap<int>();
       YList<Edge>[] components = GraphConnectivity.FindBiconnectedComponents(graph, edgeComponents);
