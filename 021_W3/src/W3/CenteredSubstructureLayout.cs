@@ -54,7 +54,7 @@ namespace W3
                 LayoutGeometry.MoveNodes(graph, graph.Nodes, -input.X, -input.Y);
             }
 
-            layout.gaj(GraphTransformOperation.X9G);
+            layout.SetOperation(GraphTransformOperation.X9G);
             // The angle is kept in degrees and converted before it is handed to the layout.
             layout.Sab(zaldaNia.Geometry.GeometryUtilities.ToDegrees(GgiL()));
             layout.ApplyLayout(graph);

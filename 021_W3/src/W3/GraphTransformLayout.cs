@@ -19,7 +19,7 @@ namespace W3
     private double scaleFactor = 1.0;
     private bool scaleNodeSize;
 
-    internal void gaj(GraphTransformOperation value)
+    internal void SetOperation(GraphTransformOperation value)
     {
       operation = value;
     }

@@ -30,7 +30,7 @@ namespace W3
         protected internal override void jNDn(LayoutGraph graph)
         {
             PointD before = GetReferencePoint(graph);
-            this.coreLayout.gaj(this.IsOrthogonal() ? GraphTransformOperation.ORTHOGONAL : GraphTransformOperation.OCTILINEAR);
+            this.coreLayout.SetOperation(this.IsOrthogonal() ? GraphTransformOperation.ORTHOGONAL : GraphTransformOperation.OCTILINEAR);
             this.coreLayout.ApplyLayout(graph);
             PointD after = GetReferencePoint(graph);
             if (before.X != after.X || before.Y != after.Y)
