@@ -56,7 +56,7 @@ namespace W3
 
             layout.SetOperation(GraphTransformOperation.X9G);
             // The angle is kept in degrees and converted before it is handed to the layout.
-            layout.Sab(zaldaNia.Geometry.GeometryUtilities.ToDegrees(GgiL()));
+            layout.SetAngle(zaldaNia.Geometry.GeometryUtilities.ToDegrees(GgiL()));
             layout.ApplyLayout(graph);
 
             if (input.X != 0.0 || input.Y != 0.0)

@@ -1,6 +1,6 @@
 // Missing from the first commit; written from its callers and subclasses.
 // A layout that transforms the drawing as a whole: GraphTransformOperation names the operation (X9G rotates by the angle
-// Sab sets, in degrees, about the origin; M9Q, the default, scales by the factor Jaf sets about the
+// SetAngle sets, in degrees, about the origin; M9Q, the default, scales by the factor Jaf sets about the
 // origin); nap tells whether node sizes are scaled too.
 namespace W3
 {
@@ -24,7 +24,7 @@ namespace W3
       operation = value;
     }
 
-    internal void Sab(double degrees)
+    internal void SetAngle(double degrees)
     {
       angle = degrees;
     }
