@@ -146,7 +146,7 @@ namespace W3
           // every center is at the origin.
           double density = GetMaximumCenterDistance();
           GraphTransformLayout scaling = new GraphTransformLayout();
-          scaling.Jaf(GetFixedRadius() / density);
+          scaling.SetScaleFactor(GetFixedRadius() / density);
           scaling.ApplyLayout(workGraph);
         }
       }
@@ -279,7 +279,7 @@ namespace W3
       {
         double v = initialRadius / radius;
         GraphTransformLayout shrinkNodeLayout = new GraphTransformLayout();
-        shrinkNodeLayout.Jaf(v);
+        shrinkNodeLayout.SetScaleFactor(v);
         shrinkNodeLayout.nap(false);
         shrinkNodeLayout.ApplyLayout(graph);
         radius = initialRadius;

@@ -1,6 +1,6 @@
 // Missing from the first commit; written from its callers and subclasses.
 // A layout that transforms the drawing as a whole: GraphTransformOperation names the operation (X9G rotates by the angle
-// SetAngle sets, in degrees, about the origin; M9Q, the default, scales by the factor Jaf sets about the
+// SetAngle sets, in degrees, about the origin; M9Q, the default, scales by the factor SetScaleFactor sets about the
 // origin); nap tells whether node sizes are scaled too.
 namespace W3
 {
@@ -29,7 +29,7 @@ namespace W3
       angle = degrees;
     }
 
-    internal void Jaf(double factor)
+    internal void SetScaleFactor(double factor)
     {
       scaleFactor = factor;
     }
