@@ -280,7 +280,7 @@ namespace W3
         double v = initialRadius / radius;
         GraphTransformLayout shrinkNodeLayout = new GraphTransformLayout();
         shrinkNodeLayout.SetScaleFactor(v);
-        shrinkNodeLayout.nap(false);
+        shrinkNodeLayout.SetScaleNodeSize(false);
         shrinkNodeLayout.ApplyLayout(graph);
         radius = initialRadius;
       }

@@ -1,7 +1,7 @@
 // Missing from the first commit; written from its callers and subclasses.
 // A layout that transforms the drawing as a whole: GraphTransformOperation names the operation (X9G rotates by the angle
 // SetAngle sets, in degrees, about the origin; M9Q, the default, scales by the factor SetScaleFactor sets about the
-// origin); nap tells whether node sizes are scaled too.
+// origin); SetScaleNodeSize tells whether node sizes are scaled too.
 namespace W3
 {
   using System;
@@ -34,7 +34,7 @@ namespace W3
       scaleFactor = factor;
     }
 
-    internal void nap(bool value)
+    internal void SetScaleNodeSize(bool value)
     {
       scaleNodeSize = value;
     }
