@@ -49,13 +49,13 @@ namespace W3
           Transform(graph, p => new PointD(p.X * cos - p.Y * sin, p.X * sin + p.Y * cos), 1.0, 1.0);
           break;
         case GraphTransformOperation.M9Q:
-          Nai(graph, new PointD(0, 0), scaleFactor, scaleFactor, scaleNodeSize);
+          Scale(graph, new PointD(0, 0), scaleFactor, scaleFactor, scaleNodeSize);
           break;
       }
     }
 
     /// <summary>Scales the drawing by (sx, sy) about the center; node sizes too where scaleNodeSize.</summary>
-    internal static void Nai(LayoutGraph graph, PointD center, double sx, double sy, bool scaleNodeSize)
+    internal static void Scale(LayoutGraph graph, PointD center, double sx, double sy, bool scaleNodeSize)
     {
       Transform(graph, p => new PointD(center.X + (p.X - center.X) * sx, center.Y + (p.Y - center.Y) * sy),
           scaleNodeSize ? sx : 1.0, scaleNodeSize ? sy : 1.0);

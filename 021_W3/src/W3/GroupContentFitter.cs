@@ -150,7 +150,7 @@ namespace W3 {
             // The scales only ever decrease from 1.0, so content is shrunk and never enlarged.
             if (scale_x < 1.0 || scale_y < 1.0) {
                 PointD graphCenter = LayoutGeometry.GetGraphBounds(graph, false, false, false).GetCenter();
-                GraphTransformLayout.Nai(graph, graphCenter, scale_x, scale_y, false);
+                GraphTransformLayout.Scale(graph, graphCenter, scale_x, scale_y, false);
             }
 
             // After scaling, the content is shifted by the difference between the rectangle and
