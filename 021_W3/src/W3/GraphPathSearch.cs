@@ -19,7 +19,7 @@ namespace W3
         /// of edges in order from <paramref name="startNode"/> to <paramref name="endNode"/>. If the
         /// list is empty the nodes are not connected.</returns>
         [NotNull]
-		internal static YList<Edge> jXto([NotNull] LayoutGraph graph, [NotNull] Node startNode, [NotNull] Node endNode, bool
+		internal static YList<Edge> FindTreePath([NotNull] LayoutGraph graph, [NotNull] Node startNode, [NotNull] Node endNode, bool
             directed)
 		{
 			var path = new YList<Edge>();

@@ -87,7 +87,7 @@ namespace W3
       }
       else
       {
-        edges = GraphPathSearch.jXto(graph, node0, node1, false);
+        edges = GraphPathSearch.FindTreePath(graph, node0, node1, false);
       }
 
       ISet<int> cycle = new HashSet<int>();
