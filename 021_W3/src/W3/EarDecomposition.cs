@@ -225,7 +225,7 @@ namespace W3
 					}
 				}
 			}
-			YList<Edge> cycle = GraphPathSearch.vXtG(currentGraph);
+			YList<Edge> cycle = GraphPathSearch.LongestTreePath(currentGraph);
 			YList<Node> order = new YList<Node>();
 			Edge firstEdge = cycle[0];
 			Edge secondEdge = cycle[1];

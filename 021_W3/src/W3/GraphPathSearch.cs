@@ -69,7 +69,7 @@ namespace W3
         /// <param name="graph">The tree.</param>
         /// <returns>The edges of the longest path in order.</returns>
         [NotNull]
-        internal static YList<Edge> vXtG([NotNull] LayoutGraph graph)
+        internal static YList<Edge> LongestTreePath([NotNull] LayoutGraph graph)
         {
             // remember for each node the level it was reached on, and which
             // arcs were used to return from the respective node
