@@ -141,7 +141,7 @@ namespace W3
         /// The value for <paramref name="maxDist"/> <c>-100</c> indicates that the node has currently not been
         /// handled.
         /// </remarks>
-        internal static void KXtQ([NotNull] LayoutGraph graph, [NotNull] Node startNode,
+        internal static void MaximalPathLengths([NotNull] LayoutGraph graph, [NotNull] Node startNode,
             [NotNull] IMapper<Edge, double> dist, [NotNull] IMapper<Node, double> maxDist,
             [NotNull] IMapper<Edge, bool> predicate)
         {
