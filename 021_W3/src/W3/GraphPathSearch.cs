@@ -288,7 +288,7 @@ namespace W3
         /// <param name="path">The path.</param>
         /// <returns>A list of nodes connected by edges in the path.</returns>
         [NotNull]
-        internal static YList<Node> oXtS([NotNull] YList<Edge> path)
+        internal static YList<Node> PathNodes([NotNull] YList<Edge> path)
         {
             var nodes = new YList<Node>();
             if (path.tRP != 0)

@@ -427,7 +427,7 @@ namespace W3 {
             //the farthest node from this end is the other end of the path
             YList<Node>[] layersFromStart = BfsLayerer.OXn1(tree, new YList<Node>(start), null, TraversalDirection.Undirected, 0);
             Node end = layersFromStart[layersFromStart.Length - 1].First;
-            return GraphPathSearch.oXtS(GraphPathSearch.FindTreePath(tree, start, end, false));
+            return GraphPathSearch.PathNodes(GraphPathSearch.FindTreePath(tree, start, end, false));
         }
 
         /**
