@@ -341,7 +341,7 @@ namespace W3
 		/// Determines whether node <paramref name="endNode"/> is reachable from node <paramref name="startNode"/>
 		/// by only using the predicate edges.
         /// </summary>
-        internal static bool LXtD([NotNull] LayoutGraph graph, [NotNull] YList<Node> topSort, [NotNull] Node startNode,
+        internal static bool IsReachable([NotNull] LayoutGraph graph, [NotNull] YList<Node> topSort, [NotNull] Node startNode,
             [NotNull] Node endNode, [NotNull] IMapper<Edge, bool> predicate)
         {
             var reachable = graph.CreateNodeDataMap<bool>();
