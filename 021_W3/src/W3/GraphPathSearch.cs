@@ -385,7 +385,7 @@ namespace W3
         /// <param name="startNode">The node to start.</param>
         /// <param name="endNode">The target node.</param>
         /// <param name="pathEdges">Returns whether an edge is on the path.</param>
-        internal static void iXtJ([NotNull] LayoutGraph graph, [NotNull] Node startNode, [NotNull] Node endNode,
+        internal static void EdgesOnPaths([NotNull] LayoutGraph graph, [NotNull] Node startNode, [NotNull] Node endNode,
             [NotNull] IMapper<Edge, bool> pathEdges)
         {
             // associate forward informatio to nodes: nodes successor the start node are marked
