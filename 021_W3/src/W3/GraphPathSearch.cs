@@ -409,7 +409,7 @@ namespace W3
 		/// Partitions the graph into chains of nodes with two edges.
         /// </summary>
         [NotNull]
-        internal static YList<Edge>[] DXtT([NotNull] LayoutGraph graph, bool
+        internal static YList<Edge>[] FindChains([NotNull] LayoutGraph graph, bool
             directed)
         {
             var paths = new YList<YList<Edge>>();
