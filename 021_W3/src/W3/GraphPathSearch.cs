@@ -428,7 +428,7 @@ namespace W3
                     {
                         visited[v] = true;
                         // take one edge - which one doesn't matter
-                        var currentEdge = vXtn(v, null);
+                        var currentEdge = OtherEdge(v, null);
 
                         // if we accidentally selected a selfloop - skip it
                         if (currentEdge.SelfLoop)
@@ -439,7 +439,7 @@ namespace W3
                         }
 
                         // keep the other edge in mind, so we can come back to node v later
-                        var firstEdge = vXtn(v, currentEdge);
+                        var firstEdge = OtherEdge(v, currentEdge);
 
                         var node = currentEdge.Opposite(v);
 
@@ -451,7 +451,7 @@ namespace W3
                         while (IsChainCandidate(node, directed) && !visited[node])
                         {
                             visited[node] = true;
-                            currentEdge = vXtn(node, currentEdge);
+                            currentEdge = OtherEdge(node, currentEdge);
                             chain.AddFirst(currentEdge);
                             node = currentEdge.Opposite(node);
                         }
@@ -466,7 +466,7 @@ namespace W3
                             while (IsChainCandidate(node, directed) && !visited[node])
                             {
                                 visited[node] = true;
-                                firstEdge = vXtn(node, firstEdge);
+                                firstEdge = OtherEdge(node, firstEdge);
                                 chain.AddLast(firstEdge);
                                 node = firstEdge.Opposite(node);
                             }
@@ -503,7 +503,7 @@ namespace W3
         /// </summary>
         /// <param name="node">the node which edges we want</param>
         /// <param name="edge">the edge that may not be returned</param>
-        internal static Edge vXtn([NotNull] Node node,
+        internal static Edge OtherEdge([NotNull] Node node,
             [CanBeNull] Edge edge)
         {
             var res = node.YX3r;
