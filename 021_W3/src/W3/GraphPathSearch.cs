@@ -593,7 +593,7 @@ namespace W3
 		/// set is empty the nodes are not connected.
 		/// </returns>
         [NotNull]
-        internal static YList<Edge>[] mXtb([NotNull] LayoutGraph graph, [NotNull] Node startNode,
+        internal static YList<Edge>[] AllPaths([NotNull] LayoutGraph graph, [NotNull] Node startNode,
             [NotNull] Node endNode, bool
             directed)
         {
