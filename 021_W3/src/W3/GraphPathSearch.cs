@@ -614,7 +614,7 @@ namespace W3
 		/// set is empty the nodes are not connected.
 		/// </returns>
 		[NotNull]
-        internal static IEnumerable<YList<Edge>> hXta([NotNull] LayoutGraph graph, [NotNull] Node startNode,
+        internal static IEnumerable<YList<Edge>> EnumeratePathsLazily([NotNull] LayoutGraph graph, [NotNull] Node startNode,
             [NotNull] Node endNode, bool directed, Predicate<YList<Edge>> filter = null)
         {
             // The enumeration is wrapped so that no search runs until the result is iterated.
