@@ -639,7 +639,7 @@ namespace W3
 		/// set is empty the nodes are not connected.
 		/// </returns>
 		[NotNull]
-        internal static YList<Edge>[] bXt9([NotNull] LayoutGraph graph, [NotNull] Node startNode,
+        internal static YList<Edge>[] EnumeratePaths([NotNull] LayoutGraph graph, [NotNull] Node startNode,
             [NotNull] Node endNode, bool directed, [CanBeNull] Predicate<YList<Edge>> filter)
         {
             return PathEnumeration.FindAllPaths(graph, startNode, endNode, !directed, filter);
