@@ -314,11 +314,11 @@ namespace W3
                 clusterEdges = CollectOutEdges(cluster);
                 if (edgeCosts == null)
                 {
-                    YXnN.GXnE(graph, cluster, clusterEdges, betweenness, directed);
+                    EdgeBetweennessAccumulator.GXnE(graph, cluster, clusterEdges, betweenness, directed);
                 }
                 else
                 {
-                    YXnN.oXn3(graph, cluster, clusterEdges, betweenness, directed, edgeCosts);
+                    EdgeBetweennessAccumulator.oXn3(graph, cluster, clusterEdges, betweenness, directed, edgeCosts);
                 }
                 ResetLeafEdgeBetweenness(clusterEdges, betweenness);
                 candidates.Add(FindMaxBetweennessEdge(clusterEdges, betweenness));
@@ -361,11 +361,11 @@ namespace W3
                 ResetBetweenness(clusterEdges, betweenness);
                 if (edgeCosts == null)
                 {
-                    YXnN.GXnE(graph, affectedCluster, clusterEdges, betweenness, directed);
+                    EdgeBetweennessAccumulator.GXnE(graph, affectedCluster, clusterEdges, betweenness, directed);
                 }
                 else
                 {
-                    YXnN.oXn3(graph, affectedCluster, clusterEdges, betweenness, directed, edgeCosts);
+                    EdgeBetweennessAccumulator.oXn3(graph, affectedCluster, clusterEdges, betweenness, directed, edgeCosts);
                 }
                 ResetLeafEdgeBetweenness(clusterEdges, betweenness);
             } while (!abortController.Check() && (newClusterCount < maxClusterCount && graph.Edges.Count != 0));

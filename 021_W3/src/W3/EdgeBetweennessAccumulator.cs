@@ -4,7 +4,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 namespace W3
 {
-	internal static class YXnN
+	internal static class EdgeBetweennessAccumulator
 	{
 		private static List<Edge> CollectOutEdges(IList<Node> nodes)
 		{
