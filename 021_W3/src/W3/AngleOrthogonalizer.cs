@@ -115,7 +115,7 @@ namespace W3
 			{
 				mapper4[item] = num;
 			}
-			u2Ut orthogonalizer = new u2Ut();
+			StairBundleShapeFlowSolver orthogonalizer = new StairBundleShapeFlowSolver();
 			orthogonalizer.eNiT(representation);
 			orthogonalizer.N2UI(mapper);
 			orthogonalizer.RNi6(GetMaximumDuration());
@@ -1074,14 +1074,14 @@ namespace W3
 		}
 
 		[SpecialName]
-		protected F2B5 CreateCompactionStrategy()
+		protected ICompactionStrategy CreateCompactionStrategy()
 		{
 			// Any compaction style other than 0, 1 or 2 yields no strategy.
 			return compactionStyle switch
 			{
-				0 => new z2Ck(), 
-				1 => new I2B7(), 
-				2 => new l2Ca(), 
+				0 => new TopologicalOrderCompactor(), 
+				1 => new MinCostFlowCompactor(), 
+				2 => new RankAssignmentCompactor(), 
 				_ => null, 
 			};
 		}

@@ -5,7 +5,7 @@ using zaldaNia.Layout.Tree;
 using zaldaNia.Utils;
 
 namespace W3 {
-  internal class AssistantPlacerStrategy : R9S {
+  internal class AssistantPlacerStrategy : SubtreePlacerStrategy {
     private Node dummyNode;
 
     private Node localRoot;
@@ -41,7 +41,7 @@ namespace W3 {
       return true;
     }
 
-    public override void oNof(Node root, kku first, kku second, kku[] additional, Utc layoutContext) {
+    public override void oNof(Node root, ExtentTable first, ExtentTable second, ExtentTable[] additional, Utc layoutContext) {
       context = layoutContext;
       localRoot = root;
       assistantMap = layoutContext.GetLayoutGraph().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
@@ -61,7 +61,7 @@ namespace W3 {
       }
     }
 
-    private void AddCandidates(Node[] children, kku first, kku second, kku[] additional) {
+    private void AddCandidates(Node[] children, ExtentTable first, ExtentTable second, ExtentTable[] additional) {
       int start = FindMinimumDummyChildWidth();
       SizeD rootSize = context.GetMultiINode(localRoot);
       // Candidate heights start at the dummy subtree's smallest width-table entry. Each candidate
@@ -84,10 +84,10 @@ namespace W3 {
           for (int j = 0; j < children.Length; j++) {
             Node node = children[j];
             if (node != dummyNode) {
-              kku table = context.Leftwards(node);
+              ExtentTable table = context.Leftwards(node);
               height += context.AH(node, i, null);
               if (height < context.GetMaxWNG()) {
-                width = (int)System.Math.Max(width, table.dke(height) + rootSize.Width);
+                width = (int)System.Math.Max(width, table.Get(height) + rootSize.Width);
               }
             }
           }
@@ -100,14 +100,14 @@ namespace W3 {
     }
 
     public override void YNoI(Node node, SizeD size, Utc layoutContext) {
-      kku heightTable = layoutContext.GetA(node);
-      kku widthTable = layoutContext.Leftwards(node);
+      ExtentTable heightTable = layoutContext.GetA(node);
+      ExtentTable widthTable = layoutContext.Leftwards(node);
       int sizeWidth = (int)size.Width;
-      int height = heightTable.dke(sizeWidth);
-      int width = widthTable.dke(height);
+      int height = heightTable.Get(sizeWidth);
+      int width = widthTable.Get(height);
       // Placement 3 additionally gives every child the value the context maps to it for this
       // width.
-      int placement = layoutContext.GetAL(node)[C9T].dke(width);
+      int placement = layoutContext.GetAL(node)[C9T].Get(width);
       layoutContext.SetUp(node, (SubtreePlacement)placement);
       layoutContext.SetAlternativeNodeSize(node, new SizeD(width, height));
       if (placement == 3) {
@@ -126,7 +126,7 @@ namespace W3 {
       int height = 0;
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        height = context.GetA(child).dke(index);
+        height = context.GetA(child).Get(index);
       }
 
       // int.MaxValue is turned into the context's upper limit, so callers compare against that
@@ -163,9 +163,9 @@ namespace W3 {
       int minimum = int.MaxValue;
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        kku table = context.Leftwards(child);
-        for (int i = 0; i < table.pkM(); i++) {
-          minimum = System.Math.Min(minimum, table.dke(i));
+        ExtentTable table = context.Leftwards(child);
+        for (int i = 0; i < table.Count(); i++) {
+          minimum = System.Math.Min(minimum, table.Get(i));
         }
 
         return minimum;
@@ -177,7 +177,7 @@ namespace W3 {
     private int LookupDummyChildWidth(int height) {
       if (dummyNode.pXE4().Ok) {
         Node child = dummyNode.TX3G;
-        return context.Leftwards(child).dke(height);
+        return context.Leftwards(child).Get(height);
       }
 
       return 0;

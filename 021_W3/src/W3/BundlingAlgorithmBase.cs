@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Sh = W3.vq;
-using vu = W3.Vd;
-using MDz = W3.pcs;
-using SSU = W3.ksa;
+using ArrayOps = W3.vq;
+using CollectionOps = W3.Vd;
+using LayoutGeometry = W3.pcs;
+using RectangleOps = W3.ksa;
 using zaldaNia.Geometry;
 using zaldaNia.Layout;
 using zaldaNia.Layout.Graph;
@@ -368,7 +368,7 @@ namespace W3
 		{
 			// The result is a left-rows by right-columns matrix; left's column count must equal
 			// right's row count.
-			var result = Sh.yWq<double>(left.Length, right[0].Length);
+			var result = ArrayOps.NewJaggedArray<double>(left.Length, right[0].Length);
 			for (var row = 0; row < left.Length; row++)
 			{
 				for (var column = 0; column < right[0].Length; column++)
@@ -408,9 +408,9 @@ namespace W3
 				var tail = Simplify(points, splitIndex, end, tolerance);
 				// The split point ends the head and starts the tail, so one copy is dropped before
 				// the tail is appended.
-				vu.jO<PointD>(result, head);
-				vu.HM<PointD>(result);
-				vu.jO<PointD>(result, tail);
+				CollectionOps.AddAll<PointD>(result, head);
+				CollectionOps.RemoveLast<PointD>(result);
+				CollectionOps.AddAll<PointD>(result, tail);
 			}
 			else
 			{
@@ -492,7 +492,7 @@ namespace W3
 					window[2] = window[3];
 				}
 			}
-			result = MDz.qjo(result, 5);
+			result = LayoutGeometry.ThinPoints(result, 5);
 			// The tolerance of 1 drops points lying within one unit of their simplified segment.
 			return Simplify(result, 0, result.Count - 1, 1);
 		}
@@ -565,7 +565,7 @@ namespace W3
 				var firstNormal = MutableVector2D.UnitNormal(new MutableVector2D(p1, p2));
 				var secondMid = PointD.MidPoint(p2, p3);
 				var secondNormal = MutableVector2D.UnitNormal(new MutableVector2D(p2, p3));
-				return SSU.sDl(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
+				return RectangleOps.LineIntersection(PointD.MidPoint(p1, p2), firstNormal, secondMid, secondNormal);
 			}
 		}
 

@@ -79,10 +79,10 @@ internal sealed class BusBackboneCalculator
         {
             // revert to safe, default solution
             var defaultObstacle = new zaldaNia.Geometry.LineSegment(
-                SSU.lSp(this.boundingBoxWithThreshold.Value) - 10,
-                SSU.tSF(this.boundingBoxWithThreshold.Value),
-                SSU.lSp(this.boundingBoxWithThreshold.Value) + 10,
-                SSU.tSF(this.boundingBoxWithThreshold.Value)
+                RectangleOps.CenterX(this.boundingBoxWithThreshold.Value) - 10,
+                RectangleOps.CenterY(this.boundingBoxWithThreshold.Value),
+                RectangleOps.CenterX(this.boundingBoxWithThreshold.Value) + 10,
+                RectangleOps.CenterY(this.boundingBoxWithThreshold.Value)
             );
             obstacleLists[0].Add(new(defaultObstacle, true, this.boundingBoxWithThreshold));
         }
@@ -359,7 +359,7 @@ internal sealed class BusBackboneCalculator
         {
             throw new InvalidOperationException("Plane backbone objects list is empty.");
         }
-        var allNodeslayout = MDz.Qjy(graph.Nodes);
+        var allNodeslayout = LayoutGeometry.GetNodeBounds(graph.Nodes);
         // Distances are divided by the layout's width plus height. This keeps the distance term
         // comparable across graphs of different sizes, and a distance equal to that sum costs one
         // unit of edge length cost.
@@ -531,7 +531,7 @@ internal sealed class BusBackboneCalculator
             {
                 // Each node's distance is measured to the nearest lane in the set, so adding a
                 // lane can only lower this term.
-                dist = Math.Min(dist, SSU.WSC(node, rectangle));
+                dist = Math.Min(dist, RectangleOps.DistanceBetween(node, rectangle));
             }
             distanceToAllControlledBends += dist;
         }
@@ -626,7 +626,7 @@ internal sealed class BusBackboneCalculator
         // box costs a flat 2. This prefers lanes next to the nodes.
         if (!edgeIndependentPortCandidateFound)
         {
-            var bbox = MDz.Qjy(grp.EWEd());
+            var bbox = LayoutGeometry.GetNodeBounds(grp.EWEd());
             if (!bbox.Intersects(edgeSegmentOuterTunnelWall.PWLF()))
             {
                 cost += 2.0;
@@ -822,7 +822,7 @@ internal sealed class BusBackboneCalculator
 
     private void CollectEdgesAndLabels(List<zaldaNia.Layout.Graph.Node> nodes)
     {
-        this.boundingBoxOfNodes = MDz.Qjy(nodes);
+        this.boundingBoxOfNodes = LayoutGeometry.GetNodeBounds(nodes);
 
         // Respect minimum edge to node distance, but also edge label offset if applicable
         var nodeThreshold = Math.Max((int)this.edgeRouter.MinimumNodeToEdgeDistance, (int)this.gridSpacing);
@@ -922,7 +922,7 @@ internal sealed class BusBackboneCalculator
             var obstacle = nextObstacle;
             // Candidates are taken widest first, and the loop stops at the first one not wider
             // than the offset bound. Once the list has an entry, everything narrower is ignored.
-            if (!(obstacle.bWLf() > this.edgeLabelOffsetLowerBound) && !vu.yR(obsList))
+            if (!(obstacle.bWLf() > this.edgeLabelOffsetLowerBound) && !CollectionOps.IsNullOrEmpty(obsList))
             {
                 break;
             }
@@ -1086,11 +1086,11 @@ internal sealed class BusBackboneCalculator
         switch (startPosition)
         {
             case MWLa.JWLc:
-                pos = Math.Floor(SSU.ySh(rect));
+                pos = Math.Floor(RectangleOps.MaxX(rect));
                 horizontalWall = false;
                 break;
             case MWLa.yWLt:
-                pos = Math.Floor(SSU.TSV(rect));
+                pos = Math.Floor(RectangleOps.MaxY(rect));
                 horizontalWall = true;
                 break;
             case MWLa.aWLq:
@@ -1105,7 +1105,7 @@ internal sealed class BusBackboneCalculator
                 horizontalWall = horizontal;
                 // The centred case rounds up, while the right and bottom cases round down. Walls
                 // therefore always stay inside the rectangle.
-                pos = horizontal ? Math.Ceiling(SSU.tSF(rect)) : Math.Ceiling(SSU.lSp(rect));
+                pos = horizontal ? Math.Ceiling(RectangleOps.CenterY(rect)) : Math.Ceiling(RectangleOps.CenterX(rect));
                 break;
             default:
                 return null;
@@ -1114,8 +1114,8 @@ internal sealed class BusBackboneCalculator
         // The wall ends are rounded inward to whole coordinates.
         var rectBegin = horizontalWall ? Math.Ceiling(rect.X) : Math.Ceiling(rect.Y);
         var rectEnd = horizontalWall
-                          ? Math.Floor(SSU.ySh(rect))
-                          : Math.Floor(SSU.TSV(rect));
+                          ? Math.Floor(RectangleOps.MaxX(rect))
+                          : Math.Floor(RectangleOps.MaxY(rect));
 
         // The label direction is cast to an int sign, so only its integer part selects the shift.
         // When clearings are respected the position and both ends are snapped, and a NaN result or
@@ -1125,7 +1125,7 @@ internal sealed class BusBackboneCalculator
             // edge label clearings have been respected, so at this point they have to be restored
             var sign = (int)(horizontalWall ? orignalEdgeLabelDirection.Value.X : orignalEdgeLabelDirection.Value.Y);
             var boundStart = horizontalWall ? rect.Y : rect.X;
-            var boundEnd = horizontalWall ? SSU.TSV(rect) : SSU.ySh(rect);
+            var boundEnd = horizontalWall ? RectangleOps.MaxY(rect) : RectangleOps.MaxX(rect);
 
             pos = OrthogonalSegmentUtil.SnapToGridInRange(pos, sign, angle, boundStart, boundEnd);
             rectBegin = OrthogonalSegmentUtil.SnapToGridDirected(rectBegin, sign, angle, true);
@@ -1356,14 +1356,14 @@ internal sealed class BusBackboneCalculator
             if (horizontal)
             {
                 var r = new SweepEvent(
-                    SSU.ySh(boundingBox) + moreR, boundingBox.Y, SSU.TSV(boundingBox));
+                    RectangleOps.MaxX(boundingBox) + moreR, boundingBox.Y, RectangleOps.MaxY(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.X - moreR, r));
             }
             else
             {
                 var r = new SweepEvent(
-                    SSU.TSV(boundingBox) + moreR, boundingBox.X, SSU.ySh(boundingBox));
+                    RectangleOps.MaxY(boundingBox) + moreR, boundingBox.X, RectangleOps.MaxX(boundingBox));
                 this.events.Add(r);
                 this.events.Add(new SweepEvent(boundingBox.Y - moreR, r));
             }
@@ -1726,8 +1726,8 @@ internal sealed class BusBackboneCalculator
             {
                 var newLeft = Math.Max(region.X, box.X);
                 var newTop = Math.Max(region.Y, box.Y);
-                var newRight = Math.Min(SSU.ySh(region), SSU.ySh(box));
-                var newBottom = Math.Min(SSU.TSV(region), SSU.TSV(box));
+                var newRight = Math.Min(RectangleOps.MaxX(region), RectangleOps.MaxX(box));
+                var newBottom = Math.Min(RectangleOps.MaxY(region), RectangleOps.MaxY(box));
                 var o = this.horizontal ? new SweepEvent(newLeft, newTop, newBottom) : new SweepEvent(newTop, newLeft, newRight);
                 events.Add(o);
                 events.Add(new SweepEvent(this.horizontal ? newRight : newBottom, o));

@@ -860,7 +860,7 @@ namespace W3
 
 			// The swapper works on compound edges, and each outer bus edge is passed to MarkOriginal
 			// before it is handed over.
-			x2eo edgeSwapper = new x2eo(this.compoundEdges);
+			LocalBusEdgeMerger edgeSwapper = new LocalBusEdgeMerger(this.compoundEdges);
 
 			int count = 0;
 
@@ -1813,7 +1813,7 @@ namespace W3
 								{
 									labelsToMove = new System.Collections.Generic.List<EQJ>();
 								}
-								vu.jO(labelsToMove, labels);
+								CollectionOps.AddAll(labelsToMove, labels);
 							}
 						}
 					}
@@ -2180,7 +2180,7 @@ namespace W3
 					{
 						collected = new System.Collections.Generic.List<EQJ>();
 					}
-					vu.jO(collected, partLabels);
+					CollectionOps.AddAll(collected, partLabels);
 				}
 				// All part labels go to the third part, index 2, and the other parts are cleared.
 				// Edges with fewer than three parts, or with no labels, are left untouched.

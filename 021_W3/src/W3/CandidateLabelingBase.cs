@@ -206,7 +206,7 @@ namespace W3
 
         internal virtual void rNjJ(LayoutGraph graph, IMapper<NodeLabel, bool> fixedNodeLabelMap, IMapper<EdgeLabel, bool> fixedEdgeLabelMap, int candidateItemsLength)
         {
-            agsL defaultLabeling = new agsL(ugId());
+            LabelOverlapReducer defaultLabeling = new LabelOverlapReducer(ugId());
 
             // scale the setting with the number of nodes, edges and labels
             int numberOfLabelsAndEdges = graph.Nodes.Count + graph.Edges.Count + candidateItemsLength;
@@ -239,7 +239,7 @@ namespace W3
             RectD labelBounds = OrientedRectangleExtensions.GetBounds(label.Layout);
             // If the label itself does not lie inside the node, the label is not an interior
             // label, regardless of its candidates.
-            if (!SSU.yDY(nodeBounds, labelBounds))
+            if (!RectangleOps.OverlapsOrTouches(nodeBounds, labelBounds))
             {
                 return false;
             }
@@ -250,7 +250,7 @@ namespace W3
             {
                 return true;
             }
-            return modelCandidates.All(candidate => SSU.yDY(nodeBounds, candidate.BoundingBox));
+            return modelCandidates.All(candidate => RectangleOps.OverlapsOrTouches(nodeBounds, candidate.BoundingBox));
         }
 
         internal static NodeLabelCandidates Ag0a(LayoutGraph g, NodeLabel lp)
@@ -999,7 +999,7 @@ namespace W3
 
                 // The 0.001 value is a tolerance, so that grazing contact is not counted as
                 // overlap.
-                if (SSU.ISq(lc.Layout, edge.GetSegment(), 0.001))
+                if (RectangleOps.IntersectsSegment(lc.Layout, edge.GetSegment(), 0.001))
                 {
                     overlappingCandidates[lc] = true;
                 }

@@ -8,7 +8,7 @@ namespace W3 {
 	/// <summary>
 	/// Row/column placing logic that arranges the children of a local root as a chain.
 	/// </summary>
-	internal class ChainPlacingLogic : R9S {
+	internal class ChainPlacingLogic : SubtreePlacerStrategy {
 		private zaldaNia.Layout.Graph.Node currentRoot;
 
 		private Utc layout;
@@ -21,7 +21,7 @@ namespace W3 {
 		/// <param name="combinedSubtreeShape">A shape that represents all the space that is occupied by the children.</param>
 		/// <param name="childrenSubtreeShapes">The list of subtree shapes of the children.</param>
 		/// <param name="commonLayout">The common subtree layout object.</param>
-		public override void oNof(zaldaNia.Layout.Graph.Node localRoot, kku nodeShape, kku combinedSubtreeShape, kku[] childrenSubtreeShapes, Utc commonLayout) {
+		public override void oNof(zaldaNia.Layout.Graph.Node localRoot, ExtentTable nodeShape, ExtentTable combinedSubtreeShape, ExtentTable[] childrenSubtreeShapes, Utc commonLayout) {
 			currentRoot = localRoot;
 			layout = commonLayout;
 			// The children are copied into an array because they are indexed by position below,
@@ -39,9 +39,9 @@ namespace W3 {
 		/// <param name="realChild">The real size of a child.</param>
 		/// <param name="resultChildShape">The shape of the rectangle to write the result into.</param>
 		/// <param name="childrenShape">The subtree shapes of the children.</param>
-		private void CalculateChainLayouts([NotNull] zaldaNia.Layout.Graph.Node[] childNodes, kku realChild, kku resultChildShape, [NotNull] kku[] childrenShape) {
-			var childrenWidths = new kku[childNodes.Length];
-			var childrenHeights = new kku[childNodes.Length];
+		private void CalculateChainLayouts([NotNull] zaldaNia.Layout.Graph.Node[] childNodes, ExtentTable realChild, ExtentTable resultChildShape, [NotNull] ExtentTable[] childrenShape) {
+			var childrenWidths = new ExtentTable[childNodes.Length];
+			var childrenHeights = new ExtentTable[childNodes.Length];
 			layout.GetALOnNodes(childNodes, childrenHeights, childrenWidths);
 			// this is the real w/h of the children extents...
 			var layoutSize = layout.GetMultiINode(currentRoot);
@@ -52,7 +52,7 @@ namespace W3 {
 			var childH = childrenHeights[0];
 			// The loop begins at the larger of the root width and the last entry of the first
 			// child's width profile.
-			int offset = Math.Max(halfW, childW.dke(childW.pkM() - 1));
+			int offset = Math.Max(halfW, childW.Get(childW.Count() - 1));
 			// Entries equal to int.MaxValue are treated as unbounded and skipped, and if every
 			// entry is unbounded the result is 0.
 			int min = FirstFiniteValue(childW);
@@ -67,7 +67,7 @@ namespace W3 {
 				// The width grows only while the height is still within the limit, since
 				// candidates past it are dropped anyway.
 				if (height < layout.GetMaxHNG()) {
-					width = Math.Max(width, childW.dke(spacing));
+					width = Math.Max(width, childW.Get(spacing));
 				}
 				// A candidate is stored only if it fits both limits and its width does not go past
 				// the tried width i.
@@ -81,11 +81,11 @@ namespace W3 {
 		/// In spite of the max, this returns the first finite entry of the profile, because the
 		/// loop stops at the first finite value it finds.
 		/// </summary>
-		private static int FirstFiniteValue([NotNull] kku shape) {
+		private static int FirstFiniteValue([NotNull] ExtentTable shape) {
 			int w = 0;
-			for (int i = 0; i < shape.pkM(); i++) {
-				if (shape.dke(i) != int.MaxValue) {
-					w = Math.Max(w, shape.dke(i));
+			for (int i = 0; i < shape.Count(); i++) {
+				if (shape.Get(i) != int.MaxValue) {
+					w = Math.Max(w, shape.Get(i));
 					break;
 				}
 			}
@@ -105,7 +105,7 @@ namespace W3 {
 			// The node's own size is the lower bound, so the reported width never falls below the
 			// original node shape.
 			int halfW = (int)Math.Max(originalNodeShape.Width, layoutSize.Width);
-			int offset = childrenShapes[C9T].dke(halfW);
+			int offset = childrenShapes[C9T].Get(halfW);
 			if (offset == 3) {
 				var locations = commonLayout.GetSubtreeMapping(halfW, localRoot);
 				foreach (var child in localRoot.nX3k) {
@@ -115,7 +115,7 @@ namespace W3 {
 			// The stored offset is cast straight to a logic type, so the values in the C9T profile
 			// must be valid SubtreePlacement members.
 			commonLayout.SetUp(localRoot, (SubtreePlacement)offset);
-			commonLayout.SetAlternativeNodeSize(localRoot, new SizeD(halfW, resultShape.dke(halfW)));
+			commonLayout.SetAlternativeNodeSize(localRoot, new SizeD(halfW, resultShape.Get(halfW)));
 		}
 
 		/// <summary>

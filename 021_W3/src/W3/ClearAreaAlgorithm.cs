@@ -379,7 +379,7 @@ namespace W3
 			RectD areaBounds = GetAreaBounds();
 			Node areaGroup = clearAreaLayout.fWCQ();
 			// The area group must still cover the whole area after a 0.1 tolerance is applied.
-			if (areaGroup != null && !SSU.yDY(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
+			if (areaGroup != null && !RectangleOps.OverlapsOrTouches(LocalClearAreaStrategy.h274(groupInfos[areaGroup].GetBounds(), 0.1d), areaBounds))
 			{
 				return false;
 			}
@@ -902,7 +902,7 @@ namespace W3
 			{
 				double shift = SnapUp(overlap, gridSpacing);
 				beforeBorder.AddValueOffset(shift);
-				MDz.fj5(graph, before, vertical ? 0.0d : shift, vertical ? shift : 0.0d);
+				LayoutGeometry.MoveNodes(graph, before, vertical ? 0.0d : shift, vertical ? shift : 0.0d);
 			}
 			BorderLine afterBorder = CreateBorderLine(GetComponentShapes(after, graph), vertical ? Direction.Up : Direction.Left);
 			// The after side is measured against the shifted before side or the far area border,
@@ -912,7 +912,7 @@ namespace W3
 			if (gap < 0.0d)
 			{
 				double shift = SnapUp(gap, gridSpacing);
-				MDz.fj5(graph, after, vertical ? 0.0d : -shift, vertical ? -shift : 0.0d);
+				LayoutGeometry.MoveNodes(graph, after, vertical ? 0.0d : -shift, vertical ? -shift : 0.0d);
 			}
 			YList<Edge> crossingEdges = new YList<Edge>();
 			foreach (Edge edge in graph.Edges)
@@ -1044,7 +1044,7 @@ namespace W3
 		/// </summary>
 		private PointD GetSnappedCenter(RectD target, PointD center, RectD areaBounds)
 		{
-			if (SSU.xD3(target, center))
+			if (RectangleOps.Contains(target, center))
 			{
 				return center;
 			}
@@ -1173,7 +1173,7 @@ namespace W3
 			foreach (Node node in graph.Nodes)
 			{
 				int clusterId = clusterIds[node];
-				Component component = OAU.EAn(clusters, clusterId);
+				Component component = DictionaryOps.GetOrDefault(clusters, clusterId);
 				if (component == null)
 				{
 					component = new Component();
@@ -1496,7 +1496,7 @@ namespace W3
 					if (IsHelperEdge(edge))
 					{
 						LineSegment segment = new LineSegment(edge.SourcePortLocation, edge.TargetPortLocation);
-						if (PartialEdgeRerouter.IsAxisParallel(segment) && SSU.yS6(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
+						if (PartialEdgeRerouter.IsAxisParallel(segment) && RectangleOps.Overlaps(GetSegmentBounds(segment, GetEdgeInsets(edge)), area))
 						{
 							obstacles.Add(new Obstacle(edge.Source, segment));
 						}
@@ -1711,7 +1711,7 @@ namespace W3
 					for (int i = 0; i < labels.Length; i++)
 					{
 						IOrientedRectangle labelLayout = labels[i].Layout;
-						if (!SSU.yDY(nodeBounds, labelLayout.GetBounds()))
+						if (!RectangleOps.OverlapsOrTouches(nodeBounds, labelLayout.GetBounds()))
 						{
 							Node proxyNode = CreateProxyNode(graph, labelLayout.GetBounds());
 							component.Add(proxyNode);
@@ -1874,7 +1874,7 @@ namespace W3
 			}
 			LayoutGrid.Row[] rows = grid.GetRows().ToArray();
 			LayoutGrid.Column[] columns = grid.GetColumns().ToArray();
-			Node[][] nodes = Sh.yWq<Node>(columns.Length + 1, rows.Length + 1);
+			Node[][] nodes = ArrayOps.NewJaggedArray<Node>(columns.Length + 1, rows.Length + 1);
 			for (int row = 0; row <= rows.Length; row++)
 			{
 				double y = row < rows.Length ? rows[row].Position : rows[row - 1].Position + rows[row - 1].Height;
@@ -2537,7 +2537,7 @@ namespace W3
 			{
 				return;
 			}
-			MDz.fj5(graph, nodes, dx, dy);
+			LayoutGeometry.MoveNodes(graph, nodes, dx, dy);
 		}
 		
 		internal static void AddContainedEnds(Edge edge, YList<Node> nodes, ISet<Node> nodeSet)

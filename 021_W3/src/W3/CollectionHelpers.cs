@@ -8,13 +8,13 @@ using zaldaNia.Utils;
 namespace W3
 {
   /// <summary>Queries on collections.</summary>
-  internal static class vu
+  internal static class CollectionOps
   {
     /// <summary>Whether the collection is null or empty.</summary>
-    internal static bool yR<T>(IEnumerable<T> items) => items == null || !items.Any();
+    internal static bool IsNullOrEmpty<T>(IEnumerable<T> items) => items == null || !items.Any();
 
     /// <summary>Removes the last element and returns it (the callers use their lists as stacks).</summary>
-    internal static T HM<T>(IList<T> items)
+    internal static T RemoveLast<T>(IList<T> items)
     {
       T last = items[items.Count - 1];
       items.RemoveAt(items.Count - 1);
@@ -22,7 +22,7 @@ namespace W3
     }
 
     /// <summary>Adds all items to the collection.</summary>
-    internal static void jO<T>(ICollection<T> target, IEnumerable<T> items)
+    internal static void AddAll<T>(ICollection<T> target, IEnumerable<T> items)
     {
       foreach (T item in items)
       {
@@ -42,13 +42,13 @@ namespace W3
     }
 
     /// <summary>Adds all items to the end of the list.</summary>
-    internal static void jO<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
+    internal static void AddAll<T>(YList<T> target, IEnumerable<T> items) => target.AddAll(items);
 
     /// <summary>A HasNext/Next iterator over the list.</summary>
-    internal static IForwardIterator<T> O8<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
+    internal static IForwardIterator<T> ForwardIterator<T>(IList<T> items) => new EnumerableExtensions.ListIterator<T>(items);
 
     /// <summary>Removes each of the items from the target once.</summary>
-    internal static void hG<T>(ICollection<T> target, IEnumerable<T> items)
+    internal static void RemoveAll<T>(ICollection<T> target, IEnumerable<T> items)
     {
       foreach (T item in items.ToList())
       {
@@ -58,23 +58,23 @@ namespace W3
   }
 
   /// <summary>Queries on collections.</summary>
-  internal static class nmw
+  internal static class SequenceEnds
   {
     /// <summary>The last element.</summary>
-    internal static T KmJ<T>(IEnumerable<T> items) => items.Last();
+    internal static T Last<T>(IEnumerable<T> items) => items.Last();
 
     /// <summary>The first element, or the default when there is none.</summary>
-    internal static T lmv<T>(IEnumerable<T> items) => items.FirstOrDefault();
+    internal static T FirstOrDefault<T>(IEnumerable<T> items) => items.FirstOrDefault();
   }
 
   /// <summary>Array and number helpers.</summary>
-  internal static class Sh
+  internal static class ArrayOps
   {
     /// <summary>Compares two numbers: negative, zero or positive.</summary>
-    internal static int nWQ(double a, double b) => a.CompareTo(b);
+    internal static int Compare(double a, double b) => a.CompareTo(b);
 
     /// <summary>An array of <paramref name="rows"/> arrays of <paramref name="columns"/> elements each.</summary>
-    internal static T[][] yWq<T>(int rows, int columns)
+    internal static T[][] NewJaggedArray<T>(int rows, int columns)
     {
       var result = new T[rows][];
       for (int i = 0; i < rows; i++)
@@ -85,17 +85,17 @@ namespace W3
     }
 
     /// <summary>Sets every element of the array to the value.</summary>
-    internal static void RWj<T>(T[] array, T value) => Array.Fill(array, value);
+    internal static void Fill<T>(T[] array, T value) => Array.Fill(array, value);
 
     /// <summary>Sets every element of the array to the value.</summary>
-    internal static void SWw<T>(T[] array, T value) => Array.Fill(array, value);
+    internal static void SetAll<T>(T[] array, T value) => Array.Fill(array, value);
 
     /// <summary>Sorts the list stably by the comparison.</summary>
-    internal static void dI<T>(IList<T> list, Comparison<T> comparison)
+    internal static void StableSort<T>(IList<T> list, Comparison<T> comparison)
     {
       var items = new T[list.Count];
       list.CopyTo(items, 0);
-      CW2(items, 0, items.Length, comparison);
+      StableSortRange(items, 0, items.Length, comparison);
       for (int i = 0; i < items.Length; i++)
       {
         list[i] = items[i];
@@ -103,19 +103,19 @@ namespace W3
     }
 
     /// <summary>Sorts the list stably by the comparison.</summary>
-    internal static void dI<T>(YList<T> list, Comparison<T> comparison) => list.Sort(comparison);
+    internal static void StableSort<T>(YList<T> list, Comparison<T> comparison) => list.Sort(comparison);
 
     /// <summary>Sorts the list stably by the comparer.</summary>
-    internal static void EV<T, TKey>(IList<T> list, IComparer<TKey> comparer) where T : TKey
+    internal static void StableSort<T, TKey>(IList<T> list, IComparer<TKey> comparer) where T : TKey
     {
-      dI(list, (a, b) => comparer.Compare(a, b));
+      StableSort(list, (a, b) => comparer.Compare(a, b));
     }
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparer.</summary>
-    internal static void Ps<T>(T[] array, int from, int to, IComparer<T> comparer) => CW2(array, from, to, comparer.Compare);
+    internal static void StableSortRange<T>(T[] array, int from, int to, IComparer<T> comparer) => StableSortRange(array, from, to, comparer.Compare);
 
     /// <summary>Sorts the range [from, to) of the array stably by the comparison.</summary>
-    internal static void CW2<T>(T[] array, int from, int to, Comparison<T> comparison)
+    internal static void StableSortRange<T>(T[] array, int from, int to, Comparison<T> comparison)
     {
       var range = new KeyValuePair<int, T>[to - from];
       for (int i = from; i < to; i++)
@@ -134,38 +134,38 @@ namespace W3
     }
 
     /// <summary>Sorts the array stably by the elements' own ordering.</summary>
-    internal static void D4<T>(T[] array) => CW2(array, 0, array.Length, Comparer<T>.Default.Compare);
+    internal static void StableSort<T>(T[] array) => StableSortRange(array, 0, array.Length, Comparer<T>.Default.Compare);
 
     /// <summary>Sorts the range [from, to) stably; the buffer is scratch space of at least the array's length.</summary>
-    internal static void TW7<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => CW2(array, from, to, comparison);
+    internal static void StableSortRange<T>(T[] array, int from, int to, Comparison<T> comparison, T[] buffer) => StableSortRange(array, from, to, comparison);
 
-    internal static void nWu(double[] array) => Array.Sort(array);
+    internal static void Sort(double[] array) => Array.Sort(array);
 
-    internal static void IW5<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
+    internal static void SortRange<T>(T[] array, int from, int to) => Array.Sort(array, from, to - from);
 
-    internal static void mWx(float[] array, int from, int to) => Array.Sort(array, from, to - from);
+    internal static void SortRange(float[] array, int from, int to) => Array.Sort(array, from, to - from);
 
-    internal static void KWJ(bool[] array, bool value) => Array.Fill(array, value);
+    internal static void Fill(bool[] array, bool value) => Array.Fill(array, value);
 
-    internal static void vWT(sbyte[] array, sbyte value) => Array.Fill(array, value);
+    internal static void Fill(sbyte[] array, sbyte value) => Array.Fill(array, value);
 
     /// <summary>Binary search in a sorted array: the index, or the complement of the insertion point.</summary>
-    internal static int TWn(double[] array, double value) => Array.BinarySearch(array, value);
+    internal static int BinarySearch(double[] array, double value) => Array.BinarySearch(array, value);
 
-    internal static int bWv<T>(T[] array, T value) => Array.IndexOf(array, value);
+    internal static int IndexOf<T>(T[] array, T value) => Array.IndexOf(array, value);
 
-    internal static bool tWa(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
+    internal static bool SequenceEqual(double[] first, double[] second) => first.AsSpan().SequenceEqual(second);
 
-    internal static bool gWb(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
+    internal static bool SequenceEqual(int[] first, int[] second) => first.AsSpan().SequenceEqual(second);
 
-    internal static IList<T> AWc<T>(T[] array) => array;
+    internal static IList<T> AsList<T>(T[] array) => array;
   }
 
   /// <summary>Computes the points of an edge's path from its stored offsets and bends, checks label boxes and moves nodes.</summary>
-  internal static class MDz
+  internal static class LayoutGeometry
   {
     /// <summary>The smallest rectangle that holds the nodes; empty for no nodes.</summary>
-    internal static RectD Qjy(IEnumerable<Node> nodes)
+    internal static RectD GetNodeBounds(IEnumerable<Node> nodes)
     {
       RectD bounds = RectD.Empty;
       foreach (Node node in nodes)
@@ -179,7 +179,7 @@ namespace W3
     /// Moves the nodes by (dx, dy), and with them the bends of the edges between two moved nodes;
     /// ports move with their nodes.
     /// </summary>
-    internal static void fj5(LayoutGraph graph, IEnumerable<Node> nodes, double dx, double dy)
+    internal static void MoveNodes(LayoutGraph graph, IEnumerable<Node> nodes, double dx, double dy)
     {
       var moved = new HashSet<Node>(nodes);
       foreach (Node node in moved)
@@ -200,14 +200,14 @@ namespace W3
     }
 
     /// <summary>Whether the box cannot be a label's box: a size that is negative or not finite, or no up vector.</summary>
-    internal static bool gjO(IOrientedRectangle box)
+    internal static bool IsInvalidLabelBox(IOrientedRectangle box)
     {
       return !(box.Width >= 0) || !(box.Height >= 0) || !double.IsFinite(box.Width) || !double.IsFinite(box.Height)
           || !double.IsFinite(box.AnchorX) || !double.IsFinite(box.AnchorY) || (box.UpX == 0 && box.UpY == 0);
     }
 
     /// <summary>Turns a box that would be read upside down by half a turn about its center.</summary>
-    internal static void Ijr(OrientedRectangle box)
+    internal static void TurnUpright(OrientedRectangle box)
     {
       if (box.UpY > 0)
       {
@@ -221,7 +221,7 @@ namespace W3
     /// The visible path: the source port, the bends and the target port, with the part inside the
     /// source node's box and the part inside the target node's box (each grown by the margin) cut off.
     /// </summary>
-    internal static PointD[] Hjl(EdgePathSnapshot snapshot, NodeLayout sourceLayout, NodeLayout targetLayout, double margin)
+    internal static PointD[] GetVisiblePath(EdgePathSnapshot snapshot, NodeLayout sourceLayout, NodeLayout targetLayout, double margin)
     {
       var points = new List<PointD>(snapshot.bendLocations.Length + 2)
       {
@@ -259,7 +259,7 @@ namespace W3
 
     /// <summary>Thins sampled curve points: keeps the first and the last point and every point at
     /// least the given distance away from the point kept before it.</summary>
-    internal static List<PointD> qjo(List<PointD> points, double minimumDistance)
+    internal static List<PointD> ThinPoints(List<PointD> points, double minimumDistance)
     {
       var result = new List<PointD>();
       for (int i = 0; i < points.Count; i++)
@@ -273,7 +273,7 @@ namespace W3
     }
 
     /// <summary>The bounds of the whole graph: all nodes and edge paths, with labels and margins where asked.</summary>
-    internal static RectD Wjm(LayoutGraph graph, bool includeNodeLabels, bool includeEdgeLabels, bool includeMargins)
+    internal static RectD GetGraphBounds(LayoutGraph graph, bool includeNodeLabels, bool includeEdgeLabels, bool includeMargins)
     {
       return LayoutGraphUtilities.GetBounds(graph, graph.Nodes, graph.Edges, includeNodeLabels, includeEdgeLabels, includeMargins);
     }
@@ -282,7 +282,7 @@ namespace W3
     /// The path with the part inside the source box and the part inside the target box cut off;
     /// empty when the whole path lies inside one of the boxes.
     /// </summary>
-    internal static PointD[] Wju(PointD[] path, RectD sourceBox, RectD targetBox)
+    internal static PointD[] ClipPathToBoxes(PointD[] path, RectD sourceBox, RectD targetBox)
     {
       var points = new List<PointD>(path);
       if (points.TrueForAll(p => sourceBox.Contains(p)) || points.TrueForAll(p => targetBox.Contains(p)))

@@ -101,8 +101,8 @@ namespace W3
 
 		private static double CompareAxisParallelRects(double x, double y, double w, double h, double ox, double oy, double ow, double oh)
 		{
-			if (SSU.dDA(x, y, w, h, ox, oy) && SSU.dDA(x, y, w, h, ox + ow, oy + oh) ||
-				 (SSU.dDA(ox, oy, ow, oh, x, y) && SSU.dDA(ox, oy, ow, oh, x + w, y + h)) ||
+			if (RectangleOps.Contains(x, y, w, h, ox, oy) && RectangleOps.Contains(x, y, w, h, ox + ow, oy + oh) ||
+				 (RectangleOps.Contains(ox, oy, ow, oh, x, y) && RectangleOps.Contains(ox, oy, ow, oh, x + w, y + h)) ||
 				 (x == ox && y == oy && w == ow && h == oh))
 			{
 				return 1;
@@ -204,7 +204,7 @@ namespace W3
 			cc.Center = GetCentroid(points);
 			// The vertices are sorted by angle around their centroid so that they form a convex
 			// polygon in order, which the shoelace sum requires.
-			Sh.dI(points, new Comparison<PointD>(cc.Compare));
+			ArrayOps.StableSort(points, new Comparison<PointD>(cc.Compare));
 			return points;
 		}
 
@@ -267,7 +267,7 @@ namespace W3
 				ToAxisParallelRect(rect);
 				return CompareBoxAndSegment(tmpRect.x, tmpRect.y, tmpRect.width, tmpRect.height, segment.FirstEndPoint.X, segment.FirstEndPoint.Y, segment.SecondEndPoint.X, segment.SecondEndPoint.Y);
 			}
-			if (!SSU.ISq(rect, segment, 0.001))
+			if (!RectangleOps.IntersectsSegment(rect, segment, 0.001))
 			{
 				return 0;
 			}
@@ -387,7 +387,7 @@ namespace W3
 			}
 			else if (intersectionPoints.Length == 1)
 			{
-				a = SSU.dDA(x, y, width, height, x3, y3) ? s : t;
+				a = RectangleOps.Contains(x, y, width, height, x3, y3) ? s : t;
 				b = intersectionPoints[0];
 			}
 			else

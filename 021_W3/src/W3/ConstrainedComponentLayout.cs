@@ -157,7 +157,7 @@ namespace W3
 			}
 		}
 		#region nested types
-		private sealed class ConstraintCollector : jXue
+		private sealed class ConstraintCollector : IConstraintReceiver
 		{
 			public void lNDP(YList<zaldaNia.Layout.Graph.Node> nodes, double x, double y, double width, double height)
 			{
@@ -283,7 +283,7 @@ namespace W3
 			}
 			internal void UpdateBounds()
 			{
-				RectD boundingBox = MDz.Qjy(Nodes.ToArray());
+				RectD boundingBox = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
 				Bounds = new RectD(boundingBox.X, boundingBox.Y, boundingBox.Width, boundingBox.Height);
 				if (!OriginalBounds.HasValue) OriginalBounds = Bounds;
 			}

@@ -18,12 +18,12 @@ namespace W3
         private GridConstraint gridConstraint;
         private SeededRandom random;
         private ISizeAdjuster groupSizeAdjuster;
-        private HyBt overlapFilter;
+        private IOverlapFilter overlapFilter;
         private readonly zaldaNia.Layout.Graph.LayoutAbortController abortController;
         private IGridCellFilter constraintFilter;
-        private NyBk childArranger;
+        private IChildArranger childArranger;
 
-        internal void nXRS(HyBt filter)
+        internal void nXRS(IOverlapFilter filter)
         {
             overlapFilter = filter;
         }
@@ -43,12 +43,12 @@ namespace W3
             constraintFilter = filter;
         }
 
-        internal NyBk LXRU()
+        internal IChildArranger LXRU()
         {
             return childArranger;
         }
 
-        internal void YXRn(NyBk arranger)
+        internal void YXRn(IChildArranger arranger)
         {
             childArranger = arranger;
         }
@@ -976,7 +976,7 @@ namespace W3
 
             for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
             {
-                reference = vu.HM(knownNodes);
+                reference = CollectionOps.RemoveLast(knownNodes);
             }
 
             if (!IsUnknown(reference) && !IsEmpty(knownNodes))
@@ -2755,10 +2755,10 @@ namespace W3
 
         private sealed class OverlapCollector : OverlapSweep.IOverlapHandler
         {
-            private readonly HyBt filter;
+            private readonly IOverlapFilter filter;
             private readonly ArrayList<IConstraintLayoutNode[]> pairs;
 
-            internal OverlapCollector(HyBt filter)
+            internal OverlapCollector(IOverlapFilter filter)
             {
                 pairs = new ArrayList<IConstraintLayoutNode[]>();
                 this.filter = filter;
@@ -3139,7 +3139,7 @@ namespace W3
             }
         }
 
-        internal interface HyBt
+        internal interface IOverlapFilter
         {
             bool GNTb(IConstraintLayoutNode first, IConstraintLayoutNode second);
         }
@@ -3149,7 +3149,7 @@ namespace W3
             SizeD PNTN(IConstraintLayoutNode group, double width, double height, RectD? contentBounds);
         }
 
-        internal interface NyBk
+        internal interface IChildArranger
         {
             void Run(ArrayList<IConstraintLayoutNode> nodes);
         }

@@ -2,8 +2,8 @@ using System;
 
 namespace W3 {
     internal sealed class D7bn {
-        private readonly System.Collections.Generic.IList<vycy> infoPool;
-        private vycy[] infoArray;
+        private readonly System.Collections.Generic.IList<LoopRecord> infoPool;
+        private LoopRecord[] infoArray;
         private readonly double defaultFirstSegmentLength;
         private readonly double defaultLastSegmentLength;
         private readonly double defaultEdgeDistance;
@@ -13,8 +13,8 @@ namespace W3 {
         private bool useSketch;
 
         public D7bn(double segmentLength, double edgeDistance) {
-            infoPool = new System.Collections.Generic.List<vycy>(60);
-            infoArray = new vycy[60];
+            infoPool = new System.Collections.Generic.List<LoopRecord>(60);
+            infoArray = new LoopRecord[60];
             defaultEdgeDistance = edgeDistance;
             defaultFirstSegmentLength = defaultLastSegmentLength = segmentLength;
         }
@@ -23,24 +23,24 @@ namespace W3 {
         /// Collects the self loops among edges, decides their sides and loop type, and routes them
         /// all around node in one pass. Non-loop edges are skipped.
         /// </summary>
-        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, HierarchicalEdgeLabelHandler labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, vycy> edge2EdgeInfo) {
+        internal void j7bH(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Node node, System.Collections.Generic.IEnumerable<zaldaNia.Layout.Graph.Edge> edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> sourceCandidates, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.LayoutPortCandidate> targetCandidates, zaldaNia.Layout.BorderLine[] borders, HierarchicalEdgeLabelHandler labelSizer, GridPortSupport support, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Hierarchical.IncrementalEdgeHint> hints, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, LoopRecord> edge2EdgeInfo) {
             int count = 0;
             foreach (var edge in edges) {
                 if (edge.SelfLoop) {
-                    vycy info;
+                    LoopRecord info;
                     // Records in infoPool are reused across calls and overwritten field by field.
                     // Only the first count entries are valid for this call; older entries past
                     // count keep stale data.
                     if (infoPool.Count > count) {
                         info = infoPool[count];
                     } else {
-                        info = new vycy();
+                        info = new LoopRecord();
                         infoPool.Add(info);
                     }
 
                     info.oycN = edge;
                     
-                    vycy candidatedInfo;
+                    LoopRecord candidatedInfo;
                     // A precomputed record, when present, supplies sides, flag and loop type
                     // unchanged. No geometry check is run for it.
                     if(edge2EdgeInfo != null && (candidatedInfo = edge2EdgeInfo[edge]) != null) {
@@ -70,7 +70,7 @@ namespace W3 {
             }
         }
 
-        private static int ComputeLoopType(vycy info, zaldaNia.Layout.Graph.LayoutGraph graph) {
+        private static int ComputeLoopType(LoopRecord info, zaldaNia.Layout.Graph.LayoutGraph graph) {
             return o7bb(info.oycN, info.wycL, info.Hycm, info.jycA, graph);
         }
 
@@ -86,7 +86,7 @@ namespace W3 {
             }
             var sourceBox = HierarchicalSelfLoopRouter.c79y(edge.Source, graph);
             var bounds = HierarchicalSelfLoopRouter.F797(sourceBox);
-            var points = MDz.Wju(HierarchicalSelfLoopRouter.S795(edge, graph), bounds, bounds);
+            var points = LayoutGeometry.ClipPathToBoxes(HierarchicalSelfLoopRouter.S795(edge, graph), bounds, bounds);
             // An empty outline means there is nothing to test against, so the plain value from the
             // side difference is kept.
             if (points.Length == 0) {
@@ -327,7 +327,7 @@ namespace W3 {
         /// (0..3), jycA is the flag passed to o7bb as skipGeometry, and uycE is the loop type from
         /// o7bb.
         /// </summary>
-        internal sealed class vycy {
+        internal sealed class LoopRecord {
             internal zaldaNia.Layout.Graph.Edge oycN;
             internal int wycL;
             internal int Hycm;
@@ -401,7 +401,7 @@ namespace W3 {
             // The array only grows, and it is sized to the whole pool. CopyTo needs room for every
             // pool entry, not just count.
             if (infoArray.Length < infoPool.Count) {
-                infoArray = new vycy[infoPool.Count];
+                infoArray = new LoopRecord[infoPool.Count];
             }
 
             infoPool.CopyTo(infoArray, 0);
@@ -638,7 +638,7 @@ namespace W3 {
                         // comparison is reversed there.
                         var ascending = sourceSide != 2 ? sourcePosition < targetPosition : sourcePosition > targetPosition;
                         var labelSpace = new double[2];
-                        GetLabelSize(labelSpace, graph, edge, default(p7m9), (zaldaNia.Layout.Side)sourceSide, sourceSide == 0 || sourceSide == 2, ascending, labelSizer, layoutContext);
+                        GetLabelSize(labelSpace, graph, edge, default(EdgeLabelPart), (zaldaNia.Layout.Side)sourceSide, sourceSide == 0 || sourceSide == 2, ascending, labelSizer, layoutContext);
                         // A short loop uses one segment on its only side. It sits as far out as
                         // the longer of the first and last segment lengths.
                         placers[sourceSide].l7QH(key, thickness, edgeDistance, edgeDistance, labelSpace[0], labelSpace[1], sourcePosition, true, targetPosition, true, octilinear, minLength).fynV = Math.Max(firstLength, lastLength) + InvertedDistanceToSide(layout, anchor, sourceSide, invert);
@@ -656,7 +656,7 @@ namespace W3 {
                         var labelSide = sourceSide == 0 || sourceSide == 2 ? sourceSide : targetSide;
                         var labelFirst = sourceSide == 3 || (flip ? sourceSide == 0 : sourceSide == 2);
                         var labelSpace = new double[2];
-                        var labelSize = GetLabelSize(labelSpace, graph, edge, p7m9.r7mc, (zaldaNia.Layout.Side)labelSide, true, labelFirst, labelSizer, layoutContext);
+                        var labelSize = GetLabelSize(labelSpace, graph, edge, EdgeLabelPart.r7mc, (zaldaNia.Layout.Side)labelSide, true, labelFirst, labelSizer, layoutContext);
                         SelfLoopSegmentPlacer.SegmentData first, last;
                         double firstLabelWidth, lastLabelWidth;
                         if (labelSide == sourceSide) {
@@ -702,9 +702,9 @@ namespace W3 {
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = sourceSide == 0 ? flip : !flip;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             middle = placers[middleSide].R7QU(key, thickness, edgeDistance, sourceMiddle, true, targetMiddle, true, octilinear, minLength);
                             last = placers[targetSide].l7QH(key, thickness, edgeDistance, edgeDistance, targetLabelSpace[0], targetLabelSpace[1], targetEnd, true, targetPosition, true, octilinear, minLength);
@@ -714,7 +714,7 @@ namespace W3 {
                         } else {
                             var labelFirst = sourceSide == 3;
                             var labelSpace = new double[2];
-                            var labelSize = GetLabelSize(labelSpace, graph, edge, p7m9.r7mc, (zaldaNia.Layout.Side)middleSide, true, labelFirst, labelSizer, layoutContext);
+                            var labelSize = GetLabelSize(labelSpace, graph, edge, EdgeLabelPart.r7mc, (zaldaNia.Layout.Side)middleSide, true, labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].R7QU(key, thickness, edgeDistance, sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             middle = placers[middleSide].l7QH(key, thickness, edgeDistance, edgeDistance, labelSpace[0], labelSpace[1], sourceMiddle, true, targetMiddle, true, octilinear, minLength);
                             last = placers[targetSide].R7QU(key, thickness, edgeDistance, targetEnd, true, targetPosition, true, octilinear, minLength);
@@ -747,9 +747,9 @@ namespace W3 {
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)thirdSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)thirdSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].R7QU(key, thickness, edgeDistance, secondStart, true, secondEnd, true, octilinear, minLength);
                             third = placers[thirdSide].l7QH(key, thickness, edgeDistance, edgeDistance, targetLabelSpace[0], targetLabelSpace[1], thirdStart, true, thirdEnd, true, octilinear, minLength);
@@ -761,9 +761,9 @@ namespace W3 {
                         } else {
                             var labelFirst = sourceSide == 3;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)targetSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].R7QU(key, thickness, edgeDistance, sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], secondStart, true, secondEnd, true, octilinear, minLength);
                             third = placers[thirdSide].R7QU(key, thickness, edgeDistance, thirdStart, true, thirdEnd, true, octilinear, minLength);
@@ -804,11 +804,11 @@ namespace W3 {
                         if (sourceSide == 0 || sourceSide == 2) {
                             var labelFirst = flip ? sourceSide == 0 : sourceSide == 2;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)sourceSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
                             // Both labels share labelFirst here, while cases 2 and -1 pass
                             // !labelFirst for the target label.
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)targetSide, true, labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)targetSide, true, labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].l7QH(sourceKey, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].R7QU(key, thickness, edgeDistance, secondStart, true, secondEnd, true, octilinear, minLength);
                             opposite = placers[oppositeSide].R7QU(key, thickness, edgeDistance, oppositeStart, true, oppositeEnd, true, octilinear, minLength);
@@ -822,9 +822,9 @@ namespace W3 {
                         } else {
                             var labelFirst = sourceSide == 3;
                             var sourceLabelSpace = new double[2];
-                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, p7m9.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
+                            var sourceLabelSize = GetLabelSize(sourceLabelSpace, graph, edge, EdgeLabelPart.I7mk, (zaldaNia.Layout.Side)secondSide, true, labelFirst, labelSizer, layoutContext);
                             var targetLabelSpace = new double[2];
-                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, p7m9.K7mq, (zaldaNia.Layout.Side)fourthSide, true, !labelFirst, labelSizer, layoutContext);
+                            var targetLabelSize = GetLabelSize(targetLabelSpace, graph, edge, EdgeLabelPart.K7mq, (zaldaNia.Layout.Side)fourthSide, true, !labelFirst, labelSizer, layoutContext);
                             first = placers[sourceSide].R7QU(sourceKey, thickness, edgeDistance, sourcePosition, true, sourceEnd, true, octilinear, minLength);
                             second = placers[secondSide].l7QH(key, thickness, edgeDistance, edgeDistance, sourceLabelSpace[0], sourceLabelSpace[1], secondStart, true, secondEnd, true, octilinear, minLength);
                             opposite = placers[oppositeSide].R7QU(key, thickness, edgeDistance, oppositeStart, true, oppositeEnd, true, octilinear, minLength);
@@ -1089,7 +1089,7 @@ namespace W3 {
             }
         }
 
-        private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, p7m9 placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, HierarchicalEdgeLabelHandler labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
+        private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, EdgeLabelPart placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, HierarchicalEdgeLabelHandler labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
             var orientation = horizontal ? AxisOrientation.q7Qm : AxisOrientation.c7QA;
             var result = labelSizer.E7mE(graph, edge, orientation, space, horizontal, labelFirst, placement, context);
             // Side 0 gets its two label space values swapped after sizing, so they are in that
@@ -1103,7 +1103,7 @@ namespace W3 {
             return result;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOrthogonalPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, LoopRecord info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var sourceSide = info.wycL;
             var targetSide = info.Hycm;
@@ -1408,7 +1408,7 @@ namespace W3 {
             return 1d;
         }
 
-        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, vycy info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
+        private zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> CreateOctilinearPath(zaldaNia.Layout.Graph.NodeLayout layout, SelfLoopSegmentPlacer[] placers, LoopRecord info, int loopType, zaldaNia.Geometry.PointD sourceOffset, zaldaNia.Geometry.PointD targetOffset, GridPortSupport support, zaldaNia.Geometry.PointD anchor) {
             var yList = new zaldaNia.Utils.YList<zaldaNia.Geometry.PointD>();
             var right = layout.X + layout.Width;
             var bottom = layout.Y + layout.Height;

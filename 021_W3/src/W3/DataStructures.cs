@@ -1781,18 +1781,18 @@ namespace W3
     /// Typed view of a sequence. The generic enumerator casts each item to TResult, while the
     /// non-generic one returns the source items as they are.
     /// </summary>
-    internal sealed class zgq<TSource,TResult>:System.Collections.Generic.IEnumerable<TResult>
+    internal sealed class CastingEnumerable<TSource,TResult>:System.Collections.Generic.IEnumerable<TResult>
     {
         private readonly IEnumerable<TSource> source;
 
-        public zgq(IEnumerable<TSource> source)
+        public CastingEnumerable(IEnumerable<TSource> source)
         {
             this.source=source;
         }
 
         IEnumerator<TResult> System.Collections.Generic.IEnumerable<TResult>.GetEnumerator()
         {
-            return new Ogp<TSource,TResult>(source.GetEnumerator());
+            return new CastingEnumerator<TSource,TResult>(source.GetEnumerator());
         }
 
         public System.Collections.IEnumerator GetEnumerator()
@@ -1801,11 +1801,11 @@ namespace W3
         }
     }
 
-    internal sealed class Ogp<TSource,TResult>:System.Collections.Generic.IEnumerator<TResult>
+    internal sealed class CastingEnumerator<TSource,TResult>:System.Collections.Generic.IEnumerator<TResult>
     {
         private readonly IEnumerator<TSource> source;
 
-        public Ogp(IEnumerator<TSource> source)
+        public CastingEnumerator(IEnumerator<TSource> source)
         {
             this.source=source;
         }

@@ -14,7 +14,7 @@ namespace W3 {
     {
       NodeInfo[] points = data.GetNodeBuilders();
       // Points are sorted by x, then y. The sweep below relies on this order.
-      Sh.dI<NodeInfo>(points, ComparePositions);
+      ArrayOps.StableSort<NodeInfo>(points, ComparePositions);
       double lastX = double.MinValue;
       double lastY = double.MinValue;
       for (int i = 0; i < points.Length; i++)
@@ -89,9 +89,9 @@ namespace W3 {
       // A flip only happens when the quadrilateral is convex, checked by the two turn tests, and
       // the fourth point lies inside the circle. The four surrounding edges are then checked
       // again.
-      while (!vu.yR<Edge>(pending))
+      while (!CollectionOps.IsNullOrEmpty<Edge>(pending))
       {
-        Edge current = vu.HM<Edge>(pending);
+        Edge current = CollectionOps.RemoveLast<Edge>(pending);
         Edge reverse = reverseEdges[current];
         if (!onHull[current.Index] && !onHull[reverse.Index])
         {

@@ -275,7 +275,7 @@ namespace W3
 			}
 			else
 			{
-				H2RY planarEmbedder = new H2RY();
+				PlanarEmbeddingCalculator planarEmbedder = new PlanarEmbeddingCalculator();
 				planarEmbedder.RNi6(k2Rs());
 				
 				for (IEnumerator edgeIt = reinsertedEdges.GetEnumerator(); edgeIt.MoveNext(); )
@@ -1469,14 +1469,14 @@ namespace W3
 					PointD sourcePort = ed.SourcePortLocation;
 					PointD targetPort = ed.TargetPortLocation;
 					
-					YList<Edge> sourceEdges = OAU.EAn(result, sourcePort);
+					YList<Edge> sourceEdges = DictionaryOps.GetOrDefault(result, sourcePort);
 					if (sourceEdges == null)
 					{
 						sourceEdges = new YList<Edge>();
 						result[sourcePort] = sourceEdges;
 					}
 					
-					YList<Edge> targetEdges = OAU.EAn(result, targetPort);
+					YList<Edge> targetEdges = DictionaryOps.GetOrDefault(result, targetPort);
 					if (targetEdges == null)
 					{
 						targetEdges = new YList<Edge>();

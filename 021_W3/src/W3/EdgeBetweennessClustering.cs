@@ -94,7 +94,7 @@ namespace W3
         /// </summary>
         private double ComputeModularity(zaldaNia.Layout.Graph.Edge[] edges, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> clusterIds, int clusterCount, bool directed)
         {
-            double[][] edgeCounts = Sh.yWq<double>(clusterCount, clusterCount);
+            double[][] edgeCounts = ArrayOps.NewJaggedArray<double>(clusterCount, clusterCount);
             int edgeCount = edges.Length;
             double trace, productSum;
             if (directed)
@@ -314,11 +314,11 @@ namespace W3
                 clusterEdges = CollectOutEdges(cluster);
                 if (edgeCosts == null)
                 {
-                    YXnN.GXnE(graph, cluster, clusterEdges, betweenness, directed);
+                    EdgeBetweennessAccumulator.GXnE(graph, cluster, clusterEdges, betweenness, directed);
                 }
                 else
                 {
-                    YXnN.oXn3(graph, cluster, clusterEdges, betweenness, directed, edgeCosts);
+                    EdgeBetweennessAccumulator.oXn3(graph, cluster, clusterEdges, betweenness, directed, edgeCosts);
                 }
                 ResetLeafEdgeBetweenness(clusterEdges, betweenness);
                 candidates.Add(FindMaxBetweennessEdge(clusterEdges, betweenness));
@@ -361,11 +361,11 @@ namespace W3
                 ResetBetweenness(clusterEdges, betweenness);
                 if (edgeCosts == null)
                 {
-                    YXnN.GXnE(graph, affectedCluster, clusterEdges, betweenness, directed);
+                    EdgeBetweennessAccumulator.GXnE(graph, affectedCluster, clusterEdges, betweenness, directed);
                 }
                 else
                 {
-                    YXnN.oXn3(graph, affectedCluster, clusterEdges, betweenness, directed, edgeCosts);
+                    EdgeBetweennessAccumulator.oXn3(graph, affectedCluster, clusterEdges, betweenness, directed, edgeCosts);
                 }
                 ResetLeafEdgeBetweenness(clusterEdges, betweenness);
             } while (!abortController.Check() && (newClusterCount < maxClusterCount && graph.Edges.Count != 0));

@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class QX83 : BundlingAlgorithmBase
+    internal class CircleBundlingAlgorithm : BundlingAlgorithmBase
     {
         private readonly double radius;
         private PointD center;
@@ -17,7 +17,7 @@ namespace W3
         private readonly YList<Node> sourceNodes;
         private readonly IMapper<Node, int> clusterIds;
 
-        public QX83(double radius, IEnumerable<Node> nodes, IMapper<Node, int> clusterIds)
+        public CircleBundlingAlgorithm(double radius, IEnumerable<Node> nodes, IMapper<Node, int> clusterIds)
         {
             this.radius = radius;
             sourceNodes = new YList<Node>(nodes);
@@ -450,10 +450,10 @@ namespace W3
         private HashSet<Edge> reversedEdges;
         private YList<Node> dummyNodes;
         private readonly LayoutGraph originalGraph;
-        private readonly fXGZ graphCopier;
+        private readonly LayoutGraphCopier graphCopier;
         private readonly IMapper<Edge, bool> excludedEdges;
 
-        internal NX8j(fXGZ copier, IMapper<Edge, bool> excluded)
+        internal NX8j(LayoutGraphCopier copier, IMapper<Edge, bool> excluded)
         {
             originalGraph = copier.iXQx();
             graphCopier = copier;

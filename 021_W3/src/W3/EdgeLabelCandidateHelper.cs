@@ -99,7 +99,7 @@ namespace W3
                 edgeTargetLayout = owner.Target.Layout;
                 targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, owner.Target);
                 // Neither end is nested, so the path is clipped against both full node layouts.
-                edgePoints = MDz.Hjl( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
+                edgePoints = LayoutGeometry.GetVisiblePath( checkEdge, edgeSourceLayout, edgeTargetLayout, 0 );
             }
 
             // With fewer than two points there is no segment, so no candidates can be built and
@@ -140,7 +140,7 @@ namespace W3
                             PlaceLabel( orientedLayout, firstSeg, firstSeg.FirstEndPoint, positionDescriptor );
                             if ( testPlacement )
                             {
-                                MDz.Ijr( orientedLayout );
+                                LayoutGeometry.TurnUpright( orientedLayout );
                             }
 
                             // Adding 2π keeps the angle positive without changing the direction it
@@ -175,7 +175,7 @@ namespace W3
                             PlaceLabel( orientedLayout, lastSeg, lastSeg.SecondEndPoint, positionDescriptor );
                             if ( testPlacement )
                             {
-                                MDz.Ijr( orientedLayout );
+                                LayoutGeometry.TurnUpright( orientedLayout );
                             }
 
                             double outputAngle = 2 * Math.PI + orientedLayout.Angle;
@@ -190,9 +190,9 @@ namespace W3
 
             PointD firstPos = edgePoints[ 0 ];
             PointD lastPos = edgePoints[ edgePoints.Length - 1 ];
-            // Relaxed weights apply only to a straight two-point edge, and only when the vu.yR
+            // Relaxed weights apply only to a straight two-point edge, and only when the CollectionOps.IsNullOrEmpty
             // test holds for the end candidates gathered so far.
-            bool bRelaxedWeights = edgePoints.Length == 2 && vu.yR( result );
+            bool bRelaxedWeights = edgePoints.Length == 2 && CollectionOps.IsNullOrEmpty( result );
 
             foreach ( LineSegment ls in GraphPathHelpers.GetSegments( edgePoints ) )
             {
@@ -221,13 +221,13 @@ namespace W3
                                 PlaceLabel( newLayout, ls, newCenter, positionDescriptor );
                                 if ( testPlacement )
                                 {
-                                    MDz.Ijr( newLayout );
+                                    LayoutGeometry.TurnUpright( newLayout );
                                 }
 
                                 bool bFound = false;
                                 // When FrJ holds, every position along the segment is kept.
                                 // Otherwise a candidate must be nearer to one of the preferred
-                                // ends than the threshold from Mgpf.qgpB.
+                                // ends than the threshold from LabelAtEndThreshold.qgpB.
                                 if ( preferredPlacement.AllowsCenter() )
                                 {
                                     bFound = true;
@@ -248,13 +248,13 @@ namespace W3
                                     }
                                     if ( preferredPlacement.AllowsSourcePort() )
                                     {
-                                        wgt = Math.Min( wgt, SSU.QS9(newLayout, firstPos) );
+                                        wgt = Math.Min( wgt, RectangleOps.DistanceToPoint(newLayout, firstPos) );
                                     }
                                     if ( preferredPlacement.AllowsTargetPort() )
                                     {
-                                        wgt = Math.Min( wgt, SSU.QS9(newLayout, lastPos) );
+                                        wgt = Math.Min( wgt, RectangleOps.DistanceToPoint(newLayout, lastPos) );
                                     }
-                                    bFound = wgt < Mgpf.qgpB( graph, owner, preferredPlacement, edgeSegmentsDpKey );
+                                    bFound = wgt < LabelAtEndThreshold.qgpB( graph, owner, preferredPlacement, edgeSegmentsDpKey );
                                 }
                                 if (bFound)
                                 {
@@ -276,8 +276,8 @@ namespace W3
         {
             // Both the top-left and the bottom-right corner of n2 must lie in n1. For axis-aligned
             // boxes this means n2 lies wholly inside.
-            return SSU.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X, n2.Y) &&
-                   SSU.dDA(n1.X, n1.Y, n1.Width, n1.Height, n2.X + n2.Width, n2.Y + n2.Height);
+            return RectangleOps.Contains(n1.X, n1.Y, n1.Width, n1.Height, n2.X, n2.Y) &&
+                   RectangleOps.Contains(n1.X, n1.Y, n1.Width, n1.Height, n2.X + n2.Width, n2.Y + n2.Height);
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace W3
             RectD b = new RectD(node.X-e, node.Y-e, node.Width+2*e, node.Height+2*e);
             foreach (LineSegment ls in GraphPathHelpers.GetSegments(GraphPathHelpers.GetPathPoints(edge)))
             {
-                if (!SSU.yDY(b, ls.Bounds))
+                if (!RectangleOps.OverlapsOrTouches(b, ls.Bounds))
                 {
                     return false;
                 }
@@ -537,7 +537,7 @@ namespace W3
         /// </summary>
         private static double DistanceToRectangle( RectD r, OrientedRectangle shape )
         {
-            return SSU.BSH(r, shape);
+            return RectangleOps.DistanceToOriented(r, shape);
         }
 
         /// <summary>
@@ -575,7 +575,7 @@ namespace W3
         private static OrientedRectangle CreateLabelLayout( SizeD labelSize, MutableVector2D vector, double angle )
         {
             MutableVector2D labelDir = angle != 0 ? vector.Rotated(angle) : vector;
-            return SSU.bDW(Origin, labelSize, labelDir);
+            return RectangleOps.CreateAlongDirection(Origin, labelSize, labelDir);
         }
 
         /// <summary>
@@ -685,7 +685,7 @@ namespace W3
                 PointD newCenter = MutableVector2D.MovePoint(pointVal, horzDir);
 
                 orientedLayout.SetCenter( newCenter.X, newCenter.Y );
-                PointD[] cornerAndCenter = SSU.RD5(orientedLayout);
+                PointD[] cornerAndCenter = RectangleOps.GetCorners(orientedLayout);
                 double distance = MinDistance(edgeSegment, cornerAndCenter);
 
                 MutableVector2D reverseh = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );

@@ -29,7 +29,7 @@ namespace W3 {
         /// arm, so a value with no case still gets a comparer. AlignmentComparer throws when its
         /// position function is null, so the grouping default needs both functions to be non-null.
         /// </summary>
-        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers Create(int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, EdgeGroupingStrategy edgeGroupingStrategy) {
             IComparer<Edge> compSourceOffset;
             IComparer<Edge> compTargetOffset;
             // The side arrays use -2 for "no side known". This policy decides whether those edges
@@ -76,12 +76,12 @@ namespace W3 {
             // Under the neutral option, an alignment position of 0 ties with every other position
             // instead of taking part in the order.
             switch (edgeGroupingStrategy) {
-                case UgCC.dgC4:
+                case EdgeGroupingStrategy.dgC4:
                 default:
                     compSelfLoopSource = new AlignmentComparer(sourceSelfLoopAlignmentPosition);
                     compSelfLoopTarget = new AlignmentComparer(targetSelfLoopAlignmentPosition);
                     break;
-                case UgCC.fgCz:
+                case EdgeGroupingStrategy.fgCz:
                     compSelfLoopSource = new UnsetAlignmentNeutralComparer(sourceSelfLoopAlignmentPosition);
                     compSelfLoopTarget = new UnsetAlignmentNeutralComparer(targetSelfLoopAlignmentPosition);
                     break;
@@ -99,7 +99,7 @@ namespace W3 {
         /// created when null. Passed-in adjustment arrays are not cleared, so edges without a fixed
         /// port keep whatever value they had.
         /// </summary>
-        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, UgCC edgeGroupingStrategy) {
+        public static EdgeOrderComparers CreateFromLayers(LayoutGraph layoutGraph, HierarchicalLayoutContext context, int[] coordinates, int[] positions, sbyte[] sourceSideByEdge, int[] sourceAdjustments, Func<Edge, int> sourceSelfLoopAlignmentPosition, sbyte[] targetSideByEdge, int[] targetAdjustments, Func<Edge, int> targetSelfLoopAlignmentPosition, EdgeStraighteningPolicy edgeStraighteningPolicy, SelfLoopPlacement selfLoopPlacement, EdgeGroupingStrategy edgeGroupingStrategy) {
             layoutGraph.Call_resetChanges();
     
             // init list cache
@@ -119,14 +119,14 @@ namespace W3 {
             if (sourceSideByEdge == null) {
                 sourceSideByEdge = new sbyte[layoutGraph.Edges.Count];
             }
-            Sh.vWT(sourceSideByEdge, -2);
+            ArrayOps.Fill(sourceSideByEdge, -2);
             if (sourceAdjustments==null) {
                 sourceAdjustments = new int[layoutGraph.Edges.Count];
             }
             if (targetSideByEdge == null) {
                 targetSideByEdge = new sbyte[layoutGraph.Edges.Count];
             }
-            Sh.vWT(targetSideByEdge, -2);
+            ArrayOps.Fill(targetSideByEdge, -2);
             if (targetAdjustments == null) {
                 targetAdjustments = new int[layoutGraph.Edges.Count];
             }
@@ -198,11 +198,11 @@ namespace W3 {
                     // degree 3 (nodeSize 4), Y offsets 9, 9, 5 give 4, 4, 8. lastY starts at
                     // double.MinValue, so the first edge always opens a new group.
                     if (onSourceSide.Count > 0) {
-                        vu.si<Edge>(onSourceSide, edges);
+                        CollectionOps.si<Edge>(onSourceSide, edges);
                         // offsSucc sorts in descending order because PortOffsetComparer swaps its
                         // arguments. The loop direction that follows therefore decides whether the
                         // largest or the smallest offset gets the lowest value.
-                        Sh.Ps<Edge>(edges, 0, onSourceSide.Count, offsSucc);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onSourceSide.Count, offsSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         for (int i = 0; i < onSourceSide.Count; i++) {
@@ -216,8 +216,8 @@ namespace W3 {
                         }
                     }
                     if (onLayerSide.Count > 0) {
-                        vu.si<Edge>(onLayerSide, edges);
-                        Sh.Ps<Edge>(edges, 0, onLayerSide.Count, offsSucc);
+                        CollectionOps.si<Edge>(onLayerSide, edges);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onLayerSide.Count, offsSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         // Walks the sorted bucket backwards, so here the smallest Y offset gets
@@ -233,8 +233,8 @@ namespace W3 {
                         }
                     }
                     if (onTargetSide.Count > 0) {
-                        vu.si<Edge>(onTargetSide, edges);
-                        Sh.Ps<Edge>(edges, 0, onTargetSide.Count, offsPred);
+                        CollectionOps.si<Edge>(onTargetSide, edges);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onTargetSide.Count, offsPred);
                         var value = 0;
                         double lastX = double.MinValue;
                         // Also walks backwards: among the edges on this side, the smallest X
@@ -290,8 +290,8 @@ namespace W3 {
     
                     // reverse
                     if (onSourceSide.Count > 0) {
-                        vu.si<Edge>(onSourceSide, edges);
-                        Sh.Ps<Edge>(edges, 0, onSourceSide.Count, offtSucc);
+                        CollectionOps.si<Edge>(onSourceSide, edges);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onSourceSide.Count, offtSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         for (int i = onSourceSide.Count - 1; i >= 0; i--) {
@@ -306,8 +306,8 @@ namespace W3 {
                     }
                     // normal
                     if (onLayerSide.Count > 0) {
-                        vu.si<Edge>(onLayerSide, edges);
-                        Sh.Ps<Edge>(edges, 0, onLayerSide.Count, offtSucc);
+                        CollectionOps.si<Edge>(onLayerSide, edges);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onLayerSide.Count, offtSucc);
                         var value = 0;
                         double lastY = double.MinValue;
                         for (int i = 0; i < onLayerSide.Count; i++) {
@@ -322,8 +322,8 @@ namespace W3 {
                     }
                     // reverse
                     if (onTargetSide.Count > 0) {
-                        vu.si<Edge>(onTargetSide, edges);
-                        Sh.Ps<Edge>(edges, 0, onTargetSide.Count, offtPred);
+                        CollectionOps.si<Edge>(onTargetSide, edges);
+                        ArrayOps.StableSortRange<Edge>(edges, 0, onTargetSide.Count, offtPred);
                         var value = 0;
                         double lastX = double.MinValue;
                         for (int i = onTargetSide.Count - 1; i >= 0; i--) {

@@ -52,7 +52,7 @@ namespace W3 {
                     // of 90x60 gives a margin of 6. A padding wider than the node makes this
                     // negative.
                     margin = System.Math.Min(width, height) / 10d;
-                    innerForce = new WeightedCalculator(new bgD4(left, top, width, height, margin), WeightedCalculator.Constant, 0d, 1d);
+                    innerForce = new WeightedCalculator(new RectangleInfluence(left, top, width, height, margin), WeightedCalculator.Constant, 0d, 1d);
                     innerForce.SetFactor(10d);
                     forces = new System.Collections.Generic.List<WeightedCalculator>(1);
                     forces.Add(innerForce);
@@ -394,12 +394,12 @@ namespace W3 {
         private readonly System.Collections.Generic.IList<INodeForce> forces;
         private readonly AdaptiveHeatController integrationStrategy;
         private readonly MomentumForce movementStrategy;
-        private readonly WgKf simulator;
+        private readonly ForceSimulator simulator;
         private readonly System.Collections.Generic.IList<IOrganicStage> startHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> finishHandlers;
         private readonly System.Collections.Generic.IList<IOrganicStage> iterationHandlers;
         protected OrganicLayoutContext state;
-        private readonly System.Collections.Generic.IList<SgUa> modules;
+        private readonly System.Collections.Generic.IList<IForceCoreModule> modules;
         private bool secondaryStateOption;
         private bool running;
         private OrganicLayoutState graphData;
@@ -482,11 +482,11 @@ namespace W3 {
             integrationStrategy = new AdaptiveHeatController();
             movementStrategy = new MomentumForce();
             TerminationCriterion = new ConvergenceMonitor();
-            simulator = new WgKf(false);
+            simulator = new ForceSimulator(false);
             startHandlers = new System.Collections.Generic.List<IOrganicStage>();
             finishHandlers = new System.Collections.Generic.List<IOrganicStage>();
             iterationHandlers = new System.Collections.Generic.List<IOrganicStage>();
-            modules = new System.Collections.Generic.List<SgUa>();
+            modules = new System.Collections.Generic.List<IForceCoreModule>();
             if (addDefaultModule) {
                 AddDefaultModule();
             }
@@ -507,13 +507,13 @@ namespace W3 {
         protected void AddStandardModule() {
             AddModule(new QgDL());
         }
-        public void AddModule(SgUa module) {
+        public void AddModule(IForceCoreModule module) {
             module.WNiG(this);
             modules.Add(module);
         }
-        public System.Collections.Generic.IList<SgUa> Modules {
+        public System.Collections.Generic.IList<IForceCoreModule> Modules {
             get {
-                return ListHelpers.K7X<SgUa>(modules);
+                return ListHelpers.K7X<IForceCoreModule>(modules);
             }
         }
         public virtual void ApplyLayout(zaldaNia.Layout.Graph.LayoutGraph graph) {

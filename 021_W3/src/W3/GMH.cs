@@ -43,28 +43,28 @@ namespace W3
       internal double kX4H() => bounds.Y + bounds.Height - KX49.Y;
 
       /// <summary>The row (shared y) that snapping put this line into, if any.</summary>
-      internal bX4P KX4f;
+      internal SnappedAlignmentLines KX4f;
 
       /// <summary>The column (shared x) that snapping put this line into, if any.</summary>
-      internal bX4P PX40;
+      internal SnappedAlignmentLines PX40;
     }
     internal partial class eX4R
     {
       /// <summary>Groups of lines aligned horizontally (on a shared y).</summary>
-      internal readonly ArrayList<cX4E> QX4e;
+      internal readonly ArrayList<AlignmentLineGroup> QX4e;
       /// <summary>Groups of lines aligned vertically (on a shared x).</summary>
-      internal readonly ArrayList<cX4E> eX4M;
+      internal readonly ArrayList<AlignmentLineGroup> eX4M;
       /// <summary>All lines the groups were made from.</summary>
       internal readonly ArrayList<AlignmentLine> zX48;
 
-      internal eX4R(ArrayList<cX4E> horizontal, ArrayList<cX4E> vertical, ArrayList<AlignmentLine> lines)
+      internal eX4R(ArrayList<AlignmentLineGroup> horizontal, ArrayList<AlignmentLineGroup> vertical, ArrayList<AlignmentLine> lines)
       {
         QX4e = horizontal;
         eX4M = vertical;
         zX48 = lines;
       }
     }
-    internal partial class cX4E
+    internal partial class AlignmentLineGroup
     {
       /// <summary>The group's lines (AlignmentLine), in order along the shared line.</summary>
       internal readonly ArrayList<object> hX43 = new ArrayList<object>();
@@ -78,7 +78,7 @@ namespace W3
     internal static ArrayList<AlignmentLine> RM9(ArrayList<AlignmentLine> lines, bool byX)
     {
       var sorted = new ArrayList<AlignmentLine>(lines);
-      Sh.dI(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
+      ArrayOps.StableSort(sorted, (a, b) => byX ? a.KX49.X.CompareTo(b.KX49.X) : a.KX49.Y.CompareTo(b.KX49.Y));
       return sorted;
     }
 
@@ -86,7 +86,7 @@ namespace W3
     /// Lines snapped onto one row (shared y) or column (shared x): every line that joins takes the
     /// first line's coordinate, unless its box would then overlap the box of a line already there.
     /// </summary>
-    internal partial class bX4P
+    internal partial class SnappedAlignmentLines
     {
       /// <summary>The lines of the group, in the order they joined.</summary>
       internal readonly ArrayList<AlignmentLine> OX4Q = new ArrayList<AlignmentLine>();

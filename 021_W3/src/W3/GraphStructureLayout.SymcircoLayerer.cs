@@ -15,13 +15,13 @@ namespace W3
   /// start of each layering call and disposed at its end, so the helpers below are valid only
   /// during gNjP or vNjO.
   /// </summary>
-  internal class SgHB : SingleCycleLayout
+  internal class CircleRingLayout : SingleCycleLayout
   {
     private IMapper<Node, bool> isOnCircle;
     internal static readonly ValueDataKey<YList<Node>> hgKM = bXdP.hXgY;
     private IMapper<Node, double> nodeForces;
     private YList<Node> preferredCircleNodes;
-    private UgjG circleForce;
+    private CircleInfluence circleForce;
     private int nodeCount;
     private double initialRadius;
     private YList<Node> orderedNodes;
@@ -83,7 +83,7 @@ namespace W3
         cutAssistant.SetFirstThreshold(0.05);
         cutAssistant.SetSecondThreshold(0.03);
         selectionPartitioner.TerminationCriterion = cutAssistant;
-        selectionPartitioner.AddIterationHandler(new yylM());
+        selectionPartitioner.AddIterationHandler(new LargerSideSizeStage());
         selectionPartitioner.AddIterationHandler(new vylx(this));
         double minNodeLayerDistance;
         if (HgKY())
@@ -145,18 +145,18 @@ namespace W3
           // Rescales so the farthest node center sits at GetFixedRadius(); the division has no guard if
           // every center is at the origin.
           double density = GetMaximumCenterDistance();
-          Sau scaling = new Sau();
-          scaling.Jaf(GetFixedRadius() / density);
+          GraphTransformLayout scaling = new GraphTransformLayout();
+          scaling.SetScaleFactor(GetFixedRadius() / density);
           scaling.ApplyLayout(workGraph);
         }
       }
 
-      mgDm circlePlacer = new mgDm();
+      CirclePlacer circlePlacer = new CirclePlacer();
       circlePlacer.cgDv(isOnCircle);
       circlePlacer.XgDE(IsAutomaticRadius());
       // Shifts all nodes so the bounding box starts at the origin before the circle placer runs.
-      RectD bounds = MDz.Qjy(workGraph.Nodes);
-      PointD upperLeft = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
+      RectD bounds = LayoutGeometry.GetNodeBounds(workGraph.Nodes);
+      PointD upperLeft = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
       double xOffset = upperLeft.X;
       double yOffset = upperLeft.Y;
       foreach (Node node in workGraph.Nodes)
@@ -224,7 +224,7 @@ namespace W3
       // Inner nodes start at the origin, so the forces push them outward from the circle center.
       igKA();
 
-      circleForce = new kylP(this);
+      circleForce = new ForceRecordingCircleInfluence(this);
       circleForce.egjj(radius);
       circleForce.Ygji(0.2*radius);
       ggbl circleHandler = new ggbl(circleForce, ggbl.VgbU, 0.0, 1.0);
@@ -234,7 +234,7 @@ namespace W3
 
       // The radius adjuster starts at the initial radius and gets a growth factor of 20 percent of
       // it.
-      Iylo radiusAdjuster = new Iylo(this);
+      RadiusAdjuster radiusAdjuster = new RadiusAdjuster(this);
       partitioner.AddStartHandler(radiusAdjuster);
       radiusAdjuster.XylD(radius);
       radiusAdjuster.xylQ(0.2*radius);
@@ -278,9 +278,9 @@ namespace W3
       if (IsAutomaticRadius() && radius > initialRadius)
       {
         double v = initialRadius / radius;
-        Sau shrinkNodeLayout = new Sau();
-        shrinkNodeLayout.Jaf(v);
-        shrinkNodeLayout.nap(false);
+        GraphTransformLayout shrinkNodeLayout = new GraphTransformLayout();
+        shrinkNodeLayout.SetScaleFactor(v);
+        shrinkNodeLayout.SetScaleNodeSize(false);
         shrinkNodeLayout.ApplyLayout(graph);
         radius = initialRadius;
       }
@@ -295,7 +295,7 @@ namespace W3
       distanceHandler.dgbr(ggbl.fgb9);
       partitioner.AddForce(distanceHandler);
 
-      circleForce = new UgjG();
+      circleForce = new CircleInfluence();
       // The circle force aims half a spacing inside the radius, so nodes on the circle keep their
       // full size inside the final ring.
       double publicValueRadiusV = System.Math.Max(minNodeLayerDistance/2, GetMaximumNodeDiameter()/2);
@@ -359,7 +359,7 @@ namespace W3
       if (scale > 1.0) ScaleInnerNodes(scale);
       if (!IsAutomaticRadius()) return radius;
       {
-        YList<iylm> overlaps = FindOverlaps(graph.Nodes,
+        YList<OverlappingNodePair> overlaps = FindOverlaps(graph.Nodes,
           minNodeLayerDistance);
         RemoveResolvedOverlaps(overlaps, minNodeLayerDistance);
         double step = System.Math.Max(maxNodeSize / 5.0, 5.0);
@@ -394,9 +394,9 @@ namespace W3
       return new RectD(rect.X - margin, rect.Y - margin, rect.Width + 2.0*margin, rect.Height + 2.0*margin);
     }
 
-    private void RemoveResolvedOverlaps(YList<iylm> overlaps, double minimumNodeLayerDistance)
+    private void RemoveResolvedOverlaps(YList<OverlappingNodePair> overlaps, double minimumNodeLayerDistance)
     {
-      for (ICursor<iylm> cursor = overlaps.GetCursor(); cursor.Ok; cursor.Next())
+      for (ICursor<OverlappingNodePair> cursor = overlaps.GetCursor(); cursor.Ok; cursor.Next())
       {
         // Pairs that still overlap are kept; resolved pairs are removed, so an empty list ends the
         // growth loop.
@@ -405,7 +405,7 @@ namespace W3
       }
     }
 
-    private YList<iylm> FindOverlaps(ILinkedItemEnumerable<Node> nodes, double s)
+    private YList<OverlappingNodePair> FindOverlaps(ILinkedItemEnumerable<Node> nodes, double s)
     {
       YList<IPlaneObject> planeObjects = new YList<IPlaneObject>();
       // Each box is enlarged by half the distance on every side, so two enlarged boxes meet once
@@ -413,10 +413,10 @@ namespace W3
       double safetyRange = s*0.5;
       foreach (Node node in nodes)
       {
-        planeObjects.Add(new DylY(node, Enlarge(node.Layout.Bounds, safetyRange)));
+        planeObjects.Add(new NodeAreaItem(node, Enlarge(node.Layout.Bounds, safetyRange)));
       }
 
-      Nyl5 collector = new Nyl5();
+      NodeOverlapCollector collector = new NodeOverlapCollector();
       OverlapSweep.ReportOverlaps(planeObjects, collector);
       return collector.zyly();
     }
@@ -483,7 +483,7 @@ namespace W3
       }
 
       // Sorting by score puts preferred nodes (-1) first, then nodes with the closest neighbours.
-      Sh.dI<Node>(nodes, (n1, n2) => IEnumerableExtensions.Compare(scores[n1], scores[n2]));
+      ArrayOps.StableSort<Node>(nodes, (n1, n2) => IEnumerableExtensions.Compare(scores[n1], scores[n2]));
       int selected = 0;
       for (int i = 0; i < count; i++)
       {
@@ -655,7 +655,7 @@ namespace W3
       QualityConfigurator algorithm = new QualityConfigurator();
       selectionPartitioner.AddModule(algorithm);
       selectionPartitioner.PrimaryStateOption = true;
-      selectionPartitioner.AddIterationHandler(new yylM());
+      selectionPartitioner.AddIterationHandler(new LargerSideSizeStage());
       selectionPartitioner.AddIterationHandler(new vylx(this));
       nodeCount = graph.Nodes.Count;
       if(!HgKY())
@@ -750,7 +750,7 @@ namespace W3
 
       LayoutGraphHider hider = new LayoutGraphHider(graph);
       hider.HideNodes(outliers);
-      mgDm circlePlacer = new mgDm();
+      CirclePlacer circlePlacer = new CirclePlacer();
       circlePlacer.pgDJ(true);
       circlePlacer.bgD8(center);
       circlePlacer.cgDv(isOnCircle);
@@ -817,32 +817,32 @@ namespace W3
       return new PointD(num1, num2);
     }
 
-    internal sealed class Nyl5 : OverlapSweep.IOverlapHandler
+    internal sealed class NodeOverlapCollector : OverlapSweep.IOverlapHandler
     {
-      private readonly YList<iylm> overlaps;
-      public YList<iylm> zyly()
+      private readonly YList<OverlappingNodePair> overlaps;
+      public YList<OverlappingNodePair> zyly()
       {
         return overlaps;
       }
 
       public void OnOverlap(object first, object second)
       {
-        DylY firstObject = (DylY) first;
-        DylY secondObject = (DylY) second;
-        zyly().Add(new iylm(firstObject.gyl1(), secondObject.gyl1()));
+        NodeAreaItem firstObject = (NodeAreaItem) first;
+        NodeAreaItem secondObject = (NodeAreaItem) second;
+        zyly().Add(new OverlappingNodePair(firstObject.gyl1(), secondObject.gyl1()));
       }
 
-      public Nyl5()
+      public NodeOverlapCollector()
       {
-        overlaps = new YList<iylm>();
+        overlaps = new YList<OverlappingNodePair>();
       }
     }
 
-    internal sealed class iylm
+    internal sealed class OverlappingNodePair
     {
       internal Node HylE;
       internal Node Fyl3;
-      internal iylm(Node first, Node second)
+      internal OverlappingNodePair(Node first, Node second)
       {
         HylE = first;
         Fyl3 = second;
@@ -857,15 +857,15 @@ namespace W3
           return HylE.Layout.Bounds.DistanceTo(Fyl3.Layout.Bounds) < distance;
         }
 
-        return SSU.yS6(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
+        return RectangleOps.Overlaps(HylE.Layout.Bounds, Fyl3.Layout.Bounds);
       }
     }
 
-    internal sealed class DylY : IPlaneObject
+    internal sealed class NodeAreaItem : IPlaneObject
     {
       private readonly Node owner;
       private readonly RectD area;
-      internal DylY(Node node, RectD bounds)
+      internal NodeAreaItem(Node node, RectD bounds)
       {
         owner = node;
         area = bounds;
@@ -882,7 +882,7 @@ namespace W3
       }
     }
 
-    internal sealed class yylM : IOrganicStage
+    internal sealed class LargerSideSizeStage : IOrganicStage
     {
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
@@ -896,7 +896,7 @@ namespace W3
 
     internal sealed class vylx : IOrganicStage
     {
-      private readonly SgHB layerer;
+      private readonly CircleRingLayout layerer;
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
         foreach (Node node in layerer.GetNodeOrder())
@@ -905,14 +905,14 @@ namespace W3
           state.Egvf(node).NyE8(1.0);
         }
       }
-      internal vylx(SgHB owner)
+      internal vylx(CircleRingLayout owner)
       {
         layerer = owner;
       }
     }
-    internal sealed class kylP : UgjG
+    internal sealed class ForceRecordingCircleInfluence : CircleInfluence
     {
-      private readonly SgHB layerer;
+      private readonly CircleRingLayout layerer;
       public override rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context, rgKi force)
       {
         base.NNDI(nodeState, context, force);
@@ -922,17 +922,17 @@ namespace W3
         return force;
       }
 
-      internal kylP(SgHB owner)
+      internal ForceRecordingCircleInfluence(CircleRingLayout owner)
       {
         layerer = owner;
       }
     }
 
-    internal sealed class Iylo : IOrganicStage
+    internal sealed class RadiusAdjuster : IOrganicStage
     {
       private double growthFactor;
       private double currentRadius;
-      private readonly SgHB layerer;
+      private readonly CircleRingLayout layerer;
       public double fylG()
       {
         return growthFactor;
@@ -995,7 +995,7 @@ namespace W3
         }
       }
 
-      internal Iylo(SgHB owner)
+      internal RadiusAdjuster(CircleRingLayout owner)
       {
         layerer = owner;
       }

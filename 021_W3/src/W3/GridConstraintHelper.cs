@@ -48,7 +48,7 @@ namespace W3
 
       // The cell matrix is allocated here but filled only by Initialize, because subclasses create
       // the cells through the abstract factory methods.
-      cells = Sh.yWq<Cell>(RowCount, columnCount);
+      cells = ArrayOps.NewJaggedArray<Cell>(RowCount, columnCount);
     }
 
     protected int RowCount
@@ -80,8 +80,8 @@ namespace W3
     {
       ArrayList<IConstraintLayoutNode> vertices = new ArrayList<IConstraintLayoutNode>();
 
-      y3p.u30(vertices, separators);
-      y3p.u30(vertices, portCandidates);
+      ListOps.AddAll(vertices, separators);
+      ListOps.AddAll(vertices, portCandidates);
 
 
       if (includeCells)
@@ -731,9 +731,9 @@ namespace W3
     /// </summary>
     internal class PortCandidatePlaceholder : GraphNodeLayoutNodeBase
     {
-      private readonly RgLJ.IyWp source;
+      private readonly RgLJ.OrganicGraphNode source;
 
-      protected internal PortCandidatePlaceholder(RgLJ.IyWp grX)
+      protected internal PortCandidatePlaceholder(RgLJ.OrganicGraphNode grX)
         : base(grX.qXl6(), grX.lXlZ(), grX.wNwP())
       {
         source = grX;

@@ -104,8 +104,8 @@ namespace W3
       gridSizes = graph.CreateNodeDataMap<GridPair>();
       gridOffsets = graph.CreateNodeDataMap<GridPair>();
       double scale = gridSpacing;
-      IMapper<Node, int> cornerRadii = graph.Context.GetItemData<int>(H2HI.B2KM);
-      IMapper<Node, G2bG.B5Z6> nodeInsets = graph.Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
+      IMapper<Node, int> cornerRadii = graph.Context.GetItemData<int>(OrthogonalCompactionStage.B2KM);
+      IMapper<Node, MinDistAroundNodes.SideDistances> nodeInsets = graph.Context.GetItemData<MinDistAroundNodes.SideDistances>(MinDistAroundNodes.s2bj);
       // First pass: shrink the scale until every grid node's ports fit along the straight part of
       // each half-side. The scale starts at gridSpacing and is only ever lowered.
       foreach (Node node in graph.Nodes)
@@ -142,10 +142,10 @@ namespace W3
             var insets = nodeInsets[node];
             if (insets != null)
             {
-              insetTop = insets.f5Z4();
-              insetBottom = insets.h5sd();
-              insetLeft = insets.M5s2();
-              insetRight = insets.j5s7();
+              insetTop = insets.Top();
+              insetBottom = insets.Bottom();
+              insetLeft = insets.Left();
+              insetRight = insets.Right();
             }
           }
           // The vertical sides (1 and 3) and the horizontal sides (0 and 2) each use their busier
@@ -208,13 +208,13 @@ namespace W3
           var insetRight = 0;
           if (nodeInsets != null)
           {
-            G2bG.B5Z6 insets = nodeInsets[node];
+            MinDistAroundNodes.SideDistances insets = nodeInsets[node];
             if (insets != null)
             {
-              insetTop = insets.f5Z4();
-              insetBottom = insets.h5sd();
-              insetLeft = insets.M5s2();
-              insetRight = insets.j5s7();
+              insetTop = insets.Top();
+              insetBottom = insets.Bottom();
+              insetLeft = insets.Left();
+              insetRight = insets.Right();
             }
           }
           var halfWidth = node.Layout.Width/2.0;

@@ -28,7 +28,7 @@ namespace W3
         /// grid points.
         /// </summary>
         [NotNull]
-        protected readonly O7Ob portAssignment;
+        protected readonly IIntervalPortAssigner portAssignment;
 
         /// <summary>
         /// Specifies the helper to use for the handling of space constraints.
@@ -48,7 +48,7 @@ namespace W3
         public GridPortStrategy(
             [NotNull] HierarchicalLayoutPortAssigner portAssigner,
             [NotNull] HierarchicalLayoutContext layoutContext,
-            [NotNull] O7Ob portAssignment,
+            [NotNull] IIntervalPortAssigner portAssignment,
             [NotNull] SelectedPortCandidateSupport spcSupport,
             [NotNull] GridPortSupport gridSupport)
         {
@@ -116,7 +116,7 @@ namespace W3
             {
                 return 0.0;
             }
-            var helper = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
+            var helper = new SourceSidingPortDistribution(node, nodeSide, this.layoutContext, this.spcSupport);
             helper.SetEdges(edges);
             var distribution = helper.Distribution;
             var ratio = this.GetBorderToPortGapRatio(this.layoutContext, node, nodeSide.Side());
@@ -131,7 +131,7 @@ namespace W3
                 return;
             }
 
-            var h = new a7qd(node, nodeSide, this.layoutContext, this.spcSupport);
+            var h = new SourceSidingPortDistribution(node, nodeSide, this.layoutContext, this.spcSupport);
             h.SetEdges(list);
             o7v1 ret = h.Distribution;
             double maxOffset = this.CalculateMaxOffset(node, nodeSide, ret);

@@ -54,7 +54,7 @@ namespace W3 {
 			}
 			return list;
 		}
-		private DRv.rXCD CreateRoutingData(LaneAssigner.Result a) {
+		private RowColumnEdgeRouter.DenseRowsAndColumns CreateRoutingData(LaneAssigner.Result a) {
 			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
 			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
 			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
@@ -65,17 +65,17 @@ namespace W3 {
 				LaneAssigner.Lane d = a.xLanes.G39(j);
 				array2[j] = CollectNodes(d);
 			}
-			return new DRv.rXCD(array, array2);
+			return new RowColumnEdgeRouter.DenseRowsAndColumns(array, array2);
 		}
-		private DRv CreateEdgeRouter(LaneAssigner.Result a) {
-			DRv router = new DRv();
+		private RowColumnEdgeRouter CreateEdgeRouter(LaneAssigner.Result a) {
+			RowColumnEdgeRouter router = new RowColumnEdgeRouter();
 			router.tRU(graph, CreateRoutingData(a));
 			return router;
 		}
 		private void ArrangeLines(LayoutGraph a, bool b, bool c) {
 			GroupAlignmentStage.ElementSet elements;
 			LaneAssigner.Result assignment;
-			DRv edgeRouter;
+			RowColumnEdgeRouter edgeRouter;
 			ConstraintLayouter solver;
 			// A single combined pass is used unless the policy is SnapXY without c. In that case Y
 			// is solved first and X second, because the vertical borders are built from the
@@ -126,10 +126,10 @@ namespace W3 {
 					}
 				}
 				if (policyPolicyPolicy == AlignmentPolicy.SnapY || policyPolicyPolicy == AlignmentPolicy.SnapXY) {
-					y3p.u30<IPlaneObject>(list, CreateBorderObstacles(horizontalLines.items, map));
+					ListOps.AddAll<IPlaneObject>(list, CreateBorderObstacles(horizontalLines.items, map));
 				}
 				if (policyPolicyPolicy == AlignmentPolicy.SnapX || policyPolicyPolicy == AlignmentPolicy.SnapXY) {
-					y3p.u30<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
+					ListOps.AddAll<IPlaneObject>(list, CreateBorderObstacles(verticalLines.items, map));
 				}
 			}
 			ArrayList<LaneAssigner.Lane> horizontalGroups = horizontalLines.yLanes;
@@ -590,10 +590,10 @@ namespace W3 {
 		/// Cell elements and grid constraints are added only when c is set and a cell mapping
 		/// exists. When g is set, both axes are constrained in one solver.
 		/// </summary>
-		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, DRv edgeRouter) {
+		private ConstraintLayouter CreateSolver(ArrayList<IConstraintLayoutNode> a, AlignmentPolicy b, bool c, ArrayList<LaneAssigner.Lane> d, ArrayList<LaneAssigner.Lane> e, bool g, RowColumnEdgeRouter edgeRouter) {
 			if (c && cellInfo != null) {
 				ArrayList<GridLineConstraint> cells = this.CreateGridConstraints(grid.GetRows().Count, grid.GetColumns().Count, b);
-				y3p.u30<IConstraintLayoutNode>(a, cells);
+				ListOps.AddAll<IConstraintLayoutNode>(a, cells);
 			}
 			ConstraintLayouter solver = new ConstraintLayouter(a, abortController);
 			solver.CXRw(false);
@@ -627,14 +627,14 @@ namespace W3 {
 		}
 		private LaneAssigner.Result BuildLines(GroupAlignmentStage.ElementSet a, AlignmentPolicy b) {
 			ArrayList<LaneAssigner.Item> list = GenerateSourceTargetLines(a.Nodes);
-			bTv.YTU(list, b);
+			FreeNodeSnapper.YTU(list, b);
 			// Vertical borders take part only in X snapping, and horizontal borders only in Y
 			// snapping.
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapX) {
-				y3p.u30<LaneAssigner.Item>(list, CreateBorderElements(a.VerticalBorders));
+				ListOps.AddAll<LaneAssigner.Item>(list, CreateBorderElements(a.VerticalBorders));
 			}
 			if (b == AlignmentPolicy.SnapXY || b == AlignmentPolicy.SnapY) {
-				y3p.u30<LaneAssigner.Item>(list, CreateBorderElements(a.HorizontalBorders));
+				ListOps.AddAll<LaneAssigner.Item>(list, CreateBorderElements(a.HorizontalBorders));
 			}
 			return GenerateLines(b, list);
 		}
@@ -751,21 +751,21 @@ namespace W3 {
 			internal ArrayList<GroupAlignmentStage.GroupBorder> HorizontalBorders;
 			internal ArrayList<IConstraintLayoutNode> GetHorizontalElements() {
 				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
-				y3p.u30<IConstraintLayoutNode>(list, Nodes);
-				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, Nodes);
+				ListOps.AddAll<IConstraintLayoutNode>(list, HorizontalBorders);
 				return list;
 			}
 			internal ArrayList<IConstraintLayoutNode> GetVerticalElements() {
 				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
-				y3p.u30<IConstraintLayoutNode>(list, Nodes);
-				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, Nodes);
+				ListOps.AddAll<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ArrayList<IConstraintLayoutNode> GetAllElements() {
 				ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
-				y3p.u30<IConstraintLayoutNode>(list, Nodes);
-				y3p.u30<IConstraintLayoutNode>(list, HorizontalBorders);
-				y3p.u30<IConstraintLayoutNode>(list, VerticalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, Nodes);
+				ListOps.AddAll<IConstraintLayoutNode>(list, HorizontalBorders);
+				ListOps.AddAll<IConstraintLayoutNode>(list, VerticalBorders);
 				return list;
 			}
 			public ElementSet() {

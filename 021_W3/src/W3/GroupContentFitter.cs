@@ -149,16 +149,16 @@ namespace W3 {
 
             // The scales only ever decrease from 1.0, so content is shrunk and never enlarged.
             if (scale_x < 1.0 || scale_y < 1.0) {
-                PointD graphCenter = MDz.Wjm(graph, false, false, false).GetCenter();
-                Sau.Nai(graph, graphCenter, scale_x, scale_y, false);
+                PointD graphCenter = LayoutGeometry.GetGraphBounds(graph, false, false, false).GetCenter();
+                GraphTransformLayout.Scale(graph, graphCenter, scale_x, scale_y, false);
             }
 
             // After scaling, the content is shifted by the difference between the rectangle and
-            // the content bounds, measured at the coordinates SSU.lSp and SSU.tSF return, whenever
+            // the content bounds, measured at the coordinates RectangleOps.CenterX and RectangleOps.CenterY return, whenever
             // the two rectangles differ.
             RectD newRect = LayoutGraphUtil.GetBounds(graph.Nodes, graph.Edges);
             if (!newRect.Equals(rect)) {
-                MDz.fj5(graph, graph.Nodes, SSU.lSp(rect) - SSU.lSp(newRect), SSU.tSF(rect) - SSU.tSF(newRect));
+                LayoutGeometry.MoveNodes(graph, graph.Nodes, RectangleOps.CenterX(rect) - RectangleOps.CenterX(newRect), RectangleOps.CenterY(rect) - RectangleOps.CenterY(newRect));
             }
         }
     }

@@ -95,13 +95,13 @@ namespace W3
 		/// </summary>
 		internal abstract class ProportionalShapeBuilder : GroupShapeBuilder
 		{
-			internal Tg80.yyNX settings;
+			internal Tg80.ShapeSettings settings;
 
 			internal double aspectRatio;
 
 			protected abstract ArrayList<PointD> CreateShape(PointD center, double radiusX, double radiusY, sbyte orientation);
 
-			internal ProportionalShapeBuilder(Tg80.yyNX shapeSettings, INodeData data)
+			internal ProportionalShapeBuilder(Tg80.ShapeSettings shapeSettings, INodeData data)
 				: base(data)
 			{
 				settings = shapeSettings;
@@ -160,7 +160,7 @@ namespace W3
 					angle = ((!(angle >= 6.283185307179586)) ? angle : (angle - 6.283185307179586));
 					entry2.Angle = angle;
 				}
-				Sh.dI(angles, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Angle, o2.Angle));
+				ArrayOps.StableSort(angles, (o1, o2) => W3.IEnumerableExtensions.Compare(o1.Angle, o2.Angle));
 				nodes = new YList<Node>();
 				for (int k = 0; k < angles.Length; k++)
 				{
@@ -231,7 +231,7 @@ namespace W3
 			/// </summary>
 			internal void UpdateAspectRatio()
 			{
-				if (settings.JyNy() != default(Rg5L))
+				if (settings.JyNy() != default(ShapeOrientation))
 				{
 					aspectRatio = settings.cyNN();
 					return;
@@ -251,11 +251,11 @@ namespace W3
 			private sbyte GetOrientation(double[] halfSizes)
 			{
 				sbyte result;
-				if (settings.JyNy() == default(Rg5L))
+				if (settings.JyNy() == default(ShapeOrientation))
 				{
 					result = (sbyte)((!(halfSizes[0] >= halfSizes[1])) ? 1 : 0);
 				}
-				else if (settings.JyNy() == Rg5L.Tg5A)
+				else if (settings.JyNy() == ShapeOrientation.Tg5A)
 				{
 					result = 0;
 				}

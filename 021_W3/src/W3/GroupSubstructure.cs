@@ -5,7 +5,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class GroupSubstructure : Bgih
+    internal class GroupSubstructure : SubstructureBase
     {
         private readonly OrganicLayout layout;
 
@@ -29,7 +29,7 @@ namespace W3
             {
                 case GroupSubstructureStyle.Circle:
                 {
-                    agrs circle = new agrs();
+                    SingleCycleSubstructureLayout circle = new SingleCycleSubstructureLayout();
                     circle.igrC(this.layout.DefaultMinimumNodeDistance);
                     circle.vgSQ(SubstructureLayoutBase.bgSu(this));
                     return circle;
@@ -55,7 +55,7 @@ namespace W3
                 case GroupSubstructureStyle.CompactDisk:
                 default:
                 {
-                    ngor compactDisk = new ngor();
+                    CompactDiskSubstructureLayout compactDisk = new CompactDiskSubstructureLayout();
                     compactDisk.ggoo(this.layout.DefaultMinimumNodeDistance);
                     compactDisk.fgoT(true);
                     compactDisk.vgoD(true);

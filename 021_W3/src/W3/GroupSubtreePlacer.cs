@@ -363,7 +363,7 @@ namespace W3
 			}
 		}
 
-		internal static R9S Create(SubtreePlacement arrangement) {
+		internal static SubtreePlacerStrategy Create(SubtreePlacement arrangement) {
 			if (arrangement==SubtreePlacement.Horizontal) {
 				return new HorizontalArrangement();
 			}
@@ -389,9 +389,9 @@ namespace W3
 			throw new ArgumentException();
 		}
 	}
-	internal class HorizontalArrangement : R9S
+	internal class HorizontalArrangement : SubtreePlacerStrategy
 	{
-		public override void oNof(Node root,kku widthDomain,kku heightDomain,kku[] arrangementDomains,Utc model) {
+		public override void oNof(Node root,ExtentTable widthDomain,ExtentTable heightDomain,ExtentTable[] arrangementDomains,Utc model) {
 			EdgeTargetComparer comparer = new EdgeTargetComparer();
 			comparer.Model = model;
 			G9D(comparer.Model,root,comparer.Compare);
@@ -399,8 +399,8 @@ namespace W3
 			int rootWidth = (int)rootSize.Width;
 			int rootHeight = (int)rootSize.Height;
 			Node[] children = root.nX3k.ToArray();
-			kku[] widthLookups = new kku[children.Length];
-			kku[] heightLookups = new kku[children.Length];
+			ExtentTable[] widthLookups = new ExtentTable[children.Length];
+			ExtentTable[] heightLookups = new ExtentTable[children.Length];
 			comparer.Model.GetALOnNodes(children,heightLookups,widthLookups);
 			// Tries each candidate height above the root and records the combinations whose total
 			// width and height fit within the model limits.
@@ -414,7 +414,7 @@ namespace W3
 					// A child's height only counts while the running width is still below the
 					// limit.
 					if (totalWidth<comparer.Model.GetMaxWNG()) {
-						maxHeight = Math.Max(heightLookups[index].dke(childWidth)+rootHeight,maxHeight);
+						maxHeight = Math.Max(heightLookups[index].Get(childWidth)+rootHeight,maxHeight);
 					}
 				}
 				totalWidth = Math.Max(totalWidth,rootWidth);
@@ -425,14 +425,14 @@ namespace W3
 		}
 
 		public override void YNoI(Node node,SizeD size,Utc model) {
-			kku widthLookup = model.Leftwards(node);
-			kku heightLookup = model.GetA(node);
-			kku[] arrangementLookups = model.GetAL(node);
+			ExtentTable widthLookup = model.Leftwards(node);
+			ExtentTable heightLookup = model.GetA(node);
+			ExtentTable[] arrangementLookups = model.GetAL(node);
 			SizeD ownerSize = model.GetMultiINode(node.GX3D);
 			int availableHeight = (int)(size.Height-ownerSize.Height);
-			int width = widthLookup.dke(availableHeight);
-			int height = heightLookup.dke(width);
-			int arrangement = arrangementLookups[o9v].dke(height);
+			int width = widthLookup.Get(availableHeight);
+			int height = heightLookup.Get(width);
+			int arrangement = arrangementLookups[o9v].Get(height);
 			// Arrangement value 3 also assigns per-child values taken from the model.
 			if (arrangement==3) {
 				IMapper<Node,int> childValues = model.GetSubtreeMapping(width,node);

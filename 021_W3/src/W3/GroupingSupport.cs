@@ -1682,8 +1682,8 @@ namespace W3
 							}
 							else if (isCategorized)
 							{
-								l7KM category = edgeCategories.S7Hq(edge);
-								if (category == l7KM.Y7KG)
+								EdgeCategory category = edgeCategories.S7Hq(edge);
+								if (category == EdgeCategory.Y7KG)
 								{
 									if (candidate == null)
 									{
@@ -1697,7 +1697,7 @@ namespace W3
 										side = 0;
 									}
 								}
-								else if (category == l7KM.J7Kx || category == l7KM.s7KO || category == l7KM.x7Kr)
+								else if (category == EdgeCategory.J7Kx || category == EdgeCategory.s7KO || category == EdgeCategory.x7Kr)
 								{
 									proxyLayer = lastLayer;
 									side = 1;
@@ -1935,8 +1935,8 @@ namespace W3
 							}
 							else if (isCategorized)
 							{
-								l7KM category = edgeCategories.S7Hq(edge);
-								if (category == l7KM.Y7KG)
+								EdgeCategory category = edgeCategories.S7Hq(edge);
+								if (category == EdgeCategory.Y7KG)
 								{
 									if (candidate == null)
 									{
@@ -1968,7 +1968,7 @@ namespace W3
 										side = 0;
 									}
 								}
-								else if (category == l7KM.J7Kx || category == l7KM.C7KP || category == l7KM.x7Kr)
+								else if (category == EdgeCategory.J7Kx || category == EdgeCategory.C7KP || category == EdgeCategory.x7Kr)
 								{
 									proxyLayer = firstLayer;
 									side = 0;
@@ -2415,7 +2415,7 @@ namespace W3
 								Node borderNode = left ? this.FindGroupBegin(groupNode, groupLayer, context) : this.FindGroupEnd(groupNode, groupLayer, context);
 								HierarchicalLayoutNodeContext borderContext = context.GetNodeContext(borderNode);
 								ItemFactory.RegisterSameLayerEdge(sameLayerEdge, borderContext);
-								((i7Z0)nodeContext).R7ZZ(edgeCell);
+								((EdgeListNodeContext)nodeContext).R7ZZ(edgeCell);
 								this.edgeReconnections.Add(new GroupingSupport.EdgeReconnection(this, sameLayerEdge, node, borderNode));
 								if (sameLayerEdge.Source == node)
 								{
@@ -2520,7 +2520,7 @@ namespace W3
 					{
 						continue;
 					}
-					i7Z0 proxyContext = (i7Z0)nodeContext;
+					EdgeListNodeContext proxyContext = (EdgeListNodeContext)nodeContext;
 					GroupTreeNode group = this.GetGroupData(proxyContext.GroupNode);
 					Edge edge = edgeCell.Info;
 					HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
@@ -2685,7 +2685,7 @@ namespace W3
 						if (keepInside)
 						{
 							PointD last = path.Last;
-							edge.TargetPortLocation = new PointD(last.X, upward ? bounds.Y : SSU.TSV(bounds));
+							edge.TargetPortLocation = new PointD(last.X, upward ? bounds.Y : RectangleOps.MaxY(bounds));
 						}
 					}
 					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
@@ -2705,7 +2705,7 @@ namespace W3
 						if (keepInside)
 						{
 							PointD first = path.First;
-							edge.SourcePortLocation = new PointD(first.X, upward ? SSU.TSV(bounds) : bounds.Y);
+							edge.SourcePortLocation = new PointD(first.X, upward ? RectangleOps.MaxY(bounds) : bounds.Y);
 						}
 					}
 					this.graph.Remove(node);

@@ -303,7 +303,7 @@ namespace W3
             }
 
             this.nodeArrowLabels = zaldaNia.Utils.Mappers.CreateMapper<Node, List<NodeArrowLabel>>();
-            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeArrowLabel.XyS3>();
+            var nodeStorage = zaldaNia.Utils.Mappers.CreateMapper<Node, NodeArrowLabel.PortSideLabelSpace>();
             foreach (var node in graph.Nodes)
             {
                 var labels = edgeLabels?[node];
@@ -401,7 +401,7 @@ namespace W3
         /// Builds the per-node storage lazily and caches it, so every dummy that shares a real node
         /// sees the same occupied space.
         /// </summary>
-        private NodeArrowLabel.XyS3 GetStorage(Node node, IMapper<Node, NodeArrowLabel.XyS3> nodeStorage, HierarchicalLayoutContext context,
+        private NodeArrowLabel.PortSideLabelSpace GetStorage(Node node, IMapper<Node, NodeArrowLabel.PortSideLabelSpace> nodeStorage, HierarchicalLayoutContext context,
             LayoutGraph graph)
         {
             var ret = nodeStorage[node];
@@ -1392,7 +1392,7 @@ namespace W3
             foreach (var node in graph.Nodes)
             {
                 var arrowLabels = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
-                if (arrowLabels == null || vu.yR(arrowLabels))
+                if (arrowLabels == null || CollectionOps.IsNullOrEmpty(arrowLabels))
                 {
                     continue;
                 }
@@ -1816,11 +1816,11 @@ namespace W3
         {
             if (horizontal)
             {
-                Sh.dI(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
+                ArrayOps.StableSort(ar, HierarchicalEdgeLabelHandler.reverseComparer.Compare);
             }
             else
             {
-                Sh.dI(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
+                ArrayOps.StableSort(ar, HierarchicalEdgeLabelHandler.forwardComparer.Compare);
             }
         }
 
@@ -2020,7 +2020,7 @@ namespace W3
         public SizeD B7mA(LayoutGraph graph, Edge edge, AxisOrientation orientation, double[] sidesLorR, bool edgeBased,
             bool L2R, HierarchicalLayoutContext context)
         {
-            return this.E7mE(graph, edge, orientation, sidesLorR, edgeBased, L2R, p7m9.r7mc, context);
+            return this.E7mE(graph, edge, orientation, sidesLorR, edgeBased, L2R, EdgeLabelPart.r7mc, context);
         }
 
         /// <summary>
@@ -2030,7 +2030,7 @@ namespace W3
         /// </summary>
         public SizeD E7mE(
             LayoutGraph graph, Edge edge, AxisOrientation orientation,
-            double[] sidesLorR, bool edgeBased, bool L2R, p7m9 sidesFilter,
+            double[] sidesLorR, bool edgeBased, bool L2R, EdgeLabelPart sidesFilter,
             HierarchicalLayoutContext context
         )
         {
@@ -2065,9 +2065,9 @@ namespace W3
                 for (var i = 0; i < orderedLabels.Length; i++)
                 {
                     var preferred = orderedLabels[i].pQF;
-                    if ((sidesFilter == p7m9.r7mc)
-                        || (sidesFilter == p7m9.I7mk && (preferred.AllowsSourcePort() || preferred.AllowsCenter()))
-                        || (sidesFilter == p7m9.K7mq && (!preferred.AllowsSourcePort() && !preferred.AllowsCenter())))
+                    if ((sidesFilter == EdgeLabelPart.r7mc)
+                        || (sidesFilter == EdgeLabelPart.I7mk && (preferred.AllowsSourcePort() || preferred.AllowsCenter()))
+                        || (sidesFilter == EdgeLabelPart.K7mq && (!preferred.AllowsSourcePort() && !preferred.AllowsCenter())))
                     {
                         edgeCopy.Add(orderedLabels[i]);
                         if (!this.thicknessAdjustedLabels.JYr(orderedLabels[i]))

@@ -47,7 +47,7 @@ namespace W3
       // With originalOrderWins, the comparers come from the existing order; otherwise another pair
       // is used.
       var comparers = originalOrderWins ? PortAlignmentSplitter.CreateUnsplit(graph, layoutContext) : PortAlignmentSplitter.Split(graph, layoutContext);
-      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, UgCC.dgC4);
+      var rgi = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, initialOrder, layerNodeIDs, initialOrientations, sources, comparers.GetSourceOrientationId, orientations, targets, comparers.GetTargetOrientationId, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, EdgeGroupingStrategy.dgC4);
       if (normalizeSelfLoops)
       {
         foreach (var graphEdge in graph.Edges)
@@ -206,7 +206,7 @@ namespace W3
     /// Swaps the two neighboring nodes if this reduces the number of crossings
     /// or, if the crossings stay the same, the number of edge bends.
     /// </summary>
-    public static H7tA x7c4(
+    public static TransposeResult x7c4(
         ListCell<Node> nl1,
         ListCell<Node> nl2,
         bool useInEdges,
@@ -251,14 +251,14 @@ namespace W3
       //Exchange nodes only if it leads to less crossings.
       if (crossings < reverseCrossings)
       {
-        return H7tA.D7tR;
+        return TransposeResult.D7tR;
       }
 
-      var result = H7tA.D7tR;
+      var result = TransposeResult.D7tR;
 
       if (crossings > reverseCrossings)
       {
-        result |= H7tA.F7tu;
+        result |= TransposeResult.F7tu;
         // The graph info, the two list cells and the edge order at both nodes must all be swapped
         // together, or they stop agreeing.
         gi.SwapSequenceIndices(n1Idx, n2Idx);
@@ -268,11 +268,11 @@ namespace W3
         // knows which sides to look at again.
         if (n1.OutDegree > 0 || n2.OutDegree > 0)
         {
-          result |= H7tA.K7t1;
+          result |= TransposeResult.K7t1;
         }
         if (n1.InDegree > 0 || n2.InDegree > 0)
         {
-          result |= H7tA.o7tl;
+          result |= TransposeResult.o7tl;
         }
         var incompare = useInEdges ? inEdgeComparison : null;
         var outcompare = useOutEdges ? outEdgeComparison : null;
@@ -293,11 +293,11 @@ namespace W3
           nl1.Info = n2;
           if (n1.OutDegree > 0 || n2.OutDegree > 0)
           {
-            result |= H7tA.K7t1;
+            result |= TransposeResult.K7t1;
           }
           if (n1.InDegree > 0 || n2.InDegree > 0)
           {
-            result |= H7tA.o7tl;
+            result |= TransposeResult.o7tl;
           }
           var incompare = useInEdges ? inEdgeComparison : null;
           var outcompare = useOutEdges ? outEdgeComparison : null;
@@ -562,7 +562,7 @@ namespace W3
         ShuffleEdges(gi, random);
         // All positions are reset to 0 after the shuffle so the strategy begins with no
         // carried-over order.
-        Sh.RWj(gi.SequenceIndices, 0);
+        ArrayOps.Fill(gi.SequenceIndices, 0);
       }
 
       IComparer<Edge> normalOutEdgeComparer = swimlaneDescriptor.o7jZ(new EdgeOrderComparers.UnknownSideNeutralComparer(gi.PrimaryFlags), false, random);
@@ -687,7 +687,7 @@ namespace W3
     public static float x7tL(float[] values, int size)
     {
       //Sort the list.
-      Sh.mWx(values, 0, size);
+      ArrayOps.SortRange(values, 0, size);
 
       var m = size >> 1;
       if((size % 2) == 1)

@@ -55,9 +55,9 @@ namespace W3
     }
   }
 
-  internal sealed class S7Zb : i7Z0
+  internal sealed class GroupBorderNodeContext : EdgeListNodeContext
   {
-    internal S7Zb(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
+    internal GroupBorderNodeContext(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, HierarchicalLayoutNodeType type, InsetsD insets)
         : base(null, column)
     {
       PortConstraint = CreateInsets(insets, type);
@@ -82,7 +82,7 @@ namespace W3
     }
   }
 
-  internal sealed class RegularNodeContext : i7Z0
+  internal sealed class RegularNodeContext : EdgeListNodeContext
   {
     private BorderLine[] borderLines;
 
@@ -132,7 +132,7 @@ namespace W3
 
   }
 
-  internal sealed class RecursiveEdgeBendNodeContext : i7Z0
+  internal sealed class RecursiveEdgeBendNodeContext : EdgeListNodeContext
   {
     private BendType associatedData;
 
@@ -153,7 +153,7 @@ namespace W3
     }
   }
 
-  internal sealed class SameLayerCenterNodeContext : i7Z0
+  internal sealed class SameLayerCenterNodeContext : EdgeListNodeContext
   {
     internal SameLayerCenterNodeContext(Edge edge, LayoutGrid.Column column) : base(null, column)
     {
@@ -163,11 +163,11 @@ namespace W3
     }
   }
 
-  internal abstract class i7Z0 : HierarchicalLayoutNodeContext
+  internal abstract class EdgeListNodeContext : HierarchicalLayoutNodeContext
   {
     internal YList<Edge> U7ZB;
 
-    internal i7Z0(HierarchicalLayoutNodeDescriptor nld, LayoutGrid.Column column) : base(nld, column)
+    internal EdgeListNodeContext(HierarchicalLayoutNodeDescriptor nld, LayoutGrid.Column column) : base(nld, column)
     {
     }
 
@@ -209,7 +209,7 @@ namespace W3
     /// The result is a same-layer center node whose type has been changed to a proxy for an edge at
     /// the group node.
     /// </summary>
-    internal static i7Z0 b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
+    internal static EdgeListNodeContext b7Z6(LayoutGrid.Column column, Node groupNode, HierarchicalLayoutLayer layer, Edge edge)
     {
       SameLayerCenterNodeContext proxy = new SameLayerCenterNodeContext(edge, column) { Type = HierarchicalLayoutNodeType.ProxyForEdgeAtGroup, AssociatedNode = groupNode, GroupNode = groupNode };
       proxy.setLayer(layer);
@@ -217,7 +217,7 @@ namespace W3
     }
   }
 
-  internal class E7ZC : HierarchicalLayoutEdgeContext
+  internal class CopiedEdgeContext : HierarchicalLayoutEdgeContext
   {
     private readonly bool isRecursive;
     private readonly bool originalReversed;
@@ -256,7 +256,7 @@ namespace W3
       }
     }
 
-    private E7ZC(Edge edge, HierarchicalLayoutEdgeContext context, bool recursive = false)
+    private CopiedEdgeContext(Edge edge, HierarchicalLayoutEdgeContext context, bool recursive = false)
         : base(edge, null)
     {
       // The reversal state at construction is kept separately, because ANj4 consults it later when
@@ -272,17 +272,17 @@ namespace W3
       CriticalEdgePriority = context.CriticalEdgePriority;
     }
 
-    public static E7ZC H7Z4(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext CopyOf(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      return new E7ZC(edge, context, false);
+      return new CopiedEdgeContext(edge, context, false);
     }
 
     /// <summary>
     /// This copies only the source-side port data. The target side stays at its defaults.
     /// </summary>
-    public static E7ZC U7Zz(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext CopyWithSourcePorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedSourcePortCandidate = context.SelectedSourcePortCandidate,
         SourcePortCandidates = context.SourcePortCandidates,
@@ -297,9 +297,9 @@ namespace W3
     /// <summary>
     /// This copies only the target-side port data.
     /// </summary>
-    public static E7ZC S7sd(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext CopyWithTargetPorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedTargetPortCandidate = context.SelectedTargetPortCandidate,
         TargetPortCandidates = context.TargetPortCandidates,
@@ -311,9 +311,9 @@ namespace W3
       return result;
     }
 
-    public static E7ZC v7sW(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext RecursiveCopyWithSourcePorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, true)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, true)
       {
         SelectedSourcePortCandidate = context.SelectedSourcePortCandidate,
         SourcePortCandidates = context.SourcePortCandidates,
@@ -325,9 +325,9 @@ namespace W3
       return result;
     }
 
-    public static E7ZC V7s2(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext RecursiveCopyWithTargetPorts(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, true)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, true)
       {
         SelectedTargetPortCandidate = context.SelectedTargetPortCandidate,
         TargetPortCandidates = context.TargetPortCandidates,
@@ -343,9 +343,9 @@ namespace W3
     /// The context's target data becomes the new source, and the reversal flag is inverted to match
     /// the swapped direction.
     /// </summary>
-    public static E7ZC T7sg(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext T7sg(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedSourcePortCandidate = context.SelectedTargetPortCandidate,
         SourcePortCandidates = context.TargetPortCandidates,
@@ -361,9 +361,9 @@ namespace W3
     /// <summary>
     /// The context's source data becomes the new target, and the flag is inverted as well.
     /// </summary>
-    public static E7ZC r7s7(Edge edge, HierarchicalLayoutEdgeContext context)
+    public static CopiedEdgeContext r7s7(Edge edge, HierarchicalLayoutEdgeContext context)
     {
-      E7ZC result = new E7ZC(edge, context, false)
+      CopiedEdgeContext result = new CopiedEdgeContext(edge, context, false)
       {
         SelectedTargetPortCandidate = context.SelectedSourcePortCandidate,
         TargetPortCandidates = context.SourcePortCandidates,

@@ -31,7 +31,7 @@ namespace W3
         public void CalculateLayers(LayoutGraph graph, LayoutGraphGrouping grouping)
         {
             this.layerIndices = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
-            RectD graphBounds = MDz.Wjm(graph, false, false, false);
+            RectD graphBounds = LayoutGeometry.GetGraphBounds(graph, false, false, false);
             IMapper<Node, HierarchicalLayoutNodeContext> nodeContexts = zaldaNia.Utils.Mappers.CreateMapper<Node, HierarchicalLayoutNodeContext>();
             IMapper<Edge, HierarchicalLayoutEdgeContext> edgeContexts = zaldaNia.Utils.Mappers.CreateMapper<Edge, HierarchicalLayoutEdgeContext>();
             YList<HierarchicalLayoutLayer> layers = new YList<HierarchicalLayoutLayer>();
@@ -108,7 +108,7 @@ namespace W3
             {
                 HierarchicalLayoutLayer layer = layers[layerIndex];
                 // Tops and bottoms start from the graph bounds. Only fixed nodes move them.
-                this.layerTops[layerIndex] = SSU.TSV((IRectangle)graphBounds);
+                this.layerTops[layerIndex] = RectangleOps.MaxY((IRectangle)graphBounds);
                 this.layerBottoms[layerIndex] = graphBounds.Y;
                 int fixedCount = 0;
                 foreach (Node layerNode in layer.Nodes)
@@ -160,8 +160,8 @@ namespace W3
                     break;
                 }
             }
-            double bottom = SSU.TSV((IRectangle)searchBounds);
-            double nextCenter = SSU.TSV((IRectangle)searchBounds);
+            double bottom = RectangleOps.MaxY((IRectangle)searchBounds);
+            double nextCenter = RectangleOps.MaxY((IRectangle)searchBounds);
             // The nearest fixed layer below bounds the bottom, one spacing above its top.
             for (int index = layerIndex + 1; index < this.layerHasFixedNodes.Length; ++index)
             {

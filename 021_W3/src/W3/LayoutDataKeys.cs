@@ -109,7 +109,7 @@ namespace W3
         /// Edge payload of a list type. The default is null, so readers must not assume an empty
         /// list.
         /// </summary>
-        internal static readonly EdgeDataKey<YList<SubtreeCompactor.INXF>> TreeCompactorEdgeToMultiEdgesDataKey = new EdgeDataKey<YList<SubtreeCompactor.INXF>>("zaldaNia.Layout.Circular.TreeCompactor.EdgeToMultiEdgesDataKey", null);
+        internal static readonly EdgeDataKey<YList<SubtreeCompactor.OffsetEdgePath>> TreeCompactorEdgeToMultiEdgesDataKey = new EdgeDataKey<YList<SubtreeCompactor.OffsetEdgePath>>("zaldaNia.Layout.Circular.TreeCompactor.EdgeToMultiEdgesDataKey", null);
         internal static readonly NodeDataKey<int> TreeCompactorNodeShapeDataKey = new NodeDataKey<int>("zaldaNia.Layout.Circular.TreeCompactor.NodeShapeDataKey", 0);
         internal static readonly NodeDataKey<YList<object>> TreeCompactorNodeToLabelBoxesDataKey = new NodeDataKey<YList<object>>("zaldaNia.Layout.Circular.TreeCompactor.NodeToLabelBoxesDataKey", null);
         internal static readonly NodeDataKey<bool> ComponentLayoutAffectedComponentsDataKey = new NodeDataKey<bool>("zaldaNia.Layout.ComponentLayout.AffectedComponentsDataKey", false);
@@ -440,7 +440,7 @@ namespace W3
         /// Integer border marker per node, defaulting to 0.
         /// </summary>
         internal static readonly NodeDataKey<int> KanCompactorBorderDataKey = new NodeDataKey<int>("zaldaNia.Layout.Orthogonal.Kandinsky.KanCompactor.BorderDataKey", 0);
-        internal static readonly NodeDataKey<G2bG.B5Z6> MinDistAroundNodesMinDistDataKey = new NodeDataKey<G2bG.B5Z6>("zaldaNia.Layout.Orthogonal.Kandinsky.MinDistAroundNodes.MinDistDataKey", null);
+        internal static readonly NodeDataKey<MinDistAroundNodes.SideDistances> MinDistAroundNodesMinDistDataKey = new NodeDataKey<MinDistAroundNodes.SideDistances>("zaldaNia.Layout.Orthogonal.Kandinsky.MinDistAroundNodes.MinDistDataKey", null);
         internal static readonly EdgeDataKey<p2Sz> MixedSourceGroupDataKey = new EdgeDataKey<p2Sz>("zaldaNia.Layout.Orthogonal.Mixed.Group.SourceGroupDataKey", null);
         internal static readonly EdgeDataKey<p2Sz> MixedTargetGroupDataKey = new EdgeDataKey<p2Sz>("zaldaNia.Layout.Orthogonal.Mixed.Group.TargetGroupDataKey", null);
         internal static readonly NodeDataKey<SymmetrySyncStep.ContourEdges> GroupingManagerDummyNodeGroupDataKey = new NodeDataKey<SymmetrySyncStep.ContourEdges>("zaldaNia.Layout.Orthogonal.Mixed.GroupingManager.DummyNodeGroupDataKey", null);

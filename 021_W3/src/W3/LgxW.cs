@@ -181,7 +181,7 @@ namespace W3
     }
 
     /// <summary>A cell of the grid: moving it moves its nodes (group nodes with their content).</summary>
-    internal sealed class Uyyh : GridConstraintHelper.Cell
+    internal sealed class NodeGridCell : GridConstraintHelper.Cell
     {
       private readonly OrganicLayoutCore.Vector3D centerSum;
 
@@ -191,7 +191,7 @@ namespace W3
 
       private readonly ArrayList<OrganicLayoutCore.OrganicNodeInfo> nodes = new ArrayList<OrganicLayoutCore.OrganicNodeInfo>();
 
-      internal Uyyh(int row, int column, OrganicLayoutCore.Vector3D centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
+      internal NodeGridCell(int row, int column, OrganicLayoutCore.Vector3D centerSum, LayoutGraphGrouping grouping, OrganicLayoutCore.OrganicNodeInfo[] infos) : base(row, column)
       {
         this.centerSum = centerSum;
         this.grouping = grouping;
@@ -264,11 +264,11 @@ namespace W3
     }
 
     /// <summary>A grid line; its position is the position of the line's helper node.</summary>
-    internal sealed class Yyyq : GridConstraintHelper.Separator
+    internal sealed class GridLineSeparator : GridConstraintHelper.Separator
     {
       private readonly OrganicLayoutCore.OrganicNodeInfo line;
 
-      internal Yyyq(int index, OrganicLayoutCore.OrganicNodeInfo line) : base(index)
+      internal GridLineSeparator(int index, OrganicLayoutCore.OrganicNodeInfo line) : base(index)
       {
         this.line = line;
       }

@@ -155,7 +155,7 @@ namespace W3
         edgeDataProvider.MapPortCandidates(edge, null, sourceSide);
       }
 
-      if (!vu.yR(sharedPortCandidates))
+      if (!CollectionOps.IsNullOrEmpty(sharedPortCandidates))
       {
         ListHelpers.StableSort(sharedPortCandidates, new SharedPortCandidatesComparer());
         edgeDataProvider.MapPortCandidates(representativeEdge, sharedPortCandidates[0], true);
@@ -259,7 +259,7 @@ namespace W3
       // Each round groups the members whose first entrance matches the first remaining one, by
       // cell, direction and interval, and shares ports within that group. The remaining members
       // are handled in later rounds until none are left.
-      while (!vu.yR(portOptimizationInfoList))
+      while (!CollectionOps.IsNullOrEmpty(portOptimizationInfoList))
       {
         CellEntrance nextEntrance = null;
         var infos = new List<EdgeCellRoute>(portOptimizationInfoList.Count);
@@ -316,7 +316,7 @@ namespace W3
         }
         else
         {
-          vu.hG(portOptimizationInfoList, selectedPortOptimizationInfo);
+          CollectionOps.RemoveAll(portOptimizationInfoList, selectedPortOptimizationInfo);
         }
       }
     }
@@ -574,7 +574,7 @@ namespace W3
       }
 
       var optimizedEdges = new List<SWMa>();
-      if (!vu.yR(unoptimizableEdges))
+      if (!CollectionOps.IsNullOrEmpty(unoptimizableEdges))
       {
         foreach (var hyperEdge in unoptimizableEdges)
         {
@@ -615,7 +615,7 @@ namespace W3
       {
         var sourceBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Source);
         var targetBounds = NodeMarginSupport.GetBoundsWithMargins(graph, edge.Target);
-        var borderDistance = SSU.WSC(sourceBounds, targetBounds);
+        var borderDistance = RectangleOps.DistanceBetween(sourceBounds, targetBounds);
         var edgeRouterDescriptor = edgeDataProvider.GetEdgeDescriptor(edge);
         if (edgeRouterDescriptor != null)
         {
@@ -729,7 +729,7 @@ namespace W3
 
       foreach (var candidate in portCandidates)
       {
-        if (!CWuD.jWuV(border, candidateProvider, candidate, sourceSide))
+        if (!GroupNodePathSearchExtension.jWuV(border, candidateProvider, candidate, sourceSide))
         {
           return false;
         }
@@ -757,16 +757,16 @@ namespace W3
       }
     }
 
-    internal static Myk<Node, List<Q5Gd>> lWRO(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
+    internal static Myk<Node, List<NeighborEdgeGroup>> lWRO(LayoutGraph graph, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider)
     {
       var nodes = graph.Collect_All_Nodes();
-      var edgeOwnershipMap = new Myk<Node, List<Q5Gd>>();
+      var edgeOwnershipMap = new Myk<Node, List<NeighborEdgeGroup>>();
       for (var j = 0; j < nodes.Length; j++)
       {
         var redundant = new HashSet<object>();
         var node = nodes[j];
-        var neighbors = new List<Q5Gd>();
-        var map = new Myk<object, Q5Gd>();
+        var neighbors = new List<NeighborEdgeGroup>();
+        var map = new Myk<object, NeighborEdgeGroup>();
 
         foreach (var edge in node.OutEdges)
         {
@@ -778,7 +778,7 @@ namespace W3
 
           if (!map.ContainsKey(neighbor))
           {
-            var pair = new Q5Gd(neighbor);
+            var pair = new NeighborEdgeGroup(neighbor);
             map[neighbor] = pair;
             neighbors.Add(pair);
           }
@@ -806,7 +806,7 @@ namespace W3
 
           if (!map.ContainsKey(neighbor))
           {
-            var pair = new Q5Gd(neighbor);
+            var pair = new NeighborEdgeGroup(neighbor);
             map[neighbor] = pair;
             neighbors.Add(pair);
           }
@@ -823,7 +823,7 @@ namespace W3
         neighbors.RemoveAll(o => !redundant.Contains(o.g5GW)
         );
 
-        if (!vu.yR(neighbors))
+        if (!CollectionOps.IsNullOrEmpty(neighbors))
         {
           edgeOwnershipMap[node] = neighbors;
         }
@@ -839,12 +839,12 @@ namespace W3
       bool IsApplicable(Edge edge);
     }
 
-    internal sealed class Q5Gd
+    internal sealed class NeighborEdgeGroup
     {
       internal readonly object g5GW;
       internal readonly YList<Edge> e5G2;
 
-      internal Q5Gd(object neighbor)
+      internal NeighborEdgeGroup(object neighbor)
       {
         this.g5GW = neighbor;
         this.e5G2 = new YList<Edge>();
@@ -904,7 +904,7 @@ namespace W3
       }
     }
 
-    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, Myk<Node, List<Q5Gd>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
+    internal static void zWRr(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeDataProvider, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, Myk<Node, List<NeighborEdgeGroup>> pairsByNode, List<SWMa> unoptimizableHyperEdges)
     {
       if (pairsByNode.RyI())
       {
@@ -912,7 +912,7 @@ namespace W3
       }
 
       var nodePortCandidates = graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
-      var nodePortCandidatesAllocator = new DWqV(edgeRouter, nodePortCandidates);
+      var nodePortCandidatesAllocator = new SharedPortCandidateSelector(edgeRouter, nodePortCandidates);
 
       foreach (var node in graph.Nodes)
       {
@@ -982,12 +982,12 @@ namespace W3
     internal static void mWRo(LayoutGraph graph, LayoutGraphGrouping grouping, zaldaNia.Layout.Router.EdgeRouter edgeRouter,
       zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase, IMapper<Edge, FixedPortGroupNode> edgeOwnershipProvider, List<SWMa> unoptimizableHyperEdges)
     {
-      if (vu.yR(unoptimizableHyperEdges))
+      if (CollectionOps.IsNullOrEmpty(unoptimizableHyperEdges))
       {
         return;
       }
 
-      var hyperEdgeMediator = new hWxA(graph, grouping, edgeRouter);
+      var hyperEdgeMediator = new EdgeGroupJunctionHelper(graph, grouping, edgeRouter);
 
       foreach (var unoptimizableHE in unoptimizableHyperEdges)
       {
@@ -1039,7 +1039,7 @@ namespace W3
     }
 
     private static void PerformOptimization(LayoutGraph graph, zaldaNia.Layout.Router.EdgeRouter edgeRouter, zaldaNia.Layout.Internal.EdgeRoutingData edgeOptimizationDatabase,
-        SWMa hyperEdge, hWxA hyperEdgeMediator, IMapper<Edge, FixedPortGroupNode> owneredges)
+        SWMa hyperEdge, EdgeGroupJunctionHelper hyperEdgeMediator, IMapper<Edge, FixedPortGroupNode> owneredges)
     {
       var transparentEdgesInHE = CollectTransparentEdges(hyperEdge, edgeOptimizationDatabase);
       if (transparentEdgesInHE.Count == hyperEdge.GetEdges().Count)
@@ -1125,7 +1125,7 @@ namespace W3
             var nextPoint = (PointD)e.Next();
             // Only the first two points are taken unconditionally. Later points must lie within
             // 100 units of the common node's bounds, so the trunk does not run far from the node.
-            if (optimizedPoints.Count >= 2 && !SSU.xD3(offsetBorderNodeShape, nextPoint))
+            if (optimizedPoints.Count >= 2 && !RectangleOps.Contains(offsetBorderNodeShape, nextPoint))
             {
               break;
             }
@@ -1310,7 +1310,7 @@ namespace W3
     {
       // Points already inside the border are kept. Otherwise each coordinate is clamped on its
       // own, so the point moves to the nearest spot on the border.
-      if (!border.HasValue || SSU.SDE(border.Value, point.X, point.Y))
+      if (!border.HasValue || RectangleOps.Contains(border.Value, point.X, point.Y))
       {
         return point;
       }
@@ -1452,7 +1452,7 @@ namespace W3
           if (pointsForEdge != null && pointsForEdge.Count > 0)
           {
             var edgePoints = OrientPoints(edge, hyperEdge, pointsForEdge);
-            if (vu.yR(points))
+            if (CollectionOps.IsNullOrEmpty(points))
             {
               for (var i = 0; i < edgePoints.Length; i++)
               {
@@ -1493,7 +1493,7 @@ namespace W3
           }
 
           // A mismatch at the very first point means there is no shared start, so nothing is kept.
-          if (!vu.yR(points) && points[0] == null)
+          if (!CollectionOps.IsNullOrEmpty(points) && points[0] == null)
           {
             points.Clear();
             break;
@@ -1501,7 +1501,7 @@ namespace W3
         }
       }
 
-      if (!vu.yR(points))
+      if (!CollectionOps.IsNullOrEmpty(points))
       {
         // remove nulls in list
         for (var i = 0; i < points.Count; i++)

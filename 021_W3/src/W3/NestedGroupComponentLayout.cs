@@ -94,13 +94,13 @@ namespace W3 {
                     }
                 }
                 if (parents[j] != null) {
-                    RectD graphBounds = MDz.Wjm(graph, false, false, false);
+                    RectD graphBounds = LayoutGeometry.GetGraphBounds(graph, false, false, false);
                     RectD groupBounds = groupBoundsCalculator.CalculateBounds(graph, parents[j], grouping.GetChildren(parents[j]));
                     // The snap is applied to both sides, so the size grows by twice the delta;
                     // e.g. grid 10, value 13 gives delta -3, so x0 moves 6 left and width grows by
                     // 6.
-                    double deltaX = SnapToGrid(SSU.lSp(groupBounds)) - SSU.lSp(groupBounds);
-                    double deltaY = SnapToGrid(SSU.tSF(groupBounds)) - SSU.tSF(groupBounds);
+                    double deltaX = SnapToGrid(RectangleOps.CenterX(groupBounds)) - RectangleOps.CenterX(groupBounds);
+                    double deltaY = SnapToGrid(RectangleOps.CenterY(groupBounds)) - RectangleOps.CenterY(groupBounds);
                     double x0 = groupBounds.X;
                     double y0 = groupBounds.Y;
                     double width = groupBounds.Width;

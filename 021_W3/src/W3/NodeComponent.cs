@@ -77,7 +77,7 @@ namespace W3
     public PointD GetLocation()
     {
       var b = GetBounds();
-      return new PointD(SSU.lSp(b), SSU.tSF(b));
+      return new PointD(RectangleOps.CenterX(b), RectangleOps.CenterY(b));
     }
 
     [NotNull]
@@ -180,7 +180,7 @@ namespace W3
 
     internal void UpdateBounds()
     {
-      _bounds = MDz.Qjy(GetNodeList().ToArray());
+      _bounds = LayoutGeometry.GetNodeBounds(GetNodeList().ToArray());
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ namespace W3
     /// </summary>
     internal void Move(double dx, double dy)
     {
-      MDz.fj5(_graph, GetNodes(), dx, dy);
+      LayoutGeometry.MoveNodes(_graph, GetNodes(), dx, dy);
       var oldBounds = _bounds;
       _bounds = new RectD(oldBounds.X + dx, oldBounds.Y + dy, oldBounds.Width, oldBounds.Height);
     }
@@ -207,7 +207,7 @@ namespace W3
       else
       {
         var oldBounds = GetBounds();
-        Move(value.X - SSU.lSp(oldBounds), value.Y - SSU.tSF(oldBounds));
+        Move(value.X - RectangleOps.CenterX(oldBounds), value.Y - RectangleOps.CenterY(oldBounds));
       }
     }
   }

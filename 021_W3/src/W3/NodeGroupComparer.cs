@@ -8,7 +8,7 @@ namespace W3
     {
         private readonly IMapper<Node, int> groupIndices;
 
-        internal NodeGroupComparer(Bgih substructure)
+        internal NodeGroupComparer(SubstructureBase substructure)
         {
             this.groupIndices = CreateGroupIndices(substructure);
         }
@@ -17,18 +17,18 @@ namespace W3
         /// Returns null when there are no groups; Compare then defers to the next comparer in the
         /// chain.
         /// </summary>
-        internal static IMapper<Node, int> CreateGroupIndices(Bgih substructure)
+        internal static IMapper<Node, int> CreateGroupIndices(SubstructureBase substructure)
         {
-            if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.agi6))
+            if (CollectionUtil.IsNullOrEmpty<NodeGroup>(substructure.NodeGroups))
             {
                 return null;
             }
             // Sorts the groups in place by size, largest first, so nodes of the largest group get
             // index 1 and sort first.
-            SortBySizeDescending(substructure.agi6);
+            SortBySizeDescending(substructure.NodeGroups);
             IMapper<Node, int> indices = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             int index = 1;
-            foreach (NodeGroup group in substructure.agi6)
+            foreach (NodeGroup group in substructure.NodeGroups)
             {
                 foreach (Node node in group.GetNodes())
                 {

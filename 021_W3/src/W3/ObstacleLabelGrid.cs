@@ -38,7 +38,7 @@ namespace W3
                     planeObjects.Add(cell);
                 }
             }
-            bool[][] occupied = Sh.yWq<bool>(columnCount, rowCount);
+            bool[][] occupied = ArrayOps.NewJaggedArray<bool>(columnCount, rowCount);
             // The handler only writes into occupied, indexed [column][row]; the layout of the
             // array must match GetOccupiedSpan.
             OverlapSweep.ReportOverlaps<IPlaneObject>(planeObjects, new CellIntersectionHandler(occupied));
@@ -98,14 +98,14 @@ namespace W3
             YList<IPlaneObject> obstacles = new YList<IPlaneObject>();
             foreach (Node node in graph.Nodes)
             {
-                obstacles.Add(new zyvk(node, NodeMarginSupport.GetBoundsWithMargins(graph, node)));
+                obstacles.Add(new NodeBoxObstacle(node, NodeMarginSupport.GetBoundsWithMargins(graph, node)));
                 foreach (NodeLabel nodeLabel in node.Labels)
                 {
                     RectD bounds = nodeLabel.Layout.GetBounds();
                     // Captions with zero width or height are skipped and never mark cells.
                     if (bounds.Height > 0.0 && bounds.Width > 0.0)
                     {
-                        obstacles.Add(new cyvs(bounds, node));
+                        obstacles.Add(new LabelBoxObstacle(bounds, node));
                     }
                 }
             }
@@ -113,14 +113,14 @@ namespace W3
             {
                 foreach (LineSegment segment in GraphPathHelpers.GetPathSegments(edge))
                 {
-                    obstacles.Add(new cyvp(edge, segment));
+                    obstacles.Add(new EdgeSegmentObstacle(edge, segment));
                 }
                 foreach (EdgeLabel edgeLabel in edge.Labels)
                 {
                     RectD labelBounds = edgeLabel.Layout.GetBounds();
                     if (labelBounds.Height > 0.0 && labelBounds.Width > 0.0)
                     {
-                        obstacles.Add(new cyvs(labelBounds, edge));
+                        obstacles.Add(new LabelBoxObstacle(labelBounds, edge));
                     }
                 }
             }
@@ -140,8 +140,8 @@ namespace W3
             {
                 GridPlaneObject firstObject = (GridPlaneObject)first;
                 GridPlaneObject secondObject = (GridPlaneObject)second;
-                bool firstIsCell = firstObject.GetKind() == z7o5.G7om;
-                bool secondIsCell = secondObject.GetKind() == z7o5.G7om;
+                bool firstIsCell = firstObject.GetKind() == GridObjectKind.G7om;
+                bool secondIsCell = secondObject.GetKind() == GridObjectKind.G7om;
                 // Only cell–obstacle pairs count; a pair of two cells or two obstacles changes
                 // nothing.
                 if (firstIsCell != secondIsCell)
@@ -151,9 +151,9 @@ namespace W3
                     // Line segments are tested against the cell rectangle exactly, since a
                     // diagonal segment's box can touch cells the line never crosses; every other
                     // obstacle kind marks the cell as soon as it is reported.
-                    if (obstacle.GetKind() == z7o5.l7oL)
+                    if (obstacle.GetKind() == GridObjectKind.l7oL)
                     {
-                        if (((cyvp)obstacle).PyvF().Intersects(cell.Bounds))
+                        if (((EdgeSegmentObstacle)obstacle).PyvF().Intersects(cell.Bounds))
                         {
                             this.occupied[cell.Gyv4][cell.Myvz] = true;
                             return;
@@ -169,14 +169,14 @@ namespace W3
 
         private abstract class GridPlaneObject : IPlaneObject
         {
-            private readonly z7o5 kind;
+            private readonly GridObjectKind kind;
 
-            internal GridPlaneObject(z7o5 kind)
+            internal GridPlaneObject(GridObjectKind kind)
             {
                 this.kind = kind;
             }
 
-            public z7o5 GetKind()
+            public GridObjectKind GetKind()
             {
                 return this.kind;
             }
@@ -197,7 +197,7 @@ namespace W3
             /// <summary>The cell's row.</summary>
             internal readonly int Myvz;
 
-            internal LabelGridCell(int column, int row, RectD bounds) : base(z7o5.G7om)
+            internal LabelGridCell(int column, int row, RectD bounds) : base(GridObjectKind.G7om)
             {
                 this.Gyv4 = column;
                 this.Myvz = row;
@@ -210,12 +210,12 @@ namespace W3
         }
 
         /// <summary>A node, with its margins, as an obstacle.</summary>
-        private sealed class zyvk : GridPlaneObject
+        private sealed class NodeBoxObstacle : GridPlaneObject
         {
             private readonly Node node;
             private readonly RectD bounds;
 
-            internal zyvk(Node node, RectD bounds) : base(z7o5.Obstacle)
+            internal NodeBoxObstacle(Node node, RectD bounds) : base(GridObjectKind.Obstacle)
             {
                 this.node = node;
                 this.bounds = bounds;
@@ -227,12 +227,12 @@ namespace W3
         }
 
         /// <summary>A node or edge label box as an obstacle, owned by its node or edge.</summary>
-        private sealed class cyvs : GridPlaneObject
+        private sealed class LabelBoxObstacle : GridPlaneObject
         {
             private readonly object owner;
             private readonly RectD bounds;
 
-            internal cyvs(RectD bounds, object owner) : base(z7o5.Obstacle)
+            internal LabelBoxObstacle(RectD bounds, object owner) : base(GridObjectKind.Obstacle)
             {
                 this.bounds = bounds;
                 this.owner = owner;
@@ -244,12 +244,12 @@ namespace W3
         }
 
         /// <summary>A segment of an edge path as an obstacle.</summary>
-        private sealed class cyvp : GridPlaneObject
+        private sealed class EdgeSegmentObstacle : GridPlaneObject
         {
             private readonly Edge edge;
             private readonly LineSegment segment;
 
-            internal cyvp(Edge edge, LineSegment segment) : base(z7o5.l7oL)
+            internal EdgeSegmentObstacle(Edge edge, LineSegment segment) : base(GridObjectKind.l7oL)
             {
                 this.edge = edge;
                 this.segment = segment;

@@ -149,7 +149,7 @@ namespace W3 {
 		/// for all nodes v distances[v] := bfs distance to the closest node u with nodeFilter(u) == true
 		private void ComputeLimitedBfsDistances(LayoutGraph graph, IMapper<Node, int> distances, IMapper<Node, bool> nodeFilter) {
 			IMapper<Node, int> bfsDistances = Mappers.CreateFastNodeMap(graph.Nodes.Count);
-			UXnY.OXn1(graph, graph.Nodes.Where(node => nodeFilter[node]), bfsDistances, TraversalDirection.Undirected, 0);
+			BfsLayerer.OXn1(graph, graph.Nodes.Where(node => nodeFilter[node]), bfsDistances, TraversalDirection.Undirected, 0);
 			foreach (Node node in graph.Nodes) {
 				int bfsDistance = bfsDistances[node];
 				distances[node] = -1;
@@ -680,7 +680,7 @@ namespace W3 {
 		// Whether the node is moved by this run: it is laid out and not held by a fixed group.
 		internal bool qgOm(Node node) => IsLaidOut(node) && !IsInsideFixedGroup(node);
 
-		// The scope mode in the form that the overlap stage (PgEi) takes.
-		internal bg8c zgO3() => Mode == ScopeMode.Neighborhood ? bg8c.Fg8q : Mode == ScopeMode.Partial ? bg8c.ag8h : bg8c.agf5K;
+		// The scope mode in the form that the overlap stage (StableNodeRearrangeStage) takes.
+		internal RearrangeScope zgO3() => Mode == ScopeMode.Neighborhood ? RearrangeScope.Fg8q : Mode == ScopeMode.Partial ? RearrangeScope.ag8h : RearrangeScope.agf5K;
 	}
 }

@@ -132,7 +132,7 @@ namespace W3 {
 
       abortController.Check();
       // run the layout for the subgraph first
-      QgXv subgraphLayouter = CreateSubgraphLayouter();
+      ISubgraphLayouter subgraphLayouter = CreateSubgraphLayouter();
       subgraphLayouter.iNDl(orthogonalGraph);
       removedEdges = subgraphLayouter.nND1();
 
@@ -164,7 +164,7 @@ namespace W3 {
       // CanImproveRoutes is evaluated first, so an abort or an elapsed time limit also skips route
       // improvement when it is enabled.
       if (CanImproveRoutes(graph) && FgW4()) {
-        jgXU routeImprover = new jgXU(orthogonalGraph);
+        ComplexStarRemover routeImprover = new ComplexStarRemover(orthogonalGraph);
         routeImprover.IgXn(regularEdges);
       }
 
@@ -241,7 +241,7 @@ namespace W3 {
       }
     }
 
-    QgXv CreateSubgraphLayouter() {
+    ISubgraphLayouter CreateSubgraphLayouter() {
       switch (lgWf()) {
         case 0:
           return new Pg7D();
@@ -275,7 +275,7 @@ namespace W3 {
       // Switching to 0 also makes the caller skip a second validation.
       MgW0(0);
       // retry with the default subgraph algorithm
-      QgXv slo = CreateSubgraphLayouter();
+      ISubgraphLayouter slo = CreateSubgraphLayouter();
       slo.iNDl(orthogonalGraph);
       removedEdges = slo.nND1();
     }

@@ -5,12 +5,12 @@ namespace W3
 {
     internal class OrthogonalOctilinearLayout : SubstructureLayoutBase
     {
-        private readonly Sau coreLayout;
+        private readonly GraphTransformLayout coreLayout;
         private bool orthogonal;
 
         internal OrthogonalOctilinearLayout()
         {
-            this.coreLayout = new Sau();
+            this.coreLayout = new GraphTransformLayout();
         }
 
         public bool IsOrthogonal()
@@ -30,19 +30,19 @@ namespace W3
         protected internal override void jNDn(LayoutGraph graph)
         {
             PointD before = GetReferencePoint(graph);
-            this.coreLayout.gaj(this.IsOrthogonal() ? J9O.ORTHOGONAL : J9O.OCTILINEAR);
+            this.coreLayout.SetOperation(this.IsOrthogonal() ? GraphTransformOperation.ORTHOGONAL : GraphTransformOperation.OCTILINEAR);
             this.coreLayout.ApplyLayout(graph);
             PointD after = GetReferencePoint(graph);
             if (before.X != after.X || before.Y != after.Y)
             {
-                MDz.fj5(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
+                LayoutGeometry.MoveNodes(graph, graph.Nodes, before.X - after.X, before.Y - after.Y);
             }
         }
 
         private static PointD GetReferencePoint(LayoutGraph graph)
         {
-            RectD bounds = MDz.Qjy(graph.Nodes);
-            return new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
+            RectD bounds = LayoutGeometry.GetNodeBounds(graph.Nodes);
+            return new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
         }
     }
 }

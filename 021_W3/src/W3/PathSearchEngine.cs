@@ -87,7 +87,7 @@ namespace W3
 			this.entranceListeners.Remove(a);
 		}
 
-		private void NotifyEntranceListeners(CellEntrance a, PathSearchContext b, KWGH c)
+		private void NotifyEntranceListeners(CellEntrance a, PathSearchContext b, SemaphoreStatus c)
 		{
 			foreach (CWS4 e in this.GetEntranceListeners())
 			{
@@ -247,13 +247,13 @@ namespace W3
 							current.HeuristicCosts = System.Math.Max(this.CalculateBaseHeuristicCosts(current), this.CalculateExtensionHeuristicCosts(current));
 							this.queue.Add(current, current.Costs + current.HeuristicCosts);
 							current.SetSettled(true);
-							this.NotifyEntranceListeners(current, a, KWGH.eWGb);
+							this.NotifyEntranceListeners(current, a, SemaphoreStatus.eWGb);
 						}
 						while (!this.queue.Empty)
 						{
 							flag3 = false;
 							CellEntrance cellEntrance = this.queue.Pop();
-							this.NotifyEntranceListeners(cellEntrance, a, KWGH.gWGK);
+							this.NotifyEntranceListeners(cellEntrance, a, SemaphoreStatus.gWGK);
 							cellEntrance.SetSettled(false);
 							PartitionCell cell = cellEntrance.Cell;
 							this.CheckDebugStop(a, false);
@@ -776,7 +776,7 @@ namespace W3
 			}
 			else
 			{
-				Sh.SWw(this.enterCosts, 0.0);
+				ArrayOps.SetAll(this.enterCosts, 0.0);
 			}
 			this.CalculateEnterCosts(a, b, array2, array3, c, this.enterCosts, this.maxCosts);
 			for (int j = 0; j < array2.Length; j++)
@@ -820,7 +820,7 @@ namespace W3
 					cellEntrance4.HeuristicCosts = num5;
 					double priority = num4 + num5;
 					this.queue.UpdateCost(cellEntrance4, priority);
-					this.NotifyEntranceListeners(cellEntrance4, c, KWGH.XWGa);
+					this.NotifyEntranceListeners(cellEntrance4, c, SemaphoreStatus.XWGa);
 				}
 				else
 				{
@@ -831,7 +831,7 @@ namespace W3
 					double priority2 = num4 + num6;
 					this.queue.Add(cellEntrance4, priority2);
 					this.RegisterEntrance(cellEntrance4, a);
-					this.NotifyEntranceListeners(cellEntrance4, c, KWGH.eWGb);
+					this.NotifyEntranceListeners(cellEntrance4, c, SemaphoreStatus.eWGb);
 				}
 				// Queued entrances that lie inside the new interval and cost more are taken out of
 				// the queue, because the new entrance is better than they are.
@@ -932,7 +932,7 @@ namespace W3
 			}
 			for (int i = 0; i < this.GetExtensions().Count; i++)
 			{
-				Sh.SWw(this.extensionCosts, 0.0);
+				ArrayOps.SetAll(this.extensionCosts, 0.0);
 				PathSearchExtension pathSearchExtension = this.GetExtensions()[i];
 				pathSearchExtension.CalculateAllCosts(a, b, c, d, this.extensionCosts, h);
 				bool flag = true;

@@ -186,11 +186,11 @@ namespace W3
 				
 				// Two nodes and one edge are pushed together for each work item, so all three
 				// stacks must stay in step for the paired pops below.
-				while (!vu.yR<EmbedderGraphNode>(collAux1))
+				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(collAux1))
 				{
-					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
-					EmbedderGraphNode m2 = vu.HM<EmbedderGraphNode>(collAux1);
-					zaldaNia.Layout.Graph.Edge mainEdge = vu.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
+					EmbedderGraphNode m1 = CollectionOps.RemoveLast<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m2 = CollectionOps.RemoveLast<EmbedderGraphNode>(collAux1);
+					zaldaNia.Layout.Graph.Edge mainEdge = CollectionOps.RemoveLast<zaldaNia.Layout.Graph.Edge>(mainEdges);
 					
 					if (m1.dNSQ() == - 1)
 					{
@@ -319,9 +319,9 @@ namespace W3
 				if (nodes[n].b2Gj() != null)
 					continue;
 				collAux1.Add(nodes[n]);
-				while (!vu.yR<EmbedderGraphNode>(collAux1))
+				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(collAux1))
 				{
-					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(collAux1);
+					EmbedderGraphNode m1 = CollectionOps.RemoveLast<EmbedderGraphNode>(collAux1);
 					foreach (EmbedderEdge ndEdge in m1.U2GH())
 					{
 						ndEdge.G2oe().ONSS().R2Gn(ndEdge);
@@ -367,7 +367,7 @@ namespace W3
 			{
 				// The new edge always points from the lower number to the higher one, so its
 				// direction does not depend on the argument order.
-				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
+				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new WeightedEmbedderEdge(a, b, 1):new WeightedEmbedderEdge(b, a, 1);
 				
 				// Index 0 puts the edge at one end of the node's list and any other index puts it
 				// at the other end, for both a and b.
@@ -954,9 +954,9 @@ namespace W3
 				
 				nodecollAux1.Add(nodes[i]);
 				
-				while (!vu.yR<EmbedderGraphNode>(nodecollAux1))
+				while (!CollectionOps.IsNullOrEmpty<EmbedderGraphNode>(nodecollAux1))
 				{
-					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(nodecollAux1);
+					EmbedderGraphNode m1 = CollectionOps.RemoveLast<EmbedderGraphNode>(nodecollAux1);
 					int sign = traversed[m1.dNSQ()];
 					if (sign < 0)
 						m1.x2od().n2oU();

@@ -151,7 +151,7 @@ namespace W3
 						i++;
 					}
 					//sort with comparator
-					Sh.CW2(nodeBuffer, 0, i, comparer);
+					ArrayOps.StableSortRange(nodeBuffer, 0, i, comparer);
 					//fix orientation ids
 					for (int k = 0; k < i; k++) {
 						SetOrientationId(nodeBuffer[k], k + 1);
@@ -353,7 +353,7 @@ namespace W3
 			internal Node DefaultNode {
 				// The first node in the list, added by the constructor, is always the default.
 				// Later nodes are appended after it.
-				get { return nmw.lmv(Nodes); }
+				get { return SequenceEnds.FirstOrDefault(Nodes); }
 			}
 
 			/// <summary>

@@ -13,8 +13,8 @@ namespace W3
     /// </summary>
     internal sealed class PortCoveringNodeBoxes
     {
-        private G2bG? insets;
-        private IMapper<Node, G2bG.B5Z6>? nodeInsets;
+        private MinDistAroundNodes? insets;
+        private IMapper<Node, MinDistAroundNodes.SideDistances>? nodeInsets;
 
         private static IMapper<Node, bool> CreateGroupNodeMapper(LayoutGraph a)
         {
@@ -40,8 +40,8 @@ namespace W3
             if (IsActive(a))
             {
                 IMapper<Node, bool> isGroupNode = CreateGroupNodeMapper(a);
-                insets = new G2bG(a, b);
-                nodeInsets = zaldaNia.Utils.Mappers.CreateMapper<Node, G2bG.B5Z6>();
+                insets = new MinDistAroundNodes(a, b);
+                nodeInsets = zaldaNia.Utils.Mappers.CreateMapper<Node, MinDistAroundNodes.SideDistances>();
                 foreach (Node node in a.Nodes)
                 {
                     // ignore group nodes
@@ -74,7 +74,7 @@ namespace W3
                         double left = nodeBounds.X - enlargedBounds.X;
                         double right = enlargedBounds.X + enlargedBounds.Width - nodeBounds.X - nodeBounds.Width;
 
-                        G2bG.B5Z6 inset = insets.L2bQ(node, top, bottom, left, right);
+                        MinDistAroundNodes.SideDistances inset = insets.L2bQ(node, top, bottom, left, right);
                         nodeInsets[node] = inset;
                     }
                 }
@@ -93,7 +93,7 @@ namespace W3
             YList<RectD> yList = new YList<RectD>();
             // A missing inset, or an inactive graph, yields just the node's own bounds as the
             // single obstacle.
-            G2bG.B5Z6? inset = nodeInsets?[b];
+            MinDistAroundNodes.SideDistances? inset = nodeInsets?[b];
             if (inset == null || !IsActive(a))
             {
                 yList.Add(b.Layout.Bounds);
@@ -122,12 +122,12 @@ namespace W3
             return yList;
         }
 
-        private static RectD ApplyInset(RectD a, G2bG.B5Z6 b)
+        private static RectD ApplyInset(RectD a, MinDistAroundNodes.SideDistances b)
         {
-            double num = b.f5Z4();
-            double num2 = b.h5sd();
-            double num3 = b.M5s2();
-            double num4 = b.j5s7();
+            double num = b.Top();
+            double num2 = b.Bottom();
+            double num3 = b.Left();
+            double num4 = b.Right();
             // Left and top move the origin, while all four insets shrink the size, undoing the
             // widening done in P2ah.
             return new RectD(a.X + num3, a.Y + num, a.Width - num3 - num4, a.Height - num - num2);

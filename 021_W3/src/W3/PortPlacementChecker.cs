@@ -43,7 +43,7 @@ namespace W3
             // only delay edge if route part segments are permitted
             if (ed.SW5s())
             {
-              UWyj.J5xs[] routeParts = edgeData.qWNy(edge);
+              UWyj.EdgeSegmentItem[] routeParts = edgeData.qWNy(edge);
               // Delay routing of source part?
               if (!b1)
               {
@@ -141,10 +141,10 @@ namespace W3
 
     internal static bool IsOrthogonal(RectD b, PointD p)
     {
-      // A square of side 1.02 around the port point, tested against the node bounds with SSU.yS6.
+      // A square of side 1.02 around the port point, tested against the node bounds with RectangleOps.Overlaps.
       RectD bounds = new RectD(p.X - POINT_TOLERANCE, p.Y - POINT_TOLERANCE, 2 * POINT_TOLERANCE, 2 * POINT_TOLERANCE
       );
-      return SSU.yS6(b, bounds);
+      return RectangleOps.Overlaps(b, bounds);
     }
 
     private EdgePortCandidates getEdgeCandidates(Edge edge, bool isSource)

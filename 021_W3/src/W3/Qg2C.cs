@@ -6,7 +6,7 @@ namespace W3 {
   /// <summary>
   /// Subgraph layouter that sets self-loops and parallel edges aside before running the base layout.
   /// </summary>
-  internal sealed class Qg2C : v2Mg, QgXv {
+  internal sealed class Qg2C : TwoPageBookPlanarizer, ISubgraphLayouter {
     private readonly YList<Edge> removedEdges;
 
     public Qg2C() {
@@ -29,7 +29,7 @@ namespace W3 {
       // Self-loops go first, so the parallel edge check never meets a loop.
       RemoveParallelEdges();
 
-      g2MM = new tgXw(graph.GetGraph(), graph.GetHierarchy());
+      g2MM = new SubtreeNodeOrderer(graph.GetGraph(), graph.GetHierarchy());
       cNit(layout);
 
       foreach (Edge edge in C2Mu.Edges) {

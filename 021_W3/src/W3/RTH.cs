@@ -146,7 +146,7 @@ namespace W3 {
             ArrayList<LaneAssigner.Item> nodeInfos = GenerateSourceTargetLines(sourceNodeInfos);
             // Only childless nodes are snapped; group nodes keep their coordinates, while GenerateLines
             // still receives every node.
-            bTv.YTU(GetChildlessNodes(nodeInfos), policy);
+            FreeNodeSnapper.YTU(GetChildlessNodes(nodeInfos), policy);
             return GenerateLines(policy, nodeInfos);
         }
 
@@ -156,7 +156,7 @@ namespace W3 {
             // runs that have cell descriptors in cellInfo.
             if (isTentative && cellInfo != null) {
                 ArrayList<GridLineConstraint> suggestedPortDir = CreateGridConstraints(grid.Rows.Count, grid.Columns.Count, orientation);
-                vu.jO<IConstraintLayoutNode>(graph, suggestedPortDir);
+                CollectionOps.AddAll<IConstraintLayoutNode>(graph, suggestedPortDir);
             }
 
             var graphManager = new ConstraintLayouter(graph, abortController);

@@ -18,7 +18,7 @@ namespace W3 {
 		}
 		
 		internal static int oXtf(
-		    DXFB[] rects, MutableRectangle finalRect, double aspectRatio, ArrangementAlignment alignment) {
+		    TypedRectangle[] rects, MutableRectangle finalRect, double aspectRatio, ArrangementAlignment alignment) {
             if (aspectRatio <= 0.0) {
                 throw new System.ArgumentException("View ratio needs to be greater than 0");
             }
@@ -28,16 +28,16 @@ namespace W3 {
                 return 0;
             }
 			
-			double minWidth = rects[0].cXF4().Width;
+			double minWidth = rects[0].GetMutableRectangle().Width;
             double maxWidth = minWidth;
-            double minHeight = rects[0].cXF4().Height;
+            double minHeight = rects[0].GetMutableRectangle().Height;
             double maxHeight = minHeight;
             for (int i = 1; i < rects.Length; i++)
 		    {
-                double w = rects[i].cXF4().Width;
+                double w = rects[i].GetMutableRectangle().Width;
                 minWidth = System.Math.Min(minWidth, w);
                 maxWidth = System.Math.Max(maxWidth, w);
-                double h = rects[i].cXF4().Height;
+                double h = rects[i].GetMutableRectangle().Height;
                 minHeight = System.Math.Min(minHeight, h);
                 maxHeight = System.Math.Max(maxHeight, h);
             }
@@ -51,20 +51,20 @@ namespace W3 {
                     gXtB(rects, finalRect, aspectRatio, gridSize);
                 }
                 else {
-                    DXFB[] sorted = new DXFB[rects.Length];
+                    TypedRectangle[] sorted = new TypedRectangle[rects.Length];
                     System.Array.Copy(rects, 0, sorted, 0, rects.Length);
                     // The sort works on a copy so the caller's array order is kept.
-                    Sh.EV<DXFB, DXFB>(sorted, new TypeFirstComparer(typeIndices));
+                    ArrayOps.StableSort<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
                     gXtB(sorted, finalRect, aspectRatio, gridSize);
                 }
                 return gridSize[0];
             }
-            YList<DXFB> list = new YList<DXFB>();
+            YList<TypedRectangle> list = new YList<TypedRectangle>();
             double area = 0.0;
             for (int i = 0; i < rects.Length; i++)
 		    {
                 list.Add(rects[i]);
-                MutableRectangle rect = rects[i].cXF4();
+                MutableRectangle rect = rects[i].GetMutableRectangle();
                 area += rect.Width*rect.Height;
             }
             IMapper<object, int> typeOrder = GetTypeOrderByAverageHeight(rects);
@@ -88,8 +88,8 @@ namespace W3 {
                 totalWidth = totalHeight = rowWidth = 0.0;
                 // Rows here are simple: rectangles are added until the row width would be
                 // exceeded, with at least one rectangle per row.
-                for (ListCell<DXFB> cell = list.FirstCell; cell != null; cell = cell.Next) {
-                    MutableRectangle rect = cell.Info.cXF4();
+                for (ListCell<TypedRectangle> cell = list.FirstCell; cell != null; cell = cell.Next) {
+                    MutableRectangle rect = cell.Info.GetMutableRectangle();
                     if (rowWidth + rect.Width > maxRowWidth && row.Count > 0) {
                         minOverflowWidth = System.Math.Min(rowWidth + rect.Width, minOverflowWidth);
                         totalWidth = System.Math.Max(totalWidth, rowWidth);
@@ -194,13 +194,13 @@ namespace W3 {
             return rows.Count;
 		}   	
 		
-		private static DXFB[] Wrap(MutableRectangle[] rectangles) {
+		private static TypedRectangle[] Wrap(MutableRectangle[] rectangles) {
             if (rectangles == null) {
                 return null;
             }
-            DXFB[] result = new DXFB[rectangles.Length];
+            TypedRectangle[] result = new TypedRectangle[rectangles.Length];
             for (int i = 0; i < result.Length; i++) {
-                result[i] = new DXFB(rectangles[i]);
+                result[i] = new TypedRectangle(rectangles[i]);
 			}
             return result;
 		}
@@ -215,7 +215,7 @@ namespace W3 {
 		
 		
 		internal static int VXtZ(
-		    DXFB[] rects, MutableRectangle finalRect, double width,
+		    TypedRectangle[] rects, MutableRectangle finalRect, double width,
 			double height, bool compact, nXcu mode, ArrangementAlignment alignment, bool groupByType) {
 			if (rects == null || rects.Length < 1)
             {
@@ -228,11 +228,11 @@ namespace W3 {
             double maxWidth = 0.0;
             double maxHeight = 0.0;
             double minWidth = double.MaxValue;
-            DXFB[] sorted = new DXFB[count];
+            TypedRectangle[] sorted = new TypedRectangle[count];
 			
 			for (int i = 0; i < count; i++) {
                 sorted[i] = rects[i];
-                MutableRectangle rect = rects[i].cXF4();
+                MutableRectangle rect = rects[i].GetMutableRectangle();
                 double w = rect.Width;
                 double h = rect.Height;
                 area += w*h;
@@ -243,9 +243,9 @@ namespace W3 {
             IMapper<object, int> typeIndices = GetTypeOrderByCount(sorted);
             bool byType = typeIndices != null && mode == nXcu.sXcR && groupByType;
             if (byType)
-                Sh.EV<DXFB, DXFB>(sorted, new TypeFirstComparer(typeIndices));
+                ArrayOps.StableSort<TypedRectangle, TypedRectangle>(sorted, new TypeFirstComparer(typeIndices));
             else
-                Sh.EV<DXFB, DXFB>(sorted, new HeightFirstComparer(typeIndices));
+                ArrayOps.StableSort<TypedRectangle, TypedRectangle>(sorted, new HeightFirstComparer(typeIndices));
             double[] xs = new double[count];
             double[] ys = new double[count];
             double[] bestXs = new double[count];
@@ -265,7 +265,7 @@ namespace W3 {
                     // A zero row width means the rectangle at next is wider than the given width;
                     // it gets a row of its own so the loop still moves on.
                     if (rowSize[0] == 0.0) {
-                        MutableRectangle rect = sorted[next].cXF4();
+                        MutableRectangle rect = sorted[next].GetMutableRectangle();
                         xs[next] = 0.0;
                         ys[next] = totalHeight;
                         next++;
@@ -293,7 +293,7 @@ namespace W3 {
             else if (mode == nXcu.mXce) {
                 // Sorted by descending height, so only the first rectangle has to be checked to
                 // know whether any is taller than the allowed height.
-                bool tooHigh = sorted[0].cXF4().Height > height;
+                bool tooHigh = sorted[0].GetMutableRectangle().Height > height;
                 if (compact || tooHigh) {
                     double rowWidth = maxWidth;
                     int placedCount = 0;
@@ -303,7 +303,7 @@ namespace W3 {
                         // top; the loop stops after the first one that fits, whose width is also
                         // added to the offset.
                         for (int i = 0; i < count; i++) {
-                            MutableRectangle rect = sorted[i].cXF4();
+                            MutableRectangle rect = sorted[i].GetMutableRectangle();
                             if (rect.Height > height) {
                                 xs[i] = offset;
                                 ys[i] = 0;
@@ -326,7 +326,7 @@ namespace W3 {
                     else {
                         // Subtracting that width again gives the x where the fitting rectangles
                         // start, right after the too-tall ones.
-                        double startX = offset == 0.0 ? 0.0 : offset - sorted[placedCount].cXF4().Width;
+                        double startX = offset == 0.0 ? 0.0 : offset - sorted[placedCount].GetMutableRectangle().Width;
                         int iterations = maxIterations;
                         while (iterations-- > 0) {
                             totalHeight = totalWidth = 0.0;
@@ -389,7 +389,7 @@ namespace W3 {
                             // Same guard as in the fixed-width case: a rectangle wider than the
                             // tried width is put on its own row so that next always grows.
                             if (rowSize[0] == 0.0) {
-                                MutableRectangle rect = sorted[next].cXF4();
+                                MutableRectangle rect = sorted[next].GetMutableRectangle();
                                 xs[next] = 0.0;
                                 ys[next] = totalHeight;
                                 next++;
@@ -444,7 +444,7 @@ namespace W3 {
                     do {
                         // When grouping by type, each row is limited to the type of its first
                         // rectangle.
-                        object type = byType ? sorted[next].RXFC() : null;
+                        object type = byType ? sorted[next].GetRectangleType() : null;
                         next = FXts(rowSize, sorted, xs, ys, rowBounds, 0.0, totalHeight, next, type, alignment);
                         minRowWidth = System.Math.Min(minRowWidth, rowSize[0]);
                         totalWidth = System.Math.Max(totalWidth, rowSize[0]);
@@ -522,7 +522,7 @@ namespace W3 {
             double resultWidth = 0.0;
             double resultHeight = 0.0;
             for (int i = 0; i < count; i++) {
-                MutableRectangle rect = sorted[i].cXF4();
+                MutableRectangle rect = sorted[i].GetMutableRectangle();
                 double rectX = bestXs[i];
                 double rectY = bestYs[i];
                 // Positions are applied only here, so the trial layouts above never change the
@@ -538,7 +538,7 @@ namespace W3 {
 		}
 		
 		internal static int FXts(
-		    double[] rowSize, DXFB[] rects, double[] xs, double[] ys,
+		    double[] rowSize, TypedRectangle[] rects, double[] xs, double[] ys,
 			SizeD bounds, double x, double y,
 			int index, object currentType, ArrangementAlignment alignment) {
             double remaining = bounds.Width;
@@ -553,9 +553,9 @@ namespace W3 {
             double currentY = y;
             // A bounds height of zero means the first rectangle of the row sets the row height;
             // the sort by descending height makes it the tallest one.
-            double rowHeight = bounds.Height == 0.0 ? rects[index].cXF4().Height : bounds.Height;
+            double rowHeight = bounds.Height == 0.0 ? rects[index].GetMutableRectangle().Height : bounds.Height;
             while (index < rects.Length && HasType(rects[index], currentType)) {
-                MutableRectangle rect = rects[index].cXF4();
+                MutableRectangle rect = rects[index].GetMutableRectangle();
                 // A rectangle joins the row only if it fits both the remaining width and the row
                 // height; the first one that does not ends the row, so later, smaller rectangles
                 // are never pulled forward and the sort order is kept.
@@ -563,7 +563,7 @@ namespace W3 {
                     // Stacking starts only when the next rectangle together with this one fits
                     // into the row height; e.g. row height 40 with heights 20 and 15 gives a
                     // column of sub-rows inside this row.
-                    if (index < rects.Length - 1 && rects[(index + 1)].cXF4().Height + rect.Height <= rowHeight) {
+                    if (index < rects.Length - 1 && rects[(index + 1)].GetMutableRectangle().Height + rect.Height <= rowHeight) {
                         // The next rectangle fits below this one, so stack sub-rows within this row.
                         double[] subRowSize = new double[2];
                         int first = index;
@@ -574,7 +574,7 @@ namespace W3 {
                         double stackWidth = subRowSize[0];
                         // Further sub-rows are added below while the next rectangle of the same
                         // type still fits into the rest of the row height.
-                        while (index < rects.Length && HasType(rects[index], currentType) && stackHeight + rects[index].cXF4().Height <= rowHeight) {
+                        while (index < rects.Length && HasType(rects[index], currentType) && stackHeight + rects[index].GetMutableRectangle().Height <= rowHeight) {
                             double subRowY = currentY + stackHeight;
                             if (alignment == ArrangementAlignment.NXqG) {
                                 double freedWidth = 0.0;
@@ -582,14 +582,14 @@ namespace W3 {
                                 // any that sits left of the current x and ends above the new
                                 // sub-row frees its width, so the sub-row can start further left.
                                 for (int j = first - 1; j > start; j--) {
-                                    if (xs[j] < currentX && ys[j] + rects[j].cXF4().Height < subRowY) {
+                                    if (xs[j] < currentX && ys[j] + rects[j].GetMutableRectangle().Height < subRowY) {
                                         currentX = xs[j];
-                                        freedWidth += rects[j].cXF4().Width;
+                                        freedWidth += rects[j].GetMutableRectangle().Width;
                                     }
                                 }
                                 remaining += freedWidth;
                             }
-                            index = FXts(subRowSize, rects, xs, ys, new SizeD(remaining, rects[index].cXF4().Height), currentX, subRowY, index, currentType, alignment);
+                            index = FXts(subRowSize, rects, xs, ys, new SizeD(remaining, rects[index].GetMutableRectangle().Height), currentX, subRowY, index, currentType, alignment);
                             // A sub-row that places nothing ends stacking; without this break the
                             // loop would call again with the same index forever.
                             if (subRowSize[0] == 0.0) {
@@ -647,7 +647,7 @@ namespace W3 {
 		
 		
 		internal static void gXtB(
-		    DXFB[] rects, MutableRectangle finalRect, double aspectRatio, int[] gridSize) {
+		    TypedRectangle[] rects, MutableRectangle finalRect, double aspectRatio, int[] gridSize) {
 			if (rects == null || rects.Length < 1) {
                 if (finalRect != null) {
                     finalRect.SetShape(0, 0, 0, 0);
@@ -658,7 +658,7 @@ namespace W3 {
 			double cellWidth = 0.0;
             double cellHeight = 0.0;
             for (int i = 0; i < rects.Length; i++) {
-                MutableRectangle rect = rects[i].cXF4();
+                MutableRectangle rect = rects[i].GetMutableRectangle();
                 cellWidth = System.Math.Max(cellWidth, rect.Width);
                 cellHeight = System.Math.Max(cellHeight, rect.Height);
             }
@@ -693,10 +693,10 @@ namespace W3 {
             if (cellWidth > cellHeight)
                 for (int i = 0; i < rects.Length; i++)
 		       {
-                    MutableRectangle rect = rects[i].cXF4();
+                    MutableRectangle rect = rects[i].GetMutableRectangle();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
-                    right = System.Math.Max(right, SSU.ySh(rect));
-                    bottom = System.Math.Max(bottom, SSU.TSV(rect));
+                    right = System.Math.Max(right, RectangleOps.MaxX(rect));
+                    bottom = System.Math.Max(bottom, RectangleOps.MaxY(rect));
                     if (++column >= columns) {
                         row++;
                         column = 0;
@@ -705,10 +705,10 @@ namespace W3 {
             else
                 for (int i = 0; i < rects.Length; i++)
                 {
-                    MutableRectangle rect = rects[i].cXF4();
+                    MutableRectangle rect = rects[i].GetMutableRectangle();
                     rect.SetShape(column*cellWidth, row*cellHeight, rect.Width, rect.Height);
-                    right = System.Math.Max(right, SSU.ySh(rect));
-                    bottom = System.Math.Max(bottom, SSU.TSV(rect));
+                    right = System.Math.Max(right, RectangleOps.MaxX(rect));
+                    bottom = System.Math.Max(bottom, RectangleOps.MaxY(rect));
                     if (++row >= rows) {
                         column++;
                         row = 0;
@@ -725,13 +725,13 @@ namespace W3 {
         ///Returns <c>null</c> if there are fewer than two types.
         ///</summary>
         private static IMapper<object, int> GetTypeOrderByCount(
-		    DXFB[] rects) {
+		    TypedRectangle[] rects) {
             // Counts per type are kept as nullable ints so a missing entry tells a new type from
             // one already seen.
             IMapper<object, int?> counts = zaldaNia.Utils.Mappers.CreateMapper<object, int?>();
             List<object> types = new List<object>();
             for (int i = 0; i < rects.Length; i++) {
-                object type = rects[i].RXFC();
+                object type = rects[i].GetRectangleType();
                 int? count = counts[type];
                 if (!count.HasValue) {
                     types.Add(type);
@@ -759,26 +759,26 @@ namespace W3 {
 			return indices;
 		}
 		
-		private static bool HasType(DXFB rect, object currentType) {
+		private static bool HasType(TypedRectangle rect, object currentType) {
 			if (currentType == null)
                 return true;
-            return currentType.Equals(rect.RXFC());
+            return currentType.Equals(rect.GetRectangleType());
 		}
 		
 		
-		private static IMapper<object, int> GetTypeOrderByAverageHeight(DXFB[] rects) {
+		private static IMapper<object, int> GetTypeOrderByAverageHeight(TypedRectangle[] rects) {
             List<object> types = new List<object>();
             IMapper<object, List<MutableRectangle>> rectsByType = zaldaNia.Utils.Mappers.CreateMapper<object, List<MutableRectangle>>();
             for (int i = 0; i < rects.Length; i++)
 		    {
-                object type = rects[i].RXFC();
+                object type = rects[i].GetRectangleType();
                 List<MutableRectangle> typeRects = rectsByType[type];
                 if (typeRects != null) {
-                    typeRects.Add(rects[i].cXF4());
+                    typeRects.Add(rects[i].GetMutableRectangle());
                 }
 				else {
                     types.Add(type);                    
-                    List<MutableRectangle> newRects = new List<MutableRectangle>{rects[i].cXF4()};
+                    List<MutableRectangle> newRects = new List<MutableRectangle>{rects[i].GetMutableRectangle()};
                     rectsByType[type] = newRects;
                 }
             }
@@ -821,16 +821,16 @@ namespace W3 {
             return width;
 		}
 
-        private sealed class HeightFirstComparer : System.Collections.Generic.IComparer<DXFB>
+        private sealed class HeightFirstComparer : System.Collections.Generic.IComparer<TypedRectangle>
         {
             private readonly IMapper<object, int> typeIndices;
             internal HeightFirstComparer(IMapper<object, int> typeIndices)
             {
                 this.typeIndices = typeIndices;
             }
-            public int Compare(DXFB a, DXFB b) {
-                MutableRectangle rectA = a.cXF4();
-                MutableRectangle rectB = b.cXF4();
+            public int Compare(TypedRectangle a, TypedRectangle b) {
+                MutableRectangle rectA = a.GetMutableRectangle();
+                MutableRectangle rectB = b.GetMutableRectangle();
                 // Sizes are compared as whole numbers, so heights differing by less than one count
                 // as equal and fall through to the type and width order.
                 int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
@@ -839,7 +839,7 @@ namespace W3 {
                 }
                 int typeResult = 0;
                 if (typeIndices != null) {
-                    typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.GetRectangleType()], typeIndices[b.GetRectangleType()]);
                 }
                 if (typeResult != 0) {
                     return typeResult;
@@ -848,22 +848,22 @@ namespace W3 {
             }
         }
 
-        private sealed class TypeFirstComparer : System.Collections.Generic.IComparer<DXFB>
+        private sealed class TypeFirstComparer : System.Collections.Generic.IComparer<TypedRectangle>
         {
             private readonly IMapper<object, int> typeIndices;
             internal TypeFirstComparer(IMapper<object, int> typeIndices)
             {
                 this.typeIndices = typeIndices;
             }
-            public int Compare(DXFB a, DXFB b) {
+            public int Compare(TypedRectangle a, TypedRectangle b) {
                 if (typeIndices != null) {
-                    int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.RXFC()], typeIndices[b.RXFC()]);
+                    int typeResult = W3.IEnumerableExtensions.Compare(typeIndices[a.GetRectangleType()], typeIndices[b.GetRectangleType()]);
                     if (typeResult != 0) {
                         return typeResult;
                     }
                 }
-                MutableRectangle rectA = a.cXF4();
-                MutableRectangle rectB = b.cXF4();
+                MutableRectangle rectA = a.GetMutableRectangle();
+                MutableRectangle rectB = b.GetMutableRectangle();
                 int heightResult = W3.IEnumerableExtensions.Compare((int) rectB.Height, (int) rectA.Height);
                 if (heightResult != 0) {
                     return heightResult;

@@ -23,7 +23,7 @@ namespace W3
 
         private int iterationCount;
 
-        private readonly ArrayList<IyWp> nodeShapes;
+        private readonly ArrayList<OrganicGraphNode> nodeShapes;
 
         internal LgxW AgmI;
 
@@ -35,7 +35,7 @@ namespace W3
 
         private bool phaseCompleted;
 
-        private tgLG phase;
+        private LayoutPhase phase;
 
         private cgxQ gridHandler;
 
@@ -93,7 +93,7 @@ namespace W3
         internal RgLJ(LayoutGraph graph, IMapper<Node, PointD> positions, IMapper<Node, SizeD?> sizes, IMapper<Node, RectD?> bounds, IMapper<Node, bool> fixedNodes) : base(graph, positions, fixedNodes) {
             groupBoxes = new ArrayList<GroupBox>();
             groupBoxByOwner = new DefaultingHashMap<Node, GroupBox>();
-            nodeShapes = new ArrayList<IyWp>();
+            nodeShapes = new ArrayList<OrganicGraphNode>();
             progressHistory = new ValueHistory(15);
             alignmentConstraints = new ArrayList<IArrangementConstraint>();
             shapeConstraints = new ArrayList<ShapeArrangementConstraint>();
@@ -456,35 +456,35 @@ namespace W3
         private void UpdatePhase() {
             // The first call only runs Initialize while the phase is None. From the second call
             // on, the fgLi phase begins.
-            if (phase == tgLG.None && iterationCount > 0) {
-                phase = tgLG.fgLi;
+            if (phase == LayoutPhase.None && iterationCount > 0) {
+                phase = LayoutPhase.fgLi;
                 progressHistory.Clear();
                 phaseCompleted = false;
                 return;
             }
             if (phaseCompleted) {
-                if (phase == tgLG.fgLi) {
+                if (phase == LayoutPhase.fgLi) {
                     if (hasSequenceConstraints) {
-                        phase = tgLG.AgLS;
+                        phase = LayoutPhase.AgLS;
                         RaiseTemperatures(simulation.mNTW());
                     } else {
-                        phase = tgLG.EgLD;
+                        phase = LayoutPhase.EgLD;
                         EnterSpacingPhase();
                     }
-                } else if (phase == tgLG.AgLS) {
-                    phase = tgLG.EgLD;
+                } else if (phase == LayoutPhase.AgLS) {
+                    phase = LayoutPhase.EgLD;
                     EnterSpacingPhase();
-                } else if (phase == tgLG.EgLD && spacingIterations > 30) {
-                    phase = tgLG.mgLj;
+                } else if (phase == LayoutPhase.EgLD && spacingIterations > 30) {
+                    phase = LayoutPhase.mgLj;
                 }
                 progressHistory.Clear();
                 phaseCompleted = false;
-            } else if (phase == tgLG.AgLS && orderingIterations > 30 && orderingIterations > 300) {
-                phase = tgLG.EgLD;
+            } else if (phase == LayoutPhase.AgLS && orderingIterations > 30 && orderingIterations > 300) {
+                phase = LayoutPhase.EgLD;
                 EnterSpacingPhase();
                 progressHistory.Clear();
-            } else if (phase == tgLG.EgLD && spacingIterations > 30 && spacingIterations > 60) {
-                phase = tgLG.mgLj;
+            } else if (phase == LayoutPhase.EgLD && spacingIterations > 30 && spacingIterations > 60) {
+                phase = LayoutPhase.mgLj;
                 progressHistory.Clear();
             }
         }
@@ -506,19 +506,19 @@ namespace W3
             progressHistory.Add(simulation.aNTX());
             UpdatePhase();
             UpdateSpacingFactor();
-            if (phase == tgLG.None) {
+            if (phase == LayoutPhase.None) {
                 Initialize();
-            } else if (phase == tgLG.fgLi) {
+            } else if (phase == LayoutPhase.fgLi) {
                 RunIteration();
-            } else if (phase == tgLG.AgLS) {
+            } else if (phase == LayoutPhase.AgLS) {
                 RunIteration();
                 orderingIterations++;
-            } else if (phase == tgLG.EgLD) {
+            } else if (phase == LayoutPhase.EgLD) {
                 RunIteration();
                 spacingIterations++;
-            } else if (phase == tgLG.mgLj) {
+            } else if (phase == LayoutPhase.mgLj) {
                 Finish();
-                phase = tgLG.FgLw;
+                phase = LayoutPhase.FgLw;
             }
             iterationCount++;
             // The simulation is updated after every step, including Initialize and Finish.
@@ -531,13 +531,13 @@ namespace W3
         /// counts as done when at least 97% of the nodes are stable.
         /// </summary>
         private void CheckConvergence() {
-            if (phase == tgLG.fgLi && iterationCount > 200 && GetStableFraction() >= 0.97) {
+            if (phase == LayoutPhase.fgLi && iterationCount > 200 && GetStableFraction() >= 0.97) {
                 MarkPhaseCompleted();
             }
         }
 
         internal void TgL6() {
-            phase = tgLG.mgLj;
+            phase = LayoutPhase.mgLj;
         }
 
         private void Initialize() {
@@ -546,7 +546,7 @@ namespace W3
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
-                IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
+                OrganicGraphNode shape = new OrganicGraphNode(this, wXln, info, info.mydY, movable);
                 shapes.K3x(shape);
                 nodeShapes.K3x(shape);
             }
@@ -578,7 +578,7 @@ namespace W3
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             PrepareGroupBoxes();
             RecordPositions(false, infos);
-            if (phase == tgLG.EgLD) {
+            if (phase == LayoutPhase.EgLD) {
                 ApplyAdditionalConstraints();
             }
             ConstraintLayouter solver = pXl3();
@@ -598,7 +598,7 @@ namespace W3
         /// </summary>
         private void Finish() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            phase = tgLG.mgLj;
+            phase = LayoutPhase.mgLj;
             ShrinkGroupNodes(infos);
             JXlv = true;
             ApplyAdditionalConstraints();
@@ -626,7 +626,7 @@ namespace W3
             if (gridHandler != null) {
                 solver.vXRT(new GridCellFilter(wXln));
             }
-            solver.CXRw(phase == tgLG.mgLj);
+            solver.CXRw(phase == LayoutPhase.mgLj);
             for (int i = 0; i < alignmentConstraints.S3H(); i++) {
                 alignmentConstraints.G39(i).ENDR(solver);
             }
@@ -799,7 +799,7 @@ namespace W3
                 GroupBox box = groupBoxes.G39(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
-                    IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
+                    OrganicGraphNode parentShape = (OrganicGraphNode) cXlM(firstNode).cNwn();
                     if (parentShape != null) {
                         box.uguf().hXum(parentShape);
                         box.PguF().hXum(parentShape);
@@ -822,15 +822,15 @@ namespace W3
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
                     if (box.rguc() != null) {
-                        IyWp ownerShape = (IyWp) cXlM(box.rguc());
+                        OrganicGraphNode ownerShape = (OrganicGraphNode) cXlM(box.rguc());
                         ownerShape.KNwb(false);
                         ownerShape.xXuy(false);
                     }
                 }
-                IyWp shape = (IyWp) box.PguF().cNwn();
+                OrganicGraphNode shape = (OrganicGraphNode) box.PguF().cNwn();
                 if (shape != null) {
                     InsetsD padding = shape.zNwM();
-                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.NodeInfo;
                     info.RydP = box.ugu4 + padding.Left + padding.Right;
                     info.VydO = box.fguz + padding.Top + padding.Bottom;
                     info.AydM = box.jgR7 - padding.Left + info.RydP / 2;
@@ -866,7 +866,7 @@ namespace W3
 
         private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < nodeShapes.S3H(); i++) {
-                if (nodeShapes.G39(i) is IyWp shape) {
+                if (nodeShapes.G39(i) is OrganicGraphNode shape) {
                     shape.NyWf();
                     if (notify) {
                         OrganicLayoutCore.OrganicNodeInfo info = infos[shape.lXlZ().Index];
@@ -890,7 +890,7 @@ namespace W3
         /// </summary>
         protected override void ENDR(ConstraintLayouter solver, IArrangementConstraint constraint) {
             // layer constraints are ignored during the first phases
-            if (phase < tgLG.AgLS && IsLayerConstraint(constraint)) {
+            if (phase < LayoutPhase.AgLS && IsLayerConstraint(constraint)) {
                 return;
             }
             if (constraint.eNwL() != 9) {constraint.ENDR(solver);}
@@ -902,17 +902,17 @@ namespace W3
         /// sizes are not yet enforced in full.
         /// </summary>
         private void UpdateSpacingFactor() {
-            if (phase == tgLG.None) {
+            if (phase == LayoutPhase.None) {
                 spacingFactor = 0;
-            } else if (phase == tgLG.fgLi) {
+            } else if (phase == LayoutPhase.fgLi) {
                 spacingFactor = 0;
-            } else if (phase == tgLG.EgLD) {
+            } else if (phase == LayoutPhase.EgLD) {
               if (spacingIterations <= 30) {
                 spacingFactor = spacingIterations / 30.0;
               } else {
                 spacingFactor = 1.0;
               }
-            } else if (phase == tgLG.mgLj) {
+            } else if (phase == LayoutPhase.mgLj) {
                 spacingFactor = 1;
             }
         }
@@ -922,7 +922,7 @@ namespace W3
             solver.LXRa((Tgmc() || spacingFactor == 0));
             solver.sXRK(spacingFactor);
             solver.rXRq(new SizeAdjuster(this));
-            solver.CXRw(JXlv && phase == tgLG.mgLj);
+            solver.CXRw(JXlv && phase == LayoutPhase.mgLj);
         }
 
         /// <summary>
@@ -931,7 +931,7 @@ namespace W3
         /// </summary>
         internal SizeD Kgm3(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
             if (shape.MNwa() && JXlv && contentBounds.HasValue) {
-                IyWp nodeShape = (IyWp) shape;
+                OrganicGraphNode nodeShape = (OrganicGraphNode) shape;
                 InsetsD padding = shape.zNwM();
                 double innerWidth = width - padding.Left - padding.Right;
                 double innerHeight = height - padding.Top - padding.Bottom;
@@ -980,7 +980,7 @@ namespace W3
         }
 
         /// <summary>
-        /// This measures the current simulated positions with the SyWZ size plus margins. SNDM
+        /// This measures the current simulated positions with the CurrentSize size plus margins. SNDM
         /// measures the solver bounds instead. Shapes for which MNw8 is set are skipped in both.
         /// </summary>
         internal RectD fgml(ArrayList<IConstraintLayoutNode> shapes) {
@@ -989,15 +989,15 @@ namespace W3
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is IyWp shape) {
-                    OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
+                if (shapes.G39(i) is OrganicGraphNode shape) {
+                    OrganicLayoutCore.OrganicNodeInfo info = shape.NodeInfo;
                     if (shape.MNw8()) {
                         continue;
                     }
-                    minX = Math.Min(info.AydM - shape.SyWZ.Width / 2 - shape.qNwG(), minX);
-                    maxX = Math.Max(info.AydM + shape.SyWZ.Width / 2 + shape.HNwo(), maxX);
-                    minY = Math.Min(info.bydx - shape.SyWZ.Height / 2 - shape.FNwi(), minY);
-                    maxY = Math.Max(info.bydx + shape.SyWZ.Height / 2 + shape.ENwQ(), maxY);
+                    minX = Math.Min(info.AydM - shape.CurrentSize.Width / 2 - shape.qNwG(), minX);
+                    maxX = Math.Max(info.AydM + shape.CurrentSize.Width / 2 + shape.HNwo(), maxX);
+                    minY = Math.Min(info.bydx - shape.CurrentSize.Height / 2 - shape.FNwi(), minY);
+                    maxY = Math.Max(info.bydx + shape.CurrentSize.Height / 2 + shape.ENwQ(), maxY);
                 }
             }
             double width = maxX - minX;
@@ -1011,7 +1011,7 @@ namespace W3
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is IyWp shape) {
+                if (shapes.G39(i) is OrganicGraphNode shape) {
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1099,7 +1099,7 @@ namespace W3
             // group with a box is resized only after the box has dropped its FgRy flag.
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
                 RectD content = GetContentBounds(children.ToYList());
-                IyWp shape = (IyWp) cXlM(group);
+                OrganicGraphNode shape = (OrganicGraphNode) cXlM(group);
                 SizeD minimumSize = shape.TNwx();
                 InsetsD padding = shape.zNwM();
                 OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
@@ -1145,9 +1145,9 @@ namespace W3
                 // grown by the padding, and the merge is written back into bounds.
                 if (box != null && box.sgu6 != null) {
                     IRectangle boxBounds = new MutableRectangle(box.sgu6.dy7N.X - padding.Left, box.sgu6.dy7N.Y - padding.Top, box.sgu6.dy7N.Width + padding.Left + padding.Right, box.sgu6.dy7N.Height + padding.Top + padding.Bottom);
-                    SSU.mDu(bounds, boxBounds, bounds);
+                    RectangleOps.SetToUnion(bounds, boxBounds, bounds);
                 }
-                shape.SyWZ = new SizeD(bounds.Width, bounds.Height);
+                shape.CurrentSize = new SizeD(bounds.Width, bounds.Height);
                 info.RydP = bounds.Width;
                 info.VydO = bounds.Height;
                 info.AydM = bounds.X + info.RydP * 0.5;
@@ -1167,7 +1167,7 @@ namespace W3
             if (progressHistory.IsFull() && progressHistory.Average() < 20) {
                 MarkPhaseCompleted();
             }
-            return phase == tgLG.FgLw;
+            return phase == LayoutPhase.FgLw;
         }
 
         public void Ngmx(IOrbitContext model) {
@@ -1291,7 +1291,7 @@ namespace W3
                     // Only nodes with a fixed cell at the top level are registered with the grid
                     // handler. Fixed nodes are skipped.
                     if (grouping == null || grouping.GetParent(info.mydY) == grouping.Root) {
-                        ((LgxW.Uyyh) gridHandler.GetCell(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
+                        ((LgxW.NodeGridCell) gridHandler.GetCell(info.eydn.FgLe, info.eydn.zgLM)).cyyV(info);
                     }
                 }
             }
@@ -1483,20 +1483,20 @@ namespace W3
                 return 11;
             }
         }
-        internal class IyWp : GraphNodeLayoutNodeBase {
+        internal class OrganicGraphNode : GraphNodeLayoutNodeBase {
             private readonly SizeD originalSize;
-            internal SizeD SyWZ;
-            internal OrganicLayoutCore.OrganicNodeInfo vyWs;
+            internal SizeD CurrentSize;
+            internal OrganicLayoutCore.OrganicNodeInfo NodeInfo;
             private readonly YList<PointD> recentPositions;
             private readonly RgLJ algorithm;
             private double lastDirection = double.NaN;
-            internal IyWp(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
+            internal OrganicGraphNode(RgLJ owner, LayoutGraph graph, OrganicLayoutCore.OrganicNodeInfo info, Node node, bool movable) : base(graph, node, movable) {
                 algorithm = owner;
-                vyWs = info;
+                NodeInfo = info;
                 recentPositions = new YList<PointD>();
                 SizeD? size = algorithm.nodeSizes[node];
                 originalSize = size.HasValue ? size.GetValueOrDefault() : new SizeD(0, 0);
-                SyWZ = new SizeD(originalSize.Width, originalSize.Height);
+                CurrentSize = new SizeD(originalSize.Width, originalSize.Height);
                 MXu7 = ComputeMargins(node);
             }
 
@@ -1515,11 +1515,11 @@ namespace W3
             }
 
             public override bool PNwR() {
-                return vyWs.eydn.dgLx;
+                return NodeInfo.eydn.dgLx;
             }
 
             public override bool ONwe() {
-                return vyWs.gydm();
+                return NodeInfo.gydm();
             }
 
             /// <summary>
@@ -1531,14 +1531,14 @@ namespace W3
             public override RectD CNwD() {
                 if (TXu2 == null) {
                     if (!xXlz() || MNwa()) {
-                        TXu2 = new RectD(vyWs.AydM - originalSize.Width / 2, vyWs.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
+                        TXu2 = new RectD(NodeInfo.AydM - originalSize.Width / 2, NodeInfo.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
                     } else {
                         RectD content = algorithm.fgml(tNwv());
                         InsetsD padding = zNwM();
-                        double width = Math.Max(vyWs.RydP, content.Width + padding.Left + padding.Right);
-                        double height = Math.Max(vyWs.VydO, content.Height + padding.Top + padding.Bottom);
+                        double width = Math.Max(NodeInfo.RydP, content.Width + padding.Left + padding.Right);
+                        double height = Math.Max(NodeInfo.VydO, content.Height + padding.Top + padding.Bottom);
                         if (pNwK()) {
-                            TXu2 = new RectD(vyWs.AydM - width / 2, vyWs.bydx - height / 2, width, height);
+                            TXu2 = new RectD(NodeInfo.AydM - width / 2, NodeInfo.bydx - height / 2, width, height);
                         } else {
                             TXu2 = new RectD(content.X - padding.Left, content.Y - padding.Top, width, height);
                         }
@@ -1552,33 +1552,33 @@ namespace W3
             /// movement. Coordinates and sizes pass through IXlx with 10000.
             /// </summary>
             public override void CNwj(RectD bounds) {
-                OrganicLayoutCore.Vector3D movement = vyWs.eydn.ggLP;
+                OrganicLayoutCore.Vector3D movement = NodeInfo.eydn.ggLP;
                 movement.Vyd7 = 0;
                 movement.KydX = 0;
                 if (!xXlz() || MNwa()) {
                     double centerX = bounds.X + bounds.Width / 2;
                     double centerY = bounds.Y + bounds.Height / 2;
                     if (!pNwK() && !MNwa()) {
-                        movement.Vyd7 = centerX - vyWs.AydM;
-                        movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
-                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
+                        movement.Vyd7 = centerX - NodeInfo.AydM;
+                        movement.KydX = centerY - NodeInfo.bydx;
+                        NodeInfo.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        NodeInfo.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 } else {
                     double width = ConstraintCollectingStageBase.IXlx(bounds.Width, 10000.0);
                     double height = ConstraintCollectingStageBase.IXlx(bounds.Height, 10000.0);
                     if (!MNwa()) {
-                        SyWZ = new SizeD(width, height);
-                        vyWs.RydP = width;
-                        vyWs.VydO = height;
+                        CurrentSize = new SizeD(width, height);
+                        NodeInfo.RydP = width;
+                        NodeInfo.VydO = height;
                     }
                     if (!pNwK()) {
                         double centerX = bounds.X + width / 2;
                         double centerY = bounds.Y + height / 2;
-                        movement.Vyd7 = centerX - vyWs.AydM;
-                        movement.KydX = centerY - vyWs.bydx;
-                        vyWs.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
-                        vyWs.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
+                        movement.Vyd7 = centerX - NodeInfo.AydM;
+                        movement.KydX = centerY - NodeInfo.bydx;
+                        NodeInfo.AydM = ConstraintCollectingStageBase.IXlx(centerX, 10000.0);
+                        NodeInfo.bydx = ConstraintCollectingStageBase.IXlx(centerY, 10000.0);
                     }
                 }
             }
@@ -1587,7 +1587,7 @@ namespace W3
             /// Only the last three positions are kept, which is exactly what FyW0 needs.
             /// </summary>
             internal void NyWf() {
-                recentPositions.Add(new PointD(vyWs.AydM, vyWs.bydx));
+                recentPositions.Add(new PointD(NodeInfo.AydM, NodeInfo.bydx));
                 if (recentPositions.Count > 3) {
                     recentPositions.Pop();
                 }
@@ -1596,9 +1596,9 @@ namespace W3
             // adapts the temperature to the direction changes of the last movements
             internal void FyW0() {
                 double minTemperature = 0.1;
-                if (vyWs.eydn.dgLx) {
-                  vyWs.Jydv = 0.0;
-                  vyWs.LydU = 0.0;
+                if (NodeInfo.eydn.dgLx) {
+                  NodeInfo.Jydv = 0.0;
+                  NodeInfo.LydU = 0.0;
                 }
                 if (recentPositions.Count != 3) {
                     return;
@@ -1615,16 +1615,16 @@ namespace W3
                 // A norm of zero means the node stood still, so no adjustment is made. The
                 // direction is still stored.
                 if (!Double.IsNaN(lastDirection) && norm > 0) {
-                    double temperature = vyWs.Hyde;
+                    double temperature = NodeInfo.Hyde;
                     if (direction * lastDirection > 0) {
                         temperature += 0.4 * direction;
                     } else {
                         temperature += 0.2 * direction;
                     }
-                    temperature = Math.Max(minTemperature, Math.Min(temperature, vyWs.Hyde));
-                    vyWs.Jydv += temperature - vyWs.Hyde;
-                    vyWs.LydU += (temperature - vyWs.Hyde) * (temperature - vyWs.Hyde);
-                    vyWs.Hyde = temperature;
+                    temperature = Math.Max(minTemperature, Math.Min(temperature, NodeInfo.Hyde));
+                    NodeInfo.Jydv += temperature - NodeInfo.Hyde;
+                    NodeInfo.LydU += (temperature - NodeInfo.Hyde) * (temperature - NodeInfo.Hyde);
+                    NodeInfo.Hyde = temperature;
                 }
                 lastDirection = direction;
             }
@@ -1710,7 +1710,7 @@ namespace W3
                 solver.jXRg(algorithm.eXle(nodes), orientation);
 
                 // during the ordering phase the nodes are also kept apart by their current distances
-                if (algorithm.phase == tgLG.AgLS) {
+                if (algorithm.phase == LayoutPhase.AgLS) {
                     if (!prepared) {
                         SortByPosition();
                         ComputeDistances();
@@ -1739,11 +1739,11 @@ namespace W3
                 foreach (Node node in nodes) {
                     if (previous != null) {
                         OrganicLayoutCore.OrganicNodeInfo previousInfo = infos[previous.Index];
-                        IyWp previousShape = (IyWp) algorithm.cXlM(previous);
+                        OrganicGraphNode previousShape = (OrganicGraphNode) algorithm.cXlM(previous);
                         double previousMargin = orientation == ConstraintOrientation.Horizontal ? previousShape.HNwo() : previousShape.ENwQ();
                         double previousExtent = (orientation == ConstraintOrientation.Horizontal ? previousInfo.RydP * 0.5 : previousInfo.VydO * 0.5) + previousMargin;
                         OrganicLayoutCore.OrganicNodeInfo info = infos[node.Index];
-                        IyWp shape = (IyWp) algorithm.cXlM(node);
+                        OrganicGraphNode shape = (OrganicGraphNode) algorithm.cXlM(node);
                         double margin = orientation == ConstraintOrientation.Horizontal ? shape.qNwG() : shape.FNwi();
                         double halfSize = orientation == ConstraintOrientation.Horizontal ? info.RydP * 0.5 : info.VydO * 0.5;
                         double extent = margin + halfSize;

@@ -13,7 +13,7 @@ namespace W3
 	{
 		private OrthogonalRepresentation layoutData;
 		private F2By preprocessor;
-		private F2B5 solver;
+		private ICompactionStrategy solver;
 		private readonly LayoutStopwatch timer;
 		private DateTime startTime;
 		private LayoutAbortController abortController;
@@ -46,7 +46,7 @@ namespace W3
 			layoutData = value;
 		}
 
-		public void a2sx(F2B5 value)
+		public void a2sx(ICompactionStrategy value)
 		{
 			solver = value;
 		}
@@ -163,7 +163,7 @@ namespace W3
 				SetPreprocessingTime(g2sH() + (int)timer.ElapsedMilliseconds());
 				timer.Restart();
 			}
-			// When the budget is exhausted, z2Ck replaces the configured solver so that
+			// When the budget is exhausted, TopologicalOrderCompactor replaces the configured solver so that
 			// coordinates still get assigned.
 			if (CanContinue(layoutData.GetGraph()))
 			{
@@ -171,14 +171,14 @@ namespace W3
 			}
 			else
 			{
-				new z2Ck().vNiU(layoutData, horizontal, vertical);
+				new TopologicalOrderCompactor().vNiU(layoutData, horizontal, vertical);
 			}
 			SetSolvingTime(P2s9() + (int)timer.ElapsedMilliseconds());
 			timer.Restart();
 			// Mode 3 turns improvement off.
 			if (y2sr() != 3 && CanContinue(layoutData.GetGraph()))
 			{
-				c2B3 improver = new c2B3();
+				SweepLineCompactor improver = new SweepLineCompactor();
 				if (C2sl() == long.MaxValue)
 				{
 					improver.b2Bo(long.MaxValue);

@@ -367,8 +367,8 @@ namespace W3
             zaldaNia.Layout.Graph.Node[] ends = new zaldaNia.Layout.Graph.Node[2];
             ends[0] = source;
             ends[1] = sink;
-            double[][] dists = Sh.yWq<double>(2, graph.Nodes.Count);
-            zaldaNia.Layout.Graph.Edge[][] preds = Sh.yWq<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
+            double[][] dists = ArrayOps.NewJaggedArray<double>(2, graph.Nodes.Count);
+            zaldaNia.Layout.Graph.Edge[][] preds = ArrayOps.NewJaggedArray<zaldaNia.Layout.Graph.Edge>(2, graph.Nodes.Count);
             SortedPriorityQueue[] queues = new SortedPriorityQueue [2]; queues[0] = new SortedPriorityQueue(graph.Nodes.Count);
             queues[1] = new SortedPriorityQueue(graph.Nodes.Count);
             queues[0].Add(ends[0], 0d);
@@ -819,7 +819,7 @@ namespace W3
             }
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> layerIndex = W3.ArrayMappers.CreateNodeMapper(new int[graph.Nodes.Count]);
             zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> onPath = W3.ArrayMappers.CreateNodeMapper(new bool[graph.Nodes.Count]);
-            zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = UXnY.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(start), 
+            zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>[] layers = BfsLayerer.OXn1(graph, new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(start), 
                     layerIndex, directed ? zaldaNia.Analysis.TraversalDirection.Successor : zaldaNia.Analysis.TraversalDirection.Undirected, 
                     0);
             int endLayer = layerIndex[end];
@@ -883,7 +883,7 @@ namespace W3
         [zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
         {
             double[] costs = new double[graph.Edges.Count];
-            Sh.SWw(costs, 1d);
+            ArrayOps.SetAll(costs, 1d);
             return costs;
     }
     [zaldaNia.Annotations.NotNull]
@@ -970,7 +970,7 @@ namespace W3
       {
         if (defaultValue != 0.0)
         {
-                    Sh.SWw(array, defaultValue);      
+                    ArrayOps.SetAll(array, defaultValue);      
         }
       }
       return array;

@@ -318,8 +318,8 @@ namespace W3
 			// so the centre must be set before the order is taken.
 			if (sketchSequencer != null)
 			{
-				RectD rectD = MDz.Qjy(graph.Nodes);
-				sketchSequencer.SetCenter(new PointD(SSU.lSp(rectD), SSU.tSF(rectD)));
+				RectD rectD = LayoutGeometry.GetNodeBounds(graph.Nodes);
+				sketchSequencer.SetCenter(new PointD(RectangleOps.CenterX(rectD), RectangleOps.CenterY(rectD)));
 			}
 			YList<Node> yList = new YList<Node>(nodeSequencer.GetNodeSequence(graph));
 			SetNodeOrder(yList);
@@ -344,17 +344,17 @@ namespace W3
 
 		internal void ApplyPartitionLayout(INodeSequencer a, double b)
 		{
-			QX83 partitionLayout;
+			CircleBundlingAlgorithm partitionLayout;
 			// Cluster ids from the clustering sequencer are passed on; any other sequencer puts
 			// every node into partition 0.
 			if (a is ClusterNodeSequencer)
 			{
 				ClusterNodeSequencer clusterSequencer = (ClusterNodeSequencer)a;
-				partitionLayout = new QX83(b, clusterSequencer.GetNodeSequence(GetGraph()), clusterSequencer.clusterIds);
+				partitionLayout = new CircleBundlingAlgorithm(b, clusterSequencer.GetNodeSequence(GetGraph()), clusterSequencer.clusterIds);
 			}
 			else
 			{
-				partitionLayout = new QX83(b, a.GetNodeSequence(GetGraph()), Mappers.FromConstant<Node, int>(0));
+				partitionLayout = new CircleBundlingAlgorithm(b, a.GetNodeSequence(GetGraph()), Mappers.FromConstant<Node, int>(0));
 			}
 			partitionLayout.ApplyLayout(GetGraph());
 		}

@@ -302,7 +302,7 @@ namespace W3
             foreach (NodeLabel label in node.Labels)
             {
               IOrientedRectangle labelLayout = label.Layout;
-              radius = System.Math.Max(radius, MaxDistance(center, SSU.RD5(labelLayout)));
+              radius = System.Math.Max(radius, MaxDistance(center, RectangleOps.GetCorners(labelLayout)));
             }
           }
         }
@@ -482,7 +482,7 @@ namespace W3
 
     internal void Restore(LayoutGraph graph)
     {
-      if (vu.yR<StarSubstructure>(_substructures))
+      if (CollectionOps.IsNullOrEmpty<StarSubstructure>(_substructures))
       {
         return;
       }

@@ -77,7 +77,7 @@ namespace W3
             return centerNode;
         }
 
-        internal override void vNDc(Bgih subNodes, LayoutGraph subGraph)
+        internal override void vNDc(SubstructureBase subNodes, LayoutGraph subGraph)
         {
             nodeIndices = subGraph.Context.GetItemData(SgQq);
         }
@@ -187,7 +187,7 @@ namespace W3
             }
 
             var map = Mappers.FromDelegate<Node, int>(new DataGetter<Node, int>(GetIndex), null);
-            var substructures = PgQ6.kgQB(graph, map);
+            var substructures = CircularGroupsSubstructureLayout.kgQB(graph, map);
             if (!mgQv())
             {
                 return substructures;

@@ -546,13 +546,13 @@ namespace W3
 				List<EQJ> oldLeftList = SynthesizedEdgesMapField[oldLeftEdge];
 				if (oldLeftList != null)
 				{
-					vu.jO<EQJ>(list, oldLeftList);
+					CollectionOps.AddAll<EQJ>(list, oldLeftList);
 					SynthesizedEdgesMapField[oldLeftEdge] = null;
 				}
 				List<EQJ> oldRightList = SynthesizedEdgesMapField[oldRightEdge];
 				if (oldRightList != null)
 				{
-					vu.jO<EQJ>(list, oldRightList);
+					CollectionOps.AddAll<EQJ>(list, oldRightList);
 					SynthesizedEdgesMapField[oldRightEdge] = null;
 				}
 				// Both new edges share the same list instance, so a change through one is seen
@@ -585,7 +585,7 @@ namespace W3
 				RectD placement = placementObj.Bounds;
 				// A placement counts if it overlaps the query rectangle or either rectangle
 				// contains the other.
-				if (SSU.yS6(placement, labelRect) || SSU.yDY(placement, labelRect) || SSU.yDY(labelRect, placement))
+				if (RectangleOps.Overlaps(placement, labelRect) || RectangleOps.OverlapsOrTouches(placement, labelRect) || RectangleOps.OverlapsOrTouches(labelRect, placement))
 				{
 					@fixed.Add(placement);
 				}
@@ -619,7 +619,7 @@ namespace W3
 			var labels = this.U2Vl[e];
 			// Edges without labels, or split into fewer than two stubs, keep their current
 			// assignment.
-			if (labels == null || vu.yR<EQJ>(labels) || stubs.Length < 2)
+			if (labels == null || CollectionOps.IsNullOrEmpty<EQJ>(labels) || stubs.Length < 2)
 			{
 				return;
 			}
@@ -653,7 +653,7 @@ namespace W3
 			if (stubs.Length == 2)
 			{
 				this.U2Vl[stubs[0]] = noLabels;
-				vu.jO<EQJ>(end, begin);
+				CollectionOps.AddAll<EQJ>(end, begin);
 				this.U2Vl[stubs[1]] = end;
 			}
 			else
@@ -914,7 +914,7 @@ namespace W3
 					}
 					else
 					{
-						vu.jO<EQJ>(joinedLabels, labels);
+						CollectionOps.AddAll<EQJ>(joinedLabels, labels);
 					}
 				}
 			}

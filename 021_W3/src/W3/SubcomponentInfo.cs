@@ -86,10 +86,10 @@ namespace W3
                     originalLocations[i] = node.Layout.TopLeft;
                     i++;
                 }
-                originalBounds = MDz.Qjy(nodes.ToArray());
+                originalBounds = LayoutGeometry.GetNodeBounds(nodes.ToArray());
                 referenceNode.Layout.SetSize(1d, 1d);
-                double cy = SSU.tSF(originalBounds);
-                referenceNode.Layout.SetCenter(SSU.lSp(originalBounds), cy);
+                double cy = RectangleOps.CenterY(originalBounds);
+                referenceNode.Layout.SetCenter(RectangleOps.CenterX(originalBounds), cy);
             }
         }
 
@@ -293,7 +293,7 @@ namespace W3
             // PlaceLabelCandidates later measure offsets from it.
             referenceNode.Layout.SetLocation(repX, repY);
             representativePosition = new PointD(repX, repY);
-            o7o2 helper = new o7o2();
+            ReferenceNodeLabelHelper helper = new ReferenceNodeLabelHelper();
             helper.w7og(toplevelGraph, referenceNode, contentBounds);
         }
 
@@ -308,7 +308,7 @@ namespace W3
             // representative node and move it to the new position obtained 
             // after the segmented port node layout.
             layoutReferenceNode.Layout.TopLeft = representativePosition.Value;
-            labelCandidates = new o7o2().w7og(toplevelGraph, layoutReferenceNode, contentBounds.Value);
+            labelCandidates = new ReferenceNodeLabelHelper().w7og(toplevelGraph, layoutReferenceNode, contentBounds.Value);
             contentBounds = null;
         }
 
@@ -489,7 +489,7 @@ namespace W3
                 affectedNodes.AddAll(outgoingNodes);
             }
 
-            MDz.fj5(graph, affectedNodes, x, y);
+            LayoutGeometry.MoveNodes(graph, affectedNodes, x, y);
         }
 
         public void RemoveLabelCandidates(LayoutGraph toplevelGraph)

@@ -1329,7 +1329,7 @@ namespace W3
             for (int i = 0; i < connectors.Length; i++)
             {
                 SideConnector connector = connectors[i]!;
-                if (!vu.yR(connector.GetConnections()))
+                if (!CollectionOps.IsNullOrEmpty(connector.GetConnections()))
                 {
                     Myk<SubcomponentStage.GroupKey, YList<Edge>?> groups = new Myk<SubcomponentStage.GroupKey, YList<Edge>?>();
                     List<SubcomponentStage.GroupKey> keys = new List<SubcomponentStage.GroupKey>();
@@ -1389,7 +1389,7 @@ namespace W3
         /// </summary>
         private void RestoreGroupedEdges(LayoutGraph graph, List<YList<Edge>?>? mergedEdges)
         {
-            if (mergedEdges != null && !vu.yR(mergedEdges))
+            if (mergedEdges != null && !CollectionOps.IsNullOrEmpty(mergedEdges))
             {
                 for (int i = 0; i < mergedEdges.Count; i++)
                 {
@@ -1460,7 +1460,7 @@ namespace W3
             for (int i = 0; i < labels.Length; i++)
             {
                 IOrientedRectangle labelLayout = labels[i].Layout;
-                offsets[i] = new EQJ(SSU.tDX(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
+                offsets[i] = new EQJ(RectangleOps.Translated(labelLayout, -(layout.X + layout.Width * 0.5), -(layout.Y + layout.Height * 0.5)),
                     labels[i], null);
             }
 
@@ -1596,16 +1596,16 @@ namespace W3
             List<ComponentConnectingEdge> connections = new List<ComponentConnectingEdge>();
             if (outgoing != null)
             {
-                vu.jO(connections, outgoing);
+                CollectionOps.AddAll(connections, outgoing);
             }
 
             if (incoming != null)
             {
-                vu.jO(connections, incoming);
+                CollectionOps.AddAll(connections, incoming);
             }
 
             SideConnector?[] connectors = new SideConnector[4];
-            if (!vu.yR(connections))
+            if (!CollectionOps.IsNullOrEmpty(connections))
             {
                 connectors[0] = new SideConnector(graph.CreateNode()!, Direction.Up);
                 connectors[1] = new SideConnector(graph.CreateNode()!, Direction.Right);
@@ -1640,7 +1640,7 @@ namespace W3
                 }
 
                 DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>? sharedInfos = null;
-                if (!vu.yR(groupLists))
+                if (!CollectionOps.IsNullOrEmpty(groupLists))
                 {
                     sharedInfos = new DefaultingHashMap<ComponentConnectingEdge, SubcomponentStage.PortInfo?>();
                     foreach (List<ComponentConnectingEdge>? group in groupLists)
@@ -2249,7 +2249,7 @@ namespace W3
                 }
             }
 
-            if (vu.yR(descriptors))
+            if (CollectionOps.IsNullOrEmpty(descriptors))
             {
                 return null;
             }
@@ -2739,7 +2739,7 @@ namespace W3
             }
 
             NodeLayout anchorLayout = anchor.Layout;
-            RectD bounds = MDz.Qjy(nodes.ToArray());
+            RectD bounds = LayoutGeometry.GetNodeBounds(nodes.ToArray());
             return !this.Overlaps(anchorLayout, bounds);
         }
 
@@ -2753,7 +2753,7 @@ namespace W3
             bool vertical = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
                             d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
             double layoutMin = vertical ? layout.Y : layout.X, layoutMax = vertical ? layout.Y + layout.Height : layout.X + layout.Width, boundsMin = vertical ? bounds.Y : bounds.X,
-                boundsMax = vertical ? SSU.TSV(bounds) : SSU.ySh(bounds);
+                boundsMax = vertical ? RectangleOps.MaxY(bounds) : RectangleOps.MaxX(bounds);
             return IntervalsOverlap(layoutMin, layoutMax, boundsMin, boundsMax);
         }
 
@@ -2799,22 +2799,22 @@ namespace W3
             if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Left;
-                actualBefore = SSU.lSp(bounds) < anchor.Layout.CenterX;
+                actualBefore = RectangleOps.CenterX(bounds) < anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Right;
-                actualBefore = SSU.lSp(bounds) > anchor.Layout.CenterX;
+                actualBefore = RectangleOps.CenterX(bounds) > anchor.Layout.CenterX;
             }
             else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Bottom;
-                actualBefore = SSU.tSF(bounds) > anchor.Layout.CenterY;
+                actualBefore = RectangleOps.CenterY(bounds) > anchor.Layout.CenterY;
             }
             else
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Top;
-                actualBefore = SSU.tSF(bounds) < anchor.Layout.CenterY;
+                actualBefore = RectangleOps.CenterY(bounds) < anchor.Layout.CenterY;
             }
 
             if (expectedBefore != actualBefore)
@@ -2827,13 +2827,13 @@ namespace W3
             {
                 bool onLeft = subcomponent.GetExternalPorts() == PortSides.Left;
                 gapStart = onLeft ? bounds.X : anchor.Layout.X + anchor.Layout.Width;
-                gapEnd = onLeft ? anchor.Layout.X : SSU.ySh(bounds);
+                gapEnd = onLeft ? anchor.Layout.X : RectangleOps.MaxX(bounds);
             }
             else
             {
                 bool onTop = subcomponent.GetExternalPorts() == PortSides.Top;
                 gapStart = onTop ? bounds.Y : anchor.Layout.Y + anchor.Layout.Height;
-                gapEnd = onTop ? anchor.Layout.Y : SSU.TSV(bounds);
+                gapEnd = onTop ? anchor.Layout.Y : RectangleOps.MaxY(bounds);
             }
 
             double layerCenter;
@@ -2961,7 +2961,7 @@ namespace W3
 
         private bool IsBeforeBounds(bool horizontal, RectD bounds, Node node)
         {
-            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? SSU.lSp(bounds) : SSU.tSF(bounds);
+            double nodeCenter = horizontal ? node.Layout.CenterX : node.Layout.CenterY, boundsCenter = horizontal ? RectangleOps.CenterX(bounds) : RectangleOps.CenterY(bounds);
             return this.Precedes(nodeCenter, boundsCenter);
         }
 
@@ -3070,7 +3070,7 @@ namespace W3
                 }
             }
 
-            d7k1 integrator = new d7k1(graph, this);
+            NodePortSideRestriction integrator = new NodePortSideRestriction(graph, this);
             foreach (Node anchor in anchors)
             {
                 SubcomponentInfo?[]? components = componentsByAnchor[anchor];

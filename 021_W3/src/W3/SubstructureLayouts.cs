@@ -8,12 +8,12 @@ using zaldaNia.Layout.Circular;
 using zaldaNia.Geometry;
 namespace W3
 {
-	    internal class agrs:SubstructureLayoutBase
+	    internal class SingleCycleSubstructureLayout:SubstructureLayoutBase
 	    {
 	        private readonly SingleCycleLayout circularLayout;
 	        private double minNodeDistance;
 	        private Node chainCircleStart;
-	        internal agrs()
+	        internal SingleCycleSubstructureLayout()
 	        {
 	            circularLayout = new SingleCycleLayout();
 	            // Component arrangement is turned off so the pattern keeps its position in the
@@ -101,7 +101,7 @@ namespace W3
 	    /// <summary>
 	    /// Creates a Hamiltonian cycle where the nodes to be layouted are part of a linear subtree.
 	    /// </summary>
-	    internal class igoy : Bgih
+	    internal class igoy : SubstructureBase
 	        {
 
 	            private Node linearSubtreeOccupationCandidate;
@@ -130,12 +130,12 @@ namespace W3
 	            protected override HashSet<Node> aNDK()
 	            {
 	                HashSet<Node> bucket = base.aNDK();
-	                // The first edge in agSg links the cycle to the rest of the graph. Its
+	                // The first edge in OutgoingEdges links the cycle to the rest of the graph. Its
 	                // endpoint inside the bucket becomes the cycle candidate and the other
 	                // endpoint the subtree candidate.
-	                if (agSg != null) /* Found, so init the two nodes */
+	                if (OutgoingEdges != null) /* Found, so init the two nodes */
 	                {
-	                    Edge edge = agSg.First;
+	                    Edge edge = OutgoingEdges.First;
 	                    if (bucket.Contains(edge.Source))
 	                    {
 	                        cycleBalloonOccupationCandidate = edge.Source;
@@ -152,7 +152,7 @@ namespace W3
 
 	            protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	            {
-	                // The offset is set only when agSg was non-null during layout. Without it
+	                // The offset is set only when OutgoingEdges was non-null during layout. Without it
 	                // there is nothing to align.
 	                if (circleOffset == null)
 	                    return;
@@ -169,21 +169,21 @@ namespace W3
 	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
 
 	                /* update node of pattern */
-	                pgiy interval = new pgiy();
+	                CenteredSubstructureLayout interval = new CenteredSubstructureLayout();
 	                interval.pgim(angleTarget);
 	                interval.xgi3(targetCenter);
 	                interval.VgSR(this);
 	            }
 
-	            private class CycleLayout : agrs
+	            private class CycleLayout : SingleCycleSubstructureLayout
 	            {
 	                private readonly igoy owner;
 
-	                internal override void uNDt(Bgih a, LayoutGraph b, LayoutGraph c)
+	                internal override void uNDt(SubstructureBase a, LayoutGraph b, LayoutGraph c)
 	                {
 	                    base.uNDt(a, b, c);
 
-	                    if (owner.agSg != null)
+	                    if (owner.OutgoingEdges != null)
 	                    {
 	                        // The offset is captured right after the base layout, while the
 	                        // candidate's position is still relative to that layout.
@@ -201,7 +201,7 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph for star as a cycle.
 	    /// </summary>
-	    internal class StarCycleSubstructure : Bgih
+	    internal class StarCycleSubstructure : SubstructureBase
 	    {
 	        private readonly double minNodeDistance;
 
@@ -217,7 +217,7 @@ namespace W3
 	        {
 	            // The first member with degree above 1 is taken as the center. If every member has
 	            // degree 1 or less, null is returned and no start node is set.
-	            foreach (Node node in mgiZ)
+	            foreach (Node node in Nodes)
 	            {
 	                if (node.Degree > 1)
 	                {
@@ -229,7 +229,7 @@ namespace W3
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            agrs patternCycle = new agrs();
+	            SingleCycleSubstructureLayout patternCycle = new SingleCycleSubstructureLayout();
 
 	            patternCycle.igrC(minNodeDistance);
 	            patternCycle.vgSQ(SubstructureLayoutBase.bgSu(this));
@@ -242,7 +242,7 @@ namespace W3
 	    /// <summary>
 	    /// Layout subgraph as a chain.
 	    /// </summary>
-	    internal class ChainSubstructure : Bgih
+	    internal class ChainSubstructure : SubstructureBase
 	        {
 	            private readonly double minNodeDistance;
 
@@ -263,7 +263,7 @@ namespace W3
 	            [System.Runtime.CompilerServices.SpecialName]
 	            protected override RectD nNDb()
 	            {
-	                RectD vBounds = MDz.Qjy(mgiZ.ToArray());
+	                RectD vBounds = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
 	                return new RectD(vBounds.X, vBounds.Y, vBounds.Width, vBounds.Height);
 	            }
 
@@ -274,12 +274,12 @@ namespace W3
 
 	            protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	            {
-	                if (agSg == null)
+	                if (OutgoingEdges == null)
 	                    return;
 
-	                RectD vBounds = MDz.Qjy(mgiZ.ToArray());
-	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.First), vBounds);
-	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(agSg.Last), vBounds);
+	                RectD vBounds = LayoutGeometry.GetNodeBounds(Nodes.ToArray());
+	                SizeD firstSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(OutgoingEdges.First), vBounds);
+	                SizeD lastSize = CalcOverlappingArea(GraphPathHelpers.GetFirstSegment(OutgoingEdges.Last), vBounds);
 	                SubstructureMirror adjustOperation = new SubstructureMirror();
 	                // If the first and last segments together cover more than the bounds' width,
 	                // an adjustment runs with false. The height check below uses true. Both
@@ -316,7 +316,7 @@ namespace W3
 	            }
 	        }
 
-	    internal abstract class Agoe : Bgih
+	    internal abstract class Agoe : SubstructureBase
 	    {
 	        internal OrganicLayout TgoP;
 
@@ -333,24 +333,24 @@ namespace W3
 	            return TgoP;
 	        }
 
-	        protected abstract ngor MNDT();
+	        protected abstract CompactDiskSubstructureLayout MNDT();
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            ngor cecl = MNDT();
+	            CompactDiskSubstructureLayout cecl = MNDT();
 	            cecl.vgoD(true);
 	            return cecl;
 	        }
 	    }
 
-	    internal class ngor : SubstructureLayoutBase
+	    internal class CompactDiskSubstructureLayout : SubstructureLayoutBase
 	    {
 	        private readonly CompactDiskLayout compactDiskLayout;
 
 	        private bool overrideNodeMargins;
 	        private bool diskOption;
 
-	        public ngor()
+	        public CompactDiskSubstructureLayout()
 	        {
 	            compactDiskLayout = new CompactDiskLayout();
 	        }
@@ -464,7 +464,7 @@ namespace W3
 	        public override void OND9(LayoutGraphHider layoutGraphHider)
 	        {
 	            //remember edgelength before small edge is removed and restored
-	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, mgiZ, false);
+	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, Nodes, false);
 
 	            base.OND9(layoutGraphHider);
 
@@ -473,14 +473,14 @@ namespace W3
 	                double edgeDistance = Math.Max(
 	                    OrganicSubstructureHelpers.VgSL(qgrr),
 	                    averageDistance);
-	                // The helper edge length spans the QgSm value of MgS2 plus the distance on
+	                // The helper edge length spans the QgSm value of RepresentativeNode plus the distance on
 	                // both sides. Example: QgSm 40 and edgeDistance 15 give 70, and each handle
 	                // edge then gets max(15, 70 * 0.33) = 23.1.
-	                double length = OrganicSubstructureHelpers.QgSm(MgS2) + (2 * edgeDistance);
+	                double length = OrganicSubstructureHelpers.QgSm(RepresentativeNode) + (2 * edgeDistance);
 	                edgeLengths[helperEdge] = length;
 	                if (adjustableHandles)
 	                {
-	                    foreach (Edge edge in MgS2.Edges)
+	                    foreach (Edge edge in RepresentativeNode.Edges)
 	                    {
 	                        // The 0.33 factor keeps handle edges at roughly a third of the helper
 	                        // edge, but never shorter than edgeDistance.
@@ -509,11 +509,11 @@ namespace W3
 	        {
 	            foreach (AdjacentEdgeGroup group in groups)
 	            {
-	                // Groups whose key equals Bgih.CgiI are left unrouted.
-	                if (!Bgih.CgiI.Equals(group.igGN()))
+	                // Groups whose key equals SubstructureBase.CgiI are left unrouted.
+	                if (!SubstructureBase.CgiI.Equals(group.igGN()))
 	                {
-	                    RectD bounds = MDz.Qjy(group.XgGE());
-	                    PointD p2 = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
+	                    RectD bounds = LayoutGeometry.GetNodeBounds(group.XgGE());
+	                    PointD p2 = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
 	                    MutableVector2D v =
 	                        new MutableVector2D(group.OgGm().Layout.Center, p2);
 	                    v.Normalize();
@@ -551,7 +551,7 @@ namespace W3
 	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);
 
 	            /* update node of pattern */
-	            pgiy interval = new pgiy();
+	            CenteredSubstructureLayout interval = new CenteredSubstructureLayout();
 	            interval.pgim(angle);
 	            interval.xgi3(targetCenter);
 	            interval.VgSR(this);
@@ -570,7 +570,7 @@ namespace W3
 	            }
 	        }
 
-	        internal void AddNodeMapping(Bgih subgraphManager, LayoutGraph layoutGraph, NodeDataKey<int> dataKey)
+	        internal void AddNodeMapping(SubstructureBase subgraphManager, LayoutGraph layoutGraph, NodeDataKey<int> dataKey)
 	        {
 	            IMapper<Node, int> iMapper = OrganicSubstructureHelpers.egSY(subgraphManager);
 	            if (iMapper != null)
@@ -583,14 +583,14 @@ namespace W3
 	        {
 	            private readonly ugoa owner;
 
-	            internal override void uNDt(Bgih subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
+	            internal override void uNDt(SubstructureBase subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
 	            {
 	                base.uNDt(subgraphManager, layoutGraph, hiddenGraph);
 	                // The helper edge is created only after the base setup has run.
 	                owner.InsertHelperEdge(layoutGraph, SgQq);
 	            }
 
-	            internal override void vNDc(Bgih subgraphManager, LayoutGraph layoutGraph)
+	            internal override void vNDc(SubstructureBase subgraphManager, LayoutGraph layoutGraph)
 	            {
 	                // The mapping must be in place before base.vNDc runs.
 	                owner.AddNodeMapping(subgraphManager, layoutGraph, SgQq);
@@ -603,17 +603,17 @@ namespace W3
 	            }
 	        }
 
-	        private class DefaultLayout : PgQ6
+	        private class DefaultLayout : CircularGroupsSubstructureLayout
 	        {
 	            private readonly ugoa owner;
 
-	            internal override void uNDt(Bgih subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
+	            internal override void uNDt(SubstructureBase subgraphManager, LayoutGraph layoutGraph, LayoutGraph hiddenGraph)
 	            {
 	                base.uNDt(subgraphManager, layoutGraph, hiddenGraph);
 	                owner.InsertHelperEdge(layoutGraph, ngi7);
 	            }
 
-	            internal override void vNDc(Bgih subgraphManager, LayoutGraph layoutGraph)
+	            internal override void vNDc(SubstructureBase subgraphManager, LayoutGraph layoutGraph)
 	            {
 	                // The mapping must be in place before base.vNDc runs, matching the
 	                // circular-directed variant.
@@ -649,16 +649,16 @@ namespace W3
 	        }
 	    }
 
-	    internal class MgoB : SubstructureManager
+	    internal class CycleManager : SubstructureManager
 	    {
-	        internal MgoB(OrganicLayout layoutFactory, IMapper<Node, Bgih> nodeCellMap)
+	        internal CycleManager(OrganicLayout layoutFactory, IMapper<Node, SubstructureBase> nodeCellMap)
 	            : base(layoutFactory, nodeCellMap)
 	        {
 	            // The minimum bucket size is taken from the layout's cycle substructure size.
 	            minimumSize = layoutFactory.CycleSubstructureSize;
 	        }
 
-	        internal override List<Bgih> CreateSubstructureParameters(LayoutGraph layoutGraph)
+	        internal override List<SubstructureBase> CreateSubstructureParameters(LayoutGraph layoutGraph)
 	        {
 	            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
 	            LayoutGraphHider hider = new LayoutGraphHider(layoutGraph);
@@ -676,7 +676,7 @@ namespace W3
 	                }
 	            }
 
-	            List<Bgih> bucket = new List<Bgih>();
+	            List<SubstructureBase> bucket = new List<SubstructureBase>();
 
 	            YList<Edge>[] edgesWithEqualEndpoints = W3.GraphConnectivity.FindBiconnectedComponents(layoutGraph, null, null);
 	            // The arrays are sized by the node count at this point. Hidden nodes still occupy

@@ -23,7 +23,7 @@ namespace W3 {
     /// <summary>
     /// DataProvider key for edges that caches the additional edge paths that depend on the node positions
     /// </summary>
-    public static readonly EdgeDataKey<YList<INXF>> RXDd = bXdP.wXdB;
+    public static readonly EdgeDataKey<YList<OffsetEdgePath>> RXDd = bXdP.wXdB;
     /// <summary>
     /// the minimum edge length that is remained throughout the layout process
     /// </summary>
@@ -45,7 +45,7 @@ namespace W3 {
 
     private IMapper<Node, YList<object>> occupationRectangles;
 
-    private IMapper<Edge, YList<INXF>> dependentEdgePaths;
+    private IMapper<Edge, YList<OffsetEdgePath>> dependentEdgePaths;
 
     private readonly sbyte movablePlanesIndex = (sbyte)0;
 
@@ -61,7 +61,7 @@ namespace W3 {
       layoutGraph = graph;
       nodeKinds = graph.Context.GetItemData<int>(DXS4);
       occupationRectangles = graph.Context.GetItemData<YList<object>>(JXSz);
-      dependentEdgePaths = graph.Context.GetItemData<YList<INXF>>(RXDd);
+      dependentEdgePaths = graph.Context.GetItemData<YList<OffsetEdgePath>>(RXDd);
 
       // The minimum distance is kept at 1 or more before any plane is built, and edgeDistance is
       // also clamped to 1 or more.
@@ -179,7 +179,7 @@ namespace W3 {
         // The offset is always middle minus the first end point. After an accepted move the first
         // end point becomes the old midpoint, which is where the subtree now is. After a rejected
         // move the subtree is restored and the first end point stays the same.
-        MDz.fj5(layoutGraph, subtree, middle.X - source.X, middle.Y - source.Y);
+        LayoutGeometry.MoveNodes(layoutGraph, subtree, middle.X - source.X, middle.Y - source.Y);
         if (IsValidPlacement(edge, areas)) {
           segment = new LineSegment(GetMidPoint(segment), segment.SecondEndPoint);
         } else {
@@ -205,7 +205,7 @@ namespace W3 {
             plane.SetWorkingPath(new BoundedPlaneItem<RectD>(workingBounds, workingBounds));
             plane.SetOriginalBounds(bounds);
             plane.SetMovable(modifiable);
-            if (SSU.yS6(workingBounds, affectedRect)) {
+            if (RectangleOps.Overlaps(workingBounds, affectedRect)) {
               result[movablePlanesIndex].Add(plane);
               result[allPlanesIndex].Add(plane);
             }
@@ -214,10 +214,10 @@ namespace W3 {
             plane.SetWorkingPath(new BoundedPlaneItem<RectD>(bounds, bounds));
             plane.SetOriginalBounds(bounds);
             plane.SetMovable(false);
-            if (SSU.yS6(bounds, affectedRect)) {
+            if (RectangleOps.Overlaps(bounds, affectedRect)) {
               result[allPlanesIndex].Add(plane);
             }
-          } else if (SSU.yS6(plane.Bounds, affectedRect)) {
+          } else if (RectangleOps.Overlaps(plane.Bounds, affectedRect)) {
             result[allPlanesIndex].Add(plane);
           }
         } else if (plane.IsOccupation()) {
@@ -231,13 +231,13 @@ namespace W3 {
             var temp = new RectD(node.Layout.CenterX + relativeBounds.X, node.Layout.CenterY + relativeBounds.Y, relativeBounds.Width, relativeBounds.Height);
             plane.SetWorkingPath(new BoundedPlaneItem<RectD>(temp, temp));
             plane.SetMovable(employ);
-            if (SSU.yS6(temp, affectedRect)) {
+            if (RectangleOps.Overlaps(temp, affectedRect)) {
               if (employ) {
                 result[movablePlanesIndex].Add(plane);
               }
               result[allPlanesIndex].Add(plane);
             }
-          } else if (SSU.yS6(plane.Bounds, affectedRect)) {
+          } else if (RectangleOps.Overlaps(plane.Bounds, affectedRect)) {
             result[allPlanesIndex].Add(plane);
           }
         } else {
@@ -250,11 +250,11 @@ namespace W3 {
             LineSegment workingPath = plane.HasDependentPath() ? plane.GetDependentPath().GetPath(layoutGraph) : GetSegment(edge);
             plane.SetWorkingPath(workingPath);
             plane.SetMovable(employ);
-            if (SSU.yS6(workingPath.Bounds, affectedRect)) {
+            if (RectangleOps.Overlaps(workingPath.Bounds, affectedRect)) {
               if (employ) result[movablePlanesIndex].Add(plane);
               result[allPlanesIndex].Add(plane);
             }
-          } else if (SSU.yS6(plane.Bounds, affectedRect)) {
+          } else if (RectangleOps.Overlaps(plane.Bounds, affectedRect)) {
             result[allPlanesIndex].Add(plane);
           }
         }
@@ -342,7 +342,7 @@ namespace W3 {
       return Math.Max(node.Layout.Width, node.Layout.Height) * 0.5;
     }
 
-    private YList<INXF> GetDependentPaths(Edge edge) {
+    private YList<OffsetEdgePath> GetDependentPaths(Edge edge) {
       if (dependentEdgePaths == null) return null;
       return dependentEdgePaths[edge];
     }
@@ -350,9 +350,9 @@ namespace W3 {
     private bool IsValidPlacement(Edge edge, YList<Plane>[] areas) {
       // Both the port-to-port distance and every dependent path must keep the minimum edge length.
       if (PointD.Distance(edge.SourcePortLocation, edge.TargetPortLocation) < QXSF() /*MinimumEdgeLength*/) return false;
-      YList<INXF> paths = GetDependentPaths(edge);
+      YList<OffsetEdgePath> paths = GetDependentPaths(edge);
       if (paths != null) {
-        foreach (INXF path in paths) {
+        foreach (OffsetEdgePath path in paths) {
           if (path.GetPath(layoutGraph).Length() < QXSF()) return false;
         }
       }
@@ -367,7 +367,7 @@ namespace W3 {
       RectD aRect = a.Bounds;
       RectD bRect = b.Bounds;
       // Cheap rectangle test first. The finer tests below only run when the bounds intersect.
-      if (!SSU.yS6(aRect, bRect)) return false;
+      if (!RectangleOps.Overlaps(aRect, bRect)) return false;
       // Two location-modifiable nodes conflict as soon as their rectangles intersect.
       if (IsLocationModifiable(nodeA) && IsLocationModifiable(nodeB)) return true;
       else if (IsCenterFixed(nodeA) && IsCenterFixed(nodeB)) {
@@ -400,7 +400,7 @@ namespace W3 {
     }
 
     internal bool NodeTouchesSegment(Node node, LineSegment segment) {
-      if (!SSU.yS6(node.Layout.Bounds, segment.Bounds)) return false;
+      if (!RectangleOps.Overlaps(node.Layout.Bounds, segment.Bounds)) return false;
       var distance = 0d;
       // The edge must stay edgeDistance clear of the node's circle: half the longer side for fixed
       // centers, half the diagonal otherwise.
@@ -426,7 +426,7 @@ namespace W3 {
       var occupiedRect = occupationPlane.Bounds;
       // The test uses the node's unenlarged original bounds, not its working rectangle, which may
       // have been enlarged by the minimum distance.
-      if (!SSU.yS6(nodePlane.GetOriginalBounds().Value, occupiedRect)) return false;
+      if (!RectangleOps.Overlaps(nodePlane.GetOriginalBounds().Value, occupiedRect)) return false;
       if (IsLocationModifiable(node)) return true;
       else {
         // The occupied rectangle is approximated by a circle with half its diagonal as radius,
@@ -557,7 +557,7 @@ namespace W3 {
       foreach (Plane plane in areas[allPlanesIndex]) {
         if (plane.IsMovable()) {
           candidatePlanes.Add(plane);
-        } else if (SSU.yS6(plane.Bounds, area)) {
+        } else if (RectangleOps.Overlaps(plane.Bounds, area)) {
           candidatePlanes.Add(plane);
         }
       }
@@ -608,9 +608,9 @@ namespace W3 {
 
       foreach (Edge edge in layoutGraph.Edges) {
         planes.Add(new Plane(edge, number++, GetSegment(edge), PlacementItemKind.mGc));
-        YList<INXF> paths = GetDependentPaths(edge);
+        YList<OffsetEdgePath> paths = GetDependentPaths(edge);
         if (paths != null && paths.tRP != 0) {
-          foreach (INXF path in paths) {
+          foreach (OffsetEdgePath path in paths) {
             LineSegment segment = path.GetPath(layoutGraph);
             // Each dependent path gets a plane of its own for the same edge.
             planes.Add(new Plane(edge, number++, segment, PlacementItemKind.mGc, path));
@@ -659,7 +659,7 @@ namespace W3 {
     }
 
     public void rXSp(Node startNode, IMapper<Node, int> levelMap) {
-      UXnY.OXn1(layoutGraph, new YList<Node>(startNode), levelMap, TraversalDirection.Undirected, 0);
+      BfsLayerer.OXn1(layoutGraph, new YList<Node>(startNode), levelMap, TraversalDirection.Undirected, 0);
     }
 
     /// <summary>
@@ -674,7 +674,7 @@ namespace W3 {
     internal sealed class Plane : IPlaneObject {
       private readonly PlacementItemKind kind;
       internal readonly int number;
-      private readonly INXF dependentPath;
+      private readonly OffsetEdgePath dependentPath;
       private bool movable;
       private RectD? originalBounds;
       private readonly object item;
@@ -701,7 +701,7 @@ namespace W3 {
         kind = flags;
       }
 
-      public Plane(object item, int nr, IPlaneObject path, PlacementItemKind flags, INXF dependPath) {
+      public Plane(object item, int nr, IPlaneObject path, PlacementItemKind flags, OffsetEdgePath dependPath) {
         SetOriginalBounds(default(RectD?));
         this.dependentPath = null;
         number = nr;
@@ -717,7 +717,7 @@ namespace W3 {
         return this.GetDependentPath() != null;
       }
 
-      public INXF GetDependentPath() {
+      public OffsetEdgePath GetDependentPath() {
         return this.dependentPath;
       }
 
@@ -848,7 +848,7 @@ namespace W3 {
       public void OnOverlap(object a, object b) {
         Plane first = (Plane)a;
         Plane second = (Plane)b;
-        if (!SSU.yS6(first.Bounds, second.Bounds)) return;
+        if (!RectangleOps.Overlaps(first.Bounds, second.Bounds)) return;
         PlanePair pair = new PlanePair(first, second);
         if (first.IsOccupation() || second.IsOccupation()) {
           if (first.IsOccupation() && second.IsOccupation()) {
@@ -935,12 +935,12 @@ namespace W3 {
       }
     }
 
-    internal sealed class INXF {
+    internal sealed class OffsetEdgePath {
       private readonly Edge edge;
       private readonly PointD sourceOffset;
       private readonly PointD targetOffset;
 
-      internal INXF(Edge iEdge, PointD loc1, PointD loc2) {
+      internal OffsetEdgePath(Edge iEdge, PointD loc1, PointD loc2) {
         edge = iEdge;
         sourceOffset = loc1;
         targetOffset = loc2;

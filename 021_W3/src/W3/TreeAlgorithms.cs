@@ -420,14 +420,14 @@ namespace W3 {
          */
         private static YList<Node> GetLongestPath(LayoutGraph tree) {
             //the farthest node from an arbitrary node is one end of the path
-            YList<Node>[] layers = UXnY.OXn1(tree, new YList<Node>(tree.Nodes.First), null, TraversalDirection.Undirected, 0);
+            YList<Node>[] layers = BfsLayerer.OXn1(tree, new YList<Node>(tree.Nodes.First), null, TraversalDirection.Undirected, 0);
             // The last layer of a breadth-first search holds the nodes farthest from the start. In
             // a tree, one of them is an end of a longest path.
             Node start = layers[layers.Length - 1].First;
             //the farthest node from this end is the other end of the path
-            YList<Node>[] layersFromStart = UXnY.OXn1(tree, new YList<Node>(start), null, TraversalDirection.Undirected, 0);
+            YList<Node>[] layersFromStart = BfsLayerer.OXn1(tree, new YList<Node>(start), null, TraversalDirection.Undirected, 0);
             Node end = layersFromStart[layersFromStart.Length - 1].First;
-            return MXtr.oXtS(MXtr.jXto(tree, start, end, false));
+            return GraphPathSearch.PathNodes(GraphPathSearch.FindTreePath(tree, start, end, false));
         }
 
         /**
@@ -489,7 +489,7 @@ namespace W3 {
             int[] degs = new int[tree.Nodes.Count];
             // degs serves as the subtree size array of ComputeWeightsRecursive; every entry is
             // written before it is read.
-            Sh.RWj(degs, -1); //-1 is the filler!
+            ArrayOps.Fill(degs, -1); //-1 is the filler!
             // This reverses edges of the graph in place. They must be reversed back before
             // returning, otherwise the caller's graph stays modified.
             YList<Edge> normalDirEdges = GetTreeEdges(tree, start);
@@ -636,7 +636,7 @@ namespace W3 {
             // ranks numbers the path from the first node up to the root, from 1 upward. The root
             // gets the highest rank, and 0 means not yet visited.
             int[] ranks = new int[tree.Nodes.Count];
-            Node node = nmw.lmv<Node>(nodeList);
+            Node node = SequenceEnds.FirstOrDefault<Node>(nodeList);
             // If the first node is the root, the root is the answer and no climbing is needed.
             if ((object)node == (object)root) {
                 return root;
@@ -649,7 +649,7 @@ namespace W3 {
             }
             ranks[node.Index] = rank;
 
-            Node ancestor = GetParent(nmw.lmv<Node>(nodeList), directedFromRoot);
+            Node ancestor = GetParent(SequenceEnds.FirstOrDefault<Node>(nodeList), directedFromRoot);
             // The search stops early once the ancestor is the root, since nothing can lie above
             // it.
             for (int i = 1; (object)ancestor != (object)root && i < nodeList.Count; i++) {

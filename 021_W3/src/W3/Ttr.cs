@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 
 namespace W3
 {
-    internal class Ttr : R9S
+    internal class Ttr : SubtreePlacerStrategy
     {
 
         private zaldaNia.Layout.Tree.ISubtreePlacer subtreePlacer;
@@ -29,7 +29,7 @@ namespace W3
         /// Lays out the node and its direct children as a one-level temporary graph to measure how
         /// much room the node needs.
         /// </summary>
-        public override void oNof(Node node, kku parent, kku direct_predecessor, kku[] children, Utc layoutAttributes)
+        public override void oNof(Node node, ExtentTable parent, ExtentTable direct_predecessor, ExtentTable[] children, Utc layoutAttributes)
         {
             LayoutGraph g = new LayoutGraph();
 
@@ -64,7 +64,7 @@ namespace W3
                                                        SingleLayerSubtreePlacerRoutingStyle.Orthogonal, 20, 20, 20, 20, 0.1, 0);
             layouter.ApplyLayout(g);
 
-            var gBounds = layoutAttributes.MultiINode(MDz.Wjm(g, false, false, false));
+            var gBounds = layoutAttributes.MultiINode(LayoutGeometry.GetGraphBounds(g, false, false, false));
             var parentBorderWidth = layoutAttributes.GetNormalizedHeight(node);
             // Both sides are capped one below the parent's border width, then truncated to whole
             // units; a 130.7 tall layout under width 100 gives 99.

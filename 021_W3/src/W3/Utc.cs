@@ -8,7 +8,7 @@ using zaldaNia.Utils;
 namespace W3 {
 	/// <summary>
 	/// Holds per-node grid data for one tree layout pass; the constructor fills postorder numbers
-	/// and size multiples, so every node has a Ctc entry before any getter runs.
+	/// and size multiples, so every node has a TreeNodeData entry before any getter runs.
 	/// </summary>
 	internal class Utc {
 		/// <summary>************************* CONSTRUCTION ****************************</summary>
@@ -17,9 +17,9 @@ namespace W3 {
 			this.root = TreeAlgorithms.GetRoot(graph); 
 			this.subtreeRootMap = subtreeRootMap;
 			this.tLayout = tLayout;
-			// Node data is created lazily by GetCtcNData, so getters never see a null Ctc, though
+			// Node data is created lazily by GetCtcNData, so getters never see a null TreeNodeData, though
 			// its array fields stay null until set.
-			this.nData = graph.CreateNodeDataMap<Ctc>();
+			this.nData = graph.CreateNodeDataMap<TreeNodeData>();
 			this.merge = graph.Context.GetItemData(TreeLayout.OutEdgeComparisonDataKey);
       // Runs before DetermineWNGMinMax; both only read the graph, but wng must exist for
       // GetNormalizedHeight.
@@ -46,10 +46,10 @@ namespace W3 {
 		}
 
 
-		private Ctc GetCtcNData(Node node) {
-			Ctc n = nData[node];
+		private TreeNodeData GetCtcNData(Node node) {
+			TreeNodeData n = nData[node];
 			if (n == null) {
-				n = new Ctc();
+				n = new TreeNodeData();
 				nData[node] = n;
 			}
 			return n;
@@ -144,12 +144,12 @@ namespace W3 {
       return new SizeD(width, height);
     }
 
-    internal void GetALOnNodes(Node[] nodes, kku[] knorksArray , kku[] orandoljonitesArray) {
+    internal void GetALOnNodes(Node[] nodes, ExtentTable[] knorksArray , ExtentTable[] orandoljonitesArray) {
       //     If nodes are described by n_1, n_2, ..., n_k, then the function
       //      fills the arrays: L(n_1), L(n_2), ..., L(n_k), A(n_1), A(n_2), ..., A(n_k).
       var i = 0;
       foreach (Node node in nodes) {
-        Ctc ctc = GetCtcNData(node);
+        TreeNodeData ctc = GetCtcNData(node);
         orandoljonitesArray[i] = ctc.L;
         knorksArray[i] = ctc.A;
         i++;
@@ -160,35 +160,35 @@ namespace W3 {
     /// A cell holding int.MaxValue counts as unset; unset cells return maxHNG + 1 so they compare
     /// greater than any valid grid height.
     /// </summary>
-    internal int LH(Node node, int h, kku L) {
+    internal int LH(Node node, int h, ExtentTable L) {
       //      if L is null, the L array of node is used.
       //      Returns L_h if it is set.
       if (L != null) {
-        if (L.dke(h) != int.MaxValue) {
-          return L.dke(h);
+        if (L.Get(h) != int.MaxValue) {
+          return L.Get(h);
         }
         return maxHNG + 1; //in the case that L[h] isnt set: return something greater than NG.H(T)
       }
-      kku l = Leftwards(node);
-      if (l.dke(h) != int.MaxValue) {
-        return l.dke(h);
+      ExtentTable l = Leftwards(node);
+      if (l.Get(h) != int.MaxValue) {
+        return l.Get(h);
       }
       return maxHNG + 1;
     }
 
-    internal int AH(Node node, int h, kku A) {
+    internal int AH(Node node, int h, ExtentTable A) {
       //if A is null, the A array of node is used.
       //Returns A_h if it is set.
       if (A != null) {
-        if (A.dke(h) != int.MaxValue) {
-          return A.dke(h);
+        if (A.Get(h) != int.MaxValue) {
+          return A.Get(h);
         }
         // Unset A cells return maxWNG + 1, one past any valid width.
         return maxWNG + 1;
       }
-      kku L = GetCtcNData(node).A;
-      if (L.dke(h) != int.MaxValue) {
-        return L.dke(h);
+      ExtentTable L = GetCtcNData(node).A;
+      if (L.Get(h) != int.MaxValue) {
+        return L.Get(h);
       }
       return maxWNG + 1;
     }
@@ -204,28 +204,28 @@ namespace W3 {
       return maxWNG;
     }
 
-    internal kku Leftwards(Node node) {
+    internal ExtentTable Leftwards(Node node) {
       return GetCtcNData(node).L;
     }
 
-    internal void SetL(Node node, kku L) {
+    internal void SetL(Node node, ExtentTable L) {
       GetCtcNData(node).L = L;
     }
 
-    internal kku GetA(Node node) {
+    internal ExtentTable GetA(Node node) {
       return GetCtcNData(node).A;
     }
 
-    internal void SetA(Node node, kku A) {
+    internal void SetA(Node node, ExtentTable A) {
       GetCtcNData(node).A = A;
     }
 
-    internal kku[] GetAL(Node node) {
+    internal ExtentTable[] GetAL(Node node) {
       //gets the arrays corresponding to node
       return GetCtcNData(node).knorksArray;
     }
 
-    internal void SetAL(Node node, kku[] knorkses) {
+    internal void SetAL(Node node, ExtentTable[] knorkses) {
       //sets the arrays for node
       GetCtcNData(node).knorksArray = knorkses;
     }
@@ -244,7 +244,7 @@ namespace W3 {
 
 		internal void SetOptimalHeight(int n, int h, Node node) {
 			//sets height(n,h) for node
-			Ctc ncMn = GetCtcNData(node);
+			TreeNodeData ncMn = GetCtcNData(node);
 			int[] opH = ncMn.opH;
 			if (opH == null) {
 				// Both optimal arrays have maxHNG slots, so h and w must be below node count plus
@@ -262,7 +262,7 @@ namespace W3 {
 
 		internal void SetOptimalWidth(int n, int w, Node node) {
 			//sets width(n,w) for node
-			Ctc ncMn = GetCtcNData(node);
+			TreeNodeData ncMn = GetCtcNData(node);
 			int[] opW = ncMn.opW;
 			if (opW == null) {
 				// This array is sized by maxHNG, not maxWNG; both hold the same value here.
@@ -274,7 +274,7 @@ namespace W3 {
 
 		internal void SetSubtreeMapping(int h, IMapper<Node, int> mapping, Node node) {
 			//sets the subtree mapping for h for node
-			Ctc ctcNd = GetCtcNData(node);
+			TreeNodeData ctcNd = GetCtcNData(node);
 			IMapper<Node, int>[] smp = ctcNd.submapping;
 			if ( smp == null) {
 				smp = new IMapper<Node, int>[maxHNG];
@@ -299,11 +299,11 @@ namespace W3 {
 		/// this throws.
 		/// </summary>
 		internal int GetMaximalHeight(Node node) {
-      kku ctc = GetCtcNData(node).A;
+      ExtentTable ctc = GetCtcNData(node).A;
       //return the first set cell of the array
-      for (int i = 0; i < ctc.pkM(); i++) {
-        if (ctc.dke(i) != int.MaxValue) {
-          return ctc.dke(i);
+      for (int i = 0; i < ctc.Count(); i++) {
+        if (ctc.Get(i) != int.MaxValue) {
+          return ctc.Get(i);
         }
       }
       return 0;
@@ -312,9 +312,9 @@ namespace W3 {
 		internal int GetMaximalWidth(Node node) {
       var ctc = GetCtcNData(node).L;
       //return the first set cell of the array
-      for (int i = 0; i < ctc.pkM(); i++) {
-        if (ctc.dke(i) != int.MaxValue) {
-          return ctc.dke(i);
+      for (int i = 0; i < ctc.Count(); i++) {
+        if (ctc.Get(i) != int.MaxValue) {
+          return ctc.Get(i);
         }
       }
       return 0;
@@ -364,14 +364,14 @@ namespace W3 {
     /// One record per node, created on first access and released together with the map in
     /// Destructor.
     /// </summary>
-    internal class Ctc {
+    internal class TreeNodeData {
       //management of nodewise data like sizes, mappings and grid graphs
       internal int[] opW; // Node.height x (H(T) + 1)
       internal int[] opH; // Node.width  x (W(T) + 1)
       internal int wng;
-      internal kku A;
-      internal kku L;
-      internal kku[] knorksArray;// all arrays for a node
+      internal ExtentTable A;
+      internal ExtentTable L;
+      internal ExtentTable[] knorksArray;// all arrays for a node
       internal IMapper<Node, int>[] submapping;
       internal SizeD multiI;
       internal SizeD? alternativeNodeSize;
@@ -383,8 +383,8 @@ namespace W3 {
 
 		internal readonly IMapper<Node, Comparison<Edge>> merge;
 		private readonly LayoutGraph graph;
-    private readonly IMapper<Node, Ctc> nData;
-    // stores the contents described in Ctc, e.g. A, L, multiI etc.
+    private readonly IMapper<Node, TreeNodeData> nData;
+    // stores the contents described in TreeNodeData, e.g. A, L, multiI etc.
     private readonly IMapper<Node, bool> subtreeRootMap;
     private readonly Node root;
     private int maxWNG; //length of SI array (widthCount, heightCount)

@@ -15,17 +15,17 @@ namespace W3
 
     public override Cell CreateCell(int column, int row)
     {
-      return new LgxW.Uyyh(column, row, routingData.QNJz(), routingData.rNTd(), routingData.mNTW());
+      return new LgxW.NodeGridCell(column, row, routingData.QNJz(), routingData.rNTd(), routingData.mNTW());
     }
 
     public override Separator CreateRowSeparator(int index)
     {
-      return new LgxW.Yyyq(index, router.AgmI.LgxE(index));
+      return new LgxW.GridLineSeparator(index, router.AgmI.LgxE(index));
     }
 
     public override Separator CreateColumnSeparator(int index)
     {
-      return new LgxW.Yyyq(index, router.AgmI.TgxA(index));
+      return new LgxW.GridLineSeparator(index, router.AgmI.TgxA(index));
     }
 
     public void Rgxi()
@@ -104,7 +104,7 @@ namespace W3
             OrganicLayoutCore.OrganicNodeInfo rowEnd = grid.TgxA(i2 + 1);
             if ((rowStart.AydM <= waypoint.AydM) && (waypoint.AydM <= rowEnd.AydM))
             {
-              ((LgxW.Uyyh)GetCell(i, i2)).cyyV(waypoint);
+              ((LgxW.NodeGridCell)GetCell(i, i2)).cyyV(waypoint);
               waypoint.eydn.FgLe = i;
               waypoint.eydn.zgLM = i2;
               return true;
@@ -115,19 +115,19 @@ namespace W3
       return false;
     }
 
-    internal void Pgxw(ArrayList<RgLJ.IyWp> points)
+    internal void Pgxw(ArrayList<RgLJ.OrganicGraphNode> points)
     {
       int columnCount = RowCount;
       int rowCount = GetColumnCount();
-      RgLJ.IyWp[] rowLower = new RgLJ.IyWp[rowCount + 1];
-      RgLJ.IyWp[] rowUpper = new RgLJ.IyWp[rowCount + 1];
-      RgLJ.IyWp[] columnLower = new RgLJ.IyWp[columnCount + 1];
-      RgLJ.IyWp[] columnUpper = new RgLJ.IyWp[columnCount + 1];
+      RgLJ.OrganicGraphNode[] rowLower = new RgLJ.OrganicGraphNode[rowCount + 1];
+      RgLJ.OrganicGraphNode[] rowUpper = new RgLJ.OrganicGraphNode[rowCount + 1];
+      RgLJ.OrganicGraphNode[] columnLower = new RgLJ.OrganicGraphNode[columnCount + 1];
+      RgLJ.OrganicGraphNode[] columnUpper = new RgLJ.OrganicGraphNode[columnCount + 1];
       for (int i = 0; i < points.S3H(); i++)
       {
-        RgLJ.IyWp point = points.G39(i);
+        RgLJ.OrganicGraphNode point = points.G39(i);
 
-        OrganicLayoutCore.OrganicNodeInfo node = point.vyWs;
+        OrganicLayoutCore.OrganicNodeInfo node = point.NodeInfo;
         if (!(node.RydS) && !(node.eydn.dgLx))
         {
           int dummyX = node.eydn.FgLe;
@@ -139,24 +139,24 @@ namespace W3
             // A waypoint in cell row r marks the upper side of boundary r+1 and the lower side of
             // boundary r, which is why the arrays hold count+1 slots. For example, row 1 writes
             // rowUpper[2] and rowLower[1].
-            var upperRowNode = rowUpper[dummyY + 1] != null ? rowUpper[dummyY + 1].vyWs : null;
+            var upperRowNode = rowUpper[dummyY + 1] != null ? rowUpper[dummyY + 1].NodeInfo : null;
             // Extents are compared, not centers: AydM 10 with RydP 4 gives an upper edge of 12 and
             // a lower edge of 8.
             if (upperRowNode == null || upperRowNode.AydM + upperRowNode.RydP * 0.5 < node.AydM + node.RydP * 0.5)
             {
               rowUpper[dummyY + 1] = point;
             }
-            var lowerRowNode = rowLower[dummyY] != null ? rowLower[dummyY].vyWs : null;
+            var lowerRowNode = rowLower[dummyY] != null ? rowLower[dummyY].NodeInfo : null;
             if (lowerRowNode == null || lowerRowNode.AydM - lowerRowNode.RydP * 0.5 > node.AydM - node.RydP * 0.5)
             {
               rowLower[dummyY] = point;
             }
-            var upperColumnNode = columnUpper[dummyX + 1] != null ? columnUpper[dummyX + 1].vyWs : null;
+            var upperColumnNode = columnUpper[dummyX + 1] != null ? columnUpper[dummyX + 1].NodeInfo : null;
             if (upperColumnNode == null || upperColumnNode.bydx + upperColumnNode.VydO * 0.5 < node.bydx + node.VydO * 0.5)
             {
               columnUpper[dummyX + 1] = point;
             }
-            var lowerColumnNode = columnLower[dummyX] != null ? columnLower[dummyX].vyWs : null;
+            var lowerColumnNode = columnLower[dummyX] != null ? columnLower[dummyX].NodeInfo : null;
             if (lowerColumnNode == null || lowerColumnNode.bydx - lowerColumnNode.VydO * 0.5 > node.bydx - node.VydO * 0.5)
             {
               columnLower[dummyX] = point;
@@ -171,7 +171,7 @@ namespace W3
       {
         // The same waypoint can be the extreme of both a row and a column, or of both sides of one
         // boundary. The set keeps it from being added to portCandidates twice.
-        var processed = new System.Collections.Generic.HashSet<RgLJ.IyWp>();
+        var processed = new System.Collections.Generic.HashSet<RgLJ.OrganicGraphNode>();
         for (int i = 0; i < columnCount + 1; i++)
         {
           var column = rowSeparators[i];
@@ -191,7 +191,7 @@ namespace W3
       }
     }
 
-    private void AddBoundaryWaypoint(RgLJ.IyWp point, System.Collections.Generic.HashSet<RgLJ.IyWp> processed)
+    private void AddBoundaryWaypoint(RgLJ.OrganicGraphNode point, System.Collections.Generic.HashSet<RgLJ.OrganicGraphNode> processed)
     {
       if (point != null && !processed.Contains(point))
       {
@@ -204,26 +204,26 @@ namespace W3
     /// Null slots are skipped, so each entry is checked against the previous non-null one. Edges
     /// that only touch pass, because the test uses a strict less-than.
     /// </summary>
-    private bool IsMonotonic(RgLJ.IyWp[] waypoints, bool isColumn)
+    private bool IsMonotonic(RgLJ.OrganicGraphNode[] waypoints, bool isColumn)
     {
-      RgLJ.IyWp lastNode = null;
+      RgLJ.OrganicGraphNode lastNode = null;
       for (int i = 0; i < waypoints.Length; i++)
       {
-        RgLJ.IyWp node = waypoints[i];
+        RgLJ.OrganicGraphNode node = waypoints[i];
         if (lastNode != null && node != null)
         {
-          var currentY = node.vyWs.AydM;
-          var lastY = lastNode.vyWs.AydM;
+          var currentY = node.NodeInfo.AydM;
+          var lastY = lastNode.NodeInfo.AydM;
           // When the flag is true only the vertical extents (AydM, RydP) are compared; otherwise
           // only the horizontal ones (bydx, VydO).
-          if (isColumn && currentY - node.vyWs.RydP / 2.0 < lastY + lastNode.vyWs.RydP / 2.0)
+          if (isColumn && currentY - node.NodeInfo.RydP / 2.0 < lastY + lastNode.NodeInfo.RydP / 2.0)
           {
             return false;
           }
-          var currentX = node.vyWs.bydx;
-          var lastX = lastNode.vyWs.bydx;
+          var currentX = node.NodeInfo.bydx;
+          var lastX = lastNode.NodeInfo.bydx;
 
-          if (!isColumn && currentX - node.vyWs.VydO / 2.0 < lastX + lastNode.vyWs.VydO / 2.0)
+          if (!isColumn && currentX - node.NodeInfo.VydO / 2.0 < lastX + lastNode.NodeInfo.VydO / 2.0)
           {
             return false;
           }

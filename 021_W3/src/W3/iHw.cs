@@ -11,22 +11,22 @@ using zaldaNia.Utils;
 
 namespace W3 {
 	internal class iHw {
-		internal class X5AN {
+		internal class PathAdjacency {
 			internal bool l5Am;
 			internal bool m5AA;
 			internal bool F5AE;
 
-			internal X5AN()
+			internal PathAdjacency()
 				: this(false, false, false) {
 			}
 
-			internal X5AN(bool l, bool t, bool r) {
+			internal PathAdjacency(bool l, bool t, bool r) {
 				this.l5Am = l;
 				this.m5AA = t;
 				this.F5AE = r;
 			}
 
-			internal virtual void b5AL(X5AN e) {
+			internal virtual void b5AL(PathAdjacency e) {
 				if (e != null) {
 					l5Am = l5Am || e.l5Am;
 					m5AA = m5AA || e.m5AA;
@@ -124,18 +124,18 @@ namespace W3 {
 		private class CurveGroup {
 			internal readonly List<CurveSegment> curves;
 			internal int iterations;
-			internal readonly List<t5AO> originals;
+			internal readonly List<EdgeSubpath> originals;
 
-			internal CurveGroup(t5AO firstSegment, t5AO secondSegment) {
+			internal CurveGroup(EdgeSubpath firstSegment, EdgeSubpath secondSegment) {
 				curves = new List<CurveSegment>(3);
-				originals = new List<t5AO>(3);
+				originals = new List<EdgeSubpath>(3);
 				originals.Add(firstSegment);
 				if (secondSegment != null) {
 					originals.Add(secondSegment);
 				}
 			}
 
-			internal CurveGroup(t5AO firstSegment, t5AO secondSegment, t5AO thirdSegment)
+			internal CurveGroup(EdgeSubpath firstSegment, EdgeSubpath secondSegment, EdgeSubpath thirdSegment)
 				: this(firstSegment, secondSegment) {
 				if (thirdSegment != null) {
 					originals.Add(thirdSegment);
@@ -175,20 +175,20 @@ namespace W3 {
 
 		internal abstract class SweepLineObstacle : IPlaneObject {
 
-			internal X5AN t5Au;
+			internal PathAdjacency t5Au;
 
-			internal readonly ArrayList<o5Ew> S5AR;
+			internal readonly ArrayList<SweepGraphNode> S5AR;
 
 			protected SweepLineObstacle() {
-				S5AR = new ArrayList<o5Ew>(2);
+				S5AR = new ArrayList<SweepGraphNode>(2);
 			}
 
-			public X5AN o5AY(SweepLineObstacle other) {
-				X5AN result = new X5AN();
+			public PathAdjacency o5AY(SweepLineObstacle other) {
+				PathAdjacency result = new PathAdjacency();
 				for (int i = 0; i < S5AR.S3H(); i++) {
-					o5Ew e1 = S5AR.G39(i);
+					SweepGraphNode e1 = S5AR.G39(i);
 					for (int j = 0; j < other.S5AR.S3H(); j++) {
-						o5Ew e2 = other.S5AR.G39(j);
+						SweepGraphNode e2 = other.S5AR.G39(j);
 						result.b5AL(e1.X5ET(e2));
 					}
 				}
@@ -201,7 +201,7 @@ namespace W3 {
 			public abstract double CNJO();
 			public abstract int dNJr();
 
-			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve actualLine, X5AN pathAdjacency);
+			public abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve actualLine, PathAdjacency pathAdjacency);
 
 			internal double n5A1(bool sweepMirrored) {
 				return sweepMirrored ? pNJx() : HNJP();
@@ -222,9 +222,9 @@ namespace W3 {
 			/// <param name="p1">End of the tested edge segment</param>
 			/// <param name="pathAdjacency">Specifies whether the path has a node or edge adjacency</param>
 			internal abstract bool QNJo(Edge edge, double edgeThickness, double nodeMargin, PointD p0, PointD p1,
-			X5AN pathAdjacency);
+			PathAdjacency pathAdjacency);
 
-			internal abstract X5AN jNJG(t5AO other, t5AO[][] fbl);
+			internal abstract PathAdjacency jNJG(EdgeSubpath other, EdgeSubpath[][] fbl);
 
 			public abstract RectD Bounds { get; }
 		}
@@ -233,10 +233,10 @@ namespace W3 {
 		/// Represents the computed path for a subpath of an edge.
 		/// A list of these paths defines the final edge routing.
 		/// </summary>
-		internal class t5AO : SweepLineObstacle {
+		internal class EdgeSubpath : SweepLineObstacle {
 
-			internal double z5Ab;
-			internal double Q5Aa;
+			internal double EdgeThickness;
+			internal double SideSegmentNodeMargin;
 			private double minX;
 			private double minY;
 			private double maxX;
@@ -246,13 +246,13 @@ namespace W3 {
 			private PointD start;
 			private PointD end;
 
-			internal t5AO(Edge edge, double edgeThickness, double sideSegmentNodeMargin) {
+			internal EdgeSubpath(Edge edge, double edgeThickness, double sideSegmentNodeMargin) {
 				this.edge = edge;
-				z5Ab = edgeThickness;
-				Q5Aa = sideSegmentNodeMargin;
+				EdgeThickness = edgeThickness;
+				SideSegmentNodeMargin = sideSegmentNodeMargin;
 			}
 
-			internal t5AO(Edge edge, PointD begin, PointD end, double edgeThickness,
+			internal EdgeSubpath(Edge edge, PointD begin, PointD end, double edgeThickness,
 				double sideSegmentNodeMargin)
 				: this(edge, edgeThickness, sideSegmentNodeMargin) {
 				b5Ar(begin, end, edgeThickness, sideSegmentNodeMargin);
@@ -292,11 +292,11 @@ namespace W3 {
 			}
 
 			public double I5AU() {
-				return this.z5Ab;
+				return this.EdgeThickness;
 			}
 
 			public double V5AH() {
-				return this.Q5Aa;
+				return this.SideSegmentNodeMargin;
 			}
 
 			public override double pNJx() {
@@ -315,14 +315,14 @@ namespace W3 {
 				return maxY;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve p, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve p, PathAdjacency pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return p.hxM(Y5AD(), i5AJ(), margin);
 			}
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				double a = iHw.PKw(
@@ -333,24 +333,24 @@ namespace W3 {
 				return a == 0 || a < margin;
 			}
 
-			internal override X5AN jNJG(t5AO other, t5AO[][] segmentMap) {
+			internal override PathAdjacency jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
 				if (other.k5Ai() != k5Ai()) {
 					double k = iHw.PKw(Y5AD().X, Y5AD().Y,
 						i5AJ().X, i5AJ().Y,
 						other.Y5AD().X, other.Y5AD().Y,
 						other.i5AJ().X, other.i5AJ().Y);
 					if (k < 1e-3) {
-						return new X5AN{ l5Am = true, m5AA = true };
+						return new PathAdjacency{ l5Am = true, m5AA = true };
 					}
 					double margin = Math.Max(1e-3, I5AQ(other.I5AU(), other.V5AH(), true));
 					if (k < margin || SharesPort(this, other)) {
-						return new X5AN{ m5AA = true };
+						return new PathAdjacency{ m5AA = true };
 					}
 				}
 				return null;
 			}
 
-			private bool SharesPort(t5AO c, t5AO d) {
+			private bool SharesPort(EdgeSubpath c, EdgeSubpath d) {
 				Edge edge1 = c.k5Ai();
 				Edge edge2 = d.k5Ai();
 				if (edge1 != null && edge2 != null) {
@@ -372,8 +372,8 @@ namespace W3 {
 			}
 
 			internal double I5AQ(double otherThickness, double otherMargin, bool isAdjacent) {
-				double adjacent = isAdjacent ? Math.Max(0, Math.Max(Q5Aa, otherMargin) - 0.5) : 0;
-				return z5Ab * 0.5 + otherThickness * 0.5 + adjacent;
+				double adjacent = isAdjacent ? Math.Max(0, Math.Max(SideSegmentNodeMargin, otherMargin) - 0.5) : 0;
+				return EdgeThickness * 0.5 + otherThickness * 0.5 + adjacent;
 			}
 
 			public override int dNJr() {
@@ -392,35 +392,35 @@ namespace W3 {
 			}
 		}
 
-		private class CurveSegment : t5AO {
+		private class CurveSegment : EdgeSubpath {
 
-			internal t5AO[] replaced;
+			internal EdgeSubpath[] replaced;
 
 			internal readonly CubicBezierCurve curve;
 
-			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, EdgeSubpath original1)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				curve = path;
-				replaced = new t5AO[] { original1 };
+				replaced = new EdgeSubpath[] { original1 };
 			}
 
-			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, EdgeSubpath original1, EdgeSubpath original2)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null) {
 					throw new ArgumentException("Replaced segment(s) must not be null");
 				}
 				curve = path;
-				replaced = new t5AO[] { original1, original2 };
+				replaced = new EdgeSubpath[] { original1, original2 };
 			}
 
-			internal CurveSegment(Edge edge1, CubicBezierCurve path, t5AO original1, t5AO original2,
-				t5AO original3)
+			internal CurveSegment(Edge edge1, CubicBezierCurve path, EdgeSubpath original1, EdgeSubpath original2,
+				EdgeSubpath original3)
 				: base(edge1, original1.I5AU(), original1.V5AH()) {
 				if (original2 == null || original3 == null) {
 					throw new ArgumentException("Replaced segment(s) must not be null");
 				}
 				curve = path;
-				replaced = new t5AO[] { original1, original2, original3 };
+				replaced = new EdgeSubpath[] { original1, original2, original3 };
 			}
 
 			public override double pNJx() {
@@ -439,7 +439,7 @@ namespace W3 {
 				throw new NotSupportedException("Not supported for bezier element type.");
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve cubicBezier, X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin, CubicBezierCurve cubicBezier, PathAdjacency pathAdjacency) {
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
 				double margin = I5AQ(edgeThickness, nodeMargin, hasPathMargin);
 				return curve.zxx(cubicBezier, margin);
@@ -447,7 +447,7 @@ namespace W3 {
 
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 
 
 				bool hasPathMargin = pathAdjacency == null || !pathAdjacency.m5AA;
@@ -499,26 +499,26 @@ namespace W3 {
 				return 7;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,PathAdjacency pathAdjacency) {
 				return p.Bxr(rect, edgeThickness * 0.5 - 1e-3);
 			}
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 1e-3;
 				return LineSegment.BoxIntersectsSegment(rect.X - margin, rect.Y - margin,
 					rect.X + rect.Width + margin, rect.Y + rect.Height + margin,
 					p0.X, p0.Y, p1.X, p1.Y);
 			}
 
-			internal override X5AN jNJG(t5AO other, t5AO[][] segmentMap) {
+			internal override PathAdjacency jNJG(EdgeSubpath other, EdgeSubpath[][] segmentMap) {
 				double margin = other.I5AU() * 0.5 - 1e-3;
 				PointD p0 = other.Y5AD();
 				PointD p1 = other.i5AJ();
 
 				if (LineSegment.BoxIntersectsSegment(rect.X - margin, rect.Y - margin, rect.X + rect.Width + margin,
 					 rect.Y + rect.Height + margin, p0.X, p0.Y, p1.X, p1.Y)) {
-					return new X5AN(true, true, true);
+					return new PathAdjacency(true, true, true);
 				}
 				return null;
 			}
@@ -596,7 +596,7 @@ namespace W3 {
 				return 0;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001d;
 				return p.Bxr(GetBounds(pathAdjacency), margin);
 			}
@@ -604,14 +604,14 @@ namespace W3 {
 			
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				RectD bds = GetBounds(pathAdjacency);
 				return LineSegment.BoxIntersectsSegment(bds.X - margin, bds.Y - margin, bds.X + bds.Width + margin,
 					bds.Y + bds.Height + margin, p0.X, p0.Y, p1.X, p1.Y);
 			}
 
-			private RectD GetBounds(X5AN pathAdjacency) {
+			private RectD GetBounds(PathAdjacency pathAdjacency) {
 				if (pathAdjacency.F5AE && pathAdjacency.m5AA) {
 					return d5E5;
 				}
@@ -624,16 +624,16 @@ namespace W3 {
 				return outerBounds;
 			}
 
-			internal override X5AN jNJG(t5AO a, t5AO[][] segmentMap) {
+			internal override PathAdjacency jNJG(EdgeSubpath a, EdgeSubpath[][] segmentMap) {
 				if (lKi(a, this, segmentMap[a.k5Ai().Index])) {
-					return new X5AN(true, true, true);
+					return new PathAdjacency(true, true, true);
 				}
 				double margin = a.I5AU() * 0.5 - 1e-3;
 				PointD p0 = a.Y5AD();
 				PointD p1 = a.i5AJ();
 				if (LineSegment.BoxIntersectsSegment(outerBounds.X - margin, outerBounds.Y - margin, outerBounds.X + outerBounds.Width + margin,
 					outerBounds.Y + outerBounds.Height + margin, p0.X, p0.Y, p1.X, p1.Y)) {
-					X5AN result = new X5AN();
+					PathAdjacency result = new PathAdjacency();
 					if (extendedBounds == null && marginBounds == null
 						|| LineSegment.BoxIntersectsSegment(d5E5.X - margin, d5E5.Y - margin,
 							d5E5.X + d5E5.Width + margin, d5E5.Y + d5E5.Height + margin, p0.X, p0.Y, p1.X, p1.Y)) {
@@ -698,7 +698,7 @@ namespace W3 {
 				return 4;
 			}
 
-			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,X5AN pathAdjacency) {
+			public override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,CubicBezierCurve p,PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				if (!pathAdjacency.m5AA) {
 					return p.Mxo(enlarged, margin);
@@ -707,7 +707,7 @@ namespace W3 {
 			}
 
 			internal override bool QNJo(Edge edge, double edgeThickness, double nodeMargin,
-				PointD p0, PointD p1, X5AN pathAdjacency) {
+				PointD p0, PointD p1, PathAdjacency pathAdjacency) {
 				double margin = edgeThickness * 0.5 - 0.001;
 				if (!pathAdjacency.m5AA) {
 					return enlarged.Intersects(p0, p1, margin);
@@ -715,13 +715,13 @@ namespace W3 {
 				return actual.Intersects(p0, p1, margin);
 			}
 
-			internal override X5AN jNJG(t5AO a, t5AO[][] fbl) {
+			internal override PathAdjacency jNJG(EdgeSubpath a, EdgeSubpath[][] fbl) {
 				double margin = a.I5AU() * 0.5 - 1e-3;
 				if (actual.Intersects(a.Y5AD(), a.i5AJ(), margin)) {
-					return new X5AN { l5Am = true, m5AA = true };
+					return new PathAdjacency { l5Am = true, m5AA = true };
 				}
 				if (!ReferenceEquals(enlarged, actual) && enlarged.Intersects(a.Y5AD(), a.i5AJ(), margin)) {
-					return new X5AN { m5AA = true };
+					return new PathAdjacency { m5AA = true };
 				}
 				return null;
 			}
@@ -746,42 +746,42 @@ namespace W3 {
 			}
 
 			[NotNull]
-			public o5Ew A5EQ(SweepLineObstacle observable) {
-				o5Ew node = new o5Ew(R5ED.CreateNode((Node) null, (RectD?) null));
+			public SweepGraphNode A5EQ(SweepLineObstacle observable) {
+				SweepGraphNode node = new SweepGraphNode(R5ED.CreateNode((Node) null, (RectD?) null));
 				node.j5Ev.Tag = node;
 				node.p5En.K3x(observable);
 				observable.S5AR.K3x(node);
 				return node;
 			}
 
-			public static o5Ew K5Ei([NotNull] Node node) {
-				return (o5Ew) node.Tag;
+			public static SweepGraphNode K5Ei([NotNull] Node node) {
+				return (SweepGraphNode) node.Tag;
 			}
 			
 			private readonly LayoutGraph graph = LayoutGraph.CreateStructureGraph();
 		}
 
-		internal class o5Ew {
+		internal class SweepGraphNode {
 			/// <summary>
 			/// Representative inside the sweepgraph.
 			/// </summary>
 			[NotNull]
 			public readonly Node j5Ev;
-			private readonly Myk<o5Ew, X5AN> adjacencies;
+			private readonly Myk<SweepGraphNode, PathAdjacency> adjacencies;
 
 			internal readonly ArrayList<SweepLineObstacle> p5En;
 
-			public o5Ew(Node node) {
+			public SweepGraphNode(Node node) {
 				j5Ev = node;
-				adjacencies = new Myk<o5Ew, X5AN>();
+				adjacencies = new Myk<SweepGraphNode, PathAdjacency>();
 				p5En = new ArrayList<SweepLineObstacle>(3);
 			}
 
-			public void y5EJ(o5Ew info, X5AN obs) {
+			public void y5EJ(SweepGraphNode info, PathAdjacency obs) {
 				adjacencies[info] = obs;
 			}
 
-			public X5AN X5ET(o5Ew info) {
+			public PathAdjacency X5ET(SweepGraphNode info) {
 				return adjacencies[info];
 			}
 		}
@@ -863,8 +863,8 @@ namespace W3 {
 				int sStype = mid.dNJr();
 
 				if (fStype == 5 || sStype == 5) {
-					t5AO cs = fStype == 5 ? (t5AO) head : (t5AO) mid;
-					X5AN o = ((fStype == 5 ? mid : head)).jNJG(cs, router.edgeSegments);
+					EdgeSubpath cs = fStype == 5 ? (EdgeSubpath) head : (EdgeSubpath) mid;
+					PathAdjacency o = ((fStype == 5 ? mid : head)).jNJG(cs, router.edgeSegments);
 					if (o != null) {
 						router.mbX(head, mid, o);
 					}
@@ -901,7 +901,7 @@ namespace W3 {
 			}
 		}
 
-		private class GridLine : t5AO {
+		private class GridLine : EdgeSubpath {
 			internal GridLine(PointD p0, PointD p1, double a)
 				: base(null, p0, p1, a, 0) {
 			}
@@ -923,7 +923,7 @@ namespace W3 {
 		protected LayoutGrid obY;
 		internal I5EG gb1;
 
-		private t5AO[][] edgeSegments;
+		private EdgeSubpath[][] edgeSegments;
 
 		private readonly FYu<Edge> routedEdges;
 		private LayoutAbortController abortController;
@@ -1030,7 +1030,7 @@ namespace W3 {
 			return routedEdges.IYi() != 0;
 		}
 
-		internal t5AO kHa(Edge edge, int segment) {
+		internal EdgeSubpath kHa(Edge edge, int segment) {
 			return edgeSegments[edge.Index][segment];
 		}
 
@@ -1125,7 +1125,7 @@ namespace W3 {
 				}
 			}
 
-			if(!vu.yR(processDatas)) {
+			if(!CollectionOps.IsNullOrEmpty(processDatas)) {
 				abortController.Check();
 				HKR();
 
@@ -1329,7 +1329,7 @@ namespace W3 {
 		}
 
 		private Direction? GetFlowDirection(Node node, PointD source, PointD target) {
-			if(SSU.xD3(node.Layout.Bounds, target)) {
+			if(RectangleOps.Contains(node.Layout.Bounds, target)) {
 				return null;
 			}
 
@@ -1427,7 +1427,7 @@ namespace W3 {
 			// One pass is enough for a single port; otherwise up to five passes, since moving one
 			// port can free space for another.
 			int numP = 2 > (problems.Count + orthogonalEndDir.Count) ? 1 : 5;
-			for(int i = 0; i < numP && ((!vu.yR(problems) || !vu.yR(orthogonalEndDir))); i++) {
+			for(int i = 0; i < numP && ((!CollectionOps.IsNullOrEmpty(problems) || !CollectionOps.IsNullOrEmpty(orthogonalEndDir))); i++) {
 				this.RelocatePorts(problems, true);
 				this.RelocatePorts(orthogonalEndDir, false);
 			}
@@ -1440,8 +1440,8 @@ namespace W3 {
 				PointD pt = new PointD(layout.X + layout.Width * 0.5,
 					layout.Y + layout.Height * 0.5);
 				PointD pNear;
-				t5AO targetAtLayout;
-				t5AO[] segments = edgeSegments[e.Index];
+				EdgeSubpath targetAtLayout;
+				EdgeSubpath[] segments = edgeSegments[e.Index];
 				if(flagS) {
 					pNear = segments[0].i5AJ();
 					targetAtLayout = segments[0];
@@ -1450,13 +1450,13 @@ namespace W3 {
 					targetAtLayout = segments[segments.Length - 1];
 				}
 				PointD pt1 = GetBorderIntersection(layout.X, layout.Y, layout.Width, layout.Height, pt.X, pt.Y, pNear.X, pNear.Y);
-				ArrayList<SweepLineObstacle> items = zKo(new t5AO[]{targetAtLayout});
+				ArrayList<SweepLineObstacle> items = zKo(new EdgeSubpath[]{targetAtLayout});
 				// For the source the first two segments are skipped: segment 0 is the one being
 				// moved and segment 1 shares its end point, so it would always report a touch. For
 				// the target the last two are skipped in the same way.
 				int len = flagS ? segments.Length : segments.Length - 2;
 				for(int startPosition = flagS ? 2 : 0; startPosition < len; ++startPosition) {
-					segments[startPosition].t5Au = new X5AN(false, true, false);
+					segments[startPosition].t5Au = new PathAdjacency(false, true, false);
 					items.K3x(segments[startPosition]);
 				}
 				PointD ptA = flagS ? pt1 : pNear;
@@ -1470,10 +1470,10 @@ namespace W3 {
 					}
 					// The moved segment is rebuilt in place so that its bounds and later obstacle
 					// tests use the new port location.
-					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.z5Ab, targetAtLayout.Q5Aa);
+					targetAtLayout.b5Ar(ptA, ptB, targetAtLayout.EdgeThickness, targetAtLayout.SideSegmentNodeMargin);
 					edges.RemoveAt(i--);
 				} else {
-					t5AO seg = arrived as t5AO;
+					EdgeSubpath seg = arrived as EdgeSubpath;
 					// A hit on another segment of the same edge also ends the attempt for this
 					// edge; only hits on foreign obstacles keep it in the list for another pass.
 					if(seg != null && seg.k5Ai() == e) {
@@ -1771,17 +1771,17 @@ namespace W3 {
 				bool checkedForces = formerForced == null || (!(formerForced.Contains(pt1) ||
 					formerForced.Contains(pt2) || formerForced.Contains(pt3)));
 				if(checkedForces && !HasSharpTurn(cell1.Previous, pt1, pt3)) {
-					t5AO seg1 = this.kHa(c, first);
-					t5AO seg2 = this.kHa(c, second);
+					EdgeSubpath seg1 = this.kHa(c, first);
+					EdgeSubpath seg2 = this.kHa(c, second);
 					// Removes pt2 only when the two turns at pt2 and pt3 bend in opposite
 					// directions (an S-step) and the shortcut pt1-pt3 hits neither a node triangle
 					// nor any collected obstacle.
 					if(pKX(pt1, pt2, pt2, pt3) != pKX(pt2, pt3, pt3, pt4) &&
 						!this.OverlapsNode(c, pt1, pt2, pt3)) {
-						ArrayList<SweepLineObstacle> obs = this.zKo(new t5AO[]{seg1, seg2});
+						ArrayList<SweepLineObstacle> obs = this.zKo(new EdgeSubpath[]{seg1, seg2});
 						if(this.FindObstacle(c, pt1, pt3, obs) == null) {
 							li.RemoveCell(cell2);
-							t5AO seg = new t5AO(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
+							EdgeSubpath seg = new EdgeSubpath(c, pt1, pt3, seg1.I5AU(), seg1.V5AH());
 							// The two old segments are swapped for the merged one in edgeSegments
 							// and in the sweep graph, so the index-based kHa lookups below stay
 							// aligned with the list.
@@ -1845,11 +1845,11 @@ namespace W3 {
 		/// </summary>
 		private static bool TriangleIntersects(PointD cp, PointD fsP, PointD thP, RectD bBox, RectD obj) {
 			//check, whether the bounding box of the three points intersects the bb of the object
-			if(!SSU.yS6(obj,bBox)) {
+			if(!RectangleOps.Overlaps(obj,bBox)) {
 				return false;
 			}
 				
-			bool p = SSU.xD3(obj, cp) || SSU.xD3(obj, fsP) || SSU.xD3(obj, thP)
+			bool p = RectangleOps.Contains(obj, cp) || RectangleOps.Contains(obj, fsP) || RectangleOps.Contains(obj, thP)
 					|| LineSegment.BoxIntersectsSegment(obj, cp, fsP)
 					|| LineSegment.BoxIntersectsSegment(obj, fsP, thP)
 					|| LineSegment.BoxIntersectsSegment(obj, thP, cp);
@@ -1911,8 +1911,8 @@ namespace W3 {
 				PointD i1 = point1.Info;
 				PointD i2 = point2.Info;
 				PointD i3 = point3.Info;
-				t5AO r1 = this.kHa(edge, iteration);
-				t5AO r2 = this.kHa(edge, num);
+				EdgeSubpath r1 = this.kHa(edge, iteration);
+				EdgeSubpath r2 = this.kHa(edge, num);
 				if(forced != null && forced.Contains(i2)) {
 					AddStraightCurve(edge, i1, i2, r1, result, 0);
 				} else {
@@ -1923,7 +1923,7 @@ namespace W3 {
 							PointD aim = (result.Count == 0) ? i1 :
 								result[result.Count - 1].GetEnd();
 							PointD i5 = point3.Next.Info;
-							t5AO a = this.kHa(edge, num + 1);
+							EdgeSubpath a = this.kHa(edge, num + 1);
 							CurveGroup med = this.CreateDoubleBendCurve(edge, aim, i2, i3, i5, r1, r2, a, l);
 							if(med != null) {
 								result.Add(med);
@@ -1937,7 +1937,7 @@ namespace W3 {
 						}
 					}
 					if(!doubleBend) {
-						ArrayList<SweepLineObstacle> p0 = zKo(new t5AO[]{r1, r2});
+						ArrayList<SweepLineObstacle> p0 = zKo(new EdgeSubpath[]{r1, r2});
 						double d = 0.5;
 						int ite = 0;
 						bool respectForced = this.bNon(edge) && forced != null && (forced.Contains(i1) || forced.Contains(i3));
@@ -2002,7 +2002,7 @@ namespace W3 {
 			PointD end = edgePath.Last;
 			if(start.DistanceTo(end) > 0.001) {
 				CurveGroup lef = result[result.Count - 1];
-				t5AO v = this.kHa(edge,iteration);
+				EdgeSubpath v = this.kHa(edge,iteration);
 				CurveSegment ser = new CurveSegment(edge, CreateLine(start, end), v);
 				lef.Add(ser, 0);
 				// Avoids adding the last segment twice when the group already ends with it.
@@ -2016,9 +2016,9 @@ namespace W3 {
 			return result;
 		}
 
-		private void AddStraightCurve(Edge e, PointD v0, PointD v1, t5AO seg, List<CurveGroup> re, int d) {
+		private void AddStraightCurve(Edge e, PointD v0, PointD v1, EdgeSubpath seg, List<CurveGroup> re, int d) {
 			CurveGroup inter = new CurveGroup(seg, null);
-			PointD fo = vu.yR(re) ? v0 : re[re.Count - 1].GetEnd();
+			PointD fo = CollectionOps.IsNullOrEmpty(re) ? v0 : re[re.Count - 1].GetEnd();
 			CurveSegment r = new CurveSegment(e, CreateLine(fo, v1), seg);
 			inter.Add(r, d);
 			re.Add(inter);
@@ -2033,13 +2033,13 @@ namespace W3 {
 			return Math.Abs(dev1 - dev2) < 0.001;
 		}
 
-		private CurveGroup CreateDoubleBendCurve(Edge c, PointD v0, PointD v1, PointD v2, PointD v5, t5AO r1, t5AO r2, t5AO r3, int[] i) {
+		private CurveGroup CreateDoubleBendCurve(Edge c, PointD v0, PointD v1, PointD v2, PointD v5, EdgeSubpath r1, EdgeSubpath r2, EdgeSubpath r3, int[] i) {
 			if(!AreParallel(v0, v1, v2, v5)) {
 				return null;
 			}
 			MutableVector2D dir1 = new MutableVector2D(v0, v1);
 			MutableVector2D dir2 = new MutableVector2D(v5, v2);
-			ArrayList<SweepLineObstacle> obs = zKo(new t5AO[]{r1, r2, r3});
+			ArrayList<SweepLineObstacle> obs = zKo(new EdgeSubpath[]{r1, r2, r3});
 			double rel1 = dir1.Length();
 			double rel2 = dir2.Length();
 			double adj;
@@ -2091,7 +2091,7 @@ namespace W3 {
 				i[0]++;
 			}
 			// null tells the caller to fall back to a single-bend curve.
-			return (vu.yR(inter.curves) == false) ? inter : null;
+			return (CollectionOps.IsNullOrEmpty(inter.curves) == false) ? inter : null;
 		}
 
 		public bool tKY(Edge edge) {
@@ -2109,7 +2109,7 @@ namespace W3 {
 					// Notes when the blocking obstacle is a segment of an edge that is itself
 					// being routed, so the edge is later marked blocked and rerouted.
 					if(!hitRoutedEdge && t.dNJr() == 5) {
-						Edge ed2 = ((t5AO) t).k5Ai();
+						Edge ed2 = ((EdgeSubpath) t).k5Ai();
 						if(tKY(ed2)) {
 							if(rNoJ(c)) {
 								hitRoutedEdge = true;
@@ -2192,7 +2192,7 @@ namespace W3 {
 		internal void HKR() {
 			gb1 = new I5EG();
 
-			edgeSegments = new t5AO[Tb5.Edges.Count][];
+			edgeSegments = new EdgeSubpath[Tb5.Edges.Count][];
 
 			IMapper<Node, InsetsD?> nodeInsets = Tb5.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
 
@@ -2210,9 +2210,9 @@ namespace W3 {
 				EQJ[] labels = MNoa(n);
 				if(labels != null) {
 					foreach(EQJ jqp in labels) {
-						OrientedRectangle orientedRectangle = SSU.tDX(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
+						OrientedRectangle orientedRectangle = RectangleOps.Translated(jqp.DQa, geomN.X + geomN.Width * 0.5, geomN.Y + geomN.Height * 0.5);
 						// Labels already inside the node bounds add nothing as obstacles.
-						if(SSU.yDY(geomN, orientedRectangle.Bounds)) {
+						if(RectangleOps.OverlapsOrTouches(geomN, orientedRectangle.Bounds)) {
 							continue;
 						}
 						LabelObstacle lab = new LabelObstacle(orientedRectangle, n, actNod);
@@ -2231,11 +2231,11 @@ namespace W3 {
 				int index = c.Index;
 				// One segment per consecutive point pair; edgeSegments[index] therefore has Count
 				// − 1 entries matching the path order.
-				edgeSegments[index] = new t5AO[li.Count - 1];
+				edgeSegments[index] = new EdgeSubpath[li.Count - 1];
 				PointD? previous = null;
 				foreach(PointD n in li) {
 					if(previous != null) {
-						t5AO seg = new t5AO(c, previous.Value, n, LNoS(c), xNoQ(c));
+						EdgeSubpath seg = new EdgeSubpath(c, previous.Value, n, LNoS(c), xNoQ(c));
 						gb1.A5EQ(seg);
 						edgeSegments[index][wh++] = seg;
 						AddSweepObjects(sweepables, seg);
@@ -2351,11 +2351,11 @@ namespace W3 {
 				return true;
 			}
 			int stype = obj1.dNJr();
-			t5AO os = (t5AO) ((stype == 5) ? obj1 : obj2);
+			EdgeSubpath os = (EdgeSubpath) ((stype == 5) ? obj1 : obj2);
 			SweepLineObstacle other = (stype == 5) ? obj2 : obj1;
 			if(other.dNJr() == 5) {
 				Edge ose1 = os.k5Ai();
-				Edge ose2 = ((t5AO)other).k5Ai();
+				Edge ose2 = ((EdgeSubpath)other).k5Ai();
 				// A segment touching its own edge's segments or labels needs no collision link.
 				if(ReferenceEquals(ose1, ose2)) {
 					return true;
@@ -2373,9 +2373,9 @@ namespace W3 {
 			int index;
 			for(int i = 0; i < ls.Count; i++) {
 				CurveSegment j = ls[i];
-				foreach(t5AO t in j.replaced) {
+				foreach(EdgeSubpath t in j.replaced) {
 					for(int k = 0; k < t.S5AR.S3H(); k++) {
-						o5Ew wq = t.S5AR.G39(k);
+						SweepGraphNode wq = t.S5AR.G39(k);
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
 						wq.p5En.z3r(t);
@@ -2386,7 +2386,7 @@ namespace W3 {
 				j.replaced = null;
 			}
 			index = s.Index;
-			edgeSegments[index] = new t5AO[ls.Count];
+			edgeSegments[index] = new EdgeSubpath[ls.Count];
 
 			for(int i = 0; i < edgeSegments[index].Length; ++i) {
 				edgeSegments[index][i] = ls[i];
@@ -2399,22 +2399,22 @@ namespace W3 {
 		/// CreateCurves start again from a clean state.
 		/// </summary>
 		private void RestoreSegments(Edge edge, List<CurveGroup> li) {
-			ArrayList<t5AO> b = new ArrayList<t5AO>();
-			t5AO previous = null;
+			ArrayList<EdgeSubpath> b = new ArrayList<EdgeSubpath>();
+			EdgeSubpath previous = null;
 			for(int j = 0; j < li.Count; ++j) {
 				CurveGroup inter = li[j];
 				foreach(CurveSegment part in inter.curves) {
 					for(int i = 0; i < part.S5AR.S3H(); i++) {
-						o5Ew r = part.S5AR.G39(i);
+						SweepGraphNode r = part.S5AR.G39(i);
 						r.p5En.z3r(part);
 					}
 					part.S5AR.k3i();
 				}
-				foreach(t5AO pattern in inter.originals) {
+				foreach(EdgeSubpath pattern in inter.originals) {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
 						b.K3x(pattern);
 						for(int i = 0; i < pattern.S5AR.S3H(); i++) {
-							o5Ew r = pattern.S5AR.G39(i);
+							SweepGraphNode r = pattern.S5AR.G39(i);
 							r.p5En.K3x(pattern);
 						}
 					}
@@ -2424,20 +2424,20 @@ namespace W3 {
 			edgeSegments[edge.Index] = b.p3v();
 		}
 
-		private void MergeSegments(Edge t, t5AO seg1, t5AO seg2, t5AO seg3) {
+		private void MergeSegments(Edge t, EdgeSubpath seg1, EdgeSubpath seg2, EdgeSubpath seg3) {
 			int index0 = t.Index;
-			t5AO[] oldTrack = edgeSegments[index0];
+			EdgeSubpath[] oldTrack = edgeSegments[index0];
 			// Two segments become one, so the track shrinks by one entry.
-			t5AO[] newTrack = new t5AO[oldTrack.Length - 1];
+			EdgeSubpath[] newTrack = new EdgeSubpath[oldTrack.Length - 1];
 			int pos = 0;
 			int i = 0;
 			while(i < oldTrack.Length) {
-				t5AO item = oldTrack[i];
+				EdgeSubpath item = oldTrack[i];
 				if(ReferenceEquals(item, seg1)) {
 					newTrack[pos] = seg3;
 					i += 2;
-					o5Ew st = seg1.S5AR.G39(0);
-					o5Ew se = seg2.S5AR.G39(0);
+					SweepGraphNode st = seg1.S5AR.G39(0);
+					SweepGraphNode se = seg2.S5AR.G39(0);
 					seg3.S5AR.K3x(st);
 					seg3.S5AR.K3x(se);
 					st.p5En.z3r(seg1);
@@ -2479,21 +2479,21 @@ namespace W3 {
 			return W3.IEnumerableExtensions.Compare(so1.isBegin ? 0 : 1, so2.isBegin ? 0 : 1);
 		}
 
-		internal ArrayList<SweepLineObstacle> zKo(t5AO[] a) {
+		internal ArrayList<SweepLineObstacle> zKo(EdgeSubpath[] a) {
 			// A capacity hint only: about a third of the sweep nodes.
 			int fh = (int) (gb1.R5ED.Nodes.Count * 0.33);
 			ArrayList<SweepLineObstacle> result = new ArrayList<SweepLineObstacle>(fh);
 			FYu<SweepLineObstacle> visited = new FYu<SweepLineObstacle>(fh);
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
-			foreach(t5AO sweepableSegment in a) {
+			foreach(EdgeSubpath sweepableSegment in a) {
 				for(int i = 0; i < sweepableSegment.S5AR.S3H(); i++) {
 					Node n = sweepableSegment.S5AR.G39(i).j5Ev;
 					if(n == null || n.Degree == 0) {
 						continue;
 					}
 					foreach(Edge edge in n.Edges) {
-						o5Ew info = I5EG.K5Ei(edge.Opposite(n));
+						SweepGraphNode info = I5EG.K5Ei(edge.Opposite(n));
 						for(int j = 0; j < info.p5En.S3H(); j++) {
 							SweepLineObstacle nei = info.p5En.G39(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
@@ -2505,9 +2505,9 @@ namespace W3 {
 							if(this.IsAdjacentNode(nei, a)) {
 								continue;
 							}
-							X5AN rep = new X5AN();
-							foreach(t5AO a2 in a) {
-								X5AN cod = a2.o5AY(nei);
+							PathAdjacency rep = new PathAdjacency();
+							foreach(EdgeSubpath a2 in a) {
+								PathAdjacency cod = a2.o5AY(nei);
 								rep.b5AL(cod);
 								if(rep.l5Am) {
 									break;
@@ -2531,7 +2531,7 @@ namespace W3 {
 			return flagS && a.dNJr() == 5;
 		}
 
-		private bool IsAdjacentNode(SweepLineObstacle actS, t5AO[] a) {
+		private bool IsAdjacentNode(SweepLineObstacle actS, EdgeSubpath[] a) {
 			if(actS.dNJr() != 0) {
 				return false;
 			}
@@ -2539,7 +2539,7 @@ namespace W3 {
 			return a.Any(s => lKi(s, c2, this.edgeSegments[s.k5Ai().Index]));
 		}
 
-		internal static bool lKi(t5AO cs, i5A6 v, t5AO[] l) {
+		internal static bool lKi(EdgeSubpath cs, i5A6 v, EdgeSubpath[] l) {
 			Edge f = cs.k5Ai();
 			Node a = v.b5AC();
 			bool src = ReferenceEquals(f.Source, a);
@@ -2571,7 +2571,7 @@ namespace W3 {
 
 		private static bool IsOutside(PointD p, i5A6 v) {
 			RectD r = v.d5E5;
-			return !W3.SSU.dDA(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
+			return !W3.RectangleOps.Contains(r.X - 0.001, r.Y - 0.001, r.Width + 0.002, r.Height + 0.002, p.X, p.Y);
 		}
 
 		private void ConnectOverlapping(YList<SweepObject> cur, SweepObject so) {
@@ -2716,7 +2716,7 @@ namespace W3 {
 							}
 
 						} else {
-							PointD[] corners = SSU.RD5(h);
+							PointD[] corners = RectangleOps.GetCorners(h);
 							foreach(PointD corner in corners) {
 								this.yHK(e, corner.GetProjectionOnSegment(start, end));
 							}
@@ -2875,10 +2875,10 @@ namespace W3 {
 		}
 
 		private double GetDistance(OrientedRectangle a, LineSegment b) {
-			if(SSU.ISq(a,b,0)) {
+			if(RectangleOps.IntersectsSegment(a,b,0)) {
 				return 0d;
 			}
-			PointD[] corners = SSU.RD5(a);
+			PointD[] corners = RectangleOps.GetCorners(a);
 			return Math.Min(Math.Min(Math.Min(GetDistanceToLine(b, corners[0]), GetDistanceToLine(b, corners[1])), GetDistanceToLine(b, corners[2])), GetDistanceToLine(b, corners[3]));
 		}
 
@@ -3315,7 +3315,7 @@ namespace W3 {
 			return perpendicularInset + parallelInset;
 		}
 
-		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, X5AN path) {
+		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, PathAdjacency path) {
 			// The adjacency is stored both ways, because o5AY can look it up from either obstacle.
 			st1.S5AR.G39(0).y5EJ(st2.S5AR.G39(0), path);
 			st2.S5AR.G39(0).y5EJ(st1.S5AR.G39(0), path);

@@ -17,16 +17,16 @@ namespace W3
 		internal static ISortedSet<RoutingTrack> CreateCandidateLines(LayoutGraph graph, NodeComponent movedNodes, b27w.j5hD area, PointD referenceLocation, bool referenceIsVertical, double additionalModelMargin)
 		{
 			TreeSet<RoutingTrack> lines = new TreeSet<RoutingTrack>(RoutingTrack.PriorityComparer);
-			RectD movedBounds = MDz.Qjy(movedNodes.GetNodes().ToArray());
+			RectD movedBounds = LayoutGeometry.GetNodeBounds(movedNodes.GetNodes().ToArray());
 			RectD boundingBox = GetBoundsOfOtherNodes(graph, movedNodes);
 			HashSet<double> usedYOffsets = new HashSet<double>();
 			HashSet<double> usedXOffsets = new HashSet<double>();
 			// Lines reach beyond the other nodes by the moved bounds times the node count plus the
 			// margin, e.g. 10 nodes and width 20 add 200 on each side.
 			double minX = boundingBox.X - graph.Nodes.Count * movedBounds.Width - additionalModelMargin;
-			double maxX = SSU.ySh(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
+			double maxX = RectangleOps.MaxX(boundingBox) + graph.Nodes.Count * movedBounds.Width + additionalModelMargin;
 			double minY = boundingBox.Y - graph.Nodes.Count * movedBounds.Height - additionalModelMargin;
-			double maxY = SSU.TSV(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
+			double maxY = RectangleOps.MaxY(boundingBox) + graph.Nodes.Count * movedBounds.Height + additionalModelMargin;
 			bool hasHorizontalLine = false;
 			foreach (Node movedNode in movedNodes.GetNodeList())
 			{
@@ -41,7 +41,7 @@ namespace W3
 					// offset are skipped.
 					if (usedYOffsets.Add(dy))
 					{
-						double y = SSU.tSF(movedBounds) + dy;
+						double y = RectangleOps.CenterY(movedBounds) + dy;
 						RectD bounds = area.Bounds;
 						if (y >= bounds.Y && y <= bounds.Y + bounds.Height)
 						{
@@ -65,7 +65,7 @@ namespace W3
 					{
 						continue;
 					}
-					double x = SSU.lSp(movedBounds) + dx;
+					double x = RectangleOps.CenterX(movedBounds) + dx;
 					RectD bounds2 = area.Bounds;
 					if (x >= bounds2.X && x <= bounds2.X + bounds2.Width)
 					{

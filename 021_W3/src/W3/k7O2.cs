@@ -392,7 +392,7 @@ namespace W3
 				}
 			}
 			List<NodeArrowLabel> list2 = nodeLabelData.q7LT(node);
-			if (list2 != null && !vu.yR<NodeArrowLabel>(list2))
+			if (list2 != null && !CollectionOps.IsNullOrEmpty<NodeArrowLabel>(list2))
 			{
 				foreach (NodeArrowLabel item2 in list2)
 				{
@@ -470,7 +470,7 @@ namespace W3
 				return new double[2]
 				{
 					rectD.Y,
-					SSU.TSV(rectD)
+					RectangleOps.MaxY(rectD)
 				};
 			}
 			return base.UNo9();

@@ -31,7 +31,7 @@ namespace W3 {
       var assistantChildMap = zaldaNia.Utils.Mappers.CreateMapper<Node, int>();
       CreateAssistantChildMap(graph, assistantChildMap, subtreeRoot);
 
-      var outInfo = new dqs()
+      var outInfo = new BottomUpReductionStep()
         .mq6(graph, postOrder, subtreeRoot, assistantChildMap, tLayout);
 
       // Placers are assigned while the virtual nodes still exist, because the search for the
@@ -112,7 +112,7 @@ namespace W3 {
 								? SubtreePlacement.Stacked
 								: order);
           }
-          CompactSubtreePlacer.w53p sp = tLayout.GetLayoutData(n);
+          CompactSubtreePlacer.DelegatingPlacerProcessor sp = tLayout.GetLayoutData(n);
           // if order is assistant set the child subtree placer
           if (order == SubtreePlacement.Assistant) {
             // add assistant subtree placer

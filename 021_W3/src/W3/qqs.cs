@@ -16,7 +16,7 @@ namespace W3
     /// reduction strategies and finds the best parent node reduction for each node,
     /// parent node wise from bottom to top, by asking the strategies.
     /// </summary>
-    sealed class dqs
+    sealed class BottomUpReductionStep
     {
         /// <summary>
         /// The current LayoutGraphAdapter.
@@ -25,7 +25,7 @@ namespace W3
         /// <summary>
         /// A map which determines for each node the possible reduction strategies.
         /// </summary>
-        private IMapper<Graph.Node, IList<R9S>> nodeStrategies;
+        private IMapper<Graph.Node, IList<SubtreePlacerStrategy>> nodeStrategies;
         /// <summary>
         /// The underlying tree layout.
         /// </summary>
@@ -50,7 +50,7 @@ namespace W3
             // The strategy map must be filled before leaves are initialized and before the
             // bottom-up pass, because the bottom-up pass looks up every inner node's strategies
             // here.
-            nodeStrategies = zaldaNia.Utils.Mappers.CreateMapper<Graph.Node, IList<R9S>>();
+            nodeStrategies = zaldaNia.Utils.Mappers.CreateMapper<Graph.Node, IList<SubtreePlacerStrategy>>();
             InitializeStrategies(graph, maxLeafCount);
             InitializeLeafs(graph);
             BottomUp(leafs);
@@ -119,9 +119,9 @@ namespace W3
         /// </summary>
         /// <param name="strategy">The given strategy.</param>
         /// <returns>A list containing the given strategy.</returns>
-        private static IList<R9S> CreateList(R9S strategy)
+        private static IList<SubtreePlacerStrategy> CreateList(SubtreePlacerStrategy strategy)
         {
-            var result = new List<R9S>();
+            var result = new List<SubtreePlacerStrategy>();
             result.Add(strategy);
             return result;
         }
@@ -132,13 +132,13 @@ namespace W3
         /// </summary>
         /// <param name="strategy">The given strategy.</param>
         /// <returns>A list containing the given strategy and, for Stacked, Horizontal and Vertical.</returns>
-        private static IList<R9S> CreateMementoStrategies(SubtreePlacement strategy)
+        private static IList<SubtreePlacerStrategy> CreateMementoStrategies(SubtreePlacement strategy)
         {
             var s = ArrangementFactory.Create(strategy);
             // Every memento strategy gets q9w(true), including the Horizontal and Vertical
             // alternatives added for Stacked.
             s.q9w(true);
-            IList<R9S> result = CreateList(s);
+            IList<SubtreePlacerStrategy> result = CreateList(s);
             if (strategy == SubtreePlacement.Stacked)
             {
                 var horizontal = ArrangementFactory.Create(SubtreePlacement.Horizontal);
@@ -156,36 +156,36 @@ namespace W3
         /// Creates a new array containing pre-initialized IEnumerables of IStrategies.
         /// </summary>
         /// <returns>A new array containing pre-initialized IEnumerables of IStrategies.</returns>
-        private IList<R9S>[] CreateDefaultStrategies()
+        private IList<SubtreePlacerStrategy>[] CreateDefaultStrategies()
         {
             // The index is the value of maxLeafCount: 0 gives Vertical, Horizontal and Stacked; 1
             // Assistant; 2 adds VerticalLeafs to those three; 3 Chain; 4 Vertical and Horizontal;
             // 5 Vertical, Horizontal and VerticalLeafs.
-            var result = new IList<R9S>[6];
-            IList<R9S> assistantStrategies = new List<R9S>();
+            var result = new IList<SubtreePlacerStrategy>[6];
+            IList<SubtreePlacerStrategy> assistantStrategies = new List<SubtreePlacerStrategy>();
             assistantStrategies.Add(ArrangementFactory.Create(SubtreePlacement.Assistant));
             result[1] = assistantStrategies;
-            IList<R9S> hVS = new List<R9S>();
+            IList<SubtreePlacerStrategy> hVS = new List<SubtreePlacerStrategy>();
             hVS.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hVS.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             hVS.Add(ArrangementFactory.Create(SubtreePlacement.Stacked));
             result[0] = hVS;
-            IList<R9S> hvs = new List<R9S>();
+            IList<SubtreePlacerStrategy> hvs = new List<SubtreePlacerStrategy>();
             hvs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hvs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             result[4] = hvs;
-            IList<R9S> hVSLs = new List<R9S>();
+            IList<SubtreePlacerStrategy> hVSLs = new List<SubtreePlacerStrategy>();
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.Stacked));
             hVSLs.Add(ArrangementFactory.Create(SubtreePlacement.VerticalLeafs));
             result[2] = hVSLs;
-            IList<R9S> hVLs = new List<R9S>();
+            IList<SubtreePlacerStrategy> hVLs = new List<SubtreePlacerStrategy>();
             hVLs.Add(ArrangementFactory.Create(SubtreePlacement.Vertical));
             hVLs.Add(ArrangementFactory.Create(SubtreePlacement.Horizontal));
             hVLs.Add(ArrangementFactory.Create(SubtreePlacement.VerticalLeafs));
             result[5] = hVLs;
-            IList<R9S> chainStrategies = new List<R9S>();
+            IList<SubtreePlacerStrategy> chainStrategies = new List<SubtreePlacerStrategy>();
             chainStrategies.Add(ArrangementFactory.Create(SubtreePlacement.Chain));
             result[3] = chainStrategies;
             return result;
@@ -264,20 +264,20 @@ namespace W3
                 if (area1 < area2)
                 {
                     size = bestHorizontal;
-                    // The dimension is read from the extents at the chosen width; kku.dke clamps
+                    // The dimension is read from the extents at the chosen width; ExtentTable.Get clamps
                     // indices past the end to the last entry.
-                    dimension = vecExtentsV.dke((int)bestHorizontal.Width);
+                    dimension = vecExtentsV.Get((int)bestHorizontal.Width);
                 }
                 else
                 {
                     size = bestVertical;
-                    dimension = vecExtentsH.dke((int)bestVertical.Height);
+                    dimension = vecExtentsH.Get((int)bestVertical.Height);
                 }
             }
             else
             {
                 var mMSizeD = GetMostCompactSize(vertical);
-                dimension = vecExtentsV.dke((int)mMSizeD.Width);
+                dimension = vecExtentsV.Get((int)mMSizeD.Width);
                 size = mMSizeD;
             }
             // The chosen size is stored so that ReduceChildren and ApplyParentReduction can later
@@ -334,9 +334,9 @@ namespace W3
                         abortController.Check();
 
                         var count = adapter.GetNormalizedHeight(child);
-                        var sizes = new kku(count);
-                        var rows = new kku(count);
-                        var areas = new kku[2];
+                        var sizes = new ExtentTable(count);
+                        var rows = new ExtentTable(count);
+                        var areas = new ExtentTable[2];
                         InitializeExtents(sizes, rows, areas);
 
                         ApplyStrategies(child, sizes, rows, areas);
@@ -359,27 +359,27 @@ namespace W3
         /// <param name="v1">The first extents.</param>
         /// <param name="v2">The second extents.</param>
         /// <param name="areas">Receives the two area arrays.</param>
-        private static void InitializeExtents(kku v1, kku v2, kku[] areas)
+        private static void InitializeExtents(ExtentTable v1, ExtentTable v2, ExtentTable[] areas)
         {
             // Every slot starts at int.MaxValue so that each strategy can keep the minimum it
             // finds, and slots no strategy fills stay recognisable as unused.
-            for (int i = 0; i < v1.pkM(); i++)
+            for (int i = 0; i < v1.Count(); i++)
             {
-                v1.xkR(i, int.MaxValue);
+                v1.Set(i, int.MaxValue);
             }
-            for (int i = 0; i < v2.pkM(); i++)
+            for (int i = 0; i < v2.Count(); i++)
             {
-                v2.xkR(i, int.MaxValue);
+                v2.Set(i, int.MaxValue);
             }
-            var hArea = new kku(v2.pkM());
-            var vArea = new kku(v1.pkM());
-            for (var i = 0; i < hArea.pkM(); i++)
+            var hArea = new ExtentTable(v2.Count());
+            var vArea = new ExtentTable(v1.Count());
+            for (var i = 0; i < hArea.Count(); i++)
             {
-                hArea.xkR(i, int.MaxValue);
+                hArea.Set(i, int.MaxValue);
             }
-            for (var i = 0; i < vArea.pkM(); i++)
+            for (var i = 0; i < vArea.Count(); i++)
             {
-                vArea.xkR(i, int.MaxValue);
+                vArea.Set(i, int.MaxValue);
             }
             // The area for v2 goes into index 0 and the one for v1 into index 1, matching the
             // order that InitializeLeafs uses.
@@ -394,7 +394,7 @@ namespace W3
         /// <param name="v1">A reference to an array containing the extents of the parent after the reduction. </param>
         /// <param name="v2">A reference to an array containing the extents of the parent after the reduction. </param>
         /// <param name="areas">Stores the area of different layouts after the reduction has been performed.</param>
-        private void ApplyStrategies(Graph.Node node, kku v1, kku v2, kku[] areas)
+        private void ApplyStrategies(Graph.Node node, ExtentTable v1, ExtentTable v2, ExtentTable[] areas)
         {
             foreach (var strategy in nodeStrategies[node])
             {
@@ -406,16 +406,16 @@ namespace W3
         /// Determines the size whose ratio comes closest to the given aspect ratio, where the
         /// index of the extents is the height.
         /// </summary>
-        private static SizeD GetBestSizeByHeight(kku v, double aspectRatio)
+        private static SizeD GetBestSizeByHeight(ExtentTable v, double aspectRatio)
         {
             var bestRows = 1;
             var bestHeight = 1;
             var minDiff = double.MaxValue;
 
             var lastRows = int.MaxValue;
-            for (var i = 0; i < v.pkM(); i++)
+            for (var i = 0; i < v.Count(); i++)
             {
-                var currentHeight = v.dke(i);
+                var currentHeight = v.Get(i);
                 // If there are less than i nodes, the height for i + 1 nodes
                 // will be the same as for i nodes
                 if (currentHeight != int.MaxValue && currentHeight < lastRows)
@@ -440,7 +440,7 @@ namespace W3
         /// Determines the size whose ratio comes closest to the given aspect ratio, where the
         /// index of the extents is the width.
         /// </summary>
-        private static SizeD GetBestSizeByWidth(kku v, double aspectRatio)
+        private static SizeD GetBestSizeByWidth(ExtentTable v, double aspectRatio)
         {
             var bestRows = 1;
             var bestHeight = 1;
@@ -448,9 +448,9 @@ namespace W3
 
             var lastHeight = int.MaxValue;
             // Starts at 1, so a width of 0 is never tried.
-            for (var i = 1; i < v.pkM(); i++)
+            for (var i = 1; i < v.Count(); i++)
             {
-                var currentHeight = v.dke(i);
+                var currentHeight = v.Get(i);
                 // If there are less than i nodes, the height for i + 1 nodes
                 // will be the same as for i nodes
                 if (currentHeight != int.MaxValue && currentHeight < lastHeight)
@@ -471,23 +471,23 @@ namespace W3
         /// <summary>
         /// Determines the size with the smallest sum of squared width and height.
         /// </summary>
-        private static SizeD GetMostCompactSize(kku v)
+        private static SizeD GetMostCompactSize(ExtentTable v)
         {
             var bestRows = 1;
             var bestHeight = 1;
             var minDiff = double.MaxValue;
 
-            for (var i = 0; i < v.pkM(); i++)
+            for (var i = 0; i < v.Count(); i++)
             {
-                if (v.dke(i) != int.MaxValue)
+                if (v.Get(i) != int.MaxValue)
                 {
                     // For example extent 4 at index 3 scores 16+9=25; the smallest score wins,
                     // with later indices winning ties.
-                    var diff = v.dke(i) * v.dke(i) + i * i;
+                    var diff = v.Get(i) * v.Get(i) + i * i;
                     if (diff <= minDiff)
                     {
                         minDiff = diff;
-                        bestHeight = v.dke(i);
+                        bestHeight = v.Get(i);
                         bestRows = i;
                     }
                 }
@@ -502,17 +502,17 @@ namespace W3
         /// <param name="graph">The current LayoutGraph</param>
         private void InitializeLeafs(LayoutGraph graph)
         {
-            kku[] areas = new kku[2];
+            ExtentTable[] areas = new ExtentTable[2];
             foreach (var node in graph.Nodes)
             {
                 if (node.OutDegree != 0)
                 {
                     continue;
                 }
-                var vertical = new kku(1);
-                var horizontal = new kku(1);
-                var vertPos = new kku(1);
-                var horPos = new kku(1);
+                var vertical = new ExtentTable(1);
+                var horizontal = new ExtentTable(1);
+                var vertPos = new ExtentTable(1);
+                var horPos = new ExtentTable(1);
 
                 var size = adapter.GetMultiINode(node);
 
@@ -520,21 +520,21 @@ namespace W3
                 var height = (int)size.Height;
                 // Each leaf has a single slot: its width, its height, and a count of 1 in both
                 // area arrays.
-                for (var i = 0; i < vertical.pkM(); i++)
+                for (var i = 0; i < vertical.Count(); i++)
                 {
-                    vertical.xkR(i, width);
+                    vertical.Set(i, width);
                 }
-                for (var i = 0; i < horizontal.pkM(); i++)
+                for (var i = 0; i < horizontal.Count(); i++)
                 {
-                    horizontal.xkR(i, height);
+                    horizontal.Set(i, height);
                 }
-                for (var i = 0; i < vertPos.pkM(); i++)
+                for (var i = 0; i < vertPos.Count(); i++)
                 {
-                    vertPos.xkR(i, 1);
+                    vertPos.Set(i, 1);
                 }
-                for (var i = 0; i < horPos.pkM(); i++)
+                for (var i = 0; i < horPos.Count(); i++)
                 {
-                    horPos.xkR(i, 1);
+                    horPos.Set(i, 1);
                 }
                 adapter.SetL(node, horizontal);
                 adapter.SetA(node, vertical);
@@ -626,35 +626,35 @@ namespace W3
         }
     }
 
-    sealed class kku
+    sealed class ExtentTable
     {
         private readonly int[] values;
 
         private readonly int count;
 
-        public kku(int size)
+        public ExtentTable(int size)
         {
             values = new int[size];
             count = size;
         }
 
-        public void xkR(int idx, int value)
+        public void Set(int idx, int value)
         {
             values[idx] = value;
         }
 
-        public int dke(int idx)
+        public int Get(int idx)
         {
             // Reading past the end returns the last value, so extents stay constant beyond the
             // measured range; for example size 3 and index 7 return values[2].
-            if (idx > pkM() - 1)
+            if (idx > Count() - 1)
             {
-                return values[pkM() - 1];
+                return values[Count() - 1];
             }
             return values[idx];
         }
 
-        public int pkM()
+        public int Count()
         {
             return count;
         }

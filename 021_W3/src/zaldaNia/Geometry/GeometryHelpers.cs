@@ -32,41 +32,41 @@ namespace W3
   using zaldaNia.Geometry;
 
   /// <summary>Oriented rectangles from anchors and up vectors.</summary>
-  internal static class SSU
+  internal static class RectangleOps
   {
     /// <summary>The oriented rectangle with the given anchor, size and up vector.</summary>
-    internal static OrientedRectangle hD2(double anchorX, double anchorY, double width, double height, double upX, double upY)
+    internal static OrientedRectangle Create(double anchorX, double anchorY, double width, double height, double upX, double upY)
     {
       return new OrientedRectangle(anchorX, anchorY, width, height, upX, upY);
     }
 
     /// <summary>The x coordinate of the rectangle's center.</summary>
-    internal static double lSp(IRectangle r) => r.X + r.Width / 2;
+    internal static double CenterX(IRectangle r) => r.X + r.Width / 2;
 
     /// <summary>The y coordinate of the rectangle's center.</summary>
-    internal static double tSF(IRectangle r) => r.Y + r.Height / 2;
+    internal static double CenterY(IRectangle r) => r.Y + r.Height / 2;
 
     /// <summary>The right border of the rectangle.</summary>
-    internal static double ySh(IRectangle r) => r.X + r.Width;
+    internal static double MaxX(IRectangle r) => r.X + r.Width;
 
     /// <summary>The bottom border of the rectangle.</summary>
-    internal static double TSV(IRectangle r) => r.Y + r.Height;
+    internal static double MaxY(IRectangle r) => r.Y + r.Height;
 
     /// <summary>Whether the point lies in the rectangle, borders included.</summary>
-    internal static bool xD3(IRectangle r, IPoint p) => dDA(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
+    internal static bool Contains(IRectangle r, IPoint p) => Contains(r.X, r.Y, r.Width, r.Height, p.X, p.Y);
 
     /// <summary>Whether the point (x, y) lies in the rectangle, borders included.</summary>
-    internal static bool SDE(IRectangle r, double x, double y) => dDA(r.X, r.Y, r.Width, r.Height, x, y);
+    internal static bool Contains(IRectangle r, double x, double y) => Contains(r.X, r.Y, r.Width, r.Height, x, y);
 
     /// <summary>Whether the segment meets the oriented rectangle grown by eps on every side.</summary>
-    internal static bool ISq(IOrientedRectangle r, LineSegment segment, double eps)
+    internal static bool IntersectsSegment(IOrientedRectangle r, LineSegment segment, double eps)
     {
       PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;
-      if (PDL(r, a, eps) || PDL(r, b, eps))
+      if (ContainsGrown(r, a, eps) || ContainsGrown(r, b, eps))
       {
         return true;
       }
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       for (int i = 0; i < 4; i++)
       {
         if (GeometryUtilities.LinesIntersect(a, b, corners[i], corners[(i + 1) % 4]))
@@ -78,7 +78,7 @@ namespace W3
     }
 
     /// <summary>Gives the rectangle the up vector, keeping its center.</summary>
-    internal static void bDg(OrientedRectangle r, double upX, double upY)
+    internal static void SetUpVector(OrientedRectangle r, double upX, double upY)
     {
       PointD center = r.GetCenter();
       r.SetUpVector(upX, upY);
@@ -86,31 +86,31 @@ namespace W3
     }
 
     /// <summary>Whether the point (px, py) lies in the rectangle (x, y, w, h), borders included.</summary>
-    internal static bool dDA(double x, double y, double w, double h, double px, double py)
+    internal static bool Contains(double x, double y, double w, double h, double px, double py)
     {
       return px >= x && py >= y && px <= x + w && py <= y + h;
     }
 
     /// <summary>Whether the two rectangles overlap with some area; touching borders do not count.</summary>
-    internal static bool yS6(RectD a, RectD b)
+    internal static bool Overlaps(RectD a, RectD b)
     {
       return a.X < b.GetMaxX() && b.X < a.GetMaxX() && a.Y < b.GetMaxY() && b.Y < a.GetMaxY();
     }
 
     /// <summary>Whether the two rectangles overlap or touch.</summary>
-    internal static bool yDY(RectD a, RectD b)
+    internal static bool OverlapsOrTouches(RectD a, RectD b)
     {
       return a.X <= b.GetMaxX() && b.X <= a.GetMaxX() && a.Y <= b.GetMaxY() && b.Y <= a.GetMaxY();
     }
 
     /// <summary>The distance from the oriented rectangle to the point; 0 when the point lies in it.</summary>
-    internal static double QS9(IOrientedRectangle r, PointD p)
+    internal static double DistanceToPoint(IOrientedRectangle r, PointD p)
     {
-      if (PDL(r, p, 0))
+      if (ContainsGrown(r, p, 0))
       {
         return 0;
       }
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       double best = double.PositiveInfinity;
       for (int i = 0; i < 4; i++)
       {
@@ -123,7 +123,7 @@ namespace W3
     /// A box of the given size anchored at the point whose text runs along the direction: its up
     /// vector is the direction turned a right angle counterclockwise on the screen.
     /// </summary>
-    internal static OrientedRectangle bDW(PointD anchor, SizeD size, MutableVector2D direction)
+    internal static OrientedRectangle CreateAlongDirection(PointD anchor, SizeD size, MutableVector2D direction)
     {
       double length = direction.Length();
       double dx = length > 0 ? direction.GetX() / length : 1, dy = length > 0 ? direction.GetY() / length : 0;
@@ -131,7 +131,7 @@ namespace W3
     }
 
     /// <summary>The four corners: the anchor, then the corners along the up side and the far corner.</summary>
-    internal static PointD[] RD5(IOrientedRectangle r)
+    internal static PointD[] GetCorners(IOrientedRectangle r)
     {
       // The anchor is the lower-left corner; "up" leads to the upper-left one, and the width runs
       // along the up vector turned clockwise.
@@ -144,7 +144,7 @@ namespace W3
     }
 
     /// <summary>Whether the point lies in the oriented rectangle, grown by eps on every side.</summary>
-    internal static bool PDL(IOrientedRectangle r, IPoint p, double eps)
+    internal static bool ContainsGrown(IOrientedRectangle r, IPoint p, double eps)
     {
       // In the rectangle's own axes the point must lie within [0, width] and [0, height].
       double rightX = -r.UpY, rightY = r.UpX;
@@ -155,9 +155,9 @@ namespace W3
     }
 
     /// <summary>The distance between the rectangle and the oriented rectangle; 0 when they meet.</summary>
-    internal static double BSH(RectD rect, IOrientedRectangle r)
+    internal static double DistanceToOriented(RectD rect, IOrientedRectangle r)
     {
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       foreach (PointD corner in corners)
       {
         if (rect.Contains(corner))
@@ -168,7 +168,7 @@ namespace W3
       var rectCorners = new[] { new PointD(rect.X, rect.Y), new PointD(rect.GetMaxX(), rect.Y), new PointD(rect.GetMaxX(), rect.GetMaxY()), new PointD(rect.X, rect.GetMaxY()) };
       foreach (PointD corner in rectCorners)
       {
-        if (PDL(r, corner, 0))
+        if (ContainsGrown(r, corner, 0))
         {
           return 0;
         }
@@ -206,7 +206,7 @@ namespace W3
 
     /// <summary>The point where the line through the first point along the first direction meets
     /// the line through the second point along the second direction; null for parallel lines.</summary>
-    internal static PointD? sDl(PointD first, MutableVector2D firstDirection, PointD second, MutableVector2D secondDirection)
+    internal static PointD? LineIntersection(PointD first, MutableVector2D firstDirection, PointD second, MutableVector2D secondDirection)
     {
       double dx1 = firstDirection.GetX(), dy1 = firstDirection.GetY();
       double dx2 = secondDirection.GetX(), dy2 = secondDirection.GetY();
@@ -220,7 +220,7 @@ namespace W3
     }
 
     /// <summary>A copy of the oriented rectangle moved by the given amounts.</summary>
-    internal static OrientedRectangle tDX(IOrientedRectangle rectangle, double dx, double dy)
+    internal static OrientedRectangle Translated(IOrientedRectangle rectangle, double dx, double dy)
     {
       var moved = new OrientedRectangle(rectangle);
       moved.MoveBy(dx, dy);
@@ -228,7 +228,7 @@ namespace W3
     }
 
     /// <summary>Sets the result to the union of the two rectangles (an empty one adds nothing).</summary>
-    internal static void mDu(IRectangle first, IRectangle second, MutableRectangle result)
+    internal static void SetToUnion(IRectangle first, IRectangle second, MutableRectangle result)
     {
       RectD union = new RectD(first.X, first.Y, first.Width, first.Height) + new RectD(second.X, second.Y, second.Width, second.Height);
       result.X = union.X;
@@ -241,7 +241,7 @@ namespace W3
     /// The point at the relative position (rx, ry) of the oriented rectangle: rx runs along the
     /// width, ry from the top (0) to the anchor's side (1); (0.5, 0.5) is the center.
     /// </summary>
-    internal static PointD ED1(IOrientedRectangle r, double rx, double ry)
+    internal static PointD PointAt(IOrientedRectangle r, double rx, double ry)
     {
       double ux = r.UpX, uy = r.UpY;
       double w = r.Width * rx, h = r.Height * (1 - ry);
@@ -249,7 +249,7 @@ namespace W3
     }
 
     /// <summary>The shortest distance between the two rectangles; 0 when they overlap or touch.</summary>
-    internal static double WSC(RectD a, RectD b)
+    internal static double DistanceBetween(RectD a, RectD b)
     {
       double dx = Math.Max(0, Math.Max(a.X - b.GetMaxX(), b.X - a.GetMaxX()));
       double dy = Math.Max(0, Math.Max(a.Y - b.GetMaxY(), b.Y - a.GetMaxY()));
@@ -257,13 +257,13 @@ namespace W3
     }
 
     /// <summary>The shortest distance between the oriented rectangle and the segment; 0 when they meet.</summary>
-    internal static double gSK(IOrientedRectangle r, LineSegment segment)
+    internal static double DistanceToSegment(IOrientedRectangle r, LineSegment segment)
     {
-      if (ISq(r, segment, 0))
+      if (IntersectsSegment(r, segment, 0))
       {
         return 0;
       }
-      PointD[] corners = RD5(r);
+      PointD[] corners = GetCorners(r);
       double best = double.PositiveInfinity;
       for (int i = 0; i < 4; i++)
       {

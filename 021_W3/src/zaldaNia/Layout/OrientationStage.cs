@@ -132,9 +132,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((OrganicLayout) ila).LayoutStages;
 			}
-			else if (ila is W3.G24g)
+			else if (ila is W3.OrthogonalGroupGridLayout)
 			{
-				layoutStageStack = ((W3.G24g) ila).E24E;
+				layoutStageStack = ((W3.OrthogonalGroupGridLayout) ila).E24E;
 			}
 			else if (ila is W3.OrthogonalLayoutCore)
 			{
@@ -164,9 +164,9 @@ namespace zaldaNia.Layout
 			{
 				layoutStageStack = ((RadialTreeLayout) ila).LayoutStages;
 			}
-			else if (ila is W3.Xpn)
+			else if (ila is W3.ContourTreeLayout)
 			{
-				layoutStageStack = ((W3.Xpn) ila).Gph;
+				layoutStageStack = ((W3.ContourTreeLayout) ila).Gph;
 			}
 			else if (ila is TreeLayout)
 			{
@@ -953,7 +953,7 @@ namespace zaldaNia.Layout
 			// The label's model position is converted with the same transform, so it stays
 			// consistent with the label box.
 			PointD modelPosition = ConvertPoint(new PointD(label.DQa.UpX, label.DQa.UpY), convert);
-			W3.SSU.bDg(label.DQa, modelPosition.X, modelPosition.Y);
+			W3.RectangleOps.SetUpVector(label.DQa, modelPosition.X, modelPosition.Y);
 
 			double x = (center.X) - label.Width / 2;
 			double y = (center.Y) - label.Height / 2;
@@ -972,7 +972,7 @@ namespace zaldaNia.Layout
 				new PointD(label.VQt() + label.Width / 2, label.iQk() + label.Height / 2), convert);
 
 			PointD modelPosition = ConvertPoint(new PointD(label.DQa.UpX, label.DQa.UpY), convert);
-			W3.SSU.bDg(label.DQa, modelPosition.X, modelPosition.Y);
+			W3.RectangleOps.SetUpVector(label.DQa, modelPosition.X, modelPosition.Y);
 
 			double x = (center.X) - label.Width / 2;
 			double y = (center.Y) - label.Height / 2;

@@ -267,7 +267,7 @@ namespace zaldaNia.Layout.Graph
         public ILinkedItemEnumerable<EdgePathPoint> PathPoints => new EdgePathPoints(this);
 
         [NotNull]
-        internal ILinkedItemEnumerable<EdgePathSegment> Segments => new OXNX(this);
+        internal ILinkedItemEnumerable<EdgePathSegment> Segments => new EdgePathSegments(this);
 
         /// <summary>
         /// A path with n bends has n + 1 segments, so an edge with no bends has one straight
@@ -362,6 +362,6 @@ namespace zaldaNia.Layout.Graph
         }
 
         [NotNull]
-        internal PointD[] CalculatePathPoints() => MDz.Hjl(auxData.CreateSnapshot(), Source.Layout, Target.Layout, 0);
+        internal PointD[] CalculatePathPoints() => LayoutGeometry.GetVisiblePath(auxData.CreateSnapshot(), Source.Layout, Target.Layout, 0);
     }
 }

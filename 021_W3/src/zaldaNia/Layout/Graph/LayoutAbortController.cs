@@ -424,7 +424,7 @@ namespace zaldaNia.Layout.Graph
 
 		internal TimeSpan maxElapsedStopTime()
 		{
-			return W3.vu.HM<TimeSpan>(stopAtoms);
+			return W3.CollectionOps.RemoveLast<TimeSpan>(stopAtoms);
 		}
 
 		internal TimeSpan timeToStopTime()
@@ -463,9 +463,9 @@ namespace zaldaNia.Layout.Graph
 				return TimeSpan.MaxValue;
 			}
 
-			if (!W3.vu.yR<TimeSpan>(stopAtoms))
+			if (!W3.CollectionOps.IsNullOrEmpty<TimeSpan>(stopAtoms))
 			{
-				return W3.nmw.KmJ<TimeSpan>(stopAtoms);
+				return W3.SequenceEnds.Last<TimeSpan>(stopAtoms);
 			}
 
 			return TimeSpan.MaxValue;

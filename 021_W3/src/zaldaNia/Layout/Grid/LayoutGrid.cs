@@ -489,7 +489,7 @@ namespace zaldaNia.Layout.Grid {
             dataMap[entity].r532(counter++);
           }
 
-          W3.GridRowColumnOrderer.Hbh(g, positionDataMap, 5, W3.jbs.wbC);
+          W3.GridRowColumnOrderer.Hbh(g, positionDataMap, 5, W3.GridOrderCriterion.wbC);
 
           // Rows or columns that no node refers to are numbered after all used ones, keeping their
           // relative list order; with 3 used and 2 unused entries these get 3 and 4.
@@ -742,7 +742,7 @@ namespace zaldaNia.Layout.Grid {
       /// <returns>the set of cells that are defined by this cell descriptor</returns>
       [NotNull]
       public IEnumerable<Cell> Cells {
-        get { return new W3.zgq<object, Cell>(this.cells); }
+        get { return new W3.CastingEnumerable<object, Cell>(this.cells); }
       }
 
       /// <returns><code>true</code> if this descriptor spans over multiple rows and columns, e.g. if

@@ -301,7 +301,7 @@ namespace zaldaNia.Layout.Hierarchical
             if (noLayerConstraints && additionalEdgeWeights == null)
             {
                 // A non-bitwise or is used, so both operands are always evaluated.
-                if (vu.yR(nodesToLayout) | createLayers)
+                if (CollectionOps.IsNullOrEmpty(nodesToLayout) | createLayers)
                 {
                     AssignWithCoreAssigner(graph, layoutContext);
                 }
@@ -1283,7 +1283,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             result.Clear();
             int[] distance = new int[graph.Nodes.Count];
-            Sh.RWj(distance, -1);
+            ArrayOps.Fill(distance, -1);
             distance[source.Index] = 0;
             Node[] predecessors = new Node[graph.Nodes.Count];
             // Nodes are walked in topological order starting at the source, so every predecessor

@@ -228,11 +228,11 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				if (group.InCells.Count > 0)
 				{
-					firstInCell = nmw.lmv(group.InCells);
+					firstInCell = SequenceEnds.FirstOrDefault(group.InCells);
 				}
 				if (group.OutCells.Count > 0)
 				{
-					firstOutCell = nmw.lmv(group.OutCells);
+					firstOutCell = SequenceEnds.FirstOrDefault(group.OutCells);
 				}
 				group.FirstInCell = firstInCell;
 				group.FirstOutCell = firstOutCell;
@@ -581,9 +581,9 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 			}
 			// Two passes. The second comparer sets the final order and the first acts as a
-			// tiebreak. This assumes Sh.Ps keeps the order of equal items.
-			Sh.Ps<Edge>(buffer, 0, num, firstComparer);
-			Sh.Ps<Edge>(buffer, 0, num, secondComparer);
+			// tiebreak. This assumes ArrayOps.StableSortRange keeps the order of equal items.
+			ArrayOps.StableSortRange<Edge>(buffer, 0, num, firstComparer);
+			ArrayOps.StableSortRange<Edge>(buffer, 0, num, secondComparer);
 			return CreateList(buffer, num);
 		}
 
@@ -750,7 +750,7 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				snp.P7ts(selfLoopPorts);
 			}
-			O7Ob distributor;
+			IIntervalPortAssigner distributor;
 			if (!layoutSettings.IsActive())
 			{
 				distributor = new a7Ze(layoutContext, selfLoopHandler);
@@ -813,12 +813,12 @@ namespace zaldaNia.Layout.Hierarchical
 			PortAlignmentCoordinator paSupport = CreatePortAlignmentSupport(graph, layoutContext, sourceSides, targetSides);
 			Func<Edge, int> func = (Edge edge) => paSupport.GetOriginalSourceSideIsTop(edge);
 			Func<Edge, int> func2 = (Edge edge) => paSupport.GetOriginalTargetSideIsTop(edge);
-			EdgeOrderComparers sortSupport = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, UgCC.dgC4);
+			EdgeOrderComparers sortSupport = EdgeOrderComparers.CreateFromLayers(graph, layoutContext, layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.bg4A, SelfLoopPlacement.t7Zr, EdgeGroupingStrategy.dgC4);
 			IComparer<Edge> comparer = sortSupport.CreateContextComparer(true, layoutContext);
 			IComparer<Edge> comparer2 = sortSupport.CreateContextComparer(false, layoutContext);
 			IComparer<Edge> comparer3 = sortSupport.CreateEdgeComparer(true);
 			IComparer<Edge> comparer4 = sortSupport.CreateEdgeComparer(false);
-			EdgeOrderComparers sortSupport2 = EdgeOrderComparers.Create(layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.Mg43, SelfLoopPlacement.R7ZG, UgCC.fgCz);
+			EdgeOrderComparers sortSupport2 = EdgeOrderComparers.Create(layerIndices, positions, sourceSides, sourceNumbers, func, targetSides, targetNumbers, func2, EdgeStraighteningPolicy.Mg43, SelfLoopPlacement.R7ZG, EdgeGroupingStrategy.fgCz);
 			IComparer<Edge> comparer5 = sortSupport2.CreateEdgeComparer(true);
 			IComparer<Edge> comparer6 = sortSupport2.CreateEdgeComparer(false);
 			Edge[] buffer = new Edge[maxDegree];
@@ -879,9 +879,9 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return;
 			}
-			I7J1 bottomEdges = snp.M7tZ(2).FirstLayer();
-			I7J1 rightEdges = snp.M7tZ(1).FirstTrack();
-			I7J1 leftEdges = snp.M7tZ(3).SecondLayer();
+			EdgeBucket bottomEdges = snp.M7tZ(2).FirstLayer();
+			EdgeBucket rightEdges = snp.M7tZ(1).FirstTrack();
+			EdgeBucket leftEdges = snp.M7tZ(3).SecondLayer();
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedSourcePortCandidate = layoutContext.GetEdgeContext(item).SelectedSourcePortCandidate;
@@ -893,7 +893,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (selectedSourcePortCandidate == null || ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
-						bottomEdges.v7Ju(item);
+						bottomEdges.AddFirst(item);
 					}
 					sides[item.Index] = 0;
 				}
@@ -901,7 +901,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
-						rightEdges.E7Jl(item);
+						rightEdges.AddLast(item);
 					}
 					sides[item.Index] = 1;
 				}
@@ -909,7 +909,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedSourcePortCandidate.IsConcrete)
 					{
-						leftEdges.v7Ju(item);
+						leftEdges.AddFirst(item);
 					}
 					sides[item.Index] = -1;
 				}
@@ -922,9 +922,9 @@ namespace zaldaNia.Layout.Hierarchical
 			{
 				return;
 			}
-			I7J1 topEdges = snp.M7tZ(0).FirstLayer();
-			I7J1 rightEdges = snp.M7tZ(1).SecondLayer();
-			I7J1 leftEdges = snp.M7tZ(3).FirstTrack();
+			EdgeBucket topEdges = snp.M7tZ(0).FirstLayer();
+			EdgeBucket rightEdges = snp.M7tZ(1).SecondLayer();
+			EdgeBucket leftEdges = snp.M7tZ(3).FirstTrack();
 			foreach (Edge item in edges)
 			{
 				LayoutPortCandidate selectedTargetPortCandidate = layoutContext.GetEdgeContext(item).SelectedTargetPortCandidate;
@@ -932,7 +932,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (selectedTargetPortCandidate == null || ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
-						topEdges.E7Jl(item);
+						topEdges.AddLast(item);
 					}
 					sides[item.Index] = 0;
 				}
@@ -940,7 +940,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
-						rightEdges.E7Jl(item);
+						rightEdges.AddLast(item);
 					}
 					sides[item.Index] = 1;
 				}
@@ -948,7 +948,7 @@ namespace zaldaNia.Layout.Hierarchical
 				{
 					if (ConsiderFixedPorts || !selectedTargetPortCandidate.IsConcrete)
 					{
-						leftEdges.v7Ju(item);
+						leftEdges.AddFirst(item);
 					}
 					sides[item.Index] = -1;
 				}
@@ -1187,7 +1187,7 @@ namespace zaldaNia.Layout.Hierarchical
 		private static void ReplaceSideEdges([NotNull] O7DV side, [NotNull] IEnumerable<Edge> edges, bool reverse = false)
 		{
 			side.Reset();
-			YList<Edge> sideEdges = side.FirstLayer().C7Je();
+			YList<Edge> sideEdges = side.FirstLayer().GetEdges();
 			IEnumerable<Edge> ordered = reverse ? Enumerable.Reverse(edges) : edges;
 			sideEdges.AddAll(ordered);
 		}

@@ -19,7 +19,7 @@ namespace zaldaNia.Layout.Hierarchical
     {
         private DateTime startTime;
         private bool checkTime;
-        private readonly W3.K7nR backLoopSelector;
+        private readonly W3.BackLoopSelector backLoopSelector;
         private bool usesBackLoops;
         private LayoutAbortController externalAbortController;
 
@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         public PortCandidateSelector()
         {
-            backLoopSelector = new W3.K7nR();
+            backLoopSelector = new W3.BackLoopSelector();
         }
 
         internal int MaxStructureIterations
@@ -208,7 +208,7 @@ namespace zaldaNia.Layout.Hierarchical
                 return true;
             }
 
-            PortSides singleResult = W3.nmw.lmv<LayoutPortCandidate>(epc.portCandidates).Side;
+            PortSides singleResult = W3.SequenceEnds.FirstOrDefault<LayoutPortCandidate>(epc.portCandidates).Side;
 
             if (!IsSingleSide(singleResult))
             {
@@ -639,7 +639,7 @@ namespace zaldaNia.Layout.Hierarchical
             W3.HierarchicalSelfLoopRouter hider =
                 itemFactory.C7Oh();
             hider.I7aj(graph);
-            bool usesBackLoops = W3.K7nR.H7nP(graph);
+            bool usesBackLoops = W3.BackLoopSelector.H7nP(graph);
             hider.P7aS(graph);
             return usesBackLoops;
         }
@@ -834,7 +834,7 @@ namespace zaldaNia.Layout.Hierarchical
             W3.EdgeOrderComparers tool = W3.EdgeOrderComparers.CreateFromLayers(graph, context, layer, new int[graph.Nodes.Count],
                 new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
                 edge => context.GetEdgeContext(edge)?.LastSourcePortPosition ?? 0, new sbyte[graph.Edges.Count], new int[graph.Edges.Count],
-                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.EdgeStraighteningPolicy.bg4A, W3.SelfLoopPlacement.t7Zr, W3.UgCC.dgC4);
+                edge => context.GetEdgeContext(edge)?.LastTargetPortPosition ?? 0, W3.EdgeStraighteningPolicy.bg4A, W3.SelfLoopPlacement.t7Zr, W3.EdgeGroupingStrategy.dgC4);
 
             foreach (Node helperNode
                 in sameLayerData.HelperNodes)
@@ -1031,7 +1031,7 @@ namespace zaldaNia.Layout.Hierarchical
             // In-edges are sorted by the given order; out-edges are sorted then reversed, which
             // matches the order the crossing test expects.
             Edge[] inEdges = LinkedItemEnumerableExtensions.ToArray<Edge>(node.InEdges);
-            W3.Sh.dI<Edge>(inEdges, inEdgeOrder);
+            W3.ArrayOps.StableSort<Edge>(inEdges, inEdgeOrder);
             YList<Edge> sortedOutEdges = new YList<Edge>(node.OutEdges);
             sortedOutEdges.Sort(outEdgeOrder);
             sortedOutEdges.Reverse();
@@ -1115,7 +1115,7 @@ namespace zaldaNia.Layout.Hierarchical
             // Leftover side-free candidates go to the bottom list for out-edges.
             if (additionalFixedCandidates.tRP != 0)
             {
-                W3.vu.jO<LayoutPortCandidate>(assignmentLists[2], additionalFixedCandidates);
+                W3.CollectionOps.AddAll<LayoutPortCandidate>(assignmentLists[2], additionalFixedCandidates);
             }
 
             for (int i = 0; i < assignmentLists.Length; i++)
@@ -1156,7 +1156,7 @@ namespace zaldaNia.Layout.Hierarchical
                 ApplyCandidate(outEdges[outIndex++], candidate, true, layoutContext);
             }
 
-            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.vu.O8<LayoutPortCandidate>(assignmentLists[3]);
+            W3.IForwardIterator<LayoutPortCandidate> rightEnumerator = W3.CollectionOps.ForwardIterator<LayoutPortCandidate>(assignmentLists[3]);
             while (rightEnumerator.HasNext && outIndex < outEdges.Length)
             {
                 ApplyCandidate(outEdges[outIndex++], rightEnumerator.Next(), true, layoutContext);

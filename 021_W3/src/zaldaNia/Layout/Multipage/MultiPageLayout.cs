@@ -495,7 +495,7 @@ namespace zaldaNia.Layout.Multipage
 
       Initialize(graph);
 
-      cghD pageHelper = new cghD(this);
+      MultiPageHelper pageHelper = new MultiPageHelper(this);
       // If the helper can handle the graph by its own scheme, its pages replace the whole create,
       // combine and compact pipeline.
       if (pageHelper.Nghw(inputGraph))
@@ -724,7 +724,7 @@ namespace zaldaNia.Layout.Multipage
       // The bounds leave out the new edges, so the box is centered on the layout that is already
       // fixed.
       RectD currentRec = GetPartialBounds(graph, null, Mappers.FromDelegate<Edge, bool>(edge => currentEdges.Contains(edge), null));
-      PointD clusterCenter = new PointD(SSU.lSp(currentRec), SSU.tSF(currentRec));
+      PointD clusterCenter = new PointD(RectangleOps.CenterX(currentRec), RectangleOps.CenterY(currentRec));
       // Example: a center of (400, 300) on a 1000 by 1000 page gives a box from (-100, -200) to
       // (900, 800).
       RectD pageBounds = new RectD(clusterCenter.X - maximumPageSize.Width * 0.5, clusterCenter.Y - maximumPageSize.Height * 0.5, maximumPageSize.Width, maximumPageSize.Height);
@@ -811,7 +811,7 @@ namespace zaldaNia.Layout.Multipage
       bool done = true;
       // Any successful join may change which pages are small, so the list is rebuilt and scanned
       // again.
-      while (done && !vu.yR(smallPages))
+      while (done && !CollectionOps.IsNullOrEmpty(smallPages))
       {
         done = false;
 
@@ -906,7 +906,7 @@ namespace zaldaNia.Layout.Multipage
       }
 
       bool done = true;
-      while (done && !vu.yR(smallPages))
+      while (done && !CollectionOps.IsNullOrEmpty(smallPages))
       {
         done = false;
 
@@ -984,7 +984,7 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph joined = new LayoutGraph();
       var copier = new GraphCopier(new CopyHandler(this, true));
       var firstLocation = GetLocation(first);
-      MDz.fj5(first, first.Nodes, -firstLocation.X, -firstLocation.Y);
+      LayoutGeometry.MoveNodes(first, first.Nodes, -firstLocation.X, -firstLocation.Y);
       copier.CopyGraph(first, joined);
 
       var secondLocation = GetLocation(second);
@@ -1003,7 +1003,7 @@ namespace zaldaNia.Layout.Multipage
         bounds = new RectD(0, 0, Math.Ceiling(Math.Max(GetWidth(first), GetWidth(second))), Math.Ceiling(GetHeight(first) + GetHeight(second) + 50));
       }
 
-      MDz.fj5(second, second.Nodes, offset.X - secondLocation.X, offset.Y - secondLocation.Y);
+      LayoutGeometry.MoveNodes(second, second.Nodes, offset.X - secondLocation.X, offset.Y - secondLocation.Y);
       copier.CopyGraph(second, joined);
 
       CopyGrouping(joined, first, second);
@@ -1163,12 +1163,12 @@ namespace zaldaNia.Layout.Multipage
             layoutContext.GetNodeInfo(original).Rank = 0;
             Node proxy = ExtractNode(page, original);
             List<LayoutGraph> parts = new List<LayoutGraph>();
-            vu.jO(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
+            CollectionOps.AddAll(parts, SplitByConnectors(proxy.Graph, original, layoutContext.GetNodeId(proxy)));
             agqZ(page);
             Ygqb(page);
             // Both the extracted part and the original page may still be too large; each is split
             // until it fits.
-            vu.jO(parts, SplitRecursively(page, data.GetNodeId()));
+            CollectionOps.AddAll(parts, SplitRecursively(page, data.GetNodeId()));
             if (data.ClusterId != null)
             {
               LayoutGraph originalPage = layoutContext.GetPageNode(data.GetNodeId()).Graph;
@@ -1190,8 +1190,8 @@ namespace zaldaNia.Layout.Multipage
               MergePages(parts, TimeSpan.MaxValue, false, false, 2);
             }
 
-            vu.jO(pageGraphs, parts);
-            vu.jO(createdPages, parts);
+            CollectionOps.AddAll(pageGraphs, parts);
+            CollectionOps.AddAll(createdPages, parts);
           }
         }
       }
@@ -1211,7 +1211,7 @@ namespace zaldaNia.Layout.Multipage
         JoinNeighborPages(false, pages);
         cgtz(pages);
         DissolveConnectors(pages, GetRemainingTime());
-        vu.jO(pageGraphs, pages);
+        CollectionOps.AddAll(pageGraphs, pages);
       }
     }
 
@@ -1375,14 +1375,14 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph newGraph1 = CopySubgraph(graph, parts[0], true);
       agqZ(newGraph1);
       Ygqb(newGraph1);
-      vu.jO(result, SplitByConnectors(newGraph1, original, originalId));
+      CollectionOps.AddAll(result, SplitByConnectors(newGraph1, original, originalId));
 
       LayoutGraph newGraph2 = CopySubgraph(graph, parts[1], true);
       agqZ(newGraph2);
       Ygqb(newGraph2);
       // The second half is split relative to the new proxy; the proxy node itself is passed in the
       // id position.
-      vu.jO(result, SplitByConnectors(newGraph2, original, proxy));
+      CollectionOps.AddAll(result, SplitByConnectors(newGraph2, original, proxy));
 
       return result;
     }
@@ -1452,12 +1452,12 @@ namespace zaldaNia.Layout.Multipage
       LayoutGraph newGraph1 = CopySubgraph(graph, parts[0], true);
       agqZ(newGraph1);
       Ygqb(newGraph1);
-      vu.jO(result, SplitRecursively(newGraph1, originalId));
+      CollectionOps.AddAll(result, SplitRecursively(newGraph1, originalId));
 
       LayoutGraph newGraph2 = CopySubgraph(graph, parts[1], true);
       agqZ(newGraph2);
       Ygqb(newGraph2);
-      vu.jO(result, SplitRecursively(newGraph2, proxy));
+      CollectionOps.AddAll(result, SplitRecursively(newGraph2, proxy));
 
       return result;
     }
@@ -1804,7 +1804,7 @@ namespace zaldaNia.Layout.Multipage
       [CanBeNull] IMapper<Edge, bool> partialEdgesDP)
     {
       RectD bounds = GetPartialBounds(graph, partialNodesDP, partialEdgesDP);
-      PointD center = new PointD(SSU.lSp(bounds), SSU.tSF(bounds));
+      PointD center = new PointD(RectangleOps.CenterX(bounds), RectangleOps.CenterY(bounds));
       // page sized dummy group that contains all top-level nodes
       Node pageNode = graph.CreateNode();
       pageNode.Layout.SetSize(maximumPageSize.Width, maximumPageSize.Height);
@@ -1932,7 +1932,7 @@ namespace zaldaNia.Layout.Multipage
             bounds.Height + 2 * distance);
           foreach (Node other in graph.Nodes)
           {
-            if (other != node && SSU.yS6(other.Layout.Bounds, enlarged))
+            if (other != node && RectangleOps.Overlaps(other.Layout.Bounds, enlarged))
             {
               return true;
             }
@@ -2213,7 +2213,7 @@ namespace zaldaNia.Layout.Multipage
     /// </summary>
     private LayoutGraph MergeGraphs(List<LayoutGraph> graphs, HashSet<Node> markedNodes, YList<Edge> changedEdges, YList<Node> obsoleteNodes)
     {
-      if (vu.yR(graphs))
+      if (CollectionOps.IsNullOrEmpty(graphs))
       {
         return null;
       }
@@ -3293,7 +3293,7 @@ namespace zaldaNia.Layout.Multipage
         LayoutGraphGrouping.HideGrouping(copy);
       }
 
-      private class DataCopier : SXNy
+      private class DataCopier : ContextDataProviderVisitor
       {
         private readonly LayoutGraph targetGraph;
         private readonly MultiPageLayout layout;

@@ -48,7 +48,7 @@ namespace zaldaNia.Layout.Organic
     /// Groups the nodes into clusters, rebuilds the grouping with one new group node per cluster,
     /// and undoes both in ry5T.
     /// </summary>
-    internal sealed class ny5j
+    internal sealed class ClusterGrouping
     {
       private readonly LayoutGraph graph;
       private readonly ClusteringPolicy policy;
@@ -58,7 +58,7 @@ namespace zaldaNia.Layout.Organic
       private IMapper<Node, bool> clusterNodeMarks;
       private LayoutGraphGrouping replacedGrouping;
       
-      internal ny5j(OrganicLayout layout, LayoutGraph graph)
+      internal ClusterGrouping(OrganicLayout layout, LayoutGraph graph)
       {
         this.graph = graph;
         policy = layout.ClusteringPolicy;
@@ -250,19 +250,19 @@ namespace zaldaNia.Layout.Organic
     /// size, and takes the calculated size only when its width or height is 0. Unmarked groups use
     /// the wrapped calculator.
     /// </summary>
-    internal sealed class gy59 : IGroupBoundsCalculator
+    internal sealed class NonShrinkingGroupBoundsCalculator : IGroupBoundsCalculator
     {
       private readonly IGroupBoundsCalculator calculator;
       private IMapper<Node, bool> marks = null;
       private readonly NodeDataKey<bool> marksKey = null;
       
-      public gy59([NotNull] IGroupBoundsCalculator calculator, [NotNull] NodeDataKey<bool> marksKey)
+      public NonShrinkingGroupBoundsCalculator([NotNull] IGroupBoundsCalculator calculator, [NotNull] NodeDataKey<bool> marksKey)
       {
         this.marksKey = marksKey;
         this.calculator = calculator;
       }
       
-      public gy59([NotNull] IGroupBoundsCalculator calculator, [NotNull] IMapper<Node, bool> marks)
+      public NonShrinkingGroupBoundsCalculator([NotNull] IGroupBoundsCalculator calculator, [NotNull] IMapper<Node, bool> marks)
       {
         this.marks = marks;
         this.calculator = calculator;
@@ -295,8 +295,8 @@ namespace zaldaNia.Layout.Organic
           NodeLayout layout = groupNode.Layout;
           double minX = Math.Min(bounds.X, layout.X);
           double minY = Math.Min(bounds.Y, layout.Y);
-          double maxX = Math.Max(W3.SSU.ySh(bounds), layout.X + layout.Width);
-          double maxY = Math.Max(W3.SSU.TSV(bounds), layout.Y + layout.Height);
+          double maxX = Math.Max(W3.RectangleOps.MaxX(bounds), layout.X + layout.Width);
+          double maxY = Math.Max(W3.RectangleOps.MaxY(bounds), layout.Y + layout.Height);
           return new RectD(minX, minY, maxX - minX, maxY - minY);
         }
       }
@@ -308,13 +308,13 @@ namespace zaldaNia.Layout.Organic
     /// 40) give a rectangle at (80, 40) of size 60×40. Otherwise the fallback or the current bounds
     /// are used.
     /// </summary>
-    internal sealed class dy5k : IGroupBoundsCalculator
+    internal sealed class ReferenceNodeGroupBoundsCalculator : IGroupBoundsCalculator
     {
       private readonly IGroupBoundsCalculator fallback;
       private readonly IMapper<Node, Node> referenceNodes;
       private readonly IMapper<Node, RectD> offsets;
       
-      public dy5k(IGroupBoundsCalculator fallback, [NotNull] IMapper<Node, RectD> offsets,
+      public ReferenceNodeGroupBoundsCalculator(IGroupBoundsCalculator fallback, [NotNull] IMapper<Node, RectD> offsets,
                                     [NotNull] IMapper<Node, Node> referenceNodes)
       {
         this.fallback = fallback;
@@ -337,11 +337,11 @@ namespace zaldaNia.Layout.Organic
     /// <summary>
     /// Empty groups get at least 1×1 and stay centred on their current centre.
     /// </summary>
-    internal sealed class Wy5F : IGroupBoundsCalculator
+    internal sealed class MinimumSizeGroupBoundsCalculator : IGroupBoundsCalculator
     {
       private readonly IGroupBoundsCalculator calculator;
       
-      public Wy5F(IGroupBoundsCalculator calculator)
+      public MinimumSizeGroupBoundsCalculator(IGroupBoundsCalculator calculator)
       {
         this.calculator = calculator;
       }
@@ -821,7 +821,7 @@ namespace zaldaNia.Layout.Organic
       // set. Given ids win over the policy.
       if (graph.Context.GetItemData(ClusterIdDataKey)!= null || ClusteringPolicy != ClusteringPolicy.None)
       {
-        ny5j clustering = new ny5j(this, graph);
+        ClusterGrouping clustering = new ClusterGrouping(this, graph);
         clustering.hy5w(scope);
         restorer.AddAction(clustering.ry5T);
       }
@@ -906,7 +906,7 @@ namespace zaldaNia.Layout.Organic
           // With no movement, the translation is skipped.
           if (dx != 0 || dy != 0)
           {
-            W3.MDz.fj5(graph, graph.Nodes, dx, dy);
+            W3.LayoutGeometry.MoveNodes(graph, graph.Nodes, dx, dy);
             TranslateGrid(layoutGrid, dx, dy);
           }
         });
@@ -915,7 +915,7 @@ namespace zaldaNia.Layout.Organic
     
     /// <summary>
     /// For each group that GgO2 accepts, every descendant group stores its top-left corner and size
-    /// relative to the centre of its first child. dy5k later rebuilds the group bounds from these
+    /// relative to the centre of its first child. ReferenceNodeGroupBoundsCalculator later rebuilds the group bounds from these
     /// values after the child has moved. Groups that GgO2 rejects are searched further down.
     /// </summary>
     private void RecordGroupOffsets(LayoutGraph graph, W3.OrganicScopeData scope, W3.RestoreTokenCore restorer)
@@ -1188,7 +1188,7 @@ namespace zaldaNia.Layout.Organic
     protected void ApplyLayoutCore([NotNull] LayoutGraph graph)
     {
       W3.RestoreTokenCore restorer = new W3.RestoreTokenCore();
-      W3.RgEy labelHandler = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? new W3.RgEy() : null;
+      W3.LabelAwareEdgeLengthPass labelHandler = EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? new W3.LabelAwareEdgeLengthPass() : null;
       if (labelHandler != null)
       {
         labelHandler.QgEN(graph, DefaultPreferredEdgeLength);
@@ -1298,7 +1298,7 @@ namespace zaldaNia.Layout.Organic
               IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
               IGroupBoundsCalculator calculator = GroupBoundsCalculator;
               BeginRecursiveGroupLayout(graph);
-              new RecursiveGroupLayout(null, new Wy5F(new gy59(calculator, fixedGroups)))
+              new RecursiveGroupLayout(null, new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups)))
               {
                 ConsiderEmptyGroups = false
               }.ApplyLayout(graph);
@@ -1324,7 +1324,7 @@ namespace zaldaNia.Layout.Organic
       if (extendedMode)
       {
         BeginRecursiveGroupLayout(graph);
-        dy5k offsetCalculator = new dy5k(null, groupOffsets, groupReferenceNodes);
+        ReferenceNodeGroupBoundsCalculator offsetCalculator = new ReferenceNodeGroupBoundsCalculator(null, groupOffsets, groupReferenceNodes);
         new RecursiveGroupLayout(null, offsetCalculator)
         {
           ConsiderEmptyGroups = false
@@ -1346,13 +1346,13 @@ namespace zaldaNia.Layout.Organic
         {
           // With a partial scope, nodes that may not move are marked fixed for the overlap stages.
           graph.Context.AddItemData(RemoveOverlapsStage.FixedNodeDataKey, node => !IsMovable(scope, node));
-          graph.Context.AddItemData(W3.PgEi.pgEt, node => IsMovable(scope, node));
+          graph.Context.AddItemData(W3.StableNodeRearrangeStage.pgEt, node => IsMovable(scope, node));
         }
         TimeSpan remainingTime = GetRemainingTime();
-        W3.ugA3 overlapStage = new W3.ugA3(this);
+        W3.LeafNodePlacementStage overlapStage = new W3.LeafNodePlacementStage(this);
         overlapStage.LeafNodeOffset = (Math.Max(minimumNodeDistance, defaultPreferredEdgeLength));
         overlapStage.Timeout = remainingTime;
-        graph.Context.AddItemData(W3.ugA3.LeafNodeKey, degreeOneNodes);
+        graph.Context.AddItemData(W3.LeafNodePlacementStage.LeafNodeKey, degreeOneNodes);
         if (!isFlat)
         {
           // A low quality ratio, a partial scope or no time left chooses the lighter remover
@@ -1371,8 +1371,8 @@ namespace zaldaNia.Layout.Organic
             overlapStage.CoreLayout = new RemoveOverlapsStage {OverlapRemovalPolicy = OverlapRemovalPolicy.PreserveRelativeLocations, MinimumNodeDistance = minimumNodeDistance, StopDuration = remainingTime};
           }
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          dy5k boundsCalculator = new dy5k(new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
-          W3.PgEi overlapLayout = W3.PgEi.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
+          ReferenceNodeGroupBoundsCalculator boundsCalculator = new ReferenceNodeGroupBoundsCalculator(new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups)), groupOffsets, groupReferenceNodes);
+          W3.StableNodeRearrangeStage overlapLayout = W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime);
           BeginRecursiveGroupLayout(graph);
           new RecursiveGroupLayout(new MarginRemovingStage(overlapLayout), boundsCalculator)
           {
@@ -1411,20 +1411,20 @@ namespace zaldaNia.Layout.Organic
           overlapRemover.SetMinimumDistance(minimumNodeDistance);
           overlapRemover.SetBalanced(false);
           overlapStage.CoreLayout = overlapRemover;
-          W3.PgEi.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime).ApplyLayout(graph);
+          W3.StableNodeRearrangeStage.CgES(overlapStage, minimumNodeDistance, stopDuration, scope.zgO3(), startTime).ApplyLayout(graph);
         }
         // The temporary overlap data is removed again, so that later stages and the caller do not
         // see it.
         if (!scope.IsFullLayout)
         {
           graph.Context.Remove(RemoveOverlapsStage.FixedNodeDataKey);
-          graph.Context.Remove(W3.PgEi.pgEt);
+          graph.Context.Remove(W3.StableNodeRearrangeStage.pgEt);
         }
         if (substructures.HasHandlers())
         {
           graph.Context.Remove(W3.OverlapRemovalStage.AffectedNodesDataKey);
         }
-        graph.Context.Remove(W3.ugA3.LeafNodeKey);
+        graph.Context.Remove(W3.LeafNodePlacementStage.LeafNodeKey);
       }
       substructures.FinishSubstructures();
       if (labelHandler != null)
@@ -1437,7 +1437,7 @@ namespace zaldaNia.Layout.Organic
         if (!isFlat)
         {
           IMapper<Node, bool> fixedGroups = CreateFixedNodePredicate(scope, true);
-          boundsCalculator = new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups));
+          boundsCalculator = new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups));
         }
         // Nodes are snapped to the grid. The minimum edge lengths are enforced afterwards, so the
         // snapping cannot shorten them.
@@ -1515,12 +1515,12 @@ namespace zaldaNia.Layout.Organic
       if (groupSubstructures != null)
       {
         graph.Context.PushLayer(null);
-        IList<W3.Bgih> structures = groupSubstructures.substructures;
+        IList<W3.SubstructureBase> structures = groupSubstructures.substructures;
         IMapper<Node, object> structureIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, object>();
         IMapper<Node, bool> fixedNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
-        foreach (W3.Bgih structure in structures)
+        foreach (W3.SubstructureBase structure in structures)
         {
-          foreach (Node node in structure.mgiZ)
+          foreach (Node node in structure.Nodes)
           {
             structureIds[node] = structure;
             // Nodes outside the affected scope are kept fixed.
@@ -1737,7 +1737,7 @@ namespace zaldaNia.Layout.Organic
       layout.rgTa(AllowMultiThreading);
       if (!scope.IsFullLayout)
       {
-        layout.AddModule(new W3.rgTg(scope));
+        layout.AddModule(new W3.PartialScopeForceCore(scope));
       }
       W3.QualityConfigurator forces;
       if (layoutGrid != null)
@@ -1758,7 +1758,7 @@ namespace zaldaNia.Layout.Organic
         forces = new W3.sgUb();
         if (scope.HasFixedBoundsGroups)
         {
-          layout.AddModule(new W3.ogJB());
+          layout.AddModule(new W3.FixedGroupBoundsForceCore());
         }
         else if (!scope.HasFixedGroups)
         {
@@ -1892,7 +1892,7 @@ namespace zaldaNia.Layout.Organic
             new RecursiveGroupLayout(null, null)
             {
               ConsiderEmptyGroups = false,
-              GroupBoundsCalculator = new Wy5F(new gy59(GroupBoundsCalculator, fixedGroups))
+              GroupBoundsCalculator = new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(GroupBoundsCalculator, fixedGroups))
             }.ApplyLayout(graph);
             EndRecursiveGroupLayout(graph);
           }
@@ -2040,7 +2040,7 @@ namespace zaldaNia.Layout.Organic
       layout.kgyD(2 - qualityTimeRatio);
       layout.Pgyh(1 + (qualityTimeRatio * qualityTimeRatio * 100));
       IGroupBoundsCalculator calculator = groupBoundsCalculator;
-      layout.CgyP = new Wy5F(new gy59(calculator, fixedGroups));
+      layout.CgyP = new MinimumSizeGroupBoundsCalculator(new NonShrinkingGroupBoundsCalculator(calculator, fixedGroups));
     }
     
     /// <summary>

@@ -612,7 +612,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else
                 {
-                    H2RY optimization = new H2RY();
+                    PlanarEmbeddingCalculator optimization = new PlanarEmbeddingCalculator();
                     // High quality, a ratio of 0.8 or more, turns on its own flag and turns off
                     // the flag just above it, which stays on below 0.8.
                     optimization.L2Ri(-1);
@@ -643,20 +643,20 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else
                 {
-                    t2lr relaxedShape = new t2lr();
+                    RelaxedShapeOrthogonalizer relaxedShape = new RelaxedShapeOrthogonalizer();
                     relaxedShape.a2lS(basicQuality);
                     shapeStage = relaxedShape;
                 }
 
                 if (strict)
                 {
-                    H2HI strictRouting = new H2HI();
+                    OrthogonalCompactionStage strictRouting = new OrthogonalCompactionStage();
                     strictRouting.l2HC(UniformPortAssignment);
                     strictRouting.c2K5(0);
                     // This constant is added to the graph context for strict routing only. It is
                     // removed after ApplyLayout, and the removal must stay paired with this line
                     // so the entry does not leak into later runs on the same graph.
-                    graph.Context.AddItemConstantData(H2HI.B2KM, 5);
+                    graph.Context.AddItemConstantData(OrthogonalCompactionStage.B2KM, 5);
                     strictRouting.w2Kd(parallelRoutes);
                     strictRouting.m2KN(2);
                     strictRouting.m2Kl(optimizationQuality);
@@ -675,7 +675,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.ForcedStraightLine)
                 {
-                    r2l9 straightLineRouting = new r2l9();
+                    StraightLineRoutingStage straightLineRouting = new StraightLineRoutingStage();
                     straightLineRouting.o2lq(0);
                     if (mediumQuality)
                     {
@@ -691,7 +691,7 @@ namespace zaldaNia.Layout.Orthogonal
                 }
                 else if (LayoutMode == OrthogonalLayoutMode.Relaxed)
                 {
-                    H2HI relaxedRouting = new H2HI();
+                    OrthogonalCompactionStage relaxedRouting = new OrthogonalCompactionStage();
                     relaxedRouting.c2K5(0);
                     if (mediumQuality)
                     {
@@ -711,7 +711,7 @@ namespace zaldaNia.Layout.Orthogonal
 
                 if (LayoutMode == OrthogonalLayoutMode.ForcedStraightLine)
                 {
-                    q2ui straightLineDrawing = new q2ui();
+                    NodeRingExpander straightLineDrawing = new NodeRingExpander();
                     straightLineDrawing.o2uT(0);
                     drawStageDescriptor = straightLineDrawing;
                 }
@@ -757,7 +757,7 @@ namespace zaldaNia.Layout.Orthogonal
 
                 if (strict)
                 {
-                    graph.Context.Remove(H2HI.B2KM);
+                    graph.Context.Remove(OrthogonalCompactionStage.B2KM);
                 }
 
                 // Collinear bends are removed after the core layout, so the edge paths are cleaned
@@ -884,7 +884,7 @@ namespace zaldaNia.Layout.Orthogonal
                     mirrored = stage.IsMirrored(stage.Orientation);
                 }
 
-                treeLayout = new O2kO(A2Yq(), e2YV(), gridSpacing, LayoutOrientation, mirrored, null, chainLayout, true);
+                treeLayout = new TreeSubstructureProcessor(A2Yq(), e2YV(), gridSpacing, LayoutOrientation, mirrored, null, chainLayout, true);
             }
 
             treeLayout.h2cf(orientation);

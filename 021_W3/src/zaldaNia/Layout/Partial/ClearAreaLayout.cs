@@ -126,7 +126,7 @@ namespace zaldaNia.Layout.Partial
     public ILayoutAlgorithm EdgeRouter
     {
       get {return edgeRouter.XNiS();}
-      set { edgeRouter = new tWzs(value); }
+      set { edgeRouter = new LayoutAlgorithmEdgeRouter(value); }
     }
 
     public RoutingStyle EdgeRoutingStyle
@@ -627,7 +627,7 @@ namespace zaldaNia.Layout.Partial
         // routed against that group.
         pLayoutGraph.Remove(expandedNodeGroup);
       }
-      if (!vu.yR(ownRouteEdgesDescriptors))
+      if (!CollectionOps.IsNullOrEmpty(ownRouteEdgesDescriptors))
       {
         router.RouteEdges(ownRouteEdgesDescriptors, this, null, MonotonicPathRestrictions.None);
       }
@@ -1516,7 +1516,7 @@ namespace zaldaNia.Layout.Partial
         PlaneItem segment = a.IsSegment() ? a : b;
         // A segment counts as crossing a group only if the group does not contain the edge's
         // source or target bounds. An edge leaving its own group is therefore not collected.
-        return !SSU.yS6(group.Bounds, segment.sourceBounds) && !SSU.yS6(group.Bounds, segment.targetBounds);
+        return !RectangleOps.Overlaps(group.Bounds, segment.sourceBounds) && !RectangleOps.Overlaps(group.Bounds, segment.targetBounds);
       }
     }
 

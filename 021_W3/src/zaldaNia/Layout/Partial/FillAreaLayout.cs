@@ -26,11 +26,11 @@ namespace W3
 
 namespace W3
 {
-    internal sealed class tWzs : IAreaEdgeRouter
+    internal sealed class LayoutAlgorithmEdgeRouter : IAreaEdgeRouter
     {
         private readonly zaldaNia.Layout.ILayoutAlgorithm coreLayout;
 
-        internal tWzs(zaldaNia.Layout.ILayoutAlgorithm layout)
+        internal LayoutAlgorithmEdgeRouter(zaldaNia.Layout.ILayoutAlgorithm layout)
         {
             coreLayout = layout;
         }
@@ -574,10 +574,10 @@ namespace zaldaNia.Layout.Partial
             {
                 if (grouping.IsGroupNode(node))
                 {
-                    // A group is marked when SSU.yS6 holds for the area and the group's bounds. A
+                    // A group is marked when RectangleOps.Overlaps holds for the area and the group's bounds. A
                     // group is also marked when it is not fixed itself but holds a fixed
                     // descendant.
-                    if (W3.SSU.yS6(area.Value, node.Layout.Bounds) || fixedNodes != null && !fixedNodes[node] && HasFixedDescendant(node, grouping, fixedNodes))
+                    if (W3.RectangleOps.Overlaps(area.Value, node.Layout.Bounds) || fixedNodes != null && !fixedNodes[node] && HasFixedDescendant(node, grouping, fixedNodes))
                     {
                         markedGroups.marked[node] = true;
                     }
@@ -666,7 +666,7 @@ namespace zaldaNia.Layout.Partial
                 double dy = W3.ClearAreaAlgorithm.SnapDown(centerY - center.Y, gridSpacing);
                 if (dx != 0 || dy != 0)
                 {
-                    W3.MDz.fj5(graph, graph.Nodes, dx, dy);
+                    W3.LayoutGeometry.MoveNodes(graph, graph.Nodes, dx, dy);
                 }
                 // Grid rows and columns move by the same offset as the nodes, so nodes keep their
                 // positions relative to the grid.

@@ -1004,7 +1004,7 @@ namespace zaldaNia.Layout.Radial
 							foreach(zaldaNia.Layout.Graph.NodeLabel label in node.Labels) {
 								zaldaNia.Geometry.OrientedRectangle labelLayout=new zaldaNia.Geometry.OrientedRectangle(label.Layout);
 								
-								W3.SSU.bDg(labelLayout, -direction.GetX(), -direction.GetY());
+								W3.RectangleOps.SetUpVector(labelLayout, -direction.GetX(), -direction.GetY());
 								if (!horizontal) {
 									ray.Normalize();
 									double distance=(xW68(graph, node) - MinimumNodeDistance) / 2d + nodeLabelSpacing + labelInfo.MaximumWidth / 2d - (labelInfo.MaximumWidth - labelLayout.Width) / 2d;
@@ -1241,7 +1241,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> reversedEdges=new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, int> distances=graph.CreateNodeDataMap<int>();
 			
-			W3.UXnY.OXn1(graph, centerNodes, distances, zaldaNia.Analysis.TraversalDirection.Undirected, 0);
+			W3.BfsLayerer.OXn1(graph, centerNodes, distances, zaldaNia.Analysis.TraversalDirection.Undirected, 0);
 			
 			foreach(zaldaNia.Layout.Graph.Edge edge in graph.Edges) {
 				if (distances[edge.Target] < distances[edge.Source]) {

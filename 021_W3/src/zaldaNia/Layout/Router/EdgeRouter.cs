@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Router
         /// The cost model used during the current layout run.
         /// </summary>
         [CanBeNull]
-        private W3.XW1s costModel;
+        private W3.ChannelRoutingImprover costModel;
 
         /// <summary>
         /// The edge data used during the current layout run.
@@ -207,7 +207,7 @@ namespace zaldaNia.Layout.Router
         {
             pathSearchExtensions.Add(new W3.BusRoutingExtension());
             pathSearchExtensions.Add(new W3.PartialRoutingExtension());
-            pathSearchExtensions.Add(new W3.CWuD());
+            pathSearchExtensions.Add(new W3.GroupNodePathSearchExtension());
             pathSearchExtensions.Add(new W3.IntermediatePointsExtension());
             pathSearchExtensions.Add(new W3.SameSideEdgeMergingExtension());
             pathSearchExtensions.Add(new W3.NodeCrossingExtension());
@@ -228,13 +228,13 @@ namespace zaldaNia.Layout.Router
             pathSearchExtensions.Add(new W3.NodeCornerDistanceExtension());
             pathSearchExtensions.Add(new W3.EdgeLabelCrossingExtension());
             pathSearchExtensions.Add(new W3.MinimumEdgeDistanceExtension());
-            pathSearchExtensions.Add(new W3.HWJZ());
+            pathSearchExtensions.Add(new W3.ShortEndSegmentCostExtension());
             pathSearchExtensions.Add(sharedExtension);
             pathSearchExtensions.Add(new W3.NodeToEdgeDistanceBendsExtension());
             pathSearchExtensions.Add(new Polyline.OctilinearPolylineEdgeRouterExtension());
-            pathSearchExtensions.Add(new W3.NWvs());
-            partitionExtensions.Add(new W3.NWTC());
-            partitionExtensions.Add(new W3.fWvv());
+            pathSearchExtensions.Add(new W3.ObstacleCostExtension());
+            partitionExtensions.Add(new W3.NodeDistancePartitionExtension());
+            partitionExtensions.Add(new W3.NodeObstaclePartitionExtension());
             partitionExtensions.Add(new GridCellPartitioner());
             partitionExtensions.Add(new W3.NodeLabelObstacleExtension());
             partitionExtensions.Add(new W3.EdgeLabelCellDataProvider());
@@ -707,9 +707,9 @@ namespace zaldaNia.Layout.Router
         /// </summary>
         /// <returns>the instance to use</returns>
         [NotNull]
-        internal virtual W3.XW1s CreateCostModel()
+        internal virtual W3.ChannelRoutingImprover CreateCostModel()
         {
-            return new W3.XW1s();
+            return new W3.ChannelRoutingImprover();
         }
 
         /// <param name="edges">the edges to group</param>
@@ -1182,7 +1182,7 @@ namespace zaldaNia.Layout.Router
                 RerouteBackboneSegments(block, graph, routingData, edgeCosts);
             }
 
-            var graphBounds = W3.MDz.Qjy(graph.Nodes);
+            var graphBounds = W3.LayoutGeometry.GetNodeBounds(graph.Nodes);
             // Normalizing by the graph's width plus height keeps the bus cost independent of
             // scale.
             var cost = ComputeBusCost(block, edgeCosts, routingData, graphBounds.Width + graphBounds.Height);
@@ -1399,7 +1399,7 @@ namespace zaldaNia.Layout.Router
                 }
             }
 
-            if (!W3.vu.yR(singleEdgeGroups)) {
+            if (!W3.CollectionOps.IsNullOrEmpty(singleEdgeGroups)) {
                 data.MapToExistingPorts(block);
                 RouteEdges(graph, W3.TimeLimitClock.Start(), edgeCosts);
                 data.MapToExistingPorts(null);
@@ -1416,13 +1416,13 @@ namespace zaldaNia.Layout.Router
             var edgeFilter = new PostProcessingFilter();
             edgeFilter.Router = this;
             edgeFilter.SkipLabeledEdges = skipLabeledEdges;
-            graph.Context.AddItemData<EdgeRouterEdgeDescriptor>(W3.OW0p.vW0s, GetEdgeDescriptor, null);
+            graph.Context.AddItemData<EdgeRouterEdgeDescriptor>(W3.SelfCrossingRemoval.vW0s, GetEdgeDescriptor, null);
             edgeFilter.RoutingData = GetRoutingData();
-            graph.Context.AddItemData<bool>(W3.OW0p.qW06, edgeFilter.IsSkipped, null);
+            graph.Context.AddItemData<bool>(W3.SelfCrossingRemoval.qW06, edgeFilter.IsSkipped, null);
 
-            new W3.OW0p(routingData).ApplyLayout(graph);
-            graph.Context.Remove<EdgeRouterEdgeDescriptor>(W3.OW0p.vW0s);
-            graph.Context.Remove<bool>(W3.OW0p.qW06);
+            new W3.SelfCrossingRemoval(routingData).ApplyLayout(graph);
+            graph.Context.Remove<EdgeRouterEdgeDescriptor>(W3.SelfCrossingRemoval.vW0s);
+            graph.Context.Remove<bool>(W3.SelfCrossingRemoval.qW06);
         }
 
         /// <summary>
@@ -1456,7 +1456,7 @@ namespace zaldaNia.Layout.Router
             SplitMultiSideCandidates(graph, routingData, true);
             SplitMultiSideCandidates(graph, routingData, false);
 
-            var joiningEquivalences = W3.CWuD.nWuw(graph, this, routingData);
+            var joiningEquivalences = W3.GroupNodePathSearchExtension.nWuw(graph, this, routingData);
 
             // A new partition is created on every call. The decomposition is shared between runs.
             partition = CreatePartition(GetDecomposition());
@@ -1470,8 +1470,8 @@ namespace zaldaNia.Layout.Router
             var sharedEdgesWithSameSourceAndTarget = W3.MWR5.LWRY(graph, routingData, joiningEquivalences);
             var resolvedNodePortModel = W3.MWR5.lWRO(graph, routingData);
 
-            if (!W3.vu.yR(sharedEdgesWithSameSourceAndTarget) || !resolvedNodePortModel.RyI() ||
-                !W3.vu.yR(edgeLabelDataList)) {
+            if (!W3.CollectionOps.IsNullOrEmpty(sharedEdgesWithSameSourceAndTarget) || !resolvedNodePortModel.RyI() ||
+                !W3.CollectionOps.IsNullOrEmpty(edgeLabelDataList)) {
                 var groupingView = LayoutGraphGrouping.CreateReadOnlyView(graph);
                 var preparationConfiguration = new PathSearchConfiguration(graph, groupingView, this);
 
@@ -1520,7 +1520,7 @@ namespace zaldaNia.Layout.Router
                 W3.eWDQ.bWDi(configuration, labelState);
             }
 
-            W3.CWuD.TWu9(graph, view, this, routingData, joiningEquivalences, (GetRemainingTime() > TimeSpan.Zero));
+            W3.GroupNodePathSearchExtension.TWu9(graph, view, this, routingData, joiningEquivalences, (GetRemainingTime() > TimeSpan.Zero));
 
             // A caller-supplied edge order takes precedence over the default comparison.
             var edgeOrder = graph.Context.GetData(EdgeOrderDataKey) ?? CreateEdgeComparison(graph, configuration);
@@ -1729,7 +1729,7 @@ namespace zaldaNia.Layout.Router
         [NotNull]
         private Comparison<Edge> CreateEdgeComparison([NotNull] LayoutGraph graph, [NotNull] PathSearchConfiguration configuration)
         {
-            var comparer = new W3.gWuG(graph, configuration);
+            var comparer = new W3.FixedPortEdgeComparer(graph, configuration);
             return comparer.Compare;
         }
 
@@ -1763,10 +1763,10 @@ namespace zaldaNia.Layout.Router
                     clippedPath = path;
                 }
                 else {
-                    if (graph.IsGroupNode(edge.Source) && W3.SSU.yDY(sourceBounds, targetBounds)) {
+                    if (graph.IsGroupNode(edge.Source) && W3.RectangleOps.OverlapsOrTouches(sourceBounds, targetBounds)) {
                         clippedPath = W3.LayoutGraphUtil.ClipPath(path, sourceBounds, sourceBounds);
                     }
-                    else if (graph.IsGroupNode(edge.Target) && W3.SSU.yDY(targetBounds, sourceBounds)) {
+                    else if (graph.IsGroupNode(edge.Target) && W3.RectangleOps.OverlapsOrTouches(targetBounds, sourceBounds)) {
                         clippedPath = W3.LayoutGraphUtil.ClipPath(path, targetBounds, targetBounds);
                     }
                     else {
@@ -2093,19 +2093,19 @@ namespace zaldaNia.Layout.Router
             return 1; //bend
         }
 
-        private W3.mWvF GetIncludeType(Edge edge)
+        private W3.EdgeIncludeMode GetIncludeType(Edge edge)
         {
             // Any scope value outside the four handled ones throws an exception.
             var scope = scopes != null ? scopes[edge] : EdgeRouterScope.Path;
             switch (scope) {
                 case EdgeRouterScope.Ignore:
-                    return W3.mWvF.yWvf;
+                    return W3.EdgeIncludeMode.yWvf;
                 case EdgeRouterScope.Path:
-                    return W3.mWvF.LWv0;
+                    return W3.EdgeIncludeMode.LWv0;
                 case EdgeRouterScope.PathAsNeeded:
-                    return W3.mWvF.XWvI;
+                    return W3.EdgeIncludeMode.XWvI;
                 case EdgeRouterScope.SegmentsAsNeeded:
-                    return W3.mWvF.qWvZ;
+                    return W3.EdgeIncludeMode.qWvZ;
                 default:
                     throw new ArgumentOutOfRangeException();
             }
@@ -2265,7 +2265,7 @@ namespace zaldaNia.Layout.Router
         /// Gets the cost model instance to use.
         /// A new instance is created if there is none yet.
         /// </summary>
-        private W3.XW1s GetCostModel()
+        private W3.ChannelRoutingImprover GetCostModel()
         {
             return costModel ?? (costModel = CreateCostModel());
         }

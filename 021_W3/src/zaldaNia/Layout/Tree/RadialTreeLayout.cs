@@ -451,7 +451,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 			}
-			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> nodes = W3.l4T.c4v(root);
+			zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> nodes = W3.TreeRootHelpers.GetNodesBottomUp(root);
 			ComputeSubtreeAreas(nodes, subtreeAreas);
 			// Edge paths are cleared before layout, so only the node positions define the straight
 			// edges afterwards.
@@ -655,7 +655,7 @@ namespace zaldaNia.Layout.Tree
 		private zaldaNia.Layout.Graph.Node DetermineRoot([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.LayoutGraph graph)
 		{
 			zaldaNia.Layout.Graph.Node result;
-			if ((result = W3.l4T.P4U(graph, RadialTreeLayout.SelectedRootDataKey)) == null)
+			if ((result = W3.TreeRootHelpers.FindSelectedRoot(graph, RadialTreeLayout.SelectedRootDataKey)) == null)
 			{
 				switch (this.RootSelectionPolicy)
 				{
@@ -871,7 +871,7 @@ namespace zaldaNia.Layout.Tree
 				nodeTypeHandler.rsi = RadialTreeLayout.CreateInterleavedComparison(this);
 			}
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.Sh.dI<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.nodeTypeHandler.Compare));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.nodeTypeHandler.Compare));
 			zaldaNia.Utils.YList<int> groupSizes = new zaldaNia.Utils.YList<int>();
 			int groupSize = 0;
 			object currentType = (edges.Length == 0) ? null : this.nodeTypeHandler.Esl(edges[0].Target);
@@ -1042,7 +1042,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = node.wXAI;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.Sh.dI<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateInterleavedComparison(this));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateInterleavedComparison(this));
 			for (int i = 0; i < edges.Length; i++)
 			{
 				graph.Remove(edges[i]);
@@ -1068,7 +1068,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = node.Graph;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.Sh.dI<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateAreaComparison(this));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateAreaComparison(this));
 			for (int i = 0; i < edges.Length; i++)
 			{
 				graph.Remove(edges[i]);
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			zaldaNia.Layout.Graph.LayoutGraph graph = node.Graph;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
-			W3.Sh.dI<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.CompareSectorAngles));
+			W3.ArrayOps.StableSort<zaldaNia.Layout.Graph.Edge>(edges, new System.Comparison<zaldaNia.Layout.Graph.Edge>(this.CompareSectorAngles));
 			for (int i = 0; i < edges.Length; i++)
 			{
 				graph.Remove(edges[i]);
@@ -1543,7 +1543,7 @@ namespace zaldaNia.Layout.Tree
 			foreach (zaldaNia.Layout.Graph.NodeLabel label in node.Labels)
 			{
 				zaldaNia.Geometry.OrientedRectangle rectangle = new zaldaNia.Geometry.OrientedRectangle(label.Layout);
-				W3.SSU.bDg(rectangle, -up.GetX(), -up.GetY());
+				W3.RectangleOps.SetUpVector(rectangle, -up.GetX(), -up.GetY());
 				if (!horizontal && toParent != null)
 				{
 					toParent.Normalize();
@@ -1795,7 +1795,7 @@ namespace zaldaNia.Layout.Tree
 						sideDirection.Scale(offsetY);
 						anchor = W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, sideDirection);
 					}
-					W3.SSU.bDg(rectangle, -up.GetX(), -up.GetY());
+					W3.RectangleOps.SetUpVector(rectangle, -up.GetX(), -up.GetY());
 					double offsetX = -labelInfo.GetOffset(i).X;
 					if (offsetX == 0d)
 					{

@@ -79,7 +79,7 @@ namespace zaldaNia.Layout.Tree
 		private MultiParentSupport m_multiParentSupport;
 		private HashSet<Node> m_originalNodes;
 		private bool m_nodeMargins;
-		private IMapper<Node, CompactSubtreePlacer.w53p> m_layoutData;
+		private IMapper<Node, CompactSubtreePlacer.DelegatingPlacerProcessor> m_layoutData;
 		private IMapper<Edge, LabelProxy[]> m_edgeLabelProxies;
 		private IMapper<Node, LabelProxy[]> m_nodeLabelProxies;
 		private IMapper<Node, InsetsD?> m_nodeMarginProvider;
@@ -143,17 +143,17 @@ namespace zaldaNia.Layout.Tree
 		}
 
         /// <summary>
-        /// Returns the (optional) instance of <see cref="CompactSubtreePlacer.w53p"/> that was assigned to the given node.
+        /// Returns the (optional) instance of <see cref="CompactSubtreePlacer.DelegatingPlacerProcessor"/> that was assigned to the given node.
         /// </summary>
-        internal CompactSubtreePlacer.w53p GetLayoutData(Node cNode) {
+        internal CompactSubtreePlacer.DelegatingPlacerProcessor GetLayoutData(Node cNode) {
             // Null when the map is not set, as is the case outside ApplyLayoutCore.
             return m_layoutData == null ? null : m_layoutData[cNode];
         }
 
         /// <summary>
-        /// Sets the (optional) instance of <see cref="CompactSubtreePlacer.w53p"/> that was used at the given node.
+        /// Sets the (optional) instance of <see cref="CompactSubtreePlacer.DelegatingPlacerProcessor"/> that was used at the given node.
         /// </summary>
-        internal void SetLayoutData(Node cNode, CompactSubtreePlacer.w53p layoutData) {
+        internal void SetLayoutData(Node cNode, CompactSubtreePlacer.DelegatingPlacerProcessor layoutData) {
             if (m_layoutData != null) {
                 m_layoutData[cNode] = layoutData;
             }
@@ -599,7 +599,7 @@ namespace zaldaNia.Layout.Tree
 				m_portAssignmentMapper = graph.Context.GetItemMapper<ITreeLayoutPortAssigner>(PortAssignerDataKey, true);
 				m_edgeComparatorMapper = graph.Context.GetItemMapper<Comparison<Edge>>(OutEdgeComparisonDataKey, true);
 				m_layouterMapper = Mappers.CreateMapper<Node, ISubtreePlacer>();
-				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.w53p>();
+				m_layoutData = graph.CreateNodeDataMap<CompactSubtreePlacer.DelegatingPlacerProcessor>();
 				graph.Context.AddData<TreeLayout>(CompactSubtreePlacer.ltY, this);
 				m_nodeLabelProxies = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.NodeLabelProxiesDataKey);
 				m_edgeLabelProxies = graph.Context.GetItemData<LabelProxy[]>(LabelProxyStage.EdgeLabelProxiesDataKey);
@@ -761,11 +761,11 @@ namespace zaldaNia.Layout.Tree
 			// The cast is valid because CheckGraphCompliance allows only TreeLayoutPortAssigner
 			// before this method is called.
 			var assigner = (TreeLayoutPortAssigner)(graph.Context.GetItemData<ITreeLayoutPortAssigner>(PortAssignerDataKey)?[graph.Nodes.First] ?? m_defaultPortAssigner);
-			FFM portStyle = assigner.Mode == PortAssignmentMode.Center
-				? FFM.dF8
-				: FFM.zFP;
+			TreePortStyle portStyle = assigner.Mode == PortAssignmentMode.Center
+				? TreePortStyle.dF8
+				: TreePortStyle.zFP;
 
-			var fastLayout = new Xpn();
+			var fastLayout = new ContourTreeLayout();
 			ConfigureOutEdgeOrder(graph, fastLayout);
 			fastLayout.cp0(edgeStyle);
 			fastLayout.vpC(placer.LayerSpacing);
@@ -778,7 +778,7 @@ namespace zaldaNia.Layout.Tree
 			fastLayout.ApplyLayout(graph);
 		}
 
-		private static void ConfigureOutEdgeOrder(LayoutGraph graph, Xpn fastLayout)
+		private static void ConfigureOutEdgeOrder(LayoutGraph graph, ContourTreeLayout fastLayout)
 		{
 			IMapper<Node, object> nodeTypes = graph.Context.GetItemData<object>(LayoutKeys.NodeTypeDataKey);
 			bool hasNodeTypes = false;
@@ -796,7 +796,7 @@ namespace zaldaNia.Layout.Tree
 			Comparison<Edge> comparison = graph.Context.GetItemData(OutEdgeComparisonDataKey)?[graph.Nodes.First];
 			if (comparison == null)
 			{
-				comparison = l4T.O4H();
+				comparison = TreeRootHelpers.ByTargetPosition();
 			}
 			if (hasNodeTypes)
 			{
@@ -934,7 +934,7 @@ namespace zaldaNia.Layout.Tree
 			IMapper<Node, int> bfsOrder = Mappers.FromNodeArray<int>(new int[graph.Nodes.Count]);
 			// BFS runs undirected, so a depth layer is found even when an edge has not yet been
 			// reversed. The layer index serves as the depth for FindCCA.
-			YList<Node>[] bfs = W3.UXnY.OXn1(graph, new YList<Node>(root), null, TraversalDirection.Undirected, 0);
+			YList<Node>[] bfs = W3.BfsLayerer.OXn1(graph, new YList<Node>(root), null, TraversalDirection.Undirected, 0);
 			for (int nodeBfsIndex = 0; nodeBfsIndex < bfs.Length; nodeBfsIndex++)
 			{
 				foreach (Node node in bfs[nodeBfsIndex])
@@ -1144,7 +1144,7 @@ namespace zaldaNia.Layout.Tree
 	        while (nodesToVisit.Count > 0)
 	        {
 	            Node n = nodesToVisit.PopLast();
-	            CompactSubtreePlacer.w53p layouterData = GetLayoutData(n);
+	            CompactSubtreePlacer.DelegatingPlacerProcessor layouterData = GetLayoutData(n);
 	            if (layouterData != null)
 	            {
 	                layouterData.Reset();
@@ -1624,7 +1624,7 @@ namespace zaldaNia.Layout.Tree
 			}
 
 			// retrieve root of tree
-			Node root = l4T.P4U(graph, SelectedRootDataKey);
+			Node root = TreeRootHelpers.FindSelectedRoot(graph, SelectedRootDataKey);
 			if (root == null)
 				root = W3.TreeAlgorithms.GetRoot(graph);
 
@@ -1634,7 +1634,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				IMapper<Node, int> breadthFirstPosInNodes = Mappers.CreateMapper<Node, int>();
 				int idx = 0;
-				foreach (var node in UXnY.OXn1(graph, new[] { root }).SelectMany(layer => layer))
+				foreach (var node in BfsLayerer.OXn1(graph, new[] { root }).SelectMany(layer => layer))
 				{
 					breadthFirstPosInNodes[node] = idx++;
 				}
@@ -2681,6 +2681,6 @@ namespace zaldaNia.Layout.Tree
 		/// The tree's root and depths, computed once per layout by the first bus-style level
 		/// aligned placer that needs them.
 		/// </summary>
-		internal W3.LevelAlignedSubtreePlacerImpl.Q51i cBn;
+		internal W3.LevelAlignedSubtreePlacerImpl.SubtreeDepthInfo cBn;
 	}
 }

@@ -1,0 +1,17 @@
+// Missing from the first commit; written from its callers and subclasses.
+namespace W3
+{
+  using zaldaNia.Annotations;
+  using zaldaNia.Geometry;
+  using zaldaNia.Layout;
+  using zaldaNia.Layout.Graph;
+  using zaldaNia.Utils;
+
+  internal enum GridObjectKind
+  {
+    G7om, l7oL,
+
+    /// <summary>A node or label box that occupies the cells it overlaps.</summary>
+    Obstacle
+  }
+}
