@@ -129,7 +129,7 @@ namespace W3
                 // and its incoming edges are kept.
                 if (outCosts[index] < inCosts[index] || outCosts[index] == inCosts[index] && outDeltas[index] <= inDeltas[index])
                 {
-                    for (data::Edge edge = node.VX3s; edge != null; edge = edge.next)
+                    for (data::Edge edge = node.firstOutEdge; edge != null; edge = edge.next)
                     {
                         if (!handled[edge.Index])
                         {
@@ -213,7 +213,7 @@ namespace W3
                         handled[edge.Index] = true;
                     }
                 }
-                for (data::Edge edge = node.VX3s; edge != null; edge = edge.next)
+                for (data::Edge edge = node.firstOutEdge; edge != null; edge = edge.next)
                 {
                     if (!handled[edge.Index])
                     {

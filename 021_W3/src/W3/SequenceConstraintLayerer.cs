@@ -51,7 +51,7 @@ namespace W3
           return true;
         }
         if (edgeMap != null) {
-          for (Edge edge = layerNode.VX3s; edge != null; edge = edge.next) {
+          for (Edge edge = layerNode.firstOutEdge; edge != null; edge = edge.next) {
             if (edgeMap[edge] != null) {
               return true;
             }

@@ -448,7 +448,7 @@ namespace zaldaNia.Layout.Graph
 
       // The loop reads FirstOutEdge again on each pass because Remove unlinks the current edge. It
       // stops when the node has no out-edges left, and a self-loop is removed here as an out-edge.
-      for (var outEdges = node.VX3s; outEdges != null; outEdges = node.VX3s) {
+      for (var outEdges = node.firstOutEdge; outEdges != null; outEdges = node.firstOutEdge) {
         Remove(outEdges);
       }
       // In-edges are taken from the end in the same way until none remain.

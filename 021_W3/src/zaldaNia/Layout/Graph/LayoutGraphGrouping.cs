@@ -759,11 +759,11 @@ namespace zaldaNia.Layout.Graph
 
                 // The single out edge is replaced only when the parent changes, so repeated calls
                 // with the same parent create no duplicate edges.
-                if (childNode.VX3s != null)
+                if (childNode.firstOutEdge != null)
                 {
-                    if (!ReferenceEquals(childNode.VX3s.Target, parentNode))
+                    if (!ReferenceEquals(childNode.firstOutEdge.Target, parentNode))
                     {
-                        _edges.Remove(childNode.VX3s);
+                        _edges.Remove(childNode.firstOutEdge);
                         if (parentNode != null)
                         {
                             _edges.CreateEdge(childNode, parentNode);
@@ -787,9 +787,9 @@ namespace zaldaNia.Layout.Graph
                     throw new ArgumentException("Node not in this hierarchy graph", nameof(childNode));
                 }
 
-                if (childNode.VX3s != null)
+                if (childNode.firstOutEdge != null)
                 {
-                    Node parentNode = childNode.VX3s.Target;
+                    Node parentNode = childNode.firstOutEdge.Target;
                     return _infoMapper[parentNode];
                 }
                 else

@@ -113,7 +113,7 @@ namespace zaldaNia.Layout.Graph {
         _hiddenEdges.Push(edge_);
         Graph.Remove(edge_);
       }
-      edge = node.VX3s;
+      edge = node.firstOutEdge;
       while (edge != null) {
         edge_ = edge;
         edge = edge.next;

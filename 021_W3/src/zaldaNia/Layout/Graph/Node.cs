@@ -16,10 +16,10 @@ namespace zaldaNia.Layout.Graph {
   /// </summary>
   public sealed class Node : LayoutGraphItem {
     /// <summary>
-    /// Outgoing edges form a doubly linked list from VX3s (first) to BX36 (last), linked forward by
+    /// Outgoing edges form a doubly linked list from firstOutEdge (first) to BX36 (last), linked forward by
     /// next and backward by previous. fX3C counts them.
     /// </summary>
-    internal Edge? VX3s;
+    internal Edge? firstOutEdge;
     internal Edge? BX36;
     /// <summary>
     /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by nextLinked
@@ -47,9 +47,9 @@ namespace zaldaNia.Layout.Graph {
     public int InDegree=>pX34;
     public int OutDegree=>fX3C;
 
-    [CanBeNull] internal Edge? aX3P=>VX3s;
+    [CanBeNull] internal Edge? aX3P=>firstOutEdge;
     [CanBeNull] internal Edge? YX3r=>OX3Z;
-    [CanBeNull] internal Node? TX3G=>VX3s?.Target;
+    [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
     [CanBeNull] internal Node? XX3i=>BX36?.Target;
     [CanBeNull] internal Node? GX3D=>OX3Z?.Source;
     [CanBeNull] internal Node? qX3w=>QX3B?.Source;
@@ -57,12 +57,12 @@ namespace zaldaNia.Layout.Graph {
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
     /// of Edges, which lists outgoing edges first.
     /// </summary>
-    [CanBeNull] internal Node? jX3T=>VX3s?.Target??OX3Z?.Source;
+    [CanBeNull] internal Node? jX3T=>firstOutEdge?.Target??OX3Z?.Source;
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
     [CanBeNull] internal Node? HX3U=>QX3B?.Source??BX36?.Target;
-    [CanBeNull] internal Edge? eX3H=>VX3s??OX3Z;
+    [CanBeNull] internal Edge? eX3H=>firstOutEdge??OX3Z;
     [CanBeNull] internal Edge? aX3b=>QX3B??BX36;
     [CanBeNull] internal Edge? lX39=>BX36;
     [CanBeNull] internal Edge? AX3t=>QX3B;
@@ -82,7 +82,7 @@ namespace zaldaNia.Layout.Graph {
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
       if(target.pX34<fX3C) { for(Edge? edge=target.OX3Z;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
-      else { for(Edge? edge=VX3s;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
+      else { for(Edge? edge=firstOutEdge;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
       return null;
     }
 
@@ -99,10 +99,10 @@ namespace zaldaNia.Layout.Graph {
     }
 
     internal void CX3W(Edge edge){
-      edge.previous=BX36;edge.next=null;if(BX36!=null)BX36.next=edge;else VX3s=edge;BX36=edge;++fX3C;
+      edge.previous=BX36;edge.next=null;if(BX36!=null)BX36.next=edge;else firstOutEdge=edge;BX36=edge;++fX3C;
     }
     internal void FX32(Edge edge){
-      edge.next=VX3s;edge.previous=null;if(VX3s!=null)VX3s.previous=edge;else BX36=edge;VX3s=edge;++fX3C;
+      edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else BX36=edge;firstOutEdge=edge;++fX3C;
     }
 
     /// <summary>
@@ -115,15 +115,15 @@ namespace zaldaNia.Layout.Graph {
       if(position==RelativePosition.Before){
         if(reference==null)CX3W(edge);
         else if(reference==BX36)CX3W(edge);else{
-          if(BX36==null){edge.previous=null;edge.next=null;VX3s=BX36=edge;}
+          if(BX36==null){edge.previous=null;edge.next=null;firstOutEdge=BX36=edge;}
           else{
             Edge neighbor=reference.next;reference.next=edge;edge.next=neighbor;neighbor.previous=edge;edge.previous=reference;
           }
           ++fX3C;
         }
       }else if(reference==null)CX3W(edge);
-        else if(reference==VX3s)FX32(edge);else{
-          if(BX36==null){edge.previous=null;edge.next=null;VX3s=BX36=edge;}
+        else if(reference==firstOutEdge)FX32(edge);else{
+          if(BX36==null){edge.previous=null;edge.next=null;firstOutEdge=BX36=edge;}
           else{
             Edge neighbor=reference.previous;reference.previous=edge;edge.previous=neighbor;neighbor.next=edge;edge.next=reference;
           }
@@ -170,7 +170,7 @@ namespace zaldaNia.Layout.Graph {
     /// the removed edge keeps its own links.
     /// </summary>
     internal void eX3y(Edge edge){
-      if(edge!=VX3s)edge.previous!.next=edge.next;else VX3s=edge.next;
+      if(edge!=firstOutEdge)edge.previous!.next=edge.next;else firstOutEdge=edge.next;
       if(edge!=BX36)edge.next!.previous=edge.previous;else BX36=edge.previous;--fX3C;
     }
 
@@ -192,11 +192,11 @@ namespace zaldaNia.Layout.Graph {
       int n;
       Edge? current,last;
       if (fX3C == 2) {
-        if (comparison(VX3s!,BX36!) > 0) {
+        if (comparison(firstOutEdge!,BX36!) > 0) {
           // Swaps the two edges: the old first becomes the last, the old second becomes the first,
           // and the outer links are cleared.
-          BX36=VX3s;VX3s=BX36.next;BX36.previous=VX3s;VX3s.next=BX36;
-          BX36.next=VX3s.previous=null;
+          BX36=firstOutEdge;firstOutEdge=BX36.next;BX36.previous=firstOutEdge;firstOutEdge.next=BX36;
+          BX36.next=firstOutEdge.previous=null;
         }
         return;
       }
@@ -204,12 +204,12 @@ namespace zaldaNia.Layout.Graph {
       int i = 0;
       // Copies the list in forward order. The sort then reorders the array, and the loop below
       // relinks the list in that order, setting both head and tail.
-      for (current=VX3s;current!=null;current=current.next) {
+      for (current=firstOutEdge;current!=null;current=current.next) {
         edgeArray[i] = current;
         ++i;
       }
       W3.Sh.CW2(edgeArray, 0, n,comparison);
-      last=VX3s=edgeArray[0];
+      last=firstOutEdge=edgeArray[0];
       last.previous = null;
       for (i = 1; i < n; ++i) {
         current = edgeArray[i];
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){VX3s=this.OX3Z=this.QX3B=BX36=null;fX3C=pX34=0;}
+    internal void gX3l(){firstOutEdge=this.OX3Z=this.QX3B=BX36=null;fX3C=pX34=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -360,7 +360,7 @@ namespace zaldaNia.Layout.Graph {
         }else currentEdge=currentEdge.previous;
       }
       public void ToFirst() {
-        currentEdge=node.VX3s;
+        currentEdge=node.firstOutEdge;
         // Starts in the incoming list when the node has no outgoing edges.
         if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}else inIncoming=false;
       }
@@ -382,11 +382,11 @@ namespace zaldaNia.Layout.Graph {
       /// A given start edge must lie in this node's outgoing list, or Next will follow another
       /// list.
       /// </summary>
-      internal CursorSOE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.VX3s;}
+      internal CursorSOE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.firstOutEdge;}
       public bool Ok => currentEdge != null;
       public void Next() { currentEdge=currentEdge!.next; }
       public void Previous() { currentEdge=currentEdge!.previous; }
-      public void ToFirst() { currentEdge=node.VX3s; }
+      public void ToFirst() { currentEdge=node.firstOutEdge; }
       public void ToLast() { currentEdge=node.BX36; }
       public int Count => node.fX3C;
       public Edge Current => currentEdge!;
@@ -640,7 +640,7 @@ namespace zaldaNia.Layout.Graph {
         public bool MoveNext() {
           if (!started) {
             started = true;
-            Current = node.VX3s;
+            Current = node.firstOutEdge;
             if (Current == null) {
               inIncoming = true;
               Current = node.OX3Z;
@@ -699,7 +699,7 @@ namespace zaldaNia.Layout.Graph {
         get { return isIncoming?owner.pX34 : owner.fX3C; }
       }
 
-      public Edge? First => isIncoming?owner.OX3Z:owner.VX3s;
+      public Edge? First => isIncoming?owner.OX3Z:owner.firstOutEdge;
 
       public Edge? Last => !isIncoming?owner.BX36:owner.QX3B;
 
