@@ -16,11 +16,11 @@ namespace zaldaNia.Layout.Graph {
   /// </summary>
   public sealed class Node : LayoutGraphItem {
     /// <summary>
-    /// Outgoing edges form a doubly linked list from firstOutEdge (first) to BX36 (last), linked forward by
+    /// Outgoing edges form a doubly linked list from firstOutEdge (first) to lastOutEdge (last), linked forward by
     /// next and backward by previous. fX3C counts them.
     /// </summary>
     internal Edge? firstOutEdge;
-    internal Edge? BX36;
+    internal Edge? lastOutEdge;
     /// <summary>
     /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by nextLinked
     /// and backward by previousLinked. pX34 counts them.
@@ -50,7 +50,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Edge? aX3P=>firstOutEdge;
     [CanBeNull] internal Edge? YX3r=>OX3Z;
     [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
-    [CanBeNull] internal Node? XX3i=>BX36?.Target;
+    [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;
     [CanBeNull] internal Node? GX3D=>OX3Z?.Source;
     [CanBeNull] internal Node? qX3w=>QX3B?.Source;
     /// <summary>
@@ -61,10 +61,10 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
-    [CanBeNull] internal Node? HX3U=>QX3B?.Source??BX36?.Target;
+    [CanBeNull] internal Node? HX3U=>QX3B?.Source??lastOutEdge?.Target;
     [CanBeNull] internal Edge? eX3H=>firstOutEdge??OX3Z;
-    [CanBeNull] internal Edge? aX3b=>QX3B??BX36;
-    [CanBeNull] internal Edge? lX39=>BX36;
+    [CanBeNull] internal Edge? aX3b=>QX3B??lastOutEdge;
+    [CanBeNull] internal Edge? lX39=>lastOutEdge;
     [CanBeNull] internal Edge? AX3t=>QX3B;
 
     // cursors for all first/last adjacent edges/nodes
@@ -99,10 +99,10 @@ namespace zaldaNia.Layout.Graph {
     }
 
     internal void CX3W(Edge edge){
-      edge.previous=BX36;edge.next=null;if(BX36!=null)BX36.next=edge;else firstOutEdge=edge;BX36=edge;++fX3C;
+      edge.previous=lastOutEdge;edge.next=null;if(lastOutEdge!=null)lastOutEdge.next=edge;else firstOutEdge=edge;lastOutEdge=edge;++fX3C;
     }
     internal void FX32(Edge edge){
-      edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else BX36=edge;firstOutEdge=edge;++fX3C;
+      edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else lastOutEdge=edge;firstOutEdge=edge;++fX3C;
     }
 
     /// <summary>
@@ -114,8 +114,8 @@ namespace zaldaNia.Layout.Graph {
     internal void BX3g(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
         if(reference==null)CX3W(edge);
-        else if(reference==BX36)CX3W(edge);else{
-          if(BX36==null){edge.previous=null;edge.next=null;firstOutEdge=BX36=edge;}
+        else if(reference==lastOutEdge)CX3W(edge);else{
+          if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
             Edge neighbor=reference.next;reference.next=edge;edge.next=neighbor;neighbor.previous=edge;edge.previous=reference;
           }
@@ -123,7 +123,7 @@ namespace zaldaNia.Layout.Graph {
         }
       }else if(reference==null)CX3W(edge);
         else if(reference==firstOutEdge)FX32(edge);else{
-          if(BX36==null){edge.previous=null;edge.next=null;firstOutEdge=BX36=edge;}
+          if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
             Edge neighbor=reference.previous;reference.previous=edge;edge.previous=neighbor;neighbor.next=edge;edge.next=reference;
           }
@@ -171,7 +171,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void eX3y(Edge edge){
       if(edge!=firstOutEdge)edge.previous!.next=edge.next;else firstOutEdge=edge.next;
-      if(edge!=BX36)edge.next!.previous=edge.previous;else BX36=edge.previous;--fX3C;
+      if(edge!=lastOutEdge)edge.next!.previous=edge.previous;else lastOutEdge=edge.previous;--fX3C;
     }
 
     /// <summary>
@@ -192,11 +192,11 @@ namespace zaldaNia.Layout.Graph {
       int n;
       Edge? current,last;
       if (fX3C == 2) {
-        if (comparison(firstOutEdge!,BX36!) > 0) {
+        if (comparison(firstOutEdge!,lastOutEdge!) > 0) {
           // Swaps the two edges: the old first becomes the last, the old second becomes the first,
           // and the outer links are cleared.
-          BX36=firstOutEdge;firstOutEdge=BX36.next;BX36.previous=firstOutEdge;firstOutEdge.next=BX36;
-          BX36.next=firstOutEdge.previous=null;
+          lastOutEdge=firstOutEdge;firstOutEdge=lastOutEdge.next;lastOutEdge.previous=firstOutEdge;firstOutEdge.next=lastOutEdge;
+          lastOutEdge.next=firstOutEdge.previous=null;
         }
         return;
       }
@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Graph {
         last.next = current;
         last = current;
       }
-      BX36 = current;
+      lastOutEdge = current;
       current.next = null;
     }
 
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){firstOutEdge=this.OX3Z=this.QX3B=BX36=null;fX3C=pX34=0;}
+    internal void gX3l(){firstOutEdge=this.OX3Z=this.QX3B=lastOutEdge=null;fX3C=pX34=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -356,7 +356,7 @@ namespace zaldaNia.Layout.Graph {
       public void Previous() {
         if(inIncoming){
           currentEdge=currentEdge!.previousLinked;
-          if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}
+          if(currentEdge==null){currentEdge=node.lastOutEdge;inIncoming=false;}
         }else currentEdge=currentEdge.previous;
       }
       public void ToFirst() {
@@ -367,7 +367,7 @@ namespace zaldaNia.Layout.Graph {
       public void ToLast() {
         currentEdge=node.QX3B;
         // Starts at the last outgoing edge when there are no incoming edges.
-        if(currentEdge==null){currentEdge=node.BX36;inIncoming=false;}else inIncoming=true;
+        if(currentEdge==null){currentEdge=node.lastOutEdge;inIncoming=false;}else inIncoming=true;
       }
       public bool Ok => currentEdge != null;
       public Edge Current => currentEdge!;
@@ -387,7 +387,7 @@ namespace zaldaNia.Layout.Graph {
       public void Next() { currentEdge=currentEdge!.next; }
       public void Previous() { currentEdge=currentEdge!.previous; }
       public void ToFirst() { currentEdge=node.firstOutEdge; }
-      public void ToLast() { currentEdge=node.BX36; }
+      public void ToLast() { currentEdge=node.lastOutEdge; }
       public int Count => node.fX3C;
       public Edge Current => currentEdge!;
       internal Edge? currentEdge;
@@ -701,7 +701,7 @@ namespace zaldaNia.Layout.Graph {
 
       public Edge? First => isIncoming?owner.OX3Z:owner.firstOutEdge;
 
-      public Edge? Last => !isIncoming?owner.BX36:owner.QX3B;
+      public Edge? Last => !isIncoming?owner.lastOutEdge:owner.QX3B;
 
       public Edge? GetNext(Edge edge) {
         if(!isIncoming)return edge?.next;
