@@ -159,7 +159,7 @@ namespace W3
                     }
                     // Incoming edges on this side stay unmarked. They are only flagged as handled
                     // and taken out of their sources' out cost.
-                    for (data::Edge edge = node.OX3Z; edge != null; edge = edge.nextLinked)
+                    for (data::Edge edge = node.firstInEdge; edge != null; edge = edge.nextLinked)
                     {
                         if (!handled[edge.Index])
                         {
@@ -187,7 +187,7 @@ namespace W3
                     continue;
                 }
                 // The in side is chosen here, so the unhandled incoming edges are the ones marked.
-                for (data::Edge edge = node.OX3Z; edge != null; edge = edge.nextLinked)
+                for (data::Edge edge = node.firstInEdge; edge != null; edge = edge.nextLinked)
                 {
                     if (!handled[edge.Index])
                     {

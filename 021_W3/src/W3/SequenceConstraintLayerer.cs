@@ -56,7 +56,7 @@ namespace W3
               return true;
             }
           }
-          for (Edge edge = layerNode.OX3Z; edge != null; edge = edge.nextLinked) {
+          for (Edge edge = layerNode.firstInEdge; edge != null; edge = edge.nextLinked) {
             if (edgeMap[edge] != null) {
               return true;
             }

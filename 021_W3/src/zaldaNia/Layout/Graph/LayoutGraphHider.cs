@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     public void Hide( [NotNull] Node node ) {
       if (node == null) throw new ArgumentNullException("node");
-      var edge = node.OX3Z;
+      var edge = node.firstInEdge;
       Edge edge_;
       // The next edge is read before removal because removing an edge unlinks it from the node's
       // edge list.

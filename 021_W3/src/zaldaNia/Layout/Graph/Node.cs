@@ -22,10 +22,10 @@ namespace zaldaNia.Layout.Graph {
     internal Edge? firstOutEdge;
     internal Edge? lastOutEdge;
     /// <summary>
-    /// Incoming edges form a second list from OX3Z (first) to QX3B (last), linked forward by nextLinked
+    /// Incoming edges form a second list from firstInEdge (first) to QX3B (last), linked forward by nextLinked
     /// and backward by previousLinked. pX34 counts them.
     /// </summary>
-    internal Edge? OX3Z;
+    internal Edge? firstInEdge;
     internal Edge? QX3B;
     internal int fX3C;
     internal int pX34;
@@ -48,21 +48,21 @@ namespace zaldaNia.Layout.Graph {
     public int OutDegree=>fX3C;
 
     [CanBeNull] internal Edge? aX3P=>firstOutEdge;
-    [CanBeNull] internal Edge? YX3r=>OX3Z;
+    [CanBeNull] internal Edge? YX3r=>firstInEdge;
     [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
     [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;
-    [CanBeNull] internal Node? GX3D=>OX3Z?.Source;
+    [CanBeNull] internal Node? GX3D=>firstInEdge?.Source;
     [CanBeNull] internal Node? qX3w=>QX3B?.Source;
     /// <summary>
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
     /// of Edges, which lists outgoing edges first.
     /// </summary>
-    [CanBeNull] internal Node? jX3T=>firstOutEdge?.Target??OX3Z?.Source;
+    [CanBeNull] internal Node? jX3T=>firstOutEdge?.Target??firstInEdge?.Source;
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
     [CanBeNull] internal Node? HX3U=>QX3B?.Source??lastOutEdge?.Target;
-    [CanBeNull] internal Edge? eX3H=>firstOutEdge??OX3Z;
+    [CanBeNull] internal Edge? eX3H=>firstOutEdge??firstInEdge;
     [CanBeNull] internal Edge? aX3b=>QX3B??lastOutEdge;
     [CanBeNull] internal Edge? lX39=>lastOutEdge;
     [CanBeNull] internal Edge? AX3t=>QX3B;
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Graph {
       // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
-      if(target.pX34<fX3C) { for(Edge? edge=target.OX3Z;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
+      if(target.pX34<fX3C) { for(Edge? edge=target.firstInEdge;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
       else { for(Edge? edge=firstOutEdge;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
       return null;
     }
@@ -132,10 +132,10 @@ namespace zaldaNia.Layout.Graph {
     }
 
     internal void cX37(Edge edge){
-      edge.previousLinked=QX3B;edge.nextLinked=null;if(QX3B!=null)QX3B.nextLinked=edge;else OX3Z=edge;QX3B=edge;++pX34;
+      edge.previousLinked=QX3B;edge.nextLinked=null;if(QX3B!=null)QX3B.nextLinked=edge;else firstInEdge=edge;QX3B=edge;++pX34;
     }
     internal void qX3X(Edge edge){
-      edge.nextLinked=OX3Z;edge.previousLinked=null;if(OX3Z!=null)OX3Z.previousLinked=edge;else QX3B=edge;OX3Z=edge;++pX34;
+      edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else QX3B=edge;firstInEdge=edge;++pX34;
     }
 
     /// <summary>
@@ -147,16 +147,16 @@ namespace zaldaNia.Layout.Graph {
         if(reference==null)cX37(edge);
         else if(reference==QX3B)cX37(edge);
         else{
-          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;OX3Z=QX3B=edge;}
+          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=QX3B=edge;}
           else{
             Edge neighbor=reference.nextLinked;reference.nextLinked=edge;edge.nextLinked=neighbor;neighbor.previousLinked=edge;edge.previousLinked=reference;
           }
           ++pX34;
         }
       }else if(reference==null)cX37(edge);
-        else if(reference==OX3Z)qX3X(edge);
+        else if(reference==firstInEdge)qX3X(edge);
         else{
-          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;OX3Z=QX3B=edge;}
+          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=QX3B=edge;}
           else{
             Edge neighbor=reference.previousLinked;reference.previousLinked=edge;edge.previousLinked=neighbor;neighbor.nextLinked=edge;edge.nextLinked=reference;
           }
@@ -178,7 +178,7 @@ namespace zaldaNia.Layout.Graph {
     /// Mirror of eX3y for the incoming list. The edge must belong to it.
     /// </summary>
     internal void xX3N(Edge edge){
-      if(edge!=OX3Z)edge.previousLinked!.nextLinked=edge.nextLinked;else OX3Z=edge.nextLinked;
+      if(edge!=firstInEdge)edge.previousLinked!.nextLinked=edge.nextLinked;else firstInEdge=edge.nextLinked;
       if(edge!=QX3B)edge.nextLinked!.previousLinked=edge.previousLinked;else QX3B=edge.previousLinked;--pX34;
     }
 
@@ -230,23 +230,23 @@ namespace zaldaNia.Layout.Graph {
       int n;
       Edge? current,last;
       if (pX34 == 2) {
-        if (comparison(OX3Z!, QX3B!) > 0) {
-          QX3B = OX3Z;
-          OX3Z = QX3B.nextLinked;
-          QX3B.previousLinked = OX3Z;
-          OX3Z.nextLinked = QX3B;
-          QX3B.nextLinked = OX3Z.previousLinked = null;
+        if (comparison(firstInEdge!, QX3B!) > 0) {
+          QX3B = firstInEdge;
+          firstInEdge = QX3B.nextLinked;
+          QX3B.previousLinked = firstInEdge;
+          firstInEdge.nextLinked = QX3B;
+          QX3B.nextLinked = firstInEdge.previousLinked = null;
         }
         return;
       }
       n = pX34;
       int i = 0;
-      for (current = OX3Z; current != null; current = current.nextLinked) {
+      for (current = firstInEdge; current != null; current = current.nextLinked) {
         edgeArray[i] = current;
         ++i;
       }
       W3.Sh.CW2(edgeArray, 0, n, comparison);
-      last = OX3Z = edgeArray[0];
+      last = firstInEdge = edgeArray[0];
       last.previousLinked = null;
       for (i = 1; i < n; ++i) {
         current = edgeArray[i];
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){firstOutEdge=this.OX3Z=this.QX3B=lastOutEdge=null;fX3C=pX34=0;}
+    internal void gX3l(){firstOutEdge=this.firstInEdge=this.QX3B=lastOutEdge=null;fX3C=pX34=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -350,7 +350,7 @@ namespace zaldaNia.Layout.Graph {
       public void Next() {
         if (!inIncoming) {
           currentEdge=currentEdge!.next;
-          if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}
+          if(currentEdge==null){currentEdge=node.firstInEdge;inIncoming=true;}
         }else currentEdge=currentEdge.nextLinked;
       }
       public void Previous() {
@@ -362,7 +362,7 @@ namespace zaldaNia.Layout.Graph {
       public void ToFirst() {
         currentEdge=node.firstOutEdge;
         // Starts in the incoming list when the node has no outgoing edges.
-        if(currentEdge==null){currentEdge=node.OX3Z;inIncoming=true;}else inIncoming=false;
+        if(currentEdge==null){currentEdge=node.firstInEdge;inIncoming=true;}else inIncoming=false;
       }
       public void ToLast() {
         currentEdge=node.QX3B;
@@ -398,11 +398,11 @@ namespace zaldaNia.Layout.Graph {
       /// <summary>
       /// A given start edge must lie in this node's incoming list.
       /// </summary>
-      public CursorSIE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.OX3Z;}
+      public CursorSIE(Node node,Edge? start=null){this.node=node;currentEdge=start??node.firstInEdge;}
       public bool Ok => currentEdge != null;
       public void Next() { currentEdge=currentEdge!.nextLinked; }
       public void Previous() { currentEdge=currentEdge!.previousLinked; }
-      public void ToFirst() { currentEdge=node.OX3Z; }
+      public void ToFirst() { currentEdge=node.firstInEdge; }
       public void ToLast() { currentEdge=node.QX3B; }
       public int Count => node.pX34;
       public Edge Current => currentEdge!;
@@ -643,7 +643,7 @@ namespace zaldaNia.Layout.Graph {
             Current = node.firstOutEdge;
             if (Current == null) {
               inIncoming = true;
-              Current = node.OX3Z;
+              Current = node.firstInEdge;
             }
             return Current != null;
           }
@@ -655,7 +655,7 @@ namespace zaldaNia.Layout.Graph {
             Current = Current.next;
             if (Current == null) {
               inIncoming = true;
-              Current = node.OX3Z;
+              Current = node.firstInEdge;
               return Current != null;
             }
             return true;
@@ -699,7 +699,7 @@ namespace zaldaNia.Layout.Graph {
         get { return isIncoming?owner.pX34 : owner.fX3C; }
       }
 
-      public Edge? First => isIncoming?owner.OX3Z:owner.firstOutEdge;
+      public Edge? First => isIncoming?owner.firstInEdge:owner.firstOutEdge;
 
       public Edge? Last => !isIncoming?owner.lastOutEdge:owner.QX3B;
 
