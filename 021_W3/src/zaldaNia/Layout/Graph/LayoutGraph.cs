@@ -452,7 +452,7 @@ namespace zaldaNia.Layout.Graph
         Remove(outEdges);
       }
       // In-edges are taken from the end in the same way until none remain.
-      for (var inEdges = node.QX3B; inEdges != null; inEdges = node.QX3B) {
+      for (var inEdges = node.lastInEdge; inEdges != null; inEdges = node.lastInEdge) {
         Remove(inEdges);
       }
 

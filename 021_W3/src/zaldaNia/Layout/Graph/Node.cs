@@ -22,11 +22,11 @@ namespace zaldaNia.Layout.Graph {
     internal Edge? firstOutEdge;
     internal Edge? lastOutEdge;
     /// <summary>
-    /// Incoming edges form a second list from firstInEdge (first) to QX3B (last), linked forward by nextLinked
+    /// Incoming edges form a second list from firstInEdge (first) to lastInEdge (last), linked forward by nextLinked
     /// and backward by previousLinked. pX34 counts them.
     /// </summary>
     internal Edge? firstInEdge;
-    internal Edge? QX3B;
+    internal Edge? lastInEdge;
     internal int fX3C;
     internal int pX34;
     internal readonly NodeData gX3z;
@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
     [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;
     [CanBeNull] internal Node? GX3D=>firstInEdge?.Source;
-    [CanBeNull] internal Node? qX3w=>QX3B?.Source;
+    [CanBeNull] internal Node? qX3w=>lastInEdge?.Source;
     /// <summary>
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
     /// of Edges, which lists outgoing edges first.
@@ -61,11 +61,11 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
-    [CanBeNull] internal Node? HX3U=>QX3B?.Source??lastOutEdge?.Target;
+    [CanBeNull] internal Node? HX3U=>lastInEdge?.Source??lastOutEdge?.Target;
     [CanBeNull] internal Edge? eX3H=>firstOutEdge??firstInEdge;
-    [CanBeNull] internal Edge? aX3b=>QX3B??lastOutEdge;
+    [CanBeNull] internal Edge? aX3b=>lastInEdge??lastOutEdge;
     [CanBeNull] internal Edge? lX39=>lastOutEdge;
-    [CanBeNull] internal Edge? AX3t=>QX3B;
+    [CanBeNull] internal Edge? AX3t=>lastInEdge;
 
     // cursors for all first/last adjacent edges/nodes
     [NotNull] internal ICursor<Edge> SXEZ()=>new CursorAll(this);
@@ -132,10 +132,10 @@ namespace zaldaNia.Layout.Graph {
     }
 
     internal void cX37(Edge edge){
-      edge.previousLinked=QX3B;edge.nextLinked=null;if(QX3B!=null)QX3B.nextLinked=edge;else firstInEdge=edge;QX3B=edge;++pX34;
+      edge.previousLinked=lastInEdge;edge.nextLinked=null;if(lastInEdge!=null)lastInEdge.nextLinked=edge;else firstInEdge=edge;lastInEdge=edge;++pX34;
     }
     internal void qX3X(Edge edge){
-      edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else QX3B=edge;firstInEdge=edge;++pX34;
+      edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else lastInEdge=edge;firstInEdge=edge;++pX34;
     }
 
     /// <summary>
@@ -145,9 +145,9 @@ namespace zaldaNia.Layout.Graph {
     internal void UX35(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
         if(reference==null)cX37(edge);
-        else if(reference==QX3B)cX37(edge);
+        else if(reference==lastInEdge)cX37(edge);
         else{
-          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=QX3B=edge;}
+          if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
           else{
             Edge neighbor=reference.nextLinked;reference.nextLinked=edge;edge.nextLinked=neighbor;neighbor.previousLinked=edge;edge.previousLinked=reference;
           }
@@ -156,7 +156,7 @@ namespace zaldaNia.Layout.Graph {
       }else if(reference==null)cX37(edge);
         else if(reference==firstInEdge)qX3X(edge);
         else{
-          if(QX3B==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=QX3B=edge;}
+          if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
           else{
             Edge neighbor=reference.previousLinked;reference.previousLinked=edge;edge.previousLinked=neighbor;neighbor.nextLinked=edge;edge.nextLinked=reference;
           }
@@ -179,7 +179,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void xX3N(Edge edge){
       if(edge!=firstInEdge)edge.previousLinked!.nextLinked=edge.nextLinked;else firstInEdge=edge.nextLinked;
-      if(edge!=QX3B)edge.nextLinked!.previousLinked=edge.previousLinked;else QX3B=edge.previousLinked;--pX34;
+      if(edge!=lastInEdge)edge.nextLinked!.previousLinked=edge.previousLinked;else lastInEdge=edge.previousLinked;--pX34;
     }
 
     /// <summary>
@@ -230,12 +230,12 @@ namespace zaldaNia.Layout.Graph {
       int n;
       Edge? current,last;
       if (pX34 == 2) {
-        if (comparison(firstInEdge!, QX3B!) > 0) {
-          QX3B = firstInEdge;
-          firstInEdge = QX3B.nextLinked;
-          QX3B.previousLinked = firstInEdge;
-          firstInEdge.nextLinked = QX3B;
-          QX3B.nextLinked = firstInEdge.previousLinked = null;
+        if (comparison(firstInEdge!, lastInEdge!) > 0) {
+          lastInEdge = firstInEdge;
+          firstInEdge = lastInEdge.nextLinked;
+          lastInEdge.previousLinked = firstInEdge;
+          firstInEdge.nextLinked = lastInEdge;
+          lastInEdge.nextLinked = firstInEdge.previousLinked = null;
         }
         return;
       }
@@ -254,7 +254,7 @@ namespace zaldaNia.Layout.Graph {
         last.nextLinked = current;
         last = current;
       }
-      QX3B = current;
+      lastInEdge = current;
       current.nextLinked = null;
     }
 
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){firstOutEdge=this.firstInEdge=this.QX3B=lastOutEdge=null;fX3C=pX34=0;}
+    internal void gX3l(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;fX3C=pX34=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -365,7 +365,7 @@ namespace zaldaNia.Layout.Graph {
         if(currentEdge==null){currentEdge=node.firstInEdge;inIncoming=true;}else inIncoming=false;
       }
       public void ToLast() {
-        currentEdge=node.QX3B;
+        currentEdge=node.lastInEdge;
         // Starts at the last outgoing edge when there are no incoming edges.
         if(currentEdge==null){currentEdge=node.lastOutEdge;inIncoming=false;}else inIncoming=true;
       }
@@ -403,7 +403,7 @@ namespace zaldaNia.Layout.Graph {
       public void Next() { currentEdge=currentEdge!.nextLinked; }
       public void Previous() { currentEdge=currentEdge!.previousLinked; }
       public void ToFirst() { currentEdge=node.firstInEdge; }
-      public void ToLast() { currentEdge=node.QX3B; }
+      public void ToLast() { currentEdge=node.lastInEdge; }
       public int Count => node.pX34;
       public Edge Current => currentEdge!;
       internal Edge? currentEdge;
@@ -701,7 +701,7 @@ namespace zaldaNia.Layout.Graph {
 
       public Edge? First => isIncoming?owner.firstInEdge:owner.firstOutEdge;
 
-      public Edge? Last => !isIncoming?owner.lastOutEdge:owner.QX3B;
+      public Edge? Last => !isIncoming?owner.lastOutEdge:owner.lastInEdge;
 
       public Edge? GetNext(Edge edge) {
         if(!isIncoming)return edge?.next;
