@@ -17,7 +17,7 @@ namespace zaldaNia.Layout.Graph {
   public sealed class Node : LayoutGraphItem {
     /// <summary>
     /// Outgoing edges form a doubly linked list from firstOutEdge (first) to lastOutEdge (last), linked forward by
-    /// next and backward by previous. fX3C counts them.
+    /// next and backward by previous. outEdgeCount counts them.
     /// </summary>
     internal Edge? firstOutEdge;
     internal Edge? lastOutEdge;
@@ -27,7 +27,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal Edge? firstInEdge;
     internal Edge? lastInEdge;
-    internal int fX3C;
+    internal int outEdgeCount;
     internal int pX34;
     internal readonly NodeData gX3z;
 
@@ -43,9 +43,9 @@ namespace zaldaNia.Layout.Graph {
 
     [NotNull] public NodeLayout Layout{get=>gX3z.YXYg;internal set=>gX3z.YXYg=value;}
 
-    public int Degree=>fX3C + pX34;
+    public int Degree=>outEdgeCount + pX34;
     public int InDegree=>pX34;
-    public int OutDegree=>fX3C;
+    public int OutDegree=>outEdgeCount;
 
     [CanBeNull] internal Edge? aX3P=>firstOutEdge;
     [CanBeNull] internal Edge? YX3r=>firstInEdge;
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Graph {
       // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
-      if(target.pX34<fX3C) { for(Edge? edge=target.firstInEdge;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
+      if(target.pX34<outEdgeCount) { for(Edge? edge=target.firstInEdge;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
       else { for(Edge? edge=firstOutEdge;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
       return null;
     }
@@ -95,14 +95,14 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, pX34>2?new Edge[pX34]:null);
     public void SortOutEdges([NotNull] Comparison<Edge> comparison){
-      if(fX3C<2)return;if(fX3C>2||comparison==null)OX3L(comparison,new Edge[fX3C]);else OX3L(comparison,null);
+      if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)OX3L(comparison,new Edge[outEdgeCount]);else OX3L(comparison,null);
     }
 
     internal void CX3W(Edge edge){
-      edge.previous=lastOutEdge;edge.next=null;if(lastOutEdge!=null)lastOutEdge.next=edge;else firstOutEdge=edge;lastOutEdge=edge;++fX3C;
+      edge.previous=lastOutEdge;edge.next=null;if(lastOutEdge!=null)lastOutEdge.next=edge;else firstOutEdge=edge;lastOutEdge=edge;++outEdgeCount;
     }
     internal void FX32(Edge edge){
-      edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else lastOutEdge=edge;firstOutEdge=edge;++fX3C;
+      edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else lastOutEdge=edge;firstOutEdge=edge;++outEdgeCount;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace zaldaNia.Layout.Graph {
           else{
             Edge neighbor=reference.next;reference.next=edge;edge.next=neighbor;neighbor.previous=edge;edge.previous=reference;
           }
-          ++fX3C;
+          ++outEdgeCount;
         }
       }else if(reference==null)CX3W(edge);
         else if(reference==firstOutEdge)FX32(edge);else{
@@ -127,7 +127,7 @@ namespace zaldaNia.Layout.Graph {
           else{
             Edge neighbor=reference.previous;reference.previous=edge;edge.previous=neighbor;neighbor.next=edge;edge.next=reference;
           }
-          ++fX3C;
+          ++outEdgeCount;
         }
     }
 
@@ -171,7 +171,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void eX3y(Edge edge){
       if(edge!=firstOutEdge)edge.previous!.next=edge.next;else firstOutEdge=edge.next;
-      if(edge!=lastOutEdge)edge.next!.previous=edge.previous;else lastOutEdge=edge.previous;--fX3C;
+      if(edge!=lastOutEdge)edge.next!.previous=edge.previous;else lastOutEdge=edge.previous;--outEdgeCount;
     }
 
     /// <summary>
@@ -183,15 +183,15 @@ namespace zaldaNia.Layout.Graph {
     }
 
     /// <summary>
-    /// edgeArray must hold at least fX3C entries whenever fX3C &gt; 2. It may be null for two
+    /// edgeArray must hold at least outEdgeCount entries whenever outEdgeCount &gt; 2. It may be null for two
     /// edges, because that case is handled by a swap without the array. Nothing changes for fewer
     /// than two edges.
     /// </summary>
     internal void OX3L([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
-      if(fX3C < 2) return;
+      if(outEdgeCount < 2) return;
       int n;
       Edge? current,last;
-      if (fX3C == 2) {
+      if (outEdgeCount == 2) {
         if (comparison(firstOutEdge!,lastOutEdge!) > 0) {
           // Swaps the two edges: the old first becomes the last, the old second becomes the first,
           // and the outer links are cleared.
@@ -200,7 +200,7 @@ namespace zaldaNia.Layout.Graph {
         }
         return;
       }
-      n = fX3C;
+      n = outEdgeCount;
       int i = 0;
       // Copies the list in forward order. The sort then reorders the array, and the loop below
       // relinks the list in that order, setting both head and tail.
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;fX3C=pX34=0;}
+    internal void gX3l(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;outEdgeCount=pX34=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -388,7 +388,7 @@ namespace zaldaNia.Layout.Graph {
       public void Previous() { currentEdge=currentEdge!.previous; }
       public void ToFirst() { currentEdge=node.firstOutEdge; }
       public void ToLast() { currentEdge=node.lastOutEdge; }
-      public int Count => node.fX3C;
+      public int Count => node.outEdgeCount;
       public Edge Current => currentEdge!;
       internal Edge? currentEdge;
       [NotNull]private readonly Node node;
@@ -696,7 +696,7 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public int Count {
-        get { return isIncoming?owner.pX34 : owner.fX3C; }
+        get { return isIncoming?owner.pX34 : owner.outEdgeCount; }
       }
 
       public Edge? First => isIncoming?owner.firstInEdge:owner.firstOutEdge;
