@@ -23,12 +23,12 @@ namespace zaldaNia.Layout.Graph {
     internal Edge? lastOutEdge;
     /// <summary>
     /// Incoming edges form a second list from firstInEdge (first) to lastInEdge (last), linked forward by nextLinked
-    /// and backward by previousLinked. pX34 counts them.
+    /// and backward by previousLinked. inEdgeCount counts them.
     /// </summary>
     internal Edge? firstInEdge;
     internal Edge? lastInEdge;
     internal int outEdgeCount;
-    internal int pX34;
+    internal int inEdgeCount;
     internal readonly NodeData gX3z;
 
     /// <summary>
@@ -43,8 +43,8 @@ namespace zaldaNia.Layout.Graph {
 
     [NotNull] public NodeLayout Layout{get=>gX3z.YXYg;internal set=>gX3z.YXYg=value;}
 
-    public int Degree=>outEdgeCount + pX34;
-    public int InDegree=>pX34;
+    public int Degree=>outEdgeCount + inEdgeCount;
+    public int InDegree=>inEdgeCount;
     public int OutDegree=>outEdgeCount;
 
     [CanBeNull] internal Edge? aX3P=>firstOutEdge;
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Graph {
       // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
-      if(target.pX34<outEdgeCount) { for(Edge? edge=target.firstInEdge;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
+      if(target.inEdgeCount<outEdgeCount) { for(Edge? edge=target.firstInEdge;edge!=null;edge=edge.nextLinked)if(edge.source==this)return edge; }
       else { for(Edge? edge=firstOutEdge;edge!=null;edge=edge.next)if(edge.target==target)return edge; }
       return null;
     }
@@ -93,7 +93,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// The buffer is allocated only for more than two edges, because the sort handles two in place.
     /// </summary>
-    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, pX34>2?new Edge[pX34]:null);
+    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, inEdgeCount>2?new Edge[inEdgeCount]:null);
     public void SortOutEdges([NotNull] Comparison<Edge> comparison){
       if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)OX3L(comparison,new Edge[outEdgeCount]);else OX3L(comparison,null);
     }
@@ -132,10 +132,10 @@ namespace zaldaNia.Layout.Graph {
     }
 
     internal void cX37(Edge edge){
-      edge.previousLinked=lastInEdge;edge.nextLinked=null;if(lastInEdge!=null)lastInEdge.nextLinked=edge;else firstInEdge=edge;lastInEdge=edge;++pX34;
+      edge.previousLinked=lastInEdge;edge.nextLinked=null;if(lastInEdge!=null)lastInEdge.nextLinked=edge;else firstInEdge=edge;lastInEdge=edge;++inEdgeCount;
     }
     internal void qX3X(Edge edge){
-      edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else lastInEdge=edge;firstInEdge=edge;++pX34;
+      edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else lastInEdge=edge;firstInEdge=edge;++inEdgeCount;
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ namespace zaldaNia.Layout.Graph {
           else{
             Edge neighbor=reference.nextLinked;reference.nextLinked=edge;edge.nextLinked=neighbor;neighbor.previousLinked=edge;edge.previousLinked=reference;
           }
-          ++pX34;
+          ++inEdgeCount;
         }
       }else if(reference==null)cX37(edge);
         else if(reference==firstInEdge)qX3X(edge);
@@ -160,7 +160,7 @@ namespace zaldaNia.Layout.Graph {
           else{
             Edge neighbor=reference.previousLinked;reference.previousLinked=edge;edge.previousLinked=neighbor;neighbor.nextLinked=edge;edge.nextLinked=reference;
           }
-          ++pX34;
+          ++inEdgeCount;
         }
     }
 
@@ -179,7 +179,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void xX3N(Edge edge){
       if(edge!=firstInEdge)edge.previousLinked!.nextLinked=edge.nextLinked;else firstInEdge=edge.nextLinked;
-      if(edge!=lastInEdge)edge.nextLinked!.previousLinked=edge.previousLinked;else lastInEdge=edge.previousLinked;--pX34;
+      if(edge!=lastInEdge)edge.nextLinked!.previousLinked=edge.previousLinked;else lastInEdge=edge.previousLinked;--inEdgeCount;
     }
 
     /// <summary>
@@ -222,14 +222,14 @@ namespace zaldaNia.Layout.Graph {
     }
 
     /// <summary>
-    /// Incoming counterpart of OX3L, with the same array precondition of at least pX34 entries when
-    /// pX34 &gt; 2.
+    /// Incoming counterpart of OX3L, with the same array precondition of at least inEdgeCount entries when
+    /// inEdgeCount &gt; 2.
     /// </summary>
     internal void TX3m([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
-      if(pX34 < 2) return;
+      if(inEdgeCount < 2) return;
       int n;
       Edge? current,last;
-      if (pX34 == 2) {
+      if (inEdgeCount == 2) {
         if (comparison(firstInEdge!, lastInEdge!) > 0) {
           lastInEdge = firstInEdge;
           firstInEdge = lastInEdge.nextLinked;
@@ -239,7 +239,7 @@ namespace zaldaNia.Layout.Graph {
         }
         return;
       }
-      n = pX34;
+      n = inEdgeCount;
       int i = 0;
       for (current = firstInEdge; current != null; current = current.nextLinked) {
         edgeArray[i] = current;
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;outEdgeCount=pX34=0;}
+    internal void gX3l(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;outEdgeCount=inEdgeCount=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
@@ -404,7 +404,7 @@ namespace zaldaNia.Layout.Graph {
       public void Previous() { currentEdge=currentEdge!.previousLinked; }
       public void ToFirst() { currentEdge=node.firstInEdge; }
       public void ToLast() { currentEdge=node.lastInEdge; }
-      public int Count => node.pX34;
+      public int Count => node.inEdgeCount;
       public Edge Current => currentEdge!;
       internal Edge? currentEdge;
       [NotNull] private readonly Node node;
@@ -696,7 +696,7 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public int Count {
-        get { return isIncoming?owner.pX34 : owner.outEdgeCount; }
+        get { return isIncoming?owner.inEdgeCount : owner.outEdgeCount; }
       }
 
       public Edge? First => isIncoming?owner.firstInEdge:owner.firstOutEdge;
