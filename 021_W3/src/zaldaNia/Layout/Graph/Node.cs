@@ -29,19 +29,19 @@ namespace zaldaNia.Layout.Graph {
     internal Edge? lastInEdge;
     internal int outEdgeCount;
     internal int inEdgeCount;
-    internal readonly NodeData gX3z;
+    internal readonly NodeData nodeData;
 
     /// <summary>
     /// TXAZ takes the node count before this node is added, so the first node gets index 0. When
     /// graph.IsStructureOnlyGraph is true, every such node shares the static bXYW data instead of getting its
     /// own.
     /// </summary>
-    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { gX3z=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
+    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { nodeData=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
 
     [CanBeNull] internal Node? qX3R=>wXAI?.GetParent(this);
     [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
 
-    [NotNull] public NodeLayout Layout{get=>gX3z.YXYg;internal set=>gX3z.YXYg=value;}
+    [NotNull] public NodeLayout Layout{get=>nodeData.YXYg;internal set=>nodeData.YXYg=value;}
 
     public int Degree=>outEdgeCount + inEdgeCount;
     public int InDegree=>inEdgeCount;
@@ -272,11 +272,11 @@ namespace zaldaNia.Layout.Graph {
     /// This enumerable allows to iterate over all labels of
     /// this node.
     /// </summary>
-    [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>gX3z.NXY7;
+    [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>nodeData.NXY7;
     internal NodeLabel jX3A(double width, double height) {
       // Negative widths and heights are clamped to 0.
       NodeLabel nodeLabel = new NodeLabel(this, new LabelModelParameter(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
-      gX3z.NXY7.Append(nodeLabel);
+      nodeData.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
     internal NodeLabel rX3E([NotNull] IOrientedRectangle rectangle) {
@@ -284,7 +284,7 @@ namespace zaldaNia.Layout.Graph {
       // Layout.
       IOrientedRectangle box = rectangle.IXwg();
       NodeLabel nodeLabel=new NodeLabel(this, LabelModelParameter.FindSimpleParameter(Layout, box), box.GetSize());
-      gX3z.NXY7.Append(nodeLabel);
+      nodeData.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
     /// <summary>
@@ -293,17 +293,17 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void UX33([NotNull] NodeLabel label){
       NodeLabel other=(NodeLabel)label.NextItem;
-      if (other == null || other.Owner != this) gX3z.NXY7.Append(label);
-      else gX3z.NXY7.Insert(label,other,RelativePosition.Before);
+      if (other == null || other.Owner != this) nodeData.NXY7.Append(label);
+      else nodeData.NXY7.Insert(label,other,RelativePosition.Before);
       label.Owner=this;
     }
     internal void WX3Y(NodeLabel label){
       // Labels owned by another node, or by none, are left alone.
       if (label.Owner != this) return;
-      gX3z.NXY7.Remove(label);
+      nodeData.NXY7.Remove(label);
       label.Owner = null;
     }
-    internal void jX31()=>gX3z.NXY7.Clear();
+    internal void jX31()=>nodeData.NXY7.Clear();
 
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.

@@ -183,7 +183,7 @@ namespace zaldaNia.Layout.Graph
       get
       {
         // Owner is dereferenced without a check, so this throws for a label that has no owner.
-        return Owner.gX3z.NXY7.IndexOf(this);
+        return Owner.nodeData.NXY7.IndexOf(this);
       }
     }
 
