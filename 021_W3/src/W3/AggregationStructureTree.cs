@@ -99,7 +99,7 @@ namespace W3
 			if (this.root.OutDegree == 1)
 			{
 				Node oldRoot = this.root;
-				this.root = this.root.aX3P.Target;
+				this.root = this.root.FirstOutEdge.Target;
 				this.structureGraph.Remove(oldRoot);
 			}
 			// Depths are assigned from the root, which is depth 0. GetDepth and

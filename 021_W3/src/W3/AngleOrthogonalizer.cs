@@ -701,7 +701,7 @@ namespace W3
 			{
 				return null;
 			}
-			Edge firstEdge = a.aX3P;
+			Edge firstEdge = a.FirstOutEdge;
 			OrthogonalDirection firstDirection = b.GetFirstDirection(firstEdge);
 			Edge secondEdge = firstEdge.Next;
 			OrthogonalDirection secondDirection = b.GetFirstDirection(secondEdge);

@@ -150,7 +150,7 @@ namespace W3 {
 			// If no assistant data is registered, `assistants` is null and the loop does not run,
 			// so the first out edge is returned.
 			IMapper<Node, bool> assistants = graph.Context.GetItemData(AssistantSubtreePlacer.AssistantNodeDataKey);
-			var outEdge = root.aX3P;
+			var outEdge = root.FirstOutEdge;
 			while (outEdge != null && assistants != null && assistants[outEdge.Target]) {
 				{
 					// go to next out edge if the current target is an assistant
@@ -298,7 +298,7 @@ namespace W3 {
 						// we need to pre-sort the edges...
 						// Sorting has to be done manually since we are not using a classic subtree-placer
 						var edges = new YList<Edge>();
-						var outEdge = root.aX3P;
+						var outEdge = root.FirstOutEdge;
 						while (outEdge != null) {
 							{
 								// don't touch assistant edges
@@ -322,7 +322,7 @@ namespace W3 {
 						root.SortOutEdges(cmp);
 					} else {
 						{
-							var outEdge = root.aX3P;
+							var outEdge = root.FirstOutEdge;
 							while (outEdge != null) {
 								{
 									// write to nextEdge because move outEdge towards the dummy "repairs" most of the outEdges list
@@ -366,7 +366,7 @@ namespace W3 {
 				// we will put all the child trees of the dummy node at the same basey!
 				PointD sourcePortOffset = dummyEdge.SourcePortOffset;
 				PointD location = dummy.Layout.Center;
-				var outEdge = dummy.aX3P;
+				var outEdge = dummy.FirstOutEdge;
 				while (outEdge != null) {
 					{
 						var nextEdge = outEdge.Next;

@@ -36,8 +36,8 @@ namespace W3
             MarkChain(node, chainEnd, visited);
             continue;
           }
-          int inValue = values[inCounterpart.aX3P];
-          int outValue = values[outCounterpart.aX3P];
+          int inValue = values[inCounterpart.FirstOutEdge];
+          int outValue = values[outCounterpart.FirstOutEdge];
           int maxValue = System.Math.Max(inValue, outValue);
           // Positive balance means the chain's source side is the tighter one; negative means its
           // target side is; zero leaves both sides as they are unless their values tie.
@@ -64,17 +64,17 @@ namespace W3
           // and out 5 gives 6, so it now strictly outranks the other end.
           if (balance > 0)
           {
-            values[inCounterpart.aX3P] = maxValue + 1;
+            values[inCounterpart.FirstOutEdge] = maxValue + 1;
             values[inCounterpart.lX39] = maxValue + 1;
           }
           else if (balance < 0)
           {
-            values[outCounterpart.aX3P] = maxValue + 1;
+            values[outCounterpart.FirstOutEdge] = maxValue + 1;
             values[outCounterpart.lX39] = maxValue + 1;
           }
           else if (inValue == outValue)
           {
-            values[inCounterpart.aX3P] = inValue + 1;
+            values[inCounterpart.FirstOutEdge] = inValue + 1;
             values[inCounterpart.lX39] = inValue + 1;
           }
           // The shift runs from the end that was not raised, so the offsets grow away from the
@@ -89,7 +89,7 @@ namespace W3
     {
       // Walks the out edges from start to end; end must be reachable this way or the walk runs off
       // the chain.
-      for (zaldaNia.Layout.Graph.Node current = start; (object)current != (object)end; current = current.aX3P.Target)
+      for (zaldaNia.Layout.Graph.Node current = start; (object)current != (object)end; current = current.FirstOutEdge.Target)
       {
         visited[current.Index] = true;
       }
@@ -117,8 +117,8 @@ namespace W3
       {
         return 0;
       }
-      zaldaNia.Layout.Graph.Edge firstOut = firstEnd.aX3P;
-      zaldaNia.Layout.Graph.Edge secondOut = secondEnd.aX3P;
+      zaldaNia.Layout.Graph.Edge firstOut = firstEnd.FirstOutEdge;
+      zaldaNia.Layout.Graph.Edge secondOut = secondEnd.FirstOutEdge;
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> firstTargetCell = chains.NodeCells[firstOut.Target.Index];
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> secondTargetCell = chains.NodeCells[secondOut.Target.Index];
       int? targetDistance = EndDistance(firstOut, secondOut, firstTargetCell, secondTargetCell, nodeCounterparts, edgeCounterparts, weights, grouping);
@@ -240,9 +240,9 @@ namespace W3
     /// </summary>
     private static int Orientation(zaldaNia.Layout.Graph.Node auxNode, zaldaNia.Layout.Graph.Node reference, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> weights)
     {
-      int outValue = weights[auxNode.aX3P];
+      int outValue = weights[auxNode.FirstOutEdge];
       int lastValue = weights[auxNode.lX39];
-      if ((object)auxNode.aX3P.Target != (object)reference)
+      if ((object)auxNode.FirstOutEdge.Target != (object)reference)
       {
         return lastValue - outValue;
       }
@@ -261,12 +261,12 @@ namespace W3
       if (forward)
       {
         offset = 0;
-        for (node = start; (object)node != (object)end; node = node.aX3P.Target)
+        for (node = start; (object)node != (object)end; node = node.FirstOutEdge.Target)
         {
-          aux = edgeCounterparts[node.aX3P.Index];
+          aux = edgeCounterparts[node.FirstOutEdge.Index];
           if (aux != null)
           {
-            values[aux.aX3P] += offset;
+            values[aux.FirstOutEdge] += offset;
             values[aux.lX39] += offset;
           }
           offset++;
@@ -281,7 +281,7 @@ namespace W3
         zaldaNia.Layout.Graph.Node currentAux = edgeCounterparts[current.YX3r.Index];
         if (currentAux != null)
         {
-          values[currentAux.aX3P] += backOffset;
+          values[currentAux.FirstOutEdge] += backOffset;
           values[currentAux.lX39] += backOffset;
         }
         backOffset++;
@@ -320,7 +320,7 @@ namespace W3
 
       public zaldaNia.Layout.Graph.Node Successor(zaldaNia.Layout.Graph.Node node)
       {
-        return node.aX3P.Target;
+        return node.FirstOutEdge.Target;
       }
 
       public static BendChainOrderer.ChainInfo Create(zaldaNia.Layout.Graph.LayoutGraph graph, System.Collections.Generic.IReadOnlyList<zaldaNia.Layout.Hierarchical.HierarchicalLayoutLayer> layers, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context)
@@ -341,15 +341,15 @@ namespace W3
               continue;
             }
             zaldaNia.Layout.Graph.Edge first = node.YX3r;
-            zaldaNia.Layout.Graph.Edge last = node.aX3P;
+            zaldaNia.Layout.Graph.Edge last = node.FirstOutEdge;
             // Extends the chain across bend nodes along the out edges; last ends up as the edge
             // leaving the final bend node.
-            for (; IsBendNode(last.Target, context); last = last.Target.aX3P)
+            for (; IsBendNode(last.Target, context); last = last.Target.FirstOutEdge)
             {
             }
             // Only the nodes from this one onward get the entry; bend nodes that come before it in
             // the chain are not filled here.
-            for (zaldaNia.Layout.Graph.Node current = node; (object)current != (object)last.Target; current = current.aX3P.Target)
+            for (zaldaNia.Layout.Graph.Node current = node; (object)current != (object)last.Target; current = current.FirstOutEdge.Target)
             {
               firstEdges[current.Index] = first;
               lastEdges[current.Index] = last;

@@ -72,7 +72,7 @@ namespace W3
 					YList<PointD> path = new YList<PointD>();
 					while (layoutContext.GetNodeContext(currentEdge.Target).Type == HierarchicalLayoutNodeType.Bend) {
 						AddPathPoints(originalEdge, currentEdge, path, layerAssignerContext);
-						currentEdge = currentEdge.Target.aX3P;
+						currentEdge = currentEdge.Target.FirstOutEdge;
 					}
 					// The last segment, which ends at a non-bend node, is added after the loop, so
 					// every segment of the chain contributes its points.
@@ -124,7 +124,7 @@ namespace W3
 
 		public void RemoveBendNode(LayoutGraph graph, Node dummy) {
 			Edge inEdge = dummy.YX3r;
-			Edge outEdge = dummy.aX3P;
+			Edge outEdge = dummy.FirstOutEdge;
 			PointD location = inEdge.TargetPortLocation;
 			// The bend's location is appended first, then the out-edge's own source port if it
 			// differs, then its bends. This keeps the merged edge's route identical to the route

@@ -1998,7 +1998,7 @@ internal sealed class BusBundleHandler
             itemFactory.SetCriticalEdgePriority(incomingEdge, System.Math.Max(100, criticalPriority));
           }
 
-          Edge outgoingEdge = pathNode.aX3P;
+          Edge outgoingEdge = pathNode.FirstOutEdge;
           if (outgoingEdge != null)
           {
             double criticalPriority = layoutContext.GetEdgeContext(outgoingEdge).CriticalEdgePriority;
@@ -2106,7 +2106,7 @@ internal sealed class BusBundleHandler
           }
           else
           {
-            YList<PointD> points = GraphPathHelpers.GetPathList(helper.aX3P);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.FirstOutEdge);
             points.Pop();
             foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList(helper.InEdges))
             {

@@ -798,7 +798,7 @@ namespace W3
 				// The in and out edges exchange direction ids and orders with the edge found on
 				// the adjacent node. The pairing depends on which of them shares the in edge's
 				// target.
-				Edge inEdge = node.aX3P;
+				Edge inEdge = node.FirstOutEdge;
 				string inEdgeIDs = this.representation.GetShape(inEdge);
 				int inEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(inEdge));
 

@@ -35,7 +35,7 @@ namespace W3 {
 			S0Y = localRoot.Graph;
 			try {
 				var cnt = 0;
-				var e = localRoot.aX3P;
+				var e = localRoot.FirstOutEdge;
 				while (e != null) {
 					{
 						var target = e.Target;

@@ -469,7 +469,7 @@ namespace W3
                     break;
                 }
                 int baseDistance = distances[nodeId] + potentials[nodeId];
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     int edgeId = edge.Index;
                     if (residuals[edgeId] >= delta)

@@ -686,7 +686,7 @@ namespace W3
 
         //decrease the in-degree of all targets of the current node
         //add a target to the queue, when its in-degree reaches zero
-        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
         {
           Node target = edge.Target;
           int degree = inDegrees[target.Index];
@@ -897,7 +897,7 @@ namespace W3
         Node current = nodeQueue.BgR();
         ++visited;
 
-        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
         {
           ref int counter = ref inDegreeCounters[edge.Target.Index];
           degree = counter - 1;

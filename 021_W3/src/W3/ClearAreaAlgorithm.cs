@@ -3397,7 +3397,7 @@ namespace W3
 					foreach (Node node in bendNodes)
 					{
 						points.Add(node.Layout.Center);
-						points.AddRange(node.aX3P.Bends.Select(bend => bend.Location));
+						points.AddRange(node.FirstOutEdge.Bends.Select(bend => bend.Location));
 					}
 				}
 				PointD targetCenter = OriginalEdge.Target.Layout.Center;

@@ -195,7 +195,7 @@ namespace W3 {
       Edge previous = edge.Next;
       if (previous == null)
       {
-        previous = edge.Source.aX3P;
+        previous = edge.Source.FirstOutEdge;
       }
       return reverseEdges[previous];
     }

@@ -128,9 +128,9 @@ namespace W3
                     if (directed)
                     {
                         state[0] = 1;
-                        return node.aX3P;
+                        return node.FirstOutEdge;
                     }
-                    layout::Edge edge = node.aX3P;
+                    layout::Edge edge = node.FirstOutEdge;
                     if (edge == null)
                     {
                         edge = node.YX3r;

@@ -120,7 +120,7 @@ namespace W3
 					// head of current node, by definition, in topological pos i
 					headNode = topo[i];
 					// for all nodes v with (u, v) in E do
-					for(Edge e=headNode.aX3P; e!=null; e=e.Next)
+					for(Edge e=headNode.FirstOutEdge; e!=null; e=e.Next)
 					{
 						// look at all adjacent nodes
 						targetNode=e.Target;
@@ -168,7 +168,7 @@ namespace W3
 									}
 									else
 									{
-										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.Next)
+										for(Edge outEdge=headNode.FirstOutEdge; outEdge!=null; outEdge=outEdge.Next)
 										{
 											if (ReferenceEquals(outEdge.Target, targetNode) && !(markedTransitiveEdges[outEdge.Index]))
 											{
@@ -199,7 +199,7 @@ namespace W3
 									}
 									else
 									{
-										for(Edge outEdge=headNode.aX3P; outEdge!=null; outEdge=outEdge.Next)
+										for(Edge outEdge=headNode.FirstOutEdge; outEdge!=null; outEdge=outEdge.Next)
 										{
 											if (ReferenceEquals(outEdge.Target, targetNode))
 											{

@@ -670,7 +670,7 @@ namespace W3
                     owner.betweenness.Compute(graph, component, betweennessValues);
                     foreach (Node node2 in component)
                     {
-                        for (Edge edge = node2.aX3P; edge != null; edge = edge.Next)
+                        for (Edge edge = node2.FirstOutEdge; edge != null; edge = edge.Next)
                         {
                             queue.Add(edge, -betweennessValues[edge]);
                         }
@@ -734,7 +734,7 @@ namespace W3
                 owner.betweenness.Compute(graph, component, betweennessValues);
                 foreach (Node node in component)
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                     {
                         UpdateEdge(edge);
                     }
@@ -759,7 +759,7 @@ namespace W3
             {
                 foreach (Node node in a)
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                     {
                         queue.Remove(edge);
                     }

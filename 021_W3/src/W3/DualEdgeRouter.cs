@@ -374,7 +374,7 @@ namespace W3 {
         int nodeDistance = dist[nodeIndex];
         // Only out edges are followed, so the search is always directed even if the directed
         // parameter is false.
-        for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next){
+        for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next){
           zaldaNia.Layout.Graph.Node opposite = edge.Target;
           int oppositeIndex = opposite.Index;
           int newDistance = nodeDistance + length[edge.Index];

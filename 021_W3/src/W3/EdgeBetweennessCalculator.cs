@@ -43,7 +43,7 @@ namespace W3
                         values[edge] = random.yEI();
                     }
                 }
-                for (Edge edge2 = node2.aX3P; edge2 != null; edge2 = edge2.Next)
+                for (Edge edge2 = node2.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                 {
                     if (parent[edge2.Target])
                     {
@@ -272,7 +272,7 @@ namespace W3
             {
                 if (IsIncluded(node))
                 {
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                     {
                         if (IsIncluded(edge.Opposite(node)))
                         {

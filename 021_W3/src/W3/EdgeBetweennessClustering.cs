@@ -48,7 +48,7 @@ namespace W3
             {
                 // Walks each node's outgoing edge chain, so each edge inside the cluster is listed
                 // once, under its source node.
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     edges.Add(edge);
                 }

@@ -157,7 +157,7 @@ namespace W3 {
                     // positive, which separates it from the unset value 0.
                     int nodeSize = node.Degree + 1;
     
-                    for (Edge adjEdge = node.aX3P; adjEdge != null; adjEdge = adjEdge.Next) {
+                    for (Edge adjEdge = node.FirstOutEdge; adjEdge != null; adjEdge = adjEdge.Next) {
                         int index2 = adjEdge.Index;
     
                         // get ports
@@ -1261,7 +1261,7 @@ namespace W3 {
                     var pos = 0;
                     for (var current = layer.Nodes.FirstCell; current != null; current = current.Next) {
                         var node = current.Info;
-                        for (var edge = node.aX3P; edge != null; edge = edge.Next) {
+                        for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                             var port = context.GetEdgeContext(edge).SelectedSourcePortCandidate;
                             float num;
                             PointD point3 = edge.SourcePortOffset;

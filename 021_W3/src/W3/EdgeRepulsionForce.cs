@@ -60,7 +60,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
         {
             // Only nodes with outgoing edges act as sources; each edge is visited once, from its
             // source.
-            if (other == current || other.aX3P == null)
+            if (other == current || other.FirstOutEdge == null)
             {
                 continue;
             }
@@ -75,7 +75,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
             // zero.
             double sourceDistance = Math.Max(Math.Sqrt(dx * dx + dy * dy + dz * dz), 0.001);
             double inverseSourceDistance = 1.0 / sourceDistance;
-            for (zaldaNia.Layout.Graph.Edge edge = other.aX3P; edge != null; edge = edge.Next)
+            for (zaldaNia.Layout.Graph.Edge edge = other.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 // Edges that end at the node itself are skipped.
                 if (current == edge.Target)

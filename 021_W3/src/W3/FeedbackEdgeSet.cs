@@ -56,7 +56,7 @@ namespace W3
                 double sum = 0.0;
                 // Self-loops are skipped in both sums so they never add to a node's in or out
                 // cost. They are marked separately below.
-                for (data::Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (data::Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     if (edge.Target != node)
                     {

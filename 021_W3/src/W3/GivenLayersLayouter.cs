@@ -631,7 +631,7 @@ namespace W3
                 if (splitEdges[opposite] != null)
                 {
                     //the opposite node splits an edge, so we actually have to find the detour
-                    var firstEdge = opposite.aX3P;
+                    var firstEdge = opposite.FirstOutEdge;
                     var detourEnd = firstEdge == edge ? opposite.lX39.Target : firstEdge.Target;
                     oppositeLayer = layers[detourEnd];
                 }

@@ -551,7 +551,7 @@ namespace W3
             HeapNode parentHeap = ((parentIndex != -1) ? heaps[parentIndex] : null);
             int otherCount = 0;
             Edge best = null;
-            for (Edge edge = nodes[nodeIndex].aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = nodes[nodeIndex].FirstOutEdge; edge != null; edge = edge.Next)
             {
                 bool sidetrack = isSidetrack[edge];
                 double cost = sidetrackCosts[edge];
@@ -581,7 +581,7 @@ namespace W3
                 {
                     Edge[] array = new Edge[otherCount];
                     int count = 0;
-                    for (Edge edge3 = nodes[nodeIndex].aX3P; edge3 != null; edge3 = edge3.Next)
+                    for (Edge edge3 = nodes[nodeIndex].FirstOutEdge; edge3 != null; edge3 = edge3.Next)
                     {
                         if (isSidetrack[edge3] && edge3 != best)
                         {
@@ -780,7 +780,7 @@ namespace W3
                         foreach (Node node in graph.Nodes)
                         {
                             Edge treeEdge = treeEdges[node];
-                            for (Edge edge4 = node.aX3P; edge4 != null; edge4 = edge4.Next)
+                            for (Edge edge4 = node.FirstOutEdge; edge4 != null; edge4 = edge4.Next)
                             {
                                 if (edge4 != treeEdge && distances[edge4.Target] < double.MaxValue)
                                 {

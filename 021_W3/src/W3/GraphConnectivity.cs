@@ -81,7 +81,7 @@ namespace W3 {
       compNum![startNode] = curComponentIndex;
       while (!todo.Empty) {
         Node node = todo.hgJ();
-        for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
           Node target2 = edge.Target;
           if (compNum![target2] == -1) {
             compNum![target2] = curComponentIndex;
@@ -239,7 +239,7 @@ namespace W3 {
           return false;
         }
 
-        for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next) {
+        for (Edge edge2 = node.FirstOutEdge; edge2 != null; edge2 = edge2.Next) {
           if (!edge2!.SelfLoop) {
             return false;
           }
@@ -279,7 +279,7 @@ namespace W3 {
           current = new YList<Node>();
           foreach (Node item2 in level) {
             if (successorLevels >= 0) {
-              for (Edge edge = item2!.aX3P; edge != null; edge = edge.Next) {
+              for (Edge edge = item2!.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node target = edge.Target;
                 if (!visited![target]) {
                   visited![target] = true;
@@ -387,7 +387,7 @@ namespace W3 {
             // The iter array keeps each node's position in its outgoing edge list, so the explicit
             // DFS resumes where it left off instead of rescanning edges.
             if (iter[index2] == null) {
-              edge = (iter[index2] = node2.aX3P);
+              edge = (iter[index2] = node2.FirstOutEdge);
             }
             else {
               edge = iter[index2]!.Next;

@@ -361,7 +361,7 @@ internal sealed class GridCellAssigner
                 cost += MathLib.Abs(column - columnOf[edge.source]) + MathLib.Abs(row - rowOf[edge.source]);
             }
         }
-        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
         {
             if (!edge.SelfLoop)
             {

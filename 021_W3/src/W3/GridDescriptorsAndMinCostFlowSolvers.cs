@@ -550,7 +550,7 @@ namespace W3
         // Potentials make the reduced costs non-negative, so the Dijkstra-style queue gives
         // correct distances.
         int reducedDistance = distances[currentIndex] + potentials[currentIndex];
-        for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
         {
           int edgeIndex = edge.Index;
           if (residualCapacities[edgeIndex] >= 1 &&

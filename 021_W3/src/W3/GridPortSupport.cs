@@ -127,7 +127,7 @@ namespace W3
                 }
                 // Bend node
                 var ie = node.YX3r; // In-Edge
-                var oe = node.aX3P; // Out-Edge
+                var oe = node.FirstOutEdge; // Out-Edge
                 var oldSize = new SizeD(node.Layout.Width, node.Layout.Height);
                 // The in-edge target port offset is taken as the bend node's port position, and
                 // the out-edge source is aligned with it.
@@ -192,7 +192,7 @@ namespace W3
                 // Revert
                 var po = oldPortOffset[node];
                 var ie = node.YX3r;
-                var oe = node.aX3P;
+                var oe = node.FirstOutEdge;
                 var oldSize = oldSizes[node];
                 node.Layout.SetSize(oldSize.Width, oldSize.Height);
                 oe.SourcePortOffset = new PointD(po.X, oe.SourcePortOffset.Y);

@@ -51,7 +51,7 @@ namespace W3
                 {
                     orderRestorer.NodeOrder[node] = node.Index;
                     int position = 0;
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                     {
                         orderRestorer.OutEdgeOrder[edge] = position;
                         position++;

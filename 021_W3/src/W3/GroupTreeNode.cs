@@ -435,7 +435,7 @@ internal class GroupTreeNode
 			// The bit sets are sized by the node count, and they are indexed by each cluster's
 			// c7l7.
 			cluster2.k71B = new GrowableBitSet(layoutGraph.Nodes.Count);
-			Edge edge = node2.aX3P;
+			Edge edge = node2.FirstOutEdge;
 			while (edge != null)
 			{
 				GroupTreeNode successor = nodeClusters[edge.Target];

@@ -1157,7 +1157,7 @@ namespace W3
 				}
 				while (node.OutDegree > 0)
 				{
-					this.graph.Remove(node.aX3P);
+					this.graph.Remove(node.FirstOutEdge);
 				}
 			}
 		}

@@ -160,9 +160,9 @@ namespace W3
                 {
                     node.YX3r.TargetPortOffset = PointD.Origin;
                 }
-                if (node.aX3P != null)
+                if (node.FirstOutEdge != null)
                 {
-                    node.aX3P.SourcePortOffset = PointD.Origin;
+                    node.FirstOutEdge.SourcePortOffset = PointD.Origin;
                 }
                 edgeLabelMap[node] = null;
             }
@@ -325,7 +325,7 @@ namespace W3
 
                 // When both ends qualify, the source side's edge is the one used for direction,
                 // reversal and the minimum distance.
-                var edge = hasArrowAtSource ? node.YX3r : node.aX3P;
+                var edge = hasArrowAtSource ? node.YX3r : node.FirstOutEdge;
                 var assocEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
                 var numberOfAssignedLabels = 0;
                 var edgeContext = context.GetEdgeContext(assocEdge);
@@ -363,7 +363,7 @@ namespace W3
                 {
                     var targetNode = node.TX3G;
                     var storage = this.GetStorage(targetNode, nodeStorage, context, graph);
-                    var nl = storage.XyS1(node.aX3P);
+                    var nl = storage.XyS1(node.FirstOutEdge);
                     if (nl != null)
                     {
                         foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed
@@ -685,7 +685,7 @@ namespace W3
                                 }
 
                                 var currentTargetNode = currentEdge.Target;
-                                currentEdge = currentTargetNode.aX3P;
+                                currentEdge = currentTargetNode.FirstOutEdge;
                                 currentNodeContext = context.GetNodeContext(currentTargetNode);
                             }
 
@@ -753,12 +753,12 @@ namespace W3
 
                             // A recursive-edge bend with no outgoing edge ends the chain.
                             if (currentNodeContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
-                                currentBend.aX3P == null)
+                                currentBend.FirstOutEdge == null)
                             {
                                 break;
                             }
 
-                            edgeEdge = currentBend.aX3P;
+                            edgeEdge = currentBend.FirstOutEdge;
                             currentNodeContext = context.GetNodeContext(edgeEdge.Target);
                         }
 
@@ -1070,7 +1070,7 @@ namespace W3
             var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
             ghostNode.YX3r.TargetPortOffset = pp1;
             var pp2 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, newSize * 0.5);
-            ghostNode.aX3P.SourcePortOffset = pp2;
+            ghostNode.FirstOutEdge.SourcePortOffset = pp2;
         }
 
         /// <summary>
@@ -1233,9 +1233,9 @@ namespace W3
                     node.YX3r.TargetPortOffset = pp1;
                 }
                 var pp2 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, newSize * 0.5);
-                if (node.aX3P != null)
+                if (node.FirstOutEdge != null)
                 {
-                    node.aX3P.SourcePortOffset = pp2;
+                    node.FirstOutEdge.SourcePortOffset = pp2;
                 }
 
                 // The same-layer edge at a recursive bend has to attach at the moved port, or it
@@ -1505,7 +1505,7 @@ namespace W3
                 // The edge's x is read from a port before the ports are reset, because that is
                 // where the edge really passes. A node with no incoming edge must have an outgoing
                 // one.
-                var oldX = node.YX3r != null ? node.YX3r.TargetPortLocation.X : node.aX3P.SourcePortLocation.X;
+                var oldX = node.YX3r != null ? node.YX3r.TargetPortLocation.X : node.FirstOutEdge.SourcePortLocation.X;
                 var oldY = node.Layout.CenterY;
                 if (copyLabelsToPorts != null &&
                     this.labelHandler.fHb() &&

@@ -356,7 +356,7 @@ namespace W3
     {
       var improvementCount = 0;
       var ownOrderValue = gi.SequenceIndices[a.iX30()];
-      for (Edge e = a.aX3P; e != null; e = e.Next)
+      for (Edge e = a.FirstOutEdge; e != null; e = e.Next)
       {
         var targetOrder = gi.LayerIndices[e.Target.iX30()];
         // Only targets with a negative order, that is helper nodes, are counted, as with in-edges.
@@ -413,7 +413,7 @@ namespace W3
           var outDegree = node.OutDegree;
           if(outDegree > 1)
           {
-            var first1 = node.aX3P; // first edge in outEdges
+            var first1 = node.FirstOutEdge; // first edge in outEdges
             var first2 = node.lX39; // edge next to first in outEdges
 
             // bubble up the first element
@@ -463,7 +463,7 @@ namespace W3
         if (outEdgeComparison != null && node.OutDegree > 1)
         {
           var first2 = node.lX39; // edge next to first in sucEdges
-          var first1 = node.aX3P; // first edge in sucEdges
+          var first1 = node.FirstOutEdge; // first edge in sucEdges
 
           // bubble up the first element
           while(outEdgeComparison(first1, first2) > 0)
@@ -478,7 +478,7 @@ namespace W3
               // situation:           first1--first2
               graph.ChangeEdge(first1, first1.Source, first1.Target, first2, RelativePosition.After, first1.PreviousLinked, RelativePosition.After);
             }
-            first1 = node.aX3P;
+            first1 = node.FirstOutEdge;
           }
         }
       }

@@ -358,7 +358,7 @@ namespace W3
 					break;
 				}
 				int reducedDistance = distances[nodeIndex] + potentials[nodeIndex];
-				edge = node.aX3P;
+				edge = node.FirstOutEdge;
 				for (; edge != null; edge = edge.Next)
 				{
 					edgeIndex = edge.Index;

@@ -265,7 +265,7 @@ namespace W3
                 {
                     // Edges are reached through each node's linked edge list; which edges that
                     // list holds decides which edges get their labels restored.
-                    for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                     {
                         EQJ[] edgeLabelPositions = edgePositions[edge];
                         if (edgeLabelPositions != null)

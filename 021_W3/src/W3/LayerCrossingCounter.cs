@@ -175,7 +175,7 @@ namespace W3 {
             var lastDefaultBoxIndex = 0;
             var lastDefaultBoxCost = 0.0;
             var currentDefaultBoxCost = 0.0;
-            for (var edge = node.aX3P; edge != null; edge = edge.next ?? null) {
+            for (var edge = node.FirstOutEdge; edge != null; edge = edge.next ?? null) {
                 var edgeindex = edge.Index;
 
                 var w = layerer.SequenceIndices[edge.Target.iX30()];
@@ -498,8 +498,8 @@ namespace W3 {
             // This is a merge of the two sorted outgoing lists. selfloopcountv holds how many v
             // edges have been placed so far, and each u edge placed after them adds that many
             // crossings.
-            var preferredEdgesU = u.aX3P;
-            var preferredEdgesV = v.aX3P;
+            var preferredEdgesU = u.FirstOutEdge;
+            var preferredEdgesV = v.FirstOutEdge;
             var selfloopcountv = 0;
             var crossings = 0;
 

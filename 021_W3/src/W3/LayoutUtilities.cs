@@ -242,7 +242,7 @@ namespace W3
         private static void MarkSourceCut(zaldaNia.Layout.Graph.Node node, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> capacities, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> flow, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> sourceCut)
         {
             sourceCut[node] = true;
-            for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+            for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 // Example: capacity 5 and flow 5 leaves no residual, so the target is not reached
                 // through this edge.
@@ -421,7 +421,7 @@ namespace W3
                 Node v = d.BgR();
                 int nindex = v.Index;
                 b[nindex] = j++;
-                for (Edge e = v.aX3P; e != null; e = e.Next)
+                for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                 {
                     int index = e.Target.Index;
                     // A node is pushed only once all its predecessors are ordered, so its index is
@@ -529,7 +529,7 @@ namespace W3
                 // -2 marks a node as being on the current path or finished; indices are assigned
                 // in post-order, so a node gets a lower number than the nodes it was entered from.
                 c[a.Index] = -2;
-                b[stackpos] = a.aX3P;
+                b[stackpos] = a.FirstOutEdge;
                 while (stackpos >= 0)
                 {
                     Edge stackelem = b[stackpos];
@@ -545,7 +545,7 @@ namespace W3
                         else
                         {
                             c[nindex] = -2;
-                            b[++stackpos] = node.aX3P;
+                            b[++stackpos] = node.FirstOutEdge;
                         }
                     }
                     else
@@ -576,7 +576,7 @@ namespace W3
                 
                 int stackpos = 0;
                 c[a.Index] = -1;
-                b[stackpos] = a.aX3P;
+                b[stackpos] = a.FirstOutEdge;
                 while (stackpos >= 0)
                 {
                     Edge stackelem = b[stackpos];
@@ -595,7 +595,7 @@ namespace W3
                         else
                         {
                             c[nindex] = -1;
-                            b[++stackpos] = node.aX3P;
+                            b[++stackpos] = node.FirstOutEdge;
                         }
                     }
                     else

@@ -58,7 +58,7 @@ namespace W3 {
             bool previousSkipsLayer = false;
 
             double previousConnectorX = 0;
-            for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node child = edge.Target;
                 D0e childShape = D07(child);
 
@@ -129,7 +129,7 @@ namespace W3 {
             else if (OhI && HasNonEmptyEdgeLabels(localRoot, S0Y)) {
                 // Starts at MaxValue so the first child's top always replaces it.
                 var min = double.MaxValue;
-                for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+                for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                     Node child = edge.Target;
                     D0e childShape = D07(child);
                     min = System.Math.Min(min, childShape.s0Q());
@@ -139,7 +139,7 @@ namespace W3 {
 
             // Non-orthogonal edges without labels and without bus mode are drawn as one straight
             // segment from the root's connector to the child's.
-            for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node child = edge.Target;
                 if (IsOrthogonal() || OhI || BhV) {
                     D0e childShape = D07(child);
@@ -173,7 +173,7 @@ namespace W3 {
             if (labelMap == null) {
                 return false;
             }
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                 EQJ[] labels = labelMap[edge];
                 if (labels != null) {
                     for (int i = 0; i < labels.Length; i++) {
@@ -375,7 +375,7 @@ namespace W3 {
                     // Descends only into children whose placer is a LevelAlignedSubtreePlacer with
                     // the same key; other subtrees end the level alignment.
                     if (subtreePlacer is LevelAlignedSubtreePlacer && placer.RhF.Equals(((LevelAlignedSubtreePlacer)subtreePlacer).hhG)) {
-                        for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+                        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                             Node child = edge.Target;
                             queue.Add(child);
                         }

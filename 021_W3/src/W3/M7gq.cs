@@ -393,7 +393,7 @@ namespace W3
 
                         leftOutEdges.Clear();
                         rightOutEdges.Clear();
-                        for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+                        for (Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                         {
                             HierarchicalLayoutEdgeContext outEdgeContext = context.GetEdgeContext(outEdge);
                             if (outEdgeContext.SelectedSourcePortCandidate != null && !outEdgeContext.SelectedSourcePortCandidate.IsOnBottomSide)
@@ -1352,7 +1352,7 @@ namespace W3
                             Node node = cell.Info;
                             // Nodes with no out-edges and group begin or end markers add no
                             // segments.
-                            if (node.aX3P == null)
+                            if (node.FirstOutEdge == null)
                             {
                                 continue;
                             }
@@ -1363,7 +1363,7 @@ namespace W3
                                 continue;
                             }
 
-                            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                             {
                                 PointD sourceLocation = edge.SourcePortLocation;
                                 PointD targetLocation = edge.TargetPortLocation;
@@ -1400,7 +1400,7 @@ namespace W3
                         for (ListCell<Node> cell = nodes.FirstCell; cell != null; cell = cell.Next)
                         {
                             Node node = cell.Info;
-                            if (node.aX3P == null)
+                            if (node.FirstOutEdge == null)
                             {
                                 continue;
                             }
@@ -1411,7 +1411,7 @@ namespace W3
                                 continue;
                             }
 
-                            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                             {
                                 PointD sourceLocation = edge.SourcePortLocation;
                                 PointD targetLocation = edge.TargetPortLocation;
@@ -1494,14 +1494,14 @@ namespace W3
                             // layers did not exist.
                             if (groupId == null)
                             {
-                                Node targetNode = groupNode.aX3P.Target;
+                                Node targetNode = groupNode.FirstOutEdge.Target;
                                 if (GetEdgeGroupId(targetNode, context) != null)
                                 {
                                     continue;
                                 }
 
                                 Edge firstEdge = groupNode.YX3r;
-                                Edge lastEdge = targetNode.aX3P;
+                                Edge lastEdge = targetNode.FirstOutEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (sourceLocation.X != targetLocation.X)
@@ -1538,11 +1538,11 @@ namespace W3
                             double sourceLimit = double.MinValue;
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetGroupNode = outEdge.Target;
                                 double centerX = targetGroupNode.Layout.CenterX;
-                                for (Edge targetEdge = targetGroupNode.aX3P; targetEdge != null; targetEdge = targetEdge.Next)
+                                for (Edge targetEdge = targetGroupNode.FirstOutEdge; targetEdge != null; targetEdge = targetEdge.Next)
                                 {
                                     PointD targetLocation = targetEdge.TargetPortLocation;
                                     HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(targetEdge.Target);
@@ -1590,13 +1590,13 @@ namespace W3
                             // A new key for each group, so the fan-out segments of this group are
                             // bundled with each other and with nothing else.
                             object innerGroupId = new object();
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetNode = outEdge.Target;
                                 object targetGroupId = GetEdgeGroupId(targetNode, context);
                                 if (targetGroupId == null)
                                 {
-                                    Edge lastEdge = targetNode.aX3P;
+                                    Edge lastEdge = targetNode.FirstOutEdge;
                                     PointD targetLocation = lastEdge.TargetPortLocation;
                                     portLocations.Add(targetLocation);
                                     if (targetLocation.X != center.X)
@@ -1666,7 +1666,7 @@ namespace W3
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
                             PointD center = groupNode.Layout.Center;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -1726,7 +1726,7 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge middleEdge = groupNode.aX3P;
+                                Edge middleEdge = groupNode.FirstOutEdge;
                                 Node targetNode = middleEdge.Target;
                                 if (GetEdgeGroupId(targetNode, context) != null)
                                 {
@@ -1737,7 +1737,7 @@ namespace W3
                                 }
 
                                 Edge firstEdge = groupNode.YX3r;
-                                Edge lastEdge = targetNode.aX3P;
+                                Edge lastEdge = targetNode.FirstOutEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (!IsPolyline(context, firstEdge) || sourceLocation.X == targetLocation.X)
@@ -1795,7 +1795,7 @@ namespace W3
                                     // The middle edge links the two ports just set, so it runs
                                     // straight between them.
                                     middleEdge.SourcePortLocation = firstEdge.TargetPortLocation;
-                                    middleEdge.TargetPortLocation = targetNode.aX3P.SourcePortLocation;
+                                    middleEdge.TargetPortLocation = targetNode.FirstOutEdge.SourcePortLocation;
                                 }
                                 else if (flipped)
                                 {
@@ -1806,13 +1806,13 @@ namespace W3
                             }
 
                             double groupTop = channelTop;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 Node targetNode = outEdge.Target;
                                 object targetGroupId = GetEdgeGroupId(targetNode, context);
                                 if (targetGroupId == null)
                                 {
-                                    PointD targetLocation = targetNode.aX3P.TargetPortLocation;
+                                    PointD targetLocation = targetNode.FirstOutEdge.TargetPortLocation;
                                     targetNode.Layout.SetCenter(centerX, channelTop);
                                     if (targetLocation.X != centerX)
                                     {
@@ -1822,7 +1822,7 @@ namespace W3
                                             groupTop = Math.Min(groupTop, segmentY);
                                             targetNode.Layout.SetCenter(centerX, segmentY);
                                             outEdge.TargetPortLocation = new PointD(centerX, segmentY);
-                                            targetNode.aX3P.SourcePortLocation = new PointD(targetLocation.X, segmentY);
+                                            targetNode.FirstOutEdge.SourcePortLocation = new PointD(targetLocation.X, segmentY);
                                             lowerBorder.MergeWithMax(new BorderLine(Math.Min(targetLocation.X, centerX), Math.Max(targetLocation.X, centerX), segmentY));
                                         }
                                     }
@@ -1897,7 +1897,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                                for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
                                     if (targetLocation.X != centerX)
@@ -1959,7 +1959,7 @@ namespace W3
                             {
                                 Edge firstEdge = groupNode.YX3r;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (sourceLocation.X != targetLocation.X)
                                 {
@@ -1993,7 +1993,7 @@ namespace W3
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
                             PointD center = groupNode.Layout.Center;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(outEdge.Target);
@@ -2033,7 +2033,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -2061,7 +2061,7 @@ namespace W3
                             {
                                 Edge firstEdge = groupNode.YX3r;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (!IsPolyline(context, firstEdge) || sourceLocation.X == targetLocation.X)
                                 {
@@ -2150,7 +2150,7 @@ namespace W3
                                 groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 if (targetLocation.X != centerX)
@@ -2182,7 +2182,7 @@ namespace W3
                             {
                                 Edge firstEdge = groupNode.YX3r;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 if (sourceLocation.X != targetLocation.X)
                                 {
@@ -2230,7 +2230,7 @@ namespace W3
 
                             double targetBound = double.MaxValue;
                             double targetLimit = double.MaxValue;
-                            for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                            for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                             {
                                 PointD targetLocation = outEdge.TargetPortLocation;
                                 portLocations.Add(targetLocation);
@@ -2284,7 +2284,7 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge lastEdge = groupNode.aX3P;
+                                Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
                                 Edge firstEdge = groupNode.YX3r;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
@@ -2350,7 +2350,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+                                for (Edge outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                                 {
                                     PointD targetLocation = outEdge.TargetPortLocation;
                                     if (targetLocation.X != centerX)
@@ -3464,9 +3464,9 @@ namespace W3
                     MutablePoint last = points.Last;
                     points.Clear();
                     Node firstDummy = edge.Target;
-                    Edge middleEdge = firstDummy.aX3P;
+                    Edge middleEdge = firstDummy.FirstOutEdge;
                     Node secondDummy = middleEdge.Target;
-                    Edge lastEdge = secondDummy.aX3P;
+                    Edge lastEdge = secondDummy.FirstOutEdge;
                     edge.TargetPortOffset = PointD.Origin;
                     middleEdge.SourcePortOffset = PointD.Origin;
                     middleEdge.TargetPortOffset = PointD.Origin;
@@ -3484,7 +3484,7 @@ namespace W3
                     MutablePoint last = GetBends(edge).Last;
                     last.Y += shift;
                     Node dummy = edge.Target;
-                    Edge nextEdge = dummy.aX3P;
+                    Edge nextEdge = dummy.FirstOutEdge;
                     edge.TargetPortOffset = PointD.Origin;
                     nextEdge.SourcePortOffset = PointD.Origin;
                     dummy.Layout.SetCenter(last.X, last.Y);
@@ -3620,9 +3620,9 @@ namespace W3
             switch (chainLength)
             {
                 case 1:
-                    return edge.Target.aX3P;
+                    return edge.Target.FirstOutEdge;
                 case 2:
-                    return edge.Target.aX3P.Target.aX3P;
+                    return edge.Target.FirstOutEdge.Target.FirstOutEdge;
                 default:
                     return edge;
             }
@@ -3835,7 +3835,7 @@ namespace W3
                     shapeLine2.AddPositionOffset(0.0 - layout.X);
                 }
 
-                for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
+                for (Edge edge2 = node.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                 {
                     PointD sourceLocation = edge2.SourcePortLocation;
                     if (sourceLocation.X < layout.X - distance - insets.Value.Left || sourceLocation.X > layout.X + layout.Width + distance + insets.Value.Right)

@@ -511,7 +511,7 @@ namespace W3
             {
                 return res;
             }
-            res = node.aX3P;
+            res = node.FirstOutEdge;
             if (res != null && res != edge)
             {
                 return res;

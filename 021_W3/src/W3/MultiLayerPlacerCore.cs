@@ -162,7 +162,7 @@ namespace W3
 
       // The root stands above the first bus, its first port on the vertical bus (at the bus's
       // leading end) or centred over the widest layer.
-      PointD port = ToFrame(localRoot.aX3P.SourcePortLocation);
+      PointD port = ToFrame(localRoot.FirstOutEdge.SourcePortLocation);
       PointD center = ToFrame(localRoot.Layout.Center);
       double rootDx = oVi || rows.Count > 1 ? busX - port.X : widest * 0.5 - center.X;
       double rootDy = busYs[0] - firstSegment - rootFrame.MaxY;

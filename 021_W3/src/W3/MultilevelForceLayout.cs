@@ -700,7 +700,7 @@ namespace W3
 				sumX += v * l;
 				sumY += y * l;
 			}
-			for (edge = node.aX3P; edge != null; edge = edge.Next)
+			for (edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				int other;
 				double w = positionX[(other = edge.Target.Index)] - positionX[index];
@@ -875,7 +875,7 @@ namespace W3
 						}
 					}
 				}
-				for (edge = current.aX3P; edge != null; edge = edge.Next)
+				for (edge = current.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					zaldaNia.Layout.Graph.Node neighbor = edge.Target;
 					int neighborIndex = neighbor.Index;
@@ -1044,7 +1044,7 @@ namespace W3
 				collected.Rge(start);
 				marks[start.Index] = mark;
 				zaldaNia.Layout.Graph.Edge edge;
-				for (edge = start.aX3P; edge != null; edge = edge.Next)
+				for (edge = start.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					zaldaNia.Layout.Graph.Node target = edge.Target;
 					int h = target.Index;

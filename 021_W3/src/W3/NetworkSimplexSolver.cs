@@ -351,7 +351,7 @@ namespace W3
 				int position = 0;
 				// Out-edges are listed first, then in-edges, so incidentEdges[v] holds all Degree
 				// edges of v.
-				for (Edge edge = current5.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = current5.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;

@@ -1532,7 +1532,7 @@ namespace W3
 				z += (zd * fact);
 			}
 
-			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
+			for (Edge edge = linfo.mydY.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				int adjidx = edge.Target.iX30();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
@@ -2104,7 +2104,7 @@ namespace W3
 				z += zd * fact;
 			}
 
-			for (Edge edge = linfo.mydY.aX3P; edge != null; edge = edge.Next)
+			for (Edge edge = linfo.mydY.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				int edgeindex = edge.Index;
 				int adjidx = edge.Target.iX30();

@@ -86,7 +86,7 @@ namespace W3
         {
             if (node.OutDegree == 1)
             {
-                SetAngle(node.aX3P, 4);
+                SetAngle(node.FirstOutEdge, 4);
             }
             if (node.OutDegree <= 1)
                 return;

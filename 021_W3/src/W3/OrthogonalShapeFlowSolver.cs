@@ -181,7 +181,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 // character and whose target is not a node selected by IsBend. A straight edge like
                 // this can be turned into two bends that point toward the side holding fewer of
                 // the parent's edges.
-                if (node.OutDegree == 1 && K2aO.GetShape(node.aX3P).Length == 1 && !K2aO.IsBend(node.aX3P.Target))
+                if (node.OutDegree == 1 && K2aO.GetShape(node.FirstOutEdge).Length == 1 && !K2aO.IsBend(node.FirstOutEdge.Target))
                 {
                     zaldaNia.Layout.Graph.Edge edge = node.YX3r;
                     zaldaNia.Layout.Graph.Node source = edge.Source;
@@ -259,7 +259,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 int size = 1;
                 // Layers are handled deepest first, so a child's subtree size is already stored
                 // when its parent reads it.
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     if (IsTreeEdge(edge, levels))
                     {
@@ -288,7 +288,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             {
                 int value = 0;
                 int descendants = 0;
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     if (IsTreeEdge(edge, levels))
                     {

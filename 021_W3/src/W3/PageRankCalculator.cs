@@ -352,7 +352,7 @@ namespace W3
             {
                 double num2 = ranks[node.Index] * this.dampingFactor;
                 double val1 = 0.0;
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     double num3 = transitionWeights[edge.Index];
                     val1 += num3;

@@ -21,7 +21,7 @@ namespace W3
             // source node's out-edges.
             SortOutEdges(node, context);
             SubgraphShape shape = context.GetShape(node);
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 SubgraphShape childShape = context.GetShape(edge.Target);
                 // A null source or sink on the block means no branch has been appended yet, so the
@@ -192,7 +192,7 @@ namespace W3
         /// fail.
         /// </summary>
         private static void SortOutEdges(Node node, CompositionContext context) {
-            Node source = context.GetShape(node.aX3P.Target).GetSource();
+            Node source = context.GetShape(node.FirstOutEdge.Target).GetSource();
             IMapper<Edge, int> edgeIndices = zaldaNia.Utils.Mappers.CreateMapper<Edge, int>();
             int index = 0;
             foreach (Edge outEdge in source.OutEdges) {

@@ -73,7 +73,7 @@ namespace W3
 					}
 				}
 				// get all outgoing edges for nodes
-				for (Edge ed = node.aX3P; ed != null; ed = ed.Next)
+				for (Edge ed = node.FirstOutEdge; ed != null; ed = ed.Next)
 				{
 					object targetGroup = partitionId[ed.Target];
 					// mark all edges with source and target node in subgraph as in_p
@@ -278,7 +278,7 @@ namespace W3
 			}
 			
 			// remove all outedges
-			ed = v.aX3P;
+			ed = v.FirstOutEdge;
 			while (ed != null)
 			{
 				Edge e = ed;
@@ -409,7 +409,7 @@ namespace W3
 						outgoing[edge] = outgoingEdges.AddLast(edge);
 					}
 				}
-				for (Edge edge = child.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = child.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					if (grouping.GetParent(edge.Target) != node)
 					{

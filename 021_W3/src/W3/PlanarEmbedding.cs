@@ -191,7 +191,7 @@ namespace W3 {
     /// </summary>
     public Edge GetCyclicNextOutEdge(Edge edge){
       // Wraps to the node's first out edge after the last one, which makes the order cyclic.
-      return edge.Next ?? edge.Source.aX3P;
+      return edge.Next ?? edge.Source.FirstOutEdge;
     }
     
     /// <summary>

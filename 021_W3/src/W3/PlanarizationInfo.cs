@@ -323,7 +323,7 @@ namespace W3
           {
             face.Append(reverse);
             this.GetEdgeInfo(reverse).SetFace(face);
-            Edge first = source.aX3P;
+            Edge first = source.FirstOutEdge;
             // The endpoint's first edge must be some other edge; otherwise there is no existing
             // face to attach to.
             if (first == edge)
@@ -382,7 +382,7 @@ namespace W3
           // A target of degree 2 adds no boundary, so only the source side shapes the face.
           if (target.Degree != 2)
           {
-            Edge first = target.aX3P;
+            Edge first = target.FirstOutEdge;
             if (first == reverse)
               throw new Exception("Error in bridge Face !");
             stopFace = this.GetFace(first);

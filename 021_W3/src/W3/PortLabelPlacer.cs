@@ -680,7 +680,7 @@ namespace W3
 				Edge originalEdge = sameLayerData.GetOriginalEdge(helperNode);
 				if (context.GetEdgeContext(originalEdge).UpperSameLayerEdge)
 				{
-					Edge firstEdge = helperNode.aX3P;
+					Edge firstEdge = helperNode.FirstOutEdge;
 					Edge secondEdge = firstEdge.Next;
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)

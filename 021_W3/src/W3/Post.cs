@@ -520,7 +520,7 @@ namespace W3
 		private YList<yEdge> GetVerticalCandidates(yNode node, bool upward)
 		{
 			var result = new YList<yEdge>();
-			for (var edge = node.aX3P; edge != null; edge = edge.Next)
+			for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				var opposite = edge.Target;
 				if ((upward && IsAbove(opposite, node)) || (!upward && IsBelow(opposite, node)))
@@ -937,7 +937,7 @@ namespace W3
 			int down = 0;
 			upStarting = null;
 			downStarting = null;
-			for (var edge = node.aX3P; edge != null; edge = edge.Next)
+			for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				if (IsNotDownOrUp(node, edge, usedEdges, ref downStarting, ref upStarting, ref up, ref down))
 				{
@@ -1203,7 +1203,7 @@ namespace W3
 			{
 				workNodes.Remove(middle);
 				var inEdge = middle.YX3r;
-				var outEdge = middle.aX3P;
+				var outEdge = middle.FirstOutEdge;
 				var source = inEdge.Source;
 				var target = outEdge.Target;
 				graph.Remove(inEdge);

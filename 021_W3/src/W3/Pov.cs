@@ -129,7 +129,7 @@ namespace W3
         {
             // A predicate whose only target is the dummy node reports null instead of a list
             // holding the dummy, which would have a predicate tag rather than a subject.
-            if (a.OutDegree == 1 && a.aX3P.Target == dummyNode)
+            if (a.OutDegree == 1 && a.FirstOutEdge.Target == dummyNode)
             {
                 return null;
             }

@@ -1732,9 +1732,9 @@ namespace W3
                     break;
                 }
 
-                for (Node current = bendNode, successor = bendNode.aX3P.Target; successor != null; current = successor, successor = successor.aX3P.Target)
+                for (Node current = bendNode, successor = bendNode.FirstOutEdge.Target; successor != null; current = successor, successor = successor.FirstOutEdge.Target)
                 {
-                    Edge outEdge = current.aX3P;
+                    Edge outEdge = current.FirstOutEdge;
                     foreach (Bend bend in outEdge.Bends)
                         points.AddLast(bend.Location);
                     if (context.GetNodeContext(successor).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
@@ -2122,7 +2122,7 @@ namespace W3
                         YList<Node> chain = new YList<Node>();
                         Node current = bendNode;
                         bool resolved = false;
-                        for (; current != null; current = current.OutDegree > 0 ? current.aX3P.Target : null)
+                        for (; current != null; current = current.OutDegree > 0 ? current.FirstOutEdge.Target : null)
                         {
                             HierarchicalLayoutNodeContext currentContext = context.GetNodeContext(current);
                             if (currentContext == null)
@@ -2322,7 +2322,7 @@ namespace W3
             bool changed = false;
             for (Node current = start;
                 current != null;
-                current = forward ? current.OutDegree > 0 ? current.aX3P.Target : null : current.InDegree > 0 ? current.YX3r.Source : null)
+                current = forward ? current.OutDegree > 0 ? current.FirstOutEdge.Target : null : current.InDegree > 0 ? current.YX3r.Source : null)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(current);
                 if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Regular ||
@@ -2367,7 +2367,7 @@ namespace W3
             foreach (Node bendNode in bendNodes)
                 if (!visited.JYr(bendNode))
                 {
-                    bool forward = bendNode.aX3P != null;
+                    bool forward = bendNode.FirstOutEdge != null;
                     BendType bendType = ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode)).Q7Zh();
                     Edge original = context.GetNodeContext(bendNode).AssociatedEdge;
                     if (alternativePaths[original] != null)
@@ -2389,7 +2389,7 @@ namespace W3
                                                   currentContext.Type == HierarchicalLayoutNodeType.Regular))
                                 break;
                             if (forward)
-                                current = current.aX3P != null ? current.aX3P.Target : null;
+                                current = current.FirstOutEdge != null ? current.FirstOutEdge.Target : null;
                             else
                                 current = current.YX3r != null ? current.YX3r.Source : null;
                         }

@@ -362,7 +362,7 @@ namespace W3 {
                 // The stored priority is overwritten with the actual pop position. After the loop,
                 // order holds the topological rank 1, 2, 3, … for every node that was reached.
                 order[node.Index] = position++;
-                for(Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+                for(Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                     Node target = edge.Target;
                     int targetIndex = target.Index;
                     int degree = inDegrees[targetIndex];

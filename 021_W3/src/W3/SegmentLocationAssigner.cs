@@ -240,7 +240,7 @@ namespace W3
 					}
 					edge = edge.NextLinked;
 				}
-				edge = node.aX3P;
+				edge = node.FirstOutEdge;
 				while (edge != null)
 				{
 					int target = edge.Target.TXAZ;

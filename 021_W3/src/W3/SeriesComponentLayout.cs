@@ -21,7 +21,7 @@ namespace W3
       ComponentTerminals info = terminals[node];
       // The parts are put in order: each starts where the previous one ends.
       List<Node> parts = new List<Node>();
-      for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+      for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         parts.Add(edge.Target);
       }
@@ -84,7 +84,7 @@ namespace W3
       double distance = context.GetMinimumNodeDistance();
       SeriesParallelShape shape = new SeriesParallelShape();
       double x = 0;
-      for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+      for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         SeriesParallelShape branch = context.CreateDefaultSubtreeShape(edge.Target);
         double width = branch.CWX0() - branch.HWXk();

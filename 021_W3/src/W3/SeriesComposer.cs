@@ -18,7 +18,7 @@ namespace W3
         {
             LayoutGraph graph = context.GetGraph();
             SubgraphShape shape = context.GetShape(node);
-            SubgraphShape firstShape = context.GetShape(node.aX3P.Target);
+            SubgraphShape firstShape = context.GetShape(node.FirstOutEdge.Target);
             SubgraphShape lastShape = context.GetShape(node.lX39.Target);
             SubgraphShape upperShape;
             SubgraphShape lowerShape;

@@ -40,7 +40,7 @@ namespace W3
                 // Every node queued from this one is one step further away. In breadth-first order
                 // the first visit is the shortest, so later visits never overwrite it.
                 double nextDist = dist[node.Index] + 1d;
-                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) 
+                for (zaldaNia.Layout.Graph.Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next) 
                 {
                     int targetIndex = outEdge.Target.Index;
                     if (pred[targetIndex] == null) 
@@ -122,7 +122,7 @@ namespace W3
                 if (pred[currentIndex] != null)
         {
                     double currentDist = dist[currentIndex];
-                    for (zaldaNia.Layout.Graph.Edge edge = current.aX3P; edge != null; edge = edge.Next)
+                    for (zaldaNia.Layout.Graph.Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
           {
                         int edgeIndex = edge.Index;
                         int targetIndex = edge.Target.Index;
@@ -227,7 +227,7 @@ namespace W3
                 }
                 int nodeIndex = node.Index;
                 double nodeDist = dist[nodeIndex];
-                zaldaNia.Layout.Graph.Edge outEdge = node.aX3P;
+                zaldaNia.Layout.Graph.Edge outEdge = node.FirstOutEdge;
                 while (outEdge != null)
                 {
                     zaldaNia.Layout.Graph.Node target = outEdge.Target;
@@ -430,7 +430,7 @@ namespace W3
                         // in-edges backward from sink.
                         if (!directed)
                         {
-                            edge = node.aX3P;
+                            edge = node.FirstOutEdge;
                             if (edge == null)
                             {
                                 edge = node.YX3r;
@@ -441,7 +441,7 @@ namespace W3
                         {
                             if (side == 0)
                             {
-                                edge = node.aX3P;
+                                edge = node.FirstOutEdge;
                             }
                             else
                             {
@@ -555,7 +555,7 @@ namespace W3
                 int nodeIndex = node.Index;
                 inQueue[nodeIndex] = false;
                 double nodeDist = dist[nodeIndex];
-                for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) 
+                for (zaldaNia.Layout.Graph.Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next) 
                 {
                     zaldaNia.Layout.Graph.Node target = outEdge.Target;
                     int targetIndex = target.Index;
@@ -660,7 +660,7 @@ namespace W3
                   [zaldaNia.Annotations.NotNull] zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, bool> affected, [zaldaNia.Annotations.NotNull] bool[] visited, zaldaNia.Layout.Graph.Edge[] pred)
         {
             visited[node.Index] = true;
-            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+            for (zaldaNia.Layout.Graph.Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
       {
                 zaldaNia.Layout.Graph.Node target = outEdge.Target;
                 int targetIndex = target.Index;
@@ -832,7 +832,7 @@ namespace W3
                 }
             }
             if (!directed) {
-                for (zaldaNia.Layout.Graph.Edge outEdge = end.aX3P; outEdge != null; outEdge = outEdge.Next) {
+                for (zaldaNia.Layout.Graph.Edge outEdge = end.FirstOutEdge; outEdge != null; outEdge = outEdge.Next) {
                     if (layerIndex[outEdge.Target] + 1 == layerIndex[outEdge.Source]) {
                         result[outEdge] = true;
                         onPath[outEdge.Target] = true;
@@ -851,7 +851,7 @@ namespace W3
                             }
                         }
                         if (!directed) {
-                            for (zaldaNia.Layout.Graph.Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next) {
+                            for (zaldaNia.Layout.Graph.Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next) {
                                 if (layerIndex[outEdge.Target] + 1 == layerIndex[outEdge.Source]) {
                                     result[outEdge] = true;
                                     onPath[outEdge.Target] = true;
@@ -1053,7 +1053,7 @@ namespace W3
                     level++;
                 }
                 zaldaNia.Layout.Graph.Node node = (zaldaNia.Layout.Graph.Node)queue.Ugu();
-                for (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                         zaldaNia.Layout.Graph.Node target = edge.Target;
 
@@ -1147,7 +1147,7 @@ namespace W3
                     continue;
                 }
                 for
-                    (zaldaNia.Layout.Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                    (zaldaNia.Layout.Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
         {
                     zaldaNia.Layout.Graph.Node target = edge.Target;
                     int otherLevel = levels[target];

@@ -69,7 +69,7 @@ namespace W3
 				}
 				bestCosts[index] = double.NegativeInfinity;
 				// Both outgoing and incoming edges are relaxed, so edge direction is ignored.
-				for (Edge edge = current.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = current.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					Node target = edge.Target;
 					int index2 = target.Index;

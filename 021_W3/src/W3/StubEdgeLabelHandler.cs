@@ -264,7 +264,7 @@ namespace W3
 				{
 					// Nodes of horizontal stubs are sorted by X, and all other nodes are sorted by
 					// Y.
-					if (this.RouterField.GetFirstDirection(node.aX3P).IsHorizontal())
+					if (this.RouterField.GetFirstDirection(node.FirstOutEdge).IsHorizontal())
 					{
 						horizontalNodes.Add(node);
 						coordinates[node] = node.Layout.X;
@@ -401,9 +401,9 @@ namespace W3
 
 		private void GetEdges(Node node, out Edge edge, out Edge otherEdge)
 		{
-			bool firstIsStub = this.RouterField.IsInsertedEdge(node.aX3P);
-			edge = firstIsStub ? node.lX39 : node.aX3P;
-			otherEdge = firstIsStub ? node.aX3P : node.lX39;
+			bool firstIsStub = this.RouterField.IsInsertedEdge(node.FirstOutEdge);
+			edge = firstIsStub ? node.lX39 : node.FirstOutEdge;
+			otherEdge = firstIsStub ? node.FirstOutEdge : node.lX39;
 		}
 
 		/// <summary>

@@ -339,7 +339,7 @@ namespace W3
             {
                 foreach (var edge in newS)
                 {
-                    var edge2 = edge.aX3P;
+                    var edge2 = edge.FirstOutEdge;
                     originalEndpoints[edge2] = edge;
                     // The port location is saved before ChangeEdge and written back after it, so
                     // the port stays where it was on the content node.
@@ -377,9 +377,9 @@ namespace W3
             {
                 throw new InvalidOperationException("No reference node or original endpoint information for redirecting edges found");
             }
-            while (referenceNode.aX3P != null)
+            while (referenceNode.FirstOutEdge != null)
             {
-                Edge tEdge = referenceNode.aX3P;
+                Edge tEdge = referenceNode.FirstOutEdge;
                 Node orgSource = originalEndpoints[tEdge];
                 if (orgSource != null)
                 {

@@ -1047,15 +1047,15 @@ namespace W3
                     edge.SourcePortLocation = sourceDummy.YX3r.SourcePortLocation;
                     edge.ClearBends();
                     SubcomponentStage.AppendBends(edge, sourceDummy.YX3r);
-                    SubcomponentStage.AppendBends(edge, sourceDummy.aX3P);
-                    SubcomponentStage.AppendBends(edge, targetDummy.aX3P);
-                    edge.TargetPortLocation = targetDummy.aX3P.TargetPortLocation;
+                    SubcomponentStage.AppendBends(edge, sourceDummy.FirstOutEdge);
+                    SubcomponentStage.AppendBends(edge, targetDummy.FirstOutEdge);
+                    edge.TargetPortLocation = targetDummy.FirstOutEdge.TargetPortLocation;
                 }
                 else if (sourceDummy != null || targetDummy != null)
                 {
                     Node dummy = (sourceDummy ?? targetDummy)!;
                     Edge inEdge = dummy.YX3r;
-                    Edge outEdge = dummy.aX3P;
+                    Edge outEdge = dummy.FirstOutEdge;
                     edge.SourcePortLocation = inEdge.SourcePortLocation;
                     edge.ClearBends();
                     SubcomponentStage.AppendBends(edge, inEdge);
@@ -1763,7 +1763,7 @@ namespace W3
                     }
                     else
                     {
-                        dummyEdge = dummy.aX3P;
+                        dummyEdge = dummy.FirstOutEdge;
                         graph.ChangeEdge(dummyEdge, connector.Node, dummyEdge.Target);
                     }
 

@@ -324,7 +324,7 @@ namespace W3
                     }
                     else
                     {
-                        result = FindStartEdge(patterns, rootDirection, node.aX3P);
+                        result = FindStartEdge(patterns, rootDirection, node.FirstOutEdge);
                         flagOut[0] = false;
                     }
                     directionOut[0] = rootDirection;
@@ -341,7 +341,7 @@ namespace W3
                     }
                     else
                     {
-                        result = FindStartEdge(patterns, leastUsed, node.aX3P);
+                        result = FindStartEdge(patterns, leastUsed, node.FirstOutEdge);
                         flagOut[0] = false;
                     }
                     directionOut[0] = leastUsed;

@@ -650,7 +650,7 @@ namespace W3 {
       // The area of a subtree is the sum of the node areas of all its nodes, and it is stored for
       // every node on the way.
       var result = subtreeRoot.Layout.Width * subtreeRoot.Layout.Height;
-      for (var edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
+      for (var edge = subtreeRoot.FirstOutEdge; edge != null; edge = edge.Next) {
         var target = edge.Target;
         result += ComputeSubtreeArea(target, nodeAreas);
       }

@@ -58,7 +58,7 @@ namespace W3
 			for (int i = 0; i < edgeList.Count; i++)
 			{
 				Edge edge2 = edgeList[i];
-				Edge edge3 = this.graph.CreateEdge(edge2.Target, edge2.Source, edge2.Target.aX3P, RelativePosition.Before, null, RelativePosition.Before);
+				Edge edge3 = this.graph.CreateEdge(edge2.Target, edge2.Source, edge2.Target.FirstOutEdge, RelativePosition.Before, null, RelativePosition.Before);
 				planar.SetReverse(edge2, edge3);
 				SegmentStruct segmentStruct = this.segmentStructMap[edge2];
 				if (segmentStruct.IsDirectionCorrect())
@@ -125,7 +125,7 @@ namespace W3
 					this.pointMap[v] = point;
 					foreach (SegmentStruct seg in list)
 					{
-						Edge edge = this.graph.CreateEdge(v, seg.lastNode, v.aX3P, RelativePosition.Before, null, RelativePosition.Before);
+						Edge edge = this.graph.CreateEdge(v, seg.lastNode, v.FirstOutEdge, RelativePosition.Before, null, RelativePosition.Before);
 						this.segmentStructMap[edge] = seg;
 						seg.lastNode = v;
 					}

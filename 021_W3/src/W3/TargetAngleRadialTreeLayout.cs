@@ -314,7 +314,7 @@ namespace W3
                 return false;
             } else
             {
-                return !(edgeTargetAngles[node.aX3P] == null);
+                return !(edgeTargetAngles[node.FirstOutEdge] == null);
             }
         }
     }

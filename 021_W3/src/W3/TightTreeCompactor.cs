@@ -159,7 +159,7 @@ namespace W3
                     }
                 }
 
-                for (Edge edge = dataHolder.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = dataHolder.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Node node = edge.Target;
                     if (nodeCells[node.iX30()] == null)
@@ -233,7 +233,7 @@ namespace W3
                 int nodeIx = node.iX30();
 
                 // for all dataHolders that are connected by leaving edges
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Node u = edge.Target;
                     if (nodeCells[u.iX30()] == null)

@@ -37,7 +37,7 @@ namespace W3
 			{
 				// Walks the outgoing edges of localRoot. The target of each edge is one child
 				// whose connector direction is recorded.
-				for (var edge = localRoot.aX3P; edge != null; edge = edge.Next)
+				for (var edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					var child = edge.Target;
 					var parentConnectorDirection = GetChildConnectorDirection(child);
@@ -792,7 +792,7 @@ namespace W3
 					var box = rootShape.X0r();
 					var num = double.MaxValue;
 					var num2 = double.MinValue;
-					for (var edge = root.aX3P; edge != null; edge = edge.tXXh)
+					for (var edge = root.FirstOutEdge; edge != null; edge = edge.tXXh)
 					{
 						var child = edge.Target;
 						var childBox = new gpy(shapeMatrix.Inverse, child.Layout);

@@ -683,7 +683,7 @@ namespace W3 {
             if (directedFromRoot) {
                 return node.YX3r.Source;
             } else {
-                return node.aX3P.Target;
+                return node.FirstOutEdge.Target;
             }
         }
 
@@ -707,7 +707,7 @@ namespace W3 {
             foreach (Node leaf in GetNodesRevDfsOrder(start)) {
                 int sum = 0;
                 int sumOfProducts = 0;
-                for (Edge child = leaf.aX3P; child != null; child = child.Next) {
+                for (Edge child = leaf.FirstOutEdge; child != null; child = child.Next) {
                     Node subtreeRoot = child.Target;
                     sum += subtreeSize[subtreeRoot];
                     for (Edge child2 = child.Next; child2 != null; child2 = child2.Next) {
@@ -745,7 +745,7 @@ namespace W3 {
                ) {
             int sum = 0;
             int sumOfProducts;
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node subtreeRoot = edge.Target;
                 int childMaxWeight = ComputeWeightsRecursive(subtreeRoot, weights, root, subtreeSize, maxWeight);
                 if (childMaxWeight > maxWeight) {
@@ -757,7 +757,7 @@ namespace W3 {
             // boundary plus pairs between distinct subtrees below it. Example: the middle node of
             // a 3-node path gets 1 * (3 - 1 - 1) = 1.
             sumOfProducts = sum * (node.Graph.Nodes.Count - 1 - sum);
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node subtreeRoot = edge.Target;
                 for (Edge edge2 = edge.Next; edge2 != null; edge2 = edge2.Next) {
                     Node subtreeRoot2 = edge2.Target;
@@ -788,7 +788,7 @@ namespace W3 {
                 // Prepending reverses the pre-order, so every node ends up after all nodes of its
                 // subtree.
                 ret.AddFirst(node);
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next) {
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next) {
                     pending.Push(edge.Target);
                 }
             }
@@ -868,7 +868,7 @@ namespace W3 {
         private static int GetSubtreeSizesRecursive(Node subtreeRoot, IMapper<Node, int> subtreeSizes) {
             // Starting at 1 counts the subtree root. A leaf gets size 1.
             int sum = 1;
-            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = subtreeRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node node = edge.Target;
                 sum += GetSubtreeSizesRecursive(node, subtreeSizes);
             }
@@ -887,7 +887,7 @@ namespace W3 {
                 Node subtreeRoot, IMapper<Node, int> subtreeDepths
                 ) {
             int maxDepth = 0;
-            for (Edge edge = subtreeRoot.aX3P; edge != null; edge = edge.Next) {
+            for (Edge edge = subtreeRoot.FirstOutEdge; edge != null; edge = edge.Next) {
                 Node node = edge.Target;
                 maxDepth = System.Math.Max(maxDepth, GetSubtreeDepthsRecursive(node, subtreeDepths));
             }

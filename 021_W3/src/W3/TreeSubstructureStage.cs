@@ -468,7 +468,7 @@ namespace W3
 						representation.SetAngle(outEdge, 0);
 					}
 					// The root's first in-edge gets the value 4, and its out-edges get 0.
-					representation.SetAngle(node.aX3P, 4);
+					representation.SetAngle(node.FirstOutEdge, 4);
 				} else {
 					representation.SetBend(node);
 				}

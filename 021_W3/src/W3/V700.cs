@@ -135,7 +135,7 @@ namespace W3
 						e2wMapper[e] = e2wMapper[e] + 1;
 					}
 				}
-				for (Edge edge = affectedNode.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = affectedNode.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					if (edge.SelfLoop)
 					{

@@ -81,13 +81,13 @@ namespace W3
                                 source = chainEdge.Source;
                             }
                         }
-                        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+                        for (var outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
                         {
                             var chainEdge = outEdge;
                             var target = chainEdge.Target;
                             while (context.GetNodeContext(target).Type == HierarchicalLayoutNodeType.Bend)
                             {
-                                chainEdge = target.aX3P;
+                                chainEdge = target.FirstOutEdge;
                                 sourceEdges[chainEdge.Index] = outEdge;
                                 target = chainEdge.Target;
                             }
@@ -135,8 +135,8 @@ namespace W3
                             }
                             if (succ.OutDegree == 1 && pred.OutDegree == 1)
                             {
-                                var predEdge = pred.aX3P;
-                                var succEdge = succ.aX3P;
+                                var predEdge = pred.FirstOutEdge;
+                                var succEdge = succ.FirstOutEdge;
                                 predEdge = targetEdges[predEdge.Index];
                                 succEdge = targetEdges[succEdge.Index];
                                 if (predEdge.Target == succEdge.Target)

@@ -1048,8 +1048,8 @@ namespace W3
             }
 
             return horizontal
-                       ? new PointD(optimum, root.aX3P.SourcePortLocation.Y)
-                       : new PointD(root.aX3P.SourcePortLocation.X, optimum);
+                       ? new PointD(optimum, root.FirstOutEdge.SourcePortLocation.Y)
+                       : new PointD(root.FirstOutEdge.SourcePortLocation.X, optimum);
         }
 
         /// <inheritdoc/>

@@ -171,7 +171,7 @@ namespace W3
                         // 60 and 3 children give offsets -20, 0 and 20.
                         double delta = node2.Layout.Width / node2.OutDegree;
                         double xoffset = -node2.Layout.Width / 2 + delta / 2;
-                        for (Edge edge = node2.aX3P; edge != null; edge = edge.Next) {
+                        for (Edge edge = node2.FirstOutEdge; edge != null; edge = edge.Next) {
                             edge.SourcePortOffset = new zaldaNia.Geometry.PointD(xoffset, node2.Layout.Height / 2);
                             edge.TargetPortOffset = new zaldaNia.Geometry.PointD(0, -edge.Target.Layout.Height / 2);
                             xoffset += delta;

@@ -1058,7 +1058,7 @@ namespace W3
                 if (root.OutDegree == 1)
                 {
                     zaldaNia.Layout.Graph.Node oldRoot = root;
-                    root = root.aX3P.Target;
+                    root = root.FirstOutEdge.Target;
                     StructureGraph.Remove(oldRoot);
                     AggregationNodes.Remove(oldRoot);
                 }

@@ -11,7 +11,7 @@ namespace W3
 			List<Edge> result = new List<Edge>();
 			foreach (Node node in nodes)
 			{
-				for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					result.Add(edge);
 				}
@@ -85,7 +85,7 @@ namespace W3
 				{
 					Node v = Q.BgR();
 					S.Add(v);
-					for (Edge edge = v.aX3P; edge != null; edge = edge.Next)
+					for (Edge edge = v.FirstOutEdge; edge != null; edge = edge.Next)
 					{
 						Node actNode = edge.Target;
 						// A distance of -1 means the node has not been reached yet. It is given
@@ -217,7 +217,7 @@ namespace W3
 				// The source's neighbours are seeded straight from the edge weights. If there are
 				// parallel edges, the lightest one sets the key, and edges tied with it within the
 				// tolerance are all kept.
-				for (Edge key0 = s.aX3P; key0 != null; key0 = key0.Next)
+				for (Edge key0 = s.FirstOutEdge; key0 != null; key0 = key0.Next)
 				{
 					Node actNode = key0.Target;
 					// Only outgoing weights are checked for infinity; incoming weights in the loop
@@ -294,7 +294,7 @@ namespace W3
 					{
 						throw new ArithmeticException("Number of Paths between " + s + " and " + t + " overflows double");
 					}
-					for (Edge edge0 = t.aX3P; edge0 != null; edge0 = edge0.Next)
+					for (Edge edge0 = t.FirstOutEdge; edge0 != null; edge0 = edge0.Next)
 					{
 						Node actNode = edge0.Target;
 						if (!contained[actNode])

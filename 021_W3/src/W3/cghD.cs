@@ -392,7 +392,7 @@ namespace W3 {
 
     private static Edge GetParentEdge(Node node, bool reversed) {
       if (!reversed) {
-        return node.aX3P;
+        return node.FirstOutEdge;
       }
 
       return node.YX3r;
@@ -411,7 +411,7 @@ namespace W3 {
         return null;
       }
 
-      return node.aX3P.Target;
+      return node.FirstOutEdge.Target;
     }
 
     /// <summary>

@@ -998,7 +998,7 @@ namespace W3
                 else
                 {
                     float outSum = 0f;
-                    for (Edge edge2 = node.aX3P; edge2 != null; edge2 = edge2.Next)
+                    for (Edge edge2 = node.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                     {
                         outSum += GetTargetPosition(edge2, layoutData.SequenceIndices, layerSize, scale);
                         degree++;
@@ -1493,7 +1493,7 @@ namespace W3
             int count = 0;
             if (useOutEdges)
             {
-                for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     layoutData.DegreeBuffer[count] = GetTargetPosition(edge, positions, layerSize, targetSize);
                     count++;
@@ -1553,7 +1553,7 @@ namespace W3
             int count = 0;
             if (useOutEdges)
             {
-                for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = member.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Edge mappedEdge = layoutData.GroupInfo.GetOriginalEdge(edge);
                     layoutData.DegreeBuffer[count++] = GetTargetPosition(mappedEdge, positions, layerSize, targetSize);
@@ -1625,7 +1625,7 @@ namespace W3
             float sum = 0f;
             if (useOutEdges)
             {
-                for (Edge edge = member.aX3P; edge != null; edge = edge.Next)
+                for (Edge edge = member.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Edge mappedEdge = layoutData.GroupInfo.GetOriginalEdge(edge);
                     sum += GetTargetPosition(mappedEdge, positions, layerSize, targetSize);

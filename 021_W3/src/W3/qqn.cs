@@ -153,7 +153,7 @@ namespace W3 {
           Node virtualTarget = virtualNode.YX3r.Source;
           // The next edge is read first because ChangeEdge moves the current edge out of this
           // node's list.
-          for (Edge outEdge = virtualNode.aX3P, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
+          for (Edge outEdge = virtualNode.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
             nextOutEdge = outEdge.Next;
             // Children move back to the source of the virtual node, appended at the end of its
             // out-edges.
@@ -189,7 +189,7 @@ namespace W3 {
           Node virtualNode = graph.CreateNode();
           // The virtual node gets a 1 by 1 size so the size multiples stay at one cell.
           virtualNode.Layout.SetSize(1, 1);
-          for (Edge outEdge = source.aX3P, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
+          for (Edge outEdge = source.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
             nextOutEdge = outEdge.Next;
             Node target = outEdge.Target;
             // Non-assistant children are moved under the virtual node; assistant children stay

@@ -30,7 +30,7 @@ namespace W3
           if (referenceEdge.Source != node && referenceEdge.Target != node && IsChainNodeWithLeaves(node, fixedEdges))
           {
             chainNodes.Add(node);
-            Edge firstEdge = node.aX3P;
+            Edge firstEdge = node.FirstOutEdge;
             Edge firstChainEdge = null;
             foreach (Edge outEdge in node.OutEdges)
             {
@@ -170,7 +170,7 @@ namespace W3
       {
         if (node.Degree == 4)
         {
-          Edge firstOutEdge = node.aX3P;
+          Edge firstOutEdge = node.FirstOutEdge;
           Edge lastOutEdge = node.lX39;
           // A degree-4 node whose first and last out-edges lie in the same face gets right angles
           // on both.

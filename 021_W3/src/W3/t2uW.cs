@@ -554,7 +554,7 @@ namespace W3
 				}
 
 				w = distance[ti] + potential[ti];
-				i = t.aX3P;
+				i = t.FirstOutEdge;
 
 				while (i != null)
 				{

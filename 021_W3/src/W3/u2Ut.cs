@@ -109,7 +109,7 @@ namespace W3
 					// length of 2 on both edges.
 					if (node.Degree == 4 && !K2aO.IsBend(node) && !HasRelevantStairs(node,m2UC))
 					{
-						zaldaNia.Layout.Graph.Edge firstEdge = node.aX3P;
+						zaldaNia.Layout.Graph.Edge firstEdge = node.FirstOutEdge;
 						zaldaNia.Layout.Graph.Edge lastEdge = node.lX39;
 						if (K2aO.GetFace(firstEdge) == K2aO.GetFace(lastEdge))
 						{
@@ -557,9 +557,9 @@ namespace W3
 				var artificialNode = artificialNodes[j];
 				// On an artificial node with one edge in and one edge out, the cost moves from the
 				// incoming edge to the outgoing one when only the incoming edge has a cost.
-				if (artificialNode.InDegree <= 1 && artificialNode.OutDegree <= 1 && costs[artificialNode.YX3r] > 0 && costs[artificialNode.aX3P] == 0)
+				if (artificialNode.InDegree <= 1 && artificialNode.OutDegree <= 1 && costs[artificialNode.YX3r] > 0 && costs[artificialNode.FirstOutEdge] == 0)
 				{
-					costs[artificialNode.aX3P] = costs[artificialNode.YX3r];
+					costs[artificialNode.FirstOutEdge] = costs[artificialNode.YX3r];
 					costs[artificialNode.YX3r] = 0;
 				}
 			}

@@ -35,7 +35,7 @@ namespace W3
 				// on the left.
 				bool placeRight = !this.oneSided;
 				IMapper<Node, bool> leftRightData = this.S0Y.Context.GetItemData<bool>(LeftRightSubtreePlacer.LeftRightDataKey);
-				for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next)
+				for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					Node target = edge.Target;
 					// Explicit left/right data overrides the alternation, but only in two-sided
@@ -100,7 +100,7 @@ namespace W3
 			// When the parent was split, this node is a dummy column; the first child on each side
 			// then uses roughly half spacing, since the dummy adds no gap of its own.
 			bool parentIsSplit = localRoot.InDegree > 0 && this.splitRoots != null && this.splitRoots.Contains(localRoot.YX3r.Source);
-			Edge firstEdge = localRoot.aX3P;
+			Edge firstEdge = localRoot.FirstOutEdge;
 			if (firstEdge == null)
 			{
 				return shape;

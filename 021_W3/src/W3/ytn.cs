@@ -52,7 +52,7 @@ namespace W3
             double rightMaxX = Double.MinValue;
             double rootConnectorY;
             // The caller guarantees at least one out-edge here, since leaves returned earlier.
-            var firstEdge = localRoot.aX3P;
+            var firstEdge = localRoot.FirstOutEdge;
             Node child = firstEdge.Target;
 
             //first subtree
@@ -91,7 +91,7 @@ namespace W3
              * would intersect the right border of the sibling subtree.
              */
             var subtreeBorderDistance = this.lta * vtK;
-            var leftSubtree = localRoot.aX3P;
+            var leftSubtree = localRoot.FirstOutEdge;
             // Children are taken two at a time; the loop stops when no right partner remains,
             // leaving an odd last child unpaired.
             while (leftSubtree != null)

@@ -70,7 +70,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.aX3P; e != null; e = e.Next)
+                    for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -229,7 +229,7 @@ namespace zaldaNia.Analysis
                 // The neighbours of s are seeded straight from its edges, with s as their only
                 // predecessor so far. Each one reaches the heap with the edge weight as its
                 // tentative distance.
-                for (Edge e = s.aX3P; e != null; e = e.Next)
+                for (Edge e = s.FirstOutEdge; e != null; e = e.Next)
                 {
                     // Crawling Graph:: Neighbors  
                     Node target = e.Target;
@@ -277,7 +277,7 @@ namespace zaldaNia.Analysis
                         sigma[v] = sigma[v] + sigma[(Node) l[p - 1]];
                     }
                     checkFinitenessOrThrow(sigma[v], v);
-                    for (Edge e = v.aX3P; e != null; e = e.Next)
+                    for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Finalised nodes are skipped, which keeps any node from becoming a
@@ -413,7 +413,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.aX3P; e != null; e = e.Next)
+                    for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -554,7 +554,7 @@ namespace zaldaNia.Analysis
                 }
 
                 heap.Clear();
-                for (Edge e = s.aX3P; e != null; e = e.Next)
+                for (Edge e = s.FirstOutEdge; e != null; e = e.Next)
                 {
                     Node target = e.Target;
                     // Only the raw weight is checked, and only on out-edges of s. The in-edge loop
@@ -620,7 +620,7 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Number of Paths between " + s + " and " + v + " overflows double");
                     }
-                    for (Edge e = v.aX3P; e != null; e = e.Next)
+                    for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         if (!_visited[tgt])
@@ -780,7 +780,7 @@ namespace zaldaNia.Analysis
 
                     S.Add(v);
 
-                    for (Edge e = v.aX3P; e != null; e = e.Next)
+                    for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         // Crawling Graph:: Neighbors
@@ -933,7 +933,7 @@ namespace zaldaNia.Analysis
                 }
 
                 heap.Clear();
-                for (Edge e = s.aX3P; e != null; e = e.Next)
+                for (Edge e = s.FirstOutEdge; e != null; e = e.Next)
                 {
                     Node target = e.Target;
 
@@ -994,7 +994,7 @@ namespace zaldaNia.Analysis
                         throw new System.ArithmeticException(
                             "Number of Paths between " + s + " and " + v + " overflows double");
                     }
-                    for (Edge e = v.aX3P; e != null; e = e.Next)
+                    for (Edge e = v.FirstOutEdge; e != null; e = e.Next)
                     {
                         Node tgt = e.Target;
                         if (!_visited[tgt])

@@ -938,7 +938,7 @@ namespace zaldaNia.Layout
 
 		private void ComputeOutgoingEdgeEvents(Node n, Block block, EdgeEvent[][] edgeEvents)
 		{
-			for (Edge edge = n.aX3P; edge != null; edge = edge.Next)
+			for (Edge edge = n.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				EdgeEvent[] events = edgeEvents[edge.Index];
 				events[0].block = block;
@@ -1049,7 +1049,7 @@ namespace zaldaNia.Layout
 							PointD tpo = e.TargetPortOffset;
 							e.TargetPortOffset = new PointD(-tpo.X, -tpo.Y);
 						}
-						for (Edge e = node.aX3P; e != null; e = e.Next)
+						for (Edge e = node.FirstOutEdge; e != null; e = e.Next)
 						{
 							PointD spo = e.SourcePortOffset;
 							e.SourcePortOffset = new PointD(-((PointD) spo).X, -((PointD) spo).Y);

@@ -401,9 +401,9 @@ namespace zaldaNia.Layout
 				{
 					// Each ChangeEdge moves the first edge away, so the loop ends when none is
 					// left.
-					while (node.aX3P != null)
+					while (node.FirstOutEdge != null)
 					{
-						_structure.ChangeEdge(node.aX3P, node2, node.aX3P.Target, null);
+						_structure.ChangeEdge(node.FirstOutEdge, node2, node.FirstOutEdge.Target, null);
 					}
 					while (node.YX3r != null)
 					{

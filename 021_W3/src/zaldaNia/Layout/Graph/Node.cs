@@ -47,7 +47,7 @@ namespace zaldaNia.Layout.Graph {
     public int InDegree=>inEdgeCount;
     public int OutDegree=>outEdgeCount;
 
-    [CanBeNull] internal Edge? aX3P=>firstOutEdge;
+    [CanBeNull] internal Edge? FirstOutEdge=>firstOutEdge;
     [CanBeNull] internal Edge? YX3r=>firstInEdge;
     [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
     [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;

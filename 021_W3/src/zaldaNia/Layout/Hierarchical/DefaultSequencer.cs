@@ -296,7 +296,7 @@ namespace zaldaNia.Layout.Hierarchical
         private void CreateNeighborOrderings()
         {
             this.inNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.PrimaryFlags, this.data.PrimaryValues, this.data.GroupInfo.GetSourceOrientationId, node => node.YX3r, node => node.YX3r.Source);
-            this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.aX3P, node => node.aX3P.Target);
+            this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.FirstOutEdge, node => node.FirstOutEdge.Target);
         }
 
         private W3.H7tA TransposeAll()
@@ -1104,7 +1104,7 @@ namespace zaldaNia.Layout.Hierarchical
             int size = 0;
             if (downward)
             {
-                for (GraphEdge edge = node.aX3P; edge != null; edge = edge.Next)
+                for (GraphEdge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     int target = edge.Target.Index;
                     if (this.data.LayerIndices[target] < 0)
@@ -1241,7 +1241,7 @@ namespace zaldaNia.Layout.Hierarchical
             float sum = 0f;
             if (downward)
             {
-                for (GraphEdge edge = member.aX3P; edge != null; edge = edge.Next)
+                for (GraphEdge edge = member.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     sum += this.OutEdgeTargetPosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
@@ -1384,7 +1384,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return 0d;
             }
-            return this.crossingCounter.y7cH(node.aX3P.Index);
+            return this.crossingCounter.y7cH(node.FirstOutEdge.Index);
         }
 
         private void SortChainsInLayer(int layer, Predicate<GraphNode> isChainNode, NeighborOrdering ordering)
@@ -1503,7 +1503,7 @@ namespace zaldaNia.Layout.Hierarchical
         private bool FollowsSuccessor(GraphNode node)
         {
             return node.OutDegree == 1 && node.InDegree <= 1
-                && this.data.LayerIndices[node.aX3P.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
+                && this.data.LayerIndices[node.FirstOutEdge.Target.Index] >= 0 && this.OutCrossingWeight(node) >= this.InCrossingWeight(node);
         }
 
         private sealed class CellMover : W3.DepthFirstSearch

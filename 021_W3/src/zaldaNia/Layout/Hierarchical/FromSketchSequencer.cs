@@ -1325,7 +1325,7 @@ namespace zaldaNia.Layout.Hierarchical
                                         if (current == null)
                                         {
                                             // try again at target outgoing edges
-                                            current = bendAssociatedEdge.Target.aX3P;
+                                            current = bendAssociatedEdge.Target.FirstOutEdge;
                                             e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                             ctx = layoutContext.GetEdgeContext(e);
                                             // search for the exit edge with the same source and target group node
@@ -1422,8 +1422,8 @@ namespace zaldaNia.Layout.Hierarchical
                                 }
                                 else
                                 {
-                                    Edge portLoc = node.aX3P;
-                                    for (; portLoc != null && portLoc.Target != t; portLoc = portLoc.Target.aX3P)
+                                    Edge portLoc = node.FirstOutEdge;
+                                    for (; portLoc != null && portLoc.Target != t; portLoc = portLoc.Target.FirstOutEdge)
                                     {
                                     }
                                     if (portLoc != null)
@@ -1636,7 +1636,7 @@ namespace zaldaNia.Layout.Hierarchical
                 Node dest;
                 if (forward)
                 {
-                    dest = node.OutDegree > 0 ? node.aX3P.Target : node;
+                    dest = node.OutDegree > 0 ? node.FirstOutEdge.Target : node;
                 }
                 else
                 {
@@ -1675,7 +1675,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (ps.Current.OutDegree > 0)
                         {
-                            ps.Current = ps.Current.aX3P.Target;
+                            ps.Current = ps.Current.FirstOutEdge.Target;
                             ps.X = ps.Current.Layout.CenterX;
                             changed = true;
                         }

@@ -158,7 +158,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                if (nodeContext.Type == HierarchicalLayoutNodeType.Bend || nodeContext.Type == HierarchicalLayoutNodeType.TargetGroupNode) 
 	                {
-	                    Edge outEdge = node.aX3P;
+	                    Edge outEdge = node.FirstOutEdge;
 	                    Node targetGroupNode = context.GetNodeContext(outEdge.Target).GroupNode;
 	                    if (targetGroupNode != null && targetGroupNode != nodeContext.GroupNode) 
 	                    {
@@ -247,7 +247,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                                break;
 	                            }
 	                        }
-	                        node2 = node2.aX3P.Target;
+	                        node2 = node2.FirstOutEdge.Target;
 	                        nodeContext = context.GetNodeContext(node2);
 	                    }
 	                }
@@ -569,7 +569,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                Node sourceProxy = centerNode.YX3r.Source;
 	                HierarchicalLayoutNodeContext sourceProxyContext = context.GetNodeContext(sourceProxy);
-	                Node targetProxy = centerNode.aX3P.Target;
+	                Node targetProxy = centerNode.FirstOutEdge.Target;
 	                HierarchicalLayoutNodeContext targetProxyContext = context.GetNodeContext(targetProxy);
 
 	                // The default is the source proxy's group. The later branches override it when
@@ -680,7 +680,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        } 
 	        else 
 	        {
-	            HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(node.aX3P.Target);
+	            HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(node.FirstOutEdge.Target);
 	            if (targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) {
 	                return GetParentItem(owner.GetGroupItem(targetContext.GroupNode));
 	            }

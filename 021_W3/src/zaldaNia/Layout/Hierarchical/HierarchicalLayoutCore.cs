@@ -412,7 +412,7 @@ namespace zaldaNia.Layout.Hierarchical
       foreach (var node in graph.Nodes)
       {
         itemFactory.CreateNormalNodeContext(node);
-        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+        for (var outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
         {
           itemFactory.CreateNormalEdgeContext(outEdge);
         }
@@ -2440,7 +2440,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         edges = new YList<Edge>();
-        for (var outEdge = groupNode.aX3P; outEdge != null; outEdge = outEdge.Next)
+        for (var outEdge = groupNode.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
         {
           if (descendants.Contains(outEdge.Target))
           {
@@ -2918,7 +2918,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         bool result = false;
-        for (var outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+        for (var outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
         {
           bool edgeIncremental = incremental[outEdge.Target];
           if (!edgeIncremental)

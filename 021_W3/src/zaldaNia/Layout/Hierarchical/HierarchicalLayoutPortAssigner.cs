@@ -637,7 +637,7 @@ namespace zaldaNia.Layout.Hierarchical
 				HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
 				if (node.OutDegree > 0)
 				{
-					Edge edge2 = node.aX3P;
+					Edge edge2 = node.FirstOutEdge;
 					Edge edge3 = node.lX39;
 					HierarchicalLayoutEdgeContext edgeContext2 = layoutContext.GetEdgeContext(edge2);
 					HierarchicalLayoutEdgeContext edgeContext3 = layoutContext.GetEdgeContext(edge3);

@@ -571,7 +571,7 @@ namespace zaldaNia.Layout.Hierarchical
       Edge target;
       if (proxyNode.OutDegree > 0)
       {
-        var outEdge = proxyNode.aX3P;
+        var outEdge = proxyNode.FirstOutEdge;
         this.layoutGraph.ChangeEdge(target = outEdge, ctx.AssociatedNode, outEdge.Target);
         target.SourcePortOffset = sourcePortOffsets[target];
 
@@ -930,7 +930,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         var proxy = edge.Target;
         var source = edge.Source;
-        var originalEdge = proxy.aX3P;
+        var originalEdge = proxy.FirstOutEdge;
         var portLocation = edge.TargetPortLocation;
         proxyEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.SourcePortOffset = edge.SourcePortOffset;
@@ -1086,7 +1086,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (edge.Target.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Target);
-        edge.Target.Layout.SetCenter(node.aX3P.Target.Layout.Center.X, node.aX3P.Target.Layout.Center.Y);
+        edge.Target.Layout.SetCenter(node.FirstOutEdge.Target.Layout.Center.X, node.FirstOutEdge.Target.Layout.Center.Y);
       }
       this.layoutGraph.Reinsert(edge);
       edge.ClearBends();
@@ -1099,7 +1099,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       var center = node.Layout.Center;
       edge.AddBend(center.X, center.Y);
-      yx = node.aX3P;
+      yx = node.FirstOutEdge;
       foreach (var b in yx.Bends)
       {
         edge.AddBend(b.X, b.Y);

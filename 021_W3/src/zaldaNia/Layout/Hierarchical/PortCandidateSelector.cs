@@ -687,7 +687,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                 if (helperNode.OutDegree > 0)
                 {
-                    Edge sameLayerDownEdge = helperNode.aX3P;
+                    Edge sameLayerDownEdge = helperNode.FirstOutEdge;
                     Edge sameLayerUpEdge = helperNode.lX39;
                     HierarchicalLayoutEdgeContext sameLayerDownEdgeContext
                         = layoutContext

@@ -311,7 +311,7 @@ namespace zaldaNia.Layout.Orthogonal
 						// boundary.
 						if(compound.OutDegree == 1)
 						{
-							Edge single = compound.aX3P;
+							Edge single = compound.FirstOutEdge;
 							Face singleFace = yrouter.GetFace(single);
 							YDirection singleDirection = reducedGraph.GetDirection(single);
 							Node dummy = layoutGraph.CreateNode(default(Node), default(RectD?));
@@ -510,7 +510,7 @@ namespace zaldaNia.Layout.Orthogonal
 		internal Edge getNextOutEdge(Edge e) 
 		{
 			// Out-edges are treated as cyclic, wrapping to the first out-edge after the last one.
-			return e.Next ?? e.Source.aX3P;
+			return e.Next ?? e.Source.FirstOutEdge;
 		}
 
 		internal Edge getPreviousOutEdge(Edge e) 

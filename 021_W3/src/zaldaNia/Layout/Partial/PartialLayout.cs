@@ -1914,7 +1914,7 @@ namespace zaldaNia.Layout.Partial
             {
                 var node = stack.Pop();
                 component.Add(node);
-                for (var edge = node.aX3P; edge != null; edge = edge.Next)
+                for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     var target = edge.Target;
                     if (nodesToLayoutSet.Contains(target) && W3.CollectionUtil.AddIfAbsent(visited, target))

@@ -175,7 +175,7 @@ namespace zaldaNia.Layout.Radial
       //go up around the point set from left to right
       foreach (Node n in sortedNodes)
       {
-        Edge incomingEdge = min.aX3P;
+        Edge incomingEdge = min.FirstOutEdge;
         min = n;
         PointD p = pointData[min];
         if(p.Equals(pointa))
@@ -238,7 +238,7 @@ namespace zaldaNia.Layout.Radial
     {
       Edge revedge = revMap[e];
       // Outgoing edges are treated as cyclic, so after the last comes the first.
-      return revedge.Next ?? revedge.Source.aX3P;
+      return revedge.Next ?? revedge.Source.FirstOutEdge;
     }
 
     static bool IsRightTurn([NotNull] PointD p, [NotNull] Edge e, [NotNull] IMapper<Node,PointD> points)

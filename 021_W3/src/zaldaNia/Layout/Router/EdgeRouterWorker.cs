@@ -1250,7 +1250,7 @@ namespace zaldaNia.Layout.Router
         {
           TraverseDependentEdges(lineNode);
         }
-        for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+        for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
         {
           var target = edge.Target;
           var targetNode = LineGraph.GetLineNode(target);

@@ -651,7 +651,7 @@ namespace zaldaNia.Layout.SeriesParallel
         /// </summary>
         private void PrepareChildren(Node node, W3.SeriesParallelLayoutContext context)
         {
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
                 W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
@@ -666,7 +666,7 @@ namespace zaldaNia.Layout.SeriesParallel
 
         private void FinishChildren(Node node, W3.SeriesParallelLayoutContext context)
         {
-            for (Edge edge = node.aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 Node child = edge.Target;
                 W3.SeriesParallelShape childInfo = context.CreateDefaultSubtreeShape(child);
@@ -714,7 +714,7 @@ namespace zaldaNia.Layout.SeriesParallel
                         edge.AddBend(node.Layout.CenterX, node.Layout.CenterY, null, RelativePosition.After);
                     }
 
-                    Edge edge3 = node.aX3P;
+                    Edge edge3 = node.FirstOutEdge;
                     foreach (Bend bend in edge3.Bends)
                     {
                         edge.AddBend(bend.X, bend.Y, null, RelativePosition.After);

@@ -64,7 +64,7 @@ namespace zaldaNia.Layout.SeriesParallel
 						AssignToSide(edge, false, portConstraints, topEdges, topEdges, rightEdges, leftEdges);
 					}
 				}
-				for (edge = node.aX3P; edge != null; edge = edge.Next)
+				for (edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					object groupId = ((sourceGroupIds != null) ? sourceGroupIds[edge] : null);
 					if (groupId != null)
@@ -195,7 +195,7 @@ namespace zaldaNia.Layout.SeriesParallel
 					SetPortOffset(node.Layout, edge, PortSides.Top, index++, node.InDegree, false);
 				}
 				index = 0;
-				for (edge = node.aX3P; edge != null; edge = edge.Next)
+				for (edge = node.FirstOutEdge; edge != null; edge = edge.Next)
 				{
 					SetPortOffset(node.Layout, edge, PortSides.Bottom, index++, node.OutDegree, true);
 				}

@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Tree {
     public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap) {
       graph = localRoot.Graph;
       try {
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
           Node targetNode = edge.Target;
           connectorMap[targetNode] = ChildArrangement == ChildArrangementPolicy.Vertical ? ParentConnectorDirection.Left : ParentConnectorDirection.Up;
         }
@@ -148,7 +148,7 @@ namespace zaldaNia.Layout.Tree {
         MutableRectangle childrenBoundingBox = new MutableRectangle(0, 0, 0, 0);
 
         int index = 0;
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
           Node targetNode = edge.Target;
 
           SubtreeShape shape = QuerySubtreeShape(targetNode);
@@ -222,7 +222,7 @@ namespace zaldaNia.Layout.Tree {
 
         // move child placements to their positions and reroute edges
         index = 0;
-        for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+        for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
           Node child = edge.Target;
 
           SubtreeShape shape = QuerySubtreeShape(child);
@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Tree {
       MutableRectangle[] boundingBoxes = new MutableRectangle[localRoot.OutDegree];
       MutableRectangle childBoundingBox = new MutableRectangle(0, 0, 0, 0);
       int index = 0;
-      for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next) {
+      for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next) {
         Node targetNode = edge.Target;
 
         RectD childShapeBounds = QuerySubtreeShape(targetNode).Bounds;

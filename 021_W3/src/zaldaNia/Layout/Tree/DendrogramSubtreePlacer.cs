@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Tree
         /// <inheritdoc/>
         public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
         {
-            for (Edge edge = localRoot.aX3P; edge != null; edge = edge.Next)
+            for (Edge edge = localRoot.FirstOutEdge; edge != null; edge = edge.Next)
             {
                 Node target = edge.Target;
                 connectorMap[target] = ParentConnectorDirection.Up;
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Tree
             // Each child subtree is pushed below the root line, then slid left against the
             // previous siblings' right border, keeping at least MinimumSubtreeDistance between
             // them.
-            for (Edge childStemEdge = localRoot.aX3P; childStemEdge != null; childStemEdge = childStemEdge.Next)
+            for (Edge childStemEdge = localRoot.FirstOutEdge; childStemEdge != null; childStemEdge = childStemEdge.Next)
             {
                 //move node down and shift left side
                 //determine its borders and move it right
@@ -137,7 +137,7 @@ namespace zaldaNia.Layout.Tree
 
             // now route the stem edges
             // add points right below the child nodes and a bend for connecting to the subtree's root
-            for (Edge childEdge = localRoot.aX3P; childEdge != null; childEdge = childEdge.Next)
+            for (Edge childEdge = localRoot.FirstOutEdge; childEdge != null; childEdge = childEdge.Next)
             {
                 var child = childEdge.Target;
                 var childSubtreeShape = subtreeShapeProvider[child];

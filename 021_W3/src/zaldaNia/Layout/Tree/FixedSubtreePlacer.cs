@@ -199,7 +199,7 @@ namespace W3
       /// placer. Very deep trees use one stack frame per level.
       /// </summary>
       internal void AssignPlacer (Graph.Node node, IMapper <Graph.Node , Tree.ISubtreePlacer> placerMap ) {
-        for (Graph.Edge edge = node.aX3P; edge != null; edge = edge.Next)
+        for (Graph.Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
         {
           placerMap [edge.Target] = placer;
           AssignPlacer(edge.Target, placerMap);

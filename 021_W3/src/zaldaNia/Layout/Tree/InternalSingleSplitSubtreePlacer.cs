@@ -132,7 +132,7 @@ namespace zaldaNia.Layout.Tree
         var counter = 0;
         // The first OutDegree / 2 edges in their current order; a single child yields an empty
         // primary group.
-        for( var e = localRoot.aX3P; e != null && counter < localListCount; counter++, e = e.Next ){
+        for( var e = localRoot.FirstOutEdge; e != null && counter < localListCount; counter++, e = e.Next ){
           resList.Add( e.Target );
         }
       } else {
@@ -233,7 +233,7 @@ namespace zaldaNia.Layout.Tree
         {
           // The next edge is read before ChangeEdge because moving the edge takes it out of this
           // node's out-edge list.
-          var edge = leftWedge.aX3P;
+          var edge = leftWedge.FirstOutEdge;
           while( edge != null ){
             var nextEdge = edge.Next;
 
@@ -246,7 +246,7 @@ namespace zaldaNia.Layout.Tree
         // children must be moved back first or their edges would be removed too.
         graph.Remove( leftWedge );
         {
-          var edge = rightWedge.aX3P;
+          var edge = rightWedge.FirstOutEdge;
           while( edge != null ){
             var nextEdge = edge.Next;
 

@@ -88,7 +88,7 @@ namespace zaldaNia.Layout.Tree
           width += size.Width;
           height += size.Height;
         }
-        for( Edge edge = node.aX3P; edge != null; edge = edge.Next ){
+        for( Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next ){
           stack.Push( edge.Target );
         }
       }

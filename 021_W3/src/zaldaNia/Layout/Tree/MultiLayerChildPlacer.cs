@@ -343,7 +343,7 @@ namespace zaldaNia.Layout.Tree
             // First, split them all up onto separate layers
             List<Node[]> busses = new List<Node[]>();
             // This needs at least one out-edge; PlaceChildren returns early when a node has none.
-            int currentLayer = layerIndices[localRoot.aX3P.Target];
+            int currentLayer = layerIndices[localRoot.FirstOutEdge.Target];
             Edge lastEdge = localRoot.lX39;
             YList<Node> currentBus = new YList<Node>();
             foreach (Edge outEdge in localRoot.OutEdges)

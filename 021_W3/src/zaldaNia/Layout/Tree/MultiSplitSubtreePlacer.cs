@@ -122,7 +122,7 @@ namespace zaldaNia.Layout.Tree
                     zaldaNia.Geometry.PointD center = groupNode.Layout.Center;
                     // The successor is read before the edge is moved, because moving it takes it
                     // out of the group node's out-edge list.
-                    zaldaNia.Layout.Graph.Edge next = groupNode.aX3P;
+                    zaldaNia.Layout.Graph.Edge next = groupNode.FirstOutEdge;
                     while (next != null) {
                         zaldaNia.Layout.Graph.Edge edge = next;
                         next = next.Next;

@@ -1168,7 +1168,7 @@ namespace zaldaNia.Layout.Tree
 				// lower side of the first child and the upper side of the last child.
 				if (GetPreferredChildSectorAngle(root) + labelAngle > 360d)
 				{
-					zaldaNia.Layout.Graph.Node firstChild = root.aX3P.Target;
+					zaldaNia.Layout.Graph.Node firstChild = root.FirstOutEdge.Target;
 					zaldaNia.Layout.Graph.Node lastChild = root.lX39.Target;
 					GetNodeInfo(firstChild).LowerAngle += labelLowerAngle;
 					GetNodeInfo(lastChild).UpperAngle += labelUpperAngle;
@@ -1235,7 +1235,7 @@ namespace zaldaNia.Layout.Tree
 				double labelAngle = labelLowerAngle + labelUpperAngle;
 				if (GetPreferredChildSectorAngle(parent) + labelAngle > 360d)
 				{
-					zaldaNia.Layout.Graph.Node firstChild = parent.aX3P.Target;
+					zaldaNia.Layout.Graph.Node firstChild = parent.FirstOutEdge.Target;
 					zaldaNia.Layout.Graph.Node lastChild = parent.lX39.Target;
 					GetNodeInfo(firstChild).LowerAngle += labelLowerAngle;
 					GetNodeInfo(lastChild).UpperAngle += labelUpperAngle;

@@ -302,7 +302,7 @@ namespace zaldaNia.Layout.Tree
                         // Children are visited in reverse when routing is flipped.
                         // hubForkCoordinates, the Median hub and the routing loop further down
                         // must all use this same order, because their indexes line up.
-                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P;
+                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.FirstOutEdge;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -546,7 +546,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().FirstOutEdge;
                                 while (outEdge != null)
                                 {
                                     // This is a horizontal coordinate: the centre of the root
@@ -690,7 +690,7 @@ namespace zaldaNia.Layout.Tree
 
                     // for each child
                     {
-                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P;
+                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.FirstOutEdge;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -902,7 +902,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().aX3P;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().FirstOutEdge;
                                 while (outEdge != null)
                                 {
                                     // This is the vertical port coordinate, which is compared with
@@ -972,7 +972,7 @@ namespace zaldaNia.Layout.Tree
                 // still stack away from the root.
                 bool runOrderedListForwards = orientation == LayoutOrientation.BottomToTop ||
                     orientation == LayoutOrientation.RightToLeft;
-                for (Edge inEdge = (flipRoutingDirection ? localRoot.lX39 : localRoot.aX3P); inEdge != null;)
+                for (Edge inEdge = (flipRoutingDirection ? localRoot.lX39 : localRoot.FirstOutEdge); inEdge != null;)
                 {
                     TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(inEdge.Target);
                     if (calculateEdgeGroupPositions)
@@ -1110,7 +1110,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     // Left and Right line up with the first or last out edge, and both use the
                     // child's incoming edge port as the reference.
-                    Node target = subtreeShape.GetRoot().aX3P.Target;
+                    Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
                     double localPortX = target.YX3r.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
@@ -1179,7 +1179,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Left)
                 {
-                    Node target = subtreeShape.GetRoot().aX3P.Target;
+                    Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
                     double localPortY = target.YX3r.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
@@ -1855,7 +1855,7 @@ namespace zaldaNia.Layout.Tree
         /// </summary>
         public void DetermineChildConnectors([NotNull] Node localRoot, [NotNull] IMapper<Node, ParentConnectorDirection> connectorMap)
         {
-            for (Edge e = localRoot.aX3P; e != null; e = e.Next)
+            for (Edge e = localRoot.FirstOutEdge; e != null; e = e.Next)
             {
                 Node child = e.Target;
                 // The cast maps the orientation to a connector direction by its numeric value.

@@ -1195,7 +1195,7 @@ namespace zaldaNia.Layout.Tree
 					// their ancestors.
 					breadthFirstSearchIter.AddFirst(layouter);
 				}
-				for (Edge outEdge = node.aX3P; outEdge != null; outEdge = outEdge.Next)
+				for (Edge outEdge = node.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
 				{
 					// push target
 					nodesToVisit.Add(outEdge.Target);
@@ -1285,7 +1285,7 @@ namespace zaldaNia.Layout.Tree
 		/// <param name="par">the node whose children are handled</param>
 		private void StoreChildOrigins([NotNull] Node par)
 		{
-			for (Edge outEdge = par.aX3P; outEdge != null; outEdge = outEdge.Next)
+			for (Edge outEdge = par.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
 			{
 				Node child = outEdge.Target;
 				SubtreeShape childContext = GetSubtreeShape(child);
@@ -1303,7 +1303,7 @@ namespace zaldaNia.Layout.Tree
 		/// <param name="par">the root of a subtree</param>
 		private void ComputeChildOffsets([NotNull] Node par)
 		{
-			for (Edge outEdge = par.aX3P; outEdge != null; outEdge = outEdge.Next)
+			for (Edge outEdge = par.FirstOutEdge; outEdge != null; outEdge = outEdge.Next)
 			{
 				Node child = outEdge.Target;
 				SubtreeShape childContext = GetSubtreeShape(child);
@@ -1335,7 +1335,7 @@ namespace zaldaNia.Layout.Tree
 		{
 			SubtreeShape rootShape = GetSubtreeShape(localRoot);
 			rootShape.Move(dx, dy);
-			for (Edge ie = localRoot.aX3P; ie != null; ie = ie.Next)
+			for (Edge ie = localRoot.FirstOutEdge; ie != null; ie = ie.Next)
 			{
 				foreach (Bend pos in ie.Bends)
 				{

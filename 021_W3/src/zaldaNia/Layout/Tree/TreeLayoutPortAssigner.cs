@@ -102,7 +102,7 @@ namespace zaldaNia.Layout.Tree
       else
       {
         int k = 0;
-        for (Edge currEdge = node.aX3P; currEdge != null; currEdge = currEdge.Next, k++)
+        for (Edge currEdge = node.FirstOutEdge; currEdge != null; currEdge = currEdge.Next, k++)
         {
           AssignChildEdgeSourcePort(graph, node, currEdge, k);
         }

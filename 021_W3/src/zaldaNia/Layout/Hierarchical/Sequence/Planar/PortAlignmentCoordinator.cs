@@ -187,7 +187,7 @@ internal sealed class PortAlignmentCoordinator
   {
     // Out-edges are checked against source ids and in-edges against target ids, so a self-loop is
     // seen from both ends.
-    for (var edge = node.aX3P; edge != null; edge = edge.Next)
+    for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
     {
       if (GetUnmodifiedSpecifiedSourceAlignmentCandidate(edge, context) != null)
       {
@@ -219,7 +219,7 @@ internal sealed class PortAlignmentCoordinator
       }
     }
 
-    for (var edge = node.aX3P; edge != null; edge = edge.Next)
+    for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
     {
       if (IsSourceDirectedTop(edge))
       {
@@ -459,7 +459,7 @@ internal sealed class PortAlignmentCoordinator
         }
       }
 
-      for (var edge = node.aX3P; edge != null; edge = edge.Next)
+      for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
         if (edgeContext.SourcePortGroup != null && edgeContext.SourcePortAlignment != null)
@@ -507,7 +507,7 @@ internal sealed class PortAlignmentCoordinator
         }
       }
 
-      for (var edge = node.aX3P; edge != null; edge = edge.Next)
+      for (var edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
 

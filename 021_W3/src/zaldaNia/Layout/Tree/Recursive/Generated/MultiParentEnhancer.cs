@@ -592,7 +592,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
           // After placement the walk goes downward, to the first out-edge's target. The guard
           // tests InDegree rather than OutDegree, so a node with parents but no out-edges reaches
           // FirstOutEdge.
-          result = node.InDegree > 0 ? node.aX3P.Target : node;
+          result = node.InDegree > 0 ? node.FirstOutEdge.Target : node;
         }
         else
         {
@@ -1041,7 +1041,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
 
             if (afterPlacement)
             {
-              PointD sourcePortLocation = node.aX3P.SourcePortLocation;
+              PointD sourcePortLocation = node.FirstOutEdge.SourcePortLocation;
               // A long vertical segment below the source port reserves room for the out-edge. The
               // shape becomes taller by 1000 units below its bottom.
               shape.AddLineSegment(sourcePortLocation.X, shape.MaxY, sourcePortLocation.X, shape.MaxY + 1000.0);
@@ -1066,7 +1066,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
             // The connector offsets of a multi-parent root are read once ports are set and
             // reapplied in PostProcess.
             multiParentConnector = MoveToMultiParentConnector(localRoot.YX3r);
-            repConnector = MoveToRepConnector(localRoot.aX3P);
+            repConnector = MoveToRepConnector(localRoot.FirstOutEdge);
           }
         }
 
@@ -1660,7 +1660,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
             {
               wrapped.AssignPorts(graph, multiParentNode);
               PointD p = multiParentNode.YX3r.TargetPortOffset;
-              PointD p2 = multiParentNode.aX3P.SourcePortOffset;
+              PointD p2 = multiParentNode.FirstOutEdge.SourcePortOffset;
               foreach (Edge inEdge in multiParentNode.InEdges)
               {
                 inEdge.TargetPortOffset = p;
