@@ -220,7 +220,7 @@ namespace W3
         void AdjustParentConnector(zaldaNia.Layout.Graph.Node node, zaldaNia.Layout.Tree.ParentConnectorDirection direction, D0e shape)
         {
             // The root has no incoming edge, so there is no parent connector to adjust.
-            if (node.YX3r == null)
+            if (node.FirstInEdge == null)
             {
                 return;
             }

@@ -166,7 +166,7 @@ namespace W3
 			{
 				return null;
 			}
-			return treeNode.YX3r.Source;
+			return treeNode.FirstInEdge.Source;
 		}
 
 		internal YList<Node> GetChildren(Node treeNode)
@@ -240,21 +240,21 @@ namespace W3
 				// FirstInEdge is its parent.
 				while (this.tree.GetDepth(node) < this.tree.GetDepth(node2))
 				{
-					node2 = node2.YX3r.Source;
+					node2 = node2.FirstInEdge.Source;
 					this.SecondAncestor = node2;
 				}
 				while (this.tree.GetDepth(node) > this.tree.GetDepth(node2))
 				{
-					node = node.YX3r.Source;
+					node = node.FirstInEdge.Source;
 					this.FirstAncestor = node;
 				}
 				// If one node is an ancestor of the other, this loop never runs, and both ancestor
 				// properties end on that shared node.
 				while (node != node2)
 				{
-					node = node.YX3r.Source;
+					node = node.FirstInEdge.Source;
 					this.FirstAncestor = node;
-					node2 = node2.YX3r.Source;
+					node2 = node2.FirstInEdge.Source;
 					this.SecondAncestor = node2;
 				}
 				this.CommonAncestor = node;

@@ -22,7 +22,7 @@ namespace W3
           {
             continue;
           }
-          zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+          zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
           zaldaNia.Layout.Graph.Edge outEdge = chains.ChainLastEdges[node.Index];
           // ChainLastEdges holds the edge leaving the chain, so its source is the last bend node
           // of this chain.
@@ -108,8 +108,8 @@ namespace W3
       {
         return 0;
       }
-      zaldaNia.Layout.Graph.Edge firstIn = first.YX3r;
-      zaldaNia.Layout.Graph.Edge secondIn = second.YX3r;
+      zaldaNia.Layout.Graph.Edge firstIn = first.FirstInEdge;
+      zaldaNia.Layout.Graph.Edge secondIn = second.FirstInEdge;
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> firstSourceCell = chains.NodeCells[firstIn.Source.Index];
       zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> secondSourceCell = chains.NodeCells[secondIn.Source.Index];
       int? sourceDistance = EndDistance(firstIn, secondIn, firstSourceCell, secondSourceCell, nodeCounterparts, edgeCounterparts, weights, grouping);
@@ -276,9 +276,9 @@ namespace W3
       int backOffset = 0;
       // This walks the in edges, so the edge leaving end is never shifted while the one entering
       // start is not reached either.
-      for (zaldaNia.Layout.Graph.Node current = end; (object)current != (object)start; current = current.YX3r.Source)
+      for (zaldaNia.Layout.Graph.Node current = end; (object)current != (object)start; current = current.FirstInEdge.Source)
       {
-        zaldaNia.Layout.Graph.Node currentAux = edgeCounterparts[current.YX3r.Index];
+        zaldaNia.Layout.Graph.Node currentAux = edgeCounterparts[current.FirstInEdge.Index];
         if (currentAux != null)
         {
           values[currentAux.FirstOutEdge] += backOffset;
@@ -310,7 +310,7 @@ namespace W3
       public bool IsChainStart(zaldaNia.Layout.Graph.Node node)
       {
         // The start is the node whose own in edge is the chain's first edge.
-        return IsInChain(node) && (object)ChainFirstEdges[node.Index] == (object)node.YX3r;
+        return IsInChain(node) && (object)ChainFirstEdges[node.Index] == (object)node.FirstInEdge;
       }
 
       public zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> NextCell(zaldaNia.Utils.ListCell<zaldaNia.Layout.Graph.Node> cell)
@@ -340,7 +340,7 @@ namespace W3
             {
               continue;
             }
-            zaldaNia.Layout.Graph.Edge first = node.YX3r;
+            zaldaNia.Layout.Graph.Edge first = node.FirstInEdge;
             zaldaNia.Layout.Graph.Edge last = node.FirstOutEdge;
             // Extends the chain across bend nodes along the out edges; last ends up as the edge
             // leaving the final bend node.

@@ -42,12 +42,12 @@ namespace W3
 				// because after Reinsert the edge is contained again.
 				if ((nodeCtx.Type == HierarchicalLayoutNodeType.Bend) && !graph.Contains(nodeCtx.AssociatedEdge)) {
 					// find source
-					Node sourceDummy = n.YX3r.Source;
+					Node sourceDummy = n.FirstInEdge.Source;
 					// Walks upward through the in-edges of the chain to find the first bend after
 					// the real source node. That bend is where path collection starts.
 					while (layoutContext.GetNodeContext(sourceDummy).Type == HierarchicalLayoutNodeType.Bend) {
 						n = sourceDummy;
-						sourceDummy = n.YX3r.Source;
+						sourceDummy = n.FirstInEdge.Source;
 					}
 
 					// reinsert dummy edge
@@ -68,7 +68,7 @@ namespace W3
 						}
 					}
 					// create path
-					Edge currentEdge = n.YX3r;
+					Edge currentEdge = n.FirstInEdge;
 					YList<PointD> path = new YList<PointD>();
 					while (layoutContext.GetNodeContext(currentEdge.Target).Type == HierarchicalLayoutNodeType.Bend) {
 						AddPathPoints(originalEdge, currentEdge, path, layerAssignerContext);
@@ -123,7 +123,7 @@ namespace W3
 		}
 
 		public void RemoveBendNode(LayoutGraph graph, Node dummy) {
-			Edge inEdge = dummy.YX3r;
+			Edge inEdge = dummy.FirstInEdge;
 			Edge outEdge = dummy.FirstOutEdge;
 			PointD location = inEdge.TargetPortLocation;
 			// The bend's location is appended first, then the out-edge's own source port if it

@@ -1989,7 +1989,7 @@ internal sealed class BusBundleHandler
         for (int i = 1; i < capsule.Size; i++)
         {
           Node pathNode = capsule.BusPathNodes[i];
-          Edge incomingEdge = pathNode.YX3r;
+          Edge incomingEdge = pathNode.FirstInEdge;
           if (incomingEdge != null)
           {
             double criticalPriority = layoutContext.GetEdgeContext(incomingEdge).CriticalEdgePriority;
@@ -2086,7 +2086,7 @@ internal sealed class BusBundleHandler
           var helper = bundle.BusPathNodes[i];
           if (bundle.IsDirected)
           {
-            YList<PointD> points = GraphPathHelpers.GetPathList(helper.YX3r);
+            YList<PointD> points = GraphPathHelpers.GetPathList(helper.FirstInEdge);
             // The last point of the incoming bus segment is the helper itself, so it is dropped
             // before the segment is prepended.
             points.PopLast();

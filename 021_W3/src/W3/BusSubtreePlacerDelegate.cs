@@ -241,7 +241,7 @@ namespace W3 {
 			result.n0n();
 			// The root of the whole tree has no incoming edge, so there is no parent connector to
 			// route.
-			if (localRoot.YX3r == null) {
+			if (localRoot.FirstInEdge == null) {
 				return;
 			}
 			var cp = z0X(localRoot);

@@ -494,7 +494,7 @@ namespace W3
                         }
                     }
                 }
-                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     int edgeId = edge.Index;
                     if (flows[edgeId] >= delta)

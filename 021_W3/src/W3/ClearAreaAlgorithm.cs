@@ -3393,7 +3393,7 @@ namespace W3
 				points.Add(new PointD(sourceCenter.X + sourceOffset.X, sourceCenter.Y + sourceOffset.Y));
 				if (bendNodes.tRP != 0)
 				{
-					points.AddRange(bendNodes.First.YX3r.Bends.Select(bend => bend.Location));
+					points.AddRange(bendNodes.First.FirstInEdge.Bends.Select(bend => bend.Location));
 					foreach (Node node in bendNodes)
 					{
 						points.Add(node.Layout.Center);

@@ -181,7 +181,7 @@ namespace W3
                 // The connector's edge into the rest of the drawing fixes the outline's
                 // orientation; the last character of its transformed description is read as a
                 // direction character.
-                connection = part.Connector.YX3r;
+                connection = part.Connector.FirstInEdge;
                 string str = edgeTransformer.GetShape(connection);
                 direction = FourItemModelDirection.FromChar(str[str.Length - 1]);
             }

@@ -133,7 +133,7 @@ namespace W3
                     layout::Edge edge = node.FirstOutEdge;
                     if (edge == null)
                     {
-                        edge = node.YX3r;
+                        edge = node.FirstInEdge;
                         state[0] = 3;
                         return edge;
                     }
@@ -145,7 +145,7 @@ namespace W3
                     layout::Edge edge2 = currentEdge.Next;
                     if (edge2 == null)
                     {
-                        edge2 = node.YX3r;
+                        edge2 = node.FirstInEdge;
                         state[0] = 3;
                     }
                     return edge2;

@@ -155,7 +155,7 @@ namespace W3
 									// edges from head to target are all caught.
 									if (targetNode.InDegree < headNode.OutDegree)
 									{
-										for(Edge inEdge=targetNode.YX3r; inEdge!=null; inEdge=inEdge.NextLinked)
+										for(Edge inEdge=targetNode.FirstInEdge; inEdge!=null; inEdge=inEdge.NextLinked)
 										{
 											// An edge is recorded only once even if several
 											// intermediate positions k prove it transitive.
@@ -185,7 +185,7 @@ namespace W3
 									// => remove edge (i, j)
 									if (targetNode.InDegree < headNode.OutDegree)
 									{
-										for(Edge inEdge = targetNode.YX3r; inEdge!=null; inEdge=inEdge.NextLinked)
+										for(Edge inEdge = targetNode.FirstInEdge; inEdge!=null; inEdge=inEdge.NextLinked)
 										{
 											if (ReferenceEquals(inEdge.Source, headNode))
 											{

@@ -36,7 +36,7 @@ namespace W3
             }
             foreach (Node node2 in nodes)
             {
-                for (Edge edge = node2.YX3r; edge != null; edge = edge.NextLinked)
+                for (Edge edge = node2.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     if (parent[edge.Source])
                     {
@@ -279,7 +279,7 @@ namespace W3
                             b[edge] = doubleA;
                         }
                     }
-                    for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                    for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                     {
                         if (IsIncluded(edge2.Opposite(node)))
                         {

@@ -256,7 +256,7 @@ namespace W3 {
                     onLayerSide.Clear();
     
                     // determine the sides of the ports to which the target edges should be attached
-                    for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
+                    for (Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked) {
                         int index1 = inEdge.Index;
     
                         // get target ports
@@ -1347,7 +1347,7 @@ namespace W3 {
                     var pos = 0;
                     for (var current = layer.Nodes.FirstCell; current != null; current = current.Next) {
                         var node = current.Info;
-                        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
+                        for (var inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked) {
                             LayoutPortCandidate port = context.GetEdgeContext(inEdge).SelectedTargetPortCandidate;
                             float num;
                             PointD point3 = inEdge.TargetPortOffset;

@@ -65,7 +65,7 @@ namespace W3
                 }
                 outCosts[node.Index] = sum;
                 sum = 0.0;
-                for (data::Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (data::Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     if (edge.Source != node)
                     {

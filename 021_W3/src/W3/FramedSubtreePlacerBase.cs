@@ -114,7 +114,7 @@ namespace W3
     /// </summary>
     internal LayoutPortCandidate z0X(Node localRoot)
     {
-      Edge edge = localRoot.YX3r;
+      Edge edge = localRoot.FirstInEdge;
       LayoutPortCandidate candidate = edge == null ? null : PortCandidateSupport.tUF(edge);
       if (candidate == null)
       {
@@ -263,7 +263,7 @@ namespace W3
         double delta = 0;
         foreach (D0e shape in shapes)
         {
-          double portX = TransformPoint(rootShape.II8(), shape.B0F().GetRoot().YX3r.SourcePortLocation).X;
+          double portX = TransformPoint(rootShape.II8(), shape.B0F().GetRoot().FirstInEdge.SourcePortLocation).X;
           if (Math.Abs(shape.I0G() - portX) < best)
           {
             best = Math.Abs(shape.I0G() - portX);

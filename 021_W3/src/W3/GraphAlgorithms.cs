@@ -806,7 +806,7 @@ namespace W3
                             Node node2 = pending.hgJ();
                             Edge edge5 = treeEdges[node2];
                             owner.BuildHeap(node2.Index, (edge5 == null) ? (-1) : edge5.Target.Index);
-                            for (Edge edge6 = node2.YX3r; edge6 != null; edge6 = edge6.NextLinked)
+                            for (Edge edge6 = node2.FirstInEdge; edge6 != null; edge6 = edge6.NextLinked)
                             {
                                 Node edgeSource = edge6.Source;
                                 if (treeEdges[edgeSource] == edge6)

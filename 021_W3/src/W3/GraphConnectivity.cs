@@ -89,7 +89,7 @@ namespace W3 {
           }
         }
 
-        for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked) {
+        for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked) {
           Node source = edge2.Source;
           if (compNum![source] == -1) {
             compNum![source] = curComponentIndex;
@@ -228,7 +228,7 @@ namespace W3 {
           return false;
         }
 
-        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked) {
+        for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked) {
           if (!edge!.SelfLoop) {
             return false;
           }
@@ -289,7 +289,7 @@ namespace W3 {
             }
 
             if (successorLevels <= 0) {
-              for (Edge edge2 = item2.YX3r; edge2 != null; edge2 = edge2.NextLinked) {
+              for (Edge edge2 = item2.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked) {
                 Node source = edge2.Source;
                 if (!visited![source]) {
                   visited![source] = true;

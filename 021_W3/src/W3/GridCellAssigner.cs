@@ -351,7 +351,7 @@ internal sealed class GridCellAssigner
         int row = rowOf[node];
         int column = columnOf[node];
         double cost = 0;
-        for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+        for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
         {
             if (!edge.SelfLoop)
             {

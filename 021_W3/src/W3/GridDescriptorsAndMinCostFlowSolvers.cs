@@ -574,7 +574,7 @@ namespace W3
             }
           }
         }
-        for (Edge edge = current.YX3r; edge != null; edge = edge.NextLinked)
+        for (Edge edge = current.FirstInEdge; edge != null; edge = edge.NextLinked)
         {
           int edgeIndex = edge.Index;
           // Backward moves are allowed only for single-edge groups. Undoing flow on one edge of a

@@ -126,7 +126,7 @@ namespace W3
                     continue;
                 }
                 // Bend node
-                var ie = node.YX3r; // In-Edge
+                var ie = node.FirstInEdge; // In-Edge
                 var oe = node.FirstOutEdge; // Out-Edge
                 var oldSize = new SizeD(node.Layout.Width, node.Layout.Height);
                 // The in-edge target port offset is taken as the bend node's port position, and
@@ -191,7 +191,7 @@ namespace W3
 
                 // Revert
                 var po = oldPortOffset[node];
-                var ie = node.YX3r;
+                var ie = node.FirstInEdge;
                 var oe = node.FirstOutEdge;
                 var oldSize = oldSizes[node];
                 node.Layout.SetSize(oldSize.Width, oldSize.Height);

@@ -57,7 +57,7 @@ namespace W3
                         position++;
                     }
                     position = 0;
-                    for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                    for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                     {
                         orderRestorer.InEdgeOrder[edge] = position;
                         position++;

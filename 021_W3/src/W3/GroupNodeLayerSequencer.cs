@@ -257,7 +257,7 @@ namespace W3
 
             public void Restore(LayoutGraph graph, HierarchicalLayoutContext layoutContext)
             {
-                HierarchicalLayoutEdgeContext sourceContext = layoutContext.GetEdgeContext(replacement.SplitNode.YX3r);
+                HierarchicalLayoutEdgeContext sourceContext = layoutContext.GetEdgeContext(replacement.SplitNode.FirstInEdge);
                 HierarchicalLayoutEdgeContext targetContext = layoutContext.GetEdgeContext(replacement.SplitNode.FirstOutEdge);
                 Edge edge = replacement.Edge;
                 // An edge still in the graph is moved back to its recorded end nodes; an edge that

@@ -264,7 +264,7 @@ namespace W3
 			if (handler!=null) {
 				return handler.XVs(node);
 			} else {
-				return node.YX3r;
+				return node.FirstInEdge;
 			}
 		}
 
@@ -486,7 +486,7 @@ namespace W3
 			// The builder is updated both before and after the transformation steps, so the shape
 			// is finalized only once the rotations are done.
 			shapeBuilder.n0n();
-			Edge inEdge = localRoot.YX3r;
+			Edge inEdge = localRoot.FirstInEdge;
 			LayoutPortCandidate portCandidate = inEdge != null ? PortCandidateSupport.tUF(inEdge) : null;
 			switch (parentConnectorDirection)
 			{

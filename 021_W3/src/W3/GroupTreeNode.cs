@@ -444,7 +444,7 @@ internal class GroupTreeNode
 				edge = edge.Next;
 			}
 			cluster2.f71C = new GrowableBitSet(layoutGraph.Nodes.Count);
-			Edge edge2 = node2.YX3r;
+			Edge edge2 = node2.FirstInEdge;
 			while (edge2 != null)
 			{
 				GroupTreeNode predecessor = nodeClusters[edge2.Source];

@@ -1153,7 +1153,7 @@ namespace W3
 				// iterating the edge list directly would invalidate it.
 				while (node.InDegree > 0)
 				{
-					this.graph.Remove(node.YX3r);
+					this.graph.Remove(node.FirstInEdge);
 				}
 				while (node.OutDegree > 0)
 				{

@@ -156,9 +156,9 @@ namespace W3
                 node.Layout.SetSize(0, 0);
                 node.Layout.SetCenter(newCenter.X, newCenter.Y);
 
-                if (node.YX3r != null)
+                if (node.FirstInEdge != null)
                 {
-                    node.YX3r.TargetPortOffset = PointD.Origin;
+                    node.FirstInEdge.TargetPortOffset = PointD.Origin;
                 }
                 if (node.FirstOutEdge != null)
                 {
@@ -325,7 +325,7 @@ namespace W3
 
                 // When both ends qualify, the source side's edge is the one used for direction,
                 // reversal and the minimum distance.
-                var edge = hasArrowAtSource ? node.YX3r : node.FirstOutEdge;
+                var edge = hasArrowAtSource ? node.FirstInEdge : node.FirstOutEdge;
                 var assocEdge = context.GetEdgeContext(edge).AssociatedEdge ?? edge;
                 var numberOfAssignedLabels = 0;
                 var edgeContext = context.GetEdgeContext(assocEdge);
@@ -339,7 +339,7 @@ namespace W3
                 {
                     var sourceNode = node.GX3D;
                     var storage = this.GetStorage(sourceNode, nodeStorage, context, graph);
-                    var nl = storage.XyS1(node.YX3r);
+                    var nl = storage.XyS1(node.FirstInEdge);
                     if (nl != null)
                     {
                         foreach (var elj in HierarchicalEdgeLabelHandler.FilterLabels(labels, reversed? LabelAlongEdgePlacements.AtTarget 
@@ -1068,7 +1068,7 @@ namespace W3
             // The x value is where the edge runs inside the node, measured from its center. For
             // example, with widths of 10 on the left and 30 on the other side, it is 30 - 20 = 10.
             var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
-            ghostNode.YX3r.TargetPortOffset = pp1;
+            ghostNode.FirstInEdge.TargetPortOffset = pp1;
             var pp2 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, newSize * 0.5);
             ghostNode.FirstOutEdge.SourcePortOffset = pp2;
         }
@@ -1228,9 +1228,9 @@ namespace W3
                 var newSize = borderLine.MaxValue + padding;
                 node.Layout.SetSize(maxWidthL + maxWidth1, newSize);
                 var pp1 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, -newSize * 0.5);
-                if (node.YX3r != null)
+                if (node.FirstInEdge != null)
                 {
-                    node.YX3r.TargetPortOffset = pp1;
+                    node.FirstInEdge.TargetPortOffset = pp1;
                 }
                 var pp2 = new PointD(maxWidth1 - (maxWidthL + maxWidth1) * 0.5, newSize * 0.5);
                 if (node.FirstOutEdge != null)
@@ -1505,7 +1505,7 @@ namespace W3
                 // The edge's x is read from a port before the ports are reset, because that is
                 // where the edge really passes. A node with no incoming edge must have an outgoing
                 // one.
-                var oldX = node.YX3r != null ? node.YX3r.TargetPortLocation.X : node.FirstOutEdge.SourcePortLocation.X;
+                var oldX = node.FirstInEdge != null ? node.FirstInEdge.TargetPortLocation.X : node.FirstOutEdge.SourcePortLocation.X;
                 var oldY = node.Layout.CenterY;
                 if (copyLabelsToPorts != null &&
                     this.labelHandler.fHb() &&

@@ -334,7 +334,7 @@ namespace W3
       // SequenceIndices holds the current position of each node; each counted edge adds the sign of (other
       // position - own position).
       var ownOrderValue = gi.SequenceIndices[a.iX30()];
-      for (Edge e = a.YX3r; e != null; e = e.NextLinked)
+      for (Edge e = a.FirstInEdge; e != null; e = e.NextLinked)
       {
         var sourceOrder = gi.LayerIndices[e.Source.iX30()];
         // Only sources with a negative order, that is helper nodes, are counted; edges from real
@@ -388,7 +388,7 @@ namespace W3
           {
             // This is a single insertion step: it only works if every edge but the last one is
             // already sorted.
-            var last = node.YX3r;  // last edge in inEdges
+            var last = node.FirstInEdge;  // last edge in inEdges
             var last2 = node.AX3t; // edge previous to last in inEdges
 
             // bubble down the last element
@@ -442,7 +442,7 @@ namespace W3
         if (inEdgeComparison != null && node.InDegree > 1)
         {
           var last2 = node.AX3t; // last edge in inEdges
-          var last = node.YX3r;  // edge previous to last in inEdges
+          var last = node.FirstInEdge;  // edge previous to last in inEdges
 
           // bubble down the last element
           while(inEdgeComparison(last, last2) > 0)
@@ -457,7 +457,7 @@ namespace W3
               // situation:           last2--last
               graph.ChangeEdge(last, last.Source, last.Target, last.Previous, RelativePosition.After, last2, RelativePosition.After);
             }
-            last = node.YX3r;
+            last = node.FirstInEdge;
           }
         }
         if (outEdgeComparison != null && node.OutDegree > 1)

@@ -381,7 +381,7 @@ namespace W3
 						}
 					}
 				}
-				edge = node.YX3r;
+				edge = node.FirstInEdge;
 				for (; edge != null; edge = edge.NextLinked)
 				{
 					edgeIndex = edge.Index;

@@ -65,7 +65,7 @@ if(useGrid){int columnIndex;if(minTargetColumn!=null){columnIndex=(minTargetColu
 else if(minSourceColumn!=null){columnIndex=minSourceColumn.Index;}
 else{columnIndex=-1;}
 if(columnIndex>-1){var column=grid.GetColumn(columnIndex);if(column!=null){context.GetNodeContext(groupNode).Column=column;}}}}}
-layerGroups.Clear();layerGroupList.Clear();for(var nodeCell=nextLayer.Nodes.FirstCell;nodeCell!=null;nodeCell=nodeCell.Next){for(var edge=nodeCell.Info.YX3r;edge!=null;edge=edge.NextLinked){if(context.GetNodeContext(edge.Source).Layer<nextLayer.Index){if(!filterActive||!filter.E7Ht(edge)){object groupId=context.GetEdgeContext(edge).TargetGroup;if(groupId!=null){EdgeGroup group=layerGroups[groupId];if(group==null){group=new EdgeGroup(groupId);layerGroups[groupId]=group;layerGroupList.Add(group);}
+layerGroups.Clear();layerGroupList.Clear();for(var nodeCell=nextLayer.Nodes.FirstCell;nodeCell!=null;nodeCell=nodeCell.Next){for(var edge=nodeCell.Info.FirstInEdge;edge!=null;edge=edge.NextLinked){if(context.GetNodeContext(edge.Source).Layer<nextLayer.Index){if(!filterActive||!filter.E7Ht(edge)){object groupId=context.GetEdgeContext(edge).TargetGroup;if(groupId!=null){EdgeGroup group=layerGroups[groupId];if(group==null){group=new EdgeGroup(groupId);layerGroups[groupId]=group;layerGroupList.Add(group);}
 group.Edges.Add(edge);}}}}}
 // Target groups are linked to their predecessor only. Connectors between them are created lazily
 // while edges are matched below.

@@ -60,7 +60,7 @@ namespace W3 {
 			this.graph = graph;
 		}
 		internal void AddParentEdgeLabels(SubtreeShape shape, ParentConnectorDirection direction, double labelSpacing, double connectorSpacing, EdgeLabelOrientationSupport orienter, IMapper<Edge, EQJ[]> edgeLabels, IMapper<Edge, bool> isForward) {
-			Edge inEdge = node.YX3r;
+			Edge inEdge = node.FirstInEdge;
 			if (inEdge == null || edgeLabels == null) {
 				return;
 			}
@@ -207,10 +207,10 @@ namespace W3 {
 
 		/// <summary>
 		/// Gathers the labels of all in-edges, but orientation, the forward flag and the port side
-		/// are taken only from the edge in YX3r.
+		/// are taken only from the edge in FirstInEdge.
 		/// </summary>
 		internal void AddInEdgeLabels(SubtreeShape shape, ParentConnectorDirection direction, double labelSpacing, EdgeLabelOrientationSupport orienter, bool addConnector, IMapper<Edge, EQJ[]> edgeLabels, IMapper<Edge, bool> isForward) {
-			Edge inEdge = node.YX3r;
+			Edge inEdge = node.FirstInEdge;
 			if (inEdge == null || edgeLabels == null) {
 				return;
 			}

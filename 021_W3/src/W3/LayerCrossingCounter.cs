@@ -355,7 +355,7 @@ namespace W3 {
             var currentDefaultBoxCost = 0.0;
             // Incoming edges are walked in the sorted order set by d7cj, so the box and port
             // groups form runs.
-            for (var edge = node.YX3r; edge != null; edge = edge.NextLinked ?? null) {
+            for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked ?? null) {
                 var edgeindex = edge.Index;
 
                 var u2 = layerer.SequenceIndices[edge.Source.iX30()];
@@ -659,8 +659,8 @@ namespace W3 {
         public int o7cn(YNode u, YNode v, int[] nodeIndices) {
             // This mirrors t7cU for incoming edges, with source and target swapped and lists
             // walked through the incoming links.
-            var preferredEdgesU = u.YX3r;
-            var preferredEdgesV = v.YX3r;
+            var preferredEdgesU = u.FirstInEdge;
+            var preferredEdgesV = v.FirstInEdge;
             var selfloopcountv = 0;
             var crossings = 0;
 

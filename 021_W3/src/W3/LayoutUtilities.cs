@@ -251,7 +251,7 @@ namespace W3
                     MarkSourceCut(edge.Target, capacities, flow, sourceCut);
                 }
             }
-            for (zaldaNia.Layout.Graph.Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+            for (zaldaNia.Layout.Graph.Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
             {
                 if (!sourceCut[edge2.Source] && flow[edge2] > 0)
                 {

@@ -210,7 +210,7 @@ namespace W3 {
             }
 
             // A node without an incoming edge has no parent connector to adjust.
-            if (node.YX3r == null) {
+            if (node.FirstInEdge == null) {
                 return;
             }
             LayoutPortCandidate candidate = z0X(node);
@@ -357,11 +357,11 @@ namespace W3 {
                     AlignedLayer layer;
                     // The root and any node without an incoming edge open layer 0; every other
                     // node goes one layer below its parent, creating that layer when needed.
-                    if (node == root || node.YX3r == null) {
+                    if (node == root || node.FirstInEdge == null) {
                         layer = layers.W5YB(0);
                     }
                     else {
-                        Node parent = node.YX3r.Source;
+                        Node parent = node.FirstInEdge.Source;
                         var parentLayer = layerMap[parent];
                         layer = parentLayer.n513();
                     }

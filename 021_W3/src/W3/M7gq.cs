@@ -375,7 +375,7 @@ namespace W3
                         // becomes the insertion point for the next one, so they keep the order in
                         // which they are created.
                         ListCell<Node> insertionCell = cell;
-                        for (Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                        for (Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             HierarchicalLayoutEdgeContext inEdgeContext = context.GetEdgeContext(inEdge);
                             if (inEdgeContext.SelectedTargetPortCandidate != null && !inEdgeContext.SelectedTargetPortCandidate.IsOnTopSide)
@@ -1500,7 +1500,7 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 Edge lastEdge = targetNode.FirstOutEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
@@ -1565,7 +1565,7 @@ namespace W3
                             }
 
                             PointD center = groupNode.Layout.Center;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -1646,11 +1646,11 @@ namespace W3
 
                             double sourceBound = double.MinValue;
                             double sourceLimit = double.MinValue;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceGroupNode = inEdge.Source;
                                 PointD sourceCenter = sourceGroupNode.Layout.Center;
-                                for (Edge sourceEdge = sourceGroupNode.YX3r; sourceEdge != null; sourceEdge = sourceEdge.NextLinked)
+                                for (Edge sourceEdge = sourceGroupNode.FirstInEdge; sourceEdge != null; sourceEdge = sourceEdge.NextLinked)
                                 {
                                     PointD sourceLocation = sourceEdge.SourcePortLocation;
                                     HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(sourceEdge.Source);
@@ -1689,7 +1689,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceNode = inEdge.Source;
                                 if (GetEdgeGroupId(sourceNode, context) != null)
@@ -1697,7 +1697,7 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = sourceNode.YX3r;
+                                Edge firstEdge = sourceNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
                                 if (sourceLocation.X != center.X)
@@ -1736,7 +1736,7 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 Edge lastEdge = targetNode.FirstOutEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
@@ -1854,7 +1854,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                                for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
                                     if (sourceLocation.X != centerX)
@@ -1917,7 +1917,7 @@ namespace W3
                                 groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 Node sourceNode = inEdge.Source;
                                 if (GetEdgeGroupId(sourceNode, context) != null)
@@ -1925,7 +1925,7 @@ namespace W3
                                     continue;
                                 }
 
-                                Edge firstEdge = sourceNode.YX3r;
+                                Edge firstEdge = sourceNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 if (sourceLocation.X != centerX)
                                 {
@@ -1957,7 +1957,7 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
@@ -2010,7 +2010,7 @@ namespace W3
                                 }
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -2059,7 +2059,7 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
@@ -2125,7 +2125,7 @@ namespace W3
                             {
                                 double groupY = channel.r7i8(groupId);
                                 groupNode.Layout.SetCenter(centerX, groupY);
-                                for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                                for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                                 {
                                     PointD sourceLocation = inEdge.SourcePortLocation;
                                     if (sourceLocation.X != centerX)
@@ -2180,7 +2180,7 @@ namespace W3
                             object groupId = GetEdgeGroupId(groupNode, context);
                             if (groupId == null)
                             {
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
@@ -2216,7 +2216,7 @@ namespace W3
                             PointD center = groupNode.Layout.Center;
                             double sourceBound = double.MinValue;
                             double sourceLimit = double.MinValue;
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(inEdge.Source);
@@ -2258,7 +2258,7 @@ namespace W3
                             }
 
                             object innerGroupId = new object();
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 portLocations.Add(sourceLocation);
@@ -2286,7 +2286,7 @@ namespace W3
                             {
                                 Edge lastEdge = groupNode.FirstOutEdge;
                                 PointD targetLocation = lastEdge.TargetPortLocation;
-                                Edge firstEdge = groupNode.YX3r;
+                                Edge firstEdge = groupNode.FirstInEdge;
                                 PointD sourceLocation = firstEdge.SourcePortLocation;
                                 if (!IsPolyline(context, lastEdge) || sourceLocation.X == targetLocation.X)
                                 {
@@ -2375,7 +2375,7 @@ namespace W3
                                 groupNode.Layout.SetCenter(centerX, channelTop);
                             }
 
-                            for (Edge inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                            for (Edge inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                             {
                                 PointD sourceLocation = inEdge.SourcePortLocation;
                                 if (sourceLocation.X != centerX)
@@ -2505,7 +2505,7 @@ namespace W3
             Edge current = edge;
             while (current.Source != source && current.Source.InDegree == 1)
             {
-                current = current.Source.YX3r;
+                current = current.Source.FirstInEdge;
             }
 
             if (current.Source != source)
@@ -2618,7 +2618,7 @@ namespace W3
                         bool reachedNonBend = false;
                         bool longEnough = false;
                         double straightLength = 0.0;
-                        Edge edge = sourceEdge.Source.YX3r;
+                        Edge edge = sourceEdge.Source.FirstInEdge;
                         double currentX = sourceLocation.X;
                         double currentY = sourceLocation.Y;
                         // Walks upward through bend dummies while the edge stays vertical, adding
@@ -2650,7 +2650,7 @@ namespace W3
 
                             currentX = edgeSource.X;
                             currentY = edgeSourceY;
-                            edge = edge.Source.YX3r;
+                            edge = edge.Source.FirstInEdge;
                         }
 
                         if (!longEnough)
@@ -2873,7 +2873,7 @@ namespace W3
                 // A bend dummy whose previous edge starts at the real source takes its limits from
                 // that real source.
                 Edge originalEdge = HierarchicalLayout.GetOriginalEdge(firstEdge, context);
-                Edge previousEdge = firstEdge.Source.YX3r;
+                Edge previousEdge = firstEdge.Source.FirstInEdge;
                 if (previousEdge.Source == originalEdge.Source)
                 {
                     PointD sourceLocation = previousEdge.SourcePortLocation;
@@ -3812,7 +3812,7 @@ namespace W3
                     shapeLine.AddPositionOffset(0.0 - layout.X);
                 }
 
-                for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     PointD targetLocation = edge.TargetPortLocation;
                     // Ports that lie outside the node's spaced footprint get their own small

@@ -506,7 +506,7 @@ namespace W3
         internal static Edge vXtn([NotNull] Node node,
             [CanBeNull] Edge edge)
         {
-            var res = node.YX3r;
+            var res = node.FirstInEdge;
             if (res != null && res != edge)
             {
                 return res;

@@ -691,7 +691,7 @@ namespace W3
 			sumX = (sumY = (double) 0);
 			zaldaNia.Layout.Graph.Edge edge;
 			// Attraction along all incident edges, growing with the square of the drawn length.
-			for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
+			for (edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				int other;
 				double v = positionX[(other = edge.Source.Index)] - positionX[index];
@@ -839,7 +839,7 @@ namespace W3
 			{
 				visited[current.Index] = true;
 				zaldaNia.Layout.Graph.Edge edge;
-				for (edge = current.YX3r; edge != null; edge = edge.NextLinked)
+				for (edge = current.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					zaldaNia.Layout.Graph.Node neighbor = edge.Source;
 					int neighborIndex = neighbor.Index;
@@ -1056,7 +1056,7 @@ namespace W3
 						marks[h] = -mark;
 					}
 				}
-				for (edge = start.YX3r; edge != null; edge = edge.NextLinked)
+				for (edge = start.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					zaldaNia.Layout.Graph.Node source = edge.Source;
 					int h = source.Index;

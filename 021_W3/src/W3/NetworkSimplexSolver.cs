@@ -356,7 +356,7 @@ namespace W3
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;
 				}
-				for (Edge edge = current5.YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = current5.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					incidentEdges[nodeIndex][position] = edge.Index;
 					position++;

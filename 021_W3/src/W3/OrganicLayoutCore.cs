@@ -1366,7 +1366,7 @@ namespace W3
 				}
 			}
 
-			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
+			for (Edge edge = linfo.mydY.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				int adjidx = edge.Source.iX30();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
@@ -1960,7 +1960,7 @@ namespace W3
 				}
 			}
 
-			for (Edge edge = linfo.mydY.YX3r; edge != null; edge = edge.NextLinked)
+			for (Edge edge = linfo.mydY.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				int edgeindex = edge.Index;
 				int adjidx = edge.Source.iX30();

@@ -630,7 +630,7 @@ namespace W3 {
           graph.Remove(edge);
           foreach (Node aNode in new Node[] { edge.Source, edge.Target }) {
             if (aNode.Degree == 1 && !fixedPoints.Contains(aNode.Layout.Center)) {
-              toRemove.AddLast(aNode.YX3r ?? aNode.FirstOutEdge);
+              toRemove.AddLast(aNode.FirstInEdge ?? aNode.FirstOutEdge);
             }
           }
         }

@@ -183,7 +183,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 // the parent's edges.
                 if (node.OutDegree == 1 && K2aO.GetShape(node.FirstOutEdge).Length == 1 && !K2aO.IsBend(node.FirstOutEdge.Target))
                 {
-                    zaldaNia.Layout.Graph.Edge edge = node.YX3r;
+                    zaldaNia.Layout.Graph.Edge edge = node.FirstInEdge;
                     zaldaNia.Layout.Graph.Node source = edge.Source;
                     OrthogonalDirection direction = K2aO.GetFirstDirection(edge);
                     SidePartition partition = SidePartition.Create(source, direction, K2aO);

@@ -53,7 +53,7 @@ namespace W3
 				// mark node as in_p
 				partition.Nodes.Add(node);
 				// get all incoming edges for node
-				for (Edge ed = node.YX3r; ed != null; ed = ed.NextLinked)
+				for (Edge ed = node.FirstInEdge; ed != null; ed = ed.NextLinked)
 				{
 					// Only the incoming edges of a node can be cross edges here. Inner edges are
 					// added once, from the source side, in the outgoing loop, so they never appear
@@ -266,7 +266,7 @@ namespace W3
 				return;
 			}
 			// remove all inedges
-			Edge ed = v.YX3r;
+			Edge ed = v.FirstInEdge;
 			while (ed != null)
 			{
 				Edge e = ed;
@@ -399,7 +399,7 @@ namespace W3
 			foreach (Node child in childs)
 			{
 				// collect cross edges of child
-				for (Edge edge = child.YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = child.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					// Edges whose other end is a sibling inside the same group are inner edges at
 					// this level and are left out.

@@ -726,7 +726,7 @@ namespace W3
 				}
 				else
 				{
-					Edge firstEdge = helperNode.YX3r;
+					Edge firstEdge = helperNode.FirstInEdge;
 					Edge secondEdge = firstEdge.NextLinked;
 					g7U3 sourceGroup = PortLabelPlacer.GetLabelGroup(originalEdge, context, this.sourceLabelGroups);
 					if (sourceGroup != null)

@@ -532,7 +532,7 @@ namespace W3
 				}
 			}
 
-			for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+			for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				var opposite = edge.Source;
 				if ((upward && IsAbove(opposite, node)) || (!upward && IsBelow(opposite, node)))
@@ -951,7 +951,7 @@ namespace W3
 					return;
 				}
 			}
-			for (yEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+			for (yEdge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				if (IsNotDownOrUp(node, edge, usedEdges, ref downStarting, ref upStarting, ref up, ref down))
 				{
@@ -1202,7 +1202,7 @@ namespace W3
 			private void RemoveMiddleNode(yNode middle, LayoutGraph graph, YList<yEdge> edges)
 			{
 				workNodes.Remove(middle);
-				var inEdge = middle.YX3r;
+				var inEdge = middle.FirstInEdge;
 				var outEdge = middle.FirstOutEdge;
 				var source = inEdge.Source;
 				var target = outEdge.Target;

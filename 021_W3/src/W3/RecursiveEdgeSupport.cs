@@ -1717,9 +1717,9 @@ namespace W3
                 // Walks backward along the single in-edges to the source. Bends are prepended in
                 // reverse order so they keep their direction, and the walk stops at the first node
                 // that is not a recursive-edge bend.
-                for (Node current = bendNode, predecessor = bendNode.YX3r.Source; predecessor != null; current = predecessor, predecessor = predecessor.YX3r.Source)
+                for (Node current = bendNode, predecessor = bendNode.FirstInEdge.Source; predecessor != null; current = predecessor, predecessor = predecessor.FirstInEdge.Source)
                 {
-                    Edge inEdge = current.YX3r;
+                    Edge inEdge = current.FirstInEdge;
                     foreach (Bend bend in inEdge.Bends.Reverse())
                         points.AddFirst(bend.Location);
                     if (context.GetNodeContext(predecessor).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
@@ -2073,7 +2073,7 @@ namespace W3
                 BendType bendType = ((RecursiveEdgeBendNodeContext) bendContext).Q7Zh();
                 // A chain start is a bend node whose in-edge comes from a node without a context,
                 // meaning a node outside the current layering.
-                bool isChainStart = context.GetNodeContext(bendNode.YX3r.Source) == null;
+                bool isChainStart = context.GetNodeContext(bendNode.FirstInEdge.Source) == null;
                 Edge original = bendContext.AssociatedEdge;
                 HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(original);
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(original.Source), targetContext = context.GetNodeContext(original.Target);
@@ -2322,7 +2322,7 @@ namespace W3
             bool changed = false;
             for (Node current = start;
                 current != null;
-                current = forward ? current.OutDegree > 0 ? current.FirstOutEdge.Target : null : current.InDegree > 0 ? current.YX3r.Source : null)
+                current = forward ? current.OutDegree > 0 ? current.FirstOutEdge.Target : null : current.InDegree > 0 ? current.FirstInEdge.Source : null)
             {
                 HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(current);
                 if (nodeContext == null || nodeContext.Type == HierarchicalLayoutNodeType.Regular ||
@@ -2391,7 +2391,7 @@ namespace W3
                             if (forward)
                                 current = current.FirstOutEdge != null ? current.FirstOutEdge.Target : null;
                             else
-                                current = current.YX3r != null ? current.YX3r.Source : null;
+                                current = current.FirstInEdge != null ? current.FirstInEdge.Source : null;
                         }
                 }
         }

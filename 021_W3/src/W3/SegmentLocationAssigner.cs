@@ -224,7 +224,7 @@ namespace W3
 				// outgoing edges go to higher ones, because BuildConflictGraph adds edges from j
 				// to i only for j < i. Both lists are scanned because a reordering can move either
 				// kind to either side.
-				Edge edge = node.YX3r;
+				Edge edge = node.FirstInEdge;
 				while (edge != null)
 				{
 					int source = edge.Source.TXAZ;
@@ -1192,7 +1192,7 @@ namespace W3
 			{
 				// The depth is the longest chain of conflicts from the run start. Carrying the
 				// maximum forward keeps depths non-decreasing along the channel order.
-				for (Edge edge = this.conflictGraph.GetNode(k).YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = this.conflictGraph.GetNode(k).FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					int source = edge.Source.TXAZ;
 					if (source >= startIndex)

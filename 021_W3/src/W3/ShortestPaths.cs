@@ -55,7 +55,7 @@ namespace W3
                 // than Source.
                 if (!directed) 
                 {
-                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) 
+                    for (zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked) 
                     {
                         int sourceIndex = inEdge.Source.Index;
                         if (pred[sourceIndex] == null) 
@@ -269,7 +269,7 @@ namespace W3
                 // the neighbour.
                 if (!directed)
                 {
-                    zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+                    zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
                     while (inEdge != null)
                     {
                         zaldaNia.Layout.Graph.Node source = inEdge.Source;
@@ -433,7 +433,7 @@ namespace W3
                             edge = node.FirstOutEdge;
                             if (edge == null)
                             {
-                                edge = node.YX3r;
+                                edge = node.FirstInEdge;
                                 incoming = true;
                             }
                         }
@@ -445,7 +445,7 @@ namespace W3
                             }
                             else
                             {
-                                edge = node.YX3r;
+                                edge = node.FirstInEdge;
                                 incoming = true;
                             }
                         }
@@ -477,7 +477,7 @@ namespace W3
                                 edge = incoming ? edge.NextLinked : edge.Next;
                                 if (edge == null && !directed && !incoming)
                                 {
-                                    edge = node.YX3r;
+                                    edge = node.FirstInEdge;
                                     incoming = true;
                                 }
                                 continue;
@@ -496,7 +496,7 @@ namespace W3
                             edge = incoming ? edge.NextLinked : edge.Next;
                             if (edge == null && !directed && !incoming)
                             {
-                                edge = node.YX3r;
+                                edge = node.FirstInEdge;
                                 incoming = true;
                             }
                         }
@@ -578,7 +578,7 @@ namespace W3
 
                 if (!directed)
                 {
-                    for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) 
+                    for (zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked) 
                     {
                         zaldaNia.Layout.Graph.Node source = inEdge.Source;
                         int sourceIndex = source.Index;
@@ -675,7 +675,7 @@ namespace W3
             }
             if (!directed)
       {
-                for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                for (zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
         {
                     zaldaNia.Layout.Graph.Node source = inEdge.Source;
                     int sourceIndex = source.Index;
@@ -823,7 +823,7 @@ namespace W3
                     layerIndex, directed ? zaldaNia.Analysis.TraversalDirection.Successor : zaldaNia.Analysis.TraversalDirection.Undirected, 
                     0);
             int endLayer = layerIndex[end];
-            for (zaldaNia.Layout.Graph.Edge inEdge = end.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
+            for (zaldaNia.Layout.Graph.Edge inEdge = end.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked) {
                 // An incoming edge is on a shortest path exactly when its source sits one layer
                 // before its target.
                 if (layerIndex[inEdge.Source] + 1 == layerIndex[inEdge.Target]) {
@@ -844,7 +844,7 @@ namespace W3
             for (int layer = endLayer-1; layer > 0; layer--) {
                 foreach (zaldaNia.Layout.Graph.Node node in layers[layer]) {
                     if (onPath[node]) {
-                        for (zaldaNia.Layout.Graph.Edge inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked) {
+                        for (zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked) {
                             if (layerIndex[inEdge.Source] + 1 == layerIndex[inEdge.Target]) {
                                 result[inEdge] = true;
                                 onPath[inEdge.Source] = true;
@@ -1079,7 +1079,7 @@ namespace W3
                 if (!a)
         {
                     for  (
-                        zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                        zaldaNia.Layout.Graph.Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
           {
                         zaldaNia.Layout.Graph.Node source = edge.Source;
                         int otherLevel = levels[source];
@@ -1124,7 +1124,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Node node = (zaldaNia.Layout.Graph.Node)queue.Ugu();
                 int nodeLevel = -levels[node];
                 pathNodes?.Add(node);
-                for (zaldaNia.Layout.Graph.Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (zaldaNia.Layout.Graph.Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
         {
                     zaldaNia.Layout.Graph.Node source = edge.Source;
                     int otherLevel = levels[source];

@@ -81,7 +81,7 @@ namespace W3
 						bestEdges[index2] = edge;
 					}
 				}
-				for (Edge edge2 = current.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+				for (Edge edge2 = current.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
 				{
 					Node source = edge2.Source;
 					int index3 = source.Index;

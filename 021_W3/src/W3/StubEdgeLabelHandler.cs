@@ -832,7 +832,7 @@ namespace W3
 		}
 		private Edge GetBendStub(Node stubNode)
 		{
-			Edge found = stubNode.YX3r;
+			Edge found = stubNode.FirstInEdge;
 			// For a node's stub edge, the routed edge that IsInsertedEdge reports is replaced by the edge
 			// GetReverseEdge returns.
 			if (this.RouterField.IsInsertedEdge(found))

@@ -353,7 +353,7 @@ namespace W3
             {
                 foreach (var edge in newT)
                 {
-                    var edge2 = edge.YX3r;
+                    var edge2 = edge.FirstInEdge;
                     originalEndpoints[edge2] = edge;
                     var tLocation = edge2.TargetPortLocation;
                     toplevelGraph.ChangeEdge(edge2, edge2.Source, referenceNode, null, RelativePosition.After, null, RelativePosition.After);
@@ -390,9 +390,9 @@ namespace W3
                     throw new InvalidOperationException("Did not find original source for edge " + tEdge);
                 }
             }
-            while (referenceNode.YX3r != null)
+            while (referenceNode.FirstInEdge != null)
             {
-                Edge fEdge = referenceNode.YX3r;
+                Edge fEdge = referenceNode.FirstInEdge;
                 Node orgTarget = originalEndpoints[fEdge];
                 if (orgTarget != null)
                 {

@@ -1044,9 +1044,9 @@ namespace W3
                 // target dummy path, so it is appended once.
                 if (sourceDummy != null && targetDummy != null)
                 {
-                    edge.SourcePortLocation = sourceDummy.YX3r.SourcePortLocation;
+                    edge.SourcePortLocation = sourceDummy.FirstInEdge.SourcePortLocation;
                     edge.ClearBends();
-                    SubcomponentStage.AppendBends(edge, sourceDummy.YX3r);
+                    SubcomponentStage.AppendBends(edge, sourceDummy.FirstInEdge);
                     SubcomponentStage.AppendBends(edge, sourceDummy.FirstOutEdge);
                     SubcomponentStage.AppendBends(edge, targetDummy.FirstOutEdge);
                     edge.TargetPortLocation = targetDummy.FirstOutEdge.TargetPortLocation;
@@ -1054,7 +1054,7 @@ namespace W3
                 else if (sourceDummy != null || targetDummy != null)
                 {
                     Node dummy = (sourceDummy ?? targetDummy)!;
-                    Edge inEdge = dummy.YX3r;
+                    Edge inEdge = dummy.FirstInEdge;
                     Edge outEdge = dummy.FirstOutEdge;
                     edge.SourcePortLocation = inEdge.SourcePortLocation;
                     edge.ClearBends();
@@ -1758,7 +1758,7 @@ namespace W3
                         connector = connectors[(int) direction.Value]!;
                     if (isOutgoing)
                     {
-                        dummyEdge = dummy.YX3r;
+                        dummyEdge = dummy.FirstInEdge;
                         graph.ChangeEdge(dummyEdge, dummyEdge.Source, connector.Node);
                     }
                     else

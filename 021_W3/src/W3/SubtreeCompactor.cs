@@ -115,7 +115,7 @@ namespace W3 {
         if (node.OutDegree > 4) {
           var comparer = new ChildAngleComparer();
           comparer.Center = node.Layout.Center;
-          PointD? parentCenter = node.InDegree > 0 ? (PointD?)node.YX3r.Source.Layout.Center : null;
+          PointD? parentCenter = node.InDegree > 0 ? (PointD?)node.FirstInEdge.Source.Layout.Center : null;
           // With no parent, the angular order starts at π.
           comparer.StartAngle = parentCenter.HasValue ? GetAngle(comparer.Center, parentCenter.Value) : Math.PI;
           YList<Edge> outEdges = LinkedItemEnumerableExtensions.ToYList(node.OutEdges);

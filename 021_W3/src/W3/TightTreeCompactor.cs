@@ -125,7 +125,7 @@ namespace W3
                 // The node is finished if it has no unscheduled neighbors
                 bool isFreeEdge = true;
 
-                for (Edge edge = dataHolder.YX3r; edge != null; edge = edge.NextLinked)
+                for (Edge edge = dataHolder.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     Node node = edge.Source;
                     if (nodeCells[node.iX30()] == null)
@@ -255,7 +255,7 @@ namespace W3
                 }
 
                 // for all dataHolders that are connected by incoming edges
-                for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     Node u = edge.Source;
                     if (nodeCells[u.iX30()] == null)

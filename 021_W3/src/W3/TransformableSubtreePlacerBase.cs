@@ -60,7 +60,7 @@ namespace W3
 		{
 			// This edge is used as the in-edge of localRoot. Without one, the root is a tree root
 			// and its port may lie on any side.
-			var edge = localRoot.YX3r;
+			var edge = localRoot.FirstInEdge;
 			LayoutPortCandidate candidate;
 			if (edge == null)
 				candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
@@ -903,9 +903,9 @@ namespace W3
 						var index = (int)Math.Floor(shapes.Count / 2.0) - 1;
 						var lowerShape = shapes[index];
 						var upperShape = shapes[index + 1];
-						var lowerPortX = TransformPoint(rootShape.II8(), lowerShape.B0F().K5Rr().YX3r.SourcePortLocation).X;
+						var lowerPortX = TransformPoint(rootShape.II8(), lowerShape.B0F().K5Rr().FirstInEdge.SourcePortLocation).X;
 						var lowerDistance = Math.Abs(lowerShape.I0G() - lowerPortX);
-						var upperPortX = TransformPoint(rootShape.II8(), upperShape.B0F().K5Rr().YX3r.SourcePortLocation).X;
+						var upperPortX = TransformPoint(rootShape.II8(), upperShape.B0F().K5Rr().FirstInEdge.SourcePortLocation).X;
 						var upperDistance = Math.Abs(upperShape.I0G() - upperPortX);
 						referenceShape = lowerDistance < upperDistance ? lowerShape : upperShape;
 					}
@@ -917,7 +917,7 @@ namespace W3
 					var minDistance = double.MaxValue;
 					foreach (var d in shapes)
 					{
-						var portX = TransformPoint(rootShape.II8(), d.B0F().K5Rr().YX3r.SourcePortLocation).X;
+						var portX = TransformPoint(rootShape.II8(), d.B0F().K5Rr().FirstInEdge.SourcePortLocation).X;
 						var distance = d.I0G() - portX;
 						if (Math.Abs(distance) < minDistance)
 						{
@@ -931,7 +931,7 @@ namespace W3
 					var referenceNode = referenceShape.B0F().K5Rr();
 					// The root moves so that the reference child's source port x matches that
 					// child's value.
-					rootShape.a0V(-TransformPoint(rootShape.II8(), referenceNode.YX3r.SourcePortLocation).X + referenceShape.I0G());
+					rootShape.a0V(-TransformPoint(rootShape.II8(), referenceNode.FirstInEdge.SourcePortLocation).X + referenceShape.I0G());
 				}
 			}
 

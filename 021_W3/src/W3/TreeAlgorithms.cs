@@ -95,7 +95,7 @@ namespace W3 {
                 node = leaves.Pop();
                 // A node with InDegree 0 has no parent to decrement, so it ends the chain here.
                 if (node.InDegree > 0) {
-                    Node source = node.YX3r.Source;
+                    Node source = node.FirstInEdge.Source;
                     --outDegrees[source.Index];
                     //check if source node should be inserted
                     if (source.InDegree <= 1 && outDegrees[source.Index] == 0) {
@@ -681,7 +681,7 @@ namespace W3 {
             // The parent is reached against the edge direction when edges point away from the
             // root, and along it otherwise.
             if (directedFromRoot) {
-                return node.YX3r.Source;
+                return node.FirstInEdge.Source;
             } else {
                 return node.FirstOutEdge.Target;
             }
@@ -836,8 +836,8 @@ namespace W3 {
                 // The values in iMapper are assumed to start at 0. Children have already raised
                 // this entry to their own largest depth, so adding 1 counts this node.
                 iMapper[node] = iMapper[node] + 1;
-                if (node.YX3r != null) {
-                    Node parent = node.YX3r.Source;
+                if (node.FirstInEdge != null) {
+                    Node parent = node.FirstInEdge.Source;
                     // Children come before their parent in this order, so the parent only gathers
                     // the maximum depth among its children.
                     int max = System.Math.Max(iMapper[parent], iMapper[node]);
@@ -851,8 +851,8 @@ namespace W3 {
                 // The values in iMapper are assumed to start at 0. Children have already added
                 // their sizes here, so adding 1 counts the node itself.
                 iMapper[node] = iMapper[node] + 1;
-                if (node.YX3r != null) {
-                    Node parent = node.YX3r.Source;
+                if (node.FirstInEdge != null) {
+                    Node parent = node.FirstInEdge.Source;
                     int max = iMapper[parent] + iMapper[node];
                     iMapper[parent] = max;
                 }

@@ -263,7 +263,7 @@ namespace W3
 				if (filter.DummyNode == null) {
 					referenceEdge = g2cO(root, representation, embedding, directions, flags);
 				} else {
-					referenceEdge = filter.DummyNode.YX3r;
+					referenceEdge = filter.DummyNode.FirstInEdge;
 					directions[0] = representation.GetFirstDirection(referenceEdge);
 				}
 				direction = directions[0];
@@ -423,7 +423,7 @@ namespace W3
 					// them. For example, minimums of 10 and 25 give the bend edge 25.
 					if (children.Count > 1) {
 						Node bendNode = CreateBendNode(graph, node, tree, null, direction, true);
-						Edge bendEdge = bendNode.YX3r;
+						Edge bendEdge = bendNode.FirstInEdge;
 						levels[bendNode] = childLevel - 1;
 						double maxLength = 0;
 						foreach (Edge childEdge in children) {
@@ -502,7 +502,7 @@ namespace W3
 				if (refEdge != null && oriented.Source == root) {
 					r2cj(root, oriented, refEdge, false);
 					if (tree.DummyNode != null) {
-						representation.SetShape(oriented, representation.GetShape(tree.DummyNode.YX3r));
+						representation.SetShape(oriented, representation.GetShape(tree.DummyNode.FirstInEdge));
 					} else if (straightStart) {
 						representation.SetShapeChar(oriented, RotateChar('_', direction));
 					} else {
@@ -522,7 +522,7 @@ namespace W3
 
 		private void InsertSubstructure(LayoutGraph graph, TreeSubstructure tree, Edge refEdge, OrthogonalDirection direction, bool straightStart)
 		{
-			Face face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.YX3r);
+			Face face = refEdge != null ? representation.GetFace(refEdge) : representation.GetFace(tree.DummyNode.FirstInEdge);
 			Node root = tree.Root;
 			Node previous = null;
 			IMapper<Edge, OrthogonalLayoutEdgeDescriptor> descriptors = graph.Context.GetItemData(OrthogonalLayout.EdgeDescriptorDataKey);
@@ -562,7 +562,7 @@ namespace W3
 					// direct edge to the parent.
 					if (children.Count > 1) {
 						bendNode = CreateBendNode(graph, node, tree, refEdge, direction, straightStart);
-						bendEdge = bendNode.YX3r;
+						bendEdge = bendNode.FirstInEdge;
 						levels[bendNode] = childLevel - 1;
 					} else {
 						bendNode = null;
@@ -622,7 +622,7 @@ namespace W3
 			if (refEdge != null && node == tree.Root) {
 				r2cj(node, edge, refEdge, false);
 				if (tree.DummyNode != null) {
-					representation.SetShape(edge, representation.GetShape(tree.DummyNode.YX3r));
+					representation.SetShape(edge, representation.GetShape(tree.DummyNode.FirstInEdge));
 				} else if (straightStart) {
 					representation.SetShapeChar(edge, RotateChar('_', direction));
 				} else {

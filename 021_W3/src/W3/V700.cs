@@ -107,7 +107,7 @@ namespace W3
 				affectedNtoS[affectedNode.Index] = subnode;
 				// Only neighbours already mapped to a structure node produce edges; the others are
 				// picked up when their own structure node is created later in the loop.
-				for (Edge edge = affectedNode.YX3r; edge != null; edge = edge.NextLinked)
+				for (Edge edge = affectedNode.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					if (edge.SelfLoop)
 					{

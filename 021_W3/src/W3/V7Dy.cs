@@ -70,13 +70,13 @@ namespace W3
                         // Walks back through bend nodes so every edge of the chain maps to the
                         // edge entering this node; a bend is taken to have one in edge and one out
                         // edge.
-                        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+                        for (var inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
                         {
                             var chainEdge = inEdge;
                             var source = chainEdge.Source;
                             while (context.GetNodeContext(source).Type == HierarchicalLayoutNodeType.Bend)
                             {
-                                chainEdge = source.YX3r;
+                                chainEdge = source.FirstInEdge;
                                 targetEdges[chainEdge.Index] = inEdge;
                                 source = chainEdge.Source;
                             }
@@ -116,8 +116,8 @@ namespace W3
                             var hasSourceOffset = false;
                             if (succ.InDegree == 1 && pred.InDegree == 1)
                             {
-                                var predEdge = pred.YX3r;
-                                var succEdge = succ.YX3r;
+                                var predEdge = pred.FirstInEdge;
+                                var succEdge = succ.FirstInEdge;
                                 predEdge = sourceEdges[predEdge.Index];
                                 succEdge = sourceEdges[succEdge.Index];
                                 if (predEdge.Source == succEdge.Source)

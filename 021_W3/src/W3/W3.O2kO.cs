@@ -1308,7 +1308,7 @@ namespace W3
 
                 foreach (SubstructureInfo entry in d2cR())
                 {
-                    Edge edge = entry.Dummy.YX3r;
+                    Edge edge = entry.Dummy.FirstInEdge;
                     if (edge.Source == entry.Root)
                     {
                         routingData.MarkOriginal(edge);

@@ -722,7 +722,7 @@ namespace W3 {
 
             while (directedQueue.tRP != 0) {
                 Node child = directedQueue.Pop();
-                Node parent = child.YX3r.Source;
+                Node parent = child.FirstInEdge.Source;
                 int parentIndex = parent.Index;
                 if (directedSubtrees[parentIndex] == null) {
                     directedSubtrees[parentIndex] = new YList<Node>();
@@ -735,7 +735,7 @@ namespace W3 {
                 // A parent becomes peelable once all of its edges except one are finished children
                 // and that remaining edge is a directed in-edge. The subtree then grows toward the
                 // root.
-                if (directedChildCounts[parentIndex] == parent.Degree - 1 && parent.InDegree == 1 && !IsUndirected(parent.YX3r, directedness)) {
+                if (directedChildCounts[parentIndex] == parent.Degree - 1 && parent.InDegree == 1 && !IsUndirected(parent.FirstInEdge, directedness)) {
                     directedQueue.AddLast(parent);
                 }
             }

@@ -1196,7 +1196,7 @@ namespace W3
             {
                 // Every structure node has at most one incoming edge, its parent link, so this is
                 // the tree parent. The root has none.
-                zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+                zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
                 if (inEdge != null)
                 {
                     return inEdge.Opposite(node);

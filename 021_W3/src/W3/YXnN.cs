@@ -114,7 +114,7 @@ namespace W3
 					}
 					if (!undirected)
 					{
-						for (Edge edge = v.YX3r; edge != null; edge = edge.NextLinked)
+						for (Edge edge = v.FirstInEdge; edge != null; edge = edge.NextLinked)
 						{
 							Node actNode = edge.Source;
 							if (distancesFromSource[actNode] < 0)
@@ -249,7 +249,7 @@ namespace W3
 				}
 				if (!undirected)
 				{
-					for (Edge key0 = s.YX3r; key0 != null; key0 = key0.NextLinked)
+					for (Edge key0 = s.FirstInEdge; key0 != null; key0 = key0.NextLinked)
 					{
 						Node actNode = key0.Source;
 						if (comp.Contains(actNode) && System.Math.Abs(weights[key0] - neighborOfSDistancePq[actNode]) < EPSILON)
@@ -333,7 +333,7 @@ namespace W3
 					}
 					if (!undirected)
 					{
-						for (Edge edge0 = t.YX3r; edge0 != null; edge0 = edge0.NextLinked)
+						for (Edge edge0 = t.FirstInEdge; edge0 != null; edge0 = edge0.NextLinked)
 						{
 							Node actNode = edge0.Source;
 							if (!contained[actNode])

@@ -395,13 +395,13 @@ namespace W3 {
         return node.FirstOutEdge;
       }
 
-      return node.YX3r;
+      return node.FirstInEdge;
     }
 
     private static Node GetParent(Node node, bool reversed) {
       if (reversed) {
         if (node.InDegree > 0) {
-          return node.YX3r.Source;
+          return node.FirstInEdge.Source;
         }
 
         return null;

@@ -987,7 +987,7 @@ namespace W3
                 float preferred;
                 if (fromAbove)
                 {
-                    for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                    for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                     {
                         sum += GetSourcePosition(edge, layoutData.SequenceIndices, layerSize, scale);
                         degree++;
@@ -1501,7 +1501,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     layoutData.DegreeBuffer[count] = GetSourcePosition(edge2, positions, layerSize, targetSize);
                     count++;
@@ -1561,7 +1561,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                for (Edge edge2 = member.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     Edge mappedEdge2 = layoutData.GroupInfo.GetOriginalEdge(edge2);
                     layoutData.DegreeBuffer[count++] = GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);
@@ -1633,7 +1633,7 @@ namespace W3
             }
             else
             {
-                for (Edge edge2 = member.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+                for (Edge edge2 = member.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
                 {
                     Edge mappedEdge2 = layoutData.GroupInfo.GetOriginalEdge(edge2);
                     sum += GetSourcePosition(mappedEdge2, positions, layerSize, targetSize);

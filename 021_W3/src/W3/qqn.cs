@@ -80,7 +80,7 @@ namespace W3 {
       }
       preOrder.Reverse();
       foreach(Node child in preOrder) {
-        Node parent = (child.InDegree == 0) ? null : child.YX3r.Source;
+        Node parent = (child.InDegree == 0) ? null : child.FirstInEdge.Source;
         if (HasCompactPlacer(child)){
           // A node counts as a subtree root when it has a compact placer and its parent has none
           // or it has no parent.
@@ -150,7 +150,7 @@ namespace W3 {
     private void RemoveVirtualNodes(LayoutGraph graph) {
       if (virtualNodes.Size != 0) {
         foreach (Node virtualNode in virtualNodes) {
-          Node virtualTarget = virtualNode.YX3r.Source;
+          Node virtualTarget = virtualNode.FirstInEdge.Source;
           // The next edge is read first because ChangeEdge moves the current edge out of this
           // node's list.
           for (Edge outEdge = virtualNode.FirstOutEdge, nextOutEdge; outEdge != null; outEdge = nextOutEdge) {
@@ -185,7 +185,7 @@ namespace W3 {
         // The set stops a parent from being handled twice when several of its assistant children
         // are visited.
         if (IsParentNodeOfAssistant(node, isAssistantMap) && staySet.Add(node)) {
-          Node source = node.YX3r.Source;
+          Node source = node.FirstInEdge.Source;
           Node virtualNode = graph.CreateNode();
           // The virtual node gets a 1 by 1 size so the size multiples stay at one cell.
           virtualNode.Layout.SetSize(1, 1);

@@ -195,7 +195,7 @@ namespace W3
         foreach (Node leaf in leaves)
         {
           hider.Unhide(leaf, true);
-          Edge leafEdge = leaf.YX3r;
+          Edge leafEdge = leaf.FirstInEdge;
           YList<Edge> outEdges = outEdgeLists[leafEdge.Source];
           // The leaf is placed before the first out-edge with an angle of at least 2, or else
           // before the last one with angle 1, so it takes its angle from that neighbour.

@@ -584,7 +584,7 @@ namespace W3
 				}
 				// Incoming arcs with at least delta flow are traversed backwards, which cancels
 				// flow; their reduced cost is the negative of the forward one.
-				i = t.YX3r;
+				i = t.FirstInEdge;
 
 				while (i != null)
 				{

@@ -557,10 +557,10 @@ namespace W3
 				var artificialNode = artificialNodes[j];
 				// On an artificial node with one edge in and one edge out, the cost moves from the
 				// incoming edge to the outgoing one when only the incoming edge has a cost.
-				if (artificialNode.InDegree <= 1 && artificialNode.OutDegree <= 1 && costs[artificialNode.YX3r] > 0 && costs[artificialNode.FirstOutEdge] == 0)
+				if (artificialNode.InDegree <= 1 && artificialNode.OutDegree <= 1 && costs[artificialNode.FirstInEdge] > 0 && costs[artificialNode.FirstOutEdge] == 0)
 				{
-					costs[artificialNode.FirstOutEdge] = costs[artificialNode.YX3r];
-					costs[artificialNode.YX3r] = 0;
+					costs[artificialNode.FirstOutEdge] = costs[artificialNode.FirstInEdge];
+					costs[artificialNode.FirstInEdge] = 0;
 				}
 			}
 			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToHelperNode);

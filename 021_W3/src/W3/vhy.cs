@@ -99,7 +99,7 @@ namespace W3
 			}
 			// When the parent was split, this node is a dummy column; the first child on each side
 			// then uses roughly half spacing, since the dummy adds no gap of its own.
-			bool parentIsSplit = localRoot.InDegree > 0 && this.splitRoots != null && this.splitRoots.Contains(localRoot.YX3r.Source);
+			bool parentIsSplit = localRoot.InDegree > 0 && this.splitRoots != null && this.splitRoots.Contains(localRoot.FirstInEdge.Source);
 			Edge firstEdge = localRoot.FirstOutEdge;
 			if (firstEdge == null)
 			{
@@ -281,7 +281,7 @@ namespace W3
 		/// </summary>
 		private void AssignParentConnector(Node node, ParentConnectorDirection direction, D0e shape)
 		{
-			if (node.YX3r == null)
+			if (node.FirstInEdge == null)
 			{
 				return;
 			}
@@ -372,7 +372,7 @@ namespace W3
 			{
 				this.splitRoots = new HashSet<Node>();
 			}
-			else if (currentRoot.InDegree > 0 && this.splitRoots.Contains(currentRoot.YX3r.Source))
+			else if (currentRoot.InDegree > 0 && this.splitRoots.Contains(currentRoot.FirstInEdge.Source))
 			{
 				return null;
 			}
@@ -461,7 +461,7 @@ namespace W3
 			{
 				get
 				{
-					Node source = key.YX3r.Source;
+					Node source = key.FirstInEdge.Source;
 					NodeLayout layout = key.Layout;
 					NodeLayout layout2 = source.Layout;
 					PointD delta = new PointD(layout2.X - layout.X, layout2.Y - layout.Y);

@@ -190,7 +190,7 @@ namespace W3
             OrthogonalBoundedRoute.TwoShapeRoute nodeShape = e02(node, result);
             result.n0n();
             // A node with no incoming edge needs no route to a parent.
-            if (node.YX3r == null)
+            if (node.FirstInEdge == null)
             {
                 return;
             }

@@ -108,7 +108,7 @@ namespace zaldaNia.Analysis
                     // crossed in both directions.
                     if (!directedMode)
                     {
-                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
+                        for (Edge e = v.FirstInEdge; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -244,7 +244,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
+                    for (Edge e = s.FirstInEdge; e != null; e = e.NextLinked)
                     {
                         // Crawling Graph:: Neighbors  
                         Node source = e.Source;
@@ -306,7 +306,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {
-                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
+                        for (Edge e = v.FirstInEdge; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])
@@ -443,7 +443,7 @@ namespace zaldaNia.Analysis
 
                     if (!directedMode)
                     {
-                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
+                        for (Edge e = v.FirstInEdge; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -580,7 +580,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
+                    for (Edge e = s.FirstInEdge; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
@@ -659,7 +659,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {                        
-                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
+                        for (Edge e = v.FirstInEdge; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])
@@ -807,7 +807,7 @@ namespace zaldaNia.Analysis
 
                     if (!directedMode)
                     {
-                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
+                        for (Edge e = v.FirstInEdge; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             // Crawling Graph:: Neighbors
@@ -957,7 +957,7 @@ namespace zaldaNia.Analysis
                 }
                 if (!directedMode)
                 {
-                    for (Edge e = s.YX3r; e != null; e = e.NextLinked)
+                    for (Edge e = s.FirstInEdge; e != null; e = e.NextLinked)
                     {
                         Node source = e.Source;
                         nodeWeights[source] = getWeight(edgeWeight, e);
@@ -1033,7 +1033,7 @@ namespace zaldaNia.Analysis
                     }
                     if (!directedMode)
                     {
-                        for (Edge e = v.YX3r; e != null; e = e.NextLinked)
+                        for (Edge e = v.FirstInEdge; e != null; e = e.NextLinked)
                         {
                             Node src = e.Source;
                             if (!_visited[src])

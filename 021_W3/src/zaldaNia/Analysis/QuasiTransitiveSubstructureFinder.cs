@@ -235,7 +235,7 @@ namespace zaldaNia.Analysis
       {
         Node node = visitedQueue.Pop( );
         
-        Node oppositeNode = node.YX3r.Source;
+        Node oppositeNode = node.FirstInEdge.Source;
         int oppNodeIndex = oppositeNode.Index;
         if ( pathsVisitedRing[oppNodeIndex] == null )
         {
@@ -249,7 +249,7 @@ namespace zaldaNia.Analysis
         visitedDegree[oppNodeIndex]++;
         // check if there is only one edge left
         if ( visitedDegree[oppNodeIndex] == oppositeNode.Degree - 1 && oppositeNode.InDegree == 1 &&
-             !IsOuterEdge( oppositeNode.YX3r, weights ) )
+             !IsOuterEdge( oppositeNode.FirstInEdge, weights ) )
         {
           visitedQueue.AddLast( oppositeNode );
         }

@@ -928,7 +928,7 @@ namespace zaldaNia.Layout
 
 		private void ComputeIncomingEdgeEvents(Node n, Block block, EdgeEvent[][] edgeEvents)
 		{
-			for (Edge edge = n.YX3r; edge != null; edge = edge.NextLinked)
+			for (Edge edge = n.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				EdgeEvent[] events = edgeEvents[edge.Index];
 				EdgeEvent lastEvent = events[events.Length - 1];
@@ -1044,7 +1044,7 @@ namespace zaldaNia.Layout
 						double y = block.OffsetY +block.NodesBounds.Y+ block.NodesBounds.Y+ block.NodesBounds.Height - (l.Y + l.Height);
 						l.SetLocation(x, y);
 						//We changed the orientation of the node - reset the port locations
-						for (Edge e = node.YX3r; e != null; e = e.NextLinked)
+						for (Edge e = node.FirstInEdge; e != null; e = e.NextLinked)
 						{
 							PointD tpo = e.TargetPortOffset;
 							e.TargetPortOffset = new PointD(-tpo.X, -tpo.Y);

@@ -405,9 +405,9 @@ namespace zaldaNia.Layout
 					{
 						_structure.ChangeEdge(node.FirstOutEdge, node2, node.FirstOutEdge.Target, null);
 					}
-					while (node.YX3r != null)
+					while (node.FirstInEdge != null)
 					{
-						_structure.ChangeEdge(node.YX3r, node.YX3r.Source, node2, null);
+						_structure.ChangeEdge(node.FirstInEdge, node.FirstInEdge.Source, node2, null);
 					}
 				}
 			}

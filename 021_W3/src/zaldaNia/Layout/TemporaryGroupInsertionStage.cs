@@ -178,7 +178,7 @@ namespace zaldaNia.Layout {
                 return null;
             }
 
-            return node.YX3r.Source;
+            return node.FirstInEdge.Source;
         }
 
         private void BackupProperties([NotNull] LayoutGraph graph) 
@@ -253,7 +253,7 @@ namespace zaldaNia.Layout {
                 var tempGroupDesc = tempGroupDescriptorMap[node];
                 if (tempGroupDesc != null) 
                 {
-                    var edgeWithOriginalSource = nodeToOrig[node].YX3r;
+                    var edgeWithOriginalSource = nodeToOrig[node].FirstInEdge;
                     var originalSource = edgeWithOriginalSource.Source;
 
                     var currentTempGroup = tempGroupDesc;

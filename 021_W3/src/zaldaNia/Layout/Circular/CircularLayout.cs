@@ -960,7 +960,7 @@ namespace zaldaNia.Layout.Circular
                 {
                     // A perpendicular label follows the direction of the node's first edge. A node
                     // with no edges gets no direction and its labels stay at the center.
-                    Edge edge = node.InDegree > 0 ? node.YX3r : node.FirstOutEdge;
+                    Edge edge = node.InDegree > 0 ? node.FirstInEdge : node.FirstOutEdge;
                     if(edge != null)
                     {
                         orthogonalCenter = new Vector2D(node.Layout.Center,

@@ -48,7 +48,7 @@ namespace zaldaNia.Layout.Graph {
     public int OutDegree=>outEdgeCount;
 
     [CanBeNull] internal Edge? FirstOutEdge=>firstOutEdge;
-    [CanBeNull] internal Edge? YX3r=>firstInEdge;
+    [CanBeNull] internal Edge? FirstInEdge=>firstInEdge;
     [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
     [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;
     [CanBeNull] internal Node? GX3D=>firstInEdge?.Source;

@@ -295,7 +295,7 @@ namespace zaldaNia.Layout.Hierarchical
 
         private void CreateNeighborOrderings()
         {
-            this.inNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.PrimaryFlags, this.data.PrimaryValues, this.data.GroupInfo.GetSourceOrientationId, node => node.YX3r, node => node.YX3r.Source);
+            this.inNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.PrimaryFlags, this.data.PrimaryValues, this.data.GroupInfo.GetSourceOrientationId, node => node.FirstInEdge, node => node.FirstInEdge.Source);
             this.outNeighborOrdering = new NeighborOrdering(this.data.LayerIndices, this.data.SequenceIndices, this.data.SecondaryFlags, this.data.SecondaryValues, this.data.GroupInfo.GetTargetOrientationId, node => node.FirstOutEdge, node => node.FirstOutEdge.Target);
         }
 
@@ -1133,7 +1133,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             else
             {
-                for (GraphEdge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (GraphEdge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     int source = edge.Source.Index;
                     if (this.data.LayerIndices[source] < 0)
@@ -1248,7 +1248,7 @@ namespace zaldaNia.Layout.Hierarchical
             }
             else
             {
-                for (GraphEdge edge = member.YX3r; edge != null; edge = edge.NextLinked)
+                for (GraphEdge edge = member.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     sum += this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
@@ -1375,7 +1375,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return 0d;
             }
-            return this.crossingCounter.y7cH(node.YX3r.Index);
+            return this.crossingCounter.y7cH(node.FirstInEdge.Index);
         }
 
         private double OutCrossingWeight(GraphNode node)
@@ -1497,7 +1497,7 @@ namespace zaldaNia.Layout.Hierarchical
             // a predecessor in a layer, and an in-edge cost at least as large as its out-edge
             // cost.
             return node.InDegree == 1 && node.OutDegree <= 1
-                && this.data.LayerIndices[node.YX3r.Source.Index] >= 0 && this.InCrossingWeight(node) >= this.OutCrossingWeight(node);
+                && this.data.LayerIndices[node.FirstInEdge.Source.Index] >= 0 && this.InCrossingWeight(node) >= this.OutCrossingWeight(node);
         }
 
         private bool FollowsSuccessor(GraphNode node)

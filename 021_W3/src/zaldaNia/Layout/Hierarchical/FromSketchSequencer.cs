@@ -364,7 +364,7 @@ namespace zaldaNia.Layout.Hierarchical
                     Node target = edge.Target;
                     if (n1 != null && n1.InDegree != 0)
                     {
-                        Node n1Pred = n1.YX3r.Source;
+                        Node n1Pred = n1.FirstInEdge.Source;
                         if (n1Pred != source && n1Pred != target
                             && !unassignedDummies.JYr(n1Pred))
                         {
@@ -377,7 +377,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     if (n3 != null && n3.InDegree != 0)
                     {
-                        Node n3Pred = n3.YX3r.Source;
+                        Node n3Pred = n3.FirstInEdge.Source;
                         if (n3Pred != source && n3Pred != target
                             && !unassignedDummies.JYr(n3Pred))
                         {
@@ -390,7 +390,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     if (n2 != null && n2.InDegree != 0)
                     {
-                        Node n2Pred = n2.YX3r.Source;
+                        Node n2Pred = n2.FirstInEdge.Source;
 
                         if (n2Pred != source && n2Pred != target
                             && !unassignedDummies.JYr(n2Pred))
@@ -465,14 +465,14 @@ namespace zaldaNia.Layout.Hierarchical
                 // assign closest x value and remove segment
                 currentSegments.RemoveCell(closestSegment);
                 node.Layout.SetCenter(bestX, layerY);
-                PropagateX(graph, unassignedDummies, node, node.YX3r, bestX);
+                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, bestX);
             }
 
             private void AssignToSegment(Node node, W3.FYu<Node> unassignedDummies, Segment segment)
             {
                 double xPos = segment.ComputeX(upperBound, lowerBound, layerY);
                 node.Layout.SetCenter(xPos, layerY);
-                PropagateX(graph, unassignedDummies, node, node.YX3r, xPos);
+                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, xPos);
             }
 
 
@@ -1311,7 +1311,7 @@ namespace zaldaNia.Layout.Hierarchical
                                     if (e == null)
                                     {
                                         // nasty case we don't have the original edge, so search for it...
-                                        Edge current = bendAssociatedEdge.Source.YX3r;
+                                        Edge current = bendAssociatedEdge.Source.FirstInEdge;
                                         e = layoutContext.GetEdgeContext(current).AssociatedEdge;
                                         HierarchicalLayoutEdgeContext ctx = layoutContext.GetEdgeContext(e);
                                         // search for the entry edge with the same source and target group node first
@@ -1396,8 +1396,8 @@ namespace zaldaNia.Layout.Hierarchical
                                     // until it reaches s and uses that edge's port as the fixed
                                     // upper end. If s is never reached and the source is a group
                                     // proxy, the proxy centre is used instead.
-                                    Edge portLoc = node.YX3r;
-                                    for (; portLoc != null && portLoc.Source != s; portLoc = portLoc.Source.YX3r)
+                                    Edge portLoc = node.FirstInEdge;
+                                    for (; portLoc != null && portLoc.Source != s; portLoc = portLoc.Source.FirstInEdge)
                                     {
                                     }
                                     if (portLoc != null)
@@ -1541,14 +1541,14 @@ namespace zaldaNia.Layout.Hierarchical
                             }
                         }
 
-                        if (node.YX3r != null && unassignedDummies.IYi() > 0 && edgeOrderInfo != null
+                        if (node.FirstInEdge != null && unassignedDummies.IYi() > 0 && edgeOrderInfo != null
                             && edgeOrderInfo.E7Ht(fromGroupedEdge))
                         {
-                            Node prec = node.YX3r.Source;
+                            Node prec = node.FirstInEdge.Source;
                             if (unassignedDummies.JYr(prec))
                             {
                                 PointD anchor = node == fromGroupedEdge.Source ? SourcePoint(fromGroupedEdge) : TargetPoint(fromGroupedEdge);
-                                PropagateX(graph, unassignedDummies, node, node.YX3r, anchor.X);
+                                PropagateX(graph, unassignedDummies, node, node.FirstInEdge, anchor.X);
                             }
                         }
                     }
@@ -1640,7 +1640,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    dest = node.InDegree > 0 ? node.YX3r.Source : node;
+                    dest = node.InDegree > 0 ? node.FirstInEdge.Source : node;
                 }
                 path[h] = new PathFollower(node, dest, dest.Layout.CenterX);
                 h++;
@@ -1684,7 +1684,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         if (ps.Current.InDegree > 0)
                         {
-                            ps.Current = ps.Current.YX3r.Source;
+                            ps.Current = ps.Current.FirstInEdge.Source;
                             ps.X = ps.Current.Layout.CenterX;
                             changed = true;
                         }
@@ -2063,9 +2063,9 @@ namespace zaldaNia.Layout.Hierarchical
             else
             { // must assign every node to something, otherwise they get assigned all by the same layer value...
                 // copy the position from the predecessor
-                if (node.YX3r != null && !unassignedDummies.JYr(node.YX3r.Source))
+                if (node.FirstInEdge != null && !unassignedDummies.JYr(node.FirstInEdge.Source))
                 {
-                    double px = node.YX3r.Source.Layout.CenterX;
+                    double px = node.FirstInEdge.Source.Layout.CenterX;
                     node.Layout.SetCenter(px, layerY);
                 }
                 else
@@ -2097,7 +2097,7 @@ namespace zaldaNia.Layout.Hierarchical
                             curX = (SourcePoint(edge).X + TargetPoint(edge).X)*0.5;
                         }
                         node.Layout.SetCenter(curX, layerY);
-                        PropagateX(graph, unassignedDummies, node, node.YX3r, curX);
+                        PropagateX(graph, unassignedDummies, node, node.FirstInEdge, curX);
                     }
                 }
             }
@@ -2130,7 +2130,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    Node predecessor = first.YX3r.Source;
+                    Node predecessor = first.FirstInEdge.Source;
 
                     if (!unassignedDummies.JYr(predecessor))
                     {
@@ -2143,10 +2143,10 @@ namespace zaldaNia.Layout.Hierarchical
                         // is undefined unless we set the points explicitly
                         double firstX = InterpolatePathX(path, upper, lower, upper);
                         first.Layout.SetCenter(firstX, layerY);
-                        PropagateX(graph, unassignedDummies, first, first.YX3r, firstX);
+                        PropagateX(graph, unassignedDummies, first, first.FirstInEdge, firstX);
                     }
 
-                    Node target = last.YX3r.Source;
+                    Node target = last.FirstInEdge.Source;
                     if (!unassignedDummies.JYr(target))
                     {
                         double px = target.Layout.CenterX;
@@ -2156,10 +2156,10 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         double lastX = InterpolatePathX(path, upper, lower, lower);
                         last.Layout.SetCenter(lastX, layerY);
-                        PropagateX(graph, unassignedDummies, last, last.YX3r, lastX);
+                        PropagateX(graph, unassignedDummies, last, last.FirstInEdge, lastX);
                     }
 
-                    Node source = middle.YX3r.Source;
+                    Node source = middle.FirstInEdge.Source;
                     if (!unassignedDummies.JYr(source))
                     {
                         double px = source.Layout.CenterX;
@@ -2169,7 +2169,7 @@ namespace zaldaNia.Layout.Hierarchical
                     {
                         double middleX = InterpolatePathX(path, upper, lower, layerY);
                         middle.Layout.SetCenter(middleX, layerY);
-                        PropagateX(graph, unassignedDummies, middle, middle.YX3r, middleX);
+                        PropagateX(graph, unassignedDummies, middle, middle.FirstInEdge, middleX);
                     }
                 }
             }
@@ -2229,8 +2229,8 @@ namespace zaldaNia.Layout.Hierarchical
                     // is not placed yet.
                     Node n1 = last ?? first;
                     Node n2 = middle ?? first;
-                    Edge s1 = n1.YX3r;
-                    Edge s2 = n2.YX3r;
+                    Edge s1 = n1.FirstInEdge;
+                    Edge s2 = n2.FirstInEdge;
                     if (s1 != null && s2 != null
                         && !unassignedDummies.JYr(s1.Source) && !unassignedDummies.JYr(s2.Source)
                     )
@@ -2268,17 +2268,17 @@ namespace zaldaNia.Layout.Hierarchical
                             if (middle != null)
                             {
                                 middle.Layout.SetCenter(averageX, y);
-                                PropagateX(graph, unassignedDummies, middle, middle.YX3r, averageX);
+                                PropagateX(graph, unassignedDummies, middle, middle.FirstInEdge, averageX);
                             }
                             if (first != null)
                             {
                                 first.Layout.SetCenter(x0, y);
-                                PropagateX(graph, unassignedDummies, first, first.YX3r, x0);
+                                PropagateX(graph, unassignedDummies, first, first.FirstInEdge, x0);
                             }
                             if (last != null)
                             {
                                 last.Layout.SetCenter(x1, y);
-                                PropagateX(graph, unassignedDummies, last, last.YX3r, x1);
+                                PropagateX(graph, unassignedDummies, last, last.FirstInEdge, x1);
                             }
                         }
 
@@ -2296,7 +2296,7 @@ namespace zaldaNia.Layout.Hierarchical
         internal static void PropagateX(LayoutGraph graph, W3.FYu<Node> unassignedDummies, Node node, Edge edge, double newX)
         {
             {
-                if (node.YX3r == null)
+                if (node.FirstInEdge == null)
                 {
                     return;
                 }
@@ -2304,10 +2304,10 @@ namespace zaldaNia.Layout.Hierarchical
                 // node lines up vertically under it. Nodes are not taken out of unassignedDummies
                 // here, so a later call can move them again.
                 for (Node s = edge.Source;
-                     unassignedDummies.JYr(s); s = s.YX3r.Source)
+                     unassignedDummies.JYr(s); s = s.FirstInEdge.Source)
                 {
                     s.Layout.SetCenter(newX, s.Layout.CenterY);
-                    if (s.YX3r == null)
+                    if (s.FirstInEdge == null)
                     {
                         break;
                     }

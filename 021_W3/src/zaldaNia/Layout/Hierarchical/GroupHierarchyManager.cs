@@ -201,7 +201,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                // Only a bend whose in-edge comes straight from the associated edge's source
 	                // starts a walk. That bend is the first of its chain, so each chain is
 	                // processed exactly once, starting at its head.
-	                if (!visited[node2] && node2.YX3r.Source == edge.Source) 
+	                if (!visited[node2] && node2.FirstInEdge.Source == edge.Source) 
 	                {
 	                    visited[node2] = true;
 	                    // The walk follows the single out-edge through consecutive bends and stops
@@ -567,7 +567,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            HierarchicalLayoutNodeContext centerNodeContext = context.GetNodeContext(centerNode);
 	            if (centerNodeContext.Type == HierarchicalLayoutNodeType.SameLayerCenterNode) 
 	            {
-	                Node sourceProxy = centerNode.YX3r.Source;
+	                Node sourceProxy = centerNode.FirstInEdge.Source;
 	                HierarchicalLayoutNodeContext sourceProxyContext = context.GetNodeContext(sourceProxy);
 	                Node targetProxy = centerNode.FirstOutEdge.Target;
 	                HierarchicalLayoutNodeContext targetProxyContext = context.GetNodeContext(targetProxy);
@@ -670,7 +670,7 @@ namespace zaldaNia.Layout.Hierarchical
 
 	        if (source) 
 	        {
-	            HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(node.YX3r.Source);
+	            HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(node.FirstInEdge.Source);
 	            // A connector fed directly by a group-edge proxy goes to the parent of that
 	            // proxy's group. This puts it just outside the group the proxy belongs to.
 	            if (sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup) 

@@ -2426,7 +2426,7 @@ namespace zaldaNia.Layout.Hierarchical
         var descendants = CollectDescendants(groupingSupport, groupNode);
         descendants.Add(groupNode);
         var edges = new YList<Edge>();
-        for (var inEdge = groupNode.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+        for (var inEdge = groupNode.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
         {
           if (descendants.Contains(inEdge.Source))
           {
@@ -2886,7 +2886,7 @@ namespace zaldaNia.Layout.Hierarchical
         }
 
         bool result = false;
-        for (var inEdge = node.YX3r; inEdge != null; inEdge = inEdge.NextLinked)
+        for (var inEdge = node.FirstInEdge; inEdge != null; inEdge = inEdge.NextLinked)
         {
           bool edgeIncremental = incremental[inEdge.Source];
           if (!edgeIncremental)

@@ -673,7 +673,7 @@ namespace zaldaNia.Layout.Hierarchical
 				}
 				else
 				{
-					Edge edge4 = node.YX3r;
+					Edge edge4 = node.FirstInEdge;
 					Edge edge5 = node.AX3t;
 					HierarchicalLayoutEdgeContext edgeContext4 = layoutContext.GetEdgeContext(edge4);
 					HierarchicalLayoutEdgeContext edgeContext5 = layoutContext.GetEdgeContext(edge5);

@@ -404,12 +404,12 @@ namespace zaldaNia.Layout.Hierarchical
     private void ClearColumnIfPredecessorHasNone([CanBeNull] Node node)
     {
 
-      if (node.InDegree == 0 || context.GetNodeContext(node.YX3r.Source) == null || this.context.GetNodeContext(node) == null)
+      if (node.InDegree == 0 || context.GetNodeContext(node.FirstInEdge.Source) == null || this.context.GetNodeContext(node) == null)
       {
         return;
       }
 
-      if (context.GetNodeContext(node.YX3r.Source).Column == null)
+      if (context.GetNodeContext(node.FirstInEdge.Source).Column == null)
       {
         context.GetNodeContext(node).Column = null;
       }
@@ -598,7 +598,7 @@ namespace zaldaNia.Layout.Hierarchical
       }
       else
       {
-        var inEdge = proxyNode.YX3r;
+        var inEdge = proxyNode.FirstInEdge;
         this.layoutGraph.ChangeEdge(target = inEdge, inEdge.Source, ctx.AssociatedNode);
         target.TargetPortOffset = targetPortOffsets[target];
         var edge = target;
@@ -946,7 +946,7 @@ namespace zaldaNia.Layout.Hierarchical
       {
         var proxy = edge.Source;
         var target = edge.Target;
-        var originalEdge = proxy.YX3r;
+        var originalEdge = proxy.FirstInEdge;
         var portLocation = edge.SourcePortLocation;
         originalEdge.AddBend(portLocation.X, portLocation.Y);
         originalEdge.TargetPortOffset = edge.TargetPortOffset;
@@ -1081,7 +1081,7 @@ namespace zaldaNia.Layout.Hierarchical
       if (edge.Source.Graph == null)
       {
         this.layoutGraph.Reinsert(edge.Source);
-        edge.Source.Layout.SetCenter(node.YX3r.Source.Layout.Center.X,node.YX3r.Source.Layout.Center.Y);
+        edge.Source.Layout.SetCenter(node.FirstInEdge.Source.Layout.Center.X,node.FirstInEdge.Source.Layout.Center.Y);
       }
       if (edge.Target.Graph == null)
       {
@@ -1091,7 +1091,7 @@ namespace zaldaNia.Layout.Hierarchical
       this.layoutGraph.Reinsert(edge);
       edge.ClearBends();
 
-      var yx = node.YX3r;
+      var yx = node.FirstInEdge;
       edge.SourcePortOffset = yx.SourcePortOffset;
       foreach (var b in yx.Bends)
       {

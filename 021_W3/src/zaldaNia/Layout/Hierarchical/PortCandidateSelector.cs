@@ -728,7 +728,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    Edge sameLayerDownEdge = helperNode.YX3r;
+                    Edge sameLayerDownEdge = helperNode.FirstInEdge;
                     Edge sameLayerUpEdge = helperNode.AX3t;
                     HierarchicalLayoutEdgeContext sameLayerDownEdgeContext
                         = layoutContext
@@ -1417,7 +1417,7 @@ namespace zaldaNia.Layout.Hierarchical
         private static Edge[] GetInEdges(Node origin)
         {
             Edge[] inEdges = new Edge[origin.InDegree];
-            Edge inEdge = origin.YX3r;
+            Edge inEdge = origin.FirstInEdge;
             int index = 0;
             while (index < inEdges.Length)
             {

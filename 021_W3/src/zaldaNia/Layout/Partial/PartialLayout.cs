@@ -1923,7 +1923,7 @@ namespace zaldaNia.Layout.Partial
                     }
                 }
 
-                for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+                for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     var source = edge.Source;
                     if (nodesToLayoutSet.Contains(source) && W3.CollectionUtil.AddIfAbsent(visited, source))

@@ -638,7 +638,7 @@ namespace zaldaNia.Layout.Router
 
     private void ResetNodeLabelViolationsOfNode(Node node)
     {
-      for (Edge edge = node.YX3r; edge != null; edge = edge.NextLinked)
+      for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
       {
         PathSearchEntry entry = LineGraph.GetEntry(edge);
         // Only entries that carry a crossing cost are zeroed and recorded. Cleanup restores them
@@ -668,7 +668,7 @@ namespace zaldaNia.Layout.Router
     private void AddGroupNodePCInfoForNode(Node node, double violation)
     {
       // Both the current cost and the restore value are set. Resets for a path can then be undone.
-      for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+      for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
       {
         PathSearchEntry entry2 = LineGraph.GetEntry(edge2);
         entry2.MaximumCrossingCost = violation;
@@ -788,7 +788,7 @@ namespace zaldaNia.Layout.Router
 
     private void AddIndividualEdgePCInfoForAdjacencyCells(Node node)
     {
-      for (Edge edge2 = node.YX3r; edge2 != null; edge2 = edge2.NextLinked)
+      for (Edge edge2 = node.FirstInEdge; edge2 != null; edge2 = edge2.NextLinked)
       {
         PathSearchEntry e = LineGraph.GetEntry(edge2);
         // Only entries that carry a node distance cost are zeroed and recorded. Cleanup restores

@@ -543,7 +543,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     // A non-root node is reached through a single incoming tree edge, and its
                     // source is the parent whose offset is inherited.
-                    Node pre = nd.YX3r.Source;
+                    Node pre = nd.FirstInEdge.Source;
                     W3.SeriesParallelShape parentInfo = context.CreateDefaultSubtreeShape(pre);
                     dx = parentInfo.dWX6();
                     dy = parentInfo.qWX4();
@@ -695,7 +695,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 if (helper != null)
                 {
                     Edge edge = helper.a5M2();
-                    Edge edge2 = node.YX3r;
+                    Edge edge2 = node.FirstInEdge;
                     edge.SourcePortOffset = edge2.SourcePortOffset;
 
                     PointD pointD = edge2.SourcePortOffset;
@@ -819,7 +819,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 // decremented.
                 if (current != root)
                 {
-                    Node parent = current.YX3r.Source;
+                    Node parent = current.FirstInEdge.Source;
                     remainingOutDegrees[parent.Index]--;
                     if (remainingOutDegrees[parent.Index] == 0)
                     {
@@ -1066,7 +1066,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 HashSet<Node> set = new HashSet<Node>();
                 foreach (Node node in W3.TreeAlgorithms.GetLeaves(graph, true))
                 {
-                    Node source = node.YX3r.Source;
+                    Node source = node.FirstInEdge.Source;
                     W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
                     if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.YWdM)
                     {

@@ -41,7 +41,7 @@ namespace zaldaNia.Layout.SeriesParallel
 				// The first edge seen for a group id becomes its representative and gets a port.
 				// Later edges with that id are marked as grouped and skipped, and they copy the
 				// representative's offset at the end.
-				for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
+				for (edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					object groupId = ((targetGroupIds != null) ? targetGroupIds[edge] : null);
 					if (groupId != null)
@@ -188,7 +188,7 @@ namespace zaldaNia.Layout.SeriesParallel
 			{
 				int index = 0;
 				Edge edge;
-				for (edge = node.YX3r; edge != null; edge = edge.NextLinked)
+				for (edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
 					// In the simple path the count is the full in-degree (or out-degree), so index
 					// / count spreads every edge evenly across the side.

@@ -281,7 +281,7 @@ namespace zaldaNia.Layout.Tree {
 
       // append target points to root
       if (localRoot.InDegree > 0) {
-        PointD tp = localRoot.YX3r.TargetPortLocation;
+        PointD tp = localRoot.FirstInEdge.TargetPortLocation;
         rootShape.AddTargetPoint(tp.X, tp.Y);
         rootShape.UpdateConnectorShape();
       }

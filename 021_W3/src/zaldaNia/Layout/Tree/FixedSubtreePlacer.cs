@@ -92,7 +92,7 @@ namespace W3
 
     void AdjustParentConnector(Graph.Node node, Tree.ParentConnectorDirection direction, D0e shape) {
       // The root has no incoming edge and therefore no parent connector to route.
-      if (node.YX3r == null)
+      if (node.FirstInEdge == null)
       {
         return;
       }

@@ -265,7 +265,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node child = bus[childIndex];
                     // Each child's connector uses only its first incoming edge.
-                    Edge childEdge = child.YX3r;
+                    Edge childEdge = child.FirstInEdge;
                     RotatedSubtreeShape childSubtree = GetSubtreeShape(child);
 
                     ConnectorPath.ChildConnector connector = CreateConnector(childEdge, childSubtree);
@@ -476,7 +476,7 @@ namespace zaldaNia.Layout.Tree
         private void PlaceConnector(Node localRoot, ParentConnectorDirection parentLocation, RotatedSubtreeShape shape)
         {
             // A root with no incoming edge has no parent connector to route.
-            if (localRoot.YX3r == null)
+            if (localRoot.FirstInEdge == null)
             {
                 return;
             }

@@ -125,7 +125,7 @@ namespace zaldaNia.Layout.Tree
 
     private void AddToParentGroups( Node node, object group, LinkedHashMap<Node, HashSet<object>> childGroups ){
       // The first in-edge is taken as the parent edge, which assumes a tree.
-      Node parent = node.InDegree > 0 ? node.YX3r.Source : null;
+      Node parent = node.InDegree > 0 ? node.FirstInEdge.Source : null;
       if( parent != null ){
         if( !childGroups.ContainsKey( parent ) ){
           childGroups[parent] = new HashSet<object>();

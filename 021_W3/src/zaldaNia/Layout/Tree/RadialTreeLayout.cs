@@ -641,7 +641,7 @@ namespace zaldaNia.Layout.Tree
 				areas[node] = areas[node] + area;
 				if (node.InDegree > 0)
 				{
-					zaldaNia.Layout.Graph.Node source = node.YX3r.Source;
+					zaldaNia.Layout.Graph.Node source = node.FirstInEdge.Source;
 					areas[source] = areas[source] + areas[node];
 				}
 			}
@@ -855,7 +855,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			else
 			{
-				parentCenter = new zaldaNia.Geometry.PointD?(node.YX3r.Source.Layout.Center);
+				parentCenter = new zaldaNia.Geometry.PointD?(node.FirstInEdge.Source.Layout.Center);
 			}
 			// With no parent, the reference angle is pi, which makes the sketch order start from
 			// the negative x direction.
@@ -1533,7 +1533,7 @@ namespace zaldaNia.Layout.Tree
 			double width = labelInfo.GetWidth();
 			bool horizontal = labelInfo.IsHorizontal();
 			zaldaNia.Geometry.PointD center = node.Layout.Center;
-			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+			zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
 			if (inEdge != null && !horizontal)
 			{
 				toParent = new W3.MutableVector2D(node.Layout.Center, inEdge.Source.Layout.Center);
@@ -1576,7 +1576,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void AddEdgeLabelHull([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node, double radius, zaldaNia.Utils.YList<zaldaNia.Geometry.PointD> hull)
 		{
-			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+			zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
 			if (inEdge == null)
 			{
 				return;
@@ -1768,7 +1768,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				return;
 			}
-			zaldaNia.Layout.Graph.Edge inEdge = node.YX3r;
+			zaldaNia.Layout.Graph.Edge inEdge = node.FirstInEdge;
 			zaldaNia.Layout.Graph.EdgeLabel[] labels = zaldaNia.Utils.LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.EdgeLabel>(inEdge.Labels);
 			if (labels.Length == 0)
 			{

@@ -45,7 +45,7 @@ namespace zaldaNia.Layout.Tree
     public Edge EdgeToParent( Node node )
     {
       // In a tree a node has at most one in-edge, so the first one is the parent edge.
-      return node.YX3r;
+      return node.FirstInEdge;
     }
 
     /// <summary>

@@ -1018,9 +1018,9 @@ namespace zaldaNia.Layout.Tree
 
             // Only a node that has a parent gets parent connector points. A leaf still reaches
             // this step, because the branch above is skipped when the out-degree is zero.
-            if (localRoot.YX3r != null)
+            if (localRoot.FirstInEdge != null)
             {
-                WriteParentEdgeLayout(localRoot, nodeLayout, resultSubtreeShape, localRoot.YX3r, parentConnectorDirection);
+                WriteParentEdgeLayout(localRoot, nodeLayout, resultSubtreeShape, localRoot.FirstInEdge, parentConnectorDirection);
             }
             return resultSubtreeShape;
         }
@@ -1058,7 +1058,7 @@ namespace zaldaNia.Layout.Tree
                     foreach (Node node in subtreeShape.GetRoot().nX3k)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
-                        double localPortX = node.YX3r.SourcePortLocation.X;
+                        double localPortX = node.FirstInEdge.SourcePortLocation.X;
                         double offsetX = childSubtreeShape.ConnectorX - localPortX;
                         if (Math.Abs(offsetX) < maxDeviation)
                         {
@@ -1084,7 +1084,7 @@ namespace zaldaNia.Layout.Tree
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
                         Node target = children[middleIndex];
                         TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                        double localPortX = target.YX3r.SourcePortLocation.X;
+                        double localPortX = target.FirstInEdge.SourcePortLocation.X;
                         subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                         return;
                     }
@@ -1095,9 +1095,9 @@ namespace zaldaNia.Layout.Tree
                         Node target2 = children[middleIndex + 1];
                         TreeLayout.SubtreeShape childlayout1 = GetSubtreeShape(target1);
                         TreeLayout.SubtreeShape childlayout2 = GetSubtreeShape(target2);
-                        double localPortX1 = target1.YX3r.SourcePortLocation.X;
+                        double localPortX1 = target1.FirstInEdge.SourcePortLocation.X;
                         double offsetX1 = childlayout1.ConnectorX - localPortX1;
-                        double localPortX2 = target2.YX3r.SourcePortLocation.X;
+                        double localPortX2 = target2.FirstInEdge.SourcePortLocation.X;
                         double offsetX2 = childlayout2.ConnectorX - localPortX2;
                         // With an even count, the shift is the smaller of the two middle
                         // differences. Ties go to the second child.
@@ -1112,7 +1112,7 @@ namespace zaldaNia.Layout.Tree
                     // child's incoming edge port as the reference.
                     Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortX = target.YX3r.SourcePortLocation.X;
+                    double localPortX = target.FirstInEdge.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                     return;
                 }
@@ -1120,7 +1120,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node target = subtreeShape.GetRoot().lX39.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortX = target.YX3r.SourcePortLocation.X;
+                    double localPortX = target.FirstInEdge.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
                     return;
                 }
@@ -1134,7 +1134,7 @@ namespace zaldaNia.Layout.Tree
                     foreach (Node node in subtreeShape.GetRoot().nX3k)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
-                        double localPortY = node.YX3r.SourcePortLocation.Y;
+                        double localPortY = node.FirstInEdge.SourcePortLocation.Y;
                         double offsetY = childSubtreeShape.ConnectorY - localPortY;
                         if (Math.Abs(offsetY) < maxDeviation)
                         {
@@ -1157,7 +1157,7 @@ namespace zaldaNia.Layout.Tree
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
                         Node target = children[middleIndex];
                         TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                        double localPortY = target.YX3r.SourcePortLocation.Y;
+                        double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                         subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                         return;
                     }
@@ -1168,9 +1168,9 @@ namespace zaldaNia.Layout.Tree
                         Node target2 = children[middleIndex + 1];
                         TreeLayout.SubtreeShape childlayout1 = GetSubtreeShape(target1);
                         TreeLayout.SubtreeShape childlayout2 = GetSubtreeShape(target2);
-                        double localPortY1 = target1.YX3r.SourcePortLocation.Y;
+                        double localPortY1 = target1.FirstInEdge.SourcePortLocation.Y;
                         double offsetY1 = childlayout1.ConnectorY - localPortY1;
-                        double localPortY2 = target2.YX3r.SourcePortLocation.Y;
+                        double localPortY2 = target2.FirstInEdge.SourcePortLocation.Y;
                         double offsetY2 = childlayout2.ConnectorY - localPortY2;
                         double verticalOffset = Math.Abs(offsetY1) < Math.Abs(offsetY2) ? offsetY1 : offsetY2;
                         subtreeShape.Move(0, verticalOffset);
@@ -1181,7 +1181,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node target = subtreeShape.GetRoot().FirstOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortY = target.YX3r.SourcePortLocation.Y;
+                    double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                     return;
                 }
@@ -1189,7 +1189,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     Node target = subtreeShape.GetRoot().lX39.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
-                    double localPortY = target.YX3r.SourcePortLocation.Y;
+                    double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
                     return;
                 }

@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Tree
       double horizontalMargin, double verticalMargin, [CanBeNull] ILabelBoundsCollector labelBounds,
       [CanBeNull] IMapper<Edge, LabelProxy[]> edgeLabelProxies, [CanBeNull] IMapper<Edge, bool> reversedEdges)
     {
-      Edge inEdge = node.YX3r;
+      Edge inEdge = node.FirstInEdge;
       LabelProxy[] proxies = inEdge == null ? null : edgeLabelProxies?[inEdge];
       if (proxies == null || proxies.Length == 0)
       {

@@ -964,16 +964,16 @@ namespace zaldaNia.Layout.Tree
 			var node2 = n2;
 			while (orderer[node] < orderer[node2])
 			{
-			    node2 = node2.YX3r.Source;
+			    node2 = node2.FirstInEdge.Source;
 			}
 			while (orderer[node] > orderer[node2])
 			{
-			    node = node.YX3r.Source;
+			    node = node.FirstInEdge.Source;
 			}
 			while (node != node2)
 			{
-			    node = node.YX3r.Source;
-				node2 = node2.YX3r.Source;
+			    node = node.FirstInEdge.Source;
+				node2 = node2.FirstInEdge.Source;
 			}
 			return node;
 		}
@@ -1052,7 +1052,7 @@ namespace zaldaNia.Layout.Tree
 				var cur = allNodes[i];
 				if (cur != root)
 				{
-					var par = cur.YX3r.Source;
+					var par = cur.FirstInEdge.Source;
 					var s = GetSubtreeShape(par);
 					dx = s.DX;
 					dy = s.DY;
@@ -1586,7 +1586,7 @@ namespace zaldaNia.Layout.Tree
 				leafs.RemoveAt(leafs.Count - 1);
 				if (leaf != root)
 				{
-					var parent = leaf.YX3r.Source;
+					var parent = leaf.FirstInEdge.Source;
 					if (--outDeg[parent.Index] == 0)
 					{
 						leafs.Add(parent);
@@ -2107,7 +2107,7 @@ namespace zaldaNia.Layout.Tree
 				// the size. A port offset of (5,0) on a 40x20 node gives (25,10).
 				if (rootNode.InDegree > 0)
 				{
-					PointD portOffset = rootNode.YX3r.TargetPortOffset;
+					PointD portOffset = rootNode.FirstInEdge.TargetPortOffset;
 					m_connectorX = portOffset.X + width * 0.5;
 					m_connectorY = portOffset.Y + height * 0.5;
 				}

@@ -87,11 +87,11 @@ namespace zaldaNia.Layout.Tree
       nodeInfos = zaldaNia.Utils.Mappers.CreateMapper<Node, Info>();
 
       //first assign the parent edge target port.
-      if (node.YX3r != null)
+      if (node.FirstInEdge != null)
       {
         // The parent edge target port is set before the child source ports, which only read the
         // node's own layout.
-        AssignParentEdgeTargetPort(graph, node, node.YX3r);
+        AssignParentEdgeTargetPort(graph, node, node.FirstInEdge);
       }
 
       //second assign the child edge source ports.

@@ -598,7 +598,7 @@ namespace zaldaNia.Layout.Tree
 			child.Layout.SetSize(childWidth, childHeight);
 			// Positions are stored relative to the parent, the source of the single in-edge,
 			// because the parent may still be moved by a later pass.
-			PointD delta = child.YX3r.Source.Layout.TopLeft;
+			PointD delta = child.FirstInEdge.Source.Layout.TopLeft;
 			locationMapper[child] = new PointD(childAbsoluteX - delta.X, childAbsoluteY - delta.Y);
 		}
 

@@ -195,7 +195,7 @@ internal sealed class PortAlignmentCoordinator
       }
     }
 
-    for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+    for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
     {
       if (GetUnmodifiedSpecifiedTargetAlignmentCandidate(edge, context) != null)
       {
@@ -211,7 +211,7 @@ internal sealed class PortAlignmentCoordinator
   /// </summary>
   internal bool HasTopDirectedEdgeAtNode([NotNull] Node node)
   {
-    for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+    for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
     {
       if (IsTargetDirectedTop(edge))
       {
@@ -442,7 +442,7 @@ internal sealed class PortAlignmentCoordinator
     {
       // A fresh union-find per node, so ids are merged only among the ports of one node.
       var groupedEdges = new PortAlignmentCoordinator.Membership();
-      for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+      for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
       {
         var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
         if (edgeContext.TargetPortGroup != null && edgeContext.TargetPortAlignment != null)
@@ -477,7 +477,7 @@ internal sealed class PortAlignmentCoordinator
       // Post process those edges which are grouped and apply the new alignment.
       // Only adjust edges which really need a change, i.e. node and alignment id do not match the new id.
 
-      for (var edge = node.YX3r; edge != null; edge = edge.NextLinked)
+      for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
       {
         var edgeContext = layoutContext.GetEdgeContextNotNull(edge);
         if (edgeContext.TargetPortGroup != null)

@@ -86,7 +86,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
         if (SetHelper.AddIfAbsent(visited, node) && node.InDegree > 1)
         {
           // the first parent is the representative
-          Node rep = node.YX3r.Source;
+          Node rep = node.FirstInEdge.Source;
           foreach (Node parent in node.Parents)
           {
             if (!ReferenceEquals(parent, rep))
@@ -493,7 +493,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
       Node multiParentRep = localRoot.GetRootNode();
       // The first parent is mapped through GetRepOrThis. When it is the virtual root, this yields
       // the virtual root's first child instead.
-      Node representative = GetRepOrThis(multiParentRep.YX3r.Source, false);
+      Node representative = GetRepOrThis(multiParentRep.FirstInEdge.Source, false);
       // A bus is drawn only for a plain child whose representative parent heads a multi-parent
       // group, never for a member of that group.
       if (multiParentRep.InDegree > 0 && IsMultiParentNode(representative) && !IsMultiParentNode(multiParentRep))
@@ -540,7 +540,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
       }
       else if (node.InDegree < 2)
       {
-        return node.YX3r;
+        return node.FirstInEdge;
       }
       else
       {
@@ -554,7 +554,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
           }
         }
 
-        return node.YX3r;
+        return node.FirstInEdge;
       }
     }
 
@@ -568,7 +568,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
     /// <returns></returns>
     public bool HasMultiParentRep(Node node)
     {
-      return node.InDegree > 0 && multiParentReps.Contains(GetRepOrThis(node.YX3r.Source, false));
+      return node.InDegree > 0 && multiParentReps.Contains(GetRepOrThis(node.FirstInEdge.Source, false));
     }
 
     /// <summary>
@@ -598,7 +598,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
         {
           // Before placement the walk goes upward, to the first in-edge's source, guarded by
           // OutDegree.
-          result = node.OutDegree > 0 ? node.YX3r.Source : node;
+          result = node.OutDegree > 0 ? node.FirstInEdge.Source : node;
         }
       }
 
@@ -611,7 +611,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
       // member of a multi-parent group.
       if (node.InDegree > 0)
       {
-        Node parent = node.YX3r.Source;
+        Node parent = node.FirstInEdge.Source;
         if (multiParentReps.Contains(parent))
         {
           return true;
@@ -866,7 +866,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
           {
             // The root's first parent is the representative parent under which the whole group is
             // laid out as one row.
-            Node representative = root.YX3r.Source;
+            Node representative = root.FirstInEdge.Source;
             IMapper<Node, SubtreeShape> repShapes = GetNodeShapeProvider(representative, true);
             YList<Node> repChildren = new YList<Node>();
             foreach (Node child in representative.Children)
@@ -946,7 +946,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
               // inX spans target port x values and outX spans source port x values, in rotated
               // coordinates. The out span is stored in minY and maxY and passed to AddBusShape as
               // the out-bus range.
-              PointD p = GetTargetPortLocation(node.YX3r);
+              PointD p = GetTargetPortLocation(node.FirstInEdge);
               double inX = p.X;
               minX = System.Math.Min(minX, inX);
               maxX = System.Math.Max(maxX, inX);
@@ -1065,7 +1065,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
           {
             // The connector offsets of a multi-parent root are read once ports are set and
             // reapplied in PostProcess.
-            multiParentConnector = MoveToMultiParentConnector(localRoot.YX3r);
+            multiParentConnector = MoveToMultiParentConnector(localRoot.FirstInEdge);
             repConnector = MoveToRepConnector(localRoot.FirstOutEdge);
           }
         }
@@ -1345,7 +1345,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
                 // The root's first in-edge is laid out in the shifted frame, so only the
                 // translation is added to its labels. Other in-edges were stored relative to the
                 // root.
-                if (ReferenceEquals(root.YX3r, edge))
+                if (ReferenceEquals(root.FirstInEdge, edge))
                 {
                   for (int i = 0; i < labelLayouts.Length; i++)
                   {
@@ -1378,7 +1378,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
             // real parent.
             if (!ReferenceEquals(enclosingInstance.enclosingInstance.GetRepOrThis(edge.Source, false), edge.Source))
             {
-              Edge sourcesIn = edge.Source.YX3r;
+              Edge sourcesIn = edge.Source.FirstInEdge;
               // This offset is shared with every in-edge processed later in
               // PostProcessMultiParentSubtree; the last value written wins.
               sourcePortOffset = sourcesIn.SourcePortOffset;
@@ -1421,7 +1421,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
         {
           if (ReferenceEquals(node, root))
           {
-            ApplyMultiParentConnectorOffset(root.YX3r, multiParentConnector);
+            ApplyMultiParentConnectorOffset(root.FirstInEdge, multiParentConnector);
             foreach (Edge edge in root.OutEdges)
             {
               AddAndApplyMultiParentEdgeOffset(edge, repConnector);
@@ -1485,7 +1485,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
 
           // The first in-edge's target port is used as the end point for every in-edge, matching
           // the shared offsets the port assigners wrote.
-          PointD lastPortOffset = node.YX3r.TargetPortLocation;
+          PointD lastPortOffset = node.FirstInEdge.TargetPortLocation;
           double lastPortOffsetTranslatedX = lastPortOffset.X;
           double lastPortOffsetTranslatedY = lastPortOffset.Y;
           foreach (Edge edge in node.InEdges)
@@ -1632,7 +1632,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
             enhancer.hider.UnhideNodes(multiParentSubtreeNodesList, true);
 
             YList<Node> ancestorsChildren = new YList<Node>();
-            Node repParent = enhancer.GetRepOrThis(node.YX3r.Source, false);
+            Node repParent = enhancer.GetRepOrThis(node.FirstInEdge.Source, false);
             if (enhancer.multiParentSubtrees.ContainsKey(repParent))
             {
               ancestorsChildren.AddAll(enhancer.multiParentSubtrees[repParent]);
@@ -1659,7 +1659,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
             foreach (Node multiParentNode in multiParentSubtreeNodesList)
             {
               wrapped.AssignPorts(graph, multiParentNode);
-              PointD p = multiParentNode.YX3r.TargetPortOffset;
+              PointD p = multiParentNode.FirstInEdge.TargetPortOffset;
               PointD p2 = multiParentNode.FirstOutEdge.SourcePortOffset;
               foreach (Edge inEdge in multiParentNode.InEdges)
               {
@@ -1703,14 +1703,14 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
             wrapped.AssignPorts(graph, node);
             if (node.InDegree > 0)
             {
-              Node repParent = enhancer.GetRepOrThis(node.YX3r.Source, false);
+              Node repParent = enhancer.GetRepOrThis(node.FirstInEdge.Source, false);
               if (enhancer.multiParentSubtrees.ContainsKey(repParent))
               {
                 YList<Node> parentSubtreeNodes = enhancer.multiParentSubtrees[repParent];
                 enhancer.hider.UnhideNodes(parentSubtreeNodes, true);
                 // The first in-edge's offset is copied to the edges from the parent's hidden
                 // siblings.
-                PointD targetPortOffset = node.YX3r.TargetPortOffset;
+                PointD targetPortOffset = node.FirstInEdge.TargetPortOffset;
                 foreach (Edge inEdge in node.InEdges)
                 {
                   inEdge.TargetPortOffset = targetPortOffset;
@@ -1736,7 +1736,7 @@ namespace zaldaNia.Layout.Tree.Recursive.Generated
                   {
                     // Hidden siblings of a child group take the source offset of the edge to the
                     // group's representative.
-                    multiParentNode.YX3r.SourcePortOffset = sourcePortOffset;
+                    multiParentNode.FirstInEdge.SourcePortOffset = sourcePortOffset;
                   }
                 }
                 enhancer.hider.HideNodes(targetSubtreeNodes);
