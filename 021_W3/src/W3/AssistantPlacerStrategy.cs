@@ -125,7 +125,7 @@ namespace W3 {
     private int LookupDummyChildHeight(int index) {
       int height = 0;
       if (dummyNode.pXE4().Ok) {
-        Node child = dummyNode.TX3G;
+        Node child = dummyNode.FirstSuccessor;
         height = context.GetA(child).dke(index);
       }
 
@@ -162,7 +162,7 @@ namespace W3 {
     private int FindMinimumDummyChildWidth() {
       int minimum = int.MaxValue;
       if (dummyNode.pXE4().Ok) {
-        Node child = dummyNode.TX3G;
+        Node child = dummyNode.FirstSuccessor;
         kku table = context.Leftwards(child);
         for (int i = 0; i < table.pkM(); i++) {
           minimum = System.Math.Min(minimum, table.dke(i));
@@ -176,7 +176,7 @@ namespace W3 {
 
     private int LookupDummyChildWidth(int height) {
       if (dummyNode.pXE4().Ok) {
-        Node child = dummyNode.TX3G;
+        Node child = dummyNode.FirstSuccessor;
         return context.Leftwards(child).dke(height);
       }
 

@@ -317,7 +317,7 @@ namespace W3
                 var hasArrowAtSource = node.InDegree > 0
                                         && IsArrowLabelCandidate(node.GX3D, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
                 var hasArrowAtTarget = node.OutDegree > 0
-                                        && IsArrowLabelCandidate(node.TX3G, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
+                                        && IsArrowLabelCandidate(node.FirstSuccessor, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
                 if (!(hasArrowAtSource || hasArrowAtTarget))
                 {
                     continue;
@@ -361,7 +361,7 @@ namespace W3
 
                 if (hasArrowAtTarget)
                 {
-                    var targetNode = node.TX3G;
+                    var targetNode = node.FirstSuccessor;
                     var storage = this.GetStorage(targetNode, nodeStorage, context, graph);
                     var nl = storage.XyS1(node.FirstOutEdge);
                     if (nl != null)

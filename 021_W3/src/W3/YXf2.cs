@@ -351,7 +351,7 @@ namespace W3
                     {
                         if (node.OutDegree == 1)
                         {
-                            zaldaNia.Layout.Graph.Node child = node.TX3G;
+                            zaldaNia.Layout.Graph.Node child = node.FirstSuccessor;
                             zaldaNia.Layout.Graph.Node parent = structure.GetParent(node);
                             if (parent != null)
                             {

@@ -49,7 +49,7 @@ namespace zaldaNia.Layout.Graph {
 
     [CanBeNull] internal Edge? FirstOutEdge=>firstOutEdge;
     [CanBeNull] internal Edge? FirstInEdge=>firstInEdge;
-    [CanBeNull] internal Node? TX3G=>firstOutEdge?.Target;
+    [CanBeNull] internal Node? FirstSuccessor=>firstOutEdge?.Target;
     [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;
     [CanBeNull] internal Node? GX3D=>firstInEdge?.Source;
     [CanBeNull] internal Node? qX3w=>lastInEdge?.Source;
@@ -560,7 +560,7 @@ namespace zaldaNia.Layout.Graph {
 
       public int Count => node.OutDegree;
 
-      public Node? First => node.TX3G;
+      public Node? First => node.FirstSuccessor;
 
       public Node? Last => node.XX3i;
 

@@ -413,8 +413,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return false;
             }
-            Node otherAdjacent = left.TX3G;
-            return otherAdjacent == right.TX3G
+            Node otherAdjacent = left.FirstSuccessor;
+            return otherAdjacent == right.FirstSuccessor
                 && otherAdjacent.InDegree == 2
                 && otherAdjacent.OutDegree == 1
                 && IsGroupNodeType(otherAdjacent, layoutContext);

@@ -1510,7 +1510,7 @@ namespace zaldaNia.Layout.Tree
 							hull.Add(new zaldaNia.Geometry.PointD(halfWidth, -halfHeight));
 							hull.Add(new zaldaNia.Geometry.PointD(-halfWidth, halfHeight));
 							hull.Add(new zaldaNia.Geometry.PointD(-halfWidth, -halfHeight));
-							RadialTreeLayout.NodeInfo childInfo = GetNodeInfo(node.TX3G);
+							RadialTreeLayout.NodeInfo childInfo = GetNodeInfo(node.FirstSuccessor);
 							// A single-child node with ray-like labels pushes its child outward by
 							// half the label width, making room for the label on the ray.
 							childInfo.Distance += halfWidth;
