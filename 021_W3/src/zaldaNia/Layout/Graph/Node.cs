@@ -50,7 +50,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Edge? FirstOutEdge=>firstOutEdge;
     [CanBeNull] internal Edge? FirstInEdge=>firstInEdge;
     [CanBeNull] internal Node? FirstSuccessor=>firstOutEdge?.Target;
-    [CanBeNull] internal Node? XX3i=>lastOutEdge?.Target;
+    [CanBeNull] internal Node? LastSuccessor=>lastOutEdge?.Target;
     [CanBeNull] internal Node? GX3D=>firstInEdge?.Source;
     [CanBeNull] internal Node? qX3w=>lastInEdge?.Source;
     /// <summary>
@@ -562,7 +562,7 @@ namespace zaldaNia.Layout.Graph {
 
       public Node? First => node.FirstSuccessor;
 
-      public Node? Last => node.XX3i;
+      public Node? Last => node.LastSuccessor;
 
       public Node? this[int index] {
         get {
