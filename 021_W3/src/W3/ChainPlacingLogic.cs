@@ -101,7 +101,7 @@ namespace W3 {
 		public override void YNoI(zaldaNia.Layout.Graph.Node localRoot, SizeD originalNodeShape, Utc commonLayout) {
 			var childrenShapes = commonLayout.GetAL(localRoot);
 			var resultShape = commonLayout.GetA(localRoot);
-			var layoutSize = commonLayout.GetMultiINode(localRoot.GX3D);
+			var layoutSize = commonLayout.GetMultiINode(localRoot.FirstPredecessor);
 			// The node's own size is the lower bound, so the reported width never falls below the
 			// original node shape.
 			int halfW = (int)Math.Max(originalNodeShape.Width, layoutSize.Width);

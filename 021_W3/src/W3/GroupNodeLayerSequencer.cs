@@ -183,7 +183,7 @@ namespace W3
 
                 // Group nodes in a source layer are reached through one link field and those in a
                 // target layer through the other, which leads back to the grouped original node.
-                Node originalNode = sourceSide ? node.GX3D : node.FirstSuccessor;
+                Node originalNode = sourceSide ? node.FirstPredecessor : node.FirstSuccessor;
                 HierarchicalLayoutNodeContext originalContext = layoutContext.GetNodeContext(originalNode);
 
                 // The group information and column of the original node are copied so the helper

@@ -428,7 +428,7 @@ namespace W3
 			kku widthLookup = model.Leftwards(node);
 			kku heightLookup = model.GetA(node);
 			kku[] arrangementLookups = model.GetAL(node);
-			SizeD ownerSize = model.GetMultiINode(node.GX3D);
+			SizeD ownerSize = model.GetMultiINode(node.FirstPredecessor);
 			int availableHeight = (int)(size.Height-ownerSize.Height);
 			int width = widthLookup.dke(availableHeight);
 			int height = heightLookup.dke(width);

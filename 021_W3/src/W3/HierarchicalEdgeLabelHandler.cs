@@ -315,7 +315,7 @@ namespace W3
                 }
 
                 var hasArrowAtSource = node.InDegree > 0
-                                        && IsArrowLabelCandidate(node.GX3D, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
+                                        && IsArrowLabelCandidate(node.FirstPredecessor, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
                 var hasArrowAtTarget = node.OutDegree > 0
                                         && IsArrowLabelCandidate(node.FirstSuccessor, context, contextCenterLabel, criticalEdgePriorityNodeMapping);
                 if (!(hasArrowAtSource || hasArrowAtTarget))
@@ -337,7 +337,7 @@ namespace W3
 
                 if (hasArrowAtSource)
                 {
-                    var sourceNode = node.GX3D;
+                    var sourceNode = node.FirstPredecessor;
                     var storage = this.GetStorage(sourceNode, nodeStorage, context, graph);
                     var nl = storage.XyS1(node.FirstInEdge);
                     if (nl != null)

@@ -222,7 +222,7 @@ namespace W3
             for (var i = 1; i < children.Length; i++)
             {
                 var node = children[i];
-                var parent = node.GX3D;
+                var parent = node.FirstPredecessor;
                 if (node.OutDegree > 0)
                 {
                     ApplyParentReduction(node);
@@ -293,7 +293,7 @@ namespace W3
         /// <param name="pChild">The node whose parent's chosen reduction strategy shall be applied.</param>
         private void ApplyParentReduction(Graph.Node pChild)
         {
-            var parent = pChild.GX3D;
+            var parent = pChild.FirstPredecessor;
             // we want to start the reduction with the size of the whole tree  
             var subTreeSize = adapter.GetAlternativeNodeSize(parent);
             var dim = adapter.GetSetUp(parent);

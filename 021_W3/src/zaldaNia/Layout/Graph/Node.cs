@@ -51,7 +51,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Edge? FirstInEdge=>firstInEdge;
     [CanBeNull] internal Node? FirstSuccessor=>firstOutEdge?.Target;
     [CanBeNull] internal Node? LastSuccessor=>lastOutEdge?.Target;
-    [CanBeNull] internal Node? GX3D=>firstInEdge?.Source;
+    [CanBeNull] internal Node? FirstPredecessor=>firstInEdge?.Source;
     [CanBeNull] internal Node? qX3w=>lastInEdge?.Source;
     /// <summary>
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
@@ -464,7 +464,7 @@ namespace zaldaNia.Layout.Graph {
 
       public int Count => node.InDegree;
 
-      public Node? First => node.GX3D;
+      public Node? First => node.FirstPredecessor;
 
       public Node? Last => node.qX3w;
 

@@ -396,8 +396,8 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 return false;
             }
-            Node otherAdjacent = left.GX3D;
-            return otherAdjacent == right.GX3D
+            Node otherAdjacent = left.FirstPredecessor;
+            return otherAdjacent == right.FirstPredecessor
                 && otherAdjacent.OutDegree == 2
                 && otherAdjacent.InDegree == 1
                 && IsGroupNodeType(otherAdjacent, layoutContext);

@@ -466,7 +466,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					// Non-root nodes start at the minimum edge length plus their parent's radius,
 					// so an edge of minimumEdgeLength remains between the two circles.
-					SetNodeInfo(node, new RadialTreeLayout.NodeInfo(minimumEdgeLength + GetNodeRadius(node.GX3D)));
+					SetNodeInfo(node, new RadialTreeLayout.NodeInfo(minimumEdgeLength + GetNodeRadius(node.FirstPredecessor)));
 				}
 				else
 				{
@@ -1422,7 +1422,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			// The parent is looked up only when the node has an incoming edge. A null parent makes
 			// IsInterleaved return false.
-			zaldaNia.Layout.Graph.Node parent = node.yXEC().Ok ? node.GX3D : null;
+			zaldaNia.Layout.Graph.Node parent = node.yXEC().Ok ? node.FirstPredecessor : null;
 			if (IsInterleaved(parent))
 			{
 				double maxDistance = 0d;
@@ -2107,7 +2107,7 @@ namespace zaldaNia.Layout.Tree
 				double rotation = 0d;
 				if (node.InDegree > 0)
 				{
-					zaldaNia.Geometry.PointD parentCenter = node.GX3D.Layout.Center;
+					zaldaNia.Geometry.PointD parentCenter = node.FirstPredecessor.Layout.Center;
 					// Each subtree was laid out with its parent direction along the -x axis.
 					// Rotating by pi plus the angle toward the parent turns that frame so the
 					// children point away from the parent in world coordinates.
