@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Node? FirstSuccessor=>firstOutEdge?.Target;
     [CanBeNull] internal Node? LastSuccessor=>lastOutEdge?.Target;
     [CanBeNull] internal Node? FirstPredecessor=>firstInEdge?.Source;
-    [CanBeNull] internal Node? qX3w=>lastInEdge?.Source;
+    [CanBeNull] internal Node? LastPredecessor=>lastInEdge?.Source;
     /// <summary>
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
     /// of Edges, which lists outgoing edges first.
@@ -466,7 +466,7 @@ namespace zaldaNia.Layout.Graph {
 
       public Node? First => node.FirstPredecessor;
 
-      public Node? Last => node.qX3w;
+      public Node? Last => node.LastPredecessor;
 
       public Node? this[int index] {
         get {
