@@ -57,7 +57,7 @@ namespace zaldaNia.Layout.Graph {
     /// Falls back to the first incoming source when there are no outgoing edges, matching the order
     /// of Edges, which lists outgoing edges first.
     /// </summary>
-    [CanBeNull] internal Node? jX3T=>firstOutEdge?.Target??firstInEdge?.Source;
+    [CanBeNull] internal Node? FirstNeighbor=>firstOutEdge?.Target??firstInEdge?.Source;
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
@@ -511,7 +511,7 @@ namespace zaldaNia.Layout.Graph {
 
       public int Count => node.Degree;
 
-      public Node? First => node.jX3T;
+      public Node? First => node.FirstNeighbor;
 
       public Node? Last => node.HX3U;
 
