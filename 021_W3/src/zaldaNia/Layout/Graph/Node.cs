@@ -61,7 +61,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
-    [CanBeNull] internal Node? HX3U=>lastInEdge?.Source??lastOutEdge?.Target;
+    [CanBeNull] internal Node? LastNeighbor=>lastInEdge?.Source??lastOutEdge?.Target;
     [CanBeNull] internal Edge? eX3H=>firstOutEdge??firstInEdge;
     [CanBeNull] internal Edge? aX3b=>lastInEdge??lastOutEdge;
     [CanBeNull] internal Edge? lX39=>lastOutEdge;
@@ -513,7 +513,7 @@ namespace zaldaNia.Layout.Graph {
 
       public Node? First => node.FirstNeighbor;
 
-      public Node? Last => node.HX3U;
+      public Node? Last => node.LastNeighbor;
 
       public Node? this[int index] {
         get {
