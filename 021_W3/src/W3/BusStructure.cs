@@ -1014,7 +1014,7 @@ namespace W3
         Node curNode = n;
         while (curNode.Degree == 1 && busStructureNodeToBusInEdgeMapping[curNode] == null)
         {
-          Edge cur = curNode.eX3H;
+          Edge cur = curNode.FirstEdge;
           hider.Hide(cur);
           curNode = cur.Opposite(curNode);
         }

@@ -147,7 +147,7 @@ namespace W3
                             YList<Edge> pathEdges = new YList<Edge>();
                             path.Add(start);
                             Node current = start;
-                            Edge lastEdge = start.eX3H;
+                            Edge lastEdge = start.FirstEdge;
                             while (lastEdge != null)
                             {
                                 // take one incident edge

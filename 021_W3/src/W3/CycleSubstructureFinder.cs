@@ -115,7 +115,7 @@ namespace W3
                         // back to the previous node is skipped. Every node has degree 2, so the
                         // walk comes back to the start.
                         zaldaNia.Layout.Graph.Node first = graph.Nodes.First;
-                        zaldaNia.Layout.Graph.Edge firstEdge = first.eX3H;
+                        zaldaNia.Layout.Graph.Edge firstEdge = first.FirstEdge;
                         cycleNodes.Add(first);
                         cycleEdges.Add(firstEdge);
                         bool firstIsSource = (object)firstEdge.Source == (object)first;

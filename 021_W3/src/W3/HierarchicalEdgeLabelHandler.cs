@@ -1106,7 +1106,7 @@ namespace W3
                 //proxy and label layer use center node, so change reversal to have normal placements
                 if (nodeContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                 {
-                    var nextBend = node.eX3H;
+                    var nextBend = node.FirstEdge;
                     var nextBendNodeContext = context.GetNodeContext(nextBend.Opposite(node));
                     if (nextBendNodeContext.Type == HierarchicalLayoutNodeType.Bend)
                     {

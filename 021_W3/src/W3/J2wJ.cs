@@ -215,7 +215,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         while (leafNodes.Count > 0)
         {
             Node node = leafNodes.Pop();
-            Edge edge = node.eX3H;
+            Edge edge = node.FirstEdge;
             if (edgeInfo.GetDirection(edge) == 1)
             {
                 hiddenNodes.Add(node);
@@ -342,7 +342,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         {
             Node current = enumerator.Current;
             hider.Unhide(current, unhideAdjacentEdges: true);
-            Edge firstEdge = current.eX3H;
+            Edge firstEdge = current.FirstEdge;
             bool flag = firstEdge.Source == current;
             Node node = (flag ? firstEdge.Target : firstEdge.Source);
             if (flag)

@@ -112,7 +112,7 @@ namespace W3
 					// the center.
 					throw new InvalidOperationException();
 				}
-				yList.Add(item.eX3H);
+				yList.Add(item.FirstEdge);
 			}
 			return yList;
 		}

@@ -320,7 +320,7 @@ namespace W3 {
       foreach (YList<Node> group in groups) {
         Dictionary<PortCandidateKey, YList<Node>> byCandidate = new Dictionary<PortCandidateKey, YList<Node>>();
         foreach (Node node in group) {
-          Edge edge = node.eX3H;
+          Edge edge = node.FirstEdge;
           HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
           PortCandidateKey key = new PortCandidateKey(edge.Source == node ? edgeContext.SelectedTargetPortCandidate : edgeContext.SelectedSourcePortCandidate);
           if (byCandidate.ContainsKey(key)) {
@@ -341,7 +341,7 @@ namespace W3 {
       foreach (YList<Node> group in groups) {
         Dictionary<object, YList<Node>> byAlignment = new Dictionary<object, YList<Node>>();
         foreach (Node node in group) {
-          Edge edge = node.eX3H;
+          Edge edge = node.FirstEdge;
           HierarchicalLayoutEdgeContext edgeContext = layoutContext.GetEdgeContext(edge);
           // An edge end with no alignment groups with the others that have none.
           object alignment = (edge.Source == node ? edgeContext.TargetPortAlignment : edgeContext.SourcePortAlignment) ?? NoNodeType;

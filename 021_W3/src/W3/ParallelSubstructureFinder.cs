@@ -211,7 +211,7 @@ namespace W3
                 }
 
                 //no self-loops on nodes in substructures
-                if (node.eX3H.SelfLoop)
+                if (node.FirstEdge.SelfLoop)
                 {
                     continue;
                 }

@@ -703,9 +703,9 @@ namespace W3 {
       YList<Node> chain = new YList<Node>();
       chain.Add(start);
       Node current = start;
-      // Start is a node of degree 1, so eX3H is its only visible edge. The walk stops at the first
+      // Start is a node of degree 1, so FirstEdge is its only visible edge. The walk stops at the first
       // node whose degree is not 2.
-      Edge edge = start.eX3H;
+      Edge edge = start.FirstEdge;
       while (edge != null)
       {
         Node next = edge.Opposite(current);

@@ -695,7 +695,7 @@ namespace W3
                 return false;
             }
 
-            Edge firstEdge = end.eX3H;
+            Edge firstEdge = end.FirstEdge;
             // If the first edge has no value or a value of zero, every edge along the path must
             // also be unset or zero; otherwise all edges must point the same way.
             if (IsUnsetOrZero(edgeValues, firstEdge))

@@ -712,7 +712,7 @@ namespace W3 {
             foreach (Node node in graph.Nodes) {
                 // Directed peeling starts at leaves whose only edge is directed into them.
                 if (node.Degree == 1) {
-                    Edge edge = node.eX3H;
+                    Edge edge = node.FirstEdge;
                     if (!IsUndirected(edge, directedness) && edge.Target == node) {
                         directedQueue.Add(node);
                         directedSubtrees[node.Index] = new YList<Node>();
@@ -753,7 +753,7 @@ namespace W3 {
                         trees.Add(new Tuple<YList<Node>, bool>(subtree, true));
                     }
                 } else if (node.Degree == 1) {
-                    Edge edge = node.eX3H;
+                    Edge edge = node.FirstEdge;
                     if (IsUndirected(edge, directedness)) {
                         Node neighbor = edge.Opposite(node);
                         // Undirected peeling does not start next to a directed subtree, so no node

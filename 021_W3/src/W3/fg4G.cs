@@ -55,7 +55,7 @@ namespace W3 {
                 int degree = node.Degree;
                 // Degree is checked before reading the edge, so an isolated node never
                 // dereferences a missing edge.
-                var edge = degree > 0 ? node.eX3H : null;
+                var edge = degree > 0 ? node.FirstEdge : null;
                 // An edge with no directedness value counts as directed (the value defaults to 1),
                 // so only edges explicitly marked 0 qualify.
                 if (!lgGrouping.IsGroupNode(node) && degree == 1 && IsUndirected(edge, directedness)) {
@@ -106,7 +106,7 @@ namespace W3 {
         /// </summary>
         private bool CanPlaceImmediately(zaldaNia.Layout.Graph.LayoutGraph graph, HierarchicalEdgeLabelHandler bends, Node node) {
             hider.Unhide(node, true);
-            Edge edge = node.eX3H;
+            Edge edge = node.FirstEdge;
 
             EQJ[] ells = bends.o7Ls(graph, edge, true);
 
@@ -199,7 +199,7 @@ namespace W3 {
                           zaldaNia.Utils.IMapper<Node, NodePortCandidates> npcData,
                           zaldaNia.Utils.IMapper<Edge, EdgePortCandidates> spcData,
                           zaldaNia.Utils.IMapper<Edge, EdgePortCandidates> tpcData) {
-            Edge edge = node.eX3H;
+            Edge edge = node.FirstEdge;
             Node pn = edge.Opposite(node);
             if (pn.Degree == 1) {
                 // a non-bend node connecting two dangling vertexes should remain in place
@@ -500,7 +500,7 @@ namespace W3 {
             foreach (Node nc in ncs) {
                 // show nodes again
                 hider.Unhide(nc, true);
-                Edge edge = nc.eX3H;
+                Edge edge = nc.FirstEdge;
                 OrderInfo pcsOfThisNode1 = orderInfos?[nc];
                 bool mergeable = IsMergeable(edge);
 
@@ -535,7 +535,7 @@ namespace W3 {
                 if (!processed.JYr(nc)) {
                     // show nodes again
                     hider.Unhide(nc, true);
-                    Edge edge = nc.eX3H;
+                    Edge edge = nc.FirstEdge;
                     hider.Hide(nc);
 
                     bool mergeable = IsMergeable(edge);
@@ -590,7 +590,7 @@ namespace W3 {
                           bool isFirstLayer,
                           bool isLastLayer,
                           bool isMergeableEdgePair) {
-            Edge edge = node.eX3H;
+            Edge edge = node.FirstEdge;
             zaldaNia.Layout.Hierarchical.HierarchicalLayoutEdgeContext el_context = hlContext.GetEdgeContext(edge);
             // the "restrictive" port - in case of undirected edges that is the one that has a
             // fixed port on one side and not so at the opposite side
@@ -852,7 +852,7 @@ namespace W3 {
                     // newly inserted layer.
                     hLayer.Add(current);
                     fg4G.Mg4V(owner.hlContext.GetNodeContext(current), NodeContext);
-                    Edge edge = current.eX3H;
+                    Edge edge = current.FirstEdge;
                     int sourceLayer = owner.hlContext.GetNodeContext(edge.Source).Layer;
                     int targetLayer = owner.hlContext.GetNodeContext(edge.Target).Layer;
                     if (sourceLayer > targetLayer) {
@@ -893,7 +893,7 @@ namespace W3 {
                             nodes.Insert(index, current2);
                         }
                         current.SetNodeOrder(nodes);
-                        sles.p7bd(graph, current2.eX3H);
+                        sles.p7bd(graph, current2.FirstEdge);
                     }
                 }
             }

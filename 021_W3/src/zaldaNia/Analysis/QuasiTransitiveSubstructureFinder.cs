@@ -219,7 +219,7 @@ namespace zaldaNia.Analysis
       {
         if ( node.Degree == 1 )
         {
-          var edge = node.eX3H;
+          var edge = node.FirstEdge;
           // find forest leaves
           if ( !IsOuterEdge( edge, weights ) && edge.Target == node )
           {
@@ -274,7 +274,7 @@ namespace zaldaNia.Analysis
         }
         else if ( node.Degree == 1 )
         {
-          var edge = node.eX3H;
+          var edge = node.FirstEdge;
           //search remaining leaves connected to an outer edge
           if ( IsOuterEdge( edge, weights ) )
           {

@@ -62,7 +62,7 @@ namespace zaldaNia.Layout.Graph {
     /// The last incoming source wins, with the last outgoing target as the fallback.
     /// </summary>
     [CanBeNull] internal Node? LastNeighbor=>lastInEdge?.Source??lastOutEdge?.Target;
-    [CanBeNull] internal Edge? eX3H=>firstOutEdge??firstInEdge;
+    [CanBeNull] internal Edge? FirstEdge=>firstOutEdge??firstInEdge;
     [CanBeNull] internal Edge? aX3b=>lastInEdge??lastOutEdge;
     [CanBeNull] internal Edge? lX39=>lastOutEdge;
     [CanBeNull] internal Edge? AX3t=>lastInEdge;
@@ -607,7 +607,7 @@ namespace zaldaNia.Layout.Graph {
 
       public int Count => node.Degree;
 
-      public Edge? First => node.eX3H;
+      public Edge? First => node.FirstEdge;
 
       public Edge? Last => node.aX3b;
 
