@@ -346,7 +346,7 @@ namespace W3
 				return false;
 
 			if (height2TreeEdges != null)
-				if (height2TreeEdges[node.FirstEdge.Index] || height2TreeEdges[node.aX3b.Index])
+				if (height2TreeEdges[node.FirstEdge.Index] || height2TreeEdges[node.LastEdge.Index])
 					return false;
 			return true;
 		}

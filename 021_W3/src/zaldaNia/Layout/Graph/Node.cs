@@ -63,7 +63,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     [CanBeNull] internal Node? LastNeighbor=>lastInEdge?.Source??lastOutEdge?.Target;
     [CanBeNull] internal Edge? FirstEdge=>firstOutEdge??firstInEdge;
-    [CanBeNull] internal Edge? aX3b=>lastInEdge??lastOutEdge;
+    [CanBeNull] internal Edge? LastEdge=>lastInEdge??lastOutEdge;
     [CanBeNull] internal Edge? lX39=>lastOutEdge;
     [CanBeNull] internal Edge? AX3t=>lastInEdge;
 
@@ -609,7 +609,7 @@ namespace zaldaNia.Layout.Graph {
 
       public Edge? First => node.FirstEdge;
 
-      public Edge? Last => node.aX3b;
+      public Edge? Last => node.LastEdge;
 
       public Edge? this[int i] {
         get {
