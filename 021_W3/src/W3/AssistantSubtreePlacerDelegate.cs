@@ -47,7 +47,7 @@ namespace W3 {
 			Edge outEdge = FindFirstNonAssistantEdge(graph, localRoot);
 			if (outEdge != null) {
 				// mark the outgoing one as special
-				graph.ChangeEdge(outEdge, outEdge.Source, outEdge.Target, outEdge.Source.lX39, RelativePosition.After, null, RelativePosition.Before);
+				graph.ChangeEdge(outEdge, outEdge.Source, outEdge.Target, outEdge.Source.LastOutEdge, RelativePosition.After, null, RelativePosition.Before);
 				leftRightPlacer.PlaceLastOnBottom = true;
 			} else {
 				// With only assistants as children there is no stem, so all children go to the
@@ -131,7 +131,7 @@ namespace W3 {
 			Edge place = FindFirstNonAssistantEdge(graph, localRoot);
 			if (place != null) {
 				// mark the outgoing one as special
-				graph.ChangeEdge(place, place.Source, place.Target, place.Source.lX39, RelativePosition.After, null, RelativePosition.Before);
+				graph.ChangeEdge(place, place.Source, place.Target, place.Source.LastOutEdge, RelativePosition.After, null, RelativePosition.Before);
 				leftRightPlacer.PlaceLastOnBottom = true;
 			} else {
 				leftRightPlacer.PlaceLastOnBottom = false;

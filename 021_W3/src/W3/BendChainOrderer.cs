@@ -65,17 +65,17 @@ namespace W3
           if (balance > 0)
           {
             values[inCounterpart.FirstOutEdge] = maxValue + 1;
-            values[inCounterpart.lX39] = maxValue + 1;
+            values[inCounterpart.LastOutEdge] = maxValue + 1;
           }
           else if (balance < 0)
           {
             values[outCounterpart.FirstOutEdge] = maxValue + 1;
-            values[outCounterpart.lX39] = maxValue + 1;
+            values[outCounterpart.LastOutEdge] = maxValue + 1;
           }
           else if (inValue == outValue)
           {
             values[inCounterpart.FirstOutEdge] = inValue + 1;
-            values[inCounterpart.lX39] = inValue + 1;
+            values[inCounterpart.LastOutEdge] = inValue + 1;
           }
           // The shift runs from the end that was not raised, so the offsets grow away from the
           // favoured end.
@@ -241,7 +241,7 @@ namespace W3
     private static int Orientation(zaldaNia.Layout.Graph.Node auxNode, zaldaNia.Layout.Graph.Node reference, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> weights)
     {
       int outValue = weights[auxNode.FirstOutEdge];
-      int lastValue = weights[auxNode.lX39];
+      int lastValue = weights[auxNode.LastOutEdge];
       if ((object)auxNode.FirstOutEdge.Target != (object)reference)
       {
         return lastValue - outValue;
@@ -267,7 +267,7 @@ namespace W3
           if (aux != null)
           {
             values[aux.FirstOutEdge] += offset;
-            values[aux.lX39] += offset;
+            values[aux.LastOutEdge] += offset;
           }
           offset++;
         }
@@ -282,7 +282,7 @@ namespace W3
         if (currentAux != null)
         {
           values[currentAux.FirstOutEdge] += backOffset;
-          values[currentAux.lX39] += backOffset;
+          values[currentAux.LastOutEdge] += backOffset;
         }
         backOffset++;
       }

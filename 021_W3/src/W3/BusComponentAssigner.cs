@@ -802,7 +802,7 @@ namespace W3
 				string inEdgeIDs = this.representation.GetShape(inEdge);
 				int inEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(inEdge));
 
-				Edge outEdge = node.lX39;
+				Edge outEdge = node.LastOutEdge;
 				string outEdgeIDs = this.representation.GetShape(outEdge);
 				int outEdgeOrder = this.representation.GetAngle(this.representation.GetReverseEdge(outEdge));
 

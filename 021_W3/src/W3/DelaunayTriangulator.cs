@@ -165,7 +165,7 @@ namespace W3 {
       reverseEdges[reverse] = edge;
       for (int i = 2; i < points.Length; i++)
       {
-        Edge hullEdge = last.GetNode().lX39;
+        Edge hullEdge = last.GetNode().LastOutEdge;
         last = points[i];
         // Steps backwards along the hull while the new point sees the edge, to find the first hull
         // edge visible from it.
@@ -205,7 +205,7 @@ namespace W3 {
       Edge reverse = reverseEdges[edge];
       // When the reverse is the last edge of its source, the walk wraps to the first edge, so the
       // edge order around each node acts as a cycle.
-      return reverse.Previous ?? reverse.Source.lX39;
+      return reverse.Previous ?? reverse.Source.LastOutEdge;
     }
 
     private static bool IsPositiveTurn(NodeInfo p1, NodeInfo p2, NodeInfo p3)

@@ -632,7 +632,7 @@ namespace W3
                 {
                     //the opposite node splits an edge, so we actually have to find the detour
                     var firstEdge = opposite.FirstOutEdge;
-                    var detourEnd = firstEdge == edge ? opposite.lX39.Target : firstEdge.Target;
+                    var detourEnd = firstEdge == edge ? opposite.LastOutEdge.Target : firstEdge.Target;
                     oppositeLayer = layers[detourEnd];
                 }
                 else

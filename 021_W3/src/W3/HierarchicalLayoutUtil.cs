@@ -414,7 +414,7 @@ namespace W3
           if(outDegree > 1)
           {
             var first1 = node.FirstOutEdge; // first edge in outEdges
-            var first2 = node.lX39; // edge next to first in outEdges
+            var first2 = node.LastOutEdge; // edge next to first in outEdges
 
             // bubble up the first element
             while (outEdgeComparison(first1, first2) > 0)
@@ -431,7 +431,7 @@ namespace W3
                 graph.ChangeEdge(first2, first2.Source, first2.Target, first1, RelativePosition.Before, first2.PreviousLinked,
                     RelativePosition.After);
               }
-              first2 = node.lX39;
+              first2 = node.LastOutEdge;
             }
           }
         }
@@ -462,7 +462,7 @@ namespace W3
         }
         if (outEdgeComparison != null && node.OutDegree > 1)
         {
-          var first2 = node.lX39; // edge next to first in sucEdges
+          var first2 = node.LastOutEdge; // edge next to first in sucEdges
           var first1 = node.FirstOutEdge; // first edge in sucEdges
 
           // bubble up the first element

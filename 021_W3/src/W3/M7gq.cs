@@ -814,7 +814,7 @@ namespace W3
                                 }
 
                                 Edge next2;
-                                for (Edge edge2 = node.lX39; edge2 != null; edge2 = next2)
+                                for (Edge edge2 = node.LastOutEdge; edge2 != null; edge2 = next2)
                                 {
                                     next2 = edge2.Previous;
                                     HierarchicalLayoutEdgeContext edgeContext2 = context.GetEdgeContext(edge2);

@@ -516,7 +516,7 @@ namespace W3
             {
                 return res;
             }
-            res = node.lX39;
+            res = node.LastOutEdge;
             if (res != null && res != edge)
             {
                 return res;
@@ -541,7 +541,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.lX39; e != null; e = e.Previous)
+                for (var e = n.LastOutEdge; e != null; e = e.Previous)
                 {
                     var p = e.Target;
                     var index = p.Index;

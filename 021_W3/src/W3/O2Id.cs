@@ -1231,7 +1231,7 @@ namespace W3
 				while (representation.IsBend(current.Target))
 				{
 					Edge reverse=representation.GetReverseEdge(current);
-					current=((object) current.Target.FirstOutEdge == (object) reverse)?current.Target.lX39:current.Target.FirstOutEdge;
+					current=((object) current.Target.FirstOutEdge == (object) reverse)?current.Target.LastOutEdge:current.Target.FirstOutEdge;
 					shape=GetShape()+representation.GetShape(current);
 				}
 				EndNode=current.Target;

@@ -159,7 +159,7 @@ return true; }
         /// For a bend dummy, the shape continues through the dummy's other edge, so two segments
         /// are joined.
         /// </summary>
-        private string GetFullShape(Edge edge) { Node target = edge.Target; if (representation.IsBend(target)) { Edge continuation = (target.FirstOutEdge == representation.GetReverseEdge(edge)) ? target.lX39 : target.FirstOutEdge; return representation.GetShape(edge) + representation.GetShape(continuation); } return representation.GetShape(edge); }
+        private string GetFullShape(Edge edge) { Node target = edge.Target; if (representation.IsBend(target)) { Edge continuation = (target.FirstOutEdge == representation.GetReverseEdge(edge)) ? target.LastOutEdge : target.FirstOutEdge; return representation.GetShape(edge) + representation.GetShape(continuation); } return representation.GetShape(edge); }
         private bool HasParallelOutEdge(Edge edge) { foreach (Edge outEdge in edge.Source.OutEdges) { if (representation.GetFirstDirection(outEdge).N2qb(representation.GetFirstDirection(edge))) { return true; } }
 return false; }
         /// <summary>

@@ -198,7 +198,7 @@ namespace W3 {
     /// Returns the out edge preceding the given one at the same node, cyclically.
     /// </summary>
     public Edge GetCyclicPreviousOutEdge(Edge edge){
-      return edge.Previous ?? edge.Source.lX39;
+      return edge.Previous ?? edge.Source.LastOutEdge;
     }
     
     protected Edge GetFaceSuccessor(Edge edge){

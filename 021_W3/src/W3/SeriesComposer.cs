@@ -19,7 +19,7 @@ namespace W3
             LayoutGraph graph = context.GetGraph();
             SubgraphShape shape = context.GetShape(node);
             SubgraphShape firstShape = context.GetShape(node.FirstOutEdge.Target);
-            SubgraphShape lastShape = context.GetShape(node.lX39.Target);
+            SubgraphShape lastShape = context.GetShape(node.LastOutEdge.Target);
             SubgraphShape upperShape;
             SubgraphShape lowerShape;
             // The out-edge order does not fix which part is upper, so it is taken from which

@@ -402,8 +402,8 @@ namespace W3
 		private void GetEdges(Node node, out Edge edge, out Edge otherEdge)
 		{
 			bool firstIsStub = this.RouterField.IsInsertedEdge(node.FirstOutEdge);
-			edge = firstIsStub ? node.lX39 : node.FirstOutEdge;
-			otherEdge = firstIsStub ? node.FirstOutEdge : node.lX39;
+			edge = firstIsStub ? node.LastOutEdge : node.FirstOutEdge;
+			otherEdge = firstIsStub ? node.FirstOutEdge : node.LastOutEdge;
 		}
 
 		/// <summary>

@@ -611,7 +611,7 @@ namespace W3 {
             while (pending.tRP != 0) {
                 u = pending.Pop();
                 subtreeNodes.Add(u);
-                for (Edge edge = u.lX39; edge != null; edge = edge.Previous) {
+                for (Edge edge = u.LastOutEdge; edge != null; edge = edge.Previous) {
                     pending.Push(edge.Target);
                 }
             }

@@ -171,7 +171,7 @@ namespace W3
         if (node.Degree == 4)
         {
           Edge firstOutEdge = node.FirstOutEdge;
-          Edge lastOutEdge = node.lX39;
+          Edge lastOutEdge = node.LastOutEdge;
           // A degree-4 node whose first and last out-edges lie in the same face gets right angles
           // on both.
           if (representation.GetFace(firstOutEdge) == representation.GetFace(lastOutEdge))

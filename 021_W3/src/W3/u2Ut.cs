@@ -110,7 +110,7 @@ namespace W3
 					if (node.Degree == 4 && !K2aO.IsBend(node) && !HasRelevantStairs(node,m2UC))
 					{
 						zaldaNia.Layout.Graph.Edge firstEdge = node.FirstOutEdge;
-						zaldaNia.Layout.Graph.Edge lastEdge = node.lX39;
+						zaldaNia.Layout.Graph.Edge lastEdge = node.LastOutEdge;
 						if (K2aO.GetFace(firstEdge) == K2aO.GetFace(lastEdge))
 						{
 							K2aO.SetAngle(firstEdge,2);

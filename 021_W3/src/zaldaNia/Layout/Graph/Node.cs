@@ -64,7 +64,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Node? LastNeighbor=>lastInEdge?.Source??lastOutEdge?.Target;
     [CanBeNull] internal Edge? FirstEdge=>firstOutEdge??firstInEdge;
     [CanBeNull] internal Edge? LastEdge=>lastInEdge??lastOutEdge;
-    [CanBeNull] internal Edge? lX39=>lastOutEdge;
+    [CanBeNull] internal Edge? LastOutEdge=>lastOutEdge;
     [CanBeNull] internal Edge? AX3t=>lastInEdge;
 
     // cursors for all first/last adjacent edges/nodes

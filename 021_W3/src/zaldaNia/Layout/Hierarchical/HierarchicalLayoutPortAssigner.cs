@@ -638,7 +638,7 @@ namespace zaldaNia.Layout.Hierarchical
 				if (node.OutDegree > 0)
 				{
 					Edge edge2 = node.FirstOutEdge;
-					Edge edge3 = node.lX39;
+					Edge edge3 = node.LastOutEdge;
 					HierarchicalLayoutEdgeContext edgeContext2 = layoutContext.GetEdgeContext(edge2);
 					HierarchicalLayoutEdgeContext edgeContext3 = layoutContext.GetEdgeContext(edge3);
 					// In the upper case both helper edges point into the real nodes, so the ports

@@ -688,7 +688,7 @@ namespace zaldaNia.Layout.Hierarchical
                 if (helperNode.OutDegree > 0)
                 {
                     Edge sameLayerDownEdge = helperNode.FirstOutEdge;
-                    Edge sameLayerUpEdge = helperNode.lX39;
+                    Edge sameLayerUpEdge = helperNode.LastOutEdge;
                     HierarchicalLayoutEdgeContext sameLayerDownEdgeContext
                         = layoutContext
                             .GetEdgeContext(sameLayerDownEdge);

@@ -339,7 +339,7 @@ namespace zaldaNia.Layout.Orthogonal
 
 						// Starts with the last out-edge as previous, so the first connector closes
 						// the cycle around the compound.
-						previous = compound.lX39;
+						previous = compound.LastOutEdge;
 						foreach(Edge e in LinkedItemEnumerableExtensions.ToList(compound.OutEdges))
 						{
 							YDirection direction = reducedGraph.GetDirection(e);
@@ -516,7 +516,7 @@ namespace zaldaNia.Layout.Orthogonal
 		internal Edge getPreviousOutEdge(Edge e) 
 		{		
 			// Wraps to the last out-edge when e is the first one.
-			return e.Previous ?? e.Source.lX39;
+			return e.Previous ?? e.Source.LastOutEdge;
 		}
 
 		internal Edge getReversedEdge(Edge e) 

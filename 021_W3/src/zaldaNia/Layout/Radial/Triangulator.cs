@@ -227,7 +227,7 @@ namespace zaldaNia.Layout.Radial
       if ( edge == null )
       {
         // Outgoing edges are treated as cyclic, so before the first comes the last.
-        edge = e.Source.lX39;
+        edge = e.Source.LastOutEdge;
       }
       return revMap[edge];
     }

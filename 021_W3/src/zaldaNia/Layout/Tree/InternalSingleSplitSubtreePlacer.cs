@@ -99,7 +99,7 @@ namespace zaldaNia.Layout.Tree
         var counter = 0;
         // Walks backwards from the last edge, so the result is in reverse edge order; the counter
         // stops it after totalCount edges.
-        for( var e = localRoot.lX39; e != null && counter < totalCount; counter++, e = e.Previous ){
+        for( var e = localRoot.LastOutEdge; e != null && counter < totalCount; counter++, e = e.Previous ){
           resList.Add( e.Target );
         }
       } else {

@@ -344,7 +344,7 @@ namespace zaldaNia.Layout.Tree
             List<Node[]> busses = new List<Node[]>();
             // This needs at least one out-edge; PlaceChildren returns early when a node has none.
             int currentLayer = layerIndices[localRoot.FirstOutEdge.Target];
-            Edge lastEdge = localRoot.lX39;
+            Edge lastEdge = localRoot.LastOutEdge;
             YList<Node> currentBus = new YList<Node>();
             foreach (Edge outEdge in localRoot.OutEdges)
             {

@@ -105,7 +105,7 @@ namespace zaldaNia.Layout.Tree
                         // The real edge is moved to start at the group node; its source port is
                         // reset to the group node's center and its candidate cleared while it is
                         // attached there.
-                        graph.ChangeEdge(edge, groupNode, edge.Target, groupNode.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
+                        graph.ChangeEdge(edge, groupNode, edge.Target, groupNode.LastOutEdge, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortLocation = zaldaNia.Geometry.PointD.Origin;
                         candidates.wUI(edge, true, null);
                     }
@@ -129,7 +129,7 @@ namespace zaldaNia.Layout.Tree
                         // Each edge is reattached to the root, gets back the group edge's port
                         // offset, and is then routed through the branch point and the group edge's
                         // bends.
-                        graph.ChangeEdge(edge, root, edge.Target, root.lX39, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
+                        graph.ChangeEdge(edge, root, edge.Target, root.LastOutEdge, zaldaNia.Layout.RelativePosition.After, edge.NextLinked, zaldaNia.Layout.RelativePosition.Before);
                         edge.SourcePortOffset = sourceOffset;
                         W3.GraphPathHelpers.AddFirstBend(edge, center.X, center.Y);
                         // Each bend goes before the others, so the branch point comes first and

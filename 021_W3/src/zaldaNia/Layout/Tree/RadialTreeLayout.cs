@@ -1169,7 +1169,7 @@ namespace zaldaNia.Layout.Tree
 				if (GetPreferredChildSectorAngle(root) + labelAngle > 360d)
 				{
 					zaldaNia.Layout.Graph.Node firstChild = root.FirstOutEdge.Target;
-					zaldaNia.Layout.Graph.Node lastChild = root.lX39.Target;
+					zaldaNia.Layout.Graph.Node lastChild = root.LastOutEdge.Target;
 					GetNodeInfo(firstChild).LowerAngle += labelLowerAngle;
 					GetNodeInfo(lastChild).UpperAngle += labelUpperAngle;
 					total += labelAngle;
@@ -1225,7 +1225,7 @@ namespace zaldaNia.Layout.Tree
 			// it.
 			if (parent.OutDegree % 2 == 0)
 			{
-				zaldaNia.Layout.Graph.Node lastChild = parent.lX39.Target;
+				zaldaNia.Layout.Graph.Node lastChild = parent.LastOutEdge.Target;
 				total += ComputeUpperAngle(lastChild, scale, extent);
 			}
 			if (GetNodeInfo(parent).EdgeLabelInfo != null)
@@ -1236,7 +1236,7 @@ namespace zaldaNia.Layout.Tree
 				if (GetPreferredChildSectorAngle(parent) + labelAngle > 360d)
 				{
 					zaldaNia.Layout.Graph.Node firstChild = parent.FirstOutEdge.Target;
-					zaldaNia.Layout.Graph.Node lastChild = parent.lX39.Target;
+					zaldaNia.Layout.Graph.Node lastChild = parent.LastOutEdge.Target;
 					GetNodeInfo(firstChild).LowerAngle += labelLowerAngle;
 					GetNodeInfo(lastChild).UpperAngle += labelUpperAngle;
 					total += labelAngle;

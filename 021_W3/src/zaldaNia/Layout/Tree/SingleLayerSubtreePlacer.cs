@@ -302,7 +302,7 @@ namespace zaldaNia.Layout.Tree
                         // Children are visited in reverse when routing is flipped.
                         // hubForkCoordinates, the Median hub and the routing loop further down
                         // must all use this same order, because their indexes line up.
-                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.FirstOutEdge;
+                        Edge outEdge = flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -546,7 +546,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().FirstOutEdge;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().LastOutEdge : resultSubtreeShape.GetRoot().FirstOutEdge;
                                 while (outEdge != null)
                                 {
                                     // This is a horizontal coordinate: the centre of the root
@@ -690,7 +690,7 @@ namespace zaldaNia.Layout.Tree
 
                     // for each child
                     {
-                        Edge outEdge = flipRoutingDirection ? localRoot.lX39 : localRoot.FirstOutEdge;
+                        Edge outEdge = flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge;
                         while (outEdge != null)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(outEdge.Target);
@@ -902,7 +902,7 @@ namespace zaldaNia.Layout.Tree
                             currentChild = 0;
                             double maxPortOffsetFromCenter = 0;
                             {
-                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().lX39 : resultSubtreeShape.GetRoot().FirstOutEdge;
+                                outEdge = flipRoutingDirection ? resultSubtreeShape.GetRoot().LastOutEdge : resultSubtreeShape.GetRoot().FirstOutEdge;
                                 while (outEdge != null)
                                 {
                                     // This is the vertical port coordinate, which is compared with
@@ -972,7 +972,7 @@ namespace zaldaNia.Layout.Tree
                 // still stack away from the root.
                 bool runOrderedListForwards = orientation == LayoutOrientation.BottomToTop ||
                     orientation == LayoutOrientation.RightToLeft;
-                for (Edge inEdge = (flipRoutingDirection ? localRoot.lX39 : localRoot.FirstOutEdge); inEdge != null;)
+                for (Edge inEdge = (flipRoutingDirection ? localRoot.LastOutEdge : localRoot.FirstOutEdge); inEdge != null;)
                 {
                     TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(inEdge.Target);
                     if (calculateEdgeGroupPositions)
@@ -1118,7 +1118,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Right)
                 {
-                    Node target = subtreeShape.GetRoot().lX39.Target;
+                    Node target = subtreeShape.GetRoot().LastOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
                     double localPortX = target.FirstInEdge.SourcePortLocation.X;
                     subtreeShape.Move(childlayout.ConnectorX - localPortX, 0);
@@ -1187,7 +1187,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Right)
                 {
-                    Node target = subtreeShape.GetRoot().lX39.Target;
+                    Node target = subtreeShape.GetRoot().LastOutEdge.Target;
                     TreeLayout.SubtreeShape childlayout = GetSubtreeShape(target);
                     double localPortY = target.FirstInEdge.SourcePortLocation.Y;
                     subtreeShape.Move(0, childlayout.ConnectorY - localPortY);
