@@ -951,7 +951,7 @@ namespace W3
 								
 								// The helper edge that does not lead back is the one walked next.
 								// Its source port becomes the new target port.
-								Edge correct = (targetNode.FirstInEdge == anotherEdge) ? targetNode.AX3t : targetNode.FirstInEdge;
+								Edge correct = (targetNode.FirstInEdge == anotherEdge) ? targetNode.LastInEdge : targetNode.FirstInEdge;
 								
 								lastTargetLoc = correct.SourcePortLocation;
 								anotherEdge = embedding.RemoveCrossing(targetNode);

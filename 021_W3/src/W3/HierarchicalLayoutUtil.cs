@@ -389,7 +389,7 @@ namespace W3
             // This is a single insertion step: it only works if every edge but the last one is
             // already sorted.
             var last = node.FirstInEdge;  // last edge in inEdges
-            var last2 = node.AX3t; // edge previous to last in inEdges
+            var last2 = node.LastInEdge; // edge previous to last in inEdges
 
             // bubble down the last element
             while(inEdgeComparison(last, last2) > 0)
@@ -404,7 +404,7 @@ namespace W3
                 // situation:           last2--last
                 graph.ChangeEdge(last2, last2.Source, last2.Target, last2.Previous, RelativePosition.After, last, RelativePosition.Before);
               }
-              last2 = node.AX3t;
+              last2 = node.LastInEdge;
             }
           }
         }
@@ -441,7 +441,7 @@ namespace W3
         // list is read again after each move.
         if (inEdgeComparison != null && node.InDegree > 1)
         {
-          var last2 = node.AX3t; // last edge in inEdges
+          var last2 = node.LastInEdge; // last edge in inEdges
           var last = node.FirstInEdge;  // edge previous to last in inEdges
 
           // bubble down the last element

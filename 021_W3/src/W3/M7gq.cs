@@ -795,7 +795,7 @@ namespace W3
                         case HierarchicalLayoutNodeType.GridComponentBusNode:
                             {
                                 Edge next;
-                                for (Edge edge = node.AX3t; edge != null; edge = next)
+                                for (Edge edge = node.LastInEdge; edge != null; edge = next)
                                 {
                                     // The next edge is read before the call because the factory
                                     // may change this node's edge list.

@@ -521,7 +521,7 @@ namespace W3
             {
                 return res;
             }
-            res = node.AX3t;
+            res = node.LastInEdge;
             if (res != null && res != edge)
             {
                 return res;
@@ -567,7 +567,7 @@ namespace W3
             while (stack.tRP != 0)
             {
                 var n = stack.Pop();
-                for (var e = n.AX3t; e != null; e = e.PreviousLinked)
+                for (var e = n.LastInEdge; e != null; e = e.PreviousLinked)
                 {
                     var p = e.Source;
                     var index = p.Index;

@@ -65,7 +65,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Edge? FirstEdge=>firstOutEdge??firstInEdge;
     [CanBeNull] internal Edge? LastEdge=>lastInEdge??lastOutEdge;
     [CanBeNull] internal Edge? LastOutEdge=>lastOutEdge;
-    [CanBeNull] internal Edge? AX3t=>lastInEdge;
+    [CanBeNull] internal Edge? LastInEdge=>lastInEdge;
 
     // cursors for all first/last adjacent edges/nodes
     [NotNull] internal ICursor<Edge> SXEZ()=>new CursorAll(this);

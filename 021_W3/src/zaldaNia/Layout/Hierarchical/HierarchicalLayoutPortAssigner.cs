@@ -674,7 +674,7 @@ namespace zaldaNia.Layout.Hierarchical
 				else
 				{
 					Edge edge4 = node.FirstInEdge;
-					Edge edge5 = node.AX3t;
+					Edge edge5 = node.LastInEdge;
 					HierarchicalLayoutEdgeContext edgeContext4 = layoutContext.GetEdgeContext(edge4);
 					HierarchicalLayoutEdgeContext edgeContext5 = layoutContext.GetEdgeContext(edge5);
 					if (edge4.Source == edge.Source)

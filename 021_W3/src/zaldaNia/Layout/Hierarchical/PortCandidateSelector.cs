@@ -729,7 +729,7 @@ namespace zaldaNia.Layout.Hierarchical
                 else
                 {
                     Edge sameLayerDownEdge = helperNode.FirstInEdge;
-                    Edge sameLayerUpEdge = helperNode.AX3t;
+                    Edge sameLayerUpEdge = helperNode.LastInEdge;
                     HierarchicalLayoutEdgeContext sameLayerDownEdgeContext
                         = layoutContext
                             .GetEdgeContext(sameLayerDownEdge);
