@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.Graph {
     internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { nodeData=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
 
     [CanBeNull] internal Node? Parent=>wXAI?.GetParent(this);
-    [SpecialName] internal IEnumerable<Node> hX3e() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
+    [SpecialName] internal IEnumerable<Node> GetChildren() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
 
     [NotNull] public NodeLayout Layout{get=>nodeData.YXYg;internal set=>nodeData.YXYg=value;}
 
