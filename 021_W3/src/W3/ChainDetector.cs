@@ -83,7 +83,7 @@ namespace W3
                 {
                     if (node.Degree == 2)
                     {
-                        ICursor<Edge> cursor = node.SXEZ();
+                        ICursor<Edge> cursor = node.GetEdgeCursor();
                         Edge firstEdge = cursor.Current;
                         bool firstIsNotZero = edgeDirectedness[firstEdge].HasValue && edgeDirectedness[firstEdge].Value != 0;
                         cursor.Next();

@@ -124,7 +124,7 @@ namespace W3
                         while ((object)current != (object)first)
                         {
                             cycleNodes.Add(current);
-                            zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = current.SXEZ();
+                            zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = current.GetEdgeCursor();
                             zaldaNia.Layout.Graph.Edge edge = cursor.Current;
                             if ((object)edge.Opposite(current) == (object)previous)
                             {
@@ -166,7 +166,7 @@ namespace W3
                             while ((undirected && currentNode.Degree == 2) || (!undirected && currentNode.InDegree == 1 && currentNode.OutDegree == 1))
                             {
                                 pathNodes.Add(currentNode);
-                                zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = currentNode.SXEZ();
+                                zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = currentNode.GetEdgeCursor();
                                 zaldaNia.Layout.Graph.Edge edge = cursor.Current;
                                 if ((object)edge == (object)previousEdge)
                                 {

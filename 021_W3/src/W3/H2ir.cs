@@ -29,7 +29,7 @@ namespace W3
 			internal readonly zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor;
 			public EdgeIterator(zaldaNia.Layout.Graph.Node node)
 			{
-				cursor = node.SXEZ();
+				cursor = node.GetEdgeCursor();
 			}
 			public bool HasNext
 			{

@@ -418,7 +418,7 @@ namespace W3
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;
-				cursors[current.Index] = current.SXEZ();
+				cursors[current.Index] = current.GetEdgeCursor();
 				nodeCursor.Next();
 			}
 			while (!vu.yR<Node>(path))
@@ -457,7 +457,7 @@ namespace W3
 			while (nodeCursor.Ok)
 			{
 				Node current = nodeCursor.Current;
-				cursors[current.Index] = (cursors[current.Index] = current.SXEZ());
+				cursors[current.Index] = (cursors[current.Index] = current.GetEdgeCursor());
 				nodeCursor.Next();
 			}
 			// A depth-first walk from the root orients the marked tree edges, filling the child

@@ -122,7 +122,7 @@ namespace W3
 
         // returns the other neighbor of a node of degree two
         private Node GetOtherNeighbor(Node neighbor, Node node) {
-            ICursor<Edge> edges = node.SXEZ();
+            ICursor<Edge> edges = node.GetEdgeCursor();
             if (edges.Current.Opposite(node) == neighbor) {
                 edges.Next();
             }
@@ -140,7 +140,7 @@ namespace W3
                     if (node.Degree == 2) {
                         YList<Node> chain = new YList<Node>();
                         chain.Add(node);
-                        ICursor<Edge> edges = node.SXEZ();
+                        ICursor<Edge> edges = node.GetEdgeCursor();
                         {
                             Node current = edges.Current.Opposite(node);
                             Node next;

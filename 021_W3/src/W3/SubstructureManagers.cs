@@ -570,7 +570,7 @@ namespace W3 {
           // Degree here only counts edges that are still visible.
           if (node.Degree == 2)
           {
-            ICursor<Edge> edges = node.SXEZ();
+            ICursor<Edge> edges = node.GetEdgeCursor();
             Edge firstEdge = edges.Current;
             bool firstDirected = directedness[firstEdge].GetValueOrDefault() != 0;
             edges.Next();

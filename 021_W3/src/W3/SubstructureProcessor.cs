@@ -718,7 +718,7 @@ namespace W3
                     }
                     // Of the two edges at a degree-2 node, takes the one that was not just
                     // traversed.
-                    ICursor<Edge> edges = next.SXEZ();
+                    ICursor<Edge> edges = next.GetEdgeCursor();
                     if (ReferenceEquals(edges.Current, edge))
                     {
                         edges.Next();
@@ -794,7 +794,7 @@ namespace W3
                     break;
                 }
                 Edge next;
-                ICursor<Edge> edges = current.SXEZ();
+                ICursor<Edge> edges = current.GetEdgeCursor();
                 if (ReferenceEquals(edges.Current, previous))
                 {
                     edges.Next();

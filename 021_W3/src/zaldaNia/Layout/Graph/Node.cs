@@ -68,7 +68,7 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull] internal Edge? LastInEdge=>lastInEdge;
 
     // cursors for all first/last adjacent edges/nodes
-    [NotNull] internal ICursor<Edge> SXEZ()=>new CursorAll(this);
+    [NotNull] internal ICursor<Edge> GetEdgeCursor()=>new CursorAll(this);
     [NotNull] internal ICursor<Edge> xXEs(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
     [NotNull] internal ICursor<Edge> QXE6(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
     [NotNull] internal ICursor<Node> vXEB()=>new CursorFA(this);
