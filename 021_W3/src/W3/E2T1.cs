@@ -38,7 +38,7 @@ while(order.Count<v2ry.Nodes.Count){
 while(S2TD.Count!=0){Node current=S2TD.Pop();o2TQ[current.Index]=true;if(N2To[current.Index]==0){order.Add(current);if(d2TG[current.Index]){
 throw new Exception("UpwardGT: already seen node "+current);}d2TG[current.Index]=true;ILinkedItemEnumerable<Edge>inEdges;
 // Constrained edges pull their source in directly after the target.
-if(C2rN){inEdges=ShuffleEdges(current.xXEs(null));}else{inEdges=current.InEdges;}foreach(Edge edge in inEdges){if(O2Tj[edge]){Node source=edge.Source;if(--D2Tr[source.Index]==0){S2TD.Push(source);}}}
+if(C2rN){inEdges=ShuffleEdges(current.GetInEdgeCursor(null));}else{inEdges=current.InEdges;}foreach(Edge edge in inEdges){if(O2Tj[edge]){Node source=edge.Source;if(--D2Tr[source.Index]==0){S2TD.Push(source);}}}
 foreach(Edge edge in current.Edges){Node neighbor=edge.Opposite(current);int index=neighbor.Index;if(!d2TG[index]&&IsUnconstrainedUpwardOutEdge(neighbor,edge)){--N2To[index];if(IsReady(neighbor)){S2TD.Push(neighbor);}}--p2rL[index];}}}
 W2TS=false;
 // When no candidate has N2To at or below 0, no node can be placed, which is reported as a directed

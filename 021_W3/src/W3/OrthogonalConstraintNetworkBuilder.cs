@@ -1083,7 +1083,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		foreach (zaldaNia.Layout.Graph.Edge edge in coincident)
 		{
-			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = edge.Source.xXEs(null);
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = edge.Source.GetInEdgeCursor(null);
 			if (cursor.Current != null)
 			{
 				if (structure.IsTemporary(cursor.Current))

@@ -702,7 +702,7 @@ namespace W3
       {
         if (node.InDegree != 2 || node.OutDegree != 2)
           throw new Exception("Node is not a crossing");
-        ICursor<Edge> inCursor = node.xXEs(null);
+        ICursor<Edge> inCursor = node.GetInEdgeCursor(null);
         Edge firstIn = inCursor.Current;
         inCursor.Next();
         Edge secondIn = inCursor.Current;

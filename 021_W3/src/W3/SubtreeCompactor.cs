@@ -637,7 +637,7 @@ namespace W3 {
     }
 
     private Edge GetFirstInEdge(Node node) {
-      ICursor<Edge> cursor = node.xXEs(null);
+      ICursor<Edge> cursor = node.GetInEdgeCursor(null);
       if (!cursor.Ok) return null;
       return cursor.Current;
     }

@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Graph {
 
     // cursors for all first/last adjacent edges/nodes
     [NotNull] internal ICursor<Edge> GetEdgeCursor()=>new CursorAll(this);
-    [NotNull] internal ICursor<Edge> xXEs(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
+    [NotNull] internal ICursor<Edge> GetInEdgeCursor(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
     [NotNull] internal ICursor<Edge> QXE6(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
     [NotNull] internal ICursor<Node> vXEB()=>new CursorFA(this);
     [NotNull] internal ICursor<Node> yXEC()=>new CursorInNodes(this);
@@ -692,7 +692,7 @@ namespace zaldaNia.Layout.Graph {
 
       public ICursor<Edge> GetCursor() {
         if (!isIncoming)return owner.QXE6(null);
-        return owner.xXEs(null);
+        return owner.GetInEdgeCursor(null);
       }
 
       public int Count {
