@@ -248,7 +248,7 @@ namespace W3
 				if (num2 >= 2)
 				{
 					int p;
-					ICursor<Edge> cursor = node.QXE6(null);
+					ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
 					// Starts the cyclic walk at the first non-ignored edge so that every recorded
 					// angle begins on a measured edge.
 					while (c[cursor.Current])
@@ -626,7 +626,7 @@ namespace W3
 			EdgeRankComparer comparer = new EdgeRankComparer();
 			comparer.Ranks = b;
 			Node source = a.Source;
-			ICursor<Edge> cursor = source.QXE6(a);
+			ICursor<Edge> cursor = source.GetOutEdgeCursor(a);
 			// Ranks the given edge 1, its successor 0 and the next one 2, so sorting swaps the
 			// first two of these three in the cyclic order.
 			comparer.Ranks[cursor.Current] = 1.0;

@@ -246,7 +246,7 @@ namespace W3
             {
                 if ((!source.Equals(node)) && (!sink.Equals(node)))
                 {
-                    ICursor<Edge> cursor = node.QXE6(null);
+                    ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
                     // Skip edges with direction 0 so that firstDirection is taken from a directed
                     // edge.
                     for (; cursor.Ok && (edgeDirections[cursor.Current] == 0); mXNt.QXNq(cursor)){}
@@ -873,11 +873,11 @@ namespace W3
             firstConnector = connectorEdges[path.First];
             // Step one position from the out-edge whose face the path used, and take the twin of
             // that edge as the anchor for inserting at the source; the same is done at the target.
-            ICursor<Edge> cursor = edge.Source.QXE6(firstConnector);
+            ICursor<Edge> cursor = edge.Source.GetOutEdgeCursor(firstConnector);
             mXNt.SXNh(cursor);
             Edge sourceEdge = embedding.GetReverse(cursor.Current);
             lastConnector = connectorEdges[path.Last];
-            cursor = edge.Target.QXE6(lastConnector);
+            cursor = edge.Target.GetOutEdgeCursor(lastConnector);
             mXNt.SXNh(cursor);
             Edge targetEdge = embedding.GetReverse(cursor.Current);
             YList<Edge> insertedEdges = inserter.InsertEdge(crossedEdges, sourceEdge, targetEdge, edge);

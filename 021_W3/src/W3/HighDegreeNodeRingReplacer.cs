@@ -88,7 +88,7 @@ namespace W3
 				bool hasOutEdges = current.OutDegree != 0;
 				if (hasOutEdges)
 				{
-					ICursor<Edge> edgeCursor = current.QXE6(null);
+					ICursor<Edge> edgeCursor = current.GetOutEdgeCursor(null);
 					Edge firstOutEdge = edgeCursor.Current;
 					// Starts at the first out edge and links each following edge's end node to the
 					// previous one; the loop stops after it has wrapped back to the first edge, so
@@ -224,7 +224,7 @@ namespace W3
 			else
 			{
 				Edge forward = this.modifiedGraph.CreateEdge(first, second, null, RelativePosition.After, null, RelativePosition.After);
-				ICursor<Edge> cursor = second.QXE6(null);
+				ICursor<Edge> cursor = second.GetOutEdgeCursor(null);
 				Edge backward;
 				// With no out edges on second, the backward edge is simply appended; otherwise it
 				// is inserted before the second out edge so the order of edges around second is

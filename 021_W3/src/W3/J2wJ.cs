@@ -501,7 +501,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
         {
             if (!startNode.Equals(node) && !endNode.Equals(node))
             {
-                ICursor<Edge> cursor = node.QXE6(null);
+                ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
                 // Edges of type 0 at the start of the cyclic order are skipped so the first typed
                 // edge fixes the reference type. The second type searched is the opposite one:
                 // type 2 looks for 1, anything else looks for 2.
@@ -552,7 +552,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             if (edge != null)
             {
                 edgeInfo.SetFirstOutgoing(node, null);
-                ICursor<Edge> outEdgeCycle = node.QXE6(edge);
+                ICursor<Edge> outEdgeCycle = node.GetOutEdgeCursor(edge);
                 do
                 {
                     Edge current = outEdgeCycle.Current;
@@ -576,7 +576,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             if (edge2 != null)
             {
                 edgeInfo.SetFirstIncoming(node, null);
-                ICursor<Edge> inEdgeCycle = node.QXE6(edge2);
+                ICursor<Edge> inEdgeCycle = node.GetOutEdgeCursor(edge2);
                 do
                 {
                     Edge current2 = inEdgeCycle.Current;
@@ -651,7 +651,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             // the stored value becomes null.
             if (edge != null)
             {
-                ICursor<Edge> inEdgeCycle = node.QXE6(edge);
+                ICursor<Edge> inEdgeCycle = node.GetOutEdgeCursor(edge);
                 do
                 {
                     Edge current2 = inEdgeCycle.Current;
@@ -670,7 +670,7 @@ internal sealed class J2wJ : y2wj, g2x0, k2hL
             Edge edge4 = null;
             if (edge3 != null)
             {
-                ICursor<Edge> outEdgeCycle = node.QXE6(edge3);
+                ICursor<Edge> outEdgeCycle = node.GetOutEdgeCursor(edge3);
                 do
                 {
                     Edge current3 = outEdgeCycle.Current;

@@ -63,7 +63,7 @@ namespace W3
 				{
 					continue;
 				}
-				ICursor<Edge> cursor = node.QXE6(null);
+				ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
 				if (itemData[node] == null)
 				{
 					continue;
@@ -156,7 +156,7 @@ namespace W3
 				int num2 = 0;
 				Node node3 = triple.GetCenter();
 				bool flag = CountOutEdges(node3, graphData)[0] == 1;
-				ICursor<Edge> cursor = node.QXE6(null);
+				ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
 				while (cursor.Ok)
 				{
 					Edge current = cursor.Current;

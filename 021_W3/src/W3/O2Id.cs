@@ -1133,7 +1133,7 @@ namespace W3
 			// value starts a new side. More than four corners would overrun the four-element
 			// array.
 			Edge firstEdge=GetFirstCornerEdge(node, representation);
-			ICursor<Edge> cursor=node.QXE6(firstEdge);
+			ICursor<Edge> cursor=node.GetOutEdgeCursor(firstEdge);
 			for (int i=0;i < node.OutDegree;i++)
 			{
 				Edge edge=cursor.Current;

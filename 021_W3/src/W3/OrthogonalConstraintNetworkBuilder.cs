@@ -151,7 +151,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			zaldaNia.Layout.Graph.Edge startEdge = z29y(node);
 			if (startEdge != null)
 			{
-				cursor = node.QXE6(startEdge);
+				cursor = node.GetOutEdgeCursor(startEdge);
 			}
 			zaldaNia.Layout.Graph.Edge edge = startEdge;
 			// Walks the four sides in order. For each side it chains border edges corner -> port
@@ -391,7 +391,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			// Skips forward past edges on minSide, then stops on the first edge that is back on
 			// minSide.
-			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
+			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(null);
 			searching = true;
 			while (searching)
 			{
@@ -415,7 +415,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			return edge;
 		}
 		searching = true;
-		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> allEdges = node.QXE6(null);
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> allEdges = node.GetOutEdgeCursor(null);
 		while (searching)
 		{
 			edge = allEdges.Current;
@@ -443,7 +443,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		x29J.SetFirstValue(forwardEdge, minLength);
 		// The backward edge is inserted before the second edge at 'to' when one exists, so the
 		// cyclic edge order there matches the planar embedding.
-		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.QXE6(null);
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.GetOutEdgeCursor(null);
 		zaldaNia.Layout.Graph.Edge backwardEdge;
 		if (!cursor.Ok)
 		{
@@ -857,7 +857,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		zaldaNia.Layout.Graph.Edge central = null;
 		// The scan starts at the edge returned by z29y, so the port order is the same as the one
 		// used when port nodes were created.
-		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(z29y(node));
+		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(z29y(node));
 		int found = 0;
 		int total = counts[0] + counts[1] + counts[2];
 		if (total == 0)
@@ -1092,7 +1092,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				}
 				zaldaNia.Layout.Graph.Edge sourceEdge = cursor.Current;
 				zaldaNia.Layout.Graph.Edge sourceReverse = structure.GetReverse(sourceEdge);
-				cursor = edge.Target.QXE6(null);
+				cursor = edge.Target.GetOutEdgeCursor(null);
 				if (cursor.Current != null)
 				{
 					if (structure.IsTemporary(cursor.Current))
@@ -1130,7 +1130,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							for (; structure.IsCrossing(current.Source); current = next)
 							{
 								chain = structure.GetOriginalEdge(current);
-								chainCursor = current.Source.QXE6(current);
+								chainCursor = current.Source.GetOutEdgeCursor(current);
 								// The cursor moves before the loop test, so current itself is
 								// never taken as the candidate.
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(chainCursor);
@@ -1151,7 +1151,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							for (; structure.IsCrossing(current.Target); current = targetCandidate)
 							{
 								targetChain = structure.GetOriginalEdge(current);
-								targetCursor = current.Target.QXE6(current);
+								targetCursor = current.Target.GetOutEdgeCursor(current);
 								mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(targetCursor);
 								targetCandidate = targetCursor.Current;
 								while (structure.GetOriginalEdge(targetCandidate) != targetChain)

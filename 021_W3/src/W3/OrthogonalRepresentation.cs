@@ -93,7 +93,7 @@ namespace W3
             // The cursor starts at the edge whose angle is derived last; stepping to the next edge
             // first makes the loop end exactly after visiting every edge once, including the
             // starting one.
-            ICursor<Edge> cursor = node.QXE6(null);
+            ICursor<Edge> cursor = node.GetOutEdgeCursor(null);
             Edge previous = cursor.Current;
             cursor.Next();
             Edge first = cursor.Current;
@@ -596,7 +596,7 @@ namespace W3
                     continue;
                 }
 
-                ICursor<Edge> c = bendNode.QXE6(null);
+                ICursor<Edge> c = bendNode.GetOutEdgeCursor(null);
                 Edge firstEdge = c.Current;
                 c.Next();
                 Edge secondEdge = c.Current;
@@ -699,7 +699,7 @@ namespace W3
                     continue;
                 }
 
-                ICursor<Edge> c = bendNode.QXE6(null);
+                ICursor<Edge> c = bendNode.GetOutEdgeCursor(null);
                 Edge firstEdge = c.Current;
                 c.Next();
                 Edge secondEdge = c.Current;
@@ -863,7 +863,7 @@ namespace W3
                     continue;
                 }
 
-                ICursor<Edge> iCursor = node3.QXE6(null);
+                ICursor<Edge> iCursor = node3.GetOutEdgeCursor(null);
                 Edge edge3 = iCursor.Current;
                 Edge edge4 = null;
                 iCursor.CyclicNext();

@@ -178,7 +178,7 @@ namespace W3
         cursors = W3.ArrayMappers.CreateNodeMapper<ICursor<Edge>>(new ICursor<Edge>[graph.Nodes.Count]);
         foreach (Node node in graph.Nodes)
         {
-          cursors[node] = undirected ? node.QXE6(null) : node.GetEdgeCursor();
+          cursors[node] = undirected ? node.GetOutEdgeCursor(null) : node.GetEdgeCursor();
         }
 
         nodes = new YList<Node>();

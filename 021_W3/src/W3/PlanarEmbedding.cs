@@ -357,7 +357,7 @@ namespace W3 {
           text = current.ToString();
         }
         Nm0.Qms(prefix + text);
-        ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
+        ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(null);
         cursor.ToFirst();
         while (cursor.Ok){
           Nm0.Qms("  edge: " + (cursor.Current)?.ToString());

@@ -706,7 +706,7 @@ namespace W3
         Edge firstIn = inCursor.Current;
         inCursor.Next();
         Edge secondIn = inCursor.Current;
-        ICursor<Edge> outCursor = node.QXE6(null);
+        ICursor<Edge> outCursor = node.GetOutEdgeCursor(null);
         Edge firstOut = outCursor.Current;
         outCursor.Next();
         Edge secondOut = outCursor.Current;

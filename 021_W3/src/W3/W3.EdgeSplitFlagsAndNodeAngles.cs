@@ -178,7 +178,7 @@ internal class V2jg
         YList<NodeAngle> groups = new YList<NodeAngle>();
         if (startEdge != null)
         {
-          ICursor<Edge> edges = node.QXE6(null);
+          ICursor<Edge> edges = node.GetOutEdgeCursor(null);
           this.MoveTo(edges, startEdge);
           YList<Edge> boundaries = this.CollectBoundaries(edges);
           NodeAngle group;

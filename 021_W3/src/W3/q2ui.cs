@@ -77,7 +77,7 @@ namespace W3 {
             while(nodeCursor.Ok) {
                 Node node = nodeCursor.Current;
                 if(node.OutDegree != 0) {
-                    edgeCursor = node.QXE6(null);
+                    edgeCursor = node.GetOutEdgeCursor(null);
                     Edge firstEdge = edgeCursor.Current;
                     Node previousCopy = sourceCopies[firstEdge];
                     // Advancing once before the loop means the walk starts at the second edge and
@@ -161,7 +161,7 @@ namespace W3 {
                 return null;
                 }
             Edge forward = expandedGraph.CreateEdge(from, to, null, RelativePosition.After, null, RelativePosition.After);
-            ICursor<Edge> cursor = to.QXE6(null);
+            ICursor<Edge> cursor = to.GetOutEdgeCursor(null);
             Edge backward;
             if(!cursor.Ok) {
                 backward = expandedGraph.CreateEdge(to, from, null, RelativePosition.After, null, RelativePosition.After);

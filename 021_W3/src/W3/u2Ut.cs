@@ -636,7 +636,7 @@ namespace W3
 									zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
 									string shape = shapes[edge];
 									string reverseShape = shapes[reverse];
-									zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(reverse);
+									zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(reverse);
 									mXNt.QXNq(cursor);
 									zaldaNia.Layout.Graph.Edge next = cursor.Current;
 									zaldaNia.Layout.Graph.Edge nextReverse = K2aO.GetReverseEdge(cursor.Current);

@@ -313,7 +313,7 @@ namespace W3
                         int maxWeight = 1;
                         System.Collections.Generic.List<int> centerCandidates = new System.Collections.Generic.List<int>();
                         int lastIndex = 0;
-                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(firstTopEdge);
+                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(firstTopEdge);
                         for (int index = 0; index < cursor.Count; ++index)
                         {
                             zaldaNia.Layout.Graph.Edge edge = cursor.Current;
@@ -355,7 +355,7 @@ namespace W3
                             else
                                 centerIndex = count / 2;
                         }
-                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> shapeCursor = node.QXE6(firstTopEdge);
+                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> shapeCursor = node.GetOutEdgeCursor(firstTopEdge);
                         // Edges before the centre turn '<' and edges after it turn '>', and both
                         // kinds are flagged as bent. The centre goes straight and is unflagged. On
                         // a compact node with an even count there is no true middle edge, so the
@@ -411,7 +411,7 @@ namespace W3
                         System.Collections.Generic.List<int> centerCandidates = new System.Collections.Generic.List<int>();
                         int lastIndex = 0;
                         int tieCount = 0;
-                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(firstBottomEdge);
+                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(firstBottomEdge);
                         for (int index = 0; index < cursor.Count; ++index)
                         {
                             zaldaNia.Layout.Graph.Edge edge = cursor.Current;
@@ -451,7 +451,7 @@ namespace W3
                         }
                         else if (maxWeight <= 1 && tieCount > 1)
                             centerIndex = (count - 1) / 2;
-                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> shapeCursor = node.QXE6(firstBottomEdge);
+                        zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> shapeCursor = node.GetOutEdgeCursor(firstBottomEdge);
                         for (int index = 0; index < count; ++index)
                         {
                             zaldaNia.Layout.Graph.Edge edge = shapeCursor.Current;
@@ -502,7 +502,7 @@ namespace W3
                 // they already had.
                 if (D2wd.IsOriginal(node) && firstEdge != null)
                 {
-                    zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(firstEdge);
+                    zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(firstEdge);
                     if (cursor.Count != 4)
                     {
                         throw new System.Exception("Node " + node + " is not a crossing!!");
@@ -598,7 +598,7 @@ namespace W3
             {
                 if (D2wd.IsOriginal(node))
                 {
-                    zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.QXE6(null);
+                    zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(null);
                     zaldaNia.Layout.Graph.Edge first = cursor.Current;
                     string firstShape = D2wd.GetShape(first);
                     mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);

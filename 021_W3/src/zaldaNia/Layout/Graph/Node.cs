@@ -70,7 +70,7 @@ namespace zaldaNia.Layout.Graph {
     // cursors for all first/last adjacent edges/nodes
     [NotNull] internal ICursor<Edge> GetEdgeCursor()=>new CursorAll(this);
     [NotNull] internal ICursor<Edge> GetInEdgeCursor(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
-    [NotNull] internal ICursor<Edge> QXE6(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
+    [NotNull] internal ICursor<Edge> GetOutEdgeCursor(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
     [NotNull] internal ICursor<Node> vXEB()=>new CursorFA(this);
     [NotNull] internal ICursor<Node> yXEC()=>new CursorInNodes(this);
     [NotNull] internal ICursor<Node> pXE4()=>new CursorOutNodes(this);
@@ -691,7 +691,7 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Edge> GetCursor() {
-        if (!isIncoming)return owner.QXE6(null);
+        if (!isIncoming)return owner.GetOutEdgeCursor(null);
         return owner.GetInEdgeCursor(null);
       }
 

@@ -103,7 +103,7 @@ namespace zaldaNia.Layout.Tree
           resList.Add( e.Target );
         }
       } else {
-        var cursor = localRoot.QXE6( null );
+        var cursor = localRoot.GetOutEdgeCursor( null );
         while( cursor.Ok ){
           var edge = cursor.Current;
           if( !isPrimaryNodeMapper[edge.Target] ){
@@ -136,7 +136,7 @@ namespace zaldaNia.Layout.Tree
           resList.Add( e.Target );
         }
       } else {
-        var cursor = localRoot.QXE6( null );
+        var cursor = localRoot.GetOutEdgeCursor( null );
         while( cursor.Ok ){
           var edge = cursor.Current;
           if( isPrimaryNodeMapper[edge.Target] ){
