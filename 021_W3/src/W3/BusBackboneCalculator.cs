@@ -434,7 +434,7 @@ internal sealed class BusBackboneCalculator
                 continue;
             }
             var cand1 = obstacleMap[node];
-            var neighbors = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(node.vXEB()).ToArray();
+            var neighbors = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>(node.GetNeighborCursor()).ToArray();
             for (int a = 0; a < neighbors.Length - 1; ++a)
             {
                 var cand2 = obstacleMap[neighbors[a]];

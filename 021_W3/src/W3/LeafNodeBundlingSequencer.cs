@@ -296,7 +296,7 @@ namespace W3 {
           continue;
         }
 
-        Node neighbor = node.vXEB().Current;
+        Node neighbor = node.GetNeighborCursor().Current;
         // The shared neighbor needs degree two or more. When two degree-one nodes are joined only
         // to each other, neither is bundled.
         if (neighbor.Degree <= 1 || layoutContext.GetNodeContext(neighbor).Type != HierarchicalLayoutNodeType.Regular) {

@@ -351,7 +351,7 @@ namespace W3
 
       if (result.Count > 0 && result.Count < this.GetPreferredNeighborCount())
       {
-        YList<Node> queue = new YList<Node>(node.vXEB());
+        YList<Node> queue = new YList<Node>(node.GetNeighborCursor());
         HashSet<Node> collected = new HashSet<Node>(queue);
         HashSet<Node> visited = new HashSet<Node>(queue);
         bool done = false;

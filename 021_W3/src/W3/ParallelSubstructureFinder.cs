@@ -216,7 +216,7 @@ namespace W3
                     continue;
                 }
 
-                var neighbors = new YList<Node>(node.vXEB());
+                var neighbors = new YList<Node>(node.GetNeighborCursor());
                 var first = neighbors.First;
                 var last = neighbors.Last;
                 // Both ends must share the node's group parent; otherwise the path would cross a

@@ -207,7 +207,7 @@ namespace W3
             // A single node has degree two here, so its first and second neighbors are the two
             // possible extensions.
             if (chain.Count == 1) {
-                ICursor<Node> neighbors = first.vXEB();
+                ICursor<Node> neighbors = first.GetNeighborCursor();
                 if (!atStart) {
                     neighbors.Next();
                 }

@@ -79,7 +79,7 @@ namespace W3 {
                     if (IsSplittable(node, lgGrouping, gridData, incrementalHints, npcData, spcData, tpcData)) {
                         ns.Add(node);
                         // The node has degree one, so the first neighbour is the only one.
-                        Node pn = node.vXEB().Current;
+                        Node pn = node.GetNeighborCursor().Current;
                         YList<Node> ncs = childrenByParent[pn];
                         if (ncs == null) {
                             ncs = new YList<Node>();

@@ -71,7 +71,7 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] internal ICursor<Edge> GetEdgeCursor()=>new CursorAll(this);
     [NotNull] internal ICursor<Edge> GetInEdgeCursor(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
     [NotNull] internal ICursor<Edge> GetOutEdgeCursor(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
-    [NotNull] internal ICursor<Node> vXEB()=>new CursorFA(this);
+    [NotNull] internal ICursor<Node> GetNeighborCursor()=>new CursorFA(this);
     [NotNull] internal ICursor<Node> yXEC()=>new CursorInNodes(this);
     [NotNull] internal ICursor<Node> pXE4()=>new CursorOutNodes(this);
 
@@ -506,7 +506,7 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Node> GetCursor() {
-        return node.vXEB();
+        return node.GetNeighborCursor();
       }
 
       public int Count => node.Degree;

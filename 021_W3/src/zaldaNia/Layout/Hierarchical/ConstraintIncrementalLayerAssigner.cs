@@ -545,7 +545,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // Each dummy node has exactly two out edges, created first to the first node and
                 // then to the second; the order is relied on here.
-                ICursor<Node> c = v.vXEB();
+                ICursor<Node> c = v.GetNeighborCursor();
                 Node source = c.Current;
                 c.Next();
                 Node target = c.Current;

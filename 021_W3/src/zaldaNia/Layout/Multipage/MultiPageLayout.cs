@@ -2180,8 +2180,8 @@ namespace zaldaNia.Layout.Multipage
     private YList<Edge> FuseConnectors(Node connector1, Node connector2, LayoutGraph graph, bool mapToOriginal)
     {
       // Each connector is taken to have exactly one neighbor; the first adjacent node is used.
-      Node neighbor1 = connector1.vXEB().Current;
-      Node neighbor2 = connector2.vXEB().Current;
+      Node neighbor1 = connector1.GetNeighborCursor().Current;
+      Node neighbor2 = connector2.GetNeighborCursor().Current;
 
       YList<Edge> newEdges = new YList<Edge>();
 
