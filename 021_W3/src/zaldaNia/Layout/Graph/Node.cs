@@ -72,7 +72,7 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] internal ICursor<Edge> GetInEdgeCursor(Edge? startEdge=null)=>new CursorSIE(this,startEdge);
     [NotNull] internal ICursor<Edge> GetOutEdgeCursor(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
     [NotNull] internal ICursor<Node> GetNeighborCursor()=>new CursorFA(this);
-    [NotNull] internal ICursor<Node> yXEC()=>new CursorInNodes(this);
+    [NotNull] internal ICursor<Node> GetPredecessorCursor()=>new CursorInNodes(this);
     [NotNull] internal ICursor<Node> pXE4()=>new CursorOutNodes(this);
 
     // functions that find the edge connecting a specific node, if any
@@ -459,7 +459,7 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Node> GetCursor() {
-        return node.yXEC();
+        return node.GetPredecessorCursor();
       }
 
       public int Count => node.InDegree;

@@ -1422,7 +1422,7 @@ namespace zaldaNia.Layout.Tree
 			}
 			// The parent is looked up only when the node has an incoming edge. A null parent makes
 			// IsInterleaved return false.
-			zaldaNia.Layout.Graph.Node parent = node.yXEC().Ok ? node.FirstPredecessor : null;
+			zaldaNia.Layout.Graph.Node parent = node.GetPredecessorCursor().Ok ? node.FirstPredecessor : null;
 			if (IsInterleaved(parent))
 			{
 				double maxDistance = 0d;
