@@ -124,7 +124,7 @@ namespace W3 {
 
     private int LookupDummyChildHeight(int index) {
       int height = 0;
-      if (dummyNode.pXE4().Ok) {
+      if (dummyNode.GetSuccessorCursor().Ok) {
         Node child = dummyNode.FirstSuccessor;
         height = context.GetA(child).dke(index);
       }
@@ -161,7 +161,7 @@ namespace W3 {
     /// </summary>
     private int FindMinimumDummyChildWidth() {
       int minimum = int.MaxValue;
-      if (dummyNode.pXE4().Ok) {
+      if (dummyNode.GetSuccessorCursor().Ok) {
         Node child = dummyNode.FirstSuccessor;
         kku table = context.Leftwards(child);
         for (int i = 0; i < table.pkM(); i++) {
@@ -175,7 +175,7 @@ namespace W3 {
     }
 
     private int LookupDummyChildWidth(int height) {
-      if (dummyNode.pXE4().Ok) {
+      if (dummyNode.GetSuccessorCursor().Ok) {
         Node child = dummyNode.FirstSuccessor;
         return context.Leftwards(child).dke(height);
       }

@@ -279,7 +279,7 @@ namespace W3
                     if (rootedTree.BsT(treeNode)) {
                         offsets[treeNode] = new NodeOffset(treeNode);
                     } else {
-                        var children = new YList<Node>(treeNode.pXE4());
+                        var children = new YList<Node>(treeNode.GetSuccessorCursor());
                         NodeOffset offset = offsets[children.First];
                         var newOffset = new NodeOffset(offset.Left, offset.Right, 0);
                         if (children.Count == 1) {

@@ -73,7 +73,7 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] internal ICursor<Edge> GetOutEdgeCursor(Edge? startEdge=null)=>new CursorSOE(this,startEdge);
     [NotNull] internal ICursor<Node> GetNeighborCursor()=>new CursorFA(this);
     [NotNull] internal ICursor<Node> GetPredecessorCursor()=>new CursorInNodes(this);
-    [NotNull] internal ICursor<Node> pXE4()=>new CursorOutNodes(this);
+    [NotNull] internal ICursor<Node> GetSuccessorCursor()=>new CursorOutNodes(this);
 
     // functions that find the edge connecting a specific node, if any
     [CanBeNull]
@@ -555,7 +555,7 @@ namespace zaldaNia.Layout.Graph {
       }
 
       public ICursor<Node> GetCursor() {
-        return node.pXE4();
+        return node.GetSuccessorCursor();
       }
 
       public int Count => node.OutDegree;
