@@ -27,7 +27,7 @@ namespace W3 {
 
       foreach (Node child in children) {
         if (!assistantMap[child]) {
-          edges.Add(localRoot.cXEz(child));
+          edges.Add(localRoot.GetEdgeTo(child));
         }
       }
 

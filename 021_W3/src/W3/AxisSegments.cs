@@ -98,7 +98,7 @@ namespace W3
 
 		public double l26E(Node source, Node target)
 		{
-			Edge edge = source.cXEz(target);
+			Edge edge = source.GetEdgeTo(target);
 			if (edge == null)
 			{
 				// A missing constraint edge is reported as int.MaxValue, meaning no separation is
@@ -131,7 +131,7 @@ namespace W3
 			Node source = first.h2Bf();
 			Node target = second.h2Bf();
 			distance += first.i2CR() + second.u2C1();
-			Edge edge = source.cXEz(target);
+			Edge edge = source.GetEdgeTo(target);
 			// A new edge starts with weight 0. Repeated calls keep only the largest distance, so
 			// duplicates never loosen a constraint.
 			if (edge == null)

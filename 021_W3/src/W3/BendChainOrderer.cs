@@ -222,7 +222,7 @@ namespace W3
           return null;
         }
         zaldaNia.Layout.Graph.Node nextNode = nodeCounterparts[nextCell.Info.Index];
-        zaldaNia.Layout.Graph.Edge edge = current.cXEz(nextNode);
+        zaldaNia.Layout.Graph.Edge edge = current.GetEdgeTo(nextNode);
         if (edge == null)
         {
           return null;

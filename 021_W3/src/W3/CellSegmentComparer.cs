@@ -758,7 +758,7 @@ namespace W3
         // in the other half.
         int mirrorSource = source >= half ? source - half : source + half;
         int mirrorTarget = target >= half ? target - half : target + half;
-        Edge mirror = nodes[mirrorTarget].cXEz(nodes[mirrorSource]);
+        Edge mirror = nodes[mirrorTarget].GetEdgeTo(nodes[mirrorSource]);
 
         if (mirror != null && graph.Contains(mirror))
         {
@@ -819,7 +819,7 @@ namespace W3
           int target = edge.Target.Index;
           int mirrorSource = source >= half ? source - half : source + half;
           int mirrorTarget = target >= half ? target - half : target + half;
-          Edge mirror = nodes[mirrorTarget].cXEz(nodes[mirrorSource]);
+          Edge mirror = nodes[mirrorTarget].GetEdgeTo(nodes[mirrorSource]);
           // The smallest weight on the cycle is taken off every edge, so at least one edge reaches
           // 0 and is removed with its mirror.
           int weight = remaining[edge] - minWeight;

@@ -62,7 +62,7 @@ namespace W3
 						// position is at least the first reachable position of chain i from v. A
 						// chain is a path, so reaching one of its nodes also reaches every later
 						// node in that chain. Existing edges and self loops are skipped.
-						if (firstReachable[i][v_id] <= nodeIndexToTopo[u.Index] && !ReferenceEquals(v, u) && v.cXEz(u) == null)
+						if (firstReachable[i][v_id] <= nodeIndexToTopo[u.Index] && !ReferenceEquals(v, u) && v.GetEdgeTo(u) == null)
 						{
 							// Appending with RelativePosition.After leaves the existing edge order
 							// in place. The new edges are not re-sorted.
@@ -339,7 +339,7 @@ namespace W3
 					next = nCell.Next;
 					u = nCell.Info;
 					// is there an edge from v to u?
-					if (v.cXEz(u) != null)
+					if (v.GetEdgeTo(u) != null)
 					{
 						// remove u from visit order
 						topo.RemoveCell(nCell);

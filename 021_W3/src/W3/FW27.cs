@@ -74,7 +74,7 @@ namespace W3
                     {
                         //if we only keep two nodes awake for the embeddings and they're both connected
                         //we should hide that edge, so we can continue the embedding
-                        hiderStuff.Hide(nodesToHideEdgesOf.First.cXEz(nodesToHideEdgesOf.Last));
+                        hiderStuff.Hide(nodesToHideEdgesOf.First.GetEdgeTo(nodesToHideEdgesOf.Last));
                     }
                 }
 
@@ -437,7 +437,7 @@ namespace W3
             {
                 node2 = nodePairsThatHaveBeenAdded[pair0];
             }
-            else if (s.cXEz(t) != null)
+            else if (s.GetEdgeTo(t) != null)
             {
                 node2 = decomposition.CreateNode(null, null);
                 nodeInfos[node2] = new rWdy(SeriesParallelNodeKind.xWdR, s, t);

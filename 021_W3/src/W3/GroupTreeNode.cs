@@ -329,11 +329,11 @@ internal class GroupTreeNode
 						clusterNodes[cluster] = node;
 						nodeClusters[node] = cluster;
 					}
-					if (previousNode != null && previousNode.cXEz(node) == null)
+					if (previousNode != null && previousNode.GetEdgeTo(node) == null)
 					{
 						// If the reverse edge already exists, two layers order the same pair in
 						// opposite directions, so the grouping cannot be drawn.
-						if (node.cXEz(previousNode) != null)
+						if (node.GetEdgeTo(previousNode) != null)
 						{
 							string text = "grouping inconsistent ";
 							GroupTreeNode obj2 = previousCluster;
@@ -421,7 +421,7 @@ internal class GroupTreeNode
 				}
 				// Only one edge per ordered pair is created, however many layers repeat that
 				// neighbourhood.
-				if (previousNode != null && previousNode.cXEz(node) == null)
+				if (previousNode != null && previousNode.GetEdgeTo(node) == null)
 				{
 					layoutGraph.CreateEdge(previousNode, node, null, RelativePosition.After, null, RelativePosition.After);
 				}

@@ -1186,7 +1186,7 @@ namespace W3
 						// bottom with a border edge. The edge leaves the bottom and enters the
 						// top. No edge is added when one already exists.
 						Node previous = lastBegin[groupNode];
-						if (previous != null && previous.cXEz(node) == null)
+						if (previous != null && previous.GetEdgeTo(node) == null)
 						{
 							Edge edge = itemFactory.CreateGroupBorderEdge(previous, node);
 							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
@@ -1198,7 +1198,7 @@ namespace W3
 					{
 						Node groupNode = nodeContext.AssociatedNode;
 						Node previous = lastEnd[groupNode];
-						if (previous != null && previous.cXEz(node) == null)
+						if (previous != null && previous.GetEdgeTo(node) == null)
 						{
 							Edge edge = itemFactory.CreateGroupBorderEdge(previous, node);
 							itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));

@@ -92,9 +92,9 @@ namespace W3
             bool temporaryConnector = false;
             // The path search ends at the connector edge between first and last, so one is created
             // when missing and removed again afterwards.
-            Edge connector = last.cXEz(first);
+            Edge connector = last.GetEdgeTo(first);
             if (connector == null) {
-                connector = first.cXEz(last);
+                connector = first.GetEdgeTo(last);
             }
             if (connector == null) {
                 temporaryConnector = true;

@@ -187,11 +187,11 @@ namespace W3 {
             /// communities merge into one.
             /// </summary>
             private Edge? FindEdge(Node source, Node target) {
-                Edge? edge = source.cXEz(target);
+                Edge? edge = source.GetEdgeTo(target);
                 if (edge != null) {
                     return edge;
                 } else {
-                    return target.cXEz(source);
+                    return target.GetEdgeTo(source);
                 }
             }
 

@@ -624,10 +624,10 @@ namespace W3
       YList<Edge> createdEdges = new YList<Edge>();
       foreach (Node node in nodes) {
         if (!node.Equals(rootNode)) {
-          // If cXEz returns an edge, that edge is reused as a tree edge and is not listed as
+          // If GetEdgeTo returns an edge, that edge is reused as a tree edge and is not listed as
           // created. Only the newly created edges are returned, so only those are candidates for
           // retargeting.
-          Edge existingEdge = node.cXEz(rootNode);
+          Edge existingEdge = node.GetEdgeTo(rootNode);
           if (existingEdge == null) {
             existingEdge = graph.CreateEdge(node, rootNode, null, RelativePosition.After, null, RelativePosition.After);
             createdEdges.Add(existingEdge);

@@ -166,7 +166,7 @@ return false; }
         /// The dangling chain hangs off R56f in the direction of the last segment of its anchor
         /// edge.
         /// </summary>
-        private void LayoutDanglingChain(ChainInfo chain) { graphHider.UnhideNodes(chain.S56V, true); chain.m56k = chain.R56f.FirstInEdge.Source; Edge anchorEdge = chain.m56k.cXEz(chain.R56f); string shape = representation.GetShape(anchorEdge); OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]); LayoutChain(chain, anchorEdge, direction); representation.SetBend(chain.R56f); foreach (Node node in chain.S56V) { representation.SetBend(node); } }
+        private void LayoutDanglingChain(ChainInfo chain) { graphHider.UnhideNodes(chain.S56V, true); chain.m56k = chain.R56f.FirstInEdge.Source; Edge anchorEdge = chain.m56k.GetEdgeTo(chain.R56f); string shape = representation.GetShape(anchorEdge); OrthogonalDirection direction = OrthogonalDirection.FromCharacter(shape[shape.Length - 1]); LayoutChain(chain, anchorEdge, direction); representation.SetBend(chain.R56f); foreach (Node node in chain.S56V) { representation.SetBend(node); } }
         private void LayoutChain(ChainInfo chain, Edge refEdge, OrthogonalDirection startDirection) { bool straight = chainStyle == ChainSubstructureStyle.Straight; bool bendsAtTurns = chainStyle == ChainSubstructureStyle.WrappedWithBendsAtTurns;
 // For the whole-graph case the anchor is added as a node, and its first row is one node shorter
 // because the anchor already fills a slot.

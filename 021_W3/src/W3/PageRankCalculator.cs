@@ -202,7 +202,7 @@ namespace W3
                     if (num <= 0.0)
                     {
                         Edge reverseEdge;
-                        if ((reverseEdge = edge.Target.cXEz(edge.Source)) == null)
+                        if ((reverseEdge = edge.Target.GetEdgeTo(edge.Source)) == null)
                         {
                             Edge edgeData = graph.CreateEdge(edge.Target, edge.Source, null, RelativePosition.After, null, RelativePosition.After);
                             edgeWeights[edgeData] = edgeWeights[edge];

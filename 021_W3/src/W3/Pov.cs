@@ -284,7 +284,7 @@ namespace W3
 
             // Removes at most one edge per side even if parallel edges exist; EGQ loops to remove
             // all of them.
-            Edge subjectEdge = subjectNode.cXEz(predicateNode);
+            Edge subjectEdge = subjectNode.GetEdgeTo(predicateNode);
             if (null != subjectEdge)
             {
                 graph.Remove(subjectEdge);
@@ -292,7 +292,7 @@ namespace W3
 
             if (null != objectNode)
             {
-                Edge objectEdge = predicateNode.cXEz(objectNode);
+                Edge objectEdge = predicateNode.GetEdgeTo(objectNode);
                 if (null != objectEdge)
                 {
                     graph.Remove(objectEdge);

@@ -212,7 +212,7 @@ namespace W3
                         if (hashSet.Add(obj3) && !GetCellComponent(item2).Equals(obj3))
                         {
                             var node2 = componentNodes[obj3];
-                            if (node.cXEz(node2) == null)
+                            if (node.GetEdgeTo(node2) == null)
                             {
                                 componentGraph.CreateEdge(node, node2);
                                 componentGraph.CreateEdge(node2, node);
@@ -838,7 +838,7 @@ namespace W3
                             list.Add(item3);
                         }
 
-                        if (node3.cXEz(node2) != null)
+                        if (node3.GetEdgeTo(node2) != null)
                         {
                             continue;
                         }

@@ -991,7 +991,7 @@ namespace W3 {
                     // stay consistent.
                     source = source >= half ? source - half : source + half;
                     target = target >= half ? target - half : target + half;
-                    Edge partnerEdge = nodes[target].cXEz(nodes[source]);
+                    Edge partnerEdge = nodes[target].GetEdgeTo(nodes[source]);
                     if(graph.Contains(partnerEdge)) {
                         graph.Remove(partnerEdge);
                     }

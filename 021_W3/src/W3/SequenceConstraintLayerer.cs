@@ -535,7 +535,7 @@ namespace W3
               // Copied head nodes precede every node that is not itself a head node, and copied
               // tail nodes follow every node that is not a tail node; existing edges are not
               // duplicated.
-              if (GetInfo(node2).orientation != SCAReversalInfo.LEFT && nnu.cXEz(node2) == null) {
+              if (GetInfo(node2).orientation != SCAReversalInfo.LEFT && nnu.GetEdgeTo(node2) == null) {
                 constraintEdges[constraintGraph.CreateEdge(nnu, node2)] = true;
               }
             }
@@ -543,7 +543,7 @@ namespace W3
           for (int j = 0, jlen = ends.Count; j < jlen; ++j) {
             Node end = ends[j];
             foreach (Node node2 in constraintGraph.Nodes) {
-              if (GetInfo(node2).orientation != SCAReversalInfo.RIGHT && node2.cXEz(end) == null) {
+              if (GetInfo(node2).orientation != SCAReversalInfo.RIGHT && node2.GetEdgeTo(end) == null) {
                 constraintEdges[constraintGraph.CreateEdge(node2, end)] = true;
               }
             }
@@ -557,15 +557,15 @@ namespace W3
                 Node copyTrg = GetRepresentative(trg.original);
                 // When an edge between the two copies already exists, the constraint is attached
                 // to the top node instead, so that the information is not lost.
-                if (copySrc.cXEz(copyTrg) == null) {
+                if (copySrc.GetEdgeTo(copyTrg) == null) {
                   constraintEdges[constraintGraph.CreateEdge(copySrc, copyTrg)] = md.IsConstraintEdge(e);
-                } else if (copySrc.cXEz(topNode) == null) {
+                } else if (copySrc.GetEdgeTo(topNode) == null) {
                   constraintEdges[constraintGraph.CreateEdge(copySrc, topNode)] = md.IsConstraintEdge(e);
                 }
               }
             } else if (trg.original != null) {
               Node copyTrg = GetRepresentative(trg.original);
-              if (topNode.cXEz(copyTrg) == null) {
+              if (topNode.GetEdgeTo(copyTrg) == null) {
                 constraintEdges[constraintGraph.CreateEdge(topNode, copyTrg)] = md.IsConstraintEdge(e);
               }
             }
@@ -999,7 +999,7 @@ namespace W3
             groupHeads[group] = head;
             foreach (Edge edge in groupNode.InEdges) {
               Node n = edge.Source;
-              if (n.cXEz(head) == null) {
+              if (n.GetEdgeTo(head) == null) {
                 Edge e = constraintGraph.CreateEdge(n, head);
                 constraintEdges[e] = constraintEdges[edge];
               }
@@ -1025,7 +1025,7 @@ namespace W3
             groupTails[group] = tail;
             foreach (Edge edge in groupNode.OutEdges) {
               Node n = edge.Target;
-              if (tail.cXEz(n) == null) {
+              if (tail.GetEdgeTo(n) == null) {
                   Edge e = constraintGraph.CreateEdge(tail, n);
                   constraintEdges[e] = constraintEdges[edge];
               }
@@ -1048,7 +1048,7 @@ namespace W3
             }
 
             // The head-to-tail edge keeps the group content between the head and the tail.
-            if (head != tail && head.cXEz(tail) == null) {
+            if (head != tail && head.GetEdgeTo(tail) == null) {
               constraintGraph.CreateEdge(head, tail);
             }
           }
@@ -1122,7 +1122,7 @@ namespace W3
                   if (RepresentsBendNode(cInfos)) {
                     continue;
                   }
-                  Edge ma = node.cXEz(m);
+                  Edge ma = node.GetEdgeTo(m);
                   if (ma == null) {
                     ma = constraintGraph.CreateEdge(node, m);
                   }
@@ -1140,7 +1140,7 @@ namespace W3
                   if (RepresentsBendNode(cInfos)) {
                     continue;
                   }
-                  Edge ma = m.cXEz(node);
+                  Edge ma = m.GetEdgeTo(node);
                   if (ma == null) {
                     ma = constraintGraph.CreateEdge(m, node);
                   }
@@ -1157,7 +1157,7 @@ namespace W3
                     foreach (Node n in gp.GetDescendants(parent)) {
                       if (gp.IsGroupNode(n)) {
                         Node copy = groupHeads[n];
-                        if (node != copy && copy != null && node.cXEz(copy) == null) {
+                        if (node != copy && copy != null && node.GetEdgeTo(copy) == null) {
                           constraintGraph.CreateEdge(node, copy);
                         }
                       } else {
@@ -1166,7 +1166,7 @@ namespace W3
                           continue;
                         }
                         Node copy = GetRepresentative(n);
-                        if (node != copy && copy != null && node.cXEz(copy) == null) {
+                        if (node != copy && copy != null && node.GetEdgeTo(copy) == null) {
                           constraintGraph.CreateEdge(node, copy);
                         }
                       }
@@ -1176,7 +1176,7 @@ namespace W3
                     foreach (Node n in gp.GetDescendants(parent)) {
                       if (gp.IsGroupNode(n)) {
                         Node copy = groupTails[n];
-                        if (node != copy && copy != null && copy.cXEz(node) == null) {
+                        if (node != copy && copy != null && copy.GetEdgeTo(node) == null) {
                           constraintGraph.CreateEdge(copy, node);
                         }
                       } else {
@@ -1185,7 +1185,7 @@ namespace W3
                           continue;
                         }
                         Node copy = GetRepresentative(n);
-                        if (node != copy && copy != null && copy.cXEz(node) == null) {
+                        if (node != copy && copy != null && copy.GetEdgeTo(node) == null) {
                           constraintGraph.CreateEdge(copy, node);
                         }
                       }

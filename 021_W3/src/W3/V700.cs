@@ -119,7 +119,7 @@ namespace W3
 					{
 						continue;
 					}
-					Edge e = mappedSource.cXEz(subnode);
+					Edge e = mappedSource.GetEdgeTo(subnode);
 					if (e == null)
 					{
 						e = structureGraph.CreateEdge(mappedSource, subnode);
@@ -147,7 +147,7 @@ namespace W3
 					{
 						continue;
 					}
-					Edge e = subnode.cXEz(mappedTarget);
+					Edge e = subnode.GetEdgeTo(mappedTarget);
 					if (e == null)
 					{
 						e = structureGraph.CreateEdge(subnode, mappedTarget);

@@ -355,7 +355,7 @@ namespace W3
                             zaldaNia.Layout.Graph.Node parent = structure.GetParent(node);
                             if (parent != null)
                             {
-                                structureGraph.ChangeEdge(node.cXEz(child), parent, child, null, RelativePosition.After, null, RelativePosition.After);
+                                structureGraph.ChangeEdge(node.GetEdgeTo(child), parent, child, null, RelativePosition.After, null, RelativePosition.After);
                                 ReparentInfo(child, parent, structure);
                                 // A parent that had no type takes on the type of the removed
                                 // group, which keeps the type constraint from being lost.

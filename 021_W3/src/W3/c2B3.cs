@@ -262,11 +262,11 @@ namespace W3
 		{
 			Edge edge;
 			if (first.H2C2() == second.E2Bz()) {
-				edge = first.F2Cy().cXEz(second.K2CX());
+				edge = first.F2Cy().GetEdgeTo(second.K2CX());
 				return edge != null;
 			}
 			if (second.H2C2() == first.E2Bz()) {
-				edge = second.F2Cy().cXEz(first.K2CX());
+				edge = second.F2Cy().GetEdgeTo(first.K2CX());
 				return edge != null;
 			}
 			return false;

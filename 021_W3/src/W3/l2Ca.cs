@@ -54,7 +54,7 @@ namespace W3
 				AxisSegment bound = graph.t26Y(node);
 				SegmentPairConstraint constraint = graph.H26l(bound);
 				if (constraint != null && constraint.r2BW == bound) {
-					Edge edge = node.cXEz(constraint.u2B2.h2Bf());
+					Edge edge = node.GetEdgeTo(constraint.u2B2.h2Bf());
 					// The heavy weight makes the rank assignment keep the constrained pair as
 					// close as it can.
 					edgeWeights[edge] = 20000;

@@ -204,7 +204,7 @@ namespace W3
       {
         if (previous != null)
         {
-          Edge edge = previous.cXEz(node) ?? node.cXEz(previous);
+          Edge edge = previous.GetEdgeTo(node) ?? node.GetEdgeTo(previous);
           if (edge != null)
           {
             predecessorEdges[node] = edge;

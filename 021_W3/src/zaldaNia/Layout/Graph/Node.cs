@@ -77,7 +77,7 @@ namespace zaldaNia.Layout.Graph {
 
     // functions that find the edge connecting a specific node, if any
     [CanBeNull]
-    internal Edge? cXEz([NotNull] Node target) {
+    internal Edge? GetEdgeTo([NotNull] Node target) {
       // Scans whichever list is shorter: the target's incoming edges when it has fewer of them
       // than this node has outgoing edges, otherwise this node's outgoing edges. Only edges
       // directed from this node to the target are found.
@@ -88,7 +88,7 @@ namespace zaldaNia.Layout.Graph {
 
     // a function that finds the edge connecting this and the given node, if any
     [CanBeNull]
-    internal Edge? VX3d([NotNull] Node opposite) => cXEz(opposite)??opposite.cXEz(this);
+    internal Edge? VX3d([NotNull] Node opposite) => GetEdgeTo(opposite)??opposite.GetEdgeTo(this);
 
     /// <summary>
     /// The buffer is allocated only for more than two edges, because the sort handles two in place.

@@ -575,7 +575,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else if (sourceIndex < targetIndex)
                     {
-                        Edge forwardEdge = sourceLayoutNode.cXEz(targetLayoutNode);
+                        Edge forwardEdge = sourceLayoutNode.GetEdgeTo(targetLayoutNode);
                         // An existing edge is reused unless it is an outer row edge, which will be
                         // removed and must not carry a constraint.
                         if (forwardEdge == null || dummyIndex.JYr(forwardEdge))
@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
                     else
                     {
-                        Edge backwardEdge = targetLayoutNode.cXEz(sourceLayoutNode);
+                        Edge backwardEdge = targetLayoutNode.GetEdgeTo(sourceLayoutNode);
                         if (backwardEdge == null || dummyIndex.JYr(backwardEdge))
                         {
                             backwardEdge = layerGraph.CreateEdge(targetLayoutNode, sourceLayoutNode);
@@ -623,7 +623,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int targetSubComponentId = subComponentLabelMapper[targetNode];
                 if (sourceSubComponentId <= targetSubComponentId)
                 {
-                    Edge edge = sourceNode.cXEz(targetNode);
+                    Edge edge = sourceNode.GetEdgeTo(targetNode);
                     if (edge == null || dummyIndex.JYr(edge))
                     {
                         // Same-layer ends are pushed one layer apart so no edge stays inside a
@@ -639,7 +639,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 else
                 {
-                    Edge reversedEdge = targetNode.cXEz(sourceNode);
+                    Edge reversedEdge = targetNode.GetEdgeTo(sourceNode);
                     if (reversedEdge == null || dummyIndex.JYr(reversedEdge))
                     {
                         reversedEdge = layerGraph.CreateEdge(targetNode, sourceNode);

@@ -1614,8 +1614,8 @@ namespace zaldaNia.Layout.Hierarchical
                     // Edges already on the same candidate gain nothing from swapping.
                     if (oppA != oppB)
                     {
-                        Edge newA = oppB.cXEz(candA);
-                        Edge newB = oppA.cXEz(candB);
+                        Edge newA = oppB.GetEdgeTo(candA);
+                        Edge newB = oppA.GetEdgeTo(candB);
                         if (newA != null && newB != null)
                         {
                             Edge oldA = instance.Selection[i];

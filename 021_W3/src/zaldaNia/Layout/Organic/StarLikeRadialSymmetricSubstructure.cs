@@ -34,7 +34,7 @@ internal class StarLikeRadialSymmetricSubstructure : Substructure {
     bool groupTransitiveNodes = false;
     Dictionary<object, Group> edgeGroupToGroupMap = new Dictionary<object, Group>();
     foreach (Node prunedNode in nodes) {
-      Edge edge = centerNode.cXEz(prunedNode);
+      Edge edge = centerNode.GetEdgeTo(prunedNode);
       // The id is read from the source side when the hub is the edge source, otherwise from the
       // target side; edges without an id fall into NullGroup.
       object edgeGroup = GetGroupIdData(edge, edge.Source == centerNode);
@@ -146,7 +146,7 @@ internal class StarLikeRadialSymmetricSubstructure : Substructure {
             foreach (Node nodeGroupNode in group.GetNodes()) {
               // Every edge of one group bends at the same point, so the group's edges are drawn as
               // a bundle.
-              nodeGroupNode.cXEz(centerNode).AddBend(targetPointIfNodeGroupNotEmpty.X, targetPointIfNodeGroupNotEmpty.Y, null, RelativePosition.After);
+              nodeGroupNode.GetEdgeTo(centerNode).AddBend(targetPointIfNodeGroupNotEmpty.X, targetPointIfNodeGroupNotEmpty.Y, null, RelativePosition.After);
             }
           }
         }

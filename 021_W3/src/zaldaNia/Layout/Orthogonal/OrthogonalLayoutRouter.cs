@@ -129,8 +129,8 @@ namespace zaldaNia.Layout.Orthogonal
 						
 							yrouter.AddEdgeToFake(me);
 							Node nmid = yrouter.CreateJunction(me);
-							Edge nsrc = me.Source.cXEz(nmid);
-							Edge ntgt = nmid.cXEz(me.Target);
+							Edge nsrc = me.Source.GetEdgeTo(nmid);
+							Edge ntgt = nmid.GetEdgeTo(me.Target);
 							YDirection meDirection = reducedGraph.GetDirection(me);
 							int me_deg = reducedGraph.GetDegree(me);
 							int rev_deg = reducedGraph.GetDegree(getReversedEdge(me));
@@ -274,8 +274,8 @@ namespace zaldaNia.Layout.Orthogonal
 							int rd1 = reducedGraph.GetDegree(getReversedEdge(e1));
 							string targetDirectionName = reducedGraph.GetDirectionName(e1);
 							Node n1 = yrouter.CreateJunction(yrouter.IsReversed(e1) ? yrouter.GetReversedEdge(e1) : e1);
-							Edge n11 = e1.Source.cXEz(n1);
-							Edge n12 = n1.cXEz(e1.Target);
+							Edge n11 = e1.Source.GetEdgeTo(n1);
+							Edge n12 = n1.GetEdgeTo(e1.Target);
 							reducedGraph.SetDirectionName(n11, direction.ToString());
 							reducedGraph.FixDirection(n11);
 							reducedGraph.SetDirectionName(n12, targetDirectionName);
@@ -359,8 +359,8 @@ namespace zaldaNia.Layout.Orthogonal
 							if(degree == 1)
 							{
 								Node junction = yrouter.CreateJunction(connector);
-								Edge first = connector.Source.cXEz(junction);
-								Edge second = junction.cXEz(connector.Target);
+								Edge first = connector.Source.GetEdgeTo(junction);
+								Edge second = junction.GetEdgeTo(connector.Target);
 								reducedGraph.SetDirectionName(first, direction.ToString());
 								reducedGraph.FixDirection(first);
 								reducedGraph.SetDirectionName(second, direction.Opposite().ToString());

@@ -1704,7 +1704,7 @@ namespace zaldaNia.Layout.Router
       {
         // Throws or misbehaves if no edge exists between the two nodes. Callers only ask for the
         // straight traversal pairs.
-        return LineGraph.GetEntry(Nodes[sourceIndex].cXEz(Nodes[targetIndex]));
+        return LineGraph.GetEntry(Nodes[sourceIndex].GetEdgeTo(Nodes[targetIndex]));
       }
     }
 

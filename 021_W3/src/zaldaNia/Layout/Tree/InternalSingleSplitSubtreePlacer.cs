@@ -211,14 +211,14 @@ namespace zaldaNia.Layout.Tree
         var fastRhs = evaluatedInstance.GetNodesRhs( currentRoot, graph );
 
         foreach( var node in fastLhs ){
-          var edge = currentRoot.cXEz( node );
+          var edge = currentRoot.GetEdgeTo( node );
 
           // Only the source changes, and each edge keeps its target, so PostProcess can give the
           // children back to the root.
           graph.ChangeEdge( edge, leftWedge, edge.Target );
         }
         foreach( var node in fastRhs ){
-          var edge = currentRoot.cXEz( node );
+          var edge = currentRoot.GetEdgeTo( node );
 
           graph.ChangeEdge( edge, rightWedge, edge.Target );
         }

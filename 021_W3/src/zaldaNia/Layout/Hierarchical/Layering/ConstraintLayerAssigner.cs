@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Hierarchical.Layering
                 {
                     if (ll < rl)
                     {
-                        if (left.cXEz(right) == null)
+                        if (left.GetEdgeTo(right) == null)
                         {
                             Edge edge = _graph.CreateEdge(left, right);
                             // The minimum length is the current layer distance, so in the second
@@ -166,7 +166,7 @@ namespace zaldaNia.Layout.Hierarchical.Layering
                     }
                     else
                     {
-                        if (right.cXEz(left) == null)
+                        if (right.GetEdgeTo(left) == null)
                         {
                             Edge edge = _graph.CreateEdge(right, left);
                             _minLengths[edge] = ll - rl;
@@ -190,7 +190,7 @@ namespace zaldaNia.Layout.Hierarchical.Layering
                 // cycle.
                 if (ll <= rl)
                 {
-                    if (left.cXEz(right) == null)
+                    if (left.GetEdgeTo(right) == null)
                     {
                         Edge edge = _graph.CreateEdge(left, right);
                         _minLengths[edge] = 1;
@@ -202,7 +202,7 @@ namespace zaldaNia.Layout.Hierarchical.Layering
                 }
                 else
                 {
-                    if (right.cXEz(left) == null)
+                    if (right.GetEdgeTo(left) == null)
                     {
                         Edge edge = _graph.CreateEdge(right, left);
                         _minLengths[edge] = 1;
