@@ -151,7 +151,7 @@ namespace W3 {
         context.GetLayoutGraph().ChangeEdge(edge, localRoot, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
       }
 
-      Edge dummyEdge = localRoot.VX3d(dummyNode);
+      Edge dummyEdge = localRoot.GetConnectingEdge(dummyNode);
       context.GetLayoutGraph().Remove(dummyEdge);
       context.GetLayoutGraph().Remove(dummyNode);
     }

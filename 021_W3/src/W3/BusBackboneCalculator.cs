@@ -1219,7 +1219,7 @@ internal sealed class BusBackboneCalculator
             var o1 = (LineSegmentObstacle)obj1; var o2 = (LineSegmentObstacle)obj2;
             // At most one edge is created per pair, however often the sweep reports the two
             // together.
-            if (o1.graphNode.VX3d(o2.graphNode) == null)
+            if (o1.graphNode.GetConnectingEdge(o2.graphNode) == null)
             {
                 this.graph.CreateEdge(o1.graphNode, o2.graphNode);
             }
@@ -1290,7 +1290,7 @@ internal sealed class BusBackboneCalculator
             var o1 = (LineSegmentPlaneLineSegment)obj1; var o2 = (LineSegmentPlaneLineSegment)obj2;
             // Only perpendicular segments are linked. The edge weight is their combined length,
             // for example 30 + 50 = 80.
-            if ((o1.isVertical() != o2.isVertical()) && o1.getNode().VX3d(o2.getNode()) == null)
+            if ((o1.isVertical() != o2.isVertical()) && o1.getNode().GetConnectingEdge(o2.getNode()) == null)
             {
                 var edge = this.graph.CreateEdge(o1.getNode(), o2.getNode());
                 this.edgeToLength[edge] = o1.length() + o2.length();

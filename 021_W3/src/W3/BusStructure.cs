@@ -269,7 +269,7 @@ namespace W3
 
         // Only the first of two segments joining the same pair of nodes creates an edge, so
         // duplicate pieces produce neither parallel edges nor a second bus node.
-        if (sourceNode.VX3d(targetNode) == null)
+        if (sourceNode.GetConnectingEdge(targetNode) == null)
         {
           Edge busStructureEdge = busGraph.CreateEdge(sourceNode, targetNode);
           // Each bus structure edge gets its own node from the grid; its size and center are set
@@ -1077,7 +1077,7 @@ namespace W3
             {
               if (n1 != null)
               {
-                Edge edge = currentNode.VX3d(n1);
+                Edge edge = currentNode.GetConnectingEdge(n1);
                 if (edge != null)
                 {
                   // Hiding the edges of the collected chain keeps a later start node from walking

@@ -1943,7 +1943,7 @@ namespace W3
 						RectD bounds = new RectD(upper.Layout.X, top, DummySize, bottom - top);
 						Node node = CreateProxyNode(graph, bounds);
 						result.Add(node);
-						SplitGridEdge(upper.VX3d(lower), node, insets, graph);
+						SplitGridEdge(upper.GetConnectingEdge(lower), node, insets, graph);
 					}
 				}
 			}
@@ -1968,7 +1968,7 @@ namespace W3
 						RectD bounds = new RectD(left, leftNode.Layout.Y, right - left, DummySize);
 						Node node = CreateProxyNode(graph, bounds);
 						result.Add(node);
-						SplitGridEdge(leftNode.VX3d(rightNode), node, insets, graph);
+						SplitGridEdge(leftNode.GetConnectingEdge(rightNode), node, insets, graph);
 					}
 				}
 			}

@@ -280,7 +280,7 @@ namespace W3
                 {
                     // Reuses an existing reduced edge between the two partitions so that at most
                     // one is created per ordered pair.
-                    Edge reducedEdge = source.VX3d(target);
+                    Edge reducedEdge = source.GetConnectingEdge(target);
                     if (reducedEdge == null)
                     {
                         reducedEdge = GetReducedGraph().CreateEdge(source, target, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
@@ -419,10 +419,10 @@ namespace W3
                         {
                             Node endpoint = endpoints[end];
                             Node articulationNode = articulationNodes[endpoint];
-                            // The VX3d check keeps one reduced edge per component and articulation
+                            // The GetConnectingEdge check keeps one reduced edge per component and articulation
                             // pair, even though the articulation node appears on several edges of
                             // the component.
-                            if (isArticulation[endpoint] && articulationNode.VX3d(componentNode) == null)
+                            if (isArticulation[endpoint] && articulationNode.GetConnectingEdge(componentNode) == null)
                             {
                                 YList<Edge> connectingEdges = new YList<Edge>();
                                 foreach (Edge incident in endpoint.Edges)
@@ -471,7 +471,7 @@ namespace W3
                             Node current = cursor.Current.Opposite(articulation);
                             // No auxiliary edge is added where the two neighbours are already
                             // adjacent.
-                            if (previous.VX3d(current) == null)
+                            if (previous.GetConnectingEdge(current) == null)
                             {
                                 Edge auxiliaryEdge = GetInputGraph().CreateEdge(previous, current, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
                                 auxiliaryEdges[auxiliaryEdge] = true;

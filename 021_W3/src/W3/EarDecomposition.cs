@@ -154,7 +154,7 @@ namespace W3
 					{
 						foreach (Node neighbor in node.FX3f)
 						{
-							if ((object)neighbor != (object)unpaired && neighbor.VX3d(unpaired) == null)
+							if ((object)neighbor != (object)unpaired && neighbor.GetConnectingEdge(unpaired) == null)
 							{
 								Edge singleEdge = currentGraph.CreateEdge(unpaired, neighbor, null, RelativePosition.After, null, RelativePosition.After);
 								artificialEdges[singleEdge] = true;
@@ -177,7 +177,7 @@ namespace W3
 						}
 						foreach (Node neighbor in node.FX3f)
 						{
-							if (minDegreeNode.VX3d(neighbor) == null && (object)minDegreeNode != (object)neighbor)
+							if (minDegreeNode.GetConnectingEdge(neighbor) == null && (object)minDegreeNode != (object)neighbor)
 							{
 								Edge fillEdge = currentGraph.CreateEdge(minDegreeNode, neighbor, null, RelativePosition.After, null, RelativePosition.After);
 								artificialEdges[fillEdge] = true;
@@ -297,7 +297,7 @@ namespace W3
 							ListCell<Node> insertedCell = null;
 							// The node goes before the neighbor if it is adjacent to the
 							// neighbor's successor, and after it otherwise.
-							insertedCell = ((next.VX3d(following) == null) ? order.InsertAfter(next, neighborCell) : order.InsertBefore(next, neighborCell));
+							insertedCell = ((next.GetConnectingEdge(following) == null) ? order.InsertAfter(next, neighborCell) : order.InsertBefore(next, neighborCell));
 							cells[next] = insertedCell;
 							break;
 						}

@@ -543,7 +543,7 @@ namespace W3
                 {
                     cliqueMap[targetNode] = targetTimes;
                 }
-                if (sourceNode.VX3d(targetNode) == null)
+                if (sourceNode.GetConnectingEdge(targetNode) == null)
                 {
                     cliqueGraph.CreateEdge(sourceNode, targetNode);
                 }

@@ -3525,7 +3525,7 @@ namespace W3
 								groupToStructure[otherGroupNode] = otherStructureNode;
 								structureToGroup[otherStructureNode] = otherGroupNode;
 							}
-							if (structureNode != otherStructureNode && structureNode.VX3d(otherStructureNode) == null)
+							if (structureNode != otherStructureNode && structureNode.GetConnectingEdge(otherStructureNode) == null)
 							{
 								if (this.IsDescendant(otherGroupNode, groupNode))
 								{
@@ -3550,7 +3550,7 @@ namespace W3
 				{
 					Node from = groupToStructure[current];
 					Node to = groupToStructure[ancestor];
-					if (from != null && to != null && to.VX3d(from) == null)
+					if (from != null && to != null && to.GetConnectingEdge(from) == null)
 					{
 						Edge nestingEdge = structureGraph.CreateEdge(from, to, null, RelativePosition.After, null, RelativePosition.After);
 						if (!allProxies)

@@ -143,7 +143,7 @@ namespace W3
 				NodeTriple triple = triples[num];
 				Node node = triple.GetFirst();
 				Node node2 = triple.GetSecond();
-				Edge edge = node.VX3d(node2);
+				Edge edge = node.GetConnectingEdge(node2);
 				// An edge that already links the two neighbours is only marked, and no new edge is
 				// created.
 				if (edge != null)

@@ -140,11 +140,11 @@ namespace W3
                 return null;
             }
 
-            Edge edge0 = node.VX3d(other);
+            Edge edge0 = node.GetConnectingEdge(other);
             // An edge counts as directed when its directedness is nonzero, including negative
             // values. A missing value counts as undirected.
             bool isDirected0 = edgeDirectedness != null && edgeDirectedness[edge0].GetValueOrDefault() != 0.0;
-            Edge edge1 = node.VX3d(another);
+            Edge edge1 = node.GetConnectingEdge(another);
             bool isDirected1 = edgeDirectedness != null && edgeDirectedness[edge1].GetValueOrDefault() != 0.0;
 
             object tag = getSubstructureType(node);

@@ -54,7 +54,7 @@ namespace W3
 							Node representative = representatives[partition];
 							// A link is added only when no edge already joins the node and the
 							// representative, so existing connections are never doubled.
-							if (node.VX3d(representative) == null)
+							if (node.GetConnectingEdge(representative) == null)
 							{
 								Edge edge = graph.CreateEdge(node, representative, null, RelativePosition.After, null, RelativePosition.After);
 								temporaryEdgeMap[edge] = true;

@@ -1160,8 +1160,8 @@ namespace W3
 					int upper = center + i;
 					var lowerNode = nodes[lower];
 					var upperNode = nodes[upper];
-					var lowerEdge = lowerNode.VX3d(nodes[lower + 1]);
-					var upperEdge = upperNode.VX3d(nodes[upper - 1]);
+					var lowerEdge = lowerNode.GetConnectingEdge(nodes[lower + 1]);
+					var upperEdge = upperNode.GetConnectingEdge(nodes[upper - 1]);
 					int minLength = Math.Max(post.GetCreatedMinLength(lowerEdge), post.GetCreatedMinLength(upperEdge));
 					offsets[lower] = offsets[lower + 1] - minLength - offset;
 					offsets[upper] = offsets[upper - 1] + minLength + offset;
@@ -1232,7 +1232,7 @@ namespace W3
 				var before = cell.Info;
 				cell = cell.Next;
 				var after = cell.Info;
-				var edge = before.VX3d(after);
+				var edge = before.GetConnectingEdge(after);
 				post.workGraph.Remove(edge);
 				var middle = post.workGraph.CreateNode((yNode)null, (RectD?)null);
 				workNodes.InsertBefore(middle, cell);
@@ -1455,8 +1455,8 @@ namespace W3
 				bool blocked = false;
 				foreach (var node in nodes)
 				{
-					var firstEdge = first.VX3d(node);
-					var secondEdge = second.VX3d(node);
+					var firstEdge = first.GetConnectingEdge(node);
+					var secondEdge = second.GetConnectingEdge(node);
 					if (post.minLengthMap[firstEdge] != 0 || post.minLengthMap[secondEdge] != 0)
 					{
 						blocked = true;

@@ -506,13 +506,13 @@ namespace W3
         {
             Node predicateNode = predicateNodes[predicate];
             Node subjectNode = subjectNodes[subject];
-            Edge edge = subjectNode.VX3d(predicateNode);
+            Edge edge = subjectNode.GetConnectingEdge(predicateNode);
             // Keeps removing until none is left, since Connect may have created several parallel
             // subject-to-predicate edges.
             while (null != edge)
             {
                 edge.Graph.Remove(edge);
-                edge = subjectNode.VX3d(predicateNode);
+                edge = subjectNode.GetConnectingEdge(predicateNode);
             }
 
         }

@@ -464,7 +464,7 @@ namespace W3
                                        }
                                     }
                                  }
-                                 if (overlapping && overlapNodes[i].VX3d(overlapNodes[j]) == null)
+                                 if (overlapping && overlapNodes[i].GetConnectingEdge(overlapNodes[j]) == null)
                                  {
 
                                     overlapGraph.CreateEdge(overlapNodes[i], overlapNodes[j]);

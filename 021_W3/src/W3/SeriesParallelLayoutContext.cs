@@ -114,7 +114,7 @@ return shape;
 }
 ComponentTerminals info=node.Graph.Context.GetItemData<ComponentTerminals>(FW27.BW2Y)[node];
 if(info.GetComponent()==default){
-return new SeriesParallelShape(info.GetSource().VX3d(info.GetTarget()));
+return new SeriesParallelShape(info.GetSource().GetConnectingEdge(info.GetTarget()));
 }
 return new SeriesParallelShape();
 }

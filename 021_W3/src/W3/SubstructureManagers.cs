@@ -342,7 +342,7 @@ namespace W3 {
       bool merged = false;
       foreach (Node node in mgiZ)
       {
-        Edge edge = node.VX3d(atSecondEndpoint ? secondEndpoint : firstEndpoint);
+        Edge edge = node.GetConnectingEdge(atSecondEndpoint ? secondEndpoint : firstEndpoint);
         object type = GetEdgeType(node, atSecondEndpoint);
         if (!groupsByType.ContainsKey(type))
         {
@@ -367,7 +367,7 @@ namespace W3 {
     private object GetEdgeType(Node node, bool atSecondEndpoint)
     {
       Node endpoint = atSecondEndpoint ? secondEndpoint : firstEndpoint;
-      Edge edge = node.VX3d(endpoint);
+      Edge edge = node.GetConnectingEdge(endpoint);
       // The second argument tells whether the endpoint is the source of the edge, so the edge
       // direction can affect its type.
       return bgiV(edge, edge.Source == endpoint);

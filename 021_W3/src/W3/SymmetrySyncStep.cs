@@ -560,7 +560,7 @@ namespace W3
                 RectD boundsInternal2 = source.Layout.Bounds;
                 // The overlap test is strict, so boxes that only touch, such as y 0..10 and
                 // 10..20, are not joined.
-                if (boundsInternal.Y < boundsInternal2.Y + boundsInternal2.Height && boundsInternal2.Y < boundsInternal.Y + boundsInternal.Height && current.Source.VX3d(current2.Source) == null)
+                if (boundsInternal.Y < boundsInternal2.Y + boundsInternal2.Height && boundsInternal2.Y < boundsInternal.Y + boundsInternal.Height && current.Source.GetConnectingEdge(current2.Source) == null)
                 {
                     graph.CreateEdge(current.Source, current2.Source, null, RelativePosition.After, null, RelativePosition.After);
                 }
@@ -580,7 +580,7 @@ namespace W3
                 Edge current4 = iCursor2.Current;
                 Node source2 = current4.Source;
                 RectD boundsInternal4 = source2.Layout.Bounds;
-                if (boundsInternal3.X < boundsInternal4.X + boundsInternal4.Width && boundsInternal4.X < boundsInternal3.X + boundsInternal3.Width && current3.Source.VX3d(current4.Source) == null)
+                if (boundsInternal3.X < boundsInternal4.X + boundsInternal4.Width && boundsInternal4.X < boundsInternal3.X + boundsInternal3.Width && current3.Source.GetConnectingEdge(current4.Source) == null)
                 {
                     graph.CreateEdge(current3.Source, current4.Source, null, RelativePosition.After, null, RelativePosition.After);
                 }

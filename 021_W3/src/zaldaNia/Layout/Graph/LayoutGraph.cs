@@ -754,7 +754,7 @@ namespace zaldaNia.Layout.Graph
       }
       // The directed form uses GetEdgeTo and the undirected form uses Call_getEdgeTo on the same
       // node1.
-      return directed ? node1.GetEdgeTo(node2) != null : node1.VX3d(node2) != null;
+      return directed ? node1.GetEdgeTo(node2) != null : node1.GetConnectingEdge(node2) != null;
     }
 
     /// Returns all edges between two nodes.

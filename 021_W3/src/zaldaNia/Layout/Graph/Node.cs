@@ -88,7 +88,7 @@ namespace zaldaNia.Layout.Graph {
 
     // a function that finds the edge connecting this and the given node, if any
     [CanBeNull]
-    internal Edge? VX3d([NotNull] Node opposite) => GetEdgeTo(opposite)??opposite.GetEdgeTo(this);
+    internal Edge? GetConnectingEdge([NotNull] Node opposite) => GetEdgeTo(opposite)??opposite.GetEdgeTo(this);
 
     /// <summary>
     /// The buffer is allocated only for more than two edges, because the sort handles two in place.

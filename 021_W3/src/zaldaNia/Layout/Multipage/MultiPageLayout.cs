@@ -3126,7 +3126,7 @@ namespace zaldaNia.Layout.Multipage
             if (!candidate.Contains(opposite) && layout.Egqn(cluster, oppositeCluster))
             {
               LayoutGraph oppositeGraph = nodeToGraph[opposite];
-              Edge existing = merged.VX3d(opposite);
+              Edge existing = merged.GetConnectingEdge(opposite);
               int totalWeight = nodeWeights[opposite] + weight;
               if (existing != null)
               {

@@ -1070,7 +1070,7 @@ namespace zaldaNia.Layout.SeriesParallel
                     W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
                     if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.YWdM)
                     {
-                        Edge edge = nodeConfig.GetSource().VX3d(nodeConfig.GetTarget());
+                        Edge edge = nodeConfig.GetSource().GetConnectingEdge(nodeConfig.GetTarget());
                         hasSketchPosition[edge] = true;
                         // The set keeps each split node in tmp only once, even when it is reached
                         // from several nodes.
