@@ -571,7 +571,7 @@ namespace zaldaNia.Layout.Graph
         if(oldSource != newSource) {
           oldSource.eX3y(edge);
           edge.source = newSource;
-          newSource.CX3W(edge);
+          newSource.AppendOutEdge(edge);
         }
         if(oldTarget != newTarget) {
           oldTarget.xX3N(edge);

@@ -98,7 +98,7 @@ namespace zaldaNia.Layout.Graph {
       if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)OX3L(comparison,new Edge[outEdgeCount]);else OX3L(comparison,null);
     }
 
-    internal void CX3W(Edge edge){
+    internal void AppendOutEdge(Edge edge){
       edge.previous=lastOutEdge;edge.next=null;if(lastOutEdge!=null)lastOutEdge.next=edge;else firstOutEdge=edge;lastOutEdge=edge;++outEdgeCount;
     }
     internal void FX32(Edge edge){
@@ -113,15 +113,15 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void BX3g(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
-        if(reference==null)CX3W(edge);
-        else if(reference==lastOutEdge)CX3W(edge);else{
+        if(reference==null)AppendOutEdge(edge);
+        else if(reference==lastOutEdge)AppendOutEdge(edge);else{
           if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
             Edge neighbor=reference.next;reference.next=edge;edge.next=neighbor;neighbor.previous=edge;edge.previous=reference;
           }
           ++outEdgeCount;
         }
-      }else if(reference==null)CX3W(edge);
+      }else if(reference==null)AppendOutEdge(edge);
         else if(reference==firstOutEdge)FX32(edge);else{
           if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
