@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Graph {
     internal void AppendOutEdge(Edge edge){
       edge.previous=lastOutEdge;edge.next=null;if(lastOutEdge!=null)lastOutEdge.next=edge;else firstOutEdge=edge;lastOutEdge=edge;++outEdgeCount;
     }
-    internal void FX32(Edge edge){
+    internal void PrependOutEdge(Edge edge){
       edge.next=firstOutEdge;edge.previous=null;if(firstOutEdge!=null)firstOutEdge.previous=edge;else lastOutEdge=edge;firstOutEdge=edge;++outEdgeCount;
     }
 
@@ -122,7 +122,7 @@ namespace zaldaNia.Layout.Graph {
           ++outEdgeCount;
         }
       }else if(reference==null)AppendOutEdge(edge);
-        else if(reference==firstOutEdge)FX32(edge);else{
+        else if(reference==firstOutEdge)PrependOutEdge(edge);else{
           if(lastOutEdge==null){edge.previous=null;edge.next=null;firstOutEdge=lastOutEdge=edge;}
           else{
             Edge neighbor=reference.previous;reference.previous=edge;edge.previous=neighbor;neighbor.next=edge;edge.next=reference;
