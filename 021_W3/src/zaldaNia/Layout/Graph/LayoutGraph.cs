@@ -1133,7 +1133,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     static void Call_addToSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [CanBeNull]Edge sourceRef, [NotNull]Node target, [CanBeNull]Edge targetRef, RelativePosition sourceInsert, RelativePosition targetInsert)
     {
-      source.BX3g(edge, sourceRef, sourceInsert);
+      source.InsertOutEdge(edge, sourceRef, sourceInsert);
       target.UX35(edge, targetRef, targetInsert);
     }
 

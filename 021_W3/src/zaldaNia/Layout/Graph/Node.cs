@@ -111,7 +111,7 @@ namespace zaldaNia.Layout.Graph {
     /// the reference, and a first-edge reference prepends. A null reference always appends. The
     /// reference must already be in this node's outgoing list.
     /// </summary>
-    internal void BX3g(Edge edge,Edge? reference,RelativePosition position){
+    internal void InsertOutEdge(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
         if(reference==null)AppendOutEdge(edge);
         else if(reference==lastOutEdge)AppendOutEdge(edge);else{
@@ -139,7 +139,7 @@ namespace zaldaNia.Layout.Graph {
     }
 
     /// <summary>
-    /// Same placement rules as BX3g, applied to the incoming list. The reference must already be in
+    /// Same placement rules as InsertOutEdge, applied to the incoming list. The reference must already be in
     /// this node's incoming list.
     /// </summary>
     internal void UX35(Edge edge,Edge? reference,RelativePosition position){
