@@ -576,7 +576,7 @@ namespace zaldaNia.Layout.Graph
         if(oldTarget != newTarget) {
           oldTarget.xX3N(edge);
           edge.target = newTarget;
-          newTarget.cX37(edge);
+          newTarget.AppendInEdge(edge);
         }
         return;
       } else {

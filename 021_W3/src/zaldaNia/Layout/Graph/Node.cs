@@ -131,7 +131,7 @@ namespace zaldaNia.Layout.Graph {
         }
     }
 
-    internal void cX37(Edge edge){
+    internal void AppendInEdge(Edge edge){
       edge.previousLinked=lastInEdge;edge.nextLinked=null;if(lastInEdge!=null)lastInEdge.nextLinked=edge;else firstInEdge=edge;lastInEdge=edge;++inEdgeCount;
     }
     internal void qX3X(Edge edge){
@@ -144,8 +144,8 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal void UX35(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
-        if(reference==null)cX37(edge);
-        else if(reference==lastInEdge)cX37(edge);
+        if(reference==null)AppendInEdge(edge);
+        else if(reference==lastInEdge)AppendInEdge(edge);
         else{
           if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
           else{
@@ -153,7 +153,7 @@ namespace zaldaNia.Layout.Graph {
           }
           ++inEdgeCount;
         }
-      }else if(reference==null)cX37(edge);
+      }else if(reference==null)AppendInEdge(edge);
         else if(reference==firstInEdge)qX3X(edge);
         else{
           if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
