@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Graph {
     internal void AppendInEdge(Edge edge){
       edge.previousLinked=lastInEdge;edge.nextLinked=null;if(lastInEdge!=null)lastInEdge.nextLinked=edge;else firstInEdge=edge;lastInEdge=edge;++inEdgeCount;
     }
-    internal void qX3X(Edge edge){
+    internal void PrependInEdge(Edge edge){
       edge.nextLinked=firstInEdge;edge.previousLinked=null;if(firstInEdge!=null)firstInEdge.previousLinked=edge;else lastInEdge=edge;firstInEdge=edge;++inEdgeCount;
     }
 
@@ -154,7 +154,7 @@ namespace zaldaNia.Layout.Graph {
           ++inEdgeCount;
         }
       }else if(reference==null)AppendInEdge(edge);
-        else if(reference==firstInEdge)qX3X(edge);
+        else if(reference==firstInEdge)PrependInEdge(edge);
         else{
           if(lastInEdge==null){edge.previousLinked=null;edge.nextLinked=null;firstInEdge=lastInEdge=edge;}
           else{
