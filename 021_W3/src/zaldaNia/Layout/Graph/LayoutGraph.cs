@@ -1134,7 +1134,7 @@ namespace zaldaNia.Layout.Graph
     static void Call_addToSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [CanBeNull]Edge sourceRef, [NotNull]Node target, [CanBeNull]Edge targetRef, RelativePosition sourceInsert, RelativePosition targetInsert)
     {
       source.InsertOutEdge(edge, sourceRef, sourceInsert);
-      target.UX35(edge, targetRef, targetInsert);
+      target.InsertInEdge(edge, targetRef, targetInsert);
     }
 
     static void Call_removeFromSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [NotNull]Node target)

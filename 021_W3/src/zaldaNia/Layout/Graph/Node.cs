@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Graph {
     /// Same placement rules as InsertOutEdge, applied to the incoming list. The reference must already be in
     /// this node's incoming list.
     /// </summary>
-    internal void UX35(Edge edge,Edge? reference,RelativePosition position){
+    internal void InsertInEdge(Edge edge,Edge? reference,RelativePosition position){
       if(position==RelativePosition.Before){
         if(reference==null)AppendInEdge(edge);
         else if(reference==lastInEdge)AppendInEdge(edge);
