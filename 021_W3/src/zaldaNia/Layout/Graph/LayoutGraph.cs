@@ -569,7 +569,7 @@ namespace zaldaNia.Layout.Graph
       // if no proper insertion position is given, just re-assign source/target
       if(sourceReference == null && targetReference == null) {
         if(oldSource != newSource) {
-          oldSource.eX3y(edge);
+          oldSource.UnlinkOutEdge(edge);
           edge.source = newSource;
           newSource.AppendOutEdge(edge);
         }
@@ -1139,7 +1139,7 @@ namespace zaldaNia.Layout.Graph
 
     static void Call_removeFromSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [NotNull]Node target)
     {
-      source.eX3y(edge);
+      source.UnlinkOutEdge(edge);
       target.xX3N(edge);
     }
 

@@ -169,13 +169,13 @@ namespace zaldaNia.Layout.Graph {
     /// that side, so the head or tail pointer moves instead. Only the neighbours are relinked, and
     /// the removed edge keeps its own links.
     /// </summary>
-    internal void eX3y(Edge edge){
+    internal void UnlinkOutEdge(Edge edge){
       if(edge!=firstOutEdge)edge.previous!.next=edge.next;else firstOutEdge=edge.next;
       if(edge!=lastOutEdge)edge.next!.previous=edge.previous;else lastOutEdge=edge.previous;--outEdgeCount;
     }
 
     /// <summary>
-    /// Mirror of eX3y for the incoming list. The edge must belong to it.
+    /// Mirror of UnlinkOutEdge for the incoming list. The edge must belong to it.
     /// </summary>
     internal void xX3N(Edge edge){
       if(edge!=firstInEdge)edge.previousLinked!.nextLinked=edge.nextLinked;else firstInEdge=edge.nextLinked;
