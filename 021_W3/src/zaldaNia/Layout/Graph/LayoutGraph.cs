@@ -574,7 +574,7 @@ namespace zaldaNia.Layout.Graph
           newSource.AppendOutEdge(edge);
         }
         if(oldTarget != newTarget) {
-          oldTarget.xX3N(edge);
+          oldTarget.UnlinkInEdge(edge);
           edge.target = newTarget;
           newTarget.AppendInEdge(edge);
         }
@@ -1140,7 +1140,7 @@ namespace zaldaNia.Layout.Graph
     static void Call_removeFromSourceAndTarget([NotNull]Edge edge, [NotNull]Node source, [NotNull]Node target)
     {
       source.UnlinkOutEdge(edge);
-      target.xX3N(edge);
+      target.UnlinkInEdge(edge);
     }
 
     /// <summary>

@@ -177,7 +177,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Mirror of UnlinkOutEdge for the incoming list. The edge must belong to it.
     /// </summary>
-    internal void xX3N(Edge edge){
+    internal void UnlinkInEdge(Edge edge){
       if(edge!=firstInEdge)edge.previousLinked!.nextLinked=edge.nextLinked;else firstInEdge=edge.nextLinked;
       if(edge!=lastInEdge)edge.nextLinked!.previousLinked=edge.previousLinked;else lastInEdge=edge.previousLinked;--inEdgeCount;
     }
