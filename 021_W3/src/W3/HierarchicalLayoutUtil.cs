@@ -510,7 +510,7 @@ namespace W3
         }
         if(outCompare != null)
         {
-          node.OX3L(outCompare, gi.EdgeBuffer);
+          node.SortOutEdgeList(outCompare, gi.EdgeBuffer);
         }
       }
     }

@@ -878,7 +878,7 @@ namespace zaldaNia.Layout.Graph
       if(inEdgeComparison != null && outEdgeComparison != null) {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
           node.TX3m(inEdgeComparison, tempBuffer);
-          node.OX3L(outEdgeComparison, tempBuffer);
+          node.SortOutEdgeList(outEdgeComparison, tempBuffer);
         }
       } else if(outEdgeComparison == null) {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
@@ -886,7 +886,7 @@ namespace zaldaNia.Layout.Graph
         }
       } else {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
-          node.OX3L(outEdgeComparison, tempBuffer);
+          node.SortOutEdgeList(outEdgeComparison, tempBuffer);
         }
       }
     }

@@ -95,7 +95,7 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, inEdgeCount>2?new Edge[inEdgeCount]:null);
     public void SortOutEdges([NotNull] Comparison<Edge> comparison){
-      if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)OX3L(comparison,new Edge[outEdgeCount]);else OX3L(comparison,null);
+      if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)SortOutEdgeList(comparison,new Edge[outEdgeCount]);else SortOutEdgeList(comparison,null);
     }
 
     internal void AppendOutEdge(Edge edge){
@@ -187,7 +187,7 @@ namespace zaldaNia.Layout.Graph {
     /// edges, because that case is handled by a swap without the array. Nothing changes for fewer
     /// than two edges.
     /// </summary>
-    internal void OX3L([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
+    internal void SortOutEdgeList([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
       if(outEdgeCount < 2) return;
       int n;
       Edge? current,last;
@@ -222,7 +222,7 @@ namespace zaldaNia.Layout.Graph {
     }
 
     /// <summary>
-    /// Incoming counterpart of OX3L, with the same array precondition of at least inEdgeCount entries when
+    /// Incoming counterpart of SortOutEdgeList, with the same array precondition of at least inEdgeCount entries when
     /// inEdgeCount &gt; 2.
     /// </summary>
     internal void TX3m([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
