@@ -506,7 +506,7 @@ namespace W3
         var node = c.Info;
         if(inCompare != null)
         {
-          node.TX3m(inCompare, gi.EdgeBuffer);
+          node.SortInEdgeList(inCompare, gi.EdgeBuffer);
         }
         if(outCompare != null)
         {

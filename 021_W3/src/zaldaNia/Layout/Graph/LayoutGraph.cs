@@ -877,12 +877,12 @@ namespace zaldaNia.Layout.Graph
       // comparison is used.
       if(inEdgeComparison != null && outEdgeComparison != null) {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
-          node.TX3m(inEdgeComparison, tempBuffer);
+          node.SortInEdgeList(inEdgeComparison, tempBuffer);
           node.SortOutEdgeList(outEdgeComparison, tempBuffer);
         }
       } else if(outEdgeComparison == null) {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {
-          node.TX3m(inEdgeComparison, tempBuffer);
+          node.SortInEdgeList(inEdgeComparison, tempBuffer);
         }
       } else {
         for(var node = this.nodeList.First; node != null; node = (Node) node.NextItem) {

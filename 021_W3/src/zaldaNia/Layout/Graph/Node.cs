@@ -93,7 +93,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// The buffer is allocated only for more than two edges, because the sort handles two in place.
     /// </summary>
-    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>TX3m(comparison, inEdgeCount>2?new Edge[inEdgeCount]:null);
+    public void SortInEdges([NotNull] Comparison<Edge> comparison)=>SortInEdgeList(comparison, inEdgeCount>2?new Edge[inEdgeCount]:null);
     public void SortOutEdges([NotNull] Comparison<Edge> comparison){
       if(outEdgeCount<2)return;if(outEdgeCount>2||comparison==null)SortOutEdgeList(comparison,new Edge[outEdgeCount]);else SortOutEdgeList(comparison,null);
     }
@@ -225,7 +225,7 @@ namespace zaldaNia.Layout.Graph {
     /// Incoming counterpart of SortOutEdgeList, with the same array precondition of at least inEdgeCount entries when
     /// inEdgeCount &gt; 2.
     /// </summary>
-    internal void TX3m([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
+    internal void SortInEdgeList([NotNull] Comparison<Edge> comparison, [CanBeNull] Edge[] edgeArray) {
       if(inEdgeCount < 2) return;
       int n;
       Edge? current,last;
