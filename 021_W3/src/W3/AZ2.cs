@@ -43,7 +43,7 @@ namespace W3
             double maxChildBaselineDist = 0;
             if (HasAlignment())
             {
-                foreach (zaldaNia.Layout.Graph.Node child in localRoot.nX3k)
+                foreach (zaldaNia.Layout.Graph.Node child in localRoot.Successors)
                 {
                     D0e childShape = new D0e(j01, subtreeShapeProvider[child]);
                     zaldaNia.Layout.Tree.TreeLayout.SubtreeShape.CoreBox bounds = childShape.C0o();

@@ -171,7 +171,7 @@ namespace W3
 
 		internal YList<Node> GetChildren(Node treeNode)
 		{
-			return treeNode.nX3k.ToYList();
+			return treeNode.Successors.ToYList();
 		}
 
 		/// <summary>

@@ -47,10 +47,10 @@ namespace W3 {
       assistantMap = layoutContext.GetLayoutGraph().Context.GetItemData<bool>(AssistantSubtreePlacer.AssistantNodeDataKey);
       // Children are collected after redirection, so the list holds the assistants and the dummy
       // node.
-      if (RedirectNonAssistantChildren(root.nX3k)) {
+      if (RedirectNonAssistantChildren(root.Successors)) {
         Node[] children = new Node[root.OutDegree];
         int count = 0;
-        foreach (Node child in root.nX3k) {
+        foreach (Node child in root.Successors) {
           children[count] = child;
           count++;
         }
@@ -112,7 +112,7 @@ namespace W3 {
       layoutContext.SetAlternativeNodeSize(node, new SizeD(width, height));
       if (placement == 3) {
         IMapper<Node, int> childMap = layoutContext.GetSubtreeMapping(width, node);
-        foreach (Node child in node.nX3k) {
+        foreach (Node child in node.Successors) {
           layoutContext.SetDistance(child, childMap[child]);
         }
       }

@@ -26,7 +26,7 @@ namespace W3 {
 			layout = commonLayout;
 			// The children are copied into an array because they are indexed by position below,
 			// and childNodes[0] serves as the sample child.
-			var children = LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.Node>(localRoot.nX3k);
+			var children = LinkedItemEnumerableExtensions.ToArray<zaldaNia.Layout.Graph.Node>(localRoot.Successors);
 			CalculateChainLayouts(children, nodeShape, combinedSubtreeShape, childrenSubtreeShapes);
 			commonLayout.SetDeleteSingleNode(true);
 		}
@@ -108,7 +108,7 @@ namespace W3 {
 			int offset = childrenShapes[C9T].dke(halfW);
 			if (offset == 3) {
 				var locations = commonLayout.GetSubtreeMapping(halfW, localRoot);
-				foreach (var child in localRoot.nX3k) {
+				foreach (var child in localRoot.Successors) {
 					commonLayout.SetDistance(child, locations[child]);
 				}
 			}

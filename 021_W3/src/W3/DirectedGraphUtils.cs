@@ -449,7 +449,7 @@ namespace W3
 		{
 			public ILinkedItemEnumerable<Node> GetNeighbors(Node n)
 			{
-				return n.nX3k;
+				return n.Successors;
 			}
 		}
 

@@ -351,7 +351,7 @@ namespace W3
                 yu[curIndex] = cur.Degree;
                 cur.SortOutEdges((edge1, edge2) => W3.IEnumerableExtensions.Compare(nodeIndexMapper[edge1.Target], nodeIndexMapper[edge2.Target]));
 
-                foreach (Node target in cur.nX3k)
+                foreach (Node target in cur.Successors)
                 {
                     int targetIndex = IndexOf(nodeIndexMapper, target);
                     yu[targetIndex] = target.Degree;

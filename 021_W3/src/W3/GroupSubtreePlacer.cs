@@ -100,7 +100,7 @@ namespace W3
 			// For a root group, whole child subtree shapes are included, shifted from each child's
 			// own layout position to its absolute position.
 			if (includeChildSubtrees) {
-				foreach (Node child in localRoot.nX3k) {
+				foreach (Node child in localRoot.Successors) {
 					PointD childPosition = GetAbsolutePosition(child,localRoot,graph,shape,rootShapes);
 					double shiftX = childPosition.X-child.Layout.X;
 					double shiftY = childPosition.Y-child.Layout.Y;
@@ -398,7 +398,7 @@ namespace W3
 			SizeD rootSize = comparer.Model.GetMultiINode(root);
 			int rootWidth = (int)rootSize.Width;
 			int rootHeight = (int)rootSize.Height;
-			Node[] children = root.nX3k.ToArray();
+			Node[] children = root.Successors.ToArray();
 			kku[] widthLookups = new kku[children.Length];
 			kku[] heightLookups = new kku[children.Length];
 			comparer.Model.GetALOnNodes(children,heightLookups,widthLookups);
@@ -436,7 +436,7 @@ namespace W3
 			// Arrangement value 3 also assigns per-child values taken from the model.
 			if (arrangement==3) {
 				IMapper<Node,int> childValues = model.GetSubtreeMapping(width,node);
-				foreach (Node child in node.nX3k) {
+				foreach (Node child in node.Successors) {
 					model.SetDistance(child,childValues[child]);
 				}
 			}

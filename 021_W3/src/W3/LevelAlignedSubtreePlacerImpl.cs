@@ -474,7 +474,7 @@ namespace W3 {
                     }
                     else {
                         int minChildLayer = int.MaxValue;
-                        foreach (var child in node.nX3k) {
+                        foreach (var child in node.Successors) {
                             AlignedLayer childLayer = layerMap[child];
                             if (childLayer.Y51A() < minChildLayer) {
                                 minChildLayer = childLayer.Y51A();

@@ -315,7 +315,7 @@ namespace W3
       foreach (Node node in graph.Nodes) {
         if (node.InDegree == 0) {
           bool foundPred = false;
-          foreach (Node predPred in node.nX3k) {
+          foreach (Node predPred in node.Successors) {
             if (foundPred) {
               break;
             }

@@ -458,7 +458,7 @@ namespace W3
       foreach (Node candidate in aggregationCandidates)
       {
         Node tempCandidateSource = tempNodeMap[candidate];
-        foreach (Node candidateTarget in candidate.nX3k)
+        foreach (Node candidateTarget in candidate.Successors)
         {
           Node tempCandidateTarget = tempNodeMap[candidateTarget];
           if (tempCandidateTarget != null)

@@ -665,7 +665,7 @@ namespace W3
                                 list.Add(cell);
                             }
                         }
-                        foreach (Node node in cell.partitionEntry.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.Successors)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -752,7 +752,7 @@ namespace W3
                     }
                     else if (data.IsSubdivided)
                     {
-                        foreach (Node node in cell.partitionEntry.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.Successors)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -970,7 +970,7 @@ namespace W3
                     }
                     else if (data.IsSubdivided)
                     {
-                        foreach (Node node in cell.partitionEntry.Node.nX3k)
+                        foreach (Node node in cell.partitionEntry.Node.Successors)
                         {
                             PartitionCell child = nodeToCell[node];
                             queue.Add(child);
@@ -1006,7 +1006,7 @@ namespace W3
             {
                 Subdivide(cell);
             }
-            foreach (Node node in cell.partitionEntry.Node.nX3k)
+            foreach (Node node in cell.partitionEntry.Node.Successors)
             {
                 PartitionCell child = nodeToCell[node];
                 CollectCells(child, result, subdivide);

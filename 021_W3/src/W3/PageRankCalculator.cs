@@ -276,7 +276,7 @@ namespace W3
                     {
                         double val2 = 0.0;
                         double val3 = 0.0;
-                        foreach (Node successor in node.nX3k)
+                        foreach (Node successor in node.Successors)
                         {
                             // In this mode each target's share is further scaled by its fraction
                             // of the siblings' in-degree and out-degree. The out-degree factor is
@@ -285,7 +285,7 @@ namespace W3
                             val3 += successor.OutDegree;
                         }
                         val1 = 0.0;
-                        foreach (Node successor in node.nX3k)
+                        foreach (Node successor in node.Successors)
                         {
                             double x = nodeData[successor];
                             double num1 = successor.InDegree / val2;

@@ -26,7 +26,7 @@ namespace W3
         List<Node> next = new List<Node>();
         foreach (Node node in level)
         {
-          next.AddRange(node.nX3k);
+          next.AddRange(node.Successors);
         }
         level = next;
       }

@@ -99,7 +99,7 @@ namespace W3
             double radius = Math.Max(10000, MinimumEdgeLength * 1000);
             for (int iteration = 0; iteration < 32; iteration++)
             {
-                foreach (Node child in node.nX3k)
+                foreach (Node child in node.Successors)
                 {
                     GetNodeInfo(child).Distance = radius;
                 }
@@ -128,12 +128,12 @@ namespace W3
             // The radii are saved first because CalculateMaximumRadius overwrites them while
             // probing.
             IMapper<Node, double> originalRadii = zaldaNia.Utils.Mappers.CreateMapper<Node, Double>();
-            foreach (Node child in a.nX3k)
+            foreach (Node child in a.Successors)
             {
                 originalRadii[child] = GetNodeInfo(child).Distance;
             }
             double maximumRadius = CalculateMaximumRadius(a, childEdges);
-            foreach (Node child in a.nX3k)
+            foreach (Node child in a.Successors)
             {
                 GetNodeInfo(child).Distance = originalRadii[child];
             }
@@ -175,7 +175,7 @@ namespace W3
                 }
                 if (currentRadius < maximumRadius)
                 {
-                    foreach (Node child in a.nX3k)
+                    foreach (Node child in a.Successors)
                     {
                         double newRadius = GetNodeInfo(child).Distance * (1 + growthFactor);
                         currentRadius = Math.Max(currentRadius, newRadius);
@@ -185,7 +185,7 @@ namespace W3
                 else
                 {
                     currentRadius = MinimumEdgeLength;
-                    foreach (Node child in a.nX3k)
+                    foreach (Node child in a.Successors)
                     {
                         GetNodeInfo(child).Distance = originalRadii[child];
                     }

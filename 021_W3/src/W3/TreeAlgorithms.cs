@@ -121,7 +121,7 @@ namespace W3 {
                 } else if (outdeg > 0 && outdeg < node.OutDegree) {
                     subtree = new YList<Node>();
                     subtree.AddLast(node);
-                    foreach (Node child in node.nX3k) {
+                    foreach (Node child in node.Successors) {
                         // Only children that were fully peeled belong to this partial subtree.
                         if (outDegrees[child.Index] == 0 && child.InDegree == 1) {
                             subtree.AddLast(child);
@@ -584,7 +584,7 @@ namespace W3 {
         private static void CollectSubtreeNodesRecursive(
                 Node mother, ICollection<Node> subtreeNodes
                ) {
-            foreach (Node node in mother.nX3k) {
+            foreach (Node node in mother.Successors) {
                 subtreeNodes.Add(node);
                 CollectSubtreeNodesRecursive(node, subtreeNodes);
             }
@@ -603,7 +603,7 @@ namespace W3 {
         private static void CollectSubtreeNodesIterative(
                 Node mother, ICollection<Node> subtreeNodes
                ) {
-            YList<Node> pending = LinkedItemEnumerableExtensions.ToYList<Node>(mother.nX3k);
+            YList<Node> pending = LinkedItemEnumerableExtensions.ToYList<Node>(mother.Successors);
             Node u = null;
             // The pending list is used as a stack, so the nodes are added in depth-first
             // pre-order. The children of each node come out in reverse of the order they were

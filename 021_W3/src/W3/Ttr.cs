@@ -43,7 +43,7 @@ namespace W3
 
             // Iterates a copy of the child list so changes made while sizing cannot disturb the
             // enumeration.
-            foreach (Node child in node.nX3k.ToArray())
+            foreach (Node child in node.Successors.ToArray())
             {
                 var childLayout = layoutAttributes.GetAlternativeNodeSize(child);
                 // Falls back to the child's plain size when it has no stored layout size.

@@ -94,7 +94,7 @@ namespace W3
 					{
 						case TraversalDirection.Successor:
 							{
-								nodes = node.nX3k;
+								nodes = node.Successors;
 								break;
 							}
 						case TraversalDirection.Predecessor:

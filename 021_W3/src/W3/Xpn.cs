@@ -229,7 +229,7 @@ namespace W3
                     maxLevel = l;
                 }
 
-                foreach (Node child in level.nX3k) {
+                foreach (Node child in level.Successors) {
                     int childLevel = l + 1;
                     levelMap[child] = childLevel;
                     nodesPerLevel[childLevel].AddLast(child);
@@ -252,7 +252,7 @@ namespace W3
 
             while (todo.tRP != 0) {
                 Node parent = (Node)todo.Pop();
-                foreach (Node child in parent.nX3k) {
+                foreach (Node child in parent.Successors) {
                     NodeOffset offset = offsets[child];
                     child.Layout.SetCenter(parent.Layout.CenterX + offset.Distance, child.Layout.CenterY);
                     todo.Push(child);
@@ -363,7 +363,7 @@ namespace W3
                     }
                 } else {
                     Node currentNode = todo.First;
-                    foreach (Node aktChild in currentNode.nX3k) {
+                    foreach (Node aktChild in currentNode.Successors) {
                         todo.Push(aktChild);
                     }
 

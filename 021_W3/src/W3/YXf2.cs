@@ -241,7 +241,7 @@ namespace W3
                     Int32 childCount = node.OutDegree;
                     if (childCount > 0 && childCount < GetMinimumSize())
                     {
-                        YList<zaldaNia.Layout.Graph.Node> children = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(node.nX3k);
+                        YList<zaldaNia.Layout.Graph.Node> children = LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(node.Successors);
                         YList<zaldaNia.Layout.Graph.Node> mergeable = new YList<zaldaNia.Layout.Graph.Node>();
 
                         foreach (zaldaNia.Layout.Graph.Node child in children)
@@ -523,7 +523,7 @@ namespace W3
             if (GetNodeTypePolicy() == NodeTypePolicy.SeparateAtLeaves && nodeTypeData != null && structure.GetClusterType(parent) != null)
             {
                 structure.SetClusterType(parent, null);
-                foreach (zaldaNia.Layout.Graph.Node child in parent.nX3k)
+                foreach (zaldaNia.Layout.Graph.Node child in parent.Successors)
                 {
                     if (!structure.IsAggregationNode(child))
                     {
@@ -909,7 +909,7 @@ namespace W3
             }
 
             structure.SetClusterType(parent, null);
-            foreach (zaldaNia.Layout.Graph.Node sibling in parent.nX3k)
+            foreach (zaldaNia.Layout.Graph.Node sibling in parent.Successors)
             {
                 if (!structure.IsAggregationNode(sibling))
                 {

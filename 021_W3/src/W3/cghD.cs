@@ -375,7 +375,7 @@ namespace W3 {
         return node.UX3p;
       }
 
-      return node.nX3k;
+      return node.Successors;
     }
 
     private static int ChildCount(Node node, bool reversed) {

@@ -76,7 +76,7 @@ namespace W3 {
       while (buffer.Size != 0) {
         Node currentNode = buffer.Pop();
         preOrder.Add(currentNode);
-        buffer.AddAll(currentNode.nX3k);
+        buffer.AddAll(currentNode.Successors);
       }
       preOrder.Reverse();
       foreach(Node child in preOrder) {
@@ -122,7 +122,7 @@ namespace W3 {
             Node node2 = null;
             // The first child marked as a subtree root is taken as the actual subtree root below
             // the assistant placer.
-            foreach (Node child in n.nX3k) {
+            foreach (Node child in n.Successors) {
               if (utc.IsSubtreeRoot(child)) {
                 node2 = child;
                 break;
@@ -222,7 +222,7 @@ namespace W3 {
         return 0;
       }
       int n = 0;
-      foreach (Node successor in node.nX3k) {
+      foreach (Node successor in node.Successors) {
         if (successor.OutDegree == 0) {
           n++;
         }
@@ -268,7 +268,7 @@ namespace W3 {
       if (null==isAssistantMap) {
         return false;
       }
-      foreach (Node child in node.nX3k) {
+      foreach (Node child in node.Successors) {
         if (IsParentNodeOfAssistant(child, isAssistantMap)) {
           return true;
         }

@@ -213,7 +213,7 @@ namespace W3
             {
                 //The rows of the stacked children are determined from the width of the subtree.
                 var rows = adapter.GetSubtreeMapping((int)subTreeSize.Value.Width, pNode);
-                foreach (var node in pNode.nX3k)
+                foreach (var node in pNode.Successors)
                 {
                     adapter.SetDistance(node, rows[node]);
                 }
@@ -582,11 +582,11 @@ namespace W3
                 if (adapter.IsSubtreeRoot(child) || IsBusNode(child))
                 {
                     //add all children
-                    stack.AddAll(child.nX3k);
+                    stack.AddAll(child.Successors);
                 }
                 else
                 {
-                    foreach (var child2 in child.nX3k)
+                    foreach (var child2 in child.Successors)
                     {
                         // if child2 is not a bus add to stack so it will be added to set
                         if (!adapter.IsSubtreeRoot(child2) && !IsBusNode(child2))

@@ -83,7 +83,7 @@ namespace zaldaNia.Layout {
             graph.Context.AddItemData(InsertedGroupNodeDataKey, datamap);
 
             // create new original group nodes
-            var topNodes = structureGraph.Nodes.First.nX3k.ToYList();
+            var topNodes = structureGraph.Nodes.First.Successors.ToYList();
             var originalInsertedGroups = new YList<Node>();
             var groupDescriptorMap = graph.CreateNodeDataMap<TemporaryGroupDescriptor>();
             while (topNodes.Count > 0) 

@@ -804,7 +804,7 @@ namespace zaldaNia.Layout.Hierarchical
             while (stack.tRP != 0)
             {
                 // while we have a node to visit
-                foreach (Node successor in stack.Pop().nX3k)
+                foreach (Node successor in stack.Pop().Successors)
                 {
                     if (successor == to)
                     {

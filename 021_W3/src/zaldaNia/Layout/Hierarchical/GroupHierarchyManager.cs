@@ -845,7 +845,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        }
 	        else
 	        {
-	            nodeStack.AddAll(node.nX3k);
+	            nodeStack.AddAll(node.Successors);
 	        }
 	        while (nodeStack.Count != 0) 
 	        {
@@ -859,7 +859,7 @@ namespace zaldaNia.Layout.Hierarchical
 	                }
 	                else
 	                {
-	                    nodeStack.AddAll(neighbour.nX3k);
+	                    nodeStack.AddAll(neighbour.Successors);
 	                }
 	            }
 	            else

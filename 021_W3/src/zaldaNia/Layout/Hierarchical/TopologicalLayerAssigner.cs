@@ -119,7 +119,7 @@ namespace zaldaNia.Layout.Hierarchical
 						continue;
 					}
 					int minTargetLayer = layerCount;
-					foreach (Node target in node.nX3k)
+					foreach (Node target in node.Successors)
 					{
 						minTargetLayer = Math.Min(minTargetLayer, layerIds[target]);
 					}

@@ -39,7 +39,7 @@ namespace zaldaNia.Layout.Tree
       // Children are sorted by priority, highest first, because the rows are filled in this order.
       SortChildren( context, localRoot, delegate( Edge o1, Edge o2 ) { return W3.IEnumerableExtensions.Compare( context.GetPriority( o2.Target ), context.GetPriority( o1.Target ) ); } );
 
-      Node[] orderedChildren = CursorHelper.ToArray( localRoot.nX3k );
+      Node[] orderedChildren = CursorHelper.ToArray( localRoot.Successors );
       CopyHalvesToArray( orderedChildren, rectangleHalves );
       int bottomMargin = GetMaxLowerHalfHeight( orderedChildren );
       SizeD subtreeSize = ComputeSubtreeSize( localRoot );
@@ -217,7 +217,7 @@ namespace zaldaNia.Layout.Tree
       context.SetArrangement( node, (StackingArrangement) arrangement );
       if( arrangement == 3 ){
         IMapper<Node, int> placements = context.ComputeChildPositions( minimalWidth, node );
-        foreach( Node child in node.nX3k ){
+        foreach( Node child in node.Successors ){
           context.SetOffset( child, placements[child] );
         }
       }

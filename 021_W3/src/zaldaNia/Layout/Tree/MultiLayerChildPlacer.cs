@@ -76,7 +76,7 @@ namespace zaldaNia.Layout.Tree
             {
                 IMapper<Node, int> layers = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
                 int layer = 0;
-                foreach (Node child in localRoot.nX3k)
+                foreach (Node child in localRoot.Successors)
                 {
                     layers[child] = layer++;
                 }

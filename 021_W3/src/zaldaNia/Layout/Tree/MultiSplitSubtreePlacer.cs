@@ -116,7 +116,7 @@ namespace zaldaNia.Layout.Tree
             {
                 // Every child of the root is a group node at this point, since PreProcess moved
                 // all original edges below them.
-                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(root.nX3k)) {
+                foreach (zaldaNia.Layout.Graph.Node groupNode in zaldaNia.Utils.LinkedItemEnumerableExtensions.ToYList<zaldaNia.Layout.Graph.Node>(root.Successors)) {
                     zaldaNia.Layout.Graph.Edge groupEdge = groupNode.FirstInEdge;
                     zaldaNia.Geometry.PointD sourceOffset = groupEdge.SourcePortOffset;
                     zaldaNia.Geometry.PointD center = groupNode.Layout.Center;

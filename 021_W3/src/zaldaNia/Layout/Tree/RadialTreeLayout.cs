@@ -765,7 +765,7 @@ namespace zaldaNia.Layout.Tree
 			// can be negative if the total still exceeds the preferred angle, and the division
 			// needs OutDegree > 0, which LayoutSubtree ensures.
 			double extraAngle = (preferredAngle - totalAngle) / (2 * root.OutDegree);
-			foreach (zaldaNia.Layout.Graph.Node child in root.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in root.Successors)
 			{
 				// In interleaved mode only the outer children (even positions) get padding, since
 				// inner children sit in the gaps between them. The non-short-circuit | is a plain
@@ -792,7 +792,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void ScaleChildDistances([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node, double scale)
 		{
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				GetNodeInfo(child).Distance *= scale;
 			}
@@ -1390,7 +1390,7 @@ namespace zaldaNia.Layout.Tree
 			points.Add(new zaldaNia.Geometry.PointD(-radius, radius));
 			points.Add(new zaldaNia.Geometry.PointD(radius, -radius));
 			points.Add(new zaldaNia.Geometry.PointD(radius, radius));
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				RadialTreeLayout.NodeInfo childInfo = GetNodeInfo(child);
 				points.Splice(childInfo.Hull);
@@ -1845,7 +1845,7 @@ namespace zaldaNia.Layout.Tree
 			int index = 0;
 			bool interleaved = IsInterleaved(node);
 			bool isOuter = true;
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				double innerOffset = GetNodeInfo(child).CenterX - GetNodeRadius(child);
 				innerOffsets[index] = innerOffset;
@@ -1880,7 +1880,7 @@ namespace zaldaNia.Layout.Tree
 			{
 				isOuter = true;
 				double outerRange = maxOuter - minOuter;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (isOuter)
 					{
@@ -1892,7 +1892,7 @@ namespace zaldaNia.Layout.Tree
 				}
 				index = 0;
 				isOuter = true;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (!isOuter)
 					{
@@ -1908,7 +1908,7 @@ namespace zaldaNia.Layout.Tree
 			else
 			{
 				maxOuter = System.Math.Max(maxOuter, maxInner);
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 					info.Distance += maxOuter - innerOffsets[index];
@@ -1924,7 +1924,7 @@ namespace zaldaNia.Layout.Tree
 			double minOuter = 1.7976931348623157E+308;
 			bool interleaved = IsInterleaved(node);
 			bool isOuter = true;
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				double centerX = GetNodeInfo(child).CenterX;
 				if (isOuter)
@@ -1951,7 +1951,7 @@ namespace zaldaNia.Layout.Tree
 			if (interleaved)
 			{
 				double outerRange = maxOuter - minOuter;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (isOuter)
 					{
@@ -1961,7 +1961,7 @@ namespace zaldaNia.Layout.Tree
 					isOuter = !isOuter;
 				}
 				isOuter = true;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					if (!isOuter)
 					{
@@ -1973,7 +1973,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 			}
 			maxOuter = System.Math.Max(maxOuter, maxInner);
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 				info.Distance += maxOuter - info.CenterX;
@@ -1987,7 +1987,7 @@ namespace zaldaNia.Layout.Tree
 				return;
 			}
 			double maxCenterX = 0d;
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				// Only children with at most one child decide the common center radius. Children
 				// are moved outward only, never inward.
@@ -2001,7 +2001,7 @@ namespace zaldaNia.Layout.Tree
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+			foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 			{
 				RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 				double shift = maxCenterX - info.CenterX;
@@ -2051,7 +2051,7 @@ namespace zaldaNia.Layout.Tree
 				// degrees in the local frame. For example, a child sector of 340 gives 180 - 20/2
 				// = 170, so children span from 170 down to -170.
 				double startAngle = 180d - (360d - GetPreferredChildSectorAngle(node)) / 2d;
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 					if (interleaved && isInner)
@@ -2113,7 +2113,7 @@ namespace zaldaNia.Layout.Tree
 					// children point away from the parent in world coordinates.
 					rotation = 3.141592653589793 + System.Math.Atan2(parentCenter.Y - center.Y, parentCenter.X - center.X);
 				}
-				foreach (zaldaNia.Layout.Graph.Node child in node.nX3k)
+				foreach (zaldaNia.Layout.Graph.Node child in node.Successors)
 				{
 					RadialTreeLayout.NodeInfo info = GetNodeInfo(child);
 					// The root has rotation 0 and skips this step, so its children's offsets are

@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Tree
         if( level > maxLevel ){
           maxLevel = level;
         }
-        foreach( Node child in current.nX3k ){
+        foreach( Node child in current.Successors ){
           // Each node is reached only from its parent in a tree, so every level is set once.
           levels[child] = level + 1;
           stack.Push( child );

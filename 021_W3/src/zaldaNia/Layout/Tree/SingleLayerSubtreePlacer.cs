@@ -267,7 +267,7 @@ namespace zaldaNia.Layout.Tree
                         // alignment point. That way every child node's alignment point can land on
                         // the same line.
                         double maxOffsetFromCenter = 0;
-                        foreach (Node node in localRoot.nX3k)
+                        foreach (Node node in localRoot.Successors)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(node);
                             TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
@@ -417,7 +417,7 @@ namespace zaldaNia.Layout.Tree
                         double childrenHorizontalMax = double.MinValue;
 
                         bool hasNonRootEdge = false;
-                        foreach (Node n in resultSubtreeShape.GetRoot().nX3k)
+                        foreach (Node n in resultSubtreeShape.GetRoot().Successors)
                         {
                             TreeLayout.SubtreeShape shape = GetSubtreeShape(n);
 
@@ -658,7 +658,7 @@ namespace zaldaNia.Layout.Tree
                         // uses verticalAlignment as the relative position within each node's
                         // width.
                         double maxDistanceFromCenter = 0;
-                        foreach (Node node in localRoot.nX3k)
+                        foreach (Node node in localRoot.Successors)
                         {
                             TreeLayout.SubtreeShape subtreeShape = GetSubtreeShape(node);
                             TreeLayout.SubtreeShape.CoreBox nodeShape = subtreeShape.GetCoreBox();
@@ -794,7 +794,7 @@ namespace zaldaNia.Layout.Tree
                         double childrenVerticalMin = double.MaxValue;
                         double childrenVerticalMax = double.MinValue;
                         bool hasNonRootEdge = false;
-                        foreach (Node n in resultSubtreeShape.GetRoot().nX3k)
+                        foreach (Node n in resultSubtreeShape.GetRoot().Successors)
                         {
                             TreeLayout.SubtreeShape shape = GetSubtreeShape(n);
 
@@ -1055,7 +1055,7 @@ namespace zaldaNia.Layout.Tree
                     // port. The root moves by that smallest difference, so at least one edge
                     // becomes straight. An offset of zero means no move at all.
                     double maxDeviation = double.MaxValue;
-                    foreach (Node node in subtreeShape.GetRoot().nX3k)
+                    foreach (Node node in subtreeShape.GetRoot().Successors)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
                         double localPortX = node.FirstInEdge.SourcePortLocation.X;
@@ -1078,7 +1078,7 @@ namespace zaldaNia.Layout.Tree
                     // The children are read in successor order, which is not flipped. With flipped
                     // routing, the index here can therefore refer to a different child than the
                     // Median hub above.
-                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.nX3k);
+                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.Successors);
                     if (localRootNode.OutDegree % 2 == 1)
                     {
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);
@@ -1131,7 +1131,7 @@ namespace zaldaNia.Layout.Tree
                 {
                     double verticalOffset = 0;
                     double maxDeviation = double.MaxValue;
-                    foreach (Node node in subtreeShape.GetRoot().nX3k)
+                    foreach (Node node in subtreeShape.GetRoot().Successors)
                     {
                         TreeLayout.SubtreeShape childSubtreeShape = GetSubtreeShape(node);
                         double localPortY = node.FirstInEdge.SourcePortLocation.Y;
@@ -1151,7 +1151,7 @@ namespace zaldaNia.Layout.Tree
                 else if (effectiveRootAlignment == SingleLayerSubtreePlacerRootAlignment.Median)
                 {
                     Node localRootNode = subtreeShape.GetRoot();
-                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.nX3k);
+                    YList<Node> children = LinkedItemEnumerableExtensions.ToYList(localRootNode.Successors);
                     if (localRootNode.OutDegree % 2 == 1)
                     {
                         int middleIndex = (int)Math.Floor(localRootNode.OutDegree / 2.0);

@@ -1128,7 +1128,7 @@ namespace zaldaNia.Layout.Tree
 		        Node node = postOrderTraversalPass.PopLast();
 		        // Pop-last with push order makes this a depth-first walk. Children get their
 		        // processors after their parent.
-		        postOrderTraversalPass.AddAll(node.nX3k);
+		        postOrderTraversalPass.AddAll(node.Successors);
 		        coreLayouters[node] = CreateHierarchyLayouter(node, graph, coreLayouters);
 		    }
 		}
@@ -1149,7 +1149,7 @@ namespace zaldaNia.Layout.Tree
 	            {
 	                layouterData.Reset();
 	            }
-	            nodesToVisit.AddAll(n.nX3k);
+	            nodesToVisit.AddAll(n.Successors);
 	        }
 	    }
 
@@ -1370,7 +1370,7 @@ namespace zaldaNia.Layout.Tree
 			// fixed in the first pass of LayoutTree.
 			var subtreeShape = spAlgorithm.PlaceSubtree(m_nodeTreeInfoMapper, m_subtreeShapeMapper, graph, localRoot, m_parentDirectionMapper[localRoot]);
 
-			foreach (Node child in localRoot.nX3k)
+			foreach (Node child in localRoot.Successors)
 			{
 				SubtreeShape childShape = GetSubtreeShape(child);
 				// The core box grows by the children's core boxes, which hold node bounds only and

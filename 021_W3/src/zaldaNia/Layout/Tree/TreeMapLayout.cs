@@ -273,7 +273,7 @@ namespace zaldaNia.Layout.Tree
 				if (parent.OutDegree > 0)
 				{
 					PointD location = parent.Layout.TopLeft;
-					foreach (Node child in parent.nX3k)
+					foreach (Node child in parent.Successors)
 					{
 						PointD childLocation = locationMapper[child];
 						child.Layout.SetLocation(location.X + childLocation.X, location.Y + childLocation.Y);
@@ -536,7 +536,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					if (parent.OutDegree > 0)
 					{
-						YList<Node> children = new YList<Node>(parent.nX3k);
+						YList<Node> children = new YList<Node>(parent.Successors);
 						SortNodesOrDoNothing(children);
 
 						RectD rectangle = GetInnerRectangle(parent, isTree);
@@ -647,7 +647,7 @@ namespace zaldaNia.Layout.Tree
 				{
 					if (parent.OutDegree > 0)
 					{
-						YList<Node> children = new YList<Node>(parent.nX3k);
+						YList<Node> children = new YList<Node>(parent.Successors);
 						RectD rectangle = GetInnerRectangle(parent, isTree);
 						Squarify(parent, children, rectangle, AspectRatio);
 					}
