@@ -441,7 +441,7 @@ namespace W3
 		{
 			public ILinkedItemEnumerable<Node> GetNeighbors(Node n)
 			{
-				return n.UX3p;
+				return n.Predecessors;
 			}
 		}
 

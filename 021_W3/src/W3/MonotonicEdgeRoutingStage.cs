@@ -320,7 +320,7 @@ namespace W3
               break;
             }
 
-            foreach (Node pred in predPred.UX3p) {
+            foreach (Node pred in predPred.Predecessors) {
               if (foundPred) {
                 break;
               }
@@ -591,7 +591,7 @@ namespace W3
       int maxConnected = 0;
       foreach (Node node in nodes) {
         int connected = 0;
-        foreach (Node predecessor in node.UX3p) {
+        foreach (Node predecessor in node.Predecessors) {
           if (nodeSet.Contains(predecessor)) {
             connected++;
           }

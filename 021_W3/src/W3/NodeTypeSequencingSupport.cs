@@ -136,7 +136,7 @@ namespace W3 {
                     var type = GetNodeType(node); 
                     if (type != null) { 
                         if (downward && node.OutDegree > 0 || !downward && node.InDegree > 0) { 
-                            ILinkedItemEnumerable<Node> neighbors = downward ? node.Successors : node.UX3p; 
+                            ILinkedItemEnumerable<Node> neighbors = downward ? node.Successors : node.Predecessors; 
                             AssignTypeToNeighbors(type, neighbors, states); 
                         } 
                     } 

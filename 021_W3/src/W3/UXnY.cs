@@ -99,7 +99,7 @@ namespace W3
 							}
 						case TraversalDirection.Predecessor:
 							{
-								nodes = node.UX3p;
+								nodes = node.Predecessors;
 								break;
 							}
 						default:

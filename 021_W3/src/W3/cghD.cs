@@ -372,7 +372,7 @@ namespace W3 {
 
     private static ILinkedItemEnumerable<Node> GetChildren(Node node, bool reversed) {
       if (!reversed) {
-        return node.UX3p;
+        return node.Predecessors;
       }
 
       return node.Successors;

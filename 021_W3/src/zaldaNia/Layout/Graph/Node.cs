@@ -263,7 +263,7 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] public ILinkedItemEnumerable<Edge> InEdges=>new EdgesDirected(this,true);
     [NotNull] public ILinkedItemEnumerable<Edge> Edges=>new EdgesAll(this);
     [NotNull] internal ILinkedItemEnumerable<Node> Successors=>new NodesForward(this);
-    [NotNull] internal ILinkedItemEnumerable<Node> UX3p=>new NodesBackward(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> Predecessors=>new NodesBackward(this);
     [NotNull] internal ILinkedItemEnumerable<Node> FX3f=>new NodesAll(this);
 
     // handling of the labels

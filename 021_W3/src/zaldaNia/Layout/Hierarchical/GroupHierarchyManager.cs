@@ -841,7 +841,7 @@ namespace zaldaNia.Layout.Hierarchical
 	        YList<Node> nodeStack = new YList<Node>();
 	        if (isInEdge)
 	        {
-	            nodeStack.AddAll(node.UX3p);
+	            nodeStack.AddAll(node.Predecessors);
 	        }
 	        else
 	        {
@@ -855,7 +855,7 @@ namespace zaldaNia.Layout.Hierarchical
 	            {
 	                if (isInEdge) 
 	                {
-	                    nodeStack.AddAll(neighbour.UX3p);
+	                    nodeStack.AddAll(neighbour.Predecessors);
 	                }
 	                else
 	                {

@@ -79,7 +79,7 @@ namespace zaldaNia.Layout.Hierarchical
 			foreach (Node node in nX3j)
 			{
 				int layer = -1;
-				foreach (Node predecessor in node.UX3p)
+				foreach (Node predecessor in node.Predecessors)
 				{
 					layer = Math.Max(layer, layerIds[predecessor]);
 				}

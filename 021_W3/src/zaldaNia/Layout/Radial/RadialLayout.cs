@@ -759,7 +759,7 @@ namespace zaldaNia.Layout.Radial
 			int maximumDepth=0;
 			foreach(zaldaNia.Layout.Graph.Node node in order) {
 				int depth=layers[node];
-				foreach (zaldaNia.Layout.Graph.Node successor in node.UX3p) {
+				foreach (zaldaNia.Layout.Graph.Node successor in node.Predecessors) {
 					int successorDepth=System.Math.Max(layers[successor], depth + 1);
 					
 					maximumDepth=System.Math.Max(maximumDepth, successorDepth);
