@@ -660,7 +660,7 @@ namespace W3
 		{
 			if (nodes.Count == 1)
 			{
-				return nodes.First.FX3f;
+				return nodes.First.Neighbors;
 			}
 			YList<Node> neighbors = new YList<Node>();
 			// The group's own members are seeded into the set, so only outside neighbours are
@@ -668,7 +668,7 @@ namespace W3
 			HashSet<Node> seen = new HashSet<Node>(nodes);
 			foreach (Node node in nodes)
 			{
-				foreach (Node neighbor in node.FX3f)
+				foreach (Node neighbor in node.Neighbors)
 				{
 					if (seen.Add(neighbor))
 					{

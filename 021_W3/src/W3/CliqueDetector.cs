@@ -165,7 +165,7 @@ namespace W3
         private static YList<Node> GetNewlyFoundAdjacent(Node current, IMapper<Node, bool> visited)
         {
             YList<Node> list = new YList<Node>();
-            foreach (Node adj in current.FX3f)
+            foreach (Node adj in current.Neighbors)
             {
                 if (!visited[adj])
                 {

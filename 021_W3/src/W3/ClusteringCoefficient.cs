@@ -110,7 +110,7 @@ namespace W3
         {
             zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> neighbors = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
             System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> seen = new System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node>();
-            foreach (zaldaNia.Layout.Graph.Node neighbor in node.FX3f)
+            foreach (zaldaNia.Layout.Graph.Node neighbor in node.Neighbors)
             {
                 if (seen.Add(neighbor))
                 {

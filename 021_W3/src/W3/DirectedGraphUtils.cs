@@ -433,7 +433,7 @@ namespace W3
 		{
 			public ILinkedItemEnumerable<Node> GetNeighbors(Node n)
 			{
-				return n.FX3f;
+				return n.Neighbors;
 			}
 		}
 

@@ -109,12 +109,12 @@ namespace W3
 				// The remaining count is unique per round, so it serves as a stamp. Marks from
 				// earlier rounds never match without clearing the map.
 				int mark = remaining;
-				foreach (Node neighbor in node.FX3f)
+				foreach (Node neighbor in node.Neighbors)
 				{
 					marks[neighbor] = mark;
 					covered[neighbor] = false;
 				}
-				foreach (Node neighbor in node.FX3f)
+				foreach (Node neighbor in node.Neighbors)
 				{
 					foreach (Edge edge in neighbor.OutEdges)
 					{
@@ -133,7 +133,7 @@ namespace W3
 				if (earEdges.Count < node.Degree - 1)
 				{
 					Node unpaired = null;
-					foreach (Node neighbor in node.FX3f)
+					foreach (Node neighbor in node.Neighbors)
 					{
 						if (marks[neighbor] == remaining && !covered[neighbor])
 						{
@@ -152,7 +152,7 @@ namespace W3
 					}
 					if (unpaired != null)
 					{
-						foreach (Node neighbor in node.FX3f)
+						foreach (Node neighbor in node.Neighbors)
 						{
 							if ((object)neighbor != (object)unpaired && neighbor.GetConnectingEdge(unpaired) == null)
 							{
@@ -167,7 +167,7 @@ namespace W3
 					{
 						int minDegree = int.MaxValue;
 						Node minDegreeNode = null;
-						foreach (Node neighbor in node.FX3f)
+						foreach (Node neighbor in node.Neighbors)
 						{
 							if (neighbor.Degree < minDegree)
 							{
@@ -175,7 +175,7 @@ namespace W3
 								minDegree = neighbor.Degree;
 							}
 						}
-						foreach (Node neighbor in node.FX3f)
+						foreach (Node neighbor in node.Neighbors)
 						{
 							if (minDegreeNode.GetConnectingEdge(neighbor) == null && (object)minDegreeNode != (object)neighbor)
 							{
@@ -192,7 +192,7 @@ namespace W3
 				}
 				// The neighbors' degrees dropped when the node was hidden, and ends of added edges
 				// gained degree, so their queue keys are refreshed.
-				foreach (Node neighbor in node.FX3f)
+				foreach (Node neighbor in node.Neighbors)
 				{
 					queue.Decrement(neighbor);
 				}
@@ -279,7 +279,7 @@ namespace W3
 				}
 				IMapper<Node, int> placedNeighborCounts = Mappers.FromDelegate<Node, int>(delegate(Node node)
 				{
-					return node.FX3f.Count(neighbor => cells[neighbor] != null);
+					return node.Neighbors.Count(neighbor => cells[neighbor] != null);
 				}, null);
 				NodeBucketQueue queue = new NodeBucketQueue(currentGraph, placedNeighborCounts, 0, order.Count, Mappers.FromDelegate<Node, bool>(delegate(Node node)
 				{
@@ -288,7 +288,7 @@ namespace W3
 				while (!queue.Empty)
 				{
 					Node next = queue.PopLast();
-					foreach (Node neighbor in next.FX3f)
+					foreach (Node neighbor in next.Neighbors)
 					{
 						if (cells[neighbor] != null)
 						{
@@ -302,7 +302,7 @@ namespace W3
 							break;
 						}
 					}
-					foreach (Node neighbor in next.FX3f)
+					foreach (Node neighbor in next.Neighbors)
 					{
 						if (cells[neighbor] == null)
 						{

@@ -487,11 +487,11 @@ namespace W3
                 Node node = selectionHeap.yNre();
                 list.Add(node);
                 visited[node] = true;
-                foreach (Node neighbor in node.FX3f)
+                foreach (Node neighbor in node.Neighbors)
                 {
                     if (!visited[neighbor])
                     {
-                        foreach (Node secondNeighbor in neighbor.FX3f)
+                        foreach (Node secondNeighbor in neighbor.Neighbors)
                         {
                             if (!visited[secondNeighbor])
                             {
@@ -501,7 +501,7 @@ namespace W3
                         }
                     }
                 }
-                foreach (Node neighbor in node.FX3f)
+                foreach (Node neighbor in node.Neighbors)
                 {
                     if (!visited[neighbor])
                     {

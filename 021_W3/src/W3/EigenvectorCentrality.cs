@@ -56,7 +56,7 @@ namespace W3
       int[][] result = new int[graph.Nodes.Count][];
       foreach (Node node in graph.Nodes)
       {
-        ILinkedItemEnumerable<Node> opposites = node.FX3f;
+        ILinkedItemEnumerable<Node> opposites = node.Neighbors;
         int[] opp = new int[opposites.Count];
         int j = 0;
         foreach (Node opposite in opposites)

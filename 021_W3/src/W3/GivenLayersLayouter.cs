@@ -473,7 +473,7 @@ namespace W3
                 var bestLayer = 0;
                 Node anchor = null;
                 var members = originalNodes[isolated];
-                foreach (var neighborOriginal in members.First.FX3f)
+                foreach (var neighborOriginal in members.First.Neighbors)
                 {
                     var neighbor = representatives[neighborOriginal];
                     if (placed[neighbor])
@@ -515,7 +515,7 @@ namespace W3
                 anchors[isolated] = anchor;
                 layerSizes[bestLayer]++;
                 placed[isolated] = true;
-                foreach (var neighborOriginal in members.First.FX3f)
+                foreach (var neighborOriginal in members.First.Neighbors)
                 {
                     var neighbor = representatives[neighborOriginal];
                     if (queue.Contains(neighbor))

@@ -51,11 +51,11 @@ namespace W3
                 // Neighbours of v are about to leave the queue, so each of their remaining
                 // neighbours loses one from its key. This keeps the keys equal to the degrees
                 // among the nodes still open.
-                foreach (Node node in v.FX3f)
+                foreach (Node node in v.Neighbors)
                 {
                     if (!handled[node])
                     {
-                        foreach (Node v2 in node.FX3f)
+                        foreach (Node v2 in node.Neighbors)
                         {
                             if (!handled[v2])
                             {
@@ -65,7 +65,7 @@ namespace W3
                         }
                     }
                 }
-                foreach (Node node2 in v.FX3f)
+                foreach (Node node2 in v.Neighbors)
                 {
                     if (!handled[node2])
                     {
@@ -494,7 +494,7 @@ namespace W3
                 Node node2 = queue.yNre();
                 coreNumbers[node2] = core;
                 steps++;
-                foreach (Node node3 in node2.FX3f)
+                foreach (Node node3 in node2.Neighbors)
                 {
                     if (queue.Contains(node3))
                     {

@@ -548,7 +548,7 @@ namespace W3
           Node node = cell.Info;
 
           YList<Node> list = new YList<Node>();
-          foreach (Node node2 in node.FX3f)
+          foreach (Node node2 in node.Neighbors)
           {
             if (isOnCircle[node2])
             {

@@ -341,7 +341,7 @@ namespace W3
     private YList<Node> CollectNeighbors(Node node, IMapper<Node, NodeAggregationInfo> nodeInfo, HashSet<Node> set)
     {
       YList<Node> result = new YList<Node>();
-      foreach (Node neighbor in node.FX3f)
+      foreach (Node neighbor in node.Neighbors)
       {
         if (!set.Contains(neighbor) && nodeInfo[neighbor] == null)
         {

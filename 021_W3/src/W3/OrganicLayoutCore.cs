@@ -1131,7 +1131,7 @@ namespace W3
 			{
 				if (IsMovable(cur))
 				{
-					foreach (Node neighbour in cur.FX3f)
+					foreach (Node neighbour in cur.Neighbors)
 					{
 						if (IsMovable(neighbour) && nodeMap[neighbour] == null)
 						{
@@ -1151,7 +1151,7 @@ namespace W3
 				int numNeighbors = 0;
 				int dx = 0;
 				int dy = 0;
-				foreach (Node neighbor in curNode.FX3f)
+				foreach (Node neighbor in curNode.Neighbors)
 				{
 					if (nodeMap[neighbor] == null && IsMovable(neighbor))
 					{
@@ -1191,7 +1191,7 @@ namespace W3
 			{
 				if (nodeInfos[cur.Index].eydn.dgLx && IsMovable(cur))
 				{
-					foreach (Node neighbour in cur.FX3f)
+					foreach (Node neighbour in cur.Neighbors)
 					{
 						if (nodeInfos[neighbour.Index].eydn.dgLx && IsMovable(neighbour) && nodeMap[neighbour] == null)
 						{
@@ -1209,7 +1209,7 @@ namespace W3
 				int numNeighbors = 0;
 				int dx = 0;
 				int dy = 0;
-				foreach (Node neighbor in curNode.FX3f)
+				foreach (Node neighbor in curNode.Neighbors)
 				{
 					OrganicNodeInfo linfo = nodeInfos[neighbor.Index];
 					if (nodeMap[neighbor] == null && IsMovable(neighbor) && linfo.eydn.dgLx)

@@ -190,7 +190,7 @@ namespace W3 {
 					seedNodes.Add(node);
 
 					int numNeighbors = 0;
-					foreach (Node neighbor in node.FX3f) {
+					foreach (Node neighbor in node.Neighbors) {
 						if (!nodeFilter[neighbor]) {
 							numNeighbors++;
 						}
@@ -225,7 +225,7 @@ namespace W3 {
 				// non-filtered neighbours; the most connected seeds go first. Each seed moves to
 				// the mean centre of neighbours that are already placed or not seeds.
 				AdjustPositionsWithNeighbors(current, nodeFilter, pq);
-				foreach (Node neighbor in current.FX3f) {
+				foreach (Node neighbor in current.Neighbors) {
 					// Each neighbour still queued gets its priority lowered by one, so it is
 					// dequeued sooner once one of its neighbours has been positioned.
 					if (pq.Contains(neighbor)) {
@@ -263,7 +263,7 @@ namespace W3 {
 			double y = 0.0;
 			int numDenseNeighbors = 0;
 
-			foreach (Node neighbor in current.FX3f) {
+			foreach (Node neighbor in current.Neighbors) {
 				if (nodeFilter[neighbor] && queue.Contains(neighbor)) {
 					// dense neighbor which will be positioned after the current node
 					continue;

@@ -579,7 +579,7 @@ namespace W3 {
         // of its neighbours, so whole dangling branches disappear.
         while (!queue.Empty && queue.UAj() <= 1) {
           Node node = queue.yNre();
-          foreach (Node aNode in node.FX3f) {
+          foreach (Node aNode in node.Neighbors) {
             if (queue.Contains(aNode)) {
               queue.gNrR(aNode, queue.ANrM(aNode) - 1);
             }

@@ -377,7 +377,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             level++;
             foreach (zaldaNia.Layout.Graph.Node node in currentLayer)
             {
-                foreach (zaldaNia.Layout.Graph.Node succeedingNode in node.FX3f)
+                foreach (zaldaNia.Layout.Graph.Node succeedingNode in node.Neighbors)
                 {
                     // include filters the nodes of the component, and AddIfAbsent decides whether the node
                     // is taken at a level.

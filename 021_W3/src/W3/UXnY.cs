@@ -104,7 +104,7 @@ namespace W3
 							}
 						default:
 							{
-								nodes = node.FX3f;
+								nodes = node.Neighbors;
 								break;
 							}
 					}

@@ -140,7 +140,7 @@ namespace zaldaNia.Layout {
         // again.
         if (groupView == null || !groupView.IsGroupNode(node)) {
           int fixedNeighborCount = 0;
-          foreach (Node neighbor in node.FX3f) {
+          foreach (Node neighbor in node.Neighbors) {
             if (!calcBarycenter[neighbor]) {
               fixedNeighborCount++;
             }
@@ -156,7 +156,7 @@ namespace zaldaNia.Layout {
         // the core layout.
         PointD newPos = barycenter ?? barycenterInfTop;
         node.Layout.SetCenter(newPos.X, newPos.Y);
-        foreach (Node neighbor in node.FX3f) {
+        foreach (Node neighbor in node.Neighbors) {
           // Each placed node counts as one more fixed neighbor for the unplaced nodes around it,
           // so their priority drops by one.
           if (queue.Contains(neighbor) && calcBarycenter[neighbor]) {
@@ -189,7 +189,7 @@ namespace zaldaNia.Layout {
       double sumX = 0;
       double sumY = 0;
       int divisor = 0;
-      foreach (Node neighbor in node.FX3f) {
+      foreach (Node neighbor in node.Neighbors) {
         // Calculate the barycenter of node's neighbors but ignoring 
         // neighbors that have not been placed yet
         if (!nodesToBeLayedOut.Contains(neighbor)) {

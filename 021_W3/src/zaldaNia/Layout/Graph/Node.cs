@@ -264,7 +264,7 @@ namespace zaldaNia.Layout.Graph {
     [NotNull] public ILinkedItemEnumerable<Edge> Edges=>new EdgesAll(this);
     [NotNull] internal ILinkedItemEnumerable<Node> Successors=>new NodesForward(this);
     [NotNull] internal ILinkedItemEnumerable<Node> Predecessors=>new NodesBackward(this);
-    [NotNull] internal ILinkedItemEnumerable<Node> FX3f=>new NodesAll(this);
+    [NotNull] internal ILinkedItemEnumerable<Node> Neighbors=>new NodesAll(this);
 
     // handling of the labels
 

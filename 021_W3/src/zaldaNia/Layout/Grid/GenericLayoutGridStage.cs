@@ -652,7 +652,7 @@ namespace zaldaNia.Layout.Grid
       var dynmaicDescendantHashSet = new HashSet<Node>(dynamicDescendants);
       LayoutGrid.CellDescriptor knownLcn = null;
       // prefer a neighbor inside the same group
-      foreach (var neighbor in node.FX3f)
+      foreach (var neighbor in node.Neighbors)
       {
         LayoutGrid.CellDescriptor neighborDescriptor = cellDescriptorMapper[neighbor];
         if (neighborDescriptor != null && !neighborDescriptor.IsDynamic)
