@@ -962,7 +962,7 @@ namespace zaldaNia.Layout.Graph
       if (double.IsNaN(height)) {
         throw new ArgumentException("The size must not contain a NaN value.", "height");
       }
-      return node.jX3A(width, height);
+      return node.AddLabel(width, height);
     }
 
     /// <summary>

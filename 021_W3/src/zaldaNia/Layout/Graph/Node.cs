@@ -273,7 +273,7 @@ namespace zaldaNia.Layout.Graph {
     /// this node.
     /// </summary>
     [NotNull] public ILinkedItemEnumerable<NodeLabel> Labels=>nodeData.NXY7;
-    internal NodeLabel jX3A(double width, double height) {
+    internal NodeLabel AddLabel(double width, double height) {
       // Negative widths and heights are clamped to 0.
       NodeLabel nodeLabel = new NodeLabel(this, new LabelModelParameter(null, null, null, 0, -1), new SizeD(Math.Max(0, width), Math.Max(0, height)));
       nodeData.NXY7.Append(nodeLabel);
