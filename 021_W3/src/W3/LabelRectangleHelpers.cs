@@ -77,7 +77,7 @@ namespace W3 {
                 // A null node throws rather than creating a label.
                 throw new System.Exception("Use of old construct -> add pattern found");
             }
-            return node.rX3E(layout);
+            return node.AddLabel(layout);
         }
     }
 

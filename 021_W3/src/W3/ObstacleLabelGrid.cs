@@ -56,7 +56,7 @@ namespace W3
                     // Either dimension being positive is enough to keep the clipped rectangle.
                     if (rowBounds.Width > 0.0 || rowBounds.Height > 0.0)
                     {
-                        labels.Add(node.rX3E(new OrientedRectangle(rowBounds)));
+                        labels.Add(node.AddLabel(new OrientedRectangle(rowBounds)));
                     }
                 }
                 rowY += CellSize;

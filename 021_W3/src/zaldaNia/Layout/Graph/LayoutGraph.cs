@@ -980,7 +980,7 @@ namespace zaldaNia.Layout.Graph
       if (!layout.IsFinite()) {
         throw new ArgumentException("The layout must not contain a NaN or infinite value.", "layout");
       }
-      return node.rX3E(layout);
+      return node.AddLabel(layout);
     }
 
 

@@ -96,7 +96,7 @@ namespace zaldaNia.Layout.Graph
             copiedNode.Layout = new NodeLayout(originalNode.Layout);
             foreach (NodeLabel label in originalNode.Labels) {
                 IOrientedRectangle layout = label.Layout;
-                NodeLabel copiedNodeLabel = copiedNode.rX3E(layout);
+                NodeLabel copiedNodeLabel = copiedNode.AddLabel(layout);
                 _copiedNodeLabel2nodeLabel[copiedNodeLabel] = label;
                 // Positions are recorded on both sides so a commit can tell by reference identity
                 // whether either label was repositioned during the layout run.

@@ -279,7 +279,7 @@ namespace zaldaNia.Layout.Graph {
       nodeData.NXY7.Append(nodeLabel);
       return nodeLabel;
     }
-    internal NodeLabel rX3E([NotNull] IOrientedRectangle rectangle) {
+    internal NodeLabel AddLabel([NotNull] IOrientedRectangle rectangle) {
       // Sizes the label from the converted box, and positions it relative to this node's current
       // Layout.
       IOrientedRectangle box = rectangle.IXwg();
