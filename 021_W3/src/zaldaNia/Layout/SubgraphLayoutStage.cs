@@ -259,7 +259,7 @@ namespace zaldaNia.Layout
 
       foreach (var nodeLabel in portNodeLabels)
       {
-        nodeLabelOwningNodes[nodeLabel].UX33(nodeLabel);
+        nodeLabelOwningNodes[nodeLabel].InsertLabel(nodeLabel);
       }
 
       // Pop returns edges in reverse removal order, undoing the removal sequence step by step.

@@ -291,7 +291,7 @@ namespace zaldaNia.Layout.Graph {
     /// The label goes just before its TXA6 neighbour only while that neighbour is still owned by
     /// this node. Otherwise it is appended. Ownership is set afterwards in both cases.
     /// </summary>
-    internal void UX33([NotNull] NodeLabel label){
+    internal void InsertLabel([NotNull] NodeLabel label){
       NodeLabel other=(NodeLabel)label.NextItem;
       if (other == null || other.Owner != this) nodeData.NXY7.Append(label);
       else nodeData.NXY7.Insert(label,other,RelativePosition.Before);
