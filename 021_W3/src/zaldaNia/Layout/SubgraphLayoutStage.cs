@@ -238,7 +238,7 @@ namespace zaldaNia.Layout
               {
                 if (!subgraphNodeLabelsEnumerable[label])
                 {
-                  node.WX3Y(label);
+                  node.RemoveLabel(label);
                   portNodeLabels.Add(label);
                   nodeLabelOwningNodes.Add(label, node);
                 }

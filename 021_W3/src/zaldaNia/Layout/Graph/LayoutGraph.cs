@@ -991,7 +991,7 @@ namespace zaldaNia.Layout.Graph
       if(!Contains(label)) {
         throw new ArgumentException("Label is not in this graph.", "label");
       }
-      label.Owner.WX3Y(label);
+      label.Owner.RemoveLabel(label);
     }
 
 

@@ -297,7 +297,7 @@ namespace zaldaNia.Layout.Graph {
       else nodeData.NXY7.Insert(label,other,RelativePosition.Before);
       label.Owner=this;
     }
-    internal void WX3Y(NodeLabel label){
+    internal void RemoveLabel(NodeLabel label){
       // Labels owned by another node, or by none, are left alone.
       if (label.Owner != this) return;
       nodeData.NXY7.Remove(label);
