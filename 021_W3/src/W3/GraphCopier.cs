@@ -151,7 +151,7 @@ namespace W3 {
 
             protected void CopyNodeLabels(Node originalNode, LayoutGraph targetGraph, Node newNode)
             {
-                newNode.jX31();
+                newNode.ClearLabels();
                 foreach (NodeLabel label in originalNode.Labels)
                 {
                     this.CopyNodeLabel(newNode, label);

@@ -303,7 +303,7 @@ namespace zaldaNia.Layout.Graph {
       nodeData.NXY7.Remove(label);
       label.Owner = null;
     }
-    internal void jX31()=>nodeData.NXY7.Clear();
+    internal void ClearLabels()=>nodeData.NXY7.Clear();
 
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
