@@ -481,7 +481,7 @@ namespace zaldaNia.Layout.Graph
       // index 7.
       node.TXAZ = nodeList.Count;
       node.wXAI = this;
-      node.gX3l();
+      node.ClearEdgeLists();
       // Its data slots are enlarged when node maps were created while the node was out of the
       // graph.
       if (node.MapValues.Length < this.nodeMaps.Capacity) {

@@ -308,7 +308,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Only forgets the lists and counts. The edges themselves are not unlinked.
     /// </summary>
-    internal void gX3l(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;outEdgeCount=inEdgeCount=0;}
+    internal void ClearEdgeLists(){firstOutEdge=this.firstInEdge=this.lastInEdge=lastOutEdge=null;outEdgeCount=inEdgeCount=0;}
 
     [NotNull] public override string ToString() => Graph==null?"node without a graph":"node index:"+Index;
 
