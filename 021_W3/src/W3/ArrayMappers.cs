@@ -50,7 +50,7 @@ namespace W3
 						// The index is read straight off the key with no separate checks; a null
 						// key or a key that is not usable only shows up as a
 						// NullReferenceException and is translated below.
-						return values[key.iX30()];
+						return values[key.GetRawIndex()];
 					}
 					catch (NullReferenceException)
 					{
@@ -73,7 +73,7 @@ namespace W3
 				{
 					try
 					{
-						values[key.iX30()] = value;
+						values[key.GetRawIndex()] = value;
 					}
 					catch (NullReferenceException)
 					{

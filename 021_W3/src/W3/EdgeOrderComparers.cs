@@ -8,7 +8,7 @@ namespace W3 {
     
     /// <summary>
     /// Holds the comparers that rank the edges at a node. They work on shared per-node and per-edge
-    /// arrays indexed by iX30() and BXXZ(). Those arrays are held by reference and never copied, so
+    /// arrays indexed by GetRawIndex() and BXXZ(). Those arrays are held by reference and never copied, so
     /// changes the caller makes later show through.
     /// </summary>
     sealed class EdgeOrderComparers {
@@ -140,7 +140,7 @@ namespace W3 {
                 int pos = 0;
                 for (var current = layer.Nodes.FirstCell; current != null; current = current.Next) {
                     Node node = current.Info;
-                    int index = node.iX30();
+                    int index = node.GetRawIndex();
     
                     // store layer/position of node
                     coordinates[index] = li;
@@ -420,8 +420,8 @@ namespace W3 {
             return regularComparer.Compare(edge1, edge2);
         }
         static bool HasUnlayeredEnd(Edge edge, int[] layers) {
-            return layers[edge.Source.iX30()] < 0 ||
-                layers[edge.Target.iX30()] < 0;
+            return layers[edge.Source.GetRawIndex()] < 0 ||
+                layers[edge.Target.GetRawIndex()] < 0;
         }
         static bool HasSelectedPort(Edge edge, HierarchicalLayoutContext context) {
             // The edge context is looked up twice. A null context or a null edge context counts as
@@ -471,10 +471,10 @@ namespace W3 {
                     }
                     return this.alignmentComparer.Compare(edge, edge2);
                 } else {
-                    if (this.layerIndices[source.iX30()] < 0) {
+                    if (this.layerIndices[source.GetRawIndex()] < 0) {
                         Edge edge3 = edge.Next ?? edge.Previous;
                         Node target = edge3.Target;
-                        if (this.layerIndices[source2.iX30()] < 0) {
+                        if (this.layerIndices[source2.GetRawIndex()] < 0) {
                             Edge edge4 = edge2.Next ?? edge2.Previous;
                             Node target2 = edge4.Target;
                             var num = this.nodeComparer.Compare(edge.Target, target);
@@ -507,13 +507,13 @@ namespace W3 {
                             }
                             // Last resort: node index order, flipped when the pair runs backwards.
                             // When num is 0 the result is 0.
-                            return W3.IEnumerableExtensions.Compare(source.iX30(), source2.iX30()) * num;
+                            return W3.IEnumerableExtensions.Compare(source.GetRawIndex(), source2.GetRawIndex()) * num;
                         }
                         // Only the first edge has an unlayered source, and the result depends on
                         // that edge alone.
                         return this.nodeComparer.Compare(target, edge.Target);
                     } else {
-                        if (this.layerIndices[source2.iX30()] < 0) {
+                        if (this.layerIndices[source2.GetRawIndex()] < 0) {
                             // Only the second edge has an unlayered source. Here too only that
                             // edge's direction decides the result.
                             Node a2 = edge2.Next == null ? edge2.Previous.Target : edge2.Next.Target;
@@ -567,10 +567,10 @@ namespace W3 {
                 }
                 Node target = edge.Target;
                 Node target2 = edge2.Target;
-                if (this.layerIndices[target.iX30()] < 0) {
+                if (this.layerIndices[target.GetRawIndex()] < 0) {
                     Edge edge3 = edge.NextLinked ?? edge.PreviousLinked;
                     Node source3 = edge3.Source;
-                    if (this.layerIndices[target2.iX30()] < 0) {
+                    if (this.layerIndices[target2.GetRawIndex()] < 0) {
                         Edge edge4 = edge2.NextLinked ?? edge2.PreviousLinked;
                         Node source4 = edge4.Source;
                         var num = this.nodeComparer.Compare(source, source3);
@@ -599,12 +599,12 @@ namespace W3 {
                         if (source6 != 0) {
                             return source6;
                         }
-                        return W3.IEnumerableExtensions.Compare(target.iX30(), target2.iX30()) * num;
+                        return W3.IEnumerableExtensions.Compare(target.GetRawIndex(), target2.GetRawIndex()) * num;
                     }
                     return this.nodeComparer.Compare(source3, source);
                 }
                 else {
-                    if (this.layerIndices[target2.iX30()] < 0) {
+                    if (this.layerIndices[target2.GetRawIndex()] < 0) {
                         Node a2 = edge2.NextLinked == null ? edge2.PreviousLinked.Source : edge2.NextLinked.Source;
                         return this.nodeComparer.Compare(source2, a2);
                     }
@@ -666,10 +666,10 @@ namespace W3 {
                 Node target2 = edge2.Target;
                 // This comparer has no shared-node shortcut and no first side step. Its ranking
                 // begins directly with the opposite end.
-                if (this.layerIndices[target.iX30()] < 0) {
+                if (this.layerIndices[target.GetRawIndex()] < 0) {
                     Edge edge3 = edge.NextLinked ?? edge.PreviousLinked;
                     Node source3 = edge3.Source;
-                    if (this.layerIndices[target2.iX30()] < 0) {
+                    if (this.layerIndices[target2.GetRawIndex()] < 0) {
                         Edge edge4 = edge2.NextLinked ?? edge2.PreviousLinked;
                         Node source4 = edge4.Source;
                         var num = this.nodeComparer.Compare(source, source3);
@@ -704,7 +704,7 @@ namespace W3 {
                         return this.nodeComparer.Compare(source3, source);
                     }
                 } else {
-                    if (this.layerIndices[target2.iX30()] < 0) {
+                    if (this.layerIndices[target2.GetRawIndex()] < 0) {
                         Node a2 = edge2.NextLinked == null ? edge2.PreviousLinked.Source : edge2.NextLinked.Source;
                         return this.nodeComparer.Compare(source2, a2);
                     }
@@ -760,10 +760,10 @@ namespace W3 {
                     }
                     return alignmentComparer.Compare(edge, edge2);
                 }
-                if (layerIndices[target.iX30()] < 0) {
+                if (layerIndices[target.GetRawIndex()] < 0) {
                     Edge edge3 = edge.NextLinked ?? edge.PreviousLinked;
                     Node source = edge3.Source;
-                    if (layerIndices[target2.iX30()] < 0) {
+                    if (layerIndices[target2.GetRawIndex()] < 0) {
                         Edge edge4 = edge2.NextLinked ?? edge2.PreviousLinked;
                         Node source2 = edge4.Source;
                         int num = nodeComparer.Compare(edge.Source, source);
@@ -790,11 +790,11 @@ namespace W3 {
                         if ( alignmentComparer.Compare(edge4, edge3) != 0) {
                             return num6;
                         }
-                        return W3.IEnumerableExtensions.Compare(target.iX30(), target2.iX30()) * num;
+                        return W3.IEnumerableExtensions.Compare(target.GetRawIndex(), target2.GetRawIndex()) * num;
                     }
                     return nodeComparer.Compare(source, edge.Source);
                 } else {
-                    if (layerIndices[target2.iX30()] < 0) {
+                    if (layerIndices[target2.GetRawIndex()] < 0) {
                         Node a2 = edge2.NextLinked == null ? edge2.PreviousLinked.Source : edge2.NextLinked.Source;
                         return nodeComparer.Compare(edge2.Source, a2);
                     }
@@ -849,10 +849,10 @@ namespace W3 {
                 Node source2 = edge2.Source;
                 // Unlayered sources are replaced by the target of the neighbouring out-edge, with
                 // WXXf used when tXXh is null.
-                if (this.layerIndices[source.iX30()] < 0) {
+                if (this.layerIndices[source.GetRawIndex()] < 0) {
                     Edge edge3 = edge.Next ?? edge.Previous;
                     Node target3 = edge3.Target;
-                    if (this.layerIndices[source2.iX30()] < 0) {
+                    if (this.layerIndices[source2.GetRawIndex()] < 0) {
                         Edge edge4 = edge2.Next ?? edge2.Previous;
                         Node target4 = edge4.Target;
                         var num = this.nodeComparer.Compare(target, target3);
@@ -881,12 +881,12 @@ namespace W3 {
                         if (source4 != 0) {
                             return source4;
                         }
-                        return W3.IEnumerableExtensions.Compare(source.iX30(), source2.iX30()) * num;
+                        return W3.IEnumerableExtensions.Compare(source.GetRawIndex(), source2.GetRawIndex()) * num;
                     }
                     return this.nodeComparer.Compare(target3, target);
                 }
                 else {
-                    if (this.layerIndices[source2.iX30()] < 0) {
+                    if (this.layerIndices[source2.GetRawIndex()] < 0) {
                         Node a2 = edge2.Next == null ? edge2.Previous.Target : edge2.Next.Target;
                         return this.nodeComparer.Compare(edge2.Target, a2);
                     }
@@ -945,10 +945,10 @@ namespace W3 {
                 Node source2 = edge2.Source;
                 // This mirrors SourceOrderComparer and ends in 0 when no key separates the two
                 // edges.
-                if (this.layerIndices[source.iX30()] < 0) {
+                if (this.layerIndices[source.GetRawIndex()] < 0) {
                     Edge edge3 = edge.Next ?? edge.Previous;
                     Node target3 = edge3.Target;
-                    if (this.layerIndices[source2.iX30()] < 0) {
+                    if (this.layerIndices[source2.GetRawIndex()] < 0) {
                         Edge edge4 = edge2.Next ?? edge2.Previous;
                         Node target4 = edge4.Target;
                         var num = this.nodeComparer.Compare(target, target3);
@@ -982,7 +982,7 @@ namespace W3 {
                     return this.nodeComparer.Compare(target3, target);
                 }
                 else {
-                    if (this.layerIndices[source2.iX30()] < 0) {
+                    if (this.layerIndices[source2.GetRawIndex()] < 0) {
                         Node a2 = edge2.Next == null ? edge2.Previous.Target : edge2.Next.Target;
                         return this.nodeComparer.Compare(edge2.Target, a2);
                     }
@@ -1016,7 +1016,7 @@ namespace W3 {
                 positions = nodePositions;
             }
             public int Compare(Node first, Node second) {
-                return W3.IEnumerableExtensions.Compare(positions[first.iX30()], positions[second.iX30()]);
+                return W3.IEnumerableExtensions.Compare(positions[first.GetRawIndex()], positions[second.GetRawIndex()]);
             }
         }
         /// <summary>

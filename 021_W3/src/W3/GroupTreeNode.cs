@@ -1071,16 +1071,16 @@ internal class GroupTreeNode
 			if (relevantNodes != null && !relevantNodes[node])
 			{
 				M71F++;
-				f71V += weights[node.iX30()];
+				f71V += weights[node.GetRawIndex()];
 				continue;
 			}
 			if (downward && node.InDegree > 0 || !downward && node.OutDegree > 0)
 			{
 				M71p++;
-				Q71h += weights[node.iX30()];
+				Q71h += weights[node.GetRawIndex()];
 			}
 			c710++;
-			t71f += weights[node.iX30()];
+			t71f += weights[node.GetRawIndex()];
 		}
 		if (M71F > 0)
 		{
@@ -1693,8 +1693,8 @@ internal class GroupTreeNode
 		/// </summary>
 		internal int Compare(object first, object second)
 		{
-			float firstWeight = ((first is GroupTreeNode firstCluster) ? firstCluster.averageWeight : Weights[((Node)first).iX30()]);
-			float secondWeight = ((second is GroupTreeNode secondCluster) ? secondCluster.averageWeight : Weights[((Node)second).iX30()]);
+			float firstWeight = ((first is GroupTreeNode firstCluster) ? firstCluster.averageWeight : Weights[((Node)first).GetRawIndex()]);
+			float secondWeight = ((second is GroupTreeNode secondCluster) ? secondCluster.averageWeight : Weights[((Node)second).GetRawIndex()]);
 			if (!(firstWeight < secondWeight))
 			{
 				if (!(firstWeight > secondWeight))

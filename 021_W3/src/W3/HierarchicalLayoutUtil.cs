@@ -333,10 +333,10 @@ namespace W3
       var improvementCount = 0;
       // SequenceIndices holds the current position of each node; each counted edge adds the sign of (other
       // position - own position).
-      var ownOrderValue = gi.SequenceIndices[a.iX30()];
+      var ownOrderValue = gi.SequenceIndices[a.GetRawIndex()];
       for (Edge e = a.FirstInEdge; e != null; e = e.NextLinked)
       {
-        var sourceOrder = gi.LayerIndices[e.Source.iX30()];
+        var sourceOrder = gi.LayerIndices[e.Source.GetRawIndex()];
         // Only sources with a negative order, that is helper nodes, are counted; edges from real
         // nodes are skipped.
         if (sourceOrder >= 0) continue;
@@ -344,7 +344,7 @@ namespace W3
         // The partner node being compared is skipped, since swapping with it changes the
         // difference by itself.
         if (otherNode == b) continue;
-        var differenceSign = gi.SequenceIndices[otherNode.iX30()] - ownOrderValue;
+        var differenceSign = gi.SequenceIndices[otherNode.GetRawIndex()] - ownOrderValue;
         // Each edge adds only the sign (+1, 0 or -1), so the result counts edges, not distances.
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
       }
@@ -355,15 +355,15 @@ namespace W3
     private static int ComplexityCompareOutEdges(Node a, Node b, LayerSequencingData gi)
     {
       var improvementCount = 0;
-      var ownOrderValue = gi.SequenceIndices[a.iX30()];
+      var ownOrderValue = gi.SequenceIndices[a.GetRawIndex()];
       for (Edge e = a.FirstOutEdge; e != null; e = e.Next)
       {
-        var targetOrder = gi.LayerIndices[e.Target.iX30()];
+        var targetOrder = gi.LayerIndices[e.Target.GetRawIndex()];
         // Only targets with a negative order, that is helper nodes, are counted, as with in-edges.
         if (targetOrder >= 0) continue;
         var otherNode = e.NextLinked == null ? e.PreviousLinked.Source : e.NextLinked.Source;
         if (otherNode == b) continue;
-        var differenceSign = gi.SequenceIndices[otherNode.iX30()] - ownOrderValue;
+        var differenceSign = gi.SequenceIndices[otherNode.GetRawIndex()] - ownOrderValue;
         improvementCount += differenceSign > 0 ? 1 : differenceSign < 0 ? -1 : 0;
       }
       return improvementCount;

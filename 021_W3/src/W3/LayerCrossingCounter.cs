@@ -165,7 +165,7 @@ namespace W3 {
         private double CountOutgoingCrossings(YNode node, YList<zaldaNia.Layout.Graph.Edge> vLayer, YList<zaldaNia.Layout.Graph.Edge> vSameLayerEdges, YList<zaldaNia.Layout.Graph.Edge> wLayer) {
             // u is the position of this node in the order; it is compared with positions of other
             // edge ends to decide which edges must cross.
-            var u = layerer.SequenceIndices[node.iX30()];
+            var u = layerer.SequenceIndices[node.GetRawIndex()];
             // portCosts is shared between calls and must be zeroed per node. Index k holds the
             // cost of edges whose source port value is k - 2, so a value of -2 goes to slot 0 and
             // 1 goes to slot 3.
@@ -178,7 +178,7 @@ namespace W3 {
             for (var edge = node.FirstOutEdge; edge != null; edge = edge.next ?? null) {
                 var edgeindex = edge.Index;
 
-                var w = layerer.SequenceIndices[edge.Target.iX30()];
+                var w = layerer.SequenceIndices[edge.Target.GetRawIndex()];
 
                 var sourceYPortCandidateYPosOrDefault = layerer.PrimaryFlags[edgeindex];
                 var targetYPortCandidateYPosOrDefault = layerer.SecondaryFlags[edgeindex];
@@ -210,7 +210,7 @@ namespace W3 {
 
                 //a) gegen andere object-YEdges
                 if (edgeCells[edgeindex].Info == null) {
-                    if (layerer.LayerIndices[edge.Target.iX30()] < 0) {
+                    if (layerer.LayerIndices[edge.Target.GetRawIndex()] < 0) {
                         // selfloop
                         var delegate2 = edge.NextLinked ?? edge.PreviousLinked;
                         var normal = edgeCells[delegate2.Index];
@@ -232,7 +232,7 @@ namespace W3 {
                     // outside the four slots.
                     portCosts[layerer.PrimaryFlags[edgeindex] + 2] += edgeCost;
                 }
-                else if (layerer.LayerIndices[edge.Target.iX30()] < 0) {
+                else if (layerer.LayerIndices[edge.Target.GetRawIndex()] < 0) {
                     // if edge is a self-loop insert crossing cost with all edges
                     // which are crossing this loop
                     vSameLayerEdges.RemoveCell(edgeCells[edgeindex]);
@@ -260,7 +260,7 @@ namespace W3 {
                             var edge2 = edgePointer.Info;
                             // Once one earlier edge ends above w, all edges before it also cross,
                             // so the flag stays set for the rest of the walk.
-                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < w;
+                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.GetRawIndex()] < w;
                             if (hasTargetYLayer
                                 || !(layerer.SecondaryFlags[edge2.Index] == -2 || layerer.SecondaryFlags[edge2.Index] >= targetYPortCandidateYPosOrDefault)
                                 || !(layerer.SecondaryValues[edge2.Index] == 0 || layerer.SecondaryValues[edge2.Index] >= fromSourcePortCandidateYPosOrDefault)
@@ -275,7 +275,7 @@ namespace W3 {
                         // rule applies, using the source position against u.
                         for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u;
+                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.GetRawIndex()] < u;
                             if (hasSourceYLayer
                                 || !(layerer.PrimaryFlags[edge2.Index] == -2 || layerer.PrimaryFlags[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
                                 || !(layerer.PrimaryValues[edge2.Index] == 0 || layerer.PrimaryValues[edge2.Index] >= toTargetPortCandidateYPosOrDefault)
@@ -297,11 +297,11 @@ namespace W3 {
                         // then drops pairs whose source side keeps them apart.
                         for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < w;
+                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.GetRawIndex()] < w;
                             if (hasTargetYLayer
                                 || !(layerer.SecondaryFlags[edge2.Index] == -2 || layerer.SecondaryFlags[edge2.Index] >= targetYPortCandidateYPosOrDefault)
                                 || (layerer.GroupInfo.GetTargetOrientationId(edge2) != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) < edgeTargetPortCandidateBox)) {
-                                if (layerer.SequenceIndices[edge2.Source.iX30()] > u
+                                if (layerer.SequenceIndices[edge2.Source.GetRawIndex()] > u
                                     || !(sourceYPortCandidateYPosOrDefault == -2 || layerer.PrimaryFlags[edge2.Index] <= sourceYPortCandidateYPosOrDefault)
                                     || (edgeSourcePortCandidateBox != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) > edgeSourcePortCandidateBox)) {
                                     crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
@@ -344,7 +344,7 @@ namespace W3 {
             // iterate over ingoing edges and calc the crossing cost
             // new crossing caused by neighbour edges reaching the same position
 
-            var u = layerer.SequenceIndices[node.iX30()];
+            var u = layerer.SequenceIndices[node.GetRawIndex()];
             // Same layout as the outgoing pass, with source and target roles swapped: slot k holds
             // the cost of edges whose target port value is k - 2.
             double crossings = portCosts[0] = portCosts[1] = portCosts[2] = portCosts[3] = 0;
@@ -358,7 +358,7 @@ namespace W3 {
             for (var edge = node.FirstInEdge; edge != null; edge = edge.NextLinked ?? null) {
                 var edgeindex = edge.Index;
 
-                var u2 = layerer.SequenceIndices[edge.Source.iX30()];
+                var u2 = layerer.SequenceIndices[edge.Source.GetRawIndex()];
 
                 var targetYPortCandidateYPosOrDefault = layerer.SecondaryFlags[edgeindex];
                 var sourceYPortCandidateYPosOrDefault = layerer.PrimaryFlags[edgeindex];
@@ -386,7 +386,7 @@ namespace W3 {
 
                 //a) gegen andere object-YEdges
                 if (edgeCells[edgeindex].Info == null) {
-                    if (layerer.LayerIndices[edge.Source.iX30()] < 0) {
+                    if (layerer.LayerIndices[edge.Source.GetRawIndex()] < 0) {
                         //selfloop
                         var edgePointer2 = edge.Next ?? edge.Previous;
                         var normal = edgeCells[edgePointer2.Index];
@@ -406,7 +406,7 @@ namespace W3 {
 
                     portCosts[layerer.SecondaryFlags[edgeindex] + 2] += edgiCost;
                 }
-                else if (layerer.LayerIndices[edge.Source.iX30()] < 0) {
+                else if (layerer.LayerIndices[edge.Source.GetRawIndex()] < 0) {
                     // if edge is a self-loop insert crossing cost with all edges
                     // which are crossing this loop
 
@@ -429,7 +429,7 @@ namespace W3 {
                         var hasSourceYLayer = false;
                         for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u2;
+                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.GetRawIndex()] < u2;
                             if (hasSourceYLayer
                                 || !(layerer.PrimaryFlags[edge2.Index] == -2 || layerer.PrimaryFlags[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
                                 || !(layerer.PrimaryValues[edge2.Index] == 0 || layerer.PrimaryValues[edge2.Index] >= fromTargetPortCandidateYPosOrDefault)
@@ -442,7 +442,7 @@ namespace W3 {
                         var hasTargetYLayer = false;
                         for (var edgePointer = wLayer.LastCell; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.iX30()] < u;
+                            hasTargetYLayer = hasTargetYLayer || layerer.SequenceIndices[edge2.Target.GetRawIndex()] < u;
                             if (hasTargetYLayer
                                 || !(layerer.SecondaryFlags[edge2.Index] == -2 || layerer.SecondaryFlags[edge2.Index] >= targetYPortCandidateYPosOrDefault)
                                 || !(layerer.SecondaryValues[edge2.Index] == 0 || layerer.SecondaryValues[edge2.Index] >= toSourcePortCandidateYPosOrDefault)
@@ -460,11 +460,11 @@ namespace W3 {
                         var hasSourceYLayer = false;
                         for (var edgePointer = edgeCells[edgeindex].Previous; edgePointer != null; edgePointer = edgePointer.Previous) {
                             var edge2 = edgePointer.Info;
-                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.iX30()] < u2;
+                            hasSourceYLayer = hasSourceYLayer || layerer.SequenceIndices[edge2.Source.GetRawIndex()] < u2;
                             if (hasSourceYLayer
                                 || !(layerer.PrimaryFlags[edge2.Index] == -2 || layerer.PrimaryFlags[edge2.Index] >= sourceYPortCandidateYPosOrDefault)
                                 || (layerer.GroupInfo.GetSourceOrientationId(edge2) != 0 && layerer.GroupInfo.GetSourceOrientationId(edge2) < edgeTargetPortCandidateBox)) {
-                                if (layerer.SequenceIndices[edge2.Target.iX30()] > u
+                                if (layerer.SequenceIndices[edge2.Target.GetRawIndex()] > u
                                     || !(targetYPortCandidateYPosOrDefault == -2 || layerer.SecondaryFlags[edge2.Index] <= targetYPortCandidateYPosOrDefault)
                                     || (edgeSourcePortCandidateBox != 0 && layerer.GroupInfo.GetTargetOrientationId(edge2) > edgeSourcePortCandidateBox)) {
                                     crossings += GetCrossingCost(edge2, edge, layerer.LayoutContext);
@@ -507,7 +507,7 @@ namespace W3 {
                 var increase = true;
 
                 //normal*/loop-edge? -> get opp edge
-                if (layerer.LayerIndices[preferredEdgesU.Target.iX30()] < 0) {
+                if (layerer.LayerIndices[preferredEdgesU.Target.GetRawIndex()] < 0) {
                     // A loop edge is compared through its partner edge, and the partner's source
                     // decides the order.
                     var edgePointer = preferredEdgesU.NextLinked ?? preferredEdgesU.PreviousLinked;
@@ -521,9 +521,9 @@ namespace W3 {
                     }
 
                     // get (top) layerofEnd, and determine if it is the same as u (the first node)
-                    var t = nodeIndices[s.iX30()] < nodeIndices[u.iX30()];
+                    var t = nodeIndices[s.GetRawIndex()] < nodeIndices[u.GetRawIndex()];
 
-                    if (layerer.LayerIndices[preferredEdgesV.Target.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesV.Target.GetRawIndex()] < 0) {
                         // both edges-to-u are loops
                         var edgePointer2 = preferredEdgesV.NextLinked ?? preferredEdgesV.PreviousLinked;
                         s = edgePointer2.Source;
@@ -532,11 +532,11 @@ namespace W3 {
                             continue;
                         }
 
-                        var r = nodeIndices[s.iX30()] < nodeIndices[v.iX30()];
+                        var r = nodeIndices[s.GetRawIndex()] < nodeIndices[v.GetRawIndex()];
                         // Both loops end on the same side: compare the far ends first, then source
                         // port, then target port, then source box.
                         if (r == t) {
-                            var diff = nodeIndices[edgePointer.Source.iX30()] - nodeIndices[edgePointer2.Source.iX30()];
+                            var diff = nodeIndices[edgePointer.Source.GetRawIndex()] - nodeIndices[edgePointer2.Source.GetRawIndex()];
                             if (diff == 0) {
                                 // check 2nd preference
                                 int edgeindex2,
@@ -573,7 +573,7 @@ namespace W3 {
                     } else {
                         increase = t;
                     }
-                } else if (layerer.LayerIndices[preferredEdgesV.Target.iX30()] < 0) {
+                } else if (layerer.LayerIndices[preferredEdgesV.Target.GetRawIndex()] < 0) {
                     // case only v has an edge leading to node u
                     YNode s = preferredEdgesV.NextLinked != null ? preferredEdgesV.NextLinked.Source : preferredEdgesV.PreviousLinked.Source;
 
@@ -584,12 +584,12 @@ namespace W3 {
                     }
 
                     // A v loop whose far end is at or after u keeps the u edge first.
-                    var t = nodeIndices[s.iX30()] >= nodeIndices[u.iX30()];
+                    var t = nodeIndices[s.GetRawIndex()] >= nodeIndices[u.GetRawIndex()];
                     increase = t;
                 } else {
                     // normal edge left
-                    var layerOfEnd1 = nodeIndices[preferredEdgesU.Target.iX30()];
-                    var layerOfEnd2 = nodeIndices[preferredEdgesV.Target.iX30()];
+                    var layerOfEnd1 = nodeIndices[preferredEdgesU.Target.GetRawIndex()];
+                    var layerOfEnd2 = nodeIndices[preferredEdgesV.Target.GetRawIndex()];
                     // Same target position: ties are broken by target port, then source port, then
                     // target box. A value of -2, 0 or box 0 leaves that criterion unused.
                     if (layerOfEnd1 == layerOfEnd2) {
@@ -636,7 +636,7 @@ namespace W3 {
             // Any u edges left after v runs out cross all placed v edges, except loops back to v.
             if (selfloopcountv > 0) {
                 while (preferredEdgesU != null) {
-                    if (layerer.LayerIndices[preferredEdgesU.Target.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesU.Target.GetRawIndex()] < 0) {
                         if ((preferredEdgesU.NextLinked != null ? preferredEdgesU.NextLinked.Source : preferredEdgesU.PreviousLinked.Source) != v) {
                             crossings += selfloopcountv;
                         }
@@ -668,7 +668,7 @@ namespace W3 {
                 var increase = true;
 
                 //normal*/loop-edge? -> get opp edge
-                if (layerer.LayerIndices[preferredEdgesU.Source.iX30()] < 0) {
+                if (layerer.LayerIndices[preferredEdgesU.Source.GetRawIndex()] < 0) {
                     // A loop edge is compared through its partner edge, and the partner's target
                     // decides the order.
                     var edgePointer = preferredEdgesU.Next ?? preferredEdgesU.Previous;
@@ -681,9 +681,9 @@ namespace W3 {
                     }
 
                     // get (top) layerofEnd, and determine if it is the same as node0 (the first node)
-                    var s = nodeIndices[t.iX30()] < nodeIndices[u.iX30()];
+                    var s = nodeIndices[t.GetRawIndex()] < nodeIndices[u.GetRawIndex()];
 
-                    if (layerer.LayerIndices[preferredEdgesV.Source.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesV.Source.GetRawIndex()] < 0) {
                         // both edges-to-node1 are loops
                         var edgePointer2 = preferredEdgesV.Next ?? preferredEdgesV.Previous;
                         t = edgePointer2.Target;
@@ -692,11 +692,11 @@ namespace W3 {
                             continue;
                         }
 
-                        var r = nodeIndices[t.iX30()] < nodeIndices[v.iX30()];
+                        var r = nodeIndices[t.GetRawIndex()] < nodeIndices[v.GetRawIndex()];
                         // Both loops end on the same side: compare the far ends first, then target
                         // port, then source port, then target box.
                         if (r == s) {
-                            var diff = nodeIndices[edgePointer.Target.iX30()] - nodeIndices[edgePointer2.Target.iX30()];
+                            var diff = nodeIndices[edgePointer.Target.GetRawIndex()] - nodeIndices[edgePointer2.Target.GetRawIndex()];
                             if (diff == 0) {
                                 // check 2nd preference
                                 int edgeindex2,
@@ -731,7 +731,7 @@ namespace W3 {
                     } else {
                         increase = s;
                     }
-                } else if (layerer.LayerIndices[preferredEdgesV.Source.iX30()] < 0) {
+                } else if (layerer.LayerIndices[preferredEdgesV.Source.GetRawIndex()] < 0) {
                     // case only node1 has an edge leading node0
                     YNode t = preferredEdgesV.Next == null ? preferredEdgesV.Previous.Target : preferredEdgesV.Next.Target;
 
@@ -742,12 +742,12 @@ namespace W3 {
                         continue;
                     }
 
-                    var s = nodeIndices[t.iX30()] >= nodeIndices[u.iX30()];
+                    var s = nodeIndices[t.GetRawIndex()] >= nodeIndices[u.GetRawIndex()];
                     increase = s;
                 } else {
                     // normal edge left
-                    var layerOfEnd1 = nodeIndices[preferredEdgesU.Source.iX30()];
-                    var layerOfEnd2 = nodeIndices[preferredEdgesV.Source.iX30()];
+                    var layerOfEnd1 = nodeIndices[preferredEdgesU.Source.GetRawIndex()];
+                    var layerOfEnd2 = nodeIndices[preferredEdgesV.Source.GetRawIndex()];
                     // Same source position: ties are broken by source port, then target port, then
                     // source box.
                     if (layerOfEnd1 == layerOfEnd2) {
@@ -793,7 +793,7 @@ namespace W3 {
             // Any u edges left after v runs out cross all placed v edges, except loops back to v.
             if (selfloopcountv > 0) {
                 while (preferredEdgesU != null) {
-                    if (layerer.LayerIndices[preferredEdgesU.Source.iX30()] < 0) {
+                    if (layerer.LayerIndices[preferredEdgesU.Source.GetRawIndex()] < 0) {
                         if ((preferredEdgesU.Next == null ? preferredEdgesU.Previous.Target : preferredEdgesU.Next.Target) != v) {
                             crossings += selfloopcountv;
                         }

@@ -1254,7 +1254,7 @@ namespace W3
 		/* computes attraction of adjacent nodes based on the preferred lengths of incoming and outgoing edges. */
 		private void AddEdgeLengthAttraction(OrganicNodeInfo linfo, Vector3D ret, bool[] closeNodes)
 		{
-			int tmpidx = linfo.mydY.iX30();
+			int tmpidx = linfo.mydY.GetRawIndex();
 
 			double x = 0;
 			double y = 0;
@@ -1278,8 +1278,8 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Source.iX30()];
-					int adjidx = edge.Target.iX30();
+					OrganicNodeInfo specInfo = nodeInfos[edge.Source.GetRawIndex()];
+					int adjidx = edge.Target.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1323,9 +1323,9 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Target.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Target.GetRawIndex()];
 
-					int adjidx = edge.Source.iX30();
+					int adjidx = edge.Source.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1368,7 +1368,7 @@ namespace W3
 
 			for (Edge edge = linfo.mydY.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
-				int adjidx = edge.Source.iX30();
+				int adjidx = edge.Source.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				closeNodes[adjidx] = true;
 
@@ -1534,7 +1534,7 @@ namespace W3
 
 			for (Edge edge = linfo.mydY.FirstOutEdge; edge != null; edge = edge.Next)
 			{
-				int adjidx = edge.Target.iX30();
+				int adjidx = edge.Target.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				closeNodes[adjidx] = true;
 
@@ -1716,7 +1716,7 @@ namespace W3
 			{
 				for (int i = 0; i < parInfo.bydJ.Count; i++)
 				{
-					int nindex = parInfo.bydJ[i].iX30();
+					int nindex = parInfo.bydJ[i].GetRawIndex();
 					OrganicNodeInfo info = nodeInfos[nindex];
 
 					pos2.Vyd7 = info.AydM + parInfo.AydM;
@@ -1851,7 +1851,7 @@ namespace W3
 			double x = 0;
 			double y = 0;
 			double z = 0;
-			int mindex = linfo.mydY.iX30();
+			int mindex = linfo.mydY.GetRawIndex();
 			closeNodes[mindex] = true;
 			double bendMovementConstraint;
 			if (linfo.rydi == hgxz.xg8W)
@@ -1872,8 +1872,8 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Source.iX30()];
-					int adjidx = edge.Target.iX30();
+					OrganicNodeInfo specInfo = nodeInfos[edge.Source.GetRawIndex()];
+					int adjidx = edge.Target.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1917,9 +1917,9 @@ namespace W3
 				{
 					Edge edge = spec.Info;
 
-					OrganicNodeInfo specInfo = nodeInfos[edge.Target.iX30()];
+					OrganicNodeInfo specInfo = nodeInfos[edge.Target.GetRawIndex()];
 
-					int adjidx = edge.Source.iX30();
+					int adjidx = edge.Source.GetRawIndex();
 					OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 					closeNodes[adjidx] = true;
 					double xd, yd, zd;
@@ -1963,7 +1963,7 @@ namespace W3
 			for (Edge edge = linfo.mydY.FirstInEdge; edge != null; edge = edge.NextLinked)
 			{
 				int edgeindex = edge.Index;
-				int adjidx = edge.Source.iX30();
+				int adjidx = edge.Source.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;
 				OrganicNodeInfo par = adjInfo.FydD;
@@ -2107,7 +2107,7 @@ namespace W3
 			for (Edge edge = linfo.mydY.FirstOutEdge; edge != null; edge = edge.Next)
 			{
 				int edgeindex = edge.Index;
-				int adjidx = edge.Target.iX30();
+				int adjidx = edge.Target.GetRawIndex();
 				OrganicNodeInfo adjInfo = nodeInfos[adjidx];
 				double xd, yd, zd;
 				OrganicNodeInfo par = adjInfo.FydD;
@@ -2283,7 +2283,7 @@ namespace W3
 			{
 				for (int i = 0; i < hilfe.bydJ.Count; i++)
 				{
-					int nindex = hilfe.bydJ[i].iX30();
+					int nindex = hilfe.bydJ[i].GetRawIndex();
 					OrganicNodeInfo info = nodeInfos[nindex];
 					pos2.Vyd7 = info.AydM + hilfe.AydM;
 					pos2.KydX = info.bydx + hilfe.bydx;
@@ -2824,7 +2824,7 @@ namespace W3
 				double newMax = preferredEdgeLength + 1;
 				for (int i = 0; i < children.Count; i++)
 				{
-					OrganicNodeInfo tinfo = nodeInfos[children[i].iX30()];
+					OrganicNodeInfo tinfo = nodeInfos[children[i].GetRawIndex()];
 					double diffX = info.AydM - tinfo.AydM;
 					double diffY = info.bydx - tinfo.bydx;
 					double diffZ = info.Oyd8 - tinfo.Oyd8;

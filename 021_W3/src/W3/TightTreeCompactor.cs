@@ -48,7 +48,7 @@ namespace W3
             queue.agx(first);
             nodeCells[firstIndex] = activeNodes.AddFirst(first);
 
-            // Must run before the loops below, which read indices through iX30 and BXXZ rather
+            // Must run before the loops below, which read indices through GetRawIndex and BXXZ rather
             // than Index.
             graph.Call_resetChanges();
             // Stops early when the abort controller signals, leaving the ranks shifted only
@@ -128,12 +128,12 @@ namespace W3
                 for (Edge edge = dataHolder.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     Node node = edge.Source;
-                    if (nodeCells[node.iX30()] == null)
+                    if (nodeCells[node.GetRawIndex()] == null)
                     {
                         // if the slot of the connected node is NULL
                         isFreeEdge = false;
 
-                        int slack = ranks[dataHolder.iX30()] - ranks[node.iX30()] - minLengths[edge.Index];
+                        int slack = ranks[dataHolder.GetRawIndex()] - ranks[node.GetRawIndex()] - minLengths[edge.Index];
                         // Only edges with positive slack count; an unreached neighbour at slack 0
                         // or less is left alone in this round.
                         if (slack > 0)
@@ -147,13 +147,13 @@ namespace W3
                                 queue.YgP();
                                 currentMark++;
                                 queue.Rge(node);
-                                marks[node.iX30()] = currentMark;
+                                marks[node.GetRawIndex()] = currentMark;
                                 isIncomingEdge = true;
                             }
-                            else if (isIncomingEdge && slack == maxEdge && marks[node.iX30()] < currentMark)
+                            else if (isIncomingEdge && slack == maxEdge && marks[node.GetRawIndex()] < currentMark)
                             {
                                 queue.Rge(node);
-                                marks[node.iX30()] = currentMark;
+                                marks[node.GetRawIndex()] = currentMark;
                             }
                         }
                     }
@@ -162,11 +162,11 @@ namespace W3
                 for (Edge edge = dataHolder.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Node node = edge.Target;
-                    if (nodeCells[node.iX30()] == null)
+                    if (nodeCells[node.GetRawIndex()] == null)
                     {
                         // if the slot of the connected node is NULL
                         isFreeEdge = false;
-                        int slack = ranks[node.iX30()] - ranks[dataHolder.iX30()] - minLengths[edge.Index];
+                        int slack = ranks[node.GetRawIndex()] - ranks[dataHolder.GetRawIndex()] - minLengths[edge.Index];
                         if (slack > 0)
                         {
                             if (slack < maxEdge)
@@ -176,13 +176,13 @@ namespace W3
                                 queue.YgP();
                                 currentMark++;
                                 queue.Rge(node);
-                                marks[node.iX30()] = currentMark;
+                                marks[node.GetRawIndex()] = currentMark;
                                 isIncomingEdge = false;
                             }
-                            else if (!isIncomingEdge && slack == maxEdge && marks[node.iX30()] < currentMark)
+                            else if (!isIncomingEdge && slack == maxEdge && marks[node.GetRawIndex()] < currentMark)
                             {
                                 queue.Rge(node);
-                                marks[node.iX30()] = currentMark;
+                                marks[node.GetRawIndex()] = currentMark;
                             }
                         }
                     }
@@ -197,7 +197,7 @@ namespace W3
                     finishedCount++;
 
                     // remove it from the active nodes
-                    activeNodes.RemoveCell(nodeCells[dataHolder.iX30()]);
+                    activeNodes.RemoveCell(nodeCells[dataHolder.GetRawIndex()]);
                 }
             }
             #endregion
@@ -208,14 +208,14 @@ namespace W3
 
             for (ListCell<Node> dataHolderCell = activeNodes.FirstCell; dataHolderCell != null; dataHolderCell = dataHolderCell.Next)
             {
-                ranks[dataHolderCell.Info.iX30()] += minSlack;
+                ranks[dataHolderCell.Info.GetRawIndex()] += minSlack;
             }
 
             // Schedule all marked dataHolders
             for (int i = queue.PgO(); i > 0; i--)
             {
                 Node node = queue.Ugu();
-                nodeCells[node.iX30()] = activeNodes.AddFirst(node);
+                nodeCells[node.GetRawIndex()] = activeNodes.AddFirst(node);
                 queue.Rge(node);
             }
         }
@@ -230,22 +230,22 @@ namespace W3
             {
                 bool isFreeEdge = true;
                 Node node = queue.Ugu();
-                int nodeIx = node.iX30();
+                int nodeIx = node.GetRawIndex();
 
                 // for all dataHolders that are connected by leaving edges
                 for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
                 {
                     Node u = edge.Target;
-                    if (nodeCells[u.iX30()] == null)
+                    if (nodeCells[u.GetRawIndex()] == null)
                     {
                         //  if the slot of the connected dataHolder is NULL
-                        if (ranks[u.iX30()] - ranks[nodeIx] - minLengths[edge.Index] == 0)
+                        if (ranks[u.GetRawIndex()] - ranks[nodeIx] - minLengths[edge.Index] == 0)
                         {
                             // no slack on this edge->schedule dataHolder
                             queue.Rge(u);
                             // Setting its cell marks the node as reached, so it is never queued
                             // twice.
-                            nodeCells[u.iX30()] = activeNodes.AddFirst(u);
+                            nodeCells[u.GetRawIndex()] = activeNodes.AddFirst(u);
                         }
                         else
                         {
@@ -258,14 +258,14 @@ namespace W3
                 for (Edge edge = node.FirstInEdge; edge != null; edge = edge.NextLinked)
                 {
                     Node u = edge.Source;
-                    if (nodeCells[u.iX30()] == null)
+                    if (nodeCells[u.GetRawIndex()] == null)
                     {
                         // if the slot of the connected dataHolder is NULL
-                        if (ranks[nodeIx] - ranks[u.iX30()] - minLengths[edge.Index] == 0)
+                        if (ranks[nodeIx] - ranks[u.GetRawIndex()] - minLengths[edge.Index] == 0)
                         {
                             // no slack on this edge->schedule dataHolder
                             queue.Rge(u);
-                            nodeCells[u.iX30()] = activeNodes.AddFirst(u);
+                            nodeCells[u.GetRawIndex()] = activeNodes.AddFirst(u);
                         }
                         else
                         {

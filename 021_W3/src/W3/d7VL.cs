@@ -1402,11 +1402,11 @@ namespace W3
         /// </summary>
         private float GetSourcePosition(Edge edge, int[] positions, int layerSize, int targetSize)
         {
-            int sourceIndex = edge.Source.iX30();
+            int sourceIndex = edge.Source.GetRawIndex();
             if (layoutData.LayerIndices[sourceIndex] < 0)
             {
                 Edge other = edge.Next ?? edge.Previous;
-                return (float)((targetSize - 1) * positions[other.Target.iX30()]) / (float)(layerSize - 1) - GetTargetSideOffset(other) - GetTargetShift(other) - GetTargetGroupShift(other);
+                return (float)((targetSize - 1) * positions[other.Target.GetRawIndex()]) / (float)(layerSize - 1) - GetTargetSideOffset(other) - GetTargetShift(other) - GetTargetGroupShift(other);
             }
 
             return positions[sourceIndex] + GetSourceSideOffset(edge) + GetSourceShift(edge) + GetSourceGroupShift(edge);
@@ -1414,11 +1414,11 @@ namespace W3
 
         private float GetTargetPosition(Edge edge, int[] positions, int layerSize, int targetSize)
         {
-            int targetIndex = edge.Target.iX30();
+            int targetIndex = edge.Target.GetRawIndex();
             if (layoutData.LayerIndices[targetIndex] < 0)
             {
                 Edge other = edge.NextLinked ?? edge.PreviousLinked;
-                return (float)((targetSize - 1) * positions[other.Source.iX30()]) / (float)(layerSize - 1) - GetSourceSideOffset(other) - GetSourceShift(other) - GetSourceGroupShift(edge);
+                return (float)((targetSize - 1) * positions[other.Source.GetRawIndex()]) / (float)(layerSize - 1) - GetSourceSideOffset(other) - GetSourceShift(other) - GetSourceGroupShift(edge);
             }
 
             return positions[targetIndex] + GetTargetSideOffset(edge) + GetTargetShift(edge) + GetTargetGroupShift(edge);
@@ -1547,7 +1547,7 @@ namespace W3
         {
             if ((useOutEdges ? member.OutDegree : member.InDegree) == 0)
             {
-                return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
+                return (float)((targetSize - 1) * positions[node.GetRawIndex()]) / (float)(layerSize - 1);
             }
 
             int count = 0;
@@ -1582,7 +1582,7 @@ namespace W3
             int degree = (useOutEdges ? node.OutDegree : node.InDegree);
             if (degree == 0)
             {
-                int position = positions[node.iX30()];
+                int position = positions[node.GetRawIndex()];
                 if (position == 0)
                 {
                     return -1f;
@@ -1593,7 +1593,7 @@ namespace W3
                     return targetSize;
                 }
 
-                return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
+                return (float)((targetSize - 1) * positions[node.GetRawIndex()]) / (float)(layerSize - 1);
             }
 
             if (!layoutData.GroupInfo.HasSplits)
@@ -1607,7 +1607,7 @@ namespace W3
             {
                 float weight = GetMemberBarycenter(node, member, layerSize, useOutEdges, targetSize, positions);
                 int memberDegree = (useOutEdges ? member.OutDegree : member.InDegree);
-                layoutData.GroupNodeWeights[member.iX30()] = weight;
+                layoutData.GroupNodeWeights[member.GetRawIndex()] = weight;
                 sum += (float)memberDegree * weight;
             }
 
@@ -1619,7 +1619,7 @@ namespace W3
             int degree = (useOutEdges ? member.OutDegree : member.InDegree);
             if (degree == 0)
             {
-                return (float)((targetSize - 1) * positions[node.iX30()]) / (float)(layerSize - 1);
+                return (float)((targetSize - 1) * positions[node.GetRawIndex()]) / (float)(layerSize - 1);
             }
 
             float sum = 0f;

@@ -333,7 +333,7 @@ namespace zaldaNia.Layout.Graph {
         return TXAZ;
       }
     }
-    [SpecialName] internal int iX30()=>TXAZ;
+    [SpecialName] internal int GetRawIndex()=>TXAZ;
 
     /// <summary>
     /// Gets the graph that contains this node.

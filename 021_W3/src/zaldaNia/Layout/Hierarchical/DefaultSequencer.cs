@@ -1182,7 +1182,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             if ((downward ? member.OutDegree : member.InDegree) == 0)
             {
-                return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
+                return (float)((fixedCount - 1) * positions[node.GetRawIndex()]) / (float)(count - 1);
             }
             int size = 0;
             if (downward)
@@ -1208,7 +1208,7 @@ namespace zaldaNia.Layout.Hierarchical
             int degree = downward ? node.OutDegree : node.InDegree;
             if (degree == 0)
             {
-                return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
+                return (float)((fixedCount - 1) * positions[node.GetRawIndex()]) / (float)(count - 1);
             }
             if (!this.data.GroupInfo.HasSplits)
             {
@@ -1222,7 +1222,7 @@ namespace zaldaNia.Layout.Hierarchical
                 int memberDegree = downward ? member.OutDegree : member.InDegree;
                 // Each member's own barycenter is stored as well, so that members can be ordered
                 // within the group.
-                this.data.GroupNodeWeights[member.iX30()] = weight;
+                this.data.GroupNodeWeights[member.GetRawIndex()] = weight;
                 sum += memberDegree * weight;
             }
             // This is a degree-weighted average of the member barycenters. For members with
@@ -1236,7 +1236,7 @@ namespace zaldaNia.Layout.Hierarchical
             int degree = downward ? member.OutDegree : member.InDegree;
             if (degree == 0)
             {
-                return (float)((fixedCount - 1) * positions[node.iX30()]) / (float)(count - 1);
+                return (float)((fixedCount - 1) * positions[node.GetRawIndex()]) / (float)(count - 1);
             }
             float sum = 0f;
             if (downward)
@@ -1259,12 +1259,12 @@ namespace zaldaNia.Layout.Hierarchical
         private float InEdgeSourcePosition(GraphEdge edge, int[] positions, int count, int fixedCount)
         {
             GraphEdge original = this.data.GroupInfo.GetOriginalEdge(edge);
-            int source = original.Source.iX30();
+            int source = original.Source.GetRawIndex();
             if (this.data.LayerIndices[source] < 0)
             {
                 GraphEdge other = original.Next ?? original.Previous;
                 GraphNode target = other.Target;
-                return (float)((fixedCount - 1) * positions[target.iX30()]) / (float)(count - 1) + this.TargetSideOffset(other) - this.TargetGroupOffset(other) - this.TargetSecondaryOffset(other);
+                return (float)((fixedCount - 1) * positions[target.GetRawIndex()]) / (float)(count - 1) + this.TargetSideOffset(other) - this.TargetGroupOffset(other) - this.TargetSecondaryOffset(other);
             }
             return positions[source] + this.SourceSideOffset(original) + this.SourceGroupOffset(original) + this.SourceSecondaryOffset(original);
         }
@@ -1272,12 +1272,12 @@ namespace zaldaNia.Layout.Hierarchical
         private float OutEdgeTargetPosition(GraphEdge edge, int[] positions, int count, int fixedCount)
         {
             GraphEdge original = this.data.GroupInfo.GetOriginalEdge(edge);
-            int target = original.Target.iX30();
+            int target = original.Target.GetRawIndex();
             if (this.data.LayerIndices[target] < 0)
             {
                 GraphEdge other = original.NextLinked ?? original.PreviousLinked;
                 GraphNode source = other.Source;
-                return (float)((fixedCount - 1) * positions[source.iX30()]) / (float)(count - 1) + this.SourceSideOffset(other) - this.SourceGroupOffset(other) - this.SourceSecondaryOffset(other);
+                return (float)((fixedCount - 1) * positions[source.GetRawIndex()]) / (float)(count - 1) + this.SourceSideOffset(other) - this.SourceGroupOffset(other) - this.SourceSecondaryOffset(other);
             }
             return positions[target] + this.TargetSideOffset(original) + this.TargetGroupOffset(original) + this.TargetSecondaryOffset(original);
         }
@@ -1395,7 +1395,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (NodeCell cell = nodes.FirstCell; cell != null; cell = cell.Next)
             {
                 GraphNode node = cell.Info;
-                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(node.iX30(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
+                blocked = this.fixedOrderHandler != null && W3.HierarchicalLayoutUtil.p7ty(node.GetRawIndex(), blocked, this.data, this.groupingSupport, this.fixedOrderHandler);
                 if (blocked)
                 {
                     // Blocked nodes end the current run, and fixed nodes are never included in a
