@@ -227,7 +227,7 @@ namespace W3
 				Edge edge = node.FirstInEdge;
 				while (edge != null)
 				{
-					int source = edge.Source.TXAZ;
+					int source = edge.Source.rawIndex;
 					int sourcePosition = this.PositionOf(source);
 					if ((before && sourcePosition < position) || (!before && sourcePosition > position))
 					{
@@ -243,7 +243,7 @@ namespace W3
 				edge = node.FirstOutEdge;
 				while (edge != null)
 				{
-					int target = edge.Target.TXAZ;
+					int target = edge.Target.rawIndex;
 					int targetPosition = this.PositionOf(target);
 					if ((before && targetPosition < position) || (!before && targetPosition > position))
 					{
@@ -1194,7 +1194,7 @@ namespace W3
 				// maximum forward keeps depths non-decreasing along the channel order.
 				for (Edge edge = this.conflictGraph.GetNode(k).FirstInEdge; edge != null; edge = edge.NextLinked)
 				{
-					int source = edge.Source.TXAZ;
+					int source = edge.Source.rawIndex;
 					if (source >= startIndex)
 					{
 						depths[k] = Math.Max(depths[k], depths[source] + 1);

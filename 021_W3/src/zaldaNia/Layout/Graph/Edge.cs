@@ -38,7 +38,7 @@ namespace zaldaNia.Layout.Graph
         {
             // The new edge takes the current edge count as its index, so this assumes it has not
             // been added to graph.Edges yet.
-            TXAZ = graph.Edges.Count;
+            rawIndex = graph.Edges.Count;
             this.source = source;
             this.target = target;
             // When zXLQ() is true every such edge shares the one Empty instance, so port offsets
@@ -242,11 +242,11 @@ namespace zaldaNia.Layout.Graph
                 {
                     wXAI.Perform_Reset_Edge_Changes();
                 }
-                return TXAZ;
+                return rawIndex;
             }
         }
 
-        internal int RawIndex => TXAZ;
+        internal int RawIndex => rawIndex;
 
         /// <summary>
         /// Gets the <see cref="LayoutGraph"/> that contains this <see cref="Edge"/>.

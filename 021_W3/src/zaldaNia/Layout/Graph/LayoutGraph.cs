@@ -479,7 +479,7 @@ namespace zaldaNia.Layout.Graph
       }
       // The node is appended, so its index is the current node count. For example, 7 nodes give
       // index 7.
-      node.TXAZ = nodeList.Count;
+      node.rawIndex = nodeList.Count;
       node.wXAI = this;
       node.ClearEdgeLists();
       // Its data slots are enlarged when node maps were created while the node was out of the

@@ -10,7 +10,7 @@ namespace zaldaNia.Layout.Graph {
     /// Returns the <see cref="LayoutGraph"/> this item belongs to or <c>null</c> if its not in any graph.
     /// </summary>
     internal LayoutGraph wXAI;
-    internal int TXAZ;
+    internal int rawIndex;
     internal int Mark;
     internal object[] MapValues;
 

@@ -31,7 +31,7 @@ namespace zaldaNia.Layout.Graph
         {
           T obj = array[index];
           list.Append(obj);
-          obj.TXAZ = index;
+          obj.rawIndex = index;
         }
       }
     }
@@ -42,7 +42,7 @@ namespace zaldaNia.Layout.Graph
       T outItem = list.OutItem;
       while ((object) outItem != null)
       {
-        outItem.TXAZ = num++;
+        outItem.rawIndex = num++;
         outItem = (T) outItem.NextItem;
       }
     }
@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Graph
         array = new T[list.ItemCount];
       int num = 0;
       for (T outItem = list.OutItem; (object) outItem != null; outItem = (T) outItem.NextItem)
-        array[((LayoutGraphItem) outItem).TXAZ = num++] = outItem;
+        array[((LayoutGraphItem) outItem).rawIndex = num++] = outItem;
       return array;
     }
   }

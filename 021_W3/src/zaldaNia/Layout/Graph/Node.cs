@@ -32,11 +32,11 @@ namespace zaldaNia.Layout.Graph {
     internal readonly NodeData nodeData;
 
     /// <summary>
-    /// TXAZ takes the node count before this node is added, so the first node gets index 0. When
+    /// rawIndex takes the node count before this node is added, so the first node gets index 0. When
     /// graph.IsStructureOnlyGraph is true, every such node shares the static bXYW data instead of getting its
     /// own.
     /// </summary>
-    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { nodeData=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();TXAZ=graph.Nodes.Count;}
+    internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { nodeData=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();rawIndex=graph.Nodes.Count;}
 
     [CanBeNull] internal Node? Parent=>wXAI?.GetParent(this);
     [SpecialName] internal IEnumerable<Node> GetChildren() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
@@ -328,12 +328,12 @@ namespace zaldaNia.Layout.Graph {
     public int Index {
       get {
         // The graph flags stale indices and renumbers them on demand, so read Index rather than
-        // TXAZ when the graph may have changed.
+        // rawIndex when the graph may have changed.
         if (wXAI.nodesChanged) wXAI.Perform_Reset_Node_Changes();
-        return TXAZ;
+        return rawIndex;
       }
     }
-    [SpecialName] internal int GetRawIndex()=>TXAZ;
+    [SpecialName] internal int GetRawIndex()=>rawIndex;
 
     /// <summary>
     /// Gets the graph that contains this node.

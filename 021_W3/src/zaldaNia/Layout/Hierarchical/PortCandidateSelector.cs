@@ -1389,7 +1389,7 @@ namespace zaldaNia.Layout.Hierarchical
             double[] costModelA = new double[localGraph.Edges.Count];
             foreach (Edge e in localGraph.Edges)
             {
-                costModelA[e.TXAZ] = costModel[e];
+                costModelA[e.rawIndex] = costModel[e];
             }
 
             // get selected candidates of input graph
@@ -1925,7 +1925,7 @@ namespace zaldaNia.Layout.Hierarchical
             for (int nodeCount = 0; nodeCount < tuple.EdgeNodes.Length; nodeCount++)
             {
                 Edge selectedEdge = tuple.Selection[nodeCount];
-                result += tuple.Costs[selectedEdge.TXAZ];
+                result += tuple.Costs[selectedEdge.rawIndex];
 
                 bool atTarget = tuple.Edges[nodeCount].Target == node;
                 LayoutPortCandidate candA = tuple.Candidates[selectedEdge.Index];
@@ -1954,8 +1954,8 @@ namespace zaldaNia.Layout.Hierarchical
                     // Crossings compare the sorted candidate order of the two chosen ports against
                     // the edge order in the arrays: out-edges cross when order disagrees, and a
                     // left-side port reverses the expected direction.
-                    int compareValue = W3.IEnumerableExtensions.Compare(tuple.Order[selectedEdge.Source.TXAZ],
-                                                 tuple.Order[tuple.Selection[i].Source.TXAZ]);
+                    int compareValue = W3.IEnumerableExtensions.Compare(tuple.Order[selectedEdge.Source.rawIndex],
+                                                 tuple.Order[tuple.Selection[i].Source.rawIndex]);
 
                     if (!atTarget && !atTarget2)
                     {
@@ -2009,7 +2009,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 // Over-usage is counted only for candidate nodes; origin nodes have no capacity
                 // and are never listed there.
-                int over = tuple.Uses[candidateNode.Index] - tuple.Capacities[candidateNode.TXAZ];
+                int over = tuple.Uses[candidateNode.Index] - tuple.Capacities[candidateNode.rawIndex];
                 if (over > 0)
                 {
                     result += over * overUsageCost;
