@@ -244,7 +244,7 @@ namespace W3
                 return false;
             }
 
-            var modelCandidates = Ag0a(node.wXAI, label)?.BuildCandidates(label);
+            var modelCandidates = Ag0a(node.ownerGraph, label)?.BuildCandidates(label);
             // A label with no candidate model counts as inside once its own bounds are inside.
             if (modelCandidates == null)
             {

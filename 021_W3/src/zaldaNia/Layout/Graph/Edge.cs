@@ -217,11 +217,11 @@ namespace zaldaNia.Layout.Graph
         public TData GetData<TData>([NotNull] EdgeDataKey<TData> dataKey)
         {
             // Edges outside a graph have no context to read data from.
-            if (wXAI == null)
+            if (ownerGraph == null)
             {
                 throw new ArgumentException("Cannot get data of an Edge when it is not in a LayoutGraph.");
             }
-            IMapper<Edge, TData> mapper = wXAI.Context.GetItemData<TData>(dataKey);
+            IMapper<Edge, TData> mapper = ownerGraph.Context.GetItemData<TData>(dataKey);
             // With no mapper registered for the key, the key's fallback value is returned.
             if (mapper == null)
             {
@@ -238,9 +238,9 @@ namespace zaldaNia.Layout.Graph
             get {
                 // While rXLn is set the stored index may be stale, so pXLG runs first; RawIndex
                 // skips that step.
-                if (wXAI.edgesChanged)
+                if (ownerGraph.edgesChanged)
                 {
-                    wXAI.Perform_Reset_Edge_Changes();
+                    ownerGraph.Perform_Reset_Edge_Changes();
                 }
                 return rawIndex;
             }
@@ -252,7 +252,7 @@ namespace zaldaNia.Layout.Graph
         /// Gets the <see cref="LayoutGraph"/> that contains this <see cref="Edge"/>.
         /// </summary>
         [CanBeNull]
-        public LayoutGraph Graph => wXAI;
+        public LayoutGraph Graph => ownerGraph;
 
         /// <summary>
         /// Gets an enumerable of the <see cref="Bend" /> objects of this <see cref="Edge" />.

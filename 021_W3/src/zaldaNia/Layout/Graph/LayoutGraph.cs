@@ -430,7 +430,7 @@ namespace zaldaNia.Layout.Graph
       edgeList.Remove(edge);
       // A null owning graph is what makes Contains false for a removed edge and what Reinsert
       // checks for.
-      edge.wXAI = null;
+      edge.ownerGraph = null;
       edgesChanged = true;
     }
 
@@ -459,7 +459,7 @@ namespace zaldaNia.Layout.Graph
       // Only after all incident edges are gone is the node taken out of the node list. No edge is
       // left pointing at a detached node.
       nodeList.Remove(node);
-      node.wXAI = null;
+      node.ownerGraph = null;
       // nodesChanged is set only when the removed node still has a following item.
       if (node.NextItem != null) {
         nodesChanged = true;
@@ -480,7 +480,7 @@ namespace zaldaNia.Layout.Graph
       // The node is appended, so its index is the current node count. For example, 7 nodes give
       // index 7.
       node.rawIndex = nodeList.Count;
-      node.wXAI = this;
+      node.ownerGraph = this;
       node.ClearEdgeLists();
       // Its data slots are enlarged when node maps were created while the node was out of the
       // graph.
@@ -524,7 +524,7 @@ namespace zaldaNia.Layout.Graph
       } else {
         edgeList.Insert(edge, (Edge) edge.NextItem, RelativePosition.Before);
       }
-      edge.wXAI = this;
+      edge.ownerGraph = this;
       edge.ClearLinks();
       // The edge is appended at the end of its source's out-edges and its target's in-edges, not
       // at its former places there.
@@ -703,7 +703,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Membership is reference equality with the owning graph. A removed item has null there, so
       // it is never contained in any graph.
-      return ReferenceEquals(node.wXAI, this);
+      return ReferenceEquals(node.ownerGraph, this);
     }
 
     /// <summary>
@@ -711,7 +711,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]Edge edge)
     {
-      return ReferenceEquals(edge.wXAI, this);
+      return ReferenceEquals(edge.ownerGraph, this);
     }
 
     /// <summary>
@@ -720,7 +720,7 @@ namespace zaldaNia.Layout.Graph
     public bool Contains([NotNull]NodeLabel label)
     {
       // A label with no owner yields null and is never contained.
-      return ReferenceEquals(label.Owner?.wXAI, this);
+      return ReferenceEquals(label.Owner?.ownerGraph, this);
     }
 
     /// <summary>
@@ -728,7 +728,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]EdgeLabel label)
     {
-      return ReferenceEquals(label.Owner?.wXAI, this);
+      return ReferenceEquals(label.Owner?.ownerGraph, this);
     }
 
     /// <summary>
@@ -736,7 +736,7 @@ namespace zaldaNia.Layout.Graph
     /// </summary>
     public bool Contains([NotNull]Bend bend)
     {
-      return ReferenceEquals(bend.Owner?.wXAI, this);
+      return ReferenceEquals(bend.Owner?.ownerGraph, this);
     }
 
     /// Tests whether two nodes are connected by an edge.
@@ -926,7 +926,7 @@ namespace zaldaNia.Layout.Graph
     {
       // Only checks that the bend's owner belongs to some graph, then removes the bend through
       // that owner.
-      if (bend.Owner?.wXAI == null) {
+      if (bend.Owner?.ownerGraph == null) {
         throw new ArgumentException("Bend is not in this graph.", "bend");
       }
       bend.Owner.RemoveBend(bend);

@@ -9,13 +9,13 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Returns the <see cref="LayoutGraph"/> this item belongs to or <c>null</c> if its not in any graph.
     /// </summary>
-    internal LayoutGraph wXAI;
+    internal LayoutGraph ownerGraph;
     internal int rawIndex;
     internal int Mark;
     internal object[] MapValues;
 
     internal LayoutGraphItem( LayoutGraph graph, int infoSize ) {
-      wXAI = graph;
+      ownerGraph = graph;
       MapValues = new object[infoSize];
     }
   }

@@ -38,8 +38,8 @@ namespace zaldaNia.Layout.Graph {
     /// </summary>
     internal Node(LayoutGraph graph, int infoSize) : base(graph,infoSize) { nodeData=graph.IsStructureOnlyGraph?NodeData.bXYW:new NodeData();rawIndex=graph.Nodes.Count;}
 
-    [CanBeNull] internal Node? Parent=>wXAI?.GetParent(this);
-    [SpecialName] internal IEnumerable<Node> GetChildren() => wXAI==null?NodeEnumerable.Empty:wXAI.GetChildren(this);
+    [CanBeNull] internal Node? Parent=>ownerGraph?.GetParent(this);
+    [SpecialName] internal IEnumerable<Node> GetChildren() => ownerGraph==null?NodeEnumerable.Empty:ownerGraph.GetChildren(this);
 
     [NotNull] public NodeLayout Layout{get=>nodeData.YXYg;internal set=>nodeData.YXYg=value;}
 
@@ -316,8 +316,8 @@ namespace zaldaNia.Layout.Graph {
     [CanBeNull]
     public TData GetData<TData>([NotNull] NodeDataKey<TData> dataKey) {
       // Data is resolved through the containing graph's context, so a detached node cannot answer.
-      if (wXAI == null) throw new ArgumentException("Cannot get data of a Node when it is not in a LayoutGraph.");
-      IMapper<Node, TData> m = wXAI.Context.GetItemData(dataKey)!;
+      if (ownerGraph == null) throw new ArgumentException("Cannot get data of a Node when it is not in a LayoutGraph.");
+      IMapper<Node, TData> m = ownerGraph.Context.GetItemData(dataKey)!;
       // With no mapper registered for the key, the key's own default is returned.
       return m == null ? dataKey.FallbackValue : m[this];
     }
@@ -329,7 +329,7 @@ namespace zaldaNia.Layout.Graph {
       get {
         // The graph flags stale indices and renumbers them on demand, so read Index rather than
         // rawIndex when the graph may have changed.
-        if (wXAI.nodesChanged) wXAI.Perform_Reset_Node_Changes();
+        if (ownerGraph.nodesChanged) ownerGraph.Perform_Reset_Node_Changes();
         return rawIndex;
       }
     }
@@ -338,7 +338,7 @@ namespace zaldaNia.Layout.Graph {
     /// <summary>
     /// Gets the graph that contains this node.
     /// </summary>
-    [CanBeNull] public LayoutGraph? Graph=>wXAI;
+    [CanBeNull] public LayoutGraph? Graph=>ownerGraph;
 
     #region enumeration classes
     /// <summary>

@@ -434,7 +434,7 @@ namespace zaldaNia.Layout.Multipage
       IMapper<EdgeLabel, EdgeLabelPreferredPlacement> targetPlacements = target.Graph.Context.GetItemData(EdgeLabelPreferredPlacement.EdgeLabelPreferredPlacementDataKey);
       foreach (EdgeLabel label in source.Labels)
       {
-        EdgeLabel newLabel = target.wXAI.AddLabel(target, label.Layout);
+        EdgeLabel newLabel = target.ownerGraph.AddLabel(target, label.Layout);
         EdgeLabelPreferredPlacement placement = sourcePlacements != null ? sourcePlacements[label] : null;
         if (placement != null && targetPlacements != null)
         {

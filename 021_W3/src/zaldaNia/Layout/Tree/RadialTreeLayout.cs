@@ -1040,7 +1040,7 @@ namespace zaldaNia.Layout.Tree
 		}
 		private void SortInterleavedChildren([zaldaNia.Annotations.NotNull] zaldaNia.Layout.Graph.Node node)
 		{
-			zaldaNia.Layout.Graph.LayoutGraph graph = node.wXAI;
+			zaldaNia.Layout.Graph.LayoutGraph graph = node.ownerGraph;
 			zaldaNia.Layout.Graph.Edge[] edges = RadialTreeLayout.GetOutEdges(node);
 			W3.Sh.dI<zaldaNia.Layout.Graph.Edge>(edges, RadialTreeLayout.CreateInterleavedComparison(this));
 			for (int i = 0; i < edges.Length; i++)
