@@ -355,7 +355,7 @@ namespace W3
 							{
 								for (int k = 0; k < candidates.S3H(); k++)
 								{
-									PortCandidateInfo info = candidates.G39(k);
+									PortCandidateInfo info = candidates.Get(k);
 									if (info.GetCell() == targetCell)
 									{
 										portLocation = new PointD?(this.context.CurrentRequest.GetPortCandidateInfo().vWqr(info.GetCandidate(), false));
@@ -683,7 +683,7 @@ namespace W3
 				OrthogonalInterval enterInterval = entrance.EnterInterval;
 				for (int i = 0; i < this.targetIntervals.S3H(); i++)
 				{
-					OrthogonalInterval targetInterval = this.targetIntervals.G39(i);
+					OrthogonalInterval targetInterval = this.targetIntervals.Get(i);
 					double distance = enterInterval.ManhattanDistanceTo(targetInterval);
 					if (distance < result)
 					{
@@ -715,7 +715,7 @@ namespace W3
 			entrances = result.GetEntrances();
 			for (int i = 0; i < entrances.S3H(); i++)
 			{
-				CellEntrance entrance = entrances.G39(i);
+				CellEntrance entrance = entrances.Get(i);
 				if (entrance.PreviousEntrance != null)
 				{
 					string key = GetKey(entrance.PreviousEntrance, entrance.Cell);
@@ -750,7 +750,7 @@ namespace W3
 				PartitionCell portCell = entrance.Cell;
 				for (int i = 0; i < candidates.S3H(); i++)
 				{
-					PortCandidateInfo info = candidates.G39(i);
+					PortCandidateInfo info = candidates.Get(i);
 					if (info.GetCell() == portCell)
 					{
 						PointD location = pcInfo.vWqr(info.GetCandidate(), atSource);
@@ -820,7 +820,7 @@ namespace W3
 					{
 						for (int k = 0; k < candidates.S3H(); k++)
 						{
-							PortCandidateInfo info = candidates.G39(k);
+							PortCandidateInfo info = candidates.Get(k);
 							if (info.GetCell() == sourceCell)
 							{
 								portLocation = new PointD?(currentRequest.GetPortCandidateInfo().vWqr(info.GetCandidate(), true));
@@ -990,7 +990,7 @@ namespace W3
 			{
 				for (int k = 0; k < allNeighbors.S3H(); k++)
 				{
-					PartitionCell neighbor = allNeighbors.G39(k);
+					PartitionCell neighbor = allNeighbors.Get(k);
 					result.Add(neighbor);
 					directions.Add(PathSearchEngine.GetDirection(neighbor, this.targetCellOfNeighbor[neighbor]));
 				}
@@ -1055,7 +1055,7 @@ namespace W3
 					LayoutPortCandidate bestCandidate = null;
 					for (int j = 0; j < fixedCandidates.S3H(); j++)
 					{
-						LayoutPortCandidate candidate = fixedCandidates.G39(j);
+						LayoutPortCandidate candidate = fixedCandidates.Get(j);
 						if (candidate.Cost < minCost || bestCandidate == null)
 						{
 							bestCandidate = candidate;

@@ -328,10 +328,10 @@ namespace W3
 		{
 			for (int i = 0; i < groups.S3H(); i++)
 			{
-				LaneAssigner.Lane group = groups.G39(i);
+				LaneAssigner.Lane group = groups.Get(i);
 				for (int j = 0; j < group.members.S3H(); j++)
 				{
-					LaneAssigner.Item helper = (LaneAssigner.Item)group.members.G39(j);
+					LaneAssigner.Item helper = (LaneAssigner.Item)group.members.Get(j);
 					if (helper.GetOwner() is NodeConstraint)
 					{
 						NodeConstraint t = ((NodeConstraint)helper.GetOwner());
@@ -423,7 +423,7 @@ namespace W3
 			ArrayList<LaneAssigner.Item> cs = lines.items;
 			for (int i = 0; i < cs.S3H(); i++)
 			{
-				LaneAssigner.Item c = cs.G39(i);
+				LaneAssigner.Item c = cs.Get(i);
 				if (c.CanSnap(horizontal))
 				{
 					retval.items.K3x(c);
@@ -465,7 +465,7 @@ namespace W3
 			ArrayList<LaneAssigner.Item> retval = new ArrayList<LaneAssigner.Item>();
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
-				NodeConstraint hc = nodes.G39(i);
+				NodeConstraint hc = nodes.Get(i);
 				// Rectangle spans the node's extents around the center, insets included.
 				Geometry.RectD r = new Geometry.RectD(hc.GetCenterX() - hc.GetLeftExtent(), hc.GetCenterY() - hc.GetTopExtent(), hc.GetLeftExtent() + hc.GetRightExtent(), hc.GetTopExtent() + hc.GetBottomExtent());
 				retval.K3x(new NodeLine(r, hc, cellInfo));
@@ -516,10 +516,10 @@ namespace W3
 
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				ArrayList<object> helperList = lines.G39(i).members;
+				ArrayList<object> helperList = lines.Get(i).members;
 				for (int j = 0; j < helperList.S3H(); j++)
 				{
-					LaneAssigner.Item line = (LaneAssigner.Item)helperList.G39(j);
+					LaneAssigner.Item line = (LaneAssigner.Item)helperList.Get(j);
 
 					IConstraintLayoutNode constraintPartner = line.GetOwner();
 					CreateIntraConstraints(layouter, orientation, line, constraintPartner);
@@ -585,7 +585,7 @@ namespace W3
 			}
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				LaneAssigner.Lane line = lines.G39(i);
+				LaneAssigner.Lane line = lines.Get(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor cell = cellData[i];
 
 				int index = horizontal ? cell.Column.Index : cell.Row.Index;
@@ -625,14 +625,14 @@ namespace W3
 			ArrayList<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
 			for (int i = 0; i < mergeList.S3H(); i++)
 			{
-				MergeEntry l = mergeList.G39(i);
+				MergeEntry l = mergeList.Get(i);
 				if (l.Kind == 2)
 				{
 					GridLineConstraint constraint = (GridLineConstraint)l.Item;
 					// look down
 					for (int j = i - 1; j >= 0; j--)
 					{
-						MergeEntry l2 = mergeList.G39(j);
+						MergeEntry l2 = mergeList.Get(j);
 						if (l2.Kind != 1)
 						{
 							break;
@@ -653,7 +653,7 @@ namespace W3
 					// look up
 					for (int j = i + 1; j < mergeList.S3H(); j++)
 					{
-						MergeEntry l2 = mergeList.G39(j);
+						MergeEntry l2 = mergeList.Get(j);
 						if (l2.Kind != 1)
 						{
 							break;
@@ -680,7 +680,7 @@ namespace W3
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor firstValidCellDescriptor = null;
 			for (int i = 0; i < lines.S3H(); i++)
 			{
-				LaneAssigner.Lane line = lines.G39(i);
+				LaneAssigner.Lane line = lines.Get(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor descriptor = GetCellLocation(line);
 				if (firstValidCellDescriptor == null)
 				{
@@ -752,13 +752,13 @@ namespace W3
 			// apart. Non-qualifying groups are skipped without breaking the chain.
 			for (int i = 0; i < vertical.S3H(); i++)
 			{
-				LaneAssigner.Lane c = vertical.G39(i);
+				LaneAssigner.Lane c = vertical.Get(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
+						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
 					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
@@ -774,13 +774,13 @@ namespace W3
 			ArrayList<IConstraintLayoutNode> last2 = null;
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
-				LaneAssigner.Lane c = horizontal.G39(i);
+				LaneAssigner.Lane c = horizontal.Get(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < c.members.S3H(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.G39(j);
+						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
 					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
@@ -806,12 +806,12 @@ namespace W3
 			// apply edge distance constraints for vertical bus-lines
 			for (int i = 1; i < v.S3H(); i++)
 			{
-				LaneAssigner.Lane group1 = v.G39(i - 1);
-				LaneAssigner.Lane group2 = v.G39(i);
+				LaneAssigner.Lane group1 = v.Get(i - 1);
+				LaneAssigner.Lane group2 = v.Get(i);
 				if (IsHorizontalAlignmentCompGroup(group1) && IsHorizontalAlignmentCompGroup(group2))
 				{
-					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.G39(0);
-					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.G39(0);
+					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.Get(0);
+					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.Get(0);
 					NodeConstraint c1 = (NodeConstraint)line1.GetOwner();
 					NodeConstraint c2 = (NodeConstraint)line2.GetOwner();
 					pos = 0.01;
@@ -825,12 +825,12 @@ namespace W3
 			// apply edge distance constraints for horizontal bus-lines
 			for (int i = 1; i < h.S3H(); i++)
 			{
-				LaneAssigner.Lane group1 = h.G39(i - 1);
-				LaneAssigner.Lane group2 = h.G39(i);
+				LaneAssigner.Lane group1 = h.Get(i - 1);
+				LaneAssigner.Lane group2 = h.Get(i);
 				if (IsHorizontalAlignmentCompGroup(group1) && IsHorizontalAlignmentCompGroup(group2))
 				{
-					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.G39(0);
-					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.G39(0);
+					LaneAssigner.Item line1 = (LaneAssigner.Item)group1.members.Get(0);
+					LaneAssigner.Item line2 = (LaneAssigner.Item)group2.members.Get(0);
 					NodeConstraint c1 = (NodeConstraint)line1.GetOwner();
 					NodeConstraint c2 = (NodeConstraint)line2.GetOwner();
 					pos = 0.01;
@@ -848,13 +848,13 @@ namespace W3
 			// Each qualifying group has its members held on one line by jXRg.
 			for (int i = 0; i < vertical.S3H(); i++)
 			{
-				LaneAssigner.Lane gc = vertical.G39(i);
+				LaneAssigner.Lane gc = vertical.Get(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
+						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Vertical);
@@ -862,13 +862,13 @@ namespace W3
 			}
 			for (int i = 0; i < horizontal.S3H(); i++)
 			{
-				LaneAssigner.Lane gc = horizontal.G39(i);
+				LaneAssigner.Lane gc = horizontal.Get(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
 					for (int j = 0; j < gc.members.S3H(); j++)
 					{
-						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.G39(j);
+						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Horizontal);

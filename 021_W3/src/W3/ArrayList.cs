@@ -21,7 +21,7 @@ namespace W3
     }
 
     /// <summary>Gets the element at the index.</summary>
-    public T G39(int index) => this[index];
+    public T Get(int index) => this[index];
 
     /// <summary>Gets the number of elements.</summary>
     public int S3H() => Count;

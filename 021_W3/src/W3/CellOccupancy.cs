@@ -109,7 +109,7 @@ namespace W3
 				ArrayList<PartitionCell> cells = FindCells(area);
 				for (int i = 0; i < cells.S3H(); i++)
 				{
-					PartitionCell other = cells.G39(i);
+					PartitionCell other = cells.Get(i);
 					if (cell != other)
 					{
 						if (cell.MinX >= other.MaxX)
@@ -227,7 +227,7 @@ namespace W3
 			var segmentsCopy = segments != null ? new YList<SegmentEntry>(segments) : new YList<SegmentEntry>();
 			for (int i = 0; i < additional.S3H(); i++)
 			{
-				OrthogonalInterval interval = additional.G39(i);
+				OrthogonalInterval interval = additional.Get(i);
 
 				if (interval.Vertical == vertical)
 				{
@@ -330,7 +330,7 @@ namespace W3
 				{
 					for (int i = 0; i < sideNeighbors.S3H(); i++)
 					{
-						double extent = ((PartitionCell) sideNeighbors.G39(i)).GetAttachedData().extents[side];
+						double extent = ((PartitionCell) sideNeighbors.Get(i)).GetAttachedData().extents[side];
 						if (IsMinSide(side))
 						{
 							bound = Math.Max(bound, extent);
@@ -465,7 +465,7 @@ namespace W3
 			{
 				for (int i = 0; i < oppositeNeighbors.S3H(); i++)
 				{
-					((PartitionCell) oppositeNeighbors.G39(i)).GetAttachedData().boundDirty[side] = true;
+					((PartitionCell) oppositeNeighbors.Get(i)).GetAttachedData().boundDirty[side] = true;
 				}
 			}
 		}
@@ -604,7 +604,7 @@ namespace W3
 			int index = 0;
 			for (int i = 0; i < candidates.S3H(); i++)
 			{
-				SegmentEntry candidate = candidates.G39(i);
+				SegmentEntry candidate = candidates.Get(i);
 				if (candidate.Range.Minimum >= lowest)
 				{
 					continue;
@@ -625,7 +625,7 @@ namespace W3
 			int index = 0;
 			for (int i = candidates.S3H() - 1; i >= 0; i--)
 			{
-				SegmentEntry candidate = candidates.G39(i);
+				SegmentEntry candidate = candidates.Get(i);
 				if (candidate.Range.Maximum <= highest)
 				{
 					continue;
@@ -806,7 +806,7 @@ namespace W3
 					for (int i = 0; i < segments.Length; i++)
 					{
 						EdgeCellSegment segment = segments[i];
-						ListCell<SegmentEntry> listCell = segmentCells.G39(i);
+						ListCell<SegmentEntry> listCell = segmentCells.Get(i);
 						SegmentEntry entry = listCell.Info;
 						entry.Count--;
 						if (entry.Count == 0)

@@ -109,14 +109,14 @@ namespace W3
 
       for (int index = 0; index < segments.S3H(); index++)
       {
-        neighbors[index] = CreateNeighborInfo(segments.G39(index));
+        neighbors[index] = CreateNeighborInfo(segments.Get(index));
       }
 
       var fixedPairs = new List<CellSegmentComparer.SegmentPair>();
 
       for (int i = 0; i < segments.S3H(); i++)
       {
-        EdgeSegmentCell segment = segments.G39(i);
+        EdgeSegmentCell segment = segments.Get(i);
         CellSegmentComparer.NeighborInfo segmentNeighbors = neighbors[i];
         Edge edge = segment.GetEdge();
         zaldaNia.Layout.Router.Interval interval = segment.GetLocationRange();
@@ -125,7 +125,7 @@ namespace W3
         for (int j = i + 1; j < segments.S3H(); j++)
         {
           var order = 0;
-          EdgeSegmentCell other = segments.G39(j);
+          EdgeSegmentCell other = segments.Get(j);
 
           if (segment.GetAdjustmentInfo() != null && (object)segment.GetAdjustmentInfo() == (object)other.GetAdjustmentInfo())
           {
@@ -456,7 +456,7 @@ namespace W3
 
       for (int y = 0; y < orderedSegments.S3H(); y++)
       {
-        EdgeSegmentCell segment = orderedSegments.G39(y);
+        EdgeSegmentCell segment = orderedSegments.Get(y);
 
         // A grouped segment is replaced by all its group members, kept together in the group's
         // order.
@@ -478,7 +478,7 @@ namespace W3
       // they keep their places among the others.
       for (int index = 0; index < segments.S3H(); index++)
       {
-        EdgeSegmentCell segment = segments.G39(index);
+        EdgeSegmentCell segment = segments.Get(index);
 
         if (handled.Add(segment))
         {
@@ -504,7 +504,7 @@ namespace W3
 
       for (int index = 0; index < segments.S3H(); index++)
       {
-        EdgeSegmentCell segment = segments.G39(index);
+        EdgeSegmentCell segment = segments.Get(index);
         Edge edge = segment.GetEdge();
         CellSegmentComparer.EdgeCellInfo info;
 

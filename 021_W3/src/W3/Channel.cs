@@ -81,7 +81,7 @@ namespace W3{
         }
 
         public EdgeSegmentCell GetSegment(int index){
-            return segments.G39(index);
+            return segments.Get(index);
         }
 
         public int EntryCount(){
@@ -93,7 +93,7 @@ namespace W3{
         }
 
         public SegmentBundle GetEntry(int index){
-            return entries.G39(index);
+            return entries.Get(index);
         }
 
         internal bool IsVisited(){
@@ -150,7 +150,7 @@ namespace W3{
         public override string ToString(){
             var stringBuilder = new StringBuilder();
             for (var i = 0; i < segments.S3H(); i++){
-                var value = segments.G39(i);
+                var value = segments.Get(i);
                 stringBuilder.Append('\n');
                 stringBuilder.Append('\t');
                 stringBuilder.Append(value);

@@ -94,7 +94,7 @@ namespace W3
     {
       for (int i = 0; i < this.components.S3H(); ++i)
       {
-        ComponentInfo component = this.components.G39(i);
+        ComponentInfo component = this.components.Get(i);
 
         this.ArrangeComponent(component, distance);
       }
@@ -212,7 +212,7 @@ namespace W3
 
       internal YList<Node> GetPartition(int index)
       {
-        return this.partitions.G39(index);
+        return this.partitions.Get(index);
       }
 
       public ArrayList<YList<Node>> Partitions
@@ -230,7 +230,7 @@ namespace W3
       {
         if (this.partitions != null && this.partitions.S3H() > 0)
         {
-          YList<Node> nodes = this.partitions.G39(0);
+          YList<Node> nodes = this.partitions.Get(0);
           double sumX = 0;
           double sumY = 0;
           // If the first partition is empty, the center falls back to the origin (0, 0).
@@ -257,7 +257,7 @@ namespace W3
         {
           if (this.partitions != null && this.partitions.S3H() > 0)
           {
-            return this.partitions.G39(this.partitions.S3H() - 1);
+            return this.partitions.Get(this.partitions.S3H() - 1);
           }
           return null;
         }

@@ -26,7 +26,7 @@ namespace W3
 		
 		private Block GetComponent(int index)
 		{
-			return components.G39(index);
+			return components.Get(index);
 		}
 		
 		internal void SplitComponents(OXMW splitEdges, double threshold)
@@ -40,7 +40,7 @@ namespace W3
 			for (var i = 0; i < components.S3H(); i++)
 			{
 				// set instance variables to current components
-				var edge = components.G39(i).FindMinLagrangeMultiplier();
+				var edge = components.Get(i).FindMinLagrangeMultiplier();
 				if (edge != null && edge.GetLagrangeMultiplier() < threshold)
 				{
 					// The component is read before splitting so that the old component can still
@@ -49,11 +49,11 @@ namespace W3
 					// split on edge
 					Block.Split(edge, parts, manager);
 					// add new components to list
-					AddComponent(parts.G39(0));
+					AddComponent(parts.Get(0));
 					// Both parts are added before the old component is removed, because removal
 					// moves the last entry into the freed slot and the new parts must already be
 					// in the list.
-					AddComponent(parts.G39(1));
+					AddComponent(parts.Get(1));
 					RemoveComponent(component);
 					splitEdges.Add(edge);
 					// The parts list is cleared so that the next split fills indices 0 and 1
@@ -119,7 +119,7 @@ namespace W3
 		{
 			for (var i = 0; i < components.S3H(); i++)
 			{
-				components.G39(i).RecomputePosition();
+				components.Get(i).RecomputePosition();
 			}
 		}
 		

@@ -91,9 +91,9 @@ namespace W3
 			var nodes = _unionFind.GetDisjointSets();
 			for (var i = 0; i < nodes.S3H(); i++)
 			{
-				var comp = nodes.G39(i);
+				var comp = nodes.Get(i);
 				for (var j = 0; j < comp.S3H(); j++)
-					foreach (zaldaNia.Layout.Graph.Node node in comp.G39(j).Nodes)
+					foreach (zaldaNia.Layout.Graph.Node node in comp.Get(j).Nodes)
 						nodesByComponent[node] = i;
 			}
 			return nodesByComponent;
@@ -118,12 +118,12 @@ namespace W3
 				int largestConstraint = -1;
 				for (int cons = 0; cons < _constraints.S3H(); cons++)
 				{
-					AreaConstraint constraint = _constraints.G39(cons);
+					AreaConstraint constraint = _constraints.Get(cons);
 					int support = constraint.GetNodeCount(dim);
 					if (support > largestLayer)
 					{
 						if (largestConstraint >= 0)
-							_constraints.G39(largestConstraint).SetNodeCount(dim, 0);
+							_constraints.Get(largestConstraint).SetNodeCount(dim, 0);
 						largestLayer = support;
 						largestConstraint = cons;
 					}
@@ -137,7 +137,7 @@ namespace W3
 			// one area.
 			for (int i = 0; i < _constraints.S3H(); i++)
 			{
-				_constraints.G39(i).Apply();
+				_constraints.Get(i).Apply();
 			}
 		}
 		private void copyNodeLayouts()

@@ -301,7 +301,7 @@ namespace W3
 			// ConfigureWrappers look them up by node.
 			for (i = 0; i < nodeLayouts.S3H(); i++)
 			{
-				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.G39(i);
+				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.Get(i);
 				FXlA(layout);
 			}
 
@@ -346,7 +346,7 @@ namespace W3
 			// the wrapper list.
 			for (int i = 0; i < qXlJ.S3H(); i++)
 			{
-				qXlJ.G39(i).rNwr();
+				qXlJ.Get(i).rNwr();
 			}
 
 			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(qXlJ);
@@ -357,7 +357,7 @@ namespace W3
 			// replace each one.
 			for (int i = 0; i < RXlD.S3H(); i++)
 			{
-				IArrangementConstraint constraint = RXlD.G39(i);
+				IArrangementConstraint constraint = RXlD.Get(i);
 				ENDR(layout, constraint);
 			}
 
@@ -443,7 +443,7 @@ namespace W3
 			int i;
 			for (i = 0; i < children.S3H(); i++)
 			{
-				IConstraintLayoutNode renderNode = children.G39(i);
+				IConstraintLayoutNode renderNode = children.Get(i);
 
 				// Only children that are themselves GraphNodeLayoutNodeBase wrappers take part; their descendants are
 				// constrained first, and each one contributes the node it wraps.
@@ -566,7 +566,7 @@ namespace W3
 
 			for (int i = 0; i < nodes.S3H(); i++)
 			{
-				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.G39(i);
+				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.Get(i);
 
 				RectD rec = n.CNwD();
 				// Each side is pushed outwards by the wrapper's border value, so group borders

@@ -98,7 +98,7 @@ namespace W3
         {
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                YXur((IConstraintLayoutNode)nodes.G39(i));
+                YXur((IConstraintLayoutNode)nodes.Get(i));
             }
 
             return this;
@@ -116,7 +116,7 @@ namespace W3
 
             for (int i = 0; i < nodeInfos.S3H(); i++)
             {
-                nodeInfos.G39(i).Initialize(root);
+                nodeInfos.Get(i).Initialize(root);
             }
 
             if (!allowOverlaps)
@@ -139,7 +139,7 @@ namespace W3
 
             for (int i = 0; i < overlappingGroups.S3H(); i++)
             {
-                var pair = overlappingGroups.G39(i);
+                var pair = overlappingGroups.Get(i);
                 var firstGroup = pair[0];
                 var secondGroup = pair[1];
                 var extremeNodes = new IConstraintLayoutNode[4];
@@ -188,7 +188,7 @@ namespace W3
 
             for (int i = 0; i < nodeInfos.S3H(); i++)
             {
-                var info = nodeInfos.G39(i);
+                var info = nodeInfos.Get(i);
 
                 // Only groups that have fixed children get a content box for the overlap search.
                 if (info.children.S3H() > 0 && info.hasFixedChildren)
@@ -210,7 +210,7 @@ namespace W3
 
             for (int i = 0; i < children.S3H(); i++)
             {
-                var child = children.G39(i);
+                var child = children.Get(i);
                 MarkGroupOverlaps(child);
 
                 if (!ReferenceEquals(group, root))
@@ -232,7 +232,7 @@ namespace W3
             var freeNodes = new ArrayList<IConstraintLayoutNode>();
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
 
                 if (node.pNwK())
                 {
@@ -286,7 +286,7 @@ namespace W3
             {
                 for (int i = 0; i < children.S3H(); i++)
                 {
-                    var child = children.G39(i);
+                    var child = children.Get(i);
                     LayoutGroup(child, variableBlockManager);
                 }
 
@@ -296,7 +296,7 @@ namespace W3
                 {
                     for (int i = 0; i < children.S3H(); i++)
                     {
-                        var child = children.G39(i);
+                        var child = children.Get(i);
                         var info = GetInfo(child);
                         child.CNwj(new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height));
                     }
@@ -305,7 +305,7 @@ namespace W3
 
                     for (int i = 0; i < children.S3H(); i++)
                     {
-                        var child = children.G39(i);
+                        var child = children.Get(i);
                         var info = GetInfo(child);
                         var bounds = child.CNwD();
                         info.centerX = bounds.X + bounds.Width / 2.0;
@@ -320,7 +320,7 @@ namespace W3
 
                 for (int i = 0; i < groupConstraints.S3H(); i++)
                 {
-                    constraints.w3P(groupConstraints.G39(i).ENDR());
+                    constraints.w3P(groupConstraints.Get(i).ENDR());
                 }
 
                 var fixedPositionConstraints = fixedPositionConstraint.ENDR();
@@ -340,7 +340,7 @@ namespace W3
 
                 for (int i = 0; i < children.S3H(); i++)
                 {
-                    var child = children.G39(i);
+                    var child = children.Get(i);
                     var info = GetInfo(child);
                     info.centerX = info.xVariable.GetPosition() + offsetX;
                     info.centerY = info.yVariable.GetPosition() + offsetY;
@@ -370,7 +370,7 @@ namespace W3
 
             for (int i = 0; i < children.S3H(); i++)
             {
-                var child = children.G39(i);
+                var child = children.Get(i);
                 var childInfo = GetInfo(child);
 
                 if (!child.MNw8() && childInfo.isFixed)
@@ -397,7 +397,7 @@ namespace W3
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 CheckCellAssignment(node, gridConstraint.cellMapper);
             }
 
@@ -447,12 +447,12 @@ namespace W3
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var nodeConstraints = GetInfo(node).constraints;
 
                 for (int j = 0; j < nodeConstraints.S3H(); j++)
                 {
-                    var constraint = nodeConstraints.G39(j);
+                    var constraint = nodeConstraints.Get(j);
 
                     // Each constraint is taken once even when several children share it. For
                     // groups where DNw9 is true, only relative-position constraints are kept.
@@ -474,7 +474,7 @@ namespace W3
 
             for (int i = 0; i < constraints.S3H(); i++)
             {
-                var constraint = constraints.G39(i);
+                var constraint = constraints.Get(i);
 
                 if (seen.Add(constraint.GetLeft()))
                 {
@@ -489,7 +489,7 @@ namespace W3
 
             for (int j = 0; j < nodes.S3H(); j++)
             {
-                var node = nodes.G39(j);
+                var node = nodes.Get(j);
                 var info = GetInfo(node);
 
                 if (seen.Add(info.xVariable))
@@ -516,7 +516,7 @@ namespace W3
 
             for (int i = 0; i < constraints.S3H(); i++)
             {
-                var constraint = constraints.G39(i);
+                var constraint = constraints.Get(i);
 
                 switch (constraint.GetPriority())
                 {
@@ -560,7 +560,7 @@ namespace W3
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var info = GetInfo(node);
 
                 if (info.checkOverlaps)
@@ -584,8 +584,8 @@ namespace W3
 
             for (int i = 0; i < pairs.S3H(); i++)
             {
-                var firstNode = pairs.G39(i)[0];
-                var secondNode = pairs.G39(i)[1];
+                var firstNode = pairs.Get(i)[0];
+                var secondNode = pairs.Get(i)[1];
                 var first = nodeInfoMap[firstNode];
                 var second = nodeInfoMap[secondNode];
                 var firstTop = first.yVariable.GetPosition() - first.TopExtent();
@@ -687,7 +687,7 @@ namespace W3
 
             for (int i = 0; i < outgoing.S3H(); i++)
             {
-                var existing = outgoing.G39(i);
+                var existing = outgoing.Get(i);
 
                 // Both directions are checked. An existing edge first→second or second→first of
                 // type cPY counts as already separating the pair.
@@ -701,7 +701,7 @@ namespace W3
 
             for (int j = 0; j < incoming.S3H(); j++)
             {
-                var existing = incoming.G39(j);
+                var existing = incoming.Get(j);
 
                 if (existing.GetData() == LayouterConstraintKind.cPY && ReferenceEquals(existing.GetRight(), secondVariable))
                 {
@@ -760,7 +760,7 @@ namespace W3
 
                 for (int i = 0; i < children.S3H(); i++)
                 {
-                    var child = children.G39(i);
+                    var child = children.Get(i);
 
                     if (!child.MNw8())
                     {
@@ -822,7 +822,7 @@ namespace W3
                     {
                         for (int i = 0; i < children.S3H(); i++)
                         {
-                            var child = children.G39(i);
+                            var child = children.Get(i);
                             var childInfo = GetInfo(child);
                             childInfo.centerX += offset.GetX();
                             childInfo.centerY += offset.GetY();
@@ -833,7 +833,7 @@ namespace W3
 
             for (int j = 0; j < children.S3H(); j++)
             {
-                var child = children.G39(j);
+                var child = children.Get(j);
                 ApplyLayout(child);
             }
         }
@@ -888,7 +888,7 @@ namespace W3
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var info = GetInfo(node);
 
                 if (node.MNw8() || (!includeFixedNodes && info.isFixed))
@@ -924,7 +924,7 @@ namespace W3
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = nodes.G39(i);
+                var node = nodes.Get(i);
                 var info = GetInfo(node);
 
                 if (node.MNw8())
@@ -1196,7 +1196,7 @@ namespace W3
             {
                 // All nodes are first reset to allow overlaps, so a later call replaces the
                 // earlier selection. An empty selection turns overlap removal off.
-                nodeInfos.G39(i).overlapAllowed = true;
+                nodeInfos.Get(i).overlapAllowed = true;
             }
 
             if (nodes.S3H() == 0)
@@ -1209,7 +1209,7 @@ namespace W3
 
             for (int j = 0; j < nodes.S3H(); j++)
             {
-                var info = GetInfo(nodes.G39(j));
+                var info = GetInfo(nodes.Get(j));
                 info.overlapAllowed = false;
             }
         }
@@ -1232,7 +1232,7 @@ namespace W3
 
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                var node = (IConstraintLayoutNode)nodes.G39(i);
+                var node = (IConstraintLayoutNode)nodes.Get(i);
 
                 if (!IsUnknown(node))
                 {
@@ -1269,7 +1269,7 @@ namespace W3
 
             // The constraint's parent is taken from the first node. Lyzx then accepts the nodes
             // only if all of them share that parent; otherwise nothing is registered.
-            constraint.gyzP(nodes.G39(0));
+            constraint.gyzP(nodes.Get(0));
 
             if (!constraint.Lyzx(nodes))
             {
@@ -1345,7 +1345,7 @@ namespace W3
                 return;
             }
 
-            constraint.gyzP(firstNodes.G39(0));
+            constraint.gyzP(firstNodes.Get(0));
 
             if (!constraint.Lyzx(firstNodes) || !constraint.Lyzx(secondNodes))
             {
@@ -1518,7 +1518,7 @@ namespace W3
 
                 for (int i = 0; i < targets.S3H(); i++)
                 {
-                    var target = targets.G39(i);
+                    var target = targets.Get(i);
                     var targetInfo = owner.GetInfo(target);
                     var horizontal = axis == ConstraintOrientation.Horizontal;
                     var referenceVariable = axis == ConstraintOrientation.Horizontal ? referenceInfo.xVariable : referenceInfo.yVariable;
@@ -1587,10 +1587,10 @@ namespace W3
 
                 for (int i = 1; i < nodes.S3H(); i++)
                 {
-                    var previous = nodes.G39(i - 1);
+                    var previous = nodes.Get(i - 1);
                     var previousInfo = owner.GetInfo(previous);
                     var previousVariable = orientation == ConstraintOrientation.Horizontal ? previousInfo.xVariable : previousInfo.yVariable;
-                    var current = nodes.G39(i);
+                    var current = nodes.Get(i);
                     var currentInfo = owner.GetInfo(current);
                     var currentVariable = orientation == ConstraintOrientation.Horizontal ? currentInfo.xVariable : currentInfo.yVariable;
                     var distance = gap;
@@ -1637,8 +1637,8 @@ namespace W3
 
                 for (int i = 1; i < nodes.S3H(); i++)
                 {
-                    var previous = nodes.G39(i - 1);
-                    var current = nodes.G39(i);
+                    var previous = nodes.Get(i - 1);
+                    var current = nodes.Get(i);
 
                     if (orientation == ConstraintOrientation.Horizontal)
                     {
@@ -1661,7 +1661,7 @@ namespace W3
 
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
-                    var bounds = nodes.G39(i).CNwD();
+                    var bounds = nodes.Get(i).CNwD();
                     var size = 0d;
 
                     if (orientation == ConstraintOrientation.Horizontal)
@@ -1771,7 +1771,7 @@ namespace W3
                 if (firstNodes.S3H() == 1 || secondNodes.S3H() == 1)
                 {
                     var singleFirst = firstNodes.S3H() == 1;
-                    var single = singleFirst ? firstNodes.G39(0) : secondNodes.G39(0);
+                    var single = singleFirst ? firstNodes.Get(0) : secondNodes.Get(0);
                     var singleInfo = owner.GetInfo(single);
                     var singleVariable = orientation == ConstraintOrientation.Horizontal ? singleInfo.xVariable : singleInfo.yVariable;
                     var singleExtent = GetExtent(singleInfo, singleFirst);
@@ -1779,7 +1779,7 @@ namespace W3
 
                     for (int i = 0; i < others.S3H(); i++)
                     {
-                        var other = others.G39(i);
+                        var other = others.Get(i);
                         result.K3x(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
                     }
                 }
@@ -1789,13 +1789,13 @@ namespace W3
 
                     for (int j = 0; j < firstNodes.S3H(); j++)
                     {
-                        var node = firstNodes.G39(j);
+                        var node = firstNodes.Get(j);
                         result.K3x(CreateMidlineConstraint(midline, node, true));
                     }
 
                     for (int k = 0; k < secondNodes.S3H(); k++)
                     {
-                        var node = secondNodes.G39(k);
+                        var node = secondNodes.Get(k);
                         result.K3x(CreateMidlineConstraint(midline, node, false));
                     }
                 }
@@ -1943,7 +1943,7 @@ namespace W3
 
                 for (int i = 0; i < children.S3H(); i++)
                 {
-                    var info = owner.GetInfo(children.G39(i));
+                    var info = owner.GetInfo(children.Get(i));
                     minimum = Math.Min(minimum, horizontal ? info.boundsCenterX - info.boundsWidth * 0.5 : info.boundsCenterY - info.boundsHeight * 0.5);
                     maximum = Math.Max(maximum, horizontal ? info.boundsCenterX + info.boundsWidth * 0.5 : info.boundsCenterY + info.boundsHeight * 0.5);
                 }
@@ -2026,14 +2026,14 @@ namespace W3
 
                 for (int i = 0; i < sourceAncestors.S3H(); i++)
                 {
-                    if (!ReferenceEquals(sourceAncestors.G39(i), commonAncestor))
+                    if (!ReferenceEquals(sourceAncestors.Get(i), commonAncestor))
                     {
                         continue;
                     }
 
                     // The source-side sibling is the entry just before the common ancestor in the
                     // chain. Index 0 means the source itself is a direct child of it.
-                    sourceAncestor = i == 0 ? source : sourceAncestors.G39(i - 1);
+                    sourceAncestor = i == 0 ? source : sourceAncestors.Get(i - 1);
                 }
 
                 return true;
@@ -2088,13 +2088,13 @@ namespace W3
                     return result;
                 }
 
-                var first = nodes.G39(0);
+                var first = nodes.Get(0);
 
                 // Every node is aligned against the first one, so n nodes yield n-1 constraints.
                 // An empty list yields none.
                 for (int i = 1; i < nodes.S3H(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
                     result.K3x(Align(first, node));
                 }
 
@@ -2112,7 +2112,7 @@ namespace W3
 
                 var lower = new Variable(0d, 0d);
                 var upper = new Variable(0d, 0d);
-                var first = nodes.G39(0);
+                var first = nodes.Get(0);
 
                 // A horizontal alignment puts nodes on one row, so it works on y; a vertical
                 // alignment works on x.
@@ -2126,7 +2126,7 @@ namespace W3
 
                 for (int i = 1; i < nodes.S3H(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
                     result.K3x(Bound(node, true, lower, upper));
                     result.K3x(Bound(node, false, lower, upper));
                 }
@@ -2208,7 +2208,7 @@ namespace W3
 
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
                     var info = owner.GetInfo(node);
                     // A horizontal band is a horizontal strip, so it limits the y coordinates. Its
                     // leading and trailing sides use the top and bottom extents.
@@ -2253,8 +2253,8 @@ namespace W3
 
                 for (int i = 0; i < nodes.S3H() - 1; i++)
                 {
-                    var node = nodes.G39(i);
-                    var next = nodes.G39(i + 1);
+                    var node = nodes.Get(i);
+                    var next = nodes.Get(i + 1);
                     result.K3x(CreateOrder(node, next));
                 }
 
@@ -2308,7 +2308,7 @@ namespace W3
 
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
                     var info = owner.GetInfo(node);
 
                     // The gap passed to Constraint.Create is kept non-negative by swapping the operand order
@@ -2405,14 +2405,14 @@ namespace W3
 
                 for (int j = 0; j < rowDelimiters.S3H(); j++)
                 {
-                    rowVariables[j] = owner.GetInfo(rowDelimiters.G39(j)).yVariable;
+                    rowVariables[j] = owner.GetInfo(rowDelimiters.Get(j)).yVariable;
                 }
 
                 columnVariables = new Variable[columnDelimiters.S3H()];
 
                 for (int k = 0; k < columnDelimiters.S3H(); k++)
                 {
-                    columnVariables[k] = owner.GetInfo(columnDelimiters.G39(k)).xVariable;
+                    columnVariables[k] = owner.GetInfo(columnDelimiters.Get(k)).xVariable;
                 }
 
                 AddRowConstraints(grid);
@@ -2564,7 +2564,7 @@ namespace W3
             {
                 for (int i = 0; i < gridNodes.S3H(); i++)
                 {
-                    var node = gridNodes.G39(i);
+                    var node = gridNodes.Get(i);
 
                     // Only nodes without a parent are tied to grid cells here. Nested nodes follow
                     // their group, and CheckCellAssignment requires them to share its cell.
@@ -2912,7 +2912,7 @@ namespace W3
             internal static RectD ComputeContentBounds(NodeInfo info, double marginX, double marginY, double factor)
             {
                 var children = info.node.tNwv();
-                var first = children.G39(0);
+                var first = children.Get(0);
                 var bounds = first.CNwD();
                 var left = bounds.X - first.qNwG();
                 var right = bounds.X + bounds.Width + first.HNwo();
@@ -2921,7 +2921,7 @@ namespace W3
 
                 for (int i = 1; i < children.S3H(); i++)
                 {
-                    bounds = children.G39(i).CNwD();
+                    bounds = children.Get(i).CNwD();
                     // The insets of the first child are used for the bounds of every child.
                     left = Math.Min(left, bounds.X - first.qNwG());
                     top = Math.Min(top, bounds.Y - first.FNwi());
@@ -2952,7 +2952,7 @@ namespace W3
             {
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
-                    var node = nodes.G39(i);
+                    var node = nodes.Get(i);
 
                     if (!ayz8(node))
                     {
@@ -2987,7 +2987,7 @@ namespace W3
             {
                 for (int i = 0; i < nodes.S3H(); i++)
                 {
-                    PyzO(nodes.G39(i));
+                    PyzO(nodes.Get(i));
                 }
             }
 
@@ -3132,7 +3132,7 @@ namespace W3
 
                 for (int i = 0; i < constraints.S3H(); i++)
                 {
-                    constraints.G39(i).mNTa();
+                    constraints.Get(i).mNTa();
                 }
 
                 solver.ResetUnsatisfiableConstraints();

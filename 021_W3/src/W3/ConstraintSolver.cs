@@ -297,11 +297,11 @@ namespace W3
 			unsatisfiableConstraints = new ArrayList<Constraint>();
 			for (int i = 0; i < variables.S3H(); i++)
 			{
-				this.variables[i] = variables.G39(i);
+				this.variables[i] = variables.Get(i);
 			}
 			for (int j = 0; j < constraints.S3H(); j++)
 			{
-				Constraint constraint = constraints.G39(j);
+				Constraint constraint = constraints.Get(j);
 				this.constraints[j] = constraint;
 			}
 			this.maxIterations = maxIterations;
@@ -392,8 +392,8 @@ namespace W3
 					Constraint splitConstraint = leftBlock.SplitBetween(constraint, splitBlocks, blockManager);
 					if (splitConstraint != null)
 					{
-						blocks.AddComponent(splitBlocks.G39(0));
-						blocks.AddComponent(splitBlocks.G39(1));
+						blocks.AddComponent(splitBlocks.Get(0));
+						blocks.AddComponent(splitBlocks.Get(1));
 						blocks.RemoveComponent(leftBlock);
 						// The constraint split off becomes inactive, so it goes back into the
 						// queue to be checked again later.
@@ -427,7 +427,7 @@ namespace W3
 		{
 			for (int i = 0; i < unsatisfiableConstraints.S3H(); i++)
 			{
-				Constraint constraint = unsatisfiableConstraints.G39(i);
+				Constraint constraint = unsatisfiableConstraints.Get(i);
 				constraint.SetUnsatisfiable(false);
 				queue.Add(constraint);
 			}
@@ -447,7 +447,7 @@ namespace W3
 			}
 			for (int i = 0; i < newConstraints.S3H(); i++)
 			{
-				Constraint constraint = newConstraints.G39(i);
+				Constraint constraint = newConstraints.Get(i);
 				// A variable gets a block only once Solve has built the blocks, so constraints can
 				// be added only after that.
 				if (constraint.left.block == null || constraint.right.block == null)
@@ -628,7 +628,7 @@ namespace W3
 			HeapItem min = GetMin();
 			// Swaps the root with the last item, drops the new tail, then sifts down the item now
 			// at the root.
-			HeapItem last = items.G39(items.S3H() - 1);
+			HeapItem last = items.Get(items.S3H() - 1);
 			Swap(min, last);
 			vu.HM(items);
 			SiftDown(last);
@@ -641,7 +641,7 @@ namespace W3
 			{
 				return null;
 			}
-			return items.G39(RightChildIndex(item.GetIndex()));
+			return items.Get(RightChildIndex(item.GetIndex()));
 		}
 
 		public HeapItem GetLeftChild(HeapItem item)
@@ -650,14 +650,14 @@ namespace W3
 			{
 				return null;
 			}
-			return items.G39(LeftChildIndex(item.GetIndex()));
+			return items.Get(LeftChildIndex(item.GetIndex()));
 		}
 
 		public HeapItem GetRoot()
 		{
 			if (!items.q3k())
 			{
-				return items.G39(0);
+				return items.Get(0);
 			}
 			return null;
 		}
@@ -668,7 +668,7 @@ namespace W3
 			{
 				return null;
 			}
-			return items.G39(ParentIndex(item.GetIndex()));
+			return items.Get(ParentIndex(item.GetIndex()));
 		}
 
 		private int LeftChildIndex(int index)
@@ -738,7 +738,7 @@ namespace W3
 
 		public HeapItem GetItem(int index)
 		{
-			return items.G39(index);
+			return items.Get(index);
 		}
 
 		public Heap()
@@ -835,12 +835,12 @@ namespace W3
 		{
 			for (int i = 0; i < inConstraints.S3H(); i++)
 			{
-				Constraint constraint = inConstraints.G39(i);
+				Constraint constraint = inConstraints.Get(i);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetLeft());
 			}
 			for (int j = 0; j < outConstraints.S3H(); j++)
 			{
-				Constraint constraint = outConstraints.G39(j);
+				Constraint constraint = outConstraints.Get(j);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetRight());
 			}
 		}
@@ -849,12 +849,12 @@ namespace W3
 		{
 			for (int i = outConstraints.S3H() - 1; i >= 0; i--)
 			{
-				Constraint constraint = outConstraints.G39(i);
+				Constraint constraint = outConstraints.Get(i);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetRight());
 			}
 			for (int j = inConstraints.S3H() - 1; j >= 0; j--)
 			{
-				Constraint constraint = inConstraints.G39(j);
+				Constraint constraint = inConstraints.Get(j);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetLeft());
 			}
 		}
@@ -928,10 +928,10 @@ namespace W3
 		{
 			for (int i = 0; i < variables.S3H(); i++)
 			{
-				Variable variable = variables.G39(i);
+				Variable variable = variables.Get(i);
 				for (int j = 0; j < variable.outConstraints.S3H(); j++)
 				{
-					Constraint constraint = variable.outConstraints.G39(j);
+					Constraint constraint = variable.outConstraints.Get(j);
 					if (constraint.heapItem != null)
 					{
 						constraint.heapItem.UpdateKey(constraint.Slack());
@@ -939,7 +939,7 @@ namespace W3
 				}
 				for (int k = 0; k < variable.inConstraints.S3H(); k++)
 				{
-					Constraint constraint = variable.inConstraints.G39(k);
+					Constraint constraint = variable.inConstraints.Get(k);
 					if (constraint.heapItem != null)
 					{
 						constraint.heapItem.UpdateKey(constraint.Slack());
@@ -958,7 +958,7 @@ namespace W3
 			constraint.SetActive(true);
 			for (int i = 0; i < other.variables.S3H(); i++)
 			{
-				Variable variable = other.variables.G39(i);
+				Variable variable = other.variables.Get(i);
 				variable.SetOffset(variable.GetOffset() + distance);
 				AddVariable(variable);
 			}
@@ -1058,7 +1058,7 @@ namespace W3
 		internal Constraint FindMinLagrangeMultiplier()
 		{
 			minMultiplierVisitor.result = null;
-			ComputeLagrangeMultipliers(variables.G39(0), minMultiplierVisitor);
+			ComputeLagrangeMultipliers(variables.Get(0), minMultiplierVisitor);
 			return minMultiplierVisitor.result;
 		}
 
@@ -1110,7 +1110,7 @@ namespace W3
 			}
 			for (int i = 0; i < from.GetOutConstraints().S3H(); i++)
 			{
-				Constraint constraint = from.GetOutConstraints().G39(i);
+				Constraint constraint = from.GetOutConstraints().Get(i);
 				if (constraint.IsActive() && CanReach(constraint.GetRight(), to))
 				{
 					return true;
@@ -1124,7 +1124,7 @@ namespace W3
 			double cost = 0d;
 			for (int i = 0; i < variables.S3H(); i++)
 			{
-				Variable variable = variables.G39(i);
+				Variable variable = variables.Get(i);
 				double deviation = variable.GetPosition() - variable.GetDesiredPosition();
 				cost += deviation * deviation * variable.GetWeight();
 			}
@@ -1137,7 +1137,7 @@ namespace W3
 			accumulator.weightedOffsetSum = (accumulator.weightedDesiredSum = (accumulator.totalWeight = 0d));
 			for (int i = 0; i < variables.S3H(); i++)
 			{
-				accumulator.Add(variables.G39(i));
+				accumulator.Add(variables.Get(i));
 			}
 			position = accumulator.ComputePosition();
 			UpdateHeapKeys();

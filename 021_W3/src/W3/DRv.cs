@@ -354,7 +354,7 @@ namespace W3 {
             }
 
             for (int i = 0; i < ints.S3H(); i++) {
-              PointD intersection = ints.G39(i).IntersectionPoints[0];
+              PointD intersection = ints.Get(i).IntersectionPoints[0];
 
               // The +1 skips the border row. The +2 steps past the border column and past the
               // edge's left end, so the i-th crossing, sorted by X, lands in the i-th grid slot to
@@ -587,8 +587,8 @@ namespace W3 {
         ArrayList<JXCJ> path = edgePaths[e];
 
         // determine the first and last cell
-        JXCJ firstCell = path.G39(0);
-        JXCJ lastCell = path.G39(path.S3H() - 1);
+        JXCJ firstCell = path.Get(0);
+        JXCJ lastCell = path.Get(path.S3H() - 1);
 
         // determine shared boundaries for the source side
         Edge matchingFirstEdge = GetDualEdge(e.Source, firstCell);
@@ -632,14 +632,14 @@ namespace W3 {
         // else, the edge is adjacent to more cells
         else {
           // if the path from the source node is horizontal
-          if (path.G39(1).eXCH == firstCell.eXCH) {
+          if (path.Get(1).eXCH == firstCell.eXCH) {
             data.HorizontalEdges.Add(e);
           } else {
             data.VerticalEdges.Add(e);
           }
 
           // if the path from the target node is horizontal
-          if (path.G39(path.S3H() - 2).eXCH == lastCell.eXCH) {
+          if (path.Get(path.S3H() - 2).eXCH == lastCell.eXCH) {
             dataLast.HorizontalEdges.Add(e);
           } else {
             dataLast.VerticalEdges.Add(e);
@@ -656,7 +656,7 @@ namespace W3 {
         ArrayList<JXCJ> path = edgePaths[e];
         JXCJ prevCell = null;
         for (int j = 0; j < path.S3H(); j++) {
-          JXCJ currCell = path.G39(j);
+          JXCJ currCell = path.Get(j);
           Edge separatingEdge;
           // The first step is counted on the node-to-cell link of the source. Each later step is
           // counted on the dual edge between consecutive cells, so every boundary the connection
@@ -1340,8 +1340,8 @@ namespace W3 {
       // first.
       for (int i = 0; i < firstToSecondPath.S3H(); i++) {
         // if they are different
-        JXCJ fromFirst = firstToSecondPath.G39(i);
-        JXCJ fromSecond = secondToFirstPath.G39(i);
+        JXCJ fromFirst = firstToSecondPath.Get(i);
+        JXCJ fromSecond = secondToFirstPath.Get(i);
         if (fromFirst != fromSecond) {
           //then find closest nodes that are the same in both paths both directions
           differenceStart = i;
@@ -1349,8 +1349,8 @@ namespace W3 {
           // Skips ahead to the next position where both paths agree again. The positions in
           // between form one differing stretch.
           while ((fromFirst != fromSecond) && (i < firstToSecondPath.S3H())) {
-            fromFirst = firstToSecondPath.G39(i);
-            fromSecond = secondToFirstPath.G39(i);
+            fromFirst = firstToSecondPath.Get(i);
+            fromSecond = secondToFirstPath.Get(i);
             ++i;
           }
 
@@ -1360,12 +1360,12 @@ namespace W3 {
           for (int j = differenceStart; j < i; j++) {
             // A whole differing stretch is taken from a single path, so cells from the two walks
             // are never interleaved.
-            mergedPath.K3x(fsYOrder ? firstToSecondPath.G39(j) : secondToFirstPath.G39(j));
+            mergedPath.K3x(fsYOrder ? firstToSecondPath.Get(j) : secondToFirstPath.Get(j));
           }
 
           // add the closest same node
           if (i < firstToSecondPath.S3H()) {
-            mergedPath.K3x(firstToSecondPath.G39(i));
+            mergedPath.K3x(firstToSecondPath.Get(i));
           }
         } else {
           // add common node to the destination list
@@ -1376,10 +1376,10 @@ namespace W3 {
       // create new path without duplicated nodes
       ArrayList<JXCJ> result = new ArrayList<JXCJ>();
       for (int i = 0; i < mergedPath.S3H(); i++) {
-        JXCJ node = mergedPath.G39(i);
+        JXCJ node = mergedPath.Get(i);
         // Collapses runs of the same cell that the merge produces at the boundaries between
         // stretches.
-        if (result.q3k() || result.G39(result.S3H() - 1) != node) {
+        if (result.q3k() || result.Get(result.S3H() - 1) != node) {
           result.K3x(node);
         }
       }
@@ -1402,9 +1402,9 @@ namespace W3 {
 
       // first check up the path, because the current and last shared node should be closer
       if (upperBound + 1 < firstToSecondPath.S3H()) {
-        JXCJ uv = firstToSecondPath.G39(upperBound + 1);
-        JXCJ v = firstToSecondPath.G39(upperBound);
-        JXCJ w = secondToFirstPath.G39(upperBound);
+        JXCJ uv = firstToSecondPath.Get(upperBound + 1);
+        JXCJ v = firstToSecondPath.Get(upperBound);
+        JXCJ w = secondToFirstPath.Get(upperBound);
 
         // if next cell is the same
         if (uv == v) {
@@ -1423,9 +1423,9 @@ namespace W3 {
       // then down the path from the last common cell,
       // but only if there is no result from the upper path!
       if (lowerBound - 1 >= 0) {
-        JXCJ uv = firstToSecondPath.G39(lowerBound - 1);
-        JXCJ v = firstToSecondPath.G39(lowerBound);
-        JXCJ w = secondToFirstPath.G39(lowerBound);
+        JXCJ uv = firstToSecondPath.Get(lowerBound - 1);
+        JXCJ v = firstToSecondPath.Get(lowerBound);
+        JXCJ w = secondToFirstPath.Get(lowerBound);
 
         // if next cell is the same
         if (uv == v) {
@@ -1466,7 +1466,7 @@ namespace W3 {
       bool dpl = false;
 
       for (int i = 0; i < container.S3H(); i++) {
-        JXCJ node = container.G39(i);
+        JXCJ node = container.Get(i);
         int previousIndex;
         // try to add node to the set
         if (!occupied.TryGetValue(node, out previousIndex))
@@ -1488,7 +1488,7 @@ namespace W3 {
       ArrayList<JXCJ> result = new ArrayList<JXCJ>();
       for (int i = 0; i < container.S3H(); i++) {
         if (keeps[i]) {
-          result.K3x(container.G39(i));
+          result.K3x(container.Get(i));
         }
       }
       return result;
@@ -1625,7 +1625,7 @@ namespace W3 {
     /// <returns>Dual graph edge.</returns>
     internal Edge VeU(LayoutGraph graph, Edge e, Node v, bool start) {
       ArrayList<JXCJ> path = edgePaths[e];
-      JXCJ cell = start ? path.G39(0) : path.G39(path.S3H() - 1);
+      JXCJ cell = start ? path.Get(0) : path.Get(path.S3H() - 1);
 
       // find an edge from the dual graph that corresponds to the need
       Node nodePlanar = cell.qXCb;
@@ -1667,7 +1667,7 @@ namespace W3 {
         // from the source end to the target end.
         e.ClearBends();
         for (int i = 0; i < path.S3H(); i++) {
-          PointD cntr = path.G39(i).nXCv;
+          PointD cntr = path.Get(i).nXCv;
           e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);
         }
       }

@@ -181,7 +181,7 @@ namespace W3
                     int end = Math.Min(start + groupSize, size);
                     for (int k = start; k < end; k++)
                     {
-                        Node member = cluster.G39(k);
+                        Node member = cluster.Get(k);
                         Connect(groupNode, member, direction);
                         last = member;
                         if (first == null)
@@ -423,10 +423,10 @@ namespace W3
                 int size = cluster.S3H();
                 for (int i = 0; i < size; i++)
                 {
-                    var first = cluster.G39(i);
+                    var first = cluster.Get(i);
                     for (int k = i + 1; k < size; k++)
                     {
-                        var second = cluster.G39(k);
+                        var second = cluster.Get(k);
                         sum += GetNodeInfo(first).GetOriginal().Layout.Center.DistanceTo(GetNodeInfo(second).GetOriginal().Layout.Center);
                     }
                 }

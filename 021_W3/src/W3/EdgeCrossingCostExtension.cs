@@ -269,7 +269,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       {
         for (int i = 0; i < edgeCrossings.S3H(); i++)
         {
-          var edgeCrossing = edgeCrossings.G39(i);
+          var edgeCrossing = edgeCrossings.Get(i);
           if (edgeCrossing.H5G6() == request && edgeCrossing.u5GZ() == crossedItem)
           {
             return edgeCrossing;

@@ -312,7 +312,7 @@ namespace W3 {
 			var cellEntrances = pathSearchResult.GetEntrances();
 			var list = new List<PartitionCell>(cellEntrances.S3H());
 			for (var i = 0; i < cellEntrances.S3H(); i++) {
-				var cellEntrance = cellEntrances.G39(i);
+				var cellEntrance = cellEntrances.Get(i);
 				list.Add(cellEntrance.Cell);
 			}
 			return list;

@@ -277,7 +277,7 @@ namespace W3
                             ArrayList<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
                             for (int j = 0; j < entrances.S3H(); j++)
                             {
-                                CellEntrance entrance = entrances.G39(j);
+                                CellEntrance entrance = entrances.Get(j);
                                 // Entrances in cells touching or near the target node are left
                                 // out, so other edges are not pulled towards this edge's target.
                                 if (!IsNodeNearCell(entrance.Cell, edge.Target))

@@ -255,7 +255,7 @@ namespace W3
 				zaldaNia.Layout.Router.OrthogonalInterval entranceSegment = GetPreviousSegment(entrance);
 				for (int i = 0; i < targetSegments.S3H(); i++)
 				{
-					zaldaNia.Layout.Router.OrthogonalInterval target = targetSegments.G39(i);
+					zaldaNia.Layout.Router.OrthogonalInterval target = targetSegments.Get(i);
 					double manhatten = entranceSegment.ManhattanDistanceTo(target);
 					if (manhatten < minDistance)
 					{

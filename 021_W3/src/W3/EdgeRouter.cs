@@ -1698,7 +1698,7 @@ namespace W3 {
 			// Get index of the last event before the coordinate
 			var startIndex = GetStartInterval(coord, intervalStore)-1;
 			if(startIndex >= 0) {
-				var next = intervalStore.G39(startIndex);
+				var next = intervalStore.Get(startIndex);
 				var state = next.OpenEventCount;
 				while(state!=0 && next!=null) {
 					if(!next.Opening) {
@@ -1709,7 +1709,7 @@ namespace W3 {
 						sum += next.GraphicalObject.GetIntersectionCost(edge, coord, e1, e2, this);
 						--state;
 					}
-					next = startIndex<=0 ? null : intervalStore.G39(--startIndex);
+					next = startIndex<=0 ? null : intervalStore.Get(--startIndex);
 				}
 			}
 			return sum;
@@ -1719,7 +1719,7 @@ namespace W3 {
 			if(intervalStore.q3k()) {
 				return 0;
 			}
-			if(intervalStore.G39(0).X>searchvalue) {
+			if(intervalStore.Get(0).X>searchvalue) {
 				return 0;
 			}
 			var min = 0;
@@ -1727,7 +1727,7 @@ namespace W3 {
 			do {
 				// Split in half
 				var mid = (min+max)/2;
-				var midEvent = intervalStore.G39(mid);
+				var midEvent = intervalStore.Get(mid);
 				if(midEvent.X<searchvalue) {
 					min = mid;
 				} else if(midEvent.X>searchvalue) {
@@ -1745,10 +1745,10 @@ namespace W3 {
 			if(intervalStore.q3k()) {
 				return 0;
 			}
-			if(intervalStore.G39(0).CompareTo(searchevent)>0) {
+			if(intervalStore.Get(0).CompareTo(searchevent)>0) {
 				return 0;
 			}
-			if(intervalStore.G39(intervalStore.S3H()-1).CompareTo(searchevent)<0) {
+			if(intervalStore.Get(intervalStore.S3H()-1).CompareTo(searchevent)<0) {
 				return intervalStore.S3H();
 			}
 			var min = 0;
@@ -1758,7 +1758,7 @@ namespace W3 {
 				var mid = (min+max)/2;
 				// Equal events move min, so the result is placed after all equal events and
 				// insertion order is kept.
-				if(intervalStore.G39(mid).CompareTo(searchevent)<=0) {
+				if(intervalStore.Get(mid).CompareTo(searchevent)<=0) {
 					min = mid;
 				} else {
 					max = mid;
@@ -1791,7 +1791,7 @@ namespace W3 {
 			var load = 0;
 			var lastX = double.MinValue;
 			for(var i = 0; i<store.S3H(); i++) {
-				var current = store.G39(i);
+				var current = store.Get(i);
 				// Once the running load passes 50, objects open more than 20 events are closed and
 				// reopened at the current x. This keeps backward scans short. Each reopened object
 				// gets a fresh EventCount index.
@@ -1873,14 +1873,14 @@ namespace W3 {
 			var closingIndex = GetStartIndex(closing, store);
 			var openingIndex = GetStartIndex(opening, store);
 			closing.OpenEventCount = store.S3H()>closingIndex-1 && closingIndex>0
-				? store.G39(closingIndex-1).OpenEventCount
+				? store.Get(closingIndex-1).OpenEventCount
 				: 0;
 			// Every event between the new opening and closing now has one more object open.
 			for(var i = openingIndex; i<closingIndex; i++) {
-				store.G39(i).OpenEventCount++;
+				store.Get(i).OpenEventCount++;
 			}
 			var openBefore = store.S3H()>openingIndex-1 && openingIndex>0
-				? store.G39(openingIndex-1).OpenEventCount
+				? store.Get(openingIndex-1).OpenEventCount
 				: 0;
 			opening.OpenEventCount = openBefore+1;
 			store.v3w(closingIndex, closing);

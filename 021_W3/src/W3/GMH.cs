@@ -69,9 +69,9 @@ namespace W3
       /// <summary>The group's lines (AlignmentLine), in order along the shared line.</summary>
       internal readonly ArrayList<object> hX43 = new ArrayList<object>();
       /// <summary>The group's first line.</summary>
-      internal AlignmentLine mX41 => (AlignmentLine)hX43.G39(0);
+      internal AlignmentLine mX41 => (AlignmentLine)hX43.Get(0);
       /// <summary>The group's last line.</summary>
-      internal AlignmentLine YX4Y => (AlignmentLine)hX43.G39(hX43.S3H() - 1);
+      internal AlignmentLine YX4Y => (AlignmentLine)hX43.Get(hX43.S3H() - 1);
     }
 
     /// <summary>The lines sorted by their key point's x (byX) or y, in a new list.</summary>
@@ -99,7 +99,7 @@ namespace W3
       {
         for (int i = 0; i < OX4Q.S3H(); i++)
         {
-          AlignmentLine other = OX4Q.G39(i);
+          AlignmentLine other = OX4Q.Get(i);
           bool overlaps = snapY
               ? line.KX49.X - line.TX4n() < other.KX49.X + other.XX4U() && other.KX49.X - other.TX4n() < line.KX49.X + line.XX4U()
               : line.KX49.Y - line.WX4K() < other.KX49.Y + other.kX4H() && other.KX49.Y - other.WX4K() < line.KX49.Y + line.kX4H();
@@ -116,7 +116,7 @@ namespace W3
       {
         if (!OX4Q.q3k())
         {
-          PointD key = OX4Q.G39(0).KX49;
+          PointD key = OX4Q.Get(0).KX49;
           line.KX49 = snapY ? new PointD(line.KX49.X, key.Y) : new PointD(key.X, line.KX49.Y);
         }
         OX4Q.K3x(line);
@@ -129,11 +129,11 @@ namespace W3
         {
           if (snapY)
           {
-            OX4Q.G39(i).KX4f = null;
+            OX4Q.Get(i).KX4f = null;
           }
           else
           {
-            OX4Q.G39(i).PX40 = null;
+            OX4Q.Get(i).PX40 = null;
           }
         }
       }

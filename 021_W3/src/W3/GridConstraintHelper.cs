@@ -110,7 +110,7 @@ namespace W3
     {
       for (int i = 0; i < source.S3H(); i++)
       {
-        Cell oq = source.G39(i);
+        Cell oq = source.Get(i);
         if (!oq.Empty)
         {
           target.K3x(oq);

@@ -40,7 +40,7 @@ namespace W3
         });
       for (int i = 0; i < changedEdges.S3H(); i++)
       {
-        ExpandForEdge(changedEdges.G39(i), gridMapping, expanded);
+        ExpandForEdge(changedEdges.Get(i), gridMapping, expanded);
       }
       ApplyShifts(grid, gridMapping);
     }

@@ -47,7 +47,7 @@ namespace W3 {
 		private YList<Node> CollectNodes(LaneAssigner.Lane a) {
 			YList<Node> list = new YList<Node>();
 			for (int i = 0; i < a.members.S3H(); i = i + 1) {
-				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
+				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.Get(i));
 				if (c.groupId == 0) {
 					list.Add(((NodeConstraint)c.GetOwner()).lXlZ());
 				}
@@ -58,11 +58,11 @@ namespace W3 {
 			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
 			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
 			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
-				LaneAssigner.Lane b = a.yLanes.G39(i);
+				LaneAssigner.Lane b = a.yLanes.Get(i);
 				array[i] = CollectNodes(b);
 			}
 			for (int j = 0; j < a.xLanes.S3H(); j = j + 1) {
-				LaneAssigner.Lane d = a.xLanes.G39(j);
+				LaneAssigner.Lane d = a.xLanes.Get(j);
 				array2[j] = CollectNodes(d);
 			}
 			return new DRv.rXCD(array, array2);
@@ -160,7 +160,7 @@ namespace W3 {
 		private ArrayList<IPlaneObject> CreateNodeObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			ArrayList<IPlaneObject> list = new ArrayList<IPlaneObject>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				LaneAssigner.Item c = a.G39(i);
+				LaneAssigner.Item c = a.Get(i);
 				if (c.GetGroupId() != AlignmentLineKind.mMl) {
 					Node node = ((NodeConstraint)c.GetOwner()).lXlZ();
 					RectD rectD = this.GetEnlargedBounds(minimumNodeDistance, node);
@@ -176,7 +176,7 @@ namespace W3 {
 		private ArrayList<OverlapSeparator.NodeBox> CreateBorderObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			ArrayList<OverlapSeparator.NodeBox> list = new ArrayList<OverlapSeparator.NodeBox>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				LaneAssigner.Item c = a.G39(i);
+				LaneAssigner.Item c = a.Get(i);
 				if (c.GetGroupId() == AlignmentLineKind.mMl) {
 					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.GetOwner());
 					RectD bounds = border.Bounds;
@@ -262,12 +262,12 @@ namespace W3 {
 		private ArrayList<OverlapSeparator.ScanLine> CreateLines(ArrayList<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
 			ArrayList<OverlapSeparator.ScanLine> list = new ArrayList<OverlapSeparator.ScanLine>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				LaneAssigner.Lane group = a.G39(i);
+				LaneAssigner.Lane group = a.Get(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
 				// against.
 				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == AlignmentLineKind.oM1 ? IML.xMm : IML.lMA, i, b);
 				for (int j = 0; j < group.members.S3H(); j = j + 1) {
-					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.G39(j));
+					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.Get(j));
 					OverlapSeparator.NodeBox obstacle = this.RegisterObstacle(c, line, e);
 					// b marks a horizontal line, so the row-side fields are set. Otherwise the
 					// column-side fields are set.
@@ -341,7 +341,7 @@ namespace W3 {
 		private ArrayList<GroupAlignmentStage.Line> GetGridLines(ArrayList<OverlapSeparator.ScanLine> a) {
 			ArrayList<GroupAlignmentStage.Line> list = new ArrayList<GroupAlignmentStage.Line>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.G39(i));
+				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.Get(i));
 				if (line.orientation == IML.sME) {
 					list.K3x(line);
 				}
@@ -360,8 +360,8 @@ namespace W3 {
 			// The list is empty when no grid lines were added, and the grid is then left as it is.
 			if (!list.q3k()) {
 				foreach (Row row in yList) {
-					GroupAlignmentStage.Line a2 = list.G39(row.Index);
-					GroupAlignmentStage.Line a3 = list.G39(row.Index + 1);
+					GroupAlignmentStage.Line a2 = list.Get(row.Index);
+					GroupAlignmentStage.Line a3 = list.Get(row.Index + 1);
 					double num = row.Position + a2.separation;
 					double num2 = row.Position + row.Height + a3.separation;
 					row.Position = num;
@@ -373,8 +373,8 @@ namespace W3 {
 				return;
 			}
 			foreach (Column column in yList2) {
-				GroupAlignmentStage.Line a4 = list2.G39(column.Index);
-				GroupAlignmentStage.Line a5 = list2.G39(column.Index + 1);
+				GroupAlignmentStage.Line a4 = list2.Get(column.Index);
+				GroupAlignmentStage.Line a5 = list2.Get(column.Index + 1);
 				double num3 = column.Position + a4.separation;
 				double num4 = column.Position + column.Width + a5.separation;
 				column.Position = num3;
@@ -383,14 +383,14 @@ namespace W3 {
 		}
 		private void ApplyLineOffsets(ArrayList<OverlapSeparator.ScanLine> a) {
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.G39(i));
+				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.Get(i));
 				this.ApplyLineOffset(a2);
 			}
 		}
 		private void ApplyLineOffset(GroupAlignmentStage.Line a) {
 			double offset = a.separation;
 			for (int i = 0; i < a.boxes.S3H(); i = i + 1) {
-				Node node = a.boxes.G39(i).node;
+				Node node = a.boxes.Get(i).node;
 				// A horizontal line (s5Wj) moves nodes in Y only. A vertical line moves them in X
 				// only.
 				double x = node.Layout.CenterX + ((!a.isVertical) ? offset : 0.0);
@@ -415,8 +415,8 @@ namespace W3 {
 			// throws. Example: a top border at Y 0 with height 10 and a bottom border at Y 90 with
 			// height 10 give a frame from Y 0 with height 100.
 			for (int i = 0; i < a.HorizontalBorders.S3H(); i += 2) {
-				GroupAlignmentStage.GroupBorder border = a.HorizontalBorders.G39(i);
-				GroupAlignmentStage.GroupBorder border2 = a.HorizontalBorders.G39(i + 1);
+				GroupAlignmentStage.GroupBorder border = a.HorizontalBorders.Get(i);
+				GroupAlignmentStage.GroupBorder border2 = a.HorizontalBorders.Get(i + 1);
 				if (border.GetGroupNode() != border2.GetGroupNode()) {
 					throw new InvalidOperationException("The borders of the group nodes are not in the right order.");
 				}
@@ -489,7 +489,7 @@ namespace W3 {
 			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
 				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
-					LaneAssigner.Item other = neighbors.G39(i);
+					LaneAssigner.Item other = neighbors.Get(i);
 					if (other.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement = (GraphNodeLayoutNodeBase)(other.GetOwner());
 						Node node = nodeElement.lXlZ();
@@ -517,7 +517,7 @@ namespace W3 {
 			} else {
 				Node node3 = ((NodeConstraint)c.GetOwner()).lXlZ();
 				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
-					LaneAssigner.Item other2 = neighbors.G39(j);
+					LaneAssigner.Item other2 = neighbors.Get(j);
 					if (other2.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
 						originBorders.K3x(nodeElement2);
@@ -546,7 +546,7 @@ namespace W3 {
 		/// </summary>
 		protected override CellDescriptor GetCellLocation(LaneAssigner.Lane a) {
 			for (int i = 0; i < a.members.S3H(); i = i + 1) {
-				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.G39(i));
+				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.Get(i));
 				Node node = null;
 				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.mMl) {
 					node = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
@@ -574,7 +574,7 @@ namespace W3 {
 		private ArrayList<GroupAlignmentStage.BorderElement> CreateBorderElements(ArrayList<GroupAlignmentStage.GroupBorder> a) {
 			ArrayList<GroupAlignmentStage.BorderElement> list = new ArrayList<GroupAlignmentStage.BorderElement>();
 			for (int i = 0; i < a.S3H(); i = i + 1) {
-				GroupAlignmentStage.GroupBorder border = a.G39(i);
+				GroupAlignmentStage.GroupBorder border = a.Get(i);
 				RectD bounds = border.Bounds;
 				double x = bounds.X + bounds.Width * 0.5;
 				double y = bounds.Y + bounds.Height * 0.5;

@@ -127,7 +127,7 @@ namespace W3
       {
         for (int i = 0; i < newNodes.S3H(); i++)
         {
-          Node node = newNodes.G39(i);
+          Node node = newNodes.Get(i);
           if (!IsInTargetCell(node))
           {
             return true;
@@ -140,7 +140,7 @@ namespace W3
       {
         for (int i = 0; i < removedNodes.S3H(); i++)
         {
-          Node node = removedNodes.G39(i);
+          Node node = removedNodes.Get(i);
           bool sourceGroup = IsInSourceCell(node);
           bool targetGroup = IsInTargetCell(node);
 

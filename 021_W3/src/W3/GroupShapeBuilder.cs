@@ -40,12 +40,12 @@ namespace W3
 			// Pops from a copy, so the builder's own node list stays intact; the popped node is
 			// passed apart from the rest.
 			Node first = others.Pop();
-			PointD origin = shape.G39(0);
+			PointD origin = shape.Get(0);
 			double[] offsetsX = new double[shape.S3H() - 1];
 			double[] offsetsY = new double[shape.S3H() - 1];
 			for (int i = 1; i < shape.S3H(); i++)
 			{
-				PointD point = shape.G39(i);
+				PointD point = shape.Get(i);
 				offsetsX[i - 1] = point.X - origin.X;
 				offsetsY[i - 1] = point.Y - origin.Y;
 			}

@@ -14,7 +14,7 @@ namespace W3 {
         internal static OrientedRectangle gQP(ArrayList<OrientedRectangle> rectangles, PointD point) {
             List<RQQ<object>> entries = new List<RQQ<object>>();
             for (int i = 0; i < rectangles.S3H(); i++) {
-                entries.Add(new RQQ<object>(rectangles.G39(i), null));
+                entries.Add(new RQQ<object>(rectangles.Get(i), null));
             }
             var best = JQO(entries, point).vQj;
             return best as OrientedRectangle ?? new OrientedRectangle(best);

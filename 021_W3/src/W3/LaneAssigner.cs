@@ -107,7 +107,7 @@ namespace W3 {
 			W3.ArrayList <W3.LaneAssigner.Item> fixedItems = new W3.ArrayList <W3.LaneAssigner.Item>();
 			W3.ArrayList <W3.LaneAssigner.Item> freeItems = new W3.ArrayList <W3.LaneAssigner.Item>();
 			for (int i = 0; i < items.S3H(); i++) {
-				W3.LaneAssigner.Item item = items.G39(i);
+				W3.LaneAssigner.Item item = items.Get(i);
 				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).K3x(item);
 			}
 			fixedItems.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
@@ -143,8 +143,8 @@ namespace W3 {
 			int fixedIndex = 0;
 			int freeIndex = 0;
 			while(fixedIndex < fixedItems.S3H() && freeIndex < freeItems.S3H()) {
-				W3.LaneAssigner.Item fixedItem = fixedItems.G39(fixedIndex);
-				W3.LaneAssigner.Item freeItem = freeItems.G39(freeIndex);
+				W3.LaneAssigner.Item fixedItem = fixedItems.Get(fixedIndex);
+				W3.LaneAssigner.Item freeItem = freeItems.Get(freeIndex);
 				double fixedCoordinate = byX?fixedItem.location.X:fixedItem.location.Y;
 				double freeCoordinate = byX?freeItem.location.X:freeItem.location.Y;
 				// On equal coordinates the free item goes first, because only a strictly smaller
@@ -158,10 +158,10 @@ namespace W3 {
 				}
 			}
 			for (; fixedIndex < fixedItems.S3H(); fixedIndex++) {
-				merged.K3x(fixedItems.G39(fixedIndex));
+				merged.K3x(fixedItems.Get(fixedIndex));
 			}
 			for (; freeIndex < freeItems.S3H(); freeIndex++) {
-				merged.K3x(freeItems.G39(freeIndex));
+				merged.K3x(freeItems.Get(freeIndex));
 			}
 			return merged;
 		}
@@ -175,7 +175,7 @@ namespace W3 {
 			if (index < 0 || candidates.S3H() <= index) {
 				return;
 			}
-			W3.LaneAssigner.Item item = candidates.G39(index);
+			W3.LaneAssigner.Item item = candidates.Get(index);
 			bool forY = builder.forY;
 			if (!item.CanSnap(forY) || (forY && item.inYLane) || (!forY && item.inXLane)) {
 				return;
@@ -202,10 +202,10 @@ namespace W3 {
 				return sorted;
 			}
 			W3.ArrayList <W3.LaneAssigner.Item> result = new W3.ArrayList <W3.LaneAssigner.Item>();
-			W3.LaneAssigner.Item centerItem = sorted.G39(centerIndex);
+			W3.LaneAssigner.Item centerItem = sorted.Get(centerIndex);
 			result.K3x(centerItem);
 			for (int i = centerIndex+1; i < sorted.S3H(); i++) {
-				W3.LaneAssigner.Item item = sorted.G39(i);
+				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && item.location.X <= centerItem.location.X+laneDistance/2 ||!byX && item.location.Y <= centerItem.location.Y+laneDistance/2) {
 					result.K3x(item);
 				} else {
@@ -213,7 +213,7 @@ namespace W3 {
 				}
 			}
 			for (int i = centerIndex-1; i >= 0; i--) {
-				W3.LaneAssigner.Item item = sorted.G39(i);
+				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && centerItem.location.X-laneDistance/2 <= item.location.X || !byX && centerItem.location.Y-laneDistance/2 <= item.location.Y) {
 					result.K3x(item);
 				} else {
@@ -244,7 +244,7 @@ namespace W3 {
 			int xIndex = 0;
 			while(xIndex < xCenterItems.S3H() || yIndex < yCenterItems.S3H()) {
 				if (xIndex < xCenterItems.S3H()) {
-					W3.LaneAssigner.Item item = xCenterItems.G39(xIndex);
+					W3.LaneAssigner.Item item = xCenterItems.Get(xIndex);
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range(item,false);
 					if (yRanges.IsFree(range)) {
 						if (item.CanSnap(false) && !item.inXLane) {
@@ -260,7 +260,7 @@ namespace W3 {
 					xIndex++;
 				}
 				if (yIndex < yCenterItems.S3H()) {
-					W3.LaneAssigner.Item item = yCenterItems.G39(yIndex);
+					W3.LaneAssigner.Item item = yCenterItems.Get(yIndex);
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range(item,true);
 					if (xRanges.IsFree(range)) {
 						if (item.CanSnap(true) && !item.inYLane) {
@@ -285,11 +285,11 @@ namespace W3 {
 		/// </summary>
 		private void NumberLanes(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool xLane) {
 			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.LaneAssigner.Lane lane = lanes.G39(i);
+				W3.LaneAssigner.Lane lane = lanes.Get(i);
 				lane.index = i;
 				W3.ArrayList <object> members = lane.members;
 				for (int j = 0; j < members.S3H(); j++) {
-					W3.LaneAssigner.Item item = (W3.LaneAssigner.Item)members.G39(j);
+					W3.LaneAssigner.Item item = (W3.LaneAssigner.Item)members.Get(j);
 					if (xLane) {
 						item.xLane = i;
 					} else {
@@ -306,28 +306,28 @@ namespace W3 {
 		internal static void ComputeOverlaps(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool alongX) {
 			// Lists are reset first, so repeated calls do not pile up old overlaps.
 			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.ArrayList <object> members = lanes.G39(i).members;
+				W3.ArrayList <object> members = lanes.Get(i).members;
 				for (int j = 0; j < members.S3H(); j++) {
-					((W3.LaneAssigner.Item )members.G39(j)).overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
+					((W3.LaneAssigner.Item )members.Get(j)).overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
 				}
 			}
 			W3.ArrayList <W3.LaneAssigner.Range> ranges = new W3.ArrayList <W3.LaneAssigner.Range>();
 			for (int i = 0; i < lanes.S3H(); i++) {
-				W3.ArrayList <object> members = lanes.G39(i).members;
+				W3.ArrayList <object> members = lanes.Get(i).members;
 				for (int j = 0; j < members.S3H(); j++) {
-					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.G39(j),alongX);
+					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.Get(j),alongX);
 					if (i == 0 && j == 0) {
 						ranges.K3x(range);
 					}
 					else {
 						bool inserted = false;
 						int position = 0;
-						W3.LaneAssigner.Range current = ranges.G39(position);
+						W3.LaneAssigner.Range current = ranges.Get(position);
 						// Skips ranges that end at or before the new start, but stops on the last
 						// range so that current is always valid.
 						while(current.end <= range.start && position < ranges.S3H()-1) {
 							position++;
-							current = ranges.G39(position);
+							current = ranges.Get(position);
 						}
 						if (current.end > range.start) {
 							while(current.start < range.end) {
@@ -387,7 +387,7 @@ namespace W3 {
 								if (position >= ranges.S3H()) {
 									break;
 								}
-								current = ranges.G39(position);
+								current = ranges.Get(position);
 							}
 						} else {
 							position++;
@@ -534,7 +534,7 @@ namespace W3 {
 				int maxLane = - 1;
 				bool wasEmpty = members.IsEmpty();
 				for (int i = 0; i < group.members.S3H(); i++) {
-					W3.LaneAssigner.Item item = group.members.G39(i);
+					W3.LaneAssigner.Item item = group.members.Get(i);
 					int lane = forY?item.FixedYLane():item.FixedXLane();
 					bool added = false;
 					if (wasEmpty || fixedLane == - 1 || lane == - 1 || lane == fixedLane) {
@@ -544,7 +544,7 @@ namespace W3 {
 					}
 					if (!added) {
 						for (int j = 0; j < i; j++) {
-							members.Remove(group.members.G39(j));
+							members.Remove(group.members.Get(j));
 						}
 						return false;
 					}
@@ -617,7 +617,7 @@ namespace W3 {
 			}
 			private void RegisterGroup(W3.LaneAssigner.ItemGroup group) {
 				for (int i = 0; i < group.members.S3H(); i++) {
-					Register(group.members.G39(i));
+					Register(group.members.Get(i));
 				}
 			}
 			/// <summary>
@@ -731,9 +731,9 @@ namespace W3 {
 			/// </summary>
 			internal void Detach(bool forY) {
 				if (forY) {
-					members.G39(0).yGroup = null;
+					members.Get(0).yGroup = null;
 				} else {
-					members.G39(0).xGroup = null;
+					members.Get(0).xGroup = null;
 				}
 			}
 			internal int fixedLane = - 1;

@@ -153,7 +153,7 @@ namespace W3
           ArrayList<OrganicLayoutCore.OrganicNodeInfo> cell = Dgxx[i][j];
           for (int k = 0; k < cell.S3H(); k++)
           {
-            OrganicLayoutCore.OrganicNodeInfo info = cell.G39(k);
+            OrganicLayoutCore.OrganicNodeInfo info = cell.Get(k);
             if (info.eydn.dgLx)
             {
               double left = columnLineInfos[j].AydM + sgxG[j].LeftPadding + info.RydP / 2;
@@ -215,7 +215,7 @@ namespace W3
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         for (int i = 0; i < nodes.S3H(); i++)
         {
-          OrganicLayoutCore.OrganicNodeInfo info = nodes.G39(i);
+          OrganicLayoutCore.OrganicNodeInfo info = nodes.Get(i);
           minX = System.Math.Min(minX, info.AydM - info.RydP / 2);
           minY = System.Math.Min(minY, info.bydx - info.VydO / 2);
           maxX = System.Math.Max(maxX, info.AydM + info.RydP / 2);
@@ -232,7 +232,7 @@ namespace W3
         base.CNwj(value);
         for (int i = 0; i < nodes.S3H(); i++)
         {
-          OrganicLayoutCore.OrganicNodeInfo info = nodes.G39(i);
+          OrganicLayoutCore.OrganicNodeInfo info = nodes.Get(i);
           Move(info, dx, dy);
           if (grouping != null && grouping.IsGroupNode(info.mydY))
           {

@@ -33,10 +33,10 @@ namespace W3
         /// <returns>the line or null if the index is invalid</returns>
         internal static LineSegment ToLineSegment(this ArrayList<PointD> points, int index)
         {
-            // Same bounds rule as the IList overload, using the S3H count and G39 access of ArrayList.
+            // Same bounds rule as the IList overload, using the S3H count and Get access of ArrayList.
             if (index <= points.S3H() - 2)
             {
-                return new LineSegment(points.G39(index), points.G39(index + 1));
+                return new LineSegment(points.Get(index), points.Get(index + 1));
             }
             return null;
         }

@@ -104,7 +104,7 @@ namespace W3
               var entrances = optimizedResult.GetEntrances();
               for (var i = 0; i < entrances.S3H(); i++)
               {
-                var entrance = entrances.G39(i);
+                var entrance = entrances.Get(i);
                 var cell = entrance.Cell;
                 entrance.SetSettled(false);
                 entrance.Costs = 0;
@@ -383,7 +383,7 @@ namespace W3
         var entrances = pathSearchResult.GetEntrances();
         for (var i = 0; i < entrances.S3H(); i++)
         {
-          var entrance = entrances.G39(i);
+          var entrance = entrances.Get(i);
           var cell = entrance.Cell;
           entrance.SetSettled(false);
           entrance.Costs = 0;

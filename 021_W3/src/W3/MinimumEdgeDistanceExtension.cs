@@ -154,7 +154,7 @@ namespace W3 {
                 uTurnIntervals.k3i();
                 if (additionalSourceIntervals != null) {
                     for (int i = 0; i < additionalSourceIntervals.S3H(); i++) {
-                        uTurnIntervals.K3x(additionalSourceIntervals.G39(i));
+                        uTurnIntervals.K3x(additionalSourceIntervals.Get(i));
                     }
                 }
                 uTurnIntervals.K3x(entrance.EnterInterval);
@@ -343,7 +343,7 @@ namespace W3 {
             ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.S3H() : 0) + (type == RoutingType.Straight ? 1 : 3)));
             if (additionalIntervals != null) {
                 for (int i = 0; i < additionalIntervals.S3H(); ++i) {
-                    intervals.K3x(additionalIntervals.G39(i));
+                    intervals.K3x(additionalIntervals.Get(i));
                 }
             }
             intervals.K3x(edgeCellInfo.EnterInterval);
@@ -365,7 +365,7 @@ namespace W3 {
                 if (result != null) {
                     ArrayList<CellEntrance> entrances = result.GetEntrances();
                     for (int i = 0; i < entrances.S3H(); i++) {
-                        CellEntrance cellEntrance = entrances.G39(i);
+                        CellEntrance cellEntrance = entrances.Get(i);
                         // Clearing the per-entrance maps and lists once all edges are finished
                         // drops references held by stored path results.
                         cellEntrance.Data = null;
@@ -386,12 +386,12 @@ namespace W3 {
         {
             OrthogonalInterval[] additionalSpaceIntervals;
             
-            // The pool is indexed by size, and null slots are added up to that size so G39(size)
+            // The pool is indexed by size, and null slots are added up to that size so Get(size)
             // is always in range.
             for (int i = bufferIntervalBuffers.S3H(); i <= size; i++) {
                 bufferIntervalBuffers.K3x(null);
             }
-            additionalSpaceIntervals = bufferIntervalBuffers.G39(size);
+            additionalSpaceIntervals = bufferIntervalBuffers.Get(size);
             if (additionalSpaceIntervals == null) {
                 additionalSpaceIntervals = new OrthogonalInterval[size];
                 // Arrays are cached by exact length so that CalculateCellIntervalCosts, which

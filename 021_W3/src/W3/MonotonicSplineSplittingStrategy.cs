@@ -207,7 +207,7 @@ namespace W3
 				ArrayList<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
 				for (int i = 0; i < i2r.S3H(); i++)
 				{
-					i2r.G39(i).Remove();
+					i2r.Get(i).Remove();
 				}
 			}
 		}

@@ -107,7 +107,7 @@ namespace W3
             zaldaNia.Layout.Graph.Node otherNode = null;
             for (int i = 0; i < nodes.S3H(); i++)
             {
-                zaldaNia.Layout.Graph.Node node = nodes.G39(i);
+                zaldaNia.Layout.Graph.Node node = nodes.Get(i);
                 if (!grouping.IsGroupNode(node) && (object)node != sourceData && (object)node != targetData)
                 {
                     otherNode = node;
@@ -307,7 +307,7 @@ namespace W3
                                                           IList<zaldaNia.Layout.Graph.Node> intersectingNodes)
         {
             for (int i = 0; i < exitCellNodes.S3H(); i++) {
-                zaldaNia.Layout.Graph.Node node = exitCellNodes.G39(i);
+                zaldaNia.Layout.Graph.Node node = exitCellNodes.Get(i);
                 if (!grouping.IsGroupNode(node) && !cellNodes.X3S(node)) {
                     if (!intersectingNodes.Contains(node))
                     {
@@ -327,7 +327,7 @@ namespace W3
                                                           IList<zaldaNia.Layout.Graph.Node> intersectingNodes)
         {
             for (int i = 0; i < cellNodes.S3H(); i++) {
-                zaldaNia.Layout.Graph.Node node = cellNodes.G39(i);
+                zaldaNia.Layout.Graph.Node node = cellNodes.Get(i);
                 if (!grouping.IsGroupNode(node) && !exitCellNodes.X3S(node) && !intersectingNodes.Contains(node))
                 {
                     return node;

@@ -289,7 +289,7 @@ namespace W3
             }
             for (int j = 0; j < data.PendingNeighbors.S3H(); j++)
             {
-                PartitionCell neighbor = data.PendingNeighbors.G39(j);
+                PartitionCell neighbor = data.PendingNeighbors.Get(j);
                 CellData neighborData = GetData(neighbor);
                 neighborData.PendingNeighbors.z3r(cell);
             }
@@ -516,7 +516,7 @@ namespace W3
             }
             for (int l = 0; l < parentData.PendingNeighbors.S3H(); l++)
             {
-                ConnectIfNeighbors(cell, parentData.PendingNeighbors.G39(l), data);
+                ConnectIfNeighbors(cell, parentData.PendingNeighbors.Get(l), data);
             }
             FireCellCreated(cell);
             return cell;
@@ -582,7 +582,7 @@ namespace W3
             {
                 for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
                 {
-                    PartitionCell neighbor = data.PendingNeighbors.G39(i);
+                    PartitionCell neighbor = data.PendingNeighbors.Get(i);
                     Subdivide(neighbor);
                 }
             }
@@ -606,7 +606,7 @@ namespace W3
                 Object[] array = new Object[cells.S3H()];
                 for (int i = 0; i < array.Length; i++)
                 {
-                    array[i] = cells.G39(i);
+                    array[i] = cells.Get(i);
                 }
                 for (int j = 0; j < array.Length; j++)
                 {
@@ -741,7 +741,7 @@ namespace W3
                             }
                             for (int k = 0; k < data.PendingNeighbors.S3H(); k++)
                             {
-                                PartitionCell neighbor = data.PendingNeighbors.G39(k);
+                                PartitionCell neighbor = data.PendingNeighbors.Get(k);
                                 CellData neighborData = GetData(neighbor);
                                 neighborData.FinalNeighbors.Remove(cell);
                                 neighborData.PendingNeighbors.K3x(cell);
@@ -1085,7 +1085,7 @@ namespace W3
                 vu.jO(neighbors, data.FinalNeighbors);
                 for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
                 {
-                    neighbors.Add(data.PendingNeighbors.G39(i));
+                    neighbors.Add(data.PendingNeighbors.Get(i));
                 }
                 foreach (PartitionCell neighbor in neighbors)
                 {

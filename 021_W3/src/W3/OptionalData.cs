@@ -149,7 +149,7 @@ namespace W3
         var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Containment>();
         for (var i = 0; i < keys.S3H(); i++)
         {
-          var key = keys.G39(i);
+          var key = keys.Get(i);
           var nodes = nodesByKey[key];
 
           var value = key;

@@ -77,19 +77,19 @@ namespace W3 {
 				ArrayList<PointD> filtered = new ArrayList<PointD>();
 				// The first point is always kept. Dropped points also drop their offset, so
 				// foundOffsets stays matched to the kept points.
-				filtered.K3x(result.G39(0));
+				filtered.K3x(result.Get(0));
 				{
 					int offsetIndex = 0;
 					int index = 1;
 					while (index < result.f3b()) {
-						PointD previous = result.G39(index - 1);
-						PointD point = result.G39(index);
+						PointD previous = result.Get(index - 1);
+						PointD point = result.Get(index);
 						double dx = point.X - previous.X;
 						double dy = point.Y - previous.Y;
 						if (System.Math.Sqrt(dx * dx + dy * dy) > minSegmentLength) {
 							filtered.K3x(point);
 							if (offsets != null && offsetIndex <= offsets.f3b() - 1) {
-								foundOffsets.Add(offsets.G39(offsetIndex));
+								foundOffsets.Add(offsets.Get(offsetIndex));
 							}
 						}
 						index++;

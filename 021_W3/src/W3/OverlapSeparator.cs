@@ -42,7 +42,7 @@ namespace W3
 					}
 					else
 					{
-						return boxes.G39(0).GetCoordinate(isVertical);
+						return boxes.Get(0).GetCoordinate(isVertical);
 					}
 				}
 			}
@@ -526,7 +526,7 @@ namespace W3
 			var boxes = new YList<IPlaneObject>();
 			for (var i = 0; i < planeObjects.S3H(); i++)
 			{
-				boxes.Add(planeObjects.G39(i));
+				boxes.Add(planeObjects.Get(i));
 			}
 
 			FindOverlaps(boxes);
@@ -553,7 +553,7 @@ namespace W3
 		/// </summary>
 		private void ApplySeparations(ArrayList<ScanLine> verticalOrientationLines)
 		{
-			var v = verticalOrientationLines.G39(0);
+			var v = verticalOrientationLines.Get(0);
 			// Only lines with the default orientation act as predecessors for grid snapping; iPi
 			// keeps the index of that predecessor.
 			var pred = v.orientation == default(IML) ? v : null;
@@ -562,8 +562,8 @@ namespace W3
 			maxSeps[0] = 0;
 			for (var i = 1; i < verticalOrientationLines.S3H(); ++i)
 			{
-				var currV = verticalOrientationLines.G39(i - 1);
-				var currVNext = verticalOrientationLines.G39(i);
+				var currV = verticalOrientationLines.Get(i - 1);
+				var currVNext = verticalOrientationLines.Get(i);
 				// Separations accumulate: a negative shift on the previous line and a positive
 				// shift on the next line both push every later line further out.
 				maxSeps[i] = maxSeps[i - 1];
@@ -599,7 +599,7 @@ namespace W3
 			// Each line's separation is replaced by its accumulated shift.
 			for (var i = 0; i < verticalOrientationLines.S3H(); ++i)
 			{
-				verticalOrientationLines.G39(i).separation = maxSeps[i];
+				verticalOrientationLines.Get(i).separation = maxSeps[i];
 			}
 		}
 
@@ -633,7 +633,7 @@ namespace W3
 			var pps = new ArrayList<Overlap>();
 			for (var i = 0; i < overlaps.S3H(); i++)
 			{
-				pps.K3x(overlaps.G39(i));
+				pps.K3x(overlaps.Get(i));
 			}
 
 			pps.C3T(c.Compare);
@@ -678,7 +678,7 @@ namespace W3
 				changed = false;
 				if (scans[0].index >= 0 && !verticalOverlaps.q3k())
 				{
-					var item = verticalOverlaps.G39(scans[0].index);
+					var item = verticalOverlaps.Get(scans[0].index);
 					scans[0].Process(item);
 					--scans[0].index;
 					changed = true;
@@ -686,7 +686,7 @@ namespace W3
 
 				if (scans[1].index >= 0 && !horizontalOverlaps.q3k())
 				{
-					var item = horizontalOverlaps.G39(scans[1].index);
+					var item = horizontalOverlaps.Get(scans[1].index);
 					scans[1].Process(item);
 					--scans[1].index;
 					changed = true;
@@ -694,7 +694,7 @@ namespace W3
 
 				if (scans[2].index < verticalOverlaps.S3H() && !verticalOverlaps.q3k())
 				{
-					var item = verticalOverlaps.G39(scans[2].index);
+					var item = verticalOverlaps.Get(scans[2].index);
 					scans[2].Process(item);
 					++scans[2].index;
 					changed = true;
@@ -702,7 +702,7 @@ namespace W3
 
 				if (scans[3].index < horizontalOverlaps.S3H() && !horizontalOverlaps.q3k())
 				{
-					var item = horizontalOverlaps.G39(scans[3].index);
+					var item = horizontalOverlaps.Get(scans[3].index);
 					scans[3].Process(item);
 					++scans[3].index;
 					changed = true;

@@ -761,7 +761,7 @@ namespace W3
 			}
 			for (int i = 0; i < this.uniqueIntervals.S3H(); i++)
 			{
-				OrthogonalInterval orthogonalInterval = this.uniqueIntervals.G39(i);
+				OrthogonalInterval orthogonalInterval = this.uniqueIntervals.Get(i);
 				array2[i] = orthogonalInterval;
 				array3[i] = new EdgeCellInfo(currentRequest, cell, a.EnterInterval, orthogonalInterval, a.EnterDirection, new System.Nullable<Direction>(d), exitSegmentIndex);
 				CellEntrance cellEntrance2 = array[i];
@@ -840,7 +840,7 @@ namespace W3
 				{
 					for (int num7 = 0; num7 < w3e.S3H(); num7++)
 					{
-						CellEntrance cellEntrance5 = w3e.G39(num7);
+						CellEntrance cellEntrance5 = w3e.Get(num7);
 						if (cellEntrance5 != cellEntrance4 && cellEntrance5.Costs > num4 && this.queue.Contains(cellEntrance5))
 						{
 							this.queue.Remove(cellEntrance5);
@@ -890,7 +890,7 @@ namespace W3
 			ArrayList<CellEntrance> w3e2 = new ArrayList<CellEntrance>();
 			for (int i = 0; i < w3e.S3H(); i++)
 			{
-				CellEntrance cellEntrance = w3e.G39(i);
+				CellEntrance cellEntrance = w3e.Get(i);
 				if (cellEntrance.EnterInterval.CoveredBy(c))
 				{
 					w3e2.K3x(cellEntrance);
@@ -909,7 +909,7 @@ namespace W3
 			CellEntrance cellEntrance = null;
 			for (int i = 0; i < w3e.S3H(); i++)
 			{
-				CellEntrance cellEntrance2 = w3e.G39(i);
+				CellEntrance cellEntrance2 = w3e.Get(i);
 				if (cellEntrance == null || cellEntrance.Costs > cellEntrance2.Costs)
 				{
 					cellEntrance = cellEntrance2;

@@ -151,7 +151,7 @@ namespace W3 {
       ArrayList<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
       if (atSource) {
         for (int index = 0; index < entrances.S3H(); ++index) {
-          zaldaNia.Layout.Router.CellEntrance entrance = entrances.G39(index);
+          zaldaNia.Layout.Router.CellEntrance entrance = entrances.Get(index);
           System.Nullable<zaldaNia.Layout.Direction> direction = entrance.EnterDirection;
           if (direction.HasValue) {
             direction = entrance.EnterDirection;
@@ -160,7 +160,7 @@ namespace W3 {
         }
       } else {
         for (int index = entrances.S3H() - 1; index >= 0; --index) {
-          zaldaNia.Layout.Router.CellEntrance entrance = entrances.G39(index);
+          zaldaNia.Layout.Router.CellEntrance entrance = entrances.Get(index);
           System.Nullable<zaldaNia.Layout.Direction> direction = entrance.EnterDirection;
           if (direction.HasValue) {
             direction = entrance.EnterDirection;

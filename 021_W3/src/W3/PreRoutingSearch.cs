@@ -447,7 +447,7 @@ namespace W3
                 return true;
             }
 
-            path.EWhD(targetCells.G39(0));
+            path.EWhD(targetCells.Get(0));
             if (searchContext.CurrentEdge.SelfLoop)
             {
                 return true;
@@ -465,7 +465,7 @@ namespace W3
                 hashSet2 = new HashSet<object>();
                 for (var i = 0; i < targetCells.S3H(); i++)
                 {
-                    var partitionCell2 = targetCells.G39(i);
+                    var partitionCell2 = targetCells.Get(i);
                     var obj = GetCellComponent(partitionCell2);
                     if (obj != null)
                     {
@@ -482,7 +482,7 @@ namespace W3
                 return true;
             }
 
-            path.GWhQ(startCells.G39(0));
+            path.GWhQ(startCells.Get(0));
             var flag = false;
             while (!priorityQueue.Empty)
             {

@@ -132,7 +132,7 @@ namespace W3 {
             // collect all nodes with no children
             ArrayList<LaneAssigner.Item> childless = new ArrayList<LaneAssigner.Item>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
-                LaneAssigner.Item nodeInfo = nodeInfos.G39(i);
+                LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
                 if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
                     childless.K3x(nodeInfo);
@@ -188,7 +188,7 @@ namespace W3 {
             for (int i = 0; i < edgeInfos.S3H(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.
-                ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.G39(i).GetOwner();
+                ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.Get(i).GetOwner();
                 targets.K3x(edge);
             }
 
@@ -219,7 +219,7 @@ namespace W3 {
 
         protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane nodeLayer) {
             for (int i = 0; i < nodeLayer.members.S3H(); i++) {
-                LaneAssigner.Item nodeInfo = (LaneAssigner.Item)nodeLayer.members.G39(i);
+                LaneAssigner.Item nodeInfo = (LaneAssigner.Item)nodeLayer.members.Get(i);
                 var n = ((NodeConstraint)nodeInfo.GetOwner()).lXlZ();
                 // cellInfo may be null, and then no layer has a cell.
                 var cellDesc = cellInfo?[n];

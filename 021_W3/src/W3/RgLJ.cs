@@ -179,7 +179,7 @@ namespace W3
         private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, ArrayList<YList<Node>> candidates) {
             List<YList<Node>> result = new List<YList<Node>>();
             for (int i = 0; i < candidates.S3H(); i++) {
-                YList<Node> chain = candidates.G39(i);
+                YList<Node> chain = candidates.Get(i);
                 // if possible, build a longer tip for all chains
                 Node before = FindChainExtension(grouping, chain, true);
                 Node after = FindChainExtension(grouping, chain, false);
@@ -299,13 +299,13 @@ namespace W3
                 ArrayList<YList<Node>> accepted = new ArrayList<YList<Node>>();
                 // remove those groups that don't seem to be clustered well enough
                 for (int i = 0; i < clusters.S3H(); i++) {
-                    YList<Node> cluster = clusters.G39(i);
+                    YList<Node> cluster = clusters.Get(i);
                     if (IsClusterable(cluster, shapes, grouping, layoutData)) {
                         accepted.K3x(cluster);
                     }
                 }
                 for (int i = 0; i < accepted.S3H(); i++) {
-                    YList<Node> cluster = accepted.G39(i);
+                    YList<Node> cluster = accepted.Get(i);
                     ShapeArrangementConstraint constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
                     foreach (Node node in cluster) {
                         constraint.lg84(node);
@@ -394,7 +394,7 @@ namespace W3
             );
             MinDistanceNodePair previous = null;
             for (int i = 0; i < pairs.S3H(); i++) {
-                MinDistanceNodePair pair = pairs.G39(i);
+                MinDistanceNodePair pair = pairs.Get(i);
                 // Hy2x compares only the two nodes and ignores the distance, so later entries of
                 // the same pair are skipped. A null previous never matches, so the first pair is
                 // always kept.
@@ -409,7 +409,7 @@ namespace W3
         private ArrayList<MinDistanceNodePair> FilterStructuralPairs(ArrayList<MinDistanceNodePair> pairs) {
             ArrayList<MinDistanceNodePair> result = new ArrayList<MinDistanceNodePair>();
             for (int i = 0; i < pairs.S3H(); i++) {
-                MinDistanceNodePair pair = pairs.G39(i);
+                MinDistanceNodePair pair = pairs.Get(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
                     result.K3x(pair);
                 }
@@ -491,7 +491,7 @@ namespace W3
 
         private void ResetShapeConstraints() {
             for (int i = 0; i < shapeConstraints.S3H(); i++) {
-                ShapeArrangementConstraint constraint = shapeConstraints.G39(i);
+                ShapeArrangementConstraint constraint = shapeConstraints.Get(i);
                 if (constraint is ShapeArrangementConstraint.PeripheryShapeConstraint resettable) {
                     resettable.DyN9();
                 }
@@ -552,7 +552,7 @@ namespace W3
             }
 
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.Get(i);
                 shapes.K3x(box.PguF());
                 shapes.K3x(box.uguf());
                 if (box.sgu6 != null) {
@@ -620,7 +620,7 @@ namespace W3
                 return;
             }
             for (int i = 0; i < qXlJ.S3H(); i++) {
-                qXlJ.G39(i).rNwr();
+                qXlJ.Get(i).rNwr();
             }
             ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(qXlJ);
             if (gridHandler != null) {
@@ -628,7 +628,7 @@ namespace W3
             }
             solver.CXRw(phase == tgLG.mgLj);
             for (int i = 0; i < alignmentConstraints.S3H(); i++) {
-                alignmentConstraints.G39(i).ENDR(solver);
+                alignmentConstraints.Get(i).ENDR(solver);
             }
             bool needsReducedNodeSizes = Tgmc() || spacingFactor == 0;
             solver.LXRa(needsReducedNodeSizes);
@@ -637,7 +637,7 @@ namespace W3
                 ApplyChainConstraint(solver, chains[i]);
             }
             for (int i = 0; i < shapeConstraints.S3H(); i++) {
-                shapeConstraints.G39(i).ng8z(solver);
+                shapeConstraints.Get(i).ng8z(solver);
             }
             ApplyNodePairConstraints(solver);
             solver.Solve(solverQueue);
@@ -655,7 +655,7 @@ namespace W3
                 return;
             }
             for (int i = 0; i < nodePairs.S3H(); i++) {
-                MinDistanceNodePair pair = nodePairs.G39(i);
+                MinDistanceNodePair pair = nodePairs.Get(i);
                 double minDistance = pair.Ny2O;
                 // scale the requested distance with the current spacing factor
                 minDistance *= spacingFactor;
@@ -770,7 +770,7 @@ namespace W3
             double[] offsetsX = new double[followers.Count];
             double[] offsetsY = new double[followers.Count];
             for (int i = 0; i < projections.S3H(); i++) {
-                PointD projection = projections.G39(i);
+                PointD projection = projections.Get(i);
                 offsetsX[i] = projection.X - start.AydM;
                 offsetsY[i] = projection.Y - start.bydx;
             }
@@ -796,7 +796,7 @@ namespace W3
         protected override void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph) {
             base.WNDu(grouping, graph);
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.Get(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
                     IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
@@ -818,7 +818,7 @@ namespace W3
         /// </summary>
         private void UpdateGroupBoxes(OrganicLayoutCore.OrganicNodeInfo[] infos, bool solverResult) {
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.Get(i);
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
                     if (box.rguc() != null) {
@@ -866,7 +866,7 @@ namespace W3
 
         private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
             for (int i = 0; i < nodeShapes.S3H(); i++) {
-                if (nodeShapes.G39(i) is IyWp shape) {
+                if (nodeShapes.Get(i) is IyWp shape) {
                     shape.NyWf();
                     if (notify) {
                         OrganicLayoutCore.OrganicNodeInfo info = infos[shape.lXlZ().Index];
@@ -880,7 +880,7 @@ namespace W3
 
         private void UpdateTemperatures() {
             for (int i = 0; i < nodeShapes.S3H(); i++) {
-                nodeShapes.G39(i)?.FyW0();
+                nodeShapes.Get(i)?.FyW0();
             }
         }
 
@@ -989,7 +989,7 @@ namespace W3
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is IyWp shape) {
+                if (shapes.Get(i) is IyWp shape) {
                     OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     if (shape.MNw8()) {
                         continue;
@@ -1011,7 +1011,7 @@ namespace W3
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
             for (int i = 0; i < shapes.S3H(); i++) {
-                if (shapes.G39(i) is IyWp shape) {
+                if (shapes.Get(i) is IyWp shape) {
                     if (shape.MNw8()) {
                         continue;
                     }
@@ -1242,7 +1242,7 @@ namespace W3
         private void SyncGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.Get(i);
                 box.Dgua(infos);
                 if (!box.VgR5) {
                     box.ugu9(infos);
@@ -1255,7 +1255,7 @@ namespace W3
         private void PrepareGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
             for (int i = 0; i < groupBoxes.S3H(); i++) {
-                GroupBox box = groupBoxes.G39(i);
+                GroupBox box = groupBoxes.Get(i);
                 if (!box.VgR5) {
                     box.SguI(infos, simulation.QNJz());
                 }
@@ -1368,7 +1368,7 @@ namespace W3
         private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
             for (int i = 0; i < others.S3H(); i++) {
-                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
+                OrganicLayoutCore.OrganicNodeInfo other = others.Get(i);
                 double halfHeight = other.VydO / 2;
                 double distance = below ? other.bydx - border : border - other.bydx;
                 double padding = below ? AgmI.egxo[other.eydn.FgLe].TopPadding : AgmI.egxo[other.eydn.FgLe].BottomPadding;
@@ -1381,7 +1381,7 @@ namespace W3
         private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
             for (int i = 0; i < others.S3H(); i++) {
-                OrganicLayoutCore.OrganicNodeInfo other = others.G39(i);
+                OrganicLayoutCore.OrganicNodeInfo other = others.Get(i);
                 double halfWidth = other.RydP / 2;
                 double distance = right ? other.AydM - border : border - other.AydM;
                 double padding = right ? AgmI.sgxG[other.eydn.zgLM].LeftPadding : AgmI.sgxG[other.eydn.zgLM].RightPadding;
@@ -1861,7 +1861,7 @@ namespace W3
                 if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                IConstraintLayoutNode reference = first.G39(0);
+                IConstraintLayoutNode reference = first.Get(0);
                 return AllInSameCell(reference, first) && AllInSameCell(reference, second);
             }
 
@@ -1869,7 +1869,7 @@ namespace W3
                 if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
-                IConstraintLayoutNode reference = shapes.G39(0);
+                IConstraintLayoutNode reference = shapes.Get(0);
                 return AllInSameCell(reference, shapes);
             }
 
@@ -1892,7 +1892,7 @@ namespace W3
 
             private bool AllInSameCell(IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
                 for (int i = 0; i < shapes.S3H(); i++) {
-                    IConstraintLayoutNode shape = shapes.G39(i);
+                    IConstraintLayoutNode shape = shapes.Get(i);
                     if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {
                         return false;
                     }

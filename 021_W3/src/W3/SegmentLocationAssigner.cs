@@ -70,7 +70,7 @@ namespace W3
 			{
 				for (int i = 0; i < this.Candidates.S3H(); i++)
 				{
-					if (this.Candidates.G39(i).HasMove())
+					if (this.Candidates.Get(i).HasMove())
 					{
 						return true;
 					}
@@ -493,7 +493,7 @@ namespace W3
 				}
 				improved = false;
 				ArrayList<SegmentLocationAssigner.SwapCandidate> candidates = best.Candidates;
-				SegmentLocationAssigner.SwapCandidate candidate = candidates.G39(0);
+				SegmentLocationAssigner.SwapCandidate candidate = candidates.Get(0);
 				int next = 1;
 				while (candidate != null && !candidate.HasMove())
 				{
@@ -502,7 +502,7 @@ namespace W3
 						candidate = null;
 						continue;
 					}
-					candidate = candidates.G39(next++);
+					candidate = candidates.Get(next++);
 				}
 				int attempts = 0;
 				while (candidate != null)
@@ -541,10 +541,10 @@ namespace W3
 					// produced best.
 					EdgeSegmentCell restored = segments.d3O(to);
 					segments.v3w(from, restored);
-					candidate = next < candidates.S3H() ? candidates.G39(next++) : null;
+					candidate = next < candidates.S3H() ? candidates.Get(next++) : null;
 					while (candidate != null && !candidate.HasMove())
 					{
-						candidate = next < candidates.S3H() ? candidates.G39(next++) : null;
+						candidate = next < candidates.S3H() ? candidates.Get(next++) : null;
 					}
 				}
 			}

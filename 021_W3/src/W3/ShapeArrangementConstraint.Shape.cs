@@ -113,7 +113,7 @@ namespace W3
           ordered = true;
         }
         ArrayList<PointD> positions = aNDr(origin, width, height, dir);
-        PointD first = positions.G39(0);
+        PointD first = positions.Get(0);
         var followers = new ArrayList<IConstraintLayoutNode>();
         double[] offsetsX = new double[wgP7.Count - 1];
         double[] offsetsY = new double[wgP7.Count - 1];
@@ -123,8 +123,8 @@ namespace W3
           if (i > 0)
           {
             followers.K3x(IgP2(node));
-            offsetsX[i - 1] = positions.G39(i).X - first.X;
-            offsetsY[i - 1] = positions.G39(i).Y - first.Y;
+            offsetsX[i - 1] = positions.Get(i).X - first.X;
+            offsetsY[i - 1] = positions.Get(i).Y - first.Y;
           }
           i++;
         }

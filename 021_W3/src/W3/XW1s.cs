@@ -143,7 +143,7 @@ namespace W3
                 ArrayList<EdgeSegmentCell> segments = es.Info.GetSegments();
                 for (var s = 0; s < segments.S3H(); s++)
                 {
-                    EdgeSegmentCell edgeRouterSegment = segments.G39(s);
+                    EdgeSegmentCell edgeRouterSegment = segments.Get(s);
                     edgeRouterSegment.SetBundle(null);
                 }
             }
@@ -199,7 +199,7 @@ namespace W3
             EdgeSegmentCell previous = null;
             for (var s = 0; s < segments.S3H(); s++)
             {
-                EdgeSegmentCell current = segments.G39(s);
+                EdgeSegmentCell current = segments.Get(s);
                 // Only adjacent pairs in slot order are compared; previous always advances, so
                 // each segment is tested against its direct predecessor only.
                 if (previous != null && previous.GetEdge() != null && current.GetEdge() != null
@@ -613,7 +613,7 @@ namespace W3
             ArrayList<EdgeSegmentCell> edgeRouterSegments = slot.GetSegments();
             for (var i = 0; i < edgeRouterSegments.S3H(); i++)
             {
-                EdgeSegmentCell segment = edgeRouterSegments.G39(i);
+                EdgeSegmentCell segment = edgeRouterSegments.Get(i);
                 if (AreClose(es, segment))
                 {
                     return true;
@@ -733,7 +733,7 @@ namespace W3
                 ArrayList<EdgeSegmentCell> segments = s.GetSegments();
                 for (var i = 0; i < segments.S3H(); ++i)
                 {
-                    EdgeSegmentCell segment = segments.G39(i);
+                    EdgeSegmentCell segment = segments.Get(i);
                     channelToSlotMap[segment] = s;
                     if (!segment.IsMarked())
                     {
@@ -911,7 +911,7 @@ namespace W3
             List<EdgeSegmentCell> fixedSegments = new List<EdgeSegmentCell>();
             for (var s = 0; s < segments.S3H(); s++)
             {
-                EdgeSegmentCell segment = segments.G39(s);
+                EdgeSegmentCell segment = segments.Get(s);
                 SegmentBundle group = segment.GetAdjustmentInfo();
                 if (group != null && !groupMap.ContainsKey(group))
                 {
@@ -1103,7 +1103,7 @@ namespace W3
             ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             for (var s = 0; s < segments.S3H(); s++)
             {
-                EdgeSegmentCell segment = segments.G39(s);
+                EdgeSegmentCell segment = segments.Get(s);
                 // Fixed segments keep their coordinate; only the others take the slot's offset.
                 if (!segment.IsFixed())
                 {

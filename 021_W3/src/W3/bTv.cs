@@ -12,7 +12,7 @@ namespace W3 {
         internal static void YTU(ArrayList<LaneAssigner.Item> nodeInfos, AlignmentPolicy policy) {
             zaldaNia.Utils.YList<IPlaneObject> boxes = new zaldaNia.Utils.YList<IPlaneObject>();
             for (int i = 0; i < nodeInfos.S3H(); i++) {
-                boxes.Add(new NodeBox(nodeInfos.G39(i), i));
+                boxes.Add(new NodeBox(nodeInfos.Get(i), i));
             }
 
             // Indexed by position in nodeInfos; a node stays false only if the overlap pass never
@@ -24,7 +24,7 @@ namespace W3 {
             for (int j = 0; j < nodeInfos.S3H(); j++) {
                 bool isFree = !overlapping[j];
                 if (isFree) {
-                    freeNodes.K3x(nodeInfos.G39(j));
+                    freeNodes.K3x(nodeInfos.Get(j));
                 }
             }
 
@@ -89,7 +89,7 @@ namespace W3 {
             LaneAssigner.ItemGroup group = new LaneAssigner.ItemGroup();
             double previous = -1d;
             for (int i = 0; i < nodeInfos.S3H(); i++) {
-                LaneAssigner.Item nodeInfo = nodeInfos.G39(i);
+                LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 double coordinate = snapY ? nodeInfo.location.Y : nodeInfo.location.X;
                 // A new group starts when the coordinate jumps by more than 0.01 from the previous
                 // node, or when the current group refuses the node; with gaps of 0.005 a chain

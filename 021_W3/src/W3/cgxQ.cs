@@ -125,7 +125,7 @@ namespace W3
       RgLJ.IyWp[] columnUpper = new RgLJ.IyWp[columnCount + 1];
       for (int i = 0; i < points.S3H(); i++)
       {
-        RgLJ.IyWp point = points.G39(i);
+        RgLJ.IyWp point = points.Get(i);
 
         OrganicLayoutCore.OrganicNodeInfo node = point.vyWs;
         if (!(node.RydS) && !(node.eydn.dgLx))

@@ -68,7 +68,7 @@ namespace W3 {
                 // The non-short-circuit '&' still stops the loop, because valid is checked before
                 // each iteration. The first edge that fails ends the pass.
                 for (int i = 0; i < edges.S3H() & valid; i++) {
-                    Edge edge = edges.G39(i);
+                    Edge edge = edges.Get(i);
                     PortSideRestriction restriction = new PortSideRestriction();
                     if (!edge.SelfLoop) {
                         bool isSource = node == edge.Source;
@@ -98,7 +98,7 @@ namespace W3 {
             // check guards the apply phase only.
             if (!candidates.q3k()) {
                 for (int i = 0; i < edges.S3H(); i++) {
-                    Edge edge = edges.G39(i);
+                    Edge edge = edges.Get(i);
 
                     // An edge has an entry only if its restriction passed in the last, fully valid
                     // pass.
@@ -189,7 +189,7 @@ namespace W3 {
         private bool AssignSelfLoopCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
             if (!restriction.HasAny(false)) {
                 for (int i = 0; i < candidates.S3H(); i++) {
-                    SubcomponentInfo candidate = candidates.G39(i);
+                    SubcomponentInfo candidate = candidates.Get(i);
                     // No in side is left for the self loop. If some candidate's side is near a
                     // remaining out side and could serve as an in side, it is dropped and handed
                     // to the context. Returning false then restarts the outer loop with one fewer
@@ -209,7 +209,7 @@ namespace W3 {
             // end. Self loops have no opposite end, so every candidate applies to them.
             SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);
             for (int i = 0; i < candidates.S3H(); i++) {
-                SubcomponentInfo candidate = candidates.G39(i);
+                SubcomponentInfo candidate = candidates.Get(i);
                 if (candidate != oppositeCandidate) {
                     // Each other candidate takes its side from this end. When that leaves no side,
                     // the candidate that emptied it is removed from the list and passed to the

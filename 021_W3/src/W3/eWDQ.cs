@@ -928,7 +928,7 @@ namespace W3
 			// in the same direction, so a straight run keeps one common corridor.
 			for (int i = cellEntrances.S3H() - 1; i >= 0; i--)
 			{
-				CellEntrance cellEntrance = cellEntrances.G39(i);
+				CellEntrance cellEntrance = cellEntrances.Get(i);
 				Direction? enterDirection = cellEntrance.EnterDirection;
 				OrthogonalInterval enterInterval = cellEntrance.EnterInterval;
 				if (enterDirection.Equals(direction) && enterInterval != null && orthogonalInterval != null && enterInterval.Intersects(orthogonalInterval, 0.0))
@@ -941,10 +941,10 @@ namespace W3
 			}
 			for (int j = 0; j < cellEntrances.S3H(); j++)
 			{
-				CellEntrance current = cellEntrances.G39(j);
+				CellEntrance current = cellEntrances.Get(j);
 				if (current.EnterInterval != null && j < cellEntrances.S3H() - 1)
 				{
-					CellEntrance next = cellEntrances.G39(j + 1);
+					CellEntrance next = cellEntrances.Get(j + 1);
 					AddSegments(current, next, segments);
 				}
 			}

@@ -186,9 +186,9 @@ namespace W3 {
 			public X5AN o5AY(SweepLineObstacle other) {
 				X5AN result = new X5AN();
 				for (int i = 0; i < S5AR.S3H(); i++) {
-					o5Ew e1 = S5AR.G39(i);
+					o5Ew e1 = S5AR.Get(i);
 					for (int j = 0; j < other.S5AR.S3H(); j++) {
-						o5Ew e2 = other.S5AR.G39(j);
+						o5Ew e2 = other.S5AR.Get(j);
 						result.b5AL(e1.X5ET(e2));
 					}
 				}
@@ -1243,8 +1243,8 @@ namespace W3 {
 			}
 			container.C3T(new Comparison<PortInfo>((e1, e2) => ComparePortInfos(e1, e2, sortDir, pickFirst)));
 			for(int i = 1; i < container.S3H(); i++) {
-				PortInfo item1 = container.G39(i - 1);
-				PortInfo item2 = container.G39(i);
+				PortInfo item1 = container.Get(i - 1);
+				PortInfo item2 = container.Get(i);
 				Node currentNode = GetOrCreateOrderNode(dummyGraph, item1.edge, edgeMapping, nodeMapping);
 				Node headNode = GetOrCreateOrderNode(dummyGraph, item2.edge, edgeMapping, nodeMapping);
 				if(currentNode != headNode) {
@@ -2102,7 +2102,7 @@ namespace W3 {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
 			for(int i = 0; i < c2.S3H(); i++) {
-				SweepLineObstacle t = c2.G39(i);
+				SweepLineObstacle t = c2.Get(i);
 				// The obstacle's t5Au adjacency, set by zKo, chooses which margins apply to this
 				// test.
 				if(t.QNJo(c, thickness, margin, p, t.t5Au)) {
@@ -2126,7 +2126,7 @@ namespace W3 {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
 			for(int i = 0; i < cd.S3H(); i++) {
-				SweepLineObstacle t = cd.G39(i);
+				SweepLineObstacle t = cd.Get(i);
 				if(t.QNJo(c, thres, xbw, zi, thP, t.t5Au)) {
 					return t;
 				}
@@ -2137,7 +2137,7 @@ namespace W3 {
 		private void CollectIntersections(ArrayList<SweepObject> sweepObjects) {
 			YList<IPlaneObject> c = new YList<IPlaneObject>();
 			for(int i = 0; i < sweepObjects.S3H(); i++) {
-				SweepObject so = sweepObjects.G39(i);
+				SweepObject so = sweepObjects.Get(i);
 				if(so.isBegin) {
 					c.Add(so.obstacle);
 				}
@@ -2340,8 +2340,8 @@ namespace W3 {
 		}
 
 		private bool IsIgnorableEdge(Edge e) {
-			SweepLineObstacle obj1 = I5EG.K5Ei(e.Source).p5En.G39(0);
-			SweepLineObstacle obj2 = I5EG.K5Ei(e.Target).p5En.G39(0);
+			SweepLineObstacle obj1 = I5EG.K5Ei(e.Source).p5En.Get(0);
+			SweepLineObstacle obj2 = I5EG.K5Ei(e.Target).p5En.Get(0);
 			// Grid lines always keep their neighbours, and two non-segment obstacles never need a
 			// link.
 			if(obj1.dNJr() == 6 || obj2.dNJr() == 6) {
@@ -2375,7 +2375,7 @@ namespace W3 {
 				CurveSegment j = ls[i];
 				foreach(t5AO t in j.replaced) {
 					for(int k = 0; k < t.S5AR.S3H(); k++) {
-						o5Ew wq = t.S5AR.G39(k);
+						o5Ew wq = t.S5AR.Get(k);
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
 						wq.p5En.z3r(t);
@@ -2405,7 +2405,7 @@ namespace W3 {
 				CurveGroup inter = li[j];
 				foreach(CurveSegment part in inter.curves) {
 					for(int i = 0; i < part.S5AR.S3H(); i++) {
-						o5Ew r = part.S5AR.G39(i);
+						o5Ew r = part.S5AR.Get(i);
 						r.p5En.z3r(part);
 					}
 					part.S5AR.k3i();
@@ -2414,7 +2414,7 @@ namespace W3 {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
 						b.K3x(pattern);
 						for(int i = 0; i < pattern.S5AR.S3H(); i++) {
-							o5Ew r = pattern.S5AR.G39(i);
+							o5Ew r = pattern.S5AR.Get(i);
 							r.p5En.K3x(pattern);
 						}
 					}
@@ -2436,8 +2436,8 @@ namespace W3 {
 				if(ReferenceEquals(item, seg1)) {
 					newTrack[pos] = seg3;
 					i += 2;
-					o5Ew st = seg1.S5AR.G39(0);
-					o5Ew se = seg2.S5AR.G39(0);
+					o5Ew st = seg1.S5AR.Get(0);
+					o5Ew se = seg2.S5AR.Get(0);
 					seg3.S5AR.K3x(st);
 					seg3.S5AR.K3x(se);
 					st.p5En.z3r(seg1);
@@ -2457,7 +2457,7 @@ namespace W3 {
 			sp.C3T(new Comparison<SweepObject>(CompareSweepObjects));
 			YList<SweepObject> cur = new YList<SweepObject>();
 			for(int i = 0; i < sp.S3H(); i++) {
-				SweepObject so = sp.G39(i);
+				SweepObject so = sp.Get(i);
 				cur.Add(so);
 				if(!so.isBegin) {
 					ConnectOverlapping(cur, so);
@@ -2488,14 +2488,14 @@ namespace W3 {
 			bool ignoreEdges = kNov(c, false);
 			foreach(t5AO sweepableSegment in a) {
 				for(int i = 0; i < sweepableSegment.S5AR.S3H(); i++) {
-					Node n = sweepableSegment.S5AR.G39(i).j5Ev;
+					Node n = sweepableSegment.S5AR.Get(i).j5Ev;
 					if(n == null || n.Degree == 0) {
 						continue;
 					}
 					foreach(Edge edge in n.Edges) {
 						o5Ew info = I5EG.K5Ei(edge.Opposite(n));
 						for(int j = 0; j < info.p5En.S3H(); j++) {
-							SweepLineObstacle nei = info.p5En.G39(j);
+							SweepLineObstacle nei = info.p5En.Get(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
 								continue;
 							}
@@ -2575,14 +2575,14 @@ namespace W3 {
 		}
 
 		private void ConnectOverlapping(YList<SweepObject> cur, SweepObject so) {
-			Node n1 = so.obstacle.S5AR.G39(0).j5Ev;
+			Node n1 = so.obstacle.S5AR.Get(0).j5Ev;
 			ListCell<SweepObject> cell = cur.FirstCell;
 			while(cell != null) {
 				SweepObject so1 = cell.Info;
 				if(ReferenceEquals(so, so1) || ReferenceEquals(so.begin, so1)) {
 					cur.RemoveCell(cell);
 				} else if(!so1.obstacle.o5AY(so.obstacle).l5Am) {
-					Node n2 = so1.obstacle.S5AR.G39(0).j5Ev;
+					Node n2 = so1.obstacle.S5AR.Get(0).j5Ev;
 					gb1.R5ED.CreateEdge(n1, n2, null, RelativePosition.After, null, RelativePosition.After);
 				}
 				cell = cell.Next;
@@ -3317,8 +3317,8 @@ namespace W3 {
 
 		internal void mbX(SweepLineObstacle st1, SweepLineObstacle st2, X5AN path) {
 			// The adjacency is stored both ways, because o5AY can look it up from either obstacle.
-			st1.S5AR.G39(0).y5EJ(st2.S5AR.G39(0), path);
-			st2.S5AR.G39(0).y5EJ(st1.S5AR.G39(0), path);
+			st1.S5AR.Get(0).y5EJ(st2.S5AR.Get(0), path);
+			st2.S5AR.Get(0).y5EJ(st1.S5AR.Get(0), path);
 		}
 	}
 }

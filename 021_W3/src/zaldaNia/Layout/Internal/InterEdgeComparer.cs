@@ -38,7 +38,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
  internal void AssignGroups(Channel channel) {
   ArrayList<EdgeSegmentCell> segments=channel.GetSegments();
   for (int i=0; i<segments.S3H(); i++) {
-   EdgeSegmentCell segment=segments.G39(i);
+   EdgeSegmentCell segment=segments.Get(i);
    int group=0;
    if (segment.GetEdge()==null) {
     m_groups[segment]=group;

@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Router
       ArrayList<CellEntrance> cellEntrances = result.GetEntrances();
       // The last entrance is the one at index CellEntranceCount - 1; an empty result would make
       // this index -1.
-      return cellEntrances.G39(result.CellEntranceCount - 1);
+      return cellEntrances.Get(result.CellEntranceCount - 1);
     }
 
     /// <summary>

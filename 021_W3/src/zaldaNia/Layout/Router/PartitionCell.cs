@@ -291,7 +291,7 @@ namespace zaldaNia.Layout.Router
       // double.MinValue - double.MaxValue, which is negative infinity.
       for (int i = 0; i < cells.S3H(); i++)
       {
-        PartitionCell cell = cells.G39(i);
+        PartitionCell cell = cells.Get(i);
         num = Math.Min(num, cell.MinX);
         num3 = Math.Max(num3, cell.MaxX);
         num2 = Math.Min(num2, cell.MinY);

@@ -212,7 +212,7 @@ namespace zaldaNia.Layout.Router
 		/// <returns>The <see cref="PartitionCell" /> which position is specified by the given index.</returns>
 		public PartitionCell GetSourceCell ( int index )
 		{
-			return sourceCells.G39 (index) ;
+			return sourceCells.Get (index) ;
 		}
 
 		/// <summary>
@@ -276,7 +276,7 @@ namespace zaldaNia.Layout.Router
 		/// <returns>The <see cref="PartitionCell" /> which position is specified by the given index.</returns>
 		public PartitionCell GetTargetCell ( int index )
 		{
-			return targetCells.G39 (index) ;
+			return targetCells.Get (index) ;
 		}
 
 		/// <summary>

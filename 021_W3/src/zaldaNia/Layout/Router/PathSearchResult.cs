@@ -149,7 +149,7 @@ namespace zaldaNia.Layout.Router
 					// cells are created.
 					if (ContinuesAtSameEntrance (pathSearchRequest, requests[i - 1], cellEntrance, cellEntrance2))
 					{
-						w3e.z3r (w3e.G39 (w3e.S3H () - 1)) ;
+						w3e.z3r (w3e.Get (w3e.S3H () - 1)) ;
 					}
 					else
 					{
@@ -245,7 +245,7 @@ namespace zaldaNia.Layout.Router
 		/// <returns>The entrance at the given position.</returns>
 		public CellEntrance GetEntrance ( int position )
 		{
-			return entrances.G39 (position) ;
+			return entrances.Get (position) ;
 		}
 
 		/// <summary>
