@@ -353,7 +353,7 @@ namespace W3
 							PointD? portLocation = null;
 							if (candidates != null)
 							{
-								for (int k = 0; k < candidates.S3H(); k++)
+								for (int k = 0; k < candidates.Size(); k++)
 								{
 									PortCandidateInfo info = candidates.Get(k);
 									if (info.GetCell() == targetCell)
@@ -681,7 +681,7 @@ namespace W3
 			{
 				result = double.MaxValue;
 				OrthogonalInterval enterInterval = entrance.EnterInterval;
-				for (int i = 0; i < this.targetIntervals.S3H(); i++)
+				for (int i = 0; i < this.targetIntervals.Size(); i++)
 				{
 					OrthogonalInterval targetInterval = this.targetIntervals.Get(i);
 					double distance = enterInterval.ManhattanDistanceTo(targetInterval);
@@ -713,7 +713,7 @@ namespace W3
 				this.cellPairUsage = zaldaNia.Utils.Mappers.CreateMapper<string, double>();
 			}
 			entrances = result.GetEntrances();
-			for (int i = 0; i < entrances.S3H(); i++)
+			for (int i = 0; i < entrances.Size(); i++)
 			{
 				CellEntrance entrance = entrances.Get(i);
 				if (entrance.PreviousEntrance != null)
@@ -748,7 +748,7 @@ namespace W3
 			if (candidates != null)
 			{
 				PartitionCell portCell = entrance.Cell;
-				for (int i = 0; i < candidates.S3H(); i++)
+				for (int i = 0; i < candidates.Size(); i++)
 				{
 					PortCandidateInfo info = candidates.Get(i);
 					if (info.GetCell() == portCell)
@@ -818,7 +818,7 @@ namespace W3
 					PointD? portLocation = null;
 					if (candidates != null)
 					{
-						for (int k = 0; k < candidates.S3H(); k++)
+						for (int k = 0; k < candidates.Size(); k++)
 						{
 							PortCandidateInfo info = candidates.Get(k);
 							if (info.GetCell() == sourceCell)
@@ -988,7 +988,7 @@ namespace W3
 			}
 			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.q3k())
 			{
-				for (int k = 0; k < allNeighbors.S3H(); k++)
+				for (int k = 0; k < allNeighbors.Size(); k++)
 				{
 					PartitionCell neighbor = allNeighbors.Get(k);
 					result.Add(neighbor);
@@ -1053,7 +1053,7 @@ namespace W3
 					// taken, whatever the start value.
 					double minCost = double.Epsilon;
 					LayoutPortCandidate bestCandidate = null;
-					for (int j = 0; j < fixedCandidates.S3H(); j++)
+					for (int j = 0; j < fixedCandidates.Size(); j++)
 					{
 						LayoutPortCandidate candidate = fixedCandidates.Get(j);
 						if (candidate.Cost < minCost || bestCandidate == null)

@@ -326,10 +326,10 @@ namespace W3
 
 		protected void ProcessVerticalBusGroups(ArrayList<LaneAssigner.Lane> groups, bool horizontal)
 		{
-			for (int i = 0; i < groups.S3H(); i++)
+			for (int i = 0; i < groups.Size(); i++)
 			{
 				LaneAssigner.Lane group = groups.Get(i);
-				for (int j = 0; j < group.members.S3H(); j++)
+				for (int j = 0; j < group.members.Size(); j++)
 				{
 					LaneAssigner.Item helper = (LaneAssigner.Item)group.members.Get(j);
 					if (helper.GetOwner() is NodeConstraint)
@@ -421,7 +421,7 @@ namespace W3
 				retval = new LaneAssigner.Result(new ArrayList<LaneAssigner.Lane>(), lines.xLanes, new ArrayList<LaneAssigner.Item>());
 			}
 			ArrayList<LaneAssigner.Item> cs = lines.items;
-			for (int i = 0; i < cs.S3H(); i++)
+			for (int i = 0; i < cs.Size(); i++)
 			{
 				LaneAssigner.Item c = cs.Get(i);
 				if (c.CanSnap(horizontal))
@@ -463,7 +463,7 @@ namespace W3
 		internal ArrayList<LaneAssigner.Item> GenerateSourceTargetLines(ArrayList<NodeConstraint> nodes)
 		{
 			ArrayList<LaneAssigner.Item> retval = new ArrayList<LaneAssigner.Item>();
-			for (int i = 0; i < nodes.S3H(); i++)
+			for (int i = 0; i < nodes.Size(); i++)
 			{
 				NodeConstraint hc = nodes.Get(i);
 				// Rectangle spans the node's extents around the center, insets included.
@@ -514,10 +514,10 @@ namespace W3
 			ArrayList<LaneAssigner.Lane> lines = horizontalOnly ? horizontal : vertical;
 			LaneAssigner.ComputeOverlaps(lines, horizontalOnly);
 
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
 				ArrayList<object> helperList = lines.Get(i).members;
-				for (int j = 0; j < helperList.S3H(); j++)
+				for (int j = 0; j < helperList.Size(); j++)
 				{
 					LaneAssigner.Item line = (LaneAssigner.Item)helperList.Get(j);
 
@@ -583,7 +583,7 @@ namespace W3
 				// k+1. Example with 2 columns: B0, cell-0 groups, B1, cell-1 groups, B2.
 				mergeList.K3x(new MergeEntry(constraint.Index, 2, constraint, null));
 			}
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
 				LaneAssigner.Lane line = lines.Get(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor cell = cellData[i];
@@ -623,7 +623,7 @@ namespace W3
 			}
 			zaldaNia.Layout.ConstraintOrientation orientation = horizontal ? zaldaNia.Layout.ConstraintOrientation.Horizontal : zaldaNia.Layout.ConstraintOrientation.Vertical;
 			ArrayList<MergeEntry> mergeList = MergeBasedOnRowOrColumnIndices(constraints, lines, horizontal, cellData);
-			for (int i = 0; i < mergeList.S3H(); i++)
+			for (int i = 0; i < mergeList.Size(); i++)
 			{
 				MergeEntry l = mergeList.Get(i);
 				if (l.Kind == 2)
@@ -651,7 +651,7 @@ namespace W3
 						}
 					}
 					// look up
-					for (int j = i + 1; j < mergeList.S3H(); j++)
+					for (int j = i + 1; j < mergeList.Size(); j++)
 					{
 						MergeEntry l2 = mergeList.Get(j);
 						if (l2.Kind != 1)
@@ -675,10 +675,10 @@ namespace W3
 
 		internal zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] GetCellDataPerLine(ArrayList<LaneAssigner.Lane> lines)
 		{
-			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.S3H()];
+			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[] cellData = new zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor[lines.Size()];
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor lastValidCellDescriptor = null;
 			zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor firstValidCellDescriptor = null;
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
 				LaneAssigner.Lane line = lines.Get(i);
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor descriptor = GetCellLocation(line);
@@ -704,7 +704,7 @@ namespace W3
 				return null;
 			}
 			// there was cellinfo at least at one line but not at the first one (at least). let's fill the holes
-			for (int i = 0; i < lines.S3H(); i++)
+			for (int i = 0; i < lines.Size(); i++)
 			{
 				// Fills leading holes up to the first filled entry.
 				if (cellData[i] != null) break; // we've reached the first line with cell info.
@@ -750,13 +750,13 @@ namespace W3
 			ArrayList<IConstraintLayoutNode> last = null;
 			// Consecutive qualifying groups are chained, each kept at least minimumNodeDistance
 			// apart. Non-qualifying groups are skipped without breaking the chain.
-			for (int i = 0; i < vertical.S3H(); i++)
+			for (int i = 0; i < vertical.Size(); i++)
 			{
 				LaneAssigner.Lane c = vertical.Get(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < c.members.S3H(); j++)
+					for (int j = 0; j < c.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
@@ -772,13 +772,13 @@ namespace W3
 				}
 			}
 			ArrayList<IConstraintLayoutNode> last2 = null;
-			for (int i = 0; i < horizontal.S3H(); i++)
+			for (int i = 0; i < horizontal.Size(); i++)
 			{
 				LaneAssigner.Lane c = horizontal.Get(i);
 				if (IsHorizontalAlignmentCompGroup(c))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < c.members.S3H(); j++)
+					for (int j = 0; j < c.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
@@ -804,7 +804,7 @@ namespace W3
 		{
 			double pos;
 			// apply edge distance constraints for vertical bus-lines
-			for (int i = 1; i < v.S3H(); i++)
+			for (int i = 1; i < v.Size(); i++)
 			{
 				LaneAssigner.Lane group1 = v.Get(i - 1);
 				LaneAssigner.Lane group2 = v.Get(i);
@@ -823,7 +823,7 @@ namespace W3
 				}
 			}
 			// apply edge distance constraints for horizontal bus-lines
-			for (int i = 1; i < h.S3H(); i++)
+			for (int i = 1; i < h.Size(); i++)
 			{
 				LaneAssigner.Lane group1 = h.Get(i - 1);
 				LaneAssigner.Lane group2 = h.Get(i);
@@ -846,13 +846,13 @@ namespace W3
 		protected void FixBacklines(ConstraintLayouter layouter, ArrayList<LaneAssigner.Lane> vertical, ArrayList<LaneAssigner.Lane> horizontal)
 		{
 			// Each qualifying group has its members held on one line by jXRg.
-			for (int i = 0; i < vertical.S3H(); i++)
+			for (int i = 0; i < vertical.Size(); i++)
 			{
 				LaneAssigner.Lane gc = vertical.Get(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < gc.members.S3H(); j++)
+					for (int j = 0; j < gc.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());
@@ -860,13 +860,13 @@ namespace W3
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Vertical);
 				}
 			}
-			for (int i = 0; i < horizontal.S3H(); i++)
+			for (int i = 0; i < horizontal.Size(); i++)
 			{
 				LaneAssigner.Lane gc = horizontal.Get(i);
 				if (IsHorizontalAlignmentCompGroup(gc))
 				{
 					ArrayList<IConstraintLayoutNode> constraintPartners = new ArrayList<IConstraintLayoutNode>();
-					for (int j = 0; j < gc.members.S3H(); j++)
+					for (int j = 0; j < gc.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
 						constraintPartners.K3x(hc.GetOwner());

@@ -24,7 +24,7 @@ namespace W3
     public T Get(int index) => this[index];
 
     /// <summary>Gets the number of elements.</summary>
-    public int S3H() => Count;
+    public int Size() => Count;
 
     /// <summary>Appends the element.</summary>
     public bool K3x(T item)

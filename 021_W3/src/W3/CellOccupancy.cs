@@ -107,7 +107,7 @@ namespace W3
 				neighbors = new ArrayList<object>[4];
 				var area = new RectD(cell.MinX - minimumDistance, cell.MinY - minimumDistance, cell.Width + 2.0*minimumDistance, cell.Height + 2.0*minimumDistance);
 				ArrayList<PartitionCell> cells = FindCells(area);
-				for (int i = 0; i < cells.S3H(); i++)
+				for (int i = 0; i < cells.Size(); i++)
 				{
 					PartitionCell other = cells.Get(i);
 					if (cell != other)
@@ -225,7 +225,7 @@ namespace W3
 			bool vertical = intervals[0].Vertical;
 			YList<SegmentEntry> segments = vertical ? verticalSegments : horizontalSegments;
 			var segmentsCopy = segments != null ? new YList<SegmentEntry>(segments) : new YList<SegmentEntry>();
-			for (int i = 0; i < additional.S3H(); i++)
+			for (int i = 0; i < additional.Size(); i++)
 			{
 				OrthogonalInterval interval = additional.Get(i);
 
@@ -328,7 +328,7 @@ namespace W3
 				ArrayList<object> sideNeighbors = GetNeighbors()[side];
 				if (sideNeighbors != null)
 				{
-					for (int i = 0; i < sideNeighbors.S3H(); i++)
+					for (int i = 0; i < sideNeighbors.Size(); i++)
 					{
 						double extent = ((PartitionCell) sideNeighbors.Get(i)).GetAttachedData().extents[side];
 						if (IsMinSide(side))
@@ -463,7 +463,7 @@ namespace W3
 			ArrayList<object> oppositeNeighbors = GetNeighbors()[Opposite(side)];
 			if (oppositeNeighbors != null)
 			{
-				for (int i = 0; i < oppositeNeighbors.S3H(); i++)
+				for (int i = 0; i < oppositeNeighbors.Size(); i++)
 				{
 					((PartitionCell) oppositeNeighbors.Get(i)).GetAttachedData().boundDirty[side] = true;
 				}
@@ -575,7 +575,7 @@ namespace W3
 				descending.K3x(listCell.Info);
 			}
 			double position = range.Minimum;
-			while (ascending.S3H() > 0)
+			while (ascending.Size() > 0)
 			{
 				SegmentEntry lowest = RemoveLowest(ascending, position);
 				double low = Math.Max(position, lowest.Range.Minimum);
@@ -584,7 +584,7 @@ namespace W3
 				position = SnapUp(low + minimumDistance, horizontal, grid);
 			}
 			position = range.Maximum;
-			while (descending.S3H() > 0)
+			while (descending.Size() > 0)
 			{
 				SegmentEntry highest = RemoveHighest(descending, position);
 				double high = Math.Min(position, highest.Range.Maximum);
@@ -602,7 +602,7 @@ namespace W3
 		{
 			double lowest = double.MaxValue;
 			int index = 0;
-			for (int i = 0; i < candidates.S3H(); i++)
+			for (int i = 0; i < candidates.Size(); i++)
 			{
 				SegmentEntry candidate = candidates.Get(i);
 				if (candidate.Range.Minimum >= lowest)
@@ -623,7 +623,7 @@ namespace W3
 		{
 			var highest = double.MinValue;
 			int index = 0;
-			for (int i = candidates.S3H() - 1; i >= 0; i--)
+			for (int i = candidates.Size() - 1; i >= 0; i--)
 			{
 				SegmentEntry candidate = candidates.Get(i);
 				if (candidate.Range.Maximum <= highest)

@@ -104,17 +104,17 @@ namespace W3
     private void CalculateCellOrders(Channel cell, CellSegmentComparer.EdgeOrderGraph orderGraph)
     {
       ArrayList<EdgeSegmentCell> segments = cell.GetSegments();
-      CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.S3H()];
+      CellSegmentComparer.NeighborInfo[] neighbors = new CellSegmentComparer.NeighborInfo[segments.Size()];
       CellSegmentComparer.EdgeCellInfo[] cellInfos = CreateEdgeCellInfos(cell);
 
-      for (int index = 0; index < segments.S3H(); index++)
+      for (int index = 0; index < segments.Size(); index++)
       {
         neighbors[index] = CreateNeighborInfo(segments.Get(index));
       }
 
       var fixedPairs = new List<CellSegmentComparer.SegmentPair>();
 
-      for (int i = 0; i < segments.S3H(); i++)
+      for (int i = 0; i < segments.Size(); i++)
       {
         EdgeSegmentCell segment = segments.Get(i);
         CellSegmentComparer.NeighborInfo segmentNeighbors = neighbors[i];
@@ -122,7 +122,7 @@ namespace W3
         zaldaNia.Layout.Router.Interval interval = segment.GetLocationRange();
         CellSegmentComparer.EdgeCellInfo info = cellInfos[i];
 
-        for (int j = i + 1; j < segments.S3H(); j++)
+        for (int j = i + 1; j < segments.Size(); j++)
         {
           var order = 0;
           EdgeSegmentCell other = segments.Get(j);
@@ -397,7 +397,7 @@ namespace W3
       LayoutGraph graph = LayoutGraph.CreateStructureGraph();
       IMapper<Edge, int> weights = graph.CreateEdgeDataMap<int>();
       var orderedSegments = new ArrayList<EdgeSegmentCell>();
-      HashSet<EdgeSegmentCell> handled = ListHelpers.y7y<EdgeSegmentCell>(segments.S3H());
+      HashSet<EdgeSegmentCell> handled = ListHelpers.y7y<EdgeSegmentCell>(segments.Size());
       IMapper<Node, EdgeSegmentCell> nodeToSegment = graph.CreateNodeDataMap<EdgeSegmentCell>();
       var segmentToNode = new Myk<EdgeSegmentCell, Node>();
       Node[] nodes;
@@ -452,9 +452,9 @@ namespace W3
       // positions.
       orderedSegments.C3T((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
 
-      result = new ArrayList<EdgeSegmentCell>(orderedSegments.S3H());
+      result = new ArrayList<EdgeSegmentCell>(orderedSegments.Size());
 
-      for (int y = 0; y < orderedSegments.S3H(); y++)
+      for (int y = 0; y < orderedSegments.Size(); y++)
       {
         EdgeSegmentCell segment = orderedSegments.Get(y);
 
@@ -476,7 +476,7 @@ namespace W3
 
       // Segments that no fixed pair touched go back in at their old index, in increasing order, so
       // they keep their places among the others.
-      for (int index = 0; index < segments.S3H(); index++)
+      for (int index = 0; index < segments.Size(); index++)
       {
         EdgeSegmentCell segment = segments.Get(index);
 
@@ -498,11 +498,11 @@ namespace W3
     private CellSegmentComparer.EdgeCellInfo[] CreateEdgeCellInfos(Channel cell)
     {
       ArrayList<EdgeSegmentCell> segments = cell.GetSegments();
-      CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.S3H()];
+      CellSegmentComparer.EdgeCellInfo[] result = new CellSegmentComparer.EdgeCellInfo[segments.Size()];
 
       IDictionary<Edge, CellSegmentComparer.EdgeCellInfo> infos = new Dictionary<Edge, CellSegmentComparer.EdgeCellInfo>();
 
-      for (int index = 0; index < segments.S3H(); index++)
+      for (int index = 0; index < segments.Size(); index++)
       {
         EdgeSegmentCell segment = segments.Get(index);
         Edge edge = segment.GetEdge();

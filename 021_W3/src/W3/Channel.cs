@@ -69,7 +69,7 @@ namespace W3{
         }
 
         public int SegmentCount(){
-            return segments.S3H();
+            return segments.Size();
         }
 
         public bool IsVertical(){
@@ -85,7 +85,7 @@ namespace W3{
         }
 
         public int EntryCount(){
-            return entries.S3H();
+            return entries.Size();
         }
 
         public void AddEntry(SegmentBundle entry){
@@ -149,7 +149,7 @@ namespace W3{
 
         public override string ToString(){
             var stringBuilder = new StringBuilder();
-            for (var i = 0; i < segments.S3H(); i++){
+            for (var i = 0; i < segments.Size(); i++){
                 var value = segments.Get(i);
                 stringBuilder.Append('\n');
                 stringBuilder.Append('\t');

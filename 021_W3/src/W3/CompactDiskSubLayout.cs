@@ -82,7 +82,7 @@ namespace W3
         // For ray-like labels every inner ring is ordered as well; the loop stops before the last
         // partition because the outer ring was already handled.
         order = new PositionAwareHorizontalLabelCalculator(graph, distance, center, this.nodeSizes, false);
-        for (int i = 0; i < partitions.S3H() - 1; ++i)
+        for (int i = 0; i < partitions.Size() - 1; ++i)
         {
           YList<Node> componentNodes = component.GetPartition(i);
           order.ApplyForLayer(componentNodes);
@@ -92,7 +92,7 @@ namespace W3
 
     internal void ArrangeComponents(double distance)
     {
-      for (int i = 0; i < this.components.S3H(); ++i)
+      for (int i = 0; i < this.components.Size(); ++i)
       {
         ComponentInfo component = this.components.Get(i);
 
@@ -228,7 +228,7 @@ namespace W3
 
       public PointD? CalculateCenter()
       {
-        if (this.partitions != null && this.partitions.S3H() > 0)
+        if (this.partitions != null && this.partitions.Size() > 0)
         {
           YList<Node> nodes = this.partitions.Get(0);
           double sumX = 0;
@@ -255,9 +255,9 @@ namespace W3
       {
         get
         {
-          if (this.partitions != null && this.partitions.S3H() > 0)
+          if (this.partitions != null && this.partitions.Size() > 0)
           {
-            return this.partitions.Get(this.partitions.S3H() - 1);
+            return this.partitions.Get(this.partitions.Size() - 1);
           }
           return null;
         }

@@ -20,7 +20,7 @@ namespace W3
 			this.manager = manager;
 			for (var i = 0; i < nodes.Length; i++)
 			{
-				components.K3x(Block.Create(nodes[i], components.S3H(), manager));
+				components.K3x(Block.Create(nodes[i], components.Size(), manager));
 			}
 		}
 		
@@ -37,7 +37,7 @@ namespace W3
 			var parts = new ArrayList<Block>(2);
 			// The bound is re-read on every pass because splitting appends two components and
 			// removes one, so the count grows by one per split.
-			for (var i = 0; i < components.S3H(); i++)
+			for (var i = 0; i < components.Size(); i++)
 			{
 				// set instance variables to current components
 				var edge = components.Get(i).FindMinLagrangeMultiplier();
@@ -73,7 +73,7 @@ namespace W3
 			// source side passes it negated because the direction is reversed.
 			var offset = target.GetOffset() - source.GetOffset() - edge.GetGap();
 			// On equal sizes the target component is merged into the source component.
-			if (sourceComponent.GetVariables().S3H() < targetComponent.GetVariables().S3H())
+			if (sourceComponent.GetVariables().Size() < targetComponent.GetVariables().Size())
 			{
 				// merge the smaller component into the bigger one
 				targetComponent.Merge(sourceComponent, edge, offset);
@@ -91,7 +91,7 @@ namespace W3
 		{
 			// The stored index must equal the list position, because removal uses it to find the
 			// slot to fill.
-			component.SetId(components.S3H());
+			component.SetId(components.Size());
 			components.K3x(component);
 		}
 
@@ -99,7 +99,7 @@ namespace W3
 		internal void RemoveComponent(Block component)
 		{
 			// get last element in list
-			var last = GetComponent(components.S3H() - 1);
+			var last = GetComponent(components.Size() - 1);
 			// move last component to the given index to fill gap in list
 			y3p.N3F<Block>(components);
 			// When the removed component was already last, dropping the tail is enough; otherwise
@@ -117,7 +117,7 @@ namespace W3
 		// delete all the virtual bends in all components
 		private void DeleteVirtualBends()
 		{
-			for (var i = 0; i < components.S3H(); i++)
+			for (var i = 0; i < components.Size(); i++)
 			{
 				components.Get(i).RecomputePosition();
 			}
@@ -128,7 +128,7 @@ namespace W3
 		{
 			// The result is a double although it counts bends.
 			double total = 0;
-			for (var i = 0; i < components.S3H(); i++)
+			for (var i = 0; i < components.Size(); i++)
 			{
 				total += GetComponent(i).Cost();
 			}

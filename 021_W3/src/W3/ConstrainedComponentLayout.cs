@@ -89,10 +89,10 @@ namespace W3
 		{
 			IMapper<Node, IComparable> nodesByComponent = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, IComparable>();
 			var nodes = _unionFind.GetDisjointSets();
-			for (var i = 0; i < nodes.S3H(); i++)
+			for (var i = 0; i < nodes.Size(); i++)
 			{
 				var comp = nodes.Get(i);
-				for (var j = 0; j < comp.S3H(); j++)
+				for (var j = 0; j < comp.Size(); j++)
 					foreach (zaldaNia.Layout.Graph.Node node in comp.Get(j).Nodes)
 						nodesByComponent[node] = i;
 			}
@@ -106,7 +106,7 @@ namespace W3
 		/// </summary>
 		private void divideComponents()
 		{
-			if (_constraints.S3H() <= 0) return;
+			if (_constraints.Size() <= 0) return;
 			// Once area constraints exist, the final plain ComponentLayout pass is skipped so it
 			// does not move components out of their areas.
 			isSpreadComponents = false;
@@ -116,7 +116,7 @@ namespace W3
 			{
 				int largestLayer = -1;
 				int largestConstraint = -1;
-				for (int cons = 0; cons < _constraints.S3H(); cons++)
+				for (int cons = 0; cons < _constraints.Size(); cons++)
 				{
 					AreaConstraint constraint = _constraints.Get(cons);
 					int support = constraint.GetNodeCount(dim);
@@ -135,7 +135,7 @@ namespace W3
 			}
 			// Apply runs only after all counts are reduced, so each component is bound to at most
 			// one area.
-			for (int i = 0; i < _constraints.S3H(); i++)
+			for (int i = 0; i < _constraints.Size(); i++)
 			{
 				_constraints.Get(i).Apply();
 			}
@@ -196,7 +196,7 @@ namespace W3
 					}
 				}
 				// An order is posted only when both sides are non-empty.
-				if (left.S3H() > 0 && right.S3H() > 0) _layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
+				if (left.Size() > 0 && right.Size() > 0) _layout._egsolver.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(left, right, orientation, distance);
 			}
 			/// <summary>
 			/// The remaining constraint kinds concern single nodes and are ignored when whole

@@ -299,7 +299,7 @@ namespace W3
 			int i;
 			// All wrappers must be registered before the grouping pass below, because WNDu and
 			// ConfigureWrappers look them up by node.
-			for (i = 0; i < nodeLayouts.S3H(); i++)
+			for (i = 0; i < nodeLayouts.Size(); i++)
 			{
 				ConstraintLayoutNodeBase layout = (ConstraintLayoutNodeBase)(object)nodeLayouts.Get(i);
 				FXlA(layout);
@@ -344,7 +344,7 @@ namespace W3
 		{
 			// Every wrapper is prepared with rNwr before the arrangement instance is built from
 			// the wrapper list.
-			for (int i = 0; i < qXlJ.S3H(); i++)
+			for (int i = 0; i < qXlJ.Size(); i++)
 			{
 				qXlJ.Get(i).rNwr();
 			}
@@ -355,7 +355,7 @@ namespace W3
 
 			// Constraints are handed over one by one through ENDR, so subclasses can intercept or
 			// replace each one.
-			for (int i = 0; i < RXlD.S3H(); i++)
+			for (int i = 0; i < RXlD.Size(); i++)
 			{
 				IArrangementConstraint constraint = RXlD.Get(i);
 				ENDR(layout, constraint);
@@ -441,7 +441,7 @@ namespace W3
 			YList<Node> alignMyNodes = new YList<Node>();
 
 			int i;
-			for (i = 0; i < children.S3H(); i++)
+			for (i = 0; i < children.Size(); i++)
 			{
 				IConstraintLayoutNode renderNode = children.Get(i);
 
@@ -564,7 +564,7 @@ namespace W3
 			double miny = double.MaxValue;
 			double maxy = double.MinValue;
 
-			for (int i = 0; i < nodes.S3H(); i++)
+			for (int i = 0; i < nodes.Size(); i++)
 			{
 				ConstraintLayoutNodeBase n = (ConstraintLayoutNodeBase)(object)nodes.Get(i);
 

@@ -96,7 +96,7 @@ namespace W3
 
         internal ConstraintLayouter QXuP<TNode>(ArrayList<TNode> nodes) where TNode : IConstraintLayoutNode
         {
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 YXur((IConstraintLayoutNode)nodes.Get(i));
             }
@@ -114,7 +114,7 @@ namespace W3
             // A fixed seed makes the random axis choice in tXuK reproducible from run to run.
             random = new SeededRandom(32342L);
 
-            for (int i = 0; i < nodeInfos.S3H(); i++)
+            for (int i = 0; i < nodeInfos.Size(); i++)
             {
                 nodeInfos.Get(i).Initialize(root);
             }
@@ -137,7 +137,7 @@ namespace W3
         {
             ArrayList<IConstraintLayoutNode[]> overlappingGroups = FindOverlappingGroups();
 
-            for (int i = 0; i < overlappingGroups.S3H(); i++)
+            for (int i = 0; i < overlappingGroups.Size(); i++)
             {
                 var pair = overlappingGroups.Get(i);
                 var firstGroup = pair[0];
@@ -186,12 +186,12 @@ namespace W3
             var boxes = new YList<IPlaneObject>();
             MarkGroupOverlaps(root);
 
-            for (int i = 0; i < nodeInfos.S3H(); i++)
+            for (int i = 0; i < nodeInfos.Size(); i++)
             {
                 var info = nodeInfos.Get(i);
 
                 // Only groups that have fixed children get a content box for the overlap search.
-                if (info.children.S3H() > 0 && info.hasFixedChildren)
+                if (info.children.Size() > 0 && info.hasFixedChildren)
                 {
                     boxes.Add(GroupContentBox.CreateForGroup(info, spacingX, spacingY, distanceFactor));
                 }
@@ -208,7 +208,7 @@ namespace W3
             var groupInfo = GetInfo(group);
             var children = group.tNwv();
 
-            for (int i = 0; i < children.S3H(); i++)
+            for (int i = 0; i < children.Size(); i++)
             {
                 var child = children.Get(i);
                 MarkGroupOverlaps(child);
@@ -230,7 +230,7 @@ namespace W3
         private ArrayList<IConstraintLayoutNode> SplitFixedNodes(ArrayList<IConstraintLayoutNode> nodes, IConstraintLayoutNode[] extremeNodes, double[] extremeValues)
         {
             var freeNodes = new ArrayList<IConstraintLayoutNode>();
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = nodes.Get(i);
 
@@ -282,9 +282,9 @@ namespace W3
             // Children are laid out before their group, so group sizes are known when the parent's
             // constraints are built. Once the abort controller fires, no further groups are
             // solved.
-            if (children.S3H() > 0 && (abortController == null || !abortController.Check()))
+            if (children.Size() > 0 && (abortController == null || !abortController.Check()))
             {
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
                     var child = children.Get(i);
                     LayoutGroup(child, variableBlockManager);
@@ -294,7 +294,7 @@ namespace W3
                 // after it. This way the arranger sees and changes the current solved positions.
                 if (LXRU() != null)
                 {
-                    for (int i = 0; i < children.S3H(); i++)
+                    for (int i = 0; i < children.Size(); i++)
                     {
                         var child = children.Get(i);
                         var info = GetInfo(child);
@@ -303,7 +303,7 @@ namespace W3
 
                     LXRU().Run(children);
 
-                    for (int i = 0; i < children.S3H(); i++)
+                    for (int i = 0; i < children.Size(); i++)
                     {
                         var child = children.Get(i);
                         var info = GetInfo(child);
@@ -318,7 +318,7 @@ namespace W3
                 AddGridConstraints(constraints, children, group);
                 var groupConstraints = CollectConstraints(children, group);
 
-                for (int i = 0; i < groupConstraints.S3H(); i++)
+                for (int i = 0; i < groupConstraints.Size(); i++)
                 {
                     constraints.w3P(groupConstraints.Get(i).ENDR());
                 }
@@ -338,7 +338,7 @@ namespace W3
                 var offsetX = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originX.GetPosition() : 0.0;
                 var offsetY = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originY.GetPosition() : 0.0;
 
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
                     var child = children.Get(i);
                     var info = GetInfo(child);
@@ -351,7 +351,7 @@ namespace W3
                     ResizeGroup(group, children);
                 }
             }
-            else if (children.S3H() > 0 && !ReferenceEquals(group, root) && adjustGroupBounds)
+            else if (children.Size() > 0 && !ReferenceEquals(group, root) && adjustGroupBounds)
             {
                 ResizeGroup(group, children);
             }
@@ -368,7 +368,7 @@ namespace W3
             var children = group.tNwv();
             var groupInfo = GetInfo(group);
 
-            for (int i = 0; i < children.S3H(); i++)
+            for (int i = 0; i < children.Size(); i++)
             {
                 var child = children.Get(i);
                 var childInfo = GetInfo(child);
@@ -395,7 +395,7 @@ namespace W3
                 return;
             }
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = nodes.Get(i);
                 CheckCellAssignment(node, gridConstraint.cellMapper);
@@ -407,7 +407,7 @@ namespace W3
 
         private void CheckCellAssignment(IConstraintLayoutNode node, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
-            if (node.tNwv().S3H() <= 0)
+            if (node.tNwv().Size() <= 0)
             {
                 return;
             }
@@ -445,12 +445,12 @@ namespace W3
             var seen = new FYu<LayouterConstraint>();
             var result = new ArrayList<LayouterConstraint>();
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = nodes.Get(i);
                 var nodeConstraints = GetInfo(node).constraints;
 
-                for (int j = 0; j < nodeConstraints.S3H(); j++)
+                for (int j = 0; j < nodeConstraints.Size(); j++)
                 {
                     var constraint = nodeConstraints.Get(j);
 
@@ -472,7 +472,7 @@ namespace W3
             var seen = new HashSet<Variable>();
             var variables = new ArrayList<Variable>();
 
-            for (int i = 0; i < constraints.S3H(); i++)
+            for (int i = 0; i < constraints.Size(); i++)
             {
                 var constraint = constraints.Get(i);
 
@@ -487,7 +487,7 @@ namespace W3
                 }
             }
 
-            for (int j = 0; j < nodes.S3H(); j++)
+            for (int j = 0; j < nodes.Size(); j++)
             {
                 var node = nodes.Get(j);
                 var info = GetInfo(node);
@@ -514,7 +514,7 @@ namespace W3
             var overlaps = new ArrayList<Constraint>();
             var separations = new ArrayList<Constraint>();
 
-            for (int i = 0; i < constraints.S3H(); i++)
+            for (int i = 0; i < constraints.Size(); i++)
             {
                 var constraint = constraints.Get(i);
 
@@ -558,7 +558,7 @@ namespace W3
         {
             var boxes = new YList<IPlaneObject>();
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = nodes.Get(i);
                 var info = GetInfo(node);
@@ -582,7 +582,7 @@ namespace W3
         {
             var constraints = new ArrayList<Constraint>();
 
-            for (int i = 0; i < pairs.S3H(); i++)
+            for (int i = 0; i < pairs.Size(); i++)
             {
                 var firstNode = pairs.Get(i)[0];
                 var secondNode = pairs.Get(i)[1];
@@ -685,7 +685,7 @@ namespace W3
             var secondVariable = horizontal ? second.xVariable : second.yVariable;
             var outgoing = firstVariable.GetInConstraints();
 
-            for (int i = 0; i < outgoing.S3H(); i++)
+            for (int i = 0; i < outgoing.Size(); i++)
             {
                 var existing = outgoing.Get(i);
 
@@ -699,7 +699,7 @@ namespace W3
 
             var incoming = firstVariable.GetOutConstraints();
 
-            for (int j = 0; j < incoming.S3H(); j++)
+            for (int j = 0; j < incoming.Size(); j++)
             {
                 var existing = incoming.Get(j);
 
@@ -758,7 +758,7 @@ namespace W3
                 var centerX = info.centerX;
                 var centerY = info.centerY;
 
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
                     var child = children.Get(i);
 
@@ -820,7 +820,7 @@ namespace W3
                     // No shift is made when the offset is exactly zero.
                     if (offset.GetX() != 0d || offset.GetY() != 0d)
                     {
-                        for (int i = 0; i < children.S3H(); i++)
+                        for (int i = 0; i < children.Size(); i++)
                         {
                             var child = children.Get(i);
                             var childInfo = GetInfo(child);
@@ -831,7 +831,7 @@ namespace W3
                 }
             }
 
-            for (int j = 0; j < children.S3H(); j++)
+            for (int j = 0; j < children.Size(); j++)
             {
                 var child = children.Get(j);
                 ApplyLayout(child);
@@ -886,7 +886,7 @@ namespace W3
             double maxY = double.MinValue;
             bool found = false;
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = nodes.Get(i);
                 var info = GetInfo(node);
@@ -922,7 +922,7 @@ namespace W3
             double maxY = double.MinValue;
             bool found = false;
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = nodes.Get(i);
                 var info = GetInfo(node);
@@ -1149,12 +1149,12 @@ namespace W3
 
             // The user-supplied delimiter nodes must match the grid: one more delimiter than rows
             // or columns. If either list is empty, no grid constraint is set.
-            if (rowDelimiters.S3H() != grid.GetRows().Count + 1)
+            if (rowDelimiters.Size() != grid.GetRows().Count + 1)
             {
                 throw new ArgumentException("The number of row delimiters must be equal to the number of rows in the grid + 1");
             }
 
-            if (columnDelimiters.S3H() != grid.GetColumns().Count + 1)
+            if (columnDelimiters.Size() != grid.GetColumns().Count + 1)
             {
                 throw new ArgumentException("The number of column delimiters must be equal to the number of columns in the grid + 1");
             }
@@ -1192,14 +1192,14 @@ namespace W3
         {
             nodes = this.FilterKnown(nodes);
 
-            for (int i = 0; i < nodeInfos.S3H(); i++)
+            for (int i = 0; i < nodeInfos.Size(); i++)
             {
                 // All nodes are first reset to allow overlaps, so a later call replaces the
                 // earlier selection. An empty selection turns overlap removal off.
                 nodeInfos.Get(i).overlapAllowed = true;
             }
 
-            if (nodes.S3H() == 0)
+            if (nodes.Size() == 0)
             {
                 allowOverlaps = true;
                 return;
@@ -1207,7 +1207,7 @@ namespace W3
 
             allowOverlaps = false;
 
-            for (int j = 0; j < nodes.S3H(); j++)
+            for (int j = 0; j < nodes.Size(); j++)
             {
                 var info = GetInfo(nodes.Get(j));
                 info.overlapAllowed = false;
@@ -1230,7 +1230,7 @@ namespace W3
         {
             var result = new ArrayList<IConstraintLayoutNode>();
 
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 var node = (IConstraintLayoutNode)nodes.Get(i);
 
@@ -1257,7 +1257,7 @@ namespace W3
 
         private bool IsEmpty(ArrayList<IConstraintLayoutNode> nodes)
         {
-            return nodes == null || nodes.S3H() == 0;
+            return nodes == null || nodes.Size() == 0;
         }
 
         private void RegisterGroup(LayouterConstraint constraint, ArrayList<IConstraintLayoutNode> nodes)
@@ -1516,7 +1516,7 @@ namespace W3
                 var result = new ArrayList<Constraint>();
                 var referenceInfo = owner.GetInfo(reference);
 
-                for (int i = 0; i < targets.S3H(); i++)
+                for (int i = 0; i < targets.Size(); i++)
                 {
                     var target = targets.Get(i);
                     var targetInfo = owner.GetInfo(target);
@@ -1580,12 +1580,12 @@ namespace W3
 
                 // The count check guards GetAverageGap against dividing by zero when only one node
                 // is in the list.
-                if (minimumGap < 0d && nodes.S3H() > 1)
+                if (minimumGap < 0d && nodes.Size() > 1)
                 {
                     gap = Math.Max(GetAverageGap(), gap);
                 }
 
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
                     var previous = nodes.Get(i - 1);
                     var previousInfo = owner.GetInfo(previous);
@@ -1635,7 +1635,7 @@ namespace W3
             {
                 var maximum = 0d;
 
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
                     var previous = nodes.Get(i - 1);
                     var current = nodes.Get(i);
@@ -1659,7 +1659,7 @@ namespace W3
                 var minimum = double.MaxValue;
                 var maximum = double.MinValue;
 
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
                     var bounds = nodes.Get(i).CNwD();
                     var size = 0d;
@@ -1681,7 +1681,7 @@ namespace W3
                 // The free space along the axis is averaged over the n-1 gaps and clamped at 0
                 // when the nodes overlap. Example: widths 10, 20 and 30 spanning 0..100 give (100
                 // - 0 - 60) / 2 = 20.
-                return Math.Max((maximum - minimum - totalSize) / (nodes.S3H() - 1), 0d);
+                return Math.Max((maximum - minimum - totalSize) / (nodes.Size() - 1), 0d);
             }
 
             public override void mNTa() {}
@@ -1768,16 +1768,16 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                if (firstNodes.S3H() == 1 || secondNodes.S3H() == 1)
+                if (firstNodes.Size() == 1 || secondNodes.Size() == 1)
                 {
-                    var singleFirst = firstNodes.S3H() == 1;
+                    var singleFirst = firstNodes.Size() == 1;
                     var single = singleFirst ? firstNodes.Get(0) : secondNodes.Get(0);
                     var singleInfo = owner.GetInfo(single);
                     var singleVariable = orientation == ConstraintOrientation.Horizontal ? singleInfo.xVariable : singleInfo.yVariable;
                     var singleExtent = GetExtent(singleInfo, singleFirst);
                     var others = singleFirst ? secondNodes : firstNodes;
 
-                    for (int i = 0; i < others.S3H(); i++)
+                    for (int i = 0; i < others.Size(); i++)
                     {
                         var other = others.Get(i);
                         result.K3x(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
@@ -1787,13 +1787,13 @@ namespace W3
                 {
                     var midline = new Variable(0d, 0d);
 
-                    for (int j = 0; j < firstNodes.S3H(); j++)
+                    for (int j = 0; j < firstNodes.Size(); j++)
                     {
                         var node = firstNodes.Get(j);
                         result.K3x(CreateMidlineConstraint(midline, node, true));
                     }
 
-                    for (int k = 0; k < secondNodes.S3H(); k++)
+                    for (int k = 0; k < secondNodes.Size(); k++)
                     {
                         var node = secondNodes.Get(k);
                         result.K3x(CreateMidlineConstraint(midline, node, false));
@@ -1941,7 +1941,7 @@ namespace W3
                 var maximum = double.MinValue;
                 var children = group.tNwv();
 
-                for (int i = 0; i < children.S3H(); i++)
+                for (int i = 0; i < children.Size(); i++)
                 {
                     var info = owner.GetInfo(children.Get(i));
                     minimum = Math.Min(minimum, horizontal ? info.boundsCenterX - info.boundsWidth * 0.5 : info.boundsCenterY - info.boundsHeight * 0.5);
@@ -2024,7 +2024,7 @@ namespace W3
                 targetAncestor = current;
                 var commonAncestor = targetAncestor.cNwn();
 
-                for (int i = 0; i < sourceAncestors.S3H(); i++)
+                for (int i = 0; i < sourceAncestors.Size(); i++)
                 {
                     if (!ReferenceEquals(sourceAncestors.Get(i), commonAncestor))
                     {
@@ -2092,7 +2092,7 @@ namespace W3
 
                 // Every node is aligned against the first one, so n nodes yield n-1 constraints.
                 // An empty list yields none.
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
                     result.K3x(Align(first, node));
@@ -2124,7 +2124,7 @@ namespace W3
                 result.K3x(Constraint.Create(lower, range / 2d, firstVariable, true));
                 result.K3x(Constraint.Create(firstVariable, range / 2d, upper, true));
 
-                for (int i = 1; i < nodes.S3H(); i++)
+                for (int i = 1; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
                     result.K3x(Bound(node, true, lower, upper));
@@ -2206,7 +2206,7 @@ namespace W3
                 // the band spans size from start to end.
                 result.K3x(Constraint.Create(start, size, end, true));
 
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
                     var info = owner.GetInfo(node);
@@ -2251,7 +2251,7 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                for (int i = 0; i < nodes.S3H() - 1; i++)
+                for (int i = 0; i < nodes.Size() - 1; i++)
                 {
                     var node = nodes.Get(i);
                     var next = nodes.Get(i + 1);
@@ -2306,7 +2306,7 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
                     var info = owner.GetInfo(node);
@@ -2401,16 +2401,16 @@ namespace W3
                     return GetConstraints();
                 }
 
-                rowVariables = new Variable[rowDelimiters.S3H()];
+                rowVariables = new Variable[rowDelimiters.Size()];
 
-                for (int j = 0; j < rowDelimiters.S3H(); j++)
+                for (int j = 0; j < rowDelimiters.Size(); j++)
                 {
                     rowVariables[j] = owner.GetInfo(rowDelimiters.Get(j)).yVariable;
                 }
 
-                columnVariables = new Variable[columnDelimiters.S3H()];
+                columnVariables = new Variable[columnDelimiters.Size()];
 
-                for (int k = 0; k < columnDelimiters.S3H(); k++)
+                for (int k = 0; k < columnDelimiters.Size(); k++)
                 {
                     columnVariables[k] = owner.GetInfo(columnDelimiters.Get(k)).xVariable;
                 }
@@ -2562,7 +2562,7 @@ namespace W3
 
             private void AddNodeConstraints(ArrayList<IConstraintLayoutNode> gridNodes, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> mapper)
             {
-                for (int i = 0; i < gridNodes.S3H(); i++)
+                for (int i = 0; i < gridNodes.Size(); i++)
                 {
                     var node = gridNodes.Get(i);
 
@@ -2919,7 +2919,7 @@ namespace W3
                 var top = bounds.Y - first.FNwi();
                 var bottom = bounds.Y + bounds.Height + first.ENwQ();
 
-                for (int i = 1; i < children.S3H(); i++)
+                for (int i = 1; i < children.Size(); i++)
                 {
                     bounds = children.Get(i).CNwD();
                     // The insets of the first child are used for the bounds of every child.
@@ -2950,7 +2950,7 @@ namespace W3
 
             internal bool Lyzx(ArrayList<IConstraintLayoutNode> nodes)
             {
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
 
@@ -2985,7 +2985,7 @@ namespace W3
 
             internal void Byzr(ArrayList<IConstraintLayoutNode> nodes)
             {
-                for (int i = 0; i < nodes.S3H(); i++)
+                for (int i = 0; i < nodes.Size(); i++)
                 {
                     PyzO(nodes.Get(i));
                 }
@@ -3130,7 +3130,7 @@ namespace W3
                     solver.AddConstraints(owner.tXuK(pairs));
                 }
 
-                for (int i = 0; i < constraints.S3H(); i++)
+                for (int i = 0; i < constraints.Size(); i++)
                 {
                     constraints.Get(i).mNTa();
                 }

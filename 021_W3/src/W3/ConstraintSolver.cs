@@ -292,14 +292,14 @@ namespace W3
 		{
 			blockManager = variableBlockManager;
 			this.abortController = abortController;
-			this.variables = new Variable[variables.S3H()];
-			this.constraints = new Constraint[constraints.S3H()];
+			this.variables = new Variable[variables.Size()];
+			this.constraints = new Constraint[constraints.Size()];
 			unsatisfiableConstraints = new ArrayList<Constraint>();
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
 				this.variables[i] = variables.Get(i);
 			}
-			for (int j = 0; j < constraints.S3H(); j++)
+			for (int j = 0; j < constraints.Size(); j++)
 			{
 				Constraint constraint = constraints.Get(j);
 				this.constraints[j] = constraint;
@@ -425,7 +425,7 @@ namespace W3
 
 		internal void ResetUnsatisfiableConstraints()
 		{
-			for (int i = 0; i < unsatisfiableConstraints.S3H(); i++)
+			for (int i = 0; i < unsatisfiableConstraints.Size(); i++)
 			{
 				Constraint constraint = unsatisfiableConstraints.Get(i);
 				constraint.SetUnsatisfiable(false);
@@ -441,11 +441,11 @@ namespace W3
 
 		internal void AddConstraints(ArrayList<Constraint> newConstraints)
 		{
-			if (newConstraints.S3H() == 0)
+			if (newConstraints.Size() == 0)
 			{
 				return;
 			}
-			for (int i = 0; i < newConstraints.S3H(); i++)
+			for (int i = 0; i < newConstraints.Size(); i++)
 			{
 				Constraint constraint = newConstraints.Get(i);
 				// A variable gets a block only once Solve has built the blocks, so constraints can
@@ -554,7 +554,7 @@ namespace W3
 		{
 			// The item starts at key MaxValue as the last leaf, and DecreaseKey then sifts it up
 			// to its real key.
-			HeapItem item = new HeapItem(this, double.MaxValue, value, items.S3H());
+			HeapItem item = new HeapItem(this, double.MaxValue, value, items.Size());
 			items.K3x(item);
 			DecreaseKey(item, key);
 			return item;
@@ -628,7 +628,7 @@ namespace W3
 			HeapItem min = GetMin();
 			// Swaps the root with the last item, drops the new tail, then sifts down the item now
 			// at the root.
-			HeapItem last = items.Get(items.S3H() - 1);
+			HeapItem last = items.Get(items.Size() - 1);
 			Swap(min, last);
 			vu.HM(items);
 			SiftDown(last);
@@ -637,7 +637,7 @@ namespace W3
 
 		public HeapItem GetRightChild(HeapItem item)
 		{
-			if (RightChildIndex(item.GetIndex()) >= items.S3H())
+			if (RightChildIndex(item.GetIndex()) >= items.Size())
 			{
 				return null;
 			}
@@ -646,7 +646,7 @@ namespace W3
 
 		public HeapItem GetLeftChild(HeapItem item)
 		{
-			if (LeftChildIndex(item.GetIndex()) >= items.S3H())
+			if (LeftChildIndex(item.GetIndex()) >= items.Size())
 			{
 				return null;
 			}
@@ -733,7 +733,7 @@ namespace W3
 
 		public int Size()
 		{
-			return items.S3H();
+			return items.Size();
 		}
 
 		public HeapItem GetItem(int index)
@@ -833,12 +833,12 @@ namespace W3
 
 		internal void VisitNeighbors(Variable exclude, IConstraintVisitor visitor)
 		{
-			for (int i = 0; i < inConstraints.S3H(); i++)
+			for (int i = 0; i < inConstraints.Size(); i++)
 			{
 				Constraint constraint = inConstraints.Get(i);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetLeft());
 			}
-			for (int j = 0; j < outConstraints.S3H(); j++)
+			for (int j = 0; j < outConstraints.Size(); j++)
 			{
 				Constraint constraint = outConstraints.Get(j);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetRight());
@@ -847,12 +847,12 @@ namespace W3
 
 		internal void VisitNeighborsReversed(Variable exclude, IConstraintVisitor visitor)
 		{
-			for (int i = outConstraints.S3H() - 1; i >= 0; i--)
+			for (int i = outConstraints.Size() - 1; i >= 0; i--)
 			{
 				Constraint constraint = outConstraints.Get(i);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetRight());
 			}
-			for (int j = inConstraints.S3H() - 1; j >= 0; j--)
+			for (int j = inConstraints.Size() - 1; j >= 0; j--)
 			{
 				Constraint constraint = inConstraints.Get(j);
 				VisitIfActive(exclude, visitor, constraint, constraint.GetLeft());
@@ -926,10 +926,10 @@ namespace W3
 
 		private void UpdateHeapKeys()
 		{
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
 				Variable variable = variables.Get(i);
-				for (int j = 0; j < variable.outConstraints.S3H(); j++)
+				for (int j = 0; j < variable.outConstraints.Size(); j++)
 				{
 					Constraint constraint = variable.outConstraints.Get(j);
 					if (constraint.heapItem != null)
@@ -937,7 +937,7 @@ namespace W3
 						constraint.heapItem.UpdateKey(constraint.Slack());
 					}
 				}
-				for (int k = 0; k < variable.inConstraints.S3H(); k++)
+				for (int k = 0; k < variable.inConstraints.Size(); k++)
 				{
 					Constraint constraint = variable.inConstraints.Get(k);
 					if (constraint.heapItem != null)
@@ -956,7 +956,7 @@ namespace W3
 		internal void Merge(Block other, Constraint constraint, double distance)
 		{
 			constraint.SetActive(true);
-			for (int i = 0; i < other.variables.S3H(); i++)
+			for (int i = 0; i < other.variables.Size(); i++)
 			{
 				Variable variable = other.variables.Get(i);
 				variable.SetOffset(variable.GetOffset() + distance);
@@ -1108,7 +1108,7 @@ namespace W3
 			{
 				return true;
 			}
-			for (int i = 0; i < from.GetOutConstraints().S3H(); i++)
+			for (int i = 0; i < from.GetOutConstraints().Size(); i++)
 			{
 				Constraint constraint = from.GetOutConstraints().Get(i);
 				if (constraint.IsActive() && CanReach(constraint.GetRight(), to))
@@ -1122,7 +1122,7 @@ namespace W3
 		internal double Cost()
 		{
 			double cost = 0d;
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
 				Variable variable = variables.Get(i);
 				double deviation = variable.GetPosition() - variable.GetDesiredPosition();
@@ -1135,7 +1135,7 @@ namespace W3
 		{
 			// All sums are cleared first, because Add only accumulates.
 			accumulator.weightedOffsetSum = (accumulator.weightedDesiredSum = (accumulator.totalWeight = 0d));
-			for (int i = 0; i < variables.S3H(); i++)
+			for (int i = 0; i < variables.Size(); i++)
 			{
 				accumulator.Add(variables.Get(i));
 			}

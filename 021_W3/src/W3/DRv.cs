@@ -353,7 +353,7 @@ namespace W3 {
               row = index2Row[t.Index];
             }
 
-            for (int i = 0; i < ints.S3H(); i++) {
+            for (int i = 0; i < ints.Size(); i++) {
               PointD intersection = ints.Get(i).IntersectionPoints[0];
 
               // The +1 skips the border row. The +2 steps past the border column and past the
@@ -588,7 +588,7 @@ namespace W3 {
 
         // determine the first and last cell
         JXCJ firstCell = path.Get(0);
-        JXCJ lastCell = path.Get(path.S3H() - 1);
+        JXCJ lastCell = path.Get(path.Size() - 1);
 
         // determine shared boundaries for the source side
         Edge matchingFirstEdge = GetDualEdge(e.Source, firstCell);
@@ -609,7 +609,7 @@ namespace W3 {
         }
 
         // if the edge is adjacent to only one cell
-        if (path.S3H() == 1) {
+        if (path.Size() == 1) {
 
           // determine whether this is a vertical or horizontal edge
           Node sourceNode = originalToCopy[e.Source];
@@ -639,7 +639,7 @@ namespace W3 {
           }
 
           // if the path from the target node is horizontal
-          if (path.Get(path.S3H() - 2).eXCH == lastCell.eXCH) {
+          if (path.Get(path.Size() - 2).eXCH == lastCell.eXCH) {
             dataLast.HorizontalEdges.Add(e);
           } else {
             dataLast.VerticalEdges.Add(e);
@@ -655,7 +655,7 @@ namespace W3 {
       foreach (Edge e in originalGraph.Edges) {
         ArrayList<JXCJ> path = edgePaths[e];
         JXCJ prevCell = null;
-        for (int j = 0; j < path.S3H(); j++) {
+        for (int j = 0; j < path.Size(); j++) {
           JXCJ currCell = path.Get(j);
           Edge separatingEdge;
           // The first step is counted on the node-to-cell link of the source. Each later step is
@@ -1338,7 +1338,7 @@ namespace W3 {
       int differenceStart = -1;
       // The second path is indexed at the same positions, so it must be at least as long as the
       // first.
-      for (int i = 0; i < firstToSecondPath.S3H(); i++) {
+      for (int i = 0; i < firstToSecondPath.Size(); i++) {
         // if they are different
         JXCJ fromFirst = firstToSecondPath.Get(i);
         JXCJ fromSecond = secondToFirstPath.Get(i);
@@ -1348,7 +1348,7 @@ namespace W3 {
 
           // Skips ahead to the next position where both paths agree again. The positions in
           // between form one differing stretch.
-          while ((fromFirst != fromSecond) && (i < firstToSecondPath.S3H())) {
+          while ((fromFirst != fromSecond) && (i < firstToSecondPath.Size())) {
             fromFirst = firstToSecondPath.Get(i);
             fromSecond = secondToFirstPath.Get(i);
             ++i;
@@ -1364,7 +1364,7 @@ namespace W3 {
           }
 
           // add the closest same node
-          if (i < firstToSecondPath.S3H()) {
+          if (i < firstToSecondPath.Size()) {
             mergedPath.K3x(firstToSecondPath.Get(i));
           }
         } else {
@@ -1375,11 +1375,11 @@ namespace W3 {
 
       // create new path without duplicated nodes
       ArrayList<JXCJ> result = new ArrayList<JXCJ>();
-      for (int i = 0; i < mergedPath.S3H(); i++) {
+      for (int i = 0; i < mergedPath.Size(); i++) {
         JXCJ node = mergedPath.Get(i);
         // Collapses runs of the same cell that the merge produces at the boundaries between
         // stretches.
-        if (result.q3k() || result.Get(result.S3H() - 1) != node) {
+        if (result.q3k() || result.Get(result.Size() - 1) != node) {
           result.K3x(node);
         }
       }
@@ -1401,7 +1401,7 @@ namespace W3 {
       sbyte direction = EQUAL;
 
       // first check up the path, because the current and last shared node should be closer
-      if (upperBound + 1 < firstToSecondPath.S3H()) {
+      if (upperBound + 1 < firstToSecondPath.Size()) {
         JXCJ uv = firstToSecondPath.Get(upperBound + 1);
         JXCJ v = firstToSecondPath.Get(upperBound);
         JXCJ w = secondToFirstPath.Get(upperBound);
@@ -1462,10 +1462,10 @@ namespace W3 {
     private ArrayList<JXCJ> RemoveDuplicates(ArrayList<JXCJ> container) {
       // the same value of index associated
       Myk<JXCJ, int> occupied = new Myk<JXCJ, int>();
-      bool[] keeps = new bool[container.S3H()];
+      bool[] keeps = new bool[container.Size()];
       bool dpl = false;
 
-      for (int i = 0; i < container.S3H(); i++) {
+      for (int i = 0; i < container.Size(); i++) {
         JXCJ node = container.Get(i);
         int previousIndex;
         // try to add node to the set
@@ -1486,7 +1486,7 @@ namespace W3 {
       }
 
       ArrayList<JXCJ> result = new ArrayList<JXCJ>();
-      for (int i = 0; i < container.S3H(); i++) {
+      for (int i = 0; i < container.Size(); i++) {
         if (keeps[i]) {
           result.K3x(container.Get(i));
         }
@@ -1625,7 +1625,7 @@ namespace W3 {
     /// <returns>Dual graph edge.</returns>
     internal Edge VeU(LayoutGraph graph, Edge e, Node v, bool start) {
       ArrayList<JXCJ> path = edgePaths[e];
-      JXCJ cell = start ? path.Get(0) : path.Get(path.S3H() - 1);
+      JXCJ cell = start ? path.Get(0) : path.Get(path.Size() - 1);
 
       // find an edge from the dual graph that corresponds to the need
       Node nodePlanar = cell.qXCb;
@@ -1666,7 +1666,7 @@ namespace W3 {
         // The previous bends are dropped and the path is rebuilt with one bend per cell center,
         // from the source end to the target end.
         e.ClearBends();
-        for (int i = 0; i < path.S3H(); i++) {
+        for (int i = 0; i < path.Size(); i++) {
           PointD cntr = path.Get(i).nXCv;
           e.AddBend(cntr.X, cntr.Y, null, RelativePosition.After);
         }

@@ -131,7 +131,7 @@ namespace W3
             double[] angles = new double[clusterCount];
             for (int index = 0; index < angles.Length; index++)
             {
-                int clusterSize = clusters[index].S3H();
+                int clusterSize = clusters[index].Size();
                 // Each cluster's angular share is proportional to its size relative to the node
                 // count of the whole input graph. For example, 10 of 40 nodes gives π/2.
                 angles[index] = 2d * Math.PI * clusterSize / nodeCount;
@@ -162,7 +162,7 @@ namespace W3
                 // This is the widest arc, in radians, that one group node may span. For example, a
                 // cluster covering 2π·30/60 ≈ 3.14 rad is split into ceil(3.14/1.2566) = 3 groups.
                 double maxAngle = 1.2566370614359172;
-                int size = cluster.S3H();
+                int size = cluster.Size();
                 // A single-node cluster always gets exactly one group, whatever its arc.
                 int groupCount = size != 1 ? (int)Math.Ceiling(angle / maxAngle) : 1;
                 // With size 7 and groupCount 3, groupSize is 7/3 = 2 by integer division, so the
@@ -420,7 +420,7 @@ namespace W3
             {
                 var cluster = clusters[clusterId];
                 double sum = 0;
-                int size = cluster.S3H();
+                int size = cluster.Size();
                 for (int i = 0; i < size; i++)
                 {
                     var first = cluster.Get(i);

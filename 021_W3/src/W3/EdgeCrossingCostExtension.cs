@@ -267,7 +267,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
       var edgeCrossings = ended.Items;
       if (edgeCrossings != null && !edgeCrossings.q3k())
       {
-        for (int i = 0; i < edgeCrossings.S3H(); i++)
+        for (int i = 0; i < edgeCrossings.Size(); i++)
         {
           var edgeCrossing = edgeCrossings.Get(i);
           if (edgeCrossing.H5G6() == request && edgeCrossing.u5GZ() == crossedItem)

@@ -310,8 +310,8 @@ namespace W3 {
 				return new List<PartitionCell>(0);
 			}
 			var cellEntrances = pathSearchResult.GetEntrances();
-			var list = new List<PartitionCell>(cellEntrances.S3H());
-			for (var i = 0; i < cellEntrances.S3H(); i++) {
+			var list = new List<PartitionCell>(cellEntrances.Size());
+			for (var i = 0; i < cellEntrances.Size(); i++) {
 				var cellEntrance = cellEntrances.Get(i);
 				list.Add(cellEntrance.Cell);
 			}

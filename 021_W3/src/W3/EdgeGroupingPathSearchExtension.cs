@@ -275,7 +275,7 @@ namespace W3
                         if (edgeInfo != null && edgeInfo.wW8D != null)
                         {
                             ArrayList<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
-                            for (int j = 0; j < entrances.S3H(); j++)
+                            for (int j = 0; j < entrances.Size(); j++)
                             {
                                 CellEntrance entrance = entrances.Get(j);
                                 // Entrances in cells touching or near the target node are left

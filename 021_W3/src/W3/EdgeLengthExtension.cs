@@ -253,7 +253,7 @@ namespace W3
 			{
 				minDistance = double.MaxValue;
 				zaldaNia.Layout.Router.OrthogonalInterval entranceSegment = GetPreviousSegment(entrance);
-				for (int i = 0; i < targetSegments.S3H(); i++)
+				for (int i = 0; i < targetSegments.Size(); i++)
 				{
 					zaldaNia.Layout.Router.OrthogonalInterval target = targetSegments.Get(i);
 					double manhatten = entranceSegment.ManhattanDistanceTo(target);

@@ -1723,7 +1723,7 @@ namespace W3 {
 				return 0;
 			}
 			var min = 0;
-			var max = intervalStore.S3H();
+			var max = intervalStore.Size();
 			do {
 				// Split in half
 				var mid = (min+max)/2;
@@ -1748,11 +1748,11 @@ namespace W3 {
 			if(intervalStore.Get(0).CompareTo(searchevent)>0) {
 				return 0;
 			}
-			if(intervalStore.Get(intervalStore.S3H()-1).CompareTo(searchevent)<0) {
-				return intervalStore.S3H();
+			if(intervalStore.Get(intervalStore.Size()-1).CompareTo(searchevent)<0) {
+				return intervalStore.Size();
 			}
 			var min = 0;
-			var max = intervalStore.S3H();
+			var max = intervalStore.Size();
 			do {
 				// Split in half
 				var mid = (min+max)/2;
@@ -1790,7 +1790,7 @@ namespace W3 {
 			var openCount = 0;
 			var load = 0;
 			var lastX = double.MinValue;
-			for(var i = 0; i<store.S3H(); i++) {
+			for(var i = 0; i<store.Size(); i++) {
 				var current = store.Get(i);
 				// Once the running load passes 50, objects open more than 20 events are closed and
 				// reopened at the current x. This keeps backward scans short. Each reopened object
@@ -1872,14 +1872,14 @@ namespace W3 {
 			// higher index, so openingIndex stays valid.
 			var closingIndex = GetStartIndex(closing, store);
 			var openingIndex = GetStartIndex(opening, store);
-			closing.OpenEventCount = store.S3H()>closingIndex-1 && closingIndex>0
+			closing.OpenEventCount = store.Size()>closingIndex-1 && closingIndex>0
 				? store.Get(closingIndex-1).OpenEventCount
 				: 0;
 			// Every event between the new opening and closing now has one more object open.
 			for(var i = openingIndex; i<closingIndex; i++) {
 				store.Get(i).OpenEventCount++;
 			}
-			var openBefore = store.S3H()>openingIndex-1 && openingIndex>0
+			var openBefore = store.Size()>openingIndex-1 && openingIndex>0
 				? store.Get(openingIndex-1).OpenEventCount
 				: 0;
 			opening.OpenEventCount = openBefore+1;

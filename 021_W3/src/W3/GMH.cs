@@ -71,7 +71,7 @@ namespace W3
       /// <summary>The group's first line.</summary>
       internal AlignmentLine mX41 => (AlignmentLine)hX43.Get(0);
       /// <summary>The group's last line.</summary>
-      internal AlignmentLine YX4Y => (AlignmentLine)hX43.Get(hX43.S3H() - 1);
+      internal AlignmentLine YX4Y => (AlignmentLine)hX43.Get(hX43.Size() - 1);
     }
 
     /// <summary>The lines sorted by their key point's x (byX) or y, in a new list.</summary>
@@ -97,7 +97,7 @@ namespace W3
       /// </summary>
       internal bool fX4o(bool snapY, AlignmentLine line)
       {
-        for (int i = 0; i < OX4Q.S3H(); i++)
+        for (int i = 0; i < OX4Q.Size(); i++)
         {
           AlignmentLine other = OX4Q.Get(i);
           bool overlaps = snapY
@@ -125,7 +125,7 @@ namespace W3
       /// <summary>A group of one aligns nothing: its line leaves it again.</summary>
       internal void iX4G(bool snapY)
       {
-        for (int i = 0; i < OX4Q.S3H(); i++)
+        for (int i = 0; i < OX4Q.Size(); i++)
         {
           if (snapY)
           {

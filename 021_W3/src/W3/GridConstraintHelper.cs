@@ -108,7 +108,7 @@ namespace W3
 
     private void AddNonEmptyCells(ArrayList<IConstraintLayoutNode> target, ArrayList<Cell> source)
     {
-      for (int i = 0; i < source.S3H(); i++)
+      for (int i = 0; i < source.Size(); i++)
       {
         Cell oq = source.Get(i);
         if (!oq.Empty)

@@ -28,7 +28,7 @@ namespace W3
       // Exits early when no edge is too short. In that case the grid and the nodes are left
       // untouched.
       ArrayList<Edge> changedEdges = GetTooShortEdges(expanded);
-      if (changedEdges.S3H() == 0) return;
+      if (changedEdges.Size() == 0) return;
       IMapper<Node, LayoutGrid.CellDescriptor> gridMapping = CreateGridMapping(grid, sourceGridMapping);
       columnShifts = new double[grid.GetColumns().Count - 1];
       rowShifts = new double[grid.GetRows().Count - 1];
@@ -38,7 +38,7 @@ namespace W3
         {
           return IEnumerableExtensions.Compare(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
         });
-      for (int i = 0; i < changedEdges.S3H(); i++)
+      for (int i = 0; i < changedEdges.Size(); i++)
       {
         ExpandForEdge(changedEdges.Get(i), gridMapping, expanded);
       }

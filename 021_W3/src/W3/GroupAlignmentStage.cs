@@ -46,7 +46,7 @@ namespace W3 {
 		}
 		private YList<Node> CollectNodes(LaneAssigner.Lane a) {
 			YList<Node> list = new YList<Node>();
-			for (int i = 0; i < a.members.S3H(); i = i + 1) {
+			for (int i = 0; i < a.members.Size(); i = i + 1) {
 				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.Get(i));
 				if (c.groupId == 0) {
 					list.Add(((NodeConstraint)c.GetOwner()).lXlZ());
@@ -55,13 +55,13 @@ namespace W3 {
 			return list;
 		}
 		private DRv.rXCD CreateRoutingData(LaneAssigner.Result a) {
-			YList<Node>[] array = new YList<Node>[a.yLanes.S3H()];
-			YList<Node>[] array2 = new YList<Node>[a.xLanes.S3H()];
-			for (int i = 0; i < a.yLanes.S3H(); i = i + 1) {
+			YList<Node>[] array = new YList<Node>[a.yLanes.Size()];
+			YList<Node>[] array2 = new YList<Node>[a.xLanes.Size()];
+			for (int i = 0; i < a.yLanes.Size(); i = i + 1) {
 				LaneAssigner.Lane b = a.yLanes.Get(i);
 				array[i] = CollectNodes(b);
 			}
-			for (int j = 0; j < a.xLanes.S3H(); j = j + 1) {
+			for (int j = 0; j < a.xLanes.Size(); j = j + 1) {
 				LaneAssigner.Lane d = a.xLanes.Get(j);
 				array2[j] = CollectNodes(d);
 			}
@@ -159,7 +159,7 @@ namespace W3 {
 		}
 		private ArrayList<IPlaneObject> CreateNodeObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			ArrayList<IPlaneObject> list = new ArrayList<IPlaneObject>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
+			for (int i = 0; i < a.Size(); i = i + 1) {
 				LaneAssigner.Item c = a.Get(i);
 				if (c.GetGroupId() != AlignmentLineKind.mMl) {
 					Node node = ((NodeConstraint)c.GetOwner()).lXlZ();
@@ -175,7 +175,7 @@ namespace W3 {
 		}
 		private ArrayList<OverlapSeparator.NodeBox> CreateBorderObstacles(ArrayList<LaneAssigner.Item> a, DefaultingHashMap<object, OverlapSeparator.NodeBox> b) {
 			ArrayList<OverlapSeparator.NodeBox> list = new ArrayList<OverlapSeparator.NodeBox>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
+			for (int i = 0; i < a.Size(); i = i + 1) {
 				LaneAssigner.Item c = a.Get(i);
 				if (c.GetGroupId() == AlignmentLineKind.mMl) {
 					GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(c.GetOwner());
@@ -261,12 +261,12 @@ namespace W3 {
 		}
 		private ArrayList<OverlapSeparator.ScanLine> CreateLines(ArrayList<LaneAssigner.Lane> a, bool b, DefaultingHashMap<object, OverlapSeparator.NodeBox> c) {
 			ArrayList<OverlapSeparator.ScanLine> list = new ArrayList<OverlapSeparator.ScanLine>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
+			for (int i = 0; i < a.Size(); i = i + 1) {
 				LaneAssigner.Lane group = a.Get(i);
 				// Each line keeps its group index i, which the sort in AddGridLines compares
 				// against.
 				GroupAlignmentStage.Line line = new GroupAlignmentStage.Line(group.groupId.HasValue && group.groupId.GetValueOrDefault() == AlignmentLineKind.oM1 ? IML.xMm : IML.lMA, i, b);
-				for (int j = 0; j < group.members.S3H(); j = j + 1) {
+				for (int j = 0; j < group.members.Size(); j = j + 1) {
 					LaneAssigner.Item e = (LaneAssigner.Item)(group.members.Get(j));
 					OverlapSeparator.NodeBox obstacle = this.RegisterObstacle(c, line, e);
 					// b marks a horizontal line, so the row-side fields are set. Otherwise the
@@ -302,7 +302,7 @@ namespace W3 {
 			for (int i = 0; i <= k; i = i + 1) {
 				b.K3x(new GroupAlignmentStage.Line(IML.sME, i - num, c));
 			}
-			for (int j = 1; j < a.S3H(); j = j + 1) {
+			for (int j = 1; j < a.Size(); j = j + 1) {
 				CellDescriptor cellDescriptor2 = array[j - 1];
 				CellDescriptor cellDescriptor3 = array[j];
 				// When consecutive groups change row or column, one boundary is added per crossed
@@ -315,15 +315,15 @@ namespace W3 {
 					}
 				}
 			}
-			CellDescriptor cellDescriptor4 = array[a.S3H() - 1];
+			CellDescriptor cellDescriptor4 = array[a.Size() - 1];
 			// Boundaries after the last group's cell get indices past all group lines. The line
-			// added at a.S3H() closes the last occupied cell.
+			// added at a.Size() closes the last occupied cell.
 			int num3 = c ? (cellDescriptor4.Row.Index + 1) : (cellDescriptor4.Column.Index + 1);
 			int num4 = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int l2 = num3; l2 < num4; l2 = l2 + 1) {
-				b.K3x(new GroupAlignmentStage.Line(IML.sME, a.S3H() + l2, c));
+				b.K3x(new GroupAlignmentStage.Line(IML.sME, a.Size() + l2, c));
 			}
-			b.K3x(new GroupAlignmentStage.Line(IML.sME, a.S3H(), c));
+			b.K3x(new GroupAlignmentStage.Line(IML.sME, a.Size(), c));
 			// At equal index a grid line sorts before a group line, so a boundary stays above or
 			// left of the group it precedes.
 			b.C3T((line1, line2) => {
@@ -340,7 +340,7 @@ namespace W3 {
 		}
 		private ArrayList<GroupAlignmentStage.Line> GetGridLines(ArrayList<OverlapSeparator.ScanLine> a) {
 			ArrayList<GroupAlignmentStage.Line> list = new ArrayList<GroupAlignmentStage.Line>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
+			for (int i = 0; i < a.Size(); i = i + 1) {
 				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.Get(i));
 				if (line.orientation == IML.sME) {
 					list.K3x(line);
@@ -382,14 +382,14 @@ namespace W3 {
 			}
 		}
 		private void ApplyLineOffsets(ArrayList<OverlapSeparator.ScanLine> a) {
-			for (int i = 0; i < a.S3H(); i = i + 1) {
+			for (int i = 0; i < a.Size(); i = i + 1) {
 				GroupAlignmentStage.Line a2 = (GroupAlignmentStage.Line)(a.Get(i));
 				this.ApplyLineOffset(a2);
 			}
 		}
 		private void ApplyLineOffset(GroupAlignmentStage.Line a) {
 			double offset = a.separation;
-			for (int i = 0; i < a.boxes.S3H(); i = i + 1) {
+			for (int i = 0; i < a.boxes.Size(); i = i + 1) {
 				Node node = a.boxes.Get(i).node;
 				// A horizontal line (s5Wj) moves nodes in Y only. A vertical line moves them in X
 				// only.
@@ -414,7 +414,7 @@ namespace W3 {
 			// back to back, so the borders form pairs (i, i+1). If a pair mixes two groups, this
 			// throws. Example: a top border at Y 0 with height 10 and a bottom border at Y 90 with
 			// height 10 give a frame from Y 0 with height 100.
-			for (int i = 0; i < a.HorizontalBorders.S3H(); i += 2) {
+			for (int i = 0; i < a.HorizontalBorders.Size(); i += 2) {
 				GroupAlignmentStage.GroupBorder border = a.HorizontalBorders.Get(i);
 				GroupAlignmentStage.GroupBorder border2 = a.HorizontalBorders.Get(i + 1);
 				if (border.GetGroupNode() != border2.GetGroupNode()) {
@@ -488,7 +488,7 @@ namespace W3 {
 			ArrayList<LaneAssigner.Item> neighbors = c.overlapping;
 			if (c.GetGroupId() == AlignmentLineKind.mMl) {
 				Node group = ((GroupAlignmentStage.GroupBorder)c.GetOwner()).GetGroupNode();
-				for (int i = 0; i < neighbors.S3H(); i = i + 1) {
+				for (int i = 0; i < neighbors.Size(); i = i + 1) {
 					LaneAssigner.Item other = neighbors.Get(i);
 					if (other.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement = (GraphNodeLayoutNodeBase)(other.GetOwner());
@@ -516,7 +516,7 @@ namespace W3 {
 				}
 			} else {
 				Node node3 = ((NodeConstraint)c.GetOwner()).lXlZ();
-				for (int j = 0; j < neighbors.S3H(); j = j + 1) {
+				for (int j = 0; j < neighbors.Size(); j = j + 1) {
 					LaneAssigner.Item other2 = neighbors.Get(j);
 					if (other2.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
@@ -545,7 +545,7 @@ namespace W3 {
 		/// The result is null when no member has one or when there is no mapping.
 		/// </summary>
 		protected override CellDescriptor GetCellLocation(LaneAssigner.Lane a) {
-			for (int i = 0; i < a.members.S3H(); i = i + 1) {
+			for (int i = 0; i < a.members.Size(); i = i + 1) {
 				LaneAssigner.Item c = (LaneAssigner.Item)(a.members.Get(i));
 				Node node = null;
 				if (a.groupId.HasValue && a.groupId.GetValueOrDefault() == AlignmentLineKind.mMl) {
@@ -573,7 +573,7 @@ namespace W3 {
 		}
 		private ArrayList<GroupAlignmentStage.BorderElement> CreateBorderElements(ArrayList<GroupAlignmentStage.GroupBorder> a) {
 			ArrayList<GroupAlignmentStage.BorderElement> list = new ArrayList<GroupAlignmentStage.BorderElement>();
-			for (int i = 0; i < a.S3H(); i = i + 1) {
+			for (int i = 0; i < a.Size(); i = i + 1) {
 				GroupAlignmentStage.GroupBorder border = a.Get(i);
 				RectD bounds = border.Bounds;
 				double x = bounds.X + bounds.Width * 0.5;

@@ -125,7 +125,7 @@ namespace W3
       ArrayList<Node> newNodes = GetAddedGroupNodes(intersectingNodes, intersectingNodes2);
       if (newNodes != null)
       {
-        for (int i = 0; i < newNodes.S3H(); i++)
+        for (int i = 0; i < newNodes.Size(); i++)
         {
           Node node = newNodes.Get(i);
           if (!IsInTargetCell(node))
@@ -138,7 +138,7 @@ namespace W3
       ArrayList<Node> removedNodes = GetRemovedGroupNodes(intersectingNodes, intersectingNodes2);
       if (removedNodes != null)
       {
-        for (int i = 0; i < removedNodes.S3H(); i++)
+        for (int i = 0; i < removedNodes.Size(); i++)
         {
           Node node = removedNodes.Get(i);
           bool sourceGroup = IsInSourceCell(node);

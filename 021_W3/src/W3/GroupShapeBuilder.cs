@@ -41,9 +41,9 @@ namespace W3
 			// passed apart from the rest.
 			Node first = others.Pop();
 			PointD origin = shape.Get(0);
-			double[] offsetsX = new double[shape.S3H() - 1];
-			double[] offsetsY = new double[shape.S3H() - 1];
-			for (int i = 1; i < shape.S3H(); i++)
+			double[] offsetsX = new double[shape.Size() - 1];
+			double[] offsetsY = new double[shape.Size() - 1];
+			for (int i = 1; i < shape.Size(); i++)
 			{
 				PointD point = shape.Get(i);
 				offsetsX[i - 1] = point.X - origin.X;

@@ -13,7 +13,7 @@ namespace W3 {
         /// </summary>
         internal static OrientedRectangle gQP(ArrayList<OrientedRectangle> rectangles, PointD point) {
             List<RQQ<object>> entries = new List<RQQ<object>>();
-            for (int i = 0; i < rectangles.S3H(); i++) {
+            for (int i = 0; i < rectangles.Size(); i++) {
                 entries.Add(new RQQ<object>(rectangles.Get(i), null));
             }
             var best = JQO(entries, point).vQj;

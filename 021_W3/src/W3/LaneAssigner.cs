@@ -31,7 +31,7 @@ namespace W3 {
 			W3.LaneAssigner.LaneBuilder xForward = new W3.LaneAssigner.LaneBuilder(this,false,false);
 			W3.LaneAssigner.LaneBuilder yBackward = new W3.LaneAssigner.LaneBuilder(this,true,true);
 			W3.LaneAssigner.LaneBuilder xBackward = new W3.LaneAssigner.LaneBuilder(this,false,true);
-			int center = items.S3H()/2;
+			int center = items.Size()/2;
 			W3.LaneAssigner.LaneBuilder[] builders = new[]{yBackward, xBackward, yForward, xForward};
 			// The centre item itself is handled by CreateCenterLanes, so the cursors start one
 			// step away from it on each side.
@@ -45,7 +45,7 @@ namespace W3 {
 			// on y, odd slots on x. The loop runs until every cursor has left its list, so a list
 			// that is empty because its axis is not snapped is simply skipped by the bounds check
 			// in TryAssign.
-			while (indices[0] >= 0 || indices[1] >= 0 || indices[2] < yItems.S3H() || indices[3] < xItems.S3H()) {
+			while (indices[0] >= 0 || indices[1] >= 0 || indices[2] < yItems.Size() || indices[3] < xItems.Size()) {
 				if (abortController.Check()) {
 					// On abort an empty Result is returned, not the lanes built so far.
 					return new W3.LaneAssigner.Result();
@@ -106,7 +106,7 @@ namespace W3 {
 		internal static W3.ArrayList <W3.LaneAssigner.Item> SortItems(W3.ArrayList <W3.LaneAssigner.Item> items, bool byX) {
 			W3.ArrayList <W3.LaneAssigner.Item> fixedItems = new W3.ArrayList <W3.LaneAssigner.Item>();
 			W3.ArrayList <W3.LaneAssigner.Item> freeItems = new W3.ArrayList <W3.LaneAssigner.Item>();
-			for (int i = 0; i < items.S3H(); i++) {
+			for (int i = 0; i < items.Size(); i++) {
 				W3.LaneAssigner.Item item = items.Get(i);
 				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).K3x(item);
 			}
@@ -133,16 +133,16 @@ namespace W3 {
 				return Math.Sign(coordinate1-coordinate2);
 			}
 			);
-			if (freeItems.S3H() == 0) {
+			if (freeItems.Size() == 0) {
 				return fixedItems;
 			}
-			if (fixedItems.S3H() == 0) {
+			if (fixedItems.Size() == 0) {
 				return freeItems;
 			}
 			W3.ArrayList <W3.LaneAssigner.Item> merged = new W3.ArrayList <W3.LaneAssigner.Item>();
 			int fixedIndex = 0;
 			int freeIndex = 0;
-			while(fixedIndex < fixedItems.S3H() && freeIndex < freeItems.S3H()) {
+			while(fixedIndex < fixedItems.Size() && freeIndex < freeItems.Size()) {
 				W3.LaneAssigner.Item fixedItem = fixedItems.Get(fixedIndex);
 				W3.LaneAssigner.Item freeItem = freeItems.Get(freeIndex);
 				double fixedCoordinate = byX?fixedItem.location.X:fixedItem.location.Y;
@@ -157,10 +157,10 @@ namespace W3 {
 					freeIndex++;
 				}
 			}
-			for (; fixedIndex < fixedItems.S3H(); fixedIndex++) {
+			for (; fixedIndex < fixedItems.Size(); fixedIndex++) {
 				merged.K3x(fixedItems.Get(fixedIndex));
 			}
-			for (; freeIndex < freeItems.S3H(); freeIndex++) {
+			for (; freeIndex < freeItems.Size(); freeIndex++) {
 				merged.K3x(freeItems.Get(freeIndex));
 			}
 			return merged;
@@ -172,7 +172,7 @@ namespace W3 {
 			}
 		}
 		private void TryAssign(W3.LaneAssigner.LaneBuilder builder, int index, W3.ArrayList <W3.LaneAssigner.Item> candidates, W3.ArrayList <W3.LaneAssigner.Lane> lanes) {
-			if (index < 0 || candidates.S3H() <= index) {
+			if (index < 0 || candidates.Size() <= index) {
 				return;
 			}
 			W3.LaneAssigner.Item item = candidates.Get(index);
@@ -204,7 +204,7 @@ namespace W3 {
 			W3.ArrayList <W3.LaneAssigner.Item> result = new W3.ArrayList <W3.LaneAssigner.Item>();
 			W3.LaneAssigner.Item centerItem = sorted.Get(centerIndex);
 			result.K3x(centerItem);
-			for (int i = centerIndex+1; i < sorted.S3H(); i++) {
+			for (int i = centerIndex+1; i < sorted.Size(); i++) {
 				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && item.location.X <= centerItem.location.X+laneDistance/2 ||!byX && item.location.Y <= centerItem.location.Y+laneDistance/2) {
 					result.K3x(item);
@@ -229,7 +229,7 @@ namespace W3 {
 			return result;
 		}
 		private W3.LaneAssigner.Lane[] CreateCenterLanes(W3.ArrayList <W3.LaneAssigner.Item> xItems, W3.ArrayList <W3.LaneAssigner.Item> yItems) {
-			int center = items.S3H()/2;
+			int center = items.Size()/2;
 			W3.ArrayList <W3.LaneAssigner.Item> xCenterItems = CollectCenterItems(xItems,center,true);
 			W3.ArrayList <W3.LaneAssigner.Item> yCenterItems = CollectCenterItems(yItems,center,false);
 			// Both centre builders get index 0, which the outward builders never use: they start
@@ -242,8 +242,8 @@ namespace W3 {
 			W3.LaneAssigner.RangeSet yRanges = new W3.LaneAssigner.RangeSet();
 			int yIndex = 0;
 			int xIndex = 0;
-			while(xIndex < xCenterItems.S3H() || yIndex < yCenterItems.S3H()) {
-				if (xIndex < xCenterItems.S3H()) {
+			while(xIndex < xCenterItems.Size() || yIndex < yCenterItems.Size()) {
+				if (xIndex < xCenterItems.Size()) {
 					W3.LaneAssigner.Item item = xCenterItems.Get(xIndex);
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range(item,false);
 					if (yRanges.IsFree(range)) {
@@ -251,7 +251,7 @@ namespace W3 {
 							// An item from another group ends collection for both axes, because
 							// the break leaves the shared loop.
 							if (xBuilder.groupId.HasValue && item.groupId != xBuilder.groupId.Value) {
-								xIndex = xCenterItems.S3H();
+								xIndex = xCenterItems.Size();
 								break;
 							}
 							xBuilder.TryAdd(item);
@@ -259,13 +259,13 @@ namespace W3 {
 					}
 					xIndex++;
 				}
-				if (yIndex < yCenterItems.S3H()) {
+				if (yIndex < yCenterItems.Size()) {
 					W3.LaneAssigner.Item item = yCenterItems.Get(yIndex);
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range(item,true);
 					if (xRanges.IsFree(range)) {
 						if (item.CanSnap(true) && !item.inYLane) {
 							if (yBuilder.groupId.HasValue && item.groupId != yBuilder.groupId.Value) {
-								yIndex = yCenterItems.S3H();
+								yIndex = yCenterItems.Size();
 								break;
 							}
 							yBuilder.TryAdd(item);
@@ -284,11 +284,11 @@ namespace W3 {
 		/// that MarkAssigned stored.
 		/// </summary>
 		private void NumberLanes(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool xLane) {
-			for (int i = 0; i < lanes.S3H(); i++) {
+			for (int i = 0; i < lanes.Size(); i++) {
 				W3.LaneAssigner.Lane lane = lanes.Get(i);
 				lane.index = i;
 				W3.ArrayList <object> members = lane.members;
-				for (int j = 0; j < members.S3H(); j++) {
+				for (int j = 0; j < members.Size(); j++) {
 					W3.LaneAssigner.Item item = (W3.LaneAssigner.Item)members.Get(j);
 					if (xLane) {
 						item.xLane = i;
@@ -305,16 +305,16 @@ namespace W3 {
 		/// </summary>
 		internal static void ComputeOverlaps(W3.ArrayList <W3.LaneAssigner.Lane> lanes, bool alongX) {
 			// Lists are reset first, so repeated calls do not pile up old overlaps.
-			for (int i = 0; i < lanes.S3H(); i++) {
+			for (int i = 0; i < lanes.Size(); i++) {
 				W3.ArrayList <object> members = lanes.Get(i).members;
-				for (int j = 0; j < members.S3H(); j++) {
+				for (int j = 0; j < members.Size(); j++) {
 					((W3.LaneAssigner.Item )members.Get(j)).overlapping = new W3.ArrayList <W3.LaneAssigner.Item>();
 				}
 			}
 			W3.ArrayList <W3.LaneAssigner.Range> ranges = new W3.ArrayList <W3.LaneAssigner.Range>();
-			for (int i = 0; i < lanes.S3H(); i++) {
+			for (int i = 0; i < lanes.Size(); i++) {
 				W3.ArrayList <object> members = lanes.Get(i).members;
-				for (int j = 0; j < members.S3H(); j++) {
+				for (int j = 0; j < members.Size(); j++) {
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.Get(j),alongX);
 					if (i == 0 && j == 0) {
 						ranges.K3x(range);
@@ -325,7 +325,7 @@ namespace W3 {
 						W3.LaneAssigner.Range current = ranges.Get(position);
 						// Skips ranges that end at or before the new start, but stops on the last
 						// range so that current is always valid.
-						while(current.end <= range.start && position < ranges.S3H()-1) {
+						while(current.end <= range.start && position < ranges.Size()-1) {
 							position++;
 							current = ranges.Get(position);
 						}
@@ -384,7 +384,7 @@ namespace W3 {
 									}
 								}
 								position++;
-								if (position >= ranges.S3H()) {
+								if (position >= ranges.Size()) {
 									break;
 								}
 								current = ranges.Get(position);
@@ -533,7 +533,7 @@ namespace W3 {
 			internal bool TryAddGroup(W3.LaneAssigner.ItemGroup group) {
 				int maxLane = - 1;
 				bool wasEmpty = members.IsEmpty();
-				for (int i = 0; i < group.members.S3H(); i++) {
+				for (int i = 0; i < group.members.Size(); i++) {
 					W3.LaneAssigner.Item item = group.members.Get(i);
 					int lane = forY?item.FixedYLane():item.FixedXLane();
 					bool added = false;
@@ -616,7 +616,7 @@ namespace W3 {
 				MarkAssigned(item);
 			}
 			private void RegisterGroup(W3.LaneAssigner.ItemGroup group) {
-				for (int i = 0; i < group.members.S3H(); i++) {
+				for (int i = 0; i < group.members.Size(); i++) {
 					Register(group.members.Get(i));
 				}
 			}

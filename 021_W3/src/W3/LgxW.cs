@@ -151,7 +151,7 @@ namespace W3
         for (int j = 0; j < YgxP; j++)
         {
           ArrayList<OrganicLayoutCore.OrganicNodeInfo> cell = Dgxx[i][j];
-          for (int k = 0; k < cell.S3H(); k++)
+          for (int k = 0; k < cell.Size(); k++)
           {
             OrganicLayoutCore.OrganicNodeInfo info = cell.Get(k);
             if (info.eydn.dgLx)
@@ -213,7 +213,7 @@ namespace W3
           return GetBounds();
         }
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-        for (int i = 0; i < nodes.S3H(); i++)
+        for (int i = 0; i < nodes.Size(); i++)
         {
           OrganicLayoutCore.OrganicNodeInfo info = nodes.Get(i);
           minX = System.Math.Min(minX, info.AydM - info.RydP / 2);
@@ -230,7 +230,7 @@ namespace W3
         double dx = value.X - current.X;
         double dy = value.Y - current.Y;
         base.CNwj(value);
-        for (int i = 0; i < nodes.S3H(); i++)
+        for (int i = 0; i < nodes.Size(); i++)
         {
           OrganicLayoutCore.OrganicNodeInfo info = nodes.Get(i);
           Move(info, dx, dy);

@@ -33,8 +33,8 @@ namespace W3
         /// <returns>the line or null if the index is invalid</returns>
         internal static LineSegment ToLineSegment(this ArrayList<PointD> points, int index)
         {
-            // Same bounds rule as the IList overload, using the S3H count and Get access of ArrayList.
-            if (index <= points.S3H() - 2)
+            // Same bounds rule as the IList overload, using the Size count and Get access of ArrayList.
+            if (index <= points.Size() - 2)
             {
                 return new LineSegment(points.Get(index), points.Get(index + 1));
             }

@@ -102,7 +102,7 @@ namespace W3
             if (optimizedResult != null && ReferenceEquals(e.Source, currentHyperEdge.GetCommonNode()))
             {
               var entrances = optimizedResult.GetEntrances();
-              for (var i = 0; i < entrances.S3H(); i++)
+              for (var i = 0; i < entrances.Size(); i++)
               {
                 var entrance = entrances.Get(i);
                 var cell = entrance.Cell;
@@ -381,7 +381,7 @@ namespace W3
       {
         var directGroupContentEdgeRouting = Context.CurrentEdgeDescriptor.DirectGroupContentEdgeRouting;
         var entrances = pathSearchResult.GetEntrances();
-        for (var i = 0; i < entrances.S3H(); i++)
+        for (var i = 0; i < entrances.Size(); i++)
         {
           var entrance = entrances.Get(i);
           var cell = entrance.Cell;

@@ -153,7 +153,7 @@ namespace W3 {
             if (type == RoutingType.UTurn) {
                 uTurnIntervals.k3i();
                 if (additionalSourceIntervals != null) {
-                    for (int i = 0; i < additionalSourceIntervals.S3H(); i++) {
+                    for (int i = 0; i < additionalSourceIntervals.Size(); i++) {
                         uTurnIntervals.K3x(additionalSourceIntervals.Get(i));
                     }
                 }
@@ -340,9 +340,9 @@ namespace W3 {
             }
             // Capacity is the inherited count plus one interval for straight steps and up to three
             // otherwise: enter, exit and exit buffer.
-            ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.S3H() : 0) + (type == RoutingType.Straight ? 1 : 3)));
+            ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.Size() : 0) + (type == RoutingType.Straight ? 1 : 3)));
             if (additionalIntervals != null) {
-                for (int i = 0; i < additionalIntervals.S3H(); ++i) {
+                for (int i = 0; i < additionalIntervals.Size(); ++i) {
                     intervals.K3x(additionalIntervals.Get(i));
                 }
             }
@@ -364,7 +364,7 @@ namespace W3 {
                 PathSearchResult result = this.Context.GetPathSearch().GetResult(edge);
                 if (result != null) {
                     ArrayList<CellEntrance> entrances = result.GetEntrances();
-                    for (int i = 0; i < entrances.S3H(); i++) {
+                    for (int i = 0; i < entrances.Size(); i++) {
                         CellEntrance cellEntrance = entrances.Get(i);
                         // Clearing the per-entrance maps and lists once all edges are finished
                         // drops references held by stored path results.
@@ -388,7 +388,7 @@ namespace W3 {
             
             // The pool is indexed by size, and null slots are added up to that size so Get(size)
             // is always in range.
-            for (int i = bufferIntervalBuffers.S3H(); i <= size; i++) {
+            for (int i = bufferIntervalBuffers.Size(); i <= size; i++) {
                 bufferIntervalBuffers.K3x(null);
             }
             additionalSpaceIntervals = bufferIntervalBuffers.Get(size);

@@ -205,7 +205,7 @@ namespace W3
 			if (cell.GetAttachedData().GetRegistrations() != null)
 			{
 				ArrayList<CellOccupancy.Registration> i2r = cell.GetAttachedData().GetRegistrations();
-				for (int i = 0; i < i2r.S3H(); i++)
+				for (int i = 0; i < i2r.Size(); i++)
 				{
 					i2r.Get(i).Remove();
 				}

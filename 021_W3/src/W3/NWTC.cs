@@ -66,7 +66,7 @@ namespace W3
                 }
             }
             // Wrapper obstacles can only be present when not every obstacle is a direct node.
-            if (obstacles.Count > directNodes.S3H())
+            if (obstacles.Count > directNodes.Size())
             {
                 for (int j = 0; j < obstacles.Count; ++j)
                 {

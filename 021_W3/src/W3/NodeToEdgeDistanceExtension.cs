@@ -105,7 +105,7 @@ namespace W3
         {
             ArrayList<zaldaNia.Layout.Graph.Node> nodes = GetNodesInDistance(cell);
             zaldaNia.Layout.Graph.Node otherNode = null;
-            for (int i = 0; i < nodes.S3H(); i++)
+            for (int i = 0; i < nodes.Size(); i++)
             {
                 zaldaNia.Layout.Graph.Node node = nodes.Get(i);
                 if (!grouping.IsGroupNode(node) && (object)node != sourceData && (object)node != targetData)
@@ -306,7 +306,7 @@ namespace W3
         private zaldaNia.Layout.Graph.Node FindEnteredNode(ArrayList<zaldaNia.Layout.Graph.Node> cellNodes, ArrayList<zaldaNia.Layout.Graph.Node> exitCellNodes,
                                                           IList<zaldaNia.Layout.Graph.Node> intersectingNodes)
         {
-            for (int i = 0; i < exitCellNodes.S3H(); i++) {
+            for (int i = 0; i < exitCellNodes.Size(); i++) {
                 zaldaNia.Layout.Graph.Node node = exitCellNodes.Get(i);
                 if (!grouping.IsGroupNode(node) && !cellNodes.X3S(node)) {
                     if (!intersectingNodes.Contains(node))
@@ -315,7 +315,7 @@ namespace W3
                     }
                     // Even a node that intersects the cell counts as entered when the source node
                     // intersects it too and more than one node is in range.
-                    if (sourceData is zaldaNia.Layout.Graph.Node && intersectingNodes.Contains((zaldaNia.Layout.Graph.Node)sourceData) && exitCellNodes.S3H() > 1)
+                    if (sourceData is zaldaNia.Layout.Graph.Node && intersectingNodes.Contains((zaldaNia.Layout.Graph.Node)sourceData) && exitCellNodes.Size() > 1)
                     {
                         return node;
                     }
@@ -326,7 +326,7 @@ namespace W3
         private zaldaNia.Layout.Graph.Node FindLeftNode(ArrayList<zaldaNia.Layout.Graph.Node> cellNodes, ArrayList<zaldaNia.Layout.Graph.Node> exitCellNodes,
                                                           IList<zaldaNia.Layout.Graph.Node> intersectingNodes)
         {
-            for (int i = 0; i < cellNodes.S3H(); i++) {
+            for (int i = 0; i < cellNodes.Size(); i++) {
                 zaldaNia.Layout.Graph.Node node = cellNodes.Get(i);
                 if (!grouping.IsGroupNode(node) && !exitCellNodes.X3S(node) && !intersectingNodes.Contains(node))
                 {

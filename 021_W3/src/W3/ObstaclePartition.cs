@@ -287,7 +287,7 @@ namespace W3
                 CellData neighborData = GetData(neighbor);
                 neighborData.PendingNeighbors.z3r(cell);
             }
-            for (int j = 0; j < data.PendingNeighbors.S3H(); j++)
+            for (int j = 0; j < data.PendingNeighbors.Size(); j++)
             {
                 PartitionCell neighbor = data.PendingNeighbors.Get(j);
                 CellData neighborData = GetData(neighbor);
@@ -514,7 +514,7 @@ namespace W3
             {
                 ConnectIfNeighbors(cell, parentData.FinalNeighbors[k], data);
             }
-            for (int l = 0; l < parentData.PendingNeighbors.S3H(); l++)
+            for (int l = 0; l < parentData.PendingNeighbors.Size(); l++)
             {
                 ConnectIfNeighbors(cell, parentData.PendingNeighbors.Get(l), data);
             }
@@ -578,9 +578,9 @@ namespace W3
         public IList<PartitionCell> GetNeighbors(PartitionCell cell)
         {
             CellData data = GetData(cell);
-            while (data.PendingNeighbors.S3H() > 0)
+            while (data.PendingNeighbors.Size() > 0)
             {
-                for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
+                for (int i = 0; i < data.PendingNeighbors.Size(); i++)
                 {
                     PartitionCell neighbor = data.PendingNeighbors.Get(i);
                     Subdivide(neighbor);
@@ -603,7 +603,7 @@ namespace W3
             ArrayList<PartitionCell> cells = GetPendingCells(obstacle);
             while (!cells.q3k())
             {
-                Object[] array = new Object[cells.S3H()];
+                Object[] array = new Object[cells.Size()];
                 for (int i = 0; i < array.Length; i++)
                 {
                     array[i] = cells.Get(i);
@@ -739,7 +739,7 @@ namespace W3
                                 neighborData.FinalNeighbors.Remove(cell);
                                 neighborData.PendingNeighbors.K3x(cell);
                             }
-                            for (int k = 0; k < data.PendingNeighbors.S3H(); k++)
+                            for (int k = 0; k < data.PendingNeighbors.Size(); k++)
                             {
                                 PartitionCell neighbor = data.PendingNeighbors.Get(k);
                                 CellData neighborData = GetData(neighbor);
@@ -1081,9 +1081,9 @@ namespace W3
                 {
                     neighborsConsistent = false;
                 }
-                List<PartitionCell> neighbors = new List<PartitionCell>(data.FinalNeighbors.Count + data.PendingNeighbors.S3H());
+                List<PartitionCell> neighbors = new List<PartitionCell>(data.FinalNeighbors.Count + data.PendingNeighbors.Size());
                 vu.jO(neighbors, data.FinalNeighbors);
-                for (int i = 0; i < data.PendingNeighbors.S3H(); i++)
+                for (int i = 0; i < data.PendingNeighbors.Size(); i++)
                 {
                     neighbors.Add(data.PendingNeighbors.Get(i));
                 }

@@ -147,7 +147,7 @@ namespace W3
         // These calls are paired around the loop that reads the owner's orientation.
         owner.bX1K();
         var mapper = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, Containment>();
-        for (var i = 0; i < keys.S3H(); i++)
+        for (var i = 0; i < keys.Size(); i++)
         {
           var key = keys.Get(i);
           var nodes = nodesByKey[key];

@@ -524,7 +524,7 @@ namespace W3
 			}
 
 			var boxes = new YList<IPlaneObject>();
-			for (var i = 0; i < planeObjects.S3H(); i++)
+			for (var i = 0; i < planeObjects.Size(); i++)
 			{
 				boxes.Add(planeObjects.Get(i));
 			}
@@ -558,9 +558,9 @@ namespace W3
 			// keeps the index of that predecessor.
 			var pred = v.orientation == default(IML) ? v : null;
 			var iPi = pred == null ? -1 : 0;
-			var maxSeps = new double[verticalOrientationLines.S3H()];
+			var maxSeps = new double[verticalOrientationLines.Size()];
 			maxSeps[0] = 0;
-			for (var i = 1; i < verticalOrientationLines.S3H(); ++i)
+			for (var i = 1; i < verticalOrientationLines.Size(); ++i)
 			{
 				var currV = verticalOrientationLines.Get(i - 1);
 				var currVNext = verticalOrientationLines.Get(i);
@@ -597,7 +597,7 @@ namespace W3
 			}
 
 			// Each line's separation is replaced by its accumulated shift.
-			for (var i = 0; i < verticalOrientationLines.S3H(); ++i)
+			for (var i = 0; i < verticalOrientationLines.Size(); ++i)
 			{
 				verticalOrientationLines.Get(i).separation = maxSeps[i];
 			}
@@ -631,7 +631,7 @@ namespace W3
 		{
 			var c = new OverlapComparer(isVertical);
 			var pps = new ArrayList<Overlap>();
-			for (var i = 0; i < overlaps.S3H(); i++)
+			for (var i = 0; i < overlaps.Size(); i++)
 			{
 				pps.K3x(overlaps.Get(i));
 			}
@@ -661,8 +661,8 @@ namespace W3
 			// Make an array of scans starting in the middle
 			// of the sorted overlaps
 			//
-			var verticalStart = verticalOverlaps.S3H() / 2;
-			var horizontalStart = horizontalOverlaps.S3H() / 2;
+			var verticalStart = verticalOverlaps.Size() / 2;
+			var horizontalStart = horizontalOverlaps.Size() / 2;
 			var scans = new[]
 			{
 				new Scan(false, verticalStart, true),
@@ -692,7 +692,7 @@ namespace W3
 					changed = true;
 				}
 
-				if (scans[2].index < verticalOverlaps.S3H() && !verticalOverlaps.q3k())
+				if (scans[2].index < verticalOverlaps.Size() && !verticalOverlaps.q3k())
 				{
 					var item = verticalOverlaps.Get(scans[2].index);
 					scans[2].Process(item);
@@ -700,7 +700,7 @@ namespace W3
 					changed = true;
 				}
 
-				if (scans[3].index < horizontalOverlaps.S3H() && !horizontalOverlaps.q3k())
+				if (scans[3].index < horizontalOverlaps.Size() && !horizontalOverlaps.q3k())
 				{
 					var item = horizontalOverlaps.Get(scans[3].index);
 					scans[3].Process(item);

@@ -750,16 +750,16 @@ namespace W3
 			PathSearchRequest currentRequest = c.CurrentRequest;
 			PartitionCell cell = a.Cell;
 			int exitSegmentIndex = (a.PreviousEdgeCellInfo != null) ? a.PreviousEdgeCellInfo.ExitSegmentIndex : 0;
-			OrthogonalInterval[] array2 = new OrthogonalInterval[this.uniqueIntervals.S3H()];
-			EdgeCellInfo[] array3 = new EdgeCellInfo[this.uniqueIntervals.S3H()];
-			if (this.maxCosts == null || this.maxCosts.Length < this.uniqueIntervals.S3H())
+			OrthogonalInterval[] array2 = new OrthogonalInterval[this.uniqueIntervals.Size()];
+			EdgeCellInfo[] array3 = new EdgeCellInfo[this.uniqueIntervals.Size()];
+			if (this.maxCosts == null || this.maxCosts.Length < this.uniqueIntervals.Size())
 			{
 				// Buffers are reused across expansions. When one is too small it grows to at least
 				// the needed size, with 5 slots extra: 15 on first use.
-				int num2 = System.Math.Max((this.maxCosts == null) ? 15 : (this.maxCosts.Length + 5), this.uniqueIntervals.S3H());
+				int num2 = System.Math.Max((this.maxCosts == null) ? 15 : (this.maxCosts.Length + 5), this.uniqueIntervals.Size());
 				this.maxCosts = new double[num2];
 			}
-			for (int i = 0; i < this.uniqueIntervals.S3H(); i++)
+			for (int i = 0; i < this.uniqueIntervals.Size(); i++)
 			{
 				OrthogonalInterval orthogonalInterval = this.uniqueIntervals.Get(i);
 				array2[i] = orthogonalInterval;
@@ -838,7 +838,7 @@ namespace W3
 				ArrayList<CellEntrance> w3e = this.GetCoveredEntrances(a, b, orthogonalInterval2);
 				if (w3e != null)
 				{
-					for (int num7 = 0; num7 < w3e.S3H(); num7++)
+					for (int num7 = 0; num7 < w3e.Size(); num7++)
 					{
 						CellEntrance cellEntrance5 = w3e.Get(num7);
 						if (cellEntrance5 != cellEntrance4 && cellEntrance5.Costs > num4 && this.queue.Contains(cellEntrance5))
@@ -888,7 +888,7 @@ namespace W3
 				return null;
 			}
 			ArrayList<CellEntrance> w3e2 = new ArrayList<CellEntrance>();
-			for (int i = 0; i < w3e.S3H(); i++)
+			for (int i = 0; i < w3e.Size(); i++)
 			{
 				CellEntrance cellEntrance = w3e.Get(i);
 				if (cellEntrance.EnterInterval.CoveredBy(c))
@@ -907,7 +907,7 @@ namespace W3
 				return null;
 			}
 			CellEntrance cellEntrance = null;
-			for (int i = 0; i < w3e.S3H(); i++)
+			for (int i = 0; i < w3e.Size(); i++)
 			{
 				CellEntrance cellEntrance2 = w3e.Get(i);
 				if (cellEntrance == null || cellEntrance.Costs > cellEntrance2.Costs)

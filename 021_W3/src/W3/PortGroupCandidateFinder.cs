@@ -150,7 +150,7 @@ namespace W3 {
         return new System.Nullable<zaldaNia.Layout.Direction>();
       ArrayList<zaldaNia.Layout.Router.CellEntrance> entrances = result.GetEntrances();
       if (atSource) {
-        for (int index = 0; index < entrances.S3H(); ++index) {
+        for (int index = 0; index < entrances.Size(); ++index) {
           zaldaNia.Layout.Router.CellEntrance entrance = entrances.Get(index);
           System.Nullable<zaldaNia.Layout.Direction> direction = entrance.EnterDirection;
           if (direction.HasValue) {
@@ -159,7 +159,7 @@ namespace W3 {
           }
         }
       } else {
-        for (int index = entrances.S3H() - 1; index >= 0; --index) {
+        for (int index = entrances.Size() - 1; index >= 0; --index) {
           zaldaNia.Layout.Router.CellEntrance entrance = entrances.Get(index);
           System.Nullable<zaldaNia.Layout.Direction> direction = entrance.EnterDirection;
           if (direction.HasValue) {

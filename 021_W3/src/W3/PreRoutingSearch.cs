@@ -463,7 +463,7 @@ namespace W3
             if (array[0])
             {
                 hashSet2 = new HashSet<object>();
-                for (var i = 0; i < targetCells.S3H(); i++)
+                for (var i = 0; i < targetCells.Size(); i++)
                 {
                     var partitionCell2 = targetCells.Get(i);
                     var obj = GetCellComponent(partitionCell2);

@@ -131,7 +131,7 @@ namespace W3 {
         ArrayList<LaneAssigner.Item> GetChildlessNodes(ArrayList<LaneAssigner.Item> nodeInfos) {
             // collect all nodes with no children
             ArrayList<LaneAssigner.Item> childless = new ArrayList<LaneAssigner.Item>();
-            for (int i = 0; i < nodeInfos.S3H(); i++) {
+            for (int i = 0; i < nodeInfos.Size(); i++) {
                 LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
                 if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
@@ -185,7 +185,7 @@ namespace W3 {
             sourceNodes.K3x(node);
             ArrayList<IConstraintLayoutNode> targets = new ArrayList<IConstraintLayoutNode>();
             ArrayList<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
-            for (int i = 0; i < edgeInfos.S3H(); i++) {
+            for (int i = 0; i < edgeInfos.Size(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.
                 ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.Get(i).GetOwner();
@@ -218,7 +218,7 @@ namespace W3 {
         }
 
         protected override zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor GetCellLocation(LaneAssigner.Lane nodeLayer) {
-            for (int i = 0; i < nodeLayer.members.S3H(); i++) {
+            for (int i = 0; i < nodeLayer.members.Size(); i++) {
                 LaneAssigner.Item nodeInfo = (LaneAssigner.Item)nodeLayer.members.Get(i);
                 var n = ((NodeConstraint)nodeInfo.GetOwner()).lXlZ();
                 // cellInfo may be null, and then no layer has a cell.

@@ -178,7 +178,7 @@ namespace W3
         /// </summary>
         private static IList<YList<Node>> ExtendChains(LayoutGraphGrouping grouping, ArrayList<YList<Node>> candidates) {
             List<YList<Node>> result = new List<YList<Node>>();
-            for (int i = 0; i < candidates.S3H(); i++) {
+            for (int i = 0; i < candidates.Size(); i++) {
                 YList<Node> chain = candidates.Get(i);
                 // if possible, build a longer tip for all chains
                 Node before = FindChainExtension(grouping, chain, true);
@@ -298,13 +298,13 @@ namespace W3
                 ArrayList<YList<Node>> clusters = FindClusters();
                 ArrayList<YList<Node>> accepted = new ArrayList<YList<Node>>();
                 // remove those groups that don't seem to be clustered well enough
-                for (int i = 0; i < clusters.S3H(); i++) {
+                for (int i = 0; i < clusters.Size(); i++) {
                     YList<Node> cluster = clusters.Get(i);
                     if (IsClusterable(cluster, shapes, grouping, layoutData)) {
                         accepted.K3x(cluster);
                     }
                 }
-                for (int i = 0; i < accepted.S3H(); i++) {
+                for (int i = 0; i < accepted.Size(); i++) {
                     YList<Node> cluster = accepted.Get(i);
                     ShapeArrangementConstraint constraint = CreateShapeConstraint(Containment.CreateUnconstrained(true, 1));
                     foreach (Node node in cluster) {
@@ -393,7 +393,7 @@ namespace W3
                 }
             );
             MinDistanceNodePair previous = null;
-            for (int i = 0; i < pairs.S3H(); i++) {
+            for (int i = 0; i < pairs.Size(); i++) {
                 MinDistanceNodePair pair = pairs.Get(i);
                 // Hy2x compares only the two nodes and ignores the distance, so later entries of
                 // the same pair are skipped. A null previous never matches, so the first pair is
@@ -408,7 +408,7 @@ namespace W3
         // only keep those node pairs where at least one node is marked as structural
         private ArrayList<MinDistanceNodePair> FilterStructuralPairs(ArrayList<MinDistanceNodePair> pairs) {
             ArrayList<MinDistanceNodePair> result = new ArrayList<MinDistanceNodePair>();
-            for (int i = 0; i < pairs.S3H(); i++) {
+            for (int i = 0; i < pairs.Size(); i++) {
                 MinDistanceNodePair pair = pairs.Get(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
                     result.K3x(pair);
@@ -490,7 +490,7 @@ namespace W3
         }
 
         private void ResetShapeConstraints() {
-            for (int i = 0; i < shapeConstraints.S3H(); i++) {
+            for (int i = 0; i < shapeConstraints.Size(); i++) {
                 ShapeArrangementConstraint constraint = shapeConstraints.Get(i);
                 if (constraint is ShapeArrangementConstraint.PeripheryShapeConstraint resettable) {
                     resettable.DyN9();
@@ -551,7 +551,7 @@ namespace W3
                 nodeShapes.K3x(shape);
             }
 
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
+            for (int i = 0; i < groupBoxes.Size(); i++) {
                 GroupBox box = groupBoxes.Get(i);
                 shapes.K3x(box.PguF());
                 shapes.K3x(box.uguf());
@@ -619,7 +619,7 @@ namespace W3
             if (!HasAdditionalConstraints()) {
                 return;
             }
-            for (int i = 0; i < qXlJ.S3H(); i++) {
+            for (int i = 0; i < qXlJ.Size(); i++) {
                 qXlJ.Get(i).rNwr();
             }
             ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(qXlJ);
@@ -627,7 +627,7 @@ namespace W3
                 solver.vXRT(new GridCellFilter(wXln));
             }
             solver.CXRw(phase == tgLG.mgLj);
-            for (int i = 0; i < alignmentConstraints.S3H(); i++) {
+            for (int i = 0; i < alignmentConstraints.Size(); i++) {
                 alignmentConstraints.Get(i).ENDR(solver);
             }
             bool needsReducedNodeSizes = Tgmc() || spacingFactor == 0;
@@ -636,7 +636,7 @@ namespace W3
             for (int i = 0; i < chains.Count; i++) {
                 ApplyChainConstraint(solver, chains[i]);
             }
-            for (int i = 0; i < shapeConstraints.S3H(); i++) {
+            for (int i = 0; i < shapeConstraints.Size(); i++) {
                 shapeConstraints.Get(i).ng8z(solver);
             }
             ApplyNodePairConstraints(solver);
@@ -654,7 +654,7 @@ namespace W3
             if (nodePairs.q3k() || spacingFactor == 0) {
                 return;
             }
-            for (int i = 0; i < nodePairs.S3H(); i++) {
+            for (int i = 0; i < nodePairs.Size(); i++) {
                 MinDistanceNodePair pair = nodePairs.Get(i);
                 double minDistance = pair.Ny2O;
                 // scale the requested distance with the current spacing factor
@@ -769,7 +769,7 @@ namespace W3
             projections.K3x(endPoint);
             double[] offsetsX = new double[followers.Count];
             double[] offsetsY = new double[followers.Count];
-            for (int i = 0; i < projections.S3H(); i++) {
+            for (int i = 0; i < projections.Size(); i++) {
                 PointD projection = projections.Get(i);
                 offsetsX[i] = projection.X - start.AydM;
                 offsetsY[i] = projection.Y - start.bydx;
@@ -795,7 +795,7 @@ namespace W3
         /// </summary>
         protected override void WNDu(LayoutGraphGrouping grouping, LayoutGraph graph) {
             base.WNDu(grouping, graph);
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
+            for (int i = 0; i < groupBoxes.Size(); i++) {
                 GroupBox box = groupBoxes.Get(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
@@ -817,7 +817,7 @@ namespace W3
         /// box plus padding.
         /// </summary>
         private void UpdateGroupBoxes(OrganicLayoutCore.OrganicNodeInfo[] infos, bool solverResult) {
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
+            for (int i = 0; i < groupBoxes.Size(); i++) {
                 GroupBox box = groupBoxes.Get(i);
                 if (box.FgRy && box.wguk(spacingFactor, solverResult, infos)) {
                     box.FgRy = false;
@@ -865,7 +865,7 @@ namespace W3
         }
 
         private void RecordPositions(bool notify, OrganicLayoutCore.OrganicNodeInfo[] infos) {
-            for (int i = 0; i < nodeShapes.S3H(); i++) {
+            for (int i = 0; i < nodeShapes.Size(); i++) {
                 if (nodeShapes.Get(i) is IyWp shape) {
                     shape.NyWf();
                     if (notify) {
@@ -879,7 +879,7 @@ namespace W3
         }
 
         private void UpdateTemperatures() {
-            for (int i = 0; i < nodeShapes.S3H(); i++) {
+            for (int i = 0; i < nodeShapes.Size(); i++) {
                 nodeShapes.Get(i)?.FyW0();
             }
         }
@@ -988,7 +988,7 @@ namespace W3
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
-            for (int i = 0; i < shapes.S3H(); i++) {
+            for (int i = 0; i < shapes.Size(); i++) {
                 if (shapes.Get(i) is IyWp shape) {
                     OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     if (shape.MNw8()) {
@@ -1010,7 +1010,7 @@ namespace W3
             double maxX = Double.MinValue;
             double minY = Double.MaxValue;
             double maxY = Double.MinValue;
-            for (int i = 0; i < shapes.S3H(); i++) {
+            for (int i = 0; i < shapes.Size(); i++) {
                 if (shapes.Get(i) is IyWp shape) {
                     if (shape.MNw8()) {
                         continue;
@@ -1241,7 +1241,7 @@ namespace W3
 
         private void SyncGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
+            for (int i = 0; i < groupBoxes.Size(); i++) {
                 GroupBox box = groupBoxes.Get(i);
                 box.Dgua(infos);
                 if (!box.VgR5) {
@@ -1254,7 +1254,7 @@ namespace W3
 
         private void PrepareGroupBoxes() {
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            for (int i = 0; i < groupBoxes.S3H(); i++) {
+            for (int i = 0; i < groupBoxes.Size(); i++) {
                 GroupBox box = groupBoxes.Get(i);
                 if (!box.VgR5) {
                     box.SguI(infos, simulation.QNJz());
@@ -1367,7 +1367,7 @@ namespace W3
 
         private void ApplyRowForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool below) {
             double border = AgmI.LgxE(info.eydn.FgLe).bydx;
-            for (int i = 0; i < others.S3H(); i++) {
+            for (int i = 0; i < others.Size(); i++) {
                 OrganicLayoutCore.OrganicNodeInfo other = others.Get(i);
                 double halfHeight = other.VydO / 2;
                 double distance = below ? other.bydx - border : border - other.bydx;
@@ -1380,7 +1380,7 @@ namespace W3
 
         private void ApplyColumnForces(OrganicLayoutCore.OrganicNodeInfo info, ArrayList<OrganicLayoutCore.OrganicNodeInfo> others, OrganicLayoutCore.Vector3D force, bool right) {
             double border = AgmI.TgxA(info.eydn.zgLM).AydM;
-            for (int i = 0; i < others.S3H(); i++) {
+            for (int i = 0; i < others.Size(); i++) {
                 OrganicLayoutCore.OrganicNodeInfo other = others.Get(i);
                 double halfWidth = other.RydP / 2;
                 double distance = right ? other.AydM - border : border - other.AydM;
@@ -1866,7 +1866,7 @@ namespace W3
             }
 
             public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> shapes) {
-                if (shapes.S3H() == 0 || cellDescriptors == null || IsIgnored(type)) {
+                if (shapes.Size() == 0 || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
                 IConstraintLayoutNode reference = shapes.Get(0);
@@ -1891,7 +1891,7 @@ namespace W3
             }
 
             private bool AllInSameCell(IConstraintLayoutNode reference, ArrayList<IConstraintLayoutNode> shapes) {
-                for (int i = 0; i < shapes.S3H(); i++) {
+                for (int i = 0; i < shapes.Size(); i++) {
                     IConstraintLayoutNode shape = shapes.Get(i);
                     if (!ReferenceEquals(shape, reference) && !InSameCell(reference, shape)) {
                         return false;

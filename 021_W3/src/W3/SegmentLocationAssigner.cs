@@ -63,12 +63,12 @@ namespace W3
 				}
 				// On equal level and score, the result with fewer swap candidates wins, since
 				// fewer segments still need improvement.
-				return this.Candidates.S3H() < other.Candidates.S3H();
+				return this.Candidates.Size() < other.Candidates.Size();
 			}
 
 			public bool HasMoveCandidates()
 			{
-				for (int i = 0; i < this.Candidates.S3H(); i++)
+				for (int i = 0; i < this.Candidates.Size(); i++)
 				{
 					if (this.Candidates.Get(i).HasMove())
 					{
@@ -497,7 +497,7 @@ namespace W3
 				int next = 1;
 				while (candidate != null && !candidate.HasMove())
 				{
-					if (next >= candidates.S3H())
+					if (next >= candidates.Size())
 					{
 						candidate = null;
 						continue;
@@ -541,10 +541,10 @@ namespace W3
 					// produced best.
 					EdgeSegmentCell restored = segments.d3O(to);
 					segments.v3w(from, restored);
-					candidate = next < candidates.S3H() ? candidates.Get(next++) : null;
+					candidate = next < candidates.Size() ? candidates.Get(next++) : null;
 					while (candidate != null && !candidate.HasMove())
 					{
-						candidate = next < candidates.S3H() ? candidates.Get(next++) : null;
+						candidate = next < candidates.Size() ? candidates.Get(next++) : null;
 					}
 				}
 			}
@@ -564,7 +564,7 @@ namespace W3
 			SegmentLocationAssigner.PlacementResult ordered = this.PlaceSegments(null, false, false);
 			// Any candidate at the order-only tier means order itself could not be met, so the
 			// stricter tiers are not attempted.
-			if (ordered.Candidates.S3H() != 0)
+			if (ordered.Candidates.Size() != 0)
 			{
 				return ordered;
 			}

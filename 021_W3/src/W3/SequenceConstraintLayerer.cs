@@ -374,8 +374,8 @@ namespace W3
           // The thresholds grow with the number of added edges, so breaking a single fixed edge
           // costs more than breaking all critical ones. Example: with 5 added edges, critical
           // edges weigh 1, other edges 10 and fixed critical edges 100.
-          nonRevCallback.feedbackThreshold = 2 * additionalEdges.S3H();
-          nonRevCallback.feedbackCriticalThreshold = nonRevCallback.feedbackThreshold * 2.0 * additionalEdges.S3H();
+          nonRevCallback.feedbackThreshold = 2 * additionalEdges.Size();
+          nonRevCallback.feedbackCriticalThreshold = nonRevCallback.feedbackThreshold * 2.0 * additionalEdges.Size();
           MakeAcyclic(connectedGraph, Mappers.FromDelegate<Edge, double>(nonRevCallback.CalculateFeedbackValue, null), !toBeRemoved);
           
           connectedGraph.DisposeDataMap(nonRevCallback.isCritical);

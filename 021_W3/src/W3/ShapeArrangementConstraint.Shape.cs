@@ -128,7 +128,7 @@ namespace W3
           }
           i++;
         }
-        if (followers.S3H() > 0)
+        if (followers.Size() > 0)
         {
           solver.AddRelativePositionConstraints<IConstraintLayoutNode>(IgP2(wgP7.First), followers, offsetsX, offsetsY);
         }

@@ -141,7 +141,7 @@ namespace W3
             for (ListCell<Channel> es = slots.FirstCell; es != null; es = es.Next)
             {
                 ArrayList<EdgeSegmentCell> segments = es.Info.GetSegments();
-                for (var s = 0; s < segments.S3H(); s++)
+                for (var s = 0; s < segments.Size(); s++)
                 {
                     EdgeSegmentCell edgeRouterSegment = segments.Get(s);
                     edgeRouterSegment.SetBundle(null);
@@ -197,7 +197,7 @@ namespace W3
             var changed = false;
             ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
             EdgeSegmentCell previous = null;
-            for (var s = 0; s < segments.S3H(); s++)
+            for (var s = 0; s < segments.Size(); s++)
             {
                 EdgeSegmentCell current = segments.Get(s);
                 // Only adjacent pairs in slot order are compared; previous always advances, so
@@ -611,7 +611,7 @@ namespace W3
         private static bool IsCloseToSlot(Channel slot, EdgeSegmentCell es)
         {
             ArrayList<EdgeSegmentCell> edgeRouterSegments = slot.GetSegments();
-            for (var i = 0; i < edgeRouterSegments.S3H(); i++)
+            for (var i = 0; i < edgeRouterSegments.Size(); i++)
             {
                 EdgeSegmentCell segment = edgeRouterSegments.Get(i);
                 if (AreClose(es, segment))
@@ -731,7 +731,7 @@ namespace W3
             {
                 var occupied = true;
                 ArrayList<EdgeSegmentCell> segments = s.GetSegments();
-                for (var i = 0; i < segments.S3H(); ++i)
+                for (var i = 0; i < segments.Size(); ++i)
                 {
                     EdgeSegmentCell segment = segments.Get(i);
                     channelToSlotMap[segment] = s;
@@ -909,7 +909,7 @@ namespace W3
             Myk<SegmentBundle, SegmentBundle> groupMap = new Myk<SegmentBundle, SegmentBundle>();
             EdgeSegmentCell lastFixed = null;
             List<EdgeSegmentCell> fixedSegments = new List<EdgeSegmentCell>();
-            for (var s = 0; s < segments.S3H(); s++)
+            for (var s = 0; s < segments.Size(); s++)
             {
                 EdgeSegmentCell segment = segments.Get(s);
                 SegmentBundle group = segment.GetAdjustmentInfo();
@@ -1101,7 +1101,7 @@ namespace W3
         private void RedistributeBends(Channel slot)
         {
             ArrayList<EdgeSegmentCell> segments = slot.GetSegments();
-            for (var s = 0; s < segments.S3H(); s++)
+            for (var s = 0; s < segments.Size(); s++)
             {
                 EdgeSegmentCell segment = segments.Get(s);
                 // Fixed segments keep their coordinate; only the others take the slot's offset.

@@ -11,7 +11,7 @@ namespace W3 {
 
         internal static void YTU(ArrayList<LaneAssigner.Item> nodeInfos, AlignmentPolicy policy) {
             zaldaNia.Utils.YList<IPlaneObject> boxes = new zaldaNia.Utils.YList<IPlaneObject>();
-            for (int i = 0; i < nodeInfos.S3H(); i++) {
+            for (int i = 0; i < nodeInfos.Size(); i++) {
                 boxes.Add(new NodeBox(nodeInfos.Get(i), i));
             }
 
@@ -21,7 +21,7 @@ namespace W3 {
             OverlapMarker marker = new OverlapMarker(overlapping);
             OverlapSweep.ReportOverlaps<IPlaneObject>(boxes, marker);
             ArrayList<LaneAssigner.Item> freeNodes = new ArrayList<LaneAssigner.Item>();
-            for (int j = 0; j < nodeInfos.S3H(); j++) {
+            for (int j = 0; j < nodeInfos.Size(); j++) {
                 bool isFree = !overlapping[j];
                 if (isFree) {
                     freeNodes.K3x(nodeInfos.Get(j));
@@ -88,7 +88,7 @@ namespace W3 {
             nodeInfos = LaneAssigner.SortItems(nodeInfos, !snapY);
             LaneAssigner.ItemGroup group = new LaneAssigner.ItemGroup();
             double previous = -1d;
-            for (int i = 0; i < nodeInfos.S3H(); i++) {
+            for (int i = 0; i < nodeInfos.Size(); i++) {
                 LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 double coordinate = snapY ? nodeInfo.location.Y : nodeInfo.location.X;
                 // A new group starts when the coordinate jumps by more than 0.01 from the previous
@@ -97,7 +97,7 @@ namespace W3 {
                 if (i > 0 && coordinate - previous > 0.01 || !group.Accepts(snapY, nodeInfo)) {
                     // A group being closed with one member still gets Detach called before it is
                     // replaced; the last group open when the loop ends is not passed to it.
-                    if (group.members.S3H() == 1) {
+                    if (group.members.Size() == 1) {
                         group.Detach(snapY);
                     }
 

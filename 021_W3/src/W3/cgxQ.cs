@@ -123,7 +123,7 @@ namespace W3
       RgLJ.IyWp[] rowUpper = new RgLJ.IyWp[rowCount + 1];
       RgLJ.IyWp[] columnLower = new RgLJ.IyWp[columnCount + 1];
       RgLJ.IyWp[] columnUpper = new RgLJ.IyWp[columnCount + 1];
-      for (int i = 0; i < points.S3H(); i++)
+      for (int i = 0; i < points.Size(); i++)
       {
         RgLJ.IyWp point = points.Get(i);
 

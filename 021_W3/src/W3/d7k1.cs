@@ -45,7 +45,7 @@ namespace W3 {
             }
 
             // port side restrictions per edge
-            DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.S3H());
+            DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.Size());
 
             ArrayList<SubcomponentInfo> candidates = new ArrayList<SubcomponentInfo>();
             candidates.K3x(sourceCandidates);
@@ -67,7 +67,7 @@ namespace W3 {
                 restrictions.Clear();
                 // The non-short-circuit '&' still stops the loop, because valid is checked before
                 // each iteration. The first edge that fails ends the pass.
-                for (int i = 0; i < edges.S3H() & valid; i++) {
+                for (int i = 0; i < edges.Size() & valid; i++) {
                     Edge edge = edges.Get(i);
                     PortSideRestriction restriction = new PortSideRestriction();
                     if (!edge.SelfLoop) {
@@ -97,7 +97,7 @@ namespace W3 {
             // If the while loop ran the candidates to empty, the method has already returned. This
             // check guards the apply phase only.
             if (!candidates.q3k()) {
-                for (int i = 0; i < edges.S3H(); i++) {
+                for (int i = 0; i < edges.Size(); i++) {
                     Edge edge = edges.Get(i);
 
                     // An edge has an entry only if its restriction passed in the last, fully valid
@@ -188,7 +188,7 @@ namespace W3 {
 
         private bool AssignSelfLoopCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, IMapper<Node, int?> layering) {
             if (!restriction.HasAny(false)) {
-                for (int i = 0; i < candidates.S3H(); i++) {
+                for (int i = 0; i < candidates.Size(); i++) {
                     SubcomponentInfo candidate = candidates.Get(i);
                     // No in side is left for the self loop. If some candidate's side is near a
                     // remaining out side and could serve as an in side, it is dropped and handed
@@ -208,7 +208,7 @@ namespace W3 {
             // The candidate of the edge's other end node is left alone, so it never restricts this
             // end. Self loops have no opposite end, so every candidate applies to them.
             SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);
-            for (int i = 0; i < candidates.S3H(); i++) {
+            for (int i = 0; i < candidates.Size(); i++) {
                 SubcomponentInfo candidate = candidates.Get(i);
                 if (candidate != oppositeCandidate) {
                     // Each other candidate takes its side from this end. When that leaves no side,

@@ -926,7 +926,7 @@ namespace W3
 			OrthogonalInterval orthogonalInterval = null;
 			// This backward pass narrows each entrance interval to its overlap with the next one
 			// in the same direction, so a straight run keeps one common corridor.
-			for (int i = cellEntrances.S3H() - 1; i >= 0; i--)
+			for (int i = cellEntrances.Size() - 1; i >= 0; i--)
 			{
 				CellEntrance cellEntrance = cellEntrances.Get(i);
 				Direction? enterDirection = cellEntrance.EnterDirection;
@@ -939,10 +939,10 @@ namespace W3
 				direction = enterDirection;
 				orthogonalInterval = cellEntrance.EnterInterval;
 			}
-			for (int j = 0; j < cellEntrances.S3H(); j++)
+			for (int j = 0; j < cellEntrances.Size(); j++)
 			{
 				CellEntrance current = cellEntrances.Get(j);
-				if (current.EnterInterval != null && j < cellEntrances.S3H() - 1)
+				if (current.EnterInterval != null && j < cellEntrances.Size() - 1)
 				{
 					CellEntrance next = cellEntrances.Get(j + 1);
 					AddSegments(current, next, segments);

@@ -185,9 +185,9 @@ namespace W3 {
 
 			public X5AN o5AY(SweepLineObstacle other) {
 				X5AN result = new X5AN();
-				for (int i = 0; i < S5AR.S3H(); i++) {
+				for (int i = 0; i < S5AR.Size(); i++) {
 					o5Ew e1 = S5AR.Get(i);
-					for (int j = 0; j < other.S5AR.S3H(); j++) {
+					for (int j = 0; j < other.S5AR.Size(); j++) {
 						o5Ew e2 = other.S5AR.Get(j);
 						result.b5AL(e1.X5ET(e2));
 					}
@@ -1238,18 +1238,18 @@ namespace W3 {
 		}
 
 		private void AddOrderConstraints(ArrayList<PortInfo> container, LayoutGraph dummyGraph, IMapper<Node, Edge> edgeMapping, IMapper<Edge, Node> nodeMapping, IMapper<Edge, double> iLengths, Direction sortDir, bool pickFirst) {
-			if(container == null || container.S3H() < 2) {
+			if(container == null || container.Size() < 2) {
 				return;
 			}
 			container.C3T(new Comparison<PortInfo>((e1, e2) => ComparePortInfos(e1, e2, sortDir, pickFirst)));
-			for(int i = 1; i < container.S3H(); i++) {
+			for(int i = 1; i < container.Size(); i++) {
 				PortInfo item1 = container.Get(i - 1);
 				PortInfo item2 = container.Get(i);
 				Node currentNode = GetOrCreateOrderNode(dummyGraph, item1.edge, edgeMapping, nodeMapping);
 				Node headNode = GetOrCreateOrderNode(dummyGraph, item2.edge, edgeMapping, nodeMapping);
 				if(currentNode != headNode) {
 					Edge creationEdge = dummyGraph.CreateEdge(currentNode, headNode, null, RelativePosition.After, null, RelativePosition.After);
-					iLengths[creationEdge] = container.S3H();
+					iLengths[creationEdge] = container.Size();
 				}
 			}
 		}
@@ -2101,7 +2101,7 @@ namespace W3 {
 		private bool Collides(Edge c, CubicBezierCurve p, ArrayList<SweepLineObstacle> c2) {
 			double thickness = LNoS(c);
 			double margin = xNoQ(c);
-			for(int i = 0; i < c2.S3H(); i++) {
+			for(int i = 0; i < c2.Size(); i++) {
 				SweepLineObstacle t = c2.Get(i);
 				// The obstacle's t5Au adjacency, set by zKo, chooses which margins apply to this
 				// test.
@@ -2125,7 +2125,7 @@ namespace W3 {
 		private SweepLineObstacle FindObstacle(Edge c, PointD zi, PointD thP, ArrayList<SweepLineObstacle> cd) {
 			double thres = LNoS(c);
 			double xbw = xNoQ(c);
-			for(int i = 0; i < cd.S3H(); i++) {
+			for(int i = 0; i < cd.Size(); i++) {
 				SweepLineObstacle t = cd.Get(i);
 				if(t.QNJo(c, thres, xbw, zi, thP, t.t5Au)) {
 					return t;
@@ -2136,7 +2136,7 @@ namespace W3 {
 		
 		private void CollectIntersections(ArrayList<SweepObject> sweepObjects) {
 			YList<IPlaneObject> c = new YList<IPlaneObject>();
-			for(int i = 0; i < sweepObjects.S3H(); i++) {
+			for(int i = 0; i < sweepObjects.Size(); i++) {
 				SweepObject so = sweepObjects.Get(i);
 				if(so.isBegin) {
 					c.Add(so.obstacle);
@@ -2374,7 +2374,7 @@ namespace W3 {
 			for(int i = 0; i < ls.Count; i++) {
 				CurveSegment j = ls[i];
 				foreach(t5AO t in j.replaced) {
-					for(int k = 0; k < t.S5AR.S3H(); k++) {
+					for(int k = 0; k < t.S5AR.Size(); k++) {
 						o5Ew wq = t.S5AR.Get(k);
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
@@ -2404,7 +2404,7 @@ namespace W3 {
 			for(int j = 0; j < li.Count; ++j) {
 				CurveGroup inter = li[j];
 				foreach(CurveSegment part in inter.curves) {
-					for(int i = 0; i < part.S5AR.S3H(); i++) {
+					for(int i = 0; i < part.S5AR.Size(); i++) {
 						o5Ew r = part.S5AR.Get(i);
 						r.p5En.z3r(part);
 					}
@@ -2413,7 +2413,7 @@ namespace W3 {
 				foreach(t5AO pattern in inter.originals) {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
 						b.K3x(pattern);
-						for(int i = 0; i < pattern.S5AR.S3H(); i++) {
+						for(int i = 0; i < pattern.S5AR.Size(); i++) {
 							o5Ew r = pattern.S5AR.Get(i);
 							r.p5En.K3x(pattern);
 						}
@@ -2456,7 +2456,7 @@ namespace W3 {
 		private void Sweep(ArrayList<SweepObject> sp) {
 			sp.C3T(new Comparison<SweepObject>(CompareSweepObjects));
 			YList<SweepObject> cur = new YList<SweepObject>();
-			for(int i = 0; i < sp.S3H(); i++) {
+			for(int i = 0; i < sp.Size(); i++) {
 				SweepObject so = sp.Get(i);
 				cur.Add(so);
 				if(!so.isBegin) {
@@ -2487,14 +2487,14 @@ namespace W3 {
 			Edge c = a[0].k5Ai();
 			bool ignoreEdges = kNov(c, false);
 			foreach(t5AO sweepableSegment in a) {
-				for(int i = 0; i < sweepableSegment.S5AR.S3H(); i++) {
+				for(int i = 0; i < sweepableSegment.S5AR.Size(); i++) {
 					Node n = sweepableSegment.S5AR.Get(i).j5Ev;
 					if(n == null || n.Degree == 0) {
 						continue;
 					}
 					foreach(Edge edge in n.Edges) {
 						o5Ew info = I5EG.K5Ei(edge.Opposite(n));
-						for(int j = 0; j < info.p5En.S3H(); j++) {
+						for(int j = 0; j < info.p5En.Size(); j++) {
 							SweepLineObstacle nei = info.p5En.Get(j);
 							if(visited.JYr(nei) || IsIgnoredSegment(nei, ignoreEdges)) {
 								continue;

@@ -37,7 +37,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
  /// </summary>
  internal void AssignGroups(Channel channel) {
   ArrayList<EdgeSegmentCell> segments=channel.GetSegments();
-  for (int i=0; i<segments.S3H(); i++) {
+  for (int i=0; i<segments.Size(); i++) {
    EdgeSegmentCell segment=segments.Get(i);
    int group=0;
    if (segment.GetEdge()==null) {

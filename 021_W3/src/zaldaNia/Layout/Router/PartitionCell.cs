@@ -289,7 +289,7 @@ namespace zaldaNia.Layout.Router
 
       // With no cells the extremes stay at their start values and the width becomes
       // double.MinValue - double.MaxValue, which is negative infinity.
-      for (int i = 0; i < cells.S3H(); i++)
+      for (int i = 0; i < cells.Size(); i++)
       {
         PartitionCell cell = cells.Get(i);
         num = Math.Min(num, cell.MinX);

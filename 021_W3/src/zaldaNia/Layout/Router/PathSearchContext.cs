@@ -186,7 +186,7 @@ namespace zaldaNia.Layout.Router
 		/// <seealso cref="CurrentRequest" />
 		public int SourceCellCount()
 		{
-			return sourceCells.S3H () ;
+			return sourceCells.Size () ;
 		}
 
 		/// <summary>
@@ -250,7 +250,7 @@ namespace zaldaNia.Layout.Router
 		/// <seealso cref="CurrentRequest" />
 		public int TargetCellCount()
 		{
-			return targetCells.S3H () ;
+			return targetCells.Size () ;
 		}
 
 		/// <summary>

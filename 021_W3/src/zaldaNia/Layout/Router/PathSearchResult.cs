@@ -149,7 +149,7 @@ namespace zaldaNia.Layout.Router
 					// cells are created.
 					if (ContinuesAtSameEntrance (pathSearchRequest, requests[i - 1], cellEntrance, cellEntrance2))
 					{
-						w3e.z3r (w3e.Get (w3e.S3H () - 1)) ;
+						w3e.z3r (w3e.Get (w3e.Size () - 1)) ;
 					}
 					else
 					{
@@ -276,7 +276,7 @@ namespace zaldaNia.Layout.Router
 		{
 			get
 			{
-				return entrances.S3H () ;
+				return entrances.Size () ;
 			}
 		}
 

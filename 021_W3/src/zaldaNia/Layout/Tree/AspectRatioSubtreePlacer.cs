@@ -344,7 +344,7 @@ namespace zaldaNia.Layout.Tree {
 
       // Every child lies right of the centre: the box widens to the leading side by half the
       // spacing, and the hub runs along its new left edge.
-      if (leadingChildNV.S3H() == 0) {
+      if (leadingChildNV.Size() == 0) {
         double offset = isHorizontal ? 0.5 * HorizontalDistance : 0.5 * VerticalDistance;
         childrenBoundingBox.X -= offset;
         childrenBoundingBox.Width += offset;
@@ -352,7 +352,7 @@ namespace zaldaNia.Layout.Tree {
       }
       // Every child lies at or left of the centre: the box widens to the trailing side, and the
       // hub stays half the spacing inside the new right edge.
-      if (trailingChildNV.S3H() == 0) {
+      if (trailingChildNV.Size() == 0) {
         double offset = isHorizontal ? 0.5 * HorizontalDistance : 0.5 * VerticalDistance;
         childrenBoundingBox.Width += offset;
         return childrenBoundingBox.GetMaxX() - offset;
