@@ -976,7 +976,7 @@ namespace W3
 					PartitionCell neighbor = neighbors[j];
 					if (!result.Contains(neighbor) && !this.context.IsTargetCell(neighbor) && this.CheckPortCandidates(targetCell, neighbor, false))
 					{
-						allNeighbors.K3x(neighbor);
+						allNeighbors.Append(neighbor);
 						this.targetCellOfNeighbor[neighbor] = targetCell;
 						if (!this.IsCrossingCell(neighbor))
 						{
@@ -1039,7 +1039,7 @@ namespace W3
 								fixedCandidates = new ArrayList<LayoutPortCandidate>(4);
 							}
 							result = true;
-							fixedCandidates.K3x(candidate);
+							fixedCandidates.Append(candidate);
 						}
 					}
 					else
@@ -1069,7 +1069,7 @@ namespace W3
 						infos = new ArrayList<PortCandidateInfo>();
 						candidateMap[neighbor] = infos;
 					}
-					infos.K3x(new PortCandidateInfo(bestCandidate, cell));
+					infos.Append(new PortCandidateInfo(bestCandidate, cell));
 				}
 			}
 			return result;

@@ -426,7 +426,7 @@ namespace W3
 				LaneAssigner.Item c = cs.Get(i);
 				if (c.CanSnap(horizontal))
 				{
-					retval.items.K3x(c);
+					retval.items.Append(c);
 				}
 			}
 			return retval;
@@ -468,7 +468,7 @@ namespace W3
 				NodeConstraint hc = nodes.Get(i);
 				// Rectangle spans the node's extents around the center, insets included.
 				Geometry.RectD r = new Geometry.RectD(hc.GetCenterX() - hc.GetLeftExtent(), hc.GetCenterY() - hc.GetTopExtent(), hc.GetLeftExtent() + hc.GetRightExtent(), hc.GetTopExtent() + hc.GetBottomExtent());
-				retval.K3x(new NodeLine(r, hc, cellInfo));
+				retval.Append(new NodeLine(r, hc, cellInfo));
 			}
 			return retval;
 		}
@@ -484,7 +484,7 @@ namespace W3
 				for (int i = 0; i < rowConstraints.Length; i++)
 				{
 					rowConstraints[i] = new GridLineConstraint(zaldaNia.Layout.ConstraintOrientation.Horizontal, i);
-					retval.K3x(rowConstraints[i]);
+					retval.Append(rowConstraints[i]);
 				}
 			}
 			if (gridType == zaldaNia.Layout.AlignmentPolicy.SnapXY || gridType == zaldaNia.Layout.AlignmentPolicy.SnapX)
@@ -493,7 +493,7 @@ namespace W3
 				for (int i = 0; i < columnConstraints.Length; i++)
 				{
 					columnConstraints[i] = new GridLineConstraint(zaldaNia.Layout.ConstraintOrientation.Vertical, i);
-					retval.K3x(columnConstraints[i]);
+					retval.Append(columnConstraints[i]);
 				}
 			}
 			return retval;
@@ -581,7 +581,7 @@ namespace W3
 				// Kind 2 marks a grid boundary and kind 1 a line group. Boundary k sorts before
 				// every group in cell k, so the groups of cell k fall between boundaries k and
 				// k+1. Example with 2 columns: B0, cell-0 groups, B1, cell-1 groups, B2.
-				mergeList.K3x(new MergeEntry(constraint.Index, 2, constraint, null));
+				mergeList.Append(new MergeEntry(constraint.Index, 2, constraint, null));
 			}
 			for (int i = 0; i < lines.Size(); i++)
 			{
@@ -589,7 +589,7 @@ namespace W3
 				zaldaNia.Layout.Grid.LayoutGrid.CellDescriptor cell = cellData[i];
 
 				int index = horizontal ? cell.Column.Index : cell.Row.Index;
-				mergeList.K3x(new MergeEntry(index, 1, line, cell));
+				mergeList.Append(new MergeEntry(index, 1, line, cell));
 			}
 			mergeList.C3T(
 				delegate (MergeEntry line1, MergeEntry line2)
@@ -741,7 +741,7 @@ namespace W3
 		protected static ArrayList<IConstraintLayoutNode> AsList(IConstraintLayoutNode c)
 		{
 			ArrayList<IConstraintLayoutNode> retval = new ArrayList<IConstraintLayoutNode>();
-			retval.K3x(c);
+			retval.Append(c);
 			return retval;
 		}
 
@@ -759,16 +759,16 @@ namespace W3
 					for (int j = 0; j < c.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
-						constraintPartners.K3x(hc.GetOwner());
+						constraintPartners.Append(hc.GetOwner());
 					}
 					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
-					end.K3x(c.nearMost.GetOwner());
+					end.Append(c.nearMost.GetOwner());
 					if (last != null)
 					{
 						layouter.AddSeparationConstraint(last, end, zaldaNia.Layout.ConstraintOrientation.Horizontal, minimumNodeDistance);
 					}
 					last = new ArrayList<IConstraintLayoutNode>();
-					last.K3x(c.farMost.GetOwner());
+					last.Append(c.farMost.GetOwner());
 				}
 			}
 			ArrayList<IConstraintLayoutNode> last2 = null;
@@ -781,16 +781,16 @@ namespace W3
 					for (int j = 0; j < c.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)c.members.Get(j);
-						constraintPartners.K3x(hc.GetOwner());
+						constraintPartners.Append(hc.GetOwner());
 					}
 					ArrayList<IConstraintLayoutNode> end = new ArrayList<IConstraintLayoutNode>();
-					end.K3x(c.nearMost.GetOwner());
+					end.Append(c.nearMost.GetOwner());
 					if (last2 != null)
 					{
 						layouter.AddSeparationConstraint(last2, end, zaldaNia.Layout.ConstraintOrientation.Vertical, minimumNodeDistance);
 					}
 					last2 = new ArrayList<IConstraintLayoutNode>();
-					last2.K3x(c.farMost.GetOwner());
+					last2.Append(c.farMost.GetOwner());
 				}
 			}
 		}
@@ -855,7 +855,7 @@ namespace W3
 					for (int j = 0; j < gc.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
-						constraintPartners.K3x(hc.GetOwner());
+						constraintPartners.Append(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Vertical);
 				}
@@ -869,7 +869,7 @@ namespace W3
 					for (int j = 0; j < gc.members.Size(); j++)
 					{
 						LaneAssigner.Item hc = (LaneAssigner.Item)gc.members.Get(j);
-						constraintPartners.K3x(hc.GetOwner());
+						constraintPartners.Append(hc.GetOwner());
 					}
 					layouter.jXRg(constraintPartners, zaldaNia.Layout.ConstraintOrientation.Horizontal);
 				}

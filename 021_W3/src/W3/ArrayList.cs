@@ -27,7 +27,7 @@ namespace W3
     public int Size() => Count;
 
     /// <summary>Appends the element.</summary>
-    public bool K3x(T item)
+    public bool Append(T item)
     {
       Add(item);
       return true;

@@ -130,7 +130,7 @@ namespace W3 {
             for (var i = 1; i <= Count(); i++) {
                 // Reads slots 1 to Count of the 1-based array, which skips the sentinel slot
                 // at index 0.
-                list.K3x(nodes[i].Value);
+                list.Append(nodes[i].Value);
             }
 
             return list;

@@ -150,7 +150,7 @@ namespace W3
 			{
 				neighbors[side] = sideNeighbors = new ArrayList<object>();
 			}
-			sideNeighbors.K3x(neighbor);
+			sideNeighbors.Append(neighbor);
 		}
 
 		private double GetBound(PartitionCell partitionCell, int side)
@@ -378,7 +378,7 @@ namespace W3
 				map[key] = list;
 			}
 			list.Add(registration);
-			GetRegistrations().K3x(registration);
+			GetRegistrations().Append(registration);
 		}
 
 		/// <summary>
@@ -571,8 +571,8 @@ namespace W3
 			var descending = new ArrayList<SegmentEntry>(segments.Count);
 			for (ListCell<SegmentEntry> listCell = segments.FirstCell; listCell != null; listCell = listCell.Next)
 			{
-				ascending.K3x(listCell.Info);
-				descending.K3x(listCell.Info);
+				ascending.Append(listCell.Info);
+				descending.Append(listCell.Info);
 			}
 			double position = range.Minimum;
 			while (ascending.Size() > 0)
@@ -775,7 +775,7 @@ namespace W3
 						if (entry.Group == group)
 						{
 							entry.Count++;
-							segmentCells.K3x(listCell);
+							segmentCells.Append(listCell);
 							return;
 						}
 					}
@@ -783,7 +783,7 @@ namespace W3
 				var newEntry = new SegmentEntry(segment, owner.grid);
 				newEntry.Group = group;
 				ListCell<SegmentEntry> inserted = owner.InsertSorted(newEntry, list);
-				segmentCells.K3x(inserted);
+				segmentCells.Append(inserted);
 			}
 
 			public EdgeCellInfo GetEdgeCellInfo()

@@ -419,7 +419,7 @@ namespace W3
           segmentToNode[first] = firstNode;
 
           nodeToSegment[firstNode] = first;
-          orderedSegments.K3x(first);
+          orderedSegments.Append(first);
         }
 
         EdgeSegmentCell second = pair.Second;
@@ -430,7 +430,7 @@ namespace W3
           segmentToNode[second] = secondNode;
 
           nodeToSegment[secondNode] = second;
-          orderedSegments.K3x(second);
+          orderedSegments.Append(second);
         }
 
         source = segmentToNode[first];
@@ -465,12 +465,12 @@ namespace W3
           foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
           {
             handled.Add(member);
-            result.K3x(member);
+            result.Append(member);
           }
         }
         else
         {
-          result.K3x(segment);
+          result.Append(segment);
         }
       }
 

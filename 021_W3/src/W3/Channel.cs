@@ -39,7 +39,7 @@ namespace W3{
                     : "horizontal!"));
             }
 
-            segments.K3x(segment);
+            segments.Append(segment);
             maxSegmentWeight = Math.Max(maxSegmentWeight, segment.GetWeight());
             // Width and length intervals are always set together, so a null width interval means
             // no segment has been added yet and the first segment seeds both.
@@ -89,7 +89,7 @@ namespace W3{
         }
 
         public void AddEntry(SegmentBundle entry){
-            entries.K3x(entry);
+            entries.Append(entry);
         }
 
         public SegmentBundle GetEntry(int index){

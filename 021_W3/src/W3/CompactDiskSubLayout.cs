@@ -43,7 +43,7 @@ namespace W3
       compactDiskLayout.ApplyLayoutCore(layoutGraph);
       // The component is recorded only after ApplyLayoutCore, because ComponentInfo reads its
       // partitions and node count from the finished layout.
-      this.components.K3x(new ComponentInfo(this, compactDiskLayout));
+      this.components.Append(new ComponentInfo(this, compactDiskLayout));
 
       // Disconnected nodes are restored before the outer ring is measured, so the radius is
       // computed with them back in the graph.

@@ -20,7 +20,7 @@ namespace W3
 			this.manager = manager;
 			for (var i = 0; i < nodes.Length; i++)
 			{
-				components.K3x(Block.Create(nodes[i], components.Size(), manager));
+				components.Append(Block.Create(nodes[i], components.Size(), manager));
 			}
 		}
 		
@@ -92,7 +92,7 @@ namespace W3
 			// The stored index must equal the list position, because removal uses it to find the
 			// slot to fill.
 			component.SetId(components.Size());
-			components.K3x(component);
+			components.Append(component);
 		}
 
 		// remove a component from the list of all components and the manager

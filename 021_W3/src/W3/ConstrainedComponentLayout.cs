@@ -50,7 +50,7 @@ namespace W3
 			// the reference for the shift.
 			for (int i = 0; i < componentCount; i++) _components[i].UpdateBounds();
 			var comps = new ArrayList<IConstraintLayoutNode>(_components.Length);
-			for (int i = 0; i < _components.Length; i++) comps.K3x(_components[i]);
+			for (int i = 0; i < _components.Length; i++) comps.Append(_components[i]);
 			_egsolver = new ConstraintLayouter().QXuP<IConstraintLayoutNode>(comps);
 			// The constraint data is read only if at least one constraint was added; otherwise the
 			// solver runs with components only.
@@ -161,7 +161,7 @@ namespace W3
 		{
 			public void lNDP(YList<zaldaNia.Layout.Graph.Node> nodes, double x, double y, double width, double height)
 			{
-				_layout._constraints.K3x(new AreaConstraint(_layout, nodes, x, y, width, height));
+				_layout._constraints.Append(new AreaConstraint(_layout, nodes, x, y, width, height));
 			}
 			/// <summary>
 			/// Each component gets a net score: minus one per node in nodes1, plus one per node in
@@ -184,8 +184,8 @@ namespace W3
 				ComponentItem prevComp = null;
 				for (int comp = 0; comp < sups.Length; comp++)
 				{
-					if (sups[comp] < 0) left.K3x(_layout._components[comp]);
-					else if (sups[comp] > 0) right.K3x(_layout._components[comp]);
+					if (sups[comp] < 0) left.Append(_layout._components[comp]);
+					else if (sups[comp] > 0) right.Append(_layout._components[comp]);
 					// Every component with a nonzero score is chained to the previous one, so all
 					// of them end up in one union-find set.
 					if (sups[comp] != 0)
@@ -361,7 +361,7 @@ namespace W3
 					if (_nodeCounts[i] > 0)
 					{
 						ArrayList<IConstraintLayoutNode> items = new ArrayList<IConstraintLayoutNode>();
-						items.K3x(_layout._components[i]);
+						items.Append(_layout._components[i]);
 						ConstrainInside(items);
 						// All components placed in the same area are merged into one set.
 						if (previousComponent != null)
@@ -380,7 +380,7 @@ namespace W3
 			private ArrayList<IConstraintLayoutNode> ToList(IConstraintLayoutNode item)
 			{
 				ArrayList<IConstraintLayoutNode> items = new ArrayList<IConstraintLayoutNode>();
-				items.K3x(item);
+				items.Append(item);
 				return items;
 			}
 			public void SetNodeCount(int component, int count)
@@ -449,14 +449,14 @@ namespace W3
 					{
 						set[si] = new ArrayList<ComponentItem>();
 					}
-					set[si].K3x(_layout._components[i]);
+					set[si].Append(_layout._components[i]);
 				}
 				ArrayList<ArrayList<ComponentItem>> ret = new ArrayList<ArrayList<ComponentItem>>();
 				for (int i = 0; i < _size; i++)
 				{
 					if (set[i] != null)
 					{
-						ret.K3x(set[i]);
+						ret.Append(set[i]);
 					}
 				}
 				return ret;

@@ -157,7 +157,7 @@ namespace W3
 		[SpecialName]
 		public void LNwA(YList<Node> nodes)
 		{
-			RXlD.K3x(new SameLayerConstraint(this, nodes));
+			RXlD.Append(new SameLayerConstraint(this, nodes));
 		}
 
 		/// <summary>
@@ -169,7 +169,7 @@ namespace W3
 		/// </summary>
 		public void xNwE(Node o1, Node o2, double minDistance, ConstraintOrientation orient)
 		{
-			RXlD.K3x(new SequenceConstraint(this, o1, o2, minDistance, orient));
+			RXlD.Append(new SequenceConstraint(this, o1, o2, minDistance, orient));
 		}
 
 		/// <summary>
@@ -177,7 +177,7 @@ namespace W3
 		/// </summary>
 		public virtual void GNDO()
 		{
-			RXlD.K3x(new GridConstraint(wXln));
+			RXlD.Append(new GridConstraint(wXln));
 		}
 
 		/// <summary>
@@ -193,7 +193,7 @@ namespace W3
 		/// </summary>
 		public virtual void lNDP(YList<Node> nodes, double x, double y)
 		{
-			RXlD.K3x(new PositionConstraint(this, nodes, x, y));
+			RXlD.Append(new PositionConstraint(this, nodes, x, y));
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace W3
 		{
 			// The area arguments are passed y first, matching the parameter order of
 			// AreaConstraint and of the call it makes.
-			RXlD.K3x(new AreaConstraint(this, nodes, y, x, width, height));
+			RXlD.Append(new AreaConstraint(this, nodes, y, x, width, height));
 		}
 
 		/// <summary>
@@ -212,7 +212,7 @@ namespace W3
 		/// </summary>
 		public void TNwY(YList<Node> f, YList<Node> t, ConstraintOrientation o, double m)
 		{
-			RXlD.K3x(new SeparationConstraint(this, f, t, o, m));
+			RXlD.Append(new SeparationConstraint(this, f, t, o, m));
 		}
 
 		/// <summary>
@@ -220,7 +220,7 @@ namespace W3
 		/// </summary>
 		public virtual void IND8(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new OrderConstraint(this, graphNodes, o));
+			RXlD.Append(new OrderConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -229,7 +229,7 @@ namespace W3
 		/// </summary>
 		public void IND8(YList<Node> graphNodes, ConstraintOrientation o, double minDist)
 		{
-			RXlD.K3x(new DistanceOrderConstraint(this, graphNodes, o, minDist));
+			RXlD.Append(new DistanceOrderConstraint(this, graphNodes, o, minDist));
 		}
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace W3
 		/// </summary>
 		public void SNw1(YList<Node> nodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new EqualDistanceConstraint(this, nodes, o));
+			RXlD.Append(new EqualDistanceConstraint(this, nodes, o));
 		}
 
 		/// <summary>
@@ -245,7 +245,7 @@ namespace W3
 		/// </summary>
 		public void GNwl(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new RelativePositionConstraint(this, graphNodes, o));
+			RXlD.Append(new RelativePositionConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -257,7 +257,7 @@ namespace W3
 		/// </summary>
 		public void lNwu(YList<Edge> edges, IMapper<Edge, Nullable<double>> preferredOrientations)
 		{
-			RXlD.K3x(new EdgeDirectionConstraint(this, edges, preferredOrientations));
+			RXlD.Append(new EdgeDirectionConstraint(this, edges, preferredOrientations));
 		}
 
 		/// <summary>
@@ -265,7 +265,7 @@ namespace W3
 		/// </summary>
 		public virtual void xNDx(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.K3x(new AlignmentConstraint(this, graphNodes, o));
+			RXlD.Append(new AlignmentConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -274,7 +274,7 @@ namespace W3
 		/// </summary>
 		public virtual void xNDx(YList<Node> graphNodes, ConstraintOrientation orient, double offset)
 		{
-			RXlD.K3x(new OffsetAlignmentConstraint(this, graphNodes, orient, offset));
+			RXlD.Append(new OffsetAlignmentConstraint(this, graphNodes, orient, offset));
 		}
 
 		/// <summary>
@@ -282,7 +282,7 @@ namespace W3
 		/// </summary>
 		protected void FXlA(ConstraintLayoutNodeBase layout)
 		{
-			qXlJ.K3x(layout);
+			qXlJ.Append(layout);
 			// Only wrappers that report a node are added to the lookup; the others are still
 			// arranged but cannot be reached through cXlM.
 			if (layout.JNww() != null)
@@ -535,7 +535,7 @@ namespace W3
 			// constraints depend on.
 			foreach (Node node in nodes)
 			{
-				result.K3x(wrappers[node]);
+				result.Append(wrappers[node]);
 			}
 
 			return result;

@@ -137,7 +137,7 @@ namespace W3
 				kXuY.oXu3.z3r(this);
 			}
 			kXuY = parent;
-			parent.oXu3.K3x(this);
+			parent.oXu3.Append(this);
 		}
 	}
 }

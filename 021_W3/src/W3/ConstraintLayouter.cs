@@ -161,9 +161,9 @@ namespace W3
                     var leftFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
                     var rightFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
                     var leftmost = new ArrayList<IConstraintLayoutNode>();
-                    leftmost.K3x(extremeNodes[0]);
+                    leftmost.Append(extremeNodes[0]);
                     var rightmost = new ArrayList<IConstraintLayoutNode>();
-                    rightmost.K3x(extremeNodes[2]);
+                    rightmost.Append(extremeNodes[2]);
                     this.AddSeparationConstraint(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                     this.AddSeparationConstraint(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                 }
@@ -172,9 +172,9 @@ namespace W3
                     var topFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
                     var bottomFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
                     var topmost = new ArrayList<IConstraintLayoutNode>();
-                    topmost.K3x(extremeNodes[1]);
+                    topmost.Append(extremeNodes[1]);
                     var bottommost = new ArrayList<IConstraintLayoutNode>();
-                    bottommost.K3x(extremeNodes[3]);
+                    bottommost.Append(extremeNodes[3]);
                     this.AddSeparationConstraint(topFreeNodes, topmost, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
                     this.AddSeparationConstraint(bottommost, bottomFreeNodes, ConstraintOrientation.Vertical, 0d, ConstraintPriority.OPE);
                 }
@@ -268,7 +268,7 @@ namespace W3
                 }
                 else
                 {
-                    freeNodes.K3x(node);
+                    freeNodes.Append(node);
                 }
             }
 
@@ -381,7 +381,7 @@ namespace W3
                         groupInfo.hasFixedChildren = true;
                     }
 
-                    fixedNodes.K3x(child);
+                    fixedNodes.Append(child);
                 }
             }
 
@@ -459,7 +459,7 @@ namespace W3
                     if (!seen.JYr(constraint) && (!group.DNw9() || constraint is RelativePositionConstraint))
                     {
                         seen.hYP(constraint);
-                        result.K3x(constraint);
+                        result.Append(constraint);
                     }
                 }
             }
@@ -478,12 +478,12 @@ namespace W3
 
                 if (seen.Add(constraint.GetLeft()))
                 {
-                    variables.K3x(constraint.GetLeft());
+                    variables.Append(constraint.GetLeft());
                 }
 
                 if (seen.Add(constraint.GetRight()))
                 {
-                    variables.K3x(constraint.GetRight());
+                    variables.Append(constraint.GetRight());
                 }
             }
 
@@ -494,12 +494,12 @@ namespace W3
 
                 if (seen.Add(info.xVariable))
                 {
-                    variables.K3x(info.xVariable);
+                    variables.Append(info.xVariable);
                 }
 
                 if (seen.Add(info.yVariable))
                 {
-                    variables.K3x(info.yVariable);
+                    variables.Append(info.yVariable);
                 }
             }
 
@@ -521,27 +521,27 @@ namespace W3
                 switch (constraint.GetPriority())
                 {
                     case ConstraintPriority.PPN:
-                        fixedPositions.K3x(constraint);
+                        fixedPositions.Append(constraint);
 
                         continue;
 
                     case ConstraintPriority.uPL:
-                        bounds.K3x(constraint);
+                        bounds.Append(constraint);
 
                         continue;
 
                     case ConstraintPriority.JPA:
-                        overlaps.K3x(constraint);
+                        overlaps.Append(constraint);
 
                         continue;
 
                     case ConstraintPriority.OPE:
-                        separations.K3x(constraint);
+                        separations.Append(constraint);
 
                         continue;
                 }
 
-                others.K3x(constraint);
+                others.Append(constraint);
             }
 
             // The list is cleared and refilled in place, because the caller passes this same list
@@ -709,7 +709,7 @@ namespace W3
                 }
             }
 
-            constraints.K3x(pending.Create());
+            constraints.Append(pending.Create());
 
             return true;
         }
@@ -1217,7 +1217,7 @@ namespace W3
         private void AddNode(IConstraintLayoutNode node)
         {
             var info = new NodeInfo(node);
-            nodeInfos.K3x(info);
+            nodeInfos.Append(info);
             nodeInfoMap[node] = info;
         }
 
@@ -1236,7 +1236,7 @@ namespace W3
 
                 if (!IsUnknown(node))
                 {
-                    result.K3x(node);
+                    result.Append(node);
                 }
             }
 
@@ -1530,11 +1530,11 @@ namespace W3
                     // index, so offsets must hold at least as many entries as targets.
                     if (offset >= 0d)
                     {
-                        result.K3x(Constraint.Create(referenceVariable, offset, targetVariable, true));
+                        result.Append(Constraint.Create(referenceVariable, offset, targetVariable, true));
                     }
                     else
                     {
-                        result.K3x(Constraint.Create(targetVariable, -offset, referenceVariable, true));
+                        result.Append(Constraint.Create(targetVariable, -offset, referenceVariable, true));
                     }
                 }
 
@@ -1616,13 +1616,13 @@ namespace W3
                     if (owner.distanceFactor == 1d)
                     {
                         var helper = new Variable(0d, 0d);
-                        result.K3x(Constraint.Create(previousVariable, distance, helper, true));
-                        result.K3x(Constraint.Create(currentVariable, 0d, helper));
+                        result.Append(Constraint.Create(previousVariable, distance, helper, true));
+                        result.Append(Constraint.Create(currentVariable, 0d, helper));
                     }
 
                     var separation = Constraint.Create(previousVariable, distance, currentVariable);
                     separation.SetPriority(ConstraintPriority.OPE);
-                    result.K3x(separation);
+                    result.Append(separation);
                 }
 
                 var alignment = new AlignmentConstraint(owner, nodes, orientation);
@@ -1727,10 +1727,10 @@ namespace W3
                 var result = new ArrayList<Constraint>();
                 // The middle node's center must lie at least half its size beyond the first node
                 // and before the second node, on both axes.
-                result.K3x(Constraint.Create(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
-                result.K3x(Constraint.Create(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
-                result.K3x(Constraint.Create(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
-                result.K3x(Constraint.Create(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
+                result.Append(Constraint.Create(firstInfo.xVariable, middleInfo.width / 2d, middleInfo.xVariable, strict));
+                result.Append(Constraint.Create(firstInfo.yVariable, middleInfo.height / 2d, middleInfo.yVariable, strict));
+                result.Append(Constraint.Create(middleInfo.xVariable, middleInfo.width / 2d, secondInfo.xVariable, strict));
+                result.Append(Constraint.Create(middleInfo.yVariable, middleInfo.height / 2d, secondInfo.yVariable, strict));
 
                 return result;
             }
@@ -1780,7 +1780,7 @@ namespace W3
                     for (int i = 0; i < others.Size(); i++)
                     {
                         var other = others.Get(i);
-                        result.K3x(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
+                        result.Append(CreateSingleConstraint(singleVariable, singleExtent, other, singleFirst));
                     }
                 }
                 else
@@ -1790,13 +1790,13 @@ namespace W3
                     for (int j = 0; j < firstNodes.Size(); j++)
                     {
                         var node = firstNodes.Get(j);
-                        result.K3x(CreateMidlineConstraint(midline, node, true));
+                        result.Append(CreateMidlineConstraint(midline, node, true));
                     }
 
                     for (int k = 0; k < secondNodes.Size(); k++)
                     {
                         var node = secondNodes.Get(k);
-                        result.K3x(CreateMidlineConstraint(midline, node, false));
+                        result.Append(CreateMidlineConstraint(midline, node, false));
                     }
                 }
 
@@ -1930,7 +1930,7 @@ namespace W3
                 // The gap between the two sibling ancestors is adjusted so the distance holds
                 // between the original nodes. Example: the source 15 right of its ancestor's
                 // content center and the target 5 left of its own give 15 + distance + 5.
-                result.K3x(Constraint.Create(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
+                result.Append(Constraint.Create(sourceVariable, sourceOffset + distance + targetOffset, targetVariable));
 
                 return result;
             }
@@ -1992,14 +1992,14 @@ namespace W3
                         }
 
                         ancestorSet.Add(ancestor);
-                        sourceAncestors.K3x(ancestor);
+                        sourceAncestors.Append(ancestor);
                     }
                 }
 
                 // The null entry stands for the level above the topmost ancestor. Because of it, a
                 // common parent of null, meaning both chains end at top level, is still found in
                 // the loop below.
-                sourceAncestors.K3x(null);
+                sourceAncestors.Append(null);
                 var current = target;
 
                 for (; current.cNwn() != null; )
@@ -2095,7 +2095,7 @@ namespace W3
                 for (int i = 1; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
-                    result.K3x(Align(first, node));
+                    result.Append(Align(first, node));
                 }
 
                 return result;
@@ -2121,14 +2121,14 @@ namespace W3
                 // The window borders lie half the range on each side of the first node. The other
                 // nodes are kept between the two borders. Example: range 40 with the first node at
                 // y = 100 gives lower ≤ 80 and upper ≥ 120.
-                result.K3x(Constraint.Create(lower, range / 2d, firstVariable, true));
-                result.K3x(Constraint.Create(firstVariable, range / 2d, upper, true));
+                result.Append(Constraint.Create(lower, range / 2d, firstVariable, true));
+                result.Append(Constraint.Create(firstVariable, range / 2d, upper, true));
 
                 for (int i = 1; i < nodes.Size(); i++)
                 {
                     var node = nodes.Get(i);
-                    result.K3x(Bound(node, true, lower, upper));
-                    result.K3x(Bound(node, false, lower, upper));
+                    result.Append(Bound(node, true, lower, upper));
+                    result.Append(Bound(node, false, lower, upper));
                 }
 
                 return result;
@@ -2204,7 +2204,7 @@ namespace W3
                 var end = new Variable(fixedPosition ? 1000000d : 0d, position);
                 // Together with the border constraints, the node bounds lie within start..end, and
                 // the band spans size from start to end.
-                result.K3x(Constraint.Create(start, size, end, true));
+                result.Append(Constraint.Create(start, size, end, true));
 
                 for (int i = 0; i < nodes.Size(); i++)
                 {
@@ -2216,11 +2216,11 @@ namespace W3
                     var leadingExtent = orientation == ConstraintOrientation.Horizontal ? info.TopExtent() : info.LeftExtent();
                     var leading = Constraint.Create(start, leadingExtent, variable);
                     leading.SetPriority(priority);
-                    result.K3x(leading);
+                    result.Append(leading);
                     var trailingExtent = orientation == ConstraintOrientation.Horizontal ? info.BottomExtent() : info.RightExtent();
                     var trailing = Constraint.Create(variable, trailingExtent, end);
                     trailing.SetPriority(priority);
-                    result.K3x(trailing);
+                    result.Append(trailing);
                 }
 
                 return result;
@@ -2255,7 +2255,7 @@ namespace W3
                 {
                     var node = nodes.Get(i);
                     var next = nodes.Get(i + 1);
-                    result.K3x(CreateOrder(node, next));
+                    result.Append(CreateOrder(node, next));
                 }
 
                 return result;
@@ -2324,8 +2324,8 @@ namespace W3
 
                     horizontal.SetPriority(ConstraintPriority.PPN);
                     vertical.SetPriority(ConstraintPriority.PPN);
-                    result.K3x(horizontal);
-                    result.K3x(vertical);
+                    result.Append(horizontal);
+                    result.Append(vertical);
                 }
 
                 return result;
@@ -2452,7 +2452,7 @@ namespace W3
 
                     var constraint = Constraint.Create(rowVariables[index], height, rowVariables[index + 1]);
                     constraint.SetPriority(ConstraintPriority.uPL);
-                    GetConstraints().K3x(constraint);
+                    GetConstraints().Append(constraint);
                 }
 
                 return total;
@@ -2484,7 +2484,7 @@ namespace W3
 
                     var constraint = Constraint.Create(columnVariables[index], width, columnVariables[index + 1]);
                     constraint.SetPriority(ConstraintPriority.uPL);
-                    GetConstraints().K3x(constraint);
+                    GetConstraints().Append(constraint);
                 }
 
                 return total;
@@ -2589,15 +2589,15 @@ namespace W3
                     // added to the node's own extents.
                     var top = rowVariables[firstRow.Index];
                     var bottom = rowVariables[lastRow.Index + 1];
-                    GetConstraints().K3x(Constraint.Create(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
-                    GetConstraints().K3x(Constraint.Create(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
+                    GetConstraints().Append(Constraint.Create(top, firstRow.TopPadding + info.TopExtent(), info.yVariable));
+                    GetConstraints().Append(Constraint.Create(info.yVariable, lastRow.BottomPadding + info.BottomExtent(), bottom));
                     var columnRange = GetColumnRange(descriptor);
                     var firstColumn = columnRange[0];
                     var lastColumn = columnRange[1];
                     var left = columnVariables[firstColumn.Index];
                     var right = columnVariables[lastColumn.Index + 1];
-                    GetConstraints().K3x(Constraint.Create(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
-                    GetConstraints().K3x(Constraint.Create(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
+                    GetConstraints().Append(Constraint.Create(left, firstColumn.LeftPadding + info.LeftExtent(), info.xVariable));
+                    GetConstraints().Append(Constraint.Create(info.xVariable, lastColumn.RightPadding + info.RightExtent(), right));
                 }
             }
 
@@ -2613,8 +2613,8 @@ namespace W3
                 upper.SetPriority(ConstraintPriority.uPL);
                 var lower = Constraint.Create(rowCenter, halfHeight, rowVariables[rowVariables.Length - 1]);
                 lower.SetPriority(ConstraintPriority.uPL);
-                GetConstraints().K3x(upper);
-                GetConstraints().K3x(lower);
+                GetConstraints().Append(upper);
+                GetConstraints().Append(lower);
             }
 
             private void CenterColumns(double halfWidth)
@@ -2627,8 +2627,8 @@ namespace W3
                 leftHalf.SetPriority(ConstraintPriority.uPL);
                 var rightHalf = Constraint.Create(columnCenter, halfWidth, columnVariables[columnVariables.Length - 1]);
                 rightHalf.SetPriority(ConstraintPriority.uPL);
-                GetConstraints().K3x(leftHalf);
-                GetConstraints().K3x(rightHalf);
+                GetConstraints().Append(leftHalf);
+                GetConstraints().Append(rightHalf);
             }
 
             internal ArrayList<Constraint> GetConstraints()
@@ -2714,16 +2714,16 @@ namespace W3
                                : nodeInfo.TopExtent()
                                + otherInfo.BottomExtent()) + distance;
 
-                result.K3x(Constraint.Create(start, leadingDistance, nodeVariable, true));
+                result.Append(Constraint.Create(start, leadingDistance, nodeVariable, true));
 
                 var trailingDistance = (orientation == ConstraintOrientation.Horizontal
                                 ? nodeInfo.RightExtent() + otherInfo.LeftExtent()
                                 : nodeInfo.BottomExtent()
                                 + otherInfo.TopExtent()) + distance;
 
-                result.K3x(Constraint.Create(nodeVariable, trailingDistance, end, true));
-                result.K3x(Constraint.Create(start, 0d, otherVariable));
-                result.K3x(Constraint.Create(otherVariable, 0d, end));
+                result.Append(Constraint.Create(nodeVariable, trailingDistance, end, true));
+                result.Append(Constraint.Create(start, 0d, otherVariable));
+                result.Append(Constraint.Create(otherVariable, 0d, end));
 
                 return result;
             }
@@ -2808,7 +2808,7 @@ namespace W3
                     return;
                 }
 
-                GetPairs().K3x(new[]
+                GetPairs().Append(new[]
                            {
                                    firstNode,
                                    secondNode
@@ -2980,7 +2980,7 @@ namespace W3
 
             internal void PyzO(IConstraintLayoutNode node)
             {
-                owner.GetInfo(node).constraints.K3x(this);
+                owner.GetInfo(node).constraints.Append(this);
             }
 
             internal void Byzr(ArrayList<IConstraintLayoutNode> nodes)
@@ -3003,7 +3003,7 @@ namespace W3
 
             public void AddChild(IConstraintLayoutNode child)
             {
-                children.K3x(child);
+                children.Append(child);
             }
 
             public RectD CNwD()

@@ -40,24 +40,24 @@ namespace W3
 		internal static Constraint Create(Variable left, double gap, Variable right, LayouterConstraintKind data)
 		{
 			Constraint constraint = new Constraint(left, gap, right, data);
-			left.GetOutConstraints().K3x(constraint);
-			right.GetInConstraints().K3x(constraint);
+			left.GetOutConstraints().Append(constraint);
+			right.GetInConstraints().Append(constraint);
 			return constraint;
 		}
 
 		internal static Constraint Create(Variable left, double gap, Variable right)
 		{
 			Constraint constraint = new Constraint(left, gap, right);
-			left.GetOutConstraints().K3x(constraint);
-			right.GetInConstraints().K3x(constraint);
+			left.GetOutConstraints().Append(constraint);
+			right.GetInConstraints().Append(constraint);
 			return constraint;
 		}
 
 		internal static Constraint Create(Variable left, double gap, Variable right, bool equality)
 		{
 			Constraint constraint = new Constraint(left, gap, right, equality);
-			left.GetOutConstraints().K3x(constraint);
-			right.GetInConstraints().K3x(constraint);
+			left.GetOutConstraints().Append(constraint);
+			right.GetInConstraints().Append(constraint);
 			return constraint;
 		}
 
@@ -383,7 +383,7 @@ namespace W3
 					if (leftBlock.CanReach(constraint.GetRight(), constraint.GetLeft()))
 					{
 						constraint.SetUnsatisfiable(true);
-						unsatisfiableConstraints.K3x(constraint);
+						unsatisfiableConstraints.Append(constraint);
 						constraint = GetNextConstraint();
 						continue;
 					}
@@ -403,7 +403,7 @@ namespace W3
 					else
 					{
 						constraint.SetUnsatisfiable(true);
-						unsatisfiableConstraints.K3x(constraint);
+						unsatisfiableConstraints.Append(constraint);
 						constraint = GetNextConstraint();
 						continue;
 					}
@@ -555,7 +555,7 @@ namespace W3
 			// The item starts at key MaxValue as the last leaf, and DecreaseKey then sifts it up
 			// to its real key.
 			HeapItem item = new HeapItem(this, double.MaxValue, value, items.Size());
-			items.K3x(item);
+			items.Append(item);
 			DecreaseKey(item, key);
 			return item;
 		}
@@ -914,7 +914,7 @@ namespace W3
 		internal void AddVariable(Variable variable)
 		{
 			variable.SetBlock(this);
-			variables.K3x(variable);
+			variables.Append(variable);
 			accumulator.Add(variable);
 			position = accumulator.ComputePosition();
 		}
@@ -971,8 +971,8 @@ namespace W3
 			constraint.SetActive(false);
 			Block leftBlock = BuildBlock(constraint.GetLeft(), manager);
 			Block rightBlock = BuildBlock(constraint.GetRight(), manager);
-			result.K3x(leftBlock);
-			result.K3x(rightBlock);
+			result.Append(leftBlock);
+			result.Append(rightBlock);
 			leftBlock.UpdateHeapKeys();
 			rightBlock.UpdateHeapKeys();
 		}
@@ -993,7 +993,7 @@ namespace W3
 		private void Populate(Variable root)
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, root, null);
-			pending.K3x(rootFrame);
+			pending.Append(rootFrame);
 			while (!pending.q3k())
 			{
 				TreeFrame frame = vu.HM(pending);
@@ -1021,13 +1021,13 @@ namespace W3
 		private void ComputeLagrangeMultipliers(Variable root, Variable.IConstraintVisitor postVisitor)
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, root, null);
-			pending.K3x(rootFrame);
+			pending.Append(rootFrame);
 			while (!pending.q3k())
 			{
 				TreeFrame frame = vu.HM(pending);
 				if (frame != rootFrame)
 				{
-					postOrder.K3x(frame);
+					postOrder.Append(frame);
 				}
 				treeVisitor.current = frame;
 				frame.variable.VisitNeighbors(frame.parentVariable, treeVisitor);
@@ -1073,7 +1073,7 @@ namespace W3
 		private void VisitPath(Variable from, Variable to, Variable.IConstraintVisitor visitor)
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, from, null);
-			pending.K3x(rootFrame);
+			pending.Append(rootFrame);
 			pathSearchVisitor.found = null;
 			// Stops expanding frames once the target is found. Leftover pending frames are then
 			// cleared so the shared list starts empty next time.
@@ -1183,7 +1183,7 @@ namespace W3
 			public void Visit(Constraint constraint, Variable neighbor)
 			{
 				TreeFrame frame = new TreeFrame(current, current.variable, neighbor, constraint);
-				block.pending.K3x(frame);
+				block.pending.Append(frame);
 				bool isRight = constraint.GetRight().Equals(neighbor);
 				double gap = constraint.GetGap();
 				neighbor.SetOffset(current.variable.GetOffset() + (isRight ? gap : (-gap)));
@@ -1228,7 +1228,7 @@ namespace W3
 
 			public void Visit(Constraint constraint, Variable neighbor)
 			{
-				block.pending.K3x(new TreeFrame(current, current.variable, neighbor, constraint));
+				block.pending.Append(new TreeFrame(current, current.variable, neighbor, constraint));
 			}
 
 			public void Reset()
@@ -1292,7 +1292,7 @@ namespace W3
 				if (found == null)
 				{
 					TreeFrame frame = new TreeFrame(current, current.variable, neighbor, constraint);
-					block.pending.K3x(frame);
+					block.pending.Append(frame);
 					if (neighbor == target)
 					{
 						found = frame;

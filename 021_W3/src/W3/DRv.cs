@@ -318,7 +318,7 @@ namespace W3 {
           intersectionList = new ArrayList<Intersection>();
           edge2BridgeNodes[edgeView] = intersectionList;
         }
-        intersectionList.K3x(i);
+        intersectionList.Append(i);
       }
 
       foreach (Edge currentView in copy.Edges) {
@@ -551,7 +551,7 @@ namespace W3 {
           JXCJ cellFace = new JXCJ(face, cell[0], cell[1]);
           cells[cell[0]][cell[1]] = cellFace;
           dartToFace[face] = cellFace;
-          faces.K3x(cellFace);
+          faces.Append(cellFace);
         }
       }
     }
@@ -927,8 +927,8 @@ namespace W3 {
             // If the intersections touches at an edge but does not pass through it.
             if (intersection.cXCS.Length == 1) {
               // Add the current cell to the path for both the source->target and target->source direction.
-              firstToSecondCell.K3x(firstEnclosingCell);
-              secondToFirstCell.K3x(firstEnclosingCell);
+              firstToSecondCell.Append(firstEnclosingCell);
+              secondToFirstCell.Append(firstEnclosingCell);
 
               // Move to the intersection.
               currentPoint = intersection.cXCS[0];
@@ -946,8 +946,8 @@ namespace W3 {
 
           } else {
             // Add the current cell to the path for both the source->target and target->source direction.
-            firstToSecondCell.K3x(firstEnclosingCell);
-            secondToFirstCell.K3x(firstEnclosingCell);
+            firstToSecondCell.Append(firstEnclosingCell);
+            secondToFirstCell.Append(firstEnclosingCell);
 
             currentPoint = currentTarget;
           }
@@ -1314,11 +1314,11 @@ namespace W3 {
 
       if (Orientation(sourcePoint, targetPoint, copy.Layout.Center) < 0)
       {
-        fromFirst.K3x(dartToFace[dts[0].Face]);
-        toFirst.K3x(dartToFace[dts[1].Face]);
+        fromFirst.Append(dartToFace[dts[0].Face]);
+        toFirst.Append(dartToFace[dts[1].Face]);
       } else {
-        toFirst.K3x(dartToFace[dts[0].Face]);
-        fromFirst.K3x(dartToFace[dts[1].Face]);
+        toFirst.Append(dartToFace[dts[0].Face]);
+        fromFirst.Append(dartToFace[dts[1].Face]);
       }
     }
 
@@ -1360,16 +1360,16 @@ namespace W3 {
           for (int j = differenceStart; j < i; j++) {
             // A whole differing stretch is taken from a single path, so cells from the two walks
             // are never interleaved.
-            mergedPath.K3x(fsYOrder ? firstToSecondPath.Get(j) : secondToFirstPath.Get(j));
+            mergedPath.Append(fsYOrder ? firstToSecondPath.Get(j) : secondToFirstPath.Get(j));
           }
 
           // add the closest same node
           if (i < firstToSecondPath.Size()) {
-            mergedPath.K3x(firstToSecondPath.Get(i));
+            mergedPath.Append(firstToSecondPath.Get(i));
           }
         } else {
           // add common node to the destination list
-          mergedPath.K3x(fromFirst);
+          mergedPath.Append(fromFirst);
         }
       }
 
@@ -1380,7 +1380,7 @@ namespace W3 {
         // Collapses runs of the same cell that the merge produces at the boundaries between
         // stretches.
         if (result.q3k() || result.Get(result.Size() - 1) != node) {
-          result.K3x(node);
+          result.Append(node);
         }
       }
       return result;
@@ -1488,7 +1488,7 @@ namespace W3 {
       ArrayList<JXCJ> result = new ArrayList<JXCJ>();
       for (int i = 0; i < container.Size(); i++) {
         if (keeps[i]) {
-          result.K3x(container.Get(i));
+          result.Append(container.Get(i));
         }
       }
       return result;

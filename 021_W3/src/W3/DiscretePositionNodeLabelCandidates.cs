@@ -65,7 +65,7 @@ namespace W3
 				ArrayList<OrientedRectangle> w3e = new ArrayList<OrientedRectangle>();
 				foreach (RQQ<DiscreteNodeLabelPositions> rqq in list)
 				{
-					w3e.K3x((OrientedRectangle) rqq.vQj);
+					w3e.Append((OrientedRectangle) rqq.vQj);
 				}
 				// With several enabled positions the choice depends only on the center of the
 				// bounds, not on their size or orientation.

@@ -46,7 +46,7 @@ namespace W3
                 {
                     clusters[clusterId] = new ArrayList<Node>();
                 }
-                clusters[clusterId].K3x(leaf);
+                clusters[clusterId].Append(leaf);
             }
             double[] averageDistances = ComputeAverageDistances(clusters);
             double[] offsets = ComputeOffsets(averageDistances, clusters.Count);

@@ -148,7 +148,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
 
           if (crossingType.m5QX())
           {
-            crossings.K3x(crossingType.m5Qm());
+            crossings.Append(crossingType.m5Qm());
           }
 
           // Crossed items are remembered only for the new lane, and only when ignoreItems is

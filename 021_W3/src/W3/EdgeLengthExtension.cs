@@ -75,11 +75,11 @@ namespace W3
 					{
 						zaldaNia.Geometry.PointD actualLocation = scpc.vWqr(portCandidate, false);
 						double value2 = segment.Vertical ? actualLocation.Y : actualLocation.X;
-						targetSegments.K3x(new zaldaNia.Layout.Router.OrthogonalInterval(value2, value2, segment.Location, segment.Vertical));
+						targetSegments.Append(new zaldaNia.Layout.Router.OrthogonalInterval(value2, value2, segment.Location, segment.Vertical));
 					}
 					else
 					{
-						targetSegments.K3x(ApplyCornerMargin(segment, useNavigationCornerMargin, navigationCornerMargin));
+						targetSegments.Append(ApplyCornerMargin(segment, useNavigationCornerMargin, navigationCornerMargin));
 					}
 				}
 			}
@@ -92,10 +92,10 @@ namespace W3
 				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Left);
 				zaldaNia.Layout.Router.OrthogonalInterval topSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Top);
 				zaldaNia.Layout.Router.OrthogonalInterval bottomSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Bottom);
-				targetSegments.K3x(ApplyCornerMargin(topSegment, useNavigationCornerMargin, navigationCornerMargin));
-				targetSegments.K3x(ApplyCornerMargin(bottomSegment, useNavigationCornerMargin, navigationCornerMargin));
-				targetSegments.K3x(ApplyCornerMargin(rightSegment, useNavigationCornerMargin, navigationCornerMargin));
-				targetSegments.K3x(ApplyCornerMargin(leftSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(topSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(bottomSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(rightSegment, useNavigationCornerMargin, navigationCornerMargin));
+				targetSegments.Append(ApplyCornerMargin(leftSegment, useNavigationCornerMargin, navigationCornerMargin));
 			}
 		}
 	

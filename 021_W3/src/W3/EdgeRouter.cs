@@ -332,14 +332,14 @@ namespace W3 {
 				// include as fixed obstacles depend on it.
 				var height = layout.Height;
 				var nodeObject = new NodeObject(node, x, y, width, height);
-				vLineStore.K3x(new Event(true, x, y, y+height, nodeObject));
-				vLineStore.K3x(new Event(false, x+width, y, y+height, nodeObject));
+				vLineStore.Append(new Event(true, x, y, y+height, nodeObject));
+				vLineStore.Append(new Event(false, x+width, y, y+height, nodeObject));
 				// hLineStore holds geometry mirrored on the diagonal: x and y, width and height
 				// are swapped. Horizontal segments can then be queried with the same sweep code as
 				// vertical ones.
 				var rotatedNodeObject = new NodeObject(node, y, x, height, width);
-				hLineStore.K3x(new Event(true, y, x, x+width, rotatedNodeObject));
-				hLineStore.K3x(new Event(false, y+height, x, x+width, rotatedNodeObject));
+				hLineStore.Append(new Event(true, y, x, x+width, rotatedNodeObject));
+				hLineStore.Append(new Event(false, y+height, x, x+width, rotatedNodeObject));
 				foreach(var edge in node.OutEdges) {
 					if(routeEdges!=null && !routeEdges[edge]) {
 						PointD? old = null;
@@ -1776,8 +1776,8 @@ namespace W3 {
 			EventSource line = new LineObject(x1, y1, x2, y2);
 			var yMin = Math.Min(y1, y2);
 			var yMax = Math.Max(y1, y2);
-			store.K3x(new Event(true, x1, yMin, yMax, line));
-			store.K3x(new Event(false, x2, yMin, yMax, line));
+			store.Append(new Event(true, x1, yMin, yMax, line));
+			store.Append(new Event(false, x2, yMin, yMax, line));
 		}
 
 		/// <summary>

@@ -48,7 +48,7 @@ namespace W3
                     // equals c.
                     double offsetX = b * Math.Cos(angleStep * j + startAngle);
                     double offsetY = c * Math.Sin(angleStep * j + startAngle);
-                    positions.K3x(new PointD(a.X + offsetX, a.Y + offsetY));
+                    positions.Append(new PointD(a.X + offsetX, a.Y + offsetY));
                 }
 
                 return positions;
@@ -72,7 +72,7 @@ namespace W3
                 double p = b * c / Math.Sqrt(c * c * cosine * cosine + b * b * 
                 sine * sine);
                 PointD q = new PointD(a.X + p * cosine, a.Y + p * sine);
-                positions.K3x(q);
+                positions.Append(q);
             }
 
             return positions;

@@ -119,7 +119,7 @@ namespace W3
           PointD key = OX4Q.Get(0).KX49;
           line.KX49 = snapY ? new PointD(line.KX49.X, key.Y) : new PointD(key.X, line.KX49.Y);
         }
-        OX4Q.K3x(line);
+        OX4Q.Append(line);
       }
 
       /// <summary>A group of one aligns nothing: its line leaves it again.</summary>

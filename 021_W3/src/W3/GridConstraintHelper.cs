@@ -113,7 +113,7 @@ namespace W3
         Cell oq = source.Get(i);
         if (!oq.Empty)
         {
-          target.K3x(oq);
+          target.Append(oq);
         }
       }
     }
@@ -130,7 +130,7 @@ namespace W3
         for (int j = 0; j < columnCount; j++)
         {
           cells[i][j] = CreateCell(i, j);
-          allCells.K3x(cells[i][j]);
+          allCells.Append(cells[i][j]);
         }
       }
       rowSeparators = new Separator[RowCount + 1];
@@ -139,19 +139,19 @@ namespace W3
       for (int i = 0; i < RowCount + 1; i++)
       {
         rowSeparators[i] = CreateRowSeparator(i);
-        separators.K3x(rowSeparators[i]);
+        separators.Append(rowSeparators[i]);
       }
       for (int j = 0; j < columnCount + 1; j++)
       {
         columnSeparators[j] = CreateColumnSeparator(j);
-        separators.K3x(columnSeparators[j]);
+        separators.Append(columnSeparators[j]);
       }
     }
 
     private ArrayList<IConstraintLayoutNode> CreateSingletonList(IConstraintLayoutNode node)
     {
       ArrayList<IConstraintLayoutNode> col = new ArrayList<IConstraintLayoutNode>();
-      col.K3x(node);
+      col.Append(node);
       return col;
     }
 
@@ -212,7 +212,7 @@ namespace W3
           Cell oq = (cells[row][i]);
           if (!oq.Empty)
           {
-            placeHolders.K3x(oq);
+            placeHolders.Append(oq);
           }
         }
 
@@ -237,7 +237,7 @@ namespace W3
           Cell oq = cells[i][col];
           if (!oq.Empty)
           {
-            placeHolders.K3x(oq);
+            placeHolders.Append(oq);
           }
         }
 

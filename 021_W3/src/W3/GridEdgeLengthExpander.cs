@@ -52,7 +52,7 @@ namespace W3
       {
         // The 0.001 tolerance keeps edges that are already long enough, apart from floating-point
         // error, from triggering expansion.
-        if ((expanded[edge] > GetLength(edge) + 0.001)) changedEdges.K3x(edge);
+        if ((expanded[edge] > GetLength(edge) + 0.001)) changedEdges.Append(edge);
       }
       return changedEdges;
     }

@@ -167,7 +167,7 @@ namespace W3 {
 					PointD point = GetNodeCenter(node);
 					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(node, rectD, point);
 					obstacle.kind = ObstacleKind.NOo;
-					list.K3x(obstacle);
+					list.Append(obstacle);
 					b[node] = obstacle;
 				}
 			}
@@ -197,7 +197,7 @@ namespace W3 {
 					}
 					OverlapSeparator.NodeBox obstacle = new OverlapSeparator.NodeBox(border.GetGroupNode(), rectangle, point);
 					this.SetBorderOrientation(obstacle, border.BorderSide);
-					list.K3x(obstacle);
+					list.Append(obstacle);
 					b[c] = obstacle;
 				}
 			}
@@ -279,7 +279,7 @@ namespace W3 {
 						obstacle.horizontalLine = line;
 					}
 				}
-				list.K3x(line);
+				list.Append(line);
 			}
 			return list;
 		}
@@ -300,7 +300,7 @@ namespace W3 {
 			int k = c ? cellDescriptor.Row.Index : cellDescriptor.Column.Index;
 			int num = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int i = 0; i <= k; i = i + 1) {
-				b.K3x(new GroupAlignmentStage.Line(IML.sME, i - num, c));
+				b.Append(new GroupAlignmentStage.Line(IML.sME, i - num, c));
 			}
 			for (int j = 1; j < a.Size(); j = j + 1) {
 				CellDescriptor cellDescriptor2 = array[j - 1];
@@ -311,7 +311,7 @@ namespace W3 {
 					int l = c ? cellDescriptor2.Row.Index : cellDescriptor2.Column.Index;
 					int num2 = c ? cellDescriptor3.Row.Index : cellDescriptor3.Column.Index;
 					for (int k2 = l; k2 < num2; k2 = k2 + 1) {
-						b.K3x(new GroupAlignmentStage.Line(IML.sME, j, c));
+						b.Append(new GroupAlignmentStage.Line(IML.sME, j, c));
 					}
 				}
 			}
@@ -321,9 +321,9 @@ namespace W3 {
 			int num3 = c ? (cellDescriptor4.Row.Index + 1) : (cellDescriptor4.Column.Index + 1);
 			int num4 = c ? grid.Rows.Count<Row>() : grid.Columns.Count<Column>();
 			for (int l2 = num3; l2 < num4; l2 = l2 + 1) {
-				b.K3x(new GroupAlignmentStage.Line(IML.sME, a.Size() + l2, c));
+				b.Append(new GroupAlignmentStage.Line(IML.sME, a.Size() + l2, c));
 			}
-			b.K3x(new GroupAlignmentStage.Line(IML.sME, a.Size(), c));
+			b.Append(new GroupAlignmentStage.Line(IML.sME, a.Size(), c));
 			// At equal index a grid line sorts before a group line, so a boundary stays above or
 			// left of the group it precedes.
 			b.C3T((line1, line2) => {
@@ -343,7 +343,7 @@ namespace W3 {
 			for (int i = 0; i < a.Size(); i = i + 1) {
 				GroupAlignmentStage.Line line = (GroupAlignmentStage.Line)(a.Get(i));
 				if (line.orientation == IML.sME) {
-					list.K3x(line);
+					list.Append(line);
 				}
 			}
 			return list;
@@ -406,7 +406,7 @@ namespace W3 {
 				NodeConstraint nodeElement = (NodeConstraint)(c.GetOwner());
 				obstacle = a[nodeElement.lXlZ()];
 			}
-			b.boxes.K3x(obstacle);
+			b.boxes.Append(obstacle);
 			return obstacle;
 		}
 		private void CreateVerticalBorders(GroupAlignmentStage.ElementSet a) {
@@ -456,8 +456,8 @@ namespace W3 {
 				RectD bottomBounds = new RectD(x, num2 - insetsD.Bottom, width, insetsD.Bottom);
 				GroupAlignmentStage.GroupBorder top = new GroupAlignmentStage.GroupBorder(b, Side.Top, topBounds, new InsetsD(insetsD2.Left, insetsD2.Top, insetsD2.Right, 0.0));
 				GroupAlignmentStage.GroupBorder bottom = new GroupAlignmentStage.GroupBorder(b, Side.Bottom, bottomBounds, new InsetsD(insetsD2.Left, 0.0, insetsD2.Right, insetsD2.Bottom));
-				a.HorizontalBorders.K3x(top);
-				a.HorizontalBorders.K3x(bottom);
+				a.HorizontalBorders.Append(top);
+				a.HorizontalBorders.Append(bottom);
 				frame.Top = top;
 				frame.Bottom = bottom;
 			}
@@ -466,8 +466,8 @@ namespace W3 {
 				RectD rightBounds = new RectD(num - insetsD.Right, y, insetsD.Right, height);
 				GroupAlignmentStage.GroupBorder left = new GroupAlignmentStage.GroupBorder(b, Side.Left, leftBounds, new InsetsD(insetsD2.Left, insetsD2.Top, 0.0, insetsD2.Bottom));
 				GroupAlignmentStage.GroupBorder right = new GroupAlignmentStage.GroupBorder(b, Side.Right, rightBounds, new InsetsD(0.0, insetsD2.Top, insetsD2.Right, insetsD2.Bottom));
-				a.VerticalBorders.K3x(left);
-				a.VerticalBorders.K3x(right);
+				a.VerticalBorders.Append(left);
+				a.VerticalBorders.Append(right);
 				frame.Left = left;
 				frame.Right = right;
 			}
@@ -482,7 +482,7 @@ namespace W3 {
 		/// </summary>
 		protected override void CreateIntraConstraints(ConstraintLayouter a, ConstraintOrientation b, LaneAssigner.Item c, IConstraintLayoutNode d) {
 			ArrayList<IConstraintLayoutNode> sources = new ArrayList<IConstraintLayoutNode>();
-			sources.K3x(d);
+			sources.Append(d);
 			ArrayList<IConstraintLayoutNode> originBorders = new ArrayList<IConstraintLayoutNode>();
 			ArrayList<IConstraintLayoutNode> list = new ArrayList<IConstraintLayoutNode>();
 			ArrayList<LaneAssigner.Item> neighbors = c.overlapping;
@@ -495,9 +495,9 @@ namespace W3 {
 						Node node = nodeElement.lXlZ();
 						Node parent = groupLayoutHelper.GetParent(node);
 						if (parent == group) {
-							list.K3x(nodeElement);
+							list.Append(nodeElement);
 						} else {
-							originBorders.K3x(nodeElement);
+							originBorders.Append(nodeElement);
 						}
 					} else {
 						GroupAlignmentStage.GroupBorder border = (GroupAlignmentStage.GroupBorder)(other.GetOwner());
@@ -507,9 +507,9 @@ namespace W3 {
 							// Borders of a child group or of the parent group count as nested, not
 							// as unrelated.
 							if (parent2 == group || groupLayoutHelper.GetParent(group) == node2) {
-								list.K3x(border);
+								list.Append(border);
 							} else {
-								originBorders.K3x(border);
+								originBorders.Append(border);
 							}
 						}
 					}
@@ -520,15 +520,15 @@ namespace W3 {
 					LaneAssigner.Item other2 = neighbors.Get(j);
 					if (other2.GetGroupId() != AlignmentLineKind.mMl) {
 						GraphNodeLayoutNodeBase nodeElement2 = (GraphNodeLayoutNodeBase)(other2.GetOwner());
-						originBorders.K3x(nodeElement2);
+						originBorders.Append(nodeElement2);
 					} else {
 						GroupAlignmentStage.GroupBorder border2 = (GroupAlignmentStage.GroupBorder)(other2.GetOwner());
 						Node group2 = border2.GetGroupNode();
 						Node parent3 = groupLayoutHelper.GetParent(node3);
 						if (parent3 == group2) {
-							list.K3x(border2);
+							list.Append(border2);
 						} else {
-							originBorders.K3x(border2);
+							originBorders.Append(border2);
 						}
 					}
 				}
@@ -582,7 +582,7 @@ namespace W3 {
 				// The element's rectangle is the border grown by its insets, and its center stays
 				// the border's own center.
 				RectD rectD = new RectD(bounds.X - insets.Left, bounds.Y - insets.Top, bounds.Width + insets.Left + insets.Right, bounds.Height + insets.Top + insets.Bottom);
-				list.K3x(new GroupAlignmentStage.BorderElement(rectD, x, y, border, this.cellInfo));
+				list.Append(new GroupAlignmentStage.BorderElement(rectD, x, y, border, this.cellInfo));
 			}
 			return list;
 		}
@@ -620,7 +620,7 @@ namespace W3 {
 					// -1 marks a node with no parent, or a run where grouping is off.
 					int num = this.hasGroups && this.groupLayoutHelper.GetParent(i) != null ? this.groupLayoutHelper.GetParent(i).Index : -1;
 					NodeConstraint nodeElement = CreateNode(a, i, num);
-					elements.Nodes.K3x(nodeElement);
+					elements.Nodes.Append(nodeElement);
 				}
 			}
 			return elements;

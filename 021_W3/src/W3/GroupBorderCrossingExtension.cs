@@ -183,7 +183,7 @@ namespace W3
           {
             newNodes = new ArrayList<Node>(nodesB.Count);
           }
-          newNodes.K3x(node);
+          newNodes.Append(node);
         }
       }
       return newNodes;
@@ -201,7 +201,7 @@ namespace W3
           {
             removedNodes = new ArrayList<Node>(nodesA.Count);
           }
-          removedNodes.K3x(node);
+          removedNodes.Append(node);
         }
       }
       return removedNodes;

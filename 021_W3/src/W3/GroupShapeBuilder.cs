@@ -84,7 +84,7 @@ namespace W3
 			ArrayList<IConstraintLayoutNode> result = new ArrayList<IConstraintLayoutNode>();
 			foreach (Node item in list)
 			{
-				result.K3x(nodeData.GetItem(item));
+				result.Append(nodeData.GetItem(item));
 			}
 			return result;
 		}

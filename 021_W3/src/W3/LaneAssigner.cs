@@ -65,7 +65,7 @@ namespace W3 {
 				AddIfNotEmpty(xLanes,xForward);
 				AddIfNotEmpty(xLanes,xBackward);
 				if (!centerLanes[1].members.q3k()) {
-					xLanes.K3x(centerLanes[1]);
+					xLanes.Append(centerLanes[1]);
 				}
 				// Backward lanes have negative indices, the centre lane has 0 and forward lanes
 				// have positive ones. Sorting by index therefore puts them in spatial order before
@@ -80,7 +80,7 @@ namespace W3 {
 				AddIfNotEmpty(yLanes,yForward);
 				AddIfNotEmpty(yLanes,yBackward);
 				if (!centerLanes[0].members.q3k()) {
-					yLanes.K3x(centerLanes[0]);
+					yLanes.Append(centerLanes[0]);
 				}
 				yLanes.C3T(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
 					return lane1.index-lane2.index;
@@ -108,7 +108,7 @@ namespace W3 {
 			W3.ArrayList <W3.LaneAssigner.Item> freeItems = new W3.ArrayList <W3.LaneAssigner.Item>();
 			for (int i = 0; i < items.Size(); i++) {
 				W3.LaneAssigner.Item item = items.Get(i);
-				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).K3x(item);
+				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).Append(item);
 			}
 			fixedItems.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				int lane1 = byX?item1.FixedXLane():item1.FixedYLane();
@@ -150,25 +150,25 @@ namespace W3 {
 				// On equal coordinates the free item goes first, because only a strictly smaller
 				// fixed coordinate wins.
 				if (fixedCoordinate < freeCoordinate) {
-					merged.K3x(fixedItem);
+					merged.Append(fixedItem);
 					fixedIndex++;
 				} else {
-					merged.K3x(freeItem);
+					merged.Append(freeItem);
 					freeIndex++;
 				}
 			}
 			for (; fixedIndex < fixedItems.Size(); fixedIndex++) {
-				merged.K3x(fixedItems.Get(fixedIndex));
+				merged.Append(fixedItems.Get(fixedIndex));
 			}
 			for (; freeIndex < freeItems.Size(); freeIndex++) {
-				merged.K3x(freeItems.Get(freeIndex));
+				merged.Append(freeItems.Get(freeIndex));
 			}
 			return merged;
 		}
 		private void AddIfNotEmpty(W3.ArrayList <W3.LaneAssigner.Lane> lanes, W3.LaneAssigner.LaneBuilder builder) {
 			W3.LaneAssigner.Lane lane = builder.CreateLane();
 			if (!lane.members.q3k()) {
-				lanes.K3x(lane);
+				lanes.Append(lane);
 			}
 		}
 		private void TryAssign(W3.LaneAssigner.LaneBuilder builder, int index, W3.ArrayList <W3.LaneAssigner.Item> candidates, W3.ArrayList <W3.LaneAssigner.Lane> lanes) {
@@ -185,7 +185,7 @@ namespace W3 {
 			// builder leaves its lane open.
 			if (!builder.TryAdd(item) && !builder.members.IsEmpty()) {
 				W3.LaneAssigner.Lane lane = builder.CreateLane();
-				lanes.K3x(lane);
+				lanes.Append(lane);
 				builder.TryAdd(item);
 			}
 		}
@@ -203,11 +203,11 @@ namespace W3 {
 			}
 			W3.ArrayList <W3.LaneAssigner.Item> result = new W3.ArrayList <W3.LaneAssigner.Item>();
 			W3.LaneAssigner.Item centerItem = sorted.Get(centerIndex);
-			result.K3x(centerItem);
+			result.Append(centerItem);
 			for (int i = centerIndex+1; i < sorted.Size(); i++) {
 				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && item.location.X <= centerItem.location.X+laneDistance/2 ||!byX && item.location.Y <= centerItem.location.Y+laneDistance/2) {
-					result.K3x(item);
+					result.Append(item);
 				} else {
 					break;
 				}
@@ -215,7 +215,7 @@ namespace W3 {
 			for (int i = centerIndex-1; i >= 0; i--) {
 				W3.LaneAssigner.Item item = sorted.Get(i);
 				if (byX && centerItem.location.X-laneDistance/2 <= item.location.X || !byX && centerItem.location.Y-laneDistance/2 <= item.location.Y) {
-					result.K3x(item);
+					result.Append(item);
 				} else {
 					break;
 				}
@@ -317,7 +317,7 @@ namespace W3 {
 				for (int j = 0; j < members.Size(); j++) {
 					W3.LaneAssigner.Range range = new W3.LaneAssigner.Range((W3.LaneAssigner.Item )members.Get(j),alongX);
 					if (i == 0 && j == 0) {
-						ranges.K3x(range);
+						ranges.Append(range);
 					}
 					else {
 						bool inserted = false;
@@ -462,14 +462,14 @@ namespace W3 {
 					return true;
 				}
 				W3.ArrayList <W3.LaneAssigner.Range> pending = new W3.ArrayList <W3.LaneAssigner.Range>();
-				pending.K3x(range);
+				pending.Append(range);
 				while (!pending.q3k()) {
 					W3.LaneAssigner.Range current = W3.vu.HM<W3.LaneAssigner.Range>(pending);
 					W3.LaneAssigner.Range overlap = ranges[current];
 					if (overlap != null) {
 						W3.LaneAssigner.Range[] parts = current.Subtract(overlap);
 						for (int i = 0; i < parts.Length; i++) {
-							pending.K3x(parts[i]);
+							pending.Append(parts[i]);
 						}
 					}
 				}
@@ -712,7 +712,7 @@ namespace W3 {
 			internal void Add(bool forY,W3.LaneAssigner.Item item) {
 				// Each added item overwrites fixedLane, so the last item decides it.
 				fixedLane = forY?item.FixedYLane():item.FixedXLane();
-				members.K3x(item);
+				members.Append(item);
 			}
 			internal bool Accepts(bool forY,W3.LaneAssigner.Item item) {
 				if (forY) {
@@ -834,7 +834,7 @@ namespace W3 {
 			}
 			internal void AddOverlap(W3.LaneAssigner.Range other) {
 				if (!item.overlapping.Contains(other.item)) {
-					item.overlapping.K3x(other.item);
+					item.overlapping.Append(other.item);
 				}
 			}
 			private bool Contains(W3.LaneAssigner.Range other) {

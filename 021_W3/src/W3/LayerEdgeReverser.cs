@@ -28,7 +28,7 @@ namespace W3
 					ReverseEdge(graph, layoutContext, e);
 					// Every reversed edge is recorded so that RestoreEdges can undo exactly this
 					// set.
-					reversedEdges.K3x(e);
+					reversedEdges.Append(e);
 				}
 			}
 		}

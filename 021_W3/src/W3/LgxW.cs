@@ -122,7 +122,7 @@ namespace W3
         int column = descriptor.Column.Index;
         info.eydn.FgLe = row;
         info.eydn.zgLM = column;
-        Dgxx[row][column].K3x(info);
+        Dgxx[row][column].Append(info);
         heights[row] = System.Math.Max(heights[row], egxo[row].TopPadding + egxo[row].BottomPadding + info.VydO);
         widths[column] = System.Math.Max(widths[column], sgxG[column].LeftPadding + sgxG[column].RightPadding + info.RydP);
       }
@@ -201,7 +201,7 @@ namespace W3
       /// <summary>Adds a node to the cell.</summary>
       internal void cyyV(OrganicLayoutCore.OrganicNodeInfo info)
       {
-        nodes.K3x(info);
+        nodes.Append(info);
       }
 
       public override bool Empty => nodes.q3k();

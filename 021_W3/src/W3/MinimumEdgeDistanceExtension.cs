@@ -154,10 +154,10 @@ namespace W3 {
                 uTurnIntervals.k3i();
                 if (additionalSourceIntervals != null) {
                     for (int i = 0; i < additionalSourceIntervals.Size(); i++) {
-                        uTurnIntervals.K3x(additionalSourceIntervals.Get(i));
+                        uTurnIntervals.Append(additionalSourceIntervals.Get(i));
                     }
                 }
-                uTurnIntervals.K3x(entrance.EnterInterval);
+                uTurnIntervals.Append(entrance.EnterInterval);
                 additionalSourceIntervals = uTurnIntervals;
             }
             CalculateCellIntervalCosts(sourceCell, crossingIntervals, additionalSourceIntervals, spaceConflict, bendStraightDistanceCosts);
@@ -343,17 +343,17 @@ namespace W3 {
             ArrayList<OrthogonalInterval> intervals = new ArrayList<OrthogonalInterval>(((additionalIntervals != null ? additionalIntervals.Size() : 0) + (type == RoutingType.Straight ? 1 : 3)));
             if (additionalIntervals != null) {
                 for (int i = 0; i < additionalIntervals.Size(); ++i) {
-                    intervals.K3x(additionalIntervals.Get(i));
+                    intervals.Append(additionalIntervals.Get(i));
                 }
             }
-            intervals.K3x(edgeCellInfo.EnterInterval);
+            intervals.Append(edgeCellInfo.EnterInterval);
 
             if (type != RoutingType.Straight) {
-                intervals.K3x(edgeCellInfo.ExitInterval);
+                intervals.Append(edgeCellInfo.ExitInterval);
                 // Bending steps add only enter and exit; StraightBending and UTurn also reserve
                 // the exit buffer.
                 if (type != RoutingType.Bending) {
-                    intervals.K3x(GetExitBufferInterval(edgeCellInfo.Cell, edgeCellInfo.EnterInterval.Vertical));
+                    intervals.Append(GetExitBufferInterval(edgeCellInfo.Cell, edgeCellInfo.EnterInterval.Vertical));
                 }
             }
             return intervals;
@@ -389,7 +389,7 @@ namespace W3 {
             // The pool is indexed by size, and null slots are added up to that size so Get(size)
             // is always in range.
             for (int i = bufferIntervalBuffers.Size(); i <= size; i++) {
-                bufferIntervalBuffers.K3x(null);
+                bufferIntervalBuffers.Append(null);
             }
             additionalSpaceIntervals = bufferIntervalBuffers.Get(size);
             if (additionalSpaceIntervals == null) {

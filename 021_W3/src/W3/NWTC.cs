@@ -62,7 +62,7 @@ namespace W3
             {
                 if (obstacles[i].Data is zaldaNia.Layout.Graph.Node)
                 {
-                    directNodes.K3x((zaldaNia.Layout.Graph.Node)obstacles[i].Data);
+                    directNodes.Append((zaldaNia.Layout.Graph.Node)obstacles[i].Data);
                 }
             }
             // Wrapper obstacles can only be present when not every obstacle is a direct node.

@@ -348,7 +348,7 @@ namespace W3
                 zaldaNia.Layout.Graph.Node node = nodes[j];
                 if (!grouping.IsGroupNode(node))
                 {
-                    set.K3x(node);
+                    set.Append(node);
                 }
             }
             return set;

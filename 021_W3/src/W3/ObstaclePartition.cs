@@ -154,7 +154,7 @@ namespace W3
             foreach (RoutingObstacle obstacle in obstacles)
             {
                 ArrayList<PartitionCell> cells = new ArrayList<PartitionCell>();
-                cells.K3x(rootCell);
+                cells.Append(rootCell);
                 pendingCells[obstacle] = cells;
             }
             FireCellCreated(rootCell);
@@ -269,7 +269,7 @@ namespace W3
             }
             else
             {
-                secondData.PendingNeighbors.K3x(firstCell);
+                secondData.PendingNeighbors.Append(firstCell);
             }
             if (secondData.IsFinal)
             {
@@ -277,7 +277,7 @@ namespace W3
             }
             else
             {
-                firstData.PendingNeighbors.K3x(secondCell);
+                firstData.PendingNeighbors.Append(secondCell);
             }
             // Neighbours hold a non-final cell in their pending lists. The parent is removed from
             // them because its children were already linked in CreateChildCell.
@@ -494,7 +494,7 @@ namespace W3
                 {
                     RoutingObstacle obstacle = obstaclesByX[i];
                     ArrayList<PartitionCell> cells = pendingCells[obstacle];
-                    cells.K3x(cell);
+                    cells.Append(cell);
                 }
             }
             else
@@ -559,14 +559,14 @@ namespace W3
                 }
                 else
                 {
-                    neighborData.PendingNeighbors.K3x(cell);
+                    neighborData.PendingNeighbors.Append(cell);
                 }
                 if (neighborData.IsFinal)
                 {
                     cellData.FinalNeighbors.Add(neighbor);
                     return;
                 }
-                cellData.PendingNeighbors.K3x(neighbor);
+                cellData.PendingNeighbors.Append(neighbor);
             }
         }
 
@@ -728,23 +728,23 @@ namespace W3
                             {
                                 RoutingObstacle cellObstacle = data.ObstaclesByX[i];
                                 GetFinalCoveredCells(cellObstacle).Remove(cell);
-                                GetPendingCells(cellObstacle).K3x(cell);
+                                GetPendingCells(cellObstacle).Append(cell);
                             }
                             data.InsertObstacle(obstacle);
-                            pending.K3x(cell);
+                            pending.Append(cell);
                             for (int j = 0; j < data.FinalNeighbors.Count; j++)
                             {
                                 PartitionCell neighbor = data.FinalNeighbors[j];
                                 CellData neighborData = GetData(neighbor);
                                 neighborData.FinalNeighbors.Remove(cell);
-                                neighborData.PendingNeighbors.K3x(cell);
+                                neighborData.PendingNeighbors.Append(cell);
                             }
                             for (int k = 0; k < data.PendingNeighbors.Size(); k++)
                             {
                                 PartitionCell neighbor = data.PendingNeighbors.Get(k);
                                 CellData neighborData = GetData(neighbor);
                                 neighborData.FinalNeighbors.Remove(cell);
-                                neighborData.PendingNeighbors.K3x(cell);
+                                neighborData.PendingNeighbors.Append(cell);
                             }
                             data.IsFinal = false;
                             FireCellUnlocked(cell);
@@ -761,7 +761,7 @@ namespace W3
                     else
                     {
                         data.InsertObstacle(obstacle);
-                        pending.K3x(cell);
+                        pending.Append(cell);
                     }
                 }
             }
@@ -900,7 +900,7 @@ namespace W3
                     }
                     else
                     {
-                        data.PendingNeighbors.K3x(borderCell);
+                        data.PendingNeighbors.Append(borderCell);
                     }
                 }
             }
@@ -966,7 +966,7 @@ namespace W3
                 {
                     if (data.IsFinal)
                     {
-                        cells.K3x(cell);
+                        cells.Append(cell);
                     }
                     else if (data.IsSubdivided)
                     {

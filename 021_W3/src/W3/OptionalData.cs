@@ -138,7 +138,7 @@ namespace W3
         // The dictionary entry is overwritten, but the key is appended again, so a repeated key is
         // visited twice in CreateMapper. Both visits write the same value.
         nodesByKey[key] = nodes;
-        keys.K3x(key);
+        keys.Append(key);
       }
 
       [NotNull]
@@ -219,7 +219,7 @@ namespace W3
         for (var i = 0; i < entries.Count; i++)
         {
           var entry = entries[i];
-          result.K3x(new MinDistanceNodePair(entry.First, entry.Second, entry.Distance));
+          result.Append(new MinDistanceNodePair(entry.First, entry.Second, entry.Distance));
         }
         return result;
       }

@@ -39,7 +39,7 @@ namespace W3 {
 							foundOffsets.Add(System.Math.Abs(current.Value.Y - segment.FirstEndPoint.Y));
 						}
 					}
-					result.K3x(current.Value);
+					result.Append(current.Value);
 					current = corner;
 					vertical = !vertical;
 				} else if (!IsOrthogonal(segment, epsilon)) { /* non-orthogonal handling */
@@ -54,7 +54,7 @@ namespace W3 {
 					} else {
 						target = vertical ? new PointD(current.Value.X, end.Y - segment.DeltaY / 2) : new PointD(end.X - segment.DeltaX / 2, current.Value.Y);
 					}
-					result.K3x(current.Value);
+					result.Append(current.Value);
 					// The offset here is measured across the current run direction.
 					double offset = vertical ? System.Math.Abs(segment.FirstEndPoint.X - end.X) : System.Math.Abs(segment.FirstEndPoint.Y - end.Y);
 					if (turns == false) {
@@ -67,8 +67,8 @@ namespace W3 {
 					vertical = !vertical;
 				}
 			}
-			result.K3x(current.Value);
-			result.K3x(segment.SecondEndPoint);
+			result.Append(current.Value);
+			result.Append(segment.SecondEndPoint);
 			if (minSegmentLength != null) {
 				ArrayList<double> offsets = foundOffsets == null ? null : new ArrayList<double>(foundOffsets);
 				if (foundOffsets != null) {
@@ -77,7 +77,7 @@ namespace W3 {
 				ArrayList<PointD> filtered = new ArrayList<PointD>();
 				// The first point is always kept. Dropped points also drop their offset, so
 				// foundOffsets stays matched to the kept points.
-				filtered.K3x(result.Get(0));
+				filtered.Append(result.Get(0));
 				{
 					int offsetIndex = 0;
 					int index = 1;
@@ -87,7 +87,7 @@ namespace W3 {
 						double dx = point.X - previous.X;
 						double dy = point.Y - previous.Y;
 						if (System.Math.Sqrt(dx * dx + dy * dy) > minSegmentLength) {
-							filtered.K3x(point);
+							filtered.Append(point);
 							if (offsets != null && offsetIndex <= offsets.f3b() - 1) {
 								foundOffsets.Add(offsets.Get(offsetIndex));
 							}
@@ -110,11 +110,11 @@ namespace W3 {
 				return points;
 			}
 			ArrayList<PointD> result = new ArrayList<PointD>(points.Length);
-			result.K3x(points[0]);
+			result.Append(points[0]);
 			for (int index = 1; index < points.Length; index++) {
 				PointD point = points[index];
 				if (!AreEqual(points[index - 1], point, tolerance)) {
-					result.K3x(point);
+					result.Append(point);
 				}
 			}
 			if (points.Length != result.f3b()) {

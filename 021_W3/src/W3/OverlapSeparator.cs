@@ -183,7 +183,7 @@ namespace W3
 					// noise.
 					if (box.HasValue && box.Value.Height > 1.0E-3 && box.Value.Width > 1.0E-3)
 					{
-						this.owner.overlaps.K3x(new Overlap(owner, box1, box2, box.Value));
+						this.owner.overlaps.Append(new Overlap(owner, box1, box2, box.Value));
 					}
 				}
 			}
@@ -633,7 +633,7 @@ namespace W3
 			var pps = new ArrayList<Overlap>();
 			for (var i = 0; i < overlaps.Size(); i++)
 			{
-				pps.K3x(overlaps.Get(i));
+				pps.Append(overlaps.Get(i));
 			}
 
 			pps.C3T(c.Compare);

@@ -743,7 +743,7 @@ namespace W3
 					{
 						array[num++] = null;
 					}
-					this.uniqueIntervals.K3x(current);
+					this.uniqueIntervals.Append(current);
 					this.CheckDebugStop(c, false);
 				}
 			}
@@ -872,7 +872,7 @@ namespace W3
 				w3e = new ArrayList<CellEntrance>();
 				hashMap[cell2] = w3e;
 			}
-			w3e.K3x(a);
+			w3e.Append(a);
 		}
 
 		private ArrayList<CellEntrance> GetCoveredEntrances(CellEntrance a, PartitionCell b, OrthogonalInterval c)
@@ -893,7 +893,7 @@ namespace W3
 				CellEntrance cellEntrance = w3e.Get(i);
 				if (cellEntrance.EnterInterval.CoveredBy(c))
 				{
-					w3e2.K3x(cellEntrance);
+					w3e2.Append(cellEntrance);
 				}
 			}
 			return w3e2;

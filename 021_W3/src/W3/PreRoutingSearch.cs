@@ -510,7 +510,7 @@ namespace W3
                         continue;
                     }
 
-                    startCells.K3x(partitionCell3);
+                    startCells.Append(partitionCell3);
                     // Reaching a target neighbour means a direct path exists; the entrance built
                     // here is not kept.
                     if (hashSet.Contains(partitionCell3))
@@ -582,7 +582,7 @@ namespace W3
                     cellEntrance.PreviousEntrance = new CellEntrance(partitionCell2);
                     queue.i5z(cellEntrance, GetDistance(partitionCell, partitionCell3));
                     handled.Add(partitionCell3);
-                    neighbors.K3x(partitionCell3);
+                    neighbors.Append(partitionCell3);
                 }
             }
         }
@@ -661,7 +661,7 @@ namespace W3
                     else
                     {
                         possiblesuccessors.Add(partitionCell2);
-                        targetCells.K3x(partitionCell2);
+                        targetCells.Append(partitionCell2);
                     }
                 }
             }
@@ -749,7 +749,7 @@ namespace W3
                             continue;
                         }
 
-                        targetCells.K3x(partitionCell4);
+                        targetCells.Append(partitionCell4);
                         var array = dictionary[partitionCell4];
                         if (array != null)
                         {

@@ -52,7 +52,7 @@ namespace W3 {
                 // The group itself becomes a node of this level's graph and each child is linked
                 // to it, so the children are laid out inside the group's bounds.
                 rootNode = new VirtualRootNode(this.graph, virtualRoot);
-                graph.K3x(rootNode);
+                graph.Append(rootNode);
             }
 
             ArrayList<NodeConstraint> childNodes = new ArrayList<NodeConstraint>(children.Count);
@@ -61,8 +61,8 @@ namespace W3 {
                 // gets -1.
                 int parentId = grouping != null && grouping.GetParent(child) != null ? grouping.GetParent(child).Index : -1;
                 var node = CreateNode(this.graph, child, parentId);
-                graph.K3x(node);
-                childNodes.K3x(node);
+                graph.Append(node);
+                childNodes.Append(node);
                 if (rootNode != null) {
                     node.hXum(rootNode);
                 }
@@ -135,7 +135,7 @@ namespace W3 {
                 LaneAssigner.Item nodeInfo = nodeInfos.Get(i);
                 NodeConstraint node = (NodeConstraint)nodeInfo.GetOwner();
                 if (!groupLayoutHelper.HasChildren(node.lXlZ())) {
-                    childless.K3x(nodeInfo);
+                    childless.Append(nodeInfo);
                 }
             }
 
@@ -182,14 +182,14 @@ namespace W3 {
 
         protected override void CreateIntraConstraints(ConstraintLayouter graphManager, zaldaNia.Layout.ConstraintOrientation orientation, LaneAssigner.Item nodeInfo, IConstraintLayoutNode node) {
             ArrayList<IConstraintLayoutNode> sourceNodes = new ArrayList<IConstraintLayoutNode>();
-            sourceNodes.K3x(node);
+            sourceNodes.Append(node);
             ArrayList<IConstraintLayoutNode> targets = new ArrayList<IConstraintLayoutNode>();
             ArrayList<LaneAssigner.Item> edgeInfos = nodeInfo.overlapping;
             for (int i = 0; i < edgeInfos.Size(); i++) {
                 // Each overlapping entry is added as a target node of the constraint, with the given
                 // node as the only source.
                 ConstraintLayoutNodeBase edge = (ConstraintLayoutNodeBase)edgeInfos.Get(i).GetOwner();
-                targets.K3x(edge);
+                targets.Append(edge);
             }
 
             graphManager.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sourceNodes, targets, orientation, minimumNodeDistance);

@@ -249,7 +249,7 @@ namespace W3
                     dy = height - (position - verticalLength - horizontalLength * 2.0);
                 }
 
-                positions.K3x(origin.CXw3(dx, dy));
+                positions.Append(origin.CXw3(dx, dy));
                 position += step;
             }
 
@@ -310,7 +310,7 @@ namespace W3
                 for (int j = 0; j < sideNodes.Length; j++)
                 {
                     Node current2 = sideNodes[j];
-                    positions.K3x(origin.CXw3(x, y));
+                    positions.Append(origin.CXw3(x, y));
                     if (j + 1 < sideNodes.Length)
                     {
                         Node node2 = sideNodes[j + 1];

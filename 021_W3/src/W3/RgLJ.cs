@@ -163,7 +163,7 @@ namespace W3
                             }
                         }
                         if (chain.Count >= minLength) {
-                            result.K3x(chain);
+                            result.Append(chain);
                         }
                     }
                 }
@@ -287,7 +287,7 @@ namespace W3
                 var values = constraintByShape.Values.GetEnumerator();
                 try {
                     while (values.MoveNext()) {
-                        shapeConstraints.K3x(values.Current);
+                        shapeConstraints.Append(values.Current);
                     }
                 } finally {
                     values.Dispose();
@@ -301,7 +301,7 @@ namespace W3
                 for (int i = 0; i < clusters.Size(); i++) {
                     YList<Node> cluster = clusters.Get(i);
                     if (IsClusterable(cluster, shapes, grouping, layoutData)) {
-                        accepted.K3x(cluster);
+                        accepted.Append(cluster);
                     }
                 }
                 for (int i = 0; i < accepted.Size(); i++) {
@@ -310,7 +310,7 @@ namespace W3
                     foreach (Node node in cluster) {
                         constraint.lg84(node);
                     }
-                    shapeConstraints.K3x(constraint);
+                    shapeConstraints.Append(constraint);
                 }
             }
         }
@@ -326,7 +326,7 @@ namespace W3
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];
                 if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == wXln.Nodes.Count) {
-                    clusters.K3x(substructure.Nodes);
+                    clusters.Append(substructure.Nodes);
                 }
             }
             YList<Node>[] cycles = W3.GraphConnectivity.FindConnectedComponents(wXln, null);
@@ -335,7 +335,7 @@ namespace W3
                     YList<Node> cycle = cycles[i];
                     YList<Node> cycleNodes = GetCycleNodes(cycle);
                     if (cycleNodes != null && cycleNodes.Count >= 5) {
-                        clusters.K3x(cycleNodes);
+                        clusters.Append(cycleNodes);
                     }
                 }
             }
@@ -378,7 +378,7 @@ namespace W3
                 foreach (Edge edge in wXln.Edges) {
                     double length = preferredEdgeLengths[edge];
                     if (length > 0) {
-                        pairs.K3x(new MinDistanceNodePair(edge.Source, edge.Target, length));
+                        pairs.Append(new MinDistanceNodePair(edge.Source, edge.Target, length));
                     }
                 }
             }
@@ -400,7 +400,7 @@ namespace W3
                 // always kept.
                 if (!pair.Hy2x(previous)) {
                     previous = pair;
-                    nodePairs.K3x(previous);
+                    nodePairs.Append(previous);
                 }
             }
         }
@@ -411,7 +411,7 @@ namespace W3
             for (int i = 0; i < pairs.Size(); i++) {
                 MinDistanceNodePair pair = pairs.Get(i);
                 if (IsStructuralPair(pair.sy28, pair.Ty2P)) {
-                    result.K3x(pair);
+                    result.Append(pair);
                 }
             }
             return result;
@@ -547,16 +547,16 @@ namespace W3
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
                 IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
-                shapes.K3x(shape);
-                nodeShapes.K3x(shape);
+                shapes.Append(shape);
+                nodeShapes.Append(shape);
             }
 
             for (int i = 0; i < groupBoxes.Size(); i++) {
                 GroupBox box = groupBoxes.Get(i);
-                shapes.K3x(box.PguF());
-                shapes.K3x(box.uguf());
+                shapes.Append(box.PguF());
+                shapes.Append(box.uguf());
                 if (box.sgu6 != null) {
-                    shapes.K3x(box.sgu6);
+                    shapes.Append(box.sgu6);
                 }
             }
             xXlE(shapes);
@@ -749,7 +749,7 @@ namespace W3
                 if (node != chain.First && node != chain.Last) {
                     OrganicLayoutCore.OrganicNodeInfo info = ggmg(node);
                     PointD projection = new PointD(info.AydM, info.bydx).GetProjectionOnSegment(startPoint, endPoint);
-                    projections.K3x(projection);
+                    projections.Append(projection);
                     if ((projection.X == start.AydM && projection.Y == start.bydx) || (projection.X == end.AydM && projection.Y == end.bydx)) {
                         return;
                     }
@@ -766,7 +766,7 @@ namespace W3
             // offset from the first node. Example: start (0,0) and a projection (30,40) give
             // offsets 30 and 40.
             followers.Add(chain.Last);
-            projections.K3x(endPoint);
+            projections.Append(endPoint);
             double[] offsetsX = new double[followers.Count];
             double[] offsetsY = new double[followers.Count];
             for (int i = 0; i < projections.Size(); i++) {
@@ -1032,11 +1032,11 @@ namespace W3
         }
 
         public override void xNDx(YList<Node> nodes, ConstraintOrientation orientation) {
-            alignmentConstraints.K3x(new AlignmentConstraint(this, nodes, orientation));
+            alignmentConstraints.Append(new AlignmentConstraint(this, nodes, orientation));
         }
 
         public override void xNDx(YList<Node> nodes, ConstraintOrientation orientation, double distance) {
-            alignmentConstraints.K3x(new AlignmentWithDistanceConstraint(this, nodes, orientation, distance));
+            alignmentConstraints.Append(new AlignmentWithDistanceConstraint(this, nodes, orientation, distance));
         }
 
         /// <summary>
@@ -1046,7 +1046,7 @@ namespace W3
             if (nodes.Count <= 1) {
                 return;
             }
-            RXlD.K3x(new SequenceConstraint(this, nodes, orientation));
+            RXlD.Append(new SequenceConstraint(this, nodes, orientation));
             hasSequenceConstraints = true;
         }
 
@@ -1058,9 +1058,9 @@ namespace W3
             // them. Empty node lists create no box.
             GroupBox box = new GroupBox(owner, wXln, nodes, x, y, width, height, true);
             box.dgub(x, y, width, height);
-            groupBoxes.K3x(box);
+            groupBoxes.Append(box);
             groupBoxByOwner[owner] = box;
-            RXlD.K3x(new GroupBoxConstraint(this, box));
+            RXlD.Append(new GroupBoxConstraint(this, box));
         }
 
         public override void lNDP(YList<Node> nodes, double x, double y, double width, double height) {
@@ -1072,8 +1072,8 @@ namespace W3
                 return;
             }
             GroupBox box = new GroupBox(wXln, nodes, width, height);
-            groupBoxes.K3x(box);
-            RXlD.K3x(new BoxConstraint(this, box));
+            groupBoxes.Append(box);
+            RXlD.Append(new BoxConstraint(this, box));
         }
 
         public override void GNDO() {
@@ -1639,8 +1639,8 @@ namespace W3
             public void ENDR(ConstraintLayouter solver) {
                 ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
                 ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
-                starts.K3x(box.PguF());
-                ends.K3x(box.uguf());
+                starts.Append(box.PguF());
+                ends.Append(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
                 solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
                 solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
@@ -1671,8 +1671,8 @@ namespace W3
             public void ENDR(ConstraintLayouter solver) {
                 ArrayList<GroupBox.BoxShape> starts = new ArrayList<GroupBox.BoxShape>();
                 ArrayList<GroupBox.BoxShape> ends = new ArrayList<GroupBox.BoxShape>();
-                starts.K3x(box.PguF());
-                ends.K3x(box.uguf());
+                starts.Append(box.PguF());
+                ends.Append(box.uguf());
                 ArrayList<IConstraintLayoutNode> contents = algorithm.eXle(box.AguB);
                 solver.AddSeparationConstraint<GroupBox.BoxShape, IConstraintLayoutNode>(starts, contents, ConstraintOrientation.Horizontal, 0);
                 solver.AddSeparationConstraint<IConstraintLayoutNode, GroupBox.BoxShape>(contents, ends, ConstraintOrientation.Horizontal, 0);
@@ -1765,9 +1765,9 @@ namespace W3
                 foreach (Node node in nodes) {
                     if (previous != null) {
                         ArrayList<ConstraintLayoutNodeBase> sources = new ArrayList<ConstraintLayoutNodeBase>();
-                        sources.K3x(algorithm.cXlM(previous));
+                        sources.Append(algorithm.cXlM(previous));
                         ArrayList<ConstraintLayoutNodeBase> targets = new ArrayList<ConstraintLayoutNodeBase>();
-                        targets.K3x(algorithm.cXlM(node));
+                        targets.Append(algorithm.cXlM(node));
                         solver.AddSeparationConstraint(sources, targets, orientation, factor * distances[index], ConstraintPriority.gPm, true);
                     }
                     previous = node;

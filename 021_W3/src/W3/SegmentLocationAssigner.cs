@@ -619,7 +619,7 @@ namespace W3
 				}
 				if (this.NeedsImprovement(placements[i], grid, useEdgeDistances, useMinimumDistance))
 				{
-					candidates.K3x(this.FindSwapCandidate(i, placements, grid, useEdgeDistances, useMinimumDistance, score));
+					candidates.Append(this.FindSwapCandidate(i, placements, grid, useEdgeDistances, useMinimumDistance, score));
 				}
 			}
 			// Result level ranks how many constraint tiers were enforced: 0 order only, 1 minimum

@@ -305,14 +305,14 @@ namespace W3
             if (callback.positions != null) {
               Sh.dI(nodes, callback.CompareByPositions);
             }
-            nodeLists.K3x(nodes);
+            nodeLists.Append(nodes);
             
             // use the element with the lowest positions as first node
             Node current = GetConnectedNode(nodes[0], internalData);
             for (int i = 1; i < nodes.Length; i++) {
               Node next = GetConnectedNode(nodes[i], internalData);
               Edge newEdge = connectedGraph.CreateEdge(current, next, null, RelativePosition.After, null, RelativePosition.After);
-              additionalEdges.K3x(newEdge);
+              additionalEdges.Append(newEdge);
               current = next;
             }
           }
@@ -361,7 +361,7 @@ namespace W3
                     bool bothFixed = firstIsFixed && IsFixedNode(last, fixedElementMap);
                     if (toBeRemoved || bothFixed) {
                       Edge nonRev = connectedGraph.CreateEdge(endOfFirst, endOfLast, null, RelativePosition.After, null, RelativePosition.After);
-                      additionalEdges.K3x(nonRev);
+                      additionalEdges.Append(nonRev);
                       nonRevCallback.isCritical[nonRev] = true;
                       nonRevCallback.isFixed[nonRev] = bothFixed;
                     }

@@ -122,7 +122,7 @@ namespace W3
         {
           if (i > 0)
           {
-            followers.K3x(IgP2(node));
+            followers.Append(IgP2(node));
             offsetsX[i - 1] = positions.Get(i).X - first.X;
             offsetsY[i - 1] = positions.Get(i).Y - first.Y;
           }

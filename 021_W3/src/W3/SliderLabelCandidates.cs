@@ -144,7 +144,7 @@ namespace W3
         return this.jNjQ(edge, (ISize) labelBounds.GetSize());
       ArrayList<OrientedRectangle> rectangles = new ArrayList<OrientedRectangle>();
       foreach (SliderLabelCandidates.SliderCandidate candidate in highQualityCandidates)
-        rectangles.K3x(this.GetRectangle(edge, (ISize) labelBounds.GetSize(), candidate.GetParameters()));
+        rectangles.Append(this.GetRectangle(edge, (ISize) labelBounds.GetSize(), candidate.GetParameters()));
       return W3.LabelRectangleHelpers.gQP(rectangles, labelBounds.GetCenter());
     }
 

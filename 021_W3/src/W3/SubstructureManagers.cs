@@ -459,7 +459,7 @@ namespace W3 {
       {
         if (IsGroupSubstructure(constraints, grouping, orientedGraph, node))
         {
-          groupLists.K3x(CollectGroupNodes(grouping, node));
+          groupLists.Append(CollectGroupNodes(grouping, node));
         }
       }
       return groupLists;

@@ -69,7 +69,7 @@ namespace W3
 				// Every node is wrapped, group nodes included, before xXlE builds the group
 				// structure.
 				NodeWrapper nodeLayout = new NodeWrapper(this, wXln, n);
-				nodeLayouts.K3x(nodeLayout);
+				nodeLayouts.Append(nodeLayout);
 			}
 
 			xXlE(nodeLayouts);

@@ -883,7 +883,7 @@ namespace W3
             segments.k3i();
             for (ListCell<EdgeSegmentCell> c = sortedList.FirstCell; c != null; c = c.Next)
             {
-                segments.K3x(c.Info);
+                segments.Append(c.Info);
             }
         }
 

@@ -24,7 +24,7 @@ namespace W3 {
             for (int j = 0; j < nodeInfos.Size(); j++) {
                 bool isFree = !overlapping[j];
                 if (isFree) {
-                    freeNodes.K3x(nodeInfos.Get(j));
+                    freeNodes.Append(nodeInfos.Get(j));
                 }
             }
 

@@ -70,7 +70,7 @@ namespace W3
             {
               if (!LocateInGrid(node))
               {
-                buffer.K3x(node);
+                buffer.Append(node);
               }
             }
           }
@@ -196,7 +196,7 @@ namespace W3
       if (point != null && !processed.Contains(point))
       {
         processed.Add(point);
-        portCandidates.K3x(new PortCandidatePlaceholder(point));
+        portCandidates.Append(new PortCandidatePlaceholder(point));
       }
     }
 

@@ -40,7 +40,7 @@ namespace W3 {
                 // A self loop shows up twice in node.Edges, once as outgoing and once as incoming.
                 // It is added only once so that its restriction is built a single time.
                 if (!edge.SelfLoop || !edges.X3S(edge)) {
-                    edges.K3x(edge);
+                    edges.Append(edge);
                 }
             }
 
@@ -48,9 +48,9 @@ namespace W3 {
             DefaultingHashMap<Edge, PortSideRestriction> restrictions = new DefaultingHashMap<Edge, PortSideRestriction>(edges.Size());
 
             ArrayList<SubcomponentInfo> candidates = new ArrayList<SubcomponentInfo>();
-            candidates.K3x(sourceCandidates);
+            candidates.Append(sourceCandidates);
             if (targetCandidates != null) {
-                candidates.K3x(targetCandidates);
+                candidates.Append(targetCandidates);
             }
             // This is a fixpoint loop. Each failed pass removes one candidate, so it runs at most
             // once per candidate plus one. If the list runs empty, the method returns with nothing

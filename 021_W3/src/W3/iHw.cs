@@ -53,14 +53,14 @@ namespace W3 {
 				if (this.first == null) {
 					this.first = new ArrayList<PortInfo>();
 				}
-				this.first.K3x(info);
+				this.first.Append(info);
 			}
 
 			internal void AddSecond(PortInfo info) {
 				if (this.second == null) {
 					this.second = new ArrayList<PortInfo>();
 				}
-				this.second.K3x(info);
+				this.second.Append(info);
 			}
 		}
 
@@ -749,8 +749,8 @@ namespace W3 {
 			public o5Ew A5EQ(SweepLineObstacle observable) {
 				o5Ew node = new o5Ew(R5ED.CreateNode((Node) null, (RectD?) null));
 				node.j5Ev.Tag = node;
-				node.p5En.K3x(observable);
-				observable.S5AR.K3x(node);
+				node.p5En.Append(observable);
+				observable.S5AR.Append(node);
 				return node;
 			}
 
@@ -1457,7 +1457,7 @@ namespace W3 {
 				int len = flagS ? segments.Length : segments.Length - 2;
 				for(int startPosition = flagS ? 2 : 0; startPosition < len; ++startPosition) {
 					segments[startPosition].t5Au = new X5AN(false, true, false);
-					items.K3x(segments[startPosition]);
+					items.Append(segments[startPosition]);
 				}
 				PointD ptA = flagS ? pt1 : pNear;
 				PointD ptB = flagS ? pNear : pt1;
@@ -2334,9 +2334,9 @@ namespace W3 {
 
 		private void AddSweepObjects(ArrayList<SweepObject> sp, SweepLineObstacle o) {
 			SweepObject so = new SweepObject(o, null);
-			sp.K3x(so);
+			sp.Append(so);
 			SweepObject so2 = new SweepObject(o, so);
-			sp.K3x(so2);
+			sp.Append(so2);
 		}
 
 		private bool IsIgnorableEdge(Edge e) {
@@ -2379,8 +2379,8 @@ namespace W3 {
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
 						wq.p5En.z3r(t);
-						wq.p5En.K3x(j);
-						j.S5AR.K3x(wq);
+						wq.p5En.Append(j);
+						j.S5AR.Append(wq);
 					}
 				}
 				j.replaced = null;
@@ -2412,10 +2412,10 @@ namespace W3 {
 				}
 				foreach(t5AO pattern in inter.originals) {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
-						b.K3x(pattern);
+						b.Append(pattern);
 						for(int i = 0; i < pattern.S5AR.Size(); i++) {
 							o5Ew r = pattern.S5AR.Get(i);
-							r.p5En.K3x(pattern);
+							r.p5En.Append(pattern);
 						}
 					}
 				}
@@ -2438,12 +2438,12 @@ namespace W3 {
 					i += 2;
 					o5Ew st = seg1.S5AR.Get(0);
 					o5Ew se = seg2.S5AR.Get(0);
-					seg3.S5AR.K3x(st);
-					seg3.S5AR.K3x(se);
+					seg3.S5AR.Append(st);
+					seg3.S5AR.Append(se);
 					st.p5En.z3r(seg1);
 					se.p5En.z3r(seg2);
-					st.p5En.K3x(seg3);
-					se.p5En.K3x(seg3);
+					st.p5En.Append(seg3);
+					se.p5En.Append(seg3);
 				} else {
 					newTrack[pos] = item;
 					i++;
@@ -2517,7 +2517,7 @@ namespace W3 {
 							// Otherwise its adjacency flags are stored for Collides and
 							// FindObstacle to pick the margin.
 							if(!rep.l5Am) {
-								result.K3x(nei);
+								result.Append(nei);
 								nei.t5Au = rep;
 							}
 						}

@@ -484,13 +484,13 @@ namespace zaldaNia.Layout.Router
         {
             var result = new W3.ArrayList<PointD>();
             var points = W3.GraphPathHelpers.GetPathPoints(edge);
-            result.K3x(points[0]);
+            result.Append(points[0]);
             for (var i = 1; i < points.Length; i++) {
                 var point = points[i];
                 // Only points more than 1e-6 from their predecessor are kept. The first point is
                 // always kept, so the edge must have at least one point.
                 if (PointD.Distance((IPoint) points[i - 1], (IPoint) point) > EPSILON) {
-                    result.K3x(point);
+                    result.Append(point);
                 }
             }
 

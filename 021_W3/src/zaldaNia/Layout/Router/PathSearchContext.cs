@@ -134,7 +134,7 @@ namespace zaldaNia.Layout.Router
 				for (int i = 0 ; i < coveredCells.Count ; i++)
 				{
 					PartitionCell o = coveredCells[i];
-					sourceCells.K3x (o) ;
+					sourceCells.Append (o) ;
 					sourceCellSet.hYP (o) ;
 				}
 				IList<PartitionCell> coveredCells2 = Configuration.Partition.GetCoveredCells (value.Target) ;
@@ -142,7 +142,7 @@ namespace zaldaNia.Layout.Router
 				for (int i = 0 ; i < coveredCells2.Count ; i++)
 				{
 					PartitionCell o = coveredCells2[i];
-					targetCells.K3x (o) ;
+					targetCells.Append (o) ;
 					targetCellSet.hYP (o) ;
 				}
 				// The request's descriptor takes precedence over the one derived from CurrentEdge.
@@ -200,7 +200,7 @@ namespace zaldaNia.Layout.Router
 			if (! IsSourceCell (cell) )
 			{
 				sourceCellSet.hYP (cell) ;
-				sourceCells.K3x (cell) ;
+				sourceCells.Append (cell) ;
 				combinedSourceCell = null;
 			}
 		}
@@ -264,7 +264,7 @@ namespace zaldaNia.Layout.Router
 			if (! targetCellSet.JYr (cell) )
 			{
 				targetCellSet.hYP (cell) ;
-				targetCells.K3x (cell) ;
+				targetCells.Append (cell) ;
 				combinedTargetCell = null;
 			}
 		}

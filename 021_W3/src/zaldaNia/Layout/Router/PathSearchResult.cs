@@ -87,7 +87,7 @@ namespace zaldaNia.Layout.Router
 						num += edgeCellInfo.BendCount;
 					}
 					cellEntrance = cellEntrance2;
-					entrances.K3x (cellEntrance2) ;
+					entrances.Append (cellEntrance2) ;
 				}
 			}
 		}
@@ -161,7 +161,7 @@ namespace zaldaNia.Layout.Router
 						while (cellEntrance.Cell != cell)
 						{
 							cellEntrance = CreateConnectingEntrance (context, partition, adjacencyHandler, cellEntrance, cell) ;
-							w3e.K3x (cellEntrance) ;
+							w3e.Append (cellEntrance) ;
 							num3 = cellEntrance.PreviousEdgeCellInfo.ExitSegmentIndex;
 							num2 = cellEntrance.Costs;
 							flag = cellEntrance.IsRestricted () ;
@@ -196,7 +196,7 @@ namespace zaldaNia.Layout.Router
 						EdgeCellInfo previousEdgeCellInfo2 = new EdgeCellInfo (adjacencyHandler, previousEdgeCellInfo.Cell, previousEdgeCellInfo.EnterInterval, previousEdgeCellInfo.ExitInterval, previousEdgeCellInfo.EnterDirection, previousEdgeCellInfo.ExitDirection, previousEdgeCellInfo.EnterSegmentIndex + num3) ;
 						cellEntrance3.PreviousEdgeCellInfo = previousEdgeCellInfo2;
 					}
-					w3e.K3x (cellEntrance3) ;
+					w3e.Append (cellEntrance3) ;
 					cellEntrance = cellEntrance3;
 				}
 				num2 += pathSearchResult.Cost;

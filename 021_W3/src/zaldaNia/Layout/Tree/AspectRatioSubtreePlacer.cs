@@ -336,9 +336,9 @@ namespace zaldaNia.Layout.Tree {
       ArrayList<MutableRectangle> trailingChildNV = new ArrayList<MutableRectangle>();
       foreach (MutableRectangle childBoundingBox in boundingBoxes) {
         if (childBoundingBox.GetCenterX() <= childBoundingBoxCenterX) {
-          leadingChildNV.K3x(childBoundingBox);
+          leadingChildNV.Append(childBoundingBox);
         } else {
-          trailingChildNV.K3x(childBoundingBox);
+          trailingChildNV.Append(childBoundingBox);
         }
       }
 
