@@ -677,7 +677,7 @@ namespace W3
 		private double GetDistanceToTarget(CellEntrance entrance)
 		{
 			double result = 0.0D;
-			if (!this.targetIntervals.q3k())
+			if (!this.targetIntervals.IsEmpty())
 			{
 				result = double.MaxValue;
 				OrthogonalInterval enterInterval = entrance.EnterInterval;
@@ -986,7 +986,7 @@ namespace W3
 					}
 				}
 			}
-			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.q3k())
+			if (W3.CollectionUtil.IsNullOrEmpty<PartitionCell>(result) && !allNeighbors.IsEmpty())
 			{
 				for (int k = 0; k < allNeighbors.Size(); k++)
 				{

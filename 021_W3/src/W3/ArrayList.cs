@@ -34,7 +34,7 @@ namespace W3
     }
 
     /// <summary>Whether the list is empty.</summary>
-    public bool q3k() => Count == 0;
+    public bool IsEmpty() => Count == 0;
 
     /// <summary>Removes all elements.</summary>
     public void k3i() => Clear();

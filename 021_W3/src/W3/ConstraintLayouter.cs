@@ -335,8 +335,8 @@ namespace W3
                 // shifted back by the origin's solved value. Example: if originX ends at 3 and a
                 // fixed node's x at 103, the node's center becomes 100, its requested position.
                 // With no fixed children the offset is 0.
-                var offsetX = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originX.GetPosition() : 0.0;
-                var offsetY = !fixedPositionConstraints.q3k() ? -fixedPositionConstraint.originY.GetPosition() : 0.0;
+                var offsetX = !fixedPositionConstraints.IsEmpty() ? -fixedPositionConstraint.originX.GetPosition() : 0.0;
+                var offsetY = !fixedPositionConstraints.IsEmpty() ? -fixedPositionConstraint.originY.GetPosition() : 0.0;
 
                 for (int i = 0; i < children.Size(); i++)
                 {
@@ -718,7 +718,7 @@ namespace W3
         {
             var info = GetInfo(group);
 
-            if (children.q3k())
+            if (children.IsEmpty())
             {
                 info.boundsWidth = info.width;
                 info.boundsHeight = info.height;
@@ -802,12 +802,12 @@ namespace W3
 
                 // A group without children always receives its bounds, even when group bounds are
                 // not adjusted.
-                if (adjustGroupBounds || info.children.q3k())
+                if (adjustGroupBounds || info.children.IsEmpty())
                 {
                     group.CNwj(bounds);
                 }
 
-                if (!info.hasFixedChildren && adjustGroupBounds && !group.MNwa() && !children.q3k())
+                if (!info.hasFixedChildren && adjustGroupBounds && !group.MNwa() && !children.IsEmpty())
                 {
                     var contentBounds = GetBounds(children).Value;
                     var contentCenterX = contentBounds.X + contentBounds.Width / 2.0;
@@ -974,7 +974,7 @@ namespace W3
             CheckAxis(orientation);
             var knownNodes = FilterKnown(nodes);
 
-            for (var info = GetInfo(reference); info == null && !knownNodes.q3k(); info = GetInfo(reference))
+            for (var info = GetInfo(reference); info == null && !knownNodes.IsEmpty(); info = GetInfo(reference))
             {
                 reference = vu.HM(knownNodes);
             }
@@ -2083,7 +2083,7 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                if (nodes.q3k())
+                if (nodes.IsEmpty())
                 {
                     return result;
                 }
@@ -2105,7 +2105,7 @@ namespace W3
             {
                 var result = new ArrayList<Constraint>();
 
-                if (nodes.q3k())
+                if (nodes.IsEmpty())
                 {
                     return result;
                 }

@@ -655,7 +655,7 @@ namespace W3
 
 		public HeapItem GetRoot()
 		{
-			if (!items.q3k())
+			if (!items.IsEmpty())
 			{
 				return items.Get(0);
 			}
@@ -994,7 +994,7 @@ namespace W3
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, root, null);
 			pending.Append(rootFrame);
-			while (!pending.q3k())
+			while (!pending.IsEmpty())
 			{
 				TreeFrame frame = vu.HM(pending);
 				if (frame != rootFrame)
@@ -1022,7 +1022,7 @@ namespace W3
 		{
 			TreeFrame rootFrame = new TreeFrame(null, null, root, null);
 			pending.Append(rootFrame);
-			while (!pending.q3k())
+			while (!pending.IsEmpty())
 			{
 				TreeFrame frame = vu.HM(pending);
 				if (frame != rootFrame)
@@ -1032,7 +1032,7 @@ namespace W3
 				treeVisitor.current = frame;
 				frame.variable.VisitNeighbors(frame.parentVariable, treeVisitor);
 			}
-			while (!postOrder.q3k())
+			while (!postOrder.IsEmpty())
 			{
 				TreeFrame frame = vu.HM(postOrder);
 				TreeFrame parent = frame.parent;
@@ -1077,14 +1077,14 @@ namespace W3
 			pathSearchVisitor.found = null;
 			// Stops expanding frames once the target is found. Leftover pending frames are then
 			// cleared so the shared list starts empty next time.
-			while (!pending.q3k() && pathSearchVisitor.found == null)
+			while (!pending.IsEmpty() && pathSearchVisitor.found == null)
 			{
 				TreeFrame frame = vu.HM(pending);
 				pathSearchVisitor.current = frame;
 				pathSearchVisitor.target = to;
 				frame.variable.VisitNeighbors(frame.parentVariable, pathSearchVisitor);
 			}
-			if (!pending.q3k())
+			if (!pending.IsEmpty())
 			{
 				pending.k3i();
 			}

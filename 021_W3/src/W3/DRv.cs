@@ -1379,7 +1379,7 @@ namespace W3 {
         JXCJ node = mergedPath.Get(i);
         // Collapses runs of the same cell that the merge produces at the boundaries between
         // stretches.
-        if (result.q3k() || result.Get(result.Size() - 1) != node) {
+        if (result.IsEmpty() || result.Get(result.Size() - 1) != node) {
           result.Append(node);
         }
       }

@@ -159,7 +159,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
           }
         }
 
-        if (isNewLane && !crossings.q3k())
+        if (isNewLane && !crossings.IsEmpty())
         {
           // Crossings are stored on the new lane only when there are some, so an earlier value is
           // not replaced by an empty one.
@@ -265,7 +265,7 @@ sealed class EdgeCrossingCostExtension : PathSearchExtension, CWS4
     private LaneCrossingChecker.RequestCrossing FindEdgeCrossing(CellEntrance ended, PathSearchRequest request, object crossedItem)
     {
       var edgeCrossings = ended.Items;
-      if (edgeCrossings != null && !edgeCrossings.q3k())
+      if (edgeCrossings != null && !edgeCrossings.IsEmpty())
       {
         for (int i = 0; i < edgeCrossings.Size(); i++)
         {

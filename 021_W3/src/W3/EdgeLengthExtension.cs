@@ -86,7 +86,7 @@ namespace W3
 
 			// The list is also empty when no port candidates exist, and then every side of the
 			// target cell is a possible goal.
-			if (targetSegments.q3k()) // could be empty if all port candidate sides==Any and were cleared
+			if (targetSegments.IsEmpty()) // could be empty if all port candidate sides==Any and were cleared
 			{
 				zaldaNia.Layout.Router.OrthogonalInterval leftSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Right);
 				zaldaNia.Layout.Router.OrthogonalInterval rightSegment = targetCell.GetSideInterval(zaldaNia.Layout.Router.PartitionCell.CellSide.Left);
@@ -249,7 +249,7 @@ namespace W3
 
 			// The estimate is the shortest Manhattan distance to any target segment, scaled like
 			// CalculateCosts, so both costs use the same units.
-			if (!targetSegments.q3k())
+			if (!targetSegments.IsEmpty())
 			{
 				minDistance = double.MaxValue;
 				zaldaNia.Layout.Router.OrthogonalInterval entranceSegment = GetPreviousSegment(entrance);

@@ -1716,7 +1716,7 @@ namespace W3 {
 		}
 
 		private int GetStartInterval(double searchvalue, ArrayList<Event> intervalStore) {
-			if(intervalStore.q3k()) {
+			if(intervalStore.IsEmpty()) {
 				return 0;
 			}
 			if(intervalStore.Get(0).X>searchvalue) {
@@ -1742,7 +1742,7 @@ namespace W3 {
 		}
 
 		private int GetStartIndex(Event searchevent, ArrayList<Event> intervalStore) {
-			if(intervalStore.q3k()) {
+			if(intervalStore.IsEmpty()) {
 				return 0;
 			}
 			if(intervalStore.Get(0).CompareTo(searchevent)>0) {

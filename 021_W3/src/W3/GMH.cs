@@ -114,7 +114,7 @@ namespace W3
       /// <summary>Adds the line and snaps its key point onto the group's coordinate.</summary>
       internal void cX4O(bool snapY, AlignmentLine line)
       {
-        if (!OX4Q.q3k())
+        if (!OX4Q.IsEmpty())
         {
           PointD key = OX4Q.Get(0).KX49;
           line.KX49 = snapY ? new PointD(line.KX49.X, key.Y) : new PointD(key.X, line.KX49.Y);

@@ -164,7 +164,7 @@ namespace W3
 
 		public bool xXlz()
 		{
-			return !oXu3.q3k();
+			return !oXu3.IsEmpty();
 		}
 
 		public override bool wNwP()

@@ -89,7 +89,7 @@ namespace W3
         AddNonEmptyCells(vertices, allCells);
       }
 
-      if (!vertices.q3k())
+      if (!vertices.IsEmpty())
       {
         ConstraintLayouter layeredLayout = new ConstraintLayouter(vertices);
         layeredLayout.vXRT(pathCost);
@@ -216,7 +216,7 @@ namespace W3
           }
         }
 
-        if (!placeHolders.q3k())
+        if (!placeHolders.IsEmpty())
         {
           LayoutGrid.Row gridRow = gridRows[row];
 
@@ -241,7 +241,7 @@ namespace W3
           }
         }
 
-        if (!placeHolders.q3k())
+        if (!placeHolders.IsEmpty())
         {
           LayoutGrid.Column hexagon = gridColumns[col];
 

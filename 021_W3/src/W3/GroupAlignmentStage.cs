@@ -358,7 +358,7 @@ namespace W3 {
 			YList<Column> yList2 = grid.GetColumns();
 			ArrayList<GroupAlignmentStage.Line> list = GetGridLines(a);
 			// The list is empty when no grid lines were added, and the grid is then left as it is.
-			if (!list.q3k()) {
+			if (!list.IsEmpty()) {
 				foreach (Row row in yList) {
 					GroupAlignmentStage.Line a2 = list.Get(row.Index);
 					GroupAlignmentStage.Line a3 = list.Get(row.Index + 1);
@@ -369,7 +369,7 @@ namespace W3 {
 				}
 			}
 			ArrayList<GroupAlignmentStage.Line> list2 = GetGridLines(b);
-			if (list2.q3k()) {
+			if (list2.IsEmpty()) {
 				return;
 			}
 			foreach (Column column in yList2) {
@@ -533,10 +533,10 @@ namespace W3 {
 					}
 				}
 			}
-			if (!originBorders.q3k()) {
+			if (!originBorders.IsEmpty()) {
 				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, originBorders, b, minimumNodeDistance);
 			}
-			if (!list.q3k()) {
+			if (!list.IsEmpty()) {
 				a.AddSeparationConstraint<IConstraintLayoutNode, IConstraintLayoutNode>(sources, list, b, 0.01);
 			}
 		}

@@ -64,7 +64,7 @@ namespace W3 {
 			if (alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapXY || alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapX) {
 				AddIfNotEmpty(xLanes,xForward);
 				AddIfNotEmpty(xLanes,xBackward);
-				if (!centerLanes[1].members.q3k()) {
+				if (!centerLanes[1].members.IsEmpty()) {
 					xLanes.Append(centerLanes[1]);
 				}
 				// Backward lanes have negative indices, the centre lane has 0 and forward lanes
@@ -79,7 +79,7 @@ namespace W3 {
 			if (alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapXY || alignmentPolicy == zaldaNia.Layout.AlignmentPolicy.SnapY) {
 				AddIfNotEmpty(yLanes,yForward);
 				AddIfNotEmpty(yLanes,yBackward);
-				if (!centerLanes[0].members.q3k()) {
+				if (!centerLanes[0].members.IsEmpty()) {
 					yLanes.Append(centerLanes[0]);
 				}
 				yLanes.C3T(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
@@ -167,7 +167,7 @@ namespace W3 {
 		}
 		private void AddIfNotEmpty(W3.ArrayList <W3.LaneAssigner.Lane> lanes, W3.LaneAssigner.LaneBuilder builder) {
 			W3.LaneAssigner.Lane lane = builder.CreateLane();
-			if (!lane.members.q3k()) {
+			if (!lane.members.IsEmpty()) {
 				lanes.Append(lane);
 			}
 		}
@@ -198,7 +198,7 @@ namespace W3 {
 		private W3.ArrayList <W3.LaneAssigner.Item> CollectCenterItems(W3.ArrayList <W3.LaneAssigner.Item> sorted, int centerIndex, bool byX) {
 			// The sorted list is either empty or holds every item, so centerIndex is in range
 			// whenever this line is passed.
-			if (sorted.q3k()) {
+			if (sorted.IsEmpty()) {
 				return sorted;
 			}
 			W3.ArrayList <W3.LaneAssigner.Item> result = new W3.ArrayList <W3.LaneAssigner.Item>();
@@ -463,7 +463,7 @@ namespace W3 {
 				}
 				W3.ArrayList <W3.LaneAssigner.Range> pending = new W3.ArrayList <W3.LaneAssigner.Range>();
 				pending.Append(range);
-				while (!pending.q3k()) {
+				while (!pending.IsEmpty()) {
 					W3.LaneAssigner.Range current = W3.vu.HM<W3.LaneAssigner.Range>(pending);
 					W3.LaneAssigner.Range overlap = ranges[current];
 					if (overlap != null) {

@@ -204,11 +204,11 @@ namespace W3
         nodes.Append(info);
       }
 
-      public override bool Empty => nodes.q3k();
+      public override bool Empty => nodes.IsEmpty();
 
       public override RectD CNwD()
       {
-        if (nodes.q3k())
+        if (nodes.IsEmpty())
         {
           return GetBounds();
         }

@@ -289,7 +289,7 @@ namespace W3 {
             CellOccupancy intervalData = cell.GetAttachedData();
             // Without occupied intervals only the grid and exceptions are checked; otherwise the
             // occupied intervals of the current route also count as blocking.
-            bool[] isFree = additionalIntervals == null || additionalIntervals.q3k() ? intervalData.ArePassable(possibleFreeIntervals, gridExceptions) : intervalData.ArePassableWith(possibleFreeIntervals, gridExceptions, additionalIntervals);
+            bool[] isFree = additionalIntervals == null || additionalIntervals.IsEmpty() ? intervalData.ArePassable(possibleFreeIntervals, gridExceptions) : intervalData.ArePassableWith(possibleFreeIntervals, gridExceptions, additionalIntervals);
             for (int i = 0; i < possibleFreeIntervals.Length; ++i) {
                 // Each interval costs either zero or the full minDistanceCost; there is no partial
                 // scaling.

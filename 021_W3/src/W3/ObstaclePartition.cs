@@ -601,7 +601,7 @@ namespace W3
         public IList<PartitionCell> GetCoveredCells(RoutingObstacle obstacle)
         {
             ArrayList<PartitionCell> cells = GetPendingCells(obstacle);
-            while (!cells.q3k())
+            while (!cells.IsEmpty())
             {
                 Object[] array = new Object[cells.Size()];
                 for (int i = 0; i < array.Length; i++)
@@ -1077,7 +1077,7 @@ namespace W3
                     insideBorder = false;
                 }
                 CellData data = GetData(cell);
-                if (!data.PendingNeighbors.q3k())
+                if (!data.PendingNeighbors.IsEmpty())
                 {
                     neighborsConsistent = false;
                 }

@@ -121,7 +121,7 @@ namespace W3
 
       internal bool IsEmpty()
       {
-        return keys.q3k();
+        return keys.IsEmpty();
       }
 
       internal OrderData([NotNull] OptionalData owner)

@@ -36,7 +36,7 @@ namespace W3
 				{
 					// An empty scan line reports position 0; otherwise the first box on the line
 					// supplies the coordinate.
-					if (boxes.q3k())
+					if (boxes.IsEmpty())
 					{
 						return 0;
 					}
@@ -531,18 +531,18 @@ namespace W3
 
 			FindOverlaps(boxes);
 			// With no overlaps and no grid, nothing changes; a nonzero grid still snaps the lines.
-			if (overlaps.q3k() && gridSpacing == 0)
+			if (overlaps.IsEmpty() && gridSpacing == 0)
 			{
 				return;
 			}
 
 			ComputeSeparations();
-			if (!verticalLines.q3k())
+			if (!verticalLines.IsEmpty())
 			{
 				ApplySeparations(verticalLines);
 			}
 
-			if (!horizontalLines.q3k())
+			if (!horizontalLines.IsEmpty())
 			{
 				ApplySeparations(horizontalLines);
 			}
@@ -676,7 +676,7 @@ namespace W3
 			while (changed)
 			{
 				changed = false;
-				if (scans[0].index >= 0 && !verticalOverlaps.q3k())
+				if (scans[0].index >= 0 && !verticalOverlaps.IsEmpty())
 				{
 					var item = verticalOverlaps.Get(scans[0].index);
 					scans[0].Process(item);
@@ -684,7 +684,7 @@ namespace W3
 					changed = true;
 				}
 
-				if (scans[1].index >= 0 && !horizontalOverlaps.q3k())
+				if (scans[1].index >= 0 && !horizontalOverlaps.IsEmpty())
 				{
 					var item = horizontalOverlaps.Get(scans[1].index);
 					scans[1].Process(item);
@@ -692,7 +692,7 @@ namespace W3
 					changed = true;
 				}
 
-				if (scans[2].index < verticalOverlaps.Size() && !verticalOverlaps.q3k())
+				if (scans[2].index < verticalOverlaps.Size() && !verticalOverlaps.IsEmpty())
 				{
 					var item = verticalOverlaps.Get(scans[2].index);
 					scans[2].Process(item);
@@ -700,7 +700,7 @@ namespace W3
 					changed = true;
 				}
 
-				if (scans[3].index < horizontalOverlaps.Size() && !horizontalOverlaps.q3k())
+				if (scans[3].index < horizontalOverlaps.Size() && !horizontalOverlaps.IsEmpty())
 				{
 					var item = horizontalOverlaps.Get(scans[3].index);
 					scans[3].Process(item);

@@ -442,7 +442,7 @@ namespace W3
             var array = new bool[1];
             var hashSet = new HashSet<PartitionCell>();
             var targetCells = FindTargetCells(forward, array, hashSet);
-            if (targetCells.q3k())
+            if (targetCells.IsEmpty())
             {
                 return true;
             }
@@ -477,7 +477,7 @@ namespace W3
             var startCells = new ArrayList<PartitionCell>();
             var hashSet3 = new HashSet<PartitionCell>();
             EnqueueStartNeighbors(priorityQueue, partitionCell, hashSet3, startCells, forward);
-            if (startCells.q3k())
+            if (startCells.IsEmpty())
             {
                 return true;
             }
@@ -668,7 +668,7 @@ namespace W3
 
             // With no direct target neighbour, the cheapest ways from each candidate through
             // crossing cells to free space are searched, and their cells become the targets.
-            if (targetCells.q3k())
+            if (targetCells.IsEmpty())
             {
                 pathFound[0] = false;
                 var path = searchContext.GetPreRoutingResult();

@@ -644,14 +644,14 @@ namespace W3
         }
 
         private bool HasAdditionalConstraints() {
-            return !alignmentConstraints.q3k() || !CollectionUtil.IsNullOrEmpty(chains) || !shapeConstraints.q3k() || !nodePairs.q3k();
+            return !alignmentConstraints.IsEmpty() || !CollectionUtil.IsNullOrEmpty(chains) || !shapeConstraints.IsEmpty() || !nodePairs.IsEmpty();
         }
 
         // minimum distance constraints between node pairs
         private void ApplyNodePairConstraints(ConstraintLayouter solver) {
             // With a spacing factor of 0 every scaled distance would be 0, so no constraints are
             // added then.
-            if (nodePairs.q3k() || spacingFactor == 0) {
+            if (nodePairs.IsEmpty() || spacingFactor == 0) {
                 return;
             }
             for (int i = 0; i < nodePairs.Size(); i++) {
@@ -1858,7 +1858,7 @@ namespace W3
             }
 
             public bool ENTL(LayouterConstraintKind type, ArrayList<IConstraintLayoutNode> first, ArrayList<IConstraintLayoutNode> second) {
-                if (first.q3k() || cellDescriptors == null || IsIgnored(type)) {
+                if (first.IsEmpty() || cellDescriptors == null || IsIgnored(type)) {
                     return true;
                 }
                 IConstraintLayoutNode reference = first.Get(0);

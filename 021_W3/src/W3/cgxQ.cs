@@ -42,7 +42,7 @@ namespace W3
         }
       }
 
-      if (AssignUnassignedWaypoints().q3k())
+      if (AssignUnassignedWaypoints().IsEmpty())
       {
         SolveConstraints(true);
         UpdateGrid();

@@ -57,7 +57,7 @@ namespace W3 {
             // applied.
             bool valid = false;
             while (!valid) {
-                if (candidates.q3k()) {
+                if (candidates.IsEmpty()) {
                     // no candidate left to assign
                     return;
                 }
@@ -96,7 +96,7 @@ namespace W3 {
 
             // If the while loop ran the candidates to empty, the method has already returned. This
             // check guards the apply phase only.
-            if (!candidates.q3k()) {
+            if (!candidates.IsEmpty()) {
                 for (int i = 0; i < edges.Size(); i++) {
                     Edge edge = edges.Get(i);
 
