@@ -591,7 +591,7 @@ namespace W3
 				int index = horizontal ? cell.Column.Index : cell.Row.Index;
 				mergeList.Append(new MergeEntry(index, 1, line, cell));
 			}
-			mergeList.C3T(
+			mergeList.StableSort(
 				delegate (MergeEntry line1, MergeEntry line2)
 				{
 					if (line1.Index == line2.Index)

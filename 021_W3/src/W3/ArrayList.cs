@@ -57,7 +57,7 @@ namespace W3
     }
 
     /// <summary>Sorts the elements stably with the comparison.</summary>
-    public void C3T(Comparison<T> comparison)
+    public void StableSort(Comparison<T> comparison)
     {
       // List.Sort is not stable; ties keep their order through the original index.
       var indexed = new List<KeyValuePair<int, T>>(Count);
@@ -77,7 +77,7 @@ namespace W3
     }
 
     /// <summary>Sorts the elements stably with the comparer.</summary>
-    public void C3T(IComparer<T> comparer) => C3T(comparer.Compare);
+    public void StableSort(IComparer<T> comparer) => StableSort(comparer.Compare);
 
     public int f3b() => Count;
 

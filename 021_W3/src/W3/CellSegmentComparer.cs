@@ -450,7 +450,7 @@ namespace W3
 
       // The list is sorted by descending value, because CalculateNodeOrder returns negated
       // positions.
-      orderedSegments.C3T((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
+      orderedSegments.StableSort((segment1, segment2) => segmentOrder[segment2] - segmentOrder[segment1]);
 
       result = new ArrayList<EdgeSegmentCell>(orderedSegments.Size());
 

@@ -1575,7 +1575,7 @@ namespace W3
                 var result = new ArrayList<Constraint>();
                 // The nodes are sorted in place by their trailing edge, so the stored list itself
                 // is reordered before neighbouring pairs are chained.
-                nodes.C3T(new Comparison<IConstraintLayoutNode>(CompareByEnd));
+                nodes.StableSort(new Comparison<IConstraintLayoutNode>(CompareByEnd));
                 var gap = Math.Max(GetMaximumInsetSum(), minimumGap);
 
                 // The count check guards GetAverageGap against dividing by zero when only one node

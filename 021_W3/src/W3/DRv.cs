@@ -325,7 +325,7 @@ namespace W3 {
         if (edge2Horizontal[currentView]) {
           ArrayList<Intersection> ints = edge2BridgeNodes[currentView];
           if (ints != null) {
-            ints.C3T(delegate(Intersection o1, Intersection o2) {
+            ints.StableSort(delegate(Intersection o1, Intersection o2) {
               Intersection i1 = o1;
               Intersection i2 = o2;
               PointD p1 = i1.IntersectionPoints[0];

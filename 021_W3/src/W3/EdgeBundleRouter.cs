@@ -146,7 +146,7 @@ namespace W3
             for (int index = 0; index < clusterCount; index++)
             {
                 ArrayList<Node> cluster = clusters[index];
-                cluster.C3T((node1, node2) =>
+                cluster.StableSort((node1, node2) =>
                 {
                     if (clusterOf[node1] < clusterOf[node2])
                     {

@@ -1785,7 +1785,7 @@ namespace W3 {
 		/// for too long, they are closed and reopened to shorten the backward search.
 		/// </summary>
 		private void PrepareStore(ArrayList<Event> store) {
-			store.C3T((e1, e2) => e1.CompareTo(e2));
+			store.StableSort((e1, e2) => e1.CompareTo(e2));
 			var openObjects = new InsertionOrderedSet<EventSource>();
 			var openCount = 0;
 			var load = 0;

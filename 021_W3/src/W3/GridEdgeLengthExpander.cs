@@ -34,7 +34,7 @@ namespace W3
       rowShifts = new double[grid.GetRows().Count - 1];
       // Edges spanning fewer grid cells are processed first. Shifts they cause are already
       // included when later, longer edges measure their current length.
-      changedEdges.C3T(delegate(Edge o1, Edge o2)
+      changedEdges.StableSort(delegate(Edge o1, Edge o2)
         {
           return IEnumerableExtensions.Compare(GetGridDistance(o1, gridMapping), GetGridDistance(o2, gridMapping));
         });

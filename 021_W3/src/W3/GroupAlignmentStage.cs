@@ -326,7 +326,7 @@ namespace W3 {
 			b.Append(new GroupAlignmentStage.Line(IML.sME, a.Size(), c));
 			// At equal index a grid line sorts before a group line, so a boundary stays above or
 			// left of the group it precedes.
-			b.C3T((line1, line2) => {
+			b.StableSort((line1, line2) => {
 				if (line1.index == line2.index) {
 					if (line1.orientation == IML.sME && line1.orientation != line2.orientation) {
 						return -1;

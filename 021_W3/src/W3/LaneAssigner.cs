@@ -70,7 +70,7 @@ namespace W3 {
 				// Backward lanes have negative indices, the centre lane has 0 and forward lanes
 				// have positive ones. Sorting by index therefore puts them in spatial order before
 				// renumbering. For example, -2, -1, 0, 1 become 0, 1, 2, 3.
-				xLanes.C3T(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
+				xLanes.StableSort(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
 					return lane1.index - lane2.index;
 				}
 				);
@@ -82,7 +82,7 @@ namespace W3 {
 				if (!centerLanes[0].members.IsEmpty()) {
 					yLanes.Append(centerLanes[0]);
 				}
-				yLanes.C3T(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
+				yLanes.StableSort(delegate (W3.LaneAssigner.Lane lane1, W3.LaneAssigner.Lane lane2) {
 					return lane1.index-lane2.index;
 				}
 				);
@@ -110,7 +110,7 @@ namespace W3 {
 				W3.LaneAssigner.Item item = items.Get(i);
 				((byX?item.HasFixedXLane():item.HasFixedYLane()) ?fixedItems:freeItems).Append(item);
 			}
-			fixedItems.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
+			fixedItems.StableSort(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				int lane1 = byX?item1.FixedXLane():item1.FixedYLane();
 				int lane2 = byX?item2.FixedXLane():item2.FixedYLane();
 				if (lane1 < lane2) {
@@ -127,7 +127,7 @@ namespace W3 {
 				return Math.Sign(coordinate1-coordinate2);
 			}
 			);
-			freeItems.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
+			freeItems.StableSort(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				double coordinate1 = byX?item1.location.X:item1.location.Y;
 				double coordinate2 = byX?item2.location.X:item2.location.Y;
 				return Math.Sign(coordinate1-coordinate2);
@@ -220,7 +220,7 @@ namespace W3 {
 					break;
 				}
 			}
-			result.C3T(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
+			result.StableSort(delegate (W3.LaneAssigner.Item item1, W3.LaneAssigner.Item item2) {
 				double distance1 = byX?Math.Abs(centerItem.location.X-item1.location.X):Math.Abs(centerItem.location.Y-item1.location.Y);
 				double distance2 = byX?Math.Abs(centerItem.location.X-item2.location.X):Math.Abs(centerItem.location.Y-item2.location.Y);
 				return Math.Sign(distance1-distance2);

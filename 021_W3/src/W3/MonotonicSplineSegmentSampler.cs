@@ -122,7 +122,7 @@ namespace W3
 			comparer.AssignGroups(context);
 			comparer.CompareGroupsFirst = false;
 			//Sorts the segments by their minimal vertical or horizontal position
-			context.GetSegments().C3T(comparer.Compare);
+			context.GetSegments().StableSort(comparer.Compare);
 
 			//groups segments with overlapping ranges
 			YList<YList<EdgeSegmentCell>> groups = new YList<YList<EdgeSegmentCell>>();

@@ -636,7 +636,7 @@ namespace W3
 				pps.Append(overlaps.Get(i));
 			}
 
-			pps.C3T(c.Compare);
+			pps.StableSort(c.Compare);
 			return pps;
 		}
 

@@ -383,7 +383,7 @@ namespace W3
                 }
             }
             // sort by node indices and larger distances first, so that of duplicate pairs the largest distance is kept
-            pairs.C3T((first, second) => {
+            pairs.StableSort((first, second) => {
                     int bySource = W3.IEnumerableExtensions.Compare(first.sy28.Index, second.sy28.Index);
                     if (bySource != 0) {
                         return bySource;

@@ -1241,7 +1241,7 @@ namespace W3 {
 			if(container == null || container.Size() < 2) {
 				return;
 			}
-			container.C3T(new Comparison<PortInfo>((e1, e2) => ComparePortInfos(e1, e2, sortDir, pickFirst)));
+			container.StableSort(new Comparison<PortInfo>((e1, e2) => ComparePortInfos(e1, e2, sortDir, pickFirst)));
 			for(int i = 1; i < container.Size(); i++) {
 				PortInfo item1 = container.Get(i - 1);
 				PortInfo item2 = container.Get(i);
@@ -2454,7 +2454,7 @@ namespace W3 {
 		}
 
 		private void Sweep(ArrayList<SweepObject> sp) {
-			sp.C3T(new Comparison<SweepObject>(CompareSweepObjects));
+			sp.StableSort(new Comparison<SweepObject>(CompareSweepObjects));
 			YList<SweepObject> cur = new YList<SweepObject>();
 			for(int i = 0; i < sp.Size(); i++) {
 				SweepObject so = sp.Get(i);
