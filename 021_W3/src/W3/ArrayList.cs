@@ -43,7 +43,7 @@ namespace W3
     public Enumerator L3U() => GetEnumerator();
 
     /// <summary>Removes the element.</summary>
-    public bool z3r(T item) => Remove(item);
+    public bool RemoveItem(T item) => Remove(item);
 
     /// <summary>Inserts the element at the index; its callers remove an element and put others in its place.</summary>
     public void v3w(int index, T item) => Insert(index, item);

@@ -134,7 +134,7 @@ namespace W3
 		{
 			if (kXuY != null)
 			{
-				kXuY.oXu3.z3r(this);
+				kXuY.oXu3.RemoveItem(this);
 			}
 			kXuY = parent;
 			parent.oXu3.Append(this);

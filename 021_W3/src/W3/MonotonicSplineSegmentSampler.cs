@@ -82,7 +82,7 @@ namespace W3
 				map.v3w(index, representative);
 				foreach (EdgeSegmentCell part in parts)
 				{
-					map.z3r(part);
+					map.RemoveItem(part);
 				}
 				// The merged segment is recorded so RestoreOriginalSegments can swap the
 				// representative back for its parts after locking.

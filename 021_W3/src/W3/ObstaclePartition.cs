@@ -285,13 +285,13 @@ namespace W3
             {
                 PartitionCell neighbor = data.FinalNeighbors[i];
                 CellData neighborData = GetData(neighbor);
-                neighborData.PendingNeighbors.z3r(cell);
+                neighborData.PendingNeighbors.RemoveItem(cell);
             }
             for (int j = 0; j < data.PendingNeighbors.Size(); j++)
             {
                 PartitionCell neighbor = data.PendingNeighbors.Get(j);
                 CellData neighborData = GetData(neighbor);
-                neighborData.PendingNeighbors.z3r(cell);
+                neighborData.PendingNeighbors.RemoveItem(cell);
             }
             // The parent no longer represents any obstacle's pending area. Its children took its
             // place during CreateChildCell.
@@ -299,7 +299,7 @@ namespace W3
             {
                 RoutingObstacle obstacle = obstaclesByX[k];
                 ArrayList<PartitionCell> cells = pendingCells[obstacle];
-                cells.z3r(cell);
+                cells.RemoveItem(cell);
             }
             // Release nulls the lists read by the loops above and by CreateChildCell, so it must
             // stay after them.

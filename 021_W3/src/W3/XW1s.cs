@@ -962,7 +962,7 @@ namespace W3
                 segments.v3w(index, lead);
                 foreach (EdgeSegmentCell member in members)
                 {
-                    segments.z3r(member);
+                    segments.RemoveItem(member);
                 }
                 slot.AddEntry(group);
             }

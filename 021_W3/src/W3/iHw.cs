@@ -2378,7 +2378,7 @@ namespace W3 {
 						o5Ew wq = t.S5AR.Get(k);
 						// The sweep-graph node now holds the curve instead of the replaced
 						// segment, so later queries see the curve geometry.
-						wq.p5En.z3r(t);
+						wq.p5En.RemoveItem(t);
 						wq.p5En.Append(j);
 						j.S5AR.Append(wq);
 					}
@@ -2406,7 +2406,7 @@ namespace W3 {
 				foreach(CurveSegment part in inter.curves) {
 					for(int i = 0; i < part.S5AR.Size(); i++) {
 						o5Ew r = part.S5AR.Get(i);
-						r.p5En.z3r(part);
+						r.p5En.RemoveItem(part);
 					}
 					part.S5AR.k3i();
 				}
@@ -2440,8 +2440,8 @@ namespace W3 {
 					o5Ew se = seg2.S5AR.Get(0);
 					seg3.S5AR.Append(st);
 					seg3.S5AR.Append(se);
-					st.p5En.z3r(seg1);
-					se.p5En.z3r(seg2);
+					st.p5En.RemoveItem(seg1);
+					se.p5En.RemoveItem(seg2);
 					st.p5En.Append(seg3);
 					se.p5En.Append(seg3);
 				} else {

@@ -149,7 +149,7 @@ namespace zaldaNia.Layout.Router
 					// cells are created.
 					if (ContinuesAtSameEntrance (pathSearchRequest, requests[i - 1], cellEntrance, cellEntrance2))
 					{
-						w3e.z3r (w3e.Get (w3e.Size () - 1)) ;
+						w3e.RemoveItem (w3e.Get (w3e.Size () - 1)) ;
 					}
 					else
 					{
