@@ -49,7 +49,7 @@ namespace W3
     public void v3w(int index, T item) => Insert(index, item);
 
     /// <summary>Appends all elements of the sequence.</summary>
-    public bool w3P(IEnumerable<T> items)
+    public bool AppendAll(IEnumerable<T> items)
     {
       int count = Count;
       AddRange(items);

@@ -488,7 +488,7 @@ namespace W3
 
       // The list is cleared and refilled in place, because the cell owns it.
       segments.k3i();
-      segments.w3P(result);
+      segments.AppendAll(result);
     }
 
     /// <summary>

@@ -141,7 +141,7 @@ namespace W3{
                 throw new InvalidOperationException("cannot splice channels!");
             }
 
-            segments.w3P(other.segments);
+            segments.AppendAll(other.segments);
             maxSegmentWeight = Math.Max(maxSegmentWeight, other.maxSegmentWeight);
             SetWidthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetWidthInterval()!, other.GetWidthInterval()!));
             SetLengthInterval(zaldaNia.Layout.Router.Interval.CalculateUnion(GetLengthInterval()!, other.GetLengthInterval()!));

@@ -320,11 +320,11 @@ namespace W3
 
                 for (int i = 0; i < groupConstraints.Size(); i++)
                 {
-                    constraints.w3P(groupConstraints.Get(i).ENDR());
+                    constraints.AppendAll(groupConstraints.Get(i).ENDR());
                 }
 
                 var fixedPositionConstraints = fixedPositionConstraint.ENDR();
-                constraints.w3P(fixedPositionConstraints);
+                constraints.AppendAll(fixedPositionConstraints);
                 var variables = CollectVariables(constraints, children);
                 SortByPriority(constraints);
                 var solver = new Solver(variables, constraints, abortController, 5, variableBlockManager);
@@ -402,7 +402,7 @@ namespace W3
             }
 
             gridConstraint.nodes = nodes;
-            constraints.w3P(gridConstraint.ENDR());
+            constraints.AppendAll(gridConstraint.ENDR());
         }
 
         private void CheckCellAssignment(IConstraintLayoutNode node, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
@@ -547,11 +547,11 @@ namespace W3
             // The list is cleared and refilled in place, because the caller passes this same list
             // object on to the solver.
             constraints.k3i();
-            constraints.w3P(fixedPositions);
-            constraints.w3P(bounds);
-            constraints.w3P(others);
-            constraints.w3P(overlaps);
-            constraints.w3P(separations);
+            constraints.AppendAll(fixedPositions);
+            constraints.AppendAll(bounds);
+            constraints.AppendAll(others);
+            constraints.AppendAll(overlaps);
+            constraints.AppendAll(separations);
         }
 
         internal ArrayList<IConstraintLayoutNode[]> SXuH(ArrayList<IConstraintLayoutNode> nodes)
@@ -1626,7 +1626,7 @@ namespace W3
                 }
 
                 var alignment = new AlignmentConstraint(owner, nodes, orientation);
-                result.w3P(alignment.ENDR());
+                result.AppendAll(alignment.ENDR());
 
                 return result;
             }
