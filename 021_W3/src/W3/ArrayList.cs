@@ -91,7 +91,7 @@ namespace W3
     public void P3c(int index, T item) => this[index] = item;
 
     /// <summary>Removes the element at the index and returns it.</summary>
-    public T d3O(int index)
+    public T TakeAt(int index)
     {
       T old = this[index];
       RemoveAt(index);

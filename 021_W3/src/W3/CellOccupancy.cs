@@ -616,7 +616,7 @@ namespace W3
 					break;
 				}
 			}
-			return candidates.d3O(index);
+			return candidates.TakeAt(index);
 		}
 
 		private SegmentEntry RemoveHighest(ArrayList<SegmentEntry> candidates, double limit)
@@ -637,7 +637,7 @@ namespace W3
 					break;
 				}
 			}
-			return candidates.d3O(index);
+			return candidates.TakeAt(index);
 		}
 
 		/// <summary>

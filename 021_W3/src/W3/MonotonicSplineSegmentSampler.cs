@@ -101,7 +101,7 @@ namespace W3
 				int index = map.p3G(representative);
 				if (index > -1)
 				{
-					map.d3O(index);
+					map.TakeAt(index);
 					foreach (EdgeSegmentCell part in merged.GetMembers())
 					{
 						if (!part.IsFixed())

@@ -528,7 +528,7 @@ namespace W3
 						from = candidate.OtherIndex;
 						to = candidate.OtherTargetIndex;
 					}
-					EdgeSegmentCell moved = segments.d3O(from);
+					EdgeSegmentCell moved = segments.TakeAt(from);
 					segments.v3w(to, moved);
 					SegmentLocationAssigner.PlacementResult result = this.ComputePlacement(false);
 					if (result.IsBetterThan(best))
@@ -539,7 +539,7 @@ namespace W3
 					}
 					// Undoes the trial move so the next candidate is tried against the order that
 					// produced best.
-					EdgeSegmentCell restored = segments.d3O(to);
+					EdgeSegmentCell restored = segments.TakeAt(to);
 					segments.v3w(from, restored);
 					candidate = next < candidates.Size() ? candidates.Get(next++) : null;
 					while (candidate != null && !candidate.HasMove())

@@ -1129,7 +1129,7 @@ namespace W3
                 {
                     // The lead is replaced in place by its members, each taking the lead's
                     // coordinate unless fixed.
-                    segments.d3O(index);
+                    segments.TakeAt(index);
                     foreach (EdgeSegmentCell segment in edgeRouterSegmentGroup.GetMembers())
                     {
                         if (!segment.IsFixed())

@@ -195,7 +195,7 @@ namespace W3 {
                     // to the context. Returning false then restarts the outer loop with one fewer
                     // candidate.
                     if (restriction.HasSideNear(candidate.GetExternalPorts(), true) && IsSideAllowed(edge, candidate.GetExternalPorts(), false, layering)) {
-                        candidates.d3O(i);
+                        candidates.TakeAt(i);
                         context.U7hH(graph, candidate);
                         return false;
                     }
@@ -218,7 +218,7 @@ namespace W3 {
                     restriction.Remove(candidate.GetExternalPorts(), atSource);
                     if (!restriction.HasAny(atSource)) {
                         context.U7hH(graph, candidate);
-                        candidates.d3O(i);
+                        candidates.TakeAt(i);
                         return false;
                     }
                 }
