@@ -37,7 +37,7 @@ namespace W3
     public bool IsEmpty() => Count == 0;
 
     /// <summary>Removes all elements.</summary>
-    public void k3i() => Clear();
+    public void ClearAll() => Clear();
 
     /// <summary>An enumerator over the elements.</summary>
     public Enumerator L3U() => GetEnumerator();

@@ -487,7 +487,7 @@ namespace W3
       }
 
       // The list is cleared and refilled in place, because the cell owns it.
-      segments.k3i();
+      segments.ClearAll();
       segments.AppendAll(result);
     }
 

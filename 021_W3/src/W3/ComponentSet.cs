@@ -58,7 +58,7 @@ namespace W3
 					splitEdges.Add(edge);
 					// The parts list is cleared so that the next split fills indices 0 and 1
 					// again.
-					parts.k3i();
+					parts.ClearAll();
 				}
 			}
 		}

@@ -546,7 +546,7 @@ namespace W3
 
             // The list is cleared and refilled in place, because the caller passes this same list
             // object on to the solver.
-            constraints.k3i();
+            constraints.ClearAll();
             constraints.AppendAll(fixedPositions);
             constraints.AppendAll(bounds);
             constraints.AppendAll(others);

@@ -340,7 +340,7 @@ namespace W3
 		internal void InitializeQueue()
 		{
 			queue = new ConstraintQueues.PriorityConstraintQueue();
-			unsatisfiableConstraints.k3i();
+			unsatisfiableConstraints.ClearAll();
 			for (int i = 0; i < constraints.Length; i++)
 			{
 				Constraint constraint = constraints[i];
@@ -398,7 +398,7 @@ namespace W3
 						// The constraint split off becomes inactive, so it goes back into the
 						// queue to be checked again later.
 						queue.Add(splitConstraint);
-						splitBlocks.k3i();
+						splitBlocks.ClearAll();
 					}
 					else
 					{
@@ -431,7 +431,7 @@ namespace W3
 				constraint.SetUnsatisfiable(false);
 				queue.Add(constraint);
 			}
-			unsatisfiableConstraints.k3i();
+			unsatisfiableConstraints.ClearAll();
 		}
 
 		internal Constraint GetNextConstraint()
@@ -1086,7 +1086,7 @@ namespace W3
 			}
 			if (!pending.IsEmpty())
 			{
-				pending.k3i();
+				pending.ClearAll();
 			}
 			if (pathSearchVisitor.found != null)
 			{
@@ -1158,12 +1158,12 @@ namespace W3
 
 		internal void Reset()
 		{
-			variables.k3i();
+			variables.ClearAll();
 			id = -1;
 			position = 0d;
 			accumulator.Reset();
-			postOrder.k3i();
-			pending.k3i();
+			postOrder.ClearAll();
+			pending.ClearAll();
 			offsetVisitor.Reset();
 			treeVisitor.Reset();
 			minMultiplierVisitor.Reset();

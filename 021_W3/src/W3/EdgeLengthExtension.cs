@@ -53,7 +53,7 @@ namespace W3
 			zaldaNia.Layout.Router.PathSearchRequest currentRequest = context.CurrentRequest;
 			// The list is refilled for each request, so segments from the previous request never
 			// remain.
-			targetSegments.k3i();
+			targetSegments.ClearAll();
 			EdgePortCandidateAssignment scpc = currentRequest.GetPortCandidateInfo();
 			IList<LayoutPortCandidate> portCandidates = scpc == null ? null : scpc.TWqx(false);
 			if (portCandidates != null && !CollectionUtil.IsNullOrEmpty<LayoutPortCandidate>(portCandidates))
@@ -64,7 +64,7 @@ namespace W3
 					// cleared and all four sides are used below.
 					if (portCandidate.Side == PortSides.Any)
 					{
-						targetSegments.k3i();
+						targetSegments.ClearAll();
 						break;
 					}
 

@@ -321,8 +321,8 @@ namespace W3 {
 		/// Fills the interval stores with the nodes and the paths of the edges that are not routed.
 		/// </summary>
 		private void CreateObstacleStores(LayoutGraph graph) {
-			hLineStore.k3i();
-			vLineStore.k3i();
+			hLineStore.ClearAll();
+			vLineStore.ClearAll();
 			foreach(var node in graph.Nodes) {
 				var layout = node.Layout;
 				var x = layout.X;

@@ -52,7 +52,7 @@ namespace W3
 					ReverseEdge(graph, layoutContext, edge);
 				}
 			}
-			reversedEdges.k3i();
+			reversedEdges.ClearAll();
 		}
 
 		/// <summary>

@@ -151,7 +151,7 @@ namespace W3 {
             // the occupied set before checking the source cell; the shared list is cleared first
             // because it is reused.
             if (type == RoutingType.UTurn) {
-                uTurnIntervals.k3i();
+                uTurnIntervals.ClearAll();
                 if (additionalSourceIntervals != null) {
                     for (int i = 0; i < additionalSourceIntervals.Size(); i++) {
                         uTurnIntervals.Append(additionalSourceIntervals.Get(i));

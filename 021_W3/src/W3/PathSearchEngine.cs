@@ -719,7 +719,7 @@ namespace W3
 			// A straight continuation uses the split intervals, a turn uses the raw candidates.
 			List<OrthogonalInterval> list = this.CollectEnterIntervals(a, b, d, c) ? this.splitIntervals : this.candidateIntervals;
 			CellEntrance[] array = new CellEntrance[list.Count];
-			this.uniqueIntervals.k3i();
+			this.uniqueIntervals.ClearAll();
 			this.seenRanges.Clear();
 			HashSet<zaldaNia.Layout.Router.Interval> hashSet = this.seenRanges;
 			int num = 0;

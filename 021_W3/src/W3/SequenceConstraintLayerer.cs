@@ -338,7 +338,7 @@ namespace W3
                 connectedGraph.Remove(removed.Current);
               }
             }
-            additionalEdges.k3i();
+            additionalEdges.ClearAll();
           } else {
             using (List<Edge>.Enumerator marked = additionalEdges.L3U()) {
               while (marked.MoveNext()) {

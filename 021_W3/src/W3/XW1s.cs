@@ -880,7 +880,7 @@ namespace W3
                     }
                 }
             }
-            segments.k3i();
+            segments.ClearAll();
             for (ListCell<EdgeSegmentCell> c = sortedList.FirstCell; c != null; c = c.Next)
             {
                 segments.Append(c.Info);

@@ -2408,7 +2408,7 @@ namespace W3 {
 						o5Ew r = part.S5AR.Get(i);
 						r.p5En.RemoveItem(part);
 					}
-					part.S5AR.k3i();
+					part.S5AR.ClearAll();
 				}
 				foreach(t5AO pattern in inter.originals) {
 					if(previous == null || !ReferenceEquals(previous, pattern)) {
