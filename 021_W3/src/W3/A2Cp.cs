@@ -40,16 +40,16 @@ namespace W3
 					OrthogonalDirection direction = e2Kx.GetFirstDirection(edge);
 					double firstDistance = 0.0;
 					double secondDistance = 0.0;
-					if (OrthogonalDirection.Up.N2qb(direction)) {
+					if (OrthogonalDirection.Up.IsSameAs(direction)) {
 						firstDistance = firstInsets.Left;
 						secondDistance = secondInsets.Left;
-					} else if (OrthogonalDirection.Right.N2qb(direction)) {
+					} else if (OrthogonalDirection.Right.IsSameAs(direction)) {
 						firstDistance = firstInsets.Top;
 						secondDistance = secondInsets.Top;
-					} else if (OrthogonalDirection.Down.N2qb(direction)) {
+					} else if (OrthogonalDirection.Down.IsSameAs(direction)) {
 						firstDistance = secondInsets.Right;
 						secondDistance = firstInsets.Right;
-					} else if (OrthogonalDirection.Left.N2qb(direction)) {
+					} else if (OrthogonalDirection.Left.IsSameAs(direction)) {
 						firstDistance = secondInsets.Bottom;
 						secondDistance = firstInsets.Bottom;
 					}

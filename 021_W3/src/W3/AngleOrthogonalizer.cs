@@ -708,17 +708,17 @@ namespace W3
 			Edge thirdEdge = secondEdge.Next;
 			OrthogonalDirection thirdDirection = b.GetFirstDirection(thirdEdge);
 			// Any two of the first three edges sharing a direction rules the node out.
-			if (firstDirection.N2qb(secondDirection) || firstDirection.N2qb(thirdDirection) || secondDirection.N2qb(thirdDirection))
+			if (firstDirection.IsSameAs(secondDirection) || firstDirection.IsSameAs(thirdDirection) || secondDirection.IsSameAs(thirdDirection))
 			{
 				return null;
 			}
 			Edge edge;
 			// Picks the edge that is not opposite another of the three.
-			if (firstDirection.N2qb(secondDirection.Opposite()))
+			if (firstDirection.IsSameAs(secondDirection.Opposite()))
 			{
 				edge = thirdEdge;
 			}
-			else if (firstDirection.N2qb(thirdDirection.Opposite()))
+			else if (firstDirection.IsSameAs(thirdDirection.Opposite()))
 			{
 				edge = secondEdge;
 			}

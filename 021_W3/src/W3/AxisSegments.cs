@@ -277,13 +277,13 @@ namespace W3
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (data.GetFirstDirection(edge).N2qb(forward))
+					if (data.GetFirstDirection(edge).IsSameAs(forward))
 					{
 						first = W26N(edge.Source);
 						second = W26N(edge.Target);
 					}
 					// If an edge matches both directions, the backward orientation wins.
-					if (data.GetFirstDirection(edge).N2qb(backward))
+					if (data.GetFirstDirection(edge).IsSameAs(backward))
 					{
 						first = W26N(edge.Target);
 						second = W26N(edge.Source);
@@ -308,12 +308,12 @@ namespace W3
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (constraint.v2kl().N2qb(forward))
+					if (constraint.v2kl().IsSameAs(forward))
 					{
 						first = W26N(constraint.O2kN());
 						second = W26N(constraint.V2km());
 					}
-					if (constraint.v2kl().N2qb(backward))
+					if (constraint.v2kl().IsSameAs(backward))
 					{
 						first = W26N(constraint.V2km());
 						second = W26N(constraint.O2kN());
@@ -350,12 +350,12 @@ namespace W3
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (constraint.v2kl().N2qb(forward))
+					if (constraint.v2kl().IsSameAs(forward))
 					{
 						first = W26N(constraint.O2kN());
 						second = W26N(constraint.V2km());
 					}
-					if (constraint.v2kl().N2qb(backward))
+					if (constraint.v2kl().IsSameAs(backward))
 					{
 						first = W26N(constraint.V2km());
 						second = W26N(constraint.O2kN());
@@ -378,7 +378,7 @@ namespace W3
 			// chain edge per direction.
 			foreach (Edge edge in node.OutEdges)
 			{
-				if (data.GetFirstDirection(edge).N2qb(direction))
+				if (data.GetFirstDirection(edge).IsSameAs(direction))
 				{
 					return edge;
 				}

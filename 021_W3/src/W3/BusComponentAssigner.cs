@@ -592,7 +592,7 @@ namespace W3
 				   // Each id string is read from its first character, so every edge must have a
 				   // non-empty direction string.
 				   OrthogonalDirection direction = OrthogonalDirection.FromCharacter(str[0]);
-				if (lastDirection != null && !lastDirection.N2qb(direction))
+				if (lastDirection != null && !lastDirection.IsSameAs(direction))
 				{
 					// a turn in the path
 					length++;

@@ -116,13 +116,13 @@ namespace W3
 				chain.Add(last);
 				SegmentPath from = fourth.GetFirst();
 				SegmentPath to = last.GetSecond();
-				if (fourth.GetDirection().N2qb(OrthogonalDirection.Left)) {
+				if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Left)) {
 					SegmentPath.E2bP(horizontalGraph, from, to, 1);
-				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Right)) {
+				} else if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Right)) {
 					SegmentPath.E2bP(horizontalGraph, to, from, 1);
-				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Down)) {
+				} else if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Down)) {
 					SegmentPath.E2bP(verticalGraph, to, from, 1);
-				} else if (fourth.GetDirection().N2qb(OrthogonalDirection.Up)) {
+				} else if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Up)) {
 					SegmentPath.E2bP(verticalGraph, from, to, 1);
 				}
 				return true;

@@ -72,13 +72,13 @@ namespace W3
 			int total = 0;
 			foreach (Edge edge in data.GetGraph().Edges)
 			{
-				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
+				if (data.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Right))
 				{
 					AxisSegment source = horizontal.W26N(edge.Source);
 					AxisSegment target = horizontal.W26N(edge.Target);
 					total += target.a2CE() - source.a2CE();
 				}
-				if (data.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
+				if (data.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
 				{
 					AxisSegment source = vertical.W26N(edge.Source);
 					AxisSegment target = vertical.W26N(edge.Target);

@@ -993,7 +993,7 @@ namespace W3
 		{
 			// Both chains must be simple, the second must start at most one angle step after the
 			// first, their last directions must match, and neither end may be excluded.
-			return first.IsSimple() && second.IsSimple() && representation.GetAngle(second.GetStartEdge())<=1 && second.GetLastDirection().N2qb(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
+			return first.IsSimple() && second.IsSimple() && representation.GetAngle(second.GetStartEdge())<=1 && second.GetLastDirection().IsSameAs(first.GetLastDirection()) && !excludedNodes.Contains(first.EndNode) && !excludedNodes.Contains(second.EndNode);
 		}
 		
 		private static Edge CreateConnectingEdge(Chain first, Chain second, OrthogonalRepresentation representation)
@@ -1005,19 +1005,19 @@ namespace W3
 			PlanarizationInfo embedding=(PlanarizationInfo) representation.GetPlanarInformation();
 			embedding.SplitFace(embedding.GetFace(second.GetStartEdge()), edge);
 			OrthogonalDirection direction=second.GetLastDirection();
-			if (OrthogonalDirection.Up.N2qb(direction))
+			if (OrthogonalDirection.Up.IsSameAs(direction))
 			{
 				representation.SetShape(edge, "<");
 			}
-			else if (OrthogonalDirection.Down.N2qb(direction))
+			else if (OrthogonalDirection.Down.IsSameAs(direction))
 			{
 				representation.SetShape(edge, ">");
 			}
-			else if (OrthogonalDirection.Right.N2qb(direction))
+			else if (OrthogonalDirection.Right.IsSameAs(direction))
 			{
 				representation.SetShape(edge, "^");
 			}
-			else if (OrthogonalDirection.Left.N2qb(direction))
+			else if (OrthogonalDirection.Left.IsSameAs(direction))
 			{
 				representation.SetShape(edge, "_");
 			}
@@ -1181,7 +1181,7 @@ namespace W3
 					if ((object) outEdge != (object) edge && representation.IsCrossing(target))
 					{
 						OrthogonalDirection direction=representation.GetFirstDirection(outEdge);
-						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
+						bool horizontal=OrthogonalDirection.Up.IsSameAs(direction) || OrthogonalDirection.Down.IsSameAs(direction);
 						// Half the width or height of each other adjacent marked node is added,
 						// depending on whether that edge runs horizontally. This value feeds the
 						// minimum segment length above.
@@ -1197,7 +1197,7 @@ namespace W3
 					if ((object) inEdge != (object) edge && representation.IsCrossing(source))
 					{
 						OrthogonalDirection direction=representation.GetFirstDirection(inEdge);
-						bool horizontal=OrthogonalDirection.Up.N2qb(direction) || OrthogonalDirection.Down.N2qb(direction);
+						bool horizontal=OrthogonalDirection.Up.IsSameAs(direction) || OrthogonalDirection.Down.IsSameAs(direction);
 						length=(int) (length+(horizontal?source.Layout.Width*0.5:source.Layout.Height*0.5));
 					}
 				}

@@ -825,22 +825,22 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint second = null;
 		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
 		OrthogonalDirection direction = s29D.GetFirstDirection(edge);
-		if (direction.N2qb(OrthogonalDirection.Left))
+		if (direction.IsSameAs(OrthogonalDirection.Left))
 		{
 			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
 			second = new CompactionConstraint(portNode, corners.eNJB(), upperDistance, 1, OrthogonalDirection.Down);
 		}
-		if (direction.N2qb(OrthogonalDirection.Right))
+		if (direction.IsSameAs(OrthogonalDirection.Right))
 		{
 			first = new CompactionConstraint(corners.PNJ4(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
 			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Down);
 		}
-		if (direction.N2qb(OrthogonalDirection.Up))
+		if (direction.IsSameAs(OrthogonalDirection.Up))
 		{
 			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
 			second = new CompactionConstraint(portNode, corners.PNJ4(), upperDistance, 1, OrthogonalDirection.Right);
 		}
-		if (direction.N2qb(OrthogonalDirection.Down))
+		if (direction.IsSameAs(OrthogonalDirection.Down))
 		{
 			first = new CompactionConstraint(corners.eNJB(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
 			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Right);
@@ -869,7 +869,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		while (found < total)
 		{
 			zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-			if (s29D.GetFirstDirection(edge).N2qb(direction))
+			if (s29D.GetFirstDirection(edge).IsSameAs(direction))
 			{
 				// The first counts[2] edges found on this side form the lower part. One edge is
 				// central only when counts[1] is exactly 1; all remaining edges form the upper
@@ -927,7 +927,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		// On these two directions the cyclic order runs opposite to the side's coordinate order.
 		// Both lists are reversed and swapped so that "before" always lies towards the lower
 		// coordinate.
-		if (direction.N2qb(OrthogonalDirection.Left) || direction.N2qb(OrthogonalDirection.Down))
+		if (direction.IsSameAs(OrthogonalDirection.Left) || direction.IsSameAs(OrthogonalDirection.Down))
 		{
 			lower.Reverse();
 			upper.Reverse();
@@ -1017,22 +1017,22 @@ internal class OrthogonalConstraintNetworkBuilder
 
 			if (!i29T)
 			{
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Left))
+				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Left))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X + target.Layout.Width, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Right))
+				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Right))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X + source.Layout.Width, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Up))
+				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Up))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y + target.Layout.Height);
 				}
-				if (s29D.GetFirstDirection(edge).N2qb(OrthogonalDirection.Down))
+				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y + source.Layout.Height);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y);

@@ -42,7 +42,7 @@ namespace W3
 
     internal char I2qt() => Characters[index];
 
-    internal bool N2qb(OrthogonalDirection other) => other != null && other.index == index;
+    internal bool IsSameAs(OrthogonalDirection other) => other != null && other.index == index;
 
     internal bool IsHorizontal() => index % 2 == 0;
 

@@ -600,7 +600,7 @@ namespace W3
                 Edge firstEdge = c.Current;
                 c.Next();
                 Edge secondEdge = c.Current;
-                if (!GetFirstDirection(firstEdge).Opposite().N2qb(GetFirstDirection(secondEdge)))
+                if (!GetFirstDirection(firstEdge).Opposite().IsSameAs(GetFirstDirection(secondEdge)))
                 {
                     continue;
                 }

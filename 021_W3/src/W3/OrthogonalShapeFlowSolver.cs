@@ -229,15 +229,15 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         }
         OrthogonalDirection direction = OrthogonalDirection.FromCharacter(text[0]);
         string newText;
-        if (OrthogonalDirection.Up.N2qb(direction))
+        if (OrthogonalDirection.Up.IsSameAs(direction))
         {
             newText = (reverse ? "^<" : "^>");
         }
-        else if (OrthogonalDirection.Down.N2qb(direction))
+        else if (OrthogonalDirection.Down.IsSameAs(direction))
         {
             newText = (reverse ? "_>" : "_<");
         }
-        else if (OrthogonalDirection.Left.N2qb(direction))
+        else if (OrthogonalDirection.Left.IsSameAs(direction))
         {
             newText = (reverse ? "<_" : "<^");
         }
@@ -1342,7 +1342,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             PlanarEmbedding embedding = representation.GetPlanarInformation();
             foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
             {
-                if (!representation.GetFirstDirection(outEdge).N2qb(direction))
+                if (!representation.GetFirstDirection(outEdge).IsSameAs(direction))
                 {
                     continue;
                 }
@@ -1403,19 +1403,19 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         /// </summary>
         private static bool IsPositiveTurn(OrthogonalDirection from, OrthogonalDirection to)
         {
-            if (OrthogonalDirection.Up.N2qb(from))
+            if (OrthogonalDirection.Up.IsSameAs(from))
             {
-                return OrthogonalDirection.Left.N2qb(to);
+                return OrthogonalDirection.Left.IsSameAs(to);
             }
-            if (OrthogonalDirection.Down.N2qb(from))
+            if (OrthogonalDirection.Down.IsSameAs(from))
             {
-                return OrthogonalDirection.Right.N2qb(to);
+                return OrthogonalDirection.Right.IsSameAs(to);
             }
-            if (OrthogonalDirection.Left.N2qb(from))
+            if (OrthogonalDirection.Left.IsSameAs(from))
             {
-                return OrthogonalDirection.Down.N2qb(to);
+                return OrthogonalDirection.Down.IsSameAs(to);
             }
-            return OrthogonalDirection.Up.N2qb(to);
+            return OrthogonalDirection.Up.IsSameAs(to);
         }
     }
 

@@ -435,19 +435,19 @@ namespace W3
 				RectD? area = null;
 				// The corner is taken opposite the source on the side chosen by the routing
 				// direction. The area spans both ports and that corner.
-				if (OrthogonalDirection.Up.N2qb(direction))
+				if (OrthogonalDirection.Up.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X - value.Left, source.Y + value.Bottom);
 				}
-				else if (OrthogonalDirection.Right.N2qb(direction))
+				else if (OrthogonalDirection.Right.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X - value.Left, source.Y - value.Top);
 				}
-				else if (OrthogonalDirection.Down.N2qb(direction))
+				else if (OrthogonalDirection.Down.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X + value.Right, source.Y - value.Top);
 				}
-				else if (OrthogonalDirection.Left.N2qb(direction))
+				else if (OrthogonalDirection.Left.IsSameAs(direction))
 				{
 					area = calcLabelBoundingBox(source, target, source.X + value.Right, source.Y + value.Bottom);
 				}
@@ -742,19 +742,19 @@ namespace W3
 		private Direction GetDirection(Edge e)
 		{
 			OrthogonalDirection direction = this.RouterField.GetFirstDirection(e);
-			if (OrthogonalDirection.Up.N2qb(direction))
+			if (OrthogonalDirection.Up.IsSameAs(direction))
 			{
 				return Direction.Up;
 			}
-			if (OrthogonalDirection.Right.N2qb(direction))
+			if (OrthogonalDirection.Right.IsSameAs(direction))
 			{
 				return Direction.Right;
 			}
-			if (OrthogonalDirection.Down.N2qb(direction))
+			if (OrthogonalDirection.Down.IsSameAs(direction))
 			{
 				return Direction.Down;
 			}
-			if (OrthogonalDirection.Left.N2qb(direction))
+			if (OrthogonalDirection.Left.IsSameAs(direction))
 			{
 				return Direction.Left;
 			}

@@ -269,7 +269,7 @@ namespace W3
                     if (rooted)
                     {
                         // This crazy code tries to find an edge where the simple route can be placed in the direction specified by root where possible
-                        if (rootDirection.N2qb(firstDirection))
+                        if (rootDirection.IsSameAs(firstDirection))
                         {
                             // The exceptional case when the simple route has the default direction
                             continue;
@@ -288,10 +288,10 @@ namespace W3
                             for (int step = 0; step < length - 1; step++)
                             {
                                 OrthogonalDirection turned = firstDirection.m2qH(step + 1);
-                                if (orientation == LayoutOrientation.TopToBottom && OrthogonalDirection.Down.N2qb(turned)
-                                    || orientation == LayoutOrientation.BottomToTop && OrthogonalDirection.Up.N2qb(turned)
-                                    || orientation == LayoutOrientation.LeftToRight && OrthogonalDirection.Right.N2qb(turned)
-                                    || orientation == LayoutOrientation.RightToLeft && OrthogonalDirection.Left.N2qb(turned))
+                                if (orientation == LayoutOrientation.TopToBottom && OrthogonalDirection.Down.IsSameAs(turned)
+                                    || orientation == LayoutOrientation.BottomToTop && OrthogonalDirection.Up.IsSameAs(turned)
+                                    || orientation == LayoutOrientation.LeftToRight && OrthogonalDirection.Right.IsSameAs(turned)
+                                    || orientation == LayoutOrientation.RightToLeft && OrthogonalDirection.Left.IsSameAs(turned))
                                 {
                                     suitable = true;
                                     break;
@@ -376,14 +376,14 @@ namespace W3
             PlanarEmbedding order = patterns.GetPlanarInformation();
             Edge result = null;
             // Whether firstEdge itself already matched counts toward the "seen" state.
-            bool seen = direction.N2qb(patterns.GetFirstDirection(firstEdge));
+            bool seen = direction.IsSameAs(patterns.GetFirstDirection(firstEdge));
             Edge current = firstEdge.Next;
             while (true)
             {
                 OrthogonalDirection currentDirection;
                 if (ReferenceEquals(current, firstEdge))
                 {
-                    // Back at firstEdge: this compares references, unlike the N2qb checks
+                    // Back at firstEdge: this compares references, unlike the IsSameAs checks
                     // elsewhere. On a match it takes the first edge of length 4 along the tXXh
                     // links, which may still be null.
                     if (ReferenceEquals(patterns.GetFirstDirection(current), direction))
@@ -405,12 +405,12 @@ namespace W3
                     break;
                 }
                 currentDirection = patterns.GetFirstDirection(current);
-                if (seen && !direction.N2qb(currentDirection))
+                if (seen && !direction.IsSameAs(currentDirection))
                 {
                     result = current;
                     break;
                 }
-                if (direction.N2qb(currentDirection))
+                if (direction.IsSameAs(currentDirection))
                 {
                     seen = true;
                 }
@@ -436,7 +436,7 @@ namespace W3
             {
                 // Finds the first out-edge whose route leaves in another direction; the embedding
                 // walk below begins right after it.
-                if (!patterns.GetFirstDirection(edge).N2qb(direction))
+                if (!patterns.GetFirstDirection(edge).IsSameAs(direction))
                 {
                     //ups, somebody did not take the root direction for
                     //his local processing path ... ok
@@ -459,7 +459,7 @@ namespace W3
                 // only the edges that start in the given direction, keeping their circular order.
                 for (Edge current = embedding.GetCyclicNextOutEdge(deviating); !ReferenceEquals(current, deviating); current = embedding.GetCyclicNextOutEdge(current))
                 {
-                    if (patterns.GetFirstDirection(current).N2qb(direction))
+                    if (patterns.GetFirstDirection(current).IsSameAs(direction))
                     {
                         aligned.Add(current);
                     }
@@ -478,19 +478,19 @@ namespace W3
                 {
                     // the edge route is of simple pattern LL,TT, RR or BB
                     // we still have to insert the direction
-                    if (OrthogonalDirection.Up.N2qb(direction))
+                    if (OrthogonalDirection.Up.IsSameAs(direction))
                     {
                         patterns.SetShape(edge, ">^");
                     }
-                    else if (OrthogonalDirection.Right.N2qb(direction))
+                    else if (OrthogonalDirection.Right.IsSameAs(direction))
                     {
                         patterns.SetShape(edge, "_>");
                     }
-                    else if (OrthogonalDirection.Down.N2qb(direction))
+                    else if (OrthogonalDirection.Down.IsSameAs(direction))
                     {
                         patterns.SetShape(edge, "<_");
                     }
-                    else if (OrthogonalDirection.Left.N2qb(direction))
+                    else if (OrthogonalDirection.Left.IsSameAs(direction))
                     {
                         patterns.SetShape(edge, "^<");
                     }
@@ -509,7 +509,7 @@ namespace W3
                     if (!started)
                     {
                         // start with simple pattern
-                        started = OrthogonalDirection.FromCharacter(pattern[1]).N2qb(direction.TurnClockwise());
+                        started = OrthogonalDirection.FromCharacter(pattern[1]).IsSameAs(direction.TurnClockwise());
                         if (started)
                         {
                             if (last != null)
@@ -590,19 +590,19 @@ namespace W3
         /// </summary>
         internal static LayoutOrientation u2cD(OrthogonalDirection direction)
         {
-            if (OrthogonalDirection.Up.N2qb(direction))
+            if (OrthogonalDirection.Up.IsSameAs(direction))
             {
                 return LayoutOrientation.BottomToTop;
             }
-            if (OrthogonalDirection.Down.N2qb(direction))
+            if (OrthogonalDirection.Down.IsSameAs(direction))
             {
                 return LayoutOrientation.TopToBottom;
             }
-            if (OrthogonalDirection.Right.N2qb(direction))
+            if (OrthogonalDirection.Right.IsSameAs(direction))
             {
                 return LayoutOrientation.LeftToRight;
             }
-            if (OrthogonalDirection.Left.N2qb(direction))
+            if (OrthogonalDirection.Left.IsSameAs(direction))
             {
                 return LayoutOrientation.RightToLeft;
             }

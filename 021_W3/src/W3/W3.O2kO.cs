@@ -1385,7 +1385,7 @@ namespace W3
                                     reverseThroughEndOfReferencedEdges = reverseThroughEndOfReferencedEdges2[0];
                                 }
                                 // mark the route for the reversion loop
-                                if (subtreeOrientation.N2qb(OrthogonalDirection.Left))
+                                if (subtreeOrientation.IsSameAs(OrthogonalDirection.Left))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1396,7 +1396,7 @@ namespace W3
                                         graphView.SetShape(edge, "<^<");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Right))
+                                else if (subtreeOrientation.IsSameAs(OrthogonalDirection.Right))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1407,7 +1407,7 @@ namespace W3
                                         graphView.SetShape(edge, ">_>");
                                     }
                                 }
-                                else if (subtreeOrientation.N2qb(OrthogonalDirection.Up))
+                                else if (subtreeOrientation.IsSameAs(OrthogonalDirection.Up))
                                 {
                                     if (reverseThroughEndOfReferencedEdges)
                                     {
@@ -1420,7 +1420,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (subtreeOrientation.N2qb(OrthogonalDirection.Down))
+                                    if (subtreeOrientation.IsSameAs(OrthogonalDirection.Down))
                                     {
                                         if (reverseThroughEndOfReferencedEdges)
                                         {

@@ -498,22 +498,22 @@ namespace W3
 			// Each direction's reverse chooses the constraint set and the order of the arguments:
 			// Up and Down use the first set with opposite orders, while Left and Right use the
 			// second set.
-			if (reverse.N2qb(OrthogonalDirection.Up))
+			if (reverse.IsSameAs(OrthogonalDirection.Up))
 			{
 				SegmentPath.E2bP(firstConstraints, from, to, 1);
 			}
 
-			if (reverse.N2qb(OrthogonalDirection.Down))
+			if (reverse.IsSameAs(OrthogonalDirection.Down))
 			{
 				SegmentPath.E2bP(firstConstraints, to, from, 1);
 			}
 
-			if (reverse.N2qb(OrthogonalDirection.Left))
+			if (reverse.IsSameAs(OrthogonalDirection.Left))
 			{
 				SegmentPath.E2bP(secondConstraints, to, from, 1);
 			}
 
-			if (reverse.N2qb(OrthogonalDirection.Right))
+			if (reverse.IsSameAs(OrthogonalDirection.Right))
 			{
 				SegmentPath.E2bP(secondConstraints, from, to, 1);
 			}
@@ -548,7 +548,7 @@ namespace W3
 					int index;
 					for (index = 0; index < 4; index++)
 					{
-						if (square[index].GetDirection().N2qb(OrthogonalDirection.Up))
+						if (square[index].GetDirection().IsSameAs(OrthogonalDirection.Up))
 						{
 							break;
 						}
@@ -867,25 +867,25 @@ namespace W3
 				// The third spike's direction decides which constraint set each link goes into and
 				// in which argument order. Every branch ties the end of third with the end of
 				// first, and the end of second with the start of third.
-				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
+				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
 					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
 					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
 					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
 					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -929,25 +929,25 @@ namespace W3
 					SegmentPath secondEnd = second.GetSecond();
 					SegmentPath firstEnd = first.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -999,25 +999,25 @@ namespace W3
 				SegmentPath secondEnd = match.Second.GetSecond();
 				SegmentPath firstEnd = match.First.GetSecond();
 
-				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
+				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
 					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
 					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
 					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
 					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -1061,25 +1061,25 @@ namespace W3
 					SegmentPath secondEnd = second.GetSecond();
 					SegmentPath firstEnd = first.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
 						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
@@ -1130,25 +1130,25 @@ namespace W3
 				SegmentPath firstEnd = match.First.GetSecond();
 				SegmentPath secondEnd = match.Second.GetSecond();
 
-				if (match.Third.GetDirection().N2qb(OrthogonalDirection.Left))
+				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
 					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
 					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Right))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
 					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
 					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Down))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
 					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
 					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 				}
-				else if (match.Third.GetDirection().N2qb(OrthogonalDirection.Up))
+				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
 					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
@@ -1192,25 +1192,25 @@ namespace W3
 					SegmentPath firstEnd = first.GetSecond();
 					SegmentPath secondEnd = second.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
 
 						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
 
 						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
 
 						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
 
@@ -1270,19 +1270,19 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (third.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (third.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1333,19 +1333,19 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1438,19 +1438,19 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
@@ -1500,19 +1500,19 @@ namespace W3
 					SegmentPath thirdStart = third.GetFirst();
 					SegmentPath lastEnd = last.GetSecond();
 
-					if (first.GetDirection().N2qb(OrthogonalDirection.Left))
+					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Right))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
 						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Down))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
-					else if (first.GetDirection().N2qb(OrthogonalDirection.Up))
+					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
 						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
