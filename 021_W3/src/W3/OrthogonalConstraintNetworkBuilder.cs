@@ -543,9 +543,9 @@ internal class OrthogonalConstraintNetworkBuilder
 			do
 			{
 				zaldaNia.Layout.Graph.Edge current = cursor.Current;
-				int previousDirection = x29J.GetFirstDirection(previous).Opposite().X2qa();
+				int previousDirection = x29J.GetFirstDirection(previous).Opposite().GetIndex();
 				int currentDirection = x29J.GetFirstDirectionIndex(current);
-				x29J.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).X2qa());
+				x29J.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).GetIndex());
 				previous = current;
 				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 			} while (cursor.Current != start);

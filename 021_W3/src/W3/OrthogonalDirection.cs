@@ -36,7 +36,7 @@ namespace W3
       return All[index];
     }
 
-    internal int X2qa() => index;
+    internal int GetIndex() => index;
 
     internal int M2qc() => index;
 

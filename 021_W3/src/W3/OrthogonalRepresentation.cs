@@ -103,7 +103,7 @@ namespace W3
                 int previousDirection = GetFirstDirectionIndex(previous);
                 // The direction difference is wrapped into 0..3 by FromIndex, so a step from index 3 to
                 // index 0 gives 1 rather than -3.
-                int angle = OrthogonalDirection.FromIndex(GetFirstDirectionIndex(current) - previousDirection).X2qa();
+                int angle = OrthogonalDirection.FromIndex(GetFirstDirectionIndex(current) - previousDirection).GetIndex();
                 SetAngle(current, angle);
                 previous = current;
                 cursor.CyclicNext();
@@ -352,7 +352,7 @@ namespace W3
             foreach (Edge edge in node.OutEdges)
             {
                 OrthogonalDirection direction = OrthogonalDirection.FromCharacter(GetShape(edge)[0]);
-                array[direction.X2qa()]++;
+                array[direction.GetIndex()]++;
             }
             return array;
         }
@@ -387,28 +387,28 @@ namespace W3
                 OrthogonalDirection direction = OrthogonalDirection.FromCharacter(GetShape(outEdge)[0]);
                 if (IsOriginal(outEdge.Target) || IsCrossing(outEdge.Target))
                 {
-                    array[direction.X2qa()][1]++;
+                    array[direction.GetIndex()][1]++;
                     if (num > 0)
                     {
                         int num2 = (int)Math.Ceiling(((double)num * 0.5));
-                        array[direction.X2qa()][0] += num2;
-                        array[direction.X2qa()][2] += num2;
+                        array[direction.GetIndex()][0] += num2;
+                        array[direction.GetIndex()][2] += num2;
                     }
                 }
                 else if (GetAngle(GetReverseEdge(outEdge)) == 1)
                 {
-                    array[direction.X2qa()][0] += 1 + num;
+                    array[direction.GetIndex()][0] += 1 + num;
                 }
                 else if (GetAngle(GetReverseEdge(outEdge)) == 3)
                 {
-                    array[direction.X2qa()][2] += 1 + num;
+                    array[direction.GetIndex()][2] += 1 + num;
                 }
             }
             return array;
         }
 
 
-        public int GetFirstDirectionIndex(Edge edge) => OrthogonalDirection.FromCharacter(GetShape(edge)[0]).X2qa();
+        public int GetFirstDirectionIndex(Edge edge) => OrthogonalDirection.FromCharacter(GetShape(edge)[0]).GetIndex();
 
         public OrthogonalDirection GetFirstDirection(Edge edge) => OrthogonalDirection.FromCharacter(GetShape(edge)[0]);
 
@@ -547,9 +547,9 @@ namespace W3
                 }
                 else
                 {
-                    int previousDirection = OrthogonalDirection.FromCharacter(shape[num - 1]).X2qa();
-                    int currentDirection = OrthogonalDirection.FromCharacter(shape[num]).X2qa();
-                    SetAngle(current, OrthogonalDirection.FromIndex(previousDirection - currentDirection).X2qa());
+                    int previousDirection = OrthogonalDirection.FromCharacter(shape[num - 1]).GetIndex();
+                    int currentDirection = OrthogonalDirection.FromCharacter(shape[num]).GetIndex();
+                    SetAngle(current, OrthogonalDirection.FromIndex(previousDirection - currentDirection).GetIndex());
                 }
                 // The last piece keeps the reverse edge's angle at the target; the others take the
                 // turn read from the reverse shape, whose index runs backwards.
@@ -559,9 +559,9 @@ namespace W3
                 }
                 else
                 {
-                    int previousDirection = OrthogonalDirection.FromCharacter(reverseShape[reverseShape.Length - num - 2]).X2qa();
-                    int currentDirection = OrthogonalDirection.FromCharacter(reverseShape[reverseShape.Length - num - 1]).X2qa();
-                    SetAngle(currentReverse, OrthogonalDirection.FromIndex(previousDirection - currentDirection).X2qa());
+                    int previousDirection = OrthogonalDirection.FromCharacter(reverseShape[reverseShape.Length - num - 2]).GetIndex();
+                    int currentDirection = OrthogonalDirection.FromCharacter(reverseShape[reverseShape.Length - num - 1]).GetIndex();
+                    SetAngle(currentReverse, OrthogonalDirection.FromIndex(previousDirection - currentDirection).GetIndex());
                     SetBend(target);
                     info.MarkDummy(target);
                 }

@@ -261,7 +261,7 @@ namespace W3
                 OrthogonalDirection firstDirection = patterns.GetFirstDirection(edge);
                 // Counts how often each first direction is used, so that a rootless layout can
                 // later take the least used side.
-                directionCounts[firstDirection.X2qa()]++;
+                directionCounts[firstDirection.GetIndex()]++;
                 // Edges of length 1 are single-segment routes and never serve as the start edge
                 // here.
                 if (length > 1)

@@ -664,7 +664,7 @@ namespace W3
 		/// </summary>
 		private static string GetDirectionShape(OrthogonalDirection direction)
 		{
-			switch (direction.X2qa()) {
+			switch (direction.GetIndex()) {
 				case RightDirection:
 					return ">";
 				case DownDirection:
@@ -693,7 +693,7 @@ namespace W3
 		/// </summary>
 		private static char RotateChar(char c, OrthogonalDirection direction)
 		{
-			switch (direction.X2qa()) {
+			switch (direction.GetIndex()) {
 				case RightDirection:
 					return OrthogonalDirection.FromCharacter(c).D2qn(2).I2qt();
 				case DownDirection:
