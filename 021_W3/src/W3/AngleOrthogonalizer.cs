@@ -689,7 +689,7 @@ namespace W3
 				// Each direction character is replaced by its reversal, which keeps the string
 				// length unchanged.
 				OrthogonalDirection direction = OrthogonalDirection.FromCharacter(array[i]);
-				stringBuilder.Append(direction.Opposite().I2qt());
+				stringBuilder.Append(direction.Opposite().ToCharacter());
 			}
 			return stringBuilder.ToString();
 		}

@@ -40,7 +40,7 @@ namespace W3
 
     internal int M2qc() => index;
 
-    internal char I2qt() => Characters[index];
+    internal char ToCharacter() => Characters[index];
 
     internal bool IsSameAs(OrthogonalDirection other) => other != null && other.index == index;
 
@@ -60,6 +60,6 @@ namespace W3
 
     internal OrthogonalDirection m2qH(int quarterTurns) => FromIndex(index - quarterTurns);
 
-    public override string ToString() => I2qt().ToString();
+    public override string ToString() => ToCharacter().ToString();
   }
 }
