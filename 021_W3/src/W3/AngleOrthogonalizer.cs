@@ -179,7 +179,7 @@ namespace W3
 					}
 					// Edge direction as a quarter-turn count times pi/2 gives its angle in
 					// radians; e.g. a count of 3 gives 3*pi/2.
-					double num3 = representation.GetFirstDirection(edge).D2qn(2).M2qc() * 3.1415926535897931 / 2.0;
+					double num3 = representation.GetFirstDirection(edge).TurnClockwise(2).M2qc() * 3.1415926535897931 / 2.0;
 					double num4 = b[edge];
 					// Edges ignored while the angles were computed keep NaN and add nothing to the
 					// total.

@@ -56,7 +56,7 @@ namespace W3
     /// <summary>One quarter turn counter-clockwise: a '&lt;' bend.</summary>
     internal OrthogonalDirection TurnCounterClockwise() => FromIndex(index - 1);
 
-    internal OrthogonalDirection D2qn(int quarterTurns) => FromIndex(index + quarterTurns);
+    internal OrthogonalDirection TurnClockwise(int quarterTurns) => FromIndex(index + quarterTurns);
 
     internal OrthogonalDirection m2qH(int quarterTurns) => FromIndex(index - quarterTurns);
 

@@ -303,7 +303,7 @@ namespace W3
                     shapeDirection = shapeDirection.Opposite();
                     // The edge's own angle turns the direction; bendPatterns must hold a non-null
                     // string for every edge reached.
-                    shapeDirection = shapeDirection.D2qn(GetAngle(current));
+                    shapeDirection = shapeDirection.TurnClockwise(GetAngle(current));
                     string pattern = bendPatterns[current];
                     string shape;
                     if (pattern.Length > 0)

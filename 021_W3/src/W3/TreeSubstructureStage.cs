@@ -695,11 +695,11 @@ namespace W3
 		{
 			switch (direction.GetIndex()) {
 				case RightDirection:
-					return OrthogonalDirection.FromCharacter(c).D2qn(2).ToCharacter();
+					return OrthogonalDirection.FromCharacter(c).TurnClockwise(2).ToCharacter();
 				case DownDirection:
 					return OrthogonalDirection.FromCharacter(c).m2qH(1).ToCharacter();
 				case UpDirection:
-					return OrthogonalDirection.FromCharacter(c).D2qn(1).ToCharacter();
+					return OrthogonalDirection.FromCharacter(c).TurnClockwise(1).ToCharacter();
 				default:
 					return c;
 			}
