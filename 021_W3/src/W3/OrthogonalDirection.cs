@@ -58,7 +58,7 @@ namespace W3
 
     internal OrthogonalDirection TurnClockwise(int quarterTurns) => FromIndex(index + quarterTurns);
 
-    internal OrthogonalDirection m2qH(int quarterTurns) => FromIndex(index - quarterTurns);
+    internal OrthogonalDirection TurnCounterClockwise(int quarterTurns) => FromIndex(index - quarterTurns);
 
     public override string ToString() => ToCharacter().ToString();
   }

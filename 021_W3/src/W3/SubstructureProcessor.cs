@@ -287,7 +287,7 @@ namespace W3
                             // as one turned direction meets the side tied to the orientation.
                             for (int step = 0; step < length - 1; step++)
                             {
-                                OrthogonalDirection turned = firstDirection.m2qH(step + 1);
+                                OrthogonalDirection turned = firstDirection.TurnCounterClockwise(step + 1);
                                 if (orientation == LayoutOrientation.TopToBottom && OrthogonalDirection.Down.IsSameAs(turned)
                                     || orientation == LayoutOrientation.BottomToTop && OrthogonalDirection.Up.IsSameAs(turned)
                                     || orientation == LayoutOrientation.LeftToRight && OrthogonalDirection.Right.IsSameAs(turned)

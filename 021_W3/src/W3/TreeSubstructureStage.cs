@@ -697,7 +697,7 @@ namespace W3
 				case RightDirection:
 					return OrthogonalDirection.FromCharacter(c).TurnClockwise(2).ToCharacter();
 				case DownDirection:
-					return OrthogonalDirection.FromCharacter(c).m2qH(1).ToCharacter();
+					return OrthogonalDirection.FromCharacter(c).TurnCounterClockwise(1).ToCharacter();
 				case UpDirection:
 					return OrthogonalDirection.FromCharacter(c).TurnClockwise(1).ToCharacter();
 				default:
