@@ -104,7 +104,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public IExactNumber NNif(  [NotNull] IExactNumber number) {
+        public IExactNumber Multiply(  [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
             if(m2RL && num.m2RL) {
                 // A total of more than 64 leading zeros means the product magnitude stays below

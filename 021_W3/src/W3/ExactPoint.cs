@@ -27,8 +27,8 @@ namespace W3
     public override bool Equals(object obj)
     {
       return obj is ExactPoint other
-        && X.NNif(other.W).sNiF(other.X.NNif(W)).MNi0() == 0
-        && Y.NNif(other.W).sNiF(other.Y.NNif(W)).MNi0() == 0;
+        && X.Multiply(other.W).sNiF(other.X.Multiply(W)).MNi0() == 0
+        && Y.Multiply(other.W).sNiF(other.Y.Multiply(W)).MNi0() == 0;
     }
 
     public override int GetHashCode()

@@ -12,7 +12,7 @@ namespace W3
   internal partial interface IExactNumber
   {
     int MNi0();
-    IExactNumber NNif(  IExactNumber number);
+    IExactNumber Multiply(  IExactNumber number);
     /// <summary>The difference of this number and the given one.</summary>
     IExactNumber sNiF(IExactNumber number);
     /// <summary>The number as a double.</summary>
