@@ -22,7 +22,7 @@ namespace W3
       mNSL = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
-      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.Multiply(t.F2xT).sNiF(t.z2xU.Multiply(s.F2xT)).MNi0());
+      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.Multiply(t.F2xT).Subtract(t.z2xU.Multiply(s.F2xT)).MNi0());
     }
 
     /// <summary>The x coordinate.</summary>
@@ -55,10 +55,10 @@ namespace W3
     /// <summary>1 when r lies left of the line from p to q (a left turn), -1 when right, 0 when the three are collinear.</summary>
     public int gNSm(ExactPoint p, ExactPoint q, ExactPoint r)
     {
-      IExactNumber a = q.Y.Multiply(r.W).sNiF(r.Y.Multiply(q.W));
-      IExactNumber b = q.X.Multiply(r.W).sNiF(r.X.Multiply(q.W));
-      IExactNumber c = q.X.Multiply(r.Y).sNiF(r.X.Multiply(q.Y));
-      int determinant = p.X.Multiply(a).sNiF(p.Y.Multiply(b).sNiF(p.W.Multiply(c))).MNi0();
+      IExactNumber a = q.Y.Multiply(r.W).Subtract(r.Y.Multiply(q.W));
+      IExactNumber b = q.X.Multiply(r.W).Subtract(r.X.Multiply(q.W));
+      IExactNumber c = q.X.Multiply(r.Y).Subtract(r.X.Multiply(q.Y));
+      int determinant = p.X.Multiply(a).Subtract(p.Y.Multiply(b).Subtract(p.W.Multiply(c))).MNi0();
       return determinant * p.W.MNi0() * q.W.MNi0() * r.W.MNi0();
     }
 
@@ -80,12 +80,12 @@ namespace W3
 
     private static int CompareX(ExactPoint p, ExactPoint q)
     {
-      return p.X.Multiply(q.W).sNiF(q.X.Multiply(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
+      return p.X.Multiply(q.W).Subtract(q.X.Multiply(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
     }
 
     private static int CompareY(ExactPoint p, ExactPoint q)
     {
-      return p.Y.Multiply(q.W).sNiF(q.Y.Multiply(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
+      return p.Y.Multiply(q.W).Subtract(q.Y.Multiply(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
     }
   }
 }

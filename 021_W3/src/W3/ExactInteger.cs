@@ -83,7 +83,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public IExactNumber sNiF( [NotNull] IExactNumber number) {
+        public IExactNumber Subtract( [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
             if(m2RL && num.m2RL) {
                 // Subtracting numbers of the same sign cannot overflow.

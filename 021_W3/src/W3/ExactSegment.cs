@@ -32,8 +32,8 @@ namespace W3
             target = _target;
             // Differences of the two coordinates, each taken as a cross-multiplied fraction of the
             // end points.
-            deltaFirst = L2xw.X.Multiply(t2xD.W).sNiF(t2xD.X.Multiply(L2xw.W));
-            deltaSecond = L2xw.Y.Multiply(t2xD.W).sNiF(t2xD.Y.Multiply(L2xw.W));
+            deltaFirst = L2xw.X.Multiply(t2xD.W).Subtract(t2xD.X.Multiply(L2xw.W));
+            deltaSecond = L2xw.Y.Multiply(t2xD.W).Subtract(t2xD.Y.Multiply(L2xw.W));
             this.kernel = kernel;
             if (this.kernel.XNSy.Compare(t2xD, L2xw) < 0) {
                 lower = t2xD;
@@ -151,14 +151,14 @@ namespace W3
             ExactPoint otherSource = other.t2xD;
             ExactPoint otherTarget = other.L2xw;
             // Zero denominator means parallel lines and yields null.
-            IExactNumber denominator = z2xU.Multiply(other.F2xT).sNiF(other.z2xU.Multiply(F2xT));
+            IExactNumber denominator = z2xU.Multiply(other.F2xT).Subtract(other.z2xU.Multiply(F2xT));
             if (denominator.MNi0() == 0) {
                 return null;
             }
-            IExactNumber cross = L2xw.X.Multiply(t2xD.Y).sNiF(t2xD.X.Multiply(L2xw.Y));
-            IExactNumber otherCross = otherTarget.X.Multiply(otherSource.Y).sNiF(otherSource.X.Multiply(otherTarget.Y));
-            IExactNumber first = otherCross.Multiply(F2xT).sNiF(cross.Multiply(other.F2xT));
-            IExactNumber second = otherCross.Multiply(z2xU).sNiF(cross.Multiply(other.z2xU));
+            IExactNumber cross = L2xw.X.Multiply(t2xD.Y).Subtract(t2xD.X.Multiply(L2xw.Y));
+            IExactNumber otherCross = otherTarget.X.Multiply(otherSource.Y).Subtract(otherSource.X.Multiply(otherTarget.Y));
+            IExactNumber first = otherCross.Multiply(F2xT).Subtract(cross.Multiply(other.F2xT));
+            IExactNumber second = otherCross.Multiply(z2xU).Subtract(cross.Multiply(other.z2xU));
             // Result is built in homogeneous form, with the shared denominator as third component.
             return new ExactPoint(first, second, denominator);
         }

@@ -14,7 +14,7 @@ namespace W3
     int MNi0();
     IExactNumber Multiply(  IExactNumber number);
     /// <summary>The difference of this number and the given one.</summary>
-    IExactNumber sNiF(IExactNumber number);
+    IExactNumber Subtract(IExactNumber number);
     /// <summary>The number as a double.</summary>
     double eNis();
   }
