@@ -22,7 +22,7 @@ namespace W3
       mNSL = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
-      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.Multiply(t.F2xT).Subtract(t.z2xU.Multiply(s.F2xT)).MNi0());
+      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.Multiply(t.F2xT).Subtract(t.z2xU.Multiply(s.F2xT)).GetSign());
     }
 
     /// <summary>The x coordinate.</summary>
@@ -58,8 +58,8 @@ namespace W3
       IExactNumber a = q.Y.Multiply(r.W).Subtract(r.Y.Multiply(q.W));
       IExactNumber b = q.X.Multiply(r.W).Subtract(r.X.Multiply(q.W));
       IExactNumber c = q.X.Multiply(r.Y).Subtract(r.X.Multiply(q.Y));
-      int determinant = p.X.Multiply(a).Subtract(p.Y.Multiply(b).Subtract(p.W.Multiply(c))).MNi0();
-      return determinant * p.W.MNi0() * q.W.MNi0() * r.W.MNi0();
+      int determinant = p.X.Multiply(a).Subtract(p.Y.Multiply(b).Subtract(p.W.Multiply(c))).GetSign();
+      return determinant * p.W.GetSign() * q.W.GetSign() * r.W.GetSign();
     }
 
     public int gNSm(ExactSegment s, ExactPoint p) => gNSm(s.t2xD, s.L2xw, p);
@@ -80,12 +80,12 @@ namespace W3
 
     private static int CompareX(ExactPoint p, ExactPoint q)
     {
-      return p.X.Multiply(q.W).Subtract(q.X.Multiply(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
+      return p.X.Multiply(q.W).Subtract(q.X.Multiply(p.W)).GetSign() * p.W.GetSign() * q.W.GetSign();
     }
 
     private static int CompareY(ExactPoint p, ExactPoint q)
     {
-      return p.Y.Multiply(q.W).Subtract(q.Y.Multiply(p.W)).MNi0() * p.W.MNi0() * q.W.MNi0();
+      return p.Y.Multiply(q.W).Subtract(q.Y.Multiply(p.W)).GetSign() * p.W.GetSign() * q.W.GetSign();
     }
   }
 }

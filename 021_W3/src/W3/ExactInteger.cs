@@ -166,7 +166,7 @@ namespace W3 {
             return f2R3;
         }
 
-        public int MNi0() {
+        public int GetSign() {
             if(!m2RL) {
                 return GetBigValue().t2rS();
             }

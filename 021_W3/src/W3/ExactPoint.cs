@@ -27,8 +27,8 @@ namespace W3
     public override bool Equals(object obj)
     {
       return obj is ExactPoint other
-        && X.Multiply(other.W).Subtract(other.X.Multiply(W)).MNi0() == 0
-        && Y.Multiply(other.W).Subtract(other.Y.Multiply(W)).MNi0() == 0;
+        && X.Multiply(other.W).Subtract(other.X.Multiply(W)).GetSign() == 0
+        && Y.Multiply(other.W).Subtract(other.Y.Multiply(W)).GetSign() == 0;
     }
 
     public override int GetHashCode()

@@ -59,7 +59,7 @@ namespace W3
         public bool L2xn()
         {
             // Both differences zero means source and target are the same point.
-            return F2xT.MNi0() == 0 && z2xU.MNi0() == 0;
+            return F2xT.GetSign() == 0 && z2xU.GetSign() == 0;
         }
 
         public bool b2xo([NotNull] ExactPoint point)
@@ -152,7 +152,7 @@ namespace W3
             ExactPoint otherTarget = other.L2xw;
             // Zero denominator means parallel lines and yields null.
             IExactNumber denominator = z2xU.Multiply(other.F2xT).Subtract(other.z2xU.Multiply(F2xT));
-            if (denominator.MNi0() == 0) {
+            if (denominator.GetSign() == 0) {
                 return null;
             }
             IExactNumber cross = L2xw.X.Multiply(t2xD.Y).Subtract(t2xD.X.Multiply(L2xw.Y));

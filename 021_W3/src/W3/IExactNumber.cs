@@ -11,7 +11,7 @@ namespace W3
 
   internal partial interface IExactNumber
   {
-    int MNi0();
+    int GetSign();
     IExactNumber Multiply(  IExactNumber number);
     /// <summary>The difference of this number and the given one.</summary>
     IExactNumber Subtract(IExactNumber number);
