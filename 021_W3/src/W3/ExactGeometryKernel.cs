@@ -26,10 +26,10 @@ namespace W3
     }
 
     /// <summary>The x coordinate.</summary>
-    public double pNS7(ExactPoint p) => p.X.eNis() / p.W.eNis();
+    public double pNS7(ExactPoint p) => p.X.ToDouble() / p.W.ToDouble();
 
     /// <summary>The y coordinate.</summary>
-    public double UNSX(ExactPoint p) => p.Y.eNis() / p.W.eNis();
+    public double UNSX(ExactPoint p) => p.Y.ToDouble() / p.W.ToDouble();
 
     public PointD vNSl(ExactPoint p) => new PointD(pNS7(p), UNSX(p));
 

@@ -193,7 +193,7 @@ namespace W3 {
         }
 
 
-        public double eNis() {
+        public double ToDouble() {
             if(m2RL) {
                 return K2Rm;
             }

@@ -33,8 +33,8 @@ namespace W3
 
     public override int GetHashCode()
     {
-      double w = W.eNis();
-      return System.HashCode.Combine(X.eNis() / w, Y.eNis() / w);
+      double w = W.ToDouble();
+      return System.HashCode.Combine(X.ToDouble() / w, Y.ToDouble() / w);
     }
   }
 }

@@ -16,6 +16,6 @@ namespace W3
     /// <summary>The difference of this number and the given one.</summary>
     IExactNumber Subtract(IExactNumber number);
     /// <summary>The number as a double.</summary>
-    double eNis();
+    double ToDouble();
   }
 }
