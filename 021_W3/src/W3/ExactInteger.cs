@@ -175,7 +175,7 @@ namespace W3 {
         }
 
         [NotNull]
-        public IExactNumber VNiI() {
+        public IExactNumber Negate() {
             if(!m2RL) {
                 return new ExactInteger(GetBigValue().y2rG());
             }
