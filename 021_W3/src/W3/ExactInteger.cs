@@ -8,18 +8,18 @@ using zaldaNia.Annotations;
 
 namespace W3 {
     /// <summary>
-    /// An integer kept as a long while it fits and switched to the big-number value otherwise. m2RL
+    /// An integer kept as a long while it fits and switched to the big-number value otherwise. isLong
     /// marks the long form.
     /// </summary>
     class ExactInteger: IExactNumber {
-        internal readonly bool      m2RL;
+        internal readonly bool      isLong;
         internal readonly long      K2Rm;
         private readonly int        sign;
         internal ExactBigInteger               y2RE             = null;
         internal int                f2R3             = -1;
 
         internal ExactInteger(long v) {
-            this.m2RL = true;
+            this.isLong = true;
             K2Rm = v;
             sign = v != 0 ? ((v > 0) ? 1 : -1) : 0;
         }
@@ -27,12 +27,12 @@ namespace W3 {
         internal ExactInteger([NotNull] ExactBigInteger initValue) {
             y2RE = initValue;
             if(initValue.B2rq()) {
-                this.m2RL = true;
+                this.isLong = true;
                 K2Rm = initValue.K2rJ();
                 this.sign = K2Rm != 0 ? ((K2Rm > 0) ? 1 : -1) : 0;
             }
             else {
-                this.m2RL = false;
+                this.isLong = false;
                 // In big form K2Rm and sign are placeholders; sign checks go through the big value
                 // instead.
                 K2Rm = 1;
@@ -63,7 +63,7 @@ namespace W3 {
         [NotNull]
         public IExactNumber Add( [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
-            if(m2RL && num.m2RL) {
+            if(isLong && num.isLong) {
                 if(sign != num.sign) {
                     return new ExactInteger(K2Rm + num.K2Rm);
                 }
@@ -85,7 +85,7 @@ namespace W3 {
         [NotNull]
         public IExactNumber Subtract( [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
-            if(m2RL && num.m2RL) {
+            if(isLong && num.isLong) {
                 // Subtracting numbers of the same sign cannot overflow.
                 if(sign == num.sign) {
                     return new ExactInteger(K2Rm - num.K2Rm);
@@ -106,7 +106,7 @@ namespace W3 {
         [NotNull]
         public IExactNumber Multiply(  [NotNull] IExactNumber number) {
             ExactInteger num = (ExactInteger)number;
-            if(m2RL && num.m2RL) {
+            if(isLong && num.isLong) {
                 // A total of more than 64 leading zeros means the product magnitude stays below
                 // 2^63. For example, 2^30 times 2^30 has 33+33 leading zeros.
                 if (LeadingZeros() + num.LeadingZeros() > 64) {
@@ -167,7 +167,7 @@ namespace W3 {
         }
 
         public int GetSign() {
-            if(!m2RL) {
+            if(!isLong) {
                 return GetBigValue().t2rS();
             }
 
@@ -176,7 +176,7 @@ namespace W3 {
 
         [NotNull]
         public IExactNumber Negate() {
-            if(!m2RL) {
+            if(!isLong) {
                 return new ExactInteger(GetBigValue().y2rG());
             }
 
@@ -185,7 +185,7 @@ namespace W3 {
 
         public int CompareTo([NotNull] object number) {
             ExactInteger num = (ExactInteger)number;
-            if(!m2RL || !num.m2RL) {
+            if(!isLong || !num.isLong) {
                 return GetBigValue().E2ra(num.GetBigValue());
             }
 
@@ -194,7 +194,7 @@ namespace W3 {
 
 
         public double ToDouble() {
-            if(m2RL) {
+            if(isLong) {
                 return K2Rm;
             }
 
@@ -219,11 +219,11 @@ namespace W3 {
             ExactInteger num = (ExactInteger)obj;
             // Assumes a value has only one representation; the same number held as a long and as a
             // big value compares unequal here.
-            if(m2RL != num.m2RL) {
+            if(isLong != num.isLong) {
                 return false;
             }
 
-            if(m2RL) {
+            if(isLong) {
                 return K2Rm == num.K2Rm;
             }
 
@@ -238,7 +238,7 @@ namespace W3 {
 
         [NotNull]
         public override string ToString() {
-            if(!m2RL) {
+            if(!isLong) {
                 return GetBigValue().ToString();
             }
 
