@@ -13,14 +13,14 @@ namespace W3 {
     /// </summary>
     class ExactInteger: IExactNumber {
         internal readonly bool      isLong;
-        internal readonly long      K2Rm;
+        internal readonly long      longValue;
         private readonly int        sign;
         internal ExactBigInteger               y2RE             = null;
         internal int                f2R3             = -1;
 
         internal ExactInteger(long v) {
             this.isLong = true;
-            K2Rm = v;
+            longValue = v;
             sign = v != 0 ? ((v > 0) ? 1 : -1) : 0;
         }
 
@@ -28,14 +28,14 @@ namespace W3 {
             y2RE = initValue;
             if(initValue.B2rq()) {
                 this.isLong = true;
-                K2Rm = initValue.K2rJ();
-                this.sign = K2Rm != 0 ? ((K2Rm > 0) ? 1 : -1) : 0;
+                longValue = initValue.K2rJ();
+                this.sign = longValue != 0 ? ((longValue > 0) ? 1 : -1) : 0;
             }
             else {
                 this.isLong = false;
-                // In big form K2Rm and sign are placeholders; sign checks go through the big value
+                // In big form longValue and sign are placeholders; sign checks go through the big value
                 // instead.
-                K2Rm = 1;
+                longValue = 1;
                 this.sign = 0;
             }
         }
@@ -45,7 +45,7 @@ namespace W3 {
         [NotNull]
         private ExactBigInteger GetBigValue() {
             if(y2RE == null) {
-                y2RE = ExactBigInteger.P2ru(K2Rm);
+                y2RE = ExactBigInteger.P2ru(longValue);
             }
             return y2RE;
         }
@@ -65,17 +65,17 @@ namespace W3 {
             ExactInteger num = (ExactInteger)number;
             if(isLong && num.isLong) {
                 if(sign != num.sign) {
-                    return new ExactInteger(K2Rm + num.K2Rm);
+                    return new ExactInteger(longValue + num.longValue);
                 }
                 if(sign > 0) {
                     // Same-sign sums stay in long form only when both operands are below half of
                     // Int64.MaxValue, so the sum cannot overflow; mixed signs can never overflow.
-                    if(K2Rm < Int64.MaxValue / 2 && num.K2Rm < Int64.MaxValue / 2) {
-                        return new ExactInteger(K2Rm + num.K2Rm);
+                    if(longValue < Int64.MaxValue / 2 && num.longValue < Int64.MaxValue / 2) {
+                        return new ExactInteger(longValue + num.longValue);
                     }
                 }else if(sign < 0) {
-                    if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm > -(Int64.MaxValue / 2)) {
-                        return new ExactInteger(K2Rm + num.K2Rm);
+                    if(longValue > -(Int64.MaxValue / 2) && num.longValue > -(Int64.MaxValue / 2)) {
+                        return new ExactInteger(longValue + num.longValue);
                     }
                 }
             }
@@ -88,15 +88,15 @@ namespace W3 {
             if(isLong && num.isLong) {
                 // Subtracting numbers of the same sign cannot overflow.
                 if(sign == num.sign) {
-                    return new ExactInteger(K2Rm - num.K2Rm);
+                    return new ExactInteger(longValue - num.longValue);
                 }
                 if(sign > 0) {
-                    if(K2Rm < Int64.MaxValue / 2 && num.K2Rm > -(Int64.MaxValue / 2)) {
-                        return new ExactInteger(K2Rm - num.K2Rm);
+                    if(longValue < Int64.MaxValue / 2 && num.longValue > -(Int64.MaxValue / 2)) {
+                        return new ExactInteger(longValue - num.longValue);
                     }
                 } else if(sign < 0) {
-                    if(K2Rm > -(Int64.MaxValue / 2) && num.K2Rm < Int64.MaxValue / 2) {
-                        return new ExactInteger(K2Rm - num.K2Rm);
+                    if(longValue > -(Int64.MaxValue / 2) && num.longValue < Int64.MaxValue / 2) {
+                        return new ExactInteger(longValue - num.longValue);
                     }
                 }
             }
@@ -110,25 +110,25 @@ namespace W3 {
                 // A total of more than 64 leading zeros means the product magnitude stays below
                 // 2^63. For example, 2^30 times 2^30 has 33+33 leading zeros.
                 if (LeadingZeros() + num.LeadingZeros() > 64) {
-                    return new ExactInteger(K2Rm*num.K2Rm);
+                    return new ExactInteger(longValue*num.longValue);
                 }
             }
             return new ExactInteger(GetBigValue().U2r8(num.GetBigValue()));
         }
 
         /// <summary>
-        /// Counts the leading zero bits of |K2Rm| by binary search and caches the result in f2R3,
+        /// Counts the leading zero bits of |longValue| by binary search and caches the result in f2R3,
         /// where -1 means not yet computed.
         /// </summary>
         private int LeadingZeros() {
             if(f2R3 >= 0) {
                 return f2R3;
             }
-            if(K2Rm == Int64.MinValue) {
+            if(longValue == Int64.MinValue) {
                 f2R3 = 0;
                 return f2R3;
             }
-            long magnitude = Math.Abs(K2Rm);
+            long magnitude = Math.Abs(longValue);
             if(magnitude == 0) {
                 f2R3 = 64;
                 return f2R3;
@@ -180,7 +180,7 @@ namespace W3 {
                 return new ExactInteger(GetBigValue().y2rG());
             }
 
-            return new ExactInteger(-K2Rm);
+            return new ExactInteger(-longValue);
         }
 
         public int CompareTo([NotNull] object number) {
@@ -189,13 +189,13 @@ namespace W3 {
                 return GetBigValue().E2ra(num.GetBigValue());
             }
 
-            return IEnumerableExtensions.Compare(K2Rm, num.K2Rm);
+            return IEnumerableExtensions.Compare(longValue, num.longValue);
         }
 
 
         public double ToDouble() {
             if(isLong) {
-                return K2Rm;
+                return longValue;
             }
 
             try {
@@ -224,7 +224,7 @@ namespace W3 {
             }
 
             if(isLong) {
-                return K2Rm == num.K2Rm;
+                return longValue == num.longValue;
             }
 
             return GetBigValue().Equals(num.GetBigValue());
@@ -244,9 +244,9 @@ namespace W3 {
 
             if(sign < 0) {
                 // Formats in hexadecimal with a leading minus sign for negative values.
-                return "-" + Convert.ToString(-K2Rm, 16);
+                return "-" + Convert.ToString(-longValue, 16);
             }
-            return Convert.ToString(K2Rm, 16);
+            return Convert.ToString(longValue, 16);
         }
     }
 }
