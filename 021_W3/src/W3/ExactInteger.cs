@@ -15,7 +15,7 @@ namespace W3 {
         internal readonly bool      isLong;
         internal readonly long      longValue;
         private readonly int        sign;
-        internal ExactBigInteger               y2RE             = null;
+        internal ExactBigInteger               bigValue             = null;
         internal int                f2R3             = -1;
 
         internal ExactInteger(long v) {
@@ -25,7 +25,7 @@ namespace W3 {
         }
 
         internal ExactInteger([NotNull] ExactBigInteger initValue) {
-            y2RE = initValue;
+            bigValue = initValue;
             if(initValue.B2rq()) {
                 this.isLong = true;
                 longValue = initValue.K2rJ();
@@ -44,18 +44,18 @@ namespace W3 {
 
         [NotNull]
         private ExactBigInteger GetBigValue() {
-            if(y2RE == null) {
-                y2RE = ExactBigInteger.P2ru(longValue);
+            if(bigValue == null) {
+                bigValue = ExactBigInteger.P2ru(longValue);
             }
-            return y2RE;
+            return bigValue;
         }
 
 
         internal int x2Ry() {
-            if(y2RE == null) {
+            if(bigValue == null) {
                 return sign;
             } else {
-                return y2RE.t2rS();
+                return bigValue.t2rS();
             }
 
         }
