@@ -16,7 +16,7 @@ namespace W3 {
         internal readonly long      longValue;
         private readonly int        sign;
         internal ExactBigInteger               bigValue             = null;
-        internal int                f2R3             = -1;
+        internal int                cachedLeadingZeros             = -1;
 
         internal ExactInteger(long v) {
             this.isLong = true;
@@ -117,21 +117,21 @@ namespace W3 {
         }
 
         /// <summary>
-        /// Counts the leading zero bits of |longValue| by binary search and caches the result in f2R3,
+        /// Counts the leading zero bits of |longValue| by binary search and caches the result in cachedLeadingZeros,
         /// where -1 means not yet computed.
         /// </summary>
         private int LeadingZeros() {
-            if(f2R3 >= 0) {
-                return f2R3;
+            if(cachedLeadingZeros >= 0) {
+                return cachedLeadingZeros;
             }
             if(longValue == Int64.MinValue) {
-                f2R3 = 0;
-                return f2R3;
+                cachedLeadingZeros = 0;
+                return cachedLeadingZeros;
             }
             long magnitude = Math.Abs(longValue);
             if(magnitude == 0) {
-                f2R3 = 64;
-                return f2R3;
+                cachedLeadingZeros = 64;
+                return cachedLeadingZeros;
             }
 
             long shifted;
@@ -162,8 +162,8 @@ namespace W3 {
                 magnitude = shifted;
             }
             shifted = magnitude >> 1;
-            f2R3 = shifted != 0 ? count - 2 : (int)(count - magnitude);
-            return f2R3;
+            cachedLeadingZeros = shifted != 0 ? count - 2 : (int)(count - magnitude);
+            return cachedLeadingZeros;
         }
 
         public int GetSign() {
