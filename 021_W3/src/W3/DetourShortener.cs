@@ -117,13 +117,13 @@ namespace W3
 				SegmentPath from = fourth.GetFirst();
 				SegmentPath to = last.GetSecond();
 				if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Left)) {
-					SegmentPath.E2bP(horizontalGraph, from, to, 1);
+					SegmentPath.KeepAfter(horizontalGraph, from, to, 1);
 				} else if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Right)) {
-					SegmentPath.E2bP(horizontalGraph, to, from, 1);
+					SegmentPath.KeepAfter(horizontalGraph, to, from, 1);
 				} else if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Down)) {
-					SegmentPath.E2bP(verticalGraph, to, from, 1);
+					SegmentPath.KeepAfter(verticalGraph, to, from, 1);
 				} else if (fourth.GetDirection().IsSameAs(OrthogonalDirection.Up)) {
-					SegmentPath.E2bP(verticalGraph, from, to, 1);
+					SegmentPath.KeepAfter(verticalGraph, from, to, 1);
 				}
 				return true;
 			}

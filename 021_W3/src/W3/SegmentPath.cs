@@ -29,7 +29,7 @@ namespace W3
     /// Keeps every segment of <paramref name="to"/> at least <paramref name="distance"/> after
     /// every segment of <paramref name="from"/>, for the segments on the constraints' axis.
     /// </summary>
-    internal static void E2bP(AxisSegments constraints, SegmentPath from, SegmentPath to, int distance)
+    internal static void KeepAfter(AxisSegments constraints, SegmentPath from, SegmentPath to, int distance)
     {
       foreach (AxisSegment axisSegment in constraints.c26O())
       {

@@ -500,22 +500,22 @@ namespace W3
 			// second set.
 			if (reverse.IsSameAs(OrthogonalDirection.Up))
 			{
-				SegmentPath.E2bP(firstConstraints, from, to, 1);
+				SegmentPath.KeepAfter(firstConstraints, from, to, 1);
 			}
 
 			if (reverse.IsSameAs(OrthogonalDirection.Down))
 			{
-				SegmentPath.E2bP(firstConstraints, to, from, 1);
+				SegmentPath.KeepAfter(firstConstraints, to, from, 1);
 			}
 
 			if (reverse.IsSameAs(OrthogonalDirection.Left))
 			{
-				SegmentPath.E2bP(secondConstraints, to, from, 1);
+				SegmentPath.KeepAfter(secondConstraints, to, from, 1);
 			}
 
 			if (reverse.IsSameAs(OrthogonalDirection.Right))
 			{
-				SegmentPath.E2bP(secondConstraints, from, to, 1);
+				SegmentPath.KeepAfter(secondConstraints, from, to, 1);
 			}
 		}
 
@@ -554,8 +554,8 @@ namespace W3
 						}
 					}
 
-					SegmentPath.E2bP(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
-					SegmentPath.E2bP(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
+					SegmentPath.KeepAfter(secondConstraints, square[(index + 1) % 4].GetSecond(), square[index].GetFirst(), 1);
+					SegmentPath.KeepAfter(firstConstraints, square[(index + 3) % 4].GetFirst(), square[index].GetSecond(), 1);
 				}
 			}
 		}
@@ -869,27 +869,27 @@ namespace W3
 				// first, and the end of second with the start of third.
 				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 				}
 			}
 
@@ -931,27 +931,27 @@ namespace W3
 
 					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 					}
 
 					return true;
@@ -1001,27 +1001,27 @@ namespace W3
 
 				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 				}
 			}
 
@@ -1063,27 +1063,27 @@ namespace W3
 
 					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 					}
 
 					return true;
@@ -1132,27 +1132,27 @@ namespace W3
 
 				if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 				{
-					SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 
-					SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 				}
 				else if (match.Third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 				{
-					SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+					SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 
-					SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+					SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 				}
 			}
 
@@ -1194,27 +1194,27 @@ namespace W3
 
 					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, secondEnd, thirdStart, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdEnd, firstEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, secondEnd, 1);
 
-						SegmentPath.E2bP(owner.secondConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, firstEnd, thirdEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, secondEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, secondEnd, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, thirdEnd, firstEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdEnd, firstEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, secondEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, secondEnd, thirdStart, 1);
 
-						SegmentPath.E2bP(owner.firstConstraints, firstEnd, thirdEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, firstEnd, thirdEnd, 1);
 					}
 
 					return true;
@@ -1272,19 +1272,19 @@ namespace W3
 
 					if (third.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (third.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1335,19 +1335,19 @@ namespace W3
 
 					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1440,19 +1440,19 @@ namespace W3
 
 					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 
 					return true;
@@ -1502,19 +1502,19 @@ namespace W3
 
 					if (first.GetDirection().IsSameAs(OrthogonalDirection.Left))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, lastEnd, thirdStart, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Right))
 					{
-						SegmentPath.E2bP(owner.firstConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.firstConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Down))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, thirdStart, lastEnd, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, thirdStart, lastEnd, 1);
 					}
 					else if (first.GetDirection().IsSameAs(OrthogonalDirection.Up))
 					{
-						SegmentPath.E2bP(owner.secondConstraints, lastEnd, thirdStart, 1);
+						SegmentPath.KeepAfter(owner.secondConstraints, lastEnd, thirdStart, 1);
 					}
 
 					return true;
