@@ -19,7 +19,7 @@ namespace W3
       segments.Add(segment);
     }
 
-    internal IEnumerable<AxisSegment> c2bO() => segments;
+    internal IEnumerable<AxisSegment> GetSegments() => segments;
 
     internal void l2bM(IEnumerable<AxisSegment> more) => segments.AddAll(more);
 
