@@ -21,7 +21,7 @@ namespace W3
 
     internal IEnumerable<AxisSegment> GetSegments() => segments;
 
-    internal void l2bM(IEnumerable<AxisSegment> more) => segments.AddAll(more);
+    internal void AddSegments(IEnumerable<AxisSegment> more) => segments.AddAll(more);
 
     internal double A2bx() => segments.Count;
 

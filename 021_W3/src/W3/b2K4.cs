@@ -313,10 +313,10 @@ namespace W3
 			if (state != 0)
 			{
 				// create dummy point next to the previous spike
-				path.l2bM(previous.GetFirst().GetSegments());
+				path.AddSegments(previous.GetFirst().GetSegments());
 			}
 
-			path.l2bM(current.GetSecond().GetSegments());
+			path.AddSegments(current.GetSecond().GetSegments());
 
 			// the new ordering of the spikes
 			YList<Corner> result = new YList<Corner>();
@@ -356,7 +356,7 @@ namespace W3
 					}
 					else if (state == 1 && current.GetCornerType() == 1)
 					{
-						path.l2bM(current.GetSecond().GetSegments());
+						path.AddSegments(current.GetSecond().GetSegments());
 						state = 2;
 					}
 					else if (state == 2 && current.GetCornerType() == 1)
@@ -365,7 +365,7 @@ namespace W3
 					}
 					else if (state == 3 && current.GetCornerType() == 0)
 					{
-						path.l2bM(current.GetSecond().GetSegments());
+						path.AddSegments(current.GetSecond().GetSegments());
 						state = 0;
 					}
 				} while (previousState != state);
@@ -407,7 +407,7 @@ namespace W3
 					// self loop terminates the area
 
 					// mark path-end-position
-					path.l2bM(current.GetSecond().GetSegments());
+					path.AddSegments(current.GetSecond().GetSegments());
 					// the spike which belongs to the edge between the nodes
 					direction = current.GetDirection();
 					spikeType = current.GetCornerType();
@@ -421,9 +421,9 @@ namespace W3
 				else if (state == 2)
 				{
 					// mark path-start-position
-					path.l2bM(previous.GetFirst().GetSegments());
+					path.AddSegments(previous.GetFirst().GetSegments());
 					// mark path-end-position
-					path.l2bM(current.GetSecond().GetSegments());
+					path.AddSegments(current.GetSecond().GetSegments());
 					// the spike which belongs to the edge between the nodes
 					direction = current.GetDirection();
 					// New spike is between two full spikes, so this spike is empty
@@ -432,7 +432,7 @@ namespace W3
 				else if (state == 3)
 				{
 					// mark start point of new path
-					path.l2bM(current.GetFirst().GetSegments());
+					path.AddSegments(current.GetFirst().GetSegments());
 					// determine next spike
 					Corner next = spikes.First;
 					_ = spikes.Pop();
@@ -442,7 +442,7 @@ namespace W3
 					if (next.GetCornerType() == 0)
 					{
 						// is empty so mark end of path
-						path.l2bM(next.GetSecond().GetSegments());
+						path.AddSegments(next.GetSecond().GetSegments());
 						spikeType = 1;
 
 						// this spike will be used for next iteration.
@@ -463,13 +463,13 @@ namespace W3
 						// for the next path restart
 						path = new SegmentPath();
 						// current position is also the end of this path
-						path.l2bM(current.GetSecond().GetSegments());
+						path.AddSegments(current.GetSecond().GetSegments());
 
 						// determine next spike
 						Corner following = spikes.First;
 						_ = spikes.Pop();
 						// end of new path reached
-						path.l2bM(following.GetSecond().GetSegments());
+						path.AddSegments(following.GetSecond().GetSegments());
 						// this spike will be used for the next iteration.
 						current = following;
 					}
