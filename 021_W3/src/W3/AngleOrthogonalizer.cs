@@ -476,7 +476,7 @@ namespace W3
 		private bool fixedCorner;
 
 		public Corner(SegmentPath a, SegmentPath b, int c, OrthogonalDirection d, int e)
-			: this(a, b, c, d, e, a.A2bx())
+			: this(a, b, c, d, e, a.GetLength())
 		{
 		}
 

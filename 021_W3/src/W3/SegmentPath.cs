@@ -23,7 +23,7 @@ namespace W3
 
     internal void AddSegments(IEnumerable<AxisSegment> more) => segments.AddAll(more);
 
-    internal double A2bx() => segments.Count;
+    internal double GetLength() => segments.Count;
 
     /// <summary>
     /// Keeps every segment of <paramref name="to"/> at least <paramref name="distance"/> after
