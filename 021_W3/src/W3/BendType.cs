@@ -9,6 +9,6 @@ namespace W3
 
   internal enum BendType
   {
-    i7Hy, T7HN, M7HL
+    Source, T7HN, M7HL
   }
 }

@@ -377,7 +377,7 @@ namespace W3
             Node sourceBend;
             if (sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
-                sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.i7Hy, sourceColumn);
+                sourceBend = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.Source, sourceColumn);
                 CreateHelperEdge(edge, context, source, sourceBend, true, false, helperEdges);
             }
             else
@@ -475,14 +475,14 @@ namespace W3
             else if (bendAtSource)
             {
                 sourceBend = CreateBendNode(edge, context, sourceLayer, GetEnclosingGroup(sourceContext, grouping),
-                    BendType.i7Hy, sourceContext.Column);
+                    BendType.Source, sourceContext.Column);
                 sourceTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, true,
-                    BendType.i7Hy, sourceContext.Column);
+                    BendType.Source, sourceContext.Column);
             }
             else
             {
                 sourceTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, true,
-                    BendType.i7Hy, sourceContext.Column);
+                    BendType.Source, sourceContext.Column);
                 sourceBend = null;
             }
 
@@ -684,7 +684,7 @@ namespace W3
             // ancestor, because then no group border needs to be left.
             if (!sourceAtAncestor && sourceCandidate != null && sourceCandidate.IsOnTopSide)
             {
-                start = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.i7Hy, sourceColumn);
+                start = CreateBendNode(edge, context, sourceLayer, sourceGroup, BendType.Source, sourceColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Top, source, start, true, false, false, helperEdges);
             }
             else
@@ -770,7 +770,7 @@ namespace W3
                 if (sourceLayerIndex != bottomLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -807,7 +807,7 @@ namespace W3
                 if (sourceLayerIndex != topLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -845,7 +845,7 @@ namespace W3
                 if (sourceContext.Layer != topLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(start, source), false, helperEdges);
                 }
                 else
@@ -912,7 +912,7 @@ namespace W3
                 if (sourceContext.Layer != bottomLayerIndex)
                 {
                     sourceTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, true,
-                        BendType.i7Hy, sourceColumn);
+                        BendType.Source, sourceColumn);
                     CreateHelperEdge(edge, context, start, sourceTurn, Equals(source, start), false, helperEdges);
                 }
                 else
@@ -977,7 +977,7 @@ namespace W3
         private Node CreateBendNode(Edge edge, HierarchicalLayoutContext context, HierarchicalLayoutLayer layer,
             Node group, BendType bendType, LayoutGrid.Column column)
         {
-            // The bend type (i7Hy at the source, T7HN at the target, M7HL in the middle) is stored
+            // The bend type (Source at the source, T7HN at the target, M7HL in the middle) is stored
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
@@ -1383,7 +1383,7 @@ namespace W3
                         middleEdge = helper;
                     else if (helperSourceContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
                              helperTargetContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
-                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.i7Hy || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.i7Hy)
+                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.Source || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.Source)
                             upperEdge = helper;
                         else if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.T7HN || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.T7HN) lowerEdge = helper;
                 }
@@ -2092,7 +2092,7 @@ namespace W3
                     targetSideways = targetIsProxy && targetCandidate != null && (targetCandidate.IsOnRightSide || targetCandidate.IsOnLeftSide);
                 // A sideways port on a group proxy puts the whole chain on that side of the group:
                 // left ports go before it, right ports after it.
-                if (bendType == BendType.i7Hy && sourceSideways)
+                if (bendType == BendType.Source && sourceSideways)
                 {
                     bool left = sourceCandidate.IsOnLeftSide;
                     GroupTreeNode group = groupLayers.GetGroupData(sourceContext.GroupNode);
@@ -2109,7 +2109,7 @@ namespace W3
                     bool crossesGroups;
                     if (sourceIsProxy && targetIsProxy || bendType == BendType.M7HL) crossesGroups = true;
                     else if (bendType == BendType.T7HN && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
-                    else if (bendType == BendType.i7Hy && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
+                    else if (bendType == BendType.Source && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
                         crossesGroups = true;
                     else
                         crossesGroups = false;
@@ -2274,9 +2274,9 @@ namespace W3
                             }
                         }
                     }
-                    else if (bendType == BendType.i7Hy || bendType == BendType.T7HN)
+                    else if (bendType == BendType.Source || bendType == BendType.T7HN)
                     {
-                        if (bendType == BendType.i7Hy)
+                        if (bendType == BendType.Source)
                         {
                             if (sourceHandled.JYr(original)) continue;
                             sourceHandled.hYP(original);
@@ -2287,10 +2287,10 @@ namespace W3
                             if (targetHandled.JYr(original)) continue;
                             targetHandled.hYP(original);
                         }
-                        Node endNode = bendType == BendType.i7Hy ? original.Source : original.Target;
+                        Node endNode = bendType == BendType.Source ? original.Source : original.Target;
                         if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
                         {
-                            int endLayer = (bendType == BendType.i7Hy ? sourceContext : targetContext).Layer;
+                            int endLayer = (bendType == BendType.Source ? sourceContext : targetContext).Layer;
                             GroupTreeNode endGroup = O7HG(original, bendType == BendType.T7HN, context);
                             if (endGroup.i71c != null && endLayer >= endGroup.P71q.Index && endLayer <= endGroup.u71k.Index)
                             {
@@ -2625,7 +2625,7 @@ namespace W3
         }
 
         /// <summary>
-        /// Returns the part of a detoured path that belongs to one bend type. i7Hy takes the path
+        /// Returns the part of a detoured path that belongs to one bend type. Source takes the path
         /// up to the detour, T7HN takes the part after it, and M7HL takes the piece between the
         /// bottom and top cells. A middle request with only one cell falls back to the side that
         /// exists.
@@ -2640,11 +2640,11 @@ namespace W3
             int direction = detourDirections[edge];
             // At the end the detour starts from, and with both cells present, the end piece is
             // treated as a middle piece.
-            if (direction == 1 && bendType == BendType.i7Hy && hasBoth) effectiveType = BendType.M7HL;
+            if (direction == 1 && bendType == BendType.Source && hasBoth) effectiveType = BendType.M7HL;
             else if (direction == 2 && bendType == BendType.T7HN && hasBoth) effectiveType = BendType.M7HL;
             else effectiveType = bendType;
             YList<PointD> result;
-            if (effectiveType == BendType.i7Hy && hasAny)
+            if (effectiveType == BendType.Source && hasAny)
             {
                 result = new YList<PointD>();
                 ListCell<PointD> end;
@@ -2686,7 +2686,7 @@ namespace W3
                 }
                 else
                 {
-                    if (topCell != null) return W7K7(edge, BendType.i7Hy, path);
+                    if (topCell != null) return W7K7(edge, BendType.Source, path);
                     return W7K7(edge, BendType.T7HN, path);
                 }
             }

@@ -1262,7 +1262,7 @@ namespace zaldaNia.Layout.Hierarchical
                                             bendType = W3.BendType.M7HL;
                                         }
 
-                                        if (bendType == W3.BendType.i7Hy)
+                                        if (bendType == W3.BendType.Source)
                                         {
                                             firstBend = a_dummy;
                                         }
@@ -1444,7 +1444,7 @@ namespace zaldaNia.Layout.Hierarchical
                             else
                             {
                                 W3.BendType type2 = firstBend != null ?
-                                               W3.BendType.i7Hy :
+                                               W3.BendType.Source :
                                                (lastBend != null ? W3.BendType.T7HN : W3.BendType.M7HL);
                                 AssignSingleBend(graph, layoutContext, node, type2, bendAssociatedEdge, upper[i], lower[i], y, unassignedDummies);
                             }
@@ -1488,7 +1488,7 @@ namespace zaldaNia.Layout.Hierarchical
                             Node first = null, middle = null, last = null;
                             switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh())
                             {
-                                case W3.BendType.i7Hy:
+                                case W3.BendType.Source:
                                     first = node;
                                     break;
                                 case W3.BendType.T7HN:
@@ -1501,7 +1501,7 @@ namespace zaldaNia.Layout.Hierarchical
 
                             switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(partnerNode)).Q7Zh())
                             {
-                                case W3.BendType.i7Hy:
+                                case W3.BendType.Source:
                                     first = partnerNode;
                                     break;
                                 case W3.BendType.T7HN:
@@ -2047,7 +2047,7 @@ namespace zaldaNia.Layout.Hierarchical
 
             if (seg.SegmentCount() >= 1)
             {
-                if (type == W3.BendType.i7Hy)
+                if (type == W3.BendType.Source)
                 {
                     seg.AssignNodes(node, null, null, unassignedDummies, edge, 1, true);
                 }
@@ -2088,7 +2088,7 @@ namespace zaldaNia.Layout.Hierarchical
                         {
                             curX = TargetPoint(edge).X;
                         }
-                        else if (type == W3.BendType.i7Hy)
+                        else if (type == W3.BendType.Source)
                         {
                             curX = SourcePoint(edge).X;
                         }
@@ -2110,7 +2110,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.Source, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (middle != null)
                 {
@@ -2183,7 +2183,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 if (first != null)
                 {
-                    AssignSingleBend(graph, layoutContext, first, W3.BendType.i7Hy, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, first, W3.BendType.Source, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (middle != null)
                 {
