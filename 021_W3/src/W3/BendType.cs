@@ -9,6 +9,6 @@ namespace W3
 
   internal enum BendType
   {
-    Source, T7HN, M7HL
+    Source, Target, M7HL
   }
 }

@@ -388,7 +388,7 @@ namespace W3
             Node targetBend;
             if (targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
-                targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.T7HN, targetColumn);
+                targetBend = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.Target, targetColumn);
                 CreateHelperEdge(edge, context, targetBend, target, false, true, helperEdges);
             }
             else
@@ -495,14 +495,14 @@ namespace W3
             else if (bendAtTarget)
             {
                 targetBend = CreateBendNode(edge, context, targetLayer, GetEnclosingGroup(targetContext, grouping),
-                    BendType.T7HN, targetContext.Column);
+                    BendType.Target, targetContext.Column);
                 targetTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, false,
-                    BendType.T7HN, targetContext.Column);
+                    BendType.Target, targetContext.Column);
             }
             else
             {
                 targetTurn = CreateGroupBendNode(edge, context, grouping, turnLayerIndex, turnLayer, top, false,
-                    BendType.T7HN, targetContext.Column);
+                    BendType.Target, targetContext.Column);
                 targetBend = null;
             }
 
@@ -695,7 +695,7 @@ namespace W3
             Node end;
             if (!targetAtAncestor && targetCandidate != null && targetCandidate.IsOnBottomSide)
             {
-                end = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.T7HN, targetColumn);
+                end = CreateBendNode(edge, context, targetLayer, targetGroup, BendType.Target, targetColumn);
                 CreateEdgeWithPortSide(edge, context, PortSides.Bottom, end, target, false, true, true, helperEdges);
             }
             else
@@ -782,7 +782,7 @@ namespace W3
                 if (targetLayerIndex != topLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -819,7 +819,7 @@ namespace W3
                 if (targetLayerIndex != bottomLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -857,7 +857,7 @@ namespace W3
                 if (targetContext.Layer != topLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, topLayerIndex, topLayer, true, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(end, target), helperEdges);
                 }
                 else
@@ -900,7 +900,7 @@ namespace W3
                 if (targetContext.Layer != bottomLayerIndex)
                 {
                     targetTurn = CreateGroupBendNode(edge, context, grouping, bottomLayerIndex, bottomLayer, false, false,
-                        BendType.T7HN, targetColumn);
+                        BendType.Target, targetColumn);
                     CreateHelperEdge(edge, context, targetTurn, end, false, Equals(target, end), helperEdges);
                 }
                 else
@@ -977,7 +977,7 @@ namespace W3
         private Node CreateBendNode(Edge edge, HierarchicalLayoutContext context, HierarchicalLayoutLayer layer,
             Node group, BendType bendType, LayoutGrid.Column column)
         {
-            // The bend type (Source at the source, T7HN at the target, M7HL in the middle) is stored
+            // The bend type (Source at the source, Target at the target, M7HL in the middle) is stored
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
@@ -1385,7 +1385,7 @@ namespace W3
                              helperTargetContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                         if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.Source || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.Source)
                             upperEdge = helper;
-                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.T7HN || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.T7HN) lowerEdge = helper;
+                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.Target || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.Target) lowerEdge = helper;
                 }
 
             bool reversed = context.GetEdgeContext(edge).Reversed;
@@ -2098,7 +2098,7 @@ namespace W3
                     GroupTreeNode group = groupLayers.GetGroupData(sourceContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
-                else if (bendType == BendType.T7HN && targetSideways)
+                else if (bendType == BendType.Target && targetSideways)
                 {
                     bool left = targetCandidate.IsOnLeftSide;
                     GroupTreeNode group = groupLayers.GetGroupData(targetContext.GroupNode);
@@ -2108,7 +2108,7 @@ namespace W3
                 {
                     bool crossesGroups;
                     if (sourceIsProxy && targetIsProxy || bendType == BendType.M7HL) crossesGroups = true;
-                    else if (bendType == BendType.T7HN && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
+                    else if (bendType == BendType.Target && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
                     else if (bendType == BendType.Source && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
                         crossesGroups = true;
                     else
@@ -2274,7 +2274,7 @@ namespace W3
                             }
                         }
                     }
-                    else if (bendType == BendType.Source || bendType == BendType.T7HN)
+                    else if (bendType == BendType.Source || bendType == BendType.Target)
                     {
                         if (bendType == BendType.Source)
                         {
@@ -2282,7 +2282,7 @@ namespace W3
                             sourceHandled.hYP(original);
                         }
 
-                        if (bendType == BendType.T7HN)
+                        if (bendType == BendType.Target)
                         {
                             if (targetHandled.JYr(original)) continue;
                             targetHandled.hYP(original);
@@ -2291,7 +2291,7 @@ namespace W3
                         if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
                         {
                             int endLayer = (bendType == BendType.Source ? sourceContext : targetContext).Layer;
-                            GroupTreeNode endGroup = O7HG(original, bendType == BendType.T7HN, context);
+                            GroupTreeNode endGroup = O7HG(original, bendType == BendType.Target, context);
                             if (endGroup.i71c != null && endLayer >= endGroup.P71q.Index && endLayer <= endGroup.u71k.Index)
                             {
                                 bool before = positions[endNode.Index] < GetGroupBorder(endGroup, endLayer, positions, true);
@@ -2626,7 +2626,7 @@ namespace W3
 
         /// <summary>
         /// Returns the part of a detoured path that belongs to one bend type. Source takes the path
-        /// up to the detour, T7HN takes the part after it, and M7HL takes the piece between the
+        /// up to the detour, Target takes the part after it, and M7HL takes the piece between the
         /// bottom and top cells. A middle request with only one cell falls back to the side that
         /// exists.
         /// </summary>
@@ -2641,7 +2641,7 @@ namespace W3
             // At the end the detour starts from, and with both cells present, the end piece is
             // treated as a middle piece.
             if (direction == 1 && bendType == BendType.Source && hasBoth) effectiveType = BendType.M7HL;
-            else if (direction == 2 && bendType == BendType.T7HN && hasBoth) effectiveType = BendType.M7HL;
+            else if (direction == 2 && bendType == BendType.Target && hasBoth) effectiveType = BendType.M7HL;
             else effectiveType = bendType;
             YList<PointD> result;
             if (effectiveType == BendType.Source && hasAny)
@@ -2660,7 +2660,7 @@ namespace W3
                 for (ListCell<PointD> cell = path.FirstCell; cell != null && !Equals(cell, end); cell = cell.Next)
                     result.Add(cell.Info);
             }
-            else if (effectiveType == BendType.T7HN && hasAny)
+            else if (effectiveType == BendType.Target && hasAny)
             {
                 result = new YList<PointD>();
                 ListCell<PointD> start;
@@ -2687,7 +2687,7 @@ namespace W3
                 else
                 {
                     if (topCell != null) return W7K7(edge, BendType.Source, path);
-                    return W7K7(edge, BendType.T7HN, path);
+                    return W7K7(edge, BendType.Target, path);
                 }
             }
             else

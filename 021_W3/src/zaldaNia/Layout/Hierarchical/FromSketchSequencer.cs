@@ -1266,7 +1266,7 @@ namespace zaldaNia.Layout.Hierarchical
                                         {
                                             firstBend = a_dummy;
                                         }
-                                        else if (bendType == W3.BendType.T7HN)
+                                        else if (bendType == W3.BendType.Target)
                                         {
                                             lastBend = a_dummy;
                                         }
@@ -1445,7 +1445,7 @@ namespace zaldaNia.Layout.Hierarchical
                             {
                                 W3.BendType type2 = firstBend != null ?
                                                W3.BendType.Source :
-                                               (lastBend != null ? W3.BendType.T7HN : W3.BendType.M7HL);
+                                               (lastBend != null ? W3.BendType.Target : W3.BendType.M7HL);
                                 AssignSingleBend(graph, layoutContext, node, type2, bendAssociatedEdge, upper[i], lower[i], y, unassignedDummies);
                             }
                         }
@@ -1491,7 +1491,7 @@ namespace zaldaNia.Layout.Hierarchical
                                 case W3.BendType.Source:
                                     first = node;
                                     break;
-                                case W3.BendType.T7HN:
+                                case W3.BendType.Target:
                                     last = node;
                                     break;
                                 default:
@@ -1504,7 +1504,7 @@ namespace zaldaNia.Layout.Hierarchical
                                 case W3.BendType.Source:
                                     first = partnerNode;
                                     break;
-                                case W3.BendType.T7HN:
+                                case W3.BendType.Target:
                                     last = partnerNode;
                                     break;
                                 default:
@@ -2051,7 +2051,7 @@ namespace zaldaNia.Layout.Hierarchical
                 {
                     seg.AssignNodes(node, null, null, unassignedDummies, edge, 1, true);
                 }
-                else if (type == W3.BendType.T7HN)
+                else if (type == W3.BendType.Target)
                 {
                     seg.AssignNodes(null, null, node, unassignedDummies, edge, 1, true);
                 }
@@ -2084,7 +2084,7 @@ namespace zaldaNia.Layout.Hierarchical
                     else
                     {
                         double curX;
-                        if (type == W3.BendType.T7HN)
+                        if (type == W3.BendType.Target)
                         {
                             curX = TargetPoint(edge).X;
                         }
@@ -2118,7 +2118,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.Target, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
             }
             else
@@ -2191,7 +2191,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 if (last != null)
                 {
-                    AssignSingleBend(graph, layoutContext, last, W3.BendType.T7HN, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, last, W3.BendType.Target, associatedEdge, upper, lower, y, unassignedDummies);
                 }
             }
             else
