@@ -9,6 +9,6 @@ namespace W3
 
   internal enum BendType
   {
-    Source, Target, M7HL
+    Source, Target, Middle
   }
 }

@@ -731,7 +731,7 @@ namespace W3
                 if (sourceSide == PortSides.Bottom && targetSide == PortSides.Top ||
                     sourceSide == PortSides.Top && targetSide == PortSides.Bottom)
                 {
-                    Node turn = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
+                    Node turn = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.Middle, bendColumn);
                     bool startsAtSource = Equals(start, source);
                     CreateEdgeWithPortSide(edge, context, sourceSide, start, turn, startsAtSource, false, false, helperEdges);
                     bool endsAtTarget = Equals(end, target);
@@ -790,11 +790,11 @@ namespace W3
                     targetTurn = end;
                 }
 
-                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
+                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.Middle, bendColumn);
                 bool turnAtSource = Equals(sourceTurn, source);
                 CreateEdgeWithPortSide(edge, context, sourceSide, sourceTurn, lowerBend, turnAtSource, false, false,
                     helperEdges);
-                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.M7HL, bendColumn);
+                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.Middle, bendColumn);
                 bool turnAtTarget = Equals(targetTurn, target);
                 CreateEdgeWithPortSide(edge, context, targetSide, upperBend, targetTurn, false, turnAtTarget, true,
                     helperEdges);
@@ -828,10 +828,10 @@ namespace W3
                 }
 
                 bool turnAtSource = Equals(sourceTurn, source);
-                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.M7HL, bendColumn);
+                Node upperBend = CreateBendNode(edge, context, topLayer, ancestor, BendType.Middle, bendColumn);
                 CreateEdgeWithPortSide(edge, context, sourceSide, sourceTurn, upperBend, turnAtSource, false, false,
                     helperEdges);
-                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.M7HL, bendColumn);
+                Node lowerBend = CreateBendNode(edge, context, bottomLayer, ancestor, BendType.Middle, bendColumn);
                 bool turnAtTarget = Equals(targetTurn, target);
                 CreateEdgeWithPortSide(edge, context, targetSide, lowerBend, targetTurn, false, turnAtTarget, true,
                     helperEdges);
@@ -977,7 +977,7 @@ namespace W3
         private Node CreateBendNode(Edge edge, HierarchicalLayoutContext context, HierarchicalLayoutLayer layer,
             Node group, BendType bendType, LayoutGrid.Column column)
         {
-            // The bend type (Source at the source, Target at the target, M7HL in the middle) is stored
+            // The bend type (Source at the source, Target at the target, Middle in the middle) is stored
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
@@ -2104,10 +2104,10 @@ namespace W3
                     GroupTreeNode group = groupLayers.GetGroupData(targetContext.GroupNode);
                     changed |= AssignToGroup(context, bendNode, group, positions, left ? beforeGroups : afterGroups, left, isChainStart);
                 }
-                else if (!((bendType == BendType.M7HL && (sourceInCommon || targetInCommon)) && isChainStart))
+                else if (!((bendType == BendType.Middle && (sourceInCommon || targetInCommon)) && isChainStart))
                 {
                     bool crossesGroups;
-                    if (sourceIsProxy && targetIsProxy || bendType == BendType.M7HL) crossesGroups = true;
+                    if (sourceIsProxy && targetIsProxy || bendType == BendType.Middle) crossesGroups = true;
                     else if (bendType == BendType.Target && targetIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode)) crossesGroups = true;
                     else if (bendType == BendType.Source && sourceIsProxy && !Equals(sourceContext.GroupNode, targetContext.GroupNode))
                         crossesGroups = true;
@@ -2626,7 +2626,7 @@ namespace W3
 
         /// <summary>
         /// Returns the part of a detoured path that belongs to one bend type. Source takes the path
-        /// up to the detour, Target takes the part after it, and M7HL takes the piece between the
+        /// up to the detour, Target takes the part after it, and Middle takes the piece between the
         /// bottom and top cells. A middle request with only one cell falls back to the side that
         /// exists.
         /// </summary>
@@ -2640,8 +2640,8 @@ namespace W3
             int direction = detourDirections[edge];
             // At the end the detour starts from, and with both cells present, the end piece is
             // treated as a middle piece.
-            if (direction == 1 && bendType == BendType.Source && hasBoth) effectiveType = BendType.M7HL;
-            else if (direction == 2 && bendType == BendType.Target && hasBoth) effectiveType = BendType.M7HL;
+            if (direction == 1 && bendType == BendType.Source && hasBoth) effectiveType = BendType.Middle;
+            else if (direction == 2 && bendType == BendType.Target && hasBoth) effectiveType = BendType.Middle;
             else effectiveType = bendType;
             YList<PointD> result;
             if (effectiveType == BendType.Source && hasAny)
@@ -2676,7 +2676,7 @@ namespace W3
                 for (ListCell<PointD> cell = start; cell != null; cell = cell.Next)
                     result.Add(cell.Info);
             }
-            else if (effectiveType == BendType.M7HL)
+            else if (effectiveType == BendType.Middle)
             {
                 if (hasBoth)
                 {

@@ -1255,11 +1255,11 @@ namespace zaldaNia.Layout.Hierarchical
                                         }
                                         else if (a_dummies.Count == 1)
                                         {
-                                            bendType = W3.BendType.M7HL;
+                                            bendType = W3.BendType.Middle;
                                         }
                                         else
                                         {
-                                            bendType = W3.BendType.M7HL;
+                                            bendType = W3.BendType.Middle;
                                         }
 
                                         if (bendType == W3.BendType.Source)
@@ -1445,7 +1445,7 @@ namespace zaldaNia.Layout.Hierarchical
                             {
                                 W3.BendType type2 = firstBend != null ?
                                                W3.BendType.Source :
-                                               (lastBend != null ? W3.BendType.Target : W3.BendType.M7HL);
+                                               (lastBend != null ? W3.BendType.Target : W3.BendType.Middle);
                                 AssignSingleBend(graph, layoutContext, node, type2, bendAssociatedEdge, upper[i], lower[i], y, unassignedDummies);
                             }
                         }
@@ -2114,7 +2114,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, layerY, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.Middle, associatedEdge, upper, lower, layerY, unassignedDummies);
                 }
                 if (last != null)
                 {
@@ -2187,7 +2187,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
                 if (middle != null)
                 {
-                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.M7HL, associatedEdge, upper, lower, y, unassignedDummies);
+                    AssignSingleBend(graph, layoutContext, middle, W3.BendType.Middle, associatedEdge, upper, lower, y, unassignedDummies);
                 }
                 if (last != null)
                 {
