@@ -136,7 +136,7 @@ namespace W3
   {
     private BendType associatedData;
 
-    public BendType Q7Zh()
+    public BendType GetBendType()
     {
       return associatedData;
     }

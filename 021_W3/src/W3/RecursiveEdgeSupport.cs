@@ -1383,9 +1383,9 @@ namespace W3
                         middleEdge = helper;
                     else if (helperSourceContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend &&
                              helperTargetContext.Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
-                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.Source || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.Source)
+                        if (((RecursiveEdgeBendNodeContext) helperSourceContext).GetBendType() == BendType.Source || ((RecursiveEdgeBendNodeContext) helperTargetContext).GetBendType() == BendType.Source)
                             upperEdge = helper;
-                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).Q7Zh() == BendType.Target || ((RecursiveEdgeBendNodeContext) helperTargetContext).Q7Zh() == BendType.Target) lowerEdge = helper;
+                        else if (((RecursiveEdgeBendNodeContext) helperSourceContext).GetBendType() == BendType.Target || ((RecursiveEdgeBendNodeContext) helperTargetContext).GetBendType() == BendType.Target) lowerEdge = helper;
                 }
 
             bool reversed = context.GetEdgeContext(edge).Reversed;
@@ -2070,7 +2070,7 @@ namespace W3
             foreach (Node bendNode in nodes)
             {
                 HierarchicalLayoutNodeContext bendContext = context.GetNodeContext(bendNode);
-                BendType bendType = ((RecursiveEdgeBendNodeContext) bendContext).Q7Zh();
+                BendType bendType = ((RecursiveEdgeBendNodeContext) bendContext).GetBendType();
                 // A chain start is a bend node whose in-edge comes from a node without a context,
                 // meaning a node outside the current layering.
                 bool isChainStart = context.GetNodeContext(bendNode.FirstInEdge.Source) == null;
@@ -2368,7 +2368,7 @@ namespace W3
                 if (!visited.JYr(bendNode))
                 {
                     bool forward = bendNode.FirstOutEdge != null;
-                    BendType bendType = ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode)).Q7Zh();
+                    BendType bendType = ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode)).GetBendType();
                     Edge original = context.GetNodeContext(bendNode).AssociatedEdge;
                     if (alternativePaths[original] != null)
                         for (Node current = bendNode; current != null;)

@@ -1247,11 +1247,11 @@ namespace zaldaNia.Layout.Hierarchical
                                         W3.BendType bendType;
                                         if (srcType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
-                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendSrcCtx).Q7Zh();
+                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendSrcCtx).GetBendType();
                                         }
                                         else if (tgtType == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                                         {
-                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendTgtCtx).Q7Zh();
+                                            bendType = ((W3.RecursiveEdgeBendNodeContext) bendBendTgtCtx).GetBendType();
                                         }
                                         else if (a_dummies.Count == 1)
                                         {
@@ -1486,7 +1486,7 @@ namespace zaldaNia.Layout.Hierarchical
                             && layoutContext.GetNodeContext(partnerNode).Type == HierarchicalLayoutNodeType.RecursiveEdgeBend)
                         {
                             Node first = null, middle = null, last = null;
-                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh())
+                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).GetBendType())
                             {
                                 case W3.BendType.Source:
                                     first = node;
@@ -1499,7 +1499,7 @@ namespace zaldaNia.Layout.Hierarchical
                                     break;
                             }
 
-                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(partnerNode)).Q7Zh())
+                            switch (((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(partnerNode)).GetBendType())
                             {
                                 case W3.BendType.Source:
                                     first = partnerNode;
@@ -1518,7 +1518,7 @@ namespace zaldaNia.Layout.Hierarchical
                         }
                         else
                         {
-                            W3.BendType type2 = ((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).Q7Zh();
+                            W3.BendType type2 = ((W3.RecursiveEdgeBendNodeContext) layoutContext.GetNodeContext(node)).GetBendType();
 
                             AssignSingleBend(graph, layoutContext, node, type2, recursiveEdge, upper[i], lower[i], y, unassignedDummies);
                         }
