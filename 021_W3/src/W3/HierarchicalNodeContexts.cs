@@ -141,7 +141,7 @@ namespace W3
       return associatedData;
     }
 
-    public void f7ZV(BendType value)
+    public void SetBendType(BendType value)
     {
       associatedData = value;
     }

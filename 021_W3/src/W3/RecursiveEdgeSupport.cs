@@ -981,7 +981,7 @@ namespace W3
             // on the node context. DistributeLabels, F7HZ and W7K7 branch on it.
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
-                .f7ZV(bendType);
+                .SetBendType(bendType);
             SetGroup(bendNode, group, context);
             bendNodes.Add(bendNode);
             return bendNode;
@@ -993,7 +993,7 @@ namespace W3
         {
             Node bendNode = context.ItemFactory.CreateBendNode(edge, layer, column, true);
             ((RecursiveEdgeBendNodeContext) context.GetNodeContext(bendNode))
-                .f7ZV(bendType);
+                .SetBendType(bendType);
             AssignGroup(bendNode, edge, layerIndex, context, grouping, top, atSource);
             bendNodes.Add(bendNode);
             return bendNode;
