@@ -97,7 +97,7 @@ namespace W3
     /// Border lines are created lazily for each side, 0 to 3, from the layout size passed on first
     /// use. Later calls return the cached line even if that layout has changed.
     /// </summary>
-    internal BorderLine v7Zc(int side, NodeLayout layout)
+    internal BorderLine GetOrCreateBorderLine(int side, NodeLayout layout)
     {
       if (borderLines == null)
       {
@@ -125,7 +125,7 @@ namespace W3
 
     internal BorderLine J7Zt(int side)
     {
-      // This returns null if v7Zc has never been called, or if the requested side was never
+      // This returns null if GetOrCreateBorderLine has never been called, or if the requested side was never
       // created.
       return borderLines?[side];
     }

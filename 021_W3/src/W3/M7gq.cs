@@ -722,8 +722,8 @@ namespace W3
                 if (candidate != null && (candidate.IsOnRightSide || candidate.IsOnLeftSide) && associatedContext is RegularNodeContext shapedContext)
                 {
                     PointD topLeft = node.Layout.TopLeft;
-                    BorderLine upperLine = shapedContext.v7Zc(0, layout);
-                    BorderLine lowerLine = shapedContext.v7Zc(2, layout);
+                    BorderLine upperLine = shapedContext.GetOrCreateBorderLine(0, layout);
+                    BorderLine lowerLine = shapedContext.GetOrCreateBorderLine(2, layout);
                     // Horizontal position of the proxy relative to the left edge of its node.
                     double deltaX = topLeft.X - layout.X;
                     if (topLeft.X > layout.X)

@@ -112,7 +112,7 @@ namespace W3
                     // is fixed on the top or bottom border, 1 wide on each side of the port.
                     if (prev != null && prev.C7NI().uySN() != part.uySN())
                     {
-                        BorderLine borderLine = prev.C7NI().eyS5() ? borders.v7Zc(0, layout) : borders.v7Zc(2, layout);
+                        BorderLine borderLine = prev.C7NI().eyS5() ? borders.GetOrCreateBorderLine(0, layout) : borders.GetOrCreateBorderLine(2, layout);
                         double prevPosition = prev.K7Ld() + halfHeight;
                         double prevCoord = prev.C7NI().uySN() + halfWidth;
                         // For edges the helper marks, the border moves a further 15 plus half the
@@ -145,8 +145,8 @@ namespace W3
                         // The preferred centre lies just outside the node's insets; insets must be
                         // set here or Value throws.
                         double preferredY = atTop ? (-insets.Value.Top - item.Height * 0.5) : (height + insets.Value.Bottom + item.Height * 0.5);
-                        BorderLine topBorder = borders.v7Zc(0, layout);
-                        BorderLine bottomBorder = borders.v7Zc(2, layout);
+                        BorderLine topBorder = borders.GetOrCreateBorderLine(0, layout);
+                        BorderLine bottomBorder = borders.GetOrCreateBorderLine(2, layout);
                         double distance = Math.Max(J7Ss(), item.b7NB());
                         // The label may move further out than preferred so that it stays the given
                         // distance from labels already placed.
@@ -156,8 +156,8 @@ namespace W3
                         item.F7LW(centerY - halfHeight);
                         topBorder.MergeWithMin(OrientedRectangleBorderLines.CreateTopBorderLine(rectangle));
                         bottomBorder.MergeWithMax(OrientedRectangleBorderLines.CreateBottomBorderLine(rectangle));
-                        borders.v7Zc(3, layout).MergeWithMin(OrientedRectangleBorderLines.CreateLeftBorderLine(rectangle));
-                        borders.v7Zc(1, layout).MergeWithMax(OrientedRectangleBorderLines.CreateRightBorderLine(rectangle));
+                        borders.GetOrCreateBorderLine(3, layout).MergeWithMin(OrientedRectangleBorderLines.CreateLeftBorderLine(rectangle));
+                        borders.GetOrCreateBorderLine(1, layout).MergeWithMax(OrientedRectangleBorderLines.CreateRightBorderLine(rectangle));
                         prev = item;
                     }
                 }
@@ -166,7 +166,7 @@ namespace W3
                 {
                     NodeArrowLabel.RySg structurePart = prev.C7NI();
                     double coord = structurePart.uySN() + halfWidth;
-                    BorderLine lastBorder = structurePart.eyS5() ? borders.v7Zc(0, layout) : borders.v7Zc(2, layout);
+                    BorderLine lastBorder = structurePart.eyS5() ? borders.GetOrCreateBorderLine(0, layout) : borders.GetOrCreateBorderLine(2, layout);
                     double position = prev.K7Ld() + halfHeight;
                     double lastMargin = helper.fHb() && helper.tKY(HierarchicalLayout.GetOriginalEdge(prev.M7Ns(), context)) ? (15.0 + prev.Height * 0.5) : 0.0;
                     if (structurePart.eyS5())
@@ -220,16 +220,16 @@ namespace W3
                 switch (side)
                 {
                     case Side.Top:
-                        borders.v7Zc(0, layout).SetMinValue(portX - 1.0, portX + 1.0, minY);
+                        borders.GetOrCreateBorderLine(0, layout).SetMinValue(portX - 1.0, portX + 1.0, minY);
                         break;
                     case Side.Bottom:
-                        borders.v7Zc(2, layout).SetMaxValue(portX - 1.0, portX + 1.0, maxY);
+                        borders.GetOrCreateBorderLine(2, layout).SetMaxValue(portX - 1.0, portX + 1.0, maxY);
                         break;
                     case Side.Left:
-                        borders.v7Zc(3, layout).SetMinValue(portY - 1.0, portY + 1.0, minX);
+                        borders.GetOrCreateBorderLine(3, layout).SetMinValue(portY - 1.0, portY + 1.0, minX);
                         break;
                     case Side.Right:
-                        borders.v7Zc(1, layout).SetMaxValue(portY - 1.0, portY + 1.0, maxX);
+                        borders.GetOrCreateBorderLine(1, layout).SetMaxValue(portY - 1.0, portY + 1.0, maxX);
                         break;
                     default:
                         // Only the four sides have a border; any other value is treated as an
@@ -274,22 +274,22 @@ namespace W3
         /// </summary>
         public void g7SZ(RegularNodeContext borders, NodeLayout layout, double x, double y, double width, double height, bool useLayout)
         {
-            BorderLine borderLine = useLayout ? borders.v7Zc(0, layout) : borders.J7Zt(0);
+            BorderLine borderLine = useLayout ? borders.GetOrCreateBorderLine(0, layout) : borders.J7Zt(0);
             if (borderLine != null)
             {
                 borderLine.SetMinValue(x, x + width, y);
             }
-            BorderLine borderLine2 = useLayout ? borders.v7Zc(1, layout) : borders.J7Zt(1);
+            BorderLine borderLine2 = useLayout ? borders.GetOrCreateBorderLine(1, layout) : borders.J7Zt(1);
             if (borderLine2 != null)
             {
                 borderLine2.SetMaxValue(y, y + height, x + width);
             }
-            BorderLine borderLine3 = useLayout ? borders.v7Zc(2, layout) : borders.J7Zt(2);
+            BorderLine borderLine3 = useLayout ? borders.GetOrCreateBorderLine(2, layout) : borders.J7Zt(2);
             if (borderLine3 != null)
             {
                 borderLine3.SetMaxValue(x, x + width, y + height);
             }
-            BorderLine borderLine4 = useLayout ? borders.v7Zc(3, layout) : borders.J7Zt(3);
+            BorderLine borderLine4 = useLayout ? borders.GetOrCreateBorderLine(3, layout) : borders.J7Zt(3);
             if (borderLine4 != null)
             {
                 borderLine4.SetMinValue(y, y + height, x);
