@@ -73,7 +73,7 @@ namespace W3 {
                 distance = 0.0;
                 if (succ != null) {
                     var succContext = layoutContext.GetNodeContext(succ);
-                    var succBorder = (succContext as RegularNodeContext)?.J7Zt(3);
+                    var succBorder = (succContext as RegularNodeContext)?.GetBorderLine(3);
                     if (succContext.NodeDescriptor != null) {
                         distance = System.Math.Max(distance, succContext.NodeDescriptor.MinimumDistance);
                     }
@@ -86,7 +86,7 @@ namespace W3 {
                 if (pred != null) {
                     var predContext = layoutContext.GetNodeContext(pred);
                     var predLayout = pred.Layout;
-                    var predBorder = (predContext as RegularNodeContext)?.J7Zt(1);
+                    var predBorder = (predContext as RegularNodeContext)?.GetBorderLine(1);
                     if (predContext.NodeDescriptor != null) {
                         distance = System.Math.Max(distance, predContext.NodeDescriptor.MinimumDistance);
                     }
@@ -100,8 +100,8 @@ namespace W3 {
             var succNodeLayout = succ.Layout;
             var predNodeContext = layoutContext.GetNodeContext(pred);
             var predNodeLayout = pred.Layout;
-            var succLine = (succNodeContext as RegularNodeContext)?.J7Zt(3);
-            var predLine = (predNodeContext as RegularNodeContext)?.J7Zt(1);
+            var succLine = (succNodeContext as RegularNodeContext)?.GetBorderLine(3);
+            var predLine = (predNodeContext as RegularNodeContext)?.GetBorderLine(1);
             // Where q7DW holds, the exact border-line distance is computed and the simple estimate
             // is skipped.
             if (c7Sz.q7DW(graph, layoutContext, pred, succ, UsePreciseDistances, layoutInfo)) {
@@ -149,7 +149,7 @@ namespace W3 {
             var predLayout = pred.Layout;
             var succLayout = succ.Layout;
             var succContext = layoutContext.GetNodeContext(succ);
-            var succBorder = (succContext as RegularNodeContext)?.J7Zt(3);
+            var succBorder = (succContext as RegularNodeContext)?.GetBorderLine(3);
             BorderLine succLine;
             if (succBorder == null)
             {
@@ -163,7 +163,7 @@ namespace W3 {
                 succLine.AddValueOffset(succLayout.X);
             }
             var predContext = layoutContext.GetNodeContext(pred);
-            var predBorder = (predContext as RegularNodeContext)?.J7Zt(1);
+            var predBorder = (predContext as RegularNodeContext)?.GetBorderLine(1);
             BorderLine predLine;
             if (predBorder == null)
             {

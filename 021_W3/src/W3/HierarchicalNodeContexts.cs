@@ -123,7 +123,7 @@ namespace W3
       return borderLines[side];
     }
 
-    internal BorderLine J7Zt(int side)
+    internal BorderLine GetBorderLine(int side)
     {
       // This returns null if GetOrCreateBorderLine has never been called, or if the requested side was never
       // created.

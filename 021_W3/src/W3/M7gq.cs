@@ -3801,7 +3801,7 @@ namespace W3
             if (isTop)
             {
                 border.SetMinValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y - insets.Value.Top);
-                if (nodeContext is RegularNodeContext shapedContext && shapedContext.J7Zt(0) is BorderLine shapeLine)
+                if (nodeContext is RegularNodeContext shapedContext && shapedContext.GetBorderLine(0) is BorderLine shapeLine)
                 {
                     // The shared shape line is moved to layout coordinates for merging and then
                     // moved back. Skipping the undo would shift it again on the next merge.
@@ -3826,7 +3826,7 @@ namespace W3
             else
             {
                 border.SetMaxValue(layout.X - leftSpacing - insets.Value.Left, layout.X + layout.Width + rightSpacing + insets.Value.Right, offset + layout.Y + layout.Height + insets.Value.Bottom);
-                if (nodeContext is RegularNodeContext shapedContext2 && shapedContext2.J7Zt(2) is BorderLine shapeLine2)
+                if (nodeContext is RegularNodeContext shapedContext2 && shapedContext2.GetBorderLine(2) is BorderLine shapeLine2)
                 {
                     shapeLine2.AddPositionOffset(layout.X);
                     shapeLine2.AddValueOffset(layout.Y + offset);

@@ -274,22 +274,22 @@ namespace W3
         /// </summary>
         public void g7SZ(RegularNodeContext borders, NodeLayout layout, double x, double y, double width, double height, bool useLayout)
         {
-            BorderLine borderLine = useLayout ? borders.GetOrCreateBorderLine(0, layout) : borders.J7Zt(0);
+            BorderLine borderLine = useLayout ? borders.GetOrCreateBorderLine(0, layout) : borders.GetBorderLine(0);
             if (borderLine != null)
             {
                 borderLine.SetMinValue(x, x + width, y);
             }
-            BorderLine borderLine2 = useLayout ? borders.GetOrCreateBorderLine(1, layout) : borders.J7Zt(1);
+            BorderLine borderLine2 = useLayout ? borders.GetOrCreateBorderLine(1, layout) : borders.GetBorderLine(1);
             if (borderLine2 != null)
             {
                 borderLine2.SetMaxValue(y, y + height, x + width);
             }
-            BorderLine borderLine3 = useLayout ? borders.GetOrCreateBorderLine(2, layout) : borders.J7Zt(2);
+            BorderLine borderLine3 = useLayout ? borders.GetOrCreateBorderLine(2, layout) : borders.GetBorderLine(2);
             if (borderLine3 != null)
             {
                 borderLine3.SetMaxValue(x, x + width, y + height);
             }
-            BorderLine borderLine4 = useLayout ? borders.GetOrCreateBorderLine(3, layout) : borders.J7Zt(3);
+            BorderLine borderLine4 = useLayout ? borders.GetOrCreateBorderLine(3, layout) : borders.GetBorderLine(3);
             if (borderLine4 != null)
             {
                 borderLine4.SetMinValue(y, y + height, x);
