@@ -8,7 +8,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 {
     protected zaldaNia.Layout.Graph.LayoutGraph f2aP;
 
-    protected OrthogonalRepresentation K2aO;
+    protected OrthogonalRepresentation orthogonalRepresentation;
 
     protected zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> m2ar;
 
@@ -117,7 +117,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     [System.Runtime.CompilerServices.SpecialName]
     public void eNiT(OrthogonalRepresentation representation)
     {
-        K2aO = representation;
+        orthogonalRepresentation = representation;
         f2aP = representation.GetGraph();
     }
 
@@ -167,11 +167,11 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = f2aP.CreateEdgeDataMap<string>();
         G2bF(bends);
         // c2aJ should be read only after PNic returns, since it is accumulated during G2bF.
-        K2aO.AssignShapes(bends, f2aP.Edges.First, OrthogonalDirection.Up);
+        orthogonalRepresentation.AssignShapes(bends, f2aP.Edges.First, OrthogonalDirection.Up);
         // The improvement step runs only while P2bb still allows more time.
         if (fNSZ() && P2bb(f2aP))
         {
-            DegreeSixNodeReducer.Apply(K2aO);
+            DegreeSixNodeReducer.Apply(orthogonalRepresentation);
         }
         if (c2am())
         {
@@ -181,25 +181,25 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 // character and whose target is not a node selected by IsBend. A straight edge like
                 // this can be turned into two bends that point toward the side holding fewer of
                 // the parent's edges.
-                if (node.OutDegree == 1 && K2aO.GetShape(node.FirstOutEdge).Length == 1 && !K2aO.IsBend(node.FirstOutEdge.Target))
+                if (node.OutDegree == 1 && orthogonalRepresentation.GetShape(node.FirstOutEdge).Length == 1 && !orthogonalRepresentation.IsBend(node.FirstOutEdge.Target))
                 {
                     zaldaNia.Layout.Graph.Edge edge = node.FirstInEdge;
                     zaldaNia.Layout.Graph.Node source = edge.Source;
-                    OrthogonalDirection direction = K2aO.GetFirstDirection(edge);
-                    SidePartition partition = SidePartition.Create(source, direction, K2aO);
+                    OrthogonalDirection direction = orthogonalRepresentation.GetFirstDirection(edge);
+                    SidePartition partition = SidePartition.Create(source, direction, orthogonalRepresentation);
                     // When both sides are equal in size, the edge is left unchanged.
                     if (partition.Positive.Count > partition.Negative.Count)
                     {
-                        AssignTwoBends(edge, false, K2aO);
+                        AssignTwoBends(edge, false, orthogonalRepresentation);
                     }
                     else if (partition.Positive.Count < partition.Negative.Count)
                     {
-                        AssignTwoBends(edge, true, K2aO);
+                        AssignTwoBends(edge, true, orthogonalRepresentation);
                     }
                 }
             }
         }
-        K2aO.InitFaces();
+        orthogonalRepresentation.InitFaces();
         f2aP.DisposeDataMap(bends);
     }
 
@@ -596,11 +596,11 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     protected virtual void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
-        c2a2(K2aO, bends);
+        c2a2(orthogonalRepresentation, bends);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[f2aP.Edges.Count]);
-        AssignTreeShapes(f2aP, K2aO, bends, handled);
+        AssignTreeShapes(f2aP, orthogonalRepresentation, bends, handled);
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
-        PlanarEmbedding embedding = K2aO.GetPlanarInformation();
+        PlanarEmbedding embedding = orthogonalRepresentation.GetPlanarInformation();
         foreach (Face face in embedding.GetFaces())
         {
             // Faces of up to 30 edges are always processed, and larger ones only while time
@@ -617,18 +617,18 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     // predecessor are never reshaped.
                     for (int i = 0; i < face.GetEdgeCount() - 2; i++)
                     {
-                        int angle = K2aO.GetAngle(current);
+                        int angle = orthogonalRepresentation.GetAngle(current);
                         zaldaNia.Layout.Graph.Edge next = embedding.GetCyclicNextOutEdge(current);
-                        int nextAngle = K2aO.GetAngle(next);
+                        int nextAngle = orthogonalRepresentation.GetAngle(next);
                         int available = angle + nextAngle - 1;
                         zaldaNia.Layout.Graph.Node source = current.Source;
                         if (!IsSameFaceOnBothSides(current, embedding) || (angle <= 1 && nextAngle <= 1 && source.OutDegree != 3) || next == current || handled[current] || handled[next])
                         {
-                            turn += GetAngleTurn(current, K2aO);
+                            turn += GetAngleTurn(current, orthogonalRepresentation);
                             turn += GetBendTurn(current, bends);
                             // At a node where all four angles are nonzero the direction is fixed,
                             // so the accumulated turn is reset.
-                            if (CountNonZeroAngles(source, K2aO) == 4)
+                            if (CountNonZeroAngles(source, orthogonalRepresentation) == 4)
                             {
                                 turn = 0;
                             }
@@ -639,35 +639,35 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                         // with 2 and 2.
                         if (source.OutDegree == 2 && available >= 2)
                         {
-                            K2aO.SetAngle(current, 2);
-                            K2aO.SetAngle(next, 2);
+                            orthogonalRepresentation.SetAngle(current, 2);
+                            orthogonalRepresentation.SetAngle(next, 2);
                             handled[current] = true;
                             handled[next] = true;
                         }
-                        else if (source.OutDegree == 3 && CountNonZeroAngles(source, K2aO) == 3 && IsSameFaceOnBothSides(next, embedding))
+                        else if (source.OutDegree == 3 && CountNonZeroAngles(source, orthogonalRepresentation) == 3 && IsSameFaceOnBothSides(next, embedding))
                         {
                             if (GetIndexDistance(current, indices, embedding) - GetIndexDistance(next, indices, embedding) > 0)
                             {
                                 if (angle == 1 && nextAngle == 2)
                                 {
-                                    K2aO.SetAngle(current, 2);
-                                    K2aO.SetAngle(next, 1);
+                                    orthogonalRepresentation.SetAngle(current, 2);
+                                    orthogonalRepresentation.SetAngle(next, 1);
                                 }
                                 else if (angle == 1 && nextAngle == 1)
                                 {
-                                    K2aO.SetAngle(current, 2);
-                                    K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 1);
+                                    orthogonalRepresentation.SetAngle(current, 2);
+                                    orthogonalRepresentation.SetAngle(embedding.GetCyclicNextOutEdge(next), 1);
                                 }
                             }
                             else if (angle == 1 && nextAngle == 2)
                             {
-                                K2aO.SetAngle(next, 1);
-                                K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
+                                orthogonalRepresentation.SetAngle(next, 1);
+                                orthogonalRepresentation.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
                             }
                             else if (angle == 2 && nextAngle == 1)
                             {
-                                K2aO.SetAngle(current, 1);
-                                K2aO.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
+                                orthogonalRepresentation.SetAngle(current, 1);
+                                orthogonalRepresentation.SetAngle(embedding.GetCyclicNextOutEdge(next), 2);
                             }
                             handled[current] = true;
                             handled[next] = true;
@@ -677,8 +677,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                         {
                             if (available >= 1)
                             {
-                                K2aO.SetAngle(current, 1);
-                                K2aO.SetAngle(next, nextAngle + angle - 1);
+                                orthogonalRepresentation.SetAngle(current, 1);
+                                orthogonalRepresentation.SetAngle(next, nextAngle + angle - 1);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
@@ -687,29 +687,29 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                         {
                             if (available >= 3)
                             {
-                                K2aO.SetAngle(current, 3);
-                                K2aO.SetAngle(next, nextAngle + angle - 3);
+                                orthogonalRepresentation.SetAngle(current, 3);
+                                orthogonalRepresentation.SetAngle(next, nextAngle + angle - 3);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
                             else if (available == 2)
                             {
-                                K2aO.SetAngle(current, 2);
-                                K2aO.SetAngle(next, nextAngle + angle - 2);
+                                orthogonalRepresentation.SetAngle(current, 2);
+                                orthogonalRepresentation.SetAngle(next, nextAngle + angle - 2);
                                 handled[current] = true;
                                 handled[next] = true;
                             }
                         }
                         else if (available >= 2)
                         {
-                            K2aO.SetAngle(current, 2);
-                            K2aO.SetAngle(next, nextAngle + angle - 2);
+                            orthogonalRepresentation.SetAngle(current, 2);
+                            orthogonalRepresentation.SetAngle(next, nextAngle + angle - 2);
                             handled[current] = true;
                             handled[next] = true;
                         }
-                        turn += GetAngleTurn(current, K2aO);
+                        turn += GetAngleTurn(current, orthogonalRepresentation);
                         turn += GetBendTurn(current, bends);
-                        if (CountNonZeroAngles(source, K2aO) == 4)
+                        if (CountNonZeroAngles(source, orthogonalRepresentation) == 4)
                         {
                             turn = 0;
                         }
@@ -731,9 +731,9 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 {
                     if (j > 0)
                     {
-                        position += GetAngleTurn(edge, K2aO);
+                        position += GetAngleTurn(edge, orthogonalRepresentation);
                     }
-                    Turn sourceTurn = new Turn(edge, position, index++, K2aO, atSource: true);
+                    Turn sourceTurn = new Turn(edge, position, index++, orthogonalRepresentation, atSource: true);
                     turnList.Add(sourceTurn);
                     Face oppositeFace = embedding.GetFace(embedding.GetReverse(edge));
                     System.Collections.Generic.List<Turn> faceTurns = turnsByFace[oppositeFace];
@@ -744,7 +744,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     }
                     faceTurns.Add(sourceTurn);
                     position += GetBendTurn(edge, bends);
-                    Turn targetTurn = new Turn(edge, position, index++, K2aO, atSource: false);
+                    Turn targetTurn = new Turn(edge, position, index++, orthogonalRepresentation, atSource: false);
                     turnList.Add(targetTurn);
                     faceTurns.Add(targetTurn);
                     edge = NextInFace(edge, embedding);
@@ -792,8 +792,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                             }
                             if (bestShift != 0)
                             {
-                                ShiftAngle(first, bestShift, K2aO);
-                                ShiftAngle(second, -bestShift, K2aO);
+                                ShiftAngle(first, bestShift, orthogonalRepresentation);
+                                ShiftAngle(second, -bestShift, orthogonalRepresentation);
                                 // After a shift, positions and slack are recomputed for the whole
                                 // face. Turns come in source and target pairs, so m also moves
                                 // forward inside the loop.
@@ -803,7 +803,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                                     Turn sourceSide = turns[m];
                                     if (m > 0)
                                     {
-                                        position += GetAngleTurn(sourceSide.Edge, K2aO);
+                                        position += GetAngleTurn(sourceSide.Edge, orthogonalRepresentation);
                                     }
                                     sourceSide.Position = position;
                                     sourceSide.UpdateSlack();
@@ -1010,12 +1010,12 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     private int GetEdgeCost(zaldaNia.Layout.Graph.Edge edge)
     {
-        int cost = ((PlanarizationInfo)K2aO.GetPlanarInformation()).GetPrimaryWeight(edge);
+        int cost = ((PlanarizationInfo)orthogonalRepresentation.GetPlanarInformation()).GetPrimaryWeight(edge);
         if (b2aX() == null)
         {
             return cost;
         }
-        zaldaNia.Layout.Graph.Edge original = (K2aO.IsInsertedEdge(edge) ? K2aO.GetReverseEdge(edge) : edge);
+        zaldaNia.Layout.Graph.Edge original = (orthogonalRepresentation.IsInsertedEdge(edge) ? orthogonalRepresentation.GetReverseEdge(edge) : edge);
         // The provider's factor is raised by 1, so a factor of 0 keeps the base cost, and a factor
         // of 2 triples it.
         return (b2aX().D2pV(original) + 1) * cost;
@@ -1033,7 +1033,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
-        zaldaNia.Utils.IMapper<Face, zaldaNia.Layout.Graph.Node> faceVertices = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
+        zaldaNia.Utils.IMapper<Face, zaldaNia.Layout.Graph.Node> faceVertices = orthogonalRepresentation.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
         k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -1068,20 +1068,20 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
         }
         int faceIndex = 0;
-        foreach (Face face in K2aO.Faces())
+        foreach (Face face in orthogonalRepresentation.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = network.CreateNode();
             nodeLabelMap[faceVertex] = "F(" + faceIndex++ + ")";
             // An inner face with fewer than four edges is given 4 - count units of supply. This
             // per-face rule skips the outer face, which is handled separately below.
-            if (face.GetEdges().Count < 4 && K2aO.GetOuterFace() != face)
+            if (face.GetEdges().Count < 4 && orthogonalRepresentation.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source, faceVertex);
                 edgeWeightMap[supplyEdge] = r2aT;
                 constraintList.Add(new SharedCapacityEdges(supplyEdge, 4 - face.GetEdges().Count));
                 totalSupply += 4 - face.GetEdges().Count;
             }
-            if (face.GetEdges().Count > 4 && K2aO.GetOuterFace() != face)
+            if (face.GetEdges().Count > 4 && orthogonalRepresentation.GetOuterFace() != face)
             {
                 zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[demandEdge] = r2aT;
@@ -1089,7 +1089,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
             // The outer face always drains count + 4 units to the sink, whatever its size. For
             // example, an outer face bounded by 6 edges takes 10.
-            if (K2aO.GetOuterFace() == face)
+            if (orthogonalRepresentation.GetOuterFace() == face)
             {
                 zaldaNia.Layout.Graph.Edge outerEdge = network.CreateEdge(faceVertex, sink);
                 edgeWeightMap[outerEdge] = r2aT;
@@ -1097,7 +1097,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
             faceVertices[face] = faceVertex;
         }
-        foreach (Face face in K2aO.Faces())
+        foreach (Face face in orthogonalRepresentation.Faces())
         {
             zaldaNia.Layout.Graph.Node faceVertex = faceVertices[face];
             foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.GetEdges())
@@ -1111,7 +1111,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     edgeWeightMap[angleEdge] = r2aT;
                     // Nodes that IsOriginal selects get a capacity of 0 on their angle arcs. Every other
                     // node gets 3, so that together with the +1 in JNSC an angle never exceeds 4.
-                    if (K2aO.IsOriginal(faceEdge.Source))
+                    if (orthogonalRepresentation.IsOriginal(faceEdge.Source))
                     {
                         constraintList.Add(new SharedCapacityEdges(angleEdge, 0));
                     }
@@ -1121,7 +1121,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                     }
                     N2ai[faceEdge] = angleEdge;
                 }
-                Face oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
+                Face oppositeFace = orthogonalRepresentation.GetFace(orthogonalRepresentation.GetReverseEdge(faceEdge));
                 zaldaNia.Layout.Graph.Node target = faceVertices[oppositeFace];
                 zaldaNia.Layout.Graph.Edge bendEdge = network.CreateEdge(faceVertex, target);
                 edgeWeightMap[bendEdge] = GetEdgeCost(faceEdge);
@@ -1137,7 +1137,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             // Nodes that IsOriginal selects are always skipped here. When l2av is set, nodes with
             // in-degree up to four are skipped as well, so only nodes of higher degree get the
             // extra construction that follows.
-            if (K2aO.IsOriginal(node) || (l2av && node.InDegree <= 4))
+            if (orthogonalRepresentation.IsOriginal(node) || (l2av && node.InDegree <= 4))
             {
                 continue;
             }
@@ -1150,7 +1150,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 // one unit to the node vertex. This lets an angle shrink to 0 when the node has
                 // more than four edges.
                 zaldaNia.Layout.Graph.Node angleVertex = network.CreateNode();
-                Face face = K2aO.GetFace(cursor.Current);
+                Face face = orthogonalRepresentation.GetFace(cursor.Current);
                 nodeLabelMap[angleVertex] = "H(" + node + "," + nodeLabelMap[faceVertices[face]] + ")";
                 angleVertices[cursor.Current] = angleVertex;
                 zaldaNia.Layout.Graph.Edge angleEdge = network.CreateEdge(angleVertex, nodeVertex);
@@ -1175,8 +1175,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 mXNt.QXNq(cursor);
                 previous = current;
                 current = cursor.Current;
-                Face currentFace = K2aO.GetFace(current);
-                Face previousFace = K2aO.GetFace(previous);
+                Face currentFace = orthogonalRepresentation.GetFace(current);
+                Face previousFace = orthogonalRepresentation.GetFace(previous);
                 zaldaNia.Layout.Graph.Node leftVertex = network.CreateNode();
                 zaldaNia.Layout.Graph.Node rightVertex = network.CreateNode();
                 nodeLabelMap[leftVertex] = "NC-L (" + previous.Target + "," + node + ")";
@@ -1253,7 +1253,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(12);
         foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
         {
-            zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+            zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
             stringBuilder.Length = 0;
             zaldaNia.Layout.Graph.Edge leftEdge = v2aQ[edge];
             int leftFlow = ((leftEdge != null) ? flow[leftEdge] : 0);
@@ -1285,7 +1285,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             // Angle flow plus 1 gives the angle in quarter turns, and each unit of reducing flow
             // takes one quarter away. For example, an angle flow of 1 with a reducing flow of 0
             // gives 2.
-            K2aO.SetAngle(edge, angleFlow - reducingFlow + 1);
+            orthogonalRepresentation.SetAngle(edge, angleFlow - reducingFlow + 1);
         }
         // This halving is done in place on c2aJ, which is not reset first, so calling this method
         // again adds to the earlier count.

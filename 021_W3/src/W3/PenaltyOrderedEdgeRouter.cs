@@ -34,10 +34,10 @@ namespace W3
     /// </summary>
     public override void PNic()
     {
-      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgePenaltyMap = K2aO.GetGraph().CreateEdgeDataMap<int>();
-      PlanarizationInfo pf = (PlanarizationInfo)K2aO.GetPlanarInformation();
+      zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgePenaltyMap = orthogonalRepresentation.GetGraph().CreateEdgeDataMap<int>();
+      PlanarizationInfo pf = (PlanarizationInfo)orthogonalRepresentation.GetPlanarInformation();
       int maxPenalty = 0;
-      foreach (zaldaNia.Layout.Graph.Edge edge in K2aO.GetGraph().Edges)
+      foreach (zaldaNia.Layout.Graph.Edge edge in orthogonalRepresentation.GetGraph().Edges)
       {
         int penalty = pf.GetPrimaryWeight(edge);
         maxPenalty = System.Math.Max(maxPenalty, penalty);
@@ -49,7 +49,7 @@ namespace W3
       {
         // The replaced edge gets a penalty above every computed one, so group edges rank highest
         // whatever penalties the factory returns; e.g. with a max of 120 each gets 50120.
-        edgePenaltyMap[K2aO.GetReverseEdge(edge)] = 50000 + maxPenalty;
+        edgePenaltyMap[orthogonalRepresentation.GetReverseEdge(edge)] = 50000 + maxPenalty;
         groupAncestorsMap[edge] = true;
       }
 
@@ -60,7 +60,7 @@ namespace W3
       base.PNic();
       f2aP.Context.Remove(DegreeSixNodeReducer.MarkedEdgesKey);
       // The penalty map was created on the graph here, so it is disposed here after routing.
-      K2aO.GetGraph().DisposeDataMap(edgePenaltyMap);
+      orthogonalRepresentation.GetGraph().DisposeDataMap(edgePenaltyMap);
     }
 
     private zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> GroupAncestorEdges

@@ -66,12 +66,12 @@ namespace W3
 			{
 				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = f2aP.CreateEdgeDataMap<string>();
 				G2bF(shapes);
-				K2aO.AssignShapes(shapes,f2aP.Edges.First,OrthogonalDirection.Up);
+				orthogonalRepresentation.AssignShapes(shapes,f2aP.Edges.First,OrthogonalDirection.Up);
 				// Post-processing runs only when it is enabled and the graph passes the P2bb
 				// check.
 				if (fNSZ() && P2bb(f2aP))
 				{
-					DegreeSixNodeReducer.Apply(K2aO);
+					DegreeSixNodeReducer.Apply(orthogonalRepresentation);
 				}
 				f2aP.DisposeDataMap<string>(shapes);
 			}
@@ -95,7 +95,7 @@ namespace W3
 					hasStairs = true;
 					break;
 				}
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					hasStairs = true;
 					break;
@@ -107,21 +107,21 @@ namespace W3
 				{
 					// A degree-4 plain node whose first and last edges border the same face gets a
 					// length of 2 on both edges.
-					if (node.Degree == 4 && !K2aO.IsBend(node) && !HasRelevantStairs(node,m2UC))
+					if (node.Degree == 4 && !orthogonalRepresentation.IsBend(node) && !HasRelevantStairs(node,m2UC))
 					{
 						zaldaNia.Layout.Graph.Edge firstEdge = node.FirstOutEdge;
 						zaldaNia.Layout.Graph.Edge lastEdge = node.LastOutEdge;
-						if (K2aO.GetFace(firstEdge) == K2aO.GetFace(lastEdge))
+						if (orthogonalRepresentation.GetFace(firstEdge) == orthogonalRepresentation.GetFace(lastEdge))
 						{
-							K2aO.SetAngle(firstEdge,2);
-							K2aO.SetAngle(lastEdge,2);
+							orthogonalRepresentation.SetAngle(firstEdge,2);
+							orthogonalRepresentation.SetAngle(lastEdge,2);
 						}
 					}
 				}
 			}
 			else
 			{
-				c2a2(K2aO,shapes);
+				c2a2(orthogonalRepresentation,shapes);
 			}
 		}
 
@@ -165,7 +165,7 @@ namespace W3
 			// Maps each original edge to the network node its angle flow leaves from; filled first
 			// for special nodes, then stair nodes, then the vertex node as a fallback.
 			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-			zaldaNia.Utils.IMapper<Face,zaldaNia.Layout.Graph.Node> faceNodes = K2aO.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<Face,zaldaNia.Layout.Graph.Node> faceNodes = orthogonalRepresentation.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
 			k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			zaldaNia.Layout.Graph.Node source = network.CreateNode();
@@ -185,7 +185,7 @@ namespace W3
 					if (bendEdges[edge])
 					{
 						zaldaNia.Utils.YList<NodeAngle> stairs = m2UC[edge.Target];
-						zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+						zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 						foreach (NodeAngle stair in stairs)
 						{
 							if (stair.GetEdges().First == reverse)
@@ -211,7 +211,7 @@ namespace W3
 			{
 				// Special nodes get two port nodes, fed from the source, in place of a vertex
 				// node.
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					zaldaNia.Layout.Graph.Edge lastEdge = null;
 					zaldaNia.Layout.Graph.Edge firstEdge = null;
@@ -258,7 +258,7 @@ namespace W3
 								networkEdges.Add(new SharedCapacityEdges(supplyEdge,2));
 								supply += 2;
 							}
-							edge = K2aO.GetPlanarInformation().GetCyclicNextOutEdge(edge);
+							edge = orthogonalRepresentation.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 						}
 						zaldaNia.Layout.Graph.Edge linkEdge = network.CreateEdge(portNodes[1],portNodes[0]);
 						networkEdges.Add(new SharedCapacityEdges(linkEdge,1));
@@ -268,7 +268,7 @@ namespace W3
 			}
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				if (!K2aO.IsBend(node))
+				if (!orthogonalRepresentation.IsBend(node))
 				{
 					zaldaNia.Layout.Graph.Node vertexNode = network.CreateNode();
 					nodeNames[vertexNode] = "V(" + node + ")";
@@ -335,26 +335,26 @@ namespace W3
 				}
 			}
 			int faceIndex = 0;
-			foreach (Face face in K2aO.Faces())
+			foreach (Face face in orthogonalRepresentation.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = network.CreateNode();
 				nodeNames[faceNode] = "F(" + faceIndex++ + ")";
 				// An inner face of k edges needs 4 - k net angle units; the outer face always
 				// demands k + 4.
-				if (face.GetEdges().Count < 4 && !(K2aO.GetOuterFace() == face))
+				if (face.GetEdges().Count < 4 && !(orthogonalRepresentation.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge supplyEdge = network.CreateEdge(source,faceNode);
 					costs[supplyEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new SharedCapacityEdges(supplyEdge,4 - face.GetEdges().Count));
 					supply += 4 - face.GetEdges().Count;
 				}
-				if (face.GetEdges().Count > 4 && !(K2aO.GetOuterFace() == face))
+				if (face.GetEdges().Count > 4 && !(orthogonalRepresentation.GetOuterFace() == face))
 				{
 					zaldaNia.Layout.Graph.Edge demandEdge = network.CreateEdge(faceNode,sink);
 					costs[demandEdge] = OrthogonalShapeFlowSolver.r2aT;
 					networkEdges.Add(new SharedCapacityEdges(demandEdge,face.GetEdges().Count - 4));
 				}
-				if (K2aO.GetOuterFace() == face)
+				if (orthogonalRepresentation.GetOuterFace() == face)
 				{
 					zaldaNia.Layout.Graph.Edge outerDemandEdge = network.CreateEdge(faceNode,sink);
 					costs[outerDemandEdge] = OrthogonalShapeFlowSolver.r2aT;
@@ -362,12 +362,12 @@ namespace W3
 				}
 				faceNodes[face] = faceNode;
 			}
-			foreach (Face face in K2aO.Faces())
+			foreach (Face face in orthogonalRepresentation.Faces())
 			{
 				zaldaNia.Layout.Graph.Node faceNode = faceNodes[face];
 				foreach (zaldaNia.Layout.Graph.Edge faceEdge in face.GetEdges())
 				{
-					Face oppositeFace = K2aO.GetFace(K2aO.GetReverseEdge(faceEdge));
+					Face oppositeFace = orthogonalRepresentation.GetFace(orthogonalRepresentation.GetReverseEdge(faceEdge));
 					zaldaNia.Layout.Graph.Node oppositeFaceNode = faceNodes[oppositeFace];
 					// Flow on a dual edge from a face to its neighbour across faceEdge is a bend
 					// on that edge, costed by I2U4 and uncapped.
@@ -380,7 +380,7 @@ namespace W3
 					costs[portEdge] = OrthogonalShapeFlowSolver.r2aT;
 					// Port edges from nodes where IsOriginal holds get capacity 0, so they carry no
 					// angle flow.
-					if (K2aO.IsOriginal(faceEdge.Source))
+					if (orthogonalRepresentation.IsOriginal(faceEdge.Source))
 					{
 						networkEdges.Add(new SharedCapacityEdges(portEdge,0));
 					}
@@ -407,7 +407,7 @@ namespace W3
 							zaldaNia.Layout.Graph.Edge outEdge = cursor.Current;
 							zaldaNia.Layout.Graph.Node helperNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node portNode = edgeToPortNode[outEdge];
-							Face face = K2aO.GetFace(outEdge);
+							Face face = orthogonalRepresentation.GetFace(outEdge);
 							nodeNames[helperNode] = "H(" + node.Index + "," + nodeNames[faceNodes[face]] + ")";
 							edgeToHelperNode[outEdge] = helperNode;
 							zaldaNia.Layout.Graph.Edge helperEdge = network.CreateEdge(helperNode,portNode);
@@ -431,8 +431,8 @@ namespace W3
 							mXNt.QXNq(cursor);
 							previous = current;
 							current = cursor.Current;
-							Face currentFace = K2aO.GetFace(current);
-							Face previousFace = K2aO.GetFace(previous);
+							Face currentFace = orthogonalRepresentation.GetFace(current);
+							Face previousFace = orthogonalRepresentation.GetFace(previous);
 							zaldaNia.Layout.Graph.Node leftNode = network.CreateNode();
 							zaldaNia.Layout.Graph.Node rightNode = network.CreateNode();
 							artificialNodes.Add(leftNode);
@@ -482,7 +482,7 @@ namespace W3
 							cycleEdge.m2KT(leftEdge);
 							networkEdges.Add(cycleEdge);
 							nodeCycle.Add(cycleEdge);
-							if (bendEdges != null && bendEdges[previous] && K2aO.IsBend(previous.Target))
+							if (bendEdges != null && bendEdges[previous] && orthogonalRepresentation.IsBend(previous.Target))
 							{
 								zaldaNia.Layout.Graph.Node stairTarget = null;
 								if (stairSides[previous] == 2)
@@ -505,7 +505,7 @@ namespace W3
 								}
 								if (stairTarget != null && previous != null && firstStairEdges[previous.Target] != null)
 								{
-									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[K2aO.GetPlanarInformation().GetCyclicNextOutEdge(firstStairEdges[previous.Target])];
+									zaldaNia.Layout.Graph.Node stairSource = edgeToPortNode[orthogonalRepresentation.GetPlanarInformation().GetCyclicNextOutEdge(firstStairEdges[previous.Target])];
 									zaldaNia.Layout.Graph.Edge stairEdge = network.CreateEdge(stairSource,stairTarget);
 									costs[stairEdge] = bendCost;
 									networkEdges.Add(new SharedCapacityEdges(stairEdge,1));
@@ -525,7 +525,7 @@ namespace W3
 			}
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					zaldaNia.Utils.YList<NodeAngle> stairs = m2UC[node];
 					// Starts near int.MaxValue / 2, so when there is no kind-2 stair the stair
@@ -544,7 +544,7 @@ namespace W3
 					}
 					foreach (var outEdge in node.OutEdges)
 					{
-						zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[K2aO.GetReverseEdge(outEdge)];
+						zaldaNia.Layout.Graph.Edge stairEdge = stairNetworkEdges[orthogonalRepresentation.GetReverseEdge(outEdge)];
 						if (stairEdge != null)
 						{
 							costs[stairEdge] = verticalCost;
@@ -578,7 +578,7 @@ namespace W3
 			measurement.Restart();
 			foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
 			{
-				zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+				zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 				System.Text.StringBuilder shape = new System.Text.StringBuilder();
 				zaldaNia.Layout.Graph.Edge leftEdge = v2aQ[edge];
 				zaldaNia.Layout.Graph.Edge rightEdge = B2aG[edge];
@@ -611,15 +611,15 @@ namespace W3
 				}
 				// Length is 1 plus port flow minus helper flow; special source nodes have no
 				// helper edge, so their helper flow counts as 0.
-				K2aO.SetAngle(edge,portFlow - helperFlow + 1);
+				orthogonalRepresentation.SetAngle(edge,portFlow - helperFlow + 1);
 			}
 			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
 			{
-				if (K2aO.IsBend(node))
+				if (orthogonalRepresentation.IsBend(node))
 				{
 					foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 					{
-						zaldaNia.Layout.Graph.Edge edge = K2aO.GetReverseEdge(outEdge);
+						zaldaNia.Layout.Graph.Edge edge = orthogonalRepresentation.GetReverseEdge(outEdge);
 						if (bendEdges != null && bendEdges[edge])
 						{
 							zaldaNia.Layout.Graph.Edge firstEdge = firstStairEdges[node];
@@ -632,14 +632,14 @@ namespace W3
 								int extra = flows[stairEdge];
 								if (extra > 0)
 								{
-									K2aO.SetAngle(firstEdge,K2aO.GetAngle(firstEdge) + extra);
-									zaldaNia.Layout.Graph.Edge reverse = K2aO.GetReverseEdge(edge);
+									orthogonalRepresentation.SetAngle(firstEdge,orthogonalRepresentation.GetAngle(firstEdge) + extra);
+									zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 									string shape = shapes[edge];
 									string reverseShape = shapes[reverse];
 									zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = node.GetOutEdgeCursor(reverse);
 									mXNt.QXNq(cursor);
 									zaldaNia.Layout.Graph.Edge next = cursor.Current;
-									zaldaNia.Layout.Graph.Edge nextReverse = K2aO.GetReverseEdge(cursor.Current);
+									zaldaNia.Layout.Graph.Edge nextReverse = orthogonalRepresentation.GetReverseEdge(cursor.Current);
 									string nextShape = shapes[next];
 									string nextReverseShape = shapes[nextReverse];
 									shapes[next] = shape + nextShape;
@@ -667,7 +667,7 @@ namespace W3
 
 		private bool IsSpecialNode(zaldaNia.Layout.Graph.Node node)
 		{
-			return K2aO.IsOriginal(node) || K2aO.IsBend(node);
+			return orthogonalRepresentation.IsOriginal(node) || orthogonalRepresentation.IsBend(node);
 		}
 
 		protected static readonly System.Nullable<int> o2UB = 2;
