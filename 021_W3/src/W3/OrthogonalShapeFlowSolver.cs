@@ -6,7 +6,7 @@ namespace W3;
 /// </summary>
 internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 {
-    protected zaldaNia.Layout.Graph.LayoutGraph f2aP;
+    protected zaldaNia.Layout.Graph.LayoutGraph planarGraph;
 
     protected OrthogonalRepresentation orthogonalRepresentation;
 
@@ -118,7 +118,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     public void eNiT(OrthogonalRepresentation representation)
     {
         orthogonalRepresentation = representation;
-        f2aP = representation.GetGraph();
+        planarGraph = representation.GetGraph();
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -163,19 +163,19 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     public virtual void PNic()
     {
         h2aH = TimeLimitClock.Start();
-        F2aK = f2aP.Context.LayoutAbortController;
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = f2aP.CreateEdgeDataMap<string>();
+        F2aK = planarGraph.Context.LayoutAbortController;
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends = planarGraph.CreateEdgeDataMap<string>();
         G2bF(bends);
         // c2aJ should be read only after PNic returns, since it is accumulated during G2bF.
-        orthogonalRepresentation.AssignShapes(bends, f2aP.Edges.First, OrthogonalDirection.Up);
+        orthogonalRepresentation.AssignShapes(bends, planarGraph.Edges.First, OrthogonalDirection.Up);
         // The improvement step runs only while P2bb still allows more time.
-        if (fNSZ() && P2bb(f2aP))
+        if (fNSZ() && P2bb(planarGraph))
         {
             DegreeSixNodeReducer.Apply(orthogonalRepresentation);
         }
         if (c2am())
         {
-            foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+            foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
             {
                 // This picks nodes with exactly one outgoing edge whose bend string has a single
                 // character and whose target is not a node selected by IsBend. A straight edge like
@@ -200,7 +200,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             }
         }
         orthogonalRepresentation.InitFaces();
-        f2aP.DisposeDataMap(bends);
+        planarGraph.DisposeDataMap(bends);
     }
 
     protected bool P2bb(zaldaNia.Layout.Graph.LayoutGraph graph)
@@ -583,10 +583,10 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> labels = network.CreateNodeDataMap<string>();
         zaldaNia.Layout.Graph.Node[] terminals = new zaldaNia.Layout.Graph.Node[2];
         int totalSupply = jNSB(network, costs, constraints, terminals, labels, nodeConstraints);
-        network.Context.LayoutAbortController = f2aP.Context.LayoutAbortController;
+        network.Context.LayoutAbortController = planarGraph.Context.LayoutAbortController;
         JNSC(network, totalSupply, costs, terminals, constraints, nodeConstraints, bends, labels);
         // Face optimization runs only when it is enabled and there is still time left.
-        if (x2al() && P2bb(f2aP))
+        if (x2al() && P2bb(planarGraph))
         {
             iNS6(bends);
         }
@@ -597,15 +597,15 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     protected virtual void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
         c2a2(orthogonalRepresentation, bends);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[f2aP.Edges.Count]);
-        AssignTreeShapes(f2aP, orthogonalRepresentation, bends, handled);
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[f2aP.Edges.Count]);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, bool> handled = W3.ArrayMappers.CreateEdgeMapper(new bool[planarGraph.Edges.Count]);
+        AssignTreeShapes(planarGraph, orthogonalRepresentation, bends, handled);
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> indices = W3.ArrayMappers.CreateEdgeMapper(new int[planarGraph.Edges.Count]);
         PlanarEmbedding embedding = orthogonalRepresentation.GetPlanarInformation();
         foreach (Face face in embedding.GetFaces())
         {
             // Faces of up to 30 edges are always processed, and larger ones only while time
             // remains.
-            if (face.GetEdgeCount() <= 30 || P2bb(f2aP))
+            if (face.GetEdgeCount() <= 30 || P2bb(planarGraph))
             {
                 zaldaNia.Layout.Graph.Edge start = FindStartEdge(face, embedding);
                 if (IsSameFaceOnBothSides(start, embedding))
@@ -1027,12 +1027,12 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
     /// <returns>The total supply of the source terminal.</returns>
     protected virtual int jNSB(zaldaNia.Layout.Graph.LayoutGraph network, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, int> edgeWeightMap, System.Collections.Generic.List<SharedCapacityEdges> constraintList, zaldaNia.Layout.Graph.Node[] terminals, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, string> nodeLabelMap, System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> nodeConstraintList)
     {
-        N2ai = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        G2aD = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        m2ar = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
+        N2ai = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        G2aD = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        m2ar = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        B2aG = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        v2aQ = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Node> nodeVertices = planarGraph.CreateNodeDataMap<zaldaNia.Layout.Graph.Node>();
         zaldaNia.Utils.IMapper<Face, zaldaNia.Layout.Graph.Node> faceVertices = orthogonalRepresentation.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
         k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
         s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
@@ -1043,7 +1043,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         terminals[0] = source;
         terminals[1] = sink;
         int totalSupply = 0;
-        foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+        foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
         {
             zaldaNia.Layout.Graph.Node nodeVertex = network.CreateNode();
             nodeLabelMap[nodeVertex] = "V(" + node + ")";
@@ -1131,8 +1131,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
                 constraintList.Add(new SharedCapacityEdges(bendEdge, 10000));
             }
         }
-        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> angleVertices = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-        foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+        zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Node> angleVertices = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+        foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
         {
             // Nodes that IsOriginal selects are always skipped here. When l2av is set, nodes with
             // in-degree up to four are skipped as well, so only nodes of higher degree get the
@@ -1227,8 +1227,8 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             k2aw[firstRight] = lastRight;
             s2aj[lastRight] = firstRight;
         }
-        f2aP.DisposeDataMap(angleVertices);
-        f2aP.DisposeDataMap(nodeVertices);
+        planarGraph.DisposeDataMap(angleVertices);
+        planarGraph.DisposeDataMap(nodeVertices);
         return totalSupply;
     }
 
@@ -1242,7 +1242,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         double result = -1.0;
         // Within the time limit the configured solver is used. Once the limit or an abort is hit,
         // a new SimpleMinCostFlowSolver is used instead.
-        if (P2bb(f2aP))
+        if (P2bb(planarGraph))
         {
             result = T2an.XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
         }
@@ -1251,7 +1251,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
             result = new SimpleMinCostFlowSolver().XNSc(network, terminals[0], terminals[1], edgeWeightMap, flow, totalEdgeLength, constraintList, nodeConstraintList, s2aj, k2aw);
         }
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(12);
-        foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
+        foreach (zaldaNia.Layout.Graph.Edge edge in planarGraph.Edges)
         {
             zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
             stringBuilder.Length = 0;
@@ -1290,11 +1290,11 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
         // This halving is done in place on c2aJ, which is not reset first, so calling this method
         // again adds to the earlier count.
         c2aJ /= 2;
-        f2aP.DisposeDataMap(N2ai);
-        f2aP.DisposeDataMap(G2aD);
-        f2aP.DisposeDataMap(m2ar);
-        f2aP.DisposeDataMap(B2aG);
-        f2aP.DisposeDataMap(v2aQ);
+        planarGraph.DisposeDataMap(N2ai);
+        planarGraph.DisposeDataMap(G2aD);
+        planarGraph.DisposeDataMap(m2ar);
+        planarGraph.DisposeDataMap(B2aG);
+        planarGraph.DisposeDataMap(v2aQ);
         network.DisposeDataMap(flow);
         network.DisposeDataMap(s2aj);
         network.DisposeDataMap(k2aw);
@@ -1303,7 +1303,7 @@ internal class OrthogonalShapeFlowSolver : IOrthogonalizer, k2hL
 
     protected void c2a2(OrthogonalRepresentation representation, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, string> bends)
     {
-        s2Fp.l2FF(f2aP, representation, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(edge =>
+        s2Fp.l2FF(planarGraph, representation, zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Edge, bool>(edge =>
         {
             string text = bends[edge];
             if (text != null)

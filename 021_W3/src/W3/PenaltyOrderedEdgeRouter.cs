@@ -56,9 +56,9 @@ namespace W3
       v2Uf(edgePenaltyMap);
       // The ancestor flags are only registered while the base routing runs and are removed right
       // after, so they never leak into later stages.
-      f2aP.Context.AddItemData(DegreeSixNodeReducer.MarkedEdgesKey, groupAncestorsMap);
+      planarGraph.Context.AddItemData(DegreeSixNodeReducer.MarkedEdgesKey, groupAncestorsMap);
       base.PNic();
-      f2aP.Context.Remove(DegreeSixNodeReducer.MarkedEdgesKey);
+      planarGraph.Context.Remove(DegreeSixNodeReducer.MarkedEdgesKey);
       // The penalty map was created on the graph here, so it is disposed here after routing.
       orthogonalRepresentation.GetGraph().DisposeDataMap(edgePenaltyMap);
     }

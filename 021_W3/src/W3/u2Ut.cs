@@ -56,30 +56,30 @@ namespace W3
 		public override void PNic()
 		{
 			h2aH = TimeLimitClock.Start();
-			F2aK = f2aP.Context.LayoutAbortController;
+			F2aK = planarGraph.Context.LayoutAbortController;
 			// Per-node map from a special node to the first edge of its stair sequence; filled
 			// while the network is built and freed when this pass ends.
-			firstStairEdges = f2aP.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
+			firstStairEdges = planarGraph.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 			// With preset shapes the flow network is skipped and the given shapes are applied as
 			// they stand.
 			if (presetShapes == null)
 			{
-				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = f2aP.CreateEdgeDataMap<string>();
+				zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes = planarGraph.CreateEdgeDataMap<string>();
 				G2bF(shapes);
-				orthogonalRepresentation.AssignShapes(shapes,f2aP.Edges.First,OrthogonalDirection.Up);
+				orthogonalRepresentation.AssignShapes(shapes,planarGraph.Edges.First,OrthogonalDirection.Up);
 				// Post-processing runs only when it is enabled and the graph passes the P2bb
 				// check.
-				if (fNSZ() && P2bb(f2aP))
+				if (fNSZ() && P2bb(planarGraph))
 				{
 					DegreeSixNodeReducer.Apply(orthogonalRepresentation);
 				}
-				f2aP.DisposeDataMap<string>(shapes);
+				planarGraph.DisposeDataMap<string>(shapes);
 			}
 			else
 			{
 				G2bF(presetShapes);
 			}
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(firstStairEdges);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(firstStairEdges);
 		}
 
 		protected override void iNS6(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,string> shapes)
@@ -87,7 +87,7 @@ namespace W3
 			// Any node with a non-empty stair list, or any IsBend node, sends the graph down the
 			// stair path instead of c2a2.
 			bool hasStairs = false;
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				zaldaNia.Utils.YList<NodeAngle> stairs = m2UC == null ? null : m2UC[node];
 				if (stairs != null && stairs.tRP != 0)
@@ -103,7 +103,7 @@ namespace W3
 			}
 			if (hasStairs)
 			{
-				foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+				foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 				{
 					// A degree-4 plain node whose first and last edges border the same face gets a
 					// length of 2 on both edges.
@@ -156,15 +156,15 @@ namespace W3
 		/// </summary>
 		protected override int jNSB(zaldaNia.Layout.Graph.LayoutGraph network,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> costs,System.Collections.Generic.List<SharedCapacityEdges> networkEdges,zaldaNia.Layout.Graph.Node[] terminals,zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,string> nodeNames,System.Collections.Generic.List<System.Collections.Generic.List<SharedCapacityEdges>> cycles)
 		{
-			N2ai = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			G2aD = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			m2ar = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			B2aG = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			v2aQ = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
-			stairNetworkEdges = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			N2ai = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			G2aD = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			m2ar = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			B2aG = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			v2aQ = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+			stairNetworkEdges = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			// Maps each original edge to the network node its angle flow leaves from; filled first
 			// for special nodes, then stair nodes, then the vertex node as a fallback.
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToPortNode = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 			zaldaNia.Utils.IMapper<Face,zaldaNia.Layout.Graph.Node> faceNodes = orthogonalRepresentation.CreateFaceMap<zaldaNia.Layout.Graph.Node>();
 			k2aw = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 			s2aj = network.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
@@ -175,12 +175,12 @@ namespace W3
 			terminals[0] = source;
 			terminals[1] = sink;
 			int supply = 0;
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> stairSides = f2aP.CreateEdgeDataMap<int>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,int> stairSides = planarGraph.CreateEdgeDataMap<int>();
 			// Records for each bend edge which side its stair bend lies on: 1 for kind 0, 2 for
 			// kind 2, 0 for any other kind.
 			if (bendEdges != null)
 			{
-				foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
+				foreach (zaldaNia.Layout.Graph.Edge edge in planarGraph.Edges)
 				{
 					if (bendEdges[edge])
 					{
@@ -207,7 +207,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				// Special nodes get two port nodes, fed from the source, in place of a vertex
 				// node.
@@ -266,7 +266,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				if (!orthogonalRepresentation.IsBend(node))
 				{
@@ -391,9 +391,9 @@ namespace W3
 					N2ai[faceEdge] = portEdge;
 				}
 			}
-			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToHelperNode = f2aP.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+			zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Layout.Graph.Node> edgeToHelperNode = planarGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 			System.Collections.Generic.List<zaldaNia.Layout.Graph.Node> artificialNodes = new System.Collections.Generic.List<zaldaNia.Layout.Graph.Node>();
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				if (!IsSpecialNode(node))
 				{
@@ -523,7 +523,7 @@ namespace W3
 					}
 				}
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				if (orthogonalRepresentation.IsBend(node))
 				{
@@ -563,9 +563,9 @@ namespace W3
 					costs[artificialNode.FirstInEdge] = 0;
 				}
 			}
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToHelperNode);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToPortNode);
-			f2aP.DisposeDataMap<int>(stairSides);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToHelperNode);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeToPortNode);
+			planarGraph.DisposeDataMap<int>(stairSides);
 			return supply;
 		}
 
@@ -576,7 +576,7 @@ namespace W3
 			double cost = -1.0;
 			cost = T2an.XNSc(network,terminals[0],terminals[1],costs,flows,supply,networkEdges,cycles,s2aj,k2aw);
 			measurement.Restart();
-			foreach (zaldaNia.Layout.Graph.Edge edge in f2aP.Edges)
+			foreach (zaldaNia.Layout.Graph.Edge edge in planarGraph.Edges)
 			{
 				zaldaNia.Layout.Graph.Edge reverse = orthogonalRepresentation.GetReverseEdge(edge);
 				System.Text.StringBuilder shape = new System.Text.StringBuilder();
@@ -613,7 +613,7 @@ namespace W3
 				// helper edge, so their helper flow counts as 0.
 				orthogonalRepresentation.SetAngle(edge,portFlow - helperFlow + 1);
 			}
-			foreach (zaldaNia.Layout.Graph.Node node in f2aP.Nodes)
+			foreach (zaldaNia.Layout.Graph.Node node in planarGraph.Nodes)
 			{
 				if (orthogonalRepresentation.IsBend(node))
 				{
@@ -653,12 +653,12 @@ namespace W3
 				}
 			}
 			c2aJ /= 2;
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(N2ai);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(G2aD);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(m2ar);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(B2aG);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(v2aQ);
-			f2aP.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(stairNetworkEdges);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(N2ai);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(G2aD);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(m2ar);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(B2aG);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(v2aQ);
+			planarGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(stairNetworkEdges);
 			network.DisposeDataMap<int>(flows);
 			network.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(k2aw);
 			network.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(s2aj);
