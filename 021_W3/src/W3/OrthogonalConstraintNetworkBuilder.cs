@@ -6,7 +6,7 @@ using System.Linq;
 namespace W3
 {
 /// <summary>
-/// Turns the orthogonal representation s29D into a constraint network x29J. b292 builds the
+/// Turns the orthogonal representation originalRepresentation into a constraint network x29J. b292 builds the
 /// network; E29R maps the compacted grid coordinates back onto the graph f29S. E29R disposes the
 /// data maps that b292 created, so each instance handles a single run.
 /// </summary>
@@ -16,7 +16,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	private bool alignCentralEdge = false;
 	private static readonly int defaultMinimumLength;
 	protected zaldaNia.Layout.Graph.LayoutGraph f29S;
-	protected OrthogonalRepresentation s29D;
+	protected OrthogonalRepresentation originalRepresentation;
 	protected G2HK v29j;
 	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
 	protected MarkableRepresentation x29J;
@@ -47,7 +47,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	public OrthogonalConstraintNetworkBuilder(OrthogonalRepresentation representation, short nodeModel, int gridDistance, BusComponentAssigner grouping)
 	{
 		f29S = representation.GetGraph();
-		s29D = representation;
+		originalRepresentation = representation;
 		g29U = gridDistance;
 		groupingData = grouping;
 
@@ -116,11 +116,11 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	public void b292()
 	{
-		v29j.eNiT(s29D);
+		v29j.eNiT(originalRepresentation);
 
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = f29S.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 
-		zaldaNia.Layout.Graph.Edge firstEdge = s29D.GetOuterFace().GetEdges().First;
+		zaldaNia.Layout.Graph.Edge firstEdge = originalRepresentation.GetOuterFace().GetEdges().First;
 		double boundaryLength = 30;
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
@@ -133,10 +133,10 @@ internal class OrthogonalConstraintNetworkBuilder
 		C29K = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 		S29b = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 		AssignEdgeEndNodes();
-		CopyConstraints(s29D, x29J);
+		CopyConstraints(originalRepresentation, x29J);
 
 		// Edges whose flag is set are marked in the network. The array is indexed by Edge.Index.
-		bool[] flags = s29D.ComputeKandinskyEdges();
+		bool[] flags = originalRepresentation.ComputeKandinskyEdges();
 		foreach (zaldaNia.Layout.Graph.Node current in f29S.Nodes)
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
@@ -164,7 +164,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				int minLength = defaultMinimumLength;
 				while (more)
 				{
-					if (s29D.GetFirstDirectionIndex(edge) == side)
+					if (originalRepresentation.GetFirstDirectionIndex(edge) == side)
 					{
 						zaldaNia.Layout.Graph.Node sourceNode = C29K[edge];
 						zaldaNia.Layout.Graph.Node targetNode = S29b[edge];
@@ -179,20 +179,20 @@ internal class OrthogonalConstraintNetworkBuilder
 						{
 							x29J.MarkEdge(structureEdge);
 						}
-						x29J.SetShape(structureEdge, s29D.GetShape(edge));
+						x29J.SetShape(structureEdge, originalRepresentation.GetShape(edge));
 						x29J.SetWeight(structureEdge, 1.0);
-						if (s29D.i2fk(edge))
+						if (originalRepresentation.i2fk(edge))
 						{
 							// Edges with a set minimum length get at least 1; all other edges get
 							// exactly 1.
-							x29J.SetFirstValue(structureEdge, Math.Max(s29D.GetFirstValue(edge), 1));
+							x29J.SetFirstValue(structureEdge, Math.Max(originalRepresentation.GetFirstValue(edge), 1));
 						}
 						else
 						{
 							x29J.SetFirstValue(structureEdge, 1);
 						}
-						x29J.SetSecondValue(structureEdge, s29D.GetSecondValue(edge));
-						x29J.SetThirdValue(structureEdge, s29D.GetThirdValue(edge));
+						x29J.SetSecondValue(structureEdge, originalRepresentation.GetSecondValue(edge));
+						x29J.SetThirdValue(structureEdge, originalRepresentation.GetThirdValue(edge));
 						edgeMap[edge] = structureEdge;
 						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 						edge = cursor.Current;
@@ -223,7 +223,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			// lower.
 			if (edge.Target.Index < edge.Source.Index)
 			{
-				zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
+				zaldaNia.Layout.Graph.Edge reverse = originalRepresentation.GetReverseEdge(edge);
 				x29J.SetReverseEdge(edgeMap[edge], edgeMap[reverse]);
 			}
 		}
@@ -325,15 +325,15 @@ internal class OrthogonalConstraintNetworkBuilder
 			if (!v29j.xNSq(node))
 			{
 				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
-				if (s29D.IsCrossing(node))
+				if (originalRepresentation.IsCrossing(node))
 				{
 					x29J.SetOriginal(structureNode);
 				}
-				if (s29D.IsBend(node))
+				if (originalRepresentation.IsBend(node))
 				{
 					x29J.SetBend(structureNode);
 				}
-				if (s29D.IsOriginal(node))
+				if (originalRepresentation.IsOriginal(node))
 				{
 					x29J.SetOriginal(structureNode);
 				}
@@ -380,7 +380,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		foreach (zaldaNia.Layout.Graph.Edge outEdge in node.OutEdges)
 		{
 			edge = outEdge;
-			int side = s29D.GetFirstDirectionIndex(edge);
+			int side = originalRepresentation.GetFirstDirectionIndex(edge);
 			usedSides[side] = 1;
 			if (side < minSide)
 			{
@@ -396,7 +396,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			while (searching)
 			{
 				edge = cursor.Current;
-				if (s29D.GetFirstDirectionIndex(edge) != minSide)
+				if (originalRepresentation.GetFirstDirectionIndex(edge) != minSide)
 				{
 					searching = false;
 				}
@@ -406,7 +406,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			while (searching)
 			{
 				edge = cursor.Current;
-				if (s29D.GetFirstDirectionIndex(edge) == minSide)
+				if (originalRepresentation.GetFirstDirectionIndex(edge) == minSide)
 				{
 					searching = false;
 				}
@@ -419,7 +419,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		while (searching)
 		{
 			edge = allEdges.Current;
-			if (s29D.GetAngle(edge) == 4)
+			if (originalRepresentation.GetAngle(edge) == 4)
 			{
 				searching = false;
 			}
@@ -469,7 +469,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			// Port nodes are created in the same order that b292 later walks. CountEdgesPerSide supplies the
 			// per-side counts, and GetCyclicNextOutEdge moves to the next edge.
-			int[] sideCounts = s29D.CountEdgesPerSide(node);
+			int[] sideCounts = originalRepresentation.CountEdgesPerSide(node);
 			zaldaNia.Layout.Graph.Edge edge = z29y(node);
 			for (int side = 0; side < 4; side++)
 			{
@@ -477,13 +477,13 @@ internal class OrthogonalConstraintNetworkBuilder
 				{
 					zaldaNia.Layout.Graph.Node endNode = CreatePortNode(edge);
 					C29K[edge] = endNode;
-					edge = s29D.GetPlanarInformation().GetCyclicNextOutEdge(edge);
+					edge = originalRepresentation.GetPlanarInformation().GetCyclicNextOutEdge(edge);
 				}
 			}
 		}
 		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
 		{
-			zaldaNia.Layout.Graph.Edge reverse = s29D.GetReverseEdge(edge);
+			zaldaNia.Layout.Graph.Edge reverse = originalRepresentation.GetReverseEdge(edge);
 			// An edge's target port is its reverse's source port.
 			S29b[edge] = C29K[reverse];
 			S29b[reverse] = C29K[edge];
@@ -558,7 +558,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			if (v29j.xNSq(node))
 			{
-				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
+				int[][] sideCounts = originalRepresentation.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
 					OrthogonalDirection direction = OrthogonalDirection.FromIndex(side);
@@ -598,15 +598,15 @@ internal class OrthogonalConstraintNetworkBuilder
 	private void AddPortDistributionConstraints(zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap)
 	{
 		// Either map may be absent. Label placement is applied only for the scaled grid model.
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = s29D.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = s29D.GetGraph().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = originalRepresentation.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = originalRepresentation.GetGraph().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
 		bool useLabelPlacement = v29j is ScaledGridDescriptor && nodeData != null;
 		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
 				OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
-				int[][] sideCounts = s29D.GetSideEdgeCounts(node);
+				int[][] sideCounts = originalRepresentation.GetSideEdgeCounts(node);
 				for (int side = 0; side < 4; side++)
 				{
 					OrthogonalDirection direction = OrthogonalDirection.FromIndex(side);
@@ -641,7 +641,7 @@ internal class OrthogonalConstraintNetworkBuilder
 						int upperOffset = scaledExtent;
 						int freeSpace;
 						OrthogonalConstraintNetworkBuilder.SideSlots slots;
-						if (insets != null && s29D.IsCrossing(node))
+						if (insets != null && originalRepresentation.IsCrossing(node))
 						{
 							G2bG.B5Z6 inset = insets[node];
 							if (inset != null)
@@ -669,14 +669,14 @@ internal class OrthogonalConstraintNetworkBuilder
 						// allocate a too-short level array, so the offsets must not exceed
 						// sideLength.
 						freeSpace = (int)(Math.Floor((sideLength - lowerOffset - upperOffset) * 0.5));
-						slots = new OrthogonalConstraintNetworkBuilder.SideSlots(before, central, after, groupingData, s29D.GetPlanarInformation());
+						slots = new OrthogonalConstraintNetworkBuilder.SideSlots(before, central, after, groupingData, originalRepresentation.GetPlanarInformation());
 						DistributePorts(before, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, true, alignCentralEdge && central == null, slots.FirstSlots());
 						if (central != null)
 						{
 							if (useLabelPlacement && nodeData[node] != null)
 							{
 								zaldaNia.Layout.EdgeLabelPreferredPlacement placement = nodeData[node].pQF;
-								OrthogonalDirection centralDirection = s29D.IsInsertedEdge(central) ? direction.Opposite() : direction;
+								OrthogonalDirection centralDirection = originalRepresentation.IsInsertedEdge(central) ? direction.Opposite() : direction;
 								bool reversed = centralDirection == OrthogonalDirection.Up || centralDirection == OrthogonalDirection.Right;
 								int lowerDistance = freeSpace + scaledExtent;
 								int upperDistance = freeSpace + scaledExtent;
@@ -798,7 +798,7 @@ internal class OrthogonalConstraintNetworkBuilder
 					// The sub-grid shift is stored for both directions of the edge. E29R later
 					// converts it to a coordinate offset using g29U / dNSp().
 					p29a[edge] = sign * shift;
-					p29a[s29D.GetReverseEdge(edge)] = sign * shift;
+					p29a[originalRepresentation.GetReverseEdge(edge)] = sign * shift;
 				}
 				if (slots != null)
 				{
@@ -824,7 +824,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint first = null;
 		CompactionConstraint second = null;
 		zaldaNia.Layout.Graph.Node portNode = C29K[edge];
-		OrthogonalDirection direction = s29D.GetFirstDirection(edge);
+		OrthogonalDirection direction = originalRepresentation.GetFirstDirection(edge);
 		if (direction.IsSameAs(OrthogonalDirection.Left))
 		{
 			first = new CompactionConstraint(corners.bNJ6(), portNode, lowerDistance, 1, OrthogonalDirection.Down);
@@ -869,7 +869,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		while (found < total)
 		{
 			zaldaNia.Layout.Graph.Edge edge = cursor.Current;
-			if (s29D.GetFirstDirection(edge).IsSameAs(direction))
+			if (originalRepresentation.GetFirstDirection(edge).IsSameAs(direction))
 			{
 				// The first counts[2] edges found on this side form the lower part. One edge is
 				// central only when counts[1] is exactly 1; all remaining edges form the upper
@@ -971,7 +971,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			// box their corners span.
 			double width = (thirdCorner.X - firstCorner.X) * scaleX;
 			double height = (thirdCorner.Y - firstCorner.Y) * scaleY;
-			if (!s29D.IsCrossing(node))
+			if (!originalRepresentation.IsCrossing(node))
 			{
 				// Only nodes for which IsCrossing is false get a size of 0 here. When i29T is set, the
 				// next step overwrites this size with the corner box plus half a grid cell.
@@ -1000,7 +1000,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			zaldaNia.Layout.Graph.Node target = edge.Target;
 			double offsetX = 0.0;
 			double offsetY = 0.0;
-			if (s29D.GetFirstDirection(edge).IsVertical())
+			if (originalRepresentation.GetFirstDirection(edge).IsVertical())
 			{
 				// The sub-grid shift runs along the side: along X when IsVertical holds for the edge
 				// direction, and along Y otherwise.
@@ -1017,22 +1017,22 @@ internal class OrthogonalConstraintNetworkBuilder
 
 			if (!i29T)
 			{
-				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Left))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Left))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X + target.Layout.Width, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Right))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Right))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(source.Layout.X + source.Layout.Width, sourcePoint.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(target.Layout.X, targetPoint.Y);
 				}
-				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Up))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Up))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y + target.Layout.Height);
 				}
-				if (s29D.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
+				if (originalRepresentation.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
 				{
 					sourcePoint = new zaldaNia.Geometry.PointD(sourcePoint.X, source.Layout.Y + source.Layout.Height);
 					targetPoint = new zaldaNia.Geometry.PointD(targetPoint.X, target.Layout.Y);
@@ -1040,7 +1040,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			}
 			// Nodes for which IsCrossing holds keep their position and get port locations. For other
 			// nodes the node itself is placed at the point through VX1L.
-			if (s29D.IsCrossing(source))
+			if (originalRepresentation.IsCrossing(source))
 			{
 				edge.SourcePortLocation = sourcePoint;
 			}
@@ -1049,7 +1049,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				source.Layout.SetCenter(sourcePoint.X, sourcePoint.Y);
 			}
 
-			if (s29D.IsCrossing(target))
+			if (originalRepresentation.IsCrossing(target))
 			{
 				edge.TargetPortLocation = targetPoint;
 			}
@@ -1073,7 +1073,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	private void FixCoincidentEdges()
 	{
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> coincident = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
-		PlanarizationInfo structure = (PlanarizationInfo) s29D.GetPlanarInformation();
+		PlanarizationInfo structure = (PlanarizationInfo) originalRepresentation.GetPlanarInformation();
 		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
 		{
 			if (!structure.IsTemporary(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))
@@ -1116,8 +1116,8 @@ internal class OrthogonalConstraintNetworkBuilder
 							zaldaNia.Layout.Graph.Edge splitReverse = structure.GetReverse(splitEdge);
 							p29a[splitEdge] = p29a[sourceEdge];
 							p29a[splitReverse] = p29a[sourceEdge];
-							s29D.SetShape(splitEdge, s29D.GetShape(sourceEdge));
-							s29D.SetShape(splitReverse, s29D.GetShape(sourceReverse));
+							originalRepresentation.SetShape(splitEdge, originalRepresentation.GetShape(sourceEdge));
+							originalRepresentation.SetShape(splitReverse, originalRepresentation.GetShape(sourceReverse));
 							C29K[splitEdge] = C29K[sourceEdge];
 							S29b[splitEdge] = S29b[sourceEdge];
 							S29b[splitReverse] = C29K[sourceEdge];
