@@ -7,7 +7,7 @@ namespace W3
 {
 /// <summary>
 /// Turns the orthogonal representation originalRepresentation into a constraint network x29J. b292 builds the
-/// network; E29R maps the compacted grid coordinates back onto the graph f29S. E29R disposes the
+/// network; E29R maps the compacted grid coordinates back onto the graph originalGraph. E29R disposes the
 /// data maps that b292 created, so each instance handles a single run.
 /// </summary>
 internal class OrthogonalConstraintNetworkBuilder
@@ -15,7 +15,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private bool alignCentralEdge = false;
 	private static readonly int defaultMinimumLength;
-	protected zaldaNia.Layout.Graph.LayoutGraph f29S;
+	protected zaldaNia.Layout.Graph.LayoutGraph originalGraph;
 	protected OrthogonalRepresentation originalRepresentation;
 	protected G2HK v29j;
 	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
@@ -46,7 +46,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	public OrthogonalConstraintNetworkBuilder(OrthogonalRepresentation representation, short nodeModel, int gridDistance, BusComponentAssigner grouping)
 	{
-		f29S = representation.GetGraph();
+		originalGraph = representation.GetGraph();
 		originalRepresentation = representation;
 		g29U = gridDistance;
 		groupingData = grouping;
@@ -118,26 +118,26 @@ internal class OrthogonalConstraintNetworkBuilder
 	{
 		v29j.eNiT(originalRepresentation);
 
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = f29S.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, zaldaNia.Layout.Graph.Edge> nodeEdges = originalGraph.CreateNodeDataMap<zaldaNia.Layout.Graph.Edge>();
 
 		zaldaNia.Layout.Graph.Edge firstEdge = originalRepresentation.GetOuterFace().GetEdges().First;
 		double boundaryLength = 30;
-		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
+		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
 		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
 		x29J = new MarkableRepresentation(N29w);
 
-		S29H = f29S.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.A56R>();
+		S29H = originalGraph.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.A56R>();
 		CreateStructureNodes();
 
-		C29K = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
-		S29b = f29S.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+		C29K = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
+		S29b = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 		AssignEdgeEndNodes();
 		CopyConstraints(originalRepresentation, x29J);
 
 		// Edges whose flag is set are marked in the network. The array is indexed by Edge.Index.
 		bool[] flags = originalRepresentation.ComputeKandinskyEdges();
-		foreach (zaldaNia.Layout.Graph.Node current in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node current in originalGraph.Nodes)
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = null;
 			zaldaNia.Layout.Graph.Node node = current;
@@ -217,7 +217,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				}
 			}
 		}
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			// Each edge pair is linked once as reverses, from the copy whose target index is
 			// lower.
@@ -234,7 +234,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		x29J.SetOuterFace(x29J.GetFace(firstStructureEdge));
 		R29v = new zaldaNia.Utils.YList<Face>();
 
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
@@ -252,15 +252,15 @@ internal class OrthogonalConstraintNetworkBuilder
 				x29J.SetFirstValue(structureEdge, 0);
 			}
 		}
-		p29a = f29S.CreateEdgeDataMap<double>();
+		p29a = originalGraph.CreateEdgeDataMap<double>();
 
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			p29a[edge] = 0.0;
 		}
 		M29X(edgeMap);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(edgeMap);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(nodeEdges);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(edgeMap);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Edge>(nodeEdges);
 	}
 
 	private void CopyConstraints(OrthogonalRepresentation source, OrthogonalRepresentation target)
@@ -320,7 +320,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	private void CreateStructureNodes()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (!v29j.xNSq(node))
 			{
@@ -465,7 +465,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private void AssignEdgeEndNodes()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			// Port nodes are created in the same order that b292 later walks. CountEdgesPerSide supplies the
 			// per-side counts, and GetCyclicNextOutEdge moves to the next edge.
@@ -481,7 +481,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				}
 			}
 		}
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			zaldaNia.Layout.Graph.Edge reverse = originalRepresentation.GetReverseEdge(edge);
 			// An edge's target port is its reverse's source port.
@@ -511,7 +511,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private void AddNodeSizeConstraints()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
@@ -554,7 +554,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	private void AddPortOrderConstraints()
 	{
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
@@ -601,7 +601,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, EQJ> nodeData = originalRepresentation.GetGraph().Context.GetItemData<EQJ>(StubEdgeLabelHandler.z2VE);
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, G2bG.B5Z6> insets = originalRepresentation.GetGraph().Context.GetItemData<G2bG.B5Z6>(G2bG.s2bj);
 		bool useLabelPlacement = v29j is ScaledGridDescriptor && nodeData != null;
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			if (v29j.xNSq(node))
 			{
@@ -962,7 +962,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		double scaleX = g29U;
 		double scaleY = g29U;
 
-		foreach (zaldaNia.Layout.Graph.Node node in f29S.Nodes)
+		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
 		{
 			OrthogonalConstraintNetworkBuilder.A56R corners = S29H[node];
 			zaldaNia.Geometry.PointD firstCorner = coordinates[corners.bNJ6()];
@@ -994,7 +994,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			FixCoincidentEdges();
 		}
 
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			zaldaNia.Layout.Graph.Node source = edge.Source;
 			zaldaNia.Layout.Graph.Node target = edge.Target;
@@ -1058,10 +1058,10 @@ internal class OrthogonalConstraintNetworkBuilder
 				target.Layout.SetCenter(targetPoint.X, targetPoint.Y);
 			}
 		}
-		f29S.DisposeDataMap<OrthogonalConstraintNetworkBuilder.A56R>(S29H);
-		f29S.DisposeDataMap<double>(p29a);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
-		f29S.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
+		originalGraph.DisposeDataMap<OrthogonalConstraintNetworkBuilder.A56R>(S29H);
+		originalGraph.DisposeDataMap<double>(p29a);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(C29K);
+		originalGraph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(S29b);
 		v29j.Dispose();
 	}
 
@@ -1074,7 +1074,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	{
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> coincident = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge>();
 		PlanarizationInfo structure = (PlanarizationInfo) originalRepresentation.GetPlanarInformation();
-		foreach (zaldaNia.Layout.Graph.Edge edge in f29S.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge edge in originalGraph.Edges)
 		{
 			if (!structure.IsTemporary(edge) && HasCoincidentEnds(edge) && structure.IsDummy(edge.Source) && structure.IsDummy(edge.Target))
 			{
