@@ -6,7 +6,7 @@ using System.Linq;
 namespace W3
 {
 /// <summary>
-/// Turns the orthogonal representation originalRepresentation into a constraint network x29J. b292 builds the
+/// Turns the orthogonal representation originalRepresentation into a constraint network structureRepresentation. b292 builds the
 /// network; E29R maps the compacted grid coordinates back onto the graph originalGraph. E29R disposes the
 /// data maps that b292 created, so each instance handles a single run.
 /// </summary>
@@ -19,7 +19,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	protected OrthogonalRepresentation originalRepresentation;
 	protected G2HK v29j;
 	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
-	protected MarkableRepresentation x29J;
+	protected MarkableRepresentation structureRepresentation;
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
 	private readonly BusComponentAssigner groupingData;
@@ -101,7 +101,7 @@ internal class OrthogonalConstraintNetworkBuilder
 
 	public MarkableRepresentation D29O()
 	{
-		return x29J;
+		return structureRepresentation;
 	}
 
 	public zaldaNia.Utils.YList<Face> Y29o()
@@ -125,7 +125,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
 		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-		x29J = new MarkableRepresentation(N29w);
+		structureRepresentation = new MarkableRepresentation(N29w);
 
 		S29H = originalGraph.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.A56R>();
 		CreateStructureNodes();
@@ -133,7 +133,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		C29K = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 		S29b = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Node>();
 		AssignEdgeEndNodes();
-		CopyConstraints(originalRepresentation, x29J);
+		CopyConstraints(originalRepresentation, structureRepresentation);
 
 		// Edges whose flag is set are marked in the network. The array is indexed by Edge.Index.
 		bool[] flags = originalRepresentation.ComputeKandinskyEdges();
@@ -177,22 +177,22 @@ internal class OrthogonalConstraintNetworkBuilder
 						zaldaNia.Layout.Graph.Edge structureEdge = N29w.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 						if (flags[edge.Index])
 						{
-							x29J.MarkEdge(structureEdge);
+							structureRepresentation.MarkEdge(structureEdge);
 						}
-						x29J.SetShape(structureEdge, originalRepresentation.GetShape(edge));
-						x29J.SetWeight(structureEdge, 1.0);
+						structureRepresentation.SetShape(structureEdge, originalRepresentation.GetShape(edge));
+						structureRepresentation.SetWeight(structureEdge, 1.0);
 						if (originalRepresentation.i2fk(edge))
 						{
 							// Edges with a set minimum length get at least 1; all other edges get
 							// exactly 1.
-							x29J.SetFirstValue(structureEdge, Math.Max(originalRepresentation.GetFirstValue(edge), 1));
+							structureRepresentation.SetFirstValue(structureEdge, Math.Max(originalRepresentation.GetFirstValue(edge), 1));
 						}
 						else
 						{
-							x29J.SetFirstValue(structureEdge, 1);
+							structureRepresentation.SetFirstValue(structureEdge, 1);
 						}
-						x29J.SetSecondValue(structureEdge, originalRepresentation.GetSecondValue(edge));
-						x29J.SetThirdValue(structureEdge, originalRepresentation.GetThirdValue(edge));
+						structureRepresentation.SetSecondValue(structureEdge, originalRepresentation.GetSecondValue(edge));
+						structureRepresentation.SetThirdValue(structureEdge, originalRepresentation.GetThirdValue(edge));
 						edgeMap[edge] = structureEdge;
 						mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 						edge = cursor.Current;
@@ -224,14 +224,14 @@ internal class OrthogonalConstraintNetworkBuilder
 			if (edge.Target.Index < edge.Source.Index)
 			{
 				zaldaNia.Layout.Graph.Edge reverse = originalRepresentation.GetReverseEdge(edge);
-				x29J.SetReverseEdge(edgeMap[edge], edgeMap[reverse]);
+				structureRepresentation.SetReverseEdge(edgeMap[edge], edgeMap[reverse]);
 			}
 		}
-		x29J.UpdateFaces();
+		structureRepresentation.UpdateFaces();
 		AssignTurns();
 		zaldaNia.Layout.Graph.Edge firstStructureEdge = edgeMap[firstEdge];
 		// The face next to the first edge's structure edge is passed to SetOuterFace.
-		x29J.SetOuterFace(x29J.GetFace(firstStructureEdge));
+		structureRepresentation.SetOuterFace(structureRepresentation.GetFace(firstStructureEdge));
 		R29v = new zaldaNia.Utils.YList<Face>();
 
 		foreach (zaldaNia.Layout.Graph.Node node in originalGraph.Nodes)
@@ -239,7 +239,7 @@ internal class OrthogonalConstraintNetworkBuilder
 			if (v29j.xNSq(node))
 			{
 				zaldaNia.Layout.Graph.Edge border = nodeEdges[node];
-				Face face = x29J.GetFace(border);
+				Face face = structureRepresentation.GetFace(border);
 				R29v.Add(face);
 			}
 		}
@@ -247,9 +247,9 @@ internal class OrthogonalConstraintNetworkBuilder
 		// Edges between two IsBend nodes with no set minimum length may shrink to zero.
 		foreach (zaldaNia.Layout.Graph.Edge structureEdge in N29w.Edges)
 		{
-			if (x29J.IsBend(structureEdge.Source) && x29J.IsBend(structureEdge.Target) && !x29J.IsEdgeMarked(structureEdge))
+			if (structureRepresentation.IsBend(structureEdge.Source) && structureRepresentation.IsBend(structureEdge.Target) && !structureRepresentation.IsEdgeMarked(structureEdge))
 			{
-				x29J.SetFirstValue(structureEdge, 0);
+				structureRepresentation.SetFirstValue(structureEdge, 0);
 			}
 		}
 		p29a = originalGraph.CreateEdgeDataMap<double>();
@@ -327,15 +327,15 @@ internal class OrthogonalConstraintNetworkBuilder
 				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
 				if (originalRepresentation.IsCrossing(node))
 				{
-					x29J.SetOriginal(structureNode);
+					structureRepresentation.SetOriginal(structureNode);
 				}
 				if (originalRepresentation.IsBend(node))
 				{
-					x29J.SetBend(structureNode);
+					structureRepresentation.SetBend(structureNode);
 				}
 				if (originalRepresentation.IsOriginal(node))
 				{
-					x29J.SetOriginal(structureNode);
+					structureRepresentation.SetOriginal(structureNode);
 				}
 				S29H[node] = new OrthogonalConstraintNetworkBuilder.c56S(structureNode);
 
@@ -344,16 +344,16 @@ internal class OrthogonalConstraintNetworkBuilder
 			{
 				OrthogonalConstraintNetworkBuilder.X56x corners = new OrthogonalConstraintNetworkBuilder.X56x();
 				zaldaNia.Layout.Graph.Node firstCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(firstCorner);
+				structureRepresentation.SetSpecialNode(firstCorner);
 				corners.c568(firstCorner);
 				zaldaNia.Layout.Graph.Node secondCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(secondCorner);
+				structureRepresentation.SetSpecialNode(secondCorner);
 				corners.T56r(secondCorner);
 				zaldaNia.Layout.Graph.Node thirdCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(thirdCorner);
+				structureRepresentation.SetSpecialNode(thirdCorner);
 				corners.V56O(thirdCorner);
 				zaldaNia.Layout.Graph.Node fourthCorner = N29w.CreateNode();
-				x29J.SetSpecialNode(fourthCorner);
+				structureRepresentation.SetSpecialNode(fourthCorner);
 				corners.i56P(fourthCorner);
 				S29H[node] = corners;
 			}
@@ -438,9 +438,9 @@ internal class OrthogonalConstraintNetworkBuilder
 		OrthogonalDirection forward = OrthogonalDirection.FromIndex(side).TurnClockwise();
 		OrthogonalDirection backward = OrthogonalDirection.FromIndex(side).TurnCounterClockwise();
 		zaldaNia.Layout.Graph.Edge forwardEdge = N29w.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
-		x29J.SetShape(forwardEdge, forward.ToString());
-		x29J.SetWeight(forwardEdge, length);
-		x29J.SetFirstValue(forwardEdge, minLength);
+		structureRepresentation.SetShape(forwardEdge, forward.ToString());
+		structureRepresentation.SetWeight(forwardEdge, length);
+		structureRepresentation.SetFirstValue(forwardEdge, minLength);
 		// The backward edge is inserted before the second edge at 'to' when one exists, so the
 		// cyclic edge order there matches the planar embedding.
 		zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = to.GetOutEdgeCursor(null);
@@ -456,10 +456,10 @@ internal class OrthogonalConstraintNetworkBuilder
 			backwardEdge = N29w.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
 
 		}
-		x29J.SetShape(backwardEdge, backward.ToString());
-		x29J.SetWeight(backwardEdge, length);
-		x29J.SetFirstValue(backwardEdge, minLength);
-		x29J.SetReverseEdge(forwardEdge, backwardEdge);
+		structureRepresentation.SetShape(backwardEdge, backward.ToString());
+		structureRepresentation.SetWeight(backwardEdge, length);
+		structureRepresentation.SetFirstValue(backwardEdge, minLength);
+		structureRepresentation.SetReverseEdge(forwardEdge, backwardEdge);
 		return backwardEdge;
 	}
 
@@ -504,7 +504,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		else
 		{
 			portNode = N29w.CreateNode();
-			x29J.SetCrossing(portNode);
+			structureRepresentation.SetCrossing(portNode);
 		}
 		return portNode;
 	}
@@ -521,9 +521,9 @@ internal class OrthogonalConstraintNetworkBuilder
 				// A weight of 0 is used when YNSV holds for the node, and 1 otherwise.
 				int weight = !v29j.YNSV(node) ? 1 : 0;
 				CompactionConstraint firstConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.bNSk(node), weight, OrthogonalDirection.Right);
-				x29J.AddItem(firstConstraint);
+				structureRepresentation.AddItem(firstConstraint);
 				CompactionConstraint secondConstraint = new CompactionConstraint(firstCorner, thirdCorner, v29j.zNSh(node), weight, OrthogonalDirection.Down);
-				x29J.AddItem(secondConstraint);
+				structureRepresentation.AddItem(secondConstraint);
 			}
 		}
 	}
@@ -534,7 +534,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	/// </summary>
 	private void AssignTurns()
 	{
-		foreach (Face face in x29J.Faces())
+		foreach (Face face in structureRepresentation.Faces())
 		{
 			zaldaNia.Utils.ICursor<zaldaNia.Layout.Graph.Edge> cursor = face.GetEdges().GetCursor();
 			zaldaNia.Layout.Graph.Edge previous = cursor.Current;
@@ -543,9 +543,9 @@ internal class OrthogonalConstraintNetworkBuilder
 			do
 			{
 				zaldaNia.Layout.Graph.Edge current = cursor.Current;
-				int previousDirection = x29J.GetFirstDirection(previous).Opposite().GetIndex();
-				int currentDirection = x29J.GetFirstDirectionIndex(current);
-				x29J.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).GetIndex());
+				int previousDirection = structureRepresentation.GetFirstDirection(previous).Opposite().GetIndex();
+				int currentDirection = structureRepresentation.GetFirstDirectionIndex(current);
+				structureRepresentation.SetAngle(current, OrthogonalDirection.FromIndex(currentDirection - previousDirection).GetIndex());
 				previous = current;
 				mXNt.QXNq<zaldaNia.Layout.Graph.Edge>(cursor);
 			} while (cursor.Current != start);
@@ -586,7 +586,7 @@ internal class OrthogonalConstraintNetworkBuilder
 								zaldaNia.Layout.Graph.Node previousNode = C29K[previous];
 								zaldaNia.Layout.Graph.Node currentNode = C29K[current];
 								CompactionConstraint constraint = new CompactionConstraint(previousNode, currentNode, 1, 1, OrthogonalDirection.FromCharacter(orientation));
-								x29J.AddItem(constraint);
+								structureRepresentation.AddItem(constraint);
 							}
 						}
 					}
@@ -702,7 +702,7 @@ internal class OrthogonalConstraintNetworkBuilder
 							}
 						}
 						DistributePorts(after, corners, sideLength, freeSpace, scale, upperExtent + lowerExtent, lowerOffset, false, alignCentralEdge && central == null, slots.SecondSlots());
-						slots.ApplyGroupDistances(node, g29U, x29J, edgeMap);
+						slots.ApplyGroupDistances(node, g29U, structureRepresentation, edgeMap);
 					}
 				}
 			}
@@ -845,8 +845,8 @@ internal class OrthogonalConstraintNetworkBuilder
 			first = new CompactionConstraint(corners.eNJB(), portNode, lowerDistance, 1, OrthogonalDirection.Right);
 			second = new CompactionConstraint(portNode, corners.zNJC(), upperDistance, 1, OrthogonalDirection.Right);
 		}
-		x29J.AddItem(first);
-		x29J.AddItem(second);
+		structureRepresentation.AddItem(first);
+		structureRepresentation.AddItem(second);
 	}
 
 	protected zaldaNia.Layout.Graph.Edge W29u(zaldaNia.Layout.Graph.Node node, OrthogonalDirection direction, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> before, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> after, int[] counts)
