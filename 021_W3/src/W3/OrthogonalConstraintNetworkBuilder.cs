@@ -18,7 +18,7 @@ internal class OrthogonalConstraintNetworkBuilder
 	protected zaldaNia.Layout.Graph.LayoutGraph originalGraph;
 	protected OrthogonalRepresentation originalRepresentation;
 	protected G2HK v29j;
-	protected zaldaNia.Layout.Graph.LayoutGraph N29w;
+	protected zaldaNia.Layout.Graph.LayoutGraph structureGraph;
 	protected MarkableRepresentation structureRepresentation;
 	protected zaldaNia.Utils.YList<Face> R29v;
 	protected int g29U;
@@ -124,8 +124,8 @@ internal class OrthogonalConstraintNetworkBuilder
 		double boundaryLength = 30;
 		zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge, zaldaNia.Layout.Graph.Edge> edgeMap = originalGraph.CreateEdgeDataMap<zaldaNia.Layout.Graph.Edge>();
 
-		N29w = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
-		structureRepresentation = new MarkableRepresentation(N29w);
+		structureGraph = zaldaNia.Layout.Graph.LayoutGraph.CreateStructureGraph();
+		structureRepresentation = new MarkableRepresentation(structureGraph);
 
 		S29H = originalGraph.CreateNodeDataMap<OrthogonalConstraintNetworkBuilder.A56R>();
 		CreateStructureNodes();
@@ -174,7 +174,7 @@ internal class OrthogonalConstraintNetworkBuilder
 						zaldaNia.Layout.Graph.Edge border = CreateBorderEdges(previous, sourceNode, side, boundaryLength, minLength);
 						nodeEdges[node] = border;
 						previous = C29K[edge];
-						zaldaNia.Layout.Graph.Edge structureEdge = N29w.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+						zaldaNia.Layout.Graph.Edge structureEdge = structureGraph.CreateEdge(sourceNode, targetNode, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 						if (flags[edge.Index])
 						{
 							structureRepresentation.MarkEdge(structureEdge);
@@ -245,7 +245,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		AddNodeSizeConstraints();
 		// Edges between two IsBend nodes with no set minimum length may shrink to zero.
-		foreach (zaldaNia.Layout.Graph.Edge structureEdge in N29w.Edges)
+		foreach (zaldaNia.Layout.Graph.Edge structureEdge in structureGraph.Edges)
 		{
 			if (structureRepresentation.IsBend(structureEdge.Source) && structureRepresentation.IsBend(structureEdge.Target) && !structureRepresentation.IsEdgeMarked(structureEdge))
 			{
@@ -324,7 +324,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		{
 			if (!v29j.xNSq(node))
 			{
-				zaldaNia.Layout.Graph.Node structureNode = N29w.CreateNode();
+				zaldaNia.Layout.Graph.Node structureNode = structureGraph.CreateNode();
 				if (originalRepresentation.IsCrossing(node))
 				{
 					structureRepresentation.SetOriginal(structureNode);
@@ -343,16 +343,16 @@ internal class OrthogonalConstraintNetworkBuilder
 			else
 			{
 				OrthogonalConstraintNetworkBuilder.X56x corners = new OrthogonalConstraintNetworkBuilder.X56x();
-				zaldaNia.Layout.Graph.Node firstCorner = N29w.CreateNode();
+				zaldaNia.Layout.Graph.Node firstCorner = structureGraph.CreateNode();
 				structureRepresentation.SetSpecialNode(firstCorner);
 				corners.c568(firstCorner);
-				zaldaNia.Layout.Graph.Node secondCorner = N29w.CreateNode();
+				zaldaNia.Layout.Graph.Node secondCorner = structureGraph.CreateNode();
 				structureRepresentation.SetSpecialNode(secondCorner);
 				corners.T56r(secondCorner);
-				zaldaNia.Layout.Graph.Node thirdCorner = N29w.CreateNode();
+				zaldaNia.Layout.Graph.Node thirdCorner = structureGraph.CreateNode();
 				structureRepresentation.SetSpecialNode(thirdCorner);
 				corners.V56O(thirdCorner);
-				zaldaNia.Layout.Graph.Node fourthCorner = N29w.CreateNode();
+				zaldaNia.Layout.Graph.Node fourthCorner = structureGraph.CreateNode();
 				structureRepresentation.SetSpecialNode(fourthCorner);
 				corners.i56P(fourthCorner);
 				S29H[node] = corners;
@@ -437,7 +437,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		OrthogonalDirection forward = OrthogonalDirection.FromIndex(side).TurnClockwise();
 		OrthogonalDirection backward = OrthogonalDirection.FromIndex(side).TurnCounterClockwise();
-		zaldaNia.Layout.Graph.Edge forwardEdge = N29w.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+		zaldaNia.Layout.Graph.Edge forwardEdge = structureGraph.CreateEdge(from, to, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 		structureRepresentation.SetShape(forwardEdge, forward.ToString());
 		structureRepresentation.SetWeight(forwardEdge, length);
 		structureRepresentation.SetFirstValue(forwardEdge, minLength);
@@ -447,13 +447,13 @@ internal class OrthogonalConstraintNetworkBuilder
 		zaldaNia.Layout.Graph.Edge backwardEdge;
 		if (!cursor.Ok)
 		{
-			backwardEdge = N29w.CreateEdge(to, from, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
+			backwardEdge = structureGraph.CreateEdge(to, from, null, zaldaNia.Layout.RelativePosition.After, null, zaldaNia.Layout.RelativePosition.After);
 		}
 		else
 		{
 			cursor.Next();
 			zaldaNia.Layout.Graph.Edge reference = cursor.Current;
-			backwardEdge = N29w.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
+			backwardEdge = structureGraph.CreateEdge(to, from, reference, zaldaNia.Layout.RelativePosition.Before, null, zaldaNia.Layout.RelativePosition.After);
 
 		}
 		structureRepresentation.SetShape(backwardEdge, backward.ToString());
@@ -503,7 +503,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		}
 		else
 		{
-			portNode = N29w.CreateNode();
+			portNode = structureGraph.CreateNode();
 			structureRepresentation.SetCrossing(portNode);
 		}
 		return portNode;
