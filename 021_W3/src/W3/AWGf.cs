@@ -733,7 +733,7 @@ namespace W3
 		{
 			Edge currentEdge = context.CurrentEdge;
 			PathSearchResult pathSearchResult = context.GetPathSearchResults().nWt1(currentEdge);
-			EdgeCellRoute edgeLayout = context.GetPathSearchResults().WWtA(currentEdge);
+			EdgeCellRoute edgeLayout = context.GetPathSearchResults().GetPath(currentEdge);
 			CellEntrance entrance = pathSearchResult.GetEntrance(atSource ? 0 : (pathSearchResult.CellEntranceCount - 1));
 			PartitionCell cell;
 			if (atSource)

@@ -271,7 +271,7 @@ namespace W3
                         {
                             continue;
                         }
-                        EdgeCellRoute edgeInfo = Context.GetPathSearchResults().WWtA(edge);
+                        EdgeCellRoute edgeInfo = Context.GetPathSearchResults().GetPath(edge);
                         if (edgeInfo != null && edgeInfo.wW8D != null)
                         {
                             ArrayList<CellEntrance> entrances = edgeInfo.wW8D.GetEntrances();
@@ -447,7 +447,7 @@ namespace W3
                         if (firstEntrance == null) {
                             firstEntrance = entrance;
                             handled.Add(path);
-                            edgeInfos.Add(Context.GetPathSearchResults().WWtA(path.Edge));
+                            edgeInfos.Add(Context.GetPathSearchResults().GetPath(path.Edge));
                         } else {
                             // Unequal entrances still match when they lie in the same cell, enter
                             // from the same direction, and, when a direction is set, have the same
@@ -470,7 +470,7 @@ namespace W3
                                     }
                                 }
                             }
-                            edgeInfos.Add(Context.GetPathSearchResults().WWtA(path.Edge));
+                            edgeInfos.Add(Context.GetPathSearchResults().GetPath(path.Edge));
                             handled.Add(path);
                         }
                     }
@@ -574,7 +574,7 @@ namespace W3
         /// </summary>
         private EdgeCellInfo FindEdgeCellInfo(Edge edge, PathSearchResult result, CellEntrance entrance)
         {
-            EdgeCellRoute edgeInfo = Context.GetPathSearchResults().WWtA(edge);
+            EdgeCellRoute edgeInfo = Context.GetPathSearchResults().GetPath(edge);
             EdgeCellInfo cellInfo = edgeInfo.PW82(entrance);
             if (cellInfo != null)
             {

@@ -90,7 +90,7 @@ namespace W3
             }
             else
             {
-              var info = Context.GetPathSearchResults().WWtA(e);
+              var info = Context.GetPathSearchResults().GetPath(e);
               if (info != null)
               {
                 optimizedResult = info.wW8D;
@@ -274,7 +274,7 @@ namespace W3
           {
             nextEntrance = entrance;
             selectedPortOptimizationInfo.Add(info);
-            infos.Add(context.GetPathSearchResults().WWtA(info.Edge));
+            infos.Add(context.GetPathSearchResults().GetPath(info.Edge));
           }
           else
           {
@@ -290,7 +290,7 @@ namespace W3
               }
             }
 
-            infos.Add(context.GetPathSearchResults().WWtA(info.Edge));
+            infos.Add(context.GetPathSearchResults().GetPath(info.Edge));
             selectedPortOptimizationInfo.Add(info);
           }
         }

@@ -515,7 +515,7 @@ namespace W3
 			{
 				if (this.GetResult(current2) != null)
 				{
-					EdgeCellRoute cellPathInfo = edgeCellInfoStore.WWtA(current2);
+					EdgeCellRoute cellPathInfo = edgeCellInfoStore.GetPath(current2);
 					if (cellPathInfo != null)
 					{
 						oWPy pathSearchRequest = a.GetAdjacencyHandler(current2);

@@ -23,11 +23,11 @@ namespace W3
     /// <summary>The result behind the edge's path, found or fixed, or null.</summary>
     internal PathSearchResult nWt1(Edge edge)
     {
-      return WWtA(edge)?.wW8D;
+      return GetPath(edge)?.wW8D;
     }
 
     /// <summary>The edge's path, or null when it has none.</summary>
-    internal EdgeCellRoute WWtA(Edge edge)
+    internal EdgeCellRoute GetPath(Edge edge)
     {
       return paths.TryGetValue(edge, out EdgeCellRoute path) ? path : null;
     }

@@ -231,7 +231,7 @@ namespace W3 {
       // Uses the node candidate when it is fixed, otherwise the edge candidate.
       zaldaNia.Layout.LayoutPortCandidate candidate = chosenMatch.NodeCandidate != null && chosenMatch.NodeCandidate.IsConcrete ? chosenMatch.NodeCandidate : chosenMatch.EdgeCandidate;
       zaldaNia.Geometry.PointD pointD = portData.vWqr(candidate, atSource);
-      EdgeCellRoute edgePath = this.Context.GetPathSearchResults().WWtA(edge);
+      EdgeCellRoute edgePath = this.Context.GetPathSearchResults().GetPath(edge);
       if (atSource)
         edgePath.fW88(new System.Nullable<zaldaNia.Geometry.PointD>(pointD));
       else

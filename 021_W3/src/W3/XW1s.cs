@@ -124,7 +124,7 @@ namespace W3
             // step 4: reassign the bends to all edges
             foreach (Edge edge in edges)
             {
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(edge);
                 GraphPathHelpers.SetPath(edge, edgeRouterEdge.YW8m());
             }
             // Passes whether segments were split in this call, so the channel structure can
@@ -338,7 +338,7 @@ namespace W3
             {
                 // Single edge: insert one connector and one shifted segment and collapse the bend
                 // ranges of moved and neighbour to a single point.
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(moved.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(moved.GetEdge());
                 connector = CreateConnectorSegment(moved, neighbor, atMinimum, freeInterval);
                 shifted = CreateShiftedSegment(moved, neighbor, keepIndex, freeInterval, overlap);
                 range = moved.GetMinExtension();
@@ -373,7 +373,7 @@ namespace W3
             foreach (EdgeSegmentCell member in group.GetMembers())
             {
                 Edge edge = member.GetEdge();
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(edge);
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(edge);
                 EdgeSegmentCell movedMember = edgeRouterEdge.QW8g(movedIndex);
                 EdgeSegmentCell neighborMember = edgeRouterEdge.QW8g(neighborIndex);
                 // Members whose path is too short to hold both indices are skipped and not split.
@@ -459,7 +459,7 @@ namespace W3
             }
             foreach (EdgeSegmentCell member in segment.GetAdjustmentInfo().GetMembers())
             {
-                EdgeCellRoute edgeRouterEdge = channels.WWtA(member.GetEdge());
+                EdgeCellRoute edgeRouterEdge = channels.GetPath(member.GetEdge());
                 if (edgeRouterEdge.gW85() <= neighborIndex)
                 {
                     return false;
@@ -487,7 +487,7 @@ namespace W3
                 EdgeSegmentCell member = segment.GetAdjustmentInfo().GetMembers()[0];
                 return GetEdgeRouterEdge(member, channels);
             }
-            return channels.WWtA(segment.GetEdge());
+            return channels.GetPath(segment.GetEdge());
         }
 
         /// Checks whether the segment points to the right or downwards.
@@ -577,7 +577,7 @@ namespace W3
         {
             foreach (Edge e in Graph.Edges)
             {
-                EdgeCellRoute channel = rawChannels.WWtA(e);
+                EdgeCellRoute channel = rawChannels.GetPath(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)
@@ -758,7 +758,7 @@ namespace W3
             List<EdgeSegmentCell> verticalSorting = new List<EdgeSegmentCell>();
             foreach (Edge e in Graph.Edges)
             {
-                EdgeCellRoute channel = channels.WWtA(e);
+                EdgeCellRoute channel = channels.GetPath(e);
                 if (channel != null)
                 {
                     for (var i = 0; i < channel.gW85(); i++)

@@ -44,7 +44,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
     m_groups[segment]=group;
     continue;
    }
-   EdgeCellRoute route=m_routingResult.WWtA(segment.GetEdge());
+   EdgeCellRoute route=m_routingResult.GetPath(segment.GetEdge());
    EdgeSegmentCell previous=route.aW87(segment);
    EdgeSegmentCell next=route.TW8X(segment);
    if (previous!=null&&next!=null) {

@@ -2141,7 +2141,7 @@ namespace zaldaNia.Layout.Router
 
             //make changes visible to the path search context
             foreach (var edge in graph.Edges.Where(edge => results.nWt1(edge) != null)) {
-                results.WWtA(edge).cWxV();
+                results.GetPath(edge).cWxV();
             }
 
             var reroutedEdges = new YList<Edge>();

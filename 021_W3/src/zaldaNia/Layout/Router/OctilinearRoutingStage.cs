@@ -131,7 +131,7 @@ namespace zaldaNia.Layout.Router {
             foreach (Edge edge in graph.Edges) {
                 if (EdgeRouter.IsOctilinearEdge(edge, graph)) {
                     EdgeCellRoute path = new EdgeCellRoute(edge, configuration);
-                    // Paths with no points are never registered, so WWtA returns null for them in
+                    // Paths with no points are never registered, so GetPath returns null for them in
                     // GroupSharedPoints.
                     if (path.gW85() > 0) {
                         paths.QWtu(edge, path);
@@ -144,7 +144,7 @@ namespace zaldaNia.Layout.Router {
         private void GroupSharedPoints (LayoutGraph graph,PathSearchResults paths) {
             System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell> pointOwners = new System.Collections.Generic.Dictionary<PointD, EdgeSegmentCell>();
             foreach (Edge edge in graph.Edges) {
-                EdgeCellRoute path = paths.WWtA(edge);
+                EdgeCellRoute path = paths.GetPath(edge);
                 if (path != null) {
                     IForwardIterator<PointD> points = path.YW8m().hRY();
                     // The first point is skipped so that the enumerator lines up with QW8g(index),

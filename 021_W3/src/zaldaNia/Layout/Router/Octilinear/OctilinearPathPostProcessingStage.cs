@@ -59,7 +59,7 @@ namespace zaldaNia.Layout.Router.Octilinear
             YList<IPlaneObject> descendingConverters = new YList<IPlaneObject>();
             HashSet<Edge> edgeSet = new HashSet<Edge>(edges);
             foreach (Edge edge in graph.Edges) {
-                RoutedEdgePath path = solution.WWtA(edge);
+                RoutedEdgePath path = solution.GetPath(edge);
                 if (path == null) {
                     continue;
                 }
