@@ -1036,7 +1036,7 @@ namespace W3
 		
 		private static ExactPoint MapNodeToGrid(double x, double y, IExactGeometryKernel converter)
 		{
-			return converter.vNSE(x, y);
+			return converter.ToExactPoint(x, y);
 		}
 		
 		/// <summary>
@@ -1388,22 +1388,22 @@ namespace W3
 				{
 					if (path.Length > 2)
 					{
-						points = new ExactPoint[]{converter.vNSE(path[0]), converter.vNSE(path[1]), converter.vNSE(path[2])};
+						points = new ExactPoint[]{converter.ToExactPoint(path[0]), converter.ToExactPoint(path[1]), converter.ToExactPoint(path[2])};
 					}
 					else
 					{
-						points = new ExactPoint[]{converter.vNSE(path[0]), converter.vNSE(path[1])};
+						points = new ExactPoint[]{converter.ToExactPoint(path[0]), converter.ToExactPoint(path[1])};
 					}
 				}
 				else
 				{
 					if (path.Length > 2)
 					{
-						points = new ExactPoint[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2]), converter.vNSE(path[path.Length - 3])};
+						points = new ExactPoint[]{converter.ToExactPoint(path[path.Length - 1]), converter.ToExactPoint(path[path.Length - 2]), converter.ToExactPoint(path[path.Length - 3])};
 					}
 					else
 					{
-						points = new ExactPoint[]{converter.vNSE(path[path.Length - 1]), converter.vNSE(path[path.Length - 2])};
+						points = new ExactPoint[]{converter.ToExactPoint(path[path.Length - 1]), converter.ToExactPoint(path[path.Length - 2])};
 					}
 				}
 				return points;

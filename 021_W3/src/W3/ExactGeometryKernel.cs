@@ -33,12 +33,12 @@ namespace W3
 
     public PointD vNSl(ExactPoint p) => new PointD(pNS7(p), UNSX(p));
 
-    public ExactPoint vNSE(double x, double y)
+    public ExactPoint ToExactPoint(double x, double y)
     {
       return new ExactPoint(new ExactInteger((long) Math.Round(x * Scale)), new ExactInteger((long) Math.Round(y * Scale)), new ExactInteger(Scale));
     }
 
-    public ExactPoint vNSE(PointD p) => vNSE(p.X, p.Y);
+    public ExactPoint ToExactPoint(PointD p) => ToExactPoint(p.X, p.Y);
 
     /// <summary>Points by x, then by y.</summary>
     public IComparer<ExactPoint> XNSy { get; }

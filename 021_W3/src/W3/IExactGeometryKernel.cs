@@ -16,10 +16,10 @@ namespace W3
         PointD vNSl([zaldaNia.Annotations.NotNull] ExactPoint p);
 
         [zaldaNia.Annotations.NotNull]
-        ExactPoint vNSE(double x, double y);
+        ExactPoint ToExactPoint(double x, double y);
 
         [zaldaNia.Annotations.NotNull]
-        ExactPoint vNSE([zaldaNia.Annotations.NotNull] PointD p);
+        ExactPoint ToExactPoint([zaldaNia.Annotations.NotNull] PointD p);
 
         /// <summary>
         /// Three separate comparers are exposed for points; pick the one the caller's ordering

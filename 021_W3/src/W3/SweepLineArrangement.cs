@@ -237,10 +237,10 @@ namespace W3
 					y2.endingSegments.Add(segmentStruct);
 				}
 			}
-			ExactPoint upperLeft = kernel.vNSE(-kernelMax, kernelMax);
-			ExactPoint upperRight = kernel.vNSE(kernelMax, kernelMax);
-			ExactPoint lowerLeft = kernel.vNSE(-kernelMax, -kernelMax);
-			ExactPoint lowerRight = kernel.vNSE(kernelMax, -kernelMax);
+			ExactPoint upperLeft = kernel.ToExactPoint(-kernelMax, kernelMax);
+			ExactPoint upperRight = kernel.ToExactPoint(kernelMax, kernelMax);
+			ExactPoint lowerLeft = kernel.ToExactPoint(-kernelMax, -kernelMax);
+			ExactPoint lowerRight = kernel.ToExactPoint(kernelMax, -kernelMax);
 			ExactSegment upperSegment = kernel.CNSA(upperLeft, upperRight);
 			ExactSegment lowerSegment = kernel.CNSA(lowerLeft, lowerRight);
 			SegmentStruct upperStruct = new SegmentStruct(this, upperLeft, upperRight, upperSegment, num++);
