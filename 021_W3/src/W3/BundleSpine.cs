@@ -34,7 +34,7 @@ namespace W3
             this.grid = grid;
             // Requires a non-empty list, and every obstacle must have a cell at segmentIndex. The
             // orientation is taken from the first one.
-            this.horizontal = obstacles[0].QW8g(segmentIndex).IsVertical();
+            this.horizontal = obstacles[0].GetSegmentCell(segmentIndex).IsVertical();
         }
 
         internal YList<BundleSpine> CreateSubSpines()
@@ -101,7 +101,7 @@ namespace W3
             bool noParallelEdges = !HasParallelEdges(candidate);
             foreach (EdgeCellRoute obstacle in candidate.obstacles)
             {
-                EdgeSegmentCell cell = obstacle.QW8g(this.segmentIndex);
+                EdgeSegmentCell cell = obstacle.GetSegmentCell(this.segmentIndex);
                 // A single-obstacle candidate forms no bundle. Its obstacle is still removed from
                 // the other candidates below.
                 if (candidate.obstacles.Count > 1)
@@ -165,7 +165,7 @@ namespace W3
             List<EdgeCellRoute> otherDirection = new List<EdgeCellRoute>(this.obstacles.Count);
             foreach (EdgeCellRoute obstacle in this.obstacles)
             {
-                Direction? obstacleDirection = obstacle.QW8g(this.segmentIndex).GetDirection();
+                Direction? obstacleDirection = obstacle.GetSegmentCell(this.segmentIndex).GetDirection();
                 Direction? firstDirection = direction;
                 if (!firstDirection.HasValue)
                 {
@@ -202,7 +202,7 @@ namespace W3
                 EdgeCellRoute obstacle = obstacles[i];
                 // Consecutive obstacles with the same interval share one candidate; sorting makes
                 // equal intervals adjacent.
-                if (current != null && current.interval.HasSameRange(obstacle.QW8g(this.segmentIndex).GetLocationRange(), 1E-06))
+                if (current != null && current.interval.HasSameRange(obstacle.GetSegmentCell(this.segmentIndex).GetLocationRange(), 1E-06))
                 {
                     current.Add(obstacle);
                 }
@@ -341,9 +341,9 @@ namespace W3
 
         private int CompareObstacles(EdgeCellRoute first, EdgeCellRoute second)
         {
-            zaldaNia.Layout.Router.Interval firstInterval = first.QW8g(this.segmentIndex).GetLocationRange();
+            zaldaNia.Layout.Router.Interval firstInterval = first.GetSegmentCell(this.segmentIndex).GetLocationRange();
             double firstMinimum = firstInterval.Minimum;
-            zaldaNia.Layout.Router.Interval secondInterval = second.QW8g(this.segmentIndex).GetLocationRange();
+            zaldaNia.Layout.Router.Interval secondInterval = second.GetSegmentCell(this.segmentIndex).GetLocationRange();
             double secondMinimum = secondInterval.Minimum;
             if (firstMinimum < secondMinimum)
             {
@@ -428,7 +428,7 @@ namespace W3
                 this.obstacleSet = new HashSet<EdgeCellRoute>();
                 this.obstacles.Add(obstacle);
                 this.obstacleSet.Add(obstacle);
-                this.interval = obstacle.QW8g(this.spine.segmentIndex).GetLocationRange();
+                this.interval = obstacle.GetSegmentCell(this.spine.segmentIndex).GetLocationRange();
                 spine.intervals.Add(this.interval);
             }
 
@@ -490,7 +490,7 @@ namespace W3
                 while (cursor.HasNext)
                 {
                     EdgeCellRoute obstacle = cursor.Next();
-                    EdgeSegmentCell cell = obstacle.QW8g(this.spine.segmentIndex);
+                    EdgeSegmentCell cell = obstacle.GetSegmentCell(this.spine.segmentIndex);
                     zaldaNia.Layout.Router.Interval cellInterval = cell.GetLocationRange();
                     // Zero-size cells are skipped to avoid dividing by zero, but they still count
                     // in the average below.

@@ -456,7 +456,7 @@ namespace W3
       return value;
     }
 
-    public EdgeSegmentCell QW8g(int index)
+    public EdgeSegmentCell GetSegmentCell(int index)
     {
       if (index >= pathSegments.Length)
       {
@@ -471,12 +471,12 @@ namespace W3
       {
         return null;
       }
-      return QW8g(segment.GetSegmentIndex() - 1);
+      return GetSegmentCell(segment.GetSegmentIndex() - 1);
     }
 
     public EdgeSegmentCell TW8X(EdgeSegmentCell segment)
     {
-      return QW8g(segment.GetSegmentIndex() + 1);
+      return GetSegmentCell(segment.GetSegmentIndex() + 1);
     }
 
     public int gW85()

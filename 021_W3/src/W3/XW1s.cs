@@ -254,7 +254,7 @@ namespace W3
                                         ? moved.GetSegmentIndex() - 1
                                         : moved.GetSegmentIndex() + 1;
                                     zaldaNia.Layout.Router.Interval freeInterval = moveFirst ? firstFree : secondFree;
-                                    EdgeSegmentCell neighbor = movedEdge.QW8g(neighborIndex);
+                                    EdgeSegmentCell neighbor = movedEdge.GetSegmentCell(neighborIndex);
                                     bool neighborForward = IsForward(neighbor);
                                     // keepIndex decides whether the shifted segment takes the
                                     // moved segment's index or goes two positions after it; it
@@ -374,8 +374,8 @@ namespace W3
             {
                 Edge edge = member.GetEdge();
                 EdgeCellRoute edgeRouterEdge = channels.GetPath(edge);
-                EdgeSegmentCell movedMember = edgeRouterEdge.QW8g(movedIndex);
-                EdgeSegmentCell neighborMember = edgeRouterEdge.QW8g(neighborIndex);
+                EdgeSegmentCell movedMember = edgeRouterEdge.GetSegmentCell(movedIndex);
+                EdgeSegmentCell neighborMember = edgeRouterEdge.GetSegmentCell(neighborIndex);
                 // Members whose path is too short to hold both indices are skipped and not split.
                 if (movedMember != null && neighborMember != null)
                 {
@@ -464,7 +464,7 @@ namespace W3
                 {
                     return false;
                 }
-                Direction memberDirection = edgeRouterEdge.QW8g(neighborIndex).GetDirection();
+                Direction memberDirection = edgeRouterEdge.GetSegmentCell(neighborIndex).GetDirection();
                 if (!direction.HasValue)
                 {
                     direction = memberDirection;
@@ -516,7 +516,7 @@ namespace W3
             }
             else
             {
-                EdgeSegmentCell previous = edgeRouterEdge.QW8g(index - 1);
+                EdgeSegmentCell previous = edgeRouterEdge.GetSegmentCell(index - 1);
                 // Neighbours absorbed into a merged or group segment are looked up by their lead,
                 // because only leads are mapped to slots.
                 if (previous.GetBundle() != null)
@@ -550,7 +550,7 @@ namespace W3
             }
             else
             {
-                EdgeSegmentCell next = edgeRouterEdge.QW8g(index + 1);
+                EdgeSegmentCell next = edgeRouterEdge.GetSegmentCell(index + 1);
                 if (next.GetBundle() != null)
                 {
                     next = next.GetBundle().GetRepresentative();
@@ -582,7 +582,7 @@ namespace W3
                 {
                     for (var i = 0; i < channel.gW85(); i++)
                     {
-                        EdgeSegmentCell es = channel.QW8g(i);
+                        EdgeSegmentCell es = channel.GetSegmentCell(i);
                         EdgeRouterEdgeDescriptor edgeDescriptor = Configuration.EdgeRouter.GetEdgeDescriptor(es.GetEdge());
                         // Each segment starts with its edge's minimum distance;
                         // MakePrimarySegments later raises group leads to the largest member
@@ -763,7 +763,7 @@ namespace W3
                 {
                     for (var i = 0; i < channel.gW85(); i++)
                     {
-                        EdgeSegmentCell es = channel.QW8g(i);
+                        EdgeSegmentCell es = channel.GetSegmentCell(i);
                         if (es.IsVertical())
                         {
                             verticalSorting.Add(es);

@@ -98,14 +98,14 @@ namespace zaldaNia.Layout.Router
 
 			if (this.EnterInterval != null)
 			{
-				double enterCoordinate = shapeData.QW8g(this.enterSegmentIndex).GetLocation();
+				double enterCoordinate = shapeData.GetSegmentCell(this.enterSegmentIndex).GetLocation();
 				// Collapses the interval to the actual segment coordinate of the routed shape.
 				this.EnterInterval = new OrthogonalInterval(enterCoordinate, enterCoordinate, this.EnterInterval.Location, this.EnterInterval.Vertical);
 			}
 
 			if (this.ExitInterval != null)
 			{
-				double exitCoordinate = shapeData.QW8g(this.exitSegmentIndex).GetLocation();
+				double exitCoordinate = shapeData.GetSegmentCell(this.exitSegmentIndex).GetLocation();
 				this.ExitInterval = new OrthogonalInterval(exitCoordinate, exitCoordinate, this.ExitInterval.Location, this.ExitInterval.Vertical);
 			}
 

@@ -147,12 +147,12 @@ namespace zaldaNia.Layout.Router {
                 EdgeCellRoute path = paths.GetPath(edge);
                 if (path != null) {
                     IForwardIterator<PointD> points = path.YW8m().hRY();
-                    // The first point is skipped so that the enumerator lines up with QW8g(index),
+                    // The first point is skipped so that the enumerator lines up with GetSegmentCell(index),
                     // which starts at 1. The loop ends at whichever runs out first.
                     points.Next();
                     for (int index = 1; index < path.gW85() && points.HasNext; index++) {
                         PointD point = points.Next();
-                        EdgeSegmentCell current = path.QW8g(index);
+                        EdgeSegmentCell current = path.GetSegmentCell(index);
                         // The first path seen at a point becomes its owner. The group is created
                         // only when a second path reaches that point, and it takes the owner's
                         // GetLocationRange.

@@ -856,8 +856,8 @@ namespace zaldaNia.Layout.Router.Octilinear
                 this.SecondSegment = secondSegment;
                 this.edgeSegmentIndex = edgeSegmentIndex;
                 SetFixed(isFixed);
-                SegmentGroup firstGroup = path.QW8g(edgeSegmentIndex).GetBundle();
-                SegmentGroup secondGroup = path.QW8g(edgeSegmentIndex + 1).GetBundle();
+                SegmentGroup firstGroup = path.GetSegmentCell(edgeSegmentIndex).GetBundle();
+                SegmentGroup secondGroup = path.GetSegmentCell(edgeSegmentIndex + 1).GetBundle();
                 // The group used for same-group overlap is the group of the second segment only,
                 // while GetGroups returns both groups.
                 group = secondGroup;
