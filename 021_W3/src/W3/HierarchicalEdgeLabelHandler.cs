@@ -969,11 +969,11 @@ namespace W3
                 }
                 else if (elp.AllowsLeftOfEdge() ^ isReversed)
                 {
-                    maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                    maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                 }
                 else
                 {
-                    maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                    maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                 }
             }
 
@@ -1042,13 +1042,13 @@ namespace W3
                 for (var j = 0; j < labelsL1.Count; ++j)
                 {
                     var ec = labelsL1[j];
-                    ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                    ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                     this.StackLabel(ec, borderLine);
                 }
                 for (var j = 0; j < labelsR1.Count; ++j)
                 {
                     var ec = labelsR1[j];
-                    ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                    ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                     this.StackLabel(ec, borderLine);
                 }
                 for (var j = 0; j < labelsC1.Count; ++j)
@@ -1143,11 +1143,11 @@ namespace W3
                     }
                     else if (elp.AllowsLeftOfEdge() ^ isReversed)
                     {
-                        maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                        maxWidthL = System.Math.Max(maxWidthL, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                     }
                     else
                     {
-                        maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.y7mu(ec));
+                        maxWidth1 = System.Math.Max(maxWidth1, ec.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec));
                     }
                 }
 
@@ -1207,13 +1207,13 @@ namespace W3
                     for (var j = 0; j < labelsL.Count; ++j)
                     {
                         var ec = labelsL[j];
-                        ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                        ec.mQv(maxWidth1 + HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                         this.StackLabel(ec, borderLine);
                     }
                     for (var j = 0; j < labelsR.Count; ++j)
                     {
                         var ec = labelsR[j];
-                        ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.y7mu(ec), 0);
+                        ec.mQv(maxWidth1 - ec.Width - HierarchicalEdgeLabelHandler.GetSideLabelDistance(ec), 0);
                         this.StackLabel(ec, borderLine);
                     }
                     for (var j = 0; j < lablesC.Count; ++j)
@@ -1788,13 +1788,13 @@ namespace W3
                         //LminYY will always mark the top or bottom (at a certain moment)
                         //that is not harmed by the swaps
                         var yy = posTexts ? LminYY : LminYY - lHeight;
-                        l.mQv(x - lWidth - HierarchicalEdgeLabelHandler.y7mu(l), yy);
+                        l.mQv(x - lWidth - HierarchicalEdgeLabelHandler.GetSideLabelDistance(l), yy);
                         LminYY += (lHeight + this.labelGap) * (posTexts ? 1 : -1);
                     }
                     else
                     {
                         var yy = posTexts ? RminYY : RminYY - lHeight;
-                        l.mQv(x + HierarchicalEdgeLabelHandler.y7mu(l), yy);
+                        l.mQv(x + HierarchicalEdgeLabelHandler.GetSideLabelDistance(l), yy);
                         RminYY += (lHeight + this.labelGap) * (posTexts ? 1 : -1);
                     }
                 }
@@ -1963,13 +1963,13 @@ namespace W3
                         //LminXX will always mark the top or bottom (at a certain moment)
                         //that is not harmed by the swaps
                         var xx = posH ? LminXX : LminXX - cWide;
-                        c.mQv(xx, varY - cHigh - HierarchicalEdgeLabelHandler.y7mu(c));
+                        c.mQv(xx, varY - cHigh - HierarchicalEdgeLabelHandler.GetSideLabelDistance(c));
                         LminXX += (cWide + this.labelGap) * (posH ? 1 : -1);
                     }
                     else
                     {
                         var xx = posH ? RminXX : RminXX - cWide;
-                        c.mQv(xx, varY + HierarchicalEdgeLabelHandler.y7mu(c));
+                        c.mQv(xx, varY + HierarchicalEdgeLabelHandler.GetSideLabelDistance(c));
                         RminXX += (cWide + this.labelGap) * (posH ? 1 : -1);
                     }
                 }
@@ -2117,7 +2117,7 @@ namespace W3
                             }
                             else if (!edgeBased)
                             {
-                                lrMaxValues[ab] += HierarchicalEdgeLabelHandler.y7mu(item);
+                                lrMaxValues[ab] += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
 
                             lrMaxValues[ab] += item.Width;
@@ -2125,7 +2125,7 @@ namespace W3
                             var cm = item.Height;
                             if (edgeBased)
                             {
-                                cm += HierarchicalEdgeLabelHandler.y7mu(item);
+                                cm += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
 
                             lrMaxOfWOrHValues[multiplyingIndex] =
@@ -2139,13 +2139,13 @@ namespace W3
                             }
                             else if (edgeBased)
                             {
-                                lrMaxOfWOrHValues[multiplyingIndex] += HierarchicalEdgeLabelHandler.y7mu(item);
+                                lrMaxOfWOrHValues[multiplyingIndex] += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
                             lrMaxOfWOrHValues[multiplyingIndex] += item.Height;
                             var cm = item.Width;
                             if (!edgeBased)
                             {
-                                cm += HierarchicalEdgeLabelHandler.y7mu(item);
+                                cm += HierarchicalEdgeLabelHandler.GetSideLabelDistance(item);
                             }
                             lrMaxValues[ab] = System.Math.Max(lrMaxValues[ab], cm);
                         }
@@ -2369,7 +2369,7 @@ namespace W3
         /// <summary>
         /// Only side labels keep a distance from the edge. Negative distances are treated as zero.
         /// </summary>
-        internal static double y7mu(EQJ item)
+        internal static double GetSideLabelDistance(EQJ item)
         {
             var preferred = item.pQF;
             if (!preferred.AllowsLeftOfEdge() && !preferred.AllowsRightOfEdge())

@@ -447,13 +447,13 @@ namespace W3
       // left extent.
       if (preferred.AllowsLeftOfEdge() ^ flipped)
       {
-        rightExtent = label.Width + HierarchicalEdgeLabelHandler.y7mu(label);
+        rightExtent = label.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(label);
         leftExtent = 0.0;
         return;
       }
 
       rightExtent = 0.0;
-      leftExtent = label.Width + HierarchicalEdgeLabelHandler.y7mu(label);
+      leftExtent = label.Width + HierarchicalEdgeLabelHandler.GetSideLabelDistance(label);
     }
 
 
