@@ -18,7 +18,7 @@ internal class ArcEdgeRouter : SegmentedEdgeRouterBase
     // arc.
     bool direction = source.V5c1(target);
     double radiusDelta = target.Radius - source.Radius;
-    double angleDelta = PolarPoint.K5cY(source.Angle, target.Angle, direction);
+    double angleDelta = PolarPoint.AngleDifference(source.Angle, target.Angle, direction);
     // An edge that is almost radial needs no intermediate points.
     if (Math.Abs(angleDelta) < 0.0001)
       return;

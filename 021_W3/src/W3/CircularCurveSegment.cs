@@ -58,7 +58,7 @@ namespace W3
 		{
 			bool sameArc = @from.V5c1(to);
 			double radDelta = to.Radius - @from.Radius;
-			double angleDelta = RadialLayout.PolarPoint.K5cY(@from.Angle, to.Angle, sameArc);
+			double angleDelta = RadialLayout.PolarPoint.AngleDifference(@from.Angle, to.Angle, sameArc);
 			if (Math.Abs(angleDelta) < 1e-4) return;
 
 			// determine number of intermediate points

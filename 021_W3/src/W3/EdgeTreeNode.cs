@@ -51,7 +51,7 @@ namespace W3
             double aMax = firstChild.GetCenterAngle();
             double lastChildAng = nodeLayout[firstChild.Index].GetRadius();
             bool a1v2 = zaldaNia.Layout.Radial.RadialLayout.PolarPoint.t5cl(aMin, aMax);
-            double a1v = zaldaNia.Layout.Radial.RadialLayout.PolarPoint.K5cY(aMin, aMax, a1v2);
+            double a1v = zaldaNia.Layout.Radial.RadialLayout.PolarPoint.AngleDifference(aMin, aMax, a1v2);
             // Uses zero when both layout values are equal.
             double etRange = lastChildAng - firstChildAng;
             double et = etRange != 0 ? (wedgeMin - firstChildAng) / etRange : 0;

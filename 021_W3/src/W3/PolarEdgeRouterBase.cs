@@ -102,7 +102,7 @@ internal abstract class PolarEdgeRouterBase : tWZc
           }
           double previousAngle = previous.GWsn();
           bool direction = PolarPoint.t5cl(previousAngle, angle);
-          double halfAngleDelta = PolarPoint.K5cY(previousAngle, angle, direction) / 2.0;
+          double halfAngleDelta = PolarPoint.AngleDifference(previousAngle, angle, direction) / 2.0;
           double middleAngle = PolarPoint.m5cM(previousAngle + halfAngleDelta);
           points.Add(new PolarPoint(middleRadius, middleAngle));
         }

@@ -2154,7 +2154,7 @@ namespace zaldaNia.Layout.Radial
 			if (predecessor==successor) {
 				gap=6.283185307179586d;
 			}  else {
-				gap=RadialLayout.PolarPoint.K5cY(predecessor.GWsn(),successor.GWsn(), true);
+				gap=RadialLayout.PolarPoint.AngleDifference(predecessor.GWsn(),successor.GWsn(), true);
 			}
 			double rangeStart;
 			double rangeEnd;
@@ -2167,7 +2167,7 @@ namespace zaldaNia.Layout.Radial
 				rangeStart=predecessor.GWsn() + predecessorHalf;
 				rangeEnd=successor.GWsn() - successorHalf;
 			}
-			double freeAngle=RadialLayout.PolarPoint.K5cY(rangeStart, rangeEnd, true);
+			double freeAngle=RadialLayout.PolarPoint.AngleDifference(rangeStart, rangeEnd, true);
 			// Compresses the spacing when the dummies cannot fit at the requested distance.
 			if (dummyCount > 1 && freeAngle < edgeSpacing * (dummyCount - 1)) {
 				edgeSpacing=freeAngle / (dummyCount - 1);
@@ -2186,7 +2186,7 @@ namespace zaldaNia.Layout.Radial
 					double angle;
 					if (RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, rangeEnd)) {
 						angle=forwardAngle;
-					}  else if (RadialLayout.PolarPoint.K5cY(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true)) {
+					}  else if (RadialLayout.PolarPoint.AngleDifference(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.AngleDifference(forwardAngle, rangeStart, true)) {
 						angle=rangeEnd;
 					}  else {
 						angle=rangeStart;
@@ -2199,7 +2199,7 @@ namespace zaldaNia.Layout.Radial
 
 				double forwardLimit=RadialLayout.PolarPoint.m5cM(rangeStart + share);
 
-				double halfRange=RadialLayout.PolarPoint.K5cY(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
+				double halfRange=RadialLayout.PolarPoint.AngleDifference(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
 
 				double forwardLowerBound=RadialLayout.PolarPoint.m5cM(rangeStart - halfRange);
 				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
@@ -2209,14 +2209,14 @@ namespace zaldaNia.Layout.Radial
 
 					double nextStart=RadialLayout.PolarPoint.m5cM(angle + edgeSpacing);
 
-					freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
+					freeAngle-=RadialLayout.PolarPoint.AngleDifference(rangeStart, nextStart, true);
 					rangeStart=nextStart;
 					dummyCount--;
 					forwardCell=layer.GetCyclicSuccessor(forwardCell);
 				}  else {
-					double forwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(forwardLimit, forwardAngle, true);
+					double forwardDeviationToLimit=RadialLayout.PolarPoint.AngleDifference(forwardLimit, forwardAngle, true);
 
-					double forwardDeviationToStart=RadialLayout.PolarPoint.K5cY(forwardAngle, rangeStart, true);
+					double forwardDeviationToStart=RadialLayout.PolarPoint.AngleDifference(forwardAngle, rangeStart, true);
 					double forwardDeviation;
 					double forwardPosition;
 					if (forwardDeviationToLimit < forwardDeviationToStart) {
@@ -2238,14 +2238,14 @@ namespace zaldaNia.Layout.Radial
 
 						double nextEnd=RadialLayout.PolarPoint.m5cM(angle - edgeSpacing);
 
-						freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
+						freeAngle-=RadialLayout.PolarPoint.AngleDifference(nextEnd, rangeEnd, true);
 						rangeEnd=nextEnd;
 						dummyCount--;
 						backwardCell=layer.GetCyclicPredecessor(backwardCell);
 					}  else {
-						double backwardDeviationToLimit=RadialLayout.PolarPoint.K5cY(backwardAngle, backwardLimit, true);
+						double backwardDeviationToLimit=RadialLayout.PolarPoint.AngleDifference(backwardAngle, backwardLimit, true);
 
-						double backwardDeviationToEnd=RadialLayout.PolarPoint.K5cY(rangeEnd,backwardAngle, true);
+						double backwardDeviationToEnd=RadialLayout.PolarPoint.AngleDifference(rangeEnd,backwardAngle, true);
 						double backwardDeviation;
 						double backwardPosition;
 						if (backwardDeviationToLimit < backwardDeviationToEnd) {
@@ -2261,7 +2261,7 @@ namespace zaldaNia.Layout.Radial
 
 							double nextStart=RadialLayout.PolarPoint.m5cM(forwardPosition + edgeSpacing);
 
-							freeAngle-=RadialLayout.PolarPoint.K5cY(rangeStart, nextStart, true);
+							freeAngle-=RadialLayout.PolarPoint.AngleDifference(rangeStart, nextStart, true);
 							rangeStart=nextStart;
 							dummyCount--;
 							forwardCell=layer.GetCyclicSuccessor(forwardCell);
@@ -2271,7 +2271,7 @@ namespace zaldaNia.Layout.Radial
 
 							double nextEnd=RadialLayout.PolarPoint.m5cM(backwardPosition - edgeSpacing);
 
-							freeAngle-=RadialLayout.PolarPoint.K5cY(nextEnd, rangeEnd, true);
+							freeAngle-=RadialLayout.PolarPoint.AngleDifference(nextEnd, rangeEnd, true);
 							rangeEnd=nextEnd;
 							dummyCount--;
 							backwardCell=layer.GetCyclicPredecessor(backwardCell);
@@ -2403,7 +2403,7 @@ namespace zaldaNia.Layout.Radial
 			/// Signed angular difference from 'from' to 'to', wrapped into [0, 2π) clockwise or
 			/// (-2π, 0] otherwise.
 			/// </summary>
-			internal static double K5cY(double from, double to, bool clockwise)
+			internal static double AngleDifference(double from, double to, bool clockwise)
 			{
 				double difference=to - from;
 				if (clockwise && difference < 0.0d) {
@@ -2443,7 +2443,7 @@ namespace zaldaNia.Layout.Radial
 			{
 				double radius=(first.Radius + second.Radius) / 2d;
 
-				double difference=RadialLayout.PolarPoint.K5cY(first.Angle, second.Angle, clockwise);
+				double difference=RadialLayout.PolarPoint.AngleDifference(first.Angle, second.Angle, clockwise);
 
 				double angle=RadialLayout.PolarPoint.m5cM(first.Angle + difference / 2d);
 
