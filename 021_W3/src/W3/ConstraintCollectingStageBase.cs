@@ -21,7 +21,7 @@ namespace W3
 		/// Constraints in the order they were registered; pXl3 hands them to the arrangement in
 		/// this same order.
 		/// </summary>
-		protected ArrayList<IArrangementConstraint> RXlD;
+		protected ArrayList<IArrangementConstraint> registeredConstraints;
 		/// <summary>
 		/// Maps each graph node to its wrapper. It is filled by FXlA, so cXlM and eXle only work
 		/// for nodes whose wrapper was added before.
@@ -48,7 +48,7 @@ namespace W3
 		/// <param name="groupFlags">the flag that is passed on for each group node, may be <c>null</c>.</param>
 		protected ConstraintCollectingStageBase(LayoutGraph graph, IMapper<Node, PointD> centers, IMapper<Node, bool> groupFlags)
 		{
-			RXlD = new ArrayList<IArrangementConstraint>();
+			registeredConstraints = new ArrayList<IArrangementConstraint>();
 			wrappers = new DefaultingHashMap<Node, ConstraintLayoutNodeBase>();
 			qXlJ = new ArrayList<ConstraintLayoutNodeBase>();
 			gXlU = centers;
@@ -157,7 +157,7 @@ namespace W3
 		[SpecialName]
 		public void LNwA(YList<Node> nodes)
 		{
-			RXlD.Append(new SameLayerConstraint(this, nodes));
+			registeredConstraints.Append(new SameLayerConstraint(this, nodes));
 		}
 
 		/// <summary>
@@ -169,7 +169,7 @@ namespace W3
 		/// </summary>
 		public void xNwE(Node o1, Node o2, double minDistance, ConstraintOrientation orient)
 		{
-			RXlD.Append(new SequenceConstraint(this, o1, o2, minDistance, orient));
+			registeredConstraints.Append(new SequenceConstraint(this, o1, o2, minDistance, orient));
 		}
 
 		/// <summary>
@@ -177,7 +177,7 @@ namespace W3
 		/// </summary>
 		public virtual void GNDO()
 		{
-			RXlD.Append(new GridConstraint(wXln));
+			registeredConstraints.Append(new GridConstraint(wXln));
 		}
 
 		/// <summary>
@@ -193,7 +193,7 @@ namespace W3
 		/// </summary>
 		public virtual void lNDP(YList<Node> nodes, double x, double y)
 		{
-			RXlD.Append(new PositionConstraint(this, nodes, x, y));
+			registeredConstraints.Append(new PositionConstraint(this, nodes, x, y));
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace W3
 		{
 			// The area arguments are passed y first, matching the parameter order of
 			// AreaConstraint and of the call it makes.
-			RXlD.Append(new AreaConstraint(this, nodes, y, x, width, height));
+			registeredConstraints.Append(new AreaConstraint(this, nodes, y, x, width, height));
 		}
 
 		/// <summary>
@@ -212,7 +212,7 @@ namespace W3
 		/// </summary>
 		public void TNwY(YList<Node> f, YList<Node> t, ConstraintOrientation o, double m)
 		{
-			RXlD.Append(new SeparationConstraint(this, f, t, o, m));
+			registeredConstraints.Append(new SeparationConstraint(this, f, t, o, m));
 		}
 
 		/// <summary>
@@ -220,7 +220,7 @@ namespace W3
 		/// </summary>
 		public virtual void IND8(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.Append(new OrderConstraint(this, graphNodes, o));
+			registeredConstraints.Append(new OrderConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -229,7 +229,7 @@ namespace W3
 		/// </summary>
 		public void IND8(YList<Node> graphNodes, ConstraintOrientation o, double minDist)
 		{
-			RXlD.Append(new DistanceOrderConstraint(this, graphNodes, o, minDist));
+			registeredConstraints.Append(new DistanceOrderConstraint(this, graphNodes, o, minDist));
 		}
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace W3
 		/// </summary>
 		public void SNw1(YList<Node> nodes, ConstraintOrientation o)
 		{
-			RXlD.Append(new EqualDistanceConstraint(this, nodes, o));
+			registeredConstraints.Append(new EqualDistanceConstraint(this, nodes, o));
 		}
 
 		/// <summary>
@@ -245,7 +245,7 @@ namespace W3
 		/// </summary>
 		public void GNwl(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.Append(new RelativePositionConstraint(this, graphNodes, o));
+			registeredConstraints.Append(new RelativePositionConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -257,7 +257,7 @@ namespace W3
 		/// </summary>
 		public void lNwu(YList<Edge> edges, IMapper<Edge, Nullable<double>> preferredOrientations)
 		{
-			RXlD.Append(new EdgeDirectionConstraint(this, edges, preferredOrientations));
+			registeredConstraints.Append(new EdgeDirectionConstraint(this, edges, preferredOrientations));
 		}
 
 		/// <summary>
@@ -265,7 +265,7 @@ namespace W3
 		/// </summary>
 		public virtual void xNDx(YList<Node> graphNodes, ConstraintOrientation o)
 		{
-			RXlD.Append(new AlignmentConstraint(this, graphNodes, o));
+			registeredConstraints.Append(new AlignmentConstraint(this, graphNodes, o));
 		}
 
 		/// <summary>
@@ -274,7 +274,7 @@ namespace W3
 		/// </summary>
 		public virtual void xNDx(YList<Node> graphNodes, ConstraintOrientation orient, double offset)
 		{
-			RXlD.Append(new OffsetAlignmentConstraint(this, graphNodes, orient, offset));
+			registeredConstraints.Append(new OffsetAlignmentConstraint(this, graphNodes, orient, offset));
 		}
 
 		/// <summary>
@@ -355,9 +355,9 @@ namespace W3
 
 			// Constraints are handed over one by one through ENDR, so subclasses can intercept or
 			// replace each one.
-			for (int i = 0; i < RXlD.Size(); i++)
+			for (int i = 0; i < registeredConstraints.Size(); i++)
 			{
-				IArrangementConstraint constraint = RXlD.Get(i);
+				IArrangementConstraint constraint = registeredConstraints.Get(i);
 				ENDR(layout, constraint);
 			}
 

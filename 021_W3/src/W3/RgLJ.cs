@@ -1046,7 +1046,7 @@ namespace W3
             if (nodes.Count <= 1) {
                 return;
             }
-            RXlD.Append(new SequenceConstraint(this, nodes, orientation));
+            registeredConstraints.Append(new SequenceConstraint(this, nodes, orientation));
             hasSequenceConstraints = true;
         }
 
@@ -1060,7 +1060,7 @@ namespace W3
             box.dgub(x, y, width, height);
             groupBoxes.Append(box);
             groupBoxByOwner[owner] = box;
-            RXlD.Append(new GroupBoxConstraint(this, box));
+            registeredConstraints.Append(new GroupBoxConstraint(this, box));
         }
 
         public override void lNDP(YList<Node> nodes, double x, double y, double width, double height) {
@@ -1073,7 +1073,7 @@ namespace W3
             }
             GroupBox box = new GroupBox(wXln, nodes, width, height);
             groupBoxes.Append(box);
-            RXlD.Append(new BoxConstraint(this, box));
+            registeredConstraints.Append(new BoxConstraint(this, box));
         }
 
         public override void GNDO() {
