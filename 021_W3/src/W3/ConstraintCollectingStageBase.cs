@@ -28,7 +28,7 @@ namespace W3
 		/// </summary>
 		private readonly DefaultingHashMap<Node, ConstraintLayoutNodeBase> wrappers;
 		private readonly IMapper<Node, bool> groupFlags;
-		protected ArrayList<ConstraintLayoutNodeBase> qXlJ;
+		protected ArrayList<ConstraintLayoutNodeBase> addedWrappers;
 		protected IMapper<Node, PointD> gXlU;
 		protected LayoutGraph wXln;
 		private double inLayerDistance;
@@ -50,7 +50,7 @@ namespace W3
 		{
 			registeredConstraints = new ArrayList<IArrangementConstraint>();
 			wrappers = new DefaultingHashMap<Node, ConstraintLayoutNodeBase>();
-			qXlJ = new ArrayList<ConstraintLayoutNodeBase>();
+			addedWrappers = new ArrayList<ConstraintLayoutNodeBase>();
 			gXlU = centers;
 			wXln = graph;
 			this.groupFlags = groupFlags;
@@ -282,7 +282,7 @@ namespace W3
 		/// </summary>
 		protected void FXlA(ConstraintLayoutNodeBase layout)
 		{
-			qXlJ.Append(layout);
+			addedWrappers.Append(layout);
 			// Only wrappers that report a node are added to the lookup; the others are still
 			// arranged but cannot be reached through cXlM.
 			if (layout.JNww() != null)
@@ -344,12 +344,12 @@ namespace W3
 		{
 			// Every wrapper is prepared with rNwr before the arrangement instance is built from
 			// the wrapper list.
-			for (int i = 0; i < qXlJ.Size(); i++)
+			for (int i = 0; i < addedWrappers.Size(); i++)
 			{
-				qXlJ.Get(i).rNwr();
+				addedWrappers.Get(i).rNwr();
 			}
 
-			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(qXlJ);
+			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(addedWrappers);
 
 			layout.vXRT(AXlQ());
 

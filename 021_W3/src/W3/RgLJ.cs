@@ -619,10 +619,10 @@ namespace W3
             if (!HasAdditionalConstraints()) {
                 return;
             }
-            for (int i = 0; i < qXlJ.Size(); i++) {
-                qXlJ.Get(i).rNwr();
+            for (int i = 0; i < addedWrappers.Size(); i++) {
+                addedWrappers.Get(i).rNwr();
             }
-            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(qXlJ);
+            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(addedWrappers);
             if (gridHandler != null) {
                 solver.vXRT(new GridCellFilter(wXln));
             }
