@@ -30,7 +30,7 @@ namespace W3
 		private readonly IMapper<Node, bool> groupFlags;
 		protected ArrayList<ConstraintLayoutNodeBase> addedWrappers;
 		protected IMapper<Node, PointD> gXlU;
-		protected LayoutGraph wXln;
+		protected LayoutGraph layoutGraph;
 		private double inLayerDistance;
 		private double betweenLayersDistance;
 		private ConstraintLayouter.IGridCellFilter layoutOption;
@@ -52,7 +52,7 @@ namespace W3
 			wrappers = new DefaultingHashMap<Node, ConstraintLayoutNodeBase>();
 			addedWrappers = new ArrayList<ConstraintLayoutNodeBase>();
 			gXlU = centers;
-			wXln = graph;
+			layoutGraph = graph;
 			this.groupFlags = groupFlags;
 		}
 
@@ -65,7 +65,7 @@ namespace W3
 			// nothing.
 			if (graph != null)
 			{
-				graph.nX1H(wXln, this);
+				graph.nX1H(layoutGraph, this);
 			}
 		}
 
@@ -177,7 +177,7 @@ namespace W3
 		/// </summary>
 		public virtual void GNDO()
 		{
-			registeredConstraints.Append(new GridConstraint(wXln));
+			registeredConstraints.Append(new GridConstraint(layoutGraph));
 		}
 
 		/// <summary>
@@ -305,12 +305,12 @@ namespace W3
 				FXlA(layout);
 			}
 
-			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
+			LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
 			if (JXlv)
 			{
 				// The nested wrapper structure is built before ConfigureWrappers, which reads it
 				// through DNw9 and tNwv.
-				WNDu(grouping, wXln);
+				WNDu(grouping, layoutGraph);
 			}
 
 			ConfigureWrappers(grouping);
@@ -349,7 +349,7 @@ namespace W3
 				addedWrappers.Get(i).rNwr();
 			}
 
-			ConstraintLayouter layout = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP(addedWrappers);
+			ConstraintLayouter layout = new ConstraintLayouter(layoutGraph.Context.LayoutAbortController).QXuP(addedWrappers);
 
 			layout.vXRT(AXlQ());
 
@@ -376,7 +376,7 @@ namespace W3
 		/// </summary>
 		private void ConfigureWrappers(LayoutGraphGrouping grouping)
 		{
-			foreach (Node node in wXln.Nodes)
+			foreach (Node node in layoutGraph.Nodes)
 			{
 				// Only top-level nodes start a descent; ConfigureWrapper recurses into children,
 				// so each node is configured exactly once.

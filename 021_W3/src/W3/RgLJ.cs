@@ -107,7 +107,7 @@ namespace W3
 
         internal void fgLn(kgGu layoutData) {
             gXlm(constraintProvider.sgNB());
-            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
             IMapper<Node, Containment> shapes = constraintProvider.sgNB().GetOrderMapper();
             CreateShapeConstraints(layoutData, grouping, shapes);
             CollectNodePairs();
@@ -116,7 +116,7 @@ namespace W3
                 IMapper<Node, object> chainKeys = Mappers.FromDelegate<Node, object>(
                     node => grouping.IsGroupNode(node) || layoutData.IsInSubstructure(node) || shapes?[node] != null ? null : (grouping.GetParent(node) ?? rootKey),
                     null);
-                chains = ExtendChains(grouping, FindChains(wXln, chainKeys, 1));
+                chains = ExtendChains(grouping, FindChains(layoutGraph, chainKeys, 1));
             }
         }
 
@@ -273,7 +273,7 @@ namespace W3
         private void CreateShapeConstraints(kgGu layoutData, LayoutGraphGrouping grouping, IMapper<Node, Containment> shapes) {
             if (shapes != null) {
                 DefaultingHashMap<Containment, ShapeArrangementConstraint> constraintByShape = new DefaultingHashMap<Containment, ShapeArrangementConstraint>();
-                foreach (Node node in wXln.Nodes) {
+                foreach (Node node in layoutGraph.Nodes) {
                     Containment shape = shapes[node];
                     if (shape != null) {
                         ShapeArrangementConstraint constraint = constraintByShape[shape];
@@ -321,15 +321,15 @@ namespace W3
         /// degree-two rings with at least 5 nodes.
         /// </summary>
         private ArrayList<YList<Node>> FindClusters() {
-            IList<Substructure> substructures = SubstructureAnalyzer.zXpb(wXln, 5, null, null);
+            IList<Substructure> substructures = SubstructureAnalyzer.zXpb(layoutGraph, 5, null, null);
             ArrayList<YList<Node>> clusters = new ArrayList<YList<Node>>();
             for (int i = 0; i < substructures.Count; i++) {
                 Substructure substructure = substructures[i];
-                if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == wXln.Nodes.Count) {
+                if (substructure.InterEdges.Count > 0 || substructure.Nodes.Count == layoutGraph.Nodes.Count) {
                     clusters.Append(substructure.Nodes);
                 }
             }
-            YList<Node>[] cycles = W3.GraphConnectivity.FindConnectedComponents(wXln, null);
+            YList<Node>[] cycles = W3.GraphConnectivity.FindConnectedComponents(layoutGraph, null);
             if (cycles.Length > 1) {
                 for (int i = 0; i < cycles.Length; i++) {
                     YList<Node> cycle = cycles[i];
@@ -373,9 +373,9 @@ namespace W3
         }
 
         private void CollectNodePairs() {
-            ArrayList<MinDistanceNodePair> pairs = constraintProvider.sgNB().GetSeparations(wXln);
+            ArrayList<MinDistanceNodePair> pairs = constraintProvider.sgNB().GetSeparations(layoutGraph);
             if (preferredEdgeLengths != null) {
-                foreach (Edge edge in wXln.Edges) {
+                foreach (Edge edge in layoutGraph.Edges) {
                     double length = preferredEdgeLengths[edge];
                     if (length > 0) {
                         pairs.Append(new MinDistanceNodePair(edge.Source, edge.Target, length));
@@ -546,7 +546,7 @@ namespace W3
             for (int i = 0; i < infos.Length; i++) {
                 OrganicLayoutCore.OrganicNodeInfo info = infos[i];
                 bool movable = !info.RydS;
-                IyWp shape = new IyWp(this, wXln, info, info.mydY, movable);
+                IyWp shape = new IyWp(this, layoutGraph, info, info.mydY, movable);
                 shapes.Append(shape);
                 nodeShapes.Append(shape);
             }
@@ -562,8 +562,8 @@ namespace W3
             xXlE(shapes);
             if (gridHandler != null) {
                 gridHandler.Pgxw(nodeShapes);
-                gridHandler.PathCost = new GridCellFilter(wXln);
-                nXli(new GridCellFilter(wXln));
+                gridHandler.PathCost = new GridCellFilter(layoutGraph);
+                nXli(new GridCellFilter(layoutGraph));
             }
             RunIteration();
         }
@@ -622,9 +622,9 @@ namespace W3
             for (int i = 0; i < addedWrappers.Size(); i++) {
                 addedWrappers.Get(i).rNwr();
             }
-            ConstraintLayouter solver = new ConstraintLayouter(wXln.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(addedWrappers);
+            ConstraintLayouter solver = new ConstraintLayouter(layoutGraph.Context.LayoutAbortController).QXuP<ConstraintLayoutNodeBase>(addedWrappers);
             if (gridHandler != null) {
-                solver.vXRT(new GridCellFilter(wXln));
+                solver.vXRT(new GridCellFilter(layoutGraph));
             }
             solver.CXRw(phase == tgLG.mgLj);
             for (int i = 0; i < alignmentConstraints.Size(); i++) {
@@ -1056,7 +1056,7 @@ namespace W3
             }
             // Boxes with an owner are also indexed by owner, which lets AdjustGroupBounds find
             // them. Empty node lists create no box.
-            GroupBox box = new GroupBox(owner, wXln, nodes, x, y, width, height, true);
+            GroupBox box = new GroupBox(owner, layoutGraph, nodes, x, y, width, height, true);
             box.dgub(x, y, width, height);
             groupBoxes.Append(box);
             groupBoxByOwner[owner] = box;
@@ -1071,7 +1071,7 @@ namespace W3
             if (nodes.tRP == 0) {
                 return;
             }
-            GroupBox box = new GroupBox(wXln, nodes, width, height);
+            GroupBox box = new GroupBox(layoutGraph, nodes, width, height);
             groupBoxes.Append(box);
             registeredConstraints.Append(new BoxConstraint(this, box));
         }
@@ -1188,21 +1188,21 @@ namespace W3
         /// cell.
         /// </summary>
         private void InitializeGrid() {
-            if (GraphPathHelpers.GetLayoutGrid(wXln) == null) {
+            if (GraphPathHelpers.GetLayoutGrid(layoutGraph) == null) {
                 return;
             }
             if (!HasFixedGridCells()) {
                 return;
             }
-            AgmI = LgxW.jgx2(wXln);
+            AgmI = LgxW.jgx2(layoutGraph);
         }
 
         private bool HasFixedGridCells() {
-            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = layoutGraph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
             if (cellDescriptors == null) {
                 return false;
             }
-            foreach (Node node in wXln.Nodes) {
+            foreach (Node node in layoutGraph.Nodes) {
                 if (cellDescriptors[node] != null && !cellDescriptors[node].IsDynamic) {
                     return true;
                 }
@@ -1218,8 +1218,8 @@ namespace W3
         /// Each group box starts as the group node's layout rectangle shrunk by its padding.
         /// </summary>
         private void CreateGroupBoxes() {
-            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(wXln);
-            foreach (Node node in wXln.Nodes) {
+            LayoutGraphGrouping grouping = LayoutGraphGrouping.CreateReadOnlyView(layoutGraph);
+            foreach (Node node in layoutGraph.Nodes) {
                 if (grouping.IsGroupNode(node) && simulation.JNTy(node)) {
                     InsetsD padding = GetGroupPadding(node);
                     double width = node.Layout.Width;
@@ -1265,7 +1265,7 @@ namespace W3
         private void MarkGridEdges() {
             OrganicEdgeType[] edgeTypes = simulation.INTg();
             OrganicLayoutCore.OrganicNodeInfo[] infos = simulation.mNTW();
-            foreach (Edge edge in wXln.Edges) {
+            foreach (Edge edge in layoutGraph.Edges) {
                 AgLu sourceData = infos[edge.Source.Index].eydn;
                 AgLu targetData = infos[edge.Target.Index].eydn;
                 // Edges whose end nodes lie in different rows or columns are given the vgRn type.
@@ -1279,8 +1279,8 @@ namespace W3
         private void AssignGridCells(OrganicLayoutCore.OrganicNodeInfo[] infos) {
             gridHandler = new cgxQ(simulation, this);
             gridHandler.Initialize();
-            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = wXln.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
-            foreach (Node node in wXln.Nodes) {
+            IMapper<Node, LayoutGrid.CellDescriptor> cellDescriptors = layoutGraph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
+            foreach (Node node in layoutGraph.Nodes) {
                 if (infos[node.Index].RydS) {
                     continue;
                 }
@@ -1403,9 +1403,9 @@ namespace W3
             IMapper<Node, int> componentIds = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, int>();
             // The component ids are stored only when there is more than one component. Otherwise
             // RgmH returns true at once.
-            if (W3.GraphConnectivity.FindConnectedComponents(wXln, componentIds).Length > 1) {
+            if (W3.GraphConnectivity.FindConnectedComponents(layoutGraph, componentIds).Length > 1) {
                 hasSeveralComponents = true;
-                foreach (Node node in wXln.Nodes) {
+                foreach (Node node in layoutGraph.Nodes) {
                     infos[node.Index].eydn.lgLo = componentIds[node];
                 }
             }
@@ -1456,7 +1456,7 @@ namespace W3
         /// When no padding is given, the default padding of GroupBoundsCalculator is used.
         /// </summary>
         private InsetsD GetGroupPadding(Node group) {
-            IMapper<Node, InsetsD?> paddings = wXln.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
+            IMapper<Node, InsetsD?> paddings = layoutGraph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
             GroupBoundsCalculator calculator = new GroupBoundsCalculator();
             InsetsD? padding = paddings?[group];
             if (!padding.HasValue) {

@@ -64,11 +64,11 @@ namespace W3
 		public override void Run()
 		{
 			ArrayList<IConstraintLayoutNode> nodeLayouts = new ArrayList<IConstraintLayoutNode>();
-			foreach (Node n in wXln.Nodes)
+			foreach (Node n in layoutGraph.Nodes)
 			{
 				// Every node is wrapped, group nodes included, before xXlE builds the group
 				// structure.
-				NodeWrapper nodeLayout = new NodeWrapper(this, wXln, n);
+				NodeWrapper nodeLayout = new NodeWrapper(this, layoutGraph, n);
 				nodeLayouts.Append(nodeLayout);
 			}
 
