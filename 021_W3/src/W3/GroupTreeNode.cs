@@ -11,7 +11,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 
 /// <summary>
-/// One group of nodes that spans the layers from P71q to u71k. l71I keeps one ordered list per
+/// One group of nodes that spans the layers from fromLayer to u71k. l71I keeps one ordered list per
 /// spanned layer, holding nodes and nested GroupTreeNode children. The members list holds each node or child
 /// only once, across all layers.
 /// </summary>
@@ -23,7 +23,7 @@ internal class GroupTreeNode
 
 	private readonly YList<object> members;
 
-	internal HierarchicalLayoutLayer P71q;
+	internal HierarchicalLayoutLayer fromLayer;
 
 	internal HierarchicalLayoutLayer u71k;
 
@@ -158,7 +158,7 @@ internal class GroupTreeNode
 	public void s71L(int layerIndex, HierarchicalLayoutContext context)
 	{
 		// A group whose first or last layer is unset has no per-layer lists, so it is skipped.
-		if (P71q != null && u71k != null && P71q.Index <= layerIndex && u71k.Index >= layerIndex)
+		if (fromLayer != null && u71k != null && fromLayer.Index <= layerIndex && u71k.Index >= layerIndex)
 		{
 			bool hasProxies = false;
 			ScoredList y7oI = i71j(layerIndex);
@@ -275,7 +275,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void M71A(int layerIndex)
 	{
-		if (P71q.Index <= layerIndex && u71k.Index >= layerIndex)
+		if (fromLayer.Index <= layerIndex && u71k.Index >= layerIndex)
 		{
 			ScoredList y7oI = i71j(layerIndex);
 			int position = 0;
@@ -304,9 +304,9 @@ internal class GroupTreeNode
 	{
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
-		if (P71q != null && u71k != null)
+		if (fromLayer != null && u71k != null)
 		{
-			int index = P71q.Index;
+			int index = fromLayer.Index;
 			int lastIndex = u71k.Index;
 			DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 			for (int i = index; i <= lastIndex; i++)
@@ -387,13 +387,13 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void x711()
 	{
-		if (P71q == null || u71k == null)
+		if (fromLayer == null || u71k == null)
 		{
 			return;
 		}
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
-		int index = P71q.Index;
+		int index = fromLayer.Index;
 		int lastIndex = u71k.Index;
 		DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 		for (int i = index; i <= lastIndex; i++)
@@ -525,7 +525,7 @@ internal class GroupTreeNode
 	/// </summary>
 	private static bool ExtendsBeyondLayer(GroupTreeNode cluster, int layerIndex, bool fromTop)
 	{
-		if ((!fromTop || cluster.P71q.Index >= layerIndex) && (fromTop || cluster.u71k.Index <= layerIndex))
+		if ((!fromTop || cluster.fromLayer.Index >= layerIndex) && (fromTop || cluster.u71k.Index <= layerIndex))
 		{
 			return false;
 		}
@@ -880,9 +880,9 @@ internal class GroupTreeNode
 			}
 			GroupTreeNode child = (GroupTreeNode)item;
 			child.M71G();
-			if (child.P71q != null && (P71q == null || child.P71q.Index < P71q.Index))
+			if (child.fromLayer != null && (fromLayer == null || child.fromLayer.Index < fromLayer.Index))
 			{
-				P71q = child.P71q;
+				fromLayer = child.fromLayer;
 			}
 			if (child.D7lA != null && (D7lA == null || child.D7lA.Index < D7lA.Index))
 			{
@@ -900,14 +900,14 @@ internal class GroupTreeNode
 	}
 
 	/// <summary>
-	/// Allocates one empty list per spanned layer. The list for layer k sits at k - P71q.Index. For
+	/// Allocates one empty list per spanned layer. The list for layer k sits at k - fromLayer.Index. For
 	/// example, a span of 3..5 gives 3 lists, and layer 4 uses index 1.
 	/// </summary>
 	internal void t71Q()
 	{
-		if (P71q != null && u71k != null)
+		if (fromLayer != null && u71k != null)
 		{
-			int index = P71q.Index;
+			int index = fromLayer.Index;
 			int index2 = u71k.Index;
 			l71I = new ScoredList[index2 - index + 1];
 			for (int i = index; i <= index2; i++)
@@ -924,11 +924,11 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void r71i(HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
-		if (P71q == null || u71k == null)
+		if (fromLayer == null || u71k == null)
 		{
 			return;
 		}
-		int index = P71q.Index;
+		int index = fromLayer.Index;
 		int index2 = u71k.Index;
 		l71I = new ScoredList[index2 - index + 1];
 		for (int i = index; i <= index2; i++)
@@ -943,7 +943,7 @@ internal class GroupTreeNode
 				if (node.Graph != null && helper.y7Rc(node) == this)
 				{
 					int layer = context.GetNodeContext(node).Layer;
-					if (P71q.Index <= layer && u71k.Index >= layer)
+					if (fromLayer.Index <= layer && u71k.Index >= layer)
 					{
 						i71j(layer).Add(node);
 					}
@@ -951,10 +951,10 @@ internal class GroupTreeNode
 				continue;
 			}
 			GroupTreeNode child = (GroupTreeNode)item;
-			if (child.P71q != null && child.u71k != null)
+			if (child.fromLayer != null && child.u71k != null)
 			{
 				child.r71i(context, helper);
-				int index3 = child.P71q.Index;
+				int index3 = child.fromLayer.Index;
 				int index4 = child.u71k.Index;
 				for (int j = index3; j <= index4; j++)
 				{
@@ -1025,12 +1025,12 @@ internal class GroupTreeNode
 	}
 
 	/// <summary>
-	/// Precondition: P71q is set, the lists exist, and layerIndex lies within the span. Otherwise
+	/// Precondition: fromLayer is set, the lists exist, and layerIndex lies within the span. Otherwise
 	/// the array index is out of range.
 	/// </summary>
 	internal ScoredList i71j(int layerIndex)
 	{
-		return l71I[layerIndex - P71q.Index];
+		return l71I[layerIndex - fromLayer.Index];
 	}
 
 	/// <summary>
@@ -1107,7 +1107,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal ListCell<Node> o71J(HierarchicalLayoutLayer layer, ListCell<Node> cell, HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
-		if (P71q == null || P71q.Index > layer.Index || u71k == null || u71k.Index < layer.Index)
+		if (fromLayer == null || fromLayer.Index > layer.Index || u71k == null || u71k.Index < layer.Index)
 		{
 			return cell;
 		}

@@ -18,7 +18,7 @@ namespace W3
       IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
       foreach (GroupTreeNode group in W7R4)
       {
-        group.P71q = null;
+        group.fromLayer = null;
         group.u71k = null;
         foreach (object member in group.G71b())
         {
@@ -46,7 +46,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        if (group.P71q != null && group.u71k != null)
+        if (group.fromLayer != null && group.u71k != null)
         {
           group.t71Q();
         }
@@ -75,7 +75,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        group.D7lA = group.P71q;
+        group.D7lA = group.fromLayer;
       }
     }
 
@@ -146,9 +146,9 @@ namespace W3
 
     private static void Include(GroupTreeNode group, HierarchicalLayoutLayer layer)
     {
-      if (group.P71q == null || layer.Index < group.P71q.Index)
+      if (group.fromLayer == null || layer.Index < group.fromLayer.Index)
       {
-        group.P71q = layer;
+        group.fromLayer = layer;
       }
       if (group.u71k == null || layer.Index > group.u71k.Index)
       {

@@ -533,7 +533,7 @@ namespace W3
 			column = this.GetLastColumn(groupNode);
 			int lastColumn = (column != null) ? column.Index : 0;
 			int lastLayer = group.u71k.Index;
-			int firstLayer = group.P71q.Index;
+			int firstLayer = group.fromLayer.Index;
 			YList<Node>[] groupLayers = new YList<Node>[lastLayer - firstLayer + 1];
 			int minLayer = int.MaxValue;
 			int maxLayer = int.MinValue;
@@ -596,9 +596,9 @@ namespace W3
 								GroupTreeNode otherGroup = this.GetGroupData(otherParent);
 								if (otherGroup != null)
 								{
-									if (minLayer > otherGroup.P71q.Index)
+									if (minLayer > otherGroup.fromLayer.Index)
 									{
-										minLayer = otherGroup.P71q.Index;
+										minLayer = otherGroup.fromLayer.Index;
 										hasLayerRange = true;
 									}
 									if (maxLayer < otherGroup.u71k.Index)
@@ -980,11 +980,11 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			float[] positions = new float[this.graph.Nodes.Count];
 			this.ResetGroupOrder(0, layers.Count);
-			if (this.rootGroup.P71q == null || this.rootGroup.u71k == null)
+			if (this.rootGroup.fromLayer == null || this.rootGroup.u71k == null)
 			{
 				return;
 			}
-			int firstLayer = this.rootGroup.P71q.Index;
+			int firstLayer = this.rootGroup.fromLayer.Index;
 			int lastLayer = this.rootGroup.u71k.Index;
 			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
@@ -1051,7 +1051,7 @@ namespace W3
 			// With usePositions false, random keys break order ties. The layers are then sorted by
 			// group, and the resulting positions are written back to the positions array.
 			this.ResetGroupOrder(0, layers.Length);
-			int firstLayer = this.rootGroup.P71q.Index;
+			int firstLayer = this.rootGroup.fromLayer.Index;
 			int lastLayer = this.rootGroup.u71k.Index;
 			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
@@ -1076,7 +1076,7 @@ namespace W3
 			for (int i = groups.Count - 1; i >= 0; i--)
 			{
 				GroupTreeNode group = groups[i];
-				if (group.P71q != null && group.u71k != null && group.P71q.Index >= firstLayer && group.u71k.Index <= lastLayer)
+				if (group.fromLayer != null && group.u71k != null && group.fromLayer.Index >= firstLayer && group.u71k.Index <= lastLayer)
 				{
 					group.Q71s = -1;
 				}
@@ -1562,7 +1562,7 @@ namespace W3
 				if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
 					GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-					if (group.P71q != null && group.u71k != null && group.P71q.Index <= nodeContext.Layer && group.u71k.Index >= nodeContext.Layer)
+					if (group.fromLayer != null && group.u71k != null && group.fromLayer.Index <= nodeContext.Layer && group.u71k.Index >= nodeContext.Layer)
 					{
 						ignoredNodes[node] = false;
 					}
@@ -1649,7 +1649,7 @@ namespace W3
 					if (proxy == null)
 					{
 						GroupTreeNode sourceGroup = this.GetGroupData(source);
-						HierarchicalLayoutLayer firstLayer = sourceGroup.P71q;
+						HierarchicalLayoutLayer firstLayer = sourceGroup.fromLayer;
 						HierarchicalLayoutLayer lastLayer = sourceGroup.u71k;
 						HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(target);
 						int side = -1;
@@ -1812,7 +1812,7 @@ namespace W3
 									proxyLayer = firstLayer;
 									side = 0;
 								}
-								else if (lastLayer.Index < targetGroup.P71q.Index)
+								else if (lastLayer.Index < targetGroup.fromLayer.Index)
 								{
 									proxyLayer = lastLayer;
 									side = 1;
@@ -1823,7 +1823,7 @@ namespace W3
 									// layer of their common range. For a group spanning 2..6 and
 									// another spanning 4..9, the common range is 4..6 and the
 									// proxy goes in layer 5.
-									int from = System.Math.Max(firstLayer.Index, targetGroup.P71q.Index);
+									int from = System.Math.Max(firstLayer.Index, targetGroup.fromLayer.Index);
 									int to = System.Math.Min(lastLayer.Index, targetGroup.u71k.Index);
 									if (to < from)
 									{
@@ -1903,7 +1903,7 @@ namespace W3
 					if (proxy == null)
 					{
 						GroupTreeNode targetGroup = this.GetGroupData(target);
-						HierarchicalLayoutLayer firstLayer = targetGroup.P71q;
+						HierarchicalLayoutLayer firstLayer = targetGroup.fromLayer;
 						HierarchicalLayoutLayer lastLayer = targetGroup.u71k;
 						HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(source);
 						int side = -1;
@@ -2079,14 +2079,14 @@ namespace W3
 									proxyLayer = firstLayer;
 									side = 0;
 								}
-								else if (lastLayer.Index < sourceGroup.P71q.Index)
+								else if (lastLayer.Index < sourceGroup.fromLayer.Index)
 								{
 									proxyLayer = lastLayer;
 									side = 1;
 								}
 								else
 								{
-									int from = System.Math.Max(firstLayer.Index, sourceGroup.P71q.Index);
+									int from = System.Math.Max(firstLayer.Index, sourceGroup.fromLayer.Index);
 									int to = System.Math.Min(lastLayer.Index, sourceGroup.u71k.Index);
 									if (to < from)
 									{
@@ -2537,7 +2537,7 @@ namespace W3
 					// Only direct same-layer edges, uniform middle proxies, or edges that do not
 					// run along the group's top or bottom layer in their own direction are
 					// reattached. All others are skipped.
-					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.i71c, node, uniformGroups) || ((group.P71q.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.u71k.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
+					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.i71c, node, uniformGroups) || ((group.fromLayer.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.u71k.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
 					{
 						continue;
 					}
@@ -3250,7 +3250,7 @@ namespace W3
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && this.proxySides[node] != 2)
 					{
 						GroupTreeNode group = this.GetGroupData(groupNode);
-						if (group.P71q.Index == group.u71k.Index)
+						if (group.fromLayer.Index == group.u71k.Index)
 						{
 							if (allProxies)
 							{
@@ -3287,7 +3287,7 @@ namespace W3
 										{
 											bottomList.Add(node);
 										}
-										else if (oppositeContext.Layer < group.P71q.Index)
+										else if (oppositeContext.Layer < group.fromLayer.Index)
 										{
 											topList.Add(node);
 										}
@@ -3310,11 +3310,11 @@ namespace W3
 												topList.Add(node);
 											}
 										}
-										else if (oppositeGroup.u71k.Index < group.P71q.Index)
+										else if (oppositeGroup.u71k.Index < group.fromLayer.Index)
 										{
 											topList.Add(node);
 										}
-										else if (oppositeGroup.P71q.Index > group.u71k.Index)
+										else if (oppositeGroup.fromLayer.Index > group.u71k.Index)
 										{
 											bottomList.Add(node);
 										}
@@ -3344,7 +3344,7 @@ namespace W3
 								}
 							}
 						}
-						else if (nodeContext.Layer == group.P71q.Index)
+						else if (nodeContext.Layer == group.fromLayer.Index)
 						{
 							topList.Add(node);
 						}
@@ -3391,7 +3391,7 @@ namespace W3
 					if (tops.Count != 0)
 					{
 						HierarchicalLayoutLayer sourceLayer = layers[context.GetNodeContext(tops.First).Layer];
-						this.MoveToNewLayer(tops, group.P71q.Index, sourceLayer, sourceLayer.Row, context, true);
+						this.MoveToNewLayer(tops, group.fromLayer.Index, sourceLayer, sourceLayer.Row, context, true);
 						this.UpdateGroupLayers(context);
 					}
 					YList<Node> bottoms = bottomProxies[groupNode];
@@ -3966,7 +3966,7 @@ namespace W3
 		internal GroupLayerRange GetLayerRange(Node groupNode)
 		{
 			GroupTreeNode group = this.GetGroupData(groupNode);
-			return group == null ? null : new GroupLayerRange(group.P71q, group.u71k);
+			return group == null ? null : new GroupLayerRange(group.fromLayer, group.u71k);
 		}
 	
 

@@ -331,7 +331,7 @@ namespace W3
         private static PortSides DetermineGroupSide(YList<Edge> edges, Node node, HierarchicalLayoutContext context, GroupingSupport groupInfo, IMapper<Edge, double?> directednessMapper)
         {
             GroupTreeNode layers = groupInfo.GetGroupData(node);
-            int topLayer = layers.P71q.Index;
+            int topLayer = layers.fromLayer.Index;
             int bottomLayer = layers.u71k.Index;
             int topCount = 0;
             int bottomCount = 0;
@@ -424,7 +424,7 @@ namespace W3
                 }
                 return layoutPortCandidate.WithSide(side);
             }
-            int topLayer = layers.P71q.Index;
+            int topLayer = layers.fromLayer.Index;
             int bottomLayer = layers.u71k.Index;
             PortSides portSides;
             if (averageLayer < topLayer)
@@ -460,7 +460,7 @@ namespace W3
                 return 0;
             }
             GroupTreeNode layers = groupInfo.GetGroupData(node);
-            int topLayer = layers.P71q.Index;
+            int topLayer = layers.fromLayer.Index;
             int bottomLayer = layers.u71k.Index;
             double sum = 0.0;
             foreach (Edge edge in edges)
@@ -501,7 +501,7 @@ namespace W3
             if (groupInfo.IsGroupNode(node))
             {
                 GroupTreeNode layers = groupInfo.GetGroupData(node);
-                return new int[2] { layers.P71q.Index, layers.u71k.Index };
+                return new int[2] { layers.fromLayer.Index, layers.u71k.Index };
             }
             layer = context.GetNodeContext(node).Layer;
             return new int[2] { layer, layer };

@@ -108,7 +108,7 @@ namespace W3 {
                 if (mapped != null && indices[mapped] == null) {
                     GroupTreeNode info = measures.GetGroupData(mapped);
                     target[mapped] = new int[]{
-                info.P71q.Index,
+                info.fromLayer.Index,
                 info.u71k.Index
             };
                 }

@@ -685,7 +685,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
 
 
-                    if (i >= group.P71q.Index && i <= group.u71k.Index)
+                    if (i >= group.fromLayer.Index && i <= group.u71k.Index)
                     {
                         Node generated = graph.CreateNode(null);
                         HierarchicalLayoutNodeContext nodeContext = layoutContext.ItemFactory.CreateNormalNodeContext(generated);
@@ -696,7 +696,7 @@ namespace zaldaNia.Layout.Hierarchical
                         addedNodes.Add(generated);
 
 
-                        if (i == group.P71q.Index)
+                        if (i == group.fromLayer.Index)
                         {
                             generated.Layout.SetLocation(bounds.X, Math.Min(bounds.Y, p0Min));
 
