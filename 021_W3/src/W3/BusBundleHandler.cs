@@ -1671,7 +1671,7 @@ internal sealed class BusBundleHandler
   {
     GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
     // Missing range data means no restriction.
-    if (descriptor == null || descriptor.fromLayer == null || descriptor.u71k == null
+    if (descriptor == null || descriptor.fromLayer == null || descriptor.toLayer == null
         || isLayerInDescriptorRange(layer, descriptor))
     {
       return false;
@@ -1683,7 +1683,7 @@ internal sealed class BusBundleHandler
   private static bool isLayerInDescriptorRange(int layer, GroupTreeNode descriptor)
   {
     // The range is inclusive at both ends.
-    return layer >= descriptor.fromLayer.Index && !(layer > descriptor.u71k.Index);
+    return layer >= descriptor.fromLayer.Index && !(layer > descriptor.toLayer.Index);
   }
 
   private void assignElementsToLayers(BusBundle bundle)

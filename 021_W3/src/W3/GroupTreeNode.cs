@@ -11,7 +11,7 @@ using zaldaNia.Layout.Graph;
 using zaldaNia.Utils;
 
 /// <summary>
-/// One group of nodes that spans the layers from fromLayer to u71k. l71I keeps one ordered list per
+/// One group of nodes that spans the layers from fromLayer to toLayer. l71I keeps one ordered list per
 /// spanned layer, holding nodes and nested GroupTreeNode children. The members list holds each node or child
 /// only once, across all layers.
 /// </summary>
@@ -25,7 +25,7 @@ internal class GroupTreeNode
 
 	internal HierarchicalLayoutLayer fromLayer;
 
-	internal HierarchicalLayoutLayer u71k;
+	internal HierarchicalLayoutLayer toLayer;
 
 	internal float Q71h;
 
@@ -158,7 +158,7 @@ internal class GroupTreeNode
 	public void s71L(int layerIndex, HierarchicalLayoutContext context)
 	{
 		// A group whose first or last layer is unset has no per-layer lists, so it is skipped.
-		if (fromLayer != null && u71k != null && fromLayer.Index <= layerIndex && u71k.Index >= layerIndex)
+		if (fromLayer != null && toLayer != null && fromLayer.Index <= layerIndex && toLayer.Index >= layerIndex)
 		{
 			bool hasProxies = false;
 			ScoredList y7oI = i71j(layerIndex);
@@ -275,7 +275,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void M71A(int layerIndex)
 	{
-		if (fromLayer.Index <= layerIndex && u71k.Index >= layerIndex)
+		if (fromLayer.Index <= layerIndex && toLayer.Index >= layerIndex)
 		{
 			ScoredList y7oI = i71j(layerIndex);
 			int position = 0;
@@ -304,10 +304,10 @@ internal class GroupTreeNode
 	{
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
-		if (fromLayer != null && u71k != null)
+		if (fromLayer != null && toLayer != null)
 		{
 			int index = fromLayer.Index;
-			int lastIndex = u71k.Index;
+			int lastIndex = toLayer.Index;
 			DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 			for (int i = index; i <= lastIndex; i++)
 			{
@@ -387,14 +387,14 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void x711()
 	{
-		if (fromLayer == null || u71k == null)
+		if (fromLayer == null || toLayer == null)
 		{
 			return;
 		}
 		LayoutGraph layoutGraph = LayoutGraph.CreateStructureGraph();
 		IMapper<Node, GroupTreeNode> nodeClusters = layoutGraph.CreateNodeDataMap<GroupTreeNode>();
 		int index = fromLayer.Index;
-		int lastIndex = u71k.Index;
+		int lastIndex = toLayer.Index;
 		DefaultingHashMap<GroupTreeNode, Node> clusterNodes = new DefaultingHashMap<GroupTreeNode, Node>();
 		for (int i = index; i <= lastIndex; i++)
 		{
@@ -525,7 +525,7 @@ internal class GroupTreeNode
 	/// </summary>
 	private static bool ExtendsBeyondLayer(GroupTreeNode cluster, int layerIndex, bool fromTop)
 	{
-		if ((!fromTop || cluster.fromLayer.Index >= layerIndex) && (fromTop || cluster.u71k.Index <= layerIndex))
+		if ((!fromTop || cluster.fromLayer.Index >= layerIndex) && (fromTop || cluster.toLayer.Index <= layerIndex))
 		{
 			return false;
 		}
@@ -888,9 +888,9 @@ internal class GroupTreeNode
 			{
 				D7lA = child.D7lA;
 			}
-			if (child.u71k != null && (u71k == null || child.u71k.Index > u71k.Index))
+			if (child.toLayer != null && (toLayer == null || child.toLayer.Index > toLayer.Index))
 			{
-				u71k = child.u71k;
+				toLayer = child.toLayer;
 			}
 			if (child.I7lE != null && (I7lE == null || child.I7lE.Index > I7lE.Index))
 			{
@@ -905,10 +905,10 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void t71Q()
 	{
-		if (fromLayer != null && u71k != null)
+		if (fromLayer != null && toLayer != null)
 		{
 			int index = fromLayer.Index;
-			int index2 = u71k.Index;
+			int index2 = toLayer.Index;
 			l71I = new ScoredList[index2 - index + 1];
 			for (int i = index; i <= index2; i++)
 			{
@@ -924,12 +924,12 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void r71i(HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
-		if (fromLayer == null || u71k == null)
+		if (fromLayer == null || toLayer == null)
 		{
 			return;
 		}
 		int index = fromLayer.Index;
-		int index2 = u71k.Index;
+		int index2 = toLayer.Index;
 		l71I = new ScoredList[index2 - index + 1];
 		for (int i = index; i <= index2; i++)
 		{
@@ -943,7 +943,7 @@ internal class GroupTreeNode
 				if (node.Graph != null && helper.y7Rc(node) == this)
 				{
 					int layer = context.GetNodeContext(node).Layer;
-					if (fromLayer.Index <= layer && u71k.Index >= layer)
+					if (fromLayer.Index <= layer && toLayer.Index >= layer)
 					{
 						i71j(layer).Add(node);
 					}
@@ -951,11 +951,11 @@ internal class GroupTreeNode
 				continue;
 			}
 			GroupTreeNode child = (GroupTreeNode)item;
-			if (child.fromLayer != null && child.u71k != null)
+			if (child.fromLayer != null && child.toLayer != null)
 			{
 				child.r71i(context, helper);
 				int index3 = child.fromLayer.Index;
-				int index4 = child.u71k.Index;
+				int index4 = child.toLayer.Index;
 				for (int j = index3; j <= index4; j++)
 				{
 					i71j(j).Add(child);
@@ -1107,7 +1107,7 @@ internal class GroupTreeNode
 	/// </summary>
 	internal ListCell<Node> o71J(HierarchicalLayoutLayer layer, ListCell<Node> cell, HierarchicalLayoutContext context, GroupTreeRoot helper)
 	{
-		if (fromLayer == null || fromLayer.Index > layer.Index || u71k == null || u71k.Index < layer.Index)
+		if (fromLayer == null || fromLayer.Index > layer.Index || toLayer == null || toLayer.Index < layer.Index)
 		{
 			return cell;
 		}

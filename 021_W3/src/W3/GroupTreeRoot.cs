@@ -19,7 +19,7 @@ namespace W3
       foreach (GroupTreeNode group in W7R4)
       {
         group.fromLayer = null;
-        group.u71k = null;
+        group.toLayer = null;
         foreach (object member in group.G71b())
         {
           if (member is Node node && (ignoredNodes == null || !ignoredNodes[node]))
@@ -46,7 +46,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        if (group.fromLayer != null && group.u71k != null)
+        if (group.fromLayer != null && group.toLayer != null)
         {
           group.t71Q();
         }
@@ -84,7 +84,7 @@ namespace W3
     {
       foreach (GroupTreeNode group in W7R4)
       {
-        group.I7lE = group.u71k;
+        group.I7lE = group.toLayer;
       }
     }
 
@@ -150,9 +150,9 @@ namespace W3
       {
         group.fromLayer = layer;
       }
-      if (group.u71k == null || layer.Index > group.u71k.Index)
+      if (group.toLayer == null || layer.Index > group.toLayer.Index)
       {
-        group.u71k = layer;
+        group.toLayer = layer;
       }
     }
   }

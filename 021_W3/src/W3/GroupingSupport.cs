@@ -532,7 +532,7 @@ namespace W3
 			int firstColumn = (column != null) ? column.Index : 0;
 			column = this.GetLastColumn(groupNode);
 			int lastColumn = (column != null) ? column.Index : 0;
-			int lastLayer = group.u71k.Index;
+			int lastLayer = group.toLayer.Index;
 			int firstLayer = group.fromLayer.Index;
 			YList<Node>[] groupLayers = new YList<Node>[lastLayer - firstLayer + 1];
 			int minLayer = int.MaxValue;
@@ -601,9 +601,9 @@ namespace W3
 										minLayer = otherGroup.fromLayer.Index;
 										hasLayerRange = true;
 									}
-									if (maxLayer < otherGroup.u71k.Index)
+									if (maxLayer < otherGroup.toLayer.Index)
 									{
-										maxLayer = otherGroup.u71k.Index;
+										maxLayer = otherGroup.toLayer.Index;
 										hasLayerRange = true;
 									}
 								}
@@ -980,12 +980,12 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			float[] positions = new float[this.graph.Nodes.Count];
 			this.ResetGroupOrder(0, layers.Count);
-			if (this.rootGroup.fromLayer == null || this.rootGroup.u71k == null)
+			if (this.rootGroup.fromLayer == null || this.rootGroup.toLayer == null)
 			{
 				return;
 			}
 			int firstLayer = this.rootGroup.fromLayer.Index;
-			int lastLayer = this.rootGroup.u71k.Index;
+			int lastLayer = this.rootGroup.toLayer.Index;
 			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
 			for (int j = firstLayer; j <= lastLayer; j++)
@@ -1052,7 +1052,7 @@ namespace W3
 			// group, and the resulting positions are written back to the positions array.
 			this.ResetGroupOrder(0, layers.Length);
 			int firstLayer = this.rootGroup.fromLayer.Index;
-			int lastLayer = this.rootGroup.u71k.Index;
+			int lastLayer = this.rootGroup.toLayer.Index;
 			DefaultingHashMap<Node, LayoutGrid.Column[]> columnCache = new DefaultingHashMap<Node, LayoutGrid.Column[]>();
 			this.rootGroup.l718(firstLayer, lastLayer);
 			for (int k = firstLayer; k <= lastLayer; k++)
@@ -1076,7 +1076,7 @@ namespace W3
 			for (int i = groups.Count - 1; i >= 0; i--)
 			{
 				GroupTreeNode group = groups[i];
-				if (group.fromLayer != null && group.u71k != null && group.fromLayer.Index >= firstLayer && group.u71k.Index <= lastLayer)
+				if (group.fromLayer != null && group.toLayer != null && group.fromLayer.Index >= firstLayer && group.toLayer.Index <= lastLayer)
 				{
 					group.Q71s = -1;
 				}
@@ -1562,7 +1562,7 @@ namespace W3
 				if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
 					GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-					if (group.fromLayer != null && group.u71k != null && group.fromLayer.Index <= nodeContext.Layer && group.u71k.Index >= nodeContext.Layer)
+					if (group.fromLayer != null && group.toLayer != null && group.fromLayer.Index <= nodeContext.Layer && group.toLayer.Index >= nodeContext.Layer)
 					{
 						ignoredNodes[node] = false;
 					}
@@ -1650,7 +1650,7 @@ namespace W3
 					{
 						GroupTreeNode sourceGroup = this.GetGroupData(source);
 						HierarchicalLayoutLayer firstLayer = sourceGroup.fromLayer;
-						HierarchicalLayoutLayer lastLayer = sourceGroup.u71k;
+						HierarchicalLayoutLayer lastLayer = sourceGroup.toLayer;
 						HierarchicalLayoutNodeContext targetContext = context.GetNodeContext(target);
 						int side = -1;
 						if (targetContext != null)
@@ -1807,7 +1807,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
-								else if (firstLayer.Index > targetGroup.u71k.Index)
+								else if (firstLayer.Index > targetGroup.toLayer.Index)
 								{
 									proxyLayer = firstLayer;
 									side = 0;
@@ -1824,7 +1824,7 @@ namespace W3
 									// another spanning 4..9, the common range is 4..6 and the
 									// proxy goes in layer 5.
 									int from = System.Math.Max(firstLayer.Index, targetGroup.fromLayer.Index);
-									int to = System.Math.Min(lastLayer.Index, targetGroup.u71k.Index);
+									int to = System.Math.Min(lastLayer.Index, targetGroup.toLayer.Index);
 									if (to < from)
 									{
 										throw new InvalidOperationException("huh?");
@@ -1904,7 +1904,7 @@ namespace W3
 					{
 						GroupTreeNode targetGroup = this.GetGroupData(target);
 						HierarchicalLayoutLayer firstLayer = targetGroup.fromLayer;
-						HierarchicalLayoutLayer lastLayer = targetGroup.u71k;
+						HierarchicalLayoutLayer lastLayer = targetGroup.toLayer;
 						HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(source);
 						int side = -1;
 						if (sourceContext != null)
@@ -2074,7 +2074,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
-								else if (firstLayer.Index > sourceGroup.u71k.Index)
+								else if (firstLayer.Index > sourceGroup.toLayer.Index)
 								{
 									proxyLayer = firstLayer;
 									side = 0;
@@ -2087,7 +2087,7 @@ namespace W3
 								else
 								{
 									int from = System.Math.Max(firstLayer.Index, sourceGroup.fromLayer.Index);
-									int to = System.Math.Min(lastLayer.Index, sourceGroup.u71k.Index);
+									int to = System.Math.Min(lastLayer.Index, sourceGroup.toLayer.Index);
 									if (to < from)
 									{
 										throw new InvalidOperationException("huh?");
@@ -2537,7 +2537,7 @@ namespace W3
 					// Only direct same-layer edges, uniform middle proxies, or edges that do not
 					// run along the group's top or bottom layer in their own direction are
 					// reattached. All others are skipped.
-					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.i71c, node, uniformGroups) || ((group.fromLayer.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.u71k.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
+					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.i71c, node, uniformGroups) || ((group.fromLayer.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.toLayer.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
 					{
 						continue;
 					}
@@ -3250,7 +3250,7 @@ namespace W3
 					else if (nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup && this.proxySides[node] != 2)
 					{
 						GroupTreeNode group = this.GetGroupData(groupNode);
-						if (group.fromLayer.Index == group.u71k.Index)
+						if (group.fromLayer.Index == group.toLayer.Index)
 						{
 							if (allProxies)
 							{
@@ -3283,7 +3283,7 @@ namespace W3
 									HierarchicalLayoutNodeContext oppositeContext = context.GetNodeContext(opposite);
 									if (oppositeContext.Type == HierarchicalLayoutNodeType.Regular)
 									{
-										if (oppositeContext.Layer > group.u71k.Index)
+										if (oppositeContext.Layer > group.toLayer.Index)
 										{
 											bottomList.Add(node);
 										}
@@ -3310,11 +3310,11 @@ namespace W3
 												topList.Add(node);
 											}
 										}
-										else if (oppositeGroup.u71k.Index < group.fromLayer.Index)
+										else if (oppositeGroup.toLayer.Index < group.fromLayer.Index)
 										{
 											topList.Add(node);
 										}
-										else if (oppositeGroup.fromLayer.Index > group.u71k.Index)
+										else if (oppositeGroup.fromLayer.Index > group.toLayer.Index)
 										{
 											bottomList.Add(node);
 										}
@@ -3348,7 +3348,7 @@ namespace W3
 						{
 							topList.Add(node);
 						}
-						else if (nodeContext.Layer == group.u71k.Index)
+						else if (nodeContext.Layer == group.toLayer.Index)
 						{
 							bottomList.Add(node);
 						}
@@ -3398,7 +3398,7 @@ namespace W3
 					if (bottoms.Count != 0)
 					{
 						HierarchicalLayoutLayer sourceLayer = layers[context.GetNodeContext(bottoms.First).Layer];
-						this.MoveToNewLayer(bottoms, group.u71k.Index, sourceLayer, sourceLayer.Row, context, false);
+						this.MoveToNewLayer(bottoms, group.toLayer.Index, sourceLayer, sourceLayer.Row, context, false);
 						this.UpdateGroupLayers(context);
 					}
 				}
@@ -3966,7 +3966,7 @@ namespace W3
 		internal GroupLayerRange GetLayerRange(Node groupNode)
 		{
 			GroupTreeNode group = this.GetGroupData(groupNode);
-			return group == null ? null : new GroupLayerRange(group.fromLayer, group.u71k);
+			return group == null ? null : new GroupLayerRange(group.fromLayer, group.toLayer);
 		}
 	
 

@@ -825,7 +825,7 @@ namespace W3
                 var sourceGroup = sourceContext.GroupNode;
                 if (sourceGroup != null && sourceGroup == contextCP.GroupNode)
                 {
-                    return sameLayerEdgeManager.GetGroupData(sourceGroup).u71k.Index == contextCP.Layer;
+                    return sameLayerEdgeManager.GetGroupData(sourceGroup).toLayer.Index == contextCP.Layer;
                 }
             }
             return false;

@@ -332,7 +332,7 @@ namespace W3
         {
             GroupTreeNode layers = groupInfo.GetGroupData(node);
             int topLayer = layers.fromLayer.Index;
-            int bottomLayer = layers.u71k.Index;
+            int bottomLayer = layers.toLayer.Index;
             int topCount = 0;
             int bottomCount = 0;
             foreach (Edge edge in edges)
@@ -425,7 +425,7 @@ namespace W3
                 return layoutPortCandidate.WithSide(side);
             }
             int topLayer = layers.fromLayer.Index;
-            int bottomLayer = layers.u71k.Index;
+            int bottomLayer = layers.toLayer.Index;
             PortSides portSides;
             if (averageLayer < topLayer)
             {
@@ -461,7 +461,7 @@ namespace W3
             }
             GroupTreeNode layers = groupInfo.GetGroupData(node);
             int topLayer = layers.fromLayer.Index;
-            int bottomLayer = layers.u71k.Index;
+            int bottomLayer = layers.toLayer.Index;
             double sum = 0.0;
             foreach (Edge edge in edges)
             {
@@ -501,7 +501,7 @@ namespace W3
             if (groupInfo.IsGroupNode(node))
             {
                 GroupTreeNode layers = groupInfo.GetGroupData(node);
-                return new int[2] { layers.fromLayer.Index, layers.u71k.Index };
+                return new int[2] { layers.fromLayer.Index, layers.toLayer.Index };
             }
             layer = context.GetNodeContext(node).Layer;
             return new int[2] { layer, layer };

@@ -262,9 +262,9 @@ namespace W3
                             double sourceCenter = (sourceMin + sourceMax) * 0.5;
                             double targetCenter = (targetMin + targetMax) * 0.5;
                             int sourceTop = sourceIsGroup ? sourceGroupLayers.fromLayer.Index : sourceContext.Layer;
-                            int sourceBottom = sourceIsGroup ? sourceGroupLayers.u71k.Index : sourceContext.Layer;
+                            int sourceBottom = sourceIsGroup ? sourceGroupLayers.toLayer.Index : sourceContext.Layer;
                             int targetTop = targetIsGroup ? targetGroupLayers.fromLayer.Index : targetContext.Layer;
-                            int targetBottom = targetIsGroup ? targetGroupLayers.u71k.Index : targetContext.Layer;
+                            int targetBottom = targetIsGroup ? targetGroupLayers.toLayer.Index : targetContext.Layer;
                             bool sourceUpward;
                             if (sourceBottom < sourceCenter)
                                 sourceUpward = true;
@@ -341,7 +341,7 @@ namespace W3
                 parent = grouping.GetParent(current);
                 if (Equals(parent, ancestor))
                     return grouping.IsGroupNode(current)
-                        ? groupLayers.GetGroupData(current).u71k.Index
+                        ? groupLayers.GetGroupData(current).toLayer.Index
                         : context.GetNodeContext(current).Layer;
             }
 
@@ -1563,7 +1563,7 @@ namespace W3
             if (nodeContext.Type != HierarchicalLayoutNodeType.ProxyForEdgeAtGroup)
                 return nodeContext.Layer;
             GroupTreeNode groupLayerRange = groupLayers.GetGroupData(nodeContext.GroupNode);
-            return !top ? groupLayerRange.u71k.Index : groupLayerRange.fromLayer.Index;
+            return !top ? groupLayerRange.toLayer.Index : groupLayerRange.fromLayer.Index;
         }
 
         private void AssignGroup(Node bendNode, Edge edge, int layerIndex, HierarchicalLayoutContext context,
@@ -1577,7 +1577,7 @@ namespace W3
                 // Assigns the bend node to the innermost enclosing group whose top or bottom
                 // border is the turn layer. If none matches, the node belongs to the common
                 // ancestor.
-                if (top && groupLayerRange.fromLayer.Index == layerIndex || !top && groupLayerRange.u71k.Index == layerIndex)
+                if (top && groupLayerRange.fromLayer.Index == layerIndex || !top && groupLayerRange.toLayer.Index == layerIndex)
                 {
                     SetGroup(bendNode, group, context);
                     return;
@@ -1625,10 +1625,10 @@ namespace W3
             }
             else
             {
-                if (sourceChildGroup != null && targetChildGroup != null) result = System.Math.Max(sourceChildGroup.u71k.Index, targetChildGroup.u71k.Index);
-                else if (sourceChildGroup != null) result = System.Math.Max(sourceChildGroup.u71k.Index, targetLayer);
+                if (sourceChildGroup != null && targetChildGroup != null) result = System.Math.Max(sourceChildGroup.toLayer.Index, targetChildGroup.toLayer.Index);
+                else if (sourceChildGroup != null) result = System.Math.Max(sourceChildGroup.toLayer.Index, targetLayer);
                 else if (targetChildGroup != null)
-                    result = System.Math.Max(sourceLayer, targetChildGroup.u71k.Index);
+                    result = System.Math.Max(sourceLayer, targetChildGroup.toLayer.Index);
                 else
                     result = System.Math.Max(sourceLayer, targetLayer);
             }
@@ -1637,11 +1637,11 @@ namespace W3
                 if (grouping.HasChildren(descendant))
                 {
                     GroupTreeNode groupLayerRange = groupLayers.GetGroupData(descendant);
-                    if (groupLayerRange.fromLayer.Index < result && groupLayerRange.u71k.Index > result)
+                    if (groupLayerRange.fromLayer.Index < result && groupLayerRange.toLayer.Index > result)
                         if (top)
                             result = System.Math.Min(result, groupLayerRange.fromLayer.Index);
                         else
-                            result = System.Math.Max(result, groupLayerRange.u71k.Index);
+                            result = System.Math.Max(result, groupLayerRange.toLayer.Index);
                 }
 
             return result;
@@ -2128,8 +2128,8 @@ namespace W3
                             if (currentContext == null)
                                 break;
                             int layer = currentContext.Layer;
-                            bool inSource = layer >= sourceGroup.fromLayer.Index && layer <= sourceGroup.u71k.Index,
-                                inTarget = layer >= targetGroup.fromLayer.Index && layer <= targetGroup.u71k.Index;
+                            bool inSource = layer >= sourceGroup.fromLayer.Index && layer <= sourceGroup.toLayer.Index,
+                                inTarget = layer >= targetGroup.fromLayer.Index && layer <= targetGroup.toLayer.Index;
                             if (!inSource && !inTarget) continue;
                             inSourceGroup[current] = inSource;
                             inTargetGroup[current] = inTarget;
@@ -2292,7 +2292,7 @@ namespace W3
                         {
                             int endLayer = (bendType == BendType.Source ? sourceContext : targetContext).Layer;
                             GroupTreeNode endGroup = O7HG(original, bendType == BendType.Target, context);
-                            if (endGroup.i71c != null && endLayer >= endGroup.fromLayer.Index && endLayer <= endGroup.u71k.Index)
+                            if (endGroup.i71c != null && endLayer >= endGroup.fromLayer.Index && endLayer <= endGroup.toLayer.Index)
                             {
                                 bool before = positions[endNode.Index] < GetGroupBorder(endGroup, endLayer, positions, true);
                                 changed |= AssignToGroup(context, bendNode, endGroup, positions, before ? beforeGroups : afterGroups, before, isChainStart);
@@ -2329,7 +2329,7 @@ namespace W3
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin ||
                     nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
                     break;
-                if (nodeContext.Layer >= group.fromLayer.Index && nodeContext.Layer <= group.u71k.Index &&
+                if (nodeContext.Layer >= group.fromLayer.Index && nodeContext.Layer <= group.toLayer.Index &&
                     positions[current.Index] < GetGroupBorder(group, nodeContext.Layer, positions, true) != before)
                 {
                     changed = true;

@@ -109,7 +109,7 @@ namespace W3 {
                     GroupTreeNode info = measures.GetGroupData(mapped);
                     target[mapped] = new int[]{
                 info.fromLayer.Index,
-                info.u71k.Index
+                info.toLayer.Index
             };
                 }
             }

@@ -685,7 +685,7 @@ namespace zaldaNia.Layout.Hierarchical
                     }
 
 
-                    if (i >= group.fromLayer.Index && i <= group.u71k.Index)
+                    if (i >= group.fromLayer.Index && i <= group.toLayer.Index)
                     {
                         Node generated = graph.CreateNode(null);
                         HierarchicalLayoutNodeContext nodeContext = layoutContext.ItemFactory.CreateNormalNodeContext(generated);
