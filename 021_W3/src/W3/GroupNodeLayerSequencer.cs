@@ -193,9 +193,9 @@ namespace W3
 
                 if (groupInfo != null)
                 {
-                    if (!ReferenceEquals(nodeContext.GroupNode, groupInfo.i71c))
+                    if (!ReferenceEquals(nodeContext.GroupNode, groupInfo.graphNode))
                     {
-                        nodeContext.GroupNode = groupInfo.i71c;
+                        nodeContext.GroupNode = groupInfo.graphNode;
                     }
 
                     groupInfo.r71y(node);

@@ -19,7 +19,7 @@ internal class GroupTreeNode
 {
 	internal GroupTreeNode P719;
 
-	internal Node i71c;
+	internal Node graphNode;
 
 	private readonly YList<object> members;
 
@@ -108,7 +108,7 @@ internal class GroupTreeNode
 		n7l3 = owner;
 		if (groupNode != null)
 		{
-			i71c = groupNode;
+			graphNode = groupNode;
 			IMapper<Node, IRectangle> alternativeBounds = groupNode.Graph.Context.GetItemData<IRectangle>(HierarchicalLayout.AlternativeGroupBoundsDataKey);
 			NodeLayout layout = groupNode.Layout;
 			if (alternativeBounds == null || alternativeBounds[groupNode] == null)
@@ -493,7 +493,7 @@ internal class GroupTreeNode
 	/// </summary>
 	private static LayoutGrid.Column[] GetColumns(GroupTreeNode cluster, DefaultingHashMap<Node, LayoutGrid.Column[]> columns, DefaultingHashMap<Node, LayoutGrid.Column[]> fallbackColumns)
 	{
-		LayoutGrid.Column[] array = columns[cluster.i71c];
+		LayoutGrid.Column[] array = columns[cluster.graphNode];
 		if (HasColumns(array))
 		{
 			return array;
@@ -502,7 +502,7 @@ internal class GroupTreeNode
 		{
 			return null;
 		}
-		LayoutGrid.Column[] array2 = fallbackColumns[cluster.i71c];
+		LayoutGrid.Column[] array2 = fallbackColumns[cluster.graphNode];
 		if (!HasColumns(array2))
 		{
 			return null;
@@ -694,11 +694,11 @@ internal class GroupTreeNode
 				{
 					if (lastColumns != null)
 					{
-						fallbackColumns[cluster5.i71c] = lastColumns;
+						fallbackColumns[cluster5.graphNode] = lastColumns;
 					}
 					else
 					{
-						pendingNodes.Add(cluster5.i71c);
+						pendingNodes.Add(cluster5.graphNode);
 					}
 				}
 				else
@@ -1135,10 +1135,10 @@ internal class GroupTreeNode
 				GroupTreeNode child = (GroupTreeNode)info;
 				if (createBorders)
 				{
-					Node beginNode = itemFactory.CreateGroupBorderNode(child.i71c, layer, HierarchicalLayoutNodeType.GroupBegin);
+					Node beginNode = itemFactory.CreateGroupBorderNode(child.graphNode, layer, HierarchicalLayoutNodeType.GroupBegin);
 					yList.InsertBefore(beginNode, cell);
 					cell = child.o71J(layer, cell, context, helper);
-					Node endNode = itemFactory.CreateGroupBorderNode(child.i71c, layer, HierarchicalLayoutNodeType.GroupEnd);
+					Node endNode = itemFactory.CreateGroupBorderNode(child.graphNode, layer, HierarchicalLayoutNodeType.GroupEnd);
 					// A null cell means the child's range reached the end of the layer, so the end
 					// border is appended.
 					if (cell != null)
@@ -1427,7 +1427,7 @@ internal class GroupTreeNode
 						IMapper<Node, SizeD?> itemData = graph.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 						if (itemData != null)
 						{
-							SizeD? sizeD = itemData[i71c];
+							SizeD? sizeD = itemData[graphNode];
 							// The bottom limit starts at D7l1, plus the minimum group height when
 							// one is given. It is then raised below the content and each child's
 							// bound.

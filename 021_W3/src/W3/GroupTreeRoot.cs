@@ -100,7 +100,7 @@ namespace W3
             HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
             if (nodeContext != null)
             {
-              nodeContext.GroupNode = group.i71c;
+              nodeContext.GroupNode = group.graphNode;
             }
           }
         }

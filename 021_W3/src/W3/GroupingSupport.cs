@@ -330,10 +330,10 @@ namespace W3
 			for (int i = 0; i < this.rootGroup.W7R4.Count; i++)
 			{
 				GroupTreeNode group = this.rootGroup.W7R4[i];
-				if (group.i71c != null && group.i71c.Graph != null)
+				if (group.graphNode != null && group.graphNode.Graph != null)
 				{
-					group.u7le = grouping.GetChildren(group.i71c);
-					this.groupHider.Hide(group.i71c);
+					group.u7le = grouping.GetChildren(group.graphNode);
+					this.groupHider.Hide(group.graphNode);
 				}
 			}
 		}
@@ -477,8 +477,8 @@ namespace W3
 					// Width and height are clamped to at least 1, so a degenerate group still gets
 					// a visible size.
 					double height = System.Math.Max(1.0, group.n7ly.Height);
-					group.i71c.Layout.SetSize(System.Math.Max(1.0, group.n7ly.Width), height);
-					group.i71c.Layout.SetLocation(group.n7ly.X, group.n7ly.Y);
+					group.graphNode.Layout.SetSize(System.Math.Max(1.0, group.n7ly.Width), height);
+					group.graphNode.Layout.SetLocation(group.n7ly.X, group.n7ly.Y);
 				}
 			}
 		}
@@ -1461,7 +1461,7 @@ namespace W3
 					if (borders.f7Qq(group))
 					{
 						double distance = borders.C7ie(group);
-						InsetsD padding = this.GetGroupPadding(group.i71c);
+						InsetsD padding = this.GetGroupPadding(group.graphNode);
 						InsetsD? insets = GroupingSupport.GetGroupInsets(nodeContext, this.context);
 						if (top && group.D7lA == layer)
 						{
@@ -1776,7 +1776,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
-								else if (this.IsDescendant(source, targetGroup.i71c))
+								else if (this.IsDescendant(source, targetGroup.graphNode))
 								{
 									proxyLayer = lastLayer;
 									side = 1;
@@ -1785,7 +1785,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, true, LayoutPortCandidate.CreateFree(PortSides.Bottom, 0.0, 1, null));
 									}
 								}
-								else if (source == targetGroup.i71c)
+								else if (source == targetGroup.graphNode)
 								{
 									LayoutPortCandidate targetCandidate = edgeContext.SelectedTargetPortCandidate;
 									if (targetCandidate != null && targetCandidate.IsOnAllSides)
@@ -2043,7 +2043,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
-								else if (this.IsDescendant(target, sourceGroup.i71c))
+								else if (this.IsDescendant(target, sourceGroup.graphNode))
 								{
 									proxyLayer = firstLayer;
 									side = 0;
@@ -2052,7 +2052,7 @@ namespace W3
 										itemFactory.SetSelectedPortCandidate(edge, false, LayoutPortCandidate.CreateFree(PortSides.Top, 0.0, 1, null));
 									}
 								}
-								else if (target == sourceGroup.i71c)
+								else if (target == sourceGroup.graphNode)
 								{
 									LayoutPortCandidate sourceCandidate = edgeContext.SelectedSourcePortCandidate;
 									if (sourceCandidate != null && sourceCandidate.IsOnAllSides)
@@ -2526,7 +2526,7 @@ namespace W3
 					HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
 					LayoutPortCandidate candidate = (edge.Source == node) ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate;
 					HierarchicalLayoutNodeContext oppositeContext = context.GetNodeContext(edge.Opposite(node));
-					if (oppositeContext.GroupNode == group.i71c || oppositeContext.Type == HierarchicalLayoutNodeType.SourceBackLoopProxy || oppositeContext.Type == HierarchicalLayoutNodeType.TargetBackLoopProxy)
+					if (oppositeContext.GroupNode == group.graphNode || oppositeContext.Type == HierarchicalLayoutNodeType.SourceBackLoopProxy || oppositeContext.Type == HierarchicalLayoutNodeType.TargetBackLoopProxy)
 					{
 						continue;
 					}
@@ -2537,7 +2537,7 @@ namespace W3
 					// Only direct same-layer edges, uniform middle proxies, or edges that do not
 					// run along the group's top or bottom layer in their own direction are
 					// reattached. All others are skipped.
-					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.i71c, node, uniformGroups) || ((group.fromLayer.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.toLayer.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
+					if (!(edgeContext.Type == HierarchicalLayoutEdgeType.DirectSameLayerEdge || this.IsUniformMiddleProxy(group.graphNode, node, uniformGroups) || ((group.fromLayer.Index != proxyContext.Layer || !edgeContext.UpperSameLayerEdge) && (group.toLayer.Index != proxyContext.Layer || edgeContext.UpperSameLayerEdge))))
 					{
 						continue;
 					}
@@ -2668,7 +2668,7 @@ namespace W3
 					foreach (Edge edge in new List<Edge>(node.InEdges))
 					{
 						GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-						Node groupNode = group.i71c;
+						Node groupNode = group.graphNode;
 						MutableRectangle bounds = group.n7ly;
 						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						bool upward = isContentProxy && isUpward[edge];
@@ -2691,7 +2691,7 @@ namespace W3
 					foreach (Edge edge in LinkedItemEnumerableExtensions.ToYList<Edge>(node.OutEdges))
 					{
 						GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-						Node groupNode = group.i71c;
+						Node groupNode = group.graphNode;
 						YList<PointD> path = GraphPathHelpers.GetPathList(edge);
 						MutableRectangle bounds = group.n7ly;
 						this.graph.ChangeEdge(edge, groupNode, edge.Target, null, RelativePosition.After, null, RelativePosition.After);
@@ -2717,7 +2717,7 @@ namespace W3
 						if (this.context.GetEdgeContext(edge).Type != HierarchicalLayoutEdgeType.BorderEdge)
 						{
 							GroupTreeNode group = this.GetGroupData(nodeContext.GroupNode);
-							Node groupNode = group.i71c;
+							Node groupNode = group.graphNode;
 							if (edge.Target == node)
 							{
 								YList<PointD> path = GraphPathHelpers.GetPathList(edge);
@@ -2952,8 +2952,8 @@ namespace W3
 						HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
 						if (nodeContext.Type == HierarchicalLayoutNodeType.Bend)
 						{
-							this.rootGroup.J7RH(currentGroup.i71c, nodeContext);
-							nodeContext.GroupNode = currentGroup.i71c;
+							this.rootGroup.J7RH(currentGroup.graphNode, nodeContext);
+							nodeContext.GroupNode = currentGroup.graphNode;
 							currentGroup.r71y(node);
 						}
 						else if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin)
@@ -3706,7 +3706,7 @@ namespace W3
 					Node node = (Node)item;
 					if (node.Graph != null)
 					{
-						visitor.Visit(node, group.i71c);
+						visitor.Visit(node, group.graphNode);
 					}
 				}
 				else if (item is GroupTreeNode)
@@ -3746,7 +3746,7 @@ namespace W3
 				else
 				{
 					GroupTreeNode child = (GroupTreeNode)item;
-					result.Add(child.i71c);
+					result.Add(child.graphNode);
 				}
 			}
 			return result;
@@ -3758,7 +3758,7 @@ namespace W3
 			{
 				return null;
 			}
-			return this.rootGroup.y7Rc(node).i71c;
+			return this.rootGroup.y7Rc(node).graphNode;
 		}
 
 		public bool IsDescendant(Node node, Node ancestor)
@@ -3830,7 +3830,7 @@ namespace W3
 			{
 				// Proxies and border nodes belong to the parent of the group they serve, not to
 				// that group.
-				return this.GetGroupData(nodeContext.GroupNode).P719.i71c;
+				return this.GetGroupData(nodeContext.GroupNode).P719.graphNode;
 			}
 			return nodeContext.GroupNode;
 		}

@@ -401,7 +401,7 @@ namespace W3
         private LayoutPortCandidate CreateGroupPortCandidate(GroupTreeNode layers, Edge edge, HierarchicalLayoutContext context, PortCandidateAssigner candidateProvider, int averageLayer, PortSides side)
         {
             HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
-            bool atSource = edge.Source == layers.i71c;
+            bool atSource = edge.Source == layers.graphNode;
             LayoutPortCandidate layoutPortCandidate = (atSource ? edgeContext.SelectedSourcePortCandidate : edgeContext.SelectedTargetPortCandidate);
             // When no candidate is selected, candidateProvider may supply one. A candidate for
             // which IjZ is false is returned unchanged.

@@ -1019,16 +1019,16 @@ namespace W3
                 edgeContext.SelectedTargetPortCandidate;
             Node columnNode = null;
             // If one side has no group range, the column of the opposite end node is used.
-            if (sourceGroupLayers == null || sourceGroupLayers.i71c == null)
+            if (sourceGroupLayers == null || sourceGroupLayers.graphNode == null)
                 columnNode = target;
-            else if (targetGroupLayers == null || targetGroupLayers.i71c == null)
+            else if (targetGroupLayers == null || targetGroupLayers.graphNode == null)
                 columnNode = source;
             else
             {
-                Node sourceLeft = FindOuterColumnNode(sourceGroupLayers.i71c, context, grouping, true);
-                Node sourceRight = FindOuterColumnNode(sourceGroupLayers.i71c, context, grouping, false);
-                Node targetLeft = FindOuterColumnNode(targetGroupLayers.i71c, context, grouping, true);
-                Node targetRight = FindOuterColumnNode(targetGroupLayers.i71c, context, grouping, false);
+                Node sourceLeft = FindOuterColumnNode(sourceGroupLayers.graphNode, context, grouping, true);
+                Node sourceRight = FindOuterColumnNode(sourceGroupLayers.graphNode, context, grouping, false);
+                Node targetLeft = FindOuterColumnNode(targetGroupLayers.graphNode, context, grouping, true);
+                Node targetRight = FindOuterColumnNode(targetGroupLayers.graphNode, context, grouping, false);
                 HierarchicalLayoutNodeContext sourceContext = context.GetNodeContext(source);
                 bool targetInSource = IsInsideGroup(target, sourceContext, source, grouping, context);
                 int sourceMinColumn, sourceMaxColumn;
@@ -2080,8 +2080,8 @@ namespace W3
                 bool sourceIsProxy = sourceContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup,
                     targetIsProxy = targetContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup;
                 GroupTreeNode commonGroup = groupLayers.GetCommonGroup(original.Source, original.Target);
-                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.i71c),
-                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.i71c);
+                bool sourceInCommon = sourceContext.Type == HierarchicalLayoutNodeType.Regular && Equals(sourceContext.GroupNode, commonGroup.graphNode),
+                    targetInCommon = targetContext.Type == HierarchicalLayoutNodeType.Regular && Equals(targetContext.GroupNode, commonGroup.graphNode);
                 if (sourceInCommon && targetInCommon)
                 {
                     continue;
@@ -2224,13 +2224,13 @@ namespace W3
                             changed = true;
                             if (Equals(largest, beforeNodes))
                             {
-                                foreach (Node node in afterNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.i71c : targetGroup.i71c;
-                                foreach (Node node in insideNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.i71c : targetGroup.i71c;
+                                foreach (Node node in afterNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.graphNode : targetGroup.graphNode;
+                                foreach (Node node in insideNodes) beforeGroups[node] = sourceFirst && inSourceGroup[node] ? sourceGroup.graphNode : targetGroup.graphNode;
                             }
                             else if (Equals(largest, afterNodes))
                             {
-                                foreach (Node node in beforeNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.i71c : sourceGroup.i71c;
-                                foreach (Node node in insideNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.i71c : sourceGroup.i71c;
+                                foreach (Node node in beforeNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.graphNode : sourceGroup.graphNode;
+                                foreach (Node node in insideNodes) afterGroups[node] = sourceFirst && inTargetGroup[node] ? targetGroup.graphNode : sourceGroup.graphNode;
                             }
                             else if (Equals(largest, insideNodes))
                             {
@@ -2240,16 +2240,16 @@ namespace W3
                                     if (sourceFirst)
                                     {
                                         if (inSource)
-                                            afterGroups[node] = sourceGroup.i71c;
+                                            afterGroups[node] = sourceGroup.graphNode;
                                         else
-                                            beforeGroups[node] = targetGroup.i71c;
+                                            beforeGroups[node] = targetGroup.graphNode;
                                     }
                                     else
                                     {
                                         if (inSource)
-                                            beforeGroups[node] = sourceGroup.i71c;
+                                            beforeGroups[node] = sourceGroup.graphNode;
                                         else
-                                            afterGroups[node] = targetGroup.i71c;
+                                            afterGroups[node] = targetGroup.graphNode;
                                     }
                                 }
 
@@ -2259,16 +2259,16 @@ namespace W3
                                     if (sourceFirst)
                                     {
                                         if (inSource)
-                                            afterGroups[node] = sourceGroup.i71c;
+                                            afterGroups[node] = sourceGroup.graphNode;
                                         else
-                                            beforeGroups[node] = targetGroup.i71c;
+                                            beforeGroups[node] = targetGroup.graphNode;
                                     }
                                     else
                                     {
                                         if (inSource)
-                                            beforeGroups[node] = sourceGroup.i71c;
+                                            beforeGroups[node] = sourceGroup.graphNode;
                                         else
-                                            afterGroups[node] = targetGroup.i71c;
+                                            afterGroups[node] = targetGroup.graphNode;
                                     }
                                 }
                             }
@@ -2288,11 +2288,11 @@ namespace W3
                             targetHandled.hYP(original);
                         }
                         Node endNode = bendType == BendType.Source ? original.Source : original.Target;
-                        if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.i71c))
+                        if (endNode.Graph != null && Equals(groupLayers.GetOwnerGroupNode(endNode), commonGroup.graphNode))
                         {
                             int endLayer = (bendType == BendType.Source ? sourceContext : targetContext).Layer;
                             GroupTreeNode endGroup = O7HG(original, bendType == BendType.Target, context);
-                            if (endGroup.i71c != null && endLayer >= endGroup.fromLayer.Index && endLayer <= endGroup.toLayer.Index)
+                            if (endGroup.graphNode != null && endLayer >= endGroup.fromLayer.Index && endLayer <= endGroup.toLayer.Index)
                             {
                                 bool before = positions[endNode.Index] < GetGroupBorder(endGroup, endLayer, positions, true);
                                 changed |= AssignToGroup(context, bendNode, endGroup, positions, before ? beforeGroups : afterGroups, before, isChainStart);
@@ -2333,7 +2333,7 @@ namespace W3
                     positions[current.Index] < GetGroupBorder(group, nodeContext.Layer, positions, true) != before)
                 {
                     changed = true;
-                    groupMap[current] = group.i71c;
+                    groupMap[current] = group.graphNode;
                 }
             }
 

@@ -556,7 +556,7 @@ namespace W3
           GroupTreeNode subgroup = obj as GroupTreeNode;
           if (subgroup != null)
           {
-            YList<object> collection = TabularGroupSupport.GetSortedChildren(subgroup, itemData[subgroup.i71c], b);
+            YList<object> collection = TabularGroupSupport.GetSortedChildren(subgroup, itemData[subgroup.graphNode], b);
             yList.AddAll(0, collection);
           }
           else
@@ -1088,7 +1088,7 @@ namespace W3
           GroupTreeNode s = a as GroupTreeNode;
           if (s != null)
           {
-            node = s.i71c;
+            node = s.graphNode;
           }
         }
         Node node3 = null;
@@ -1111,7 +1111,7 @@ namespace W3
           GroupTreeNode s2 = b as GroupTreeNode;
           if (s2 != null)
           {
-            node3 = s2.i71c;
+            node3 = s2.graphNode;
           }
         }
         // When neither argument is a Node or an GroupTreeNode, null reaches the comparison, which then has

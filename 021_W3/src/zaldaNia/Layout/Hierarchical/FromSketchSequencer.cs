@@ -691,7 +691,7 @@ namespace zaldaNia.Layout.Hierarchical
                         HierarchicalLayoutNodeContext nodeContext = layoutContext.ItemFactory.CreateNormalNodeContext(generated);
                         if (nodeContext != null)
                         {
-                            nodeContext.GroupNode = groupingInfo.GetParent(group.i71c);
+                            nodeContext.GroupNode = groupingInfo.GetParent(group.graphNode);
                         }
                         addedNodes.Add(generated);
 
