@@ -1669,7 +1669,7 @@ internal sealed class BusBundleHandler
 
   private bool isLayerExcludedByConstraints(BusBundle bundle, int layer)
   {
-    GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).P719;
+    GroupTreeNode descriptor = stateStorage_.GetGroupData(bundle.BusNode).parentTreeNode;
     // Missing range data means no restriction.
     if (descriptor == null || descriptor.fromLayer == null || descriptor.toLayer == null
         || isLayerInDescriptorRange(layer, descriptor))

@@ -17,7 +17,7 @@ using zaldaNia.Utils;
 /// </summary>
 internal class GroupTreeNode
 {
-	internal GroupTreeNode P719;
+	internal GroupTreeNode parentTreeNode;
 
 	internal Node graphNode;
 
@@ -1568,7 +1568,7 @@ internal class GroupTreeNode
 		}
 		if (sourceCluster != null)
 		{
-			GroupTreeNode sourceParent = sourceCluster.P719;
+			GroupTreeNode sourceParent = sourceCluster.parentTreeNode;
 			if (top)
 			{
 				constraints.N7Qc(sourceParent, edge, 1);
@@ -1582,7 +1582,7 @@ internal class GroupTreeNode
 		{
 			return;
 		}
-		GroupTreeNode targetParent = targetCluster.P719;
+		GroupTreeNode targetParent = targetCluster.parentTreeNode;
 		if (top)
 		{
 			constraints.N7Qc(targetParent, edge, 1);
@@ -1740,7 +1740,7 @@ internal partial class GroupTreeRoot : GroupTreeNode
 			GroupTreeNode group = G7RC[node];
 			if (group != null)
 			{
-				group.P719 = parentGroup;
+				group.parentTreeNode = parentGroup;
 				parentGroup.r71y(group);
 			}
 			else

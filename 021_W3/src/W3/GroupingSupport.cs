@@ -3793,13 +3793,13 @@ namespace W3
 			// group is among them. The first ancestor of the second group found in that set is the
 			// common group. A root group on either side short-circuits.
 			FYu<GroupTreeNode> ancestors = new FYu<GroupTreeNode>();
-			if (firstGroup.P719 == null)
+			if (firstGroup.parentTreeNode == null)
 			{
 				ancestors.hYP(firstGroup);
 			}
 			else
 			{
-				for (GroupTreeNode group = firstGroup; group != null; group = group.P719)
+				for (GroupTreeNode group = firstGroup; group != null; group = group.parentTreeNode)
 				{
 					if (group == secondGroup)
 					{
@@ -3808,11 +3808,11 @@ namespace W3
 					ancestors.hYP(group);
 				}
 			}
-			if (secondGroup.P719 == null)
+			if (secondGroup.parentTreeNode == null)
 			{
 				return secondGroup;
 			}
-			for (GroupTreeNode group = secondGroup; group != null; group = group.P719)
+			for (GroupTreeNode group = secondGroup; group != null; group = group.parentTreeNode)
 			{
 				if (ancestors.JYr(group))
 				{
@@ -3830,7 +3830,7 @@ namespace W3
 			{
 				// Proxies and border nodes belong to the parent of the group they serve, not to
 				// that group.
-				return this.GetGroupData(nodeContext.GroupNode).P719.graphNode;
+				return this.GetGroupData(nodeContext.GroupNode).parentTreeNode.graphNode;
 			}
 			return nodeContext.GroupNode;
 		}

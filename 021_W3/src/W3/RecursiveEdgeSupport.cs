@@ -1302,11 +1302,11 @@ namespace W3
             GroupTreeNode firstGroup = groupLayers.GetGroupData(firstContext.GroupNode);
             GroupTreeNode secondGroup = groupLayers.GetGroupData(secondContext.GroupNode);
             // Reached only when both ranges are null. If just one is null, the Equals call or the
-            // P719 walk below would throw.
+            // parentTreeNode walk below would throw.
             if (firstGroup == null && secondGroup == null) return groupLayers.GetGroupData(null);
             if (firstGroup.Equals(secondGroup)) return firstGroup;
             FYu<GroupTreeNode> secondAncestors = new FYu<GroupTreeNode>();
-            if (secondGroup.P719 == null)
+            if (secondGroup.parentTreeNode == null)
             {
                 secondAncestors.hYP(secondGroup);
             }
@@ -1314,7 +1314,7 @@ namespace W3
             {
                 // Walks up from the second range. If it meets the first range, the child directly
                 // below it is returned, or the root range when the two are the same.
-                for (GroupTreeNode previous = null, current = secondGroup; current != null; current = current.P719)
+                for (GroupTreeNode previous = null, current = secondGroup; current != null; current = current.parentTreeNode)
                 {
                     if (Equals(current, firstGroup)) return previous ?? groupLayers.GetGroupData(null);
                     secondAncestors.hYP(current);
@@ -1323,7 +1323,7 @@ namespace W3
             }
 
             GroupTreeNode child = firstGroup;
-            for (GroupTreeNode current = firstGroup; current != null; current = current.P719)
+            for (GroupTreeNode current = firstGroup; current != null; current = current.parentTreeNode)
             {
                 if (secondAncestors.JYr(current)) return child;
                 child = current;
