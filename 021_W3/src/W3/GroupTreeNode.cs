@@ -81,7 +81,7 @@ internal class GroupTreeNode
 
 	public HierarchicalLayoutLayer I7lE;
 
-	internal GroupingSupport n7l3;
+	internal GroupingSupport groupingSupport;
 
 	internal FYu<object> v7lY;
 
@@ -105,7 +105,7 @@ internal class GroupTreeNode
 	internal GroupTreeNode(GroupingSupport owner, Node groupNode)
 	{
 		r7lx = new DefaultingHashMap<Node, double>();
-		n7l3 = owner;
+		groupingSupport = owner;
 		if (groupNode != null)
 		{
 			graphNode = groupNode;
@@ -973,7 +973,7 @@ internal class GroupTreeNode
 		WeightComparer weightComparer = new WeightComparer();
 		weightComparer.Weights = weights;
 		ComputeWeights(layerIndex, weightComparer.Weights, relevantNodes, downward);
-		n7l3.graph.Call_resetChanges();
+		groupingSupport.graph.Call_resetChanges();
 		Comparison<object> comparison = weightComparer.Compare;
 		System.Collections.Generic.IComparer<object> comparer = W3.IEnumerableExtensions.CreateComparer(comparison);
 		SortLayer(layerIndex, comparer, context);
@@ -1063,7 +1063,7 @@ internal class GroupTreeNode
 				continue;
 			}
 			Node node = (Node)item;
-			HierarchicalLayoutNodeType type = n7l3.context.GetNodeContext(node).Type;
+			HierarchicalLayoutNodeType type = groupingSupport.context.GetNodeContext(node).Type;
 			if (t7lu && type != HierarchicalLayoutNodeType.GroupBegin && type != HierarchicalLayoutNodeType.GroupEnd)
 			{
 				continue;
@@ -1225,8 +1225,8 @@ internal class GroupTreeNode
 	/// </summary>
 	public void Q71v(SelfLoopSegmentPlacer constraints, HierarchicalLayoutLayer layer, bool top, double offset)
 	{
-		HierarchicalLayoutContext context = n7l3.context;
-		LayoutGraph graph = n7l3.graph;
+		HierarchicalLayoutContext context = groupingSupport.context;
+		LayoutGraph graph = groupingSupport.graph;
 		bool useInsets = NodeMarginSupport.HasMargins(graph);
 		ScoredList y7oI = i71j(layer.Index);
 		Node beginNode = null;
@@ -1284,7 +1284,7 @@ internal class GroupTreeNode
 						double left = beginNode.Layout.X + beginNode.Layout.Width;
 						double right = node.Layout.X;
 						Node associatedNode = nodeContext.AssociatedNode;
-						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
+						InsetsD insets = groupingSupport.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
 						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
 						SelfLoopSegmentPlacer.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, borderDistance, insets.Top, left, !top, right, !top) : constraints.l7QH(this, 0.0, borderDistance, insets.Top, extraInsets.Value.Top, 0.0, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
@@ -1353,7 +1353,7 @@ internal class GroupTreeNode
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
 								{
-									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
+									GroupTreeNode cluster = groupingSupport.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(cluster, edge, 1);
 								}
 							}
@@ -1420,7 +1420,7 @@ internal class GroupTreeNode
 						double left = beginNode.Layout.X + beginNode.Layout.Width;
 						double right = node.Layout.X;
 						Node associatedNode = nodeContext.AssociatedNode;
-						InsetsD insets = n7l3.GetGroupPadding(associatedNode);
+						InsetsD insets = groupingSupport.GetGroupPadding(associatedNode);
 						double borderDistance = GetBorderDistance(associatedNode, context, top);
 						InsetsD? extraInsets = GroupingSupport.GetGroupInsets(nodeContext, context);
 						SelfLoopSegmentPlacer.SegmentData kynP = ((!useInsets) ? constraints.o7Qv(this, 0.0, insets.Bottom, borderDistance, left, !top, right, !top) : constraints.l7QH(this, 0.0, insets.Bottom, borderDistance, 0.0, extraInsets.Value.Bottom, left - extraInsets.Value.Left, !top, right + extraInsets.Value.Right, !top, false, 0.0));
@@ -1498,7 +1498,7 @@ internal class GroupTreeNode
 								}
 								else if (v7Hm.S7Hq(associatedEdge) == l7KM.x7Kr)
 								{
-									GroupTreeNode cluster = n7l3.GetGroupData(oppositeContext.GroupNode);
+									GroupTreeNode cluster = groupingSupport.GetGroupData(oppositeContext.GroupNode);
 									constraints.N7Qc(edge, cluster, 1);
 								}
 							}
@@ -1598,17 +1598,17 @@ internal class GroupTreeNode
 	private bool InSameGroup(Node source, Node target, HierarchicalLayoutContext context)
 	{
 		HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(source);
-		if ((nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.IsDescendant(target, nodeContext.GroupNode))
+		if ((nodeContext.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd) && groupingSupport.IsDescendant(target, nodeContext.GroupNode))
 		{
 			return false;
 		}
 		HierarchicalLayoutNodeContext nodeContext2 = context.GetNodeContext(target);
-		if ((nodeContext2.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext2.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext2.Type == HierarchicalLayoutNodeType.GroupEnd) && n7l3.IsDescendant(source, nodeContext2.GroupNode))
+		if ((nodeContext2.Type == HierarchicalLayoutNodeType.ProxyForEdgeAtGroup || nodeContext2.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext2.Type == HierarchicalLayoutNodeType.GroupEnd) && groupingSupport.IsDescendant(source, nodeContext2.GroupNode))
 		{
 			return false;
 		}
-		GroupTreeNode sourceCluster = n7l3.GetGroupData(context.GetNodeContext(source).GroupNode);
-		GroupTreeNode targetCluster = n7l3.GetGroupData(context.GetNodeContext(target).GroupNode);
+		GroupTreeNode sourceCluster = groupingSupport.GetGroupData(context.GetNodeContext(source).GroupNode);
+		GroupTreeNode targetCluster = groupingSupport.GetGroupData(context.GetNodeContext(target).GroupNode);
 		if (sourceCluster.Equals(targetCluster))
 		{
 			return true;
@@ -1624,9 +1624,9 @@ internal class GroupTreeNode
 	/// </summary>
 	private double GetBorderDistance(Node groupNode, HierarchicalLayoutContext context, bool top)
 	{
-		double distance = Math.Max(context.GetNodeContext(groupNode).NodeDescriptor?.MinimumDistance ?? 0.0, n7l3.MinimumDistance);
+		double distance = Math.Max(context.GetNodeContext(groupNode).NodeDescriptor?.MinimumDistance ?? 0.0, groupingSupport.MinimumDistance);
 		double extraDistance;
-		if (n7l3.IsEnabled())
+		if (groupingSupport.IsEnabled())
 		{
 			extraDistance = 0.0;
 			foreach (object item in i71j(top ? D7lA.Index : I7lE.Index))
