@@ -83,7 +83,7 @@ internal class GroupTreeNode
 
 	internal GroupingSupport groupingSupport;
 
-	internal FYu<object> v7lY;
+	internal FYu<object> memberSet;
 
 	internal double D7l1;
 
@@ -123,19 +123,19 @@ internal class GroupTreeNode
 			}
 		}
 		members = new YList<object>();
-		v7lY = new FYu<object>();
+		memberSet = new FYu<object>();
 	}
 
 	/// <summary>
-	/// v7lY mirrors the members list so that an item is never added twice. Adding an item already
+	/// memberSet mirrors the members list so that an item is never added twice. Adding an item already
 	/// present does nothing.
 	/// </summary>
 	internal void r71y(object item)
 	{
-		if (!v7lY.JYr(item))
+		if (!memberSet.JYr(item))
 		{
 			members.AddLast(item);
-			v7lY.hYP(item);
+			memberSet.hYP(item);
 		}
 	}
 
@@ -144,10 +144,10 @@ internal class GroupTreeNode
 	/// </summary>
 	internal void M71N(object item)
 	{
-		if (v7lY.JYr(item))
+		if (memberSet.JYr(item))
 		{
 			members.Remove(item);
-			v7lY.sYx(item);
+			memberSet.sYx(item);
 		}
 	}
 
@@ -1185,7 +1185,7 @@ internal class GroupTreeNode
 				if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin || nodeContext.Type == HierarchicalLayoutNodeType.GroupEnd)
 				{
 					members.RemoveCell(listCell);
-					v7lY.sYx(info);
+					memberSet.sYx(info);
 				}
 			}
 			else
