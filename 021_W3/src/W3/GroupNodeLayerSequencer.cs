@@ -198,7 +198,7 @@ namespace W3
                         nodeContext.GroupNode = groupInfo.graphNode;
                     }
 
-                    groupInfo.r71y(node);
+                    groupInfo.AddMember(node);
                 }
 
                 LayoutGrid.Column column = originalContext.Column;

@@ -130,7 +130,7 @@ internal class GroupTreeNode
 	/// memberSet mirrors the members list so that an item is never added twice. Adding an item already
 	/// present does nothing.
 	/// </summary>
-	internal void r71y(object item)
+	internal void AddMember(object item)
 	{
 		if (!memberSet.JYr(item))
 		{
@@ -1741,11 +1741,11 @@ internal partial class GroupTreeRoot : GroupTreeNode
 			if (group != null)
 			{
 				group.parentTreeNode = parentGroup;
-				parentGroup.r71y(group);
+				parentGroup.AddMember(group);
 			}
 			else
 			{
-				parentGroup.r71y(node);
+				parentGroup.AddMember(node);
 			}
 		}
 	}

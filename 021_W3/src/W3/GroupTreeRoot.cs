@@ -118,7 +118,7 @@ namespace W3
     internal void t7Rt(Node node, GroupTreeNode group)
     {
       GroupTreeNode target = group ?? this;
-      target.r71y(node);
+      target.AddMember(node);
       owners[node] = target;
     }
 

@@ -2954,7 +2954,7 @@ namespace W3
 						{
 							this.rootGroup.J7RH(currentGroup.graphNode, nodeContext);
 							nodeContext.GroupNode = currentGroup.graphNode;
-							currentGroup.r71y(node);
+							currentGroup.AddMember(node);
 						}
 						else if (nodeContext.Type == HierarchicalLayoutNodeType.GroupBegin)
 						{

@@ -1594,7 +1594,7 @@ namespace W3
         private void SetGroup(Node node, Node group, HierarchicalLayoutContext context)
         {
             context.GetNodeContext(node).GroupNode = group;
-            if (groupLayers.HasGroups) groupLayers.GetGroupData(group).r71y(node);
+            if (groupLayers.HasGroups) groupLayers.GetGroupData(group).AddMember(node);
         }
 
         /// <summary>

@@ -1468,7 +1468,7 @@ namespace zaldaNia.Layout.Hierarchical
       CreateGridComponentBusNodeContext(node, groupNode, column);
       if(stripeDescriptor.HasGroups)
       {
-        stripeDescriptor.GetGroupData(groupNode).r71y(node);
+        stripeDescriptor.GetGroupData(groupNode).AddMember(node);
       }
       layer.Add(node);
       return node;
@@ -1569,7 +1569,7 @@ namespace zaldaNia.Layout.Hierarchical
       HierarchicalLayoutNodeContext borderContext = new W3.S7Zb(column, groupNode, layer, type,
                                                               GetNodeMargin(groupNode));
       nodeContexts[node] = borderContext;
-      stripeDescriptor.GetGroupData(groupNode).r71y(node);
+      stripeDescriptor.GetGroupData(groupNode).AddMember(node);
       return node;
     }
 
