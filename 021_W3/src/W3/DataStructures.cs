@@ -44,7 +44,7 @@ namespace W3
                 throw new Exception("Internal error: containment trouble"+node.R1s);
             }
 
-            vWf(node.C1I);
+            vWf(node.LeftChild);
             vWf(node.d1Z);
         }
 
@@ -57,13 +57,13 @@ namespace W3
 
             // The left child must compare strictly less and the right child strictly greater.
             // Equal items are never kept twice, because Insert overwrites them.
-            if(node.C1I!=null&&B2n(node.C1I.R1s,node.R1s)>=0||
+            if(node.LeftChild!=null&&B2n(node.LeftChild.R1s,node.R1s)>=0||
                node.d1Z!=null&&B2n(node.d1Z.R1s,node.R1s)<=0)
             {
                 throw new InvalidOperationException("Internal error: compare values trouble");
             }
 
-            QW0(node.C1I);
+            QW0(node.LeftChild);
             QW0(node.d1Z);
         }
 
@@ -74,7 +74,7 @@ namespace W3
                 return;
             }
 
-            if(node.p10.C1I==node)
+            if(node.p10.LeftChild==node)
             {
                 Console.WriteLine("left up "+node.p10);
             }
@@ -96,14 +96,14 @@ namespace W3
             {
                 if(node!=i2Z)
                 {
-                    Console.WriteLine(indent+(node.p10.C1I==node?"[l] ":"[r] ")+node);
+                    Console.WriteLine(indent+(node.p10.LeftChild==node?"[l] ":"[r] ")+node);
                 }
                 else
                 {
                     Console.WriteLine(indent+node);
                 }
 
-                RWZ(node.C1I,indent+" ");
+                RWZ(node.LeftChild,indent+" ");
                 RWZ(node.d1Z,indent+" ");
             }
         }
@@ -117,7 +117,7 @@ namespace W3
         {
             var leftHeight=0;
             var rightHeight=0;
-            if(node.C1I==null&&node.d1Z==null)
+            if(node.LeftChild==null&&node.d1Z==null)
             {
                 if(node.V16!=0)
                 {
@@ -128,7 +128,7 @@ namespace W3
             }
             else if(node.d1Z==null)
             {
-                leftHeight=OWs(node.C1I);
+                leftHeight=OWs(node.LeftChild);
                 if(leftHeight>1 || node.V16!=-1)
                 {
                     throw new Exception("Internal error: balance trouble");
@@ -136,7 +136,7 @@ namespace W3
 
                 return leftHeight+1;
             }
-            else if(node.C1I==null)
+            else if(node.LeftChild==null)
             {
                 rightHeight=OWs(node.d1Z);
                 if(rightHeight>1 || node.V16!=1)
@@ -148,7 +148,7 @@ namespace W3
             }
             else
             {
-                leftHeight=OWs(node.C1I);
+                leftHeight=OWs(node.LeftChild);
                 rightHeight=OWs(node.d1Z);
                 if(rightHeight-leftHeight!=node.V16)
                 {
@@ -178,7 +178,7 @@ namespace W3
                     parent=current;
                     if(B2n(item,current.R1s)<0)
                     {
-                        current=current.C1I;
+                        current=current.LeftChild;
                     }
                     else if(B2n(item,current.R1s)>0)
                     {
@@ -241,7 +241,7 @@ namespace W3
             }
 
             var parent=node.p10;
-            if(parent.C1I==node)
+            if(parent.LeftChild==node)
             {
                 // Node is the left child. A parent leaning right becomes even and stops the walk.
                 // An even parent now leans left and grew, so the walk goes on. A parent already
@@ -270,21 +270,21 @@ namespace W3
                                 // Left-right case. The grandchild's balance must be read before
                                 // a2g moves it, because it decides the balances of the two new
                                 // children.
-                                leftGrandChildBalance=parent.C1I.d1Z.V16;
+                                leftGrandChildBalance=parent.LeftChild.d1Z.V16;
                                 a2g(parent);
                                 parent.V16=0;
                                 switch(leftGrandChildBalance)
                                 {
                                     case 0:
-                                        parent.C1I.V16=0;
+                                        parent.LeftChild.V16=0;
                                         parent.d1Z.V16=0;
                                         break;
                                     case 1:
-                                        parent.C1I.V16=-1;
+                                        parent.LeftChild.V16=-1;
                                         parent.d1Z.V16=0;
                                         break;
                                     case-1:
-                                        parent.C1I.V16=0;
+                                        parent.LeftChild.V16=0;
                                         parent.d1Z.V16=1;
                                         break;
                                 }
@@ -318,22 +318,22 @@ namespace W3
                     switch(node.V16)
                     {
                         case-1:
-                            rightGrandChildBalance=parent.d1Z.C1I.V16;
+                            rightGrandChildBalance=parent.d1Z.LeftChild.V16;
                             G22(parent);
                             parent.V16=0;
                             switch(rightGrandChildBalance)
                             {
                                 case 0:
                                     parent.d1Z.V16=0;
-                                    parent.C1I.V16=0;
+                                    parent.LeftChild.V16=0;
                                     break;
                                 case-1:
                                     parent.d1Z.V16=1;
-                                    parent.C1I.V16=0;
+                                    parent.LeftChild.V16=0;
                                     break;
                                 case 1:
                                     parent.d1Z.V16=0;
-                                    parent.C1I.V16=-1;
+                                    parent.LeftChild.V16=-1;
                                     break;
                             }
 
@@ -341,7 +341,7 @@ namespace W3
                         case 1:
                             v2d(parent);
                             parent.V16=0;
-                            parent.C1I.V16=0;
+                            parent.LeftChild.V16=0;
                             break;
                     }
 
@@ -369,7 +369,7 @@ namespace W3
         /// </summary>
         internal void PW4(SortedTreeNode<T> node)
         {
-            if(node.C1I==null&&node.d1Z==null)
+            if(node.LeftChild==null&&node.d1Z==null)
             {
                 if(node.p10==null)
                 {
@@ -380,9 +380,9 @@ namespace W3
                     // kWz reads node.p10 and which side node sits on, so it has to run before node
                     // is unlinked.
                     kWz(node);
-                    if(node.p10.C1I==node)
+                    if(node.p10.LeftChild==node)
                     {
-                        node.p10.C1I=null;
+                        node.p10.LeftChild=null;
                     }
                     else
                     {
@@ -390,20 +390,20 @@ namespace W3
                     }
                 }
             }
-            else if(node.C1I==null||node.d1Z==null)
+            else if(node.LeftChild==null||node.d1Z==null)
             {
                 // With the balance rule, a single child is always a leaf. Copying its value up and
                 // dropping both links removes exactly one level.
-                if(node.C1I!=null)
+                if(node.LeftChild!=null)
                 {
-                    node.R1s=node.C1I.R1s;
+                    node.R1s=node.LeftChild.R1s;
                 }
                 else
                 {
                     node.R1s=node.d1Z.R1s;
                 }
 
-                node.C1I=node.d1Z=null;
+                node.LeftChild=node.d1Z=null;
                 node.V16=0;
                 kWz(node);
             }
@@ -431,7 +431,7 @@ namespace W3
             }
 
             var parent=node.p10;
-            if(parent.C1I==node)
+            if(parent.LeftChild==node)
             {
                 switch(parent.V16)
                 {
@@ -455,26 +455,26 @@ namespace W3
                             case 0:
                                 v2d(parent);
                                 parent.V16=-1;
-                                parent.C1I.V16=1;
+                                parent.LeftChild.V16=1;
                                 break;
                             case-1:
                                 // Right-left case. The grandchild's balance must be saved before
                                 // G22 moves it. This rotation lowers the subtree, so the walk
                                 // continues.
-                                grandChildBalance=parent.d1Z.C1I.V16;
+                                grandChildBalance=parent.d1Z.LeftChild.V16;
                                 G22(parent);
                                 parent.V16=0;
                                 switch(grandChildBalance)
                                 {
                                     case-1:
-                                        parent.C1I.V16=0;
+                                        parent.LeftChild.V16=0;
                                         parent.d1Z.V16=1;
                                         break;
                                     case 0:
                                         parent.d1Z.V16=0;
                                         break;
                                     case 1:
-                                        parent.C1I.V16=-1;
+                                        parent.LeftChild.V16=-1;
                                         parent.d1Z.V16=0;
                                         break;
                                 }
@@ -484,7 +484,7 @@ namespace W3
                             case 1:
                                 v2d(parent);
                                 parent.V16=0;
-                                parent.C1I.V16=0;
+                                parent.LeftChild.V16=0;
                                 kWz(parent);
                                 break;
                         }
@@ -504,7 +504,7 @@ namespace W3
                         parent.V16=-1;
                         break;
                     case-1:
-                        siblingBalance=parent.C1I.V16;
+                        siblingBalance=parent.LeftChild.V16;
                         switch(siblingBalance)
                         {
                             // Mirror cases for a shrunken right subtree: a single rotation when
@@ -516,21 +516,21 @@ namespace W3
                                 parent.d1Z.V16=-1;
                                 break;
                             case 1:
-                                grandChildBalance=parent.C1I.d1Z.V16;
+                                grandChildBalance=parent.LeftChild.d1Z.V16;
                                 a2g(parent);
                                 parent.V16=0;
                                 switch(grandChildBalance)
                                 {
                                     case 1:
                                         parent.d1Z.V16=0;
-                                        parent.C1I.V16=-1;
+                                        parent.LeftChild.V16=-1;
                                         break;
                                     case 0:
-                                        parent.C1I.V16=0;
+                                        parent.LeftChild.V16=0;
                                         break;
                                     case-1:
                                         parent.d1Z.V16=1;
-                                        parent.C1I.V16=0;
+                                        parent.LeftChild.V16=0;
                                         break;
                                 }
 
@@ -558,8 +558,8 @@ namespace W3
         {
             var pivot=node.d1Z;
             node.r1f(pivot.d1Z);
-            pivot.r1f(pivot.C1I);
-            pivot.J1F(node.C1I);
+            pivot.r1f(pivot.LeftChild);
+            pivot.J1F(node.LeftChild);
             node.J1F(pivot);
             J29(node,pivot);
         }
@@ -570,8 +570,8 @@ namespace W3
         /// </summary>
         internal void Y2W(SortedTreeNode<T> node)
         {
-            var pivot=node.C1I;
-            node.J1F(pivot.C1I);
+            var pivot=node.LeftChild;
+            node.J1F(pivot.LeftChild);
             pivot.J1F(pivot.d1Z);
             pivot.r1f(node.d1Z);
             node.r1f(pivot);
@@ -585,10 +585,10 @@ namespace W3
         internal void G22(SortedTreeNode<T> node)
         {
             var child=node.d1Z;
-            var pivot=child.C1I;
+            var pivot=child.LeftChild;
             child.J1F(pivot.d1Z);
-            pivot.r1f(pivot.C1I);
-            pivot.J1F(node.C1I);
+            pivot.r1f(pivot.LeftChild);
+            pivot.J1F(node.LeftChild);
             node.J1F(pivot);
             J29(node,pivot);
         }
@@ -598,9 +598,9 @@ namespace W3
         /// </summary>
         internal void a2g(SortedTreeNode<T> node)
         {
-            var child=node.C1I;
+            var child=node.LeftChild;
             var pivot=child.d1Z;
-            child.r1f(pivot.C1I);
+            child.r1f(pivot.LeftChild);
             pivot.J1F(pivot.d1Z);
             pivot.r1f(node.d1Z);
             node.r1f(pivot);
@@ -804,7 +804,7 @@ namespace W3
             {
                 if(B2n(item,node.R1s)<0)
                 {
-                    node=node.C1I;
+                    node=node.LeftChild;
                 }
                 else if(B2n(item,node.R1s)>0)
                 {
@@ -832,9 +832,9 @@ namespace W3
 
         protected SortedTreeNode<T> f2c(SortedTreeNode<T> node)
         {
-            while(node.C1I!=null)
+            while(node.LeftChild!=null)
             {
-                node=node.C1I;
+                node=node.LeftChild;
             }
 
             return node;

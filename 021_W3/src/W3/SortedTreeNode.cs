@@ -22,7 +22,7 @@ namespace W3
     public T R1s { get; set; }
 
     /// <summary>The left child.</summary>
-    public SortedTreeNode<T> C1I { get; set; }
+    public SortedTreeNode<T> LeftChild { get; set; }
 
     /// <summary>The right child.</summary>
     public SortedTreeNode<T> d1Z { get; set; }
@@ -33,14 +33,14 @@ namespace W3
     /// <summary>The balance: right height less left height.</summary>
     public sbyte V16 { get; set; }
 
-    public SortedTreeNode<T> Left() => C1I;
+    public SortedTreeNode<T> Left() => LeftChild;
 
     public SortedTreeNode<T> Right() => d1Z;
 
     /// <summary>Makes the node (which may be null) the left child.</summary>
     public void J1F(SortedTreeNode<T> child)
     {
-      C1I = child;
+      LeftChild = child;
       if (child != null) child.p10 = this;
     }
 
