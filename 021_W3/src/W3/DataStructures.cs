@@ -45,7 +45,7 @@ namespace W3
             }
 
             vWf(node.LeftChild);
-            vWf(node.d1Z);
+            vWf(node.RightChild);
         }
 
         internal void QW0(SortedTreeNode<T> node)
@@ -58,13 +58,13 @@ namespace W3
             // The left child must compare strictly less and the right child strictly greater.
             // Equal items are never kept twice, because Insert overwrites them.
             if(node.LeftChild!=null&&B2n(node.LeftChild.R1s,node.R1s)>=0||
-               node.d1Z!=null&&B2n(node.d1Z.R1s,node.R1s)<=0)
+               node.RightChild!=null&&B2n(node.RightChild.R1s,node.R1s)<=0)
             {
                 throw new InvalidOperationException("Internal error: compare values trouble");
             }
 
             QW0(node.LeftChild);
-            QW0(node.d1Z);
+            QW0(node.RightChild);
         }
 
         internal void MWI(SortedTreeNode<T> node)
@@ -104,7 +104,7 @@ namespace W3
                 }
 
                 RWZ(node.LeftChild,indent+" ");
-                RWZ(node.d1Z,indent+" ");
+                RWZ(node.RightChild,indent+" ");
             }
         }
 
@@ -117,7 +117,7 @@ namespace W3
         {
             var leftHeight=0;
             var rightHeight=0;
-            if(node.LeftChild==null&&node.d1Z==null)
+            if(node.LeftChild==null&&node.RightChild==null)
             {
                 if(node.V16!=0)
                 {
@@ -126,7 +126,7 @@ namespace W3
 
                 return 1;
             }
-            else if(node.d1Z==null)
+            else if(node.RightChild==null)
             {
                 leftHeight=OWs(node.LeftChild);
                 if(leftHeight>1 || node.V16!=-1)
@@ -138,7 +138,7 @@ namespace W3
             }
             else if(node.LeftChild==null)
             {
-                rightHeight=OWs(node.d1Z);
+                rightHeight=OWs(node.RightChild);
                 if(rightHeight>1 || node.V16!=1)
                 {
                     throw new Exception("Internal error: balance trouble");
@@ -149,7 +149,7 @@ namespace W3
             else
             {
                 leftHeight=OWs(node.LeftChild);
-                rightHeight=OWs(node.d1Z);
+                rightHeight=OWs(node.RightChild);
                 if(rightHeight-leftHeight!=node.V16)
                 {
                     throw new Exception("Internal error: balance trouble "+leftHeight.ToString()+" "+rightHeight.ToString());
@@ -182,7 +182,7 @@ namespace W3
                     }
                     else if(B2n(item,current.R1s)>0)
                     {
-                        current=current.d1Z;
+                        current=current.RightChild;
                     }
                     else
                     {
@@ -264,28 +264,28 @@ namespace W3
                             case-1:
                                 Y2W(parent);
                                 parent.V16=0;
-                                parent.d1Z.V16=0;
+                                parent.RightChild.V16=0;
                                 break;
                             case 1:
                                 // Left-right case. The grandchild's balance must be read before
                                 // a2g moves it, because it decides the balances of the two new
                                 // children.
-                                leftGrandChildBalance=parent.LeftChild.d1Z.V16;
+                                leftGrandChildBalance=parent.LeftChild.RightChild.V16;
                                 a2g(parent);
                                 parent.V16=0;
                                 switch(leftGrandChildBalance)
                                 {
                                     case 0:
                                         parent.LeftChild.V16=0;
-                                        parent.d1Z.V16=0;
+                                        parent.RightChild.V16=0;
                                         break;
                                     case 1:
                                         parent.LeftChild.V16=-1;
-                                        parent.d1Z.V16=0;
+                                        parent.RightChild.V16=0;
                                         break;
                                     case-1:
                                         parent.LeftChild.V16=0;
-                                        parent.d1Z.V16=1;
+                                        parent.RightChild.V16=1;
                                         break;
                                 }
 
@@ -298,7 +298,7 @@ namespace W3
                 return;
             }
 
-            if(parent.d1Z!=node)
+            if(parent.RightChild!=node)
             {
                 return;
             }
@@ -318,21 +318,21 @@ namespace W3
                     switch(node.V16)
                     {
                         case-1:
-                            rightGrandChildBalance=parent.d1Z.LeftChild.V16;
+                            rightGrandChildBalance=parent.RightChild.LeftChild.V16;
                             G22(parent);
                             parent.V16=0;
                             switch(rightGrandChildBalance)
                             {
                                 case 0:
-                                    parent.d1Z.V16=0;
+                                    parent.RightChild.V16=0;
                                     parent.LeftChild.V16=0;
                                     break;
                                 case-1:
-                                    parent.d1Z.V16=1;
+                                    parent.RightChild.V16=1;
                                     parent.LeftChild.V16=0;
                                     break;
                                 case 1:
-                                    parent.d1Z.V16=0;
+                                    parent.RightChild.V16=0;
                                     parent.LeftChild.V16=-1;
                                     break;
                             }
@@ -369,7 +369,7 @@ namespace W3
         /// </summary>
         internal void PW4(SortedTreeNode<T> node)
         {
-            if(node.LeftChild==null&&node.d1Z==null)
+            if(node.LeftChild==null&&node.RightChild==null)
             {
                 if(node.p10==null)
                 {
@@ -386,11 +386,11 @@ namespace W3
                     }
                     else
                     {
-                        node.p10.d1Z=null;
+                        node.p10.RightChild=null;
                     }
                 }
             }
-            else if(node.LeftChild==null||node.d1Z==null)
+            else if(node.LeftChild==null||node.RightChild==null)
             {
                 // With the balance rule, a single child is always a leaf. Copying its value up and
                 // dropping both links removes exactly one level.
@@ -400,10 +400,10 @@ namespace W3
                 }
                 else
                 {
-                    node.R1s=node.d1Z.R1s;
+                    node.R1s=node.RightChild.R1s;
                 }
 
-                node.LeftChild=node.d1Z=null;
+                node.LeftChild=node.RightChild=null;
                 node.V16=0;
                 kWz(node);
             }
@@ -411,7 +411,7 @@ namespace W3
             {
                 // The successor is the leftmost node of the right subtree, so it has no left child
                 // and falls into one of the two simpler cases.
-                var successor=f2c(node.d1Z);
+                var successor=f2c(node.RightChild);
                 J29(node,successor);
                 PW4(successor);
             }
@@ -447,7 +447,7 @@ namespace W3
                         parent.V16=1;
                         break;
                     case 1:
-                        siblingBalance=parent.d1Z.V16;
+                        siblingBalance=parent.RightChild.V16;
                         switch(siblingBalance)
                         {
                             // The sibling is even, so a single rotation leaves the subtree height
@@ -461,21 +461,21 @@ namespace W3
                                 // Right-left case. The grandchild's balance must be saved before
                                 // G22 moves it. This rotation lowers the subtree, so the walk
                                 // continues.
-                                grandChildBalance=parent.d1Z.LeftChild.V16;
+                                grandChildBalance=parent.RightChild.LeftChild.V16;
                                 G22(parent);
                                 parent.V16=0;
                                 switch(grandChildBalance)
                                 {
                                     case-1:
                                         parent.LeftChild.V16=0;
-                                        parent.d1Z.V16=1;
+                                        parent.RightChild.V16=1;
                                         break;
                                     case 0:
-                                        parent.d1Z.V16=0;
+                                        parent.RightChild.V16=0;
                                         break;
                                     case 1:
                                         parent.LeftChild.V16=-1;
-                                        parent.d1Z.V16=0;
+                                        parent.RightChild.V16=0;
                                         break;
                                 }
 
@@ -492,7 +492,7 @@ namespace W3
                         break;
                 }
             }
-            else if(parent.d1Z==node)
+            else if(parent.RightChild==node)
             {
                 switch(parent.V16)
                 {
@@ -513,23 +513,23 @@ namespace W3
                             case 0:
                                 Y2W(parent);
                                 parent.V16=1;
-                                parent.d1Z.V16=-1;
+                                parent.RightChild.V16=-1;
                                 break;
                             case 1:
-                                grandChildBalance=parent.LeftChild.d1Z.V16;
+                                grandChildBalance=parent.LeftChild.RightChild.V16;
                                 a2g(parent);
                                 parent.V16=0;
                                 switch(grandChildBalance)
                                 {
                                     case 1:
-                                        parent.d1Z.V16=0;
+                                        parent.RightChild.V16=0;
                                         parent.LeftChild.V16=-1;
                                         break;
                                     case 0:
                                         parent.LeftChild.V16=0;
                                         break;
                                     case-1:
-                                        parent.d1Z.V16=1;
+                                        parent.RightChild.V16=1;
                                         parent.LeftChild.V16=0;
                                         break;
                                 }
@@ -539,7 +539,7 @@ namespace W3
                             case-1:
                                 Y2W(parent);
                                 parent.V16=0;
-                                parent.d1Z.V16=0;
+                                parent.RightChild.V16=0;
                                 kWz(parent);
                                 break;
                         }
@@ -556,8 +556,8 @@ namespace W3
         /// </summary>
         internal void v2d(SortedTreeNode<T> node)
         {
-            var pivot=node.d1Z;
-            node.r1f(pivot.d1Z);
+            var pivot=node.RightChild;
+            node.r1f(pivot.RightChild);
             pivot.r1f(pivot.LeftChild);
             pivot.J1F(node.LeftChild);
             node.J1F(pivot);
@@ -572,8 +572,8 @@ namespace W3
         {
             var pivot=node.LeftChild;
             node.J1F(pivot.LeftChild);
-            pivot.J1F(pivot.d1Z);
-            pivot.r1f(node.d1Z);
+            pivot.J1F(pivot.RightChild);
+            pivot.r1f(node.RightChild);
             node.r1f(pivot);
             J29(node,pivot);
         }
@@ -584,9 +584,9 @@ namespace W3
         /// </summary>
         internal void G22(SortedTreeNode<T> node)
         {
-            var child=node.d1Z;
+            var child=node.RightChild;
             var pivot=child.LeftChild;
-            child.J1F(pivot.d1Z);
+            child.J1F(pivot.RightChild);
             pivot.r1f(pivot.LeftChild);
             pivot.J1F(node.LeftChild);
             node.J1F(pivot);
@@ -599,10 +599,10 @@ namespace W3
         internal void a2g(SortedTreeNode<T> node)
         {
             var child=node.LeftChild;
-            var pivot=child.d1Z;
+            var pivot=child.RightChild;
             child.r1f(pivot.LeftChild);
-            pivot.J1F(pivot.d1Z);
-            pivot.r1f(node.d1Z);
+            pivot.J1F(pivot.RightChild);
+            pivot.r1f(node.RightChild);
             node.r1f(pivot);
             J29(node,pivot);
         }
@@ -808,7 +808,7 @@ namespace W3
                 }
                 else if(B2n(item,node.R1s)>0)
                 {
-                    node=node.d1Z;
+                    node=node.RightChild;
                 }
                 else
                 {
@@ -846,13 +846,13 @@ namespace W3
         /// </summary>
         protected SortedTreeNode<T> I2t(SortedTreeNode<T> node)
         {
-            if(node.d1Z!=null)
+            if(node.RightChild!=null)
             {
-                return f2c(node.d1Z);
+                return f2c(node.RightChild);
             }
 
             var parent=node.p10;
-            while(parent!=null&&node==parent.d1Z)
+            while(parent!=null&&node==parent.RightChild)
             {
                 node=parent;
                 parent=parent.p10;

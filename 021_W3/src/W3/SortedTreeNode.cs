@@ -25,7 +25,7 @@ namespace W3
     public SortedTreeNode<T> LeftChild { get; set; }
 
     /// <summary>The right child.</summary>
-    public SortedTreeNode<T> d1Z { get; set; }
+    public SortedTreeNode<T> RightChild { get; set; }
 
     /// <summary>The parent, null at the root.</summary>
     public SortedTreeNode<T> p10 { get; private set; }
@@ -35,7 +35,7 @@ namespace W3
 
     public SortedTreeNode<T> Left() => LeftChild;
 
-    public SortedTreeNode<T> Right() => d1Z;
+    public SortedTreeNode<T> Right() => RightChild;
 
     /// <summary>Makes the node (which may be null) the left child.</summary>
     public void J1F(SortedTreeNode<T> child)
@@ -47,7 +47,7 @@ namespace W3
     /// <summary>Makes the node (which may be null) the right child.</summary>
     public void r1f(SortedTreeNode<T> child)
     {
-      d1Z = child;
+      RightChild = child;
       if (child != null) child.p10 = this;
     }
 
