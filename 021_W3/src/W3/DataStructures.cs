@@ -69,21 +69,21 @@ namespace W3
 
         internal void MWI(SortedTreeNode<T> node)
         {
-            if(node.p10==null)
+            if(node.Parent==null)
             {
                 return;
             }
 
-            if(node.p10.LeftChild==node)
+            if(node.Parent.LeftChild==node)
             {
-                Console.WriteLine("left up "+node.p10);
+                Console.WriteLine("left up "+node.Parent);
             }
             else
             {
-                Console.WriteLine("right up "+node.p10);
+                Console.WriteLine("right up "+node.Parent);
             }
 
-            MWI(node.p10);
+            MWI(node.Parent);
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace W3
             {
                 if(node!=i2Z)
                 {
-                    Console.WriteLine(indent+(node.p10.LeftChild==node?"[l] ":"[r] ")+node);
+                    Console.WriteLine(indent+(node.Parent.LeftChild==node?"[l] ":"[r] ")+node);
                 }
                 else
                 {
@@ -235,12 +235,12 @@ namespace W3
         {
             int leftGrandChildBalance;
             int rightGrandChildBalance;
-            if(node.p10==null)
+            if(node.Parent==null)
             {
                 return;
             }
 
-            var parent=node.p10;
+            var parent=node.Parent;
             if(parent.LeftChild==node)
             {
                 // Node is the left child. A parent leaning right becomes even and stops the walk.
@@ -371,22 +371,22 @@ namespace W3
         {
             if(node.LeftChild==null&&node.RightChild==null)
             {
-                if(node.p10==null)
+                if(node.Parent==null)
                 {
                     i2Z=null;
                 }
                 else
                 {
-                    // kWz reads node.p10 and which side node sits on, so it has to run before node
+                    // kWz reads node.Parent and which side node sits on, so it has to run before node
                     // is unlinked.
                     kWz(node);
-                    if(node.p10.LeftChild==node)
+                    if(node.Parent.LeftChild==node)
                     {
-                        node.p10.LeftChild=null;
+                        node.Parent.LeftChild=null;
                     }
                     else
                     {
-                        node.p10.RightChild=null;
+                        node.Parent.RightChild=null;
                     }
                 }
             }
@@ -425,12 +425,12 @@ namespace W3
         {
             sbyte siblingBalance;
             int grandChildBalance;
-            if(node.p10==null)
+            if(node.Parent==null)
             {
                 return;
             }
 
-            var parent=node.p10;
+            var parent=node.Parent;
             if(parent.LeftChild==node)
             {
                 switch(parent.V16)
@@ -851,11 +851,11 @@ namespace W3
                 return f2c(node.RightChild);
             }
 
-            var parent=node.p10;
+            var parent=node.Parent;
             while(parent!=null&&node==parent.RightChild)
             {
                 node=parent;
-                parent=parent.p10;
+                parent=parent.Parent;
             }
 
             return parent;

@@ -28,7 +28,7 @@ namespace W3
     public SortedTreeNode<T> RightChild { get; set; }
 
     /// <summary>The parent, null at the root.</summary>
-    public SortedTreeNode<T> p10 { get; private set; }
+    public SortedTreeNode<T> Parent { get; private set; }
 
     /// <summary>The balance: right height less left height.</summary>
     public sbyte V16 { get; set; }
@@ -41,14 +41,14 @@ namespace W3
     public void J1F(SortedTreeNode<T> child)
     {
       LeftChild = child;
-      if (child != null) child.p10 = this;
+      if (child != null) child.Parent = this;
     }
 
     /// <summary>Makes the node (which may be null) the right child.</summary>
     public void r1f(SortedTreeNode<T> child)
     {
       RightChild = child;
-      if (child != null) child.p10 = this;
+      if (child != null) child.Parent = this;
     }
 
     public override string ToString() => R1s?.ToString();
