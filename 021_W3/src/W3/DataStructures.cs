@@ -4,7 +4,7 @@ namespace W3
     using System.Collections.Generic;
 
     /// <summary>
-    /// AVL tree whose nodes keep parent links. V16 is each node's balance, right subtree height
+    /// AVL tree whose nodes keep parent links. Balance is each node's balance, right subtree height
     /// minus left, and must stay in -1..1.
     /// </summary>
     internal sealed class AvlTree<T>:SortedTree<T>where T:class
@@ -119,7 +119,7 @@ namespace W3
             var rightHeight=0;
             if(node.LeftChild==null&&node.RightChild==null)
             {
-                if(node.V16!=0)
+                if(node.Balance!=0)
                 {
                     throw new Exception("Internal error: balance trouble");
                 }
@@ -129,7 +129,7 @@ namespace W3
             else if(node.RightChild==null)
             {
                 leftHeight=OWs(node.LeftChild);
-                if(leftHeight>1 || node.V16!=-1)
+                if(leftHeight>1 || node.Balance!=-1)
                 {
                     throw new Exception("Internal error: balance trouble");
                 }
@@ -139,7 +139,7 @@ namespace W3
             else if(node.LeftChild==null)
             {
                 rightHeight=OWs(node.RightChild);
-                if(rightHeight>1 || node.V16!=1)
+                if(rightHeight>1 || node.Balance!=1)
                 {
                     throw new Exception("Internal error: balance trouble");
                 }
@@ -150,7 +150,7 @@ namespace W3
             {
                 leftHeight=OWs(node.LeftChild);
                 rightHeight=OWs(node.RightChild);
-                if(rightHeight-leftHeight!=node.V16)
+                if(rightHeight-leftHeight!=node.Balance)
                 {
                     throw new Exception("Internal error: balance trouble "+leftHeight.ToString()+" "+rightHeight.ToString());
                 }
@@ -197,13 +197,13 @@ namespace W3
                 if(B2n(item,parent.R1s)<0)
                 {
                     parent.J1F(current);
-                    if(parent.V16==1)
+                    if(parent.Balance==1)
                     {
-                        parent.V16=0;
+                        parent.Balance=0;
                     }
                     else
                     {
-                        parent.V16=-1;
+                        parent.Balance=-1;
                         // Parent now leans toward the new leaf and its height grew, so oWB passes
                         // the growth further up.
                         oWB(parent);
@@ -212,13 +212,13 @@ namespace W3
                 else
                 {
                     parent.r1f(current);
-                    if(parent.V16==-1)
+                    if(parent.Balance==-1)
                     {
-                        parent.V16=0;
+                        parent.Balance=0;
                     }
                     else
                     {
-                        parent.V16=1;
+                        parent.Balance=1;
                         oWB(parent);
                     }
                 }
@@ -246,46 +246,46 @@ namespace W3
                 // Node is the left child. A parent leaning right becomes even and stops the walk.
                 // An even parent now leans left and grew, so the walk goes on. A parent already
                 // leaning left needs a rotation.
-                switch(parent.V16)
+                switch(parent.Balance)
                 {
                     case 1:
-                        parent.V16=0;
+                        parent.Balance=0;
                         break;
                     case 0:
-                        parent.V16=-1;
+                        parent.Balance=-1;
                         oWB(parent);
                         break;
                     case-1:
-                        switch(node.V16)
+                        switch(node.Balance)
                         {
                             // Left-left case: one right rotation. Because rotations swap values
                             // rather than relinking the top node, parent still sits on top
                             // afterwards.
                             case-1:
                                 Y2W(parent);
-                                parent.V16=0;
-                                parent.RightChild.V16=0;
+                                parent.Balance=0;
+                                parent.RightChild.Balance=0;
                                 break;
                             case 1:
                                 // Left-right case. The grandchild's balance must be read before
                                 // a2g moves it, because it decides the balances of the two new
                                 // children.
-                                leftGrandChildBalance=parent.LeftChild.RightChild.V16;
+                                leftGrandChildBalance=parent.LeftChild.RightChild.Balance;
                                 a2g(parent);
-                                parent.V16=0;
+                                parent.Balance=0;
                                 switch(leftGrandChildBalance)
                                 {
                                     case 0:
-                                        parent.LeftChild.V16=0;
-                                        parent.RightChild.V16=0;
+                                        parent.LeftChild.Balance=0;
+                                        parent.RightChild.Balance=0;
                                         break;
                                     case 1:
-                                        parent.LeftChild.V16=-1;
-                                        parent.RightChild.V16=0;
+                                        parent.LeftChild.Balance=-1;
+                                        parent.RightChild.Balance=0;
                                         break;
                                     case-1:
-                                        parent.LeftChild.V16=0;
-                                        parent.RightChild.V16=1;
+                                        parent.LeftChild.Balance=0;
+                                        parent.RightChild.Balance=1;
                                         break;
                                 }
 
@@ -303,45 +303,45 @@ namespace W3
                 return;
             }
 
-            switch(parent.V16)
+            switch(parent.Balance)
             {
                 case-1:
-                    parent.V16=0;
+                    parent.Balance=0;
                     break;
                 case 0:
-                    parent.V16=1;
+                    parent.Balance=1;
                     oWB(parent);
                     break;
                 case 1:
                     // Mirror of the left side: right-right uses one left rotation and right-left
                     // uses the double rotation G22.
-                    switch(node.V16)
+                    switch(node.Balance)
                     {
                         case-1:
-                            rightGrandChildBalance=parent.RightChild.LeftChild.V16;
+                            rightGrandChildBalance=parent.RightChild.LeftChild.Balance;
                             G22(parent);
-                            parent.V16=0;
+                            parent.Balance=0;
                             switch(rightGrandChildBalance)
                             {
                                 case 0:
-                                    parent.RightChild.V16=0;
-                                    parent.LeftChild.V16=0;
+                                    parent.RightChild.Balance=0;
+                                    parent.LeftChild.Balance=0;
                                     break;
                                 case-1:
-                                    parent.RightChild.V16=1;
-                                    parent.LeftChild.V16=0;
+                                    parent.RightChild.Balance=1;
+                                    parent.LeftChild.Balance=0;
                                     break;
                                 case 1:
-                                    parent.RightChild.V16=0;
-                                    parent.LeftChild.V16=-1;
+                                    parent.RightChild.Balance=0;
+                                    parent.LeftChild.Balance=-1;
                                     break;
                             }
 
                             break;
                         case 1:
                             v2d(parent);
-                            parent.V16=0;
-                            parent.LeftChild.V16=0;
+                            parent.Balance=0;
+                            parent.LeftChild.Balance=0;
                             break;
                     }
 
@@ -404,7 +404,7 @@ namespace W3
                 }
 
                 node.LeftChild=node.RightChild=null;
-                node.V16=0;
+                node.Balance=0;
                 kWz(node);
             }
             else
@@ -433,49 +433,49 @@ namespace W3
             var parent=node.Parent;
             if(parent.LeftChild==node)
             {
-                switch(parent.V16)
+                switch(parent.Balance)
                 {
                     // Parent leaned toward the shrunken side and is now even, so its own height
                     // dropped too.
                     case-1:
-                        parent.V16=0;
+                        parent.Balance=0;
                         kWz(parent);
                         break;
                     // Parent was even, so it now leans right with the same height, and the walk
                     // stops.
                     case 0:
-                        parent.V16=1;
+                        parent.Balance=1;
                         break;
                     case 1:
-                        siblingBalance=parent.RightChild.V16;
+                        siblingBalance=parent.RightChild.Balance;
                         switch(siblingBalance)
                         {
                             // The sibling is even, so a single rotation leaves the subtree height
                             // unchanged and the walk stops without recursing.
                             case 0:
                                 v2d(parent);
-                                parent.V16=-1;
-                                parent.LeftChild.V16=1;
+                                parent.Balance=-1;
+                                parent.LeftChild.Balance=1;
                                 break;
                             case-1:
                                 // Right-left case. The grandchild's balance must be saved before
                                 // G22 moves it. This rotation lowers the subtree, so the walk
                                 // continues.
-                                grandChildBalance=parent.RightChild.LeftChild.V16;
+                                grandChildBalance=parent.RightChild.LeftChild.Balance;
                                 G22(parent);
-                                parent.V16=0;
+                                parent.Balance=0;
                                 switch(grandChildBalance)
                                 {
                                     case-1:
-                                        parent.LeftChild.V16=0;
-                                        parent.RightChild.V16=1;
+                                        parent.LeftChild.Balance=0;
+                                        parent.RightChild.Balance=1;
                                         break;
                                     case 0:
-                                        parent.RightChild.V16=0;
+                                        parent.RightChild.Balance=0;
                                         break;
                                     case 1:
-                                        parent.LeftChild.V16=-1;
-                                        parent.RightChild.V16=0;
+                                        parent.LeftChild.Balance=-1;
+                                        parent.RightChild.Balance=0;
                                         break;
                                 }
 
@@ -483,8 +483,8 @@ namespace W3
                                 break;
                             case 1:
                                 v2d(parent);
-                                parent.V16=0;
-                                parent.LeftChild.V16=0;
+                                parent.Balance=0;
+                                parent.LeftChild.Balance=0;
                                 kWz(parent);
                                 break;
                         }
@@ -494,17 +494,17 @@ namespace W3
             }
             else if(parent.RightChild==node)
             {
-                switch(parent.V16)
+                switch(parent.Balance)
                 {
                     case 1:
-                        parent.V16=0;
+                        parent.Balance=0;
                         kWz(parent);
                         break;
                     case 0:
-                        parent.V16=-1;
+                        parent.Balance=-1;
                         break;
                     case-1:
-                        siblingBalance=parent.LeftChild.V16;
+                        siblingBalance=parent.LeftChild.Balance;
                         switch(siblingBalance)
                         {
                             // Mirror cases for a shrunken right subtree: a single rotation when
@@ -512,25 +512,25 @@ namespace W3
                             // continue it.
                             case 0:
                                 Y2W(parent);
-                                parent.V16=1;
-                                parent.RightChild.V16=-1;
+                                parent.Balance=1;
+                                parent.RightChild.Balance=-1;
                                 break;
                             case 1:
-                                grandChildBalance=parent.LeftChild.RightChild.V16;
+                                grandChildBalance=parent.LeftChild.RightChild.Balance;
                                 a2g(parent);
-                                parent.V16=0;
+                                parent.Balance=0;
                                 switch(grandChildBalance)
                                 {
                                     case 1:
-                                        parent.RightChild.V16=0;
-                                        parent.LeftChild.V16=-1;
+                                        parent.RightChild.Balance=0;
+                                        parent.LeftChild.Balance=-1;
                                         break;
                                     case 0:
-                                        parent.LeftChild.V16=0;
+                                        parent.LeftChild.Balance=0;
                                         break;
                                     case-1:
-                                        parent.RightChild.V16=1;
-                                        parent.LeftChild.V16=0;
+                                        parent.RightChild.Balance=1;
+                                        parent.LeftChild.Balance=0;
                                         break;
                                 }
 
@@ -538,8 +538,8 @@ namespace W3
                                 break;
                             case-1:
                                 Y2W(parent);
-                                parent.V16=0;
-                                parent.RightChild.V16=0;
+                                parent.Balance=0;
+                                parent.RightChild.Balance=0;
                                 kWz(parent);
                                 break;
                         }

@@ -31,7 +31,7 @@ namespace W3
     public SortedTreeNode<T> Parent { get; private set; }
 
     /// <summary>The balance: right height less left height.</summary>
-    public sbyte V16 { get; set; }
+    public sbyte Balance { get; set; }
 
     public SortedTreeNode<T> Left() => LeftChild;
 
