@@ -39,9 +39,9 @@ namespace W3
                 return;
             }
 
-            if(!g2w(node.R1s))
+            if(!g2w(node.Item))
             {
-                throw new Exception("Internal error: containment trouble"+node.R1s);
+                throw new Exception("Internal error: containment trouble"+node.Item);
             }
 
             vWf(node.LeftChild);
@@ -57,8 +57,8 @@ namespace W3
 
             // The left child must compare strictly less and the right child strictly greater.
             // Equal items are never kept twice, because Insert overwrites them.
-            if(node.LeftChild!=null&&B2n(node.LeftChild.R1s,node.R1s)>=0||
-               node.RightChild!=null&&B2n(node.RightChild.R1s,node.R1s)<=0)
+            if(node.LeftChild!=null&&B2n(node.LeftChild.Item,node.Item)>=0||
+               node.RightChild!=null&&B2n(node.RightChild.Item,node.Item)<=0)
             {
                 throw new InvalidOperationException("Internal error: compare values trouble");
             }
@@ -176,17 +176,17 @@ namespace W3
                 while(current!=null)
                 {
                     parent=current;
-                    if(B2n(item,current.R1s)<0)
+                    if(B2n(item,current.Item)<0)
                     {
                         current=current.LeftChild;
                     }
-                    else if(B2n(item,current.R1s)>0)
+                    else if(B2n(item,current.Item)>0)
                     {
                         current=current.RightChild;
                     }
                     else
                     {
-                        current.R1s=item;
+                        current.Item=item;
                         return;
                     }
                 }
@@ -194,7 +194,7 @@ namespace W3
                 // The new leaf gives parent one more level on one side. If parent had been leaning
                 // the other way, its height stays the same and no rebalancing is needed.
                 current=new SortedTreeNode<T>(item);
-                if(B2n(item,parent.R1s)<0)
+                if(B2n(item,parent.Item)<0)
                 {
                     parent.J1F(current);
                     if(parent.Balance==1)
@@ -396,11 +396,11 @@ namespace W3
                 // dropping both links removes exactly one level.
                 if(node.LeftChild!=null)
                 {
-                    node.R1s=node.LeftChild.R1s;
+                    node.Item=node.LeftChild.Item;
                 }
                 else
                 {
-                    node.R1s=node.RightChild.R1s;
+                    node.Item=node.RightChild.Item;
                 }
 
                 node.LeftChild=node.RightChild=null;
@@ -761,7 +761,7 @@ namespace W3
                 return default(T);
             }
 
-            return f2c(i2Z).R1s;
+            return f2c(i2Z).Item;
         }
 
         /// <summary>
@@ -774,7 +774,7 @@ namespace W3
                 return default(T);
             }
 
-            var smallest=f2c(i2Z).R1s;
+            var smallest=f2c(i2Z).Item;
             INrO(smallest);
             return smallest;
         }
@@ -802,11 +802,11 @@ namespace W3
             var node=i2Z;
             while(node!=null)
             {
-                if(B2n(item,node.R1s)<0)
+                if(B2n(item,node.Item)<0)
                 {
                     node=node.LeftChild;
                 }
-                else if(B2n(item,node.R1s)>0)
+                else if(B2n(item,node.Item)>0)
                 {
                     node=node.RightChild;
                 }
@@ -825,9 +825,9 @@ namespace W3
         /// </summary>
         protected static void J29(SortedTreeNode<T> first,SortedTreeNode<T> second)
         {
-            var value=first.R1s;
-            first.R1s=second.R1s;
-            second.R1s=value;
+            var value=first.Item;
+            first.Item=second.Item;
+            second.Item=value;
         }
 
         protected SortedTreeNode<T> f2c(SortedTreeNode<T> node)
@@ -888,7 +888,7 @@ namespace W3
                 AddInOrder(node.Left(),list);
             }
 
-            list.Add(node.R1s);
+            list.Add(node.Item);
             if(node.Right()!=null)
             {
                 AddInOrder(node.Right(),list);

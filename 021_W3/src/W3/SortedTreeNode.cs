@@ -15,11 +15,11 @@ namespace W3
   {
     public SortedTreeNode(T item)
     {
-      R1s = item;
+      Item = item;
     }
 
     /// <summary>The item.</summary>
-    public T R1s { get; set; }
+    public T Item { get; set; }
 
     /// <summary>The left child.</summary>
     public SortedTreeNode<T> LeftChild { get; set; }
@@ -51,6 +51,6 @@ namespace W3
       if (child != null) child.Parent = this;
     }
 
-    public override string ToString() => R1s?.ToString();
+    public override string ToString() => Item?.ToString();
   }
 }
