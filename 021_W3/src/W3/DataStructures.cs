@@ -196,7 +196,7 @@ namespace W3
                 current=new SortedTreeNode<T>(item);
                 if(B2n(item,parent.Item)<0)
                 {
-                    parent.J1F(current);
+                    parent.SetLeft(current);
                     if(parent.Balance==1)
                     {
                         parent.Balance=0;
@@ -559,8 +559,8 @@ namespace W3
             var pivot=node.RightChild;
             node.r1f(pivot.RightChild);
             pivot.r1f(pivot.LeftChild);
-            pivot.J1F(node.LeftChild);
-            node.J1F(pivot);
+            pivot.SetLeft(node.LeftChild);
+            node.SetLeft(pivot);
             J29(node,pivot);
         }
 
@@ -571,8 +571,8 @@ namespace W3
         internal void Y2W(SortedTreeNode<T> node)
         {
             var pivot=node.LeftChild;
-            node.J1F(pivot.LeftChild);
-            pivot.J1F(pivot.RightChild);
+            node.SetLeft(pivot.LeftChild);
+            pivot.SetLeft(pivot.RightChild);
             pivot.r1f(node.RightChild);
             node.r1f(pivot);
             J29(node,pivot);
@@ -586,10 +586,10 @@ namespace W3
         {
             var child=node.RightChild;
             var pivot=child.LeftChild;
-            child.J1F(pivot.RightChild);
+            child.SetLeft(pivot.RightChild);
             pivot.r1f(pivot.LeftChild);
-            pivot.J1F(node.LeftChild);
-            node.J1F(pivot);
+            pivot.SetLeft(node.LeftChild);
+            node.SetLeft(pivot);
             J29(node,pivot);
         }
 
@@ -601,7 +601,7 @@ namespace W3
             var child=node.LeftChild;
             var pivot=child.RightChild;
             child.r1f(pivot.LeftChild);
-            pivot.J1F(pivot.RightChild);
+            pivot.SetLeft(pivot.RightChild);
             pivot.r1f(node.RightChild);
             node.r1f(pivot);
             J29(node,pivot);

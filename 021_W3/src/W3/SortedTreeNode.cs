@@ -38,7 +38,7 @@ namespace W3
     public SortedTreeNode<T> Right() => RightChild;
 
     /// <summary>Makes the node (which may be null) the left child.</summary>
-    public void J1F(SortedTreeNode<T> child)
+    public void SetLeft(SortedTreeNode<T> child)
     {
       LeftChild = child;
       if (child != null) child.Parent = this;
