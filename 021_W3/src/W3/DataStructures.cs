@@ -211,7 +211,7 @@ namespace W3
                 }
                 else
                 {
-                    parent.r1f(current);
+                    parent.SetRight(current);
                     if(parent.Balance==-1)
                     {
                         parent.Balance=0;
@@ -557,8 +557,8 @@ namespace W3
         internal void v2d(SortedTreeNode<T> node)
         {
             var pivot=node.RightChild;
-            node.r1f(pivot.RightChild);
-            pivot.r1f(pivot.LeftChild);
+            node.SetRight(pivot.RightChild);
+            pivot.SetRight(pivot.LeftChild);
             pivot.SetLeft(node.LeftChild);
             node.SetLeft(pivot);
             J29(node,pivot);
@@ -573,8 +573,8 @@ namespace W3
             var pivot=node.LeftChild;
             node.SetLeft(pivot.LeftChild);
             pivot.SetLeft(pivot.RightChild);
-            pivot.r1f(node.RightChild);
-            node.r1f(pivot);
+            pivot.SetRight(node.RightChild);
+            node.SetRight(pivot);
             J29(node,pivot);
         }
 
@@ -587,7 +587,7 @@ namespace W3
             var child=node.RightChild;
             var pivot=child.LeftChild;
             child.SetLeft(pivot.RightChild);
-            pivot.r1f(pivot.LeftChild);
+            pivot.SetRight(pivot.LeftChild);
             pivot.SetLeft(node.LeftChild);
             node.SetLeft(pivot);
             J29(node,pivot);
@@ -600,10 +600,10 @@ namespace W3
         {
             var child=node.LeftChild;
             var pivot=child.RightChild;
-            child.r1f(pivot.LeftChild);
+            child.SetRight(pivot.LeftChild);
             pivot.SetLeft(pivot.RightChild);
-            pivot.r1f(node.RightChild);
-            node.r1f(pivot);
+            pivot.SetRight(node.RightChild);
+            node.SetRight(pivot);
             J29(node,pivot);
         }
     }

@@ -45,7 +45,7 @@ namespace W3
     }
 
     /// <summary>Makes the node (which may be null) the right child.</summary>
-    public void r1f(SortedTreeNode<T> child)
+    public void SetRight(SortedTreeNode<T> child)
     {
       RightChild = child;
       if (child != null) child.Parent = this;
