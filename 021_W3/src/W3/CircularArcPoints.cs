@@ -28,8 +28,8 @@ namespace W3
 			RadialItem first = descs[1];
 			RadialItem last = descs[descs.Count - 1];
 
-			double firstXRadius = nodePlacements[child.iWsF].GetRadius();
-			double lastXRadius = nodePlacements[last.iWsF].GetRadius();
+			double firstXRadius = nodePlacements[child.layerIndex].GetRadius();
+			double lastXRadius = nodePlacements[last.layerIndex].GetRadius();
 
 			// revert arc sense if it goes backwards
 			bool reversed = false;
@@ -42,7 +42,7 @@ namespace W3
 				child = descs[0];
 				first = descs[1];
 				last = descs[descs.Count - 1];
-				firstXRadius = nodePlacements[child.iWsF].GetRadius();
+				firstXRadius = nodePlacements[child.layerIndex].GetRadius();
 				reversed = true;
 			}
 
@@ -53,18 +53,18 @@ namespace W3
 			if (Math.Abs(firstAngle - lastAngle) > 0.000001)
 			{
 				double mantleXRadius;
-				int parIndex = nodePlacements[child.iWsF].GetIndex();
-				int firstChildIndex = nodePlacements[first.iWsF].GetIndex();
+				int parIndex = nodePlacements[child.layerIndex].GetIndex();
+				int firstChildIndex = nodePlacements[first.layerIndex].GetIndex();
 				// There are three cases for the mantle radius. A gap in ring indices uses the next
 				// placement's radius. An adjacent ring uses the first child's radius. Otherwise
 				// the mantle lies half a ring beyond the parent.
 				if (firstChildIndex > parIndex + 1)
 				{
-					mantleXRadius = nodePlacements[child.iWsF + 1].GetRadius();
+					mantleXRadius = nodePlacements[child.layerIndex + 1].GetRadius();
 				}
 				else if (firstChildIndex == parIndex + 1)
 				{
-					mantleXRadius = nodePlacements[first.iWsF].GetRadius();
+					mantleXRadius = nodePlacements[first.layerIndex].GetRadius();
 				}
 				else
 				{
@@ -73,11 +73,11 @@ namespace W3
 					// half the widest subcircle extent, or half the distance to the inner ring,
 					// whichever is larger. For example, subcircle extents of 40 and 60 against an
 					// inner gap of 50 give max(30, 25) = 30.
-					if (nodePlacements[child.iWsF].GetIndex() == nodePlacements.Length - 1)
+					if (nodePlacements[child.layerIndex].GetIndex() == nodePlacements.Length - 1)
 					{ // maximum xradius, no next node
 						// determine maximum outer radius in the subtree
 						double maxXRad = 0.0;
-						for (zaldaNia.Utils.ListCell<RadialItem> descCell = nodePlacements[child.iWsF].GetFirstCell();
+						for (zaldaNia.Utils.ListCell<RadialItem> descCell = nodePlacements[child.layerIndex].GetFirstCell();
 								descCell != null;
 								descCell = descCell.Next)
 						{

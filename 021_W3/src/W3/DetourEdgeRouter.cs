@@ -18,10 +18,10 @@ internal sealed class DetourEdgeRouter : tWZc
     RadialItem first = pathNodes[0];
     RadialItem second = pathNodes[1];
     RadialItem last = pathNodes[pathNodes.Count - 1];
-    double firstRadius = circles[first.iWsF].GetRadius();
-    double lastRadius = circles[last.iWsF].GetRadius();
+    double firstRadius = circles[first.layerIndex].GetRadius();
+    double lastRadius = circles[last.layerIndex].GetRadius();
     bool reversed = false;
-    if (last.iWsF < first.iWsF)
+    if (last.layerIndex < first.layerIndex)
     {
       // Reverses the path so it runs inward to outward; the result is reversed back at the end,
       // and the caller's list stays reversed.
@@ -29,11 +29,11 @@ internal sealed class DetourEdgeRouter : tWZc
       first = pathNodes[0];
       second = pathNodes[1];
       last = pathNodes[pathNodes.Count - 1];
-      firstRadius = circles[first.iWsF].GetRadius();
-      lastRadius = circles[last.iWsF].GetRadius();
+      firstRadius = circles[first.layerIndex].GetRadius();
+      lastRadius = circles[last.layerIndex].GetRadius();
       reversed = true;
     }
-    if (first.iWsF > 0)
+    if (first.layerIndex > 0)
     {
       double firstAngle = first.FWsI;
       double lastAngle = last.FWsI;
@@ -42,16 +42,16 @@ internal sealed class DetourEdgeRouter : tWZc
       {
         double secondRadius;
         // When the second node is on the same circle, the arc runs one circle spacing outside,
-        // using the gap to the inner circle; this needs first.iWsF of at least 1, which the check
+        // using the gap to the inner circle; this needs first.layerIndex of at least 1, which the check
         // above ensures.
-        if (first.iWsF == second.iWsF)
+        if (first.layerIndex == second.layerIndex)
         {
-          int circleIndex = circles[first.iWsF].GetIndex();
+          int circleIndex = circles[first.layerIndex].GetIndex();
           double circleDistance = firstRadius - circles[circleIndex - 1].GetRadius();
           secondRadius = firstRadius + circleDistance;
         }
         else
-          secondRadius = circles[second.iWsF].GetRadius();
+          secondRadius = circles[second.layerIndex].GetRadius();
         double arcRadius = (firstRadius + secondRadius) * 0.5;
         points.Add(PolarPoint.J5cx(arcRadius, firstAngle));
         double angle = firstAngle;

@@ -65,22 +65,22 @@ internal abstract class PolarEdgeRouterBase : tWZc
     RadialItem previous = null;
     foreach (RadialItem current in pathNodes)
     {
-      int circleIndex = current.iWsF;
+      int circleIndex = current.layerIndex;
       double radius = circles[circleIndex].GetRadius();
       double angle = current.GWsn();
       double offset = this.ConsiderRingOffsets ? circles[circleIndex].GetRingOffset() : 0.0;
       if (previous != null)
       {
         // With centerAsPoint, a node on circle 0 is one point, so no leave point is added from it.
-        if (this.ConsiderRingOffsets && (!this.centerAsPoint || previous.iWsF > 0) && Math.Abs(angle - previous.GWsn()) > 0.0001)
+        if (this.ConsiderRingOffsets && (!this.centerAsPoint || previous.layerIndex > 0) && Math.Abs(angle - previous.GWsn()) > 0.0001)
         {
-          double previousRadius = circles[previous.iWsF].GetRadius();
-          double previousOffset = circles[previous.iWsF].GetRingOffset();
+          double previousRadius = circles[previous.layerIndex].GetRadius();
+          double previousOffset = circles[previous.layerIndex].GetRingOffset();
           // Leaving inward subtracts the offset, leaving outward adds it.
-          double leaveRadius = previous.iWsF > circleIndex ? previousRadius - previousOffset : previousRadius + previousOffset;
+          double leaveRadius = previous.layerIndex > circleIndex ? previousRadius - previousOffset : previousRadius + previousOffset;
           points.Add(new PolarPoint(leaveRadius, previous.GWsn()));
         }
-        bool sameCircle = previous.iWsF == circleIndex;
+        bool sameCircle = previous.layerIndex == circleIndex;
         // Two nodes on one circle are joined through a point halfway to the next outer circle, so
         // the route does not run along the ring.
         if (sameCircle)
@@ -114,10 +114,10 @@ internal abstract class PolarEdgeRouterBase : tWZc
           }
           else
           {
-            bool addEntryPoint = !this.centerAsPoint || previous.iWsF > 0 && circleIndex > 0;
+            bool addEntryPoint = !this.centerAsPoint || previous.layerIndex > 0 && circleIndex > 0;
             if (addEntryPoint)
             {
-              double entryRadius = previous.iWsF < circleIndex ? radius - offset : radius + offset;
+              double entryRadius = previous.layerIndex < circleIndex ? radius - offset : radius + offset;
               points.Add(new PolarPoint(entryRadius, angle));
             }
           }

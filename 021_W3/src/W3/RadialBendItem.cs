@@ -48,9 +48,9 @@ namespace W3
         preferredAngle = upper != null ? upper.GWsn() : GWsn();
         return;
       }
-      double upperRadius = layers[upper.iWsF].GetRadius();
-      double lowerRadius = layers[lower.iWsF].GetRadius();
-      double ratio = lowerRadius > upperRadius ? (layers[iWsF].GetRadius() - upperRadius) / (lowerRadius - upperRadius) : 0.5;
+      double upperRadius = layers[upper.layerIndex].GetRadius();
+      double lowerRadius = layers[lower.layerIndex].GetRadius();
+      double ratio = lowerRadius > upperRadius ? (layers[layerIndex].GetRadius() - upperRadius) / (lowerRadius - upperRadius) : 0.5;
       double difference = lower.GWsn() - upper.GWsn();
       difference -= 2 * Math.PI * Math.Round(difference / (2 * Math.PI));
       double angle = (upper.GWsn() + difference * ratio) % (2 * Math.PI);

@@ -10,7 +10,7 @@ namespace W3
   internal partial class RadialItem
   {
     /// <summary>The layer (ring) the item is placed on; 0 is the root.</summary>
-    internal int iWsF;
+    internal int layerIndex;
     /// <summary>The child items in their order around the parent.</summary>
     internal YList<RadialItem> xWss;
     /// <summary>The item this one hangs from.</summary>
@@ -34,7 +34,7 @@ namespace W3
 
     internal RadialItem(int circle, int position)
     {
-      iWsF = circle;
+      layerIndex = circle;
       nWs0 = position;
       xWss = new YList<RadialItem>();
     }

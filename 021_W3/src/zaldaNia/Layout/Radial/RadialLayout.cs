@@ -1046,7 +1046,7 @@ namespace zaldaNia.Layout.Radial
 
 		private bool IsLabelHorizontal(W3.RadialItem item, int layerCount)
 		{
-			int layer=item.iWsF;
+			int layer=item.layerIndex;
 			if (this.NodeLabelPlacement==RadialNodeLabelPlacement.Horizontal) {
 				return true;
 			}
@@ -1350,7 +1350,7 @@ namespace zaldaNia.Layout.Radial
 						if (item is W3.RadialNodeItem) {
 							zaldaNia.Layout.Graph.Node node=((W3.RadialNodeItem)item).OWBG();
 							
-							int layer=nodeItems[node].iWsF;
+							int layer=nodeItems[node].layerIndex;
 
 							minimumLayer=System.Math.Min(minimumLayer, layer);
 							maximumLayer=System.Math.Max(maximumLayer, layer);
@@ -1483,7 +1483,7 @@ namespace zaldaNia.Layout.Radial
 						foreach(zaldaNia.Layout.Graph.Edge edge in node.Edges) {
 							zaldaNia.Layout.Graph.Node opposite=edge.Opposite(node);
 							W3.RadialNodeItem oppositeItem=nodeItems[opposite];
-							if (oppositeItem.iWsF < nodeItem.iWsF) {
+							if (oppositeItem.layerIndex < nodeItem.layerIndex) {
 								zaldaNia.Geometry.PointD oppositeCenter=opposite.Layout.Center;
 								
 								double dx=center.X - oppositeCenter.X;
@@ -1498,7 +1498,7 @@ namespace zaldaNia.Layout.Radial
 								}
 							}
 						}
-						if (nodeItem.iWsF - parent.iWsF > 1 && parentEdge!=null) {
+						if (nodeItem.layerIndex - parent.layerIndex > 1 && parentEdge!=null) {
 							zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[parentEdge];
 							
 							W3.RadialItem current=parent;
@@ -1531,9 +1531,9 @@ namespace zaldaNia.Layout.Radial
 				if (dummies!=null && ((W3.RadialBendItem)dummies.First).eWsZ==null) {
 					W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
 					W3.RadialNodeItem targetItem=nodeItems[edge.Target];
-					W3.RadialNodeItem upperItem=sourceItem.iWsF < targetItem.iWsF ? sourceItem : targetItem;
+					W3.RadialNodeItem upperItem=sourceItem.layerIndex < targetItem.layerIndex ? sourceItem : targetItem;
 
-					W3.RadialNodeItem lowerItem=sourceItem.iWsF < targetItem.iWsF ? targetItem : sourceItem;
+					W3.RadialNodeItem lowerItem=sourceItem.layerIndex < targetItem.layerIndex ? targetItem : sourceItem;
 					W3.RadialItem current=upperItem;
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.RadialBendItem dummy=(W3.RadialBendItem)cell.Info;
@@ -1738,11 +1738,11 @@ namespace zaldaNia.Layout.Radial
 								// Only sectors whose first or last leaf reaches the outermost
 								// layer get the extra sector distance. The leading gap is stored
 								// in DWsp and is used later as the start offset.
-								if (firstLeaf.iWsF==layers.Length - 1) {
+								if (firstLeaf.layerIndex==layers.Length - 1) {
 									item.DWsp=sectorDistance;
 									extraWidth+=sectorDistance;
 								}
-								if (lastLeaf.iWsF==layers.Length - 1) {
+								if (lastLeaf.layerIndex==layers.Length - 1) {
 									extraWidth+=sectorDistance;
 								}
 							}
@@ -1833,7 +1833,7 @@ namespace zaldaNia.Layout.Radial
 							}
 							// In Dendrogram mode with a positive MinimumSectorDistance, non-root
 							// parents use the fixed gap DWsp in place of evenly spread slack.
-							if (UseSectorDistance() && parent.iWsF > 0) {
+							if (UseSectorDistance() && parent.layerIndex > 0) {
 								double gap=parent.DWsp;
 								double position=parent.uWst;
 								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
@@ -2067,7 +2067,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			zaldaNia.Layout.Graph.Node node=nodeItem.OWBG();
 
-			double radius=layers[nodeItem.iWsF].GetRadius();
+			double radius=layers[nodeItem.layerIndex].GetRadius();
 
 			double angle=nodeItem.GWsn();
 
@@ -2075,7 +2075,7 @@ namespace zaldaNia.Layout.Radial
 			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
-				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.iWsF, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.MWsq)};
+				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.MWsq)};
 				placementResults[node]=result;
 			}
 		}
@@ -2102,9 +2102,9 @@ namespace zaldaNia.Layout.Radial
 			W3.RadialBendItem dummy=(W3.RadialBendItem)dummyCell.Info;
 
 			dummy.OWsJ(layers);
-			W3.RadialCircle layer=layers[dummy.iWsF];
+			W3.RadialCircle layer=layers[dummy.layerIndex];
 
-			double radius=layers[dummy.iWsF].GetRadius();
+			double radius=layers[dummy.layerIndex].GetRadius();
 
 			zaldaNia.Utils.ListCell<W3.RadialItem> predecessorCell=null;
 
@@ -2301,7 +2301,7 @@ namespace zaldaNia.Layout.Radial
 				if (dummies!=null) {
 					// The dummies are stored from the upper to the lower layer, so an edge
 					// pointing inward takes them in reverse order.
-					if (sourceItem.iWsF < targetItem.iWsF) {
+					if (sourceItem.layerIndex < targetItem.layerIndex) {
 						path.AddAll((System.Collections.Generic.IEnumerable<W3.RadialItem>)dummies);
 					}  else {
 						for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.LastCell; cell!=null; cell=cell.Previous) {
@@ -2311,7 +2311,7 @@ namespace zaldaNia.Layout.Radial
 				}
 				path.Add(targetItem);
 
-				bool sameLayer=sourceItem.iWsF==targetItem.iWsF;
+				bool sameLayer=sourceItem.layerIndex==targetItem.layerIndex;
 				W3.tWZc router=GetEdgeRouter(sameLayer, EdgeRoutingStyle);
 
 				if (router is W3.PolarEdgeRouterBase) {
