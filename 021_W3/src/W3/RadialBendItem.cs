@@ -36,7 +36,7 @@ namespace W3
       RadialItem lower = this;
       while (lower is RadialBendItem)
       {
-        RadialItem next = lower.xWss.Count > 0 ? lower.xWss.First : lower.linked.Count > 0 ? lower.linked.First : null;
+        RadialItem next = lower.children.Count > 0 ? lower.children.First : lower.linked.Count > 0 ? lower.linked.First : null;
         if (next == null)
         {
           break;

@@ -12,7 +12,7 @@ namespace W3
     /// <summary>The layer (ring) the item is placed on; 0 is the root.</summary>
     internal int layerIndex;
     /// <summary>The child items in their order around the parent.</summary>
-    internal YList<RadialItem> xWss;
+    internal YList<RadialItem> children;
     /// <summary>The item this one hangs from.</summary>
     internal RadialItem eWsZ;
     /// <summary>The item's position among the items of its layer.</summary>
@@ -36,20 +36,20 @@ namespace W3
     {
       layerIndex = circle;
       nWs0 = position;
-      xWss = new YList<RadialItem>();
+      children = new YList<RadialItem>();
     }
 
     /// <summary>Adds a tree child.</summary>
-    internal void nWsK(RadialItem child) => xWss.Add(child);
+    internal void nWsK(RadialItem child) => children.Add(child);
 
     /// <summary>Links an item that hangs from this one outside the tree.</summary>
     internal void yWsb(RadialItem item) => linked.Add(item);
 
     /// <summary>Whether the item has tree children.</summary>
-    internal bool CWsa() => xWss.Count > 0;
+    internal bool CWsa() => children.Count > 0;
 
     /// <summary>Orders the children by their position on their layer.</summary>
-    internal void DWs9() => xWss.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+    internal void DWs9() => children.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
     internal double GWsn() => uWst + MWsq / 2d;

@@ -1010,7 +1010,7 @@ namespace zaldaNia.Layout.Radial
 									double distance=(xW68(graph, node) - MinimumNodeDistance) / 2d + nodeLabelSpacing + labelInfo.MaximumWidth / 2d - (labelInfo.MaximumWidth - labelLayout.Width) / 2d;
 									if (distance > 0d) {
 										ray.Scale(distance);
-										if (item.xWss==null || item.xWss.Count==0) {
+										if (item.children==null || item.children.Count==0) {
 											anchor=W3.MutableVector2D.MovePoint((zaldaNia.Geometry.IPoint)node.Layout.Center, ray);
 										}  else {
 											W3.MutableVector2D inwardRay=new W3.MutableVector2D(ray);
@@ -1054,7 +1054,7 @@ namespace zaldaNia.Layout.Radial
 				return layer==0;
 			}
 			// In the leaf mode, only the center and nodes with children keep horizontal labels.
-			return layer==0 || layer!=layerCount && item.xWss!=null && item.xWss.Count > 0;
+			return layer==0 || layer!=layerCount && item.children!=null && item.children.Count > 0;
 		}
 
 		private void RestoreNodeSizes(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,zaldaNia.Geometry.SizeD> originalSizes)
@@ -1573,12 +1573,12 @@ namespace zaldaNia.Layout.Radial
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextPreviousCell=cell;
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextCell=cell.Next;
 					if (previous!=null) {
-						int currentFirst=current.xWss.First.nWs0;
+						int currentFirst=current.children.First.nWs0;
 						if (previousLast > currentFirst) {
 							bool reachesBack=currentFirst < previousFirst;
 							zaldaNia.Utils.YList<W3.RadialItem> overlapping=new zaldaNia.Utils.YList<W3.RadialItem>();
 							int previousCount=0;
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=previous.xWss.LastCell; childCell!=null; childCell=childCell.Previous) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=previous.children.LastCell; childCell!=null; childCell=childCell.Previous) {
 								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 <= currentFirst) {
 									break;
@@ -1586,7 +1586,7 @@ namespace zaldaNia.Layout.Radial
 								overlapping.AddFirst(child);
 								previousCount++;
 							}
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=current.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=current.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 >= previousLast) {
 									break;
@@ -1626,14 +1626,14 @@ namespace zaldaNia.Layout.Radial
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
-									current.xWss.Remove(child);
+									current.children.Remove(child);
 									if (current is W3.RadialBendItem) {
 										current.yWsb(child);
 									}
 									previous.nWsK(child);
 									child.eWsZ=previous;
 								}  else if (child.nWs0 >= splitPosition && child.eWsZ!=current) {
-									previous.xWss.Remove(child);
+									previous.children.Remove(child);
 									if (previous is W3.RadialBendItem) {
 										previous.yWsb(child);
 									}
@@ -1647,7 +1647,7 @@ namespace zaldaNia.Layout.Radial
 								W3.RadialItem item=previous;
 								W3.RadialItem parent=previous.eWsZ;
 								do {
-									parent.xWss.Remove(item);
+									parent.children.Remove(item);
 									parent.yWsb(item);
 									item=parent;
 									parent=parent.eWsZ;
@@ -1657,7 +1657,7 @@ namespace zaldaNia.Layout.Radial
 								W3.RadialItem item=current;
 								W3.RadialItem parent=current.eWsZ;
 								do{
-									parent.xWss.Remove(item);
+									parent.children.Remove(item);
 									parent.yWsb(item);
 									item=parent;
 									parent=parent.eWsZ;
@@ -1694,8 +1694,8 @@ namespace zaldaNia.Layout.Radial
 					if (nextPreviousCell!=previousCell) {
 						previousCell=nextPreviousCell;
 						previous=nextPreviousCell.Info;
-						previousFirst=previous.xWss.First.nWs0;
-						previousLast=previous.xWss.Last.nWs0;
+						previousFirst=previous.children.First.nWs0;
+						previousLast=previous.children.Last.nWs0;
 					}
 					cell=nextCell;
 				}
@@ -1730,8 +1730,8 @@ namespace zaldaNia.Layout.Radial
 					item.oWsV=item.hWsh;
 					if (item.aWsk > 0.0d) {
 						if (UseSectorDistance() && item.CWsa()) {
-							W3.RadialItem firstLeaf=DescendToRealNode(item.xWss.First);
-							W3.RadialItem lastLeaf=DescendToRealNode(item.xWss.Last);
+							W3.RadialItem firstLeaf=DescendToRealNode(item.children.First);
+							W3.RadialItem lastLeaf=DescendToRealNode(item.children.Last);
 							double extraWidth=0.0d;
 							if (item is W3.RadialNodeItem) {
 								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
@@ -1784,7 +1784,7 @@ namespace zaldaNia.Layout.Radial
 
 						double start=parent.uWst + offset + parent.DWsp / nextRadius;
 						if (scale <= 1) {
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 
 								child.uWst=start;
@@ -1800,7 +1800,7 @@ namespace zaldaNia.Layout.Radial
 							// scale is recomputed for the remaining children, so a capped child's
 							// leftover space passes to the others. Max(1, remainingWidth) prevents
 							// division by zero once all width is consumed.
-							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.xWss);
+							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.children);
 
 							sortedChildren.Sort((first, second) => {
 								double difference=((W3.RadialItem)first).hWsh - ((W3.RadialItem)second).hWsh;
@@ -1836,7 +1836,7 @@ namespace zaldaNia.Layout.Radial
 							if (UseSectorDistance() && parent.layerIndex > 0) {
 								double gap=parent.DWsp;
 								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
 									child.uWst=position;
@@ -1845,9 +1845,9 @@ namespace zaldaNia.Layout.Radial
 							}  else {
 								// Spreads the leftover angle evenly as a half gap before and after
 								// each child.
-								double gap=remainingAngle / (2 * parent.xWss.Count);
+								double gap=remainingAngle / (2 * parent.children.Count);
 								double position=parent.uWst;
-								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
  
@@ -1865,7 +1865,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			W3.RadialItem current=item;
 			while(current is W3.RadialBendItem){
-				current=current.xWss.First;
+				current=current.children.First;
 			}
 			return (W3.RadialNodeItem)current;
 		}
@@ -1912,7 +1912,7 @@ namespace zaldaNia.Layout.Radial
 						W3.RadialItem parent=cell.Info;
 						if (parent.CWsa()) {
 							double childWidth=0d;
-							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.xWss.FirstCell; childCell!=null; childCell=childCell.Next) {
+							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 								childWidth+=child.fWsc;
 								if (child.MWsq > 0d) {
