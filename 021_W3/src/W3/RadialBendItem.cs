@@ -28,10 +28,10 @@ namespace W3
     /// </summary>
     internal void OWsJ(RadialCircle[] layers)
     {
-      RadialItem upper = eWsZ;
+      RadialItem upper = parentItem;
       while (upper is RadialBendItem)
       {
-        upper = upper.eWsZ;
+        upper = upper.parentItem;
       }
       RadialItem lower = this;
       while (lower is RadialBendItem)

@@ -14,7 +14,7 @@ namespace W3
     /// <summary>The child items in their order around the parent.</summary>
     internal YList<RadialItem> children;
     /// <summary>The item this one hangs from.</summary>
-    internal RadialItem eWsZ;
+    internal RadialItem parentItem;
     /// <summary>The item's position among the items of its layer.</summary>
     internal int nWs0;
     // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,

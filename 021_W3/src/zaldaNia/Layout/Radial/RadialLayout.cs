@@ -1504,13 +1504,13 @@ namespace zaldaNia.Layout.Radial
 							W3.RadialItem current=parent;
 							foreach(W3.RadialItem dummy in dummies) {
 								current.nWsK(dummy);
-								dummy.eWsZ=current;
+								dummy.parentItem=current;
 								current=dummy;
 							}
-							nodeItem.eWsZ=current;
+							nodeItem.parentItem=current;
 							current.nWsK(nodeItem);
 						}  else {
-							nodeItem.eWsZ=parent;
+							nodeItem.parentItem=parent;
 							parent.nWsK(nodeItem);
 						}
 					}
@@ -1528,7 +1528,7 @@ namespace zaldaNia.Layout.Radial
 				zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[edge];
 				// The first dummy's parent shows whether AttachToParents already linked this
 				// chain.
-				if (dummies!=null && ((W3.RadialBendItem)dummies.First).eWsZ==null) {
+				if (dummies!=null && ((W3.RadialBendItem)dummies.First).parentItem==null) {
 					W3.RadialNodeItem sourceItem=nodeItems[edge.Source];
 					W3.RadialNodeItem targetItem=nodeItems[edge.Target];
 					W3.RadialNodeItem upperItem=sourceItem.layerIndex < targetItem.layerIndex ? sourceItem : targetItem;
@@ -1537,7 +1537,7 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem current=upperItem;
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.RadialBendItem dummy=(W3.RadialBendItem)cell.Info;
-						dummy.eWsZ=current;
+						dummy.parentItem=current;
 						current.yWsb(dummy);
 						current=dummy;
 					}
@@ -1604,7 +1604,7 @@ namespace zaldaNia.Layout.Radial
 							int remainingPrevious=previousCount;
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.eWsZ==current) {
+								if (child.parentItem==current) {
 									int imbalance=System.Math.Abs(remainingPrevious - currentChildren);
 									
 									if (imbalance < bestImbalance || (imbalance==bestImbalance && System.Math.Abs(child.nWs0 - middle) < bestDistance)) {
@@ -1625,42 +1625,42 @@ namespace zaldaNia.Layout.Radial
 							}
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 < splitPosition && child.eWsZ!=previous) {
+								if (child.nWs0 < splitPosition && child.parentItem!=previous) {
 									current.children.Remove(child);
 									if (current is W3.RadialBendItem) {
 										current.yWsb(child);
 									}
 									previous.nWsK(child);
-									child.eWsZ=previous;
-								}  else if (child.nWs0 >= splitPosition && child.eWsZ!=current) {
+									child.parentItem=previous;
+								}  else if (child.nWs0 >= splitPosition && child.parentItem!=current) {
 									previous.children.Remove(child);
 									if (previous is W3.RadialBendItem) {
 										previous.yWsb(child);
 									}
 									current.nWsK(child);
-									child.eWsZ=current;
+									child.parentItem=current;
 								}
 							}
 							// A dummy that has lost all its children is detached, together with
 							// any chain of dummy ancestors that end up childless in turn.
 							if (previous is W3.RadialBendItem && !previous.CWsa()) {
 								W3.RadialItem item=previous;
-								W3.RadialItem parent=previous.eWsZ;
+								W3.RadialItem parent=previous.parentItem;
 								do {
 									parent.children.Remove(item);
 									parent.yWsb(item);
 									item=parent;
-									parent=parent.eWsZ;
+									parent=parent.parentItem;
 								}  while (item is W3.RadialBendItem && !item.CWsa());
 							}
 							if (current is W3.RadialBendItem && !current.CWsa()) {
 								W3.RadialItem item=current;
-								W3.RadialItem parent=current.eWsZ;
+								W3.RadialItem parent=current.parentItem;
 								do{
 									parent.children.Remove(item);
 									parent.yWsb(item);
 									item=parent;
-									parent=parent.eWsZ;
+									parent=parent.parentItem;
 								}  while (item is W3.RadialBendItem && !item.CWsa());
 							}
 							previous.DWs9();
@@ -1759,10 +1759,10 @@ namespace zaldaNia.Layout.Radial
 							item.hWsh=System.Math.Max(item.hWsh, requiredAngle);
 						}
 					}
-					if (item.eWsZ!=null) {
+					if (item.parentItem!=null) {
 						// Adds this item's arc length on its own circle to the parent's required
 						// child width, which is consumed when the parent's children are laid out.
-						item.eWsZ.aWsk+=layers[layerIndex].GetRadius() * item.hWsh;
+						item.parentItem.aWsk+=layers[layerIndex].GetRadius() * item.hWsh;
 					}
 				}
 			}
