@@ -16,7 +16,7 @@ namespace W3
     /// <summary>The item this one hangs from.</summary>
     internal RadialItem parentItem;
     /// <summary>The item's position among the items of its layer.</summary>
-    internal int nWs0;
+    internal int positionInLayer;
     // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,
     // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
     // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
@@ -35,7 +35,7 @@ namespace W3
     internal RadialItem(int circle, int position)
     {
       layerIndex = circle;
-      nWs0 = position;
+      positionInLayer = position;
       children = new YList<RadialItem>();
     }
 
@@ -49,7 +49,7 @@ namespace W3
     internal bool CWsa() => children.Count > 0;
 
     /// <summary>Orders the children by their position on their layer.</summary>
-    internal void DWs9() => children.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+    internal void DWs9() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
     internal double GWsn() => uWst + MWsq / 2d;

@@ -1548,7 +1548,7 @@ namespace zaldaNia.Layout.Radial
 
 		/// <summary>
 		/// Resolves crossings between the child lists of neighbouring parents on each layer,
-		/// identified by nWs0 ranges that overlap. The overlapping children are split at the
+		/// identified by positionInLayer ranges that overlap. The overlapping children are split at the
 		/// position that best balances how many stay with each parent, with ties going to the
 		/// position nearest the midpoint. Children below the split go to previous and the rest to
 		/// current.
@@ -1573,14 +1573,14 @@ namespace zaldaNia.Layout.Radial
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextPreviousCell=cell;
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextCell=cell.Next;
 					if (previous!=null) {
-						int currentFirst=current.children.First.nWs0;
+						int currentFirst=current.children.First.positionInLayer;
 						if (previousLast > currentFirst) {
 							bool reachesBack=currentFirst < previousFirst;
 							zaldaNia.Utils.YList<W3.RadialItem> overlapping=new zaldaNia.Utils.YList<W3.RadialItem>();
 							int previousCount=0;
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=previous.children.LastCell; childCell!=null; childCell=childCell.Previous) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 <= currentFirst) {
+								if (child.positionInLayer <= currentFirst) {
 									break;
 								}
 								overlapping.AddFirst(child);
@@ -1588,12 +1588,12 @@ namespace zaldaNia.Layout.Radial
 							}
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=current.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 >= previousLast) {
+								if (child.positionInLayer >= previousLast) {
 									break;
 								}
 								overlapping.AddLast(child);
 							}
-							overlapping.Sort((first, second) => first.nWs0.CompareTo(second.nWs0));
+							overlapping.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 							// Integer division here truncates the midpoint before it is used as a
 							// tie-breaker.
 							double middle=(previousLast - currentFirst) / 2;
@@ -1607,10 +1607,10 @@ namespace zaldaNia.Layout.Radial
 								if (child.parentItem==current) {
 									int imbalance=System.Math.Abs(remainingPrevious - currentChildren);
 									
-									if (imbalance < bestImbalance || (imbalance==bestImbalance && System.Math.Abs(child.nWs0 - middle) < bestDistance)) {
-										splitPosition=child.nWs0;
+									if (imbalance < bestImbalance || (imbalance==bestImbalance && System.Math.Abs(child.positionInLayer - middle) < bestDistance)) {
+										splitPosition=child.positionInLayer;
 										bestImbalance=imbalance;
-										bestDistance=System.Math.Abs(child.nWs0 - middle);
+										bestDistance=System.Math.Abs(child.positionInLayer - middle);
 									}
 									currentChildren++;
 								}  else {
@@ -1625,14 +1625,14 @@ namespace zaldaNia.Layout.Radial
 							}
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=overlapping.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								if (child.nWs0 < splitPosition && child.parentItem!=previous) {
+								if (child.positionInLayer < splitPosition && child.parentItem!=previous) {
 									current.children.Remove(child);
 									if (current is W3.RadialBendItem) {
 										current.yWsb(child);
 									}
 									previous.nWsK(child);
 									child.parentItem=previous;
-								}  else if (child.nWs0 >= splitPosition && child.parentItem!=current) {
+								}  else if (child.positionInLayer >= splitPosition && child.parentItem!=current) {
 									previous.children.Remove(child);
 									if (previous is W3.RadialBendItem) {
 										previous.yWsb(child);
@@ -1694,8 +1694,8 @@ namespace zaldaNia.Layout.Radial
 					if (nextPreviousCell!=previousCell) {
 						previousCell=nextPreviousCell;
 						previous=nextPreviousCell.Info;
-						previousFirst=previous.children.First.nWs0;
-						previousLast=previous.children.Last.nWs0;
+						previousFirst=previous.children.First.positionInLayer;
+						previousLast=previous.children.Last.positionInLayer;
 					}
 					cell=nextCell;
 				}
