@@ -17,10 +17,10 @@ namespace W3
     internal RadialItem parentItem;
     /// <summary>The item's position among the items of its layer.</summary>
     internal int positionInLayer;
-    // Angles (radians) and widths of the item's sector: MWsq maximal and oWsV used sector angle,
+    // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and oWsV used sector angle,
     // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
     // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
-    internal double MWsq;
+    internal double maxSectorAngle;
     internal double oWsV;
     internal double uWst;
     internal double hWsh;
@@ -52,12 +52,12 @@ namespace W3
     internal void DWs9() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
-    internal double GWsn() => uWst + MWsq / 2d;
+    internal double GWsn() => uWst + maxSectorAngle / 2d;
 
     /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
     internal void kWsH()
     {
-      MWsq = 0d;
+      maxSectorAngle = 0d;
       oWsV = 0d;
       uWst = 0d;
       hWsh = 0d;

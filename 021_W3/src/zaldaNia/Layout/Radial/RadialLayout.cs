@@ -1376,14 +1376,14 @@ namespace zaldaNia.Layout.Radial
 
 						double parentAngle=parentItem.GWsn();
 
-						double parentSectorSize=parentItem.MWsq;
+						double parentSectorSize=parentItem.maxSectorAngle;
 						for (int childIndex=0; childIndex < children.Count; childIndex++) {
 							zaldaNia.Layout.Graph.Node child=children[childIndex];
 							W3.RadialNodeItem childItem=nodeItems[child];
 
 							double childAngle=childItem.GWsn();
 
-							double childSectorSize=childItem.MWsq;
+							double childSectorSize=childItem.maxSectorAngle;
  
 							zaldaNia.Layout.Graph.Node currentParent=bundleParents[child];
 
@@ -1713,7 +1713,7 @@ namespace zaldaNia.Layout.Radial
 			ResetSectorData(layers);
 			W3.RadialItem root=layers[0].GetFirstCell().Info;
 			root.uWst=0.0d;
-			root.MWsq=6.283185307179586d;
+			root.maxSectorAngle=6.283185307179586d;
 			root.oWsV=6.283185307179586d;
 			for (int layerIndex=layers.Length - 1; layerIndex > 0; layerIndex--) {
 				double radius=layers[layerIndex].GetRadius();
@@ -1776,11 +1776,11 @@ namespace zaldaNia.Layout.Radial
 
 						// Centers the children within the parent's sector when the parent's
 						// allowed child angle is smaller than its sector.
-						double offset=System.Math.Max(0.0d, (parent.MWsq - parent.oWsV) / 2.0d);
+						double offset=System.Math.Max(0.0d, (parent.maxSectorAngle - parent.oWsV) / 2.0d);
 						// A scale of 1 or less means the children need at least the space
 						// available, so every child is shrunk proportionally and packed without
 						// gaps.
-						double scale=System.Math.Min(parent.MWsq, parent.oWsV) / requiredAngle;
+						double scale=System.Math.Min(parent.maxSectorAngle, parent.oWsV) / requiredAngle;
 
 						double start=parent.uWst + offset + parent.DWsp / nextRadius;
 						if (scale <= 1) {
@@ -1790,7 +1790,7 @@ namespace zaldaNia.Layout.Radial
 								child.uWst=start;
 
 								double size=child.hWsh * scale;
-								child.MWsq=size;
+								child.maxSectorAngle=size;
 
 								start+=size;
 							}
@@ -1813,7 +1813,7 @@ namespace zaldaNia.Layout.Radial
 								return 0;
 							});
 
-							double remainingAngle=parent.MWsq;
+							double remainingAngle=parent.maxSectorAngle;
 
 							double remainingWidth=parent.aWsk;
 							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.Next) {
@@ -1829,7 +1829,7 @@ namespace zaldaNia.Layout.Radial
 								}  else {
 									remainingAngle-=size;
 								}
-								child.MWsq=size;
+								child.maxSectorAngle=size;
 							}
 							// In Dendrogram mode with a positive MinimumSectorDistance, non-root
 							// parents use the fixed gap DWsp in place of evenly spread slack.
@@ -1840,7 +1840,7 @@ namespace zaldaNia.Layout.Radial
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
 									child.uWst=position;
-									position+=child.MWsq;
+									position+=child.maxSectorAngle;
 								}
 							}  else {
 								// Spreads the leftover angle evenly as a half gap before and after
@@ -1852,7 +1852,7 @@ namespace zaldaNia.Layout.Radial
 									position+=gap;
  
 									child.uWst=position;
-									position+=gap + child.MWsq;
+									position+=gap + child.maxSectorAngle;
 								}
 							}
 						}
@@ -1915,20 +1915,20 @@ namespace zaldaNia.Layout.Radial
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 								childWidth+=child.fWsc;
-								if (child.MWsq > 0d) {
+								if (child.maxSectorAngle > 0d) {
 									// A child whose sector already has an angle needs a radius of
 									// at least its width divided by that angle, since arc length
 									// equals radius times angle.
-									nextRadius=System.Math.Max(nextRadius, child.fWsc / child.MWsq);
+									nextRadius=System.Math.Max(nextRadius, child.fWsc / child.maxSectorAngle);
 								}
 							}
 
 							double minimumRadius=ComputeMinimumRadius(radius, childWidth);
 							nextRadius=System.Math.Max(nextRadius, minimumRadius);
-							if (parent.MWsq > 0d) {
+							if (parent.maxSectorAngle > 0d) {
 								// All children of this parent must fit on the arc of the parent's
 								// own sector at the next radius.
-								double sectorRadius=childWidth / parent.MWsq;
+								double sectorRadius=childWidth / parent.maxSectorAngle;
 								nextRadius=System.Math.Max(nextRadius, sectorRadius);
 							}
 						}
@@ -2048,7 +2048,7 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem item=cell.Info;
 					if (item is W3.RadialNodeItem) {
 						PlaceNode(layers, (W3.RadialNodeItem)item, placementResults);
-					}  else if (item is W3.RadialBendItem && item.MWsq==0.0d) {
+					}  else if (item is W3.RadialBendItem && item.maxSectorAngle==0.0d) {
 						PlaceDummy(layers, cell);
 					}
 				}
@@ -2075,7 +2075,7 @@ namespace zaldaNia.Layout.Radial
 			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
-				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.MWsq),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.MWsq)};
+				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.maxSectorAngle),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.maxSectorAngle)};
 				placementResults[node]=result;
 			}
 		}
@@ -2114,7 +2114,7 @@ namespace zaldaNia.Layout.Radial
 			zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetCyclicPredecessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
 				W3.RadialItem item=cell.Info;
-				if (item.MWsq > 0d) {
+				if (item.maxSectorAngle > 0d) {
 					predecessorCell=cell;
 					break;
 				}
@@ -2127,7 +2127,7 @@ namespace zaldaNia.Layout.Radial
 			cell=layer.GetCyclicSuccessor(dummyCell);
 			while(cell!=null && cell!=dummyCell){
 				W3.RadialItem item=cell.Info;
-				if (item.MWsq > 0d) {
+				if (item.maxSectorAngle > 0d) {
 					successorCell=cell;
 					break;
 				}
@@ -2192,7 +2192,7 @@ namespace zaldaNia.Layout.Radial
 						angle=rangeStart;
 					}
 					forwardDummy.uWst=angle - 5.0E-5;
-					forwardDummy.MWsq=0.0001d;
+					forwardDummy.maxSectorAngle=0.0001d;
 					return;
 				}
 				double share=System.Math.Max(0.0d, freeAngle - (dummyCount - 1) * edgeSpacing) / dummyCount;
@@ -2205,7 +2205,7 @@ namespace zaldaNia.Layout.Radial
 				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
 					double angle=RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
 					forwardDummy.uWst=angle - 5.0E-5;
-					forwardDummy.MWsq=0.0001d;
+					forwardDummy.maxSectorAngle=0.0001d;
 
 					double nextStart=RadialLayout.PolarPoint.m5cM(angle + edgeSpacing);
 
@@ -2234,7 +2234,7 @@ namespace zaldaNia.Layout.Radial
 					if (RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
 						double angle=RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
 						backwardDummy.uWst=angle - 5.0E-5;
-						backwardDummy.MWsq=0.0001d;
+						backwardDummy.maxSectorAngle=0.0001d;
 
 						double nextEnd=RadialLayout.PolarPoint.m5cM(angle - edgeSpacing);
 
@@ -2257,7 +2257,7 @@ namespace zaldaNia.Layout.Radial
 						}
 						if (forwardDeviation < backwardDeviation) {
 							forwardDummy.uWst=forwardPosition - 5.0E-5;
-							forwardDummy.MWsq=0.0001d;
+							forwardDummy.maxSectorAngle=0.0001d;
 
 							double nextStart=RadialLayout.PolarPoint.m5cM(forwardPosition + edgeSpacing);
 
@@ -2267,7 +2267,7 @@ namespace zaldaNia.Layout.Radial
 							forwardCell=layer.GetCyclicSuccessor(forwardCell);
 						}  else {
 							backwardDummy.uWst=backwardPosition - 5.0E-5;
-							backwardDummy.MWsq=0.0001d;
+							backwardDummy.maxSectorAngle=0.0001d;
 
 							double nextEnd=RadialLayout.PolarPoint.m5cM(backwardPosition - edgeSpacing);
 
