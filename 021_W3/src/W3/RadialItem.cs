@@ -17,11 +17,11 @@ namespace W3
     internal RadialItem parentItem;
     /// <summary>The item's position among the items of its layer.</summary>
     internal int positionInLayer;
-    // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and oWsV used sector angle,
+    // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
     // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
     // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
     internal double maxSectorAngle;
-    internal double oWsV;
+    internal double usedSectorAngle;
     internal double uWst;
     internal double hWsh;
     internal double FWsI;
@@ -58,7 +58,7 @@ namespace W3
     internal void kWsH()
     {
       maxSectorAngle = 0d;
-      oWsV = 0d;
+      usedSectorAngle = 0d;
       uWst = 0d;
       hWsh = 0d;
       aWsk = 0d;

@@ -1714,7 +1714,7 @@ namespace zaldaNia.Layout.Radial
 			W3.RadialItem root=layers[0].GetFirstCell().Info;
 			root.uWst=0.0d;
 			root.maxSectorAngle=6.283185307179586d;
-			root.oWsV=6.283185307179586d;
+			root.usedSectorAngle=6.283185307179586d;
 			for (int layerIndex=layers.Length - 1; layerIndex > 0; layerIndex--) {
 				double radius=layers[layerIndex].GetRadius();
 				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
@@ -1727,7 +1727,7 @@ namespace zaldaNia.Layout.Radial
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
 					item.hWsh=item.fWsc / radius;
-					item.oWsV=item.hWsh;
+					item.usedSectorAngle=item.hWsh;
 					if (item.aWsk > 0.0d) {
 						if (UseSectorDistance() && item.CWsa()) {
 							W3.RadialItem firstLeaf=DescendToRealNode(item.children.First);
@@ -1749,12 +1749,12 @@ namespace zaldaNia.Layout.Radial
 
 							item.aWsk+=extraWidth;
 
-							item.oWsV=item.aWsk / nextRadius;
+							item.usedSectorAngle=item.aWsk / nextRadius;
 
 							double requiredAngle=item.aWsk / nextRadius;
 							item.hWsh=System.Math.Max(item.hWsh + extraWidth / nextRadius, requiredAngle);
 						}  else {
-							item.oWsV=System.Math.Max(limitedAngle, item.hWsh);
+							item.usedSectorAngle=System.Math.Max(limitedAngle, item.hWsh);
 							double requiredAngle=item.aWsk / nextRadius;
 							item.hWsh=System.Math.Max(item.hWsh, requiredAngle);
 						}
@@ -1776,11 +1776,11 @@ namespace zaldaNia.Layout.Radial
 
 						// Centers the children within the parent's sector when the parent's
 						// allowed child angle is smaller than its sector.
-						double offset=System.Math.Max(0.0d, (parent.maxSectorAngle - parent.oWsV) / 2.0d);
+						double offset=System.Math.Max(0.0d, (parent.maxSectorAngle - parent.usedSectorAngle) / 2.0d);
 						// A scale of 1 or less means the children need at least the space
 						// available, so every child is shrunk proportionally and packed without
 						// gaps.
-						double scale=System.Math.Min(parent.maxSectorAngle, parent.oWsV) / requiredAngle;
+						double scale=System.Math.Min(parent.maxSectorAngle, parent.usedSectorAngle) / requiredAngle;
 
 						double start=parent.uWst + offset + parent.DWsp / nextRadius;
 						if (scale <= 1) {
@@ -1796,7 +1796,7 @@ namespace zaldaNia.Layout.Radial
 							}
 						}  else {
 							// When there is surplus space, children are processed largest first.
-							// Any child that would exceed its own cap (oWsV) is capped, and the
+							// Any child that would exceed its own cap (usedSectorAngle) is capped, and the
 							// scale is recomputed for the remaining children, so a capped child's
 							// leftover space passes to the others. Max(1, remainingWidth) prevents
 							// division by zero once all width is consumed.
@@ -1822,8 +1822,8 @@ namespace zaldaNia.Layout.Radial
 								remainingWidth-=child.hWsh * nextRadius;
 
 								double size=child.hWsh * scale;
-								if (size > child.oWsV) {
-									size=child.oWsV;
+								if (size > child.usedSectorAngle) {
+									size=child.usedSectorAngle;
 									remainingAngle-=size;
 									scale=remainingAngle * nextRadius / System.Math.Max(1d, remainingWidth);
 								}  else {
