@@ -18,11 +18,11 @@ namespace W3
     /// <summary>The item's position among the items of its layer.</summary>
     internal int positionInLayer;
     // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
-    // uWst its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
+    // startAngle its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
     // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
     internal double maxSectorAngle;
     internal double usedSectorAngle;
-    internal double uWst;
+    internal double startAngle;
     internal double hWsh;
     internal double FWsI;
     internal double fWsc;
@@ -52,14 +52,14 @@ namespace W3
     internal void DWs9() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
-    internal double GWsn() => uWst + maxSectorAngle / 2d;
+    internal double GWsn() => startAngle + maxSectorAngle / 2d;
 
     /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
     internal void kWsH()
     {
       maxSectorAngle = 0d;
       usedSectorAngle = 0d;
-      uWst = 0d;
+      startAngle = 0d;
       hWsh = 0d;
       aWsk = 0d;
       DWsp = 0d;

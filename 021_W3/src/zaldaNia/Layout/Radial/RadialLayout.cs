@@ -1712,7 +1712,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			ResetSectorData(layers);
 			W3.RadialItem root=layers[0].GetFirstCell().Info;
-			root.uWst=0.0d;
+			root.startAngle=0.0d;
 			root.maxSectorAngle=6.283185307179586d;
 			root.usedSectorAngle=6.283185307179586d;
 			for (int layerIndex=layers.Length - 1; layerIndex > 0; layerIndex--) {
@@ -1782,12 +1782,12 @@ namespace zaldaNia.Layout.Radial
 						// gaps.
 						double scale=System.Math.Min(parent.maxSectorAngle, parent.usedSectorAngle) / requiredAngle;
 
-						double start=parent.uWst + offset + parent.DWsp / nextRadius;
+						double start=parent.startAngle + offset + parent.DWsp / nextRadius;
 						if (scale <= 1) {
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
 
-								child.uWst=start;
+								child.startAngle=start;
 
 								double size=child.hWsh * scale;
 								child.maxSectorAngle=size;
@@ -1835,23 +1835,23 @@ namespace zaldaNia.Layout.Radial
 							// parents use the fixed gap DWsp in place of evenly spread slack.
 							if (UseSectorDistance() && parent.layerIndex > 0) {
 								double gap=parent.DWsp;
-								double position=parent.uWst;
+								double position=parent.startAngle;
 								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
-									child.uWst=position;
+									child.startAngle=position;
 									position+=child.maxSectorAngle;
 								}
 							}  else {
 								// Spreads the leftover angle evenly as a half gap before and after
 								// each child.
 								double gap=remainingAngle / (2 * parent.children.Count);
-								double position=parent.uWst;
+								double position=parent.startAngle;
 								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
 									position+=gap;
  
-									child.uWst=position;
+									child.startAngle=position;
 									position+=gap + child.maxSectorAngle;
 								}
 							}
@@ -2075,7 +2075,7 @@ namespace zaldaNia.Layout.Radial
 			node.Layout.SetCenter(center.X, center.Y);
 			nodeItem.FWsI=angle;
 			if (placementResults!=null) {
-				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.uWst + nodeItem.maxSectorAngle),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.maxSectorAngle)};
+				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.startAngle + nodeItem.maxSectorAngle),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.maxSectorAngle)};
 				placementResults[node]=result;
 			}
 		}
@@ -2191,7 +2191,7 @@ namespace zaldaNia.Layout.Radial
 					}  else {
 						angle=rangeStart;
 					}
-					forwardDummy.uWst=angle - 5.0E-5;
+					forwardDummy.startAngle=angle - 5.0E-5;
 					forwardDummy.maxSectorAngle=0.0001d;
 					return;
 				}
@@ -2204,7 +2204,7 @@ namespace zaldaNia.Layout.Radial
 				double forwardLowerBound=RadialLayout.PolarPoint.m5cM(rangeStart - halfRange);
 				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
 					double angle=RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
-					forwardDummy.uWst=angle - 5.0E-5;
+					forwardDummy.startAngle=angle - 5.0E-5;
 					forwardDummy.maxSectorAngle=0.0001d;
 
 					double nextStart=RadialLayout.PolarPoint.m5cM(angle + edgeSpacing);
@@ -2233,7 +2233,7 @@ namespace zaldaNia.Layout.Radial
 					double backwardLimit=RadialLayout.PolarPoint.m5cM(rangeEnd - share);
 					if (RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
 						double angle=RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
-						backwardDummy.uWst=angle - 5.0E-5;
+						backwardDummy.startAngle=angle - 5.0E-5;
 						backwardDummy.maxSectorAngle=0.0001d;
 
 						double nextEnd=RadialLayout.PolarPoint.m5cM(angle - edgeSpacing);
@@ -2256,7 +2256,7 @@ namespace zaldaNia.Layout.Radial
 							backwardPosition=rangeEnd;
 						}
 						if (forwardDeviation < backwardDeviation) {
-							forwardDummy.uWst=forwardPosition - 5.0E-5;
+							forwardDummy.startAngle=forwardPosition - 5.0E-5;
 							forwardDummy.maxSectorAngle=0.0001d;
 
 							double nextStart=RadialLayout.PolarPoint.m5cM(forwardPosition + edgeSpacing);
@@ -2266,7 +2266,7 @@ namespace zaldaNia.Layout.Radial
 							dummyCount--;
 							forwardCell=layer.GetCyclicSuccessor(forwardCell);
 						}  else {
-							backwardDummy.uWst=backwardPosition - 5.0E-5;
+							backwardDummy.startAngle=backwardPosition - 5.0E-5;
 							backwardDummy.maxSectorAngle=0.0001d;
 
 							double nextEnd=RadialLayout.PolarPoint.m5cM(backwardPosition - edgeSpacing);
