@@ -18,12 +18,12 @@ namespace W3
     /// <summary>The item's position among the items of its layer.</summary>
     internal int positionInLayer;
     // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
-    // startAngle its start angle, hWsh the angle the item itself needs, FWsI the angle it is placed at;
+    // startAngle its start angle, neededAngle the angle the item itself needs, FWsI the angle it is placed at;
     // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
     internal double maxSectorAngle;
     internal double usedSectorAngle;
     internal double startAngle;
-    internal double hWsh;
+    internal double neededAngle;
     internal double FWsI;
     internal double fWsc;
     internal double aWsk;
@@ -60,7 +60,7 @@ namespace W3
       maxSectorAngle = 0d;
       usedSectorAngle = 0d;
       startAngle = 0d;
-      hWsh = 0d;
+      neededAngle = 0d;
       aWsk = 0d;
       DWsp = 0d;
     }

@@ -1726,8 +1726,8 @@ namespace zaldaNia.Layout.Radial
 				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					item.hWsh=item.fWsc / radius;
-					item.usedSectorAngle=item.hWsh;
+					item.neededAngle=item.fWsc / radius;
+					item.usedSectorAngle=item.neededAngle;
 					if (item.aWsk > 0.0d) {
 						if (UseSectorDistance() && item.CWsa()) {
 							W3.RadialItem firstLeaf=DescendToRealNode(item.children.First);
@@ -1752,17 +1752,17 @@ namespace zaldaNia.Layout.Radial
 							item.usedSectorAngle=item.aWsk / nextRadius;
 
 							double requiredAngle=item.aWsk / nextRadius;
-							item.hWsh=System.Math.Max(item.hWsh + extraWidth / nextRadius, requiredAngle);
+							item.neededAngle=System.Math.Max(item.neededAngle + extraWidth / nextRadius, requiredAngle);
 						}  else {
-							item.usedSectorAngle=System.Math.Max(limitedAngle, item.hWsh);
+							item.usedSectorAngle=System.Math.Max(limitedAngle, item.neededAngle);
 							double requiredAngle=item.aWsk / nextRadius;
-							item.hWsh=System.Math.Max(item.hWsh, requiredAngle);
+							item.neededAngle=System.Math.Max(item.neededAngle, requiredAngle);
 						}
 					}
 					if (item.parentItem!=null) {
 						// Adds this item's arc length on its own circle to the parent's required
 						// child width, which is consumed when the parent's children are laid out.
-						item.parentItem.aWsk+=layers[layerIndex].GetRadius() * item.hWsh;
+						item.parentItem.aWsk+=layers[layerIndex].GetRadius() * item.neededAngle;
 					}
 				}
 			}
@@ -1789,7 +1789,7 @@ namespace zaldaNia.Layout.Radial
 
 								child.startAngle=start;
 
-								double size=child.hWsh * scale;
+								double size=child.neededAngle * scale;
 								child.maxSectorAngle=size;
 
 								start+=size;
@@ -1803,7 +1803,7 @@ namespace zaldaNia.Layout.Radial
 							var sortedChildren = new zaldaNia.Utils.YList<object>((System.Collections.Generic.IEnumerable<object>)parent.children);
 
 							sortedChildren.Sort((first, second) => {
-								double difference=((W3.RadialItem)first).hWsh - ((W3.RadialItem)second).hWsh;
+								double difference=((W3.RadialItem)first).neededAngle - ((W3.RadialItem)second).neededAngle;
 								if (difference > 0.0d) {
 									return -1;
 								}
@@ -1819,9 +1819,9 @@ namespace zaldaNia.Layout.Radial
 							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=(W3.RadialItem)childCell.Info;
 
-								remainingWidth-=child.hWsh * nextRadius;
+								remainingWidth-=child.neededAngle * nextRadius;
 
-								double size=child.hWsh * scale;
+								double size=child.neededAngle * scale;
 								if (size > child.usedSectorAngle) {
 									size=child.usedSectorAngle;
 									remainingAngle-=size;
