@@ -46,8 +46,8 @@ namespace W3
 				reversed = true;
 			}
 
-			double firstAngle = child.FWsI;
-			double lastAngle = last.FWsI;
+			double firstAngle = child.placementAngle;
+			double lastAngle = last.placementAngle;
 
 			// special case: if last and first angle are the same, we do not need to generate a circle
 			if (Math.Abs(firstAngle - lastAngle) > 0.000001)

@@ -35,8 +35,8 @@ internal sealed class DetourEdgeRouter : tWZc
     }
     if (first.layerIndex > 0)
     {
-      double firstAngle = first.FWsI;
-      double lastAngle = last.FWsI;
+      double firstAngle = first.placementAngle;
+      double lastAngle = last.placementAngle;
       double angleDifference = Math.Abs(firstAngle - lastAngle);
       if (Math.Abs(angleDifference) > 1E-06)
       {

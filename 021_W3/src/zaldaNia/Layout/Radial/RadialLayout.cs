@@ -2073,7 +2073,7 @@ namespace zaldaNia.Layout.Radial
 
 			zaldaNia.Geometry.PointD center=RadialLayout.PolarPoint.J5cx(radius, angle);
 			node.Layout.SetCenter(center.X, center.Y);
-			nodeItem.FWsI=angle;
+			nodeItem.placementAngle=angle;
 			if (placementResults!=null) {
 				NodePlacementResult result=new NodePlacementResult(){CircleIndex=nodeItem.layerIndex, Radius=radius, CenterOffset=center, SectorStart=ToSectorStartDegrees(nodeItem.startAngle + nodeItem.maxSectorAngle),SectorSize=zaldaNia.Geometry.GeometryUtilities.ToDegrees(nodeItem.maxSectorAngle)};
 				placementResults[node]=result;
