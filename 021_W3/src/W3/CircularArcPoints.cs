@@ -85,7 +85,7 @@ namespace W3
 							if (childDesc is SubCircleDescriptor)
 							{
 								SubCircleDescriptor subPlacement = (SubCircleDescriptor)childDesc;
-								maxXRad = Math.Max(maxXRad, subPlacement.fWsc * 0.5);
+								maxXRad = Math.Max(maxXRad, subPlacement.itemWidth * 0.5);
 							}
 						}
 						arcXRadius = Math.Max(maxXRad, (firstXRadius - nodePlacements[parIndex - 1].GetRadius()) * 0.5);

@@ -73,7 +73,7 @@ internal sealed class DetourEdgeRouter : tWZc
         {
           // Three points run along the final radial leg at the approach radius, then at 70% and
           // 30% of the remaining distance to the target radius.
-          double approachRadius = Math.Min(secondRadius, lastRadius - last.fWsc * 0.5);
+          double approachRadius = Math.Min(secondRadius, lastRadius - last.itemWidth * 0.5);
           points.Add(PolarPoint.J5cx(approachRadius, lastAngle));
           points.Add(PolarPoint.J5cx(lastRadius - (lastRadius - approachRadius) * 0.7, lastAngle));
           points.Add(PolarPoint.J5cx(lastRadius - (lastRadius - approachRadius) * 0.3, lastAngle));

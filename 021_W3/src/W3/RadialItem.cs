@@ -19,13 +19,13 @@ namespace W3
     internal int positionInLayer;
     // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
     // startAngle its start angle, neededAngle the angle the item itself needs, placementAngle the angle it is placed at;
-    // fWsc the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
+    // itemWidth the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
     internal double maxSectorAngle;
     internal double usedSectorAngle;
     internal double startAngle;
     internal double neededAngle;
     internal double placementAngle;
-    internal double fWsc;
+    internal double itemWidth;
     internal double aWsk;
     internal double DWsp;
 

@@ -1423,9 +1423,9 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem item=cell.Info;
 					if (item is W3.RadialNodeItem) {
 						W3.RadialNodeItem nodeItem=(W3.RadialNodeItem)item;
-						nodeItem.fWsc=xW68(graph, nodeItem.OWBG());
+						nodeItem.itemWidth=xW68(graph, nodeItem.OWBG());
 						nodeItems[nodeItem.OWBG()]=nodeItem;
-						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.fWsc / 2d));
+						layer.SetRingOffset(System.Math.Max(layer.GetRingOffset(), nodeItem.itemWidth / 2d));
 					}  else if (item is W3.RadialBendItem) {
 						W3.RadialBendItem dummy=(W3.RadialBendItem)item;
 						zaldaNia.Utils.YList<W3.RadialItem> dummies=edgeDummies[dummy.gWsj()];
@@ -1726,7 +1726,7 @@ namespace zaldaNia.Layout.Radial
 				double limitedAngle=maximumAngle - 2d * System.Math.Asin(radius / nextRadius * System.Math.Sin(maximumAngle / 2d));
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem item=cell.Info;
-					item.neededAngle=item.fWsc / radius;
+					item.neededAngle=item.itemWidth / radius;
 					item.usedSectorAngle=item.neededAngle;
 					if (item.aWsk > 0.0d) {
 						if (UseSectorDistance() && item.CWsa()) {
@@ -1914,12 +1914,12 @@ namespace zaldaNia.Layout.Radial
 							double childWidth=0d;
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
-								childWidth+=child.fWsc;
+								childWidth+=child.itemWidth;
 								if (child.maxSectorAngle > 0d) {
 									// A child whose sector already has an angle needs a radius of
 									// at least its width divided by that angle, since arc length
 									// equals radius times angle.
-									nextRadius=System.Math.Max(nextRadius, child.fWsc / child.maxSectorAngle);
+									nextRadius=System.Math.Max(nextRadius, child.itemWidth / child.maxSectorAngle);
 								}
 							}
 
@@ -2145,9 +2145,9 @@ namespace zaldaNia.Layout.Radial
 			// halved.
 			double edgeSpacing=MinimumEdgeDistance / (2d * radius);
 
-			double predecessorHalf=(predecessor is W3.RadialNodeItem) ? predecessor.fWsc / (2d * radius) : edgeSpacing;
+			double predecessorHalf=(predecessor is W3.RadialNodeItem) ? predecessor.itemWidth / (2d * radius) : edgeSpacing;
 
-			double successorHalf=(successor is W3.RadialNodeItem) ? successor.fWsc / (2d * radius) : edgeSpacing;
+			double successorHalf=(successor is W3.RadialNodeItem) ? successor.itemWidth / (2d * radius) : edgeSpacing;
 			double gap;
 			// When the only angled neighbour is found in both directions, the whole circle counts
 			// as the gap.
