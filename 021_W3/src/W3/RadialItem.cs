@@ -19,14 +19,14 @@ namespace W3
     internal int positionInLayer;
     // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
     // startAngle its start angle, neededAngle the angle the item itself needs, placementAngle the angle it is placed at;
-    // itemWidth the width of the item, aWsk the width of its subtree and DWsp the gap between sectors.
+    // itemWidth the width of the item, subtreeWidth the width of its subtree and DWsp the gap between sectors.
     internal double maxSectorAngle;
     internal double usedSectorAngle;
     internal double startAngle;
     internal double neededAngle;
     internal double placementAngle;
     internal double itemWidth;
-    internal double aWsk;
+    internal double subtreeWidth;
     internal double DWsp;
 
     /// <summary>Items linked to this one that are not its tree children (edge chains off the tree).</summary>
@@ -61,7 +61,7 @@ namespace W3
       usedSectorAngle = 0d;
       startAngle = 0d;
       neededAngle = 0d;
-      aWsk = 0d;
+      subtreeWidth = 0d;
       DWsp = 0d;
     }
   }

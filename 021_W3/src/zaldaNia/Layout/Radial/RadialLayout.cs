@@ -1706,7 +1706,7 @@ namespace zaldaNia.Layout.Radial
 		/// Distributes angles (radians) from the center outward after accumulating required child
 		/// widths from the outermost layer inward. The root always owns the full circle 2π. The
 		/// bottom-up pass must finish before the top-down pass, because the second pass reads the
-		/// aWsk totals that the first pass fills in.
+		/// subtreeWidth totals that the first pass fills in.
 		/// </summary>
 		private void AssignSectors(W3.RadialCircle[] layers)
 		{
@@ -1728,7 +1728,7 @@ namespace zaldaNia.Layout.Radial
 					W3.RadialItem item=cell.Info;
 					item.neededAngle=item.itemWidth / radius;
 					item.usedSectorAngle=item.neededAngle;
-					if (item.aWsk > 0.0d) {
+					if (item.subtreeWidth > 0.0d) {
 						if (UseSectorDistance() && item.CWsa()) {
 							W3.RadialItem firstLeaf=DescendToRealNode(item.children.First);
 							W3.RadialItem lastLeaf=DescendToRealNode(item.children.Last);
@@ -1747,22 +1747,22 @@ namespace zaldaNia.Layout.Radial
 								}
 							}
 
-							item.aWsk+=extraWidth;
+							item.subtreeWidth+=extraWidth;
 
-							item.usedSectorAngle=item.aWsk / nextRadius;
+							item.usedSectorAngle=item.subtreeWidth / nextRadius;
 
-							double requiredAngle=item.aWsk / nextRadius;
+							double requiredAngle=item.subtreeWidth / nextRadius;
 							item.neededAngle=System.Math.Max(item.neededAngle + extraWidth / nextRadius, requiredAngle);
 						}  else {
 							item.usedSectorAngle=System.Math.Max(limitedAngle, item.neededAngle);
-							double requiredAngle=item.aWsk / nextRadius;
+							double requiredAngle=item.subtreeWidth / nextRadius;
 							item.neededAngle=System.Math.Max(item.neededAngle, requiredAngle);
 						}
 					}
 					if (item.parentItem!=null) {
 						// Adds this item's arc length on its own circle to the parent's required
 						// child width, which is consumed when the parent's children are laid out.
-						item.parentItem.aWsk+=layers[layerIndex].GetRadius() * item.neededAngle;
+						item.parentItem.subtreeWidth+=layers[layerIndex].GetRadius() * item.neededAngle;
 					}
 				}
 			}
@@ -1772,7 +1772,7 @@ namespace zaldaNia.Layout.Radial
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem parent=cell.Info;
 					if (parent.CWsa()) {
-						double requiredAngle=parent.aWsk / nextRadius;
+						double requiredAngle=parent.subtreeWidth / nextRadius;
 
 						// Centers the children within the parent's sector when the parent's
 						// allowed child angle is smaller than its sector.
@@ -1815,7 +1815,7 @@ namespace zaldaNia.Layout.Radial
 
 							double remainingAngle=parent.maxSectorAngle;
 
-							double remainingWidth=parent.aWsk;
+							double remainingWidth=parent.subtreeWidth;
 							for (zaldaNia.Utils.ListCell<object> childCell=sortedChildren.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=(W3.RadialItem)childCell.Info;
 
