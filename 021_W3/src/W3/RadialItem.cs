@@ -19,7 +19,7 @@ namespace W3
     internal int positionInLayer;
     // Angles (radians) and widths of the item's sector: maxSectorAngle maximal and usedSectorAngle used sector angle,
     // startAngle its start angle, neededAngle the angle the item itself needs, placementAngle the angle it is placed at;
-    // itemWidth the width of the item, subtreeWidth the width of its subtree and DWsp the gap between sectors.
+    // itemWidth the width of the item, subtreeWidth the width of its subtree and sectorGap the gap between sectors.
     internal double maxSectorAngle;
     internal double usedSectorAngle;
     internal double startAngle;
@@ -27,7 +27,7 @@ namespace W3
     internal double placementAngle;
     internal double itemWidth;
     internal double subtreeWidth;
-    internal double DWsp;
+    internal double sectorGap;
 
     /// <summary>Items linked to this one that are not its tree children (edge chains off the tree).</summary>
     internal readonly YList<RadialItem> linked = new YList<RadialItem>();
@@ -62,7 +62,7 @@ namespace W3
       startAngle = 0d;
       neededAngle = 0d;
       subtreeWidth = 0d;
-      DWsp = 0d;
+      sectorGap = 0d;
     }
   }
 }

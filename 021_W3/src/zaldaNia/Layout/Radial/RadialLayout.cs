@@ -1737,9 +1737,9 @@ namespace zaldaNia.Layout.Radial
 								double sectorDistance=MinimumNodeDistance + MinimumSectorDistance;
 								// Only sectors whose first or last leaf reaches the outermost
 								// layer get the extra sector distance. The leading gap is stored
-								// in DWsp and is used later as the start offset.
+								// in sectorGap and is used later as the start offset.
 								if (firstLeaf.layerIndex==layers.Length - 1) {
-									item.DWsp=sectorDistance;
+									item.sectorGap=sectorDistance;
 									extraWidth+=sectorDistance;
 								}
 								if (lastLeaf.layerIndex==layers.Length - 1) {
@@ -1782,7 +1782,7 @@ namespace zaldaNia.Layout.Radial
 						// gaps.
 						double scale=System.Math.Min(parent.maxSectorAngle, parent.usedSectorAngle) / requiredAngle;
 
-						double start=parent.startAngle + offset + parent.DWsp / nextRadius;
+						double start=parent.startAngle + offset + parent.sectorGap / nextRadius;
 						if (scale <= 1) {
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
@@ -1832,9 +1832,9 @@ namespace zaldaNia.Layout.Radial
 								child.maxSectorAngle=size;
 							}
 							// In Dendrogram mode with a positive MinimumSectorDistance, non-root
-							// parents use the fixed gap DWsp in place of evenly spread slack.
+							// parents use the fixed gap sectorGap in place of evenly spread slack.
 							if (UseSectorDistance() && parent.layerIndex > 0) {
-								double gap=parent.DWsp;
+								double gap=parent.sectorGap;
 								double position=parent.startAngle;
 								for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 									W3.RadialItem child=childCell.Info;
