@@ -40,7 +40,7 @@ namespace W3
     }
 
     /// <summary>Adds a tree child.</summary>
-    internal void nWsK(RadialItem child) => children.Add(child);
+    internal void AddChild(RadialItem child) => children.Add(child);
 
     /// <summary>Links an item that hangs from this one outside the tree.</summary>
     internal void yWsb(RadialItem item) => linked.Add(item);

@@ -1503,15 +1503,15 @@ namespace zaldaNia.Layout.Radial
 							
 							W3.RadialItem current=parent;
 							foreach(W3.RadialItem dummy in dummies) {
-								current.nWsK(dummy);
+								current.AddChild(dummy);
 								dummy.parentItem=current;
 								current=dummy;
 							}
 							nodeItem.parentItem=current;
-							current.nWsK(nodeItem);
+							current.AddChild(nodeItem);
 						}  else {
 							nodeItem.parentItem=parent;
-							parent.nWsK(nodeItem);
+							parent.AddChild(nodeItem);
 						}
 					}
 				}
@@ -1520,7 +1520,7 @@ namespace zaldaNia.Layout.Radial
 
 		/// <summary>
 		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
-		/// nWsK, chaining from the upper end to the lower end of the edge.
+		/// AddChild, chaining from the upper end to the lower end of the edge.
 		/// </summary>
 		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
 		{
@@ -1630,14 +1630,14 @@ namespace zaldaNia.Layout.Radial
 									if (current is W3.RadialBendItem) {
 										current.yWsb(child);
 									}
-									previous.nWsK(child);
+									previous.AddChild(child);
 									child.parentItem=previous;
 								}  else if (child.positionInLayer >= splitPosition && child.parentItem!=current) {
 									previous.children.Remove(child);
 									if (previous is W3.RadialBendItem) {
 										previous.yWsb(child);
 									}
-									current.nWsK(child);
+									current.AddChild(child);
 									child.parentItem=current;
 								}
 							}
