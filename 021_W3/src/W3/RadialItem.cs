@@ -43,7 +43,7 @@ namespace W3
     internal void AddChild(RadialItem child) => children.Add(child);
 
     /// <summary>Links an item that hangs from this one outside the tree.</summary>
-    internal void yWsb(RadialItem item) => linked.Add(item);
+    internal void Link(RadialItem item) => linked.Add(item);
 
     /// <summary>Whether the item has tree children.</summary>
     internal bool CWsa() => children.Count > 0;

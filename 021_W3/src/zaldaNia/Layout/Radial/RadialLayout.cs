@@ -1519,7 +1519,7 @@ namespace zaldaNia.Layout.Radial
 		}
 
 		/// <summary>
-		/// Dummies of edges that were not used as tree links are attached through yWsb rather than
+		/// Dummies of edges that were not used as tree links are attached through Link rather than
 		/// AddChild, chaining from the upper end to the lower end of the edge.
 		/// </summary>
 		private void AttachUnassignedDummies(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node,W3.RadialNodeItem> nodeItems, zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Edge,zaldaNia.Utils.YList<W3.RadialItem>> edgeDummies)
@@ -1538,10 +1538,10 @@ namespace zaldaNia.Layout.Radial
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=dummies.FirstCell; cell!=null; cell=cell.Next) {
 						W3.RadialBendItem dummy=(W3.RadialBendItem)cell.Info;
 						dummy.parentItem=current;
-						current.yWsb(dummy);
+						current.Link(dummy);
 						current=dummy;
 					}
-					current.yWsb(lowerItem);
+					current.Link(lowerItem);
 				}
 			}
 		}
@@ -1628,14 +1628,14 @@ namespace zaldaNia.Layout.Radial
 								if (child.positionInLayer < splitPosition && child.parentItem!=previous) {
 									current.children.Remove(child);
 									if (current is W3.RadialBendItem) {
-										current.yWsb(child);
+										current.Link(child);
 									}
 									previous.AddChild(child);
 									child.parentItem=previous;
 								}  else if (child.positionInLayer >= splitPosition && child.parentItem!=current) {
 									previous.children.Remove(child);
 									if (previous is W3.RadialBendItem) {
-										previous.yWsb(child);
+										previous.Link(child);
 									}
 									current.AddChild(child);
 									child.parentItem=current;
@@ -1648,7 +1648,7 @@ namespace zaldaNia.Layout.Radial
 								W3.RadialItem parent=previous.parentItem;
 								do {
 									parent.children.Remove(item);
-									parent.yWsb(item);
+									parent.Link(item);
 									item=parent;
 									parent=parent.parentItem;
 								}  while (item is W3.RadialBendItem && !item.CWsa());
@@ -1658,7 +1658,7 @@ namespace zaldaNia.Layout.Radial
 								W3.RadialItem parent=current.parentItem;
 								do{
 									parent.children.Remove(item);
-									parent.yWsb(item);
+									parent.Link(item);
 									item=parent;
 									parent=parent.parentItem;
 								}  while (item is W3.RadialBendItem && !item.CWsa());
