@@ -46,7 +46,7 @@ namespace W3
     internal void Link(RadialItem item) => linked.Add(item);
 
     /// <summary>Whether the item has tree children.</summary>
-    internal bool CWsa() => children.Count > 0;
+    internal bool HasChildren() => children.Count > 0;
 
     /// <summary>Orders the children by their position on their layer.</summary>
     internal void DWs9() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));

@@ -1565,7 +1565,7 @@ namespace zaldaNia.Layout.Radial
 				zaldaNia.Utils.ListCell<W3.RadialItem> cell=layer.GetFirstCell();
 				while(cell!=null) {
 					W3.RadialItem current=cell.Info;
-					if (!current.CWsa()) {
+					if (!current.HasChildren()) {
 						cell=cell.Next;
 						continue;
 					}
@@ -1643,7 +1643,7 @@ namespace zaldaNia.Layout.Radial
 							}
 							// A dummy that has lost all its children is detached, together with
 							// any chain of dummy ancestors that end up childless in turn.
-							if (previous is W3.RadialBendItem && !previous.CWsa()) {
+							if (previous is W3.RadialBendItem && !previous.HasChildren()) {
 								W3.RadialItem item=previous;
 								W3.RadialItem parent=previous.parentItem;
 								do {
@@ -1651,9 +1651,9 @@ namespace zaldaNia.Layout.Radial
 									parent.Link(item);
 									item=parent;
 									parent=parent.parentItem;
-								}  while (item is W3.RadialBendItem && !item.CWsa());
+								}  while (item is W3.RadialBendItem && !item.HasChildren());
 							}
-							if (current is W3.RadialBendItem && !current.CWsa()) {
+							if (current is W3.RadialBendItem && !current.HasChildren()) {
 								W3.RadialItem item=current;
 								W3.RadialItem parent=current.parentItem;
 								do{
@@ -1661,7 +1661,7 @@ namespace zaldaNia.Layout.Radial
 									parent.Link(item);
 									item=parent;
 									parent=parent.parentItem;
-								}  while (item is W3.RadialBendItem && !item.CWsa());
+								}  while (item is W3.RadialBendItem && !item.HasChildren());
 							}
 							previous.DWs9();
 							current.DWs9();
@@ -1671,22 +1671,22 @@ namespace zaldaNia.Layout.Radial
 							if (reachesBack) {
 								zaldaNia.Utils.ListCell<W3.RadialItem> parentCell=null;
 								for (zaldaNia.Utils.ListCell<W3.RadialItem> searchCell=previousCell.Previous; searchCell!=null; searchCell=searchCell.Previous) {
-									if (searchCell.Info.CWsa()) {
+									if (searchCell.Info.HasChildren()) {
 										parentCell=searchCell;
 										break;
 									}
 								}
 								if (parentCell!=null) {
 									nextPreviousCell=parentCell;
-									if (previous.CWsa()) {
+									if (previous.HasChildren()) {
 										nextCell=previousCell;
 									}  else {
 										nextCell=cell;
 									}
-								}  else if (!current.CWsa()) {
+								}  else if (!current.HasChildren()) {
 									nextPreviousCell=previousCell;
 								}
-							}  else if (!current.CWsa()) {
+							}  else if (!current.HasChildren()) {
 								nextPreviousCell=previousCell;
 							}
 						}
@@ -1729,7 +1729,7 @@ namespace zaldaNia.Layout.Radial
 					item.neededAngle=item.itemWidth / radius;
 					item.usedSectorAngle=item.neededAngle;
 					if (item.subtreeWidth > 0.0d) {
-						if (UseSectorDistance() && item.CWsa()) {
+						if (UseSectorDistance() && item.HasChildren()) {
 							W3.RadialItem firstLeaf=DescendToRealNode(item.children.First);
 							W3.RadialItem lastLeaf=DescendToRealNode(item.children.Last);
 							double extraWidth=0.0d;
@@ -1771,7 +1771,7 @@ namespace zaldaNia.Layout.Radial
 				double nextRadius=layerIndex < layers.Length - 1 ? layers[layerIndex + 1].GetRadius() : radius;
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 					W3.RadialItem parent=cell.Info;
-					if (parent.CWsa()) {
+					if (parent.HasChildren()) {
 						double requiredAngle=parent.subtreeWidth / nextRadius;
 
 						// Centers the children within the parent's sector when the parent's
@@ -1910,7 +1910,7 @@ namespace zaldaNia.Layout.Radial
 					double nextRadius=RoundRadius(radius + 0.0001d);
 					for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
 						W3.RadialItem parent=cell.Info;
-						if (parent.CWsa()) {
+						if (parent.HasChildren()) {
 							double childWidth=0d;
 							for (zaldaNia.Utils.ListCell<W3.RadialItem> childCell=parent.children.FirstCell; childCell!=null; childCell=childCell.Next) {
 								W3.RadialItem child=childCell.Info;
