@@ -49,7 +49,7 @@ namespace W3
     internal bool HasChildren() => children.Count > 0;
 
     /// <summary>Orders the children by their position on their layer.</summary>
-    internal void DWs9() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
+    internal void SortChildrenByPosition() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
     internal double GWsn() => startAngle + maxSectorAngle / 2d;

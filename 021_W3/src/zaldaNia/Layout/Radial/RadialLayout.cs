@@ -1555,7 +1555,7 @@ namespace zaldaNia.Layout.Radial
 		/// </summary>
 		private void UntangleChildren(W3.RadialCircle[] layers)
 		{
-			layers[0].GetFirstCell().Info.DWs9();
+			layers[0].GetFirstCell().Info.SortChildrenByPosition();
 			for (int layerIndex=1; layerIndex < layers.Length; layerIndex++) {
 				W3.RadialCircle layer = layers[layerIndex];
 				zaldaNia.Utils.ListCell<W3.RadialItem> previousCell=null;
@@ -1569,7 +1569,7 @@ namespace zaldaNia.Layout.Radial
 						cell=cell.Next;
 						continue;
 					}
-					current.DWs9();
+					current.SortChildrenByPosition();
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextPreviousCell=cell;
 					zaldaNia.Utils.ListCell<W3.RadialItem> nextCell=cell.Next;
 					if (previous!=null) {
@@ -1663,8 +1663,8 @@ namespace zaldaNia.Layout.Radial
 									parent=parent.parentItem;
 								}  while (item is W3.RadialBendItem && !item.HasChildren());
 							}
-							previous.DWs9();
-							current.DWs9();
+							previous.SortChildrenByPosition();
+							current.SortChildrenByPosition();
 							// When current's children reached back before previous's first child,
 							// scanning resumes from an earlier parent, because the move may have
 							// created a new overlap there.
