@@ -67,18 +67,18 @@ internal abstract class PolarEdgeRouterBase : tWZc
     {
       int circleIndex = current.layerIndex;
       double radius = circles[circleIndex].GetRadius();
-      double angle = current.GWsn();
+      double angle = current.GetMiddleAngle();
       double offset = this.ConsiderRingOffsets ? circles[circleIndex].GetRingOffset() : 0.0;
       if (previous != null)
       {
         // With centerAsPoint, a node on circle 0 is one point, so no leave point is added from it.
-        if (this.ConsiderRingOffsets && (!this.centerAsPoint || previous.layerIndex > 0) && Math.Abs(angle - previous.GWsn()) > 0.0001)
+        if (this.ConsiderRingOffsets && (!this.centerAsPoint || previous.layerIndex > 0) && Math.Abs(angle - previous.GetMiddleAngle()) > 0.0001)
         {
           double previousRadius = circles[previous.layerIndex].GetRadius();
           double previousOffset = circles[previous.layerIndex].GetRingOffset();
           // Leaving inward subtracts the offset, leaving outward adds it.
           double leaveRadius = previous.layerIndex > circleIndex ? previousRadius - previousOffset : previousRadius + previousOffset;
-          points.Add(new PolarPoint(leaveRadius, previous.GWsn()));
+          points.Add(new PolarPoint(leaveRadius, previous.GetMiddleAngle()));
         }
         bool sameCircle = previous.layerIndex == circleIndex;
         // Two nodes on one circle are joined through a point halfway to the next outer circle, so
@@ -100,13 +100,13 @@ internal abstract class PolarEdgeRouterBase : tWZc
             double innerRadius = circles[circleIndex - 1].GetRadius();
             middleRadius = radius + offset + (radius - offset - (innerRadius + innerOffset)) / 2.0;
           }
-          double previousAngle = previous.GWsn();
+          double previousAngle = previous.GetMiddleAngle();
           bool direction = PolarPoint.t5cl(previousAngle, angle);
           double halfAngleDelta = PolarPoint.AngleDifference(previousAngle, angle, direction) / 2.0;
           double middleAngle = PolarPoint.m5cM(previousAngle + halfAngleDelta);
           points.Add(new PolarPoint(middleRadius, middleAngle));
         }
-        if (this.ConsiderRingOffsets && Math.Abs(angle - previous.GWsn()) > 0.0001)
+        if (this.ConsiderRingOffsets && Math.Abs(angle - previous.GetMiddleAngle()) > 0.0001)
         {
           if (sameCircle)
           {

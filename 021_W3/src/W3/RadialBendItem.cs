@@ -45,15 +45,15 @@ namespace W3
       }
       if (upper == null || lower is RadialBendItem)
       {
-        preferredAngle = upper != null ? upper.GWsn() : GWsn();
+        preferredAngle = upper != null ? upper.GetMiddleAngle() : GetMiddleAngle();
         return;
       }
       double upperRadius = layers[upper.layerIndex].GetRadius();
       double lowerRadius = layers[lower.layerIndex].GetRadius();
       double ratio = lowerRadius > upperRadius ? (layers[layerIndex].GetRadius() - upperRadius) / (lowerRadius - upperRadius) : 0.5;
-      double difference = lower.GWsn() - upper.GWsn();
+      double difference = lower.GetMiddleAngle() - upper.GetMiddleAngle();
       difference -= 2 * Math.PI * Math.Round(difference / (2 * Math.PI));
-      double angle = (upper.GWsn() + difference * ratio) % (2 * Math.PI);
+      double angle = (upper.GetMiddleAngle() + difference * ratio) % (2 * Math.PI);
       preferredAngle = angle < 0 ? angle + 2 * Math.PI : angle;
     }
   }

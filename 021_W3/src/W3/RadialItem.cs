@@ -52,7 +52,7 @@ namespace W3
     internal void SortChildrenByPosition() => children.Sort((first, second) => first.positionInLayer.CompareTo(second.positionInLayer));
 
     /// <summary>The angle of the middle of the item's sector.</summary>
-    internal double GWsn() => startAngle + maxSectorAngle / 2d;
+    internal double GetMiddleAngle() => startAngle + maxSectorAngle / 2d;
 
     /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
     internal void kWsH()

@@ -1374,14 +1374,14 @@ namespace zaldaNia.Layout.Radial
 						zaldaNia.Layout.Graph.Node parent=parents[parentIndex];
 						W3.RadialNodeItem parentItem=nodeItems[parent];
 
-						double parentAngle=parentItem.GWsn();
+						double parentAngle=parentItem.GetMiddleAngle();
 
 						double parentSectorSize=parentItem.maxSectorAngle;
 						for (int childIndex=0; childIndex < children.Count; childIndex++) {
 							zaldaNia.Layout.Graph.Node child=children[childIndex];
 							W3.RadialNodeItem childItem=nodeItems[child];
 
-							double childAngle=childItem.GWsn();
+							double childAngle=childItem.GetMiddleAngle();
 
 							double childSectorSize=childItem.maxSectorAngle;
  
@@ -2069,7 +2069,7 @@ namespace zaldaNia.Layout.Radial
 
 			double radius=layers[nodeItem.layerIndex].GetRadius();
 
-			double angle=nodeItem.GWsn();
+			double angle=nodeItem.GetMiddleAngle();
 
 			zaldaNia.Geometry.PointD center=RadialLayout.PolarPoint.J5cx(radius, angle);
 			node.Layout.SetCenter(center.X, center.Y);
@@ -2154,18 +2154,18 @@ namespace zaldaNia.Layout.Radial
 			if (predecessor==successor) {
 				gap=6.283185307179586d;
 			}  else {
-				gap=RadialLayout.PolarPoint.AngleDifference(predecessor.GWsn(),successor.GWsn(), true);
+				gap=RadialLayout.PolarPoint.AngleDifference(predecessor.GetMiddleAngle(),successor.GetMiddleAngle(), true);
 			}
 			double rangeStart;
 			double rangeEnd;
 			// When the neighbours overlap in angle, all dummies collapse to one angle midway
 			// between the neighbours' edges.
 			if (gap < predecessorHalf + successorHalf) {
-				rangeStart=predecessor.GWsn() + predecessorHalf - (predecessorHalf + successorHalf - gap) / 2d;
+				rangeStart=predecessor.GetMiddleAngle() + predecessorHalf - (predecessorHalf + successorHalf - gap) / 2d;
 				rangeEnd=rangeStart;
 			}  else {
-				rangeStart=predecessor.GWsn() + predecessorHalf;
-				rangeEnd=successor.GWsn() - successorHalf;
+				rangeStart=predecessor.GetMiddleAngle() + predecessorHalf;
+				rangeEnd=successor.GetMiddleAngle() - successorHalf;
 			}
 			double freeAngle=RadialLayout.PolarPoint.AngleDifference(rangeStart, rangeEnd, true);
 			// Compresses the spacing when the dummies cannot fit at the requested distance.
