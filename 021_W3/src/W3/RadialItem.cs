@@ -55,7 +55,7 @@ namespace W3
     internal double GetMiddleAngle() => startAngle + maxSectorAngle / 2d;
 
     /// <summary>Clears the sector data before the sectors are assigned anew.</summary>
-    internal void kWsH()
+    internal void ResetSectors()
     {
       maxSectorAngle = 0d;
       usedSectorAngle = 0d;

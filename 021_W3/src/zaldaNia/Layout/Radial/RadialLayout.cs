@@ -1879,7 +1879,7 @@ namespace zaldaNia.Layout.Radial
 		{
 			for (int layerIndex=0; layerIndex < layers.Length; layerIndex++) {
 				for (zaldaNia.Utils.ListCell<W3.RadialItem> cell=layers[layerIndex].GetFirstCell(); cell!=null; cell=cell.Next) {
-					cell.Info.kWsH();
+					cell.Info.ResetSectors();
 				}
 			}
 		}
