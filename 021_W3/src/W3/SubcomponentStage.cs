@@ -23,7 +23,7 @@ namespace W3
         private const double Tolerance = 0.0001;
         private IMapper<Node, SubcomponentProxyData>? proxyNodeData;
         private IMapper<Node, NodePortCandidates>? nodePortCandidates;
-        internal HierarchicalLayout d7hF;
+        internal HierarchicalLayout hierarchicalLayout;
         private LayoutGraphGrouping? grouping;
         private DelegatingMapper<Node, EQJ[]>? labelOffsets;
         private DelegatingMapper<Node, LayoutGrid.CellDescriptor>? cellDescriptors;
@@ -69,7 +69,7 @@ namespace W3
             {
                 ReplaceEdgeData(graph);
                 this.edgeDirections = new DefaultingHashMap<ComponentConnectingEdge, Direction>();
-                if (d7hF.NodeLabelPlacement != NodeLabelPlacement.Consider)
+                if (hierarchicalLayout.NodeLabelPlacement != NodeLabelPlacement.Consider)
                 {
                     this.labelOffsets = graph.Context.GetItemMapper(LayoutDataKeys.TranslatorNodeLabelLayoutDataKey, true)!;
                 }
@@ -196,7 +196,7 @@ namespace W3
                         // The layer alignment is read from the proxy node l7qE, or from the
                         // default descriptor when the proxy has none.
                         double layerAlignment = GetLayerAlignment(component.GetLayoutReferenceNode(), nodeDescriptors);
-                        component.PrepareReferenceNode(graph, d7hF.LayoutOrientation, layerAlignment);
+                        component.PrepareReferenceNode(graph, hierarchicalLayout.LayoutOrientation, layerAlignment);
                         if (labelOffsets != null)
                         {
                             StoreLabelOffsets(component.GetLayoutReferenceNode());
@@ -233,25 +233,25 @@ namespace W3
                 // The earlier layer-index data is put back afterwards, or the key is removed if
                 // there was none.
                 graph.Context.AddItemData(GivenLayersAssigner.LayerIndexDataKey, new DataGetter<Node, int>(GetLayerIndex), null);
-                bool fromSketch = d7hF.FromSketchMode;
-                GroupLayeringPolicy groupLayeringPolicy = d7hF.GroupLayeringPolicy;
+                bool fromSketch = hierarchicalLayout.FromSketchMode;
+                GroupLayeringPolicy groupLayeringPolicy = hierarchicalLayout.GroupLayeringPolicy;
                 ILayerAssigner? oldAssigner = null;
                 // Group layering is switched off for this run and restored below. Otherwise group
                 // handling could move the proxies away from the layers given above.
-                d7hF.GroupLayeringPolicy = GroupLayeringPolicy.IgnoreGroups;
+                hierarchicalLayout.GroupLayeringPolicy = GroupLayeringPolicy.IgnoreGroups;
                 if (fromSketch)
                 {
-                    oldAssigner = d7hF.Core.FixedElementsLayerAssigner;
+                    oldAssigner = hierarchicalLayout.Core.FixedElementsLayerAssigner;
                     // In sketch mode, the fixed-elements assigner is replaced and the layer-hint
                     // property is set to true. Both are reset right after the core run; the
                     // from-scratch assigner is swapped in the other mode.
-                    d7hF.Core.SetAlgorithmProperty("HierarchicLayouter.replaceLayerHints", true);
-                    d7hF.Core.FixedElementsLayerAssigner = layerAssigner;
+                    hierarchicalLayout.Core.SetAlgorithmProperty("HierarchicLayouter.replaceLayerHints", true);
+                    hierarchicalLayout.Core.FixedElementsLayerAssigner = layerAssigner;
                 }
                 else
                 {
-                    oldAssigner = d7hF.Core.FromScratchLayerAssigner;
-                    d7hF.Core.FromScratchLayerAssigner = layerAssigner;
+                    oldAssigner = hierarchicalLayout.Core.FromScratchLayerAssigner;
+                    hierarchicalLayout.Core.FromScratchLayerAssigner = layerAssigner;
                 }
 
                 // Layer constraints are hidden during this run because the layers are already
@@ -263,15 +263,15 @@ namespace W3
                 }
 
                 layerConstraintsToken.Restore();
-                d7hF.GroupLayeringPolicy = groupLayeringPolicy;
+                hierarchicalLayout.GroupLayeringPolicy = groupLayeringPolicy;
                 if (fromSketch)
                 {
-                    d7hF.Core.SetAlgorithmProperty("HierarchicLayouter.replaceLayerHints", false);
-                    d7hF.Core.FixedElementsLayerAssigner = oldAssigner;
+                    hierarchicalLayout.Core.SetAlgorithmProperty("HierarchicLayouter.replaceLayerHints", false);
+                    hierarchicalLayout.Core.FixedElementsLayerAssigner = oldAssigner;
                 }
                 else
                 {
-                    d7hF.Core.FromScratchLayerAssigner = oldAssigner;
+                    hierarchicalLayout.Core.FromScratchLayerAssigner = oldAssigner;
                 }
 
                 if (oldLayerIndices != null)
@@ -324,7 +324,7 @@ namespace W3
         /// </summary>
         private bool? IsPlacedAfterAnchor(SubcomponentInfo subcomponent)
         {
-            LayoutOrientation orientation = d7hF.LayoutOrientation;
+            LayoutOrientation orientation = hierarchicalLayout.LayoutOrientation;
             if (subcomponent.GetExternalPorts() == PortSides.Left)
             {
                 return orientation != LayoutOrientation.TopToBottom;
@@ -416,8 +416,8 @@ namespace W3
             }
 
             Node anchor = subcomponent.GetReferenceNode()!;
-            bool horizontal = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
-                              d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
+            bool horizontal = hierarchicalLayout.LayoutOrientation == LayoutOrientation.TopToBottom ||
+                              hierarchicalLayout.LayoutOrientation == LayoutOrientation.BottomToTop;
             double anchorMin, anchorMax;
             NodeLayout anchorLayout = anchor.Layout;
             if (horizontal)
@@ -687,7 +687,7 @@ namespace W3
                 return descriptor.LayerAlignment;
             }
 
-            return d7hF.DefaultNodeDescriptor.LayerAlignment;
+            return hierarchicalLayout.DefaultNodeDescriptor.LayerAlignment;
         }
 
         /// <summary>
@@ -722,7 +722,7 @@ namespace W3
             MapperBase<Node, IncrementalNodeHint>? proxyHints = null;
             // In sketch mode the proxy gets the incremental hint of the component's first node.
             // The replaced hint data is restored after layering.
-            if (d7hF.FromSketchMode && hints != null)
+            if (hierarchicalLayout.FromSketchMode && hints != null)
             {
                 proxyHints = graph.Context.GetItemMapper(HierarchicalLayout.IncrementalNodeHintsDataKey, true)!;
                 foreach (SubcomponentInfo subcomponent in subcomponents)
@@ -761,8 +761,8 @@ namespace W3
 
             // StopAfterLayering is forced on and then restored. The sequence-index result is
             // hidden, so this run does not write sequencing results into the caller's data.
-            bool stopAfterLayering = d7hF.Core.StopAfterLayering;
-            d7hF.Core.StopAfterLayering = true;
+            bool stopAfterLayering = hierarchicalLayout.Core.StopAfterLayering;
+            hierarchicalLayout.Core.StopAfterLayering = true;
             RestoreToken sequenceIndexToken = graph.Context.HideItemData(HierarchicalLayout.SequenceIndexResultDataKey);
             using (graph.Context.PushLayer())
             {
@@ -786,7 +786,7 @@ namespace W3
 
             sequenceIndexToken.Restore();
             layerConstraints?.Restore();
-            d7hF.Core.StopAfterLayering = stopAfterLayering;
+            hierarchicalLayout.Core.StopAfterLayering = stopAfterLayering;
             hider.UnhideAll();
             if (proxyHints != null)
             {
@@ -1112,11 +1112,11 @@ namespace W3
                 // away from the component, in ConfigureEdgeDescriptors.
                 defaultDescriptor.MinimumFirstSegmentLength = 0;
                 defaultDescriptor.MinimumLastSegmentLength = 0;
-                router.MinimumNodeToEdgeDistance = d7hF.NodeToEdgeDistance;
+                router.MinimumNodeToEdgeDistance = hierarchicalLayout.NodeToEdgeDistance;
                 router.NodeLabelPlacement =
-                    (EdgeRouterNodeLabelPlacement) (d7hF.NodeLabelPlacement == NodeLabelPlacement.Consider ? 2 : 0);
+                    (EdgeRouterNodeLabelPlacement) (hierarchicalLayout.NodeLabelPlacement == NodeLabelPlacement.Consider ? 2 : 0);
                 router.EdgeLabelPlacement =
-                    (EdgeRouterEdgeLabelPlacement) (d7hF.EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? 1 : 0);
+                    (EdgeRouterEdgeLabelPlacement) (hierarchicalLayout.EdgeLabelPlacement == EdgeLabelPlacement.Integrated ? 1 : 0);
                 IMapper<Node, bool> connectorNodes = graph.CreateNodeDataMap<bool>();
                 int[] styleCounts = new int[4];
                 for (int i = 0; i < connectors.Length; i++)
@@ -1226,8 +1226,8 @@ namespace W3
             minY = Math.Min(minY, bounds.Y);
             maxY = Math.Max(maxY, bounds.Y + bounds.Height);
             double
-                layerDistance = d7hF.MinimumLayerDistance;
-            switch (d7hF.LayoutOrientation)
+                layerDistance = hierarchicalLayout.MinimumLayerDistance;
+            switch (hierarchicalLayout.LayoutOrientation)
             {
                 case LayoutOrientation.RightToLeft:
                     if (bounds.X - minX < layerDistance)
@@ -1864,7 +1864,7 @@ namespace W3
 
         private Direction GetFlowDirection()
         {
-            switch (d7hF.LayoutOrientation)
+            switch (hierarchicalLayout.LayoutOrientation)
             {
                 case LayoutOrientation.RightToLeft:
                     return Direction.Left;
@@ -1879,7 +1879,7 @@ namespace W3
 
         private Direction GetReverseFlowDirection()
         {
-            switch (d7hF.LayoutOrientation)
+            switch (hierarchicalLayout.LayoutOrientation)
             {
                 case LayoutOrientation.RightToLeft:
                     return Direction.Right;
@@ -1924,7 +1924,7 @@ namespace W3
                 return null;
             }
 
-            Direction direction = SubcomponentStage.ToDirection(d7hF.LayoutOrientation);
+            Direction direction = SubcomponentStage.ToDirection(hierarchicalLayout.LayoutOrientation);
             foreach (LayoutPortCandidate candidate in candidates.portCandidates)
             {
                 if (candidate.IsOnAnySide(direction))
@@ -1975,7 +1975,7 @@ namespace W3
 
         internal Direction w7hL()
         {
-            switch (d7hF.LayoutOrientation)
+            switch (hierarchicalLayout.LayoutOrientation)
             {
                 case LayoutOrientation.TopToBottom:
                     return Direction.Down;
@@ -2112,31 +2112,31 @@ namespace W3
             }
 
             subcomponent.SetRepresentativeBounds(new RectD(minX, minY, maxX - minX, maxY - minY));
-            switch (d7hF.LayoutOrientation)
+            switch (hierarchicalLayout.LayoutOrientation)
             {
                 case LayoutOrientation.RightToLeft:
-                    minX -= Math.Max(60, d7hF.MinimumLayerDistance);
+                    minX -= Math.Max(60, hierarchicalLayout.MinimumLayerDistance);
                     maxX += 60;
                     minY -= 60;
                     maxY += 60;
                     break;
                 case LayoutOrientation.LeftToRight:
                     minX -= 60;
-                    maxX += Math.Max(60, d7hF.MinimumLayerDistance);
+                    maxX += Math.Max(60, hierarchicalLayout.MinimumLayerDistance);
                     minY -= 60;
                     maxY += 60;
                     break;
                 case LayoutOrientation.BottomToTop:
                     minX -= 60;
                     maxX += 60;
-                    minY -= Math.Max(60, d7hF.MinimumLayerDistance);
+                    minY -= Math.Max(60, hierarchicalLayout.MinimumLayerDistance);
                     maxY += 60;
                     break;
                 default:
                     minX -= 60;
                     maxX += 60;
                     minY -= 60;
-                    maxY += Math.Max(60, d7hF.MinimumLayerDistance);
+                    maxY += Math.Max(60, hierarchicalLayout.MinimumLayerDistance);
                     break;
             }
 
@@ -2153,7 +2153,7 @@ namespace W3
 
         private HierarchicalLayoutEdgeDescriptor GetEdgeDescriptor(Edge edge)
         {
-            return this.edgeDescriptors![edge] ?? d7hF.DefaultEdgeDescriptor;
+            return this.edgeDescriptors![edge] ?? hierarchicalLayout.DefaultEdgeDescriptor;
         }
 
         private static Direction SideToDirection(PortSides side)
@@ -2254,7 +2254,7 @@ namespace W3
                 return null;
             }
 
-            bool fromSketch = d7hF.FromSketchMode;
+            bool fromSketch = hierarchicalLayout.FromSketchMode;
             YList<Node>? groupNodes = null;
             if (GraphPathHelpers.HasLayoutGrid(graph))
             {
@@ -2559,7 +2559,7 @@ namespace W3
                 }
             }
 
-            bool fromSketch = d7hF.FromSketchMode;
+            bool fromSketch = hierarchicalLayout.FromSketchMode;
             // This uses a non-short-circuit &. The count is read even when not in sketch mode; the
             // result equals &&.
             if (anchors.fY5() > 0 & fromSketch)
@@ -2750,8 +2750,8 @@ namespace W3
         /// </summary>
         private bool Overlaps(NodeLayout layout, RectD bounds)
         {
-            bool vertical = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
-                            d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
+            bool vertical = hierarchicalLayout.LayoutOrientation == LayoutOrientation.TopToBottom ||
+                            hierarchicalLayout.LayoutOrientation == LayoutOrientation.BottomToTop;
             double layoutMin = vertical ? layout.Y : layout.X, layoutMax = vertical ? layout.Y + layout.Height : layout.X + layout.Width, boundsMin = vertical ? bounds.Y : bounds.X,
                 boundsMax = vertical ? SSU.TSV(bounds) : SSU.ySh(bounds);
             return IntervalsOverlap(layoutMin, layoutMax, boundsMin, boundsMax);
@@ -2775,7 +2775,7 @@ namespace W3
         private bool IsBlocked(LayoutGraph graph, SubcomponentInfo subcomponent, IMapper<Node, IncrementalNodeHint>? hints,
             IMapper<Edge, IncrementalEdgeHint>? edgeHints)
         {
-            if (!d7hF.FromSketchMode || HasIncrementalNode(subcomponent, hints))
+            if (!hierarchicalLayout.FromSketchMode || HasIncrementalNode(subcomponent, hints))
             {
                 return false;
             }
@@ -2785,8 +2785,8 @@ namespace W3
                 return false;
             }
 
-            bool horizontal = d7hF.LayoutOrientation == LayoutOrientation.TopToBottom ||
-                              d7hF.LayoutOrientation == LayoutOrientation.BottomToTop;
+            bool horizontal = hierarchicalLayout.LayoutOrientation == LayoutOrientation.TopToBottom ||
+                              hierarchicalLayout.LayoutOrientation == LayoutOrientation.BottomToTop;
             RectD bounds = subcomponent.originalBounds;
             Node anchor = subcomponent.GetReferenceNode()!;
             int? anchorLayer = this.layerIndices![anchor];
@@ -2796,17 +2796,17 @@ namespace W3
             // The expected side comes from the port side chosen in CanIntegrate. The actual side
             // comes from the component bounds' center compared with the anchor center. The mapping
             // flips with orientation in the same way as in IsPlacedAfterAnchor.
-            if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
+            if (hierarchicalLayout.LayoutOrientation == LayoutOrientation.TopToBottom)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Left;
                 actualBefore = SSU.lSp(bounds) < anchor.Layout.CenterX;
             }
-            else if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
+            else if (hierarchicalLayout.LayoutOrientation == LayoutOrientation.BottomToTop)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Right;
                 actualBefore = SSU.lSp(bounds) > anchor.Layout.CenterX;
             }
-            else if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
+            else if (hierarchicalLayout.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
                 expectedBefore = subcomponent.GetExternalPorts() == PortSides.Bottom;
                 actualBefore = SSU.tSF(bounds) > anchor.Layout.CenterY;
@@ -2977,17 +2977,17 @@ namespace W3
         /// </summary>
         private bool Precedes(double reference, double value)
         {
-            if (d7hF.LayoutOrientation == LayoutOrientation.TopToBottom)
+            if (hierarchicalLayout.LayoutOrientation == LayoutOrientation.TopToBottom)
             {
                 return value < reference;
             }
 
-            if (d7hF.LayoutOrientation == LayoutOrientation.BottomToTop)
+            if (hierarchicalLayout.LayoutOrientation == LayoutOrientation.BottomToTop)
             {
                 return value > reference;
             }
 
-            if (d7hF.LayoutOrientation == LayoutOrientation.LeftToRight)
+            if (hierarchicalLayout.LayoutOrientation == LayoutOrientation.LeftToRight)
             {
                 return value > reference;
             }

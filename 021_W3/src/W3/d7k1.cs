@@ -135,7 +135,7 @@ namespace W3 {
 
         // UpDown Orientation allows vertical ports
         private bool IsVerticalOrientation() {
-            LayoutOrientation layoutOrientation = context.d7hF.LayoutOrientation;
+            LayoutOrientation layoutOrientation = context.hierarchicalLayout.LayoutOrientation;
             return layoutOrientation == LayoutOrientation.TopToBottom || layoutOrientation == LayoutOrientation.BottomToTop;
         }
 

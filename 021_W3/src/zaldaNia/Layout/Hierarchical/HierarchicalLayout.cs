@@ -594,7 +594,7 @@ namespace zaldaNia.Layout.Hierarchical
 		public virtual void ApplyLayout([NotNull] LayoutGraph graph)
 		{
 			// The preferred placement stage needs this instance while the stack runs.
-			LayoutStages.Get<W3.SubcomponentStage>().d7hF = this;
+			LayoutStages.Get<W3.SubcomponentStage>().hierarchicalLayout = this;
 
 			W3.RestoreTokenCore result = new W3.RestoreTokenCore();
 			// MaxValue means no limit, so no timeout is started.
