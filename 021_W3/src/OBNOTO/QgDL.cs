@@ -8,19 +8,19 @@ namespace OBNOTO
 			public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
 			{
 				// Nothing to prepare when the check on the graph returns true.
-				if (GraphPathHelpers.IsFlat(state.YgUY()))
+				if (GraphPathHelpers.IsFlat(state.GetLayoutGraph()))
 				{
 					return;
 				}
-				foreach (zaldaNia.Layout.Graph.Node node in state.YgUY().Nodes)
+				foreach (zaldaNia.Layout.Graph.Node node in state.GetLayoutGraph().Nodes)
 				{
 					OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 					// Only group nodes that actually have children are flagged.
-					if (state.YgUY().IsGroupNode(node) && state.YgUY().GetChildren(node).Count > 0)
+					if (state.GetLayoutGraph().IsGroupNode(node) && state.GetLayoutGraph().GetChildren(node).Count > 0)
 					{
 						nodeState.YyAF(true);
 					}
-					zaldaNia.Layout.Graph.Node parent = state.YgUY().GetParent(node);
+					zaldaNia.Layout.Graph.Node parent = state.GetLayoutGraph().GetParent(node);
 					if (parent != null)
 					{
 						nodeState.WyAh(state.Egvf(parent));

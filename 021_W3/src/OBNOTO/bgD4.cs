@@ -231,7 +231,7 @@ namespace OBNOTO
 			// center.
 			double shiftX = centerX - state.KgUN();
 			double shiftY = centerY - state.agUm();
-			foreach (Node node in state.YgUY().Nodes)
+			foreach (Node node in state.GetLayoutGraph().Nodes)
 			{
 				OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 				nodeState.LyA4(nodeState.eyE7() + shiftX);

@@ -11,7 +11,7 @@ namespace OBNOTO
 
 		protected override IList<WeightedCalculator> ENjN(OrganicLayoutState.OrganicNodeInfo nodeState, OrganicLayoutContext context)
 		{
-			LayoutGraph graph = context.aNDC().YgUY();
+			LayoutGraph graph = context.aNDC().GetLayoutGraph();
 			IMapper<Node, List<WeightedCalculator>> mapper = GNjL(graph);
 			if (mapper == null)
 			{

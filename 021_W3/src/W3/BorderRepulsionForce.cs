@@ -27,7 +27,7 @@ namespace W3
 			rgKi p = nodeData.qyA6();
 			OrganicLayoutState layer = context.aNDC();
 			double sourceNodeRadius = nodeData.lyEO();
-			foreach (Node n in layer.YgUY().Nodes)
+			foreach (Node n in layer.GetLayoutGraph().Nodes)
 			{
 				if (n == node)
 				{

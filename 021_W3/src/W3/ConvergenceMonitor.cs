@@ -159,7 +159,7 @@ internal sealed class ConvergenceMonitor : IConvergenceMonitor
     {
         // Keeps running only with at least two nodes, within both limits, and while at least one
         // of the two measures is still at or above its threshold.
-        if (context.aNDC().YgUY().Nodes.Count >= 2 && context.XNj2() <= maximumDuration && context.RNDz() < maximumIterations && (!(context.aNDC().EgUu() < GetFirstThreshold()) || (!(context.aNDC().Mgv4() < GetSecondThreshold()))))
+        if (context.aNDC().GetLayoutGraph().Nodes.Count >= 2 && context.XNj2() <= maximumDuration && context.RNDz() < maximumIterations && (!(context.aNDC().EgUu() < GetFirstThreshold()) || (!(context.aNDC().Mgv4() < GetSecondThreshold()))))
         {
             return false;
         }

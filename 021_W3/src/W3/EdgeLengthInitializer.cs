@@ -18,8 +18,8 @@ internal sealed class EdgeLengthInitializer : IOrganicStage
 
     public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
     {
-        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.YgUY().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
-        foreach (zaldaNia.Layout.Graph.Edge edge in state.YgUY().Edges)
+        IMapper<zaldaNia.Layout.Graph.Edge, double?> preferredLengths = state.GetLayoutGraph().Context.GetItemData<double?>(ForceDirectedLayoutCore.PreferredEdgeLengthDataKey);
+        foreach (zaldaNia.Layout.Graph.Edge edge in state.GetLayoutGraph().Edges)
         {
             OrganicLayoutState.OrganicEdgeInfo edgeState = state.dgvZ(edge);
             if (!(edgeState.vyAR() == 0.0) && !(edgeState.vyAR() == 50.0))

@@ -56,7 +56,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
         double forceX = 0.0;
         double forceY = 0.0;
         double forceZ = 0.0;
-        foreach (zaldaNia.Layout.Graph.Node other in state.YgUY().Nodes)
+        foreach (zaldaNia.Layout.Graph.Node other in state.GetLayoutGraph().Nodes)
         {
             // Only nodes with outgoing edges act as sources; each edge is visited once, from its
             // source.

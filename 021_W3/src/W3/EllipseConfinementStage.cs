@@ -28,7 +28,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
 
     public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
     {
-        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
+        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.GetLayoutGraph();
         LayoutGraphHider layoutGraphHider = new LayoutGraphHider(layoutGraph);
         YList<zaldaNia.Layout.Graph.Node> fixedNodes = new YList<zaldaNia.Layout.Graph.Node>();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
@@ -52,7 +52,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
     private void ScaleIntoEllipse(OrganicLayoutState state)
     {
         double factor = 1.0;
-        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.YgUY();
+        zaldaNia.Layout.Graph.LayoutGraph layoutGraph = state.GetLayoutGraph();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
         {
             OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);

@@ -282,8 +282,8 @@ internal sealed class ForceApplier {
 	private zaldaNia.Layout.Graph.Node[] CreateNodeOrder(OrganicLayoutState a) {
 		// The block size is a third of the node count plus one, so there are at most three blocks.
 		// Example: 10 nodes give blocks of 4.
-		this.blockSize = a.YgUY().Nodes.Count / 3 + 1;
-		return a.YgUY().Collect_All_Nodes();
+		this.blockSize = a.GetLayoutGraph().Nodes.Count / 3 + 1;
+		return a.GetLayoutGraph().Collect_All_Nodes();
 	}
 
 	private void Swap(int a, int b)
@@ -416,7 +416,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// and are shown again afterwards.
 	/// </summary>
 	public void Apply(OrganicLayoutContext a, OrganicLayoutState b) {
-		zaldaNia.Layout.Graph.LayoutGraph h = b.YgUY();
+		zaldaNia.Layout.Graph.LayoutGraph h = b.GetLayoutGraph();
 		zaldaNia.Layout.Graph.LayoutGraphHider c = new zaldaNia.Layout.Graph.LayoutGraphHider(h);
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> d = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
 		foreach (zaldaNia.Layout.Graph.Node g in h.Nodes) {
@@ -435,7 +435,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// not contained. If any single node is larger than the target, nothing is changed.
 	/// </summary>
 	internal void FitIntoBounds(OrganicLayoutContext a, OrganicLayoutState b) {
-		zaldaNia.Layout.Graph.LayoutGraph c = b.YgUY();
+		zaldaNia.Layout.Graph.LayoutGraph c = b.GetLayoutGraph();
 		if (c.Nodes.Count == 0) {
 			return;
 		}
@@ -496,7 +496,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double d = double.MaxValue;
 		double e = double.MinValue;
 		double g = double.MinValue;
-		foreach (zaldaNia.Layout.Graph.Node i in b.YgUY().Nodes) {
+		foreach (zaldaNia.Layout.Graph.Node i in b.GetLayoutGraph().Nodes) {
 			OrganicLayoutState.OrganicNodeInfo k = b.Egvf(i);
 			c = Math.Min(c, k.eyE7());
 			d = Math.Min(d, k.EyE5());
@@ -511,7 +511,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	/// translate back by (-c, -d).
 	/// </summary>
 	internal void Scale(OrganicLayoutContext a, OrganicLayoutState b, double c, double d, double e, double g) {
-		zaldaNia.Layout.Graph.LayoutGraph n = b.YgUY();
+		zaldaNia.Layout.Graph.LayoutGraph n = b.GetLayoutGraph();
 		AffineTransform h = new AffineTransform();
 		zaldaNia.Geometry.MutablePoint i = new zaldaNia.Geometry.MutablePoint();
 		h.Translate(c, d);

@@ -15,7 +15,7 @@ namespace W3 {
             return zaldaNia.Utils.Mappers.FromDelegate<zaldaNia.Layout.Graph.Node, bool>(new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node, bool>(n => data.IsFixedBoundsGroup(n)), null);
         }
         public void Apply(OrganicLayoutContext state, OrganicLayoutState graphData) {
-            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
+            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.GetLayoutGraph();
             if (GraphPathHelpers.IsFlat(graph)) {
                 return;
             }
@@ -162,7 +162,7 @@ namespace W3 {
         /// </summary>
         internal void Cleanup(OrganicLayoutState graphData) {
             if (nodeForces != null) {
-                graphData.YgUY().DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(nodeForces);
+                graphData.GetLayoutGraph().DisposeDataMap<System.Collections.Generic.List<WeightedCalculator>>(nodeForces);
                 nodeForces = null;
             }
             if (groupForce != null) {
@@ -347,7 +347,7 @@ namespace W3 {
             this.data = data;
         }
         public void Apply(OrganicLayoutContext state, OrganicLayoutState graphData) {
-            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.YgUY();
+            zaldaNia.Layout.Graph.LayoutGraph graph = graphData.GetLayoutGraph();
             if (data != null) {
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> inertias = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeInertiaDataKey);
                 zaldaNia.Utils.IMapper<zaldaNia.Layout.Graph.Node, double> stresses = graph.Context.GetItemData<double>(zaldaNia.Layout.Organic.OrganicLayout.NodeStressDataKey);
@@ -542,7 +542,7 @@ namespace W3 {
         /// </summary>
         protected internal int Iterate(int iteration) {
             Running = true;
-            zaldaNia.Layout.Graph.LayoutAbortController abortController = GraphData.YgUY().Context.LayoutAbortController;
+            zaldaNia.Layout.Graph.LayoutAbortController abortController = GraphData.GetLayoutGraph().Context.LayoutAbortController;
             while (!IsFinished()) {
                 if (abortController.Check()) {
                     break;

@@ -886,7 +886,7 @@ namespace W3
     {
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
-        foreach (Node node in state.YgUY().Nodes)
+        foreach (Node node in state.GetLayoutGraph().Nodes)
         {
           // Each node's size for the force run is its larger side.
           state.Egvf(node).ryEr(System.Math.Max(node.Layout.Width, node.Layout.Height));
@@ -954,7 +954,7 @@ namespace W3
 
       public void Apply(OrganicLayoutContext context, OrganicLayoutState state)
       {
-        LayoutGraph graph = state.YgUY();
+        LayoutGraph graph = state.GetLayoutGraph();
         YList<Node> circleNodes = layerer.GetNodeOrder();
         // With no inner nodes there is nothing to average, and the division below would be by
         // zero.

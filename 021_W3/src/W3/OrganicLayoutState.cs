@@ -92,12 +92,12 @@ namespace W3 {
         /// no info or its speed is below 1.0.
         /// </summary>
         internal void IgvV() {
-            nodeCount = YgUY().Nodes.Count;
+            nodeCount = GetLayoutGraph().Nodes.Count;
             lowEnergyNodeCount = 0;
             totalCharge = 0.0;
             squaredChargeSum = 0.0;
 
-            foreach (Node node in YgUY().Nodes) {
+            foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = nodeData[node];
 
                 if (info == null || info.SyEx() < 1.0) {
@@ -124,28 +124,28 @@ namespace W3 {
         public double Mgv4() {
             // Uses the live node count of the graph rather than the cached nodeCount, so the two
             // may differ until IgvV runs.
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, totalCharge, squaredChargeSum);
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, totalCharge, squaredChargeSum);
         }
 
         ///<summary>
         ///	Returns a statistic of the node x-coordinates.
         ///	</summary>
         public double WgUd() {
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.OgKH(), squaredCoordinateSums.OgKH());
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, coordinateSums.OgKH(), squaredCoordinateSums.OgKH());
         }
 
         ///<summary>
         ///	Returns a statistic of the node y-coordinates.
         ///	</summary>
         public double fgU2() {
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.EgKa(), squaredCoordinateSums.EgKa());
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, coordinateSums.EgKa(), squaredCoordinateSums.EgKa());
         }
 
         ///<summary>
         ///	Returns a statistic of the node z-coordinates.
         ///	</summary>
         public double lgU7() {
-            return MathUtil.StandardDeviation(YgUY().Nodes.Count, coordinateSums.BgKt(), squaredCoordinateSums.BgKt());
+            return MathUtil.StandardDeviation(GetLayoutGraph().Nodes.Count, coordinateSums.BgKt(), squaredCoordinateSums.BgKt());
         }
 
         /// <summary>
@@ -216,10 +216,10 @@ namespace W3 {
         /// node infos must exist before edge infos look them up.
         /// </summary>
         private void Initialize() {
-            nodeCount = YgUY().Nodes.Count;
+            nodeCount = GetLayoutGraph().Nodes.Count;
             lowEnergyNodeCount = nodeCount;
-            CreateNodeData(YgUY());
-            CreateEdgeData(YgUY());
+            CreateNodeData(GetLayoutGraph());
+            CreateEdgeData(GetLayoutGraph());
         }
 
         /// <summary>
@@ -228,9 +228,9 @@ namespace W3 {
         /// the info's size.
         /// </summary>
         public void BgvI() {
-            IMapper<Node, double> zCoordinates = YgUY().Context.GetItemData<double>(OrganicLayout.ZCoordinateResultDataKey);
+            IMapper<Node, double> zCoordinates = GetLayoutGraph().Context.GetItemData<double>(OrganicLayout.ZCoordinateResultDataKey);
 
-            foreach (Node node in YgUY().Nodes) {
+            foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = Egvf(node);
                 NodeLayout layout = node.Layout;
                 layout.SetLocation(info.eyE7() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
@@ -250,7 +250,7 @@ namespace W3 {
         ///<returns>
         ///	the layout graph.
         ///	</returns>
-        public LayoutGraph YgUY() {
+        public LayoutGraph GetLayoutGraph() {
             return layoutGraph;
         }
 
@@ -284,7 +284,7 @@ namespace W3 {
         /// disposed against the same graph it was created for.
         /// </summary>
         public void Ggvs(LayoutGraph lg) {
-            if (!ReferenceEquals(lg, YgUY())) {
+            if (!ReferenceEquals(lg, GetLayoutGraph())) {
                 throw new InvalidOperationException();
             }
 

@@ -30,7 +30,7 @@ namespace W3
 
 			double sourceNodeRadius = nodeData.lyEO();
 
-			foreach (Node n in layer.YgUY().Nodes)
+			foreach (Node n in layer.GetLayoutGraph().Nodes)
 			{
 				if (n != node)
 				{

@@ -48,7 +48,7 @@ namespace W3
     internal void EgKI(OrganicLayoutContext state)
     {
       OrganicLayoutState data = state.aNDC();
-      foreach (Node node in data.YgUY().Nodes)
+      foreach (Node node in data.GetLayoutGraph().Nodes)
       {
         OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
         if (info.SyEx() >= 1.0)
@@ -67,7 +67,7 @@ namespace W3
           info.JyAK(push);
         }
       }
-      foreach (Node node in data.YgUY().Nodes)
+      foreach (Node node in data.GetLayoutGraph().Nodes)
       {
         OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
         if (info.SyEx() >= 1.0)

@@ -558,7 +558,7 @@ namespace W3
                 private YList<OrganicLayoutState.OrganicNodeInfo> CollectRigidNodes(OrganicLayoutState data)
                 {
                     var rigids = new YList<OrganicLayoutState.OrganicNodeInfo>();
-                    foreach (var node in data.YgUY().Nodes)
+                    foreach (var node in data.GetLayoutGraph().Nodes)
                     {
                         var rigid = data.Egvf(node);
                         if (IsRigid(rigid))
@@ -572,7 +572,7 @@ namespace W3
 
                 public void AlignNodes(OrganicLayoutState data)
                 {
-                    foreach (var node in data.YgUY().Nodes)
+                    foreach (var node in data.GetLayoutGraph().Nodes)
                     {
                         var nodeData = data.Egvf(node);
 
@@ -863,7 +863,7 @@ namespace W3
                     // called in the loop below.
                     support.maxNodeRadius = 0;
 
-                    var graph = data.YgUY();
+                    var graph = data.GetLayoutGraph();
                     var cellDescriptors = graph.Context.GetItemData<LayoutGrid.CellDescriptor>(LayoutGrid.LayoutGridCellDescriptorDataKey);
                     rigidNodes = zaldaNia.Utils.Mappers.CreateMapper<zaldaNia.Layout.Graph.Node, bool>();
                     foreach (var node in graph.Nodes)
@@ -1721,7 +1721,7 @@ namespace W3
                     support.grouping = null;
                     support.nodes = null;
 
-                    var graph = data.YgUY();
+                    var graph = data.GetLayoutGraph();
                     if (!GraphPathHelpers.HasLayoutGrid(graph))
                     {
                         return;
@@ -1922,7 +1922,7 @@ namespace W3
                 var data = context.aNDC();
                 var radius = nodeData.lyEO();
 
-                foreach (var other in data.YgUY().Nodes)
+                foreach (var other in data.GetLayoutGraph().Nodes)
                 {
                     if (other == node)
                     {
