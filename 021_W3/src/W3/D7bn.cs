@@ -1423,7 +1423,7 @@ namespace W3 {
             var targetY = layout.Y + layout.Height * 0.5 + targetOffset.Y;
             switch (loopType) {
                 case 0: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
                     // The corner size is taken from the reserved segment, so neighbouring loops
                     // keep their spacing along the diagonal.
                     var bend = first.mynZ - first.wynD;
@@ -1492,8 +1492,8 @@ namespace W3 {
                     break;
                 }
                 case 1: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.oynj - last.Cyns;
                     switch (info.wycL) {
@@ -1571,9 +1571,9 @@ namespace W3 {
                     break;
                 }
                 case 2: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
-                    var middle = placers[info.wycL + 1 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
+                    var middle = placers[info.wycL + 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.oynj - last.Cyns;
                     switch (info.wycL) {
@@ -1671,8 +1671,8 @@ namespace W3 {
                     break;
                 }
                 case 3: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.oynj - last.Cyns;
                     switch (info.wycL) {
@@ -1750,11 +1750,11 @@ namespace W3 {
                     break;
                 }
                 case 4: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN, true));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN, false));
-                    var second = placers[info.wycL + 1 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var opposite = placers[info.wycL + 2 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var fourth = placers[info.Hycm - 1 & 3].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN, true));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN, false));
+                    var second = placers[info.wycL + 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var opposite = placers[info.wycL + 2 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var fourth = placers[info.Hycm - 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.mynZ - last.wynD;
                     var secondBend = second.mynZ - second.wynD;
@@ -1849,10 +1849,10 @@ namespace W3 {
                     break;
                 }
                 case -1: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN));
-                    var second = placers[info.wycL - 1 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var third = placers[info.Hycm + 1 & 3].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN));
+                    var second = placers[info.wycL - 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var third = placers[info.Hycm + 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.mynZ - last.wynD;
                     var lastTurn = last.Cyns - last.oynj;
@@ -1932,9 +1932,9 @@ namespace W3 {
                     break;
                 }
                 case -2: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
-                    var middle = placers[info.wycL - 1 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
+                    var middle = placers[info.wycL - 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.oynj - last.Cyns;
                     switch (info.wycL) {
@@ -2032,10 +2032,10 @@ namespace W3 {
                     break;
                 }
                 case -3: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN));
-                    var second = placers[info.wycL + 1 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var third = placers[info.Hycm - 1 & 3].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN));
+                    var second = placers[info.wycL + 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var third = placers[info.Hycm - 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.mynZ - last.wynD;
                     var lastTurn = last.Cyns - last.oynj;
@@ -2115,11 +2115,11 @@ namespace W3 {
                     break;
                 }
                 case -4: {
-                    var first = placers[info.wycL].W7QJ(new SegmentKey(info.oycN, true));
-                    var last = placers[info.Hycm].W7QJ(new SegmentKey(info.oycN, false));
-                    var second = placers[info.wycL - 1 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var opposite = placers[info.wycL + 2 & 3].W7QJ(new SegmentKey(info.oycN));
-                    var fourth = placers[info.Hycm + 1 & 3].W7QJ(new SegmentKey(info.oycN));
+                    var first = placers[info.wycL].GetSegmentData(new SegmentKey(info.oycN, true));
+                    var last = placers[info.Hycm].GetSegmentData(new SegmentKey(info.oycN, false));
+                    var second = placers[info.wycL - 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var opposite = placers[info.wycL + 2 & 3].GetSegmentData(new SegmentKey(info.oycN));
+                    var fourth = placers[info.Hycm + 1 & 3].GetSegmentData(new SegmentKey(info.oycN));
                     var firstBend = first.mynZ - first.wynD;
                     var lastBend = last.mynZ - last.wynD;
                     var secondBend = second.mynZ - second.wynD;

@@ -1242,12 +1242,12 @@ internal class GroupTreeNode
 				if (top && D7lA == layer)
 				{
 					constraints.N7Qc(this, child, 2);
-					childBounds.Add(constraints.W7QJ(child));
+					childBounds.Add(constraints.GetSegmentData(child));
 				}
 				else if (!top && I7lE == layer)
 				{
 					constraints.N7Qc(child, this, 2);
-					childBounds.Add(constraints.W7QJ(child));
+					childBounds.Add(constraints.GetSegmentData(child));
 				}
 			}
 			else

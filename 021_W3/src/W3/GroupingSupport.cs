@@ -1469,7 +1469,7 @@ namespace W3
 							group.D7l1 = distance;
 							if (borderLine != null)
 							{
-								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.GetSegmentData(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + padding.Top);
 							}
 						}
@@ -1479,7 +1479,7 @@ namespace W3
 							group.S7lL = distance - offset - node.Layout.Y;
 							if (borderLine != null)
 							{
-								SelfLoopSegmentPlacer.SegmentData range = borders.W7QJ(group);
+								SelfLoopSegmentPlacer.SegmentData range = borders.GetSegmentData(group);
 								borderLine.SetMaxValue(range.wynD, range.oynj, distance + insets.Value.Bottom);
 							}
 						}

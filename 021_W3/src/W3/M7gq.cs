@@ -1422,7 +1422,7 @@ namespace W3
                                         YList<MutablePoint> bends = GetBends(edge);
                                         if (IsOctilinear(context, edge))
                                         {
-                                            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(edge);
+                                            SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(edge);
                                             if (!double.IsNaN(segment.Rynv))
                                             {
                                                 // Octilinear segment: a 45-degree diagonal runs from
@@ -1746,7 +1746,7 @@ namespace W3
                                     targetNode.Layout.SetCenter(targetLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2068,7 +2068,7 @@ namespace W3
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(firstEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(firstEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2293,7 +2293,7 @@ namespace W3
                                     groupNode.Layout.SetCenter(sourceLocation.X, channelTop);
                                     if (sourceLocation.X != targetLocation.X)
                                     {
-                                        SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(lastEdge);
+                                        SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(lastEdge);
                                         double segmentY = segment.Rynv;
                                         if (!double.IsNaN(segmentY))
                                         {
@@ -2767,7 +2767,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(groupRecord);
             return Math.Max(y, (segment == null) ? groupRecord.r7ll : segment.fynV);
         }
 
@@ -2783,7 +2783,7 @@ namespace W3
             }
 
             GroupTreeNode groupRecord = groupHandler.GetGroupData(nodeContext.GroupNode);
-            SelfLoopSegmentPlacer.SegmentData segment = channel.W7QJ(groupRecord);
+            SelfLoopSegmentPlacer.SegmentData segment = channel.GetSegmentData(groupRecord);
             if (segment != null)
             {
                 return Math.Min(y, segment.Dynp);

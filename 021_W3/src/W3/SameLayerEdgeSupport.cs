@@ -580,7 +580,7 @@ namespace W3 {
 			double maxX = double.MinValue;
 			for (int j = 0; j < edges.Count; j++) {
 				Edge edge = edges[j];
-				SelfLoopSegmentPlacer.SegmentData segment = router.W7QJ(edge);
+				SelfLoopSegmentPlacer.SegmentData segment = router.GetSegmentData(edge);
 				if (segment != null && !double.IsNaN(segment.Rynv)) {
 					PointD sourcePortOffset = edge.SourcePortOffset;
 					PointD targetPortOffset = edge.TargetPortOffset;
@@ -863,7 +863,7 @@ namespace W3 {
 									double sourceX = sourceAtSide ? edge.Bends.First.X : edge.SourcePortLocation.X;
 									double targetX = targetAtSide ? edge.Bends.Last.X : edge.TargetPortLocation.X;
 									double slopedOffset = GetSlopedOffset(context.GetEdgeContext(edge));
-									SelfLoopSegmentPlacer.SegmentData segment = router.W7QJ(edge);
+									SelfLoopSegmentPlacer.SegmentData segment = router.GetSegmentData(edge);
 									bool downward = segment.TynQ() == G7QE.M7Q3;
 									// Derives the channel ends from the segment, offset by the
 									// difference between its outer and inner x bounds, away from

@@ -118,7 +118,7 @@ namespace W3
          R7QU(key, 0.0, 10, start, startFlag, end, endFlag, bent, radius);
       }
 
-      public SegmentData W7QJ(object key) {return segmentInfos[key];}
+      public SegmentData GetSegmentData(object key) {return segmentInfos[key];}
 
       public System.Collections.Generic.IEnumerable<object> t7iI() {return segmentInfos.Values;}
 
@@ -3074,14 +3074,14 @@ namespace W3
       /// </summary>
       private SegmentData FindSegment(object key)
       {
-         SegmentData segment = W7QJ(key);
+         SegmentData segment = GetSegmentData(key);
          if (segment != null)
          {
             return segment;
          }
 
          zaldaNia.Utils.YList<SegmentData> group = groupOfKey[key];
-         return group != null ? W7QJ(group) : null;
+         return group != null ? GetSegmentData(group) : null;
       }
 
       public bool d7S5()
