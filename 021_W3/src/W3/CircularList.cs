@@ -38,13 +38,13 @@ namespace W3
 
         public override string ToString()
         {
-            if (U2o3 != null) return Convert.ToString (dNSQ()) + ": " + U2o3;
-            else return Convert.ToString (dNSQ());
+            if (U2o3 != null) return Convert.ToString (GetNumber()) + ": " + U2o3;
+            else return Convert.ToString (GetNumber());
         }
 
         internal override string FNSG()
         {
-            return Convert.ToString (dNSQ());
+            return Convert.ToString (GetNumber());
         }
 
         internal override EmbedderGraphNode ONSS()
@@ -137,7 +137,7 @@ namespace W3
             return pendingItems;
         }
 
-        internal override int dNSQ()
+        internal override int GetNumber()
         {
             return number;
         }
@@ -166,7 +166,7 @@ namespace W3
         internal int r2Gw()
         {
             if (parentEdge == null) return -1;
-            else return parentEdge.R2ou (this).dNSQ();
+            else return parentEdge.R2ou (this).GetNumber();
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace W3
         internal int m2Ga()
         {
             if (stackedEdges.tRP == 0) return -1;
-            else return stackedEdges.Last.G2oe().dNSQ();
+            else return stackedEdges.Last.G2oe().GetNumber();
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace W3
         internal int H2G9()
         {
             if (stackedEdges.tRP == 0) return int.MaxValue;
-            else return stackedEdges.First.G2oe().dNSQ();
+            else return stackedEdges.First.G2oe().GetNumber();
         }
 
         internal EmbedderEdge s2Gt()
@@ -304,13 +304,13 @@ namespace W3
 
         public override string ToString()
         {
-            if (U2o3 != null) return dNSQ() + "^" + child.dNSQ() + ": " + U2o3;
-            else return dNSQ() + "^" + child.dNSQ();
+            if (U2o3 != null) return GetNumber() + "^" + child.GetNumber() + ": " + U2o3;
+            else return GetNumber() + "^" + child.GetNumber();
         }
 
         internal override string FNSG()
         {
-            return dNSQ() + "^" + child.dNSQ();
+            return GetNumber() + "^" + child.GetNumber();
         }
 
         internal override EmbedderGraphNode ONSS()
@@ -350,9 +350,9 @@ namespace W3
             listCell = cell;
         }
 
-        internal override int dNSQ()
+        internal override int GetNumber()
         {
-            return owner.dNSQ();
+            return owner.GetNumber();
         }
 
         internal bool U2Qm (int value)

@@ -10,7 +10,7 @@ namespace W3
 
   internal abstract partial class EmbedderNode
   {
-    internal abstract int dNSQ();
+    internal abstract int GetNumber();
     internal abstract string FNSG();
     internal abstract EmbedderGraphNode ONSS();
     internal virtual bool VNSi() { return default; }

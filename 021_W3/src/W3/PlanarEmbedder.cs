@@ -177,7 +177,7 @@ namespace W3
 				// The -1 set in TNSJ marks an unvisited node, and each unvisited node in the order
 				// starts a new tree. The null pushed with it stands for the missing parent, and
 				// the null main edge stands for the missing tree edge.
-				if (nodes[n.Index].dNSQ() == - 1)
+				if (nodes[n.Index].GetNumber() == - 1)
 				{
 					collAux1.Add(null);
 					collAux1.Add(nodes[n.Index]);
@@ -192,7 +192,7 @@ namespace W3
 					EmbedderGraphNode m2 = vu.HM<EmbedderGraphNode>(collAux1);
 					zaldaNia.Layout.Graph.Edge mainEdge = vu.HM<zaldaNia.Layout.Graph.Edge>(mainEdges);
 					
-					if (m1.dNSQ() == - 1)
+					if (m1.GetNumber() == - 1)
 					{
 						if (m2 != null)
 						{
@@ -228,19 +228,19 @@ namespace W3
 							}
 						}
 					}
-					else if (m2 != null && m2.dNSQ() < m1.dNSQ())
+					else if (m2 != null && m2.GetNumber() < m1.GetNumber())
 					{
 						// A second connection to the parent joins the existing tree edge as a
 						// parallel edge, so no separate back edge is created for it.
-						if (m2.dNSQ() == m1.r2Gw())
+						if (m2.GetNumber() == m1.r2Gw())
 						{
 							m1.b2Gj().W2oP(mainEdge);
 						}
 						else
 						{
-							m1.f2GT(m2.dNSQ());
+							m1.f2GT(m2.GetNumber());
 							EmbedderEdge ndEdge = new EmbedderEdge(m2, m1, mainEdge);
-							conDEdges[m2.dNSQ()].Add(ndEdge);
+							conDEdges[m2.GetNumber()].Add(ndEdge);
 						}
 					}
 				}
@@ -298,7 +298,7 @@ namespace W3
 					
 					foreach (EmbedderVirtualNode subnode in conNodes[n])
 					{
-						if (subnode.u2QX().J2GU() != subnode.u2QX().dNSQ() && subnode.u2QX().J2GU() != subnode.dNSQ())
+						if (subnode.u2QX().J2GU() != subnode.u2QX().GetNumber() && subnode.u2QX().J2GU() != subnode.GetNumber())
 						{
 							
 							subnode.g2QL(subnode.ONSS().w2G8(subnode));
@@ -367,7 +367,7 @@ namespace W3
 			{
 				// The new edge always points from the lower number to the higher one, so its
 				// direction does not depend on the argument order.
-				EmbedderEdge e = a.dNSQ() < b.dNSQ() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
+				EmbedderEdge e = a.GetNumber() < b.GetNumber() ? new u2QV(a, b, 1):new u2QV(b, a, 1);
 				
 				// Index 0 puts the edge at one end of the node's list and any other index puts it
 				// at the other end, for both a and b.
@@ -409,7 +409,7 @@ namespace W3
 		
 		virtual protected bool qNSv(EmbedderGraphNode a, EmbedderGraphNode b, EmbedderEdge edge)
 		{
-			int targetIndex = a.dNSQ();
+			int targetIndex = a.GetNumber();
 			
 			bool targetFound = false;
 			int i = 0;
@@ -591,7 +591,7 @@ namespace W3
 					if (!firstDone)
 						nodeDummyEdges.b2oh(nodeEdges[activeSide ^ 1]);
 					
-					if (ss.dNSQ() == targetIndex)
+					if (ss.GetNumber() == targetIndex)
 					{
 						// everything found for this side
 						targetFound = true;
@@ -667,7 +667,7 @@ namespace W3
 		/// </summary>
 		private bool EmbedBackEdgeWithTraceBack(EmbedderGraphNode a, EmbedderGraphNode b, EmbedderEdge edge)
 		{
-			int targetIndex = a.dNSQ();
+			int targetIndex = a.GetNumber();
 			
 			bool targetFound = false;
 			int i = 0;
@@ -858,7 +858,7 @@ namespace W3
 					if (!fullTraceBack)
 						nodeDummyEdges.b2oh(nodeEdges[activeSide ^ 1]);
 					
-					if (ss.dNSQ() == targetIndex)
+					if (ss.GetNumber() == targetIndex)
 					{
 						// everything found for this side
 						targetFound = true;
@@ -947,17 +947,17 @@ namespace W3
 			{
 				// Keyed by tree number. The value is 0 when not yet visited; otherwise its sign is
 				// the node's orientation, and a negative value flips the node's edge list.
-				if (traversed[nodes[i].dNSQ()] != 0)
+				if (traversed[nodes[i].GetNumber()] != 0)
 					continue ;
 				
-				traversed[nodes[i].dNSQ()] = 1;
+				traversed[nodes[i].GetNumber()] = 1;
 				
 				nodecollAux1.Add(nodes[i]);
 				
 				while (!vu.yR<EmbedderGraphNode>(nodecollAux1))
 				{
 					EmbedderGraphNode m1 = vu.HM<EmbedderGraphNode>(nodecollAux1);
-					int sign = traversed[m1.dNSQ()];
+					int sign = traversed[m1.GetNumber()];
 					if (sign < 0)
 						m1.x2od().n2oU();
 					
@@ -974,7 +974,7 @@ namespace W3
 						nodecollAux1.Add(m2);
 						// A child's sign is its parent's sign multiplied by the edge's own
 						// orientation, so two reversals cancel out.
-						traversed[m2.dNSQ()] = sign * me.o2o8();
+						traversed[m2.GetNumber()] = sign * me.o2o8();
 					}
 				}
 			}
@@ -1033,7 +1033,7 @@ namespace W3
 					EmbedderEdge me = (EmbedderEdge) e.A50n();
 					
 					// Each pair of nodes is handled only once, from its lower-numbered end.
-					if (me.N2ol() == null || me.R2ou(nodes[i]).dNSQ() <= i)
+					if (me.N2ol() == null || me.R2ou(nodes[i]).GetNumber() <= i)
 						continue ;
 					
 					if (!me.p2oG())

@@ -32,7 +32,7 @@ namespace W3
 		/// </summary>
 		internal int k2iP(EmbedderGraphNode component)
 		{
-			if (r2iO[component.dNSQ()] == - 1)
+			if (r2iO[component.GetNumber()] == - 1)
 			{
 				int weight = 0;
 				if (component.U2Gi() != null)
@@ -51,9 +51,9 @@ namespace W3
 						}
 					}
 				}
-				r2iO[component.dNSQ()] = weight;
+				r2iO[component.GetNumber()] = weight;
 			}
-			return r2iO[component.dNSQ()];
+			return r2iO[component.GetNumber()];
 		}
 		/// <summary>
 		/// Repeats while the component still reports id, applying 2 plus the component weight; for
@@ -74,7 +74,7 @@ namespace W3
 		/// </summary>
 		protected override bool qNSv(EmbedderGraphNode target, EmbedderGraphNode start, EmbedderEdge startEdge)
 		{
-			int targetId = target.dNSQ();
+			int targetId = target.GetNumber();
 			bool done = false;
 			int hits = 0;
 			int[] lengths = new int[2];
@@ -279,7 +279,7 @@ namespace W3
 					}
 					// Reaching a separator that carries targetId ends the search; every pending
 					// edge collected in nodeDummyEdges is attached to it before the list is cleared.
-					if (separator.dNSQ() == targetId)
+					if (separator.GetNumber() == targetId)
 					{
 						done = true;
 						EmbedderEdgeList.EdgeListCursor cursor = nodeDummyEdges.T2on();
