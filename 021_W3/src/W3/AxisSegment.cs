@@ -114,7 +114,7 @@ namespace W3
 		/// Set by the compaction, and compared by the sweep line to order the active bounds.
 		/// </summary>
 		private int coordinate;
-		public int a2CE()
+		public int GetCoordinate()
 		{
 			return coordinate;
 		}

@@ -76,13 +76,13 @@ namespace W3
 				{
 					AxisSegment source = horizontal.W26N(edge.Source);
 					AxisSegment target = horizontal.W26N(edge.Target);
-					total += target.a2CE() - source.a2CE();
+					total += target.GetCoordinate() - source.GetCoordinate();
 				}
 				if (data.GetFirstDirection(edge).IsSameAs(OrthogonalDirection.Down))
 				{
 					AxisSegment source = vertical.W26N(edge.Source);
 					AxisSegment target = vertical.W26N(edge.Target);
-					total += target.a2CE() - source.a2CE();
+					total += target.GetCoordinate() - source.GetCoordinate();
 				}
 			}
 			return total;

@@ -261,8 +261,8 @@ namespace W3
 				locations = zaldaNia.Utils.Mappers.CreateMapper<Node, PointD>();
 				foreach (Node node in graph.Nodes)
 				{
-					int y = vertical.W26N(node).a2CE();
-					int x = horizontal.W26N(node).a2CE();
+					int y = vertical.W26N(node).GetCoordinate();
+					int x = horizontal.W26N(node).GetCoordinate();
 					locations[node] = new PointD(x, y);
 				}
 				ComputeSquaredEdgeLengths(graph);

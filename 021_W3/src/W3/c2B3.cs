@@ -120,7 +120,7 @@ namespace W3
 				case 0:
 					AxisSegment bound = sweepEvent.Bound();
 					ListCell<AxisSegment> cell = sweepLine.Insert(bound);
-					int start = bound.E2Bz().a2CE();
+					int start = bound.E2Bz().GetCoordinate();
 					// Walks down the sweep line from the new bound and adds a constraint to each
 					// lower bound it sees.
 					ListCell<AxisSegment> lowerCell = cell.Previous;
@@ -128,7 +128,7 @@ namespace W3
 						AxisSegment lowerBound = lowerCell.Info;
 						// Skips bounds on the same coordinate and aligned neighbors, because a
 						// distance constraint between them cannot be met.
-						while ((lowerBound != null && (lowerBound.a2CE() == bound.a2CE() || AreAlignedNeighbors(bound, lowerBound)))) {
+						while ((lowerBound != null && (lowerBound.GetCoordinate() == bound.GetCoordinate() || AreAlignedNeighbors(bound, lowerBound)))) {
 							lowerCell = lowerCell.Previous;
 							lowerBound = lowerCell == null ? null : lowerCell.Info;
 						}
@@ -144,7 +144,7 @@ namespace W3
 							}
 							// A lower bound that covers the start of the new bound hides every
 							// bound beneath it, so the walk stops there.
-							if ((lowerBound.E2Bz().a2CE() < start && start < lowerBound.H2C2().a2CE())) {
+							if ((lowerBound.E2Bz().GetCoordinate() < start && start < lowerBound.H2C2().GetCoordinate())) {
 								lowerCell = null;
 							} else {
 								lowerCell = lowerCell.Previous;
@@ -156,7 +156,7 @@ namespace W3
 					ListCell<AxisSegment> upperCell = cell.Next;
 					while ((upperCell != null)) {
 						AxisSegment upperBound = upperCell.Info;
-						while ((upperBound != null && (upperBound.a2CE() == bound.a2CE() || AreAlignedNeighbors(bound, upperBound)))) {
+						while ((upperBound != null && (upperBound.GetCoordinate() == bound.GetCoordinate() || AreAlignedNeighbors(bound, upperBound)))) {
 							upperCell = upperCell.Next;
 							upperBound = upperCell == null ? null : upperCell.Info;
 						}
@@ -168,7 +168,7 @@ namespace W3
 								}
 								graph.f261(bound, upperBound, distance);
 							}
-							if ((upperBound.E2Bz().a2CE() < start && start < upperBound.H2C2().a2CE())) {
+							if ((upperBound.E2Bz().GetCoordinate() < start && start < upperBound.H2C2().GetCoordinate())) {
 								upperCell = null;
 							} else {
 								upperCell = upperCell.Next;
@@ -203,13 +203,13 @@ namespace W3
 		/// </summary>
 		private static bool AreAlignedNeighbors(AxisSegment first, AxisSegment second)
 		{
-			AxisSegment lower = first.E2Bz().a2CE() < second.E2Bz().a2CE() ? first : second;
+			AxisSegment lower = first.E2Bz().GetCoordinate() < second.E2Bz().GetCoordinate() ? first : second;
 			AxisSegment upper = lower == first ? second : first;
 			AxisSegment lowerEnd = lower.H2C2();
 			AxisSegment upperStart = upper.E2Bz();
 			// Both connecting bounds must have exactly two nodes and must lie at the same
 			// coordinate.
-			if ((lowerEnd.a2CE() != upperStart.a2CE() || lowerEnd == upperStart || (lowerEnd.A2Bk() != 2.0 || upperStart.A2Bk() != 2.0))) {
+			if ((lowerEnd.GetCoordinate() != upperStart.GetCoordinate() || lowerEnd == upperStart || (lowerEnd.A2Bk() != 2.0 || upperStart.A2Bk() != 2.0))) {
 				return false;
 			}
 			Node lowerLast = lower.F2Cy();
@@ -232,8 +232,8 @@ namespace W3
 		{
 			YList<SweepEvent> events = new YList<SweepEvent>();
 			foreach (AxisSegment bound in bounds) {
-				SweepEvent startEvent = new SweepEvent(bound.E2Bz().a2CE(), 0, bound);
-				SweepEvent endEvent = new SweepEvent(bound.H2C2().a2CE(), 1, bound);
+				SweepEvent startEvent = new SweepEvent(bound.E2Bz().GetCoordinate(), 0, bound);
+				SweepEvent endEvent = new SweepEvent(bound.H2C2().GetCoordinate(), 1, bound);
 				events.Add(startEvent);
 				events.Add(endEvent);
 			}
@@ -250,7 +250,7 @@ namespace W3
 				if (first.EventType() == 0 && second.EventType() == 1) {
 					return -1;
 				}
-				return W3.IEnumerableExtensions.Compare(first.Bound().a2CE(), second.Bound().a2CE());
+				return W3.IEnumerableExtensions.Compare(first.Bound().GetCoordinate(), second.Bound().GetCoordinate());
 			});
 			return events;
 		}
@@ -337,7 +337,7 @@ namespace W3
 			{
 				ListCell<AxisSegment> cell = activeBounds.FirstCell;
 				while ((cell != null)) {
-					if (activeBounds.uRN(cell).a2CE() >= bound.a2CE()) {
+					if (activeBounds.uRN(cell).GetCoordinate() >= bound.GetCoordinate()) {
 						break;
 					}
 					cell = cell.Next;

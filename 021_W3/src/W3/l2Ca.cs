@@ -48,7 +48,7 @@ namespace W3
 				compaction.T2Ch(graph);
 			}
 			foreach (Node node in layoutGraph.Nodes) {
-				ranks[node] = graph.t26Y(node).a2CE();
+				ranks[node] = graph.t26Y(node).GetCoordinate();
 			}
 			foreach (Node node in layoutGraph.Nodes) {
 				AxisSegment bound = graph.t26Y(node);
