@@ -119,7 +119,7 @@ namespace W3
 			return coordinate;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		public void P2C3(int value)
+		public void SetCoordinate(int value)
 		{
 			coordinate = value;
 		}

@@ -60,7 +60,7 @@ namespace W3
 			FlowAlgorithms.MinCostFlowWithLowerBounds(graph, zeros, capacities, lengths, supplies, flow, potentials);
 			foreach (Node node in graph.Nodes)
 			{
-				segments.t26Y(node).P2C3(potentials[node]);
+				segments.t26Y(node).SetCoordinate(potentials[node]);
 			}
 			foreach (Edge edge in temporaryEdges)
 			{

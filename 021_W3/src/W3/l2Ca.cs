@@ -64,7 +64,7 @@ namespace W3
 			// afterwards.
 			RankAssignment.AssignRanks(layoutGraph, ranks, edgeWeights, edgeLengths, default(TimeSpan?), null, null, false);
 			foreach (Node node in layoutGraph.Nodes) {
-				graph.t26Y(node).P2C3(ranks[node]);
+				graph.t26Y(node).SetCoordinate(ranks[node]);
 			}
 			layoutGraph.DisposeDataMap<int>(ranks);
 			layoutGraph.DisposeDataMap<YList<Edge>>(edgeLists);

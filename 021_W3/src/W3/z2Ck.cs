@@ -33,7 +33,7 @@ namespace W3
 			while ((index < sortedNodes.Length)) {
 				Node current = sortedNodes[index];
 				double position = positions[current];
-				graph.t26Y(current).P2C3((int) position);
+				graph.t26Y(current).SetCoordinate((int) position);
 				// Positions only grow, so a position above 100000 is taken as a cycle of
 				// constraints that cannot be met.
 				if ((position > 100000.0)) {
