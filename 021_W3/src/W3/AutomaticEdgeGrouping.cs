@@ -74,7 +74,7 @@ namespace W3 {
         /// </summary>
         internal static void AssignGroups(LayoutGraph a, HierarchicalLayoutContext b) {
             var layers = b.Layers;
-            RecursiveEdgeSupport edgeFilter = W3.RecursiveEdgeSupport.s7Hp(a);
+            RecursiveEdgeSupport edgeFilter = W3.RecursiveEdgeSupport.GetInstance(a);
             var nodePortCandidates = a.Context.GetItemData(NodePortCandidates.NodePortCandidatesDataKey);
 
             // Layer indices drive the backward test, so they must be filled in before any degree

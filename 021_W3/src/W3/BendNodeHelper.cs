@@ -245,7 +245,7 @@ namespace W3
 				return null;
 			}
 
-			RecursiveEdgeSupport expandedState = RecursiveEdgeSupport.s7Hp(graph);
+			RecursiveEdgeSupport expandedState = RecursiveEdgeSupport.GetInstance(graph);
 			Edge associatedEdge = layoutContext.GetEdgeContext(edge).AssociatedEdge;
 			// A column from a recursive-edge bend takes precedence. Otherwise, and when there is
 			// no such column, the port-based target column is used.

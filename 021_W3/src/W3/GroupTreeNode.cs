@@ -1254,7 +1254,7 @@ internal class GroupTreeNode
 			{
 				Node node = (Node)info;
 				HierarchicalLayoutNodeContext nodeContext = context.GetNodeContext(node);
-				RecursiveEdgeSupport v7Hm = RecursiveEdgeSupport.s7Hp(graph);
+				RecursiveEdgeSupport v7Hm = RecursiveEdgeSupport.GetInstance(graph);
 				bool hasConstraints = v7Hm != null && v7Hm.j7Hc();
 				if (top && D7lA == layer)
 				{

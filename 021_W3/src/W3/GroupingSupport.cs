@@ -1624,7 +1624,7 @@ namespace W3
 			IReadOnlyList<HierarchicalLayoutLayer> layers = context.Layers;
 			IMapper<Node, NodePortCandidates> nodePortCandidates = this.graph.Context.GetItemData<NodePortCandidates>(NodePortCandidates.NodePortCandidatesDataKey);
 			PortCandidateAssigner portCandidateHelper = new PortCandidateAssigner(context, nodePortCandidates);
-			RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(this.graph);
+			RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.GetInstance(this.graph);
 			foreach (Edge edge in this.graph.Edges)
 			{
 				HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext(edge);
@@ -3914,7 +3914,7 @@ namespace W3
 						}
 					}
 				}
-				RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.s7Hp(graph);
+				RecursiveEdgeSupport edgeCategories = RecursiveEdgeSupport.GetInstance(graph);
 				// The edge categories can add more nodes to the result before the descendants of
 				// groups with alternative bounds are marked true.
 				if (edgeCategories != null && edgeCategories.j7Hc())

@@ -68,7 +68,7 @@ namespace W3 {
             }
 
             // This may be null, and then the flat-hierarchy term is left out of the total.
-            flatCrossingCounter = RecursiveEdgeSupport.s7Hp(owner.Graph);
+            flatCrossingCounter = RecursiveEdgeSupport.GetInstance(owner.Graph);
         }
 
         /// <summary>Counts the edge crossings in the graph using the current layering.</summary>

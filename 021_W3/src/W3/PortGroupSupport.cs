@@ -203,7 +203,7 @@ namespace W3
             }
             ItemFactory itemFactory = context.ItemFactory;
             groupInfo.HideGroups();
-            RecursiveEdgeSupport edgeInfo = RecursiveEdgeSupport.s7Hp(graph);
+            RecursiveEdgeSupport edgeInfo = RecursiveEdgeSupport.GetInstance(graph);
             foreach (Edge edge in graph.Edges)
             {
                 bool directGroupContentEdgeRouting = context.GetEdgeContext(edge).EdgeDescriptor.DirectGroupContentEdgeRouting;

@@ -20,7 +20,7 @@ namespace W3
     {
         /// <summary>
         /// The instance is stored in the graph context under this key so other phases can reach it
-        /// through s7Hp; A7H3 adds it and G7H9 removes it.
+        /// through GetInstance; A7H3 adds it and G7H9 removes it.
         /// </summary>
         private static readonly ValueDataKey<RecursiveEdgeSupport> InstanceDataKey = bXdP.BX2O;
 
@@ -1899,7 +1899,7 @@ namespace W3
             return node;
         }
 
-        internal static RecursiveEdgeSupport s7Hp(LayoutGraph graph)
+        internal static RecursiveEdgeSupport GetInstance(LayoutGraph graph)
         {
             return graph.Context.GetData(InstanceDataKey);
         }

@@ -592,7 +592,7 @@ namespace W3
           IMapper<Edge, OrderingConstraintElement> eCons = g.Context.GetItemData<OrderingConstraintElement>(W3.LayoutDataKeys.HierarchicalEdgeSequenceConstraintsDataKey);
           DefaultingHashMap<OrderingConstraintElement, YList<Node>> coreNodeMap = new DefaultingHashMap<OrderingConstraintElement, YList<Node>>();
           FYu<Node> visited = new FYu<Node>();
-          RecursiveEdgeSupport cstr = RecursiveEdgeSupport.s7Hp(g);
+          RecursiveEdgeSupport cstr = RecursiveEdgeSupport.GetInstance(g);
           IReadOnlyList<HierarchicalLayoutLayer> coreLayers = g.Context.GetData(LayersKey);
           LayoutGrid.Column.ColumnSpan[] coreColumns = new LayoutGrid.Column.ColumnSpan[g.Nodes.Count];
           int maxColumn = -1;

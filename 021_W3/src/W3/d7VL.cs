@@ -462,7 +462,7 @@ namespace W3
             groupingSupport = graph.Context.GetData<GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             sequenceConstraints = graph.Context.GetData<IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
             swapFilter = i7fV.Get(graph);
-            layerListener = RecursiveEdgeSupport.s7Hp(graph);
+            layerListener = RecursiveEdgeSupport.GetInstance(graph);
             blockHandler = BusBundleHandler.getFrom(graph);
             currentContext = context;
             IMapper<Node, bool> incrementalMapper = graph.Context.GetItemData<bool>(HierarchicalLayoutCore.IncrementalNodesDataKey);

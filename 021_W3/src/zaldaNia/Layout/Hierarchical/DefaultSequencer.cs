@@ -448,7 +448,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             this.groupingSupport = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
             this.sequenceConstraints = graph.Context.GetData<W3.IHierarchicalConstraintSupport>(W3.LayoutDataKeys.CoreConstraintSupportDataKey);
-            this.layerPostProcessor = W3.RecursiveEdgeSupport.s7Hp(graph);
+            this.layerPostProcessor = W3.RecursiveEdgeSupport.GetInstance(graph);
             this.fixedOrderHandler = W3.BusBundleHandler.getFrom(graph);
             this.swapRestriction = W3.TabularGroupSupport.Get(graph);
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;

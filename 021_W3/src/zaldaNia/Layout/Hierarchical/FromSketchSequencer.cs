@@ -559,7 +559,7 @@ namespace zaldaNia.Layout.Hierarchical
         {
             IReadOnlyList<HierarchicalLayoutLayer> layers = layoutContext.Layers;
             groupingInfo = graph.Context.GetData<W3.GroupingSupport>(HierarchicalLayoutCore.GroupingSupportDataKey);
-            edgeOrderInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
+            edgeOrderInfo = W3.RecursiveEdgeSupport.GetInstance(graph);
 
             // When no alternative group bounds are set, groupBoundsDp is null and the group-aware
             // path below is skipped.

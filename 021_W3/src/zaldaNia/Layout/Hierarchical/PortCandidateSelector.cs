@@ -617,7 +617,7 @@ namespace zaldaNia.Layout.Hierarchical
         public virtual void SelectAfterLayering([NotNull] LayoutGraph graph, [NotNull] HierarchicalLayoutContext layoutContext)
         {
             portAssignments = zaldaNia.Utils.Mappers.CreateMapper<Node, List<LayoutPortCandidate>>();
-            W3.RecursiveEdgeSupport edgeInfo = W3.RecursiveEdgeSupport.s7Hp(graph);
+            W3.RecursiveEdgeSupport edgeInfo = W3.RecursiveEdgeSupport.GetInstance(graph);
             // We compute for each node the valid port candidates
             foreach (Node node in graph.Nodes)
             {
