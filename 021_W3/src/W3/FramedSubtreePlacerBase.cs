@@ -124,9 +124,9 @@ namespace W3
       {
         return candidate;
       }
-      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.o5u8 : candidate.IsOnSide(PortSides.Right) ? RowVector.z5uP : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
+      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.z5uP : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
       RowVector side = direction.C5u3(V03.z5l6());
-      if (side.Equals(RowVector.o5u8))
+      if (side.Equals(RowVector.Up))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Top);
       }
@@ -281,7 +281,7 @@ namespace W3
     /// <summary>A 2D row vector; the four unit directions use screen coordinates (y down).</summary>
     internal partial class RowVector
     {
-      internal static readonly RowVector o5u8 = new RowVector(0, -1);
+      internal static readonly RowVector Up = new RowVector(0, -1);
       internal static readonly RowVector z5uP = new RowVector(1, 0);
       internal static readonly RowVector C5uO = new RowVector(0, 1);
       internal static readonly RowVector r5ur = new RowVector(-1, 0);
@@ -346,7 +346,7 @@ namespace W3
         switch (direction)
         {
           case ParentConnectorDirection.Up:
-            return o5u8;
+            return Up;
           case ParentConnectorDirection.Right:
             return z5uP;
           case ParentConnectorDirection.Down:
@@ -376,14 +376,14 @@ namespace W3
       RowVector vector;
       switch (direction)
       {
-        case ParentConnectorDirection.Up: vector = RowVector.o5u8; break;
+        case ParentConnectorDirection.Up: vector = RowVector.Up; break;
         case ParentConnectorDirection.Right: vector = RowVector.z5uP; break;
         case ParentConnectorDirection.Down: vector = RowVector.C5uO; break;
         case ParentConnectorDirection.Left: vector = RowVector.r5ur; break;
         default: return direction;
       }
       RowVector turned = vector.C5u3(matrix);
-      if (turned.Equals(RowVector.o5u8))
+      if (turned.Equals(RowVector.Up))
       {
         return ParentConnectorDirection.Up;
       }

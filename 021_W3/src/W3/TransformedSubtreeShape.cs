@@ -204,7 +204,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushUp(BorderLine borderLine, double spacing = 0d, bool ignoreNegative = false) {
-			return Push(FramedSubtreePlacerBase.RowVector.o5u8, borderLine, spacing, ignoreNegative);
+			return Push(FramedSubtreePlacerBase.RowVector.Up, borderLine, spacing, ignoreNegative);
 		}
 
 		/// <summary>
@@ -241,7 +241,7 @@ namespace W3 {
 		}
 
 		internal BorderLine GetBorderLineInDirection(FramedSubtreePlacerBase.RowVector direction) {
-			if (direction.Equals(FramedSubtreePlacerBase.RowVector.o5u8)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Up)) {
 				return GetBorderLine(Side.Top);
 			}
 			if (direction.Equals(FramedSubtreePlacerBase.RowVector.z5uP)) {
@@ -267,7 +267,7 @@ namespace W3 {
 		}
 
 		internal BorderLine MergeTopBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.o5u8, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Up, target);
 		}
 
 		private BorderLine MergeBorderInto(FramedSubtreePlacerBase.RowVector direction, BorderLine target) {
@@ -295,7 +295,7 @@ namespace W3 {
 		}
 
 		internal void MergeIntoTopBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.o5u8, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Up, source);
 		}
 
 		private void MergeIntoBorder(FramedSubtreePlacerBase.RowVector direction, BorderLine source) {

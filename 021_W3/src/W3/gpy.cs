@@ -59,7 +59,7 @@ namespace W3
         /// </summary>
         public double mpA(RowVector d)
         {
-            if (d.Equals(RowVector.o5u8)) {
+            if (d.Equals(RowVector.Up)) {
                 return this.Rpu();
             } else if (d.Equals(RowVector.C5uO)) {
                 return this.Rpu() + this.Height;
