@@ -124,13 +124,13 @@ namespace W3
       {
         return candidate;
       }
-      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.z5uP : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
+      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
       RowVector side = direction.C5u3(V03.z5l6());
       if (side.Equals(RowVector.Up))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Top);
       }
-      if (side.Equals(RowVector.z5uP))
+      if (side.Equals(RowVector.Right))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Right);
       }
@@ -282,7 +282,7 @@ namespace W3
     internal partial class RowVector
     {
       internal static readonly RowVector Up = new RowVector(0, -1);
-      internal static readonly RowVector z5uP = new RowVector(1, 0);
+      internal static readonly RowVector Right = new RowVector(1, 0);
       internal static readonly RowVector C5uO = new RowVector(0, 1);
       internal static readonly RowVector r5ur = new RowVector(-1, 0);
 
@@ -348,7 +348,7 @@ namespace W3
           case ParentConnectorDirection.Up:
             return Up;
           case ParentConnectorDirection.Right:
-            return z5uP;
+            return Right;
           case ParentConnectorDirection.Down:
             return C5uO;
           case ParentConnectorDirection.Left:
@@ -377,7 +377,7 @@ namespace W3
       switch (direction)
       {
         case ParentConnectorDirection.Up: vector = RowVector.Up; break;
-        case ParentConnectorDirection.Right: vector = RowVector.z5uP; break;
+        case ParentConnectorDirection.Right: vector = RowVector.Right; break;
         case ParentConnectorDirection.Down: vector = RowVector.C5uO; break;
         case ParentConnectorDirection.Left: vector = RowVector.r5ur; break;
         default: return direction;
@@ -387,7 +387,7 @@ namespace W3
       {
         return ParentConnectorDirection.Up;
       }
-      if (turned.Equals(RowVector.z5uP))
+      if (turned.Equals(RowVector.Right))
       {
         return ParentConnectorDirection.Right;
       }

@@ -184,7 +184,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine, double spacing) {
-			return Push(FramedSubtreePlacerBase.RowVector.z5uP, borderLine, spacing, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Right, borderLine, spacing, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine, double spacing) {
@@ -196,7 +196,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine) {
-			return Push(FramedSubtreePlacerBase.RowVector.z5uP, borderLine, 0d, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Right, borderLine, 0d, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine) {
@@ -244,7 +244,7 @@ namespace W3 {
 			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Up)) {
 				return GetBorderLine(Side.Top);
 			}
-			if (direction.Equals(FramedSubtreePlacerBase.RowVector.z5uP)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Right)) {
 				return GetBorderLine(Side.Right);
 			}
 			if (direction.Equals(FramedSubtreePlacerBase.RowVector.C5uO)) {
@@ -255,7 +255,7 @@ namespace W3 {
 		}
 
 		internal BorderLine MergeRightBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.z5uP, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Right, target);
 		}
 
 		internal BorderLine MergeBottomBorderInto(BorderLine target) {
@@ -283,7 +283,7 @@ namespace W3 {
 		}
 
 		internal void MergeIntoRightBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.z5uP, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Right, source);
 		}
 
 		internal void MergeIntoBottomBorder(BorderLine source) {

@@ -65,7 +65,7 @@ namespace W3
                 return this.Rpu() + this.Height;
             } else if (d.Equals(RowVector.r5ur)) {
                 return this.BpY();
-            } else if (d.Equals(RowVector.z5uP)) {
+            } else if (d.Equals(RowVector.Right)) {
                 return this.BpY() + this.Width;
             } else {
                 throw new System.ArgumentException("Invalid direction " + d);
