@@ -124,7 +124,7 @@ namespace W3
       {
         return candidate;
       }
-      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.C5uO : RowVector.r5ur;
+      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.Down : RowVector.r5ur;
       RowVector side = direction.C5u3(V03.z5l6());
       if (side.Equals(RowVector.Up))
       {
@@ -134,7 +134,7 @@ namespace W3
       {
         return LayoutPortCandidate.CreateFree(PortSides.Right);
       }
-      return LayoutPortCandidate.CreateFree(side.Equals(RowVector.C5uO) ? PortSides.Bottom : PortSides.Left);
+      return LayoutPortCandidate.CreateFree(side.Equals(RowVector.Down) ? PortSides.Bottom : PortSides.Left);
     }
 
     /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
@@ -283,7 +283,7 @@ namespace W3
     {
       internal static readonly RowVector Up = new RowVector(0, -1);
       internal static readonly RowVector Right = new RowVector(1, 0);
-      internal static readonly RowVector C5uO = new RowVector(0, 1);
+      internal static readonly RowVector Down = new RowVector(0, 1);
       internal static readonly RowVector r5ur = new RowVector(-1, 0);
 
       private readonly double x;
@@ -350,7 +350,7 @@ namespace W3
           case ParentConnectorDirection.Right:
             return Right;
           case ParentConnectorDirection.Down:
-            return C5uO;
+            return Down;
           case ParentConnectorDirection.Left:
             return r5ur;
           default:
@@ -378,7 +378,7 @@ namespace W3
       {
         case ParentConnectorDirection.Up: vector = RowVector.Up; break;
         case ParentConnectorDirection.Right: vector = RowVector.Right; break;
-        case ParentConnectorDirection.Down: vector = RowVector.C5uO; break;
+        case ParentConnectorDirection.Down: vector = RowVector.Down; break;
         case ParentConnectorDirection.Left: vector = RowVector.r5ur; break;
         default: return direction;
       }
@@ -391,7 +391,7 @@ namespace W3
       {
         return ParentConnectorDirection.Right;
       }
-      return turned.Equals(RowVector.C5uO) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
+      return turned.Equals(RowVector.Down) ? ParentConnectorDirection.Down : ParentConnectorDirection.Left;
     }
   }
 }

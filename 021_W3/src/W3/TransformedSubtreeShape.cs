@@ -180,7 +180,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine, double spacing) {
-			return Push(FramedSubtreePlacerBase.RowVector.C5uO, borderLine, spacing, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Down, borderLine, spacing, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine, double spacing) {
@@ -192,7 +192,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine) {
-			return Push(FramedSubtreePlacerBase.RowVector.C5uO, borderLine, 0d, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Down, borderLine, 0d, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushRight(BorderLine borderLine) {
@@ -247,7 +247,7 @@ namespace W3 {
 			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Right)) {
 				return GetBorderLine(Side.Right);
 			}
-			if (direction.Equals(FramedSubtreePlacerBase.RowVector.C5uO)) {
+			if (direction.Equals(FramedSubtreePlacerBase.RowVector.Down)) {
 				return GetBorderLine(Side.Bottom);
 			}
 			// Any direction that is not up, right or down falls through to the left side.
@@ -259,7 +259,7 @@ namespace W3 {
 		}
 
 		internal BorderLine MergeBottomBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.C5uO, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Down, target);
 		}
 
 		internal BorderLine MergeLeftBorderInto(BorderLine target) {
@@ -287,7 +287,7 @@ namespace W3 {
 		}
 
 		internal void MergeIntoBottomBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.C5uO, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Down, source);
 		}
 
 		internal void MergeIntoLeftBorder(BorderLine source) {

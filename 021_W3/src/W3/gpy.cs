@@ -61,7 +61,7 @@ namespace W3
         {
             if (d.Equals(RowVector.Up)) {
                 return this.Rpu();
-            } else if (d.Equals(RowVector.C5uO)) {
+            } else if (d.Equals(RowVector.Down)) {
                 return this.Rpu() + this.Height;
             } else if (d.Equals(RowVector.r5ur)) {
                 return this.BpY();
