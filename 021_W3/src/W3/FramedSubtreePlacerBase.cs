@@ -124,7 +124,7 @@ namespace W3
       {
         return candidate;
       }
-      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.Down : RowVector.r5ur;
+      RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.Down : RowVector.Left;
       RowVector side = direction.C5u3(V03.z5l6());
       if (side.Equals(RowVector.Up))
       {
@@ -284,7 +284,7 @@ namespace W3
       internal static readonly RowVector Up = new RowVector(0, -1);
       internal static readonly RowVector Right = new RowVector(1, 0);
       internal static readonly RowVector Down = new RowVector(0, 1);
-      internal static readonly RowVector r5ur = new RowVector(-1, 0);
+      internal static readonly RowVector Left = new RowVector(-1, 0);
 
       private readonly double x;
       private readonly double y;
@@ -352,7 +352,7 @@ namespace W3
           case ParentConnectorDirection.Down:
             return Down;
           case ParentConnectorDirection.Left:
-            return r5ur;
+            return Left;
           default:
             throw new ArgumentException("Not a single direction: " + direction);
         }
@@ -379,7 +379,7 @@ namespace W3
         case ParentConnectorDirection.Up: vector = RowVector.Up; break;
         case ParentConnectorDirection.Right: vector = RowVector.Right; break;
         case ParentConnectorDirection.Down: vector = RowVector.Down; break;
-        case ParentConnectorDirection.Left: vector = RowVector.r5ur; break;
+        case ParentConnectorDirection.Left: vector = RowVector.Left; break;
         default: return direction;
       }
       RowVector turned = vector.C5u3(matrix);

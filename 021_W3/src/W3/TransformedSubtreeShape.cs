@@ -188,7 +188,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine, double spacing) {
-			return Push(FramedSubtreePlacerBase.RowVector.r5ur, borderLine, spacing, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Left, borderLine, spacing, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushDown(BorderLine borderLine) {
@@ -200,7 +200,7 @@ namespace W3 {
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushLeft(BorderLine borderLine) {
-			return Push(FramedSubtreePlacerBase.RowVector.r5ur, borderLine, 0d, false);
+			return Push(FramedSubtreePlacerBase.RowVector.Left, borderLine, 0d, false);
 		}
 
 		internal FramedSubtreePlacerBase.RowVector PushUp(BorderLine borderLine, double spacing = 0d, bool ignoreNegative = false) {
@@ -263,7 +263,7 @@ namespace W3 {
 		}
 
 		internal BorderLine MergeLeftBorderInto(BorderLine target) {
-			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.r5ur, target);
+			return MergeBorderInto(FramedSubtreePlacerBase.RowVector.Left, target);
 		}
 
 		internal BorderLine MergeTopBorderInto(BorderLine target) {
@@ -291,7 +291,7 @@ namespace W3 {
 		}
 
 		internal void MergeIntoLeftBorder(BorderLine source) {
-			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.r5ur, source);
+			MergeIntoBorder(FramedSubtreePlacerBase.RowVector.Left, source);
 		}
 
 		internal void MergeIntoTopBorder(BorderLine source) {

@@ -63,7 +63,7 @@ namespace W3
                 return this.Rpu();
             } else if (d.Equals(RowVector.Down)) {
                 return this.Rpu() + this.Height;
-            } else if (d.Equals(RowVector.r5ur)) {
+            } else if (d.Equals(RowVector.Left)) {
                 return this.BpY();
             } else if (d.Equals(RowVector.Right)) {
                 return this.BpY() + this.Width;
