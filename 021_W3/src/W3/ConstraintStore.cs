@@ -20,7 +20,7 @@ namespace W3
     private readonly Dictionary<T1, List<Tuple<T1, T2, T1>>> byItem = new Dictionary<T1, List<Tuple<T1, T2, T1>>>();
 
     /// <summary>Adds the constraint; when <paramref name="unique"/> is set, an equal entry is not added twice.</summary>
-    public void f7Ew(T1 first, T2 constraint, T1 second, bool unique)
+    public void AddConstraint(T1 first, T2 constraint, T1 second, bool unique)
     {
       if (unique && g7Em(first, second).Any(c => Equals(c, constraint)))
       {
@@ -110,7 +110,7 @@ namespace W3
       RemoveEntries(moved);
       foreach (var e in moved)
       {
-        f7Ew(Equals(e.Item1, oldItem) ? newItem : e.Item1, e.Item2, Equals(e.Item3, oldItem) ? newItem : e.Item3, false);
+        AddConstraint(Equals(e.Item1, oldItem) ? newItem : e.Item1, e.Item2, Equals(e.Item3, oldItem) ? newItem : e.Item3, false);
       }
     }
 
@@ -138,7 +138,7 @@ namespace W3
       }
       foreach (var e in entries)
       {
-        target.f7Ew(Get(e.Item1), e.Item2, e.Item3 == null ? default(TN) : Get(e.Item3), false);
+        target.AddConstraint(Get(e.Item1), e.Item2, e.Item3 == null ? default(TN) : Get(e.Item3), false);
       }
       return items;
     }
@@ -169,7 +169,7 @@ namespace W3
         {
           continue;
         }
-        target.f7Ew(first, e.Item2, second, false);
+        target.AddConstraint(first, e.Item2, second, false);
       }
       return Mappers.FromDelegate<T1, TN>(item => item != null && elements.TryGetValue(item, out TN element) ? element : default(TN), null);
     }

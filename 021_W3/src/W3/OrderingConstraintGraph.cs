@@ -32,7 +32,7 @@ namespace W3 {
         internal OrderingConstraintGraph<T> Copy() { 
             var copy = new OrderingConstraintGraph<T>();
             foreach (Tuple<T, OrderingConstraint, T> constraint in P7EH()) { 
-                copy.f7Ew(constraint.Item1, constraint.Item2, constraint.Item3, false); 
+                copy.AddConstraint(constraint.Item1, constraint.Item2, constraint.Item3, false); 
             } 
             return copy; 
         } 

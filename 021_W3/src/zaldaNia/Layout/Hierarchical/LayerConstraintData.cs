@@ -131,7 +131,7 @@ where TNode : class
 		{
 			throw new ArgumentNullException("lowerNode");
 		}
-		constraints.f7Ew(upperNode, new OrderingConstraint(OrderingConstraintType.Before, minimumDistance, weight, priority), lowerNode, false);
+		constraints.AddConstraint(upperNode, new OrderingConstraint(OrderingConstraintType.Before, minimumDistance, weight, priority), lowerNode, false);
 	}
 
 	/// <summary>
@@ -153,7 +153,7 @@ where TNode : class
 		}
 		// With the default priority of 1 the shared instance is reused instead of allocating a new
 		// constraint per call.
-		constraints.f7Ew(referenceNode, (priority == 1) ? OrderingConstraint.SameInstance : new OrderingConstraint(OrderingConstraintType.Same, 0, 0, priority), sameLayerNode, false);
+		constraints.AddConstraint(referenceNode, (priority == 1) ? OrderingConstraint.SameInstance : new OrderingConstraint(OrderingConstraintType.Same, 0, 0, priority), sameLayerNode, false);
 	}
 
 	/// <summary>
@@ -182,7 +182,7 @@ where TNode : class
 			throw new ArgumentNullException("node");
 		}
 		// Head and tail constraints have no second node, so the reference is passed as null.
-		constraints.f7Ew(node, (priority == 1) ? OrderingConstraint.AtHeadInstance : new OrderingConstraint(OrderingConstraintType.AtHead, 0, 0, priority), default(TNode), false);
+		constraints.AddConstraint(node, (priority == 1) ? OrderingConstraint.AtHeadInstance : new OrderingConstraint(OrderingConstraintType.AtHead, 0, 0, priority), default(TNode), false);
 	}
 
 	/// <summary>
@@ -209,7 +209,7 @@ where TNode : class
 		{
 			throw new ArgumentNullException("node");
 		}
-		constraints.f7Ew(node, (priority == 1) ? OrderingConstraint.AtTailInstance : new OrderingConstraint(OrderingConstraintType.AtTail, 0, 0, priority), default(TNode), false);
+		constraints.AddConstraint(node, (priority == 1) ? OrderingConstraint.AtTailInstance : new OrderingConstraint(OrderingConstraintType.AtTail, 0, 0, priority), default(TNode), false);
 	}
 
 	/// <summary>
@@ -302,7 +302,7 @@ where TNode : class
 					{
 						// Only adjacent groups are linked; order across more than one group
 						// follows transitively through the groups in between.
-						effectiveConstraints.f7Ew(previous, OrderingConstraint.BeforeInstance, node, false);
+						effectiveConstraints.AddConstraint(previous, OrderingConstraint.BeforeInstance, node, false);
 					}
 				}
 			}

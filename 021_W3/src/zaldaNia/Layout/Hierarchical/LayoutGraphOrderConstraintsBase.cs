@@ -112,7 +112,7 @@ namespace zaldaNia.Layout.Hierarchical
                 }
             }
 
-            constraints.f7Ew(itemElement, constraint, referenceElement, false);
+            constraints.AddConstraint(itemElement, constraint, referenceElement, false);
         }
 
         internal IEnumerable<Tuple<OrderingConstraint, TItem>> GetConstraintsWithTargets(TItem item)

@@ -71,7 +71,7 @@ namespace zaldaNia.Layout.Hierarchical {
     /// .
     /// </summary>
     public void PlaceInOrder([NotNull] TNode beforeNode, [NotNull] TNode afterNode) {
-      constraintStore.f7Ew(beforeNode, OrderingConstraint.BeforeInstance, afterNode, false);
+      constraintStore.AddConstraint(beforeNode, OrderingConstraint.BeforeInstance, afterNode, false);
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ namespace zaldaNia.Layout.Hierarchical {
     /// .
     /// </summary>
     public void PlaceInOrder([NotNull] TNode beforeNode, [NotNull] TEdge afterEdge) {
-      constraintStore.f7Ew(beforeNode, OrderingConstraint.BeforeInstance, afterEdge, false);
+      constraintStore.AddConstraint(beforeNode, OrderingConstraint.BeforeInstance, afterEdge, false);
     }
 
     /// <summary>
@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Hierarchical {
     /// .
     /// </summary>
     public void PlaceInOrder([NotNull] TEdge beforeEdge, [NotNull] TEdge afterEdge) {
-      constraintStore.f7Ew(beforeEdge, OrderingConstraint.BeforeInstance, afterEdge, false);
+      constraintStore.AddConstraint(beforeEdge, OrderingConstraint.BeforeInstance, afterEdge, false);
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ namespace zaldaNia.Layout.Hierarchical {
     /// .
     /// </summary>
     public void PlaceInOrder([NotNull] TEdge beforeEdge, [NotNull] TNode afterNode) {
-      constraintStore.f7Ew(beforeEdge, OrderingConstraint.BeforeInstance, afterNode, false);
+      constraintStore.AddConstraint(beforeEdge, OrderingConstraint.BeforeInstance, afterNode, false);
     }
 
     /// <summary>
@@ -110,7 +110,7 @@ namespace zaldaNia.Layout.Hierarchical {
     /// should be placed at the head of its layer.
     /// </summary>
     public void PlaceAtHead([NotNull] TNode node) {
-      constraintStore.f7Ew(node, OrderingConstraint.AtHeadInstance, default(TItem), false);
+      constraintStore.AddConstraint(node, OrderingConstraint.AtHeadInstance, default(TItem), false);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace zaldaNia.Layout.Hierarchical {
     /// should be placed at the head of its layer.
     /// </summary>
     public void PlaceAtHead([NotNull] TEdge edge) {
-      constraintStore.f7Ew(edge, OrderingConstraint.AtHeadInstance, default(TItem), false);
+      constraintStore.AddConstraint(edge, OrderingConstraint.AtHeadInstance, default(TItem), false);
     }
 
     /// <summary>
@@ -128,14 +128,14 @@ namespace zaldaNia.Layout.Hierarchical {
     /// should be placed at the tail of its layer.
     /// </summary>
     public void PlaceAtTail([NotNull] TNode node) {
-      constraintStore.f7Ew(node, OrderingConstraint.AtTailInstance, default(TItem), false);
+      constraintStore.AddConstraint(node, OrderingConstraint.AtTailInstance, default(TItem), false);
     }
 
     /// <summary>
     ///   A constraint that enforces the fact that <paramref name="edge" /> should be placed at the tail of its layer.
     /// </summary>
     public void PlaceAtTail([NotNull] TEdge edge) {
-      constraintStore.f7Ew(edge, OrderingConstraint.AtTailInstance, default(TItem), false);
+      constraintStore.AddConstraint(edge, OrderingConstraint.AtTailInstance, default(TItem), false);
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ namespace zaldaNia.Layout.Hierarchical {
 
           list2.Add(item);
           foreach (var item2 in list) {
-            myConstraints.f7Ew(item2, OrderingConstraint.BeforeInstance, item, false);
+            myConstraints.AddConstraint(item2, OrderingConstraint.BeforeInstance, item, false);
           }
         }
       }
