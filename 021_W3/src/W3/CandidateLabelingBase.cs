@@ -836,7 +836,7 @@ namespace W3
                     return;
                 }
 
-                if (lc.wg01() is NodeLabelVariable nl)
+                if (lc.GetOwner() is NodeLabelVariable nl)
                 {
                     // if the candidate lies inside a group node that contains the labeled node, it is no overlap
                     if (grouping.IsGroupNode(node))
@@ -866,7 +866,7 @@ namespace W3
                 {
                     // For edge labels, a group node is allowed when it is an ancestor of either
                     // end node and fully contains the candidate.
-                    if (lc.wg01() is EdgeLabelVariable el && grouping != null && grouping.IsGroupNode(node))
+                    if (lc.GetOwner() is EdgeLabelVariable el && grouping != null && grouping.IsGroupNode(node))
                     {
                         Edge edge = el.Edge;
                         NodeLayout ny = node.Layout;
@@ -972,7 +972,7 @@ namespace W3
                 {
                     if (lc.Yg0R())
                     {
-                        Edge labelEdge = ((EdgeLabelVariable)lc.wg01()).Edge;
+                        Edge labelEdge = ((EdgeLabelVariable)lc.GetOwner()).Edge;
                         Edge adjacentEdge = edge.GetEdge();
                         //if the edges belong to the same source group, they are indistinguishable
                         IMapper<Edge, object> sourceEdgeGroupIdDataMap = graph.Context.GetItemData(LayoutKeys.SourceEdgeGroupIdDataKey);
@@ -992,7 +992,7 @@ namespace W3
                 }
 
                 // A label is allowed to touch the edge it belongs to.
-                if (lc.Yg0R() && ((EdgeLabelVariable)lc.wg01()).Edge == edge.GetEdge())
+                if (lc.Yg0R() && ((EdgeLabelVariable)lc.GetOwner()).Edge == edge.GetEdge())
                 {
                     return; //don't avoid to touch the own edge
                 }

@@ -63,7 +63,7 @@ namespace W3
 		
 		public double GetProfit(zaldaNia.Layout.Labeling.LabelCandidate candidate) 
 		{
-			zaldaNia.Layout.Internal.LabelingCostProfile weights = candidate.wg01().HgZI();
+			zaldaNia.Layout.Internal.LabelingCostProfile weights = candidate.GetOwner().HgZI();
 			double total = SumOfWeights(weights);
 			// When every weight is zero there is nothing to normalize by, so the candidate scores
 			// 0 instead of dividing by zero.

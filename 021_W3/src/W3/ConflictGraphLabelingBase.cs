@@ -755,7 +755,7 @@ namespace W3
                 // they never get conflicts or intersection flags.
                 if (labelCandidate.Layout.Width > 0.0 && labelCandidate.Layout.Height > 0.0)
                 {
-                    EdgeLabelVariable edgeLabelItem = labelCandidate.wg01() as EdgeLabelVariable;
+                    EdgeLabelVariable edgeLabelItem = labelCandidate.GetOwner() as EdgeLabelVariable;
                     if (edgeLabelItem != null)
                     {
                         Edge edge2 = edgeLabelItem.Edge;
@@ -775,7 +775,7 @@ namespace W3
                     }
                     else
                     {
-                        NodeLabelVariable nodeLabelItem = labelCandidate.wg01() as NodeLabelVariable;
+                        NodeLabelVariable nodeLabelItem = labelCandidate.GetOwner() as NodeLabelVariable;
                         if (nodeLabelItem != null)
                         {
                             Node node3 = nodeLabelItem.Node;
@@ -902,7 +902,7 @@ namespace W3
                 SgIq.AddNodeOverlap(labelCandidate, node, nodeBox);
             }
             else
-            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
+            if (labelCandidate.GetOwner() is EdgeLabelVariable edgeLabelItem)
             {
                 Edge edge = edgeLabelItem.Edge;
                 // The box is shrunk by 0.001 so that an edge path merely touching the group border
@@ -936,7 +936,7 @@ namespace W3
                 SgIq.AddLabelOverlap(labelCandidate, orientedBounds, nodeBox);
             }
             else
-            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
+            if (labelCandidate.GetOwner() is EdgeLabelVariable edgeLabelItem)
             {
                 Edge edge = edgeLabelItem.Edge;
                 if (!IntersectsPath(Enlarge(nodeBox, -0.001), edge))
@@ -972,7 +972,7 @@ namespace W3
         /// <param name="edge">The potentially overlapping edge.</param>
         internal void Ig6x([NotNull] LabelCandidate labelCandidate, object _, [NotNull] Edge edge, [NotNull] LineSegment eSegment)
         {
-            if (labelCandidate.wg01() is EdgeLabelVariable edgeLabelItem)
+            if (labelCandidate.GetOwner() is EdgeLabelVariable edgeLabelItem)
             {
                 Edge ownerEdge = edgeLabelItem.Edge;
                 if (ownerEdge == edge)

@@ -13,7 +13,7 @@ namespace zaldaNia.Layout.Labeling
             owner = value;
         }
 
-        internal W3.LabelVariable wg01()
+        internal W3.LabelVariable GetOwner()
         {
             return owner;
         }
