@@ -492,7 +492,7 @@ namespace W3
     /// <param name="gi">the current GraphInfo instance</param>
     /// <param name="inCompare">the comparison used to sort the incident incoming edges</param>
     /// <param name="outCompare">the comparison used to sort the incident outgoing edges</param>
-    public static void e7tg(YList<Node> nodes, LayerSequencingData gi,
+    public static void SortIncidentEdges(YList<Node> nodes, LayerSequencingData gi,
                             Comparison<Edge> inCompare, Comparison<Edge> outCompare)
     {
       // With neither comparison given, nothing is sorted.

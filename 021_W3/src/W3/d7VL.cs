@@ -166,7 +166,7 @@ namespace W3
                             // Neighbour lists must be refreshed for the current order before swaps
                             // are evaluated, otherwise the crossing deltas would use stale
                             // positions.
-                            HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                            HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                             H7tA layerResult = TransposeLayer(i, layer, true, true);
                             // Only the last transposed layer decides whether another pass runs. An
                             // earlier layer that changed does not by itself force a repeat.
@@ -189,7 +189,7 @@ namespace W3
                     if (incrementalNodes[j] != null)
                     {
                         YList<Node> layer2 = layoutData.Layers[j];
-                        HierarchicalLayoutUtil.e7tg(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
+                        HierarchicalLayoutUtil.SortIncidentEdges(layer2, layoutData, layoutData.TargetPortComparison, layoutData.SourcePortComparison);
                         H7tA layerResult2 = TransposeLayer(j, layer2, true, true);
                         changed2 = (layerResult2 & H7tA.F7tu) != 0;
                         result |= layerResult2;
@@ -968,11 +968,11 @@ namespace W3
 
             if (fromAbove)
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, layoutData.TargetPortComparison, null);
             }
             else
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourcePortComparison);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, null, layoutData.SourcePortComparison);
             }
 
             Node[] nodes = incrementalNodes[layerIndex];
@@ -1316,7 +1316,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, layoutData.TargetPortComparison, null);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, layoutData.TargetPortComparison, null);
                 TransposeLayer(layerIndex, layer, true, false);
             }
         }
@@ -1390,7 +1390,7 @@ namespace W3
             swapFilter?.SortLayer(layer, layoutData.SequenceIndices, layerIndex);
             if (j7Vh())
             {
-                HierarchicalLayoutUtil.e7tg(layer, layoutData, null, layoutData.SourceEdgeComparison);
+                HierarchicalLayoutUtil.SortIncidentEdges(layer, layoutData, null, layoutData.SourceEdgeComparison);
                 TransposeLayer(layerIndex, layer, false, true);
             }
         }

@@ -319,7 +319,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer <= lastLayer; layer++)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -336,7 +336,7 @@ namespace zaldaNia.Layout.Hierarchical
                     for (int layer = firstLayer; layer >= lastLayer; layer--)
                     {
                         NodeList nodes = this.data.Layers[layer];
-                        W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
+                        W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, this.data.TargetPortComparison, this.data.SourcePortComparison);
                         W3.H7tA swaps = this.TransposeLayer(nodes, true, true);
                         changed = (swaps & W3.H7tA.F7tu) != 0;
                         result |= swaps;
@@ -1027,7 +1027,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, this.data.TargetPortComparison, null);
+                W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, this.data.TargetPortComparison, null);
                 this.TransposeLayer(nodes, true, false);
             }
         }
@@ -1094,7 +1094,7 @@ namespace zaldaNia.Layout.Hierarchical
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
             if (this.Transposition)
             {
-                W3.HierarchicalLayoutUtil.e7tg(nodes, this.data, null, this.data.SourcePortComparison);
+                W3.HierarchicalLayoutUtil.SortIncidentEdges(nodes, this.data, null, this.data.SourcePortComparison);
                 this.TransposeLayer(nodes, false, true);
             }
         }
