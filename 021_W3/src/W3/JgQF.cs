@@ -22,7 +22,7 @@ namespace W3
         private SubstructureLayoutBase CreateLayoutStage(OrganicLayout layout)
         {
             var stage = new IndexedStarStage();
-            stage.JgQb(OrganicSubstructureHelpers.VgSL(layout));
+            stage.JgQb(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout));
             stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, mgiZ, true));
             stage.vgSQ(SubstructureLayoutBase.bgSu(this));
             return stage;

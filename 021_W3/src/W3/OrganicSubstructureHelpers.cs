@@ -17,7 +17,7 @@ namespace W3
       return Math.Sqrt(node.Layout.Width * node.Layout.Width + node.Layout.Height * node.Layout.Height);
     }
 
-    internal static double VgSL(OrganicLayout layout)
+    internal static double GetMinimumNodeDistance(OrganicLayout layout)
     {
       return layout.DefaultMinimumNodeDistance;
     }

@@ -113,7 +113,7 @@ namespace W3
 	            internal igoy(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	                : base(subgraphNodes, layoutGraph)
 	            {
-	                mindistance = Math.Max(OrganicSubstructureHelpers.VgSL(layout),
+	                mindistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout),
 	                    OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
 	                // Nesting is used only when the cycle style is CircularNested.
 	                fgiC = layout.CycleSubstructureStyle == CycleSubstructureStyle.CircularNested;
@@ -208,7 +208,7 @@ namespace W3
 	        internal StarCycleSubstructure(YList<Node> subgraphNodes, LayoutGraph layoutGraph, OrganicLayout layout)
 	            : base(subgraphNodes, layoutGraph)
 	        {
-	            minNodeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(layout),
+	            minNodeDistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout),
 	                OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
 	            fgiC = layout.StarSubstructureStyle == zaldaNia.Layout.Organic.StarSubstructureStyle.CircularNested;
 	        }
@@ -441,7 +441,7 @@ namespace W3
 
 	        internal override SubstructureLayoutBase kNDH()
 	        {
-	            double minDistance = OrganicSubstructureHelpers.VgSL(qgrr);
+	            double minDistance = OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr);
 
 	            IComparer<Node> nodeComparer = SubstructureLayoutBase.bgSu(this);
 
@@ -471,7 +471,7 @@ namespace W3
 	            if (edgeLengths != null)
 	            {
 	                double edgeDistance = Math.Max(
-	                    OrganicSubstructureHelpers.VgSL(qgrr),
+	                    OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr),
 	                    averageDistance);
 	                // The helper edge length spans the QgSm value of MgS2 plus the distance on
 	                // both sides. Example: QgSm 40 and edgeDistance 15 give 70, and each handle

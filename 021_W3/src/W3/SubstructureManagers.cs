@@ -495,10 +495,10 @@ namespace W3 {
 
       for (int i = 0; i < chains.Length; i++)
       {
-        // The chain spacing is at least the value OrganicSubstructureHelpers.VgSL gives for the algorithm, even when the
+        // The chain spacing is at least the value OrganicSubstructureHelpers.GetMinimumNodeDistance gives for the algorithm, even when the
         // chain-based value is smaller.
         double minOpt =
-            Math.Max(OrganicSubstructureHelpers.VgSL(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
+            Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
 
         Bgih psd;
         if (rectangular)
@@ -745,7 +745,7 @@ namespace W3 {
       DiskEmbedder idef = new DiskEmbedder(this);
       idef.fgoT(true);
 
-      double activeSize = OrganicSubstructureHelpers.VgSL(TgoP);
+      double activeSize = OrganicSubstructureHelpers.GetMinimumNodeDistance(TgoP);
       double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, mgiZ, true);
       // The disk spacing uses the same lower bound as the non-disk chains in ChainManager.
       idef.ggoo(Math.Max(activeSize, chainSize));

@@ -21,7 +21,7 @@ namespace W3
     internal override SubstructureLayoutBase kNDH()
     {
       ChainCircleLayout line = new ChainCircleLayout();
-      line.GgGB(OrganicSubstructureHelpers.VgSL(qgrr));
+      line.GgGB(OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr));
       return line;
     }
 
@@ -36,7 +36,7 @@ namespace W3
       base.OND9(hider);
       if (edgeLengths != null)
       {
-        double edgeDistance = Math.Max(OrganicSubstructureHelpers.VgSL(qgrr), averageDistance);
+        double edgeDistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr), averageDistance);
         foreach (Edge edge in MgS2.Edges)
         {
           edgeLengths[edge] = edgeDistance;
