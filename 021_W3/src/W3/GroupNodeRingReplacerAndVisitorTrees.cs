@@ -122,7 +122,7 @@ namespace W3
 
             // Routing starts from the first edge of the first child's node under the tree root;
             // this throws if the root has no children or that node has no edges.
-            var firstChild = (GraphVisitorNode)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().MNDA());
+            var firstChild = (GraphVisitorNode)System.Linq.Enumerable.First<IVisitorNode>(groupTree.ONDL().GetChildren());
 
             var firstEdge = data.GetNonChildEdges(firstChild.ggdR()).First;
             this.dNiK().SetOuterFace(dNiK().GetFace(firstEdge));
@@ -716,7 +716,7 @@ namespace W3
                 }
                 else
                 {
-                    foreach (IVisitorNode child in current.MNDA())
+                    foreach (IVisitorNode child in current.GetChildren())
                     {
                         queue.AddLast(child);
                     }
@@ -796,7 +796,7 @@ namespace W3
             Ugdp = depth;
         }
 
-        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> GetChildren()
         {
             // A null child list is swapped for an empty one, so callers can always enumerate.
             if (nNDE())
@@ -907,9 +907,9 @@ namespace W3
             hgd4 = tree;
         }
 
-        public System.Collections.Generic.IEnumerable<IVisitorNode> MNDA()
+        public System.Collections.Generic.IEnumerable<IVisitorNode> GetChildren()
         {
-            return System.Linq.Enumerable.Select<IVisitorNode, IVisitorNode>(NgdC.MNDA(), ToTreeNode);
+            return System.Linq.Enumerable.Select<IVisitorNode, IVisitorNode>(NgdC.GetChildren(), ToTreeNode);
         }
 
         public int aND3()
@@ -1032,7 +1032,7 @@ namespace W3
             {
                 IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (IVisitorNode child in current.MNDA())
+                foreach (IVisitorNode child in current.GetChildren())
                 {
                     pending.AddLast(child);
                 }
@@ -1059,7 +1059,7 @@ namespace W3
             {
                 IVisitorNode current = pending.Pop();
                 visitor.jNDY(current);
-                foreach (IVisitorNode child in current.MNDA())
+                foreach (IVisitorNode child in current.GetChildren())
                 {
                     pending.AddFirst(child);
                 }
@@ -1080,7 +1080,7 @@ namespace W3
         /// </summary>
         public static void TgW3(ITreeNodeVisitor visitor, IVisitorNode start)
         {
-            foreach (IVisitorNode child in start.MNDA())
+            foreach (IVisitorNode child in start.GetChildren())
             {
                 TgW3(visitor, child);
             }
@@ -1130,7 +1130,7 @@ namespace W3
             {
                 graph.Remove(edge);
             }
-            foreach (GraphVisitorNode child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.GetChildren())
             {
                 graph.Remove(child.ggdR());
             }
@@ -1141,7 +1141,7 @@ namespace W3
         /// </summary>
         public void lgWx(zaldaNia.Layout.Graph.LayoutGraph graph)
         {
-            foreach (GraphVisitorNode child in NgdC.MNDA())
+            foreach (GraphVisitorNode child in NgdC.GetChildren())
             {
                 graph.Reinsert(child.ggdR());
             }

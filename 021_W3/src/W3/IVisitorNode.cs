@@ -9,7 +9,7 @@ namespace W3
 
   internal partial interface IVisitorNode
   {
-    System.Collections.Generic.IEnumerable<IVisitorNode> MNDA();
+    System.Collections.Generic.IEnumerable<IVisitorNode> GetChildren();
     bool ONDL();
     IVisitorNode JNDm();
     int aND3();
