@@ -114,7 +114,7 @@ namespace W3
     /// </summary>
     private void FitGroupNodes()
     {
-      VisitorTreeTraversal.qgWm(new GroupNodeFitter(this), groupHierarchy);
+      VisitorTreeTraversal.Visit(new GroupNodeFitter(this), groupHierarchy);
     }
 
     private bool IsExcludedEdge(zaldaNia.Layout.Graph.Edge edge)

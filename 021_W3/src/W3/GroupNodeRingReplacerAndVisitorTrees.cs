@@ -77,7 +77,7 @@ namespace W3
         {
             vg2I.gg26(data, reroutedEdges);
             data.ClassifyAllOutEdges();
-            VisitorTreeTraversal.qgWm(new GroupNodeSplitter(this), groupTree);
+            VisitorTreeTraversal.Visit(new GroupNodeSplitter(this), groupTree);
             data.SortAllOutEdges();
             this.SetRouter(new PlanarizationInfo(data.GetGraph()));
 
@@ -976,7 +976,7 @@ namespace W3
         /// <param name="creator">a TreeNodeCreator which will be used to create the tree nodes</param>
         public void lgWW(jgdd creator)
         {
-            VisitorTreeTraversal.qgWm(new TreeNodeMapper(this, creator), wgW5);
+            VisitorTreeTraversal.Visit(new TreeNodeMapper(this, creator), wgW5);
         }
 
         /// <summary>
@@ -1042,7 +1042,7 @@ namespace W3
         /// <summary>
         /// Visits the tree based on the visitor.
         /// </summary>
-        public static void qgWm(ITreeNodeVisitor visitor, IVisitorTree tree)
+        public static void Visit(ITreeNodeVisitor visitor, IVisitorTree tree)
         {
             MgWA(visitor, tree.ONDL());
         }
@@ -1243,7 +1243,7 @@ namespace W3
         private void VisitGroups()
         {
             hierarchy.Mg2P();
-            VisitorTreeTraversal.qgWm(new BundleCollector(this), hierarchy);
+            VisitorTreeTraversal.Visit(new BundleCollector(this), hierarchy);
             hierarchy.Hg2O();
         }
 
@@ -1253,7 +1253,7 @@ namespace W3
             hierarchy.fg2M();
             hierarchy.Mg2P();
             var checker = new GroupChecker(this);
-            VisitorTreeTraversal.qgWm(checker, hierarchy);
+            VisitorTreeTraversal.Visit(checker, hierarchy);
             hierarchy.Hg2O();
             hierarchy.qg2G();
             return checker.result;

@@ -70,7 +70,7 @@ namespace W3
         // The collector is rebuilt on every read, so each access walks the whole hierarchy again.
         var col = new GroupEdgeCollector(this);
 
-        VisitorTreeTraversal.qgWm(col, groupHierarchy);
+        VisitorTreeTraversal.Visit(col, groupHierarchy);
 
         return col.Edges;
       }

@@ -84,14 +84,14 @@ namespace W3 {
     /// Create adjacency hulls for all super nodes.
     /// </summary>
     public void Mg2P() {
-      VisitorTreeTraversal.qgWm(new e5z3(this), ig2w);
+      VisitorTreeTraversal.Visit(new e5z3(this), ig2w);
     }
 
     /// <summary>
     /// Removes the adjacency hulls for all super nodes.
     /// </summary>
     public void Hg2O() {
-      VisitorTreeTraversal.qgWm(new j5z1(this), ig2w);
+      VisitorTreeTraversal.Visit(new j5z1(this), ig2w);
     }
 
     public void Xg2r() {

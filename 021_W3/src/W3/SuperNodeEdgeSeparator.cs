@@ -82,7 +82,7 @@ namespace W3 {
 
     private void CollectOuterEdges() {
       nodeHelper.Mg2P();
-      VisitorTreeTraversal.qgWm(new OuterEdgeCollector(this), nodeHelper);
+      VisitorTreeTraversal.Visit(new OuterEdgeCollector(this), nodeHelper);
       nodeHelper.Hg2O();
     }
 
