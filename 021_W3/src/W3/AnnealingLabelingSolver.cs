@@ -316,7 +316,7 @@ namespace W3
 					double deltaEnergy = totalCost - oldTotalCost;
 					if (deltaEnergy > 0) {
 						double rejectProbability = 1.0 - Math.Exp(-deltaEnergy/temperature);
-						if (random.yEI() < rejectProbability) {
+						if (random.NextDouble() < rejectProbability) {
 							totalCost = oldTotalCost;
 							selected[oldNode.Index] = true;
 							selected[newNode.Index] = false;

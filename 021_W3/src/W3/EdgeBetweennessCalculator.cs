@@ -40,14 +40,14 @@ namespace W3
                 {
                     if (parent[edge.Source])
                     {
-                        values[edge] = random.yEI();
+                        values[edge] = random.NextDouble();
                     }
                 }
                 for (Edge edge2 = node2.FirstOutEdge; edge2 != null; edge2 = edge2.Next)
                 {
                     if (parent[edge2.Target])
                     {
-                        values[edge2] = random.yEI();
+                        values[edge2] = random.NextDouble();
                     }
                 }
             }

@@ -223,7 +223,7 @@ internal sealed class GridCellAssigner
         // A worse swap is accepted with probability e^(-delta/temperature). For delta 10, that is
         // about 0.90 at temperature 100 and about 0.00005 at temperature 1, so uphill moves die
         // out as the temperature falls.
-        return MathLib.Exp(-delta / temperature) >= random.yEI();
+        return MathLib.Exp(-delta / temperature) >= random.NextDouble();
     }
 
     private void UpdatePositions(Node[][] grid)

@@ -28,7 +28,7 @@ namespace W3
     internal int gE0() => random.Next();
 
     /// <summary>A number in [0, 1).</summary>
-    internal double yEI() => random.NextDouble();
+    internal double NextDouble() => random.NextDouble();
 
     /// <summary>A number in [0, 1) of single precision.</summary>
     internal float yEZ() => (float) random.NextDouble();

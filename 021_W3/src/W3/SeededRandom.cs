@@ -18,7 +18,7 @@ namespace W3
     }
 
     /// <summary>The next double in [0, 1).</summary>
-    public double yEI() => random.NextDouble();
+    public double NextDouble() => random.NextDouble();
 
     /// <summary>The next int in [0, bound).</summary>
     public int PNoX(int bound) => random.Next(bound);

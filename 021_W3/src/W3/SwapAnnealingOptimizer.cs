@@ -118,7 +118,7 @@ namespace W3 {
       // Worse moves pass with probability exp(-delta/T): at T=10 a delta of 5 passes about 61% of
       // the time, at T=1 about 0.7%.
       double probability = System.Math.Exp(-delta / temperature);
-      double threshold = random.yEI();
+      double threshold = random.NextDouble();
       return probability >= threshold;
     }
 

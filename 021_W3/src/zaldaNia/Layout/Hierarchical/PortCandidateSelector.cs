@@ -1728,7 +1728,7 @@ namespace zaldaNia.Layout.Hierarchical
                             // is kept about 61% of the time, and high temperatures keep more bad
                             // moves.
                             double prob = 1.0 - Math.Exp(-diff / currTemperature);
-                            double check = lcg.yEI();
+                            double check = lcg.NextDouble();
                             if (check < prob)
                             {
                                 Array.Copy(savedUses, 0, data.Uses, 0,
