@@ -1136,7 +1136,7 @@ namespace W3
                 return planeObject;
             }
 
-            public OverlapFeatureKind py81()
+            public OverlapFeatureKind GetFeature()
             {
                 return feature;
             }
@@ -1193,12 +1193,12 @@ namespace W3
                 OverlapCandidate secondItem = (OverlapCandidate)second;
                 OverlapCandidate labelItem = null;
                 OverlapCandidate otherItem = null;
-                if (firstItem.py81() == OverlapFeatureKind.rgZH)
+                if (firstItem.GetFeature() == OverlapFeatureKind.rgZH)
                 {
                     labelItem = firstItem;
                     otherItem = secondItem;
                 }
-                else if (secondItem.py81() == OverlapFeatureKind.rgZH)
+                else if (secondItem.GetFeature() == OverlapFeatureKind.rgZH)
                 {
                     labelItem = secondItem;
                     otherItem = firstItem;
@@ -1207,7 +1207,7 @@ namespace W3
                 if (labelItem != null)
                 {
                     LabelCandidate labelCandidate = labelItem.wy8u();
-                    if (otherItem.py81() == OverlapFeatureKind.mgZU)
+                    if (otherItem.GetFeature() == OverlapFeatureKind.mgZU)
                     {
                         // A node that owns the label counts only as an owner intersection. Only
                         // foreign nodes are registered as conflicts or as near-overlaps through
@@ -1234,7 +1234,7 @@ namespace W3
                             }
                         }
                     }
-                    else if (otherItem.py81() == OverlapFeatureKind.qgZK)
+                    else if (otherItem.GetFeature() == OverlapFeatureKind.qgZK)
                     {
                         if (labelItem.hy8A() != null && labelItem.hy8A() != otherItem.hy8A())
                         {
@@ -1243,7 +1243,7 @@ namespace W3
                     }
                     else
                     {
-                        if (otherItem.py81() == OverlapFeatureKind.rgZH)
+                        if (otherItem.GetFeature() == OverlapFeatureKind.rgZH)
                         {
                             LabelCandidate labelCandidate2 = otherItem.wy8u();
                             Node node = algorithm.tg6J[labelCandidate];
@@ -1264,7 +1264,7 @@ namespace W3
                         }
                         else
                         {
-                            if (otherItem.py81() == OverlapFeatureKind.TgZb)
+                            if (otherItem.GetFeature() == OverlapFeatureKind.TgZb)
                             {
                                 LineSegment eSegment = (LineSegment)otherItem.uy83();
                                 if (SSU.ISq(labelCandidate.Layout, eSegment, 0.001))
@@ -1274,7 +1274,7 @@ namespace W3
                             }
                             else
                             {
-                                if (otherItem.py81() == OverlapFeatureKind.igZa)
+                                if (otherItem.GetFeature() == OverlapFeatureKind.igZa)
                                 {
                                     RectD bounds2 = otherItem.uy83().Bounds;
                                     if (bounds2.Intersects(labelCandidate.Layout, 0.001))
@@ -1284,7 +1284,7 @@ namespace W3
                                 }
                                 else
                                 {
-                                    if (otherItem.py81() == OverlapFeatureKind.DgZ9)
+                                    if (otherItem.GetFeature() == OverlapFeatureKind.DgZ9)
                                     {
                                         RectD bounds3 = otherItem.uy83().Bounds;
                                         if (bounds3.Intersects(labelCandidate.Layout, 0.001))
