@@ -97,7 +97,7 @@ namespace W3
       }
 
       /// <summary>The next edge.</summary>
-      internal object A50n()
+      internal object NextEdge()
       {
         return list.edges[index++];
       }

@@ -599,7 +599,7 @@ namespace W3
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
-							EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
+							EmbedderEdge ndEdge = (EmbedderEdge) e.NextEdge();
 							ndEdge.w2oR(ss);
 							ndEdge.G2oo(); // dummies
 						}
@@ -645,7 +645,7 @@ namespace W3
 			
 			while (e.Q50K())
 			{
-				EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
+				EmbedderEdge ndEdge = (EmbedderEdge) e.NextEdge();
 				
 				if (ndEdge.H2oM() != s)
 				{
@@ -876,7 +876,7 @@ namespace W3
 						
 						for (e = nodeDummyEdges.T2on(); e.Q50K(); )
 						{
-							EmbedderEdge ndEdge = (EmbedderEdge) e.A50n();
+							EmbedderEdge ndEdge = (EmbedderEdge) e.NextEdge();
 							ndEdge.w2oR(ss);
 							ndEdge.G2oo(); // dummies
 						}
@@ -965,7 +965,7 @@ namespace W3
 					EmbedderEdgeList.EdgeListCursor e = m1.x2od().T2on();
 					while (e.Q50K())
 					{
-						EmbedderEdge me = (EmbedderEdge) e.A50n();
+						EmbedderEdge me = (EmbedderEdge) e.NextEdge();
 						if (me.N2ol() == null || !me.p2oG())
 							continue ;
 						EmbedderGraphNode m2 = me.R2ou(m1).ONSS();
@@ -997,7 +997,7 @@ namespace W3
 				
 				while (e.Q50K())
 				{
-					EmbedderEdge me = (EmbedderEdge) e.A50n();
+					EmbedderEdge me = (EmbedderEdge) e.NextEdge();
 					
 					if (me.N2ol() == null || !me.p2oG())
 						continue ;
@@ -1030,7 +1030,7 @@ namespace W3
 				EmbedderEdgeList.EdgeListCursor e = nodes[i].x2od().T2on();
 				while (e.Q50K())
 				{
-					EmbedderEdge me = (EmbedderEdge) e.A50n();
+					EmbedderEdge me = (EmbedderEdge) e.NextEdge();
 					
 					// Each pair of nodes is handled only once, from its lower-numbered end.
 					if (me.N2ol() == null || me.R2ou(nodes[i]).GetNumber() <= i)
@@ -1203,7 +1203,7 @@ namespace W3
 			EmbedderEdgeList.EdgeListCursor it = releasedEdges.T2on();
 			while (it.Q50K())
 			{
-				EmbedderEdge me = (EmbedderEdge) it.A50n();
+				EmbedderEdge me = (EmbedderEdge) it.NextEdge();
 				if (me.N2ol() != null)
 					sen.AddAll(me.N2ol());
 			}

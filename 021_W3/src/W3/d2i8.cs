@@ -285,7 +285,7 @@ namespace W3
 						EmbedderEdgeList.EdgeListCursor cursor = nodeDummyEdges.T2on();
 						while (cursor.Q50K())
 						{
-							EmbedderEdge pending = (EmbedderEdge) cursor.A50n();
+							EmbedderEdge pending = (EmbedderEdge) cursor.NextEdge();
 							pending.w2oR(separator);
 							pending.G2oo();
 						}
