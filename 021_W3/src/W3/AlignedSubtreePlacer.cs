@@ -70,7 +70,7 @@ namespace W3 {
 			set {
 				// Stored as given and also converted to a matrix for the inner placer; the getter
 				// returns the stored value.
-				placer.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(subtreeTransform = value);
+				placer.V03 = FramedSubtreePlacerBase.PlacerMatrix.FromTransform(subtreeTransform = value);
 			}
 		}
 

@@ -31,7 +31,7 @@ namespace W3 {
 		/// non-assistant children keeps its own.
 		/// </summary>
 		internal void SetModificationMatrix(SubtreeTransform transformation) {
-			leftRightPlacer.corePlacer.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation);
+			leftRightPlacer.corePlacer.V03 = FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation);
 		}
 
 		/// <summary>

@@ -160,7 +160,7 @@ namespace W3
         return new PlacerMatrix(Get(0, 0), Get(1, 0), Get(0, 1), Get(1, 1));
       }
 
-      internal static PlacerMatrix r5lf(SubtreeTransform transform)
+      internal static PlacerMatrix FromTransform(SubtreeTransform transform)
       {
         MatrixMath.Matrix m = MatrixMath.Matrix.FromTransform(transform);
         return new PlacerMatrix(m.Get(0, 0), m.Get(0, 1), m.Get(1, 0), m.Get(1, 1));

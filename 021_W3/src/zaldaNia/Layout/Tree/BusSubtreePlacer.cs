@@ -71,7 +71,7 @@ namespace zaldaNia.Layout.Tree {
 			set {
 				// The value is stored and turned into the delegate's modification matrix in one
 				// step, so the getter returns what was last set.
-				busDelegate.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transform = value);
+				busDelegate.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transform = value);
 			}
 		}
 

@@ -60,7 +60,7 @@ namespace zaldaNia.Layout.Tree
         {
             get { return transformation; }
             set {
-                placerCore.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
+                placerCore.V03 = FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation = value);
             }
         }
 

@@ -33,7 +33,7 @@ namespace zaldaNia.Layout.Tree
       set {
         // The field is assigned first and its converted value goes to the inner placer, so the
         // getter returns the value as it was given.
-        placer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
+        placer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation = value);
       }
     }
 

@@ -138,7 +138,7 @@ namespace zaldaNia.Layout.Tree
 			get { return transformation; }
 			// The assignment also updates the cached transformation field, so the getter returns
 			// the value as set rather than anything read back from corePlacer.
-			set { corePlacer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value); }
+			set { corePlacer.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation = value); }
 		}
 		
 		/// <summary>

@@ -155,7 +155,7 @@ namespace zaldaNia.Layout.Tree
         {
             get => Phj;
             // Stores the public value and passes the converted one to ehw.
-            set => ehw.V03 = FramedSubtreePlacerBase.PlacerMatrix.r5lf(Phj = value);
+            set => ehw.V03 = FramedSubtreePlacerBase.PlacerMatrix.FromTransform(Phj = value);
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace zaldaNia.Layout.Tree {
             get => transformation;
             // The transform is stored as given and also converted into the matrix the internal
             // placer uses.
-            set => RhB.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.r5lf(transformation = value);
+            set => RhB.V03 = W3.FramedSubtreePlacerBase.PlacerMatrix.FromTransform(transformation = value);
         }
 
         public double Spacing {

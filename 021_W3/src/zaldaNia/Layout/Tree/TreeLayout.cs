@@ -914,7 +914,7 @@ namespace zaldaNia.Layout.Tree
                 }
                 if (placer is LevelAlignedSubtreePlacer)
                 {
-                    FramedSubtreePlacerBase.PlacerMatrix labelingPlacement = FramedSubtreePlacerBase.PlacerMatrix.r5lf(((LevelAlignedSubtreePlacer)placer).Transformation);
+                    FramedSubtreePlacerBase.PlacerMatrix labelingPlacement = FramedSubtreePlacerBase.PlacerMatrix.FromTransform(((LevelAlignedSubtreePlacer)placer).Transformation);
                     topsAndBottoms.z51m(node, this, labelingPlacement, topEdgeOffsetMapper[node], bottomEdgeOffsetMapper[node]);
                 }
             }
