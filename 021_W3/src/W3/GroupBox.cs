@@ -58,23 +58,23 @@ namespace W3
       XgRX = y;
       ugu4 = width;
       fguz = height;
-      start.dy7N = new RectD(x, y, 0, 0);
-      end.dy7N = new RectD(x + width, y + height, 0, 0);
+      start.shapeBounds = new RectD(x, y, 0, 0);
+      end.shapeBounds = new RectD(x + width, y + height, 0, 0);
       if (sgu6 != null)
       {
-        sgu6.dy7N = new RectD(x, y, width, height);
+        sgu6.shapeBounds = new RectD(x, y, width, height);
       }
     }
 
     /// <summary>Reads the box's bounds back from its corners after the solver moved them.</summary>
     internal void Dgua(OrganicLayoutCore.OrganicNodeInfo[] infos)
     {
-      jgR7 = start.dy7N.X;
-      XgRX = start.dy7N.Y;
+      jgR7 = start.shapeBounds.X;
+      XgRX = start.shapeBounds.Y;
       if (!FgRy)
       {
-        ugu4 = Math.Max(0, end.dy7N.X - jgR7);
-        fguz = Math.Max(0, end.dy7N.Y - XgRX);
+        ugu4 = Math.Max(0, end.shapeBounds.X - jgR7);
+        fguz = Math.Max(0, end.shapeBounds.Y - XgRX);
       }
     }
 
@@ -138,18 +138,18 @@ namespace W3
     /// <summary>A shape of the box for the solver: a corner, or the placed box area.</summary>
     internal class BoxShape : ConstraintLayoutNodeBase
     {
-      internal RectD dy7N;
+      internal RectD shapeBounds;
 
       internal BoxShape(GroupBox box, RectD bounds) : base(box)
       {
-        dy7N = bounds;
+        shapeBounds = bounds;
       }
 
-      public override RectD CNwD() => dy7N;
+      public override RectD CNwD() => shapeBounds;
 
       public override void CNwj(RectD bounds)
       {
-        dy7N = bounds;
+        shapeBounds = bounds;
       }
 
       public override bool MNw8() => false;

@@ -1144,7 +1144,7 @@ namespace W3
                 // When the box has a third shape, the result is merged with that shape's bounds
                 // grown by the padding, and the merge is written back into bounds.
                 if (box != null && box.sgu6 != null) {
-                    IRectangle boxBounds = new MutableRectangle(box.sgu6.dy7N.X - padding.Left, box.sgu6.dy7N.Y - padding.Top, box.sgu6.dy7N.Width + padding.Left + padding.Right, box.sgu6.dy7N.Height + padding.Top + padding.Bottom);
+                    IRectangle boxBounds = new MutableRectangle(box.sgu6.shapeBounds.X - padding.Left, box.sgu6.shapeBounds.Y - padding.Top, box.sgu6.shapeBounds.Width + padding.Left + padding.Right, box.sgu6.shapeBounds.Height + padding.Top + padding.Bottom);
                     SSU.mDu(bounds, boxBounds, bounds);
                 }
                 shape.SyWZ = new SizeD(bounds.Width, bounds.Height);
