@@ -361,7 +361,7 @@ namespace W3
             // generate centered position
             if (bOnEdge)
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgV1, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Centered, false );
             }
 
             // This is always false, so only the !bSegRightOrHoriz branches of the conditions below
@@ -417,7 +417,7 @@ namespace W3
             // two per side.
             if ( idx == 0 )
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgV1, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Centered, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
@@ -552,7 +552,7 @@ namespace W3
                 return 1;
             }
             double cVal;
-            if ( posDesc.Placement == EdgeLabelSegmentSide.TgV1 && labelConstraint.AllowsOnEdge() )
+            if ( posDesc.Placement == EdgeLabelSegmentSide.Centered && labelConstraint.AllowsOnEdge() )
             {
                 cVal = 0;
             }
@@ -604,7 +604,7 @@ namespace W3
             EdgeLabelSegmentSide rot = posDesc.Placement;
             // The centre placement, an unmirrored egV3 and a mirrored TgVl all use the plain
             // angle. The other sides use the right-side rotation rule.
-            if ( rot == EdgeLabelSegmentSide.TgV1 || (rot == EdgeLabelSegmentSide.egV3 && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
+            if ( rot == EdgeLabelSegmentSide.Centered || (rot == EdgeLabelSegmentSide.egV3 && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
             {
                 // label must be aligned
                 MutableVector2D labelDir2 = null;
@@ -666,7 +666,7 @@ namespace W3
         /// </summary>
         private static void PlaceLabel( OrientedRectangle orientedLayout, LineSegment edgeSegment, PointD pointVal, PositionDescriptor posDesc )
         {
-            if ( posDesc.Placement == EdgeLabelSegmentSide.TgV1 )
+            if ( posDesc.Placement == EdgeLabelSegmentSide.Centered )
             {
                 orientedLayout.SetCenter( pointVal.X, pointVal.Y );
             }

@@ -6,7 +6,7 @@ namespace W3
   internal enum EdgeLabelSegmentSide
   {
     /// <summary>On the segment, centered.</summary>
-    TgV1,
+    Centered,
 
     /// <summary>On the left side of the segment.</summary>
     egV3,
