@@ -376,8 +376,8 @@ namespace W3
             {
                 // Side placements are added twice. The distance rules later give the pair
                 // different distances, one on the line and one at the preferred distance.
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, true );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, true );
             }
             else if (bRightOfEdge &&
                      ((bSegRightOrHoriz && bSegMovingUp) ||
@@ -387,8 +387,8 @@ namespace W3
                         (bSegMovingRight && bSegHoriz && bLeftInNorth) ||
                         (bSegMovingLeft && bSegHoriz && bRightInNorth)))))
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
             }
 
             if ( bLeftOfEdge &&
@@ -418,8 +418,8 @@ namespace W3
             if ( idx == 0 )
             {
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Centered, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.egV3, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
             }
@@ -602,9 +602,9 @@ namespace W3
             edgeL.Normalize();
 
             EdgeLabelSegmentSide rot = posDesc.Placement;
-            // The centre placement, an unmirrored egV3 and a mirrored TgVl all use the plain
+            // The centre placement, an unmirrored Left and a mirrored TgVl all use the plain
             // angle. The other sides use the right-side rotation rule.
-            if ( rot == EdgeLabelSegmentSide.Centered || (rot == EdgeLabelSegmentSide.egV3 && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
+            if ( rot == EdgeLabelSegmentSide.Centered || (rot == EdgeLabelSegmentSide.Left && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
             {
                 // label must be aligned
                 MutableVector2D labelDir2 = null;
@@ -672,10 +672,10 @@ namespace W3
             }
             else
             {
-                // UnitNormal derives the side direction from the segment direction. egV3 negates it to
+                // UnitNormal derives the side direction from the segment direction. Left negates it to
                 // go to the opposite side.
                 MutableVector2D horzDir = MutableVector2D.UnitNormal(edgeSegment.GetPointVector());
-                if ( posDesc.Placement == EdgeLabelSegmentSide.egV3 )
+                if ( posDesc.Placement == EdgeLabelSegmentSide.Left )
                 {
                     horzDir = new MutableVector2D( -horzDir.GetX(), -horzDir.GetY() );
                 }

@@ -9,7 +9,7 @@ namespace W3
     Centered,
 
     /// <summary>On the left side of the segment.</summary>
-    egV3,
+    Left,
 
     /// <summary>On the right side of the segment.</summary>
     TgVl
