@@ -399,8 +399,8 @@ namespace W3
                        ( bSegMovingRight && bSegHoriz && bLeftInNorth ) ||
                        ( bSegMovingLeft && bSegHoriz && bRightInNorth ) ) ) ) )
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
             }
             else if ( bRightOfEdge &&
                       ( ( bSegRightOrHoriz && ( bSegMovingDown || bSegHoriz ) ) ||
@@ -409,8 +409,8 @@ namespace W3
                             ( bSegMovingRight && bSegHoriz && bRightInNorth ) ||
                             ( bSegMovingLeft && bSegHoriz && bLeftInNorth ) ) ) ) )
             {
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, true );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, true );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, true );
             }
 
             // With no side or centre preference matched, all five positions are used: centre, then
@@ -420,8 +420,8 @@ namespace W3
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Centered, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
                 result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Left, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
-                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.TgVl, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
+                result[ idx++ ] = new PositionDescriptor( EdgeLabelSegmentSide.Right, false );
             }
             else if ( idx < 5 )
             {
@@ -602,9 +602,9 @@ namespace W3
             edgeL.Normalize();
 
             EdgeLabelSegmentSide rot = posDesc.Placement;
-            // The centre placement, an unmirrored Left and a mirrored TgVl all use the plain
+            // The centre placement, an unmirrored Left and a mirrored Right all use the plain
             // angle. The other sides use the right-side rotation rule.
-            if ( rot == EdgeLabelSegmentSide.Centered || (rot == EdgeLabelSegmentSide.Left && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.TgVl && posDesc.Mirrored))
+            if ( rot == EdgeLabelSegmentSide.Centered || (rot == EdgeLabelSegmentSide.Left && !posDesc.Mirrored) || (rot == EdgeLabelSegmentSide.Right && posDesc.Mirrored))
             {
                 // label must be aligned
                 MutableVector2D labelDir2 = null;

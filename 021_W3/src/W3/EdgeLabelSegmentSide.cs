@@ -12,6 +12,6 @@ namespace W3
     Left,
 
     /// <summary>On the right side of the segment.</summary>
-    TgVl
+    Right
   }
 }
