@@ -9,6 +9,6 @@ namespace W3
 
   internal enum AxisOrientation
   {
-    q7Qm, c7QA
+    Horizontal, c7QA
   }
 }

@@ -1901,7 +1901,7 @@ namespace W3
             var requiredSize = this.B7mA(
                 graph,
                 edge,
-                AxisOrientation.q7Qm,
+                AxisOrientation.Horizontal,
                 lrMaxValues,
                 true,
                 posH,
@@ -2109,7 +2109,7 @@ namespace W3
                         var inverse = this.UsesLeftSide(preferred, sideOfEdge);
                         var ab = inverse ? lix : rix;
                         var multiplyingIndex = inverse ? lix : rix;
-                        if (orientation == AxisOrientation.q7Qm)
+                        if (orientation == AxisOrientation.Horizontal)
                         {
                             if (lrMaxValues[ab] > 0)
                             {
@@ -2150,7 +2150,7 @@ namespace W3
                             lrMaxValues[ab] = System.Math.Max(lrMaxValues[ab], cm);
                         }
                     }
-                    else if (orientation == AxisOrientation.q7Qm)
+                    else if (orientation == AxisOrientation.Horizontal)
                     {
                         if (edgeBased)
                         {
@@ -2271,13 +2271,13 @@ namespace W3
                     var sls = this.raggedLineCalculator.GetSmallestMultipleGreaterOrEqual(this.GetOctilinearOffset(context, e));
                     if (isProxySource)
                     {
-                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, true, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.Horizontal, new double[2], true, true, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }
                     else
                     {
-                        var dims = this.B7mA(graph, e, AxisOrientation.q7Qm, new double[2], true, false, context);
+                        var dims = this.B7mA(graph, e, AxisOrientation.Horizontal, new double[2], true, false, context);
                         var dist = dims.Width + 2 * sls; //leave space too
                         maxDist = System.Math.Max(maxDist, dist);
                     }

@@ -212,7 +212,7 @@ namespace W3 {
 			EQJ[] labels = (labelHelper != null) ? labelHelper.Y7LZ(graph, edge) : null;
 			if (labels != null && labels.Length > 0) {
 				double[] extents = new double[2];
-				labelHelper.B7mA(graph, edge, AxisOrientation.q7Qm, extents, true, (firstX < lastX), context);
+				labelHelper.B7mA(graph, edge, AxisOrientation.Horizontal, extents, true, (firstX < lastX), context);
 				double labelOffset = extents[1];
 				if (labelOffset > 0) {
 					int index = 0;
@@ -408,7 +408,7 @@ namespace W3 {
 								double distance = this.r7b3(graph, this.context, edge);
 								double[] labelExtents = new double[2];
 								bool leftToRight = sourcePoint.X < targetPoint.X;
-								SizeD labelSize = this.labelHelper.B7mA(graph, edge, AxisOrientation.q7Qm, labelExtents, true, leftToRight, this.context);
+								SizeD labelSize = this.labelHelper.B7mA(graph, edge, AxisOrientation.Horizontal, labelExtents, true, leftToRight, this.context);
 								double thickness = this.GetThickness(edge, this.context);
 								// Half of the label width that sticks out beyond the distance
 								// between the ends. For example, a label 60 wide over ends 20
@@ -515,8 +515,8 @@ namespace W3 {
 				SizeD secondLabelSize = new SizeD(0.0, 0.0);
 				if (edge.Source == first) {
 					if (this.labelHelper != null) {
-						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, true, p7m9.I7mk, layoutContext);
-						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, true, p7m9.K7mq, layoutContext);
+						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.Horizontal, firstExtents, true, true, p7m9.I7mk, layoutContext);
+						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.Horizontal, secondExtents, true, true, p7m9.K7mq, layoutContext);
 					}
 					double sourceY = firstLayout.Y + firstLayout.Height * 0.5 + edge.SourcePortOffset.Y;
 					double targetY = secondLayout.Y + secondLayout.Height * 0.5 + edge.TargetPortOffset.Y;
@@ -546,8 +546,8 @@ namespace W3 {
 					}
 				} else {
 					if (this.labelHelper != null) {
-						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, firstExtents, true, false, p7m9.I7mk, layoutContext);
-						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.q7Qm, secondExtents, true, false, p7m9.K7mq, layoutContext);
+						firstLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.Horizontal, firstExtents, true, false, p7m9.I7mk, layoutContext);
+						secondLabelSize = this.labelHelper.E7mE(graph, edge, AxisOrientation.Horizontal, secondExtents, true, false, p7m9.K7mq, layoutContext);
 					}
 					double targetY = firstLayout.Y + firstLayout.Height * 0.5 + edge.TargetPortOffset.Y;
 					double sourceY = secondLayout.Y + secondLayout.Height * 0.5 + edge.SourcePortOffset.Y;
