@@ -9,6 +9,6 @@ namespace W3
 
   internal enum AxisOrientation
   {
-    Horizontal, c7QA
+    Horizontal, Vertical
   }
 }

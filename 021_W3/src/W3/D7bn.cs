@@ -1090,7 +1090,7 @@ namespace W3 {
         }
 
         private static zaldaNia.Geometry.SizeD GetLabelSize(double[] space, zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Graph.Edge edge, p7m9 placement, zaldaNia.Layout.Side side, bool horizontal, bool labelFirst, HierarchicalEdgeLabelHandler labelSizer, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
-            var orientation = horizontal ? AxisOrientation.Horizontal : AxisOrientation.c7QA;
+            var orientation = horizontal ? AxisOrientation.Horizontal : AxisOrientation.Vertical;
             var result = labelSizer.E7mE(graph, edge, orientation, space, horizontal, labelFirst, placement, context);
             // Side 0 gets its two label space values swapped after sizing, so they are in that
             // side's order.
