@@ -440,7 +440,7 @@ namespace W3
             else if (s.GetEdgeTo(t) != null)
             {
                 node2 = decomposition.CreateNode(null, null);
-                nodeInfos[node2] = new rWdy(SeriesParallelNodeKind.xWdR, s, t);
+                nodeInfos[node2] = new rWdy(SeriesParallelNodeKind.SingleEdge, s, t);
             }
             else
             {
@@ -456,7 +456,7 @@ namespace W3
             if (!nodePairsThatHaveBeenAdded.ContainsKey(pair1))
             {
                 iNode21 = decomposition.CreateNode(null, null);
-                nodeInfos[iNode21] = new rWdy(SeriesParallelNodeKind.xWdR, s, iNode1);
+                nodeInfos[iNode21] = new rWdy(SeriesParallelNodeKind.SingleEdge, s, iNode1);
             }
             else
             {
@@ -469,7 +469,7 @@ namespace W3
             if (!nodePairsThatHaveBeenAdded.ContainsKey(pair2))
             {
                 iNode22 = decomposition.CreateNode(null, null);
-                nodeInfos[iNode22] = new rWdy(SeriesParallelNodeKind.xWdR, iNode1, t);
+                nodeInfos[iNode22] = new rWdy(SeriesParallelNodeKind.SingleEdge, iNode1, t);
             }
             else
             {

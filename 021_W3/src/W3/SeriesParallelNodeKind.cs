@@ -1,12 +1,12 @@
 namespace W3
 {
     /// <summary>
-    /// The kind of a node of the series-parallel decomposition tree: xWdR a single edge between the
+    /// The kind of a node of the series-parallel decomposition tree: SingleEdge a single edge between the
     /// component's terminals (the default), YWdM a parallel composition, LWde a series composition.
     /// </summary>
     internal enum SeriesParallelNodeKind
     {
-        xWdR,
+        SingleEdge,
         YWdM,
         LWde
     }
