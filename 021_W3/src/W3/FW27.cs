@@ -484,10 +484,10 @@ namespace W3
                 // pair0 was always written above, so this check depends on whether node2 is
                 // already a parallel node: if it is, the new series joins it; if not, a new
                 // parallel node wraps both.
-                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != SeriesParallelNodeKind.YWdM)
+                if (!nodePairsThatHaveBeenAdded.ContainsKey(pair0) || nodeInfos[node2].GetComponent() != SeriesParallelNodeKind.Parallel)
                 {
                     Node node1 = decomposition.CreateNode(null, null);
-                    nodeInfos[node1] = new rWdy(SeriesParallelNodeKind.YWdM, s, t);
+                    nodeInfos[node1] = new rWdy(SeriesParallelNodeKind.Parallel, s, t);
                     nodePairsThatHaveBeenAdded[pair0] = node1;
                     decomposition.CreateEdge(node1, subNode, null, RelativePosition.After, null, RelativePosition.After);
                     decomposition.CreateEdge(node1, node2, null, RelativePosition.After, null, RelativePosition.After);

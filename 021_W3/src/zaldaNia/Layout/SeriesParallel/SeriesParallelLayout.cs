@@ -772,7 +772,7 @@ namespace zaldaNia.Layout.SeriesParallel
             W3.ComponentTerminals nodeConfig = node.Graph.Context.GetItemData(W3.FW27.BW2Y)[node];
             // The kind of layouter depends on the node's configuration. Any value other than the
             // two tested here falls back to the last kind.
-            if (W3.SeriesParallelNodeKind.YWdM == nodeConfig.GetComponent())
+            if (W3.SeriesParallelNodeKind.Parallel == nodeConfig.GetComponent())
             {
                 layouter = new W3.ParallelComponentLayout();
             }
@@ -1068,7 +1068,7 @@ namespace zaldaNia.Layout.SeriesParallel
                 {
                     Node source = node.FirstInEdge.Source;
                     W3.ComponentTerminals nodeConfig = nodeConfigMap[source];
-                    if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.YWdM)
+                    if (nodeConfig.GetComponent() == W3.SeriesParallelNodeKind.Parallel)
                     {
                         Edge edge = nodeConfig.GetSource().GetConnectingEdge(nodeConfig.GetTarget());
                         hasSketchPosition[edge] = true;
