@@ -448,7 +448,7 @@ namespace W3
             }
 
             Node subNode = decomposition.CreateNode(null, null);
-            nodeInfos[subNode] = new rWdy(SeriesParallelNodeKind.LWde, s, t);
+            nodeInfos[subNode] = new rWdy(SeriesParallelNodeKind.Series, s, t);
             nodePairsThatHaveBeenAdded[pair0] = subNode;
 
             SPNodePair pair1 = new SPNodePair(s, iNode1);

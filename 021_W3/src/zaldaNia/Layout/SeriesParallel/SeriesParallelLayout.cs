@@ -776,7 +776,7 @@ namespace zaldaNia.Layout.SeriesParallel
             {
                 layouter = new W3.ParallelComponentLayout();
             }
-            else if (W3.SeriesParallelNodeKind.LWde == nodeConfig.GetComponent())
+            else if (W3.SeriesParallelNodeKind.Series == nodeConfig.GetComponent())
             {
                 layouter = new W3.SeriesComponentLayout();
             }
