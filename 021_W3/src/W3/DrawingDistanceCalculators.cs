@@ -219,6 +219,6 @@ namespace W3 {
 
         public void Dispose(LayoutGraph graph, HierarchicalLayoutContext layoutContext) { }
 
-        public void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext) => layoutInfo = HierarchicalEdgeLabelHandler.l7Lo(graph);
+        public void Initialize(LayoutGraph graph, HierarchicalLayoutContext layoutContext) => layoutInfo = HierarchicalEdgeLabelHandler.GetHandler(graph);
     }
 }

@@ -546,7 +546,7 @@ internal sealed class HierarchicDrawingDistanceCalculator : zaldaNia.Layout.Hier
     /// distances are queried.
     /// </summary>
     public void Initialize(zaldaNia.Layout.Graph.LayoutGraph graph, zaldaNia.Layout.Hierarchical.HierarchicalLayoutContext context) {
-        this.edgePairInfo = HierarchicalEdgeLabelHandler.l7Lo(graph);
+        this.edgePairInfo = HierarchicalEdgeLabelHandler.GetHandler(graph);
         this.tabularGroupInfo = i7fV.Get(graph);
     }
     public double GetMinimumFirstSegmentLength() {

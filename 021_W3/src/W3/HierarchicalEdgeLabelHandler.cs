@@ -173,7 +173,7 @@ namespace W3
         /// </summary>
         internal static EdgeLabelOrientationSupport Y7LP(LayoutGraph graph)
         {
-            return l7Lo(graph)?.parentFilter;
+            return GetHandler(graph)?.parentFilter;
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace W3
         /// Retrieves a label element handler of a given layout graph if possible.
         /// </summary>
         /// <returns><b>null</b> if there is no such handler.</returns>
-        internal static HierarchicalEdgeLabelHandler l7Lo(LayoutGraph graph)
+        internal static HierarchicalEdgeLabelHandler GetHandler(LayoutGraph graph)
         {
             return graph.Context.GetData(HandlerDataKey);
         }
@@ -448,7 +448,7 @@ namespace W3
         /// </summary>
         internal static List<NodeArrowLabel> d7Lv(Node node, LayoutGraph graph)
         {
-            return HierarchicalEdgeLabelHandler.l7Lo(graph).q7LT(node);
+            return HierarchicalEdgeLabelHandler.GetHandler(graph).q7LT(node);
         }
 
         /// <summary>

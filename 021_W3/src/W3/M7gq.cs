@@ -1181,7 +1181,7 @@ namespace W3
             // channel from above.
             BorderLine lowerBorder = new BorderLine(double.MinValue, double.MaxValue, double.MinValue);
             bool allGroupedPolyline = AllGroupedEdgesPolyline(graph, context);
-            HierarchicalEdgeLabelHandler labelHelper = HierarchicalEdgeLabelHandler.l7Lo(graph);
+            HierarchicalEdgeLabelHandler labelHelper = HierarchicalEdgeLabelHandler.GetHandler(graph);
             for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
             {
                 HierarchicalLayoutLayer layer = layers[layerIndex];

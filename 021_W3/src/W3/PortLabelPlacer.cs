@@ -24,7 +24,7 @@ namespace W3
 		{
 			// Group collection runs between I7aj and P7aS on the helper, the same pair that
 			// BeginDistribution and EndDistribution use.
-			this.labelData = HierarchicalEdgeLabelHandler.l7Lo(graph);
+			this.labelData = HierarchicalEdgeLabelHandler.GetHandler(graph);
 			HierarchicalSelfLoopRouter helper = context.ItemFactory.C7Oh();
 			helper.I7aj(graph);
 			bool result = this.CollectPortLabels(graph, context);
@@ -38,7 +38,7 @@ namespace W3
 		/// </summary>
 		internal static bool HasPortLabels(LayoutGraph graph)
 		{
-			HierarchicalEdgeLabelHandler data = HierarchicalEdgeLabelHandler.l7Lo(graph);
+			HierarchicalEdgeLabelHandler data = HierarchicalEdgeLabelHandler.GetHandler(graph);
 			if (data == null)
 			{
 				return false;

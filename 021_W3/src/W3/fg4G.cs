@@ -372,7 +372,7 @@ namespace W3 {
             var layers = context.Layers;
             YList<SplitScheme> ns = new YList<SplitScheme>();
             immediateSchemes = new YList<SplitScheme>();
-            HierarchicalEdgeLabelHandler bends = HierarchicalEdgeLabelHandler.l7Lo(graph);
+            HierarchicalEdgeLabelHandler bends = HierarchicalEdgeLabelHandler.GetHandler(graph);
             bool createdUpperLayer = false;
             bool createdLowerLayer = false;
             foreach (Node node in parents) {
