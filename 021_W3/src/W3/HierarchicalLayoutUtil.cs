@@ -595,7 +595,7 @@ namespace W3
       {
         for(var i = 0; i < gi.Layers.Length; i++)
         {
-          swimlaneDescriptor.S7jT(i, LayerSweepDirection.b7jx, false);
+          swimlaneDescriptor.RecountLayer(i, LayerSweepDirection.b7jx, false);
         }
       }
     }

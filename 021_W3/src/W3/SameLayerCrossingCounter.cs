@@ -13,7 +13,7 @@ namespace W3
   /// Counts the crossings between same-layer edges (edges whose two ends lie in one layer) for the
   /// sequencers. Two such edges of a layer cross when their ends interleave in the layer order;
   /// each crossing is weighted by the crossing costs of both edges. The count of a layer is
-  /// brought up to date by <see cref="S7jT"/> after the layer's order changed.
+  /// brought up to date by <see cref="RecountLayer"/> after the layer's order changed.
   /// </summary>
   internal partial class SameLayerCrossingCounter
   {
@@ -70,7 +70,7 @@ namespace W3
     internal bool j7jJ(int layer) => sameLayerEdges[layer] != null;
 
     /// <summary>Counts the layer's crossings again after its order changed.</summary>
-    internal void S7jT(int layer, LayerSweepDirection direction, bool changed)
+    internal void RecountLayer(int layer, LayerSweepDirection direction, bool changed)
     {
       layerCrossings[layer] = CountCrossings(layer);
     }

@@ -1157,7 +1157,7 @@ namespace W3
             }
 
             LayerSweepDirection direction = (fromAbove ? LayerSweepDirection.TopDown : LayerSweepDirection.BottomUp);
-            sameLayerCrossings.S7jT(layerIndex, direction, true);
+            sameLayerCrossings.RecountLayer(layerIndex, direction, true);
             layerListener?.c7HF(layer, layoutData.SequenceIndices, context);
             blockHandler?.PrepareGroupOrdering(layer, layoutData.SequenceIndices, layerIndex);
             swapFilter?.SortLayers(layoutData.Layers, layoutData.SequenceIndices);

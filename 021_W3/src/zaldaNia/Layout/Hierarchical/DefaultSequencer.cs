@@ -660,7 +660,7 @@ namespace zaldaNia.Layout.Hierarchical
                 this.layerPostProcessor?.F7HZ(layoutContext, this.data.SequenceIndices, this.data.Layers, null);
                 for (int layer = 0; layer < this.data.Layers.Length; ++layer)
                 {
-                    this.costTracker.S7jT(layer, W3.LayerSweepDirection.b7jx, false);
+                    this.costTracker.RecountLayer(layer, W3.LayerSweepDirection.b7jx, false);
                 }
                 // The final full transposition only runs while the best score still has a nonzero
                 // first component.
@@ -927,7 +927,7 @@ namespace zaldaNia.Layout.Hierarchical
                     break;
             }
             this.groupingSupport.ProcessLayer(startLayer);
-            this.costTracker.S7jT(startLayer, W3.LayerSweepDirection.b7jO, false);
+            this.costTracker.RecountLayer(startLayer, W3.LayerSweepDirection.b7jO, false);
             W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]> columnCache = new W3.DefaultingHashMap<GraphNode, zaldaNia.Layout.Grid.LayoutGrid.Column[]>();
             // Layers above the start are ordered against the layer below them, and layers below
             // the start against the layer above, so each layer's reference layer is already
@@ -1021,7 +1021,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 this.data.SortLayerByWeight(layerIndex);
             }
-            this.costTracker.S7jT(layerIndex, W3.LayerSweepDirection.a7j8, true);
+            this.costTracker.RecountLayer(layerIndex, W3.LayerSweepDirection.a7j8, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
@@ -1088,7 +1088,7 @@ namespace zaldaNia.Layout.Hierarchical
             {
                 this.data.SortLayerByWeight(layerIndex);
             }
-            this.costTracker.S7jT(layerIndex, W3.LayerSweepDirection.y7jP, true);
+            this.costTracker.RecountLayer(layerIndex, W3.LayerSweepDirection.y7jP, true);
             this.layerPostProcessor?.c7HF(nodes, this.data.SequenceIndices, context);
             this.fixedOrderHandler?.PrepareGroupOrdering(nodes, this.data.SequenceIndices, layerIndex);
             this.swapRestriction?.SortLayer(nodes, this.data.SequenceIndices, layerIndex);
