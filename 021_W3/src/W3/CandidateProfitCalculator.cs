@@ -536,14 +536,14 @@ namespace W3
 		internal void AddNodeOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Layout.Graph.Node node, zaldaNia.Geometry.RectD nodeBounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = LabelOverlapMeasures.ogBt(candidate.Layout, nodeBounds);
+			double overlap = LabelOverlapMeasures.GetOverlapArea(candidate.Layout, nodeBounds);
 			nodeOverlaps[index] += overlap;
 		}
 		
 		internal void AddLabelOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.OrientedRectangle labelLayout, zaldaNia.Geometry.RectD bounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = LabelOverlapMeasures.ogBt(labelLayout, bounds);
+			double overlap = LabelOverlapMeasures.GetOverlapArea(labelLayout, bounds);
 			labelOverlaps[index] += overlap;
 		}
 		
@@ -551,8 +551,8 @@ namespace W3
 		{
 			int index = candidateIndices[candidate];
 			zaldaNia.Geometry.IOrientedRectangle layout = candidate.Layout;
-			double nodeOverlap = LabelOverlapMeasures.ogBt(layout, nodeBounds);
-			double haloOverlap = LabelOverlapMeasures.ogBt(layout, haloBounds);
+			double nodeOverlap = LabelOverlapMeasures.GetOverlapArea(layout, nodeBounds);
+			double haloOverlap = LabelOverlapMeasures.GetOverlapArea(layout, haloBounds);
 			// Only the part of the halo that lies outside the node itself counts, since overlap
 			// with the node is recorded separately by AddNodeOverlap.
 			nodeHaloOverlaps[index] += haloOverlap - nodeOverlap;
@@ -568,14 +568,14 @@ namespace W3
 		internal void AddObstacleOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.RectD bounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = LabelOverlapMeasures.ogBt(candidate.Layout, bounds);
+			double overlap = LabelOverlapMeasures.GetOverlapArea(candidate.Layout, bounds);
 			obstacleOverlaps[index] += overlap;
 		}
 		
 		internal void AddPreferredAreaOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.RectD bounds) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = LabelOverlapMeasures.ogBt(candidate.Layout, bounds);
+			double overlap = LabelOverlapMeasures.GetOverlapArea(candidate.Layout, bounds);
 			preferredAreaOverlaps[index] += overlap;
 		}
 		

@@ -10,7 +10,7 @@ namespace W3
   internal static class LabelOverlapMeasures
   {
     /// <summary>The area that the label box and the rectangle share.</summary>
-    internal static double ogBt(IOrientedRectangle box, RectD rect)
+    internal static double GetOverlapArea(IOrientedRectangle box, RectD rect)
     {
       PointD[] corners =
       {

@@ -123,7 +123,7 @@ namespace W3
       {
         if (node != ownNode && bounds.Intersects(node.Layout.Bounds))
         {
-          cost += costs.NodeOverlapCost * LabelOverlapMeasures.ogBt(box, node.Layout.Bounds);
+          cost += costs.NodeOverlapCost * LabelOverlapMeasures.GetOverlapArea(box, node.Layout.Bounds);
         }
       }
       foreach (Edge edge in graph.Edges)
