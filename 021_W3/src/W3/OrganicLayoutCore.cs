@@ -215,7 +215,7 @@ namespace W3
 		/// <summary>
 		/// The stored placement applies only while WgOl holds. Otherwise vg5S is reported.
 		/// </summary>
-		public InitialPlacement hgyK() => sgND.IsFullLayout ? initialPlacement : InitialPlacement.vg5S;
+		public InitialPlacement GetInitialPlacement() => sgND.IsFullLayout ? initialPlacement : InitialPlacement.vg5S;
 
 		public void wgyb(InitialPlacement a) => initialPlacement = a;
 
@@ -829,7 +829,7 @@ namespace W3
 			// shuffles and jitter.
 			vgN7 = cgyw() ? new RandomSource(666) : new RandomSource();
 			double initialHeat;
-			if (hgyK() == InitialPlacement.vg5S)
+			if (GetInitialPlacement() == InitialPlacement.vg5S)
 			{
 				// Example: the default factor 0.65 with length 80 gives 52, or 39 in the vg5S
 				// placement. The result is clamped to [0.1, maxHeat].
@@ -953,7 +953,7 @@ namespace W3
 					case ScopeMode.Neighborhood:
 						if (IsMovable(node))
 						{
-							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 							if (!represented)
 							{
 								movableInfos[--movableCount] = info;
@@ -967,7 +967,7 @@ namespace W3
 						}
 						else
 						{
-							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 							info.NydQ = sgND.GetNodeOrder(node);
 							if (sgND.IsInNeighborhood(node) && sgND.IsLaidOut(node) && !represented)
 							{
@@ -982,7 +982,7 @@ namespace W3
 					case ScopeMode.Partial:
 						if (IsMovable(node))
 						{
-							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 							if (!represented)
 							{
 								movableInfos[--movableCount] = info;
@@ -994,12 +994,12 @@ namespace W3
 						}
 						else
 						{
-							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, hgyK());
+							info = new OrganicNodeInfo(node, 0, false, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 						}
 
 						break;
 					default:
-						info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, hgyK());
+						info = new OrganicNodeInfo(node, initialHeat, true, preferredEdgeLength, nodeCount, vgN7, GetInitialPlacement());
 						if (!represented)
 						{
 							movableInfos[--movableCount] = info;
@@ -1068,7 +1068,7 @@ namespace W3
 				useEdgeLengths = false;
 			}
 
-			// The neighbor interpolation runs only when WgOl is false; hgyK then reports vg5S as
+			// The neighbor interpolation runs only when WgOl is false; GetInitialPlacement then reports vg5S as
 			// the placement.
 			if (!sgND.IsFullLayout)
 			{
