@@ -217,7 +217,7 @@ namespace W3
 		/// </summary>
 		public InitialPlacement GetInitialPlacement() => sgND.IsFullLayout ? initialPlacement : InitialPlacement.vg5S;
 
-		public void wgyb(InitialPlacement a) => initialPlacement = a;
+		public void SetInitialPlacement(InitialPlacement a) => initialPlacement = a;
 
 		/// <summary>
 		/// Determines the time limit for the main stage of this algorithm in milliseconds.

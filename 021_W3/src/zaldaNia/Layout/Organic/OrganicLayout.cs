@@ -1952,7 +1952,7 @@ namespace zaldaNia.Layout.Organic
       layout.fgym(Create3DLayout);
       layout.ggy3(AllowMultiThreading);
       layout.cgyF((int) defaultPreferredEdgeLength);
-      layout.wgyb(W3.InitialPlacement.vg5S);
+      layout.SetInitialPlacement(W3.InitialPlacement.vg5S);
       layout.igyT(Deterministic);
       layout.IgNL = Fgex();
       // The compactness factor is mapped to fixed value sets in steps of 0.1. A factor of exactly
