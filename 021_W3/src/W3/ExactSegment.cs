@@ -51,7 +51,7 @@ namespace W3
         public ExactPoint L2xw => target;
 
         [NotNull]
-        public IExactNumber F2xT => deltaFirst;
+        public IExactNumber DeltaFirst => deltaFirst;
 
         [NotNull]
         public IExactNumber z2xU => deltaSecond;
@@ -59,7 +59,7 @@ namespace W3
         public bool L2xn()
         {
             // Both differences zero means source and target are the same point.
-            return F2xT.GetSign() == 0 && z2xU.GetSign() == 0;
+            return DeltaFirst.GetSign() == 0 && z2xU.GetSign() == 0;
         }
 
         public bool b2xo([NotNull] ExactPoint point)
@@ -151,13 +151,13 @@ namespace W3
             ExactPoint otherSource = other.t2xD;
             ExactPoint otherTarget = other.L2xw;
             // Zero denominator means parallel lines and yields null.
-            IExactNumber denominator = z2xU.Multiply(other.F2xT).Subtract(other.z2xU.Multiply(F2xT));
+            IExactNumber denominator = z2xU.Multiply(other.DeltaFirst).Subtract(other.z2xU.Multiply(DeltaFirst));
             if (denominator.GetSign() == 0) {
                 return null;
             }
             IExactNumber cross = L2xw.X.Multiply(t2xD.Y).Subtract(t2xD.X.Multiply(L2xw.Y));
             IExactNumber otherCross = otherTarget.X.Multiply(otherSource.Y).Subtract(otherSource.X.Multiply(otherTarget.Y));
-            IExactNumber first = otherCross.Multiply(F2xT).Subtract(cross.Multiply(other.F2xT));
+            IExactNumber first = otherCross.Multiply(DeltaFirst).Subtract(cross.Multiply(other.DeltaFirst));
             IExactNumber second = otherCross.Multiply(z2xU).Subtract(cross.Multiply(other.z2xU));
             // Result is built in homogeneous form, with the shared denominator as third component.
             return new ExactPoint(first, second, denominator);
