@@ -22,7 +22,7 @@ namespace W3
       mNSL = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
-      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.z2xU.Multiply(t.DeltaFirst).Subtract(t.z2xU.Multiply(s.DeltaFirst)).GetSign());
+      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.DeltaSecond.Multiply(t.DeltaFirst).Subtract(t.DeltaSecond.Multiply(s.DeltaFirst)).GetSign());
     }
 
     /// <summary>The x coordinate.</summary>

@@ -54,12 +54,12 @@ namespace W3
         public IExactNumber DeltaFirst => deltaFirst;
 
         [NotNull]
-        public IExactNumber z2xU => deltaSecond;
+        public IExactNumber DeltaSecond => deltaSecond;
 
         public bool L2xn()
         {
             // Both differences zero means source and target are the same point.
-            return DeltaFirst.GetSign() == 0 && z2xU.GetSign() == 0;
+            return DeltaFirst.GetSign() == 0 && DeltaSecond.GetSign() == 0;
         }
 
         public bool b2xo([NotNull] ExactPoint point)
@@ -151,14 +151,14 @@ namespace W3
             ExactPoint otherSource = other.t2xD;
             ExactPoint otherTarget = other.L2xw;
             // Zero denominator means parallel lines and yields null.
-            IExactNumber denominator = z2xU.Multiply(other.DeltaFirst).Subtract(other.z2xU.Multiply(DeltaFirst));
+            IExactNumber denominator = DeltaSecond.Multiply(other.DeltaFirst).Subtract(other.DeltaSecond.Multiply(DeltaFirst));
             if (denominator.GetSign() == 0) {
                 return null;
             }
             IExactNumber cross = L2xw.X.Multiply(t2xD.Y).Subtract(t2xD.X.Multiply(L2xw.Y));
             IExactNumber otherCross = otherTarget.X.Multiply(otherSource.Y).Subtract(otherSource.X.Multiply(otherTarget.Y));
             IExactNumber first = otherCross.Multiply(DeltaFirst).Subtract(cross.Multiply(other.DeltaFirst));
-            IExactNumber second = otherCross.Multiply(z2xU).Subtract(cross.Multiply(other.z2xU));
+            IExactNumber second = otherCross.Multiply(DeltaSecond).Subtract(cross.Multiply(other.DeltaSecond));
             // Result is built in homogeneous form, with the shared denominator as third component.
             return new ExactPoint(first, second, denominator);
         }
