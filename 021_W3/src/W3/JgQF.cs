@@ -23,7 +23,7 @@ namespace W3
         {
             var stage = new IndexedStarStage();
             stage.JgQb(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout));
-            stage.pgQc(OrganicSubstructureHelpers.hgS3(layout, Vgis, mgiZ, true));
+            stage.pgQc(OrganicSubstructureHelpers.GetCoveringRadius(layout, Vgis, mgiZ, true));
             stage.vgSQ(SubstructureLayoutBase.bgSu(this));
             return stage;
         }

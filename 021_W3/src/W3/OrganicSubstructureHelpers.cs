@@ -26,7 +26,7 @@ namespace W3
     /// The radius of the circles covering the given nodes: the largest one, or with
     /// <paramref name="maximum"/> false their mean (0 for no nodes).
     /// </summary>
-    internal static double hgS3(OrganicLayout layout, LayoutGraph graph, IEnumerable<Node> nodes, bool maximum)
+    internal static double GetCoveringRadius(OrganicLayout layout, LayoutGraph graph, IEnumerable<Node> nodes, bool maximum)
     {
       double max = 0;
       double sum = 0;

@@ -114,7 +114,7 @@ namespace W3
 	                : base(subgraphNodes, layoutGraph)
 	            {
 	                mindistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout),
-	                    OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
+	                    OrganicSubstructureHelpers.GetCoveringRadius(layout, layoutGraph, subgraphNodes, true));
 	                // Nesting is used only when the cycle style is CircularNested.
 	                fgiC = layout.CycleSubstructureStyle == CycleSubstructureStyle.CircularNested;
 	            }
@@ -209,7 +209,7 @@ namespace W3
 	            : base(subgraphNodes, layoutGraph)
 	        {
 	            minNodeDistance = Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout),
-	                OrganicSubstructureHelpers.hgS3(layout, layoutGraph, subgraphNodes, true));
+	                OrganicSubstructureHelpers.GetCoveringRadius(layout, layoutGraph, subgraphNodes, true));
 	            fgiC = layout.StarSubstructureStyle == zaldaNia.Layout.Organic.StarSubstructureStyle.CircularNested;
 	        }
 
@@ -464,7 +464,7 @@ namespace W3
 	        public override void OND9(LayoutGraphHider layoutGraphHider)
 	        {
 	            //remember edgelength before small edge is removed and restored
-	            double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, mgiZ, false);
+	            double averageDistance = OrganicSubstructureHelpers.GetCoveringRadius(qgrr, Vgis, mgiZ, false);
 
 	            base.OND9(layoutGraphHider);
 

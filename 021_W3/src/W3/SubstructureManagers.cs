@@ -498,7 +498,7 @@ namespace W3 {
         // The chain spacing is at least the value OrganicSubstructureHelpers.GetMinimumNodeDistance gives for the algorithm, even when the
         // chain-based value is smaller.
         double minOpt =
-            Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(algorithm), OrganicSubstructureHelpers.hgS3(algorithm, graph, chains[i], true));
+            Math.Max(OrganicSubstructureHelpers.GetMinimumNodeDistance(algorithm), OrganicSubstructureHelpers.GetCoveringRadius(algorithm, graph, chains[i], true));
 
         Bgih psd;
         if (rectangular)
@@ -746,7 +746,7 @@ namespace W3 {
       idef.fgoT(true);
 
       double activeSize = OrganicSubstructureHelpers.GetMinimumNodeDistance(TgoP);
-      double chainSize = OrganicSubstructureHelpers.hgS3(TgoP, Vgis, mgiZ, true);
+      double chainSize = OrganicSubstructureHelpers.GetCoveringRadius(TgoP, Vgis, mgiZ, true);
       // The disk spacing uses the same lower bound as the non-disk chains in ChainManager.
       idef.ggoo(Math.Max(activeSize, chainSize));
       return idef;

@@ -32,7 +32,7 @@ namespace W3
     /// </summary>
     public override void OND9(LayoutGraphHider hider)
     {
-      double averageDistance = OrganicSubstructureHelpers.hgS3(qgrr, Vgis, mgiZ, false);
+      double averageDistance = OrganicSubstructureHelpers.GetCoveringRadius(qgrr, Vgis, mgiZ, false);
       base.OND9(hider);
       if (edgeLengths != null)
       {
