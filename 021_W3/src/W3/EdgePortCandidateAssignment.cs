@@ -516,11 +516,11 @@ namespace W3
       // target end the last two.
       CellEntrance fromEntrance = path.GetEntrance(source ? 0 : (entranceCount - 2));
       CellEntrance toEntrance = path.GetEntrance(source ? 1 : (entranceCount - 1));
-      return this.mWql(fromEntrance.Cell, toEntrance.Cell, toEntrance.EnterInterval, source);
+      return this.SelectMatches(fromEntrance.Cell, toEntrance.Cell, toEntrance.EnterInterval, source);
     }
 
     //Selects the matches that fit the transition between the two cells
-    public IList<PortCandidateMatcher.CandidateMatch> mWql(PartitionCell fromCell, PartitionCell toCell, OrthogonalInterval interval, bool source)
+    public IList<PortCandidateMatcher.CandidateMatch> SelectMatches(PartitionCell fromCell, PartitionCell toCell, OrthogonalInterval interval, bool source)
     {
       IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)

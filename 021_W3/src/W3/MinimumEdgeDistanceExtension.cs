@@ -184,14 +184,14 @@ namespace W3 {
             if (!entrance.IsRestricted() && exceptionData.JWqP(true)) {
                 for (int i = 0; i < crossingIntervals.Length; i++) {
                     if (crossCellInfos[i].Type == RoutingType.Straight) {
-                        IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.mWql(entrance.Cell, nextCell, crossingIntervals[i], true));
+                        IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.SelectMatches(entrance.Cell, nextCell, crossingIntervals[i], true));
                         exceptions[i] = exceptionList.Count > 0;
                     }
                 }
             }
             if (exceptionData.JWqP(false)) {
                 for (int i = 0; i < crossingIntervals.Length; i++) {
-                    IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.mWql(entrance.Cell, nextCell, crossingIntervals[i], false));
+                    IList<PortCandidateMatcher.CandidateMatch> exceptionList = exceptionData.bWq3(exceptionData.SelectMatches(entrance.Cell, nextCell, crossingIntervals[i], false));
                     exceptions[i] |= exceptionList.Count > 0;
                 }
             }

@@ -207,7 +207,7 @@ namespace W3
             EdgePortCandidateAssignment layoutDescriptor = Context.CurrentRequest.GetPortCandidateInfo();
             bool flag = false;
             // A port constraint along this step for which t5y0 is true removes the corner penalty.
-            foreach (PortCandidateMatcher.CandidateMatch obj in layoutDescriptor.mWql(entrance.Cell, exitCell, enterInterval, false))
+            foreach (PortCandidateMatcher.CandidateMatch obj in layoutDescriptor.SelectMatches(entrance.Cell, exitCell, enterInterval, false))
             {
                 if (obj.IsFixed())
                 {

@@ -95,7 +95,7 @@ namespace W3 {
       double sourceCost = 0.0;
       if (this.inSourceArea) {
         sourceCost = this.violationCost;
-        foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(cell, enteredCell, enterInterval, true)) {
+        foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().SelectMatches(cell, enteredCell, enterInterval, true)) {
           sourceCost = System.Math.Min(sourceCost, match.Cost());
         }
       }
@@ -111,7 +111,7 @@ namespace W3 {
       if (!this.targetRestricted || this.Context.IsTargetCell(fromCell) || !this.Context.IsTargetCell(toCell))
         return 0.0;
       EdgePortCandidateAssignment portData = this.Context.CurrentRequest.GetPortCandidateInfo();
-      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> list = portData.mWql(fromCell, toCell, interval, false);
+      System.Collections.Generic.IList<PortCandidateMatcher.CandidateMatch> list = portData.SelectMatches(fromCell, toCell, interval, false);
       double cost = this.violationCost;
       foreach (PortCandidateMatcher.CandidateMatch match in list) {
         cost = System.Math.Min(cost, portData.iWqE(match));
@@ -140,7 +140,7 @@ namespace W3 {
       if (from != null) {
         if (this.sourceRestricted && this.Context.IsSourceCell(from.Cell)) {
           sourceCost = this.violationCost;
-          foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().mWql(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
+          foreach (PortCandidateMatcher.CandidateMatch match in this.Context.CurrentRequest.GetPortCandidateInfo().SelectMatches(from.Cell, entrance.Cell, entrance.EnterInterval, true)) {
             sourceCost = System.Math.Min(sourceCost, match.Cost());
           }
         }
