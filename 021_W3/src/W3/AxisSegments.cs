@@ -113,7 +113,7 @@ namespace W3
 			throw new Exception("getMinDist not permitted in nonmatrix mode");
 		}
 
-		public AxisSegment t26Y(Node node)
+		public AxisSegment GetSegment(Node node)
 		{
 			return segmentOfStructureNode[node];
 		}

@@ -41,7 +41,7 @@ namespace W3
 			}
 			foreach (Node node in graph.Nodes)
 			{
-				AxisSegment segment = segments.t26Y(node);
+				AxisSegment segment = segments.GetSegment(node);
 				SegmentPairConstraint pair = segments.H26l(segment);
 				// Each pair adds one reverse edge, created only from its first segment so it is
 				// not added twice. The edge is removed again after solving.
@@ -60,7 +60,7 @@ namespace W3
 			FlowAlgorithms.MinCostFlowWithLowerBounds(graph, zeros, capacities, lengths, supplies, flow, potentials);
 			foreach (Node node in graph.Nodes)
 			{
-				segments.t26Y(node).SetCoordinate(potentials[node]);
+				segments.GetSegment(node).SetCoordinate(potentials[node]);
 			}
 			foreach (Edge edge in temporaryEdges)
 			{

@@ -48,10 +48,10 @@ namespace W3
 				compaction.T2Ch(graph);
 			}
 			foreach (Node node in layoutGraph.Nodes) {
-				ranks[node] = graph.t26Y(node).GetCoordinate();
+				ranks[node] = graph.GetSegment(node).GetCoordinate();
 			}
 			foreach (Node node in layoutGraph.Nodes) {
-				AxisSegment bound = graph.t26Y(node);
+				AxisSegment bound = graph.GetSegment(node);
 				SegmentPairConstraint constraint = graph.H26l(bound);
 				if (constraint != null && constraint.r2BW == bound) {
 					Edge edge = node.GetEdgeTo(constraint.u2B2.h2Bf());
@@ -64,7 +64,7 @@ namespace W3
 			// afterwards.
 			RankAssignment.AssignRanks(layoutGraph, ranks, edgeWeights, edgeLengths, default(TimeSpan?), null, null, false);
 			foreach (Node node in layoutGraph.Nodes) {
-				graph.t26Y(node).SetCoordinate(ranks[node]);
+				graph.GetSegment(node).SetCoordinate(ranks[node]);
 			}
 			layoutGraph.DisposeDataMap<int>(ranks);
 			layoutGraph.DisposeDataMap<YList<Edge>>(edgeLists);

@@ -33,13 +33,13 @@ namespace W3
 			while ((index < sortedNodes.Length)) {
 				Node current = sortedNodes[index];
 				double position = positions[current];
-				graph.t26Y(current).SetCoordinate((int) position);
+				graph.GetSegment(current).SetCoordinate((int) position);
 				// Positions only grow, so a position above 100000 is taken as a cycle of
 				// constraints that cannot be met.
 				if ((position > 100000.0)) {
 					throw new Exception("Compaction did not terminate ...");
 				}
-				AxisSegment bound = graph.t26Y(current);
+				AxisSegment bound = graph.GetSegment(current);
 				SegmentPairConstraint constraint = graph.H26l(bound);
 				if ((constraint != null && constraint.e264() == bound)) {
 					Node other = constraint.J26B().h2Bf();
