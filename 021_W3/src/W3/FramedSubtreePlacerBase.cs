@@ -115,7 +115,7 @@ namespace W3
     internal LayoutPortCandidate z0X(Node localRoot)
     {
       Edge edge = localRoot.FirstInEdge;
-      LayoutPortCandidate candidate = edge == null ? null : PortCandidateSupport.tUF(edge);
+      LayoutPortCandidate candidate = edge == null ? null : PortCandidateSupport.GetFirstSourceCandidate(edge);
       if (candidate == null)
       {
         return LayoutPortCandidate.CreateFree(PortSides.Any);

@@ -487,7 +487,7 @@ namespace W3
 			// is finalized only once the rotations are done.
 			shapeBuilder.n0n();
 			Edge inEdge = localRoot.FirstInEdge;
-			LayoutPortCandidate portCandidate = inEdge != null ? PortCandidateSupport.tUF(inEdge) : null;
+			LayoutPortCandidate portCandidate = inEdge != null ? PortCandidateSupport.GetFirstSourceCandidate(inEdge) : null;
 			switch (parentConnectorDirection)
 			{
 				case ParentConnectorDirection.Up:

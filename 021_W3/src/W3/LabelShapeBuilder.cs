@@ -72,7 +72,7 @@ namespace W3 {
 			// A negative direction means no direction was assigned. It is resolved from the port
 			// candidate of the in-edge, and no candidate or a top port means Up.
 			if ((int)direction < 0) {
-				LayoutPortCandidate portCandidate = PortCandidateSupport.tUF(inEdge);
+				LayoutPortCandidate portCandidate = PortCandidateSupport.GetFirstSourceCandidate(inEdge);
 				if (portCandidate == null || portCandidate.IsOnSide(PortSides.Top)) {
 					direction = ParentConnectorDirection.Up;
 				} else if (portCandidate.IsOnSide(PortSides.Right)) {
@@ -227,7 +227,7 @@ namespace W3 {
 				return;
 			}
 			if ((int)direction < 0) {
-				LayoutPortCandidate portCandidate = PortCandidateSupport.tUF(inEdge);
+				LayoutPortCandidate portCandidate = PortCandidateSupport.GetFirstSourceCandidate(inEdge);
 				if (portCandidate == null || portCandidate.IsOnSide(PortSides.Top)) {
 					direction = ParentConnectorDirection.Up;
 				} else if (portCandidate.IsOnSide(PortSides.Right)) {

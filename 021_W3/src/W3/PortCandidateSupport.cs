@@ -69,7 +69,7 @@ namespace W3
     }
 
     /// <summary>The first source port candidate registered for the edge, or null.</summary>
-    internal static LayoutPortCandidate tUF(Edge edge)
+    internal static LayoutPortCandidate GetFirstSourceCandidate(Edge edge)
     {
       IMapper<Edge, EdgePortCandidates> map = edge.Graph.Context.GetItemData(EdgePortCandidates.SourcePortCandidatesDataKey);
       EdgePortCandidates candidates = map == null ? null : map[edge];

@@ -14,9 +14,9 @@ namespace W3
         public int Compare(Edge first, Edge second)
         {
             LayoutPortCandidate firstCandidate;
-            firstCandidate = PortCandidateSupport.tUF(first);
+            firstCandidate = PortCandidateSupport.GetFirstSourceCandidate(first);
             LayoutPortCandidate secondCandidate;
-            secondCandidate = PortCandidateSupport.tUF(second);
+            secondCandidate = PortCandidateSupport.GetFirstSourceCandidate(second);
             if (firstCandidate != null || secondCandidate != null)
             {
                 int firstSide;

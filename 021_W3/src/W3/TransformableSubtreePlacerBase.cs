@@ -66,7 +66,7 @@ namespace W3
 				candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			else
 			{
-				candidate = PortCandidateSupport.tUF(edge);
+				candidate = PortCandidateSupport.GetFirstSourceCandidate(edge);
 				if (candidate == null)
 					candidate = LayoutPortCandidate.CreateFree(PortSides.Any);
 			}
