@@ -803,7 +803,7 @@ namespace W3
                             {
                                 PointD point = points[0];
                                 // we assert the point lies on corners
-                                if (searchedIntersection.tNyB.Contains(point, 1e-8)
+                                if (searchedIntersection.FirstSegment.Contains(point, 1e-8)
                                     || searchedIntersection.rNy4.Contains(point, 1e-8))
                                 {
                                     list.Remove(intersection);

@@ -29,7 +29,7 @@ namespace zaldaNia.Analysis
 
       internal Intersection(IntersectionItemKind type, object item1, object item2, LineSegment segment) : this(type, item1, item2)
       {
-        tNyB = segment;
+        FirstSegment = segment;
       }
 
       internal Intersection(IntersectionItemKind type, Edge edge1, Edge edge2, LineSegment segment1, LineSegment segment2, int index1, int index2) : this(type, edge1, edge2, segment1)
@@ -44,7 +44,7 @@ namespace zaldaNia.Analysis
       public object Item2 { get; }
 
       /// <summary>The segment of the first item that is hit.</summary>
-      internal LineSegment tNyB { get; }
+      internal LineSegment FirstSegment { get; }
 
       /// <summary>The segment of the second edge that is hit.</summary>
       internal LineSegment rNy4 { get; }
@@ -67,17 +67,17 @@ namespace zaldaNia.Analysis
           if (points == null)
           {
             points = new List<PointD>();
-            if (tNyB != null && rNy4 != null)
+            if (FirstSegment != null && rNy4 != null)
             {
               foreach (PointD p in new[] { rNy4.FirstEndPoint, rNy4.SecondEndPoint })
               {
-                if (tNyB.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
+                if (FirstSegment.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
               }
-              foreach (PointD p in new[] { tNyB.FirstEndPoint, tNyB.SecondEndPoint })
+              foreach (PointD p in new[] { FirstSegment.FirstEndPoint, FirstSegment.SecondEndPoint })
               {
                 if (rNy4.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
               }
-              PointD? crossing = points.Count == 0 ? LineSegment.GetIntersection(tNyB, rNy4, 1e-8) : null;
+              PointD? crossing = points.Count == 0 ? LineSegment.GetIntersection(FirstSegment, rNy4, 1e-8) : null;
               if (crossing != null) points.Add(crossing.Value);
             }
           }
