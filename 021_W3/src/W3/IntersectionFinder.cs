@@ -804,7 +804,7 @@ namespace W3
                                 PointD point = points[0];
                                 // we assert the point lies on corners
                                 if (searchedIntersection.FirstSegment.Contains(point, 1e-8)
-                                    || searchedIntersection.rNy4.Contains(point, 1e-8))
+                                    || searchedIntersection.SecondSegment.Contains(point, 1e-8))
                                 {
                                     list.Remove(intersection);
                                 }

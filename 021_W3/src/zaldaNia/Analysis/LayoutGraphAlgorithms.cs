@@ -34,7 +34,7 @@ namespace zaldaNia.Analysis
 
       internal Intersection(IntersectionItemKind type, Edge edge1, Edge edge2, LineSegment segment1, LineSegment segment2, int index1, int index2) : this(type, edge1, edge2, segment1)
       {
-        rNy4 = segment2;
+        SecondSegment = segment2;
         pNyz = index1;
         kNNd = index2;
       }
@@ -47,7 +47,7 @@ namespace zaldaNia.Analysis
       internal LineSegment FirstSegment { get; }
 
       /// <summary>The segment of the second edge that is hit.</summary>
-      internal LineSegment rNy4 { get; }
+      internal LineSegment SecondSegment { get; }
 
       /// <summary>The index of the first edge's segment in its path.</summary>
       internal int pNyz { get; }
@@ -67,17 +67,17 @@ namespace zaldaNia.Analysis
           if (points == null)
           {
             points = new List<PointD>();
-            if (FirstSegment != null && rNy4 != null)
+            if (FirstSegment != null && SecondSegment != null)
             {
-              foreach (PointD p in new[] { rNy4.FirstEndPoint, rNy4.SecondEndPoint })
+              foreach (PointD p in new[] { SecondSegment.FirstEndPoint, SecondSegment.SecondEndPoint })
               {
                 if (FirstSegment.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
               }
               foreach (PointD p in new[] { FirstSegment.FirstEndPoint, FirstSegment.SecondEndPoint })
               {
-                if (rNy4.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
+                if (SecondSegment.Contains(p, 1e-8) && !points.Contains(p)) points.Add(p);
               }
-              PointD? crossing = points.Count == 0 ? LineSegment.GetIntersection(FirstSegment, rNy4, 1e-8) : null;
+              PointD? crossing = points.Count == 0 ? LineSegment.GetIntersection(FirstSegment, SecondSegment, 1e-8) : null;
               if (crossing != null) points.Add(crossing.Value);
             }
           }
