@@ -792,10 +792,10 @@ namespace W3
                         if ((first.Equals(edge1) && second.Equals(edge2)) ||
                             (first.Equals(edge2) && second.Equals(edge1)))
                         {
-                            int searchedIndex1 = searchedIntersection.pNyz;
+                            int searchedIndex1 = searchedIntersection.FirstSegmentIndex;
                             int searchedIndex2 = searchedIntersection.kNNd;
-                            int index1 = first.Equals(edge1) ? intersection.pNyz : intersection.kNNd;
-                            int index2 = first.Equals(edge1) ? intersection.kNNd : intersection.pNyz;
+                            int index1 = first.Equals(edge1) ? intersection.FirstSegmentIndex : intersection.kNNd;
+                            int index2 = first.Equals(edge1) ? intersection.kNNd : intersection.FirstSegmentIndex;
 
                             // check if the intersected segment indices are in a row.
                             // this also catches "packed" corner cases.

@@ -35,7 +35,7 @@ namespace zaldaNia.Analysis
       internal Intersection(IntersectionItemKind type, Edge edge1, Edge edge2, LineSegment segment1, LineSegment segment2, int index1, int index2) : this(type, edge1, edge2, segment1)
       {
         SecondSegment = segment2;
-        pNyz = index1;
+        FirstSegmentIndex = index1;
         kNNd = index2;
       }
 
@@ -50,7 +50,7 @@ namespace zaldaNia.Analysis
       internal LineSegment SecondSegment { get; }
 
       /// <summary>The index of the first edge's segment in its path.</summary>
-      internal int pNyz { get; }
+      internal int FirstSegmentIndex { get; }
 
       /// <summary>The index of the second edge's segment in its path.</summary>
       internal int kNNd { get; }
