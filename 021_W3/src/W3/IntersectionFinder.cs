@@ -793,9 +793,9 @@ namespace W3
                             (first.Equals(edge2) && second.Equals(edge1)))
                         {
                             int searchedIndex1 = searchedIntersection.FirstSegmentIndex;
-                            int searchedIndex2 = searchedIntersection.kNNd;
-                            int index1 = first.Equals(edge1) ? intersection.FirstSegmentIndex : intersection.kNNd;
-                            int index2 = first.Equals(edge1) ? intersection.kNNd : intersection.FirstSegmentIndex;
+                            int searchedIndex2 = searchedIntersection.SecondSegmentIndex;
+                            int index1 = first.Equals(edge1) ? intersection.FirstSegmentIndex : intersection.SecondSegmentIndex;
+                            int index2 = first.Equals(edge1) ? intersection.SecondSegmentIndex : intersection.FirstSegmentIndex;
 
                             // check if the intersected segment indices are in a row.
                             // this also catches "packed" corner cases.

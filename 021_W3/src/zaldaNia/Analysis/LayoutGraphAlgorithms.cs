@@ -36,7 +36,7 @@ namespace zaldaNia.Analysis
       {
         SecondSegment = segment2;
         FirstSegmentIndex = index1;
-        kNNd = index2;
+        SecondSegmentIndex = index2;
       }
 
       public object Item1 { get; }
@@ -53,7 +53,7 @@ namespace zaldaNia.Analysis
       internal int FirstSegmentIndex { get; }
 
       /// <summary>The index of the second edge's segment in its path.</summary>
-      internal int kNNd { get; }
+      internal int SecondSegmentIndex { get; }
 
       /// <summary>
       /// Where two segments meet: the end points of each that lie on the other (two for an
