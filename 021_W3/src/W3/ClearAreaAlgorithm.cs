@@ -68,8 +68,8 @@ namespace W3
 			AssignComponents(graph, clearAreaLayout.ComponentAssignmentStrategy, ClearAreaLayout.ComponentIdDataKey, componentMap);
 			// The router state is reset and bound to this graph before any routing data is
 			// requested from it.
-			clearAreaLayout.aWCD().SetAdditionalModelMargin(0.0d);
-			clearAreaLayout.aWCD().MakeGroupPortsFree(graph);
+			clearAreaLayout.GetRouter().SetAdditionalModelMargin(0.0d);
+			clearAreaLayout.GetRouter().MakeGroupPortsFree(graph);
 			// Marks the nodes that existed before any helper node is added. Helper nodes later get
 			// the default false, which keeps them out of movement cost and lets isolated helpers
 			// be hidden during routing.
@@ -88,7 +88,7 @@ namespace W3
 			EdgeLabelProxy[] edgeLabelProxies = clearAreaLayout.xWCV() && !(clearAreaLayout.ClearAreaStrategy == ClearAreaStrategy.Global) ? CreateEdgeLabelProxies(graph) : null;
 			SplitEdge[] splitEdges = null;
 			LayoutGraphHider hider = new LayoutGraphHider(graph);
-			RoutingStyle routingStyle = clearAreaLayout.aWCD().GetRoutingConfiguration().j2dd();
+			RoutingStyle routingStyle = clearAreaLayout.GetRouter().GetRoutingConfiguration().j2dd();
 			// With straight-line routing, edges that do not lie inside a single component are
 			// hidden. This stops them from acting as obstacles or linking neighbours; their paths
 			// are reset later if their end points moved apart.
@@ -519,7 +519,7 @@ namespace W3
 			YList<Edge> crossings = useHorizontal ? horizontalCrossings : verticalCrossings;
 			if (crossings != null && crossings.tRP != 0)
 			{
-				PartialEdgeRerouter router = clearAreaLayout.aWCD();
+				PartialEdgeRerouter router = clearAreaLayout.GetRouter();
 				List<EdgeEndRoutingData> routingData = new List<EdgeEndRoutingData>(crossings.Count);
 				foreach (Edge edge in crossings)
 				{
@@ -1242,7 +1242,7 @@ namespace W3
 			RectD area = GetAreaBounds(0.1d);
 			List<EdgeEndRoutingData> pending = clearAreaLayout.tWC1();
 			List<EdgeEndRoutingData> routingData = pending ?? new List<EdgeEndRoutingData>();
-			PartialEdgeRerouter router = clearAreaLayout.aWCD();
+			PartialEdgeRerouter router = clearAreaLayout.GetRouter();
 			foreach (Edge edge in graph.Edges)
 			{
 				if (IntersectsArea(edge, area))
@@ -1282,7 +1282,7 @@ namespace W3
 		
 		private void RouteEdges(List<EdgeEndRoutingData> routingData)
 		{
-			clearAreaLayout.aWCD().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
+			clearAreaLayout.GetRouter().RouteEdges(routingData, clearAreaLayout, GetAreaBounds(0.1d), GetMonotonicRestriction());
 		}
 		
 		private MonotonicPathRestrictions GetMonotonicRestriction()
@@ -1315,7 +1315,7 @@ namespace W3
 			}
 			// Obstacles nearest the center on the first direction's axis are handled first.
 			obstacles.Sort(new ObstacleComparer(center, KPz.YOg(directions[0])));
-			bool straightLine = clearAreaLayout.aWCD().GetRoutingConfiguration().j2dd() == RoutingStyle.StraightLine;
+			bool straightLine = clearAreaLayout.GetRouter().GetRoutingConfiguration().j2dd() == RoutingStyle.StraightLine;
 			IMapper<Node, PointD> nodeLocations = graph.CreateNodeDataMap<PointD>();
 			IMapper<Edge, YList<PointD>> edgePaths = graph.CreateEdgeDataMap<YList<PointD>>();
 			StoreLayout(graph, nodeLocations, edgePaths, straightLine);

@@ -1085,7 +1085,7 @@ namespace zaldaNia.Layout.Partial
       areaGroupNode = node;
     }
 
-    internal PartialEdgeRerouter aWCD()
+    internal PartialEdgeRerouter GetRouter()
     {
       return router;
     }
