@@ -30,7 +30,7 @@ internal sealed class HWWT : ISeriesParallelPlacer
 		InsetsD padding = GetGroupPadding(layoutGraph, groupNode);
 		// Padding widens the inner bounds on all four sides before the group's own constraints are
 		// applied.
-		double left = bounds.HWXk() - padding.Left;
+		double left = bounds.GetMinX() - padding.Left;
 		double right = bounds.CWX0() + padding.Right;
 		double top = bounds.bWXF() - padding.Top;
 		double bottom = bounds.YWXZ() + padding.Bottom;
