@@ -43,7 +43,7 @@ namespace W3
       {
         SeriesParallelShape part = context.CreateDefaultSubtreeShape(ordered[i]);
         ParallelComponentLayout.CenterOn(part, 0);
-        part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.bWXF());
+        part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.GetMinY());
         bottom = System.Math.Max(bottom, part.YWXZ());
         shape.aWXv(part, true);
         if (i < ordered.Count - 1)
@@ -52,7 +52,7 @@ namespace W3
           SeriesParallelShape jointShape = context.CreateNodeShape(joint);
           jointShape.PWXa(joint, graph);
           ParallelComponentLayout.CenterOn(jointShape, 0);
-          jointShape.BWXq(0, bottom + distance - jointShape.bWXF());
+          jointShape.BWXq(0, bottom + distance - jointShape.GetMinY());
           bottom = jointShape.YWXZ();
           joints.Add(jointShape);
           jointNodes.Add(joint);
@@ -88,7 +88,7 @@ namespace W3
       {
         SeriesParallelShape branch = context.CreateDefaultSubtreeShape(edge.Target);
         double width = branch.CWX0() - branch.GetMinX();
-        branch.BWXq(x - branch.GetMinX(), -branch.bWXF());
+        branch.BWXq(x - branch.GetMinX(), -branch.GetMinY());
         x += width + distance;
         shape.aWXv(branch, true);
       }
@@ -120,11 +120,11 @@ namespace W3
       SeriesParallelShape sourceShape = context.CreateNodeShape(source);
       sourceShape.PWXa(source, graph);
       CenterOn(sourceShape, center);
-      sourceShape.BWXq(0, shape.bWXF() - distance - sourceShape.YWXZ());
+      sourceShape.BWXq(0, shape.GetMinY() - distance - sourceShape.YWXZ());
       SeriesParallelShape targetShape = context.CreateNodeShape(target);
       targetShape.PWXa(target, graph);
       CenterOn(targetShape, center);
-      targetShape.BWXq(0, shape.YWXZ() + distance - targetShape.bWXF());
+      targetShape.BWXq(0, shape.YWXZ() + distance - targetShape.GetMinY());
       shape.PWXa(source, graph);
       shape.aWXv(sourceShape, false);
       shape.PWXa(target, graph);

@@ -235,8 +235,8 @@ namespace W3
 			}
 			else
 			{
-				border = new BorderLine(double.MinValue, double.MaxValue, shape.bWXF());
-				maxY = shape.bWXF();
+				border = new BorderLine(double.MinValue, double.MaxValue, shape.GetMinY());
+				maxY = shape.GetMinY();
 			}
 			double spacing = context.GetMinimumEdgeDistance();
 			EdgeLabelPreferredPlacement previousPlacement = null;

@@ -147,7 +147,7 @@ namespace W3
             // Moves the upper shape vertically so its lower edge sits upperDistance above the
             // middle shape; e.g. middle edge at 100, distance 30, upper edge at 50 gives a shift
             // of 100 - 30 - 50 = 20.
-            upperShape.BWXq(0.0, shape.bWXF() - upperDistance - upperShape.YWXZ());
+            upperShape.BWXq(0.0, shape.GetMinY() - upperDistance - upperShape.YWXZ());
             shape.PWXa(upperNode, layoutGraph);
             shape.aWXv(upperShape, false);
             SeriesParallelShape lowerShape;
@@ -167,7 +167,7 @@ namespace W3
             lowerDistance = CalculateLowerDistance(shape, routingDistance, context);
             // Mirrors the upper placement: the lower shape's top is moved to lowerDistance below
             // the middle shape's lower edge.
-            lowerShape.BWXq(0.0, shape.YWXZ() + lowerDistance - lowerShape.bWXF());
+            lowerShape.BWXq(0.0, shape.YWXZ() + lowerDistance - lowerShape.GetMinY());
             shape.PWXa(lowerNode, layoutGraph);
             shape.aWXv(lowerShape, false);
             // Routing runs last, after both child shapes are merged and positioned, so the routed
@@ -201,7 +201,7 @@ namespace W3
                 SeriesParallelShape.ShapeBox bounds;
                 bounds = shape.zW5x();
                 double offset;
-                offset = bounds != null ? bounds.GetTop() - shape.bWXF() : 0.0;
+                offset = bounds != null ? bounds.GetTop() - shape.GetMinY() : 0.0;
                 return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
@@ -229,7 +229,7 @@ namespace W3
                 double targetOffset;
                 targetOffset = halfHeight + point.Y;
                 double verticalDistance;
-                verticalDistance = connector.c5Mf() - targetOffset - shape.bWXF();
+                verticalDistance = connector.c5Mf() - targetOffset - shape.GetMinY();
                 // The minimum length is reduced by the horizontal and vertical run the edge
                 // already has; e.g. minimum 50, horizontal 10, vertical 15 leaves 25 to be covered
                 // by the gap.

@@ -56,7 +56,7 @@ internal sealed class TargetBendRouter : PWWK
 		double portDistance = SeriesParallelPlacer.GetMaxLastSegmentLength(ports, direction);
 		// The channel sits above the target top by the larger of the port distance and the minimum
 		// distance, and by one radius more when corners are rounded.
-		double y = targetBounds.bWXF() - Math.Max(portDistance, minimumDistance) - (direction.IsOctilinear() ? radius : 0.0);
+		double y = targetBounds.GetMinY() - Math.Max(portDistance, minimumDistance) - (direction.IsOctilinear() ? radius : 0.0);
 		if (direction.UsesDistributedPorts(edge.Target))
 		{
 			double targetX = targetPoint.X;
@@ -131,13 +131,13 @@ internal sealed class TargetBendRouter : PWWK
 			// The detour goes around the right side when the source lies right of center,
 			// otherwise around the left side, offset by the minimum last segment length.
 			PointD lastPoint = ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center)) ? new PointD(range.GetRight() + minimumLastSegmentLength, y) : new PointD(range.GetLeft() - minimumLastSegmentLength, y);
-			list.Add(new PointD(sourceX, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
-			list.Add(new PointD(lastPoint.X, targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance()));
+			list.Add(new PointD(sourceX, targetBounds.GetMinY() - direction.GetMinimumNodeToEdgeDistance()));
+			list.Add(new PointD(lastPoint.X, targetBounds.GetMinY() - direction.GetMinimumNodeToEdgeDistance()));
 			list.Add(lastPoint);
 			return list;
 		}
 		double radius = direction.GetOctilinearSegmentOffset();
-		double top = targetBounds.bWXF() - direction.GetMinimumNodeToEdgeDistance();
+		double top = targetBounds.GetMinY() - direction.GetMinimumNodeToEdgeDistance();
 		if ((sourceX > targetX && sourceX > center) || (sourceX < targetX && sourceX > center))
 		{
 			double bendX = range.GetRight() + descriptor.MinimumLastSegmentLength;
@@ -208,7 +208,7 @@ internal sealed class TargetBendRouter : PWWK
 		// Near-vertical edges get no extra points, so the result is empty.
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{
-			double top = targetBounds.bWXF();
+			double top = targetBounds.GetMinY();
 			if (direction.RequiresPortHandling(edge.Target))
 			{
 				list.Add(new PointD(sourceX, top - Math.Max(portDistance, minimumLastSegmentLength)));

@@ -32,7 +32,7 @@ internal sealed class HWWT : ISeriesParallelPlacer
 		// applied.
 		double left = bounds.GetMinX() - padding.Left;
 		double right = bounds.CWX0() + padding.Right;
-		double top = bounds.bWXF() - padding.Top;
+		double top = bounds.GetMinY() - padding.Top;
 		double bottom = bounds.YWXZ() + padding.Bottom;
 		RectD rect = SeriesParallelGroupSupport.oWWd(layoutGraph, groupNode, left, top, right - left, bottom - top);
 		// Insets are added after the padded rectangle goes through SeriesParallelGroupSupport.oWWd, so they always
