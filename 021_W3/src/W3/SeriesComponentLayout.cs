@@ -87,7 +87,7 @@ namespace W3
       for (Edge edge = node.FirstOutEdge; edge != null; edge = edge.Next)
       {
         SeriesParallelShape branch = context.CreateDefaultSubtreeShape(edge.Target);
-        double width = branch.CWX0() - branch.GetMinX();
+        double width = branch.GetMaxX() - branch.GetMinX();
         branch.BWXq(x - branch.GetMinX(), -branch.GetMinY());
         x += width + distance;
         shape.aWXv(branch, true);
@@ -104,7 +104,7 @@ namespace W3
     internal static void CenterOn(SeriesParallelShape shape, double x)
     {
       SeriesParallelShape.ShapeBox core = shape.zW5x();
-      double center = core != null ? core.GetCenterX() : (shape.GetMinX() + shape.CWX0()) / 2;
+      double center = core != null ? core.GetCenterX() : (shape.GetMinX() + shape.GetMaxX()) / 2;
       shape.BWXq(x - center, 0);
     }
 
@@ -116,7 +116,7 @@ namespace W3
     {
       LayoutGraph graph = context.GetGraph();
       double distance = context.GetMinimumNodeDistance();
-      double center = (shape.GetMinX() + shape.CWX0()) / 2;
+      double center = (shape.GetMinX() + shape.GetMaxX()) / 2;
       SeriesParallelShape sourceShape = context.CreateNodeShape(source);
       sourceShape.PWXa(source, graph);
       CenterOn(sourceShape, center);

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
 
   /// <summary>
-  /// The shape of a series-parallel component: its bounds (GetMinX/GetMinY/CWX0/YWXZ = left, top, right,
+  /// The shape of a series-parallel component: its bounds (GetMinX/GetMinY/GetMaxX/YWXZ = left, top, right,
   /// bottom), the box of its core nodes (zW5x), its own nodes and routed edges, and the connectors of
   /// the edges that enter it from above (pW5X) and leave it below (VW5y). BWXq moves the shape with
   /// its own nodes and edge bends and sums the moves (aW5L/IW5A); the offset (dWX6/qWX4) is what the
@@ -54,7 +54,7 @@ namespace W3
 
     internal double GetMinY() => hasBounds ? minY : 0;
 
-    internal double CWX0() => hasBounds ? maxX : 0;
+    internal double GetMaxX() => hasBounds ? maxX : 0;
 
     internal double YWXZ() => hasBounds ? maxY : 0;
 

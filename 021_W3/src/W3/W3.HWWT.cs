@@ -31,7 +31,7 @@ internal sealed class HWWT : ISeriesParallelPlacer
 		// Padding widens the inner bounds on all four sides before the group's own constraints are
 		// applied.
 		double left = bounds.GetMinX() - padding.Left;
-		double right = bounds.CWX0() + padding.Right;
+		double right = bounds.GetMaxX() + padding.Right;
 		double top = bounds.GetMinY() - padding.Top;
 		double bottom = bounds.YWXZ() + padding.Bottom;
 		RectD rect = SeriesParallelGroupSupport.oWWd(layoutGraph, groupNode, left, top, right - left, bottom - top);
