@@ -44,7 +44,7 @@ namespace W3
         SeriesParallelShape part = context.CreateDefaultSubtreeShape(ordered[i]);
         ParallelComponentLayout.CenterOn(part, 0);
         part.BWXq(0, (i == 0 ? 0 : bottom + distance) - part.GetMinY());
-        bottom = System.Math.Max(bottom, part.YWXZ());
+        bottom = System.Math.Max(bottom, part.GetMaxY());
         shape.aWXv(part, true);
         if (i < ordered.Count - 1)
         {
@@ -53,7 +53,7 @@ namespace W3
           jointShape.PWXa(joint, graph);
           ParallelComponentLayout.CenterOn(jointShape, 0);
           jointShape.BWXq(0, bottom + distance - jointShape.GetMinY());
-          bottom = jointShape.YWXZ();
+          bottom = jointShape.GetMaxY();
           joints.Add(jointShape);
           jointNodes.Add(joint);
         }
@@ -120,11 +120,11 @@ namespace W3
       SeriesParallelShape sourceShape = context.CreateNodeShape(source);
       sourceShape.PWXa(source, graph);
       CenterOn(sourceShape, center);
-      sourceShape.BWXq(0, shape.GetMinY() - distance - sourceShape.YWXZ());
+      sourceShape.BWXq(0, shape.GetMinY() - distance - sourceShape.GetMaxY());
       SeriesParallelShape targetShape = context.CreateNodeShape(target);
       targetShape.PWXa(target, graph);
       CenterOn(targetShape, center);
-      targetShape.BWXq(0, shape.YWXZ() + distance - targetShape.GetMinY());
+      targetShape.BWXq(0, shape.GetMaxY() + distance - targetShape.GetMinY());
       shape.PWXa(source, graph);
       shape.aWXv(sourceShape, false);
       shape.PWXa(target, graph);

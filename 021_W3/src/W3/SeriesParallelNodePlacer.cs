@@ -230,8 +230,8 @@ namespace W3
 			BorderLine border;
 			if (growsTowardsMax)
 			{
-				border = new BorderLine(double.MinValue, double.MaxValue, shape.YWXZ());
-				minY = shape.YWXZ();
+				border = new BorderLine(double.MinValue, double.MaxValue, shape.GetMaxY());
+				minY = shape.GetMaxY();
 			}
 			else
 			{

@@ -147,7 +147,7 @@ namespace W3
             // Moves the upper shape vertically so its lower edge sits upperDistance above the
             // middle shape; e.g. middle edge at 100, distance 30, upper edge at 50 gives a shift
             // of 100 - 30 - 50 = 20.
-            upperShape.BWXq(0.0, shape.GetMinY() - upperDistance - upperShape.YWXZ());
+            upperShape.BWXq(0.0, shape.GetMinY() - upperDistance - upperShape.GetMaxY());
             shape.PWXa(upperNode, layoutGraph);
             shape.aWXv(upperShape, false);
             SeriesParallelShape lowerShape;
@@ -167,7 +167,7 @@ namespace W3
             lowerDistance = CalculateLowerDistance(shape, routingDistance, context);
             // Mirrors the upper placement: the lower shape's top is moved to lowerDistance below
             // the middle shape's lower edge.
-            lowerShape.BWXq(0.0, shape.YWXZ() + lowerDistance - lowerShape.GetMinY());
+            lowerShape.BWXq(0.0, shape.GetMaxY() + lowerDistance - lowerShape.GetMinY());
             shape.PWXa(lowerNode, layoutGraph);
             shape.aWXv(lowerShape, false);
             // Routing runs last, after both child shapes are merged and positioned, so the routed
@@ -266,7 +266,7 @@ namespace W3
                 double offset;
                 // Here the offset is the part of the shape below its connection line, which
                 // already adds to the distance.
-                offset = shape.zW5x() != null ? shape.YWXZ() - bounds.GetBottom() : 0.0;
+                offset = shape.zW5x() != null ? shape.GetMaxY() - bounds.GetBottom() : 0.0;
                 return Math.Max(0.0, Math.Max(context.GetMinimumNodeDistance(), Math.Max(firstDescriptor.MinimumLength, Math.Max(firstDescriptor.MinimumFirstSegmentLength, firstDescriptor.MinimumLastSegmentLength))) - offset);
             }
 
@@ -296,7 +296,7 @@ namespace W3
                 // center, shortening the run from the port to the node's lower border.
                 sourceOffset = halfHeight - point.Y;
                 double verticalDistance;
-                verticalDistance = shape.YWXZ() - (connector.c5Mf() + sourceOffset);
+                verticalDistance = shape.GetMaxY() - (connector.c5Mf() + sourceOffset);
                 maxLength = Math.Max(maxLength, Math.Max(0.0, descriptor.MinimumLength - horizontalDistance - verticalDistance));
                 maxFirstSegment = Math.Max(maxFirstSegment, Math.Max(0.0, descriptor.MinimumFirstSegmentLength - verticalDistance));
             }

@@ -7,7 +7,7 @@ namespace W3
   using zaldaNia.Layout.Graph;
 
   /// <summary>
-  /// The shape of a series-parallel component: its bounds (GetMinX/GetMinY/GetMaxX/YWXZ = left, top, right,
+  /// The shape of a series-parallel component: its bounds (GetMinX/GetMinY/GetMaxX/GetMaxY = left, top, right,
   /// bottom), the box of its core nodes (zW5x), its own nodes and routed edges, and the connectors of
   /// the edges that enter it from above (pW5X) and leave it below (VW5y). BWXq moves the shape with
   /// its own nodes and edge bends and sums the moves (aW5L/IW5A); the offset (dWX6/qWX4) is what the
@@ -56,7 +56,7 @@ namespace W3
 
     internal double GetMaxX() => hasBounds ? maxX : 0;
 
-    internal double YWXZ() => hasBounds ? maxY : 0;
+    internal double GetMaxY() => hasBounds ? maxY : 0;
 
     /// <summary>The box of the core nodes, or null when the shape has none.</summary>
     internal ShapeBox zW5x() => core;

@@ -54,7 +54,7 @@ internal sealed class SourceBendRouter : PWWK
 		double portDistance = SeriesParallelPlacer.GetMaxFirstSegmentLength(ports, direction);
 		// The channel sits below the source bottom by the larger of the port distance and the
 		// minimum distance, plus one radius when corners are rounded.
-		double y = sourceBounds.YWXZ() + Math.Max(portDistance, minimumDistance) + (direction.IsOctilinear() ? radius : 0.0);
+		double y = sourceBounds.GetMaxY() + Math.Max(portDistance, minimumDistance) + (direction.IsOctilinear() ? radius : 0.0);
 		if (direction.UsesDistributedPorts(edge.Source))
 		{
 			if (targetPoint.X > sourcePoint.X)
@@ -126,7 +126,7 @@ internal sealed class SourceBendRouter : PWWK
 		{
 			double minimumFirstSegmentLength = descriptor.MinimumFirstSegmentLength;
 			double minimumDistance = direction.GetMinimumNodeToEdgeDistance();
-			double bottom = sourceBounds.YWXZ();
+			double bottom = sourceBounds.GetMaxY();
 			if ((sourceX > targetX && targetX < center) || (sourceX < targetX && targetX < center))
 			{
 				list.Add(new PointD(sideX - minimumFirstSegmentLength, y));
@@ -142,7 +142,7 @@ internal sealed class SourceBendRouter : PWWK
 		else
 		{
 			double radius = direction.GetOctilinearSegmentOffset();
-			double bottom = sourceBounds.YWXZ() + direction.GetMinimumNodeToEdgeDistance();
+			double bottom = sourceBounds.GetMaxY() + direction.GetMinimumNodeToEdgeDistance();
 			if ((sourceX > targetX && targetX < center) || (sourceX < targetX && targetX < center))
 			{
 				double bendX = sideX - descriptor.MinimumFirstSegmentLength;
@@ -211,7 +211,7 @@ internal sealed class SourceBendRouter : PWWK
 		double minimumFirstSegmentLength = direction.GetEdgeDescriptor(edge).MinimumFirstSegmentLength;
 		if (Math.Abs(targetX - sourceX) > 0.01)
 		{
-			double bottom = sourceBounds.YWXZ();
+			double bottom = sourceBounds.GetMaxY();
 			if (direction.RequiresPortHandling(uNGL(edge)))
 			{
 				// When the source node is flagged, a single point is used at the larger of the

@@ -33,7 +33,7 @@ internal sealed class HWWT : ISeriesParallelPlacer
 		double left = bounds.GetMinX() - padding.Left;
 		double right = bounds.GetMaxX() + padding.Right;
 		double top = bounds.GetMinY() - padding.Top;
-		double bottom = bounds.YWXZ() + padding.Bottom;
+		double bottom = bounds.GetMaxY() + padding.Bottom;
 		RectD rect = SeriesParallelGroupSupport.oWWd(layoutGraph, groupNode, left, top, right - left, bottom - top);
 		// Insets are added after the padded rectangle goes through SeriesParallelGroupSupport.oWWd, so they always
 		// enlarge the final group size.
