@@ -2184,7 +2184,7 @@ namespace zaldaNia.Layout.Radial
 				}
 				if (dummyCount==1) {
 					double angle;
-					if (RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, rangeEnd)) {
+					if (RadialLayout.PolarPoint.IsAngleBetween(rangeStart, forwardAngle, rangeEnd)) {
 						angle=forwardAngle;
 					}  else if (RadialLayout.PolarPoint.AngleDifference(rangeEnd, forwardAngle, true) < RadialLayout.PolarPoint.AngleDifference(forwardAngle, rangeStart, true)) {
 						angle=rangeEnd;
@@ -2202,8 +2202,8 @@ namespace zaldaNia.Layout.Radial
 				double halfRange=RadialLayout.PolarPoint.AngleDifference(rangeEnd, rangeStart, true) / 2d + 1.0E-4;
 
 				double forwardLowerBound=RadialLayout.PolarPoint.m5cM(rangeStart - halfRange);
-				if (RadialLayout.PolarPoint.d5cR(forwardLowerBound, forwardAngle, forwardLimit)) {
-					double angle=RadialLayout.PolarPoint.d5cR(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
+				if (RadialLayout.PolarPoint.IsAngleBetween(forwardLowerBound, forwardAngle, forwardLimit)) {
+					double angle=RadialLayout.PolarPoint.IsAngleBetween(rangeStart, forwardAngle, forwardLimit) ? forwardAngle : rangeStart;
 					forwardDummy.startAngle=angle - 5.0E-5;
 					forwardDummy.maxSectorAngle=0.0001d;
 
@@ -2231,8 +2231,8 @@ namespace zaldaNia.Layout.Radial
 					double backwardAngle=backwardDummy.kWsw();
  
 					double backwardLimit=RadialLayout.PolarPoint.m5cM(rangeEnd - share);
-					if (RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
-						double angle=RadialLayout.PolarPoint.d5cR(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
+					if (RadialLayout.PolarPoint.IsAngleBetween(backwardLimit, backwardAngle, forwardLowerBound + 2.0E-4)) {
+						double angle=RadialLayout.PolarPoint.IsAngleBetween(backwardLimit, backwardAngle, rangeEnd) ? backwardAngle : rangeEnd;
 						backwardDummy.startAngle=angle - 5.0E-5;
 						backwardDummy.maxSectorAngle=0.0001d;
 
@@ -2427,14 +2427,14 @@ namespace zaldaNia.Layout.Radial
 			
 			internal static bool W5cu(RadialLayout.PolarPoint start, RadialLayout.PolarPoint value, RadialLayout.PolarPoint end)
 			{
-				return RadialLayout.PolarPoint.d5cR(start.Angle, value.Angle, end.Angle);
+				return RadialLayout.PolarPoint.IsAngleBetween(start.Angle, value.Angle, end.Angle);
 			}
 			
 			/// <summary>
 			/// Reports whether value lies in the range from start to end, including ranges that
 			/// wrap past 2π, where end is less than start.
 			/// </summary>
-			internal static bool d5cR(double start, double value, double end)
+			internal static bool IsAngleBetween(double start, double value, double end)
 			{
 				return start <= value && value <= end || (end < start && (start < value || value < end));
 			}
