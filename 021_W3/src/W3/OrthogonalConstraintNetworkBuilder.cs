@@ -1301,13 +1301,13 @@ internal class OrthogonalConstraintNetworkBuilder
 				// When both ends of the group have been resolved, the tighter of the two ends'
 				// spans is applied to both structure edges and to their reverses. Otherwise only
 				// the master edge gets this end's counts.
-				if (group.GetInsertionPolicy() == 0 && group.R2V9() != null && group.E2Vq() != null)
+				if (group.GetInsertionPolicy() == 0 && group.GetSourceMaster() != null && group.E2Vq() != null)
 				{
 					int firstDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.c2pl()) / gridSize), Math.Floor(Math.Abs(group.B2pm()) / gridSize)));
 					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
-					network.SetThirdValue(group.R2V9(), secondDistance);
-					network.SetFourthValue(group.R2V9(), firstDistance);
-					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.R2V9());
+					network.SetThirdValue(group.GetSourceMaster(), secondDistance);
+					network.SetFourthValue(group.GetSourceMaster(), firstDistance);
+					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.GetSourceMaster());
 					network.SetThirdValue(reverse, secondDistance);
 					network.SetFourthValue(reverse, firstDistance);
 					if (group.E2Vq() != reverse)

@@ -248,7 +248,7 @@ namespace W3 {
         internal double B2pm() { return sourceMax; }
         internal double Q2p3() { return targetMin; }
         internal double c2pl() { return targetMax; }
-        internal Edge R2V9() { return sourceMaster; }
+        internal Edge GetSourceMaster() { return sourceMaster; }
         internal Edge E2Vq() { return targetMaster; }
         internal void T2Vp(int count) { changedPortOrderCount = count; }
 
