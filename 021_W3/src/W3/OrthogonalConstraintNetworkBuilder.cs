@@ -1301,7 +1301,7 @@ internal class OrthogonalConstraintNetworkBuilder
 				// When both ends of the group have been resolved, the tighter of the two ends'
 				// spans is applied to both structure edges and to their reverses. Otherwise only
 				// the master edge gets this end's counts.
-				if (group.GetInsertionPolicy() == 0 && group.GetSourceMaster() != null && group.E2Vq() != null)
+				if (group.GetInsertionPolicy() == 0 && group.GetSourceMaster() != null && group.GetTargetMaster() != null)
 				{
 					int firstDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.c2pl()) / gridSize), Math.Floor(Math.Abs(group.B2pm()) / gridSize)));
 					int secondDistance = (int)(Math.Min(Math.Floor(Math.Abs(group.Q2p3()) / gridSize), Math.Floor(Math.Abs(group.d2py()) / gridSize)));
@@ -1310,11 +1310,11 @@ internal class OrthogonalConstraintNetworkBuilder
 					zaldaNia.Layout.Graph.Edge reverse = network.GetReverseEdge(group.GetSourceMaster());
 					network.SetThirdValue(reverse, secondDistance);
 					network.SetFourthValue(reverse, firstDistance);
-					if (group.E2Vq() != reverse)
+					if (group.GetTargetMaster() != reverse)
 					{
-						network.SetThirdValue(group.E2Vq(), secondDistance);
-						network.SetFourthValue(group.E2Vq(), firstDistance);
-						zaldaNia.Layout.Graph.Edge otherReverse = network.GetReverseEdge(group.E2Vq());
+						network.SetThirdValue(group.GetTargetMaster(), secondDistance);
+						network.SetFourthValue(group.GetTargetMaster(), firstDistance);
+						zaldaNia.Layout.Graph.Edge otherReverse = network.GetReverseEdge(group.GetTargetMaster());
 						network.SetThirdValue(otherReverse, secondDistance);
 						network.SetFourthValue(otherReverse, firstDistance);
 					}

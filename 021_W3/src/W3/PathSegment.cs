@@ -249,7 +249,7 @@ namespace W3 {
         internal double Q2p3() { return targetMin; }
         internal double c2pl() { return targetMax; }
         internal Edge GetSourceMaster() { return sourceMaster; }
-        internal Edge E2Vq() { return targetMaster; }
+        internal Edge GetTargetMaster() { return targetMaster; }
         internal void T2Vp(int count) { changedPortOrderCount = count; }
 
         /// <summary>The edge the bus was created with, which keeps its straight shape.</summary>
