@@ -308,12 +308,12 @@ namespace W3
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (constraint.v2kl().IsSameAs(forward))
+					if (constraint.GetDirection().IsSameAs(forward))
 					{
 						first = W26N(constraint.O2kN());
 						second = W26N(constraint.V2km());
 					}
-					if (constraint.v2kl().IsSameAs(backward))
+					if (constraint.GetDirection().IsSameAs(backward))
 					{
 						first = W26N(constraint.V2km());
 						second = W26N(constraint.O2kN());
@@ -350,12 +350,12 @@ namespace W3
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
-					if (constraint.v2kl().IsSameAs(forward))
+					if (constraint.GetDirection().IsSameAs(forward))
 					{
 						first = W26N(constraint.O2kN());
 						second = W26N(constraint.V2km());
 					}
-					if (constraint.v2kl().IsSameAs(backward))
+					if (constraint.GetDirection().IsSameAs(backward))
 					{
 						first = W26N(constraint.V2km());
 						second = W26N(constraint.O2kN());

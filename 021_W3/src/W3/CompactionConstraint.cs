@@ -35,6 +35,6 @@ namespace W3
 
     internal int y2k3() => kind;
 
-    internal OrthogonalDirection v2kl() => direction;
+    internal OrthogonalDirection GetDirection() => direction;
   }
 }

@@ -282,7 +282,7 @@ internal class OrthogonalConstraintNetworkBuilder
 		CompactionConstraint result;
 		OrthogonalConstraintNetworkBuilder.A56R sourceCorners = S29H[source];
 		OrthogonalConstraintNetworkBuilder.A56R targetCorners = S29H[target];
-		OrthogonalDirection direction = constraint.v2kl();
+		OrthogonalDirection direction = constraint.GetDirection();
 		if (direction == OrthogonalDirection.Down)
 		{
 			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
