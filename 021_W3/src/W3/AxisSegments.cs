@@ -304,7 +304,7 @@ namespace W3
 			{
 				// Type-2 constraints are handled only as pairs in CreatePairedConstraints. Type-1
 				// constraints are handled only as distances here.
-				if (constraint.y2k3() != 2)
+				if (constraint.GetKind() != 2)
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;
@@ -346,7 +346,7 @@ namespace W3
 			}
 			foreach (CompactionConstraint constraint in data.Items())
 			{
-				if (constraint.y2k3() != 1)
+				if (constraint.GetKind() != 1)
 				{
 					AxisSegment first = null;
 					AxisSegment second = null;

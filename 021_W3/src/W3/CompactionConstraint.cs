@@ -33,7 +33,7 @@ namespace W3
 
     internal Node V2km() => target;
 
-    internal int y2k3() => kind;
+    internal int GetKind() => kind;
 
     internal OrthogonalDirection GetDirection() => direction;
   }

@@ -285,19 +285,19 @@ internal class OrthogonalConstraintNetworkBuilder
 		OrthogonalDirection direction = constraint.GetDirection();
 		if (direction == OrthogonalDirection.Down)
 		{
-			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.eNJB(), targetCorners.bNJ6(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		else if (direction == OrthogonalDirection.Up)
 		{
-			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.eNJB(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		else if (direction == OrthogonalDirection.Right)
 		{
-			result = new CompactionConstraint(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.PNJ4(), targetCorners.bNJ6(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		else
 		{
-			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.y2k3(), direction);
+			result = new CompactionConstraint(sourceCorners.bNJ6(), targetCorners.PNJ4(), constraint.Distance, constraint.GetKind(), direction);
 		}
 		return result;
 	}
