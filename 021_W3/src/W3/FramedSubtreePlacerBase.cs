@@ -125,7 +125,7 @@ namespace W3
         return candidate;
       }
       RowVector direction = candidate.IsOnSide(PortSides.Top) ? RowVector.Up : candidate.IsOnSide(PortSides.Right) ? RowVector.Right : candidate.IsOnSide(PortSides.Bottom) ? RowVector.Down : RowVector.Left;
-      RowVector side = direction.C5u3(V03.z5l6());
+      RowVector side = direction.Transform(V03.z5l6());
       if (side.Equals(RowVector.Up))
       {
         return LayoutPortCandidate.CreateFree(PortSides.Top);
@@ -140,7 +140,7 @@ namespace W3
     /// <summary>A layout point in the frame of the given matrix (through its inverse).</summary>
     internal static PointD TransformPoint(PlacerMatrix matrix, PointD point)
     {
-      RowVector transformed = RowVector.i5uM(point.X, point.Y).C5u3(matrix.z5l6());
+      RowVector transformed = RowVector.i5uM(point.X, point.Y).Transform(matrix.z5l6());
       return new PointD(transformed.I5uE(0), transformed.I5uE(1));
     }
 
@@ -305,7 +305,7 @@ namespace W3
         return index == 0 ? x : y;
       }
 
-      internal RowVector C5u3(PlacerMatrix matrix)
+      internal RowVector Transform(PlacerMatrix matrix)
       {
         return new RowVector(x * matrix.Get(0, 0) + y * matrix.Get(1, 0), x * matrix.Get(0, 1) + y * matrix.Get(1, 1));
       }
@@ -382,7 +382,7 @@ namespace W3
         case ParentConnectorDirection.Left: vector = RowVector.Left; break;
         default: return direction;
       }
-      RowVector turned = vector.C5u3(matrix);
+      RowVector turned = vector.Transform(matrix);
       if (turned.Equals(RowVector.Up))
       {
         return ParentConnectorDirection.Up;

@@ -24,10 +24,10 @@ namespace W3
         {
             this.provider = provider;
             this.layout = layout;
-            RowVector size = RowVector.i5uM(layout.Width, layout.Height).C5u3(provider);
+            RowVector size = RowVector.i5uM(layout.Width, layout.Height).Transform(provider);
             width = size.I5uE(0);
             height = size.I5uE(1);
-            RowVector position = RowVector.i5uM(layout.X, layout.Y).C5u3(provider);
+            RowVector position = RowVector.i5uM(layout.X, layout.Y).Transform(provider);
             x = position.I5uE(0);
             y = position.I5uE(1);
             // A negative width means the box runs to the left of x, so x moves to the smaller edge
