@@ -63,7 +63,7 @@ namespace W3
     }
 
     /// <summary>The curve as a polyline: the start, the inner samples unless it is straight, and the end.</summary>
-    internal PointD[] ix3()
+    internal PointD[] ToPolyline()
     {
       var points = new YList<PointD>();
       points.Add(controlPoints[0]);
@@ -84,7 +84,7 @@ namespace W3
     /// <summary>Whether the curve comes closer than the margin to the segment from p0 to p1.</summary>
     internal bool hxM(PointD p0, PointD p1, double margin)
     {
-      PointD[] points = ix3();
+      PointD[] points = ToPolyline();
       for (int i = 0; i + 1 < points.Length; i++)
       {
         if (SegmentDistance(points[i], points[i + 1], p0, p1) < margin)
@@ -98,7 +98,7 @@ namespace W3
     /// <summary>Whether the curve comes closer than the margin to the other curve.</summary>
     internal bool zxx(CubicBezierCurve other, double margin)
     {
-      PointD[] points = other.ix3();
+      PointD[] points = other.ToPolyline();
       for (int i = 0; i + 1 < points.Length; i++)
       {
         if (hxM(points[i], points[i + 1], margin))
@@ -113,7 +113,7 @@ namespace W3
     internal bool Bxr(RectD rectangle, double margin)
     {
       RectD box = rectangle.GetEnlarged(margin);
-      PointD[] points = ix3();
+      PointD[] points = ToPolyline();
       for (int i = 0; i + 1 < points.Length; i++)
       {
         if (LineSegment.BoxIntersectsSegment(box, points[i], points[i + 1]))
@@ -127,7 +127,7 @@ namespace W3
     /// <summary>Whether the curve crosses the oriented rectangle, with the margin as tolerance.</summary>
     internal bool Mxo(OrientedRectangle rectangle, double margin)
     {
-      PointD[] points = ix3();
+      PointD[] points = ToPolyline();
       for (int i = 0; i + 1 < points.Length; i++)
       {
         if (rectangle.Intersects(points[i], points[i + 1], margin))

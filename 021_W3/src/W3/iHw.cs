@@ -1098,7 +1098,7 @@ namespace W3 {
 								continue;
 							}
 							CubicBezierCurve path = CreateLine(edgePath.First, edgePath.Last);
-							GraphPathHelpers.SetPathPoints(c, path.ix3());
+							GraphPathHelpers.SetPathPoints(c, path.ToPolyline());
 							continue;
 						}
 					}
