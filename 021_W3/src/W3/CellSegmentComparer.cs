@@ -397,7 +397,7 @@ namespace W3
       LayoutGraph graph = LayoutGraph.CreateStructureGraph();
       IMapper<Edge, int> weights = graph.CreateEdgeDataMap<int>();
       var orderedSegments = new ArrayList<EdgeSegmentCell>();
-      HashSet<EdgeSegmentCell> handled = ListHelpers.y7y<EdgeSegmentCell>(segments.Size());
+      HashSet<EdgeSegmentCell> handled = ListHelpers.CreateHashSet<EdgeSegmentCell>(segments.Size());
       IMapper<Node, EdgeSegmentCell> nodeToSegment = graph.CreateNodeDataMap<EdgeSegmentCell>();
       var segmentToNode = new Myk<EdgeSegmentCell, Node>();
       Node[] nodes;

@@ -41,7 +41,7 @@ namespace W3
 		/// </summary>
 		private YList<Edge> GetExteriorEdges(Node[] circle)
 		{
-			HashSet<Node> circleNodes = ListHelpers.y7y<Node>(circle.Length);
+			HashSet<Node> circleNodes = ListHelpers.CreateHashSet<Node>(circle.Length);
 			HashSet<Edge> leavingEdges = new HashSet<Edge>();
 			foreach (Node node in circle)
 			{

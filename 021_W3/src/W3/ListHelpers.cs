@@ -33,7 +33,7 @@ namespace W3
     }
 
     /// <summary>An empty hash set with room for <paramref name="capacity"/> elements.</summary>
-    internal static HashSet<T> y7y<T>(int capacity)
+    internal static HashSet<T> CreateHashSet<T>(int capacity)
     {
       return new HashSet<T>(Math.Max(0, capacity));
     }

@@ -20,7 +20,7 @@ namespace W3
         {
             this.graph = graph;
             this.graphLayout = graphLayout;
-            candidateLabels = ListHelpers.y7y<EQJ>(graph.Edges.Count);
+            candidateLabels = ListHelpers.CreateHashSet<EQJ>(graph.Edges.Count);
             this.graphAccessor = graphAccessor;
         }
 
@@ -40,7 +40,7 @@ namespace W3
             IMapper<Node, InsetsD?> insetsAccessor = graph.Context.GetItemData<InsetsD?>(zaldaNia.Layout.LayoutKeys.NodeMarginDataKey);
             YList<IPlaneObject> objects = new YList<IPlaneObject>();
 
-            HashSet<EQJ> removed = ListHelpers.y7y<EQJ>(graph.Edges.Count);
+            HashSet<EQJ> removed = ListHelpers.CreateHashSet<EQJ>(graph.Edges.Count);
 
             IMapper<Node, double> topMap = graph.CreateNodeDataMap<double>();
             IMapper<Node, double> bottomMap = graph.CreateNodeDataMap<double>();

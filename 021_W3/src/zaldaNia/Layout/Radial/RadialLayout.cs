@@ -1208,7 +1208,7 @@ namespace zaldaNia.Layout.Radial
 				graph.Context.AddItemData<bool>(zaldaNia.Layout.Hierarchical.BfsLayerAssigner.CoreNodesDataKey, new zaldaNia.Utils.DataGetter<zaldaNia.Layout.Graph.Node,bool>(centerNodes.Contains), null);
 			}  else {
 				zaldaNia.Layout.Graph.Node firstCenter=null;
-				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.ListHelpers.y7y<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
+				System.Collections.Generic.HashSet<zaldaNia.Layout.Graph.Node> centerSet=W3.ListHelpers.CreateHashSet<zaldaNia.Layout.Graph.Node>(centerNodes.Count);
 				
 				foreach(zaldaNia.Layout.Graph.Node node in centerNodes) {
 					if (firstCenter==null) {
