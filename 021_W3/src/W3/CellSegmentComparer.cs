@@ -305,8 +305,8 @@ namespace W3
               // The order is passed on to the segments that follow the representatives in their
               // routes, with its sign taken from the kWlk representative's direction (negative for
               // right or down).
-              EdgeSegmentCell nextSegment = edgeRoutes.GetPath(edge).TW8X(info.Representative);
-              EdgeSegmentCell otherNextSegment = edgeRoutes.GetPath(otherEdge).TW8X(otherInfo.Representative);
+              EdgeSegmentCell nextSegment = edgeRoutes.GetPath(edge).GetNextSegmentCell(info.Representative);
+              EdgeSegmentCell otherNextSegment = edgeRoutes.GetPath(otherEdge).GetNextSegmentCell(otherInfo.Representative);
 
               if (info.Type == uWlc.kWlk)
               {
@@ -531,7 +531,7 @@ namespace W3
     {
       EdgeCellRoute route = edgeRoutes.GetPath(segment.GetEdge());
       EdgeSegmentCell previous = route.aW87(segment);
-      EdgeSegmentCell next = route.TW8X(segment);
+      EdgeSegmentCell next = route.GetNextSegmentCell(segment);
       return new CellSegmentComparer.NeighborInfo(previous, segment, next);
     }
 

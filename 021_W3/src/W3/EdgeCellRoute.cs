@@ -474,7 +474,7 @@ namespace W3
       return GetSegmentCell(segment.GetSegmentIndex() - 1);
     }
 
-    public EdgeSegmentCell TW8X(EdgeSegmentCell segment)
+    public EdgeSegmentCell GetNextSegmentCell(EdgeSegmentCell segment)
     {
       return GetSegmentCell(segment.GetSegmentIndex() + 1);
     }

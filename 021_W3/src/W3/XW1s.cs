@@ -169,7 +169,7 @@ namespace W3
         {
             // A missing edge structure counts as not turning back, so the check passes and only
             // the later extent test can reject the segment.
-            EdgeSegmentCell previous = edgeRouterEdge == null ? null : edgeRouterEdge.TW8X(segment);
+            EdgeSegmentCell previous = edgeRouterEdge == null ? null : edgeRouterEdge.GetNextSegmentCell(segment);
             EdgeSegmentCell next = edgeRouterEdge == null ? null : edgeRouterEdge.aW87(segment);
             if (previous != null && next != null)
             {

@@ -46,7 +46,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
    }
    EdgeCellRoute route=m_routingResult.GetPath(segment.GetEdge());
    EdgeSegmentCell previous=route.aW87(segment);
-   EdgeSegmentCell next=route.TW8X(segment);
+   EdgeSegmentCell next=route.GetNextSegmentCell(segment);
    if (previous!=null&&next!=null) {
     if ((previous.GetDirection()==Direction.Up&&next.GetDirection()==Direction.Down)||(previous.GetDirection()==Direction.Left&&next.GetDirection()==Direction.Right)) {
      group=2;
