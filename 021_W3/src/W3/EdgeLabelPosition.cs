@@ -41,7 +41,7 @@ namespace W3
     }
 
     /// <summary>A position relative to the edge's path that puts the label where the rectangle is now.</summary>
-    internal static EdgeLabelPosition xX5k(Edge edge, IOrientedRectangle rectangle)
+    internal static EdgeLabelPosition FromRectangle(Edge edge, IOrientedRectangle rectangle)
     {
       PointD center = rectangle.GetCenter();
       List<PointD> path = GetPath(edge);
@@ -80,7 +80,7 @@ namespace W3
     internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : SX5I(DXyd(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
-    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? xX5k(edge, vX5z(size.Width, size.Height)) : this;
+    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? FromRectangle(edge, vX5z(size.Width, size.Height)) : this;
 
     /// <summary>The label's box of the given size at this position on the edge's current path.</summary>
     internal IOrientedRectangle DXyd(Edge edge, ISize size)

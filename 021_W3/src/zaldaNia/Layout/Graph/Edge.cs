@@ -158,7 +158,7 @@ namespace zaldaNia.Layout.Graph
             // The rectangle is passed through IXwg before both the position and the size are read
             // from it, so both come from the same rectangle.
             IOrientedRectangle orientedRectangle = OrientedRectangleExtensions.IXwg(rectangle);
-            var label = new EdgeLabel(this, W3.EdgeLabelPosition.xX5k(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
+            var label = new EdgeLabel(this, W3.EdgeLabelPosition.FromRectangle(this, orientedRectangle), OrientedRectangleExtensions.GetSize(orientedRectangle));
             auxData.labels.Append(label);
             return label;
         }

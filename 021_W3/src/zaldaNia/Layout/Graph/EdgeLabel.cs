@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Graph {
                 // The stored position's kind depends on the current AbsolutePlacement; only the
                 // size is kept unchanged from the rectangle.
                 IOrientedRectangle rect = OrientedRectangleExtensions.IXwg(value);
-                Position = AbsolutePlacement ? EdgeLabelPosition.SX5I(rect) : EdgeLabelPosition.xX5k(Owner, rect);
+                Position = AbsolutePlacement ? EdgeLabelPosition.SX5I(rect) : EdgeLabelPosition.FromRectangle(Owner, rect);
                 Size = new SizeD(rect.Width, rect.Height);
             }
         }
@@ -168,7 +168,7 @@ namespace zaldaNia.Layout.Graph {
             }
             else {
                 Owner = owner;
-                Position = EdgeLabelPosition.xX5k(owner, layout);
+                Position = EdgeLabelPosition.FromRectangle(owner, layout);
             }
             Size = OrientedRectangleExtensions.GetSize(layout);
         }
