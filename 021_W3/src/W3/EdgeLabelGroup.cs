@@ -15,7 +15,7 @@ namespace W3
             this.edge = edge;
             this.node = node;
             atSource = selfLoopSource;
-            labelSupport = HierarchicalEdgeLabelHandler.Y7LP( graph );
+            labelSupport = HierarchicalEdgeLabelHandler.GetParentFilter( graph );
             zaldaNia.Layout.Hierarchical.HierarchicalLayoutEdgeContext edgeContext = context.GetEdgeContext( @edge );
             direction = GetDirection( @edge, edgeContext, selfLoopSource );
             labelSet = new EdgeLabelGroup.LabelSet( this, direction == zaldaNia.Layout.Direction.Up );

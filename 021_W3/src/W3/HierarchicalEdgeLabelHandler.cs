@@ -171,7 +171,7 @@ namespace W3
         /// <summary>
         /// Returns the parent filter associated with the given layout graph.
         /// </summary>
-        internal static EdgeLabelOrientationSupport Y7LP(LayoutGraph graph)
+        internal static EdgeLabelOrientationSupport GetParentFilter(LayoutGraph graph)
         {
             return GetHandler(graph)?.parentFilter;
         }

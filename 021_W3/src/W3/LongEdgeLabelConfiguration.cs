@@ -205,7 +205,7 @@ namespace W3
     //Moves the labels of all incident edges to their positions relative to the computed location
     private void ApplyLabelPositions()
     {
-      var support = HierarchicalEdgeLabelHandler.Y7LP(this.graph);
+      var support = HierarchicalEdgeLabelHandler.GetParentFilter(this.graph);
       foreach (var label in this.labels)
       {
         var offset = this.labelOffsets[label];
@@ -224,7 +224,7 @@ namespace W3
       // Reversal and drawing direction together decide which way the edge flows on screen; both
       // flipping cancel out.
       var direction = reversed == leftToRight ? Direction.Left : Direction.Right;
-      var support = HierarchicalEdgeLabelHandler.Y7LP(this.graph);
+      var support = HierarchicalEdgeLabelHandler.GetParentFilter(this.graph);
       var above = 0.0;
       var below = 0.0;
       foreach (var label in this.labels)

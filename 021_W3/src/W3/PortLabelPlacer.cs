@@ -110,7 +110,7 @@ namespace W3
 		/// </summary>
 		private bool CollectPortLabels(LayoutGraph graph, HierarchicalLayoutContext context)
 		{
-			EdgeLabelOrientationSupport portLabels = HierarchicalEdgeLabelHandler.Y7LP(graph);
+			EdgeLabelOrientationSupport portLabels = HierarchicalEdgeLabelHandler.GetParentFilter(graph);
 			BusBundleHandler segmentData = BusBundleHandler.getFrom(graph);
 			i7fV fragment = i7fV.Get(graph);
 			bool result = false;
