@@ -561,7 +561,7 @@ namespace W3
 		internal void AddLineOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.LineSegment line) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = LabelOverlapMeasures.WgBf(candidate.Layout, line);
+			double overlap = LabelOverlapMeasures.GetLengthInside(candidate.Layout, line);
 			lineOverlaps[index] += overlap;
 		}
 		
@@ -582,7 +582,7 @@ namespace W3
 		internal void AddEdgeOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, object owner, zaldaNia.Layout.Graph.Edge edge, zaldaNia.Geometry.LineSegment segment) 
 		{
 			int index = candidateIndices[candidate];
-			double overlap = LabelOverlapMeasures.WgBf(candidate.Layout, segment);
+			double overlap = LabelOverlapMeasures.GetLengthInside(candidate.Layout, segment);
 			// Crossing the edge the label belongs to is penalized at half the rate of crossing any
 			// other edge.
 			if (edge.Graph != null && owner is zaldaNia.Layout.Graph.Edge && edge.Equals(owner)) 
@@ -594,7 +594,7 @@ namespace W3
 		
 		internal void AddLabelSegmentOverlap(zaldaNia.Layout.Labeling.LabelCandidate candidate, zaldaNia.Geometry.OrientedRectangle labelLayout, zaldaNia.Geometry.LineSegment segment) 
 		{
-			double overlap = LabelOverlapMeasures.WgBf(labelLayout, segment);
+			double overlap = LabelOverlapMeasures.GetLengthInside(labelLayout, segment);
 			int index = candidateIndices[candidate];
 			if (candidate.Yg0R()) 
 			{

@@ -27,7 +27,7 @@ namespace W3
     }
 
     /// <summary>The length of the part of the segment that lies inside the label box.</summary>
-    internal static double WgBf(IOrientedRectangle box, LineSegment segment)
+    internal static double GetLengthInside(IOrientedRectangle box, LineSegment segment)
     {
       PointD[] polygon = SSU.RD5(box);
       PointD a = segment.FirstEndPoint, b = segment.SecondEndPoint;

@@ -134,7 +134,7 @@ namespace W3
           {
             if (bounds.IntersectsLine(segment.FirstEndPoint, segment.SecondEndPoint))
             {
-              cost += costs.EdgeOverlapCost * LabelOverlapMeasures.WgBf(box, segment);
+              cost += costs.EdgeOverlapCost * LabelOverlapMeasures.GetLengthInside(box, segment);
             }
           }
         }
