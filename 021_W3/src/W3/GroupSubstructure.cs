@@ -31,14 +31,14 @@ namespace W3
                 {
                     agrs circle = new agrs();
                     circle.igrC(this.layout.DefaultMinimumNodeDistance);
-                    circle.vgSQ(SubstructureLayoutBase.bgSu(this));
+                    circle.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
                     return circle;
                 }
                 case GroupSubstructureStyle.Disk:
                 {
                     CircleSubstructureLayout disk = new CircleSubstructureLayout();
                     disk.Ygoz(this.layout.DefaultMinimumNodeDistance);
-                    disk.vgSQ(SubstructureLayoutBase.bgSu(this));
+                    disk.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
                     // The disk and organic disk styles differ only in this flag.
                     disk.PgG2(false);
                     return disk;
@@ -47,7 +47,7 @@ namespace W3
                 {
                     CircleSubstructureLayout organicDisk = new CircleSubstructureLayout();
                     organicDisk.Ygoz(this.layout.DefaultMinimumNodeDistance);
-                    organicDisk.vgSQ(SubstructureLayoutBase.bgSu(this));
+                    organicDisk.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
                     organicDisk.PgG2(true);
                     return organicDisk;
                 }

@@ -24,7 +24,7 @@ namespace W3
             var stage = new IndexedStarStage();
             stage.JgQb(OrganicSubstructureHelpers.GetMinimumNodeDistance(layout));
             stage.pgQc(OrganicSubstructureHelpers.GetCoveringRadius(layout, Vgis, mgiZ, true));
-            stage.vgSQ(SubstructureLayoutBase.bgSu(this));
+            stage.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
             return stage;
         }
 

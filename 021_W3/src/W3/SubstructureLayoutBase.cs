@@ -63,7 +63,7 @@ namespace W3
     }
 
     /// <summary>Orders nodes as the substructure lists them; other nodes come last.</summary>
-    internal static IComparer<Node> bgSu(Bgih substructure)
+    internal static IComparer<Node> CreateSubstructureOrder(Bgih substructure)
     {
       Dictionary<Node, int> index = new Dictionary<Node, int>();
       foreach (Node node in substructure.mgiZ)

@@ -232,7 +232,7 @@ namespace W3
 	            agrs patternCycle = new agrs();
 
 	            patternCycle.igrC(minNodeDistance);
-	            patternCycle.vgSQ(SubstructureLayoutBase.bgSu(this));
+	            patternCycle.vgSQ(SubstructureLayoutBase.CreateSubstructureOrder(this));
 	            patternCycle.igod(GetCenterNode());
 
 	            return patternCycle;
@@ -443,7 +443,7 @@ namespace W3
 	        {
 	            double minDistance = OrganicSubstructureHelpers.GetMinimumNodeDistance(qgrr);
 
-	            IComparer<Node> nodeComparer = SubstructureLayoutBase.bgSu(this);
+	            IComparer<Node> nodeComparer = SubstructureLayoutBase.CreateSubstructureOrder(this);
 
 	            if (isCircularDirected)
 	            {
