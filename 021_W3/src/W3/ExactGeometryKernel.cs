@@ -18,7 +18,7 @@ namespace W3
     private ExactGeometryKernel()
     {
       XNSy = Comparer<ExactPoint>.Create((p, q) => CompareX(p, q) != 0 ? CompareX(p, q) : CompareY(p, q));
-      WNSN = Comparer<ExactPoint>.Create(CompareY);
+      YComparer = Comparer<ExactPoint>.Create(CompareY);
       mNSL = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
@@ -44,7 +44,7 @@ namespace W3
     public IComparer<ExactPoint> XNSy { get; }
 
     /// <summary>Points by y alone.</summary>
-    public IComparer<ExactPoint> WNSN { get; }
+    public IComparer<ExactPoint> YComparer { get; }
 
     /// <summary>Points by x alone.</summary>
     public IComparer<ExactPoint> mNSL { get; }

@@ -53,7 +53,7 @@ namespace W3
             int count = points.Length;
             vertices = new ExactPoint[count];
             segments = new ExactSegment[count];
-            IComparer<ExactPoint> firstComparer = this.kernel.WNSN;
+            IComparer<ExactPoint> firstComparer = this.kernel.YComparer;
             IComparer<ExactPoint> secondComparer = this.kernel.mNSL;
             firstMin = points[0];
             firstMax = points[0];
@@ -94,7 +94,7 @@ namespace W3
         {
             // The box test compares each extreme with the comparer that found it, so it only
             // answers 2 when that order puts the point beyond an extreme.
-            IComparer<ExactPoint> comparer = kernel.WNSN;
+            IComparer<ExactPoint> comparer = kernel.YComparer;
             IComparer<ExactPoint> secondComparer = kernel.mNSL;
             int toFirstMin = comparer.Compare(point, firstMin);
             int toFirstMax = comparer.Compare(point, firstMax);
@@ -110,14 +110,14 @@ namespace W3
                     return 0;
                 }
             }
-            IComparer<ExactPoint> firstComparer = kernel.WNSN;
+            IComparer<ExactPoint> firstComparer = kernel.YComparer;
             int crossings = 0;
             for (int index = 0; index < segments.Length; index++) {
                 ExactSegment segment = segments[index];
                 ExactPoint start = segment.t2xD;
                 ExactPoint end = segment.L2xw;
                 int order = firstComparer.Compare(start, end);
-                // Segments with equal ends under WNSN cannot be crossed by the count and are
+                // Segments with equal ends under YComparer cannot be crossed by the count and are
                 // skipped.
                 if (order != 0) {
                     if (order > 0) {

@@ -29,7 +29,7 @@ namespace W3
         IComparer<ExactPoint> XNSy { get; }
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<ExactPoint> WNSN { get; }
+        IComparer<ExactPoint> YComparer { get; }
 
         [zaldaNia.Annotations.NotNull]
         IComparer<ExactPoint> mNSL { get; }
