@@ -19,7 +19,7 @@ namespace W3
     {
       XNSy = Comparer<ExactPoint>.Create((p, q) => CompareX(p, q) != 0 ? CompareX(p, q) : CompareY(p, q));
       YComparer = Comparer<ExactPoint>.Create(CompareY);
-      mNSL = Comparer<ExactPoint>.Create(CompareX);
+      XComparer = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
       wNS5 = Comparer<ExactSegment>.Create((s, t) => s.DeltaSecond.Multiply(t.DeltaFirst).Subtract(t.DeltaSecond.Multiply(s.DeltaFirst)).GetSign());
@@ -47,7 +47,7 @@ namespace W3
     public IComparer<ExactPoint> YComparer { get; }
 
     /// <summary>Points by x alone.</summary>
-    public IComparer<ExactPoint> mNSL { get; }
+    public IComparer<ExactPoint> XComparer { get; }
 
     /// <summary>Segments by slope.</summary>
     public IComparer<ExactSegment> wNS5 { get; }

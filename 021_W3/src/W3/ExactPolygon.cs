@@ -54,7 +54,7 @@ namespace W3
             vertices = new ExactPoint[count];
             segments = new ExactSegment[count];
             IComparer<ExactPoint> firstComparer = this.kernel.YComparer;
-            IComparer<ExactPoint> secondComparer = this.kernel.mNSL;
+            IComparer<ExactPoint> secondComparer = this.kernel.XComparer;
             firstMin = points[0];
             firstMax = points[0];
             secondMin = points[0];
@@ -95,7 +95,7 @@ namespace W3
             // The box test compares each extreme with the comparer that found it, so it only
             // answers 2 when that order puts the point beyond an extreme.
             IComparer<ExactPoint> comparer = kernel.YComparer;
-            IComparer<ExactPoint> secondComparer = kernel.mNSL;
+            IComparer<ExactPoint> secondComparer = kernel.XComparer;
             int toFirstMin = comparer.Compare(point, firstMin);
             int toFirstMax = comparer.Compare(point, firstMax);
             int toSecondMin = secondComparer.Compare(point, secondMin);

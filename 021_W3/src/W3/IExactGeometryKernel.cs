@@ -32,7 +32,7 @@ namespace W3
         IComparer<ExactPoint> YComparer { get; }
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<ExactPoint> mNSL { get; }
+        IComparer<ExactPoint> XComparer { get; }
 
         /// <summary>
         /// This overload takes three points and returns an int.
