@@ -22,7 +22,7 @@ namespace W3
       XComparer = Comparer<ExactPoint>.Create(CompareX);
       // Segments run from their smaller to their greater end under XNSy, so a steeper segment
       // has the greater slope and a vertical one the greatest.
-      wNS5 = Comparer<ExactSegment>.Create((s, t) => s.DeltaSecond.Multiply(t.DeltaFirst).Subtract(t.DeltaSecond.Multiply(s.DeltaFirst)).GetSign());
+      SlopeComparer = Comparer<ExactSegment>.Create((s, t) => s.DeltaSecond.Multiply(t.DeltaFirst).Subtract(t.DeltaSecond.Multiply(s.DeltaFirst)).GetSign());
     }
 
     /// <summary>The x coordinate.</summary>
@@ -50,7 +50,7 @@ namespace W3
     public IComparer<ExactPoint> XComparer { get; }
 
     /// <summary>Segments by slope.</summary>
-    public IComparer<ExactSegment> wNS5 { get; }
+    public IComparer<ExactSegment> SlopeComparer { get; }
 
     /// <summary>1 when r lies left of the line from p to q (a left turn), -1 when right, 0 when the three are collinear.</summary>
     public int gNSm(ExactPoint p, ExactPoint q, ExactPoint r)

@@ -67,7 +67,7 @@ namespace W3
                   [zaldaNia.Annotations.NotNull] ExactPoint tp);
 
         [zaldaNia.Annotations.NotNull]
-        IComparer<ExactSegment> wNS5 { get; }
+        IComparer<ExactSegment> SlopeComparer { get; }
 
         /// <summary>
         /// Tests a single point against an array of points.

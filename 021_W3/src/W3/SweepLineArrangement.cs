@@ -710,7 +710,7 @@ namespace W3
 			public SegmentOrderComparator(SweepLineArrangement outer)
 			{
 				this.outer = outer;
-				this.segmentComparer = this.outer.kernel.wNS5;
+				this.segmentComparer = this.outer.kernel.SlopeComparer;
 			}
 		}
 		public interface YStructureObserver
