@@ -684,7 +684,7 @@ namespace W3
     /// <param name="values">the list</param>
     /// <param name="size">the length of the list</param>
     /// <returns>the median value of <code>values</code></returns>
-    public static float x7tL(float[] values, int size)
+    public static float Median(float[] values, int size)
     {
       //Sort the list.
       Sh.mWx(values, 0, size);

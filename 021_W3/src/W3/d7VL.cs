@@ -1527,7 +1527,7 @@ namespace W3
                 return (float)((targetSize - 1) * positions[node.Index]) / (float)(layerSize - 1);
             }
 
-            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.Median(layoutData.DegreeBuffer, count);
         }
 
         private void UpdateMemberMedians(Node node, int layerSize, bool useOutEdges, int targetSize, int[] positions)
@@ -1568,7 +1568,7 @@ namespace W3
                 }
             }
 
-            return HierarchicalLayoutUtil.x7tL(layoutData.DegreeBuffer, count);
+            return HierarchicalLayoutUtil.Median(layoutData.DegreeBuffer, count);
         }
 
         /// <summary>

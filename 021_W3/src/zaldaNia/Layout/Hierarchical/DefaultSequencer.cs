@@ -1163,7 +1163,7 @@ namespace zaldaNia.Layout.Hierarchical
                 // = 4.
                 return (float)((fixedCount - 1) * positions[node.Index]) / (float)(count - 1);
             }
-            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.Median(this.data.DegreeBuffer, size);
         }
 
         private void UpdateGroupMedianWeights(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
@@ -1199,7 +1199,7 @@ namespace zaldaNia.Layout.Hierarchical
                     this.data.DegreeBuffer[size++] = this.InEdgeSourcePosition(this.data.GroupInfo.GetOriginalEdge(edge), positions, count, fixedCount);
                 }
             }
-            return W3.HierarchicalLayoutUtil.x7tL(this.data.DegreeBuffer, size);
+            return W3.HierarchicalLayoutUtil.Median(this.data.DegreeBuffer, size);
         }
 
         private float BarycenterWeight(GraphNode node, int count, bool downward, int fixedCount, int[] positions)
