@@ -2213,7 +2213,7 @@ namespace W3
             thirdConstraintToken.Restore();
         }
 
-        internal SubcomponentInfo? q7hu(Node node)
+        internal SubcomponentInfo? GetSubcomponent(Node node)
         {
             return this.subcomponentOfNode![node];
         }
@@ -2394,8 +2394,8 @@ namespace W3
             this.connectingEdges = new List<ComponentConnectingEdge>();
             foreach (Edge edge in graph.Edges)
             {
-                SubcomponentInfo? sourceComponent = this.q7hu(edge.Source);
-                SubcomponentInfo? targetComponent = this.q7hu(edge.Target);
+                SubcomponentInfo? sourceComponent = this.GetSubcomponent(edge.Source);
+                SubcomponentInfo? targetComponent = this.GetSubcomponent(edge.Target);
                 if (sourceComponent != targetComponent)
                 {
                     this.connectingEdges.Add(new ComponentConnectingEdge(edge, sourceComponent, targetComponent));
@@ -2672,7 +2672,7 @@ namespace W3
                 return true;
             }
 
-            ownComponent = this.q7hu(node);
+            ownComponent = this.GetSubcomponent(node);
             return !ownComponent!.IsAlwaysIntegrated() && this.SharesGroupWithOtherComponent(this.subcomponentOfNode, ownComponent, connection);
         }
 

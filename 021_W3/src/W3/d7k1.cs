@@ -207,7 +207,7 @@ namespace W3 {
         private bool AssignCandidates(Edge edge, ArrayList<SubcomponentInfo> candidates, PortSideRestriction restriction, bool atSource) {
             // The candidate of the edge's other end node is left alone, so it never restricts this
             // end. Self loops have no opposite end, so every candidate applies to them.
-            SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.q7hu(atSource ? edge.Target : edge.Source);
+            SubcomponentInfo oppositeCandidate = edge.SelfLoop ? null : context.GetSubcomponent(atSource ? edge.Target : edge.Source);
             for (int i = 0; i < candidates.Size(); i++) {
                 SubcomponentInfo candidate = candidates.Get(i);
                 if (candidate != oppositeCandidate) {
