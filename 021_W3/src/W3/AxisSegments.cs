@@ -50,7 +50,7 @@ namespace W3
 		}
 
 		/// <summary>
-		/// Releases the per-graph map and the structure graph. After this, W26N and c26O can no
+		/// Releases the per-graph map and the structure graph. After this, W26N and GetSegments can no
 		/// longer be used.
 		/// </summary>
 		public void r26y()
@@ -61,7 +61,7 @@ namespace W3
 			segmentsById = null;
 		}
 
-		internal IEnumerable<AxisSegment> c26O()
+		internal IEnumerable<AxisSegment> GetSegments()
 		{
 			return segments;
 		}

@@ -51,7 +51,7 @@ namespace W3
 
 		private void LinkSegmentEnds(AxisSegments segments, AxisSegments crossSegments)
 		{
-			foreach (AxisSegment segment in segments.c26O())
+			foreach (AxisSegment segment in segments.GetSegments())
 			{
 				// A segment is assumed to contain at least one node, because the cursor's current
 				// node is read right away.

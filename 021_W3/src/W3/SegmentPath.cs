@@ -31,7 +31,7 @@ namespace W3
     /// </summary>
     internal static void KeepAfter(AxisSegments constraints, SegmentPath from, SegmentPath to, int distance)
     {
-      foreach (AxisSegment axisSegment in constraints.c26O())
+      foreach (AxisSegment axisSegment in constraints.GetSegments())
       {
         short axis = axisSegment.Q2BI();
         foreach (AxisSegment first in from.segments)

@@ -109,7 +109,7 @@ namespace W3
 			// Runs before any constraint edges are added, since the sweep below inserts them all
 			// again.
 			graph.Q265();
-			ICursor<SweepEvent> cursor = o2Be(graph.c26O()).GetCursor();
+			ICursor<SweepEvent> cursor = o2Be(graph.GetSegments()).GetCursor();
 			SweepEvent sweepEvent;
 			SweepLine sweepLine = new SweepLine(graph);
 			int mode;
