@@ -339,7 +339,7 @@ internal sealed class ForceApplier {
 		
 		internal TaskContext(OrganicLayoutContext a) {
 			this.inner = a;
-			this.random = new RandomSource(a.VNjW().gE0());
+			this.random = new RandomSource(a.VNjW().NextInt());
 		}
 		
 		internal override ForceDirectedLayoutCore XNiS() {

@@ -610,7 +610,7 @@ namespace W3
       {
         // Each node gets a random key; the two comparisons then sort in-edges by source key and
         // out-edges by target key.
-        gi.NodeWeights[node.Index] = random.gE0();
+        gi.NodeWeights[node.Index] = random.NextInt();
       }
       // The keys are cast to int before comparing, so two keys with the same whole part compare as
       // equal.

@@ -1188,7 +1188,7 @@ namespace W3
 				this.layout = layout;
 				this.node = node;
 				this.level = level;
-				random = new RandomSource((long) (this.layout.random.gE0()));
+				random = new RandomSource((long) (this.layout.random.NextInt()));
 			}
 			public RandomSource GetRandom()
 			{

@@ -3147,7 +3147,7 @@ namespace W3
 				// Each job draws its seed from the shared randomizer when it is created on the
 				// calling thread. A parallel run therefore repeats exactly when the main
 				// randomizer is seeded.
-				seed = this.algorithm.vgN7.gE0();
+				seed = this.algorithm.vgN7.NextInt();
 			}
 
 			/* recycle the job with a new node */

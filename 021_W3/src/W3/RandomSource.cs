@@ -25,7 +25,7 @@ namespace W3
     internal int PNoX(int bound) => random.Next(bound);
 
     /// <summary>Any non-negative number.</summary>
-    internal int gE0() => random.Next();
+    internal int NextInt() => random.Next();
 
     /// <summary>A number in [0, 1).</summary>
     internal double NextDouble() => random.NextDouble();
