@@ -35,7 +35,7 @@ namespace W3
     }
 
     /// <summary>An absolute position at the rectangle's anchor with its up vector.</summary>
-    internal static EdgeLabelPosition SX5I(IOrientedRectangle rectangle)
+    internal static EdgeLabelPosition CreateAbsolute(IOrientedRectangle rectangle)
     {
       return new EdgeLabelPosition(true, rectangle.AnchorX, rectangle.AnchorY, 0, 0, 0, rectangle.UpX, rectangle.UpY);
     }
@@ -77,7 +77,7 @@ namespace W3
     internal EdgeLabelPosition WX5C() => new EdgeLabelPosition(absolute, anchorX, anchorY, ratio, offsetX, offsetY, upX, upY);
 
     /// <summary>This relative position turned absolute where it puts a label of the given size on the edge now.</summary>
-    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : SX5I(DXyd(edge, size));
+    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : CreateAbsolute(DXyd(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
     internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? FromRectangle(edge, vX5z(size.Width, size.Height)) : this;

@@ -30,7 +30,7 @@ namespace zaldaNia.Layout.Graph {
                 // The stored position's kind depends on the current AbsolutePlacement; only the
                 // size is kept unchanged from the rectangle.
                 IOrientedRectangle rect = OrientedRectangleExtensions.IXwg(value);
-                Position = AbsolutePlacement ? EdgeLabelPosition.SX5I(rect) : EdgeLabelPosition.FromRectangle(Owner, rect);
+                Position = AbsolutePlacement ? EdgeLabelPosition.CreateAbsolute(rect) : EdgeLabelPosition.FromRectangle(Owner, rect);
                 Size = new SizeD(rect.Width, rect.Height);
             }
         }
@@ -164,7 +164,7 @@ namespace zaldaNia.Layout.Graph {
         internal EdgeLabel(Edge owner, IOrientedRectangle layout) {
             if (owner == null) {
                 absolutePlacement = true;
-                Position = EdgeLabelPosition.SX5I(layout);
+                Position = EdgeLabelPosition.CreateAbsolute(layout);
             }
             else {
                 Owner = owner;
