@@ -77,13 +77,13 @@ namespace W3
     internal EdgeLabelPosition WX5C() => new EdgeLabelPosition(absolute, anchorX, anchorY, ratio, offsetX, offsetY, upX, upY);
 
     /// <summary>This relative position turned absolute where it puts a label of the given size on the edge now.</summary>
-    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : CreateAbsolute(DXyd(edge, size));
+    internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : CreateAbsolute(GetLabelBox(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
     internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? FromRectangle(edge, vX5z(size.Width, size.Height)) : this;
 
     /// <summary>The label's box of the given size at this position on the edge's current path.</summary>
-    internal IOrientedRectangle DXyd(Edge edge, ISize size)
+    internal IOrientedRectangle GetLabelBox(Edge edge, ISize size)
     {
       if (absolute)
       {

@@ -21,7 +21,7 @@ namespace zaldaNia.Layout.Graph {
             // edge's current path.
             get {
                 if (!AbsolutePlacement) {
-                    return Position.DXyd(Owner, (ISize)Size);
+                    return Position.GetLabelBox(Owner, (ISize)Size);
                 }
 
                 return Position.vX5z(Size.Width, Size.Height);
