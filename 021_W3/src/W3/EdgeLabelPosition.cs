@@ -80,14 +80,14 @@ namespace W3
     internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : CreateAbsolute(GetLabelBox(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
-    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? FromRectangle(edge, vX5z(size.Width, size.Height)) : this;
+    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? FromRectangle(edge, GetLabelBox(size.Width, size.Height)) : this;
 
     /// <summary>The label's box of the given size at this position on the edge's current path.</summary>
     internal IOrientedRectangle GetLabelBox(Edge edge, ISize size)
     {
       if (absolute)
       {
-        return vX5z(size.Width, size.Height);
+        return GetLabelBox(size.Width, size.Height);
       }
       List<PointD> path = GetPath(edge);
       double target = ratio * GetLength(path);
@@ -110,7 +110,7 @@ namespace W3
     }
 
     /// <summary>The label's box of the given size at this absolute position.</summary>
-    internal IOrientedRectangle vX5z(double width, double height)
+    internal IOrientedRectangle GetLabelBox(double width, double height)
     {
       return new OrientedRectangle(anchorX, anchorY, width, height, upX, upY);
     }

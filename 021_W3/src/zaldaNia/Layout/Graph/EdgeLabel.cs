@@ -24,7 +24,7 @@ namespace zaldaNia.Layout.Graph {
                     return Position.GetLabelBox(Owner, (ISize)Size);
                 }
 
-                return Position.vX5z(Size.Width, Size.Height);
+                return Position.GetLabelBox(Size.Width, Size.Height);
             }
             set {
                 // The stored position's kind depends on the current AbsolutePlacement; only the
