@@ -868,7 +868,7 @@ namespace W3
                 return;
             }
 
-            double weight = LabelOverlapMeasures.ggBc(candidate1.Layout, candidate2.Layout);
+            double weight = LabelOverlapMeasures.GetBoxOverlapArea(candidate1.Layout, candidate2.Layout);
             Ag6G[edge] = weight;
         }
 

@@ -21,7 +21,7 @@ namespace W3
     }
 
     /// <summary>The area that the two label boxes share.</summary>
-    internal static double ggBc(IOrientedRectangle first, IOrientedRectangle second)
+    internal static double GetBoxOverlapArea(IOrientedRectangle first, IOrientedRectangle second)
     {
       return IntersectionArea(SSU.RD5(first), SSU.RD5(second));
     }

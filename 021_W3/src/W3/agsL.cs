@@ -143,14 +143,14 @@ namespace W3
       {
         if (other != label && bounds.Intersects(OrientedRectangleExtensions.GetBounds(other.Layout)))
         {
-          cost += costs.LabelOverlapCost * LabelOverlapMeasures.ggBc(box, other.Layout);
+          cost += costs.LabelOverlapCost * LabelOverlapMeasures.GetBoxOverlapArea(box, other.Layout);
         }
       }
       foreach (EdgeLabel other in graph.EdgeLabels)
       {
         if (other != label && bounds.Intersects(OrientedRectangleExtensions.GetBounds(other.Layout)))
         {
-          cost += costs.LabelOverlapCost * LabelOverlapMeasures.ggBc(box, other.Layout);
+          cost += costs.LabelOverlapCost * LabelOverlapMeasures.GetBoxOverlapArea(box, other.Layout);
         }
       }
       return cost;
