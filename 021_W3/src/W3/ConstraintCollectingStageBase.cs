@@ -309,7 +309,7 @@ namespace W3
 			if (JXlv)
 			{
 				// The nested wrapper structure is built before ConfigureWrappers, which reads it
-				// through DNw9 and tNwv.
+				// through DNw9 and GetChildren.
 				WNDu(grouping, layoutGraph);
 			}
 
@@ -437,7 +437,7 @@ namespace W3
 		/// </summary>
 		private void ConstrainChildren(GraphNodeLayoutNodeBase group)
 		{
-			ArrayList<IConstraintLayoutNode> children = group.tNwv();
+			ArrayList<IConstraintLayoutNode> children = group.GetChildren();
 			YList<Node> alignMyNodes = new YList<Node>();
 
 			int i;

@@ -47,7 +47,7 @@ namespace W3
 			return SizeD.Zero;
 		}
 
-		public ArrayList<IConstraintLayoutNode> tNwv()
+		public ArrayList<IConstraintLayoutNode> GetChildren()
 		{
 			return oXu3;
 		}

@@ -150,8 +150,8 @@ namespace W3
                 extremeValues[3] = double.MinValue;
                 // The extreme values are shared across both calls, so the four extremes are taken
                 // over the fixed nodes of both groups together.
-                var firstFreeNodes = SplitFixedNodes(firstGroup.tNwv(), extremeNodes, extremeValues);
-                var secondFreeNodes = SplitFixedNodes(secondGroup.tNwv(), extremeNodes, extremeValues);
+                var firstFreeNodes = SplitFixedNodes(firstGroup.GetChildren(), extremeNodes, extremeValues);
+                var secondFreeNodes = SplitFixedNodes(secondGroup.GetChildren(), extremeNodes, extremeValues);
 
                 // If the leftmost and rightmost fixed nodes belong to different groups, the groups
                 // are kept apart horizontally. Otherwise a vertical split is tried. When the same
@@ -206,7 +206,7 @@ namespace W3
         private void MarkGroupOverlaps(IConstraintLayoutNode group)
         {
             var groupInfo = GetInfo(group);
-            var children = group.tNwv();
+            var children = group.GetChildren();
 
             for (int i = 0; i < children.Size(); i++)
             {
@@ -277,7 +277,7 @@ namespace W3
 
         private void LayoutGroup(IConstraintLayoutNode group, BlockManager variableBlockManager = null)
         {
-            var children = group.tNwv();
+            var children = group.GetChildren();
 
             // Children are laid out before their group, so group sizes are known when the parent's
             // constraints are built. Once the abort controller fires, no further groups are
@@ -365,7 +365,7 @@ namespace W3
         private FixedPositionConstraint CreateFixedPositionConstraint(IConstraintLayoutNode group)
         {
             var fixedNodes = new ArrayList<IConstraintLayoutNode>();
-            var children = group.tNwv();
+            var children = group.GetChildren();
             var groupInfo = GetInfo(group);
 
             for (int i = 0; i < children.Size(); i++)
@@ -407,7 +407,7 @@ namespace W3
 
         private void CheckCellAssignment(IConstraintLayoutNode node, IMapper<IConstraintLayoutNode, LayoutGrid.CellDescriptor> cellMapper)
         {
-            if (node.tNwv().Size() <= 0)
+            if (node.GetChildren().Size() <= 0)
             {
                 return;
             }
@@ -792,7 +792,7 @@ namespace W3
 
         private void ApplyLayout(IConstraintLayoutNode group)
         {
-            var children = group.tNwv();
+            var children = group.GetChildren();
 
             if (!ReferenceEquals(group, root))
             {
@@ -1443,7 +1443,7 @@ namespace W3
                     root.AddChild(node);
                 }
 
-                children = node.tNwv();
+                children = node.GetChildren();
                 var bounds = node.CNwD();
                 centerX = bounds.X + bounds.Width / 2d;
                 centerY = bounds.Y + bounds.Height / 2d;
@@ -1939,7 +1939,7 @@ namespace W3
             {
                 var minimum = double.MaxValue;
                 var maximum = double.MinValue;
-                var children = group.tNwv();
+                var children = group.GetChildren();
 
                 for (int i = 0; i < children.Size(); i++)
                 {
@@ -2911,7 +2911,7 @@ namespace W3
 
             internal static RectD ComputeContentBounds(NodeInfo info, double marginX, double marginY, double factor)
             {
-                var children = info.node.tNwv();
+                var children = info.node.GetChildren();
                 var first = children.Get(0);
                 var bounds = first.CNwD();
                 var left = bounds.X - first.qNwG();
@@ -3055,7 +3055,7 @@ namespace W3
                 return null;
             }
 
-            public ArrayList<IConstraintLayoutNode> tNwv()
+            public ArrayList<IConstraintLayoutNode> GetChildren()
             {
                 return children;
             }

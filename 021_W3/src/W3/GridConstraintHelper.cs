@@ -589,7 +589,7 @@ namespace W3
         return null;
       }
 
-      public ArrayList<IConstraintLayoutNode> tNwv()
+      public ArrayList<IConstraintLayoutNode> GetChildren()
       {
         return new ArrayList<IConstraintLayoutNode>();
       }
@@ -687,7 +687,7 @@ namespace W3
         return null;
       }
 
-      public ArrayList<IConstraintLayoutNode> tNwv()
+      public ArrayList<IConstraintLayoutNode> GetChildren()
       {
         return new ArrayList<IConstraintLayoutNode>();
       }

@@ -12,7 +12,7 @@ namespace W3
 
   internal partial interface IConstraintLayoutNode
   {
-    ArrayList<IConstraintLayoutNode> tNwv();
+    ArrayList<IConstraintLayoutNode> GetChildren();
     IConstraintLayoutNode cNwn();
     bool pNwK();
     RectD CNwD();

@@ -854,7 +854,7 @@ namespace W3
         /// The shape is fitted exactly around its content plus padding, ignoring its previous size.
         /// </summary>
         private void FitToContent(GraphNodeLayoutNodeBase shape, OrganicLayoutCore.OrganicNodeInfo info) {
-            RectD content = SNDM(shape.tNwv());
+            RectD content = SNDM(shape.GetChildren());
             InsetsD padding = shape.zNwM();
             double left = content.X - padding.Left;
             double top = content.Y - padding.Top;
@@ -1533,7 +1533,7 @@ namespace W3
                     if (!xXlz() || MNwa()) {
                         TXu2 = new RectD(vyWs.AydM - originalSize.Width / 2, vyWs.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
                     } else {
-                        RectD content = algorithm.fgml(tNwv());
+                        RectD content = algorithm.fgml(GetChildren());
                         InsetsD padding = zNwM();
                         double width = Math.Max(vyWs.RydP, content.Width + padding.Left + padding.Right);
                         double height = Math.Max(vyWs.VydO, content.Height + padding.Top + padding.Bottom);
