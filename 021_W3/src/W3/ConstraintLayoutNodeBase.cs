@@ -52,7 +52,7 @@ namespace W3
 			return oXu3;
 		}
 
-		public IConstraintLayoutNode cNwn()
+		public IConstraintLayoutNode GetParent()
 		{
 			return kXuY;
 		}

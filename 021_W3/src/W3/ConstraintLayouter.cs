@@ -156,10 +156,10 @@ namespace W3
                 // If the leftmost and rightmost fixed nodes belong to different groups, the groups
                 // are kept apart horizontally. Otherwise a vertical split is tried. When the same
                 // group holds both extremes on both axes, no constraint is added.
-                if (!ReferenceEquals(extremeNodes[0].cNwn(), extremeNodes[2].cNwn()))
+                if (!ReferenceEquals(extremeNodes[0].GetParent(), extremeNodes[2].GetParent()))
                 {
-                    var leftFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
-                    var rightFreeNodes = ReferenceEquals(extremeNodes[0].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
+                    var leftFreeNodes = ReferenceEquals(extremeNodes[0].GetParent(), firstGroup) ? firstFreeNodes : secondFreeNodes;
+                    var rightFreeNodes = ReferenceEquals(extremeNodes[0].GetParent(), firstGroup) ? secondFreeNodes : firstFreeNodes;
                     var leftmost = new ArrayList<IConstraintLayoutNode>();
                     leftmost.Append(extremeNodes[0]);
                     var rightmost = new ArrayList<IConstraintLayoutNode>();
@@ -167,10 +167,10 @@ namespace W3
                     this.AddSeparationConstraint(leftFreeNodes, leftmost, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                     this.AddSeparationConstraint(rightmost, rightFreeNodes, ConstraintOrientation.Horizontal, 0d, ConstraintPriority.OPE);
                 }
-                else if (!ReferenceEquals(extremeNodes[1].cNwn(), extremeNodes[3].cNwn()))
+                else if (!ReferenceEquals(extremeNodes[1].GetParent(), extremeNodes[3].GetParent()))
                 {
-                    var topFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? firstFreeNodes : secondFreeNodes;
-                    var bottomFreeNodes = ReferenceEquals(extremeNodes[1].cNwn(), firstGroup) ? secondFreeNodes : firstFreeNodes;
+                    var topFreeNodes = ReferenceEquals(extremeNodes[1].GetParent(), firstGroup) ? firstFreeNodes : secondFreeNodes;
+                    var bottomFreeNodes = ReferenceEquals(extremeNodes[1].GetParent(), firstGroup) ? secondFreeNodes : firstFreeNodes;
                     var topmost = new ArrayList<IConstraintLayoutNode>();
                     topmost.Append(extremeNodes[1]);
                     var bottommost = new ArrayList<IConstraintLayoutNode>();
@@ -420,7 +420,7 @@ namespace W3
                 throw new ArgumentException("A group node may not span multiple cells.");
             }
 
-            if (node.cNwn() == null)
+            if (node.GetParent() == null)
             {
                 return;
             }
@@ -1438,7 +1438,7 @@ namespace W3
 
             public void Initialize(RootNode root)
             {
-                if (node.cNwn() == null)
+                if (node.GetParent() == null)
                 {
                     root.AddChild(node);
                 }
@@ -1452,7 +1452,7 @@ namespace W3
                 height = bounds.Height;
                 boundsWidth = bounds.Width;
                 boundsHeight = bounds.Height;
-                parent = node.cNwn();
+                parent = node.GetParent();
                 xVariable = new Variable(weight, centerX);
                 yVariable = new Variable(weight, centerY);
                 isFixed = node.pNwK();
@@ -1963,7 +1963,7 @@ namespace W3
             {
                 // If the two nodes are the same or already siblings, they are their own ancestors
                 // and no offset is needed.
-                if (ReferenceEquals(source, target) || ReferenceEquals(source.cNwn(), target.cNwn()))
+                if (ReferenceEquals(source, target) || ReferenceEquals(source.GetParent(), target.GetParent()))
                 {
                     sourceAncestor = source;
                     targetAncestor = target;
@@ -1974,7 +1974,7 @@ namespace W3
                 var sourceAncestors = new ArrayList<IConstraintLayoutNode>();
                 var ancestorSet = new HashSet<IConstraintLayoutNode>();
 
-                if (source.cNwn() == null)
+                if (source.GetParent() == null)
                 {
                     sourceAncestor = source;
                 }
@@ -1982,9 +1982,9 @@ namespace W3
                 {
                     var ancestor = source;
 
-                    while (ancestor.cNwn() != null)
+                    while (ancestor.GetParent() != null)
                     {
-                        ancestor = ancestor.cNwn();
+                        ancestor = ancestor.GetParent();
 
                         if (ReferenceEquals(ancestor, target))
                         {
@@ -2002,9 +2002,9 @@ namespace W3
                 sourceAncestors.Append(null);
                 var current = target;
 
-                for (; current.cNwn() != null; )
+                for (; current.GetParent() != null; )
                 {
-                    var parent = current.cNwn();
+                    var parent = current.GetParent();
 
                     if (ReferenceEquals(parent, source))
                     {
@@ -2022,7 +2022,7 @@ namespace W3
                 }
 
                 targetAncestor = current;
-                var commonAncestor = targetAncestor.cNwn();
+                var commonAncestor = targetAncestor.GetParent();
 
                 for (int i = 0; i < sourceAncestors.Size(); i++)
                 {
@@ -2568,7 +2568,7 @@ namespace W3
 
                     // Only nodes without a parent are tied to grid cells here. Nested nodes follow
                     // their group, and CheckCellAssignment requires them to share its cell.
-                    if (!ReferenceEquals(node.cNwn(), null))
+                    if (!ReferenceEquals(node.GetParent(), null))
                     {
                         continue;
                     }
@@ -2965,7 +2965,7 @@ namespace W3
 
             internal bool ayz8(IConstraintLayoutNode node)
             {
-                if (!ReferenceEquals(node.cNwn(), jyzo))
+                if (!ReferenceEquals(node.GetParent(), jyzo))
                 {
                     return false;
                 }
@@ -2975,7 +2975,7 @@ namespace W3
 
             public void gyzP(IConstraintLayoutNode node)
             {
-                jyzo = node.cNwn();
+                jyzo = node.GetParent();
             }
 
             internal void PyzO(IConstraintLayoutNode node)
@@ -3050,7 +3050,7 @@ namespace W3
                 return 0d;
             }
 
-            public IConstraintLayoutNode cNwn()
+            public IConstraintLayoutNode GetParent()
             {
                 return null;
             }

@@ -584,7 +584,7 @@ namespace W3
         return SizeD.Zero;
       }
 
-      public IConstraintLayoutNode cNwn()
+      public IConstraintLayoutNode GetParent()
       {
         return null;
       }
@@ -682,7 +682,7 @@ namespace W3
         return SizeD.Zero;
       }
 
-      public IConstraintLayoutNode cNwn()
+      public IConstraintLayoutNode GetParent()
       {
         return null;
       }

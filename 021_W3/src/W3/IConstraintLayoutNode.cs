@@ -13,7 +13,7 @@ namespace W3
   internal partial interface IConstraintLayoutNode
   {
     ArrayList<IConstraintLayoutNode> GetChildren();
-    IConstraintLayoutNode cNwn();
+    IConstraintLayoutNode GetParent();
     bool pNwK();
     RectD CNwD();
     bool DNw9();

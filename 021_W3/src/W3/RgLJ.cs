@@ -799,7 +799,7 @@ namespace W3
                 GroupBox box = groupBoxes.Get(i);
                 if (box.AguB.tRP != 0) {
                     Node firstNode = box.AguB.First;
-                    IyWp parentShape = (IyWp) cXlM(firstNode).cNwn();
+                    IyWp parentShape = (IyWp) cXlM(firstNode).GetParent();
                     if (parentShape != null) {
                         box.uguf().hXum(parentShape);
                         box.PguF().hXum(parentShape);
@@ -827,7 +827,7 @@ namespace W3
                         ownerShape.xXuy(false);
                     }
                 }
-                IyWp shape = (IyWp) box.PguF().cNwn();
+                IyWp shape = (IyWp) box.PguF().GetParent();
                 if (shape != null) {
                     InsetsD padding = shape.zNwM();
                     OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
