@@ -37,7 +37,7 @@ namespace W3
 			return 1.0;
 		}
 
-		public virtual InsetsD zNwM()
+		public virtual InsetsD GetInsets()
 		{
 			return new InsetsD(0.0, 0.0, 0.0, 0.0);
 		}

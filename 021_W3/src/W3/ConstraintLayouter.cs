@@ -730,7 +730,7 @@ namespace W3
                 // Value is read without a check because the children list is not empty on this
                 // branch.
                 var contentBounds = GetGroupBounds(children).Value;
-                var bounds = ExpandByInsets(group.zNwM(), contentBounds);
+                var bounds = ExpandByInsets(group.GetInsets(), contentBounds);
                 info.boundsWidth = bounds.Width;
                 info.boundsHeight = bounds.Height;
                 info.boundsCenterX = bounds.X + bounds.Width / 2.0;
@@ -746,13 +746,13 @@ namespace W3
 
             if (!info.hasFixedChildren && !group.MNwa())
             {
-                var bounds = ExpandByInsets(group.zNwM(), contentBounds.Value);
+                var bounds = ExpandByInsets(group.GetInsets(), contentBounds.Value);
                 info.width = Math.Max(bounds.Width, minimumSize.Width);
                 info.height = Math.Max(bounds.Height, minimumSize.Height);
             }
             else if (!group.MNwa())
             {
-                var insets = group.zNwM();
+                var insets = group.GetInsets();
                 var width = info.width;
                 var height = info.height;
                 var centerX = info.centerX;
@@ -798,7 +798,7 @@ namespace W3
             {
                 var info = GetInfo(group);
                 var bounds = new RectD(info.centerX - info.width / 2.0, info.centerY - info.height / 2.0, info.width, info.height);
-                var innerBounds = ShrinkByInsets(group.zNwM(), bounds);
+                var innerBounds = ShrinkByInsets(group.GetInsets(), bounds);
 
                 // A group without children always receives its bounds, even when group bounds are
                 // not adjusted.
@@ -3013,7 +3013,7 @@ namespace W3
                 return new RectD(0d, 0d, 8.988465674311579E+307, 8.988465674311579E+307);
             }
 
-            public InsetsD zNwM()
+            public InsetsD GetInsets()
             {
                 return new InsetsD(0d, 0d, 0d, 0d);
             }

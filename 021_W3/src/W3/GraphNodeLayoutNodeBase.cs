@@ -64,7 +64,7 @@ namespace W3
 			return value;
 		}
 
-		public override InsetsD zNwM()
+		public override InsetsD GetInsets()
 		{
 			// Without a per-node padding the defaults of a new GroupBoundsCalculator are used.
 			IMapper<Node, InsetsD?> paddingDataKey = vXug.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);

@@ -574,7 +574,7 @@ namespace W3
 
       public abstract object JNww();
 
-      public InsetsD zNwM()
+      public InsetsD GetInsets()
       {
         return new InsetsD(0, 0, 0, 0);
       }
@@ -672,7 +672,7 @@ namespace W3
 
       public abstract object JNww();
 
-      public InsetsD zNwM()
+      public InsetsD GetInsets()
       {
         return new InsetsD(0, 0, 0, 0);
       }

@@ -17,7 +17,7 @@ namespace W3
     bool pNwK();
     RectD CNwD();
     bool DNw9();
-    InsetsD zNwM();
+    InsetsD GetInsets();
     SizeD TNwx();
     bool MNwa();
     bool MNw8();

@@ -829,7 +829,7 @@ namespace W3
                 }
                 IyWp shape = (IyWp) box.PguF().GetParent();
                 if (shape != null) {
-                    InsetsD padding = shape.zNwM();
+                    InsetsD padding = shape.GetInsets();
                     OrganicLayoutCore.OrganicNodeInfo info = shape.vyWs;
                     info.RydP = box.ugu4 + padding.Left + padding.Right;
                     info.VydO = box.fguz + padding.Top + padding.Bottom;
@@ -855,7 +855,7 @@ namespace W3
         /// </summary>
         private void FitToContent(GraphNodeLayoutNodeBase shape, OrganicLayoutCore.OrganicNodeInfo info) {
             RectD content = SNDM(shape.GetChildren());
-            InsetsD padding = shape.zNwM();
+            InsetsD padding = shape.GetInsets();
             double left = content.X - padding.Left;
             double top = content.Y - padding.Top;
             info.RydP = content.Width + padding.Right + padding.Left;
@@ -932,7 +932,7 @@ namespace W3
         internal SizeD Kgm3(IConstraintLayoutNode shape, double width, double height, RectD? contentBounds) {
             if (shape.MNwa() && JXlv && contentBounds.HasValue) {
                 IyWp nodeShape = (IyWp) shape;
-                InsetsD padding = shape.zNwM();
+                InsetsD padding = shape.GetInsets();
                 double innerWidth = width - padding.Left - padding.Right;
                 double innerHeight = height - padding.Top - padding.Bottom;
                 if (contentBounds.Value.Width > innerWidth + 0.001 || contentBounds.Value.Height > innerHeight + 0.001) {
@@ -1101,7 +1101,7 @@ namespace W3
                 RectD content = GetContentBounds(children.ToYList());
                 IyWp shape = (IyWp) cXlM(group);
                 SizeD minimumSize = shape.TNwx();
-                InsetsD padding = shape.zNwM();
+                InsetsD padding = shape.GetInsets();
                 OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
                 // prefer original padding insets
                 double width = Math.Max(content.Width + padding.Left + padding.Right, minimumSize.Width);
@@ -1534,7 +1534,7 @@ namespace W3
                         TXu2 = new RectD(vyWs.AydM - originalSize.Width / 2, vyWs.bydx - originalSize.Height / 2, originalSize.Width, originalSize.Height);
                     } else {
                         RectD content = algorithm.fgml(GetChildren());
-                        InsetsD padding = zNwM();
+                        InsetsD padding = GetInsets();
                         double width = Math.Max(vyWs.RydP, content.Width + padding.Left + padding.Right);
                         double height = Math.Max(vyWs.VydO, content.Height + padding.Top + padding.Bottom);
                         if (pNwK()) {
