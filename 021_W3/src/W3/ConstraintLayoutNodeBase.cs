@@ -42,7 +42,7 @@ namespace W3
 			return new InsetsD(0.0, 0.0, 0.0, 0.0);
 		}
 
-		public virtual SizeD TNwx()
+		public virtual SizeD GetMinimumSize()
 		{
 			return SizeD.Zero;
 		}

@@ -742,7 +742,7 @@ namespace W3
         {
             var info = GetInfo(group);
             var contentBounds = GetBounds(children);
-            var minimumSize = group.TNwx();
+            var minimumSize = group.GetMinimumSize();
 
             if (!info.hasFixedChildren && !group.MNwa())
             {
@@ -3018,7 +3018,7 @@ namespace W3
                 return new InsetsD(0d, 0d, 0d, 0d);
             }
 
-            public SizeD TNwx()
+            public SizeD GetMinimumSize()
             {
                 return SizeD.Zero;
             }

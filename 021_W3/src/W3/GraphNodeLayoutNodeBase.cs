@@ -78,7 +78,7 @@ namespace W3
 			return insetsD.Value;
 		}
 
-		public override SizeD TNwx()
+		public override SizeD GetMinimumSize()
 		{
 			IMapper<Node, SizeD?> itemData = vXug.Context.GetItemData<SizeD?>(LayoutKeys.MinimumGroupNodeSizeDataKey);
 			// A missing mapper leaves the size null, which yields a zero minimum size.

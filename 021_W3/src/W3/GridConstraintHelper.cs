@@ -579,7 +579,7 @@ namespace W3
         return new InsetsD(0, 0, 0, 0);
       }
 
-      public SizeD TNwx()
+      public SizeD GetMinimumSize()
       {
         return SizeD.Zero;
       }
@@ -677,7 +677,7 @@ namespace W3
         return new InsetsD(0, 0, 0, 0);
       }
 
-      public SizeD TNwx()
+      public SizeD GetMinimumSize()
       {
         return SizeD.Zero;
       }

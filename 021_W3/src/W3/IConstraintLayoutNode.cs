@@ -18,7 +18,7 @@ namespace W3
     RectD CNwD();
     bool DNw9();
     InsetsD GetInsets();
-    SizeD TNwx();
+    SizeD GetMinimumSize();
     bool MNwa();
     bool MNw8();
     void CNwj(RectD bounds);

@@ -1100,7 +1100,7 @@ namespace W3
             if (box == null && infos[group.Index].eydn.dgLx || box != null && !box.FgRy) {
                 RectD content = GetContentBounds(children.ToYList());
                 IyWp shape = (IyWp) cXlM(group);
-                SizeD minimumSize = shape.TNwx();
+                SizeD minimumSize = shape.GetMinimumSize();
                 InsetsD padding = shape.GetInsets();
                 OrganicLayoutCore.OrganicNodeInfo info = infos[group.Index];
                 // prefer original padding insets
