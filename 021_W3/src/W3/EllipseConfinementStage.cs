@@ -57,7 +57,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
         {
             OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
             double halfWidth = nodeState.Width * 0.5;
-            double x = nodeState.eyE7();
+            double x = nodeState.GetCenterX();
             double halfHeight = nodeState.Height * 0.5;
             double y = nodeState.EyE5();
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, halfWidth, halfHeight));
@@ -75,7 +75,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
             foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
             {
                 OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
-                double x = nodeState.eyE7();
+                double x = nodeState.GetCenterX();
                 double y = nodeState.EyE5();
                 double newX = centerX + (x - centerX) * factor;
                 double newY = centerY + (y - centerY) * factor;

@@ -452,7 +452,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double g = 1;
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
-			double l = Math.Abs(SSU.lSp(k) - u.eyE7());
+			double l = Math.Abs(SSU.lSp(k) - u.GetCenterX());
 			double o = Math.Abs(SSU.tSF(k) - u.EyE5());
 			double p = m - u.Width / 2;
 			double q = n - u.Height / 2;
@@ -471,7 +471,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
-				w.LyA4(w.eyE7() + i);
+				w.LyA4(w.GetCenterX() + i);
 				w.fyEd(w.EyE5() + j);
 			}
 		}
@@ -498,9 +498,9 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		double g = double.MinValue;
 		foreach (zaldaNia.Layout.Graph.Node i in b.GetLayoutGraph().Nodes) {
 			OrganicLayoutState.OrganicNodeInfo k = b.Egvf(i);
-			c = Math.Min(c, k.eyE7());
+			c = Math.Min(c, k.GetCenterX());
 			d = Math.Min(d, k.EyE5());
-			e = Math.Max(e, k.eyE7());
+			e = Math.Max(e, k.GetCenterX());
 			g = Math.Max(g, k.EyE5());
 		}
 		return new zaldaNia.Geometry.RectD(c, d, e - c, g - d);
@@ -519,7 +519,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		h.Translate(-c, -d);
 		foreach (zaldaNia.Layout.Graph.Node l in n.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo m = b.Egvf(l);
-			i.SetLocation(m.eyE7(), m.EyE5());
+			i.SetLocation(m.GetCenterX(), m.EyE5());
 			h.Transform(i, i);
 			m.LyA4(i.X);
 			m.fyEd(i.Y);

@@ -989,7 +989,7 @@ namespace W3
         foreach (Node node in circleNodes)
         {
           OrganicLayoutState.OrganicNodeInfo jyAo = state.Egvf(node);
-          double num8 = jyAo.eyE7() * num7;
+          double num8 = jyAo.GetCenterX() * num7;
           double num9 = jyAo.EyE5() * num7;
           jyAo.wyAU(num8, num9, 0.0);
         }

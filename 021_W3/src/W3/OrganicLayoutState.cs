@@ -233,7 +233,7 @@ namespace W3 {
             foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = Egvf(node);
                 NodeLayout layout = node.Layout;
-                layout.SetLocation(info.eyE7() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
+                layout.SetLocation(info.GetCenterX() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
                 layout.SetSize(info.Width, info.Height);
 
                 // A z-coordinate is stored only when a z-coordinate mapper has been registered in
@@ -559,7 +559,7 @@ namespace W3 {
             ///<returns>
             ///	x-coordinate of the center of this node.
             ///	</returns>
-            public double eyE7() {
+            public double GetCenterX() {
                 return center.OgKH();
             }
 
@@ -725,7 +725,7 @@ namespace W3 {
             ///	x-coordinate of the left-hand edge of this node.
             ///	</returns>
             public double NyES() {
-                return eyE7() - (Width / 2.0);
+                return GetCenterX() - (Width / 2.0);
             }
 
             ///<summary>
@@ -735,7 +735,7 @@ namespace W3 {
             ///	x-coordinate of the right-hand edge of this node.
             ///	</returns>
             public double GyEj() {
-                return eyE7() + (Width / 2.0);
+                return GetCenterX() + (Width / 2.0);
             }
 
             ///<summary>

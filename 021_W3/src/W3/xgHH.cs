@@ -399,7 +399,7 @@ namespace W3
                             // The rigid chain reads coordinates from previousNode, which is only
                             // null for the first node, and that case is excluded by
                             // previousConstraintNode.
-                            var distance = comparer.Vertical ? (int)Math.Ceiling(node.EyE5() - previousNode.EyE5()) : (int)Math.Ceiling(node.eyE7() - previousNode.eyE7());
+                            var distance = comparer.Vertical ? (int)Math.Ceiling(node.EyE5() - previousNode.EyE5()) : (int)Math.Ceiling(node.GetCenterX() - previousNode.GetCenterX());
                             minLengths[edge] = distance;
                         }
 
@@ -495,7 +495,7 @@ namespace W3
                     // The solver's coordinates are relative. The last rigid node anchors them, so
                     // every line is shifted by the difference between its real and solved
                     // coordinate.
-                    var offset = (comparer.Vertical ? lastData.GetNode().EyE5() : lastData.GetNode().eyE7()) - coordinates[previousConstraintNode];
+                    var offset = (comparer.Vertical ? lastData.GetNode().EyE5() : lastData.GetNode().GetCenterX()) - coordinates[previousConstraintNode];
 
                     foreach (var node in constraintGraph.Nodes)
                     {
@@ -591,14 +591,14 @@ namespace W3
                             var rightColStart = info.GetRightColumn().GetPosition() - info.GetRightColumn().GetLeadingPadding();
                             var center = (rightColStart + leftColEnd) / 2;
 
-                            if (leftColEnd > nodeData.eyE7() - nodeData.lyEO())
+                            if (leftColEnd > nodeData.GetCenterX() - nodeData.lyEO())
                             {
                                 // Taking the minimum with the centre keeps an oversized node
                                 // centred instead of pushing it past the right line.
                                 var x = Math.Min(center, leftColEnd + nodeData.lyEO());
                                 nodeData.LyA4(x);
                             }
-                            else if (rightColStart < nodeData.eyE7() + nodeData.lyEO())
+                            else if (rightColStart < nodeData.GetCenterX() + nodeData.lyEO())
                             {
                                 var x = Math.Max(center, rightColStart - nodeData.lyEO());
                                 nodeData.LyA4(x);
@@ -660,7 +660,7 @@ namespace W3
                     {
                         var n1 = o1;
                         var n2 = o2;
-                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.EyE5(), n2.EyE5()) : W3.IEnumerableExtensions.Compare(n1.eyE7(), n2.eyE7());
+                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.EyE5(), n2.EyE5()) : W3.IEnumerableExtensions.Compare(n1.GetCenterX(), n2.GetCenterX());
                     }
                 }
 
@@ -941,12 +941,12 @@ namespace W3
                     var index = support.GetCellInfo(line).GetLeftColumn().GetIndex();
                     if (index > 0)
                     {
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index - 1].GetPosition(), support.GetMinimumColumnWidth(index - 1));
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index - 1].GetPosition(), support.GetMinimumColumnWidth(index - 1));
                     }
 
                     if (index + 1 < support.columnLines.Length)
                     {
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index + 1].GetPosition(), support.GetMinimumColumnWidth(index));
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index + 1].GetPosition(), support.GetMinimumColumnWidth(index));
                     }
 
                     return force;
@@ -1046,12 +1046,12 @@ namespace W3
                     {
                         // Both sides use a minimum spacing of at least 30, even when the column's
                         // minimum width is smaller.
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index - 1)), false);
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index - 1)), false);
                     }
 
                     if (index + 1 < support.columnLines.Length)
                     {
-                        force = force + ComputeForce(line.eyE7(), support.columnLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index)), true);
+                        force = force + ComputeForce(line.GetCenterX(), support.columnLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumColumnWidth(index)), true);
                     }
 
                     return force;
@@ -1153,7 +1153,7 @@ namespace W3
                         return result;
                     }
 
-                    var x = node.eyE7();
+                    var x = node.GetCenterX();
                     var y = node.EyE5();
 
                     // Row and column lines are pushed by the nodes they bound, so lines move away
@@ -1183,13 +1183,13 @@ namespace W3
                         var leadingPadding = columnLine.GetLeadingPadding() + 0;
                         foreach (var precedingNode in columnLine.GetPrecedingNodes())
                         {
-                            force = force + ComputeForce(x, precedingNode.eyE7(), precedingNode.lyEO(), leadingPadding, false);
+                            force = force + ComputeForce(x, precedingNode.GetCenterX(), precedingNode.lyEO(), leadingPadding, false);
                         }
 
                         var trailingPadding = columnLine.GetTrailingPadding() + 0;
                         foreach (var followingNode in columnLine.GetFollowingNodes())
                         {
-                            force = force + ComputeForce(x, followingNode.eyE7(), followingNode.lyEO(), trailingPadding, true);
+                            force = force + ComputeForce(x, followingNode.GetCenterX(), followingNode.lyEO(), trailingPadding, true);
                         }
 
                         result.TgKU(force, 0, 0);
@@ -1424,7 +1424,7 @@ namespace W3
 
                 public override double GetPosition()
                 {
-                    return GetNode().eyE7();
+                    return GetNode().GetCenterX();
                 }
 
                 public override void SetPosition(double position)
@@ -1678,7 +1678,7 @@ namespace W3
                                 foreach (var child in children)
                                 {
                                     var childData = data.Egvf(child);
-                                    var x = childData.eyE7();
+                                    var x = childData.GetCenterX();
                                     var y = childData.EyE5();
                                     var z = childData.syEN();
                                     var radius = childData.lyEO();
@@ -1776,7 +1776,7 @@ namespace W3
                                     // area.
                                     areaSum = areaSum + childRadius * childRadius * 3;
 
-                                    var x = childData.eyE7();
+                                    var x = childData.GetCenterX();
                                     var y = childData.EyE5();
                                     var z = childData.syEN();
                                     var radius = childData.lyEO();

@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Organic {
 				if (!double.IsNaN(centerZ)) information.wyAU(centerX, centerY, centerZ);
 				else information.wyAU(centerX, centerY, information.syEN());
 			} else {
-				if (!double.IsNaN(centerZ)) information.wyAU(information.eyE7(), information.EyE5(), centerZ);
+				if (!double.IsNaN(centerZ)) information.wyAU(information.GetCenterX(), information.EyE5(), centerZ);
 			}
 		}
 
@@ -64,7 +64,7 @@ namespace zaldaNia.Layout.Organic {
 		}
 
 		private void ReadFrom([NotNull] W3.OrganicLayoutState.OrganicNodeInfo nodeInformation) {
-			centerX = nodeInformation.eyE7();
+			centerX = nodeInformation.GetCenterX();
 			centerY = nodeInformation.EyE5();
 			centerZ = nodeInformation.syEN();
 			stress = nodeInformation.WyEY();
@@ -78,7 +78,7 @@ namespace zaldaNia.Layout.Organic {
 		public PointD GetCenter() {
 			// Refreshing Z here too keeps the three cached coordinates consistent with each other.
 			if (information != null) {
-				centerX = information.eyE7();
+				centerX = information.GetCenterX();
 				centerY = information.EyE5();
 				centerZ = information.syEN();
 			}
@@ -91,7 +91,7 @@ namespace zaldaNia.Layout.Organic {
 		/// </summary>
 		public double GetZ() {
 			if (information != null) {
-				centerX = information.eyE7();
+				centerX = information.GetCenterX();
 				centerY = information.EyE5();
 				centerZ = information.syEN();
 			}
