@@ -235,7 +235,7 @@ namespace OBNOTO
 			{
 				OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 				nodeState.LyA4(nodeState.GetCenterX() + shiftX);
-				nodeState.fyEd(nodeState.EyE5() + shiftY);
+				nodeState.fyEd(nodeState.GetCenterY() + shiftY);
 			}
 		}
 	}

@@ -59,7 +59,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
             double halfWidth = nodeState.Width * 0.5;
             double x = nodeState.GetCenterX();
             double halfHeight = nodeState.Height * 0.5;
-            double y = nodeState.EyE5();
+            double y = nodeState.GetCenterY();
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, halfWidth, halfHeight));
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, 0.0 - halfWidth, halfHeight));
             factor = Math.Min(factor, ComputeScaleFactor(centerX, centerY, radiusX, radiusY, x, y, halfWidth, 0.0 - halfHeight));
@@ -76,7 +76,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
             {
                 OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
                 double x = nodeState.GetCenterX();
-                double y = nodeState.EyE5();
+                double y = nodeState.GetCenterY();
                 double newX = centerX + (x - centerX) * factor;
                 double newY = centerY + (y - centerY) * factor;
                 nodeState.LyA4(newX);

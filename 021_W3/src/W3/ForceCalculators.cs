@@ -453,7 +453,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		foreach (zaldaNia.Layout.Graph.Node t in c.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo u = b.Egvf(t);
 			double l = Math.Abs(SSU.lSp(k) - u.GetCenterX());
-			double o = Math.Abs(SSU.tSF(k) - u.EyE5());
+			double o = Math.Abs(SSU.tSF(k) - u.GetCenterY());
 			double p = m - u.Width / 2;
 			double q = n - u.Height / 2;
 			// This ratio is only ever lowered from 1, so nodes are never enlarged. A node sitting
@@ -472,7 +472,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
 				w.LyA4(w.GetCenterX() + i);
-				w.fyEd(w.EyE5() + j);
+				w.fyEd(w.GetCenterY() + j);
 			}
 		}
 	}
@@ -499,9 +499,9 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		foreach (zaldaNia.Layout.Graph.Node i in b.GetLayoutGraph().Nodes) {
 			OrganicLayoutState.OrganicNodeInfo k = b.Egvf(i);
 			c = Math.Min(c, k.GetCenterX());
-			d = Math.Min(d, k.EyE5());
+			d = Math.Min(d, k.GetCenterY());
 			e = Math.Max(e, k.GetCenterX());
-			g = Math.Max(g, k.EyE5());
+			g = Math.Max(g, k.GetCenterY());
 		}
 		return new zaldaNia.Geometry.RectD(c, d, e - c, g - d);
 	}
@@ -519,7 +519,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		h.Translate(-c, -d);
 		foreach (zaldaNia.Layout.Graph.Node l in n.Nodes) {
 			OrganicLayoutState.OrganicNodeInfo m = b.Egvf(l);
-			i.SetLocation(m.GetCenterX(), m.EyE5());
+			i.SetLocation(m.GetCenterX(), m.GetCenterY());
 			h.Transform(i, i);
 			m.LyA4(i.X);
 			m.fyEd(i.Y);

@@ -990,7 +990,7 @@ namespace W3
         {
           OrganicLayoutState.OrganicNodeInfo jyAo = state.Egvf(node);
           double num8 = jyAo.GetCenterX() * num7;
-          double num9 = jyAo.EyE5() * num7;
+          double num9 = jyAo.GetCenterY() * num7;
           jyAo.wyAU(num8, num9, 0.0);
         }
       }

@@ -233,7 +233,7 @@ namespace W3 {
             foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = Egvf(node);
                 NodeLayout layout = node.Layout;
-                layout.SetLocation(info.GetCenterX() - (layout.Width / 2.0), info.EyE5() - (layout.Height / 2.0));
+                layout.SetLocation(info.GetCenterX() - (layout.Width / 2.0), info.GetCenterY() - (layout.Height / 2.0));
                 layout.SetSize(info.Width, info.Height);
 
                 // A z-coordinate is stored only when a z-coordinate mapper has been registered in
@@ -569,7 +569,7 @@ namespace W3 {
             ///<returns>
             ///	the y-center of this node
             ///	</returns>
-            public double EyE5() {
+            public double GetCenterY() {
                 return center.EgKa();
             }
 
@@ -745,7 +745,7 @@ namespace W3 {
             ///	y-coordinate of the upper edge of this node.
             ///	</returns>
             public double xyEJ() {
-                return EyE5() - (Height / 2.0);
+                return GetCenterY() - (Height / 2.0);
             }
 
             ///<summary>
@@ -755,7 +755,7 @@ namespace W3 {
             ///	y-coordinate of the lower edge of this node.
             ///	</returns>
             public double gyEv() {
-                return EyE5() + (Height / 2.0);
+                return GetCenterY() + (Height / 2.0);
             }
         }
     }

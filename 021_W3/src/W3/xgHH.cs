@@ -399,7 +399,7 @@ namespace W3
                             // The rigid chain reads coordinates from previousNode, which is only
                             // null for the first node, and that case is excluded by
                             // previousConstraintNode.
-                            var distance = comparer.Vertical ? (int)Math.Ceiling(node.EyE5() - previousNode.EyE5()) : (int)Math.Ceiling(node.GetCenterX() - previousNode.GetCenterX());
+                            var distance = comparer.Vertical ? (int)Math.Ceiling(node.GetCenterY() - previousNode.GetCenterY()) : (int)Math.Ceiling(node.GetCenterX() - previousNode.GetCenterX());
                             minLengths[edge] = distance;
                         }
 
@@ -495,7 +495,7 @@ namespace W3
                     // The solver's coordinates are relative. The last rigid node anchors them, so
                     // every line is shifted by the difference between its real and solved
                     // coordinate.
-                    var offset = (comparer.Vertical ? lastData.GetNode().EyE5() : lastData.GetNode().GetCenterX()) - coordinates[previousConstraintNode];
+                    var offset = (comparer.Vertical ? lastData.GetNode().GetCenterY() : lastData.GetNode().GetCenterX()) - coordinates[previousConstraintNode];
 
                     foreach (var node in constraintGraph.Nodes)
                     {
@@ -611,12 +611,12 @@ namespace W3
                             var bottomRowStart = info.GetBottomRow().GetPosition() - info.GetBottomRow().GetLeadingPadding();
                             var middle = (bottomRowStart + topRowEnd) / 2;
 
-                            if (topRowEnd > nodeData.EyE5() - nodeData.lyEO())
+                            if (topRowEnd > nodeData.GetCenterY() - nodeData.lyEO())
                             {
                                 var y = Math.Min(middle, topRowEnd + nodeData.lyEO());
                                 nodeData.fyEd(y);
                             }
-                            else if (bottomRowStart < nodeData.EyE5() + nodeData.lyEO())
+                            else if (bottomRowStart < nodeData.GetCenterY() + nodeData.lyEO())
                             {
                                 var y = Math.Max(middle, bottomRowStart - nodeData.lyEO());
                                 nodeData.fyEd(y);
@@ -660,7 +660,7 @@ namespace W3
                     {
                         var n1 = o1;
                         var n2 = o2;
-                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.EyE5(), n2.EyE5()) : W3.IEnumerableExtensions.Compare(n1.GetCenterX(), n2.GetCenterX());
+                        return Vertical ? W3.IEnumerableExtensions.Compare(n1.GetCenterY(), n2.GetCenterY()) : W3.IEnumerableExtensions.Compare(n1.GetCenterX(), n2.GetCenterX());
                     }
                 }
 
@@ -958,12 +958,12 @@ namespace W3
                     var index = support.GetCellInfo(line).GetTopRow().GetIndex();
                     if (index > 0)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index - 1].GetPosition(), support.GetMinimumRowHeight(index - 1));
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index - 1].GetPosition(), support.GetMinimumRowHeight(index - 1));
                     }
 
                     if (index + 1 < support.rowLines.Length)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index + 1].GetPosition(), support.GetMinimumRowHeight(index));
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index + 1].GetPosition(), support.GetMinimumRowHeight(index));
                     }
 
                     return force;
@@ -1063,12 +1063,12 @@ namespace W3
                     var index = support.GetCellInfo(line).GetTopRow().GetIndex();
                     if (index > 0)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index - 1)), false);
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index - 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index - 1)), false);
                     }
 
                     if (index + 1 < support.rowLines.Length)
                     {
-                        force = force + ComputeForce(line.EyE5(), support.rowLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index)), true);
+                        force = force + ComputeForce(line.GetCenterY(), support.rowLines[index + 1].GetPosition(), Math.Max(30, support.GetMinimumRowHeight(index)), true);
                     }
 
                     return force;
@@ -1154,7 +1154,7 @@ namespace W3
                     }
 
                     var x = node.GetCenterX();
-                    var y = node.EyE5();
+                    var y = node.GetCenterY();
 
                     // Row and column lines are pushed by the nodes they bound, so lines move away
                     // from nodes as well as nodes away from lines.
@@ -1165,13 +1165,13 @@ namespace W3
                         var leadingPadding = rowLine.GetLeadingPadding() + 0;
                         foreach (var precedingNode in rowLine.GetPrecedingNodes())
                         {
-                            force = force + ComputeForce(y, precedingNode.EyE5(), precedingNode.lyEO(), leadingPadding, false);
+                            force = force + ComputeForce(y, precedingNode.GetCenterY(), precedingNode.lyEO(), leadingPadding, false);
                         }
 
                         var trailingPadding = rowLine.GetTrailingPadding() + 0;
                         foreach (var followingNode in rowLine.GetFollowingNodes())
                         {
-                            force = force + ComputeForce(y, followingNode.EyE5(), followingNode.lyEO(), trailingPadding, true);
+                            force = force + ComputeForce(y, followingNode.GetCenterY(), followingNode.lyEO(), trailingPadding, true);
                         }
 
                         result.TgKU(0, force, 0);
@@ -1480,7 +1480,7 @@ namespace W3
 
                 public override double GetPosition()
                 {
-                    return node.EyE5();
+                    return node.GetCenterY();
                 }
 
                 public override void SetPosition(double position)
@@ -1679,7 +1679,7 @@ namespace W3
                                 {
                                     var childData = data.Egvf(child);
                                     var x = childData.GetCenterX();
-                                    var y = childData.EyE5();
+                                    var y = childData.GetCenterY();
                                     var z = childData.syEN();
                                     var radius = childData.lyEO();
                                     minX = Math.Min(minX, x - radius);
@@ -1777,7 +1777,7 @@ namespace W3
                                     areaSum = areaSum + childRadius * childRadius * 3;
 
                                     var x = childData.GetCenterX();
-                                    var y = childData.EyE5();
+                                    var y = childData.GetCenterY();
                                     var z = childData.syEN();
                                     var radius = childData.lyEO();
                                     minX = Math.Min(minX, x - radius);

@@ -52,7 +52,7 @@ namespace zaldaNia.Layout.Organic {
 				if (!double.IsNaN(centerZ)) information.wyAU(centerX, centerY, centerZ);
 				else information.wyAU(centerX, centerY, information.syEN());
 			} else {
-				if (!double.IsNaN(centerZ)) information.wyAU(information.GetCenterX(), information.EyE5(), centerZ);
+				if (!double.IsNaN(centerZ)) information.wyAU(information.GetCenterX(), information.GetCenterY(), centerZ);
 			}
 		}
 
@@ -65,7 +65,7 @@ namespace zaldaNia.Layout.Organic {
 
 		private void ReadFrom([NotNull] W3.OrganicLayoutState.OrganicNodeInfo nodeInformation) {
 			centerX = nodeInformation.GetCenterX();
-			centerY = nodeInformation.EyE5();
+			centerY = nodeInformation.GetCenterY();
 			centerZ = nodeInformation.syEN();
 			stress = nodeInformation.WyEY();
 			radius = nodeInformation.lyEO();
@@ -79,7 +79,7 @@ namespace zaldaNia.Layout.Organic {
 			// Refreshing Z here too keeps the three cached coordinates consistent with each other.
 			if (information != null) {
 				centerX = information.GetCenterX();
-				centerY = information.EyE5();
+				centerY = information.GetCenterY();
 				centerZ = information.syEN();
 			}
 			// Returns NaN coordinates if no center was ever set and no layout is attached.
@@ -92,7 +92,7 @@ namespace zaldaNia.Layout.Organic {
 		public double GetZ() {
 			if (information != null) {
 				centerX = information.GetCenterX();
-				centerY = information.EyE5();
+				centerY = information.GetCenterY();
 				centerZ = information.syEN();
 			}
 			return centerZ;
