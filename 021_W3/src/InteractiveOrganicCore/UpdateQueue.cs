@@ -38,7 +38,7 @@ namespace InteractiveOrganicCore
 
     /// <summary>Queues a new center for the node, keeping its z-coordinate.</summary>
     public void xgHm(Node node, double x, double y) {
-      Enqueue(s => { var info = s.Egvf(node); info.wyAU(x, y, info.syEN()); });
+      Enqueue(s => { var info = s.Egvf(node); info.wyAU(x, y, info.GetCenterZ()); });
     }
 
     /// <summary>Queues a new 3D center for the node.</summary>

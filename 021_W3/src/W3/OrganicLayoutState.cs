@@ -239,7 +239,7 @@ namespace W3 {
                 // A z-coordinate is stored only when a z-coordinate mapper has been registered in
                 // the graph context.
                 if (zCoordinates != null) {
-                    zCoordinates[node] = info.syEN();
+                    zCoordinates[node] = info.GetCenterZ();
                 }
             }
         }
@@ -579,7 +579,7 @@ namespace W3 {
             ///<returns>
             ///	the z-center of this node
             ///	</returns>
-            public double syEN() {
+            public double GetCenterZ() {
                 return center.BgKt();
             }
 

@@ -1680,7 +1680,7 @@ namespace W3
                                     var childData = data.Egvf(child);
                                     var x = childData.GetCenterX();
                                     var y = childData.GetCenterY();
-                                    var z = childData.syEN();
+                                    var z = childData.GetCenterZ();
                                     var radius = childData.lyEO();
                                     minX = Math.Min(minX, x - radius);
                                     maxX = Math.Max(maxX, x + radius);
@@ -1778,7 +1778,7 @@ namespace W3
 
                                     var x = childData.GetCenterX();
                                     var y = childData.GetCenterY();
-                                    var z = childData.syEN();
+                                    var z = childData.GetCenterZ();
                                     var radius = childData.lyEO();
                                     minX = Math.Min(minX, x - radius);
                                     maxX = Math.Max(maxX, x + radius);

@@ -50,7 +50,7 @@ namespace zaldaNia.Layout.Organic {
 			// kept. If X and Y are set without Z, the live Z is kept.
 			if (!double.IsNaN(centerX) && !double.IsNaN(centerY)) {
 				if (!double.IsNaN(centerZ)) information.wyAU(centerX, centerY, centerZ);
-				else information.wyAU(centerX, centerY, information.syEN());
+				else information.wyAU(centerX, centerY, information.GetCenterZ());
 			} else {
 				if (!double.IsNaN(centerZ)) information.wyAU(information.GetCenterX(), information.GetCenterY(), centerZ);
 			}
@@ -66,7 +66,7 @@ namespace zaldaNia.Layout.Organic {
 		private void ReadFrom([NotNull] W3.OrganicLayoutState.OrganicNodeInfo nodeInformation) {
 			centerX = nodeInformation.GetCenterX();
 			centerY = nodeInformation.GetCenterY();
-			centerZ = nodeInformation.syEN();
+			centerZ = nodeInformation.GetCenterZ();
 			stress = nodeInformation.WyEY();
 			radius = nodeInformation.lyEO();
 			inertia = nodeInformation.SyEx();
@@ -80,7 +80,7 @@ namespace zaldaNia.Layout.Organic {
 			if (information != null) {
 				centerX = information.GetCenterX();
 				centerY = information.GetCenterY();
-				centerZ = information.syEN();
+				centerZ = information.GetCenterZ();
 			}
 			// Returns NaN coordinates if no center was ever set and no layout is attached.
 			return new PointD(centerX, centerY);
@@ -93,7 +93,7 @@ namespace zaldaNia.Layout.Organic {
 			if (information != null) {
 				centerX = information.GetCenterX();
 				centerY = information.GetCenterY();
-				centerZ = information.syEN();
+				centerZ = information.GetCenterZ();
 			}
 			return centerZ;
 		}
