@@ -234,7 +234,7 @@ namespace OBNOTO
 			foreach (Node node in state.GetLayoutGraph().Nodes)
 			{
 				OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
-				nodeState.LyA4(nodeState.GetCenterX() + shiftX);
+				nodeState.SetCenterX(nodeState.GetCenterX() + shiftX);
 				nodeState.fyEd(nodeState.GetCenterY() + shiftY);
 			}
 		}

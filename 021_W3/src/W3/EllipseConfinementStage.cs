@@ -79,7 +79,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
                 double y = nodeState.GetCenterY();
                 double newX = centerX + (x - centerX) * factor;
                 double newY = centerY + (y - centerY) * factor;
-                nodeState.LyA4(newX);
+                nodeState.SetCenterX(newX);
                 nodeState.fyEd(newY);
             }
         }

@@ -471,7 +471,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		if (!Contains(this.bounds, h)) {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
-				w.LyA4(w.GetCenterX() + i);
+				w.SetCenterX(w.GetCenterX() + i);
 				w.fyEd(w.GetCenterY() + j);
 			}
 		}
@@ -521,7 +521,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			OrganicLayoutState.OrganicNodeInfo m = b.Egvf(l);
 			i.SetLocation(m.GetCenterX(), m.GetCenterY());
 			h.Transform(i, i);
-			m.LyA4(i.X);
+			m.SetCenterX(i.X);
 			m.fyEd(i.Y);
 		}
 	}

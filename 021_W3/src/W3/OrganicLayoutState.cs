@@ -532,7 +532,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the center x-coordinate of this node.
             ///	</summary>
-            public void LyA4(double x) {
+            public void SetCenterX(double x) {
                 UpdateXSums(center.OgKH(), /*to*/ x);
                 center.YgKK(x);
             }

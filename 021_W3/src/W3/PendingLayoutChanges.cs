@@ -232,7 +232,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeX.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.LyA4(cnodeX.Value);
+                            nodePeer.SetCenterX(cnodeX.Value);
                         }
                     }
                     pendingX.Clear();
@@ -248,7 +248,7 @@ namespace W3
                         if (nodePeer != null)
                         {
                             PointD point = cnodeLoc.Value;
-                            nodePeer.LyA4(point.X);
+                            nodePeer.SetCenterX(point.X);
                             nodePeer.fyEd(point.Y);
                         }
                     }

@@ -511,7 +511,7 @@ namespace W3
                             }
                             else
                             {
-                                nodeData.GetNode().LyA4(coordinate + offset);
+                                nodeData.GetNode().SetCenterX(coordinate + offset);
                             }
                         }
                     }
@@ -596,12 +596,12 @@ namespace W3
                                 // Taking the minimum with the centre keeps an oversized node
                                 // centred instead of pushing it past the right line.
                                 var x = Math.Min(center, leftColEnd + nodeData.lyEO());
-                                nodeData.LyA4(x);
+                                nodeData.SetCenterX(x);
                             }
                             else if (rightColStart < nodeData.GetCenterX() + nodeData.lyEO())
                             {
                                 var x = Math.Max(center, rightColStart - nodeData.lyEO());
-                                nodeData.LyA4(x);
+                                nodeData.SetCenterX(x);
                             }
                         }
 
@@ -1429,7 +1429,7 @@ namespace W3
 
                 public override void SetPosition(double position)
                 {
-                    GetNode().LyA4(position);
+                    GetNode().SetCenterX(position);
                 }
 
                 public override double GetLeadingPadding()
