@@ -235,7 +235,7 @@ namespace OBNOTO
 			{
 				OrganicLayoutState.OrganicNodeInfo nodeState = state.Egvf(node);
 				nodeState.SetCenterX(nodeState.GetCenterX() + shiftX);
-				nodeState.fyEd(nodeState.GetCenterY() + shiftY);
+				nodeState.SetCenterY(nodeState.GetCenterY() + shiftY);
 			}
 		}
 	}

@@ -80,7 +80,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
                 double newX = centerX + (x - centerX) * factor;
                 double newY = centerY + (y - centerY) * factor;
                 nodeState.SetCenterX(newX);
-                nodeState.fyEd(newY);
+                nodeState.SetCenterY(newY);
             }
         }
     }

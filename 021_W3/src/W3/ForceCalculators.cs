@@ -472,7 +472,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			foreach (zaldaNia.Layout.Graph.Node v in c.Nodes) {
 				OrganicLayoutState.OrganicNodeInfo w = b.Egvf(v);
 				w.SetCenterX(w.GetCenterX() + i);
-				w.fyEd(w.GetCenterY() + j);
+				w.SetCenterY(w.GetCenterY() + j);
 			}
 		}
 	}
@@ -522,7 +522,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 			i.SetLocation(m.GetCenterX(), m.GetCenterY());
 			h.Transform(i, i);
 			m.SetCenterX(i.X);
-			m.fyEd(i.Y);
+			m.SetCenterY(i.Y);
 		}
 	}
 }

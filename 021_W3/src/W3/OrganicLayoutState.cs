@@ -540,7 +540,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the center y-coordinate of this node.
             ///	</summary>
-            public void fyEd(double y) {
+            public void SetCenterY(double y) {
                 UpdateYSums(center.EgKa(), /*to*/ y);
                 center.XgK9(y);
             }

@@ -249,7 +249,7 @@ namespace W3
                         {
                             PointD point = cnodeLoc.Value;
                             nodePeer.SetCenterX(point.X);
-                            nodePeer.fyEd(point.Y);
+                            nodePeer.SetCenterY(point.Y);
                         }
                     }
                     pendingPositions.Clear();
@@ -264,7 +264,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeY.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.fyEd(cnodeY.Value);
+                            nodePeer.SetCenterY(cnodeY.Value);
                         }
                     }
                     pendingY.Clear();

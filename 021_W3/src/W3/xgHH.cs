@@ -507,7 +507,7 @@ namespace W3
                             var coordinate = coordinates[node];
                             if (comparer.Vertical)
                             {
-                                nodeData.GetNode().fyEd(coordinate + offset);
+                                nodeData.GetNode().SetCenterY(coordinate + offset);
                             }
                             else
                             {
@@ -614,12 +614,12 @@ namespace W3
                             if (topRowEnd > nodeData.GetCenterY() - nodeData.lyEO())
                             {
                                 var y = Math.Min(middle, topRowEnd + nodeData.lyEO());
-                                nodeData.fyEd(y);
+                                nodeData.SetCenterY(y);
                             }
                             else if (bottomRowStart < nodeData.GetCenterY() + nodeData.lyEO())
                             {
                                 var y = Math.Max(middle, bottomRowStart - nodeData.lyEO());
-                                nodeData.fyEd(y);
+                                nodeData.SetCenterY(y);
                             }
                         }
                     }
@@ -1485,7 +1485,7 @@ namespace W3
 
                 public override void SetPosition(double position)
                 {
-                    node.fyEd(position);
+                    node.SetCenterY(position);
                 }
 
                 public override double GetLeadingPadding()
