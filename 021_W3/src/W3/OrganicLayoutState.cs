@@ -548,7 +548,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the center z-coordinate of this node.
             ///	</summary>
-            public void MyE2(double z) {
+            public void SetCenterZ(double z) {
                 UpdateZSums(center.BgKt(), /*to*/ z);
                 center.HgKq(z);
             }

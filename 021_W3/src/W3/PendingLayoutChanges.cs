@@ -276,7 +276,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeR.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.MyE2(cnodeR.Value);
+                            nodePeer.SetCenterZ(cnodeR.Value);
                         }
                     }
                     pendingR.Clear();
