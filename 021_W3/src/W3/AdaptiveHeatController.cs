@@ -49,7 +49,7 @@ internal sealed class AdaptiveHeatController
             return 0.0;
         }
         double change = ComputeHeatChange(node);
-        double heat = node.WyEY() + change;
+        double heat = node.GetCharge() + change;
         return Math.Max(0.0, Math.Min(heat, 1.0));
     }
 

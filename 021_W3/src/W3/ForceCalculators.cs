@@ -223,7 +223,7 @@ internal sealed class ForceApplier {
 	}
 		
 	/// <summary>
-	/// Reorders the slice [a, b] of the node order. In shuffle mode, nodes whose WyEY() is above
+	/// Reorders the slice [a, b] of the node order. In shuffle mode, nodes whose GetCharge() is above
 	/// 1.75 times EgUu() are pushed one slice length ahead, wrapping around. Then, with probability
 	/// about one half per node, two random positions in the next block are swapped.
 	/// </summary>
@@ -233,7 +233,7 @@ internal sealed class ForceApplier {
 		if (this.shuffle) {
 			int h = b - a + 1;
 			for (int i = a; i <= b; i++) {
-				if (e.Egvf(this.nodes[i]).WyEY() > g * 1.75) {
+				if (e.Egvf(this.nodes[i]).GetCharge() > g * 1.75) {
 					this.Swap(i, (i + h) % this.nodes.Length);
 				}
 			}

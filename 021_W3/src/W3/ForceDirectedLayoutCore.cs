@@ -370,7 +370,7 @@ namespace W3 {
                         // The factor scales both values by its square. For example, factor 2
                         // divides the current stress by 4 and sets inertia to 0.75.
                         int factor = data.GetNodeOrder(node);
-                        nodeData.AyE1(nodeData.WyEY() / (factor * factor));
+                        nodeData.AyE1(nodeData.GetCharge() / (factor * factor));
                         nodeData.NyE8(1d - 1d / (factor * factor));
                     }
                 }

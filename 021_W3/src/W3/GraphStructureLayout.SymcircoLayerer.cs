@@ -964,12 +964,12 @@ namespace W3
         }
 
         double averageForce = 0.0;
-        // Each inner node's force is weighted by its WyEY() value divided by EgUu().
+        // Each inner node's force is weighted by its GetCharge() value divided by EgUu().
         double inverse = 1.0 / state.EgUu();
         foreach (Node node in graph.Nodes)
         {
           if (layerer.isOnCircle[node]) continue;
-          double num4 = state.Egvf(node).WyEY() * inverse;
+          double num4 = state.Egvf(node).GetCharge() * inverse;
           averageForce += layerer.nodeForces[node] * num4;
         }
 

@@ -37,7 +37,7 @@ internal sealed class MomentumForce
     public void Apply(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
         // Zero heat, a fully fixed node or no movement all leave the node untouched.
-        if (node.WyEY() == 0.0)
+        if (node.GetCharge() == 0.0)
         {
             return;
         }
@@ -45,7 +45,7 @@ internal sealed class MomentumForce
         {
             return;
         }
-        double magnitude = Math.Sqrt(node.WyEY());
+        double magnitude = Math.Sqrt(node.GetCharge());
         if (magnitude == 0.0)
         {
             return;

@@ -106,7 +106,7 @@ namespace W3 {
 
                 // A node without info counts with the default charge 0.9, so the totals stay
                 // consistent with freshly created infos.
-                double charge = (info == null) ? 0.9 : info.WyEY();
+                double charge = (info == null) ? 0.9 : info.GetCharge();
                 totalCharge += charge;
                 squaredChargeSum += charge * charge;
             }
@@ -618,7 +618,7 @@ namespace W3 {
             ///<summary>
             ///	Gets the charge of this node.
             ///	</summary>
-            public double WyEY() {
+            public double GetCharge() {
                 return charge;
             }
 

@@ -79,7 +79,7 @@ namespace W3
           info.AyE1(heatController.ComputeHeat(info, state));
         }
         Point3D movement = new Point3D(info.oyEu().GetX(), info.oyEu().GetY(), threeDimensional ? info.oyEu().GetZ() : 0.0);
-        movement.Scale(info.WyEY() * (1.0 - info.SyEx()));
+        movement.Scale(info.GetCharge() * (1.0 - info.SyEx()));
         info.QyAb(movement);
       }
     }

@@ -67,7 +67,7 @@ namespace zaldaNia.Layout.Organic {
 			centerX = nodeInformation.GetCenterX();
 			centerY = nodeInformation.GetCenterY();
 			centerZ = nodeInformation.GetCenterZ();
-			stress = nodeInformation.WyEY();
+			stress = nodeInformation.GetCharge();
 			radius = nodeInformation.lyEO();
 			inertia = nodeInformation.SyEx();
 		}
@@ -128,7 +128,7 @@ namespace zaldaNia.Layout.Organic {
 		/// <seealso cref="P:zaldaNia.Layout.Organic.InteractiveOrganicEdgeHandle.PreferredEdgeLength"/>
 		public double Stress {
 			get {
-				if (information != null) return stress = information.WyEY(); 
+				if (information != null) return stress = information.GetCharge(); 
 				// An unset value (-1) reads as 0 rather than exposing the sentinel.
 				if (stress != -1) return stress;
 				return 0;
