@@ -48,7 +48,7 @@ namespace InteractiveOrganicCore
 
     /// <summary>Queues a new stress value for the node.</summary>
     public void jgHg(Node node, double stress) {
-      Enqueue(s => s.Egvf(node).AyE1(stress));
+      Enqueue(s => s.Egvf(node).SetCharge(stress));
     }
 
     /// <summary>Queues a new inertia for the node.</summary>

@@ -183,7 +183,7 @@ internal sealed class ForceApplier {
 					OrganicLayoutState.OrganicNodeInfo h = b.Egvf(nodes[g]);
 					if (h.SyEx() == 1.0d) {
 						h.gyAH();
-						h.AyE1(heatCalculator.ComputeHeat(h, a));
+						h.SetCharge(heatCalculator.ComputeHeat(h, a));
 					}
 					else {
 						c.Add(new ForceApplier.ForceTask(this, h, a));
@@ -202,7 +202,7 @@ internal sealed class ForceApplier {
 				OrganicLayoutState.OrganicNodeInfo m = b.Egvf(nodes[l]);
 				if (m.SyEx() == 1.0d) {
 					m.gyAH();
-					m.AyE1(heatCalculator.ComputeHeat(m, a));
+					m.SetCharge(heatCalculator.ComputeHeat(m, a));
 				}
 				else {
 					CalculateForces(m, a);
@@ -274,7 +274,7 @@ internal sealed class ForceApplier {
 	/// tasks.
 	/// </summary>
 	private void MoveNode(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b) {
-		a.AyE1(this.heatCalculator.ComputeHeat(a, b));
+		a.SetCharge(this.heatCalculator.ComputeHeat(a, b));
 		this.tempVector.Reset();
 		this.nodeMover.Apply(a, b, this.tempVector);
 	}

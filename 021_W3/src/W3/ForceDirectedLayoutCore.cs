@@ -359,18 +359,18 @@ namespace W3 {
                     // they are excluded from the movable count.
                     if (!data.IsIncluded(node)) {
                         nodeData.NyE8(1d);
-                        nodeData.AyE1(0d);
+                        nodeData.SetCharge(0d);
                         movableCount--;
                     } else if (hasCustomValues) {
                         double inertia = inertias == null ? 0d : System.Math.Max(0d, inertias[node]);
                         nodeData.NyE8(inertia);
                         double stress = stresses == null ? 1d : System.Math.Min(1d, System.Math.Max(0d, stresses[node]));
-                        nodeData.AyE1(stress);
+                        nodeData.SetCharge(stress);
                     } else if (data.IsInNeighborhood(node)) {
                         // The factor scales both values by its square. For example, factor 2
                         // divides the current stress by 4 and sets inertia to 0.75.
                         int factor = data.GetNodeOrder(node);
-                        nodeData.AyE1(nodeData.GetCharge() / (factor * factor));
+                        nodeData.SetCharge(nodeData.GetCharge() / (factor * factor));
                         nodeData.NyE8(1d - 1d / (factor * factor));
                     }
                 }

@@ -625,7 +625,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the charge of this node.
             ///	</summary>
-            public void AyE1(double newCharge) {
+            public void SetCharge(double newCharge) {
                 // Goes through the delta update so that the owner's totals and balance follow
                 // every charge change.
                 UpdateChargeSums(charge, newCharge);

@@ -203,7 +203,7 @@ namespace W3
                         // later call.
                         if (nodePeer != null)
                         {
-                            nodePeer.AyE1(cnodeWidth.Value);
+                            nodePeer.SetCharge(cnodeWidth.Value);
                         }
                     }
                     pendingWidths.Clear();

@@ -76,7 +76,7 @@ namespace W3
         }
         if (heatController != null)
         {
-          info.AyE1(heatController.ComputeHeat(info, state));
+          info.SetCharge(heatController.ComputeHeat(info, state));
         }
         Point3D movement = new Point3D(info.oyEu().GetX(), info.oyEu().GetY(), threeDimensional ? info.oyEu().GetZ() : 0.0);
         movement.Scale(info.GetCharge() * (1.0 - info.SyEx()));

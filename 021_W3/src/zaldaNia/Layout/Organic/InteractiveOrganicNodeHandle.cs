@@ -43,7 +43,7 @@ namespace zaldaNia.Layout.Organic {
 		}
 
 		private void ApplyTo([NotNull] W3.OrganicLayoutState.OrganicNodeInfo information) {
-			if (stress >= 0) information.AyE1(stress);
+			if (stress >= 0) information.SetCharge(stress);
 			if (inertia >= 0) information.NyE8(inertia);
 			if (radius >= 0) information.ryEr(radius);
 			// X and Y are applied only as a pair. If only Z is set, the current live X and Y are
