@@ -44,7 +44,7 @@ internal sealed class AdaptiveHeatController
     /// </summary>
     public double ComputeHeat(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context)
     {
-        if (node.SyEx() == 1.0)
+        if (node.GetSpeed() == 1.0)
         {
             return 0.0;
         }

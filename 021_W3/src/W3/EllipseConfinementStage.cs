@@ -33,7 +33,7 @@ internal sealed class EllipseConfinementStage : IOrganicStage
         YList<zaldaNia.Layout.Graph.Node> fixedNodes = new YList<zaldaNia.Layout.Graph.Node>();
         foreach (zaldaNia.Layout.Graph.Node node in layoutGraph.Nodes)
         {
-            if (state.Egvf(node).SyEx() == 1.0)
+            if (state.Egvf(node).GetSpeed() == 1.0)
             {
                 fixedNodes.Add(node);
             }

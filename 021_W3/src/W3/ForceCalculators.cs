@@ -159,7 +159,7 @@ internal sealed class ForceApplier {
 	}
 	
 	/// <summary>
-	/// One iteration over all nodes. Nodes whose SyEx() is exactly 1.0 never get forces; only their
+	/// One iteration over all nodes. Nodes whose GetSpeed() is exactly 1.0 never get forces; only their
 	/// heat is updated. The node order is built lazily and kept between calls until ResetNodes.
 	/// </summary>
 	public void Execute(OrganicLayoutContext a)
@@ -181,7 +181,7 @@ internal sealed class ForceApplier {
 				int e = Math.Min(d + blockSize - 1, nodes.Length - 1);
 				for (int g = d; g <= e; g++) {
 					OrganicLayoutState.OrganicNodeInfo h = b.Egvf(nodes[g]);
-					if (h.SyEx() == 1.0d) {
+					if (h.GetSpeed() == 1.0d) {
 						h.gyAH();
 						h.SetCharge(heatCalculator.ComputeHeat(h, a));
 					}
@@ -200,7 +200,7 @@ internal sealed class ForceApplier {
 		}else {
 			for (int l = 0; l < nodes.Length; l++) {
 				OrganicLayoutState.OrganicNodeInfo m = b.Egvf(nodes[l]);
-				if (m.SyEx() == 1.0d) {
+				if (m.GetSpeed() == 1.0d) {
 					m.gyAH();
 					m.SetCharge(heatCalculator.ComputeHeat(m, a));
 				}
@@ -214,7 +214,7 @@ internal sealed class ForceApplier {
 			zaldaNia.Layout.Graph.Node[] p = (zaldaNia.Layout.Graph.Node[]) nodes.Clone();
 			for (int n = 0; n < nodes.Length; n++) {
 				OrganicLayoutState.OrganicNodeInfo o = b.Egvf(p[n]);
-				if (o.SyEx() != 1.0d) {
+				if (o.GetSpeed() != 1.0d) {
 					MoveNode(o, a);
 					ReorderNodes(n, n, a);
 				}
@@ -412,7 +412,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 	}
 	
 	/// <summary>
-	/// Nodes with SyEx() == 1.0 are hidden while fitting, so they are neither measured nor moved,
+	/// Nodes with GetSpeed() == 1.0 are hidden while fitting, so they are neither measured nor moved,
 	/// and are shown again afterwards.
 	/// </summary>
 	public void Apply(OrganicLayoutContext a, OrganicLayoutState b) {
@@ -420,7 +420,7 @@ internal sealed class BoundsFitStage : IOrganicStage {
 		zaldaNia.Layout.Graph.LayoutGraphHider c = new zaldaNia.Layout.Graph.LayoutGraphHider(h);
 		zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node> d = new zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Node>();
 		foreach (zaldaNia.Layout.Graph.Node g in h.Nodes) {
-			if (b.Egvf(g).SyEx() == 1.0d) {
+			if (b.Egvf(g).GetSpeed() == 1.0d) {
 				d.Add(g);
 			}
 		}

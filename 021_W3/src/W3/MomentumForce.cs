@@ -41,7 +41,7 @@ internal sealed class MomentumForce
         {
             return;
         }
-        if (node.SyEx() == 1.0)
+        if (node.GetSpeed() == 1.0)
         {
             return;
         }
@@ -59,7 +59,7 @@ internal sealed class MomentumForce
         force.RgKv();
         // For example, heat 0.25 and fixedness 0 give a magnitude of 0.5, so the push is 0.5 × 100
         // = 50 along the unit movement.
-        force.egKT((1.0 - node.SyEx()) * magnitude * GetFactor());
+        force.egKT((1.0 - node.GetSpeed()) * magnitude * GetFactor());
         node.QyAb(force);
     }
 }

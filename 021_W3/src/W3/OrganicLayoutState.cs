@@ -100,7 +100,7 @@ namespace W3 {
             foreach (Node node in GetLayoutGraph().Nodes) {
                 OrganicNodeInfo info = nodeData[node];
 
-                if (info == null || info.SyEx() < 1.0) {
+                if (info == null || info.GetSpeed() < 1.0) {
                     lowEnergyNodeCount++;
                 }
 
@@ -676,7 +676,7 @@ namespace W3 {
             ///<returns>
             ///	The current scalar speed of this node.
             ///	</returns>
-            public double SyEx() {
+            public double GetSpeed() {
                 return speed;
             }
 

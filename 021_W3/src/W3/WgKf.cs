@@ -51,7 +51,7 @@ namespace W3
       foreach (Node node in data.GetLayoutGraph().Nodes)
       {
         OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
-        if (info.SyEx() >= 1.0)
+        if (info.GetSpeed() >= 1.0)
         {
           continue;
         }
@@ -70,7 +70,7 @@ namespace W3
       foreach (Node node in data.GetLayoutGraph().Nodes)
       {
         OrganicLayoutState.OrganicNodeInfo info = data.Egvf(node);
-        if (info.SyEx() >= 1.0)
+        if (info.GetSpeed() >= 1.0)
         {
           continue;
         }
@@ -79,7 +79,7 @@ namespace W3
           info.SetCharge(heatController.ComputeHeat(info, state));
         }
         Point3D movement = new Point3D(info.oyEu().GetX(), info.oyEu().GetY(), threeDimensional ? info.oyEu().GetZ() : 0.0);
-        movement.Scale(info.GetCharge() * (1.0 - info.SyEx()));
+        movement.Scale(info.GetCharge() * (1.0 - info.GetSpeed()));
         info.QyAb(movement);
       }
     }

@@ -84,8 +84,8 @@ namespace W3
 
         internal static bool IsRigid(OrganicLayoutState.OrganicNodeInfo rigid)
         {
-            // A node counts as rigid only when SyEx() is exactly 1.
-            return rigid.SyEx() == 1;
+            // A node counts as rigid only when GetSpeed() is exactly 1.
+            return rigid.GetSpeed() == 1;
         }
 
         internal static bool IsGridLine(OrganicLayoutState.OrganicNodeInfo node)

@@ -69,7 +69,7 @@ namespace zaldaNia.Layout.Organic {
 			centerZ = nodeInformation.GetCenterZ();
 			stress = nodeInformation.GetCharge();
 			radius = nodeInformation.lyEO();
-			inertia = nodeInformation.SyEx();
+			inertia = nodeInformation.GetSpeed();
 		}
 	
 		/// <summary>
@@ -151,7 +151,7 @@ namespace zaldaNia.Layout.Organic {
 		/// </summary>
 		public double Inertia {
 			get {
-				if (information != null) return inertia = information.SyEx(); 
+				if (information != null) return inertia = information.GetSpeed(); 
 				if (inertia != -1) return inertia;
 				return 0;
 			}
