@@ -53,7 +53,7 @@ namespace InteractiveOrganicCore
 
     /// <summary>Queues a new inertia for the node.</summary>
     public void KgH7(Node node, double inertia) {
-      Enqueue(s => s.Egvf(node).NyE8(inertia));
+      Enqueue(s => s.Egvf(node).SetSpeed(inertia));
     }
 
     /// <summary>Queues a new radius for the node.</summary>

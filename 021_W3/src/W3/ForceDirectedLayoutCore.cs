@@ -72,7 +72,7 @@ namespace W3 {
                     // The settings on each filtered group node are made before any force lists are
                     // assigned. The node-assignment loop below reads PyAp() on these same node
                     // entries.
-                    graphData.Egvf(node).NyE8(1d);
+                    graphData.Egvf(node).SetSpeed(1d);
                     graphData.Egvf(node).iyAt(true);
                 }
             }
@@ -358,12 +358,12 @@ namespace W3 {
                     // Nodes rejected by agO7 are pinned: inertia is set to 1, stress to 0, and
                     // they are excluded from the movable count.
                     if (!data.IsIncluded(node)) {
-                        nodeData.NyE8(1d);
+                        nodeData.SetSpeed(1d);
                         nodeData.SetCharge(0d);
                         movableCount--;
                     } else if (hasCustomValues) {
                         double inertia = inertias == null ? 0d : System.Math.Max(0d, inertias[node]);
-                        nodeData.NyE8(inertia);
+                        nodeData.SetSpeed(inertia);
                         double stress = stresses == null ? 1d : System.Math.Min(1d, System.Math.Max(0d, stresses[node]));
                         nodeData.SetCharge(stress);
                     } else if (data.IsInNeighborhood(node)) {
@@ -371,7 +371,7 @@ namespace W3 {
                         // divides the current stress by 4 and sets inertia to 0.75.
                         int factor = data.GetNodeOrder(node);
                         nodeData.SetCharge(nodeData.GetCharge() / (factor * factor));
-                        nodeData.NyE8(1d - 1d / (factor * factor));
+                        nodeData.SetSpeed(1d - 1d / (factor * factor));
                     }
                 }
                 // With custom values, IgvV() is called and WgvB() is skipped, so movableCount is

@@ -901,8 +901,8 @@ namespace W3
       {
         foreach (Node node in layerer.GetNodeOrder())
         {
-          // Gives every circle node the value 1.0 through NyE8.
-          state.Egvf(node).NyE8(1.0);
+          // Gives every circle node the value 1.0 through SetSpeed.
+          state.Egvf(node).SetSpeed(1.0);
         }
       }
       internal vylx(SgHB owner)

@@ -683,7 +683,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the current scalar speed of this node.
             ///	</summary>
-            public void NyE8(double newSpeed) {
+            public void SetSpeed(double newSpeed) {
                 speed = newSpeed;
             }
 

@@ -219,7 +219,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, node);
                         if (nodePeer != null)
                         {
-                            nodePeer.NyE8(cnodeHeight.Value);
+                            nodePeer.SetSpeed(cnodeHeight.Value);
                         }
                     }
                     pendingHeights.Clear();

@@ -44,7 +44,7 @@ namespace zaldaNia.Layout.Organic {
 
 		private void ApplyTo([NotNull] W3.OrganicLayoutState.OrganicNodeInfo information) {
 			if (stress >= 0) information.SetCharge(stress);
-			if (inertia >= 0) information.NyE8(inertia);
+			if (inertia >= 0) information.SetSpeed(inertia);
 			if (radius >= 0) information.ryEr(radius);
 			// X and Y are applied only as a pair. If only Z is set, the current live X and Y are
 			// kept. If X and Y are set without Z, the live Z is kept.
