@@ -707,7 +707,7 @@ namespace W3 {
             ///<summary>
             ///	Returns the artificial radius that is used when overlaps occur
             ///	</summary>
-            public double tyEG() {
+            public double GetOverlapRadius() {
                 return overlapRadius;
             }
 

@@ -1793,7 +1793,7 @@ namespace W3
                                 var childSize = Math.Sqrt(areaSum / (children.Count + 1)) + spacing * 0.9;
 
                                 // The estimate is stored through lyEQ, separately from the radius,
-                                // and is later read back as tyEG() by the parent attraction force.
+                                // and is later read back as GetOverlapRadius() by the parent attraction force.
                                 // For example, with 4 children of radius 10 and spacing 20:
                                 // areaSum = 1200, childSize = sqrt(240) + 18 ≈ 33.5,
                                 // estimatedRadius ≈ sqrt(33.5² · 4) · 0.5 + 20 ≈ 53.5, and 0.9 of
@@ -1852,16 +1852,16 @@ namespace W3
                     double dz = parentPosition.BgKt() - position.BgKt();
                     var distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-                    // Only the part of the distance beyond half of the parent's tyEG() pulls the
+                    // Only the part of the distance beyond half of the parent's GetOverlapRadius() pulls the
                     // child. A child within that sphere feels nothing.
-                    var overflow = distance - parent.tyEG() * 0.5;
+                    var overflow = distance - parent.GetOverlapRadius() * 0.5;
                     if (overflow < 0.001)
                     {
                         return result;
                     }
 
-                    var halfSize = parent.tyEG() * 0.5;
-                    // This guards the divisions below when the parent's tyEG() is zero.
+                    var halfSize = parent.GetOverlapRadius() * 0.5;
+                    // This guards the divisions below when the parent's GetOverlapRadius() is zero.
                     if (halfSize == 0)
                     {
                         halfSize = 0.001;
@@ -1881,11 +1881,11 @@ namespace W3
                             break;
                     }
 
-                    // When the parent's radius has grown larger than tyEG(), the pull is scaled by
-                    // the square root of the ratio. A radius four times tyEG() doubles the force.
-                    if (parent.lyEO() > parent.tyEG())
+                    // When the parent's radius has grown larger than GetOverlapRadius(), the pull is scaled by
+                    // the square root of the ratio. A radius four times GetOverlapRadius() doubles the force.
+                    if (parent.lyEO() > parent.GetOverlapRadius())
                     {
-                        factor *= Math.Sqrt(parent.lyEO() / parent.tyEG());
+                        factor *= Math.Sqrt(parent.lyEO() / parent.GetOverlapRadius());
                     }
 
                     result.TgKU(dx * factor, dy * factor, dz * factor);
