@@ -714,7 +714,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the artificial radius that is used when overlaps occur
             ///	</summary>
-            public void lyEQ(double newRadius) {
+            public void SetOverlapRadius(double newRadius) {
                 overlapRadius = newRadius;
             }
 

@@ -1792,7 +1792,7 @@ namespace W3
                                 // zero; it then gets the spacing-only size.
                                 var childSize = Math.Sqrt(areaSum / (children.Count + 1)) + spacing * 0.9;
 
-                                // The estimate is stored through lyEQ, separately from the radius,
+                                // The estimate is stored through SetOverlapRadius, separately from the radius,
                                 // and is later read back as GetOverlapRadius() by the parent attraction force.
                                 // For example, with 4 children of radius 10 and spacing 20:
                                 // areaSum = 1200, childSize = sqrt(240) + 18 ≈ 33.5,
@@ -1800,7 +1800,7 @@ namespace W3
                                 // that is about 48.2.
                                 var estimatedRadius = Math.Sqrt(childSize * childSize * children.Count) * 0.5 + spacing;
                                 var groupData = data.Egvf(group);
-                                groupData.lyEQ(estimatedRadius * 0.9);
+                                groupData.SetOverlapRadius(estimatedRadius * 0.9);
 
                                 var groupRadius = (maxX - minX) / 2;
                                 groupRadius = Math.Max(groupRadius, (maxY - minY) / 2);
