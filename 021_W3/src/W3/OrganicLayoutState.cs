@@ -724,7 +724,7 @@ namespace W3 {
             ///<returns>
             ///	x-coordinate of the left-hand edge of this node.
             ///	</returns>
-            public double NyES() {
+            public double GetLeft() {
                 return GetCenterX() - (Width / 2.0);
             }
 

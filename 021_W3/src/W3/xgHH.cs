@@ -458,7 +458,7 @@ namespace W3
                     if (!GraphConnectivity.IsConnected(constraintGraph))
                     {
                         var firstNode = rigidNodes.First;
-                        PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.xyEJ() : firstNode.NyES());
+                        PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.xyEJ() : firstNode.GetLeft());
                         return;
                     }
 
@@ -1460,7 +1460,7 @@ namespace W3
                     {
                         // Symmetrically, a line must stay before the near side of a rigid node
                         // that follows it, minus the trailing padding.
-                        maximum = Math.Min(maximum, followingNode.NyES() - GetTrailingPadding());
+                        maximum = Math.Min(maximum, followingNode.GetLeft() - GetTrailingPadding());
                     }
 
                     followingNodes.Add(followingNode);
