@@ -734,7 +734,7 @@ namespace W3 {
             ///<returns>
             ///	x-coordinate of the right-hand edge of this node.
             ///	</returns>
-            public double GyEj() {
+            public double GetRight() {
                 return GetCenterX() + (Width / 2.0);
             }
 

@@ -1448,7 +1448,7 @@ namespace W3
                     {
                         // A line may not move before the far side of a rigid node that precedes
                         // it, plus the leading padding.
-                        minimum = Math.Max(minimum, precedingNode.GyEj() + GetLeadingPadding());
+                        minimum = Math.Max(minimum, precedingNode.GetRight() + GetLeadingPadding());
                     }
 
                     precedingNodes.Add(precedingNode);
