@@ -744,7 +744,7 @@ namespace W3 {
             ///<returns>
             ///	y-coordinate of the upper edge of this node.
             ///	</returns>
-            public double xyEJ() {
+            public double GetTop() {
                 return GetCenterY() - (Height / 2.0);
             }
 

@@ -458,7 +458,7 @@ namespace W3
                     if (!GraphConnectivity.IsConnected(constraintGraph))
                     {
                         var firstNode = rigidNodes.First;
-                        PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.xyEJ() : firstNode.GetLeft());
+                        PlaceLinesUniformly(comparer.Vertical, comparer.Vertical ? firstNode.GetTop() : firstNode.GetLeft());
                         return;
                     }
 
@@ -1512,7 +1512,7 @@ namespace W3
                 {
                     if (IsRigid(followingNode))
                     {
-                        maximum = Math.Min(maximum, followingNode.xyEJ() - GetTrailingPadding());
+                        maximum = Math.Min(maximum, followingNode.GetTop() - GetTrailingPadding());
                     }
 
                     followingNodes.Add(followingNode);
