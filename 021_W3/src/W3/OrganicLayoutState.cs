@@ -754,7 +754,7 @@ namespace W3 {
             ///<returns>
             ///	y-coordinate of the lower edge of this node.
             ///	</returns>
-            public double gyEv() {
+            public double GetBottom() {
                 return GetCenterY() + (Height / 2.0);
             }
         }

@@ -1502,7 +1502,7 @@ namespace W3
                 {
                     if (IsRigid(precedingNode))
                     {
-                        minimum = Math.Max(minimum, precedingNode.gyEv() + GetLeadingPadding());
+                        minimum = Math.Max(minimum, precedingNode.GetBottom() + GetLeadingPadding());
                     }
 
                     precedingNodes.Add(precedingNode);
