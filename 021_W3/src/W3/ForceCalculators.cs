@@ -1052,11 +1052,11 @@ internal class FlatteningCalculator : INodeForce  {
 		}
 		
 		/// <summary>
-		/// Nodes for which MyAa() is true get the flattening force multiplied by the factor.
+		/// Nodes for which HasParent() is true get the flattening force multiplied by the factor.
 		/// </summary>
 		public override Point3D NNDI(OrganicLayoutState.OrganicNodeInfo a, OrganicLayoutContext b, Point3D c) {
 			base.NNDI(a, b, c);
-			if (a.MyAa()) {
+			if (a.HasParent()) {
 				c.Scale(this.GetFactor());
 			}
 			return c;

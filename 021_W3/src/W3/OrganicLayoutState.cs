@@ -367,7 +367,7 @@ namespace W3 {
             ///<returns>
             ///	Whether or not this node has a parent.
             ///	</returns>
-            public bool MyAa() {
+            public bool HasParent() {
                 return iyAk() != null;
             }
 
