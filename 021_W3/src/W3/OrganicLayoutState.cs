@@ -377,7 +377,7 @@ namespace W3 {
             ///<returns>
             ///	True if this node is a group node.
             ///	</returns>
-            public bool MyAc() {
+            public bool IsGroupNode() {
                 // True when the group bit is set, whether or not the node is folded. Like the
                 // folded check, the whole-state markers 4 and 5 do not count.
                 return state == 2 || state == 3;

@@ -35,9 +35,9 @@ namespace W3
 				if (n != node)
 				{
 					OrganicLayoutState.OrganicNodeInfo otherData = layer.Egvf(n);
-					// Repulsion only comes from nodes whose flag from MyAc is false; flagged ones
+					// Repulsion only comes from nodes whose flag from IsGroupNode is false; flagged ones
 					// are skipped.
-					if (otherData.MyAc())
+					if (otherData.IsGroupNode())
 					{
 						continue;
 					}

@@ -1666,7 +1666,7 @@ namespace W3
                         for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
-                            if (grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())
+                            if (grouping.IsGroupNode(group) && !data.Egvf(group).IsGroupNode())
                             {
                                 var children = grouping.GetChildren(group);
                                 var minX = double.MaxValue;
@@ -1756,7 +1756,7 @@ namespace W3
                         for (var cell = support.nodes.LastCell; cell != null; cell = cell.Previous)
                         {
                             var group = cell.Info;
-                            if (support.grouping.IsGroupNode(group) && !data.Egvf(group).MyAc())
+                            if (support.grouping.IsGroupNode(group) && !data.Egvf(group).IsGroupNode())
                             {
                                 var areaSum = 0.0;
                                 var children = support.grouping.GetChildren(group);
@@ -1838,7 +1838,7 @@ namespace W3
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
                     var parent = nodeData.iyAk();
-                    var hasMovableParent = parent != null && !parent.MyAc();
+                    var hasMovableParent = parent != null && !parent.IsGroupNode();
                     if (!hasMovableParent)
                     {
                         return result;
@@ -1930,8 +1930,8 @@ namespace W3
                     }
 
                     var otherData = data.Egvf(other);
-                    // Nodes reporting MyAc() exert no repulsion on others.
-                    if (otherData.MyAc() || IsGridLine(otherData))
+                    // Nodes reporting IsGroupNode() exert no repulsion on others.
+                    if (otherData.IsGroupNode() || IsGridLine(otherData))
                     {
                         continue;
                     }
