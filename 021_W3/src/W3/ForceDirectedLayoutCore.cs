@@ -73,7 +73,7 @@ namespace W3 {
                     // assigned. The node-assignment loop below reads PyAp() on these same node
                     // entries.
                     graphData.Egvf(node).SetSpeed(1d);
-                    graphData.Egvf(node).iyAt(true);
+                    graphData.Egvf(node).SetGroupNode(true);
                 }
             }
             // This pass needs every group's outer force to exist first. That is why it cannot be

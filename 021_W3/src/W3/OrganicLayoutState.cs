@@ -386,7 +386,7 @@ namespace W3 {
             ///<summary>
             ///	Sets whether or not this node represents a group node.
             ///	</summary>
-            public void iyAt(bool isGroup) {
+            public void SetGroupNode(bool isGroup) {
                 if (isGroup) {
                     state |= 2;
                 } else {
