@@ -368,7 +368,7 @@ namespace W3 {
             ///	Whether or not this node has a parent.
             ///	</returns>
             public bool HasParent() {
-                return iyAk() != null;
+                return GetParent() != null;
             }
 
             ///<summary>
@@ -400,7 +400,7 @@ namespace W3 {
             ///<returns>
             ///	The parent of this node or <code>null</code> if there is no parent defined.
             ///	</returns>
-            public OrganicLayoutState.OrganicNodeInfo iyAk() {
+            public OrganicLayoutState.OrganicNodeInfo GetParent() {
                 return parent;
             }
 

@@ -102,10 +102,10 @@ namespace W3
 
             // The walk goes up the parent chain until it reaches the group or the top. It is true
             // only for proper descendants.
-            OrganicLayoutState.OrganicNodeInfo ancestor = node.iyAk();
+            OrganicLayoutState.OrganicNodeInfo ancestor = node.GetParent();
             while (ancestor != null && ancestor != group)
             {
-                ancestor = ancestor.iyAk();
+                ancestor = ancestor.GetParent();
             }
 
             return ancestor != null;
@@ -1837,7 +1837,7 @@ namespace W3
 
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
-                    var parent = nodeData.iyAk();
+                    var parent = nodeData.GetParent();
                     var hasMovableParent = parent != null && !parent.IsGroupNode();
                     if (!hasMovableParent)
                     {
@@ -2145,7 +2145,7 @@ namespace W3
                         length += cellDistance * 100;
                         edgeExponent = GetCrossCellExponent();
                     }
-                    else if (nodeData.iyAk() != oppositeData.iyAk())
+                    else if (nodeData.GetParent() != oppositeData.GetParent())
                     {
                         length *= GetInterGroupLengthFactor();
                         edgeExponent = GetInterGroupExponent();
