@@ -23,7 +23,7 @@ namespace OBNOTO
 					zaldaNia.Layout.Graph.Node parent = state.GetLayoutGraph().GetParent(node);
 					if (parent != null)
 					{
-						nodeState.WyAh(state.Egvf(parent));
+						nodeState.SetParent(state.Egvf(parent));
 					}
 				}
 			}

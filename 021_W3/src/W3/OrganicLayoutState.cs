@@ -408,7 +408,7 @@ namespace W3 {
             ///	Sets the parent node. Passing <code>null</code> causes this node to be at the "top level". 
             ///	This node is not set as a child of the specified parent node implicitly.
             ///	</summary>
-            public void WyAh(OrganicLayoutState.OrganicNodeInfo newParent) {
+            public void SetParent(OrganicLayoutState.OrganicNodeInfo newParent) {
                 parent = newParent;
             }
 

@@ -1741,7 +1741,7 @@ namespace W3
                         // get no parent attraction.
                         if (support.grouping.GetParent(node) != support.grouping.Root)
                         {
-                            nodeData.WyAh(data.Egvf(support.grouping.GetParent(node)));
+                            nodeData.SetParent(data.Egvf(support.grouping.GetParent(node)));
                         }
                     }
 
