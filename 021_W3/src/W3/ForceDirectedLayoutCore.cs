@@ -70,7 +70,7 @@ namespace W3 {
                     }
                     outerForces[node] = outerForce;
                     // The settings on each filtered group node are made before any force lists are
-                    // assigned. The node-assignment loop below reads PyAp() on these same node
+                    // assigned. The node-assignment loop below reads IsFolded() on these same node
                     // entries.
                     graphData.Egvf(node).SetSpeed(1d);
                     graphData.Egvf(node).SetGroupNode(true);
@@ -99,9 +99,9 @@ namespace W3 {
             }
             if (groupCount > 0) {
                 foreach (zaldaNia.Layout.Graph.Node node in graph.Nodes) {
-                    // Only nodes with PyAp() false or rejected by the filter get an entry here.
+                    // Only nodes with IsFolded() false or rejected by the filter get an entry here.
                     // Other nodes are left without a force list.
-                    if (!graphData.Egvf(node).PyAp() || !filter[node]) {
+                    if (!graphData.Egvf(node).IsFolded() || !filter[node]) {
                         zaldaNia.Layout.Graph.Node parent = grouping.GetParent(node);
                         for (; parent != grouping.Root && !filter[parent]; parent = grouping.GetParent(parent)) {
                         }

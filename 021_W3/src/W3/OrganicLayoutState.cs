@@ -418,7 +418,7 @@ namespace W3 {
             ///<returns>
             ///	True if this node is folded.
             ///	</returns>
-            public bool PyAp() {
+            public bool IsFolded() {
                 // Compares the whole value rather than masking bit 1, so state 5 is not reported
                 // as folded even though bit 1 is set.
                 return state == 1 || state == 3;

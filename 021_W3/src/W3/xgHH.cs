@@ -95,7 +95,7 @@ namespace W3
 
         internal static bool IsAncestorGroup(OrganicLayoutState.OrganicNodeInfo group, OrganicLayoutState.OrganicNodeInfo node)
         {
-            if (!group.PyAp())
+            if (!group.IsFolded())
             {
                 return false;
             }
@@ -579,7 +579,7 @@ namespace W3
                         // Groups, lines and rigid nodes are not aligned. Other nodes are pushed
                         // back inside their cell, or centred when the cell is too small to hold
                         // them.
-                        if (nodeData.PyAp() || IsGridLine(nodeData) || IsRigid(nodeData))
+                        if (nodeData.IsFolded() || IsGridLine(nodeData) || IsRigid(nodeData))
                         {
                             continue;
                         }
@@ -1148,7 +1148,7 @@ namespace W3
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi result)
                 {
                     // Group nodes are not held in cells.
-                    if (support.grid == null || node.PyAp())
+                    if (support.grid == null || node.IsFolded())
                     {
                         return result;
                     }
