@@ -18,7 +18,7 @@ namespace OBNOTO
 					// Only group nodes that actually have children are flagged.
 					if (state.GetLayoutGraph().IsGroupNode(node) && state.GetLayoutGraph().GetChildren(node).Count > 0)
 					{
-						nodeState.YyAF(true);
+						nodeState.SetFolded(true);
 					}
 					zaldaNia.Layout.Graph.Node parent = state.GetLayoutGraph().GetParent(node);
 					if (parent != null)

@@ -427,7 +427,7 @@ namespace W3 {
             ///<summary>
             ///	Sets whether or not this node is currently folded.
             ///	</summary>
-            public void YyAF(bool folded) {
+            public void SetFolded(bool folded) {
                 if (folded) {
                     state |= 1;
                 } else {

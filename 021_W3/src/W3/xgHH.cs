@@ -1734,7 +1734,7 @@ namespace W3
 
                         if (support.grouping.IsGroupNode(node))
                         {
-                            nodeData.YyAF(true);
+                            nodeData.SetFolded(true);
                         }
 
                         // Only non-root parents are linked, so top-level nodes keep no parent and
