@@ -525,7 +525,7 @@ namespace W3 {
             ///<summary>
             ///	Sets the center coordinates of this node.
             ///	</summary>
-            public void ayAB(rgKi position) {
+            public void SetCenter(rgKi position) {
                 wyAU(position.OgKH(), position.EgKa(), position.BgKt());
             }
 

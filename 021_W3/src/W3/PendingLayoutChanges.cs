@@ -300,7 +300,7 @@ namespace W3
                         OrganicLayoutState.OrganicNodeInfo nodePeer = GetNodePeer(layoutStylesGraph, cnodeInsets.Key);
                         if (nodePeer != null)
                         {
-                            nodePeer.ayAB(cnodeInsets.Value);
+                            nodePeer.SetCenter(cnodeInsets.Value);
                         }
                     }
                     pendingInsets.Clear();
