@@ -56,7 +56,7 @@ internal sealed class AdaptiveHeatController
     internal double ComputeHeatChange(OrganicLayoutState.OrganicNodeInfo node)
     {
         MovementHistory history = GetHistory(node);
-        history.Update(node.oyEu());
+        history.Update(node.GetForce());
         double cosine = history.GetCurrentCosine();
         // The signs of the last two cosines agree, or one of them is zero, so the motion counts as
         // consistent.

@@ -50,7 +50,7 @@ internal sealed class MomentumForce
         {
             return;
         }
-        rgKi movement = node.oyEu();
+        rgKi movement = node.GetForce();
         if (movement.Zero)
         {
             return;

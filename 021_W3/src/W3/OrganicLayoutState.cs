@@ -639,7 +639,7 @@ namespace W3 {
             }
 
             public void gyAH() {
-                oyEu().NgKS();
+                GetForce().NgKS();
             }
 
             ///<summary>
@@ -648,12 +648,12 @@ namespace W3 {
             ///<returns>
             ///	The force acting on this node.
             ///	</returns>
-            public rgKi oyEu() {
+            public rgKi GetForce() {
                 return force;
             }
 
             public void JyAK(rgKi additionalForce) {
-                oyEu().ggKw(additionalForce);
+                GetForce().ggKw(additionalForce);
             }
 
             public void QyAb(rgKi offset) {

@@ -78,7 +78,7 @@ namespace W3
         {
           info.SetCharge(heatController.ComputeHeat(info, state));
         }
-        Point3D movement = new Point3D(info.oyEu().GetX(), info.oyEu().GetY(), threeDimensional ? info.oyEu().GetZ() : 0.0);
+        Point3D movement = new Point3D(info.GetForce().GetX(), info.GetForce().GetY(), threeDimensional ? info.GetForce().GetZ() : 0.0);
         movement.Scale(info.GetCharge() * (1.0 - info.GetSpeed()));
         info.QyAb(movement);
       }
