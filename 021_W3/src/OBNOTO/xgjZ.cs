@@ -18,7 +18,7 @@ namespace OBNOTO
 				// A missing map or missing entry yields the shared empty list rather than null.
 				return YList<WeightedCalculator>.EmptyList;
 			}
-			List<WeightedCalculator> list = mapper[nodeState.yyEe()];
+			List<WeightedCalculator> list = mapper[nodeState.GetNode()];
 			if (list == null)
 			{
 				return YList<WeightedCalculator>.EmptyList;

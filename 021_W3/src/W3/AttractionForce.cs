@@ -24,7 +24,7 @@ namespace W3
 
 		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi force)
 		{
-			Node node = nodeData.yyEe();
+			Node node = nodeData.GetNode();
 			rgKi p = nodeData.qyA6();
 			// The force is reset here, so any value passed in is discarded.
 			force.NgKS();

@@ -23,7 +23,7 @@ namespace W3
 
 		public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi force)
 		{
-			Node node = nodeData.yyEe();
+			Node node = nodeData.GetNode();
 			rgKi p = nodeData.qyA6();
 			OrganicLayoutState layer = context.aNDC();
 			double sourceNodeRadius = nodeData.lyEO();

@@ -41,7 +41,7 @@ internal sealed class EdgeRepulsionForce : INodeForce
 
     public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo node, OrganicLayoutContext context, rgKi force)
     {
-        zaldaNia.Layout.Graph.Node current = node.yyEe();
+        zaldaNia.Layout.Graph.Node current = node.GetNode();
         OrganicLayoutState state = context.aNDC();
         rgKi position = node.qyA6();
         double x = position.OgKH();

@@ -918,7 +918,7 @@ namespace W3
         base.NNDI(nodeState, context, force);
         // Records each node's force magnitude so the radius adjuster can average it over the inner
         // nodes.
-        layerer.nodeForces[nodeState.yyEe()] = force.ogKD();
+        layerer.nodeForces[nodeState.GetNode()] = force.ogKD();
         return force;
       }
 

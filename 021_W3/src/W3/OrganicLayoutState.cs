@@ -460,7 +460,7 @@ namespace W3 {
             /// sums consistent.
             /// </summary>
             public void wyAi() {
-                NodeLayout layout = yyEe().Layout;
+                NodeLayout layout = GetNode().Layout;
                 wyAS(layout.Width, layout.Height);
                 wyAU(layout.X + layout.Width / 2.0, layout.Y + layout.Height / 2.0, 0.0);
             }
@@ -666,7 +666,7 @@ namespace W3 {
             ///<returns>
             ///	The node.
             ///	</returns>
-            public Node yyEe() {
+            public Node GetNode() {
                 return node;
             }
 

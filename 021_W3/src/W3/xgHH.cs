@@ -349,11 +349,11 @@ namespace W3
                         line.SetPosition(coord);
                         if (vertical)
                         {
-                            line.GetNode().yyEe().Layout.SetCenter(0, coord);
+                            line.GetNode().GetNode().Layout.SetCenter(0, coord);
                         }
                         else
                         {
-                            line.GetNode().yyEe().Layout.SetCenter(coord, 0);
+                            line.GetNode().GetNode().Layout.SetCenter(coord, 0);
                         }
                         // Uniform placement advances by the minimum spacing of the line just
                         // placed, packing columns as tightly as allowed.
@@ -1597,7 +1597,7 @@ namespace W3
 
                 public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
                 {
-                    var node = nodeData.yyEe();
+                    var node = nodeData.GetNode();
                     if (support.grouping != null && support.grouping.IsGroupNode(node))
                     {
                         var position = nodeData.qyA6();
@@ -1917,7 +1917,7 @@ namespace W3
                     return result;
                 }
 
-                var node = nodeData.yyEe();
+                var node = nodeData.GetNode();
                 var position = nodeData.qyA6();
                 var data = context.aNDC();
                 var radius = nodeData.lyEO();
@@ -2111,7 +2111,7 @@ namespace W3
 
             public rgKi NNDI(OrganicLayoutState.OrganicNodeInfo nodeData, OrganicLayoutContext context, rgKi result)
             {
-                var node = nodeData.yyEe();
+                var node = nodeData.GetNode();
                 var position = nodeData.qyA6();
 
                 // The result is reset here because edge attraction is accumulated from zero, while
