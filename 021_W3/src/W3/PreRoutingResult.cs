@@ -40,7 +40,7 @@ namespace W3
 
     internal void GWhQ(PartitionCell cell) => startCell = cell;
 
-    internal PartitionCell aWhG() => startCell;
+    internal PartitionCell GetStartCell() => startCell;
 
     internal void EWhD(PartitionCell cell) => targetCell = cell;
 
