@@ -44,7 +44,7 @@ namespace W3
 
     internal void EWhD(PartitionCell cell) => targetCell = cell;
 
-    internal PartitionCell WWhS() => targetCell;
+    internal PartitionCell GetTargetCell() => targetCell;
 
     internal void JWhP(object component, int crossings)
     {

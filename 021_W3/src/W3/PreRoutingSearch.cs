@@ -76,7 +76,7 @@ namespace W3
                 // Both end cells must already have a component from the last build; a cell outside
                 // it makes the mapper lookup return null or fail.
                 Node node = componentNodes[GetCellComponent(path.GetStartCell())];
-                Node node2 = componentNodes[GetCellComponent(path.WWhS())];
+                Node node2 = componentNodes[GetCellComponent(path.GetTargetCell())];
                 IList<IList<Edge>> list = new List<IList<Edge>>();
                 // Starts at int.MaxValue so the first path is always kept; later paths are kept
                 // only while their cost does not exceed that of the path before them, so only the
@@ -111,7 +111,7 @@ namespace W3
                     // values along the path and the target component gets 0.
                     var num3 = item2.Count / 2;
                     path.JWhP(GetCellComponent(path.GetStartCell()), num3);
-                    path.JWhP(GetCellComponent(path.WWhS()), 0);
+                    path.JWhP(GetCellComponent(path.GetTargetCell()), 0);
                     var num4 = num3 - 1;
                     var flag = false;
                     foreach (var item in item2)
