@@ -38,7 +38,7 @@ namespace W3
     // Whether the pre-search found a path without crossings.
     internal bool HWhA() => directPathFound;
 
-    internal void GWhQ(PartitionCell cell) => startCell = cell;
+    internal void SetStartCell(PartitionCell cell) => startCell = cell;
 
     internal PartitionCell GetStartCell() => startCell;
 

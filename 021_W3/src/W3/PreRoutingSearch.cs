@@ -482,7 +482,7 @@ namespace W3
                 return true;
             }
 
-            path.GWhQ(startCells.Get(0));
+            path.SetStartCell(startCells.Get(0));
             var flag = false;
             while (!priorityQueue.Empty)
             {
