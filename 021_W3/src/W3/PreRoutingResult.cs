@@ -42,7 +42,7 @@ namespace W3
 
     internal PartitionCell GetStartCell() => startCell;
 
-    internal void EWhD(PartitionCell cell) => targetCell = cell;
+    internal void SetTargetCell(PartitionCell cell) => targetCell = cell;
 
     internal PartitionCell GetTargetCell() => targetCell;
 

@@ -447,7 +447,7 @@ namespace W3
                 return true;
             }
 
-            path.EWhD(targetCells.Get(0));
+            path.SetTargetCell(targetCells.Get(0));
             if (searchContext.CurrentEdge.SelfLoop)
             {
                 return true;
