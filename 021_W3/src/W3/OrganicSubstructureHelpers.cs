@@ -42,7 +42,7 @@ namespace W3
     }
 
     /// <summary>The vector from <paramref name="from"/> to <paramref name="to"/>.</summary>
-    internal static MutableVector2D ogSN(PointD to, PointD from)
+    internal static MutableVector2D CreateVector(PointD to, PointD from)
     {
       return new MutableVector2D(to, from);
     }

@@ -163,7 +163,7 @@ namespace W3
 	                // layout from the candidate's current center.
 	                PointD circleCenter = new PointD(newCenter.X - circleOffset.GetX(), 
 	                    newCenter.Y - circleOffset.GetY());
-	                MutableVector2D fv = OrganicSubstructureHelpers.ogSN(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
+	                MutableVector2D fv = OrganicSubstructureHelpers.CreateVector(linearSubtreeOccupationCandidate.Layout.Center, circleCenter);
 
 	                /* determine the angle between target and fixed node */
 	                double angleTarget = MutableVector2D.AngleBetween(circleOffset, fv);
@@ -545,7 +545,7 @@ namespace W3
 	        protected override void iNDU(LayoutGraphHider hider, PointD targetCenter)
 	        {
 	            /* determine edge vector */
-	            MutableVector2D v = MutableVector2D.UnitNormal(OrganicSubstructureHelpers.ogSN(Xgro.Layout.Center, TgrG.Layout.Center));
+	            MutableVector2D v = MutableVector2D.UnitNormal(OrganicSubstructureHelpers.CreateVector(Xgro.Layout.Center, TgrG.Layout.Center));
 
 	            /* determine the angle between target and fixed node */
 	            double angle = MutableVector2D.AngleBetween(new MutableVector2D(1.0, 0.0), v);

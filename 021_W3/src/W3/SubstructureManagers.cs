@@ -799,10 +799,10 @@ namespace W3 {
       }
       Node v = (Node)endpoints.First;
       Node w = (Node)endpoints.Second;
-      MutableVector2D startVector = OrganicSubstructureHelpers.ogSN(os,
+      MutableVector2D startVector = OrganicSubstructureHelpers.CreateVector(os,
                   v.Layout.Center);
       // The rotation is the angle, seen from os, between the two boundary endpoints.
-      double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.ogSN(os, w.
+      double angle = MutableVector2D.AngleBetween(OrganicSubstructureHelpers.CreateVector(os, w.
           Layout.Center), startVector);
 
       pgiy source = new pgiy();
