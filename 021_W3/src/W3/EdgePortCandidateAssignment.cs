@@ -578,7 +578,7 @@ namespace W3
           }
         }
       }
-      return ListHelpers.K7X<PortCandidateMatcher.CandidateMatch>(result);
+      return ListHelpers.AsReadOnly<PortCandidateMatcher.CandidateMatch>(result);
     }
   }
 }

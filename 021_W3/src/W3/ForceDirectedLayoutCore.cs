@@ -513,7 +513,7 @@ namespace W3 {
         }
         public System.Collections.Generic.IList<SgUa> Modules {
             get {
-                return ListHelpers.K7X<SgUa>(modules);
+                return ListHelpers.AsReadOnly<SgUa>(modules);
             }
         }
         public virtual void ApplyLayout(zaldaNia.Layout.Graph.LayoutGraph graph) {
@@ -679,7 +679,7 @@ namespace W3 {
         }
         public System.Collections.Generic.IList<INodeForce> Forces {
             get {
-                return ListHelpers.K7X<INodeForce>(forces);
+                return ListHelpers.AsReadOnly<INodeForce>(forces);
             }
         }
         /// <summary>

@@ -39,7 +39,7 @@ namespace W3
     }
 
     /// <summary>A read-only view of the list.</summary>
-    internal static IList<T> K7X<T>(IList<T> list)
+    internal static IList<T> AsReadOnly<T>(IList<T> list)
     {
       return new ReadOnlyCollection<T>(list);
     }

@@ -345,7 +345,7 @@ namespace W3
 				// SubtreeTransform's member order.
 				var list = new List<TransformMatrix>(10)
 				    { Identity, Rotate90, Rotate180, Rotate270, FlipY, FlipX, MirrorAntiDiagonal, MirrorDiagonal };
-				All = ListHelpers.K7X(list);
+				All = ListHelpers.AsReadOnly(list);
 				// Inverses are assigned directly instead of computed. Each rotation pairs with its
 				// opposite rotation, and every reflection is its own inverse.
 				Identity.Inverse = Identity;
