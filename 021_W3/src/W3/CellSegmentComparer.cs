@@ -530,7 +530,7 @@ namespace W3
     private CellSegmentComparer.NeighborInfo CreateNeighborInfo(EdgeSegmentCell segment)
     {
       EdgeCellRoute route = edgeRoutes.GetPath(segment.GetEdge());
-      EdgeSegmentCell previous = route.aW87(segment);
+      EdgeSegmentCell previous = route.GetPreviousSegmentCell(segment);
       EdgeSegmentCell next = route.GetNextSegmentCell(segment);
       return new CellSegmentComparer.NeighborInfo(previous, segment, next);
     }

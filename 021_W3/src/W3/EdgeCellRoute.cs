@@ -465,7 +465,7 @@ namespace W3
       return pathSegments[index];
     }
 
-    public EdgeSegmentCell aW87(EdgeSegmentCell segment)
+    public EdgeSegmentCell GetPreviousSegmentCell(EdgeSegmentCell segment)
     {
       if (segment.GetSegmentIndex() <= 0)
       {

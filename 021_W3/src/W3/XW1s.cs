@@ -170,7 +170,7 @@ namespace W3
             // A missing edge structure counts as not turning back, so the check passes and only
             // the later extent test can reject the segment.
             EdgeSegmentCell previous = edgeRouterEdge == null ? null : edgeRouterEdge.GetNextSegmentCell(segment);
-            EdgeSegmentCell next = edgeRouterEdge == null ? null : edgeRouterEdge.aW87(segment);
+            EdgeSegmentCell next = edgeRouterEdge == null ? null : edgeRouterEdge.GetPreviousSegmentCell(segment);
             if (previous != null && next != null)
             {
                 // Previous and next pointing in opposite directions form a U-turn; splitting such

@@ -45,7 +45,7 @@ internal sealed class InterEdgeComparer : IComparer<EdgeSegmentCell> {
     continue;
    }
    EdgeCellRoute route=m_routingResult.GetPath(segment.GetEdge());
-   EdgeSegmentCell previous=route.aW87(segment);
+   EdgeSegmentCell previous=route.GetPreviousSegmentCell(segment);
    EdgeSegmentCell next=route.GetNextSegmentCell(segment);
    if (previous!=null&&next!=null) {
     if ((previous.GetDirection()==Direction.Up&&next.GetDirection()==Direction.Down)||(previous.GetDirection()==Direction.Left&&next.GetDirection()==Direction.Right)) {
