@@ -177,7 +177,7 @@ namespace W3
 				return;
 			}
 			for (int i = 0, cnt = descs.Count - 1; i < cnt; i++)
-				descs.Insert(i, CollectionUtil.A7Q<RadialItem>(descs, cnt));
+				descs.Insert(i, CollectionUtil.TakeAt<RadialItem>(descs, cnt));
 		}
 	}
 }

@@ -58,7 +58,7 @@ namespace W3
     }
 
     /// <summary>Removes the element at <paramref name="index"/> and returns it.</summary>
-    internal static T A7Q<T>(IList<T> list, int index)
+    internal static T TakeAt<T>(IList<T> list, int index)
     {
       T item = list[index];
       list.RemoveAt(index);

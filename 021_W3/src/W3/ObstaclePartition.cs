@@ -708,7 +708,7 @@ namespace W3
             IList<PartitionCell> queue = new YList<PartitionCell> {rootCell};
             while (!CollectionUtil.IsNullOrEmpty(queue))
             {
-                PartitionCell cell = CollectionUtil.A7Q(queue, 0);
+                PartitionCell cell = CollectionUtil.TakeAt(queue, 0);
                 if (SSU.yS6(cell.Bounds, shrunkBounds))
                 {
                     CellData data = GetData(cell);

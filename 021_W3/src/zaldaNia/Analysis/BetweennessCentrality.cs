@@ -336,7 +336,7 @@ namespace zaldaNia.Analysis
                     double d;
                     // S is consumed from its end, giving reverse order of extraction, which is
                     // non-increasing distance from s.
-                    Node w = W3.CollectionUtil.A7Q(S, S.Count - 1);
+                    Node w = W3.CollectionUtil.TakeAt(S, S.Count - 1);
                     IList<object> l = preds[w];
                     for (int p = l.Count; p != 0; p--)
                     {
