@@ -86,7 +86,7 @@ namespace W3
     }
 
     /// <summary>Removes the last element of the list and returns it.</summary>
-    internal static T d7S<T>(zaldaNia.Utils.YList<T> list)
+    internal static T TakeLast<T>(zaldaNia.Utils.YList<T> list)
     {
       return list.PopLast();
     }
@@ -101,7 +101,7 @@ namespace W3
     }
 
     /// <summary>Removes the last element of the list and returns it.</summary>
-    internal static T d7S<T>(IList<T> list)
+    internal static T TakeLast<T>(IList<T> list)
     {
       T last = list[list.Count - 1];
       list.RemoveAt(list.Count - 1);

@@ -1143,7 +1143,7 @@ namespace W3
       else
       {
         PreserveNodeRelativeInformation(edgeOptimizationDatabase, hyperEdge, optimizedPoints);
-        resultPoint = (PointD)CollectionUtil.d7S(optimizedPoints);
+        resultPoint = (PointD)CollectionUtil.TakeLast(optimizedPoints);
       }
 
       var newCommonNode = edgeOptimizationDatabase.AddFakeNode(resultPoint);

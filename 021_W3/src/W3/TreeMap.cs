@@ -1302,7 +1302,7 @@ namespace W3
 			{
 				if (this.pending.Count > 0)
 				{
-					this.CurrentNode = CollectionUtil.d7S<TreeMap<TKey, TValue>.Node>(this.pending);
+					this.CurrentNode = CollectionUtil.TakeLast<TreeMap<TKey, TValue>.Node>(this.pending);
 					return true;
 				}
 				return false;
