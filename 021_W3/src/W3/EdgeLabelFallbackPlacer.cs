@@ -13,7 +13,7 @@ namespace W3
     /// where a label with no candidate is put.</summary>
     internal IOrientedRectangle GetLayout(Edge edge, ISize size)
     {
-      return EdgeLabelPosition.pX50().GetLabelBox(edge, size);
+      return EdgeLabelPosition.CreateDefault().GetLabelBox(edge, size);
     }
   }
 }

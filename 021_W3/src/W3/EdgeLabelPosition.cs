@@ -71,7 +71,7 @@ namespace W3
     }
 
     /// <summary>The default position: centered on the middle of the edge's path, upright.</summary>
-    internal static EdgeLabelPosition pX50() => new EdgeLabelPosition(false, 0, 0, 0.5, 0, 0, 0, -1);
+    internal static EdgeLabelPosition CreateDefault() => new EdgeLabelPosition(false, 0, 0, 0.5, 0, 0, 0, -1);
 
     /// <summary>A copy of this position.</summary>
     internal EdgeLabelPosition WX5C() => new EdgeLabelPosition(absolute, anchorX, anchorY, ratio, offsetX, offsetY, upX, upY);

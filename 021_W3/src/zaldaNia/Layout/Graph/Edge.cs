@@ -147,7 +147,7 @@ namespace zaldaNia.Layout.Graph
         {
             // Negative width or height is clamped to zero, so AddLabel(-4, 8) yields a 0 x 8
             // label.
-            EdgeLabel label = new EdgeLabel(this, EdgeLabelPosition.pX50(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
+            EdgeLabel label = new EdgeLabel(this, EdgeLabelPosition.CreateDefault(), new SizeD(Math.Max(0, w), Math.Max(0, h)));
             auxData.labels.Append(label);
             return label;
         }
