@@ -80,7 +80,7 @@ namespace W3
     internal EdgeLabelPosition CXyN(Edge edge, ISize size) => absolute ? this : CreateAbsolute(GetLabelBox(edge, size));
 
     /// <summary>This absolute position turned relative to the edge's current path.</summary>
-    internal EdgeLabelPosition LXyL(Edge edge, ISize size) => absolute ? FromRectangle(edge, GetLabelBox(size.Width, size.Height)) : this;
+    internal EdgeLabelPosition ToRelative(Edge edge, ISize size) => absolute ? FromRectangle(edge, GetLabelBox(size.Width, size.Height)) : this;
 
     /// <summary>The label's box of the given size at this position on the edge's current path.</summary>
     internal IOrientedRectangle GetLabelBox(Edge edge, ISize size)

@@ -176,12 +176,12 @@ namespace zaldaNia.Layout.Graph {
         internal void CopyPositionFrom(EdgeLabel from) {
             EdgeLabelPosition position = from.Position.WX5C();
             // A position copied between relative and absolute labels is converted with CXyN or
-            // LXyL against the relative label's owner and this label's size.
+            // ToRelative against the relative label's owner and this label's size.
             if (!from.AbsolutePlacement && AbsolutePlacement) {
                 position = position.CXyN(from.Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
             }
             else if (from.AbsolutePlacement && !AbsolutePlacement) {
-                position = position.LXyL(Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
+                position = position.ToRelative(Owner, (ISize)OrientedRectangleExtensions.GetSize(Layout));
             }
             Position = position;
         }
