@@ -140,7 +140,7 @@ namespace W3
         /// <summary>
         /// Unconditionally restores the bounds of label dummy node to their original values.
         /// </summary>
-        internal static void V7L8(Node node, LayoutGraph graph, HierarchicalEdgeLabelHandler instance)
+        internal static void RestoreLabelNodeBounds(Node node, LayoutGraph graph, HierarchicalEdgeLabelHandler instance)
         {
             if (instance == null)
             {
@@ -388,7 +388,7 @@ namespace W3
                 if (numberOfAssignedLabels == labels.Count)
                 {
                     //all labels are handled by mapping the dummy and its space to the end
-                    HierarchicalEdgeLabelHandler.V7L8(node, graph, this);
+                    HierarchicalEdgeLabelHandler.RestoreLabelNodeBounds(node, graph, this);
                 }
                 else if (numberOfAssignedLabels > 0)
                 {

@@ -3219,7 +3219,7 @@ namespace W3
                 {
                     item.Byn9 = labelCandidate.GetAboveHeight();
                     item.gync = labelCandidate.GetBelowHeight();
-                    HierarchicalEdgeLabelHandler.V7L8(labelCandidate.GetNode(), graph, labelHelper);
+                    HierarchicalEdgeLabelHandler.RestoreLabelNodeBounds(labelCandidate.GetNode(), graph, labelHelper);
                 }
                 else
                 {
