@@ -437,7 +437,7 @@ namespace W3
         /// <summary>
         /// Returns the list of <see cref="NodeArrowLabel"/> instances that have been associated to a given node.
         /// </summary>
-        internal List<NodeArrowLabel> q7LT(Node node)
+        internal List<NodeArrowLabel> GetNodeArrowLabels(Node node)
         {
             return this.nodeArrowLabels?[node];
         }
@@ -448,7 +448,7 @@ namespace W3
         /// </summary>
         internal static List<NodeArrowLabel> d7Lv(Node node, LayoutGraph graph)
         {
-            return HierarchicalEdgeLabelHandler.GetHandler(graph).q7LT(node);
+            return HierarchicalEdgeLabelHandler.GetHandler(graph).GetNodeArrowLabels(node);
         }
 
         /// <summary>

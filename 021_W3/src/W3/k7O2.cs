@@ -391,7 +391,7 @@ namespace W3
 					}
 				}
 			}
-			List<NodeArrowLabel> list2 = nodeLabelData.q7LT(node);
+			List<NodeArrowLabel> list2 = nodeLabelData.GetNodeArrowLabels(node);
 			if (list2 != null && !vu.yR<NodeArrowLabel>(list2))
 			{
 				foreach (NodeArrowLabel item2 in list2)
