@@ -446,7 +446,7 @@ namespace W3
         /// Retrieves the <see cref="NodeArrowLabel"/> list that are associated to a given node and for which results have been
         /// cached during previous layout calculations in the given graph.
         /// </summary>
-        internal static List<NodeArrowLabel> d7Lv(Node node, LayoutGraph graph)
+        internal static List<NodeArrowLabel> GetCachedNodeArrowLabels(Node node, LayoutGraph graph)
         {
             return HierarchicalEdgeLabelHandler.GetHandler(graph).GetNodeArrowLabels(node);
         }
@@ -1391,7 +1391,7 @@ namespace W3
         {
             foreach (var node in graph.Nodes)
             {
-                var arrowLabels = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
+                var arrowLabels = HierarchicalEdgeLabelHandler.GetCachedNodeArrowLabels(node, graph);
                 if (arrowLabels == null || vu.yR(arrowLabels))
                 {
                     continue;

@@ -97,7 +97,7 @@ namespace W3
                 layout.SetLocation(x, y);
                 return;
             }
-            List<NodeArrowLabel> spots = HierarchicalEdgeLabelHandler.d7Lv(node, graph);
+            List<NodeArrowLabel> spots = HierarchicalEdgeLabelHandler.GetCachedNodeArrowLabels(node, graph);
             if (spots != null && !vu.yR<NodeArrowLabel>(spots))
             {
                 // Sorting by the x coordinate of the structure part lets a border segment be
