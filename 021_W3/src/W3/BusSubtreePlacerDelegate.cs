@@ -13,7 +13,7 @@ namespace W3 {
 	internal sealed class BusSubtreePlacerDelegate : FramedSubtreePlacerBase {
 		internal double spacing = 20;
 
-		public BusSubtreePlacerDelegate([CanBeNull] FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
+		public BusSubtreePlacerDelegate([CanBeNull] FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.Identity) {
 		}
 
 		/// <summary>

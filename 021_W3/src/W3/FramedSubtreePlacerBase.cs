@@ -75,7 +75,7 @@ namespace W3
     protected FramedSubtreePlacerBase(PlacerMatrix modificationMatrix)
     {
       // No matrix means no turn or mirror.
-      V03 = modificationMatrix ?? PlacerMatrix.X5lC;
+      V03 = modificationMatrix ?? PlacerMatrix.Identity;
     }
 
     internal PlacerMatrix j01
@@ -149,7 +149,7 @@ namespace W3
     /// </summary>
     internal partial class PlacerMatrix : MatrixMath.Matrix
     {
-      internal static readonly PlacerMatrix X5lC = new PlacerMatrix(1, 0, 0, 1);
+      internal static readonly PlacerMatrix Identity = new PlacerMatrix(1, 0, 0, 1);
 
       internal PlacerMatrix(double m00, double m01, double m10, double m11) : base(m00, m01, m10, m11)
       {

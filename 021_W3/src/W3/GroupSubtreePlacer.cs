@@ -481,7 +481,7 @@ namespace W3
 		public virtual TreeLayout.SubtreeShape PlaceSubtree([NotNull] IMapper<Node, TreeLayout.SubtreeShape> nodeShapeProvider, [NotNull] IMapper<Node, TreeLayout.SubtreeShape> subtreeShapeProvider, [NotNull] LayoutGraph graph, [NotNull] Node localRoot, ParentConnectorDirection parentConnectorDirection)
 		{
 			TreeLayout.SubtreeShape shape = nodeShapeProvider[localRoot];
-			D0e shapeBuilder = new D0e(FramedSubtreePlacerBase.PlacerMatrix.X5lC, shape);
+			D0e shapeBuilder = new D0e(FramedSubtreePlacerBase.PlacerMatrix.Identity, shape);
 			OrthogonalBoundedRoute.TwoShapeRoute transformer = new OrthogonalBoundedRoute.TwoShapeRoute(shapeBuilder, shapeBuilder);
 			// The builder is updated both before and after the transformation steps, so the shape
 			// is finalized only once the rotations are done.

@@ -19,7 +19,7 @@ namespace W3 {
         internal double vhh = 0.5;
         internal double Vhf = 40d;
 
-        internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.X5lC) {
+        internal LevelAlignedSubtreePlacerImpl(FramedSubtreePlacerBase.PlacerMatrix modificationMatrix = null, object id = null) : base(modificationMatrix ?? FramedSubtreePlacerBase.PlacerMatrix.Identity) {
             RhF = id ?? "TheDefaultKey";
             ahc = FramedSubtreePlacerBase.RootAligner.Center;
         }

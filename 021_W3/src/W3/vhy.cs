@@ -18,7 +18,7 @@ namespace W3
 	/// </summary>
 	internal sealed class vhy : FramedSubtreePlacerBase
 	{
-		public vhy() : base(FramedSubtreePlacerBase.PlacerMatrix.X5lC)
+		public vhy() : base(FramedSubtreePlacerBase.PlacerMatrix.Identity)
 		{
 		}
 

@@ -18,7 +18,7 @@ namespace W3
 
         /// <param name="modificationMatrix">passed to the super class (maybe <code>null</code>).</param>
         public ytn([CanBeNull] PlacerMatrix modificationMatrix = null)
-           : base(modificationMatrix ?? PlacerMatrix.X5lC)
+           : base(modificationMatrix ?? PlacerMatrix.Identity)
         {
             Ptb = RootAligner.DoubleLayerInitial;
         }

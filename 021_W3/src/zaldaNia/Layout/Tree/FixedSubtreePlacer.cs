@@ -63,7 +63,7 @@ namespace W3
 {
   sealed class Dko : FramedSubtreePlacerBase, Tree.ISubtreePlacer
   {
-    public Dko ( ) : base(PlacerMatrix.X5lC) { }
+    public Dko ( ) : base(PlacerMatrix.Identity) { }
 
     [zaldaNia.Annotations.NotNull] protected override D0e PlaceSubtreeCore ( [zaldaNia.Annotations.NotNull] Graph.Node localRoot , Tree.ParentConnectorDirection parentConnectorDirection ) {
       // The shape starts from the root node alone; each child's shape is merged in and its
