@@ -411,7 +411,7 @@ namespace W3
             {
                 // The successor is the leftmost node of the right subtree, so it has no left child
                 // and falls into one of the two simpler cases.
-                var successor=f2c(node.RightChild);
+                var successor=GetLeftmost(node.RightChild);
                 J29(node,successor);
                 PW4(successor);
             }
@@ -761,7 +761,7 @@ namespace W3
                 return default(T);
             }
 
-            return f2c(i2Z).Item;
+            return GetLeftmost(i2Z).Item;
         }
 
         /// <summary>
@@ -774,7 +774,7 @@ namespace W3
                 return default(T);
             }
 
-            var smallest=f2c(i2Z).Item;
+            var smallest=GetLeftmost(i2Z).Item;
             INrO(smallest);
             return smallest;
         }
@@ -830,7 +830,7 @@ namespace W3
             second.Item=value;
         }
 
-        protected SortedTreeNode<T> f2c(SortedTreeNode<T> node)
+        protected SortedTreeNode<T> GetLeftmost(SortedTreeNode<T> node)
         {
             while(node.LeftChild!=null)
             {
@@ -848,7 +848,7 @@ namespace W3
         {
             if(node.RightChild!=null)
             {
-                return f2c(node.RightChild);
+                return GetLeftmost(node.RightChild);
             }
 
             var parent=node.Parent;
