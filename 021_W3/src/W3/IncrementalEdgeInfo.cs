@@ -52,7 +52,7 @@ namespace W3
     internal void wWyW(System.Collections.Generic.List<int> indices) => invalidSegments = indices;
 
     /// <summary>The path the edge had when its segments were checked.</summary>
-    internal void eW5q(zaldaNia.Geometry.PointD[] path) => originalPath = path;
+    internal void SetOriginalPath(zaldaNia.Geometry.PointD[] path) => originalPath = path;
 
     internal System.Collections.Generic.List<zaldaNia.Geometry.IPlaneObject> yW5c() => labels;
 
@@ -88,7 +88,7 @@ namespace W3
     /// <summary>Whether the label is marked as one that must move (as set by xW5F).</summary>
     internal bool bW5p(int labelIndex) => markedLabels.Contains(labelIndex);
 
-    /// <summary>The path the edge had before routing (as set by eW5q).</summary>
+    /// <summary>The path the edge had before routing (as set by SetOriginalPath).</summary>
     internal zaldaNia.Geometry.PointD[] VWyg() => originalPath;
 
     /// <summary>The kept direction of a segment that stays, or null when the segment is routed again.</summary>

@@ -1031,7 +1031,7 @@ namespace W3
                             indices.Add(invalid[i].y58d());
                         }
                         info.wWyW(indices);
-                        info.eW5q(GraphPathHelpers.GetPathPoints(edge));
+                        info.SetOriginalPath(GraphPathHelpers.GetPathPoints(edge));
                     }
                 }
             }
