@@ -19,7 +19,7 @@ namespace W3
     /// Shared read-only empty results; adding to them throws.
     /// </summary>
     public static readonly IList<LayoutPortCandidate> gWqJ = new List<LayoutPortCandidate>().AsReadOnly();
-    public static readonly IList<PortCandidateMatcher.CandidateMatch> KWqT = new List<PortCandidateMatcher.CandidateMatch>().AsReadOnly();
+    public static readonly IList<PortCandidateMatcher.CandidateMatch> EmptyMatches = new List<PortCandidateMatcher.CandidateMatch>().AsReadOnly();
 
     private RectD sourceBounds;
     private RectD targetBounds;
@@ -190,8 +190,8 @@ namespace W3
       {
         // The shared read-only empty lists are used so callers can test Count without null checks;
         // they must not be modified.
-        this.sourceMatches = EdgePortCandidateAssignment.KWqT;
-        this.sourceMatchesWithSubPath = EdgePortCandidateAssignment.KWqT;
+        this.sourceMatches = EdgePortCandidateAssignment.EmptyMatches;
+        this.sourceMatchesWithSubPath = EdgePortCandidateAssignment.EmptyMatches;
       }
       if (this.targetCandidates != null)
       {
@@ -212,8 +212,8 @@ namespace W3
       }
       else
       {
-        this.targetMatches = EdgePortCandidateAssignment.KWqT;
-        this.targetMatchesWithSubPath = EdgePortCandidateAssignment.KWqT;
+        this.targetMatches = EdgePortCandidateAssignment.EmptyMatches;
+        this.targetMatchesWithSubPath = EdgePortCandidateAssignment.EmptyMatches;
       }
     }
     
@@ -222,7 +222,7 @@ namespace W3
     {
       if (matches == null)
       {
-        return EdgePortCandidateAssignment.KWqT;
+        return EdgePortCandidateAssignment.EmptyMatches;
       }
       List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(matches.Count);
       foreach (PortCandidateMatcher.CandidateMatch match in matches)
@@ -525,7 +525,7 @@ namespace W3
       IList<PortCandidateMatcher.CandidateMatch> matches = source ? this.sourceMatches : this.targetMatches;
       if (matches == null)
       {
-        return EdgePortCandidateAssignment.KWqT;
+        return EdgePortCandidateAssignment.EmptyMatches;
       }
       // If IsNullOrEmpty holds for the matches, the list is returned as it is, without filtering by cells.
       if (CollectionUtil.IsNullOrEmpty<PortCandidateMatcher.CandidateMatch>(matches))
@@ -536,7 +536,7 @@ namespace W3
       List<PortCandidateMatcher.CandidateMatch> adjacentMatches = matches.Where(m => AreAdjacent(source ? fromCell : toCell, source ? toCell : fromCell, m.Sides())).ToList<PortCandidateMatcher.CandidateMatch>();
       if (adjacentMatches.Count == 0)
       {
-        return EdgePortCandidateAssignment.KWqT;
+        return EdgePortCandidateAssignment.EmptyMatches;
       }
       List<PortCandidateMatcher.CandidateMatch> result = new List<PortCandidateMatcher.CandidateMatch>(adjacentMatches.Count); 
 
