@@ -110,11 +110,11 @@ namespace W3
 			}
 
 			// The new part runs from the new obstacle to the old target and takes over the old
-			// target's candidates; the first part ends at the new obstacle with EdgePortCandidateAssignment.gWqJ as its
+			// target's candidates; the first part ends at the new obstacle with EdgePortCandidateAssignment.EmptyCandidates as its
 			// candidates.
-			PathSearchRequest nextRequest = new PathSearchRequest(subRequest.GetOriginalEdge(), newTarget, subRequest.Target, subRequest.GetLayoutDataProvider(), subRequest.Descriptor.CreateCopy(), EdgePortCandidateAssignment.gWqJ, subRequest.TargetPortCandidates);
+			PathSearchRequest nextRequest = new PathSearchRequest(subRequest.GetOriginalEdge(), newTarget, subRequest.Target, subRequest.GetLayoutDataProvider(), subRequest.Descriptor.CreateCopy(), EdgePortCandidateAssignment.EmptyCandidates, subRequest.TargetPortCandidates);
 			subRequest.SetTarget(newTarget);
-			subRequest.SetSourcePortCandidates(EdgePortCandidateAssignment.gWqJ);
+			subRequest.SetSourcePortCandidates(EdgePortCandidateAssignment.EmptyCandidates);
 			// Inserting after the given index updates this request's target when the new part
 			// becomes the last one.
 			this.InsertSubRequest(index + 1, nextRequest);

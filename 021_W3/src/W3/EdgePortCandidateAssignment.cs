@@ -18,7 +18,7 @@ namespace W3
     /// <summary>
     /// Shared read-only empty results; adding to them throws.
     /// </summary>
-    public static readonly IList<LayoutPortCandidate> gWqJ = new List<LayoutPortCandidate>().AsReadOnly();
+    public static readonly IList<LayoutPortCandidate> EmptyCandidates = new List<LayoutPortCandidate>().AsReadOnly();
     public static readonly IList<PortCandidateMatcher.CandidateMatch> EmptyMatches = new List<PortCandidateMatcher.CandidateMatch>().AsReadOnly();
 
     private RectD sourceBounds;
@@ -259,7 +259,7 @@ namespace W3
           return result;
         }
       }
-      return EdgePortCandidateAssignment.gWqJ;
+      return EdgePortCandidateAssignment.EmptyCandidates;
     }
 
     //Stores the penalty of each target match relative to the minimum penalty
