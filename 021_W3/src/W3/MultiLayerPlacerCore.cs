@@ -51,7 +51,7 @@ namespace W3
     private bool fromSketch;
 
     /// <summary>Spreads the children by the given mode instead of the layer index data.</summary>
-    internal void VV2(LayerSpreadMode mode) => layering = mode;
+    internal void SetLayerSpreadMode(LayerSpreadMode mode) => layering = mode;
 
     /// <summary>The minimum length of the segment at the root.</summary>
     internal void cV7(double length) => minimumFirstSegmentLength = length;

@@ -179,7 +179,7 @@ namespace zaldaNia.Layout.Tree
                     if (isSketch)
                     {
                         var hp = CreateMultiLayerPlacer();
-                        hp.RhB.VV2(W3.LayerSpreadMode.BVw);
+                        hp.RhB.SetLayerSpreadMode(W3.LayerSpreadMode.BVw);
                         return hp;
                     }
                     else
@@ -198,7 +198,7 @@ namespace zaldaNia.Layout.Tree
                     if (isSketch)
                     {
                         var vp = CreateMultiLayerPlacer();
-                        vp.RhB.VV2(W3.LayerSpreadMode.MVJ);
+                        vp.RhB.SetLayerSpreadMode(W3.LayerSpreadMode.MVJ);
                         return vp;
                     }
                     else
@@ -243,7 +243,7 @@ namespace zaldaNia.Layout.Tree
                     return null;
                 case W3.SubtreePlacement.Stacked:
                     var sp = CreateMultiLayerPlacer();
-                    sp.RhB.VV2(W3.LayerSpreadMode.LVT);
+                    sp.RhB.SetLayerSpreadMode(W3.LayerSpreadMode.LVT);
                     return sp;
                 default:
                     // Custom and any other arrangement are rejected.
