@@ -21,7 +21,7 @@ namespace W3
 
     internal MultiLayerPlacerCore(MultiLayerSubtreePlacerRootAlignment rootAlignment)
     {
-      oVi = eh4(rootAlignment);
+      oVi = IsRootAtLeadingEnd(rootAlignment);
       SVx = BusAlignment.Leading;
       yVG = 20;
       UVd(20);
@@ -34,7 +34,7 @@ namespace W3
     internal bool oVi { get; set; }
 
     /// <summary>The root alignment as the core reads it: true for a root at the bus's leading end.</summary>
-    internal static bool eh4(MultiLayerSubtreePlacerRootAlignment rootAlignment)
+    internal static bool IsRootAtLeadingEnd(MultiLayerSubtreePlacerRootAlignment rootAlignment)
     {
       return rootAlignment == MultiLayerSubtreePlacerRootAlignment.Leading;
     }

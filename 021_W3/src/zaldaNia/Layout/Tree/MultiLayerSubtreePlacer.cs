@@ -34,7 +34,7 @@ namespace zaldaNia.Layout.Tree {
             get => rootAlignmentSetting;
             // The assigned value is stored in the field first and then converted for the internal
             // placer, so the getter returns exactly what was set.
-            set => RhB.oVi = W3.MultiLayerPlacerCore.eh4(rootAlignmentSetting = value);
+            set => RhB.oVi = W3.MultiLayerPlacerCore.IsRootAtLeadingEnd(rootAlignmentSetting = value);
         }
 
         public SubtreeTransform Transformation {
