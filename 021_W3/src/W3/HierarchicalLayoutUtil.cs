@@ -16,7 +16,7 @@ namespace W3
     /// <summary>
     /// Creates the graph information used for crossing minimization and adds helper nodes for same-layer edges.
     /// </summary>
-    public static LayerSequencingData a7cZ(LayoutGraph graph, HierarchicalLayoutContext layoutContext, bool originalOrderWins, bool normalizeSelfLoops)
+    public static LayerSequencingData CreateSequencingData(LayoutGraph graph, HierarchicalLayoutContext layoutContext, bool originalOrderWins, bool normalizeSelfLoops)
     {
       // Each same-layer edge is counted at both of its end nodes, so this sum is twice the number
       // of same-layer edges.

@@ -488,7 +488,7 @@ namespace W3
             // The budget is the smaller of the abort controller's remaining time and the
             // configured maximum.
             availableMilliseconds = ((remainingTime < maximumDuration) ? remainingTime.TotalMilliseconds : maximumDuration.TotalMilliseconds);
-            layoutData = HierarchicalLayoutUtil.a7cZ(graph, context, w7Vf(), false);
+            layoutData = HierarchicalLayoutUtil.CreateSequencingData(graph, context, w7Vf(), false);
             crossingCounter = new LayerCrossingCounter(layoutData, GetEdgePairWeight);
             if (sequenceConstraints != null)
             {

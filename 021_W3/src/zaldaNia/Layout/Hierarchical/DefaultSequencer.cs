@@ -458,7 +458,7 @@ namespace zaldaNia.Layout.Hierarchical
             // The time budget is the smaller of the abort controller's remaining time and
             // StopDuration. GetRoundCount and GetPatience read it.
             this.maxDurationMillis = remainingTime < this.stopDuration ? remainingTime.TotalMilliseconds : this.stopDuration.TotalMilliseconds;
-            this.data = W3.HierarchicalLayoutUtil.a7cZ(graph, layoutContext, this.GetDataCreationFlag(), true);
+            this.data = W3.HierarchicalLayoutUtil.CreateSequencingData(graph, layoutContext, this.GetDataCreationFlag(), true);
             this.CreateNeighborOrderings();
             this.crossingCounter = new W3.LayerCrossingCounter(this.data, this.GetCrossingCost);
             this.costTracker = new W3.SameLayerCrossingCounter(graph, layoutContext, this.data.Layers, this.data.SequenceIndices, this.sequenceConstraints, this.data.PrimaryValues, this.data.SecondaryValues, this.crossingCounter.U7ch, this.stopDuration, this.abortController);
