@@ -901,7 +901,7 @@ namespace W3
 			{
 				return true;
 			}
-			if (S2Za() != null && S2Za().e2ti() != null && !CollectionUtil.IsNullOrEmpty<OrthogonalChainHandler.ChainInfo>(S2Za().e2ti()))
+			if (S2Za() != null && S2Za().GetChains() != null && !CollectionUtil.IsNullOrEmpty<OrthogonalChainHandler.ChainInfo>(S2Za().GetChains()))
 			{
 				return true;
 			}

@@ -50,7 +50,7 @@ namespace W3
         public void p2tZ(CycleSubstructureStyle value) { cycleStyle = value; }
         [System.Runtime.CompilerServices.SpecialName]
         public void b2t6(int value) { minimumCycleSize = value; }
-        internal IList<ChainInfo> e2ti() { return chains; }
+        internal IList<ChainInfo> GetChains() { return chains; }
         [System.Runtime.CompilerServices.SpecialName]
         public void p2tC(IMapper<Edge, zaldaNia.Layout.Orthogonal.OrthogonalLayoutEdgeDescriptor> value) { edgeDescriptors = value; }
         internal void Q2tS(ISet<Node> nodes) { excludedNodes = nodes; }
