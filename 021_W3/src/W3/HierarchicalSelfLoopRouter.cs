@@ -197,14 +197,14 @@ namespace W3
 
     private readonly Dictionary<(Node, int), List<PointD>> selfLoopPorts = new Dictionary<(Node, int), List<PointD>>();
 
-    /// <summary>Whether the edge is a self-loop that this router routes; the port assigner hands its ports to <see cref="Y79Y"/>.</summary>
+    /// <summary>Whether the edge is a self-loop that this router routes; the port assigner hands its ports to <see cref="AddSelfLoopPort"/>.</summary>
     internal bool m791(Edge edge)
     {
       return selfLoops.Contains(edge);
     }
 
     /// <summary>Records a self-loop port offset that the port assigner placed on the given side of the node; <see cref="Reinsert"/> routes the loops through them.</summary>
-    internal void Y79Y(Node node, int side, PointD offset)
+    internal void AddSelfLoopPort(Node node, int side, PointD offset)
     {
       if (!selfLoopPorts.TryGetValue((node, side), out List<PointD> ports))
       {

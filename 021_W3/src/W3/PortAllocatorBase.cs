@@ -74,7 +74,7 @@ namespace W3 {
             var offset = nodeSide.GetOffset(position, flag);
             // Self-loop ports are recorded through the self-loop support and not on the edge.
             if (SelfLoopSupport.m791(edge)) {
-                SelfLoopSupport.Y79Y(node, nodeSide.Side(), offset);
+                SelfLoopSupport.AddSelfLoopPort(node, nodeSide.Side(), offset);
             } else if (edge.Source == node) {
                 edge.SourcePortOffset = offset;
             } else {
