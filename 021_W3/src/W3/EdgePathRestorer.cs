@@ -25,7 +25,7 @@ namespace W3
     /// <summary>
     /// Fits the group nodes of the given grid and restores the paths of the given edges.
     /// </summary>
-    public static void k2zw(PlanarEmbeddingData grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
+    public static void Restore(PlanarEmbeddingData grid, zaldaNia.Utils.YList<zaldaNia.Layout.Graph.Edge> externalEdges)
     {
       var stubEmbedder = new EdgePathRestorer(grid, externalEdges);
       stubEmbedder.b2zJ();

@@ -140,7 +140,7 @@ namespace W3
 
         /// <summary>
         /// Undoes fNib: the context keys are removed and the maps and listeners released, then the
-        /// router is disposed. EdgePathRestorer.k2zw runs last, once the router is disposed.
+        /// router is disposed. EdgePathRestorer.Restore runs last, once the router is disposed.
         /// </summary>
         public void Merge()
         {
@@ -172,7 +172,7 @@ namespace W3
             graph.DisposeDataMap<zaldaNia.Layout.Graph.Node>(edgeGroups);
             this.dNiK().RestoreOriginalEdges();
             this.dNiK().Dispose();
-            EdgePathRestorer.k2zw(data, reroutedEdges);
+            EdgePathRestorer.Restore(data, reroutedEdges);
         }
 
         private sealed class GroupNodeSplitter : ITreeNodeVisitor
