@@ -54,7 +54,7 @@ namespace W3
         {
             LayoutGraphGrouping iGraphGrouping = decompositionStuff.xWW5();
             oXNU stuff = decompositionStuff.hWWN();
-            YList<Node> list = SeriesParallelGroupSupport.CWdp(iGraphGrouping);
+            YList<Node> list = SeriesParallelGroupSupport.GetGroupsBottomUp(iGraphGrouping);
             list.Add(iGraphGrouping.Root);
 
             decompositionStuff.yWdt(graph, iGraphGrouping, stuff, list);

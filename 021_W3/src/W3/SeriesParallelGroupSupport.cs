@@ -41,7 +41,7 @@ namespace W3
     }
 
     /// <summary>The group nodes below the root, each after all groups it contains.</summary>
-    internal static YList<Node> CWdp(LayoutGraphGrouping grouping)
+    internal static YList<Node> GetGroupsBottomUp(LayoutGraphGrouping grouping)
     {
       YList<Node> groups = new YList<Node>();
       AddGroups(grouping, grouping.Root, groups);
@@ -102,7 +102,7 @@ namespace W3
         return;
       }
       IMapper<Node, InsetsD?> paddings = graph.Context.GetItemData<InsetsD?>(LayoutKeys.GroupNodePaddingDataKey);
-      foreach (Node group in CWdp(grouping))
+      foreach (Node group in GetGroupsBottomUp(grouping))
       {
         bool empty = true;
         double minX = 0, minY = 0, maxX = 0, maxY = 0;
