@@ -229,7 +229,7 @@ namespace W3
         {
           EdgeCellInfo info = new EdgeCellInfo(requests, cell, null, prevSpareEnterInterval, null, cellEntrance?.EnterDirection, 0)
           {
-            fWMD = entrance.Reached
+            reachedEntrance = entrance.Reached
           };
           infos[i] = info;
           if (cellInfoMap != null)
@@ -252,7 +252,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, prevSpareEnterInterval, enterDirection, previousEnterDirection, 0)
             {
-              fWMD = entrance.Reached
+              reachedEntrance = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -285,7 +285,7 @@ namespace W3
             }
             EdgeCellInfo info = new EdgeCellInfo(requests, cell, enterInterval, null, entrance.EnterDirection, null, 0)
             {
-              fWMD = entrance.Reached
+              reachedEntrance = entrance.Reached
             };
             infos[i] = info;
             if (cellInfoMap != null)
@@ -317,7 +317,7 @@ namespace W3
         foreach (EdgeCellSegment segmentInfo in cellInfo.GetSegments())
         {
           list.Add(segmentInfo);
-          segmentInfo.Marked = cellInfo.fWMD;
+          segmentInfo.Marked = cellInfo.reachedEntrance;
         }
         segmentIndex = cellInfo.ExitSegmentIndex;
       }

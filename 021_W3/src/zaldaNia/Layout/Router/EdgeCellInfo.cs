@@ -500,7 +500,7 @@ namespace zaldaNia.Layout.Router
 		}
 
 		/// <summary>Whether the path search reached the cell's entrance (the route's segments in this cell take it over).</summary>
-		internal bool fWMD;
+		internal bool reachedEntrance;
 
 		/// <summary>The edge crossings found for this lane while it was searched (EdgeCrossingCostExtension).</summary>
 		internal ArrayList<LaneCrossingChecker.RequestCrossing> HWMj;
